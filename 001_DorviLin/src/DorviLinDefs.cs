@@ -1,0 +1,71 @@
+using RPC;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using vim;
+
+namespace DorviLin
+{
+    public enum AppType
+    {
+        /// <summary>
+        /// This is the only negative value, and Share starts the range at 0.
+        /// </summary>
+        Unknown = -1,
+
+        Share = 0,
+        ShareGUI = 1,
+        Console = 2,
+        Editor = 3,
+        Viewer = 4,
+        Revit = 5,
+        Autocad = 6,
+        Navisworks = 7,
+        NavisworksClashes = 8,
+        Archicad = 9,
+        Sketchup = 10,
+        ImportFBX = 11,
+        ImportIFC = 12,
+        Rhino = 13,
+        WelraRio = 14,
+        Tekla = 15,
+        ExportIFC = 16,
+        ImportOBJ = 17,
+        Inventor = 18,
+        VectorWorks = 19,
+        Bentley = 20,
+        ImportRVM = 21,
+        Import12d = 22,
+        ImportSVF = 23,
+        ExportToIfcSettings = 24,
+        ImportGLTF = 25,
+        Plant3D = 26,
+        SchedulerService = 27,
+        SchedulerGui = 28,
+        SchedulerWebConnector = 29
+    }
+
+    public static class Constants
+    {
+        public const int ProcessExitCode_GeneralError = -1;
+
+        public const string DorviLinArgument_SuggestChangingWorkingFolder = "info";
+    }
+
+    /// Allow processes to send arbitrary code to other processes in the service and communicate
+    public delegate void RpcAction(AppCommon from, AppCommon to, byte[] data);
+    /// <summary>
+    /// The async forms take the same arguments and return a Task the caller can await.
+    /// </summary>
+    public delegate Task RpcActionAsync(AppCommon from, AppCommon to, byte[] data);
+
+    public delegate void RpcActionBroadcast(AppCommon from, byte[] data);
+    public delegate Task RpcActionBroadcastAsync(AppCommon from, byte[] data);
+    
+    /// <summary>
+    /// A request returns a result together with a byte payload, and it can also read a stream of
+    /// byte arrays while reporting progress.
+    /// </summary>
+    public delegate Task<(Result, byte[] Data)> RpcRequest(AppCommon from, AppCommon to,
+        vim.AppOp.Context context, vim.AppOp.IProgressReporter progress, byte[] data, IAsyncEnumerable<byte[]> enumerable);
+}

@@ -1,0 +1,16 @@
+using v = vim.Vimexp2.Vimexp2;
+
+namespace ImportRVM
+{
+    /// <summary>
+    /// Parser coordinates are taken to be in meters.
+    /// </summary>
+    public sealed class RvmUnitInfo : vimexp.UnitInfo
+    {
+        public RvmUnitInfo()
+            : base(vim.Units.Meter)
+        {
+
+        }
+    }
+}

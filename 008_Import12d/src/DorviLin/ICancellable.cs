@@ -1,0 +1,10 @@
+namespace DorviLin
+{
+    public interface ICancellable
+    {
+        /// <summary>
+        /// This asks the running operation to stop.
+        /// </summary>
+        void Cancel();
+    }
+}

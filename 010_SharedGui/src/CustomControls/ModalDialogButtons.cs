@@ -1,0 +1,14 @@
+namespace SharedGui.CustomControls;
+
+/// <summary>
+/// Which button set a modal dialog shows.
+/// </summary>
+public enum ModalDialogButtons
+{
+    Regular,
+    SingleProceed,
+    SingleCancel,
+    ConfirmAction,
+    ConfirmSingleAction,
+    NoButtons
+}

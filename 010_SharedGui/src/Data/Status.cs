@@ -1,0 +1,16 @@
+namespace SharedGui.Data;
+
+/// <summary>
+/// Shared outcome and progress state. None is the default value.
+/// </summary>
+public enum Status
+{
+    None,
+    Success,
+    Info,
+    Warning,
+    Error,
+    Canceled,
+    Skipped,
+    Queued
+}

@@ -1,0 +1,30 @@
+using System.Collections.Generic;
+
+namespace SharedGui.Helpers
+{
+    /// <summary>
+    /// Texture quality choices in UI order, from none to the highest resolution.
+    /// </summary>
+    public class Textures
+    {
+        public enum TextureNames
+        {
+            NoTextures,
+            StandardTextures,
+            HighResolutionTextures
+        }
+
+        /// <summary>
+        /// A new list is returned on each call, so callers may change it freely.
+        /// </summary>
+        public static IEnumerable<TextureNames> Get()
+        {
+            return new List<TextureNames>
+            {
+                TextureNames.NoTextures,
+                TextureNames.StandardTextures,
+                TextureNames.HighResolutionTextures
+            };
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace SharedGui;
+
+/// <summary>
+/// Icon kind used by shared UI elements.
+/// </summary>
+public enum IconType
+{
+    Info,
+    Warning,
+}

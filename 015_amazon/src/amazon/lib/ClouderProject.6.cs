@@ -1,0 +1,451 @@
+using amazon.lib.db;
+using Evvirel.Core.Geometry;
+using RevisionControl;
+using SQLite;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using vim;
+using ralveto;
+using ralveto.db;
+using vim.AppOp;
+
+namespace amazon.lib
+{
+    partial class ClouderProject : ralveto.Project
+    {
+        #region import / export
+        /// <summary>
+        /// Each imported content row is attached to the project revision whose uuid matches its
+        /// revision_uuid. First throws if no such revision exists, so revisions must already be
+        /// imported.
+        /// </summary>
+        protected override ResultInfo ImportJsonContent(SQLiteConnection dbc, JsonElement jsonElement)
+        {
+            var contentsJson = JsonSerializer.Deserialize(jsonElement, ListContentJsonContext.Default.ListContentJson);
+            foreach (var contentJson in contentsJson)
+            {
+                Content content;
+                string cloudPath;
+                byte[] cachedData;
+                // get splits the JSON item into the content record, its cloud path and any cached
+                // bytes. Cached bytes may be null.
+                content = contentJson.get(out cloudPath, out cachedData);
+                var rec = dbc.Table<ProjectRev>().First(row => row.uuid == contentJson.revision_uuid);
+                content.project_revision_id = rec.id;
+                Insert(dbc, content, cloudPath, cachedData);
+                // Only items that carried cached data are registered as cloud content. The rest
+                // keep just their location record.
+                if (cachedData != null)
+                    registerCloudContent(dbc, createContent(content, cachedData));
+            }
+            return ResultInfo.Ok;
+        }
+        /// <summary>
+        /// Documents are linked to a revision the same way as contents, by revision_uuid. An
+        /// unknown uuid throws rather than skipping the document.
+        /// </summary>
+        protected override ResultInfo ImportJsonDocument(SQLiteConnection dbc, JsonElement jsonElement)
+        {
+            var docsJson = JsonSerializer.Deserialize(jsonElement, ListDocumentJsonContext.Default.ListDocumentJson);
+            foreach (var documentJson in docsJson)
+            {
+                Document document = documentJson.get();
+                var rec = dbc.Table<ProjectRev>().First(row => row.uuid == documentJson.revision_uuid);
+                document.created_project_revision_id = rec.id;
+                dbc.Insert(document);
+            }
+
+            return ResultInfo.Ok;
+        }
+
+        /// <summary>
+        /// Exports only the contents created in the given branch revision. Each one must have a
+        /// ContentUUID row, because the null-forgiving Find result is dereferenced.
+        /// </summary>
+        protected override ResultInfo ExportProjectContents(SQLiteConnection dbc, ProjectRev branch, List<ContentJsonTo> contentsJson)
+        {
+            var table = dbc.Table<Content>().Where(row => row.project_revision_id == branch.id);
+            if (table != null)
+                foreach (var content in table)
+                {
+                    ContentJsonTo contentItem = new ContentJsonTo(content,
+                        dbc.Find<ContentUUID>(content.id)!.uuid,
+                        ReadLocation(dbc, content));
+                    contentsJson.Add(contentItem);
+                }
+
+            return ResultInfo.Ok;
+        }
+        protected override ResultInfo ExportProjectDocuments(SQLiteConnection dbc, ProjectRev branch, List<DocumentJsonTo> docsJson)
+        {
+            var res = ResultInfo.Ok;
+            var table = dbc.Table<Document>().Where(row => row.created_project_revision_id == branch.id);
+            if (table != null)
+                foreach (var document in table)
+                {
+                    DocumentJsonTo docItem = new DocumentJsonTo(document);
+                    docsJson.Add(docItem);
+                }
+            return res;
+        }
+        /// <summary>
+        /// Each exported document content carries its parent document's uuid, so the matching
+        /// Document row must exist.
+        /// </summary>
+        protected override ResultInfo ExportProjectDocumentContents(SQLiteConnection dbc, ProjectRev branch, List<DocumentContentJsonTo> documentContentsJson)
+        {
+            var res = ResultInfo.Ok;
+            var table = dbc.Table<DocumentContent>().Where(row => row.project_revision_id == branch.id);
+            if (table != null)
+
+                foreach (var content in table)
+                {
+                    var doc = dbc.Find<Document>(content.document_id);
+                    DocumentContentJsonTo docContentItem = new DocumentContentJsonTo(content, dbc.Find<DocumentContentUUID>(content.id)!.uuid,
+                        ReadLocation(dbc, content), doc.uuid);
+
+                    documentContentsJson.Add(docContentItem);
+                }
+
+            return res;
+        }
+        /// <summary>
+        /// Document parts are selected by the revision that created them, not by
+        /// project_revision_id.
+        /// </summary>
+        protected override ResultInfo ExportProjectDocumentParts(SQLiteConnection dbc, ProjectRev branch, List<DocumentPartJsonTo> docPartJson)
+        {
+            var res = ResultInfo.Ok;
+            var table = dbc.Table<DocumentPart>().Where(row => row.created_project_revision_id == branch.id);
+            if (table != null)
+                foreach (var record in table)
+                {
+                    Document document = dbc.Find<Document>(record.document_id);
+                    DocumentPartJsonTo docContentItem = new DocumentPartJsonTo(record, document.uuid);
+                    docPartJson.Add(docContentItem);
+                }
+            return res;
+        }
+        /// <summary>
+        /// Part contents refer to their part by uuid in the JSON, so the DocumentPart row must
+        /// exist.
+        /// </summary>
+        protected override ResultInfo ExportProjectDocumentPartContents(SQLiteConnection dbc, ProjectRev branch, List<DocumentPartContentJsonTo> documentPartContentsJson)
+        {
+            var res = ResultInfo.Ok;
+            var table = dbc.Table<DocumentPartContent>().Where(row => row.project_revision_id == branch.id);
+            if (table != null)
+                foreach (var content in table)
+                {
+                    DocumentPart docPart = dbc.Find<DocumentPart>(content.document_part_id);
+                    DocumentPartContentJsonTo docContentItem = new DocumentPartContentJsonTo(content, dbc.Find<DocumentPartContentUUID>(content.id)!.uuid,
+                        ReadLocation(dbc, content), docPart.uuid);
+                    documentPartContentsJson.Add(docContentItem);
+                }
+            return res;
+        }
+        #endregion
+
+        #region ContentRequester
+
+        /// <summary>
+        /// Groups the request item with its deduplication key so both can be passed by ref to the
+        /// final-result helpers.
+        /// </summary>
+        struct su
+        {
+            public RequestContentItem item;
+            public String keyRequest;
+        }
+
+        /// <summary>
+        /// Fetches one content file into the local cache and returns its path. Concurrent requests
+        /// with the same key are merged: the first caller does the work and later callers wait for
+        /// its result.
+        /// </summary>
+        public override async Task<(ResultInfo resultInfo, string localPath)> RequestContentAsync(Context ctx, IProgressReporter pr,
+            RequestContentItem item,
+            bool convertCDELinkResult = false)
+        {
+            su su;
+
+            su.item = item;
+            su.keyRequest = null;
+
+            var isCDELink = su.item.location.IsCDELink;
+
+            // CDE links have no local path, so the provider and file id together form the key.
+            if (isCDELink)
+                su.keyRequest = su.item.location.cde_provider + su.item.location.cde_file_id;
+            else
+            {
+                if (String.IsNullOrEmpty(su.item.localPath))
+                {
+                    Log.Write($"RequestContentItem.localPath == null, Cancel");
+                    return new(new ResultInfo(Result.InvalidArgs, $"RequestContentItem.localPath == null"), null);
+                }
+                // The key is lower-cased so that paths differing only in case share one request.
+                su.keyRequest = su.item.localPath.ToLowerInvariant();
+            }
+
+            RequestContentResult requestContentResult = null;
+            // Dictionary states: a missing key means no request is running. A null value means one
+            // is running with no waiters yet. A non-null value means one is running and waiters
+            // are sharing its semaphore.
+            lock (waitingRequestsContent)
+            {
+                if (waitingRequestsContent.ContainsKey(su.keyRequest))
+                {
+                    requestContentResult = waitingRequestsContent[su.keyRequest];
+                    // The second caller for a key creates the shared result object and its
+                    // semaphore. Later callers reuse it.
+                    if (requestContentResult == null)
+                    {
+                        requestContentResult = new RequestContentResult(); // requestContentResult - this request, not completed
+                        requestContentResult.semaphoreSlim = new SemaphoreSlim(0);
+                        waitingRequestsContent[su.keyRequest] = requestContentResult;
+                    }
+                }
+                else
+                    waitingRequestsContent.Add(su.keyRequest, null);
+            }
+            // Waiters return the first caller's result. Cancelling the wait reports Cancelled, and
+            // any other exception does the same.
+            if (requestContentResult != null)
+            {
+                try
+                {
+                    await requestContentResult.semaphoreSlim!.WaitAsync(ctx.CancellationToken).ConfigureAwait(false);
+                    if (requestContentResult.resultInfo.IsOk)
+                    {
+                        pr?.Report(AppOp.ProgressReporterCmd.Create().SetProgress(1f));
+                    }
+
+                    return new(requestContentResult.resultInfo, requestContentResult.path);
+                }
+                catch
+                {
+                    return new(new ResultInfo(Result.Cancelled, null), null);
+                }
+            }
+
+            if (isCDELink)
+            {
+                CDELink link = new CDELink(this, su.item.location);
+                (ResultInfo resultInfo, string path, CDEsCache.FileExt fext) res = await RequestContentAsync(ctx, pr, link).ConfigureAwait(false);
+                var resultInfo = res.resultInfo;
+                var path = res.path;
+                var fext = res.fext;
+                // With convertCDELinkResult set, any non-empty path counts as success, whatever
+                // result came back.
+                if (!String.IsNullOrEmpty(path) && convertCDELinkResult)
+                {
+                    resultInfo.res = Result.Ok;
+                }
+                return keyRequestFinalResult(resultInfo, path, ref su);
+            }
+
+            if (File.Exists(su.item.localPath))
+            {
+                // A zero hash means there is nothing to check, so an existing file is accepted as
+                // it is.
+                if (su.item.location.hash != 0)
+                {
+                    var hash = Hash.file(su.item.localPath);
+                    if (hash == su.item.location.hash)
+                    {
+                        pr?.Report(AppOp.ProgressReporterCmd.Create().SetComplete(su.item.location.cloud_size).SetTotal(su.item.location.cloud_size).SetProgress(1f));
+                        return keyRequestFinalResult(ResultInfo.Ok, su.item.localPath, ref su);
+                    }
+                    else
+                    {
+                        try
+                        {
+                            // A cached file with the wrong hash is deleted before downloading
+                            // again. If the delete fails, the request fails, so the stale file is
+                            // never returned.
+                            File.Delete(su.item.localPath);
+                            Log.Write($"Bad hash. delete file {su.item.localPath}");
+                        }
+                        catch (Exception exc)
+                        {
+                            Log.Write(exc.ToString());
+                            return keyRequestFinalResult(new ResultInfo(Result.FileAccessError, exc.Message, exc), null, ref su);
+                        }
+                    }
+                }
+                else
+                {
+                    pr?.Report(AppOp.ProgressReporterCmd.Create().SetComplete(su.item.location.cloud_size).SetTotal(su.item.location.cloud_size).SetProgress(1f));
+                    return keyRequestFinalResult(ResultInfo.Ok, su.item.localPath, ref su);
+                }
+            }
+
+            if (!Web.LastConnected)
+            {
+                return keyRequestFinalResult(new ResultInfo(Result.NotConnected), null, ref su);
+            }
+
+            // Without HAS_CLOUD there is nothing to download, so the request fails instead of
+            // asking for a URL.
+            if ((su.item.location.cloud_flags & (byte)(ContentCloudFlags.HAS_CLOUD)) == 0)
+            {
+                Log.Write($"RequestContentItem {su.item.localPath}, no CLOUD_EXIST flag, Cancel");
+                return keyRequestFinalResult(new ResultInfo(Result.FileAccessError, "RequestContent : no CLOUD_EXIST flag"), null, ref su);
+            }
+
+            IProgressReporter prSingleFile = null;
+            if ((su.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK)) != 0)
+            {
+                switch (su.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK))
+                {
+                    case (byte)(ContentCloudFlags.COMPRESSION_TYPE_DEFLATE):
+                    case (byte)(ContentCloudFlags.COMPRESSION_TYPE_LZMA2):
+                        break;
+                    default:
+                        Log.Write($"RequestContentItem {su.item.localPath}, unknown compress method {su.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK)}, Cancel");
+                        return keyRequestFinalResult(new ResultInfo(Result.NotCorrect, "unknown compress method"), null, ref su);
+                }
+                // For LZMA2, progress is split 80% download and 20% decompression. pr is
+                // reassigned to the download share, and prSingleFile carries the decompression
+                // share.
+                if ((su.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK)) == (byte)(ContentCloudFlags.COMPRESSION_TYPE_LZMA2))
+                {
+                    prSingleFile = pr?.CreateChild(0.8f);
+                    var prLzma2 = pr?.CreateChild(0.2f);
+                    pr = prSingleFile;
+                    prSingleFile = prLzma2;
+                }
+            }
+
+            // The same limit is used for the presigned URL lifetime in minutes and the download
+            // timeout in milliseconds: 120 min = 7,200,000 ms.
+            var timeoutMinutes = 120;
+            var timeout = timeoutMinutes * 60 * 1000;
+
+            ResultInfo res1;
+            string cloudUrl;
+            (res1, cloudUrl) = await getPresignedUrlAsync(ctx, chance_to_not_validate: false, su.item.cloudPath, timeoutMinutes).ConfigureAwait(false);
+            if(!res1.IsOk)
+            {
+                return keyRequestFinalResult(res1, null, ref su);
+            }
+
+            // The download goes to a temporary name so a partial file is never taken for a cached
+            // one.
+            var pathDownloadFile = su.item.localPath + "_tmp_";
+
+            ResultInfo res2 = (await Web.DownloadFileTryAsync(ctx, pr, cloudUrl, pathDownloadFile, timeout).ConfigureAwait(false)).res;
+            if (res2.res != Result.Ok)
+            {
+                if(res2.res == Result.NotFound)
+                {
+                    // For local storage, NotFound is turned into NotDirectory when the bucket
+                    // folder itself is missing.
+                    if (this.Params != null && this.IsLocalStorage)
+                    {
+                        var localPath = Path.Combine(Params.GetLocalStoragePath(), Params.bucketName);
+                        if (!Directory.Exists(localPath))
+                        {
+                            res2.res = Result.NotDirectory;
+                        }
+                    }
+                }
+                return keyRequestFinalResult(res2, null, ref su);
+            }
+            // If the downloaded bytes already match the plain-content hash, the file was stored
+            // uncompressed. Clearing the compression bits then skips decompression.
+            if (su.item.location.cloud_hash != 0)
+            {
+                var hash = Hash.file(pathDownloadFile);
+                if (hash == su.item.location.hash)
+                {
+                    su.item.location.cloud_flags &= (byte) ~(ContentCloudFlags.COMPRESSION_TYPE_MASK);
+                }
+                else if (hash != su.item.location.cloud_hash)
+                {
+                    try
+                    {
+                        File.Delete(pathDownloadFile);
+                    }
+                    catch { }
+                    Log.Write($"RequestContentItem {su.item.localPath}, crc error, Cancel");
+                    return keyRequestFinalResult(new ResultInfo(Result.NotFound, "download file crc error"), null, ref su);
+                }
+            }
+            // The file is decompressed into a second temporary name. Both temporary files are
+            // removed on failure.
+            if ((su.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK)) != 0)
+            {
+                var pathUncompressFile = su.item.localPath + "_tm2_";
+                if ((su.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK)) == (byte)(ContentCloudFlags.COMPRESSION_TYPE_DEFLATE))
+                {
+                    try
+                    {
+                        using (var srcFile = File.OpenRead(pathDownloadFile))
+                        using (var destFile = File.Create(pathUncompressFile))
+                            Utils.Decompress2Stream(srcFile, destFile);
+                        File.Delete(pathDownloadFile);
+                    }
+                    catch (Exception exc)
+                    {
+                        try
+                        {
+                            File.Delete(pathUncompressFile);
+                        }
+                        catch
+                        {
+                        }
+                        try
+                        {
+                            File.Delete(pathDownloadFile);
+                        }
+                        catch
+                        {
+                        }
+                        Log.Write(exc.ToString());
+                        Log.Write($"RequestContentItem {su.item.localPath}, decompress exeption, Cancel");
+                        return keyRequestFinalResult(ResultInfo.FromException(exc), null, ref su);
+                    }
+                    return keyRequestFinalFileResult(pathUncompressFile, ref su);
+                }
+                else
+                {
+                    var resultInfo = await RequestLzma2UncompressAsync(ctx, prSingleFile, pathDownloadFile, pathUncompressFile).ConfigureAwait(false);
+                    if (resultInfo.IsOk)
+                    {
+                        try
+                        {
+                            File.Delete(pathDownloadFile);
+                        }
+                        catch { }
+                        return keyRequestFinalFileResult(pathUncompressFile, ref su);
+                    }
+                    try
+                    {
+                        File.Delete(pathUncompressFile);
+                    }
+                    catch
+                    {
+                    }
+                    try
+                    {
+                        File.Delete(pathDownloadFile);
+                    }
+                    catch { }
+                    Log.Write($"RequestContentItem {su.item.localPath}, decompress lzma error {resultInfo}, Cancel");
+                    return keyRequestFinalResult(resultInfo, null, ref su);
+
+                }
+            }
+            return keyRequestFinalFileResult(pathDownloadFile, ref su);
+        }
+
+        #endregion
+    }
+}

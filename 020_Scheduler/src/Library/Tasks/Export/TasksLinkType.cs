@@ -1,0 +1,12 @@
+namespace Scheduler.Library.Tasks.Export;
+
+/// <summary>
+/// How an export task relates to another by CAD and version.
+/// </summary>
+public enum TasksLinkType
+{
+    NotRelated,
+    SameCadAndVersion,
+    SameCadOtherVersion,
+    Unlinked
+}

@@ -1,0 +1,16 @@
+namespace Scheduler.Proto;
+
+/// <summary>
+/// Zero means success; every other value names why a restore stopped.
+/// </summary>
+public enum RestoreStatus
+{
+    Ok = 0,
+    MigrationAlreadyRunning = 1,
+    NotABackup = 2,
+    ProjectNotFound = 3,
+    CannotOpenProject = 4,
+    SceneNotFound = 5,
+    TaskAlreadyExists = 6,
+    RestoreFailed = 7,
+}

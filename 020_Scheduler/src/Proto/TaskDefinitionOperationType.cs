@@ -1,0 +1,11 @@
+namespace Scheduler.Proto;
+
+/// <summary>
+/// Numbers are persisted, so existing entries must keep their values.
+/// </summary>
+public enum TaskDefinitionOperationType
+{
+    Add = 0,
+    Modify = 1,
+    Delete = 2,
+}

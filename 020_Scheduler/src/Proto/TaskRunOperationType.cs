@@ -1,0 +1,11 @@
+namespace Scheduler.Proto;
+
+/// <summary>
+/// Kind of change recorded for a run; values are persisted.
+/// </summary>
+public enum TaskRunOperationType
+{
+    Add = 0,
+    ModifyState = 1,
+    SetMessage = 2,
+}

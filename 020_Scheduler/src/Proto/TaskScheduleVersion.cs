@@ -1,0 +1,10 @@
+namespace Scheduler.Proto;
+
+public enum TaskScheduleVersion
+{
+    /// <summary>
+    /// Zero is the default value, so this entry stands for a schedule stored without a version.
+    /// </summary>
+    DefaultSchedule = 0,
+    InitialSchedule = 1,
+}

@@ -1,0 +1,9 @@
+namespace Scheduler.Proto;
+
+/// <summary>
+/// Stored version of the user notification format; keep values stable.
+/// </summary>
+public enum TaskUserNotificationsVersion
+{
+    InitialUserNotifications = 1,
+}

@@ -1,0 +1,26 @@
+using Geometry;
+using Translation;
+using System.Collections.Concurrent;
+using Service.Common;
+using System.Windows.Forms;
+using SharedGui.Cads;
+using Evvirel.Core.Geometry;
+
+using static DorviLin.Archicad;
+using TrackerUtility;
+using System.Security.Cryptography;
+
+namespace DorviLin
+
+{
+    /// <summary>
+    /// Registers the application with the service under the given type and custom identifier,
+    /// always advertising version 5.0.
+    /// </summary>
+    class AppArchiCADMaster:AppCadMasterClient
+    {
+        public AppArchiCADMaster(Service.Common.AppType app_type, string cad_custom_id) :
+            base(new AppConfig(cad_custom_id) { type = app_type, major_version = 5, minor_version = 0 }, null)
+        { }
+    }
+}

@@ -1,0 +1,3 @@
+namespace Evvirel.Module.Builtin.IsarAgent
+{
+}

@@ -1,0 +1,3 @@
+namespace NwExchange {
+    using System.Xml.Serialization;
+}

@@ -1,0 +1,14 @@
+namespace ralveto
+{
+	/// <summary>
+	/// Listed in ascending severity, so a minimum level can filter with comparisons.
+	/// </summary>
+	public enum MessageLevel
+	{
+		Debug,
+		Success,
+		Info,
+		Warning,
+		Error,
+	}
+}

@@ -1,0 +1,233 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace ralveto.db
+{
+	/// <summary>
+	/// The ordinals are stored, so append new members and do not reorder the existing ones.
+	/// </summary>
+	public enum ContentType
+	{
+	  v_scene_definition,   // item0: имена файлов, информация для скачивания файлов
+	  v_scene_property,     // item1: отдельные файлы рассчитаны на атомарную загрузку
+	  v_scene_items,        // item2: все кроме текстур, на скачивание всех вместе. он последний
+	  v_scene_texs,
+	  v_scene_lights,
+	  v_scene_texs_dxt,
+	  v_scene_texs_pvrtc,
+
+	  user_props, // не хочу регистрировать в xml - нужно просто пометить тег - this is user field
+
+	  /// <summary>
+	  /// This is an alias for user_props, so the scene content kinds before it number 7 (0 to 6),
+	  /// and scene_desc comes next at 8.
+	  /// </summary>
+	  v_scene_SIZE = user_props,
+	  scene_desc,
+	  e_settings,  //item2
+	  e_sky,
+	  e_watermark,
+
+	  thumb,       // item3
+	  p_settings,  //item4
+
+
+	  /// <summary>
+	  /// This is a count sentinel and must stay the last member.
+	  /// </summary>
+	  SIZE
+	}
+
+	/// <summary>
+	/// The numeric values are persisted, and the trailing comments give the ordinals, so new
+	/// members go just before SIZE.
+	/// </summary>
+	public enum ProjectParamType
+	{
+	  cache_format,
+	  project_created, // 1
+	  bucket_name,     // 2
+	  title,           // 3
+
+	  //Проект сам виноват, что показывает дату создания
+	  title_changed,   // 4  дата последнего переименования проекта.
+	  cloud_storage_api,
+	  cloud_storage_local_dir,
+	  last_revision_id,
+	  last_update_revision_number,
+	  region,  //9
+	  revisionBeforeDetaching,
+	  bucketNameBeforeDetaching,
+	  home_viewpoint_changed,
+	  permissions,
+	  thumb_url, // symlink на кучерке
+	  prefs,
+	  abbreviate, // Используется в частности для формирования имени дерева фрейма Issue
+	  external_links, // Ссылки на проекты в форме JSON строки
+	  lastDateLoadFullCache, // 18 поле лишнее в идеале. Не свойство состяония. ?? зачем.. костыль для обхода долгого скана при монтировании
+	  lastDateUpdateDB,      // 19 поле лишнее в идеале. Не свойство состяония. ?? нельзя удалять плохо.. (депрекирован)
+	  project_cleared,       // Удалена схема проекта означает порчу БД удаление информации по схеме
+	  uuid,
+	  saved_heads_loaded,
+	  license_id,
+	  regularIssuesCreationDisabled,
+	  ownerFullName, // Полное имя владельца, для отображения в диалоге "Change project owner"
+	  clashAutomation,
+	  allowClashBCFExport,
+	  isWorkflowEnabled, 
+	  customMapping,
+	  isSeparatedProcoreStatuses,
+
+	  /// <summary>
+	  /// SIZE is fixed at 64 and not derived, so it caps how many parameters there can be and must
+	  /// stay above the last real member.
+	  /// </summary>
+	  SIZE = 64
+	}
+
+	public enum WorkingFolderPropEnum
+	{
+		Unknown,
+		
+		LoadFullCahceAndGCSettings, //unused
+		LocalClockOffset,
+	}
+
+	/// <summary>
+	/// Тип структуры документа. Не путать с видами веток.
+	/// </summary>
+	public enum DocumentType
+	{
+		view,   // View Document. The only kind of document type that will exists in "old" storages.
+		sheet,  // Sheet Document. Contains only "document parts", and no content.
+		track,  // Track Document. Contains some typed metadata (properties).
+		cad,    // Cad file.
+		folder, // Folder can exist only when document is a folder item. Not used by default in communications with external systems.
+
+		/// <summary>
+		/// This is a count sentinel and stays last.
+		/// </summary>
+		SIZE
+	}
+
+	/// <summary>
+	/// Тип структуры вида. Маркируется DocumentType.view
+	/// </summary>
+	public enum DocumentPartType
+	{
+		/* default */
+		view, //View documents are presented as view parts only.
+
+		/* exceptions */
+		sheet,
+
+		cad_part,
+		instance_cad_part,
+
+		/// <summary>
+		/// This is a count sentinel and stays last.
+		/// </summary>
+		SIZE
+	} 
+
+	/// <summary>
+	/// Тип под-структуры вида. Маркируется DocumentPartType.[content]
+	/// </summary>
+	public enum DocumentContentType
+	{
+		//-- generic
+		link,       // Link to external resource.
+		import,     // Contains timeline content. Delta as content. There can be compatibility issues with different serialization.
+		property,   // Property document type. 
+
+		//-- extended
+		user_property,
+		body,
+		path,
+
+		cad_part_scene_definition,
+		cad_part_scene_items,
+		cad_part_scene_texs,
+		cad_part_scene_texs_dxt,
+		cad_part_scene_texs_pvrtc,
+		cad_part_scene_texs_hires,
+		cad_part_scene_texs_dxt_hires,
+
+		/// <summary>
+		/// This is a count sentinel and stays last.
+		/// </summary>
+		SIZE
+	}
+	/// <summary>
+	/// Только под контроллем формата вида (если таковой существует)
+	/// </summary>
+	public enum DocumentContentSubType
+	{
+		// default
+		_default,
+
+		// sheet
+		sheet_tiles,      // This is default for IOSheetViews
+		sheet_pdf,        
+		sheet_dwf,        
+
+		// folder
+		folder_view = 0,
+		folder_sheet = 1,
+	}
+
+	/// <summary>
+	/// Both fields sit at offset 0, so writing one and reading the other reinterprets the same 8
+	/// bits; it does not convert between long and double.
+	/// </summary>
+	[StructLayout(LayoutKind.Explicit)]
+	public struct DoubleLongUnion
+	{
+		[FieldOffset(0)]
+		public long Long;
+
+		[FieldOffset(0)]
+		public double Double;
+	}
+
+	//------------------
+
+	/// <summary>
+	/// Тип поиска документов
+	/// </summary>
+	public enum HierarchyNodeType
+	{
+		Unknown,
+
+		Partition,
+		Layer,
+		Collection,
+		Insert,
+		Group,
+		Composite,
+		Geometry,
+	}
+
+	public enum ImportRecordType
+	{
+		marker,
+		started,
+		ended,
+		info,
+	}
+
+	public enum ProjectBranchType
+	{
+		main,
+		viewer,
+		import,
+		cloud,
+		unstable,
+	}
+
+	public enum PropVer
+	{
+		v1,
+		v3,
+	}
+}

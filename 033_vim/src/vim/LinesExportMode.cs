@@ -1,0 +1,17 @@
+namespace vim {
+	/// <summary>
+	/// The values 0 and 1 are explicit, so keep them unchanged when adding modes.
+	/// </summary>
+	public enum LinesExportMode
+	{
+		/// <summary>
+		/// В виде тел ограниченных линий.
+		/// </summary>
+        CompatibilityMode = 0,
+
+		/// <summary>
+		/// В виде конечных линий, без "строгой" привязки к вложенности по z (т.е. конечные линии экспортятся даже если они расположены за горизонтом);
+		/// </summary>
+        True2d = 1,
+	}
+}

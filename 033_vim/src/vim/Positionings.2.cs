@@ -1,0 +1,35 @@
+using Project.Props5;
+
+namespace vim
+{
+	/// <summary>
+	/// The explicit int values may be exchanged between processes, so keep existing numbers
+	/// unchanged.
+	/// </summary>
+	public enum PositioningType	: int
+	{
+		SharedCoordinates = 0,
+		Origin = 1,
+		ProjectBase = 2,
+		BasePoint = 3,
+		UserOrigin = 4,
+		SurveyPoint = 5,
+		SiteLocation = 6,
+		ProjectLocation = 7,
+		Custom = 8,
+		GeoLocation = 9,
+	}
+
+	public interface IPositioningsSupporter
+	{
+		Positionings RpcGetCustomPositionings(CustomPositioningsRequest request);
+	}
+
+	public static class PositioningsRpcNames
+	{
+		/// <summary>
+		/// The RPC name string must match the name the receiving side registers for this method.
+		/// </summary>
+		public const string RpcGetCustomPositionings = "RpcRequest_Positionings_RpcGetCustomPositionings";
+	}
+}

@@ -1,0 +1,11 @@
+namespace SharedGui.Scheduler.Data.Type;
+
+/// <summary>
+/// Order here sets each value's number: Master 0, Upcoming 1, History 2.
+/// </summary>
+public enum TabType
+{
+    Master,
+    Upcoming,
+    History
+}

@@ -1,0 +1,41 @@
+using System.Runtime.InteropServices;
+
+namespace Autodesk.ProcessPower.PnP3dObjects;
+
+/// <summary>
+/// Typed PnP3d exception for an invalid spec part. It carries only a message.
+/// </summary>
+public class InvalidSpecPartException : PnP3dException
+{
+	public InvalidSpecPartException(string msg)
+		: base(msg)
+	{
+	}
+
+	public InvalidSpecPartException()
+	{
+	}
+
+	private void DisposeManagedResources()
+	{
+	}
+
+	protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+	{
+		if (A_0)
+		{
+			try
+			{
+				DisposeManagedResources();
+			}
+			finally
+			{
+				base.Dispose(A_0: true);
+			}
+		}
+		else
+		{
+			base.Dispose(A_0: false);
+		}
+	}
+}

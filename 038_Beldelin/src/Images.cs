@@ -1,0 +1,9 @@
+namespace Beldelin
+{
+    /// <summary>
+    /// Placeholder type with no members.
+    /// </summary>
+    class Images
+    {
+    }
+}

@@ -1,0 +1,36 @@
+using amazon.lib.Helpers;
+using amazon.lib.win;
+using DorviLin;
+using BribeRo.Utils;
+using vim;
+using ServiceProcess = amazon.lib.win.ServiceProcess;
+
+namespace BribeRo
+{
+    public partial class AppShareGUIMaster 
+    {
+        internal partial class ExportLink : ExportBase
+        {
+            /// <summary>
+            /// Stages of the link flow; on top of the export stages it asks about replacing an
+            /// empty link and picks model positioning after linking.
+            /// </summary>
+            private enum State
+            {
+                RestoreLogin,
+                Login,
+                ReadProjectLink,
+                QueryChangeProjectEmptyLink,
+                SelectProjectNewOrExist,
+                CreateProject,
+                SelectProjectExist,
+                CheckRegion,
+                CheckLock,
+                UpdateProject,
+                Linked,
+                SelectModelPositioning,
+                End
+            }
+        }
+    }
+}

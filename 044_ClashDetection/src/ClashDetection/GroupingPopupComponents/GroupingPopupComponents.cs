@@ -1,0 +1,27 @@
+using ui6;
+using ui6.Translations;
+using UIHelperShared;
+using UnityEngine;
+using Evvirel.Extensions;
+using Evvirel.Localization;
+using Evvirel.Clashes.ClashesAPI;
+using Evvirel.Clashes;
+using ClashDetection.ResultsPanel;
+
+namespace ClashDetection.GroupingPopupComponents
+{
+    public enum eSelectionABValue { ElementA, ElementB, GeometryA, GeometryB };
+
+
+    /// <summary>
+    /// Grouping rule that also acts as a brick in group names.
+    /// </summary>
+    public interface IGroupingRule : GroupNameBricks.IBrick
+    {
+        bool HasBrick { get; } 
+        string GetGroupingName();
+        GroupingItem ConvertToAPIGroupingItem();
+        SClashesNameFormatItem GetAsNameFormat();
+    }
+
+}

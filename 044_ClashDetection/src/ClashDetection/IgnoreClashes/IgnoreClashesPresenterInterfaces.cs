@@ -1,0 +1,25 @@
+using ui6;
+using ui6.Translations;
+using System;
+
+namespace ClashDetection.IgnoreClashes
+{
+    public enum eRuleType
+    {
+        SameSet,
+        SameProperties,
+        SpecifiedSets
+    }
+
+    /// <summary>
+    /// One ignore-clashes rule row. IsFilled tells whether it is complete enough to use.
+    /// </summary>
+    public interface IRulePresenter : IDrawableCustomHeight
+    {
+        event Action OnDeleteRequested;
+
+        bool IsFilled { get; }
+        void SetInteractable(bool value);
+        IgnoreClashesRuleData GetData();
+    }
+}

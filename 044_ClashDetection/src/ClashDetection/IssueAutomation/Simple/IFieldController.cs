@@ -1,0 +1,19 @@
+using Evvirel.Clashes;
+using Service.Common;
+using ui6;
+using UnityEngine;
+using Evvirel.Extensions;
+using ClashDetection.ResultsPanel;
+using Service.Common.Contracts.Clashes.UI;
+
+namespace ClashDetection.IssueAutomation.Simple
+{
+    /// <summary>
+    /// Issue automation field controller: set data first, then refresh the view.
+    /// </summary>
+    public interface IFieldController
+    {
+        void RefreshData(ClashTestDataWrapper clashTest, bool isViewOnly);
+        void RefreshView();
+    }
+}

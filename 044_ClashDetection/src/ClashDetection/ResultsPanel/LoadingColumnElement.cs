@@ -1,0 +1,5 @@
+namespace ClashDetection.ResultsPanel
+{
+	public class LoadingColumnElement : ColumnElement
+	{}
+}

@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Generic;
+using SetToken = vib.Project.Props5.Search.Set.Token;
+using SetTokenEnum = vib.Project.Props5.Search.Set.TokenEnum;
+using SetCondition = vib.Project.Props5.Search.SetCondition;
+using SetResolution = vib.Project.Props5.Search.Set.ResolutionEnum;
+
+namespace ClashDetection.ResultsPanel
+{
+	// =======================================================================================
+	
+	
+	public class SearchSetCoreFilter : BaseSearchConditionCoreFilter<SetCondition>
+	{
+		protected override IAsyncFilterCache<SetCondition> GetSubCache(AsyncFiltersCache cache)
+		{
+			return cache.SearchSetFilterCache;
+		}
+
+		/// <summary>
+		/// Checked on every read, so a search set deleted after it was picked makes the selection
+		/// invalid without a refresh.
+		/// </summary>
+		protected override bool IsValidSelection => CheckCurrentSelectionIsValid();
+
+		
+		
+		
+		// =======================================================================================
+
+		public void RefreshSelection(List<ralveto.Project.Props5.Search.SetRef> setRefs)
+		{
+			// A null or empty list clears the selection instead of building an empty condition.
+			if (setRefs == null || setRefs.Count == 0)
+			{
+				Selection = null;
+				return;
+			}
+			
+			var conditionList = setRefs.ConvertAll(x => new SetCondition(x));
+			// All chosen sets are joined by the same operator token into one condition.
+			var joinedSetTokens = HelperV5.JoinConditionsByOperation(conditionList, SetTokenEnum.OP1);
+			Selection = HelperV5.GetSetConditionFromTokens(joinedSetTokens);
+		}
+		
+		private bool CheckCurrentSelectionIsValid()
+		{
+			if (Selection != null)
+			{
+				foreach (var selToken in Selection.@set.Expression)
+				{
+					if (selToken.Type == SetTokenEnum.SET)
+					{
+						if (selToken.condition is SetCondition setCondition)
+						{
+							var setRefStatus = vim.Marker.api.SearchSets.GetLinkFoundStatus(setCondition.Ref);
+							// Only these three missing-link statuses invalidate the selection; any
+							// other status, including other errors, counts as valid.
+							switch (setRefStatus)
+							{
+								case ralveto.Project.Props5.Search.LinkFoundStatusEnum.ERROR_NO_SET:
+								case ralveto.Project.Props5.Search.LinkFoundStatusEnum.ERROR_NO_SET_GUID:
+								case ralveto.Project.Props5.Search.LinkFoundStatusEnum.ERROR_NO_SET_CACHED_NAME:
+									return false;
+							}
+						}
+					}
+				}
+			}
+			return true;
+		}
+	}
+}

@@ -1,0 +1,47 @@
+using aux;
+using Localization;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace ClashDetection.ResultsPanel
+{
+	public class StampColumnElement : ColumnElement
+	{
+		[SerializeField]
+		private StampView StampView;
+
+		[SerializeField]
+		private StaticTooltip tooltip;
+
+		[SerializeField]
+		private Text multipleCaption;
+
+		private void Awake()
+		{
+			void refreshMultipleCaption() => multipleCaption.text = UserText.multiple;
+			refreshMultipleCaption();
+			LocalizationImpl.Instance.OnLanguageWasChanged += refreshMultipleCaption;
+		}
+
+		public void Refresh(string caption, Color color, string tooltipCaption)
+		{
+			multipleCaption.gameObject.SetActive(false);
+			
+			if (string.IsNullOrEmpty(caption))
+				StampView.gameObject.SetActive(false);
+			else
+			{
+				StampView.gameObject.SetActive(true);
+				StampView.Refresh(caption, color);
+			}
+			
+			tooltip.SetText(tooltipCaption);
+		}
+
+		public void SetMultipleMode()
+		{
+			StampView.gameObject.SetActive(false);
+			multipleCaption.gameObject.SetActive(true);
+		}
+	}
+}

@@ -1,0 +1,24 @@
+using input2;
+using UnityEngine;
+
+/// <summary>
+/// A presenter that does nothing: it blocks no clicks, shows no UI, and takes no input.
+/// </summary>
+public class EmptyStampsMode3DPresenter : EmptyGestureHandler2, IStampsMode3DPresenter
+{
+    private EventedProperty<RectOffsetStruct> marginsProp = new();
+    IGetEventedProperty<RectOffsetStruct> IStampsMode3DPresenter.Margins => marginsProp;
+    public void Close() { }
+    public bool IsListVisible => false;
+    public bool IsFiltersVisible => false;
+    public bool IsNavigationAllowed => false;
+    public bool IsClick3DHandlerOrBlocker => false;
+    public IClicks3DConnection Clicks3DHandler => null;
+    public bool IsGestureSystemActive => false;
+    public bool UIShouldBeVisible => false;
+    public void Consume(IReusableData inputData) { }
+    public void Fill(Input2Log log) { }
+
+    public void StartDragFromList(IStampDataForCreation newStamp) { }
+    public void ProcessDragCancelled() { }
+}

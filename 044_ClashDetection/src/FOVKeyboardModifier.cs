@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// No members here. This is a placeholder component.
+/// </summary>
+public class FOVKeyboardModifier : MonoBehaviour
+{
+}

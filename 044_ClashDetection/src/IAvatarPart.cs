@@ -1,0 +1,9 @@
+using vim5;
+
+/// <summary>
+/// Notified once the avatar's assets have finished loading.
+/// </summary>
+public interface IAvatarPart
+{
+    void OnAssetsLoaded();
+}

@@ -1,0 +1,16 @@
+/// <summary>
+/// Blocks gestures based on the shared visibility observer of IGUIMsg.
+/// </summary>
+public class IGUIMessageGestureBlocker : SelInspector.BoolGestureBlocker
+{
+	public static input2.IGestureHandler2 Instance
+	{
+		get
+		{
+			return aux.LSingleton<IGUIMessageGestureBlocker>.Instance;
+		}
+	}
+
+	public IGUIMessageGestureBlocker()
+		: base(aux.LSingleton<IGUIMsg_VisibilityObserver>.Instance) { }
+}

@@ -1,0 +1,10 @@
+using vib.Project.Props5.Coloring;
+
+/// <summary>
+/// Minimal data needed to sort search sets, with folders told apart from items.
+/// </summary>
+public interface ISearchSetSortingData
+{
+    bool IsFolder { get; }
+    string Name { get; }
+}

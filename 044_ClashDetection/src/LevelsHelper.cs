@@ -1,0 +1,35 @@
+using aux;
+using project;
+using project.settings;
+using UnityEngine;
+using UnityEngine.UI;
+using ralveto;
+using vib.Project.Props5;
+using vim.Marker;
+
+internal static class LevelsHelper
+{
+    /// <summary>
+    /// Returns the user-facing warning together with the state. States that have no warning return
+    /// an empty string.
+    /// </summary>
+    public static (string, ModelStateHelper.LevelsState) FormWarningMessage(EntityIdNamed descriptor)
+    {
+        var state = ModelStateHelper.GetLevelsModelState(descriptor);
+
+        switch (state)
+        {
+            case ModelStateHelper.LevelsState.NoLevels:
+                return (UserText.ProjectLevelsAreNotConfigured, state);
+            case ModelStateHelper.LevelsState.NoModel:
+                return (string.Format(UserText.GetLocalizedString("The model \"{0}\" is currently unloaded. In order to see the levels in the map, you should load it back."),
+                    ModelStateHelper.FormatByColor(descriptor.Name, "2B2B2BFF")),
+                    state);
+            case ModelStateHelper.LevelsState.ClashDetectionDisabled:
+                var msg = ModelStateHelper.GetMsgMissingLevel(descriptor, string.Empty);
+                return (msg, state);
+            default:
+                return (string.Empty, state);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using issue;
+using ui6;
+using UnityEngine;
+
+/// <summary>
+/// Dropdown specialised for PresetCore items.
+/// </summary>
+public class PresetsCoreDropDown : OneSelectToggleList<PresetCore>
+{
+}

@@ -1,0 +1,186 @@
+using Evvirel.Clashes;
+using ClashDetection;
+using System;
+using amazon.lib;
+using vim;
+using ClashDetection.ClashTestsManager;
+using Evvirel6.locale;
+
+/// <summary>
+/// Extension helpers that turn clash-detection and viewer results into remote-call response
+/// messages.
+/// </summary>
+public static class RPCHelper
+{
+    #region ScheduledClashDetectionResponse.
+
+    internal static ScheduledClashDetectionResponse ConvertToResponse(this ClashDetectionRunStatus result, string message = null)
+    {
+        return new ScheduledClashDetectionResponse()
+        {
+            Status = result,
+            Message = message
+        };
+    }
+
+    /// <summary>
+    /// Any message passed here always yields a Failure status; use ConvertToResponse for other
+    /// statuses.
+    /// </summary>
+    internal static ScheduledClashDetectionResponse ConvertToFailureResponse(this string message)
+    {
+        return new ScheduledClashDetectionResponse()
+        {
+            Status = ClashDetectionRunStatus.Failure,
+            Message = message
+        };
+    }
+
+    #endregion
+
+    #region ViewerResponse.
+
+    /// <summary>
+    /// Only the exception message is carried over; the stack trace is not part of the response.
+    /// </summary>
+    public static ViewerRpc.ViewerResponse ConvertToViewerResponse(this Exception ex)
+    {
+        return new ViewerRpc.ViewerResponse()
+        {
+            Result = ViewerRpc.ViewerResult.EViewerFailure,
+            Reason = ex.Message
+        };
+    }
+
+    public static ViewerRpc.IsInWhiteListResponse ConvertToWhiteListResponse(this Exception ex)
+    {
+        return new ViewerRpc.IsInWhiteListResponse()
+        {
+            State = ViewerRpc.IsInWhiteListState.Error,
+            Reason = ex.Message
+        };
+    }
+
+    /// <summary>
+    /// Forwards the info text of the result as the response reason.
+    /// </summary>
+    public static ViewerRpc.ViewerResponse ConvertToViewerResponse(this ResultInfo resultInfo)
+    {
+        return resultInfo.res.ConvertToViewerResponse(resultInfo.info);
+    }
+
+    /// <summary>
+    /// Only kOk and kYetVersion map to their own results; every other value becomes EViewerFailure.
+    /// </summary>
+    public static ViewerRpc.ViewerResponse ConvertToViewerResponse(this Result result, string reason = null)
+    {
+        return new ViewerRpc.ViewerResponse()
+        {
+            Result = result switch
+            {
+                Result.kOk => ViewerRpc.ViewerResult.EViewerOk,
+                Result.kYetVersion => ViewerRpc.ViewerResult.EViewerYetVersion,
+                _ => ViewerRpc.ViewerResult.EViewerFailure
+            },
+            Reason = reason
+        };
+    }
+
+    /// <summary>
+    /// Returns a localized reason only for the listed open-project errors; any other result gives
+    /// null, so callers must handle a null reason.
+    /// </summary>
+    public static string ProjectFailedToOpenReason(this Result result)
+    {
+        return result switch
+        {
+            Result.kRemoteProjectNotChanged => StringExtensions.LocalizeString("OpenProject.Error.AccessDenied"),
+            Result.kNoRemoteProjectFile => StringExtensions.LocalizeString("OpenProject.Error.NoRemoteProject"),
+            Result.kIOError => StringExtensions.LocalizeString("OpenProject.Error.IOError"),
+            Result.kNoLocalStorageDiskSpace => StringExtensions.LocalizeString("OpenProject.Error.DiskFull"),
+            Result.kLocalStoragePathIsWrong => StringExtensions.LocalizeString("OpenProject.Error.WrongLocalStoragePath"),
+            Result.kStorageMismatch => StringExtensions.LocalizeString("OpenProject.Error.StorageMismatch"),
+            Result.kOffline => StringExtensions.LocalizeString("OpenProject.Error.Offline"),
+            _ => null,
+        };
+    }
+
+    public static ViewerRpc.ViewerResponse ConvertToNonWhiteListStateResponse(this string reason)
+    {
+        return new ViewerRpc.ViewerResponse()
+        {
+            Result = ViewerRpc.ViewerResult.EViewerNotCorrectState,
+            Reason = reason
+        };
+    }
+
+    #endregion
+
+    #region ApproveRunClashDetectionInSilentModeResponse.
+
+    /// <summary>
+    /// Builds a response with NonWhitelistState and the reason text in NotWhiteStateReason.
+    /// </summary>
+    public static ApproveRunClashDetectionInSilentModeResponse ConvertToNotWhiteListState(this string reason)
+    {
+        return new ApproveRunClashDetectionInSilentModeResponse()
+        {
+            Status = ApproveRunClashDetectionInSilentMode.NonWhitelistState,
+            NotWhiteStateReason = reason
+        };
+    }
+
+    /// <summary>
+    /// Custom maps to HasAlreadyBeenExecuted; any decision not listed falls back to
+    /// NonWhitelistState.
+    /// </summary>
+    public static ApproveRunClashDetectionInSilentMode ConvertToApproveRunClashDetectionInSilentMode(this IMessageBoxWithCountDown.Decision decision)
+    {
+        return decision switch
+        {
+            IMessageBoxWithCountDown.Decision.Continue => ApproveRunClashDetectionInSilentMode.AllowRun_UseSilentMode,
+            IMessageBoxWithCountDown.Decision.Revert => ApproveRunClashDetectionInSilentMode.NotAllowRun,
+            IMessageBoxWithCountDown.Decision.Custom => ApproveRunClashDetectionInSilentMode.HasAlreadyBeenExecuted,
+            _ => ApproveRunClashDetectionInSilentMode.NonWhitelistState
+        };
+    }
+    public static ApproveRunClashDetectionInSilentModeResponse ConvertToApproveRunClashDetectionInSilentModeResponse(this IMessageBoxWithCountDown.Decision decision)
+    {
+        return new ApproveRunClashDetectionInSilentModeResponse()
+        {
+            Status = decision.ConvertToApproveRunClashDetectionInSilentMode()
+        };
+    }
+    #endregion
+
+    #region StartClashDetection & SaveResultsFromTests.
+
+    /// <summary>
+    /// Returns null for an operation without a mapping, so callers must check before using the
+    /// value.
+    /// </summary>
+    public static OperationCD? ConvertToClashTestsManagerOperation(this ClashDetectionOperation operation)
+    {
+        return operation switch
+        {
+            ClashDetectionOperation.ClashDetection => OperationCD.CLASH_DETECTION,
+            ClashDetectionOperation.ClashSync => OperationCD.SYNC,
+            ClashDetectionOperation.ClashDetectionAndClashSync => OperationCD.CD_AND_SYNC,
+            _ => null
+        };
+    }
+
+    #endregion
+
+    #region ProjectReference.
+
+    /// <summary>
+    /// Copies only the bucket name and file path from the descriptor.
+    /// </summary>
+    public static ralveto.ProjectReference ConvertToProjectReference(this vim.ViewerRpc.ProjectDescriptor value)
+    {
+        return new ralveto.ProjectReference(value.bucketName, value.filePath);
+    }
+
+    #endregion // ProjectReference.
+}

@@ -1,0 +1,23 @@
+namespace SSet
+{
+    public static class MarkerSearchSetExtensions
+    {
+        public static bool IsFolder(this vim.MarkerSearchSet sset)
+        {
+            return sset.Role == vim.MarkerSearchSet.NodeRole.folder;
+        }
+        
+        public static bool IsShared(this vim.MarkerSearchSet sset)
+        {
+            return sset.share == vim.MarkerSearchSet.ShareEnum.yes;
+        }
+        
+        /// <summary>
+        /// True only when the set is both a folder and shared; a shared plain set does not count.
+        /// </summary>
+        public static bool IsSharedFolder(this vim.MarkerSearchSet sset)
+        {
+            return sset.IsFolder() && sset.IsShared();
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using System.Collections.Generic;
+using aux;
+using sharedUi;
+using ralveto.db;
+using vib.Project.revit.props;
+using vib.Project.Props5;
+using iGUI;
+using Evvirel.Core.Geometry.geometry;
+using UnityEngine;
+using vib.Project;
+using vim;
+using Marker = vim.Marker;
+using vim.JsonSerializable;
+using querier.operations;
+using services;
+
+public static class TestHelper
+{
+    public static List<IssueSheetCache.MarkerCreateData> Get2dIssues(Sheet sheet)
+    {
+        var result = Singleton<Markers2>.Instance.GetSheetMarkers(sheet);
+        // Keeps only markers created on this sheet and drops any that only appear on it.
+        return result.FindAll(issue => MarkersHelperShared.IsMarkerCreatedOnSheet(issue.marker.data, sheet.UUID));
+    }
+}

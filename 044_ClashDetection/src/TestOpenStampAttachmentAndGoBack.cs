@@ -1,0 +1,10 @@
+using System.Collections;
+using UnityEngine;
+
+public class TestOpenStampAttachmentAndGoBack : TestBase
+{
+	protected override IEnumerator InnerRun()
+	{
+		yield break;
+	}
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// A toggle button that also carries an integer state field.
+/// </summary>
+public class iGUIRadioButton : iGUIToggleButton
+{
+    public int state;
+}

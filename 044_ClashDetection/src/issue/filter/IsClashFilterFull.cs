@@ -1,0 +1,28 @@
+namespace issue.filter
+{
+    public class IsClashFilterFull : IsClashFilter, IListFilterPresenterFull
+    {
+        private FilterElementPrefabs prefabs;
+
+        /// <summary>
+        /// This must be called before any presenter is created. CreatePresenterFor reads prefabs
+        /// and would throw a NullReferenceException otherwise.
+        /// </summary>
+        public void InitElementFactory(FilterElementPrefabs prefabs)
+        {
+            this.prefabs = prefabs;
+        }
+
+        protected override IListFilterItemPresenter<LocalizableData> CreatePresenterFor(
+            ListFilterData<LocalizableData> data)
+        {
+            var presenter = new SimpleLocalizableItemPresenterFull(prefabs.simpleItem, data);
+            // Hovering selects the entry passively and leaving it deselects it. The handlers stay
+            // attached for the presenter's lifetime.
+            presenter.OnBeginHover += () => SelectPresenterPassive(presenter);
+            presenter.OnEndHover += () => DeselectPresenterPassive(presenter);
+
+            return presenter;
+        }
+    }
+}

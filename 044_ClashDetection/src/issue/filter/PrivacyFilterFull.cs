@@ -1,0 +1,26 @@
+namespace issue.filter
+{
+    public class PrivacyFilterFull : PrivacyFilter, IListFilterPresenterFull
+    {
+        private FilterElementPrefabs prefabs;
+
+        /// <summary>
+        /// This must be called before any presenter is created. CreatePresenterFor reads prefabs
+        /// and would throw a NullReferenceException otherwise.
+        /// </summary>
+        public void InitElementFactory(FilterElementPrefabs prefabs)
+        {
+            this.prefabs = prefabs;
+        }
+
+        protected override IListFilterItemPresenter<string> CreatePresenterFor(ListFilterData<string> data)
+        {
+            // Privacy options are plain strings shown without localization.
+            var presenter = new SimpleItemPresenterFull(prefabs.simpleItem, data);
+            presenter.OnBeginHover += () => SelectPresenterPassive(presenter);
+            presenter.OnEndHover += () => DeselectPresenterPassive(presenter);
+
+            return presenter;
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using GUI2D.State;
+using TypeHelperShared = aux.TypeHelperShared;
+using UnityHelpersShared = aux.UnityHelpersShared;
+
+namespace markup.create
+{
+    public class Position3DIssueModeRegular
+    {
+        public Position3DIssueModeRegular()
+        {
+        }
+    }
+}

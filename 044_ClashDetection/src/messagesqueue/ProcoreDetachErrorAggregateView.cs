@@ -1,0 +1,9 @@
+namespace messagesqueue
+{
+    /// <summary>
+    /// Adds no members. All behaviour comes from BaseMessageView.
+    /// </summary>
+    public class ProcoreDetachErrorAggregateView : BaseMessageView
+    {
+    }
+}

@@ -1,0 +1,43 @@
+namespace ui.common
+{
+	using global;
+	using UnityEngine;
+
+	/// <summary>
+	/// Two-state MultistateButton where state 1 means on and every other state counts as off.
+	/// </summary>
+	public class ToggleButton : MultistateButton
+	{
+		public void On()
+		{
+			CurrentState = 1;
+		}
+
+		public void Off()
+		{
+			CurrentState = 0;
+		}
+
+		public void Toggle()
+		{
+			if (IsOn)
+			{
+				Off();
+			}
+			else
+			{
+				On();
+			}
+		}
+
+		public bool IsOn
+		{
+			get { return CurrentState == 1; }
+		}
+
+		public bool IsOff
+		{
+			get { return !IsOn; }
+		}
+	}
+}

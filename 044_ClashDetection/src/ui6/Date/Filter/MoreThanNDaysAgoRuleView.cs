@@ -1,0 +1,27 @@
+using Date.Filter;
+
+namespace ui6.Date.Filter
+{
+    /// <summary>
+    /// Days-input row. A null rule clears it, and with no count entered no rule is produced.
+    /// </summary>
+    public class MoreThanNDaysAgoRuleView : BaseDaysInputRuleView
+    {
+        public void Refresh(MoreThanNDaysAgoRule rule)
+        {
+            base.Refresh((ushort?)rule?.DaysOffset);
+        }
+
+        public override IDateFilterRule TryGetRule()
+        {
+            if (this.value.HasValue)
+            {
+                return new MoreThanNDaysAgoRule(this.value.Value);
+            }
+            else
+            {
+                return null;
+            }
+        }
+    }
+}

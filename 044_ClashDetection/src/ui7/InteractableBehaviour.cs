@@ -1,0 +1,45 @@
+using System;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.Events;
+
+namespace ui7
+{
+    /// <summary>
+    /// Holds one interactable flag and pushes it to all the listed Unity Selectables.
+    /// </summary>
+    public class InteractableBehaviour : MonoBehaviour
+    {
+        [SerializeField] private bool isInteractable = true;
+        [SerializeField] private Selectable[] interactableUnityElements;
+
+        public event Action<bool> InteractableChanged;
+
+        public bool IsInteractable => isInteractable;
+
+        public void SetInteractable(bool value) // basically proxy of Selectable.interactable property
+        {
+            // The Selectables and listeners are touched only on a real change, so repeated calls
+            // with the same value do nothing.
+            var flagChanged = isInteractable != value;
+            isInteractable = value;
+
+            if (flagChanged)
+            {
+                for (var i = 0; i < interactableUnityElements.Length; i++)
+                {
+                    interactableUnityElements[i].interactable = value;
+                }
+
+                InteractableChanged?.Invoke(value);
+            }
+        }
+
+        private void OnValidate()
+        {
+            // Because of the change guard, an inspector edit of the bool does not reach the
+            // Selectables. The field already holds the new value when this runs.
+            SetInteractable(isInteractable);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+/// <summary>
+/// Background the colour scheme is meant to sit on.
+/// </summary>
+public enum ColorSchemeEnum: int
+{
+    None,
+    OnWhite,
+    OnGray,
+    OnBlack
+}

@@ -1,0 +1,13 @@
+using UnityEngine;
+using SystemAux;
+using PelviRen;
+using aux;
+
+/// <summary>
+/// Serializable so the colour can be set in the Unity inspector.
+/// </summary>
+[System.Serializable]
+public struct FileColorData
+{
+    [SerializeField] public Color color;
+}

@@ -1,0 +1,30 @@
+#nullable enable
+
+using System;
+using System.Collections.Generic;
+using Evvirel.Clashes;
+using PelviRen;
+using SystemAux;
+using UnityEngine;
+using vim;
+using vib.Project.Props5;
+using Spatial;
+using System.Xml.Schema;
+using UnityAux;
+using aux;
+
+/// <summary>
+/// A clash found by an automated check; it is identified by GUID, and item locations must be
+/// refreshed before they are read.
+/// </summary>
+public interface IAutomatedClash
+{
+    Guid GUID { get; }
+    
+    IEnumerable<RAutomatedClashItemLocation> ItemsLocations { get; }
+    void RefreshItemsLocations();
+    /// <summary>
+    /// Fills auxList with the items on one side of the clash; second picks which side.
+    /// </summary>
+    public void GetClashingItems(bool second, List<EntityID> auxList);
+}

@@ -1,0 +1,11 @@
+using loader;
+using SystemAux;
+using amazon.lib;
+
+public interface ICdeFileLoaderCreator
+{
+    /// <summary>
+    /// Gives a new loader for each load.
+    /// </summary>
+    ILoader<ICdeFileWithVersionResult> Create();
+}

@@ -1,0 +1,34 @@
+using aux;
+using info;
+using SystemAux;
+using System;
+using vim;
+using embedded_viewer;
+
+using PelviRen;
+using paramData;
+using vib.Project.Props5;
+using aux.extensions;
+using ssm;
+using cde.maingallery;
+
+
+
+/// <summary>
+/// Coordinates the document info panel and hands user actions on to listeners.
+/// </summary>
+public interface ICdeInfoFassad
+{
+    event Action OnOpenAsDoc;
+    event Action OnOpenFileFolder;
+
+    /// <summary>
+    /// The argument is the requested offline state.
+    /// </summary>
+    public event Action<bool> OnChangeSelectedItemAvailableOfflineRequested;
+
+
+    void HideAndClear();
+
+    void Refresh(IMainGalleryItemModel model);
+}

@@ -1,0 +1,9 @@
+using System;
+
+public interface IChangeEventHolder
+{
+    /// <summary>
+    /// Raised whenever the holder's state changes.
+    /// </summary>
+    event Action OnChanged;
+}

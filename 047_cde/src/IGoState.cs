@@ -1,0 +1,7 @@
+/// <summary>
+/// A state that runs when Go is called.
+/// </summary>
+public interface IGoState
+{
+    void Go();
+}

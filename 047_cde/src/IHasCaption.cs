@@ -1,0 +1,7 @@
+/// <summary>
+/// Text shown for the item.
+/// </summary>
+public interface IHasCaption
+{
+    string Caption { get; }
+}

@@ -1,0 +1,8 @@
+public class IInputWindowConnector
+{
+    private string Name { get; }
+
+    public IInputWindowConnector()
+    {
+    }
+}

@@ -1,0 +1,28 @@
+using vim;
+using Unity.Mathematics;
+using Evented;
+
+/// <summary>
+/// Identifies an issue, or one clash inside it when clashId is set.
+/// </summary>
+public struct IssueInfo
+{
+    public MarkerComponent comp { get; private set; }
+    public ClashPair? clashId { get; private set; }
+
+    public IssueInfo(MarkerComponent comp, ClashPair? clashId = null)
+    {
+        this.comp = comp;
+        this.clashId = clashId;
+    }
+
+    public IssueClashId GetId()
+    {
+        return GetId(comp, clashId);
+    }
+
+    public static IssueClashId GetId(MarkerComponent comp, ClashPair? clashId)
+    {
+        return new IssueClashId(comp, clashId);
+    }
+}

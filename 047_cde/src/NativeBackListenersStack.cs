@@ -1,0 +1,36 @@
+using System.Collections.Generic;
+using aux;
+using JetBrains.Annotations;
+using UnityEngine.Android;
+
+public class NativeBackListenersStack
+{
+    [CanBeNull]
+    public static NativeBackListenersStack Instance => LSingleton<NativeBackListenersStack>.Instance;
+
+    public void Register(INativeBackListener listener)
+    {
+        // Duplicates are not checked, so registering twice needs two UnRegister calls.
+        _listeners.Add(listener);
+    }
+
+    public void UnRegister(INativeBackListener listener)
+    {
+        _listeners.Remove(listener);
+    }
+
+    /// <summary>
+    /// The most recently registered listener handles back. With no listeners the index is -1 and
+    /// the indexer throws.
+    /// </summary>
+    public void GoBack()
+    {
+        var listeners = _listeners;
+        var index = listeners.Count - 1;
+        var topListener = listeners[index];
+
+        topListener.HandleAndroidNativeBack();
+    }
+
+    private readonly List<INativeBackListener> _listeners = new List<INativeBackListener>();
+}

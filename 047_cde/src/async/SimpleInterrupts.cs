@@ -1,0 +1,112 @@
+namespace async;
+
+using System;
+using System.Collections;
+using aux;
+using amazon.lib;
+
+/// <summary>
+/// None is -1 so that a default of 0 means ReadyToStart, not an unset value.
+/// </summary>
+public enum ExecutionStateEnum
+{
+	None = -1,
+	ReadyToStart = 0,
+	InProgress = 1,
+	Suspended = 2,
+	Completed = 3,
+	Terminated = 4,
+}
+
+/// <summary>
+/// A long task driven as a coroutine through the enumerator that Activate returns.
+/// </summary>
+public interface IEnumerableProcess : IAsyncProcess
+{
+	IEnumerator Activate();
+	/// <summary>
+	/// Settable, so whoever drives the enumerator can move the task between states.
+	/// </summary>
+	ExecutionStateEnum ExecutionState { get; set; }
+	/// <summary>
+	/// Callers should check this before calling Terminate.
+	/// </summary>
+	bool IsAbortable { get; }
+	void Terminate();
+	event Action OnChanged;
+	/// <summary>
+	/// Hands back the user's answer to a pending interrupt while the task waits.
+	/// </summary>
+	void ProvideUserDecision(UserDecisionEnum decision);
+}
+
+public interface IAsyncProcess : IDisposable
+{
+	/// <summary>
+	/// Reports progress together with the Operation and Details text meant for display.
+	/// </summary>
+	float Progress { get; }
+	string Operation { get; }
+	string Details { get; }
+	ResultInfo Result { get; }
+	bool IsCompleted { get; }
+	/// <summary>
+	/// Nullable: it holds nothing when the task gives no object result.
+	/// </summary>
+	object? ResultObject { get; }
+}
+
+public enum IconTypeEnum
+{
+	Information, Error, Warning, Confirmation, Success, None,
+}
+
+public interface IInterruptHandler
+{
+	/// <summary>
+	/// Each call reports a message with one button; reaction runs as the response to that button.
+	/// </summary>
+	void Error(string message, string buttonTitle, Action reaction);
+	void Warning(string message, string buttonTitle, Action reaction);
+	void Information(string message, string buttonTitle, Action reaction);
+	/// <summary>
+	/// Confirmations take InterruptionViewParams in place of a single button and reaction.
+	/// </summary>
+	void Confirmation(string message, InterruptionViewParams viewParams);
+}
+
+/// UserDecisionEnum is used instead of bool,
+/// because Cancel or Skip should be possible
+/// as well as "Same for All" feature
+public enum UserDecisionEnum
+{
+	/// <summary>
+	/// Members share values: Ok, Yes, Continue and Retry are all 0, and No, Cancel and Skip are all
+	/// 1, so a switch on the value cannot tell names in the same group apart.
+	/// </summary>
+	None = -1,
+	Ok = 0,
+	Yes = 0,
+	Continue = 0,
+	Retry = 0,
+	No = 1,
+	Cancel = 1,
+	Skip = 1,
+	Terminate = 2,
+	/// <summary>
+	/// Value 3 applies one answer to every later prompt.
+	/// </summary>
+	SkippAll = 3,
+}
+
+public interface IInterruptionView
+{
+	void ShowError(string message, string buttonTitle, Action reaction);
+	void ShowWarning(string message, string buttonTitle, Action reaction);
+	void ShowInformation(string message, string buttonTitle, Action reaction);
+	void ShowMessage(string message, InterruptionViewParams viewParams);
+	/// <summary>
+	/// Clears whatever messages the view is showing.
+	/// </summary>
+	void Clear();
+}

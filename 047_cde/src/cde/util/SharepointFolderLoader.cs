@@ -1,0 +1,17 @@
+using amazon.lib;
+using amazon.lib.CDE.SharePoint;
+using System;
+
+namespace cde.util
+{
+	public class SharepointFolderLoader : FolderLoader<String, SPFolder>
+	{
+		public SharepointFolderLoader(String targetId) : base(targetId) { }
+
+		public override void Load()
+		{
+			// The folder is requested by id, so a loader built from a subfolder needs only its id.
+			SharepointHelper.RequestFolder(targetId, HandleLoadFinished, true);
+		}
+	}
+}

@@ -1,0 +1,3 @@
+namespace issue {
+	public enum eAttachType { PDF, PHOTO, IMG, CDE }
+}

@@ -1,0 +1,18 @@
+using aux;
+
+namespace issue.filter.procore
+{
+    using Core.Localization;
+
+    public abstract class ProcoreRFIStatusFilter : BaseListFilterPresenter<LocalizableData>
+    {
+        /// <summary>
+        /// A list filter for RFI status that offers only the OR and NOT set.
+        /// </summary>
+        public ProcoreRFIStatusFilter() : base(IssueFilterRuleType.ByProcoreRFIStatus, IssueFilterSet.OR_NOT)
+        {
+        }
+
+        public override void LogUsageStat() => Statistics.AddStat(vim.StatActionType.IssueFilterProcoreStatus);
+    }
+}

@@ -1,0 +1,16 @@
+#nullable enable
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using UnityEngine;
+using VectorDocumentProcessor;
+
+namespace markup
+{
+    public interface IVectorPackAsync
+    {
+        /// <summary>
+        /// Async form of IVectorPack.UnpackVector for unpacking off the main flow.
+        /// </summary>
+        Task<List<MarkupData>> UnpackVectorAsync(Vector2 extents);
+    }
+}

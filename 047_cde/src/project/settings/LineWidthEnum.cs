@@ -1,0 +1,11 @@
+namespace project.settings
+{
+    /// <summary>
+    /// Two line width choices.
+    /// </summary>
+    public enum LineWidthEnum
+    {
+        Thick,
+        Thing
+    }
+}

@@ -1,0 +1,14 @@
+namespace settings
+{
+    public enum GridsIn3DMode
+    {
+        /// <summary>
+        /// Placement modes for grids in 3D view.
+        /// </summary>
+        AboveBelow,
+        Above,
+        Below,
+        Fixed,
+        ByCameraAndPoint,
+    }
+}

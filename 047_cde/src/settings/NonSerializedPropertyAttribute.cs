@@ -1,0 +1,20 @@
+using System;
+
+namespace settings {
+    
+    /// <summary>
+    /// Marker attribute; it carries no data.
+    /// </summary>
+    public sealed class NonSerializedPropertyAttribute : Attribute { }
+    
+    /// <summary>
+    /// Holds the preferences key passed at construction; the key cannot be changed afterwards.
+    /// </summary>
+    public sealed class PlayerPrefsKeyAttributeAttribute : Attribute {
+        public string Key { get; private set; }
+        
+        public PlayerPrefsKeyAttributeAttribute(string key) {
+            Key = key;
+        }
+    }
+}

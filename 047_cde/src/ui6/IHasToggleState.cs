@@ -1,0 +1,14 @@
+using TMPro;
+using ui.controls;
+
+namespace ui6
+{
+    /// <summary>
+    /// Read-only toggle state; ITogglable adds the setter.
+    /// </summary>
+    public interface IHasToggleState
+    {
+        bool IsToggled { get;  }
+    }
+    
+}

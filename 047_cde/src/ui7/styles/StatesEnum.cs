@@ -1,0 +1,16 @@
+namespace ui7.styles
+{
+    /// <summary>
+    /// Visual states of a control; values are explicit so stored numbers stay stable.
+    /// </summary>
+    public enum StatesEnum
+    {
+        Default = 0,
+        Hover = 1,
+        Disabled = 2,
+        Selected = 3,
+        Focus = 4,
+        Error = 5,
+        ErrorDisabled = 6
+    }
+}

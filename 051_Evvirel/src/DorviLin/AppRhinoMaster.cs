@@ -1,0 +1,26 @@
+using Rhino;
+using Rhino.Display;
+using Rhino.Geometry;
+using Rhino.Commands;
+using Rhino.Input.Custom;
+using EvvirelIPC;
+using Service.Common;
+using app_proto;
+using System.Windows;
+using Evvirelproto;
+using System.Security.Cryptography;
+
+namespace DorviLin
+{
+    public class AppRhinoMaster : AppCadMasterClient
+    {
+        /// <summary>
+        /// Describes this add-in to the base client as application version 5.0 of the given type,
+        /// with no second argument supplied.
+        /// </summary>
+        public AppRhinoMaster(AppType app_type, string cad_custom_id) : base(new AppConfig(cad_custom_id) { type = app_type, major_version = 5, minor_version = 0 }, null)
+        {
+        }
+
+    }
+}
