@@ -1,4 +1,7 @@
+using System;
+using System.Threading.Tasks;
 using amazon.lib;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Scheduler.WindowsWorker;
 using ralveto;

@@ -3,6 +3,7 @@ using Scheduler.Proto.Web;
 using System.Threading.Tasks;
 using vim.AppOp;
 using amazon.lib;
+using Void = amazon.lib.Void;
 
 namespace Scheduler.Library;
 

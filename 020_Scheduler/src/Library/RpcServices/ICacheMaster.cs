@@ -2,6 +2,7 @@ using DorviLin;
 using System.Threading.Tasks;
 using vim.AppOp;
 using amazon.lib;
+using Void = amazon.lib.Void;
 using Scheduler.Proto;
 
 namespace Scheduler.Library.RpcServices;

@@ -1,4 +1,5 @@
 using amazon.lib;
+using Void = amazon.lib.Void;
 using DorviLin;
 using Scheduler.Library.RpcServices;
 using Scheduler.Proto;

@@ -1,4 +1,7 @@
+using System;
+using System.Threading.Tasks;
 using amazon.lib;
+using Microsoft.Extensions.Hosting;
 using BribeRo.Helpers;
 using System.Threading;
 using ralveto.AppState;
