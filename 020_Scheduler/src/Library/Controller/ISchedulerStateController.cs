@@ -21,7 +21,7 @@ namespace Scheduler.Library.Controller
         /// <summary>
         /// Both Old and Undefined give false.
         /// </summary>
-        bool UseNewScheduler => CurrentState == SchedulerState.New;
+        bool UseNewScheduler { get; } // net48 has no default interface members: the body is in SchedulerStateController
     }
 
     public class RegistrySchedulerSettings : ISchedulerSettingsProvider
@@ -55,6 +55,8 @@ namespace Scheduler.Library.Controller
                 }
             }
         }
+
+        public bool UseNewScheduler => CurrentState == SchedulerState.New;
 
         public SchedulerStateController(ISchedulerSettingsProvider settings = null)
         {

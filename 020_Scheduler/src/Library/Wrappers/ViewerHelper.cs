@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using PellaTia;
 using Scheduler.Library.Tasks;
+using TaskRun = Scheduler.Library.Tasks.TaskRun;
 using Scheduler.Library.Tasks.RunContext;
 using Scheduler.Proto;
 using ralveto;

@@ -1,4 +1,5 @@
 using Scheduler.Library.Tasks;
+using TaskRun = Scheduler.Library.Tasks.TaskRun;
 using Scheduler.Library.Tasks.ClashDetection;
 using Scheduler.Library.Tasks.ClashDetectionLabelRepeat;
 using Scheduler.Proto;

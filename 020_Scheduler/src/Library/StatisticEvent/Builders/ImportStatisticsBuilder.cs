@@ -1,4 +1,5 @@
 using Scheduler.Library.Tasks;
+using TaskRun = Scheduler.Library.Tasks.TaskRun;
 using Scheduler.Library.Tasks.Export;
 using Scheduler.Library.Tasks.RunContext;
 using Scheduler.Proto;

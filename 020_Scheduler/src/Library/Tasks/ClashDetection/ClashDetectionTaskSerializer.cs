@@ -177,8 +177,8 @@ public class ClashDetectionTask : BaseSchedulerTask
 {
     public ClashDetectionTaskData? CdData => Data.Value as ClashDetectionTaskData;
 
-    public override ClashDetectionTask Duplicate(int index = 1)
+    public override ISchedulerTask Duplicate(int index = 1) // net48 has no covariant returns
         => base.Duplicate<ClashDetectionTask>(index);
-    public override ClashDetectionTask Clone()
+    public override ISchedulerTask Clone()
         => base.Clone<ClashDetectionTask>();
 }

@@ -28,8 +28,9 @@ public class ExportTask : BaseSchedulerTask
     /// </summary>
     public ExportTaskData? ExportData => Data.Value as ExportTaskData;
 
-    public override ExportTask Duplicate(int index = 1) => this.Duplicate<ExportTask>(index);
-    public override ExportTask Clone() => this.Clone<ExportTask>();
+    public override ISchedulerTask Duplicate(int index = 1) => // net48 has no covariant returns
+        this.Duplicate<ExportTask>(index);
+    public override ISchedulerTask Clone() => this.Clone<ExportTask>();
 
     public static string GetTaskTypeString(ExportTaskData? exportData)
     {

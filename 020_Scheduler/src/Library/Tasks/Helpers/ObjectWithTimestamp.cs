@@ -1,7 +1,7 @@
 using System;
 using System.Text.Json.Serialization;
 
-namespace Scheduler.Library.Tasks.Helpers;
+namespace Scheduler.Library.Tasks; // the callers (ISchedulerTask, TaskStatistics, TaskSettingsConverter) see it here
 
 /// <summary>
 /// The new() constraint makes sure Value is never null unless a deserializer explicitly writes

@@ -1,7 +1,7 @@
 using System;
 using System.Text.Json.Serialization;
 
-namespace Scheduler.Library.Tasks.Helpers;
+namespace Scheduler.Library.Tasks; // the callers (ISchedulerTask, TaskStatistics, TaskSettingsConverter) see it here
 
 /// <summary>
 /// Unlike ObjectWithTimestamp, Value has no default here and may be null for reference types.
