@@ -1,4 +1,4 @@
-using RPC;
+using static DorviLin.RPC;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

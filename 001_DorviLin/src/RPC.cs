@@ -10,6 +10,7 @@ using System.Threading.Tasks.Sources;
 using ralveto;
 using vim;
 using amazon.lib;
+using AppOp = vim.AppOp;
 
 namespace DorviLin
 {

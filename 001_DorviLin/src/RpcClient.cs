@@ -1,5 +1,4 @@
 using vim;
-using RPC;
 
 namespace DorviLin
 {

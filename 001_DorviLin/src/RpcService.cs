@@ -1,4 +1,3 @@
-using RPC;
 
 namespace DorviLin
 {

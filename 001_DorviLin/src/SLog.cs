@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using amazon.lib;
 using System;
-using RPC;
 
 namespace DorviLin
 {

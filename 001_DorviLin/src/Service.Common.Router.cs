@@ -48,6 +48,19 @@ namespace DorviLin
             /// and 190 &amp; 63 = 62.
             /// </summary>
             public const byte TYPE_MASK = 63;
+
+            /// <summary>
+            /// Message types as the callers name them: requests and answers are routed to their
+            /// target alone; actions also reach the router's own handlers.
+            /// </summary>
+            public static class Type
+            {
+                public const byte rpcT = TYPE_RPCT | TYPE_ROUTE_BIT;
+                public const byte rpc = TYPE_RPC | TYPE_ROUTE_BIT;
+                public const byte rpcT_action = TYPE_RPCT;
+                public const byte rpc_action = TYPE_RPC;
+                public const byte MsgConnect = TYPE_CONNECT;
+            }
             public byte type;
             public byte peer_id;
             public byte src_peer_id;

@@ -1,0 +1,179 @@
+// Types of vim.AppOp that no file of the tree holds, written from their callers
+// (vim.AppOp.cs, Exec.cs, vim.AppOpQueue.cs, 001_DorviLin RPC.cs and the apps). The design follows
+// the earlier forms kept in src/prototype (AppOpContext*, ResourceGuard1, AppOp.cs).
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace vim.AppOp
+{
+	/// <summary>
+	/// An application operation: its name (sent along with RPC requests) and the token that
+	/// cancels it. A struct, so a copy can get its own token without touching the caller's.
+	/// </summary>
+	public struct Context
+	{
+		public string AppOpName;
+		public CancellationToken CancellationToken;
+
+		public Context(string appOpName)
+		{
+			AppOpName = appOpName;
+			CancellationToken = CancellationToken.None;
+		}
+
+		public Context(string appOpName, CancellationToken cancellationToken)
+		{
+			AppOpName = appOpName;
+			CancellationToken = cancellationToken;
+		}
+
+		public override string ToString() => AppOpName ?? string.Empty;
+	}
+
+	/// <summary>
+	/// Receives progress commands of one part of an operation (see ProgressReporter).
+	/// </summary>
+	public interface IProgressReporter
+	{
+		IProgressReporter Parent { get; }
+		float Progress { get; }
+		long CompleteBytes { get; }
+		long TotalBytes { get; }
+		bool IsComputeProgressFromComplete { get; }
+		IProgressMiddle ProgressMiddle { get; }
+		ProgressReporterCmd.CmdEnum CmdMask { get; }
+
+		IProgressReporter ComputeProgressFromComplete();
+		IProgressReporter SetCmdMask(ProgressReporterCmd.CmdEnum mask);
+		void Report(ProgressReporterCmd cmd);
+		IProgressReporter CreateChild(float scale);
+	}
+
+	/// <summary>
+	/// A reporter that can also ask the user (the progress dialogs implement it).
+	/// </summary>
+	public interface IInteractableProgressReporter : IProgressReporter
+	{
+	}
+
+	/// <summary>
+	/// Sits between the reporters and the GUI presenter (ProgressMiddleBase).
+	/// </summary>
+	public interface IProgressMiddle : IDisposable
+	{
+		IProgressReporter CreateReporter(IProgressReporter parent = null, float scale = 1f);
+	}
+
+	/// <summary>
+	/// The GUI side of a progress display.
+	/// </summary>
+	public interface IProgressPresenter : IDisposable
+	{
+		string LocalizedOperationName { get; set; }
+		float Progress { get; set; }
+		string LocalizedInformation { get; set; }
+	}
+
+	/// <summary>
+	/// Known operations whose name the GUI shows from its own texts.
+	/// </summary>
+	public enum ProgressCustomOperation
+	{
+		Default = 0,
+		None = Default,
+		Update,
+		Commit,
+	}
+
+	/// <summary>
+	/// Answer to "skip this content?": ProgressReporter.ToBool maps Skip to true, Retry to null,
+	/// Cancel to false.
+	/// </summary>
+	public enum SkipEnum
+	{
+		Cancel = 0,
+		Skip,
+		Retry,
+	}
+
+	public enum IconTypeEnum
+	{
+		None = 0,
+		Information,
+		Error,
+		Warning,
+		Confirmation,
+		Success,
+	}
+
+	public enum KeyCodeEnum
+	{
+		None = 0,
+		Return,
+		Escape,
+		Space,
+	}
+}
+
+namespace vim.AppOp
+{
+	using System;
+	using System.Runtime.CompilerServices;
+	using System.Threading;
+
+	/// <summary>
+	/// `await AsyncUtil.SynchronizationContextUI;` continues on the GUI thread. The program sets
+	/// SynchronizationContextUI at start; while it is null (no GUI), the await continues in place.
+	/// </summary>
+	public static class AsyncUtil
+	{
+		private static SynchronizationContext synchronizationContextUI;
+
+		public static SynchronizationContext SynchronizationContextUI
+		{
+			get => synchronizationContextUI;
+			set
+			{
+				synchronizationContextUI = value;
+				SynchronizationContextManagedThreadId = Thread.CurrentThread.ManagedThreadId;
+			}
+		}
+
+		/// <summary>
+		/// The thread that set SynchronizationContextUI (the GUI thread).
+		/// </summary>
+		public static int SynchronizationContextManagedThreadId { get; private set; } = -1;
+
+		public static SynchronizationContextAwaiter UI => GetAwaiter(SynchronizationContextUI);
+
+		public static SynchronizationContextAwaiter SwitchToMainThreadAwaiter() => GetAwaiter(SynchronizationContextUI);
+
+		public static SynchronizationContextAwaiter GetAwaiter(this SynchronizationContext context) => new SynchronizationContextAwaiter(context);
+
+		public readonly struct SynchronizationContextAwaiter : INotifyCompletion
+		{
+			private readonly SynchronizationContext context;
+
+			public SynchronizationContextAwaiter(SynchronizationContext context)
+			{
+				this.context = context;
+			}
+
+			public SynchronizationContextAwaiter GetAwaiter() => this;
+
+			public bool IsCompleted => context == null || context == SynchronizationContext.Current;
+
+			public void OnCompleted(Action continuation)
+			{
+				if (context == null)
+					continuation();
+				else
+					context.Post(state => ((Action)state)(), continuation);
+			}
+
+			public void GetResult() { }
+		}
+	}
+}
