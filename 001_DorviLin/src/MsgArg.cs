@@ -43,7 +43,7 @@ namespace DorviLin
                 MsgArg deserialized = Deserialize(input);
                 // Falls back to defaultValue when the parse succeeds but asBool is missing or its
                 // val is unset.
-                value = (deserialized?.asBool?.val == null) ? defaultValue : deserialized.asBool.val.Value;
+                value = (deserialized?.asBool?.val == null) ? defaultValue : deserialized.asBool.val;
                 return true;
             }
             catch
@@ -72,7 +72,7 @@ namespace DorviLin
             {
                 MsgArg deserialized = Deserialize(input);
                 // An absent asInt or unset val yields defaultValue while still returning true.
-                value = (deserialized?.asInt?.val == null) ? defaultValue : deserialized.asInt.val.Value;
+                value = (deserialized?.asInt?.val == null) ? defaultValue : deserialized.asInt.val;
                 return true;
             }
             catch

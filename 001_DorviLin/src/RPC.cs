@@ -779,7 +779,7 @@ namespace DorviLin
 					float progress = pr.Get(out var info);
 					long complete = 0, total = 0;
 					MsgProgress pro;
-					pro = new MsgProgress{ progress = progress, info = info, operation = pr.GetOperation(ref complete, ref total), complete = complete, total = total};
+					pro = new MsgProgress{ progress = progress, info = info, operation = pr.GetOperation(out complete, out total), complete = complete, total = total};
 					msgRPCprogress.data = MsgProgress.SerializeToBytes(pro);
 					owner.Post(new Router.Msg
 					{

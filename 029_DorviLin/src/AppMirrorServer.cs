@@ -95,11 +95,11 @@ public class AppMirrorServer : AppServer //представление удале
             var tcs = new TaskCompletionSource<(RPC.Result, MsgArg)>();
             ServiceServer.Singleton.appShare.CloseAppProcess(app,
                 request.TimeoutInSeconds,
-                result => tcs.SetResult((RPC.Result.OK, MsgArg.FromBool(result))));
+                result => tcs.SetResult((RPC.Result.Ok, MsgArg.FromBool(result))));
             return tcs.Task;
         }
 
-        return Task.FromResult((RPC.Result.OK, MsgArg.FromBool(false)));
+        return Task.FromResult((RPC.Result.Ok, MsgArg.FromBool(false)));
     }
 
     public void rpcRequestStartShareGui(AppCommon from, byte[] data, Action<byte[]> answer)

@@ -51,7 +51,7 @@ public class SharedServiceRpcImplementation : RpcService,
         // ReSharper disable once AccessToModifiedClosure
         ServiceServer.Singleton.appShare.LaunchCad(processStartInfo, keepProcessPointer: launchArgs.KeepProcessPointer, result =>
         {
-            tcs.SetResult((RPC.Result.SUCCED, new MsgArgInt(){
+            tcs.SetResult((RPC.Result.Ok, new MsgArgInt(){
                 val = result == null ? -1 : result.PeerID
             }));
         }, TimeSpan.FromMinutes(launchArgs.TimeoutInMinutes), context.CancellationToken);

@@ -486,7 +486,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 					 {
 						 MainThreadActions.Add(() =>
 						 {
-							 if (res != DorviLin.RPC.Result.OK)
+							 if (res != DorviLin.RPC.Result.Ok)
 							 {
 								 DorviLin.SLog.Write(nameof(DorviLin.AppShareMirrorClient.rpcRequestHandleDeepLink) + " rpc.error " + res.ToString() + " -  ignore");
 							 }
@@ -722,7 +722,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 
 			// An RPC failure leaves all the retry flags false and the method still returns true.
 			// Only DISK_ACCESS_ERROR returns false.
-			if (resExt.rpcRes != DorviLin.RPC.Result.OK)
+			if (resExt.rpcRes != DorviLin.RPC.Result.Ok)
 			{
 				message = Resources.Error_Internal + ". Rpc: " + resExt.rpcRes.ToString();
 			}

@@ -409,14 +409,14 @@ namespace BribeRo
                         Log.Write((string)$"BribeRo: inOpenUrl open project [2]: {updateResult}");
                         // A failed update still reports rpc OK. The error travels in ResultInfo,
                         // and the opened project is handed back with it.
-                        answer(RPC.Result.OK, updateResult, null, project);
+                        answer(RPC.Result.Ok, updateResult, null, project);
                         return null;
                     }
                     return project;
                 }
                 catch (Exception e)
                 {
-                    answer(RPC.Result.OK, new ResultInfo(amazon.lib.Result.ERROR_CUSTOM, e.Message), null, null);
+                    answer(RPC.Result.Ok, new ResultInfo(amazon.lib.Result.ERROR_CUSTOM, e.Message), null, null);
                     Log.Write((string)$"BribeRo: inOpenUrl open project [2]: ERROR");
                     return null;
                 }

@@ -94,7 +94,7 @@ namespace BribeRo
 				}
 				
 				ep.Save();
-				return (RPC.Result.OK, ResultInfo.Ok);
+				return (RPC.Result.Ok, ResultInfo.Ok);
 			}
 			catch (Exception e)
 			{
@@ -102,7 +102,7 @@ namespace BribeRo
 
 				// The RPC result is OK even on failure. The failure travels in ResultInfo with
 				// Result.Exception and the exception itself.
-				return (RPC.Result.OK, new ResultInfo(Result.Exception, null, e));
+				return (RPC.Result.Ok, new ResultInfo(Result.Exception, null, e));
 			}
 		}
 
@@ -206,13 +206,13 @@ namespace BribeRo
 				}
 				
 				ep.Save();
-				return (RPC.Result.OK, ResultInfo.Ok);
+				return (RPC.Result.Ok, ResultInfo.Ok);
 			}
 			catch (Exception e)
 			{
 				SLog.Write(e.ToString());
 
-				return (RPC.Result.OK, new ResultInfo(Result.Exception, null, e));
+				return (RPC.Result.Ok, new ResultInfo(Result.Exception, null, e));
 			}
 		}
 		/// <summary>
@@ -279,7 +279,7 @@ namespace BribeRo
 			if (!UserInfo.IsLogin)
 			{
 				SLog.Write("UploaderUpload. Not Restored ticket");
-				return (RPC.Result.OK, new ResultInfo((Result)(-9), "Not Restored ticket", null));
+				return (RPC.Result.Ok, new ResultInfo((Result)(-9), "Not Restored ticket", null));
 			}
 
 			try
@@ -321,12 +321,12 @@ namespace BribeRo
 				{
 					prj.Dispose();
 				}
-				return (RPC.Result.OK, res);
+				return (RPC.Result.Ok, res);
 			}
 			catch (Exception e)
 			{
 				SLog.Write(e.ToString());
-				return (RPC.Result.OK, new ResultInfo(Result.Exception, null, e));
+				return (RPC.Result.Ok, new ResultInfo(Result.Exception, null, e));
 			}
 		}
 
@@ -339,7 +339,7 @@ namespace BribeRo
 			if (!UserInfo.IsLogin)
 			{
 				SLog.Write("UploaderSync. Not Restored ticket");
-				return (RPC.Result.OK, new SyncResult
+				return (RPC.Result.Ok, new SyncResult
 				{
 					resInfo = new ResultInfo((Result) (-9), "Not Restored ticket", null)
 				});
@@ -373,12 +373,12 @@ namespace BribeRo
 					old_prj.Dispose();
 				}
 
-				return (RPC.Result.OK, sync_res);
+				return (RPC.Result.Ok, sync_res);
 			}
 			catch (Exception e)
 			{
 				SLog.Write(e.ToString());
-				return (RPC.Result.OK, new SyncResult
+				return (RPC.Result.Ok, new SyncResult
 				{
 					resInfo = new ResultInfo(Result.Exception, null, e)
 				});
@@ -540,12 +540,12 @@ namespace BribeRo
 
 				ep.Save();
 
-				return Task.FromResult<(RPC.Result, ResultInfo)>((RPC.Result.OK, ResultInfo.Ok));
+				return Task.FromResult<(RPC.Result, ResultInfo)>((RPC.Result.Ok, ResultInfo.Ok));
 			}
 			catch (Exception e)
 			{
 				SLog.Write(e.ToString());
-				return Task.FromResult<(RPC.Result, ResultInfo)>((RPC.Result.OK, new ResultInfo(Result.Exception, null, e)));
+				return Task.FromResult<(RPC.Result, ResultInfo)>((RPC.Result.Ok, new ResultInfo(Result.Exception, null, e)));
 			}
 			finally
 			{

@@ -55,7 +55,7 @@ public static class Ipad2WindowsLink
         rpcUSB.request("rpcRequestCheckFolder", MsgArg.SerializeToBytes(new MsgArg {asString = folder}),
             (RPC.Result resRPC, byte[] data) =>
             {
-                if (resRPC == RPC.Result.OK)
+                if (resRPC == RPC.Result.Ok)
                 {
                     var arg = MsgArg.Deserialize(data);
                     // Stays false when the RPC fails, so a failed check reports the folder as
@@ -88,7 +88,7 @@ public static class Ipad2WindowsLink
                 {
                     try
                     {
-                        if (resRPC == RPC.Result.OK)
+                        if (resRPC == RPC.Result.Ok)
                         {
                             var resArg = MsgArg.Deserialize(data);
                             answer(resArg.asInt.val != 0, resArg.asString);

@@ -72,7 +72,7 @@ namespace DorviLin
             while (true)
             {
                 RpcResponse res = await appShare.rpc.requestAsync("rpcRequestOnlineState", null);
-                if (res.status == RPC.Result.Success)
+                if (res.status == RPC.Result.Ok)
                 {
                     MsgOnline msgOnline = MsgOnline.Deserialize(res.data);
                     // Continues on the UI context because the online state handler must run there.
@@ -102,7 +102,7 @@ namespace DorviLin
             {
                 MainThreadActions.Add(() =>
                 {
-                    if (res == RPC.Result.Success)
+                    if (res == RPC.Result.Ok)
                     {
                         MsgOnline msgOnline = MsgOnline.Deserialize(data);
                         Web.OnSharedOnlineState(msgOnline);
@@ -134,7 +134,7 @@ namespace DorviLin
                 {
                     MainThreadActions.Add(() =>
                     {
-                        if (rpcRes != RPC.Result.Success) answer(amazon.lib.Result.RpcFailed);
+                        if (rpcRes != RPC.Result.Ok) answer(amazon.lib.Result.RpcFailed);
                         else
                         {
                             var msgResp = MsgOnline.Deserialize(data);
@@ -159,7 +159,7 @@ namespace DorviLin
                 {
                     MainThreadActions.Add(() =>
                     {
-                        if (rpcRes != RPC.Result.Success) answer(region, null, null, new ResultInfo(amazon.lib.Result.RpcFailed, rpcRes.ToString(), null));
+                        if (rpcRes != RPC.Result.Ok) answer(region, null, null, new ResultInfo(amazon.lib.Result.RpcFailed, rpcRes.ToString(), null));
                         else
                         {
                             var msgResp = MsgOnline.Deserialize(data);
@@ -185,7 +185,7 @@ namespace DorviLin
                 {
                     MainThreadActions.Add(() =>
                     {
-                        if (rpcRes != RPC.Result.Success) answer(new ResultInfo(amazon.lib.Result.RpcFailed, rpcRes.ToString(), null));
+                        if (rpcRes != RPC.Result.Ok) answer(new ResultInfo(amazon.lib.Result.RpcFailed, rpcRes.ToString(), null));
                         else
                         {
                             var msgResp = MsgOnline.Deserialize(data);
@@ -203,7 +203,7 @@ namespace DorviLin
                 {
                     MainThreadActions.Add(() =>
                     {
-                        if (rpcRes != RPC.Result.Success) answer(new ResultInfo(amazon.lib.Result.RpcFailed, rpcRes.ToString(), null));
+                        if (rpcRes != RPC.Result.Ok) answer(new ResultInfo(amazon.lib.Result.RpcFailed, rpcRes.ToString(), null));
                         else
                         {
                             var msgResp = MsgOnline.Deserialize(data);
@@ -225,7 +225,7 @@ namespace DorviLin
                 {
                     MainThreadActions.Add(() =>
                     {
-                        if (rpcRes != RPC.Result.Success) answer(new ResultInfo(amazon.lib.Result.RpcFailed, rpcRes.ToString(), null));
+                        if (rpcRes != RPC.Result.Ok) answer(new ResultInfo(amazon.lib.Result.RpcFailed, rpcRes.ToString(), null));
                         else
                         {
                             var msgResp = MsgOnline.Deserialize(data);
@@ -243,7 +243,7 @@ namespace DorviLin
                 {
                     MainThreadActions.Add(() =>
                     {
-                        if (rpcRes != RPC.Result.Success) answer(new ResultInfo(amazon.lib.Result.RpcFailed, rpcRes.ToString(), null));
+                        if (rpcRes != RPC.Result.Ok) answer(new ResultInfo(amazon.lib.Result.RpcFailed, rpcRes.ToString(), null));
                         else
                         {
                             var msgResp = MsgOnline.Deserialize(data);

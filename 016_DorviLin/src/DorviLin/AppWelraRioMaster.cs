@@ -78,7 +78,7 @@ namespace DorviLin
 			{
 				this.export_request.appCad.rpc.request("rpcRequestProcessMemory", null, (RPC.Result res, byte[] data) =>
 				{
-					if( res == RPC.Result.OK )
+					if( res == RPC.Result.Ok )
 					{
 						lastRevitMemMB = MsgArgInt.Deserialize(data).val;
 					}
@@ -414,7 +414,7 @@ namespace DorviLin
             // to that value when it differs.
             int expected_sheet_index = start_sheet_index + this.export_params_state.sheet_batch_size;
 
-            if (res != RPC.Result.OK)
+            if (res != RPC.Result.Ok)
             {
                 await this.tryRestartCad(this.export_params_state.changedOnReopen, "RPC error: " + res);
                 Log.PopIndent();
@@ -670,7 +670,7 @@ namespace DorviLin
             RpcResponse res = await this.rpc.requestAsync(this.appShare, "rpcRequestLaunchCadNew", LaunchArgs.SerializeToBytes(launchArgs));
 			
 			
-			if (res.status != RPC.Result.OK)
+			if (res.status != RPC.Result.Ok)
 			{
 				await vim.AppOp.AsyncUtil.SynchronizationContextUI;
 				this.export_request.Exit(Result.ERR_OTHER,

@@ -26,23 +26,23 @@ public async Task<(RPC.Result result, ResultInfo resultInfo)> UpdateMarkersAsync
     while ((ViewerMaster.Instance?.LoadedProjectIsLocked ?? false) && !vim.Marker.api.IsOpen())
     {
         
-        if (ctx.CancellationToken.IsCancellationRequested) return (result:RPC.Result.Success, resultInfo:ResultInfo.UserCancel);
+        if (ctx.CancellationToken.IsCancellationRequested) return (result:RPC.Result.Ok, resultInfo:ResultInfo.UserCancel);
         // Ждем выполнения и закрытия того кто заблокировал после nextframe
         await Task.Yield();
     }
 
     if (!(ViewerMaster.Instance?.LoadedProjectIsLocked ?? false))
-        return (result:RPC.Result.Success, resultInfo:new ResultInfo(amazon.lib.Result._RPC.E_UNSPECIFIED, "Viewer: Project not opened"));
+        return (result:RPC.Result.Ok, resultInfo:new ResultInfo(amazon.lib.Result._RPC.E_UNSPECIFIED, "Viewer: Project not opened"));
 
     if (!ViewerMaster.Instance.MarkerApiCloseLock(app))
-        return (result:RPC.Result.Success, resultInfo:new ResultInfo(amazon.lib.Result._RPC.E_UNSPECIFIED, "Viewer: Locked other App"));
+        return (result:RPC.Result.Ok, resultInfo:new ResultInfo(amazon.lib.Result._RPC.E_UNSPECIFIED, "Viewer: Locked other App"));
 
     try
     {
         // Ждем синхронизации списка меток
         while (ViewerMaster.Instance.LoadedProjectIsLocked && vim.Marker.api.IsOpen() && (vim.Marker.api.IsSyncListExecuting || vim.Marker.api.Presets.IsSyncListExecuting))
         {
-            if (ctx.CancellationToken.IsCancellationRequested) return (result:RPC.Result.Success, resultInfo:ResultInfo.UserCancel);
+            if (ctx.CancellationToken.IsCancellationRequested) return (result:RPC.Result.Ok, resultInfo:ResultInfo.UserCancel);
 
             // Ждем выполнения и закрытия того кто заблокировал после nextframe
             await Task.Yield();
@@ -50,12 +50,12 @@ public async Task<(RPC.Result result, ResultInfo resultInfo)> UpdateMarkersAsync
 
         // Если проект автоматом закрылся после окончания синхронизации
         if (!ViewerMaster.Instance.LoadedProjectIsLocked || !vim.Marker.api.IsOpen())
-            return (result:RPC.Result.Success, resultInfo:new ResultInfo(amazon.lib.Result._RPC.E_UNSPECIFIED, "Viewer: Project closed"));
+            return (result:RPC.Result.Ok, resultInfo:new ResultInfo(amazon.lib.Result._RPC.E_UNSPECIFIED, "Viewer: Project closed"));
 
         // Предотвращаем постоянное сохранение объектов
         var guard = LoadedProject.Instance?.Guard.Subscribe(ctx) ?? default;
         if (guard.Item2 == null)
-            return (result:RPC.Result.Success, resultInfo:new ResultInfo(amazon.lib.Result._RPC.E_UNSPECIFIED, "Viewer: Project closed"));
+            return (result:RPC.Result.Ok, resultInfo:new ResultInfo(amazon.lib.Result._RPC.E_UNSPECIFIED, "Viewer: Project closed"));
 
         using var guardDisp = guard.Item2;
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ctx.CancellationToken, guard.Item1);
@@ -63,7 +63,7 @@ public async Task<(RPC.Result result, ResultInfo resultInfo)> UpdateMarkersAsync
         var res = await vim.Marker.api.SyncMarkersCommentsAsync(ctx);
         if (res.IsUserCancel && guard.Item1.IsCancellationRequested)
             res = new ResultInfo(amazon.lib.Result._RPC.E_UNSPECIFIED, "Viewer: App or Project closed");
-        return (result:RPC.Result.Success, resultInfo:res);
+        return (result:RPC.Result.Ok, resultInfo:res);
     }
 
     finally
@@ -81,18 +81,18 @@ public async Task<(RPC.Result result, ResultInfo resultInfo)> MarkerApiCloseLock
     while ((ViewerMaster.Instance?.LoadedProjectIsLocked ?? false) && !vim.Marker.api.IsOpen())
     {
         
-        if (ctx.CancellationToken.IsCancellationRequested) return (result:RPC.Result.Success, resultInfo:ResultInfo.UserCancel);
+        if (ctx.CancellationToken.IsCancellationRequested) return (result:RPC.Result.Ok, resultInfo:ResultInfo.UserCancel);
         // Ждем выполнения и закрытия того кто заблокировал после nextframe
         await Task.Yield();
     }
 
     if (!(ViewerMaster.Instance?.LoadedProjectIsLocked ?? false))
-        return (result:RPC.Result.Success, resultInfo:new ResultInfo(amazon.lib.Result._RPC.E_UNSPECIFIED, "Viewer: Project not opened"));
+        return (result:RPC.Result.Ok, resultInfo:new ResultInfo(amazon.lib.Result._RPC.E_UNSPECIFIED, "Viewer: Project not opened"));
 
     if (!ViewerMaster.Instance.MarkerApiCloseLock(app))
-        return (result:RPC.Result.Success, resultInfo:new ResultInfo(amazon.lib.Result._RPC.E_UNSPECIFIED, "Viewer: Locked other App"));
+        return (result:RPC.Result.Ok, resultInfo:new ResultInfo(amazon.lib.Result._RPC.E_UNSPECIFIED, "Viewer: Locked other App"));
 
-    return (result:RPC.Result.Success, resultInfo:ResultInfo.Ok);
+    return (result:RPC.Result.Ok, resultInfo:ResultInfo.Ok);
 }
 // async Task export MarkerApiCloseUnLockAsync(AppCommon App) :: 17723060729697055497
 public async Task<(RPC.Result result, ResultInfo resultInfo)> MarkerApiCloseUnLockAsync(AppCommon app, AppCommon target, vim.AppOp.Context ctx, string ignore)
@@ -100,7 +100,7 @@ public async Task<(RPC.Result result, ResultInfo resultInfo)> MarkerApiCloseUnLo
     // Возврат в основной поток
     await AsyncUtil.SynchronizationContextUI;
     ViewerMaster.Instance.MarkerApiCloseUnLock(app);
-    return (result:RPC.Result.Success, resultInfo:ResultInfo.Ok);
+    return (result:RPC.Result.Ok, resultInfo:ResultInfo.Ok);
 }
 // async Task export ImportClashesAsync(AppCommon App, SMarkerOperations Ops) :: 16633732850408377297
 public async Task<(RPC.Result result, ResultInfo resultInfo)> ImportClashesAsync(AppCommon app, AppCommon target, vim.AppOp.Context ctx, vim.SMarkerOperations ops)
@@ -109,10 +109,10 @@ public async Task<(RPC.Result result, ResultInfo resultInfo)> ImportClashesAsync
     await AsyncUtil.SynchronizationContextUI;
 
     if (ViewerMaster.Instance.MarkerApiCloseLockClient != app) // Заблокировано другим АПП
-        return (result:RPC.Result.Success, resultInfo:new ResultInfo(amazon.lib.Result._RPC.E_UNSPECIFIED, "Viewer: MarkerApiClose not locked"));
+        return (result:RPC.Result.Ok, resultInfo:new ResultInfo(amazon.lib.Result._RPC.E_UNSPECIFIED, "Viewer: MarkerApiClose not locked"));
     
     vim.Marker.api.addImportClashOps(ops.operations);
-    return (result:RPC.Result.Success, resultInfo:ResultInfo.Ok);
+    return (result:RPC.Result.Ok, resultInfo:ResultInfo.Ok);
 }
 // async Task export UpdateSceneDescAsync(AppCommon App, SceneDescContent Desc) :: 4022341935541374567
 public async Task<(RPC.Result result, ResultInfo resultInfo)> UpdateSceneDescAsync(AppCommon app, AppCommon target, vim.AppOp.Context ctx, vim.SceneDescContent desc)
@@ -121,12 +121,12 @@ public async Task<(RPC.Result result, ResultInfo resultInfo)> UpdateSceneDescAsy
     await AsyncUtil.SynchronizationContextUI;
     
     if (ViewerMaster.Instance.MarkerApiCloseLockClient != app) // Заблокировано другим АПП
-        return (result:RPC.Result.Success, resultInfo:new ResultInfo(amazon.lib.Result._RPC.E_UNSPECIFIED, "Viewer: MarkerApiClose not locked"));
+        return (result:RPC.Result.Ok, resultInfo:new ResultInfo(amazon.lib.Result._RPC.E_UNSPECIFIED, "Viewer: MarkerApiClose not locked"));
 
     LoadedProject.Instance?.Prj4_UpdateSceneDesc(desc);
     LoadedProject.Instance?.UpdateViewerBranchChanges();
 
-    return (result:RPC.Result.Success, resultInfo:ResultInfo.Ok);
+    return (result:RPC.Result.Ok, resultInfo:ResultInfo.Ok);
 }
 
 // RPC. DO NOT EDIT!

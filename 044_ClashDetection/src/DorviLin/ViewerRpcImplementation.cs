@@ -94,7 +94,7 @@ namespace DorviLin
                     }
                     catch (TaskCanceledException)
                     {
-                        return (RPC.Result.OK, new vim.ViewerRpc.ViewerResponse()
+                        return (RPC.Result.Ok, new vim.ViewerRpc.ViewerResponse()
                         {
                             Result = ViewerResult.Cancelled
                         });
@@ -104,7 +104,7 @@ namespace DorviLin
                 // Initialization finishing is not enough. The answer is Success only when the
                 // viewer is also in the whitelist state, and the reason is returned either way.
                 var (whiteListed, reason) = ui.screens.SceneScreenLogic.IsWhiteListStateWithReason();
-                return (RPC.Result.OK, new vim.ViewerRpc.ViewerResponse()
+                return (RPC.Result.Ok, new vim.ViewerRpc.ViewerResponse()
                 {
                     Result = whiteListed
                         ? ViewerResult.Success
@@ -131,7 +131,7 @@ namespace DorviLin
                 var (whiteListed, reason) = ui.screens.SceneScreenLogic.IsWhiteListStateWithReason();
                 if (!whiteListed)
                 {
-                    return (RPC.Result.OK, global::RPCHelper.ConvertToNonWhiteListStateResponse(reason));
+                    return (RPC.Result.Ok, global::RPCHelper.ConvertToNonWhiteListStateResponse(reason));
                 }
 
                 // Silent mode has to be set before OpenAsync runs, so that loading the scene does
@@ -158,7 +158,7 @@ namespace DorviLin
                 // An empty information message is sent after opening, so the text left over from
                 // the last open stage is not shown while later steps run.
                 ProgressHelperShared.ReportInformation(silentProgressReporter, string.Empty);
-                return (RPC.Result.OK, global::RPCHelper.ConvertToViewerResponse(openProjectResult,
+                return (RPC.Result.Ok, global::RPCHelper.ConvertToViewerResponse(openProjectResult,
                     global::RPCHelper.ProjectFailedToOpenReason(openProjectResult)));
             }
             catch (Exception e)
@@ -179,11 +179,11 @@ namespace DorviLin
                 var (whiteListed, reason) = ui.screens.SceneScreenLogic.IsWhiteListStateWithReason();
                 if (!whiteListed)
                 {
-                    return (RPC.Result.OK, new vim.ViewerRpc.IsInWhiteListResponse()
+                    return (RPC.Result.Ok, new vim.ViewerRpc.IsInWhiteListResponse()
                         {  State = IsInWhiteListState.Failure, Reason = reason });
                 }
 
-                return (RPC.Result.OK, new vim.ViewerRpc.IsInWhiteListResponse()
+                return (RPC.Result.Ok, new vim.ViewerRpc.IsInWhiteListResponse()
                     { State = IsInWhiteListState.Success });
             }
             catch (Exception e)
@@ -206,7 +206,7 @@ namespace DorviLin
                 {
                     Tests = tests.Select(t => t.GetSerializable()).ToList()
                 };
-                return (RPC.Result.OK, answer);
+                return (RPC.Result.Ok, answer);
             }
             catch (Exception e)
             {
@@ -225,7 +225,7 @@ namespace DorviLin
                 var (whiteListed, reason) = ui.screens.SceneScreenLogic.IsWhiteListStateWithReason();
                 if (!whiteListed)
                 {
-                    return (RPC.Result.OK, global::RPCHelper.ConvertToNotWhiteListState(reason));
+                    return (RPC.Result.Ok, global::RPCHelper.ConvertToNotWhiteListState(reason));
                 }
 
                 // The window is brought to the front before the countdown dialog opens, so that
@@ -250,7 +250,7 @@ namespace DorviLin
                     DecisionHotkey2 = KeyCodeEnum.ESCAPE
                 });
 
-                return (RPC.Result.OK, global::RPCHelper.ConvertToApproveRunClashDetectionInSilentModeResponse(decision));
+                return (RPC.Result.Ok, global::RPCHelper.ConvertToApproveRunClashDetectionInSilentModeResponse(decision));
             }
             catch (Exception e)
             {
@@ -290,7 +290,7 @@ namespace DorviLin
                 if (!clashTestsManagerOperation.HasValue)
                 {
                     logger.Report(MessageLevel.Info, $"Unsupported CD Operation Type: {settings.OperationType}", string.Empty);
-                    return (RPC.Result.OK, global::RPCHelper.ConvertToFailureResponse($"Unsupported CD Operation Type: {settings.OperationType}"));
+                    return (RPC.Result.Ok, global::RPCHelper.ConvertToFailureResponse($"Unsupported CD Operation Type: {settings.OperationType}"));
                 }
                 
                 logger.Report(MessageLevel.Info, "Loaded project", LoadedProject.Instance?.Name ?? "null");
@@ -308,14 +308,14 @@ namespace DorviLin
                 // state check, because a cancelled load also fails to reach LOADED_ALL_ASSETS.
                 if (load3dResult.res == Result.USERCANCELED)
                 {
-                    return (RPC.Result.OK, global::RPCHelper.ConvertToResponse(ClashDetectionRunStatus.Cancelled));
+                    return (RPC.Result.Ok, global::RPCHelper.ConvertToResponse(ClashDetectionRunStatus.Cancelled));
                 }
                 // Any state short of all assets loaded counts as a failure. Tests must not run
                 // against a partly loaded scene.
                 if (sceneState != SceneLoader.StateEnum.LOADED_ALL_ASSETS)
                 {
                     logger.Report(MessageLevel.Error, "ClashDetection.Notification.Scheduler.Errors.CantLoad3dScene.Title".LocalizeString(), string.Empty);        
-                    return (RPC.Result.OK, global::RPCHelper.ConvertToFailureResponse(string.Empty));
+                    return (RPC.Result.Ok, global::RPCHelper.ConvertToFailureResponse(string.Empty));
                 }
                 ProgressHelperShared.ReportProgress(chunk1, 0.25f);
 
@@ -330,7 +330,7 @@ namespace DorviLin
                 // reported less.
                 ProgressHelperShared.ReportProgress(chunk1, 1f);
                 
-                return (RPC.Result.OK, global::RPCHelper.ConvertToResponse(runCDStatus));
+                return (RPC.Result.Ok, global::RPCHelper.ConvertToResponse(runCDStatus));
             }
             catch (Exception e)
             {
@@ -374,7 +374,7 @@ namespace DorviLin
                 // not exit immediately.
                 ApplicationQuitter.Instance.silentQuit = true;
                 Application.Quit();
-                return (RPC.Result.OK, amazon.lib.ResultInfo.Ok);
+                return (RPC.Result.Ok, amazon.lib.ResultInfo.Ok);
             }
             catch (Exception e)
             {

@@ -142,7 +142,7 @@ namespace amazon.lib
                         {
                             Log.Write("OnExportToIfcLaunchEnd");
 
-                            if (res_launch != DorviLin.RPC.Result.OK)
+                            if (res_launch != DorviLin.RPC.Result.Ok)
                             {
                                 OnExportToIfcEnd(new ResultInfo(
                                     Result.APP_UNKNOWN, "Error launch " + exporterPath + " rpc"));
@@ -171,7 +171,7 @@ namespace amazon.lib
                             {
                                 vim.MainThreadActions.Add(() =>
                                 {
-                                    if (res != DorviLin.RPC.Result.OK)
+                                    if (res != DorviLin.RPC.Result.Ok)
                                     {
                                         OnExportToIfcEnd(new ResultInfo(Result.RPC_ERROR,
                                             string.Format("RPC Error {0}", res)));

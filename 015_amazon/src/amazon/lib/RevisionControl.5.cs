@@ -396,7 +396,7 @@ namespace amazon.lib {
 					// If locking fails, the locker is disposed here because the finally block
 					// below only sees it after a successful lock; the result is reported as
 					// ServerIsUnavailable, not as a lock error.
-					if (await lockHostDB.LockAsync(ctx.CancellationToken) != DorviLin.RPC.Result.OK) {
+					if (await lockHostDB.LockAsync(ctx.CancellationToken) != DorviLin.RPC.Result.Ok) {
 						lockHostDB.Dispose();
 						return (new ResultInfo(Result.ServerIsUnavailable, "DorviLin is unavailable"), null, false);
 					}

@@ -128,7 +128,7 @@ namespace amazon.lib
                     {
                         // The peer's reply can carry an error code and message; a failed call or
                         // an empty reply counts as the service being down.
-                        if (rpcRes == RPC.Result.OK && data != null)
+                        if (rpcRes == RPC.Result.Ok && data != null)
                         {
                             MsgArg arg = MsgArg.Deserialize(data);
                             if (arg.asInt != null)
@@ -215,7 +215,7 @@ namespace amazon.lib
                         asString = Url
                     }), delegate (RPC.Result rpcRes, byte[] data)
                 {
-                    if (rpcRes == RPC.Result.OK && data != null)
+                    if (rpcRes == RPC.Result.Ok && data != null)
                     {
                         MsgArg arg = MsgArg.Deserialize(data);
                         if (arg.asInt != null)

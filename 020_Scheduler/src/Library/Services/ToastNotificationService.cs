@@ -36,7 +36,7 @@ namespace Scheduler.Library.Services
             // An unhandled notification is reported as a timeout, though the result is set at once
             // and nothing waits.
             tcs.TrySetResult(args.Handled
-                ? (RPC.Result.OK,
+                ? (RPC.Result.Ok,
                     new MsgArgBool
                     {
                         val = args.Handled

@@ -116,7 +116,7 @@ namespace Scheduler.Library.Tasks.Export.Steps
 
 			// A transport-level failure is reported before the payload result; Failed means the
 			// tool stopped, anything else is internal.
-			if (result != RPC.Result.OK)
+			if (result != RPC.Result.Ok)
 			{
 				Log.Write($"Export failed at first phase (CAD): rpc status: {result}, data status: {exportArgsRes?.res.ToString() ?? "null"}");
 				if (result == RPC.Result.Failed)

@@ -76,7 +76,7 @@ namespace Scheduler.Library.Tasks.Export.Steps
             {
                 throw new TaskAbortedException();
             }
-            if (result != RPC.Result.OK)
+            if (result != RPC.Result.Ok)
             {
                 throw new TaskInternalException("rpcRequestLaunchEditor failed");
             }

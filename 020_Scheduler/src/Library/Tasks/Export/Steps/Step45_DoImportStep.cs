@@ -39,7 +39,7 @@ namespace Scheduler.Library.Tasks.Export.Steps
 			var result = response.status;
 			// RPC failure and OutOfMemory raise a retry signal; any other non-OK result, including
 			// missing data, fails the task.
-			if (result != RPC.Result.OK)
+			if (result != RPC.Result.Ok)
 			{
 				Log.Write($"SceneProcessor.rpcImport failed with {result}");
 				throw new RetrySceneProcessorException();
