@@ -9,7 +9,7 @@ using BelteRel.Common;
 using DorviLin;
 using ralveto;
 using vim.AppOp;
-using vim.MarkerAPI;
+using static vim.MarkerAPI;
 using static amazon.lib.RevisionControl;
 
 namespace BelteRel.CommandPrompt

@@ -1,7 +1,6 @@
 using Scheduler.Library.Tasks;
 using TaskRun = Scheduler.Library.Tasks.TaskRun;
 using Scheduler.Library.Tasks.ClashDetection;
-using Scheduler.Library.Tasks.ClashDetectionLabelRepeat;
 using Scheduler.Proto;
 
 namespace Scheduler.Library.StatisticEvent.Builders;

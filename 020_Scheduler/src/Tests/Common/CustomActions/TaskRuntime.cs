@@ -13,7 +13,7 @@ namespace Scheduler.Tests.Common.CustomActions
 		{
 
 		}
-		public TaskRuntime(IReadOnlyDictionary<string,string> dictionary) : base(dictionary)
+		public TaskRuntime(IReadOnlyDictionary<string,string> dictionary) : base(dictionary.ToDictionary(p => p.Key, p => p.Value)) // net48 has no Dictionary(IEnumerable<KeyValuePair>)
 		{
 
 		}
