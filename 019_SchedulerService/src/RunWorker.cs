@@ -13,7 +13,6 @@ using Scheduler.Library.Tasks;
 using Scheduler.Library.Tasks.Export;
 using Scheduler.Library.Tasks.RunContext;
 using Scheduler.Library.Wrappers;
-using ServiceApp;
 using ralveto.DataModels;
 using vim;
 using vim.AppOp;

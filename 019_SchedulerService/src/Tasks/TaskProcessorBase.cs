@@ -1,7 +1,6 @@
-using Loc5Resources;
 using Microsoft.Extensions.Logging;
-using Evvirel.Scheduler.Library.Tasks;
-using Evvirel.Scheduler.Library.Tasks.RunContext;
+using Scheduler.Library.Tasks;
+using Scheduler.Library.Tasks.RunContext;
 using Scheduler.Proto;
 
 namespace Scheduler.Service.Tasks;

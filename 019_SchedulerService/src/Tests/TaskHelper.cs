@@ -1,5 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
-using Evvirel.Scheduler.Library.Tasks;
+using Scheduler.Library.Tasks;
 using Scheduler.Service.Tasks;
 
 namespace Scheduler.Service.Tests;
