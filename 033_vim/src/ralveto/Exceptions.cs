@@ -20,7 +20,7 @@ using amazon.lib;
 using Sentry;
 using Sentry.Extensibility;
 #endif
-using static Utils;
+using static ralveto.Utils;
 using vim;
 
 namespace ralveto;

@@ -6,13 +6,9 @@ using System.Linq;
 using System.Security.Cryptography;
 using amazon.lib;
 using SQLite;
-using ralveto.auto.sqlite;
 using ralveto.db;
 using vim;
 using LocationJson = vim.LocationJson;
-using ralveto.auto;
-using rvt.ui.dlgs;
-using WindowsFormsApplication1;
 using static ralveto.Project.EventReport;
 using static ralveto.Project.RevitResult;
 using Task = System.Threading.Tasks.Task;
@@ -20,10 +16,8 @@ using TaskCancelException = System.Threading.Tasks.TaskCanceledException;
 
 
 namespace ralveto {
-    using Utils;
+    using static ralveto.Utils;
     using ujson=vim.ujson;
-    using ralveto.auto.autod;
-    using db.DocumentPartContentConst;
 	using SQLite = SQLite.SQLite3;
 	using SQLiteConnection = SQLite.SQLiteConnection;
 

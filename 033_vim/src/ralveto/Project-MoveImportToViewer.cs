@@ -7,20 +7,14 @@ using Microsoft.IO;
 using amazon;
 using amazon.lib;
 using SQLite;
-using ralveto.auto.sqlite;
 using ralveto.db;
 using vim;
-using ralveto.auto;
-using rvt.ui.dlgs;
-using WindowsFormsApplication1;
 using static ralveto.Project.EventReport;
 
 
 namespace ralveto {
-    using Utils;
+    using static ralveto.Utils;
     using ujson=vim.ujson;
-    using ralveto.auto.autod;
-    using db.DocumentPartContentConst;
 	using System.Linq;
 
 	using Exception = System.Exception;

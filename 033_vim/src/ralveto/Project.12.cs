@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using amazon.lib;
 using bcf30;
-using Ifc;
 using SQLite;
 using vim;
 

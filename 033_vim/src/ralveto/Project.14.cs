@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using amazon.lib;
-using Storage;
+using static ralveto.Storage;
 using ralveto.db;
 using vim;
 using System.Linq;

@@ -10,7 +10,6 @@ using System.IO;
 
 using vim;
 using ralveto.db;
-using ralveto.pb;
 
 
 namespace ralveto

@@ -9,7 +9,6 @@ using amazon;
 using amazon.lib;
 using SQLite;
 using vim;
-using vim.lib;
 using ralveto.db;
 
 namespace ralveto

@@ -8,7 +8,6 @@ using System.Linq;
 using Static = amazon.lib.StaticUtils;
 using LitJson;
 using vim;
-using vib.DocumentPart.Item;
 
 namespace ralveto
 {

@@ -1,5 +1,4 @@
 using amazon.lib;
-using Locale;
 using Microsoft.IO;
 using System;
 using System.Collections.Generic;
@@ -10,20 +9,11 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using ralveto.db;
 using ralveto.viewer;
-using vib.vim;
 
 namespace ralveto
 {
     public partial class Project : IDisposable
     {
-        public const string ScreenshotExtension = ".jpg";
-        const string ExportFileIdent = "UserProperties";
-        public virtual bool IsLocal => true;
-        public Storage storage { set; get; }
-        public ralveto.db.ProjectRev currentProjectRev
-        {
-            get { return CurrentStateCache.Instance.GetRevision(this); }
-        }
         public ralveto.db.ProjectRev GetRevision(ralveto.db.ProjectBranchType branchType, int number)
         {
             ralveto.db.ProjectRev res = null;

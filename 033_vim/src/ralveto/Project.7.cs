@@ -12,10 +12,9 @@ using ralveto.db;
 using SQLite;
 using LitJson;
 
-using Evvirel.Core.Geometry;
 
 using System.IO.Compression;
-using Project = vib.Project;
+using Project = ralveto.Project;
 
 
 
@@ -24,20 +23,14 @@ namespace ralveto
 {
     public partial class Project: IDisposable
     {
-        public const string ProjectTitleFileName = "ProjectTitle.txt";
 
-        private ProjectParams localParams;
-        private const string ExportFileIdent = "UserProperties";
         
         
         #region UNITY
-        static public Action<Project> OnLastDateLoadFullCache;
-        static public Action<Project> OnLastDateUpdateDB;
         #endregion
 
         #region Revit properties ExportStorage
 
-        public bool IsDisposed { get; }
 
         /// <summary>
         /// Imports user property values from an export file into dbConnection and the project's
@@ -259,12 +252,8 @@ namespace ralveto
         #region Project
 
         
-        public Storage storage { get; set; }
-        public ProjectRev currentProjectRev { get { return _currentProjectRev; } }
         public bool IsFolderStorage { get { return storage is FolderStorage; } }
-        public bool IsLocalStorage { get; }
 
-        private ProjectRev _currentProjectRev { get; set; }
 
         public SQLiteConnection sqliteConnection
         {
@@ -851,7 +840,6 @@ namespace ralveto
             return new SceneDesc(this, resp);
         }
 
-        private SceneDesc oldestSceneDesc;
         /// <summary>
         /// The oldest scene description is cached for the object's lifetime and never refreshed
         /// once found. A not-found result is not cached.
@@ -917,8 +905,6 @@ namespace ralveto
 
         #endregion
 
-        private Guid scene3dState;
-        private bool scene3dStateValid = false;
 
 
         public Guid Scene3dState

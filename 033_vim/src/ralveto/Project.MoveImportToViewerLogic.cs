@@ -6,22 +6,11 @@ using System.Linq;
 using vim;
 using vim.AppOp;
 using ralveto.db;
-using amazon.net;
-using vim.items.tda;
 using Loc5;
-using vml;
-using Distribution;
-using Evvirel.Core.Geometry;
 using System.Security.Cryptography;
 using Sentry;
-using Evvirel.Scripts.Viewer;
 using System.Net.Mail;
-using vml.items.cds;
-using Evvirel.Data;
-using Evvirel.App.Cloud;
 using Microsoft.Data.Sqlite;
-using Evvirel.Utils;
-using Evvirel.Data.Training;
 using Net = amazon.net;
 
 namespace ralveto

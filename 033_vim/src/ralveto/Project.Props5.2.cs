@@ -2,14 +2,9 @@ using System;
 using System.Collections.Generic;
 using vim;
 using ralveto;
-using ralveto.db.sql;
 using ralveto.db;
-using Evvirel.Core.Geometry;
-using vib.helper;
 using Microsoft.IO;
-using vib.Sentry;
 
-using vib._2_5_4_Import;
 using System.Linq;
 
 namespace ralveto

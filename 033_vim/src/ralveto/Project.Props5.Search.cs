@@ -8,7 +8,6 @@ using amazon.lib;
 using Loc5Resources;
 
 using ralveto.db;
-using vib.Resources;
 
 namespace ralveto
 {

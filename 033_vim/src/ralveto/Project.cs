@@ -1,7 +1,4 @@
 using amazon.lib;
-using Evvirel.Core.Geometry;
-using RevizoWind;
-using Evvirel.Utils;
 using SQLite;
 using System;
 using System.Collections.Concurrent;
@@ -20,7 +17,6 @@ using amazon;
 using static ralveto.Project;
 using static vim.AppOp;
 using System.Net.NetworkInformation;
-using Evvirel.Io;
 
 namespace ralveto {
   /// <summary>

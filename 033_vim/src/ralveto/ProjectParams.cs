@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using amazon.lib;
-using Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace ralveto
 {

@@ -1,9 +1,4 @@
 using amazon.lib;
-using amazon.lib.encryptproxy;
-using amazon.lib.provider;
-using amazon.lib.storage.file;
-using amazon.lib.storage.memory;
-using amazon.lib.utils;
 using SQLite;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-using Project = vib.Project;
+using Project = ralveto.Project;
 using System.Collections.Generic;
 using System.Linq;
 

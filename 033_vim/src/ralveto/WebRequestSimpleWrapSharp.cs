@@ -3,7 +3,6 @@ using System;
 using System.Text.Json;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using amazon.calsalio.ru;
 
 namespace ralveto
 {

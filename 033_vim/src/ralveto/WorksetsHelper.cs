@@ -1,6 +1,6 @@
 using System.Linq.Expressions;
 using amazon.lib;
-using Project.Props5;
+using static ralveto.Project.Props5;
 
 #pragma warning disable CS0162
 

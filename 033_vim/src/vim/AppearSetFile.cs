@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using Evvirel.Data;
 using SilentOrbit.ProtocolBuffers;
 using System.IO;
 using vim;
-using Evvirel.Rvt;
 namespace vim{
 	/// <summary>
 	/// Protocol Buffers record for an appearance-set file: ident (field 1), major and minor version

@@ -3,7 +3,7 @@ using System.IO;
 using Microsoft.IO;
 using SilentOrbit.ProtocolBuffers;
 using Dwg = Evvirel.Core.Geometry;
-using vib.scene;
+using ralveto.scene;
 
 namespace vim
 {

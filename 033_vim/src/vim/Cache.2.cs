@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using amazon;
-using amazon.data.Assets;
 using amazon.lib;
-using amazon.lib.mime;
-using amazon.lib.transport;
 using SQLite;
 using ralveto;
 

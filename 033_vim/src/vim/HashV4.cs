@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Channels;
 using Evvirel;
-using Evvirel.Core.Geometry;
 
 namespace vim
 {

@@ -1,5 +1,4 @@
 using amazon.lib;
-using Evvirel.Core.Geometry;
 using System;
 using System.Collections.Generic;
 using System.IO;

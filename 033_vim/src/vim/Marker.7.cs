@@ -307,24 +307,14 @@ namespace vim
         public partial class RClashItem
         {
             public const float epsilon = 0.001f;
-            private SMarker.RClashItem s;
-            public Guid GUID => s.GUID;
-            public string Name => s.Name;
-            /// <summary>
-            /// Stored ticks are re-tagged as UTC so that callers do not treat them as local time.
-            /// </summary>
-            public DateTime FoundAt => new DateTime(s.FoundAt.Ticks, DateTimeKind.Utc);
-            public long Number => s.Number;
             public bool IsCollideAsFirstObject => (s.state & 64L) != 0;
             public bool IsNew =>  (s.state & 4L) != 0;
             public bool IsClashing => (s.state & 8L) != 0;
             public bool IsApproved => (s.state & 16L) != 0;
-            public string ApprovedBy => s.ApprovedBy;
             /// <summary>
             /// This returns the same stored field as ApprovedBy.
             /// </summary>
             public string ApprovedByEmail => s.ApprovedBy;
-            public DateTime ApprovedAt => new DateTime(s.ApprovedAt.Ticks, DateTimeKind.Utc);
             public bool IsUserDefinedView => (s.state & 32L) != 0;
 
             public Vector3d GetCenter(ralveto.Project project)

@@ -3,23 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using MarkupsAPI;
-using vfs;
-using vfs.marker;
 using Evvirel.Clashes;
 using ralveto;
-using vib.Graph3d;
-using vib.Project;
-using vim.AI.ClashCalc;
-using vim.AI.ClashCalc.ClassificationNN;
-using vim.AIMarkup;
-using vim.Background.Markups;
-using vim.Background.Mirror;
-using vim.Markers;
+using static ralveto.Project;
 using vim.SearchProto;
 using fake_vector3d = vim.Vector3d;
-using SLib;
-using vfs.snapshots;
 
 namespace vim
 {
@@ -1091,7 +1079,7 @@ namespace vim
         }
 
 
-        public class RClashItem
+        public partial class RClashItem
         {
             /// <summary>
             /// Starts with an empty slot set built from 0. Slots are not part of equality.

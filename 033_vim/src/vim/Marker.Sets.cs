@@ -1,5 +1,4 @@
 using amazon.lib;
-using amazon.network;
 using LitJson;
 using System;
 using System.Collections.Generic;
@@ -9,10 +8,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Serialization;
-using vib.Format;
-using vib.Project;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 
 namespace vim {
 	public partial class MarkerAPI {

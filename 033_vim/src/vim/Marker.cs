@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using amazon.lib;
-using vai.lib;
 using ralveto;
 
 namespace vim {

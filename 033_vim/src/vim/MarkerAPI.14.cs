@@ -11,8 +11,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using amazon.lib;
 using MindTouch.IO;
-using SMarker;
-using Marker;
+using static vim.SMarker;
+using static vim.Marker;
 
 namespace vim
 {

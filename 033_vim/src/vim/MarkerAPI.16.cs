@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using vim.vib.Utils;
+using static ralveto.Utils;
 
 namespace vim
 {

@@ -1,8 +1,5 @@
 using amazon;
 using amazon.lib;
-using amazon.rest;
-using amazon.rest.user;
-using amazon.service;
 using Loc5Resources;
 using System;
 using System.Collections.Concurrent;
@@ -10,7 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 using vim.AppOp;
 
 namespace vim

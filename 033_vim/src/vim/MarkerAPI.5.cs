@@ -1,5 +1,4 @@
 using amazon.lib;
-using amazon.lib.geom;
 using System;
 using System.Collections.Generic;
 using System.IO;

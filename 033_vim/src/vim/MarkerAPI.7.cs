@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using amazon;
 using amazon.lib;
 using Evvirel;
-using Evvirel.Geometry;
 using ralveto;
 using vim.AppOp;
 

@@ -8,7 +8,6 @@ using amazon.lib;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
-using Evvirel.Core.Geometry;
 using ralveto;
 using vim.AppOp;
 using System.Collections.Concurrent;

@@ -8,8 +8,7 @@ using SQLite;
 using SQLiteConnection = SQLite.SQLiteConnection;
 using amazon.lib;
 using ML = SMarker.MarkerMath;
-using SMarker;
-using Evvirel.Core;
+using static vim.SMarker;
 
 namespace vim
 {

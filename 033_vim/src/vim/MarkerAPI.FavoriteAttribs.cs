@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using Loc5Resources;
-using Marker;
+using static vim.Marker;
 namespace vim
 {
 	public partial class MarkerAPI

@@ -1,4 +1,3 @@
-using amazon.db;
 using amazon.lib;
 using System;
 using System.Collections.Generic;

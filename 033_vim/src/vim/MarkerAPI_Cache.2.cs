@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Data.Common;
 using amazon.lib;
-using vib.Utils;
+using static ralveto.Utils;
 using vim;
 using SQLite;
 

@@ -5,16 +5,14 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using amazon.lib;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 using System.Diagnostics;
 using amazon;
 using vim.AppOp;
 using System.IO;
 using SQLite;
 using System.Threading.Tasks;
-using vim.Event;
-using vim.SMarker_Json;
-using static SMarker;
+using static vim.SMarker;
 using static vim.MarkerAPI;
 using static vim.MarkerAPI.Cache;
 

@@ -1,4 +1,3 @@
-using Evvirel.Shared.Internal;
 
 namespace vim
 {

@@ -1,4 +1,4 @@
-using Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace vim
 {

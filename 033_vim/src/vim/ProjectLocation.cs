@@ -1,5 +1,4 @@
 using System;
-using Evvirel.Core.Math;
 
 namespace vim
 {

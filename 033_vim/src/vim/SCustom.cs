@@ -1,16 +1,12 @@
 using System.Linq;
-using SMarker;
+using static vim.SMarker;
 using SilentOrbit.ProtocolBuffers;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Evvirel.Data;
-using Evvirel.Marker;
-using Evvirel.Marker.Data.Setting;
 using DorviLin;
 using amazon.lib;
-using Marker.Data;
-using MarkerAPI;
+using static vim.MarkerAPI;
 using Microsoft.IO;
 namespace vim{
 

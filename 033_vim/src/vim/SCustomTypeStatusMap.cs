@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Evvirel.Data;
 using SilentOrbit.ProtocolBuffers;
 using System.IO;
 namespace vim{

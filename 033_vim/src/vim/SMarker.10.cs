@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Globalization;
 using System.Linq;
-using Ut;
 using amazon.lib;
 
 namespace vim

@@ -1,7 +1,7 @@
 using SilentOrbit.ProtocolBuffers;
 using System;
 using System.IO;
-using vib.scene;
+using ralveto.scene;
 
 namespace vim
 {

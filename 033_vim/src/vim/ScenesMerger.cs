@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using amazon.lib;
 using ralveto;
-using vib.Project;
-using vib.Utils;
+using static ralveto.Project;
+using static ralveto.Utils;
 
 namespace vim
 {

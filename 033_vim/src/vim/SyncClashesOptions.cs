@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
-using Evvirel.Core.Geometry;
 using SilentOrbit.ProtocolBuffers;
 
 namespace vim

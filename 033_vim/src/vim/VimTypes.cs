@@ -136,14 +136,6 @@ namespace vim
 		INDETERMINATE_STOP,
 	}
 
-	public enum ProjectReferenceSchema
-	{
-		EmptySchema,
-		Local,
-		Cloud,
-		CloudBucket,
-	}
-
 	public enum RevitLinksSetting
 	{
 		SkipBrokenLinks,

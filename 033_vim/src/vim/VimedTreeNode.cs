@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using ralveto;
-using vib.scene;
+using ralveto.scene;
 using SilentOrbit.ProtocolBuffers;
 
 namespace vim

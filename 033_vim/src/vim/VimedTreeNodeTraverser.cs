@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Linq.Expressions;
 using System.Text.Json;
 using Evvirel;
-using Evvirel.Core.Geometry;
 
 using SysConsole=System.Console;
 using SysConsoleColor=System.ConsoleColor;

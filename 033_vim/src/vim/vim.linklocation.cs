@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using SilentOrbit.ProtocolBuffers;
-using vib.scene;
+using ralveto.scene;
 
 namespace vim {
 	/// <summary>

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using amazon.lib;
 using MindTouch.IO;
 using System.Linq;
-using Marker;
+using static vim.Marker;
 using System.IO.Compression;
 
 namespace vim

@@ -1,5 +1,4 @@
 using System;
-using Evvirel.Core.Geometry.Math;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using SilentOrbit.ProtocolBuffers;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 namespace Evvirel.Clashes
 {

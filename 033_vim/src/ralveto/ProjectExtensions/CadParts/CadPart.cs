@@ -4,7 +4,7 @@ using System.IO.MemoryMappedFiles;
 using System.Linq;
 using System.Runtime.InteropServices;
 using amazon.lib;
-using Project.Props5;
+using static ralveto.Project.Props5;
 using ralveto.ProjectExtensions.Extensions;
 using ralveto.ProjectExtensions.Fragments;
 using ralveto.ProjectExtensions.Fragments.Description;

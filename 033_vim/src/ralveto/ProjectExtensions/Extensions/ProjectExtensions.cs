@@ -6,7 +6,7 @@ using ralveto.ProjectExtensions.CadParts;
 using ralveto.ProjectExtensions.CadParts.PointCloud;
 using ralveto.ProjectExtensions.CadParts.Regular;
 using ralveto.ProjectExtensions.Models;
-using Project.Props5;
+using static ralveto.Project.Props5;
 using vim;
 using amazon.lib;
 using ArrayStates = Project.Props5.ArrayStates;

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Project.Props5;
+using static ralveto.Project.Props5;
 using ralveto.db;
 using ralveto.ProjectExtensions.Fragments.Description;
 using ralveto.ProjectExtensions.Meshes;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using ralveto.db;
-using Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace ralveto.ProjectExtensions.Hierarchy
 {

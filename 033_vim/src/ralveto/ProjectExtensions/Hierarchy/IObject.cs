@@ -10,7 +10,7 @@ using ralveto.ProjectExtensions.Meshes;
 using ralveto.ProjectExtensions.Fragments;
 using ralveto.ProjectExtensions.Fragments.Description;
 
-using Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace ralveto.ProjectExtensions.Hierarchy;
 

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using ralveto.db;
 using ralveto.ProjectExtensions.Fragments.Description;
 using ralveto.ProjectExtensions.Meshes;
-using Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace ralveto.ProjectExtensions.Hierarchy
 {

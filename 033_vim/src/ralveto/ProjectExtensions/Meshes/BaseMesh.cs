@@ -10,12 +10,12 @@ namespace ralveto.ProjectExtensions.Meshes
 	public abstract class BaseMesh<TFragment> : IMesh<TFragment>
 		where TFragment : Fragment
 	{
-		protected BaseMesh(Utility.MathExt.Matrix4 transform)
+		protected BaseMesh(Matrix4 transform)
 		{
 			Transform = transform;
 		}
 
-		public Utility.MathExt.Matrix4 Transform { get; }
+		public Matrix4 Transform { get; }
 
 		public abstract IReadOnlyList<TFragment> Fragments { get; }
 

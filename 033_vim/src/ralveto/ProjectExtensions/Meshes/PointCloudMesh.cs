@@ -8,7 +8,7 @@ namespace ralveto.ProjectExtensions.Meshes
 	/// </summary>
 	public class PointCloudMesh : BaseMesh<PointCloudFragment>
 	{
-		public PointCloudMesh(Utility.MathExt.Matrix4 transform, IReadOnlyList<PointCloudFragment> fragments) : base(transform)
+		public PointCloudMesh(Matrix4 transform, IReadOnlyList<PointCloudFragment> fragments) : base(transform)
 		{
 			Fragments = fragments;
 		}

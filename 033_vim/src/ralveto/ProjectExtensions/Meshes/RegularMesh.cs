@@ -8,7 +8,7 @@ namespace ralveto.ProjectExtensions.Meshes
 	/// </summary>
 	public class RegularMesh : BaseMesh<RegularFragment>
 	{
-		public RegularMesh(Utility.MathExt.Matrix4 transform, IReadOnlyList<RegularFragment> fragments) : base(transform)
+		public RegularMesh(Matrix4 transform, IReadOnlyList<RegularFragment> fragments) : base(transform)
 		{
 			Fragments = fragments;
 		}

@@ -10,8 +10,8 @@ using ralveto.ProjectExtensions.Meshes;
 using ralveto.Utility;
 using vim;
 using ralveto.db;
-using Project;
-using Project.Props5;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
 using CadPart = ralveto.ProjectExtensions.CadParts.CadPart;
 
 namespace ralveto.ProjectExtensions.Models

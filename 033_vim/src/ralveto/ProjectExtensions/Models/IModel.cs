@@ -6,7 +6,7 @@ namespace ralveto.ProjectExtensions.Models;
 
 using System.Collections.Generic;
 
-using Project.Props5;
+using static ralveto.Project.Props5;
 
 using ralveto.ProjectExtensions.Fragments.Description;
 using ralveto.ProjectExtensions.Hierarchy;

@@ -8,8 +8,8 @@ using ralveto.ProjectExtensions.Meshes;
 using ralveto.Utility;
 using vim;
 using ralveto.db;
-using Project;
-using Project.Props5;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
 
 namespace ralveto.ProjectExtensions.Models
 {
@@ -43,7 +43,7 @@ namespace ralveto.ProjectExtensions.Models
 
 			var meshes = new List<PointCloudMesh>
 			{
-				GetMesh(Utility.MathExt.Matrix4.CreateIdentity(), fragments)
+				GetMesh(Matrix4.CreateIdentity(), fragments)
 			};
 
 			var properties = CadPartDbc.GetAttribValues(hierarchyItem.id);
@@ -52,7 +52,7 @@ namespace ralveto.ProjectExtensions.Models
 			yield return GetMeshObject(hierarchyItem, null, meshes, ModelScale, properties);
 		}
 
-		protected override PointCloudMesh GetMesh(Utility.MathExt.Matrix4 transform, IReadOnlyList<PointCloudFragment> fragments)
+		protected override PointCloudMesh GetMesh(Matrix4 transform, IReadOnlyList<PointCloudFragment> fragments)
 			=> new PointCloudMesh(transform, fragments);
 
 		protected override PointCloudObject GetMeshObject(Hierarhy item

@@ -8,8 +8,8 @@ using ralveto.ProjectExtensions.Meshes;
 using ralveto.Utility;
 using vim;
 using ralveto.db;
-using Project;
-using Project.Props5;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
 
 namespace ralveto.ProjectExtensions.Models
 {
@@ -106,7 +106,7 @@ namespace ralveto.ProjectExtensions.Models
 		private IEnumerable<RegularMesh> GetEntityObjectMeshes(EntityObject entityObject)
 		{
 			var centerOrigin = SceneCenter.FromBCF();
-			var coordinatesSystemInv = new Utility.MathExt.Matrix4(CoordinatesSystem.Matrix).inverse();
+			var coordinatesSystemInv = new Matrix4(CoordinatesSystem.Matrix).inverse();
 
 			for (var i = 0; i < entityObject.object_count; i++)
 			{
@@ -135,6 +135,6 @@ namespace ralveto.ProjectExtensions.Models
 			return new RegularObject(item, parent, properties, meshes, modelScale);
 		}
 
-		protected override RegularMesh GetMesh(Utility.MathExt.Matrix4 transform, IReadOnlyList<RegularFragment> fragments) => new RegularMesh(transform, fragments);
+		protected override RegularMesh GetMesh(Matrix4 transform, IReadOnlyList<RegularFragment> fragments) => new RegularMesh(transform, fragments);
 	}
 }

@@ -5,7 +5,7 @@ using ralveto.ProjectExtensions.Fragments;
 using ralveto.ProjectExtensions.Fragments.Description;
 using ralveto.Utility;
 using vim;
-using Project;
+using static ralveto.Project;
 using vim_pos = vim.PointCloudJS;
 
 namespace ralveto.ProjectExtensions.CadParts.PointCloud

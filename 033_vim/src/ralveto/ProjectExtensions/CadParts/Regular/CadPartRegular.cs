@@ -1,11 +1,10 @@
 using System;
 using System.IO;
-using ralveto.ProjectExtensions.CadParts.RegularExtra;
 using ralveto.ProjectExtensions.Fragments;
 using ralveto.ProjectExtensions.Fragments.Description;
 using ralveto.Utility;
 using vim;
-using Project;
+using static ralveto.Project;
 
 namespace ralveto.ProjectExtensions.CadParts.Regular
 {

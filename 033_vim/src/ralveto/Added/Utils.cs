@@ -1,0 +1,223 @@
+// Written for the build: ralveto.Utils, the shared helpers the whole suite reaches as
+// ralveto.Utils.X: GlobalConfig (working folder, run mode, log flags, settings file), LogStopwatch
+// (timed log scopes) and LogHelper (log file), ProxySetting. Only the members the callers use.
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using amazon.lib;
+
+namespace ralveto
+{
+    public static partial class Utils
+    {
+        /// <summary>Proxy the web clients go through when IsOn.</summary>
+        public struct ProxySetting
+        {
+            public bool IsOn { get; set; }
+            public string host { get; set; }
+            public int port { get; set; }
+            public bool BypassOnLocal { get; set; }
+            public string UserName { get; set; }
+            public string Password { get; set; }
+            public bool IsValid => !IsOn || (!string.IsNullOrEmpty(host) && port > 0 && port < 65536);
+        }
+
+        public static class GlobalConfig
+        {
+            public enum Mode { Prod = 0, Production = Prod, release = Prod, Stage = 1, Sandbox = 2, store = 3 }
+
+            [Flags]
+            public enum LogFlag : ulong
+            {
+                None = 0,
+                Normal = 1L << 0, Debug = 1L << 1, DEBUG_INFO = 1L << 2, INFO_VERBOSE = 1L << 3, Message = 1L << 4,
+                Api = 1L << 5, CDE = 1L << 6, LF_CDE_Debug = 1L << 7, SharePoint = 1L << 8, SharepointUpload = 1L << 9,
+                Content = 1L << 10, REMOTE = 1L << 11, Received_messages = 1L << 12, RouterMessages = 1L << 13,
+                DbgNoRpc = 1L << 14, NoRpc = 1L << 15, NoProps = 1L << 16, Geom = 1L << 17, Memory = 1L << 18,
+                PROGRESS = 1L << 19, Statistics = 1L << 20, OneTimeMessages = 1L << 21, LogFlags = 1L << 22,
+                LogMarkers = 1L << 23, LogTestBeforeExport = 1L << 24, CLASHES = 1L << 25, ClashesDevelopment = 1L << 26,
+                ClashesStopwatches_SampleMode = 1L << 27, ClashingDebug_1 = 1L << 28, ClashingDebug_2 = 1L << 29,
+                Collisions = 1L << 30, CD_PERFORMANCE_DATA = 1L << 31, SHEET_MATCHING = 1L << 32, SHEET_MATCH_MODE_OLD = 1L << 33,
+                DisableSplitNWDToScenes = 1L << 34, ImportFBX_SkipMMAP = 1L << 35, UsePureDisplayNames = 1L << 36,
+                inf1 = 1L << 37, rvtSimple = 1L << 38,
+            }
+
+            /// <summary>Settings read from the config file; defaults when there is none.</summary>
+            public class ConfigFile
+            {
+                [Flags]
+                public enum ClashDetectFlags
+                {
+                    None = 0,
+                    AABBComparison = 1,
+                    DisableProjectOffset = 2,
+                    DontUpdateIssueLocalCommentedUpdated = 4,
+                    TurnOffCommit = 8,
+                    UseGeometryCountOld = 16,
+                }
+                public ClashDetectFlags CD_Flags { get; set; }
+                public int UpdatePagesTaskLimit { get; set; } = 4;
+                public int ProcoreApiVer { get; set; } = 1;
+                public int LogWebResponseSize { get; set; } = 4096;
+            }
+
+            public static ConfigFile SettingsInstance { get; set; } = new ConfigFile();
+
+            public static LogFlag LogFlags { get; set; }
+            public static bool HasLogFlags(LogFlag flags) => (LogFlags & flags) != 0;
+            public static void ResetLogFlags() => LogFlags = LogFlag.None;
+
+            static string workingFolder;
+            static string windowsWorkingFolder;
+
+            /// <summary>Folder holding local projects and caches. Settable (tests, viewer cache path);
+            /// defaults to VIM_WORKING_FOLDER or LocalApplicationData/vim.</summary>
+            public static string WorkingFolder
+            {
+                get => workingFolder ?? (workingFolder = WindowsWorkingFolder());
+                set => workingFolder = value;
+            }
+            public static string GetWorkingFolder()
+            {
+                var f = WorkingFolder;
+                Directory.CreateDirectory(f);
+                return f;
+            }
+            public static string WindowsWorkingFolder()
+            {
+                if (windowsWorkingFolder != null) return windowsWorkingFolder;
+                var env = Environment.GetEnvironmentVariable("VIM_WORKING_FOLDER");
+                if (!string.IsNullOrEmpty(env)) return env;
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "vim");
+            }
+            public static void SetWindowsWorkingFolder(string folder)
+            {
+                windowsWorkingFolder = folder;
+                workingFolder = folder;
+            }
+            public static string WorkingFolderDBPath => Path.Combine(WorkingFolder, "projects.db");
+            public static string ExporterFile => Path.Combine(WorkingFolder, "exporter.json");
+
+            static string deviceId;
+            /// <summary>Id of this machine, kept in the working folder once made.</summary>
+            public static string DeviceId
+            {
+                get
+                {
+                    if (deviceId != null) return deviceId;
+                    try
+                    {
+                        var fn = Path.Combine(GetWorkingFolder(), ".device_id");
+                        if (File.Exists(fn)) deviceId = File.ReadAllText(fn).Trim();
+                        if (string.IsNullOrEmpty(deviceId))
+                        {
+                            deviceId = Guid.NewGuid().ToString("N");
+                            File.WriteAllText(fn, deviceId);
+                        }
+                    }
+                    catch (IOException) { deviceId = Guid.NewGuid().ToString("N"); }
+                    catch (UnauthorizedAccessException) { deviceId = Guid.NewGuid().ToString("N"); }
+                    return deviceId;
+                }
+            }
+
+            public static Mode SettingsMode { get; set; } = Mode.Prod;
+            public static Mode GetSettingsMode() => SettingsMode;
+
+            public static bool IsDoNotDisturbMode { get; set; }
+            public static bool IsBinaryConsolidated { get; set; }
+            public static bool ShowWarningInBrowser { get; set; }
+            public static bool EnableAWSSDK() => false;
+
+            public static int GetConnectionLimit() => Math.Max(2, Environment.ProcessorCount * 2);
+            public static int GetNumAttemps(int defaultValue) => defaultValue;
+            public static int GetNumUploadAttemps() => 3;
+            public static int GetMaxUploadTasks() => 4;
+
+            static ProxySetting proxySetting;
+            public static ProxySetting GetProxySettings() => proxySetting;
+            public static void SaveProxySettings(ProxySetting setting) => proxySetting = setting;
+
+            /// <summary>WAL journal for the local SQLite files opened by several processes.</summary>
+            public static void SQLite3SetJournalMode(SQLite.SQLiteConnection dbc)
+            {
+                if (dbc == null) return;
+                dbc.ExecuteScalar<string>("PRAGMA journal_mode=WAL");
+            }
+        }
+
+        /// <summary>
+        /// Timed scope: logs the name when made and the elapsed time when disposed (skipped when
+        /// shorter than min_total_time_ms_to_log); onDispose runs at the end.
+        /// </summary>
+        public class LogStopwatch : Stopwatch, IDisposable
+        {
+            readonly string name;
+            readonly Action onDispose;
+            readonly bool skipLogName;
+            readonly bool logInChildGroup;
+            readonly int minTotalTimeMsToLog;
+            readonly bool disabled;
+            bool disposed;
+
+            public LogStopwatch(string name, Action onDispose = null, bool skip_log_name_and_parent_group_name = false,
+                bool log_in_child_group = false, int min_total_time_ms_to_log = 0, bool disabled = false)
+            {
+                this.name = name;
+                this.onDispose = onDispose;
+                skipLogName = skip_log_name_and_parent_group_name;
+                logInChildGroup = log_in_child_group;
+                minTotalTimeMsToLog = min_total_time_ms_to_log;
+                this.disabled = disabled;
+                if (!disabled && !skipLogName) Log.Write("> " + name);
+                if (!disabled && logInChildGroup) Log.PushIndent();
+                Start();
+            }
+
+            public static LogStopwatch New(string name, Action onDispose = null, bool skip_log_name_and_parent_group_name = false,
+                bool log_in_child_group = false, int min_total_time_ms_to_log = 0, bool disabled = false)
+                => new LogStopwatch(name, onDispose, skip_log_name_and_parent_group_name, log_in_child_group, min_total_time_ms_to_log, disabled);
+
+            public void Dispose()
+            {
+                if (disposed) return;
+                disposed = true;
+                Stop();
+                if (!disabled)
+                {
+                    if (logInChildGroup) Log.PopIndent();
+                    if (ElapsedMilliseconds >= minTotalTimeMsToLog)
+                        Log.Write("< " + name + ": " + ElapsedMilliseconds + " ms");
+                }
+                onDispose?.Invoke();
+            }
+        }
+
+        /// <summary>The log file the program writes (amazon.lib.Log holds the lines).</summary>
+        public static class LogHelper
+        {
+            public static string LogFilePath { get; private set; }
+
+            public static void InitializeLog(string path)
+            {
+                LogFilePath = path;
+                if (!string.IsNullOrEmpty(path)) Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+            }
+            public static void CloseLog()
+            {
+                Log.Flush();
+                LogFilePath = null;
+            }
+            /// <summary>Fills the answer to a log request with this process's log text.</summary>
+            public static void RequestLogFiles(Action<System.Collections.Generic.List<string>> answer)
+            {
+                Log.Flush();
+                var files = new System.Collections.Generic.List<string>();
+                if (!string.IsNullOrEmpty(LogFilePath) && File.Exists(LogFilePath))
+                    files.Add(LogFilePath);
+                answer?.Invoke(files);
+            }
+        }
+    }
+}
