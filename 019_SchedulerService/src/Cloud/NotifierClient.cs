@@ -6,7 +6,7 @@ using vim;
 using ralveto;
 using amazon;
 using amazon.lib;
-using vib.Utils;
+using static ralveto.Utils;
 
 /// <summary>
 /// Connection stays disabled until this device is registered in the cloud with the current time

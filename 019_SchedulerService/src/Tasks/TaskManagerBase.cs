@@ -17,7 +17,7 @@ using System.Threading.Tasks;
 using ralveto;
 using vib.Protobuf;
 using ralveto.Utility;
-using vib.Utils;
+using static ralveto.Utils;
 using vim;
 using vim.AppOp;
 using vim.Image;

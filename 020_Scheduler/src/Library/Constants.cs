@@ -2,14 +2,14 @@ using System;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using RegionInfo = vib.RegionInfo;
+using RegionInfo = ralveto.RegionInfo;
 using UserInfo = vim.UserInfo;
 using Version = Scheduler.Proto.Version;
 using Scheduler.Library.Tasks;
 using Scheduler.Library.Wrappers;
 using Scheduler.Proto;
 using Scheduler.Tests;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace Scheduler.Library;
 

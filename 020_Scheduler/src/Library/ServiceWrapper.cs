@@ -6,7 +6,7 @@ using amazon.lib;
 using DorviLin;
 using Scheduler.Library.Wrappers;
 using ralveto.AppState;
-using vib.Utils;
+using static ralveto.Utils;
 using vim.AppOp;
 using HostApp = vim.HostApp;
 using Marker = vim.Marker;

@@ -112,7 +112,7 @@ namespace Scheduler.Library.Cache
             return Task.FromResult(value: ResultInfo.MethodIsNotImplemented);
         }
 
-        public async Task<(ResultInfo info, List<TaskDefinition> protos)> GetTaskDefinitionsAsync(Context ctx)
+        public async Task<(ResultInfo resultInfo, List<TaskDefinition> taskDefinitions)> GetTaskDefinitionsAsync(Context ctx)
         {
             // Each public query checks connections first and returns an empty result together with
             // the failing info without touching the database.
@@ -144,7 +144,7 @@ namespace Scheduler.Library.Cache
                     .OnException(ex => (ProcessAsyncExceptionInfo(ex), new List<TaskDefinition>())).RunAsync()).Item2;
         }
 
-        public async Task<(ResultInfo info, bool result)> HasTaskDefinitionsAsync(Context ctx)
+        public async Task<(ResultInfo resultInfo, bool hasTaskDefinitions)> HasTaskDefinitionsAsync(Context ctx)
         {
             var info = CheckConnections();
 
@@ -494,7 +494,7 @@ namespace Scheduler.Library.Cache
                                        });
         }
 
-        public async Task<(ResultInfo info, TaskDefinition? proto)> GetTaskDefinitionAsync(Context ctx, string aliasOrUuid)
+        public async Task<(ResultInfo resultInfo, TaskDefinition? taskDefinition)> GetTaskDefinitionAsync(Context ctx, string aliasOrUuid)
         {
             var info = CheckConnections();
 

@@ -3,7 +3,7 @@ using System.IO;
 using amazon.lib;
 using Scheduler.Library.Database.Migrations;
 using SQLite;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace Scheduler.Library.Database
 {

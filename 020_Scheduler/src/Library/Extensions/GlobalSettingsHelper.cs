@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
-using vib.Utils;
+using static ralveto.Utils;
 using static ralveto.Utils.GlobalConfig;
 
 namespace Scheduler.Library.Extensions;

@@ -1,4 +1,3 @@
-using Service.Common;
 
 namespace Scheduler.Library.RpcServices;
 

@@ -1,6 +1,5 @@
 using System.Text;
 
-using Service.Common;
 
 namespace Scheduler.Library.RpcServices;
 

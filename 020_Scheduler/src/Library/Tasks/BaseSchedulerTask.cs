@@ -4,7 +4,7 @@ using Scheduler.Library.Triggers;
 using Scheduler.Library.Wrappers;
 using Scheduler.Proto;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 using vim;
 
 namespace Scheduler.Library.Tasks;

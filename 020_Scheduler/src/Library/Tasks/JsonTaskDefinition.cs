@@ -5,7 +5,7 @@ using Scheduler.Library.Tasks.Serializers;
 using amazon.lib;
 using Scheduler.Library.Triggers;
 using Scheduler.Proto;
-using vib.Utils;
+using static ralveto.Utils;
 using StrHelper = ralveto.Utility.StrHelper;
 
 namespace Scheduler.Library.Tasks;

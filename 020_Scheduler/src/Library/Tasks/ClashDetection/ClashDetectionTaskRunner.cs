@@ -23,7 +23,7 @@ using ClashDetectionRunArgs = Evvirel.Clashes.ClashDetectionRunArgs;
 using Void = amazon.lib.Void;
 using ApproveRunClashDetectionInSilentMode = Evvirel.Clashes.ApproveRunClashDetectionInSilentMode;
 using StatActionType = vim.StatActionType;
-using TaskRunException = vib.TaskRunException;
+using TaskRunException = ralveto.TaskRunException;
 
 namespace Scheduler.Library.Tasks.ClashDetection;
 

@@ -1,10 +1,9 @@
-using Loc5KeysForCrossPlatform;
 using Scheduler.Library.Tasks.Export;
 using Scheduler.Library.Triggers;
 using Scheduler.Proto;
 using ralveto;
 using ralveto.DataModels;
-using vib.Utils;
+using static ralveto.Utils;
 using vim;
 using vimexp;
 

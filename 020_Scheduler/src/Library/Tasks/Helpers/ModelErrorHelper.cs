@@ -1,4 +1,3 @@
-using Loc5KeysForCrossPlatform;
 using ralveto.DataModels;
 
 namespace Scheduler.Library.Tasks.Helpers;

@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using amazon.lib;
 using Scheduler.Proto;
 using ralveto.Utility;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace Scheduler.Library.Tasks.Helpers;
 

@@ -1,4 +1,3 @@
-using Loc5KeysForCrossPlatform;
 using Scheduler.Library.Cache;
 using Scheduler.Library.Tasks.UserMessages;
 using Scheduler.Proto;
@@ -38,24 +37,8 @@ public interface ITaskRunContext
     public TaskStats Stats { get; }
 
 
-    public void AddMessage(MessageLevel level, LocalizedString value, LocalizedString description = null)
-    {
-        // Every message is kept in UserMessages, written to the log and then pushed to the cache
-        // as a SetMessage event, in that order.
-        var message = new TaskRunMessage(TaskRunUuid, level, value, description);
-        UserMessages.Add(message);
-
-        amazon.lib.Log.Write($"{nameof(AddMessage)}: {message}");
-
-        var context = new Context("AddMessageToTaskRun");
-        // The cache call is not awaited, so AddMessage returns before the event is delivered and
-        // any failure there is not seen here.
-        CacheMaster.OnTaskRunEventAsync(context, new TaskRunEventArgs
-        {
-            Operation = TaskRunOperationType.SetMessage, 
-            Message = message.ToProto()
-        });
-    }
+    // net48 has no default interface members: the body is in TaskRunContext.AddMessage
+    public void AddMessage(MessageLevel level, LocalizedString value, LocalizedString description = null);
 
     CadMergeData? CadMergeData { get; set; }
     DorviLin.AppCadMirrorClient? AppCad { get; set; }

@@ -1,11 +1,10 @@
-using Loc5KeysForCrossPlatform.Interfaces;
 using Scheduler.Library.Cache;
 using Scheduler.Library.Tasks.Export;
 using Scheduler.Library.Tasks.Export.Steps;
 using Scheduler.Library.Tasks.UserMessages;
 using Scheduler.Proto;
 using ralveto.DataModels;
-using vib.Utils;
+using static ralveto.Utils;
 using vim;
 using vim.AppOp;
 
@@ -84,5 +83,25 @@ public class TaskRunContext : ITaskRunContext, IDisposable
     public void MarkCurrentTaskAsPartiallyFailed(string message)
     {
         NonBlockingErrorsDuringExport.Add(message);
+    }
+
+    // moved here from ITaskRunContext (net48 has no default interface members)
+    public void AddMessage(MessageLevel level, LocalizedString value, LocalizedString description = null)
+    {
+        // Every message is kept in UserMessages, written to the log and then pushed to the cache
+        // as a SetMessage event, in that order.
+        var message = new TaskRunMessage(TaskRunUuid, level, value, description);
+        UserMessages.Add(message);
+
+        amazon.lib.Log.Write($"{nameof(AddMessage)}: {message}");
+
+        var context = new Context("AddMessageToTaskRun");
+        // The cache call is not awaited, so AddMessage returns before the event is delivered and
+        // any failure there is not seen here.
+        CacheMaster.OnTaskRunEventAsync(context, new TaskRunEventArgs
+        {
+            Operation = TaskRunOperationType.SetMessage, 
+            Message = message.ToProto()
+        });
     }
 }

@@ -5,7 +5,7 @@ using Scheduler.Library.Tasks.Extensions;
 using vim;
 using ralveto;
 using ralveto.db;
-using Cad = vib.Project.Cad;
+using Cad = ralveto.Project.Cad;
 using static Scheduler.Library.Tasks.ScenesMerge.MatchSceneAndMergeLogic.MatchScenesResultCode;
 
 namespace Scheduler.Library.Tasks.ScenesMerge;
