@@ -7,4 +7,8 @@ public enum TaskScheduleVersion
     /// </summary>
     DefaultSchedule = 0,
     InitialSchedule = 1,
+    // The names TaskScheduleConverter reads stored versions by: version 1, and a schedule stored
+    // without a version (the older nWeekly data).
+    One = InitialSchedule,
+    NWeeklyPatch = DefaultSchedule,
 }
