@@ -10,6 +10,7 @@ using System.Threading.Tasks.Sources;
 using ralveto;
 using vim;
 using amazon.lib;
+using AppOp = vim.AppOp;
 
 namespace DorviLin
 {
@@ -778,7 +779,7 @@ namespace DorviLin
 					float progress = pr.Get(out var info);
 					long complete = 0, total = 0;
 					MsgProgress pro;
-					pro = new MsgProgress{ progress = progress, info = info, operation = pr.GetOperation(ref complete, ref total), complete = complete, total = total};
+					pro = new MsgProgress{ progress = progress, info = info, operation = pr.GetOperation(out complete, out total), complete = complete, total = total};
 					msgRPCprogress.data = MsgProgress.SerializeToBytes(pro);
 					owner.Post(new Router.Msg
 					{
