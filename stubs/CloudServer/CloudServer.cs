@@ -1,0 +1,411 @@
+// Stand-in for the product's cloud server: a loopback HTTP listener that answers the web API v5 routes
+// amazon.lib.Web calls (see Web.methodDict) and relays notifier websocket messages between clients.
+// Everything the clients send is kept in memory and answers are built from what was stored.
+// Sign-in is plain (login + password, no SSO/2FA); every licence request is refused.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web;
+using Newtonsoft.Json.Linq;
+
+namespace CloudServer
+{
+	/// <summary>One request as the server received it.</summary>
+	public class ReceivedRequest
+	{
+		public string HttpMethod;
+		public string Route;
+		public NameValueCollection Params;
+		public string Body;
+	}
+
+	public sealed class CloudServer : IDisposable
+	{
+		// Result codes of the web API (amazon.lib.Web.WebAPIResult).
+		public const int OK = 0, INVALID_PARAMS = -1, OBJECT_NOT_EXISTS = -10, USER_NOT_EXISTS = -11,
+			PROJECT_NOT_EXISTS = -12, MARKER_NOT_EXISTS = -13, SECURITY_ERROR = -20, INVALID_TICKET = -21,
+			LICENCE_NOT_AVAILABLE = -52;
+		public const string ApiPrefix = "v5/";
+		public const string RegionId = "local";
+
+		class User { public int id; public string uuid, login, password, fullname; }
+
+		readonly HttpListener listener = new HttpListener();
+		readonly object sync = new object();
+		readonly Dictionary<string, User> users = new Dictionary<string, User>(StringComparer.OrdinalIgnoreCase);
+		readonly Dictionary<string, User> tickets = new Dictionary<string, User>();
+		readonly List<JObject> projects = new List<JObject>();
+		readonly Dictionary<int, List<JObject>> revisions = new Dictionary<int, List<JObject>>();
+		readonly List<JObject> issues = new List<JObject>();
+		readonly List<ReceivedRequest> requests = new List<ReceivedRequest>();
+		readonly List<JObject> events = new List<JObject>();
+		readonly ConcurrentDictionary<WebSocket, SemaphoreSlim> sockets = new ConcurrentDictionary<WebSocket, SemaphoreSlim>();
+		readonly List<byte[]> relayed = new List<byte[]>();
+		int nextId = 1;
+
+		public int Port { get; private set; }
+		/// <summary>host:port, as a region's api host.</summary>
+		public string Host => "localhost:" + Port;
+		public string BaseUrl => "http://" + Host + "/";
+		public string NotifierUrl => "ws://" + Host + "/notifier";
+
+		public IReadOnlyList<ReceivedRequest> Requests { get { lock (sync) return requests.ToList(); } }
+		/// <summary>Usage events posted to events/&lt;pid&gt;.</summary>
+		public IReadOnlyList<JObject> Events { get { lock (sync) return events.ToList(); } }
+		/// <summary>Notifier messages passed from one client to the others.</summary>
+		public IReadOnlyList<byte[]> Relayed { get { lock (sync) return relayed.ToList(); } }
+
+		public CloudServer Start()
+		{
+			var probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+			probe.Stop();
+			listener.Prefixes.Add(BaseUrl);
+			listener.Start();
+			Task.Run(acceptLoop);
+			return this;
+		}
+
+		public void Dispose()
+		{
+			try { listener.Stop(); listener.Close(); } catch (ObjectDisposedException) { }
+			foreach (var s in sockets.Keys) s.Abort();
+		}
+
+		public void AddUser(string login, string password, string fullname)
+		{
+			lock (sync)
+			{
+				var id = nextId++;
+				users[login] = new User { id = id, uuid = Guid.NewGuid().ToString(), login = login, password = password, fullname = fullname };
+			}
+		}
+
+		/// <summary>
+		/// The region list (vim.ServerNodes wire format) with one node whose services all point here;
+		/// written as custom-regions.json it replaces the regions server for the client.
+		/// </summary>
+		public string RegionsJson()
+		{
+			JObject service(string protocol) => new JObject { ["host"] = Host, ["port"] = Port, ["id"] = RegionId, ["protocol"] = protocol,
+				["buckets"] = new JArray(new JObject { ["id"] = "projects", ["name"] = "projects" }) };
+			JObject node(string id, string name) => new JObject { ["id"] = id, ["name"] = name,
+				["services"] = new JObject { ["api"] = service("http"), ["notifier"] = service("ws"), ["ntp"] = service("http"), ["storage"] = service("http") } };
+			return new JObject { ["all_nodes"] = new JArray(node("auto", "Auto-detect"), node(RegionId, "Local")) }.ToString();
+		}
+
+		public string WriteRegionsFile(string folder)
+		{
+			var path = Path.Combine(folder, "custom-regions.json");
+			File.WriteAllText(path, RegionsJson());
+			return path;
+		}
+
+		async Task acceptLoop()
+		{
+			while (listener.IsListening)
+			{
+				HttpListenerContext ctx;
+				try { ctx = await listener.GetContextAsync().ConfigureAwait(false); }
+				catch (Exception) { return; }
+				_ = Task.Run(() => handle(ctx));
+			}
+		}
+
+		async Task handle(HttpListenerContext ctx)
+		{
+			try
+			{
+				if (ctx.Request.IsWebSocketRequest)
+				{
+					await notifier(ctx).ConfigureAwait(false);
+					return;
+				}
+				string body;
+				using (var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))
+					body = reader.ReadToEnd();
+				var route = ctx.Request.Url.AbsolutePath.TrimStart('/');
+				var prms = HttpUtility.ParseQueryString(ctx.Request.Url.Query);
+				bool isJson = (ctx.Request.ContentType ?? "").StartsWith("application/json", StringComparison.OrdinalIgnoreCase);
+				if (!isJson && body.Length > 0)
+					prms.Add(HttpUtility.ParseQueryString(body));
+				var rec = new ReceivedRequest { HttpMethod = ctx.Request.HttpMethod, Route = route, Params = prms, Body = body };
+				lock (sync) requests.Add(rec);
+
+				JObject answer;
+				if (route == "" || route == "regions")
+				{
+					write(ctx, 200, RegionsJson());
+					return;
+				}
+				if (!route.StartsWith(ApiPrefix))
+					answer = fail(OBJECT_NOT_EXISTS, "unknown route " + route);
+				else
+				{
+					lock (sync)
+						answer = api(route.Substring(ApiPrefix.Length).TrimEnd('/'), rec, isJson ? parse(body) : null, ctx.Request.Headers);
+				}
+				write(ctx, 200, answer.ToString(Newtonsoft.Json.Formatting.None));
+			}
+			catch (Exception e)
+			{
+				try { write(ctx, 500, fail(INVALID_PARAMS, e.Message).ToString()); } catch { }
+			}
+		}
+
+		static JToken parse(string body)
+		{
+			try { return JToken.Parse(body); } catch { return null; }
+		}
+
+		static void write(HttpListenerContext ctx, int status, string json)
+		{
+			var bytes = Encoding.UTF8.GetBytes(json);
+			ctx.Response.StatusCode = status;
+			ctx.Response.ContentType = "application/json";
+			ctx.Response.ContentLength64 = bytes.Length;
+			ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+			ctx.Response.OutputStream.Close();
+		}
+
+		static JObject ok(JToken data) => new JObject { ["result"] = OK, ["data"] = data };
+		static JObject fail(int code, string message) => new JObject { ["result"] = code, ["message"] = message };
+
+		static JObject paramsObject(NameValueCollection prms, JToken json)
+		{
+			var o = json as JObject ?? new JObject();
+			foreach (string k in prms.AllKeys)
+			{
+				if (k == null || k == "signature" || k == "nonce" || k == "device_id" || k == "ticket" || o[k] != null) continue;
+				o[k] = prms[k];
+			}
+			return o;
+		}
+
+		User signedIn(NameValueCollection prms, NameValueCollection headers)
+		{
+			var t = prms["ticket"] ?? headers["ticket"] ?? headers["Authorization"]?.Replace("Bearer ", "");
+			return t != null && tickets.TryGetValue(t, out var u) ? u : null;
+		}
+
+		JObject project(string id) => projects.FirstOrDefault(p => (string)p["id"] == id || (string)p["uuid"] == id);
+
+		/// <summary>Answers one API route (without the version prefix); runs under the store lock.</summary>
+		JObject api(string route, ReceivedRequest rec, JToken json, NameValueCollection headers)
+		{
+			var prms = rec.Params;
+			var parts = route.Split('/');
+
+			// licences: always refused
+			if (route.StartsWith("license") || route == "user/licenses" || route.StartsWith("auth/sso/additional"))
+				return fail(LICENCE_NOT_AVAILABLE, "licence refused by the stand-in server");
+
+			switch (route)
+			{
+				case "user/region":
+				{
+					var login = prms["login"];
+					if (login == null || !users.ContainsKey(login)) return fail(USER_NOT_EXISTS, "user not found");
+					return ok(RegionId);
+				}
+				case "region/services":
+					return ok(JObject.Parse(RegionsJson()));
+				case "auth/issue":
+				{
+					var login = prms["login"];
+					if (login == null || !users.TryGetValue(login, out var u)) return fail(USER_NOT_EXISTS, "user not found");
+					if (u.password != prms["password"]) return fail(SECURITY_ERROR, "wrong password");
+					var token = Guid.NewGuid().ToString("N");
+					tickets[token] = u;
+					var expires = DateTime.UtcNow.AddDays(1).ToString("o");
+					return ok(new JObject
+					{
+						["expiration"] = expires,
+						["token"] = new JObject
+						{
+							["expires"] = expires,
+							["key"] = token,
+							["user"] = new JObject { ["id"] = u.id.ToString(), ["uuid"] = u.uuid, ["email"] = u.login, ["fullname"] = u.fullname, ["role"] = "user" },
+						},
+					});
+				}
+				case "auth/withdraw":
+				{
+					var u = signedIn(prms, headers);
+					foreach (var k in tickets.Where(kv => kv.Value == u).Select(kv => kv.Key).ToList()) tickets.Remove(k);
+					return ok(new JObject());
+				}
+				case "auth/check":
+				case "user":
+				case "user/data":
+				{
+					var u = signedIn(prms, headers) ?? users.Values.FirstOrDefault(x => x.id.ToString() == prms["id"]);
+					if (u == null) return fail(INVALID_TICKET, "not signed in");
+					return ok(new JObject { ["id"] = u.id, ["uuid"] = u.uuid, ["email"] = u.login, ["fullname"] = u.fullname });
+				}
+				case "project/create":
+				{
+					var p = paramsObject(prms, json);
+					p["id"] = nextId++;
+					p["uuid"] = Guid.NewGuid().ToString();
+					p["created"] = p["updated"] = DateTime.UtcNow.ToString("o");
+					p["owner"] = new JObject { ["fullname"] = signedIn(prms, headers)?.fullname ?? "" };
+					p["revision"] = null;
+					projects.Add(p);
+					revisions[(int)p["id"]] = new List<JObject>();
+					return ok(p);
+				}
+				case "project/list/paged":
+				{
+					int page = int.TryParse(prms["page"], out var pg) ? pg : 0, limit = int.TryParse(prms["limit"], out var l) && l > 0 ? l : 100;
+					var items = projects.Skip(page * limit).Take(limit).ToList();
+					return ok(new JObject { ["count"] = projects.Count, ["pages"] = (projects.Count + limit - 1) / limit, ["limit"] = limit, ["data"] = new JArray(items) });
+				}
+				case "issue/add":
+				{
+					var i = paramsObject(prms, json);
+					var pid = (string)i["project_id"] ?? (string)i["projectId"];
+					if (pid != null && project(pid) == null) return fail(PROJECT_NOT_EXISTS, "project not found");
+					i["id"] = nextId++;
+					i["uuid"] = (string)i["uuid"] ?? Guid.NewGuid().ToString();
+					i["created"] = DateTime.UtcNow.ToString("o");
+					issues.Add(i);
+					return ok(i);
+				}
+			}
+
+			// routes with ids
+			if (parts[0] == "project" && parts.Length >= 2)
+			{
+				if (parts.Length >= 3 && parts[1] == "revision" && parts[3 - 1] != null && parts.Length == 4 && (parts[3] == "commit" || parts[3] == "commit_and_transfer"))
+				{
+					var p = project(parts[2]);
+					if (p == null) return fail(PROJECT_NOT_EXISTS, "project not found");
+					var list = revisions[(int)p["id"]];
+					if (list.Count == 0) return fail(INVALID_PARAMS, "no revision to commit");
+					var last = list[list.Count - 1];
+					last["committed"] = true;
+					foreach (var kv in paramsObject(prms, json)) last[kv.Key] = kv.Value;
+					p["revision"] = new JObject { ["number"] = last["number"], ["project_version"] = last["project_version"] };
+					p["updated"] = DateTime.UtcNow.ToString("o");
+					return ok(last);
+				}
+				var proj = project(parts[1]);
+				if (proj == null) return fail(PROJECT_NOT_EXISTS, "project not found");
+				var revs = revisions[(int)proj["id"]];
+				var rest = string.Join("/", parts.Skip(2));
+				switch (rest)
+				{
+					case "": return ok(proj);
+					case "revision/add":
+					{
+						var r = paramsObject(prms, json);
+						r["number"] = revs.Count + 1;
+						r["uuid"] = (string)r["uuid"] ?? Guid.NewGuid().ToString();
+						r["created"] = DateTime.UtcNow.ToString("o");
+						revs.Add(r);
+						return ok(r);
+					}
+					case "revisions":
+					{
+						int from = int.TryParse(prms["from"], out var f) ? f : 0, to = int.TryParse(prms["to"], out var t) ? t : int.MaxValue;
+						return ok(new JArray(revs.Where(r => (int)r["number"] >= from && (int)r["number"] <= to)));
+					}
+					case "issues":
+						return ok(new JArray(issues.Where(i => (string)i["project_id"] == (string)proj["id"] || (string)i["project_id"] == (string)proj["uuid"]
+							|| (string)i["projectId"] == (string)proj["id"])));
+					case "edit":
+						foreach (var kv in paramsObject(prms, json)) proj[kv.Key] = kv.Value;
+						return ok(proj);
+				}
+				return fail(OBJECT_NOT_EXISTS, "unknown route " + route);
+			}
+			if (parts[0] == "issue" && parts.Length >= 2)
+			{
+				var issue = issues.FirstOrDefault(i => (string)i["id"] == parts[1] || (string)i["uuid"] == parts[1]);
+				if (issue == null) return fail(MARKER_NOT_EXISTS, "issue not found");
+				var rest = string.Join("/", parts.Skip(2));
+				switch (rest)
+				{
+					case "": return ok(issue);
+					case "sync":
+						foreach (var kv in paramsObject(prms, json)) if (kv.Key != "id") issue[kv.Key] = kv.Value;
+						issue["updated"] = DateTime.UtcNow.ToString("o");
+						return ok(issue);
+					case "delete":
+						issues.Remove(issue);
+						return ok(issue);
+				}
+			}
+			if (parts[0] == "events" && parts.Length == 2)
+			{
+				var e = paramsObject(prms, json);
+				e["project"] = parts[1];
+				events.Add(e);
+				return ok(new JObject());
+			}
+			return fail(OBJECT_NOT_EXISTS, "unknown route " + route);
+		}
+
+		/// <summary>
+		/// Notifier socket: an empty message is the client's keep-alive and is echoed back to it;
+		/// any other message is passed to every other connected client.
+		/// </summary>
+		async Task notifier(HttpListenerContext ctx)
+		{
+			var wsctx = await ctx.AcceptWebSocketAsync(null).ConfigureAwait(false);
+			var ws = wsctx.WebSocket;
+			sockets[ws] = new SemaphoreSlim(1, 1);
+			var buffer = new byte[64 * 1024];
+			try
+			{
+				using (var message = new MemoryStream())
+				{
+					while (ws.State == WebSocketState.Open)
+					{
+						var r = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None).ConfigureAwait(false);
+						if (r.MessageType == WebSocketMessageType.Close) break;
+						message.Write(buffer, 0, r.Count);
+						if (!r.EndOfMessage) continue;
+						var data = message.ToArray();
+						message.SetLength(0);
+						if (data.Length == 0)
+							await send(ws, data).ConfigureAwait(false);
+						else
+						{
+							lock (sync) relayed.Add(data);
+							foreach (var other in sockets.Keys.Where(s => s != ws))
+								await send(other, data).ConfigureAwait(false);
+						}
+					}
+				}
+				if (ws.State == WebSocketState.CloseReceived)
+					await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).ConfigureAwait(false);
+			}
+			catch (Exception) { }
+			finally
+			{
+				sockets.TryRemove(ws, out _);
+			}
+		}
+
+		async Task send(WebSocket ws, byte[] data)
+		{
+			if (!sockets.TryGetValue(ws, out var gate)) return;
+			await gate.WaitAsync().ConfigureAwait(false);
+			try { if (ws.State == WebSocketState.Open) await ws.SendAsync(new ArraySegment<byte>(data), WebSocketMessageType.Binary, true, CancellationToken.None).ConfigureAwait(false); }
+			catch (Exception) { }
+			finally { gate.Release(); }
+		}
+	}
+}
