@@ -1,5 +1,6 @@
 namespace SharedGui.CustomControls;
 
+#if false // repeat of IconPosition in IconButton.cs
 /// <summary>
 /// Which side of a tree item its icon sits on.
 /// </summary>
@@ -8,6 +9,7 @@ public enum IconPosition
     Left,
     Right
 }
+#endif
 
 public enum TreeViewItemType
 {

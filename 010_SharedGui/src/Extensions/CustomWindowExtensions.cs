@@ -2,9 +2,10 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows;
+using vim.AppOp;
+using Window = System.Windows.Window;
 using SharedGui.CustomControls;
 using SharedGui.Helpers;
-using vim.AppOp;
 
 namespace SharedGui.Extensions
 {

@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;
+using Window = System.Windows.Window;
 using System.Windows.Controls;
 using System.Windows.Media;
 using PellaTia;
@@ -10,7 +11,7 @@ using SharedGui.CustomControls;
 using SharedGui.Helpers;
 using vim.AppOp;
 using ralveto;
-using MessageLevel = vib.MessageLevel;
+using MessageLevel = ralveto.MessageLevel;
 
 #nullable enable
 namespace SharedGui.Extensions
