@@ -926,6 +926,17 @@ namespace PellaTia {
             }
         }
         
+        /// <summary>
+        /// Warning shown in a message box inside the restore-from-backup dialog.
+        /// </summary>
+        public static string Scheduler_ModalDialog_MessageBox_Restore
+        {
+            get
+            {
+                return ResourceManager.GetString("Scheduler_ModalDialog_MessageBox_Restore", resourceCulture);
+            }
+        }
+        
         public static string Scheduler_ModalDialog_Title_BackUp
         {
             get

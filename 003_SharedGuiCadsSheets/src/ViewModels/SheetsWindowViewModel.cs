@@ -13,7 +13,7 @@ using SharedGui.Cads.Sheets.Infrastructure.Interfaces;
 using SharedGui.Cads.Sheets.Views.Windows;
 
 using SharedGui.Commands;
-using vib.Utils;
+using static ralveto.Utils;
 
 using vim;
 

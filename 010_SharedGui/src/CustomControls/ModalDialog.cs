@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using System.Windows.Shell;
 using SharedGui.Extensions;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 using vim.AppOp;
 using Button = System.Windows.Controls.Button;
 using Control = System.Windows.Controls.Control;

@@ -1,0 +1,22 @@
+using Xunit;
+
+namespace Program.Tests.Gui
+{
+    /// <summary>The string table the screens show: keys resolve, formatted keys take their arguments.</summary>
+    public class PellaTiaResourcesTests
+    {
+        [Fact]
+        public void RestoreWarningKeyResolves()
+        {
+            Assert.False(string.IsNullOrEmpty(PellaTia.Resources.Scheduler_ModalDialog_MessageBox_Restore));
+            Assert.Equal("Import tasks", PellaTia.Resources.Scheduler_ImportTasks);
+        }
+
+        [Fact]
+        public void FormattedKeyShowsItsArgument()
+        {
+            var text = string.Format(PellaTia.Resources.Filter_AllSheetsWithoutIgnored, 12);
+            Assert.Contains("12", text);
+        }
+    }
+}
