@@ -14,6 +14,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using ralveto;
+using Void = amazon.lib.Void;
 
 namespace SharedGui.Scheduler.ViewModels
 {
