@@ -7,8 +7,6 @@ using UnityEngine.XR;
 using Evvirel.Utils;
 using aux;
 using iGUI;
-using Evvirel.Unity.VR;
-using system;
 
 public class AdvancedCamera : AdvancedCameraShared
 {

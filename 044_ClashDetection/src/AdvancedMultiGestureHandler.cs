@@ -1,6 +1,3 @@
-using igk.mri.view;
-using igk.mri.view.model;
-using igk.mt.view.model;
 using iGUI;
 using System.Collections.Generic;
 using UnityEngine;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using AppProfiler;
 using aux;
-using iGUI.commands;
 using ui6;
 using UnityEngine;
 using UnityEngine.Events;

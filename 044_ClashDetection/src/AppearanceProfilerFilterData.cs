@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using AppProfiler;
 using aux;
 using input2;
-using ViewerData.GUI_5.MenuTree;
 
 /// <summary>
 /// Lists which toolbar filter shows each operation, and which operations appear in the action

@@ -2,7 +2,6 @@ using System;
 using aux;
 using input2;
 using ralveto;
-using vib.DataTree;
 using vib.Project.Props5.Search;
 using ViewerData.GUI_5.Search;
 using vim;

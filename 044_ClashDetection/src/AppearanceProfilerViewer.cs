@@ -1,7 +1,6 @@
 using System;
 using AppProfiler;
 using aux;
-using iGUI.commands;
 using ui6;
 using ui6.windows;
 using ui6.windows.tree;

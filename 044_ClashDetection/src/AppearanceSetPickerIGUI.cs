@@ -1,7 +1,6 @@
 using aux;
 using AppProfiler;
 using iGUI;
-using SettingsWindow;
 using System;
 using System.Collections.Generic;
 using ui;

@@ -3,7 +3,7 @@ using amazon.lib.Notifier;
 
 using aux;
 
-using SceneBuilder;
+using static SceneBuilder;
 
 
 using UnityEngine;

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Common.GUI_5;
 using ui6;
 
 /// <summary>

@@ -1,4 +1,3 @@
-using Igloo.Common;
 using UnityEngine;
 
 /// <summary>

@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using application.logic;
 using aux;
-using SceneBuilder;
+using static SceneBuilder;
 using settings;
 using UnityEngine;
 using UnityEngine.UI;
@@ -12,7 +12,6 @@ using input2;
 using ui6;
 using UnityEngine.Events;
 using ui7.bottomToolbar;
-using extensions;
 
 public partial class BottomToolbar_ui7
 {

@@ -1,6 +1,5 @@
 using System;
 using aux;
-using extensions;
 using messagesqueue;
 using ui6;
 using UnityEngine;

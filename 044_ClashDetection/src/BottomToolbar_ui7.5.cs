@@ -1,7 +1,6 @@
 using System;
 using aux;
-using extensions;
-using SceneBuilder;
+using static SceneBuilder;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,6 +1,5 @@
 using System;
 using aux;
-using extensions;
 using UnityEngine;
 using UnityEngine.UI;
 

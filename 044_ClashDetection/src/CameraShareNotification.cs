@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using amazon.lib.Notifier;
 using aux;
 using iGUI;
-using LSS;
 using UnityEngine;
 using UnityEngine.Events;
 using vim;
 using Object = UnityEngine.Object;
 using ui.common;
-using rtl;
 using ui.text;
 
 

@@ -13,13 +13,10 @@ using issue;
 using Service;
 using services;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using vim.User;
-using sublime;
 using Object = UnityEngine.Object;
 using RTLTMPro;
-using Globals;
-using igloo;
 using issue.chat;
 
 /// <summary>

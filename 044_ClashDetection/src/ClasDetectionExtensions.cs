@@ -1,4 +1,4 @@
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using System;
 
 public static class ClasDetectionExtensions

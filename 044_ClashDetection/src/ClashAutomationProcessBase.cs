@@ -1,4 +1,3 @@
-using IgZTextProcessor;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -6,11 +5,11 @@ using System.Threading.Tasks;
 
 using UnityEngine;
 
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using amazon.lib;
 using ClashDetection;
-using ClashHelperShared;
-using SceneBuilder;
+using static ClashHelperShared;
+using static SceneBuilder;
 using vim.AppOp;
 using vib.Project.Props5;
 

@@ -8,8 +8,7 @@ using Debug = UnityEngine.Debug;
 using vim.AppOp;
 using amazon.lib;
 using vib.Project.Props5;
-using Evvirel.Clashes.ClashesAPI;
-using Evvirel.GraphExtensions;
+using static Evvirel.Clashes.ClashesAPI;
 using aux;
 
 /// <summary>

@@ -1,11 +1,11 @@
 using ClashDetection;
 using ClashDetection.ResultsPanel;
-using SceneBuilder;
+using static SceneBuilder;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using vib.Project.Props5;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 
 public class ClashDetectionClashOperation
 {

@@ -1,9 +1,8 @@
 using ClashDetection;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using System.Collections.Generic;
 using System.Text;
 using System.Threading.Tasks;
-using UI.ClipboardActions;
 using UnityEngine;
 using vim.AppOp;
 using vib.Utils;

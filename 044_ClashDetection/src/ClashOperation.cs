@@ -1,6 +1,6 @@
 #nullable enable
 
-using SceneBuilder;
+using static SceneBuilder;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,8 +1,6 @@
 using application.logic;
 using aux;
-using Game.Logic;
 using Game.Sessions;
-using RTL;
 using System.Linq;
 using UnityEngine;
 using System;

@@ -2,7 +2,6 @@ using iGUI;
 using ui7;
 using UnityEngine;
 using Game.Sessions;
-using RTL;
 using System;
 using System.Collections.Generic;
 using aux;

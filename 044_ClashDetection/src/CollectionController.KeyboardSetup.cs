@@ -1,5 +1,4 @@
 using iGUI;
-using TreeListView;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using input2;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 
 
-using TreeListView;
 
 /// <summary>
 /// shows items from model in a list

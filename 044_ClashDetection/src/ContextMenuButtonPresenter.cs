@@ -1,5 +1,4 @@
 using AppProfiler;
-using iGUI.commands;
 using System;
 
 /// <summary>

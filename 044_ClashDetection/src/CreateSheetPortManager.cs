@@ -1,5 +1,4 @@
 using markup;
-using markup.capture;
 using markup.create;
 using Newtonsoft.Json;
 using System;

@@ -1,4 +1,3 @@
-using evvirel.ui.edit_controls;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Bcf.Helpers;
 using Bcf5Api.Stamps;
-using Service.Common.Bcf;
 using UnityEngine;
 
 /// <summary>

@@ -6,7 +6,7 @@ using amazon.lib;
 using aux;
 using vim;
 using vim.AppOp;
-using vim.Marker;
+using static vim.Marker;
 using Context = vim.AppOp.Context;
 
 #nullable enable

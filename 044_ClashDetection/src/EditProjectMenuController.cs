@@ -1,4 +1,3 @@
-using application.controllers;
 using application.logic;
 using aux;
 using config;

@@ -5,7 +5,6 @@ using aux;
 using rfi.elevating;
 using System;
 using System.Collections.Generic;
-using UIHelperClasses;
 using UnityEngine;
 using ralveto;
 using vim;

@@ -11,7 +11,6 @@ using vim;
 using vib.Project.Props5.Search;
 using ViewerData.Utils;
 using DynamicGesturesHandler = aux.DynamicGesturesHandler<UnityEngine.UI.Graphic>;
-using ForInternalOnly.User_Profile;
 
 public class FindItemsConditionList : MonoBehaviour, input2.IInteractableConsumer, FindItems.IConditionBuildSource
 {

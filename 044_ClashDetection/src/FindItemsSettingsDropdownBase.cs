@@ -1,4 +1,3 @@
-using KSA5;
 using ui6;
 using UnityEngine;
 

@@ -1,4 +1,3 @@
-using emulator;
 using System;
 using ui.text;
 

@@ -8,7 +8,6 @@ using Measurements2D;
 using ui.common;
 using UnityEngine;
 using vim;
-using vvvv.Unity;
 using Screen = UnityEngine.Device.Screen;
 using static StampsHelperShared;
 using static System.FormattableString;

@@ -7,15 +7,8 @@ using UnityEngine.Events;
 using iGUI;
 using ui.common;
 using ui.text;
-using Evvirel.workflow.workarea;
-using Evvirel.workflow.customstatus;
-using vim.workflow.status.customindex;
-using vim.Marker;
-using vim.workflow.status;
-using ui.combobox;
+using static vim.Marker;
 using ui;
-using theme;
-using misc;
 using aux;
 
 [RequireComponent(typeof(iGUIElement))]

@@ -5,9 +5,8 @@ using UnityEngine.UI;
 using aux;
 using ui5;
 using System;
-using vim.Marker;
+using static vim.Marker;
 using amazon.lib;
-using RTL;
 
 
 /// <summary>

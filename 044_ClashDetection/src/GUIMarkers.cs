@@ -5,7 +5,6 @@ using input2;
 using input2.tools;
 using issue;
 using issue.filter;
-using RTL;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,7 +12,7 @@ using ui6;
 using ui6.elements;
 using UnityEngine;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using static GUIMarkersList6;
 
 public class GUIMarkers : MonoBehaviour, IToggleConsumer, IConsumer

@@ -1,6 +1,5 @@
 using UnityEngine;
 using iGUI;
-using VectorUtils;
 using ui;
 using input2;
 using UnityEngine.Assertions;

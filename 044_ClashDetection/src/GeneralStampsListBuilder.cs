@@ -1,10 +1,8 @@
 using iGUI;
 using ui.common;
-using ui.common.StamplistIGUI;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using ui3.stamps_gallery;
 using vim;
 
 /// <summary>

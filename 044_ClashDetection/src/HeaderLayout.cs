@@ -1,5 +1,4 @@
 using aux;
-using Evvirel6.legacy;
 using System;
 using UnityEngine;
 using UnityEngine.Events;

@@ -1,4 +1,3 @@
-using vim5;
 
 /// <summary>
 /// Notified once the avatar's assets have finished loading.

@@ -1,4 +1,3 @@
-using ClashDetectionUI;
 using UnityEngine;
 
 /// <summary>

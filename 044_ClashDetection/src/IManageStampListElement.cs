@@ -1,5 +1,5 @@
 using ui6;
-using UIHelperShared;
+using static UIHelperShared;
 
 /// <summary>
 /// A stamp list row that can be drawn, filtered, toggled and multi-selected; GetCategory gives the

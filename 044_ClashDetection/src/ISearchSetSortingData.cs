@@ -1,4 +1,3 @@
-using vib.Project.Props5.Coloring;
 
 /// <summary>
 /// Minimal data needed to sort search sets, with folders told apart from items.

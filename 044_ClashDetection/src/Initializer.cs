@@ -1,5 +1,4 @@
 using System.Linq;
-using Service.Common.Contracts;
 using ui.screens;
 using UnityEngine;
 using UnityEngine.Serialization;

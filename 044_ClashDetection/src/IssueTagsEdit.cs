@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using aux;
-using semantics;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;

@@ -1,5 +1,4 @@
 using aux;
-using semantics;
 using UnityEngine;
 using application.logic;
 

@@ -3,9 +3,6 @@ using ui.groups_list;
 using ui;
 using ui6;
 using System;
-using ui.list_builders;
-using ui.presenters;
-using ui.search;
 using UnityEngine;
 using UnityEngine.UI;
 

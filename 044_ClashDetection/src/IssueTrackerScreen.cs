@@ -8,16 +8,12 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using vib.Project;
 using vim;
-using vim.mat.collections;
-using Vim.Math3d;
-using iguiStyle;
 using input2;
 using input2.tools;
 using System.Threading.Tasks;
 using issue;
 using issue.filter;
 using layout;
-using user;
 
 public class IssueTrackerScreen : MonoBehaviour, IToggleConsumer, IConsumer
 {

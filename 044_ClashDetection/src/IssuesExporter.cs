@@ -1,13 +1,12 @@
 using System.Collections.Generic;
 using System;
 using vim;
-using vim.MarkerAPI;
+using static vim.MarkerAPI;
 using IEnvBCF = vim.MarkerAPI.IEnvBCF;
 using EnvBCFEmpty = vim.MarkerAPI.EnvBCFEmpty;
 using aux;
 using amazon.lib;
 using vim.AppOp;
-using vim.AppOp.UIPort;
 using application.logic;
 using amazon;
 using System.Threading.Tasks;

@@ -1,6 +1,5 @@
 using UnityEngine;
 using aux;
-using input;
 
 /// <summary>
 /// Routes keyboard, mouse and gamepad events to the camera while this input is active and no input

@@ -1,5 +1,4 @@
 using aux;
-using UIHelperClasses;
 using UnityEngine.UI;
 
 public sealed class LevelNodeView : ListNodeView

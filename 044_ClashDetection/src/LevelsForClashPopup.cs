@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using aux;
 using clashes;
 using input2;
-using iGUITools;
 using project;
 using project.settings;
 using UnityEngine;
@@ -13,7 +12,7 @@ using UnityEngine.Serialization;
 using UnityEngine.UI;
 using ralveto;
 using vib.Project.Props5;
-using vim.Marker;
+using static vim.Marker;
 using static aux.ModelStateHelper;
 
 /// <summary>

@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using ralveto;
 using vib.Project.Props5;
-using vim.Marker;
+using static vim.Marker;
 
 internal static class LevelsHelper
 {

@@ -1,4 +1,3 @@
-using LazyM;
 using UnityEngine.UI;
 using UnityEngine;
 using settings;

@@ -1,4 +1,3 @@
-using com.evvirel.utils;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using input2;
 using vim;
-using Stat;
 
 /// <summary>
 /// Multi-select mode that saves the chosen presets to a .vimtmpl file.

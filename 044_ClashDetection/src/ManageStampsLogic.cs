@@ -1,5 +1,5 @@
 using application.logic;
-using vim.Marker;
+using static vim.Marker;
 using amazon.lib;
 using QRCoder;
 using System;

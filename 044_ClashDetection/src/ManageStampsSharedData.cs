@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using Evvirel.Serialization;
-using Service.Common;
-using Service.Common.Contracts;
 using UnityEngine;
 
 /// <summary>

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 
 using aux;
 
-using ui.layout.View3D;
 
 using UnityEngine;
 using UnityEngine.UI;

@@ -7,7 +7,7 @@ using issue;
 using markup;
 using markup.create;
 using notifications;
-using SceneBuilder;
+using static SceneBuilder;
 using Styles;
 using System;
 using System.Collections.Generic;

@@ -6,7 +6,6 @@ using ui7;
 using UnityEngine;
 using aux;
 using application.logic;
-using ui5.authorization;
 using System.Text.Json.Nodes;
 using input2;
 using input = UnityEngine.Input;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using UI_3D;
 using UnityEngine;
 
 /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using application.logic;
-using application.ui;
 using aux;
 using common;
 using common.data;

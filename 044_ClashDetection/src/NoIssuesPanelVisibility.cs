@@ -3,7 +3,7 @@ using aux;
 using UnityEngine;
 using UnityEngine.UI;
 using ralveto;
-using vim.Marker;
+using static vim.Marker;
 
 /// <summary>
 /// Shows the empty-project hint only when no issues exist and no scene is open. While the issue

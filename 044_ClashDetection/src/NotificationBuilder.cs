@@ -3,7 +3,6 @@ using aux;
 using UnityEngine;
 using documents;
 using NewViewPointNotification = notifications.NewViewPointNotification;
-using ui.notification;
 
 /// <summary>
 /// Factory for in-app notification views: each Build method instantiates a prefab and wraps it in a

@@ -1,4 +1,3 @@
-using aux.menu;
 using ui.text;
 using vim;
 

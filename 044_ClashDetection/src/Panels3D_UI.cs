@@ -4,17 +4,11 @@ using ui;
 using ui5;
 using ui6;
 using ralveto;
-using nav2;
-using vector_draw;
-using nav;
 using UnityEngine.UI;
 using System;
-using multiplayer_room;
-using ui6.sections;
 using ui6.windows;
 using ui6.windows.tree;
 using UnityEngine.EventSystems;
-using EasyVirtualKeyboard;
 
 /// <summary>
 /// Holds the 3D view's toolbar buttons, panel containers and window layout references, and raises

@@ -4,7 +4,7 @@ using ClashDetection;
 using application.logic;
 using aux;
 using @async;
-using ClashHelperShared;
+using static ClashHelperShared;
 using settings;
 using ui.screens;
 using ui;

@@ -6,10 +6,8 @@ using ui6;
 using aux;
 using vim;
 using UnityEngine.UI;
-using CQ;
-using vim.Marker;
+using static vim.Marker;
 using System.Text.Json.Nodes;
-using Gesture;
 using input2;
 using UnityEngine.EventSystems;
 

@@ -8,10 +8,8 @@ using input2;
 using Localization;
 using layout;
 using project.settings;
-using project.thumbnail;
 using Properties;
 using ui5;
-using ui4;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Events;
@@ -20,8 +18,6 @@ using UnityEngine.UI;
 using ralveto;
 using static ralveto.Project;
 using vim;
-using vim5;
-using vim5.DL;
 
 
 /// <summary>

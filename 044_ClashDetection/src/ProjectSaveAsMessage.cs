@@ -1,8 +1,4 @@
 using aux;
-using Service.Common.Contracts;
-using service_init;
-using sharing;
-using sharing.http;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,7 +7,6 @@ using ui.common;
 using UnityEngine;
 using l = sharing.LocalisationSystem;
 using ui;
-using service;
 
 /// <summary>
 /// Dialog for typing the title of a project copy; Return confirms, Escape cancels, and both are

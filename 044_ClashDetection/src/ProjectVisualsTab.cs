@@ -6,7 +6,6 @@ using UnityEngine.UI;
 using vim;
 using ui5;
 using ui6;
-using RV.Utility;
 using project;
 
 /// <summary>

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using jnp.utils;
 
 
 /// <summary>

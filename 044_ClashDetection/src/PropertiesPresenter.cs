@@ -2,7 +2,6 @@ using Properties;
 using System;
 using System.Collections.Generic;
 using vib.Project.Props5;
-using vm;
 
 /// <summary>
 /// Links the properties window to its facade, following the window's closed, inactive and active

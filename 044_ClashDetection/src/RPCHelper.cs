@@ -3,8 +3,7 @@ using ClashDetection;
 using System;
 using amazon.lib;
 using vim;
-using ClashDetection.ClashTestsManager;
-using Evvirel6.locale;
+using static ClashDetection.ClashTestsManager;
 
 /// <summary>
 /// Extension helpers that turn clash-detection and viewer results into remote-call response

@@ -1,4 +1,3 @@
-using Aux;
 using Aux.Log;
 using Microsoft.Win32;
 using System;
@@ -7,9 +6,7 @@ using System.Text.RegularExpressions;
 using application.logic;
 using aux;
 using documents;
-using geometry;
 using UnityEngine;
-using minerva.resources;
 using LightWeightSaga;
 using OpenProjectWindow = ui.screens.OpenProjectWindow;
 using Steps = ui.common.Wizard.Steps;

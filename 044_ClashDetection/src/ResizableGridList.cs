@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using aux;
-using semantics;
 using UnityEngine;
 using UnityEngine.UI;
 

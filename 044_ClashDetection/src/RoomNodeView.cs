@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using UIHelperClasses;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Text = UnityEngine.UI.Text;

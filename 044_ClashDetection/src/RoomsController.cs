@@ -1,15 +1,11 @@
 using System;
 using System.Collections.Generic;
-using SceneBuilder;
+using static SceneBuilder;
 using aux;
-using UI.Card;
 using UnityEngine;
 using UnityEngine.UI;
-using ZIndex;
-using view.pool;
 using ui.text;
-using vim.Marker;
-using vim5;
+using static vim.Marker;
 
 /// <summary>
 /// Virtual list of rooms or levels. Node ids run from 0 to Model.TotalElementCount - 1, and ids in

@@ -1,5 +1,4 @@
 using UnityEngine;
-using view.pool;
 
 /// <summary>
 /// Builds row views for the rooms list. The view ids must match RoomsController's typeId choice.

@@ -1,8 +1,5 @@
 using AppProfiler;
 using ClashDetection;
-using locale.view;
-using Evvirel6.legacy;
-using ui6.utils;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,9 +1,7 @@
 using aux;
-using management.model;
 using UnityEngine;
 using vim;
-using vim.Marker;
-using view.transitions;
+using static vim.Marker;
 
 /// <summary>
 /// Application-wide evented flags for feature availability, rights and selection state.

@@ -2,7 +2,6 @@ using aux;
 using input2;
 using application.logic;
 using iGUI;
-using maintenance;
 using UnityEngine;
 
 public sealed class SceneOpenerScreen : MonoBehaviour

@@ -2,7 +2,6 @@ using iGUI;
 using UnityEngine;
 using UnityEngine.UI;
 using ui.common;
-using ui.MultiselectPopup;
 
 #if UNITY_EDITOR
 using UnityEditor;

@@ -10,23 +10,17 @@ using UnityEngine.Events;
 using vim;
 using seb = SublimePlugin.EnableStateOverrideBuilder;
 using input2;
-using vim.model;
-using vim.model.marker;
 using System.IO;
 using AppProfiler;
 using z01 = EvvirelPlus;
-using SceneBuilder;
-using vim.db;
+using static SceneBuilder;
 using SceneBuilder.Apps;
 using UnityEngine.UI;
 using ui5;
 using Properties;
 using vib.Project.Props5.Search;
-using vim.Marker;
+using static vim.Marker;
 using Extensions;
-using input.p;
-using ScrollView;
-using input;
 using SSet;
 
 /// <summary>

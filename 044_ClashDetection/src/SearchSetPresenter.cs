@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BaseWindow;
 using input2;
 using SelInspector;
 using vim;

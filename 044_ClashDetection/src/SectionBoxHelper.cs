@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using UnityEngine;
 using ClashDetection.ResultsPanel;
 using vib.Project.Props5;

@@ -1,4 +1,3 @@
-using KSA5;
 using System.Collections.Generic;
 using System;
 

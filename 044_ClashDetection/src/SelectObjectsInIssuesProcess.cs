@@ -4,12 +4,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using amazon.lib;
 using aux;
-using Evvirel.Threads;
-using SceneBuilder;
+using static SceneBuilder;
 using UnityEngine;
 using vib.Project.Props5;
 using vim.AppOp;
-using vim.SearchLibrary;
 
 public static class SelectObjectsInIssuesProcess
 {

@@ -6,8 +6,6 @@ using info;
 using RevisionStory;
 using System;
 using System.Collections.Generic;
-using ui.search;
-using UI.profile;
 using UnityEngine;
 using UnityEngine.Pool;
 using UnityEngine.UI;

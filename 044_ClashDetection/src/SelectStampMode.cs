@@ -9,7 +9,6 @@ using issue;
 using vim;
 using ralveto;
 using vib.Project;
-using sbs;
 using markup;
 using ui6;
 using UnityEngine;

@@ -6,7 +6,7 @@ using input2;
 using input2.tools;
 using issue;
 using aux;
-using vim.Marker;
+using static vim.Marker;
 
 /// <summary>
 /// Presenter for the 3D stamp-selection mode. It is built on entry and must be ended with Close so

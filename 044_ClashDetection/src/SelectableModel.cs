@@ -1,5 +1,4 @@
 using System;
-using IglooToolkit;
 using vib.Project;
 
 public class UniqueSelectableModel : SelectableModel<SelectableView, IUniqueData>

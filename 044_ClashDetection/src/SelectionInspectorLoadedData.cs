@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using SceneBuilder;
+using static SceneBuilder;
 using SelInspector;
 using UnityEngine;
 using ralveto;

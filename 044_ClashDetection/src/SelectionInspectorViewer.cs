@@ -2,7 +2,6 @@ using System;
 using SelInspector;
 using ui;
 using ui.screens.SceneAndScheduler;
-using ui.windows;
 using ui6.windows;
 using UnityEngine;
 using UnityEngine.UI;

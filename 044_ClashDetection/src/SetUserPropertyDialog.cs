@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using vib.Project.Props5;
 using vib.Project.Props5.Search;
 
-using UI.Toolbar;
-using ui3;
 using UserProps;
 using ui5;
 using ui6;
@@ -13,7 +11,6 @@ using UnityEngine.UI;
 using VectorInt = Evvirel.Math.Vector2int;
 using aux;
 using input2;
-using GestureRecognition;
 using iGUI;
 using input2.tools;
 

@@ -4,18 +4,12 @@ using System.Collections.Generic;
 using ralveto;
 using vib.Project.Props5;
 using vib.Project.Props5.Search;
-using vib.Project.Database4;
 
-using UI.Toolbar;
-using UI.Security;
-using ui3;
 using ui5;
 using UserProps;
 using input2;
-using input2.demo3;
 
 using UidTimestamp = System.UInt64;
-using GestureRecognition;
 using aux;
 using UnityEngine;
 

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using aux;
-using issue.attach.hardware;
 
 public class SheetClusterClickHandler
 {

@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using app;
-using app_ui;
 
 using markup;
 using ui6;
-using appui;
 using ui5;
 using UnityEngine.UI;
 
@@ -25,8 +22,6 @@ using view = vim.view.view;
 using SThemeDescriptor = vim.Layout.SThemeDescriptor;
 using static mod;
 using BasicToggleButton = ui6.BasicToggleButton;
-using commands;
-using Service.Common.Contracts_Technology;
 using ui6Connection;
 using embedded_viewer;
 using documents;

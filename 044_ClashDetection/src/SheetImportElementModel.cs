@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using UnityEngine;
 using ralveto;
 using ralveto.db;
-using vib.extensions;
 
 /// <summary> Base base for "sheet import" window list item. 
 /// It stases inside ReusableItemController and reflect to SheetImportElementView view.

@@ -1,4 +1,3 @@
-using Evvirel.EvvirelScrollList;
 
 /// <summary>
 /// Pools SheetImportElementView rows for SheetImportElementModel entries.

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using aux;
-using ui.components;
 using UnityEngine;
 
 /// <summary>

@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using aux;
 using input2;
 using markup;
-using Evvirel.Core.Geometry.VectorGeometry;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;
-using vim.view;
 using vib.Project;
 
 /// <summary>

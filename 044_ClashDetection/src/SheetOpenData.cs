@@ -2,7 +2,6 @@ using Chat;
 using issue;
 using System;
 using vim;
-using vim.format;
 
 /// <summary>
 /// Request to open a sheet: which sheet, in which mode, and optional mode-specific data, focus and

@@ -1,6 +1,6 @@
 using amazon.lib;
 using aux;
-using aux.MarkupHelper;
+using static aux.MarkupHelper;
 using Chat;
 using embedded_viewer;
 using issue.filter;

@@ -1,4 +1,4 @@
-using SceneBuilder;
+using static SceneBuilder;
 using UnityEngine.UI;
 using vim;
 

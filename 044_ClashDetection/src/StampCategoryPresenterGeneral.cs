@@ -1,4 +1,3 @@
-using ui.common.StamplistIGUI;
 using UnityEngine;
 using vim;
 

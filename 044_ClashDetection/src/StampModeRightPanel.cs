@@ -10,7 +10,7 @@ using ui6;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 
 public class StampModeRightPanel : MonoBehaviour, IToggleConsumer
 {

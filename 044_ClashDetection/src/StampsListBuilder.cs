@@ -5,7 +5,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using ui6;
-using UIHelperClasses;
 
 /// <summary>
 /// Virtualized list of collapsible stamp categories. Each category header and stamp has its own

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using aux;
 using ui6;
-using UI6;
 using ui5;
-using UI5;
 using UnityEngine;
 using UnityEngine.UI;
 

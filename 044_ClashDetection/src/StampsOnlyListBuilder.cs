@@ -1,4 +1,3 @@
-using UIHelperClasses;
 
 /// <summary>
 /// Implemets list with Stamps and Categories

@@ -9,10 +9,7 @@ using ClashDetection;
 
 using UnityEngine;
 using amazon.lib;
-using amazon.webview;
-using Batch;
-using Evvirel.Threads;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using vim.AppOp;
 
 public class SyncClashTestsProcess : ClashAutomationProcessBase

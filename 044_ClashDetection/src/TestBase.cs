@@ -1,5 +1,4 @@
 using aux;
-using sharedUi;
 using System;
 using System.Collections;
 using System.Collections.Generic;

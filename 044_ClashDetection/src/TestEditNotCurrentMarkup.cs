@@ -3,10 +3,9 @@ using System.Collections.Generic;
 using aux;
 using issue;
 using issue.filter;
-using sublime.filters;
 using UnityEngine;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 
 /// <summary>
 /// Opens a sheet that has at least two 2D issues and changes the markups of the first issue twice.

@@ -1,17 +1,12 @@
 using System.Collections.Generic;
 using aux;
-using sharedUi;
 using ralveto.db;
-using vib.Project.revit.props;
 using vib.Project.Props5;
 using iGUI;
-using Evvirel.Core.Geometry.geometry;
 using UnityEngine;
 using vib.Project;
 using vim;
 using Marker = vim.Marker;
-using vim.JsonSerializable;
-using querier.operations;
 using services;
 
 public static class TestHelper

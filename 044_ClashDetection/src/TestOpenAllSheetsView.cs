@@ -1,6 +1,5 @@
 using System.Collections;
 using aux;
-using sublime;
 using UnityEngine;
 
 /// <summary>

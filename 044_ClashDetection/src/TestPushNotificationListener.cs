@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections.Generic;
-using IglooToolkit;
 using Newtonsoft.Json;
 
 public class TestPushNotificationListener : PushNotificationListener

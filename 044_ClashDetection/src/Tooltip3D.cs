@@ -1,11 +1,10 @@
 using System.Collections.Generic;
-using SceneBuilder;
+using static SceneBuilder;
 using vim;
 using UnityEngine;
 using ralveto;
 using vib.Project.Props5;
 using aux;
-using vib.Project.revit.props;
 using Marker = vim.Marker;
 
 /// <summary>

@@ -5,9 +5,6 @@ using System;
 using System.Linq;
 using ralveto;
 using vib.Project;
-using md.emb;
-using md.json;
-using md.stl.api;
 using UnityEngine;
 
 /*=========================== TRACKING MODEL INTERFACE  ===========================*/

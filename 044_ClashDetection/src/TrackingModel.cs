@@ -1,7 +1,6 @@
 using amazon.lib;
 using aux;
 using LitJson;
-using RTL;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -12,7 +11,6 @@ using System.Text;
 using UnityEngine;
 using vib.Project;
 using vim.AppOp;
-using vim.AppSessionRTL;
 
 //Tracking wrapper class
 public class TrackingModelImplementation : TrackingModel, IDisposable

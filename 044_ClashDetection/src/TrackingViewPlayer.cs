@@ -1,7 +1,6 @@
 using System.Collections.Generic; // List
 using System;
 using UnityEngine;
-using md.runtime;
 using vib.Project;
 
 /*=========================== ViewPlayer INTERFACE  ===========================*/

@@ -4,7 +4,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using ui.common;
-using ui.color;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using vim;

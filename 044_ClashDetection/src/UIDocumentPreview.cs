@@ -1,4 +1,3 @@
-using SelAux;
 using UnityEngine;
 using UnityEngine.UI;
 using ui5;

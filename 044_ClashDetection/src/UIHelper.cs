@@ -1,10 +1,7 @@
 using System;
 using application.logic;
-using application.UIElements.headerCenter;
-using application.UIScripts;
 using async;
 using aux;
-using BIMOS.Collab;
 using iGUI;
 using input2;
 using ui.common;

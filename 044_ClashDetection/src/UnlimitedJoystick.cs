@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using aux;
-using Igloo.Common;
 
 /// <summary>
 /// On-screen joystick. The back plate recentres on the touch, the knob follows the drag within a

@@ -1,4 +1,3 @@
-using system;
 using UnityEngine;
 
 public class UserActivityMonitor : UserActivityMonitorBase

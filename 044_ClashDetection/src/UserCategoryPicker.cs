@@ -2,7 +2,6 @@ using aux;
 using input2;
 using ralveto;
 using vib.Project.Props5.Search;
-using vib.view;
 
 /// <summary>
 /// Category picker: list entries are compared by IsSame, and typed text is matched to a caption by

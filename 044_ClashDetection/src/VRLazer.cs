@@ -1,7 +1,6 @@
 using System;
 using application.logic;
 using MotionInput;
-using MotionInput.UI;
 using input2;
 using UnityEngine;
 using UnityEngine.UI;

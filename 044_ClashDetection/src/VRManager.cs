@@ -1,5 +1,4 @@
 using System.Collections;
-using com.amazon.kendra.viewer.settings;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.XR;
@@ -9,7 +8,6 @@ using GameController = com.cyrorex.sublime.Controller.GameController;
 using SceneController = com.cyrorex.sublime.Controller.Scene.SceneController;
 using Time = UnityEngine.Time;
 using System.Text.Json.Nodes;
-using com.amazon.kendra.viewer.iGUIShared;
 
 /// <summary>
 /// Drives VR mode only when the process was launched with the Oculus or HTC Vive flag; without

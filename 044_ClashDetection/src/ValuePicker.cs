@@ -3,14 +3,11 @@ using System.Collections.Generic;
 
 using ralveto;
 using ralveto.db;
-using Core.Action;
 using UserProps;
 using ui6;
 using ui5;
-using ui3;
 using aux;
 using input2;
-using GestureRecognition;
 
 using UnityEngine;
 using UnityEngine.UI;

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ralveto.db;
-using vsp;
 
 public class ValuePickerDataLoader
 {

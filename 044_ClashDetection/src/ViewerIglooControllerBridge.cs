@@ -1,4 +1,3 @@
-using Igloo.Common;
 using System;
 using System.Collections;
 using System.Collections.Generic;

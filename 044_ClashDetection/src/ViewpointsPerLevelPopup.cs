@@ -6,7 +6,6 @@ using aux;
 using documents;
 using iGUI;
 using input2;
-using sw.view;
 using ui5;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -1,7 +1,6 @@
 using application.logic;
 using aux;
 using input2;
-using Service.Common;
 using System.Collections.Generic;
 using System.Linq;
 using ui6;

@@ -3,8 +3,6 @@ using System.Threading;
 using ralveto;
 using amazon.lib;
 using amazon.lib.Web;
-using amazon.lib.Tes;
-using amazon.lib.WebSocketWrap;
 using DorviLin;
 
 /// <summary>

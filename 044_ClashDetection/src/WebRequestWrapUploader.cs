@@ -8,8 +8,6 @@ using ralveto;
 using vim;
 using amazon.lib;
 using amazon.lib.Web;
-using amazon.lib.Tes;
-using amazon.lib.WebSocketWrap;
 using DorviLin;
 
 /// <summary>

@@ -2,8 +2,6 @@ using System;
 using ralveto;
 using amazon.lib;
 using amazon.lib.Web;
-using amazon.lib.Tes;
-using amazon.lib.WebSocketWrap;
 using DorviLin;
 using DorviLin.RPC;
 

@@ -1,4 +1,3 @@
-using system;
 using ui.screens;
 
 /// <summary>

@@ -1,7 +1,6 @@
 using UnityEngine;
 using ui6;
 using ui6.windows;
-using ui6.ForWindows3D;
 
 /// <summary>
 /// A window presenter: whether it is active, and its 3D panel view.

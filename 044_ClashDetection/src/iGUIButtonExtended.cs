@@ -1,5 +1,4 @@
 using iGUI;
-using iGUI.iGUIEvents;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -2,7 +2,6 @@ using UnityEngine;
 using iGUI;
 using ui.text;
 using ui.common;
-using qywp.ui.button;
 
 /// <summary>
 /// Exposes the most recently awakened instance statically.

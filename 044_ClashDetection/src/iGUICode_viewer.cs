@@ -2,7 +2,6 @@ using UnityEngine;
 using iGUI;
 using ui.text;
 using ui.common;
-using qywp.ui.button;
 
 public class iGUICode_viewer : MonoBehaviour {
 	

@@ -1,6 +1,4 @@
-using emulator;
 using iGUI;
-using localization;
 using System.Text;
 using UnityEngine;
 using UnityEngine.UI;

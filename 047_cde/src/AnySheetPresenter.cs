@@ -1,14 +1,10 @@
 using aux;
 using cde.messageBox;
-using com.evvirel.cloud;
 using loader;
-using loader.SheetCompare;
 using System;
 using tools;
 using UnityEngine;
 using ralveto;
-using vib.io;
-using vib.native_platform;
 
 /// <summary>
 /// Shows one sheet at a time in either the tiled legacy view or the vector view, and switches

@@ -2,7 +2,6 @@ using fts;
 
 using Overlay;
 
-using RTL;
 
 using System;
 using System.Collections.Generic;
@@ -26,7 +25,7 @@ using vim;
 
 using vim.AppOp;
 
-using vim.MarkerAPI.Cache;
+using static vim.MarkerAPI.Cache;
 
 using ralveto;
 using static ralveto.Utils;

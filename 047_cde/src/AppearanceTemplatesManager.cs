@@ -1,5 +1,4 @@
 using aux;
-using RTL;
 using System;
 using System.Collections.Generic;
 using System.Threading;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Runtime.utility.eventedProperty;
 using UnityEngine;
 using ralveto;
 using tools;

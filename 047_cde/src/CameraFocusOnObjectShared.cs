@@ -7,8 +7,8 @@ using UnityEngine;
 using vim;
 using vib.Project.Props5;
 using aux;
-using SceneBuilder;
-using SelectionResolver;
+using static SceneBuilder;
+using static SelectionResolver;
 
 /// <summary>
 /// Static helper that picks a pin point and camera pose around an element's bounds; it shares

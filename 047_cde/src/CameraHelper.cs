@@ -1,6 +1,5 @@
 using UnityEngine;
 using ralveto;
-using vib.Features.ZeroGravity;
 using vib.Utils;
 using aux;
 using System.Linq;

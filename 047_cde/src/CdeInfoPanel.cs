@@ -1,22 +1,8 @@
 using aux;
-using clash.ui;
-using context;
 using cde.maingallery;
-using cde.ui;
-using combination;
-using combination.ui;
 using fts;
-using ii;
-using libs.exchange.context;
 using paramData;
-using paramData.controls;
 using scene;
-using scene.context;
-using scene.filter.quickaccess;
-using sceneHistoryEntities;
-using session;
-using shared_proxy;
-using storage;
 using System.Collections.Generic;
 using System.Linq;
 using ui5;
@@ -26,7 +12,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using util;
 using vim;
-using dataProvider;
 using Object = UnityEngine.Object;
 
 /// <summary>

@@ -1,8 +1,6 @@
 #nullable enable
 
 using aux;
-using PelviRen;
-using SystemAux;
 using ui6;
 
 /// <summary>

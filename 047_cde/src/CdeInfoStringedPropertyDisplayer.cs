@@ -1,5 +1,4 @@
 using UnityEngine;
-using paramData.controls;
 using paramData;
 using ui5;
 using ui6;

@@ -1,7 +1,5 @@
-using SystemAux;
 using System;
 using aux;
-using com.evvirel.extensions;
 using vim;
 using stamp;
 using filter.clash.@base;

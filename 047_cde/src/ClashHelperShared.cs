@@ -1,6 +1,5 @@
 using amazon.lib;
 using aux;
-using revit;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -14,7 +13,6 @@ using UnityEngine.Pool;
 using ralveto.db;
 using vib.Project.Markup;
 using vim;
-using vim.issuetrackers;
 using static aux.RevitDescriptionTemplateParser;
 using static SceneBuilder;
 using static V50;

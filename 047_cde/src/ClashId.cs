@@ -4,12 +4,7 @@ using amazon.lib;
 using aux;
 using JetBrains.Annotations;
 using Newtonsoft.Json.Linq;
-using RTL;
-using RTL.Common;
-using RTL.IO;
 using Evvirel.Data;
-using RTL.RMX;
-using Service.Common;
 using Debug = UnityEngine.Debug;
 using vim;
 

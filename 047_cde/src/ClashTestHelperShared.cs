@@ -1,9 +1,5 @@
-using RTL;
-using RTL.Common;
-using RTL.IO;
 using Evvirel.Data;
 using Evvirel.Clashes;
-using Service.Common;
 using ClashesAPI = Evvirel.Clashes.ClashesAPI;
 
 public static class ClashTestHelperShared

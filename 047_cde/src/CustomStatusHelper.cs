@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 using aux;
 using vim;
-using vim.MarkerAPI;
+using static vim.MarkerAPI;
 using static vim.Marker;
 
 public static class CustomStatusHelper

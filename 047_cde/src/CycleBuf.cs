@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using System.Collections.Concurrent;
 using amazon.lib;
-using Evvirel.Shared;
 
 using Vector3 = UnityEngine.Vector3;
 using Vector2 = UnityEngine.Vector2;

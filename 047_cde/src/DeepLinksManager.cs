@@ -17,7 +17,6 @@ using vib.Project.Props5;
 using vib.Utils;
 using vim;
 using vim.AppOp;
-using vim.StatusHazard;
 
 
 public static class DeepLinksManager

@@ -1,9 +1,7 @@
 using System;
 using aux;
-using aux.async;
 using JetBrains.Annotations;
 using vim;
-using SystemAux;
 
 /// <summary>
 /// Joins the connected requests together; OnFilterChanged fires when the result of the filter may

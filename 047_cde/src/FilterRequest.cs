@@ -1,5 +1,4 @@
 using System;
-using SystemAux;
 
 /// <summary>
 /// A single filter condition; a Filter joins its requests together, ordered by OrderID.

@@ -6,8 +6,6 @@ using System.IO;
 using amazon.lib;
 using UnityEngine;
 using vim;
-using amazon.lib.ui.component;
-using Unity.Collections.LowLevel.Unsafe;
 
 public sealed partial class SceneBuilder {
     public partial class Fragment {

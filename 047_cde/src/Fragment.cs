@@ -14,7 +14,6 @@ using Vector4 = UnityEngine.Vector4;
 
 using amazon.lib;
 
-using Evvirel.Shared;
 
 using vim;
 

@@ -1,6 +1,4 @@
 using aux;
-using PelviRen;
-using SystemAux;
 using ui6;
 
 /// <summary>

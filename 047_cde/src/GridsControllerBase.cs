@@ -1,6 +1,4 @@
 using aux;
-using rvt.core;
-using RtlHelpers.Services;
 using settings;
 using System;
 using System.Collections.Generic;

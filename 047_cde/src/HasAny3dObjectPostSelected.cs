@@ -1,4 +1,3 @@
-using RtlHelpers.EventedValues;
 
 /// <summary>
 /// True while at least one 3D object is post-selected. It is refreshed on the same events as the

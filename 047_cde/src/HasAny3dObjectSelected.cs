@@ -1,4 +1,3 @@
-using RtlHelpers.EventedValues;
 
 /// <summary>
 /// True while at least one 3D object is selected. It is recomputed when a scene loads or closes and

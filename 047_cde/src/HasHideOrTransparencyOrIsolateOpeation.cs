@@ -1,4 +1,3 @@
-using RtlHelpers.EventedValues;
 
 /// <summary>
 /// True while any hide, isolate, isolate-in-transparency or transparency operation is active. It is

@@ -1,6 +1,3 @@
-using com.evvirel.extensions;
-using SystemAux;
-using UnityAux;
 using UnityEngine;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using PelviRen;
-using SystemAux;
 using UnityEngine;
 
 

@@ -1,8 +1,5 @@
 using System;
-using com.evvirel.extensions;
-using SystemAux;
 using aux;
-using PelviRen;
 using UnityEngine;
 using UnityEngine.UI;
 using ui6;

@@ -3,14 +3,10 @@
 using System;
 using System.Collections.Generic;
 using Evvirel.Clashes;
-using PelviRen;
-using SystemAux;
 using UnityEngine;
 using vim;
 using vib.Project.Props5;
-using Spatial;
 using System.Xml.Schema;
-using UnityAux;
 using aux;
 
 /// <summary>

@@ -1,15 +1,10 @@
 using System;
 using System.Collections.Generic;
-using SystemAux;
 using UnityEngine;
 using amazon.lib;
-using UnityAux;
 using vib.Project;
 using vib.Project.Props5;
 using vim;
-using vim.Markers.Services;
-using PelviRen;
-using com.evvirel.extensions;
 using loader;
 using embedded_viewer;
 

@@ -1,13 +1,9 @@
 using amazon.lib;
 using aux;
 using cde;
-using PelviRen;
-using SystemAux;
 using System;
 using UnityEngine;
-using UnityAux;
 using vib.Project;
-using vim.Markers.Services;
 using ralveto;
 using vim;
 using embedded_viewer;

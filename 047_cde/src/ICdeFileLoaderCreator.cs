@@ -1,5 +1,4 @@
 using loader;
-using SystemAux;
 using amazon.lib;
 
 public interface ICdeFileLoaderCreator

@@ -1,15 +1,11 @@
 using aux;
 using info;
-using SystemAux;
 using System;
 using vim;
 using embedded_viewer;
 
-using PelviRen;
 using paramData;
 using vib.Project.Props5;
-using aux.extensions;
-using ssm;
 using cde.maingallery;
 
 

@@ -1,11 +1,8 @@
 using info;
-using PelviRen;
-using SystemAux;
 using System;
 using System.Collections.Generic;
 using paramData;
 using UnityEngine;
-using aux.extensions;
 using ZXing.Common.ReedSolomon;
 using vim.Properties;
 using vim;

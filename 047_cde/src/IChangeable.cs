@@ -1,6 +1,4 @@
-using aux.async;
 using cde;
-using SystemAux;
 using System;
 
 /// <summary>

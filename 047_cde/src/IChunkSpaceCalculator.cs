@@ -1,5 +1,4 @@
 using UnityEngine;
-using PelviRen;
 
 public interface IChunkSpaceCalculator
 {

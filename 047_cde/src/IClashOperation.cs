@@ -1,8 +1,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Evvirel.Clashes;
-using SceneBuilder;
-using SystemAux;
+using static SceneBuilder;
 using UnityEngine;
 using vim;
 

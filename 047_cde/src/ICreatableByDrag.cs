@@ -1,5 +1,4 @@
 using UnityEngine;
-using aux.extensions;
 using markup;
 
 /// <summary>

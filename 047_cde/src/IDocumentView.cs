@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using PelviRen;
 
 /// <summary>
 /// Viewport over a paged document; OnInvalidateView fires when it must be redrawn.

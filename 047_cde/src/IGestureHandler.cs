@@ -1,6 +1,4 @@
 using UnityEngine;
-using SystemAux;
-using UnityAux;
 
 /// <summary>
 /// Gestures for a handler that also gets a raw press.

@@ -1,6 +1,4 @@
 using UnityEngine;
-using SystemAux;
-using UnityAux;
 
 
 

@@ -1,6 +1,4 @@
 using UnityEngine;
-using SystemAux;
-using UnityAux;
 
 /// <summary>
 /// 3D view gestures; afterDoubleTap marks a press that comes right after a double tap.

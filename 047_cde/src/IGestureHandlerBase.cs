@@ -1,5 +1,4 @@
 using UnityEngine;
-using SystemAux;
 
 /// <summary>
 /// Shared gestures; a true return means the handler consumed the event.

@@ -1,5 +1,4 @@
 using System;
-using Service.Common;
 
 /// <summary>
 /// Starts login to each provider; the callback gets true on success.

@@ -1,6 +1,5 @@
 using System;
 using vim.AppOp;
-using aux.async;
 using System.Threading;
 
 /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using loader;
-using SystemAux;
 using vim;
 using amazon.lib;
 

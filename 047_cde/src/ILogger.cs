@@ -1,4 +1,3 @@
-using PelviRen;
 
 public interface ILogger
 {

@@ -1,5 +1,5 @@
 using ralveto;
-using vim.Marker;
+using static vim.Marker;
 
 public class IsLoadedProjectHas3dSceneObserver : EventedPropertyGet<bool>
 {

@@ -5,7 +5,7 @@ using UnityEngine;
 using aux;
 
 using IssueClashId = IssueInfo.IssueClashId;
-using IssueSheetCache;
+using static IssueSheetCache;
 
 public class IssueClustersView2D : MonoBehaviour
 {

@@ -1,5 +1,4 @@
 using System;
-using Evented;
 using UnityEngine;
 using vim;
 

@@ -1,4 +1,3 @@
-using Evented;
 using System;
 using UnityEngine;
 using vim;

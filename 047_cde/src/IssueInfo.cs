@@ -1,6 +1,5 @@
 using vim;
 using Unity.Mathematics;
-using Evented;
 
 /// <summary>
 /// Identifies an issue, or one clash inside it when clashId is set.

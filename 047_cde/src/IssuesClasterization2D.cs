@@ -6,7 +6,7 @@ using UnityEngine;
 using vim;
 
 using IssueClashId = IssueInfo.IssueClashId;
-using IssueSheetCache;
+using static IssueSheetCache;
 
 public class IssuesClasterization2D
 {

@@ -1,6 +1,6 @@
 using System;
 using ralveto;
-using vim.Marker;
+using static vim.Marker;
 using JetBrains.Annotations;
 using UnityEngine;
 

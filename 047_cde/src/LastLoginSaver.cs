@@ -7,7 +7,6 @@ using UnityEngine;
 using vim;
 using config;
 using services;
-using rds_v3;
 using lib;
 
 /// <summary>

@@ -1,4 +1,3 @@
-using Abstractions;
 using aux;
 using loader;
 using UnityEngine;

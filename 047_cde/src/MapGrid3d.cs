@@ -5,7 +5,7 @@ using System.Collections.ObjectModel;
 using aux;
 using dependencies_extractor.Settings;
 using settings;
-using SceneBuilder;
+using static SceneBuilder;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;

@@ -1,4 +1,3 @@
-using FrozenToolSquad.LifeCycle;
 using UnityEngine;
 using vim;
 using ralveto;

@@ -1,6 +1,6 @@
 using UnityEngine;
 
-using SceneBuilder;
+using static SceneBuilder;
 using ralveto.db;
 using vib.Project.Props5;
 

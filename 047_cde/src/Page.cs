@@ -1,4 +1,3 @@
-using vim.format;
 
 /// <summary>
 /// A sheet page index with its rotation; rotation defaults to 0.

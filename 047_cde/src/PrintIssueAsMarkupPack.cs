@@ -2,7 +2,6 @@ using markup;
 using System.Collections.Generic;
 using UnityEngine;
 using vim.math;
-using Service.Common;
 using vim;
 
 /// <summary>

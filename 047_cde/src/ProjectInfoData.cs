@@ -8,7 +8,6 @@ using amazon.lib;
 using evvirel;
 
 
-using crbm;
 
 /// <summary>
 /// Snapshot of one project's state for the project list; Equals lets the list skip updates when

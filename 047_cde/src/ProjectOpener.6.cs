@@ -5,17 +5,13 @@ using amazon.lib;
 using amazon.lib.CDE;
 using ralveto;
 using loader;
-using commands;
 using vim.AppOp;
 using System.Threading.Tasks;
 using System.Diagnostics;
 using vim;
-using vim.MarkerAPI;
-using Service.Common;
-using Evvirel.Core;
+using static vim.MarkerAPI;
 using aux;
 using ResultInfo = amazon.lib.ResultInfo;
-using vib.Sheet_impl;
 
 #nullable enable
 

@@ -7,8 +7,6 @@ using aux;
 using amazon.lib;
 using vim;
 using vim.AppOp;
-using vim.core;
-using vim.tools;
 using ralveto;
 using ralveto.db;
 using UnityEngine;
@@ -16,7 +14,6 @@ using RTLTMPro;
 using Newtonsoft.Json;
 using fts;
 using vib.Utils;
-using aux.ui.transition;
 
 public sealed partial class ProjectOpener : MonoBehaviour
 {

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using ralveto;
 using ralveto.db;
-using vim.MarkerAPI;
+using static vim.MarkerAPI;
 
 /// <summary>
 /// Controller for saved property sets: mirrors the sets held by the FavoriteAttribs API into

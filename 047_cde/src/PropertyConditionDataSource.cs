@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using UnityEngine;
-using SceneBuilder;
+using static SceneBuilder;
 using vib.Project.Props5.Search;
 using vib.Project;
 

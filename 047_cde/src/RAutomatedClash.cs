@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using vib.Project.Props5;
 
 /// <summary>

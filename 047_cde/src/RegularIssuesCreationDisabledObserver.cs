@@ -1,6 +1,6 @@
 using amazon.lib;
 using ralveto;
-using vim.Marker;
+using static vim.Marker;
 
 public class RegularIssuesCreationDisabledObserver : EventedProperty<bool>
 {

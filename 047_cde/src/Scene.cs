@@ -3,8 +3,6 @@ using System.Collections;
 using aux;
 using UnityEngine;
 using documents;
-using DBScenes;
-using camera_tools;
 using vim;
 
 public class Scene : MonoBehaviour

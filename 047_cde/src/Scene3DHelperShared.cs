@@ -3,12 +3,9 @@ using System.Collections.Generic;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using activity;
 using amazon.lib;
 using aux;
 using documents;
-using Scene3D;
-using SceneModel;
 using UnityEngine;
 using UnityEngine.Pool;
 using V50;
@@ -18,8 +15,6 @@ using vib.Project.Props5;
 using vim;
 using vim.AppOp;
 using vim.Json;
-using vim.RendererApi;
-using vim.Utilities;
 
 public static class Scene3DHelperShared
 {

@@ -1,4 +1,3 @@
-using hsa.utils;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -8,26 +7,18 @@ using System.Linq;
 using System.Threading.Tasks;
 using amazon.lib;
 using ralveto;
-using vib.Geo;
 using vib.Project.Props5.Search;
-using amazonLogic.qa;
 using ralveto.db;
 using vib.Project.Props5;
-using ralveto.db.ServiceClient.LowLevel;
 using vib.Utils;
 using vim;
 using static vim.BLS;
 using Vector3 = UnityEngine.Vector3;
 using Matrix4x4 = UnityEngine.Matrix4x4;
-using vim5;
-using vim.Graph;
-using vib.SceneProps;
 using EntityID = vib.Project.Props5.EntityID;
 using Debug = UnityEngine.Debug;
-using vib.geom3d;
 using static SceneBuilder;
 using vib.Project.Props5;
-using vib.telemetry;
 using Service.Common.Data;
 
 

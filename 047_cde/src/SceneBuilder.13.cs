@@ -5,8 +5,6 @@ using System.Collections.Immutable;
 using System.Linq;
 using System.Threading.Tasks;
 using amazon.lib;
-using com.evvirel.buildings;
-using com.evvirel.buildings.analytics;
 using Unity.Burst;
 using Unity.Collections;
 using UnityEngine;

@@ -4,13 +4,8 @@ using System.Collections.Generic;
 using amazon.lib;
 using vib.Project.Props5;
 using System.Linq;
-using Service.Common.Threading;
 using System.Threading;
 using System.Threading.Tasks;
-using vim.lib.Projects;
-using Service.Common.Data.Extensions;
-using Service.Common;
-using RTL_2;
 
 public sealed partial class SceneBuilder {
 	#region Tree Model Scene

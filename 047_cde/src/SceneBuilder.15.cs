@@ -12,7 +12,6 @@ using amazon.lib;
 
 using Evvirel.Core.Geometry;
 
-using RTL;
 
 using UnityEngine;
 

@@ -1,4 +1,3 @@
-using RTL;
 using System;
 using System.IO;
 using ralveto;
@@ -17,8 +16,7 @@ using vib.Utils;
 using Notifier.protocol.Scene;
 using System.Threading;
 using vib.Project;
-using Service.logic.MouseHover3D;
-using Notifier.protocol.ShareClashes;
+using static Notifier.protocol.ShareClashes;
 
 public sealed partial class SceneBuilder
 {

@@ -16,11 +16,9 @@ using System.Threading.Tasks;
 using UnityEngine;
 using vib.Project;
 using vib.Data.Request;
-using tasks.common;
 using static SceneConstants;
 using vib.Project.Props5;
 using vib.Project.Props5.Search;
-using vim.attributes.instanceattributes.idmap;
 
 public sealed partial class SceneBuilder
 {

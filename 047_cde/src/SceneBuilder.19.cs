@@ -3,16 +3,12 @@ using System.Collections;
 using System.Collections.Generic;
 using ralveto;
 using vib.Project.Props5;
-using vib.Project.Data4;
 using System.Linq;
 
 using amazon.lib;
 using UnityEngine;
-using service.common;
 using System.Threading.Tasks;
-using amazon.web_adapter_unity;
 using Evvirel.Core.Properties;
-using evvirel.core.geometry;
 using FTS.Core;
 using System.Collections.Immutable;
 

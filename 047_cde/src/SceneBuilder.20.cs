@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using UnityEngine;
 using System.Linq;
 using vim;
-using vim.lib;
 using SQLite;
 using amazon.lib;
 using ralveto;

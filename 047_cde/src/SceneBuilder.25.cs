@@ -7,7 +7,6 @@ using Vector3 = UnityEngine.Vector3;
 using Vector2 = UnityEngine.Vector2;
 using Vector4 = UnityEngine.Vector4;
 
-using Evvirel.Shared;
 using amazon.lib;
 using vim;
 

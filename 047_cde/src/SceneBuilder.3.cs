@@ -9,14 +9,11 @@ using FTS.Core;
 using aux;
 using amazon.lib;
 using UnityEngine;
-using Unity.Collections.LowLevel.Unsafe;
 using Unity.Collections;
 using System.Runtime.CompilerServices;
 using static System.Runtime.InteropServices.Marshal;
 using Evvirel.Core.Geometry;
 using vib.Utils;
-using Service.Common;
-using Unity.Profiling;
 
 public sealed partial class SceneBuilder {
   [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 
 using vim;
 using UnityEngine.UI;
-using RTL;
 using Unity.Mathematics;
 using static Evvirel.Core.Geometry.GeometryOps;
 using static SceneBuilder;

@@ -24,7 +24,7 @@ using Vector3 = UnityEngine.Vector3;
 using Vector4 = UnityEngine.Vector4;
 using Debug = UnityEngine.Debug;
 using Component = UnityEngine.Component;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 
 public sealed partial class SceneBuilder 
 {

@@ -17,12 +17,9 @@ using Object = UnityEngine.Object;
 using vim;
 using vim.HostApp;
 using vib.Cache.Data;
-using vib.Cache.Index;
-using vib.Cache.Data.Compression;
 using vib.WebApi.Data;
 using vib.Project;
 using vib.Project.Props5;
-using vib.RTL;
 using UnityEngine.Rendering;
 
 #if !UNITY_STANDALONE || UNITY_EDITOR || UNITY_SA

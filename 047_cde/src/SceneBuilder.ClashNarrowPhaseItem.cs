@@ -1,4 +1,3 @@
-using Evvirel.CADLoader;
 using Evvirel.Clashes;
 using System;
 using System.Runtime;

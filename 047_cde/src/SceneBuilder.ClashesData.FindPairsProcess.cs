@@ -4,7 +4,6 @@ using Log = amazon.lib.Log;
 using Evvirel.Clashes;
 using vim;
 using vib.Utils;
-using vib.Utils.Exceptions;
 using vib.Project.Props5;
 using static ralveto.Project.Props5.DBConnection;
 

@@ -7,17 +7,12 @@ using vib.Utils;
 using static SceneBuilder.CadPartPointCloud;
 using Evvirel.Clashes;
 using vib.Project.Props5;
-using Evvirel.Telecom;
-using Evvirel.Linksets;
-using StyleCommon;
 using fts;
-using xmodel;
 using static SceneBuilder;
 using static SceneBuilder.InstanceCadPart;
 using static SceneBuilder.CadPartRegular;
 using System.Linq;
 using Unity.Mathematics;
-using RTL;
 using aux;
 using System.Text.Json.Serialization;
 

@@ -1,14 +1,11 @@
 using amazon.lib;
 using FTS;
-using FTS.Entities;
 using FTS.Renderer;
-using FTS.Threads;
 using ICSharpCode.SharpZipLib.Zip;
 using Newtonsoft.Json.Serialization;
 using Evvirel;
 using Evvirel.Clashes;
 using Evvirel.Geometry;
-using Evvirel.PointCloud;
 using SFB;
 using System;
 using System.Collections.Concurrent;
@@ -24,7 +21,6 @@ using GFXO_pair_t = System.Collections.Generic.KeyValuePair<string, Service.Comm
 using vib.Project;
 using vib.Project.Props5;
 using vib.Utils;
-using vib.Utils.Project5;
 using ralveto;
 using static SceneBuilder;
 using static ralveto.Utils.Project5.SceneUtils;

@@ -1,6 +1,6 @@
 using amazon.lib;
 using aux;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

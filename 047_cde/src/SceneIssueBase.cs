@@ -4,7 +4,6 @@ using aux;
 using UnityEngine;
 using ralveto;
 using vim;
-using vrs;
 
 public abstract class SceneIssueBase : MonoBehaviour
 {

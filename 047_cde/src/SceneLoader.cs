@@ -1,10 +1,8 @@
 using System;
 using UnityEngine;
 using UnityEngine.Networking;
-using FilesProvider_EFT_Bridge;
 using aux;
 using vim;
-using Unity.Profiling;
 using evvirel;
 
 /// <summary>

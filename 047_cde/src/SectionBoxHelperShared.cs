@@ -6,8 +6,7 @@ using System.Linq;
 using Unity.Mathematics;
 using UnityEngine;
 using vib.Project.Props5;
-using vim.Marker;
-using vim.Math3D;
+using static vim.Marker;
 using Plane = UnityEngine.Plane;
 using Vector3 = UnityEngine.Vector3;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Evvirel.Clashes;
 using UnityEngine;
-using vim.Marker;
+using static vim.Marker;
 using aux;
 using RTL.CDE;
 

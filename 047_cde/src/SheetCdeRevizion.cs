@@ -1,14 +1,10 @@
-using storage;
 using UnityEngine;
 using UnityEngine.Assertions;
 using aux;
 using vim;
-using dataProvider;
 using cde;
 using cde.maingallery;
-using context;
 using System;
-using vi;
 
 
 /// <summary>

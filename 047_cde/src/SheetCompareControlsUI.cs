@@ -4,7 +4,6 @@ using JetBrains.Annotations;
 using ui5;
 using UnityEngine;
 using UnityEngine.UI;
-using vimAPI;
 using Slider = UnityEngine.UI.Slider;
 
 /// <summary>

@@ -1,6 +1,6 @@
 using JetBrains.Annotations;
 using UnityEngine;
-using aux.MarkupHelper;
+using static aux.MarkupHelper;
 
 /// <summary>
 /// Places the sheet image inside its parent using a top-left anchor and reports moves and resizes.

@@ -2,7 +2,6 @@ using aux;
 using System;
 using ralveto;
 using ralveto.db;
-using vib.flatplan;
 using vib.Project;
 
 /// <summary>

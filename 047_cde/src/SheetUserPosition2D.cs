@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Pool;
 using aux;
-using aux.MarkupHelper;
+using static aux.MarkupHelper;
 using vim;
 using vib.Project;
 

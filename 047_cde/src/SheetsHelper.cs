@@ -14,7 +14,6 @@ using System.Threading.Tasks;
 using UnityEngine.Pool;
 using JetBrains.Annotations;
 using Evvirel.Core.Geometry;
-using svd;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
 

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using UIHelperShared;
+using static UIHelperShared;
 
 /// <summary>
 /// Base for stamp groups; owns its own copy of the stamp list and keeps it sorted.

@@ -1,5 +1,5 @@
 using UnityEngine;
-using vim.Marker;
+using static vim.Marker;
 
 [CreateAssetMenu(fileName = "Data", menuName = "Scriptable Objects/SupportedImageExtensionData")]
 /// <summary>

@@ -1,4 +1,4 @@
-using SceneBuilder;
+using static SceneBuilder;
 
 /// <summary>
 /// Pairs a token with cancelling it through the tree model. Cancelling does not stop the request

@@ -1,4 +1,4 @@
-using SceneBuilder;
+using static SceneBuilder;
 
 /// <summary>
 /// Progress reflects only whether the shared tree model is busy, not this operation itself.

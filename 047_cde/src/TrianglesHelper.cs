@@ -8,7 +8,7 @@ using Unity.Jobs;
 using UnityEngine;
 using static SceneBuilder;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 
 public static class TrianglesHelper
 {

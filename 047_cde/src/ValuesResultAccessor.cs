@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 using vib.Project;
 using vib.Project.Props5;
-using SceneBuilder;
+using static SceneBuilder;
 
 
 /// <summary>

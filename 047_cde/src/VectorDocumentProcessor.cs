@@ -12,7 +12,6 @@ using aux;
 using fts;
 using loader;
 using markup;
-using service.Common;
 using UnityEngine;
 using UnityEngine.Networking;
 

@@ -4,7 +4,6 @@ using System.Net;
 using System.Threading;
 using aux;
 using amazon.lib;
-using amazon.lib.ModelLib;
 using vim;
 using QuavoBex;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Pathfinding.Serialization.JsonFx;
 using UnityEngine;
 
 public static class Json

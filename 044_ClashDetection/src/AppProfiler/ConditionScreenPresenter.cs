@@ -5,10 +5,7 @@ using ui6;
 using UIHelperShared.ColorPicker;
 using UnityEngine;
 using vim;
-using ViewerData.GUI_5.Appearances;
-using ViewerData.GUI_5.Appearances.Custom;
 using ViewerData.GUI_5.Common.DragNDrop;
-using ViewerData.GUI_5.HighlightAndIsolate;
 using Object = UnityEngine.Object;
 
 namespace AppProfiler {

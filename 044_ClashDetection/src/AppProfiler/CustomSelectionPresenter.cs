@@ -1,5 +1,4 @@
-using ent;
-using SceneBuilder;
+using static SceneBuilder;
 using System;
 using System.Collections.Generic;
 using ui6;

@@ -1,7 +1,6 @@
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;
-using WalkThroughs_v2;
 
 namespace AppProfiler
 {

@@ -1,7 +1,6 @@
 using System;
-using Evvirel.DataModel;
 using Evvirel.Log;
-using SceneBuilder;
+using static SceneBuilder;
 using ui6;
 using vib.Project.Props5.Search;
 using ViewerData.GUI_5.Common.DragNDrop;

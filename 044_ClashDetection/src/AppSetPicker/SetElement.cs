@@ -1,9 +1,7 @@
 using System;
 using ui6;
-using ui6.ScrollerUI6;
 using UnityEngine;
 using UnityEngine.UI;
-using Lean.Common;
 
 namespace AppSetPicker
 {

@@ -1,13 +1,10 @@
 using System;
 using ui6;
-using ui6.ScrollerUI6;
 using UnityEngine;
 using ui;
 using ui.common;
 using iGUI;
 
-using ui.Libs.iGUILayoutExt;
-using Lean.Common;
 
 
 namespace AppSetPicker

@@ -3,8 +3,6 @@ using ui6;
 using UnityEngine;
 using ui;
 using vim;
-using input;
-using ui.Libs.iGUILayoutExt;
 
 namespace AppSetPicker
 {

@@ -1,7 +1,3 @@
-using V14.issue.csv;
-using V20;
-using V20.td;
-using issue.V12.FieldsLogic.Baked;
 using System;
 
 namespace BottomToolbar

@@ -1,9 +1,7 @@
 using aux;
-using cluster_vim;
 using ui6;
 using UnityEngine;
 using UnityEngine.Events;
-using XDGUIElements;
 using XDGE = XDGUIElements;
 
 namespace BottomToolbar

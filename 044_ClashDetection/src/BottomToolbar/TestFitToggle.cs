@@ -1,4 +1,3 @@
-using temp;
 using ui6;
 using UnityEngine;
 using UnityEngine.Events;

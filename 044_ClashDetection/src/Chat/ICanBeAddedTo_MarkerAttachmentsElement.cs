@@ -1,7 +1,4 @@
 using Chat;
-using md.emb;
-using md.stl.api;
-using RTL;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;

@@ -7,7 +7,7 @@ using ClashDetection.ArchivedTestsScreen;
 using ui6;
 using ClashDetection;
 using input2;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using UnityEngine;
 using UnityEngine.UI;
 using ArchivedTestPresenter = ClashDetection.ArchivedTestsScreen.ArchivedTestPresenter;

@@ -6,7 +6,7 @@ using ClashDetection.IssueAutomation;
 using ClashDetection.ResultsPanel;
 using ClashDetection.TestPanel;
 using Evvirel.Clashes;
-using SceneBuilder;
+using static SceneBuilder;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;

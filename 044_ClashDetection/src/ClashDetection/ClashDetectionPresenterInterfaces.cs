@@ -4,11 +4,8 @@ using ClashDetection.IssueAutomation;
 using ClashDetection.IssueAutomation.Advanced;
 using ClashDetection.ResultsPanel;
 using ClashDetection.TestPanel;
-using ClashDetection.UI;
-using Date.CommonUI;
 using Date.Filter;
 using UnityEngine;
-using Service.Common.Contracts.Clashes.UI;
 
 namespace ClashDetection
 {

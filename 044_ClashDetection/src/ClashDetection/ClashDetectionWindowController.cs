@@ -9,7 +9,6 @@ using ClashDetection.TestPanel;
 using ClashDetection.ResultsPanel;
 using Service.Common.Modules.Misc.Data;
 using Newtonsoft.Json;
-using RTL.PostOfficeSystem;
 using ClashDetection.Mode;
 using static ClashDetection.ResultsPanel.ResultsTabView;
 

@@ -1,8 +1,6 @@
 using ui6;
 using UnityEngine;
-using ui6.Translations;
 using System;
-using Date.CommonUI;
 using Date.CommonUI.Filter;
 using Date.Filter;
 

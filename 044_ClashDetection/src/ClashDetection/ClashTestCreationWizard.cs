@@ -6,7 +6,6 @@ namespace ClashDetection
     using UnityEngine;
     using ClashDetection.IssueAutomation;
     using ClashDetection.TestPanel;
-    using ServiceCommon;
     using amazon.lib;
 
     /// <summary>

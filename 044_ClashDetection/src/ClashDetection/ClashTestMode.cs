@@ -12,7 +12,7 @@ using UnityEngine.UI;
 using vim;
 using Dropdown = AppProfiler.Dropdown;
 using ClashDetection.TestPanel;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using Evvirel.Clashes;
 using ralveto;
 using amazon.lib;

@@ -7,18 +7,16 @@ using aux;
 using ClashDetection.ClashTestRevision;
 using ClashDetection.Context;
 using ClashDetection.TestPanel;
-using ClashDetectionExceptions;
-using EmpyreanExceptions;
 using IglooInputHelper;
 using input2;
 using Localization;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using Evvirel.Clashes.ClashesAPI.Revisions;
 using Styles;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using Input = UnityEngine.Input;
 
 namespace ClashDetection

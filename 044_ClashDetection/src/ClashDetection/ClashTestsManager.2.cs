@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using amazon.lib;
 using aux;
-using Service.EvvirelVim;
 using DorviLin;
 using vib.Marker;
 using UnityEngine;

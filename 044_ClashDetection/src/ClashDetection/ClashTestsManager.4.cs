@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using aux;
 using UnityEngine;
 using Evvirel.Clashes;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using amazon.lib;
 using ClashDetection.IssueAutomation;
 

@@ -1,11 +1,7 @@
 using amazon.lib;
 using aux;
-using Cysharp.Threading.Tasks;
 using Evvirel.Clashes;
 using iGUI;
-using StackableExtensions;
-using StackableExtensions.req.Generated;
-using StackableExtensions.req.Generated.Impl;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,7 +11,6 @@ using System.Transactions;
 using UnityEngine;
 using UnityEngine.Pool;
 using Timer = IglooToolkit.Timer;
-using LocalizationSystem;
 using Status = Evvirel.Clashes.ClashesAPI.ClashesTestResult.Status;
 
 namespace ClashDetection

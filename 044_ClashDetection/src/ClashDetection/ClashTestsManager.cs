@@ -7,7 +7,6 @@ using Evvirel.Clashes;
 using amazon.lib;
 using static Evvirel.Clashes.ClashesAPI;
 using ClashDetection.ResultsPanel;
-using ClashDetection.UI;
 using ClashDetection.TestPanel;
 using aux;
 using static Evvirel.Clashes.ClashesAPI.ClashesGrouping;

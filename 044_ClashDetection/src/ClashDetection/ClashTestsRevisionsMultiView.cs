@@ -1,12 +1,9 @@
 using application.ui.text;
 using ClashDetection.ClashTestRevision;
-using ClashDetection.TestGroupFilter;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using UnityEngine.Assertions;
-using search;
-using ClashDetection.ModuleShownInUI;
 using ClashDetection.MultiClashTestRevision;
 
 namespace ClashDetection

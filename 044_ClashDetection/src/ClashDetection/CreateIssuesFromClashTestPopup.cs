@@ -6,7 +6,7 @@ using ClashDetection.GroupingPopupComponents;
 using ClashDetection.IssueAutomation;
 using ClashDetection.IssueAutomation.Advanced.CreateIssueComponent;
 using Evvirel.Clashes;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using input2;
 
 namespace ClashDetection

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using input2;
-using inputUtils;
-using ui42;
 using ui6;
 using UnityEngine;
 

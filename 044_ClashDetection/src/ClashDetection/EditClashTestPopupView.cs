@@ -1,5 +1,5 @@
 using ClashDetection.GroupingPopupComponents;
-using HelperV5;
+using static HelperV5;
 using SearchSetPickerComponent;
 using UnityEngine;
 using UnityEngine.UI;

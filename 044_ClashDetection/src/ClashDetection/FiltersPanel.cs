@@ -1,7 +1,5 @@
 using System;
 using aux;
-using common.ui;
-using common.ui.filters;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;

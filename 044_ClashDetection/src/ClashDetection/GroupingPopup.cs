@@ -1,10 +1,9 @@
 using UnityEngine;
-using vim.Decal;
-using vim.Marker;
+using static vim.Marker;
 using System.Collections.Generic;
 using aux;
 using Evvirel.Clashes;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using System.Text;
 using AppProfiler;
 using Object = UnityEngine.Object;

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using vim;
 using ClashDetection.TestPanel;
-using ClashHelperShared;
+using static ClashHelperShared;
 using iGUI;
 using LoadedProject = global::LoadedProject;
 

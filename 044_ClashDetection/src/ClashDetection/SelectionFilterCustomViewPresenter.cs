@@ -1,8 +1,6 @@
 using System;
 using UnityEngine;
 using aux;
-using ui6.Simple;
-using ui6.Multiselect;
 using ui6;
 using ui6.Date.Filter;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using amazon.lib;
-using Autodesk.EvviRel.Trees;
 using ClashDetection.GroupingPopupComponents;
 using UnityEngine;
 using UnityEngine.Events;
@@ -12,7 +11,7 @@ using AppProfiler;
 using aux;
 using ClashDetection.GroupingPopupComponents.SelectionAB;
 using SSet;
-using vim.Marker;
+using static vim.Marker;
 
 namespace ClashDetection
 {

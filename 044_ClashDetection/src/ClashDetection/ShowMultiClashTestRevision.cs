@@ -3,7 +3,6 @@ using ClashDetection.TestPanel;
 using ClashDetection.UI.Element;
 using ClashDetection.Utils.Source;
 using iGUI;
-using Lean.Localization;
 using RTLTMPro;
 using System.Collections.Generic;
 

@@ -1,5 +1,3 @@
-using common.ui;
-using common.ui.filters;
 using ui6;
 using UnityEngine;
 

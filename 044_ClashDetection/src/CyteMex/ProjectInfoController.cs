@@ -3,8 +3,6 @@ using aux;
 using System;
 using vim;
 using amazon.lib.RevisionControl;
-using evvirel.licenses;
-using vim5;
 
 namespace CyteMex
 {

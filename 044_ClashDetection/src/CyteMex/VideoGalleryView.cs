@@ -1,9 +1,7 @@
 using System;
 using aux;
-using ProApp.aux.input;
 using ui;
 using ui7;
-using aux.ui;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -12,7 +10,6 @@ using UnityEngine.UI;
 using input2;
 using Localization;
 using static aux.UnityHelpersShared;
-using vi.settings;
 
 namespace CyteMex
 {

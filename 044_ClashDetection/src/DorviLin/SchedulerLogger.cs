@@ -1,7 +1,5 @@
 using System;
 using Scheduler.Proto;
-using Service.Common;
-using Service.Common.Contracts;
 using UnityEngine;
 
 namespace DorviLin

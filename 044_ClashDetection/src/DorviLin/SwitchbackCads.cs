@@ -8,14 +8,11 @@ using UnityEngine;
 using vim;
 using vim.Switchback;
 using vim.Swampworks.Command;
-using vib.Parallel;
 using vib.Project.Props5;
 using vib.Project.Props5.Search;
-using vib.Util;
 using ralveto.db;
 using amazon.lib;
 using vib.Project;
-using DorviLin.Switchback;
 using Vector3 = UnityEngine.Vector3;
 namespace DorviLin
 {

@@ -5,16 +5,13 @@ using AppProfiler;
 using aux;
 using input2;
 using input2.tools;
-using iteminspector;
-using iteminspector.SearchSetReportButtonHandling;
-using ListItemPresenters;
 using UnityEngine;
 using ui6;
 using vib.Project.Props5.Search;
 using vib.Project.Props5.Search.Set;
 using vim;
 using static FindItems.SectionBoxConditionPresenter;
-using vim.Marker;
+using static vim.Marker;
 using PropertyCondition = vib.Project.Props5.Search.PropertyCondition;
 using Plane = vim.Marker.Plane;
 

@@ -1,5 +1,4 @@
 using aux;
-using MarkerLogic;
 using System;
 using ui6;
 using UnityEngine;

@@ -6,14 +6,10 @@ using aux.Extensions;
 using UnityEngine;
 
 using ralveto.db;
-using vib.EntitiesHashMapSystem;
-using vib.ExtraElements;
 using vib.Project;
 using vib.Project.Props5;
-using vib.Project.Props5.AEC;
 using vib.Project.Props5.Properties;
 using vib.Project.Props5.Search;
-using vib.Project.Props5.Search.Actions;
 
 using vim;
 

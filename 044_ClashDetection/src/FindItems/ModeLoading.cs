@@ -8,7 +8,6 @@ using vim;
 using vib.Project.Props5;
 using vib.Project.Props5.Properties;
 using vib.Project.Props5.Search;
-using vib.Project.Props5.Search.Actions;
 
 using input2;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using vib.Project.Props5;
 using vib.Project.Props5.Properties;
 using vib.Project.Props5.Search;
-using vib.Project.Props5.Search.Actions;
 
 using input2;
 

@@ -1,5 +1,4 @@
 using System;
-using KSA5;
 using ui6;
 using UnityEngine;
 using vim;

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using vib.Project.Props5;
 using vib.Project.Props5.Search;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using static ralveto.Project.Props5.Search.Set;
 
 namespace FindItems

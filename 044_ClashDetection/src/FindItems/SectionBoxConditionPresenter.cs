@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using ralveto;
 using vib.Project.Props5.Search;
-using vim.Marker;
+using static vim.Marker;
 
 namespace FindItems
 {

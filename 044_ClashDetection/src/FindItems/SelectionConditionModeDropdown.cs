@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using aux;
-using KSA5;
 using ui6;
 using UnityEngine;
 using vib.Project.Props5.Search;

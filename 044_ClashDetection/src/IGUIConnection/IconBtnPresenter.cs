@@ -1,4 +1,3 @@
-using application.application_modes;
 using aux;
 using iGUI;
 using ui.common;

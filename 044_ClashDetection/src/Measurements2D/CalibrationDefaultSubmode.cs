@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using input2;
-using SheetMeasurement;
+using static SheetMeasurement;
 using UnityEngine;
 using ralveto;
 using vib.Project;

@@ -1,10 +1,9 @@
 using aux;
 using input2;
-using SheetMeasurement;
+using static SheetMeasurement;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Pool;
-using vi_common;
 using vib.Project;
 
 namespace Measurements2D

@@ -1,7 +1,7 @@
 using input2;
 using markup;
 using markup.create;
-using SheetMeasurement;
+using static SheetMeasurement;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -2,7 +2,7 @@ using System;
 using input2;
 using markup;
 using markup.create;
-using SheetMeasurement;
+using static SheetMeasurement;
 using UnityEngine;
 using vim;
 

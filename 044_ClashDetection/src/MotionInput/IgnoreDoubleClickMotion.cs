@@ -1,5 +1,4 @@
 using UnityEngine;
-using xr;
 
 namespace MotionInput
 {

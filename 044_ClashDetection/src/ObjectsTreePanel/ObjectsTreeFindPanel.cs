@@ -1,7 +1,6 @@
 using vim.desktop.Input;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.Project.Props;
 using vib.Project.Props5.Search;
 using vim;
 using System.Collections.Generic;

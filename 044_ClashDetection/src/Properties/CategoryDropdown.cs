@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using AppProfiler;
-using SceneBuilder;
+using static SceneBuilder;
 using UnityEngine;
 using aux;
 using vib.Project.Props5;

@@ -1,4 +1,4 @@
-using SceneBuilder;
+using static SceneBuilder;
 using vib.Project.Props5;
 using System.Collections.Generic;
 

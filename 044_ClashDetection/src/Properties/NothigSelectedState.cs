@@ -6,10 +6,7 @@ using amazon.lib;
 using aux;
 using iGUI;
 using ui5;
-using ui5.group;
 using ui5.text;
-using ui5.toggle;
-using iglooTable;
 using Object = UnityEngine.Object;
 
 namespace Properties {

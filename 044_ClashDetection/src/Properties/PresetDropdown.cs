@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using AppProfiler;
 using amazon.lib;
 using aux;
-using SceneBuilder;
+using static SceneBuilder;
 using UnityEngine;
 using UnityEngine.UI;
 using ralveto.db;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using SceneBuilder;
+using static SceneBuilder;
 using SceneBuilder.query;
 using vib.Project.Props5;
 using ralveto.db;

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using amazon.lib;
 using aux;
 using ClashDetection.GroupingPopupComponents;
-using IssueTracker.Error;
 using ui6;
 using UnityEngine;
 using vim;

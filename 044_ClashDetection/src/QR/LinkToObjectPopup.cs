@@ -1,9 +1,8 @@
 using ClashDetection.GroupingPopupComponents;
-using DeepLinksManager.ObjectCommand;
+using static DeepLinksManager.ObjectCommand;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using UI7;
 using UnityEngine;
 using vib.Project.Props5;
 using aux;

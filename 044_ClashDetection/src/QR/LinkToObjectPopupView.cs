@@ -1,6 +1,6 @@
 using System;
 using ClashDetection.GroupingPopupComponents;
-using DeepLinksManager.ObjectCommand;
+using static DeepLinksManager.ObjectCommand;
 using UnityEngine;
 using System.Linq;
 using aux;

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using amazon.lib;
 using aux;
-using com.evvirel.Runtime.Shared.aux;
 using info;
 using link;
 using markup;

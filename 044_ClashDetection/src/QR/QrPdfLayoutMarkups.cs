@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading.Tasks;
-using com.evvirel.Runtime.Shared.aux;
 using link;
 using markup;
 using QRCoder;

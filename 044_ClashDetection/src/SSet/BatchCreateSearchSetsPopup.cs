@@ -8,11 +8,8 @@ using vim;
 using input2;
 using loader;
 using ralveto.db;
-using SceneOperations;
 using UnityEngine.UI;
 using RevUI.Core.Dropdown;
-using aux.SceneManagment;
-using amazon.lib.Interfaces;
 using vib.Project.Props5.Search;
 using ClashDetection.GroupingPopupComponents;
 

@@ -1,23 +1,16 @@
 using System;
 using vim;
 using aux;
-using user;
-using input;
 using Styles;
 using System.Linq;
 using loader;
 using amazon.lib;
-using vib.tree.db;
 using vib.Project.Props5;
 using System.Threading;
 using vib.Project.Props5.Search;
 using vib.Project.Props5.Filter;
-using SceneOperations;
 using System.Threading.Tasks;
-using aux.SceneManagment;
 using FindItems;
-using optim.SceneBilderNew;
-using aux.pools;
 
 namespace SSet
 {

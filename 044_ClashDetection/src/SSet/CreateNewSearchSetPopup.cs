@@ -6,7 +6,6 @@ using UnityEngine.UI;
 using System;
 using aux;
 using ui5;
-using ui.keyboard;
 using input2;
 
 

@@ -1,4 +1,3 @@
-using iGUI.Shared;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,7 +7,6 @@ using aux;
 using ui5;
 using input2;
 using ui6;
-using ui.keyboard;
 
 namespace SSet
 {

@@ -1,7 +1,7 @@
 using UnityEngine;
 using ralveto;
 using ralveto.db;
-using SelectionInspector;
+using static SelectionInspector;
 
 namespace SelInspector
 {

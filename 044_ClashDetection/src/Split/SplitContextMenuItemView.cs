@@ -1,6 +1,5 @@
 using System;
 using JetBrains.Annotations;
-using ZUI;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using aux;
-using ctx.split;
 using Split.SheetViewer;
 using input2;
 using ui.screens;

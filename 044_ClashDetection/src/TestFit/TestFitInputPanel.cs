@@ -1,5 +1,4 @@
 using System;
-using TestFit.Commands;
 using UnityEngine;
 using UnityEngine.UI;
 using vib.Comparer;

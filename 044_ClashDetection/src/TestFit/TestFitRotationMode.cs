@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using vib.Project.Props5;
-using Workspaces.Assets.Scripts.Tools.TestFit.Commands;
 
 namespace TestFit
 {

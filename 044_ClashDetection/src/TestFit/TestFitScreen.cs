@@ -15,7 +15,6 @@ using application.logic;
 using aux;
 using input2;
 using issue;
-using lenh;
 using ui;
 using ui.screens;
 using ui5;

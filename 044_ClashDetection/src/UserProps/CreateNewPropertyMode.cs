@@ -4,7 +4,6 @@ using System.Linq;
 
 using aux;
 
-using SceneHelperUi;
 
 using ui6;
 

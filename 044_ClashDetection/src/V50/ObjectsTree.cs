@@ -4,17 +4,13 @@ using System.Diagnostics;
 using System.Linq;
 using AppProfiler;
 using aux;
-using DataUnits;
 using input2;
-using ProfilerV5;
 using QR;
-using UI6.Modal;
 using UnityEngine;
-using Vim.Util;
 using ralveto.db;
 using vib.Project.Props5;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using static SceneBuilder;
 using Debug = UnityEngine.Debug;
 

@@ -11,7 +11,7 @@ using ralveto;
 using vib.Project.Props5;
 using vib.Project.Props5.Search;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 
 namespace aux
 {

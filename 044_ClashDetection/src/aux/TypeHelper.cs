@@ -1,7 +1,5 @@
 using System.Linq;
 using application.logic;
-using localization;
-using SA.Common.Models;
 using UnityEngine;
 
 namespace aux

@@ -1,11 +1,9 @@
 using amazon.lib;
 using aux;
 using ClashDetection;
-using iGUIHelpers;
 using input2;
 using project.settings;
 using services;
-using SkipContext;
 using Evvirel.Clashes;
 using static Evvirel.Clashes.ClashesAPI;
 using System;
@@ -16,7 +14,6 @@ using ui5;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using vim5;
 using vib.Project;
 
 

@@ -2,7 +2,7 @@ using amazon.lib;
 using aux;
 using Common;
 using project.settings;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using services;
 using System;
 using System.Collections.Generic;

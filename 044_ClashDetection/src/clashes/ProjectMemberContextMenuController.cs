@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using application.ui;
 using aux;
 using input2;
 using ui5;

@@ -8,7 +8,7 @@ using services;
 using application.logic;
 using ui;
 using notifications;
-using SceneBuilder;
+using static SceneBuilder;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Threading;

@@ -2,7 +2,7 @@ using amazon.lib.Notifier;
 using application.logic;
 using aux;
 using iGUI;
-using SceneBuilder;
+using static SceneBuilder;
 using services;
 using System;
 using System.Threading.Tasks;

@@ -1,5 +1,4 @@
 using System;
-using embedded_viewer.Views;
 using UnityEngine;
 using vim;
 using Object = UnityEngine.Object;
@@ -15,8 +14,8 @@ namespace embedded_viewer
     using System.Text.Json.Nodes;
     using aux;
     using Evvirel.Sheets;
-    using SheetViewer;
-    using ImageViewer;
+    using static SheetViewer;
+    using static ImageViewer;
     using view360;
 
 

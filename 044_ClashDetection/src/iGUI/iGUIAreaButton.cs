@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using application.logic.cursor;
 using aux;
 using input2;
 using ui.common;

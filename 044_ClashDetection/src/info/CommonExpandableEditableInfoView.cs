@@ -1,17 +1,11 @@
 using System;
 using Localization;
-using ms.webrtc;
 using UnityEngine;
 using UnityEngine.Assertions;
 using UnityEngine.UI;
 using UnityEngine.Pool;
 using aux;
-using VelroRix;
 using ui6;
-using Snapshots;
-using DeepLinks.Simple;
-using DG.Tweening;
-using Masking;
 using info.components;
 using Object = UnityEngine.Object;
 

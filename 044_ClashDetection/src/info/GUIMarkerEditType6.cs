@@ -4,7 +4,7 @@ using System.Linq;
 using ui6;
 using UnityEngine;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 
 namespace info
 {

@@ -1,5 +1,4 @@
 using aux;
-using IglooToolkit;
 using Localization;
 using System;
 using System.Collections.Generic;
@@ -11,7 +10,6 @@ using vim;
 using ui;
 using ui.groups_list;
 using ui6;
-using contextTV;
 using Object = UnityEngine.Object;
 
 namespace info

@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using ui6;
-using HelperData;
-using contextTV;
 using vim;
 
 namespace info

@@ -5,7 +5,6 @@ using Localization;
 using UnityEngine;
 using UnityEngine.Pool;
 using aux;
-using VelroRix;
 using ui6;
 using UnityEngine.UI;
 

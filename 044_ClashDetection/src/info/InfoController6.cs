@@ -1,27 +1,19 @@
 using System;
 using System.Collections.Generic;
 using amazon.lib;
-using com.evvirel.shared.Markers;
-using gm.Accories;
-using Service.Common;
-using Service.Common.Contracts;
 using shared.ImportNormalNavService.Procore;
 using UnityEngine;
 using UnityEngine.Assertions;
 using UnityEngine.UI;
 using vib.Helpers;
-using vib.Markers;
-using vib.Markers.Default_statuses;
 using vib.Markers.Stamps;
 using vib.Project;
-using vib.Projects;
 using input2;
 using Common.Observers;
 using ui6;
 using static ColorsDef;
 using ralveto;
 using aux;
-using Util.Gm;
 
 namespace info
 {

@@ -1,16 +1,11 @@
 using System;
 using System.Collections.Generic;
-using DropdownItem;
-using DropdownItem.Localization;
 using DynamicDropdown;
 using input2;
-using IssueSource;
 using Evvirel.Data;
-using Evvirel.Front;
 using Evvirel.Markup;
 using Evvirel.Project;
 using DorviLin;
-using ServiceWrappers;
 using UnityEngine;
 using UnityEngine.Localization;
 using UnityEngine.UI;

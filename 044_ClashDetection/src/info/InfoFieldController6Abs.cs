@@ -1,5 +1,4 @@
 using input2;
-using ui6.dropdown;
 
 namespace info
 {

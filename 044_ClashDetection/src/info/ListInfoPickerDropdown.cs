@@ -1,5 +1,4 @@
 using aux;
-using contextTV;
 using input2;
 using System;
 using UnityEngine;

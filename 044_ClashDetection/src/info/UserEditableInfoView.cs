@@ -1,7 +1,5 @@
 using System;
 using amazon.lib;
-using com.evvirel.shared.Markers;
-using Service.Common;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
@@ -9,10 +7,8 @@ using ralveto;
 using vib.Helpers;
 using vib.Model;
 using vib.Project;
-using vim.SyncProtocol;
 using input2;
 using ui6;
-using ui6.dropdown;
 
 namespace info
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using UIHelpers;
 using ui6;
 using UnityEngine;
 

@@ -1,4 +1,3 @@
-using UIHelpers;
 using ui6;
 using UnityEngine;
 

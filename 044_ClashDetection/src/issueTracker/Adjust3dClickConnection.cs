@@ -4,8 +4,7 @@ using System.Threading.Tasks;
 
 using aux;
 using input2;
-using SceneBuilder;
-using SymphonySDK;
+using static SceneBuilder;
 using ui6;
 using ui6.windows;
 using UnityEngine;

@@ -1,7 +1,6 @@
 using iGUI;
 using System.Collections.Generic;
 using UnityEngine;
-using iGUIExtensions;
 
 namespace markup {
 	[RequireComponent(typeof(ui.common.Area))]

@@ -1,9 +1,7 @@
 using System;
 using iGUI;
-using markup.fileIO;
 using ui.common;
 using UnityEngine;
-using VectorDrawingHelper;
 
 namespace markup
 {

@@ -1,4 +1,3 @@
-using markup.fileIO;
 using UnityEngine;
 
 namespace markup

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using markup.fileIO;
 using UnityEngine;
 
 namespace markup

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using aux;
-using Evvirel.Section;
 using vim;
 using Plane = vim.Marker.Plane;
 

@@ -1,5 +1,4 @@
 using System;
-using Evvirel.Section;
 using UnityEngine;
 
 namespace section

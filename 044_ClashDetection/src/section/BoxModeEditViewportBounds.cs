@@ -1,6 +1,5 @@
 using aux;
 using ralveto;
-using Evvirel.Section;
 using UnityEngine;
 using UnityEngine.UI;
 

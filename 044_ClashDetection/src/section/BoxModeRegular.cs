@@ -1,5 +1,4 @@
 using aux;
-using Evvirel.Section;
 using vim;
 
 namespace section

@@ -1,4 +1,3 @@
-using Evvirel.Section;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,6 +1,5 @@
 using System;
 using aux;
-using Evvirel.Section;
 using UnityEngine;
 using UnityEngine.UI;
 

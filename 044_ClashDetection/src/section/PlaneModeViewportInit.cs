@@ -1,5 +1,4 @@
 using aux;
-using Evvirel.Section;
 using UnityEngine;
 using UnityEngine.UI;
 

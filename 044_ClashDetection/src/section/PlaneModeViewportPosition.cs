@@ -1,6 +1,5 @@
 using aux;
 using vim;
-using Evvirel.Section;
 using UnityEngine;
 using UnityEngine.UI;
 using ralveto;

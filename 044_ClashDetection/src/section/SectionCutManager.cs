@@ -1,15 +1,12 @@
 using UnityEngine;
-using input;
 using input2;
 using aux;
 using System;
 using System.Collections.Generic;
 using vim;
 using static UnityEngine.Plane;
-using iGUI.Code.Common.Utility;
 using ui.screens;
 using application.logic;
-using InputManager;
 using System.Diagnostics.Contracts;
 using ralveto;
 using input2.tools;

@@ -3,7 +3,6 @@ using aux;
 using iGUI;
 using settings;
 using UnityEngine;
-using Util;
 
 namespace tools
 {

@@ -1,7 +1,6 @@
 using application.logic;
 using aux;
 using iGUI;
-using iGUI.events;
 using UnityEngine;
 
 namespace ui

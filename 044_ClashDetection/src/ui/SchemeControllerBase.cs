@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using iGUI;
-using ui.events.subject;
 
 namespace ui
 {

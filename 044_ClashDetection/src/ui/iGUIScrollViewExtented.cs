@@ -1,10 +1,8 @@
 using System;
 using iGUI;
-using iGUI.events;
 using UnityEngine;
 using UnityEngine.Events;
 using ui.common;
-using ui.events.subject;
 
 namespace ui
 {

@@ -2,10 +2,7 @@ using System;
 using UnityEngine;
 using iGUI;
 using aux;
-using application.logic.events;
-using ui.events.subject;
 using ui.common;
-using ui.document;
 using ui.text;
 using ui.screens;
 

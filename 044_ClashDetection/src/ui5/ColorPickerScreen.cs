@@ -1,9 +1,7 @@
 using application.logic;
 using aux;
-using IglooToolkit;
 using iGUI;
 using input2;
-using iUI;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

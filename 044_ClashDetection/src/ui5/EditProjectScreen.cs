@@ -1,5 +1,4 @@
 using input2;
-using iUI;
 using System;
 using System.Collections;
 using System.Collections.Generic;

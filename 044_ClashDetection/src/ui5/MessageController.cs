@@ -2,11 +2,10 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using app.data;
-using app.events;
 using @async;
 using aux;
 using Service.Common.Contracts.Message;
-using UIHelperShared;
+using static UIHelperShared;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -2,7 +2,6 @@ using app.data;
 using application;
 using application.logic;
 using aux;
-using ui5.forms;
 
 namespace ui5
 {

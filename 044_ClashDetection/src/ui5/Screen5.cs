@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using aux;
 using application.logic;
-using ui.controls;
 using UnityEngine;
 
 namespace ui5

@@ -6,7 +6,7 @@ using application;
 using application.logic;
 using aux;
 using input2;
-using UIHelperShared;
+using static UIHelperShared;
 using UnityEngine;
 
 namespace ui5

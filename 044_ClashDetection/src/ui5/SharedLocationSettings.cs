@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using input2;
 using RTLTMPro;
-using UIHelperShared;
+using static UIHelperShared;
 using UnityEngine;
 using UnityEngine.UI;
 

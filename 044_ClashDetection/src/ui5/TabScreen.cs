@@ -8,7 +8,6 @@ using vim;
 using input2;
 using ui.screens;
 using ralveto;
-using js;
 using amazon.lib;
 using settings;
 using Helper;

@@ -9,9 +9,7 @@ using ui5;
 using async;
 using aux;
 using application.logic;
-using vim.Common;
 using vim.AppOp;
-using inspector;
 
 namespace ui5 {
 	public sealed class TaskProgressController : Screen5, input2.IToggleConsumer, input2.IConsumer {

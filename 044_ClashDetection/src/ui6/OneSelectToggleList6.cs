@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using input2;
-using iTools;
 using ui.groups_list;
 using UnityEngine;
 using UnityEngine.UI;

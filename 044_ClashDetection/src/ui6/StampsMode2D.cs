@@ -1,6 +1,5 @@
 using aux;
 using embedded_viewer;
-using input3.consumers;
 using markup;
 using System;
 using ui5;

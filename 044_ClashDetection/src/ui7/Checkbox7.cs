@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 using UnityEngine.UI;
-using HelperV5;
+using static HelperV5;
 
 namespace ui7
 {

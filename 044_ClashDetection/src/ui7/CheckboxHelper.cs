@@ -1,4 +1,4 @@
-using HelperV5;
+using static HelperV5;
 using UnityEngine;
 
 namespace ui7

@@ -1,6 +1,4 @@
 using LitJson;
-using FTS.Core.Validation;
-using RTL.Signals;
 using System;
 using UnityEngine;
 using UnityEngine.Pool;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using aux;
-using rtl.project;
 using ui6;
 using UnityEngine;
 using ralveto.Utility;
@@ -11,12 +10,9 @@ using JetBrains.Annotations;
 using amazon.lib.RevisionControl;
 using System.Threading;
 using vib.Services.Settings;
-using aux.logs;
 using licenses;
 using amazon.lib;
 using System.Threading.Tasks;
-using vib.localization;
-using vib.Services;
 using Localization;
 
 namespace Evvirel

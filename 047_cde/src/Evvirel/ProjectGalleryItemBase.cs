@@ -3,8 +3,6 @@ using amazon.lib.RevisionControl;
 using aux;
 using JetBrains.Annotations;
 using licenses;
-using rtl;
-using rtl.project;
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -13,7 +11,6 @@ using ui6;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using vib.Services;
 using static licenses.LicensesHelper;
 using VIB.Web;
 

@@ -1,5 +1,4 @@
 using amazon.lib;
-using IBE.Models;
 using JetBrains.Annotations;
 using System;
 using TMPro;
@@ -8,9 +7,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using ralveto;
-using vib.Obrorex.Localization;
-using vib.Serialization;
-using vib.Services;
 using ralveto.Utility;
 
 namespace Evvirel

@@ -1,6 +1,5 @@
 using amazon.lib;
 using amazon.lib.RevisionControl;
-using amazon.lib.RevisionControl.CloudCache;
 using aux;
 using JetBrains.Annotations;
 using licenses;
@@ -8,10 +7,8 @@ using Localization;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.Services;
 using vib.Services.Settings;
 using ralveto.Utility;
-using aux.logs;
 using System;
 using System.Collections.Generic;
 

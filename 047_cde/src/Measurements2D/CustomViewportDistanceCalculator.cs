@@ -1,8 +1,7 @@
-using aux.MarkupHelper;
+using static aux.MarkupHelper;
 using System.Collections.Generic;
 using UnityEngine;
 using vim;
-using vim.wndw;
 
 namespace Measurements2D
 {

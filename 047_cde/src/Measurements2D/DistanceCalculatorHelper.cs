@@ -1,6 +1,5 @@
 using UnityEngine;
 using vim.Project;
-using vim.rvp;
 
 namespace Measurements2D
 {

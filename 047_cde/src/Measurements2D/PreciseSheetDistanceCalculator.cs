@@ -1,10 +1,9 @@
-using aux.MarkupHelper;
+using static aux.MarkupHelper;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 using vim;
 using vim.Project;
-using vim.rvp;
 
 namespace Measurements2D
 {

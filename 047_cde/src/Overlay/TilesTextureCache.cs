@@ -4,7 +4,6 @@ using System.IO.Compression;
 using System.Linq;
 using amazon.lib;
 using aux;
-using core;
 using Unity.Collections;
 using UnityEngine;
 using ralveto;

@@ -1,5 +1,5 @@
 using amazon.lib.Box.Model;
-using BoxHelper;
+using static BoxHelper;
 using ralveto.db;
 using vib.Project;
 

@@ -6,8 +6,6 @@ using ralveto.db;
 using vib.Project;
 using evvirel;
 using RevisionStory;
-using RTL;
-using RTLLib;
 using UnityEngine;
 
 namespace RevisionStory

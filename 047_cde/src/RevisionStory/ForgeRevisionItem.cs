@@ -1,5 +1,5 @@
 using amazon.lib.Forge;
-using ForgeHelper;
+using static ForgeHelper;
 using ralveto.db;
 
 namespace RevisionStory

@@ -1,5 +1,5 @@
 using amazon.lib.Procore;
-using ProcoreHelper;
+using static ProcoreHelper;
 using ralveto.db;
 
 namespace RevisionStory

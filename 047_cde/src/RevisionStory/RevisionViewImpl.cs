@@ -2,7 +2,6 @@ using System;
 using aux;
 using Localization;
 using ui6;
-using ui6.dyn;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.UI.Extensions;

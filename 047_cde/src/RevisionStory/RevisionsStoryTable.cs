@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using aux;
 using ui6;
-using ui6.dyn;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.UI.Extensions;

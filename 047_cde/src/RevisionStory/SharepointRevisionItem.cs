@@ -1,4 +1,4 @@
-using SharepointHelper;
+using static SharepointHelper;
 using ralveto.db;
 
 namespace RevisionStory

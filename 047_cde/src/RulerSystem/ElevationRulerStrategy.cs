@@ -1,7 +1,5 @@
 using System;
 using aux;
-using SceneBuilderHelper;
-using SceneBuilderHelper.vim;
 using UnityEngine;
 
 namespace RulerSystem {

@@ -3,8 +3,6 @@ using aux;
 
 using UnityEngine;
 using UnityEngine.Events;
-using SceneBuilderHelper;
-using SceneBuilderHelper.vim;
 
 namespace RulerSystem {
     [Serializable]

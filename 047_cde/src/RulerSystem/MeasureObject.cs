@@ -1,5 +1,4 @@
 using JetBrains.Annotations;
-using SceneBuilderHelper;
 using vib.Project.Props5;
 
 namespace RulerSystem {

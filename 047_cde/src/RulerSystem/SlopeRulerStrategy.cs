@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Generic;
-using Check;
 using Models.Scripts.Settings;
-using RulerSystem.Aux;
-using RulerSystem.View;
-using SceneBuilder;
+using static SceneBuilder;
 using settings;
-using UC;
 using UnityEngine;
 using aux;
 

@@ -1,6 +1,6 @@
 using amazon.lib;
 using aux;
-using SceneBuilder;
+using static SceneBuilder;
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -10,7 +10,7 @@ using vib.Project.Props5.Search;
 using vib.Project.Props5.Search.Set;
 using ralveto.Utility;
 using vim;
-using vim.MarkerAPI;
+using static vim.MarkerAPI;
 
 namespace SSet
 {

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using SceneBuilderTool.JumpTo;
-using SceneBuilderTool.ModelScrollView;
 using UnityEngine;
 using ralveto;
 using vib.Project.Props5;

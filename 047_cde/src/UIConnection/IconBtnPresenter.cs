@@ -1,5 +1,4 @@
 using aux;
-using core;
 using UnityEngine.UI;
 
 namespace UIConnection

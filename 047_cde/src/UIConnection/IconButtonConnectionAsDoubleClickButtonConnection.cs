@@ -1,4 +1,3 @@
-using core;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,6 +1,5 @@
 using System;
 using aux;
-using core;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,5 +1,4 @@
 using aux;
-using core;
 using ui5;
 
 namespace UIConnection

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System;
 using System.Threading.Tasks;
 using UnityEngine;
-using SceneBuilder;
+using static SceneBuilder;
 using vib.Project;
 using vib.Project.Props5;
 using vim;

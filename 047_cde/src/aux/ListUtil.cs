@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Service.Globals;
 using UnityEngine.Assertions;
 using UnityEngine.Pool;
 using vim;

@@ -6,7 +6,7 @@ using markup;
 using markup.create;
 using UnityEngine;
 using vim;
-using VectorDocumentProcessor;
+using static VectorDocumentProcessor;
 using static markup.MarkupsStateContainers;
 using Marker = vim.Marker;
 

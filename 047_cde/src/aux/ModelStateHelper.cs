@@ -12,7 +12,7 @@ using ralveto;
 using vib.Project.Props5;
 using vib.Project.Props5.Search;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 
 namespace aux {
 	

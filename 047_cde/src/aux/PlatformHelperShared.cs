@@ -1,4 +1,3 @@
-using run;
 using System;
 using System.IO;
 using System.Text;
@@ -6,12 +5,9 @@ using UnityEngine;
 using System.Runtime.InteropServices;
 using AOT;
 using config;
-using run.util;
 using UnityEngine.Rendering;
 using ralveto;
 using vim;
-using vippy;
-using vui;
 
 namespace aux
 {

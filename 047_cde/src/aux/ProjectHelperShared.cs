@@ -17,7 +17,6 @@ using vim;
 using vim.AppOp;
 using UnityEngine;
 using UnityEngine.Localization;
-using vim.Req;
 using Application = UnityEngine.Application;
 using Time = UnityEngine.Time;
 

@@ -7,12 +7,9 @@ using System.Threading.Tasks;
 using amazon.lib;
 using static amazon.lib.RevisionControl;
 using FTS;
-using Service.MetaData.KD.Services;
 using UnityEngine;
 using ralveto;
 using vim;
-using vim.ProjectSummary2;
-using vim.RidTreeSystem;
 using static aux.MarkersHelperShared;
 using Exec = vim.AppOp.Exec;
 

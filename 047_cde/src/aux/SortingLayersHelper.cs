@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Linq;
-using Service.Globals;
 using UnityEngine;
 using UnityEngine.Pool;
 using vim;

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using MindTouch.IO;
 using UnityEngine;
 using UnityEngine.UI;
 using System.Collections.Generic;

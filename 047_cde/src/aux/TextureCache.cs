@@ -1,12 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using ModelShared;
 using UnityEngine;
 using UnityEngine.Assertions;
 using UnityEngine.Pool;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 
 namespace aux
 {

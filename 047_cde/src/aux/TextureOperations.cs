@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using UnityEngine;
-using ExifLib;
 using Unity.Collections;
 using amazon.lib;
 

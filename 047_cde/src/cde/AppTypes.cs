@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ftc.workers;
-using Evvirel.Common;
 using Car.Model;
 using amazon.lib;
 using amazon.lib.CDE;

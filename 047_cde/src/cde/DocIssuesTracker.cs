@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using aux;
 using vim;
 using ralveto;
-using ftc.workers;
 using cde;
 
 namespace cde

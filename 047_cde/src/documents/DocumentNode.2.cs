@@ -3,13 +3,10 @@ namespace documents;
 
 using aux;
 
-using unity.geometry;
-using unity.scene;
 
-using vim.Marker;
+using static vim.Marker;
 using static vim.Marker.SectionBox;
 
-using documents.v2.DataModel;
 
 using Bounds = unity.geometry.Bounds;
 

@@ -1,6 +1,5 @@
 using System.Text;
 using aux;
-using template;
 using UnityEngine;
 using vib.Project;
 

@@ -1,4 +1,3 @@
-using Evvirel.Core;
 using UnityEngine;
 using vib.Project;
 

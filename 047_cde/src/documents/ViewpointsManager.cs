@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using amazon.lib;
 using aux;
-using DEVIAServices;
 using UnityEngine;
 using ralveto;
 using vib.Project;

@@ -10,7 +10,6 @@ using UnityEngine.UI;
 using loader;
 using RevisionStory;
 using vim;
-using pdf;
 
 namespace embedded_viewer
 {

@@ -2,7 +2,7 @@ using amazon.lib;
 using aux;
 using System.Collections.Generic;
 using UnityEngine;
-using vim.Marker;
+using static vim.Marker;
 
 namespace embedded_viewer
 {

@@ -1,5 +1,5 @@
 using System;
-using vim.Marker;
+using static vim.Marker;
 
 namespace embedded_viewer
 {

@@ -6,7 +6,7 @@ using documents;
 
 using amazon.lib;
 using amazon.lib.CDE;
-using vim.Marker;
+using static vim.Marker;
 using UnityEngine;
 using UIConnection;
 using RevisionStory;

@@ -4,10 +4,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using amazon.lib;
 using aux;
-using cue;
 using JetBrains.Annotations;
 using RTLTMPro;
-using Service.Common;
 
 namespace info
 {

@@ -1,5 +1,4 @@
 using amazon.lib;
-using info.panel;
 using vim;
 using shared;
 using static pdf_helper.ISheetzCreator;

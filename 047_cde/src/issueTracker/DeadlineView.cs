@@ -1,7 +1,6 @@
 using aux;
 using System;
 using JetBrains.Annotations;
-using Service.Common;
 using UnityEngine.UI;
 using vim;
 using UnityEngine;

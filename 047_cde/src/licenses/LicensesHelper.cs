@@ -2,8 +2,6 @@ using System;
 using System.Threading.Tasks;
 using amazon.lib;
 using aux;
-using ui6.panels;
-using ui6.profile;
 using ui6.windows;
 using ui6;
 using UnityEngine;

@@ -1,4 +1,4 @@
-using VectorDocumentProcessor;
+using static VectorDocumentProcessor;
 
 namespace loader
 {

@@ -1,6 +1,5 @@
 using amazon.lib;
 using static amazon.lib.RevisionControl;
-using RTL.vim;
 using System;
 using UnityEngine;
 using vim;

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using aux;
 using UnityEngine;
-using VectorDocumentProcessor;
-using vim.Marker;
+using static VectorDocumentProcessor;
+using static vim.Marker;
 using Vector2 = UnityEngine.Vector2;
 
 namespace markup

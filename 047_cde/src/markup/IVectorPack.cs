@@ -1,7 +1,7 @@
 #nullable enable
 using System.Collections.Generic;
 using UnityEngine;
-using VectorDocumentProcessor;
+using static VectorDocumentProcessor;
 
 namespace markup
 {

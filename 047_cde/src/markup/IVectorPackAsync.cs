@@ -2,7 +2,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using UnityEngine;
-using VectorDocumentProcessor;
+using static VectorDocumentProcessor;
 
 namespace markup
 {

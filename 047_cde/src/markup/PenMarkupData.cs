@@ -4,7 +4,7 @@ using static aux.MarkupHelper;
 using JetBrains.Annotations;
 using UnityEngine;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using Vector2 = UnityEngine.Vector2;
 
 namespace markup

@@ -6,8 +6,7 @@ using create.data;
 using JetBrains.Annotations;
 using UnityEngine;
 using vim;
-using RT;
-using vim.Marker;
+using static vim.Marker;
 using Vector2 = UnityEngine.Vector2;
 
 namespace markup

@@ -1,8 +1,7 @@
 using create.data;
 using markup.create;
 using UnityEngine;
-using vim.Marker;
-using RT;
+using static vim.Marker;
 using vim;
 using aux;
 

@@ -2,8 +2,7 @@ using aux;
 using JetBrains.Annotations;
 using markup.create;
 using UnityEngine;
-using vim.Marker;
-using RT;
+using static vim.Marker;
 using vim;
 
 namespace markup

@@ -2,8 +2,7 @@ using System.Collections.Generic;
 using create.data;
 using markup.create;
 using UnityEngine;
-using vim.Marker;
-using RT;
+using static vim.Marker;
 using vim;
 using aux;
 

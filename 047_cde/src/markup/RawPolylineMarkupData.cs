@@ -1,8 +1,7 @@
 using System.Collections.Generic;
 using create.data;
 using UnityEngine;
-using vim.Marker;
-using RT;
+using static vim.Marker;
 using vim;
 using aux;
 using markup.create;

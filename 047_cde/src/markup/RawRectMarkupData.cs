@@ -1,6 +1,6 @@
 using Shared;
 using UnityEngine;
-using VectorDocumentProcessor;
+using static VectorDocumentProcessor;
 using aux;
 using markup.create;
 

@@ -3,10 +3,10 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
-using VectorDocumentProcessor;
+using static VectorDocumentProcessor;
 using aux;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 
 namespace markup
 {

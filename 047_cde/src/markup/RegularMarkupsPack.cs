@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using VectorDocumentProcessor;
-using DataJsonUtil;
+using static VectorDocumentProcessor;
 using aux;
 
 namespace markup {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using aux;
 using markup.create;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 
 namespace markup
 {

@@ -2,7 +2,7 @@ using System.Collections;
 using aux;
 using UnityEngine;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 
 namespace markup
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using aux;
 using UnityEngine;
-using VectorDocumentProcessor;
+using static VectorDocumentProcessor;
 using vim;
 
 namespace markup

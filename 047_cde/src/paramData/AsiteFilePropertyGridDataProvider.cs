@@ -1,7 +1,7 @@
 using System;
 using amazon.lib.CDE.Asite;
 using aux;
-using ralveto.CDE.Asite;
+using static ralveto.CDE.Asite;
 
 namespace paramData
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using amazon.lib.CDE.Asite;
 using aux;
-using ralveto.CDE.Asite;
+using static ralveto.CDE.Asite;
 
 namespace paramData
 {

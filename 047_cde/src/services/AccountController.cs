@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using amazon.lib;
-using amazon.lib.UnityCommon;
 using aux;
 using config;
 using licenses;
@@ -11,7 +10,6 @@ using UnityEngine;
 using ralveto;
 using vim;
 using vim.AppOp;
-using vim.AppOp.Specs;
 
 namespace services
 {

@@ -3,7 +3,7 @@ using System.Linq;
 using UnityEngine;
 using aux;
 using ralveto;
-using ExportToPdfOptions;
+using static ExportToPdfOptions;
 using Evvirel;
 
 namespace settings

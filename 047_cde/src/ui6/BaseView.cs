@@ -1,5 +1,3 @@
-using com.evvirel.shared.Runtime.Core.Rendering;
-using data.models;
 using UnityEngine;
 using Common;
 

@@ -1,4 +1,3 @@
-using com.evvirel.shared.Runtime.Core.Rendering;
 using UnityEngine;
 
 namespace ui6

@@ -1,5 +1,4 @@
 using TMPro;
-using ui.controls;
 
 namespace ui6
 {

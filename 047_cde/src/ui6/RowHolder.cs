@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using com.evvirel.shared.Runtime.Core.Rendering;
 using UnityEngine;
 
 namespace ui6

@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
 using ClashDetection.ClashTestRevision;
-using IglooEntities;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using SelInspector;
 using ui6;
 using UnityEngine;

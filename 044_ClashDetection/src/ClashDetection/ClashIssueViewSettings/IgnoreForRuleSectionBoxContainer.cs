@@ -10,7 +10,7 @@ using project.settings;
 using AppProfiler;
 using System.Collections.Generic;
 using Evvirel.Clashes;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using ClashDetection.TestPanel;
 
 namespace ClashDetection.ClashIssueViewSettings

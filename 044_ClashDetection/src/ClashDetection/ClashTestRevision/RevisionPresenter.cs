@@ -3,7 +3,7 @@ using System;
 using ui6;
 using UnityEngine;
 using UnityEngine.Pool;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using ClashDetection.TestPanel;
 using Evvirel.Core.Geometry;
 

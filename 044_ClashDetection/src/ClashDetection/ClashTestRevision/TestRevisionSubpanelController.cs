@@ -1,5 +1,4 @@
 using ui6;
-using ui6.Translations;
 using ClashDetection.ClashTestRevision;
 
 

@@ -1,16 +1,12 @@
 using aux;
-using IglooToolkit;
 using settings;
 using System;
 using System.Collections.Generic;
-using legacy;
-using MagnetScroll;
 using Evvirel.Clashes;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using vib.Project.PropAttribefs.Conditions;
 using vib.Project.Props5;
 using vib.Project.Props5.Search;
 using ralveto.db;

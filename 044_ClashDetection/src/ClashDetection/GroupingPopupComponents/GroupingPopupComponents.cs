@@ -1,10 +1,8 @@
 using ui6;
-using ui6.Translations;
-using UIHelperShared;
+using static UIHelperShared;
 using UnityEngine;
 using Evvirel.Extensions;
-using Evvirel.Localization;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using Evvirel.Clashes;
 using ClashDetection.ResultsPanel;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using AppProfiler;
 using aux;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Events;

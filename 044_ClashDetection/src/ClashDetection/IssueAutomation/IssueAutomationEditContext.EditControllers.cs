@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using Evvirel.Clashes;
 using UnityEngine;
 using input2;

@@ -1,12 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
-using Cysharp.Threading.Tasks;
 using Date;
 using info;
-using EvvirelAPI;
-using Evvirel.Clashes.SubItems;
 using Evvirel.Clashes;
-using vim.Marker;
+using static vim.Marker;
 using vim;
 using ClashDetection.IssueAutomation.Advanced;
 using input2;

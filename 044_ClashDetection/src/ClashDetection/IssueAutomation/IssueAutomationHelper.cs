@@ -1,12 +1,10 @@
-using amazon.proto.GroupFilterMessages;
 using aux;
 using ClashDetection.TestPanel;
 using Date;
 using info;
-using iOS.Extensions;
 using Localization;
 using Evvirel.Clashes;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using Evvirel.Core.Geometry;
 using System;
 using System.Collections.Generic;

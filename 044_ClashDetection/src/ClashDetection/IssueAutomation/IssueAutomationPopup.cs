@@ -1,16 +1,14 @@
 using amazon.lib;
-using amazon.proto.GroupFilterMessages;
 using aux;
-using ClashDetection.ClashTestCreationWizard;
+using static ClashDetection.ClashTestCreationWizard;
 using ClashDetection.GroupingPopupComponents;
 using ClashDetection.IssueAutomation.Advanced;
 using ClashDetection.TestPanel;
 using info;
-using iOS.Extensions;
 using input2;
 using Localization;
 using Evvirel.Clashes;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using System;
 using System.Collections.Generic;
 using ui6;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using ClashDetection.ClashTestRevision;
-using ObrorexBaseEntities;
 using SelInspector;
 using ui6;
 using UnityEngine;

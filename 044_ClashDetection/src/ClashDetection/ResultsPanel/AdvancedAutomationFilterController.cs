@@ -6,7 +6,7 @@ using UnityEngine;
 using aux;
 
 using Evvirel.Clashes;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 
 namespace ClashDetection.ResultsPanel
 {

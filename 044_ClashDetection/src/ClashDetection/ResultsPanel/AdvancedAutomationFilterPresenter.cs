@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using input2;
-using props;
 
 namespace ClashDetection.ResultsPanel
 {

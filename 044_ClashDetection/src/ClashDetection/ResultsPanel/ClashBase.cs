@@ -1,7 +1,7 @@
 using aux;
-using ClashHelperShared;
-using Evvirel.Clashes.ClashesAPI;
-using SceneBuilder;
+using static ClashHelperShared;
+using static Evvirel.Clashes.ClashesAPI;
+using static SceneBuilder;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

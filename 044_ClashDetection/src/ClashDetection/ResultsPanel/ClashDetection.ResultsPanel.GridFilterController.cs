@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using ClashDetection.TestPanel;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using services;
 using UnityEngine;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using services;
-using SublimePlugin;
 using UnityEngine;
 
 namespace ClashDetection.ResultsPanel

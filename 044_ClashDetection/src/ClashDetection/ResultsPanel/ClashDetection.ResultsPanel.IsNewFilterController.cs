@@ -1,4 +1,3 @@
-using SublimePlugin;
 using UnityEngine;
 
 namespace ClashDetection.ResultsPanel

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using aux;
 using services;
-using SublimePlugin;
 using UnityEngine;
 using ui6;
 namespace ClashDetection.ResultsPanel

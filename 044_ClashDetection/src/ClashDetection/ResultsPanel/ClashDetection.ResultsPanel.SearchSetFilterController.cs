@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using vib.Project.Props5.Search;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using UnityEngine;
 
 namespace ClashDetection.ResultsPanel

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using services;
-using SublimePlugin;
 using UnityEngine;
 
 namespace ClashDetection.ResultsPanel

@@ -1,5 +1,4 @@
 using services;
-using SublimePlugin;
 using UnityEngine;
 
 namespace ClashDetection.ResultsPanel

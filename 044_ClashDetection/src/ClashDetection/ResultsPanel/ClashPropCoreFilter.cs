@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using ClashDetection.ViewContainer;
 using UnityEngine;
 
 namespace ClashDetection.ResultsPanel

@@ -7,10 +7,7 @@ using UnityEngine;
 using ui6;
 using Evvirel.Clashes;
 using Evvirel.Extensions;
-using Evvirel.Localization;
-using Service.Common;
-using Service.Common.Contracts.Clashes.UI;
-using UIHelperShared;
+using static UIHelperShared;
 
 namespace ClashDetection.ResultsPanel
 {

@@ -7,7 +7,6 @@ using aux;
 using Date.Filter;
 
 using services;
-using SublimeServiceUser;
 
 namespace ClashDetection.ResultsPanel
 {

@@ -3,8 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using aux;
 using input2;
-using SceneBuilder;
-using ClashDetection.ResultsPanel.CommonInterfaces;
+using static SceneBuilder;
 using ui6;
 
 namespace ClashDetection.ResultsPanel

@@ -1,4 +1,3 @@
-using IssueBase;
 using UnityEngine;
 using vim;
 

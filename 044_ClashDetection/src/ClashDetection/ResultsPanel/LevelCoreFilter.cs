@@ -6,7 +6,6 @@ using vib.Project;
 using vib.Project.Props5;
 using static SceneBuilder;
 using System.Collections.ObjectModel;
-using ClashDetection.ViewContainer;
 using vim;
 
 namespace ClashDetection.ResultsPanel

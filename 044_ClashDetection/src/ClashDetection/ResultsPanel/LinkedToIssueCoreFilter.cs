@@ -5,8 +5,6 @@ using UnityEngine;
 using aux;
 using vim;
 using vib.Project;
-using vib.Shared;
-using ClashDetection.ViewContainer;
 
 namespace ClashDetection.ResultsPanel
 {

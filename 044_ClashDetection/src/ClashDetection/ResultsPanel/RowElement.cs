@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using aux;
-using IssueBase;
 using SelInspector;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,5 +1,4 @@
 using ClashDetection.ResultsPanel;
-using Hover.Users;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;

@@ -4,13 +4,13 @@ using System.Linq;
 using ClashDetection.IssueAutomation;
 using Date;
 using Evvirel.Clashes;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using SelInspector;
 using Stamps.Models;
 using ui6;
 using UnityEngine;
 using UnityEngine.Pool;
-using vim.Marker;
+using static vim.Marker;
 using vib.Project.Props5.Search;
 
 namespace ClashDetection.TestPanel

@@ -1,6 +1,5 @@
 using System;
 using vim;
-using vim5;
 using ralveto;
 using UnityEngine;
 using ClashDetection.TestPanel;

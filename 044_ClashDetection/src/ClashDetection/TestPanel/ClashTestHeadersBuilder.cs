@@ -1,5 +1,3 @@
-using vim5;
-using Evvirel.Core;
 using UnityEngine;
 using UnityEngine.UI;
 using ClashDetection.ResultsPanel;

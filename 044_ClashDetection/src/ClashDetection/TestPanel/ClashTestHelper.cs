@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.Video;
 using vib.Project.Props5.Search;
 using Evvirel.Clashes;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 
 namespace ClashDetection.TestPanel
 {

@@ -1,5 +1,3 @@
-using Evvirel.Core.Unity;
-using Evvirel.Core.Unity.Extensions.Serializables;
 using UnityEngine;
 using UnityEngine.UI;
 using aux;

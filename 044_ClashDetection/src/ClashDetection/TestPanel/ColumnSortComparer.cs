@@ -1,5 +1,4 @@
 using aux;
-using Evvirel.Core.Unity.Extensions.Serializables;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

@@ -2,9 +2,8 @@ using System.Collections.Generic;
 using System.Linq;
 using aux;
 using ralveto;
-using vim5;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 
 namespace ClashDetection.TestPanel
 {

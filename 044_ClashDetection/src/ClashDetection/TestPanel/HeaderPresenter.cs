@@ -2,7 +2,6 @@ using System;
 using ClashDetection.ResultsPanel;
 using ralveto;
 using UnityEngine;
-using Util.CasesUtil;
 using Localization;
 using System.Linq;
 

@@ -1,9 +1,8 @@
 using System.Linq;
 using UnityEngine;
 using ralveto;
-using vim5;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 
 namespace ClashDetection.TestPanel
 {

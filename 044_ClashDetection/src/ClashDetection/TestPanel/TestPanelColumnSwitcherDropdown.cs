@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using ClashDetection.ResultsPanel;
-using Hover.Users;
 using Localization;
 using ObjectPool;
 using ui6;

@@ -7,8 +7,8 @@ using messagesqueue;
 using ui5;
 using UnityEngine;
 using vim.AppOp;
-using vim.Marker;
-using vim.MarkerAPI;
+using static vim.Marker;
+using static vim.MarkerAPI;
 
 namespace JSONMessages.IssuesImporters
 {

@@ -6,7 +6,7 @@ using ui5;
 using UnityEngine;
 using amazon.lib;
 using vim.AppOp;
-using vim.Marker;
+using static vim.Marker;
 
 namespace JSONMessages.IssuesImporters
 {

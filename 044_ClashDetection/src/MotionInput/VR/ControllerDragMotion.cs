@@ -1,6 +1,5 @@
 using aux;
 using UnityEngine;
-using xr;
 
 namespace MotionInput.VR
 {

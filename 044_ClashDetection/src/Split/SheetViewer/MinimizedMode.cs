@@ -1,5 +1,3 @@
-using ui.toolbar;
-using utils3;
 
 namespace Split.SheetViewer
 {

@@ -4,14 +4,10 @@ using aux;
 using input2;
 using iGUI;
 using ui.screens;
-using ui.toolbar;
 using UnityEngine.Pool;
-using utils3;
-using UrpComponentsShared.Util;
 using vib.Project;
 using vim;
 using vim.Evvirel.Core.Geometry;
-using vim.sheetViewer;
 
 namespace Split.SheetViewer
 {

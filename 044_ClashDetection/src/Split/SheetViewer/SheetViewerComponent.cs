@@ -6,13 +6,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UI;
-using UI.ActionLists;
 using UnityEngine;
 using UnityEngine.UI;
 using vib.Project;
 using vim;
-using vine.modes;
-using vine.top.sheets;
 
 namespace Split.SheetViewer
 {

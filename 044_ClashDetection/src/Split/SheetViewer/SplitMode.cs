@@ -3,12 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using Vine.Any;
-using Vine.Logic;
 using vim;
-using vine.modes;
-using vine.top;
-using vine.top.sheets;
 
 namespace Split.SheetViewer
 {

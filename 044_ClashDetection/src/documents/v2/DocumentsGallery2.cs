@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using AppProfiler;
-using Cysharp.Threading.Tasks;
 using iGUI;
 using input2;
 using input2.tools;

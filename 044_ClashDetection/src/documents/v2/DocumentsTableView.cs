@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using aux;
-using SafeModeSystem;
 using ui6.tableView;
 using ui7;
 using ui7.util;

@@ -1,6 +1,5 @@
 using System;
 using documents.v2.filtering;
-using iGUI.System3;
 using input2;
 using ui7;
 using UnityEngine;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using amazon.lib.Forge;
 using application.logic;
 using aux;
-using core;
 using loader;
 
 namespace integration.forge

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using ui.messageboxes;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;

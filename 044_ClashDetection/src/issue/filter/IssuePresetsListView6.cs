@@ -10,7 +10,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using ViewerData.GUI_5.Common.DragNDrop;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 
 namespace issue.filter
 {

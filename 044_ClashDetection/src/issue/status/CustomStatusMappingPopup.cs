@@ -14,7 +14,7 @@ using UnityEngine.UI;
 using vim;
 using vim.AppOp;
 using vim.Log;
-using vim.Marker;
+using static vim.Marker;
 
 namespace issue.status
 {

@@ -13,7 +13,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using vim;
 using vim.AppOp;
-using vim.Marker;
+using static vim.Marker;
 
 namespace issue.status {
     [RequireComponent(typeof(Canvas))]

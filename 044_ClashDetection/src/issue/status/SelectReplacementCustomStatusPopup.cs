@@ -10,7 +10,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using vim;
 using vim.AppOp;
-using vim.Marker;
+using static vim.Marker;
 
 namespace issue.status
 {

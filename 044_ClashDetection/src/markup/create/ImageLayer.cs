@@ -1,5 +1,4 @@
 using iGUI;
-using IracEditor;
 using issue;
 using System.Collections.Generic;
 using UnityEngine;

@@ -3,7 +3,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using iGUI;
-using iGUIExtensions;
 using ui.common;
 using ui6;
 using UnityEngine;

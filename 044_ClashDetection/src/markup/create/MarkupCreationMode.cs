@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using InputSystem;
-using TouchInputHandlers;
+using static InputSystem;
 using CopyPasteMarkups;
-using Markups;
 using aux;
 using issue;
 

@@ -3,9 +3,7 @@ using UnityEngine;
 using issue;
 using markup;
 
-using markup.auxuiData;
 using vib.Project;
-using Igloo;
 
 namespace markup.create
 {

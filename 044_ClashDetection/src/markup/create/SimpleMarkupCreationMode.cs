@@ -1,7 +1,5 @@
 using System;
-using Igloo;
 using markup;
-using markup.issue;
 using markup.create;
 using UnityEngine;
 

@@ -5,7 +5,6 @@ using amazon.lib;
 using amazon.lib.TransferSettings;
 using aux;
 using input2;
-using library.input;
 using loader;
 using ProjectSettings;
 using ProjectSettings.Export;

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using addon.lib;
 using amazon.lib;
 using aux;
 using input2;
-using library.input;
 using ProjectSettings;
 using ProjectSettings.Export;
 using Service;

@@ -1,6 +1,6 @@
 using System;
 using aux;
-using UIHelperShared;
+using static UIHelperShared;
 using ui6;
 using ui;
 using UnityEngine;

@@ -1,9 +1,6 @@
 using application.logic;
 using aux;
-using LocalizationSettings.UIStateServices;
 using UnityEngine;
-using networking.connectionMonitoring;
-using networking.connectionMonitoring.events;
 using ui.screens;
 using amazon.lib;
 using Localization;

@@ -1,6 +1,5 @@
 using System;
 using iGUI;
-using RTL;
 using UnityEngine;
 using UnityEngine.Rendering;
 

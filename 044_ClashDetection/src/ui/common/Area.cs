@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using aux;
-using Globals;
 using iGUI;
 using Localization;
 using UnityEngine;

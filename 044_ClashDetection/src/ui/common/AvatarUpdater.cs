@@ -4,7 +4,6 @@ using System;
 using aux;
 using Object = UnityEngine.Object;
 using UnityEngine;
-using vim.direct;
 using amazon.lib;
 using vim;
 

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using iGUI;
-using presenter.async;
 
 namespace ui.common
 {

@@ -1,6 +1,5 @@
 namespace ui.common
 {
-	using global;
 	using iGUI;
 	using System.Collections;
 	using System.Collections.Generic;

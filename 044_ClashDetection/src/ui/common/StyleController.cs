@@ -2,7 +2,6 @@ namespace ui.common
 {
 	using System;
 	using Localization;
-	using global;
 	using UnityEngine;
 
 	/// <summary>

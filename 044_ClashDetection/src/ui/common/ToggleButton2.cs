@@ -1,7 +1,6 @@
 namespace ui.common
 {
 	using System;
-	using global;
 	using iGUI;
 	using UnityEngine;
 

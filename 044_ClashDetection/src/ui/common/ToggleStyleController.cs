@@ -1,7 +1,6 @@
 namespace ui.common
 {
 	using System.Collections.Generic;
-	using global;
 	using UnityEngine;
 
 	/// <summary>

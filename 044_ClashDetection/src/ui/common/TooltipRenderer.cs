@@ -1,7 +1,6 @@
 using application.logic;
 using aux;
 using iGUI;
-using RTL;
 using UnityEngine;
 
 namespace ui.common

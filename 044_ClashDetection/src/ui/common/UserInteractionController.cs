@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using aux;
 using iGUI;
 using UnityEngine;
-using presenter.async;
 
 namespace ui.common
 {

@@ -1,6 +1,5 @@
 namespace ui.common
 {
-	using global;
 	using System;
 	using UnityEngine;
 

@@ -1,9 +1,5 @@
 using application.data;
-using ex;
-using geo;
-using input;
 using issueTracker;
-using split;
 
 namespace ui.screens
 {

@@ -10,9 +10,6 @@ namespace ui.screens
 {
     using clashes;
     using documents.v2.filtering;
-    using documents.v2.utils;
-    using ui.appearance.Run3dEffects;
-    using ui.properties2;
     using ui6;
 
     /// <summary>

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using clashDetection;
-using HelperV5;
-using ui.panels;
+using static HelperV5;
 using UnityEngine;
 using static ui.screens.ModePanels3D;
 

@@ -9,7 +9,6 @@ using UnityEngine.UI;
 using input2;
 using System.Collections;
 using System.Linq;
-using cloud;
 using project;
 using ralveto;
 using DorviLin;

@@ -1,19 +1,13 @@
-using Igloo.Aux;
 using aux;
 using input2;
 using input2.tools;
 using System.Collections.Generic;
-using System.RevistoAux;
 using System;
 using UnityEngine.Events;
-using SublimePlugin;
 using markup;
-using Ruler;
-using unity.helpers;
 using vim;
 using iGUI;
 using UnityEngine;
-using vim.api;
 
 namespace ui.screens
 {

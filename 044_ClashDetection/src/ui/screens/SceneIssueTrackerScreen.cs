@@ -2,7 +2,6 @@ using aux;
 using UnityEngine;
 using UnityEngine.UI;
 using input2;
-using item;
 
 namespace ui.screens
 {

@@ -1,4 +1,3 @@
-using RTL;
 
 using System;
 using System.Collections.Generic;
@@ -19,11 +18,8 @@ using aux;
 
 using cde;
 
-using DataModel;
 
-using DG.Tweening;
 
-using evt;
 
 using FindItems;
 
@@ -32,15 +28,12 @@ using input2.tools;
 
 using info;
 
-using ImageUISystem;
 
 using issue;
 
-using issueshared;
 
-using issueV5;
 
-using HelperV5;
+using static HelperV5;
 
 using markup.create;
 
@@ -50,7 +43,6 @@ using section;
 
 using SelectBox;
 
-using SMB.Background.Unity;
 
 using ui.screens;
 using ui5;
@@ -59,10 +51,9 @@ using vib.Project.Props5;
 
 using vim;
 using vim.AppOp;
-using vim.Marker;
+using static vim.Marker;
 using vim.SMarker;
 
-using Service.PropertyModel;
 using Service.Geometry;
 
 #if UNITY_STANDALONE_WIN || UNITY_STANDALONE_OSX || UNITY_STANDALONE_LINUX

@@ -5,7 +5,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using aux;
 using iGUI;
-using service.common;
 using ui.common;
 using UnityEngine;
 using UnityEngine.UI;

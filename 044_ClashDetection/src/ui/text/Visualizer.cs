@@ -1,6 +1,5 @@
 using System;
 using aux;
-using RTL;
 using ui.common;
 using UnityEngine;
 

@@ -1,9 +1,5 @@
 using aux;
-using Scripts.Utilities;
-using Service.Common.Contracts;
-using Service.Common.Contracts.Primitives;
 using System;
-using ui6.documentation;
 using ui6.windows.tree;
 using UnityEngine;
 

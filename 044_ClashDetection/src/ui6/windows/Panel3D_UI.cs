@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using ui5.windows.loader;
 
 namespace ui6.windows
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using AppProfiler;
 using aux;
-using basis;
 using input2;
 using ui6;
 using UnityEngine;

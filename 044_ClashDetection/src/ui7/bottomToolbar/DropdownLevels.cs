@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using aux;
-using basis;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;

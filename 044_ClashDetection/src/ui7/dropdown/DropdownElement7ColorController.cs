@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using AppProfiler;
 using aux;
-using israel;
 using ui7.styles;
 using UnityEngine;
 using UnityEngine.UI;

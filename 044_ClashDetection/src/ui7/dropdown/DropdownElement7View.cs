@@ -1,6 +1,5 @@
 using AppProfiler;
 using aux;
-using israel;
 using ui7.styles;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,11 +1,10 @@
 using aux;
-using InformationServices;
 using Evvirel;
 using settings;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using vim.LoadFullCahceAndGCSettings.CDE;
+using static vim.LoadFullCahceAndGCSettings.CDE;
 
 namespace ui7.preferences
 {

@@ -3,7 +3,6 @@ using UnityEngine.UI;
 using System.Collections.Generic;
 using AppProfiler;
 using aux;
-using core;
 using settings;
 using Debug = aux.Debug;
 

@@ -1,7 +1,6 @@
 using System;
 using AppProfiler;
 using aux;
-using israel;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,6 +1,5 @@
 using System;
 using aux;
-using israel;
 using UnityEngine;
 using UnityEngine.UI;
 

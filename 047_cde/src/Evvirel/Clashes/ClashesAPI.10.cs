@@ -18,7 +18,7 @@ using ralveto.db;
 using vim;
 using vim.AppOp;
 using static vim.AppOp.AsyncUtil;
-using vim.Marker;
+using static vim.Marker;
 #pragma warning disable CS1591
 
 namespace Evvirel.Clashes {

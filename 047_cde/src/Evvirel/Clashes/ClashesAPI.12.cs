@@ -11,23 +11,18 @@ using Newtonsoft.Json;
 
 using SQLite;
 
-using SQLiteC_lib;
 
 using UnityEngine;
 using UnityEngine.UI;
 
-using Evvirel.Runtime.Protocol;
-using evvirel_transport_lib;
 
 using Unity.Mathematics;
 
 using Color = UnityEngine.Color;
 using System.Runtime.CompilerServices;
-using Unity.Profiling;
 using System.Linq.Expressions;
 using vim;
 
-using SQLiteC_lib_transport;
 
 using static Evvirel.Clashes.ClashesAPI;
 using static Evvirel.Clashes.ClashesAPI.ClashesTestResult;

@@ -1,4 +1,3 @@
-using RTL;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -8,10 +7,7 @@ using vib.Project.Props5;
 using static Evvirel.Clashes.ClashesAPI;
 using vim;
 using vib.Project.Props5.Model;
-using Evvirel.vib.PropsSearch;
-using vib.PropsSearch;
 using System.Text.Json;
-using RevitDataConverter;
 using SQLite;
 
 namespace Evvirel.Clashes

@@ -1,7 +1,6 @@
 using amazon.lib;
 using Evvirel;
 using Evvirel.Clashes;
-using RTL;
 using SQLite;
 using System;
 using System.Collections.Concurrent;

@@ -4,18 +4,13 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Security.Cryptography;
 using amazon.lib;
-using amazon.lib.API;
 using JsonFx.Json;
 using System.Threading;
 using ralveto;
 using LitJson;
-using g3;
 using UnityEngine;
-using Evvirel.DRS;
-using RTL;
 using UnityEngine.Networking;
 using System.Collections.Concurrent;
-using Service.Common;
 using UnityEngine.ResourceManagement.AsyncOperations;
 using vim;
 

@@ -1,27 +1,17 @@
-using RTL;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using vib.Project.Props5;
 using vib.Project.Props5.Search;
-using RevitDataConverter;
 using UnityEngine;
 using amazon.lib;
 using SQLite;
 using vib.Project.Props5.Model;
-using Evvirel.Custom;
-using ClashesPrism;
 using System.Collections.Immutable;
 using static Evvirel.Clashes.ClashesAPI;
-using Evvirel.ClashesPrism;
-using vib.EntitiesChangeEvent;
-using Evvirel.vib.PropsSearch;
 using static Evvirel.Clashes.ClashesAPI.ClashesRecordParser;
 using vim;
-using Evvirel.REngine;
-using vib.Project.UndoRedo;
-using RTL_2;
 
 namespace Evvirel.Clashes
 {

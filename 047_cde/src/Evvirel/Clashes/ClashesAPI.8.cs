@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using amazon.lib;
 using aux;
 using Core.Geometry;
-using Service.Common;
 using SQLite;
 using Unity.Mathematics;
 using UnityEngine;

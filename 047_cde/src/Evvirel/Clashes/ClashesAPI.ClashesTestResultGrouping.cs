@@ -1,5 +1,5 @@
 using JsonFx.Json;
-using State;
+using static State;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -8,15 +8,12 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Text.Json;
-using Transformation;
 using UnityEngine;
 using aux;
-using vib.auxi;
 using static EmbedObjects;
 using static SClashesTestCustomization;
 using static SClashesTestGrouping;
 using amazon.lib;
-using chaos.mgmt;
 using static Geometry;
 
 namespace Evvirel.Clashes

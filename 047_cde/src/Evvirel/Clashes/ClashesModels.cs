@@ -1,9 +1,6 @@
 using ClashesAPI;
-using FTS.Core.Validation;
 using LitJson;
 using Newtonsoft.Json;
-using RTL.Math;
-using Service.Common.Cameras;
 using System;
 using UnityEngine;
 using vim;

@@ -11,7 +11,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using vib.Project.Props5;
 using vim;
-using vm.CreateView;
 
 namespace Evvirel.Clashes
 {

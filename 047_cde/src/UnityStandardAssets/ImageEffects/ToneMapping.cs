@@ -1,5 +1,4 @@
 using aux;
-using com.evvirel.shared.runtime;
 using UnityEngine;
 
 namespace UnityStandardAssets.ImageEffects

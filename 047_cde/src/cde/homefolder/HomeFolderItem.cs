@@ -1,5 +1,4 @@
 using System;
-using aux.ui6;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;

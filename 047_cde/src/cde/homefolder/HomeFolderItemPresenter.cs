@@ -1,6 +1,5 @@
 using System;
 using ui.groups_list;
-using aux.ui6;
 
 #nullable enable
 

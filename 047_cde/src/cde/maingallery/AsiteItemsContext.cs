@@ -4,9 +4,7 @@ using amazon.lib.CDE.Asite;
 using aux;
 using cde.multioperations;
 using cde.util;
-using tinyg;
-using ralveto.CDE.Asite;
-using vib.MainGallery;
+using static ralveto.CDE.Asite;
 
 namespace cde.maingallery
 {

@@ -3,7 +3,7 @@ using amazon.lib;
 using amazon.lib.CDE.Asite;
 using aux;
 using cde.util;
-using ralveto.CDE.Asite;
+using static ralveto.CDE.Asite;
 
 namespace cde.maingallery
 {

@@ -1,9 +1,6 @@
 using amazon.lib;
 using amazon.lib.CDE.Asite;
-using cde.asite;
 using UnityEngine;
-using vrl;
-using vrl.impl.AsiteSearch;
 
 namespace cde.maingallery
 {

@@ -1,7 +1,7 @@
 using amazon.lib.CDE.Asite;
 using cde.multioperations;
 using cde.util;
-using ralveto.CDE.Asite;
+using static ralveto.CDE.Asite;
 
 namespace cde.maingallery
 {

@@ -3,7 +3,6 @@ using aux;
 using amazon.lib;
 using loader;
 using ralveto;
-using vib.MainGallery;
 
 namespace cde.maingallery
 {

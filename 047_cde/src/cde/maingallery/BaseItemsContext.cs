@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using aux;
 using cde.multioperations;
-using cde.maingallery.viewcontroller;
-using tinyg;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.MainGallery;
 using VImage = vib.VImage;
 
 namespace cde.maingallery

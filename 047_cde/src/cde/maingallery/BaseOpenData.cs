@@ -1,6 +1,4 @@
 using UnityEngine;
-using vrl;
-using vrl.impl.AsiteSearch;
 
 namespace cde.maingallery
 {

@@ -1,10 +1,8 @@
 using amazon.lib;
 using amazon.lib.Box;
 using cde.util;
-using cde.maingallery.viewcontroller;
 using System.Collections.Generic;
 using cde.multioperations;
-using vib.MainGallery;
 
 namespace cde.maingallery
 {

@@ -1,8 +1,6 @@
 using amazon.lib;
 using UnityEngine;
 using vim;
-using vrl;
-using vrl.impl.AsiteSearch;
 
 namespace cde.maingallery
 {

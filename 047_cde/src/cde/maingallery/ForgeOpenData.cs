@@ -1,8 +1,6 @@
 using amazon.lib;
 using amazon.lib.Forge;
 using UnityEngine;
-using vrl;
-using vrl.impl.AsiteSearch;
 
 namespace cde.maingallery
 {

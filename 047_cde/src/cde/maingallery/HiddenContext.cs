@@ -1,5 +1,3 @@
-using tinyg;
-using vib.MainGallery;
 
 namespace cde.maingallery
 {

@@ -1,6 +1,5 @@
 using System;
 using aux;
-using vib.MainGallery;
 
 namespace cde.maingallery
 {

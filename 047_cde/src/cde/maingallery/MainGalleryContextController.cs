@@ -3,12 +3,9 @@ using System.Collections.Generic;
 using amazon.lib;
 using cde.multioperations;
 using cde.util;
-using crai;
-using tinyg;
 using UnityEngine;
 using UnityEngine.UI;
 using ralveto;
-using vib.MainGallery;
 
 namespace cde.maingallery
 {

@@ -1,5 +1,4 @@
 using aux;
-using cde.maingallery.RevisionStory;
 using System;
 using UnityEngine;
 using UnityEngine.UI;

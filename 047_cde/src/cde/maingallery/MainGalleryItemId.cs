@@ -1,6 +1,6 @@
 using System;
 using aux;
-using ralveto.CDE.Asite;
+using static ralveto.CDE.Asite;
 
 namespace cde.maingallery
 {

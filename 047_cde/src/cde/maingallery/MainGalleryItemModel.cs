@@ -6,26 +6,17 @@ using vib.Project;
 using amazon.lib;
 using shared;
 using amazon.lib.Procore;
-using amazon.lib.Internal;
 using amazon.lib.CDE.SharePoint;
-using amazon.lib.CDE.Sharepoint;
 using amazon.lib.Forge;
 using static cde.maingallery.ForgeHelper;
 using cde.util;
 using loader;
 using aux;
 using cde.multioperations;
-using project.bookmarks.strings;
 using cde.treetrace;
-using BIMOnline.AccessLib;
-using bim.online.cde.flat;
 using System.Linq.Expressions;
-using bim.online.cde;
 using System.Collections.Immutable;
-using LZ4;
 using embedded_viewer;
-using cde.maingallery.BuiltIn;
-using cde.maingallery.paramData;
 
 namespace cde.maingallery
 {

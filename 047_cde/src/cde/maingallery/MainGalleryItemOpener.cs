@@ -1,13 +1,9 @@
 using aux;
-using embedded_viewer.util;
 
 
 using UnityEngine;
 using ralveto.db;
 
-using cde.events;
-using cde.util.forge;
-using cde.maingallery.util;
 
 
 namespace cde.maingallery {

@@ -3,18 +3,14 @@ using aux;
 using cde.multioperations;
 using cde.navhistory;
 using cde.treetrace;
-using cde.xml;
 using embedded_viewer;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using vim;
-using ralveto.CDE.Asite;
+using static ralveto.CDE.Asite;
 using ralveto.db;
-using Platform;
-using vrl;
-using vrl.impl.AsiteSearch;
 
 namespace cde.maingallery
 {

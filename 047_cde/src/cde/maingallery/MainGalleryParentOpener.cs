@@ -1,9 +1,7 @@
 using ralveto.db;
 
 using aux;
-using cde.events;
 
-using cde.maingallery.util;
 
 
 namespace cde.maingallery {

@@ -1,5 +1,4 @@
 using System;
-using aux.ui6;
 using ui.groups_list;
 using ui6;
 using UnityEngine;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using aux.ui6;
 using ui6;
 using UnityEngine;
 

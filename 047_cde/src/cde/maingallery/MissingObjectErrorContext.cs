@@ -1,5 +1,4 @@
 using aux;
-using vib.MainGallery;
 
 namespace cde.maingallery
 {

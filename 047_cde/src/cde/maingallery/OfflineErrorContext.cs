@@ -1,6 +1,5 @@
 using aux;
 using ralveto;
-using vib.MainGallery;
 
 namespace cde.maingallery
 {

@@ -8,9 +8,9 @@ using amazon.lib.Forge;
 using cde.treetrace;
 using cde.util;
 using UnityEngine;
-using ralveto.CDE.Asite;
+using static ralveto.CDE.Asite;
 using vim;
-using vim.ProjectExternalLinks;
+using static vim.ProjectExternalLinks;
 
 namespace cde.maingallery
 {

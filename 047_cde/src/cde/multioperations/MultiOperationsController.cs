@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using aux;
 using ralveto;
-using ralveto.CDE.Asite;
+using static ralveto.CDE.Asite;
 using issue;
 using amazon.lib.CDE.Asite;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using dev_tools;
 
 namespace cde.multioperations
 {

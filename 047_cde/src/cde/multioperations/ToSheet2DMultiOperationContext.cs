@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using aux;
 using vim;
-using ralveto.CDE.Asite;
+using static ralveto.CDE.Asite;
 using ralveto;
 
 namespace cde.multioperations

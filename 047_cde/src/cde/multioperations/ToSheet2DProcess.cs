@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using aux;
 using @async;
-using ralveto.CDE.Asite;
+using static ralveto.CDE.Asite;
 using ralveto;
 
 namespace cde.multioperations

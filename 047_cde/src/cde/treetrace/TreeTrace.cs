@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using amazon.lib.TreeTrace;
-using RTLTBE.Utils.External;
 using UnityEngine;
 
 namespace cde.treetrace

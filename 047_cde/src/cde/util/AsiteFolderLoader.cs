@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using aux;
 using ralveto;
-using ralveto.CDE.Asite;
+using static ralveto.CDE.Asite;
 using amazon.lib;
 using amazon.lib.CDE.Asite;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using amazon.lib.CDE;
 using amazon.lib.CDE.Asite;
-using ralveto.CDE.Asite;
+using static ralveto.CDE.Asite;
 
 namespace cde.util
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using issue.columns;
-using issue.columns.eventBus;
 using ui.groups_list;
 using ui6;
 using UnityEngine.Pool;

@@ -1,7 +1,6 @@
 using aux;
 using System.Collections.Generic;
 using vim;
-using vimaux;
 
 namespace issue.filter
 {

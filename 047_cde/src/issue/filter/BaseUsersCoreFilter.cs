@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using vim;
-using vimaux;
 
 namespace issue.filter
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using vim;
-using vimaux;
 
 namespace issue.filter
 {

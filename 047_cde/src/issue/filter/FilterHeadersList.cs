@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using ui6;
 using vim;
 using Localization;
-using CoreGeometry;
 
 namespace issue.filter
 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using system_events;
 using vim;
 using issue.filter;
 using services;

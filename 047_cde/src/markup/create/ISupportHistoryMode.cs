@@ -1,4 +1,3 @@
-using issue.export;
 
 namespace markup.create
 {

@@ -1,6 +1,5 @@
 using UnityEngine;
-using aux.MarkupHelper;
-using aux.Structures.Collections.Generic;
+using static aux.MarkupHelper;
 using vim;
 
 

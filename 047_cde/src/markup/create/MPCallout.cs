@@ -2,9 +2,8 @@ using UnityEngine;
 using System.Linq;
 using System.Collections.Generic;
 using vim;
-using aux.Structures.Collections.Generic;
 using UnityEngine.Assertions;
-using aux.MarkupHelper;
+using static aux.MarkupHelper;
 
 
 namespace markup.create

@@ -2,8 +2,7 @@ using UnityEngine;
 using System.Linq;
 using System.Collections.Generic;
 using vim;
-using aux.Structures.Collections.Generic;
-using aux.MarkupHelper;
+using static aux.MarkupHelper;
 
 
 namespace markup.create

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using aux.MarkupHelper;
+using static aux.MarkupHelper;
 using UnityEngine;
 using vim;
 

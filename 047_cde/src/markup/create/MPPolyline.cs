@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using aux.MarkupHelper;
+using static aux.MarkupHelper;
 using UnityEngine;
 using vim;
 

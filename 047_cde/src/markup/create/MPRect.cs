@@ -1,4 +1,4 @@
-using aux.MarkupHelper;
+using static aux.MarkupHelper;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

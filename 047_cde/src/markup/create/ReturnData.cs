@@ -1,5 +1,4 @@
 using issue;
-using Service.Common;
 using System.Collections.Generic;
 using UnityEngine;
 

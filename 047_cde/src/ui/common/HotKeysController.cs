@@ -3,7 +3,6 @@ using UnityEngine;
 using input2;
 using System.Collections.Generic;
 using Evvirel.GraphDesigner2.Model;
-using ui.tree;
 using UI;
 using aux;
 

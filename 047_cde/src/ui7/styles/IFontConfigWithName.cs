@@ -1,4 +1,3 @@
-using vib.config;
 
 namespace ui7.styles
 {

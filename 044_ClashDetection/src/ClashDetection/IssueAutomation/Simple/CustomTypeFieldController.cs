@@ -1,5 +1,4 @@
 using amazon.lib;
-using Evvirel.Evvirel.UI.Editables;
 using UnityEngine;
 
 namespace ClashDetection.IssueAutomation.Simple

@@ -1,6 +1,5 @@
 using amazon.lib;
 using Date;
-using Evvirel.Evvirel.UI.Editables;
 using UnityEngine;
 
 namespace ClashDetection.IssueAutomation.Simple

@@ -1,4 +1,3 @@
-using Evvirel.Evvirel.UI.Editables;
 
 namespace ClashDetection.IssueAutomation.Simple
 {

@@ -1,4 +1,3 @@
-using Evvirel.Evvirel.UI.Editables;
 using UnityEngine;
 
 namespace ClashDetection.IssueAutomation.Simple

@@ -1,10 +1,8 @@
 using Evvirel.Clashes;
-using Service.Common;
 using ui6;
 using UnityEngine;
 using Evvirel.Extensions;
 using ClashDetection.ResultsPanel;
-using Service.Common.Contracts.Clashes.UI;
 
 namespace ClashDetection.IssueAutomation.Simple
 {

@@ -1,5 +1,4 @@
 using amazon.lib;
-using Evvirel.Evvirel.UI.Editables;
 using UnityEngine;
 using vim;
 using static vim.Marker;

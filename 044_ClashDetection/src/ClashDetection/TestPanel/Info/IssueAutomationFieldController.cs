@@ -1,7 +1,7 @@
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using ClashDetection.IssueAutomation;
 using Date;
-using vim.Marker;
+using static vim.Marker;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using input2.tools;
 using input2;
 using Evvirel.Clashes;

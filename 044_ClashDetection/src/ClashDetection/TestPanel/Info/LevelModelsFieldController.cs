@@ -1,7 +1,7 @@
 using System;
 using aux;
 using clashes;
-using Evvirel.Clashes.ClashesAPI;
+using static Evvirel.Clashes.ClashesAPI;
 using vib.Project.Props5;
 
 namespace ClashDetection.TestPanel.Info

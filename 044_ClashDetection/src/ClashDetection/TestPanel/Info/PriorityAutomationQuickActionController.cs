@@ -5,7 +5,7 @@ using info;
 using input2;
 using Evvirel.Clashes;
 using UnityEngine;
-using vim.Marker;
+using static vim.Marker;
 
 namespace ClashDetection.TestPanel.Info
 {

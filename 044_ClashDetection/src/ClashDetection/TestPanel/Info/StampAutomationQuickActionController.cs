@@ -5,7 +5,6 @@ using ClashDetection.IssueAutomation;
 using info;
 using input2;
 using UnityEngine;
-using vim.Tab;
 
 namespace ClashDetection.TestPanel.Info
 {

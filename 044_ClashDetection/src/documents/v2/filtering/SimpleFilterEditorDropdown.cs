@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using aux;
-using DG.Tweening;
 using input2;
 using ui.groups_list;
 using ui6;

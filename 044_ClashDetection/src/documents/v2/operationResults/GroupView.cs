@@ -1,4 +1,3 @@
-using Monobehaviours;
 using System;
 using UnityEngine;
 using UnityEngine.UI;

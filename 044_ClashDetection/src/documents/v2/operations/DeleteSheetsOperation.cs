@@ -3,7 +3,6 @@ using UnityEngine;
 using vib.Project;
 using System;
 using System.Threading.Tasks;
-using documents.v2.badges;
 using documents.v2.operationResults;
 using System.Linq;
 using UnityEngine.Pool;

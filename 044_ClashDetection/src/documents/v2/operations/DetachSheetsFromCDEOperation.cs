@@ -1,4 +1,3 @@
-using documents.v2.badges;
 using System.Collections.Generic;
 using UnityEngine;
 using vib.Project;

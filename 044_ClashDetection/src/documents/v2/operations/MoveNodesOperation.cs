@@ -4,7 +4,6 @@ using vib.Project;
 using System;
 using System.Threading.Tasks;
 using System.Linq;
-using documents.v2.badges;
 using documents.v2.operationResults;
 using UnityEngine.Pool;
 using ui7;

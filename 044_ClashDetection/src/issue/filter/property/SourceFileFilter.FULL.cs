@@ -1,4 +1,3 @@
-using infrastructure;
 
 #nullable enable
 namespace issue.filter.property

@@ -1,4 +1,3 @@
-using infrastructure;
 using UnityEngine;
 
 #nullable enable

@@ -6,9 +6,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 using amazon.lib;
-using application.logic.transfer.model.settings;
 using Localization;
-using input;
 using input2;
 
 using ui5;

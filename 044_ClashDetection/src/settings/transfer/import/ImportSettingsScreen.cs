@@ -3,9 +3,7 @@ using UnityEngine.UI;
 
 using amazon.lib;
 using IglooInputHelper;
-using input;
 using input2;
-using startup;
 using aux;
 using application.logic;
 

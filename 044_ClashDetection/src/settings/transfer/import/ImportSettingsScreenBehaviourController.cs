@@ -5,7 +5,6 @@ using UnityEngine.UI;
 using amazon.lib;
 using application.logic;
 using Localization;
-using input;
 using input2;
 
 namespace settings.transfer.import

@@ -1,6 +1,4 @@
-using application.common;
 using application.logic;
-using application.widget;
 using aux;
 using UnityEngine;
 

@@ -4,7 +4,6 @@ using ui5;
 using UnityEngine;
 using UnityEngine.Assertions;
 using UnityEngine.UI;
-using Zenject;
 
 namespace settings.transfer.import
 {

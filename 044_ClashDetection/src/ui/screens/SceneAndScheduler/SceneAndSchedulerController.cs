@@ -3,7 +3,7 @@ namespace ui.screens.SceneAndScheduler
     using aux;
     using notifications;
     using Properties;
-    using Properties.InputWindow;
+    using static Properties.InputWindow;
     using SelInspector;
     using System;
     using System.Collections;

@@ -1,4 +1,3 @@
-using DefaultNamespace;
 using System;
 using System.Collections.Generic;
 using ui6;

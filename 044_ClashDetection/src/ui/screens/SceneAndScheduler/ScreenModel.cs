@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using Viewer;
-using vib.Project.Scenes;
 
 namespace ui.screens.SceneAndScheduler
 {

@@ -2,7 +2,6 @@ namespace ui.screens.gallery
 {
 	using System;
 	using UnityEngine;
-	using application.controller;
 	using vib.Project;
 
 	public class DocumentGalleryWrapper : IGalleryData

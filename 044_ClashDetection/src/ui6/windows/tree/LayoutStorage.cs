@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using UnityEngine;
-using ui6.windows.tree.serialization;
 using NodeData=ui6.windows.tree.serialization.NodeData;
 
 namespace ui6.windows.tree {

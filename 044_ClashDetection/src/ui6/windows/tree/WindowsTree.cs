@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ui6.windows.tree.serialization;
 using UnityEngine;
 
 namespace ui6.windows.tree

@@ -1,6 +1,5 @@
 using amazon.lib.CDE.SharePoint;
 using cde.util;
-using IssueTemplate;
 using issue;
 
 namespace cde.multioperations.Sharepoint;

@@ -2,7 +2,6 @@ using aux;
 
 namespace issue.filter.procore
 {
-    using Core.Localization;
 
     public abstract class ProcoreRFIFilter : BaseListFilterPresenter<LocalizableData>
     {

@@ -1,9 +1,7 @@
 using System.Collections.Generic;
-using Core.Common.Utils.Core;
 
 namespace issue.filter.procore
 {
-    using Core.Localization;
 
     /// <summary>
     /// Filters issues by the status of their linked RFI. Each status is keyed by its enum number as

@@ -5,7 +5,6 @@ using ralveto;
 
 namespace issue.filter.sheet
 {
-    using Core.Localization;
 
     /// <summary>
     /// Filters by "created on" sheet. It also keeps the "current sheet" pseudo-entry in step with

@@ -6,7 +6,6 @@ using ralveto;
 
 namespace issue.filter.sheet
 {
-    using Core.Localization;
 
     /// <summary>
     /// Wraps BaseSheetCoreFilter and adds the CreatedOn/SeenOn mode. The mode is stored inside

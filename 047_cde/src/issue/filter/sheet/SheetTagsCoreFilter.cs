@@ -5,7 +5,6 @@ using ralveto;
 
 namespace issue.filter.sheet
 {
-    using Core.Localization;
 
     /// <summary>
     /// Filters issues by the tags of sheets. The sheet sets for OR and AND are computed once, when

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using aux;
-using js;
 using ui6;
 using Evvirel.Clashes;
 using UnityEngine.Assertions;

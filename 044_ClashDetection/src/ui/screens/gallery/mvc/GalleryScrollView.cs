@@ -6,8 +6,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using aux;
-using aux.analytics;
-using Conditions;
 using Debug = UnityEngine.Debug;
 
 namespace ui.screens.gallery.mvc

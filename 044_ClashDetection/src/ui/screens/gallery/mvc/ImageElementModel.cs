@@ -3,7 +3,6 @@ using amazon.lib;
 using aux;
 using application.logic;
 using core.types;
-using rev.threads;
 using UnityEngine;
 using Web;
 

@@ -1,4 +1,3 @@
-using DAMkit;
 using System;
 using System.Linq;
 using System.Collections.Generic;
@@ -6,13 +5,9 @@ using application.logic;
 using aux;
 using iGUI;
 using ui.common;
-using ui.popup.blocking;
-using ui.screens.tracking;
 using UnityEngine;
 using Element = ui.common.Element;
 using System.IO;
-using rev.threads;
-using RTL.messaging.query.action;
 using UnityEngine.Serialization;
 using @async;
 

@@ -5,16 +5,11 @@ using amazon.lib;
 using aux;
 using application.logic;
 using amazon.lib.RevisionControl;
-using rev.threads;
 using Evvirel.Core.Geometry;
-using RTL.core.scheduling;
 using UnityEngine;
 using vim;
 using vim.AppOp;
-using vim.Dispatcher;
-using vim.UnitySharedData;
 using vim.Utils;
-using xbim.util;
 using Web;
 using Object = UnityEngine.Object;
 

@@ -1,6 +1,5 @@
 using amazon.lib;
 using application.logic;
-using DAMkit;
 
 namespace ui.screens.gallery.mvc
 {

@@ -1,9 +1,7 @@
-using DAMkit;
 using System;
 using amazon.lib;
 using application.logic;
 using iGUI;
-using rev.threads;
 using ui.common;
 using UnityEngine;
 using UnityEngine.UI;

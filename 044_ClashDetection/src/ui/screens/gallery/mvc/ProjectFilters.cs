@@ -3,7 +3,6 @@ using Element = ui.common.Element;
 using amazon.lib;
 using application.logic;
 using aux;
-using DAMkit;
 
 namespace ui.screens.gallery.mvc
 {

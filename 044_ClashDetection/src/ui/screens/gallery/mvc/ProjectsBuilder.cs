@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using aux;
 using UnityEngine;
-using vib2;
 using static amazon.lib.RevisionControl;
 
 namespace ui.screens.gallery.mvc

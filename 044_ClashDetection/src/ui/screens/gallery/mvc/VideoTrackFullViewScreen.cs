@@ -7,7 +7,6 @@ using iGUI;
 using ralveto;
 using ralveto.db;
 using static ralveto.Project;
-using RTL;
 using ui.common;
 using application.logic;
 using Newtonsoft.Json;

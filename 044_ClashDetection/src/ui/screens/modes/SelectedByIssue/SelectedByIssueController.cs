@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using aux;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using vib.Project.Props5;
 
 namespace ui.screens.modes.SelectedByIssue
