@@ -157,7 +157,7 @@ namespace AXDBLib
 
         public void Dispose()
         {
-            this.Finalize();
+            // this.Finalize(); C# cannot call Finalize directly; neither provider declares a finalizer, so it did nothing
             GC.SuppressFinalize(this);
         }
     }
@@ -198,7 +198,7 @@ namespace AXDBLib
 
         public void Dispose()
         {
-            this.Finalize();
+            // this.Finalize(); C# cannot call Finalize directly; neither provider declares a finalizer, so it did nothing
             GC.SuppressFinalize(this);
         }
     }

@@ -6,7 +6,7 @@ using System.Runtime.CompilerServices;
 /// </summary>
 [NativeCppClass]
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct AcPp3dConnection
+internal partial struct AcPp3dConnection
 {
 	private long storage;
 }

@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 /// </summary>
 [NativeCppClass]
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct AcPp3dConnectionIterator
+internal partial struct AcPp3dConnectionIterator
 {
 	private long storage;
 }

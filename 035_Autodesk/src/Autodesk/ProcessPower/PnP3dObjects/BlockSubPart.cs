@@ -39,12 +39,12 @@ public class BlockSubPart : SubPart
 			}
 			finally
 			{
-				base.Dispose(A_0: true);
+				base.Dispose(true);
 			}
 		}
 		else
 		{
-			base.Dispose(A_0: false);
+			base.Dispose(false);
 		}
 	}
 }

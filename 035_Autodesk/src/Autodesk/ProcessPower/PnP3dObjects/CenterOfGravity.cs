@@ -74,12 +74,12 @@ public class CenterOfGravity : Part
 			}
 			finally
 			{
-				base.Dispose(A_0: true);
+				base.Dispose(true);
 			}
 		}
 		else
 		{
-			base.Dispose(A_0: false);
+			base.Dispose(false);
 		}
 	}
 }

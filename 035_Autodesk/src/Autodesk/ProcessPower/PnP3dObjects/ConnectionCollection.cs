@@ -40,12 +40,12 @@ public class ConnectionCollection : PnP3dCollection
 			}
 			finally
 			{
-				base.Dispose(A_0: true);
+				base.Dispose(true);
 			}
 		}
 		else
 		{
-			base.Dispose(A_0: false);
+			base.Dispose(false);
 		}
 	}
 }

@@ -37,7 +37,7 @@ namespace Autodesk.ProcessPower.PnP3dObjects
 				// it.
 				result = new ContentManager(result2, false);
 			}
-			catch (Exception)
+			catch (System.Exception)
 			{
 				throw new UnregisteredContentAdapterException();
 			}

@@ -6,7 +6,7 @@ using Autodesk.AutoCAD.Runtime;
 namespace Autodesk.ProcessPower.PnP3dObjects;
 
 [Wrapper("AcPpDb3dXData")]
-public class Db3dXData : DisposableWrapper
+public partial class Db3dXData : DisposableWrapper
 {
 	internal unsafe AcPpDb3dXData* GetImpObj()
 	{

@@ -37,12 +37,12 @@ public class Equipment : Part
 			}
 			finally
 			{
-				base.Dispose(A_0: true);
+				base.Dispose(true);
 			}
 		}
 		else
 		{
-			base.Dispose(A_0: false);
+			base.Dispose(false);
 		}
 	}
 }

@@ -36,12 +36,12 @@ public class NonSpecPart : PartSizeProperties
 			}
 			finally
 			{
-				base.Dispose(A_0: true);
+				base.Dispose(true);
 			}
 		}
 		else
 		{
-			base.Dispose(A_0: false);
+			base.Dispose(false);
 		}
 	}
 }

@@ -9,7 +9,7 @@ namespace Autodesk.ProcessPower.PnP3dObjects
     /// PnP3dSegments and PnP3dInlineAssets inherit. 
     /// </summary>
     [Wrapper("AcPpDb3dPart")]
-    public abstract class Part : Entity
+    public abstract partial class Part : Entity
     {
 #if _DEBUG
         #region GetImpObj with BreakAssert

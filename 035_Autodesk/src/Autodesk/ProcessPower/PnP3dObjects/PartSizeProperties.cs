@@ -7,7 +7,7 @@ namespace Autodesk.ProcessPower.PnP3dObjects
     /// This class represents a single row of part size data.
     /// </summary>
     [Wrapper("AcPp3dPartSizeProperties")]
-    public class PartSizeProperties : DisposableWrapper
+    public partial class PartSizeProperties : DisposableWrapper
     {
 #if _DEBUG
         #region GetImpObj with BreakAssert
