@@ -3,14 +3,12 @@ using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Mechanical;
-using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using DorviLin;
 using System.Windows;
 using ralveto;
 using vib.Utils;
 using vimexp;
-using Database = Autodesk.Revit.DB.Database;
 using static ralveto.Utils.TypeConversions;
 namespace GarveNia
 {

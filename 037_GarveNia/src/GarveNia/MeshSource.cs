@@ -3,7 +3,6 @@ using amazon.lib;
 using amazon.lib.Logging;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
-using Autodesk.Revit.DB.Structure;
 using vib.Utils;
 using vim;
 using vimexp;

@@ -10,11 +10,7 @@ using static vimexp.NodeData;
 using static vimexp.ElementInfo;
 
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Analysis;
-using Autodesk.Revit.DB.DirectContext3D;
-using Autodesk.Revit.DB.DirectShapeLibrary;
 using Autodesk.Revit.DB.ExtensibleStorage;
-using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.DB.PointClouds;
 using View = Autodesk.Revit.DB.View;
 

@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Text;
 
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.DB.IFC;
 using RevitToVimBase;
 using amazon.lib;

@@ -1,5 +1,4 @@
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Structure;
 using vimexp;
 using ralveto.db;
 using vib.Utils;
