@@ -1,4 +1,3 @@
-using Service.Common;
 using System;
 using System.IO.Compression;
 

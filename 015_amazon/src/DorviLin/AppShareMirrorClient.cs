@@ -1,4 +1,3 @@
-using plm.client;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -10,7 +10,6 @@ using Microsoft.IO;
 using Network;
 using Oval;
 using Portal;
-using Service.Common;
 using amazon.lib;
 using vim;
 

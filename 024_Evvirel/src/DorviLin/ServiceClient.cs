@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace DorviLin
 {
@@ -311,7 +311,7 @@ namespace DorviLin
                         var msg2 = new Router.Msg()
                         {
                             buf = MsgConnect.SerializeToBytes(msg1),
-                            type = (uint)EMessageType.Connect
+                            type = Router.Msg.Type.MsgConnect
                         };
 
                         router.write(msg2);
@@ -408,7 +408,7 @@ namespace DorviLin
             {
                 // Connect messages register or remove peers. All other messages are routed only
                 // after the master handshake.
-                if (msg.type == (uint)EMessageType.Connect)
+                if (msg.type == Router.Msg.Type.MsgConnect)
                 {
                     var msg_connect = MsgConnect.Deserialize(msg.buf);
 
@@ -523,42 +523,13 @@ namespace DorviLin
                 case AppType.Console: return new AppConsoleMirrorClient(msgConnect.router_id, msgConnect.config);
                 case AppType.Editor: return new AppEditorMirrorClient(msgConnect.router_id, msgConnect.config);
                 case AppType.Viewer: return new AppViewerMirrorClient(msgConnect.router_id, msgConnect.config);
-                case AppType.AutoCAD2013:
-                case AppType.AutoCAD2014:
-                case AppType.AutoCAD2015:
-                case AppType.AutoCAD2016:
-                case AppType.AutoCAD2017:
-                case AppType.AutoCAD2018:
-                case AppType.AutoCAD2019:
-                case AppType.AutoCAD2020:
-                case AppType.AutoCAD2021:
-                case AppType.AutoCAD2022:
-                case AppType.BricsCAD2018:
-                case AppType.BricsCAD2019:
-                case AppType.BricsCAD2020:
-                case AppType.BricsCAD2021:
-                case AppType.BricsCAD2022:
-                case AppType.ArchiCAD2018:
-                case AppType.Navisworks2017:
-                case AppType.Navisworks2018:
-                case AppType.Navisworks2019:
-                case AppType.Navisworks2020:
-                case AppType.Navisworks2021:
-                case AppType.Navisworks2022:
-                case AppType.Revit2018:
-                case AppType.Revit2019:
-                case AppType.Revit2020:
-                case AppType.Revit2021:
-                case AppType.Revit2022:
-                case AppType.Allplan2020:
-                case AppType.Allplan2021:
-                case AppType.Allplan2022:
-                case AppType.Tekla2017:
-                case AppType.Tekla2018:
-                case AppType.Tekla2019:
-                case AppType.Tekla2020:
-                case AppType.Tekla2021:
-                case AppType.Tekla2022:
+                // The versioned CAD names of this copy stand for one AppType value per host.
+                case AppType.Autocad:
+                case AppType.Archicad:
+                case AppType.Navisworks:
+                case AppType.NavisworksClashes:
+                case AppType.Revit:
+                case AppType.Tekla:
                     return new AppCadMirrorClient(msgConnect.router_id, msgConnect.config);
                 default:
                     return new AppMirrorClient(msgConnect.router_id, msgConnect.config);
