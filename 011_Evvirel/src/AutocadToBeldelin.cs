@@ -780,7 +780,7 @@ namespace Evvirel
 			Logging.InitializeVibLog(host_app_id);
 			SLog.Write($"Autocad plugin revizion: {typeof(ralveto.Utils).Assembly.GetName().Version}");
 			SLog.Write("Autocad Version {0} : {1}", Application.Version.Major.ToString(), Application.Version.Minor.ToString());
-			appMaster = new AppAutocadMaster(Export.CadFamily == CadFamily.Plant3D ? AppType.plant3d : AppType.autocad, version);
+			appMaster = new AppAutocadMaster(Export.CadFamily == CadFamily.Plant3D ? AppType.Plant3D : AppType.Autocad, version);
 			ServiceClient.Singleton.Init(appMaster, ServiceClient.NewAppMirror);
 			Log.Write("Starting arguments: {0}", string.Join(" ", command_line_args));
 			if(Export.CadFamily == CadFamily.Plant3D)

@@ -88,7 +88,7 @@ namespace Evvirel
                     export_plugin_considered_as_loaded = true;
                 }
             }
-            appMaster = new DorviLin.AppNavisMaster(export_plugin_considered_as_loaded ? DorviLin.AppType.NavisClashExport : DorviLin.AppType.Navis,
+            appMaster = new DorviLin.AppNavisMaster(export_plugin_considered_as_loaded ? DorviLin.AppType.NavisworksClashes : DorviLin.AppType.Navisworks,
                 Application.Version.RuntimeProductName);
             DorviLin.ServiceClient.Singleton.Init(appMaster, DorviLin.ServiceClient.NewAppMirror);
             // Handlers are hooked after the service client starts. Documents that already exist
@@ -329,7 +329,7 @@ namespace Evvirel
 
             result = new vim.Switchback.ToIssue_Request()
             {
-                CadHostAppId = (appMaster.config.type == DorviLin.AppType.NavisClashExport) ? vim.HostApp.Base.NavisClashExport : vim.HostApp.Base.Navis,
+                CadHostAppId = (appMaster.config.type == DorviLin.AppType.NavisworksClashes) ? vim.HostApp.Base.NavisClashExport : vim.HostApp.Base.Navis,
                 Guid = System.Guid.NewGuid().ToString(),
                 Version = 1,
                 Snapshot = Utils.GetSnapshot(),

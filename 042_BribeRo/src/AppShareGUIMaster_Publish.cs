@@ -315,7 +315,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 			
 			// Counts as point-cloud only for Navis imports where at least one source path has a
 			// point-cloud extension; PathsToExternalUuids is keyed by file path.
-			bool isPointCloudImport = AppType == DorviLin.AppType.Navis &&
+			bool isPointCloudImport = AppType == DorviLin.AppType.Navisworks &&
 			                            PathsToExternalUuids.Any(kvp => ralveto.Utils.PointCloud.IsPointCloudExt(Path.GetExtension(kvp.Key)));
 			
 			App.THIS.markersWindow.show_night(new NightTab.ShowNightArgs

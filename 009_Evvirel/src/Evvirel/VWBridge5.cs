@@ -64,7 +64,7 @@ namespace Evvirel {
                 this.dispatcher = Dispatcher.CurrentDispatcher;
                 // Static handle to the single bridge, set once during activation.
                 Instance = this;
-                appMaster = new AppVectorWorksADMaster(AppType.AT_Vectorworks, productName + productVersion);
+                appMaster = new AppVectorWorksADMaster(AppType.VectorWorks, productName + productVersion);
                 // The service client must be initialised with appMaster before Begin starts it;
                 // the other handlers reach appMaster through ServiceClient.Singleton.
                 ServiceClient.Singleton.Init(appMaster, ServiceClient.NewAppMirror);

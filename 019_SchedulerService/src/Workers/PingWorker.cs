@@ -38,7 +38,7 @@ namespace Scheduler.Service.Workers
             {
                 // Remembers the first SchedulerWeb app it finds, but returns null whenever that
                 // app is not connected.
-                _webApp ??= ServiceClient.Singleton.FindApp(client => client.config.type == AppType.SchedulerWeb);
+                _webApp ??= ServiceClient.Singleton.FindApp(client => client.config.type == AppType.SchedulerWebConnector);
 
                 return (_webApp?.IsConnected ?? false) ? _webApp : null;
             }

@@ -90,7 +90,7 @@ namespace Evvirel
 
             Instance = this;
 
-            appMaster = new DorviLin.AppArchiCADMaster(DorviLin.AppType.ARCHICAD, version_archiCAD);
+            appMaster = new DorviLin.AppArchiCADMaster(DorviLin.AppType.Archicad, version_archiCAD);
             DorviLin.ServiceClient.Singleton.Init(appMaster, DorviLin.ServiceClient.NewAppMirror);
             appMaster.ActionOnConnected += (DorviLin.AppClient app) => 
             { 

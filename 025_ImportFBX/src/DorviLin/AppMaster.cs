@@ -67,7 +67,7 @@ namespace DorviLin
         }
 
         public AppMaster()
-            : base(new AppConfig("ImportFBX") { type = AppType.IMPORT_FBX, major_version = 1, minor_version = 0 })
+            : base(new AppConfig("ImportFBX") { type = AppType.ImportFBX, major_version = 1, minor_version = 0 })
         {
         }
     }

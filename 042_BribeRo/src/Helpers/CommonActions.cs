@@ -19,7 +19,7 @@ namespace BribeRo.Helpers
             await AsyncUtil.SynchronizationContextUI;
 
             // If a scheduler GUI is already running, it is focused and no second copy is launched.
-            if (ServiceClient.Singleton.FindApp(app => app.config.type == AppType.eAppSchedulerGui) != null)
+            if (ServiceClient.Singleton.FindApp(app => app.config.type == AppType.SchedulerGui) != null)
             {
                 await Wrappers.ServiceDialogs.FocusAnySchedulerGui(false);
                 return;

@@ -407,7 +407,7 @@ namespace BribeRo.ViewModels
 			// Running needs the scheduler web service app; without it, nothing is queued and
 			// ServiceNotFound is returned with a message.
 			var schedulerWebServiceApp = ServiceClient.Singleton.FindApp(app =>
-				app.config.type == AppType.SCHEDULER_WEB_SERVICE);
+				app.config.type == AppType.SchedulerWebConnector);
 			if (schedulerWebServiceApp == null)
 			{
 				return new ResultInfo(Result.ServiceNotFound,

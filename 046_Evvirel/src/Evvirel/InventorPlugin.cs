@@ -58,7 +58,7 @@ namespace Evvirel
 
 			AppDomain.CurrentDomain.AssemblyResolve += ResolveEmbeddedLocAssembly.GetEventHandler("EvvirelAddInInventor_2020v5");
 
-			appMaster = new AppInventorMaster(AppType.INVENTOR, host_app_name);
+			appMaster = new AppInventorMaster(AppType.Inventor, host_app_name);
 			ServiceClient.Singleton.Init(appMaster, cl => ServiceClient.NewAppMirror(cl));
 			// The document that is already open at startup is announced, because no activate event
 			// has fired for it yet.

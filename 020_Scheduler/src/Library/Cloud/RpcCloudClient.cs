@@ -30,7 +30,7 @@ public class RpcCloudClient : ICloudClient
 
 			// A dropped connection triggers a fresh lookup, and the result is cached even when
 			// null, so every access retries until an app is found.
-			return _simulator = ServiceClient.Singleton.FindApp(app => app.config.type == AppType.SchedulerWeb);
+			return _simulator = ServiceClient.Singleton.FindApp(app => app.config.type == AppType.SchedulerWebConnector);
 		}
 	}
 

@@ -15,7 +15,7 @@ public partial class App
         SynchronizationContextUI = SynchronizationContext.Current;
         var config = new AppConfig("ExportIFC")
         {
-            type = AppType.ExportIfc
+            type = AppType.ExportIFC
         };
         ServiceClient.Singleton.Init(new DorviLinMaster(config), ServiceClient.NewAppMirror);        
     }

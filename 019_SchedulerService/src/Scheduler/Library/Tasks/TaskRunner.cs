@@ -188,7 +188,7 @@ namespace Scheduler.Library.Tasks
                     Message = message,
                     Level = (int)level
                 };
-                var asService = ServiceClient.Singleton.FindApp(client => client.config.type == AppType.AT_SCHEDULER_SERVICE);
+                var asService = ServiceClient.Singleton.FindApp(client => client.config.type == AppType.SchedulerService);
                 if (asService != null)
                 {
                     var (result, val) = await ToastNotificationService.RequestNotifyAsync(asService, asService, new Context("ShowToast"), rpc);

@@ -181,7 +181,7 @@ namespace Scheduler.Library.Tasks.RunContext
             };
             var scope = new ProgressReporterAdapter(taskName, this);
 
-            var asService = ServiceClient.Singleton.FindApp(app => app.config.type == AppType.AT_SCHEDULER_SERVICE);
+            var asService = ServiceClient.Singleton.FindApp(app => app.config.type == AppType.SchedulerService);
             if (asService != null)
             {
                 ServiceDialogs.FocusAnySchedulerGui(byForce: false);
