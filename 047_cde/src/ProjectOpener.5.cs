@@ -40,7 +40,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
                 // When the user has already chosen to skip all errors, answer YES at once so that
                 // no further dialogs are shown for the rest of the opening.
                 if ((ProgressMiddle as ProgressMiddle).SkipAllErrors)
-                    return AppOp.SkipEnum.YES;
+                    return AppOp.SkipEnum.Skip;
 
                 // The prompt has to be shown from the UI synchronization context, and the caller
                 // may be on a worker thread, so the switch happens after the skip-all check and
@@ -74,7 +74,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
                 amazon.lib.ResultInfo resInfo)
             {
                 if ((ProgressMiddle as ProgressMiddle).SkipAllErrors)
-                    return AppOp.SkipEnum.YES;
+                    return AppOp.SkipEnum.Skip;
 
                 await AppOp.AsyncUtil.SynchronizationContextUI;
 
@@ -100,7 +100,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
                 amazon.lib.ResultInfo resInfo)
             {
                 if ((ProgressMiddle as ProgressMiddle).SkipAllErrors)
-                    return AppOp.SkipEnum.YES;
+                    return AppOp.SkipEnum.Skip;
 
                 await AppOp.AsyncUtil.SynchronizationContextUI;
 
@@ -128,7 +128,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
                 amazon.lib.ResultInfo resInfo)
             {
                 if ((ProgressMiddle as ProgressMiddle).SkipAllErrors)
-                    return AppOp.SkipEnum.YES;
+                    return AppOp.SkipEnum.Skip;
 
                 await AppOp.AsyncUtil.SynchronizationContextUI;
 
@@ -150,7 +150,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
             async Task<AppOp.SkipEnum> vim.MarkerAPI.ISkipContentProgressReporter.SkipMarkerAPIMessage(vim.MarkerAPI api, amazon.lib.ResultInfo resInfo)
             {
                 if ((ProgressMiddle as ProgressMiddle).SkipAllErrors)
-                    return AppOp.SkipEnum.YES;
+                    return AppOp.SkipEnum.Skip;
 
                 await AppOp.AsyncUtil.SynchronizationContextUI;
 
@@ -171,7 +171,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
                 // Skip-all is checked before the operation code, so a licence or payment error and
                 // any other error are both answered YES without a prompt while it is set.
                 if ((ProgressMiddle as ProgressMiddle).SkipAllErrors)
-                    return AppOp.SkipEnum.YES;
+                    return AppOp.SkipEnum.Skip;
 
                 // Only CHECK_AVAILABILITY and UPLOAD are screened here; any other operation code,
                 // and any other result on these two, falls through to the user prompt below.
@@ -185,7 +185,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
                             case amazon.lib.EResult.ERR_INVALID_LICENSE:
                             case amazon.lib.EResult.ERR_PAYMENT_REQUIRED:
                             {
-                                return AppOp.SkipEnum.YES;
+                                return AppOp.SkipEnum.Skip;
                             }
                         }
 
@@ -218,7 +218,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
                 amazon.lib.ResultInfo resInfo)
             {
                 if ((ProgressMiddle as ProgressMiddle).SkipAllErrors)
-                    return AppOp.SkipEnum.YES;
+                    return AppOp.SkipEnum.Skip;
 
                 await AppOp.AsyncUtil.SynchronizationContextUI;
 
@@ -243,7 +243,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
                 amazon.lib.ResultInfo resInfo)
             {
                 if ((ProgressMiddle as ProgressMiddle).SkipAllErrors)
-                    return AppOp.SkipEnum.YES;
+                    return AppOp.SkipEnum.Skip;
 
                 await AppOp.AsyncUtil.SynchronizationContextUI;
 
@@ -265,7 +265,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
             async Task<AppOp.SkipEnum> ISkipSheetSheetCDELoadProgressReporter.SkipSheetSheetFileLoadRequest(ralveto.Project prj, ralveto.Project.Sheet sheet, amazon.lib.ResultInfo resInfo)
             {
                 if ((ProgressMiddle as ProgressMiddle).SkipAllErrors)
-                    return AppOp.SkipEnum.YES;
+                    return AppOp.SkipEnum.Skip;
 
                 await AppOp.AsyncUtil.SynchronizationContextUI;
 
@@ -284,7 +284,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
             async Task<AppOp.SkipEnum> ISkipSheetSheetCDEConvertProgressReporter.SkipSheetSheetFileConvertRequest(ralveto.Project prj, ralveto.Project.Sheet sheet, amazon.lib.ResultInfo resInfo)
             {
                 if ((ProgressMiddle as ProjectOpener.ProgressMiddle).SkipAllErrors)
-                    return AppOp.SkipEnum.YES;
+                    return AppOp.SkipEnum.Skip;
 
                 await AppOp.AsyncUtil.SynchronizationContextUI;
 

@@ -1768,17 +1768,17 @@ static public class SheetsHelper {
 							}
 
 							resInfo = new amazon.lib.ResultInfo(amazon.lib.Result.ImageProcessingFailure, "Error create sheet preview");
-							var r = vim.AppOp.SkipEnum.Fail;
+							var r = vim.AppOp.SkipEnum.Cancel;
 
 							if(pr is SheetsHelper.ISkipSheetSheetCDEConvertProgressReporter skip_pr)
 								r = await skip_pr.RequestSkipSheetCDEConvertAsync(sheet, resInfo);
 
 							// Fail aborts the whole task. Stop continues with this sheet but
 							// leaves it without a preview.
-							if(r == vim.AppOp.SkipEnum.Fail) {
+							if(r == vim.AppOp.SkipEnum.Cancel) {
 								task_res.resInfo = resInfo;
 								return task_res;
-							} else if(r == vim.AppOp.SkipEnum.Stop) {
+							} else if(r == vim.AppOp.SkipEnum.Skip) {
 								//continue without preview
 								break;
 							}
@@ -1797,14 +1797,14 @@ static public class SheetsHelper {
 					if (resInfo.IsOk)
 						break;
 
-					var res = vim.AppOp.SkipEnum.Fail;
+					var res = vim.AppOp.SkipEnum.Cancel;
 
 					if(pr is SheetsHelper.ISkipSheetSheetCDEConvertProgressReporter skip_pr)
 						res = await skip_pr.RequestSkipSheetCDEConvertAsync( sheet, resInfo ); //show sheet + error
 
-					if(res == vim.AppOp.SkipEnum.Fail) {
+					if(res == vim.AppOp.SkipEnum.Cancel) {
 						break;
-					} else if(res == vim.AppOp.SkipEnum.Stop) {
+					} else if(res == vim.AppOp.SkipEnum.Skip) {
 						resInfo = amazon.lib.ResultInfo.Ok;
 						break;
 					}

@@ -7,11 +7,9 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Microsoft.IO;
-using Network;
-using Oval;
-using Portal;
 using amazon.lib;
 using vim;
+using AppOp = vim.AppOp;
 
 namespace DorviLin
 {
@@ -20,7 +18,7 @@ namespace DorviLin
     /// the reply as a ResultInfo; client and service must agree on the identifier for each
     /// operation.
     /// </summary>
-    public class ViewerClashesClient : RPC.RpcClient, IViewerClashes
+    public class ViewerClashesClient : RpcClient, IViewerClashes
     {
         public async Task<(RPC.Result, ResultInfo)> UpdateMarkersAsync(AppCommon app, AppCommon target, AppOp.Context ctx, string arg)
         {

@@ -243,7 +243,7 @@ namespace vim
                             {
                                 // The request is sent back to the host marked skip-once. Its
                                 // result decides whether the next item is queued.
-                                res.skip = AppOp.SkipEnum.Skip_Once;
+                                res.skip = AppOp.SkipEnum.Skip;
                                 await (hostQueue.Writer.WriteAsync(res));
                                 return res.resInfo.Result == amazon.lib.Result.OK;
                             }

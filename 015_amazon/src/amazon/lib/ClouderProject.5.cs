@@ -50,12 +50,12 @@ namespace amazon.lib
 						// later failures end without asking or cancelling again.
 						if(resInfoCommon.IsOk)
 						{
-							var skipEnum = SkipEnum.none;
+							var skipEnum = SkipEnum.Cancel;
 							if(pr_skip is not null)
 								skipEnum = await pr_skip.RequestSkipContentAsync(civ, request.content, request.location, res)
 								                        .ConfigureAwait(false);
 
-							if(skipEnum is SkipEnum.repeat)
+							if(skipEnum is SkipEnum.Retry)
 							{
 								pr?.Report(default(ProgressReporterCmd)
 								               .SetProgress(0)
@@ -65,7 +65,7 @@ namespace amazon.lib
 								continue;
 							}
 
-							if (skipEnum is SkipEnum.skip)
+							if (skipEnum is SkipEnum.Skip)
 								return;
 							
 							// The failure becomes the shared result and all other fetches are

@@ -97,23 +97,23 @@ public static partial class RevisionControl {
                 // the answer is empty at once, without asking the user.
                 if (!(THIS is ProgressMiddleContentBridge progressMiddleContentBridge) || progressMiddleContentBridge.requestSkip == null)
                 {
-                    return Task.FromResult(vim.AppOp.SkipEnum.empty);
+                    return Task.FromResult(vim.AppOp.SkipEnum.Cancel);
                 }
                 // The task finishes only when the callback is invoked. A requestSkip that never
                 // calls back leaves the awaiting operation waiting forever.
                 TaskCompletionSource<vim.AppOp.SkipEnum> tcs = new TaskCompletionSource<vim.AppOp.SkipEnum>();
                 progressMiddleContentBridge.requestSkip(prj, content, itemLocation, resInfo, delegate (bool? skip)
                 {
-                    vim.AppOp.SkipEnum result = vim.AppOp.SkipEnum.empty;
+                    vim.AppOp.SkipEnum result = vim.AppOp.SkipEnum.Cancel;
                     // Maps the callback answer: true gives skip, false gives empty, and null gives
                     // doNot.
                     if (skip == true)
                     {
-                        result = vim.AppOp.SkipEnum.skip;
+                        result = vim.AppOp.SkipEnum.Skip;
                     }
                     else if (!skip.HasValue)
                     {
-                        result = vim.AppOp.SkipEnum.doNot;
+                        result = vim.AppOp.SkipEnum.Retry;
                     }
                     // SetResult throws if the callback is invoked twice for one request.
                     tcs.SetResult(result);
