@@ -23,7 +23,7 @@ public class EnumWithFlagsJsonConverterFactory : JsonConverterFactory
 	public override JsonConverter CreateConverter(Type typeToConvert, JsonSerializerOptions options)
 	{
 		return (JsonConverter)Activator.CreateInstance(
-			typeof(EnumWithFlagsJsonConverter<>).MakeGenericType(typeToConvert), _camelCase)!;
+			typeof(EnumWithFlagsJsonConverter<>).MakeGenericType(typeToConvert), new object[] { _camelCase })!; // net48 has CreateInstance(Type, bool nonPublic)
 	}
 }
 
@@ -46,12 +46,13 @@ public class
 
 		foreach (var enumValue in Enum.GetValues<TEnum>())
 		{
-			var enumMember = enumType.GetMember(enumValue.ToString())
+			// Enum.GetName: Mono's ToString on a [Flags] value lists zero aliases too ("None, Sunday")
+			var enumMember = enumType.GetMember(Enum.GetName(enumType, enumValue))
 				[0]
 				.GetCustomAttributes(typeof(EnumMemberAttribute), false)
 				.Cast<EnumMemberAttribute>()
 				.FirstOrDefault(); 
-			var stringValue = enumValue.ToString();
+			var stringValue = Enum.GetName(enumType, enumValue);
 			var lowerFirstStringValue = stringValue.ToLowerFirstLetter();
 			
 			// TryAdd keeps the first member when several share a value or a spelling, so aliases

@@ -4,7 +4,6 @@ using System.Text.Json;
 using Scheduler.Library.Tasks;
 using Scheduler.Library.Tasks.Extensions;
 using Scheduler.Proto;
-using Service.Common.Extensions.Converters;
 using ralveto.Utility;
 
 namespace Scheduler.Library.Triggers;

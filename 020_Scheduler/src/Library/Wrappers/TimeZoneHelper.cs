@@ -31,7 +31,7 @@ public static class TimeZoneHelper
     /// Drops zones whose own ID or mapped IANA ID starts with GMT or Etc/GMT.
     /// </summary>
     public static IReadOnlyCollection<TimeZoneInfo> NoGmtTimeZones(this IEnumerable<TimeZoneInfo> timeZones) => timeZones
-        .Where(t => !(t.Id.IsGmtTimeZoneId() || TimeZoneInfo.TryConvertWindowsIdToIanaId(t.Id, out var gmtid) && gmtid.IsGmtTimeZoneId())).ToList();
+        .Where(t => !(t.Id.IsGmtTimeZoneId() || TZConvert.TryWindowsToIana(t.Id, out var gmtid) && gmtid.IsGmtTimeZoneId())).ToList();
 
     public static bool IsGmtTimeZoneId(this string timeZoneId) => timeZoneId.StartsWith("GMT") || timeZoneId.StartsWith("Etc/GMT");
 
