@@ -9,7 +9,6 @@ using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using vim.AppOp;
-using amazon.lib.Exceptions;
 
 namespace amazon.lib.WebStorage
 {

@@ -9,15 +9,10 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Threading.Tasks;
 using vim;
-using RevisionControl;
+using static amazon.lib.RevisionControl;
 using amazon.lib.CDE;
-using static Service.Common.ProtoWeb;
 using SQLite;
-using Loc5Resources;
 using vim.AppOp;
-using amazon.lib.CDE.Clouder;
-using Service.Common;
-using Evvirel.Core.Geometry;
 using System.Threading;
 
 namespace amazon.lib;

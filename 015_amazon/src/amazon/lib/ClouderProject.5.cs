@@ -1,5 +1,4 @@
 using System;
-using Loc5;
 using SQLite;
 using System.Linq;
 using ralveto;

@@ -1,6 +1,5 @@
 using amazon.lib.db;
-using Evvirel.Core.Geometry;
-using RevisionControl;
+using static amazon.lib.RevisionControl;
 using SQLite;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Text.Json;
 using vim;
-using Web;
+using static amazon.lib.Web;
 
 namespace amazon.lib;
 

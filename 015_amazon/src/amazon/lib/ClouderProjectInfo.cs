@@ -1,7 +1,5 @@
-using Evvirel.Core.Geometry;
 using System;
 using System.Collections.Generic;
-using ui_components;
 using ralveto;
 using vim;
 

@@ -1,4 +1,4 @@
-using RevisionControl;
+using static amazon.lib.RevisionControl;
 using Scheduler.Library.Wrappers;
 
 namespace amazon.lib

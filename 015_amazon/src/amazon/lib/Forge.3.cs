@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using RevisionControl;
+using static amazon.lib.RevisionControl;
 using SQLite;
 using ralveto;
 using vim;

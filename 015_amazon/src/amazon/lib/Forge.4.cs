@@ -15,11 +15,7 @@ namespace amazon.lib
     using System.Text;
     using System.Web;
     using System.Text.Json;
-    using vib.Properties;
-    using vib.system;
-    using vib.types;
     using vim;
-    using vim.viewer;
     using static ralveto.Project;
     using static JsonHelper;
 

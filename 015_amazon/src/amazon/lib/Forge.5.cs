@@ -1,26 +1,17 @@
 using System;
 using static System.Math;
-using static Evvirel.REString;
 using System.Linq;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Web;
 using System.Threading.Tasks;
 using ralveto;
-using vib.Amazon;
 using SQLite;
 using Sentry;
-using Evvirel.Remote;
 using Evvirel.Data.Forge;
-using Common.Collections;
-using Rect3f = Evvirel.Geometry.Rect3f;
-using vim = vim5;
-using FileExt = vib.Project.CDEsCache.FileExt;
 using forgeFolderInfo = vib.Project.CDEsCache.forgeFolderInfo;
 using forgeItemInfo = vib.Project.CDEsCache.forgeItemInfo;
 
-using static wrapper.MathUtilApi;
-using static wrapper.NotifyApi;
 
 namespace amazon.lib
 {

@@ -7,15 +7,10 @@ using System.Linq;
 using System.Net;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using Loc5Resources;
 using Newtonsoft.Json;
-using Evvirel.Core.Geometry;
 using SQLite;
 using ralveto;
 using vim;
-using vim.forge;
-using vim5;
-using XMLWrap;
 
 namespace amazon.lib {
 	public partial class Forge {

@@ -5,13 +5,11 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Loc5Resources;
 
 using LitJson;
 
 using Newtonsoft.Json;
 
-using Evvirel.Core.Geometry;
 
 using Sentry;
 

@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using Evvirel.Core.Geometry;
 using System.Diagnostics.CodeAnalysis;
 using vim.AppOp;
-using Web;
+using static amazon.lib.Web;
 using ralveto;
-using vib.Utils;
 
 namespace amazon.lib
 {

@@ -2,7 +2,6 @@ namespace amazon.lib;
 
 using System;
 using System.Text.Json;
-using vib.Const;
 using ralveto.Utility;
 using amazon;
 using vim;

@@ -4,20 +4,13 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using amazon.lib.db;
-using amazon.lib.msg;
 using System.Text.Json;
 using vim;
 using vim.AppOp;
-using vim.RequestProcessor;
 using vim.WorkersQueue;
 using System.Globalization;
-using static amazon.lib.msg.MessageInfo;
 using System.Security.Cryptography;
-using static amazon.lib.msg.MessageHeader;
-using Service.Common;
-using Service.Common.Contracts;
 using amazon.lib;
-using amazon.lib.hlp;
 
 namespace amazon.lib {
     public static partial class RevisionControl
@@ -48,11 +41,6 @@ namespace amazon.lib {
 
         #region Licence Roles - Rev6
         
-        public static Task Request_LicenseRoleList( int licenseId, Action<ResultInfo, int, List<EdAccessRoleHeader>> answer) {
-            if (answer is object)
-                return Request_LicenseRoleListAsync(licenseId, answer);
-            return null;
-        }
         private static async Task Request_LicenseRoleListAsync(int licenseId, Action<ResultInfo, int, List<EdAccessRoleHeader>> answer) {
             var (info, accessRole) = await GetLicenseRoleListAsync(ResourceGuard.App.NewContext("Request_LicenseRoleList"), licenseId).ConfigureAwait(false);
             if (answer is object) {
@@ -63,11 +51,6 @@ namespace amazon.lib {
 
 
 
-        public static Task Request_LicenseRole(int licenseId, EdAccessRoleHeader role_header, Action<ResultInfo, EdAccessRole> answer) {
-            if (answer is object)
-                return Request_LicenseRoleAsync(licenseId, role_header, answer);
-            return null;
-        }
         private static async Task Request_LicenseRoleAsync(int licenseId, EdAccessRoleHeader role_header, Action<ResultInfo, EdAccessRole> answer) {
             var (info, edAccessRole) = await GetLicenseRoleAsync(ResourceGuard.App.NewContext("Request_LicenseRole"), licenseId, role_header).ConfigureAwait(false);
             if (answer is object) {
@@ -76,11 +59,6 @@ namespace amazon.lib {
             }
         }
 
-        public static Task Request_LicenseRoleCreate(int licenseId, EdAccessRole role, Action<ResultInfo, EdAccessRole> answer) {
-            if (answer is object)
-                return Request_LicenseRoleCreateAsync(licenseId, role, answer);
-            return null;
-        }
         private static async Task Request_LicenseRoleCreateAsync( int licenseId, EdAccessRole role, Action<ResultInfo, EdAccessRole> answer) {
             var (info, res_role) = await LicenseRoleCreateAsync(ResourceGuard.App.NewContext("Request_LicenseRoleCreate"), licenseId, role).ConfigureAwait(false);
             if (answer is object) {
@@ -90,11 +68,6 @@ namespace amazon.lib {
         }
 
 
-        public static Task Request_LicenseRoleEdit(int licenseId, EdAccessRole role, Action<ResultInfo, EdAccessRole> answer) {
-            if (answer is object)
-                return Request_LicenseRoleEditAsync(licenseId, role, answer);
-            return null;
-        }
         private static async Task Request_LicenseRoleEditAsync(int licenseId, EdAccessRole role, Action<ResultInfo, EdAccessRole> answer) {
             var info = await LicenseRoleEditAsync(ResourceGuard.App.NewContext("Request_LicenseRoleEdit"), licenseId, role).ConfigureAwait(false);
             if (answer is object) {
@@ -782,23 +755,6 @@ namespace amazon.lib {
 
         #region Remote Sharing - Request
 
-        private static ProjectItem GetProjectItemBySchemaReference(ProjectReferenceSchema schema, string referenceValue) {
-            // Only ByEvvirel is searched, and every other schema gives null. Each item is matched
-            // first on the template guid of any of its references, then on the reference under key
-            // 14.
-            if (schema == ProjectReferenceSchema.ByEvvirel)
-                foreach (var item in projectsList) {
-                    foreach (var prj in item.Header.ProjectReferences.Values) {
-                        if (prj.RevistoBimTemplateGuid.Equals(referenceValue)) {
-                            return item;
-                        }
-                    }
-                    if (item.Header.ProjectReferences.TryGetValue(14, out var guid))
-                        if (guid.ToString().Equals(referenceValue))
-                            return item;
-                }
-            return null;
-        }
 
         /// <summary>
         /// The task completes from the worker's OnEnded, and the handler removes itself so it fires

@@ -6,8 +6,6 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using DorviLin;
 using vim.AppOp;
-using vim.EventCb;
-using vim.srv_common;
 
 namespace amazon.lib
 {

@@ -194,20 +194,6 @@ namespace amazon.lib
             return ResultInfo.Ok;
         }
 
-        public static void Request2faResend(string key, Action<ResultInfo>? answer)
-        {
-            _ = Task.Run(async () =>
-            {
-                var res = await Request2faResendAsync(ResourceGuard.App.NewContext(), key).ConfigureAwait(false);
-
-                // The callback is optional; when present it always runs on the UI thread.
-                if (answer is not null)
-                {
-                    await AsyncUtil.UI;
-                    answer(res);
-                }
-            });
-        }
 
         /// <summary>
         /// Opens or clones the source project, generates an exported copy (with issues when

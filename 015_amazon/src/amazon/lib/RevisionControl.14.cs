@@ -16,57 +16,6 @@ namespace amazon.lib
     public static partial class RevisionControl
     {
         #region edAccessRole
-        public class EdAccessRoleHeader
-        {
-            public string Name { get; set; } = null;
-            public int Id { get; set; } = -1;
-            public EdAccessRoleHeader(JsonElement el)
-            {
-                this.set(el);
-            }
-            public EdAccessRoleHeader(EdAccessRoleHeader other)
-            {
-                this.Id = other.Id;
-                this.Name = other.Name;
-            }
-            protected void set(JsonElement el)
-            {
-                // Missing fields fall back to -1 and null rather than throwing.
-                this.Id = el.TryGetValue("id", out int id) ? id : -1;
-                this.Name = el.TryGetValue("name", out string name) ? name : null;
-            }
-            public static List<EdAccessRoleHeader> headersFromjson(JsonElement el)
-            {
-                List<EdAccessRoleHeader> result = new List<EdAccessRoleHeader>();
-                // Returns an empty list when "headers" is absent or is not an array.
-                if (el.TryGetValue("headers", out JsonElement headers) && headers.ValueKind == JsonValueKind.Array)
-                {
-                    for (int i = 0; i < headers.GetArrayLength(); ++i)
-                    {
-                        var header = headers[i];
-                        result.Add(new EdAccessRoleHeader(header));
-                    }
-                }
-                return result;
-            }
-        }
-        public class EdAccessRole : EdAccessRoleHeader
-        {
-            public string Description { get; set; } = null;
-            public EdAccessRole(JsonElement el) : base(el)
-            {
-            }
-            public EdAccessRole(EdAccessRoleHeader header) : base(header)
-            {
-            }
-            public void set(JsonElement el)
-            {
-                base.set(el);
-                // Description is read from the nested "role" object and is null when either level
-                // is missing.
-                this.Description = el.TryGetValue("role", out JsonElement j_role) ? j_role.TryGetValue("description", out string descr) ? descr : null : null;
-            }
-        }
         public static async Task<(ResultInfo result, EdAccessRole? role)> RequestLinkprojectExecutorRole_ByRoleHeaderAsync(Context ctx, int licenseId, EdAccessRoleHeader role_header)
         {
             // Starts from the header's Id and Name. If the request fails or returns a non-object,

@@ -1,9 +1,6 @@
 using amazon.lib.Properties;
 using Microsoft.IO;
-using Evvirel.Core.Geometry;
 using Sentry;
-using Service.Common;
-using Service.Common.Contracts.V2;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -20,9 +17,6 @@ using System.Threading.Tasks;
 using vim;
 using vim.AppOp;
 using vim.Export;
-using vim.ReduceByIfc;
-using vim5;
-using X = vim.Macros;
 
 namespace amazon.lib
 {
@@ -187,31 +181,6 @@ namespace amazon.lib
                 Log.Write($"Error while Logout. res={res}");
             }
             return res;
-        }
-        public class Session
-        {
-            public string Key { get; set; }
-
-            public string Logon { get; set; }
-
-            public string Ip { get; set; }
-
-            public string Ua { get; set; }
-
-            /// <summary>
-            /// Takes the part after the first ':' of "sessionId" as the key; a value with no ':'
-            /// makes Split return one element and indexing [1] throws. Logon is never set here and
-            /// stays null.
-            /// </summary>
-            public Session(in JsonElement session)
-            {
-                if(session.TryGetValue("sessionId", out string sessionId))
-                    Key = sessionId.Split(':')[1];
-                session.TryGetValue("ip", out string ip);
-                Ip = ip;
-                session.TryGetValue("ua", out string ua);
-                Ua = ua;
-            }
         }
         public class Sessions
         {

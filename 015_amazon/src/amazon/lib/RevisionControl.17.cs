@@ -2,15 +2,10 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Threading.Tasks;
-using ContractsNuget.Vim.WebService.DiffEntity;
 using Sentry;
 using ralveto;
 using vim;
 using vim.AppOp;
-using vim.AppOp.UI;
-using Excepts = vib.Excepts;
-using CategoryCode = vib.ExceptionSubmit.CategoryCode;
-using IMessageStorage = ContractsNuget.Vim.WebService.DiffEntity.IMessageStorage;
 namespace amazon.lib
 {
     public static partial class RevisionControl

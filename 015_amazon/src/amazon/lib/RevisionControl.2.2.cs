@@ -8,7 +8,6 @@ using vim.AppOp;
 using ralveto;
 using static amazon.lib.RevisionControl.Result;
 using System.Text.Json.Serialization;
-using Evvirel.Localization;
 
 namespace amazon.lib
 {

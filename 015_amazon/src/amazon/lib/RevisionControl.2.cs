@@ -629,41 +629,6 @@ namespace amazon.lib
             }
         }
 
-        internal static void RequestUpdateUserCapsInfo()
-        {
-            // Capability updates are requested only for a connected, non-temporary login inside
-            // the service.
-            if (Web.LastConnected && Web.IsInsideDorviLin && vim.UserInfo.IsLogin
-                && vim.UserInfo.CurrentUser.State != vim.UserInfo.UserState.Temporary)
-            {
-                lock (requestUpdateUserCapsInfoLock)
-                {
-                    // At most one request is started per user. A pending state for the same user
-                    // id blocks a repeat. A different user replaces the state and starts a new
-                    // request.
-                    if (requestUpdateUserCapsInfoState != null)
-                    {
-                        if (requestUpdateUserCapsInfoState.userId == vim.UserInfo.CurrentUser?.UserId)
-                        {
-                            return;
-                        }
-                    }
-
-                    requestUpdateUserCapsInfoState = new RequestCheckState
-                    {
-                        userId = vim.UserInfo.CurrentUser?.UserId,
-                    };
-
-                    // The state object is captured locally, so the background task keeps its own
-                    // state even if the field is later replaced for another user.
-                    var state = requestUpdateUserCapsInfoState;
-                    Task.Run(async delegate ()
-                    {
-                        await sharedRequestUpdateUserCapsInfoAsync(vim.UserInfo.CurrentUser.ApiUrlHost, state).ConfigureAwait(false);
-                    });
-                }
-            }
-        }
         #endregion
 
         #region Ticket
@@ -756,42 +721,6 @@ namespace amazon.lib
 
         public static bool TicketCheckedAfterStartup { get; private set; } = false;
 
-        public static void RequestCheckTicket()
-        {
-            if (!Web.LastConnected || !vim.UserInfo.IsLogin)
-            {
-                return;
-            }
-
-            // Outside the service, ticket checking is delegated to the host's callback.
-            if (Web.IsNotDorviLin)
-            {
-                Web.sharedOnlineForceCheckTicketDelegate?.Invoke();
-                return;
-            }
-
-            lock (requestCheckTicketLock)
-            {
-                // As with capability updates, only one check is started per user id at a time.
-                if (requestCheckTicketState != null)
-                {
-                    if (requestCheckTicketState.userId == vim.UserInfo.CurrentUser?.UserId)
-                    {
-                        return;
-                    }
-                }
-
-                requestCheckTicketState = new RequestCheckState
-                {
-                    userId = vim.UserInfo.CurrentUser?.UserId
-                };
-                var state = requestCheckTicketState;
-                Task.Run(async delegate ()
-                {
-                    await sharedRequestCheckTicketAsync(state).ConfigureAwait(false);
-                });
-            }
-        }
         #endregion
 
         #region 2 Factor Authentication

@@ -1,12 +1,5 @@
 using amazon.lib.ProgressReporter;
-using Loc5.Resources;
-using Loc5.Value;
 using Microsoft.IO;
-using Evvirel.Core.Geometry;
-using Evvirel.Utility;
-using Service.Common;
-using Service.Common.Contracts;
-using Service.Contracts.Desktop;
 using Sentry;
 using System;
 using System.Collections.Concurrent;
@@ -25,10 +18,8 @@ using ralveto.db;
 using ralveto.Utility;
 using vim;
 using vim.AppOp;
-using vim.db;
 using vim.WorkersQueue;
 using static amazon.lib.db;
-using static amazon.lib.db.ProjectRevJson;
 using static amazon.lib.Web;
 using static amazon.lib.RevisionControl.ProjectItem;
 using App = vim.AppOp.ResourceGuard.App;
@@ -73,17 +64,6 @@ namespace amazon.lib
       return res;
     }
 
-    public static async Task<(ResultInfo, string)> RequestSsoInitAsync(Context ctx, ServerNode region)
-    {
-      var (res, result) = await RequestTryAsync(
-        ctx,
-        Methods.userSsoInit,
-        "region", region.ToString(),
-        "callback_param", ((int)SsoCallbackParam.SaasDesktopApp).ToString()
-        ).ConfigureAwait(false);
-      // The redirect URL is read only on success; on failure the URL is null.
-      return res.IsOk ? (ResultInfo.Ok, result.GetJsonString("oidc_redirect_url")) : (res, null);
-    }
 
     public static async Task<ResultInfo> SsoLogedinAsync(ServerNode region, string email, ITicket ticket)
     {
@@ -107,28 +87,7 @@ namespace amazon.lib
       return ResultInfo.Ok;
     }
 
-    public static async Task<ResultInfo> RequestSsoCheckAsync(Context ctx)
-    {
-      var (res, _) = await RequestTryAsync(ctx, Methods.userSsoCheck).ConfigureAwait(false);
-      return res;
-    }
 
-    public static async Task<(ResultInfo, string)> RequestSsoLicenseInitAsync(Context ctx, UserInfo.License? license)
-    {
-      var (res, result) = await RequestTryAsync(
-        ctx,
-        Methods.userSsoLicenseInit,
-        "licence_param", license.HasValue ? ((int)license.Value).ToString() : "-1",
-        "callback_param", ((int)SsoCallbackParam.DesktopAppLicenseProviding).ToString()
-        ).ConfigureAwait(false);
-      if (!res.IsOk)
-      {
-        return (res, null);
-      }
-      var url = result.GetJsonString("oidc_redirect_url");
-      // In dev mode the browser is not opened and the URL is only returned to the caller.
-      return (OptionsHelper.IsDevModeOn ? ResultInfo.Ok : OpenInBrowser(url, cancel_label: Base.UI.ButtonCancel), url);
-    }
     
     [Obsolete("Use RequestSsoLicenseInitAsync(ctx)")]
     public static void RequestSsoLicenseInit(UserInfo.License? license, Action<ResultInfo, string> answer)
@@ -140,11 +99,6 @@ namespace amazon.lib
       });
     }
 
-    public static async Task<ResultInfo> RequestSsoLicenseCheckAsync(Context ctx)
-    {
-      var (resulta, _) = await RequestTryAsync(ctx, Methods.userSsoLicenseCheck).ConfigureAwait(false);
-      return resulta;
-    }
 
     [Obsolete("Use RequestSsoLicenseCheckAsync(ctx)")]
     public static void RequestSsoLicenseCheck(Action<ResultInfo> answer)

@@ -14,12 +14,10 @@ using amazon.lib.WebStorage;
 using ralveto;
 using ralveto.db;
 using ralveto.Utility;
-using vib.Utils;
 using vim.AppOp;
 using vim.AppOp.ResourceGuard;
 using WorkersQueue = vim.WorkersQueue;
 using static vim.AppOp.ResourceGuard.App;
-using static vim.QtNet.ConnectStates;
 
 namespace amazon.lib
 {

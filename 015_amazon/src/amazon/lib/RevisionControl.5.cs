@@ -7,14 +7,10 @@ using System.Runtime.Serialization.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using vim.SQLite;
 using vim.AppOp;
 using VIM = vim;
 using VIB = ralveto;
-using text = vim.Local.Strings;
 using Amazon.S3;
-using amazon.lib.Logic;
-using vim.AmazonAws.S3;
 using System.Runtime.CompilerServices;
 
 namespace amazon.lib {
@@ -557,10 +553,6 @@ namespace amazon.lib {
 
 		#region Requirements information
 
-        [Obsolete("Use UpdateUserLicensesAsync(Context)")]
-		public static void RequestUpdateUserLicenses(Action<ResultInfo> answer) {
-			Task.Run(async () => answer(await UpdateUserLicensesAsync(null).ConfigureAwait(false)));
-		}
 
 		/// <summary>
 		/// Get common user licenses from host and update its value to WL.vimetaInfo.capaLicenses

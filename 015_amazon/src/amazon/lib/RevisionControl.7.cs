@@ -9,18 +9,12 @@ using System.Runtime.CompilerServices;
 using Sentry;
 using vim;
 using vim.AppOp;
-using vim.db;
-using vim.forms;
 using vim.MarkerAPI;
-using vim.Toast;
-using vim.Utility;
 using static vim.WorkersQueue;
 using amazon.lib.WebStorage;
-using vi5d.lib.AppOp;
 using ralveto;
 using ralveto.db;
 using ralveto.Utility;
-using vimapi_script3;
 
 namespace amazon.lib
 {

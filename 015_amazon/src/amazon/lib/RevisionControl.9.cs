@@ -775,12 +775,6 @@ public static partial class RevisionControl {
 
         public List<Member> members = new List<Member>();
     }
-    public class Sessions
-    {
-        public int AppLimit;
-
-        public List<Session> Lst = new List<Session>();
-    }
     public struct Session
     {
         public struct Place

@@ -10,10 +10,6 @@ using vim;
 
 using ralveto;
 using vim.AppOp;
-using vib.ProjectDB;
-using vib.Markers;
-using vib.Markers.EditSession;
-using vib.Utils.Distributions;
 using vimch = vim.Characteristics;
 using amazon.lib.WebStorage;
 using System.Threading.Tasks;

@@ -6,12 +6,7 @@ using DorviLin.RPC;
 using System;
 using vim.AppOp;
 using vim.ViewerRpc;
-using Evvirel.Core.ArgsResult;
 using Evvirel.Clashes;
-using Evvirel.Analyse;
-using Evvirel.Analyse.IssuesMonitor;
-using Evvirel.Autodetection;
-using Evvirel.Share.Validation;
 
 namespace amazon.lib;
 

@@ -17,7 +17,6 @@ using vim;
 using vim.AppOp;
 using amazon.lib.Notifier;
 using amazon.lib.WebStorage;
-using Service.Common;
 
 namespace amazon.lib
 {

@@ -1,5 +1,4 @@
 using amazon.lib.WebStorage;
-using amazon.lib.S3;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -986,11 +985,6 @@ namespace amazon.lib
         }
 
 
-        struct SendRequestQueueItem
-        {
-            public int priority;
-            public Action request;
-        }
 
 
 

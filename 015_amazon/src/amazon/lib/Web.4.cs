@@ -344,7 +344,6 @@ namespace amazon.lib
             checkConnectState = new object();
         }
 
-        public delegate void SharedOnlineForceUpdateDelegate();
 
         public static void CheckConnectForceUpdate()
         {

@@ -12,15 +12,10 @@ using ralveto;
 using ralveto.JsonParser;
 using vim;
 using vim.AppOp;
-using Evvirel.Core.Geometry;
 using System.Runtime;
-using SequenceEqualComparer = Service.Common.SequenceEqualComparer;
 using File = System.IO.File;
-using JsonSerializer = Service.Common.Serializer.JsonSerializer;
 using amazon.lib.WebStorage;
 using Microsoft.IO;
-using Service.Common.Contracts.Common.Response.Apikey;
-using Service.Common.Contracts.LicenseManager.Response;
 
 namespace amazon.lib
 {

@@ -18,16 +18,11 @@ using System.Threading.Tasks;
 
 using ralveto;
 using vim;
-using vim.Service.Common;
-using vim.Service.Common.Command;
 
-using Evvirel.Core.Geometry;
-using vim.Global;
-using static vim.PerfAnalytics.PerfAnalyticsSource;
 
 namespace amazon.lib
 {
-    using ProxySetting = Utils.ProxySetting;
+    using ProxySetting = ralveto.Utils.ProxySetting;
 
     public partial class Web
     {

@@ -94,7 +94,6 @@ namespace amazon.lib
 
 
 
-		public delegate bool CheckConnectUpdateDelegate();
 
 		struct DownloadFileItem
 		{

@@ -13,14 +13,8 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Microsoft.IO;
-using Network;
-using Oval;
-using Portal;
 using Sentry.Protocol;
-using Service.Common;
-using Service.Common.Contracts;
 using System.Runtime.Serialization.Json;
-using RPC;
 using vim;
 using System.Collections.Concurrent;
 
@@ -38,7 +32,7 @@ namespace amazon.lib
         /// Returns the page's result together with the total page count the service reports; the
         /// count is 0 whenever the request fails.
         /// </summary>
-        public async Task<(ResultInfo, int)> RequestSinglePageImpl(AppOp.Context ctx, PageRequest request, Func<JsonElement, ResultInfo> callbackOnSuccess)
+        public async Task<(ResultInfo, int)> RequestSinglePageImpl(vim.AppOp.Context ctx, PageRequest request, Func<JsonElement, ResultInfo> callbackOnSuccess)
         {
             JsonElement customData = default;
             // Query values go in as name/value pairs in order, so every name must sit directly

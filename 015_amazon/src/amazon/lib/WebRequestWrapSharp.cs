@@ -14,11 +14,10 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using amz;
 using vim.AppOp;
 using ralveto;
-using Web;
-using RevisionControl;
+using static amazon.lib.Web;
+using static amazon.lib.RevisionControl;
 
 
 namespace amazon.lib {

@@ -12,16 +12,12 @@ using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using System.Text.Json.Serialization.Metadata;
 using Microsoft.IO;
-using Evvirel.Core.Geometry;
-using vib.Const;
 using ralveto.Utility;
 using sent = Sentry;
 using static Sentry.SpanStatus;
 
 using js = System.Text.Json.JsonSerializer;
 using vim;
-using Service.Common;
-using Service.Common.Contracts;
 
     public partial class Web
     {

@@ -5,11 +5,9 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Helpers;
 using SQLite;
 using ralveto;
 using ralveto.CDE;
-using vib.Utils;
 
 namespace amazon.lib.CDE
 {

@@ -10,7 +10,6 @@ using System.Xml;
 using System.Xml.Serialization;
 
 using ralveto;
-using vib.Utils;
 using vim.AppOp;
 
 using Id = ralveto.CDE.Asite.Id;

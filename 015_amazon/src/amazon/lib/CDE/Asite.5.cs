@@ -2,8 +2,6 @@
 #else
 #pragma warning disable 1591
 
-using Loc5Resources;
-using Service;
 using SQLite;
 using System;
 using System.Collections.Generic;
@@ -12,9 +10,6 @@ using System.Linq;
 using ralveto;
 using vim;
 using vim.AppOp;
-using vim.Custom.Projects;
-using vim.Web.USER_AGENTS;
-using vim.WPF;
 
 namespace amazon.lib.CDE
 {

@@ -4,10 +4,7 @@ using System.Collections.Specialized;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Evvirel.Core.Geometry;
-using Service.Common.Contracts;
 using vim;
-using vim5;
 using SQLite;
 using ShortId = ralveto.CDE.Asite.ShortId;
 

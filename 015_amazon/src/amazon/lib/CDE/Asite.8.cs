@@ -3,20 +3,14 @@ using System.IO;
 using System.Xml.Serialization;
 using System.Xml;
 using ralveto.CDE;
-using vir;
 using System.Threading.Tasks;
 using System;
 using System.Collections.Generic;
 using vim.AppOp;
 using vim.CDE;
 using static amazon.lib.Web;
-using Service.Common.Contracts;
-using Service.Common;
 using System.Data;
 using System.Text.Json;
-using amazon.lib.Rvt;
-using vib.DataVio.CDE;
-using Evvirel.Core.Geometry;
 
 namespace amazon.lib.CDE
 {

@@ -8,15 +8,12 @@ using System.Collections.Concurrent;
 using Newtonsoft.Json;
 using SQLite;
 using ralveto;
-using vib.Utils;
 using ralveto.CDE;
 
 using Id = ralveto.CDE.Asite.Id;
 using ShortId = ralveto.CDE.Asite.ShortId;
 using asiteFolderInfo = vib.Project.CDEsCache.asiteFolderInfo;
 using asiteFileInfo = vib.Project.CDEsCache.asiteFileInfo;
-using boxFolderInfo = vib.Project.CDEsCache.boxFolderInfo;
-using boxFileInfo = vib.Project.CDEsCache.boxFileInfo;
 
 namespace amazon.lib.CDE
 {

@@ -9,10 +9,8 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using amazon.lib.Loc5Resources;
 using static amazon.lib.CDE.Asite.Item;
 using static amazon.lib.CDE.Asite.TaskDownloadFilesMAO;
-using static amazon.lib.Web.Common;
 using static ralveto.Utils;
 using static ralveto.Utils.GlobalConfig;
 using static vim.Marker;
@@ -21,10 +19,7 @@ using vim;
 using vim.AppOp;
 using ralveto;
 using Microsoft.IO;
-using vib.CLI;
-using Service.Common;
 using LitJson;
-using Service.Common.Contracts;
 
 namespace amazon.lib.CDE
 {

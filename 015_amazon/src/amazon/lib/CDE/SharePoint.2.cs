@@ -1,6 +1,3 @@
-using amazon.lib.CDE.Notify;
-using amazon.lib.CDE.SharePointEntity;
-using Service.Common;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -13,13 +10,6 @@ using System.Threading.Tasks;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using ralveto;
-using vib.DB;
-using vib.DB.Globals;
-using vib.DB.GUI.Data;
-using vib.DB.Resources;
-using vib.Jobs;
-using vib.Utils;
-using static ralveto.Menu.ContextMenuCDE;
 using System.Buffers;
 
 namespace amazon.lib.CDE

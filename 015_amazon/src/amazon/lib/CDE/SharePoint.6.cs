@@ -10,7 +10,6 @@ using LitJson;
 using Microsoft.IO;
 using Newtonsoft.Json.Linq;
 using SQLite;
-using Utils;
 using ralveto;
 using vim;
 using static ralveto.Project.CDEsCache;

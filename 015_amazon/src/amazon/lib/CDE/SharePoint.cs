@@ -7,17 +7,11 @@ using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using DorviLin.CDE.Share;
-using Service.Common;
 using SQLite;
 using ralveto;
-using vib.Utils;
 using vim;
 using static amazon.lib.Web;
 using vim.Marker;
-using vim.Caches;
-using vim.LongOps;
-using vim.RolePrivileges;
 
 
 namespace amazon.lib.CDE

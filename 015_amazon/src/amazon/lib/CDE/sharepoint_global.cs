@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using ralveto;
-using vib.Utils;
 using LitJson;
 using Newtonsoft.Json.Linq;
 using SQLite;

@@ -1,4 +1,3 @@
-using Loc5Resources;
 using Notifier.protocol;
 using System;
 using System.Collections.Generic;

@@ -4,10 +4,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using vim;
 using vim.AppOp;
-using Core.Geometry;
-using Vim.BFastNS;
 using static ralveto.Utils;
-using Vim.vxl;
 
 namespace amazon.lib.WebStorage
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Text.Json;
-using Web = vim.Web;
+using Web = amazon.lib.Web;
 
 namespace amazon.lib.WebStorage
 {

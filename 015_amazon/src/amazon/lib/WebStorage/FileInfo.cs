@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Specialized;
 using System.Globalization;
-using RevisionControl = vim.RevisionControl;
+using RevisionControl = amazon.lib.RevisionControl;
 
 namespace amazon.lib.WebStorage
 {

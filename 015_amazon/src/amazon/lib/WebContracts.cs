@@ -1,0 +1,33 @@
+// Project contracts written from their callers (Web.cs WebMethod and WebPaginatedRequestHandler,
+// Web.6.cs methodDict, Web.4.cs GetMethodRequestType, PaginatedRequestHelper).
+using System;
+using System.Threading.Tasks;
+
+namespace amazon.lib
+{
+	/// <summary>HTTP verb of a web API route.</summary>
+	public enum WebMethodType
+	{
+		Get,
+		Post,
+	}
+
+	/// <summary>How one page task of PaginatedRequestHelper ended.</summary>
+	public enum PageRequestTaskResult
+	{
+		Ok,
+		Failed,
+		Cancelled,
+		/// <summary>The page was split into smaller requests, which were run instead.</summary>
+		Retried,
+	}
+
+	/// <summary>
+	/// Runs one page request for PaginatedRequestHelper: returns the page's result and the total page
+	/// count the service reports, handing each page's data to callbackOnSuccess.
+	/// </summary>
+	public interface IPaginatedRequestHandler<T>
+	{
+		Task<(ResultInfo, int)> RequestSinglePageImpl(vim.AppOp.Context ctx, PageRequest request, Func<T, ResultInfo> callbackOnSuccess);
+	}
+}
