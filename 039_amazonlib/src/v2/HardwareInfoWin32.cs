@@ -3,7 +3,7 @@ namespace amazon.lib.v2
     using System;
     using System.Globalization;
     using System.Management;
-    using SystemInfo = vib.Utils.SystemInfo;
+    using SystemInfo = ralveto.Utils.SystemInfo;
 
     public class HardwareInfoWin32
     {

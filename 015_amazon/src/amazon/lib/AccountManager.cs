@@ -8,6 +8,7 @@ using vim;
 using vim.AppOp;
 using vib = vse.Base;
 using protocol = Notifier.protocol;
+using AppOp = vim.AppOp;
 
 namespace amazon.lib {
     /// <summary>

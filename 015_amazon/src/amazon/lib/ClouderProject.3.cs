@@ -2,7 +2,7 @@ using SQLite;
 using System;
 using System.Text.Json;
 using vim;
-using vim.Marker;
+using static vim.Marker;
 using vim.AppOp;
 using ralveto;
 using static ralveto.db.ProjectRev;

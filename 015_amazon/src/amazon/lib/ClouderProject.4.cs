@@ -11,6 +11,7 @@ using SQLite;
 using ralveto.db;
 using ItemLocation = vim.ItemLocation;
 using ExternalLinks = vim.ProjectExternalLinks;
+using AppOp = vim.AppOp;
 
 namespace amazon.lib
 {

@@ -388,7 +388,7 @@ namespace amazon.lib
                     {
                         using (var srcFile = File.OpenRead(pathDownloadFile))
                         using (var destFile = File.Create(pathUncompressFile))
-                            Utils.Decompress2Stream(srcFile, destFile);
+                            ralveto.Utils.Decompress2Stream(srcFile, destFile);
                         File.Delete(pathDownloadFile);
                     }
                     catch (Exception exc)

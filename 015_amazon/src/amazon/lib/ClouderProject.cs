@@ -1,3 +1,10 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using SQLite;
+using ST = System.Threading.Tasks;
+
 namespace amazon.lib;
 
 internal partial class ClouderProject

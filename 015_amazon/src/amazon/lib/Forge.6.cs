@@ -11,6 +11,7 @@ using Newtonsoft.Json;
 using SQLite;
 using ralveto;
 using vim;
+using AppOp = vim.AppOp;
 
 namespace amazon.lib {
 	public partial class Forge {

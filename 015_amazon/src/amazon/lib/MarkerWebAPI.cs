@@ -19,6 +19,7 @@ using vim;
 using vim.AppOp;
 
 using static vim.SMarkerOperation;
+using AppOp = vim.AppOp;
 
 namespace amazon.lib {
 /// <summary>
@@ -1774,7 +1775,7 @@ public class MarkerWebAPI:vim.MarkerAPI.Web {
             string file_name = null;
 
             try {
-                file_name = Utils.GetTempFileName();
+                file_name = ralveto.Utils.GetTempFileName();
 
                 System.IO.File.WriteAllBytes(file_name, storage);
                 // No cancellation token is passed, so the upload runs to completion once started.
@@ -1808,7 +1809,7 @@ public class MarkerWebAPI:vim.MarkerAPI.Web {
 
             string file_name = null;
             try {
-                file_name = Utils.GetTempFileName();
+                file_name = ralveto.Utils.GetTempFileName();
 
                 ResultInfo download_resInfo = await Web.DownloadProjectStorageAsync(cancellationToken, _project,
                     cloud_path, file_name);

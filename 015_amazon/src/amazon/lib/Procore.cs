@@ -14,6 +14,7 @@ using System.Linq;
 using ralveto;
 using vim;
 using LitJson;
+using AppOp = vim.AppOp;
 
 namespace amazon.lib
 {

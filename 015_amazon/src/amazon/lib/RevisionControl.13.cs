@@ -6,6 +6,7 @@ using vim;
 using vim.AppOp;
 using ralveto;
 using ProjectRef = vib.ProjectReference;
+using AppOp = vim.AppOp;
 
 namespace amazon.lib
 {

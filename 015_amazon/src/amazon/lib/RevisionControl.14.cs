@@ -9,7 +9,7 @@ using ralveto;
 using static ralveto.Utils;
 using vim;
 using vim.AppOp;
-using vim.MarkerAPI;
+using static vim.MarkerAPI;
 
 namespace amazon.lib
 {

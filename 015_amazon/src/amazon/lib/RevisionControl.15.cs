@@ -3,7 +3,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using vim;
 using vim.AppOp;
-using static amazon.lib.RevisionControl.Result;
+using static amazon.lib.Result;
 
 namespace amazon.lib
 {

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using vim;
+using AppOp = vim.AppOp;
 
 namespace amazon.lib
 {

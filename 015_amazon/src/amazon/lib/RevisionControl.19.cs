@@ -7,9 +7,10 @@ using System.Threading.Tasks;
 using ralveto;
 using vim;
 using vim.AppOp;
-using vim.Marker;
+using static vim.Marker;
 using static ralveto.Utils;
 using UserInfo = vim.UserInfo;
+using AppOp = vim.AppOp;
 
 namespace amazon.lib
 {

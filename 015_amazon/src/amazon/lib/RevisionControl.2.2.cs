@@ -6,7 +6,7 @@ using System.Text.Json;
 using vim;
 using vim.AppOp;
 using ralveto;
-using static amazon.lib.RevisionControl.Result;
+using static amazon.lib.Result;
 using System.Text.Json.Serialization;
 
 namespace amazon.lib

@@ -19,10 +19,10 @@ using ralveto.Utility;
 using vim;
 using vim.AppOp;
 using vim.WorkersQueue;
-using static amazon.lib.db;
+using amazon.lib.db;
 using static amazon.lib.Web;
 using static amazon.lib.RevisionControl.ProjectItem;
-using App = vim.AppOp.ResourceGuard.App;
+using static vim.AppOp.ResourceGuard;
 using Context = vim.AppOp.Context;
 
 namespace amazon.lib

@@ -15,7 +15,7 @@ using ralveto;
 using ralveto.db;
 using ralveto.Utility;
 using vim.AppOp;
-using vim.AppOp.ResourceGuard;
+using static vim.AppOp.ResourceGuard;
 using WorkersQueue = vim.WorkersQueue;
 using static vim.AppOp.ResourceGuard.App;
 

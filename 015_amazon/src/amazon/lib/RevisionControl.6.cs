@@ -8,7 +8,7 @@ using ralveto.db;
 using ralveto.Utility;
 using vim;
 using vim.AppOp;
-using vim.AppOp.ResourceGuard;
+using static vim.AppOp.ResourceGuard;
 using vim.DB;
 using static vim.UserInfo;
 using vim.WorkersQueue;

@@ -9,12 +9,13 @@ using System.Runtime.CompilerServices;
 using Sentry;
 using vim;
 using vim.AppOp;
-using vim.MarkerAPI;
+using static vim.MarkerAPI;
 using static vim.WorkersQueue;
 using amazon.lib.WebStorage;
 using ralveto;
 using ralveto.db;
 using ralveto.Utility;
+using AppOp = vim.AppOp;
 
 namespace amazon.lib
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using vim;
-using static vim.AppOp;
+using vim.AppOp;
 
 namespace amazon.lib
 {

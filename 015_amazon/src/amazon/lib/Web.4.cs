@@ -474,7 +474,7 @@ namespace amazon.lib
                     {
                         HttpCode = resp.HttpCode,
                         ContentType = resp.ResponseType,
-                        Content = resp.Response == null ? null : Utils.CodePageEncoding.GetBytes(resp.Response)
+                        Content = resp.Response == null ? null : ralveto.Utils.CodePageEncoding.GetBytes(resp.Response)
                     };
 
                     // The response is disposed only after its code, type and body have been copied

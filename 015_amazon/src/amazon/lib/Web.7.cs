@@ -30,8 +30,8 @@ namespace amazon.lib
 						}
 						else
 						{
-							Platform = Utils.GetPlatformString(true);
-							AppVersion = Utils.ProductVerWeb;
+							Platform = ralveto.Utils.GetPlatformString(true);
+							AppVersion = ralveto.Utils.ProductVerWeb;
 							// Amplitude supports to set "$remote" constant to retrieve IP address from the request.
 							IP = "$remote";
 							try
@@ -72,7 +72,7 @@ namespace amazon.lib
 							EventProperties[DurationKey] = durationValue.DeepClone();
 						}
 
-						EventProperties["product"] = (JsonNode)Utils.ProductName;
+						EventProperties["product"] = (JsonNode)ralveto.Utils.ProductName;
 						if (UserInfo.Project is Project p && !p.IsLocal)
 						{
 							EventProperties["projectId"] = (JsonNode)p.Params.bucketName;

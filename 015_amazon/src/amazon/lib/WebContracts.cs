@@ -31,3 +31,12 @@ namespace amazon.lib
 		Task<(ResultInfo, int)> RequestSinglePageImpl(vim.AppOp.Context ctx, PageRequest request, Func<T, ResultInfo> callbackOnSuccess);
 	}
 }
+
+namespace amazon.lib
+{
+	/// <summary>Storage client results that are cast to Result (AliyunClient).</summary>
+	public enum CkavResult
+	{
+		RemoteError = Result.RemoteError,
+	}
+}

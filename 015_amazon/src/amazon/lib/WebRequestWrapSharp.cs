@@ -402,7 +402,7 @@ namespace amazon.lib {
 			ErrorMessage = e.Message;
 			ErrorInfo = e.ToString();
 
-			if( Utils.IsDiskFull( e ) ) {
+			if( ralveto.Utils.IsDiskFull( e ) ) {
 				Error = WebRequestWrapErrorEnum.DiskFull; 
 			} else if( e is HttpRequestException ) {
 				// An HttpRequestException with a status means the server answered with an error.

@@ -444,11 +444,6 @@ namespace amazon.lib
     public partial class TaskDownloadFilesMAO
     {
       object tcs_access = new object();
-      public struct Res
-      {
-        public Project project;
-        public ResultInfo resInfo;
-      }
 
       private ralveto.Project project;
       private Res task_res;
@@ -508,13 +503,6 @@ namespace amazon.lib
         return false;
       }
 
-      private enum ResCheck
-      {
-        Ok,
-        Skip,
-        Exit,
-        Retry
-      }
 
       /// <summary>
       /// Unlike the other checks, this one also marks the folder as processed, so later info

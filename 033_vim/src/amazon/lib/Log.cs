@@ -271,7 +271,7 @@ namespace amazon.lib
 				var sb = new StringBuilder();
 				// _totalLines keeps counting across trims and Clear, so the numbers show how many
 				// lines were dropped. A multi-line message uses a single number.
-				sb.AppendFormat("{0,5}: tid:{1,4}: {2} : ", _totalLines++, Environment.CurrentManagedThreadId, Utils.TryGetDate("HH:mm:ss.fff"));
+				sb.AppendFormat("{0,5}: tid:{1,4}: {2} : ", _totalLines++, Environment.CurrentManagedThreadId, ralveto.Utils.TryGetDate("HH:mm:ss.fff"));
 
 				for (int i = 0; i < lines.Length; ++i)
 				{
@@ -301,7 +301,7 @@ namespace amazon.lib
 					else if (_lastDay != day)
 					{
 						_lastDay = day;
-						doWriteStr(Utils.TryGetDate(DayChangeDateFormat));
+						doWriteStr(ralveto.Utils.TryGetDate(DayChangeDateFormat));
 					}
 
 					// The suffix is added only to the copy that is printed, after the line has
@@ -672,7 +672,7 @@ namespace amazon.lib
 					sw.WriteLine("</body>");
 				}
 
-				Utils.ShellExecute(tempFile);
+				ralveto.Utils.ShellExecute(tempFile);
 			}
 			catch
 			{

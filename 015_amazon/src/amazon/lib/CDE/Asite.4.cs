@@ -19,7 +19,6 @@ namespace amazon.lib.CDE
 {
 	public partial class Asite : CDEBase
 	{
-		public record Region( string Key, string ShortName, string Name );
 
 		#region DT_MJUDO_Object
 
@@ -364,27 +363,6 @@ namespace amazon.lib.CDE
 		}
 
 
-		public class Workspace
-		{
-			/// <summary>
-			/// Workspace_Name
-			/// </summary>
-			public string Name { get; private set; }
-
-			/// <summary>
-			/// Workspace_Id
-			/// </summary>
-			public string Id { get; private set; }
-
-			internal static Workspace FromNode( XmlNode node )
-			{
-				return new Workspace()
-				{
-					Id = node[ "Workspace_Id" ].InnerText,
-					Name = node[ "Workspace_Name" ].InnerText,
-				};
-			}
-		}
 
 
 		public class AnswerWorkspaces
@@ -480,88 +458,6 @@ namespace amazon.lib.CDE
 		}
 
 
-		async System.Threading.Tasks.Task<(ralveto.Project, ResultInfo, AnswerItemVersions?)> RequestFileVersionsAsync( ralveto.Project project, string hostName, ShortId? workspaceId, Id item_id, bool revertOrder, bool from_cache )
-		{
-			File? item = null;
-			// A caller that already has a File skips the info request. With a bare id and
-			// from_cache set, the caller is told to use the cache and no request is sent.
-			if( item_id is File fileInfo )
-				item = fileInfo;
-			else if( from_cache )
-				return (project, ResultInfo.SuccessWithStatus_UseCache, null);
-			else
-				item = await this.RequestFileInfoAsync( hostName, workspaceId, item_id ).ConfigureAwait( false );
-
-			UrlBuilder builder = NewUrlBuilder( project );
-			( ResultInfo resInfo, string response ) = await Web.SendRequestAsync( new Web.SendRequestAsyncArgs()
-			{
-				urlResource = UrlBuilder.FileVersionsUrlResource,
-			}, ( Web.SendRequestAsyncArgs args ) =>
-			{
-				args.requestString = builder.FileVersionsRequestUrl();
-				return args;
-			} ).ConfigureAwait( false );
-
-			ralveto.CDE.Asite.ShortId? shortId;
-
-			AnswerItemVersions? versions = null;
-
-			if( resInfo.IsOk )
-				versions = new AnswerItemVersions( response, revertOrder );
-
-			// Without a usable project there is no cache database, so the live result is returned
-			// as is; a from_cache call also never writes or reads the cache here.
-			if( !CDEBase.IsProjectOk( project ) || from_cache )
-				return (project, resInfo, versions);
-
-			shortId = item.id.ShortId;
-			if( resInfo.IsOk )
-			{
-				// A successful response upserts the raw text, keyed by file, host and workspace,
-				// so later offline calls can reparse it.
-				project.cdesCache.try_transaction_commit( ( SQLite.SQLiteConnection dbc ) =>
-				{
-					var cacheResponseBody = versions.RawText;
-					var data = ralveto.Project.CDEsCache.AsiteGetFileVersions( dbc, shortId, hostName, workspaceId );
-					if( data != null )
-					{
-						data.body = cacheResponseBody;
-						data.updated_at = DateTime.UtcNow;
-						dbc.Update( data, null );
-					}
-					else
-					{
-						data = new ralveto.Project.CDEsCache.asiteFileVersions()
-						{
-							file_id = ( string ) shortId,
-							host_name = hostName,
-							workspace = ( string ) workspaceId,
-							body = cacheResponseBody,
-							updated_at = DateTime.UtcNow,
-						};
-						dbc.Insert( data, null );
-					}
-
-					return ResultInfo.Ok;
-				} );
-			}
-			else if( CDEBase.useCache( resInfo ) )
-			{
-				// The read runs in a rolled-back transaction because it never changes the
-				// database. A cached body replaces the null versions only when the error is one
-				// useCache accepts.
-				project.cdesCache.try_transaction_rollback( ( SQLite.SQLiteConnection dbc ) =>
-				{
-					var data = ralveto.Project.CDEsCache.AsiteGetFileVersions( dbc, shortId, hostName, workspaceId );
-					if( data != null && !string.IsNullOrEmpty( data.body ) )
-						versions = new AnswerItemVersions( data.body, revertOrder );
-
-					return ResultInfo.Ok;
-				} );
-			}
-
-			return (project, resInfo, versions);
-		}
 
 		public async System.Threading.Tasks.Task RequestFileVersionsAsync( ralveto.Project project, string hostName, ShortId workspaceId, Id item_id, bool revertOrder, bool from_cache, Action<ralveto.Project,ResultInfo,AnswerItemVersions> answer, bool answerToMainThread = true )
 		{

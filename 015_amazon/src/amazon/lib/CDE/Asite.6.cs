@@ -251,29 +251,5 @@ namespace amazon.lib.CDE
 			}
 		}
 
-		async Task<(ralveto.Project project, ResultInfo resInfo, AnswerFileInfo file)> RequestFileInfoAsync(ralveto.Project project, string hostName, ShortId workspace, Id file_id)
-		{
-			// The file id must parse as a short id; anything else throws instead of returning an
-			// error result.
-			var res = ShortId.TryParse(file_id.Value, out ShortId file_id_not_empty);
-			if (res == false)
-				throw new Exception("RequestFileInfoAsync,file_id==null");
-
-			UrlBuilder builder = new UrlBuilder();
-			builder
-				.setBase(hostName)
-				.SubPath("/api/services/v1/content/file/" + file_id_not_empty)
-				.AddGet("workspaceId", workspace)
-				.AddGet("attributesList", "Title");
-			var (resInfo, text) = await RequestApiAsync(hostName, project, args =>
-			{
-				args.requestString = builder.FileInfoUrl();
-				return args;
-			});
-			// fileInfo is null whenever the request fails; callers must check resInfo before using
-			// it.
-			AnswerFileInfo fileInfo = resInfo.IsOk ? new AnswerFileInfo(text) : null;
-			return (project, resInfo, fileInfo);
-		}
 	}
 }

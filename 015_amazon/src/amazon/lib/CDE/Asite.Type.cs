@@ -2,6 +2,7 @@ using System;
 using Newtonsoft.Json.Linq;
 using System.IO;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 using System.Xml.Serialization;
 using System.Drawing;
 using System.Runtime.CompilerServices;

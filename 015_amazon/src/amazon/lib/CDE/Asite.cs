@@ -14,7 +14,7 @@ using static amazon.lib.CDE.Asite.TaskDownloadFilesMAO;
 using static ralveto.Utils;
 using static ralveto.Utils.GlobalConfig;
 using static vim.Marker;
-using ralveto.CDE.Asite;
+using static ralveto.CDE.Asite;
 using vim;
 using vim.AppOp;
 using ralveto;
@@ -620,7 +620,7 @@ namespace amazon.lib.CDE
 		{
 			// No path is looked up unless the runtime is PC or Unity. A missing install path or
 			// certificate file yields null and is logged.
-			string installedPath = HostApp.IsRuntimePcOrUnity ? Utils.GetInstallPath(true) : null;
+			string installedPath = HostApp.IsRuntimePcOrUnity ? ralveto.Utils.GetInstallPath(true) : null;
 			if (string.IsNullOrEmpty(installedPath))
 			{
 				Log.Write("Asite.GetCertificatePath: No 'InstallPath' in registry");
@@ -757,43 +757,6 @@ namespace amazon.lib.CDE
 			}, () => SetToken(null, false));
 		}
 
-		public async Task<(ResultInfo resultInfo, IReadOnlyList<Region> regions)> RequestRegionsAsync(Context ctx)
-		{
-			UriComponents uriComponents = new (externalService.ApiBaseUri);
-			uriComponents.addPathSegment(Web.BooksApiPostfix).addPathSegment(Web.LoginPostfix);
-			string uri = uriComponents.getAsUri;
-			string err_msg = null;
-			(Result result, string reason) = await SendRequestFAsync(uri, null, HttpMethod.Get, null, outputer =>
-			{
-				try
-				{
-					LogResponseSize("response", outputer.response);
-
-					XDocument document = XDocument.Parse(outputer.response);
-					return ParseLoginRegions(document);
-				}
-				catch (AsiteResponceException e)
-				{
-					err_msg = ProviderMessage.PARSE_XML_ERROR + ": " + e.ProviderError;
-					throw new AsiteResponceException(Result.Failed, err_msg, e);
-				}
-				catch (Exception e)
-				{
-					err_msg = ProviderMessage.PARSE_XML_FAIL + ": " + e.Message;
-					outputer.answer.resultInfo.SetError(Result.Failed, err_msg + $"\nData:{outputer.response}");
-					outputer.outputCapacity = 0;
-					throw new AsiteResponceException(Result.Failed, err_msg, e);
-				}
-			}, ctx).ConfigureAwait(false);
-
-			if (result == Result.Ok)
-			{
-				// On success the regions are parsed again, this time from the response text kept
-				// on ctx.
-				return (ResultInfo.Ok, ParseLoginRegions(ctx.result_content_str));
-			}
-			return (new ResultInfo(result, reason), null);
-		}
 
 		public void RequestRegions(Action<ResultInfo, IReadOnlyList<Region>> answer, bool answerToMainThread = true)
 		{

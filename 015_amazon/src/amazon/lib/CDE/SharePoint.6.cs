@@ -13,9 +13,10 @@ using SQLite;
 using ralveto;
 using vim;
 using static ralveto.Project.CDEsCache;
-using static vim.AppOp;
+using vim.AppOp;
 using static vim.Log;
 using Environment = System.Environment;
+using AppOp = vim.AppOp;
 namespace amazon.lib.CDE
 {
     public partial class SharePoint : CDEBase

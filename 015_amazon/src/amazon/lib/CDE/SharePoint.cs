@@ -11,7 +11,7 @@ using SQLite;
 using ralveto;
 using vim;
 using static amazon.lib.Web;
-using vim.Marker;
+using static vim.Marker;
 
 
 namespace amazon.lib.CDE

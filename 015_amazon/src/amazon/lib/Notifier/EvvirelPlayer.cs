@@ -270,7 +270,7 @@ namespace amazon.lib.Notifier
             CustomProperties.Add(1, new Obj(NickName));
             CustomProperties.Add(2, new Obj(0L));
             CustomProperties.Add(3, new Obj(0L));
-            CustomProperties.Add(4, new Obj(Utils.ProductVer));
+            CustomProperties.Add(4, new Obj(ralveto.Utils.ProductVer));
             CustomProperties.Add(12, new Obj(FirstName));
             CustomProperties.Add(13, new Obj(LastName));
             CustomProperties.Add(20, new Obj((string)null));
