@@ -407,11 +407,11 @@ namespace ralveto
                 private int ifcEnumFormat;
                 public PoolArrayStates poolArrayStates;
 
-                private SQLiteConnection.QueryProxy<Hierarhy> proxyHierarhyRight;
+                private QueryProxy<Hierarhy> proxyHierarhyRight;
 
-                private SQLiteConnection.QueryProxy<Hierarhy> proxyHierarhyParent;
+                private QueryProxy<Hierarhy> proxyHierarhyParent;
 
-                private SQLiteConnection.QueryProxy<Hierarhy> proxyHierarhyPath;
+                private QueryProxy<Hierarhy> proxyHierarhyPath;
 
                 private QuickAttrib quickAttribEvvirelName;
                 private QuickAttrib quickAttribItemNodeType;
@@ -419,11 +419,11 @@ namespace ralveto
                 private QuickAttrib quickAttribEvvirelATID;
                 private QuickAttrib quickAttribEvvirelIFC;
 
-                private SQLiteConnection.QueryProxy<EntityAttribValue> proxyIdByEvvirelId;
+                private QueryProxy<EntityAttribValue> proxyIdByEvvirelId;
 
-                private SQLiteConnection.QueryProxy<EntityAttribValue> proxyIdByATID;
+                private QueryProxy<EntityAttribValue> proxyIdByATID;
 
-                private SQLiteConnection.QueryProxy<EntityAttribValue> proxyIdByIFC;
+                private QueryProxy<EntityAttribValue> proxyIdByIFC;
 
 
                 public string evvirelIdTableName;
@@ -455,7 +455,7 @@ namespace ralveto
                 private SharedSqlConnectionPool.SharedSqlc _sharedSqlc;
                 private SharedSqlConnectionPool.SharedSqlc.Flags _initFlags;
 
-                public SQLiteConnection.QueryProxy<ValueBlob> GetSceneNodeDataQueryProxy()
+                public QueryProxy<ValueBlob> GetSceneNodeDataQueryProxy()
                 {
                     // First throws if the attribute row is missing, so the model database must
                     // define this attribute.
@@ -468,7 +468,7 @@ namespace ralveto
                     return que_proxyRevNodeData;
                 }
 
-                public SQLiteConnection.QueryProxy<EntityAttribValue> GetEvvirelIdQueryProxy()
+                public QueryProxy<EntityAttribValue> GetEvvirelIdQueryProxy()
                 {
                     var att = sqlc.Table<Attrib>().First(row =>
                         row.category_name == EntityAttributes.EvvirelIdAttrib.category_name &&
@@ -479,7 +479,7 @@ namespace ralveto
                     return que_proxyRevNodeData;
                 }
 
-                public SQLiteConnection.QueryProxy<ValueString> GetEvvirelSceneUidQueryProxy()
+                public QueryProxy<ValueString> GetEvvirelSceneUidQueryProxy()
                 {
                     var att = sqlc.Table<Attrib>().First(row =>
                         row.category_name == EntityAttributes.EvvirelSceneIdAttrib.category_name &&

@@ -19,6 +19,7 @@ using amazon.lib;
 #if SENTRY
 using Sentry;
 using Sentry.Extensibility;
+using User = Sentry.SentryUser;
 #endif
 using static ralveto.Utils;
 using vim;

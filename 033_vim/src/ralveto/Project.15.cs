@@ -291,7 +291,7 @@ namespace ralveto {
 				/// </summary>
 				private class QuickAttrib {
 					public Attrib attrib;
-					SQLiteConnection.QueryProxy proxy;
+					QueryProxy proxy;
 					public Value GetValue(int entity_id) {
 						if (proxy == null)
 							return null;

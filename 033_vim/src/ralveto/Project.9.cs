@@ -829,9 +829,9 @@ namespace ralveto
       {
         protected virtual vim.VimedTreeNode CreateVtnHierNode() => new vim.VimedTreeNode();
 
-        SQLiteConnection.QueryProxy<ValueBlob>         SceneNodeDataQueryProxy  => _sceneNodeDataQueryProxy  ?? (_sceneNodeDataQueryProxy  = Dbc.GetSceneNodeDataQueryProxy());
-        SQLiteConnection.QueryProxy<EntityAttribValue> EvvirelIdQueryProxy      => _evvirelIdQueryProxy      ?? (_evvirelIdQueryProxy      = Dbc.GetEvvirelIdQueryProxy());
-        SQLiteConnection.QueryProxy<ValueString>       EvvirelSceneUidQueryProxy => _evvirelSceneUidQueryProxy ?? (_evvirelSceneUidQueryProxy = Dbc.GetEvvirelSceneUidQueryProxy());
+        QueryProxy<ValueBlob>         SceneNodeDataQueryProxy  => _sceneNodeDataQueryProxy  ?? (_sceneNodeDataQueryProxy  = Dbc.GetSceneNodeDataQueryProxy());
+        QueryProxy<EntityAttribValue> EvvirelIdQueryProxy      => _evvirelIdQueryProxy      ?? (_evvirelIdQueryProxy      = Dbc.GetEvvirelIdQueryProxy());
+        QueryProxy<ValueString>       EvvirelSceneUidQueryProxy => _evvirelSceneUidQueryProxy ?? (_evvirelSceneUidQueryProxy = Dbc.GetEvvirelSceneUidQueryProxy());
 
         protected Props5.DBConnection Dbc { get; }
 
@@ -840,9 +840,9 @@ namespace ralveto
           Dbc = dbc;
         }
 
-        SQLiteConnection.QueryProxy<ValueBlob>         _sceneNodeDataQueryProxy;
-        SQLiteConnection.QueryProxy<EntityAttribValue> _evvirelIdQueryProxy;
-        SQLiteConnection.QueryProxy<ValueString> _evvirelSceneUidQueryProxy;
+        QueryProxy<ValueBlob>         _sceneNodeDataQueryProxy;
+        QueryProxy<EntityAttribValue> _evvirelIdQueryProxy;
+        QueryProxy<ValueString> _evvirelSceneUidQueryProxy;
 
         vim.VimedTreeNode _rootNode;
 

@@ -6,7 +6,6 @@ using System.Linq;
 using vim;
 using vim.AppOp;
 using ralveto.db;
-using Loc5;
 using System.Security.Cryptography;
 using Sentry;
 using System.Net.Mail;

@@ -5,7 +5,6 @@ using System.Text;
 
 using amazon.lib;
 
-using Loc5Resources;
 
 using ralveto.db;
 

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Microsoft.IO;
 using SilentOrbit.ProtocolBuffers;
-using Dwg = Evvirel.Core.Geometry;
 using ralveto.scene;
 
 namespace vim

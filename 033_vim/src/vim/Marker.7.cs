@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Linq;
 using Evvirel.Clashes;
-using Loc5;
 using vim;
 #pragma warning restore 612
 

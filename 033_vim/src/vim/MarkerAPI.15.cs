@@ -1,6 +1,5 @@
 using amazon.lib;
 using bcf30;
-using Loc5Resources;
 using Microsoft.IO;
 using System;
 using System.Collections.Generic;

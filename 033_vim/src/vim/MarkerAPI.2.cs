@@ -7,7 +7,6 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading.Tasks;
 using ralveto;
-using Loc5;
 using bcf30;
 using Microsoft.IO;
 

@@ -1,6 +1,5 @@
 using amazon;
 using amazon.lib;
-using Loc5Resources;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using SQLite;
 using SQLiteConnection = SQLite.SQLiteConnection;
 using amazon.lib;
-using ML = SMarker.MarkerMath;
+using ML = vim.SMarker.MarkerMath;
 using static vim.SMarker;
 
 namespace vim

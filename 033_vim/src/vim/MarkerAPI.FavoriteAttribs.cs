@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using Loc5Resources;
 using static vim.Marker;
 namespace vim
 {

@@ -512,7 +512,7 @@ namespace vim {
                     float f;
                     JsonData jd;
                     if(j2.TryGetValue("watchers", out jd)) {
-                        result.watchers = (List<String>)JsonMapper.TryToObject<List<String>>(JsonMapper.ToJson(jd));
+                        result.watchers = (List<String>)JsonMapperTry.TryToObject<List<String>>(JsonMapper.ToJson(jd));
                         result.fields |= Marker.Field.Watchers;
                     }
                     // Visibility 0 is read as Watchers, and any other number is read as All.
@@ -525,7 +525,7 @@ namespace vim {
                     }
 
                     if(j2.TryGetValue("tags", out jd)) {
-                        result.tags = (List<String>)JsonMapper.TryToObject<List<String>>(JsonMapper.ToJson(jd));
+                        result.tags = (List<String>)JsonMapperTry.TryToObject<List<String>>(JsonMapper.ToJson(jd));
                         result.fields |= Marker.Field.Tags;
                     }
 
@@ -545,7 +545,7 @@ namespace vim {
 
                     if(j2.TryGetValue("deadline_offset", out jd)) {
                         try {
-                            result.deadline_offset = (SDateOffset)JsonMapper.TryToObject<SDateOffset>(JsonMapper.ToJson(jd));
+                            result.deadline_offset = (SDateOffset)JsonMapperTry.TryToObject<SDateOffset>(JsonMapper.ToJson(jd));
                             // A parsed offset also turns on the Deadline flag, even when there is
                             // no "deadline" key.
                             if(result.deadline_offset != null)

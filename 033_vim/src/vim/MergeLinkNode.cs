@@ -6,6 +6,6 @@ namespace vim
         /// Hidden keeps the user-assigned name of this node out of the scene view.
         /// </summary>
         [ralveto.scene.Hidden]
-        public override string UserName { get; set; }
+        public string UserName { get; set; }
     }
 }

@@ -91,7 +91,7 @@ namespace vim
                 if(json.TryGetValue("camera", out jdata)) {
                     if(jdata.TryGetValue("value", out jvalue))
                         if(jvalue != null && !jvalue.IsArray)
-                            smarker.camera = JsonMapper.TryToObject<SMarker.CameraTransform>(JsonMapper.ToJson(jvalue));
+                            smarker.camera = JsonMapperTry.TryToObject<SMarker.CameraTransform>(JsonMapper.ToJson(jvalue));
                     smarker.t_camera = timestampFromJson(jdata);
                     smarker.fromJsonFields |= Marker.Field.Camera;
                 }
@@ -107,10 +107,10 @@ namespace vim
                             // object whose protoBase64 string holds the packed binary form. An
                             // empty protoBase64 leaves selections unset.
                             if(jvalue.IsArray) {
-                                smarker.selections = JsonMapper.TryToObject<List<SMarker.Selection>>(JsonMapper.ToJson(jvalue));
+                                smarker.selections = JsonMapperTry.TryToObject<List<SMarker.Selection>>(JsonMapper.ToJson(jvalue));
                             }
                             else {
-                                SMarker.Base64Wrap json_wrap = JsonMapper.TryToObject<SMarker.Base64Wrap>(JsonMapper.ToJson(jvalue));
+                                SMarker.Base64Wrap json_wrap = JsonMapperTry.TryToObject<SMarker.Base64Wrap>(JsonMapper.ToJson(jvalue));
                                 // If the wrap cannot be mapped, json_wrap may be null and this
                                 // throws. The catch below then logs it, and the timestamp and flag
                                 // for this field are not set.
@@ -130,10 +130,10 @@ namespace vim
                     if(jdata.TryGetValue("value", out jvalue))
                         if(jvalue != null) {
                             if(jvalue.IsArray) {
-                                smarker.selection_names = JsonMapper.TryToObject<List<SMarker.SelectionName>>(JsonMapper.ToJson(jvalue));
+                                smarker.selection_names = JsonMapperTry.TryToObject<List<SMarker.SelectionName>>(JsonMapper.ToJson(jvalue));
                             }
                             else {
-                                SMarker.Base64Wrap json_wrap = JsonMapper.TryToObject<SMarker.Base64Wrap>(JsonMapper.ToJson(jvalue));
+                                SMarker.Base64Wrap json_wrap = JsonMapperTry.TryToObject<SMarker.Base64Wrap>(JsonMapper.ToJson(jvalue));
                                 if(!string.IsNullOrEmpty(json_wrap.protoBase64))
                                     smarker.selection_names = SMarker.SelectionNameStorage.Deserialize(Convert.FromBase64String(json_wrap.protoBase64)).GetSelection();
                             }
@@ -164,7 +164,7 @@ namespace vim
                 if(json.TryGetValue("sectioncuts", out jdata)) {
                     if(jdata.TryGetValue("value", out jvalue))
                         if(jvalue != null)
-                            smarker.sectioncuts = JsonMapper.TryToObject<List<Plane>>(JsonMapper.ToJson(jvalue));
+                            smarker.sectioncuts = JsonMapperTry.TryToObject<List<Plane>>(JsonMapper.ToJson(jvalue));
                     smarker.t_sectioncuts = timestampFromJson(jdata);
                     smarker.fromJsonFields |= Marker.Field.Sectioncuts;
                 }
@@ -176,7 +176,7 @@ namespace vim
                 if(json.TryGetValue("sheet", out jdata)) {
                     if(jdata.TryGetValue("value", out jvalue))
                         if(jvalue != null && !jvalue.IsArray)
-                            smarker.sheet = JsonMapper.TryToObject<SMarker.Sheet>(JsonMapper.ToJson(jvalue));
+                            smarker.sheet = JsonMapperTry.TryToObject<SMarker.Sheet>(JsonMapper.ToJson(jvalue));
                     smarker.t_sheet = timestampFromJson(jdata);
                     smarker.fromJsonFields |= Marker.Field.Sheet;
                 }
@@ -188,7 +188,7 @@ namespace vim
                 if(json.TryGetValue("compareSheet", out jdata)) {
                     if(jdata.TryGetValue("value", out jvalue))
                         if(jvalue != null && !jvalue.IsArray)
-                            smarker.compare_sheet = JsonMapper.TryToObject<SMarker.CompareSheet>(JsonMapper.ToJson(jvalue));
+                            smarker.compare_sheet = JsonMapperTry.TryToObject<SMarker.CompareSheet>(JsonMapper.ToJson(jvalue));
                     smarker.t_compare_sheet = timestampFromJson(jdata);
                     smarker.fromJsonFields |= Marker.Field.CompareSheet;
                 }
@@ -205,7 +205,7 @@ namespace vim
                             if(jvalue.TryGetValue("protoBase64", out string clashstring))
                                 smarker.clash = SMarker.ClashStorage.Deserialize(Convert.FromBase64String(clashstring)).GetClash();
                             else
-                                smarker.clash = (SMarker.Clash)JsonMapper.TryToObject<SMarker.Clash>(JsonMapper.ToJson(jvalue));
+                                smarker.clash = (SMarker.Clash)JsonMapperTry.TryToObject<SMarker.Clash>(JsonMapper.ToJson(jvalue));
                         }
                     smarker.t_clash = timestampFromJson(jdata);
                     smarker.fromJsonFields |= Marker.Field.Clash;
@@ -221,7 +221,7 @@ namespace vim
                             if(jvalue.TryGetValue("protoBase64", out string clashstring))
                                 smarker.rclash = SMarker.RClashStorage.Deserialize(Convert.FromBase64String(clashstring)).GetClash();
                             else
-                                smarker.rclash = (SMarker.RClash)JsonMapper.TryToObject<SMarker.RClash>(JsonMapper.ToJson(jvalue));
+                                smarker.rclash = (SMarker.RClash)JsonMapperTry.TryToObject<SMarker.RClash>(JsonMapper.ToJson(jvalue));
                         }
                     smarker.t_rclash = timestampFromJson(jdata);
                     smarker.fromJsonFields |= Marker.Field.RClash;
@@ -324,7 +324,7 @@ namespace vim
             if (json.TryGetValue("watchers", out jdata)) {
                 if(jdata.TryGetValue("value", out jvalue))
                     if(jvalue != null)
-                        smarker.watchers = JsonMapper.TryToObject<List<String>>(JsonMapper.ToJson(jvalue));
+                        smarker.watchers = JsonMapperTry.TryToObject<List<String>>(JsonMapper.ToJson(jvalue));
                 smarker.t_watchers = timestampFromJson(jdata);
                 smarker.fromJsonFields |= Marker.Field.Watchers;
             }
@@ -342,7 +342,7 @@ namespace vim
             if (json.TryGetValue("tags", out jdata)) {
                 if(jdata.TryGetValue("value", out jvalue))
                     if(jvalue != null)
-                        smarker.tags = JsonMapper.TryToObject<List<string>>(JsonMapper.ToJson(jvalue));
+                        smarker.tags = JsonMapperTry.TryToObject<List<string>>(JsonMapper.ToJson(jvalue));
                 smarker.t_tags = timestampFromJson(jdata);
                 smarker.fromJsonFields |= Marker.Field.Tags;
             }
@@ -403,7 +403,7 @@ namespace vim
                 if(json.TryGetValue("markup", out jdata)) {
                     if(jdata.TryGetValue("value", out jvalue))
                         if(jvalue != null && !jvalue.IsArray) {
-                            MarkupsAndGUID markupandguid = JsonMapper.TryToObject<MarkupsAndGUID>(JsonMapper.ToJson(jvalue));
+                            MarkupsAndGUID markupandguid = JsonMapperTry.TryToObject<MarkupsAndGUID>(JsonMapper.ToJson(jvalue));
                             // markups_comment_guid must be set before update_markup_GUID runs,
                             // which is why that call comes last.
                             if(markupandguid != null) {
@@ -425,7 +425,7 @@ namespace vim
                 if(json.TryGetValue("visibilitySelection", out jdata)) {
                     if(jdata.TryGetValue("value", out jvalue))
                         if(jvalue != null && !jvalue.IsArray) {
-                            Base64Wrap json_base64 = JsonMapper.TryToObject<Base64Wrap>(JsonMapper.ToJson(jvalue));
+                            Base64Wrap json_base64 = JsonMapperTry.TryToObject<Base64Wrap>(JsonMapper.ToJson(jvalue));
                             if(!string.IsNullOrEmpty(json_base64.protoBase64))
                                 smarker.vis_select = VisSelect.Deserialize(Convert.FromBase64String(json_base64.protoBase64));
                         }
@@ -440,7 +440,7 @@ namespace vim
                 if(json.TryGetValue("colorSelection", out jdata)) {
                     if(jdata.TryGetValue("value", out jvalue))
                         if(jvalue != null && !jvalue.IsArray) {
-                            Base64Wrap json_base64 = JsonMapper.TryToObject<Base64Wrap>(JsonMapper.ToJson(jvalue));
+                            Base64Wrap json_base64 = JsonMapperTry.TryToObject<Base64Wrap>(JsonMapper.ToJson(jvalue));
                             if(!string.IsNullOrEmpty(json_base64.protoBase64))
                                 smarker.color_select = ColorSelect.Deserialize(Convert.FromBase64String(json_base64.protoBase64));
                         }
@@ -467,7 +467,7 @@ namespace vim
                                 }
                             }
                             else {
-                                smarker.phase_select = (PhaseSelect)JsonMapper.TryToObject<PhaseSelect>(JsonMapper.ToJson(jvalue));
+                                smarker.phase_select = (PhaseSelect)JsonMapperTry.TryToObject<PhaseSelect>(JsonMapper.ToJson(jvalue));
                             }
                         }
                     }
@@ -512,7 +512,7 @@ namespace vim
                 if (json.TryGetValue("pin", out jdata)) {
                     if(jdata.TryGetValue("value", out jvalue))
                         if(jvalue != null && !jvalue.IsArray)
-                            smarker.pin = JsonMapper.TryToObject<Pin>(JsonMapper.ToJson(jvalue));
+                            smarker.pin = JsonMapperTry.TryToObject<Pin>(JsonMapper.ToJson(jvalue));
                     smarker.t_pin = timestampFromJson(jdata);
                     smarker.fromJsonFields |= Marker.Field.Pin;
                 }
@@ -524,7 +524,7 @@ namespace vim
                 if (json.TryGetValue("procore", out jdata)) {
                     if(jdata.TryGetValue("value", out jvalue))
                         if(jvalue != null && !jvalue.IsArray)
-                            smarker.procore = JsonMapper.TryToObject<Procore>(JsonMapper.ToJson(jvalue));
+                            smarker.procore = JsonMapperTry.TryToObject<Procore>(JsonMapper.ToJson(jvalue));
                     smarker.t_procore = timestampFromJson(jdata);
                     smarker.fromJsonFields |= Marker.Field.Procore;
                 }
@@ -537,7 +537,7 @@ namespace vim
                     if(jdata.TryGetValue("value", out jvalue))
                         if(jvalue != null && jvalue.IsArray) {
                             smarker.cde_links = new CDELinks();
-                            smarker.cde_links.items = CDELinkWrap.fromWrap(JsonMapper.TryToObject<List<CDELinkWrap>>(JsonMapper.ToJson(jvalue)));
+                            smarker.cde_links.items = CDELinkWrap.fromWrap(JsonMapperTry.TryToObject<List<CDELinkWrap>>(JsonMapper.ToJson(jvalue)));
                         }
                     smarker.t_cde_links = timestampFromJson(jdata);
                     smarker.fromJsonFields |= Marker.Field.CDELinks;
@@ -565,7 +565,7 @@ namespace vim
                     if(jdata!=null && !jdata.IsArray){
                         if(jdata.TryGetValue("value", out jvalue))
                             if(jvalue != null && !jvalue.IsArray)
-                                smarker.default_sheet = JsonMapper.TryToObject<DefaultSheet>(JsonMapper.ToJson(jvalue));
+                                smarker.default_sheet = JsonMapperTry.TryToObject<DefaultSheet>(JsonMapper.ToJson(jvalue));
                         smarker.t_default_sheet = timestampFromJson(jdata);
                         smarker.fromJsonFields |= Marker.Field.DefaultSheet;
                     }
@@ -616,7 +616,7 @@ namespace vim
             if(jvalue != null) {
                 // If the wrap cannot be mapped and comes back null, reading its fields throws. The
                 // caller's catch logs it, and bind3d stays unset.
-                Bind3dWrap bind3dWrap = JsonMapper.TryToObject<Bind3dWrap>(JsonMapper.ToJson(jvalue));
+                Bind3dWrap bind3dWrap = JsonMapperTry.TryToObject<Bind3dWrap>(JsonMapper.ToJson(jvalue));
                 Bind3d bind3d = new Bind3d();
                 UInt64 scene_id = 0;
                 if(UInt64.TryParse(bind3dWrap.scene_id, out scene_id)) {

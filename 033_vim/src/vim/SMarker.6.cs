@@ -1,4 +1,3 @@
-using System= global::System;
 using DateTime = global::System.DateTime;
 using System.IO;
 using System.Collections.Generic;

@@ -88,7 +88,7 @@ namespace vim {
 					// The subtree is serialised back to text and mapped again, because TryToObject
 					// takes a JSON string. A failed mapping can leave markups null, and callers
 					// must allow for that.
-					el.markups = JsonMapper.TryToObject<List<Markup>>(pers.ToJson());
+					el.markups = JsonMapperTry.TryToObject<List<Markup>>(pers.ToJson());
 				}
 			}
 
@@ -213,9 +213,9 @@ namespace vim {
 					if (pers.TryGetValue("watchers", out change) && change != null) {
 						el.differences |= Marker.Field.Watchers;
 						if (change.TryGetValue("old", out val) && val != null)
-							el.prev_marker.watchers = JsonMapper.TryToObject<List<string>>(JsonMapper.ToJson(val));
+							el.prev_marker.watchers = JsonMapperTry.TryToObject<List<string>>(JsonMapper.ToJson(val));
 						if (change.TryGetValue("new", out val) && val != null)
-							el.new_marker.watchers = JsonMapper.TryToObject<List<string>>(JsonMapper.ToJson(val));
+							el.new_marker.watchers = JsonMapperTry.TryToObject<List<string>>(JsonMapper.ToJson(val));
 					}
 					if (pers.TryGetValue("visibility", out change) && change != null) {
 						el.differences |= Marker.Field.Visibility;
@@ -227,9 +227,9 @@ namespace vim {
 					if (pers.TryGetValue("tags", out change) && change != null) {
 						el.differences |= Marker.Field.Tags;
 						if (change.TryGetValue("old", out val) && val != null)
-							el.prev_marker.tags = JsonMapper.TryToObject<List<string>>(JsonMapper.ToJson(val));
+							el.prev_marker.tags = JsonMapperTry.TryToObject<List<string>>(JsonMapper.ToJson(val));
 						if (change.TryGetValue("new", out val) && val != null)
-							el.new_marker.tags = JsonMapper.TryToObject<List<string>>(JsonMapper.ToJson(val));
+							el.new_marker.tags = JsonMapperTry.TryToObject<List<string>>(JsonMapper.ToJson(val));
 					}
 					if (pers.TryGetValue("deadline", out change) && change != null) {
 						el.differences |= Marker.Field.Deadline;
@@ -271,16 +271,16 @@ namespace vim {
 					if (pers.TryGetValue("camera", out change) && change != null) {
 						el.differences |= Marker.Field.Camera;
 						if (change.TryGetValue("old", out val) && val != null)
-							el.prev_marker.camera = JsonMapper.TryToObject<CameraTransform>(JsonMapper.ToJson(val));
+							el.prev_marker.camera = JsonMapperTry.TryToObject<CameraTransform>(JsonMapper.ToJson(val));
 						if (change.TryGetValue("new", out val) && val != null)
-							el.new_marker.camera = JsonMapper.TryToObject<CameraTransform>(JsonMapper.ToJson(val));
+							el.new_marker.camera = JsonMapperTry.TryToObject<CameraTransform>(JsonMapper.ToJson(val));
 					}
 					if (pers.TryGetValue("snapshot", out change) && change != null) {
 						el.differences |= Marker.Field.Snapshot;
 						if (change.TryGetValue("old", out val) && val != null)
-							el.prev_marker.snapshot = JsonMapper.TryToObject<Snapshot>(JsonMapper.ToJson(val));
+							el.prev_marker.snapshot = JsonMapperTry.TryToObject<Snapshot>(JsonMapper.ToJson(val));
 						if (change.TryGetValue("new", out val) && val != null)
-							el.new_marker.snapshot = JsonMapper.TryToObject<Snapshot>(JsonMapper.ToJson(val));
+							el.new_marker.snapshot = JsonMapperTry.TryToObject<Snapshot>(JsonMapper.ToJson(val));
 					}
 					if (pers.TryGetValue("selections", out change) && change != null) {
 						el.differences |= Marker.Field.Selections;
@@ -290,9 +290,9 @@ namespace vim {
 						// not null.
 						if (change.TryGetValue("old", out val) && val != null) {
 							if (val.IsArray) {
-								el.prev_marker.selections = JsonMapper.TryToObject<List<Selection>>(JsonMapper.ToJson(val));
+								el.prev_marker.selections = JsonMapperTry.TryToObject<List<Selection>>(JsonMapper.ToJson(val));
 							} else {
-								Base64Wrap wrap = JsonMapper.TryToObject<Base64Wrap>(JsonMapper.ToJson(val));
+								Base64Wrap wrap = JsonMapperTry.TryToObject<Base64Wrap>(JsonMapper.ToJson(val));
 								if (!string.IsNullOrEmpty(wrap.protoBase64)) {
 									try {
 										el.prev_marker.selections = SelectionStorage.Deserialize(Convert.FromBase64String(wrap.protoBase64)).GetSelection();
@@ -302,9 +302,9 @@ namespace vim {
 						}
 						if (change.TryGetValue("new", out val) && val != null) {
 							if (val.IsArray) {
-								el.new_marker.selections = JsonMapper.TryToObject<List<Selection>>(JsonMapper.ToJson(val));
+								el.new_marker.selections = JsonMapperTry.TryToObject<List<Selection>>(JsonMapper.ToJson(val));
 							} else {
-								Base64Wrap wrap = JsonMapper.TryToObject<Base64Wrap>(JsonMapper.ToJson(val));
+								Base64Wrap wrap = JsonMapperTry.TryToObject<Base64Wrap>(JsonMapper.ToJson(val));
 								if (!string.IsNullOrEmpty(wrap.protoBase64)) {
 									try {
 										el.new_marker.selections = SelectionStorage.Deserialize(Convert.FromBase64String(wrap.protoBase64)).GetSelection();
@@ -317,9 +317,9 @@ namespace vim {
 						el.differences |= Marker.Field.SelectionNames;
 						if (change.TryGetValue("old", out val) && val != null) {
 							if (val.IsArray) {
-								el.prev_marker.selection_names = JsonMapper.TryToObject<List<SelectionName>>(JsonMapper.ToJson(val));
+								el.prev_marker.selection_names = JsonMapperTry.TryToObject<List<SelectionName>>(JsonMapper.ToJson(val));
 							} else {
-								Base64Wrap wrap = JsonMapper.TryToObject<Base64Wrap>(JsonMapper.ToJson(val));
+								Base64Wrap wrap = JsonMapperTry.TryToObject<Base64Wrap>(JsonMapper.ToJson(val));
 								if (!string.IsNullOrEmpty(wrap.protoBase64)) {
 									try {
 										el.prev_marker.selection_names = SelectionNameStorage.Deserialize(Convert.FromBase64String(wrap.protoBase64)).GetSelection();
@@ -329,9 +329,9 @@ namespace vim {
 						}
 						if (change.TryGetValue("new", out val) && val != null) {
 							if (val.IsArray) {
-								el.new_marker.selection_names = JsonMapper.TryToObject<List<SelectionName>>(JsonMapper.ToJson(val));
+								el.new_marker.selection_names = JsonMapperTry.TryToObject<List<SelectionName>>(JsonMapper.ToJson(val));
 							} else {
-								Base64Wrap wrap = JsonMapper.TryToObject<Base64Wrap>(JsonMapper.ToJson(val));
+								Base64Wrap wrap = JsonMapperTry.TryToObject<Base64Wrap>(JsonMapper.ToJson(val));
 								if (!string.IsNullOrEmpty(wrap.protoBase64)) {
 									try {
 										el.new_marker.selection_names = SelectionNameStorage.Deserialize(Convert.FromBase64String(wrap.protoBase64)).GetSelection();
@@ -356,23 +356,23 @@ namespace vim {
 					if (pers.TryGetValue("sectioncuts", out change) && change != null) {
 						el.differences |= Marker.Field.Sectioncuts;
 						if (change.TryGetValue("old", out val) && val != null)
-							el.prev_marker.sectioncuts = JsonMapper.TryToObject<List<Plane>>(JsonMapper.ToJson(val));
+							el.prev_marker.sectioncuts = JsonMapperTry.TryToObject<List<Plane>>(JsonMapper.ToJson(val));
 						if (change.TryGetValue("new", out val) && val != null)
-							el.new_marker.sectioncuts = JsonMapper.TryToObject<List<Plane>>(JsonMapper.ToJson(val));
+							el.new_marker.sectioncuts = JsonMapperTry.TryToObject<List<Plane>>(JsonMapper.ToJson(val));
 					}
 					if (pers.TryGetValue("sheet", out change) && change != null) {
 						el.differences |= Marker.Field.Sheet;
 						if (change.TryGetValue("old", out val) && val != null)
-							el.prev_marker.sheet = JsonMapper.TryToObject<Sheet>(JsonMapper.ToJson(val));
+							el.prev_marker.sheet = JsonMapperTry.TryToObject<Sheet>(JsonMapper.ToJson(val));
 						if (change.TryGetValue("new", out val) && val != null)
-							el.new_marker.sheet = JsonMapper.TryToObject<Sheet>(JsonMapper.ToJson(val));
+							el.new_marker.sheet = JsonMapperTry.TryToObject<Sheet>(JsonMapper.ToJson(val));
 					}
 					if (pers.TryGetValue("compareSheet", out change) && change != null) {
 						el.differences |= Marker.Field.CompareSheet;
 						if (change.TryGetValue("old", out val) && val != null)
-							el.prev_marker.compare_sheet = JsonMapper.TryToObject<CompareSheet>(JsonMapper.ToJson(val));
+							el.prev_marker.compare_sheet = JsonMapperTry.TryToObject<CompareSheet>(JsonMapper.ToJson(val));
 						if (change.TryGetValue("new", out val) && val != null)
-							el.new_marker.compare_sheet = JsonMapper.TryToObject<CompareSheet>(JsonMapper.ToJson(val));
+							el.new_marker.compare_sheet = JsonMapperTry.TryToObject<CompareSheet>(JsonMapper.ToJson(val));
 					}
 					if (pers.TryGetValue("clashes", out change) && change != null) {
 						el.differences |= Marker.Field.Clash;
@@ -387,7 +387,7 @@ namespace vim {
 									el.prev_marker.clash = ClashStorage.Deserialize(Convert.FromBase64String(proto)).GetClash();
 								} catch { }
 							} else {
-								el.prev_marker.clash = JsonMapper.TryToObject<Clash>(JsonMapper.ToJson(val));
+								el.prev_marker.clash = JsonMapperTry.TryToObject<Clash>(JsonMapper.ToJson(val));
 							}
 						}
 						if (change.TryGetValue("new", out val) && val != null && !val.IsArray) {
@@ -397,7 +397,7 @@ namespace vim {
 									el.new_marker.clash = ClashStorage.Deserialize(Convert.FromBase64String(proto)).GetClash();
 								} catch { }
 							} else {
-								el.new_marker.clash = JsonMapper.TryToObject<Clash>(JsonMapper.ToJson(val));
+								el.new_marker.clash = JsonMapperTry.TryToObject<Clash>(JsonMapper.ToJson(val));
 							}
 						}
 					}
@@ -410,7 +410,7 @@ namespace vim {
 									el.prev_marker.rclash = RClashStorage.Deserialize(Convert.FromBase64String(proto)).GetClash();
 								} catch { }
 							} else {
-								el.prev_marker.rclash = JsonMapper.TryToObject<RClash>(JsonMapper.ToJson(val));
+								el.prev_marker.rclash = JsonMapperTry.TryToObject<RClash>(JsonMapper.ToJson(val));
 							}
 						}
 						if (change.TryGetValue("new", out val) && val != null && !val.IsArray) {
@@ -420,7 +420,7 @@ namespace vim {
 									el.new_marker.rclash = RClashStorage.Deserialize(Convert.FromBase64String(proto)).GetClash();
 								} catch { }
 							} else {
-								el.new_marker.rclash = JsonMapper.TryToObject<RClash>(JsonMapper.ToJson(val));
+								el.new_marker.rclash = JsonMapperTry.TryToObject<RClash>(JsonMapper.ToJson(val));
 							}
 						}
 					}
@@ -433,7 +433,7 @@ namespace vim {
 									el.prev_marker.vis_select = VisSelect.Deserialize(Convert.FromBase64String(proto));
 								} catch { }
 							} else {
-								el.prev_marker.vis_select = JsonMapper.TryToObject<VisSelect>(JsonMapper.ToJson(val));
+								el.prev_marker.vis_select = JsonMapperTry.TryToObject<VisSelect>(JsonMapper.ToJson(val));
 							}
 						}
 						if (change.TryGetValue("new", out val) && val != null && !val.IsArray) {
@@ -443,7 +443,7 @@ namespace vim {
 									el.new_marker.vis_select = VisSelect.Deserialize(Convert.FromBase64String(proto));
 								} catch { }
 							} else {
-								el.new_marker.vis_select = JsonMapper.TryToObject<VisSelect>(JsonMapper.ToJson(val));
+								el.new_marker.vis_select = JsonMapperTry.TryToObject<VisSelect>(JsonMapper.ToJson(val));
 							}
 						}
 					}
@@ -456,7 +456,7 @@ namespace vim {
 									el.prev_marker.color_select = ColorSelect.Deserialize(Convert.FromBase64String(proto));
 								} catch { }
 							} else {
-								el.prev_marker.color_select = JsonMapper.TryToObject<ColorSelect>(JsonMapper.ToJson(val));
+								el.prev_marker.color_select = JsonMapperTry.TryToObject<ColorSelect>(JsonMapper.ToJson(val));
 							}
 						}
 						if (change.TryGetValue("new", out val) && val != null && !val.IsArray) {
@@ -466,7 +466,7 @@ namespace vim {
 									el.new_marker.color_select = ColorSelect.Deserialize(Convert.FromBase64String(proto));
 								} catch { }
 							} else {
-								el.new_marker.color_select = JsonMapper.TryToObject<ColorSelect>(JsonMapper.ToJson(val));
+								el.new_marker.color_select = JsonMapperTry.TryToObject<ColorSelect>(JsonMapper.ToJson(val));
 							}
 						}
 					}
@@ -479,7 +479,7 @@ namespace vim {
 									el.prev_marker.phase_select = PhaseSelect.Deserialize(Convert.FromBase64String(proto));
 								} catch { }
 							} else {
-								el.prev_marker.phase_select = JsonMapper.TryToObject<PhaseSelect>(JsonMapper.ToJson(val));
+								el.prev_marker.phase_select = JsonMapperTry.TryToObject<PhaseSelect>(JsonMapper.ToJson(val));
 							}
 						}
 						if (change.TryGetValue("new", out val) && val != null && !val.IsArray) {
@@ -489,7 +489,7 @@ namespace vim {
 									el.new_marker.phase_select = PhaseSelect.Deserialize(Convert.FromBase64String(proto));
 								} catch { }
 							} else {
-								el.new_marker.phase_select = JsonMapper.TryToObject<PhaseSelect>(JsonMapper.ToJson(val));
+								el.new_marker.phase_select = JsonMapperTry.TryToObject<PhaseSelect>(JsonMapper.ToJson(val));
 							}
 						}
 					}
@@ -532,16 +532,16 @@ namespace vim {
 					if (pers.TryGetValue("pin", out change) && change != null) {
 						el.differences |= Marker.Field.Pin;
 						if (change.TryGetValue("old", out val) && val != null && !val.IsArray)
-							el.prev_marker.pin = JsonMapper.TryToObject<Pin>(JsonMapper.ToJson(val));
+							el.prev_marker.pin = JsonMapperTry.TryToObject<Pin>(JsonMapper.ToJson(val));
 						if (change.TryGetValue("new", out val) && val != null && !val.IsArray)
-							el.new_marker.pin = JsonMapper.TryToObject<Pin>(JsonMapper.ToJson(val));
+							el.new_marker.pin = JsonMapperTry.TryToObject<Pin>(JsonMapper.ToJson(val));
 					}
 					if (pers.TryGetValue("procore", out change) && change != null) {
 						el.differences |= Marker.Field.Procore;
 						if (change.TryGetValue("old", out val) && val != null && !val.IsArray)
-							el.prev_marker.procore = JsonMapper.TryToObject<Procore>(JsonMapper.ToJson(val));
+							el.prev_marker.procore = JsonMapperTry.TryToObject<Procore>(JsonMapper.ToJson(val));
 						if (change.TryGetValue("new", out val) && val != null && !val.IsArray)
-							el.new_marker.procore = JsonMapper.TryToObject<Procore>(JsonMapper.ToJson(val));
+							el.new_marker.procore = JsonMapperTry.TryToObject<Procore>(JsonMapper.ToJson(val));
 					}
 					if (pers.TryGetValue("cdeLinks", out change) && change != null) {
 						el.differences |= Marker.Field.CDELinks;
@@ -550,11 +550,11 @@ namespace vim {
 						// created for each side, so old and new never share items.
 						if (change.TryGetValue("old", out val) && val != null && val.IsArray) {
 							el.prev_marker.cde_links = new CDELinks();
-							el.prev_marker.cde_links.items = CDELinkWrap.fromWrap(JsonMapper.TryToObject<List<CDELinkWrap>>(JsonMapper.ToJson(val)));
+							el.prev_marker.cde_links.items = CDELinkWrap.fromWrap(JsonMapperTry.TryToObject<List<CDELinkWrap>>(JsonMapper.ToJson(val)));
 						}
 						if (change.TryGetValue("new", out val) && val != null && val.IsArray) {
 							el.new_marker.cde_links = new CDELinks();
-							el.new_marker.cde_links.items = CDELinkWrap.fromWrap(JsonMapper.TryToObject<List<CDELinkWrap>>(JsonMapper.ToJson(val)));
+							el.new_marker.cde_links.items = CDELinkWrap.fromWrap(JsonMapperTry.TryToObject<List<CDELinkWrap>>(JsonMapper.ToJson(val)));
 						}
 					}
 					if (pers.TryGetValue("positionProperties", out change) && change != null) {
@@ -573,9 +573,9 @@ namespace vim {
 					if (pers.TryGetValue("defaultSheet", out change) && change != null) {
 						el.differences |= Marker.Field.DefaultSheet;
 						if (change.TryGetValue("old", out val) && val != null && !val.IsArray)
-							el.prev_marker.default_sheet = JsonMapper.TryToObject<DefaultSheet>(JsonMapper.ToJson(val));
+							el.prev_marker.default_sheet = JsonMapperTry.TryToObject<DefaultSheet>(JsonMapper.ToJson(val));
 						if (change.TryGetValue("new", out val) && val != null && !val.IsArray)
-							el.new_marker.default_sheet = JsonMapper.TryToObject<DefaultSheet>(JsonMapper.ToJson(val));
+							el.new_marker.default_sheet = JsonMapperTry.TryToObject<DefaultSheet>(JsonMapper.ToJson(val));
 					}
 				}
 			}

@@ -4,7 +4,6 @@
 using System;
 using ralveto;
 using Microsoft.IO;
-using Loc5Resources;
 using amazon.lib;
 namespace vim
 {

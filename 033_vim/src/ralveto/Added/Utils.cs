@@ -11,6 +11,26 @@ namespace ralveto
 {
     public static partial class Utils
     {
+        /// <summary>How many feet one unit is (1 for Feet, 3.28084 for Meters).</summary>
+        public static double GetToFeetUnitsScale(vim.Units units)
+        {
+            switch (units)
+            {
+                case vim.Units.Inches: return 1.0 / 12.0;
+                case vim.Units.Feet: return 1.0;
+                case vim.Units.Millimeters: return 1.0 / 304.8;
+                case vim.Units.Meters: return 1.0 / 0.3048;
+                case vim.Units.Centimeters: return 1.0 / 30.48;
+                case vim.Units.Kilometers: return 1000.0 / 0.3048;
+                case vim.Units.Yards: return 3.0;
+                case vim.Units.Miles: return 5280.0;
+                case vim.Units.Micrometers: return 1.0 / 304800.0;
+                case vim.Units.Mils: return 1.0 / 12000.0;
+                case vim.Units.Microinches: return 1.0 / 12000000.0;
+                default: return 1.0;
+            }
+        }
+
         /// <summary>Proxy the web clients go through when IsOn.</summary>
         public struct ProxySetting
         {

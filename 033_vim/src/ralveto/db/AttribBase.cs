@@ -178,6 +178,7 @@ namespace ralveto.db
         [Flags]
         public enum FlagsEnum
         {
+            None = 0,
             IgnoreCategoryUserName = 0b00000001,
             IgnoreCategoryInternalName = 0b00000010,
             IgnorePropertyUserName = 0b00000100,

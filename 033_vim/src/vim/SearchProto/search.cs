@@ -277,7 +277,7 @@ namespace vim.SearchProto
 	public class SectionBoxCondition
 		
 	{public Bind3d bind3d { get; set; }
-		public List<vim.SearchProto.Plane> sectioncuts;
+		public List<vim.Plane> sectioncuts;
 
 		public static SectionBoxCondition Deserialize(Stream stream)
 		{
@@ -315,7 +315,7 @@ namespace vim.SearchProto
 		public static SectionBoxCondition Deserialize(Stream stream, SectionBoxCondition instance)
 		{
 			if (instance.sectioncuts == null)
-				instance.sectioncuts = new List<vim.SearchProto.Plane>();
+				instance.sectioncuts = new List<vim.Plane>();
 			while (true)
 			{
 				int keyByte = stream.ReadByte();
@@ -333,7 +333,7 @@ namespace vim.SearchProto
 						continue;
 					}
 					case 10:
-						instance.sectioncuts.Add(vim.SearchProto.Plane.DeserializeLengthDelimited(stream));
+						instance.sectioncuts.Add(vim.Plane.DeserializeLengthDelimited(stream));
 						continue;
 					case 18:
 						// If bind3d appears more than once, the later copies are merged into the
@@ -351,7 +351,7 @@ namespace vim.SearchProto
 		public static SectionBoxCondition DeserializeLengthDelimited(Stream stream, SectionBoxCondition instance)
 		{
 			if (instance.sectioncuts == null)
-				instance.sectioncuts = new List<vim.SearchProto.Plane>();
+				instance.sectioncuts = new List<vim.Plane>();
 			long limit = ProtocolParser.ReadUInt32(stream);
 			limit += stream.Position;
 			while (stream.Position < limit)
@@ -371,7 +371,7 @@ namespace vim.SearchProto
 						continue;
 					}
 					case 10:
-						instance.sectioncuts.Add(vim.SearchProto.Plane.DeserializeLengthDelimited(stream));
+						instance.sectioncuts.Add(vim.Plane.DeserializeLengthDelimited(stream));
 						continue;
 					case 18:
 						if (instance.bind3d == null)
@@ -389,7 +389,7 @@ namespace vim.SearchProto
 		public static SectionBoxCondition DeserializeLength(Stream stream, int length, SectionBoxCondition instance)
 		{
 			if (instance.sectioncuts == null)
-				instance.sectioncuts = new List<vim.SearchProto.Plane>();
+				instance.sectioncuts = new List<vim.Plane>();
 			long limit = stream.Position + length;
 			while (stream.Position < limit)
 			{
@@ -408,7 +408,7 @@ namespace vim.SearchProto
 						continue;
 					}
 					case 10:
-						instance.sectioncuts.Add(vim.SearchProto.Plane.DeserializeLengthDelimited(stream));
+						instance.sectioncuts.Add(vim.Plane.DeserializeLengthDelimited(stream));
 						continue;
 					case 18:
 						if (instance.bind3d == null)
@@ -435,7 +435,7 @@ namespace vim.SearchProto
 					stream.WriteByte(10);
 					using (var ms1 = ProtocolParser.RecyclableMemoryStreamManager.GetStream())
 					{
-						vim.SearchProto.Plane.Serialize(ms1, i);
+						vim.Plane.Serialize(ms1, i);
 						// The length is written as a uint, which assumes a single plane encodes to
 						// less than 4 GB.
 						varIntLength = (uint)ms1.Length;

@@ -265,9 +265,9 @@ namespace vim.Switchback
 						// instead of replacing it. This matches the rule that repeated embedded
 						// messages merge.
 						if(instance.Transform == null)
-							instance.Transform = vim.Switchback.Transform_d.DeserializeLengthDelimited(stream);
+							instance.Transform = vim.Transform_d.DeserializeLengthDelimited(stream);
 						else
-							vim.Switchback.Transform_d.DeserializeLengthDelimited(stream, instance.Transform);
+							vim.Transform_d.DeserializeLengthDelimited(stream, instance.Transform);
 						continue;
 					default:
 						SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
@@ -303,9 +303,9 @@ namespace vim.Switchback
 				{
 					case 10:
 						if(instance.Transform == null)
-							instance.Transform = vim.Switchback.Transform_d.DeserializeLengthDelimited(stream);
+							instance.Transform = vim.Transform_d.DeserializeLengthDelimited(stream);
 						else
-							vim.Switchback.Transform_d.DeserializeLengthDelimited(stream, instance.Transform);
+							vim.Transform_d.DeserializeLengthDelimited(stream, instance.Transform);
 						continue;
 					default:
 						SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
@@ -340,9 +340,9 @@ namespace vim.Switchback
 				{
 					case 10:
 						if(instance.Transform == null)
-							instance.Transform = vim.Switchback.Transform_d.DeserializeLengthDelimited(stream);
+							instance.Transform = vim.Transform_d.DeserializeLengthDelimited(stream);
 						else
-							vim.Switchback.Transform_d.DeserializeLengthDelimited(stream, instance.Transform);
+							vim.Transform_d.DeserializeLengthDelimited(stream, instance.Transform);
 						continue;
 					default:
 						SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
@@ -370,7 +370,7 @@ namespace vim.Switchback
 			// must be written before its contents.
 			using(var ms = SilentOrbit.ProtocolBuffers.ProtocolParser.RecyclableMemoryStreamManager.GetStream())
 			{
-				vim.Switchback.Transform_d.Serialize(ms, instance.Transform);
+				vim.Transform_d.Serialize(ms, instance.Transform);
 				// The cast assumes the nested message is under 4 GiB. The length goes out as a
 				// varint prefix, for example 1 byte for sizes up to 127.
 				uint transformSize = (uint)ms.Length;
@@ -575,7 +575,7 @@ namespace vim.Rpc
 		///<summary>
 		///World space transform of parent sub scene node.
 		///</summary>
-		public vim.Switchback.Transform_d ParentTransform { get; set; } // F2
+		public vim.Transform_d ParentTransform { get; set; } // F2
 	
 		public static vim.Rpc.Model Deserialize(System.IO.Stream stream)
 		{
@@ -632,9 +632,9 @@ namespace vim.Rpc
 					// in the response type, it merges into an existing instance.
 					case 18:
 						if(instance.ParentTransform == null)
-							instance.ParentTransform = vim.Switchback.Transform_d.DeserializeLengthDelimited(stream);
+							instance.ParentTransform = vim.Transform_d.DeserializeLengthDelimited(stream);
 						else
-							vim.Switchback.Transform_d.DeserializeLengthDelimited(stream, instance.ParentTransform);
+							vim.Transform_d.DeserializeLengthDelimited(stream, instance.ParentTransform);
 						continue;
 					default:
 						SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
@@ -673,9 +673,9 @@ namespace vim.Rpc
 						continue;
 					case 18:
 						if(instance.ParentTransform == null)
-							instance.ParentTransform = vim.Switchback.Transform_d.DeserializeLengthDelimited(stream);
+							instance.ParentTransform = vim.Transform_d.DeserializeLengthDelimited(stream);
 						else
-							vim.Switchback.Transform_d.DeserializeLengthDelimited(stream, instance.ParentTransform);
+							vim.Transform_d.DeserializeLengthDelimited(stream, instance.ParentTransform);
 						continue;
 					default:
 						SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
@@ -713,9 +713,9 @@ namespace vim.Rpc
 						continue;
 					case 18:
 						if(instance.ParentTransform == null)
-							instance.ParentTransform = vim.Switchback.Transform_d.DeserializeLengthDelimited(stream);
+							instance.ParentTransform = vim.Transform_d.DeserializeLengthDelimited(stream);
 						else
-							vim.Switchback.Transform_d.DeserializeLengthDelimited(stream, instance.ParentTransform);
+							vim.Transform_d.DeserializeLengthDelimited(stream, instance.ParentTransform);
 						continue;
 					default:
 						SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
@@ -747,7 +747,7 @@ namespace vim.Rpc
 			stream.WriteByte(18);
 			using(var ms = SilentOrbit.ProtocolBuffers.ProtocolParser.RecyclableMemoryStreamManager.GetStream())
 			{
-				vim.Switchback.Transform_d.Serialize(ms, instance.ParentTransform);
+				vim.Transform_d.Serialize(ms, instance.ParentTransform);
 				uint ParentTransformSize = (uint)ms.Length;
 				SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, ParentTransformSize);
 				ms.WriteTo(stream);

@@ -9,7 +9,7 @@ using ralveto.ProjectExtensions.Models;
 using static ralveto.Project.Props5;
 using vim;
 using amazon.lib;
-using ArrayStates = Project.Props5.ArrayStates;
+using ArrayStates = ralveto.Project.Props5.ArrayStates;
 using RVector3f = vim.Vector3;
 using Path = System.IO.Path;
 using Evvirel.Clashes;

@@ -12,6 +12,7 @@ using vim;
 using ralveto.db;
 using static ralveto.Project;
 using static ralveto.Project.Props5;
+using ArrayStates = ralveto.Project.Props5.ArrayStates;
 using CadPart = ralveto.ProjectExtensions.CadParts.CadPart;
 
 namespace ralveto.ProjectExtensions.Models

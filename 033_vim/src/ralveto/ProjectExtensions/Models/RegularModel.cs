@@ -10,6 +10,7 @@ using vim;
 using ralveto.db;
 using static ralveto.Project;
 using static ralveto.Project.Props5;
+using ArrayStates = ralveto.Project.Props5.ArrayStates;
 
 namespace ralveto.ProjectExtensions.Models
 {

@@ -1,0 +1,30 @@
+// Written for the build: the enums of the vim.Rpc messages that the generated message classes
+// read and write as varints (Failed / NotSupported / Timeout are the defaults those classes set).
+namespace vim.Rpc
+{
+    public enum ResultStatus
+    {
+        Failed = 0,
+        Ok = 1,
+        Error = 2,
+    }
+
+    public enum SetParentTransformStatus
+    {
+        NotSupported = 0,
+        Success = 1,
+        UnknownError = 2,
+        InvernalError = 3,
+    }
+}
+
+namespace vim.Rpc.ServiceDialogs
+{
+    public enum PopupWithTimeoutStatus
+    {
+        Timeout = 0,
+        Accepted = 1,
+        Rejected = 2,
+        Canceled = 3,
+    }
+}

@@ -1,0 +1,36 @@
+// Written for the build: the enums of the vim.Switchback messages (written as varints; the
+// message classes default to Pass / Old).
+namespace vim.Switchback
+{
+    public enum Result
+    {
+        Ok = 0,
+        Error = 1,
+        Cancelled = 2,
+        NotAvailable = 3,
+        IssueMode3dPerspective = 4,
+    }
+
+    public enum MarkerVersion
+    {
+        Old = 0,
+        MARKER_2D = 1,
+        MARKER_3D = 2,
+        CAMERA_EVVIREL_5 = 3,
+    }
+
+    public enum VisualOperation
+    {
+        Pass = 0,
+        None = 1,
+        Select = 2,
+        Hide = 3,
+        HideRest = 4,
+        Isolate = 5,
+        IsolateSelection = 6,
+        Highlight = 7,
+        RecolorRed = 8,
+        RecolorOrange = 9,
+        ZoomHide = 10,
+    }
+}

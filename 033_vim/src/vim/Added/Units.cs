@@ -1,0 +1,22 @@
+// Written for the build: vim.Units, the length unit of a model file (UnitTransform.units, field 1,
+// default 3 = Meters). The upper-case names are the same values as spelled by the CAD plug-ins.
+namespace vim
+{
+    public enum Units
+    {
+        Inches = 0,
+        Feet = 1,
+        Millimeters = 2,
+        Meters = 3,
+        Centimeters = 4,
+        Kilometers = 5,
+        Yards = 6,
+        Miles = 7,
+        Micrometers = 8,
+        Mils = 9,
+        Microinches = 10,
+
+        INCH = Inches, FEET = Feet, MILLIMETER = Millimeters, METER = Meters, CENTIMETER = Centimeters,
+        KILOMETER = Kilometers, YARD = Yards, MILE = Miles, MICROMETER = Micrometers, MIL = Mils, MICROINCH = Microinches,
+    }
+}
