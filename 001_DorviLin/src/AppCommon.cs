@@ -35,13 +35,13 @@ namespace DorviLin
         public abstract void Post(Router.Msg msg);
 
         /// <summary>
-        /// Sends a payload to one app (to_app, or this app when null). Without
+        /// Sends a payload to one app (to, or this app when null). Without
         /// include_server_mirror the message is routed to that app alone; with it the router's own
         /// handlers see it too.
         /// </summary>
-        public void Post(byte[] buf, byte type = Router.Msg.TYPE_DEFAULT, AppCommon to_app = null, bool include_server_mirror = false)
+        public void Post(byte[] buf, byte type = Router.Msg.TYPE_DEFAULT, AppCommon to = null, bool include_server_mirror = false)
         {
-            var target = to_app ?? this;
+            var target = to ?? this;
             byte t = (byte)(type & Router.Msg.TYPE_MASK);
             if (!include_server_mirror)
                 t |= Router.Msg.TYPE_ROUTE_BIT;

@@ -42,10 +42,10 @@ namespace DorviLin
         public override void OnReplicated(AppServer to)
         {
             base.OnReplicated(to);
-            Post(MsgViewer.SerializeToBytes(new MsgViewer { code = MsgViewer.Code.hwnd, hwnd = hwnd }), to: to);
+            Post(MsgViewer.SerializeToBytes(new MsgViewer { code = MsgViewer.Code.HWND, hwnd = hwnd }), to: to);
             if (projectReference != null)
             {
-                Post(MsgViewer.SerializeToBytes(new MsgViewer { code = MsgViewer.Code.projectOpen, projectRef = new ProjectRef() { bucketName = projectReference.BucketName, filePath = projectReference.FilePath },
+                Post(MsgViewer.SerializeToBytes(new MsgViewer { code = MsgViewer.Code.ProjectOpened, projectRef = new ProjectRef() { bucketName = projectReference.BucketName, filePath = projectReference.FilePath },
                     projectTitle = this.projectTitle, projectPositioning = projectPositioning }), to: to);
             }
         }
@@ -73,15 +73,15 @@ namespace DorviLin
                     MsgViewer msgViewer = MsgViewer.Deserialize(msg.buf);
                     switch (msgViewer.code)
                     {
-                        case MsgViewer.Code.projectOpen:
+                        case MsgViewer.Code.ProjectOpened:
                             onProjectOpen(msgViewer.projectRef, msgViewer.projectTitle, msgViewer.projectPositioning);
                             break;
-                        case MsgViewer.Code.projectClose:
+                        case MsgViewer.Code.ProjectClosed:
                             // A close is recorded as an open with no project, which nulls the
                             // reference, title and positioning.
                             onProjectOpen(null, null, 0);
                             break;
-                        case MsgViewer.Code.hwnd:
+                        case MsgViewer.Code.HWND:
                             hwnd = msgViewer.hwnd;
                             break;
                     }

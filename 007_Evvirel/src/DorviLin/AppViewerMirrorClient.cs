@@ -73,15 +73,15 @@ namespace DorviLin
                     MsgViewer m = MsgViewer.Deserialize(msg.buf);
                     switch (m.code)
                     {
-                        case MsgViewer.Code.PROJECT_REF:
+                        case MsgViewer.Code.ProjectOpened:
                             onProjectRef(m.projectRef, m.projectTitle, m.projectPositioning);
                             break;
 
-                        case MsgViewer.Code.PROJECT_CLOSE:
+                        case MsgViewer.Code.ProjectClosed:
                             onProjectRef(null, null, 0);
                             break;
 
-                        case MsgViewer.Code.VIEW_HWND:
+                        case MsgViewer.Code.HWND:
                             hwnd = m.hwnd;
                             break;
                     }

@@ -751,7 +751,7 @@ public class AppCadMasterClient : AppMasterClient
             if (!string.IsNullOrEmpty(documentActive))
                 PostAsBroadcast(new SMarkerApi
                 {
-                    code = SMarkerApi.Code.USER_JOINED_DOCUMENT,
+                    code = SMarkerApi.Code.OnDocumentOpened,
                     file_name = documentActive,
                     model_name = modelActive,
                     result = 0
@@ -768,21 +768,21 @@ public class AppCadMasterClient : AppMasterClient
         // Is it possible to lose the USER_OPEN_DOCUMENT packet and not send it to the MasterApp?
         switch (In.code)
         {
-            case SMarkerApi.Code.USER_JOINED_DOCUMENT:
-            case SMarkerApi.Code.USER_RENAMED_DOCUMENT:
+            case SMarkerApi.Code.OnDocumentOpened:
+            case SMarkerApi.Code.OnDocumentRenamed:
                 switch (In.code)
                 {
-                    case SMarkerApi.Code.USER_JOINED_DOCUMENT:
+                    case SMarkerApi.Code.OnDocumentOpened:
                         onDocumentActive(In.file_name, In.model_name, false);
                         break;
-                    case SMarkerApi.Code.USER_RENAMED_DOCUMENT:
+                    case SMarkerApi.Code.OnDocumentRenamed:
                         if (string.Equals(documentActive, In.file_name_prev))
                             onDocumentActive(In.file_name, In.model_name, true);
                         break;
                 }
 
                 break;
-            case SMarkerApi.Code.USER_LEFT_DOCUMENT:
+            case SMarkerApi.Code.OnDocumentClosed:
                 if (string.Equals(documentActive, In.file_name))
                     onDocumentActive(null, null, false);
                 break;

@@ -54,20 +54,20 @@ namespace DorviLin
              
                 switch (sm.code)
                 {
-                    case vim.SMarkerApi.Code.USER_JOINED_DOCUMENT:
-                    case vim.SMarkerApi.Code.USER_RENAMED_DOCUMENT:
+                    case vim.SMarkerApi.Code.OnDocumentOpened:
+                    case vim.SMarkerApi.Code.OnDocumentRenamed:
                         switch (sm.code)
                         {
-                            case vim.SMarkerApi.Code.USER_JOINED_DOCUMENT:
+                            case vim.SMarkerApi.Code.OnDocumentOpened:
                                 onDocumentActive(sm.file_name, sm.model_name, false);
                                 break;
-                            case vim.SMarkerApi.Code.USER_RENAMED_DOCUMENT:
+                            case vim.SMarkerApi.Code.OnDocumentRenamed:
                                 if (string.Equals(documentActive, sm.file_name_prev))
                                     onDocumentActive(sm.file_name, sm.model_name, true);
                                 break;
                         }
                         break;
-                    case vim.SMarkerApi.Code.USER_LEFT_DOCUMENT:
+                    case vim.SMarkerApi.Code.OnDocumentClosed:
                         if (string.Equals(documentActive, sm.file_name))
                             onDocumentActive(null, null, false);
                         break;

@@ -515,7 +515,7 @@ namespace DorviLin {
       // connects, not for other apps.
       if (this == app) {
         PostBroadcast(MsgViewer.SerializeToBytes(new MsgViewer {
-          code = MsgViewer.Code.OnContext,
+          code = MsgViewer.Code.HWND,
           hwnd = hwnd
         }));
       }
@@ -524,7 +524,7 @@ namespace DorviLin {
       // A broadcast goes out even when the current project is disposed. Title and positioning are
       // then left unset.
       var m = new MsgViewer {
-        code = MsgViewer.Code.ProjecAfterLoad,
+        code = MsgViewer.Code.ProjectOpened,
         projectRef = new ProjectRef {
           bucketName = vim.Marker.api.CurrentProjectReference().BucketName,
           filePath = vim.Marker.api.CurrentProjectReference().FilePath
@@ -542,7 +542,7 @@ namespace DorviLin {
     }
     protected virtual void OnProjectBeforeClose() {
       var m = new MsgViewer {
-        code = MsgViewer.Code.ProjecBeforeClose,
+        code = MsgViewer.Code.ProjectClosed,
       };
       PostBroadcast(MsgViewer.SerializeToBytes(m));
     }

@@ -66,14 +66,14 @@ namespace DorviLin
                     MsgViewer v = MsgViewer.Deserialize(msg.buf);
                     switch (v.code)
                     {
-                        case MsgViewer.Code.Viewer2Editor_ProjectRef:
+                        case MsgViewer.Code.ProjectOpened:
                             onProjectRef(v.projectRef, v.projectTitle, v.projectPositioning);
                             break;
-                        case MsgViewer.Code.Viewer2Editor_CloseProject:
+                        case MsgViewer.Code.ProjectClosed:
                             // A closed project is reported as a null reference with positioning 0.
                             onProjectRef(null, null, 0);
                             break;
-                        case MsgViewer.Code.Viewer2All_MainFrame:
+                        case MsgViewer.Code.HWND:
                             hwnd = v.hwnd;
                             break;
                     }

@@ -69,15 +69,15 @@ namespace DorviLin
 					MsgViewer viewer = MsgViewer.Deserialize( msg.buf );
 					switch( viewer.code )
 					{
-						case MsgViewer.Code.OPEN_PROJECT:
+						case MsgViewer.Code.ProjectOpened:
 							onProjectRef( viewer.projectRef, viewer.projectTitle, viewer.projectPositioning );
 							break;
-						case MsgViewer.Code.CLOSE_PROJECT:
+						case MsgViewer.Code.ProjectClosed:
 							// A closed project is stored as null ref, null title and positioning
 							// 0.
 							onProjectRef( null, null, 0 );
 							break;
-						case MsgViewer.Code.REPORT_HWND:
+						case MsgViewer.Code.HWND:
 							hwnd = viewer.hwnd;
 							break;
 					}

@@ -268,12 +268,12 @@ namespace DorviLin
 				nint pipeHandle = ralveto.Utils.CreateFile( name, GENERIC_READ | GENERIC_WRITE, 0, IntPtr.Zero, 3, 0, IntPtr.Zero );
 				// On the first failure it waits once for the given time, then retries before
 				// giving up.
-				if( pipeHandle.ToInt32() == -1 )
+				if( pipeHandle == (nint)(-1) )
 				{
 					Thread.Sleep( millisecondsTimeout );
 					// Same access rights as the first attempt, read plus write.
 					pipeHandle = ralveto.Utils.CreateFile( name, 3221225472U, 0U, IntPtr.Zero, 3U, 0U, IntPtr.Zero );
-					if( pipeHandle.ToInt32() == -1 )
+					if( pipeHandle == (nint)(-1) )
 					{
 						return false;
 					}
@@ -299,14 +299,14 @@ namespace DorviLin
 					this.pipe_in = IntPtr.Zero;
 					name = @"\\.\pipe\" + Router.PIPE_NAME + "in" + _;
 					nint outHandle = ralveto.Utils.CreateFile( name, GENERIC_WRITE, 0, IntPtr.Zero, 3, 0, IntPtr.Zero );
-					if( outHandle.ToInt32() == -1 )
+					if( outHandle == (nint)(-1) )
 					{
 						return false;
 					}
 					pipe_out = outHandle;
 					name = @"\\.\pipe\" + Router.PIPE_NAME + "out" + _;
 					nint result = ralveto.Utils.CreateFile( name, GENERIC_READ, 0, IntPtr.Zero, 3, 0, IntPtr.Zero );
-					if( result.ToInt32() == -1 )
+					if( result == (nint)(-1) )
 					{
 						return false;
 					}
