@@ -85,6 +85,10 @@ namespace vim.AppOp
 		None = Default,
 		Update,
 		Commit,
+		Prepare,
+		ProjectLoading,
+		UpdateProjectDB,
+		Uploading,
 	}
 
 	/// <summary>
