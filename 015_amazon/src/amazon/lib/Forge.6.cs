@@ -7,15 +7,11 @@ using System.Linq;
 using System.Net;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using Loc5Resources;
 using Newtonsoft.Json;
-using Evvirel.Core.Geometry;
 using SQLite;
 using ralveto;
 using vim;
-using vim.forge;
-using vim5;
-using XMLWrap;
+using AppOp = vim.AppOp;
 
 namespace amazon.lib {
 	public partial class Forge {

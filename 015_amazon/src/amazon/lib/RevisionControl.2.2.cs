@@ -6,9 +6,8 @@ using System.Text.Json;
 using vim;
 using vim.AppOp;
 using ralveto;
-using static amazon.lib.RevisionControl.Result;
+using static amazon.lib.Result;
 using System.Text.Json.Serialization;
-using Evvirel.Localization;
 
 namespace amazon.lib
 {
