@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using SharedGui.ViewModels;
 using PellaTia;
 using SharedGui.Scheduler.Data.Type;

@@ -6,6 +6,7 @@ using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.Text;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
@@ -121,5 +122,8 @@ namespace SharedGui.Scheduler.Controls
       this._contentLoaded = true;
       Application.LoadComponent((object) this, new Uri("/SharedGui.Scheduler;component/controls/commandlinesettingscontrol.xaml", UriKind.Relative));
     }
+
+    // The generated connector part is not in the tree; the view (CommandLineSettingsControl.xaml) has no connected elements.
+    void IComponentConnector.Connect(int connectionId, object target) => this._contentLoaded = true;
   }
 }
