@@ -2,9 +2,7 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Windows.Threading;
-using Common.Utils;
 using DorviLin;
-using DorviLin.Contracts.Scheduler;
 using SharedGui.Helpers;
 
 namespace Scheduler.Gui.ViewModels

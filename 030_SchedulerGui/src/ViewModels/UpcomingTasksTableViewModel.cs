@@ -24,7 +24,7 @@ using static vim.AppOp.AsyncUtil;
 using SharedGui.Commands;
 using SharedGui.Commands.Async;
 using SharedGui.ViewModels;
-using FilterData = SharedGui.Options.FilterData;
+using FilterData = Scheduler.Gui.ViewModels.FilterData;
 
 namespace Scheduler.Gui.ViewModels
 {
