@@ -7,5 +7,12 @@ public enum TabType
 {
     Master,
     Upcoming,
-    History
+    History,
+
+    // Other names the scheduler GUI uses for the same tabs.
+    MasterTable = Master,
+    Tasks = Master,
+    UpcomingTable = Upcoming,
+    Current = Upcoming,
+    TaskHistory = History
 }
