@@ -16,7 +16,6 @@ using vim;
 using static vim.Marker;
 using vim.User;
 using Object = UnityEngine.Object;
-using RTLTMPro;
 using issue.chat;
 
 /// <summary>

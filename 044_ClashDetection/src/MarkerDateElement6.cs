@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using UnityEngine.UI;
-using RTLTMPro;
 using Localization;
 
 public class MarkerDateElement6 : MonoBehaviour

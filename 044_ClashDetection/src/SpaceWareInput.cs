@@ -1,6 +1,5 @@
 using common;
 using InteractiveCamera;
-using TMPro;
 using UnityEngine;
 
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using aux;
 using JetBrains.Annotations;
-using UnityEngine.Android;
 
 public class NativeBackListenersStack
 {

@@ -10,7 +10,6 @@ using vim.AppOp;
 using ralveto;
 using ralveto.db;
 using UnityEngine;
-using RTLTMPro;
 using Newtonsoft.Json;
 using fts;
 using vib.Utils;

@@ -12,7 +12,6 @@ using vib.Project.Props5.DBConnection;
 using UnityEngine.SceneManagement;
 using amazon.lib;
 using ArrayStates = vib.Project.Props5.ArrayStates;
-using UnityEngine.Profiling;
 using System.Runtime.InteropServices;
 using UnityEngine.UI;
 using System.Collections.Concurrent;

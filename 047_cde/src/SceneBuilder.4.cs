@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Linq;
-using JsonFx.Json;
 using evvirel;
 using UnityEngine;
 using Newtonsoft.Json;

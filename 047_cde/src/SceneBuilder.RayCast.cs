@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Text;
-using JsonFx.Json;
 using UnityEngine;
 using vib.Utils;
 using System.Threading;

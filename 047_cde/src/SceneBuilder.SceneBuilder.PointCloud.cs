@@ -6,7 +6,6 @@ using Newtonsoft.Json.Serialization;
 using Evvirel;
 using Evvirel.Clashes;
 using Evvirel.Geometry;
-using SFB;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

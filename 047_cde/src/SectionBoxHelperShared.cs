@@ -1,4 +1,3 @@
-using JsonFx.Json;
 using Evvirel.Core.Geometry;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using aux;
 using FTS.Log;
 using input2;
-using JsonFx.Json;
 using ui6;
 using vim;
 using UnityEngine;

@@ -2,7 +2,6 @@ using application.ui.text;
 using ClashDetection.ClashTestRevision;
 using UnityEngine;
 using UnityEngine.UI;
-using TMPro;
 using UnityEngine.Assertions;
 using ClashDetection.MultiClashTestRevision;
 

@@ -3,7 +3,6 @@ using ClashDetection.TestPanel;
 using ClashDetection.UI.Element;
 using ClashDetection.Utils.Source;
 using iGUI;
-using RTLTMPro;
 using System.Collections.Generic;
 
 namespace ClashDetection

@@ -4,7 +4,6 @@ using static DeepLinksManager.ObjectCommand;
 using UnityEngine;
 using System.Linq;
 using aux;
-using TMPro;
 using ui6;
 using UnityEngine.UI;
 using CameraType = DeepLinksManager.ObjectCommand.CameraType;

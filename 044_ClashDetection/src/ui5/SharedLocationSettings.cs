@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using input2;
-using RTLTMPro;
 using static UIHelperShared;
 using UnityEngine;
 using UnityEngine.UI;

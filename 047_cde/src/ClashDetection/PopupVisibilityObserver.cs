@@ -2,7 +2,6 @@ using LitJson;
 using System;
 using UnityEngine;
 using UnityEngine.Pool;
-using UnityEngine.UIElements;
 using vim;
 using System.Runtime.CompilerServices;
 using Evvirel.Data;

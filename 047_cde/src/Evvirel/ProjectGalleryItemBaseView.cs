@@ -1,7 +1,6 @@
 using amazon.lib;
 using JetBrains.Annotations;
 using System;
-using TMPro;
 using ui6;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using amazon.lib;
 using static amazon.lib.RevisionControl;
 using JetBrains.Annotations;
-using JsonFx.Json;
 using SQLite;
 using ralveto;
 using ralveto.db;

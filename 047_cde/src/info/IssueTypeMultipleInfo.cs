@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using amazon.lib;
 using aux;
 using JetBrains.Annotations;
-using RTLTMPro;
 
 namespace info
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using JetBrains.Annotations;
 using Evvirel.Issue;
 using UnityEngine;
-using UnityEngine.Profiling;
 using vim;
 
 namespace issue

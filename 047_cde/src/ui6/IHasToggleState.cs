@@ -1,4 +1,3 @@
-using TMPro;
 
 namespace ui6
 {

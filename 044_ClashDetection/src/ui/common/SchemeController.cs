@@ -1,7 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
 using System.Linq.Expressions;
-using UnityEngine.Profiling;
 
 namespace ui.common
 {

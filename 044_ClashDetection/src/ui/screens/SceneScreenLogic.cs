@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.Playables;
 using UnityEngine.UI;
 
 using amazon.lib;

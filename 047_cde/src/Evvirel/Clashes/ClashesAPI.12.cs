@@ -5,7 +5,6 @@ using System.Diagnostics;
 
 using amazon.lib;
 
-using JsonFx.Json;
 
 using Newtonsoft.Json;
 

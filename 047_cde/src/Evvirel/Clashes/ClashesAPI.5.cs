@@ -1,7 +1,5 @@
 using amazon.lib;
 using ralveto;
-using JsonFx;
-using JsonFx.Json;
 using System;
 using System.Threading;
 using System.Collections.Generic;

@@ -4,14 +4,12 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Security.Cryptography;
 using amazon.lib;
-using JsonFx.Json;
 using System.Threading;
 using ralveto;
 using LitJson;
 using UnityEngine;
 using UnityEngine.Networking;
 using System.Collections.Concurrent;
-using UnityEngine.ResourceManagement.AsyncOperations;
 using vim;
 
 namespace Evvirel.Clashes

@@ -1,4 +1,3 @@
-using JsonFx.Json;
 using static State;
 using System;
 using System.Collections.Generic;

@@ -4,7 +4,6 @@ using aux;
 
 using @async;
 
-using JsonFx.Json;
 
 using System;
 

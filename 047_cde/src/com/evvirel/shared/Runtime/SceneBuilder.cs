@@ -8,7 +8,6 @@ namespace com.evvirel.shared.Runtime
     using amazon.lib;
     using SQLite;
     using UnityEngine;
-    using UnityEngine.Profiling;
     using ralveto.db;
     using vib.Project;
     using vib.Project.Props5;
