@@ -6,7 +6,7 @@ using ui6;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using Dropdown = AppProfiler.Dropdown;
 
 /// <summary>

@@ -2,7 +2,7 @@ using System;
 using aux;
 using input2;
 using ralveto;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using ViewerData.GUI_5.Search;
 using vim;
 

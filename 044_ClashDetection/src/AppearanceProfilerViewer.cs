@@ -7,7 +7,7 @@ using ui6.windows.tree;
 using UnityEngine;
 using UnityEngine.UI;
 using ViewerData.GUI_5.Common.DragNDrop;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using vim;
 using Button = UnityEngine.UI.Button;
 using Dropdown = AppProfiler.Dropdown;

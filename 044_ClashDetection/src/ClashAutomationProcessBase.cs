@@ -11,7 +11,7 @@ using ClashDetection;
 using static ClashHelperShared;
 using static SceneBuilder;
 using vim.AppOp;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 using ResultInfo = amazon.lib.ResultInfo;
 

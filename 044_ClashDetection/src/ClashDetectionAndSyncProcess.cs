@@ -2,12 +2,12 @@ using ClashDetection;
 using System.Collections.Generic;
 using System.Text;
 using System.Threading.Tasks;
-using vib.Utils;
+using static ralveto.Utils;
 using Debug = UnityEngine.Debug;
 
 using vim.AppOp;
 using amazon.lib;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using static Evvirel.Clashes.ClashesAPI;
 using aux;
 

@@ -4,7 +4,7 @@ using static SceneBuilder;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using static Evvirel.Clashes.ClashesAPI;
 
 public class ClashDetectionClashOperation

@@ -5,7 +5,7 @@ using System.Text;
 using System.Threading.Tasks;
 using UnityEngine;
 using vim.AppOp;
-using vib.Utils;
+using static ralveto.Utils;
 using amazon.lib;
 
 /// <summary>

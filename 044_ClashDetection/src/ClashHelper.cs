@@ -13,7 +13,7 @@ using aux;
 using clashes;
 using UnityEngine;
 using V50;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using vim;
 using Box = Evvirel.Clashes.ClashesAPI.Box;
 using Camera = Evvirel.Clashes.ClashesAPI.Camera;

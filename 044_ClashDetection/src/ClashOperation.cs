@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 using UnityEngine;
 using vim;
 using static SublimePlugin.plugin;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using Task = System.Threading.Tasks.Task;
 using Newtonsoft.Json.Linq;
 using static vim.CddData.ClashDetection;

@@ -6,7 +6,7 @@ using UnityEngine;
 using System;
 using ui7;
 using V50;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// Routes mouse, touch, gamepad and VR input to whichever IClicks3DConnection is connected. With

@@ -6,7 +6,7 @@ using System;
 using System.Collections.Generic;
 using aux;
 using V50;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// Converts hits into selection changes and issue actions. Holding Ctrl switches to additive

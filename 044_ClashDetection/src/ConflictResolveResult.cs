@@ -1,8 +1,8 @@
 using UnityEngine;
 using UnityEngine.UI;
 
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 using ralveto.db;
 
 /// <summary>

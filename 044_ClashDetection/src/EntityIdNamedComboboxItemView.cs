@@ -2,7 +2,7 @@ using aux;
 using ui5;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 public sealed class EntityIdNamedComboboxItemView : BaseRadioGroupItem5<EntityIdNamed>
 {

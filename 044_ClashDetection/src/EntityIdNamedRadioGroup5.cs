@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using ui5;
 using UnityEngine;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 public sealed class EntityIdNamedRadioGroup5 : DynamicRadioGroupBase5<EntityIdNamed, EntityIdNamedComboboxItemView>
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using aux;
 using ralveto;
-using TeamUser = vib.Project.TeamUser;
+using TeamUser = ralveto.Project.TeamUser;
 
 /// <summary>
 /// Searchable team-member list; selection is compared by e-mail through the account controller, not

@@ -8,7 +8,7 @@ using static FindItems;
 using ui6;
 using ViewerData.GUI_5.Common.DragNDrop;
 using vim;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using ViewerData.Utils;
 using DynamicGesturesHandler = aux.DynamicGesturesHandler<UnityEngine.UI.Graphic>;
 

@@ -11,7 +11,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using UnityHelpers;
 using ralveto.db;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using IConsumer = input2.IConsumer;
 
 /// <summary>

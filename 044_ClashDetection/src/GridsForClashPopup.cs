@@ -10,7 +10,7 @@ using project;
 using project.settings;
 using UnityEngine.EventSystems;
 using ralveto;
-using EntityIdNamed = vib.Project.Props5.EntityIdNamed;
+using EntityIdNamed = ralveto.Project.Props5.EntityIdNamed;
 using Object = UnityEngine.Object;
 
 [RequireComponent(typeof(Canvas))]

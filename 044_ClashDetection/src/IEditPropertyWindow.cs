@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using ralveto.db;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 
 /// <summary>
 /// Entry points of property editing; the create calls report through the callback whether anything

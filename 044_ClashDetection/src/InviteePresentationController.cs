@@ -3,7 +3,7 @@ using aux;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using TeamUser = vib.Project.TeamUser;
+using TeamUser = ralveto.Project.TeamUser;
 
 /// <summary>
 /// One invited person in the invite list; keeps its view at the given position among siblings.

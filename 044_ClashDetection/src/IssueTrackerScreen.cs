@@ -6,7 +6,7 @@ using ui.screens;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 using input2;
 using input2.tools;

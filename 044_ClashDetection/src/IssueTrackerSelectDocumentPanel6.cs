@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 
 public class IssueTrackerSelectDocumentPanel6 : MonoBehaviour
 {

@@ -6,7 +6,7 @@ using ui5;
 using clashes;
 using static aux.UnityHelpersShared;
 using UnityEngine.EventSystems;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using System.Collections.ObjectModel;
 using aux;
 using Object = UnityEngine.Object;

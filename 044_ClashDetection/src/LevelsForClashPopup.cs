@@ -11,7 +11,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.Serialization;
 using UnityEngine.UI;
 using ralveto;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using static vim.Marker;
 using static aux.ModelStateHelper;
 

@@ -4,7 +4,7 @@ using project.settings;
 using UnityEngine;
 using UnityEngine.UI;
 using ralveto;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using static vim.Marker;
 
 internal static class LevelsHelper

@@ -8,7 +8,7 @@ using ui;
 using ui.groups_list;
 using ui6;
 using ralveto;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// Presents a toggleable, searchable list of linked models. Models that were selected but are

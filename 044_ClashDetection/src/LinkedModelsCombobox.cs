@@ -3,7 +3,7 @@ using aux;
 using ui5;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// Combobox for picking a linked model; the collapsed header shows the selection and a warning

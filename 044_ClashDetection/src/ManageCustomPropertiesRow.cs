@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using ui6;
 using ralveto;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using ralveto.db;
 
 #nullable enable

@@ -3,7 +3,7 @@ using aux;
 using ClashDetection;
 using ClashDetection.ResultsPanel;
 using UnityEngine;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using vim;
 
 /// <summary>

@@ -4,7 +4,7 @@ using ClashDetection;
 using System.Threading.Tasks;
 using UnityEngine;
 using vim.AppOp;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using System.Collections.Generic;
 /// <summary>
 /// Tags issues with their location, loading all models first if needed and restoring their load

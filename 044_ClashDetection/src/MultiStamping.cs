@@ -6,7 +6,7 @@ using UnityEngine;
 using aux;
 using amazon.lib;
 using App = vim.AppOp.ResourceGuard.App;
-using EntityID = vib.Project.Props5.EntityID;
+using EntityID = ralveto.Project.Props5.EntityID;
 using System.Diagnostics;
 using vim.AppOp;
 using settings;

@@ -1,6 +1,6 @@
 using System;
 using ralveto;
-using TeamUser = vib.Project.TeamUser;
+using TeamUser = ralveto.Project.TeamUser;
 
 public class PickUserListBuilder : ReusableItemController5<PickUserModel, PickUserView>
 {}

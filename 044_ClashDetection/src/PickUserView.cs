@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using ralveto;
-using TeamUser = vib.Project.TeamUser;
+using TeamUser = ralveto.Project.TeamUser;
 
 public class PickUserView : MonoBehaviour, IView5
 {

@@ -6,7 +6,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using ui6;
 using ralveto.db;
-using vib.Project.Props5.Search.PropertyCondition;
+using static ralveto.Project.Props5.Search.PropertyCondition;
 
 /// <summary>
 /// Row view for one property in a preset, with category and property pickers, a remove button, and

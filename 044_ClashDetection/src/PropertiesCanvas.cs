@@ -3,7 +3,7 @@ using input2;
 using Properties;
 using System;
 using System.Collections.Generic;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// Bridges the scene-mode properties facade and the on-screen canvas viewer, re-raising their

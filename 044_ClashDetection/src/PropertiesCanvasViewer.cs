@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using ui6;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// MonoBehaviour side of the panel: owns the toolbar buttons and drives the scene-mode properties

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using ui6;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 /// <summary>
 /// Presenter for one category row; keeps state while its pooled view may or may not exist, and

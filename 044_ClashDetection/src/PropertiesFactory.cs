@@ -1,7 +1,7 @@
 using Properties;
 using System;
 using UnityEngine;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 /// <summary>
 /// Builds category and property presenters and hands out their views from a pool.

@@ -1,7 +1,7 @@
 using aux;
 using System;
 using System.Collections.Generic;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 public static class PropertiesHelper
 {

@@ -1,7 +1,7 @@
 using Properties;
 using System;
 using System.Collections.Generic;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// Links the properties window to its facade, following the window's closed, inactive and active

@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// One property row: holds its data, find highlight, selection and favourite flag, and works out

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// Keeps track of which properties are selected across all categories: single clicks, Ctrl toggles,

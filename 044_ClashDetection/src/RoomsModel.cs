@@ -4,7 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using UnityEngine;
 using aux;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using vim;
 
 public sealed class RoomsModel

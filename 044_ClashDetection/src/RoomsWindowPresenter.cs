@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using aux;
 using input2;
 using UnityEngine;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// Presenter for the rooms panel; its events pass through to the view and its state changes turn

@@ -3,7 +3,7 @@ using ui6.windows;
 using ui6.windows.tree;
 using UnityEngine;
 using System;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// Rooms panel view; it joins the window tree through IPanel3D_UI and forwards layout calls to

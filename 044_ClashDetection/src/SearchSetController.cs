@@ -18,7 +18,7 @@ using SceneBuilder.Apps;
 using UnityEngine.UI;
 using ui5;
 using Properties;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using static vim.Marker;
 using Extensions;
 using SSet;

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using static Evvirel.Clashes.ClashesAPI;
 using UnityEngine;
 using ClashDetection.ResultsPanel;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// Builds section boxes around clashes, either as a fixed half-size cube or bounded by levels.

@@ -6,7 +6,7 @@ using amazon.lib;
 using aux;
 using static SceneBuilder;
 using UnityEngine;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using vim.AppOp;
 
 public static class SelectObjectsInIssuesProcess

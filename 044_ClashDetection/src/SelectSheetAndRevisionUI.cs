@@ -11,7 +11,7 @@ using UnityEngine.Pool;
 using UnityEngine.UI;
 using ralveto;
 using ralveto.db;
-using vib.Project;
+using static ralveto.Project;
 
 public class SelectSheetAndRevisionUI : MonoBehaviour
 {

@@ -8,7 +8,7 @@ using aux;
 using issue;
 using vim;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 using markup;
 using ui6;
 using UnityEngine;

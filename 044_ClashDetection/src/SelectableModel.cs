@@ -1,5 +1,5 @@
 using System;
-using vib.Project;
+using static ralveto.Project;
 
 public class UniqueSelectableModel : SelectableModel<SelectableView, IUniqueData>
 {

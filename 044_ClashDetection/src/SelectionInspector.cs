@@ -13,16 +13,16 @@ using ui5;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Events;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
-using vib.Project.Properties;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
+using static ralveto.Project.Properties;
 using ralveto.db;
 using vim;
 using vim.FavoriteAttrib;
-using vib.Project.Statistics;
+using static ralveto.Project.Statistics;
 using System.Text.Json;
 using Evvirel.Unity.Event;
-using EntityID = vib.Project.Props5.EntityID;
+using EntityID = ralveto.Project.Props5.EntityID;
 
 public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>, IAdvancedGestureHandler {
 	#region static and constants

@@ -4,7 +4,7 @@ using static SceneBuilder;
 using SelInspector;
 using UnityEngine;
 using ralveto;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// Tracks which chunks of selected entities are loaded for the visible scroll window and raises

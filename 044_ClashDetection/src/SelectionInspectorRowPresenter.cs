@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using SelInspector;
 using UnityEngine;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// Logic for one selected entity's row; views are pooled and exist only between Create and Release,

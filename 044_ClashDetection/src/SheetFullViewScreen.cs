@@ -15,7 +15,7 @@ using IGestureHandler = IGestureHandler2;
 using Rect8f = UnityEngine.Rect;
 using rect8f = UnityEngine.Rect;
 using aux;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 
 using view = vim.view.view;

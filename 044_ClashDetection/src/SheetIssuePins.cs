@@ -3,7 +3,7 @@ using aux;
 using ui.clashgroup;
 using UnityEngine;
 using vim;
-using vib.Project;
+using static ralveto.Project;
 
 public sealed class SheetIssuePins : BaseSheetIssuePins, IGestureHandler2
 {

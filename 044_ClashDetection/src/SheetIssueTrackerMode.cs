@@ -13,7 +13,7 @@ using markup;
 using UnityEngine.UI;
 using ColorTypeEnum = vim.ColorTypeEnum;
 using Marker = vim.Marker;
-using vib.Project;
+using static ralveto.Project;
 using ui.screens;
 using ButtonConfig = cde.messageBox.ButtonConfig;
 

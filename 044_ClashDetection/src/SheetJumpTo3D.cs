@@ -6,7 +6,7 @@ using markup;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;
-using vib.Project;
+using static ralveto.Project;
 
 /// <summary>
 /// Drawer for the jump-to-3D overlay. It outlines the sheet and its viewports, maps clicks to sheet

@@ -7,7 +7,7 @@ using markup.create;
 using Measurements2D;
 using UnityEngine;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 
 public class SheetMeasurement : MonoBehaviour, IGestureHandler2, input2.IToggleConsumer

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using ralveto;
 using ralveto.db;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 
 /// <summary>

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using aux;
 using UnityEngine;
 using vim;
-using vib.Project;
+using static ralveto.Project;
 
 public sealed class SheetViewportTo3DButtons : MonoBehaviour, IGestureHandler2
 {

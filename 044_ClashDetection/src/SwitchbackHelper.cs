@@ -8,7 +8,7 @@ using static SceneBuilder;
 using settings;
 using UnityEngine;
 using vim;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using System.Text.Json.Nodes;
 using aux;
 using iGUI;

@@ -1,10 +1,10 @@
 using System.Collections.Generic;
 using aux;
 using ralveto.db;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using iGUI;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 using Marker = vim.Marker;
 using services;

@@ -2,7 +2,7 @@ using System.Linq;
 using aux;
 using UnityEngine;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 
 public class TestOpenSheetView_Container : TestMonoContainer

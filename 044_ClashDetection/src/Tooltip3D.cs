@@ -3,7 +3,7 @@ using static SceneBuilder;
 using vim;
 using UnityEngine;
 using ralveto;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using aux;
 using Marker = vim.Marker;
 

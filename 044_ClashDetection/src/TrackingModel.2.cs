@@ -4,7 +4,7 @@ using System.Collections;
 using System;
 using System.Linq;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 using UnityEngine;
 
 /*=========================== TRACKING MODEL INTERFACE  ===========================*/

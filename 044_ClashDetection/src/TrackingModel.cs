@@ -9,7 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 using vim.AppOp;
 
 //Tracking wrapper class

@@ -8,7 +8,7 @@ using System.Text.Json.Nodes;
 using UnityEngine;
 using vim;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 /// <summary>
 /// Drives recording and playback of camera tracks; the AudioSource holds either the live microphone
 /// clip or the decoded narration.

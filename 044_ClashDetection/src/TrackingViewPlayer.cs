@@ -1,7 +1,7 @@
 using System.Collections.Generic; // List
 using System;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 
 /*=========================== ViewPlayer INTERFACE  ===========================*/
 public interface TrackingViewPlayer {

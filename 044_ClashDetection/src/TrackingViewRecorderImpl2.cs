@@ -7,7 +7,7 @@ using ui.common;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using vim;
-using vib.Project;
+using static ralveto.Project;
 using ralveto;
 using static aux.ProjectHelperShared;
 using ui.screens.gallery.mvc;

@@ -18,9 +18,9 @@ using Transform = UnityEngine.Transform;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
 using ralveto.db;
-using vib.Project.Props5;
-using vib.Utils;
-using EntityID = vib.Project.Props5.EntityID;
+using static ralveto.Project.Props5;
+using static ralveto.Utils;
+using EntityID = ralveto.Project.Props5.EntityID;
 using Random = System.Random;
 using Double = System.Double;
 

@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 using ui5;
-using vib.Project;
+using static ralveto.Project;
 
 using aux;
 

@@ -12,7 +12,7 @@ using Evvirel.Core.Geometry;
 using UnityEngine;
 using Evvirel;
 using ui;
-using vib.Utils;
+using static ralveto.Utils;
 
 /// <summary>
 /// Checks the update server for a newer version, shows the changelog and, on Install, launches the

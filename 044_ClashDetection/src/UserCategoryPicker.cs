@@ -1,7 +1,7 @@
 using aux;
 using input2;
 using ralveto;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 /// <summary>
 /// Category picker: list entries are compared by IsSame, and typed text is matched to a caption by

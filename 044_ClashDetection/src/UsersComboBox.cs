@@ -4,7 +4,7 @@ using aux;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using vib.Project;
+using static ralveto.Project;
 using ui5;
 
 /// <summary>

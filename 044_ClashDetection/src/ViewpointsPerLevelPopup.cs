@@ -12,7 +12,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using ralveto;
 using ralveto.db;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 using vim.AppOp;
 

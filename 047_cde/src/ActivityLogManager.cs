@@ -10,7 +10,7 @@ using System.Linq;
 using amazon.lib;
 
 using UnityEngine;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// Thin adapter that routes the base class's hooks to SceneBuilder and TaskServerManager; all the

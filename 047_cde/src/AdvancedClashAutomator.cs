@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Evvirel.Clashes;
-using V5 = vib.Project.Props5;
+using V5 = ralveto.Project.Props5;
 using vim;
 
 public class AdvancedClashAutomator

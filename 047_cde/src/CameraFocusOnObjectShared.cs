@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
 using vim;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using aux;
 using static SceneBuilder;
 using static SelectionResolver;

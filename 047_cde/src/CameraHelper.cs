@@ -1,6 +1,6 @@
 using UnityEngine;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 using aux;
 using System.Linq;
 using System.Diagnostics;

@@ -1,5 +1,5 @@
 using System;
-using vib.Project;
+using static ralveto.Project;
 
 /// Helper value that supposed to be used to check if sheets of the appropriate type is currently open
 public class CanOpenMeasurementsWithCurrentDoc : EventedProperty<bool>

@@ -1,5 +1,5 @@
 using UnityEngine;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 public class CategoryData : IHasCaption
 {

@@ -4,7 +4,7 @@ using System.Linq;
 using static Evvirel.Clashes.ClashesAPI;
 using Evvirel.Core.Geometry;
 using UnityEngine;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using static AdvancedCameraHelper;
 using static ClashHelperShared;
 using static SceneBuilder;

@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.Pool;
 using ralveto.db;
-using vib.Project.Markup;
+using static ralveto.Project.Markup;
 using vim;
 using static aux.RevitDescriptionTemplateParser;
 using static SceneBuilder;

@@ -12,9 +12,9 @@ using UnityEngine;
 using UnityEngine.Pool;
 using Unity.Mathematics;
 using ralveto;
-using vib.Project;
-using vib.Project.Props5;
-using vib.Utils;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
+using static ralveto.Utils;
 using vim;
 using vim.AppOp;
 

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using Evvirel.Clashes;
 using UnityEngine;
 using vim;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using System.Xml.Schema;
 using aux;
 

@@ -3,7 +3,7 @@ using aux;
 using cde;
 using System;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 using ralveto;
 using vim;
 using embedded_viewer;

@@ -5,7 +5,7 @@ using vim;
 using embedded_viewer;
 
 using paramData;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using cde.maingallery;
 
 

@@ -1,12 +1,12 @@
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 using UnityEngine.Pool;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using TypeHelperShared = aux.TypeHelperShared;
-using SheetDoc = vib.Project.Sheet;
+using SheetDoc = ralveto.Project.Sheet;
 using vim;
 
 /// <summary>

@@ -7,7 +7,7 @@ using Evvirel.Storage;
 using messagesqueue;
 using DorviLin;
 using UnityEngine;
-using vib.Utils;
+using static ralveto.Utils;
 using ralveto;
 using vim;
 

@@ -7,7 +7,7 @@ using vim;
 
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 public class MarkerManager : amazon.lib.MarkerManagerBase {
 }

@@ -15,8 +15,8 @@ using UnityEngine.Pool;
 using UnityEngine.UI;
 using ralveto;
 using ralveto.db;
-using vib.Project;
-using vib.Project.Props5;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
 using vim;
 using static vim.Marker;
 

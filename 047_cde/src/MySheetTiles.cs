@@ -1,7 +1,7 @@
 using UnityEngine;
 using vim;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 
 /// <summary>
 /// Wraps a raster sheet only; vector sheets are refused.

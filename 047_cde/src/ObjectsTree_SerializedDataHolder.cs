@@ -2,7 +2,7 @@ using UnityEngine;
 
 using static SceneBuilder;
 using ralveto.db;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// Class stores serialized refs to required unity objects

@@ -8,7 +8,7 @@ using aux;
 using ralveto;
 using vim;
 using vim.AppOp;
-using Project = vib.Project;
+using Project = ralveto.Project;
 
 public sealed partial class ProjectOpener : MonoBehaviour
 {

@@ -9,7 +9,7 @@ using aux;
 using vim;
 using vim.AppOp;
 using ralveto;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using UnityEngine;
 
 /// <summary>

@@ -13,7 +13,7 @@ using vim;
 using vim.AppOp;
 
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 
 using documents;
 

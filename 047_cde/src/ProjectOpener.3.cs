@@ -17,7 +17,7 @@ using vim;
 using vim.AppOp;
 using ralveto;
 using ralveto.db;
-using vib.Utils;
+using static ralveto.Utils;
 using static UI.ModelDetection.CreateCloudModelOperation;
 using static ralveto.Utils.LogStopwatch;
 using Enum = System.Enum;

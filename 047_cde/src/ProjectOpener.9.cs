@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using UnityEngine;
 using ralveto;
 using ralveto.db;
-using vib.Utils;
+using static ralveto.Utils;
 using vim;
 using vim.AppOp;
 

@@ -12,7 +12,7 @@ using ralveto.db;
 using UnityEngine;
 using Newtonsoft.Json;
 using fts;
-using vib.Utils;
+using static ralveto.Utils;
 
 public sealed partial class ProjectOpener : MonoBehaviour
 {

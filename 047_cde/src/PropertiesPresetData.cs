@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using aux;
 using vim;
-using Project = vib.Project;
+using Project = ralveto.Project;
 using ralveto.db;
 
 /// <summary>

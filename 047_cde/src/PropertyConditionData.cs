@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using ralveto.db;
-using vib.Project;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 
 /// <summary>
 /// One search condition as edited in the panel. It is a struct, so assignment copies it, but the

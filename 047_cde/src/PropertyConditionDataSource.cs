@@ -3,8 +3,8 @@ using System.Linq;
 using System.Collections.Generic;
 using UnityEngine;
 using static SceneBuilder;
-using vib.Project.Props5.Search;
-using vib.Project;
+using static ralveto.Project.Props5.Search;
+using static ralveto.Project;
 
 /// <summary>
 /// Loads search-panel data from the scene tree model and keeps the recent categories and properties

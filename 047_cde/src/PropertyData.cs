@@ -1,5 +1,5 @@
 using ralveto.db;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 /// <summary>
 /// A property taken from a database attribute. Its category is built from the attribute's own

@@ -1,6 +1,6 @@
 using System;
 using amazon.lib;
-using vib.Utils;
+using static ralveto.Utils;
 using UnityEngine;
 
 public class ProxySettingsManager

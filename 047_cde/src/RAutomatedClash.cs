@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using vim;
 using static vim.Marker;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// Wraps an RClash for automated clash display; item locations are a snapshot of the clash items.

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 using SQLite;
 
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 public static class SQLiteIcu
 {

@@ -9,8 +9,8 @@ using vim.SearchProto;
 using bcf30;
 using bcf21;
 using ralveto.db;
-using Project = vib.Project;
-using vib.Project.Props5;
+using Project = ralveto.Project;
+using static ralveto.Project.Props5;
 
 
 public sealed partial class SceneBuilder

@@ -7,18 +7,18 @@ using System.Linq;
 using System.Threading.Tasks;
 using amazon.lib;
 using ralveto;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using ralveto.db;
-using vib.Project.Props5;
-using vib.Utils;
+using static ralveto.Project.Props5;
+using static ralveto.Utils;
 using vim;
 using static vim.BLS;
 using Vector3 = UnityEngine.Vector3;
 using Matrix4x4 = UnityEngine.Matrix4x4;
-using EntityID = vib.Project.Props5.EntityID;
+using EntityID = ralveto.Project.Props5.EntityID;
 using Debug = UnityEngine.Debug;
 using static SceneBuilder;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using Service.Common.Data;
 
 

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using vim;
 using ralveto;
 using ralveto.db;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 using amazon.lib;
 using aux;

@@ -9,7 +9,7 @@ using Unity.Burst;
 using Unity.Collections;
 using UnityEngine;
 using ralveto.db;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 public sealed partial class SceneBuilder
 {

@@ -2,7 +2,7 @@ using UnityEngine;
 using System;
 using System.Collections.Generic;
 using amazon.lib;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;

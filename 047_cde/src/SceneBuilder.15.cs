@@ -16,7 +16,7 @@ using Evvirel.Core.Geometry;
 using UnityEngine;
 
 using ralveto;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 using vim;
 

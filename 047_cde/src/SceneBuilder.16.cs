@@ -10,12 +10,12 @@ using System.Globalization;
 using System.Threading.Tasks;
 using amazon.lib;
 using UnityEngine;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using static SceneBuilder;
-using vib.Utils;
+using static ralveto.Utils;
 using Notifier.protocol.Scene;
 using System.Threading;
-using vib.Project;
+using static ralveto.Project;
 using static Notifier.protocol.ShareClashes;
 
 public sealed partial class SceneBuilder

@@ -14,11 +14,11 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 using vib.Data.Request;
 using static SceneConstants;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 
 public sealed partial class SceneBuilder
 {

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using amazon.lib;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
-using vib.Utils;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
+using static ralveto.Utils;
 using Log = amazon.lib.Log;
 
 public sealed partial class SceneBuilder

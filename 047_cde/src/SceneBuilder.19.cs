@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using ralveto;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using System.Linq;
 
 using amazon.lib;

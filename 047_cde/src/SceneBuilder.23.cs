@@ -7,7 +7,7 @@ using UnityEngine;
 using amazon.lib;
 using aux;
 using messagesqueue;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using vim;
 using Evvirel.Clashes;
 using static Evvirel.Clashes.ClashesAPI;

@@ -8,17 +8,17 @@ using Matrix3x3d = Evvirel.Core.Geometry.Matrix3x3d;
 using Matrix4x4d = Evvirel.Core.Geometry.Matrix4x4d;
 using RangeInt = UnityEngine.RangeInt;
 using Stopwatch = System.Diagnostics.Stopwatch;
-using vib.Project.Props5.DBConnection;
+using static ralveto.Project.Props5.DBConnection;
 using UnityEngine.SceneManagement;
 using amazon.lib;
-using ArrayStates = vib.Project.Props5.ArrayStates;
+using ArrayStates = ralveto.Project.Props5.ArrayStates;
 using System.Runtime.InteropServices;
 using UnityEngine.UI;
 using System.Collections.Concurrent;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using Evvirel.Clashes;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 using Vector3 = UnityEngine.Vector3;
 
 

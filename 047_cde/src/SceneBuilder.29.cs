@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 using UnityEngine;
 
-using EntityID = vib.Project.Props5.EntityID;
+using EntityID = ralveto.Project.Props5.EntityID;
 using ResultInfo = amazon.lib.ResultInfo;
 using Result = amazon.lib.Result;
 using Log = amazon.lib.Log;

@@ -13,7 +13,7 @@ using Unity.Collections;
 using System.Runtime.CompilerServices;
 using static System.Runtime.InteropServices.Marshal;
 using Evvirel.Core.Geometry;
-using vib.Utils;
+using static ralveto.Utils;
 
 public sealed partial class SceneBuilder {
   [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -13,7 +13,7 @@ using static Evvirel.Core.Geometry.GeometryOps;
 using static SceneBuilder;
 
 using amazon.lib;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 using System.Threading.Tasks;
 using System.Threading;

@@ -11,8 +11,8 @@ using UnityEngine;
 using amazon.lib;
 
 using ralveto;
-using vib.Project;
-using vib.Project.Props5;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
 using vim;
 using vim.SearchProto;
 using vim.SMarker;

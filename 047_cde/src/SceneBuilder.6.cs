@@ -18,8 +18,8 @@ using vim;
 using vim.HostApp;
 using vib.Cache.Data;
 using vib.WebApi.Data;
-using vib.Project;
-using vib.Project.Props5;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
 using UnityEngine.Rendering;
 
 #if !UNITY_STANDALONE || UNITY_EDITOR || UNITY_SA

@@ -7,7 +7,7 @@ using aux;
 using settings;
 using UnityEngine;
 using UnityEngine.Rendering;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 public sealed partial class SceneBuilder
 {

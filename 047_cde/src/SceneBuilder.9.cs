@@ -18,7 +18,7 @@ using System.Timers;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
-using EntityID = vib.Project.Props5.EntityID;
+using EntityID = ralveto.Project.Props5.EntityID;
 
     /// <summary>
     /// Основной класс для рендера CAD модели, 

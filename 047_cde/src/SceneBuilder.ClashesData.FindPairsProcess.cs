@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using Log = amazon.lib.Log;
 using Evvirel.Clashes;
 using vim;
-using vib.Utils;
-using vib.Project.Props5;
+using static ralveto.Utils;
+using static ralveto.Project.Props5;
 using static ralveto.Project.Props5.DBConnection;
 
 public sealed partial class SceneBuilder

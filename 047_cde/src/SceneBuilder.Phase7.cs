@@ -7,8 +7,8 @@ using amazon.lib;
 using aux;
 using global::project.settings;
 using UnityEngine;
-using vib.Project.Props5;
-using vib.Utils;
+using static ralveto.Project.Props5;
+using static ralveto.Utils;
 
 public sealed partial class SceneBuilder
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using vib.Utils;
+using static ralveto.Utils;
 using System.Linq;
 using vim;
 using ExportTests.Comparer;

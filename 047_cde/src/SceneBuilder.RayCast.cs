@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Text;
 using UnityEngine;
-using vib.Utils;
+using static ralveto.Utils;
 using System.Threading;
 using aux;
 using Evvirel.Core.Geometry;

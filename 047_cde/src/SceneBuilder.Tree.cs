@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 using Unity.Collections;
 using Unity.Mathematics;
 using UnityEngine;
-using vib.Utils;
+using static ralveto.Utils;
 using Debug = UnityEngine.Debug;
 using Object = System.Object;
 using Ray = vrc.Ray;

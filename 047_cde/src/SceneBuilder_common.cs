@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Pool;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 public sealed partial class SceneBuilder
 {

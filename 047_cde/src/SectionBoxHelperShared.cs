@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using Unity.Mathematics;
 using UnityEngine;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using static vim.Marker;
 using Plane = UnityEngine.Plane;
 using Vector3 = UnityEngine.Vector3;

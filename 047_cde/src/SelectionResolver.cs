@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using ralveto.db;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// Maps a picked entity to the ancestor that a click should select, by walking its hierarchy path

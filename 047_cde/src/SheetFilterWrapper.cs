@@ -1,7 +1,7 @@
 using UnityEngine;
 using aux;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 
 public class SheetFilterWrapper: IGotNameAdvanced
 {

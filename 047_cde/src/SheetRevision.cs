@@ -2,7 +2,7 @@ using aux;
 using System;
 using ralveto;
 using ralveto.db;
-using vib.Project;
+using static ralveto.Project;
 
 /// <summary>
 /// One sheet revision paired with its optional linked document revision; the offline, sync date and

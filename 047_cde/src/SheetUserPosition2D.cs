@@ -5,7 +5,7 @@ using UnityEngine.Pool;
 using aux;
 using static aux.MarkupHelper;
 using vim;
-using vib.Project;
+using static ralveto.Project;
 
 
 /// <summary>

@@ -15,7 +15,7 @@ using Debug = UnityEngine.Debug;
 using System.Threading.Tasks;
 using System.Globalization;
 using System.Text.Json;
-using vib.Project;
+using static ralveto.Project;
 
 /// <summary>
 /// Static store of usage events grouped by type and serialized to a JSON array for sending.

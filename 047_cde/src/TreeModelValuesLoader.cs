@@ -4,9 +4,9 @@ using System.Threading.Tasks;
 using UnityEngine;
 
 using ralveto.db;
-using vib.Project;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 
 /// <summary>
 /// Gives access to attribute values, loaded in full or by search, as IValuesAccessor.

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using ralveto.db;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using aux;
 using settings;
 using UnityEngine;

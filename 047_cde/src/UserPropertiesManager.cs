@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using aux;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 
 /// <summary>

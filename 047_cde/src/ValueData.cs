@@ -1,7 +1,7 @@
 using aux;
 using System.Collections.Generic;
 using ralveto.db;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 /// <summary>
 /// Wraps a database Value for display and comparison. Booleans are stored as Bool values of 1 or 0.

@@ -4,8 +4,8 @@ using System.Globalization;
 using System.Text;
 using UnityEngine;
 using ralveto.db;
-using vib.Project;
-using vib.Project.Props5;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
 
 public static class ValueDataExtension
 {

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using ui6;
 using UnityEngine;
 using ViewerData.GUI_5.Common.DragNDrop;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 namespace AppProfiler
 {

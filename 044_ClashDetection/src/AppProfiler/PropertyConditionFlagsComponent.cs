@@ -2,7 +2,7 @@ using System;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 namespace AppProfiler
 {

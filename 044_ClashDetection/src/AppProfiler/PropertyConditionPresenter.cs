@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Evvirel.Log;
 using static SceneBuilder;
 using ui6;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using ViewerData.GUI_5.Common.DragNDrop;
 using vim;
 

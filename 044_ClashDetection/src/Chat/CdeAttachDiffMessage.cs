@@ -4,8 +4,8 @@ using vim;
 using embedded_viewer;
 using issueTracker.chat;
 using ui6;
-using vib.Project;
-using CDELink = vib.Project.CDELink;
+using static ralveto.Project;
+using CDELink = ralveto.Project.CDELink;
 
 namespace Chat
 {

@@ -7,7 +7,7 @@ using Evvirel.Clashes;
 using static Evvirel.Clashes.ClashesAPI;
 
 using aux;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 using ClashDetection.GroupingPopupComponents;
 

@@ -1,7 +1,7 @@
 #nullable enable
 
 using System.Collections.Generic;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using vim;
 
 namespace ClashDetection

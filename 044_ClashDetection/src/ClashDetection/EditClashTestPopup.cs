@@ -11,7 +11,7 @@ using Evvirel.Clashes;
 using SearchSetPickerComponent;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using vim;
 using static vim.Marker;
 using VSFB.Common.Extension;

@@ -11,7 +11,7 @@ using System;
 using ClashDetection.GroupingPopupComponents;
 using clashes;
 using ralveto;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using project.settings;
 
 namespace ClashDetection

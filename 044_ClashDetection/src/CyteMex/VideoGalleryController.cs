@@ -7,7 +7,7 @@ using ui7;
 using UnityEngine;
 using vim;
 using vim.AppOp;
-using vib.Project;
+using static ralveto.Project;
 using ralveto;
 using aux;
 using application.logic;

@@ -8,11 +8,11 @@ using UnityEngine;
 using vim;
 using vim.Switchback;
 using vim.Swampworks.Command;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 using ralveto.db;
 using amazon.lib;
-using vib.Project;
+using static ralveto.Project;
 using Vector3 = UnityEngine.Vector3;
 namespace DorviLin
 {

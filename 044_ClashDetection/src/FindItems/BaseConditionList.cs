@@ -7,12 +7,12 @@ using input2;
 using input2.tools;
 using UnityEngine;
 using ui6;
-using vib.Project.Props5.Search;
-using vib.Project.Props5.Search.Set;
+using static ralveto.Project.Props5.Search;
+using static ralveto.Project.Props5.Search.Set;
 using vim;
 using static FindItems.SectionBoxConditionPresenter;
 using static vim.Marker;
-using PropertyCondition = vib.Project.Props5.Search.PropertyCondition;
+using PropertyCondition = ralveto.Project.Props5.Search.PropertyCondition;
 using Plane = vim.Marker.Plane;
 
 namespace FindItems

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using ui6;
 using UnityEngine;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 namespace FindItems
 {

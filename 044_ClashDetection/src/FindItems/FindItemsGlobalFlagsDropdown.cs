@@ -2,7 +2,7 @@ using System;
 using input2;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using static ralveto.Project.Props5.Search.PropertyCondition;
 
 namespace FindItems

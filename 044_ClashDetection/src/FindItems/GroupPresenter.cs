@@ -4,9 +4,9 @@ using input2;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using vim;
-using Token = vib.Project.Props5.Search.Set.Token;
+using Token = ralveto.Project.Props5.Search.Set.Token;
 
 // ReSharper disable DelegateSubtraction
 

@@ -6,10 +6,10 @@ using aux.Extensions;
 using UnityEngine;
 
 using ralveto.db;
-using vib.Project;
-using vib.Project.Props5;
-using vib.Project.Props5.Properties;
-using vib.Project.Props5.Search;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Properties;
+using static ralveto.Project.Props5.Search;
 
 using vim;
 

@@ -5,9 +5,9 @@ using amazon.lib;
 
 using vim;
 
-using vib.Project.Props5;
-using vib.Project.Props5.Properties;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Properties;
+using static ralveto.Project.Props5.Search;
 
 using input2;
 

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 
-using vib.Project.Props5;
-using vib.Project.Props5.Properties;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Properties;
+using static ralveto.Project.Props5.Search;
 
 using input2;
 

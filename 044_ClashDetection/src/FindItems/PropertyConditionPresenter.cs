@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
-using vib.Project.Props5.Search;
-using FlagsEnum = vib.Project.Props5.Search.PropertyCondition.FlagsEnum;
+using static ralveto.Project.Props5.Search;
+using FlagsEnum = ralveto.Project.Props5.Search.PropertyCondition.FlagsEnum;
 
 namespace FindItems {
 

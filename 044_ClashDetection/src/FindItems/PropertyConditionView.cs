@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 namespace FindItems
 {

@@ -2,7 +2,7 @@ using input2;
 using System;
 using System.Collections.Generic;
 using ralveto;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using static vim.Marker;
 
 namespace FindItems

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using aux;
 using ui6;
 using UnityEngine;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 namespace FindItems
 {

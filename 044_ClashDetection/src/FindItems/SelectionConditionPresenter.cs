@@ -1,7 +1,7 @@
 using System;
 using aux;
 using input2;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 namespace FindItems
 {

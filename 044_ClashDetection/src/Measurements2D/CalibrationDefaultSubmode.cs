@@ -5,7 +5,7 @@ using input2;
 using static SheetMeasurement;
 using UnityEngine;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 
 namespace Measurements2D

@@ -4,7 +4,7 @@ using static SheetMeasurement;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Pool;
-using vib.Project;
+using static ralveto.Project;
 
 namespace Measurements2D
 {

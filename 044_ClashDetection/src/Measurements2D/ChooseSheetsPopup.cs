@@ -7,7 +7,7 @@ using UnityEngine.UI;
 
 using aux;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 using input2;
 
 

@@ -1,13 +1,13 @@
 using vim.desktop.Input;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using vim;
 using System.Collections.Generic;
 using static ralveto.Project.Props5.Search.Set;
 using static ralveto.Project.Props5.Search.PropertyCondition;
 using ralveto.db;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using ui6;
 using aux;
 

@@ -4,7 +4,7 @@ using AppProfiler;
 using static SceneBuilder;
 using UnityEngine;
 using aux;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace Properties
 {

@@ -1,5 +1,5 @@
 using static SceneBuilder;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using System;
 using amazon.lib;
 using aux;

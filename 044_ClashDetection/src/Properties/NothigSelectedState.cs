@@ -1,5 +1,5 @@
 using ralveto;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 using amazon.lib;
 

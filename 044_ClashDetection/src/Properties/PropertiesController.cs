@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using UnityEngine;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace Properties
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using static SceneBuilder;
 using SceneBuilder.query;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using ralveto.db;
 
 namespace Properties

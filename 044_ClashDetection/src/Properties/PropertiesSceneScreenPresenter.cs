@@ -1,4 +1,4 @@
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using System;
 
 using System.Collections.Generic;

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using UnityEngine;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using aux;
 using static aux.UnityHelpersShared;
 using amazon.lib;

@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 using UnityEngine;
 using vim;
 using vim.AppOp;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace QR
 {

@@ -10,7 +10,7 @@ using loader;
 using ralveto.db;
 using UnityEngine.UI;
 using RevUI.Core.Dropdown;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using ClashDetection.GroupingPopupComponents;
 
 namespace SSet

@@ -5,10 +5,10 @@ using Styles;
 using System.Linq;
 using loader;
 using amazon.lib;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using System.Threading;
-using vib.Project.Props5.Search;
-using vib.Project.Props5.Filter;
+using static ralveto.Project.Props5.Search;
+using static ralveto.Project.Props5.Filter;
 using System.Threading.Tasks;
 using FindItems;
 

@@ -2,8 +2,8 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;
-using vib.Project.Props5.Search;
-using Set = vib.Project.Props5.Search.Set;
+using static ralveto.Project.Props5.Search;
+using Set = ralveto.Project.Props5.Search.Set;
 using static SelInspector.HelperV5;
 
 namespace SelInspector

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace SelInspector
 {

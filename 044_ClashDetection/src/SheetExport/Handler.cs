@@ -10,7 +10,7 @@ using markup;
 using settings;
 using UnityEngine;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 
 namespace SheetExport

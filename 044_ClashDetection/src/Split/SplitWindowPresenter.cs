@@ -6,7 +6,7 @@ using input2;
 using ui.screens;
 using UnityEngine;
 using UnityEngine.Pool;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 
 namespace Split

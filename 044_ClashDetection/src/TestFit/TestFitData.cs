@@ -7,8 +7,8 @@ using static SceneBuilder;
 using UnityEngine;
 using UnityEngine.Pool;
 using vim;
-using vib.Project.Props5;
-using EntityID = vib.Project.Props5.EntityID;
+using static ralveto.Project.Props5;
+using EntityID = ralveto.Project.Props5.EntityID;
 
 namespace TestFit
 {

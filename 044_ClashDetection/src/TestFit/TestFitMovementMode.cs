@@ -1,6 +1,6 @@
 using System;
 using UnityEngine;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 
 namespace TestFit

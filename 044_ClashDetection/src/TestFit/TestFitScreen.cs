@@ -10,7 +10,7 @@ using UnityEngine;
 using UnityEngine.Pool;
 using UnityEngine.UI;
 using vim;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using application.logic;
 using aux;
 using input2;

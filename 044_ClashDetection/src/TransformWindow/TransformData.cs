@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using vim;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using ralveto.db;
 using amazon.lib;
 using System.Linq;

@@ -2,9 +2,9 @@ using UnityEngine;
 using UnityEngine.UI;
 using System;
 using System.Collections.Generic;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using ralveto.db;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using aux;
 
 namespace UserProps

@@ -12,7 +12,7 @@ using UnityEngine.UI;
 
 using ralveto;
 using ralveto.db;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 using vim;
 

@@ -4,7 +4,7 @@ using System.Linq;
 
 using aux;
 
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 using vim;
 

@@ -8,8 +8,8 @@ using ui6;
 using UnityEngine;
 using UnityEngine.UI;
 using ralveto.db;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 using aux;
 
 namespace UserProps

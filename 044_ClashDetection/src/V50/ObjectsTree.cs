@@ -8,7 +8,7 @@ using input2;
 using QR;
 using UnityEngine;
 using ralveto.db;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using vim;
 using static vim.Marker;
 using static SceneBuilder;

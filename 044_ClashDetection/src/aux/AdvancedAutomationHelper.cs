@@ -8,7 +8,7 @@ using ClashDetection.TestPanel;
 using Evvirel.Clashes;
 using services;
 using UnityEngine.Pool;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using vim;
 
 

@@ -8,8 +8,8 @@ using services;
 using ui6.windows;
 using UnityEngine;
 using ralveto;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 using vim;
 using static vim.Marker;
 

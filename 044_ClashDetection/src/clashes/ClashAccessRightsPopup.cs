@@ -14,7 +14,7 @@ using ui5;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using vib.Project;
+using static ralveto.Project;
 
 
 namespace clashes

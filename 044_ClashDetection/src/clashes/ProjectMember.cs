@@ -3,7 +3,7 @@ using amazon.lib.RevisionControl;
 using aux;
 using project.settings;
 using Evvirel.Clashes;
-using vib.Project;
+using static ralveto.Project;
 
 namespace clashes
 {

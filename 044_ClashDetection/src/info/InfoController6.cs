@@ -7,7 +7,7 @@ using UnityEngine.Assertions;
 using UnityEngine.UI;
 using vib.Helpers;
 using vib.Markers.Stamps;
-using vib.Project;
+using static ralveto.Project;
 using input2;
 using Common.Observers;
 using ui6;

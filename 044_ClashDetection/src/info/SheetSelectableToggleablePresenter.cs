@@ -3,7 +3,7 @@ using ui;
 using UnityEngine;
 using ui6;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 using ui.groups_list;
 using Color = UnityEngine.Color;
 

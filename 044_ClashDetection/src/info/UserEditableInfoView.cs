@@ -6,7 +6,7 @@ using UnityEngine.UI;
 using ralveto;
 using vib.Helpers;
 using vib.Model;
-using vib.Project;
+using static ralveto.Project;
 using input2;
 using ui6;
 

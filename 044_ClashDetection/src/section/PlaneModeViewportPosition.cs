@@ -3,8 +3,8 @@ using vim;
 using UnityEngine;
 using UnityEngine.UI;
 using ralveto;
-using vib.Project;
-using vib.Project.Props5;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
 
 namespace section
 {

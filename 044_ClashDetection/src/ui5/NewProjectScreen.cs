@@ -12,7 +12,7 @@ using input2;
 using ui6;
 using ui.screens;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 using vim;
 using vim.AppOp;
 

@@ -4,7 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.Project;
+using static ralveto.Project;
 using iGUI;
 
 namespace ui6

@@ -6,9 +6,9 @@ using amazon.lib;
 using bcf21;
 using Newtonsoft.Json;
 using Evvirel.Core.Geometry;
-using vib.Project;
-using vib.Project.Props5;
-using vib.Project.Props5.DBConnection;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.DBConnection;
 using ViewSetupHints = bcf21.ViewSetupHints;
 
 namespace BIM_Viewer

@@ -8,7 +8,7 @@ using Unity.Collections;
 using UnityEngine;
 using ralveto;
 using LocalTexture = aux.LocalTexture;
-using Project = vib.Project;
+using Project = ralveto.Project;
 
 namespace Overlay
 {

@@ -1,7 +1,7 @@
 using amazon.lib.Box.Model;
 using static BoxHelper;
 using ralveto.db;
-using vib.Project;
+using static ralveto.Project;
 
 namespace RevisionStory
 {

@@ -3,7 +3,7 @@ using aux;
 using services;
 using ralveto;
 using ralveto.db;
-using vib.Project;
+using static ralveto.Project;
 using evvirel;
 using RevisionStory;
 using UnityEngine;

@@ -1,5 +1,5 @@
 using ralveto.db;
-using vib.Project;
+using static ralveto.Project;
 
 namespace RevisionStory
 {

@@ -7,7 +7,7 @@ using ui6;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.UI.Extensions;
-using vib.Project;
+using static ralveto.Project;
 
 namespace RevisionStory
 {

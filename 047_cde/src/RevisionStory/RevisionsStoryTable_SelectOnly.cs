@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using ui6;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 
 namespace RevisionStory
 {

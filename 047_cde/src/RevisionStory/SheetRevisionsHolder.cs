@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using ralveto;
 using ralveto.db;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 
 namespace RevisionStory

@@ -1,5 +1,5 @@
 using JetBrains.Annotations;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace RulerSystem {
     /// <summary>

@@ -6,7 +6,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using UnityEngine;
 using ralveto;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using Code = SceneBuilderTool.SceneBuilder.Code;
 
 namespace SceneBuilderTool

@@ -1,9 +1,9 @@
 using aux;
 using System.Collections.Generic;
 using ralveto.db;
-using vib.Project;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 
 namespace UserProps
 {

@@ -4,7 +4,7 @@ namespace aux
     using System.Diagnostics;
     using System.IO;
     using amazon.lib;
-    using vib.Project;
+    using static ralveto.Project;
 
     public static class DocumentHelperShared
     {

@@ -9,8 +9,8 @@ using System.Text;
 using UnityEngine;
 using UnityEngine.Pool;
 using ralveto;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 using vim;
 using static vim.Marker;
 

@@ -1,7 +1,7 @@
 using System.Text;
 using aux;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 
 namespace documents
 {

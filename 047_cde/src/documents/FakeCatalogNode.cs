@@ -1,4 +1,4 @@
-using vib.Project;
+using static ralveto.Project;
 using vim;
 
 namespace documents

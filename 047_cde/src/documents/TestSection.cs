@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using vim;
-using vib.Project;
+using static ralveto.Project;
 using UnityEngine;
 
 namespace documents

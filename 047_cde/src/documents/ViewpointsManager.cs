@@ -6,8 +6,8 @@ using amazon.lib;
 using aux;
 using UnityEngine;
 using ralveto;
-using vib.Project;
-using vib.Utils;
+using static ralveto.Project;
+using static ralveto.Utils;
 using vim;
 using static SceneBuilder;
 

@@ -4,7 +4,7 @@ using System.Linq;
 using aux;
 using UnityEngine.Pool;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 
 namespace info

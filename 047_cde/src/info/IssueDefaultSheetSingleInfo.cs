@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine.Pool;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using services;
-using vib.Project;
+using static ralveto.Project;
 
 namespace info
 {

@@ -3,7 +3,7 @@ using Evvirel.Clashes;
 using static Evvirel.Clashes.ClashesAPI;
 using UnityEngine;
 using ralveto.db;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 namespace ClashDetection.IgnoreClashes
 {

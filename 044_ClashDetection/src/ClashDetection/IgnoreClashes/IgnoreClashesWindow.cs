@@ -8,8 +8,8 @@ using UnityEngine.UI;
 using UnityEngine.Events;
 
 using ralveto.db;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 
 namespace ClashDetection.IgnoreClashes
 {

@@ -2,7 +2,7 @@ using System;
 using UnityEngine;
 using UnityEngine.UI;
 using ralveto.db;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 namespace ClashDetection.IgnoreClashes
 {

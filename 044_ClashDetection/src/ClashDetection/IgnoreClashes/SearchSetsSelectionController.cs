@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using info;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using vim;
 
 namespace ClashDetection.IgnoreClashes

@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 using System.Threading;
 using Evvirel.Clashes;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace ClashDetection.ResultsPanel
 {

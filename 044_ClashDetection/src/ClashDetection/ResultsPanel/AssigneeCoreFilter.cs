@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
-using vib.Project;
+using static ralveto.Project;
 using services;
 using aux;
 

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 using System.Threading;
 using static SceneBuilder;
 using ClashDetection.ResultsPanel;

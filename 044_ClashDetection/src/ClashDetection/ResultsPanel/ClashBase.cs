@@ -6,7 +6,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using vim;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace ClashDetection.ResultsPanel
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using vim;
 using static vim.Marker;
 using UnityEngine;

@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 using services;
 using aux;
-using vib.Project;
+using static ralveto.Project;
 
 namespace ClashDetection.ResultsPanel
 {

@@ -4,8 +4,8 @@ using System.Linq;
 using UnityEngine;
 using aux;
 using vim;
-using vib.Project;
-using vib.Project.Props5;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
 using vib.App;
 
 namespace ClashDetection.ResultsPanel

@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 using aux;
 using vim;
-using vib.Project;
+using static ralveto.Project;
 
 namespace ClashDetection.ResultsPanel
 {

@@ -16,7 +16,7 @@ using static ClashHelperShared;
 using System.Text;
 using Evvirel.Clashes;
 using UnityEngine.Events;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace ClashDetection.ResultsPanel
 {

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
-using SetToken = vib.Project.Props5.Search.Set.Token;
-using SetTokenEnum = vib.Project.Props5.Search.Set.TokenEnum;
-using SetCondition = vib.Project.Props5.Search.SetCondition;
-using SetResolution = vib.Project.Props5.Search.Set.ResolutionEnum;
+using SetToken = ralveto.Project.Props5.Search.Set.Token;
+using SetTokenEnum = ralveto.Project.Props5.Search.Set.TokenEnum;
+using SetCondition = ralveto.Project.Props5.Search.SetCondition;
+using SetResolution = ralveto.Project.Props5.Search.Set.ResolutionEnum;
 
 namespace ClashDetection.ResultsPanel
 {

@@ -1,4 +1,4 @@
-using SmartSelectionCondition = vib.Project.Props5.Search.SmartSelectionCondition;
+using SmartSelectionCondition = ralveto.Project.Props5.Search.SmartSelectionCondition;
 
 
 namespace ClashDetection.ResultsPanel

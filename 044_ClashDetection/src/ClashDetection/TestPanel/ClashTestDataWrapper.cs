@@ -11,7 +11,7 @@ using ui6;
 using UnityEngine;
 using UnityEngine.Pool;
 using static vim.Marker;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 namespace ClashDetection.TestPanel
 {

@@ -2,7 +2,7 @@ using aux;
 using System;
 using UnityEngine;
 using UnityEngine.Video;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using Evvirel.Clashes;
 using static Evvirel.Clashes.ClashesAPI;
 

@@ -10,7 +10,7 @@ using Common;
 using input2;
 using ui6;
 using Cursor = UnityEngine.Cursor;
-using Project = vib.Project;
+using Project = ralveto.Project;
 
 namespace ClashDetection.TestPanel
 {

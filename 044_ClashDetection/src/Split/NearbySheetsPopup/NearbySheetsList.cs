@@ -4,7 +4,7 @@ using System.Linq;
 using JetBrains.Annotations;
 using Split.NearbySheetsPopup.Element;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 using ralveto.Sort;
 using ui6;
 

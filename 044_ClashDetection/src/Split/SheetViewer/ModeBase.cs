@@ -5,7 +5,7 @@ using input2;
 using iGUI;
 using ui.screens;
 using UnityEngine.Pool;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 using vim.Evvirel.Core.Geometry;
 

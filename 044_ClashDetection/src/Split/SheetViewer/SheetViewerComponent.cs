@@ -8,7 +8,7 @@ using System.Linq;
 using UI;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 
 namespace Split.SheetViewer

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using aux;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 
 namespace Split.SheetViewer
 {

@@ -5,7 +5,7 @@ using Newtonsoft.Json;
 using UnityEngine;
 using vim.SearchProto;
 using ralveto.db;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace Tests.LIILS
 {

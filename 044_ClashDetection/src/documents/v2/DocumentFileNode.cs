@@ -5,7 +5,7 @@ using services;
 using ui6.tableView;
 using UnityEngine;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 
 namespace documents.v2
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using aux;
 using ui6.tableView;
-using vib.Project;
+using static ralveto.Project;
 
 namespace documents.v2
 {

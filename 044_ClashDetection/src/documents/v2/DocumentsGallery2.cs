@@ -22,7 +22,7 @@ using aux;
 using application.logic;
 using Localization;
 using project.settings;
-using vib.Utils;
+using static ralveto.Utils;
 
 
 namespace documents.v2

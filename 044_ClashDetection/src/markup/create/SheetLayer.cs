@@ -3,7 +3,7 @@ using UnityEngine;
 using issue;
 using markup;
 
-using vib.Project;
+using static ralveto.Project;
 
 namespace markup.create
 {

@@ -46,7 +46,7 @@ using SelectBox;
 using ui.screens;
 using ui5;
 
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 using vim;
 using vim.AppOp;

@@ -7,7 +7,7 @@ using settings;
 using UI;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace ui7.preferences
 {

@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using vib.Utils;
+using static ralveto.Utils;
 using async;
 
 namespace ui7.preferences

@@ -5,9 +5,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using amazon.lib;
 using UnityEngine;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using ralveto.db;
-using vib.Utils;
+using static ralveto.Utils;
 using SQLite;
 using static SceneBuilder;
 namespace Evvirel.Clashes {

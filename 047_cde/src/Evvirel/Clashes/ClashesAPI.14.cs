@@ -10,10 +10,10 @@ using LitJson;
 using Evvirel.Core.Geometry;
 using Evvirel.Utils;
 using UnityEngine;
-using vib.Project;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
-using vib.Utils;
+using static ralveto.Project;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
+using static ralveto.Utils;
 using vim;
 using Vector3 = RTL.Vector3;
 

@@ -2,11 +2,11 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using amazon.lib;
-using vib.Project.Props5.Search;
-using vib.Project.Props5;
+using static ralveto.Project.Props5.Search;
+using static ralveto.Project.Props5;
 using static Evvirel.Clashes.ClashesAPI;
 using vim;
-using vib.Project.Props5.Model;
+using static ralveto.Project.Props5.Model;
 using System.Text.Json;
 using SQLite;
 

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using UnityEngine.SceneManagement;
 using amazon.lib;
 using vim;
-using vib.Utils;
+using static ralveto.Utils;
 using aux;
 using SQLite;
 using System.IO;

@@ -14,7 +14,7 @@ using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Pool;
 using ralveto;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using vim;
 using Object = UnityEngine.Object;
 using BatchIDKey = vim.Marker.RClashItem.BatchIDKey;

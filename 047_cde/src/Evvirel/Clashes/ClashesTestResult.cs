@@ -9,7 +9,7 @@ using System.Linq;
 using System.Numerics;
 using System.Threading;
 using System.Threading.Tasks;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using vim;
 
 namespace Evvirel.Clashes

@@ -3,7 +3,7 @@ using System;
 using UnityEngine;
 using UnityEngine.UI;
 using ralveto.db;
-using vib.Project;
+using static ralveto.Project;
 
 
 namespace cde.maingallery {

@@ -2,7 +2,7 @@ using System;
 using System.Text;
 using amazon.lib.CDE.Asite;
 using amazon.lib.Box;
-using vib.Project;
+using static ralveto.Project;
 using amazon.lib;
 using shared;
 using amazon.lib.Procore;

@@ -8,7 +8,7 @@ using embedded_viewer;
 using loader;
 using paramData;
 using RevisionStory;
-using vib.Project;
+using static ralveto.Project;
 namespace cde.maingallery
 {
     /// <summary>

@@ -8,7 +8,7 @@ using loader;
 using paramData;
 using RevisionStory;
 using System;
-using vib.Project;
+using static ralveto.Project;
 
 namespace cde.maingallery
 {

@@ -1,5 +1,5 @@
 using System;
-using vib.Project;
+using static ralveto.Project;
 using amazon.lib.CDE.SharePoint;
 using cde.maingallery;
 using cde.multioperations;

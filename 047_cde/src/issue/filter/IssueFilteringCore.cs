@@ -5,7 +5,7 @@ using issue.filter.sheet;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 using vim;
 
 namespace issue.filter

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using vib.Project;
+using static ralveto.Project;
 
 namespace project.settings
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using vib.Project;
+using static ralveto.Project;
 
 namespace project.settings
 {

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using vim;
 using async;
 using static amazon.lib.RevisionControl;
-using vib.Project;
+using static ralveto.Project;
 using amazon.lib;
 using System;
 using services;

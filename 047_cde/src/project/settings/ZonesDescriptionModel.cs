@@ -1,4 +1,4 @@
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 
 namespace project.settings
 {

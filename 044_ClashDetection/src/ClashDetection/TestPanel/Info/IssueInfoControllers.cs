@@ -12,7 +12,7 @@ using Evvirel.Clashes;
 using services;
 using UnityEngine;
 using vim;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace ClashDetection.TestPanel.Info
 {

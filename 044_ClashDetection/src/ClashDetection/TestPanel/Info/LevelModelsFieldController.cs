@@ -2,7 +2,7 @@ using System;
 using aux;
 using clashes;
 using static Evvirel.Clashes.ClashesAPI;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace ClashDetection.TestPanel.Info
 {

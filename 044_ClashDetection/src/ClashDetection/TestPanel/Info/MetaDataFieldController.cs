@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using aux;
 using Evvirel.Clashes;
-using vib.Project.Props5;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5;
+using static ralveto.Project.Props5.Search;
 
 namespace ClashDetection.TestPanel.Info
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using aux;
-using vib.Project.Props5.Search;
+using static ralveto.Project.Props5.Search;
 using vim.Marker.api;
 
 namespace ClashDetection.TestPanel.Info

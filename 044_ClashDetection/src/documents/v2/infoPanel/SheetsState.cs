@@ -8,7 +8,7 @@ using System.Text;
 using UnityEngine;
 using UnityEngine.Pool;
 using ralveto.db;
-using vib.Project;
+using static ralveto.Project;
 using static MarkersHelperShared;
 
 namespace documents.v2.infoPanel

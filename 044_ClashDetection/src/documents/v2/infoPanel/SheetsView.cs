@@ -4,7 +4,7 @@ using input2;
 using ui7;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.Project;
+using static ralveto.Project;
 
 namespace documents.v2.infoPanel
 {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 using System;
 using System.Threading.Tasks;
 using documents.v2.operationResults;

@@ -2,7 +2,7 @@ namespace ui.screens.gallery
 {
 	using System;
 	using UnityEngine;
-	using vib.Project;
+	using static ralveto.Project;
 
 	public class DocumentGalleryWrapper : IGalleryData
 	{

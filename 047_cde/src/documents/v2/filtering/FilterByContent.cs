@@ -7,7 +7,7 @@ using UnityEngine;
 
 using amazon.lib;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 using System.Threading.Tasks;
 using aux;
 using fts;

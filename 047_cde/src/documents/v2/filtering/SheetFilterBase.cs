@@ -1,6 +1,6 @@
 namespace documents.v2.filtering
 {
-    using vib.Project;
+    using static ralveto.Project;
 
     /// <summary>
     /// Base for every sheet filter; subclasses decide PassFilter and raise OnChanged through

@@ -1,4 +1,4 @@
-using vib.Project;
+using static ralveto.Project;
 
 
 namespace documents.v2.filtering

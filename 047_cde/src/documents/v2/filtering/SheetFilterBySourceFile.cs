@@ -1,6 +1,6 @@
 using aux;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 
 
 namespace documents.v2.filtering

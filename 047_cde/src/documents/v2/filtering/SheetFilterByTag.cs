@@ -1,6 +1,6 @@
 using System.Linq;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 
 
 namespace documents.v2.filtering

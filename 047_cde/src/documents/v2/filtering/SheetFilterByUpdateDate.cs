@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 
 
 namespace documents.v2.filtering

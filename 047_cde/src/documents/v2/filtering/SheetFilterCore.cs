@@ -4,8 +4,8 @@ using UnityEngine;
 using UnityEngine.Pool;
 using aux;
 using ralveto;
-using vib.Project;
-using vib.Utils;
+using static ralveto.Project;
+using static ralveto.Utils;
 
 
 namespace documents.v2.filtering

@@ -1,6 +1,6 @@
 using ui.screens.SceneAndScheduler;
 using vim.HostApp;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using System.Collections.Generic;
 using System;
 

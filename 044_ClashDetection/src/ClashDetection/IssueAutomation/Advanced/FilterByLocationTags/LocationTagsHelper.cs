@@ -4,7 +4,7 @@ using aux;
 using ui6;
 using Evvirel.Clashes;
 using UnityEngine.Assertions;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace ClashDetection.IssueAutomation.Advanced.FilterByLocationTags
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using UnityEngine;
-using vib.Project;
+using static ralveto.Project;
 
 namespace ui.screens.gallery.mvc
 {

@@ -1,6 +1,6 @@
 using System;
 using aux;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using UnityEngine;
 using ui6;
 using vim;

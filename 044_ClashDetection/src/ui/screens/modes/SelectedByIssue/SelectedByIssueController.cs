@@ -3,7 +3,7 @@ using UnityEngine;
 using aux;
 using vim;
 using static vim.Marker;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 namespace ui.screens.modes.SelectedByIssue
 {

@@ -9,8 +9,8 @@ namespace com.evvirel.shared.Runtime
     using SQLite;
     using UnityEngine;
     using ralveto.db;
-    using vib.Project;
-    using vib.Project.Props5;
+    using static ralveto.Project;
+    using static ralveto.Project.Props5;
     using vim;
 
     public sealed partial class SceneBuilder

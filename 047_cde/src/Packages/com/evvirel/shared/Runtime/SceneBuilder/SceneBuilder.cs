@@ -9,7 +9,7 @@ using aux;
 using CompTransform = Unity.Transforms.Transform;
 using vim;
 using ralveto;
-using vib.Project;
+using static ralveto.Project;
 using static vim.LineBuffer;
 using static vim.MeshBuffer;
 using System.Collections.Concurrent;
