@@ -10,10 +10,9 @@ using vim.AppOp;
 using ralveto;
 using ralveto.db;
 using UnityEngine;
-using RTLTMPro;
 using Newtonsoft.Json;
 using fts;
-using vib.Utils;
+using static ralveto.Utils;
 
 public sealed partial class ProjectOpener : MonoBehaviour
 {

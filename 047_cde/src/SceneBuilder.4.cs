@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Linq;
-using JsonFx.Json;
 using evvirel;
 using UnityEngine;
 using Newtonsoft.Json;
@@ -14,7 +13,7 @@ using static Evvirel.Core.Geometry.GeometryOps;
 using static SceneBuilder;
 
 using amazon.lib;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 using System.Threading.Tasks;
 using System.Threading;

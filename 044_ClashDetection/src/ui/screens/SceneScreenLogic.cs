@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.Playables;
 using UnityEngine.UI;
 
 using amazon.lib;
@@ -47,7 +46,7 @@ using SelectBox;
 using ui.screens;
 using ui5;
 
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 
 using vim;
 using vim.AppOp;
