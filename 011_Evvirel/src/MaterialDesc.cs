@@ -3,7 +3,6 @@ using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.GraphicsInterface;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.GraphicsSystem;
 using System.Collections.Generic;
 using System.Text;
 using System;
@@ -13,7 +12,6 @@ using vib = Service.Common;
 using System.Drawing;
 using Color = Autodesk.AutoCAD.Colors.Color;
 using Document = Autodesk.AutoCAD.ApplicationServices.Document;
-using AcadRectangle = Autodesk.AutoCAD.Geometry.Rectangle;
 
 using Evvirel;
 

@@ -121,3 +121,9 @@ namespace Autodesk.Windows
         public static RibbonControl Ribbon { get; set; }
     }
 }
+
+namespace Autodesk.AutoCAD.Interop
+{
+    /// <summary>The host's COM automation object (AcadApplication); the stand-in exposes none of its members.</summary>
+    public interface AcadApplication { }
+}

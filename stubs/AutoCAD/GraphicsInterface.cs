@@ -149,11 +149,11 @@ namespace Autodesk.AutoCAD.GraphicsInterface
 
     public abstract class Context
     {
-        public abstract Database Database { get; }
-        public abstract bool IsBoundaryClipping { get; }
-        public abstract bool IsPlotGeneration { get; }
-        public abstract bool IsPostScriptOut { get; }
-        public abstract bool IsNesting { get; }
+        public virtual Database Database => HostApplicationServices.WorkingDatabase;
+        public virtual bool IsBoundaryClipping => false;
+        public virtual bool IsPlotGeneration => false;
+        public virtual bool IsPostScriptOut => false;
+        public virtual bool IsNesting => false;
     }
 
     public abstract class Viewport

@@ -1,5 +1,4 @@
 using amazon.lib;
-using Autodesk.ProcessPower.PnP3dObjectsEx;
 using System;
 using System.ComponentModel;
 using System.IO;

@@ -12,10 +12,10 @@ using vimexp;
 using vim;
 using amazon.lib;
 using Autodesk.AutoCAD.Interop;
+using ACSMCOMPONENTS24Lib;
 using SharedGui.Cads.Sheets.Components;
 using PellaTia;
 
-using View = Autodesk.AutoCAD.DatabaseServices.View;
 
 namespace Evvirel
 {
