@@ -253,6 +253,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId CurrentSpaceId { get; set; }
         public ObjectId CurrentViewportTableRecordId => ((ViewportTable)ViewportTableId.GetObject(OpenMode.ForRead))["*Active"];
         public ObjectId Clayer { get; set; }
+        /// <summary>The drawing's GeoLocationData, or Null when it has none.</summary>
+        public ObjectId GeoDataObject { get; internal set; }
         public ObjectId ByLayerLinetype => ObjectId.Null;
         public string Filename { get; set; } = "";
         public string OriginalFileName { get; set; } = "";

@@ -574,6 +574,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class RasterImage : Entity
     {
         public ObjectId ImageDefId { get; set; }
+        /// <summary>The image file (the image definition's source file).</summary>
+        public string Path => ImageDefId.IsNull ? "" : ((RasterImageDef)ImageDefId.GetObject(OpenMode.ForRead)).SourceFileName;
         public CoordinateSystem3d Orientation { get; set; } = new CoordinateSystem3d(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
         public Point3d Position => Orientation.Origin;
         public Vector2d ImageSize => ImageDefId.IsNull ? new Vector2d(0, 0) : ((RasterImageDef)ImageDefId.GetObject(OpenMode.ForRead)).Size;
@@ -589,6 +591,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public ObjectId PointCloudDefExId { get; set; }
         public Point3d Location { get; set; }
+        /// <summary>The point-cloud file the entity shows.</summary>
+        public string ActiveFileName { get; set; } = "";
     }
 
     /// <summary>A render material stored in the ACAD_MATERIAL dictionary.</summary>
@@ -606,4 +610,28 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Mode Mode { get; set; }
     }
     public enum Mode { Realistic = 0, Advanced = 1, AdvancedMetal = 2 }
+}
+
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    /// <summary>Geographic location of a drawing (the GEODATA object).</summary>
+    public sealed class GeoLocationData : DBObject
+    {
+        public Point3d DesignPoint { get; set; }
+        public Point3d ReferencePoint { get; set; }
+        public Vector3d NorthDirectionVector { get; set; } = Vector3d.YAxis;
+        public double NorthDirection { get; set; }
+        public string CoordinateSystem { get; set; } = "";
+        public double HorizontalUnitScale { get; set; } = 1;
+        public ObjectId BlockTableRecordId { get; set; }
+        /// <summary>Stores the object in the drawing's named objects dictionary; returns its id.</summary>
+        public ObjectId PostToDb()
+        {
+            var db = HostApplicationServices.WorkingDatabase;
+            var nod = (DBDictionary)db.NamedObjectsDictionaryId.GetObject(OpenMode.ForWrite);
+            var id = nod.SetAt("ACAD_GEOGRAPHICDATA", this);
+            db.GeoDataObject = id;
+            return id;
+        }
+    }
 }

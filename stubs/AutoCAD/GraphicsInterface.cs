@@ -91,11 +91,11 @@ namespace Autodesk.AutoCAD.GraphicsInterface
 
     public abstract class ViewportGeometry : Geometry
     {
-        public abstract bool DeviceContextPolygon(Point3dCollection points);
-        public abstract bool DeviceContextPolyline(Point3dCollection points);
-        public abstract bool DeviceContextRasterImage(Point3d origin, Vector3d u, Vector3d v, Matrix2d pixel, ObjectId entityId, ImageOrg imageOrg, int imageWidth, int imageHeight, short imageColorDepth, bool transparency, ImageSource source, Vector3d unRotated, ImageOrg originalImage, Matrix2d unRotatedPixel, int unRotatedImageWidth, int unRotatedImageHeight);
-        public abstract bool PolygonEye(Point3dCollection points);
-        public abstract bool PolylineEye(Point3dCollection points);
+        public virtual bool DeviceContextPolygon(Point3dCollection points) => default(bool);
+        public virtual bool DeviceContextPolyline(Point3dCollection points) => default(bool);
+        public virtual bool DeviceContextRasterImage(Point3d origin, Vector3d u, Vector3d v, Matrix2d pixel, ObjectId entityId, ImageOrg imageOrg, int imageWidth, int imageHeight, short imageColorDepth, bool transparency, ImageSource source, Vector3d unRotated, ImageOrg originalImage, Matrix2d unRotatedPixel, int unRotatedImageWidth, int unRotatedImageHeight) => default(bool);
+        public virtual bool PolygonEye(Point3dCollection points) => default(bool);
+        public virtual bool PolylineEye(Point3dCollection points) => default(bool);
     }
 
     public abstract class CommonDraw
@@ -158,24 +158,24 @@ namespace Autodesk.AutoCAD.GraphicsInterface
 
     public abstract class Viewport
     {
-        public abstract Matrix3d EyeToModelTransform { get; }
-        public abstract Matrix3d EyeToWorldTransform { get; }
-        public abstract Matrix3d WorldToEyeTransform { get; }
-        public abstract Matrix3d ModelToEyeTransform { get; }
-        public abstract FrontAndBackClipping FrontAndBackClipping { get; }
-        public abstract Point2d GetNumPixelsInUnitSquare(Point3d givenWorldPoint);
-        public abstract bool IsPerspective { get; }
-        public abstract int AcadWindowId { get; }
-        public abstract Point3d CameraLocation { get; }
-        public abstract Point3d CameraTarget { get; }
-        public abstract Vector3d CameraUpVector { get; }
-        public abstract IntPtr ViewportId { get; }
-        public abstract double LinetypeGenerationCriteria { get; }
-        public abstract double LinetypeScaleMultiplier { get; }
-        public abstract Extents2d DeviceContextViewportCorners { get; }
-        public abstract Point3d DoPerspective(Point3d value);
-        public abstract Point3d DoInversePerspective(Point3d value);
-        public abstract Vector3d ViewDirection { get; }
+        public virtual Matrix3d EyeToModelTransform => Matrix3d.Identity;
+        public virtual Matrix3d EyeToWorldTransform => Matrix3d.Identity;
+        public virtual Matrix3d WorldToEyeTransform => Matrix3d.Identity;
+        public virtual Matrix3d ModelToEyeTransform => Matrix3d.Identity;
+        public virtual FrontAndBackClipping FrontAndBackClipping => default(FrontAndBackClipping);
+        public virtual Point2d GetNumPixelsInUnitSquare(Point3d givenWorldPoint) => default(Point2d);
+        public virtual bool IsPerspective => default(bool);
+        public virtual int AcadWindowId => default(int);
+        public virtual Point3d CameraLocation => default(Point3d);
+        public virtual Point3d CameraTarget => default(Point3d);
+        public virtual Vector3d CameraUpVector => Vector3d.YAxis;
+        public virtual IntPtr ViewportId => default(IntPtr);
+        public virtual double LinetypeGenerationCriteria => default(double);
+        public virtual double LinetypeScaleMultiplier => default(double);
+        public virtual Extents2d DeviceContextViewportCorners => default(Extents2d);
+        public virtual Point3d DoPerspective(Point3d value) => value;
+        public virtual Point3d DoInversePerspective(Point3d value) => value;
+        public virtual Vector3d ViewDirection => Vector3d.ZAxis;
     }
 
 
@@ -190,7 +190,14 @@ namespace Autodesk.AutoCAD.GraphicsInterface
     public enum OrientationBehavior { Default = 0, Screen = 1, ZAxis = 2 }
     public enum ImageOrg { Bitonal = 1, Palette = 2, Gray = 3, Rgba = 4, Bgra = 5, Argb = 6, Abgr = 7, Bgr = 8, Rgb = 9 }
     public enum ImageSource { FromDwg = 0, FromOleObject = 1, FromRender = 2 }
-    public enum FrontAndBackClipping { NoClipping = 0 }
+    public sealed class FrontAndBackClipping
+    {
+        public FrontAndBackClipping(bool clipFront, bool clipBack, double front, double back) { ClipFront = clipFront; ClipBack = clipBack; Front = front; Back = back; }
+        public bool ClipFront { get; }
+        public bool ClipBack { get; }
+        public double Front { get; }
+        public double Back { get; }
+    }
     public enum Orientation { Counterclockwise = 0, Clockwise = 1, Unknown = 2 }
 
     /// <summary>Fill of a drawn primitive.</summary>

@@ -21,6 +21,8 @@ namespace Autodesk.ProcessPower.ProjectManager
     public class PnPProjectFile
     {
         public PnPProjectFile(Project owner, string name, string relativeFileName) { OwnerProject = owner; Name = name; RelativeFileName = relativeFileName; }
+        /// <summary>The file's project-database guid.</summary>
+        public string Guid { get; set; } = System.Guid.NewGuid().ToString();
         public Project OwnerProject { get; }
         public string Name { get; set; }
         public string RelativeFileName { get; set; }
