@@ -27,7 +27,7 @@ namespace Evvirel
     /// vertex data, while line geometry is collected in m_LineMesh and later becomes a separate
     /// mesh through GetLinesMesh.
     /// </summary>
-    public class Cmesh : vMesh
+    public partial class Cmesh : vMesh
     {
         public Entity m_entity;
         public LineMesh m_LineMesh = new LineMesh();
