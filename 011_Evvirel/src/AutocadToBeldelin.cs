@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Threading;
 using ACSMCOMPONENTS24Lib;
 using amazon.lib;
-using ASDKNETLib;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;

@@ -579,6 +579,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public CoordinateSystem3d Orientation { get; set; } = new CoordinateSystem3d(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
         public Point3d Position => Orientation.Origin;
         public Vector2d ImageSize => ImageDefId.IsNull ? new Vector2d(0, 0) : ((RasterImageDef)ImageDefId.GetObject(OpenMode.ForRead)).Size;
+        /// <summary>Maps pixel coordinates (x right, y up, pixel units) to the drawing: the orientation axes span the whole image.</summary>
+        public Matrix3d PixelToModelTransform
+        {
+            get
+            {
+                var o = Orientation; var size = ImageSize;
+                double sx = size.X > 0 ? 1 / size.X : 1, sy = size.Y > 0 ? 1 / size.Y : 1;
+                var u = o.Xaxis * sx; var v = o.Yaxis * sy; var n = o.Xaxis.CrossProduct(o.Yaxis).GetNormal();
+                return new Matrix3d(new double[] { u.X, v.X, n.X, o.Origin.X, u.Y, v.Y, n.Y, o.Origin.Y, u.Z, v.Z, n.Z, o.Origin.Z, 0, 0, 0, 1 });
+            }
+        }
         public Point3dCollection GetVertices()
         {
             var o = Orientation;
@@ -593,6 +604,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Location { get; set; }
         /// <summary>The point-cloud file the entity shows.</summary>
         public string ActiveFileName { get; set; } = "";
+        public double Scale { get; set; } = 1;
+        public double Rotation { get; set; }
+        /// <summary>Extents of the cloud in its own (unscaled, unrotated) coordinates.</summary>
+        public Extents3d NativeExtents { get; set; }
+    }
+
+    /// <summary>Definition of an attached point cloud: its file and extents.</summary>
+    public sealed class PointCloudDefEx : DBObject
+    {
+        public string SourceFileName { get; set; } = "";
+        public string ActiveFileName => SourceFileName;
+        public Extents3d extents { get; set; }
     }
 
     /// <summary>A render material stored in the ACAD_MATERIAL dictionary.</summary>
@@ -632,6 +655,52 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var id = nod.SetAt("ACAD_GEOGRAPHICDATA", this);
             db.GeoDataObject = id;
             return id;
+        }
+    }
+}
+
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    /// <summary>Factors between drawing units.</summary>
+    public static class UnitsConverter
+    {
+        /// <summary>Metres per unit (0 for Undefined, which converts as 1:1).</summary>
+        private static double Meters(UnitsValue u)
+        {
+            switch (u)
+            {
+                case UnitsValue.Inches: return 0.0254;
+                case UnitsValue.Feet: return 0.3048;
+                case UnitsValue.Miles: return 1609.344;
+                case UnitsValue.Millimeters: return 0.001;
+                case UnitsValue.Centimeters: return 0.01;
+                case UnitsValue.Meters: return 1;
+                case UnitsValue.Kilometers: return 1000;
+                case UnitsValue.MicroInches: return 0.0254e-6;
+                case UnitsValue.Mils: return 0.0254e-3;
+                case UnitsValue.Yards: return 0.9144;
+                case UnitsValue.Angstroms: return 1e-10;
+                case UnitsValue.Nanometers: return 1e-9;
+                case UnitsValue.Microns: return 1e-6;
+                case UnitsValue.Decimeters: return 0.1;
+                case UnitsValue.Dekameters: return 10;
+                case UnitsValue.Hectometers: return 100;
+                case UnitsValue.Gigameters: return 1e9;
+                case UnitsValue.Astronomical: return 1.495978707e11;
+                case UnitsValue.LightYears: return 9.4607304725808e15;
+                case UnitsValue.Parsecs: return 3.0856775814913673e16;
+                case UnitsValue.USSurveyFeet: return 1200.0 / 3937;
+                case UnitsValue.USSurveyInch: return 100.0 / 3937;
+                case UnitsValue.USSurveyYard: return 3600.0 / 3937;
+                case UnitsValue.USSurveyMile: return 6336000.0 / 3937;
+                default: return 0;
+            }
+        }
+        /// <summary>How many target units one source unit is; 1 when either is Undefined.</summary>
+        public static double GetConversionFactor(UnitsValue from, UnitsValue to)
+        {
+            double a = Meters(from), b = Meters(to);
+            return a == 0 || b == 0 ? 1 : a / b;
         }
     }
 }

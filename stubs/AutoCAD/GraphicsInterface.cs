@@ -249,6 +249,10 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public Orientation OrientationFlag { get; set; }
         public void SetNormals(Vector3d[] normals) { Normals = new Vector3dCollection(normals); }
         public void SetMappingCoordinates(Point3d[] uv) { MappingCoordinates = new Point3dCollection(uv); }
+        private readonly Dictionary<MapChannel, Point3d[]> m_channels = new Dictionary<MapChannel, Point3d[]>();
+        /// <summary>Texture coordinates of a mapping channel, or null when the channel has none.</summary>
+        public Point3d[] get_MappingCoords(MapChannel channel) => m_channels.TryGetValue(channel, out var c) ? c : (channel == MapChannel.MapChannel0 && MappingCoordinates != null ? MappingCoordinates.ToArray() : null);
+        public void set_MappingCoords(MapChannel channel, Point3d[] coords) { m_channels[channel] = coords; }
         public void SetTrueColors(EntityColor[] colors) { TrueColors = new EntityColorCollection(); TrueColors.AddRange(colors); }
     }
     /// <summary>Per-face data of a shell or mesh.</summary>
@@ -273,6 +277,7 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public byte[] Visibility { get; set; }
     }
 
+    public enum MapChannel { MapChannel0 = 0, MapChannel1 = 1, MapChannel2 = 2, MapChannel3 = 3 }
     public enum Projection { InheritProjection = 0, Planar = 1, Box = 2, Cylinder = 3, Sphere = 4 }
     public enum Tiling { InheritTiling = 0, Tile = 1, Crop = 2, Clamp = 3, Mirror = 4 }
     public enum AutoTransform { InheritAutoTransform = 0, None = 1, TransformObject = 2, TransformScale = 4 }

@@ -204,6 +204,7 @@ namespace Autodesk.Aec.Project
     {
         private readonly Dictionary<string, Project> m_projects = new Dictionary<string, Project>(StringComparer.OrdinalIgnoreCase);
         public ProjectFileName CurrentProjectFileName { get; set; }
+        public bool HasCurrentProject => CurrentProjectFileName != null;
         public void Register(string path, Project project) { m_projects[path] = project; CurrentProjectFileName = new ProjectFileName(path); }
         public Project OpenProject(OpenMode mode, string path)
         {
