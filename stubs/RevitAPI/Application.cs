@@ -9,7 +9,7 @@ using Autodesk.Revit.DB.Events;
 
 namespace Autodesk.Revit.ApplicationServices
 {
-    public class DocumentSet : IEnumerable
+    public partial class DocumentSet : IEnumerable
     {
         readonly List<Document> _items = new List<Document>();
         public int Size => _items.Count;
@@ -26,7 +26,7 @@ namespace Autodesk.Revit.ApplicationServices
     /// The Revit session. Model files "on disk" are documents registered with <see cref="AddModelFile"/>:
     /// opening one of those paths gives that document.
     /// </summary>
-    public class ControlledApplication
+    public partial class ControlledApplication
     {
         public string VersionName { get; set; } = "Autodesk Revit 2024";
         public string VersionNumber { get; set; } = "2024";
@@ -57,7 +57,7 @@ namespace Autodesk.Revit.ApplicationServices
         internal void RaiseFailures(FailuresAccessor a) => FailuresProcessing?.Invoke(this, new FailuresProcessingEventArgs(a));
     }
 
-    public class Application : ControlledApplication
+    public partial class Application : ControlledApplication
     {
         static readonly Dictionary<string, Func<Application, Document>> _files = new Dictionary<string, Func<Application, Document>>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Registers a model file of the stand-in's "disk": opening <paramref name="path"/> builds the document.</summary>
@@ -104,59 +104,59 @@ namespace Autodesk.Revit.ApplicationServices
         public void PurgeReleasedAPIObjects() { }
         public FailureDefinitionRegistry GetFailureDefinitionRegistry() => new FailureDefinitionRegistry();
     }
-    public class FailureDefinitionRegistry { }
+    public partial class FailureDefinitionRegistry { }
 }
 
 namespace Autodesk.Revit.DB.Events
 {
     public enum RevitAPIEventStatus { Failed = -1, Succeeded = 0, Cancelled = 1 }
-    public class RevitAPIEventArgs : EventArgs
+    public partial class RevitAPIEventArgs : EventArgs
     {
         public bool Cancellable => true;
         public bool IsCancelled() => _cancelled;
         public void Cancel() => _cancelled = true;
         bool _cancelled;
     }
-    public class RevitAPIPostDocEventArgs : RevitAPIEventArgs
+    public partial class RevitAPIPostDocEventArgs : RevitAPIEventArgs
     {
         internal RevitAPIPostDocEventArgs(Document d) { Document = d; }
         public Document Document { get; }
         public RevitAPIEventStatus Status { get; internal set; } = RevitAPIEventStatus.Succeeded;
     }
-    public class DocumentOpenedEventArgs : RevitAPIPostDocEventArgs { public DocumentOpenedEventArgs(Document d) : base(d) { } }
-    public class DocumentCreatedEventArgs : RevitAPIPostDocEventArgs { public DocumentCreatedEventArgs(Document d) : base(d) { } }
-    public class DocumentSavedEventArgs : RevitAPIPostDocEventArgs { public DocumentSavedEventArgs(Document d) : base(d) { } }
-    public class DocumentSynchronizedWithCentralEventArgs : RevitAPIPostDocEventArgs { public DocumentSynchronizedWithCentralEventArgs(Document d) : base(d) { } }
-    public class DocumentSavedAsEventArgs : RevitAPIPostDocEventArgs
+    public partial class DocumentOpenedEventArgs : RevitAPIPostDocEventArgs { public DocumentOpenedEventArgs(Document d) : base(d) { } }
+    public partial class DocumentCreatedEventArgs : RevitAPIPostDocEventArgs { public DocumentCreatedEventArgs(Document d) : base(d) { } }
+    public partial class DocumentSavedEventArgs : RevitAPIPostDocEventArgs { public DocumentSavedEventArgs(Document d) : base(d) { } }
+    public partial class DocumentSynchronizedWithCentralEventArgs : RevitAPIPostDocEventArgs { public DocumentSynchronizedWithCentralEventArgs(Document d) : base(d) { } }
+    public partial class DocumentSavedAsEventArgs : RevitAPIPostDocEventArgs
     {
         public DocumentSavedAsEventArgs(Document d, string originalPath) : base(d) { OriginalPath = originalPath; }
         public string OriginalPath { get; }
     }
-    public class DocumentOpeningEventArgs : RevitAPIEventArgs { public string PathName { get; set; } }
-    public class DocumentClosingEventArgs : RevitAPIEventArgs
+    public partial class DocumentOpeningEventArgs : RevitAPIEventArgs { public string PathName { get; set; } }
+    public partial class DocumentClosingEventArgs : RevitAPIEventArgs
     {
         public DocumentClosingEventArgs(Document d) { Document = d; }
         public Document Document { get; }
         public int DocumentId => Document.GetHashCode();
     }
-    public class DocumentClosedEventArgs : RevitAPIEventArgs
+    public partial class DocumentClosedEventArgs : RevitAPIEventArgs
     {
         public DocumentClosedEventArgs(int id) { DocumentId = id; }
         public int DocumentId { get; }
         public RevitAPIEventStatus Status => RevitAPIEventStatus.Succeeded;
     }
-    public class DocumentChangedEventArgs : RevitAPIEventArgs
+    public partial class DocumentChangedEventArgs : RevitAPIEventArgs
     {
         public Document GetDocument() => null;
         public ICollection<ElementId> GetModifiedElementIds() => new List<ElementId>();
     }
-    public class DocumentWorksharingEnabledEventArgs : RevitAPIEventArgs
+    public partial class DocumentWorksharingEnabledEventArgs : RevitAPIEventArgs
     {
         public DocumentWorksharingEnabledEventArgs(Document d) { _doc = d; }
         readonly Document _doc;
         public Document GetDocument() => _doc;
     }
-    public class FailuresProcessingEventArgs : RevitAPIEventArgs
+    public partial class FailuresProcessingEventArgs : RevitAPIEventArgs
     {
         readonly FailuresAccessor _accessor;
         public FailuresProcessingEventArgs(FailuresAccessor a) { _accessor = a; }
@@ -173,42 +173,42 @@ namespace Autodesk.Revit.Attributes
     public enum RegenerationOption { Automatic, Manual }
     public enum JournalingMode { UsingCommandData, NoCommandData }
     [AttributeUsage(AttributeTargets.Class)]
-    public class TransactionAttribute : Attribute { public TransactionAttribute(TransactionMode mode) { Mode = mode; } public TransactionMode Mode { get; } }
+    public partial class TransactionAttribute : Attribute { public TransactionAttribute(TransactionMode mode) { Mode = mode; } public TransactionMode Mode { get; } }
     [AttributeUsage(AttributeTargets.Class)]
-    public class RegenerationAttribute : Attribute { public RegenerationAttribute(RegenerationOption option) { Option = option; } public RegenerationOption Option { get; } }
+    public partial class RegenerationAttribute : Attribute { public RegenerationAttribute(RegenerationOption option) { Option = option; } public RegenerationOption Option { get; } }
     [AttributeUsage(AttributeTargets.Class)]
-    public class JournalingAttribute : Attribute { public JournalingAttribute(JournalingMode mode) { Mode = mode; } public JournalingMode Mode { get; } }
+    public partial class JournalingAttribute : Attribute { public JournalingAttribute(JournalingMode mode) { Mode = mode; } public JournalingMode Mode { get; } }
 }
 
 namespace Autodesk.Revit.Exceptions
 {
-    public class ApplicationException : System.ApplicationException { public ApplicationException() { } public ApplicationException(string m) : base(m) { } }
-    public class InvalidOperationException : ApplicationException { public InvalidOperationException() { } public InvalidOperationException(string m) : base(m) { } }
-    public class ArgumentException : ApplicationException { public ArgumentException() { } public ArgumentException(string m) : base(m) { } }
-    public class ArgumentNullException : ArgumentException { public ArgumentNullException() { } public ArgumentNullException(string m) : base(m) { } }
-    public class ArgumentOutOfRangeException : ArgumentException { public ArgumentOutOfRangeException() { } public ArgumentOutOfRangeException(string m) : base(m) { } }
-    public class InvalidObjectException : InvalidOperationException { public InvalidObjectException() { } public InvalidObjectException(string m) : base(m) { } }
-    public class ModificationForbiddenException : InvalidOperationException { public ModificationForbiddenException() { } }
-    public class IOException : ApplicationException { public IOException() { } public IOException(string m) : base(m) { } }
-    public class FileNotFoundException : IOException { public FileNotFoundException() { } public FileNotFoundException(string m) : base(m) { } }
-    public class FileAccessException : IOException { public FileAccessException() { } public FileAccessException(string m) : base(m) { } }
-    public class CorruptModelException : ApplicationException { public CorruptModelException() { } public CorruptModelException(string m) : base(m) { } }
-    public class CentralModelException : ApplicationException { public CentralModelException() { } public CentralModelException(string m) : base(m) { } }
-    public class CentralModelContentionException : CentralModelException { public CentralModelContentionException() { } }
-    public class RevitServerException : ApplicationException { public RevitServerException() { } }
-    public class OperationCanceledException : ApplicationException { public OperationCanceledException() { } public OperationCanceledException(string m) : base(m) { } }
-    public class InternalException : ApplicationException { public InternalException() { } public InternalException(string m) : base(m) { } }
+    public partial class ApplicationException : System.ApplicationException { public ApplicationException() { } public ApplicationException(string m) : base(m) { } }
+    public partial class InvalidOperationException : ApplicationException { public InvalidOperationException() { } public InvalidOperationException(string m) : base(m) { } }
+    public partial class ArgumentException : ApplicationException { public ArgumentException() { } public ArgumentException(string m) : base(m) { } }
+    public partial class ArgumentNullException : ArgumentException { public ArgumentNullException() { } public ArgumentNullException(string m) : base(m) { } }
+    public partial class ArgumentOutOfRangeException : ArgumentException { public ArgumentOutOfRangeException() { } public ArgumentOutOfRangeException(string m) : base(m) { } }
+    public partial class InvalidObjectException : InvalidOperationException { public InvalidObjectException() { } public InvalidObjectException(string m) : base(m) { } }
+    public partial class ModificationForbiddenException : InvalidOperationException { public ModificationForbiddenException() { } }
+    public partial class IOException : ApplicationException { public IOException() { } public IOException(string m) : base(m) { } }
+    public partial class FileNotFoundException : IOException { public FileNotFoundException() { } public FileNotFoundException(string m) : base(m) { } }
+    public partial class FileAccessException : IOException { public FileAccessException() { } public FileAccessException(string m) : base(m) { } }
+    public partial class CorruptModelException : ApplicationException { public CorruptModelException() { } public CorruptModelException(string m) : base(m) { } }
+    public partial class CentralModelException : ApplicationException { public CentralModelException() { } public CentralModelException(string m) : base(m) { } }
+    public partial class CentralModelContentionException : CentralModelException { public CentralModelContentionException() { } }
+    public partial class RevitServerException : ApplicationException { public RevitServerException() { } }
+    public partial class OperationCanceledException : ApplicationException { public OperationCanceledException() { } public OperationCanceledException(string m) : base(m) { } }
+    public partial class InternalException : ApplicationException { public InternalException() { } public InternalException(string m) : base(m) { } }
 }
 
 namespace Autodesk.Revit.DB.ExtensibleStorage
 {
-    public class Field
+    public partial class Field
     {
         internal Field(string name, Type type) { FieldName = name; ValueType = type; }
         public string FieldName { get; }
         public Type ValueType { get; }
     }
-    public class Schema
+    public partial class Schema
     {
         static readonly Dictionary<Guid, Schema> _all = new Dictionary<Guid, Schema>();
         internal readonly List<Field> Fields = new List<Field>();
@@ -221,8 +221,8 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public IList<Field> ListFields() => Fields;
     }
     public enum AccessLevel { Public, Vendor, Application }
-    public class FieldBuilder { }
-    public class SchemaBuilder
+    public partial class FieldBuilder { }
+    public partial class SchemaBuilder
     {
         readonly Schema _schema;
         public SchemaBuilder(Guid guid) { _schema = new Schema(guid, ""); }
@@ -244,7 +244,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
 namespace Autodesk.Revit.DB
 {
-    public class Entity
+    public partial class Entity
     {
         readonly Dictionary<string, object> _values = new Dictionary<string, object>();
         public Entity() { }
@@ -260,12 +260,12 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.Creation
 {
-    public class Document
+    public partial class Document
     {
         readonly Autodesk.Revit.DB.Document _doc;
         internal Document(Autodesk.Revit.DB.Document doc) { _doc = doc; }
     }
-    public class Application
+    public partial class Application
     {
         internal Application(Autodesk.Revit.ApplicationServices.Application app) { }
         public Options NewGeometryOptions() => new Options();

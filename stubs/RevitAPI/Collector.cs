@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class FilteredElementCollector : IEnumerable<Element>
+    public partial class FilteredElementCollector : IEnumerable<Element>
     {
         IEnumerable<Element> _items;
         public FilteredElementCollector(Document document) { _items = document.Elements.ToList(); }
@@ -38,7 +38,7 @@ namespace Autodesk.Revit.DB
         public FilteredElementIdIterator GetElementIdIterator() => new FilteredElementIdIterator(_items.Select(e => e.Id).ToList());
         public FilteredElementIterator GetElementIterator() => new FilteredElementIterator(_items.ToList());
     }
-    public class FilteredElementIdIterator : IEnumerator<ElementId>
+    public partial class FilteredElementIdIterator : IEnumerator<ElementId>
     {
         readonly List<ElementId> _ids; int _i = -1;
         internal FilteredElementIdIterator(List<ElementId> ids) { _ids = ids; }
@@ -48,7 +48,7 @@ namespace Autodesk.Revit.DB
         public void Reset() => _i = -1;
         public void Dispose() { }
     }
-    public class FilteredElementIterator : IEnumerator<Element>
+    public partial class FilteredElementIterator : IEnumerator<Element>
     {
         readonly List<Element> _items; int _i = -1;
         internal FilteredElementIterator(List<Element> items) { _items = items; }
@@ -59,7 +59,7 @@ namespace Autodesk.Revit.DB
         public void Dispose() { }
     }
 
-    public abstract class ElementFilter : IDisposable
+    public abstract partial class ElementFilter : IDisposable
     {
         protected ElementFilter(bool inverted = false) { Inverted = inverted; }
         public bool Inverted { get; }
@@ -68,57 +68,57 @@ namespace Autodesk.Revit.DB
         protected abstract bool Test(Element e);
         public void Dispose() { }
     }
-    public class ElementClassFilter : ElementFilter
+    public partial class ElementClassFilter : ElementFilter
     {
         readonly Type _type;
         public ElementClassFilter(Type type, bool inverted = false) : base(inverted) { _type = type; }
         protected override bool Test(Element e) => _type.IsInstanceOfType(e);
     }
-    public class ElementCategoryFilter : ElementFilter
+    public partial class ElementCategoryFilter : ElementFilter
     {
         readonly ElementId _id;
         public ElementCategoryFilter(BuiltInCategory category, bool inverted = false) : base(inverted) { _id = new ElementId(category); }
         public ElementCategoryFilter(ElementId id, bool inverted = false) : base(inverted) { _id = id; }
         protected override bool Test(Element e) => e.Category?.Id == _id;
     }
-    public class ElementMulticategoryFilter : ElementFilter
+    public partial class ElementMulticategoryFilter : ElementFilter
     {
         readonly HashSet<ElementId> _ids;
         public ElementMulticategoryFilter(ICollection<BuiltInCategory> categories, bool inverted = false) : base(inverted) { _ids = new HashSet<ElementId>(categories.Select(c => new ElementId(c))); }
         protected override bool Test(Element e) => e.Category != null && _ids.Contains(e.Category.Id);
     }
-    public class ElementLevelFilter : ElementFilter
+    public partial class ElementLevelFilter : ElementFilter
     {
         readonly ElementId _level;
         public ElementLevelFilter(ElementId levelId, bool inverted = false) : base(inverted) { _level = levelId; }
         protected override bool Test(Element e) => e.LevelId == _level;
     }
-    public class FamilyInstanceFilter : ElementFilter
+    public partial class FamilyInstanceFilter : ElementFilter
     {
         readonly ElementId _symbol;
         public FamilyInstanceFilter(Document document, ElementId familySymbolId) : base(false) { _symbol = familySymbolId; }
         protected override bool Test(Element e) => e is FamilyInstance f && f.Symbol?.Id == _symbol;
     }
-    public class ElementIsElementTypeFilter : ElementFilter
+    public partial class ElementIsElementTypeFilter : ElementFilter
     {
         public ElementIsElementTypeFilter(bool inverted = false) : base(inverted) { }
         protected override bool Test(Element e) => e is ElementType;
     }
-    public class LogicalOrFilter : ElementFilter
+    public partial class LogicalOrFilter : ElementFilter
     {
         readonly IList<ElementFilter> _filters;
         public LogicalOrFilter(IList<ElementFilter> filters) : base(false) { _filters = filters; }
         public LogicalOrFilter(ElementFilter a, ElementFilter b) : this(new List<ElementFilter> { a, b }) { }
         protected override bool Test(Element e) => _filters.Any(f => f.PassesFilter(e));
     }
-    public class LogicalAndFilter : ElementFilter
+    public partial class LogicalAndFilter : ElementFilter
     {
         readonly IList<ElementFilter> _filters;
         public LogicalAndFilter(IList<ElementFilter> filters) : base(false) { _filters = filters; }
         public LogicalAndFilter(ElementFilter a, ElementFilter b) : this(new List<ElementFilter> { a, b }) { }
         protected override bool Test(Element e) => _filters.All(f => f.PassesFilter(e));
     }
-    public class BoundingBoxIntersectsFilter : ElementFilter
+    public partial class BoundingBoxIntersectsFilter : ElementFilter
     {
         readonly Outline _o;
         public BoundingBoxIntersectsFilter(Outline outline, bool inverted = false) : base(inverted) { _o = outline; }
@@ -130,24 +130,24 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ParameterValueProvider
+    public partial class ParameterValueProvider
     {
         public ParameterValueProvider(ElementId parameterId) { ParameterId = parameterId; }
         public ElementId ParameterId { get; }
         internal Parameter Of(Element e) => e.Parameters.Cast<Parameter>().FirstOrDefault(p => p.Id == ParameterId);
     }
-    public abstract class FilterRule
+    public abstract partial class FilterRule
     {
         internal abstract bool Test(Element e);
         public ElementId GetRuleParameter() => Provider.ParameterId;
         internal ParameterValueProvider Provider;
     }
-    public abstract class FilterStringRuleEvaluator { internal abstract bool Test(string a, string b); }
-    public class FilterStringEquals : FilterStringRuleEvaluator { internal override bool Test(string a, string b) => string.Equals(a, b); }
-    public class FilterStringContains : FilterStringRuleEvaluator { internal override bool Test(string a, string b) => a != null && a.Contains(b); }
-    public abstract class FilterNumericRuleEvaluator { internal abstract bool Test(double a, double b); }
-    public class FilterNumericEquals : FilterNumericRuleEvaluator { internal override bool Test(double a, double b) => Math.Abs(a - b) < 1e-9; }
-    public class FilterStringRule : FilterRule
+    public abstract partial class FilterStringRuleEvaluator { internal abstract bool Test(string a, string b); }
+    public partial class FilterStringEquals : FilterStringRuleEvaluator { internal override bool Test(string a, string b) => string.Equals(a, b); }
+    public partial class FilterStringContains : FilterStringRuleEvaluator { internal override bool Test(string a, string b) => a != null && a.Contains(b); }
+    public abstract partial class FilterNumericRuleEvaluator { internal abstract bool Test(double a, double b); }
+    public partial class FilterNumericEquals : FilterNumericRuleEvaluator { internal override bool Test(double a, double b) => Math.Abs(a - b) < 1e-9; }
+    public partial class FilterStringRule : FilterRule
     {
         readonly FilterStringRuleEvaluator _eval; readonly string _value;
         public FilterStringRule(ParameterValueProvider provider, FilterStringRuleEvaluator evaluator, string value) { Provider = provider; _eval = evaluator; _value = value; }
@@ -155,13 +155,13 @@ namespace Autodesk.Revit.DB
         public string RuleString => _value;
         internal override bool Test(Element e) => _eval.Test(Provider.Of(e)?.AsString(), _value);
     }
-    public class FilterElementIdRule : FilterRule
+    public partial class FilterElementIdRule : FilterRule
     {
         readonly FilterNumericRuleEvaluator _eval; readonly ElementId _value;
         public FilterElementIdRule(ParameterValueProvider provider, FilterNumericRuleEvaluator evaluator, ElementId value) { Provider = provider; _eval = evaluator; _value = value; }
         internal override bool Test(Element e) => _eval.Test(Provider.Of(e)?.AsElementId()?.Value ?? -1, _value.Value);
     }
-    public class ElementParameterFilter : ElementFilter
+    public partial class ElementParameterFilter : ElementFilter
     {
         readonly IList<FilterRule> _rules;
         public ElementParameterFilter(FilterRule rule, bool inverted = false) : base(inverted) { _rules = new List<FilterRule> { rule }; }
@@ -170,7 +170,7 @@ namespace Autodesk.Revit.DB
         public IList<FilterRule> GetRules() => _rules;
     }
 
-    public class ParameterFilterElement : Element
+    public partial class ParameterFilterElement : Element
     {
         ElementFilter _filter;
         readonly ICollection<ElementId> _categories;

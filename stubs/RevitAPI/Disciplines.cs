@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB.Architecture
 {
-    public class Room : SpatialElement
+    public partial class Room : SpatialElement
     {
         public Room(Document document) : base(document) { Category = document.Settings.Categories.Get(BuiltInCategory.OST_Rooms); }
         public double Volume { get; set; }
@@ -19,7 +19,7 @@ namespace Autodesk.Revit.DB.Architecture
 
 namespace Autodesk.Revit.DB.Mechanical
 {
-    public class Space : SpatialElement
+    public partial class Space : SpatialElement
     {
         public Space(Document document) : base(document) { Category = document.Settings.Categories.Get(BuiltInCategory.OST_MEPSpaces); }
         public double Volume { get; set; }

@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class ElementId : IComparable<ElementId>, IEquatable<ElementId>
+    public partial class ElementId : IComparable<ElementId>, IEquatable<ElementId>
     {
         public static readonly ElementId InvalidElementId = new ElementId(-1L);
         public ElementId(int id) { Value = id; }
@@ -29,7 +29,7 @@ namespace Autodesk.Revit.DB
         public static bool operator >(ElementId a, ElementId b) => a.Value > b.Value;
     }
 
-    public class Category
+    public partial class Category
     {
         public Category(string name, BuiltInCategory builtIn) { Name = name; BuiltInCategory = builtIn; Id = new ElementId(builtIn); }
         public string Name { get; set; }
@@ -47,7 +47,7 @@ namespace Autodesk.Revit.DB
     }
     public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
 
-    public class CategoryNameMap : IEnumerable
+    public partial class CategoryNameMap : IEnumerable
     {
         readonly Dictionary<string, Category> _map = new Dictionary<string, Category>();
         public int Size => _map.Count;
@@ -58,26 +58,27 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() => _map.Values.GetEnumerator();
     }
 
-    public class Categories : IEnumerable
+    public partial class Categories : CategoryNameMap
     {
         readonly Dictionary<BuiltInCategory, Category> _list = new Dictionary<BuiltInCategory, Category>();
         public Category Get(BuiltInCategory builtIn)
         {
             if (!_list.TryGetValue(builtIn, out var c))
+            {
                 _list[builtIn] = c = new Category(builtIn.ToString().Replace("OST_", ""), builtIn);
+                Insert(c.Name, c);
+            }
             return c;
         }
         public Category get_Item(BuiltInCategory builtIn) => Get(builtIn);
-        public int Size => _list.Count;
-        public IEnumerator GetEnumerator() => _list.Values.GetEnumerator();
     }
 
-    public class Settings
+    public partial class Settings
     {
         public Categories Categories { get; } = new Categories();
     }
 
-    public class Definition
+    public partial class Definition
     {
         public Definition(string name) { Name = name; }
         public string Name { get; }
@@ -87,7 +88,7 @@ namespace Autodesk.Revit.DB
         public ForgeTypeId GroupTypeId { get; set; }
         public BuiltInParameterGroup ParameterGroup { get; set; }
     }
-    public class InternalDefinition : Definition
+    public partial class InternalDefinition : Definition
     {
         public InternalDefinition(string name, BuiltInParameter builtIn) : base(name) { BuiltInParameter = builtIn; }
         public BuiltInParameter BuiltInParameter { get; }
@@ -95,7 +96,7 @@ namespace Autodesk.Revit.DB
     }
     public enum BuiltInParameterGroup { INVALID = -1, PG_IDENTITY_DATA = -5000100, PG_CONSTRAINTS, PG_GEOMETRY, PG_OTHER }
 
-    public class Parameter
+    public partial class Parameter
     {
         object _value;
         public Parameter(string name, object value, BuiltInParameter builtIn = BuiltInParameter.INVALID)
@@ -144,7 +145,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ParameterSet : IEnumerable
+    public partial class ParameterSet : IEnumerable
     {
         internal readonly List<Parameter> Items = new List<Parameter>();
         public int Size => Items.Count;
@@ -152,7 +153,7 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() => Items.GetEnumerator();
         public ParameterSetIterator ForwardIterator() => new ParameterSetIterator(Items);
     }
-    public class ParameterSetIterator : IEnumerator
+    public partial class ParameterSetIterator : IEnumerator
     {
         readonly List<Parameter> _items; int _i = -1;
         internal ParameterSetIterator(List<Parameter> items) { _items = items; }
@@ -160,18 +161,18 @@ namespace Autodesk.Revit.DB
         public bool MoveNext() => ++_i < _items.Count;
         public void Reset() => _i = -1;
     }
-    public class ParameterMap : IEnumerable
+    public partial class ParameterMap : IEnumerable
     {
         readonly ParameterSet _set;
         internal ParameterMap(ParameterSet set) { _set = set; }
         public int Size => _set.Size;
         public bool Contains(string name) => _set.Items.Any(p => p.Definition.Name == name);
-        public Parameter get_Item(string name) => _set.Items.FirstOrDefault(p => p.Definition.Name == name);
+        public Parameter this[string name] => _set.Items.FirstOrDefault(p => p.Definition.Name == name);
         public IEnumerator GetEnumerator() => _set.GetEnumerator();
     }
 
     /// <summary>An element of the in-memory document: id, name, category, parameters and geometry.</summary>
-    public class Element : IDisposable
+    public partial class Element : IDisposable
     {
         static long _nextUnique;
         internal readonly ParameterSet ParameterSet = new ParameterSet();
@@ -238,13 +239,13 @@ namespace Autodesk.Revit.DB
     }
     public enum ElementOnPhaseStatus { None, Past, Existing, Demolished, New, Temporary, Future }
 
-    public class ElementType : Element
+    public partial class ElementType : Element
     {
         public ElementType(Document document) : base(document) { }
         public string FamilyName { get; set; } = "";
     }
 
-    public class ProjectInfo : Element
+    public partial class ProjectInfo : Element
     {
         public ProjectInfo(Document document) : base(document) { Category = document.Settings.Categories.Get(BuiltInCategory.OBJECTS_OFF); }
         public string Number { get; set; } = "";
@@ -258,7 +259,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>The in-memory model: a list of elements looked up by id.</summary>
-    public class Document : IDisposable
+    public partial class Document : IDisposable
     {
         readonly Dictionary<long, Element> _elements = new Dictionary<long, Element>();
         long _nextId = 100000;
@@ -370,8 +371,8 @@ namespace Autodesk.Revit.DB
     }
     public enum ElementTypeGroup { TitleBlock, ViewType3D, ViewTypeFloorPlan }
     public enum DisplayUnit { IMPERIAL, METRIC }
-    public class SaveOptions { public bool Compact { get; set; } }
-    public class SaveAsOptions
+    public partial class SaveOptions { public bool Compact { get; set; } }
+    public partial class SaveAsOptions
     {
         public bool OverwriteExistingFile { get; set; }
         public bool Compact { get; set; }
@@ -380,7 +381,7 @@ namespace Autodesk.Revit.DB
         public void SetWorksharingOptions(WorksharingSaveAsOptions options) => _ws = options;
         public WorksharingSaveAsOptions GetWorksharingOptions() => _ws;
     }
-    public class WorksharingSaveAsOptions
+    public partial class WorksharingSaveAsOptions
     {
         public bool SaveAsCentral { get; set; }
         public bool ClearTransmitted { get; set; }

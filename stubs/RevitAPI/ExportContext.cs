@@ -28,29 +28,29 @@ namespace Autodesk.Revit.DB
         void OnPolymesh(PolymeshTopology node);
     }
 
-    public abstract class RenderNode { public string NodeName { get; set; } = ""; }
-    public class ViewNode : RenderNode
+    public abstract partial class RenderNode { public string NodeName { get; set; } = ""; }
+    public partial class ViewNode : RenderNode
     {
         internal ViewNode(View view) { ViewId = view.Id; LevelOfDetail = 8; }
         public ElementId ViewId { get; }
         public int LevelOfDetail { get; }
         public CameraInfo GetCameraInfo() => new CameraInfo();
     }
-    public class CameraInfo { public bool IsPerspective { get; set; } public double HorizontalExtent { get; set; } public double VerticalExtent { get; set; } }
-    public class SymbolGeometryId
+    public partial class CameraInfo { public bool IsPerspective { get; set; } public double HorizontalExtent { get; set; } public double VerticalExtent { get; set; } }
+    public partial class SymbolGeometryId
     {
         internal SymbolGeometryId(ElementId symbolId) { SymbolId = symbolId; }
         public ElementId SymbolId { get; }
         public string AsUniqueIdentifier() => SymbolId.ToString();
     }
-    public class InstanceNode : RenderNode
+    public partial class InstanceNode : RenderNode
     {
         readonly Transform _t; readonly ElementId _symbol;
         internal InstanceNode(ElementId symbolId, Transform t) { _symbol = symbolId; _t = t; }
         public Transform GetTransform() => _t;
         public SymbolGeometryId GetSymbolGeometryId() => new SymbolGeometryId(_symbol);
     }
-    public class LinkNode : RenderNode
+    public partial class LinkNode : RenderNode
     {
         readonly Document _doc; readonly Transform _t; readonly ElementId _symbol;
         internal LinkNode(Document doc, Transform t, ElementId symbol) { _doc = doc; _t = t; _symbol = symbol; }
@@ -58,25 +58,25 @@ namespace Autodesk.Revit.DB
         public Transform GetTransform() => _t;
         public SymbolGeometryId GetSymbolGeometryId() => new SymbolGeometryId(_symbol);
     }
-    public class FaceNode : RenderNode
+    public partial class FaceNode : RenderNode
     {
         readonly Face _face;
         internal FaceNode(Face face) { _face = face; }
         public Face GetFace() => _face;
     }
-    public class RPCNode : RenderNode
+    public partial class RPCNode : RenderNode
     {
         readonly Asset _asset; readonly Transform _t;
         internal RPCNode(Asset asset, Transform t) { _asset = asset; _t = t; }
         public Asset GetAsset() => _asset;
         public Transform GetTransform() => _t;
     }
-    public class LightNode : RenderNode
+    public partial class LightNode : RenderNode
     {
         public Transform GetTransform() => Transform.Identity;
         public Asset GetAsset() => null;
     }
-    public class MaterialNode : RenderNode
+    public partial class MaterialNode : RenderNode
     {
         internal MaterialNode(Material m)
         {
@@ -98,7 +98,7 @@ namespace Autodesk.Revit.DB
         public Asset GetAppearance() => _asset;
         public Asset GetAppearanceOverride() => null;
     }
-    public class PolymeshFacet
+    public partial class PolymeshFacet
     {
         internal PolymeshFacet(int a, int b, int c) { V1 = a; V2 = b; V3 = c; }
         public int V1 { get; }
@@ -106,7 +106,7 @@ namespace Autodesk.Revit.DB
         public int V3 { get; }
         public IList<int> GetVertices() => new[] { V1, V2, V3 };
     }
-    public class PolymeshTopology
+    public partial class PolymeshTopology
     {
         readonly Mesh _mesh;
         internal PolymeshTopology(Mesh mesh) { _mesh = mesh; }
@@ -130,7 +130,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>Walks a 3D view of the in-memory model into an export context, the way Revit's exporter does.</summary>
-    public class CustomExporter : IDisposable
+    public partial class CustomExporter : IDisposable
     {
         readonly Document _doc; readonly IExportContext _ctx;
         public CustomExporter(Document document, IExportContext context) { _doc = document; _ctx = context; }
@@ -206,7 +206,7 @@ namespace Autodesk.Revit.DB
         public void Dispose() { }
     }
 
-    public class AppearanceAssetElement : Element
+    public partial class AppearanceAssetElement : Element
     {
         readonly Asset _asset;
         public AppearanceAssetElement(Document document, string name, Asset asset) : base(document) { Name = name; _asset = asset; }
@@ -223,7 +223,7 @@ namespace Autodesk.Revit.DB.Visual
         APT_Double44, APT_String, APT_Time, APT_Distance, APT_Asset, APT_Reference, APT_Int64, APT_UInt64, APT_List,
         APT_FloatArray, APT_Properties, APT_DoubleArray2d, APT_DoubleArray3d, APT_DoubleArray4d,
     }
-    public class AssetProperty
+    public partial class AssetProperty
     {
         readonly List<AssetProperty> _connected = new List<AssetProperty>();
         public AssetProperty(string name, AssetPropertyType type) { Name = name; Type = type; }
@@ -236,52 +236,52 @@ namespace Autodesk.Revit.DB.Visual
         public void AddConnectedAsset(AssetProperty p) => _connected.Add(p);
         public Asset GetSingleConnectedAsset() => _connected.OfType<Asset>().FirstOrDefault();
     }
-    public class AssetProperties : AssetProperty
+    public partial class AssetProperties : AssetProperty
     {
         readonly List<AssetProperty> _props = new List<AssetProperty>();
         public AssetProperties(string name, AssetPropertyType type = AssetPropertyType.APT_Properties) : base(name, type) { }
         public int Size => _props.Count;
-        public AssetProperty GetByIndex(int i) => _props[i];
+        public AssetProperty Get(int i) => _props[i];
         public AssetProperty FindByName(string name) => _props.FirstOrDefault(p => p.Name == name);
         public AssetProperty this[int i] => _props[i];
         public AssetProperty this[string name] => FindByName(name);
         public void Add(AssetProperty p) => _props.Add(p);
     }
-    public class Asset : AssetProperties
+    public partial class Asset : AssetProperties
     {
         public Asset(string name, string libraryName = "") : base(name, AssetPropertyType.APT_Asset) { LibraryName = libraryName; }
         public string LibraryName { get; }
         public string Title { get; set; }
         public AssetType AssetType { get; set; } = AssetType.Appearance;
     }
-    public class AssetPropertyString : AssetProperty { public AssetPropertyString(string name, string value) : base(name, AssetPropertyType.APT_String) { Value = value; } public string Value { get; set; } }
-    public class AssetPropertyInteger : AssetProperty { public AssetPropertyInteger(string name, int value) : base(name, AssetPropertyType.APT_Integer) { Value = value; } public int Value { get; set; } }
-    public class AssetPropertyBoolean : AssetProperty { public AssetPropertyBoolean(string name, bool value) : base(name, AssetPropertyType.APT_Boolean) { Value = value; } public bool Value { get; set; } }
-    public class AssetPropertyDouble : AssetProperty { public AssetPropertyDouble(string name, double value) : base(name, AssetPropertyType.APT_Double1) { Value = value; } public double Value { get; set; } }
-    public class AssetPropertyDistance : AssetProperty
+    public partial class AssetPropertyString : AssetProperty { public AssetPropertyString(string name, string value) : base(name, AssetPropertyType.APT_String) { Value = value; } public string Value { get; set; } }
+    public partial class AssetPropertyInteger : AssetProperty { public AssetPropertyInteger(string name, int value) : base(name, AssetPropertyType.APT_Integer) { Value = value; } public int Value { get; set; } }
+    public partial class AssetPropertyBoolean : AssetProperty { public AssetPropertyBoolean(string name, bool value) : base(name, AssetPropertyType.APT_Boolean) { Value = value; } public bool Value { get; set; } }
+    public partial class AssetPropertyDouble : AssetProperty { public AssetPropertyDouble(string name, double value) : base(name, AssetPropertyType.APT_Double1) { Value = value; } public double Value { get; set; } }
+    public partial class AssetPropertyDistance : AssetProperty
     {
         public AssetPropertyDistance(string name, double value) : base(name, AssetPropertyType.APT_Distance) { Value = value; }
         public double Value { get; set; }
         public ForgeTypeId GetUnitTypeId() => UnitTypeId.Feet;
     }
-    public class AssetPropertyDoubleArray2d : AssetProperty
+    public partial class AssetPropertyDoubleArray2d : AssetProperty
     {
         public AssetPropertyDoubleArray2d(string name, double u, double v) : base(name, AssetPropertyType.APT_DoubleArray2d) { Value = new DoubleArray { u, v }; }
         public DoubleArray Value { get; }
     }
-    public class AssetPropertyDoubleArray4d : AssetProperty
+    public partial class AssetPropertyDoubleArray4d : AssetProperty
     {
         readonly double[] _v;
         public AssetPropertyDoubleArray4d(string name, double a, double b, double c, double d) : base(name, AssetPropertyType.APT_DoubleArray4d) { _v = new[] { a, b, c, d }; }
         public IList<double> GetValueAsDoubles() => _v;
         public Color GetValueAsColor() => new Color((byte)(_v[0] * 255), (byte)(_v[1] * 255), (byte)(_v[2] * 255));
     }
-    public class DoubleArray : List<double> { public int Size => Count; public double get_Item(int i) => this[i]; }
-    public class AssetPropertyList : AssetProperty
+    public partial class DoubleArray : List<double> { public int Size => Count; public double get_Item(int i) => this[i]; }
+    public partial class AssetPropertyList : AssetProperty
     {
         readonly List<AssetProperty> _items = new List<AssetProperty>();
         public AssetPropertyList(string name) : base(name, AssetPropertyType.APT_List) { }
         public IList<AssetProperty> GetValue() => _items;
     }
-    public class AssetPropertyReference : AssetProperty { public AssetPropertyReference(string name) : base(name, AssetPropertyType.APT_Reference) { } }
+    public partial class AssetPropertyReference : AssetProperty { public AssetPropertyReference(string name) : base(name, AssetPropertyType.APT_Reference) { } }
 }

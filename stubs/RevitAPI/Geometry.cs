@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class XYZ
+    public partial class XYZ
     {
         public static readonly XYZ Zero = new XYZ(0, 0, 0);
         public static readonly XYZ BasisX = new XYZ(1, 0, 0);
@@ -42,7 +42,7 @@ namespace Autodesk.Revit.DB
         public override string ToString() => $"({X}, {Y}, {Z})";
     }
 
-    public class UV
+    public partial class UV
     {
         public UV() { }
         public UV(double u, double v) { U = u; V = v; }
@@ -50,7 +50,7 @@ namespace Autodesk.Revit.DB
         public double V { get; }
     }
 
-    public class Transform : IDisposable
+    public partial class Transform : IDisposable
     {
         public Transform(Transform source)
         {
@@ -107,7 +107,7 @@ namespace Autodesk.Revit.DB
         public void Dispose() { }
     }
 
-    public class BoundingBoxXYZ
+    public partial class BoundingBoxXYZ
     {
         public XYZ Min { get; set; } = XYZ.Zero;
         public XYZ Max { get; set; } = XYZ.Zero;
@@ -120,14 +120,14 @@ namespace Autodesk.Revit.DB
         public void set_MaxEnabled(int dim, bool on) => Enabled = on;
         public XYZ get_Bounds(int i) => i == 0 ? Min : Max;
     }
-    public class BoundingBoxUV
+    public partial class BoundingBoxUV
     {
         public BoundingBoxUV() { }
         public BoundingBoxUV(double minU, double minV, double maxU, double maxV) { Min = new UV(minU, minV); Max = new UV(maxU, maxV); }
         public UV Min { get; set; } = new UV();
         public UV Max { get; set; } = new UV();
     }
-    public class Outline
+    public partial class Outline
     {
         public Outline(XYZ min, XYZ max) { MinimumPoint = min; MaximumPoint = max; }
         public XYZ MinimumPoint { get; set; }
@@ -135,7 +135,7 @@ namespace Autodesk.Revit.DB
         public bool IsEmpty => MinimumPoint.X > MaximumPoint.X;
     }
 
-    public class Plane : GeometryObject
+    public partial class Plane : GeometryObject
     {
         public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin) => new Plane { Normal = normal, Origin = origin };
         public XYZ Normal { get; private set; }
@@ -145,7 +145,7 @@ namespace Autodesk.Revit.DB
     }
 
     public enum GraphicsStyleType { Projection, Cut }
-    public class GeometryObject
+    public partial class GeometryObject
     {
         public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
         public bool IsElementGeometry { get; set; } = true;
@@ -154,7 +154,7 @@ namespace Autodesk.Revit.DB
     }
     public enum Visibility { Invisible = 0, Visible = 1 }
 
-    public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
+    public partial class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
     {
         readonly List<GeometryObject> _objects;
         public GeometryElement(IEnumerable<GeometryObject> objects) { _objects = objects.ToList(); }
@@ -175,7 +175,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class GeometryInstance : GeometryObject
+    public partial class GeometryInstance : GeometryObject
     {
         public GeometryInstance(GeometryElement symbolGeometry, Transform transform, Element symbol = null)
         {
@@ -192,7 +192,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A triangle mesh: the only solid the in-memory model holds.</summary>
-    public class Mesh : GeometryObject
+    public partial class Mesh : GeometryObject
     {
         public Mesh(IList<XYZ> vertices, IList<int> triangleIndices) { Vertices = vertices; Indices = triangleIndices; }
         public IList<XYZ> Vertices { get; }
@@ -205,7 +205,7 @@ namespace Autodesk.Revit.DB
         public DistributionOfNormals DistributionOfNormals => DistributionOfNormals.OnEachFacet;
     }
     public enum DistributionOfNormals { AtEachPoint, OnePerFace, OnEachFacet }
-    public class MeshTriangle
+    public partial class MeshTriangle
     {
         readonly Mesh _m; readonly int _i;
         internal MeshTriangle(Mesh m, int i) { _m = m; _i = i; }
@@ -214,7 +214,7 @@ namespace Autodesk.Revit.DB
         internal XYZ Normal => (get_Vertex(1) - get_Vertex(0)).CrossProduct(get_Vertex(2) - get_Vertex(0)).Normalize();
     }
 
-    public class Face : GeometryObject
+    public partial class Face : GeometryObject
     {
         public Face(Mesh mesh) { _mesh = mesh; }
         readonly Mesh _mesh;
@@ -233,13 +233,13 @@ namespace Autodesk.Revit.DB
         internal Face Transformed(Transform t) => new Face(_mesh.get_Transformed(t)) { MaterialElementId = MaterialElementId };
         internal IEnumerable<XYZ> Points => _mesh.Vertices;
     }
-    public class PlanarFace : Face
+    public partial class PlanarFace : Face
     {
         public PlanarFace(Mesh mesh) : base(mesh) { }
         public XYZ FaceNormal => ComputeNormal(null);
         public XYZ Origin => Evaluate(null);
     }
-    public class CylindricalFace : Face
+    public partial class CylindricalFace : Face
     {
         public CylindricalFace(Mesh mesh, XYZ origin, XYZ axis, double radius) : base(mesh) { Origin = origin; Axis = axis; Radius = radius; }
         public XYZ Origin { get; }
@@ -248,7 +248,7 @@ namespace Autodesk.Revit.DB
         public XYZ get_Radius(int i) => (i == 0 ? Axis.CrossProduct(XYZ.BasisZ.IsAlmostEqualTo(Axis) ? XYZ.BasisX : XYZ.BasisZ) : Axis) * Radius;
     }
 
-    public class FaceArray : IEnumerable
+    public partial class FaceArray : IEnumerable
     {
         internal readonly List<Face> Items;
         public FaceArray(IEnumerable<Face> faces) { Items = faces.ToList(); }
@@ -258,11 +258,11 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() => Items.GetEnumerator();
     }
 
-    public class Solid : GeometryObject
+    public partial class Solid : GeometryObject
     {
         public Solid(IEnumerable<Face> faces) { Faces = new FaceArray(faces); }
         public FaceArray Faces { get; }
-        public EdgeArray Edges { get; } = new EdgeArray();
+        public EdgeArray Edges { get; } = new EdgeArray(new Edge[0]);
         public double Volume { get; set; }
         public double SurfaceArea => Faces.Items.Sum(f => f.Area);
         public XYZ ComputeCentroid()
@@ -274,14 +274,12 @@ namespace Autodesk.Revit.DB
         internal IEnumerable<XYZ> Points => Faces.Items.SelectMany(f => f.Points);
         internal Solid Transformed(Transform t) => new Solid(Faces.Items.Select(f => f.Transformed(t))) { Volume = Volume };
     }
-    public class Edge : GeometryObject { }
-    public class EdgeArray : IEnumerable
+    public partial class Edge : GeometryObject { }
+    public partial class EdgeArray : IEnumerable
     {
-        public int Size => 0;
-        public IEnumerator GetEnumerator() { yield break; }
     }
 
-    public abstract class Curve : GeometryObject
+    public abstract partial class Curve : GeometryObject
     {
         public abstract IList<XYZ> Tessellate();
         public XYZ GetEndPoint(int i) { var t = Tessellate(); return i == 0 ? t[0] : t[t.Count - 1]; }
@@ -290,7 +288,7 @@ namespace Autodesk.Revit.DB
         public abstract Curve CreateTransformed(Transform t);
         public double ApproximateLength => Length;
     }
-    public class Line : Curve
+    public partial class Line : Curve
     {
         XYZ _a, _b;
         public static Line CreateBound(XYZ a, XYZ b) => new Line { _a = a, _b = b };
@@ -301,7 +299,7 @@ namespace Autodesk.Revit.DB
         public override IList<XYZ> Tessellate() => new List<XYZ> { _a, _b };
         public override Curve CreateTransformed(Transform t) => CreateBound(t.OfPoint(_a), t.OfPoint(_b));
     }
-    public class Arc : Curve
+    public partial class Arc : Curve
     {
         public static Arc Create(XYZ center, double radius, double startAngle, double endAngle, XYZ xAxis, XYZ yAxis) =>
             new Arc { Center = center, Radius = radius, _s = startAngle, _e = endAngle, XDirection = xAxis, YDirection = yAxis, Normal = xAxis.CrossProduct(yAxis) };
@@ -321,7 +319,7 @@ namespace Autodesk.Revit.DB
         public override Curve CreateTransformed(Transform t) =>
             Create(t.OfPoint(Center), Radius, _s, _e, t.OfVector(XDirection), t.OfVector(YDirection));
     }
-    public class CurveLoop : IEnumerable<Curve>
+    public partial class CurveLoop : IEnumerable<Curve>
     {
         readonly List<Curve> _curves = new List<Curve>();
         public static CurveLoop Create(IList<Curve> curves) { var l = new CurveLoop(); l._curves.AddRange(curves); return l; }
@@ -332,7 +330,7 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class Options
+    public partial class Options
     {
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
         public bool ComputeReferences { get; set; }
@@ -340,14 +338,14 @@ namespace Autodesk.Revit.DB
         public View View { get; set; }
     }
 
-    public abstract class Location { }
-    public class LocationPoint : Location
+    public abstract partial class Location { }
+    public partial class LocationPoint : Location
     {
         public LocationPoint(XYZ point, double rotation = 0) { Point = point; Rotation = rotation; }
         public XYZ Point { get; set; }
         public double Rotation { get; set; }
     }
-    public class LocationCurve : Location
+    public partial class LocationCurve : Location
     {
         public LocationCurve(Curve curve) { Curve = curve; }
         public Curve Curve { get; set; }

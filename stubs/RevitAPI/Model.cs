@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class ModelPath
+    public partial class ModelPath
     {
         public ModelPath(string path) { Path = path ?? ""; }
         internal string Path { get; }
@@ -19,8 +19,8 @@ namespace Autodesk.Revit.DB
         public string Region { get; set; } = "";
         public override string ToString() => Path;
     }
-    public class FilePath : ModelPath { public FilePath(string path) : base(path) { } }
-    public static class ModelPathUtils
+    public partial class FilePath : ModelPath { public FilePath(string path) : base(path) { } }
+    public static partial class ModelPathUtils
     {
         public const string CloudRegionUS = "US";
         public const string CloudRegionEMEA = "EMEA";
@@ -31,7 +31,7 @@ namespace Autodesk.Revit.DB
         public static bool IsValidUserVisibleFullServerPath(string path) => path != null && path.StartsWith("RSN://", StringComparison.OrdinalIgnoreCase);
     }
 
-    public class ExternalFileReference
+    public partial class ExternalFileReference
     {
         public ExternalFileReference(ModelPath path) { _path = path; }
         readonly ModelPath _path;
@@ -42,7 +42,7 @@ namespace Autodesk.Revit.DB
     }
     public enum PathType { Relative, Absolute, Server, Cloud }
 
-    public class RevitLinkType : ElementType
+    public partial class RevitLinkType : ElementType
     {
         public RevitLinkType(Document document, string name, Document linked) : base(document)
         {
@@ -65,10 +65,10 @@ namespace Autodesk.Revit.DB
         public ElementId GetRootId() => Id;
     }
     public interface ISaveSharedCoordinatesCallback { }
-    public class LinkLoadResult { public LinkLoadResultType LoadResult { get; set; } }
+    public partial class LinkLoadResult { public LinkLoadResultType LoadResult { get; set; } }
     public enum LinkLoadResultType { LinkLoaded, LinkNotFound, LinkOpenedInAnotherSession, SameModelAsHost }
 
-    public class RevitLinkInstance : Instance
+    public partial class RevitLinkInstance : Instance
     {
         public RevitLinkInstance(Document document, RevitLinkType type) : base(document)
         {
@@ -77,7 +77,7 @@ namespace Autodesk.Revit.DB
         public Document GetLinkDocument() => (Document.GetElement(TypeId) as RevitLinkType)?.LinkedDocument;
         public static RevitLinkInstance Create(Document document, ElementId typeId) => new RevitLinkInstance(document, (RevitLinkType)document.GetElement(typeId));
     }
-    public class LinkElementId
+    public partial class LinkElementId
     {
         public LinkElementId(ElementId hostId) { HostElementId = hostId; LinkInstanceId = ElementId.InvalidElementId; LinkedElementId = ElementId.InvalidElementId; }
         public LinkElementId(ElementId linkInstanceId, ElementId linkedId) { LinkInstanceId = linkInstanceId; LinkedElementId = linkedId; HostElementId = ElementId.InvalidElementId; }
@@ -85,7 +85,7 @@ namespace Autodesk.Revit.DB
         public ElementId LinkInstanceId { get; }
         public ElementId LinkedElementId { get; }
     }
-    public class Reference
+    public partial class Reference
     {
         public Reference(Element element) { ElementId = element.Id; }
         public ElementId ElementId { get; }
@@ -94,7 +94,7 @@ namespace Autodesk.Revit.DB
         public string ConvertToStableRepresentation(Document document) => document.GetElement(ElementId)?.UniqueId ?? "";
     }
 
-    public class WorksetId : IEquatable<WorksetId>
+    public partial class WorksetId : IEquatable<WorksetId>
     {
         public static readonly WorksetId InvalidWorksetId = new WorksetId(-1);
         public WorksetId(int id) { IntegerValue = id; }
@@ -106,7 +106,7 @@ namespace Autodesk.Revit.DB
         public static bool operator ==(WorksetId a, WorksetId b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(WorksetId a, WorksetId b) => !(a == b);
     }
-    public class Workset
+    public partial class Workset
     {
         public Workset(WorksetId id, string name) { Id = id; Name = name; }
         public WorksetId Id { get; }
@@ -119,16 +119,17 @@ namespace Autodesk.Revit.DB
         public Guid UniqueId { get; } = Guid.NewGuid();
         public bool IsValidObject => true;
     }
-    public class WorksetTable
+    public partial class WorksetTable
     {
         readonly Document _doc;
         internal readonly List<Workset> Items = new List<Workset>();
         internal WorksetTable(Document document) { _doc = document; }
         public Workset GetWorkset(WorksetId id) => Items.FirstOrDefault(w => w.Id == id);
+        public Workset GetWorkset(Guid uniqueId) => Items.FirstOrDefault(w => w.UniqueId == uniqueId);
         public WorksetId GetActiveWorksetId() => Items.FirstOrDefault()?.Id ?? WorksetId.InvalidWorksetId;
         public static bool IsWorksetNameUnique(Document document, string name) => document.GetWorksetTable().Items.All(w => w.Name != name);
     }
-    public class FilteredWorksetCollector : IEnumerable<Workset>
+    public partial class FilteredWorksetCollector : IEnumerable<Workset>
     {
         IEnumerable<Workset> _items;
         public FilteredWorksetCollector(Document document) { _items = document.GetWorksetTable().Items.ToList(); }
@@ -138,7 +139,7 @@ namespace Autodesk.Revit.DB
         public IEnumerator<Workset> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
-    public class WorksetConfiguration
+    public partial class WorksetConfiguration
     {
         readonly List<WorksetId> _open = new List<WorksetId>();
         readonly List<WorksetId> _closed = new List<WorksetId>();
@@ -149,7 +150,7 @@ namespace Autodesk.Revit.DB
         public void Close(IList<WorksetId> ids) => _closed.AddRange(ids);
         internal bool IsOpen(WorksetId id) => _open.Contains(id) || (Option == WorksetConfigurationOption.OpenAllWorksets && !_closed.Contains(id));
     }
-    public class WorksetPreview
+    public partial class WorksetPreview
     {
         public WorksetPreview(WorksetId id, string name) { Id = id; Name = name; }
         public WorksetId Id { get; }
@@ -158,7 +159,7 @@ namespace Autodesk.Revit.DB
         public string Owner { get; set; } = "";
         public Guid UniqueId { get; } = Guid.NewGuid();
     }
-    public class OpenOptions
+    public partial class OpenOptions
     {
         WorksetConfiguration _worksets = new WorksetConfiguration();
         public DetachFromCentralOption DetachFromCentralOption { get; set; }
@@ -168,8 +169,8 @@ namespace Autodesk.Revit.DB
         public void SetOpenWorksetsConfiguration(WorksetConfiguration c) => _worksets = c;
         public WorksetConfiguration GetOpenWorksetsConfiguration() => _worksets;
     }
-    public class ReloadLatestOptions { }
-    public class RelinquishOptions
+    public partial class ReloadLatestOptions { }
+    public partial class RelinquishOptions
     {
         public RelinquishOptions(bool relinquishEverything)
         {
@@ -181,8 +182,8 @@ namespace Autodesk.Revit.DB
         public bool UserWorksets { get; set; }
         public bool CheckedOutElements { get; set; }
     }
-    public class TransactWithCentralOptions { public bool IsWaitingForLockedCentralEnabled { get; set; } }
-    public class SynchronizeWithCentralOptions
+    public partial class TransactWithCentralOptions { public bool IsWaitingForLockedCentralEnabled { get; set; } }
+    public partial class SynchronizeWithCentralOptions
     {
         public string Comment { get; set; }
         public bool Compact { get; set; }
@@ -192,13 +193,13 @@ namespace Autodesk.Revit.DB
     }
     public enum CheckoutStatus { OwnedByCurrentUser, OwnedByOtherUser, NotOwned }
     public enum ModelUpdatesStatus { CurrentWithCentral, UpdatedInCentral, DeletedInCentral, NotYetInCentral }
-    public class WorksharingTooltipInfo
+    public partial class WorksharingTooltipInfo
     {
         public string Creator { get; set; } = "";
         public string Owner { get; set; } = "";
         public string LastChangedBy { get; set; } = "";
     }
-    public static class WorksharingUtils
+    public static partial class WorksharingUtils
     {
         public static CheckoutStatus GetCheckoutStatus(Document document, ElementId id) => CheckoutStatus.NotOwned;
         public static CheckoutStatus GetCheckoutStatus(Document document, ElementId id, out string owner) { owner = ""; return CheckoutStatus.NotOwned; }
@@ -207,11 +208,11 @@ namespace Autodesk.Revit.DB
         public static IList<WorksetPreview> GetUserWorksetInfo(ModelPath path) => new List<WorksetPreview>();
         public static RelinquishedItems RelinquishOwnership(Document document, RelinquishOptions options, TransactWithCentralOptions central) => new RelinquishedItems();
     }
-    public class RelinquishedItems { }
+    public partial class RelinquishedItems { }
 
     public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error, Proceed }
     /// <summary>Marks the document modifiable while it runs; the in-memory model applies changes at once.</summary>
-    public class Transaction : IDisposable
+    public partial class Transaction : IDisposable
     {
         readonly Document _doc;
         public Transaction(Document document) { _doc = document; }
@@ -235,7 +236,7 @@ namespace Autodesk.Revit.DB
         public void SetFailureHandlingOptions(FailureHandlingOptions o) => _fho = o;
         public void Dispose() { if (_status == TransactionStatus.Started) RollBack(); }
     }
-    public class SubTransaction : IDisposable
+    public partial class SubTransaction : IDisposable
     {
         public SubTransaction(Document document) { }
         public TransactionStatus Start() => TransactionStatus.Started;
@@ -243,7 +244,7 @@ namespace Autodesk.Revit.DB
         public TransactionStatus RollBack() => TransactionStatus.RolledBack;
         public void Dispose() { }
     }
-    public class TransactionGroup : IDisposable
+    public partial class TransactionGroup : IDisposable
     {
         public TransactionGroup(Document document, string name = null) { }
         public TransactionStatus Start() => TransactionStatus.Started;
@@ -251,7 +252,7 @@ namespace Autodesk.Revit.DB
         public TransactionStatus RollBack() => TransactionStatus.RolledBack;
         public void Dispose() { }
     }
-    public class FailureHandlingOptions
+    public partial class FailureHandlingOptions
     {
         public IFailuresPreprocessor Preprocessor { get; private set; }
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor p) { Preprocessor = p; return this; }
@@ -262,12 +263,12 @@ namespace Autodesk.Revit.DB
     public interface IFailuresPreprocessor { FailureProcessingResult PreprocessFailures(FailuresAccessor accessor); }
     public enum FailureProcessingResult { Continue, ProceedWithCommit, ProceedWithRollBack, WaitForUserInput }
     public enum FailureSeverity { None, Warning, Error, DocumentCorruption }
-    public class FailureMessageAccessor
+    public partial class FailureMessageAccessor
     {
         public FailureSeverity GetSeverity() => FailureSeverity.Warning;
         public string GetDescriptionText() => "";
     }
-    public class FailuresAccessor
+    public partial class FailuresAccessor
     {
         internal readonly List<FailureMessageAccessor> Messages = new List<FailureMessageAccessor>();
         public IList<FailureMessageAccessor> GetFailureMessages() => Messages;
@@ -278,7 +279,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A unit, spec or group identifier, as Revit 2021 and later name them.</summary>
-    public class ForgeTypeId : IEquatable<ForgeTypeId>
+    public partial class ForgeTypeId : IEquatable<ForgeTypeId>
     {
         public ForgeTypeId() : this("") { }
         public ForgeTypeId(string typeId) { TypeId = typeId ?? ""; }
@@ -291,28 +292,28 @@ namespace Autodesk.Revit.DB
         public static bool operator ==(ForgeTypeId a, ForgeTypeId b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(ForgeTypeId a, ForgeTypeId b) => !(a == b);
     }
-    public static class SpecTypeId
+    public static partial class SpecTypeId
     {
-        public static ForgeTypeId Boolean => new ForgeTypeId("autodesk.spec:spec.bool-1.0.0");
-        public static ForgeTypeId Int => new ForgeTypeId("autodesk.spec:spec.int64-2.0.0");
+        public static partial class Boolean { public static ForgeTypeId YesNo => new ForgeTypeId("autodesk.spec.aec:yesno-1.0.0"); }
+        public static partial class Int { public static ForgeTypeId Integer => new ForgeTypeId("autodesk.spec.aec:integer-1.0.0"); }
+        public static partial class String { public static ForgeTypeId Text => new ForgeTypeId("autodesk.spec.aec:text-1.0.0"); }
         public static ForgeTypeId Number => new ForgeTypeId("autodesk.spec.aec:number-2.0.0");
-        public static ForgeTypeId String => new ForgeTypeId("autodesk.spec:spec.string-2.0.0");
         public static ForgeTypeId Length => new ForgeTypeId("autodesk.spec.aec:length-2.0.0");
         public static ForgeTypeId Area => new ForgeTypeId("autodesk.spec.aec:area-2.0.0");
         public static ForgeTypeId Volume => new ForgeTypeId("autodesk.spec.aec:volume-2.0.0");
         public static ForgeTypeId Angle => new ForgeTypeId("autodesk.spec.aec:angle-2.0.0");
     }
-    public static class GroupTypeId
+    public static partial class GroupTypeId
     {
         public static ForgeTypeId IdentityData => new ForgeTypeId("autodesk.parameter.group:identityData-1.0.0");
     }
-    public static class UnitTypeId
+    public static partial class UnitTypeId
     {
         public static ForgeTypeId Feet => new ForgeTypeId("autodesk.unit.unit:feet-1.0.1");
         public static ForgeTypeId Meters => new ForgeTypeId("autodesk.unit.unit:meters-1.0.1");
         public static ForgeTypeId Millimeters => new ForgeTypeId("autodesk.unit.unit:millimeters-1.0.1");
     }
-    public static class UnitUtils
+    public static partial class UnitUtils
     {
         const double FeetPerMeter = 1 / 0.3048;
         static double Factor(ForgeTypeId unit) => unit?.TypeId.Contains(":meters") == true ? FeetPerMeter
@@ -325,22 +326,23 @@ namespace Autodesk.Revit.DB
             spec?.TypeId.Contains("length") == true ? "LENGTH" : spec?.TypeId.Contains("area") == true ? "AREA"
             : spec?.TypeId.Contains("volume") == true ? "VOLUME" : spec?.TypeId.Contains("angle") == true ? "ANGLE" : "OTHER";
     }
-    public static class LabelUtils
+    public static partial class LabelUtils
     {
         public static string GetLabelFor(BuiltInParameter p) => p.ToString();
         public static string GetLabelFor(BuiltInCategory c) => c.ToString().Replace("OST_", "");
+        public static string GetLabelFor(BuiltInParameterGroup g) => g.ToString().Replace("PG_", "");
         public static string GetLabelForGroup(ForgeTypeId group) => group?.TypeId.Contains("identityData") == true ? "Identity Data" : "Other";
         public static string GetLabelForSpec(ForgeTypeId spec) => UnitUtils.GetTypeCatalogStringForSpec(spec);
     }
     public enum UnitSystem { Imperial, Metric }
-    public class Units
+    public partial class Units
     {
         public Units(UnitSystem system) { System = system; }
         public UnitSystem System { get; }
         public FormatOptions GetFormatOptions(ForgeTypeId spec) =>
             new FormatOptions(System == UnitSystem.Metric ? UnitTypeId.Millimeters : UnitTypeId.Feet);
     }
-    public class FormatOptions
+    public partial class FormatOptions
     {
         public FormatOptions(ForgeTypeId unit) { _unit = unit; }
         readonly ForgeTypeId _unit;

@@ -16,19 +16,19 @@ namespace Autodesk.Revit.DB.PointClouds
         public CloudPoint(double x, double y, double z, int color) { X = (float)x; Y = (float)y; Z = (float)z; Color = color; }
         public static implicit operator XYZ(CloudPoint p) => new XYZ(p.X, p.Y, p.Z);
     }
-    public class PointCloudFilter
+    public partial class PointCloudFilter
     {
         readonly IList<Plane> _planes;
         internal PointCloudFilter(IList<Plane> planes) { _planes = planes; }
         internal bool Test(CloudPoint p) => _planes.All(pl => (new XYZ(p.X, p.Y, p.Z) - pl.Origin).DotProduct(pl.Normal) >= 0);
     }
-    public static class PointCloudFilterFactory
+    public static partial class PointCloudFilterFactory
     {
         public static PointCloudFilter CreateMultiPlaneFilter(IList<Plane> planes) => new PointCloudFilter(planes);
         public static PointCloudFilter CreateMultiPlaneFilter(IList<Plane> planes, int exactPlaneCount) => new PointCloudFilter(planes);
     }
     /// <summary>Points copied into unmanaged memory, as Revit hands them to the caller.</summary>
-    public sealed class PointCollection : IDisposable, IEnumerable<CloudPoint>
+    public sealed partial class PointCollection : IDisposable, IEnumerable<CloudPoint>
     {
         readonly List<CloudPoint> _points;
         IntPtr _buffer;
@@ -54,11 +54,11 @@ namespace Autodesk.Revit.DB
 {
     using Autodesk.Revit.DB.PointClouds;
 
-    public class PointCloudType : ElementType
+    public partial class PointCloudType : ElementType
     {
         public PointCloudType(Document document, string name) : base(document) { Name = name; }
     }
-    public class PointCloudInstance : Instance
+    public partial class PointCloudInstance : Instance
     {
         readonly List<CloudPoint> _points;
         public PointCloudInstance(Document document, PointCloudType type, IEnumerable<CloudPoint> points, bool hasColor) : base(document)
@@ -73,7 +73,7 @@ namespace Autodesk.Revit.DB
                 .Zip(_points, (t, o) => new CloudPoint(t.X, t.Y, t.Z, o.Color)).Where(p => filter == null || filter.Test(p)).Take(numPoints).ToList());
     }
 
-    public class TessellatedFace
+    public partial class TessellatedFace
     {
         public TessellatedFace(IList<IList<XYZ>> loops, ElementId materialId) { Loops = loops; MaterialId = materialId; }
         public TessellatedFace(IList<XYZ> loop, ElementId materialId) : this(new List<IList<XYZ>> { loop }, materialId) { }
@@ -82,7 +82,7 @@ namespace Autodesk.Revit.DB
     }
     public enum TessellatedShapeBuilderTarget { AnyGeometry, Solid, Mesh }
     public enum TessellatedShapeBuilderFallback { Mesh, Abort, Salvage }
-    public class TessellatedShapeBuilderResult
+    public partial class TessellatedShapeBuilderResult
     {
         readonly IList<GeometryObject> _objects;
         internal TessellatedShapeBuilderResult(IList<GeometryObject> objects) { _objects = objects; }
@@ -90,7 +90,7 @@ namespace Autodesk.Revit.DB
         public bool AreTessellatedShapesBuilt => _objects.Count > 0;
     }
     /// <summary>Builds a mesh from faces given as outer loops: each loop is fanned into triangles.</summary>
-    public class TessellatedShapeBuilder : IDisposable
+    public partial class TessellatedShapeBuilder : IDisposable
     {
         readonly List<TessellatedFace> _faces = new List<TessellatedFace>();
         TessellatedShapeBuilderResult _result;
@@ -116,13 +116,13 @@ namespace Autodesk.Revit.DB
         public void Clear() { _faces.Clear(); _result = null; }
         public void Dispose() { }
     }
-    public class DirectShapeType : ElementType { public DirectShapeType(Document document) : base(document) { } }
-    public class DirectShape : Element { public DirectShape(Document document) : base(document) { } }
+    public partial class DirectShapeType : ElementType { public DirectShapeType(Document document) : base(document) { } }
+    public partial class DirectShape : Element { public DirectShape(Document document) : base(document) { } }
 }
 
 namespace Autodesk.Revit.DB.IFC
 {
-    public static class ExporterIFCUtils
+    public static partial class ExporterIFCUtils
     {
         /// <summary>The swing arcs of a door family's plan symbol: the arcs among its symbols' geometry.</summary>
         public static IList<Curve> GetDoor2DArcsFromFamily(Family family) =>

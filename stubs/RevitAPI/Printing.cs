@@ -7,12 +7,12 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class PaperSize
+    public partial class PaperSize
     {
         public PaperSize(string name) { Name = name; }
         public string Name { get; }
     }
-    public class PaperSizeSet : IEnumerable
+    public partial class PaperSizeSet : IEnumerable
     {
         readonly List<PaperSize> _items;
         internal PaperSizeSet(IEnumerable<PaperSize> items) { _items = items.ToList(); }
@@ -20,7 +20,7 @@ namespace Autodesk.Revit.DB
         public bool IsEmpty => _items.Count == 0;
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
-    public class PrintParameters
+    public partial class PrintParameters
     {
         public PaperSize PaperSize { get; set; }
         public PageOrientationType PageOrientation { get; set; }
@@ -41,12 +41,12 @@ namespace Autodesk.Revit.DB
     public enum ColorDepthType { BlackLine, GrayScale, Color }
     public enum RasterQualityType { Low, Medium, High, Presentation }
     public interface IPrintSetting { PrintParameters PrintParameters { get; } string Name { get; } }
-    public class InSessionPrintSetting : IPrintSetting
+    public partial class InSessionPrintSetting : IPrintSetting
     {
         public PrintParameters PrintParameters { get; } = new PrintParameters();
         public string Name => "<In-Session>";
     }
-    public class PrintSetup
+    public partial class PrintSetup
     {
         readonly Document _doc;
         internal PrintSetup(Document document) { _doc = document; CurrentPrintSetting = InSession; }
@@ -65,14 +65,14 @@ namespace Autodesk.Revit.DB
         public bool Delete() { if (CurrentPrintSetting is PrintSetting s) _doc.Delete(s.Id); CurrentPrintSetting = InSession; return true; }
         public bool Revert() => true;
     }
-    public class ViewSheetSet : Element
+    public partial class ViewSheetSet : Element
     {
         public ViewSheetSet(Document document, string name) : base(document) { Name = name; }
         public ViewSet Views { get; set; } = new ViewSet();
     }
     public interface IViewSheetSet { ViewSet Views { get; set; } }
-    public class InSessionViewSheetSet : IViewSheetSet { public ViewSet Views { get; set; } = new ViewSet(); }
-    public class ViewSheetSetting
+    public partial class InSessionViewSheetSet : IViewSheetSet { public ViewSet Views { get; set; } = new ViewSet(); }
+    public partial class ViewSheetSetting
     {
         readonly Document _doc;
         internal ViewSheetSetting(Document document) { _doc = document; }
@@ -87,7 +87,7 @@ namespace Autodesk.Revit.DB
     /// Revit's printing: in the stand-in the "driver" is a file writer, so printing to file writes one file per
     /// submitted set naming the views it holds.
     /// </summary>
-    public class PrintManager
+    public partial class PrintManager
     {
         readonly Document _doc;
         internal PrintManager(Document document)
@@ -125,7 +125,7 @@ namespace Autodesk.Revit.DB
     public enum DWFImageFormat { Lossless, Lossy }
     public enum DWFImageQuality { Default, Low, Medium, High }
     public enum ExportPaperFormat { Default, A4, A3 }
-    public class DWFExportOptions
+    public partial class DWFExportOptions
     {
         public bool MergedViews { get; set; }
         public bool ExportObjectData { get; set; } = true;
@@ -138,9 +138,9 @@ namespace Autodesk.Revit.DB
         public bool PortraitLayout { get; set; }
         public bool StopOnError { get; set; }
     }
-    public class DWFXExportOptions : DWFExportOptions { }
-    public class DWGExportOptions { public bool MergedViews { get; set; } }
-    public class PDFExportOptions
+    public partial class DWFXExportOptions : DWFExportOptions { }
+    public partial class DWGExportOptions { public bool MergedViews { get; set; } }
+    public partial class PDFExportOptions
     {
         public string FileName { get; set; }
         public bool Combine { get; set; }
@@ -164,7 +164,7 @@ namespace Autodesk.Revit.DB
     public enum ImageResolution { DPI_72, DPI_150, DPI_300, DPI_600 }
     public enum FitDirectionType { Horizontal, Vertical }
     public enum ExportRangeImage { CurrentView, VisibleRegionOfCurrentView, SetOfViews }
-    public class ImageExportOptions
+    public partial class ImageExportOptions
     {
         IList<ElementId> _views = new List<ElementId>();
         public string FilePath { get; set; }

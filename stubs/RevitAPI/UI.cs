@@ -26,7 +26,7 @@ namespace Autodesk.Revit.UI
     /// Revit runs a raised event's handler on its own thread when it is idle; the stand-in runs pending handlers when
     /// the host calls <see cref="UIApplication.RaiseIdling"/>.
     /// </summary>
-    public class ExternalEvent : IDisposable
+    public partial class ExternalEvent : IDisposable
     {
         static readonly List<ExternalEvent> _pending = new List<ExternalEvent>();
         readonly IExternalEventHandler _handler;
@@ -47,7 +47,7 @@ namespace Autodesk.Revit.UI
         public void Dispose() { lock (_pending) _pending.Remove(this); }
     }
 
-    public class ExternalCommandData
+    public partial class ExternalCommandData
     {
         public ExternalCommandData(UIApplication application) { Application = application; }
         public UIApplication Application { get; }
@@ -55,7 +55,7 @@ namespace Autodesk.Revit.UI
         public View View => Application.ActiveUIDocument?.ActiveView;
     }
 
-    public class UIControlledApplication
+    public partial class UIControlledApplication
     {
         public UIControlledApplication(Autodesk.Revit.ApplicationServices.ControlledApplication application) { ControlledApplication = application; }
         public Autodesk.Revit.ApplicationServices.ControlledApplication ControlledApplication { get; }
@@ -84,7 +84,7 @@ namespace Autodesk.Revit.UI
     }
 
     /// <summary>The running Revit session as the plug-in sees it; the host builds it over an application.</summary>
-    public class UIApplication
+    public partial class UIApplication
     {
         public UIApplication(Autodesk.Revit.ApplicationServices.Application application, UIControlledApplication controlled = null)
         {
@@ -130,12 +130,12 @@ namespace Autodesk.Revit.UI
         public event EventHandler<ViewActivatedEventArgs> ViewActivated { add => Controlled.ViewActivated += value; remove => Controlled.ViewActivated -= value; }
         public event EventHandler<DialogBoxShowingEventArgs> DialogBoxShowing { add => Controlled.DialogBoxShowing += value; remove => Controlled.DialogBoxShowing -= value; }
     }
-    public class Rectangle
+    public partial class Rectangle
     {
         public Rectangle(int left, int top, int right, int bottom) { Left = left; Top = top; Right = right; Bottom = bottom; }
         public int Left { get; } public int Top { get; } public int Right { get; } public int Bottom { get; }
     }
-    public class RevitCommandId
+    public partial class RevitCommandId
     {
         RevitCommandId(string name) { Name = name; }
         public string Name { get; }
@@ -144,7 +144,7 @@ namespace Autodesk.Revit.UI
     }
     public enum PostableCommand { Default3DView, CloseHiddenWindows, ExitRevit, Save }
 
-    public class UIDocument
+    public partial class UIDocument
     {
         readonly UIApplication _app;
         readonly List<UIView> _views = new List<UIView>();
@@ -180,14 +180,14 @@ namespace Autodesk.Revit.UI
         public void RequestViewChange(View view) => ActiveView = view;
         public bool SaveAndClose() { Document.Save(); return Document.Close(); }
     }
-    public class Application
+    public partial class Application
     {
         readonly UIApplication _app;
         internal Application(UIApplication app) { _app = app; }
         public UIApplication UIApplication => _app;
     }
 
-    public class UIView
+    public partial class UIView
     {
         readonly UIDocument _doc;
         IList<XYZ> _corners = new List<XYZ> { new XYZ(-50, -50, 0), new XYZ(50, 50, 0) };
@@ -202,7 +202,7 @@ namespace Autodesk.Revit.UI
         public void Close() => Closed = true;
     }
 
-    public class PushButtonData
+    public partial class PushButtonData
     {
         public PushButtonData(string name, string text, string assemblyName, string className)
         {
@@ -218,7 +218,7 @@ namespace Autodesk.Revit.UI
         public System.Windows.Media.ImageSource LargeImage { get; set; }
         public string AvailabilityClassName { get; set; }
     }
-    public class RibbonItem
+    public partial class RibbonItem
     {
         public string Name { get; internal set; }
         public string ItemText { get; set; }
@@ -226,13 +226,13 @@ namespace Autodesk.Revit.UI
         public bool Enabled { get; set; } = true;
         public bool Visible { get; set; } = true;
     }
-    public class PushButton : RibbonItem
+    public partial class PushButton : RibbonItem
     {
         public string ClassName { get; internal set; }
         public System.Windows.Media.ImageSource Image { get; set; }
         public System.Windows.Media.ImageSource LargeImage { get; set; }
     }
-    public class RibbonPanel
+    public partial class RibbonPanel
     {
         internal RibbonPanel(string tab, string name) { Tab = tab; Name = name; }
         internal string Tab { get; }
@@ -256,7 +256,7 @@ namespace Autodesk.Revit.UI
     public enum TaskDialogIcon { TaskDialogIconNone, TaskDialogIconWarning, TaskDialogIconError, TaskDialogIconInformation, TaskDialogIconShield }
     public enum TaskDialogCommandLinkId { CommandLink1 = 1001, CommandLink2, CommandLink3, CommandLink4 }
     /// <summary>Revit's message box. The stand-in has no screen: it records what was shown and answers the default.</summary>
-    public class TaskDialog
+    public partial class TaskDialog
     {
         public static readonly List<string> Shown = new List<string>();
         public TaskDialog(string title) { Title = title; }
@@ -288,7 +288,7 @@ namespace Autodesk.Revit.UI
 
 namespace Autodesk.Revit.UI.Selection
 {
-    public class Selection
+    public partial class Selection
     {
         readonly Document _doc;
         ICollection<ElementId> _ids = new List<ElementId>();
@@ -302,9 +302,9 @@ namespace Autodesk.Revit.UI.Selection
 
 namespace Autodesk.Revit.UI.Events
 {
-    public class RevitAPIEventArgs : EventArgs { }
-    public class IdlingEventArgs : RevitAPIEventArgs { public void SetRaiseWithoutDelay() { } }
-    public class ViewActivatedEventArgs : RevitAPIEventArgs
+    public partial class RevitAPIEventArgs : EventArgs { }
+    public partial class IdlingEventArgs : RevitAPIEventArgs { public void SetRaiseWithoutDelay() { } }
+    public partial class ViewActivatedEventArgs : RevitAPIEventArgs
     {
         public ViewActivatedEventArgs(Document document, View previous, View current) { Document = document; PreviousActiveView = previous; CurrentActiveView = current; }
         public Document Document { get; }
@@ -312,7 +312,7 @@ namespace Autodesk.Revit.UI.Events
         public View CurrentActiveView { get; }
         public Autodesk.Revit.DB.Events.RevitAPIEventStatus Status => Autodesk.Revit.DB.Events.RevitAPIEventStatus.Succeeded;
     }
-    public class DialogBoxShowingEventArgs : RevitAPIEventArgs
+    public partial class DialogBoxShowingEventArgs : RevitAPIEventArgs
     {
         public DialogBoxShowingEventArgs(string dialogId) { DialogId = dialogId; }
         public string DialogId { get; }
@@ -320,18 +320,18 @@ namespace Autodesk.Revit.UI.Events
         public bool OverrideResult(int result) { Result = result; return true; }
         public bool Cancellable => true;
     }
-    public class TaskDialogShowingEventArgs : DialogBoxShowingEventArgs
+    public partial class TaskDialogShowingEventArgs : DialogBoxShowingEventArgs
     {
         public TaskDialogShowingEventArgs(string dialogId, string message) : base(dialogId) { Message = message; }
         public string Message { get; }
     }
-    public class MessageBoxShowingEventArgs : DialogBoxShowingEventArgs
+    public partial class MessageBoxShowingEventArgs : DialogBoxShowingEventArgs
     {
         public MessageBoxShowingEventArgs(string message) : base("") { Message = message; }
         public string Message { get; }
         public int DialogType { get; set; }
     }
-    public class ThemeChangedEventArgs : RevitAPIEventArgs { public ThemeType ThemeChangedType { get; set; } }
+    public partial class ThemeChangedEventArgs : RevitAPIEventArgs { public ThemeType ThemeChangedType { get; set; } }
     public enum ThemeType { UITheme, CanvasTheme }
-    public class ApplicationClosingEventArgs : RevitAPIEventArgs { }
+    public partial class ApplicationClosingEventArgs : RevitAPIEventArgs { }
 }

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class View : Element
+    public partial class View : Element
     {
         public View(Document document, ViewType viewType, string name) : base(document)
         {
@@ -76,7 +76,7 @@ namespace Autodesk.Revit.DB
             return new List<TransformWithBoundary> { new TransformWithBoundary(t, null) };
         }
     }
-    public class TransformWithBoundary
+    public partial class TransformWithBoundary
     {
         readonly Transform _t; readonly CurveLoop _boundary;
         internal TransformWithBoundary(Transform t, CurveLoop boundary) { _t = t; _boundary = boundary; }
@@ -85,33 +85,33 @@ namespace Autodesk.Revit.DB
     }
     public enum PartsVisibility { ShowPartsOnly, ShowOriginalOnly, ShowPartsAndOriginal }
     public enum TemporaryViewMode { RevealHiddenElements, TemporaryHideIsolate, WorksharingDisplay, RevealConstraints }
-    public class TemporaryViewModes
+    public partial class TemporaryViewModes
     {
         public bool IsModeActive(TemporaryViewMode mode) => false;
         public void DeactivateAllModes() { }
     }
 
-    public class ViewPlan : View
+    public partial class ViewPlan : View
     {
         public ViewPlan(Document document, string name, Level level) : base(document, ViewType.FloorPlan, name) { GenLevel = level; }
         public PlanViewRange GetViewRange() => new PlanViewRange();
     }
-    public class PlanViewRange
+    public partial class PlanViewRange
     {
         public ElementId GetLevelId(PlanViewPlane plane) => ElementId.InvalidElementId;
         public double GetOffset(PlanViewPlane plane) => 0;
     }
     public enum PlanViewPlane { TopClipPlane, CutPlane, BottomClipPlane, UnderlayBottom, ViewDepthPlane }
-    public class ViewSection : View
+    public partial class ViewSection : View
     {
         public ViewSection(Document document, string name) : base(document, ViewType.Section, name) { }
     }
-    public class ViewDrafting : View
+    public partial class ViewDrafting : View
     {
         public ViewDrafting(Document document, string name) : base(document, ViewType.DraftingView, name) { }
     }
 
-    public class ViewOrientation3D
+    public partial class ViewOrientation3D
     {
         public ViewOrientation3D(XYZ eyePosition, XYZ upDirection, XYZ forwardDirection)
         {
@@ -122,7 +122,7 @@ namespace Autodesk.Revit.DB
         public XYZ ForwardDirection { get; }
     }
 
-    public class View3D : View
+    public partial class View3D : View
     {
         ViewOrientation3D _orientation = new ViewOrientation3D(new XYZ(10, 10, 10), XYZ.BasisZ, new XYZ(-1, -1, -1).Normalize());
         BoundingBoxXYZ _sectionBox;
@@ -142,7 +142,7 @@ namespace Autodesk.Revit.DB
         public bool CanBeLocked() => true;
     }
 
-    public class ViewSheet : View
+    public partial class ViewSheet : View
     {
         public ViewSheet(Document document, string number, string name) : base(document, ViewType.DrawingSheet, name)
         {
@@ -163,7 +163,7 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> GetAdditionalRevisionIds() => new List<ElementId>();
     }
 
-    public class Viewport : Element
+    public partial class Viewport : Element
     {
         public Viewport(Document document, ElementId sheetId, ElementId viewId, XYZ center) : base(document)
         {
@@ -192,7 +192,7 @@ namespace Autodesk.Revit.DB
     }
     public enum ViewportRotation { None, Clockwise, Counterclockwise }
 
-    public class ViewSet : IEnumerable
+    public partial class ViewSet : IEnumerable
     {
         readonly List<View> _views = new List<View>();
         public ViewSet() { }
@@ -206,7 +206,7 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() => _views.GetEnumerator();
         public ViewSetIterator ForwardIterator() => new ViewSetIterator(_views);
     }
-    public class ViewSetIterator : IEnumerator
+    public partial class ViewSetIterator : IEnumerator
     {
         readonly List<View> _items; int _i = -1;
         internal ViewSetIterator(List<View> items) { _items = items; }
@@ -215,7 +215,7 @@ namespace Autodesk.Revit.DB
         public void Reset() => _i = -1;
     }
 
-    public class ElementSet : IEnumerable
+    public partial class ElementSet : IEnumerable
     {
         readonly List<Element> _items = new List<Element>();
         public int Size => _items.Count;
@@ -226,7 +226,7 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
-    public class Level : Element
+    public partial class Level : DatumPlane
     {
         public Level(Document document, string name, double elevation) : base(document)
         {
@@ -238,7 +238,7 @@ namespace Autodesk.Revit.DB
         public static Level Create(Document document, double elevation) => new Level(document, "Level", elevation);
     }
 
-    public class Grid : Element
+    public partial class Grid : DatumPlane
     {
         public Grid(Document document, string name, Curve curve) : base(document)
         {
@@ -248,11 +248,11 @@ namespace Autodesk.Revit.DB
         public bool IsCurved => Curve is not Line;
     }
 
-    public class Phase : Element
+    public partial class Phase : Element
     {
         public Phase(Document document, string name) : base(document) { Name = name; document.Phases.Insert(this); }
     }
-    public class PhaseArray : IEnumerable
+    public partial class PhaseArray : IEnumerable
     {
         readonly List<Phase> _items = new List<Phase>();
         public int Size => _items.Count;
@@ -261,13 +261,13 @@ namespace Autodesk.Revit.DB
         public void Insert(Phase p) => _items.Add(p);
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
-    public class PhaseFilter : Element
+    public partial class PhaseFilter : Element
     {
         public PhaseFilter(Document document, string name) : base(document) { Name = name; }
         public ElementOnPhaseStatus GetPhaseStatusPresentation(ElementOnPhaseStatus status) => status;
     }
 
-    public class Color
+    public partial class Color
     {
         public Color(byte red, byte green, byte blue) { Red = red; Green = green; Blue = blue; IsValid = true; }
         public static Color InvalidColorValue => new Color(0, 0, 0) { IsValid = false };
@@ -277,7 +277,7 @@ namespace Autodesk.Revit.DB
         public bool IsValid { get; private set; }
     }
 
-    public class Material : Element
+    public partial class Material : Element
     {
         public Material(Document document, string name) : base(document)
         {
@@ -295,14 +295,14 @@ namespace Autodesk.Revit.DB
         public bool UseRenderAppearanceForShading { get; set; }
     }
 
-    public class FamilySymbol : ElementType
+    public partial class FamilySymbol : ElementType
     {
         public FamilySymbol(Document document, Family family, string name) : base(document) { Family = family; Name = name; FamilyName = family?.Name ?? ""; }
         public Family Family { get; }
         public bool IsActive { get; set; } = true;
         public void Activate() => IsActive = true;
     }
-    public class Family : Element
+    public partial class Family : Element
     {
         public Family(Document document, string name) : base(document) { Name = name; }
         public Category FamilyCategory { get; set; }
@@ -311,14 +311,14 @@ namespace Autodesk.Revit.DB
             new HashSet<ElementId>(Document.Elements.OfType<FamilySymbol>().Where(s => s.Family == this).Select(s => s.Id));
     }
 
-    public class Instance : Element
+    public partial class Instance : Element
     {
         public Instance(Document document) : base(document) { }
         public Transform Transform { get; set; } = Transform.Identity;
         public Transform GetTransform() => Transform;
         public Transform GetTotalTransform() => Transform;
     }
-    public class FamilyInstance : Instance
+    public partial class FamilyInstance : Instance
     {
         public FamilyInstance(Document document, FamilySymbol symbol) : base(document)
         {
@@ -344,7 +344,7 @@ namespace Autodesk.Revit.DB
         public GeometryElement GetOriginalGeometry(Options options) => Geometry;
     }
 
-    public class SpatialElement : Element
+    public partial class SpatialElement : Element
     {
         public SpatialElement(Document document) : base(document) { }
         public double Area { get; set; }
@@ -353,7 +353,7 @@ namespace Autodesk.Revit.DB
         public IList<IList<BoundarySegment>> Boundary { get; set; } = new List<IList<BoundarySegment>>();
         public IList<IList<BoundarySegment>> GetBoundarySegments(SpatialElementBoundaryOptions options) => Boundary;
     }
-    public class BoundarySegment
+    public partial class BoundarySegment
     {
         public BoundarySegment(Curve curve, ElementId elementId) { _curve = curve; ElementId = elementId; }
         readonly Curve _curve;
@@ -361,13 +361,13 @@ namespace Autodesk.Revit.DB
         public ElementId LinkElementId { get; set; } = ElementId.InvalidElementId;
         public Curve GetCurve() => _curve;
     }
-    public class SpatialElementBoundaryOptions
+    public partial class SpatialElementBoundaryOptions
     {
         public SpatialElementBoundaryLocation SpatialElementBoundaryLocation { get; set; }
         public bool StoreFreeBoundaryFaces { get; set; }
     }
     public enum SpatialElementBoundaryLocation { Finish, Center, CoreBoundary, CoreCenter }
-    public class SpatialElementGeometryCalculator
+    public partial class SpatialElementGeometryCalculator
     {
         readonly Document _doc;
         public SpatialElementGeometryCalculator(Document document) { _doc = document; }
@@ -376,25 +376,25 @@ namespace Autodesk.Revit.DB
             new SpatialElementGeometryResults(element.Geometry?.OfType<Solid>().FirstOrDefault() ?? new Solid(new Face[0]));
         public static bool CanCalculateGeometry(SpatialElement element) => true;
     }
-    public class SpatialElementGeometryResults
+    public partial class SpatialElementGeometryResults
     {
         readonly Solid _solid;
         internal SpatialElementGeometryResults(Solid solid) { _solid = solid; }
         public Solid GetGeometry() => _solid;
     }
-    public class Area : SpatialElement { public Area(Document document) : base(document) { Category = document.Settings.Categories.Get(BuiltInCategory.OST_Areas); } }
+    public partial class Area : SpatialElement { public Area(Document document) : base(document) { Category = document.Settings.Categories.Get(BuiltInCategory.OST_Areas); } }
 
-    public class ElevationMarker : Element
+    public partial class ElevationMarker : Element
     {
         public ElevationMarker(Document document) : base(document) { }
         public int CurrentViewCount => 0;
         public ElementId GetViewId(int index) => ElementId.InvalidElementId;
     }
 
-    public class Wall : Element { public Wall(Document document) : base(document) { Category = document.Settings.Categories.Get(BuiltInCategory.OST_Walls); } }
-    public class Floor : Element { public Floor(Document document) : base(document) { Category = document.Settings.Categories.Get(BuiltInCategory.OST_Floors); } }
-    public class Part : Element { public Part(Document document) : base(document) { Category = document.Settings.Categories.Get(BuiltInCategory.OST_Parts); } }
-    public class BasePoint : Element
+    public partial class Wall { public Wall(Document document) : base(document) { Category = document.Settings.Categories.Get(BuiltInCategory.OST_Walls); } }
+    public partial class Floor { public Floor(Document document) : base(document) { Category = document.Settings.Categories.Get(BuiltInCategory.OST_Floors); } }
+    public partial class Part : Element { public Part(Document document) : base(document) { Category = document.Settings.Categories.Get(BuiltInCategory.OST_Parts); } }
+    public partial class BasePoint : Element
     {
         public BasePoint(Document document, bool shared) : base(document)
         {
@@ -410,7 +410,7 @@ namespace Autodesk.Revit.DB
             document.Elements.OfType<BasePoint>().FirstOrDefault(b => b.IsShared) ?? new BasePoint(document, true);
     }
 
-    public class ProjectPosition
+    public partial class ProjectPosition
     {
         public ProjectPosition(double eastWest, double northSouth, double elevation, double angle)
         {
@@ -421,7 +421,7 @@ namespace Autodesk.Revit.DB
         public double Elevation { get; set; }
         public double Angle { get; set; }
     }
-    public class ProjectLocation : Element
+    public partial class ProjectLocation : Element
     {
         public ProjectLocation(Document document, string name) : base(document) { Name = name; document.ProjectLocations.Insert(this); }
         public ProjectPosition Position { get; set; } = new ProjectPosition(0, 0, 0, 0);
@@ -430,14 +430,14 @@ namespace Autodesk.Revit.DB
             Transform.CreateRotation(XYZ.BasisZ, -Position.Angle) * Transform.CreateTranslation(new XYZ(-Position.EastWest, -Position.NorthSouth, -Position.Elevation));
         public ProjectLocation Duplicate(string name) => new ProjectLocation(Document, name) { Position = Position };
     }
-    public class ProjectLocationSet : IEnumerable
+    public partial class ProjectLocationSet : IEnumerable
     {
         readonly List<ProjectLocation> _items = new List<ProjectLocation>();
         public int Size => _items.Count;
         public void Insert(ProjectLocation l) => _items.Add(l);
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
-    public class SiteLocation
+    public partial class SiteLocation
     {
         public double Latitude { get; set; }
         public double Longitude { get; set; }
@@ -447,14 +447,14 @@ namespace Autodesk.Revit.DB
         public string GeoCoordinateSystemId { get; set; } = "";
     }
 
-    public class GraphicsStyle : Element
+    public partial class GraphicsStyle : Element
     {
         public GraphicsStyle(Document document, Category category) : base(document) { GraphicsStyleCategory = category; Name = category?.Name ?? ""; }
         public Category GraphicsStyleCategory { get; }
         public GraphicsStyleType GraphicsStyleType { get; set; }
     }
 
-    public class OverrideGraphicSettings
+    public partial class OverrideGraphicSettings
     {
         public Color ProjectionLineColor { get; private set; } = Color.InvalidColorValue;
         public Color SurfaceForegroundPatternColor { get; private set; } = Color.InvalidColorValue;
@@ -469,17 +469,17 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings SetHalftone(bool h) { Halftone = h; return this; }
     }
 
-    public class FillPatternElement : Element
+    public partial class FillPatternElement : Element
     {
         public FillPatternElement(Document document, string name) : base(document) { Name = name; }
         public static FillPatternElement GetFillPatternElementByName(Document document, FillPatternTarget target, string name) =>
             document.Elements.OfType<FillPatternElement>().FirstOrDefault(f => f.Name == name);
         public FillPattern GetFillPattern() => new FillPattern { IsSolidFill = Name.Contains("Solid") };
     }
-    public class FillPattern { public bool IsSolidFill { get; set; } }
+    public partial class FillPattern { public bool IsSolidFill { get; set; } }
     public enum FillPatternTarget { Drafting, Model }
 
-    public class ColorFillSchemeEntry
+    public partial class ColorFillSchemeEntry
     {
         public Color Color { get; set; }
         public bool IsVisible { get; set; } = true;
@@ -487,8 +487,8 @@ namespace Autodesk.Revit.DB
         public string StringValue { get; set; }
     }
 
-    public class ImportInstance : Instance { public ImportInstance(Document document) : base(document) { } public bool IsLinked { get; set; } }
-    public class PrintSetting : Element, IPrintSetting
+    public partial class ImportInstance : Instance { public ImportInstance(Document document) : base(document) { } public bool IsLinked { get; set; } }
+    public partial class PrintSetting : Element, IPrintSetting
     {
         public PrintSetting(Document document, string name) : base(document) { Name = name; }
         public PrintParameters PrintParameters { get; } = new PrintParameters();

@@ -22,6 +22,7 @@ using ralveto;
 using vim;
 using vimexp;
 using vim.Switchback;
+using Autodesk.Revit.UI.Macros;
 using System.Windows.Media.Imaging;
 using System.Drawing;
 using GarveNia.WindowInterceptor;

@@ -11,6 +11,7 @@ using amazon.lib;
 using GarveNia.WindowInterceptor.Win32;
 using static GarveNia.WindowInterceptor.Win32.Hooking;
 using static GarveNia.WindowInterceptor.Win32.Hooking.Messages;
+using CWPRETSTRUCT = global::Win32.CWPRETSTRUCT;
 
 #endregion
 
