@@ -32,6 +32,10 @@ namespace Autodesk.Revit.DB
     public partial class UV
     {
         public UV Add(UV o) => new UV(U + o.U, V + o.V);
+        public static UV operator +(UV a, UV b) => new UV(a.U + b.U, a.V + b.V);
+        public static UV operator -(UV a, UV b) => new UV(a.U - b.U, a.V - b.V);
+        public static UV operator *(UV a, double v) => new UV(a.U * v, a.V * v);
+        public static UV operator /(UV a, double v) => new UV(a.U / v, a.V / v);
     }
 
     public partial class Transform
@@ -154,6 +158,8 @@ namespace Autodesk.Revit.DB
         public bool CanHaveShape => true;
         public bool ShapeSet => false;
         public bool Split => false;
+        public bool IsSplitHorizontally() => false;
+        public bool IsSplitVertically() => false;
         public IList<CurveLoop> GetCropShape()
         {
             var b = _view?.CropBox;

@@ -31,6 +31,7 @@ using Win = System.Windows;
 using System.Windows.Interop;
 using LogStopwatch = vib.Utils.LogStopwatch;
 using Project = vimexp.Project;
+using Guid = System.Guid;
 
 namespace Evvirel
 {

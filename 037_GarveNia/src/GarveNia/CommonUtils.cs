@@ -26,6 +26,7 @@ namespace GarveNia
 	using System.Threading;
 
 	using Path = System.IO.Path;
+	using Guid = System.Guid;
 
 	public static class CommonUtils
 	{
@@ -554,7 +555,7 @@ namespace GarveNia
 			}
 		}
 
-		public static XYZ OrthoToPerspective(View3D view3d)
+		public static XYZ OrthoToPerspective(this View3D view3d)
 		{
 			XYZ position = null;
 			try
@@ -824,7 +825,7 @@ namespace GarveNia
 			}
 		}
 
-		public static string GetDocName(Document document)
+		public static string GetDocName(this Document document)
 		{
 			if (document == null)
 			{
@@ -1456,7 +1457,7 @@ namespace GarveNia
 		}
 
 
-		public static View3D Get3DView(Document doc)
+		public static View3D Get3DView(this Document doc)
 		{
 			if (doc.ActiveView is View3D view)
 			{
@@ -2201,7 +2202,7 @@ namespace GarveNia
 			}
 		}
 
-		internal static vim.Vector3d ToSVector3d(XYZ xyz, bool convert = true, bool viewer = true)
+		internal static vim.Vector3d ToSVector3d(this XYZ xyz, bool convert = true, bool viewer = true)
 		{
 			if (convert)
 			{
@@ -2390,7 +2391,7 @@ namespace GarveNia
 			return val;
 		}
 
-		internal static vim.Vector3 ToSVector3(XYZ xyz, bool convert = true)
+		internal static vim.Vector3 ToSVector3(this XYZ xyz, bool convert = true)
 		{
 			if (convert)
 			{

@@ -29,6 +29,7 @@ using vim;
 using vimexp2;
 using GridProperties = vimexp.GridProperties;
 using Guid = vimexp.Guid;
+using Document = Autodesk.Revit.DB.Document;
 
 namespace GarveNia
 {

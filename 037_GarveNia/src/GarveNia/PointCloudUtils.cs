@@ -13,6 +13,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.DB.PointClouds;
 using View = Autodesk.Revit.DB.View;
+using Plane = Autodesk.Revit.DB.Plane;
 
 namespace GarveNia
 {

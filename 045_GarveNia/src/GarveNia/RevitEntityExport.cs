@@ -10,6 +10,7 @@ using ralveto.db;
 using vim;
 using vimexp;
 using PellaTia;
+using Document = Autodesk.Revit.DB.Document;
 
 namespace GarveNia
 {

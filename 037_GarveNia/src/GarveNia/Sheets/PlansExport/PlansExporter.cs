@@ -26,6 +26,9 @@ using Condition = vim.SearchProto.Condition;
 using Set = vim.SearchProto.Set;
 using PropertyCondition = vim.SearchProto.PropertyCondition;
 using SetCondition = vim.SearchProto.SetCondition;
+using Guid = System.Guid;
+using Result = amazon.lib.Result;
+using Document = Autodesk.Revit.DB.Document;
 
 namespace GarveNia.Sheets.PlansExport
 {

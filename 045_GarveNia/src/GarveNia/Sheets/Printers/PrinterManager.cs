@@ -6,6 +6,7 @@ using System.Threading;
 using amazon.lib;
 using Autodesk.Revit.DB;
 using vim;
+using PrintRange = Autodesk.Revit.DB.PrintRange;
 
 namespace GarveNia.Sheets.Printers
 {
