@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 using ralveto;
 using vim;
 using vim.AppOp;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace Evvirel
 {

@@ -16,7 +16,7 @@ using GarveNia.Sheets;
 using Evvirel.LIILS;
 using vim;
 using Win = System.Windows;
-using LogStopwatch = vib.Utils.LogStopwatch;
+using LogStopwatch = ralveto.Utils.LogStopwatch;
 
 namespace Evvirel
 {

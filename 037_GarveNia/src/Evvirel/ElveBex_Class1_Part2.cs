@@ -29,7 +29,7 @@ using GarveNia.WindowInterceptor;
 using V = amazon.lib.Log;
 using Win = System.Windows;
 using System.Windows.Interop;
-using LogStopwatch = vib.Utils.LogStopwatch;
+using LogStopwatch = ralveto.Utils.LogStopwatch;
 using Project = vimexp.Project;
 using Guid = System.Guid;
 

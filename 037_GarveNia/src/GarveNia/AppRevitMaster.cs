@@ -7,7 +7,7 @@ using Autodesk.Revit.UI;
 using DorviLin;
 using System.Windows;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 using vimexp;
 using static ralveto.Utils.TypeConversions;
 namespace GarveNia

@@ -6,7 +6,7 @@ using amazon.lib;
 using Evvirel.CAD;
 using Evvirel.CAD.Data;
 using Evvirel.CAD.Translation;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace GarveNia
 {

@@ -4,7 +4,7 @@ using System.Text;
 using Autodesk.Revit.DB;
 using amazon.lib;
 using ralveto.db;
-using vib.Utils;
+using static ralveto.Utils;
 using static ralveto.db.AttribBase;
 
 namespace GarveNia

@@ -21,7 +21,7 @@ using amazon.lib;
 using SystemException = System.SystemException;
 using Task = System.Threading.Tasks.Task;
 using ralveto.db;
-using vib.Utils;
+using static ralveto.Utils;
 
 using ElementId = Autodesk.Revit.DB.ElementId;
 using vimexp;

@@ -8,7 +8,7 @@ using Autodesk.Revit.UI;
 using System.Collections.Generic;
 using System.Windows.Media;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 using Color = Autodesk.Revit.DB.Color;
 
 namespace GarveNia

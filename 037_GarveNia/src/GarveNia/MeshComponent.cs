@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using amazon.lib;
 using Autodesk.Revit.DB;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 using vim;
 using vim.Vimexp2;
 using vimexp;

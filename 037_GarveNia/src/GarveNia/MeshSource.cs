@@ -3,7 +3,7 @@ using amazon.lib;
 using amazon.lib.Logging;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
-using vib.Utils;
+using static ralveto.Utils;
 using vim;
 using vimexp;
 using Log = amazon.lib.Log;

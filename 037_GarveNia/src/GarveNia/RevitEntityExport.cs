@@ -10,7 +10,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.IFC;
 using RevitToVimBase;
 using amazon.lib;
-using vib.Utils;
+using static ralveto.Utils;
 using ralveto.db;
 using vimexp;
 using ralveto;

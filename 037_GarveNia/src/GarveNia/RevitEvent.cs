@@ -1,7 +1,7 @@
 using System;
 using amazon.lib;
 using Autodesk.Revit.UI;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace GarveNia
 {

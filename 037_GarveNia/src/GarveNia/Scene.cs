@@ -1,7 +1,7 @@
 using Autodesk.Revit.DB;
 using vimexp;
 using ralveto.db;
-using vib.Utils;
+using static ralveto.Utils;
 using amazon.lib;
 using SharedGUI.Cads;
 using System;

@@ -18,7 +18,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using vim;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace GarveNia
 {

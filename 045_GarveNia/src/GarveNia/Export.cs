@@ -1,7 +1,7 @@
 using amazon.lib;
 using ralveto;
 using ralveto.db;
-using vib.Utils;
+using static ralveto.Utils;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using vim;

@@ -4,7 +4,7 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.IFC;
-using vib.Utils;
+using static ralveto.Utils;
 using amazon.lib;
 using ralveto.db;
 using vim;

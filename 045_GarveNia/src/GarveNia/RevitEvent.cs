@@ -2,7 +2,7 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using System;
-using vib.Utils;
+using static ralveto.Utils;
 using amazon.lib;
 
 namespace GarveNia

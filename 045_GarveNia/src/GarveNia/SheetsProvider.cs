@@ -19,7 +19,7 @@ using vim;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using View = Autodesk.Revit.DB.View;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace GarveNia
 {

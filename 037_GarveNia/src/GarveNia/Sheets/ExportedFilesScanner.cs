@@ -1,6 +1,11 @@
+using System.Collections.Generic;
+using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using PellaTia;
 
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace GarveNia.Sheets
 {

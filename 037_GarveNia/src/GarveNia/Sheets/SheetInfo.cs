@@ -1,8 +1,11 @@
+using System.Collections.Generic;
+using System.Linq;
+using System;
+using System.IO;
 using Autodesk.Revit.DB;
 
 using GarveNia.SheetWindow.Info;
 
-using sugar;
 
 using ralveto;
 

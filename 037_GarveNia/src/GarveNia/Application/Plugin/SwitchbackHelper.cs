@@ -4,7 +4,7 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.Exceptions;
 using System.Collections.Generic;
 using System.Linq;
-using vib.Utils;
+using static ralveto.Utils;
 using amazon.lib;
 using DorviLin;
 

@@ -1,9 +1,10 @@
+using System.Linq;
+using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
 
 using GarveNia.Sheets;
 
-using sugar;
 
 
 namespace GarveNia.SheetWindow.Info

@@ -20,7 +20,7 @@ using static ralveto.Utils;
 using Application = System.Windows.Forms.Application;
 using EvvirelRevit = Evvirel.ElveBex;
 using ProgressBar = Evvirel.ProgressBar;
-using Sheet = vib.Project.Sheet;
+using Sheet = ralveto.Project.Sheet;
 using ExportFlags = vim.ExportParams.ExportFlags;
 using Condition = vim.SearchProto.Condition;
 using Set = vim.SearchProto.Set;

@@ -12,7 +12,7 @@ using amazon.lib;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
 
-using vib.Utils;
+using static ralveto.Utils;
 using Evvirel;
 
 using vim;
@@ -28,7 +28,7 @@ using PellaTia;
 using GarveNia.SheetWindow;
 using SharedGui.Cads;
 using View = Autodesk.Revit.DB.View;
-using Project = vib.Project;
+using Project = ralveto.Project;
 
 namespace GarveNia.Sheets.PlansExport
 {
