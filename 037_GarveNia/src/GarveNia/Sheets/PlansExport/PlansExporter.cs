@@ -20,12 +20,15 @@ using static ralveto.Utils;
 using Application = System.Windows.Forms.Application;
 using EvvirelRevit = Evvirel.ElveBex;
 using ProgressBar = Evvirel.ProgressBar;
-using Sheet = vib.Project.Sheet;
+using Sheet = ralveto.Project.Sheet;
 using ExportFlags = vim.ExportParams.ExportFlags;
 using Condition = vim.SearchProto.Condition;
 using Set = vim.SearchProto.Set;
 using PropertyCondition = vim.SearchProto.PropertyCondition;
 using SetCondition = vim.SearchProto.SetCondition;
+using Guid = System.Guid;
+using Result = amazon.lib.Result;
+using Document = Autodesk.Revit.DB.Document;
 
 namespace GarveNia.Sheets.PlansExport
 {
