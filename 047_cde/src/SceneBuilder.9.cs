@@ -2,7 +2,6 @@ using amazon.lib;
 using aux;
 using Burst;
 using ExportTests.Comparer;
-using JsonFx.Json;
 using Evvirel.Core.Geometry;
 using Service.Common.Utils;
 using StreamVIM.Sources.Settings;
@@ -19,7 +18,7 @@ using System.Timers;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
-using EntityID = vib.Project.Props5.EntityID;
+using EntityID = ralveto.Project.Props5.EntityID;
 
     /// <summary>
     /// Основной класс для рендера CAD модели, 

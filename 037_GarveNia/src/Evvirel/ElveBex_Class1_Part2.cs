@@ -22,14 +22,16 @@ using ralveto;
 using vim;
 using vimexp;
 using vim.Switchback;
+using Autodesk.Revit.UI.Macros;
 using System.Windows.Media.Imaging;
 using System.Drawing;
 using GarveNia.WindowInterceptor;
 using V = amazon.lib.Log;
 using Win = System.Windows;
 using System.Windows.Interop;
-using LogStopwatch = vib.Utils.LogStopwatch;
+using LogStopwatch = ralveto.Utils.LogStopwatch;
 using Project = vimexp.Project;
+using Guid = System.Guid;
 
 namespace Evvirel
 {

@@ -21,7 +21,7 @@ using amazon.lib;
 using SystemException = System.SystemException;
 using Task = System.Threading.Tasks.Task;
 using ralveto.db;
-using vib.Utils;
+using static ralveto.Utils;
 
 using ElementId = Autodesk.Revit.DB.ElementId;
 using vimexp;
@@ -29,6 +29,7 @@ using vim;
 using vimexp2;
 using GridProperties = vimexp.GridProperties;
 using Guid = vimexp.Guid;
+using Document = Autodesk.Revit.DB.Document;
 
 namespace GarveNia
 {

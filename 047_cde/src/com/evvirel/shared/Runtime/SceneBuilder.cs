@@ -8,10 +8,9 @@ namespace com.evvirel.shared.Runtime
     using amazon.lib;
     using SQLite;
     using UnityEngine;
-    using UnityEngine.Profiling;
     using ralveto.db;
-    using vib.Project;
-    using vib.Project.Props5;
+    using static ralveto.Project;
+    using static ralveto.Project.Props5;
     using vim;
 
     public sealed partial class SceneBuilder
