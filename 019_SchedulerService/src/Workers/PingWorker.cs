@@ -6,7 +6,6 @@ using Microsoft.Extensions.Logging;
 using amazon.lib;
 using DorviLin;
 using Scheduler.Library;
-using Scheduler.Library.Logger;
 using Scheduler.Proto.Web;
 
 namespace Scheduler.Service.Workers
