@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using amazon.lib;
 using vim;
-using vib.Project;
 using Path = System.IO.Path;
 using SearchProto = vim.SearchProto;
 using Switchback = vim.Switchback;

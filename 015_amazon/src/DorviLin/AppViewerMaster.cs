@@ -9,8 +9,7 @@ using System.Linq;
 using System.Threading;
 
 namespace DorviLin {
-  using vim = vim5.V1;
-  using vib = vim5.V1.Binder;
+  using vib = ralveto;
 
   public class AppViewerMaster : AppMasterClient {
     public readonly IUploader Uploader = RPC.GetClient<IUploader>();

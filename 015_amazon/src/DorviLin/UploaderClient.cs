@@ -8,12 +8,8 @@ using System.Threading.Tasks;
 using System.Data;
 using ralveto;
 using vim;
-using vim.Attributes;
-using amazon.CommonModule;
 using amazon.lib;
-using amazon.IndexModule;
 using vim.AppOp;
-using vim.i18n;
 
 /// <summary>
 /// Client side of five service calls; each sends its serialized arguments to the target over
@@ -35,10 +31,10 @@ public class UploaderClient : RpcClient, IUploader {
         // Stays default when the reply has no body, so callers must check the returned result
         // before relying on this value.
         amazon.lib.ResultInfo resultValue = default;
-        if (output.body != null) {
-            resultValue = amazon.lib.ResultInfo.Deserialize(output.body);
+        if (output.Item2 != null) {
+            resultValue = amazon.lib.ResultInfo.Deserialize(output.Item2);
         }
-        return (output.result, resultValue);
+        return (output.Item1, resultValue);
     }
 
     public async Task<(RPC.Result, SyncResult)> SyncAsync(
@@ -51,10 +47,10 @@ public class UploaderClient : RpcClient, IUploader {
         var payload = arg == null ? null : SyncArgs.SerializeToBytes(arg);
         var output = await app.rpc.requestTAsync(4963731585534780829uL, target, ctx, pr, payload).ConfigureAwait(false);
         SyncResult resultValue = default;
-        if (output.body != null) {
-            resultValue = SyncResult.Deserialize(output.body);
+        if (output.Item2 != null) {
+            resultValue = SyncResult.Deserialize(output.Item2);
         }
-        return (output.result, resultValue);
+        return (output.Item1, resultValue);
     }
 
     public async Task<(RPC.Result, amazon.lib.ResultInfo)> ExportToExcelAsync(
@@ -67,10 +63,10 @@ public class UploaderClient : RpcClient, IUploader {
         var payload = arg == null ? null : ExportToExcelArgs.SerializeToBytes(arg);
         var output = await app.rpc.requestTAsync(13496985911625875919uL, target, ctx, pr, payload).ConfigureAwait(false);
         amazon.lib.ResultInfo resultValue = default;
-        if (output.body != null) {
-            resultValue = amazon.lib.ResultInfo.Deserialize(output.body);
+        if (output.Item2 != null) {
+            resultValue = amazon.lib.ResultInfo.Deserialize(output.Item2);
         }
-        return (output.result, resultValue);
+        return (output.Item1, resultValue);
     }
 
     public async Task<(RPC.Result, amazon.lib.ResultInfo)> RequestExportModelsToExcelAsync(
@@ -89,10 +85,10 @@ public class UploaderClient : RpcClient, IUploader {
             : Enumerable.Empty<byte[]>().ToAsyncEnumerable();
         var output = await app.rpc.requestTAsync(15295421106869577883uL, target, ctx, pr, payload, stream).ConfigureAwait(false);
         amazon.lib.ResultInfo resultValue = default;
-        if (output.body != null) {
-            resultValue = amazon.lib.ResultInfo.Deserialize(output.body);
+        if (output.Item2 != null) {
+            resultValue = amazon.lib.ResultInfo.Deserialize(output.Item2);
         }
-        return (output.result, resultValue);
+        return (output.Item1, resultValue);
     }
 
     public async Task<(RPC.Result, amazon.lib.ResultInfo)> RequestExportSheetsToExcelAsync(
@@ -109,9 +105,9 @@ public class UploaderClient : RpcClient, IUploader {
             : Enumerable.Empty<byte[]>().ToAsyncEnumerable();
         var output = await app.rpc.requestTAsync(3993290575837089975uL, target, ctx, pr, payload, stream).ConfigureAwait(false);
         amazon.lib.ResultInfo resultValue = default;
-        if (output.body != null) {
-            resultValue = amazon.lib.ResultInfo.Deserialize(output.body);
+        if (output.Item2 != null) {
+            resultValue = amazon.lib.ResultInfo.Deserialize(output.Item2);
         }
-        return (output.result, resultValue);
+        return (output.Item1, resultValue);
     }
 }
