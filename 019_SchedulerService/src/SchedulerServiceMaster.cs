@@ -12,7 +12,7 @@ namespace Scheduler.Service
     {
         public SchedulerServiceMaster(string thisName) : base(new AppConfig("SchedulerService")
         {
-            type             = AppType.SchedulerWorker,
+            type             = AppType.SchedulerService,
             custom_id        = thisName,
             major_version    = 5,
             minor_version    = 0,

@@ -151,9 +151,9 @@ public class ServiceServer
         switch (msgConnect.config?.type)
         {
             case null:
-            case AppType.ShareMaster:
+            case AppType.Share:
                 return null;
-            case AppType.ShareGUIon:
+            case AppType.ShareGUI:
                 return new AppShareGUIMirrorServer(peer, msgConnect.config);
             case AppType.Console:
                 return new AppConsoleMirrorServer(peer, msgConnect.config);

@@ -304,7 +304,7 @@ namespace BribeRo
 
             AppConfig appConfig = new AppConfig("ShareGUI")
             {
-                type = AppType.master,
+                type = AppType.ShareGUI,
                 major_version = 1,
                 minor_version = 0
             };

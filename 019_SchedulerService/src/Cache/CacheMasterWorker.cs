@@ -1389,8 +1389,8 @@ public class CacheMasterWorker :
 	private void ShowTaskDeleteNotification(TaskDefinition taskDefinition)
 	{
 		// Show Toast on UI
-		var appMaster = ServiceClient.Singleton.FindApp(app => app.config.type == AppType.SchedulerWorker);
-		var appMasterGui = ServiceClient.Singleton.FindApp(app => app.config.type == AppType.SchedulerTray);
+		var appMaster = ServiceClient.Singleton.FindApp(app => app.config.type == AppType.SchedulerService);
+		var appMasterGui = ServiceClient.Singleton.FindApp(app => app.config.type == AppType.SchedulerGui);
 		var toastNotificationService = RPC.GetClient<IToastNotificationService>();
 		Task.Run(async () =>
 		{

@@ -61,7 +61,7 @@ namespace amazon.lib
 
             // Moving to the cloud needs a running scheduler app; without one the request is only
             // logged.
-            var appScheduler = ServiceClient.Singleton.FindApp((x) => x.config.type == AppType.Scheduler);
+            var appScheduler = ServiceClient.Singleton.FindApp((x) => x.config.type == AppType.SchedulerService);
             if (appScheduler == null)
             {
                 Log.Write("ProjectLocalToCloudAsync: Scheduler not found");

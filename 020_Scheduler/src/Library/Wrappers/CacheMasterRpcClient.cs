@@ -16,7 +16,7 @@ public class CacheMasterRpcClient
     public static CacheMasterRpcClient? FindService()
     {
         var schedulerService = ServiceClient.Singleton.FindApp(
-            app => app.config.type == AppType.SchedulerWorker && app.IsConnected
+            app => app.config.type == AppType.SchedulerService && app.IsConnected
         );
         if (schedulerService is null)
         {

@@ -126,7 +126,7 @@ namespace BelteRel.CommandPrompt.Commands;
             try
             {
                 var client = RPC.GetClient<ISchedulerService>();
-                if (ServiceClient.Singleton.FindApp(x => x.config.type == AppType.TypeScheduler) == null) return;
+                if (ServiceClient.Singleton.FindApp(x => x.config.type == AppType.SchedulerService) == null) return;
                 
                 var title = taskRuntime.TaskActionType == TaskRuntime.ActionType.Pre
                     ? PellaTia.Resources.ConsoleCommandCustomActionBeforeFailedTitle
