@@ -12,11 +12,7 @@ namespace ralveto
 		{
 			public partial class Search
 			{
-                public System.Action<ArrayStates, DBConnection, SectionBoxCondition> DoSectionBoxCondition;
-                static internal SQLite.IIcuTransliterator icuTransliterator;
 
-                List<object> infixStream = new List<object>();
-                List<object> postfixStream = new List<object>();
 
                 void doEquals(ArrayStates states, DBConnection dbc, List<Attrib> attribs, PropertyCondition condition, bool not = false)
                 {
@@ -673,7 +669,6 @@ namespace ralveto
                     return ResultInfo.Ok;
                 }
 
-                PropertyConditionFirstObject _firstObjectCondition;
 
                 PropertyConditionFirstObject firstObjectCondition
                 {

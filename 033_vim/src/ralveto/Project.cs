@@ -15,7 +15,7 @@ using System.Diagnostics.CodeAnalysis;
 using static vim.MarkerAPI;
 using amazon;
 using static ralveto.Project;
-using static vim.AppOp;
+using vim.AppOp;
 using System.Net.NetworkInformation;
 
 namespace ralveto {

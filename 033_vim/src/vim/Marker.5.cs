@@ -23,7 +23,7 @@ namespace vim {
         /// never wins against one that is exactly "now". For example, with t_cur at 10:00, _new at
         /// 10:05 and _prev at 10:00, the result is eq=true, gt=false.
         /// </summary>
-        private void CompareTime(DateTime _new, DateTime _prev, ref oa state) {
+        private void CompareTime(DateTime _new, DateTime _prev, ref CompareContext state) {
             var @new = _new;
             if (@new > state.t_cur) {
                 @new = state.t_cur;
@@ -39,7 +39,7 @@ namespace vim {
         /// and _prev at 10:00, both eq and gt are true. Exactly one of gt and lt can be true, but
         /// eq and gt may both be set here.
         /// </summary>
-        private void CompareTimeWithCurrent(DateTime _new, DateTime _prev, ref oa state) {
+        private void CompareTimeWithCurrent(DateTime _new, DateTime _prev, ref CompareContext state) {
             var @new = _new;
             if (@new > state.t_cur) {
                 @new = state.t_cur;
@@ -55,7 +55,7 @@ namespace vim {
         /// were equal, the incoming value is forced to win (gt=true) and the method returns true.
         /// Otherwise the flags are left as they are and it returns false.
         /// </summary>
-        private bool ApplyEquals(bool equals, ref oa state) {
+        private bool ApplyEquals(bool equals, ref CompareContext state) {
             if (equals) {
                 state.lt = state.gt = false;
                 return false;
@@ -71,7 +71,7 @@ namespace vim {
         /// Records a failed Change operation in state.cache. The operation carries the marker as it
         /// stands and the field bit as uploading_fields.
         /// </summary>
-        private void AddChangeError(Field field, SMarker sMarker, ResultInfo resInfo, ref oa state) {
+        private void AddChangeError(Field field, SMarker sMarker, ResultInfo resInfo, ref CompareContext state) {
             state.cache.ErrorsAdd(new SMarkerOperation {
                 projectReference = state.projectReference,
                 code = SMarkerOperation.Code.Change,
@@ -87,7 +87,7 @@ namespace vim {
         /// ERROR_IAF. Run a CompareTime method first so the flags are current. The marker sent is a
         /// fresh create() of this instance.
         /// </summary>
-        private void AddTimeConflictError(Field field, ref oa state) {
+        private void AddTimeConflictError(Field field, ref CompareContext state) {
             var resInfo = new ResultInfo(state.lt ? Result.ERROR_ISE : Result.ERROR_IAF, null, null);
             AddChangeError(field, create(), resInfo, ref state);
         }

@@ -518,6 +518,7 @@ namespace vim
 			lastAccessOpen(projectReference);
 			return ResultInfo.Ok;
 		}
+#if REPEAT_OF_MARKERAPI_16 // repeat of UpdateAndOpenProject in MarkerAPI.16.cs
 		public async Task<ResultInfo> UpdateAndOpenProject(AppOp.Context ctx, OpenProjectArgs args)
 		{
 			if (args.project == null) return new ResultInfo(Result.WrongParameters);
@@ -527,6 +528,7 @@ namespace vim
 			if (Result.Ok != result.state) return result;
 			return OpenProject(args);
 		}
+#endif
 
         internal void UpdateLocalCoordSystem(bool generate_event = false)
 		{

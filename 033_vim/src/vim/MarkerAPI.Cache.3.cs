@@ -13,8 +13,6 @@ namespace vim
 	{
 		public partial class Cache
 		{
-			[Table("SearchSetBody")]
-			[NoRowId]
 			public partial class dbSearchSetBody
 			{
 				public bool storages_downloaded { get; set; }

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using SQLite;
 using SQLiteConnection = SQLite.SQLiteConnection;
 using amazon.lib;
-using ML = vim.SMarker.MarkerMath;
 using static vim.SMarker;
 
 namespace vim

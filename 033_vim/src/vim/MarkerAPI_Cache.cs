@@ -22,11 +22,7 @@ namespace vim
     public partial class MarkerAPI
     {
 
-        private ralveto.ProjectReference projectReference; // Current project that we have markers for
 
-        private const string lastAccessFileName = "project_lastAccess";
-        private Dictionary<ralveto.ProjectReference, SProjectLastAccess> lastAccessMap;
-        private DateTime lastAccessMap_updateTime;
 
         private void lastAccessOpen(ralveto.ProjectReference prj)
         {

@@ -67,7 +67,7 @@ namespace vim
                             {
                                 // The vector is filled in place through `ref`, so the struct field
                                 // itself is updated rather than a copy.
-                                global::Vector2.DeserializeLengthDelimited(stream, ref instance.viewCenter);
+                                global::vim.Vector2.DeserializeLengthDelimited(stream, ref instance.viewCenter);
                                 continue;
                             }
                         case 53:
@@ -79,7 +79,7 @@ namespace vim
                             }
                         case 58:
                             {
-                                global::Vector2.DeserializeLengthDelimited(stream, ref instance.viewMarker);
+                                global::vim.Vector2.DeserializeLengthDelimited(stream, ref instance.viewMarker);
                                 continue;
                             }
                         case 66:
@@ -186,7 +186,7 @@ namespace vim
                 uint size;
                 using (var memStream = SilentOrbit.ProtocolBuffers.ProtocolParser.RecyclableMemoryStreamManager.GetStream())
                 {
-                    global::Vector2.Serialize(memStream, instance.viewCenter);
+                    global::vim.Vector2.Serialize(memStream, instance.viewCenter);
                     // The length is written as a varint, so a Vector2 body shorter than 128 bytes
                     // costs one prefix byte.
                     size = (uint)memStream.Length;
@@ -201,7 +201,7 @@ namespace vim
                 uint size2;
                 using (var memStream = SilentOrbit.ProtocolBuffers.ProtocolParser.RecyclableMemoryStreamManager.GetStream())
                 {
-                    global::Vector2.Serialize(memStream, instance.viewMarker);
+                    global::vim.Vector2.Serialize(memStream, instance.viewMarker);
                     size2 = (uint)memStream.Length;
                     SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, size2);
                     memStream.WriteTo(stream);
@@ -291,7 +291,7 @@ namespace vim
             /// A public field rather than a property, because the deserializer fills it through
             /// `ref`. A property cannot be passed by reference.
             /// </summary>
-            public global::Vector2 offset;
+            public global::vim.Vector2 offset;
 
             public int mode { get; set; }
 
@@ -376,7 +376,7 @@ namespace vim
                             }
                         case 42:
                             {
-                                global::Vector2.DeserializeLengthDelimited(stream, ref instance.offset);
+                                global::vim.Vector2.DeserializeLengthDelimited(stream, ref instance.offset);
                                 continue;
                             }
                         default:
@@ -439,7 +439,7 @@ namespace vim
                             }
                         case 42:
                             {
-                                global::Vector2.DeserializeLengthDelimited(stream, ref instance.offset);
+                                global::vim.Vector2.DeserializeLengthDelimited(stream, ref instance.offset);
                                 continue;
                             }
                         default:
@@ -498,7 +498,7 @@ namespace vim
                             }
                         case 42:
                             {
-                                global::Vector2.DeserializeLengthDelimited(stream, ref instance.offset);
+                                global::vim.Vector2.DeserializeLengthDelimited(stream, ref instance.offset);
                                 continue;
                             }
                         default:
@@ -546,7 +546,7 @@ namespace vim
                 uint size;
                 using (var memStream = SilentOrbit.ProtocolBuffers.ProtocolParser.RecyclableMemoryStreamManager.GetStream())
                 {
-                    global::Vector2.Serialize(memStream, instance.offset);
+                    global::vim.Vector2.Serialize(memStream, instance.offset);
                     size = (uint)memStream.Length;
                     SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, size);
                     memStream.WriteTo(stream);
@@ -969,7 +969,7 @@ namespace vim
             /// Builds a change record from a marker. Optional parts are copied only when present on
             /// the marker, so absent parts stay null in the Diff.
             /// </summary>
-            public static vim.SMarker.Diff create(global::Marker m)
+            public static vim.SMarker.Diff create(global::vim.Marker m)
             {
                 var instance = new vim.SMarker.Diff();
 

@@ -6,11 +6,58 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using amazon.lib;
+using Log = ralveto.Utils.LogLines;
 
 namespace ralveto
 {
     public static partial class Utils
     {
+        /// <summary>Where these helpers write their log lines (the trace listeners, with an indent
+        /// for nested LogStopwatch scopes).</summary>
+        internal static class LogLines
+        {
+            public static void Write(string text) => Trace.WriteLine(text);
+            public static void PushIndent() => Trace.Indent();
+            public static void PopIndent() => Trace.Unindent();
+            public static void Flush() => Trace.Flush();
+        }
+
+        /// <summary>Seconds the server clock is ahead of this machine's (set from MsgClockOffset).</summary>
+        public static double LocalClockOffset { get; set; }
+        /// <summary>UTC now corrected by LocalClockOffset, so times stamped here agree with the server's.</summary>
+        public static DateTime NowWithLocalClockOffset => DateTime.UtcNow.AddSeconds(LocalClockOffset);
+
+        /// <summary>Now as text in the given format; the invariant form if the format is bad.</summary>
+        public static string TryGetDate(string format)
+        {
+            var now = DateTime.Now;
+            try { return now.ToString(format, System.Globalization.CultureInfo.InvariantCulture); }
+            catch (FormatException) { return now.ToString("o", System.Globalization.CultureInfo.InvariantCulture); }
+        }
+
+        /// <summary>Opens a file or URL with the program the system has for it.</summary>
+        public static void ShellExecute(string fileOrUrl)
+        {
+            if (string.IsNullOrEmpty(fileOrUrl)) return;
+            try { Process.Start(new ProcessStartInfo(fileOrUrl) { UseShellExecute = true }); }
+            catch (Exception e) { Log.Write("ShellExecute '" + fileOrUrl + "': " + e.Message); }
+        }
+
+        /// <summary>The result a caught exception stands for (cancel, disk, access, memory, else unexpected).</summary>
+        public static ResultInfo parseException(Exception e, string text = null)
+        {
+            if (e is AggregateException ae && ae.InnerExceptions.Count == 1) e = ae.InnerException;
+            Result r;
+            if (e is OperationCanceledException) r = Result.UserCancel;
+            else if (e is UnauthorizedAccessException) r = Result.AccessDenied;
+            else if (e is OutOfMemoryException) r = Result.OutOfMemory;
+            else if (e is IOException io && (io.HResult & 0xFFFF) == 0x70) r = Result.DiskFull;
+            else if (e is IOException) r = Result.IOError;
+            else if (e is ArgumentException) r = Result.WrongParameters;
+            else r = Result.UnexpectedError;
+            return new ResultInfo(r, text ?? e?.Message, e);
+        }
+
         /// <summary>How many feet one unit is (1 for Feet, 3.28084 for Meters).</summary>
         public static double GetToFeetUnitsScale(vim.Units units)
         {

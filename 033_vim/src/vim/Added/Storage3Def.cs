@@ -30,6 +30,8 @@ namespace vim
         public long offset;
         public long lenght;
         public int format;
+        /// <summary>How many items (objects, materials, ...) the piece holds (field 5).</summary>
+        public int items_count;
 
         public static void Serialize(Stream stream, Storage3Def instance)
         {
@@ -41,6 +43,8 @@ namespace vim
             ProtocolParser.WriteUInt64(stream, (ulong)instance.lenght);
             stream.WriteByte(32);
             ProtocolParser.WriteUInt64(stream, (ulong)instance.format);
+            stream.WriteByte(40);
+            ProtocolParser.WriteUInt64(stream, (ulong)instance.items_count);
         }
         public static Storage3Def Deserialize(Stream stream)
         {
@@ -76,6 +80,7 @@ namespace vim
                     case 16: instance.offset = (long)ProtocolParser.ReadUInt64(stream); break;
                     case 24: instance.lenght = (long)ProtocolParser.ReadUInt64(stream); break;
                     case 32: instance.format = (int)ProtocolParser.ReadUInt64(stream); break;
+                    case 40: instance.items_count = (int)ProtocolParser.ReadUInt64(stream); break;
                     default:
                         Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
                         if (key.Field == 0) throw new IOException("Invalid field id: 0, something went wrong in the stream");

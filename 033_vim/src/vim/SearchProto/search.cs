@@ -59,7 +59,7 @@ namespace vim.SearchProto
 				if (r0.GUID != r1.GUID)
 					return false;
 
-				return vim.SearchProto.Marker.IsEquals(r0.path, r1.path);
+				return vim.Marker.IsEquals(r0.path, r1.path);
 			}
 		}
 
@@ -339,9 +339,9 @@ namespace vim.SearchProto
 						// If bind3d appears more than once, the later copies are merged into the
 						// existing object instead of replacing it.
 						if (instance.bind3d == null)
-							instance.bind3d = vim.SearchProto.Bind3d.DeserializeLengthDelimited(stream);
+							instance.bind3d = vim.Bind3d.DeserializeLengthDelimited(stream);
 						else
-							vim.SearchProto.Bind3d.DeserializeLengthDelimited(stream, instance.bind3d);
+							vim.Bind3d.DeserializeLengthDelimited(stream, instance.bind3d);
 						continue;
 				}
 			}
@@ -375,9 +375,9 @@ namespace vim.SearchProto
 						continue;
 					case 18:
 						if (instance.bind3d == null)
-							instance.bind3d = vim.SearchProto.Bind3d.DeserializeLengthDelimited(stream);
+							instance.bind3d = vim.Bind3d.DeserializeLengthDelimited(stream);
 						else
-							vim.SearchProto.Bind3d.DeserializeLengthDelimited(stream, instance.bind3d);
+							vim.Bind3d.DeserializeLengthDelimited(stream, instance.bind3d);
 						continue;
 				}
 			}
@@ -412,9 +412,9 @@ namespace vim.SearchProto
 						continue;
 					case 18:
 						if (instance.bind3d == null)
-							instance.bind3d = vim.SearchProto.Bind3d.DeserializeLengthDelimited(stream);
+							instance.bind3d = vim.Bind3d.DeserializeLengthDelimited(stream);
 						else
-							vim.SearchProto.Bind3d.DeserializeLengthDelimited(stream, instance.bind3d);
+							vim.Bind3d.DeserializeLengthDelimited(stream, instance.bind3d);
 						continue;
 				}
 			}
@@ -452,7 +452,7 @@ namespace vim.SearchProto
 					uint varIntLength;
 					using (var ms1 = ProtocolParser.RecyclableMemoryStreamManager.GetStream())
 					{
-						vim.SearchProto.Bind3d.Serialize(ms1, xBind3d);
+						vim.Bind3d.Serialize(ms1, xBind3d);
 						varIntLength = (uint)ms1.Length;
 						ProtocolParser.WriteUInt32(stream, varIntLength);
 						ms1.WriteTo(stream);

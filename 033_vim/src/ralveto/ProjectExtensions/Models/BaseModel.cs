@@ -153,7 +153,7 @@ namespace ralveto.ProjectExtensions.Models
 		/// Picks the first name from GenerateFilenames that is not yet in the set and records it
 		/// there, so models sharing a display name get "X.ifc", "X (1).ifc", and so on.
 		/// </summary>
-		public void GenerateUniqueFilename(Project.Project project, HashSet<string> uniqueNamesSet)
+		public void GenerateUniqueFilename(Project project, HashSet<string> uniqueNamesSet)
 		{
 			var nameAttr = project.UserProps.GetAttribByHash(EntityAttributes.EvvirelNameAttrib);
 			var entityId = new EntityID(0, _cadPartIndex, 0);
