@@ -6,7 +6,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using vim;
 using vim.AppOp;
-using vib = vse.Base;
+using vib = ralveto;
 using protocol = Notifier.protocol;
 using AppOp = vim.AppOp;
 

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using vim;
 using vim.AppOp;
 using ralveto;
-using ProjectRef = vib.ProjectReference;
+using ProjectRef = ralveto.ProjectReference;
 using AppOp = vim.AppOp;
 
 namespace amazon.lib

@@ -1,4 +1,3 @@
-using amazon.lib.Properties;
 using Microsoft.IO;
 using Sentry;
 using System;

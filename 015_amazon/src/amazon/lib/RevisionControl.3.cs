@@ -1,4 +1,3 @@
-using amazon.lib.ProgressReporter;
 using Microsoft.IO;
 using Sentry;
 using System;

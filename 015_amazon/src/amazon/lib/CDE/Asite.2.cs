@@ -10,7 +10,7 @@ using SQLite;
 using ralveto;
 using ShortId = ralveto.CDE.Asite.ShortId;
 using Id = ralveto.CDE.Asite.Id;
-using LogFlag = vib.Utils.GlobalConfig.LogFlag;
+using LogFlag = ralveto.Utils.GlobalConfig.LogFlag;
 
 namespace amazon.lib.CDE
 {

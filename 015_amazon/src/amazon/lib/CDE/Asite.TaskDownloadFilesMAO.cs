@@ -12,8 +12,8 @@ using ralveto.CDE;
 
 using Id = ralveto.CDE.Asite.Id;
 using ShortId = ralveto.CDE.Asite.ShortId;
-using asiteFolderInfo = vib.Project.CDEsCache.asiteFolderInfo;
-using asiteFileInfo = vib.Project.CDEsCache.asiteFileInfo;
+using asiteFolderInfo = ralveto.Project.CDEsCache.asiteFolderInfo;
+using asiteFileInfo = ralveto.Project.CDEsCache.asiteFileInfo;
 
 namespace amazon.lib.CDE
 {
