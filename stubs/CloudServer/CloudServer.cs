@@ -59,7 +59,7 @@ namespace CloudServer
 		public string NotifierUrl => "ws://" + Host + "/notifier";
 
 		public IReadOnlyList<ReceivedRequest> Requests { get { lock (sync) return requests.ToList(); } }
-		/// <summary>Usage events posted to events/&lt;pid&gt;.</summary>
+		/// <summary>Usage events posted to events/&lt;pid&gt; and stats/events.</summary>
 		public IReadOnlyList<JObject> Events { get { lock (sync) return events.ToList(); } }
 		/// <summary>Notifier messages passed from one client to the others.</summary>
 		public IReadOnlyList<byte[]> Relayed { get { lock (sync) return relayed.ToList(); } }
@@ -92,8 +92,9 @@ namespace CloudServer
 		}
 
 		/// <summary>
-		/// The region list (vim.ServerNodes wire format) with one node whose services all point here;
-		/// written as custom-regions.json it replaces the regions server for the client.
+		/// The region list (vim.ServerNodes.FromJson format: an array of nodes, the automatic one first)
+		/// with one node whose services all point here; written as custom-regions.json in the client's
+		/// working folder it replaces the regions server.
 		/// </summary>
 		public string RegionsJson()
 		{
@@ -101,7 +102,7 @@ namespace CloudServer
 				["buckets"] = new JArray(new JObject { ["id"] = "projects", ["name"] = "projects" }) };
 			JObject node(string id, string name) => new JObject { ["id"] = id, ["name"] = name,
 				["services"] = new JObject { ["api"] = service("http"), ["notifier"] = service("ws"), ["ntp"] = service("http"), ["storage"] = service("http") } };
-			return new JObject { ["all_nodes"] = new JArray(node("auto", "Auto-detect"), node(RegionId, "Local")) }.ToString();
+			return new JArray(node("auto", "Auto-detect"), node(RegionId, "Local")).ToString();
 		}
 
 		public string WriteRegionsFile(string folder)
@@ -219,7 +220,7 @@ namespace CloudServer
 					return ok(RegionId);
 				}
 				case "region/services":
-					return ok(JObject.Parse(RegionsJson()));
+					return ok(JArray.Parse(RegionsJson()));
 				case "auth/issue":
 				{
 					var login = prms["login"];
@@ -271,6 +272,13 @@ namespace CloudServer
 					var items = projects.Skip(page * limit).Take(limit).ToList();
 					return ok(new JObject { ["count"] = projects.Count, ["pages"] = (projects.Count + limit - 1) / limit, ["limit"] = limit, ["data"] = new JArray(items) });
 				}
+				case "stats/events":
+				{
+					// usage events (Web.Stats.TrackEvent): an array of event objects
+					if (!(json is JArray list)) return fail(INVALID_PARAMS, "events expected");
+					foreach (var e in list.OfType<JObject>()) events.Add(e);
+					return ok(new JObject { ["count"] = list.Count });
+				}
 				case "issue/add":
 				{
 					var i = paramsObject(prms, json);
@@ -287,7 +295,7 @@ namespace CloudServer
 			// routes with ids
 			if (parts[0] == "project" && parts.Length >= 2)
 			{
-				if (parts.Length >= 3 && parts[1] == "revision" && parts[3 - 1] != null && parts.Length == 4 && (parts[3] == "commit" || parts[3] == "commit_and_transfer"))
+				if (parts.Length == 4 && parts[1] == "revision" && (parts[3] == "commit" || parts[3] == "commit_and_transfer"))
 				{
 					var p = project(parts[2]);
 					if (p == null) return fail(PROJECT_NOT_EXISTS, "project not found");

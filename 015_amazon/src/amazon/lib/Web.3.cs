@@ -294,7 +294,7 @@ namespace amazon.lib
             new_api = true;
 
 
-            String prefix = @"https://";
+            String prefix = region?.apiUrl.protocol == "http" ? @"http://" : @"https://";
 
 
             if (WebStorage.Client.settings.UseTest)
