@@ -1,5 +1,5 @@
 using Scheduler.Library.Tasks.ScenesMerge;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 
 namespace SharedGui.Scheduler;
 

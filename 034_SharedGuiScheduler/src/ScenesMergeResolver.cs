@@ -4,7 +4,7 @@ using Scheduler.Library.Tasks.ScenesMerge;
 using System.Collections.Immutable;
 
 using amazon.lib;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 
 using PellaTia;
 
@@ -26,7 +26,7 @@ using SharedGui.Scheduler.Views;
 
 using ralveto;
 using ralveto.DataModels;
-using vib.Project;
+using static ralveto.Project;
 
 using vim;
 using vim.AppOp;

@@ -23,7 +23,7 @@ using SharedGui.Scheduler.Data.Type;
 using SharedGui.Scheduler.ViewModels;
 using SharedGui.ViewModels;
 using vim.AppOp;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace Scheduler.Gui.ViewModels;
 

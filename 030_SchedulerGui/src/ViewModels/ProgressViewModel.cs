@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using PellaTia;
 using DorviLin;
 using DorviLin.RPC;

@@ -8,7 +8,7 @@ using System.Windows;
 using vim;
 using vim.AppOp;
 using amazon.lib;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using AppTemplate;
 using PellaTia;
 using Scheduler.Gui.Extensions;

@@ -3,7 +3,7 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Windows;
 using amazon.lib;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using Scheduler.Gui.Extensions;
 using Scheduler.Library.Controller;
 using Scheduler.Library.Extensions;

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using Scheduler.Library.Tasks;
 using Scheduler.Library.Tasks.Helpers;
 using Scheduler.Library.Wrappers;

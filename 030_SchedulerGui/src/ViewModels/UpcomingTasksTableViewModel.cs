@@ -1,5 +1,5 @@
 using amazon.lib;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using amazon.lib.Utilities;
 using PellaTia;
 using Scheduler.Gui.Dialogs.Views;

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Input;
 using Scheduler.Proto;
-using SharedGui.Scheduler.Models.Data;
 
 namespace SharedGui.Scheduler.CustomControls
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Windows.Media.Imaging;
 using amazon.lib;
 using SharedGui.Helpers;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using ralveto;
 
 namespace SharedGui.Scheduler.Helpers;

@@ -3,7 +3,7 @@ using Evvirel.Clashes;
 using SharedGui.Scheduler.Data.Type;
 using SharedGui.ViewModels;
 using vim;
-using vim.MarkerAPI;
+using static vim.MarkerAPI;
 
 namespace SharedGui.Scheduler.ViewModels;
 

@@ -9,7 +9,7 @@ using Scheduler.Library.Tasks.ScenesMerge;
 using Scheduler.Library.Tasks.Sync;
 using Scheduler.Library.Triggers;
 using Scheduler.Proto;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using SharedGui.Controllers;
 using SharedGui.Extensions;
 using SharedGui.Scheduler.Args;

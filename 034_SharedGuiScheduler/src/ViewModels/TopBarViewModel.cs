@@ -26,7 +26,7 @@ using SharedGui.ViewModels;
 using vim;
 using vim.AppOp;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 using static amazon.lib.RevisionControl;
 using Application = System.Windows.Application;
 using DialogResult = System.Windows.Forms.DialogResult;
