@@ -12,6 +12,7 @@ using vim;
 using static vim.MarkerAPI;
 using aux;
 using ResultInfo = amazon.lib.ResultInfo;
+using static ralveto.Utils;
 
 #nullable enable
 
