@@ -11,6 +11,7 @@ using static ralveto.Project.Props5.Search;
 using vim;
 using Button = UnityEngine.UI.Button;
 using Dropdown = AppProfiler.Dropdown;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Profiler window root. Visibility is driven by canvas.enabled, and window-frame members are

@@ -12,6 +12,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using ralveto;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 public class AppearanceTemplatesController : IAdvancedGestureHandler
 {

@@ -9,6 +9,7 @@ using vim;
 using Object = UnityEngine.Object;
 using ui.common;
 using ui.text;
+using Color = UnityEngine.Color;
 
 
 public class CameraShareNotification : BaseNotification

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Text.Json;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Places one viewport on a sheet in a space where the sheet width is 1 and its height is the

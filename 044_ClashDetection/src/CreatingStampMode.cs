@@ -8,6 +8,7 @@ using iGUI;
 using Localization;
 using input2;
 using aux;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Mode for placing a stamp on a sheet. It shows the existing stamp markups and a bubble that

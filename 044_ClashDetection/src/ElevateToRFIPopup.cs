@@ -11,6 +11,7 @@ using ui.text;
 using UnityEngine;
 using vim;
 using static amazon.lib.MarkerWebAPI;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Modal popup that drives an ElevateToRFIModel and reports to the caller whether the issues were

@@ -11,6 +11,7 @@ using vim;
 using static ralveto.Project.Props5.Search;
 using ViewerData.Utils;
 using DynamicGesturesHandler = aux.DynamicGesturesHandler<UnityEngine.UI.Graphic>;
+using Vector2 = UnityEngine.Vector2;
 
 public class FindItemsConditionList : MonoBehaviour, input2.IInteractableConsumer, FindItems.IConditionBuildSource
 {

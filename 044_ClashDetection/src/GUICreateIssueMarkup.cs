@@ -13,6 +13,8 @@ using static StampsHelperShared;
 using static System.FormattableString;
 using static System.String;
 using static UnityEngine.Mathf;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Markup editor panel that owns the sheet and image layers, switches the current layer, routes

@@ -4,6 +4,7 @@ using aux;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Tag management screen. tagsToRemove holds the names awaiting removal or merge between the

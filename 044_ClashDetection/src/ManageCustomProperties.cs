@@ -15,6 +15,7 @@ using static ralveto.Project;
 using ralveto.db;
 using System.Text.Json.Nodes;
 using UnityEngine.UI;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Screen for listing, sorting, filtering, selecting and editing user properties. It shows and

@@ -16,6 +16,8 @@ using ui.common;
 using UnityEngine;
 using UnityEngine.Pool;
 using vim;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 public class MarkupEditor : ISheetPositionReciever, IGestureHandler2, markup.create.IHistoryUndoRedoHandler, input2.IToggleConsumer {
 

@@ -10,6 +10,8 @@ using System.Text.Json.Nodes;
 using input2;
 using input = UnityEngine.Input;
 using vim;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 public class MinimapController : MonoBehaviour, IToggleConsumer
 {

@@ -29,6 +29,7 @@ using documents.v2;
 using cde;
 using cde.homefolder;
 using cde.maingallery;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Platform-dependent part of some component.

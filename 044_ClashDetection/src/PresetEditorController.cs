@@ -10,6 +10,7 @@ using static vim.Marker;
 using System.Text.Json.Nodes;
 using input2;
 using UnityEngine.EventSystems;
+using Vector2 = UnityEngine.Vector2;
 
 public class PresetEditorController : MonoBehaviour, IGestureHandler, IInteractableConsumer, IToggleConsumer, IConsumer
 {

@@ -15,6 +15,7 @@ using vim;
 using UIHelper = ui.UIHelper;
 using ralveto;
 using System.Collections.Generic;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Details popup for one gallery project. All state changes only set a dirty flag; the actual

@@ -7,6 +7,7 @@ using UnityEngine.UI;
 using LitJson;
 
 using vim;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Keeps up to MaxRecentColorsCount unique recent colors. The list is ordered oldest first and

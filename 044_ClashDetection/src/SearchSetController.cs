@@ -22,6 +22,7 @@ using static ralveto.Project.Props5.Search;
 using static vim.Marker;
 using Extensions;
 using SSet;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Side panel controller for saved search sets: keeps a tree of row presenters in sync with the

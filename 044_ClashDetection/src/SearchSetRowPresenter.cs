@@ -6,6 +6,7 @@ using SSet;
 using ui6;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 
 /// <summary>

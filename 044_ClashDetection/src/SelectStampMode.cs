@@ -13,6 +13,7 @@ using markup;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Stamp-selection mode for the 2D sheet view. It subscribes to UI and marker events on

@@ -23,6 +23,7 @@ using static ralveto.Project.Statistics;
 using System.Text.Json;
 using Evvirel.Unity.Event;
 using EntityID = ralveto.Project.Props5.EntityID;
+using Vector2 = UnityEngine.Vector2;
 
 public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>, IAdvancedGestureHandler {
 	#region static and constants

@@ -26,6 +26,7 @@ using ui6Connection;
 using embedded_viewer;
 using documents;
 using ApplicationLifetimeIndicator = settings.ApplicationLifetimeIndicator;
+using Vector2 = UnityEngine.Vector2;
 
 public class SheetFullViewScreen : MonoBehaviour, ISheetViewTest, Split.ICompareCompatibleSheetViewerComponent
 {

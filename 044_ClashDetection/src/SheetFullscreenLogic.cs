@@ -30,6 +30,7 @@ using vim;
 using vim.Switchback;
 using static GUIMain4;
 using static SheetFullViewScreen.SheetMeasurementModeUI;
+using Vector2 = UnityEngine.Vector2;
 
 public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
   input2.IToggleConsumer

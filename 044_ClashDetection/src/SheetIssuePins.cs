@@ -4,6 +4,7 @@ using ui.clashgroup;
 using UnityEngine;
 using vim;
 using static ralveto.Project;
+using Vector2 = UnityEngine.Vector2;
 
 public sealed class SheetIssuePins : BaseSheetIssuePins, IGestureHandler2
 {

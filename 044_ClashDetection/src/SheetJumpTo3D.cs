@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using vim;
 using static ralveto.Project;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Drawer for the jump-to-3D overlay. It outlines the sheet and its viewports, maps clicks to sheet

@@ -9,6 +9,7 @@ using UnityEngine;
 using ralveto;
 using static ralveto.Project;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 public class SheetMeasurement : MonoBehaviour, IGestureHandler2, input2.IToggleConsumer
 {

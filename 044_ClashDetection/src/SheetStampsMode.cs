@@ -13,6 +13,7 @@ using UnityEngine;
 using ui6;
 using vim;
 using Task = System.Threading.Tasks.Task;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// A stamp mode for the sheet viewer that hands every gesture to whichever sub-mode is current

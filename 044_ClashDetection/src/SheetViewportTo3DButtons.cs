@@ -4,6 +4,7 @@ using aux;
 using UnityEngine;
 using vim;
 using static ralveto.Project;
+using Vector2 = UnityEngine.Vector2;
 
 public sealed class SheetViewportTo3DButtons : MonoBehaviour, IGestureHandler2
 {

@@ -1,6 +1,7 @@
 using UnityEngine;
 using ui.common;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Stamp presenter for general marker lists; preset lookups are not supported and return null after

@@ -6,6 +6,7 @@ using ralveto;
 using static ralveto.Project.Props5;
 using aux;
 using Marker = vim.Marker;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Hover tooltip for object or issue properties, shown on every registered view at once.

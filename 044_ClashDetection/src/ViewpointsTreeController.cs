@@ -18,6 +18,7 @@ using System;
 using System.Linq;
 using Debug = UnityEngine.Debug;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 
 public sealed class ViewpointsTreeController : TreeController, IDragableController

@@ -4,6 +4,7 @@ using ui.common;
 using iGUI;
 using vim;
 using aux;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Full-screen overlay shown while queued operations run. It swallows all gestures and input while

@@ -3,6 +3,7 @@ using aux;
 using ui6;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// List entry for one appearance set; caches display state so a view attached later can be filled

@@ -9,6 +9,7 @@ using System.Linq;
 using UnityEngine;
 using ralveto;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 public struct CdeFileLink
 {

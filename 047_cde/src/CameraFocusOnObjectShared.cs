@@ -9,6 +9,9 @@ using static ralveto.Project.Props5;
 using aux;
 using static SceneBuilder;
 using static SelectionResolver;
+using Color = UnityEngine.Color;
+using Plane = UnityEngine.Plane;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Static helper that picks a pin point and camera pose around an element's bounds; it shares

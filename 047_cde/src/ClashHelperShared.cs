@@ -16,6 +16,8 @@ using vim;
 using static aux.RevitDescriptionTemplateParser;
 using static SceneBuilder;
 using static V50;
+using Color = UnityEngine.Color;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Static helpers shared by the clash views. They colour clashing elements, isolate them, apply

@@ -6,6 +6,7 @@ using Vim = vim.Marker;
 using System.Collections.Generic;
 using aux;
 using UnityEngine;
+using Color = UnityEngine.Color;
 
 public static class ColorsDef
 {

@@ -6,6 +6,7 @@ using aux;
 using vim;
 using static vim.MarkerAPI;
 using static vim.Marker;
+using Color = UnityEngine.Color;
 
 public static class CustomStatusHelper
 {

@@ -6,6 +6,7 @@ using System.IO;
 using amazon.lib;
 using UnityEngine;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 public sealed partial class SceneBuilder {
     public partial class Fragment {

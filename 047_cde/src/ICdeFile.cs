@@ -9,6 +9,7 @@ using vim;
 using embedded_viewer;
 using info;
 using loader;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// A document opened through a document storage provider. Its properties raise events when the

@@ -20,6 +20,7 @@ using static ralveto.Project.Props5.EntityProperties.change.Request;
 using static ralveto.ProjectAsyncExporter;
 using static vim.AppOp.Exec;
 using CDE = amazon.lib.RevisionControl.CDE;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Contract that each platform fulfils for screens, dialogs, progress, camera, CDE integration and

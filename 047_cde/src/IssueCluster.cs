@@ -3,6 +3,7 @@ using System.Linq;
 using UnityEngine;
 using ralveto;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Owns at most one on-sheet bubble for a group of markers: a single pin, stamp or issue marker for

@@ -1,5 +1,6 @@
 using UnityEngine;
 using vim;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// One asset per priority level, tying the priority to its label key, icons and colours.

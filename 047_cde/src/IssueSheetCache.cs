@@ -8,6 +8,8 @@ using System.Linq;
 using TypeHelperShared = aux.TypeHelperShared;
 using SheetDoc = ralveto.Project.Sheet;
 using vim;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Two-way cache between issues and sheets: per issue (and per clash) the sheets it appears on, and

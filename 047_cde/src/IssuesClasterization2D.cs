@@ -7,6 +7,7 @@ using vim;
 
 using IssueClashId = IssueInfo.IssueClashId;
 using static IssueSheetCache;
+using Vector2 = UnityEngine.Vector2;
 
 public class IssuesClasterization2D
 {

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using vim;
 using Vector2 = UnityEngine.Vector2;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Measurement overlay shape; geometry and styling live in innerData, this class only drives

@@ -9,6 +9,7 @@ using static SceneBuilder;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Draws level grid lines on one plane above and one below the camera or pivot, and exposes

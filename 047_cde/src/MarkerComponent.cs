@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using vim;
 using Markers = info.Markers;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Wraps one issue marker and owns its scene pin. The pin exists only while CreateGameObject is in

@@ -19,6 +19,9 @@ using static ralveto.Project;
 using static ralveto.Project.Props5;
 using vim;
 using static vim.Marker;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 public static partial class MarkersHelperShared
 {

@@ -6,6 +6,8 @@ using UnityEngine.Scripting;
 using UnityEngine.UI;
 using markup;
 using markup.create;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// The start and end position of one move of a markup.

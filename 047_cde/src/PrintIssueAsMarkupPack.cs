@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using vim.math;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Print form of an issue: its markups over the sheet plus an ID caption that links to the issue.

@@ -3,6 +3,7 @@ using aux;
 using markup;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 // prepares issue pin markups for printing over a sheet
 public class PrintMarkupsPack : IVectorPack

@@ -4,6 +4,7 @@ using aux;
 using UnityEngine;
 using documents;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 public class Scene : MonoBehaviour
 {

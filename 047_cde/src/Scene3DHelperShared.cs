@@ -15,6 +15,8 @@ using static ralveto.Project.Props5;
 using vim;
 using vim.AppOp;
 using vim.Json;
+using Plane = UnityEngine.Plane;
+using Vector3 = UnityEngine.Vector3;
 
 public static class Scene3DHelperShared
 {

@@ -9,6 +9,7 @@ using static ralveto.Project.Props5;
 using amazon.lib;
 using aux;
 using UnityEngine;
+using Vector3 = UnityEngine.Vector3;
 
 public sealed partial class SceneBuilder
 {

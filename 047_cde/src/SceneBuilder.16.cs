@@ -17,6 +17,7 @@ using Notifier.protocol.Scene;
 using System.Threading;
 using static ralveto.Project;
 using static Notifier.protocol.ShareClashes;
+using Vector3 = UnityEngine.Vector3;
 
 public sealed partial class SceneBuilder
 {

@@ -17,6 +17,7 @@ using static ralveto.Project.Props5;
 using NodeView = vim.lib.NodeAccess;
 using ralveto.db;
 using AttribBase = ralveto.db.AttribBase;
+using Vector3 = UnityEngine.Vector3;
 
 public sealed partial class SceneBuilder
 {

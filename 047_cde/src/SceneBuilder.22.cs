@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using static ralveto.Project.Props5;
 using vim;
+using Color = UnityEngine.Color;
 
 public sealed partial class SceneBuilder
 {

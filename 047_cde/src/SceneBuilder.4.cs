@@ -18,6 +18,8 @@ using static ralveto.Project.Props5;
 using System.Threading.Tasks;
 using System.Threading;
 using System.Collections.ObjectModel;
+using Plane = UnityEngine.Plane;
+using Vector3 = UnityEngine.Vector3;
 
 public sealed partial class SceneBuilder {
     /// <summary>

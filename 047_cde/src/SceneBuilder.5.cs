@@ -25,6 +25,7 @@ using Vector4 = UnityEngine.Vector4;
 using Debug = UnityEngine.Debug;
 using Component = UnityEngine.Component;
 using static Evvirel.Clashes.ClashesAPI;
+using Vector2 = UnityEngine.Vector2;
 
 public sealed partial class SceneBuilder 
 {

@@ -15,6 +15,7 @@ using System.Linq;
 using Unity.Mathematics;
 using aux;
 using System.Text.Json.Serialization;
+using Vector3 = UnityEngine.Vector3;
 
 public sealed partial class SceneBuilder
 {

@@ -11,6 +11,8 @@ using Evvirel.Core.Geometry;
 using System.Runtime.CompilerServices;
 using UnityEngine.Rendering;
 using vim;
+using Plane = UnityEngine.Plane;
+using Vector3 = UnityEngine.Vector3;
 
 public sealed partial class SceneBuilder
 {

@@ -4,6 +4,7 @@ using aux;
 using UnityEngine;
 using ralveto;
 using vim;
+using Color = UnityEngine.Color;
 
 public abstract class SceneIssueBase : MonoBehaviour
 {

@@ -1,6 +1,9 @@
 using UnityEngine;
 using info;
 using vim;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 public class SceneStampPositioningGO : MonoBehaviour, I3DIssueBubble, IRefreshableBy<StampsHelperShared.StampBubbleData>
 {

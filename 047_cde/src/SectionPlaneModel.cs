@@ -7,6 +7,9 @@ using UnityEngine.Rendering;
 using V50;
 using ralveto;
 using vim;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 public class SectionPlaneModel : MonoBehaviour
 {

@@ -6,6 +6,7 @@ using aux;
 using System;
 using UnityEngine;
 using System.Linq;
+using Vector2 = UnityEngine.Vector2;
 
 // draws title blocks links at sheet. May have some UI functionality
 public class Sheet2SheetLinks: MarkupShapeDrawer5Base<SingleShapeData>

@@ -6,6 +6,8 @@ using aux;
 using static aux.MarkupHelper;
 using vim;
 using static ralveto.Project;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 
 /// <summary>

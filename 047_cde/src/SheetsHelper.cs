@@ -16,6 +16,8 @@ using JetBrains.Annotations;
 using Evvirel.Core.Geometry;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
+using Color = UnityEngine.Color;
+using Plane = UnityEngine.Plane;
 
 static public class SheetsHelper {
 	static readonly private HashSet<List<Project.Sheet>> sheetListsCounter = new HashSet<List<Project.Sheet>>();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Stores markups relative to the stamp position. The y value is multiplied by the sheet's

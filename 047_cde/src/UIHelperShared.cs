@@ -15,6 +15,7 @@ using Vector3 = UnityEngine.Vector3;
 using System.Text.RegularExpressions;
 using System.Linq;
 using UnityEngine.EventSystems;
+using Color = UnityEngine.Color;
 
 public static class UIHelperShared
 {

@@ -5,6 +5,7 @@ using UnityEngine;
 using aux;
 using amazon.lib;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 public sealed class VectorDocumentImportResult
 {

@@ -5,6 +5,7 @@ using ui6;
 using UnityEngine;
 using vim;
 using static vim.Marker;
+using Color = UnityEngine.Color;
 
 namespace Chat
 {

@@ -18,6 +18,7 @@ using UnityEngine.UI;
 using vim;
 using static vim.Marker;
 using Input = UnityEngine.Input;
+using Vector2 = UnityEngine.Vector2;
 
 namespace ClashDetection
 {

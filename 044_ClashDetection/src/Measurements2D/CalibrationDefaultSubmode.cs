@@ -7,6 +7,7 @@ using UnityEngine;
 using ralveto;
 using static ralveto.Project;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace Measurements2D
 {

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace Measurements2D
 {

@@ -5,6 +5,7 @@ using markup.create;
 using static SheetMeasurement;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace Measurements2D
 {

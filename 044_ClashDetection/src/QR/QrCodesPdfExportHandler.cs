@@ -11,6 +11,7 @@ using UnityEngine;
 using vim;
 using vim.AppOp;
 using static ralveto.Project.Props5;
+using Vector2 = UnityEngine.Vector2;
 
 namespace QR
 {

@@ -18,6 +18,7 @@ using ralveto.db;
 using vim;
 using Debug = UnityEngine.Debug;
 using Object = UnityEngine.Object;
+using Vector2 = UnityEngine.Vector2;
 
 namespace QR
 {

@@ -7,6 +7,7 @@ using markup;
 using QRCoder;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace QR
 {

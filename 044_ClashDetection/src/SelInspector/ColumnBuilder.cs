@@ -3,6 +3,7 @@ using aux;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace SelInspector
 {

@@ -1,6 +1,7 @@
 using aux;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace Split
 {

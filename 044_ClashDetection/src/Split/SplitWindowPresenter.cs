@@ -8,6 +8,8 @@ using UnityEngine;
 using UnityEngine.Pool;
 using static ralveto.Project;
 using vim;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Split
 {

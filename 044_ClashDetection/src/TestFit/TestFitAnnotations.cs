@@ -4,6 +4,7 @@ using RulerSystem;
 using UnityEngine;
 using UnityEngine.Pool;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 namespace TestFit
 {

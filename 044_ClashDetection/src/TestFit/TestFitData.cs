@@ -9,6 +9,7 @@ using UnityEngine.Pool;
 using vim;
 using static ralveto.Project.Props5;
 using EntityID = ralveto.Project.Props5.EntityID;
+using Vector3 = UnityEngine.Vector3;
 
 namespace TestFit
 {

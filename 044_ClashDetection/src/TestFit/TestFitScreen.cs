@@ -19,6 +19,8 @@ using ui;
 using ui.screens;
 using ui5;
 using ui6;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 namespace TestFit
 {

@@ -11,6 +11,7 @@ using ui.groups_list;
 using ui6;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace clashes
 {

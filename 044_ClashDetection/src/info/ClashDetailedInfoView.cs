@@ -3,6 +3,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;
+using Color = UnityEngine.Color;
 
 // ReSharper disable StringLiteralTypo
 

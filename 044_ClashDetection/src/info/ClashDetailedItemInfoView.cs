@@ -1,6 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 using vim;
+using Color = UnityEngine.Color;
 
 namespace info {
     /// <summary>

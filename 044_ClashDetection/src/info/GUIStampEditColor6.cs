@@ -11,6 +11,7 @@ using ui;
 using ui.groups_list;
 using ui6;
 using Object = UnityEngine.Object;
+using Color = UnityEngine.Color;
 
 namespace info
 {

@@ -5,6 +5,8 @@ using UnityEngine.UI;
 using ralveto;
 using static ralveto.Project;
 using static ralveto.Project.Props5;
+using Plane = UnityEngine.Plane;
+using Vector2 = UnityEngine.Vector2;
 
 namespace section
 {

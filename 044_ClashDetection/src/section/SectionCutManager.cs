@@ -10,6 +10,8 @@ using application.logic;
 using System.Diagnostics.Contracts;
 using ralveto;
 using input2.tools;
+using Plane = UnityEngine.Plane;
+using Vector2 = UnityEngine.Vector2;
 
 namespace section
 {

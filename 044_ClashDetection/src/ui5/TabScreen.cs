@@ -12,6 +12,7 @@ using amazon.lib;
 using settings;
 using Helper;
 using UnityEngine.Assertions;
+using Vector2 = UnityEngine.Vector2;
 using @async;
 
 namespace ui5

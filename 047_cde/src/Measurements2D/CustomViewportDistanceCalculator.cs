@@ -2,6 +2,7 @@ using static aux.MarkupHelper;
 using System.Collections.Generic;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace Measurements2D
 {

@@ -6,6 +6,8 @@ using markup;
 using vim;
 using Marker = vim.Marker;
 using static aux.MarkupHelper;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
 
 namespace Measurements2D
 {

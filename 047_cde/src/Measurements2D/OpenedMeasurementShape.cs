@@ -2,6 +2,7 @@ using UnityEngine;
 using vim;
 using aux;
 using markup;
+using Vector2 = UnityEngine.Vector2;
 
 namespace Measurements2D
 {

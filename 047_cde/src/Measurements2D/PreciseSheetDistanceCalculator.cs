@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using vim;
 using vim.Project;
+using Vector2 = UnityEngine.Vector2;
 
 namespace Measurements2D
 {

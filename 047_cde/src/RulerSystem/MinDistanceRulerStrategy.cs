@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using aux;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 namespace RulerSystem
 {

@@ -13,6 +13,8 @@ using UnityEngine;
 using UnityEngine.UI;
 using vim;
 using Unity.Mathematics;
+using Plane = UnityEngine.Plane;
+using Vector2 = UnityEngine.Vector2;
 
 
 namespace SelectBox {

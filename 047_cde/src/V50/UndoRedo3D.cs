@@ -10,6 +10,7 @@ using static ralveto.Utils;
 using amazon.lib;
 using ralveto;
 using aux;
+using Vector3 = UnityEngine.Vector3;
 
 namespace V50
 {

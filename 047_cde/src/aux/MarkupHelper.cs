@@ -9,6 +9,9 @@ using vim;
 using static VectorDocumentProcessor;
 using static markup.MarkupsStateContainers;
 using Marker = vim.Marker;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 namespace aux
 {

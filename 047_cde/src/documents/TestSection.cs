@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using vim;
 using static ralveto.Project;
 using UnityEngine;
+using Plane = UnityEngine.Plane;
 
 namespace documents
 {

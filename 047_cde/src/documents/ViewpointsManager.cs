@@ -10,6 +10,8 @@ using static ralveto.Project;
 using static ralveto.Utils;
 using vim;
 using static SceneBuilder;
+using Plane = UnityEngine.Plane;
+using Vector3 = UnityEngine.Vector3;
 
 namespace documents
 {

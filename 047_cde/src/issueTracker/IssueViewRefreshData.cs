@@ -2,6 +2,7 @@ using System;
 using JetBrains.Annotations;
 using UnityEngine;
 using vim;
+using Color = UnityEngine.Color;
 
 namespace issueTracker
 {

@@ -1,5 +1,6 @@
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace link
 {

@@ -6,6 +6,7 @@ using UnityEngine.UI;
 using static UnityEngine.EventSystems.PointerEventData;
 using static aux.SheetsHelper;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace markup
 {

@@ -7,6 +7,8 @@ using static VectorDocumentProcessor;
 using aux;
 using vim;
 using static vim.Marker;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
 
 namespace markup
 {

@@ -4,6 +4,8 @@ using aux;
 using markup.create;
 using vim;
 using static vim.Marker;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
 
 namespace markup
 {

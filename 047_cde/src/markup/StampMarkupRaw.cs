@@ -3,6 +3,7 @@ using aux;
 using UnityEngine;
 using vim;
 using static vim.Marker;
+using Vector2 = UnityEngine.Vector2;
 
 namespace markup
 {

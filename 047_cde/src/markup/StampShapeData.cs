@@ -4,6 +4,7 @@ using aux;
 using UnityEngine;
 using static VectorDocumentProcessor;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace markup
 {

@@ -7,6 +7,8 @@ using System.Collections.Generic;
 using UnityEngine;
 using vim;
 using static ralveto.Project.Props5;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 namespace ClashDetection.ResultsPanel
 {

@@ -17,6 +17,7 @@ using System.Text;
 using Evvirel.Clashes;
 using UnityEngine.Events;
 using static ralveto.Project.Props5;
+using Vector2 = UnityEngine.Vector2;
 
 namespace ClashDetection.ResultsPanel
 {

@@ -6,6 +6,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using vim;
 using ui6;
+using Vector2 = UnityEngine.Vector2;
 
 #pragma warning disable CS0649
 namespace ClashDetection.ResultsPanel

@@ -10,6 +10,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using static ralveto.Project;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace Split.SheetViewer
 {

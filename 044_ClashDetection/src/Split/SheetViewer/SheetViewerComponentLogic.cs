@@ -17,6 +17,7 @@ using Statistics = aux.Statistics;
 using KeyCode = UnityEngine.KeyCode;
 using Page = PyreCommon.Page;
 using SheetStatSource = SheetStatistics.SheetStatSource;
+using Vector2 = UnityEngine.Vector2;
 
 namespace Split.SheetViewer
 {

@@ -5,6 +5,8 @@ using UnityEngine;
 using vim;
 using static aux.MarkupHelper;
 using static markup.create.MPRect;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
 
 namespace markup.create
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using vim;
 using Random = UnityEngine.Random;
+using Vector2 = UnityEngine.Vector2;
 
 namespace markup.create
 {

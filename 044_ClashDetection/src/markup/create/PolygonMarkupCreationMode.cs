@@ -4,6 +4,7 @@ using System.Linq;
 using aux;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace markup.create
 {

@@ -1,6 +1,7 @@
 using System;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace markup.create
 {

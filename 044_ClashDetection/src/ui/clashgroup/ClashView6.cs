@@ -5,6 +5,7 @@ using UnityEngine.UI;
 using vim;
 using ui;
 using aux;
+using Color = UnityEngine.Color;
 
 namespace ui.clashgroup
 {

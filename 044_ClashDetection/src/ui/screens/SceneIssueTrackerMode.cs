@@ -8,6 +8,7 @@ using markup;
 using vim;
 using iGUI;
 using UnityEngine;
+using Vector2 = UnityEngine.Vector2;
 
 namespace ui.screens
 {

@@ -31,6 +31,7 @@ using System.Threading.Tasks;
 using System.Threading;
 
 using Debug = UnityEngine.Debug;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Evvirel.Clashes
 {

@@ -5,6 +5,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using vim;
+using Color = UnityEngine.Color;
 
 namespace cde.treetrace {
 

@@ -1,6 +1,7 @@
 using UnityEngine;
 using static aux.MarkupHelper;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 
 namespace markup.create

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using vim;
 using UnityEngine.Assertions;
 using static aux.MarkupHelper;
+using Vector2 = UnityEngine.Vector2;
 
 
 namespace markup.create

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Collections.Generic;
 using vim;
 using static aux.MarkupHelper;
+using Vector2 = UnityEngine.Vector2;
 
 
 namespace markup.create

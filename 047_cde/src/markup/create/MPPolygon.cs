@@ -3,6 +3,7 @@ using System.Linq;
 using static aux.MarkupHelper;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace markup.create
 {

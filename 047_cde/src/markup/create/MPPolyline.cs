@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using static aux.MarkupHelper;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace markup.create
 {

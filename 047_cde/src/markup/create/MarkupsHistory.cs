@@ -4,6 +4,7 @@ using System.Text.Json.Nodes;
 using UnityEngine;
 using vim;
 using issue;
+using Vector3 = UnityEngine.Vector3;
 
 namespace markup.create
 {

@@ -2,6 +2,7 @@ using aux;
 using UnityEngine;
 using vim;
 using MarkupHelper = aux.MarkupHelper;
+using Color = UnityEngine.Color;
 
 namespace markup.create
 {

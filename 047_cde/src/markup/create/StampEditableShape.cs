@@ -3,6 +3,8 @@ using System.Linq;
 using UnityEngine;
 using vim;
 using Polygon = Evvirel.Geometry.Polygon;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
 
 namespace markup.create
 {
