@@ -120,7 +120,7 @@ namespace AutoCADHost
                 var sheetId = LayoutManager.Current.CreateLayout("Sheet1");
                 var sheet = (Layout)tr.GetObject(sheetId, OpenMode.ForRead);
                 var ps = (BlockTableRecord)tr.GetObject(sheet.BlockTableRecordId, OpenMode.ForWrite);
-                ps.AppendEntity(new Viewport { CenterPoint = new Point3d(210, 148, 0), Width = 400, Height = 280, ViewCenter = new Point2d(10, 10), ViewHeight = 30 });
+                ps.AppendEntity(new Viewport { CenterPoint = new Point3d(210, 148, 0), Width = 400, Height = 280, ViewCenter = new Point3d(10, 10, 0), ViewHeight = 30 });
                 tr.Commit();
             }
             db.Insunits = UnitsValue.Meters;

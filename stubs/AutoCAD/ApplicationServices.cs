@@ -32,6 +32,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public GraphicsManager GraphicsManager { get; } = new GraphicsManager();
         public TransactionManager TransactionManager => Database.TransactionManager;
         public List<string> SentCommands { get; } = new List<string>();
+        /// <summary>Names of the commands running in the document, empty when none.</summary>
+        public string CommandInProgress { get; set; } = "";
 
         public DocumentLock LockDocument() { LockCount++; return new DocumentLock(this); }
         internal void Unlock() { LockCount--; }

@@ -544,7 +544,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Height { get; set; } = 297;
         public Point3d ViewTarget { get; set; }
         public Vector3d ViewDirection { get; set; } = Vector3d.ZAxis;
-        public Point2d ViewCenter { get; set; }
+        public Point3d ViewCenter { get; set; }
         public double ViewHeight { get; set; } = 297;
         public double TwistAngle { get; set; }
         public double CustomScale { get; set; } = 1;
@@ -616,6 +616,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string SourceFileName { get; set; } = "";
         public string ActiveFileName => SourceFileName;
         public Extents3d extents { get; set; }
+        public long totalPointsCount { get; set; }
     }
 
     /// <summary>A render material stored in the ACAD_MATERIAL dictionary.</summary>

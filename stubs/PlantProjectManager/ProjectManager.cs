@@ -21,6 +21,8 @@ namespace Autodesk.ProcessPower.ProjectManager
     public class PnPProjectFile
     {
         public PnPProjectFile(Project owner, string name, string relativeFileName) { OwnerProject = owner; Name = name; RelativeFileName = relativeFileName; }
+        /// <summary>Row id of the file in the project database.</summary>
+        public int Id { get; set; }
         /// <summary>The file's project-database guid.</summary>
         public string Guid { get; set; } = System.Guid.NewGuid().ToString();
         public Project OwnerProject { get; }
@@ -61,7 +63,7 @@ namespace Autodesk.ProcessPower.ProjectManager
         /// <summary>Adds a drawing and raises the owner's DrawingEndAdd.</summary>
         public PnPProjectDrawing AddPnPDrawingFile(string relativeFileName)
         {
-            var d = new PnPProjectDrawing(this, Path.GetFileNameWithoutExtension(relativeFileName), relativeFileName);
+            var d = new PnPProjectDrawing(this, Path.GetFileNameWithoutExtension(relativeFileName), relativeFileName) { Id = (Owner?.NextFileId()).GetValueOrDefault(m_drawings.Count + 1) };
             m_drawings.Add(d);
             Owner?.RaiseDrawingEndAdd(this, d);
             return d;
@@ -145,6 +147,8 @@ namespace Autodesk.ProcessPower.ProjectManager
             return prj;
         }
 
+        private int m_lastFileId;
+        internal int NextFileId() => ++m_lastFileId;
         internal void RaiseDrawingEndAdd(Project part, PnPProjectDrawing d) => DrawingEndAdd?.Invoke(this, new DrawingEndAddEventArgs(part, d));
         public event DrawingEndAddEventHandler DrawingEndAdd;
     }
