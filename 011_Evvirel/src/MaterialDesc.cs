@@ -52,7 +52,7 @@ namespace Evvirel
             SetId();
         }
 
-        public MaterialDesc(Entity ent, TColor parentColor)
+        public MaterialDesc(Entity ent, TColor parentColor = null)
         {
             UpdateByEntityColorAndParentColor(ent, parentColor);
             SetId();
@@ -136,7 +136,7 @@ namespace Evvirel
         /// A null layer id means the entity's own layer. Returns null on failure, and the failure
         /// is logged only once.
         /// </summary>
-        public static TColor GetColorByLayer(Entity ent, ObjectId layerId)
+        public static TColor GetColorByLayer(Entity ent, ObjectId layerId = default)
         {
             if (ent == null)
                 return null;
@@ -301,7 +301,7 @@ namespace Evvirel
         /// Returns without changes when there is no material or no current scene. Results are
         /// cached per hash, and a null cache entry marks a material that adds nothing.
         /// </summary>
-        public void UpdateByExtendedMaterial(ObjectId matId, Matrix3d textureTransform, ulong hash)
+        public void UpdateByExtendedMaterial(ObjectId matId, Matrix3d textureTransform, ulong hash = 0)
         {
             if (matId == ObjectId.Null || (Export.sceneManager.CurrentScene == null))
                 return;

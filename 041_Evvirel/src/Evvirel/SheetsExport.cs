@@ -103,7 +103,7 @@ namespace Evvirel
 
         //Get sheets from AutoCad.
         //If a sheet from sheets is found, the sheet in VSHEETS will be exported
-        public static SheetContainer GetSheetsLit(VSHEETS vsheets, bool is_all_sheets, List<SSheet> sheets, ProgressBar _exportProgress)
+        public static SheetContainer GetSheetsLit(VSHEETS vsheets, bool is_all_sheets, List<SSheet> sheets = null, ProgressBar _exportProgress = null)
         {
             m_progressBar = _exportProgress;
             List<string> fileNameList = new List<string>();
