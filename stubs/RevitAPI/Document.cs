@@ -323,7 +323,7 @@ namespace Autodesk.Revit.DB
         public bool Close(bool saveModified)
         {
             IsValidObject = false;
-            Application.OpenDocuments.Erase(this);
+            Application.CloseDocument(this);
             return true;
         }
         public void Save() { IsModified = false; }

@@ -72,6 +72,8 @@ namespace Autodesk.Revit.UI
         public RibbonPanel CreateRibbonPanel(string name) => CreateRibbonPanel("Add-Ins", name);
         public RibbonPanel CreateRibbonPanel(string tab, string name) { var p = new RibbonPanel(tab, name); Panels.Add(p); return p; }
         public List<RibbonPanel> GetRibbonPanels(string tab) => Panels.Where(p => p.Tab == tab).ToList();
+        /// <summary>Every panel add-ins created (the host reads the buttons from here).</summary>
+        public IList<RibbonPanel> RibbonPanels => Panels;
         public event EventHandler<ViewActivatedEventArgs> ViewActivated;
         public event EventHandler<IdlingEventArgs> Idling;
         public event EventHandler<DialogBoxShowingEventArgs> DialogBoxShowing;
