@@ -32,6 +32,10 @@ using System.Windows.Interop;
 using LogStopwatch = ralveto.Utils.LogStopwatch;
 using Project = vimexp.Project;
 using Guid = System.Guid;
+using BoundingBoxXYZ = Autodesk.Revit.DB.BoundingBoxXYZ;
+using Entity = vim.Switchback.Entity;
+using PlansExporter = GarveNia.Sheets.PlansExport.PlansExporter;
+using LinkInfoExtensions = GarveNia.SheetWindow.Info.LinkInfoExtensions;
 
 namespace Evvirel
 {
@@ -1408,10 +1412,10 @@ namespace Evvirel
             }
         }
 
-        private static List<GarveNia.Sheets.LinkInfo> CheckLinks(Document document)
+        private static List<GarveNia.SheetWindow.Info.LinkInfo> CheckLinks(Document document)
         {
-            var linkResults = new List<GarveNia.Sheets.LinkInfo>();
-            CommonUtils.IterateOverLinks(document, (_, link, doc) => { linkResults.Add(new GarveNia.Sheets.LinkInfo(link, doc));});
+            var linkResults = new List<GarveNia.SheetWindow.Info.LinkInfo>();
+            CommonUtils.IterateOverLinks(document, (_, link, doc) => { linkResults.Add(new GarveNia.SheetWindow.Info.LinkInfo(link, doc));});
 
             return linkResults;
         }
@@ -1421,7 +1425,7 @@ namespace Evvirel
             using (new LogStopwatch("HandleLinksForScheduledExport", null, true, false))
             {
                 var links = CheckLinks(document);
-                var uniqueLinks = new List<GarveNia.Sheets.LinkInfo>();
+                var uniqueLinks = new List<GarveNia.SheetWindow.Info.LinkInfo>();
                 // Links with the same description are collapsed. A duplicated link is kept once
                 // only when no copy is loaded from the main document itself.
                 foreach (var group in links.GroupBy(info => info.ToString()))

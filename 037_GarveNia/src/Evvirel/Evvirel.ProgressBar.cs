@@ -4,6 +4,7 @@ using System.Threading;
 using amazon.lib;
 using ralveto;
 using vim;
+using Utils = ralveto.Utils;
 
 namespace Evvirel
 {

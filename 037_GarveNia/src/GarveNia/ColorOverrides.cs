@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using amazon.lib;
-using Evvirel.CAD;
-using Evvirel.CAD.Data;
-using Evvirel.CAD.Translation;
 using static ralveto.Utils;
 
 namespace GarveNia

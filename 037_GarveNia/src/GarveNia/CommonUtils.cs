@@ -27,6 +27,8 @@ namespace GarveNia
 
 	using Path = System.IO.Path;
 	using Guid = System.Guid;
+	using BoundingBoxXYZ = Autodesk.Revit.DB.BoundingBoxXYZ;
+	using Units = Autodesk.Revit.DB.Units;
 
 	public static class CommonUtils
 	{

@@ -30,6 +30,7 @@ using vimexp2;
 using GridProperties = vimexp.GridProperties;
 using Guid = vimexp.Guid;
 using Document = Autodesk.Revit.DB.Document;
+using Color = Autodesk.Revit.DB.Color;
 
 namespace GarveNia
 {

@@ -1,13 +1,11 @@
 using System.Diagnostics;
 using amazon.lib;
-using amazon.lib.Logging;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
 using static ralveto.Utils;
 using vim;
 using vimexp;
 using Log = amazon.lib.Log;
-using Stopwatch = amazon.lib.Stopwatch;
 
 namespace GarveNia
 {

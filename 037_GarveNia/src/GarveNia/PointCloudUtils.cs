@@ -14,6 +14,7 @@ using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.DB.PointClouds;
 using View = Autodesk.Revit.DB.View;
 using Plane = Autodesk.Revit.DB.Plane;
+using BoundingBoxXYZ = Autodesk.Revit.DB.BoundingBoxXYZ;
 
 namespace GarveNia
 {

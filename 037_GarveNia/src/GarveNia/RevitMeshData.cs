@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using amazon.lib;
 using Autodesk.Revit.DB;
-using GarveNia.Config;
 using vim;
 using vim.Vimexp2;
 using vimexp;

@@ -5,7 +5,6 @@ namespace GarveNia
 {
     using amazon.lib;
     using Autodesk.Revit.DB;
-    using GarveNia.Config;
     using System;
     using System.Collections.Generic;
 

@@ -11,6 +11,7 @@ using vim;
 using vimexp;
 using PellaTia;
 using Document = Autodesk.Revit.DB.Document;
+using Units = Autodesk.Revit.DB.Units;
 
 namespace GarveNia
 {
