@@ -14,11 +14,10 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using amz;
 using vim.AppOp;
 using ralveto;
-using Web;
-using RevisionControl;
+using static amazon.lib.Web;
+using static amazon.lib.RevisionControl;
 
 
 namespace amazon.lib {
@@ -403,7 +402,7 @@ namespace amazon.lib {
 			ErrorMessage = e.Message;
 			ErrorInfo = e.ToString();
 
-			if( Utils.IsDiskFull( e ) ) {
+			if( ralveto.Utils.IsDiskFull( e ) ) {
 				Error = WebRequestWrapErrorEnum.DiskFull; 
 			} else if( e is HttpRequestException ) {
 				// An HttpRequestException with a status means the server answered with an error.

@@ -10,13 +10,13 @@ using LitJson;
 using Microsoft.IO;
 using Newtonsoft.Json.Linq;
 using SQLite;
-using Utils;
 using ralveto;
 using vim;
 using static ralveto.Project.CDEsCache;
-using static vim.AppOp;
+using vim.AppOp;
 using static vim.Log;
 using Environment = System.Environment;
+using AppOp = vim.AppOp;
 namespace amazon.lib.CDE
 {
     public partial class SharePoint : CDEBase
