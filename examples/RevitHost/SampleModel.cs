@@ -49,6 +49,14 @@ namespace RevitHost
             var s2 = new ViewSheet(doc, "A102", "First Floor");
             new Viewport(doc, s1.Id, plan1.Id, new XYZ(1, 1, 0));
             new Viewport(doc, s2.Id, plan2.Id, new XYZ(1, 1, 0));
+            var titleBlocks = new Family(doc, "A1 metric") { FamilyCategory = doc.Settings.Categories.Get(BuiltInCategory.OST_TitleBlocks) };
+            var a1 = new FamilySymbol(doc, titleBlocks, "A1");
+            foreach (var sheet in new[] { s1, s2 })
+            {
+                var tb = new FamilyInstance(doc, a1) { OwnerViewId = sheet.Id, ViewSpecific = true };
+                tb.AddParameter("Sheet Width", 841 / 304.8, BuiltInParameter.SHEET_WIDTH);
+                tb.AddParameter("Sheet Height", 594 / 304.8, BuiltInParameter.SHEET_HEIGHT);
+            }
             doc.ActiveView = view3d;
             return doc;
         }

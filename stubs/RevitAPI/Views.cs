@@ -168,7 +168,7 @@ namespace Autodesk.Revit.DB
         public Viewport(Document document, ElementId sheetId, ElementId viewId, XYZ center) : base(document)
         {
             SheetId = sheetId; ViewId = viewId; _center = center;
-            OwnerViewId = sheetId;
+            OwnerViewId = sheetId; ViewSpecific = true;
         }
         public static Viewport Create(Document document, ElementId sheetId, ElementId viewId, XYZ point) => new Viewport(document, sheetId, viewId, point);
         public static bool CanAddViewToSheet(Document document, ElementId sheetId, ElementId viewId) =>
