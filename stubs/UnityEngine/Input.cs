@@ -114,6 +114,7 @@ namespace UnityEngine
         public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag;
         public bool isScrollWheel => type == EventType.ScrollWheel;
         public void Use() { type = EventType.Used; }
+        public EventType GetTypeForControl(int controlID) => type;
         static readonly Queue<Event> queue = new Queue<Event>();
         /// <summary>The host queues UI events; PopEvent hands them out.</summary>
         public static void Enqueue(Event e) { queue.Enqueue(e); }

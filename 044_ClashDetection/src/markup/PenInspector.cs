@@ -1,4 +1,3 @@
-using iGUI.Events;
 using System.Collections.Generic;
 using ui.common;
 using ui.text;

@@ -1,4 +1,3 @@
-using iGUI.Events;
 using ui.common;
 using ui.text;
 using UnityEngine;
