@@ -12,6 +12,7 @@ using input2;
 using ui6;
 using UnityEngine.Events;
 using ui7.bottomToolbar;
+using Evvirel.Clashes;
 
 public partial class BottomToolbar_ui7
 {

@@ -1,6 +1,7 @@
 using System;
 using iGUI;
 using UnityEngine;
+using ui.common;
 
 /// <summary>
 /// Lets the user pick a folder; the picker is enabled only on Windows when the binary is not

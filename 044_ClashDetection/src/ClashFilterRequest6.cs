@@ -1,6 +1,7 @@
 using ui;
 using ui.clashgroup;
 using ui6;
+using aux;
 
 internal class ClashFilterRequest6 : SearchRequest6<ClashModel6>
 {

@@ -17,6 +17,7 @@ using Stream = vim.Stream;
 using Event = UnityEngine.Event;
 using Box = Evvirel.Clashes.ClashesAPI.Box;
 using ClashHandlerResult = amazon.lib.Result;
+using Evvirel.Clashes;
 
 /// <summary>
 /// Routes every call to whichever of the two clash sources currently exists and raises OnChanged

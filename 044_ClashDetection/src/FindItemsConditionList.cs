@@ -12,6 +12,7 @@ using static ralveto.Project.Props5.Search;
 using ViewerData.Utils;
 using DynamicGesturesHandler = aux.DynamicGesturesHandler<UnityEngine.UI.Graphic>;
 using Vector2 = UnityEngine.Vector2;
+using FindItems;
 
 public class FindItemsConditionList : MonoBehaviour, input2.IInteractableConsumer, FindItems.IConditionBuildSource
 {

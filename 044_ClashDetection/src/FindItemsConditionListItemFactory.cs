@@ -1,4 +1,5 @@
 using UnityEngine;
+using FindItems;
 
 public class FindItemsConditionListItemFactory : MonoBehaviour
 {

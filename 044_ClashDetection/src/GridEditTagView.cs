@@ -5,6 +5,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 using ui5;
+using aux;
 
 public class GridEditTagView : MonoBehaviour, IView5
 {

@@ -2,6 +2,7 @@ using System;
 using aux;
 using iGUI;
 using UnityEngine;
+using markup.create;
 
 /// <summary>
 /// Pans and zooms one iGUIImage inside its container. Scale is always kept uniform, with x and y

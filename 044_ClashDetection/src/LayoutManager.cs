@@ -2,6 +2,7 @@ using aux;
 using iGUI;
 using System.Collections.Generic;
 using UnityEngine;
+using ui.common;
 
 /// <summary>
 /// Of all areas clicked in one frame, only the topmost handles the event.

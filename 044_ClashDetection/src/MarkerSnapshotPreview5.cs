@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
+using markup.create;
 
 /// <summary>
 /// Shows one issue or comment snapshot with its markups drawn over it. Pan and zoom gestures are

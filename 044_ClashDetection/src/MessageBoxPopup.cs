@@ -9,6 +9,7 @@ using Styles;
 using application.logic;
 using vim.AppOp;
 using RememberChoiceParams = IMessageBoxWithRememberedChoiceAsync.RememberChoiceParams;
+using async;
 
 public sealed partial class MessageBoxPopup : MonoBehaviour, IToggleConsumer, IConsumer, @async.IInterruptionView,
 IMessageBoxPopup, IMessageBoxAsync, IMessageBoxWithRememberedChoiceAsync

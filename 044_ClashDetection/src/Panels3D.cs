@@ -38,6 +38,8 @@ using ui6.windows.tree;
 using Elements_ViewpointTree = ViewpointsManager.API;
 using IntRange3 = aux.IntRange3;
 using AttribValue_OptionsSet = project.settings.AttribValue_OptionsSet;
+using ClashDetection;
+using documents;
 
 public class Panels3D : IConsumer, RoomsInScene5.IConnection
 {

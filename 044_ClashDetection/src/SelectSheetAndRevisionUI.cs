@@ -12,6 +12,7 @@ using UnityEngine.UI;
 using ralveto;
 using ralveto.db;
 using static ralveto.Project;
+using com.evvirel.shared.Runtime;
 
 public class SelectSheetAndRevisionUI : MonoBehaviour
 {

@@ -14,6 +14,7 @@ using ui6;
 using UnityEngine;
 using UnityEngine.UI;
 using Vector2 = UnityEngine.Vector2;
+using markup.create;
 
 /// <summary>
 /// Stamp-selection mode for the 2D sheet view. It subscribes to UI and marker events on

@@ -4,6 +4,7 @@ using aux;
 using issue;
 using markup;
 using issue.filter;
+using markup.create;
 
 public class SheetEditIssueMode : SheetModeBase
 {

@@ -11,6 +11,7 @@ using application.logic;
 using v5.Evvirel.Core.Geometry;
 using data;
 using System.Text.Json.Nodes;
+using com.evvirel.shared.Runtime;
 
 public class SheetsImport : MonoBehaviour
 {

@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using vim;
 using ClickCallback = ui.common.Element.ClickCallback;
+using aux;
 
 public sealed class ToggleIssueModes : MonoBehaviour, IToggleConsumer
 {

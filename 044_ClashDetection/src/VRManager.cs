@@ -8,6 +8,7 @@ using GameController = com.cyrorex.sublime.Controller.GameController;
 using SceneController = com.cyrorex.sublime.Controller.Scene.SceneController;
 using Time = UnityEngine.Time;
 using System.Text.Json.Nodes;
+using XR;
 
 /// <summary>
 /// Drives VR mode only when the process was launched with the Oculus or HTC Vive flag; without

@@ -19,6 +19,7 @@ using System.Linq;
 using Debug = UnityEngine.Debug;
 using vim;
 using Vector2 = UnityEngine.Vector2;
+using root;
 
 
 public sealed class ViewpointsTreeController : TreeController, IDragableController

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
+using aux;
 
 /// <summary>
 /// Contract for the 3D stamp-selection view: visibility toggle, right panel and the buttons the

@@ -5,6 +5,7 @@ using System;
 using tools;
 using UnityEngine;
 using ralveto;
+using SheetCompare;
 
 /// <summary>
 /// Shows one sheet at a time in either the tiled legacy view or the vector view, and switches

@@ -18,6 +18,7 @@ using static SceneBuilder;
 using static V50;
 using Color = UnityEngine.Color;
 using Vector3 = UnityEngine.Vector3;
+using Evvirel.Clashes;
 
 /// <summary>
 /// Static helpers shared by the clash views. They colour clashing elements, isolate them, apply

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using static VectorDocumentProcessor;
+using markup.create;
 
 public sealed class DocumentView : DocumentViewBase
 {

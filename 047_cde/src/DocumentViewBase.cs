@@ -5,6 +5,7 @@ using System.Linq;
 using aux;
 using fts;
 using UnityEngine;
+using markup.create;
 
 /// <summary>
 /// Abstract class for mltipage and single page documents

@@ -1,4 +1,5 @@
 using System;
+using aux;
 
 /// <summary>
 /// An OR over a set of boolean properties that can grow at runtime. It starts empty.

@@ -1,5 +1,6 @@
 using aux;
 using UnityEngine;
+using UnityStandardAssets.ImageEffects;
 
 /// <summary>
 /// Manages visual effects and camera behaviors like FOV, SSAO, and dynamic updates based on area changes.

@@ -1,6 +1,7 @@
 using System;
 using JetBrains.Annotations;
 using UnityEngine;
+using aux;
 
 /// <summary>
 /// True while the source equals targetValue under the comparer. With no comparer given,

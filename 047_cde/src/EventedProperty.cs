@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using aux;
 
 #nullable enable
 public class EventedProperty<T> : EventedPropertyGet<T>, IEventedProperty<T>

@@ -1,4 +1,5 @@
 using UnityEngine;
+using aux;
 
 /// <summary>
 /// Holds the drag and zoom inertia and maps the user's inertia setting onto distance and duration.

@@ -1,3 +1,4 @@
+using aux;
 
 /// <summary>
 /// True while at least one 3D object is post-selected. It is refreshed on the same events as the

@@ -1,3 +1,4 @@
+using aux;
 
 /// <summary>
 /// True while at least one 3D object is selected. It is recomputed when a scene loads or closes and

@@ -1,3 +1,4 @@
+using aux;
 
 /// <summary>
 /// True while any hide, isolate, isolate-in-transparency or transparency operation is active. It is

@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using vim.AppOp;
+using async;
 
 /// <summary>
 /// Async dialogs that return the user's choice.

@@ -21,6 +21,7 @@ using static ralveto.ProjectAsyncExporter;
 using static vim.AppOp.Exec;
 using CDE = amazon.lib.RevisionControl.CDE;
 using Vector3 = UnityEngine.Vector3;
+using com.evvirel.shared.Runtime;
 
 /// <summary>
 /// Contract that each platform fulfils for screens, dialogs, progress, camera, CDE integration and

@@ -4,6 +4,7 @@ using aux;
 using fts;
 using UnityEngine;
 using ralveto;
+using markup.create;
 
 public interface ISheetView : IBasicSheetView, IGestureHandler2, IZoomButtonsHandler, IHaveInertia {
 

@@ -1,6 +1,7 @@
 using UnityEngine;
 using System;
 using aux;
+using markup.create;
 /// <summary>
 /// Pans and zooms one image RectTransform; anchoredPosition is the image origin and localScale.x is
 /// taken as the uniform zoom.

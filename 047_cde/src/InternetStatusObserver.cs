@@ -1,5 +1,6 @@
 using JetBrains.Annotations;
 using UnityEngine;
+using aux;
 
 public sealed class InternetStatusObserver : EventedPropertyGet<bool>
 {

@@ -1,3 +1,4 @@
+using aux;
 public class IsLoaded3dSceneObserver : EventedPropertyGet<bool>
 {
     public IsLoaded3dSceneObserver() : base(false) { }

@@ -1,3 +1,4 @@
+using aux;
 public class IsLoadedCloudProjectObserver : EventedPropertyGet<bool>
 {
     public IsLoadedCloudProjectObserver() : base(false) { }

@@ -1,5 +1,6 @@
 using ralveto;
 using static vim.Marker;
+using aux;
 
 public class IsLoadedProjectHas3dSceneObserver : EventedPropertyGet<bool>
 {

@@ -4,6 +4,7 @@ using UnityEngine;
 using ralveto;
 using vim;
 using Vector2 = UnityEngine.Vector2;
+using markup.create;
 
 /// <summary>
 /// Owns at most one on-sheet bubble for a group of markers: a single pin, stamp or issue marker for

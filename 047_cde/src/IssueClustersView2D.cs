@@ -6,6 +6,7 @@ using aux;
 
 using IssueClashId = IssueInfo.IssueClashId;
 using static IssueSheetCache;
+using markup.create;
 
 public class IssueClustersView2D : MonoBehaviour
 {

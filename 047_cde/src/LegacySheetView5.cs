@@ -2,6 +2,7 @@ using aux;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using markup.create;
 
 public class LegacySheetView5 : LegacySheetPreview5, ISheetView, IHaveInertia
 {

@@ -3,6 +3,7 @@ using cde.messageBox;
 using loader;
 using System;
 using UnityEngine;
+using com.evvirel.shared.Runtime;
 
 /// <summary>
 /// Shows either the progress container or the message container, never both; the message box and

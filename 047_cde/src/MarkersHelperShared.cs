@@ -22,6 +22,7 @@ using static vim.Marker;
 using Color = UnityEngine.Color;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
+using Evvirel.Clashes;
 
 public static partial class MarkersHelperShared
 {

@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using markup.create;
 
 /// <summary>
 /// Reports clicks on issue markups; when IsActive is false every gesture passes through unhandled.

@@ -1,6 +1,7 @@
 using aux;
 using Evvirel.Core.Geometry.Markup;
 using UnityEngine;
+using markup.create;
 
 public static class Measurements2DHelper
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using static VectorDocumentProcessor;
 using aux;
+using markup.create;
 
 public sealed class MultipageDocumentView : DocumentViewBase
 {

@@ -4,6 +4,8 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
+using aux;
+using markup.create;
 
 public static class RevisionHolder
 {

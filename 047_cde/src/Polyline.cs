@@ -1,5 +1,6 @@
 using UnityEngine;
 using markup;
+using markup.create;
 
 public class Polyline {
     public UnityEngine.Rect AABB { get; private set; }

@@ -7,6 +7,7 @@ using vim.AppOp;
 
 using vim;
 using System.Threading;
+using async;
 
 public static class ProgressHelperShared
 {

@@ -23,6 +23,7 @@ using aux;
 using SQLite;
 
 using Result = amazon.lib.Result;
+using async;
 
 
 public sealed partial class ProjectOpener : MonoBehaviour

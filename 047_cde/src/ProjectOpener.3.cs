@@ -28,6 +28,7 @@ using Path = System.IO.Path;
 using ResultInfo = amazon.lib.ResultInfo;
 using U = UnityEngine;
 using project.settings;
+using async;
 
 public sealed partial class ProjectOpener : MonoBehaviour
 {

@@ -27,6 +27,7 @@ using amazon.lib.Forge;
 using DorviLin;
 using static vim.Text;
 using static events.IssueCreateEdit;
+using com.evvirel.shared.Runtime;
 
 public sealed partial class ProjectOpener : MonoBehaviour
 {

@@ -3,6 +3,7 @@ using UnityEngine;
 using vim;
 using vim.AppOp;
 using AppOp = vim.AppOp;
+using com.evvirel.shared.Runtime;
 
 using ISkipSheetSheetCDELoadProgressReporter    = global::SheetsHelper.ISkipSheetSheetCDELoadProgressReporter;
 using ISkipSheetSheetCDEConvertProgressReporter = global::SheetsHelper.ISkipSheetSheetCDEConvertProgressReporter;

@@ -13,6 +13,8 @@ using static vim.MarkerAPI;
 using aux;
 using ResultInfo = amazon.lib.ResultInfo;
 using static ralveto.Utils;
+using async;
+using com.evvirel.shared.Runtime;
 
 #nullable enable
 

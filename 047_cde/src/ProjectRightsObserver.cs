@@ -1,4 +1,5 @@
 using static vim.Marker;
+using aux;
 
 public class ProjectRightsObserver : EventedPropertyGet<bool>
 {

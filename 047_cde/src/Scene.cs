@@ -5,6 +5,7 @@ using UnityEngine;
 using documents;
 using vim;
 using Vector3 = UnityEngine.Vector3;
+using visual.scene;
 
 public class Scene : MonoBehaviour
 {

@@ -7,6 +7,7 @@ using System.Threading;
 using UnityEngine;
 using UnityEngine.Pool;
 using Debug = UnityEngine.Debug;
+using markup.create;
 
 /// <summary>
 /// Keeps a sheet's drawing segments split into vertical, horizontal and other lines, plus a

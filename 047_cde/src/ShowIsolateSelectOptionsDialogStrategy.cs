@@ -7,6 +7,7 @@ using static Styles;
 using vim;
 using static Styles.eButtonStyle;
 using static Styles.eMessageBoxHeaderType;
+using Styles;
 
 /// <summary>
 /// Shows the isolate dialog, turns the pressed button into a result, and records one statistic per

@@ -1,3 +1,4 @@
+using aux;
 public class UserConnectionStatusObserver : EventedPropertyGet<bool>
 {
     public UserConnectionStatusObserver() : base(false) { }

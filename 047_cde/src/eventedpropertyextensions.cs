@@ -1,5 +1,6 @@
 using System;
 using aux.Extensions;
+using aux;
 
 public static class EventedPropertyExtensions
 {

@@ -19,6 +19,7 @@ using vim;
 using static vim.Marker;
 using Input = UnityEngine.Input;
 using Vector2 = UnityEngine.Vector2;
+using IglooIntegration;
 
 namespace ClashDetection
 {

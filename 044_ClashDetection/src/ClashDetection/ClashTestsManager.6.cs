@@ -11,6 +11,7 @@ using UnityEngine;
 using UnityEngine.Pool;
 using static ClashDetection.ClashTestRevision;
 using static Evvirel.Clashes.ClashesAPI;
+using ClashDetection.ClashTestRevision;
 
 namespace ClashDetection
 {

@@ -9,6 +9,7 @@ using static ClashDetection.GroupingPopupComponents.TitleComponent;
 using static ClashHelperRelevantTab;
 using ClashDetection.clashingType;
 using ClashDetection.TestPanel;
+using input2;
 
 namespace ClashDetection
 {

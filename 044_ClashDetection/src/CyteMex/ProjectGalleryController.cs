@@ -1,4 +1,6 @@
 using System.Threading.Tasks;
+using Evvirel;
+using ui.screens.gallery.mvc;
 
 namespace CyteMex
 {

@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using amazon.lib.RevisionControl;
+using Evvirel;
 
 namespace CyteMex
 {

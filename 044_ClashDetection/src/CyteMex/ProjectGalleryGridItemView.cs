@@ -2,6 +2,8 @@ using aux;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
+using Evvirel;
+using ui6;
 
 namespace CyteMex
 {

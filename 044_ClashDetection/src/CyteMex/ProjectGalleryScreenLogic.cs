@@ -1,6 +1,7 @@
 using application.logic;
 using aux;
 using ui.screens;
+using Evvirel;
 
 namespace CyteMex
 {

@@ -14,6 +14,7 @@ using ralveto.db;
 using amazon.lib;
 using static ralveto.Project;
 using Vector3 = UnityEngine.Vector3;
+using Evvirel.Clashes;
 namespace DorviLin
 {
     public static class SwitchbackCads

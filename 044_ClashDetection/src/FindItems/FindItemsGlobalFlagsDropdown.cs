@@ -4,6 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using static ralveto.Project.Props5.Search;
 using static ralveto.Project.Props5.Search.PropertyCondition;
+using ui6;
 
 namespace FindItems
 {

@@ -4,6 +4,7 @@ using input2;
 using markup;
 using System;
 using System.Collections.Generic;
+using markup.create;
 
 namespace Measurements2D
 {

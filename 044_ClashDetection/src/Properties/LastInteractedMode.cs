@@ -1,6 +1,7 @@
 using static SceneBuilder;
 using static ralveto.Project.Props5;
 using System.Collections.Generic;
+using loader;
 
 
 namespace Properties

@@ -1,6 +1,7 @@
 using static SceneBuilder;
 
 using System;
+using loader;
 
 namespace Properties
 {

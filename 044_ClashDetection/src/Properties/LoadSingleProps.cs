@@ -3,6 +3,7 @@ using static ralveto.Project.Props5;
 using System;
 using amazon.lib;
 using aux;
+using loader;
 
 
 namespace Properties

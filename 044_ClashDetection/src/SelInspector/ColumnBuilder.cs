@@ -4,6 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using vim;
 using Vector2 = UnityEngine.Vector2;
+using ui.screens.SceneAndScheduler;
 
 namespace SelInspector
 {

@@ -1,3 +1,4 @@
+using ui.screens.SceneAndScheduler;
 namespace SelInspector
 {
 	/// <summary>

@@ -4,6 +4,7 @@ using ui6.windows;
 using ui6.windows.tree;
 using UnityEngine;
 using UnityEngine.UI;
+using ObjectsTreePanel;
 
 namespace V50
 {

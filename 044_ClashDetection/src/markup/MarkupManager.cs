@@ -5,6 +5,7 @@ using iGUI;
 using static aux.MarkupHelper;
 using static aux.UnityHelpersShared;
 using System.Linq;
+using markup.create;
 
 namespace markup
 {

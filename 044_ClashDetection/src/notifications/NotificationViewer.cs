@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using iGUI;
 using UnityEngine;
+using aux;
 
 namespace notifications
 {

@@ -4,6 +4,7 @@ using aux;
 using input2;
 using UnityEngine;
 using UnityEngine.UI;
+using ui5;
 
 namespace root
 {

@@ -3,6 +3,7 @@ using UnityEngine;
 using OpenData;
 using ui5;
 using UnityEngine.UI;
+using markup.create;
 
 namespace section
 {

@@ -1,3 +1,4 @@
+using ui.common;
 namespace ui
 {
     public abstract class BaseDynamicRadioGroupItem<DataType> : BaseRadioGroupItem<DataType>

@@ -1,4 +1,5 @@
 using UnityEngine;
+using ui6;
 
 namespace ui7
 {

@@ -1,6 +1,7 @@
 using ui7.styles;
 using ui7.util;
 using UnityEngine;
+using ui6;
 
 namespace ui7
 {

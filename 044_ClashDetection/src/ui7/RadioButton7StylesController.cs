@@ -1,6 +1,7 @@
 using ui7.styles;
 using UnityEngine;
 using UnityEngine.UI;
+using ui6;
 
 namespace ui7
 {

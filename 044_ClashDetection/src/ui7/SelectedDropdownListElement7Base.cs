@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using UnityEngine;
 using ralveto.Utility;
+using ui6;
 
 namespace ui7
 {

@@ -1,4 +1,5 @@
 using ui7.styles;
+using ui6;
 
 namespace ui7
 {

@@ -1,5 +1,6 @@
 using ui7.styles;
 using UnityEngine;
+using ui6;
 
 namespace ui7
 {

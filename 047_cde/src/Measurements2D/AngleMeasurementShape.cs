@@ -1,6 +1,7 @@
 using UnityEngine;
 using markup;
 using MC = Measurements2D.MeasurementCompositeShape;
+using markup.create;
 
 namespace Measurements2D
 {

@@ -2,6 +2,7 @@ using System;
 using aux;
 using markup;
 using UnityEngine;
+using markup.create;
 
 namespace Measurements2D
 {

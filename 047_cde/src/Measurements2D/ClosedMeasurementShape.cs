@@ -2,6 +2,7 @@ using aux;
 using markup;
 using System;
 using UnityEngine;
+using markup.create;
 
 namespace Measurements2D
 {

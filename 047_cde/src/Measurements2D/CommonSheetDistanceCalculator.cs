@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using vim;
 using Vector2 = UnityEngine.Vector2;
+using markup.create;
 
 namespace Measurements2D
 {

@@ -1,5 +1,6 @@
 using UnityEngine;
 using vim.Project;
+using markup.create;
 
 namespace Measurements2D
 {

@@ -1,6 +1,7 @@
 using UnityEngine;
 using aux;
 using markup;
+using markup.create;
 namespace Measurements2D
 {
     /// <summary>

@@ -8,6 +8,7 @@ using Marker = vim.Marker;
 using static aux.MarkupHelper;
 using Color = UnityEngine.Color;
 using Vector2 = UnityEngine.Vector2;
+using markup.create;
 
 namespace Measurements2D
 {

@@ -3,6 +3,7 @@ using vim;
 using aux;
 using markup;
 using Vector2 = UnityEngine.Vector2;
+using markup.create;
 
 namespace Measurements2D
 {

@@ -5,6 +5,7 @@ using UnityEngine;
 using vim;
 using vim.Project;
 using Vector2 = UnityEngine.Vector2;
+using markup.create;
 
 namespace Measurements2D
 {

@@ -1,4 +1,5 @@
 using UnityEngine;
+using aux;
 
 namespace embedded_viewer
 {

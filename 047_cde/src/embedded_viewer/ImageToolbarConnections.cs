@@ -1,3 +1,4 @@
+using aux;
 namespace embedded_viewer
 {
 	/// <summary>

@@ -1,4 +1,5 @@
 using System;
+using aux;
 
 namespace embedded_viewer
 {

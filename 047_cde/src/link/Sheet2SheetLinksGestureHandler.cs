@@ -1,4 +1,5 @@
 using UnityEngine;
+using markup.create;
 
 namespace link
 {

@@ -4,6 +4,7 @@ using UnityEngine;
 using static VectorDocumentProcessor;
 using static vim.Marker;
 using Vector2 = UnityEngine.Vector2;
+using markup.create;
 
 namespace markup
 {

@@ -3,6 +3,7 @@ using UnityEngine;
 using vim;
 using Color = UnityEngine.Color;
 using Vector2 = UnityEngine.Vector2;
+using markup.create;
 
 namespace markup
 {

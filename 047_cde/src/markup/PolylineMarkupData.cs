@@ -5,6 +5,7 @@ using UnityEngine;
 using vim;
 using static vim.Marker;
 using Vector2 = UnityEngine.Vector2;
+using markup.create;
 
 namespace markup
 {

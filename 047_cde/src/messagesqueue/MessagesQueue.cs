@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using amazon.lib;
 using UnityEngine;
 using vim;
+using aux;
 
 namespace messagesqueue
 {

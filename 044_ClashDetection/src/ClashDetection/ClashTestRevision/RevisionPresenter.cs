@@ -6,6 +6,7 @@ using UnityEngine.Pool;
 using static Evvirel.Clashes.ClashesAPI;
 using ClashDetection.TestPanel;
 using Evvirel.Core.Geometry;
+using SelInspector;
 
 namespace ClashDetection.ClashTestRevision
 {

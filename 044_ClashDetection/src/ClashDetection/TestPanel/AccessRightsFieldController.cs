@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using clashes;
 using Evvirel.Clashes;
+using ClashDetection.TestPanel.Info;
 
 namespace ClashDetection.TestPanel
 {

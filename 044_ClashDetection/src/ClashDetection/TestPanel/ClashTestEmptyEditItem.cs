@@ -1,5 +1,6 @@
 using input2;
 using input2.tools;
+using ClashDetection.TestPanel.Info;
 
 namespace ClashDetection.TestPanel
 {

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using input2;
 using input2.tools;
+using ClashDetection.IssueAutomation.Simple;
+using ClashDetection.TestPanel.Info;
 
 namespace ClashDetection.TestPanel
 {

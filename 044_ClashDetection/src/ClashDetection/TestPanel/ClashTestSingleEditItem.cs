@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using input2;
 using input2.tools;
+using ClashDetection.IssueAutomation.Simple;
 
 namespace ClashDetection.TestPanel
 {

@@ -6,6 +6,7 @@ using ObjectPool;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;
+using aux;
 
 namespace ClashDetection.TestPanel
 {

@@ -11,6 +11,7 @@ using UnityEngine.UI;
 using static ralveto.Project;
 using vim;
 using Vector2 = UnityEngine.Vector2;
+using IglooIntegration;
 
 namespace Split.SheetViewer
 {

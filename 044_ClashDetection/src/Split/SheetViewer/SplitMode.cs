@@ -6,6 +6,7 @@ using UnityEngine;
 using vim;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
+using IglooIntegration;
 
 namespace Split.SheetViewer
 {

@@ -5,6 +5,7 @@ using ui6;
 using ui7;
 using UnityEngine;
 using UnityEngine.UI;
+using documents.v2.operationResults;
 
 namespace documents.v2
 {

@@ -18,6 +18,7 @@ using ui;
 using ui.groups_list;
 using ui5;
 using ui6;
+using com.evvirel.shared.Runtime;
 
 namespace integration.box
 {

@@ -9,6 +9,7 @@ using integration.forge.subviews;
 using services;
 using UnityEngine;
 using UnityEngine.UI;
+using ui5;
 
 namespace integration.forge
 {

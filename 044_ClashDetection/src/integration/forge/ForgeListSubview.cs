@@ -4,6 +4,7 @@ using UnityEngine.UI;
 using ui5;
 using amazon.lib;
 using FlagProp = FlagProps;
+using aux;
 
 namespace integration.forge
 {

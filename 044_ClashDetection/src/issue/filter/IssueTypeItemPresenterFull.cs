@@ -1,3 +1,4 @@
+using issue.type;
 namespace issue.filter
 {
     // Marker.CustomType

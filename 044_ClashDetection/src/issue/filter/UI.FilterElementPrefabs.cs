@@ -1,4 +1,5 @@
 using UnityEngine;
+using issue.type;
 
 namespace issue.filter
 {

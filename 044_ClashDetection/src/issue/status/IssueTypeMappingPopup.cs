@@ -14,6 +14,8 @@ using UnityEngine.UI;
 using vim;
 using vim.AppOp;
 using static vim.Marker;
+using IglooIntegration;
+using issue.type;
 
 namespace issue.status {
     [RequireComponent(typeof(Canvas))]

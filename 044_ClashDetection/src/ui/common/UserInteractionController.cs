@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using aux;
 using iGUI;
 using UnityEngine;
+using async;
 
 namespace ui.common
 {

@@ -9,6 +9,7 @@ using vim;
 using iGUI;
 using UnityEngine;
 using Vector2 = UnityEngine.Vector2;
+using markup.create;
 
 namespace ui.screens
 {

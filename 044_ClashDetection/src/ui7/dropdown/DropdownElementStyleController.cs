@@ -3,6 +3,7 @@ using aux;
 using ui7.styles;
 using UnityEngine;
 using UnityEngine.UI;
+using ui6;
 
 namespace ui7.dropdown
 {

@@ -1,5 +1,6 @@
 using ui7;
 using UnityEngine;
+using ui6;
 
 namespace ui7.styles
 {

@@ -1,5 +1,6 @@
 using UnityEngine;
 using UnityEngine.Serialization;
+using ui6;
 
 namespace ui7.styles
 {

@@ -4,6 +4,7 @@ using cde.multioperations;
 using ui.groups_list;
 using UnityEngine;
 using UnityEngine.UI;
+using com.evvirel.shared.Runtime;
 
 namespace cde.homefolder
 {

@@ -17,6 +17,7 @@ using cde.treetrace;
 using System.Linq.Expressions;
 using System.Collections.Immutable;
 using embedded_viewer;
+using paramData;
 
 namespace cde.maingallery
 {

@@ -3,6 +3,7 @@ using aux;
 using cde.util;
 using Helpers;
 using System.Collections.Generic;
+using HUD;
 
 
 namespace cde.maingallery {

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
+using com.evvirel.shared.Runtime;
 
 namespace cde.messageBox
 {

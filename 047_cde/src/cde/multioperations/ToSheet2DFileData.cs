@@ -1,3 +1,4 @@
+using com.evvirel.shared.Runtime;
 namespace cde.multioperations
 {
     /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using amazon.lib;
+using aux;
 
 namespace cde.util
 {

@@ -1,5 +1,6 @@
 using vim;
 using ralveto;
+using aux;
 
 namespace integration.asite
 {

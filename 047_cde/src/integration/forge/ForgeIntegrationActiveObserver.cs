@@ -1,5 +1,6 @@
 using ralveto;
 using vim;
+using aux;
 
 namespace integration.forge
 {

@@ -3,6 +3,7 @@ using ui6;
 using UnityEngine;
 using Evvirel.Extensions;
 using ClashDetection.ResultsPanel;
+using ClashDetection.TestPanel;
 
 namespace ClashDetection.IssueAutomation.Simple
 {

@@ -6,6 +6,7 @@ using ClashDetection.IssueAutomation;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ClashDetection.IssueAutomation.Simple;
 
 namespace ClashDetection.TestPanel.Info
 {

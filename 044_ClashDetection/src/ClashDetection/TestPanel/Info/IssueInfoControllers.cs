@@ -13,6 +13,7 @@ using services;
 using UnityEngine;
 using vim;
 using static ralveto.Project.Props5;
+using ClashDetection.IssueAutomation.Simple;
 
 namespace ClashDetection.TestPanel.Info
 {

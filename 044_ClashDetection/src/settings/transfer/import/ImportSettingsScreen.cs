@@ -6,6 +6,7 @@ using IglooInputHelper;
 using input2;
 using aux;
 using application.logic;
+using IglooIntegration;
 
 namespace settings.transfer.import
 {

@@ -1,6 +1,7 @@
 using System;
 using UnityEngine;
 using Viewer;
+using embedded_viewer;
 
 namespace ui.screens.SceneAndScheduler
 {

@@ -1,3 +1,4 @@
+using ui.screens.gallery.mvc;
 namespace ui.screens.gallery
 {
 	using UnityEngine;

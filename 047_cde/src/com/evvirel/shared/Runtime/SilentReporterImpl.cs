@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using vim.AppOp;
+using async;
 
 namespace com.evvirel.shared.Runtime
 {

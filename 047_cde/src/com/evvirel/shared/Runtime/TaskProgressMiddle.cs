@@ -3,6 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using aux;
 using vim.AppOp;
+using async;
 
 namespace com.evvirel.shared.Runtime
 {
