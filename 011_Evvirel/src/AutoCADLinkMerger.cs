@@ -5,7 +5,7 @@ using amazon.lib;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using vib = Service.Common;
+using vib = ralveto;
 
 namespace Evvirel
 {

@@ -11,7 +11,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using vim.Vimexp2;
 using vimexp;
-using vib.Utils;
+using static ralveto.Utils;
 
 using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;
 using Line = Autodesk.AutoCAD.DatabaseServices.Line;

@@ -15,7 +15,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 
-using vib.Utils;
+using static ralveto.Utils;
 using vim;
 using vimexp;
 using pro = vimexp.Project;

@@ -8,7 +8,7 @@ using System.Text;
 using System;
 using System.Linq;
 using amazon.lib;
-using vib = Service.Common;
+using vib = ralveto;
 using System.Drawing;
 using Color = Autodesk.AutoCAD.Colors.Color;
 using Document = Autodesk.AutoCAD.ApplicationServices.Document;
