@@ -158,6 +158,13 @@ namespace Autodesk.Civil.DatabaseServices
         public string PartSizeName { get; set; } = "";
     }
     public sealed class Pipe : Part { }
+
+    /// <summary>A pipe-network part as drawn in a profile view; ModelPartId is the network part it shows.</summary>
+    public sealed class ProfileViewPart : CivilEntity
+    {
+        public ObjectId ModelPartId { get; set; }
+        public ObjectId ProfileViewId { get; set; }
+    }
     public sealed class Structure : Part { }
 }
 
