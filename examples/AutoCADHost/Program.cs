@@ -87,8 +87,8 @@ namespace AutoCADHost
         }
     }
 
-    /// <summary>The example drawing: a block reference to a two-box block, a Civil 3D TIN surface, and a
-    /// sheet layout with a viewport.</summary>
+    /// <summary>The example drawing: a block reference to a two-box block, a pipe run linked to the Plant 3D
+    /// project's piping data, a Civil 3D TIN surface, and a sheet layout with a viewport.</summary>
     public static class ExampleDrawing
     {
         public static Database Build()
@@ -111,6 +111,21 @@ namespace AutoCADHost
                 var pumpRef = new BlockReference(new Point3d(10, 5, 0), pump.ObjectId);
                 ms.AppendEntity(pumpRef);
                 pumpRef.Layer = "Equipment";
+
+                var pipe = new Solid3d(); ms.AppendEntity(pipe); pipe.CreateBox(6, 0.2, 0.2);
+                pipe.TransformBy(Matrix3d.Displacement(new Vector3d(14, 5, 0.5)));
+                var plant = new Autodesk.ProcessPower.ProjectManager.PlantProject(Path.Combine(Path.GetTempPath(), "ExamplePlant", "Project.xml"), "ExamplePlant");
+                var piping = new Autodesk.ProcessPower.ProjectManager.Project(plant, "Piping");
+                plant.ProjectParts.Add(piping);
+                piping.AddPnPDrawingFile("Plant 3D Models/example.dwg");
+                piping.DataLinksManager.Link(pipe.ObjectId, new[]
+                {
+                    new KeyValuePair<string, string>("PnPClassName", "Pipe"),
+                    new KeyValuePair<string, string>("Size", "6\""),
+                    new KeyValuePair<string, string>("Spec", "CS300"),
+                    new KeyValuePair<string, string>("LineNumberTag", "P-1001"),
+                });
+                Autodesk.ProcessPower.PlantInstance.PlantApplication.SetCurrentProject(plant, false);
 
                 var ground = new Autodesk.Civil.DatabaseServices.TinSurface { Name = "Ground" };
                 ms.AppendEntity(ground);
