@@ -10,10 +10,6 @@ using vim;
 
 using ralveto;
 using vim.AppOp;
-using vib.ProjectDB;
-using vib.Markers;
-using vib.Markers.EditSession;
-using vib.Utils.Distributions;
 using vimch = vim.Characteristics;
 using amazon.lib.WebStorage;
 using System.Threading.Tasks;
@@ -65,7 +61,7 @@ namespace amazon.lib
 
             // Moving to the cloud needs a running scheduler app; without one the request is only
             // logged.
-            var appScheduler = ServiceClient.Singleton.FindApp((x) => x.config.type == AppType.Scheduler);
+            var appScheduler = ServiceClient.Singleton.FindApp((x) => x.config.type == AppType.SchedulerService);
             if (appScheduler == null)
             {
                 Log.Write("ProjectLocalToCloudAsync: Scheduler not found");

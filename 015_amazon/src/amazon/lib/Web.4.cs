@@ -344,7 +344,6 @@ namespace amazon.lib
             checkConnectState = new object();
         }
 
-        public delegate void SharedOnlineForceUpdateDelegate();
 
         public static void CheckConnectForceUpdate()
         {
@@ -475,7 +474,7 @@ namespace amazon.lib
                     {
                         HttpCode = resp.HttpCode,
                         ContentType = resp.ResponseType,
-                        Content = resp.Response == null ? null : Utils.CodePageEncoding.GetBytes(resp.Response)
+                        Content = resp.Response == null ? null : ralveto.Utils.CodePageEncoding.GetBytes(resp.Response)
                     };
 
                     // The response is disposed only after its code, type and body have been copied
