@@ -197,8 +197,8 @@ namespace GarveNia
 
         public RenderNodeAction OnViewBegin(ViewNode node)
         {
-            DocumentStack.Init(document: _baseDocument, viewId: node.ViewId,
-                noLinkNesting: _exportArgs.export_params.persistent_options?.rvt_no_nested_link_instancing??false);
+            DocumentStack.Init(doc: _baseDocument, viewId: node.ViewId,
+                noNestedLinkInstansing: _exportArgs.export_params.persistent_options?.rvt_no_nested_link_instancing??false);
             CommonUtils.SearchingAdditionalTexturePaths();
             _colorOverrides = new ColorOverrides(node.ViewId, ProgressBar);
             // The base document is pushed with the identity transform; OnViewEnd pops it.
@@ -276,7 +276,7 @@ namespace GarveNia
                 Rooms.ExportAreasFromCurrentDocument();
 
             if (_exportArgs.export_params.point_cloud)
-                PointCloudUtils.Process(DocumentStack.GetCurrentDocument());
+                PointCloudUtils.Process(DocumentStack.GetCurrentDocument(), Transform.Identity);
 
             return RenderNodeAction.Proceed;
         }
