@@ -158,8 +158,8 @@ namespace Autodesk.Revit.DB
         public bool CanHaveShape => true;
         public bool ShapeSet => false;
         public bool Split => false;
-        public bool IsSplitHorizontally() => false;
-        public bool IsSplitVertically() => false;
+        public bool IsSplitHorizontally => false;
+        public bool IsSplitVertically => false;
         public IList<CurveLoop> GetCropShape()
         {
             var b = _view?.CropBox;

@@ -65,12 +65,26 @@ namespace Autodesk.Revit.DB
         {
             if (!_list.TryGetValue(builtIn, out var c))
             {
-                _list[builtIn] = c = new Category(builtIn.ToString().Replace("OST_", ""), builtIn);
+                _list[builtIn] = c = new Category(builtIn.ToString().Replace("OST_", ""), builtIn) { CategoryType = TypeOf(builtIn) };
                 Insert(c.Name, c);
             }
             return c;
         }
         public Category get_Item(BuiltInCategory builtIn) => Get(builtIn);
+        static CategoryType TypeOf(BuiltInCategory c)
+        {
+            switch (c)
+            {
+                case BuiltInCategory.OST_Views: case BuiltInCategory.OST_Sheets: case BuiltInCategory.OST_Materials:
+                case BuiltInCategory.OST_ColorFillSchema: case BuiltInCategory.OBJECTS_OFF:
+                    return CategoryType.Internal;
+                case BuiltInCategory.OST_Viewers: case BuiltInCategory.OST_TitleBlocks: case BuiltInCategory.OST_Levels:
+                case BuiltInCategory.OST_Grids:
+                    return CategoryType.Annotation;
+                default:
+                    return CategoryType.Model;
+            }
+        }
     }
 
     public partial class Settings

@@ -1277,7 +1277,7 @@ namespace Evvirel
                                     {
                                         vibProject.progressSettings.SetTimes(exportParamsState.ProgressTmCommit,
                                             exportParamsState.ProgressTmSheets);
-                                        exportProgress.Step(exportParamsState.Progress);
+                                        exportProgress.Step(exportParamsState.Progress, exportProgress.GetInfo());
                                     }
 
                                     var isMultithreaded = IsMtSheetExportAllowed(exportArgs);

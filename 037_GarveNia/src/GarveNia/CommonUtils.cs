@@ -30,7 +30,7 @@ namespace GarveNia
 	using BoundingBoxXYZ = Autodesk.Revit.DB.BoundingBoxXYZ;
 	using Units = Autodesk.Revit.DB.Units;
 
-	public static class CommonUtils
+	public static partial class CommonUtils
 	{
 		public static UIDocument UiDocument { get; set; }
 		public static UIApplication UiApplication { get; set; }
