@@ -8,13 +8,14 @@ using System.Windows;
 using System.Windows.Threading;
 using PellaTia;
 using Microsoft.Win32;
-using RPC;
+using RpcResponse = DorviLin.RPC.RpcResponse;
 using amazon.lib;
 using ralveto;
 using ralveto.DataModels;
 using vim;
 using vimexp;
 using DorviLin;
+using vim.AppOp;
 
 namespace DorviLin
 {
@@ -96,6 +97,30 @@ namespace DorviLin
 		}
 
 		public Dispatcher dispatcher { get; }
+
+		/// <summary>
+		/// Connects the export handler to the hub as its own peer (WelraRio), on the calling (UI) thread's
+		/// dispatcher, and starts the one-second supervision timer. The command line is only logged.
+		/// </summary>
+		public AppWelraRioMaster(string[] args) : base(new AppConfig(AppType.WelraRio.ToString()) { type = AppType.WelraRio }, null)
+		{
+			Log.Write("ExportHandler args: " + string.Join(" ", args ?? new string[0]));
+			this.dispatcher = Dispatcher.CurrentDispatcher;
+			try
+			{
+				this.avail_mem_pc = new System.Diagnostics.PerformanceCounter("Memory", "Available Bytes");
+			}
+			catch (Exception e)
+			{
+				// Without the counter getAvailMem asks the device instead.
+				Log.Write("Available memory counter: " + e.Message);
+				this.avail_mem_pc = null;
+			}
+			ServiceClient.Singleton.Init(this, ServiceClient.NewAppMirror);
+			ServiceClient.Singleton.Begin(30);
+			this.timerTick = new DispatcherTimer(TICK_PERIOD, DispatcherPriority.Normal, Timer_Tick, this.dispatcher);
+			this.timerTick.Start();
+		}
 
 		public string UserEMail { get; private set; }
 

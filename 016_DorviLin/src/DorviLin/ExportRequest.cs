@@ -1,6 +1,7 @@
 using System;
 using ralveto;
 using amazon.lib;
+using Utils = ralveto.Utils;
 
 namespace DorviLin
 {

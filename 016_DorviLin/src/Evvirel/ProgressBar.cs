@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Threading;
 using ralveto;
 using vim;
+using static ralveto.Utils;
 
 namespace Evvirel
 {
