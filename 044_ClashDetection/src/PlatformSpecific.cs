@@ -29,6 +29,8 @@ using documents.v2;
 using cde;
 using cde.homefolder;
 using cde.maingallery;
+using Vector3 = UnityEngine.Vector3;
+using com.evvirel.shared.Runtime;
 
 /// <summary>
 /// Platform-dependent part of some component.

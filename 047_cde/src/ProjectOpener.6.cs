@@ -12,6 +12,9 @@ using vim;
 using static vim.MarkerAPI;
 using aux;
 using ResultInfo = amazon.lib.ResultInfo;
+using static ralveto.Utils;
+using async;
+using com.evvirel.shared.Runtime;
 
 #nullable enable
 

@@ -4,6 +4,8 @@ using aux;
 using UnityEngine;
 using documents;
 using vim;
+using Vector3 = UnityEngine.Vector3;
+using visual.scene;
 
 public class Scene : MonoBehaviour
 {

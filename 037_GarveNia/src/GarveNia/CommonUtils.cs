@@ -27,8 +27,10 @@ namespace GarveNia
 
 	using Path = System.IO.Path;
 	using Guid = System.Guid;
+	using BoundingBoxXYZ = Autodesk.Revit.DB.BoundingBoxXYZ;
+	using Units = Autodesk.Revit.DB.Units;
 
-	public static class CommonUtils
+	public static partial class CommonUtils
 	{
 		public static UIDocument UiDocument { get; set; }
 		public static UIApplication UiApplication { get; set; }

@@ -3,6 +3,8 @@ using aux;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;
+using Vector2 = UnityEngine.Vector2;
+using ui.screens.SceneAndScheduler;
 
 namespace SelInspector
 {

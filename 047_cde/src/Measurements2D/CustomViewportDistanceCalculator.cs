@@ -2,6 +2,8 @@ using static aux.MarkupHelper;
 using System.Collections.Generic;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
+using markup.create;
 
 namespace Measurements2D
 {

@@ -2,6 +2,8 @@ using UnityEngine;
 using vim;
 using aux;
 using markup;
+using Vector2 = UnityEngine.Vector2;
+using markup.create;
 
 namespace Measurements2D
 {

@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using UnityEngine;
 using vim;
 using vim.Project;
+using Vector2 = UnityEngine.Vector2;
+using markup.create;
 
 namespace Measurements2D
 {

@@ -1,6 +1,9 @@
 using aux;
 using UnityEngine;
 using vim;
+using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
+using markup.create;
 
 namespace markup
 {

@@ -10,6 +10,8 @@ using UnityEngine;
 using UnityEngine.UI;
 using static ralveto.Project;
 using vim;
+using Vector2 = UnityEngine.Vector2;
+using IglooIntegration;
 
 namespace Split.SheetViewer
 {

@@ -8,6 +8,8 @@ using markup;
 using vim;
 using iGUI;
 using UnityEngine;
+using Vector2 = UnityEngine.Vector2;
+using markup.create;
 
 namespace ui.screens
 {
