@@ -123,6 +123,15 @@ namespace ralveto
                     TurnOffCommit = 8,
                     UseGeometryCountOld = 16,
                 }
+                /// <summary>Scene faults an import may go on past.</summary>
+                [Flags]
+                public enum IgnoreErrors
+                {
+                    None = 0,
+                    InvalidSceneDbc = 1,
+                    IGNORE_INVALID_BB = 2,
+                }
+                public IgnoreErrors IgnoreErrorsFlags { get; set; }
                 public ClashDetectFlags CD_Flags { get; set; }
                 public int UpdatePagesTaskLimit { get; set; } = 4;
                 public int ProcoreApiVer { get; set; } = 1;
@@ -201,6 +210,27 @@ namespace ralveto
             public static int GetNumAttemps(int defaultValue) => defaultValue;
             public static int GetNumUploadAttemps() => 3;
             public static int GetMaxUploadTasks() => 4;
+
+            // Tuning switches of the exporters, clash detection and scheduler; the defaults the
+            // callers pass (or the program's usual ones) while no settings file overrides them.
+            public static bool GetForceRevitReloadAfterSheetBatch(bool defaultValue) => defaultValue;
+            public static int GetNavisMaxHierarchyDepth(int defaultValue) => defaultValue;
+            public static int GetNumSheetsPerExport(int defaultValue) => defaultValue;
+            public static int GetTimeoutLoadingService(int defaultTimeoutSec) => defaultTimeoutSec;
+            static float restoreClashEntityAccuracy = 0.001f;
+            public static void InitRestoreClashEntityAccuracy() => restoreClashEntityAccuracy = 0.001f;
+            public static float GetRestoreClashEntityAccuracy() => restoreClashEntityAccuracy;
+            public static bool IgnoreSceneError(ConfigFile.IgnoreErrors error) => (SettingsInstance.IgnoreErrorsFlags & error) != 0;
+            public static bool IsRestoreClashEntity() => true;
+            public static bool IsRestoreClashModel() => false;
+            public static TimeSpan GetSchedulerLimitEnqueuedTime() => TimeSpan.FromHours(24);
+            public static TimeSpan GetSchedulerLimitRunTime() => TimeSpan.FromHours(12);
+            public static bool IsEnableLocalDriveAsSharedLocation() => false;
+            public static bool IsKeepBranchOnFail() => false;
+            public static bool IsRevitCheckInstances() => false;
+            public static bool SkipEmptyObjects() => false;
+            public static bool LongPathsEnabled() => false;
+            public static int MaxConcurrency() => Environment.ProcessorCount;
 
             static ProxySetting proxySetting;
             public static ProxySetting GetProxySettings() => proxySetting;
