@@ -22,6 +22,101 @@ namespace ralveto
             public static void Flush() => Trace.Flush();
         }
 
+        /// <summary>Version of this build, as the cloud records it for uploads and reports.</summary>
+        public static string ProductVer => typeof(Utils).Assembly.GetName().Version.ToString();
+
+        /// <summary>Deflates data (level -1 = default, 0 = none, 1..3 = fastest); the stream is at 0.</summary>
+        public static MemoryStream Compress(byte[] data, int level = -1)
+        {
+            var ms = new MemoryStream();
+            var cl = level == 0 ? System.IO.Compression.CompressionLevel.NoCompression
+                : level > 0 && level <= 3 ? System.IO.Compression.CompressionLevel.Fastest
+                : System.IO.Compression.CompressionLevel.Optimal;
+            using (var z = new System.IO.Compression.DeflateStream(ms, cl, true))
+                z.Write(data, 0, data.Length);
+            ms.Position = 0;
+            return ms;
+        }
+
+        /// <summary>Inflates what Compress made; the result stream is at 0.</summary>
+        public static MemoryStream Decompress(Stream input, byte[] buffer = null)
+        {
+            var ms = new MemoryStream();
+            using (var z = new System.IO.Compression.DeflateStream(input, System.IO.Compression.CompressionMode.Decompress, true))
+            {
+                var b = buffer ?? new byte[81920];
+                int n;
+                while ((n = z.Read(b, 0, b.Length)) > 0) ms.Write(b, 0, n);
+            }
+            ms.Position = 0;
+            return ms;
+        }
+
+        /// <summary>Runs a file operation, trying again a few times while the file is locked by
+        /// another process; the last failure is thrown (logged with name).</summary>
+        public static void TryIO(Action action, string name)
+        {
+            for (int attempt = 1; ; attempt++)
+            {
+                try { action(); return; }
+                catch (IOException e) when (attempt < 3 && !IsDiskFull(e) && !(e is FileNotFoundException) && !(e is DirectoryNotFoundException))
+                {
+                    Log.Write(name + ": " + e.Message + ", retry " + attempt);
+                    System.Threading.Thread.Sleep(100 * attempt);
+                }
+            }
+        }
+
+        /// <summary>Makes the folder that the file path goes into.</summary>
+        public static void EnsureDirectory(string filePath)
+        {
+            var dir = Path.GetDirectoryName(filePath);
+            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
+        }
+
+        public static string GetTempFileName() => Path.GetTempFileName();
+        public static bool IsFilePresent(string path) => !string.IsNullOrEmpty(path) && File.Exists(path);
+
+        /// <summary>The exception says the disk is full (ERROR_DISK_FULL / ERROR_HANDLE_DISK_FULL).</summary>
+        public static bool IsDiskFull(Exception e)
+        {
+            for (; e != null; e = e.InnerException)
+            {
+                int code = e.HResult & 0xFFFF;
+                if (e is IOException && (code == 0x70 || code == 0x27)) return true;
+            }
+            return false;
+        }
+
+        /// <summary>Forward slashes only, as paths are stored in the project.</summary>
+        public static string PathNormalise(string path) => path?.Replace('\\', '/');
+
+        /// <summary>fullPath relative to basePath; fullPath itself when it can't be made relative.</summary>
+        public static string SafeMakeRelativePath(string basePath, string fullPath)
+        {
+            try
+            {
+                if (string.IsNullOrEmpty(basePath) || string.IsNullOrEmpty(fullPath)) return fullPath;
+                var b = Path.GetFullPath(basePath);
+                if (!b.EndsWith(Path.DirectorySeparatorChar.ToString()) && !b.EndsWith("/")) b += Path.DirectorySeparatorChar;
+                var rel = new Uri(b).MakeRelativeUri(new Uri(Path.GetFullPath(fullPath)));
+                return Uri.UnescapeDataString(rel.ToString()).Replace('/', Path.DirectorySeparatorChar);
+            }
+            catch (Exception e) when (e is ArgumentException || e is UriFormatException || e is NotSupportedException || e is PathTooLongException)
+            {
+                return fullPath;
+            }
+        }
+
+        /// <summary>Same bytes (two nulls are equal).</summary>
+        public static bool IsEquals(byte[] a, byte[] b)
+        {
+            if (ReferenceEquals(a, b)) return true;
+            if (a == null || b == null || a.Length != b.Length) return false;
+            for (int i = 0; i < a.Length; i++) if (a[i] != b[i]) return false;
+            return true;
+        }
+
         /// <summary>Seconds the server clock is ahead of this machine's (set from MsgClockOffset).</summary>
         public static double LocalClockOffset { get; set; }
         /// <summary>UTC now corrected by LocalClockOffset, so times stamped here agree with the server's.</summary>

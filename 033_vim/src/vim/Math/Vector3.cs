@@ -34,6 +34,7 @@ namespace vim
         public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
         public float sqrMagnitude => x * x + y * y + z * z;
         public double Lengh() => Math.Sqrt((double)x * x + (double)y * y + (double)z * z);
+        public float LengthSquared() => x * x + y * y + z * z;
         public double LenghtSq() => (double)x * x + (double)y * y + (double)z * z;
         public Vector3 normalized { get { var v = this; v.Normalise(); return v; } }
 

@@ -41,6 +41,10 @@ namespace vim
         public Vector3d normalized { get { var v = this; v.Normalise(); return v; } }
 
         public double Dot(Vector3d v) => x * v.x + y * v.y + z * v.z;
+        /// <summary>Multiplies each component by the matching one of s.</summary>
+        public void Scale(Vector3d s) { x *= s.x; y *= s.y; z *= s.z; }
+        public void Scale(double s) { x *= s; y *= s; z *= s; }
+        public void Set(double x, double y, double z) { this.x = x; this.y = y; this.z = z; }
         public float Dot(Vector3 v) => (float)(x * v.x + y * v.y + z * v.z);
         public Vector3d Cross(Vector3d v) => Cross(this, v);
         public Vector3 ToVector3() => new Vector3((float)x, (float)y, (float)z);
