@@ -219,6 +219,8 @@ namespace CloudServer
 					if (login == null || !users.ContainsKey(login)) return fail(USER_NOT_EXISTS, "user not found");
 					return ok(RegionId);
 				}
+				case "check-connect":
+					return new JObject { ["result"] = OK, ["data"] = new JObject { ["environment"] = "production" }, ["message"] = "Success" };
 				case "region/services":
 					return ok(JArray.Parse(RegionsJson()));
 				case "auth/issue":

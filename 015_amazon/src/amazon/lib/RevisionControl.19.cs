@@ -44,7 +44,7 @@ namespace amazon.lib
         /// <param name="onlyOpen"></param>
         /// <param name="revizion"></param>
         /// <returns></returns>
-        public static async Task<(ResultInfo, ClouderProject)> UpdateProjectDBAsync(
+        internal static async Task<(ResultInfo, ClouderProject)> UpdateProjectDBAsync(
             AppOp.Context ctx,
             Action<string> log,
             ProjectReference reference,

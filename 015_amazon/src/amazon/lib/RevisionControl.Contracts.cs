@@ -19,19 +19,6 @@ namespace amazon.lib
         public bool ClearMarkesContent { get; set; }
     }
 
-    /// <summary>Outcome of each step of RevisionControl.ClearCaches.</summary>
-    public class ClearCacheResults
-    {
-        public ResultInfo Delete { get; set; }
-        public ResultInfo ClearDB { get; set; }
-        public ResultInfo ClearExportSettings { get; set; }
-        public ResultInfo ClearContent { get; set; }
-        public ResultInfo ClearCDEsDB { get; set; }
-        public ResultInfo ClearCDEsContent { get; set; }
-        public ResultInfo ClearMarkerssDB { get; set; }
-        public ResultInfo ClearMarkesContent { get; set; }
-    }
-
     /// <summary>Filters of the projects list (RevisionControl.ProjectItem.MatchesFilter).</summary>
     public enum ProjectsFilterType
     {

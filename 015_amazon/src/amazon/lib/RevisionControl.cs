@@ -10,14 +10,12 @@ using vim;
 
 using ralveto;
 using vim.AppOp;
-using vimch = vim.Characteristics;
 using amazon.lib.WebStorage;
 using System.Threading.Tasks;
 using System.Threading;
 
 namespace amazon.lib
 {
-    using static vimch.OpData;
     using DorviLin;
 
     public static partial class RevisionControl

@@ -24,7 +24,7 @@ namespace amazon.lib
             var parseResult = UserInfo.ExtractUserNameAndToken(value, out var userName, out var token, out _, out var role, out var userId, out var repository, out var publicKey, out _);
             if (parseResult)
             {
-                value = string.Join('&', userName, token, avatarUrl, role, userId, repository, publicKey);
+                value = string.Join("&", userName, token, avatarUrl, role, userId, repository, publicKey);
             }
         }
     }

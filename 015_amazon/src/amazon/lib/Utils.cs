@@ -89,7 +89,7 @@ namespace amazon.lib
                 user.TryGetValue("avatar", out string avatarUrl);
                 user.TryGetValue("uuid", out string uuid);
 
-                ticket = new Ticket(string.Join('&', name, publicKey, avatarUrl, userId, expireTicks, expirationTicks, uuid));
+                ticket = new Ticket(string.Join("&", name, publicKey, avatarUrl, userId, expireTicks, expirationTicks, uuid));
             }
             return ResultInfo.Ok;
         }

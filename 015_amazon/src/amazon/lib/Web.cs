@@ -48,7 +48,7 @@ namespace amazon.lib
                 data.TryGetValue("pages", out int pages);
                 // The callback runs only when "data" is an array; otherwise the request's own
                 // result is returned unchanged.
-                if (data.TryGetValue("data", ref customData)
+                if (data.TryGetValue("data", out customData)
                     && customData.ValueKind == JsonValueKind.Array)
                 {
                     result = callbackOnSuccess(customData);

@@ -40,3 +40,25 @@ namespace amazon.lib
 		RemoteError = Result.RemoteError,
 	}
 }
+
+namespace amazon.lib
+{
+	/// <summary>Helpers Web.2.cs calls on paths and on download failures.</summary>
+	internal static class WebExtensions
+	{
+		/// <summary>The path with its extension replaced (Path.ChangeExtension).</summary>
+		public static string ChangeExtension(this string path, string extension) => System.IO.Path.ChangeExtension(path, extension);
+
+		/// <summary>
+		/// True for the Windows file errors that pass when retried: a sharing or lock violation
+		/// (the file is briefly held by another process, e.g. an antivirus scan).
+		/// </summary>
+		public static bool WinIOExceptionCanRetry(this System.Exception ex)
+		{
+			const int ERROR_SHARING_VIOLATION = 32, ERROR_LOCK_VIOLATION = 33;
+			if (!(ex is System.IO.IOException)) return false;
+			int code = ex.HResult & 0xFFFF;
+			return code == ERROR_SHARING_VIOLATION || code == ERROR_LOCK_VIOLATION;
+		}
+	}
+}

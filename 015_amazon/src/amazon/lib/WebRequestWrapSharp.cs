@@ -441,8 +441,8 @@ namespace amazon.lib {
 				int bytesRead;
 				// Reading into the full rented array is fine, because only bytesRead bytes are
 				// written on.
-				while( ( bytesRead = await source.ReadAsync( new Memory<byte>( buffer ), ctx.CancellationToken ).ConfigureAwait( false ) ) != 0 ) {
-					await destination.WriteAsync( new ReadOnlyMemory<byte>( buffer, 0, bytesRead ), ctx.CancellationToken ).ConfigureAwait( false );
+				while( ( bytesRead = await source.ReadAsync( buffer, 0, buffer.Length, ctx.CancellationToken ).ConfigureAwait( false ) ) != 0 ) {
+					await destination.WriteAsync( buffer, 0, bytesRead, ctx.CancellationToken ).ConfigureAwait( false );
 					pr.Report( new ProgressReporterCmd().IncComplete( bytesRead ) );
 				}
 			} finally {
