@@ -6,11 +6,58 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using amazon.lib;
+using Log = ralveto.Utils.LogLines;
 
 namespace ralveto
 {
     public static partial class Utils
     {
+        /// <summary>Where these helpers write their log lines (the trace listeners, with an indent
+        /// for nested LogStopwatch scopes).</summary>
+        internal static class LogLines
+        {
+            public static void Write(string text) => Trace.WriteLine(text);
+            public static void PushIndent() => Trace.Indent();
+            public static void PopIndent() => Trace.Unindent();
+            public static void Flush() => Trace.Flush();
+        }
+
+        /// <summary>Seconds the server clock is ahead of this machine's (set from MsgClockOffset).</summary>
+        public static double LocalClockOffset { get; set; }
+        /// <summary>UTC now corrected by LocalClockOffset, so times stamped here agree with the server's.</summary>
+        public static DateTime NowWithLocalClockOffset => DateTime.UtcNow.AddSeconds(LocalClockOffset);
+
+        /// <summary>Now as text in the given format; the invariant form if the format is bad.</summary>
+        public static string TryGetDate(string format)
+        {
+            var now = DateTime.Now;
+            try { return now.ToString(format, System.Globalization.CultureInfo.InvariantCulture); }
+            catch (FormatException) { return now.ToString("o", System.Globalization.CultureInfo.InvariantCulture); }
+        }
+
+        /// <summary>Opens a file or URL with the program the system has for it.</summary>
+        public static void ShellExecute(string fileOrUrl)
+        {
+            if (string.IsNullOrEmpty(fileOrUrl)) return;
+            try { Process.Start(new ProcessStartInfo(fileOrUrl) { UseShellExecute = true }); }
+            catch (Exception e) { Log.Write("ShellExecute '" + fileOrUrl + "': " + e.Message); }
+        }
+
+        /// <summary>The result a caught exception stands for (cancel, disk, access, memory, else unexpected).</summary>
+        public static ResultInfo parseException(Exception e, string text = null)
+        {
+            if (e is AggregateException ae && ae.InnerExceptions.Count == 1) e = ae.InnerException;
+            Result r;
+            if (e is OperationCanceledException) r = Result.UserCancel;
+            else if (e is UnauthorizedAccessException) r = Result.AccessDenied;
+            else if (e is OutOfMemoryException) r = Result.OutOfMemory;
+            else if (e is IOException io && (io.HResult & 0xFFFF) == 0x70) r = Result.DiskFull;
+            else if (e is IOException) r = Result.IOError;
+            else if (e is ArgumentException) r = Result.WrongParameters;
+            else r = Result.UnexpectedError;
+            return new ResultInfo(r, text ?? e?.Message, e);
+        }
+
         /// <summary>How many feet one unit is (1 for Feet, 3.28084 for Meters).</summary>
         public static double GetToFeetUnitsScale(vim.Units units)
         {
@@ -76,6 +123,15 @@ namespace ralveto
                     TurnOffCommit = 8,
                     UseGeometryCountOld = 16,
                 }
+                /// <summary>Scene faults an import may go on past.</summary>
+                [Flags]
+                public enum IgnoreErrors
+                {
+                    None = 0,
+                    InvalidSceneDbc = 1,
+                    IGNORE_INVALID_BB = 2,
+                }
+                public IgnoreErrors IgnoreErrorsFlags { get; set; }
                 public ClashDetectFlags CD_Flags { get; set; }
                 public int UpdatePagesTaskLimit { get; set; } = 4;
                 public int ProcoreApiVer { get; set; } = 1;
@@ -154,6 +210,27 @@ namespace ralveto
             public static int GetNumAttemps(int defaultValue) => defaultValue;
             public static int GetNumUploadAttemps() => 3;
             public static int GetMaxUploadTasks() => 4;
+
+            // Tuning switches of the exporters, clash detection and scheduler; the defaults the
+            // callers pass (or the program's usual ones) while no settings file overrides them.
+            public static bool GetForceRevitReloadAfterSheetBatch(bool defaultValue) => defaultValue;
+            public static int GetNavisMaxHierarchyDepth(int defaultValue) => defaultValue;
+            public static int GetNumSheetsPerExport(int defaultValue) => defaultValue;
+            public static int GetTimeoutLoadingService(int defaultTimeoutSec) => defaultTimeoutSec;
+            static float restoreClashEntityAccuracy = 0.001f;
+            public static void InitRestoreClashEntityAccuracy() => restoreClashEntityAccuracy = 0.001f;
+            public static float GetRestoreClashEntityAccuracy() => restoreClashEntityAccuracy;
+            public static bool IgnoreSceneError(ConfigFile.IgnoreErrors error) => (SettingsInstance.IgnoreErrorsFlags & error) != 0;
+            public static bool IsRestoreClashEntity() => true;
+            public static bool IsRestoreClashModel() => false;
+            public static TimeSpan GetSchedulerLimitEnqueuedTime() => TimeSpan.FromHours(24);
+            public static TimeSpan GetSchedulerLimitRunTime() => TimeSpan.FromHours(12);
+            public static bool IsEnableLocalDriveAsSharedLocation() => false;
+            public static bool IsKeepBranchOnFail() => false;
+            public static bool IsRevitCheckInstances() => false;
+            public static bool SkipEmptyObjects() => false;
+            public static bool LongPathsEnabled() => false;
+            public static int MaxConcurrency() => Environment.ProcessorCount;
 
             static ProxySetting proxySetting;
             public static ProxySetting GetProxySettings() => proxySetting;
