@@ -11,11 +11,17 @@ namespace ralveto.AppState
         bool IsStarted { get; }
         Task<bool> Start(CancellationToken token = default);
         Task<bool> Stop(CancellationToken token = default);
-        
+    }
+
+    /// <summary>
+    /// Process lookups shared by the providers (static interface members need a newer runtime than net48).
+    /// </summary>
+    public static class AppStateProcesses
+    {
         /// <summary>
         /// Returns the first match owned by the current user, or null when none is.
         /// </summary>
-        static Process FindProcessByName(string processName)
+        public static Process FindProcessByName(string processName)
         {
             return Process
                 .GetProcessesByName(processName)
@@ -25,7 +31,7 @@ namespace ralveto.AppState
         /// <summary>
         /// Returns an empty array rather than null when nothing matches.
         /// </summary>
-        static Process[] FindProcessesByName(string processName)
+        public static Process[] FindProcessesByName(string processName)
         {
             return Process
                 .GetProcessesByName(processName)

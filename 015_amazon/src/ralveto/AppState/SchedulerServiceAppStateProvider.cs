@@ -28,7 +28,7 @@ public class SchedulerServiceAppStateProvider : IAppStateProvider
 
     public static Process? FindActiveServiceProcess()
     {
-        return IAppStateProvider.FindProcessByName(SchedulerServiceProcessName);
+        return AppStateProcesses.FindProcessByName(SchedulerServiceProcessName);
     }
 
     /// <summary>

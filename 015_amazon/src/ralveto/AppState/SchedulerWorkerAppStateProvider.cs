@@ -26,7 +26,7 @@ public class SchedulerWorkerAppStateProvider : IAppStateProvider
 
     public static Process? FindActiveWorkerProcess()
     {
-        return IAppStateProvider.FindProcessByName(SchedulerWorkerProcessName);
+        return AppStateProcesses.FindProcessByName(SchedulerWorkerProcessName);
     }
 
     public async Task<bool> Start(CancellationToken token = default)
@@ -102,7 +102,7 @@ public class SchedulerWorkerAppStateProvider : IAppStateProvider
     /// </summary>
     public static Task StopSchedulerWorker(CancellationToken stoppingToken)
     {
-        Process[] schedulerWorkerProcesses = IAppStateProvider.FindProcessesByName(SchedulerWorkerProcessName);
+        Process[] schedulerWorkerProcesses = AppStateProcesses.FindProcessesByName(SchedulerWorkerProcessName);
 
         foreach (Process schedulerWorkerProcess in schedulerWorkerProcesses)
         {
