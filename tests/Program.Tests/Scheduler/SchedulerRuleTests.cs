@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Scheduler.Proto;
+using Scheduler.Service.Hosting;
 using Scheduler.Service.Workers.CacheWorker;
 using Scheduler.Tests.Common.CustomActions;
 using Xunit;
@@ -66,6 +67,29 @@ namespace Program.Tests.Scheduler
 
             retry.Reset();
             Assert.False(retry.IsRequested);
+        }
+
+        // The service parses its arguments and allows several instances only in development; the
+        // environment it sets is passed on to the processes it starts.
+        [Fact]
+        public void DevelopmentGateFollowsTheEnvironmentGroup()
+        {
+            var saved = Environment.GetEnvironmentVariable("DOTNET_ENVIRONMENT");
+            try
+            {
+                EnvHelper.SetEnv(new Env("development", "Tests"));
+                Assert.True(EnvHelper.IsDevelopment());
+
+                EnvHelper.SetEnv(EnvHelper.ProductionLocal);
+                Assert.False(EnvHelper.IsDevelopment());
+                Assert.True(EnvHelper.IsProduction());
+                Assert.Equal("Production.Local", Environment.GetEnvironmentVariable("DOTNET_ENVIRONMENT"));
+            }
+            finally
+            {
+                EnvHelper.SetEnv(EnvHelper.UnitTests);
+                Environment.SetEnvironmentVariable("DOTNET_ENVIRONMENT", saved);
+            }
         }
     }
 }
