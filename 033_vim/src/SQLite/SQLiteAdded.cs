@@ -67,6 +67,28 @@ namespace SQLite
         public void Dispose() { }
     }
 
+    /// <summary>An insert/update/delete text of a table mapping, run with the row's values.</summary>
+    public class PreparedSqlLiteNonQueryCommand : IDisposable
+    {
+        public SQLiteConnection Connection { get; }
+        public string CommandText { get; }
+        public PreparedSqlLiteNonQueryCommand(SQLiteConnection connection, string commandText)
+        {
+            Connection = connection ?? throw new ArgumentNullException(nameof(connection));
+            CommandText = commandText;
+        }
+        /// <summary>Runs the command with args bound to its ? parameters; returns the rows changed.</summary>
+        public int ExecuteNonQuery(object[] args) => Connection.Execute(CommandText, args ?? new object[0]);
+        public void Dispose() { }
+    }
+
+    /// <summary>A statement kept for a mapped table: its text and the columns its parameters bind.</summary>
+    public class StatementTableMapping
+    {
+        public string CommandText { get; set; }
+        public IColumn[] Columns { get; set; }
+    }
+
     public static class SQLiteConnectionQueryProxyExtensions
     {
         public static QueryProxy<T> QueryWith<T>(this SQLiteConnection connection, string commandText, bool useStatementsCache = false)
