@@ -10,7 +10,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -48,15 +47,17 @@ namespace CloudServer
 		readonly List<JObject> issues = new List<JObject>();
 		readonly List<ReceivedRequest> requests = new List<ReceivedRequest>();
 		readonly List<JObject> events = new List<JObject>();
-		readonly ConcurrentDictionary<WebSocket, SemaphoreSlim> sockets = new ConcurrentDictionary<WebSocket, SemaphoreSlim>();
+		readonly ConcurrentDictionary<NotifierConnection, byte> sockets = new ConcurrentDictionary<NotifierConnection, byte>();
+		TcpListener notifierListener;
 		readonly List<byte[]> relayed = new List<byte[]>();
 		int nextId = 1;
 
 		public int Port { get; private set; }
+		public int NotifierPort { get; private set; }
 		/// <summary>host:port, as a region's api host.</summary>
 		public string Host => "localhost:" + Port;
 		public string BaseUrl => "http://" + Host + "/";
-		public string NotifierUrl => "ws://" + Host + "/notifier";
+		public string NotifierUrl => "ws://localhost:" + NotifierPort + "/notifier";
 
 		public IReadOnlyList<ReceivedRequest> Requests { get { lock (sync) return requests.ToList(); } }
 		/// <summary>Usage events posted to events/&lt;pid&gt; and stats/events.</summary>
@@ -73,13 +74,18 @@ namespace CloudServer
 			listener.Prefixes.Add(BaseUrl);
 			listener.Start();
 			Task.Run(acceptLoop);
+			notifierListener = new TcpListener(IPAddress.Loopback, 0);
+			notifierListener.Start();
+			NotifierPort = ((IPEndPoint)notifierListener.LocalEndpoint).Port;
+			Task.Run(notifierAcceptLoop);
 			return this;
 		}
 
 		public void Dispose()
 		{
 			try { listener.Stop(); listener.Close(); } catch (ObjectDisposedException) { }
-			foreach (var s in sockets.Keys) s.Abort();
+			try { notifierListener?.Stop(); } catch (SocketException) { }
+			foreach (var c in sockets.Keys) c.Close();
 		}
 
 		public void AddUser(string login, string password, string fullname)
@@ -127,11 +133,6 @@ namespace CloudServer
 		{
 			try
 			{
-				if (ctx.Request.IsWebSocketRequest)
-				{
-					await notifier(ctx).ConfigureAwait(false);
-					return;
-				}
 				string body;
 				using (var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))
 					body = reader.ReadToEnd();
@@ -367,55 +368,147 @@ namespace CloudServer
 			return fail(OBJECT_NOT_EXISTS, "unknown route " + route);
 		}
 
+		async Task notifierAcceptLoop()
+		{
+			while (true)
+			{
+				TcpClient client;
+				try { client = await notifierListener.AcceptTcpClientAsync().ConfigureAwait(false); }
+				catch (Exception) { return; }
+				_ = Task.Run(() => notifier(client));
+			}
+		}
+
 		/// <summary>
 		/// Notifier socket: an empty message is the client's keep-alive and is echoed back to it;
 		/// any other message is passed to every other connected client.
 		/// </summary>
-		async Task notifier(HttpListenerContext ctx)
+		async Task notifier(TcpClient client)
 		{
-			var wsctx = await ctx.AcceptWebSocketAsync(null).ConfigureAwait(false);
-			var ws = wsctx.WebSocket;
-			sockets[ws] = new SemaphoreSlim(1, 1);
-			var buffer = new byte[64 * 1024];
+			var conn = new NotifierConnection(client);
 			try
 			{
-				using (var message = new MemoryStream())
+				if (!conn.Handshake()) return;
+				sockets[conn] = 0;
+				while (true)
 				{
-					while (ws.State == WebSocketState.Open)
+					var data = conn.ReadMessage();
+					if (data == null) break;
+					if (data.Length == 0)
+						conn.Send(data);
+					else
 					{
-						var r = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None).ConfigureAwait(false);
-						if (r.MessageType == WebSocketMessageType.Close) break;
-						message.Write(buffer, 0, r.Count);
-						if (!r.EndOfMessage) continue;
-						var data = message.ToArray();
-						message.SetLength(0);
-						if (data.Length == 0)
-							await send(ws, data).ConfigureAwait(false);
-						else
-						{
-							lock (sync) relayed.Add(data);
-							foreach (var other in sockets.Keys.Where(s => s != ws))
-								await send(other, data).ConfigureAwait(false);
-						}
+						lock (sync) relayed.Add(data);
+						foreach (var other in sockets.Keys.Where(c => c != conn))
+							other.Send(data);
 					}
 				}
-				if (ws.State == WebSocketState.CloseReceived)
-					await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).ConfigureAwait(false);
 			}
 			catch (Exception) { }
 			finally
 			{
-				sockets.TryRemove(ws, out _);
+				sockets.TryRemove(conn, out _);
+				conn.Close();
 			}
+			await Task.CompletedTask;
 		}
 
-		async Task send(WebSocket ws, byte[] data)
+		/// <summary>The server side of one RFC 6455 web socket over a TCP connection.</summary>
+		sealed class NotifierConnection
 		{
-			if (!sockets.TryGetValue(ws, out var gate)) return;
-			await gate.WaitAsync().ConfigureAwait(false);
-			try { if (ws.State == WebSocketState.Open) await ws.SendAsync(new ArraySegment<byte>(data), WebSocketMessageType.Binary, true, CancellationToken.None).ConfigureAwait(false); }
-			catch (Exception) { }
-			finally { gate.Release(); }
+			readonly TcpClient client;
+			readonly NetworkStream stream;
+			readonly object sendLock = new object();
+
+			public NotifierConnection(TcpClient client) { this.client = client; stream = client.GetStream(); }
+
+			public bool Handshake()
+			{
+				var header = new StringBuilder();
+				while (!header.ToString().EndsWith("\r\n\r\n"))
+				{
+					int b = stream.ReadByte();
+					if (b < 0) return false;
+					header.Append((char)b);
+				}
+				string key = null;
+				foreach (var line in header.ToString().Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
+					if (line.StartsWith("Sec-WebSocket-Key:", StringComparison.OrdinalIgnoreCase))
+						key = line.Substring(line.IndexOf(':') + 1).Trim();
+				if (key == null) return false;
+				string accept;
+				using (var sha = System.Security.Cryptography.SHA1.Create())
+					accept = Convert.ToBase64String(sha.ComputeHash(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
+				var reply = Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n");
+				stream.Write(reply, 0, reply.Length);
+				return true;
+			}
+
+			void readExactly(byte[] buffer, int count)
+			{
+				int read = 0;
+				while (read < count)
+				{
+					int n = stream.Read(buffer, read, count - read);
+					if (n <= 0) throw new IOException("connection closed");
+					read += n;
+				}
+			}
+
+			/// <summary>The next data message (fragments joined), or null when the client closes.</summary>
+			public byte[] ReadMessage()
+			{
+				using (var message = new MemoryStream())
+				{
+					while (true)
+					{
+						var head = new byte[2];
+						readExactly(head, 2);
+						bool fin = (head[0] & 0x80) != 0;
+						int opcode = head[0] & 0x0F;
+						bool masked = (head[1] & 0x80) != 0;
+						long length = head[1] & 0x7F;
+						if (length == 126) { var l = new byte[2]; readExactly(l, 2); length = (l[0] << 8) | l[1]; }
+						else if (length == 127) { var l = new byte[8]; readExactly(l, 8); length = 0; for (int i = 0; i < 8; i++) length = (length << 8) | l[i]; }
+						var mask = new byte[4];
+						if (masked) readExactly(mask, 4);
+						var payload = new byte[length];
+						readExactly(payload, (int)length);
+						if (masked) for (int i = 0; i < payload.Length; i++) payload[i] ^= mask[i % 4];
+						switch (opcode)
+						{
+							case 0x8: sendFrame(0x8, payload); return null;
+							case 0x9: sendFrame(0xA, payload); continue;
+							case 0xA: continue;
+						}
+						message.Write(payload, 0, payload.Length);
+						if (fin) return message.ToArray();
+					}
+				}
+			}
+
+			public void Send(byte[] data)
+			{
+				try { sendFrame(0x2, data); } catch (Exception) { }
+			}
+
+			void sendFrame(int opcode, byte[] payload)
+			{
+				lock (sendLock)
+				{
+					var head = new List<byte> { (byte)(0x80 | opcode) };
+					if (payload.Length < 126) head.Add((byte)payload.Length);
+					else if (payload.Length <= 0xFFFF) { head.Add(126); head.Add((byte)(payload.Length >> 8)); head.Add((byte)payload.Length); }
+					else { head.Add(127); for (int i = 7; i >= 0; i--) head.Add((byte)((long)payload.Length >> (8 * i))); }
+					stream.Write(head.ToArray(), 0, head.Count);
+					stream.Write(payload, 0, payload.Length);
+				}
+			}
+
+			public void Close()
+			{
+				try { client.Close(); } catch (Exception) { }
+			}
 		}
 	}
 }
