@@ -104,7 +104,7 @@ namespace CloudServer
 		/// </summary>
 		public string RegionsJson()
 		{
-			JObject service(string protocol) => new JObject { ["host"] = Host, ["port"] = Port, ["id"] = RegionId, ["protocol"] = protocol,
+			JObject service(string protocol) => new JObject { ["host"] = protocol == "ws" ? "localhost:" + NotifierPort : Host, ["port"] = protocol == "ws" ? NotifierPort : Port, ["id"] = RegionId, ["protocol"] = protocol,
 				["buckets"] = new JArray(new JObject { ["id"] = "projects", ["name"] = "projects" }) };
 			JObject node(string id, string name) => new JObject { ["id"] = id, ["name"] = name,
 				["services"] = new JObject { ["api"] = service("http"), ["notifier"] = service("ws"), ["ntp"] = service("http"), ["storage"] = service("http") } };
