@@ -16,6 +16,7 @@ using ralveto.db;
 using System.Text.Json.Nodes;
 using UnityEngine.UI;
 using Vector2 = UnityEngine.Vector2;
+using ralveto;
 
 /// <summary>
 /// Screen for listing, sorting, filtering, selecting and editing user properties. It shows and

@@ -1,6 +1,7 @@
 using System;
 using amazon.lib.MarkerWebAPI;
 using ui5;
+using amazon.lib;
 
 /// <summary>
 /// Wrapper around RFI managers exposing them as named items

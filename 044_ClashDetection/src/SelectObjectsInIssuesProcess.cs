@@ -8,6 +8,7 @@ using static SceneBuilder;
 using UnityEngine;
 using static ralveto.Project.Props5;
 using vim.AppOp;
+using ralveto;
 
 public static class SelectObjectsInIssuesProcess
 {

@@ -13,6 +13,7 @@ using aux;
 using input2;
 using iGUI;
 using input2.tools;
+using ralveto.db;
 
 
 /// <summary>

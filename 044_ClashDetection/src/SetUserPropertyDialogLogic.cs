@@ -12,6 +12,7 @@ using input2;
 using UidTimestamp = System.UInt64;
 using aux;
 using UnityEngine;
+using ralveto.db;
 
 
 

@@ -27,6 +27,7 @@ using embedded_viewer;
 using documents;
 using ApplicationLifetimeIndicator = settings.ApplicationLifetimeIndicator;
 using Vector2 = UnityEngine.Vector2;
+using ralveto;
 
 public class SheetFullViewScreen : MonoBehaviour, ISheetViewTest, Split.ICompareCompatibleSheetViewerComponent
 {

@@ -16,6 +16,7 @@ using Marker = vim.Marker;
 using static ralveto.Project;
 using ui.screens;
 using ButtonConfig = cde.messageBox.ButtonConfig;
+using ralveto;
 
 /// <summary>
 /// Sheet viewing mode that tracks issues: it keeps the issue tracker open, shows the selected

@@ -5,6 +5,7 @@ using UnityEngine;
 using vim;
 using static ralveto.Project;
 using Vector2 = UnityEngine.Vector2;
+using ralveto;
 
 public sealed class SheetViewportTo3DButtons : MonoBehaviour, IGestureHandler2
 {

@@ -8,6 +8,7 @@ using static ralveto.Project;
 using vim;
 using Marker = vim.Marker;
 using services;
+using ralveto;
 
 public static class TestHelper
 {

@@ -4,6 +4,7 @@ using amazon.lib;
 using amazon.lib.Web;
 using DorviLin;
 using DorviLin.RPC;
+using amazon.lib.WebSocketWrap;
 
 /// <summary>
 /// Web socket whose connection lives in the helper service; data and control messages travel over a

@@ -1,5 +1,6 @@
 using System;
 using static ralveto.Project;
+using ralveto;
 
 /// Helper value that supposed to be used to check if sheets of the appropriate type is currently open
 public class CanOpenMeasurementsWithCurrentDoc : EventedProperty<bool>

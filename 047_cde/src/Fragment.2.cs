@@ -7,6 +7,7 @@ using amazon.lib;
 using UnityEngine;
 using vim;
 using Vector3 = UnityEngine.Vector3;
+using ralveto.ProjectExtensions.CadParts;
 
 public sealed partial class SceneBuilder {
     public partial class Fragment {

@@ -16,6 +16,7 @@ using amazon.lib;
 
 
 using vim;
+using ralveto.ProjectExtensions.CadParts;
 
 
 public sealed partial class SceneBuilder

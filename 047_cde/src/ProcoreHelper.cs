@@ -20,6 +20,7 @@ using UnityEngine;
 
 using Attacher = cde.marker.Attacher;
 using Detacher = cde.marker.Detacher;
+using ralveto;
 
 public static class ProcoreHelper
 {

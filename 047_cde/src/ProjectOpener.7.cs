@@ -6,6 +6,7 @@ using UnityEngine;
 using vim;
 using ralveto;
 using static vim.AppOp;
+using vim.AppOp;
 
 public sealed partial class ProjectOpener : MonoBehaviour
 {

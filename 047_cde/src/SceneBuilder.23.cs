@@ -15,6 +15,7 @@ using static ralveto.Utils.GlobalConfig;
 using Plane = UnityEngine.Plane;
 using Vector3 = vim.Vector3;
 using Debug = UnityEngine.Debug;
+using ralveto.ProjectExtensions.CadParts;
 
 public sealed partial class SceneBuilder
 {

@@ -22,6 +22,8 @@ using static ralveto.Project.Props5.Search;
 using EntityID = ralveto.Project.Props5.EntityID;
 using Color32 = UnityEngine.Color32;
 using Domain.Geometry.Utils;
+using ralveto;
+using ralveto.ProjectExtensions.CadParts;
 
 public sealed partial class SceneBuilder
 {

@@ -5,6 +5,7 @@ using UnityEngine;
 using static ralveto.Project.Props5;
 using static ralveto.Project.Props5.Search;
 using Debug = UnityEngine.Debug;
+using ralveto.ProjectExtensions.CadParts;
 
 
 public sealed partial class SceneBuilder

@@ -26,6 +26,7 @@ using Debug = UnityEngine.Debug;
 using Component = UnityEngine.Component;
 using static Evvirel.Clashes.ClashesAPI;
 using Vector2 = UnityEngine.Vector2;
+using ralveto.ProjectExtensions.CadParts;
 
 public sealed partial class SceneBuilder 
 {

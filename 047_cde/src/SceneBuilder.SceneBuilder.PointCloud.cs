@@ -28,6 +28,7 @@ using static vim.Project.DirectXCompression;
 using vim;
 using static Extension;
 using static ralveto.VimApp;
+using ralveto.ProjectExtensions.CadParts;
 
 sealed public partial class SceneBuilder
 {

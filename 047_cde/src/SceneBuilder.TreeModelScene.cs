@@ -18,6 +18,7 @@ using project;
 using static project.ProjectEvents;
 using static ralveto.Project.Props5.Search;
 using project.settings;
+using ralveto;
 
 public sealed partial class SceneBuilder
 {

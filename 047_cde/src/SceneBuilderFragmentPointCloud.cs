@@ -3,6 +3,7 @@ using System;
 using vim;
 
 using Debug = amazon.lib.Log;
+using ralveto.ProjectExtensions.CadParts;
 
 public sealed partial class SceneBuilder
 {

@@ -2,6 +2,7 @@ using System;
 using Unity.Burst;
 using UnityEngine;
 using Material3Def = vim.Material3Def;
+using ralveto.ProjectExtensions.CadParts;
 
 public sealed partial class SceneBuilder
 {

@@ -6,6 +6,7 @@ using UnityEngine;
 using static vim.Marker;
 using aux;
 using RTL.CDE;
+using vim;
 
 /// <summary>
 /// Covers all MonoBehaviour scripts with data settings for Evvirel.

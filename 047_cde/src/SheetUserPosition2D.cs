@@ -8,6 +8,7 @@ using vim;
 using static ralveto.Project;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
+using ralveto;
 
 
 /// <summary>

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine.Pool;
 using static ralveto.Project;
+using ralveto;
 
 /// <summary>
 /// Turns project document list events into sheet-only events, each passing a pooled list that is

@@ -1,4 +1,5 @@
 using amazon.lib;
+using ralveto.db;
     using Newtonsoft.Json;
     using Evvirel;
     using Evvirel.Core.Geometry;

@@ -5,6 +5,7 @@ using ui6;
 using static ralveto.Project.Props5.Search;
 using ViewerData.GUI_5.Common.DragNDrop;
 using vim;
+using ralveto;
 
 namespace AppProfiler {
     /// <summary>

@@ -14,6 +14,8 @@ using static FindItems.SectionBoxConditionPresenter;
 using static vim.Marker;
 using PropertyCondition = ralveto.Project.Props5.Search.PropertyCondition;
 using Plane = vim.Marker.Plane;
+using ralveto;
+using vim.SearchProto;
 
 namespace FindItems
 {

@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using ralveto;
 using static ralveto.Project.Props5.Search;
 using static vim.Marker;
+using vim;
+using vim.SearchProto;
 
 namespace FindItems
 {

@@ -10,6 +10,7 @@ using ralveto.db;
 using static ralveto.Project.Props5;
 using ui6;
 using aux;
+using ralveto;
 
 namespace ObjectsTreePanel
 {

@@ -10,6 +10,7 @@ using static ralveto.Project;
 using vim;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
+using ralveto;
 
 namespace Split
 {

@@ -10,6 +10,7 @@ using static ralveto.Project;
 using static ralveto.Project.Props5;
 using static ralveto.Project.Props5.DBConnection;
 using ViewSetupHints = bcf21.ViewSetupHints;
+using vim.SearchProto;
 
 namespace BIM_Viewer
 {

@@ -1,5 +1,6 @@
 using ralveto.db;
 using static ralveto.Project;
+using ralveto;
 
 namespace RevisionStory
 {

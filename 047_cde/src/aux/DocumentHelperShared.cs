@@ -1,3 +1,4 @@
+using ralveto;
 namespace aux
 {
     using System.Collections.Generic;

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using aux;
+using ralveto;
 
 namespace embedded_viewer
 {

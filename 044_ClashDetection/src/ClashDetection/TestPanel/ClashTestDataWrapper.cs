@@ -12,6 +12,7 @@ using UnityEngine;
 using UnityEngine.Pool;
 using static vim.Marker;
 using static ralveto.Project.Props5.Search;
+using vim;
 
 namespace ClashDetection.TestPanel
 {

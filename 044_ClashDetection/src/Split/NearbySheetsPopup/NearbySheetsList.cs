@@ -7,6 +7,7 @@ using UnityEngine;
 using static ralveto.Project;
 using ralveto.Sort;
 using ui6;
+using ralveto;
 
 namespace Split.NearbySheetsPopup {
 	/// <summary>

@@ -8,6 +8,7 @@ using UnityEngine.Pool;
 using static ralveto.Project;
 using vim;
 using vim.Evvirel.Core.Geometry;
+using ralveto;
 
 namespace Split.SheetViewer
 {

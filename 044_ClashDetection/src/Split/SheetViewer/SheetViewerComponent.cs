@@ -12,6 +12,7 @@ using static ralveto.Project;
 using vim;
 using Vector2 = UnityEngine.Vector2;
 using IglooIntegration;
+using ralveto;
 
 namespace Split.SheetViewer
 {

@@ -4,6 +4,7 @@ using System.Linq;
 using aux;
 using UnityEngine;
 using static ralveto.Project;
+using ralveto;
 
 namespace Split.SheetViewer
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using aux;
 using ui6.tableView;
 using static ralveto.Project;
+using ralveto;
 
 namespace documents.v2
 {

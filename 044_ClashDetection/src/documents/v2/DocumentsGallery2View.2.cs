@@ -10,6 +10,7 @@ using static iGUIHelper;
 using ui7;
 using UnityEngine;
 using UnityEngine.UI;
+using ralveto;
 
 namespace documents.v2
 {

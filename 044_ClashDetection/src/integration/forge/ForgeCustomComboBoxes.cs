@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using amazon.lib.Forge;
 using UnityEngine;
+using ralveto;
 
 namespace integration.forge
 {

@@ -10,6 +10,8 @@ using services;
 using UnityEngine;
 using UnityEngine.UI;
 using ui5;
+using amazon.lib;
+using ralveto;
 
 namespace integration.forge
 {

@@ -4,6 +4,7 @@ using amazon.lib.Forge;
 using application.logic;
 using aux;
 using loader;
+using ralveto;
 
 namespace integration.forge
 {

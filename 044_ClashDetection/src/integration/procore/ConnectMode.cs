@@ -14,6 +14,7 @@ using loader;
 using services;
 
 using UnityEngine.UI;
+using ralveto;
 
 namespace integration.procore
 {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using amazon.lib.Procore;
+using ralveto;
 
 namespace integration.procore
 {

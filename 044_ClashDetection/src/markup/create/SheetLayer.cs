@@ -4,6 +4,7 @@ using issue;
 using markup;
 
 using static ralveto.Project;
+using ralveto;
 
 namespace markup.create
 {

@@ -12,6 +12,7 @@ using UI;
 using ui5;
 using UnityEngine;
 using Input2 = input2.Input2;
+using ralveto.db;
 
 namespace settings.transfer
 {

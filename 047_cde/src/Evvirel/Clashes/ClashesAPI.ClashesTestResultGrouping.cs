@@ -14,6 +14,7 @@ using static SClashesTestCustomization;
 using static SClashesTestGrouping;
 using amazon.lib;
 using static Geometry;
+using vim;
 
 namespace Evvirel.Clashes
 {public partial class ClashesAPI

@@ -18,6 +18,7 @@ using System.Linq.Expressions;
 using System.Collections.Immutable;
 using embedded_viewer;
 using paramData;
+using ralveto;
 
 namespace cde.maingallery
 {

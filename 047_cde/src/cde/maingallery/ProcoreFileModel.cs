@@ -9,6 +9,7 @@ using loader;
 using paramData;
 using RevisionStory;
 using static ralveto.Project;
+using ralveto;
 namespace cde.maingallery
 {
     /// <summary>

@@ -9,6 +9,7 @@ using paramData;
 using RevisionStory;
 using System;
 using static ralveto.Project;
+using ralveto;
 
 namespace cde.maingallery
 {

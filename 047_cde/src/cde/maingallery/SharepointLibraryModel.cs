@@ -9,6 +9,7 @@ using embedded_viewer;
 using loader;
 using paramData;
 using RevisionStory;
+using ralveto;
 namespace cde.maingallery
 {
     /// <summary>

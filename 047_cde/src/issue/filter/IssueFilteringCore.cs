@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using static ralveto.Project;
 using vim;
+using ralveto;
 
 namespace issue.filter
 {

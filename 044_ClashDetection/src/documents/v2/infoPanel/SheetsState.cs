@@ -10,6 +10,7 @@ using UnityEngine.Pool;
 using ralveto.db;
 using static ralveto.Project;
 using static MarkersHelperShared;
+using ralveto;
 
 namespace documents.v2.infoPanel
 {

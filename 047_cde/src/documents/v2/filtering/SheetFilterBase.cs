@@ -1,3 +1,4 @@
+using ralveto;
 namespace documents.v2.filtering
 {
     using static ralveto.Project;

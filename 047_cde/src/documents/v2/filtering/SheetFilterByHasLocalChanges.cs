@@ -1,4 +1,5 @@
 using static ralveto.Project;
+using ralveto;
 
 
 namespace documents.v2.filtering

@@ -1,6 +1,7 @@
 using System.Linq;
 using UnityEngine;
 using static ralveto.Project;
+using ralveto;
 
 
 namespace documents.v2.filtering

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using static ralveto.Project;
+using ralveto;
 
 
 namespace documents.v2.filtering

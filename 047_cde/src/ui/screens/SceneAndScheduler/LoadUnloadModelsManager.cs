@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using aux;
 using vim;
 using ralveto;
+using amazon.lib;
 
 namespace ui.screens.SceneAndScheduler
 {

@@ -1,3 +1,5 @@
+using ralveto;
+using ralveto.ProjectExtensions.Fragments;
 namespace com.evvirel.shared.Runtime
 {
     using System;

@@ -27,6 +27,7 @@ using static EvvirelCSharp.SceneBuilder.ClippingPlaneController;
 using JetBrains.Annotations;
 using UnityEngine.Localization.Settings;
 using static Packages.com.evvirel.shared.Runtime.SceneBuilder.SceneBuilder;
+using ralveto.ProjectExtensions.CadParts;
 
 namespace Packages.com.evvirel.shared.Runtime.SceneBuilder
 {
