@@ -277,6 +277,9 @@ namespace UnityEngine.UI
         public TextGenerationSettings GetGenerationSettings(Vector2 extents) => new TextGenerationSettings { generationExtents = extents, font = font, fontSize = fontSize, fontStyle = fontStyle, lineSpacing = lineSpacing, richText = supportRichText, textAnchor = alignment, color = color, scaleFactor = pixelsPerUnit, horizontalOverflow = horizontalOverflow, verticalOverflow = verticalOverflow, resizeTextForBestFit = resizeTextForBestFit, resizeTextMinSize = resizeTextMinSize, resizeTextMaxSize = resizeTextMaxSize, pivot = rectTransform.pivot, updateBounds = false };
         public static Vector2 GetTextAnchorPivot(TextAnchor anchor) { int i = (int)anchor; return new Vector2((i % 3) * 0.5f, 1f - (i / 3) * 0.5f); }
         public void FontTextureChanged() { }
+        /// <summary>The text that is laid out; a derived text can shorten or rewrite it.</summary>
+        protected virtual string TextProcessing(string value, TextGenerationSettings settings) => value;
+        protected override void OnPopulateMesh(VertexHelper toFill) { var settings = GetGenerationSettings(rectTransform.rect.size); cachedTextGenerator.Populate(TextProcessing(m_Text, settings), settings); base.OnPopulateMesh(toFill); }
         public virtual void CalculateLayoutInputHorizontal() { }
         public virtual void CalculateLayoutInputVertical() { }
         public virtual float minWidth => 0;
