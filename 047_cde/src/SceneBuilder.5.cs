@@ -15,7 +15,7 @@ using static ralveto.Project;
 using static ralveto.Project.Props5;
 using vim;
 using vim.SearchProto;
-using vim.SMarker;
+using static vim.SMarker;
 using vim.AppOp;
 using project.settings;
 using aux;

@@ -6,7 +6,7 @@ using ralveto;
 
 namespace embedded_viewer
 {
-	using Project;
+	using static Project;
 
 	using static SheetsHelper;
 

@@ -51,7 +51,7 @@ using static ralveto.Project.Props5;
 using vim;
 using vim.AppOp;
 using static vim.Marker;
-using vim.SMarker;
+using static vim.SMarker;
 
 using Service.Geometry;
 
