@@ -15,7 +15,7 @@ using static ralveto.Project;
 using static ralveto.Project.Props5;
 using vim;
 using vim.SearchProto;
-using vim.SMarker;
+using static vim.SMarker;
 using vim.AppOp;
 using project.settings;
 using aux;
@@ -26,6 +26,7 @@ using Debug = UnityEngine.Debug;
 using Component = UnityEngine.Component;
 using static Evvirel.Clashes.ClashesAPI;
 using Vector2 = UnityEngine.Vector2;
+using ralveto.ProjectExtensions.CadParts;
 
 public sealed partial class SceneBuilder 
 {
