@@ -607,7 +607,7 @@ namespace GarveNia.Sheets.PlansExport
         }
 
         internal const float MT_SetSheetDataProgressScale = 0.3f;
-        internal static void UpdateGui() { Application.DoEvents(); }
+        internal static void UpdateGui() { System.Windows.Forms.Application.DoEvents(); }
 
         internal void PrintSheetInfo(SheetInfo view, ViewSheet viewSheet, string docId)
         {

@@ -25,7 +25,7 @@ namespace GarveNia.Sheets.Printers
 
         public static void SuppressAdobeDialogAndSaveFilePath(string destFileName)
         {
-            string thisAppName = Application.ExecutablePath;
+            string thisAppName = System.Windows.Forms.Application.ExecutablePath;
             // The value is keyed by this executable's full path and holds the output file name, so
             // the printer writes there without asking.
             RegistryKey settingsKey = Registry.CurrentUser.OpenSubKey(RegistryKeyPath, true);
