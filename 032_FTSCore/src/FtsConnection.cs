@@ -27,8 +27,8 @@ namespace FTS.Core
         private readonly SerialQueue _asyncQueue = new SerialQueue();
         private SQLiteConnection? _sql;
 
-        private SQLiteConnection.SimpleTypeQueryProxy<string>? _queryKeysByContentProxy;
-        private SQLiteConnection.CommandProxy? _removeContentByKeyProxy;
+        private SimpleTypeQueryProxy<string>? _queryKeysByContentProxy;
+        private CommandProxy? _removeContentByKeyProxy;
 
         internal FtsConnection(string path)
         {
@@ -111,9 +111,9 @@ namespace FTS.Core
                 // DISTINCT collapses duplicate keys from the join. MATCH on the table name
                 // searches every FTS column.
                 string selectUuid = $"SELECT DISTINCT {DocumentTableName}.Uuid FROM {DocumentTableName} JOIN {DocumentContentTableName} ON {DocumentTableName}.Id = {DocumentContentTableName}.rowid WHERE {DocumentContentTableName} MATCH ?";
-                _queryKeysByContentProxy = new SQLiteConnection.SimpleTypeQueryProxy<string>(_sql, selectUuid);
+                _queryKeysByContentProxy = new SimpleTypeQueryProxy<string>(_sql, selectUuid);
 
-                _removeContentByKeyProxy = new SQLiteConnection.CommandProxy(_sql, $"DELETE FROM {DocumentTableName} WHERE {DocumentTableName}.Uuid = ?");
+                _removeContentByKeyProxy = new CommandProxy(_sql, $"DELETE FROM {DocumentTableName} WHERE {DocumentTableName}.Uuid = ?");
             }
             catch (SQLiteException sqex)
             {
