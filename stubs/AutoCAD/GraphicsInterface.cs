@@ -91,11 +91,11 @@ namespace Autodesk.AutoCAD.GraphicsInterface
 
     public abstract class ViewportGeometry : Geometry
     {
-        public abstract bool DeviceContextPolygon(Point3dCollection points);
-        public abstract bool DeviceContextPolyline(Point3dCollection points);
-        public abstract bool DeviceContextRasterImage(Point3d origin, Vector3d u, Vector3d v, Matrix2d pixel, ObjectId entityId, ImageOrg imageOrg, int imageWidth, int imageHeight, short imageColorDepth, bool transparency, ImageSource source, Vector3d unRotated, ImageOrg originalImage, Matrix2d unRotatedPixel, int unRotatedImageWidth, int unRotatedImageHeight);
-        public abstract bool PolygonEye(Point3dCollection points);
-        public abstract bool PolylineEye(Point3dCollection points);
+        public virtual bool DeviceContextPolygon(Point3dCollection points) => default(bool);
+        public virtual bool DeviceContextPolyline(Point3dCollection points) => default(bool);
+        public virtual bool DeviceContextRasterImage(Point3d origin, Vector3d u, Vector3d v, Matrix2d pixel, ObjectId entityId, ImageOrg imageOrg, int imageWidth, int imageHeight, short imageColorDepth, bool transparency, ImageSource source, Vector3d unRotated, ImageOrg originalImage, Matrix2d unRotatedPixel, int unRotatedImageWidth, int unRotatedImageHeight) => default(bool);
+        public virtual bool PolygonEye(Point3dCollection points) => default(bool);
+        public virtual bool PolylineEye(Point3dCollection points) => default(bool);
     }
 
     public abstract class CommonDraw
@@ -149,33 +149,33 @@ namespace Autodesk.AutoCAD.GraphicsInterface
 
     public abstract class Context
     {
-        public abstract Database Database { get; }
-        public abstract bool IsBoundaryClipping { get; }
-        public abstract bool IsPlotGeneration { get; }
-        public abstract bool IsPostScriptOut { get; }
-        public abstract bool IsNesting { get; }
+        public virtual Database Database => HostApplicationServices.WorkingDatabase;
+        public virtual bool IsBoundaryClipping => false;
+        public virtual bool IsPlotGeneration => false;
+        public virtual bool IsPostScriptOut => false;
+        public virtual bool IsNesting => false;
     }
 
     public abstract class Viewport
     {
-        public abstract Matrix3d EyeToModelTransform { get; }
-        public abstract Matrix3d EyeToWorldTransform { get; }
-        public abstract Matrix3d WorldToEyeTransform { get; }
-        public abstract Matrix3d ModelToEyeTransform { get; }
-        public abstract FrontAndBackClipping FrontAndBackClipping { get; }
-        public abstract Point2d GetNumPixelsInUnitSquare(Point3d givenWorldPoint);
-        public abstract bool IsPerspective { get; }
-        public abstract int AcadWindowId { get; }
-        public abstract Point3d CameraLocation { get; }
-        public abstract Point3d CameraTarget { get; }
-        public abstract Vector3d CameraUpVector { get; }
-        public abstract IntPtr ViewportId { get; }
-        public abstract double LinetypeGenerationCriteria { get; }
-        public abstract double LinetypeScaleMultiplier { get; }
-        public abstract Extents2d DeviceContextViewportCorners { get; }
-        public abstract Point3d DoPerspective(Point3d value);
-        public abstract Point3d DoInversePerspective(Point3d value);
-        public abstract Vector3d ViewDirection { get; }
+        public virtual Matrix3d EyeToModelTransform => Matrix3d.Identity;
+        public virtual Matrix3d EyeToWorldTransform => Matrix3d.Identity;
+        public virtual Matrix3d WorldToEyeTransform => Matrix3d.Identity;
+        public virtual Matrix3d ModelToEyeTransform => Matrix3d.Identity;
+        public virtual FrontAndBackClipping FrontAndBackClipping => default(FrontAndBackClipping);
+        public virtual Point2d GetNumPixelsInUnitSquare(Point3d givenWorldPoint) => default(Point2d);
+        public virtual bool IsPerspective => default(bool);
+        public virtual int AcadWindowId => default(int);
+        public virtual Point3d CameraLocation => default(Point3d);
+        public virtual Point3d CameraTarget => default(Point3d);
+        public virtual Vector3d CameraUpVector => Vector3d.YAxis;
+        public virtual IntPtr ViewportId => default(IntPtr);
+        public virtual double LinetypeGenerationCriteria => default(double);
+        public virtual double LinetypeScaleMultiplier => default(double);
+        public virtual Extents2d DeviceContextViewportCorners => default(Extents2d);
+        public virtual Point3d DoPerspective(Point3d value) => value;
+        public virtual Point3d DoInversePerspective(Point3d value) => value;
+        public virtual Vector3d ViewDirection => Vector3d.ZAxis;
     }
 
 
@@ -190,7 +190,14 @@ namespace Autodesk.AutoCAD.GraphicsInterface
     public enum OrientationBehavior { Default = 0, Screen = 1, ZAxis = 2 }
     public enum ImageOrg { Bitonal = 1, Palette = 2, Gray = 3, Rgba = 4, Bgra = 5, Argb = 6, Abgr = 7, Bgr = 8, Rgb = 9 }
     public enum ImageSource { FromDwg = 0, FromOleObject = 1, FromRender = 2 }
-    public enum FrontAndBackClipping { NoClipping = 0 }
+    public sealed class FrontAndBackClipping
+    {
+        public FrontAndBackClipping(bool clipFront, bool clipBack, double front, double back) { ClipFront = clipFront; ClipBack = clipBack; Front = front; Back = back; }
+        public bool ClipFront { get; }
+        public bool ClipBack { get; }
+        public double Front { get; }
+        public double Back { get; }
+    }
     public enum Orientation { Counterclockwise = 0, Clockwise = 1, Unknown = 2 }
 
     /// <summary>Fill of a drawn primitive.</summary>
@@ -242,6 +249,10 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public Orientation OrientationFlag { get; set; }
         public void SetNormals(Vector3d[] normals) { Normals = new Vector3dCollection(normals); }
         public void SetMappingCoordinates(Point3d[] uv) { MappingCoordinates = new Point3dCollection(uv); }
+        private readonly Dictionary<MapChannel, Point3d[]> m_channels = new Dictionary<MapChannel, Point3d[]>();
+        /// <summary>Texture coordinates of a mapping channel, or null when the channel has none.</summary>
+        public Point3d[] get_MappingCoords(MapChannel channel) => m_channels.TryGetValue(channel, out var c) ? c : (channel == MapChannel.MapChannel0 && MappingCoordinates != null ? MappingCoordinates.ToArray() : null);
+        public void set_MappingCoords(MapChannel channel, Point3d[] coords) { m_channels[channel] = coords; }
         public void SetTrueColors(EntityColor[] colors) { TrueColors = new EntityColorCollection(); TrueColors.AddRange(colors); }
     }
     /// <summary>Per-face data of a shell or mesh.</summary>
@@ -266,6 +277,7 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public byte[] Visibility { get; set; }
     }
 
+    public enum MapChannel { MapChannel0 = 0, MapChannel1 = 1, MapChannel2 = 2, MapChannel3 = 3 }
     public enum Projection { InheritProjection = 0, Planar = 1, Box = 2, Cylinder = 3, Sphere = 4 }
     public enum Tiling { InheritTiling = 0, Tile = 1, Crop = 2, Clamp = 3, Mirror = 4 }
     public enum AutoTransform { InheritAutoTransform = 0, None = 1, TransformObject = 2, TransformScale = 4 }

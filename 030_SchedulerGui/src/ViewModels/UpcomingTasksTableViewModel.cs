@@ -1,5 +1,5 @@
 using amazon.lib;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using amazon.lib.Utilities;
 using PellaTia;
 using Scheduler.Gui.Dialogs.Views;
@@ -24,7 +24,7 @@ using static vim.AppOp.AsyncUtil;
 using SharedGui.Commands;
 using SharedGui.Commands.Async;
 using SharedGui.ViewModels;
-using FilterData = SharedGui.Options.FilterData;
+using FilterData = Scheduler.Gui.ViewModels.FilterData;
 
 namespace Scheduler.Gui.ViewModels
 {

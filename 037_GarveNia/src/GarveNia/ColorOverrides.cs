@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using amazon.lib;
-using Evvirel.CAD;
-using Evvirel.CAD.Data;
-using Evvirel.CAD.Translation;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace GarveNia
 {

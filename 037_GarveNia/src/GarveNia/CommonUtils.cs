@@ -1,4 +1,4 @@
-using vib.Utils;
+using static ralveto.Utils;
 using vim;
 
 using Autodesk.Revit.ApplicationServices;
@@ -26,8 +26,11 @@ namespace GarveNia
 	using System.Threading;
 
 	using Path = System.IO.Path;
+	using Guid = System.Guid;
+	using BoundingBoxXYZ = Autodesk.Revit.DB.BoundingBoxXYZ;
+	using Units = Autodesk.Revit.DB.Units;
 
-	public static class CommonUtils
+	public static partial class CommonUtils
 	{
 		public static UIDocument UiDocument { get; set; }
 		public static UIApplication UiApplication { get; set; }
@@ -554,7 +557,7 @@ namespace GarveNia
 			}
 		}
 
-		public static XYZ OrthoToPerspective(View3D view3d)
+		public static XYZ OrthoToPerspective(this View3D view3d)
 		{
 			XYZ position = null;
 			try
@@ -824,7 +827,7 @@ namespace GarveNia
 			}
 		}
 
-		public static string GetDocName(Document document)
+		public static string GetDocName(this Document document)
 		{
 			if (document == null)
 			{
@@ -1456,7 +1459,7 @@ namespace GarveNia
 		}
 
 
-		public static View3D Get3DView(Document doc)
+		public static View3D Get3DView(this Document doc)
 		{
 			if (doc.ActiveView is View3D view)
 			{
@@ -2201,7 +2204,7 @@ namespace GarveNia
 			}
 		}
 
-		internal static vim.Vector3d ToSVector3d(XYZ xyz, bool convert = true, bool viewer = true)
+		internal static vim.Vector3d ToSVector3d(this XYZ xyz, bool convert = true, bool viewer = true)
 		{
 			if (convert)
 			{
@@ -2390,7 +2393,7 @@ namespace GarveNia
 			return val;
 		}
 
-		internal static vim.Vector3 ToSVector3(XYZ xyz, bool convert = true)
+		internal static vim.Vector3 ToSVector3(this XYZ xyz, bool convert = true)
 		{
 			if (convert)
 			{

@@ -21,7 +21,7 @@ using amazon.lib;
 using SystemException = System.SystemException;
 using Task = System.Threading.Tasks.Task;
 using ralveto.db;
-using vib.Utils;
+using static ralveto.Utils;
 
 using ElementId = Autodesk.Revit.DB.ElementId;
 using vimexp;
@@ -29,6 +29,8 @@ using vim;
 using vimexp2;
 using GridProperties = vimexp.GridProperties;
 using Guid = vimexp.Guid;
+using Document = Autodesk.Revit.DB.Document;
+using Color = Autodesk.Revit.DB.Color;
 
 namespace GarveNia
 {
@@ -195,8 +197,8 @@ namespace GarveNia
 
         public RenderNodeAction OnViewBegin(ViewNode node)
         {
-            DocumentStack.Init(document: _baseDocument, viewId: node.ViewId,
-                noLinkNesting: _exportArgs.export_params.persistent_options?.rvt_no_nested_link_instancing??false);
+            DocumentStack.Init(doc: _baseDocument, viewId: node.ViewId,
+                noNestedLinkInstansing: _exportArgs.export_params.persistent_options?.rvt_no_nested_link_instancing??false);
             CommonUtils.SearchingAdditionalTexturePaths();
             _colorOverrides = new ColorOverrides(node.ViewId, ProgressBar);
             // The base document is pushed with the identity transform; OnViewEnd pops it.
@@ -274,7 +276,7 @@ namespace GarveNia
                 Rooms.ExportAreasFromCurrentDocument();
 
             if (_exportArgs.export_params.point_cloud)
-                PointCloudUtils.Process(DocumentStack.GetCurrentDocument());
+                PointCloudUtils.Process(DocumentStack.GetCurrentDocument(), Transform.Identity);
 
             return RenderNodeAction.Proceed;
         }

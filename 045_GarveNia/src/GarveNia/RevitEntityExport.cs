@@ -4,12 +4,14 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.IFC;
-using vib.Utils;
+using static ralveto.Utils;
 using amazon.lib;
 using ralveto.db;
 using vim;
 using vimexp;
 using PellaTia;
+using Document = Autodesk.Revit.DB.Document;
+using Units = Autodesk.Revit.DB.Units;
 
 namespace GarveNia
 {

@@ -7,9 +7,10 @@ using System.Threading.Tasks;
 using ralveto;
 using vim;
 using vim.AppOp;
-using vim.Marker;
+using static vim.Marker;
 using static ralveto.Utils;
 using UserInfo = vim.UserInfo;
+using AppOp = vim.AppOp;
 
 namespace amazon.lib
 {
@@ -43,7 +44,7 @@ namespace amazon.lib
         /// <param name="onlyOpen"></param>
         /// <param name="revizion"></param>
         /// <returns></returns>
-        public static async Task<(ResultInfo, ClouderProject)> UpdateProjectDBAsync(
+        internal static async Task<(ResultInfo, ClouderProject)> UpdateProjectDBAsync(
             AppOp.Context ctx,
             Action<string> log,
             ProjectReference reference,

@@ -1,5 +1,4 @@
 using amazon.lib.WebStorage;
-using amazon.lib.S3;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -295,7 +294,7 @@ namespace amazon.lib
             new_api = true;
 
 
-            String prefix = @"https://";
+            String prefix = region?.apiUrl.protocol == "http" ? @"http://" : @"https://";
 
 
             if (WebStorage.Client.settings.UseTest)
@@ -986,11 +985,6 @@ namespace amazon.lib
         }
 
 
-        struct SendRequestQueueItem
-        {
-            public int priority;
-            public Action request;
-        }
 
 
 

@@ -14,11 +14,10 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using amz;
 using vim.AppOp;
 using ralveto;
-using Web;
-using RevisionControl;
+using static amazon.lib.Web;
+using static amazon.lib.RevisionControl;
 
 
 namespace amazon.lib {
@@ -403,7 +402,7 @@ namespace amazon.lib {
 			ErrorMessage = e.Message;
 			ErrorInfo = e.ToString();
 
-			if( Utils.IsDiskFull( e ) ) {
+			if( ralveto.Utils.IsDiskFull( e ) ) {
 				Error = WebRequestWrapErrorEnum.DiskFull; 
 			} else if( e is HttpRequestException ) {
 				// An HttpRequestException with a status means the server answered with an error.
@@ -442,8 +441,8 @@ namespace amazon.lib {
 				int bytesRead;
 				// Reading into the full rented array is fine, because only bytesRead bytes are
 				// written on.
-				while( ( bytesRead = await source.ReadAsync( new Memory<byte>( buffer ), ctx.CancellationToken ).ConfigureAwait( false ) ) != 0 ) {
-					await destination.WriteAsync( new ReadOnlyMemory<byte>( buffer, 0, bytesRead ), ctx.CancellationToken ).ConfigureAwait( false );
+				while( ( bytesRead = await source.ReadAsync( buffer, 0, buffer.Length, ctx.CancellationToken ).ConfigureAwait( false ) ) != 0 ) {
+					await destination.WriteAsync( buffer, 0, bytesRead, ctx.CancellationToken ).ConfigureAwait( false );
 					pr.Report( new ProgressReporterCmd().IncComplete( bytesRead ) );
 				}
 			} finally {

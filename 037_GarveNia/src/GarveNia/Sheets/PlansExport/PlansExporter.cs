@@ -20,12 +20,15 @@ using static ralveto.Utils;
 using Application = System.Windows.Forms.Application;
 using EvvirelRevit = Evvirel.ElveBex;
 using ProgressBar = Evvirel.ProgressBar;
-using Sheet = vib.Project.Sheet;
+using Sheet = ralveto.Project.Sheet;
 using ExportFlags = vim.ExportParams.ExportFlags;
 using Condition = vim.SearchProto.Condition;
 using Set = vim.SearchProto.Set;
 using PropertyCondition = vim.SearchProto.PropertyCondition;
 using SetCondition = vim.SearchProto.SetCondition;
+using Guid = System.Guid;
+using Result = amazon.lib.Result;
+using Document = Autodesk.Revit.DB.Document;
 
 namespace GarveNia.Sheets.PlansExport
 {
@@ -604,7 +607,7 @@ namespace GarveNia.Sheets.PlansExport
         }
 
         internal const float MT_SetSheetDataProgressScale = 0.3f;
-        internal static void UpdateGui() { Application.DoEvents(); }
+        internal static void UpdateGui() { System.Windows.Forms.Application.DoEvents(); }
 
         internal void PrintSheetInfo(SheetInfo view, ViewSheet viewSheet, string docId)
         {
