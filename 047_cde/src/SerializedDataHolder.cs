@@ -7,6 +7,7 @@ using static vim.Marker;
 using aux;
 using RTL.CDE;
 using vim;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Covers all MonoBehaviour scripts with data settings for Evvirel.

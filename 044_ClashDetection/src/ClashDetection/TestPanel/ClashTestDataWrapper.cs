@@ -13,6 +13,7 @@ using UnityEngine.Pool;
 using static vim.Marker;
 using static ralveto.Project.Props5.Search;
 using vim;
+using Color = UnityEngine.Color;
 
 namespace ClashDetection.TestPanel
 {

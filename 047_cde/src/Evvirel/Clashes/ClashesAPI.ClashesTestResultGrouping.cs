@@ -15,6 +15,7 @@ using static SClashesTestGrouping;
 using amazon.lib;
 using static Geometry;
 using vim;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Evvirel.Clashes
 {public partial class ClashesAPI
