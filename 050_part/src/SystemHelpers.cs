@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System;
 using System.Runtime.InteropServices;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 public static class SystemHelpers {
   static String _commandLine;
