@@ -5,7 +5,6 @@ using System.Text;
 using vim.Vimexp2;
 using amazon.lib;
 using Stopwatch = System.Diagnostics.Stopwatch;
-using StopwatchHighRes = amazon.lib.StopwatchHighRes;
 using amazon;
 using vimexp;
 using ralveto;
