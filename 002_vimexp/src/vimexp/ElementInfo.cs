@@ -1,5 +1,5 @@
 using System;
-using vib.Utils;
+using static ralveto.Utils;
 using Math = System.Math;
 
 namespace vimexp

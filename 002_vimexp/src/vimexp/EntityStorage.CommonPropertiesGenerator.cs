@@ -4,7 +4,7 @@ using amazon.lib;
 using cslib;
 using SQLite;
 using ralveto.db;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace vimexp
 {

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading;
 using amazon.lib;
 using ralveto.db;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace vimexp
 {

@@ -15,7 +15,7 @@ using cslib;
 using SQLite;
 using ralveto;
 using ralveto.db;
-using vib.Utils;
+using static ralveto.Utils;
 using vim;
 using PellaTia;
 using Evvirel;

@@ -8,7 +8,7 @@ using ralveto.db;
 using vib.scene;
 using vim;
 using System.Runtime.CompilerServices;
-using static vim.Vimexp2;
+using vim.Vimexp2;
 using static ralveto.db.Utils;
 
 namespace vimexp
