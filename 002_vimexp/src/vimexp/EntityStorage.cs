@@ -53,7 +53,7 @@ namespace vimexp
         private sealed class AttributeValuesCopier
         {
             private readonly EntityStorage _storage;
-            private SQLiteConnection.CommandProxy _copyCommand;
+            private CommandProxy _copyCommand;
             private readonly EavDescCache _eavDescCache = new EavDescCache();
 
             public readonly CacheDropAction CacheDropActionInstance;
@@ -80,7 +80,7 @@ namespace vimexp
                 _eavDescCache.Clear();
             }
 
-            private static SQLiteConnection.CommandProxy CreateCommand(EntityStorage storage)
+            private static CommandProxy CreateCommand(EntityStorage storage)
             {
                 // The two excluded attribute ids are looked up once and written into the SQL as
                 // literals, because the comment below says parameters in the comparison part are
@@ -96,7 +96,7 @@ namespace vimexp
                     "LIMIT ?";
                 // The statement is prepared lazily on first copy, so it uses the attribute ids
                 // that exist at that moment.
-                return new SQLiteConnection.CommandProxy(storage.dbc, commandText);
+                return new CommandProxy(storage.dbc, commandText);
             }
 
             /// <summary>
