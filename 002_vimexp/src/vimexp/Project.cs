@@ -12,7 +12,7 @@ using vim;
 using vim.Vimexp2;
 using ralveto;
 using ralveto.db;
-using Document = vib.Project.Document;
+using Document = ralveto.Project.Document;
 using HostApp = vim.HostApp;
 
 namespace vimexp

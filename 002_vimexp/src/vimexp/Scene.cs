@@ -5,7 +5,7 @@ using System.Diagnostics;
 using System.Linq;
 using ralveto;
 using ralveto.db;
-using vib.scene;
+using ralveto.scene;
 using vim;
 using System.Runtime.CompilerServices;
 using vim.Vimexp2;
