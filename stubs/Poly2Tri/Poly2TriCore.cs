@@ -233,8 +233,7 @@ namespace Poly2Tri
         {
             var result = new List<DelaunayTriangle>();
             var r = new List<TriangulationPoint>(ring);
-            int guard = 0;
-            while (r.Count > 3 && guard < r.Count * r.Count + 16)
+            while (r.Count > 3)
             {
                 bool clipped = false;
                 for (int i = 0; i < r.Count && !clipped; i++)
@@ -254,8 +253,7 @@ namespace Poly2Tri
                     r.RemoveAt(i);
                     clipped = true;
                 }
-                if (!clipped) guard = int.MaxValue; // degenerate input: stop with what was clipped
-                else guard++;
+                if (!clipped) break; // degenerate input: stop with what was clipped
             }
             if (r.Count == 3 && Cross(r[0], r[1], r[2]) > 0) result.Add(new DelaunayTriangle(r[0], r[1], r[2]));
             return result;
