@@ -1,5 +1,4 @@
 using amazon.lib;
-using Service.Common;
 using System;
 using System.Linq;
 using ralveto;

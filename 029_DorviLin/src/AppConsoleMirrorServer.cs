@@ -1,6 +1,4 @@
-using Service.Common;
 using System.Windows;
-using Service.Common.Contracts;
 using vim;
 
 namespace DorviLin;

@@ -1,4 +1,3 @@
-using Service.Common;
 using vim;
 using vim.AppOp;
 

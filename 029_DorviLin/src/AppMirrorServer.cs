@@ -1,6 +1,4 @@
 using amazon.lib;
-using Service.Common;
-using Service.Common.Contracts;
 using System;
 using System.Diagnostics;
 using System.Linq;
@@ -44,7 +42,7 @@ public class AppMirrorServer : AppServer //представление удале
 
     public void rpcRequestLaunchCadNew(AppCommon from, byte[] data, Action<byte[]> answer)
     {
-        var launchArgs = Service.Common.LaunchArgs.Deserialize(data);
+        var launchArgs = LaunchArgs.Deserialize(data);
         var processStartInfo = new ProcessStartInfo(launchArgs.FullName);
         foreach (var argument in launchArgs.Args)
             processStartInfo.ArgumentList.Add(argument);

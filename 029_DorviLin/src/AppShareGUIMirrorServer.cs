@@ -1,5 +1,4 @@
 using amazon.lib;
-using Service.Common;
 using vim;
 
 namespace DorviLin

@@ -217,8 +217,8 @@ namespace DorviLin
         SA.SetAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
         // Per-client pipes are named by pipe_id and allow a single instance, so each client gets
         // its own pair.
-        pipe_in = NamedPipeServerStreamConstructors.New($"{PIPE_NAME}in{pipe_id}", PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 102400, 102400, SA);
-        pipe_out = NamedPipeServerStreamConstructors.New($"{PIPE_NAME}out{pipe_id}", PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 102400, 102400, SA);
+        pipe_in = new NamedPipeServerStream($"{PIPE_NAME}in{pipe_id}", PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 102400, 102400, SA);
+        pipe_out = new NamedPipeServerStream($"{PIPE_NAME}out{pipe_id}", PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 102400, 102400, SA);
         thread = new Thread(run);
         thread.IsBackground = true;
         thread.Start();
@@ -314,7 +314,7 @@ namespace DorviLin
           var SA = new PipeSecurity();
           SA.SetAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
 
-          pipe_next_client = NamedPipeServerStreamConstructors.New(PIPE_NAME, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, System.IO.Pipes.PipeOptions.Asynchronous, 102400, 102400, SA);
+          pipe_next_client = new NamedPipeServerStream(PIPE_NAME, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, System.IO.Pipes.PipeOptions.Asynchronous, 102400, 102400, SA);
           while (true)
           {
             pipe_next_client.WaitForConnection();

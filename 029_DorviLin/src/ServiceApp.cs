@@ -1,5 +1,4 @@
 using amazon.lib;
-using Service.Common;
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -13,7 +12,7 @@ using System.Windows.Threading;
 using ralveto;
 using vim;
 using vim.AppOp;
-using vim.MarkerAPI.Cache;
+using static vim.MarkerAPI.Cache;
 
 namespace DorviLin;
 

@@ -5,9 +5,8 @@ using System.Reflection;
 using System.Runtime.ConstrainedExecution;
 using System.Windows;
 using System.Windows.Threading;
-using Service.Common;
 using vim;
-using RouterServer = Service.Common.RouterServer;
+using RouterServer = DorviLin.RouterServer;
 
 
 namespace DorviLin;
