@@ -45,7 +45,7 @@ public class AppMirrorServer : AppServer //представление удале
         var launchArgs = LaunchArgs.Deserialize(data);
         var processStartInfo = new ProcessStartInfo(launchArgs.FullName);
         foreach (var argument in launchArgs.Args)
-            processStartInfo.ArgumentList.Add(argument);
+            processStartInfo.AddArgument(argument);
         foreach (EnvVariablePair envVariable in launchArgs.EnvVariables)
             processStartInfo.EnvironmentVariables.Add(envVariable.Key, envVariable.Value);
         if (launchArgs.UseConsole)

@@ -402,11 +402,7 @@ namespace DorviLin
 				Log.Write("Launch " + processStartInfo.FileName + ", counter: " + environment);
 				if (!string.IsNullOrEmpty(processStartInfo.Arguments))
 					Log.Write("arg: " + processStartInfo.Arguments);
-				if (processStartInfo.ArgumentList.Any())
-				{
-					var args = processStartInfo.ArgumentList.Aggregate(string.Empty, (current, arg) => current + arg + " ");
-					Log.Write($"args: {args}");
-				}
+				// net48 has no ArgumentList: every argument is in Arguments, logged above.
 				processPtr = new Process
 				{
 					StartInfo = processStartInfo,

@@ -133,7 +133,7 @@ namespace DorviLin
                 ProcessStartInfo processStartInfo = new ProcessStartInfo
                 {
                     FileName = filePath,
-                    ArgumentList = { importFilePath },
+                    Arguments = ProcessArguments.Quote(importFilePath),
                     CreateNoWindow = true,
                     UseShellExecute = false
                 };

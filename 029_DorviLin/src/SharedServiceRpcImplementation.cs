@@ -34,7 +34,7 @@ public class SharedServiceRpcImplementation : RpcService,
     {
         var processStartInfo = new ProcessStartInfo(launchArgs.FullName);
         foreach (var arg in launchArgs.Args)
-            processStartInfo.ArgumentList.Add(arg);
+            processStartInfo.AddArgument(arg);
         
         foreach (var pair in launchArgs.EnvVariables)
             processStartInfo.EnvironmentVariables.Add(pair.Key, pair.Value);
