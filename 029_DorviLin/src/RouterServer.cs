@@ -217,8 +217,8 @@ namespace DorviLin
         SA.SetAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
         // Per-client pipes are named by pipe_id and allow a single instance, so each client gets
         // its own pair.
-        pipe_in = new NamedPipeServerStream($"{PIPE_NAME}in{pipe_id}", PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 102400, 102400, SA);
-        pipe_out = new NamedPipeServerStream($"{PIPE_NAME}out{pipe_id}", PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 102400, 102400, SA);
+        pipe_in = new NamedPipeServerStream($"{PIPE_NAME}in{pipe_id}", PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 102400, 102400, PipePlatform.Acl(SA));
+        pipe_out = new NamedPipeServerStream($"{PIPE_NAME}out{pipe_id}", PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 102400, 102400, PipePlatform.Acl(SA));
         thread = new Thread(run);
         thread.IsBackground = true;
         thread.Start();
@@ -306,7 +306,7 @@ namespace DorviLin
 
     private void waitClient()
     {
-      string host_user = WindowsIdentity.GetCurrent().User.Value;
+      string host_user = PipePlatform.CurrentUser();
       thread = new Thread(() =>
       {
         try
@@ -314,7 +314,7 @@ namespace DorviLin
           var SA = new PipeSecurity();
           SA.SetAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
 
-          pipe_next_client = new NamedPipeServerStream(PIPE_NAME, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, System.IO.Pipes.PipeOptions.Asynchronous, 102400, 102400, SA);
+          pipe_next_client = new NamedPipeServerStream(PIPE_NAME, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, System.IO.Pipes.PipeOptions.Asynchronous, 102400, 102400, PipePlatform.Acl(SA));
           while (true)
           {
             pipe_next_client.WaitForConnection();
@@ -324,7 +324,7 @@ namespace DorviLin
             string user = null;
             pipe_next_client.RunAsClient(new PipeStreamImpersonationWorker(() =>
             {
-              user = WindowsIdentity.GetCurrent().User.Value;
+              user = PipePlatform.CurrentUser();
             }));
             // Only clients running as the same Windows user as the service are given a pipe pair;
             // others are dropped.

@@ -1,0 +1,21 @@
+// Added for Mono: pipe ACLs (the PipeSecurity constructor) and WindowsIdentity.User are Windows-only;
+// Mono throws PlatformNotSupportedException / NotImplementedException on them. On Windows the
+// router keeps its Authenticated-Users ACL and SID check; elsewhere pipes get no ACL and the
+// same-user check compares user names.
+using System;
+using System.IO.Pipes;
+using System.Security.Principal;
+
+namespace DorviLin
+{
+  internal static class PipePlatform
+  {
+    public static bool IsWindows => Environment.OSVersion.Platform == PlatformID.Win32NT;
+
+    /// <summary>The ACL to create a pipe with: <paramref name="sa"/> on Windows, none elsewhere.</summary>
+    public static PipeSecurity Acl(PipeSecurity sa) => IsWindows ? sa : null;
+
+    /// <summary>The current (or, inside RunAsClient, the impersonated) user: SID on Windows, name elsewhere.</summary>
+    public static string CurrentUser() => IsWindows ? WindowsIdentity.GetCurrent().User.Value : Environment.UserName;
+  }
+}
