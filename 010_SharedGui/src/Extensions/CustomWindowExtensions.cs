@@ -48,7 +48,7 @@ namespace SharedGui.Extensions
                      {
                          ModalDialog uiwindow => uiwindow.ShowDialog(),
                          not null             => dialog.ShowDialog(),
-                         _                    => throw new SwitchExpressionException(dialog)
+                         _                    => throw new InvalidOperationException($"Unmatched value: {dialog}")
                      };
 
             // The owner flag is cleared only after the dialog closes, because ShowDialog blocks

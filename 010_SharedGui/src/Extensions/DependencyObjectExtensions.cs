@@ -154,7 +154,7 @@ namespace SharedGui.Extensions
                         {
                             MessageLevel.Info    => Resources.Info,
                             MessageLevel.Warning => Resources.Warning,
-                            _                    => throw new SwitchExpressionException(modalTextLevel)
+                            _                    => throw new InvalidOperationException($"Unmatched value: {modalTextLevel}")
                         };
 
             var dialog = new ModalDialog(null, null)
