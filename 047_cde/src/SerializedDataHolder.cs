@@ -6,6 +6,8 @@ using UnityEngine;
 using static vim.Marker;
 using aux;
 using RTL.CDE;
+using vim;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Covers all MonoBehaviour scripts with data settings for Evvirel.

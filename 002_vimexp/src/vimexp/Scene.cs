@@ -5,10 +5,10 @@ using System.Diagnostics;
 using System.Linq;
 using ralveto;
 using ralveto.db;
-using vib.scene;
+using ralveto.scene;
 using vim;
 using System.Runtime.CompilerServices;
-using static vim.Vimexp2;
+using vim.Vimexp2;
 using static ralveto.db.Utils;
 
 namespace vimexp

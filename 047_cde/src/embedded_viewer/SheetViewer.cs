@@ -2,10 +2,11 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using aux;
+using ralveto;
 
 namespace embedded_viewer
 {
-	using Project;
+	using static Project;
 
 	using static SheetsHelper;
 

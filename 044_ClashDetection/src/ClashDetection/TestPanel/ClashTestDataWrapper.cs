@@ -12,6 +12,8 @@ using UnityEngine;
 using UnityEngine.Pool;
 using static vim.Marker;
 using static ralveto.Project.Props5.Search;
+using vim;
+using Color = UnityEngine.Color;
 
 namespace ClashDetection.TestPanel
 {

@@ -14,6 +14,8 @@ using static SClashesTestCustomization;
 using static SClashesTestGrouping;
 using amazon.lib;
 using static Geometry;
+using vim;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Evvirel.Clashes
 {public partial class ClashesAPI
