@@ -8,16 +8,12 @@ using amazon.lib;
 using SQLite;
 using ralveto.db;
 using vim;
-using LocationJson = vim.LocationJson;
-using static ralveto.Project.EventReport;
-using static ralveto.Project.RevitResult;
 using Task = System.Threading.Tasks.Task;
 using TaskCancelException = System.Threading.Tasks.TaskCanceledException;
 
 
 namespace ralveto {
     using static ralveto.Utils;
-    using ujson=vim.ujson;
 	using SQLite = SQLite.SQLite3;
 	using SQLiteConnection = SQLite.SQLiteConnection;
 

@@ -9,12 +9,10 @@ using amazon.lib;
 using SQLite;
 using ralveto.db;
 using vim;
-using static ralveto.Project.EventReport;
 
 
 namespace ralveto {
     using static ralveto.Utils;
-    using ujson=vim.ujson;
 	using System.Linq;
 
 	using Exception = System.Exception;
