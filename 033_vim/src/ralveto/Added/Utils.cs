@@ -12,6 +12,14 @@ namespace ralveto
 {
     public static partial class Utils
     {
+        /// <summary>Copies the rest of <paramref name="from"/> into <paramref name="to"/> through buf (bcf archives).</summary>
+        public static void Copy(Stream from, Stream to, byte[] buf)
+        {
+            int n;
+            while ((n = from.Read(buf, 0, buf.Length)) > 0)
+                to.Write(buf, 0, n);
+        }
+
         /// <summary>Where these helpers write their log lines (the trace listeners, with an indent
         /// for nested LogStopwatch scopes).</summary>
         internal static class LogLines
