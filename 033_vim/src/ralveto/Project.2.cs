@@ -9,6 +9,7 @@ using amazon.lib;
 using System.IO;
 
 using vim;
+using AppOp = vim.AppOp;
 using ralveto.db;
 
 

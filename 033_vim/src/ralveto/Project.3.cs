@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using Static = amazon.lib.StaticUtils;
 using LitJson;
 using vim;
 

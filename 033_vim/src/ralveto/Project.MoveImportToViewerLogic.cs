@@ -10,7 +10,6 @@ using System.Security.Cryptography;
 using Sentry;
 using System.Net.Mail;
 using Microsoft.Data.Sqlite;
-using Net = amazon.net;
 
 namespace ralveto
 {

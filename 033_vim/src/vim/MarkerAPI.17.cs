@@ -14,15 +14,12 @@ using amazon.lib;
 using bcf;
 using bcf30;
 
-using App = vim.AppOp.App;
 using AsyncUtil = vim.AppOp.AsyncUtil;
 using Context = vim.AppOp.Context;
 using ProgressReporterCmd = vim.AppOp.ProgressReporterCmd;
 
 namespace vim
 {
-    using SentryDimm = sentry.SentryDimm;
-    using MRSM = ResizableStreamWrapper.MarkupRecycableStreamManager;
 
     using static UIManager;
 

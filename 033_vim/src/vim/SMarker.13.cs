@@ -9,10 +9,5 @@ namespace vim {
         [JsonSerializable(typeof(List<JStatus>), GenerationMode = JsonSourceGenerationMode.Metadata)]
         private partial class ListJStatusContext : JsonSerializerContext {}
         
-        [JsonSerializable(typeof(JCustom), GenerationMode = JsonSourceGenerationMode.Metadata)]
-        private partial class JCustomContext : JsonSerializerContext {}
-        
-        [JsonSerializable(typeof(List<JWorkflow>), GenerationMode = JsonSourceGenerationMode.Metadata)]
-        private partial class ListJWorkflowContext : JsonSerializerContext {}
     }
 }
