@@ -161,7 +161,7 @@ namespace ralveto {
 
 
 		#region Cad
-		public partial class Cad : Document, vim.ISceneWithOldTask
+		public partial class Cad : Document, ISceneWithOldTask
 		{
 			int link_id;
 

@@ -17,7 +17,6 @@ using Thread = System.Threading.Thread;
 using vim.AppOp;
 using vim.Switchback;
 using System.Text.Json.Serialization;
-using static vim.Sheets.CommandAdapter;
 using static ralveto.Project.Document;
 
 namespace ralveto

@@ -1,4 +1,4 @@
-using amazon;using amazon.lib;using SQLite;using System;using System.Collections.Generic;using System.Diagnostics;using System.IO;using System.Linq;using System.Text;using System.Text.RegularExpressions;using System.Threading.Tasks;using vim;using static amazon.lib.Events;using static amazon.Network;using MessageBox=amazon.lib.MessageBox;using static Markers.Marker;using Microsoft.IO;using System.Runtime.CompilerServices;using System.Security.Cryptography;
+using amazon;using amazon.lib;using SQLite;using System;using System.Collections.Generic;using System.Diagnostics;using System.IO;using System.Linq;using System.Text;using System.Text.RegularExpressions;using System.Threading.Tasks;using vim;using Microsoft.IO;using System.Runtime.CompilerServices;using System.Security.Cryptography;
 namespace vim{public partial class MarkerAPI{public partial class Cache{
 
 /// <summary>

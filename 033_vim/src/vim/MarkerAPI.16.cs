@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using static ralveto.Utils;
+using bcf30;
 
 namespace vim
 {

@@ -21,7 +21,6 @@ using ProgressReporterCmd = vim.AppOp.ProgressReporterCmd;
 namespace vim
 {
 
-    using static UIManager;
 
     public partial class MarkerAPI
     {

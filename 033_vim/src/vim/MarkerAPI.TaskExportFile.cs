@@ -22,7 +22,7 @@ namespace vim
             /// Message passed between a marker's download and the host. src is the marker's own
             /// channel, where the host sends replies.
             /// </summary>
-            private class QueueItem
+            internal class QueueItem
             {
                 public enum Op{End = 0, UserCancel, RequestSkip, AnswerSkip}
                 public Op op;

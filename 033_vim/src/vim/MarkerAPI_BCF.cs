@@ -9,7 +9,6 @@ using Ionic.Zip;
 using System.Numerics;
 using ralveto;
 using vim.AppOp;
-using CellBase = vim.CellBase;
 using System.IO;
 using System.Xml.Serialization;
 namespace vim {

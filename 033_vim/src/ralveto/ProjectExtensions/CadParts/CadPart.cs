@@ -212,6 +212,37 @@ namespace ralveto.ProjectExtensions.CadParts
         
         private static int GetStorageItemsCount(IEnumerable<Storage3Def> storages) => storages?.Sum(item => item.items_count) ?? 0;
         
+        /// <summary>
+        /// Reads the fixed-size fragment records of each fragment storage in order; the fragment id
+        /// is the record's index over all storages. Stops when canceled.
+        /// </summary>
+        protected override bool TryLoadFragments(CoordinatesSystem coordinatesSystem, Matrix4 rotation, ModelScale modelScale, ProgressWrapper progress)
+        {
+            progress.SetFragmentsCount(GetStorageItemsCount(SceneDef.fragments));
+            var id = 0;
+            var size = Marshal.SizeOf(typeof(TFragmentDef));
+            foreach (var storage in SceneDef.fragments ?? new List<Storage3Def>())
+            {
+                if (progress.IsCanceled()) return false;
+
+                var sceneFile = GetEntryFullFileName(storage.blob_index);
+                using var fs = File.Open(sceneFile, FileMode.Open, FileAccess.Read, FileShare.Read);
+                using var mmf = MemoryMappedFile.CreateFromFile(fs, null, 0, MemoryMappedFileAccess.Read, HandleInheritability.None, true);
+                using var accessor = mmf.CreateViewAccessor(storage.offset, storage.lenght, MemoryMappedFileAccess.Read);
+                for (var i = 0; i < storage.items_count; ++i, ++id)
+                {
+                    if (progress.IsCanceled()) return false;
+                    accessor.Read(i * size, out TFragmentDef def);
+                    var fragment = LoadFragment(id, def, coordinatesSystem, rotation, modelScale);
+                    if (fragment != null)
+                        Fragments[id] = fragment;
+                    OnFragmentLoaded(progress);
+                }
+            }
+            Log.Write($"Fragments count: {id}");
+            return true;
+        }
+
         protected abstract TFragment LoadFragment(int id, TFragmentDef fragmentDef, CoordinatesSystem coordinatesSystem, Matrix4 rotation, ModelScale modelScale);
         protected abstract void OnFragmentLoaded(ProgressWrapper progress);
     }
