@@ -1,0 +1,94 @@
+// Written for the build: the TryGetValue helpers the project's changed LitJson gives JsonData
+// (AppearSet, SMarker, MarkerAPI ... read optional fields with json.TryGetValue("key", out x)).
+// Like vim.JsonExtMethods for JsonElement: false when the data is not an object or lacks the key
+// (or holds null there); numbers and booleans are given as text to a string, and numeric text is
+// parsed (invariant culture) into a number.
+using System;
+using System.Collections;
+using System.Globalization;
+
+namespace LitJson
+{
+    public static class JsonDataTryGetValueExtensions
+    {
+        public static bool TryGetValue(this JsonData json, string property, out JsonData value)
+        {
+            value = null;
+            if (json == null || !json.IsObject || !((IDictionary)json).Contains(property))
+                return false;
+            value = json[property];
+            return value != null;
+        }
+
+        public static bool TryGetValue(this JsonData json, string property, out string value)
+        {
+            value = null;
+            if (!TryGetValue(json, property, out JsonData v))
+                return false;
+            value = v.IsString ? (string)v : (v.IsObject || v.IsArray) ? v.ToJson() : v.ToString();
+            return true;
+        }
+
+        public static bool TryGetValue(this JsonData json, string property, out long value)
+        {
+            value = 0;
+            if (!TryGetValue(json, property, out JsonData v))
+                return false;
+            if (v.IsLong) { value = (long)v; return true; }
+            if (v.IsInt) { value = (int)v; return true; }
+            if (v.IsDouble) { value = (long)(double)v; return true; }
+            if (v.IsString) return long.TryParse((string)v, NumberStyles.Integer, CultureInfo.InvariantCulture, out value);
+            return false;
+        }
+
+        public static bool TryGetValue(this JsonData json, string property, out int value)
+        {
+            value = 0;
+            if (!TryGetValue(json, property, out long l) || l < int.MinValue || l > int.MaxValue)
+                return false;
+            value = (int)l;
+            return true;
+        }
+
+        public static bool TryGetValue(this JsonData json, string property, out double value)
+        {
+            value = 0;
+            if (!TryGetValue(json, property, out JsonData v))
+                return false;
+            if (v.IsDouble) { value = (double)v; return true; }
+            if (v.IsInt) { value = (int)v; return true; }
+            if (v.IsLong) { value = (long)v; return true; }
+            if (v.IsString) return double.TryParse((string)v, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+            return false;
+        }
+
+        public static bool TryGetValue(this JsonData json, string property, out float value)
+        {
+            value = 0;
+            if (!TryGetValue(json, property, out double d))
+                return false;
+            value = (float)d;
+            return true;
+        }
+
+        public static bool TryGetValue(this JsonData json, string property, out bool value)
+        {
+            value = false;
+            if (!TryGetValue(json, property, out JsonData v))
+                return false;
+            if (v.IsBoolean) { value = (bool)v; return true; }
+            if (v.IsInt) { value = (int)v != 0; return true; }
+            if (v.IsLong) { value = (long)v != 0; return true; }
+            if (v.IsString) return bool.TryParse((string)v, out value);
+            return false;
+        }
+
+        public static bool TryGetValue(this JsonData json, string property, out DateTime value)
+        {
+            value = default;
+            if (!TryGetValue(json, property, out string s))
+                return false;
+            return DateTime.TryParse(s, DateTimeFormatInfo.InvariantInfo, DateTimeStyles.None, out value);
+        }
+    }
+}
