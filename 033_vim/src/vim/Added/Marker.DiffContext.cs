@@ -40,5 +40,15 @@ namespace vim
             if (context.marker != null)
                 context.marker.UploadingFields &= ~field;
         }
+
+        /// <summary>
+        /// ResetChanges for fields the server's values replaced because the local ones could not
+        /// be kept (reason); the marker as it was before is logged with the reason.
+        /// </summary>
+        static void ResetChanges(Field fields, SMarker valueBefore, amazon.lib.ResultInfo reason, ref DiffContext context)
+        {
+            ResetChanges(fields, ref context);
+            amazon.lib.Log.Write($"Marker {valueBefore?.GUID}: local {fields} reset to the server's: {reason}");
+        }
     }
 }
