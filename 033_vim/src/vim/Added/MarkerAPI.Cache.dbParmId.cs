@@ -1,0 +1,22 @@
+// Written for the build: MarkerAPI.Cache.dbParmId, the ids of the Param rows of the local marker
+// cache under the names MarkerAPI_Cache.2.cs uses, tied to the stored ParamType numbers: the custom
+// workflow as last uploaded (Custom), the local additions (CustomAdded) and the replacement type
+// for deleted defaults (ReplacementCustomTypeUUID).
+namespace vim
+{
+    public partial class MarkerAPI
+    {
+        public partial class Cache
+        {
+            public enum dbParmId
+            {
+                Tags = ParamType.Tags,
+                Sync = ParamType.Sync,
+                Team = ParamType.Team,
+                CustomUploaded = ParamType.Custom,
+                CustomAdded = ParamType.CustomAdded,
+                CustomDeletedDefaultReplacement = ParamType.ReplacementCustomTypeUUID,
+            }
+        }
+    }
+}
