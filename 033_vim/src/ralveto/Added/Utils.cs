@@ -12,6 +12,12 @@ namespace ralveto
 {
     public static partial class Utils
     {
+        /// <summary>A Guid as the 16 bytes stored in marker messages (Guid.ToByteArray order).</summary>
+        public static byte[] toBytes(Guid guid) => guid.ToByteArray();
+
+        /// <summary>The Guid of 16 stored bytes; Guid.Empty when the bytes are missing or not 16 long.</summary>
+        public static Guid fromBytes(byte[] bytes) => bytes != null && bytes.Length == 16 ? new Guid(bytes) : Guid.Empty;
+
         /// <summary>Copies the rest of <paramref name="from"/> into <paramref name="to"/> through buf (bcf archives).</summary>
         public static void Copy(Stream from, Stream to, byte[] buf)
         {
