@@ -893,7 +893,7 @@ namespace ralveto
                                                                    // row id, because equal strings get different ids in
                                                                    // different schemes. Two different strings with the
                                                                    // same hash would count as one.
-                                                                   var id = (long) Hash.Long(val.value);
+                                                                   var id = (long) vim.Hash.Long(val.value);
                                                                    if (!check_map.TryAdd(id, id))
                                                                        continue;
 

@@ -139,7 +139,7 @@ namespace ralveto
                                                     // text, so different stored values that show the
                                                     // same text are kept once. Without format no filter
                                                     // runs and every distinct value is added.
-                                                    _value_id = (long)Hash.Long(value);
+                                                    _value_id = (long)vim.Hash.Long(value);
                                                 }
                                                 if (check_map.TryAdd(_value_id, _value_id))
                                                 {
@@ -178,7 +178,7 @@ namespace ralveto
                                                     string value = format(user_attrib_type, val);
                                                     if (value.IndexOf(substring, StringComparison.InvariantCultureIgnoreCase) < 0)
                                                         continue;
-                                                    _value_id = (long)Hash.Long(value);
+                                                    _value_id = (long)vim.Hash.Long(value);
                                                 }
                                                 if (check_map.TryAdd(_value_id, _value_id))
                                                 {
@@ -215,7 +215,7 @@ namespace ralveto
                                                 // The key is the hash of the string, so equal text
                                                 // coming from different attribs or tables is added
                                                 // only once.
-                                                long _value_id = (long)Hash.Long(vs.value);
+                                                long _value_id = (long)vim.Hash.Long(vs.value);
                                                 if (check_map.TryAdd(_value_id, _value_id))
                                                 {
                                                     lock (res_map)

@@ -405,7 +405,7 @@ namespace ralveto {
                     for(; ; ) {
                         // The id is a hash of a fresh GUID, made non-negative and retried until no
                         // row holds it. For a negative value such as -42 the id becomes 42.
-                        id = (long)Hash.Long(Guid.NewGuid().ToByteArray());
+                        id = (long)vim.Hash.Long(Guid.NewGuid().ToByteArray());
                         // If the hash equals long.MinValue, negation overflows back to the same
                         // negative value in unchecked arithmetic.
                         if(id < 0) id = -id;

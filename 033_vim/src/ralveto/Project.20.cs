@@ -129,7 +129,7 @@ namespace ralveto
 							ViewPointLocation l = ViewPointLocation.Deserialize(location);
 							// The file name is the decimal text of the storage hash, so equal view
 							// data maps to the same file.
-							var name = Hash.Long(l.storage).ToString();
+							var name = vim.Hash.Long(l.storage).ToString();
 							l.items = new List<ItemLocation>(1);
 							var item = new ItemLocation()
 							{
@@ -137,7 +137,7 @@ namespace ralveto
 								cloud_flags = ItemLocation.CloudFlags.CloudChanged,
 							};
 							item.size = l.storage.Length;
-							item.hash = Hash.Long(l.storage);
+							item.hash = vim.Hash.Long(l.storage);
 							l.items.Add(item);
 
 							var vpContent = new ViewPointContent(project);

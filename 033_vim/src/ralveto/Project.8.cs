@@ -45,7 +45,7 @@ namespace ralveto
 
       public static int GetCadId(string cadUuid)
       {
-        return (int)Hash.Int(cadUuid);
+        return (int)vim.Hash.Int(cadUuid);
       }
 
       public static PermanentInstanceCadPartId Create(ulong evvirelId, long uniqueId)

@@ -316,7 +316,7 @@ namespace ralveto {
       if (branchType != ProjectBranchType.viewer) {
         //для остальных типов ветки создаем папку
         //формируем случайное имя папки
-        folderName = String.Format(".branch_{0}", Hash.Long(uuid));
+        folderName = String.Format(".branch_{0}", vim.Hash.Long(uuid));
         //создаем папку для ветки, в ней будут хранится копии документов для последующей синхронизации с mangoDB и анализом изменений
         try {
           string branchPath = Path.Combine(Prj4_FolderPath(), folderName);

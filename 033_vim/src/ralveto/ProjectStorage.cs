@@ -70,12 +70,12 @@ namespace ralveto
 
             // Stored files are named after the content hash, so identical thumbnails share one
             // file name, for example 1234567890.png.
-            ulong thumbHash = Hash.file(thumbPath);
+            ulong thumbHash = vim.Hash.file(thumbPath);
             sheetLocation.items[0].file_name = thumbHash.ToString() + ".png";
 
             if (hasMeta)
             {
-                ulong metaHash = Hash.file(metaPath);
+                ulong metaHash = vim.Hash.file(metaPath);
                 sheetLocation.items[2].file_name = metaHash.ToString() + ".bin";
                 sheetLocation.items[2].hash = metaHash;
             }
@@ -85,7 +85,7 @@ namespace ralveto
             // file rewritten under the same path keeps its old hash.
             if (!useHashCache || _sheetHash.Key != sheetPath)
             {
-                ulong hash = Hash.file(sheetPath);
+                ulong hash = vim.Hash.file(sheetPath);
                 _sheetHash = new KeyValuePair<string, ulong>(sheetPath, hash);
             }
             ulong sheetHash = _sheetHash.Value;
@@ -131,7 +131,7 @@ namespace ralveto
             // The thumbnail is optional here. Without it, slot 0 gets an empty file name.
             if (!string.IsNullOrEmpty(thumbPath))
             {
-                ulong thumbHash = Hash.file(thumbPath);
+                ulong thumbHash = vim.Hash.file(thumbPath);
                 sheetLocation.items[0].file_name = thumbHash.ToString() + ".png";
             }
             else
@@ -186,12 +186,12 @@ namespace ralveto
                 // below come from sSheetImport.sourceFilePath; the two can differ.
                 sourceNameWriter.UpdateOnImportFromFile(sheetLocation?.sheet, sourceFilePath);
 
-                ulong thumbHash = Hash.file(thumbPath);
+                ulong thumbHash = vim.Hash.file(thumbPath);
                 sheetLocation.items[0].file_name = thumbHash.ToString() + ".png";
 
                 if (File.Exists(metaPath))
                 {
-                    ulong metaHash = Hash.file(metaPath);
+                    ulong metaHash = vim.Hash.file(metaPath);
                     sheetLocation.items[2].file_name = metaHash.ToString() + ".bin";
                     sheetLocation.items[2].hash = metaHash;
                 }
@@ -200,7 +200,7 @@ namespace ralveto
                 // imports of the same source path hash it only once.
                 if (_sheetHash.Key != sSheetImport.sourceFilePath)
                 {
-                    ulong hash = Hash.file(sSheetImport.sourceFilePath);
+                    ulong hash = vim.Hash.file(sSheetImport.sourceFilePath);
                     _sheetHash = new KeyValuePair<string, ulong>(sSheetImport.sourceFilePath, hash);
                 }
 
