@@ -13,13 +13,10 @@ using ralveto.db;
 using vim;
 using Exception = System.Exception;
 using Log = amazon.lib.Log;
-using StopWatch = amazon.lib.StopWatch;
 using Thread = System.Threading.Thread;
-using Helper = vim.Helper;
 using vim.AppOp;
 using vim.Switchback;
 using System.Text.Json.Serialization;
-using static vim.Sheets.CommandAdapter;
 using static ralveto.Project.Document;
 
 namespace ralveto
@@ -48,7 +45,7 @@ namespace ralveto
 
       public static int GetCadId(string cadUuid)
       {
-        return (int)Hash.Int(cadUuid);
+        return (int)vim.Hash.Int(cadUuid);
       }
 
       public static PermanentInstanceCadPartId Create(ulong evvirelId, long uniqueId)

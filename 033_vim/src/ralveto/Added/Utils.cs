@@ -12,6 +12,20 @@ namespace ralveto
 {
     public static partial class Utils
     {
+        /// <summary>A Guid as the 16 bytes stored in marker messages (Guid.ToByteArray order).</summary>
+        public static byte[] toBytes(Guid guid) => guid.ToByteArray();
+
+        /// <summary>The Guid of 16 stored bytes; Guid.Empty when the bytes are missing or not 16 long.</summary>
+        public static Guid fromBytes(byte[] bytes) => bytes != null && bytes.Length == 16 ? new Guid(bytes) : Guid.Empty;
+
+        /// <summary>Copies the rest of <paramref name="from"/> into <paramref name="to"/> through buf (bcf archives).</summary>
+        public static void Copy(Stream from, Stream to, byte[] buf)
+        {
+            int n;
+            while ((n = from.Read(buf, 0, buf.Length)) > 0)
+                to.Write(buf, 0, n);
+        }
+
         /// <summary>Where these helpers write their log lines (the trace listeners, with an indent
         /// for nested LogStopwatch scopes).</summary>
         internal static class LogLines
