@@ -61,7 +61,7 @@ namespace vim.Switchback
 		{
 			// Positioning is reset to SharedCoordinates first because the field may be absent from
 			// the bytes, and a reused instance must not keep an older value.
-			instance.Positioning = vim.Switchback.PositioningType.SharedCoordinates;
+			instance.Positioning = vim.PositioningType.SharedCoordinates;
 			while (true)
 			{
 				// With no length prefix, the message runs to the end of the stream. Any bytes
@@ -77,7 +77,7 @@ namespace vim.Switchback
 						// The varint is cast straight to the enum with no range check, so a number
 						// the sender knows but this side does not still becomes a PositioningType
 						// value.
-						instance.Positioning = (vim.Switchback.PositioningType)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
+						instance.Positioning = (vim.PositioningType)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
 						continue;
 					default:
 						SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
@@ -99,7 +99,7 @@ namespace vim.Switchback
 
 		public static vim.Switchback.GetTransform_Request DeserializeLengthDelimited(System.IO.Stream stream, vim.Switchback.GetTransform_Request instance)
 		{
-			instance.Positioning = vim.Switchback.PositioningType.SharedCoordinates;
+			instance.Positioning = vim.PositioningType.SharedCoordinates;
 			// The length prefix is a varint. For example, prefix 5 read at position 10 gives limit
 			// 15, and the loop stops exactly there. This needs a stream that reports Position.
 			long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
@@ -123,7 +123,7 @@ namespace vim.Switchback
 				switch (keyByte)
 				{
 					case 8:
-						instance.Positioning = (vim.Switchback.PositioningType)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
+						instance.Positioning = (vim.PositioningType)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
 						continue;
 					default:
 						SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
@@ -141,7 +141,7 @@ namespace vim.Switchback
 
 		public static vim.Switchback.GetTransform_Request DeserializeLength(System.IO.Stream stream, int length, vim.Switchback.GetTransform_Request instance)
 		{
-			instance.Positioning = vim.Switchback.PositioningType.SharedCoordinates;
+			instance.Positioning = vim.PositioningType.SharedCoordinates;
 			// The caller supplies the length here, so no prefix is read. The same boundary rules
 			// apply as in DeserializeLengthDelimited.
 			long limit = stream.Position + length;
@@ -160,7 +160,7 @@ namespace vim.Switchback
 				switch (keyByte)
 				{
 					case 8:
-						instance.Positioning = (vim.Switchback.PositioningType)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
+						instance.Positioning = (vim.PositioningType)SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt64(stream);
 						continue;
 					default:
 						SilentOrbit.ProtocolBuffers.Key key = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadKey((byte)keyByte, stream);
