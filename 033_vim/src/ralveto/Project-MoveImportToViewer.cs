@@ -92,7 +92,7 @@ namespace ralveto {
 									Project.Delete(dbc, item2);
 
 								if (responce_body.created_project_revision_id == fromRevision.id) {
-									dbc.Delete<DocumentPart>(responce_body.part_id);
+									dbc.Delete<db.DocumentPart>(responce_body.part_id);
 									deleted = true;
 								}
 							}
@@ -108,7 +108,7 @@ namespace ralveto {
 									Project.Delete(dbc, item2);
 
 								if (responce_body.created_project_revision_id == toRevision.id) {
-									dbc.Delete<DocumentPart>(responce_body.part_id);
+									dbc.Delete<db.DocumentPart>(responce_body.part_id);
 									deleted = true;
 								}
 							}
@@ -176,7 +176,7 @@ namespace ralveto {
 								continue; // не переносим
 							}
 							if (loc != null) {
-								var dp = dbc.Find<DocumentPart>(item.document_part_id);
+								var dp = dbc.Find<db.DocumentPart>(item.document_part_id);
 								IContent doc_new = project.createDocumentPartContent(item, dp.type, loc);
 								if (doc_new != null) {
 									if (doc_new.IsLocalEquals(existing_dp.location)) {
@@ -197,7 +197,7 @@ namespace ralveto {
 					item.project_revision_id = toRevision.id;
 					dbc.Update(item);
 
-					var dpitem = dbc.Find<DocumentPart>(item.document_part_id);
+					var dpitem = dbc.Find<db.DocumentPart>(item.document_part_id);
 					AddChangedDocument(dpitem.external_uuid);
 					if (loc != null) {
 						IContent doc = project.createDocumentPartContent(item, dpitem.type, loc);
@@ -213,7 +213,7 @@ namespace ralveto {
 						viewerSceneChanged = true;
 				}//foreach
 
-				var document_part = dbc.Table<DocumentPart>().Where(row =>
+				var document_part = dbc.Table<db.DocumentPart>().Where(row =>
 					row.created_project_revision_id == fromRevision.id);
 				foreach (var item in document_part) {
 					var dp = item;

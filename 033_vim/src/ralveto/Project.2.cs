@@ -224,7 +224,7 @@ namespace ralveto
                         +" union select content.* from content where project_revision_id = 10"
                         +" order by content_type desc;";
                 
-                var my_content = dbc.Query<Content>(sqls);
+                var my_content = dbc.Query<db.Content>(sqls);
                 
                 foreach (var aic in my_content)
                 {
@@ -943,11 +943,11 @@ namespace ralveto
             return try_transaction_commit((dbc) => 
             {
                 var cur = currentProjectRev;
-                var doc = dbc.Find<Document>(id);
+                var doc = dbc.Find<db.Document>(id);
 
                 // Parts go first, so a failure on any part aborts the whole transaction before the
                 // document itself is touched.
-                var parts = dbc.Table<DocumentPart>().Where(row => row.document_id == id);
+                var parts = dbc.Table<db.DocumentPart>().Where(row => row.document_id == id);
                 if (parts != null)
                 {
                     foreach (var part in parts)
@@ -966,7 +966,7 @@ namespace ralveto
                 // because it did not exist then.
                 if (doc.created_project_revision_id == cur.id)
                 {
-                    dbc.Delete<Document>(id);
+                    dbc.Delete<db.Document>(id);
 
                     var all_second_level = dbc.Table<DocumentContent>().Where(
                             row => row.document_id == id && row.project_revision_id == cur.id
@@ -1035,12 +1035,12 @@ namespace ralveto
             return try_transaction_commit((dbc) => 
             {
                 var cur = currentProjectRev;
-                var dpart = dbc.Find<DocumentPart>(part_id);
+                var dpart = dbc.Find<db.DocumentPart>(part_id);
                 // The null-conditional lets a missing part fall into the else branch instead of
                 // throwing.
                 if (dpart?.created_project_revision_id == cur.id)
                 {
-                    dbc.Delete<DocumentPart>(part_id);
+                    dbc.Delete<db.DocumentPart>(part_id);
 
                     var all_content = dbc.Table<DocumentPartContent>().Where(
                         row => row.document_part_id == part_id && row.project_revision_id == cur.id

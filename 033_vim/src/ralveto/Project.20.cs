@@ -515,7 +515,7 @@ namespace ralveto
 					}
 					else
 					{
-						var dp = new DocumentPart
+						var dp = new db.DocumentPart
 						{
 							uuid = Guid.NewGuid().ToString("N"),
 							external_uuid = view.guid,

@@ -542,7 +542,7 @@ namespace ralveto
                     dbc.Update(row);
                 }
 
-                foreach (var document in dbc.Table<Document>())
+                foreach (var document in dbc.Table<db.Document>())
                 {
                     string new_guid = Guid.NewGuid().ToString("N");
                     {
@@ -563,7 +563,7 @@ namespace ralveto
                     dbc.Update(row);
                 }
 
-                foreach (var part in dbc.Table<DocumentPart>())
+                foreach (var part in dbc.Table<db.DocumentPart>())
                 {
                     string new_guid = Guid.NewGuid().ToString("N");
                     {
@@ -636,7 +636,7 @@ namespace ralveto
             {
                 Responce dr = project.queryDocumentExistPathExternal(guid, null);
                 if (dr != null) return dr.id;
-                Document document = new Document() { uuid = Guid.NewGuid().ToString("N"), external_uuid = guid, type = db.DocumentType.sheet, created_project_revision_id = project.currentProjectRev.id };
+                db.Document document = new db.Document() { uuid = Guid.NewGuid().ToString("N"), external_uuid = guid, type = db.DocumentType.sheet, created_project_revision_id = project.currentProjectRev.id };
                 dbc.Insert(document);
                 return document.id;
             }

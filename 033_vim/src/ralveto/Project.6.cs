@@ -331,7 +331,7 @@ namespace ralveto
                 var r = queryContent(ContentType.thumb);
                 if (r != null && r.location != null)
                 {
-                    var c = dbc.Find<Content>(r.content_id);
+                    var c = dbc.Find<db.Content>(r.content_id);
 
                     if (c.project_revision_id == currentProjectRev.id)
                     {

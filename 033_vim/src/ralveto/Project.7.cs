@@ -572,7 +572,7 @@ namespace ralveto
                 }
  
                 ItemLocation itemLocation = Utils.LocalItemLocation(subPath, folderPath, null);
-                Content db_settings = new Content
+                db.Content db_settings = new db.Content
                 {
                     content_type = ContentType.e_settings,
                     project_revision_id = targetRevision.id
@@ -592,7 +592,7 @@ namespace ralveto
                     if (resp != null)
                     {
                         //get the last revision of content
-                        Content content = dbc.Find<Content>(resp.content_id);
+                        db.Content content = dbc.Find<db.Content>(resp.content_id);
                         byte[] loc = resp.location;
                         if (Utils.IsEquals(loc, db_settings_location))
                         {
@@ -639,7 +639,7 @@ namespace ralveto
             ItemLocation loc = Utils.LocalItemLocation(fileName, branchFolder, null);
             // Bits are OR-ed into cloud_flags, so flags the location already had are kept.
             loc.cloud_flags |= cloud_flag;
-            Content db_settings = new Content
+            db.Content db_settings = new db.Content
             {
                 content_type = type,
                 project_revision_id = project4_revision_id
@@ -696,7 +696,7 @@ namespace ralveto
 
 
                 ItemLocation loc = Utils.LocalItemLocation(fileName, folderPath, path);
-                Content db_settings = new Content
+                db.Content db_settings = new db.Content
                 {
                     content_type = type,
                     project_revision_id = currentProjectRev.id
@@ -710,7 +710,7 @@ namespace ralveto
                     if (resp != null)
                     {
                         //get the last revision of content
-                        Content content = dbc.Find<Content>(resp.content_id);
+                        db.Content content = dbc.Find<db.Content>(resp.content_id);
                         byte[] location = resp.location;
 
                         if (Utils.IsEquals(location, db_settings_location))
@@ -870,7 +870,7 @@ namespace ralveto
             if (projectRev == null || projectRev.branch_type == ProjectBranchType.main)
                 return new ResultInfo(Result.SQLError, "currentProjectRevIsMain");
 
-            Content content = new Content
+            db.Content content = new db.Content
             {
                 project_revision_id = projectRev.id,
                 content_type = ContentType.scene_desc,
@@ -886,7 +886,7 @@ namespace ralveto
                 Responce resp = queryContent(content.content_type, projectRev);
                 if (resp != null && resp.location != null)
                 {
-                    Content original = dbc.Find<Content>(resp.content_id);
+                    db.Content original = dbc.Find<db.Content>(resp.content_id);
                     // Only a row owned by this revision is updated. Otherwise a new row is
                     // inserted for this revision, including when the found row has a null
                     // location.
@@ -1071,7 +1071,7 @@ namespace ralveto
                 return null;
 
             var guid = Guid.NewGuid().ToString("N");
-            Document doc = new Document
+            db.Document doc = new db.Document
             {
                 uuid = guid,
                 external_uuid = guid,
@@ -1094,7 +1094,7 @@ namespace ralveto
 
             ResultInfo res = try_transaction_commit((SQLiteConnection dbc) =>
             {
-                Document document = dbc.Table<Document>().Where(row => row.uuid == doc.uuid).FirstOrDefault();
+                db.Document document = dbc.Table<db.Document>().Where(row => row.uuid == doc.uuid).FirstOrDefault();
 
                 // The uuid was just generated, so a match is not expected. The check guards the
                 // later insert against a duplicate row.

@@ -254,7 +254,7 @@ namespace ralveto
         }
         else
         {
-          DocumentPart part_data = new DocumentPart
+          db.DocumentPart part_data = new db.DocumentPart
           {
             uuid = Guid.NewGuid().ToString("N"),
             external_uuid = externalUUID,
@@ -499,12 +499,12 @@ namespace ralveto
 
         if (pt != null && pt.location != null)
         {
-          Content content_data = dbc.Find<Content>(pt.content_id);
+          db.Content content_data = dbc.Find<db.Content>(pt.content_id);
           ClearCloudFlag(createContent(content_data, ReadLocation(dbc, content_data)));
         }
       }
 
-      foreach (var doc in dbc.Table<Document>())
+      foreach (var doc in dbc.Table<db.Document>())
       {
         Responce path = queryDocumentExistPath(doc.id);
         if (path != null)
@@ -521,7 +521,7 @@ namespace ralveto
         }
       }
 
-      foreach (var part in dbc.Table<DocumentPart>())
+      foreach (var part in dbc.Table<db.DocumentPart>())
       {
         Responce path = queryDocumentPartExistPath(part.id);
         if (path != null)
@@ -676,7 +676,7 @@ namespace ralveto
         Document cadDocument = null;
         project.try_transaction_rollback(dbc =>
         {
-          cadDocument = dbc.Find<Document>(importedCadId);
+          cadDocument = dbc.Find<db.Document>(importedCadId);
           return ResultInfo.Ok;
         });
 

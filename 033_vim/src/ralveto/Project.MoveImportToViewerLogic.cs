@@ -281,7 +281,7 @@ namespace ralveto
                     var deleted_revision_contents_cad = dbc.Table<DocumentContent>().Where(row => row.project_revision_id == fromRevision.id && row.document_id != moveImportToViewerArgs.imported_cad_id);
                     foreach (var deleted_revision_content_cad in deleted_revision_contents_cad)
                     {
-                        var deleted_revision_cad_document = dbc.Find<Document>(deleted_revision_content_cad.document_id);
+                        var deleted_revision_cad_document = dbc.Find<db.Document>(deleted_revision_content_cad.document_id);
                         // This query matches every non-imported document content, so non-CAD
                         // documents are filtered out here.
                         if (deleted_revision_cad_document.type != DocumentType.cad)
@@ -323,13 +323,13 @@ namespace ralveto
                 {
                     // A 2D import must not replace the editor settings or scene description of the
                     // current revision, so those rows from the import are discarded.
-                    var content = dbc.Table<Content>().FirstOrDefault(row => row.project_revision_id == fromRevision.id && row.content_type == ContentType.e_settings);
+                    var content = dbc.Table<db.Content>().FirstOrDefault(row => row.project_revision_id == fromRevision.id && row.content_type == ContentType.e_settings);
                     if (content != null)
                     {
                         Delete(dbc, content);
                     }
 
-                    content = dbc.Table<Content>().FirstOrDefault(row => row.project_revision_id == fromRevision.id && row.content_type == ContentType.scene_desc);
+                    content = dbc.Table<db.Content>().FirstOrDefault(row => row.project_revision_id == fromRevision.id && row.content_type == ContentType.scene_desc);
                     if (content != null)
                     {
                         Delete(dbc, content);
@@ -351,11 +351,11 @@ namespace ralveto
                         }
                         foreach (var part_id in part_ids)
                         {
-                            dbc.Delete<DocumentPart>(part_id);
+                            dbc.Delete<db.DocumentPart>(part_id);
                         }
                     }
 
-                    var cadDoc = dbc.Find<Document>(moveImportToViewerArgs.imported_cad_id);
+                    var cadDoc = dbc.Find<db.Document>(moveImportToViewerArgs.imported_cad_id);
                     // An existing CAD that was created neither by this import nor in the target
                     // revision keeps its current contents. The 2D import's contents for it are
                     // discarded.
@@ -391,7 +391,7 @@ namespace ralveto
                         }
                         foreach (var part_id in part_ids)
                         {
-                            dbc.Delete<DocumentPart>(part_id);
+                            dbc.Delete<db.DocumentPart>(part_id);
                         }
                     }
                 }
@@ -401,7 +401,7 @@ namespace ralveto
             private void ProcessContent(SQLiteConnection dbc)
             {
                 Responce thumbContent = project.queryContent(ContentType.thumb, toRevision);
-                var contents = dbc.Table<Content>().Where(row => row.project_revision_id == fromRevision.id);
+                var contents = dbc.Table<db.Content>().Where(row => row.project_revision_id == fromRevision.id);
                 foreach (var content in contents)
                 {
                     if (content.content_type == ContentType.thumb)
@@ -442,7 +442,7 @@ namespace ralveto
                         // inherited from earlier revisions stay for history.
                         if (last.project_revision_id == toRevision.id)
                         {
-                            Delete(dbc, dbc.Find<Content>(last.content_id));
+                            Delete(dbc, dbc.Find<db.Content>(last.content_id));
                         }
                     }
                     content.project_revision_id = toRevision.id;
@@ -467,7 +467,7 @@ namespace ralveto
                 var deleted_doc_part_path_contents = dbc.Table<DocumentPartContent>().Where(row => row.project_revision_id == fromRevision.id && row.type == DocumentContentType.path && row.loc_id == 0);
                 foreach (var deleted_doc_part_path_content in deleted_doc_part_path_contents)
                 {
-                    var doc_part = dbc.Find<DocumentPart>(deleted_doc_part_path_content.document_part_id);
+                    var doc_part = dbc.Find<db.DocumentPart>(deleted_doc_part_path_content.document_part_id);
                     AddRemovedDocument(doc_part.external_uuid);
                     var deleted_doc_part_contents = dbc.Table<DocumentPartContent>().Where(row => row.project_revision_id == fromRevision.id && row.type != DocumentContentType.path && row.document_part_id == deleted_doc_part_path_content.document_part_id);
                     foreach (var deleted_doc_part_content in deleted_doc_part_contents)
@@ -483,7 +483,7 @@ namespace ralveto
                     }
                     else
                     {
-                        dbc.Delete<DocumentPart>(deleted_doc_part_path_content.document_part_id);
+                        dbc.Delete<db.DocumentPart>(deleted_doc_part_path_content.document_part_id);
                         Delete(dbc, deleted_doc_part_path_content);
                     }
                 }
@@ -513,7 +513,7 @@ namespace ralveto
                     }
                     else
                     {
-                        var DocumentParts = dbc.Table<DocumentPart>().Where(row => row.document_id == item.document_id);
+                        var DocumentParts = dbc.Table<db.DocumentPart>().Where(row => row.document_id == item.document_id);
                         if (DocumentParts.Any())
                         {
                             item.project_revision_id = toRevision.id;
@@ -521,7 +521,7 @@ namespace ralveto
                         }
                         else
                         {
-                            dbc.Delete<Document>(item.document_id);
+                            dbc.Delete<db.Document>(item.document_id);
                             Delete(dbc, item);
                         }
                     }
@@ -611,7 +611,7 @@ namespace ralveto
                                 Delete(dbc, deleted_revision_body);
                             if (responce_body.created_project_revision_id == fromRevision.id)
                             {
-                                dbc.Delete<Document>(responce_body.id);
+                                dbc.Delete<db.Document>(responce_body.id);
                                 removeDone = true;
                             }
                         }
@@ -623,7 +623,7 @@ namespace ralveto
                                 Delete(dbc, deleted_revision_body);
                             if (responce_body.created_project_revision_id == toRevision.id)
                             {
-                                dbc.Delete<Document>(responce_body.id);
+                                dbc.Delete<db.Document>(responce_body.id);
                                 removeDone = true;
                             }
                         }
@@ -657,7 +657,7 @@ namespace ralveto
 
                 foreach (var link in sheetLinksInLastRevision)
                 {
-                    var document = dbc.Find<Document>(link.document_id);
+                    var document = dbc.Find<db.Document>(link.document_id);
                     if (document.type != DocumentType.sheet)
                         continue;
                     var responseIndex = project.queryDocumentExistPath(link.document_id, toRevision);
@@ -733,7 +733,7 @@ namespace ralveto
                                 }
                                 else if (doc_content_local != null)
                                 {
-                                    var doc = dbc.Find<Document>(doc_content.document_id);
+                                    var doc = dbc.Find<db.Document>(doc_content.document_id);
                                     var doc_content_new = project.createDocumentContent(doc_content, doc.type, doc_content_local);
                                     if (doc_content_new != null)
                                     {
@@ -753,7 +753,7 @@ namespace ralveto
 
                         doc_content.project_revision_id = toRevision.id;
                         dbc.Update<DocumentContent>(doc_content);
-                        var doc2 = dbc.Find<Document>(doc_content.document_id);
+                        var doc2 = dbc.Find<db.Document>(doc_content.document_id);
                         AddChangedDocument(doc2.external_uuid);
                         if (doc_content_local != null)
                         {
@@ -802,7 +802,7 @@ namespace ralveto
 
                 // Documents created by the import are re-parented, so the revision delete in
                 // Execute does not orphan their creation reference.
-                var docs = dbc.Table<Document>().Where(row => row.created_project_revision_id == fromRevision.id);
+                var docs = dbc.Table<db.Document>().Where(row => row.created_project_revision_id == fromRevision.id);
                 if (docs != null)
                 {
                     foreach (var doc in docs)

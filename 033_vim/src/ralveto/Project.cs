@@ -767,7 +767,7 @@ namespace ralveto {
         var requestsc = dbc.Table<ralveto.db.Content>().Where(row => row.type == ProjectContentType.scene && row.project_revision_id == requestCur.id);
         if (requestsc != null) {
           foreach (ralveto.db.Content row in requestsc) {
-            ralveto.db.Content new_row = new Content() { project_revision_id = cur.id, type = row.type };
+            ralveto.db.Content new_row = new db.Content() { project_revision_id = cur.id, type = row.type };
             new_row.CopyLocation(row);
             _ = dbc.Insert(new_row);
           }
@@ -790,7 +790,7 @@ namespace ralveto {
         );
         if (requestd2 != null) {
           foreach (ralveto.db.Document row2 in requestd2) {
-            ralveto.db.Document insRow = new Document() {
+            ralveto.db.Document insRow = new db.Document() {
               type = row2.type,
               uuid = row2.uuid,
               created = row2.created,
@@ -920,7 +920,7 @@ namespace ralveto {
         );
         if (requestdp2 != null) {
           foreach (ralveto.db.DocumentPart row2 in requestdp2) {
-            ralveto.db.DocumentPart insRow = new DocumentPart() {
+            ralveto.db.DocumentPart insRow = new db.DocumentPart() {
               document_type = row2.document_type,
               uuid = row2.uuid,
               created = row2.created,

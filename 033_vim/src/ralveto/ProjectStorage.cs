@@ -29,7 +29,7 @@ namespace ralveto
                 DocumentContent content1 = dbc.Find<DocumentContent>(content.content_id);
                 if (content1 != null)
                 {
-                    Document documentById = dbc.Find<Document>(content1.document_id);
+                    db.Document documentById = dbc.Find<db.Document>(content1.document_id);
                     if (documentById != null)
                         sheet = GetSheet(documentById.external_uuid);
                 }
@@ -170,7 +170,7 @@ namespace ralveto
             ResultInfo res = try_transaction_commit(dbc =>
             {
                 //Document
-                Document doc = new Document() { uuid = Guid.NewGuid().ToString("N"), external_uuid = sSheetImport.sheet.uuid, type = DocumentType.sheet, created_project_revision_id = currentProjectRev.id };
+                db.Document doc = new db.Document() { uuid = Guid.NewGuid().ToString("N"), external_uuid = sSheetImport.sheet.uuid, type = DocumentType.sheet, created_project_revision_id = currentProjectRev.id };
                 dbc.Insert(doc);
 
                 //Path
@@ -235,7 +235,7 @@ namespace ralveto
             try_transaction_commit(dbc =>
             {
                 //Document
-                Document doc = new Document() { uuid = Guid.NewGuid().ToString("N"), external_uuid = sheet.UUID, type = DocumentType.sheet, created_project_revision_id = currentProjectRev.id };
+                db.Document doc = new db.Document() { uuid = Guid.NewGuid().ToString("N"), external_uuid = sheet.UUID, type = DocumentType.sheet, created_project_revision_id = currentProjectRev.id };
                 // Insert fills doc.id, so it has to run before the content rows that reference it.
                 dbc.Insert(doc);
 
@@ -968,7 +968,7 @@ namespace ralveto
             }
 
             // Document
-            Document doc = new Document() { uuid = Guid.NewGuid().ToString("N"), external_uuid = guid, type = DocumentType.view, created_project_revision_id = currentProjectRev.id };
+            db.Document doc = new db.Document() { uuid = Guid.NewGuid().ToString("N"), external_uuid = guid, type = DocumentType.view, created_project_revision_id = currentProjectRev.id };
 
             ObjectDescripData objectDescripData = new ObjectDescripData() { descriptions = new List<EntryStringString>() };
             // ViewOrder is stored as a description string, so sorting it as text would put "10"
@@ -998,7 +998,7 @@ namespace ralveto
             var result = try_transaction_commit(dbc =>
             {
                 // check if already exist
-                Document exist_doc = dbc.Table<Document>().Where(row => row.uuid == doc.uuid).FirstOrDefault();
+                db.Document exist_doc = dbc.Table<db.Document>().Where(row => row.uuid == doc.uuid).FirstOrDefault();
                 if (exist_doc != null)
                 {
                     string msg = string.Format("ViewPoint NOT added - guid:{0} already exist", doc.uuid);

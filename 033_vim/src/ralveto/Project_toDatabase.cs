@@ -697,7 +697,7 @@ namespace ralveto
 
             // Generated identifiers use the "N" format, without dashes; a desired external_uuid is
             // stored as given.
-            Document doc = new Document() { uuid=System.Guid.NewGuid().ToString("N"), external_uuid=desiredCadUuid ?? System.Guid.NewGuid().ToString("N"), type = DocumentType.cad, created_project_revision_id = currentProjectRev.id };
+            db.Document doc = new db.Document() { uuid=System.Guid.NewGuid().ToString("N"), external_uuid=desiredCadUuid ?? System.Guid.NewGuid().ToString("N"), type = DocumentType.cad, created_project_revision_id = currentProjectRev.id };
 
             var path_location = new vim.PathLocation() { items = path };
             if (model_name != null)

@@ -269,7 +269,7 @@ namespace ralveto
                             var old_content_list = this.project.queryContent (ContentType.user_props, this.project.currentProjectRev.id);
                             if (old_content_list != null) {
                                 foreach (var rec in old_content_list) {
-                                    var old_content = new Content () { id = rec.content_id, loc_id = rec.loc_id }; 
+                                    var old_content = new db.Content () { id = rec.content_id, loc_id = rec.loc_id }; 
                                     Delete (dbc, old_content);
                                 }
                             }
