@@ -255,7 +255,7 @@ namespace ralveto
             return all_content;
         }
 
-        protected IContent createContent(Content dbContent, byte[] location)
+        protected IContent createContent(db.Content dbContent, byte[] location)
         {
             return createContent(dbContent.id, dbContent.content_type, location, dbContent.project_revision_id);
         }

@@ -673,7 +673,7 @@ namespace ralveto
       private bool IsCadCreatedInImportRevision()
       {
         var importedCadId = moveImportToViewerArgs.imported_cad_id;
-        Document cadDocument = null;
+        db.Document cadDocument = null;
         project.try_transaction_rollback(dbc =>
         {
           cadDocument = dbc.Find<db.Document>(importedCadId);
