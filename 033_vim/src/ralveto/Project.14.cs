@@ -38,7 +38,7 @@ namespace ralveto
 
                             switch (user_attrib_type)
                             {
-                                case AttribBase.ValueType.Boolean:
+                                case AttribBase.ValueType.Bool:
                                     {
                                         // A substring that is none of "true", "false", "0" or "1"
                                         // leaves b at 0, so such a search matches stored false
@@ -84,7 +84,7 @@ namespace ralveto
                                         }
                                         break;
                                     }
-                                case AttribBase.ValueType.Integer:
+                                case AttribBase.ValueType.Int64:
                                     {
                                         foreach (var _user_attrib in attribs)
                                         {
@@ -111,7 +111,7 @@ namespace ralveto
                                         }
                                         break;
                                     }
-                                case AttribBase.ValueType.Date:
+                                case AttribBase.ValueType.DateTime:
                                     {
                                         foreach (var _user_attrib in attribs)
                                         {
@@ -153,10 +153,10 @@ namespace ralveto
                                         break;
                                     }
                                 case AttribBase.ValueType.Double:
-                                case AttribBase.ValueType.Length:
-                                case AttribBase.ValueType.Area:
-                                case AttribBase.ValueType.Volume:
-                                case AttribBase.ValueType.Angle:
+                                case AttribBase.ValueType.DoubleLength:
+                                case AttribBase.ValueType.DoubleArea:
+                                case AttribBase.ValueType.DoubleVolume:
+                                case AttribBase.ValueType.DoubleAngle:
                                     {
                                         foreach (var _user_attrib in attribs)
                                         {
@@ -194,8 +194,8 @@ namespace ralveto
                                         }
                                         break;
                                     }
-                                case AttribBase.ValueType.String:
-                                case AttribBase.ValueType.Text:
+                                case AttribBase.ValueType.IdentifierString:
+                                case AttribBase.ValueType.DisplayString:
                                     {
                                         // The substring is changed in place before the loop, so
                                         // ContainsC compares it with values that were stored in
@@ -245,9 +245,9 @@ namespace ralveto
                     value_id = 0;
                     switch (attrib.value_type_enum)
                     {
-                        case AttribBase.ValueType.Integer:
-                        case AttribBase.ValueType.Boolean:
-                        case AttribBase.ValueType.Date:
+                        case AttribBase.ValueType.Int64:
+                        case AttribBase.ValueType.Bool:
+                        case AttribBase.ValueType.DateTime:
                         {
                             // The query built by makeRequestValueLong takes evvirel_id as its
                             // only parameter; only the first row is used.
@@ -261,10 +261,10 @@ namespace ralveto
                             break;
                         }
                         case AttribBase.ValueType.Double:
-                        case AttribBase.ValueType.Length:
-                        case AttribBase.ValueType.Area:
-                        case AttribBase.ValueType.Volume:
-                        case AttribBase.ValueType.Angle:
+                        case AttribBase.ValueType.DoubleLength:
+                        case AttribBase.ValueType.DoubleArea:
+                        case AttribBase.ValueType.DoubleVolume:
+                        case AttribBase.ValueType.DoubleAngle:
                         {
                             var uv = sqlc.QueryWith<UserValue>(makeRequestValueLong(attrib), false)
                                 .With(evvirel_id).FirstOrDefault();
@@ -276,8 +276,8 @@ namespace ralveto
                             }
                             break;
                         }
-                        case AttribBase.ValueType.String:
-                        case AttribBase.ValueType.Text:
+                        case AttribBase.ValueType.IdentifierString:
+                        case AttribBase.ValueType.DisplayString:
                         {
                             var vs = sqlc.QueryWith<ValueString>(makeRequestValueBlob(attrib), false)
                                 .With(evvirel_id).FirstOrDefault();
@@ -288,7 +288,7 @@ namespace ralveto
                             }
                             break;
                         }
-                        case AttribBase.ValueType.Blob:
+                        case AttribBase.ValueType.Binary:
                         {
                             var vb = sqlc.QueryWith<ValueBlob>(makeRequestValueBlob(attrib), false)
                                 .With(evvirel_id).FirstOrDefault();
@@ -406,8 +406,8 @@ namespace ralveto
                         return new ResultInfo(Result.UnexpectedError);
                     switch (user_attrib.value_type_enum)
                     {
-                        case AttribBase.ValueType.String:
-                        case AttribBase.ValueType.Text: break;
+                        case AttribBase.ValueType.IdentifierString:
+                        case AttribBase.ValueType.DisplayString: break;
                         default:
                             return new ResultInfo(Result.WrongParameters);
                     }
@@ -770,27 +770,27 @@ namespace ralveto
                     Value value = null;
                     switch (userAttrib.value_type_enum)
                     {
-                        case AttribBase.ValueType.Integer:
-                        case AttribBase.ValueType.Boolean:
-                        case AttribBase.ValueType.Date:
+                        case AttribBase.ValueType.Int64:
+                        case AttribBase.ValueType.Bool:
+                        case AttribBase.ValueType.DateTime:
                             value = new Value(userAttrib.value_type_enum, user_value.value_id);
                             break;
                         case AttribBase.ValueType.Double:
-                        case AttribBase.ValueType.Length:
-                        case AttribBase.ValueType.Area:
-                        case AttribBase.ValueType.Volume:
-                        case AttribBase.ValueType.Angle:
+                        case AttribBase.ValueType.DoubleLength:
+                        case AttribBase.ValueType.DoubleArea:
+                        case AttribBase.ValueType.DoubleVolume:
+                        case AttribBase.ValueType.DoubleAngle:
                             var double_value = new DoubleLongUnion { Long = user_value.value_id };
                             value = new Value(userAttrib.value_type_enum, double_value.Double);
                             break;
-                        case AttribBase.ValueType.String:
-                        case AttribBase.ValueType.Text:
+                        case AttribBase.ValueType.IdentifierString:
+                        case AttribBase.ValueType.DisplayString:
                         {
                             var vs = sqlc.Find<ValueString>(user_value.value_id, value_table);
                             value = new Value(userAttrib.value_type_enum, vs.value);
                             break;
                         }
-                        case AttribBase.ValueType.Blob:
+                        case AttribBase.ValueType.Binary:
                         {
                             var vb = sqlc.Find<ValueBlob>(user_value.value_id, value_table);
                             value = new Value(userAttrib.value_type_enum, vb.value);
