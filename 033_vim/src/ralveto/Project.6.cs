@@ -8,6 +8,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
 using ralveto.db;
+using vim;
 using ralveto.viewer;
 
 namespace ralveto
