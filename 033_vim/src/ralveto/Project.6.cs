@@ -8,6 +8,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
 using ralveto.db;
+using vim;
 using ralveto.viewer;
 
 namespace ralveto
@@ -331,7 +332,7 @@ namespace ralveto
                 var r = queryContent(ContentType.thumb);
                 if (r != null && r.location != null)
                 {
-                    var c = dbc.Find<Content>(r.content_id);
+                    var c = dbc.Find<db.Content>(r.content_id);
 
                     if (c.project_revision_id == currentProjectRev.id)
                     {
