@@ -311,7 +311,7 @@ public class ExceptionSubmit
                     if (IsDisableAppDomainUnhandledException())
                         o.DisableAppDomainUnhandledExceptionCapture();
                     if (IsDisableTaskUnobservedTaskException())
-                        o.DisableTaskUnobservedTaskExceptionCapture();
+                        o.DisableUnobservedTaskExceptionCapture();
 
                     o.TracesSampleRate = 1.0;
                     o.TracesSampler = context =>
@@ -322,7 +322,7 @@ public class ExceptionSubmit
                         return null;
                     };
 
-                    o.BeforeSend = (sentryEvent) =>
+                    o.SetBeforeSend((sentryEvent) =>
                     {
                         if (((sentryEvent.Environment.Contains("stage") || sentryEvent.Environment == "debug") &&
                             sentryEvent.Exception is HttpRequestException) || sentryEvent.Exception is IWebRequestWrapException)
@@ -348,7 +348,7 @@ public class ExceptionSubmit
                         AddInfoToScope(sentryEvent);
                         
                         return sentryEvent;
-                    };
+                    });
                 });
                 // manually configure DeviceId, because it is *too late** by now !!!
                 SentrySdk.ConfigureScope(scope =>
@@ -395,7 +395,7 @@ public class ExceptionSubmit
                     if (!string.IsNullOrEmpty(body))
                         scope.Contexts["CRASH"] = new SentryData<string>(body);
                     if (requestUrl != null)
-                        scope.Request = new Sentry.Request() { Url = requestUrl };
+                        scope.Request = new Sentry.SentryRequest() { Url = requestUrl };
                 });
             }
             catch (Exception ee)

@@ -39,6 +39,51 @@ namespace ralveto
         /// <summary>Version of this build, as the cloud records it for uploads and reports.</summary>
         public static string ProductVer => typeof(Utils).Assembly.GetName().Version.ToString();
 
+        /// <summary>The version as the web services and reports show it: major.minor.build.</summary>
+        public static string ProductVerWeb => typeof(Utils).Assembly.GetName().Version.ToString(3);
+
+        /// <summary>Folder the product is installed in (the one holding "Bin"); with
+        /// <paramref name="ofRunningApp"/> the folder of the running program, else null when unknown.</summary>
+        public static string GetInstallPath(bool ofRunningApp)
+        {
+            if (!ofRunningApp)
+                return null;
+            var dir = AppDomain.CurrentDomain.BaseDirectory?.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            if (string.IsNullOrEmpty(dir))
+                return null;
+            return string.Equals(Path.GetFileName(dir), "Bin", StringComparison.OrdinalIgnoreCase) ? Path.GetDirectoryName(dir) : dir;
+        }
+
+        /// <summary>Hardware description of this machine; the host (Win32 or Unity) sets the reader at start.</summary>
+        public static Func<SystemInfo> GetHardwareInfo = () => new SystemInfo { system_memory = "0", word_length = IntPtr.Size == 8 ? "64" : "32" };
+
+        /// <summary>Hardware description sent with statistics and crash reports.</summary>
+        public class SystemInfo
+        {
+            public string uniqId, device_model, os, processor, system_language, system_memory,
+                video_memory, video_name, video_opengl, video_resolution, word_length;
+        }
+
+        /// <summary>Total bytes of the files under <paramref name="dir"/> (relative sub folder
+        /// <paramref name="subDir"/>, all levels when <paramref name="recursive"/>); files <paramref name="skip"/>
+        /// names are left out, <paramref name="onFile"/> hears each counted file. 0 for a missing folder.</summary>
+        public static long DirectorySize(vim.AppOp.Context context, string dir, string subDir, bool recursive, Predicate<string> skip, Action<string, long> onFile)
+        {
+            var path = string.IsNullOrEmpty(subDir) ? dir : Path.Combine(dir, subDir);
+            if (string.IsNullOrEmpty(path) || !Directory.Exists(path))
+                return 0;
+            long size = 0;
+            foreach (var file in Directory.EnumerateFiles(path, "*", recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly))
+            {
+                if (skip != null && skip(file))
+                    continue;
+                var len = new FileInfo(file).Length;
+                onFile?.Invoke(file, len);
+                size += len;
+            }
+            return size;
+        }
+
         /// <summary>Deflates data (level -1 = default, 0 = none, 1..3 = fastest); the stream is at 0.</summary>
         public static MemoryStream Compress(byte[] data, int level = -1)
         {
