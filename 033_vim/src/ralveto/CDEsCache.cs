@@ -32,11 +32,11 @@ namespace ralveto
 			/// </summary>
 			private readonly static IReadOnlyCollection<(int id, int fmt)> cdeFormats = new List<(int, int)>
 			{
-				(Convert.ToInt32(CDEsCache.ParamType.BoxDbFormat), CDEsCache.BOX_FORMAT),
-				(Convert.ToInt32(CDEsCache.ParamType.ProcoreDbFormat), CDEsCache.PROCORE_FORMAT),
-				(Convert.ToInt32(CDEsCache.ParamType.ForgeDbFormat), CDEsCache.FORGE_FORMAT),
-				(Convert.ToInt32(CDEsCache.ParamType.SharePointDbFormat), CDEsCache.SHAREPOINT_FORMAT),
-				(Convert.ToInt32(CDEsCache.ParamType.AsiteDbFormat), CDEsCache.ASITE_FORMAT),
+				(Convert.ToInt32(CDEsCache.ParamType.BoxFormat), CDEsCache.BOX_FORMAT),
+				(Convert.ToInt32(CDEsCache.ParamType.ProcoreFormat), CDEsCache.PROCORE_FORMAT),
+				(Convert.ToInt32(CDEsCache.ParamType.ForgeFormat), CDEsCache.FORGE_FORMAT),
+				(Convert.ToInt32(CDEsCache.ParamType.SharepointFormat), CDEsCache.SHAREPOINT_FORMAT),
+				(Convert.ToInt32(CDEsCache.ParamType.AsiteFormat), CDEsCache.ASITE_FORMAT),
 			};
 
 			private Project project;
@@ -748,6 +748,9 @@ namespace ralveto
 			/// file and leaves sqliteConnection null, so openOrCreate rebuilds from scratch.
 			/// Missing provider tables are created in place, and the existing cache is kept.
 			/// </summary>
+			/// <summary>True when the open cache database has a table of that name.</summary>
+			private bool tableIsExists(string tableName) => tableExists(tableName);
+
 			private void openExisting(string dbPath)
 			{
 				if(File.Exists(dbPath)) {

@@ -8,6 +8,8 @@ using amazon.lib;
 using bcf30;
 using SQLite;
 using vim;
+using File = System.IO.File;
+using Ifc;
 
 namespace ralveto
 {

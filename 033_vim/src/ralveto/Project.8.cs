@@ -18,6 +18,7 @@ using vim.AppOp;
 using vim.Switchback;
 using System.Text.Json.Serialization;
 using static ralveto.Project.Document;
+using Result = amazon.lib.Result;
 
 namespace ralveto
 {

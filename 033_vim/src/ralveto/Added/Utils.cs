@@ -39,6 +39,25 @@ namespace ralveto
         /// <summary>Version of this build, as the cloud records it for uploads and reports.</summary>
         public static string ProductVer => typeof(Utils).Assembly.GetName().Version.ToString();
 
+        /// <summary>UTF-8 without a byte order mark, for hashes and stored settings text.</summary>
+        public static readonly System.Text.Encoding EncodingUTF8 = new System.Text.UTF8Encoding(false);
+
+        /// <summary>Deletes the file if it is there; a file in use or a bad path is logged and left, false.</summary>
+        public static bool TryDeleteFile(string path)
+        {
+            try
+            {
+                if (!string.IsNullOrEmpty(path) && File.Exists(path))
+                    File.Delete(path);
+                return true;
+            }
+            catch (Exception e)
+            {
+                Log.Write($"TryDeleteFile '{path}': {e.Message}");
+                return false;
+            }
+        }
+
         /// <summary>The version as the web services and reports show it: major.minor.build.</summary>
         public static string ProductVerWeb => typeof(Utils).Assembly.GetName().Version.ToString(3);
 
