@@ -141,6 +141,7 @@ namespace ralveto
     /// Each row pairs a file type with its folder suffix, flags and file extensions; the Unknown
     /// row has empty strings.
     /// </summary>
+    protected const string JsonExt = ".json";
     protected readonly static ItemInfo[] ItemsInfo =
     {
       new ItemInfo(FileType.Unknown, "", false, false, ChangesFlags.NONE, "", ""),

@@ -39,12 +39,16 @@ namespace ralveto
                     //Удалён атрибут
                     Delete = 2
                 }
+                /// <summary>The Op values as the int the log rows store (Project.18 writes and replays them).</summary>
+                public static class OP { public const int INSERT = (int)Op.Add, UPDATE = (int)Op.Update, DELETE = (int)Op.Delete; }
             }
 
             [Table("StorageProp")]
             public class DbStorageProp
             {
                 [PrimaryKey] public long id { get; set; }
+                /// <summary>Row ids: 1 marks local edits of the content, 2 holds the cloud content uuid the cache matches.</summary>
+                public const long CONTENT_ID = 1, CLOUD_UUID = 2;
                 public string prop { get; set; }
             }
 
