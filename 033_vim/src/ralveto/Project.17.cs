@@ -1236,7 +1236,7 @@ namespace ralveto
 				return localPath(part.file_name, branchFolder);
 			}
 
-			public override string FullLocalPathByIndex(int indx, string branchFolder = null)
+			public override string FullLocalPathByIndex(int indx = 0, string branchFolder = null)
 			{
 				return fullLocalPath(LocalPathByIndex(indx, branchFolder));
 			}
