@@ -313,7 +313,7 @@ fields&=FIELD_INTERNAL_PROPERTIES+FIELD_SNAPSHOT;
 if((fields&FIELD_SNAPSHOT)!=0){if(Marker.Snapshot.IsEquals(op.in_marker.snapshot,op.out_marker.snapshot,true))fields&=~FIELD_SNAPSHOT;}
 if((fields&FIELD_INTERNAL_PROPERTIES)!=0){if(SMarker.InternalProperties.isEquals(op.in_marker.internal_properties,op.out_marker.internal_properties))fields&=~FIELD_INTERNAL_PROPERTIES;}
 if(fields!=0){
-op.uploading_fields=fields;op.result=new SMarkerOperation.Result(){id=SMarkerOperation.Result.Id.MODIFICATION_IGNORED};ErrorsAdd(op);
+op.uploading_fields=fields;op.result=new SMarkerOperation.Result(){id=(int)amazon.lib.Result.ModificationIgnored};ErrorsAdd(op);
 }
 }
 
@@ -327,7 +327,7 @@ SMarkerOperation errop=new SMarkerOperation(){code=SMarkerOperation.Code.Change,
 errop.out_comments.Add(cs);
 if(op.in_comments!=null)foreach(SMarker.Comment incm in op.in_comments){if(incm.GUID==cs.GUID){errop.in_comments.Add(incm);break;}}
 errop.uploading_fields=(ulong)cs.errTime;
-errop.result=new SMarkerOperation.Result(){id=SMarkerOperation.Result.Id.MODIFICATION_IGNORED};
+errop.result=new SMarkerOperation.Result(){id=(int)amazon.lib.Result.ModificationIgnored};
 errop.results=new List<SMarkerOperation.Result>();errop.results.Add(errop.result);
 ErrorsAdd(errop);
 }
@@ -336,7 +336,7 @@ SMarkerOperation errop=new SMarkerOperation(){code=SMarkerOperation.Code.Change,
 errop.out_comments.Add(cs);
 if(op.in_comments!=null)foreach(SMarker.Comment incm in op.in_comments){if(incm.GUID==cs.GUID){errop.in_comments.Add(incm);break;}}
 errop.uploading_fields=(ulong)cs.errPermission;
-errop.result=new SMarkerOperation.Result(){id=SMarkerOperation.Result.Id.FORBIDDEN};
+errop.result=new SMarkerOperation.Result(){id=(int)amazon.lib.Result.Forbidden};
 errop.results=new List<SMarkerOperation.Result>();errop.results.Add(errop.result);
 ErrorsAdd(errop);
 }
@@ -422,7 +422,7 @@ switch(op.code){
 	case SMarkerOperation.Code.Readed:
 		if(op.results!=null)foreach(SMarkerOperation.Result r in op.results){
 			switch(r.id){
-			case SMarkerOperation.Result.Id.FORBIDDEN:
+			case (int)amazon.lib.Result.Forbidden:
 			SMarker s=op.in_marker;s=s!=null?s:Marker.api.GetBody(op.in_marker.GUID,op.in_marker.db_id);
 			if(s!=null){
 			// The server refused the read mark, so the marker is made unread again.
@@ -437,7 +437,7 @@ switch(op.code){
 	case SMarkerOperation.Code.ReadedComments:
 		if(op.results!=null)foreach(SMarkerOperation.Result r in op.results){
 			switch(r.id){
-			case SMarkerOperation.Result.Id.FORBIDDEN:
+			case (int)amazon.lib.Result.Forbidden:
 			SMarker s=op.in_marker;s=s!=null?s:Marker.api.GetBody(op.in_marker.GUID,op.in_marker.db_id);
 			if(s!=null){
 			// -1 is the value used when the server refused to mark comments as read.
@@ -525,13 +525,13 @@ switch(op.code){
 		}
 		}
 	break;
-	case SMarkerOperation.Code.Delete:if(op.result.id==SMarkerOperation.Result.Id.NOT_FOUND){
+	case SMarkerOperation.Code.Delete:if(op.result.id==(int)amazon.lib.Result.NotFound){
 		// Already in a transaction, so this call joins it and does not commit separately.
 		try_transaction_commit(dbc2=>{
 		clearLogDeletedMarkerAndCheckAdded(dbc2,op.in_marker);return ResultInfo.Ok;});
 		Marker p=Marker.FindById(op.in_marker.id);
 		if(p!=null)mview.RemMark(p);
-	}else if(op.result.id==SMarkerOperation.Result.Id.FORBIDDEN){
+	}else if(op.result.id==(int)amazon.lib.Result.Forbidden){
 		SMarker body=Marker.api.GetBody(op.in_marker.GUID,op.in_marker.db_id);
 		if(body!=null){
 			body.hidden=false;
@@ -549,7 +549,7 @@ switch(op.code){
 	case SMarkerOperation.Code.Hide:case SMarkerOperation.Code.Unhide:
 		// True for Hide with any result other than NOT_FOUND, and for Unhide with NOT_FOUND;
 		// hidden is then set false for Hide and true for Unhide.
-		if(op.code==SMarkerOperation.Code.Hide^op.result.id==SMarkerOperation.Result.Id.NOT_FOUND){
+		if(op.code==SMarkerOperation.Code.Hide^op.result.id==(int)amazon.lib.Result.NotFound){
 		SMarker s=op.in_marker;s=s!=null?s:Marker.api.GetBody(op.in_marker.GUID,op.in_marker.db_id);
 		if(s!=null){
 		s.hidden=op.code==SMarkerOperation.Code.Unhide;
@@ -635,7 +635,8 @@ storage.DeleteDir(marker.GUID.ToString());}
 /// Nested calls join the caller's transaction; a transaction started here is always rolled back, so
 /// func must not rely on writes being kept.
 /// </summary>
-internal ResultInfo try_transaction_rollback(Func<SQLite.SQLiteConnection,ResultInfo> func,bool isThrow=false){
+internal ResultInfo try_transaction_rollback(Func<SQLite.SQLiteConnection,ResultInfo> func,bool isThrow=false,bool throwException=false){
+isThrow|=throwException;
 var dbc=sqlc;if(dbc==null){Log.Write("MarkerAPI.Cache.try_transaction_rollback: closed");Log.Write(Environment.StackTrace);if(!isThrow)return new ResultInfo(Result.UnexpectedError,"MarkersCache is closed",null);}
 lock(dbc){
 bool started=dbc.IsInTransaction;
@@ -657,12 +658,18 @@ try{dbc.Rollback();}catch{}
 /// commit or rollback to the outermost caller. checkOnlyMem false lets the call run even in
 /// memory-only mode.
 /// </summary>
-internal ResultInfo try_transaction_commit(Func<SQLite.SQLiteConnection,ResultInfo> func,bool isThrow=false,bool checkOnlyMem=true){
+// The other caches name the flags differently: throwException/thorw_ex rethrow like isThrow, throwPanic
+// throws when the cache is closed, use_transaction/useTransaction false runs func without a transaction,
+// trace logs how long func took.
+internal ResultInfo try_transaction_commit(Func<SQLite.SQLiteConnection,ResultInfo> func,bool isThrow=false,bool checkOnlyMem=true,bool throwException=false,bool throwPanic=false,bool use_transaction=true,bool thorw_ex=false,bool useTransaction=true,bool trace=false){
+isThrow|=throwException||thorw_ex;use_transaction&=useTransaction;
+if(throwPanic&&sqlc==null)throw new InvalidOperationException("MarkersCache is closed");
+if(trace){var sw=Stopwatch.StartNew();try{return try_transaction_commit(func,isThrow,checkOnlyMem,use_transaction:use_transaction);}finally{Log.Write("MarkerAPI.Cache.try_transaction_commit: "+sw.ElapsedMilliseconds+" ms");}}
 if(checkOnlyMem&&OnlyMem)return new ResultInfo(Result.NoChanges);
 var dbc=sqlc;if(dbc==null){Log.Write("MarkerAPI.Cache.try_transaction_commit: closed");Log.Write(Environment.StackTrace);if(!isThrow)return new ResultInfo(Result.UnexpectedError,"MarkersCache is closed",null);}
 if(IsReadOnly){Log.Write("MarkerAPI.Cache.try_transaction_commit: ReadOnly");Log.Write(Environment.StackTrace);return new ResultInfo(Result.AccessDenied,"MarkersCache is ReadOnly",null);}
 lock(dbc){
-bool started=dbc.IsInTransaction;
+bool started=dbc.IsInTransaction||!use_transaction;
 try{
 if(!started)dbc.BeginTransaction();
 ResultInfo result=func(dbc);

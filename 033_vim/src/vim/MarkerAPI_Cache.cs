@@ -10,6 +10,7 @@ using System.Diagnostics;
 using amazon;
 using vim.AppOp;
 using System.IO;
+using File = System.IO.File;
 using SQLite;
 using System.Threading.Tasks;
 using static vim.SMarker;
@@ -514,7 +515,7 @@ namespace vim
                     Debug.Assert(added_tagsList.Count == 0);
                     Debug.Assert(log_mem.Count == 0);
 
-                    byte[] value = dbc.Find<ParamAsBlob>((int)ParamType.PARAM_StatusesTagsAdded).value;
+                    byte[] value = dbc.Find<ParamAsBlob>((int)ParamType.Tags).value;
                     if (value != null)
                     {
                         try
@@ -529,7 +530,7 @@ namespace vim
                         }
                     }
 
-                    value = dbc.Find<ParamAsBlob>((int)ParamType.PARAM_Permissions).value;
+                    value = dbc.Find<ParamAsBlob>((int)ParamType.Permissions).value;
                     if (value != null)
                     {
                         try
@@ -579,12 +580,12 @@ namespace vim
                         }
                     }
 
-                    value = dbc.Find<ParamAsBlob>((int)ParamType.PARAM_Custom).value;
+                    value = dbc.Find<ParamAsBlob>((int)ParamType.Custom).value;
                     if (value != null)
                     {
                         // The admin custom blob is read only when the collaborative one exists; on
                         // its own it is ignored.
-                        var custom_admin_value = dbc.Find<ParamAsBlob>((int)ParamType.PARAM_CustomX).value;
+                        var custom_admin_value = dbc.Find<ParamAsBlob>((int)ParamType.CustomAdded).value;
                         try
                         {
                             var collabCustom = SCustom.Deserialize(value);
@@ -950,11 +951,11 @@ namespace vim
                 {
                     // The admin custom data is kept as stored; only the collaborative data is
                     // replaced.
-                    var parbl = dbc.Find<ParamAsBlob>((int)ParamType.PARAM_CustomX);
+                    var parbl = dbc.Find<ParamAsBlob>((int)ParamType.CustomAdded);
                     SCustom adminCustom = null;
                     if (parbl.value != null) adminCustom = SCustom.Deserialize(parbl.value);
 
-                    dbc.Update(new ParamAsBlob { id = (int)ParamType.PARAM_Custom, value = SCustom.SerializeToBytes(scustom) });
+                    dbc.Update(new ParamAsBlob { id = (int)ParamType.Custom, value = SCustom.SerializeToBytes(scustom) });
                     
                     
                     
@@ -967,7 +968,7 @@ namespace vim
             {
                 // Empty added custom data is stored as null, so a later load treats it as absent.
                 if (scustomAdded?.IsEmpty ?? false) scustomAdded = null;
-                dbc.Update(new ParamAsBlob { id = (int)ParamType.PARAM_CustomX, value = scustomAdded != null ? SCustom.SerializeToBytes(scustomAdded) : null });
+                dbc.Update(new ParamAsBlob { id = (int)ParamType.CustomAdded, value = scustomAdded != null ? SCustom.SerializeToBytes(scustomAdded) : null });
                 return scustomAdded;
             }
         }
