@@ -6,11 +6,18 @@
 using System;
 using System.Collections;
 using System.Globalization;
+using LitJson;
 
-namespace LitJson
-{
+// In the global namespace so callers that write LitJson.JsonData in full (no using LitJson) find them too.
     public static class JsonDataTryGetValueExtensions
     {
+        /// <summary>The text of a string value; other values as their text (JSON for objects and arrays).</summary>
+        public static string GetString(this JsonData json)
+        {
+            if (json == null) return null;
+            return json.IsString ? (string)json : (json.IsObject || json.IsArray) ? json.ToJson() : json.ToString();
+        }
+
         public static bool TryGetValue(this JsonData json, string property, out JsonData value)
         {
             value = null;
@@ -91,4 +98,3 @@ namespace LitJson
             return DateTime.TryParse(s, DateTimeFormatInfo.InvariantInfo, DateTimeStyles.None, out value);
         }
     }
-}

@@ -143,7 +143,7 @@ namespace vim
 		/// text and enum fields ignore a timestamp-only difference, so only a real value change
 		/// counts.
 		/// </summary>
-		public Field from(SMarker s, bool onlyChanges, bool includeUndears, bool includeComments = false, bool onlyPublic = false, bool syncList = false, bool fromBcf = false)
+		public Field from(SMarker s, bool onlyChanges, bool includeUndears = true, bool includeComments = false, bool onlyPublic = false, bool syncList = false, bool fromBcf = false)
 		{
 			Converter<Marker.Field, bool> check = fieldBit => { return (s.fromJsonFields & fieldBit) != 0; };
 

@@ -113,7 +113,7 @@ namespace vim
 							code = SMarkerOperation.Code.Add,
 							in_marker = marker.create(),
 							src = src,
-							uploading_fields = Marker.Field.Snapshot,
+							uploading_fields = (ulong)Marker.Field.Snapshot,
 							result = new SMarkerOperation.Result(res),
 						};
 						cache.ErrorsAdd(op);
@@ -162,7 +162,7 @@ namespace vim
 						code = SMarkerOperation.Code.Add,
 						in_marker = marker.create(),
 						src = src,
-						uploading_fields = Marker.Field.Tags,
+						uploading_fields = (ulong)Marker.Field.Tags,
 						result = new SMarkerOperation.Result(new ResultInfo(Result.AccessDenied, "Create tags")),
 					};
 					cache.ErrorsAdd(op);
@@ -370,7 +370,7 @@ namespace vim
 								code = SMarkerOperation.Code.Change,
 								in_marker = m_diff,
 								src = src,
-								uploading_fields = comment.differences,
+								uploading_fields = (ulong)comment.differences,
 								result = new SMarkerOperation.Result(res),
 							};
 							cache.ErrorsAdd(op);
@@ -406,7 +406,7 @@ namespace vim
 								code = SMarkerOperation.Code.Change,
 								in_marker = marker.create(),
 								src = src,
-								uploading_fields = Marker.Field.Tags,
+								uploading_fields = (ulong)Marker.Field.Tags,
 								result = new SMarkerOperation.Result(new ResultInfo(Result.AccessDenied, "Create tags")),
 							};
 							cache.ErrorsAdd(op);
@@ -472,7 +472,7 @@ namespace vim
 					in_marker = m_diff,
 					src = src,
 					import = (src == SMarkerOperation.Src.Import || src == SMarkerOperation.Src.Convert),
-					uploading_fields = comment.differences,
+					uploading_fields = (ulong)comment.differences,
 					clash_sync = isClashSync,
 					rclash_sync = isRClashSync,
 				};
@@ -554,7 +554,7 @@ namespace vim
 				code = SMarkerOperation.Code.Change,
 				in_marker = diff,
 				src = SMarkerOperation.Src.Regular,
-				uploading_fields = Marker.Field.Procore,
+				uploading_fields = (ulong)Marker.Field.Procore,
 			};
 			beginOperation(operation, m);
 			uploadingFieldsUpdate(marker);

@@ -608,14 +608,14 @@ namespace vim
                                     out masm.snapshot.data_small))
                             {
                                 MemorySize += masm.snapshot.data_small.Length;
-                                f.AddSnapshot(masm, isSmall: true);
+                                f.AddSnapshot(masm);
                             }
 
                             if (cache.ExtractSnapshot(masm, small: false,
                                     out masm.snapshot.data_original))
                             {
                                 MemorySize += masm.snapshot.data_original.Length;
-                                f.AddSnapshot(masm, isSmall: true);
+                                f.AddSnapshot(masm);
                             }
                         }
 
@@ -707,14 +707,14 @@ namespace vim
                                                 out c.prev_marker.snapshot.data_small))
                                         {
                                             MemorySize += c.prev_marker.snapshot.data_small.Length;
-                                            f.AddSnapshot(masm, c.prev_marker.snapshot, isSmall: true);
+                                            f.AddSnapshot(masm, c.prev_marker.snapshot);
                                         }
 
                                         if (cache.ExtractSnapshot(masm, c.prev_marker.snapshot, small: false,
                                                 out c.prev_marker.snapshot.data_original))
                                         {
                                             MemorySize += c.prev_marker.snapshot.data_original.Length;
-                                            f.AddSnapshot(masm, c.prev_marker.snapshot, isSmall: true);
+                                            f.AddSnapshot(masm, c.prev_marker.snapshot);
                                         }
                                     }
 
@@ -727,14 +727,14 @@ namespace vim
                                                 out c.new_marker.snapshot.data_small))
                                         {
                                             MemorySize += c.new_marker.snapshot.data_small.Length;
-                                            f.AddSnapshot(masm, c.new_marker.snapshot, isSmall: true);
+                                            f.AddSnapshot(masm, c.new_marker.snapshot);
                                         }
 
                                         if (cache.ExtractSnapshot(masm, c.new_marker.snapshot, false,
                                                 out c.new_marker.snapshot.data_original))
                                         {
                                             MemorySize += c.new_marker.snapshot.data_original.Length;
-                                            f.AddSnapshot(masm, c.new_marker.snapshot, isSmall: true);
+                                            f.AddSnapshot(masm, c.new_marker.snapshot);
                                         }
                                     }
 
