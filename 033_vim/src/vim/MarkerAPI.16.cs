@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using static ralveto.Utils;
 using bcf30;
+using static vim.AppOp.AsyncUtil;
 
 namespace vim
 {

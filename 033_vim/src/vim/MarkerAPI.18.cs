@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using bcf;
 using bcf30;
+using static vim.AppOp.AsyncUtil;
 
 namespace vim
 {

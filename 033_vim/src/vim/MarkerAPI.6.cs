@@ -302,7 +302,7 @@ namespace vim {
 
 
 
-		private void beginOperation(SMarkerOperation op, SMarker cache_marker) {
+		private void beginOperation(SMarkerOperation op, SMarker cache_marker = null) {
 			op.created = ralveto.Utils.NowWithLocalClockOffset;
 
 			// local cache

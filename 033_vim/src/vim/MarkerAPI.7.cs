@@ -591,7 +591,7 @@ namespace vim
 
                         // Progress is reported before the counter is incremented. For 4 markers it
                         // runs 0, 0.25, 0.5, 0.75, and then 1 after the loop.
-                        pr?.Report(new ProgressReporterCmd().SetProgress(float_pr: (float)markerDone / markerCount));
+                        pr?.Report(new ProgressReporterCmd().SetProgress((float)markerDone / markerCount));
                         markerDone++;
 
                         var masm = m.create();
@@ -629,7 +629,7 @@ namespace vim
                             if (cache.ExtractVO(masm, masm.visual_operations, out var cut_data))
                             {
                                 MemorySize += cut_data.Length;
-                                f.AddVO(masm, masm.visual_operations, cut_data, isNew: true);
+                                f.AddVO(masm, masm.visual_operations, cut_data);
                             }
                         }
 
@@ -745,7 +745,7 @@ namespace vim
                                         if (cache.ExtractVO(masm, c.prev_marker.visual_operations, out var cut_data))
                                         {
                                             MemorySize += cut_data.Length;
-                                            f.AddVO(masm, c.prev_marker.visual_operations, cut_data, isNew: true);
+                                            f.AddVO(masm, c.prev_marker.visual_operations, cut_data);
                                         }
                                     }
 
@@ -756,7 +756,7 @@ namespace vim
                                         if (cache.ExtractVO(masm, c.new_marker.visual_operations, out var cut_data))
                                         {
                                             MemorySize += cut_data.Length;
-                                            f.AddVO(masm, c.new_marker.visual_operations, cut_data, isNew: true);
+                                            f.AddVO(masm, c.new_marker.visual_operations, cut_data);
                                         }
                                     }
                                 }
@@ -785,7 +785,7 @@ namespace vim
                         f.Save(maskmarkers);
                     }
 
-                    pr?.Report(new ProgressReporterCmd().SetProgress(float_pr: 1F));
+                    pr?.Report(new ProgressReporterCmd().SetProgress(1F));
                 }
 
                 return ResultInfo.Ok;
@@ -832,7 +832,7 @@ namespace vim
             // must be taken before async call to avoid "cross thread" errors
             var isWorkflowEnabled = Marker.api.project.Params.isWorkflowEnabled;
 
-            var prepareResult = await CreateAndFillImportCustomAsync(ctx, pr?.CreateChild(partCount: 0f), file_name, isWorkflowEnabled, importCustomGui);
+            var prepareResult = await CreateAndFillImportCustomAsync(ctx, pr?.CreateChild(0f), file_name, isWorkflowEnabled, importCustomGui);
             var res = prepareResult.Item1;
             var importCustom = prepareResult.Item2;
 

@@ -12,6 +12,7 @@ using ralveto;
 using vim.AppOp;
 using System.Collections.Concurrent;
 using ralveto.db;
+using Utils = ralveto.Utils;
 using System.Runtime.CompilerServices;
 using SQLite;
 
