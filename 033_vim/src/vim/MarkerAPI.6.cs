@@ -353,9 +353,9 @@ namespace vim {
 			op.src = SMarkerOperation.Src.Remote;
 
 			switch(op.code) {
-				case SMarkerOperation.Code.AddTag:
-				case SMarkerOperation.Code.ChangeTag:
-				case SMarkerOperation.Code.RemoveTag: endOperationTags(op);
+				case SMarkerOperation.Code.AddTags:
+				case SMarkerOperation.Code.EditTags:
+				case SMarkerOperation.Code.DelTags: endOperationTags(op);
 													break;
 				default:
 					op.in_comments = null;

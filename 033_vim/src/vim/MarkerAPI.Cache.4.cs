@@ -182,7 +182,7 @@ namespace vim
 					AppearSetOrder res = null;
 					if (IsOpen) {
 						THIS.try_transaction_rollback((SQLiteConnection dbc) => {
-							var dbOrderAs = dbc.Find<dbAppearSetOrder>((long)Field.Order);
+							var dbOrderAs = dbc.Find<dbAppearSetOrder>(1);
 							if (dbOrderAs != null) {
 								res = AppearSetOrder.Deserialize(dbOrderAs.order);
 							}
@@ -207,7 +207,7 @@ namespace vim
 					Guid res = Guid.Empty;
 					if (IsOpen) {
 						THIS.try_transaction_rollback((SQLiteConnection dbc) => {
-							var guid = dbc.Find<ParamAsString>((long)Field.HomeGuid)?.value;
+							var guid = dbc.Find<ParamAsString>((int)ParamType.GuidHomeAppearSet)?.value;
 							if (!string.IsNullOrEmpty(guid))
 								res = new Guid(guid);
 							return ResultInfo.Ok;
@@ -344,7 +344,7 @@ namespace vim
 							dbc.Insert(dbLogBody);
 						}
 
-						var homeGuid = dbc.Find<ParamAsString>((long)Field.HomeGuid)?.value;
+						var homeGuid = dbc.Find<ParamAsString>((int)ParamType.GuidHomeAppearSet)?.value;
 						if (!string.IsNullOrEmpty(homeGuid)) {
 							var dbLogSet = dbc.Table<dbAppearSet>().Where(row => row.guid == homeGuid).FirstOrDefault();
 							if (dbLogSet != null) {
@@ -376,7 +376,7 @@ namespace vim
 							}
 						}
 
-						var dbOrderAs = dbc.Find<dbAppearSetOrder>((long)Field.Order);
+						var dbOrderAs = dbc.Find<dbAppearSetOrder>(1);
 						if (dbOrderAs != null) {
 							var dbLog = new dbAppearSetLog() {
 								order = dbOrderAs.order,

@@ -298,7 +298,7 @@ namespace vim
                         if (home == Guid.Empty)
                             home_guid = null;
 
-                        dbc.Update<ParamAsString>(new ParamAsString { id = (int)ParamType.GuidHomeAppearSet, value = home_guid });
+                        dbc.Update(new ParamAsString { id = (int)ParamType.GuidHomeAppearSet, value = home_guid });
 
                         if (THIS.UseLog)
                         {
@@ -329,7 +329,7 @@ namespace vim
                         return;
                     THIS.try_transaction_commit(dbc =>
                     {
-                        dbc.Update<ParamAsString>(new ParamAsString { id = (int)ParamType.GuidHomeAppearSet, value = home_guid });
+                        dbc.Update(new ParamAsString { id = (int)ParamType.GuidHomeAppearSet, value = home_guid });
                         return ResultInfo.Ok;
                     }, useTransaction: true);
                 }

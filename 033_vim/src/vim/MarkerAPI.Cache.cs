@@ -24,7 +24,7 @@ namespace vim
                 {
                     // ORs together the uploading fields from every ChangeOnUpload log row. Several
                     // rows for one marker accumulate, and markers not in the map are ignored.
-                    foreach (dbMarkerLog log in dbc.Table<dbMarkerLog>().Where(row => row.code == (int)SMarkerOperation.Code.ChangeOnUpload))
+                    foreach (dbMarkerLog log in dbc.Table<dbMarkerLog>().Where(row => row.code == (int)SMarkerOperation.Code.Change))
                     {
                         // Guid.Parse throws on a malformed guid column, which aborts the whole
                         // loop.
@@ -50,7 +50,7 @@ namespace vim
                 try_transaction_rollback((dbc) =>
                 {
                     String guid = GUID.ToString();
-                    foreach (dbMarkerLog log in dbc.Table<dbMarkerLog>().Where(row => row.guid == guid && row.code == (int)SMarkerOperation.Code.ChangeOnUpload))
+                    foreach (dbMarkerLog log in dbc.Table<dbMarkerLog>().Where(row => row.guid == guid && row.code == (int)SMarkerOperation.Code.Change))
                     {
                         result |= (Marker.Field)log.uploading_fields;
                     }
@@ -82,7 +82,7 @@ namespace vim
                     int comments_count_in_log = 0, comments_readed_in_log = 0;
 
                     // ma komentare, ktere jeste nejsou ulozene v cache DB - tj. cache je novejsi nez predchozi V2 verze
-                    foreach (dbMarkerLog log in dbc.Table<dbMarkerLog>().Where(row => row.guid == s.guid && row.code == (int)SMarkerOperation.Code.CreateComments))
+                    foreach (dbMarkerLog log in dbc.Table<dbMarkerLog>().Where(row => row.guid == s.guid && row.code == (int)SMarkerOperation.Code.AddComments))
                     {
                         comments_count_in_log += log.comments_count;
                     }
@@ -134,7 +134,7 @@ namespace vim
                 try_transaction_rollback((dbc) =>
                 {
                     // jednoduse modifikacni lze rozpoznat podle log <ADD_MARKER || MOD_MARKER>
-                    foreach (dbMarkerLog log in dbc.Table<dbMarkerLog>().Where(row => row.code == (int)SMarkerOperation.Code.AddMarker || row.code == (int)SMarkerOperation.Code.ChangeOnUpload))
+                    foreach (dbMarkerLog log in dbc.Table<dbMarkerLog>().Where(row => row.code == (int)SMarkerOperation.Code.Add || row.code == (int)SMarkerOperation.Code.Change))
                     {
                         // log.guid must parse as a Guid. A malformed value throws inside the
                         // transaction callback.
@@ -150,7 +150,7 @@ namespace vim
                     if (fixComments)
                     {
                         // komentarovy model je jiny - extra pzde log ADD_COMMENT u tech se nastavuji komentarum dane pole
-                        foreach (dbMarkerLog log in dbc.Table<dbMarkerLog>().Where(row => row.code == (int)SMarkerOperation.Code.CreateComments))
+                        foreach (dbMarkerLog log in dbc.Table<dbMarkerLog>().Where(row => row.code == (int)SMarkerOperation.Code.AddComments))
                         {
                             if (log.comment_guids != null)
                             {
@@ -200,7 +200,7 @@ namespace vim
                 {
                     String m_guid = marker.GUID.ToString();
                     // komentarovy model je jiny - extra pzde log ADD_COMMENT jen z tech se nastavuji komentarm dane pole
-                    foreach (dbMarkerLog log in dbc.Table<dbMarkerLog>().Where(row => row.code == (int)SMarkerOperation.Code.CreateComments && row.guid == m_guid))
+                    foreach (dbMarkerLog log in dbc.Table<dbMarkerLog>().Where(row => row.code == (int)SMarkerOperation.Code.AddComments && row.guid == m_guid))
                     {
                         if (log.comment_guids != null)
                         {
@@ -269,7 +269,7 @@ namespace vim
                 {
                     String guid = GUID.ToString();
                     long sql_exist = dbc.ExecuteScalar<long>($"SELECT EXISTS(SELECT 1 FROM MarkerLog WHERE guid == '{guid}' AND " +
-                        $"(code == {(int)SMarkerOperation.Code.AddMarker} OR code == {(int)SMarkerOperation.Code.Change} OR code == {(int)SMarkerOperation.Code.ChangeOnUpload}) LIMIT 1)");
+                        $"(code == {(int)SMarkerOperation.Code.Add} OR code == {(int)SMarkerOperation.Code.Change} OR code == {(int)SMarkerOperation.Code.Change}) LIMIT 1)");
                     exist = sql_exist == 1;
                     return ResultInfo.Ok;
                 }, false);
@@ -327,12 +327,12 @@ namespace vim
                 {
                     // The existence check must run before the DELETE below, otherwise the
                     // AddMarker rows would already be gone.
-                    existLogDeleteMarker = dbc.ExecuteScalar<long>($"SELECT EXISTS(SELECT 1 FROM MarkerLog WHERE guid == ? AND code == {(int)SMarkerOperation.Code.AddMarker} AND id NOT IN ({sb.ToString()}) LIMIT 1)", guid) == 1;
+                    existLogDeleteMarker = dbc.ExecuteScalar<long>($"SELECT EXISTS(SELECT 1 FROM MarkerLog WHERE guid == ? AND code == {(int)SMarkerOperation.Code.Add} AND id NOT IN ({sb.ToString()}) LIMIT 1)", guid) == 1;
                     dbc.ExecuteScalar<long>("DELETE FROM MarkerLog WHERE guid == ? AND id NOT IN (" + sb.ToString() + ")", guid);
                 }
                 else
                 {
-                    existLogDeleteMarker = dbc.ExecuteScalar<long>($"SELECT EXISTS(SELECT 1 FROM MarkerLog WHERE guid == ? AND code == {(int)SMarkerOperation.Code.AddMarker} LIMIT 1)", guid) == 1;
+                    existLogDeleteMarker = dbc.ExecuteScalar<long>($"SELECT EXISTS(SELECT 1 FROM MarkerLog WHERE guid == ? AND code == {(int)SMarkerOperation.Code.Add} LIMIT 1)", guid) == 1;
                     dbc.ExecuteScalar<long>("DELETE FROM MarkerLog WHERE guid == ?", guid);
                 }
 
