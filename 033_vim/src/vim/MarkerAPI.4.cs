@@ -240,7 +240,7 @@ namespace vim
 				}
 			});
 		}
-		public void SyncList(Action<ResultInfo, int> answer, bool detach = false, bool background = false)
+		public void SyncList(Action<ResultInfo, int> answer = null, bool detach = false, bool background = false)
 		{
 			// A context is created only while the project is open. Otherwise the caller gets an
 			// error at 100.

@@ -834,7 +834,7 @@ namespace vim {
                                 {
                                     var log = new dbFilterPresetLog();
                                     log.Set(set_ch.Preset);
-                                    log.op = (int)MarkerFilterPresetOperation.Code.Change;
+                                    log.op = (int)MarkerFilterPresetOperation.Code.Edit;
                                     log.request_id = 0;
                                     dbc.Insert(log);
 
