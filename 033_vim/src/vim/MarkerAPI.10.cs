@@ -48,7 +48,7 @@ namespace vim
 										var log = new dbSearchSetLog();
 										log.Set(ss);
 
-										log.op = (int)MarkerSearchSetOperation.Code.Remove;
+										log.op = (int)MarkerSearchSetOperation.Code.Delete;
 										// The first row of a page is inserted with request_id 0.
 										// Its own auto-increment id then becomes the request id
 										// for the rest of the page.

@@ -513,7 +513,7 @@ namespace vim
 										var log_old_fa_share = new dbFavoriteAttribLog();
 										log_old_fa_share.guid = new_ssi.guid;
 										log_old_fa_share.favorite = new_ssi.favorite;
-										log_old_fa_share.op = (int)FavoriteAttribOperation.Code.ChangeShare;
+										log_old_fa_share.op = (int)FavoriteAttribOperation.Code.Visibility;
 										log_old_fa_share.request_id = 0;
 										dbc.Insert(log_old_fa_share);
 

@@ -313,7 +313,7 @@ namespace vim
 					if(IsOpen)
 					{
 						THIS.try_transaction_rollback(dbc => {
-							var preset_record = dbc.Table<dbPreset>().Where(row => row.role == (int)MarkerPreset.RoleType.Preset && row.abbr == abbr).FirstOrDefault();
+							var preset_record = dbc.Table<dbPreset>().Where(row => row.role == (int)MarkerPreset.NodeRole.Node && row.abbr == abbr).FirstOrDefault();
 							if(preset_record != null) set = MarkerPreset.Deserialize(preset_record.preset);
 							var ret = amazon.lib.ResultInfo.Ok;
 							return ret;
@@ -369,7 +369,7 @@ namespace vim
 					log.op = (int)MarkerPresetOperation.Code.Add;
 					dbc.Insert(log);
 					log.request_id = log.id; dbc.Update(log);						
-					if(dbSet.role == (int)MarkerPreset.RoleType.Group)
+					if(dbSet.role == (int)MarkerPreset.NodeRole.Folder)
 					{
 						foreach(var row in dbc.Table<dbPreset>().Where(row => row.parent_guid == dbSet.guid)) addToLog(dbc, row, processed);
 					}
