@@ -326,7 +326,7 @@ namespace vim
                     return result;
                 // Only object A's bind id places the point, since A is the item that created the
                 // marker.
-                ralveto.Project.PermanentInstanceCadPartId key = new ralveto.Project.PermanentInstanceCadPartId() { sceneBindUniqueId = s.sceneBindUniqueIdA };
+                ralveto.Project.PermanentInstanceCadPartId key = new ralveto.Project.PermanentInstanceCadPartId() { sceneBindUniqueId = (long)s.sceneBindUniqueIdA };
                 if (project.bind3D.Find(key, out var guid))
                 {
                     if (project.bind3D.GetTransform(guid, out var tr))
@@ -351,7 +351,7 @@ namespace vim
                     }
                     else
                     {
-                        ralveto.Project.PermanentInstanceCadPartId key = new ralveto.Project.PermanentInstanceCadPartId() { sceneBindUniqueId = s.sceneBindUniqueIdA };
+                        ralveto.Project.PermanentInstanceCadPartId key = new ralveto.Project.PermanentInstanceCadPartId() { sceneBindUniqueId = (long)s.sceneBindUniqueIdA };
                         // The result of Find is ignored. Each contact falls back to its absolute
                         // position when GetTransform fails for the returned guid.
                         bool b = project.bind3D.Find(key, out var guid);

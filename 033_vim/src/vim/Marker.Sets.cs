@@ -552,7 +552,7 @@ namespace vim {
 					// unless a resync is already in progress.
 					if(op.exist_errors && !syncList_executing)
 					{ 
-						_ = this.SyncList(null, false);
+						this.SyncList(null, false);
 					}
 				}
 			}
