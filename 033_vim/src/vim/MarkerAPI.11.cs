@@ -8,18 +8,35 @@ public partial class MarkerAPI
     {
         public partial class TaskExportFile
         {
-            async Task markerDownloadAsync(Marker m)
+            /// <summary>
+            /// Loads one marker's missing files on its own copy of this task: the Process steps keep
+            /// the marker's ctx, m and queues in fields, and markers load in parallel.
+            /// </summary>
+            async Task LoadMarkerContentAsync(AppOp.Context cctx, System.Threading.Channels.Channel<QueueItem> hostQueue, Marker m)
             {
-                await api.markerDownloadAsync(cctx, m, hostQueue);
+                await new TaskExportFile(api) {loadFullCache = loadFullCache, loadFullCacheSettings = loadFullCacheSettings}.execute(cctx, m, hostQueue);
             }
+            /// <summary>
+            /// Entry point of the export and sync callers: markers null means all loaded markers;
+            /// with a path the loaded markers are also exported to it (BCF when envBCF is set).
+            /// </summary>
+            public Task<(ResultInfo, System.Collections.Generic.List<Marker> next_error)> DoAsync(AppOp.Context ctx, AppOp.IProgressReporter progress = null,
+                System.Collections.Generic.List<Marker> markers = null, IEnvBCF envBCF = null, bool asUpdateBCF = false, bool loadFullCache = false,
+                string path = null, BcfVersionIndex bcfVersionIndex = default)
+            {
+                return Do(ctx, progress, markers, envBCF, asUpdateBCF, loadFullCache, path, bcfVersionIndex);
+            }
+            AppOp.Context ctx;
+            Marker m;
+            System.Threading.Channels.Channel<QueueItem> hostQueue, queue;
             private async Task<AppOp.SkipEnum> ProcessSnapshotSmallAttachment(Marker.Comment c, Marker.BaseAttachmentComment ac)
             {
 
                 // The second element of the tuple is not needed here; only the result info goes to
                 // the host.
                 var (resInfo, _) = await api
-                    .AttachmentDownloadAsync(ctx, data_store: null, m, attach: ac,
-                        use_small_attachment: true)
+                    .AttachmentDownloadAsync(ctx, pr: null, m, attachment: ac,
+                        small: true)
                     .ConfigureAwait(false);                 
                 
                 return await ProcessOperationResultAsync(Operation.Code.AttachmentSmall, comment: c, resInfo).ConfigureAwait(false);
@@ -27,8 +44,8 @@ public partial class MarkerAPI
             private async Task<AppOp.SkipEnum> ProcessSnapshotAttachment(Marker.Comment c, Marker.BaseAttachmentComment ac)
             {
                 var (resInfo, _) = await api
-                    .AttachmentDownloadAsync(ctx, data_store: null, m, attach: ac,
-                        use_small_attachment: false)
+                    .AttachmentDownloadAsync(ctx, pr: null, m, attachment: ac,
+                        small: false)
                     .ConfigureAwait(false);
 
                 return await ProcessOperationResultAsync(Operation.Code.Attachment, comment: c, resInfo).ConfigureAwait(false);
@@ -36,7 +53,7 @@ public partial class MarkerAPI
             private async Task<AppOp.SkipEnum> ProcessSnapshotCDE(Marker.CDELink item)
             {
                 var (resInfo, _, _)  = await api.CDELinkDownloadAsync(
-                    ctx, data_store: null, item, ralveto.Project.CDELink.FileDownloadSrc.Sync,
+                    ctx, pr: null, item, ralveto.Project.CDELink.FileDownloadSrc.Sync,
                     loadFullCacheSettings.cde.IssueMaxFileSizeMB * 1024L * 1024L
                 ).ConfigureAwait(false);
 
@@ -48,7 +65,7 @@ public partial class MarkerAPI
             {
                 var (resInfo, _, _, _) = await api
                     .snapshotDownloadAsync(
-                        ctx, data_store: null, m, dc.Prev.snapshot, use_small_checkpoint: true)
+                        ctx, pr: null, m, dc.Prev.snapshot, small: true)
                     .ConfigureAwait(false);
 
                 return await ProcessOperationResultAsync(Operation.Code.SnapshotSmall, comment: c, resInfo).ConfigureAwait(false);
@@ -58,7 +75,7 @@ public partial class MarkerAPI
 
                 var (resInfo, _, _, _) = await api
                     .snapshotDownloadAsync(
-                        ctx, data_store: null, m, dc.Prev.snapshot, use_small_checkpoint: false)
+                        ctx, pr: null, m, dc.Prev.snapshot, small: false)
                     .ConfigureAwait(false);
 
                 return await ProcessOperationResultAsync(Operation.Code.Snapshot, comment: c, resInfo).ConfigureAwait(false);
@@ -67,7 +84,7 @@ public partial class MarkerAPI
             {
                 var (resInfo, _) = await api
                     .VisualOperationsDownloadAsync(
-                        ctx, data_store: null, m, visual_operations: dc.Prev.visual_operations)
+                        ctx, pr: null, m, vo: dc.Prev.visual_operations)
                     .ConfigureAwait(false);
 
                 return await ProcessOperationResultAsync(Operation.Code.VisualOperations, comment: null, resInfo).ConfigureAwait(false);
@@ -167,6 +184,37 @@ public partial class MarkerAPI
                 }
                 return true;
             }
+            /// <summary>
+            /// Points the Process steps at this marker's context and queues, then runs the step for
+            /// the operation's code; a comment on a snapshot or markup step means the diff
+            /// comment's previous state. Returns false when the export has to stop.
+            /// </summary>
+            Task<bool> runOperation(AppOp.Context ctx, System.Threading.Channels.Channel<QueueItem> hostQueue, System.Threading.Channels.Channel<QueueItem> queue, Operation operation)
+            {
+                this.ctx = ctx; this.hostQueue = hostQueue; this.queue = queue; m = operation.marker;
+                var c = operation.comment;
+                var dc = c as Marker.DiffComment;
+                switch (operation.code)
+                {
+                    case Operation.Code.SyncComments: return ProcessPartOperation(ProcessCommentsSync);
+                    case Operation.Code.SnapshotSmall: return ProcessPartOperation(dc != null ? () => ProcessSnapshotSmall(dc, c) : ProcessSnapshotSmall);
+                    case Operation.Code.Snapshot: return ProcessPartOperation(dc != null ? () => ProcessSnapshot(dc, c) : ProcessSnapshot);
+                    case Operation.Code.VisualOperations: return ProcessPartOperation(dc != null ? () => ProcessVisOperations(dc) : ProcessVisOperations);
+                    case Operation.Code.AttachmentSmall: return ProcessPartOperation(() => ProcessSnapshotSmallAttachment(c, (Marker.BaseAttachmentComment)c));
+                    case Operation.Code.Attachment: return ProcessPartOperation(() => ProcessSnapshotAttachment(c, (Marker.BaseAttachmentComment)c));
+                    case Operation.Code.CDELink: return ProcessPartOperation(() => ProcessSnapshotCDE(operation.cde_link));
+                    default: return Task.FromResult(true);
+                }
+            }
+            /// <summary>
+            /// Last step of a marker: nothing in this tree records copy-marked images, so only the
+            /// cancel check is left. Returns true (End already written) when the export was cancelled.
+            /// </summary>
+            async Task<bool> downloadCopyMarkedImages(AppOp.Context ctx, System.Threading.Channels.Channel<QueueItem> hostQueue, System.Threading.Channels.Channel<QueueItem> queue, Marker m)
+            {
+                this.ctx = ctx; this.hostQueue = hostQueue; this.queue = queue; this.m = m;
+                return await CheckHostQueueCancelOrCompleteAsync();
+            }
             #endregion
 
             internal async Task<AppOp.SkipEnum> ProcessCommentsSync()
@@ -178,19 +226,19 @@ public partial class MarkerAPI
             }
             internal async Task<AppOp.SkipEnum> ProcessSnapshotSmall()
             {
-                var (res, _, _, _) = await api.SnapshotDownloadAsync(ctx, pr: null, m, use_small_checkpoint: true)
+                var (res, _, _, _) = await api.SnapshotDownloadAsync(ctx, pr: null, m, small: true)
                     .ConfigureAwait(false);
                 return await ProcessOperationResultAsync(Operation.Code.SnapshotSmall, comment: null, res).ConfigureAwait(false);
             }
             internal async Task<AppOp.SkipEnum> ProcessSnapshot()
             {
-                var (res, _, _, _) = await api.SnapshotDownloadAsync(ctx, pr: null, m, use_small_checkpoint: false)
+                var (res, _, _, _) = await api.SnapshotDownloadAsync(ctx, pr: null, m, small: false)
                     .ConfigureAwait(false);
                 return await ProcessOperationResultAsync(Operation.Code.Snapshot, comment: null, res).ConfigureAwait(false);
             }
             internal async Task<AppOp.SkipEnum> ProcessVisOperations()
             {
-                var (res, _) = await api.VisualOperationsDownloadAsync(ctx, data_store: null, m, m.visual_operations).ConfigureAwait(false);
+                var (res, _) = await api.VisualOperationsDownloadAsync(ctx, pr: null, m, m.visual_operations).ConfigureAwait(false);
                 return await ProcessOperationResultAsync(Operation.Code.VisualOperations, comment: null, res).ConfigureAwait(false);
             }
         }

@@ -8,7 +8,7 @@ namespace vim {
 
 		public partial class TaskExportFile {
 			
-			public struct Operation {
+			public class Operation {
 
 				public enum Code : Int32 {
 					SyncComments,
@@ -17,7 +17,16 @@ namespace vim {
 					CDELink,
 					Attachment,
 					AttachmentSmall,
-					VisualOperations
+					VisualOperations,
+					// Names the 047 skip prompts use; the first four are the download steps above.
+					DownloadComments = SyncComments,
+					DownloadSnapshots = Snapshot,
+					DownloadDocumentAttachment = CDELink,
+					DownloadAttachments = Attachment,
+					UploadSnapshots,
+					UploadAttachments,
+					CHECK_AVAILABILITY,
+					UPLOAD
 				};
 
 				public Code code;
@@ -67,10 +76,10 @@ namespace vim {
 				}
 				#region cde_link_for_field
 				// Document links are fetched only in full-cache mode and only when the filter is
-				// not None. With the Open filter, issues in a done category are left out.
-				if (!skip_files && loadFullCache && loadFullCacheSettings != null && loadFullCacheSettings.cde.IssueFilter != ralveto.Utils.Options.CDE_ISSUES.None) {
+				// not None. With the CurrentIssues filter, issues in a done category are left out.
+				if (!skip_files && loadFullCache && loadFullCacheSettings != null && loadFullCacheSettings.cde.IssueFilter != (int)LoadFullCahceAndGCSettings.CDE.IssueFilterEnum.None) {
 					bool load_content = true;
-					if (loadFullCacheSettings.cde.IssueFilter == ralveto.Utils.Options.CDE_ISSUES.Open) load_content = !Marker.api.Custom.IsCategoryDone(m);
+					if (loadFullCacheSettings.cde.IssueFilter == (int)LoadFullCahceAndGCSettings.CDE.IssueFilterEnum.CurrentIssues) load_content = !Marker.api.Custom.IsCategoryDone(m);
 					if (load_content) {
 						var links = m.GetCDELinksForDownloadForField();
 						if(links!=null) {

@@ -45,7 +45,7 @@ namespace vim
                     if(m.LastRequestOrderComments < m.LastOrderComments)
                     {
 
-                        if(!await action(async () => await hostQueue.Writer.WriteAsync(new QueueItem {operation = new Operation {marker = m, typeCode = Operation.TypeCode.Comments}, src = queue})))
+                        if(!await action(async () => await hostQueue.Writer.WriteAsync(new QueueItem {operation = new Operation {marker = m, code = Operation.Code.SyncComments}, src = queue})))
                         {
                             return;
                         }
@@ -66,7 +66,7 @@ namespace vim
                             // again.
                             if(!api.getCache().GetSnapshotFile(m, true, out var _))
                             {
-                                if(!await action(async () => await hostQueue.Writer.WriteAsync(new QueueItem {operation = new Operation {marker = m, typeCode = Operation.TypeCode.SnapShotSmall}, src = queue})))
+                                if(!await action(async () => await hostQueue.Writer.WriteAsync(new QueueItem {operation = new Operation {marker = m, code = Operation.Code.SnapshotSmall}, src = queue})))
                                 {
                                     return;
                                 }
@@ -78,7 +78,7 @@ namespace vim
                         {
                             if(!api.getCache().GetSnapshotFile(m, false, out var _))
                             {
-                                if(!await action(async () => await hostQueue.Writer.WriteAsync(new QueueItem {operation = new Operation {marker = m, typeCode = Operation.TypeCode.SnapShotFull}, src = queue}))) 
+                                if(!await action(async () => await hostQueue.Writer.WriteAsync(new QueueItem {operation = new Operation {marker = m, code = Operation.Code.Snapshot}, src = queue}))) 
                                 {
                                     return;
                                 }
@@ -91,7 +91,7 @@ namespace vim
                         {
                             if(!api.getCache().GetVOFile(m, m.visual_operations, out var _))
                             {
-                                if(!await action(async () => await hostQueue.Writer.WriteAsync(new QueueItem {operation = new Operation {marker = m, typeCode = Operation.TypeCode.VO}, src = queue})))
+                                if(!await action(async () => await hostQueue.Writer.WriteAsync(new QueueItem {operation = new Operation {marker = m, code = Operation.Code.VisualOperations}, src = queue})))
                                 {
                                     return;
                                 }
@@ -101,11 +101,11 @@ namespace vim
 
                     {//CDE  
                         // CDE links are downloaded only under full cache loading and a filter
-                        // policy other than NONE. WithStatusesAsOpen excludes completed issues.
-                        if(loadFullCache && loadFullCacheSettings != null && loadFullCacheSettings.cde.IssueFilter != LoadFullCahceAndGCSettings.IssueFilterPolicy.NONE)
+                        // policy other than None. CurrentIssues excludes completed issues.
+                        if(loadFullCache && loadFullCacheSettings != null && loadFullCacheSettings.cde.IssueFilter != (int)LoadFullCahceAndGCSettings.CDE.IssueFilterEnum.None)
                         {
                             bool download = true;
-                            if(loadFullCacheSettings.cde.IssueFilter == LoadFullCahceAndGCSettings.IssueFilterPolicy.WithStatusesAsOpen)
+                            if(loadFullCacheSettings.cde.IssueFilter == (int)LoadFullCahceAndGCSettings.CDE.IssueFilterEnum.CurrentIssues)
                                 download = !Marker.api.Custom.IsCategoryDone(m);
                             if(download)
                             {
@@ -114,7 +114,7 @@ namespace vim
                                 {
                                     foreach(var item in items)
                                     {
-                                        if(!await action(async () => await hostQueue.Writer.WriteAsync(new QueueItem {operation = new Operation {marker = m, typeCode = Operation.TypeCode.CDE, oneCDE = item}, src = queue})))
+                                        if(!await action(async () => await hostQueue.Writer.WriteAsync(new QueueItem {operation = new Operation {marker = m, code = Operation.Code.CDELink, cde_link = item}, src = queue})))
                                         {
                                             return;
                                         }
@@ -139,16 +139,15 @@ namespace vim
                                     {
                                         if(!api.getCache().GetAttachmentFile(m, ac, true, out var _))
                                         {
-                                            // The comment ID is also passed as the snapshot key
-                                            // for attachments.
+                                            // The attachment comment itself goes with the
+                                            // operation.
                                             if(!await action(async () => await hostQueue.Writer.WriteAsync(new QueueItem
                                             {
                                                 operation = new Operation
                                                 {
                                                     marker = m,
-                                                    commentGUID = ac.GUID,
-                                                    snapshot = ac.GUID,
-                                                    typeCode = Operation.TypeCode.AttachmentSmall
+                                                    comment = ac,
+                                                    code = Operation.Code.AttachmentSmall
                                                 },
                                                 src = queue
                                             })))
@@ -166,9 +165,8 @@ namespace vim
                                                 operation = new Operation
                                                 {
                                                     marker = m,
-                                                    commentGUID = ac.GUID,
-                                                    snapshot = ac.GUID,
-                                                    typeCode = Operation.TypeCode.Attachment
+                                                    comment = ac,
+                                                    code = Operation.Code.Attachment
                                                 },
                                                 src = queue
                                             })))
@@ -186,7 +184,7 @@ namespace vim
                                     {
                                         if(!api.getCache().GetSnapshotFile(m, dc.Prev.snapshot, true, out var _))
                                         {
-                                            if(!await action(async () => await hostQueue.Writer.WriteAsync(new QueueItem {operation = new Operation {marker = m, commentGUID = dc.GUID, typeCode = Operation.TypeCode.DiffSnaphotSmall}, src = queue})))
+                                            if(!await action(async () => await hostQueue.Writer.WriteAsync(new QueueItem {operation = new Operation {marker = m, comment = dc, code = Operation.Code.SnapshotSmall}, src = queue})))
                                             {
                                                 return;
                                             }
@@ -194,7 +192,7 @@ namespace vim
 
                                         if(!api.getCache().GetSnapshotFile(m, dc.Prev.snapshot, false, out var _))
                                         {
-                                            if(!await action(async () => await hostQueue.Writer.WriteAsync(new QueueItem {operation = new Operation {marker = m, commentGUID = dc.GUID, typeCode = Operation.TypeCode.DiffSnaphot}, src = queue})))
+                                            if(!await action(async () => await hostQueue.Writer.WriteAsync(new QueueItem {operation = new Operation {marker = m, comment = dc, code = Operation.Code.Snapshot}, src = queue})))
                                             {
                                                 return;
                                             }
@@ -205,7 +203,7 @@ namespace vim
                                     {
                                         if(!api.getCache().GetVOFile(m, dc.Prev.visual_operations, out var _))
                                         {
-                                            if(!await action(async () => await hostQueue.Writer.WriteAsync(new QueueItem {operation = new Operation {marker = m, commentGUID = dc.GUID, typeCode = Operation.TypeCode.AnswersVO}, src = queue})))
+                                            if(!await action(async () => await hostQueue.Writer.WriteAsync(new QueueItem {operation = new Operation {marker = m, comment = dc, code = Operation.Code.VisualOperations}, src = queue})))
                                             {
                                                 return;
                                             }
@@ -236,7 +234,7 @@ namespace vim
                             var res = rd.Result;
                             if(res.op == QueueItem.Op.UserCancel)
                             {
-                                await (hostQueue.Writer.WriteAsync(new QueueItem {op = QueueItem.Op.End, resInfo = amazon.lib.ResultInfo.UserCancelled}));
+                                await (hostQueue.Writer.WriteAsync(new QueueItem {op = QueueItem.Op.End, resInfo = amazon.lib.ResultInfo.UserCancel}));
                                 return false;
                             }
                             else if(res.op == QueueItem.Op.RequestSkip)
@@ -245,7 +243,7 @@ namespace vim
                                 // result decides whether the next item is queued.
                                 res.skip = AppOp.SkipEnum.Skip;
                                 await (hostQueue.Writer.WriteAsync(res));
-                                return res.resInfo.Result == amazon.lib.Result.OK;
+                                return res.resInfo.IsOk;
                             }
                         }
                     }

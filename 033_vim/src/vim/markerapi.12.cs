@@ -136,11 +136,13 @@ public partial class MarkerAPI {
 												item_1.skip = await skipContextProgressReporter.RequestSkipContentAsync(api, item_1.operation, item_1.resInfo).ConfigureAwait(false);
 											} else {
 												switch (item_1.operation.code) {
-													case Operation.Code.FetchMakerContent:
-													case Operation.Code.FetchComments:
-													case Operation.Code.FetchPreview:
-													case Operation.Code.FetchAttachments:
-													case Operation.Code.FetchCDELinks: {
+													case Operation.Code.SyncComments:
+													case Operation.Code.SnapshotSmall:
+													case Operation.Code.Snapshot:
+													case Operation.Code.VisualOperations:
+													case Operation.Code.AttachmentSmall:
+													case Operation.Code.Attachment:
+													case Operation.Code.CDELink: {
                             // Only a missing or forbidden sub-resource is skipped by default; any
                             // other error aborts the whole load.
                             if (item_1.resInfo.res == Result.MissingObject || item_1.resInfo.res == Result.Forbidden)
