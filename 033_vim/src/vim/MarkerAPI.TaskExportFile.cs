@@ -8,8 +8,8 @@ namespace vim
         public partial class TaskExportFile
         {
             /// <summary>
-            /// Never set to true in this class, so the CDE step below runs only if it is set
-            /// elsewhere.
+            /// Set by Do from its LoadFullCache argument (and copied to each marker's task); the CDE
+            /// step below runs only when it is true.
             /// </summary>
             private bool loadFullCache = false;
             private LoadFullCahceAndGCSettings loadFullCacheSettings = null;
