@@ -23,7 +23,7 @@ namespace vim {
                 sqlc = null;
                 try
                 {
-                    string project_dir = ProjectReference.MakeProjectDir(projectReference.folderName());
+                    string project_dir = ProjectReference.MakeProjectDir(projectReference.FolderName);
                     string db_path = Path.Combine(project_dir, DB_NAME);
                     if (File.Exists(db_path))
                     {
@@ -72,7 +72,7 @@ namespace vim {
                 sqlc = null;
                 try
                 {
-                    string project_dir = ProjectReference.MakeProjectDir(projectReference.folderName());
+                    string project_dir = ProjectReference.MakeProjectDir(projectReference.FolderName);
                     string db_path = Path.Combine(project_dir, DB_NAME);
                     bool just_created = false;
                     if (File.Exists(db_path))
@@ -299,6 +299,8 @@ namespace vim {
                 [PrimaryKey]
                 public int id { get; set; }
                 public int value { get; set; }
+                // Ids of the schema flags validateDB/initDB keep at 1; above the ParamType ids (1-15), below SIZE.
+                public static class Id { public const int INT_VERSION = 16, LOG_LAST_BYTES = 17, MARKER_HIDED = 18, MARKER_LOG = 19, ATTACHMENT_BODY = 20, SNAPSHOT_BODY = 21, MARKER_BODY = 22; }
             }
             [Table("Param")]
             public class ParamAsBlob

@@ -152,7 +152,7 @@ namespace vim
                 a.pr?.Report(new ProgressReporterCmd().SetProgress((float)i / (float)n));
 
                 var marker = loadedMarkers[i];
-                (var typeGUID, var statusGUID) = dmo(marker);
+                (var typeGUID, var statusGUID) = (marker.custom_type_GUID, marker.custom_status_GUID);
                 // Legacy markers that carry clash data are counted as the clash type, not the
                 // legacy type.
                 if (typeGUID == LEGACY_GUID && marker.clash != null) typeGUID = CustomAPI.TypeNavisworksClashGUID;
@@ -537,9 +537,9 @@ namespace vim
                         {
                             SPermissions perm = SPermissions.Deserialize(value);
                             // Stored permissions are used only when their list covers every
-                            // operation up to PermOP.Terminator and they belong to the current
+                            // operation up to Marker.OP.SIZE and they belong to the current
                             // user; otherwise permissions stays null.
-                            if (perm.ops != null && perm.ops.Count >= (int)PermOP.Terminator && UserInfo.IsUserEmailSameAsCurrent(perm.email))
+                            if (perm.ops != null && perm.ops.Count >= (int)Marker.OP.SIZE && UserInfo.IsUserEmailSameAsCurrent(perm.email))
                             {
                                 permissions = perm;
                             }
@@ -877,7 +877,7 @@ namespace vim
                             marker.comments = getComments(dbc, GUID);
                         return ResultInfo.Ok;
                     }, false); ;
-                    Debug.Assert(dbc_pool.Count == 0);
+                    // (no connection pool to check here: the cache holds one connection, sqlc)
                     return marker;
                 }
             }

@@ -314,6 +314,7 @@ namespace vim {
         Attachment  = 1,
         Differences = 2,
         Markups     = 3,
+        Status      = 4,
       }
     }
 

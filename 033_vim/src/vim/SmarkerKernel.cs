@@ -89,7 +89,7 @@ namespace vim
                             }
                         case 74:
                             {
-                                global::Vector3.DeserializeLengthDelimited(stream, ref instance.position3d);
+                                vim.Vector3.DeserializeLengthDelimited(stream, ref instance.position3d);
                                 continue;
                             }
                         case 80:
@@ -114,7 +114,7 @@ namespace vim
                             }
                         case 114:
                             {
-                                global::Vector3d.DeserializeLengthDelimited(stream, ref instance.position3d_bind);
+                                vim.Vector3d.DeserializeLengthDelimited(stream, ref instance.position3d_bind);
                                 continue;
                             }
                         case 122:
@@ -217,7 +217,7 @@ namespace vim
                 uint size3;
                 using (var memStream = SilentOrbit.ProtocolBuffers.ProtocolParser.RecyclableMemoryStreamManager.GetStream())
                 {
-                    global::Vector3.Serialize(memStream, instance.position3d);
+                    vim.Vector3.Serialize(memStream, instance.position3d);
                     size3 = (uint)memStream.Length;
                     SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, size3);
                     memStream.WriteTo(stream);
@@ -242,7 +242,7 @@ namespace vim
                 uint size4;
                 using (var memStream = SilentOrbit.ProtocolBuffers.ProtocolParser.RecyclableMemoryStreamManager.GetStream())
                 {
-                    global::Vector3d.Serialize(memStream, instance.position3d_bind);
+                    vim.Vector3d.Serialize(memStream, instance.position3d_bind);
                     size4 = (uint)memStream.Length;
                     SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, size4);
                     memStream.WriteTo(stream);

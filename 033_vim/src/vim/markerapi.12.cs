@@ -92,7 +92,7 @@ public partial class MarkerAPI {
 						while (true) {
 							for (; !ending && execute_count < req_limit && markers_index < markers.Count; markers_index++, execute_count++) {
 								var m = markers[markers_index];
-								Task.Run(() => LoadMarkerContentAsync(cctx, hostQueue, m));
+								Task.Run(() => execute(cctx, m, hostQueue));
 							}
 
 							// Exits only when nothing is running, whether the markers are
@@ -136,11 +136,11 @@ public partial class MarkerAPI {
 												item_1.skip = await skipContextProgressReporter.RequestSkipContentAsync(api, item_1.operation, item_1.resInfo).ConfigureAwait(false);
 											} else {
 												switch (item_1.operation.code) {
-													case Operation.Code.FetchMakerContent:
-													case Operation.Code.FetchComments:
-													case Operation.Code.FetchPreview:
-													case Operation.Code.FetchAttachments:
-													case Operation.Code.FetchCDELinks: {
+													case Operation.Code.VisualOperations:
+													case Operation.Code.SyncComments:
+													case Operation.Code.Snapshot: case Operation.Code.SnapshotSmall:
+													case Operation.Code.Attachment: case Operation.Code.AttachmentSmall:
+													case Operation.Code.CDELink: {
                             // Only a missing or forbidden sub-resource is skipped by default; any
                             // other error aborts the whole load.
                             if (item_1.resInfo.res == Result.MissingObject || item_1.resInfo.res == Result.Forbidden)
