@@ -40,6 +40,11 @@ if(SMarkerOperation.IsOnline(op.src))dbc.Insert(new dbMarkerLogOnline(){id=log.i
 
 postLogChanged();
 }
+// Written for the build: the reverse of logAdd for an operation that leaves the local log.
+void logRem(SQLite.SQLiteConnection dbc,SMarkerOperation op){
+if(OnlyMem){log_mem.Remove(op);}else{dbc.Delete<dbMarkerLog>(op.db_id);dbc.Delete<dbMarkerLogOnline>(op.db_id);}
+postLogChanged();
+}
 
 List<SMarker.Comment> getComments(SQLite.SQLiteConnection dbc,Guid marker_GUID){return getComments(dbc,marker_GUID.ToString());}
 List<SMarker.Comment> getComments(SQLite.SQLiteConnection dbc,string marker_guid){
@@ -381,13 +386,13 @@ foreach(dbMarkerComment rec in dbc.Table<dbMarkerComment>().Where(rec=>rec.marke
 
 public ResultInfo OperationComplete(SMarkerOperation op){return try_transaction_commit(dbc=>{
 // An operation without results counts as successful.
-bool success=op.results==null?true:op.result.success;
+bool success=op.results==null?true:op.result.ResInfo.IsOk;
 
 // Failed operations echoed from the server are only logged; everything else is handled, and the
 // log row is deleted at the end in every case.
-if((op.server_oper==null)||(op.server_oper!=null&&success)){
+if((op.src!=SMarkerOperation.Src.Remote)||(op.src==SMarkerOperation.Src.Remote&&success)){
 if(success){
-if(op.server_oper==null){
+if(op.src!=SMarkerOperation.Src.Remote){
 // Operations without a server echo come from the local log and leave it here.
 logRem(dbc,op);
 }
@@ -397,24 +402,24 @@ Custom.OperationDone(dbc,op);
 switch(op.code){
 	case SMarkerOperation.Code.Get:break;
 	case SMarkerOperation.Code.Add:
-		Marker.api.ErrorsAdd(op);
+		ErrorsAdd(op);
 	break;
 	case SMarkerOperation.Code.AddComments:
 		int resultId=op.result.id;
 		if((resultId==(int)SMarkerOperation.Result.Id.REMOTE_CONNECTION_FAILED)||(resultId==(int)SMarkerOperation.Result.Id.MODIFICATION_UPLOAD_FAILED)){
-		SMarker s=op.in_marker;s=s!=null?s:Marker.api.GetBody(op.in_marker.GUID,op.in_marker.db_id);
+		SMarker s=op.in_marker;s=s!=null?s:GetBody(op.in_marker.GUID,op.in_marker.db_id);
 		if(s!=null){
 			// After a failed upload the requested counter is reset to the confirmed one, so the
 			// comments are requested again.
 			s.last_request_order_comments=s.last_order_comments;
 			if(OnlyMem){
-				Marker.api.markersMap[s.GUID].last_request_order_comments=s.last_request_order_comments;
+				markersMap[s.GUID].last_request_order_comments=s.last_request_order_comments;
 			}else{
 				dbMarker body=new dbMarker(){id=s.db_id,guid=s.guid,marker=SMarker.SerializeToBytes(s)};
 				dbc.Update(body);
 			}
 		}
-		Marker.api.ErrorsComments(false);
+		ErrorsAdd(op);
 		}else{
 		checkModificationIgnored(op);
 		}
@@ -423,7 +428,7 @@ switch(op.code){
 		if(op.results!=null)foreach(SMarkerOperation.Result r in op.results){
 			switch(r.id){
 			case (int)amazon.lib.Result.Forbidden:
-			SMarker s=op.in_marker;s=s!=null?s:Marker.api.GetBody(op.in_marker.GUID,op.in_marker.db_id);
+			SMarker s=op.in_marker;s=s!=null?s:GetBody(op.in_marker.GUID,op.in_marker.db_id);
 			if(s!=null){
 			// The server refused the read mark, so the marker is made unread again.
 			s.unread=true;
@@ -438,7 +443,7 @@ switch(op.code){
 		if(op.results!=null)foreach(SMarkerOperation.Result r in op.results){
 			switch(r.id){
 			case (int)amazon.lib.Result.Forbidden:
-			SMarker s=op.in_marker;s=s!=null?s:Marker.api.GetBody(op.in_marker.GUID,op.in_marker.db_id);
+			SMarker s=op.in_marker;s=s!=null?s:GetBody(op.in_marker.GUID,op.in_marker.db_id);
 			if(s!=null){
 			// -1 is the value used when the server refused to mark comments as read.
 			s.unread_comments=-1;
@@ -463,11 +468,11 @@ switch(op.code){
 					sm.snapshot.links=inMarker.snapshot.links;
 					sm.snapshot.filename=inMarker.snapshot.filename;
 				}
-				Marker pm=getInMenu(sm);
-				if(pm!=null)pm.onLinksChanged();
+				Marker pm=Marker.api.GetLoaded(sm.GUID);
+				if(pm!=null)Marker.api.postOnMarkerChanged(pm,Marker.Field.Snapshot);
 				return ResultInfo.Ok;
 			}else{
-				SMarker body=Marker.api.GetBody(op.in_marker.GUID,op.in_marker.db_id);
+				SMarker body=GetBody(op.in_marker.GUID,op.in_marker.db_id);
 				if((body!=null)&&(body.snapshot!=null)){
 					op.out_marker.snapshot=body.snapshot;
 					SMarker inMarker=op.in_marker;
@@ -483,8 +488,8 @@ switch(op.code){
 
 		FixDiffAndOps(dbc,op.in_marker,op);
 
-		if(Markers.Topic.isStatus(op.uploading_fields)){
-			SMarker body=Marker.api.GetBody(op.in_marker.GUID,op.in_marker.db_id);
+		if((op.uploading_fields&(ulong)(Marker.Field.Status|Marker.Field.CustomStatus))!=0){
+			SMarker body=GetBody(op.in_marker.GUID,op.in_marker.db_id);
 			if((body!=null)&&(body.snapshot!=null)){
 				// With a marker list in EXTRAS, status permalinks are gathered for a later call
 				// instead of being made one by one.
@@ -500,7 +505,7 @@ switch(op.code){
 		foreach(SMarker.Comment mc in op.out_comments){if(mc.type==SMarker.Comment.CommentType.Status){cs=mc;break;}}
 		if(cs!=null)if(OnlyMem){
 			SMarker s=markersMap[op.in_marker.GUID];
-			if((s!=null)&&(s.snapshot!=null)&&s.insertComments(op.out_comments)){
+			if((s!=null)&&(s.snapshot!=null)&&s.insertComments(op.out_comments)>0){
 			}else{
 			Marker.makePermalinkForStatusComment(s);
 			}
@@ -514,11 +519,11 @@ switch(op.code){
 			comm.comment=SMarker.Comment.SerializeToBytes(cm);
 			dbc.Update(comm);
 
-			SMarker s=Marker.api.GetBody(op.in_marker.GUID,op.in_marker.db_id);
+			SMarker s=GetBody(op.in_marker.GUID,op.in_marker.db_id);
 			if(s!=null){
 				s.last_status_comment=cm;
-				Marker pm=getInMenu(s);
-				if(pm!=null)pm.onLinkChanged();
+				Marker pm=Marker.api.GetLoaded(s.GUID);
+				if(pm!=null)Marker.api.postOnMarkerChanged(pm,Marker.Field.Snapshot);
 			}
 		}
 		}
@@ -529,10 +534,10 @@ switch(op.code){
 		// Already in a transaction, so this call joins it and does not commit separately.
 		try_transaction_commit(dbc2=>{
 		clearLogDeletedMarkerAndCheckAdded(dbc2,op.in_marker);return ResultInfo.Ok;});
-		Marker p=Marker.FindById(op.in_marker.id);
-		if(p!=null)mview.RemMark(p);
+		Marker p=Marker.api.GetLoaded(op.in_marker.GUID);
+		if(p!=null)Marker.api.postOnMarkerDeleted(p);
 	}else if(op.result.id==(int)amazon.lib.Result.Forbidden){
-		SMarker body=Marker.api.GetBody(op.in_marker.GUID,op.in_marker.db_id);
+		SMarker body=GetBody(op.in_marker.GUID,op.in_marker.db_id);
 		if(body!=null){
 			body.hidden=false;
 			if(OnlyMem){
@@ -541,8 +546,8 @@ switch(op.code){
 				dbMarker lb=new dbMarker(){id=body.db_id,guid=body.guid,marker=SMarker.SerializeToBytes(body)};
 				dbc.Update(lb);
 			}
-			Marker p=Marker.FindById(body.id);
-			if(p!=null)p.onHiddenChanged();
+			Marker p=Marker.api.GetLoaded(body.GUID);
+			if(p!=null)Marker.api.postOnMarkerChanged(p,Marker.Field.Visibility);
 		}
 	}
 	break;
@@ -550,7 +555,7 @@ switch(op.code){
 		// True for Hide with any result other than NOT_FOUND, and for Unhide with NOT_FOUND;
 		// hidden is then set false for Hide and true for Unhide.
 		if(op.code==SMarkerOperation.Code.Hide^op.result.id==(int)amazon.lib.Result.NotFound){
-		SMarker s=op.in_marker;s=s!=null?s:Marker.api.GetBody(op.in_marker.GUID,op.in_marker.db_id);
+		SMarker s=op.in_marker;s=s!=null?s:GetBody(op.in_marker.GUID,op.in_marker.db_id);
 		if(s!=null){
 		s.hidden=op.code==SMarkerOperation.Code.Unhide;
 		if(OnlyMem){
@@ -559,13 +564,13 @@ switch(op.code){
 			dbMarker body=new dbMarker(){id=s.db_id,guid=s.guid,marker=SMarker.SerializeToBytes(s)};
 			dbc.Update(body);
 		}
-		Marker p=Marker.FindById(s.id);
-		if(p!=null)p.onHiddenChanged();
+		Marker p=Marker.api.GetLoaded(s.GUID);
+		if(p!=null)Marker.api.postOnMarkerChanged(p,Marker.Field.Visibility);
 		}
 		}
 	break;
 	case SMarkerOperation.Code.File_Delete_Image:{
-		SMarker s=op.in_marker;s=s!=null?s:Marker.api.GetBody(op.in_marker.GUID,op.in_marker.db_id);
+		SMarker s=op.in_marker;s=s!=null?s:GetBody(op.in_marker.GUID,op.in_marker.db_id);
 		if(s!=null)
 		if((s.snapshot!=null)&&(s.snapshot.image!=null)&&s.snapshot.image.canDelete){
 		s.snapshot.image=null;
@@ -579,7 +584,7 @@ switch(op.code){
 		}
 	}break;
 	case SMarkerOperation.Code.File_Delete_Marker:{
-		SMarker s=op.in_marker;s=s!=null?s:Marker.api.GetBody(op.in_marker.GUID,op.in_marker.db_id);
+		SMarker s=op.in_marker;s=s!=null?s:GetBody(op.in_marker.GUID,op.in_marker.db_id);
 		if(s!=null)if(s.snapshot!=null){
 		s.snapshot.clear();
 		if(OnlyMem){
@@ -592,7 +597,7 @@ switch(op.code){
 		}
 	}break;
 	case SMarkerOperation.Code.File_Delete_LCF:{
-		SMarker s=op.in_marker;s=s!=null?s:Marker.api.GetBody(op.in_marker.GUID,op.in_marker.db_id);
+		SMarker s=op.in_marker;s=s!=null?s:GetBody(op.in_marker.GUID,op.in_marker.db_id);
 		if(s!=null)if(s.snapshot!=null && s.snapshot.issue_params!=null){
 		s.snapshot.issue_params=null;
 		if(OnlyMem){
@@ -606,10 +611,10 @@ switch(op.code){
 	}break;
 	}
 }
-}else if(!Network.IsOfflineMode){
-	console("Operation "+op.code+" uuid:"+op.server_oper.uuid+" failed to echo: "+op.result.id);
+}else if(Marker.api.web.MarkerOperationEnabled()){
+	Log.Write("Operation "+op.code+" uuid:"+op.in_marker?.guid+" failed to echo: "+op.result.id);
 }
-dbc.Delete(op.log);
+dbc.Delete<dbMarkerLog>(op.db_id);
 return ResultInfo.Ok;
 }
 

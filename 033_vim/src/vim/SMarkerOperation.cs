@@ -37,7 +37,9 @@ namespace vim
 			AddStatuses = 13,
 			AddWorkflow = 14,
 			AddTypes = 15,
-			DeleteDefaultType = 16
+			DeleteDefaultType = 16,
+			// Codes MarkerAPI.Cache.OperationComplete (Cache.cs) handles; not sent by this build.
+			Hide = 17, Unhide = 18, File_Delete_Image = 19, File_Delete_Marker = 20, File_Delete_LCF = 21
 		}
 
 		/// <summary>
@@ -64,6 +66,8 @@ namespace vim
 			public int id { get; set; }
 			public string info { get; set; }
 			public string user_info { get; set; }
+			// Result ids of failed AddComments uploads (Cache.OperationComplete); above every amazon.lib.Result value.
+			public enum Id { REMOTE_CONNECTION_FAILED = 1001, MODIFICATION_UPLOAD_FAILED = 1002 }
 
 			/// <summary>
 			/// Maps the raw id back to the result enum. An id the enum does not define, such as a
@@ -382,6 +386,10 @@ namespace vim
         /// </summary>
         [NonSerialized]
         public ralveto.Project project;
+        // Optional caller data, not serialized; a List<SMarker> here gathers the bodies whose status
+        // changed (Cache.OperationComplete).
+        [NonSerialized]
+        public object EXTRAS;
 
         public bool clash_sync { get; set; }
         public bool rclash_sync { get; set; }
