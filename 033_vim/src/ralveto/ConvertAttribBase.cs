@@ -246,7 +246,14 @@ public enum FlagsEnum
  IgnorePropertyInternalName= 0x0008,
  IgnoreStringValueCase= 0x0010,
  IgnoreStringValueDiacritics= 0x0020,
- IgnoreStringValueCharacterWidths= 0x0040
+ IgnoreStringValueCharacterWidths= 0x0040,
+ InfCategory= 0x0080,
+ InfValue= 0x0100,
+ CategoryWithSpaces= 0x0200,
+ ValueWithSpaces= 0x0400,
+ MatchCase= 0x0800,
+ MatchWholeWord= 0x1000,
+ ValueAsWords= 0x2000
 }
 [Flags]
 internal enum NwFlagsEnum

@@ -267,7 +267,7 @@ namespace ralveto
                     var loc = this.GetLocation(i);
                     if (loc != null)
                     {
-                        if ((loc.cloud_flags & ItemLocation.ILFlags.ExistsFlag) == 0)
+                        if ((loc.cloud_flags & (int)ItemLocation.Flags.CLOUD_EXIST) == 0)
                             return false;
                     }
                     else

@@ -335,7 +335,7 @@ namespace ralveto {
 				}
 				
 				using var stopwatch = new Utils.LogStopwatch("LoadSceneHierarchyImportOnly", null, true, true, 10); 
-				if (!Props5.DBConnection.Open(this, null, readonly_: true, out var dbc).IsOk)
+				if (!Props5.DBConnection.Open(this, null, lite: true, out var dbc).IsOk)
 					return;
 				using (dbc) {
 					LoadSceneHierarchyImpl(
@@ -390,7 +390,7 @@ namespace ralveto {
 					if (IsEmpty) return (Props3: Array.Empty<IEnumerable<Props5.AttribValue>>(), Opts: null);
 
 					using var stopwatch = new Utils.LogStopwatch("GetModelPersistentProperties", null, true, true, 10);
-					if (!Props5.DBConnection.Open(this, null, readonly_: true, out var dbc).IsOk)
+					if (!Props5.DBConnection.Open(this, null, lite: true, out var dbc).IsOk)
 						return (Props3: Array.Empty<IEnumerable<Props5.AttribValue>>(), Opts: null);
 					using (dbc) {
 						IEnumerable<IEnumerable<Props5.AttribValue>> props = Array.Empty<IEnumerable<Props5.AttribValue>>();
@@ -409,7 +409,7 @@ namespace ralveto {
 							attribs.Add(EntityAttributes.EvvirelIdAttrib);
 
 							props = dbc.GetQuickAttribValues(nodeRange, attribs, null, 
-								rounded: false, 
+								cached: false, 
 								AttribBase.FlagsEnum.IgnoreCategoryUserName | AttribBase.FlagsEnum.IgnorePropertyUserName)
 								.Values;
 						}
@@ -419,7 +419,7 @@ namespace ralveto {
 						var attribExportOptions = new List<AttribBase>{ EntityAttributes.RootModelPersistentExportOptionsAttrib };
 						var options = dbc.GetQuickAttribValues(sceneIds,
 							attribExportOptions, null, 
-							rounded: false, 
+							cached: false, 
 							AttribBase.FlagsEnum.None).Values;
 
 						// Null when node 1 has no export options attribute.

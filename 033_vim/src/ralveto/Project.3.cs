@@ -14,7 +14,7 @@ namespace ralveto
 	{
 		#region DocumentPart
 
-		protected static db.ContentLocation Insert(SQLiteConnection dbc, db.ContentLocation contentLoc, string content_uuid, byte[] location)
+		protected static db.ContentLocation Insert(SQLiteConnection dbc, db.ContentLocation contentLoc, string content_uuid, byte[] location = null)
 		{
 			// loc_id 0 means "no location row"; a Location row is written only for a non-empty
 			// location.

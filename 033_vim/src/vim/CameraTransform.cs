@@ -6,7 +6,7 @@ namespace vim
 {
 	/// <summary>
 	/// Camera view record that round-trips through protobuf wire format; vector fields are
-	/// references and start out null.
+	/// vectors and start out zero.
 	/// </summary>
 	public class CameraTransform
 	{
@@ -14,15 +14,15 @@ namespace vim
 			Perspective = 0,
 			Orthogonal = 1
 		}
-		public vim.Vector3 position =  null;
-		public vim.Vector3 forward =  null;
-		public vim.Vector3 up =  null;
+		public vim.Vector3 position = default;
+		public vim.Vector3 forward = default;
+		public vim.Vector3 up = default;
 		public float fov  { get; set; }
 		public float viewToWorldScale  { get; set; }
 		public CameraTransform.CameraType type  { get; set; }
-		public vim.Vector3d positionBind = null;
-		public vim.Vector3 forwardBind = null;
-		public vim.Vector3 upBind = null;
+		public vim.Vector3d positionBind = default;
+		public vim.Vector3 forwardBind = default;
+		public vim.Vector3 upBind = default;
 
 		public CameraTransform () {
 		}

@@ -26,7 +26,7 @@ namespace vim
             // A missing display name becomes empty, so UiName never yields null from this
             // constructor.
             Name = link.display_name ?? string.Empty;
-            UserName = link.UserName;
+            UserName = (link as MergeLinkNode)?.UserName;
             CadModelId = link.cad_model_id;
             UniqueId = link.unique_id;
             EvvirelId = link.EvvirelId;

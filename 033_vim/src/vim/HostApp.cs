@@ -1250,7 +1250,7 @@ namespace vim
         }
 
         /// <summary>
-        /// Every value except PC carries the Unity bit, so the numbers are PC 0, Unity 1, Web 3,
+        /// Every value except PC and Unknown (256) carries the Unity bit, so the numbers are PC 0, Unity 1, Web 3,
         /// Mac 5, IPad 9, Android 17, Linux 33, iPhone 65 and AndroidPhone 129. The checks in this
         /// class compare with ==, so Mac (5) never counts as Unity (1). Because PC is 0,
         /// HasFlag(Runtime.PC) is true for every value.
@@ -1268,7 +1268,8 @@ namespace vim
             Android = 16 | Unity,
             Linux = 32 | Unity,
             iPhone = 64 | Unity,
-            AndroidPhone = 128 | Unity
+            AndroidPhone = 128 | Unity,
+            Unknown = 256
         }
 
         /// <summary>

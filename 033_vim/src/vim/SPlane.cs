@@ -10,10 +10,10 @@ namespace vim
 	/// </summary>
 	public class SPlane
 	{
-		public vim.Vector3 normal = null;
+		public vim.Vector3 normal = default;
 		public float dist  { get; set; }
 
-		public vim.Vector3 normalBind = null;
+		public vim.Vector3 normalBind = default;
 		public double distBind  { get; set; }
 
 		public float Dist

@@ -521,7 +521,7 @@ namespace vim
 			{
 				var m2 = this.ToMatrix4(check: false, rowMajor: rowMajorMatrix);
 				if (m2 != m)
-					Log.WriteError("ASSERT Transform_d.fromMatrix4 : m2 != m");
+					Log.WriteError("ASSERT Transform_d.fromMatrix4 : m2 != m", null);
 			}
 		}
 		public ralveto.Matrix4 ToMatrix4(bool check = true, bool rowMajor = false, bool? posRowMajor = null)
@@ -546,7 +546,7 @@ namespace vim
 			{
 				var node_tr2 = new Transform_d(m, false, rowMajor);
 				if (!node_tr2.Equals(this))
-					Log.WriteError("ASSERT Transform_d.ToMatrix4 : node_tr2.Equals(tr)");
+					Log.WriteError("ASSERT Transform_d.ToMatrix4 : node_tr2.Equals(tr)", null);
 			}
 			return m;
 		}

@@ -350,7 +350,7 @@ namespace vim {
       // the normal are converted, and dist is recomputed from them. Example: n=(0,0,1), dist=-2
       // gives the point (0,0,2), and after a translation of +1 in z the new dist is -3.
       var nnormal = p.normal.Normalise();
-      var pp = -nnormal*p.dist;//Вектор начала системы
+      var pp = -nnormal*(float)p.dist;//Вектор начала системы
       var n  = NormalConvert(nnormal, fromWorld);
       pp     = PointConvert(pp, fromWorld);
 

@@ -149,6 +149,23 @@ namespace vim
         {
             Element = JsonElement;
         }
+        /// <summary>
+        /// The named property; a missing key throws KeyNotFoundException (JsonElement.GetProperty).
+        /// </summary>
+        public JsonElementExt this[string property] => new JsonElementExt(Element.GetProperty(property));
+        /// <summary>
+        /// A string element gives its text, null/undefined give null, any other value its JSON text (e.g. a numeric id).
+        /// </summary>
+        public static implicit operator string(JsonElementExt e)
+        {
+            switch (e.Element.ValueKind)
+            {
+                case JsonValueKind.String: return e.Element.GetString();
+                case JsonValueKind.Null:
+                case JsonValueKind.Undefined: return null;
+                default: return e.Element.GetRawText();
+            }
+        }
     }
     public readonly struct JsonElementDefault
     {

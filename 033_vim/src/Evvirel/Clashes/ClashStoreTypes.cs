@@ -24,6 +24,9 @@ namespace Evvirel.Clashes
         RequiredObjectProximityAbove,
         RequiredObjectProximityBelow,
         RequiredObjectProximityInside,
+        RequiredObjectDistOrProx,
+        RequiredObjectProximityIgnZ,
+        RequiredObjectProximitySplit,
     };
 
     public enum TestRuleFlags

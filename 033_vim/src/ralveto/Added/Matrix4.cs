@@ -66,6 +66,35 @@ namespace ralveto
         public void SetBasisY(double x, double y, double z) { _21 = x; _22 = y; _23 = z; }
         public void SetBasisZ(double x, double y, double z) { _31 = x; _32 = y; _33 = z; }
 
+        /// <summary>The basis vectors as SetBasisX/Y/Z store them (rows 1-3).</summary>
+        public Vector3d BasisX => new Vector3d(_11, _12, _13);
+        public Vector3d BasisY => new Vector3d(_21, _22, _23);
+        public Vector3d BasisZ => new Vector3d(_31, _32, _33);
+
+        /// <summary>A copy whose basis vectors have length 1 (scale removed); a zero basis vector stays zero.</summary>
+        public Matrix4 Normalize()
+        {
+            var m = new Matrix4(this);
+            for (int r = 0; r < 3; r++)
+            {
+                double len = Math.Sqrt(m[r, 0] * m[r, 0] + m[r, 1] * m[r, 1] + m[r, 2] * m[r, 2]);
+                if (len > 0)
+                    for (int c = 0; c < 3; c++) m[r, c] /= len;
+            }
+            return m;
+        }
+
+        /// <summary>A copy with the basis and the position scaled by s (uniform change of units).</summary>
+        public Matrix4 ScaleAll(double s)
+        {
+            var m = new Matrix4(this);
+            for (int r = 0; r < 3; r++)
+                for (int c = 0; c < 3; c++) m[r, c] *= s;
+            m._14 *= s; m._24 *= s; m._34 *= s;
+            m._41 *= s; m._42 *= s; m._43 *= s;
+            return m;
+        }
+
         public void SetPosition(Vector3d p, bool rowMajor)
         {
             if (rowMajor) { _41 = p.x; _42 = p.y; _43 = p.z; }

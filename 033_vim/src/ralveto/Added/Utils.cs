@@ -145,6 +145,134 @@ namespace ralveto
             }
         }
 
+        /// <summary>TryIO that answers instead of throwing: after the retries a failure is a ResultInfo
+        /// (DiskFull or IOError, with the exception), logged unless <paramref name="silent"/>.</summary>
+        public static ResultInfo TryIO(Action action, string name, bool silent)
+        {
+            try
+            {
+                TryIO(action, name);
+                return ResultInfo.Ok;
+            }
+            catch (Exception e)
+            {
+                if (!silent) Log.Write(name + ": " + e.Message);
+                return new ResultInfo(IsDiskFull(e) ? Result.DiskFull : Result.IOError, name + ": " + e.Message, e);
+            }
+        }
+
+        /// <summary>Moves a file, making the target folder; with <paramref name="overwrite"/> an existing
+        /// target is replaced. Paths are logged relative to <paramref name="rootFolder"/>. A failure is
+        /// logged and answers false.</summary>
+        public static bool TryMove(string from, string to, bool overwrite, string rootFolder)
+        {
+            string rel(string path) => !string.IsNullOrEmpty(rootFolder) && path.StartsWith(rootFolder, StringComparison.OrdinalIgnoreCase) ? path.Substring(rootFolder.Length) : path;
+            try
+            {
+                EnsureDirectory(to);
+                if (overwrite && File.Exists(to))
+                    File.Delete(to);
+                File.Move(from, to);
+                return true;
+            }
+            catch (Exception e)
+            {
+                Log.Write($"TryMove '{rel(from)}' -> '{rel(to)}': {e.Message}");
+                return false;
+            }
+        }
+        public static bool TryMove(string from, string to, string rootFolder) => TryMove(from, to, false, rootFolder);
+
+        /// <summary>Product settings key under HKCU/HKLM; a sub key (e.g. "Scheduler") goes below it.</summary>
+        const string RegRoot = "Software\\Evvirel SA\\Beldelin";
+
+        /// <summary>A DWORD value of the product settings (HKCU first, then HKLM); <paramref name="defaultValue"/>
+        /// when neither holds it as a number.</summary>
+        public static int? RegGetDword(string subKey, string name, int? defaultValue = null)
+        {
+            var path = string.IsNullOrEmpty(subKey) ? RegRoot : RegRoot + "\\" + subKey;
+            foreach (var root in new[] { Microsoft.Win32.Registry.CurrentUser, Microsoft.Win32.Registry.LocalMachine })
+            {
+                try
+                {
+                    using (var key = root.OpenSubKey(path))
+                    {
+                        var v = key?.GetValue(name);
+                        if (v is int i) return i;
+                        if (v is string str && int.TryParse(str, out i)) return i;
+                    }
+                }
+                catch (Exception e)
+                {
+                    Log.Write($"RegGetDword '{path}\\{name}': {e.Message}");
+                }
+            }
+            return defaultValue;
+        }
+
+        /// <summary>Where the CAD (or importer) with this id is installed: the "Location" value of its key
+        /// under the CADs branches, HKCU before HKLM; null when no branch has it.</summary>
+        public static string RegGetCadLocation(string cadId)
+        {
+            if (string.IsNullOrEmpty(cadId))
+                return null;
+            var branches = new[] { "Software\\Daltalia\\Beldelin\\CADs", RegRoot + "\\CADs" };
+            foreach (var hKey in new[] { HKEY_CURRENT_USER, HKEY_LOCAL_MACHINE })
+                foreach (var branch in branches)
+                {
+                    var location = RegGetString(hKey, branch + "\\" + cadId, "Location");
+                    if (!string.IsNullOrEmpty(location))
+                        return location;
+                }
+            return null;
+        }
+
+        /// <summary>Separates a parameter's group from its name in sheet description keys: "group" + GROUP_DELIMETER + "name".</summary>
+        public const string GROUP_DELIMETER = "::";
+
+        /// <summary>Project location (SProjectLocation: east-west, north-south, elevation offsets and the angle
+        /// about Z, radians) applied to a point: to world rotates by the angle, then adds the offsets.
+        /// A null location leaves the point as it is.</summary>
+        public static void ConvertLocationToWorld(vim.SProjectLocation loc, ref vim.Vector3d pos)
+        {
+            if (loc == null) return;
+            double cos = Math.Cos(loc.Angle), sin = Math.Sin(loc.Angle);
+            pos = new vim.Vector3d(pos.x * cos - pos.y * sin + loc.EastWest, pos.x * sin + pos.y * cos + loc.NorthSouth, pos.z + loc.Elevation);
+        }
+
+        /// <summary>The inverse of ConvertLocationToWorld: removes the offsets, then rotates back by the angle.</summary>
+        public static void ConvertLocationFromWorld(vim.SProjectLocation loc, ref vim.Vector3d pos)
+        {
+            if (loc == null) return;
+            double cos = Math.Cos(loc.Angle), sin = Math.Sin(loc.Angle);
+            double x = pos.x - loc.EastWest, y = pos.y - loc.NorthSouth;
+            pos = new vim.Vector3d(x * cos + y * sin, -x * sin + y * cos, pos.z - loc.Elevation);
+        }
+
+        /// <summary>A direction through the location's rotation only: to world (or back, with
+        /// <paramref name="fromWorld"/>); offsets do not apply to directions.</summary>
+        public static vim.Vector3d ConvertDirectionToWorld(vim.SProjectLocation loc, vim.Vector3d dir, bool fromWorld)
+        {
+            if (loc == null) return dir;
+            double a = fromWorld ? -loc.Angle : loc.Angle;
+            double cos = Math.Cos(a), sin = Math.Sin(a);
+            return new vim.Vector3d(dir.x * cos - dir.y * sin, dir.x * sin + dir.y * cos, dir.z);
+        }
+
+        /// <summary>Point cloud files the exporters read (ReCap .rcp/.rcs, .pts, .las, RIEGL .rdbx).</summary>
+        public static class PointCloud
+        {
+            static readonly string[] Exts = { ".rcp", ".rcs", ".pts", ".las", ".rdbx" };
+
+            /// <summary>The file name or extension (".rcp") is of a point cloud type.</summary>
+            public static bool IsPointCloudExt(string fileNameOrExt)
+            {
+                if (string.IsNullOrEmpty(fileNameOrExt)) return false;
+                var ext = Path.GetExtension(fileNameOrExt);
+                return Array.Exists(Exts, e => string.Equals(e, ext, StringComparison.OrdinalIgnoreCase));
+            }
+        }
+
         /// <summary>Makes the folder that the file path goes into.</summary>
         public static void EnsureDirectory(string filePath)
         {

@@ -73,6 +73,7 @@ namespace vim
             public void Update(int v) => h = HashV4.incInt(h, v);
             public void Update(uint v) => h = HashV4.incInt(h, v);
             public void Update(bool v) => h = HashV4.incInt(h, v ? 1 : 0);
+            public void Update(DateTime v) { Update((int)v.Ticks); Update((int)(v.Ticks >> 32)); }
         }
     }
 }

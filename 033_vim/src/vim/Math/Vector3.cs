@@ -91,6 +91,7 @@ namespace vim
         /// <summary>Viewer (Y up) back to Navisworks (Z up) axes: (x, y, z) -> (-x, -z, y).</summary>
         public static Vector3 ConvertToNavis(Vector3 v) => new Vector3(-v.x, -v.z, v.y);
         public static Vector3d ConvertToViewerD(Vector3 v) => new Vector3d(-v.x, v.z, -v.y);
+        public static Vector3d ConvertToViewerD(Vector3d v) => Vector3d.ConvertToViewer(v);
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);

@@ -69,6 +69,7 @@ namespace vim
         public static Vector3d ConvertToNavis(Vector3d v) => new Vector3d(-v.x, -v.z, v.y);
 
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.x + b.x, a.y + b.y, a.z + b.z);
+        public static Vector3d operator +(Vector3d a, Vector3 b) => new Vector3d(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3d operator -(Vector3d a) => new Vector3d(-a.x, -a.y, -a.z);
         public static Vector3d operator *(Vector3d a, double d) => new Vector3d(a.x * d, a.y * d, a.z * d);

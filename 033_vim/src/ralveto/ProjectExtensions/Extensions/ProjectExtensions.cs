@@ -38,7 +38,7 @@ namespace ralveto.ProjectExtensions.Extensions
 
                 // Link state groups are consumed one per link with a hierarchy, in link order.
                 // Links past the last group get no states.
-                var modelCadStateIterator = cadStates.Count > 0 ? cadStates.GetEnumerator() : null;
+                var modelCadStateIterator = cadStates.Count > 0 ? ((IEnumerable<Dictionary<int, ArrayStates>>)cadStates).GetEnumerator() : null;
                 var uniqueNamesSet = new HashSet<string>();
                 var projectCads = project.Prj4_GetCads(null);
                 foreach (var projectCad in projectCads)

@@ -18,7 +18,7 @@ namespace ralveto.ProjectExtensions.CadParts.PointCloud
     {
         private readonly PointCloudTree _pointCloudTree;
 
-        public CadPartPointCloud(Cad projectCad, CadPart projectCadPart, FolderStorage3 storage)
+        public CadPartPointCloud(Cad projectCad, Project.CadPart projectCadPart, FolderStorage3 storage)
             : base(projectCad, projectCadPart, storage)
         {
             // The tree is built once from the scene definition and shared by every fragment of

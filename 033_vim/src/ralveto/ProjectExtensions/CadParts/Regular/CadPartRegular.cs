@@ -14,7 +14,7 @@ namespace ralveto.ProjectExtensions.CadParts.Regular
     /// </summary>
     public class CadPartRegular : CadPart<RegularFragment, Fragment3Def>
     {
-        public CadPartRegular(Cad projectCad, CadPart projectCadPart, FolderStorage3 storage)
+        public CadPartRegular(Cad projectCad, Project.CadPart projectCadPart, FolderStorage3 storage)
             : base(projectCad, projectCadPart, storage) { }
 
         protected override RegularFragment LoadFragment(int id
