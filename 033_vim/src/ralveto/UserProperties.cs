@@ -327,9 +327,9 @@ namespace ralveto
                         var old_content_list = project.queryContent (ContentType.cad, project.currentProjectRev.id);
                         if (old_content_list != null) {
                             foreach (var rec in old_content_list) {
-                                var old_content = this.project.getContentById (rec.content_id); 
+                                var old_content = new ItemContent (this.project, rec); 
                                 if (old_content != null) {
-                                    var file_name = old_content.FullLocalPathByIndex ();
+                                    var file_name = old_content.FullLocalPathByIndex (0);
                                     if (!string.IsNullOrEmpty (file_name)) {
                                         if (Utils.IsFilePresent (file_name)) {
                                             var tmp = Path.Combine (Path.GetDirectoryName (file_name), ".user", "props.db");
@@ -349,9 +349,9 @@ namespace ralveto
                         var old_part_list = project.queryContent (ContentType.cad_part, project.currentProjectRev.id);
                         if (old_part_list != null) {
                             foreach (var rec in old_part_list) {
-                                var old_content = this.project.getContentPartById (rec.content_id); 
+                                var old_content = new ItemContent (this.project, rec); 
                                 if (old_content != null) {
-                                    var file_name = old_content.FullLocalPathByIndex ();
+                                    var file_name = old_content.FullLocalPathByIndex (0);
                                     if (!string.IsNullOrEmpty (file_name)) {
                                         if (Utils.IsFilePresent (file_name)) {
                                             var tmp = Path.Combine (Path.GetDirectoryName (file_name), ".user", "props.db");
@@ -365,7 +365,7 @@ namespace ralveto
                             }
                         }
                         return ResultInfo.Ok;
-                    }), false);
+                    }));
                     return changed;
                 }
             }

@@ -31,6 +31,8 @@ namespace ralveto.db
 	  thumb,       // item3
 	  p_settings,  //item4
 
+	  cad,         // content of a cad (user props files sit next to its local file)
+	  cad_part,
 
 	  /// <summary>
 	  /// This is a count sentinel and must stay the last member.
