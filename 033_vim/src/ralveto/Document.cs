@@ -508,11 +508,14 @@ namespace ralveto
                 /// it and the outer owner decides what happens to it. Call only while IsOpen, since
                 /// the lock needs a non-null connection.
                 /// </summary>
-                public ResultInfo try_transaction(System.Func<SQLiteConnection, ResultInfo> func, bool isThrow = false)
+                public ResultInfo try_transaction(System.Func<SQLiteConnection, ResultInfo> func, bool isThrow = false, bool allow_transaction_nesting = true)
                 {
                     lock (sqlc)
                     {
                         bool isInTransaction = sqlc.IsInTransaction;
+                        // Without nesting a caller already inside a transaction is refused.
+                        if (isInTransaction && !allow_transaction_nesting)
+                            return new ResultInfo(Result.WrongParameters, "nested transaction", null);
                         try
                         {
                             if (!isInTransaction)

@@ -178,7 +178,7 @@ namespace ralveto {
 
 			public vim.LinkLocation? link { get; private set; }
 
-			vim.UnitTransform? unitTransform;
+			vim.UnitTransform unitTransform;
 
 			#region instance data, implementation of areas
 			public int LinkId { get => link_id; }

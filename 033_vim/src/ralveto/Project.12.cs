@@ -406,7 +406,7 @@ namespace ralveto
 				}
 				db.Attrib getAttrib(db.Attrib arg_attrib)
 				{
-					var atribs = Search.getAttribs(this, arg_attrib);
+					var atribs = Search.getAttribs(this, arg_attrib, 0);
 					if (atribs != null && atribs.Count > 0)
 						return atribs[0];
 					return null;

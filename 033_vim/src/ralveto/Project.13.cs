@@ -365,6 +365,10 @@ namespace ralveto
                     return ids != null && ids.Count > 0;
                 }
 
+                // Table names of an attribute's values, as getTableName builds them (without the scheme).
+                static string getUserTableRVName(string id) => "RV" + id;
+                static string getUserTableValueName(string id) => "Value" + id;
+
                 void createUserTableRV(SQLiteConnection sqlc, string edit_rv_table)
                 {
                     sqlc.ExecuteScalar<string>("CREATE TABLE " + edit_rv_table + 
@@ -438,7 +442,7 @@ namespace ralveto
                 /// Records a change for cloud sync. op 0 is insert or replace, op 1 is delete, as
                 /// applyLog reads them.
                 /// </summary>
-                void addLog(SQLiteConnection sqlc, UserAttrib userAttrib, int op, List<long> evvirel_ids, Value value)
+                void addLog(SQLiteConnection sqlc, UserAttrib userAttrib, int op, List<long> evvirel_ids, Value value = null)
                 {
                     DbLinkLog log = new DbLinkLog();
 

@@ -546,7 +546,7 @@ namespace ralveto {
 							return;
 						foreach (var location in locations) {
 							var content = new DocumentContent { id = location.content_id, loc_id = location.loc_id };
-							Delete(dbc, content);
+							Project.Delete(dbc, content);
 						}
 					}
 					public override ResultInfo DeleteUserContent() {
@@ -571,7 +571,7 @@ namespace ralveto {
 							if (File.Exists(user_props_path) && new FileInfo(user_props_path).Length > 0) {
 								var vimeds_location = VimedsLocation.CreateEmpty(1);
 								vimeds_location.list[0].file_name = GetUserPropsLocalPath(file_name);
-								vimeds_location.list[0].cloud_flags = VimedsLocation.Item.CloudFlags.mwh_exist;
+								vimeds_location.list[0].cloud_flags = ItemLocation.CloudFlags.mwh_exist;
 								content_location = VimedsLocation.SerializeToBytes(vimeds_location);
 							}
 						}
@@ -634,7 +634,7 @@ namespace ralveto {
 						if (locations != null) {
 							foreach (var location in locations) {
 								var content = new DocumentPartContent { id = location.content_id, loc_id = location.loc_id };
-								Delete(dbc, content);
+								Project.Delete(dbc, content);
 							}
 						}
 					}
@@ -656,7 +656,7 @@ namespace ralveto {
 							if (File.Exists(user_props_path) && new FileInfo(user_props_path).Length > 0) {
 								var vimeds_location = CadPartLocation.CreateEmpty(null, 1);
 								vimeds_location.items[0].file_name = GetUserPropsLocalPath(file_name);
-								vimeds_location.items[0].cloud_flags = CadPartLocation.Item.CloudFlags.mwh_exist;
+								vimeds_location.items[0].cloud_flags = ItemLocation.CloudFlags.mwh_exist;
 								content_location = CadPartLocation.SerializeToBytes(vimeds_location);
 							}
 						}

@@ -233,7 +233,7 @@ namespace ralveto
                     // loaded by content id.
                     if (aic.content_type != ContentType.user_props) // user_properties exclude from bd blob
                     {
-                        bt = querytogetblob(dbc, aic.id);
+                        bt = ReadLocation(dbc, aic);
                     }
 
                     IContent icontent = createContent(aic, bt);

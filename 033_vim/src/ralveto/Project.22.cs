@@ -9,14 +9,14 @@ using SQLite;
 
 namespace ralveto {
     public partial class Project : IDisposable {
-        private sealed partial class ga {
+        private sealed partial class SheetImportContext {
             /// <summary>
             /// Builds the body content row for an imported sheet and its serialized location. Item
             /// slots are fixed: 0 is the thumbnail, 1 the source file, 2 the meta file, which is
             /// present only when hasMeta holds.
             /// </summary>
             internal void BuildSheetBodyContent( int documentId, Sheet sheet, out db.DocumentContent bodyContent, out byte[] bodyContentLocation ) {
-                vim.SSheet importedSheet = Project.atq( sSheetImport );
+                vim.SSheet importedSheet = Project.CopySheet( sSheetImport );
                 string sourceName = sheet?.sheet?.GetSourceName();
                 if( sourceName != null ) {
                     importedSheet.SetSourceName( sourceName );
@@ -34,7 +34,7 @@ namespace ralveto {
 
                 bodyContent = new db.DocumentContent() {
                     document_id = documentId,
-                    project_revision_id = bkw.currentProjectRev.id,
+                    project_revision_id = project.currentProjectRev.id,
                     type = db.DocumentContentType.body,
                     sub_type = Sheet.SubType( sourceFilePath )
                 };
@@ -54,18 +54,18 @@ namespace ralveto {
                 if( !string.IsNullOrEmpty( sourceFilePath ) ) {
                     // Locations are stored relative to the current branch folder, so the same row
                     // resolves in any branch checkout.
-                    string relativeSourcePath = Utils.SafeMakeRelativePath( bkw.CurrentBranchFolderPath( null ), sourceFilePath );
+                    string relativeSourcePath = Utils.SafeMakeRelativePath( project.CurrentBranchFolderPath( null ), sourceFilePath );
 
                     if( tilesSheet ) {
                         // A tiles sheet stores only the bare file name, with no directory part and
                         // no full location update.
                         value.items[1].file_name = Path.GetFileName( relativeSourcePath );
                     } else {
-                        Utils.UpdateItemLocation( value.items[1], relativeSourcePath, bkw.CurrentBranchFolderPath( null ), false, true );
+                        Utils.UpdateItemLocation( value.items[1], relativeSourcePath, project.CurrentBranchFolderPath( null ), false, true );
 
                         if( hasMeta ) {
-                            string relativeMetaPath = Utils.SafeMakeRelativePath( bkw.CurrentBranchFolderPath( null ), metaPath );
-                            value.items[2] = Utils.LocalItemLocation( relativeMetaPath, bkw.CurrentBranchFolderPath( null ), null, true );
+                            string relativeMetaPath = Utils.SafeMakeRelativePath( project.CurrentBranchFolderPath( null ), metaPath );
+                            value.items[2] = Utils.LocalItemLocation( relativeMetaPath, project.CurrentBranchFolderPath( null ), null, true );
                             // Clearing cloud_flags marks each item as local only, so the item is
                             // not yet known to be in the cloud.
                             value.items[2].cloud_flags = 0;
@@ -74,10 +74,10 @@ namespace ralveto {
 
                     value.items[1].cloud_flags = 0;
 
-                    string relativeThumbPath = Utils.SafeMakeRelativePath( bkw.CurrentBranchFolderPath( null ), thumbPath );
+                    string relativeThumbPath = Utils.SafeMakeRelativePath( project.CurrentBranchFolderPath( null ), thumbPath );
                     // Runs for both tiles and normal sheets whenever a source path is given, so
                     // thumbPath is expected to be set in that case.
-                    value.items[0] = Utils.LocalItemLocation( relativeThumbPath, bkw.CurrentBranchFolderPath( null ), null, true );
+                    value.items[0] = Utils.LocalItemLocation( relativeThumbPath, project.CurrentBranchFolderPath( null ), null, true );
                     value.items[0].cloud_flags = 0;
                 } else {
                     // With no source file, both slots keep empty names, and no meta slot exists
@@ -95,17 +95,17 @@ namespace ralveto {
             /// anything.
             /// </summary>
             internal ResultInfo blc( SQLiteConnection dbc ) {
-                int documentId = bkx( dbc, sSheetImport.guid );
-                Sheet sheet = bkw.GetSheet( sSheetImport.guid, null );
+                int documentId = GetOrCreateDocument( dbc, sSheetImport.guid );
+                Sheet sheet = project.GetSheet( sSheetImport.guid, null );
 
                 // Both contents are built before the existence check, so that building work is
                 // done even when the insert is later skipped.
-                bla( documentId, sheet, out db.DocumentContent content, out byte[] contentLocation );
+                CreatePathContent( documentId, sheet, out db.DocumentContent content, out byte[] contentLocation );
                 BuildSheetBodyContent( documentId, sheet, out db.DocumentContent bodyContent, out byte[] bodyContentLocation );
 
                 // A null query result makes this comparison false, so a null result is also
                 // treated as a conflict.
-                if( bkw.queryDocumentContent( documentId, db.DocumentContentType.path )?.Count == 0 ) {
+                if( project.queryDocumentContent( documentId, db.DocumentContentType.path )?.Count == 0 ) {
                     // Each content row gets a fresh 32-character hex GUID string with no dashes.
                     Project.Insert( dbc, bodyContent, Guid.NewGuid().ToString( "N" ), bodyContentLocation );
                     Project.Insert( dbc, content, Guid.NewGuid().ToString( "N" ), contentLocation );

@@ -49,7 +49,7 @@ namespace ralveto
             if (cad == null)
                 return PersistentExportOptions.CreateDefault(this);
 
-            var optionsModel = cad.GetModelsPersistentDataImportOnly().persistentExportOptions;
+            var optionsModel = cad.GetModelsPersistentDataImportOnly(false).PersistentExportOptions;
             optionsModel?.Apply(this);
             return optionsModel ?? PersistentExportOptions.CreateDefault(this);
         }
@@ -336,11 +336,11 @@ namespace ralveto
 
                     if (c.project_revision_id == currentProjectRev.id)
                     {
-                        content_ok = Update(dbc, c, content_location);
+                        Update(dbc, c, content_location); content_ok = ResultInfo.Ok;
                         return content_ok;
                     }
                 }
-                content_ok = Insert(dbc, content, content_uuid, content_location);
+                Insert(dbc, content, content_uuid, content_location); content_ok = ResultInfo.Ok;
                 return content_ok;
             });
 

@@ -99,7 +99,7 @@ namespace ralveto
                         // outer catch turns into a failed ResultInfo. Counters already incremented
                         // keep their partial totals.
                         UserAttrib exportedAttrib = dictExportedAttribs[value.AttribId];
-                        List<UserAttrib> dbAttribs = UserProps.getAttribs(exportedAttrib);
+                        List<UserAttrib> dbAttribs = UserProps.getAttribs(exportedAttrib, 0);
                         if (dbAttribs?.Count > 0)
                         {
                             // Mutates the shared UserAttrib from dictExportedAttribs. Later values

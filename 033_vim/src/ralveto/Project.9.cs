@@ -65,7 +65,7 @@ namespace ralveto
 
       public bool TryReadUnitTransform(Props5.DBConnection dbc, out vim.UnitTransform unitTransform)
       {
-        var evvirelUnitsAndTrasformAttribValue = dbc.GetValueByEvvirelId(GetEvvirelId(UUID), EntityAttributes.EvvirelUnitsAndTrasformAttrib);
+        var evvirelUnitsAndTrasformAttribValue = dbc.GetValueByEvvirelId((long)GetEvvirelId(UUID), EntityAttributes.EvvirelUnitsAndTrasformAttrib);
         var entity = new Props5.EntityID(dbc.EntitiesFactoryId, 1, 0);
 
         return ParseUnitTransform(evvirelUnitsAndTrasformAttribValue, entity, dbc, out unitTransform);
@@ -262,7 +262,7 @@ namespace ralveto
               data.FillUnitTransform(ref transform);
               var newValue = new Props5.Value(AttribBase.ValueType.Binary, vim.UnitTransform.SerializeToBytes(transform));
               
-              var r_ = dbc.InsertOrReplace(GetEvvirelId(UUID), EntityAttributes.EvvirelUnitsAndTrasformAttrib, newValue);
+              var r_ = dbc.InsertOrReplace((long)GetEvvirelId(UUID), EntityAttributes.EvvirelUnitsAndTrasformAttrib, newValue);
 
               if (!r_.IsOk)
               {
@@ -946,7 +946,7 @@ namespace ralveto
           
           var id   = node.EvvirelId;
           var name = Dbc.GetValueByEvvirelId((long)id, new UserAttrib(EntityAttributes.EvvirelNameAttrib));
-          node.UserName = name?.ToString();
+          node.display_name = name?.ToString();
         }
       }
 

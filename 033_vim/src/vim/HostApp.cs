@@ -1247,6 +1247,8 @@ namespace vim
             SchedulerService,
             SchedulerGui,
             SchedulerWebConnector,
+
+            Undefined = -1, // no host app stored
         }
 
         /// <summary>

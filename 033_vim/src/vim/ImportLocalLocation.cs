@@ -63,6 +63,16 @@ namespace vim
         /// Export model name
         /// </summary>
         public string model_name { get; set; }
+
+        /// <summary>
+        /// Takes the task off the schedule: no day of the week is selected any more and the
+        /// excluded days are dropped.
+        /// </summary>
+        public void Unschedule()
+        {
+            days_of_week = 0;
+            days_exclude?.Clear();
+        }
         
         public static ImportLocalLocation Deserialize(Stream stream)
         {

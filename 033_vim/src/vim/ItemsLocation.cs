@@ -21,6 +21,12 @@ namespace vim
 				    NONE = 0, DEFLATE = 0x01, CLOUD_EXIST = 0x02,
 					LZMA2 = 0x05, COMPRESS_MASK = 0x0D,
 				}
+				/// <summary>cloud_flags values beside Flags (free bits): CloudChanged marks a local file
+				/// not yet uploaded, PreserveObject one the cloud keeps as it is, mwh_exist a user
+				/// properties file that is there and not empty.</summary>
+				public static class CloudFlags{
+					public const int CloudChanged = 0x10, PreserveObject = 0x20, mwh_exist = 0x40;
+				}
 				public global::System.String file_name { get; set; }
 				public System.UInt64 hash { get; set; }
 				public System.Int64 size { get; set; }

@@ -186,6 +186,43 @@ namespace ralveto
             }
         }
 
+        /// <summary>Name as a zip entry takes it: forward slashes, no leading slash, characters a file
+        /// name can't hold replaced by '_'.</summary>
+        public static string CleanName4ZipEntry(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return name;
+            var bad = Path.GetInvalidFileNameChars();
+            var chars = name.Replace('\\', '/').TrimStart('/').ToCharArray();
+            for (int i = 0; i < chars.Length; i++)
+                if (chars[i] != '/' && Array.IndexOf(bad, chars[i]) >= 0) chars[i] = '_';
+            return new string(chars);
+        }
+
+        /// <summary>Copies the folder sourceDir with all its sub folders into destDir (made when missing);
+        /// existing files are replaced when overwrite. A failure is logged and returned as its result.</summary>
+        public static ResultInfo DirectoryCopy(string sourceDir, string destDir, bool overwrite = true)
+        {
+            try
+            {
+                if (!Directory.Exists(sourceDir))
+                    return new ResultInfo(Result.WrongParameters, "directory not found: " + sourceDir, null);
+                Directory.CreateDirectory(destDir);
+                foreach (var file in Directory.GetFiles(sourceDir))
+                    File.Copy(file, Path.Combine(destDir, Path.GetFileName(file)), overwrite);
+                foreach (var dir in Directory.GetDirectories(sourceDir))
+                {
+                    var res = DirectoryCopy(dir, Path.Combine(destDir, Path.GetFileName(dir)), overwrite);
+                    if (!res.IsOk) return res;
+                }
+                return ResultInfo.Ok;
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                Log.Write($"DirectoryCopy '{sourceDir}' -> '{destDir}': {e.Message}");
+                return parseException(e);
+            }
+        }
+
         /// <summary>Same bytes (two nulls are equal).</summary>
         public static bool IsEquals(byte[] a, byte[] b)
         {

@@ -31,6 +31,12 @@ namespace ralveto.db
 	  thumb,       // item3
 	  p_settings,  //item4
 
+	  v_tile_zips_location,
+	  v_primary_queryable_attributes,
+	  v_item_attribs_location,
+	  v_headers_location,
+	  v_viewports_location, // last of the viewer (v_) contents
+
 
 	  /// <summary>
 	  /// This is a count sentinel and must stay the last member.
@@ -153,10 +159,15 @@ namespace ralveto.db
 		cad_part_scene_texs_hires,
 		cad_part_scene_texs_dxt_hires,
 
+		markups,
+		model,
+		vimx,
+
 		/// <summary>
 		/// This is a count sentinel and stays last.
 		/// </summary>
-		SIZE
+		SIZE,
+		count = SIZE
 	}
 	/// <summary>
 	/// Только под контроллем формата вида (если таковой существует)
