@@ -26,7 +26,12 @@ namespace SQLite
         public QueryProxy<T> As<T>() where T : new() =>
             this as QueryProxy<T> ?? new QueryProxy<T>(Connection, CommandText, UseStatementsCache);
 
-        public virtual void Dispose() { }
+        PreparedStatementMapping statementMapping;
+        /// <summary>The query's statement, prepared once and kept; bind, step, then call Finished.</summary>
+        public PreparedStatementMapping StatementMapping =>
+            statementMapping ??= new PreparedStatementMapping(Connection, CommandText);
+
+        public virtual void Dispose() { statementMapping?.Dispose(); statementMapping = null; }
     }
 
     public class QueryProxy<T> : QueryProxy where T : new()

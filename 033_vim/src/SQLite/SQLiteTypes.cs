@@ -46,6 +46,9 @@ namespace SQLite
 
 	public delegate void ReadFunc(object instance, IntPtr statement, int index);
 
+	// repeat of the sqlite-net-pcl package's SQLite.SQLiteOpenFlags (same values); the package's
+	// SQLiteConnection takes its own enum, so this copy stays out of the build.
+#if SQLITE_OWN_OPEN_FLAGS
 	/// <summary>
 	/// These values are bit flags that get combined with OR, so every new member must use a bit no
 	/// other member uses.
@@ -70,6 +73,7 @@ namespace SQLite
 		ProtectionCompleteUntilFirstUserAuthentication = 0x00300000,
 		ProtectionNone = 0x00400000,
 	}
+#endif
 
 	public delegate void WriteFunc(object instance, IntPtr statement, int index);
 }

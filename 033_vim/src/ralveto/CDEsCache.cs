@@ -375,7 +375,7 @@ namespace ralveto
 
 						Directory.CreateDirectory( folder );
 
-						sqliteConnection = new SQLiteConnection( dbPath, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex, true, true );
+						sqliteConnection = new SQLiteConnection( new SQLiteConnectionString( dbPath, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex, true, storeTimeSpanAsTicks: true ) );
 					} catch( Exception xc ) {
 						Log.Write(xc.ToString());
 						return;
@@ -755,7 +755,7 @@ namespace ralveto
 			{
 				if(File.Exists(dbPath)) {
 					try {
-						sqliteConnection = new SQLiteConnection( dbPath, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex, true, true );
+						sqliteConnection = new SQLiteConnection( new SQLiteConnectionString( dbPath, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex, true, storeTimeSpanAsTicks: true ) );
 
 						if( !tableIsExists( "Param" ) ) {
 							createParams(sqliteConnection);

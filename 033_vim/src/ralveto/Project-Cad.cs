@@ -292,8 +292,8 @@ namespace ralveto {
 			{
 				try
 				{
-				using var sqlTxtImport = new SQLiteConnection(
-					dbPath, SQLiteOpenFlags.ReadOnly, true, true);
+				using var sqlTxtImport = new SQLiteConnection(new SQLiteConnectionString(
+					dbPath, SQLiteOpenFlags.ReadOnly, true, storeTimeSpanAsTicks: true));
 
 				var columns = sqlTxtImport.GetTableInfo("Hierarhy");
 				// A database without a Hierarhy table counts as success with no tree loaded.

@@ -586,7 +586,7 @@ namespace ralveto
                             {
                                 ValueString v = new ValueString();
                                 v.value = value.String;
-                                sqlc.Insert(v, value_table);
+                                sqlc.Insert(v, tableName: value_table);
                                 value_id = v.id;
                             }
                             break;
@@ -601,7 +601,7 @@ namespace ralveto
                             {
                                 ValueBlob v = new ValueBlob();
                                 v.value = value.Blob;
-                                sqlc.Insert(v, value_table);
+                                sqlc.Insert(v, tableName: value_table);
                                 value_id = v.id;
                             }
                             

@@ -1,4 +1,5 @@
 using System;
+using SQLite;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;

@@ -14,7 +14,7 @@ namespace ralveto
 	{
 		#region DocumentPart
 
-		protected static db.ContentLocation Insert(SQLiteConnection dbc, db.ContentLocation contentLoc, string content_uuid, byte[] location)
+		protected static db.ContentLocation Insert(SQLiteConnection dbc, db.ContentLocation contentLoc, string content_uuid, byte[] location = null)
 		{
 			// loc_id 0 means "no location row"; a Location row is written only for a non-empty
 			// location.
@@ -72,7 +72,7 @@ namespace ralveto
 			return Insert(dbc, content, Guid.NewGuid().ToString("N"), null);
 		}
 
-		protected static db.ContentLocation Update(SQLiteConnection dbc, db.ContentLocation content, byte[] location)
+		protected static db.ContentLocation Update(SQLiteConnection dbc, db.ContentLocation content, byte[] location = null)
 		{
 			// Four cases: no row and empty location leaves the record untouched; no row with data
 			// inserts one; an existing row with empty data is deleted and loc_id reset to 0;

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 
 using amazon.lib;
-
+using SQLite;
 
 using ralveto.db;
 

@@ -839,7 +839,7 @@ namespace ralveto {
               row2.cloud_hash = 0;
               row2.cloud_size = 0;
               row2.cloud_flags &= ~ItemLocation.cf_BodyCreated;
-              Update(dbc, row2);
+              dbc.Update(row2);
             }
 
             var row = new DocumentContent() {
@@ -887,7 +887,7 @@ namespace ralveto {
               row2.cloud_hash = 0;
               row2.cloud_size = 0;
               row2.cloud_flags &= ~ItemLocation.cf_BodyCreated;
-              Update(dbc, row2);
+              dbc.Update(row2);
             }
 
             ralveto.db.DocumentPartContent row = new DocumentPartContent() {

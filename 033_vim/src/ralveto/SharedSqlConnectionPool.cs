@@ -70,7 +70,7 @@ namespace ralveto {
                 }
                 // createOnly adds the Create flag. Without it, the database file must already
                 // exist.
-                sqlc = new( dbPropsPath, openFlags, true, false );
+                sqlc = new( new SQLiteConnectionString( dbPropsPath, openFlags, true, storeTimeSpanAsTicks: false ) );
             }
 
             /// <summary>

@@ -54,7 +54,7 @@ namespace ralveto
                 var dbFilePath = Path.Combine(folderPath, GetDbFileName());
                 // FullMutex serializes use of this single connection across threads; dates and
                 // spans are stored as ticks.
-                storage.dbc = new SQLiteConnection(dbFilePath, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex, storeDateTimeAsTicks: true, storeTimeSpanAsTicks: true);
+                storage.dbc = new SQLiteConnection(new SQLiteConnectionString(dbFilePath, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex, storeDateTimeAsTicks: true, storeTimeSpanAsTicks: true));
                 // Apparently in mobile this speeds up queries, it was a huge deal in the Editor,
                 // not sure about other devices.
                 storage.dbc.Execute("PRAGMA temp_store=MEMORY");

@@ -704,7 +704,7 @@ namespace ralveto
                 try {
                     // FullMutex lets the connection be shared across threads. The busy timeout
                     // below waits up to 10 s for locks held by other connections.
-                    _sqlc = new SQLiteConnection (dbpath, SQLiteOpenFlags.ReadOnly | SQLiteOpenFlags.FullMutex, true, true);
+                    _sqlc = new SQLiteConnection (new SQLiteConnectionString (dbpath, SQLiteOpenFlags.ReadOnly | SQLiteOpenFlags.FullMutex, true, storeTimeSpanAsTicks: true));
                 } catch (Exception ex) {
                     Log.Write (ex.ToString ());
                     return new ResultInfo (Result.UnexpectedError, ex.Message, ex);
@@ -736,7 +736,7 @@ namespace ralveto
                     var update_from_scratch = false;
                     if (File.Exists (project_props_file)) {
                         try {
-                            _sqlc = new SQLiteConnection (project_props_file, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.FullMutex, true, true);
+                            _sqlc = new SQLiteConnection (new SQLiteConnectionString (project_props_file, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.FullMutex, true, storeTimeSpanAsTicks: true));
                             var list = _sqlc.Query<ValueString>("SELECT name AS value FROM sqlite_master WHERE type='table' AND name='Log'");
                             // A file with no Log table or no system attribute is treated as
                             // incomplete and deleted, then rebuilt from scratch below.
@@ -760,7 +760,7 @@ namespace ralveto
                         // или при обнаружении проблемы при создании, удалили неудачно созданные структуры
                         update_from_scratch = true;
                         Utils.EnsureDirectory (project_props_file);
-                        _sqlc = new SQLiteConnection (project_props_file, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex, true, true);
+                        _sqlc = new SQLiteConnection (new SQLiteConnectionString (project_props_file, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex, true, storeTimeSpanAsTicks: true));
                     }
 
                     // icu_init runs before the tables are created, so any setup it does on the

@@ -638,8 +638,8 @@ namespace ralveto
             // per-instance lock.
             sqliteConnection = new SQLiteConnection( db_file_path, 
                 SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex, 
-                storeDateTimeAsTicks: true, 
-                autoCommit: true );
+                storeDateTimeAsTicks: true );
+                // autoCommit: sqlite-net-pcl connections always autocommit outside a transaction.
             // Every new instance checks the schema, and the static helpers open a new instance on
             // each call.
             UpdateTableSchema();

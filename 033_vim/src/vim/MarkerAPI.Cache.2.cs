@@ -29,9 +29,9 @@ namespace vim {
                     {
                         try
                         {
-                            sqlc = new SQLiteConnection( db_path, SQLiteOpenFlags.ReadWrite
+                            sqlc = new SQLiteConnection(new SQLiteConnectionString( db_path, SQLiteOpenFlags.ReadWrite
                                                                  | SQLiteOpenFlags.Create // if database file is missing, it will be created later
-                                                                 | SQLiteOpenFlags.FullMutex, true, true);
+                                                                 | SQLiteOpenFlags.FullMutex, true, storeTimeSpanAsTicks: true));
                         }
                         catch (Exception ex)
                         {
@@ -79,9 +79,9 @@ namespace vim {
                     {
                         try
                         {
-                            sqlc = new SQLiteConnection(db_path, SQLiteOpenFlags.ReadWrite
+                            sqlc = new SQLiteConnection(new SQLiteConnectionString(db_path, SQLiteOpenFlags.ReadWrite
                                                                  | SQLiteOpenFlags.Create // if database file is missing, it will be created later
-                                                                 | SQLiteOpenFlags.FullMutex, true, true);
+                                                                 | SQLiteOpenFlags.FullMutex, true, storeTimeSpanAsTicks: true));
                             // database file can exis't but can be not a database, so need to check versions
                             if (!validateDB(sqlc))
                             {
@@ -121,9 +121,9 @@ namespace vim {
                     if (sqlc == null) // database is missing or broke
                     {
                         just_created = true;
-                        sqlc = new SQLiteConnection(db_path, SQLiteOpenFlags.ReadWrite
+                        sqlc = new SQLiteConnection(new SQLiteConnectionString(db_path, SQLiteOpenFlags.ReadWrite
                                                     | SQLiteOpenFlags.Create // if database file is missing, it will be created later
-                                                    | SQLiteOpenFlags.FullMutex, true, true);
+                                                    | SQLiteOpenFlags.FullMutex, true, storeTimeSpanAsTicks: true));
                     }
                     // Waits up to 10 seconds on a locked database before a call fails.
                     sqlc.BusyTimeout = TimeSpan.FromSeconds(10);
