@@ -210,7 +210,7 @@ namespace ralveto {
     /// Событие : после открытия сцены в sceneBuilder
     /// </summary>
     public void OnSceneBuilderAfterOpen() {
-      Marker.api.UpdateLocalCoordSystem(updateWithoutMarkerList : false);
+      Marker.api.UpdateLocalCoordSystem(); // updates through the marker list
       UpdateSheetsTransform();
     }
 
@@ -218,7 +218,7 @@ namespace ralveto {
     /// Событие : перед закрытием сцены в sceneBuilder
     /// </summary>
     public void OnSceneBuilderBeforeClose() {
-      Marker.api.UpdateLocalCoordSystem(updateWithoutMarkerList : false);
+      Marker.api.UpdateLocalCoordSystem(); // updates through the marker list
       UpdateSheetsTransform();
     }
 
@@ -226,7 +226,7 @@ namespace ralveto {
     /// Событие : links moved
     /// </summary>
     public void OnSceneLinksMoved() {
-      Marker.api.UpdateLocalCoordSystem(updateWithoutMarkerList : false);
+      Marker.api.UpdateLocalCoordSystem(); // updates through the marker list
       UpdateSheetsTransform();
       opScene3dStateChange();
     }
@@ -721,7 +721,7 @@ namespace ralveto {
           foreach (ralveto.db.Content row in requestContent) {
             // Cloud fields are cleared before each row is deleted, so the deleted location no
             // longer refers to uploaded data.
-            ClearCloudFlag(row);
+            ClearCloudFlag(createContent(row, ReadLocation(dbc, row)));
             Delete(dbc, row);
           }
         }
@@ -730,7 +730,7 @@ namespace ralveto {
         var requestdc = dbc.Table<ralveto.db.DocumentContent>().Where(row => row.project_revision_id == cur.id);
         if (requestdc != null) {
           foreach (ralveto.db.DocumentContent row in requestdc) {
-            ClearCloudFlag(row);
+            ClearCloudFlag(createDocumentContent(row, dbc.Find<db.Document>(row.document_id).type, ReadLocation(dbc, row)));
             Delete(dbc, row);
           }
         }
@@ -749,7 +749,7 @@ namespace ralveto {
         var requestdpc = dbc.Table<ralveto.db.DocumentPartContent>().Where(row => row.project_revision_id == cur.id);
         if (requestdpc != null) {
           foreach (ralveto.db.DocumentPartContent row in requestdpc) {
-            ClearCloudFlag(row);
+            ClearCloudFlag(createDocumentPartContent(row, dbc.Find<db.DocumentPart>(row.document_part_id).type, ReadLocation(dbc, row)));
             Delete(dbc, row);
           }
         }
@@ -764,12 +764,11 @@ namespace ralveto {
 
         //копируем данные из последней ревизии основной комманды в текущий workspace
         //копируем сцену из последней ревизии основной ветки
-        var requestsc = dbc.Table<ralveto.db.Content>().Where(row => row.type == ProjectContentType.scene && row.project_revision_id == requestCur.id);
+        var requestsc = dbc.Table<ralveto.db.Content>().Where(row => row.content_type < ContentType.v_scene_SIZE && row.project_revision_id == requestCur.id);
         if (requestsc != null) {
           foreach (ralveto.db.Content row in requestsc) {
-            ralveto.db.Content new_row = new db.Content() { project_revision_id = cur.id, type = row.type };
-            new_row.CopyLocation(row);
-            _ = dbc.Insert(new_row);
+            ralveto.db.Content new_row = new db.Content() { project_revision_id = cur.id, content_type = row.content_type };
+            _ = Insert(dbc, new_row, Guid.NewGuid().ToString("N"), ReadLocation(dbc, row));
           }
         }
 
@@ -835,10 +834,10 @@ namespace ralveto {
           foreach (ralveto.db.DocumentContent row2 in requestdc2) {
             // The source row's cloud fields are cleared and saved before copying, so the copy made
             // by CopyLocation starts with no cloud body.
-            if (row2.cloud_hash != 0 || row2.cloud_size != 0 || (row2.cloud_flags & ItemLocation.cf_BodyCreated) != 0) {
+            if (row2.cloud_hash != 0 || row2.cloud_size != 0 || (row2.cloud_flags & (int)ItemLocation.Flags.CLOUD_EXIST) != 0) {
               row2.cloud_hash = 0;
               row2.cloud_size = 0;
-              row2.cloud_flags &= ~ItemLocation.cf_BodyCreated;
+              row2.cloud_flags &= ~(int)ItemLocation.Flags.CLOUD_EXIST;
               dbc.Update(row2);
             }
 
@@ -859,8 +858,7 @@ namespace ralveto {
               snapshot_subid = row2.snapshot_subid,
               parameter_uuid = row2.parameter_uuid,
             };
-            row.CopyLocation(row2);
-            _ = dbc.Insert(row);
+            _ = Insert(dbc, row, Guid.NewGuid().ToString("N"), ReadLocation(dbc, row2));
           }
         }
 
@@ -883,10 +881,10 @@ namespace ralveto {
           foreach (ralveto.db.DocumentPartContent row2 in requestdpc2) {
             // The same cloud reset as for document contents, applied before the location is copied
             // into the new row.
-            if (row2.cloud_hash != 0 || row2.cloud_size != 0 || (row2.cloud_flags & ItemLocation.cf_BodyCreated) != 0) {
+            if (row2.cloud_hash != 0 || row2.cloud_size != 0 || (row2.cloud_flags & (int)ItemLocation.Flags.CLOUD_EXIST) != 0) {
               row2.cloud_hash = 0;
               row2.cloud_size = 0;
-              row2.cloud_flags &= ~ItemLocation.cf_BodyCreated;
+              row2.cloud_flags &= ~(int)ItemLocation.Flags.CLOUD_EXIST;
               dbc.Update(row2);
             }
 
@@ -898,8 +896,7 @@ namespace ralveto {
               author = row2.author,
               active = row2.active
             };
-            row.CopyLocation(row2);
-            _ = dbc.Insert(row);
+            _ = Insert(dbc, row, Guid.NewGuid().ToString("N"), ReadLocation(dbc, row2));
           }
         }
 

@@ -153,6 +153,8 @@ namespace ralveto.db
 		cad_part_scene_texs_hires,
 		cad_part_scene_texs_dxt_hires,
 
+		state,      // excluded from the latest-content queries of a part (ProjectSQLiteBase)
+
 		/// <summary>
 		/// This is a count sentinel and stays last.
 		/// </summary>

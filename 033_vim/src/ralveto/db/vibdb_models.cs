@@ -125,6 +125,24 @@ namespace ralveto.db
         public DocumentType type { get; set; }
         [Indexed]
         public int created_project_revision_id { get; set; }
+        // Columns copied with the document row when a revision is restored (Project.RestoreRevision).
+        public DateTime created { get; set; }
+        public string? author { get; set; }
+        public string? info { get; set; }
+        public string? parent_uuid { get; set; }
+        public string? status_attr_uuid { get; set; }
+        public string? user_attr1_uuid { get; set; }
+        public string? user_attr2_uuid { get; set; }
+        public string? property0 { get; set; }
+        public string? property1 { get; set; }
+        public string? property2 { get; set; }
+        public string? property3 { get; set; }
+        public string? property4 { get; set; }
+        public string? property5 { get; set; }
+        public string? property6 { get; set; }
+        public string? property7 { get; set; }
+        public int property_color { get; set; }
+        public string? property_chs { get; set; }
     }
 
     public class DocumentContentUUID
@@ -147,6 +165,26 @@ namespace ralveto.db
         public DocumentContentSubType sub_type { get; set; }
         [Indexed]
         public int project_revision_id { get; set; }
+        // Columns copied with the content row when a revision is restored (Project.RestoreRevision),
+        // and the cloud state of its body that the restore clears.
+        public string? document_uuid { get; set; }
+        public DateTime created { get; set; }
+        public string? author { get; set; }
+        public string? info { get; set; }
+        public bool active { get; set; }
+        public int color { get; set; }
+        public string? chs { get; set; }
+        public double point_x { get; set; }
+        public double point_y { get; set; }
+        public double point_z { get; set; }
+        public string? snapshot_uuid { get; set; }
+        public int snapshot_subid { get; set; }
+        public string? parameter_uuid { get; set; }
+        /// <summary>False for a path row that does not follow its document.</summary>
+        public bool according_document { get; set; }
+        public long cloud_hash { get; set; }
+        public long cloud_size { get; set; }
+        public int cloud_flags { get; set; }
     }
 
     public class DocumentPart
@@ -161,6 +199,12 @@ namespace ralveto.db
         public DocumentPartType type { get; set; }
         [Indexed]
         public int created_project_revision_id { get; set; }
+        // Columns copied with the part row when a revision is restored (Project.RestoreRevision).
+        public DocumentType document_type { get; set; }
+        public DateTime created { get; set; }
+        public string? author { get; set; }
+        public string? pargent_document_uuid { get; set; }
+        public int index { get; set; }
     }
 
     public class DocumentPartContentUUID
@@ -180,6 +224,15 @@ namespace ralveto.db
         public DocumentContentSubType sub_type { get; set; }
         [Indexed]
         public int project_revision_id { get; set; }
+        // Columns copied with the part content row when a revision is restored
+        // (Project.RestoreRevision), and the cloud state of its body that the restore clears.
+        public string? document_part_uuid { get; set; }
+        public DateTime created { get; set; }
+        public string? author { get; set; }
+        public bool active { get; set; }
+        public long cloud_hash { get; set; }
+        public long cloud_size { get; set; }
+        public int cloud_flags { get; set; }
     }
 
     public class CloudContent
