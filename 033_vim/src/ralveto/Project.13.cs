@@ -590,7 +590,7 @@ namespace ralveto
                             {
                                 ValueString v = new ValueString();
                                 v.value = value.String;
-                                sqlc.Insert(v, value_table);
+                                sqlc.Insert(v, tableName: value_table);
                                 value_id = v.id;
                             }
                             break;
@@ -605,7 +605,7 @@ namespace ralveto
                             {
                                 ValueBlob v = new ValueBlob();
                                 v.value = value.Blob;
-                                sqlc.Insert(v, value_table);
+                                sqlc.Insert(v, tableName: value_table);
                                 value_id = v.id;
                             }
                             

@@ -159,6 +159,7 @@ namespace ralveto.db
 		cad_part_scene_texs_hires,
 		cad_part_scene_texs_dxt_hires,
 
+		state,      // excluded from the latest-content queries of a part (ProjectSQLiteBase)
 		markups,
 		model,
 		vimx,
