@@ -946,7 +946,7 @@ namespace ralveto
           
           var id   = node.EvvirelId;
           var name = Dbc.GetValueByEvvirelId((long)id, new UserAttrib(EntityAttributes.EvvirelNameAttrib));
-          node.display_name = name?.ToString();
+          ((vim.MergeLinkNode)node).UserName = name?.ToString();
         }
       }
 
