@@ -31,6 +31,12 @@ namespace ralveto.db
 	  thumb,       // item3
 	  p_settings,  //item4
 
+	  v_tile_zips_location,
+	  v_primary_queryable_attributes,
+	  v_item_attribs_location,
+	  v_headers_location,
+	  v_viewports_location, // last of the viewer (v_) contents
+
 	  cad,         // content of a cad (user props files sit next to its local file)
 	  cad_part,
 
@@ -155,10 +161,16 @@ namespace ralveto.db
 		cad_part_scene_texs_hires,
 		cad_part_scene_texs_dxt_hires,
 
+		state,      // excluded from the latest-content queries of a part (ProjectSQLiteBase)
+		markups,
+		model,
+		vimx,
+
 		/// <summary>
 		/// This is a count sentinel and stays last.
 		/// </summary>
-		SIZE
+		SIZE,
+		count = SIZE
 	}
 	/// <summary>
 	/// Только под контроллем формата вида (если таковой существует)
