@@ -61,7 +61,7 @@ namespace ralveto
 
             AddSheetHelper.GetDocumentPathContentAndSheetData(path, revision
                 , pageNumber, rotation, currentProjectRev.id, hasMeta
-                , out Document doc, out DocumentContent path_content, out byte[] path_content_location, out SheetLocation sheetLocation);
+                , out db.Document doc, out DocumentContent path_content, out byte[] path_content_location, out SheetLocation sheetLocation);
 
             // Uses sheetLocation with the null-conditional operator here, but the lines below
             // index sheetLocation.items directly, so they assume the helper returned a location
@@ -120,7 +120,7 @@ namespace ralveto
 
             AddSheetHelper.GetDocumentPathContentAndSheetData(path, revision
                 , pageNumber, rotation, currentProjectRev.id, false
-                , out Document doc, out DocumentContent path_content, out byte[] path_content_location, out SheetLocation sheetLocation);
+                , out db.Document doc, out DocumentContent path_content, out byte[] path_content_location, out SheetLocation sheetLocation);
 
             var cdeLink = new CDELink(this, cdeProvider, cdeFileId);
 

@@ -231,5 +231,6 @@ namespace ralveto.db
 	{
 		v1,
 		v3,
+		v2 = 2,     // the PropertyKeysValues layout (no PropertyKeysValues3 table)
 	}
 }
