@@ -713,7 +713,7 @@ namespace ralveto {
 
         // All viewer data is removed before the copy, so the restored state contains nothing left
         // from the old branch.
-        revisionDataDrop(dbc, cur);
+        revisionSliceDrop(dbc, cur);
 
         //удаляем сцену
         var requestContent = dbc.Table<ralveto.db.Content>().Where(row => row.project_revision_id == cur.id);
