@@ -764,7 +764,7 @@ namespace vim {
             /// </summary>
             public bool Is360 {
                 get {
-                    return InternalPropertyTryGet(nameof(Is360), out _);
+                    return InternalPropertyTryGet(nameof(Is360), out string _);
                 }
                 protected set {
                     if (value) {

@@ -329,7 +329,7 @@ namespace vim
                 ralveto.Project.PermanentInstanceCadPartId key = new ralveto.Project.PermanentInstanceCadPartId() { sceneBindUniqueId = (long)s.sceneBindUniqueIdA };
                 if (project.bind3D.Find(key, out var guid))
                 {
-                    if (project.bind3D.GetTransform(guid, out var tr))
+                    if (project.bind3D.GetTransform(guid, out var tr, false))
                         result = tr.TransformPoint(s.center.Bind);
                 }
                 return project.bind3D.ConvertWorldToViewer(result);
@@ -358,7 +358,7 @@ namespace vim
                         foreach (var contact in s.Contacts)
                         {
                             var point = contact.Abs;
-                            if (project.bind3D.GetTransform(guid, out var tr))
+                            if (project.bind3D.GetTransform(guid, out var tr, false))
                             {
                                 point = tr.TransformPoint(contact.Bind);
                             }

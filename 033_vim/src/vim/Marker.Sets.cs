@@ -128,6 +128,8 @@ namespace vim {
 
 			bool IsLinkBroken(MarkerSearchSet markerSearchSet, Guid link, List<Guid> currentPath)
 			{
+				// The status lands on the set where the check began, with the path walked so far.
+				void setStatus(MarkerSearchSet.SearchSetStatus status) { markerSearchSet.Status = status; markerSearchSet.StatusPath = new List<Guid>(currentPath); }
 				// A GUID that is already on the current path means the references form a cycle.
 				// For example, A→B→A gives path [A,B], and the next link, A, is found in it.
 				if (currentPath.Contains(link))
@@ -147,7 +149,7 @@ namespace vim {
 						// The saved broken-link ref is rebuilt only when the missing GUID differs
 						// from the one already stored.
 						vim.SearchProto.Set.Token ps = THIS.cache.searchsets.GetProtoSet(map[currentPath.Last()], false)?.expression?.
-							FirstOrDefault((t) => t.kind == vim.SearchProto.Set.Token.Kind.CONDITION && t.condition.kind == vim.SearchProto.Set.Token.Condition.Kind.SET_REF && t.condition.set_cond != null && t.condition.set_cond.set_ref == link);
+							FirstOrDefault((t) => t.type == vim.SearchProto.Set.Token.TokenType.CONDITION && t.condition?.set_cond?.set_ref != null && t.condition.set_cond.set_ref.GUID == link);
 						if (ps != null)
 							markerSearchSet.StatusBrokenLink = new SetRef(ps.condition.set_cond.set_ref);
 					}

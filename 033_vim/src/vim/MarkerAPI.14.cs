@@ -217,7 +217,7 @@ namespace vim
                 {
                     if (set.share == AppearSet.ShareEnum.Everyone) return new ResultInfo(Result.AccessDenied);
                 }
-                else if (!THIS.cache.IsEnable(null, OP.ManageAppearanceTemplates, nocount: false, usertrial: false)) //the user does not have permission to edit the shared dynamic presets 
+                else if (!THIS.cache.IsEnable(null, OP.ManageAppearanceTemplates, false, false)) //the user does not have permission to edit the shared dynamic presets 
                 {
                     if (set.share == AppearSet.ShareEnum.Everyone) return new ResultInfo(Result.AccessDenied);
                     var loaded = THIS.cache.appearsets.Get(set.GUID);
@@ -245,7 +245,7 @@ namespace vim
             private ResultInfo checkPermisionHome()
             {
                 if (!isCloudProject()) return ResultInfo.Ok;
-                if (!THIS.cache.IsEnable(null, OP.ManageAppearanceTemplates, nocount: false, usertrial: false)) //the user does not have permission to edit the shared dynamic presets 
+                if (!THIS.cache.IsEnable(null, OP.ManageAppearanceTemplates, false, false)) //the user does not have permission to edit the shared dynamic presets 
                 {
                     return new ResultInfo(Result.AccessDenied);
                 }
@@ -325,7 +325,7 @@ namespace vim
                 {
                     if (!map.ContainsKey(set.GUID))
                     {
-                        if (!THIS.cache.appearsets.existLog(set.guid, AppearSetOperation.Code.Delete, nocheck_execList_id: false))
+                        if (!THIS.cache.appearsets.existLog(set.guid, AppearSetOperation.Code.Delete, exlude_execute: true))
                         {
                             if (new_list == null) new_list = new List<AppearSet>(out_sets.Count);
                             new_list.Add(set);

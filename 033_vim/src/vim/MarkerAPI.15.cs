@@ -310,7 +310,7 @@ namespace vim
                     // Writing viewpoint
                     // https://documentation.bsi.tools/BSIT03022/BCF_Version_3_Documentation/Format/bcf30.html?Highlight=type%20viewpoint
 
-                    var (result, vi) = await bcf_exportViewpointAsync(env, state_s);
+                    var (result, vi) = await getVisualizationInfoAsync(state_s, env);
                     if (result.IsOk)
                     {
                         vi.Guid = viewpoint_guid;

@@ -148,7 +148,7 @@ namespace vim
                     return (new ResultInfo(Result.AccessDenied), stats);
                 }
 
-                ResultInfo r = await bcf_importPrepareAsync(ctx, importCustom, importCustomGui, bcfFile);
+                ResultInfo r = await ImportBcfXmlWithTypeAndStatusMappingAsync(ctx, importCustom, importCustomGui, bcfFile);
                 if (!r.IsOk) return (r, stats);
 
                 Dictionary<Guid, Marker> marker_guids = new Dictionary<Guid, Marker>();

@@ -294,7 +294,7 @@ namespace vim
 			// transform.
 			if (env != null && s.camera != null && (viewpoint.Components?.Selection?.Length ?? 0) > 0)
 			{
-				var has_bind = GetBindTransform(marker: null, out var bt);
+				var has_bind = GetBindTransform((Marker.Bind3d)null, out var bt);
 				var marker_camera = new Marker.CameraTransform(has_bind, bt, s.camera);
 				var marker_sectioncuts = s.getSectioncuts(has_bind, bt);
 

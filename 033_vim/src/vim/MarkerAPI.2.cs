@@ -326,7 +326,7 @@ namespace vim
 			{
 				if (viewpoints.TryGetValue(viewpoint.Viewpoint, out VisualizationInfo view))
 				{
-					ResultInfo res = await bcf_importViewpointAsync(env, s, dateTime, view);
+					ResultInfo res = await ImportBCFVisualInfoAsync(default, env, s, dateTime, view);
 					if (!res.IsOk)
 						return res;
 				}
@@ -342,6 +342,7 @@ namespace vim
 			}
 			return ResultInfo.Ok;
 		}
+#if false // repeat of MarkerAPI.ImportBCFVisualInfoAsync (MarkerAPI.18.cs), which the call above uses
 		private async Task<ResultInfo> bcf_importViewpointAsync(IEnvBCF env, SMarker s, DateTime dateTime, VisualizationInfo viewpoint)
 		{
 			if (viewpoint.SelectionSpecified)
@@ -417,6 +418,7 @@ namespace vim
 			}
 			return ResultInfo.Ok;
 		}
+#endif
 		private void bcf_importSnapshot(SMarker s, DateTime dateTime, string filename, bcf.SnapShot snapshot)
 		{
 			s.snapshot = new SMarker.Snapshot();

@@ -225,7 +225,7 @@ namespace vim
                                 return tx_res;
 
                             if (!cache.updateMarkerTagsContains(dbc, sm0.GUID, sm0.tags))
-                                return ResultInfo.Error;
+                                return ResultInfo.UnexpectedError;
 
                             return ResultInfo.Ok;
                         }, false);
@@ -336,7 +336,7 @@ namespace vim
                         ImportCustom importCustom;
 
                         if(!_project.Params.isWorkflowEnabled)
-                            (importCustom_res, importCustom) = CreateAndFillImportCustomAsync(ctx, pr?.CreateChild(0f), tmpFileName).Result;
+                            (importCustom_res, importCustom) = CreateAndFillImportCustomAsync(ctx, pr?.CreateChild(0f), tmpFileName, false, null).Result;
                         else
                             (importCustom_res, importCustom) = convertPrepare(ctx, tmpFileName);
                         
@@ -455,7 +455,7 @@ namespace vim
                         Marker marker = GetLoaded(op.in_marker.GUID);
                         if (marker != null)
                         {
-                            marker.from(op.in_marker);
+                            marker.from(op.in_marker, true);
                             Change(marker, false, op.src);
                         }
                     }

@@ -247,7 +247,7 @@ public partial class MarkerAPI
                 // unless one is already running.
                 if(op.exist_errors && !syncList_executing)
                 {
-                    SyncList(THIS.project.Guard.NewContext("PresetsAPI.endOperation"));
+                    SyncList(THIS.project.Guard.NewContext("PresetsAPI.endOperation"), null);
                 }
             }
         }

@@ -238,7 +238,7 @@ public partial class MarkerAPI
             if(handleSearchSetErrors && proto_set.expression != null)
             {
                 foreach(vim.SearchProto.Set.Token token in proto_set.expression) {
-                    if(token.type == vim.SearchProto.Set.Token.Type.Condition && token.condition?.set_cond?.set_ref != null)
+                    if(token.type == vim.SearchProto.Set.Token.TokenType.CONDITION && token.condition?.set_cond?.set_ref != null)
                     {
                         ralveto.Project.Props5.Search.SetRef setRef = new ralveto.Project.Props5.Search.SetRef(token.condition.set_cond.set_ref);
                         // Nested references are resolved by GUID only, so a fuzzy path match

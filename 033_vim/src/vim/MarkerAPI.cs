@@ -801,7 +801,7 @@ namespace vim
             MarkerAPI.BCFImportCustom importCustom = new BCFImportCustom();
 
             // Only the file name, not the full path, is handed on to the import.
-            var (res,stats)= await bcf_importAsync(ctx, pr, env, importCustom, importCustomGui, Path.GetFileName(file_name), bcf);
+            var (res,stats)= await bcf_import_02Async(ctx, pr, env, importCustom, importCustomGui, Path.GetFileName(file_name), bcf);
             stats.Rejected += rejected;
             amazon.lib.Log.Write("ImportFromBCF {0}: created {1}, updated {2}, rejected {3}", file_name, stats.Created, stats.Updated, stats.Rejected);
             return (res, stats);

@@ -268,7 +268,7 @@ namespace vim {
                             if (state_s.InternalPropertyTryGet("BcfViewGuid", out bcfGuid)) {
                                 viewpoint_guid = bcfGuid.ToString();
                             }
-                            ResultInfo res = await bcf30_proc(state_s, state_s.snapshot, null);
+                            ResultInfo res = await pushBCFViewPointAsync(env, viewpoint_guid, folder, s, viewpoints, state_s, state_s.snapshot, null);
                             if (!res.IsOk) return res;
                         }
                     }
@@ -310,7 +310,7 @@ namespace vim {
                                                 if (state_s.InternalPropertyTryGet("BcfViewGuid", out bcfGuid)) {
                                                     viewpoint_guid = bcfGuid.ToString();
                                                 }
-                                                ResultInfo res = await bcf30_proc(state_s, state_s.snapshot, null);
+                                                ResultInfo res = await pushBCFViewPointAsync(env, viewpoint_guid, folder, s, viewpoints, state_s, state_s.snapshot, null);
                                                 if (!res.IsOk) return res;
                                             }
                                         }
@@ -323,7 +323,7 @@ namespace vim {
                                     if ((sc.type == SMarker.Comment.CommentType.Markups && sc.markups?.Count > 0) || (sc.type == SMarker.Comment.CommentType.Attachment && sc.ExistSmall())) {
                                         SMarker state_s = s.GetState(i);
                                         viewpoint_guid = sc.guid;
-                                        ResultInfo res = await bcf30_proc(state_s, null, sc);
+                                        ResultInfo res = await pushBCFViewPointAsync(env, viewpoint_guid, folder, s, viewpoints, state_s, null, sc);
                                         if (!res.IsOk) return res;
                                     }
                                 } break;
@@ -371,6 +371,7 @@ namespace vim {
                     bcfFile.folders.Add(folder);
                     continue;
 
+#if false // repeat of MarkerAPI.pushBCFViewPointAsync (MarkerAPI.15.cs), which the calls above use
                     // This local function appends to the enclosing marker's viewpoints and folder
                     // and reads the current viewpoint_guid. That value must be set before the
                     // call.
@@ -422,6 +423,7 @@ namespace vim {
                         }
                         return ResultInfo.Ok;
                     }
+#endif
 
                 }
                 pr?.Report(new ProgressReporterCmd().SetProgress(1f));

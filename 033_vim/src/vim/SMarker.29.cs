@@ -518,7 +518,7 @@ namespace vim {
           return false;
         if (s0.sceneVisibility != s1.sceneVisibility)
           return false;
-        return SMarker.VisGroup.isEquals(s0.group, s1.group);
+        return VisGroup.isEquals(s0.group, s1.group);
       }
       
       /// <summary>Deserialize the instance from the stream.</summary>
@@ -735,7 +735,7 @@ namespace vim {
         } else if (s1 == null) {
           return false;
         }
-        return SMarker.ColorGroup.isEquals(s0.group, s1.group);
+        return ColorGroup.isEquals(s0.group, s1.group);
       }
       
       /// <summary>Deserialize the instance from the stream.</summary>

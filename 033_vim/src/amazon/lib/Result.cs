@@ -198,6 +198,10 @@ namespace amazon.lib
 		LOGGED_OUT_FORGE = -122,
 		FileAccessError = -123,
 		Failure = -124,
+		// Added for the marker callers in 033 (vim.Marker / MarkerAPI).
+		ERROR_ISE = -1501,
+		ERROR_IAF = -1502,
+		ProtocolError = -1503,
 		Error_WrongVersion = -125,
 		Error_CDE_RequestError = -126,
 		ErrNoViewerRevision = -127,

@@ -26,6 +26,34 @@ namespace ralveto
                 to.Write(buf, 0, n);
         }
 
+        /// <summary>Re-encodes any image GDI+ reads (jpg, bmp, ...) from src into dst as PNG (bcf snapshots).</summary>
+        public static void ConvertToPng(Stream src, Stream dst)
+        {
+            using (var img = System.Drawing.Image.FromStream(src))
+                img.Save(dst, System.Drawing.Imaging.ImageFormat.Png);
+        }
+
+        /// <summary>A width x height PNG thumbnail of the image in src: the centre part of the image
+        /// with the thumbnail's aspect ratio is cut out and scaled. The result is at position 0.</summary>
+        public static Stream CropAndResizePng(Stream src, int width, int height)
+        {
+            using (var img = System.Drawing.Image.FromStream(src))
+            using (var bmp = new System.Drawing.Bitmap(width, height))
+            {
+                float scale = Math.Min((float)img.Width / width, (float)img.Height / height);
+                var crop = new System.Drawing.RectangleF((img.Width - width * scale) / 2, (img.Height - height * scale) / 2, width * scale, height * scale);
+                using (var g = System.Drawing.Graphics.FromImage(bmp))
+                {
+                    g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                    g.DrawImage(img, new System.Drawing.RectangleF(0, 0, width, height), crop, System.Drawing.GraphicsUnit.Pixel);
+                }
+                var result = new MemoryStream();
+                bmp.Save(result, System.Drawing.Imaging.ImageFormat.Png);
+                result.Position = 0;
+                return result;
+            }
+        }
+
         /// <summary>Where these helpers write their log lines (the trace listeners, with an indent
         /// for nested LogStopwatch scopes).</summary>
         internal static class LogLines
