@@ -353,7 +353,7 @@ namespace vim
 					return;
 				}
 
-				ResultInfo resInfo = op.ResInfoFirst;
+				ResultInfo resInfo = op.results[0].ResInfo;
 				if (resInfo.IsOk)
 				{
 					List<SMarker.Comment> comments = op.out_comments; 
@@ -362,26 +362,23 @@ namespace vim
 						for (int i = 0, cnt = comments.Count; i < cnt; i++)
 						{
 							SMarker.Comment comment = comments[i];
-							if (!comment.user.IsValidCustomGuids())
+							if (comment.prev_marker?.IsValidCustomGuids() == false || comment.new_marker?.IsValidCustomGuids() == false)
 							{
 								syncList_requestUpdateWorkflowRelatedProps = true;
 							}
 						}
 					}
-					int rd = 0;
-					if (addComments(marker, comments, op.out_comments_last_order, out rd))
+					bool isCurrent = IsCurrentMarker(marker);
+					List<Marker.Comment> added = comments != null ? marker.insertComments(comments, isCurrent) : null;
+					if (added != null)
 					{
-						postOnCommentsAdded(marker, comments);
-                    }
-                    else
-                    {
-						if (rd > 0) postOnCounterReadChanged(marker);
-                    }
-					marker.IsSyncedComments = true;
+						postOnMarkerAddedComments(marker);
+						if (isCurrent) postOnCurrentMarkerAddedComments(marker, added);
+					}
+					marker.LastRequestOrderComments = marker.LastOrderComments;
 				}
-				// The flag is reset before postWatchFields.
-				value_out_record_was_changed = false;
-				postWatchFields(marker);
+				// Watchers of the marker hear of the fetched comments before the operation completes.
+				if (resInfo.IsOk && op.out_comments != null) postOnMarkerChanged(marker, Marker.Field.Header);
 
 				this.cache.OperationComplete(op);
 
@@ -519,7 +516,7 @@ namespace vim
 
 							if (op.results.Count != 1) return;
 
-							ResultInfo resInfo = op.ResInfoFirst;
+							ResultInfo resInfo = op.results[0].ResInfo;
 							if (resInfo.IsOk)
 							{
 								List<SMarker.Comment> comments = op.out_comments;
@@ -528,25 +525,22 @@ namespace vim
 									for (int i = 0, cnt = comments.Count; i < cnt; i++)
 									{
 										SMarker.Comment comment = comments[i];
-										if (!comment.user.IsValidCustomGuids())
+										if (comment.prev_marker?.IsValidCustomGuids() == false || comment.new_marker?.IsValidCustomGuids() == false)
 										{
 											syncList_requestUpdateWorkflowRelatedProps = true;
 										}
 									}
 								}
-								int rd = 0;
-								if (addComments(marker, comments, op.out_comments_last_order, out rd))
+								bool isCurrent = IsCurrentMarker(marker);
+								List<Marker.Comment> added = comments != null ? marker.insertComments(comments, isCurrent) : null;
+								if (added != null)
 								{
-									this.postOnCommentsAdded(marker, comments);
+									postOnMarkerAddedComments(marker);
+									if (isCurrent) postOnCurrentMarkerAddedComments(marker, added);
 								}
-								else
-								{
-									if (rd > 0) postOnCounterReadChanged(marker);
-								}
-								marker.IsSyncedComments = true;
+								marker.LastRequestOrderComments = marker.LastOrderComments;
 							}
-							value_out_record_was_changed = false;
-							postWatchFields(marker);
+							if (resInfo.IsOk && op.out_comments != null) postOnMarkerChanged(marker, Marker.Field.Header);
 
 							this.cache.OperationComplete(op);
 
@@ -563,7 +557,7 @@ namespace vim
 							items--;
 							next(); // retry next item
 
-						}, false, Path.Combine(this.cache.CacheProgectPath, "marker.exec.sync", Guid.NewGuid().ToString()));
+						});
 
                     }
                     else
@@ -739,7 +733,7 @@ namespace vim
 						ResultInfo resInfo = op.ResInfo;
 
 						// A skipped error counts as done, so tags are not resent.
-						if (resInfo.IsOk || this.ErrorSkip(op, resInfo))
+						if (resInfo.IsOk || ErrorSkip(op, resInfo))
 						{
 							this.tagsUpdate();
 
@@ -872,7 +866,7 @@ namespace vim
 					if (operation.in_marker.snapshot != null)
 					{
 						string data_path;
-						cache.GetSnapshotFile(operation.in_marker, from_reserve_if_fail: false, out data_path);
+						cache.GetSnapshotFile(operation.in_marker, small: false, out data_path);
 						if (!string.IsNullOrEmpty(data_path))
 						{
 							ResultInfo resInfo;
@@ -977,7 +971,7 @@ namespace vim
 						if (comment.type == SMarker.Comment.CommentType.Attachment || comment.type == SMarker.Comment.CommentType.Markups)
 						{
 							string data_path;
-							cache.GetAttachmentFile(operation.in_marker, comment, from_reserve_if_fail: false, out data_path);
+							cache.GetAttachmentFile(operation.in_marker, comment, small: false, out data_path);
 							if (!string.IsNullOrEmpty(data_path))
 							{
 								ResultInfo resInfo;
@@ -1118,7 +1112,7 @@ namespace vim
 
 					cache.upload_ops.Remove(operation.in_marker.GUID);
 					
-					if (resInfo.IsOk || this.ErrorSkip(op, resInfo))
+					if (resInfo.IsOk || ErrorSkip(op, resInfo))
 					{
 						this.endOperation(op);
 

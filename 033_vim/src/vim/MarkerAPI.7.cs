@@ -1096,14 +1096,11 @@ namespace vim
                     Dictionary<string, HashSet<string>> importedTypeAndStatuses;
                     HashSet<string> diffTypes;
                     HashSet<string> diffStatuses;
-                    var analyzeResultInfo = AnalyzeFileForImport(
+                    var analyze = new qm(ctx, pr?.CreateChild(1f));
+                    ResultInfo analyzeResultInfo;
+                    (analyzeResultInfo, inCustom, importedTypeAndStatuses, diffTypes, diffStatuses) = collectCustomWundB(
                         importedRawData,
-                        out inCustom,
-                        out importedTypeAndStatuses,
-                        out diffTypes,
-                        out diffStatuses,
-                        ctx,
-                        pr?.CreateChild(1f));
+                        ref analyze);
 
                     switch (analyzeResultInfo.res)
                     {

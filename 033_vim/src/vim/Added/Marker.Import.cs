@@ -1,6 +1,7 @@
-// Written for the build: the setters MarkerAPI.bcf_applyChangesAsync awaits to carry a re-imported
-// BCF topic onto an issue that already exists. Each goes through the tracked property, so the
-// change time is stamped the same way a user edit stamps it.
+// Written for the build: what the import code of MarkerAPI reaches on Marker: the setters
+// bcf_applyChangesAsync awaits to carry a re-imported BCF topic onto an issue that already exists
+// (each goes through the tracked property, so the change time is stamped the same way a user edit
+// stamps it), and the type GUID that marks an issue from before custom workflows.
 using System;
 using System.Threading.Tasks;
 
@@ -8,6 +9,10 @@ namespace vim
 {
     public partial class Marker
     {
+        /// <summary>The custom type GUID of an issue written before custom workflows existed; such an
+        /// issue is read as a legacy one (MarkerAPI_Cache's custom mapping uses the same empty GUID).</summary>
+        public static readonly Guid CUSTOMTYPEGUID_CONSIDERASLEGACY = Guid.Empty;
+
         internal Task SetTitleAsync(string title) { Title = title; return Task.CompletedTask; }
 
         internal Task SetReporterAsync(string reporter) { Reporter = reporter; return Task.CompletedTask; }
