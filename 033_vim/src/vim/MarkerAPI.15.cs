@@ -339,6 +339,7 @@ namespace vim
             return ResultInfo.Ok;
         }
 
+#if false // repeats of MarkerAPI.SyncComments(ctx, marker, answer) and MarkerAPI.SyncMarkersComments (MarkerAPI.4.cs), written for an operation dispatcher with potential child issues that the tree does not hold
         /// <param name="onReady">def = true</param>
         public void SyncComments(AppOp.Context ctx, Marker marker, Action<ResultInfo, int, Marker> answer, bool onReady = true)
         {
@@ -574,6 +575,7 @@ namespace vim
             }
             pushMax();
         }
+#endif
 
         #region pullMarkers
         private (Guid, Guid) fin_LEGACY_GUID(CustomAPI inCustom, SMarker serializedIssue)
