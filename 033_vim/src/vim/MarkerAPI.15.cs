@@ -310,7 +310,7 @@ namespace vim
                     // Writing viewpoint
                     // https://documentation.bsi.tools/BSIT03022/BCF_Version_3_Documentation/Format/bcf30.html?Highlight=type%20viewpoint
 
-                    var (result, vi) = await bcf_exportViewpointAsync(env, state_s);
+                    var (result, vi) = await getVisualizationInfoAsync(state_s, env);
                     if (result.IsOk)
                     {
                         vi.Guid = viewpoint_guid;
@@ -339,6 +339,7 @@ namespace vim
             return ResultInfo.Ok;
         }
 
+#if false // repeats of MarkerAPI.SyncComments(ctx, marker, answer) and MarkerAPI.SyncMarkersComments (MarkerAPI.4.cs), written for an operation dispatcher with potential child issues that the tree does not hold
         /// <param name="onReady">def = true</param>
         public void SyncComments(AppOp.Context ctx, Marker marker, Action<ResultInfo, int, Marker> answer, bool onReady = true)
         {
@@ -574,6 +575,7 @@ namespace vim
             }
             pushMax();
         }
+#endif
 
         #region pullMarkers
         private (Guid, Guid) fin_LEGACY_GUID(CustomAPI inCustom, SMarker serializedIssue)
