@@ -26,33 +26,24 @@ namespace ralveto
                 to.Write(buf, 0, n);
         }
 
-        /// <summary>Re-encodes any image GDI+ reads (jpg, bmp, ...) from src into dst as PNG (bcf snapshots).</summary>
+        /// <summary>The image coder the application plugs in at start (047 AppEntryPointBase sets
+        /// TextureOperations.ConvertToPng / CropAndResizePng), since this library holds none.</summary>
+        public static Action<Stream, Stream> ConvertToPngWorker;
+        public static Func<Stream, int, int, Stream> CropAndResizePngWorker;
+
+        /// <summary>Writes the image in src into dst as PNG (bcf snapshots). Without a coder plugged in,
+        /// the bytes are copied unchanged.</summary>
         public static void ConvertToPng(Stream src, Stream dst)
         {
-            using (var img = System.Drawing.Image.FromStream(src))
-                img.Save(dst, System.Drawing.Imaging.ImageFormat.Png);
+            if (ConvertToPngWorker != null)
+                ConvertToPngWorker(src, dst);
+            else
+                src.CopyTo(dst);
         }
 
-        /// <summary>A width x height PNG thumbnail of the image in src: the centre part of the image
-        /// with the thumbnail's aspect ratio is cut out and scaled. The result is at position 0.</summary>
-        public static Stream CropAndResizePng(Stream src, int width, int height)
-        {
-            using (var img = System.Drawing.Image.FromStream(src))
-            using (var bmp = new System.Drawing.Bitmap(width, height))
-            {
-                float scale = Math.Min((float)img.Width / width, (float)img.Height / height);
-                var crop = new System.Drawing.RectangleF((img.Width - width * scale) / 2, (img.Height - height * scale) / 2, width * scale, height * scale);
-                using (var g = System.Drawing.Graphics.FromImage(bmp))
-                {
-                    g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                    g.DrawImage(img, new System.Drawing.RectangleF(0, 0, width, height), crop, System.Drawing.GraphicsUnit.Pixel);
-                }
-                var result = new MemoryStream();
-                bmp.Save(result, System.Drawing.Imaging.ImageFormat.Png);
-                result.Position = 0;
-                return result;
-            }
-        }
+        /// <summary>A width x height PNG thumbnail of the image in src, or null when no coder is
+        /// plugged in or the image can't be read.</summary>
+        public static Stream CropAndResizePng(Stream src, int width, int height) => CropAndResizePngWorker?.Invoke(src, width, height);
 
         /// <summary>Where these helpers write their log lines (the trace listeners, with an indent
         /// for nested LogStopwatch scopes).</summary>
