@@ -1,0 +1,262 @@
+// Issue 3, job 1: issues and markers, through 033's MarkerAPI the way the program joins it.
+//
+// Setup the program does first (026 BelteRel Program.ConnectToService + ProjectManager, 047 ProjectOpener,
+// 044 IssuesExporter / IssuesImporterBCF, 015 RevisionControl.CreateProjectAsync):
+//  - HostApp.set(runtime, HostApp.Id.Viewer) once per process (a second call throws "Reinitialize HostApp").
+//    026 passes HostApp.Runtime.Console, which 033's Runtime enum lacks; PC (the default, 0) is used here.
+//  - AsyncUtil.SynchronizationContextUI stays null: the awaits on it then continue in place (no GUI).
+//  - MarkerAPI.Cache.FolderStorage.SetWorkingFolder(...) - it uses GlobalConfig.GetWorkingFolder(), not its
+//    argument; attachments go to <WorkingFolder>/.markers_cache. GlobalConfig.WorkingFolder is left as the
+//    test run has it (VIM_WORKING_FOLDER or LocalApplicationData/vim), as the Cloud tests do.
+//  - Sign-in: MarkerAPI.IsEnable() is UserInfo.IsLogin || GlobalConfig.IsBinaryConsolidated; OpenProject and
+//    UpdateAndOpenProject answer AccessDenied without it. The tests sign in at the CloudServer stand-in
+//    (RevisionControl.LoginCommonAsync), as tests/Program.Tests/Cloud do.
+//  - Local project (RevisionControl.CreateProjectAsync, local branch): Project.OpenOrCreate(ProjectReference.
+//    MakeFilePath(folder)) -> initProjectV4(name, null, default) -> SelectRevisonById(rev.id, false) ->
+//    GetRevisionParamsLocal(null). The marker cache opens <WorkingFolder>/<folder>/markers.db
+//    (ProjectReference.MakeProjectDir), so the project must live in the working folder.
+//  - Open markers: Marker.api.OpenProject(new OpenProjectArgs { project }). A fresh cache has no workflow
+//    (Custom) yet and answers NeedsUpdate; the program then calls UpdateAndOpenProject (local projects:
+//    UpdateLocalCustom writes the standard workflow) which reopens it.
+//  - Export: Marker.api.NewTaskExportFile().DoAsync(ctx, pr, markers, env ?? new EnvBCFEmpty(), false,
+//    path:, bcfVersionIndex:) (EnvBCFEmpty when no 3D scene is loaded).
+//  - Import: Marker.api.ImportFromBCFAsync(ctx, pr, env, mappingUi, path); the mapping GUI is asked only
+//    when the project's workflow is enabled (never for a local project).
+//
+// Runtime gaps expected once the cluster compiles:
+//  - TaskExportFile.DoAsync, bcf_importAsync and bcf_importPrepareAsync are still being written by the
+//    cluster developers (c4 has DoAsync with the signature used here); names may change.
+//  - Result has no Done / MARKER_PROJECT_NOT_READY (026 and 047 test those after OpenProject); 033's
+//    OpenProject returns NeedsUpdate, which is what is checked here.
+//  - 015's RevisionControl (sign-in) is still excluded from the core; it waits for the same cluster.
+//  - bcf.BCFFile uses System.IO.Compression's ZipFile (on net48 that is System.IO.Compression.FileSystem).
+//  - A BCF topic exported without a camera: the export may write no viewpoint; check the import accepts it.
+//  - Log.Write is used before any LogHelper.InitializeLog (026 initialises it first); check it doesn't throw.
+//  - Marker.api is one process-wide MarkerAPI and UserInfo.CurrentUser is static: these tests run in a
+//    collection with parallelisation off; CloudJobsTests (signs in and out, writes custom-regions.json to the
+//    same folder) should join SignedInUser too.
+//  - native e_sqlite3 under Mono: Directory.Build.targets copies libe_sqlite3.so next to the tests.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Threading.Tasks;
+using amazon.lib;
+using ralveto;
+using vim;
+using Xunit;
+using Search = ralveto.Project.Props5.Search;
+
+namespace Program.Tests.Core
+{
+    [CollectionDefinition(Name, DisableParallelization = true)]
+    public class SignedInUserCollection { public const string Name = "SignedInUser"; }
+
+    [Collection(SignedInUserCollection.Name)]
+    public class IssuesTests : IAsyncLifetime
+    {
+        const string User = "issues@example.com", Password = "secret";
+        readonly CloudServer.CloudServer server = new CloudServer.CloudServer().Start();
+        readonly List<Project> projects = new List<Project>();
+        readonly string tmp = Path.Combine(Path.GetTempPath(), "issues-" + Guid.NewGuid().ToString("N"));
+
+        static vim.AppOp.Context Ctx() => new vim.AppOp.Context("IssuesTests");
+
+        // The program's mapping dialog (044 CustomStatusImportConfigurator); nobody is here to answer it.
+        sealed class NoMappingDialog : MarkerAPI.ITypeAndStatusMappingUI
+        {
+            public Task<(ResultInfo, Dictionary<string, Dictionary<string, MarkerAPI.TypeStatus>>)> MatchToCurrentWorkflowAsync(
+                vim.AppOp.Context ctx, MarkerAPI.CustomAPI inCustom, Dictionary<string, HashSet<string>> typeStatuses)
+                => Task.FromResult<(ResultInfo, Dictionary<string, Dictionary<string, MarkerAPI.TypeStatus>>)>((ResultInfo.UserCancel, null));
+            public Task<(ResultInfo, Dictionary<string, Dictionary<string, MarkerAPI.TypeStatus>>)> MatchToCurrentWorkflowBcfAsync(
+                vim.AppOp.Context ctx, Dictionary<string, HashSet<string>> typeStatuses)
+                => Task.FromResult<(ResultInfo, Dictionary<string, Dictionary<string, MarkerAPI.TypeStatus>>)>((ResultInfo.UserCancel, null));
+        }
+
+        public async Task InitializeAsync()
+        {
+            try { HostApp.set(HostApp.Runtime.PC, HostApp.Id.Viewer); } catch (ApplicationException) { } // once per process
+            var folder = ralveto.Utils.GlobalConfig.GetWorkingFolder();
+            MarkerAPI.Cache.FolderStorage.SetWorkingFolder(folder);
+            server.AddUser(User, Password, "Issue Tester");
+            server.WriteRegionsFile(folder);
+            var region = ServerNodes.FromJson(server.RegionsJson()).GetServerInfoById(CloudServer.CloudServer.RegionId);
+            var (ok, _, _, _) = await RevisionControl.LoginCommonAsync(Ctx(), User, Password.ToCharArray(), region, false);
+            Assert.True(ok.IsOk, ok.ToString());
+            Directory.CreateDirectory(tmp);
+        }
+
+        public async Task DisposeAsync()
+        {
+            Marker.api.CloseProject();
+            foreach (var p in projects)
+            {
+                var dir = Path.Combine(Path.GetDirectoryName(p.ProjectPath), Path.GetFileNameWithoutExtension(p.ProjectPath));
+                p.Dispose();
+                if (Directory.Exists(dir)) Directory.Delete(dir, true);
+                if (File.Exists(p.ProjectPath)) File.Delete(p.ProjectPath);
+            }
+            await RevisionControl.LogoutAsync(Ctx());
+            server.Dispose();
+            Directory.Delete(tmp, true);
+        }
+
+        Project NewLocalProject(string title)
+        {
+            var folder = "P_" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            var project = Project.OpenOrCreate(ProjectReference.MakeFilePath(folder), null);
+            projects.Add(project);
+            var rev = project.initProjectV4(title, null, default);
+            Assert.NotNull(rev);
+            project.SelectRevisonById(rev.id, false);
+            project.GetRevisionParamsLocal(null);
+            return project;
+        }
+
+        static async Task OpenMarkers(Project project)
+        {
+            var args = new MarkerAPI.OpenProjectArgs { project = project };
+            var res = Marker.api.OpenProject(args);
+            if (res.res == Result.NeedsUpdate) // a fresh cache has no workflow yet
+                res = await Marker.api.UpdateAndOpenProject(Ctx(), args);
+            Assert.True(res.IsOk, res.ToString());
+        }
+
+        static Marker NewIssue(string title, Marker.PriorityEnum priority)
+        {
+            var m = new Marker(new Marker.NewArgs { title = title, reporter = UserInfo.CurrentUserEMail });
+            m.Priority = priority;
+            return m;
+        }
+
+        [Fact]
+        public async Task IssuesAreKeptInTheLocalCacheAndReadBack()
+        {
+            var project = NewLocalProject("Tower A");
+            await OpenMarkers(project);
+            var leak = NewIssue("Leak at pipe 3", Marker.PriorityEnum.Major);
+            Marker.api.Add(leak);
+            Marker.api.Add(NewIssue(new string('x', 300), Marker.PriorityEnum.None));
+
+            Marker.api.CloseProject();
+            await OpenMarkers(project); // read back from markers.db
+
+            Marker.api.GetAllLoaded(out var loaded);
+            Assert.Equal(2, loaded.Count);
+            var back = Marker.api.GetLoaded(leak.GUID);
+            Assert.Equal("Leak at pipe 3", back.Title);
+            Assert.Equal(Marker.PriorityEnum.Major, back.Priority);
+            Assert.Equal(UserInfo.CurrentUserEMail, back.Assigned);
+            Assert.Contains(loaded, m => m.Title == new string('x', 254)); // titles are cut to 254 characters
+        }
+
+        [Fact]
+        public async Task SearchSetAndStampPresetAreSavedAndLoaded()
+        {
+            var project = NewLocalProject("Tower A");
+            await OpenMarkers(project);
+
+            var folder = new MarkerSearchSet(MarkerSearchSet.NodeRole.Folder, "Walls");
+            var condition = new Search.PropertyCondition(Search.PropertyCondition.FlagsEnum.IgnoreStringValueCase,
+                new Search.PropertyCondition.NameType("Element", "Element"), new Search.PropertyCondition.NameType("Category", "Category"),
+                new Search.PropertyCondition.DataType(Search.PropertyCondition.DataType.TypeEnum.DisplayString,
+                    new List<Project.Props5.Value> { new Project.Props5.Value(ralveto.db.AttribBase.ValueType.DisplayString, "Walls") }),
+                Search.PropertyCondition.TestEnum.equals);
+            var walls = new MarkerSearchSet(MarkerSearchSet.NodeRole.Node, "All walls")
+            {
+                proto_set = new Search.Set(false, Search.Set.ResolutionEnum.Any,
+                    new List<Search.Set.Token> { new Search.Set.Token(Search.Set.TokenEnum.Condition, condition) }).create(true),
+            };
+            walls.ParentGUID = folder.GUID;
+            Assert.True(Marker.api.SearchSets.Add(new List<MarkerSearchSet> { folder, walls }).IsOk);
+
+            var stamp = new MarkerPreset(MarkerPreset.NodeRole.Node, "Fire stop missing") { StampAbbr = "FS" };
+            Assert.True(Marker.api.Presets.Add(new List<MarkerPreset> { stamp }));
+
+            Marker.api.CloseProject();
+            await OpenMarkers(project);
+
+            var set = Marker.api.SearchSets.GetLoaded(walls.GUID);
+            Assert.Equal("All walls", set.Name);
+            Assert.Equal(folder.GUID, set.ParentGUID);
+            Assert.Single(set.proto_set.expression);
+            var preset = Marker.api.Presets.GetLoaded(stamp.GUID);
+            Assert.Equal("Fire stop missing", preset.Title);
+            Assert.Equal("FS", preset.StampAbbr);
+        }
+
+        [Fact]
+        public async Task IncompleteSearchSetsAndStampsAreRefused()
+        {
+            await OpenMarkers(NewLocalProject("Tower A"));
+            // a search-set node must carry its search
+            var res = Marker.api.SearchSets.Add(new List<MarkerSearchSet> { new MarkerSearchSet(MarkerSearchSet.NodeRole.Node, "Empty") });
+            Assert.Equal(Result.WrongParameters, res.res);
+            // a stamp needs an abbreviation
+            Assert.False(Marker.api.Presets.Add(new List<MarkerPreset> { new MarkerPreset(MarkerPreset.NodeRole.Node, "No abbreviation") }));
+            Marker.api.Presets.GetAllLoaded(out var presets);
+            Assert.Empty(presets);
+        }
+
+        async Task<string> ExportTwoIssues(BcfVersionIndex version, string[] titles)
+        {
+            await OpenMarkers(NewLocalProject("Source"));
+            foreach (var t in titles) Marker.api.Add(NewIssue(t, Marker.PriorityEnum.Critical));
+            Marker.api.GetAllLoaded(out var markers);
+            var file = Path.Combine(tmp, "issues-" + version + ".bcf");
+            var (exported, _) = await Marker.api.NewTaskExportFile().DoAsync(Ctx(), null, markers, new MarkerAPI.EnvBCFEmpty(), false,
+                path: file, bcfVersionIndex: version);
+            Assert.True(exported.IsOk, exported.ToString());
+            Marker.api.CloseProject();
+            return file;
+        }
+
+        [Theory]
+        [InlineData(BcfVersionIndex.Bcf21)]
+        [InlineData(BcfVersionIndex.Bcf30)]
+        public async Task IssuesExportToBcfAndImportAgain(BcfVersionIndex version)
+        {
+            var titles = new[] { "Door clashes with duct", "Missing fire damper" };
+            var file = await ExportTwoIssues(version, titles);
+
+            await OpenMarkers(NewLocalProject("Target"));
+            var (imported, stats) = await Marker.api.ImportFromBCFAsync(Ctx(), null, new MarkerAPI.EnvBCFEmpty(), new NoMappingDialog(), file);
+            Assert.True(imported.IsOk, imported.ToString());
+            Assert.Equal(2, stats.Created);
+            Assert.Equal(0, stats.Rejected);
+            Marker.api.GetAllLoaded(out var back);
+            Assert.Equal(titles, back.Select(m => m.Title).OrderBy(t => t));
+            Assert.All(back, m => Assert.Equal(Marker.PriorityEnum.Critical, m.Priority));
+            Assert.All(back, m => Assert.Equal(UserInfo.CurrentUserEMail, m.Assigned));
+        }
+
+        [Fact]
+        public async Task AFileThatIsNotBcfIsAnIOError()
+        {
+            await OpenMarkers(NewLocalProject("Target"));
+            var file = Path.Combine(tmp, "broken.bcf");
+            File.WriteAllText(file, "not a zip archive");
+            var (res, stats) = await Marker.api.ImportFromBCFAsync(Ctx(), null, new MarkerAPI.EnvBCFEmpty(), new NoMappingDialog(), file);
+            Assert.Equal(Result.IOError, res.res);
+            Assert.Equal(0, stats.Created);
+            Marker.api.GetAllLoaded(out var none);
+            Assert.Empty(none);
+        }
+
+        [Fact]
+        public async Task ATopicWithBrokenMarkupIsRejectedAndTheOthersImported()
+        {
+            var file = await ExportTwoIssues(BcfVersionIndex.Bcf21, new[] { "Door clashes with duct", "Missing fire damper" });
+            using (var zip = new ZipArchive(File.Open(file, FileMode.Open), ZipArchiveMode.Update))
+            using (var w = new StreamWriter(zip.CreateEntry(Guid.NewGuid() + "/markup.bcf").Open()))
+                w.Write("<Markup><Topic Guid=");
+
+            await OpenMarkers(NewLocalProject("Target"));
+            var (res, stats) = await Marker.api.ImportFromBCFAsync(Ctx(), null, new MarkerAPI.EnvBCFEmpty(), new NoMappingDialog(), file);
+            Assert.True(res.IsOk, res.ToString());
+            Assert.Equal(2, stats.Created);
+            Assert.Equal(1, stats.Rejected);
+        }
+    }
+}
