@@ -2,8 +2,9 @@
 //
 // Setup the program does first (026 BelteRel Program.ConnectToService + ProjectManager, 047 ProjectOpener,
 // 044 IssuesExporter / IssuesImporterBCF, 015 RevisionControl.CreateProjectAsync):
-//  - HostApp.set(runtime, HostApp.Id.Viewer) once per process (a second call throws "Reinitialize HostApp").
-//    026 passes HostApp.Runtime.Console, which 033's Runtime enum lacks; PC (the default, 0) is used here.
+//  - HostApp.set(runtime, HostApp.Id.Viewer) (one-time: a second call throws until HostApp.Restart(); 020's
+//    ServiceWrapper also sets it). 026 passes HostApp.Runtime.Console, which 033's Runtime enum lacks; PC (the
+//    default, 0) is used here, so FolderStorage.Create/OpenDB also run GlobalConfig.SQLite3SetJournalMode.
 //  - AsyncUtil.SynchronizationContextUI stays null: the awaits on it then continue in place (no GUI).
 //  - MarkerAPI.Cache.FolderStorage.SetWorkingFolder(...) - it uses GlobalConfig.GetWorkingFolder(), not its
 //    argument; attachments go to <WorkingFolder>/.markers_cache. GlobalConfig.WorkingFolder is left as the
@@ -28,7 +29,10 @@
 //    cluster developers (c4 has DoAsync with the signature used here); names may change.
 //  - Result has no Done / MARKER_PROJECT_NOT_READY (026 and 047 test those after OpenProject); 033's
 //    OpenProject returns NeedsUpdate, which is what is checked here.
-//  - 015's RevisionControl (sign-in) is still excluded from the core; it waits for the same cluster.
+//  - 015's RevisionControl (sign-in) is still excluded from the core, and re-included with the cluster it still
+//    has its own declaration errors (LocalContext, ProjectRef, ClouderProject/ClouderProjectInfo, `using
+//    WorkersQueue`, ...). A scratch build of 033 with the cluster and these tests in one compilation showed no
+//    errors in this file except RevisionControl and TaskExportFile.DoAsync; LocalProjectTests bound cleanly.
 //  - bcf.BCFFile uses System.IO.Compression's ZipFile (on net48 that is System.IO.Compression.FileSystem).
 //  - A BCF topic exported without a camera: the export may write no viewpoint; check the import accepts it.
 //  - Log.Write is used before any LogHelper.InitializeLog (026 initialises it first); check it doesn't throw.
@@ -41,6 +45,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using amazon.lib;
 using ralveto;
@@ -76,7 +81,8 @@ namespace Program.Tests.Core
 
         public async Task InitializeAsync()
         {
-            try { HostApp.set(HostApp.Runtime.PC, HostApp.Id.Viewer); } catch (ApplicationException) { } // once per process
+            HostApp.Restart(); // set() is one-time per process (it throws "Reinitialize HostApp" otherwise)
+            HostApp.set(HostApp.Runtime.PC, HostApp.Id.Viewer);
             var folder = ralveto.Utils.GlobalConfig.GetWorkingFolder();
             MarkerAPI.Cache.FolderStorage.SetWorkingFolder(folder);
             server.AddUser(User, Password, "Issue Tester");
@@ -100,6 +106,7 @@ namespace Program.Tests.Core
             await RevisionControl.LogoutAsync(Ctx());
             server.Dispose();
             Directory.Delete(tmp, true);
+            HostApp.Restart(); // lets the next owner (e.g. 020's ServiceWrapper) set it again
         }
 
         Project NewLocalProject(string title)
@@ -180,7 +187,10 @@ namespace Program.Tests.Core
             var set = Marker.api.SearchSets.GetLoaded(walls.GUID);
             Assert.Equal("All walls", set.Name);
             Assert.Equal(folder.GUID, set.ParentGUID);
-            Assert.Single(set.proto_set.expression);
+            var search = await Marker.api.SearchSets.GetSetAsync(set, CancellationToken.None); // as 047's SSet.DataBridge loads it
+            Assert.True(search.result.IsOk, search.result.ToString());
+            var token = Assert.Single(search.set.Expression);
+            Assert.Equal("Category", ((Search.PropertyCondition)token.condition).Property.Value);
             var preset = Marker.api.Presets.GetLoaded(stamp.GUID);
             Assert.Equal("Fire stop missing", preset.Title);
             Assert.Equal("FS", preset.StampAbbr);

@@ -20,7 +20,8 @@
 //    Insert with table name ...) - helper c1's SQLite additions.
 //  - FolderStorage.Create / DB schema creation (Project+DB, ProjectSQLiteBase) have not run yet anywhere:
 //    initProjectV4 does Update on ProjectParam rows, which must exist after FolderStorage.Create.
-//  - UpdateTitleFile (called by initProjectV4) writes a file next to the database; check its path.
+//  - FolderStorage.Create runs GlobalConfig.SQLite3SetJournalMode while HostApp.IsRuntimePcOrUnity (the default
+//    runtime PC counts); initProjectV4 reads UserInfo.CurrentUserEMail ("" when nobody is signed in).
 //  - Log.Write(...) from TryOpen on a missing database; check logging works without LogHelper.InitializeLog.
 //  - Only user attributes (the project's property catalogue) are searched here: searching model attributes
 //    (Project.Props5.Search.getAttribs on a document's props database) needs a model exported into the project.
