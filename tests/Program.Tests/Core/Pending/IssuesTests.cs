@@ -26,13 +26,13 @@
 //
 // Runtime gaps expected once the cluster compiles:
 //  - TaskExportFile.DoAsync, bcf_importAsync and bcf_importPrepareAsync are still being written by the
-//    cluster developers (c4 has DoAsync with the signature used here); names may change.
+//    cluster developers (c4's DoAsync binds with the call here in a scratch build); names may change.
 //  - Result has no Done / MARKER_PROJECT_NOT_READY (026 and 047 test those after OpenProject); 033's
 //    OpenProject returns NeedsUpdate, which is what is checked here.
 //  - 015's RevisionControl (sign-in) is still excluded from the core, and re-included with the cluster it still
 //    has its own declaration errors (LocalContext, ProjectRef, ClouderProject/ClouderProjectInfo, `using
 //    WorkersQueue`, ...). A scratch build of 033 with the cluster and these tests in one compilation showed no
-//    errors in this file except RevisionControl and TaskExportFile.DoAsync; LocalProjectTests bound cleanly.
+//    errors in this file but RevisionControl (and DoAsync until c4's lands); LocalProjectTests bound cleanly.
 //  - bcf.BCFFile uses System.IO.Compression's ZipFile (on net48 that is System.IO.Compression.FileSystem).
 //  - A BCF topic exported without a camera: the export may write no viewpoint; check the import accepts it.
 //  - Log.Write is used before any LogHelper.InitializeLog (026 initialises it first); check it doesn't throw.
