@@ -1,5 +1,6 @@
 using vim;
 using static vim.ArgsExportIFC;
+using UserInfo = vim.ArgsExportIFC.UserInfo;
 
 namespace ExportToIFC.Common;
 

@@ -40,7 +40,7 @@ namespace SQLite
             : base(connection, commandText, useStatementsCache) { }
 
         /// <summary>Runs the query with these arguments bound to its ? parameters.</summary>
-        public IEnumerable<T> With(params object[] args) => Connection.Query<T>(CommandText, args);
+        public List<T> With(params object[] args) => Connection.Query<T>(CommandText, args);
     }
 
     /// <summary>A query returning one column of a simple type (string, number).</summary>

@@ -78,7 +78,7 @@ namespace ralveto
               // В текущей ревизии значения есть, но для других документов
               // или даже сам документ - обновляем запись.
               var dc = dbc.Find<DocumentContent>(path_responce_now.content_id);
-              Update(dbc, dc, path_responce.location);
+              Project.Update(dbc, dc, path_responce.location);
             }
           }
 
@@ -107,7 +107,7 @@ namespace ralveto
 
               // в текущей ревизии значения есть, но для других документов
               // в этом случае не просто ставим ссылку, а редактируем запись
-              Update(dbc, dc, body_responce.location);
+              Project.Update(dbc, dc, body_responce.location);
             }
           }
 

@@ -210,10 +210,10 @@ namespace ralveto
                         if (old_content_list != null) {
                             foreach (var rec in old_content_list) {
                                 var old_content = new ralveto.db.Content () { id = rec.content_id, loc_id = rec.loc_id }; 
-                                Delete (dbc, old_content);
+                                Project.Delete (dbc, old_content);
                             }
                         }
-                        Insert (dbc, content, content_uuid, content_location); 
+                        Project.Insert (dbc, content, content_uuid, content_location); 
                         return ResultInfo.Ok;
                     }));
                 }
@@ -274,7 +274,7 @@ namespace ralveto
                             if (old_content_list != null) {
                                 foreach (var rec in old_content_list) {
                                     var old_content = new db.Content () { id = rec.content_id, loc_id = rec.loc_id }; 
-                                    Delete (dbc, old_content);
+                                    Project.Delete (dbc, old_content);
                                 }
                             }
                             return ResultInfo.Ok;
