@@ -242,6 +242,7 @@ namespace vim
 		}
 		private async Task bcf_applyChangesAsync(bool adding, string file_name, Topic topic, Marker marker, SMarker s, List<Marker.Comment> comments, DateTime last_changes)
 		{
+			await Import(default, s, marker, topic, comments, last_changes, file_name, topic, adding); // stores the marker and replays its comments (MarkerAPI.16)
 			//Title, Assigned, Status/Labels, Type manual update, //Priority, Stage automatic
 			if (topic.Title != s.title)
 			{

@@ -1,7 +1,8 @@
 // Written for the build: MarkerAPI.Cache.dbParmId, the ids of the Param rows of the local marker
 // cache under the names MarkerAPI_Cache.2.cs uses, tied to the stored ParamType numbers: the custom
-// workflow as last uploaded (Custom), the local additions (CustomAdded) and the replacement type
-// for deleted defaults (ReplacementCustomTypeUUID).
+// workflow the cloud accepted (CustomAdded there, ParamType.Custom: load() and SaveCustom's base set),
+// the additions waiting for upload (CustomUploaded there, ParamType.CustomAdded: DBUpdateCustomAdded)
+// and the replacement type for deleted defaults (ReplacementCustomTypeUUID).
 namespace vim
 {
     public partial class MarkerAPI
@@ -13,8 +14,8 @@ namespace vim
                 Tags = ParamType.Tags,
                 Sync = ParamType.Sync,
                 Team = ParamType.Team,
-                CustomUploaded = ParamType.Custom,
-                CustomAdded = ParamType.CustomAdded,
+                CustomUploaded = ParamType.CustomAdded,
+                CustomAdded = ParamType.Custom,
                 CustomDeletedDefaultReplacement = ParamType.ReplacementCustomTypeUUID,
             }
         }
