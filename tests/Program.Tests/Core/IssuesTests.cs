@@ -10,8 +10,10 @@
 //    argument; attachments go to <WorkingFolder>/.markers_cache. GlobalConfig.WorkingFolder is left as the
 //    test run has it (VIM_WORKING_FOLDER or LocalApplicationData/vim), as the Cloud tests do.
 //  - Sign-in: MarkerAPI.IsEnable() is UserInfo.IsLogin || GlobalConfig.IsBinaryConsolidated; OpenProject and
-//    UpdateAndOpenProject answer AccessDenied without it. The tests sign in at the CloudServer stand-in
-//    (RevisionControl.LoginCommonAsync), as tests/Program.Tests/Cloud do.
+//    UpdateAndOpenProject answer AccessDenied without it. Until 015's RevisionControl is in the core (sign-in at
+//    the CloudServer stand-in through RevisionControl.LoginCommonAsync, as tests/Program.Tests/Cloud do), these
+//    tests run as the consolidated build does (GlobalConfig.IsBinaryConsolidated, the startup-settings parameter
+//    the viewer reads): markers work with nobody signed in.
 //  - Local project (RevisionControl.CreateProjectAsync, local branch): Project.OpenOrCreate(ProjectReference.
 //    MakeFilePath(folder)) -> initProjectV4(name, null, default) -> SelectRevisonById(rev.id, false) ->
 //    GetRevisionParamsLocal(null). The marker cache opens <WorkingFolder>/<folder>/markers.db
@@ -24,21 +26,10 @@
 //  - Import: Marker.api.ImportFromBCFAsync(ctx, pr, env, mappingUi, path); the mapping GUI is asked only
 //    when the project's workflow is enabled (never for a local project).
 //
-// Runtime gaps expected once the cluster compiles:
-//  - TaskExportFile.DoAsync, bcf_importAsync and bcf_importPrepareAsync are still being written by the
-//    cluster developers (c4's DoAsync binds with the call here in a scratch build); names may change.
-//  - Result has no Done / MARKER_PROJECT_NOT_READY (026 and 047 test those after OpenProject); 033's
-//    OpenProject returns NeedsUpdate, which is what is checked here.
-//  - 015's RevisionControl (sign-in) is still excluded from the core, and re-included with the cluster it still
-//    has its own declaration errors (LocalContext, ProjectRef, ClouderProject/ClouderProjectInfo, `using
-//    WorkersQueue`, ...). A scratch build of 033 with the cluster and these tests in one compilation showed no
-//    errors in this file but RevisionControl (and DoAsync until c4's lands); LocalProjectTests bound cleanly.
-//  - bcf.BCFFile uses System.IO.Compression's ZipFile (on net48 that is System.IO.Compression.FileSystem).
-//  - A BCF topic exported without a camera: the export may write no viewpoint; check the import accepts it.
-//  - Log.Write is used before any LogHelper.InitializeLog (026 initialises it first); check it doesn't throw.
-//  - Marker.api is one process-wide MarkerAPI and UserInfo.CurrentUser is static: these tests run in a
-//    collection with parallelisation off; CloudJobsTests (signs in and out, writes custom-regions.json to the
-//    same folder) should join SignedInUser too.
+// Faults these tests found in 033 (mended in place): the marker cache's custom-workflow rows were swapped
+// (MarkerAPI.Cache.dbParmId), and the BCF import never stored the topics it created (bcf_applyChangesAsync now
+// runs MarkerAPI.Import). Marker.api and UserInfo.CurrentUser are process-wide: these tests run in the
+// SignedInUser collection with parallelisation off.
 //  - native e_sqlite3 under Mono: Directory.Build.targets copies libe_sqlite3.so next to the tests.
 using System;
 using System.Collections.Generic;
@@ -61,8 +52,6 @@ namespace Program.Tests.Core
     [Collection(SignedInUserCollection.Name)]
     public class IssuesTests : IAsyncLifetime
     {
-        const string User = "issues@example.com", Password = "secret";
-        readonly CloudServer.CloudServer server = new CloudServer.CloudServer().Start();
         readonly List<Project> projects = new List<Project>();
         readonly string tmp = Path.Combine(Path.GetTempPath(), "issues-" + Guid.NewGuid().ToString("N"));
 
@@ -85,12 +74,9 @@ namespace Program.Tests.Core
             HostApp.set(HostApp.Runtime.PC, HostApp.Id.Viewer);
             var folder = ralveto.Utils.GlobalConfig.GetWorkingFolder();
             MarkerAPI.Cache.FolderStorage.SetWorkingFolder(folder);
-            server.AddUser(User, Password, "Issue Tester");
-            server.WriteRegionsFile(folder);
-            var region = ServerNodes.FromJson(server.RegionsJson()).GetServerInfoById(CloudServer.CloudServer.RegionId);
-            var (ok, _, _, _) = await RevisionControl.LoginCommonAsync(Ctx(), User, Password.ToCharArray(), region, false);
-            Assert.True(ok.IsOk, ok.ToString());
+            ralveto.Utils.GlobalConfig.IsBinaryConsolidated = true;
             Directory.CreateDirectory(tmp);
+            await Task.CompletedTask;
         }
 
         public async Task DisposeAsync()
@@ -103,8 +89,7 @@ namespace Program.Tests.Core
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 if (File.Exists(p.ProjectPath)) File.Delete(p.ProjectPath);
             }
-            await RevisionControl.LogoutAsync(Ctx());
-            server.Dispose();
+            ralveto.Utils.GlobalConfig.IsBinaryConsolidated = false;
             Directory.Delete(tmp, true);
             HostApp.Restart(); // lets the next owner (e.g. 020's ServiceWrapper) set it again
         }
