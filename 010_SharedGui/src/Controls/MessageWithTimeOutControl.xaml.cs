@@ -34,7 +34,7 @@ namespace SharedGui.Controls
         #region Methods
         public void OnLoaded(object sender, RoutedEventArgs e)
         {
-            var window = Window.GetWindow(this);
+            var window = System.Windows.Window.GetWindow(this);
 
             // Closing the window during a countdown resolves it as Retry, so an awaiting caller is
             // not left waiting.
@@ -118,7 +118,7 @@ namespace SharedGui.Controls
 
         private bool ConfirmCancel()
         {
-            var window = Window.GetWindow(this);
+            var window = System.Windows.Window.GetWindow(this);
 
             // The owning window is hidden while the confirmation is open and shown again
             // afterwards. A dismissed dialog returns null, which counts as not confirmed.

@@ -48,7 +48,7 @@ public class SourceTreeNode : Control
     /// styling and format for node's message content.
     /// </summary>
     public static readonly DependencyProperty MessageLevelProperty =
-        DependencyProperty.Register(nameof(MessageLevel), typeof(MessageLevel), typeof(SourceTreeNode), new PropertyMetadata(MessageLevel.Neutral));
+        DependencyProperty.Register(nameof(MessageLevel), typeof(MessageLevel), typeof(SourceTreeNode), new PropertyMetadata(MessageLevel.Info));
 
     /// <summary>
     /// Provides a node type <see cref="TreeNodeType"/> that defines

@@ -36,9 +36,9 @@ namespace SharedGui.Data
         {
             return new Dictionary<ExportParams.TriangQual, string>
             {
-                {ExportParams.TriangQual.HIGH_QUALITY, Resources.HighqualityTriangulation},
-                {ExportParams.TriangQual.BALANCED, Resources.BalancedTriangulation},
-                {ExportParams.TriangQual.HIGH_PERFORMANCE, Resources.HighPerformanceTriangulation}
+                {ExportParams.TriangQual.HighQuality, Resources.HighqualityTriangulation},
+                {ExportParams.TriangQual.Balanced, Resources.BalancedTriangulation},
+                {ExportParams.TriangQual.HighPerformance, Resources.HighPerformanceTriangulation}
             };
         }
 
@@ -48,9 +48,9 @@ namespace SharedGui.Data
         {
             return new Dictionary<ExportType, string>
             {
-                {ExportType.DIRECT_EXPORT, Resources.Direct_Export},
-                {ExportType.EXPORT_VIA_IFC_2X3, Resources.Export_via_IFC},
-                {ExportType.EXPORT_VIA_IFC_4, Resources.Export_via_IFC4}
+                {ExportType.Direct, Resources.Direct_Export},
+                {ExportType.VIA_IFC2X3, Resources.Export_via_IFC},
+                {ExportType.VIA_IFC4, Resources.Export_via_IFC4}
             };
         }
     }

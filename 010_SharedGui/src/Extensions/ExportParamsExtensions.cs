@@ -59,7 +59,7 @@ namespace SharedGui.Extensions
                     exportParams.pointCloudDistance = project.GetPointCloudDistance();
                     // Projects created in Evvirel 5.13 or later export lines as many 3D views,
                     // older ones as a single 3D view.
-                    exportParams.LinesExportMode = project.IsCreatedInVersionOrLater(Project.Beldelin_13) ? LinesExportMode.MANY_3Ds : LinesExportMode.SINGLE_3D;
+                    exportParams.LinesExportMode = project.IsCreatedInVersionOrLater(Project.Beldelin_13) ? LinesExportMode.True2d : LinesExportMode.CompatibilityMode;
                     exportParams.persistent_options = project.Prj5_GetPersistentExportOptions(cadExternalUUid);
                 }
                 else if (exportParams.persistent_options == null)

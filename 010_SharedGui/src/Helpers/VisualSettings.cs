@@ -36,7 +36,7 @@ namespace SharedGui.Helpers
             // For the Revit host, a parseable IFC_EXPORT_SUPPORT description overrides the host
             // default. An unparseable value sets the flag to false, because TryParse writes false
             // on failure.
-            if (objectDescripData != null && hostId == HostApp.Id.CAD_REVIT)
+            if (objectDescripData != null && hostId == HostApp.Id.Revit)
             {
                 var isExportViaIfc = objectDescripData.GetDesc("IFC_EXPORT_SUPPORT");
                 if (isExportViaIfc != null)

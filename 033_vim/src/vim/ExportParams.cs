@@ -2269,6 +2269,8 @@ namespace vim
             // хинты для оптимизации (bitmask)
             EF_USE_DEFAULT_MODEL_MATRIX = 4,
             EF_HI_RES_TEXTURES = 8,
+            // sheets keep only their coordinates (the sheet picker's check box); next free bit above the mask
+            ExportSheetCoordinatesOnly = 1024, SHEETS_COORDINATES_ONLY = ExportSheetCoordinatesOnly,
         }
 
         /// <summary>

@@ -26,5 +26,12 @@ namespace vim.Rpc.ServiceDialogs
         Accepted = 1,
         Rejected = 2,
         Canceled = 3,
+        // the answers SharedGui's timeout popup and the scheduler's clash runner name
+        Error = 4,
+        Retry = 5,
+        Cancel = 6,
+        Cancelled = 7,
+        Block = 8,
+        Continue = 9,
     }
 }

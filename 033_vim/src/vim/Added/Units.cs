@@ -18,5 +18,8 @@ namespace vim
 
         INCH = Inches, FEET = Feet, MILLIMETER = Millimeters, METER = Meters, CENTIMETER = Centimeters,
         KILOMETER = Kilometers, YARD = Yards, MILE = Miles, MICROMETER = Micrometers, MIL = Mils, MICROINCH = Microinches,
+        Centi = Centimeters, Kilo = Kilometers, Micro = Micrometers, MicroInches = Microinches,
+        // the unit systems SharedGui's point-cloud spacing names pick: feet, else millimetres
+        IMPERIAL = Feet, METRIC = Millimeters,
     }
 }
