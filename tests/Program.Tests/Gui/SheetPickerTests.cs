@@ -1,0 +1,88 @@
+using System.Collections.Generic;
+using System.Linq;
+using SharedGui.Cads.Sheets.Components;
+using SharedGui.Cads.Sheets.Infrastructure;
+using SharedGui.Cads.Sheets.ViewModels;
+using vim;
+using Xunit;
+
+namespace Program.Tests.Gui
+{
+    /// <summary>Job 4: the sheet picker's tree, built from what a host provider offers, gives back the picked sheets.</summary>
+    public class SheetPickerTests
+    {
+        /// <summary>A host provider as the plug-ins write it: the base tree, built at construction.</summary>
+        private class HostSheets : BaseSheetsProvider
+        {
+            public HostSheets(SheetContainer sheets, ExportParams exportParams)
+                : base(sheets, exportParams, HostApp.Id.Autocad)
+            {
+                InitTreeSelection(ExportParams);
+            }
+        }
+
+        private static SheetContainer Drawing()
+        {
+            var root = new SheetContainer("Drawing");
+            root.Add(new SSheet("A-101", 101) { guid = "g101" });
+            var details = new SheetContainer("Details");
+            details.Add(new SSheet("D-201", 201) { guid = "g201" });
+            details.Add(new SSheet("D-202", 202) { guid = "g202" });
+            root.Add(details);
+            return root;
+        }
+
+        private static void Click(SheetNode node, bool isChecked)
+        {
+            CheckBoxId.Id = node.Id;   // what the tree's check box records before it sets the value
+            node.IsChecked = isChecked;
+        }
+
+        [Fact]
+        public void OfferedSheetsArePickedAndReturned()
+        {
+            var provider = new HostSheets(Drawing(), new ExportParams());
+
+            var all = Assert.Single(provider.Sheets);
+            Assert.Equal(string.Format(PellaTia.Resources.Filter_AllSheetsWithoutIgnored, 3), all.Text);
+            var details = all.Children.Single(n => n.Text == "Details");
+            var d201 = details.Children.Single(n => n.Text == "D-201");
+
+            Click(d201, false);
+
+            Assert.Null(details.IsChecked);
+            Assert.Null(all.IsChecked);
+            bool isAll = true;
+            var picked = provider.GetSelectedSheets(ref isAll);
+            Assert.Equal(new[] { 202, 101 }, picked.Select(s => s.id));
+            Assert.False(isAll);
+        }
+
+        [Fact]
+        public void EarlierSelectionIsRestoredByIdOrGuid()
+        {
+            var exportParams = new ExportParams { string_sheets = new List<string> { "g202", "101" } };
+            var provider = new HostSheets(Drawing(), exportParams);
+
+            bool isAll = true;
+            var picked = provider.GetSelectedSheets(ref isAll);
+
+            Assert.Equal(new[] { 202, 101 }, picked.Select(s => s.id));
+            var details = provider.Sheets[0].Children.Single(n => n.Text == "Details");
+            Assert.Null(details.IsChecked);
+        }
+
+        [Fact]
+        public void UncheckingAFolderUnchecksItsSheets()
+        {
+            var provider = new HostSheets(Drawing(), new ExportParams());
+            var all = provider.Sheets[0];
+
+            Click(all, false);
+
+            bool isAll = true;
+            Assert.Empty(provider.GetSelectedSheets(ref isAll));
+            Assert.All(all.Children, n => Assert.False(n.IsChecked));
+        }
+    }
+}
