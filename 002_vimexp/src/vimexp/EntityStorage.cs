@@ -19,7 +19,6 @@ using static ralveto.Utils;
 using vim;
 using PellaTia;
 using Evvirel;
-using vimexp.SQLiteAdapter;
 
 namespace vimexp
 {

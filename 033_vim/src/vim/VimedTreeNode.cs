@@ -57,12 +57,14 @@ namespace vim
     {
       Default = 0,
       BATId = 1,
+      NoIfcGuid = Default,
     } // enum IfcGuidAttribs
 
     public enum IfcGuidFormat
     {
       Default = 0,
       Guid = 1,
+      NoIfcGuid = Default,
     } // enum IfcGuidFormat
 
     /// <summary>

@@ -226,6 +226,7 @@ namespace ralveto.db
             DoubleAngle = 8,             // {Double}UnitsId+Double          = 8 angle
             DoubleArea = 9,              // {Double}UnitsId+Double          = 9 area
             DoubleVolume = 10,            // {Double}UnitsId+Double          = 10 volume
+            String = 16,                  // a plain string property (vimexp.EntityExport's native properties)
         }
     }
 }

@@ -220,6 +220,7 @@ namespace ralveto.db
 		Group,
 		Composite,
 		Geometry,
+		Other,
 	}
 
 	public enum ImportRecordType
