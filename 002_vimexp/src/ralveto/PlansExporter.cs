@@ -16,7 +16,7 @@ namespace ralveto {
         public abstract string SheetCategoryName { get; }
         public abstract string SheetExt { get; protected set; }
 
-        protected PlansExporter(Project prj) {
+        protected PlansExporter(vimexp.Project prj) {
             this.project = prj;
             // Sheets live under the current branch folder; thumbnails and per-sheet metadata are
             // subfolders of it, so deleting this folder removes all three.
@@ -78,7 +78,7 @@ namespace ralveto {
         /// and the path is stored on the sheet only when one is given.
         /// </summary>
         public string MakeSheetFilePath(SSheet sheet) {
-            string guid = Guid.NewGuid().ToString("n");
+            string guid = System.Guid.NewGuid().ToString("n");
             var path = Path.Combine(ImageOptionsFilePath, guid + SheetExt);
             if(sheet != null)
                 sheet.TempFilePath = path;

@@ -85,7 +85,7 @@ namespace vimexp {
 			storage.AddAttribute(entityId, EntityAttributes.EvvirelSceneNodeDataAttrib, new vim.VimedTreeNode());  // Логически опрвильно это именно так, а не так, чтобы писать объект корневого узла. Поэтому можно будет отказаться от сериализации/десериализации объекта VimedTreeNode в коде сцен.
 			storage.AddAttribute(entityId, EntityAttributes.EvvirelNodeTypeAttrib, (long)vim.NodeType_e.Mesh);
 			storage.AddAttribute(entityId, EntityAttributes.EvvirelIdAttrib, evvirelId);
-			storage.AddAttribute(entityId, EntityAttributes.EvvirelExportVersionAttrib, Utils.ProductVerWeb);
+			storage.AddAttribute(entityId, EntityAttributes.EvvirelExportVersionAttrib, ralveto.Utils.ProductVerWeb);
 		}
 
 		public void AddPersistentOptionsProperty(int entityId, vim.PersistentExportOptions persistentOptions) {

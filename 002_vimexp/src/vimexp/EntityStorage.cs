@@ -893,7 +893,7 @@ namespace vimexp
             if (str.Length == 45)
             {
                 // version with validation
-                new Guid(str.Substring(0, 36)); // validation
+                new System.Guid(str.Substring(0, 36)); // validation
                 var validation = int.Parse(str.Substring(37), System.Globalization.NumberStyles.AllowHexSpecifier);
                 var high = int.Parse(str.Substring(28, 8), System.Globalization.NumberStyles.AllowHexSpecifier) ^ validation;
                 str = str.Substring(0, 28) + high.ToString("x8");
@@ -908,7 +908,7 @@ namespace vimexp
             }
             else
             {
-                if (Guid.TryParse(str, out var guid))
+                if (System.Guid.TryParse(str, out var guid))
                 {
                     ifcGuid = Ifc.IfcGuid.ToIfcGuid(guid);
                 }

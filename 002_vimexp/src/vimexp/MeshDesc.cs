@@ -36,6 +36,11 @@ namespace vimexp
             LineStrip = 4,
 
             NumTopos = 5,
+
+            // Names vMesh/MeshData use for the line topologies.
+            LineList = Lines,
+
+            LineStrips = LineStrip,
         }
 
         public enum PointCloudSource

@@ -25,7 +25,7 @@ namespace vimexp
         /// </summary>
         public static NodeDataStorage CreateInDirectory(string directory)
         {
-            var fileName = Path.ChangeExtension(Guid.NewGuid().ToString("N"), FileExtension);
+            var fileName = Path.ChangeExtension(System.Guid.NewGuid().ToString("N"), FileExtension);
             return Create(Path.Combine(directory, fileName));
         }
 

@@ -30,7 +30,7 @@ namespace vimexp
         public static bool DefferedMeshId = false;
 
         public readonly Stats stats;
-        public BoundingBoxXYZ bbox;
+        public vim.BoundingBoxXYZ bbox;
         /// <summary>
         /// Caches the result of the first Close so later calls return it without cleaning up again.
         /// </summary>
@@ -73,12 +73,12 @@ namespace vimexp
         readonly Dictionary<Guid, int> m_meshes = new Dictionary<Guid, int>();
 
         public readonly List<Vector3d> boxPoints = new List<Vector3d>();
-        readonly BoundingBoxXYZ tmp = new BoundingBoxXYZ();
+        readonly vim.BoundingBoxXYZ tmp = new vim.BoundingBoxXYZ();
 
         protected Scene(Project.SceneStorageDesc sc, UnitInfo unitInfo)
         {
             Node = sc.node;
-            bbox = new BoundingBoxXYZ();
+            bbox = new vim.BoundingBoxXYZ();
             m_saver = sc.MeshStorage;
             EntityStorage = sc.EntityStorage;
             NodeDataStorage = sc.NodeDataStorage;
@@ -142,7 +142,7 @@ namespace vimexp
         /// box near the origin, or a far but small one, passes. isBig keeps the log to one message
         /// per box.
         /// </summary>
-        public bool CheckBBox(BoundingBoxXYZ bbox, bool writeLog = true)
+        public bool CheckBBox(vim.BoundingBoxXYZ bbox, bool writeLog = true)
         {
             Vector3d c = bbox.GetCenter();
             if (c.LenghtSq() > this.MaxFarSceneDistScaledSquared) {
@@ -165,11 +165,11 @@ namespace vimexp
         /// is within 0.7 of the previous squared extent. It stops when the box is small enough, or
         /// when a round would keep under 90% of the last round's count.
         /// </summary>
-        BoundingBoxXYZ checkFarBox(BoundingBoxXYZ bbox)
+        vim.BoundingBoxXYZ checkFarBox(vim.BoundingBoxXYZ bbox)
         {
             if (CheckBBox(bbox))
                 return bbox;
-            BoundingBoxXYZ b = new BoundingBoxXYZ();
+            vim.BoundingBoxXYZ b = new vim.BoundingBoxXYZ();
             using (
             var t = new ralveto.Utils.LogStopwatch("removing far box points", null, true, false)) {
                 double dd = 0;
@@ -183,7 +183,7 @@ namespace vimexp
                 int rc = 0;
                 do {
                     Vector3d m = default(Vector3d);
-                    b = new BoundingBoxXYZ();
+                    b = new vim.BoundingBoxXYZ();
                     double mdd = dd * 0.7;
                     rc = 0;
                     foreach (var p in this.boxPoints) {
@@ -234,14 +234,14 @@ namespace vimexp
             }
             
             if ((IsHidden || IsSkipped) || cancel) {
-                using (new Utils.LogStopwatch("Scene.Cleanup", null, true, true)) {
+                using (new ralveto.Utils.LogStopwatch("Scene.Cleanup", null, true, true)) {
                 Cleanup();
                 }
                 closedRes = ResultInfo.Ok;
                 return ResultInfo.Ok;
             }
 
-            using (var sw = new Utils.LogStopwatch("Scene.Close", null, true, true)) {
+            using (var sw = new ralveto.Utils.LogStopwatch("Scene.Close", null, true, true)) {
                 try {
                     CheckFarScene();
 
@@ -468,6 +468,12 @@ namespace vimexp
             }
             return false;
         }
+
+        /// <summary>
+        /// Without node data of its own the entity shares the node data stored for the hash
+        /// (ElementInfo saving a hierarchy node of an element).
+        /// </summary>
+        public void AddNodeData(int instanceHashCode, int entityIdx) => AddNodeInstance(instanceHashCode, entityIdx);
 
         public void AddNodeData(int instanceHashCode, int entityIdx, NodeData nodeData, int nodeId = -1)
         {

@@ -217,7 +217,9 @@ namespace vimexp
 			/// The numeric values are stored in field 3, so existing entries must not be
 			/// renumbered.
 			/// </summary>
-			ST_Cylindic = 1
+			ST_Cylindic = 1,
+			// vMesh's name for a plain triangle surface.
+			MESH_TRIANGLES = ST_Regular
 		}
 	}
 }

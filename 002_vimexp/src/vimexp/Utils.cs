@@ -125,7 +125,7 @@ namespace vimexp {
 					sceneExtent = sceneExtent.Normalise();
 				// The Z flip makes the camera look down from above along the diagonal.
 				sceneExtent.z = -sceneExtent.z;
-				dir = sceneExtent.FromNative();
+				dir = sceneExtent.FromNative().ToVector3();
 				var sceneCenter = scene_bbox.GetCenter();
 				// If the box has zero size, the camera is placed at maxPt.
 				if (!InsertFacing(ref sceneCenter, sceneExtent, scene_bbox))

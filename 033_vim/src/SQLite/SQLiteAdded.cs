@@ -98,6 +98,10 @@ namespace SQLite
     {
         public static QueryProxy<T> QueryWith<T>(this SQLiteConnection connection, string commandText, bool useStatementsCache = false)
             where T : new() => new QueryProxy<T>(connection, commandText, useStatementsCache);
+
+        /// <summary>Execute whose changed-row count comes back as T (vimexp's property separator calls Execute&lt;int&gt;).</summary>
+        public static T Execute<T>(this SQLiteConnection connection, string query, params object[] args)
+            => (T)Convert.ChangeType(connection.Execute(query, args), typeof(T));
     }
 
     /// <summary>The table is made WITHOUT ROWID (its primary key is the only key).</summary>

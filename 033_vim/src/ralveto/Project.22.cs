@@ -278,7 +278,8 @@ namespace ralveto {
             Track = 4,
             Sound = 5,
             Sheets = 6,
-            Views = 7
+            Views = 7,
+            Plans = Sheets, // vimexp's PlansExporter
         }
 
         public interface IContent {

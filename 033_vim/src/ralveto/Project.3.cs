@@ -164,7 +164,7 @@ namespace ralveto
 
 		#region Path and Stream
 
-		public static string MakePath(FileType fileType, string nameOrPath)
+		public static string MakePath(FileType fileType, string nameOrPath = "")
 		{
 			string defDir = ItemsInfo[(int)fileType].Dir;
 			// FileType 0 takes the given value as the full path; every other type is put under its

@@ -227,13 +227,13 @@ namespace ralveto
     string externalUUID,
     List<string> path,
     CadPartLocation loc_props,
-    CadPartLocation loc_definition,
-    CadPartLocation loc_items,
-    CadPartLocation loc_texs,
-    CadPartLocation loc_texs_dxt,
-    CadPartLocation loc_texs_pvrtc,
-    CadPartLocation loc_texs_hires,
-    CadPartLocation loc_texs_dxt_hires,
+    CadPartLocation loc_definition = null,
+    CadPartLocation loc_items = null,
+    CadPartLocation loc_texs = null,
+    CadPartLocation loc_texs_dxt = null,
+    CadPartLocation loc_texs_pvrtc = null,
+    CadPartLocation loc_texs_hires = null,
+    CadPartLocation loc_texs_dxt_hires = null,
     bool clean = false)
     {
       // A part must belong to a current document, and parts are only written in an import branch

@@ -262,7 +262,8 @@ namespace vim {
         /// </summary>
         public enum CameraType {
             Perspective = 0,
-            Orthogonal = 1
+            Orthogonal = 1,
+            FieldOfView = Perspective,
         }
     }
 }

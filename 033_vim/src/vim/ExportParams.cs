@@ -2314,6 +2314,8 @@ namespace vim
 		{
 			DEFAULT = 0,
 			DWF = 1,
+			Dwf = DWF,
+			Png = DEFAULT,
 		}
 
 		/// <summary>

@@ -1248,6 +1248,34 @@ namespace vim
             SchedulerGui,
             SchedulerWebConnector,
 
+            // Names vimexp (publish options, import types, export defaults) uses: spellings of the
+            // ids above, the importers' apps, and further CAD sources that get their own numbers.
+            Empty = Unknown,
+            REVIT = Revit,
+            AutoCAD = Autocad,
+            ArchiCAD = Archicad,
+            SketchUp = Sketchup,
+            IfcDotNetApp = ImportIFC,
+            FbxDotNetApp = ImportFBX,
+            ObjDotNetApp = ImportOBJ,
+            RvmApp = ImportRVM,
+            RVM = ImportRVM,
+            GltfApp = ImportGLTF,
+            TrezDApp = Import12d,
+            NavisworksWorker = SchedulerWebConnector + 1,
+            PROCADPRO,
+            CatiaLegacy,
+            CatiaV5,
+            DDLT,
+            Solidworks,
+            StandAlone,
+            VectorworksNative,
+            Ada,
+            SpecLocation,
+            TeklaPower,
+            BimVision,
+            Rizzip,
+
             Undefined = -1, // no host app stored
         }
 

@@ -13,5 +13,10 @@ namespace vim {
 		/// В виде конечных линий, без "строгой" привязки к вложенности по z (т.е. конечные линии экспортятся даже если они расположены за горизонтом);
 		/// </summary>
         True2d = 1,
+
+		/// <summary>
+		/// The newer line export (vimexp.DefaultExportParams sets it for projects from 5.13 whose plugin supports it).
+		/// </summary>
+        New = 2,
 	}
 }

@@ -18,6 +18,10 @@ namespace vim
 		ProjectLocation = 7,
 		Custom = 8,
 		GeoLocation = 9,
+		// Names vimexp (Utils, DefaultExportParams) uses.
+		Shared = SharedCoordinates,
+		TrueNorth = 10,
+		SpaceShared = 11,
 	}
 
 	public interface IPositioningsSupporter

@@ -27,6 +27,8 @@ namespace vim
 			Plumbing = 16, 
 			Mask = 31, 
 			Coordination = 4095, 
+			// vimexp.EntityStorage's names.
+			Architechture = Architectural, Structure = Structural, Mechanic = Mechanical, Pipes = Plumbing,
 		}
 
 		public enum ViewType

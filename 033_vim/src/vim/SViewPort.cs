@@ -13,7 +13,8 @@ namespace vim
         {
             Unknown = 0,
             Export = 1,
-            Manual = 2
+            Manual = 2,
+            MANUAL_UPDATE = 3,
         }
 
         /// <summary>

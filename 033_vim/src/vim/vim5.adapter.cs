@@ -26,7 +26,7 @@ namespace vim
         /// Builds a part with count default items, ready to be filled by index. Passing zero gives
         /// an empty but non-null list; a negative count throws in the List constructor.
         /// </summary>
-        public static CadPartLocation CreateEmpty(string folder, int count)
+        public static CadPartLocation CreateEmpty(string folder, int count = 0)
         {
             var item = new CadPartLocation();
             item.folder = folder;

@@ -6,6 +6,7 @@ using SceneMaterialDesc = vimexp.MaterialDesc;
 using SComp = vimexp.Component;
 
 namespace vim.Vimexp2 {
+    using ComponentType = vimexp.ComponentType;
 
     public class SceneMaterial : IVIMEXP_Object {
 

@@ -10,6 +10,7 @@ using vimexp;
 
 namespace vim.Vimexp2
 {
+    using BoundingBoxXYZ = vimexp.BoundingBoxXYZ;
     public partial class vMesh : IVIMEXP_Object
     {        
         /// <summary>
@@ -699,6 +700,12 @@ namespace vim.Vimexp2
             }
             return true;
         }
+
+        /// <summary>
+        /// Fills this mesh with the slice msi of meshSource; the exporters' meshes (FBX, Revit)
+        /// override it. A plain vMesh knows no source, so it makes no slice.
+        /// </summary>
+        protected virtual bool FillSplittedMesh(object meshSource, MeshSplitInfo msi, bool render_appearance, bool async) => false;
 
         public bool CreateSplittedMesh(MeshData meshData, object meshSource, MeshSplitInfo msi, bool render_appearance, bool async, double maxFarSceneDistSq)
         {

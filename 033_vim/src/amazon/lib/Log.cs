@@ -811,7 +811,7 @@ namespace amazon.lib
 			}
 			Write(PrepareErrorMessage(funcName, e).MsgWithStackTrace);
 		}
-		public static void WriteError(string funcName, Exception e)
+		public static void WriteError(string funcName, Exception e = null)
 		{
 
 			// Line count before the error text is written. It is stored as startLine for the

@@ -198,6 +198,10 @@ namespace amazon.lib
 		LOGGED_OUT_FORGE = -122,
 		FileAccessError = -123,
 		Failure = -124,
+		// Names vimexp (Saver, Project) uses.
+		ERROR = Error,
+		FAIL = Failed,
+		CANCEL = UserCancel,
 		// Added for the marker callers in 033 (vim.Marker / MarkerAPI).
 		ERROR_ISE = -1501,
 		ERROR_IAF = -1502,

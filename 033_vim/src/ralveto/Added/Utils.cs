@@ -78,6 +78,19 @@ namespace ralveto
         }
 
         /// <summary>The version as the web services and reports show it: major.minor.build.</summary>
+        /// <summary>The name with its extension replaced (no folder part is added or removed).</summary>
+        public static string ChangeExtension(string fileName, string extension) => Path.ChangeExtension(fileName, extension);
+
+        /// <summary>Replaces the characters a file name may not hold with '_' (the string is changed in place too).</summary>
+        public static string GetValidFileName(ref string name)
+        {
+            if (name == null) return null;
+            var chars = name.ToCharArray();
+            for (int i = 0; i < chars.Length; i++)
+                if (chars[i] < ' ' || "<>:\"/\\|?*".IndexOf(chars[i]) >= 0) chars[i] = '_';
+            return name = new string(chars);
+        }
+
         public static string ProductVerWeb => typeof(Utils).Assembly.GetName().Version.ToString(3);
 
         /// <summary>Folder the product is installed in (the one holding "Bin"); with
@@ -493,6 +506,21 @@ namespace ralveto
                 public int UpdatePagesTaskLimit { get; set; } = 4;
                 public int ProcoreApiVer { get; set; } = 1;
                 public int LogWebResponseSize { get; set; } = 4096;
+                // Read by vimexp and the exporters.
+                /// <summary>Bits of the exporters' log switches (vimexp.ElementInfo.Flags; 256 logs a project's close).</summary>
+                public int RevitLogFlags { get; set; }
+                /// <summary>Faces one exported mesh holds at most; bigger meshes are split (vim.Vimexp2.MeshData.SplitMesh).</summary>
+                public int MaxMeshFaces { get; set; } = 1000000;
+                /// <summary>When set, vimexp.EntityStorage checks that no two entities share an Evvirel id.</summary>
+                public bool CheckUniqueEvvirelId { get; set; }
+                [Flags]
+                public enum ExportSettingsEnum
+                {
+                    None = 0,
+                    /// <summary>Meshes far from the origin are re-centred before their points are stored (vMesh).</summary>
+                    ImproveFarMesh = 1,
+                }
+                public ExportSettingsEnum ExportSettingsFlags { get; set; }
             }
 
             public static ConfigFile SettingsInstance { get; set; } = new ConfigFile();
@@ -614,6 +642,10 @@ namespace ralveto
             readonly int minTotalTimeMsToLog;
             readonly bool disabled;
             bool disposed;
+            /// <summary>Extra text logged after the elapsed time when the scope ends.</summary>
+            public string ExtInfo { get; set; }
+            /// <summary>Set when the timed scope ended by an exception; the end line then says so.</summary>
+            public bool ExceptionWasThrown { get; set; }
 
             public LogStopwatch(string name, Action onDispose = null, bool skip_log_name_and_parent_group_name = false,
                 bool log_in_child_group = false, int min_total_time_ms_to_log = 0, bool disabled = false)
@@ -642,7 +674,7 @@ namespace ralveto
                 {
                     if (logInChildGroup) Log.PopIndent();
                     if (ElapsedMilliseconds >= minTotalTimeMsToLog)
-                        Log.Write("< " + name + ": " + ElapsedMilliseconds + " ms");
+                        Log.Write("< " + name + ": " + ElapsedMilliseconds + " ms" + (ExceptionWasThrown ? " (exception)" : "") + (string.IsNullOrEmpty(ExtInfo) ? "" : " " + ExtInfo));
                 }
                 onDispose?.Invoke();
             }

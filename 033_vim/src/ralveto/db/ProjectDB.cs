@@ -165,6 +165,8 @@ namespace ralveto.db
 		markups,
 		model,
 		vimx,
+		LinkLocation,  // vimexp: the coordinate system of a document's links
+		LinkVimeds,    // vimexp: where the linked scenes lie
 
 		/// <summary>
 		/// This is a count sentinel and stays last.
@@ -188,6 +190,9 @@ namespace ralveto.db
 		// folder
 		folder_view = 0,
 		folder_sheet = 1,
+
+		// vimexp: a sheet the CAD program drew itself (vector), which has no attribute file
+		CAD = sheet_dwf,
 	}
 
 	/// <summary>
@@ -221,6 +226,9 @@ namespace ralveto.db
 		Composite,
 		Geometry,
 		Other,
+		RevitFamily,
+		RevitInstance,
+		LinkedIfcMesh,
 	}
 
 	public enum ImportRecordType

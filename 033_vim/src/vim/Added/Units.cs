@@ -18,5 +18,8 @@ namespace vim
 
         INCH = Inches, FEET = Feet, MILLIMETER = Millimeters, METER = Meters, CENTIMETER = Centimeters,
         KILOMETER = Kilometers, YARD = Yards, MILE = Miles, MICROMETER = Micrometers, MIL = Mils, MICROINCH = Microinches,
+        // vimexp's names (UnitInfo scales, the model record's default Metric).
+        vim_in = Inches, vim_ft = Feet, vim_mm = Millimeters, vim_m = Meters, vim_cm = Centimeters, vim_km = Kilometers,
+        vim_yd = Yards, vim_mile = Miles, vim_um = Micrometers, vim_mil = Mils, vim_nmile = 11, Metric = Meters,
     }
 }

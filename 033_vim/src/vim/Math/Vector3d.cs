@@ -28,6 +28,9 @@ namespace vim
 
         public double Lengh() => Math.Sqrt(x * x + y * y + z * z);
         public double LenghtSq() => x * x + y * y + z * z;
+        public double LenghtSquared => LenghtSq();
+        /// <summary>A copy in the same axes: the exporters' native (CAD) coordinates are the scene's.</summary>
+        public Vector3d FromNative() => this;
         public double magnitude => Lengh();
 
         /// <summary>Makes this vector unit length (a zero vector stays zero) and returns it.</summary>
