@@ -2316,6 +2316,8 @@ namespace vim
 		{
 			DEFAULT = 0,
 			DWF = 1,
+			Dwf = DWF,
+			Png = DEFAULT,
 		}
 
 		/// <summary>

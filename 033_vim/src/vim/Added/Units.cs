@@ -21,5 +21,8 @@ namespace vim
         Centi = Centimeters, Kilo = Kilometers, Micro = Micrometers, MicroInches = Microinches,
         // the unit systems SharedGui's point-cloud spacing names pick: feet, else millimetres
         IMPERIAL = Feet, METRIC = Millimeters,
+        // vimexp's names (UnitInfo scales, the model record's default Metric).
+        vim_in = Inches, vim_ft = Feet, vim_mm = Millimeters, vim_m = Meters, vim_cm = Centimeters, vim_km = Kilometers,
+        vim_yd = Yards, vim_mile = Miles, vim_um = Micrometers, vim_mil = Mils, vim_nmile = 11, Metric = Meters,
     }
 }
