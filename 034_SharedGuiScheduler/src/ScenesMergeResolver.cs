@@ -10,7 +10,6 @@ using PellaTia;
 
 using ProtoRsLib::Scheduler.Library.Tasks.SceneSync;
 
-using DorviLin.DataModels;
 
 using Scheduler.Library.Tasks.ScenesMerge;
 

@@ -19,6 +19,7 @@ using Timer = System.Timers.Timer;
 #nullable enable
 namespace SharedGui.Scheduler.Controls
 {
+  using CustomControls = global::SharedGui.CustomControls;
   public class ClashTestsSelectionControl : UserControl, IComponentConnector, IStyleConnector
   {
     private readonly Timer _delayTimer = new Timer(300.0);

@@ -7,7 +7,6 @@ using SharedGui.Scheduler.Data.Type;
 using SharedGui.Scheduler.Helpers;
 using SharedGui.Scheduler.ViewModels;
 using Evvirel.Clashes;
-using Evvirel.Helpers;
 using Scheduler.Library.Tasks.ClashDetection;
 using Scheduler.Library.Tasks.Helpers;
 using Scheduler.Library.Wrappers;

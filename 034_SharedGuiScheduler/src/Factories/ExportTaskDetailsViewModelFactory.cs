@@ -14,7 +14,6 @@ using vim;
 using vimexp;
 using ralveto;
 using ralveto.DataModels;
-using vim.HostControl;
 using Scheduler.Library.Tasks.ScenesMerge;
 using Scheduler.Library.Tasks.Export;
 using amazon.lib;

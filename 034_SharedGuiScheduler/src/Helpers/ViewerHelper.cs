@@ -41,7 +41,7 @@ public static class ViewerHelper
     return false;
   }
 
-  private static bool ShowDialogWithOpenViewer(MessageLevel level = MessageLevel.Message)
+  private static bool ShowDialogWithOpenViewer(MessageLevel level = MessageLevel.Info)
   {
     var questionDialog = new ModalDialog();
     questionDialog.Title = PellaTia.Resources.Scheduler_SingToEvvirelTitle;

@@ -8,7 +8,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using amazon.iLib;
 using amazon.lib;
 using PellaTia;
 using Microsoft.WindowsAPICodePack.Dialogs;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using Service.Common;
 using vim;
 using ralveto;
 using SharedGui.Extensions;

@@ -19,7 +19,6 @@ using Scheduler.Proto;
 using SharedGui.CustomControls;
 using SharedGui.Data;
 using SharedGui.Helpers;
-using SharedGui.Scheduler.ModelsExtensions;
 using SharedGui.Windows;
 using static Scheduler.Library.Tasks.ScenesMerge.MatchSceneAndMergeLogic;
 

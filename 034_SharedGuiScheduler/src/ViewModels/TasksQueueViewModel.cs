@@ -18,8 +18,6 @@ using Colors = System.Windows.Media.Colors;
 using SharedGui.CustomControls;
 using System.Diagnostics;
 using System.Threading;
-using vim.AppOp.Services;
-using Service.Common;
 using SharedGui.Commands.Async;
 using SharedGui.Extensions;
 
