@@ -76,7 +76,7 @@ public static class TasksImporter
     return new ModalDialog {
       Title = PellaTia.Resources.Scheduler_TasksImporter_ImportModelConflict,
       InnerContent = description,
-      MessageLevel = ralveto.MessageLevel.Message
+      MessageLevel = ralveto.MessageLevel.Info
     };
   }
 }
