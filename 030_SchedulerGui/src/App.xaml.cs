@@ -26,7 +26,6 @@ using vim.AppOp;
 using AsyncUtil = vim.AppOp.AsyncUtil;
 using GuiToastNotificationService = Scheduler.Gui.Extensions.GuiToastNotificationService;
 using IHost = Microsoft.Extensions.Hosting.IHost;
-using ILog = vib.ILog;
 
 namespace Scheduler.Gui;
 

@@ -13,8 +13,6 @@ using ProtoRsLib::Scheduler.Library.Tasks.SceneSync;
 
 using Scheduler.Library.Tasks.ScenesMerge;
 
-using Service.Common.Contracts.Converters;
-using Service.Common.Contracts.SubModels;
 
 using SharedGui.CustomControls;
 using SharedGui.Extensions;

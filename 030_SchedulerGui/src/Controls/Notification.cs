@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using ralveto;
-using SharedGui.Annotations;
 
 namespace Scheduler.Gui.Controls;
 
@@ -62,5 +61,5 @@ public class Notification : IEquatable<Notification>
         return HashCode.Combine(Uuid, Message, (int) Level);
     }
 
-    public MessageLevel Level { get; init; } = MessageLevel.Information;
+    public MessageLevel Level { get; init; } = MessageLevel.Info;
 }

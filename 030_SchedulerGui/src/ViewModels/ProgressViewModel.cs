@@ -13,7 +13,6 @@ using SharedGui.Commands.Async;
 using SharedGui.CustomControls;
 using SharedGui.Extensions;
 using SharedGui.Scheduler.Helpers;
-using SharedGui.Scheduler.Utils;
 using SharedGui.Scheduler.ViewModels;
 using SharedGui.ViewModels;
 using vim.AppOp;

@@ -11,7 +11,6 @@ using vim.AppOp;
 using Scheduler.Library.StatisticEvent;
 using Scheduler.Library.Tasks;
 using Scheduler.Library.Wrappers;
-using SharedGui.Wrappers;
 
 namespace Scheduler.Gui.ViewModels;
 

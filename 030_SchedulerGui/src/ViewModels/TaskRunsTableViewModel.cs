@@ -9,7 +9,6 @@ using vim;
 using vim.AppOp;
 using amazon.lib;
 using static amazon.lib.RevisionControl;
-using AppTemplate;
 using PellaTia;
 using Scheduler.Gui.Extensions;
 using Scheduler.Library.Cache;

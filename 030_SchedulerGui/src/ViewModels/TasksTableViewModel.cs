@@ -12,7 +12,6 @@ using Scheduler.Library.Tasks;
 using Scheduler.Proto;
 using SharedGui.Commands.Async;
 using SharedGui.Scheduler.Data.Type;
-using SharedGui.Scheduler.Database.Service.Filtering.Data;
 using SharedGui.Scheduler.Extensions;
 using SharedGui.Scheduler.Helpers;
 using SharedGui.Scheduler.ViewModels;

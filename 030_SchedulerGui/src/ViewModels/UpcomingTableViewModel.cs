@@ -2,7 +2,6 @@ using System.Windows.Input;
 using amazon.lib;
 using amazon.lib.StatisticEvent;
 using PellaTia;
-using Scheduler.Gui.Common;
 using Scheduler.Library.Cache;
 using Scheduler.Library.StatisticEvent;
 using Scheduler.Library.Tasks;

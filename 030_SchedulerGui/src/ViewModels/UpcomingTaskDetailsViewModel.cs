@@ -1,16 +1,12 @@
 using amazon.lib;
-using amazon.lib.Commands.FileSystem;
 using System.Windows;
 using PellaTia;
-using Scheduler.Gui.Dialogs.Views;
 using Scheduler.Gui.Extensions;
-using Scheduler.Library.Configurations;
 using Scheduler.Library.Tasks;
 using Scheduler.Library.Tasks.Helpers;
 using Scheduler.Library.Wrappers;
 using SharedGui.Commands;
 using SharedGui.Commands.Async;
-using SharedGui.Options;
 using SharedGui.Scheduler.ViewModels;
 using static Scheduler.Library.Views.RevitSchedulerViewsProvider;
 using MessageBox = SharedGui.Scheduler.MessageBox;

@@ -1,8 +1,6 @@
 using amazon.lib;
 using static amazon.lib.RevisionControl;
-using amazon.lib.Utilities;
 using PellaTia;
-using Scheduler.Gui.Dialogs.Views;
 using Scheduler.Gui.Extensions;
 using Scheduler.Library.Cache;
 using Scheduler.Library.Extensions;
@@ -17,7 +15,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Scheduler.Library.Views;
 using vim;
 using static Scheduler.Library.Views.RevitSchedulerViewsProvider;
 using static vim.AppOp.AsyncUtil;

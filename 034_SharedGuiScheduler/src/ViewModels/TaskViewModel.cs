@@ -6,7 +6,6 @@ using Scheduler.Library.Tasks.Helpers;
 using Scheduler.Library.Tasks;
 using Scheduler.Library.Tasks.Export;
 using Scheduler.Library.Tasks.ScenesMerge;
-using Scheduler.Library.Tasks.Sync;
 using Scheduler.Library.Triggers;
 using Scheduler.Proto;
 using static amazon.lib.RevisionControl;
