@@ -10,5 +10,8 @@ public enum ModalDialogButtons
     SingleCancel,
     ConfirmAction,
     ConfirmSingleAction,
-    NoButtons
+    NoButtons,
+    // the callers' names for the same sets: proceed + cancel, one button, none
+    OkCancel = Regular, OkClose = Regular, YesNo = Regular, ProceedCancel = Regular, ProceedAndCancel = Regular, ProceedOrCancel = Regular, ProceedAndCloseButtons = Regular, SelectSkip = Regular, PositiveNegative = Regular,
+    Proceed = SingleProceed, Cancel = SingleCancel, None = NoButtons
 }

@@ -1,0 +1,61 @@
+using System.Collections.Generic;
+using System.Linq;
+using Scheduler.Gui.Controls;
+using SharedGui.Scheduler.ViewModels;
+using vim;
+using Xunit;
+
+namespace Program.Tests.Gui
+{
+    /// <summary>
+    /// Job 1 (the part that builds now): the export task's "Select 3D models" step. The task editor hands the
+    /// CAD's merge data and the task's stored link states to the view model and writes the picked models back.
+    /// </summary>
+    public class TaskEditorTests
+    {
+        private static CadModelMergeData Model(string name, string file, params string[] path) =>
+            new CadModelMergeData { name = name, sourceFileName = file, path = path.ToList() };
+
+        [Fact]
+        public void ExportTaskModelsArePickedIntoTheLinkStates()
+        {
+            var merge = new List<CadModelMergeData>
+            {
+                Model("Structure", "str.rvt", "Structure"),
+                Model("Architecture", "arc.rvt", "Architecture"),
+                Model("Nested", "nest.rvt", "Architecture", "Nested"),
+            };
+            var stored = new List<LinkState> { new LinkState { Name = "str.rvt" } };
+
+            var vm = new ModelsSelectionViewModel(merge, stored);
+
+            Assert.Equal(new[] { "Architecture", "Structure" }, vm.Items.Select(i => i.ModelName));
+            Assert.Equal(new bool?[] { false, true }, vm.Items.Select(i => i.IsChecked));
+
+            vm.Items[0].IsChecked = true;
+            Assert.Equal(new[] { "arc.rvt", "str.rvt" }, vm.GetSelectedModels().Select(l => l.Name));
+        }
+
+        [Fact]
+        public void WithoutStoredLinksNothingIsPicked()
+        {
+            var vm = new ModelsSelectionViewModel(new List<CadModelMergeData> { Model("A", "a.dwg", "A") }, null);
+
+            Assert.Null(vm.Items[0].IsChecked);
+            Assert.Empty(vm.GetSelectedModels());
+        }
+
+        /// <summary>Job 3 (rule under the notification centre): a repeat of the same text and level is recognised, yet stays its own item.</summary>
+        [Fact]
+        public void RepeatedNotificationIsRecognisedButStaysDistinct()
+        {
+            var first = new Notification { Message = "Export finished", Level = ralveto.MessageLevel.Success };
+            var again = new Notification { Message = "Export finished", Level = ralveto.MessageLevel.Success };
+
+            Assert.True(first.SameAs(again));
+            Assert.False(first.Equals(again));
+            Assert.False(first.SameAs(new Notification { Message = "Export finished" }));
+            Assert.Equal(ralveto.MessageLevel.Info, new Notification { Message = "x" }.Level);
+        }
+    }
+}
