@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using amazon.lib;
+using Void = amazon.lib.Void;
 using amazon.lib.StatisticEvent;
 using PellaTia;
 using DorviLin;

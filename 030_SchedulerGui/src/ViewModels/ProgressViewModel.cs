@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using static amazon.lib.RevisionControl;
 using PellaTia;
 using DorviLin;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 using Scheduler.Gui.ProgressBar;
 using Scheduler.Library.Tasks;
 using Scheduler.Proto;

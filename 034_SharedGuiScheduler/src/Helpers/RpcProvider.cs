@@ -3,7 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using amazon.lib;
 using DorviLin;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 using Scheduler.Library.Tasks.Export;
 using SharedGui.Helpers;
 using vim;

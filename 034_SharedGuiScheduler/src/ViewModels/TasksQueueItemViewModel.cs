@@ -1,6 +1,6 @@
 using System;
 using amazon.lib;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 using SharedGui.Commands.Async;
 using SharedGui.Data;
 using SharedGui.ViewModels;

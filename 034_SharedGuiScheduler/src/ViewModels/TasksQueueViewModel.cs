@@ -11,7 +11,7 @@ using Loc = PellaTia.Resources;
 using Scheduler.Library.Tasks;
 using amazon.lib;
 using DorviLin;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 using Result = DorviLin.RPC.Result;
 using Scheduler.Proto;
 using Colors = System.Windows.Media.Colors;

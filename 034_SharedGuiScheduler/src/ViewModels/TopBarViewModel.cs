@@ -10,7 +10,7 @@ using System.Windows;
 using System.Windows.Controls;
 using amazon.lib;
 using DorviLin;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 using Scheduler.Library.Cache;
 using Scheduler.Library.Controller;
 using Scheduler.Library.MigrateOldTask;
