@@ -8,7 +8,6 @@ using static amazon.lib.RevisionControl;
 
 using PellaTia;
 
-using ProtoRsLib::Scheduler.Library.Tasks.SceneSync;
 
 
 using Scheduler.Library.Tasks.ScenesMerge;
