@@ -12,11 +12,14 @@ namespace ralveto.db
         public string grid_system_name { get; set; }
         [SerializedToBytes(typeof(LevelGridData), nameof(SerializeGridsProperty),
                            nameof(DeserializeGridsProperty))]
-        public GridDefCollection grids { get; set; }
+        [Ignore] public GridDefCollection grids { get; set; }
+        // The served sqlite-net has no SerializedToBytes: these blob columns run the converters.
+        [Column("grids")] public byte[] grids_blob { get => SerializeGridsProperty(this); set => DeserializeGridsProperty(this, value); }
 
         [SerializedToBytes(typeof(LevelGridData), nameof(SerializeLevelsProperty),
                            nameof(DeserializeLevelProperty))]
-        public LevelDefCollection levels { get; set; }
+        [Ignore] public LevelDefCollection levels { get; set; }
+        [Column("levels")] public byte[] levels_blob { get => SerializeLevelsProperty(this); set => DeserializeLevelProperty(this, value); }
 
         static byte[] SerializeGridsProperty(LevelGridData data)
         {
