@@ -162,6 +162,21 @@ namespace Program.Tests.Vimexp
             }
         }
 
+        [Fact]
+        public void AMeshCannotUseAMaterialTheSceneDoesNotHold()
+        {
+            Directory.CreateDirectory(dir);
+            var sc = new vimexp.Project.SceneStorageDesc(dir, "scene-2", "model.ifc");
+            sc.SetNodeData(new VimedTreeNode { worldTransform = Transform_d.CreateIdentity() }, 1, "scene-2");
+            var scene = new TestScene(sc, new TestUnitInfo(), new TestEntityExport(sc.EntityStorage));
+            Assert.Throws<InvalidOperationException>(() => scene.StoreSkinData(new List<vimexp.Guid> { vimexp.Utils.LongToGUID(5) }, out _));
+            // A scene without meshes leaves no scene file behind.
+            Assert.False(sc.MeshStorage.Close(false).IsOk);
+            Assert.False(File.Exists(sc.MeshStorage.FilePath));
+            sc.EntityStorage.CancelDisposeAsync().GetAwaiter().GetResult();
+            sc.NodeDataStorage.Dispose(true);
+        }
+
         class PropRow
         {
             public int entity_id { get; set; }

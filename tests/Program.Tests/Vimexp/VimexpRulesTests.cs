@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Generic;
+using vim;
+using vimexp;
+using vimexp.Model;
+using Xunit;
+
+namespace Program.Tests.Vimexp
+{
+    public class VimexpRulesTests
+    {
+        [Fact]
+        public void ImportTypeComesFromTheFilesExtension()
+        {
+            // As the scheduler's import dialog and EntityExport pass it: Path.GetExtension, any case.
+            Assert.Equal(ImportTypes.ImportGLTF, ImportTypesConverter.GetImportType(System.IO.Path.GetExtension("site/MODEL.GLB")));
+            Assert.Equal(ImportTypes.ImportFaroLas, ImportTypesConverter.GetImportType(".laz"));
+            Assert.Equal(ImportTypes.None, ImportTypesConverter.GetImportType(".dwg"));
+            Assert.Equal(HostApp.Id.ImportRVM, ImportTypesConverter.GetHostAppIdByImportType(ImportTypes.ImportRVM));
+        }
+
+        [Fact]
+        public void AnImportTypeWithoutOptionsSerialisesToNothing()
+        {
+            Assert.Empty(PublishOptionsSerializer.Serialize(ImportTypes.None, new ExportParams()));
+            Assert.False(PublishOptions.IsPublishOptionAvailable(ImportTypes.ImportGLTF, PublishOptions.PublishLines));
+            Assert.True(PublishOptions.IsPublishOptionAvailable(ImportTypes.ImportGLTF, PublishOptions.PublishTextures));
+        }
+
+        [Fact]
+        public void DefaultExportParamsRefuseAnUndefinedCad()
+        {
+            Assert.Throws<ArgumentOutOfRangeException>(() => DefaultExportParams.CreateWithoutPersistent(HostApp.Id.Undefined));
+            var ep = DefaultExportParams.CreateWithoutPersistent(HostApp.Id.SketchUp);
+            Assert.True(ep.render_appearance);
+            Assert.True(ep.model3d);
+        }
+
+        [Fact]
+        public void HostAppNamesStayTheirOwn()
+        {
+            Assert.Equal("ImportFBX", HostApp.IdToString(HostApp.Id.ImportFBX));
+            Assert.Equal("Import12d", HostApp.IdToString(HostApp.Id.Import12d));
+        }
+    }
+}
