@@ -102,7 +102,7 @@ namespace vimexp
             { HostApp.Id.REVIT, RevitImportAdvancedOptions },
             { HostApp.Id.RVM, RVMImportAdvancedOptions },
             { HostApp.Id.AutoCAD, AutoCADAdvancedOptions },
-            { HostApp.Id.ArchiCAD, ArchiCADAdvancedOptions },
+            { HostApp.Id.Archicad, ArchiCADAdvancedOptions },
             { HostApp.Id.PROCADPRO, SkipImportAdvancedOptions },
             { HostApp.Id.CatiaLegacy, SkipImportAdvancedOptions },
             { HostApp.Id.DDLT, SkipImportAdvancedOptions },

@@ -60,17 +60,17 @@ namespace vimexp {
 
 		public static HostApp.Id GetHostAppIdByImportType(ImportTypes importType) {
 			switch (importType) {
-				case ImportTypes.None: return HostApp.Id.Empty;
-				case ImportTypes.ImportIFC: return HostApp.Id.IfcDotNetApp;
-				case ImportTypes.ImportFBX: return HostApp.Id.FbxDotNetApp;
-				case ImportTypes.ImportOBJ: return HostApp.Id.ObjDotNetApp;
-				case ImportTypes.ImportRVM: return HostApp.Id.RvmApp;
-				case ImportTypes.ImportGLTF: return HostApp.Id.GltfApp;
-				case ImportTypes.Import12DXML: return HostApp.Id.TrezDApp;
+				case ImportTypes.None: return HostApp.Id.Unknown;
+				case ImportTypes.ImportIFC: return HostApp.Id.ImportIFC;
+				case ImportTypes.ImportFBX: return HostApp.Id.ImportFBX;
+				case ImportTypes.ImportOBJ: return HostApp.Id.ImportOBJ;
+				case ImportTypes.ImportRVM: return HostApp.Id.ImportRVM;
+				case ImportTypes.ImportGLTF: return HostApp.Id.ImportGLTF;
+				case ImportTypes.Import12DXML: return HostApp.Id.Import12d;
 				// ReCap and Faro/LAS point clouds share the OBJ host app id.
-				case ImportTypes.ImportReCap: return HostApp.Id.ObjDotNetApp;
-				case ImportTypes.ImportFaroLas: return HostApp.Id.ObjDotNetApp;
-				default: return HostApp.Id.Empty;
+				case ImportTypes.ImportReCap: return HostApp.Id.ImportOBJ;
+				case ImportTypes.ImportFaroLas: return HostApp.Id.ImportOBJ;
+				default: return HostApp.Id.Unknown;
 			}
 		}
 

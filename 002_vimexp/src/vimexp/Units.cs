@@ -64,7 +64,7 @@ namespace vimexp
             var ep = new ExportParams
             {
                 model3d = true, // backward compatible (it is true by default on server)
-                render_appearance = cadId == HostApp.Id.SketchUp, // default AND backward compatible
+                render_appearance = cadId == HostApp.Id.Sketchup, // default AND backward compatible
                 sheets = HostApp.IsPluginSupportSheets(cadId), // default
                 all_sheets = HostApp.IsPluginSupportSheets(cadId), // default
                 sheet_format = HostApp.IsPluginSupportSheetsDwf(cadId) ? ExportParams.SheetFormat.Dwf : ExportParams.SheetFormat.Png, // default
@@ -98,7 +98,7 @@ namespace vimexp
                 {
                     //need only for a short time backward compatibility workaround(Prev 4.0 version need this)
                     //later always return null positioning on server for plugin that doesnt support positioning 
-                    case HostApp.Id.SketchUp:
+                    case HostApp.Id.Sketchup:
                     case HostApp.Id.Tekla:
                     case HostApp.Id.Ada:
                     case HostApp.Id.SpecLocation:

@@ -99,6 +99,7 @@ namespace vim
                 case Id.ImportOBJ: return "Evvirel Export OBJ plugin";
                 case Id.Inventor: return "Evvirel Export for Inventor";
                 case Id.ImportGLTF: return "Import GLTF";
+                case Id.ImportRVM: return nameof(Id.ImportRVM); // not its alias RVM
                 case Id.Rhino: return "Evvirel Export for Rhino";
                 case Id.VectorWorks: return "Evvirel Export for VectorWorks";
                 case Id.Bentley: return "Evvirel Export for Bentley Microstation";
@@ -1248,20 +1249,11 @@ namespace vim
             SchedulerGui,
             SchedulerWebConnector,
 
-            // Names vimexp (publish options, import types, export defaults) uses: spellings of the
-            // ids above, the importers' apps, and further CAD sources that get their own numbers.
-            Empty = Unknown,
+            // Names vimexp's publish options use: spellings of ids above, and further CAD sources
+            // that get their own numbers.
             REVIT = Revit,
             AutoCAD = Autocad,
-            ArchiCAD = Archicad,
-            SketchUp = Sketchup,
-            IfcDotNetApp = ImportIFC,
-            FbxDotNetApp = ImportFBX,
-            ObjDotNetApp = ImportOBJ,
-            RvmApp = ImportRVM,
             RVM = ImportRVM,
-            GltfApp = ImportGLTF,
-            TrezDApp = Import12d,
             NavisworksWorker = SchedulerWebConnector + 1,
             PROCADPRO,
             CatiaLegacy,

@@ -173,8 +173,8 @@ namespace Program.Tests.Vimexp
             // A scene without meshes leaves no scene file behind.
             Assert.False(sc.MeshStorage.Close(false).IsOk);
             Assert.False(File.Exists(sc.MeshStorage.FilePath));
-            sc.EntityStorage.CancelDisposeAsync().GetAwaiter().GetResult();
-            sc.NodeDataStorage.Dispose(true);
+            sc.EntityStorage.DisposeAsync(CancellationToken.None).GetAwaiter().GetResult();
+            sc.NodeDataStorage.Dispose(false);
         }
 
         class PropRow

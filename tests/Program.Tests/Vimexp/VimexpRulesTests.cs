@@ -31,7 +31,7 @@ namespace Program.Tests.Vimexp
         public void DefaultExportParamsRefuseAnUndefinedCad()
         {
             Assert.Throws<ArgumentOutOfRangeException>(() => DefaultExportParams.CreateWithoutPersistent(HostApp.Id.Undefined));
-            var ep = DefaultExportParams.CreateWithoutPersistent(HostApp.Id.SketchUp);
+            var ep = DefaultExportParams.CreateWithoutPersistent(HostApp.Id.Sketchup);
             Assert.True(ep.render_appearance);
             Assert.True(ep.model3d);
         }
@@ -41,6 +41,7 @@ namespace Program.Tests.Vimexp
         {
             Assert.Equal("ImportFBX", HostApp.IdToString(HostApp.Id.ImportFBX));
             Assert.Equal("Import12d", HostApp.IdToString(HostApp.Id.Import12d));
+            Assert.Equal("ImportRVM", HostApp.IdToString(HostApp.Id.ImportRVM));
         }
     }
 }
