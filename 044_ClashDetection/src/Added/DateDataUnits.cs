@@ -1,0 +1,9 @@
+// Written from its callers: the DateDataUnits values they name.
+public enum DateDataUnits
+{
+    Days,
+    Month,
+    Months,
+    Week,
+    Weeks,
+}

@@ -1,0 +1,12 @@
+// Written from its callers: an element that can be selected (SelectableBehaviour).
+using System;
+
+namespace ui7
+{
+    public interface ISelectableBehaviour
+    {
+        bool IsSelected { get; }
+        event Action<ISelectableBehaviour, bool> SelectedChanged;
+        void SetSelected(bool state, bool silent = false);
+    }
+}

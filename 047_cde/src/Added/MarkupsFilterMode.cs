@@ -1,0 +1,27 @@
+// Written from its callers: the MarkupsFilterMode values they name.
+public enum MarkupsFilterMode
+{
+    ALL_ISSUES,
+    All,
+    ExportedAsDataTable,
+    Issues,
+    LowDetail,
+    MARKUPS,
+    Mixed,
+    Mode_3D,
+    Mode_MarkupOpaque_VectorTransparent,
+    Mode_MarkupTransparent_VectorOpaque,
+    NONE,
+    NoFilter,
+    None,
+    NotExported,
+    ONLY_ACTIVE_ISSUE,
+    OnlyDrawings,
+    OnlyPins,
+    PINS,
+    Pin,
+    PinsAndMarkups,
+    PinsOnly,
+    ShowAll,
+    _2d,
+}

@@ -1,0 +1,10 @@
+// Written from its callers: the OpSet values they name.
+public enum OpSet
+{
+    Boolean,
+    CategoryDefinedOnly,
+    CommonOperations,
+    Numeric,
+    PropertyDefinedOnly,
+    String,
+}

@@ -1,0 +1,7 @@
+// Written from its callers: the StampRegionEnum values they name.
+public enum StampRegionEnum
+{
+    APAC,
+    EMEA,
+    NA,
+}

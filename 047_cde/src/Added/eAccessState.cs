@@ -1,0 +1,9 @@
+// Written from its callers: the eAccessState values they name.
+public enum eAccessState
+{
+    Editing,
+    LocalTest,
+    LockedByUser,
+    NoPermission,
+    OK,
+}

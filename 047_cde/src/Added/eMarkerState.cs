@@ -1,0 +1,11 @@
+// Written from its callers: the eMarkerState values they name.
+public enum eMarkerState
+{
+    Created,
+    Deleted,
+    Loaded,
+    Loading,
+    New,
+    None,
+    WithoutMarker,
+}
