@@ -1,10 +1,11 @@
 using amazon.lib;
 using DorviLin;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 using System;
 using System.Text;
 using System.Threading.Tasks;
 using vim.AppOp;
+using Result = DorviLin.RPC.Result;
 
 namespace Scheduler.Library
 {

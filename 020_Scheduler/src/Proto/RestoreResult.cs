@@ -1,3 +1,4 @@
+using MigrateOldTask = Scheduler.Library.MigrateOldTask;
 namespace Scheduler.Proto
 {
     using Scheduler.Library;

@@ -10,5 +10,6 @@ namespace ralveto
 		Info,
 		Warning,
 		Error,
+		Warn = Warning, // the name the scheduler's steps and GUI use
 	}
 }

@@ -12,7 +12,6 @@ using Scheduler.Library.Wrappers;
 using Scheduler.Proto;
 using vim.AppOp;
 using amazon.lib;
-using amazon.lib.messaging;
 using PellaTia;
 using TaskRun = Scheduler.Library.Tasks.TaskRun;
 using TaskDefinition = Scheduler.Proto.TaskDefinition;

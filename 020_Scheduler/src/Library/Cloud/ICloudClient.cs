@@ -12,11 +12,11 @@ namespace Scheduler.Library.Cloud;
 public interface ICloudClient
 {
     bool IsReady();
-    Task<CloudProjectInfoResponse> GetProjectInfoAsync(Context? ctx, string projectId);
+    Task<CloudProjectInfoResponse> GetProjectInfoAsync(Context ctx, string projectId);
 
-    Task<TaskDefinitionEventsResponse> GetTaskDefinitionEventsAsync(Context? ctx, DateTime? since);
-    Task<TaskRunEventsResponse> GetTaskRunEventsAsync(Context? ctx, DateTime? since);
+    Task<TaskDefinitionEventsResponse> GetTaskDefinitionEventsAsync(Context ctx, DateTime? since);
+    Task<TaskRunEventsResponse> GetTaskRunEventsAsync(Context ctx, DateTime? since);
     
-    Task<ResultInfo> SendTaskDefinitionEventAsync(Context? ctx, TaskDefinitionEventArgs taskDefinitionEventArgs);
-    Task<ResultInfo> SendTaskRunEventAsync(Context? ctx, TaskRunEventArgs taskRunEventArgs);
+    Task<ResultInfo> SendTaskDefinitionEventAsync(Context ctx, TaskDefinitionEventArgs taskDefinitionEventArgs);
+    Task<ResultInfo> SendTaskRunEventAsync(Context ctx, TaskRunEventArgs taskRunEventArgs);
 }

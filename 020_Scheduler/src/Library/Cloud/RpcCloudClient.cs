@@ -10,6 +10,7 @@ using Scheduler.Proto.Web;
 
 using Scheduler.Proto;
 using vim;
+using AppOp = vim.AppOp;
 
 public class RpcCloudClient : ICloudClient
 {

@@ -1,7 +1,8 @@
 using System.Threading.Tasks;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 using Scheduler.Proto;
 using amazon.lib;
+using Result = DorviLin.RPC.Result;
 
 namespace Scheduler.Library.RpcServices;
 

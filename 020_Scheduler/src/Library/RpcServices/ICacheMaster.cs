@@ -20,10 +20,10 @@ public interface ICacheMaster
     Task<(RPC.Result result, ResultInfo resultInfo)> RequestSubscribeClient(AppCommon app, AppCommon target, Context ctx, Void p3);
     Task<(RPC.Result result, ResultInfo resultInfo)> RequestUnsubscribeClient(AppCommon app, AppCommon target, Context ctx, Void p3);
     
-    Task<(RPC.Result result, ReadyResponse response)> RequestIsReadyAsync(AppCommon app, AppCommon target, Context? ctx, Void p3);
+    Task<(RPC.Result result, ReadyResponse response)> RequestIsReadyAsync(AppCommon app, AppCommon target, Context ctx, Void p3);
     
-    Task<(RPC.Result result, ResultInfo resultInfo)> RequestApplyTaskDefinitionEventAsync(AppCommon app, AppCommon target, Context? ctx, TaskDefinitionEventArgs args);
-    Task<(RPC.Result result, ResultInfo resultInfo)> RequestApplyTaskRunEventAsync(AppCommon app, AppCommon target, Context? ctx, TaskRunEventArgs args);
+    Task<(RPC.Result result, ResultInfo resultInfo)> RequestApplyTaskDefinitionEventAsync(AppCommon app, AppCommon target, Context ctx, TaskDefinitionEventArgs args);
+    Task<(RPC.Result result, ResultInfo resultInfo)> RequestApplyTaskRunEventAsync(AppCommon app, AppCommon target, Context ctx, TaskRunEventArgs args);
 
     /// <summary>
     /// One-way notice with no context or reply.

@@ -11,5 +11,5 @@ namespace Scheduler.Library.Services;
 [RpcActor]
 public interface IToastNotificationService
 {
-    Task<(RPC.Result result, MsgArgBool response)> RequestNotifyAsync(AppCommon from, AppCommon to, Context context, ToastNotificationArgs args);
+    Task<(RPC.Result r, MsgArgBool res)> RequestNotifyAsync(AppCommon from, AppCommon to, Context context, ToastNotificationArgs args);
 }

@@ -2,8 +2,8 @@ using System;
 using System.Threading.Tasks;
 using Scheduler.Proto;
 using DorviLin;
-using VimLib;
 using vim;
+using AppOp = vim.AppOp;
 
 namespace Scheduler.Library.Services
 {

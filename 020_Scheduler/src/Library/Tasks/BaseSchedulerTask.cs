@@ -31,7 +31,7 @@ public abstract class BaseSchedulerTask : ISchedulerTask, IEquatable<ISchedulerT
     /// <summary>
     ///     Project reference
     /// </summary>
-    public ProjectReferenceV2? ProjectReference { get; init; }
+    public ProjectReferenceV2 ProjectReference { get; init; }
 
     /// <summary>
     ///     Display name of the task

@@ -4,7 +4,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using ralveto.DataModels;
 using ralveto.Utility;
-using vim.HostApp;
+using static vim.HostApp;
 using static Scheduler.Library.Extensions.JsonHelper;
 using static ralveto.Utility.TypeHelper;
 

@@ -13,6 +13,7 @@ public partial class TaskRunMessage : IUserMessage
     public string TaskRunUuid
     {
         // Init-only setter, so this writes into the wrapped proto during object initialization.
+        get => _proto.TaskRunUuid;
         init => _proto.TaskRunUuid = value;
     }
 

@@ -5,6 +5,7 @@ using Scheduler.Library.RpcServices;
 using Scheduler.Proto;
 using vim.AppOp;
 using static DorviLin.RPC;
+using Result = DorviLin.RPC.Result;
 
 namespace Scheduler.Library.Wrappers;
 

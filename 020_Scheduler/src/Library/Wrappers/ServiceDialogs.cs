@@ -8,6 +8,7 @@ using vim.ViewerRpc;
 using static DorviLin.RPC;
 using PopupWithTimeoutResponse = vim.Rpc.ServiceDialogs.PopupWithTimeoutResponse;
 using OpenPopupWithTimeoutArgs = vim.Rpc.ServiceDialogs.OpenPopupWithTimeoutArgs;
+using Result = DorviLin.RPC.Result;
 
 namespace Scheduler.Library.Wrappers;
 

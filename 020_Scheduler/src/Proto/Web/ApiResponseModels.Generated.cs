@@ -192,7 +192,7 @@ namespace Scheduler.Proto.Web
 	/// </summary>
 	public class TaskDefinitionEventsResponse
 	{
-		public System.Collections.Generic.List<Scheduler.Proto.Web.TaskDefinitionEventArgs> Events;
+		public System.Collections.Generic.List<Scheduler.Proto.TaskDefinitionEventArgs> Events;
 
 		public static Scheduler.Proto.Web.TaskDefinitionEventsResponse Deserialize(System.IO.Stream stream)
 		{
@@ -237,7 +237,7 @@ namespace Scheduler.Proto.Web
 		public static Scheduler.Proto.Web.TaskDefinitionEventsResponse Deserialize(System.IO.Stream stream, Scheduler.Proto.Web.TaskDefinitionEventsResponse instance)
 		{
 			if (instance.Events == null)
-				instance.Events = new System.Collections.Generic.List<Scheduler.Proto.Web.TaskDefinitionEventArgs>();
+				instance.Events = new System.Collections.Generic.List<Scheduler.Proto.TaskDefinitionEventArgs>();
 			while (true)
 			{
 				int keyByte = stream.ReadByte();
@@ -250,7 +250,7 @@ namespace Scheduler.Proto.Web
 					// event added in stream order.
 					case 10:
 					{
-						instance.Events.Add(Scheduler.Proto.Web.TaskDefinitionEventArgs.DeserializeLengthDelimited(stream));
+						instance.Events.Add(Scheduler.Proto.TaskDefinitionEventArgs.DeserializeLengthDelimited(stream));
 						continue;
 					}
 
@@ -267,7 +267,7 @@ namespace Scheduler.Proto.Web
 		public static Scheduler.Proto.Web.TaskDefinitionEventsResponse DeserializeLengthDelimited(System.IO.Stream stream, Scheduler.Proto.Web.TaskDefinitionEventsResponse instance)
 		{
 			if (instance.Events == null)
-				instance.Events = new System.Collections.Generic.List<Scheduler.Proto.Web.TaskDefinitionEventArgs>();
+				instance.Events = new System.Collections.Generic.List<Scheduler.Proto.TaskDefinitionEventArgs>();
 			long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
 			limit += stream.Position;
 			while (true)
@@ -287,7 +287,7 @@ namespace Scheduler.Proto.Web
 				{
 					case 10:
 					{
-						instance.Events.Add(Scheduler.Proto.Web.TaskDefinitionEventArgs.DeserializeLengthDelimited(stream));
+						instance.Events.Add(Scheduler.Proto.TaskDefinitionEventArgs.DeserializeLengthDelimited(stream));
 						continue;
 					}
 
@@ -304,7 +304,7 @@ namespace Scheduler.Proto.Web
 		public static Scheduler.Proto.Web.TaskDefinitionEventsResponse DeserializeLength(System.IO.Stream stream, int length, Scheduler.Proto.Web.TaskDefinitionEventsResponse instance)
 		{
 			if (instance.Events == null)
-				instance.Events = new System.Collections.Generic.List<Scheduler.Proto.Web.TaskDefinitionEventArgs>();
+				instance.Events = new System.Collections.Generic.List<Scheduler.Proto.TaskDefinitionEventArgs>();
 			long limit = stream.Position + length;
 			while (true)
 			{
@@ -322,7 +322,7 @@ namespace Scheduler.Proto.Web
 				{
 					case 10:
 					{
-						instance.Events.Add(Scheduler.Proto.Web.TaskDefinitionEventArgs.DeserializeLengthDelimited(stream));
+						instance.Events.Add(Scheduler.Proto.TaskDefinitionEventArgs.DeserializeLengthDelimited(stream));
 						continue;
 					}
 
@@ -350,7 +350,7 @@ namespace Scheduler.Proto.Web
 					// must be written before its bytes.
 					using (Microsoft.IO.RecyclableMemoryStream msInner = SilentOrbit.ProtocolBuffers.ProtocolParser.RecyclableMemoryStreamManager.GetStream())
 					{
-						Scheduler.Proto.Web.TaskDefinitionEventArgs.Serialize(msInner, inst);
+						Scheduler.Proto.TaskDefinitionEventArgs.Serialize(msInner, inst);
 						// The cast assumes one event never exceeds uint range.
 						uint size = (uint)msInner.Length;
 						SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt32(stream, size);

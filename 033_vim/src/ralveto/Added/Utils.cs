@@ -672,6 +672,45 @@ namespace ralveto
                     files.Add(LogFilePath);
                 answer?.Invoke(files);
             }
+
+            /// <summary>An extra log file (e.g. the night export's) that receives every log line while attached.</summary>
+            public sealed class LogStreamInfo
+            {
+                public string Name { get; }
+                public string FilePath { get; }
+                internal StreamWriter Writer;
+                internal amazon.lib.Log.WriteLogEventHandler Handler;
+                internal LogStreamInfo(string name, string filePath) { Name = name; FilePath = filePath; }
+            }
+
+            /// <summary>Starts copying the log into "name.log" next to the main log (temp folder when there is none).</summary>
+            public static LogStreamInfo AttachLog(string name)
+            {
+                var dir = string.IsNullOrEmpty(LogFilePath) ? Path.GetTempPath() : Path.GetDirectoryName(Path.GetFullPath(LogFilePath));
+                var info = new LogStreamInfo(name, Path.Combine(dir, name + ".log"));
+                try
+                {
+                    Directory.CreateDirectory(dir);
+                    var writer = new StreamWriter(new FileStream(info.FilePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true };
+                    info.Writer = writer;
+                    info.Handler = line => { lock (writer) { try { writer.WriteLine(line); } catch (ObjectDisposedException) { } } };
+                    amazon.lib.Log.writeLogEvent += info.Handler;
+                }
+                catch (IOException e)
+                {
+                    Log.Write("Cannot attach log " + info.FilePath + ": " + e.Message);
+                }
+                return info;
+            }
+
+            /// <summary>Stops copying the log into the attached file and closes it; null is ignored.</summary>
+            public static void DetachLog(LogStreamInfo info)
+            {
+                if (info?.Writer == null) return;
+                amazon.lib.Log.writeLogEvent -= info.Handler;
+                lock (info.Writer) info.Writer.Dispose();
+                info.Writer = null;
+            }
         }
     }
 }

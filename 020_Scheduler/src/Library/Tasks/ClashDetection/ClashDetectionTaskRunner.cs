@@ -15,7 +15,6 @@ using Scheduler.Proto;
 
 using vim.AppOp;
 
-using vimexp.Extensions;
 
 using Context = vim.AppOp.Context;
 using CdRunStatus = Evvirel.Clashes.ClashDetectionRunStatus;

@@ -9,7 +9,6 @@ using Scheduler.Library.Cache;
 using Scheduler.Library.Tasks.Export;
 using Scheduler.Proto;
 using ralveto.DataModels;
-using vimexp5.ExportServiceProto;
 using AppOp = vim.AppOp;
 using HostApp = vim.HostApp;
 using UserInfo = vim.UserInfo;

@@ -1,8 +1,5 @@
 using ralveto;
-using vib.Serialization;
 using vim.AppOp;
-using vim.CadBase;
-using vim.Messages;
 
 namespace Scheduler.Library.Tasks.RunContext;
 

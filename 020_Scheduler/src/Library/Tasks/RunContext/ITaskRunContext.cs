@@ -5,7 +5,6 @@ using ralveto;
 using ralveto.DataModels;
 using vim;
 using vim.AppOp;
-using vim.CadBase;
 
 namespace Scheduler.Library.Tasks.RunContext;
 

@@ -7,6 +7,7 @@ using ralveto.DataModels;
 using static ralveto.Utils;
 using vim;
 using vim.AppOp;
+using ralveto;
 
 namespace Scheduler.Library.Tasks.RunContext;
 

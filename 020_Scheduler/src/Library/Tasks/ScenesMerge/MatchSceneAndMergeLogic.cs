@@ -1,6 +1,5 @@
 using amazon.lib;
 using ralveto.DataModels;
-using Scheduler.Library.Contracts;
 using Scheduler.Library.Tasks.Extensions;
 using vim;
 using ralveto;

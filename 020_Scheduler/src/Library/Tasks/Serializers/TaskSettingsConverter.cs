@@ -5,7 +5,7 @@ using Scheduler.Library.Tasks.ClashDetection;
 using Scheduler.Library.Tasks.Export;
 using Scheduler.Proto;
 using ralveto.Utility;
-using static Scheduler.Library.Tasks.Serializers.Constants;
+using static Scheduler.Library.Constants;
 using Version = Scheduler.Proto.Version;
 
 namespace Scheduler.Library.Tasks.Serializers;

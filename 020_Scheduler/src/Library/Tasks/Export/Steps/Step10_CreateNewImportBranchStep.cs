@@ -1,4 +1,3 @@
-using amazon.lib.Extensions;
 using amazon.lib;
 using ralveto;
 using ralveto.db;

@@ -1,11 +1,9 @@
 using System.Threading.Tasks;
 using amazon.lib;
-using amazon.lib.Extensions;
 using PellaTia;
 using DorviLin;
 using Scheduler.Library.Tasks.RunContext;
 using Scheduler.Library.Wrappers;
-using Transport3;
 using ralveto;
 using vim;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using amazon.lib;
-using amazon.lib.Extensions;
 using Scheduler.Library.Tasks.RunContext;
 using ralveto;
 using vim;

@@ -1,12 +1,9 @@
-using Common.Notification.Protocol;
 using PellaTia;
 using Scheduler.Library.Tasks.RunContext;
 using Scheduler.Library.Wrappers;
 using DorviLin;
-using Scheduler.Library.Tasks.Export.Model;
 using Scheduler.Proto;
 using ralveto;
-using vim.Import;
 using vim.Rpc;
 
 using ResultStatus = vim.Rpc.ResultStatus;
