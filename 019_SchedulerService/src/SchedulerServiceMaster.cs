@@ -1,5 +1,4 @@
 using amazon.lib;
-using amazon.lib.ExtensionMethods;
 using DorviLin;
 
 namespace Scheduler.Service

@@ -32,6 +32,7 @@ using TaskRunHeader = Scheduler.Library.Database.Tables1.TaskRunHeader;
 using TaskRunState = Scheduler.Library.Database.Tables1.TaskRunState;
 
 using Microsoft.Extensions.Hosting;
+using AppOp = vim.AppOp;
 
 namespace Scheduler.Service.Cache;
 

@@ -11,7 +11,7 @@ using Scheduler.Library.Tasks;
 using Scheduler.Library.Cloud;
 
 using vim;
-using static vim.AppOp;
+using vim.AppOp;
 
 using Scheduler.Proto;
 

@@ -7,6 +7,7 @@ using ralveto;
 using amazon;
 using amazon.lib;
 using static ralveto.Utils;
+using AppOp = vim.AppOp;
 
 /// <summary>
 /// Connection stays disabled until this device is registered in the cloud with the current time

@@ -4,7 +4,6 @@ using static DorviLin.RPC;
 using Scheduler.Library.Tasks;
 using Scheduler.Proto;
 using Scheduler.Service.Cache;
-using Scheduler.Service.Common;
 using System;
 using System.Collections.Generic;
 using System.IO;
