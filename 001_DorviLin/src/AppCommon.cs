@@ -49,6 +49,11 @@ namespace DorviLin
         }
 
         /// <summary>
+        /// Sends a default-type payload to one app.
+        /// </summary>
+        public void Post(byte[] buf, AppCommon to) => Post(buf, Router.Msg.TYPE_DEFAULT, to);
+
+        /// <summary>
         /// Sends a payload to every app connected to the router.
         /// </summary>
         public void PostBroadcast(byte[] buf, byte type = Router.Msg.TYPE_DEFAULT)
@@ -79,6 +84,20 @@ namespace DorviLin
         public virtual void RequestLogFiles(Action<List<string>> answer)
         {
             answer(new List<string>());
+        }
+
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool SetForegroundWindow(IntPtr hWnd);
+
+        /// <summary>
+        /// Brings the window of another app (its hwnd as the apps send it) to the front; where there
+        /// is no window system it does nothing.
+        /// </summary>
+        public static bool Windows_SetForegroundWindow(ulong hwnd)
+        {
+            if (hwnd == 0 || Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return false;
+            return SetForegroundWindow(new IntPtr((long)hwnd));
         }
 
         public override string ToString() => $"{config?.type} {config?.custom_id} #{PeerID}";

@@ -541,6 +541,8 @@ namespace DorviLin
         }
 
 		public int val { get; set; }
+		public MsgArgInt() { }
+		public MsgArgInt(int val) { this.val = val; }
 
         public byte[] ToBytes()
         {
@@ -694,6 +696,8 @@ namespace DorviLin
         }
 
         public bool val { get; set; }
+        public MsgArgBool() { }
+        public MsgArgBool(bool val) { this.val = val; }
 
         public byte[] ToBytes()
         {

@@ -42,7 +42,12 @@ namespace DorviLin
         Plant3D = 26,
         SchedulerService = 27,
         SchedulerGui = 28,
-        SchedulerWebConnector = 29
+        SchedulerWebConnector = 29,
+        // Named by 029's ServiceServer, which gives them a CAD mirror.
+        CAD = 30,
+        Test = 31,
+        Link1 = 32,
+        Updater = 33
     }
 
     public static class Constants

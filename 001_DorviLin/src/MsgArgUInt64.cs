@@ -10,6 +10,8 @@ namespace DorviLin
     public class MsgArgUInt64
     {
         public ulong val { get; set; }
+        public MsgArgUInt64() { }
+        public MsgArgUInt64(ulong val) { this.val = val; }
         /// <summary>
         /// Reads until the stream ends, so the stream must hold this message and nothing after it.
         /// </summary>

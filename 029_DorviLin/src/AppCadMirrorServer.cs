@@ -31,7 +31,7 @@ namespace DorviLin
 			if (!string.IsNullOrEmpty(documentActive))
 				Post(SMarkerApi.SerializeToBytes(new SMarkerApi()
 				{
-					code = SMarkerApi.Code.ON_DOCUMENT_ACTIVE,
+					code = SMarkerApi.Code.OnDocumentOpened,
 					file_name = documentActive,
 					model_name = modelActive,
 					result = 0
@@ -51,15 +51,15 @@ namespace DorviLin
 					Log.Write(Utils.GlobalConfig.LogFlag.Api, $"OnInputMsg: {api.code}: [{api.file_name}]");
 					switch (api.code)
 					{
-						case SMarkerApi.Code.ON_DOCUMENT_ACTIVE:
+						case SMarkerApi.Code.OnDocumentOpened:
 							//ответ не требуется
 							onDocumentActive(api.file_name, api.model_name, false);
 							break;
-						case SMarkerApi.Code.DOCUMENT_RENAMED:
+						case SMarkerApi.Code.OnDocumentRenamed:
 							if (String.Equals(documentActive, api.file_name_prev))
 								onDocumentActive(api.file_name, api.model_name, true);
 							break;
-						case SMarkerApi.Code.DOCUMENT_CLOSED:
+						case SMarkerApi.Code.OnDocumentClosed:
 							//ответ не требуется
 							if (String.Equals(documentActive, api.file_name)) //this check is necessary due to the fact that
 								onDocumentActive(null, null, false);      //different Revit sessions can use one AppServer instance

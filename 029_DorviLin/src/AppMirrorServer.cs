@@ -113,7 +113,7 @@ public class AppMirrorServer : AppServer //представление удале
         try
         {
             var arg = data != null ? MsgStrings.Deserialize(data) : null;
-            var args = arg != null ? string.Join(' ', arg.list) : null;
+            var args = arg != null ? string.Join(" ", arg.list) : null;
             ServiceServer.Singleton.appShare.LaunchViewer(args, (appViewer) =>
             {
                 answer(MsgArgInt.SerializeToBytes(new MsgArgInt(appViewer?.PeerID ?? -1)));

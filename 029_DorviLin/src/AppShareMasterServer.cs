@@ -494,7 +494,7 @@ namespace DorviLin
 		{
 			launch(location, arg, envVariable, keepProcessPointer, result);
 		}
-		public void LaunchCad(ProcessStartInfo processStartInfo, bool keepProcessPointer, Action<AppServer> result, TimeSpan timeout, CancellationToken? cancellationToken = null)
+		public void LaunchCad(ProcessStartInfo processStartInfo, bool keepProcessPointer, Action<AppServer> result, TimeSpan timeout = default, CancellationToken? cancellationToken = null)
 		{
 			launch(processStartInfo, keepProcessPointer, result, timeout, cancellationToken);
 		}
@@ -510,7 +510,7 @@ namespace DorviLin
 			bool closed;
 			lock (_appProcessesLocker)
 			{
-				closed = _appProcesses.Remove(app, out process);
+				closed = _appProcesses.TryGetValue(app, out process) && _appProcesses.Remove(app);
 			}
 			if (!closed)
 			{
@@ -605,7 +605,7 @@ namespace DorviLin
 		/// Only one helper instance exists. A request during launching only merges its GUI flag, so
 		/// a later true is not lost.
 		/// </summary>
-		public void launchImportSheduler(bool activateGUI)
+		public void launchImportSheduler(bool activateGUI = false)
 		{
 			if (importSheduler != null)
 				return;

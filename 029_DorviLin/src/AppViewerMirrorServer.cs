@@ -112,13 +112,13 @@ namespace DorviLin
             var cadId = ralveto.Utils.GetImporterIdByFileName(importFilePath);
             if (string.IsNullOrEmpty(cadId))
             {
-                answer(resInfoToMsgArg(Result.ErrorArgument, $"Unknown import type"));
+                answer(resInfoToMsgArg(Result.BadArgument, $"Unknown import type"));
                 return;
             }
             string filePath = ralveto.Utils.RegGetCadLocation(cadId);
             if (string.IsNullOrEmpty(filePath))
             {
-                answer(resInfoToMsgArg(Result.ErrorArgument, $"Location {cadId} not found"));
+                answer(resInfoToMsgArg(Result.BadArgument, $"Location {cadId} not found"));
                 return;
             }
 
@@ -142,7 +142,7 @@ namespace DorviLin
                 {
                     if (appCad == null)
                     {
-                        answer(resInfoToMsgArg(Result.ErrorArgument, $"Error launch importer {cadId}"));
+                        answer(resInfoToMsgArg(Result.BadArgument, $"Error launch importer {cadId}"));
                         return;
                     }
 
@@ -157,7 +157,7 @@ namespace DorviLin
                                 MainThreadActions.Add(1.0, () => checkOpen(appCad));
                                 return;
                             }
-                            answer(resInfoToMsgArg(Result.ErrorArgument, $"Error loading {importFilePath}"));
+                            answer(resInfoToMsgArg(Result.BadArgument, $"Error loading {importFilePath}"));
                             return;
                         }
 
@@ -165,14 +165,14 @@ namespace DorviLin
                         {
                             if (appGUI == null)
                             {
-                                answer(resInfoToMsgArg(Result.ErrorArgument, $"Error launch BribeRo"));
+                                answer(resInfoToMsgArg(Result.BadArgument, $"Error launch BribeRo"));
                                 return;
                             }
                             // The project is checked only after the CAD file has loaded, because
                             // the viewer may close it during the wait.
                             if (projectReference == null)
                             {
-                                answer(resInfoToMsgArg(Result.ErrorArgument, $"Viewer close project"));
+                                answer(resInfoToMsgArg(Result.BadArgument, $"Viewer close project"));
                                 return;
                             }
 
@@ -197,7 +197,7 @@ namespace DorviLin
                                     MsgArg arg = MsgArg.Deserialize(_data);
                                     if (arg.asUInt64 != null && arg.asUInt64.val == 1)
                                     {
-                                        answer(resInfoToMsgArg(Result.ErrorNotFound));
+                                        answer(resInfoToMsgArg(Result.NotFound));
                                         return;
                                     }
                                     else if (arg.asInt != null && arg.asInt.val != -1)
@@ -206,7 +206,7 @@ namespace DorviLin
                                         return;
                                     }
                                 }
-                                answer(resInfoToMsgArg(Result.ErrorArgument));
+                                answer(resInfoToMsgArg(Result.BadArgument));
                             });
                         });
                     }
@@ -219,7 +219,7 @@ namespace DorviLin
             {
                 if (appCad == null)
                 {
-                    answer(resInfoToMsgArg(Result.ErrorArgument, $"Error launch importer {cadId}"));
+                    answer(resInfoToMsgArg(Result.BadArgument, $"Error launch importer {cadId}"));
                     return;
                 }
 
@@ -232,7 +232,7 @@ namespace DorviLin
                             MainThreadActions.Add(1.0, () => checkOpen(appCad));
                             return;
                         }
-                        answer(resInfoToMsgArg(Result.ErrorArgument, $"Error loading {importFilePath}"));
+                        answer(resInfoToMsgArg(Result.BadArgument, $"Error loading {importFilePath}"));
                         return;
                     }
 
@@ -240,12 +240,12 @@ namespace DorviLin
                     {
                         if (appGUI == null)
                         {
-                            answer(resInfoToMsgArg(Result.ErrorArgument, $"Error launch BribeRo"));
+                            answer(resInfoToMsgArg(Result.BadArgument, $"Error launch BribeRo"));
                             return;
                         }
                         if (projectReference == null)
                         {
-                            answer(resInfoToMsgArg(Result.ErrorArgument, $"Viewer close project"));
+                            answer(resInfoToMsgArg(Result.BadArgument, $"Viewer close project"));
                             return;
                         }
 
@@ -267,7 +267,7 @@ namespace DorviLin
                                 MsgArg arg = MsgArg.Deserialize(_data);
                                 if (arg.asUInt64 != null && arg.asUInt64.val == 1)
                                 {
-                                    answer(resInfoToMsgArg(Result.ErrorNotFound));
+                                    answer(resInfoToMsgArg(Result.NotFound));
                                     return;
                                 }
                                 else if (arg.asInt != null && arg.asInt.val != -1)
@@ -276,7 +276,7 @@ namespace DorviLin
                                     return;
                                 }
                             }
-                            answer(resInfoToMsgArg(Result.ErrorArgument));
+                            answer(resInfoToMsgArg(Result.BadArgument));
                         });
                     });
                 }
@@ -337,7 +337,7 @@ namespace DorviLin
             var dataArr = MsgArg.Deserialize(data).asStrings?.list;
             if (dataArr == null || dataArr.Count < 2) // lets check for the only first 2 must be strictly present
             {
-                answer(resInfoToMsgArg(Result.ErrorInvalidFormat, $"Expected asStrings {{filePath, cadId}}"));
+                answer(resInfoToMsgArg(Result.BadData, $"Expected asStrings {{filePath, cadId}}"));
                 return;
             }
             var importFilePath = dataArr[0];
@@ -345,7 +345,7 @@ namespace DorviLin
             string filePath = ralveto.Utils.RegGetCadLocation(cadId);
             if (string.IsNullOrEmpty(filePath))
             {
-                answer(resInfoToMsgArg(Result.ErrorArgument, $"Location {cadId} not found"));
+                answer(resInfoToMsgArg(Result.BadArgument, $"Location {cadId} not found"));
                 return;
             }
 
@@ -355,7 +355,7 @@ namespace DorviLin
             {
                 if (appCad == null)
                 {
-                    answer(resInfoToMsgArg(Result.ErrorArgument, $"Error launch importer {cadId}"));
+                    answer(resInfoToMsgArg(Result.BadArgument, $"Error launch importer {cadId}"));
                     return;
                 }
 
@@ -368,7 +368,7 @@ namespace DorviLin
                             MainThreadActions.Add(1.0, () => checkOpen(appCad));
                             return;
                         }
-                        answer(resInfoToMsgArg(Result.ErrorArgument, $"Error loading {importFilePath}"));
+                        answer(resInfoToMsgArg(Result.BadArgument, $"Error loading {importFilePath}"));
                         return;
                     }
 
@@ -376,7 +376,7 @@ namespace DorviLin
                     // request arrived.
                     if (projectReference == null)
                     {
-                        answer(resInfoToMsgArg(Result.ErrorArgument, $"Viewer close project"));
+                        answer(resInfoToMsgArg(Result.BadArgument, $"Viewer close project"));
                         return;
                     }
 

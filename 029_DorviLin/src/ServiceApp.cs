@@ -194,7 +194,7 @@ public partial class App : Application
 		Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("en-US");
 		Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
 
-		HostApp.set(HostApp.Runtime.Net8, HostApp.Id.Service);
+		HostApp.set(HostApp.Runtime.PC, HostApp.Id.DorviLin);
 		Dispatcher.CurrentDispatcher.UnhandledException += Dispatcher_UnhandledException;
 
 		TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;

@@ -98,7 +98,7 @@ public class Usr
         if (UserInfo.IsLogin)
             return ResultInfo.Ok;
         if (!UserInfo.IsLoginTemporaty)
-            return new (Result.UserNotLoggedIn);
+            return new (Result.NotLoggedIn);
         // wait
         var res = await Exec.App(nameof(RequestLoginFinishAsync), RevisionControl.RequestLoginFinishAsync,
             RevisionControl.ProcessAsyncExceptionInfo);
@@ -147,7 +147,7 @@ public class Usr
         if (ticketBuf != null)
         {
             RevisionControl.CreateTicket(getUtf8String(ticketBuf), persistent: false, login, region, out var result, verify: true);
-            if (result.res == Result.InvalidTicketParams)
+            if (result.res == Result.UserTicketIsInvalid)
                 save();
         }
         return UserInfo.IsLogin;

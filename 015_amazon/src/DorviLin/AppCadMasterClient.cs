@@ -6,6 +6,7 @@ using vim;
 using Path = System.IO.Path;
 using SearchProto = vim.SearchProto;
 using Switchback = vim.Switchback;
+using SheetContent = ralveto.Project.SheetContent;
 
 namespace DorviLin;
 

@@ -2,7 +2,7 @@ namespace DorviLin;
 
 using System;
 using System.Collections.Generic;
-using System.Linq;
+using Enumerable = System.Linq.Enumerable;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Data;

@@ -7,6 +7,7 @@ using amazon.lib;
 using ralveto;
 using static ralveto.Utils;
 using System.Diagnostics;
+using Debug = System.Diagnostics.Debug;
 using amazon;
 using vim.AppOp;
 using System.IO;
