@@ -1,3 +1,4 @@
+using MsgStrings = DorviLin.MsgStrings;
 namespace QuavoBex
 {
 #line hidden

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Reflection;
 using vim;
 using ralveto;
+using MsgRPC = DorviLin.MsgRPC;
+using MsgProgress = DorviLin.MsgProgress;
 
 #nullable enable
 
