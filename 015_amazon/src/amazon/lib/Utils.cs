@@ -4,10 +4,12 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Text.Json;
 using vim;
+using amazon.lib;
 
-namespace amazon.lib
+// built as part of ralveto.Utils: in one assembly with 033 the two Utils classes made every Utils.X ambiguous
+namespace ralveto
 {
-    public static class Utils
+    public static partial class Utils
     {
         public static ITicket CreateTicket(string value, bool temporary)
         {
