@@ -24,6 +24,8 @@ namespace DorviLin
 			NotFound      = -2,
 			Dublicate     = -3,
 			Exception     = -4,
+			OK            = Ok, // the names the scheduler's callers use
+			SUCCEEDED     = Ok,
 		}
 
 		private interface IRequest

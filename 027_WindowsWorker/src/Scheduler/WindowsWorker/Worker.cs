@@ -17,7 +17,7 @@ namespace Scheduler.WindowsWorker
             // Starts at DateTime.MinValue, so the first pass always logs and books a wake-up.
             DateTime lastNotificationTime = new();
             // One hundredth of a day, about 14.4 minutes between heartbeat log lines.
-            TimeSpan notificationInterval = TimeSpan.FromDays(1) / 100;
+            TimeSpan notificationInterval = TimeSpan.FromTicks(TimeSpan.FromDays(1).Ticks / 100); // net48 TimeSpan has no / operator
             TimeSpan delay = _defaultInterval;
             var schedulerServiceStateSwitcher = new SchedulerServiceAppStateProvider();
 
@@ -42,7 +42,7 @@ namespace Scheduler.WindowsWorker
                 {
                     // Doubles after each failed start: 10s, 20s, 40s... until capped at one hour
                     // below.
-                    delay *= 2.0;
+                    delay = TimeSpan.FromTicks((long)(delay.Ticks * 2.0)); // net48 TimeSpan has no * operator
                 }
                 if (delay > _maxInterval)
                 {
