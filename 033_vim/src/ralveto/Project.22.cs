@@ -267,7 +267,7 @@ namespace ralveto {
             Sound = 3,
             Sheet = 4,
             Meta = 5,
-            NumElems = 6
+            NumElems = 6, Blob, FullBodyHierarchyFilter, Index2D, Main, 
         }
 
         public enum FileType {

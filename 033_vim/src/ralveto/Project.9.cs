@@ -820,7 +820,7 @@ namespace ralveto
 
       protected CDELink() {}
 
-      public enum FileDownloadSrc { Regular, Sync, Link };
+      public enum FileDownloadSrc { Regular, Sync, Link, Any, Auto, Background, CDE, DiskCach, DownloadPB, Folder, MAO, Normal, OPEN, SHEET, SYNC, Task, Viewer, caller, cde, log, pinupDetails, sync, unknown };
     }
 
     partial class Cad

@@ -1248,7 +1248,7 @@ namespace vim
             SchedulerGui,
             SchedulerWebConnector,
 
-            Undefined = -1, // no host app stored
+            Undefined = -1, // no host app stored, ASDKnmanager, AutodeskNavisworks, Blogger, Desk_ViewerMobile, Revizor, VIEWER_ANDROID, VIEWER_IOS
         }
 
         /// <summary>
@@ -1271,7 +1271,7 @@ namespace vim
             Linux = 32 | Unity,
             iPhone = 64 | Unity,
             AndroidPhone = 128 | Unity,
-            Unknown = 256
+            Unknown = 256, Cmd, 
         }
 
         /// <summary>
@@ -1282,7 +1282,7 @@ namespace vim
             UNKNOWN = -1,
             DEFAULT = 0,
             PVRTC,
-            DXT,
+            DXT, System_DXT, 
         }
     }
 }

@@ -19,7 +19,7 @@ namespace vim
 				/// </summary>
 				public enum Flags{
 				    NONE = 0, DEFLATE = 0x01, CLOUD_EXIST = 0x02,
-					LZMA2 = 0x05, COMPRESS_MASK = 0x0D,
+					LZMA2 = 0x05, COMPRESS_MASK = 0x0D, CompressionMethodIndirect, CompressionMethodLz4, CompressionMethodZstd, External
 				}
 				/// <summary>cloud_flags values beside Flags (free bits): CloudChanged marks a local file
 				/// not yet uploaded, PreserveObject one the cloud keeps as it is, mwh_exist a user

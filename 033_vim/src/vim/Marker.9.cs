@@ -92,7 +92,7 @@ public partial class Marker {
         ManageAlignments,
         ManageSharedEntities,
         ManageIssueWorkflows,
-        SIZE
+        SIZE, AttachUAFProject, CloudExpertModifyHierarchy, CloudWriteAccess, DEFAULT, DetachUAFProject, OwnIssueCreateAttribute, OwnIssueUpdateAttribute, ProjectChangeRegularIssuesCreationDisabled, SetPublicValuesAttribChanged, SetPublicValuesValueChanged, SetTitle, SheetsEditView, SheetsModifySettings, TracksEditSettings, ViewpointEditSettings, none, 
     }
 
     [System.Flags]

@@ -15,7 +15,7 @@ namespace vim {
         Cloud = 2,
         REX = 3,
         BIM360 = 4,
-        Local = 5
+        Local = 5, Bucket, BucketName, File, FilePath, 
     }
 
     /// <summary>

@@ -39,7 +39,7 @@ namespace vim
 			AddTypes = 15,
 			DeleteDefaultType = 16,
 			// Codes MarkerAPI.Cache.OperationComplete (Cache.cs) handles; not sent by this build.
-			Hide = 17, Unhide = 18, File_Delete_Image = 19, File_Delete_Marker = 20, File_Delete_LCF = 21
+			Hide = 17, Unhide = 18, File_Delete_Image = 19, File_Delete_Marker = 20, File_Delete_LCF = 21, LIB_SAVE_FILE, MARKER_ADD, MARKER_ADD_COMMENT, MARKER_CUSTOM_ADD_STATUS, MARKER_CUSTOM_ADD_TYPE, MARKER_CUSTOM_ADD_WORKFLOW, MARKER_CUSTOM_DELETE_TYPE, MARKER_DELETE, MARKER_GET, MARKER_GET_ALL_CHANGES, MARKER_GET_COMMENTS, MARKER_READ, MARKER_READ_COMMENTS, MARKER_SYNC, PROJECT_ADD_MARKER_TAGS, PROJECT_DEL_MARKER_TAGS, PROJECT_EDIT_MARKER_TAGS
 		}
 
 		/// <summary>

@@ -314,7 +314,7 @@ namespace vim {
         Attachment  = 1,
         Differences = 2,
         Markups     = 3,
-        Status      = 4,
+        Status      = 4, FILE_DATA, SNAPSHOT, 
       }
     }
 

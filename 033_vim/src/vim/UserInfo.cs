@@ -482,7 +482,7 @@ namespace vim
         public enum UserState
         {
             Creating,
-            Created,
+            Created, Confirmed, LoggedIn, Offline, Ready, 
         }
 
         #endregion

@@ -279,7 +279,7 @@ namespace vim
         /// </summary>
         public class Worker
         {
-            public enum State { None, Queue, Busy, Ready, Canceled }
+            public enum State { None, Queue, Busy, Ready, Canceled, Active, Ended, Starting }
             /// <summary>
             /// Состояние объекта
             /// </summary>

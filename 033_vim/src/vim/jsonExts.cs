@@ -186,6 +186,8 @@ namespace vim
         {
             return new JsonElementDefault(JsonElement);
         }
+        /// <summary>true only for a JSON true; a missing or other value reads as false.</summary>
+        public static explicit operator bool(JsonElementDefault e) => e.Element.ValueKind == JsonValueKind.True;
         public JsonElementDefault(JsonElement JsonElement)
         {
             Element = JsonElement;

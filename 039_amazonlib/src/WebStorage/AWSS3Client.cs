@@ -39,7 +39,7 @@ namespace amazon.lib.WebStorage
             if (config.Timeout.HasValue) s3config.Timeout = config.Timeout;
             if (config.ReadWriteTimeout.HasValue) s3config.ReadWriteTimeout = config.ReadWriteTimeout;
             if (config.ConnectionLimit > 0) s3config.ConnectionLimit = config.ConnectionLimit;
-            if (config.ClockOffset != TimeSpan.Zero) { s3config.CorrectForClockSkew = true; }
+            if (config.ClockOffset != TimeSpan.Zero) { Amazon.AWSConfigs.CorrectForClockSkew = true; }
             if (!string.IsNullOrWhiteSpace(config.ProxyHost))
             {
                 s3config.ProxyHost = config.ProxyHost;

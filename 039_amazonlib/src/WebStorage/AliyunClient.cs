@@ -348,7 +348,7 @@ namespace amazon.lib.WebStorage
             var initRequest = new InitiateMultipartUploadRequest(config.ProjectsBucket, key);
             var initResult = ossClient.InitiateMultipartUpload(initRequest);
 
-            var partFile = new FileInfo(inputFilePath);
+            var partFile = new System.IO.FileInfo(inputFilePath);
             // MinSizeBeforePartUpload is used as the part size, so it must be greater than zero.
             var partSize = config.MinSizeBeforePartUpload;
 

@@ -185,7 +185,7 @@ namespace Notifier.protocol
             Undefined = 0,
             CreateConnection = 1,
             UpdateStatus = 2,
-            DeleteConnection = 3,
+            DeleteConnection = 3, AUTH, CONNECTION_STATE, LOGOUT
         }
 
         /// <summary>
@@ -197,7 +197,7 @@ namespace Notifier.protocol
             BROKEN = 1,
             INITIALIZE = 2,
             ACTIVE = 3,
-            DEACTIVATED = 4,
+            DEACTIVATED = 4, SUCCESS, 
         }
 
     }

@@ -15,7 +15,7 @@ namespace amazon.lib
         /// <param name="answer">[Out] Invoked after background operation completes carrying
         /// <code>ResultInfo</code></param>
         /// <returns>Task of async metadata request operation (without ResultInfo)</returns>
-        public static Task RequestStagedSheetsAsync(vim.AppOp.AppContext currentContext,
+        public static Task RequestStagedSheetsAsync(vim.AppOp.Context currentContext,
             ralveto.Project prj, Action<ResultInfo> answer = null)
         {
             // Plans a single job with weight 1, so the reporter created from this bridge covers
@@ -52,7 +52,7 @@ namespace amazon.lib
         /// <param name="answer">[Out] Invoked after background operation completes carrying
         /// <code>ResultInfo</code></param>
         /// <returns>Task of async metadata request operation (without ResultInfo)</returns>
-        public static Task RequestSheetsMetaAsync(vim.AppOp.AppContext currentContext,
+        public static Task RequestSheetsMetaAsync(vim.AppOp.Context currentContext,
             ralveto.Project prj, IEnumerable<ralveto.Project.IDocument> sheets,
             Action<ResultInfo> answer = null)
         {

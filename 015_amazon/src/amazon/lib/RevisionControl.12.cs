@@ -244,7 +244,7 @@ namespace amazon.lib
         /// This call is synchronous and may block for up to timeoutMs inside TrackEvent.
         /// </summary>
         public static ResultInfo SendStats
-            (string value, int timeoutMs)
+            (string value, int timeoutMs = 0)
         {
             // The lock stops concurrent callers from starting more than one stats session. A
             // failed start is only logged, and the event is still sent.

@@ -15,7 +15,6 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using vim;
 using vim.AppOp;
-using vim.Export;
 
 namespace amazon.lib
 {

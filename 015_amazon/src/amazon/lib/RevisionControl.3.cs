@@ -17,7 +17,7 @@ using ralveto.db;
 using ralveto.Utility;
 using vim;
 using vim.AppOp;
-using vim.WorkersQueue;
+using static vim.WorkersQueue;
 using amazon.lib.db;
 using static amazon.lib.Web;
 using static amazon.lib.RevisionControl.ProjectItem;

@@ -17,7 +17,6 @@ using ralveto.Utility;
 using vim.AppOp;
 using static vim.AppOp.ResourceGuard;
 using WorkersQueue = vim.WorkersQueue;
-using static vim.AppOp.ResourceGuard.App;
 
 namespace amazon.lib
 {

@@ -9,9 +9,8 @@ using ralveto.Utility;
 using vim;
 using vim.AppOp;
 using static vim.AppOp.ResourceGuard;
-using vim.DB;
 using static vim.UserInfo;
-using vim.WorkersQueue;
+using static vim.WorkersQueue;
 using ProjectInfo=amazon.lib.WebStorage.ProjectInfo;
 #pragma warning disable CS0612
 

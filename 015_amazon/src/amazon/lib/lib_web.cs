@@ -246,7 +246,7 @@ using vim;
             customAddStatus,
             customAddWorkflow,
             customAddType,
-            customDeleteType
+            customDeleteType, getMetaInfo, licenseProjectApproverUsers, licenseProjectTeamUsers, licenseRoleGet, login2fa, none, projectGetLinkPresets, projectSettings, sessions, userLoginFinish, userRegionSsoTicket, 
         }
 
         /// <summary>

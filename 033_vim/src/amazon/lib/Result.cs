@@ -309,6 +309,6 @@ namespace amazon.lib
 		CantUploadCloudFile = -229,
 		CacheOpenFailed = -230,
 		BadFileName = -231,
-		AmazonBadStructure = -232,
+		AmazonBadStructure = -232, Connecting, False, login
 	}
 }

@@ -43,7 +43,7 @@ namespace ralveto.db
 	  /// <summary>
 	  /// This is a count sentinel and must stay the last member.
 	  /// </summary>
-	  SIZE
+	  SIZE, ADMIN_HEADER, CT_Project_Thumb, ENTRY_PARAMS, RevitLinkSettings, Thumbnail, 
 	}
 
 	/// <summary>
@@ -90,7 +90,7 @@ namespace ralveto.db
 	  /// SIZE is fixed at 64 and not derived, so it caps how many parameters there can be and must
 	  /// stay above the last real member.
 	  /// </summary>
-	  SIZE = 64
+	  SIZE = 64, BucketRegion, CL_PREVIEW_IMAGE, CL_TITLE, LicenseId, PPT_ActualTitle, PPT_LocalStoragePath, PPT_NeedSetHomeViewpoint, PPT_NeedSetTitle, PPT_PreviewSmallImageDataLink, PPT_RevisionNumber, PreviewLink, PreviewSmall, ProjectPublished, RegularIssuesCreationDisabled = regularIssuesCreationDisabled, Title = title, TitleCommited, TitleLocked, TrumbUrl, 
 	}
 
 	public enum WorkingFolderPropEnum
@@ -115,7 +115,7 @@ namespace ralveto.db
 		/// <summary>
 		/// This is a count sentinel and stays last.
 		/// </summary>
-		SIZE
+		SIZE, DocCad, DocFolder, DocSheet, DocTrack, DocViewpoint, 
 	}
 
 	/// <summary>
@@ -135,7 +135,7 @@ namespace ralveto.db
 		/// <summary>
 		/// This is a count sentinel and stays last.
 		/// </summary>
-		SIZE
+		SIZE, PartCad, PartSheet, PartViewpoint, 
 	} 
 
 	/// <summary>
@@ -219,7 +219,7 @@ namespace ralveto.db
 		Insert,
 		Group,
 		Composite,
-		Geometry,
+		Geometry, MAIN, Main, PRB_INFO, PRB_LOCAL, PRB_MAIN, Viewer
 	}
 
 	public enum ImportRecordType
@@ -236,7 +236,7 @@ namespace ralveto.db
 		viewer,
 		import,
 		cloud,
-		unstable,
+		unstable, MAIN, Main, PRB_INFO, PRB_LOCAL, PRB_MAIN, Viewer = viewer
 	}
 
 	public enum PropVer

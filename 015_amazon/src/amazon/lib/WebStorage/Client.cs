@@ -158,7 +158,7 @@ namespace amazon.lib.WebStorage
                 if (user.ServerRegion != null && user.ServerRegion.id != region)
                 {
                     Log.Write("ApplyEndpoint: User region [{0}] differs form project region [{1}]", user.ServerRegion.id, region);
-                    if (data.TryGetValue("storage", out var js) && js.ValueKind == System.Text.Json.JsonValueKind.Object)
+                    if (data.TryGetValue("storage", out System.Text.Json.JsonElement js) && js.ValueKind == System.Text.Json.JsonValueKind.Object)
                         serverInfo = System.Text.Json.JsonSerializer.Deserialize<ServerInfo>(js, JServerInfoContext.Default.ServerInfo);
                     else
                         throw new ApplicationException("No credential data");

@@ -1,0 +1,37 @@
+// Written for the build: the ralveto.Utils members the web client reads (Web.4/Web.7/Web.CheckConnect/
+// WebRequestWrapFactory): the product name and platform sent with usage events, the User-Agent of
+// every request, and the code page a text response is turned back into bytes with.
+using System;
+using System.Reflection;
+using System.Text;
+
+namespace ralveto
+{
+    public static partial class Utils
+    {
+        /// <summary>The running program's product name (its AssemblyProduct, else its assembly name).</summary>
+        public static string ProductName
+        {
+            get
+            {
+                var asm = Assembly.GetEntryAssembly() ?? typeof(Utils).Assembly;
+                var product = asm.GetCustomAttribute<AssemblyProductAttribute>()?.Product;
+                return string.IsNullOrEmpty(product) ? asm.GetName().Name : product;
+            }
+        }
+
+        /// <summary>The OS family, with its version when <paramref name="withVersion"/> is set.</summary>
+        public static string GetPlatformString(bool withVersion)
+        {
+            var os = Environment.OSVersion;
+            string family = os.Platform == PlatformID.Win32NT ? "Windows" : os.Platform == PlatformID.MacOSX ? "macOS" : os.Platform.ToString();
+            return withVersion ? family + " " + os.Version : family;
+        }
+
+        /// <summary>User-Agent of the web client: product/version (platform).</summary>
+        public static string UserAgent => $"{ProductName}/{ProductVerWeb} ({GetPlatformString(true)})";
+
+        /// <summary>The system code page text responses are encoded back with.</summary>
+        public static Encoding CodePageEncoding => Encoding.Default;
+    }
+}
