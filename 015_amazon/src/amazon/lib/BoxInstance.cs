@@ -41,7 +41,7 @@ namespace amazon.lib
         }
         
 
-        protected internal override void updateExternalLinks(vib.Project prj, JsonData response, ExternalLinksData externalLinksData) {
+        protected internal override void updateExternalLinks(ralveto.Project prj, JsonData response, ExternalLinksData externalLinksData) {
             // Box links are filled in by ProjectExternalLinksFromJson, not through this override.
             throw new NotSupportedException();
         }

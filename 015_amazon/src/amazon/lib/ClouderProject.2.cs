@@ -81,7 +81,7 @@ partial class ClouderProject : Project
           }
   }
 
-  public override System.Threading.Tasks.Task<(ResultInfo resInfo, string path, Project.CDEsCache.FileExt fileExt)> RequestContentAsync(vim.AppOp.Context ctx
+  public override System.Threading.Tasks.Task<(ResultInfo res, string path, Project.CDEsCache.FileExt fileExt)> RequestContentAsync(vim.AppOp.Context ctx
     , vim.AppOp.IProgressReporter pr, Project.CDELink link, Project.CDELink.FileDownloadSrc src, long max_size = -1)
   {
     ProgressAsyncBridge

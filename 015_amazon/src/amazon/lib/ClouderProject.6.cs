@@ -23,7 +23,7 @@ namespace amazon.lib
         /// revision_uuid. First throws if no such revision exists, so revisions must already be
         /// imported.
         /// </summary>
-        protected override ResultInfo ImportJsonContent(SQLiteConnection dbc, JsonElement jsonElement)
+        protected ResultInfo ImportJsonContent(SQLiteConnection dbc, JsonElement jsonElement)
         {
             var contentsJson = JsonSerializer.Deserialize(jsonElement, ListContentJsonContext.Default.ListContentJson);
             foreach (var contentJson in contentsJson)
@@ -48,7 +48,7 @@ namespace amazon.lib
         /// Documents are linked to a revision the same way as contents, by revision_uuid. An
         /// unknown uuid throws rather than skipping the document.
         /// </summary>
-        protected override ResultInfo ImportJsonDocument(SQLiteConnection dbc, JsonElement jsonElement)
+        protected ResultInfo ImportJsonDocument(SQLiteConnection dbc, JsonElement jsonElement)
         {
             var docsJson = JsonSerializer.Deserialize(jsonElement, ListDocumentJsonContext.Default.ListDocumentJson);
             foreach (var documentJson in docsJson)
@@ -66,7 +66,7 @@ namespace amazon.lib
         /// Exports only the contents created in the given branch revision. Each one must have a
         /// ContentUUID row, because the null-forgiving Find result is dereferenced.
         /// </summary>
-        protected override ResultInfo ExportProjectContents(SQLiteConnection dbc, ProjectRev branch, List<ContentJsonTo> contentsJson)
+        protected ResultInfo ExportProjectContents(SQLiteConnection dbc, ProjectRev branch, List<ContentJsonTo> contentsJson)
         {
             var table = dbc.Table<Content>().Where(row => row.project_revision_id == branch.id);
             if (table != null)
@@ -80,7 +80,7 @@ namespace amazon.lib
 
             return ResultInfo.Ok;
         }
-        protected override ResultInfo ExportProjectDocuments(SQLiteConnection dbc, ProjectRev branch, List<DocumentJsonTo> docsJson)
+        protected ResultInfo ExportProjectDocuments(SQLiteConnection dbc, ProjectRev branch, List<DocumentJsonTo> docsJson)
         {
             var res = ResultInfo.Ok;
             var table = dbc.Table<Document>().Where(row => row.created_project_revision_id == branch.id);
@@ -96,7 +96,7 @@ namespace amazon.lib
         /// Each exported document content carries its parent document's uuid, so the matching
         /// Document row must exist.
         /// </summary>
-        protected override ResultInfo ExportProjectDocumentContents(SQLiteConnection dbc, ProjectRev branch, List<DocumentContentJsonTo> documentContentsJson)
+        protected ResultInfo ExportProjectDocumentContents(SQLiteConnection dbc, ProjectRev branch, List<DocumentContentJsonTo> documentContentsJson)
         {
             var res = ResultInfo.Ok;
             var table = dbc.Table<DocumentContent>().Where(row => row.project_revision_id == branch.id);
@@ -117,7 +117,7 @@ namespace amazon.lib
         /// Document parts are selected by the revision that created them, not by
         /// project_revision_id.
         /// </summary>
-        protected override ResultInfo ExportProjectDocumentParts(SQLiteConnection dbc, ProjectRev branch, List<DocumentPartJsonTo> docPartJson)
+        protected ResultInfo ExportProjectDocumentParts(SQLiteConnection dbc, ProjectRev branch, List<DocumentPartJsonTo> docPartJson)
         {
             var res = ResultInfo.Ok;
             var table = dbc.Table<DocumentPart>().Where(row => row.created_project_revision_id == branch.id);
@@ -134,7 +134,7 @@ namespace amazon.lib
         /// Part contents refer to their part by uuid in the JSON, so the DocumentPart row must
         /// exist.
         /// </summary>
-        protected override ResultInfo ExportProjectDocumentPartContents(SQLiteConnection dbc, ProjectRev branch, List<DocumentPartContentJsonTo> documentPartContentsJson)
+        protected ResultInfo ExportProjectDocumentPartContents(SQLiteConnection dbc, ProjectRev branch, List<DocumentPartContentJsonTo> documentPartContentsJson)
         {
             var res = ResultInfo.Ok;
             var table = dbc.Table<DocumentPartContent>().Where(row => row.project_revision_id == branch.id);
@@ -167,7 +167,7 @@ namespace amazon.lib
         /// with the same key are merged: the first caller does the work and later callers wait for
         /// its result.
         /// </summary>
-        public override async Task<(ResultInfo resultInfo, string localPath)> RequestContentAsync(Context ctx, IProgressReporter pr,
+        public async Task<(ResultInfo resultInfo, string localPath)> RequestContentAsync(Context ctx, IProgressReporter pr,
             RequestContentItem item,
             bool convertCDELinkResult = false)
         {

@@ -14,8 +14,8 @@ namespace amazon.lib
   {
     #region DownloadFile
     public static void RequestFileDownload(Project project, string project_id, string file_id,
-      string version_id, Action<Project, ResultInfo, string, string, VersionInfo, Project.CDEsCache.FileExt>
-      answer, Project.CDELink.FileDownloadSrc src = Project.CDELink.FileDownloadSrc.Auto, bool answerToMainThread = true,
+      string version_id, Action<Project, ResultInfo, string, string, VersionInfo, ralveto.Project.CDEsCache.FileExt>
+      answer, ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.Auto, bool answerToMainThread = true,
       int timeout = 0, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1, long max_size = -1)
     {
       // Wraps answer so it runs once on the chosen thread with the project bound. A null answer
@@ -134,8 +134,8 @@ namespace amazon.lib
     }
 
     public static void RequestLinkDownload(Project project, vim.Marker.CDELink link,
-      Action<Project, ResultInfo, string, string, VersionInfo, Project.CDEsCache.FileExt> answer,
-      Project.CDELink.FileDownloadSrc src = Project.CDELink.FileDownloadSrc.Auto, bool answerToMainThread = true,
+      Action<Project, ResultInfo, string, string, VersionInfo, ralveto.Project.CDEsCache.FileExt> answer,
+      ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.Auto, bool answerToMainThread = true,
       int timeout = 0, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1, long max_size = -1)
     {
       Action<Project, ResultInfo, string, string, VersionInfo, Project.CDEsCache.FileExt>

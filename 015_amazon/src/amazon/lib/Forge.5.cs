@@ -8,9 +8,8 @@ using System.Threading.Tasks;
 using ralveto;
 using SQLite;
 using Sentry;
-using Evvirel.Data.Forge;
-using forgeFolderInfo = vib.Project.CDEsCache.forgeFolderInfo;
-using forgeItemInfo = vib.Project.CDEsCache.forgeItemInfo;
+using forgeFolderInfo = ralveto.Project.CDEsCache.forgeFolderInfo;
+using forgeItemInfo = ralveto.Project.CDEsCache.forgeItemInfo;
 
 
 namespace amazon.lib

@@ -411,11 +411,11 @@ namespace amazon.lib
         public string project_id;
         public ResultInfo resInfo;
         public string path;
-        public Project.CDEsCache.FileExt fileExt;
+        public ralveto.Project.CDEsCache.FileExt fileExt;
       }
 
       public Task<Res> DoAsync(Project project, string project_id, VersionInfo version,
-        Project.CDELink.FileDownloadSrc src = Project.CDELink.FileDownloadSrc.Any,
+        ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.Any,
         int timeout = 0, ralveto.ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1)
       {
         var tcs = new TaskCompletionSource<Res>();

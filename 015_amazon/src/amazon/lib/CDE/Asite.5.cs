@@ -13,7 +13,7 @@ using vim.AppOp;
 
 namespace amazon.lib.CDE
 {
-    public partial class Asite : ralveto.CDEBase
+    public partial class Asite : CDEBase
     {
         public async System.Threading.Tasks.Task<(ralveto.Project project, ResultInfo answer, AnswerItemVersions versions)> RequestItemVersionsAsync(
             string hostName, ralveto.Project project, bool revertOrder = false)

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System;
 using System.Collections.Generic;
 using vim.AppOp;
-using vim.CDE;
 using static amazon.lib.Web;
 using System.Data;
 using System.Text.Json;

@@ -14,7 +14,6 @@ using ralveto;
 using vim;
 using static ralveto.Project.CDEsCache;
 using vim.AppOp;
-using static vim.Log;
 using Environment = System.Environment;
 using AppOp = vim.AppOp;
 namespace amazon.lib.CDE

@@ -10,7 +10,6 @@ using LitJson;
 using Newtonsoft.Json.Linq;
 using SQLite;
 using Evvirel;
-using Evvirel.CDE;
 using vim;
 using static ralveto.Project.CDEsCache;
 using static ralveto.Utils.GlobalConfig;
