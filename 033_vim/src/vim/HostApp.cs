@@ -1276,6 +1276,8 @@ namespace vim
             BimVision,
             Rizzip,
 
+            ASDKnmanager, AutodeskNavisworks, Blogger, Desk_ViewerMobile, Revizor, VIEWER_ANDROID, VIEWER_IOS,
+
             Undefined = -1, // no host app stored
         }
 
@@ -1299,7 +1301,7 @@ namespace vim
             Linux = 32 | Unity,
             iPhone = 64 | Unity,
             AndroidPhone = 128 | Unity,
-            Unknown = 256
+            Unknown = 256, Cmd, 
         }
 
         /// <summary>
@@ -1310,7 +1312,7 @@ namespace vim
             UNKNOWN = -1,
             DEFAULT = 0,
             PVRTC,
-            DXT,
+            DXT, System_DXT, 
         }
     }
 }
