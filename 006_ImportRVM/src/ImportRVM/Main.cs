@@ -14,7 +14,7 @@ using LitJson;
 using Evvirel;
 using DorviLin;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 using vimexp;
 using vim;
 

@@ -5,7 +5,7 @@ using System.Threading;
 using System.Windows.Threading;
 using amazon.lib;
 using vim;
-using vib.Utils;
+using static ralveto.Utils;
 using Evvirel;
 using DorviLin.SLogLib;
 using ralveto;

@@ -3,7 +3,7 @@ using System.Xml;
 using amazon.lib;
 using vim;
 using vimexp;
-using vib.Utils;
+using static ralveto.Utils;
 using System;
 using System.Collections.Generic;
 using Evvirel;

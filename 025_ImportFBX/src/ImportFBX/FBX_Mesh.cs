@@ -9,7 +9,7 @@ using vimexp;
 using ralveto.db;
 using System.IO.MemoryMappedFiles;
 using System.IO;
-using vib.Utils;
+using static ralveto.Utils;
 using Guid = vimexp.Guid;
 
 namespace ImportFBX

@@ -8,7 +8,7 @@ using vimexp;
 using ralveto.db;
 using ralveto;
 using FbxWrapper;
-using vib.Utils;
+using static ralveto.Utils;
 using Guid = vimexp.Guid;
 using Matrix4 = vib.Matrix4;
 using Scene = vimexp.Scene;

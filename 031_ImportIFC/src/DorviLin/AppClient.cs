@@ -5,7 +5,7 @@ using vim.Rpc;
 using Router;
 using Evvirel;
 using Velratix.Shared.AppConfig;
-using vib.Utils;
+using static ralveto.Utils;
 using vih;
 
 namespace DorviLin

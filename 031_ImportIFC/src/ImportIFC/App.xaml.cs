@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 
 using amazon.lib;
-using vib.Utils;
+using static ralveto.Utils;
 using Utils = vib.Utils.Utils;
 using DorviLin;
 using vim.Utils;

@@ -5,7 +5,7 @@ using IfcEngine;
 using Evvirel;
 
 using ralveto.db;
-using vib.Utils;
+using static ralveto.Utils;
 
 using vimexp;
 

@@ -1,7 +1,7 @@
 using amazon.lib;
 using System;
 using System.IO;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace ImportIFC;
 

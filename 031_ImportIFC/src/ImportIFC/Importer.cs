@@ -6,7 +6,7 @@ using DorviLin;
 using System.Windows;
 using System.Text;
 using vim;
-using vib.Utils;
+using static ralveto.Utils;
 using Evvirel;
 
 namespace ImportIFC

@@ -3,7 +3,7 @@ using System;
 using System.Security.Cryptography;
 using vim;
 using vim.Vimexp2;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace ImportIFC;
 

@@ -2,7 +2,7 @@ using amazon.lib;
 using System;
 using System.IO;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 using vim;
 using vimexp;
 

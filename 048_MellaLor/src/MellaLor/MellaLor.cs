@@ -5,7 +5,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Runtime.InteropServices;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 using vim;
 using vim.Vimexp2;
 using vimexp;

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using Evvirel;
 using vim;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace DorviLin
 {

@@ -1,5 +1,5 @@
 using System.Configuration;
-using vib.Utils;
+using static ralveto.Utils;
 
 
 // 
