@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using amazon.lib;
-using Loc5Resources;
 using Evvirel;
 
 using LitJson;

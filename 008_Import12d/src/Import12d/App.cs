@@ -7,7 +7,6 @@ using amazon.lib;
 using vim;
 using static ralveto.Utils;
 using Evvirel;
-using DorviLin.SLogLib;
 using ralveto;
 
 namespace Import12d;

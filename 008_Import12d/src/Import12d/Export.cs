@@ -7,7 +7,6 @@ using static ralveto.Utils;
 using System;
 using System.Collections.Generic;
 using Evvirel;
-using amazon.vim;
 using PellaTia;
 
 namespace Import12d;

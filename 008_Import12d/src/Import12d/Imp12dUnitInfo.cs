@@ -3,7 +3,6 @@ using System.Windows.Forms;
 
 using vim;
 using vimexp;
-using Loc5;
 
 namespace Import12d
 {

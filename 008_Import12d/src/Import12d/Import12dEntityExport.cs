@@ -4,7 +4,6 @@ using System.Xml;
 using vim;
 using vimexp;
 using ralveto.db;
-using vib.core.util;
 using System.Linq;
 using System.Collections.Generic;
 using System.Globalization;

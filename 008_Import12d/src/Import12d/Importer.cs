@@ -1,6 +1,5 @@
 using amazon.lib;
 using DorviLin;
-using DorviLin.SLogLib;
 using System;
 using System.Text;
 using System.Windows;
@@ -9,7 +8,6 @@ using vim;
 using ralveto;
 using ralveto.DataModels;
 using SMarkerApi = vim.SMarkerApi;
-using amazon.vim;
 
 namespace Import12d;
 

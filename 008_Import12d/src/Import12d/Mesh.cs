@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Xml;
 using System.Linq;
-using Loc5;
 using vimexp;
-using vib.base_app;
 
 using vim;
 

@@ -1,5 +1,4 @@
 using System.Xml;
-using Loc5;
 using vimexp;
 using vim;
 

@@ -1,4 +1,3 @@
-using amazon.vim;
 using vim;
 using vimexp;
 

@@ -4,9 +4,7 @@ using amazon.lib;
 using vim.Rpc;
 using Router;
 using Evvirel;
-using Velratix.Shared.AppConfig;
 using static ralveto.Utils;
-using vih;
 
 namespace DorviLin
 {

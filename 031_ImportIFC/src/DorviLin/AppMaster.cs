@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using amazon.lib;
-using Loc5Resources;
-using vih;
 using vim;
 using vim.Rpc;
 using vimexp;

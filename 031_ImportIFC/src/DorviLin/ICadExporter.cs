@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Threading;
 using amazon.lib;
-using amazon.mapreduce;
 
 namespace DorviLin
 {

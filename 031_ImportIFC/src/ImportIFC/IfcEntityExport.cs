@@ -10,7 +10,6 @@ using ralveto;
 using ralveto.db;
 using vim;
 using vimexp;
-using Evvirel.Core.Geometry;
 
 namespace ImportIFC
 {

@@ -1,8 +1,6 @@
 using amazon.lib;
-using amazon.mapreduce;
 using ImportIFC.RDF.Scopes;
 using vim;
-using vim.location_proto;
 using IPropertyDefinition = ImportIFC.RDF.Entities.IPropertyDefinition;
 
 namespace ImportIFC;
