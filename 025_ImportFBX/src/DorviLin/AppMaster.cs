@@ -1,6 +1,5 @@
 using amazon.lib;
 using DorviLin;
-using SelectionStorage;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

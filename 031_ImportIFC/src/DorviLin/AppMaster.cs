@@ -16,7 +16,7 @@ namespace DorviLin
     /// <summary>
     /// Turns host RPC commands into work done on the WPF UI thread.
     /// </summary>
-    class AppMaster : vih.AppCadMasterClient
+    class AppMaster : AppCadMasterClient
     {
         public void rpcExport(AppCommon from, byte[] data, Action<byte[]> answer, ProgressAsyncInterface progress)
         {
@@ -122,9 +122,9 @@ namespace DorviLin
             }));
         }
 
-        public AppMaster() : base(new vih.AppConfig("ImportIFC")
+        public AppMaster() : base(new AppConfig("ImportIFC")
         {
-            type = vih.AppType.dorvilin,
+            type = AppType.ImportIFC,
             major_version = 1,
             minor_version = 0
         }, null)

@@ -3,9 +3,8 @@ using System.Windows;
 
 using amazon.lib;
 using static ralveto.Utils;
-using Utils = vib.Utils.Utils;
+using Utils = ralveto.Utils;
 using DorviLin;
-using vim.Utils;
 using vim;
 using vim.Rpc;
 using ralveto;
