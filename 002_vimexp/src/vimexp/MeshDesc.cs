@@ -41,6 +41,11 @@ namespace vimexp
             LineList = Lines,
 
             LineStrips = LineStrip,
+
+            // Names the importers use (008 TriangleList/Line, 006 triangles/lines/PointList, 031 TRIANGLES/LINES/POINTS).
+            TriangleList = Triangles, triangles = Triangles, TRIANGLES = Triangles,
+            Line = Lines, lines = Lines, LINES = Lines,
+            PointList = Points, POINTS = Points,
         }
 
         public enum PointCloudSource

@@ -1,6 +1,5 @@
 using vim;
 using vim.Vimexp2;
-using v = vim.Vimexp2.Vimexp2;
 
 namespace ImportRVM
 {

@@ -4,8 +4,8 @@ using System.Linq;
 
 using vim;
 using vim.Vimexp2;
+using vimexp;
 
-using v = vim.Vimexp2.Vimexp2;
 
 namespace ImportRVM
 {

@@ -1,4 +1,3 @@
-using v = vim.Vimexp2.Vimexp2;
 
 namespace ImportRVM
 {

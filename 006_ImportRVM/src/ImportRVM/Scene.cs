@@ -8,7 +8,6 @@ using System.Globalization;
 
 using vim;
 using vimexp;
-using v = vim.Vimexp2.Vimexp2;
 
 
 namespace ImportRVM

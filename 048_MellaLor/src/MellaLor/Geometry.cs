@@ -7,10 +7,9 @@ using System.Runtime.CompilerServices;
 using amazon.lib;
 using ralveto;
 using vim;
-using vim.db;
 using vim.Vimexp2;
 using vimexp;
-using vimexp.meta;
+using Project = vimexp.Project;
 using Quaternionf = System.ValueTuple<float, float, float, float>;
 
 namespace MellaLor

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using vim;
 using vimexp;
+using Vimexp2 = vim.Vimexp2;
 
 namespace ImportGLTF
 {

@@ -1,5 +1,6 @@
 using vim;
 using vimexp;
+using Vimexp2 = vim.Vimexp2;
 
 namespace ImportGLTF
 {
