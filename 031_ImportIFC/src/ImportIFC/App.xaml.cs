@@ -2,10 +2,9 @@ using System;
 using System.Windows;
 
 using amazon.lib;
-using vib.Utils;
-using Utils = vib.Utils.Utils;
+using static ralveto.Utils;
+using Utils = ralveto.Utils;
 using DorviLin;
-using vim.Utils;
 using vim;
 using vim.Rpc;
 using ralveto;
