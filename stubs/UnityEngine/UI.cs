@@ -804,6 +804,15 @@ namespace UnityEngine.UI
         public enum InputType { Standard, AutoCorrect, Password }
         public enum CharacterValidation { None, Integer, Decimal, Alphanumeric, Name, EmailAddress }
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        protected enum EditState { Continue, Finish }
+        /// <summary>One key press: Escape cancels and Return ends a single-line edit (Finish); any other character is appended.</summary>
+        protected EditState KeyPressed(Event evt)
+        {
+            if (evt.keyCode == KeyCode.Escape) { wasCanceled = true; return EditState.Finish; }
+            if ((evt.keyCode == KeyCode.Return || evt.keyCode == KeyCode.KeypadEnter) && lineType != LineType.MultiLineNewline) return EditState.Finish;
+            if (evt.character != 0 && !char.IsControl(evt.character)) Append(evt.character);
+            return EditState.Continue;
+        }
         public delegate char OnValidateInput(string text, int charIndex, char addedChar);
         [Serializable] public class SubmitEvent : UnityEvent<string> { }
         [Serializable] public class EndEditEvent : UnityEvent<string> { }

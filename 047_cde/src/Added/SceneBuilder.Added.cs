@@ -17,4 +17,13 @@ public sealed partial class SceneBuilder
         UserCancel,
         UserCanceled,
     }
+
+    public enum SelectionTypeEnum
+    {
+        ADD,
+        Add,
+        NORMAL,
+        Set,
+        Sub,
+    }
 }

@@ -1,0 +1,11 @@
+// Written from its callers: the WorkResult values they name.
+global using WorkResult = LightWeightSaga.WorkResult;
+
+namespace LightWeightSaga
+{
+    public enum WorkResult
+    {
+        Failed,
+        Ok,
+    }
+}

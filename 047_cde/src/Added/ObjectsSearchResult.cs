@@ -1,0 +1,9 @@
+// Written from its callers: the ObjectsSearchResult values they name.
+public enum ObjectsSearchResult
+{
+    NoItemsFound,
+    NoTreeModel,
+    Ok,
+    SelectionFailed,
+    Success,
+}
