@@ -16,8 +16,6 @@ using assert = System.Diagnostics.Debug;
 using Object = UnityEngine.Object;
 using vim;
 using vim.HostApp;
-using vib.Cache.Data;
-using vib.WebApi.Data;
 using static ralveto.Project;
 using static ralveto.Project.Props5;
 using UnityEngine.Rendering;

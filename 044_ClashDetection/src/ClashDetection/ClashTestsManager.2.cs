@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using amazon.lib;
 using aux;
 using DorviLin;
-using vib.Marker;
 using UnityEngine;
 using ralveto;
 using Evvirel.Clashes;

@@ -5,8 +5,6 @@ using shared.ImportNormalNavService.Procore;
 using UnityEngine;
 using UnityEngine.Assertions;
 using UnityEngine.UI;
-using vib.Helpers;
-using vib.Markers.Stamps;
 using static ralveto.Project;
 using input2;
 using Common.Observers;

@@ -4,8 +4,6 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using ralveto;
-using vib.Helpers;
-using vib.Model;
 using static ralveto.Project;
 using input2;
 using ui6;

@@ -9,7 +9,6 @@ using ralveto;
 using JetBrains.Annotations;
 using amazon.lib.RevisionControl;
 using System.Threading;
-using vib.Services.Settings;
 using licenses;
 using amazon.lib;
 using System.Threading.Tasks;

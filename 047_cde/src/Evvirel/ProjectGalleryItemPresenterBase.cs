@@ -7,7 +7,6 @@ using Localization;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;
-using vib.Services.Settings;
 using ralveto.Utility;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using System;
 using aux;
 using UnityEngine;
-using vib.Services.Settings;
 using ralveto.Utility;
 
 namespace Evvirel

@@ -6,7 +6,6 @@ using aux;
 using vim;
 using static ralveto.Project;
 using static ralveto.Project.Props5;
-using vib.App;
 
 namespace ClashDetection.ResultsPanel
 {

@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using System.Text;
 using System.Security.Cryptography;
 using System.IO;
-using avatar = vib.Avatar;
 
 namespace Evvirel.Clashes
 {

@@ -4,7 +4,6 @@ using aux;
 using cde.multioperations;
 using UnityEngine;
 using UnityEngine.UI;
-using VImage = vib.VImage;
 
 namespace cde.maingallery
 {
