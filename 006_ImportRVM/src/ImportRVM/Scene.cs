@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using amazon.lib;
-using Loc5Resources;
 using Evvirel;
 
 using LitJson;
@@ -9,7 +8,6 @@ using System.Globalization;
 
 using vim;
 using vimexp;
-using v = vim.Vimexp2.Vimexp2;
 
 
 namespace ImportRVM

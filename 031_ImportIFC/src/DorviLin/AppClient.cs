@@ -4,9 +4,7 @@ using amazon.lib;
 using vim.Rpc;
 using Router;
 using Evvirel;
-using Velratix.Shared.AppConfig;
-using vib.Utils;
-using vih;
+using static ralveto.Utils;
 
 namespace DorviLin
 {

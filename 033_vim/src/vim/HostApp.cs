@@ -1268,6 +1268,8 @@ namespace vim
             BimVision,
             Rizzip,
 
+            ASDKnmanager, AutodeskNavisworks, Blogger, Desk_ViewerMobile, Revizor, VIEWER_ANDROID, VIEWER_IOS,
+
             Undefined = -1, // no host app stored
         }
 
@@ -1291,7 +1293,7 @@ namespace vim
             Linux = 32 | Unity,
             iPhone = 64 | Unity,
             AndroidPhone = 128 | Unity,
-            Unknown = 256
+            Unknown = 256, Cmd, 
         }
 
         /// <summary>
@@ -1302,7 +1304,7 @@ namespace vim
             UNKNOWN = -1,
             DEFAULT = 0,
             PVRTC,
-            DXT,
+            DXT, System_DXT, 
         }
     }
 }
