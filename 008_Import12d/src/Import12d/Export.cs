@@ -3,11 +3,10 @@ using System.Xml;
 using amazon.lib;
 using vim;
 using vimexp;
-using vib.Utils;
+using static ralveto.Utils;
 using System;
 using System.Collections.Generic;
 using Evvirel;
-using amazon.vim;
 using PellaTia;
 
 namespace Import12d;

@@ -99,6 +99,7 @@ namespace vim
                 case Id.ImportOBJ: return "Evvirel Export OBJ plugin";
                 case Id.Inventor: return "Evvirel Export for Inventor";
                 case Id.ImportGLTF: return "Import GLTF";
+                case Id.ImportRVM: return nameof(Id.ImportRVM); // not its alias RVM
                 case Id.Rhino: return "Evvirel Export for Rhino";
                 case Id.VectorWorks: return "Evvirel Export for VectorWorks";
                 case Id.Bentley: return "Evvirel Export for Bentley Microstation";
@@ -1248,20 +1249,11 @@ namespace vim
             SchedulerGui,
             SchedulerWebConnector,
 
-            // Names vimexp (publish options, import types, export defaults) uses: spellings of the
-            // ids above, the importers' apps, and further CAD sources that get their own numbers.
-            Empty = Unknown,
+            // Names vimexp's publish options use: spellings of ids above, and further CAD sources
+            // that get their own numbers.
             REVIT = Revit,
             AutoCAD = Autocad,
-            ArchiCAD = Archicad,
-            SketchUp = Sketchup,
-            IfcDotNetApp = ImportIFC,
-            FbxDotNetApp = ImportFBX,
-            ObjDotNetApp = ImportOBJ,
-            RvmApp = ImportRVM,
             RVM = ImportRVM,
-            GltfApp = ImportGLTF,
-            TrezDApp = Import12d,
             NavisworksWorker = SchedulerWebConnector + 1,
             PROCADPRO,
             CatiaLegacy,
@@ -1275,6 +1267,8 @@ namespace vim
             TeklaPower,
             BimVision,
             Rizzip,
+
+            ASDKnmanager, AutodeskNavisworks, Blogger, Desk_ViewerMobile, Revizor, VIEWER_ANDROID, VIEWER_IOS,
 
             Undefined = -1, // no host app stored
         }
@@ -1299,7 +1293,7 @@ namespace vim
             Linux = 32 | Unity,
             iPhone = 64 | Unity,
             AndroidPhone = 128 | Unity,
-            Unknown = 256
+            Unknown = 256, Cmd, 
         }
 
         /// <summary>
@@ -1310,7 +1304,7 @@ namespace vim
             UNKNOWN = -1,
             DEFAULT = 0,
             PVRTC,
-            DXT,
+            DXT, System_DXT, 
         }
     }
 }
