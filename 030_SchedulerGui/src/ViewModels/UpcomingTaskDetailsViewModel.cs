@@ -8,8 +8,6 @@ using Scheduler.Library.Wrappers;
 using SharedGui.Commands;
 using SharedGui.Commands.Async;
 using SharedGui.Scheduler.ViewModels;
-using static Scheduler.Library.Views.RevitSchedulerViewsProvider;
-using MessageBox = SharedGui.Scheduler.MessageBox;
 
 namespace Scheduler.Gui.ViewModels
 {

@@ -16,7 +16,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using vim;
-using static Scheduler.Library.Views.RevitSchedulerViewsProvider;
 using static vim.AppOp.AsyncUtil;
 using SharedGui.Commands;
 using SharedGui.Commands.Async;

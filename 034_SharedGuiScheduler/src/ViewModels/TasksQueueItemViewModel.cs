@@ -1,6 +1,7 @@
 using System;
 using amazon.lib;
 using static DorviLin.RPC;
+using Result = DorviLin.RPC.Result;
 using SharedGui.Commands.Async;
 using SharedGui.Data;
 using SharedGui.ViewModels;

@@ -11,6 +11,7 @@ using System.Windows.Controls;
 using amazon.lib;
 using DorviLin;
 using static DorviLin.RPC;
+using Result = DorviLin.RPC.Result;
 using Scheduler.Library.Cache;
 using Scheduler.Library.Controller;
 using Scheduler.Library.MigrateOldTask;
