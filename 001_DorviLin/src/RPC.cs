@@ -1385,7 +1385,12 @@ namespace DorviLin
 				if(Assemblies.Contains(assembly))
 				{ return; }
 				Assemblies.Add(assembly);
-				foreach(var type in assembly.GetTypes())
+				Type[] types;
+				// Types whose base lives in an assembly this runtime lacks (WPF's Application under
+				// Mono) don't load; the others are still registered.
+				try { types = assembly.GetTypes(); }
+				catch(ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+				foreach(var type in types)
 				{
 					TryRegisterClient(type);
 					TryRegisterService(type);

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Diagnostics;
 using System.Windows;
 using vim;
+using Utils = ralveto.Utils;
 
 namespace DorviLin
 {
@@ -694,7 +695,7 @@ namespace DorviLin
 
 		static int environment_counter = 0;
 		public AppShareMasterServer(RouterServer.Peer peer)
-			: base(peer, new AppConfig("Share") { type = AppType.ShareGUI, major_version = 0, minor_version = 1 })
+			: base(peer, new AppConfig("Share") { type = AppType.Share, major_version = 0, minor_version = 1 })
 		{
 		}
 

@@ -344,7 +344,7 @@ namespace DorviLin
               }
               // Waits for the client to read the reply before disconnecting, or the reply could be
               // lost.
-              pipe_next_client.WaitForPipeDrain();
+              PipePlatform.WaitForPipeDrain(pipe_next_client);
               pipe_next_client.Disconnect();
               counter++;
             }
@@ -374,6 +374,9 @@ namespace DorviLin
       thread.IsBackground = true;
       thread.Start();
     }
+    // The WPF App is reached only here, so Start also runs where WPF is absent (under Mono).
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static void setErrorMessage(string msg) { App.errorMessage = msg; }
     public bool Start()
     {
       // The singleton pipe allows one instance, so a second service for this user fails here and
@@ -386,7 +389,7 @@ namespace DorviLin
         }
         catch (Exception e)
         {
-          App.errorMessage = e.Message;
+          setErrorMessage(e.Message);
           SLog.Error("{0}", e.ToString());
           return false;
         }

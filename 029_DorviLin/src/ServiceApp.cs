@@ -12,6 +12,7 @@ using System.Windows.Threading;
 using ralveto;
 using vim;
 using vim.AppOp;
+using Web = amazon.lib.Web;
 using static vim.MarkerAPI.Cache;
 
 namespace DorviLin;
@@ -85,7 +86,7 @@ public partial class App : Application
 		{
 			msg = msg + Log.FullLog(0);
 			var deviceId = Utils.GlobalConfig.DeviceId;
-			ralveto.ExceptionSubmit.Send("DorviLin UnhandledException", msg, client: "editor", RevisionControl.BuildNumber, deviceId, force: false);
+			ralveto.ExceptionSubmit.Send("DorviLin UnhandledException", msg, product: "editor", RevisionControl.BuildNumber, deviceId, attachLogs: false);
 		});
 	}
 
@@ -99,7 +100,7 @@ public partial class App : Application
 		{
 			msg = msg + Log.FullLog(0);
 			var deviceId = Utils.GlobalConfig.DeviceId;
-			ralveto.ExceptionSubmit.Send("DorviLin UnobservedTaskException", msg, client: "editor", RevisionControl.BuildNumber, deviceId, force: false);
+			ralveto.ExceptionSubmit.Send("DorviLin UnobservedTaskException", msg, product: "editor", RevisionControl.BuildNumber, deviceId, attachLogs: false);
 		});
 	}
 

@@ -146,7 +146,7 @@ public class Usr
         var ticketBuf = (getRegistryValue(keyCloudLastTicket) as byte[]);
         if (ticketBuf != null)
         {
-            RevisionControl.CreateTicket(getUtf8String(ticketBuf), persistent: false, login, region, out var result, verify: true);
+            RevisionControl.CreateTicket(getUtf8String(ticketBuf), ticketTemporary: false, login, region, out var result, check: true);
             if (result.res == Result.UserTicketIsInvalid)
                 save();
         }

@@ -8,6 +8,7 @@ using static DorviLin.RPC;
 using ralveto;
 using vim;
 using vim.AppOp;
+using Web = amazon.lib.Web;
 
 namespace DorviLin
 {

@@ -310,5 +310,6 @@ namespace amazon.lib
 		CacheOpenFailed = -230,
 		BadFileName = -231,
 		AmazonBadStructure = -232,
+		RpcFailed = -233, // a request to the hub (DorviLin) got no answer: 015's AppMasterClient
 	}
 }
