@@ -1,3 +1,6 @@
+// Issue 6 jobs 1, 3 and 4. Out of the test build (tests csproj) until 029 compiles whole: it waits for
+// amazon.lib Web/RevisionControl members (Web.ShareOnlineGetMsg, CheckConnect*, RevisionControl.OnCurrentUser*,
+// TicketCheckedAfterStartup, BuildNumber, Terminate, RequestLogin2faAsync, Request2faAsync) and Utils.CreateTicket.
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
@@ -66,38 +69,102 @@ namespace Program.Tests.Hub
     /// <summary>An app in its own AppDomain (its own ServiceClient.Singleton).</summary>
     public class RemoteApp : MarshalByRefObject
     {
-        public bool Start(string name, AppType type)
+        private readonly TaskCompletionSource<bool> gone = new TaskCompletionSource<bool>();
+        private RPC.Locker locker;
+
+        public bool Start(string name, AppType type, AppType watched)
         {
             var master = new TestMaster(new AppConfig(name) { type = type });
             ServiceClient.Singleton.Init(master, m => m.config?.type is AppType.Editor or AppType.SchedulerService ? new TestMirror(m.router_id, m.config) : ServiceClient.NewAppMirror(m));
+            master.ActionOnDisconnected += a => { if (a.config.type == watched) gone.TrySetResult(!a.IsConnected); };
             var done = new ManualResetEventSlim();
             bool ok = false;
             ServiceClient.Singleton.Begin(10, tryStartService: false, onConnectedCallback: r => { ok = r; done.Set(); });
             return done.Wait(15000) && ok;
         }
 
+        public int PeerId => ServiceClient.Singleton.appMaster.PeerID;
+
+        private AppMirrorClient Find(AppType type)
+        {
+            for (int i = 0; i < 500; i++)
+            {
+                var app = ServiceClient.Singleton.FindApp<AppMirrorClient>(a => a.config.type == type);
+                if (app != null) return app;
+                Thread.Sleep(20);
+            }
+            return null;
+        }
+
+        public string Request(AppType to, string method, string text)
+        {
+            var app = Find(to);
+            if (app == null) return "no " + to;
+            var res = Task.Run(async () => await app.rpc.requestAsync(method, text == null ? null : Encoding.UTF8.GetBytes(text)));
+            if (!res.Wait(15000)) return "timeout";
+            return res.Result.status + (res.Result.data == null ? "" : ": " + Encoding.UTF8.GetString(res.Result.data));
+        }
+
+        public void Broadcast(string method, string text) => ServiceClient.Singleton.appMaster.rpc.actionBroadcast(method, Encoding.UTF8.GetBytes(text));
         public string Heard() => TestMirror.Heard.TryDequeue(out var s) ? s : null;
+        public bool WaitGone() => gone.Task.Wait(15000) && gone.Task.Result;
         public void Stop() => ServiceClient.Singleton.End();
+
+        // Project locks through the hub's share app.
+        public void BeginLock(string key) => locker = ServiceClient.Singleton.appMaster.appShare.rpc.NewLocker("rpcLockHostProject", key);
+
+        public string NextLockEvent()
+        {
+            var cmd = Task.Run(async () => await locker.ReadAsync(new CancellationTokenSource(15000).Token)).Result;
+            return cmd.typeEnum == RPC.Locker.Cmd.TypeEnum.Lock ? "Lock" : cmd.typeEnum + " " + cmd.peerId;
+        }
+
+        public void ReleaseLock() => locker.Dispose();
+
+        // Launching through the hub's shared service.
+        public int Launch(string exe, string[] args)
+        {
+            var share = ServiceClient.Singleton.appMaster.appShare;
+            var launchArgs = new LaunchArgs
+            {
+                FullName = exe, Args = new System.Collections.Generic.List<string>(args),
+                EnvVariables = new System.Collections.Generic.List<EnvVariablePair>(),
+                UseConsole = true, KeepProcessPointer = true, TimeoutInMinutes = 1,
+            };
+            var t = RPC.GetClient<ISharedService>().LaunchCad(share, share, new vim.AppOp.Context("Launch"), null, launchArgs);
+            if (!t.Wait(60000)) return -2;
+            return t.Result.Item1 == RPC.Result.Ok ? t.Result.Item2.val : -3;
+        }
+
+        public bool Close(int peerId)
+        {
+            var share = ServiceClient.Singleton.appMaster.appShare;
+            var t = RPC.GetClient<ISharedService>().RequestCloseApp(share, share, new vim.AppOp.Context("Close"), new CloseAppArgs { PeerId = peerId, TimeoutInSeconds = 5 });
+            return t.Wait(30000) && t.Result.Item1 == RPC.Result.Ok && t.Result.Item2.asBool.val;
+        }
     }
 
-    [Collection("Hub")]
-    public class HubRouterTests
+    public abstract class HubTestBase
     {
-        private static async Task<T> WithTimeout<T>(Task<T> task, int ms = 15000)
-        {
-            Assert.True(await Task.WhenAny(task, Task.Delay(ms)) == task, "no answer in time");
-            return await task;
-        }
+        private readonly System.Collections.Generic.List<AppDomain> domains = new System.Collections.Generic.List<AppDomain>();
 
-        private static (AppDomain, RemoteApp) StartRemote(string name, AppType type)
+        protected RemoteApp StartApp(string name, AppType type, AppType watched = AppType.Unknown)
         {
-            var domain = AppDomain.CreateDomain(name, null, AppDomain.CurrentDomain.SetupInformation);
+            var domain = AppDomain.CreateDomain(name + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
+            domains.Add(domain);
             var app = (RemoteApp)domain.CreateInstanceAndUnwrap(typeof(RemoteApp).Assembly.FullName, typeof(RemoteApp).FullName);
-            Assert.True(app.Start(name, type), name + " did not connect to the hub");
-            return (domain, app);
+            Assert.True(app.Start(name, type, watched), name + " did not connect to the hub");
+            return app;
         }
 
-        private static T WaitFor<T>(Func<T> get, int ms = 15000) where T : class
+        protected void StopApps()
+        {
+            foreach (var d in domains)
+                AppDomain.Unload(d);
+            domains.Clear();
+        }
+
+        protected static T WaitFor<T>(Func<T> get, int ms = 15000) where T : class
         {
             for (int i = 0; i < ms / 20; i++)
             {
@@ -107,39 +174,125 @@ namespace Program.Tests.Hub
             }
             return null;
         }
+    }
 
+    [Collection("Hub")]
+    public class HubRouterTests : HubTestBase
+    {
         [Fact]
-        public async Task TwoAppsRequestBroadcastAndDisconnectThroughTheHub()
+        public void TwoAppsRequestBroadcastAndDisconnectThroughTheHub()
         {
-            var local = new RemoteApp();
-            Assert.True(local.Start("Editor", AppType.Editor), "Editor did not connect to the hub");
-            var (domain, scheduler) = StartRemote("Scheduler", AppType.SchedulerService);
+            var editor = StartApp("Editor", AppType.Editor, watched: AppType.SchedulerService);
+            var scheduler = StartApp("Scheduler", AppType.SchedulerService);
             try
             {
-                // Each app registered its type at the hub, and the hub told the other one.
+                // Each app registered its type at the hub.
                 Assert.NotNull(WaitFor(() => ServiceServer.Singleton.apps.ToArray().FirstOrDefault(a => a.config.type == AppType.SchedulerService)));
-                var other = WaitFor(() => ServiceClient.Singleton.FindApp<AppMirrorClient>(a => a.config.type == AppType.SchedulerService));
-                Assert.NotNull(other);
+                Assert.NotNull(ServiceServer.Singleton.apps.ToArray().FirstOrDefault(a => a is AppEditorMirrorServer));
 
-                var res = await WithTimeout(Task.Run(async () => await other.rpc.requestAsync("rpcEcho", Encoding.UTF8.GetBytes("ping"))));
-                Assert.Equal(RPC.Result.Ok, res.status);
-                Assert.Equal("ping from Scheduler to Editor", Encoding.UTF8.GetString(res.data));
+                Assert.Equal("Ok: ping from Scheduler to Editor", editor.Request(AppType.SchedulerService, "rpcEcho", "ping"));
+                Assert.Equal("NotFound", editor.Request(AppType.SchedulerService, "rpcNoSuchMethod", null));
 
-                var missing = await WithTimeout(Task.Run(async () => await other.rpc.requestAsync("rpcNoSuchMethod", null)));
-                Assert.Equal(RPC.Result.NotFound, missing.status);
-
-                ServiceClient.Singleton.appMaster.rpc.actionBroadcast("rpcActionHello", Encoding.UTF8.GetBytes("hello all"));
+                editor.Broadcast("rpcActionHello", "hello all");
                 Assert.Equal("Editor: hello all", WaitFor(() => scheduler.Heard()));
 
-                var gone = new TaskCompletionSource<AppClient>();
-                ServiceClient.Singleton.appMaster.ActionOnDisconnected += a => { if (a.config.type == AppType.SchedulerService) gone.TrySetResult(a); };
                 scheduler.Stop();
-                Assert.Same(other, await WithTimeout(gone.Task));
-                Assert.False(other.IsConnected);
+                Assert.True(editor.WaitGone(), "the editor was not told that the scheduler left");
             }
             finally
             {
-                AppDomain.Unload(domain);
+                StopApps();
+            }
+        }
+
+        [Fact]
+        public void SecondAppWaitsForTheProjectLockUntilTheFirstReleasesIt()
+        {
+            var first = StartApp("Editor", AppType.Editor);
+            var second = StartApp("Scheduler", AppType.SchedulerService);
+            try
+            {
+                first.BeginLock(@"C:\Projects\Tower");
+                Assert.Equal("Lock", first.NextLockEvent());
+
+                // The key is compared without case: the same project, so the second app waits.
+                second.BeginLock(@"c:\projects\tower");
+                Assert.Equal("Busy " + first.PeerId, second.NextLockEvent());
+                Assert.Equal("RequestFree " + second.PeerId, first.NextLockEvent());
+
+                first.ReleaseLock();
+                Assert.Equal("Lock", second.NextLockEvent());
+                second.ReleaseLock();
+            }
+            finally
+            {
+                StopApps();
+            }
+        }
+    }
+
+    [Collection("Hub")]
+    public class HubLaunchTests : HubTestBase
+    {
+        // The tiny app the hub starts: it joins the hub as a CAD-type app, writes its arguments to the
+        // file named first, and runs until it is closed.
+        const string TinyApp = @"
+using System;
+using System.IO;
+using System.Threading;
+using DorviLin;
+static class TinyApp
+{
+    static int Main(string[] args)
+    {
+        var master = new AppMasterClient(new AppConfig(""Tiny"") { type = AppType.Test });
+        ServiceClient.Singleton.Init(master);
+        var done = new ManualResetEvent(false);
+        bool ok = false;
+        ServiceClient.Singleton.Begin(10, false, r => { ok = r; done.Set(); });
+        done.WaitOne(15000);
+        File.WriteAllText(args[0], ok + "" "" + string.Join(""|"", args));
+        Thread.Sleep(Timeout.Infinite);
+        return 0;
+    }
+}";
+
+        private static string BuildTinyApp()
+        {
+            var dir = AppDomain.CurrentDomain.BaseDirectory;
+            var exe = System.IO.Path.Combine(dir, "HubTinyApp.exe");
+            var options = new System.CodeDom.Compiler.CompilerParameters { GenerateExecutable = true, OutputAssembly = exe };
+            options.ReferencedAssemblies.Add("System.dll");
+            options.ReferencedAssemblies.Add("System.Core.dll");
+            options.ReferencedAssemblies.Add(System.IO.Path.Combine(dir, "vim.dll"));
+            var result = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(options, TinyApp);
+            Assert.False(result.Errors.HasErrors, string.Join("\n", result.Errors.Cast<System.CodeDom.Compiler.CompilerError>()));
+            return exe;
+        }
+
+        [Fact]
+        public void HubStartsTheAppWithItsArgumentsSeesItConnectAndClosesIt()
+        {
+            var exe = BuildTinyApp();
+            var argsFile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "hub-launch-" + Guid.NewGuid().ToString("N") + ".txt");
+            var editor = StartApp("Editor", AppType.Editor);
+            try
+            {
+                // Under Mono the exe is started through the mono launcher.
+                int peer = editor.Launch("mono", new[] { exe, argsFile, "model one.rvt" });
+                Assert.True(peer > 0, "launch answered " + peer);
+                var launched = ServiceServer.Singleton.apps.ToArray().FirstOrDefault(a => a.PeerID == peer);
+                Assert.Equal(AppType.Test, launched?.config.type);
+                Assert.Equal("True " + argsFile + "|model one.rvt", WaitFor(() => System.IO.File.Exists(argsFile) ? System.IO.File.ReadAllText(argsFile) : null));
+
+                Assert.True(editor.Close(peer), "the hub did not close the app");
+                Assert.Equal("gone", WaitFor(() => ServiceServer.Singleton.apps.ToArray().Any(a => a.PeerID == peer) ? null : "gone"));
+                Assert.False(editor.Close(peer), "an app no longer running can't be closed again");
+            }
+            finally
+            {
+                StopApps();
+                System.IO.File.Delete(argsFile);
             }
         }
     }
