@@ -36,7 +36,7 @@ public class Usr
         rememberMe = true;
         // wait
         var requestInfo = await Exec.App("RequestLogin2fa",
-            ctx => RevisionControl.RequestLogin2faAsync(ctx, login, pwd.ToCharArray(), _region, keepMeToken:true),
+            ctx => RevisionControl.LoginCommonAsync(ctx, login, pwd.ToCharArray(), _region, rememberMy:true),
             ex => (RevisionControl.ProcessAsyncExceptionInfo(ex), _region, null, null));
         if (requestInfo.Item1.IsOk)
         {
@@ -54,7 +54,7 @@ public class Usr
         rememberMe = true;
         // wait
         var res = await Exec.App("RequestLogin2fa",
-            ctx => RevisionControl.Request2faAsync(ctx, login, _region, keepMeToken:true, key, code, method),
+            ctx => RevisionControl.Login2fa(login, _region, true, key, code, method, ctx),
             RevisionControl.ProcessAsyncExceptionInfo);
         if (res.IsOk)
         {
