@@ -1247,8 +1247,9 @@ namespace vim
             SchedulerService,
             SchedulerGui,
             SchedulerWebConnector,
+            ASDKnmanager, AutodeskNavisworks, Blogger, Desk_ViewerMobile, Revizor, VIEWER_ANDROID, VIEWER_IOS,
 
-            Undefined = -1, // no host app stored, ASDKnmanager, AutodeskNavisworks, Blogger, Desk_ViewerMobile, Revizor, VIEWER_ANDROID, VIEWER_IOS
+            Undefined = -1, // no host app stored
         }
 
         /// <summary>
