@@ -19,7 +19,9 @@ namespace vim
 				/// </summary>
 				public enum Flags{
 				    NONE = 0, DEFLATE = 0x01, CLOUD_EXIST = 0x02,
-					LZMA2 = 0x05, COMPRESS_MASK = 0x0D, CompressionMethodIndirect, CompressionMethodLz4, CompressionMethodZstd, External
+					LZMA2 = 0x05, COMPRESS_MASK = 0x0D,
+					// bits of their own for the storage flags ClouderProject tests one by one (above CloudFlags)
+					External = 0x80, CompressionMethodIndirect = 0x100, CompressionMethodLz4 = 0x200, CompressionMethodZstd = 0x400
 				}
 				/// <summary>cloud_flags values beside Flags (free bits): CloudChanged marks a local file
 				/// not yet uploaded, PreserveObject one the cloud keeps as it is, mwh_exist a user

@@ -14,7 +14,7 @@ namespace vim
 			Edit = 2,
 			Visibility = 3,
 			Delete = 4,
-			Reorder = 5, ADD = Add, DELETE = Delete, EDIT = Edit, GET_ALL, REORDER = Reorder, VISIBILITY = Visibility
+			Reorder = 5, ADD = Add, DELETE = Delete, EDIT = Edit, GET_ALL = GetAll, REORDER = Reorder, VISIBILITY = Visibility
 		}
 
 		public long db_request_id;

@@ -18,7 +18,7 @@ public class MarkerPresetOperation
 		GetAll = 0,
 		Add = 1,
 		Edit = 2,
-		Delete = 3, ADD = Add, DELETE = Delete, EDIT = Edit, GET, add = Add, edit = Edit, remove
+		Delete = 3, ADD = Add, DELETE = Delete, EDIT = Edit, GET = GetAll, add = Add, edit = Edit, remove = Delete
 	}
 
 
@@ -320,7 +320,7 @@ public class MarkerSearchSetOperation
 		GetAll = 0,
 		Add = 1,
 		Edit = 2,
-		Delete = 3, ADD = Add, DELETE = Delete, EDIT = Edit, GET, add = Add, edit = Edit, remove
+		Delete = 3, ADD = Add, DELETE = Delete, EDIT = Edit, GET = GetAll, add = Add, edit = Edit, remove = Delete
 	}
 
 

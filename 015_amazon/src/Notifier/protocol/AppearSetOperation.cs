@@ -20,6 +20,8 @@ namespace Notifier.protocol
 			Reorder = 5,
 			Home = 6,
 
+			// the callers' other spellings of the same codes
+			ADD = Add, add = Add, EDIT = Edit, edit = Edit, VISIBILITY = Visibility, visibility = Visibility, DELETE = Delete, delete = Delete, REORDER = Reorder, order = Reorder, HOME = Home, home = Home, GET = GetAll,
 		}
 
 		/// <summary>

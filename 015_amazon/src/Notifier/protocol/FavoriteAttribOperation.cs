@@ -18,6 +18,8 @@ namespace Notifier.protocol
 			Visibility = 3,
 			Delete = 4,
 			Reorder = 5,
+			// the callers' other spellings of the same codes
+			ADD = Add, add = Add, EDIT = Edit, edit = Edit, VISIBILITY = Visibility, visibility = Visibility, DELETE = Delete, delete = Delete, REORDER = Reorder, order = Reorder, GET_ALL = GetAll,
 		}
 
 		/// <summary>

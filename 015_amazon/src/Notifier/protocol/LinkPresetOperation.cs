@@ -18,6 +18,8 @@ namespace Notifier.protocol
 			Delete = 3,
 			Reorder = 4,
 
+			// the callers' other spellings of the same codes
+			ADD = Add, add = Add, EDIT = Edit, edit = Edit, DELETE = Delete, delete = Delete, REORDER = Reorder, order = Reorder, GET_ALL = GetAll,
 		}
 
 		/// <summary>

@@ -219,7 +219,7 @@ namespace ralveto.db
 		Insert,
 		Group,
 		Composite,
-		Geometry, MAIN, Main, PRB_INFO, PRB_LOCAL, PRB_MAIN, Viewer
+		Geometry,
 	}
 
 	public enum ImportRecordType
@@ -236,7 +236,7 @@ namespace ralveto.db
 		viewer,
 		import,
 		cloud,
-		unstable, MAIN, Main, PRB_INFO, PRB_LOCAL, PRB_MAIN, Viewer = viewer
+		unstable, MAIN = main, Main = main, PRB_INFO, PRB_LOCAL, PRB_MAIN = main, Viewer = viewer
 	}
 
 	public enum PropVer
