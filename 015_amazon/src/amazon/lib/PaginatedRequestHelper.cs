@@ -6,6 +6,7 @@ using System.Diagnostics.CodeAnalysis;
 using vim.AppOp;
 using static amazon.lib.Web;
 using ralveto;
+using static ralveto.Utils;
 
 namespace amazon.lib
 {

@@ -92,7 +92,7 @@ namespace amazon.lib
                 vim.ITicket userTicket = null;
                 // The stored ticket value must hold a user name and token; only the token is sent,
                 // and a value that fails to split gives BadTicket.
-                if (Utils.ExtractUserNameAndToken(vim.UserInfo.CurrentTicket.Value, out string _, out string token, out string _))
+                if (ralveto.Utils.ExtractUserNameAndToken(vim.UserInfo.CurrentTicket.Value, out string _, out string token, out string _))
                 {
                     Web.ResultJson resultJson;
                     (res, resultJson) = await Web.RequestTryAsync(ctx, Web.Methods.sessionsTicketAuth, new[]
@@ -210,7 +210,7 @@ namespace amazon.lib
                 // token instead of using the normal session request.
                 if (vim.UserInfo.CurrentTicket.Temporary)
                 {
-                    if (Utils.ExtractUserNameAndToken(vim.UserInfo.CurrentTicket.Value, out string _, out string token, out string _))
+                    if (ralveto.Utils.ExtractUserNameAndToken(vim.UserInfo.CurrentTicket.Value, out string _, out string token, out string _))
                     {
                         (res, resultJson) = await Web.RequestTryAsync(ctx, Web.Methods.sessionsTicketData, new[]
                         {

@@ -688,7 +688,7 @@ namespace amazon.lib
                 }
             }
 
-            ITicket ticket = Utils.CreateTicket(ticketValue, ticketTemporary);
+            ITicket ticket = ralveto.Utils.CreateTicket(ticketValue, ticketTemporary);
 
             // The region is switched before the user is set. If switching fails, the current user
             // is left unchanged.
@@ -832,7 +832,7 @@ namespace amazon.lib
             // The wait flag is read before resInfo is overwritten by ticket creation. It is then
             // restored so the caller still sees WAIT_2FA_ANSWER and asks for the one-time code.
             bool resIsWait2fa = resInfo.res == Result.WAIT_2FA_ANSWER;
-            resInfo = Utils.CreateTicket(data, resIsWait2fa, out ticket, out email);
+            resInfo = ralveto.Utils.CreateTicket(data, resIsWait2fa, out ticket, out email);
 
             if (!resInfo.IsOk)
             {

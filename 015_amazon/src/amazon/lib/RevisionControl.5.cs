@@ -317,7 +317,7 @@ namespace amazon.lib {
                 // A temporary ticket must be split to get its token for the ticket-delete method;
                 // if it cannot be parsed, the call is canceled without any request.
                 if (vim.UserInfo.CurrentTicket.Temporary) {
-                    if (Utils.ExtractUserNameAndToken(
+                    if (ralveto.Utils.ExtractUserNameAndToken(
                             vim.UserInfo.CurrentTicket.Value,
                             out _,
                             out string token,

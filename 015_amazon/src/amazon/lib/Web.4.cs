@@ -613,7 +613,7 @@ namespace amazon.lib
             string user = "";
             if (vim.UserInfo.CurrentTicket != null)
             {
-                Utils.ExtractUserNameAndToken(vim.UserInfo.CurrentTicket.Value, out _, out user, out _);
+                ralveto.Utils.ExtractUserNameAndToken(vim.UserInfo.CurrentTicket.Value, out _, out user, out _);
             }           
             // The part signed is the path after the domain, keeping the domain's last character;
             // e.g. for a domain of length 20 it starts at index 19.
@@ -765,7 +765,7 @@ namespace amazon.lib
             return list.ToArray();
         }
 
-        internal static string MakeRequestString(Methods method, bool maskChars, NameValueCollection metadata, params string[] prms)
+        internal static string MakeRequestString(Methods method, bool maskChars, NameValueCollection metadata = null, params string[] prms)
         {
             string domain = EvvirelDomain;
             string addr = MakeMethodString(method);
@@ -936,7 +936,7 @@ namespace amazon.lib
                                             if (checkTicketResult != Result.OK)
                                                 resInfo.res = checkTicketResult;
                                         }
-                                        vim.MainThreadActions.Add(RevisionControl.RequestCheckTicket);
+                                        vim.MainThreadActions.Add(() => RevisionControl.RequestCheckTicket());
                                     }
                                     if (resInfo.res == Result.PROJECT_ACCESS_WAS_UPDATED)
                                     {
@@ -1079,7 +1079,7 @@ namespace amazon.lib
                                         if (checkTicketResult != Result.OK)
                                             resInfo.res = checkTicketResult;
                                     }
-                                    vim.MainThreadActions.Add(RevisionControl.RequestCheckTicket);
+                                    vim.MainThreadActions.Add(() => RevisionControl.RequestCheckTicket());
                                 }
                                 if (resInfo.res == Result.PROJECT_ACCESS_WAS_UPDATED)
                                 {

@@ -128,7 +128,7 @@ namespace amazon.lib
 			checkConnectState = _state == null ? checkConnectState : ended;
 
 			_state = checkConnectState;
-			MakeRequestAsyncInternal(API.CheckConnect + "?product=Evvirel&hwid=" + DeviceId + "&version=" + AppVersion, new WebRequestWrapParams() { RequestType = WebRequestType.Get, Timeout = checkConnectTimeout }, csl);
+			MakeRequestAsyncInternal(API.CheckConnect + "?product=Evvirel&hwid=" + DeviceId + "&version=" + AppVersion, new WebRequestWrapParams() { RequestType = WebRequestType.Get, Timeout = (int)checkConnectTimeout }, csl);
 
 			void csl(IWebRequestSimpleWrap _req)
 			{

@@ -629,6 +629,9 @@ namespace ralveto
                 Start();
             }
 
+            /// <summary>Extra text (e.g. the result) added to the closing log line.</summary>
+            public string ExtInfo { get; set; }
+
             public static LogStopwatch New(string name, Action onDispose = null, bool skip_log_name_and_parent_group_name = false,
                 bool log_in_child_group = false, int min_total_time_ms_to_log = 0, bool disabled = false)
                 => new LogStopwatch(name, onDispose, skip_log_name_and_parent_group_name, log_in_child_group, min_total_time_ms_to_log, disabled);
@@ -642,7 +645,7 @@ namespace ralveto
                 {
                     if (logInChildGroup) Log.PopIndent();
                     if (ElapsedMilliseconds >= minTotalTimeMsToLog)
-                        Log.Write("< " + name + ": " + ElapsedMilliseconds + " ms");
+                        Log.Write("< " + name + ": " + ElapsedMilliseconds + " ms" + (string.IsNullOrEmpty(ExtInfo) ? "" : " " + ExtInfo));
                 }
                 onDispose?.Invoke();
             }

@@ -29,6 +29,9 @@ namespace vim.AppOp
 			CancellationToken = cancellationToken;
 		}
 
+		/// <summary>A context no one can cancel, for calls made outside any app operation.</summary>
+		public static Context Unsafe => new Context(nameof(Unsafe));
+
 		public override string ToString() => AppOpName ?? string.Empty;
 	}
 
