@@ -15,7 +15,8 @@ namespace vim
 	{
 		public ralveto.ProjectReference projectReference;
 		public string projectUUID;
-		public enum Code { GetAll, Add, Edit, Delete, Reorder }
+		public enum Code { GetAll, Add, Edit, Delete, Reorder,
+			GET_ALL = GetAll, ADD = Add, add = Add, EDIT = Edit, edit = Edit, DELETE = Delete, delete = Delete, REORDER = Reorder, order = Reorder }
 		public long db_request_id { get; set; }
 		public LinkPresetOperation.Code code { get; set; }
 		public List<LinkPreset> in_presets { get; set; }
@@ -326,7 +327,8 @@ namespace vim
 		public bool sync_complete = false;
 		public ralveto.ProjectReference projectReference;
 		public string projectUUID;
-		public enum Code { GetAll, Add, Edit, Visibility, Delete, Reorder, Home }
+		public enum Code { GetAll, Add, Edit, Visibility, Delete, Reorder, Home,
+			GET = GetAll, ADD = Add, add = Add, EDIT = Edit, edit = Edit, VISIBILITY = Visibility, visibility = Visibility, DELETE = Delete, delete = Delete, REORDER = Reorder, order = Reorder, HOME = Home, home = Home }
 		public long db_request_id { get; set; }
 		public AppearSetOperation.Code code { get; set; }
 		public List<AppearSet> in_sets { get; set; }

@@ -614,7 +614,8 @@ public class FavoriteAttribOperation
 		Edit = 2,
 		Visibility = 3,
 		Delete = 4,
-		Reorder = 5
+		Reorder = 5,
+		GET_ALL = GetAll, ADD = Add, add = Add, EDIT = Edit, edit = Edit, VISIBILITY = Visibility, visibility = Visibility, DELETE = Delete, delete = Delete, REORDER = Reorder, order = Reorder
 	}
 
 

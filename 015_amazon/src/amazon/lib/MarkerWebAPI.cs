@@ -131,10 +131,7 @@ public class MarkerWebAPI:vim.MarkerAPI.Web {
                 }
                 catch (Exception e) {
                     Log.Write(e.ToString());
-                    resInfo = new ResultInfo(Result.ERR_JsonParseResponse) {
-                        more = null,
-                        exception = e
-                    };
+                    resInfo = new ResultInfo(Result.ERR_JsonParseResponse, null, e);
                 }
             }
 
@@ -188,10 +185,7 @@ public class MarkerWebAPI:vim.MarkerAPI.Web {
                 }
                 catch (Exception e) {
                     Log.Write(e.ToString());
-                    resInfo = new ResultInfo(Result.ERR_JsonParseResponse) {
-                        more = null,
-                        exception = e
-                    };
+                    resInfo = new ResultInfo(Result.ERR_JsonParseResponse, null, e);
                 }
             }
 
@@ -244,10 +238,7 @@ public class MarkerWebAPI:vim.MarkerAPI.Web {
                 }
                 catch (Exception e) {
                     Log.Write(e.ToString());
-                    resInfo = new ResultInfo(Result.ERR_JsonParseResponse) {
-                        more = null,
-                        exception = e
-                    };
+                    resInfo = new ResultInfo(Result.ERR_JsonParseResponse, null, e);
                 }
             }
 
@@ -270,10 +261,7 @@ public class MarkerWebAPI:vim.MarkerAPI.Web {
                 }
                 catch (Exception e) {
                     Log.Write(e.ToString());
-                    resInfo = new ResultInfo(Result.ERR_JsonParseResponse) {
-                        more = null,
-                        exception = e
-                    };
+                    resInfo = new ResultInfo(Result.ERR_JsonParseResponse, null, e);
                 }
             }
 
@@ -564,7 +552,7 @@ public class MarkerWebAPI:vim.MarkerAPI.Web {
                                         }
                                         catch (Exception e) {
                                             Log.Write(e.ToString());
-                                            pageResInfo = new ResultInfo(Result.ERR_JsonParseResponse, exception: e);
+                                            pageResInfo = new ResultInfo(Result.ERR_JsonParseResponse, ex: e);
                                         }
                                     }
                                 }
@@ -1437,7 +1425,7 @@ public class MarkerWebAPI:vim.MarkerAPI.Web {
                     catch (Exception e) {
                         Log.Write(e.ToString());
                         if (result.IsOk) {
-                            result = new ResultInfo(Result.ERR_JsonParseResponse, exception: e);
+                            result = new ResultInfo(Result.ERR_JsonParseResponse, ex: e);
                         }
 
                         if (page == 0 || complete_pages == all_pages) {
@@ -1640,7 +1628,7 @@ public class MarkerWebAPI:vim.MarkerAPI.Web {
                     catch (Exception e) {
                         Log.Write(e.ToString());
                         if (result.IsOk) {
-                            result = new ResultInfo(Result.ERR_JsonParseResponse, exception: e);
+                            result = new ResultInfo(Result.ERR_JsonParseResponse, ex: e);
                         }
 
                         if (page == 0 || complete_pages == all_pages) {
@@ -2170,7 +2158,7 @@ public class MarkerWebAPI:vim.MarkerAPI.Web {
                     catch (Exception e) {
                         Log.Write(e.ToString());
                         if (result.IsOk) {
-                            result = new ResultInfo(Result.ERR_JsonParseResponse, exception: e);
+                            result = new ResultInfo(Result.ERR_JsonParseResponse, ex: e);
                         }
 
                         if (page == 0 || complete_pages == all_pages) {
@@ -2425,7 +2413,7 @@ public class MarkerWebAPI:vim.MarkerAPI.Web {
                     try {
                         // The tag list is read by round-tripping the JSON through text. An
                         // unreadable reply turns the result into an error and leaves tags empty.
-                        tags = (List<string>) JsonMapper.TryToObject<List<string>>(JsonMapper.ToJson(data));
+                        tags = (List<string>) JsonMapper.ToObject<List<string>>(JsonMapper.ToJson(data));
                     }
                     catch (Exception e) {
                         resInfo = RevisionControl.ProcessAsyncExceptionInfo(e);

@@ -525,6 +525,9 @@ namespace amazon.lib
 			if (str != null) Write(str);
 		}
 
+		/// <summary>Repeat limits callers pass to WriteOnce(int, ...) by name (10 is WriteOnce's default).</summary>
+		public enum Code { WEB_Custom = 10 }
+
 		/// <summary>
 		/// Logs the first 10 uses of a format string. The 10th gets a " .... " marker and later
 		/// calls log nothing.
