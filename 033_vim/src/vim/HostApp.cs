@@ -1247,6 +1247,7 @@ namespace vim
             SchedulerService,
             SchedulerGui,
             SchedulerWebConnector,
+            ASDKnmanager, AutodeskNavisworks, Blogger, Desk_ViewerMobile, Revizor, VIEWER_ANDROID, VIEWER_IOS,
 
             Undefined = -1, // no host app stored
         }
@@ -1271,7 +1272,7 @@ namespace vim
             Linux = 32 | Unity,
             iPhone = 64 | Unity,
             AndroidPhone = 128 | Unity,
-            Unknown = 256
+            Unknown = 256, Cmd, 
         }
 
         /// <summary>
@@ -1282,7 +1283,7 @@ namespace vim
             UNKNOWN = -1,
             DEFAULT = 0,
             PVRTC,
-            DXT,
+            DXT, System_DXT, 
         }
     }
 }

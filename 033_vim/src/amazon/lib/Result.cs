@@ -309,7 +309,7 @@ namespace amazon.lib
 		CantUploadCloudFile = -229,
 		CacheOpenFailed = -230,
 		BadFileName = -231,
-		AmazonBadStructure = -232,
+		AmazonBadStructure = -232, Connecting, False, login,
 		RpcFailed = -233, // a request to the hub (DorviLin) got no answer: 015's AppMasterClient
 	}
 }
