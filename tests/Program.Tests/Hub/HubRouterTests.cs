@@ -1,6 +1,6 @@
 // Issue 6 jobs 1, 3 and 4. Out of the test build (tests csproj) until 029 compiles whole: it waits for
-// amazon.lib Web/RevisionControl members (Web.ShareOnlineGetMsg, CheckConnect*, RevisionControl.OnCurrentUser*,
-// TicketCheckedAfterStartup, BuildNumber, Terminate, RequestLogin2faAsync, Request2faAsync) and Utils.CreateTicket.
+// amazon.lib Web/RevisionControl (Web.ShareOnlineGetMsg, CheckConnect*, OnSharedOnlineState, RevisionControl.OnCurrentUser*,
+// TicketCheckedAfterStartup, LoginCommonAsync, Login2fa, cloudProjectsPath; Added/RevisionControl.Lifetime.cs) and Utils.CreateTicket.
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
