@@ -70,6 +70,22 @@ namespace Notifier.protocol
 		SlaveBreak = 4,
 	}
 
+	/// <summary>Msg.returnCode of an operation response (no returnCode means OK); the client only logs it.</summary>
+	public enum ReturnEnum
+	{
+		OK = 0,
+		Error = 1,
+	}
+	/// <summary>Keys of the CustomProperties a client sets on its own player.</summary>
+	public enum PlayerProperty
+	{
+		Login = 1,
+		ClientVersion = 2,
+		FirstName = 3,
+		LastName = 4,
+		AvatarUrl = 5,
+		EMail = 6,
+	}
 	/// <summary>Actor flags, tested bit by bit.</summary>
 	[System.Flags]
 	public enum ActorFlag : long
