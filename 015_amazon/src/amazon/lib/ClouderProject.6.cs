@@ -9,6 +9,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using vim;
+using AppOp = vim.AppOp;
 using ralveto;
 using ralveto.db;
 using vim.AppOp;
@@ -28,7 +29,7 @@ namespace amazon.lib
             var contentsJson = JsonSerializer.Deserialize(jsonElement, ListContentJsonContext.Default.ListContentJson);
             foreach (var contentJson in contentsJson)
             {
-                Content content;
+                ralveto.db.Content content;
                 string cloudPath;
                 byte[] cachedData;
                 // get splits the JSON item into the content record, its cloud path and any cached
@@ -53,7 +54,7 @@ namespace amazon.lib
             var docsJson = JsonSerializer.Deserialize(jsonElement, ListDocumentJsonContext.Default.ListDocumentJson);
             foreach (var documentJson in docsJson)
             {
-                Document document = documentJson.get();
+                ralveto.db.Document document = documentJson.get();
                 var rec = dbc.Table<ProjectRev>().First(row => row.uuid == documentJson.revision_uuid);
                 document.created_project_revision_id = rec.id;
                 dbc.Insert(document);
@@ -68,7 +69,7 @@ namespace amazon.lib
         /// </summary>
         protected ResultInfo ExportProjectContents(SQLiteConnection dbc, ProjectRev branch, List<ContentJsonTo> contentsJson)
         {
-            var table = dbc.Table<Content>().Where(row => row.project_revision_id == branch.id);
+            var table = dbc.Table<ralveto.db.Content>().Where(row => row.project_revision_id == branch.id);
             if (table != null)
                 foreach (var content in table)
                 {
@@ -83,7 +84,7 @@ namespace amazon.lib
         protected ResultInfo ExportProjectDocuments(SQLiteConnection dbc, ProjectRev branch, List<DocumentJsonTo> docsJson)
         {
             var res = ResultInfo.Ok;
-            var table = dbc.Table<Document>().Where(row => row.created_project_revision_id == branch.id);
+            var table = dbc.Table<ralveto.db.Document>().Where(row => row.created_project_revision_id == branch.id);
             if (table != null)
                 foreach (var document in table)
                 {
@@ -104,7 +105,7 @@ namespace amazon.lib
 
                 foreach (var content in table)
                 {
-                    var doc = dbc.Find<Document>(content.document_id);
+                    var doc = dbc.Find<ralveto.db.Document>(content.document_id);
                     DocumentContentJsonTo docContentItem = new DocumentContentJsonTo(content, dbc.Find<DocumentContentUUID>(content.id)!.uuid,
                         ReadLocation(dbc, content), doc.uuid);
 
@@ -120,11 +121,11 @@ namespace amazon.lib
         protected ResultInfo ExportProjectDocumentParts(SQLiteConnection dbc, ProjectRev branch, List<DocumentPartJsonTo> docPartJson)
         {
             var res = ResultInfo.Ok;
-            var table = dbc.Table<DocumentPart>().Where(row => row.created_project_revision_id == branch.id);
+            var table = dbc.Table<ralveto.db.DocumentPart>().Where(row => row.created_project_revision_id == branch.id);
             if (table != null)
                 foreach (var record in table)
                 {
-                    Document document = dbc.Find<Document>(record.document_id);
+                    ralveto.db.Document document = dbc.Find<ralveto.db.Document>(record.document_id);
                     DocumentPartJsonTo docContentItem = new DocumentPartJsonTo(record, document.uuid);
                     docPartJson.Add(docContentItem);
                 }
@@ -141,7 +142,7 @@ namespace amazon.lib
             if (table != null)
                 foreach (var content in table)
                 {
-                    DocumentPart docPart = dbc.Find<DocumentPart>(content.document_part_id);
+                    ralveto.db.DocumentPart docPart = dbc.Find<ralveto.db.DocumentPart>(content.document_part_id);
                     DocumentPartContentJsonTo docContentItem = new DocumentPartContentJsonTo(content, dbc.Find<DocumentPartContentUUID>(content.id)!.uuid,
                         ReadLocation(dbc, content), docPart.uuid);
                     documentPartContentsJson.Add(docContentItem);
@@ -246,7 +247,7 @@ namespace amazon.lib
                 {
                     resultInfo.res = Result.Ok;
                 }
-                return keyRequestFinalResult(resultInfo, path, ref su);
+                return completeWaitingRequest(resultInfo, path, ref su);
             }
 
             if (File.Exists(su.item.localPath))
@@ -259,7 +260,7 @@ namespace amazon.lib
                     if (hash == su.item.location.hash)
                     {
                         pr?.Report(AppOp.ProgressReporterCmd.Create().SetComplete(su.item.location.cloud_size).SetTotal(su.item.location.cloud_size).SetProgress(1f));
-                        return keyRequestFinalResult(ResultInfo.Ok, su.item.localPath, ref su);
+                        return completeWaitingRequest(ResultInfo.Ok, su.item.localPath, ref su);
                     }
                     else
                     {
@@ -274,20 +275,20 @@ namespace amazon.lib
                         catch (Exception exc)
                         {
                             Log.Write(exc.ToString());
-                            return keyRequestFinalResult(new ResultInfo(Result.FileAccessError, exc.Message, exc), null, ref su);
+                            return completeWaitingRequest(new ResultInfo(Result.FileAccessError, exc.Message, exc), null, ref su);
                         }
                     }
                 }
                 else
                 {
                     pr?.Report(AppOp.ProgressReporterCmd.Create().SetComplete(su.item.location.cloud_size).SetTotal(su.item.location.cloud_size).SetProgress(1f));
-                    return keyRequestFinalResult(ResultInfo.Ok, su.item.localPath, ref su);
+                    return completeWaitingRequest(ResultInfo.Ok, su.item.localPath, ref su);
                 }
             }
 
             if (!Web.LastConnected)
             {
-                return keyRequestFinalResult(new ResultInfo(Result.NotConnected), null, ref su);
+                return completeWaitingRequest(new ResultInfo(Result.NotConnected), null, ref su);
             }
 
             // Without HAS_CLOUD there is nothing to download, so the request fails instead of
@@ -295,7 +296,7 @@ namespace amazon.lib
             if ((su.item.location.cloud_flags & (byte)(ContentCloudFlags.HAS_CLOUD)) == 0)
             {
                 Log.Write($"RequestContentItem {su.item.localPath}, no CLOUD_EXIST flag, Cancel");
-                return keyRequestFinalResult(new ResultInfo(Result.FileAccessError, "RequestContent : no CLOUD_EXIST flag"), null, ref su);
+                return completeWaitingRequest(new ResultInfo(Result.FileAccessError, "RequestContent : no CLOUD_EXIST flag"), null, ref su);
             }
 
             IProgressReporter prSingleFile = null;
@@ -308,7 +309,7 @@ namespace amazon.lib
                         break;
                     default:
                         Log.Write($"RequestContentItem {su.item.localPath}, unknown compress method {su.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK)}, Cancel");
-                        return keyRequestFinalResult(new ResultInfo(Result.NotCorrect, "unknown compress method"), null, ref su);
+                        return completeWaitingRequest(new ResultInfo(Result.NotCorrect, "unknown compress method"), null, ref su);
                 }
                 // For LZMA2, progress is split 80% download and 20% decompression. pr is
                 // reassigned to the download share, and prSingleFile carries the decompression
@@ -332,7 +333,7 @@ namespace amazon.lib
             (res1, cloudUrl) = await getPresignedUrlAsync(ctx, chance_to_not_validate: false, su.item.cloudPath, timeoutMinutes).ConfigureAwait(false);
             if(!res1.IsOk)
             {
-                return keyRequestFinalResult(res1, null, ref su);
+                return completeWaitingRequest(res1, null, ref su);
             }
 
             // The download goes to a temporary name so a partial file is never taken for a cached
@@ -355,7 +356,7 @@ namespace amazon.lib
                         }
                     }
                 }
-                return keyRequestFinalResult(res2, null, ref su);
+                return completeWaitingRequest(res2, null, ref su);
             }
             // If the downloaded bytes already match the plain-content hash, the file was stored
             // uncompressed. Clearing the compression bits then skips decompression.
@@ -374,7 +375,7 @@ namespace amazon.lib
                     }
                     catch { }
                     Log.Write($"RequestContentItem {su.item.localPath}, crc error, Cancel");
-                    return keyRequestFinalResult(new ResultInfo(Result.NotFound, "download file crc error"), null, ref su);
+                    return completeWaitingRequest(new ResultInfo(Result.NotFound, "download file crc error"), null, ref su);
                 }
             }
             // The file is decompressed into a second temporary name. Both temporary files are
@@ -409,9 +410,9 @@ namespace amazon.lib
                         }
                         Log.Write(exc.ToString());
                         Log.Write($"RequestContentItem {su.item.localPath}, decompress exeption, Cancel");
-                        return keyRequestFinalResult(ResultInfo.FromException(exc), null, ref su);
+                        return completeWaitingRequest(ResultInfo.FromException(exc), null, ref su);
                     }
-                    return keyRequestFinalFileResult(pathUncompressFile, ref su);
+                    return moveDownloadedContent(pathUncompressFile, ref su);
                 }
                 else
                 {
@@ -423,7 +424,7 @@ namespace amazon.lib
                             File.Delete(pathDownloadFile);
                         }
                         catch { }
-                        return keyRequestFinalFileResult(pathUncompressFile, ref su);
+                        return moveDownloadedContent(pathUncompressFile, ref su);
                     }
                     try
                     {
@@ -438,11 +439,11 @@ namespace amazon.lib
                     }
                     catch { }
                     Log.Write($"RequestContentItem {su.item.localPath}, decompress lzma error {resultInfo}, Cancel");
-                    return keyRequestFinalResult(resultInfo, null, ref su);
+                    return completeWaitingRequest(resultInfo, null, ref su);
 
                 }
             }
-            return keyRequestFinalFileResult(pathDownloadFile, ref su);
+            return moveDownloadedContent(pathDownloadFile, ref su);
         }
 
         #endregion

@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using amazon.lib;
 using ralveto.Utility;
 using vim;
+using AppOp = vim.AppOp;
 
 namespace Scheduler.Library.Wrappers;
 

@@ -17,6 +17,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using ralveto;
 using vim;
+using AppOp = vim.AppOp;
 using vim.AppOp;
 
 namespace amazon.lib.CDE {
