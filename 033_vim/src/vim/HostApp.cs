@@ -1272,7 +1272,8 @@ namespace vim
             Linux = 32 | Unity,
             iPhone = 64 | Unity,
             AndroidPhone = 128 | Unity,
-            Unknown = 256, Cmd, 
+            Unknown = 256,
+            Cmd = 512,
         }
 
         /// <summary>

@@ -188,6 +188,10 @@ namespace vim
         }
         /// <summary>true only for a JSON true; a missing or other value reads as false.</summary>
         public static explicit operator bool(JsonElementDefault e) => e.Element.ValueKind == JsonValueKind.True;
+        /// <summary>The number, or 0 when missing or not a number.</summary>
+        public static explicit operator int(JsonElementDefault e) => e.Element.ValueKind == JsonValueKind.Number && e.Element.TryGetInt32(out var v) ? v : 0;
+        /// <summary>The string (a number or bool as its JSON text), or null when missing.</summary>
+        public static explicit operator string(JsonElementDefault e) => e.Element.ValueKind == JsonValueKind.String ? e.Element.GetString() : e.Element.ValueKind == JsonValueKind.Undefined || e.Element.ValueKind == JsonValueKind.Null ? null : e.Element.GetRawText();
         public JsonElementDefault(JsonElement JsonElement)
         {
             Element = JsonElement;

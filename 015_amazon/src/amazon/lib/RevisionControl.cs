@@ -790,7 +790,7 @@ namespace amazon.lib
                 case UnauthorizedAccessException:
                     return new ResultInfo(Result.IOException, e.Message, e);
                 default:
-                    return new ResultInfo(vim.Result.Unexpected, e.Message, e);
+                    return new ResultInfo(Result.Unexpected, e.Message, e);
             }
         }
 
@@ -825,7 +825,7 @@ namespace amazon.lib
             if(string.IsNullOrEmpty(methodId))
                 methodId = func.Method.Name;
 
-            var resInfo = new ResultInfo(vim.Result.Unexpected); // default
+            var resInfo = new ResultInfo(Result.Unexpected); // default
 
             // Errors are cleared before the call, so Log.HasErrors after func reflects only what
             // this call logged.

@@ -43,7 +43,9 @@ namespace ralveto.db
 	  /// <summary>
 	  /// This is a count sentinel and must stay the last member.
 	  /// </summary>
-	  SIZE, ADMIN_HEADER, CT_Project_Thumb, ENTRY_PARAMS, RevitLinkSettings, Thumbnail, 
+	  SIZE,
+	  // names the cloud client uses: the thumbnail kinds are thumb; the others are kinds of their own past the count
+	  Thumbnail = thumb, CT_Project_Thumb = thumb, ADMIN_HEADER = SIZE + 1, ENTRY_PARAMS, RevitLinkSettings,
 	}
 
 	/// <summary>
