@@ -22,14 +22,14 @@ namespace amazon.lib
             return json;
         }
 
-        public static string tryGetString(this JToken json, params string[] keys)
+        public static string tryGetString(JToken json, params string[] keys)
         {
             var token = json.tryGet(keys);
             if (token == null) return null;
             return (string)token;
         }
 
-        public static long tryGetLong(this JToken json, params string[] keys)
+        public static long tryGetLong(JToken json, params string[] keys)
         {
             var token = json.tryGet(keys);
             if (token == null) return 0;
@@ -38,14 +38,14 @@ namespace amazon.lib
             return (long)token;
         }
 
-        public static bool tryGetBool(this JToken json, params string[] keys)
+        public static bool tryGetBool(JToken json, params string[] keys)
         {
             var token = json.tryGet(keys);
             if (token == null) return false;
             return (bool)token;
         }
 
-        public static List<string> tryGetListString(this JToken json, params string[] keys)
+        public static List<string> tryGetListString(JToken json, params string[] keys)
         {
             var token = json.tryGet(keys);
             if (token != null)
