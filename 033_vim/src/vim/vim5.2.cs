@@ -18,7 +18,7 @@ public class MarkerPresetOperation
 		GetAll = 0,
 		Add = 1,
 		Edit = 2,
-		Delete = 3, ADD = Add, DELETE = Delete, EDIT = Edit, GET, add = Add, edit = Edit, remove
+		Delete = 3, ADD = Add, DELETE = Delete, EDIT = Edit, GET = GetAll, add = Add, edit = Edit, remove = Delete
 	}
 
 
@@ -320,7 +320,7 @@ public class MarkerSearchSetOperation
 		GetAll = 0,
 		Add = 1,
 		Edit = 2,
-		Delete = 3, ADD = Add, DELETE = Delete, EDIT = Edit, GET, add = Add, edit = Edit, remove
+		Delete = 3, ADD = Add, DELETE = Delete, EDIT = Edit, GET = GetAll, add = Add, edit = Edit, remove = Delete
 	}
 
 
@@ -614,7 +614,8 @@ public class FavoriteAttribOperation
 		Edit = 2,
 		Visibility = 3,
 		Delete = 4,
-		Reorder = 5
+		Reorder = 5,
+		GET_ALL = GetAll, ADD = Add, add = Add, EDIT = Edit, edit = Edit, VISIBILITY = Visibility, visibility = Visibility, DELETE = Delete, delete = Delete, REORDER = Reorder, order = Reorder
 	}
 
 
