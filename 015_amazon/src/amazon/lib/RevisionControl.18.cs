@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 
 using vim;
 using AppOp = vim.AppOp;
+using vim.AppOp;
 
 namespace amazon.lib
 {

@@ -64,6 +64,8 @@ namespace amazon.lib
             }
         }
         public bool IsUserCancel => res == Result.UserCancel;
+        public bool IsCancel() => res == Result.UserCancel;
+        public bool IsNotOk => !IsOk;
 
         public void ThrowIfResultWrong()
         {
