@@ -16,6 +16,7 @@ using ralveto.db;
 using ralveto.Utility;
 using vim.AppOp;
 using static vim.AppOp.ResourceGuard;
+using App = vim.AppOp;
 using WorkersQueue = vim.WorkersQueue;
 
 namespace amazon.lib

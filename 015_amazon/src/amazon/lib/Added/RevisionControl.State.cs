@@ -3,6 +3,7 @@
 // small helpers the callers name (splitterExe, onUserLogedin, DeleteLocalFolder) and the two result
 // codes of the login checks.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
@@ -25,6 +26,9 @@ namespace amazon.lib
         static List<ProjectItem> projectsList => m_projectsList ?? (m_projectsList = new List<ProjectItem>());
         /// <summary>The running (or last) project-list load; null before the first load and after logout.</summary>
         static Worker projectsList_worker;
+
+        /// <summary>One loader per project reference (GetProjectItemProvider); cleared when the list is reloaded.</summary>
+        static readonly ConcurrentDictionary<ProjectReferenceV2, ProjectItemProvider> _cachedProjectItemProviders = new ConcurrentDictionary<ProjectReferenceV2, ProjectItemProvider>();
 
         /// <summary>Web-exception messages already reported, so one message is sent once.</summary>
         static readonly HashSet<string> sendedMessages = new HashSet<string>();
