@@ -661,8 +661,6 @@ namespace ralveto
                 Start();
             }
 
-            /// <summary>Extra text (e.g. the result) added to the closing log line.</summary>
-            public string ExtInfo { get; set; }
 
             public static LogStopwatch New(string name, Action onDispose = null, bool skip_log_name_and_parent_group_name = false,
                 bool log_in_child_group = false, int min_total_time_ms_to_log = 0, bool disabled = false)
