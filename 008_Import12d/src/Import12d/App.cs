@@ -22,7 +22,7 @@ public class App : System.Windows.Application
         Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("en-US");
         Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.CreateSpecificCulture("en-US");
 
-        HostApp.set(HostApp.Runtime.Standalone, HostApp.Id.Import12d);
+        HostApp.set(HostApp.Runtime.PC, HostApp.Id.Import12d);
 
         LogHelper.InitializeLog("Import 12d", null, null, System.Windows.Forms.Application.ExecutablePath);
 

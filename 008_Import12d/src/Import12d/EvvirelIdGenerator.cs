@@ -21,7 +21,7 @@ namespace Import12d {
 		protected HierarchyNodeType ParentNodeType {
 			get {
 				// At the root, with an empty stack, the parent is treated as a Container.
-				return _nodeTypePath.Count <= 0 ? HierarchyNodeType.Container : _nodeTypePath.Peek();
+				return _nodeTypePath.Count <= 0 ? HierarchyNodeType.Collection : _nodeTypePath.Peek();
 			}
 		}
 
@@ -40,11 +40,11 @@ namespace Import12d {
 				case XML12d_ElementType.Model:
 					nodeType = HierarchyNodeType.Group; break;
 				case XML12d_ElementType.Primitive:
-					nodeType = HierarchyNodeType.ModelElement; break;
+					nodeType = HierarchyNodeType.Composite; break;
 				case XML12d_ElementType.StringSuper:
-					nodeType = HierarchyNodeType.ModelElement; break;
+					nodeType = HierarchyNodeType.Composite; break;
 				case XML12d_ElementType.Geometry:
-					nodeType = HierarchyNodeType.GeometryElement; break;
+					nodeType = HierarchyNodeType.Geometry; break;
 			}
 
 			var p = GetPath(nodeType, authoringToolId, name);

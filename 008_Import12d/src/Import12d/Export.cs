@@ -142,7 +142,7 @@ internal class Export
 
 		using (new LogStopwatch(exception ? "Project.Cleanup" : "Project.Close", null, true, true))
 		{
-			var result = ResultInfo.NotOk;
+			var result = ResultInfo.UnexpectedError;
 			if (CurrentScenePart == null)
 			{
 				return result;

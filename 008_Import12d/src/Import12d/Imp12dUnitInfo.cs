@@ -25,7 +25,7 @@ namespace Import12d
 				}
 			}
 
-			return Units.Imperial;
+			return Units.Feet;
 		}
 	}
 }

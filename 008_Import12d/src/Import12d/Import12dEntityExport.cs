@@ -201,7 +201,7 @@ namespace Import12d
                         // fields from an earlier attribute cannot leak into this one.
                         var temp = storage.TempAttrib;
                         temp.category_display_name = groups.PathGenerate();
-                        temp.value_type = AttributeValueType.INTEGER;
+                        temp.value_type = (int)AttribBase.ValueType.Int64;
                         temp.category_name = default;
                         temp.name = default;
                         temp.display_name = child.FirstChild.InnerText;
@@ -214,7 +214,7 @@ namespace Import12d
                             break;
                         var temp2 = storage.TempAttrib;
                         temp2.category_display_name = groups.PathGenerate();
-                        temp2.value_type = AttributeValueType.REAL;
+                        temp2.value_type = (int)AttribBase.ValueType.Double;
                         temp2.category_name = default;
                         temp2.name = default;
                         temp2.display_name = child.FirstChild.InnerText;

@@ -143,7 +143,7 @@ public class Importer : Evvirel.IProgressBarHolder
 
         (DorviLin.ServiceClient.Singleton.appMaster as DorviLin.AppMaster).PostAsBroadcast(new SMarkerApi()
         {
-            code = SMarkerApi.Code.CAD_MOD,
+            code = SMarkerApi.Code.OnDocumentOpened,
             file_name = imported_file_path,
             result = 0
         });

@@ -25,7 +25,7 @@ public static class Loader12d
 
         // If the parse throws, the catch returns this result, but Close still runs in finally
         // before the method exits.
-        var result = ResultInfo.NotOk;
+        var result = ResultInfo.UnexpectedError;
 
         Export export12d = null;
         using (var stopwatch = new ralveto.Utils.LogStopwatch("Loading 12D"))

@@ -139,7 +139,7 @@ namespace Import12d
 
 			for (uint i = 0; i < boxvertex.Length/3; ++i) {
 				Vector3d origPoint = new Vector3d(boxvertex[i*3] * pitData.Diameter/2, boxvertex[i*3+1] * pitData.Width/2, boxvertex[i*3+2] * pitData.Heigth/2);
-				AddPoint(pitData.m.Mul(origPoint), true);
+				AddPoint(pitData.m.TransformPoint(origPoint), true);
 
 				// Indices run in order because every vertex belongs to exactly one triangle.
 				Indexes.Add(i);
@@ -209,7 +209,7 @@ namespace Import12d
 						case XML12d_ElementType.StringDrainage: {
                                 // The topology has to be set before ParseLine, which chooses
                                 // between line points and ribbon triangles.
-                                data.topology = Export.LinesExportMode == LinesExportMode.LineTopology ?
+                                data.topology = Export.LinesExportMode == LinesExportMode.True2d ?
                                     MeshDesc.TopologyType.Line :
                                     MeshDesc.TopologyType.TriangleList;
                                 ParseLine(node, 1, false, mat);
@@ -224,7 +224,7 @@ namespace Import12d
 			// Only string_super nodes produce geometry; for any other type the mesh stays empty
 			// and CloseLocal returns false.
 			if (element_type != XML12d_ElementType.StringSuper) return;
-			data.topology = Export.LinesExportMode == LinesExportMode.LineTopology ? 
+			data.topology = Export.LinesExportMode == LinesExportMode.True2d ? 
 				MeshDesc.TopologyType.Line : 
 				MeshDesc.TopologyType.TriangleList;
 			ParseString(node);
@@ -237,7 +237,7 @@ namespace Import12d
 		void CreateAnaliticalCylinder(Vector3d p1, Vector3d p2, double diameter) {
 			SurfaceDef currSurface = new SurfaceDef ( )
 			{
-				type = cx.SurfaceDef.SurfaceType.Cylindric
+				type = cx.SurfaceDef.SurfaceType.ST_Cylindic
 			};
 
 			Vector3d cylMainAxis = p2 - p1;
@@ -333,7 +333,7 @@ namespace Import12d
 			// Line
 			if (data2d_node.ChildNodes.Count > 1) {
 
-				if (Export.LinesExportMode == LinesExportMode.LineTopology) {
+				if (Export.LinesExportMode == LinesExportMode.True2d) {
 					currSurface = InitSurface (TopologyType.Line);
 
 					for (int i = 0; i < data2d_node.ChildNodes.Count; ++i) {
@@ -406,10 +406,10 @@ namespace Import12d
 			// Line
 			if (data3d_node.ChildNodes.Count > 1) {
 
-				if (Export.LinesExportMode == LinesExportMode.LineTopology) {
+				if (Export.LinesExportMode == LinesExportMode.True2d) {
 					currSurface = InitSurface (TopologyType.Line);
 					// This repeats the check above and is always true here.
-					if (Export.LinesExportMode == LinesExportMode.LineTopology){
+					if (Export.LinesExportMode == LinesExportMode.True2d){
 						for (int i = 0; i < data3d_node.ChildNodes.Count; ++i) {
 							Vector3d v = ParsePoint (data3d_node.ChildNodes [i]);
 							AddPoint (v.x, v.y, v.z, true);

@@ -1,5 +1,6 @@
 using vim;
 using vimexp;
+using SViewPoints = vim.SViewPoints;
 
 namespace Import12d;
 

@@ -39,13 +39,13 @@ namespace ImportFBX
             // fields as they were.
             if (!File.Exists(fbx_file_path))
             {
-                return new ResultInfo(Result.E_FAIL, "Scene file doesn't exist : " + fbx_file_path);
+                return new ResultInfo(Result.Failed, "Scene file doesn't exist : " + fbx_file_path);
             }
 
             m_fbx_path = fbx_file_path;
             string displayName = Path.GetFileName(fbx_file_path);
 
-            ResultInfo result = new ResultInfo(Result.S_OK);
+            ResultInfo result = new ResultInfo(Result.Ok);
             try
             {
                 using (var sw = new ralveto.Utils.LogStopwatch("Loading FBX", null, true, false, 10))
@@ -59,7 +59,7 @@ namespace ImportFBX
                         // only closes a scene left over from an earlier call.
                         if (m_model == null)
                         {
-                            return result = new ResultInfo(Result.E_FAIL, "Error parsing FBX file");
+                            return result = new ResultInfo(Result.Failed, "Error parsing FBX file");
                         }
 
                         Project.ExportContext exportContext = new Project.ExportContext
@@ -72,7 +72,7 @@ namespace ImportFBX
                         m_vib_project = Project.OpenProject(exportContext, (storage) => EntityExport.Create(storage));
                         if (m_vib_project == null)
                         {
-                            return result = new ResultInfo(Result.E_FAIL, Resources.Import_CantOpenTheProject);
+                            return result = new ResultInfo(Result.Failed, Resources.Import_CantOpenTheProject);
                         }
 
 

@@ -12,7 +12,7 @@ public static class IfcLoader
     // A missing file is reported as a bad filename before any logging or timing starts.
     if (!File.Exists(ifcFilePath))
     {
-      return new ResultInfo(Result.InvalidFilename, $"Scene file doesn't exist : {ifcFilePath}", null);
+      return new ResultInfo(Result.BadFileName, $"Scene file doesn't exist : {ifcFilePath}", null);
     }
 
     Log.Write("Starting import " + ifcFilePath);
@@ -32,7 +32,7 @@ public static class IfcLoader
     {
       // Unsupported schemas come back as a bad filename rather than a logged exception, so the
       // stopwatch is not flagged.
-      return new(Result.InvalidFilename, ex.Message, null);
+      return new(Result.BadFileName, ex.Message, null);
     }
     catch (Exception ex)
     {

@@ -65,7 +65,7 @@ namespace MellaLor
           current_mat = m_mats.Values.ElementAt(0);
 
           if (current_mat == null)
-            return new ResultInfo(Result.fail, "No default material");
+            return new ResultInfo(Result.Failed, "No default material");
 
           var containsNormals = true;
           var objName = "Object";
@@ -110,7 +110,7 @@ namespace MellaLor
           while ((line = file.ReadLine()) != null)
           {
             if (pb.isCanceled)
-              return new ResultInfo(Result.cancel);
+              return new ResultInfo(Result.Cancel);
             if (line.Length == 0)
               continue;
 
@@ -251,10 +251,10 @@ namespace MellaLor
       }
       catch (Exception e)
       {
-        return new ResultInfo(Result.fail, e.ToString());
+        return new ResultInfo(Result.Failed, e.ToString());
       }
 
-      return new ResultInfo(Result.success);
+      return new ResultInfo(Result.Success);
     }
 
     private void SplitBigMesh(ref Mesh mesh, ref vMaterialLinker ml, ElementInfo curElemInfo, ref NodeData objNodeData)

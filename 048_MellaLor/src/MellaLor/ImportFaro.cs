@@ -85,14 +85,14 @@ namespace MellaLor
 					{
 						Log.Write($"getProjectInfo : '{infoline}'");
 						return new ResultInfo(
-							Result.ReadError,
+							Result.IOError,
 							"Scene was created with new version of Faro and not supported by this version of Evvirel." +
 								Environment.NewLine +
 								Environment.NewLine +
 								Resources.PleaseContactService) { info = "" };
 					}
 
-					return new ResultInfo(Result.ReadError, $"getProjectInfo failed : " + infoline);
+					return new ResultInfo(Result.IOError, $"getProjectInfo failed : " + infoline);
 				}
 				Log.Write($"getProjectInfo : '{info.ToString()}'");
 
@@ -161,7 +161,7 @@ namespace MellaLor
 
 					if (pb.isCanceled)
 					{
-						return new ResultInfo(Result.CanceledByUser);
+						return new ResultInfo(Result.UserCancel);
 					}
 				}
 			}

@@ -47,7 +47,7 @@ namespace MellaLor
 				int res = NativeMethods.getLASProjectInfo(path, cps, bbHalfSize, numPointsReadTotal);
 				if (res != 0)
 				{
-					return new ResultInfo(Result.ReadError, $"getProjectInfo failed");
+					return new ResultInfo(Result.IOError, $"getProjectInfo failed");
 				}
 				// An empty file is reported as Canceled, not as an error.
 				if (numPointsReadTotal[0] == 0)

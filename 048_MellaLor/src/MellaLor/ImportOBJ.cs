@@ -21,7 +21,7 @@ namespace MellaLor
             GlobalConfig.ResetLogFlags();
             // A missing file returns an EXCEPTION result before any project is opened, so nothing
             // needs closing on this path.
-            if (!File.Exists(obj_file_path)) return new ResultInfo(Result.EXCEPTION, "Failed to load scene. File doesn't exist: '" + obj_file_path + "'") { info = "" };
+            if (!File.Exists(obj_file_path)) return new ResultInfo(Result.UnexpectedError, "Failed to load scene. File doesn't exist: '" + obj_file_path + "'") { info = "" };
 
             string cad_name = Path.GetFileName(obj_file_path);
 
@@ -33,13 +33,13 @@ namespace MellaLor
                 ExportArgs = exportArgs
             };
             
-            ResultInfo ret = new ResultInfo(Result.EMPTY);
+            ResultInfo ret = new ResultInfo(Result.NoData);
             
             // The project is disposed on every exit path, including the early return when opening
             // fails.
             using (var doc = vimexp.Project.OpenProject(exp, EntityExport.Create, null))
             {
-                if (doc == null) return new ResultInfo(Result.EXCEPTION, PellaTia.Resources.Import_CantOpenTheProject);
+                if (doc == null) return new ResultInfo(Result.UnexpectedError, PellaTia.Resources.Import_CantOpenTheProject);
                
                 Transform_d math_transform = null;
                 
@@ -85,7 +85,7 @@ namespace MellaLor
                         ret = ImportLAS.Load(obj_file_path, scene, pb);
                     } else 
                     {
-                        ret = new ResultInfo(Result.EXCEPTION, "Unknow file type : " + extension);
+                        ret = new ResultInfo(Result.UnexpectedError, "Unknow file type : " + extension);
                     }
                 }
                 // A default viewpoint is created only after a successful load, and only when the

@@ -83,13 +83,13 @@ namespace MellaLor
 
                 if (NativeMethods.getProjectInfo(path, center, ref pointCount, ref partNum) != 0)
                 {
-                    return new ResultInfo(Result.EXCEPTION, "getProjectInfo failed");
+                    return new ResultInfo(Result.UnexpectedError, "getProjectInfo failed");
                 }
                 // A file with zero points gives an EMPTY result and not an error, so the caller
                 // skips the viewpoint.
                 if (pointCount == 0)
                 {
-                    return new ResultInfo(Result.EMPTY, "no points at file");
+                    return new ResultInfo(Result.NoData, "no points at file");
                 }
                 
                 ulong remainingPoints = 0;

@@ -70,7 +70,7 @@ namespace DorviLin
         }
 
         public AppImportGLTFMaster() : base(new AppConfig("ImportGLTF")
-                              { type = AppType.Cad, major_version = 1, minor_version = 0 }, null
+                              { type = AppType.CAD, major_version = 1, minor_version = 0 }, null
         )
         {
         }

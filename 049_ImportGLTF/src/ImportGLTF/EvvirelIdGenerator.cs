@@ -34,8 +34,8 @@ namespace ImportGLTF
             vim.EntityPath evvirelId = EntityPath.CreateFromAuthoringToolId(gnode.GetHashCode().ToString());
             // Nodes without a mesh are stored as layers and mesh nodes as walls. The pushed type
             // is always Wall.
-            _entityStorage.StoreEvvirelParams(itemId, gnode.mesh == null ? HierarchyNodeType.Layer : HierarchyNodeType.Wall, null, evvirelId);
-            _nodeTypePath.Push(HierarchyNodeType.Wall);
+            _entityStorage.StoreEvvirelParams(itemId, gnode.mesh == null ? HierarchyNodeType.Layer : HierarchyNodeType.Geometry, null, evvirelId);
+            _nodeTypePath.Push(HierarchyNodeType.Geometry);
             _evvirelIdPath.Push(evvirelId);
         }
 

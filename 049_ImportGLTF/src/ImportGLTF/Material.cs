@@ -53,12 +53,12 @@ namespace ImportGLTF
                     data.diffuse_map_id = CreateTexture(mat.pbrMetallicRoughness.baseColorTexture.index);
                     data.diffuse_color = new Vector3() { x = 1, y = 1, z = 1 };
                 }
-                data.material_type = (int)Vimexp2.MatType.MetArchitectural;
+                data.material_type = (int)vimexp.MaterialDesc.MaterialType.METAL;
             }
 
             if (mat.normalTexture is not null && Parser.export_args.export_params.render_appearance)
             {
-                data.normalmap_type = vimexp.MaterialDesc.NormalMapType.NormalMap;
+                data.normalmap_type = vimexp.MaterialDesc.NormalMapType.NMT_NORMALMAP;
                 data.bump_map_id = CreateTexture(mat.normalTexture.index);
             }
 

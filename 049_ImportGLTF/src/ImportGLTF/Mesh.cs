@@ -123,7 +123,7 @@ namespace ImportGLTF
             string baseDir = Path.GetFullPath(string.IsNullOrEmpty(modelDir) ? "." : modelDir);
             // The trailing separator keeps a sibling folder such as "models2" from passing the
             // prefix test for "models".
-            string basePrefix = Path.TrimEndingDirectorySeparator(baseDir) + Path.DirectorySeparatorChar;
+            string basePrefix = baseDir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string fullPath = Path.GetFullPath(Path.Combine(baseDir, uri));
             if (!fullPath.StartsWith(basePrefix, StringComparison.OrdinalIgnoreCase))
                 throw new UnauthorizedAccessException("Buffer '" + uri + "' is outside of the model folder");

@@ -190,13 +190,13 @@ namespace ImportGLTF
             (
                 sc: project.CreateScenePart
                 (
-                    appInteropGuid: authoringToolHash,
-                    cadModelFilePath: exportContext.CadModelFilePath,
-                    parentNode: CurrentScenePart?.Node,
-                    box: box,
-                    cadModelName: exportContext.CadModelName,
-                    mergeData: null,
-                    modelInfoExporter: infoExporter
+                    sceneId: authoringToolHash,
+                    modelSourcePath: exportContext.CadModelFilePath,
+                    parent: CurrentScenePart?.Node,
+                    transform: box,
+                    displayName: exportContext.CadModelName,
+                    modelTag: null,
+                    modelAttsExporter: infoExporter
                 ),
                 _jscene: jscene, 
                 jObject
@@ -213,7 +213,7 @@ namespace ImportGLTF
             bool isCanceled = exportProgress.isCancelRequest();
             using (new ralveto.Utils.LogStopwatch(isCanceled ? "Project.Cleanup" : "Project.Close"))
             {
-                amazon.lib.ResultInfo result = new amazon.lib.ResultInfo(amazon.lib.Result.NoDataError);
+                amazon.lib.ResultInfo result = new amazon.lib.ResultInfo(amazon.lib.Result.NoData);
                 if (CurrentScenePart == null)
                 {
                     return result;
@@ -230,7 +230,7 @@ namespace ImportGLTF
                 }
                 catch (Exception ex)
                 {
-                    result = new amazon.lib.ResultInfo(amazon.lib.Result.FatalError, ex.Message);
+                    result = new amazon.lib.ResultInfo(amazon.lib.Result.UnexpectedError, ex.Message);
                     // After a scene failure the flag is set, but only the stopwatch label has
                     // already read it.
                     isCanceled = true;

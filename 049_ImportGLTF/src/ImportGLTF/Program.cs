@@ -43,12 +43,12 @@ namespace ImportGLTF
 
 
 
-            HostApp.set(HostApp.Runtime.Server, HostApp.Id.ImportGLTF);
+            HostApp.set(HostApp.Runtime.PC, HostApp.Id.ImportGLTF);
             ServiceClient.Singleton.Init(new AppImportGLTFMaster(), ServiceClient.NewAppMirror);
             
             var request = new SMarkerApi()
             {
-                code = SMarkerApi.Code.ExportCadModelRequest,
+                code = SMarkerApi.Code.OnDocumentOpened,
                 file_name = m_path,
                 result = 0
             };
@@ -67,7 +67,7 @@ namespace ImportGLTF
             var r = parser.Start();
             if (r == null)
             {
-                return new ResultInfo(Result.FatalError, "Cannot obtain root model");
+                return new ResultInfo(Result.UnexpectedError, "Cannot obtain root model");
             }
             parser.Execute(r);
             return parser.Close();
@@ -107,7 +107,7 @@ namespace ImportGLTF
                 amazon.lib.Log.WriteException(nameof(OnExport), ex);
                 answer(vim.ExportArgs.SerializeToBytes(new vim.ExportArgs()
                 {
-                    res = (int)amazon.lib.Result.FatalError,
+                    res = (int)amazon.lib.Result.UnexpectedError,
                     error_message = ex.Message,
                 }));
             }

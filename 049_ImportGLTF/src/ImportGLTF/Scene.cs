@@ -4,6 +4,7 @@ using vim;
 using vim.Vimexp2;
 using ralveto;
 using vimexp;
+using Guid = System.Guid;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

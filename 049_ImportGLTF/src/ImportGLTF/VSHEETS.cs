@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using vim;
 using vimexp;
 using ralveto;
+using SViewPoints = vim.SViewPoints;
 
 namespace ImportGLTF
 {

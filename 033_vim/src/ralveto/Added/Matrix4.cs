@@ -177,6 +177,17 @@ namespace ralveto
             return m;
         }
 
+        /// <summary>Sets the rotation part to a turn of angle radians about axis (Rodrigues' formula, same
+        /// layout as the static BuildRotation); the position is left as it is (008's pits).</summary>
+        public void BuildRotation(Vector3d axis, double angle)
+        {
+            var a = new Vector3d(axis).Normalise();
+            double s = Math.Sin(angle), c = Math.Cos(angle), k = 1 - c, x = a.x, y = a.y, z = a.z;
+            _11 = x * x * k + c; _12 = x * y * k - z * s; _13 = x * z * k + y * s;
+            _21 = y * x * k + z * s; _22 = y * y * k + c; _23 = y * z * k - x * s;
+            _31 = z * x * k - y * s; _32 = z * y * k + x * s; _33 = z * z * k + c;
+        }
+
         public bool AlmostEqual(Matrix4 other, double eps = 1e-9)
         {
             if (other == null) return false;

@@ -690,6 +690,20 @@ namespace ralveto
                 LogFilePath = path;
                 if (!string.IsNullOrEmpty(path)) Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
             }
+            /// <summary>The programs' form: the log of <paramref name="key"/> goes to logFilePath, else to
+            /// logsFolder (else the executable's folder, else the working folder) named by filenameFormat
+            /// ({0} key, {1} process id; "{0}.log" when none).</summary>
+            public static void InitializeLog(string key, string logFilePath, System.Diagnostics.TraceListener logTraceListener = null,
+                string exePath = null, string logsFolder = null, string filenameFormat = null)
+            {
+                if (string.IsNullOrEmpty(logFilePath))
+                {
+                    var folder = logsFolder ?? (string.IsNullOrEmpty(exePath) ? Directory.GetCurrentDirectory() : Path.GetDirectoryName(exePath));
+                    logFilePath = Path.Combine(folder, string.Format(filenameFormat ?? "{0}.log", key, System.Diagnostics.Process.GetCurrentProcess().Id));
+                }
+                InitializeLog(logFilePath);
+                if (logTraceListener != null) System.Diagnostics.Trace.Listeners.Add(logTraceListener);
+            }
             public static void CloseLog()
             {
                 Log.Flush();
