@@ -1,0 +1,49 @@
+// Importers (issue 9): the project an importer writes into, set up the way the scheduler does it before it
+// sends rpcExport (020 Step10_CreateNewImportBranchStep, Step15_OpenSceneStep, Step35_DoExportStep): a local
+// project, a new import branch, a cad document for the model, and the ExportArgs built from them.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using ralveto;
+using ralveto.db;
+
+namespace Program.Tests.Importers
+{
+    sealed class ImporterProject : IDisposable
+    {
+        public readonly Project Project;
+        public readonly Project.Cad Cad;
+        readonly string path;
+
+        public ImporterProject(string modelPath)
+        {
+            var folder = "I_" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            path = ProjectReference.MakeFilePath(folder);
+            Project = Project.OpenOrCreate(path, null);
+            var rev = Project.initProjectV4("Importers", null, default);
+            Project.SelectRevisonById(rev.id, false);
+            Project.GetRevisionParamsLocal(null);
+            Project.Prj4_selectViewerRevision();
+            Project.DeleteBranches(ProjectBranchType.import);
+            if (!Project.CreateRevisionBranch(ProjectBranchType.import, true, true))
+                throw new InvalidOperationException("no import branch");
+            Cad = Project.Prj4_AddCad(new List<string> { Path.GetFileName(modelPath) }, Path.GetFileName(modelPath));
+        }
+
+        public vim.ExportArgs ExportArgs() => new vim.ExportArgs
+        {
+            project_folder_name = Project.GetProjectReference().FolderName,
+            project_revision_id = Project.currentProjectRev.id,
+            document_cad_id = Cad.id,
+            export_params = new vim.ExportParams { model3d = true, render_appearance = true },
+            branch_folder = Project.CurrentBranchFolderPath(),
+        };
+
+        public void Dispose()
+        {
+            Project.Dispose();
+            var dir = Path.Combine(Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path));
+            try { if (Directory.Exists(dir)) Directory.Delete(dir, true); if (File.Exists(path)) File.Delete(path); } catch (IOException) { }
+        }
+    }
+}
