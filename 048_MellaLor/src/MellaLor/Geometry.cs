@@ -10,6 +10,7 @@ using vim;
 using vim.Vimexp2;
 using vimexp;
 using Project = vimexp.Project;
+using BoundingBoxXYZ = vim.BoundingBoxXYZ;
 using Quaternionf = System.ValueTuple<float, float, float, float>;
 
 namespace MellaLor
@@ -48,7 +49,7 @@ namespace MellaLor
       var ml = new vMaterialLinker();
       Materilal current_mat = null;
       string line;
-      using var lso = ralveto.Utils.LogStopwatch.New("Parsing scene", null, formatStart: true);
+      using var lso = ralveto.Utils.LogStopwatch.New("Parsing scene", null);
       try
       {
         Log.Write($"render appearance: {isRenderAppearance}");
@@ -83,8 +84,8 @@ namespace MellaLor
               mesh.AddSurface();
               if (curElemInfo == null)
               {
-                curElemInfo = new ElementInfo();
-                StartNode(objName, _typeName, 0, null, ref curElemInfo.entityId);
+                curElemInfo = new ElementInfo(ElementInfo.Flags.None);
+                StartNode(objName, _typeName, 0, null, out curElemInfo.entityId);
                 objName = "Object";
               }
               StoreMesh(mesh, ml, ref objNodeData);
@@ -217,8 +218,8 @@ namespace MellaLor
                   
                 if (newMesh)
                 {
-                  curElemInfo = new ElementInfo();
-                  StartNode(objName, _typeName, 0, null, ref curElemInfo.entityId);
+                  curElemInfo = new ElementInfo(ElementInfo.Flags.None);
+                  StartNode(objName, _typeName, 0, null, out curElemInfo.entityId);
                 }
 
                 break;
@@ -237,8 +238,8 @@ namespace MellaLor
           {
             if (curElemInfo == null)
             {
-              curElemInfo = new ElementInfo();
-              StartNode(objName, _typeName, 0, null, ref curElemInfo.entityId);
+              curElemInfo = new ElementInfo(ElementInfo.Flags.None);
+              StartNode(objName, _typeName, 0, null, out curElemInfo.entityId);
             }
 
             if (curElemInfo != null)

@@ -120,14 +120,14 @@ namespace MellaLor
 				int chunkIndex = 0;
 
 				String categoryName = Resources.PointCloudCategory;
-				ElementInfo a_info = new ElementInfo(ElementInfo.Flags.IsVisible);
+				ElementInfo a_info = new ElementInfo(ElementInfo.Flags.None);
 
-				scene.StartCategory(categoryName, 0, ref a_info.nodes_category.id);
+				scene.StartCategory(categoryName, 0, out a_info.nodes_category.id);
 				a_info.nodes_category.needSave = true;
 				for (int nScan = 0; nScan < numScans; nScan++)
 				{
 					var scanInfo = scans[nScan];
-					scene.StartNode("Scan" + nScan, "", null, ref a_info.entityId);
+					scene.StartNode("Scan" + nScan, "", null, out a_info.entityId);
 					a_info.PushNode(a_info.nodes_category);
 
 					NodeData nodeData = new NodeData();
@@ -142,7 +142,7 @@ namespace MellaLor
 						const ulong maxPointsInChunk = 64000;
 
 						//скопируем кусок облака в меш
-						Mesh m = ImportRCP.createPointMesh(file_path, chunkIndex, MeshDesc.PointCloudSource.ImportMore);
+						Mesh m = ImportRCP.createPointMesh(file_path, chunkIndex, MeshDesc.PointCloudSource.Faro);
 
 						scene.StoreMesh(m, matLinker, ref nodeData);
 

@@ -4,6 +4,7 @@ using System;
 using vim;
 using vim.Vimexp2;
 using vimexp;
+using BoundingBoxXYZ = vim.BoundingBoxXYZ;
 
 namespace MellaLor
 {
@@ -58,8 +59,8 @@ namespace MellaLor
 				var vCenter = new Vector3d(cps[0], cps[1], cps[2]);
 
 				String categoryName = Resources.PointCloudCategory;
-				ElementInfo a_info = new ElementInfo(ElementInfo.Flags.IsVisible);
-				scene.StartPointCloud("Scan", ref a_info.entityId);
+				ElementInfo a_info = new ElementInfo(ElementInfo.Flags.None);
+				scene.StartPointCloud("Scan", out a_info.entityId);
 
 				NodeData nodeData = new NodeData();
 				nodeData.transform = Transform_d.CreateTranslation(vCenter.x, vCenter.y, vCenter.z);

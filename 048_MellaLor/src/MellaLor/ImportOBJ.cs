@@ -46,7 +46,7 @@ namespace MellaLor
                 // The scene-part id comes from a hash of the file name only, so two files with the
                 // same name in different folders get the same id.
                 string rvt_vimedId = Hash.Long(cad_name).ToString();
-                VimedTreeNode.IfcGuidAttribs ifc = VimedTreeNode.IfcGuidAttribs.AUTO;
+                VimedTreeNode.IfcGuidAttribs ifc = VimedTreeNode.IfcGuidAttribs.Default;
                 
                 var mae = EntityExport.CreateModelAttributesExporter(exp.CadModelFilePath, exportArgs.export_params);
 

@@ -9,6 +9,7 @@ using static ralveto.Utils;
 using vim;
 using vim.Vimexp2;
 using vimexp;
+using Matrix3x3d = ralveto.Matrix3x3d;
 namespace MellaLor
 {
     class ImportRCP
@@ -97,8 +98,8 @@ namespace MellaLor
 
                 string pointAttribName = PellaTia.Resources.PointCloudCategory;
 
-                var elem_info = new ElementInfo(ElementInfo.Flags.MESH_POINTS);
-                scene.StartPointCloud("Scan", ref elem_info.entityId);
+                var elem_info = new ElementInfo(ElementInfo.Flags.None);
+                scene.StartPointCloud("Scan", out elem_info.entityId);
 
                 var node_data = new NodeData {transform = Transform_d.CreateTranslation(vCenter.x, vCenter.y, vCenter.z)};
                 int part_index = 0;
@@ -107,7 +108,7 @@ namespace MellaLor
                 // stored.
                 while (remainingPoints < pointCount)
                 {
-                    Mesh mesh = createPointMesh(path, part_index, MeshDesc.PointCloudSource.RCP);
+                    Mesh mesh = createPointMesh(path, part_index, MeshDesc.PointCloudSource.Recap);
                     scene.StoreMesh(mesh, material, ref node_data);
                     if (GlobalConfig.SettingsInstance.loadRecapToVimexp == 0) break;
                     remainingPoints += 64 * 1000;

@@ -303,6 +303,19 @@ namespace ralveto
                 var ext = Path.GetExtension(fileNameOrExt);
                 return Array.Exists(Exts, e => string.Equals(e, ext, StringComparison.OrdinalIgnoreCase));
             }
+
+            /// <summary>The point cloud reader for an extension (".rcp"), numbered as MeshDesc.PointCloudSource:
+            /// 0 ReCap (.rcp/.rcs), 1 FARO (.fls/.lsproj), 2 LAS (.las/.laz); -1 for anything else.</summary>
+            public static int GetType(string ext)
+            {
+                switch ((ext ?? "").ToLowerInvariant())
+                {
+                    case ".rcp": case ".rcs": return 0;
+                    case ".fls": case ".lsproj": return 1;
+                    case ".las": case ".laz": return 2;
+                    default: return -1;
+                }
+            }
         }
 
         /// <summary>Makes the folder that the file path goes into.</summary>
@@ -483,6 +496,8 @@ namespace ralveto
             /// <summary>Settings read from the config file; defaults when there is none.</summary>
             public class ConfigFile
             {
+                /// <summary>0: a ReCap cloud stores only its first 64,000-point part (048); else all parts.</summary>
+                public int loadRecapToVimexp { get; set; }
                 [Flags]
                 public enum ClashDetectFlags
                 {
