@@ -60,10 +60,10 @@ namespace ImportRVM
         {
             switch(actionType)
             {
-                case ActionType.beginModel: return HierarchyNodeType.Branch;
-                case ActionType.biginGroup: return HierarchyNodeType.Branch;
-                case ActionType.CObject: return HierarchyNodeType.Library;
-                default:return HierarchyNodeType.Leaf;
+                case ActionType.beginModel: return HierarchyNodeType.Group;
+                case ActionType.biginGroup: return HierarchyNodeType.Group;
+                case ActionType.CObject: return HierarchyNodeType.Composite;
+                default:return HierarchyNodeType.Geometry;
             }
         }
 

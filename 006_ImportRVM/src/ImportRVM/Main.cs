@@ -46,7 +46,7 @@ public class App : System.Windows.Application {
         // the machine locale.
         Thread.CurrentThread.CurrentUICulture = new CultureInfo("en-US");
         Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
-        HostApp.set(HostApp.Runtime.ServiceApp, HostApp.Id.RVM);
+        HostApp.set(HostApp.Runtime.PC, HostApp.Id.RVM);
         LogHelper.InitializeLog("RVM_Import", null, null, null, null, "{0}_{1}.log");
 
         SLog.Write("RVM plugin revizion: {0}", typeof(ralveto.Utils).Assembly.GetName().Version);
@@ -118,7 +118,7 @@ public class Importer: IProgressBarHolder {
         imported_file_path = args[0];
         // Announces the file to all peers so the coordinator can send the export request.
         var msg = new vim.SMarkerApi {
-            code = SMarkerApi.Code.Import,
+            code = SMarkerApi.Code.OnDocumentOpened,
             file_name = imported_file_path,
             result = 0
         };
@@ -275,7 +275,7 @@ public class AttributesParser {
             // 3 of branch B is looked up.
             var splitNames = fullName.Split(new[]{ BranchMarker }, StringSplitOptions.RemoveEmptyEntries);
             if (splitNames.Length > 1) {
-                var objectNames = splitNames[0].Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                var objectNames = splitNames[0].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 if (objectNames.Length == 2 && int.TryParse(objectNames[1], out var number)) {
                     return _rootAttribute?.GetBranchByName(splitNames[1])?.GetChildwithNumber(objectNames[0], number)?.Properties;
                 }
@@ -306,7 +306,7 @@ class Export {
         exportProgress = _pb;
         // Progress counts geometries, taken from GeometryCount in the file info.
         exportProgress.Maximum = (int) file_info["GeometryCount"].GetInt();
-        LinesTopology = axport_args.export_params.LinesExportMode == LinesExportMode.Lines 
+        LinesTopology = axport_args.export_params.LinesExportMode == LinesExportMode.True2d 
             ? MeshDesc.TopologyType.Lines
             : MeshDesc.TopologyType.PointList;
         var exportContext = new vimexp.Project.ExportContext() {

@@ -118,7 +118,7 @@ namespace ImportRVM
             {
                 var groupname = "PDMS";
                 if (jattributes.IsArray)
-                    foreach (var jattr in jattributes)
+                    foreach (JsonData jattr in jattributes)
                     {
                         AddGroupProperty(jattr["name"].GetString(), jattr["value"].GetString(), groupname, item_id);
                     }

@@ -44,7 +44,7 @@ namespace ImportRVM
             // The first value for a key wins and later duplicates are ignored. The remaining words
             // are joined back together with single spaces.
             if(props.Length > 1 && !Properties.ContainsKey(props[0]))
-                Properties.Add(props[0], String.Join(' ', props, 1, props.Length - 1));
+                Properties.Add(props[0], String.Join(" ", props, 1, props.Length - 1));
         }
 
         public RvmAttribute GetBranchByName(string branchName)

@@ -7,7 +7,7 @@ namespace ImportRVM
     public sealed class RvmUnitInfo : vimexp.UnitInfo
     {
         public RvmUnitInfo()
-            : base(vim.Units.Meter)
+            : base(vim.Units.Meters)
         {
 
         }

@@ -8,6 +8,8 @@ using System.Globalization;
 
 using vim;
 using vimexp;
+using Guid = System.Guid;
+using BoundingBoxXYZ = vim.BoundingBoxXYZ;
 
 
 namespace ImportRVM

@@ -1,0 +1,50 @@
+// Written for the build: 006's hub master, which the part lacks (as 008's); it follows the importers'
+// AppMaster in 025/031 (the RPC names the hub calls: rpcExport, rpcPartExport, rpcActionExit,
+// rpcActionNightOptions). ImportRVM.Importer queues its work on the UI dispatcher itself.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Windows;
+using ralveto;
+
+namespace DorviLin
+{
+    class AppMaster : AppCadMasterClient
+    {
+        static ImportRVM.Importer Importer => (Application.Current as ImportRVM.App).importer;
+
+        public void rpcExport(AppCommon from, byte[] data, Action<byte[]> answer, ProgressAsyncInterface progress)
+            => Importer.OnExport(from, data, answer, progress);
+
+        public void rpcPartExport(AppCommon from, byte[] data, Action<byte[]> answer, ProgressAsyncInterface progress)
+            => Importer.OnPartExport(from, data, answer, progress);
+
+        public void rpcActionExit(AppCommon from, byte[] data) => Importer.OnActionExit(from, data);
+
+        /// <summary>Asks the share app for a night export of the given projects, with this process' main
+        /// window handle and the night-mode flag.</summary>
+        public void CmdNight(List<string> projectRef = null)
+        {
+            SLog.Write("CmdNight");
+            var arg = new MsgArg
+            {
+                asUInt64 = new MsgArgUInt64 { val = (ulong)Process.GetCurrentProcess().MainWindowHandle },
+                asBool = new MsgArgBool { val = true }
+            };
+            if (projectRef != null)
+                arg.asStrings = new MsgStrings { list = projectRef };
+            rpc.request(appShare, "rpcRequestExport", MsgArg.SerializeToBytes(arg), (_, _data) => SLog.Write("CmdNight end"));
+        }
+
+        public void rpcActionNightOptions(AppCommon from, byte[] data)
+        {
+            Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
+                CmdNight(data == null ? null : MsgArg.Deserialize(data).asStrings?.list)));
+        }
+
+        public AppMaster()
+            : base(new AppConfig("ImportRVM") { type = AppType.ImportRVM, major_version = 1, minor_version = 0 })
+        {
+        }
+    }
+}
