@@ -39,6 +39,21 @@ namespace Program.Tests.Importers
             branch_folder = Project.CurrentBranchFolderPath(),
         };
 
+        /// <summary>The export wrote the scene's geometry (.vimexp) and its entities into the scene's property
+        /// database (the scene folder's .db) in the import branch.</summary>
+        public static void AssertSceneWritten(ImporterProject prj)
+        {
+            var branch = prj.Project.CurrentBranchFolderPath();
+            var geometry = Directory.GetFiles(branch, "*.vimexp", SearchOption.AllDirectories);
+            Xunit.Assert.NotEmpty(geometry);
+            Xunit.Assert.True(new FileInfo(geometry[0]).Length > 0);
+            var props = Directory.GetFiles(Path.GetDirectoryName(geometry[0]), "*.db");
+            Xunit.Assert.NotEmpty(props);
+            using var db = new SQLite.SQLiteConnection(props[0], SQLite.SQLiteOpenFlags.ReadOnly);
+            Xunit.Assert.True(db.ExecuteScalar<int>("select count(*) from Hierarhy") > 0);
+            Xunit.Assert.True(db.ExecuteScalar<int>("select count(*) from Attrib") > 0);
+        }
+
         public void Dispose()
         {
             Project.Dispose();

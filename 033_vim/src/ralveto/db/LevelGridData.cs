@@ -12,11 +12,16 @@ namespace ralveto.db
         public string grid_system_name { get; set; }
         [SerializedToBytes(typeof(LevelGridData), nameof(SerializeGridsProperty),
                            nameof(DeserializeGridsProperty))]
-        public GridDefCollection grids { get; set; }
+        [Ignore] public GridDefCollection grids { get; set; }
 
         [SerializedToBytes(typeof(LevelGridData), nameof(SerializeLevelsProperty),
                            nameof(DeserializeLevelProperty))]
-        public LevelDefCollection levels { get; set; }
+        [Ignore] public LevelDefCollection levels { get; set; }
+
+        // The blob columns the converters above name, as the stock sqlite-net maps them (it has no
+        // SerializedToBytes): the same column names and bytes.
+        [Column("grids")] public byte[] grids_blob { get => SerializeGridsProperty(this); set => DeserializeGridsProperty(this, value); }
+        [Column("levels")] public byte[] levels_blob { get => SerializeLevelsProperty(this); set => DeserializeLevelProperty(this, value); }
 
         static byte[] SerializeGridsProperty(LevelGridData data)
         {

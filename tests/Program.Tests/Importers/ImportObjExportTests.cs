@@ -1,6 +1,4 @@
-// Issue 9, job 2 (OBJ), the import itself: kept out of the test build like Import12dExportTests.cs, for the
-// same reason (002's property database under the stock sqlite-net: Project.OpenProject gives null, and
-// LoadOBJ answers Import_CantOpenTheProject).
+// Issue 9, job 2 (OBJ), the import itself: a cube OBJ is written into the import branch's scene.
 using System;
 using System.IO;
 using amazon.lib;
@@ -22,7 +20,7 @@ namespace Program.Tests.Importers
                 Assert.True(result.IsOk, result.ToString());
                 Assert.Equal(0, answer.res);
                 Assert.True(holder.exited);
-                Assert.NotEmpty(Directory.GetFiles(prj.Project.CurrentBranchFolderPath(), "*.db", SearchOption.AllDirectories));
+                ImporterProject.AssertSceneWritten(prj);
             }
             finally { File.Delete(file); }
         }

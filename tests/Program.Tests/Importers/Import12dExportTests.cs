@@ -1,9 +1,6 @@
-// Issue 9, job 2 (12d XML), the export itself: kept out of the test build (tests/Program.Tests.csproj) until
-// 002's property database can be created under the stock sqlite-net: vimexp.EntityStorage.CreateDB creates the
-// LevelGridData table, whose grids/levels columns carry the core's [SerializedToBytes] attribute
-// (033 src/SQLite/SQLiteAdded.cs declares it, but sqlite-net-pcl ignores it and throws "Don't know about
-// vim.GridDefCollection"), so Project.OpenProject fails and Export.Init then meets a null project.
-// Everything before that runs (local project, import branch, cad, ExportArgs, ProgressBar answer).
+// Issue 9, job 2 (12d XML), the export itself: a trimesh in a 12d model is written into the import branch's scene
+// (geometry and its property database). It needs 002's property database under the stock sqlite-net: the
+// core's LevelGridData maps its [SerializedToBytes] collections to blob columns for that.
 using System;
 using System.IO;
 using amazon.lib;
@@ -26,7 +23,7 @@ namespace Program.Tests.Importers
                 Assert.Equal(0, answer.res);
                 Assert.True(holder.exited);
                 Assert.Null(holder.exportProgress);
-                Assert.NotEmpty(Directory.GetFiles(prj.Project.CurrentBranchFolderPath(), "*.db", SearchOption.AllDirectories));
+                ImporterProject.AssertSceneWritten(prj);
             }
             finally { File.Delete(file); }
         }
