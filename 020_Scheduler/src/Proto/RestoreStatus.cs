@@ -13,4 +13,5 @@ public enum RestoreStatus
     SceneNotFound = 5,
     TaskAlreadyExists = 6,
     RestoreFailed = 7,
+    FailToInitScheduledTask = 8, // RestoreOldTasks: the scene's import task could not be set up
 }

@@ -23,7 +23,7 @@ namespace Scheduler.Proto
 		/// is. Otherwise both the timestamp and the text must be equal. &amp;&amp; binds tighter
 		/// than ||.
 		/// </summary>
-		public bool IsSameAsCloud(StringWithTimestamp cloud) =>
+		public bool IsSameAsCloud(in StringWithTimestamp cloud) =>
 			cloud.Timestamp == DateTime.MinValue || Timestamp == cloud.Timestamp && IsSameAs(cloud);
 		public override string ToString() => Value;
 		public static StringWithTimestamp Deserialize(Stream stream) { var instance = new StringWithTimestamp(); Deserialize(stream, ref instance); return instance; }

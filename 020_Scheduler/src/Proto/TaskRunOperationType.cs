@@ -8,4 +8,5 @@ public enum TaskRunOperationType
     Add = 0,
     ModifyState = 1,
     SetMessage = 2,
+    Update = ModifyState, // the name the run-event table uses for a state change
 }

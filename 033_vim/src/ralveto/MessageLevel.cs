@@ -11,5 +11,6 @@ namespace ralveto
 		Warning,
 		Error,
 		Warn = Warning, // the name the scheduler's steps and GUI use
+		Internal = -1, // scheduler run messages kept for the log only; below every level users see
 	}
 }

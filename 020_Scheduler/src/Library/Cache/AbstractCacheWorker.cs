@@ -17,6 +17,10 @@ using TaskRun = Scheduler.Library.Tasks.TaskRun;
 using TaskDefinition = Scheduler.Proto.TaskDefinition;
 using TaskRunMessage = Scheduler.Proto.TaskRunMessage;
 using Tables = Scheduler.Library.Database.Tables1;
+using TaskRunHeader = Scheduler.Library.Database.Tables1.TaskRunHeader;
+using TaskRunState = Scheduler.Library.Database.Tables1.TaskRunState;
+using TaskSchedule = Scheduler.Library.Database.Tables1.TaskSchedule;
+using TaskScheduleSkipCondition = Scheduler.Library.Database.Tables1.TaskScheduleSkipCondition;
 using ralveto;
 using static amazon.lib.RevisionControl;
 

@@ -8,5 +8,6 @@ public enum MigrationStatus
     Skip,
     Failed,
     Succeeded,
-    Cancelled
+    Cancelled,
+    Ok = Succeeded // the name MigrateOldTasks returns
 }

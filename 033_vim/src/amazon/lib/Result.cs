@@ -108,6 +108,9 @@ namespace amazon.lib
 		Aborted = UserCancel,
 		canceled = UserCancel,
 		Success = Ok,
+		ErrorArgument = ArgumentError, // the scheduler's task database (020)
+		DatabaseNotFound = FileNotFound,
+		Exists = AlreadyExists,
 		OutOfMemoryException = OutOfMemory,
 		IOException = IOError,
 		ERR_Cancel = UserCancel,
