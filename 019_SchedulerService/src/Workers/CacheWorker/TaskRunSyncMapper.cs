@@ -1,6 +1,7 @@
 using Scheduler.Library.Database.Tables1;
 using Scheduler.Proto;
 using SQLite;
+using TaskRun = Scheduler.Proto.TaskRun;
 
 namespace Scheduler.Service.Workers.CacheWorker
 {

@@ -730,6 +730,7 @@ namespace vim.AppOp
 			CustomOperation = 0b000_000_000_001,
 			OperationName = 0b000_000_000_010,
 			Information = 0b000_000_000_100,
+			Progress = 0b000_000_001_000, // the free bit; the scheduler's progress hub sends and filters it
 
 			SetProgress = 0b000_000_010_000,
 			IncProgress = 0b000_000_100_000,
