@@ -36,7 +36,7 @@ public class Usr
         rememberMe = true;
         // wait
         var requestInfo = await Exec.App("RequestLogin2fa",
-            ctx => RevisionControl.RequestLogin2faAsync(ctx, login, pwd.ToCharArray(), _region, keepMeToken:true),
+            ctx => RevisionControl.LoginCommonAsync(ctx, login, pwd.ToCharArray(), _region, rememberMy:true),
             ex => (RevisionControl.ProcessAsyncExceptionInfo(ex), _region, null, null));
         if (requestInfo.Item1.IsOk)
         {
@@ -54,7 +54,7 @@ public class Usr
         rememberMe = true;
         // wait
         var res = await Exec.App("RequestLogin2fa",
-            ctx => RevisionControl.Request2faAsync(ctx, login, _region, keepMeToken:true, key, code, method),
+            ctx => RevisionControl.Login2fa(login, _region, true, key, code, method, ctx),
             RevisionControl.ProcessAsyncExceptionInfo);
         if (res.IsOk)
         {
@@ -146,7 +146,7 @@ public class Usr
         var ticketBuf = (getRegistryValue(keyCloudLastTicket) as byte[]);
         if (ticketBuf != null)
         {
-            RevisionControl.CreateTicket(getUtf8String(ticketBuf), persistent: false, login, region, out var result, verify: true);
+            RevisionControl.CreateTicket(getUtf8String(ticketBuf), ticketTemporary: false, login, region, out var result, check: true);
             if (result.res == Result.UserTicketIsInvalid)
                 save();
         }
