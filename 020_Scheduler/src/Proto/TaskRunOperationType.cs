@@ -9,4 +9,6 @@ public enum TaskRunOperationType
     ModifyState = 1,
     SetMessage = 2,
     Update = ModifyState, // the name the run-event table uses for a state change
+    Create = Add, // the names the service's run sync map uses
+    UpdateState = SetMessage,
 }

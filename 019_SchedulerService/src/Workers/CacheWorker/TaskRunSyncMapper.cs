@@ -2,6 +2,7 @@ using Scheduler.Library.Database.Tables1;
 using Scheduler.Proto;
 using SQLite;
 using TaskRun = Scheduler.Proto.TaskRun;
+using TaskRunHeader = Scheduler.Proto.TaskRunHeader;
 
 namespace Scheduler.Service.Workers.CacheWorker
 {
