@@ -1,4 +1,4 @@
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 
 namespace Scheduler.Library.Extensions
 {

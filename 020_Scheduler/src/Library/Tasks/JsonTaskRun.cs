@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using Scheduler.Library.Tasks.Helpers;
 using Scheduler.Proto;
 

@@ -4,7 +4,7 @@ using System.CommandLine.Binding;
 using System.Threading;
 using System.Threading.Tasks;
 using amazon.lib;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using PellaTia;
 using vim;
 using vim.AppOp;

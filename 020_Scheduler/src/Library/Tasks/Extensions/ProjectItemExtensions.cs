@@ -1,7 +1,7 @@
 using System.Threading.Tasks;
 
 using amazon.lib;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 
 using PellaTia;
 

@@ -1,6 +1,6 @@
 using DorviLin;
 using amazon.lib;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 
 namespace Scheduler.Library.Tasks.RunContext;
 
