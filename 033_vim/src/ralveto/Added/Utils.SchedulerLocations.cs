@@ -13,11 +13,11 @@ namespace ralveto
 
         /// <summary>The scheduler service executable: the "ServiceLocation" setting, else the service next to
         /// this program; null when neither is there.</summary>
-        public static string GetSchedulerServiceLocation() => GetSchedulerLocation("ServiceLocation", "Evvirel.Scheduler.Service.exe", "SchedulerService.exe");
+        public static string GetSchedulerServiceLocation() => GetSchedulerLocation("ServiceLocation", "Evvirel.Scheduler.Service.exe");
 
         /// <summary>The scheduler worker (watchdog) executable: the "WorkerLocation" setting, else the worker
         /// next to this program; null when neither is there.</summary>
-        public static string GetSchedulerWorkerLocation() => GetSchedulerLocation("WorkerLocation", "Evvirel.Scheduler.WindowsWorker.exe", "WindowsWorker.exe");
+        public static string GetSchedulerWorkerLocation() => GetSchedulerLocation("WorkerLocation", "Evvirel.Scheduler.WindowsWorker.exe");
 
         static string GetSchedulerLocation(string setting, params string[] fileNames)
         {
