@@ -8,14 +8,10 @@ using static amazon.lib.RevisionControl;
 
 using PellaTia;
 
-using ProtoRsLib::Scheduler.Library.Tasks.SceneSync;
 
-using DorviLin.DataModels;
 
 using Scheduler.Library.Tasks.ScenesMerge;
 
-using Service.Common.Contracts.Converters;
-using Service.Common.Contracts.SubModels;
 
 using SharedGui.CustomControls;
 using SharedGui.Extensions;

@@ -1,4 +1,3 @@
-using v = vim.Vimexp2.Vimexp2;
 
 namespace ImportRVM
 {
@@ -8,7 +7,7 @@ namespace ImportRVM
     public sealed class RvmUnitInfo : vimexp.UnitInfo
     {
         public RvmUnitInfo()
-            : base(vim.Units.Meter)
+            : base(vim.Units.Meters)
         {
 
         }

@@ -3,11 +3,10 @@ using System.Xml;
 using amazon.lib;
 using vim;
 using vimexp;
-using vib.Utils;
+using static ralveto.Utils;
 using System;
 using System.Collections.Generic;
 using Evvirel;
-using amazon.vim;
 using PellaTia;
 
 namespace Import12d;
@@ -143,7 +142,7 @@ internal class Export
 
 		using (new LogStopwatch(exception ? "Project.Cleanup" : "Project.Close", null, true, true))
 		{
-			var result = ResultInfo.NotOk;
+			var result = ResultInfo.UnexpectedError;
 			if (CurrentScenePart == null)
 			{
 				return result;

@@ -3,7 +3,6 @@ using System.Windows.Forms;
 
 using vim;
 using vimexp;
-using Loc5;
 
 namespace Import12d
 {
@@ -26,7 +25,7 @@ namespace Import12d
 				}
 			}
 
-			return Units.Imperial;
+			return Units.Feet;
 		}
 	}
 }

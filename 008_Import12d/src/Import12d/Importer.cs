@@ -1,6 +1,5 @@
 using amazon.lib;
 using DorviLin;
-using DorviLin.SLogLib;
 using System;
 using System.Text;
 using System.Windows;
@@ -9,7 +8,6 @@ using vim;
 using ralveto;
 using ralveto.DataModels;
 using SMarkerApi = vim.SMarkerApi;
-using amazon.vim;
 
 namespace Import12d;
 
@@ -145,7 +143,7 @@ public class Importer : Evvirel.IProgressBarHolder
 
         (DorviLin.ServiceClient.Singleton.appMaster as DorviLin.AppMaster).PostAsBroadcast(new SMarkerApi()
         {
-            code = SMarkerApi.Code.CAD_MOD,
+            code = SMarkerApi.Code.OnDocumentOpened,
             file_name = imported_file_path,
             result = 0
         });

@@ -1,6 +1,6 @@
-using amazon.vim;
 using vim;
 using vimexp;
+using SViewPoints = vim.SViewPoints;
 
 namespace Import12d;
 

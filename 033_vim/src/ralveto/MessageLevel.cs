@@ -10,5 +10,7 @@ namespace ralveto
 		Info,
 		Warning,
 		Error,
+		Warn = Warning, // the name the scheduler's steps and GUI use
+		Internal = -1, // scheduler run messages kept for the log only; below every level users see
 	}
 }

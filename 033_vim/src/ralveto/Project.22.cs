@@ -267,7 +267,7 @@ namespace ralveto {
             Sound = 3,
             Sheet = 4,
             Meta = 5,
-            NumElems = 6
+            NumElems = 6, Blob, FullBodyHierarchyFilter, Index2D, Main, 
         }
 
         public enum FileType {
@@ -278,7 +278,8 @@ namespace ralveto {
             Track = 4,
             Sound = 5,
             Sheets = 6,
-            Views = 7
+            Views = 7,
+            Plans = Sheets, // vimexp's PlansExporter
         }
 
         public interface IContent {

@@ -99,6 +99,7 @@ namespace vim
                 case Id.ImportOBJ: return "Evvirel Export OBJ plugin";
                 case Id.Inventor: return "Evvirel Export for Inventor";
                 case Id.ImportGLTF: return "Import GLTF";
+                case Id.ImportRVM: return nameof(Id.ImportRVM); // not its alias RVM
                 case Id.Rhino: return "Evvirel Export for Rhino";
                 case Id.VectorWorks: return "Evvirel Export for VectorWorks";
                 case Id.Bentley: return "Evvirel Export for Bentley Microstation";
@@ -1248,6 +1249,27 @@ namespace vim
             SchedulerGui,
             SchedulerWebConnector,
 
+            // Names vimexp's publish options use: spellings of ids above, and further CAD sources
+            // that get their own numbers.
+            REVIT = Revit,
+            AutoCAD = Autocad,
+            RVM = ImportRVM,
+            NavisworksWorker = SchedulerWebConnector + 1,
+            PROCADPRO,
+            CatiaLegacy,
+            CatiaV5,
+            DDLT,
+            Solidworks,
+            StandAlone,
+            VectorworksNative,
+            Ada,
+            SpecLocation,
+            TeklaPower,
+            BimVision,
+            Rizzip,
+
+            ASDKnmanager, AutodeskNavisworks, Blogger, Desk_ViewerMobile, Revizor, VIEWER_ANDROID, VIEWER_IOS,
+
             Undefined = -1, // no host app stored
         }
 
@@ -1271,7 +1293,8 @@ namespace vim
             Linux = 32 | Unity,
             iPhone = 64 | Unity,
             AndroidPhone = 128 | Unity,
-            Unknown = 256
+            Unknown = 256,
+            Cmd = 512,
         }
 
         /// <summary>
@@ -1282,7 +1305,7 @@ namespace vim
             UNKNOWN = -1,
             DEFAULT = 0,
             PVRTC,
-            DXT,
+            DXT, System_DXT, 
         }
     }
 }

@@ -11,15 +11,13 @@ using Loc = PellaTia.Resources;
 using Scheduler.Library.Tasks;
 using amazon.lib;
 using DorviLin;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 using Result = DorviLin.RPC.Result;
 using Scheduler.Proto;
 using Colors = System.Windows.Media.Colors;
 using SharedGui.CustomControls;
 using System.Diagnostics;
 using System.Threading;
-using vim.AppOp.Services;
-using Service.Common;
 using SharedGui.Commands.Async;
 using SharedGui.Extensions;
 

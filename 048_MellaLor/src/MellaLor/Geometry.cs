@@ -7,10 +7,10 @@ using System.Runtime.CompilerServices;
 using amazon.lib;
 using ralveto;
 using vim;
-using vim.db;
 using vim.Vimexp2;
 using vimexp;
-using vimexp.meta;
+using Project = vimexp.Project;
+using BoundingBoxXYZ = vim.BoundingBoxXYZ;
 using Quaternionf = System.ValueTuple<float, float, float, float>;
 
 namespace MellaLor
@@ -49,7 +49,7 @@ namespace MellaLor
       var ml = new vMaterialLinker();
       Materilal current_mat = null;
       string line;
-      using var lso = ralveto.Utils.LogStopwatch.New("Parsing scene", null, formatStart: true);
+      using var lso = ralveto.Utils.LogStopwatch.New("Parsing scene", null);
       try
       {
         Log.Write($"render appearance: {isRenderAppearance}");
@@ -66,7 +66,7 @@ namespace MellaLor
           current_mat = m_mats.Values.ElementAt(0);
 
           if (current_mat == null)
-            return new ResultInfo(Result.fail, "No default material");
+            return new ResultInfo(Result.Failed, "No default material");
 
           var containsNormals = true;
           var objName = "Object";
@@ -84,8 +84,8 @@ namespace MellaLor
               mesh.AddSurface();
               if (curElemInfo == null)
               {
-                curElemInfo = new ElementInfo();
-                StartNode(objName, _typeName, 0, null, ref curElemInfo.entityId);
+                curElemInfo = new ElementInfo(ElementInfo.Flags.None);
+                StartNode(objName, _typeName, 0, null, out curElemInfo.entityId);
                 objName = "Object";
               }
               StoreMesh(mesh, ml, ref objNodeData);
@@ -111,7 +111,7 @@ namespace MellaLor
           while ((line = file.ReadLine()) != null)
           {
             if (pb.isCanceled)
-              return new ResultInfo(Result.cancel);
+              return new ResultInfo(Result.Cancel);
             if (line.Length == 0)
               continue;
 
@@ -218,8 +218,8 @@ namespace MellaLor
                   
                 if (newMesh)
                 {
-                  curElemInfo = new ElementInfo();
-                  StartNode(objName, _typeName, 0, null, ref curElemInfo.entityId);
+                  curElemInfo = new ElementInfo(ElementInfo.Flags.None);
+                  StartNode(objName, _typeName, 0, null, out curElemInfo.entityId);
                 }
 
                 break;
@@ -238,8 +238,8 @@ namespace MellaLor
           {
             if (curElemInfo == null)
             {
-              curElemInfo = new ElementInfo();
-              StartNode(objName, _typeName, 0, null, ref curElemInfo.entityId);
+              curElemInfo = new ElementInfo(ElementInfo.Flags.None);
+              StartNode(objName, _typeName, 0, null, out curElemInfo.entityId);
             }
 
             if (curElemInfo != null)
@@ -252,10 +252,10 @@ namespace MellaLor
       }
       catch (Exception e)
       {
-        return new ResultInfo(Result.fail, e.ToString());
+        return new ResultInfo(Result.Failed, e.ToString());
       }
 
-      return new ResultInfo(Result.success);
+      return new ResultInfo(Result.Success);
     }
 
     private void SplitBigMesh(ref Mesh mesh, ref vMaterialLinker ml, ElementInfo curElemInfo, ref NodeData objNodeData)

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using Evvirel;
 using vim;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace DorviLin
 {
@@ -70,7 +70,7 @@ namespace DorviLin
         }
 
         public AppImportGLTFMaster() : base(new AppConfig("ImportGLTF")
-                              { type = AppType.Cad, major_version = 1, minor_version = 0 }, null
+                              { type = AppType.CAD, major_version = 1, minor_version = 0 }, null
         )
         {
         }

@@ -9,6 +9,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using vim;
+using AppOp = vim.AppOp;
 using ralveto;
 using ralveto.db;
 using vim.AppOp;
@@ -23,12 +24,12 @@ namespace amazon.lib
         /// revision_uuid. First throws if no such revision exists, so revisions must already be
         /// imported.
         /// </summary>
-        protected override ResultInfo ImportJsonContent(SQLiteConnection dbc, JsonElement jsonElement)
+        protected ResultInfo ImportJsonContent(SQLiteConnection dbc, JsonElement jsonElement)
         {
             var contentsJson = JsonSerializer.Deserialize(jsonElement, ListContentJsonContext.Default.ListContentJson);
             foreach (var contentJson in contentsJson)
             {
-                Content content;
+                ralveto.db.Content content;
                 string cloudPath;
                 byte[] cachedData;
                 // get splits the JSON item into the content record, its cloud path and any cached
@@ -48,12 +49,12 @@ namespace amazon.lib
         /// Documents are linked to a revision the same way as contents, by revision_uuid. An
         /// unknown uuid throws rather than skipping the document.
         /// </summary>
-        protected override ResultInfo ImportJsonDocument(SQLiteConnection dbc, JsonElement jsonElement)
+        protected ResultInfo ImportJsonDocument(SQLiteConnection dbc, JsonElement jsonElement)
         {
             var docsJson = JsonSerializer.Deserialize(jsonElement, ListDocumentJsonContext.Default.ListDocumentJson);
             foreach (var documentJson in docsJson)
             {
-                Document document = documentJson.get();
+                ralveto.db.Document document = documentJson.get();
                 var rec = dbc.Table<ProjectRev>().First(row => row.uuid == documentJson.revision_uuid);
                 document.created_project_revision_id = rec.id;
                 dbc.Insert(document);
@@ -66,9 +67,9 @@ namespace amazon.lib
         /// Exports only the contents created in the given branch revision. Each one must have a
         /// ContentUUID row, because the null-forgiving Find result is dereferenced.
         /// </summary>
-        protected override ResultInfo ExportProjectContents(SQLiteConnection dbc, ProjectRev branch, List<ContentJsonTo> contentsJson)
+        protected ResultInfo ExportProjectContents(SQLiteConnection dbc, ProjectRev branch, List<ContentJsonTo> contentsJson)
         {
-            var table = dbc.Table<Content>().Where(row => row.project_revision_id == branch.id);
+            var table = dbc.Table<ralveto.db.Content>().Where(row => row.project_revision_id == branch.id);
             if (table != null)
                 foreach (var content in table)
                 {
@@ -80,10 +81,10 @@ namespace amazon.lib
 
             return ResultInfo.Ok;
         }
-        protected override ResultInfo ExportProjectDocuments(SQLiteConnection dbc, ProjectRev branch, List<DocumentJsonTo> docsJson)
+        protected ResultInfo ExportProjectDocuments(SQLiteConnection dbc, ProjectRev branch, List<DocumentJsonTo> docsJson)
         {
             var res = ResultInfo.Ok;
-            var table = dbc.Table<Document>().Where(row => row.created_project_revision_id == branch.id);
+            var table = dbc.Table<ralveto.db.Document>().Where(row => row.created_project_revision_id == branch.id);
             if (table != null)
                 foreach (var document in table)
                 {
@@ -96,7 +97,7 @@ namespace amazon.lib
         /// Each exported document content carries its parent document's uuid, so the matching
         /// Document row must exist.
         /// </summary>
-        protected override ResultInfo ExportProjectDocumentContents(SQLiteConnection dbc, ProjectRev branch, List<DocumentContentJsonTo> documentContentsJson)
+        protected ResultInfo ExportProjectDocumentContents(SQLiteConnection dbc, ProjectRev branch, List<DocumentContentJsonTo> documentContentsJson)
         {
             var res = ResultInfo.Ok;
             var table = dbc.Table<DocumentContent>().Where(row => row.project_revision_id == branch.id);
@@ -104,7 +105,7 @@ namespace amazon.lib
 
                 foreach (var content in table)
                 {
-                    var doc = dbc.Find<Document>(content.document_id);
+                    var doc = dbc.Find<ralveto.db.Document>(content.document_id);
                     DocumentContentJsonTo docContentItem = new DocumentContentJsonTo(content, dbc.Find<DocumentContentUUID>(content.id)!.uuid,
                         ReadLocation(dbc, content), doc.uuid);
 
@@ -117,14 +118,14 @@ namespace amazon.lib
         /// Document parts are selected by the revision that created them, not by
         /// project_revision_id.
         /// </summary>
-        protected override ResultInfo ExportProjectDocumentParts(SQLiteConnection dbc, ProjectRev branch, List<DocumentPartJsonTo> docPartJson)
+        protected ResultInfo ExportProjectDocumentParts(SQLiteConnection dbc, ProjectRev branch, List<DocumentPartJsonTo> docPartJson)
         {
             var res = ResultInfo.Ok;
-            var table = dbc.Table<DocumentPart>().Where(row => row.created_project_revision_id == branch.id);
+            var table = dbc.Table<ralveto.db.DocumentPart>().Where(row => row.created_project_revision_id == branch.id);
             if (table != null)
                 foreach (var record in table)
                 {
-                    Document document = dbc.Find<Document>(record.document_id);
+                    ralveto.db.Document document = dbc.Find<ralveto.db.Document>(record.document_id);
                     DocumentPartJsonTo docContentItem = new DocumentPartJsonTo(record, document.uuid);
                     docPartJson.Add(docContentItem);
                 }
@@ -134,14 +135,14 @@ namespace amazon.lib
         /// Part contents refer to their part by uuid in the JSON, so the DocumentPart row must
         /// exist.
         /// </summary>
-        protected override ResultInfo ExportProjectDocumentPartContents(SQLiteConnection dbc, ProjectRev branch, List<DocumentPartContentJsonTo> documentPartContentsJson)
+        protected ResultInfo ExportProjectDocumentPartContents(SQLiteConnection dbc, ProjectRev branch, List<DocumentPartContentJsonTo> documentPartContentsJson)
         {
             var res = ResultInfo.Ok;
             var table = dbc.Table<DocumentPartContent>().Where(row => row.project_revision_id == branch.id);
             if (table != null)
                 foreach (var content in table)
                 {
-                    DocumentPart docPart = dbc.Find<DocumentPart>(content.document_part_id);
+                    ralveto.db.DocumentPart docPart = dbc.Find<ralveto.db.DocumentPart>(content.document_part_id);
                     DocumentPartContentJsonTo docContentItem = new DocumentPartContentJsonTo(content, dbc.Find<DocumentPartContentUUID>(content.id)!.uuid,
                         ReadLocation(dbc, content), docPart.uuid);
                     documentPartContentsJson.Add(docContentItem);
@@ -167,7 +168,7 @@ namespace amazon.lib
         /// with the same key are merged: the first caller does the work and later callers wait for
         /// its result.
         /// </summary>
-        public override async Task<(ResultInfo resultInfo, string localPath)> RequestContentAsync(Context ctx, IProgressReporter pr,
+        public async Task<(ResultInfo resultInfo, string localPath)> RequestContentAsync(Context ctx, IProgressReporter pr,
             RequestContentItem item,
             bool convertCDELinkResult = false)
         {
@@ -246,7 +247,7 @@ namespace amazon.lib
                 {
                     resultInfo.res = Result.Ok;
                 }
-                return keyRequestFinalResult(resultInfo, path, ref su);
+                return completeWaitingRequest(resultInfo, path, ref su);
             }
 
             if (File.Exists(su.item.localPath))
@@ -259,7 +260,7 @@ namespace amazon.lib
                     if (hash == su.item.location.hash)
                     {
                         pr?.Report(AppOp.ProgressReporterCmd.Create().SetComplete(su.item.location.cloud_size).SetTotal(su.item.location.cloud_size).SetProgress(1f));
-                        return keyRequestFinalResult(ResultInfo.Ok, su.item.localPath, ref su);
+                        return completeWaitingRequest(ResultInfo.Ok, su.item.localPath, ref su);
                     }
                     else
                     {
@@ -274,20 +275,20 @@ namespace amazon.lib
                         catch (Exception exc)
                         {
                             Log.Write(exc.ToString());
-                            return keyRequestFinalResult(new ResultInfo(Result.FileAccessError, exc.Message, exc), null, ref su);
+                            return completeWaitingRequest(new ResultInfo(Result.FileAccessError, exc.Message, exc), null, ref su);
                         }
                     }
                 }
                 else
                 {
                     pr?.Report(AppOp.ProgressReporterCmd.Create().SetComplete(su.item.location.cloud_size).SetTotal(su.item.location.cloud_size).SetProgress(1f));
-                    return keyRequestFinalResult(ResultInfo.Ok, su.item.localPath, ref su);
+                    return completeWaitingRequest(ResultInfo.Ok, su.item.localPath, ref su);
                 }
             }
 
             if (!Web.LastConnected)
             {
-                return keyRequestFinalResult(new ResultInfo(Result.NotConnected), null, ref su);
+                return completeWaitingRequest(new ResultInfo(Result.NotConnected), null, ref su);
             }
 
             // Without HAS_CLOUD there is nothing to download, so the request fails instead of
@@ -295,7 +296,7 @@ namespace amazon.lib
             if ((su.item.location.cloud_flags & (byte)(ContentCloudFlags.HAS_CLOUD)) == 0)
             {
                 Log.Write($"RequestContentItem {su.item.localPath}, no CLOUD_EXIST flag, Cancel");
-                return keyRequestFinalResult(new ResultInfo(Result.FileAccessError, "RequestContent : no CLOUD_EXIST flag"), null, ref su);
+                return completeWaitingRequest(new ResultInfo(Result.FileAccessError, "RequestContent : no CLOUD_EXIST flag"), null, ref su);
             }
 
             IProgressReporter prSingleFile = null;
@@ -308,7 +309,7 @@ namespace amazon.lib
                         break;
                     default:
                         Log.Write($"RequestContentItem {su.item.localPath}, unknown compress method {su.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK)}, Cancel");
-                        return keyRequestFinalResult(new ResultInfo(Result.NotCorrect, "unknown compress method"), null, ref su);
+                        return completeWaitingRequest(new ResultInfo(Result.NotCorrect, "unknown compress method"), null, ref su);
                 }
                 // For LZMA2, progress is split 80% download and 20% decompression. pr is
                 // reassigned to the download share, and prSingleFile carries the decompression
@@ -332,7 +333,7 @@ namespace amazon.lib
             (res1, cloudUrl) = await getPresignedUrlAsync(ctx, chance_to_not_validate: false, su.item.cloudPath, timeoutMinutes).ConfigureAwait(false);
             if(!res1.IsOk)
             {
-                return keyRequestFinalResult(res1, null, ref su);
+                return completeWaitingRequest(res1, null, ref su);
             }
 
             // The download goes to a temporary name so a partial file is never taken for a cached
@@ -355,7 +356,7 @@ namespace amazon.lib
                         }
                     }
                 }
-                return keyRequestFinalResult(res2, null, ref su);
+                return completeWaitingRequest(res2, null, ref su);
             }
             // If the downloaded bytes already match the plain-content hash, the file was stored
             // uncompressed. Clearing the compression bits then skips decompression.
@@ -374,7 +375,7 @@ namespace amazon.lib
                     }
                     catch { }
                     Log.Write($"RequestContentItem {su.item.localPath}, crc error, Cancel");
-                    return keyRequestFinalResult(new ResultInfo(Result.NotFound, "download file crc error"), null, ref su);
+                    return completeWaitingRequest(new ResultInfo(Result.NotFound, "download file crc error"), null, ref su);
                 }
             }
             // The file is decompressed into a second temporary name. Both temporary files are
@@ -409,9 +410,9 @@ namespace amazon.lib
                         }
                         Log.Write(exc.ToString());
                         Log.Write($"RequestContentItem {su.item.localPath}, decompress exeption, Cancel");
-                        return keyRequestFinalResult(ResultInfo.FromException(exc), null, ref su);
+                        return completeWaitingRequest(ResultInfo.FromException(exc), null, ref su);
                     }
-                    return keyRequestFinalFileResult(pathUncompressFile, ref su);
+                    return moveDownloadedContent(pathUncompressFile, ref su);
                 }
                 else
                 {
@@ -423,7 +424,7 @@ namespace amazon.lib
                             File.Delete(pathDownloadFile);
                         }
                         catch { }
-                        return keyRequestFinalFileResult(pathUncompressFile, ref su);
+                        return moveDownloadedContent(pathUncompressFile, ref su);
                     }
                     try
                     {
@@ -438,11 +439,11 @@ namespace amazon.lib
                     }
                     catch { }
                     Log.Write($"RequestContentItem {su.item.localPath}, decompress lzma error {resultInfo}, Cancel");
-                    return keyRequestFinalResult(resultInfo, null, ref su);
+                    return completeWaitingRequest(resultInfo, null, ref su);
 
                 }
             }
-            return keyRequestFinalFileResult(pathDownloadFile, ref su);
+            return moveDownloadedContent(pathDownloadFile, ref su);
         }
 
         #endregion

@@ -16,8 +16,8 @@ using ralveto.db;
 using ralveto.Utility;
 using vim.AppOp;
 using static vim.AppOp.ResourceGuard;
+using App = vim.AppOp;
 using WorkersQueue = vim.WorkersQueue;
-using static vim.AppOp.ResourceGuard.App;
 
 namespace amazon.lib
 {

@@ -12,12 +12,15 @@ using Scheduler.Library.Wrappers;
 using Scheduler.Proto;
 using vim.AppOp;
 using amazon.lib;
-using amazon.lib.messaging;
 using PellaTia;
 using TaskRun = Scheduler.Library.Tasks.TaskRun;
 using TaskDefinition = Scheduler.Proto.TaskDefinition;
 using TaskRunMessage = Scheduler.Proto.TaskRunMessage;
 using Tables = Scheduler.Library.Database.Tables1;
+using TaskRunHeader = Scheduler.Library.Database.Tables1.TaskRunHeader;
+using TaskRunState = Scheduler.Library.Database.Tables1.TaskRunState;
+using TaskSchedule = Scheduler.Library.Database.Tables1.TaskSchedule;
+using TaskScheduleSkipCondition = Scheduler.Library.Database.Tables1.TaskScheduleSkipCondition;
 using ralveto;
 using static amazon.lib.RevisionControl;
 

@@ -108,6 +108,9 @@ namespace amazon.lib
 		Aborted = UserCancel,
 		canceled = UserCancel,
 		Success = Ok,
+		ErrorArgument = ArgumentError, // the scheduler's task database (020)
+		DatabaseNotFound = FileNotFound,
+		Exists = AlreadyExists,
 		OutOfMemoryException = OutOfMemory,
 		IOException = IOError,
 		ERR_Cancel = UserCancel,
@@ -198,6 +201,10 @@ namespace amazon.lib
 		LOGGED_OUT_FORGE = -122,
 		FileAccessError = -123,
 		Failure = -124,
+		// Names vimexp (Saver, Project) uses.
+		ERROR = Error,
+		FAIL = Failed,
+		CANCEL = UserCancel,
 		// Added for the marker callers in 033 (vim.Marker / MarkerAPI).
 		ERROR_ISE = -1501,
 		ERROR_IAF = -1502,
@@ -309,6 +316,7 @@ namespace amazon.lib
 		CantUploadCloudFile = -229,
 		CacheOpenFailed = -230,
 		BadFileName = -231,
-		AmazonBadStructure = -232,
+		AmazonBadStructure = -232, Connecting, False, login,
+		RpcFailed = -233, // a request to the hub (DorviLin) got no answer: 015's AppMasterClient
 	}
 }

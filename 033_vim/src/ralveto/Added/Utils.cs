@@ -78,6 +78,19 @@ namespace ralveto
         }
 
         /// <summary>The version as the web services and reports show it: major.minor.build.</summary>
+        /// <summary>The name with its extension replaced (no folder part is added or removed).</summary>
+        public static string ChangeExtension(string fileName, string extension) => Path.ChangeExtension(fileName, extension);
+
+        /// <summary>Replaces the characters a file name may not hold with '_' (the string is changed in place too).</summary>
+        public static string GetValidFileName(ref string name)
+        {
+            if (name == null) return null;
+            var chars = name.ToCharArray();
+            for (int i = 0; i < chars.Length; i++)
+                if (chars[i] < ' ' || "<>:\"/\\|?*".IndexOf(chars[i]) >= 0) chars[i] = '_';
+            return name = new string(chars);
+        }
+
         public static string ProductVerWeb => typeof(Utils).Assembly.GetName().Version.ToString(3);
 
         /// <summary>Folder the product is installed in (the one holding "Bin"); with
@@ -290,6 +303,19 @@ namespace ralveto
                 var ext = Path.GetExtension(fileNameOrExt);
                 return Array.Exists(Exts, e => string.Equals(e, ext, StringComparison.OrdinalIgnoreCase));
             }
+
+            /// <summary>The point cloud reader for an extension (".rcp"), numbered as MeshDesc.PointCloudSource:
+            /// 0 ReCap (.rcp/.rcs), 1 FARO (.fls/.lsproj), 2 LAS (.las/.laz); -1 for anything else.</summary>
+            public static int GetType(string ext)
+            {
+                switch ((ext ?? "").ToLowerInvariant())
+                {
+                    case ".rcp": case ".rcs": return 0;
+                    case ".fls": case ".lsproj": return 1;
+                    case ".las": case ".laz": return 2;
+                    default: return -1;
+                }
+            }
         }
 
         /// <summary>Makes the folder that the file path goes into.</summary>
@@ -470,6 +496,8 @@ namespace ralveto
             /// <summary>Settings read from the config file; defaults when there is none.</summary>
             public class ConfigFile
             {
+                /// <summary>0: a ReCap cloud stores only its first 64,000-point part (048); else all parts.</summary>
+                public int loadRecapToVimexp { get; set; }
                 [Flags]
                 public enum ClashDetectFlags
                 {
@@ -493,6 +521,21 @@ namespace ralveto
                 public int UpdatePagesTaskLimit { get; set; } = 4;
                 public int ProcoreApiVer { get; set; } = 1;
                 public int LogWebResponseSize { get; set; } = 4096;
+                // Read by vimexp and the exporters.
+                /// <summary>Bits of the exporters' log switches (vimexp.ElementInfo.Flags; 256 logs a project's close).</summary>
+                public int RevitLogFlags { get; set; }
+                /// <summary>Faces one exported mesh holds at most; bigger meshes are split (vim.Vimexp2.MeshData.SplitMesh).</summary>
+                public int MaxMeshFaces { get; set; } = 1000000;
+                /// <summary>When set, vimexp.EntityStorage checks that no two entities share an Evvirel id.</summary>
+                public bool CheckUniqueEvvirelId { get; set; }
+                [Flags]
+                public enum ExportSettingsEnum
+                {
+                    None = 0,
+                    /// <summary>Meshes far from the origin are re-centred before their points are stored (vMesh).</summary>
+                    ImproveFarMesh = 1,
+                }
+                public ExportSettingsEnum ExportSettingsFlags { get; set; }
             }
 
             public static ConfigFile SettingsInstance { get; set; } = new ConfigFile();
@@ -614,6 +657,10 @@ namespace ralveto
             readonly int minTotalTimeMsToLog;
             readonly bool disabled;
             bool disposed;
+            /// <summary>Extra text logged after the elapsed time when the scope ends.</summary>
+            public string ExtInfo { get; set; }
+            /// <summary>Set when the timed scope ended by an exception; the end line then says so.</summary>
+            public bool ExceptionWasThrown { get; set; }
 
             public LogStopwatch(string name, Action onDispose = null, bool skip_log_name_and_parent_group_name = false,
                 bool log_in_child_group = false, int min_total_time_ms_to_log = 0, bool disabled = false)
@@ -629,6 +676,7 @@ namespace ralveto
                 Start();
             }
 
+
             public static LogStopwatch New(string name, Action onDispose = null, bool skip_log_name_and_parent_group_name = false,
                 bool log_in_child_group = false, int min_total_time_ms_to_log = 0, bool disabled = false)
                 => new LogStopwatch(name, onDispose, skip_log_name_and_parent_group_name, log_in_child_group, min_total_time_ms_to_log, disabled);
@@ -642,7 +690,7 @@ namespace ralveto
                 {
                     if (logInChildGroup) Log.PopIndent();
                     if (ElapsedMilliseconds >= minTotalTimeMsToLog)
-                        Log.Write("< " + name + ": " + ElapsedMilliseconds + " ms");
+                        Log.Write("< " + name + ": " + ElapsedMilliseconds + " ms" + (ExceptionWasThrown ? " (exception)" : "") + (string.IsNullOrEmpty(ExtInfo) ? "" : " " + ExtInfo));
                 }
                 onDispose?.Invoke();
             }
@@ -658,6 +706,20 @@ namespace ralveto
                 LogFilePath = path;
                 if (!string.IsNullOrEmpty(path)) Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
             }
+            /// <summary>The programs' form: the log of <paramref name="key"/> goes to logFilePath, else to
+            /// logsFolder (else the executable's folder, else the working folder) named by filenameFormat
+            /// ({0} key, {1} process id; "{0}.log" when none).</summary>
+            public static void InitializeLog(string key, string logFilePath, System.Diagnostics.TraceListener logTraceListener = null,
+                string exePath = null, string logsFolder = null, string filenameFormat = null)
+            {
+                if (string.IsNullOrEmpty(logFilePath))
+                {
+                    var folder = logsFolder ?? (string.IsNullOrEmpty(exePath) ? Directory.GetCurrentDirectory() : Path.GetDirectoryName(exePath));
+                    logFilePath = Path.Combine(folder, string.Format(filenameFormat ?? "{0}.log", key, System.Diagnostics.Process.GetCurrentProcess().Id));
+                }
+                InitializeLog(logFilePath);
+                if (logTraceListener != null) System.Diagnostics.Trace.Listeners.Add(logTraceListener);
+            }
             public static void CloseLog()
             {
                 Log.Flush();
@@ -671,6 +733,45 @@ namespace ralveto
                 if (!string.IsNullOrEmpty(LogFilePath) && File.Exists(LogFilePath))
                     files.Add(LogFilePath);
                 answer?.Invoke(files);
+            }
+
+            /// <summary>An extra log file (e.g. the night export's) that receives every log line while attached.</summary>
+            public sealed class LogStreamInfo
+            {
+                public string Name { get; }
+                public string FilePath { get; }
+                internal StreamWriter Writer;
+                internal amazon.lib.Log.WriteLogEventHandler Handler;
+                internal LogStreamInfo(string name, string filePath) { Name = name; FilePath = filePath; }
+            }
+
+            /// <summary>Starts copying the log into "name.log" next to the main log (temp folder when there is none).</summary>
+            public static LogStreamInfo AttachLog(string name)
+            {
+                var dir = string.IsNullOrEmpty(LogFilePath) ? Path.GetTempPath() : Path.GetDirectoryName(Path.GetFullPath(LogFilePath));
+                var info = new LogStreamInfo(name, Path.Combine(dir, name + ".log"));
+                try
+                {
+                    Directory.CreateDirectory(dir);
+                    var writer = new StreamWriter(new FileStream(info.FilePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true };
+                    info.Writer = writer;
+                    info.Handler = line => { lock (writer) { try { writer.WriteLine(line); } catch (ObjectDisposedException) { } } };
+                    amazon.lib.Log.writeLogEvent += info.Handler;
+                }
+                catch (IOException e)
+                {
+                    Log.Write("Cannot attach log " + info.FilePath + ": " + e.Message);
+                }
+                return info;
+            }
+
+            /// <summary>Stops copying the log into the attached file and closes it; null is ignored.</summary>
+            public static void DetachLog(LogStreamInfo info)
+            {
+                if (info?.Writer == null) return;
+                amazon.lib.Log.writeLogEvent -= info.Handler;
+                lock (info.Writer) info.Writer.Dispose();
+                info.Writer = null;
             }
         }
     }

@@ -43,7 +43,9 @@ namespace ralveto.db
 	  /// <summary>
 	  /// This is a count sentinel and must stay the last member.
 	  /// </summary>
-	  SIZE
+	  SIZE,
+	  // names the cloud client uses: the thumbnail kinds are thumb; the others are kinds of their own past the count
+	  Thumbnail = thumb, CT_Project_Thumb = thumb, ADMIN_HEADER = SIZE + 1, ENTRY_PARAMS, RevitLinkSettings,
 	}
 
 	/// <summary>
@@ -90,7 +92,7 @@ namespace ralveto.db
 	  /// SIZE is fixed at 64 and not derived, so it caps how many parameters there can be and must
 	  /// stay above the last real member.
 	  /// </summary>
-	  SIZE = 64
+	  SIZE = 64, BucketRegion, CL_PREVIEW_IMAGE, CL_TITLE, LicenseId, PPT_ActualTitle, PPT_LocalStoragePath, PPT_NeedSetHomeViewpoint, PPT_NeedSetTitle, PPT_PreviewSmallImageDataLink, PPT_RevisionNumber, PreviewLink, PreviewSmall, ProjectPublished, RegularIssuesCreationDisabled = regularIssuesCreationDisabled, Title = title, TitleCommited, TitleLocked, TrumbUrl, 
 	}
 
 	public enum WorkingFolderPropEnum
@@ -115,7 +117,7 @@ namespace ralveto.db
 		/// <summary>
 		/// This is a count sentinel and stays last.
 		/// </summary>
-		SIZE
+		SIZE, DocCad, DocFolder, DocSheet, DocTrack, DocViewpoint, 
 	}
 
 	/// <summary>
@@ -135,7 +137,7 @@ namespace ralveto.db
 		/// <summary>
 		/// This is a count sentinel and stays last.
 		/// </summary>
-		SIZE
+		SIZE, PartCad, PartSheet, PartViewpoint, 
 	} 
 
 	/// <summary>
@@ -165,6 +167,8 @@ namespace ralveto.db
 		markups,
 		model,
 		vimx,
+		LinkLocation,  // vimexp: the coordinate system of a document's links
+		LinkVimeds,    // vimexp: where the linked scenes lie
 
 		/// <summary>
 		/// This is a count sentinel and stays last.
@@ -188,6 +192,9 @@ namespace ralveto.db
 		// folder
 		folder_view = 0,
 		folder_sheet = 1,
+
+		// vimexp: a sheet the CAD program drew itself (vector), which has no attribute file
+		CAD = sheet_dwf,
 	}
 
 	/// <summary>
@@ -220,6 +227,11 @@ namespace ralveto.db
 		Group,
 		Composite,
 		Geometry,
+		Other,
+		RevitFamily,
+		RevitInstance,
+		LinkedIfcMesh,
+		MAIN, Main, PRB_INFO, PRB_LOCAL, PRB_MAIN, Viewer
 	}
 
 	public enum ImportRecordType
@@ -236,7 +248,7 @@ namespace ralveto.db
 		viewer,
 		import,
 		cloud,
-		unstable,
+		unstable, MAIN = main, Main = main, PRB_INFO, PRB_LOCAL, PRB_MAIN = main, Viewer = viewer
 	}
 
 	public enum PropVer

@@ -1,0 +1,32 @@
+// Issue 9, job 2 (12d XML), the export itself: a trimesh in a 12d model is written into the import branch's scene
+// (geometry and its property database). It needs 002's property database under the stock sqlite-net: the
+// core's LevelGridData maps its [SerializedToBytes] collections to blob columns for that.
+using System;
+using System.IO;
+using amazon.lib;
+using Xunit;
+
+namespace Program.Tests.Importers
+{
+    public partial class Import12dTests
+    {
+        [Fact]
+        public void ExportWritesTheTrimeshIntoTheProject()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "road_" + Guid.NewGuid().ToString("N") + ".12dxml");
+            File.WriteAllText(file, Model12d);
+            try
+            {
+                using var prj = new ImporterProject(file);
+                var (result, answer, holder) = Export(file, prj);
+                Assert.True(result.IsOk, result.ToString());
+                Assert.Equal(0, answer.res);
+                Assert.True(holder.exited);
+                Assert.Null(holder.exportProgress);
+                ImporterProject.AssertSceneWritten(prj);
+            }
+            finally { File.Delete(file); }
+        }
+
+    }
+}
