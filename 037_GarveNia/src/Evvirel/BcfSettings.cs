@@ -1,5 +1,4 @@
 using System.Timers;
-using Service.Common.Contracts;
 
 namespace Evvirel
 {

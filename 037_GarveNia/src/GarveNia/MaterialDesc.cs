@@ -5,8 +5,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using Cad.Data;
-using Cad.Data.ShortGuid;
 using Image = System.Drawing.Image;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Visual;

@@ -3,7 +3,6 @@
 using System;
 using System.IO;
 using amazon.lib;
-using SharedGui.Cads.Utils;
 using vim.Vimexp2;
 using vimexp;
 
