@@ -123,7 +123,7 @@ namespace GarveNia
         AddTypes(ExcludeTypes(defaultTypes.DoubleArea, ignoreTypes?.DoubleArea), ValueType.DoubleArea);
         AddTypes(ExcludeTypes(defaultTypes.DoubleVolume, ignoreTypes?.DoubleVolume), ValueType.DoubleVolume);
         AddTypes(ExcludeTypes(defaultTypes.DoubleAngle, ignoreTypes?.DoubleAngle), ValueType.DoubleAngle);
-        AddTypes(ExcludeTypes(defaultTypes.Number, ignoreTypes?.Number), ValueType.Int);
+        AddTypes(ExcludeTypes(defaultTypes.Number, ignoreTypes?.Number), ValueType.Int64);
       }
     }
 

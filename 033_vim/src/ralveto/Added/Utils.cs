@@ -521,6 +521,18 @@ namespace ralveto
                     ImproveFarMesh = 1,
                 }
                 public ExportSettingsEnum ExportSettingsFlags { get; set; }
+                /// <summary>Revit parameter spec ids (UT_...) read as numbers, by kind (GarveNia.DefinitionUnitTypes).</summary>
+                public class DefinitionUnitTypes
+                {
+                    public string[] DoubleLength { get; set; }
+                    public string[] DoubleArea { get; set; }
+                    public string[] DoubleVolume { get; set; }
+                    public string[] DoubleAngle { get; set; }
+                    public string[] Number { get; set; }
+                }
+                /// <summary>Spec ids added to the plug-in's defaults, and spec ids taken out of them.</summary>
+                public DefinitionUnitTypes RevitDefinitionUnitTypes { get; set; }
+                public DefinitionUnitTypes RevitIgnoreDefinitionUnitTypes { get; set; }
             }
 
             public static ConfigFile SettingsInstance { get; set; } = new ConfigFile();
