@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using static Evvirel.Clashes.ClashesAPI;
-using Evvirel.Core.Geometry;
 using UnityEngine;
 using static ralveto.Project.Props5;
 using static AdvancedCameraHelper;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using vim;
-using Markers = info.Markers;
+using Markers = Markers2;
 using Vector3 = UnityEngine.Vector3;
 
 /// <summary>

@@ -18,6 +18,11 @@ static partial class MarkersHelperShared
         public static readonly IExtractor<(string, string)> ClosestGrid = new ClosestGridExtractor();
         public static readonly IExtractor<IEnumerable<(string, string)>> ProximityGrids = new ProximityGridsExtractor();
 
+        // Written from its callers: one extractor that reads both clash item kinds.
+        public interface IExtractor<TMeta> : IExtractor<ClashItem, TMeta>, IExtractor<RClashItem, TMeta>
+        {
+        }
+
         public interface IExtractor<in TSource, TMeta>
         {
             bool TryExtractFrom(TSource source, out TMeta meta);

@@ -1,5 +1,4 @@
 using aux;
-using Evvirel.Core.Geometry.Markup;
 using System;
 using System.Collections;
 using System.Collections.Generic;

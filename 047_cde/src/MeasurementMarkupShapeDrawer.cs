@@ -1,4 +1,3 @@
-using Evvirel.Core.Geometry.Markup;
 using System;
 using System.Collections.Generic;
 

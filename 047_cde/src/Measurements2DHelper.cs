@@ -1,5 +1,4 @@
 using aux;
-using Evvirel.Core.Geometry.Markup;
 using UnityEngine;
 using markup.create;
 

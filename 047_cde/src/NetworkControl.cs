@@ -1,7 +1,6 @@
 using amazon.lib;
 using UnityEngine;
 using FTS;
-using Evvirel.Core.Geometry;
 
 // main wrapper around the network client, drives it from the Unity frame loop
 public sealed class NetworkControl : MonoBehaviour {

@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using UnityEngine;
 using ClashDetection;
 using ralveto.db;
-using Evvirel.Core.Geometry;
 using static aux.StatsHelperShared;
 using vim;
 using Evvirel.Clashes;

@@ -1,6 +1,5 @@
 using amazon.lib;
 using aux;
-using Evvirel.Core.Geometry;
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;

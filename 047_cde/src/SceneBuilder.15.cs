@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 
 using amazon.lib;
 
-using Evvirel.Core.Geometry;
 
 
 using UnityEngine;

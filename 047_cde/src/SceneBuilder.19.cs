@@ -8,7 +8,6 @@ using System.Linq;
 using amazon.lib;
 using UnityEngine;
 using System.Threading.Tasks;
-using Evvirel.Core.Properties;
 using FTS.Core;
 using System.Collections.Immutable;
 

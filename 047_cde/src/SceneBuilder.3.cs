@@ -12,7 +12,6 @@ using UnityEngine;
 using Unity.Collections;
 using System.Runtime.CompilerServices;
 using static System.Runtime.InteropServices.Marshal;
-using Evvirel.Core.Geometry;
 using static ralveto.Utils;
 
 public sealed partial class SceneBuilder {

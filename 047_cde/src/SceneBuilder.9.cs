@@ -2,7 +2,6 @@ using amazon.lib;
 using aux;
 using Burst;
 using ExportTests.Comparer;
-using Evvirel.Core.Geometry;
 using Service.Common.Utils;
 using StreamVIM.Sources.Settings;
 using System;

@@ -7,7 +7,6 @@ using UnityEngine;
 using static ralveto.Utils;
 using System.Threading;
 using aux;
-using Evvirel.Core.Geometry;
 using System.Runtime.CompilerServices;
 using UnityEngine.Rendering;
 using vim;

@@ -1,4 +1,3 @@
-using Evvirel.Core.Geometry;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;

@@ -12,7 +12,6 @@ using cde.util;
 using loader;
 using RevisionStory;
 using integration.sharepoint;
-using Evvirel.Core.Geometry;
 using StringExtensions = RevitStringExtensions.StringExtensions;
 using CDEBase = amazon.lib.CDE.CDEBase;
 using SharePoint = amazon.lib.CDE.SharePoint;

@@ -2,7 +2,6 @@ using amazon.lib;
 using ralveto.db;
     using Newtonsoft.Json;
     using Evvirel;
-    using Evvirel.Core.Geometry;
     using System;
     using System.Collections.Concurrent;
     using System.Collections.Generic;

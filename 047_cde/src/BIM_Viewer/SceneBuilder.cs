@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using amazon.lib;
 using bcf21;
 using Newtonsoft.Json;
-using Evvirel.Core.Geometry;
 using static ralveto.Project;
 using static ralveto.Project.Props5;
 using static ralveto.Project.Props5.DBConnection;

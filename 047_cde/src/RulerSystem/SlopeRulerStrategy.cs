@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Models.Scripts.Settings;
 using static SceneBuilder;
 using settings;
 using UnityEngine;

@@ -7,7 +7,6 @@ using markup.create;
 using UnityEngine;
 using vim;
 using static VectorDocumentProcessor;
-using static markup.MarkupsStateContainers;
 using Marker = vim.Marker;
 using Color = UnityEngine.Color;
 using Vector2 = UnityEngine.Vector2;
@@ -359,7 +358,7 @@ namespace aux
         /// out-of-range cast.
         /// </summary>
         public static ColorTypeEnum Convert2ColorEnum(int color,
-            ColorTypeEnum defaulValue = ColorTypeEnum.PrimaryBlue)
+            ColorTypeEnum defaulValue = ColorTypeEnum.Blue)
         {
             if (Enum.IsDefined(typeof(ColorTypeEnum), color))
             {

@@ -5,6 +5,7 @@ namespace loader
     /// </summary>
     public interface ICdeFileResult
     { }
+#if REPEAT_OF_LoaderInterfaces // repeat of loader.ICdeFileWithVersionResult in LoaderInterfaces.cs (the fuller copy)
     /// <summary>
     /// Result that also carries the version and version label of the loaded file.
     /// </summary>
@@ -13,6 +14,7 @@ namespace loader
         string version { get; }
         string versionLabel { get; }
     }
+#endif
 
     /// <summary>
     /// Either a loaded file or a failure code, with optional extra text shown for unknown errors.

@@ -8,7 +8,6 @@ using amazon.lib;
 using aux;
 using global::SceneBuilder;
 using UnityEngine;
-using Evvirel.Core.Geometry;
 using vim;
 using vim.AppOp;
 using static vim.Marker;
