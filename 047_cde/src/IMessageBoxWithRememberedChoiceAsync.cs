@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using vim.AppOp;
 using async;
+using InterruptionViewParams = @async.InterruptionViewParams;
 
 public interface IMessageBoxWithRememberedChoiceAsync
 {

@@ -1,6 +1,6 @@
 using aux;
 using settings;
-using static Styles;
+using Styles;
 using vim;
 
 /// <summary>

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using UnityEngine;
 using vim;
 using ralveto;
-using static vim.AppOp;
+using vim.AppOp;
 using vim.AppOp;
 
 public sealed partial class ProjectOpener : MonoBehaviour

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using aux;
 using static IMessageBoxPopup;
 using static ShowMessageBoxStrategy;
-using static Styles;
+using Styles;
 using vim;
 using static Styles.eButtonStyle;
 using static Styles.eMessageBoxHeaderType;

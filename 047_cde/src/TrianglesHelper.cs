@@ -9,6 +9,7 @@ using UnityEngine;
 using static SceneBuilder;
 using vim;
 using static vim.Marker;
+using CameraTransform = vim.Marker.CameraTransform;
 using Vector3 = UnityEngine.Vector3;
 
 public static class TrianglesHelper

@@ -62,3 +62,22 @@ namespace Unity.Jobs
         public static void Run<T>(this T jobData, int arrayLength) where T : struct, IJobParallelFor { for (int i = 0; i < arrayLength; i++) jobData.Execute(i); }
     }
 }
+
+// Stand-in for Unity.Profiling's ProfilerMarker: names a profiled code section; nothing is recorded.
+namespace Unity.Profiling
+{
+    public readonly struct ProfilerMarker
+    {
+        public readonly string name;
+        public ProfilerMarker(string name) { this.name = name; }
+        public void Begin() { }
+        public void End() { }
+        public AutoScope Auto() => new AutoScope(this);
+        public readonly struct AutoScope : System.IDisposable
+        {
+            private readonly ProfilerMarker marker;
+            public AutoScope(ProfilerMarker marker) { this.marker = marker; marker.Begin(); }
+            public void Dispose() => marker.End();
+        }
+    }
+}

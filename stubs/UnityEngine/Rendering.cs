@@ -660,6 +660,7 @@ namespace UnityEngine
         public static Light sun { get; set; }
         public static float reflectionIntensity { get; set; } = 1f;
     }
+    public enum QualityLevel { Fastest, Fast, Simple, Good, Beautiful, Fantastic }
     public static class QualitySettings
     {
         public static int vSyncCount { get; set; } = 1;

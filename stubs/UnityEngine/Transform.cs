@@ -146,6 +146,14 @@ namespace UnityEngine
         public void ForceUpdateRectTransforms() { }
     }
 
+    [Flags] public enum DrivenTransformProperties { None = 0, All = -1, AnchoredPositionX = 2, AnchoredPositionY = 4, AnchoredPositionZ = 8, Rotation = 16, ScaleX = 32, ScaleY = 64, ScaleZ = 128, AnchorMinX = 256, AnchorMinY = 512, AnchorMaxX = 1024, AnchorMaxY = 2048, SizeDeltaX = 4096, SizeDeltaY = 8192, PivotX = 16384, PivotY = 32768 }
+    // Records which RectTransform properties a component drives (Unity uses it to lock them in the editor).
+    public struct DrivenRectTransformTracker
+    {
+        private System.Collections.Generic.List<(Object driver, RectTransform rect, DrivenTransformProperties props)> m_Driven;
+        public void Add(Object driver, RectTransform rectTransform, DrivenTransformProperties drivenProperties) => (m_Driven ??= new System.Collections.Generic.List<(Object, RectTransform, DrivenTransformProperties)>()).Add((driver, rectTransform, drivenProperties));
+        public void Clear() => m_Driven?.Clear();
+    }
     public static class RectTransformUtility
     {
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);

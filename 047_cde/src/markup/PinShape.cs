@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using aux;
 using static aux.MarkupHelper;
-using create.data;
 using JetBrains.Annotations;
 using UnityEngine;
 using vim;

@@ -1,4 +1,3 @@
-using create.data;
 using markup.create;
 using UnityEngine;
 using static vim.Marker;

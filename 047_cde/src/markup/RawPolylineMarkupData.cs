@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using create.data;
 using UnityEngine;
 using static vim.Marker;
 using vim;
