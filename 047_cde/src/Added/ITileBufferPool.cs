@@ -2,9 +2,9 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-    public interface ITileBufferPool
+    public interface ITileBufferPool<T>
     {
-        void Release(byte[] item);
+        void Release(T item);
         bool HasAvailable { get; }
-        byte[] Get();
+        T Get();
     }
