@@ -7,6 +7,7 @@ using input2.tools;
 using issue;
 using aux;
 using static vim.Marker;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Presenter for the 3D stamp-selection mode. It is built on entry and must be ended with Close so

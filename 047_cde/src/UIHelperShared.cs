@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using aux;
-using FTS.Log;
 using input2;
 using ui6;
 using vim;

@@ -13,6 +13,7 @@ using clashes;
 using ralveto;
 using static ralveto.Project.Props5;
 using project.settings;
+using Vector2 = UnityEngine.Vector2;
 
 namespace ClashDetection
 {

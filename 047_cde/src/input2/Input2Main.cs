@@ -4,7 +4,6 @@ using System.Linq;
 using aux;
 using JetBrains.Annotations;
 using Newtonsoft.Json;
-using services;
 using UnityEngine;
 
 namespace input2
@@ -673,17 +672,17 @@ namespace input2
         public readonly Func<bool> additionalConditions;
 
         public TriggerData(string name, Action callback, KeyCode downKey)
-            : this(name, callback, null, new HotKeyConfig(downKey))
+            : this(name, callback, (Func<bool>)null, new HotKeyConfig(downKey))
         {
         }
 
         public TriggerData(string name, Action callback, HotKeyConfig key)
-            : this(name, callback, null, key)
+            : this(name, callback, (Func<bool>)null, key)
         {
         }
 
         public TriggerData(string name, Action callback, params HotKeyConfig[] keyAndModifiersParams)
-            : this(name, callback, null, keyAndModifiersParams)
+            : this(name, callback, (Func<bool>)null, keyAndModifiersParams)
         {
         }
 
