@@ -1,12 +1,10 @@
-// Written from its callers: a resizable, draggable column header (the results and test panels' HeaderPresenter).
-global using IHeaderPresenter = ClashDetection.IHeaderPresenter;
+// Written from its callers (IColumnHolder names it ClashDetection.ResultsPanel.IHeaderPresenter): a resizable, draggable column header (the results and test panels' HeaderPresenter).
 using UnityEngine;
 
-namespace ClashDetection
+namespace ClashDetection.ResultsPanel
 {
-    public interface IHeaderPresenter
+    public interface IHeaderPresenter : IHeader
     {
-        float Width { get; }
         bool IsEnabled { get; set; }
         void Create(Transform parent);
         void Release();

@@ -6,6 +6,7 @@ using UnityEngine;
 
 namespace ClashDetection
 {
+#if false // repeat of ClashDetectionPresenterInterfaces.cs (which also has IHasHeight)
     public interface IFilterRadioGroupPresenter
     {
         void CreateView(IFilterRadioGroupHolder dropdown);
@@ -14,7 +15,9 @@ namespace ClashDetection
 
         void RefreshLocale();
     }
+#endif
 
+#if false // repeat of ClashDetectionPresenterInterfaces.cs
     public interface IFilterCustomViewPresenter
     {
         void CreateView(CustomFilterDropdown dropdown);
@@ -23,6 +26,7 @@ namespace ClashDetection
 
         void RefreshLocale();
     }
+#endif
 
     /// <summary>
     /// Base for filters with a header, a drop-down, radio groups and one custom view. Views exist

@@ -6,10 +6,12 @@ using UnityEngine;
 
 namespace ClashDetection
 {
+#if false // repeat of ClashResultsFilterInterfaces.cs
     public interface IFilterRadioGroupHolder
     {
         FilterRadioGroupView SpawnRadioGroupView(FilterRadioGroupView prefab);
     }
+#endif
     
     /// <summary>
     /// Presenter for a single-choice option group shown inside a filter drop-down. It holds the
