@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.XR;
 
-using Evvirel.Utils;
+using static Evvirel.Utils;
 using aux;
 using iGUI;
 

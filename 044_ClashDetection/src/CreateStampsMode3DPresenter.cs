@@ -1,6 +1,5 @@
 using aux;
 using input2;
-using Evvirel.Core.Geometry;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -21,7 +21,6 @@ using vim;
 using vim.FavoriteAttrib;
 using static ralveto.Project.Statistics;
 using System.Text.Json;
-using Evvirel.Unity.Event;
 using EntityID = ralveto.Project.Props5.EntityID;
 using Vector2 = UnityEngine.Vector2;
 

@@ -8,7 +8,6 @@ using Localization;
 using amazon.lib;
 using application.logic;
 using aux;
-using Evvirel.Core.Geometry;
 using UnityEngine;
 using Evvirel;
 using ui;

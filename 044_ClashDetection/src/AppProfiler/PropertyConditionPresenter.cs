@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Evvirel.Log;
 using static SceneBuilder;
 using ui6;
 using static ralveto.Project.Props5.Search;

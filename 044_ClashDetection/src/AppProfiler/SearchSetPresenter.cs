@@ -1,5 +1,4 @@
 using System;
-using Evvirel.Log;
 using static SceneBuilder;
 using ui6;
 using static ralveto.Project.Props5.Search;

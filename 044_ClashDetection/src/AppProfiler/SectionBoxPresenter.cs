@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Evvirel.Log;
 using static SceneBuilder;
 using ui6;
 using ViewerData.GUI_5.Common.DragNDrop;

@@ -9,8 +9,6 @@ using System.Threading.Tasks;
 using Evvirel;
 using Evvirel.Clashes;
 using static Evvirel.Clashes.ClashesAPI;
-using Evvirel.Clashes.Transform;
-using Evvirel.Sublime.ClashesAPI;
 using UnityEngine;
 using amazon.lib;
 using aux;

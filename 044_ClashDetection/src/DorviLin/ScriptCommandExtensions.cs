@@ -1,6 +1,5 @@
 using System;
 using System.Text.Json.Serialization;
-using Evvirel.Core.Geometry;
 
 namespace DorviLin
 {

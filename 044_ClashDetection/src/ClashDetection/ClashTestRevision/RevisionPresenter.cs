@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityEngine.Pool;
 using static Evvirel.Clashes.ClashesAPI;
 using ClashDetection.TestPanel;
-using Evvirel.Core.Geometry;
 using SelInspector;
 
 namespace ClashDetection.ClashTestRevision

@@ -1,5 +1,5 @@
 using aux;
-using GroupNameBricks;
+using static ClashDetection.GroupingPopupComponents.GroupNameBricks;
 using Evvirel.Clashes;
 
 namespace ClashDetection.GroupingPopupComponents

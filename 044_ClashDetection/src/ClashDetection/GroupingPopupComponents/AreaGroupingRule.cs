@@ -1,4 +1,4 @@
-using GroupNameBricks;
+using static ClashDetection.GroupingPopupComponents.GroupNameBricks;
 using Evvirel.Clashes;
 
 namespace ClashDetection.GroupingPopupComponents

@@ -1,4 +1,4 @@
-using GroupNameBricks;
+using static ClashDetection.GroupingPopupComponents.GroupNameBricks;
 using UnityEngine;
 using UnityEngine.UI;
 

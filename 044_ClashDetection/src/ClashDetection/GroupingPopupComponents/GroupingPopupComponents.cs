@@ -1,7 +1,6 @@
 using ui6;
 using static UIHelperShared;
 using UnityEngine;
-using Evvirel.Extensions;
 using static Evvirel.Clashes.ClashesAPI;
 using Evvirel.Clashes;
 using ClashDetection.ResultsPanel;

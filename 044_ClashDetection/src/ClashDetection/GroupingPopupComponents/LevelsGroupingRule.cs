@@ -1,5 +1,5 @@
 using Evvirel.Clashes;
-using GroupNameBricks;
+using static ClashDetection.GroupingPopupComponents.GroupNameBricks;
 
 namespace ClashDetection.GroupingPopupComponents
 {

@@ -5,7 +5,6 @@ using info;
 using Localization;
 using Evvirel.Clashes;
 using static Evvirel.Clashes.ClashesAPI;
-using Evvirel.Core.Geometry;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

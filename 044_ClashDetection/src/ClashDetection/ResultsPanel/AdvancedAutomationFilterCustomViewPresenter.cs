@@ -8,7 +8,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using ui6;
 using input2;
-using DropdownItemSimple = global::DropdownItemSimple;
 using Object = UnityEngine.Object;
 
 namespace ClashDetection.ResultsPanel

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using UnityEngine;
 using ui6;
 using Evvirel.Clashes;
-using Evvirel.Extensions;
 using static UIHelperShared;
 
 namespace ClashDetection.ResultsPanel

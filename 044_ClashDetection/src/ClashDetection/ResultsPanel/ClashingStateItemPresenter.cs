@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using aux;
 using ui6;
-using DropdownItemSimple = global::DropdownItemSimple;
 
 namespace ClashDetection.ResultsPanel;
 

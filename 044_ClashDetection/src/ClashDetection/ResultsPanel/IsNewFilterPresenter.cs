@@ -1,7 +1,6 @@
 using aux;
 using System;
 using System.Collections.Generic;
-using DropdownItemSimple = global::DropdownItemSimple;
 using System.Linq;
 using ui6;
 

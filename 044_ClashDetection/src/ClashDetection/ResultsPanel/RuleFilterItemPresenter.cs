@@ -1,5 +1,4 @@
 using ui6;
-using DropdownItemSimple = global::DropdownItemSimple;
 
 namespace ClashDetection.ResultsPanel;
 

@@ -1,7 +1,6 @@
 using Evvirel.Clashes;
 using ui6;
 using UnityEngine;
-using Evvirel.Extensions;
 using ClashDetection.ResultsPanel;
 using ClashDetection.TestPanel;
 

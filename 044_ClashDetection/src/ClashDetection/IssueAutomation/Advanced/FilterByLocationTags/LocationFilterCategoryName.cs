@@ -1,7 +1,6 @@
 using UnityEngine;
 using ui6;
 using Color = UnityEngine.Color;
-using Evvirel.Extensions;
 using Evvirel.Clashes;
 using ClashDetection.ResultsPanel;
 

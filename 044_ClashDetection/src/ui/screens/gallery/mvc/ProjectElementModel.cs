@@ -5,7 +5,6 @@ using amazon.lib;
 using aux;
 using application.logic;
 using amazon.lib.RevisionControl;
-using Evvirel.Core.Geometry;
 using UnityEngine;
 using vim;
 using vim.AppOp;
