@@ -10,7 +10,6 @@ using UnityEngine.UI;
 using AppProfiler;
 using amazon.lib;
 using issue;
-using Service;
 using services;
 using vim;
 using static vim.Marker;

@@ -1,6 +1,6 @@
 #nullable enable
 using amazon.lib;
-using amazon.lib.MarkerWebAPI;
+using static amazon.lib.MarkerWebAPI;
 using aux;
 using rfi.elevating;
 using System;

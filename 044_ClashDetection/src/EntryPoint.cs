@@ -9,7 +9,6 @@ using integration.asite;
 using integration.sharepoint;
 using CyteMex;
 using DorviLin;
-using scene;
 using settings;
 using ui;
 using ui.common;

@@ -1,5 +1,4 @@
 using aux;
-using filter;
 using info;
 using input2;
 using input2.tools;

@@ -13,7 +13,7 @@ using input2.tools;
 using System.Threading.Tasks;
 using issue;
 using issue.filter;
-using layout;
+using static layout;
 
 public class IssueTrackerScreen : MonoBehaviour, IToggleConsumer, IConsumer
 {

@@ -6,7 +6,7 @@ using aux;
 using ClashDetection;
 using input2;
 using Localization;
-using layout;
+using static layout;
 using project.settings;
 using Properties;
 using ui5;

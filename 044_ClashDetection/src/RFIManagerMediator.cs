@@ -1,5 +1,5 @@
 using System;
-using amazon.lib.MarkerWebAPI;
+using static amazon.lib.MarkerWebAPI;
 using ui5;
 using amazon.lib;
 

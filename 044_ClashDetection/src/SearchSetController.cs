@@ -20,7 +20,6 @@ using ui5;
 using Properties;
 using static ralveto.Project.Props5.Search;
 using static vim.Marker;
-using Extensions;
 using SSet;
 using Vector2 = UnityEngine.Vector2;
 

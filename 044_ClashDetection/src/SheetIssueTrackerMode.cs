@@ -7,7 +7,6 @@ using List = System.Collections.Generic.List<vim.Marker>;
 using UnityEngine;
 using vim;
 using vim.language;
-using chat;
 using issue;
 using markup;
 using UnityEngine.UI;

@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using ralveto;
 using amazon.lib;
-using amazon.lib.Web;
+using static amazon.lib.Web;
 using DorviLin;
 
 /// <summary>

@@ -7,7 +7,7 @@ using System.Threading;
 using ralveto;
 using vim;
 using amazon.lib;
-using amazon.lib.Web;
+using static amazon.lib.Web;
 using DorviLin;
 
 /// <summary>

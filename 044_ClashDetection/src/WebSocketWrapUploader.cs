@@ -1,7 +1,7 @@
 using System;
 using ralveto;
 using amazon.lib;
-using amazon.lib.Web;
+using static amazon.lib.Web;
 using DorviLin;
 using DorviLin.RPC;
 using amazon.lib.WebSocketWrap;

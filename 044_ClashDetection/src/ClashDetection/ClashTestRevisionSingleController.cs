@@ -5,7 +5,7 @@ using amazon.lib;
 using @async;
 using aux;
 using ClashDetection.ClashTestRevision;
-using ClashDetection.Context;
+using static ClashDetection.Context;
 using ClashDetection.TestPanel;
 using IglooInputHelper;
 using input2;

@@ -13,7 +13,7 @@ namespace embedded_viewer
 {
     using System.Text.Json.Nodes;
     using aux;
-    using Evvirel.Sheets;
+    using static Evvirel.Sheets;
     using static SheetViewer;
     using static ImageViewer;
     using view360;

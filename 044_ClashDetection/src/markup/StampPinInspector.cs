@@ -1,4 +1,3 @@
-using TMPLocalizationExtension;
 using input2;
 using ui.common;
 using System;

@@ -1,6 +1,6 @@
 using System;
 using UnityEngine;
-using OpenData;
+using static OpenData;
 using ui5;
 using UnityEngine.UI;
 using markup.create;

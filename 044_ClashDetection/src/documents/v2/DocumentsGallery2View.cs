@@ -10,7 +10,6 @@ using documents.v2.operationResults;
 namespace documents.v2
 {
 
-    using pathView;
     
 
     /// <summary>

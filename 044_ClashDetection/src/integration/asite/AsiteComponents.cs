@@ -1,4 +1,4 @@
-using amazon.lib.CDE.Asite;
+using static amazon.lib.CDE.Asite;
 using ui6;
 
 namespace integration.asite

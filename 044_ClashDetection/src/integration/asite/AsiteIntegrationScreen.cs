@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using amazon.lib;
-using amazon.lib.CDE.Asite;
+using static amazon.lib.CDE.Asite;
 using application.logic;
 using aux;
 using input2;

@@ -1,6 +1,6 @@
 using System;
 using amazon.lib;
-using amazon.lib.CDE.Asite;
+using static amazon.lib.CDE.Asite;
 using aux;
 using ui5;
 using UnityEngine;

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using application.logic;
-using amazon.lib.CDE.Asite;
+using static amazon.lib.CDE.Asite;
 using loader;
 using aux;
 using static aux.TypeHelperShared;

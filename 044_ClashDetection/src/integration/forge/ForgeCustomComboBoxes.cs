@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using amazon.lib.Forge;
+using static amazon.lib.Forge;
 using UnityEngine;
 using ralveto;
 

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using amazon.lib.Forge;
+using static amazon.lib.Forge;
 using application.logic;
 using aux;
 using loader;

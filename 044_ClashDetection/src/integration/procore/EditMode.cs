@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Localization;
 
 using amazon.lib;
-using amazon.lib.Procore;
+using static amazon.lib.Procore;
 
 using aux;
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using amazon.lib.Procore;
+using static amazon.lib.Procore;
 using ralveto;
 
 namespace integration.procore

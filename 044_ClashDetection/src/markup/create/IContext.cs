@@ -1,7 +1,7 @@
 using UnityEngine;
 
 using ralveto;
-using OpenData;
+using static OpenData;
 
 namespace markup.create
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using amazon.lib;
-using amazon.lib.TransferSettings;
+using static amazon.lib.TransferSettings;
 using aux;
 using input2;
 using loader;

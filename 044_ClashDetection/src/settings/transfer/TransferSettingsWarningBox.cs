@@ -6,7 +6,6 @@ using aux;
 using input2;
 using ProjectSettings;
 using ProjectSettings.Export;
-using Service;
 using UI;
 using UnityEngine;
 using UnityEngine.UI;
