@@ -5,8 +5,7 @@ using amazon.lib;
 using System.Windows;
 using vim;
 using vim.AppOp;
-using vim.MarkerAPI.Cache;
-using vib.Utils;
+using static vim.MarkerAPI.Cache;
 
 namespace DrabeVex
 {

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using amazon.lib;
 using QuavoBex;
-using QuavoBex.RPC;
+using static QuavoBex.RPC;
 
 namespace DrabeVex
 {
