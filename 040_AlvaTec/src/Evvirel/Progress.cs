@@ -5,8 +5,6 @@
 
 using pbr = global::SilentOrbit.ProtocolBuffers;
 using pbc = global::System.Collections.Generic;
-using pb = global::vim.Solid;
-using vdb = global::vim.VimDataBridge;
 using System;
 using System.IO;
 
