@@ -1,5 +1,5 @@
 using DorviLin;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 
 
 using System;

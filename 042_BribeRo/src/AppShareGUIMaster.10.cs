@@ -1,7 +1,7 @@
 using amazon.lib;
 using PellaTia;
 using DorviLin;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 using BribeRo.ViewModels;
 using Scheduler.Library.Cache;
 using Scheduler.Library.Events;
@@ -27,7 +27,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using ralveto;
-using vib.Containers;
 using ralveto.db;
 using vim;
 using vim.Rpc;

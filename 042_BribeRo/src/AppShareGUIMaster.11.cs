@@ -9,7 +9,7 @@ using System.Windows.Interop;
 using PellaTia;
 using EvvirelScheduler;
 using DorviLin;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 using amazon.lib;
 using ralveto;
 using vim;

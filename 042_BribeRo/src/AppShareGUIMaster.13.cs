@@ -4,7 +4,7 @@ using App.Utils;
 using AppOp;
 using Microsoft.Win32;
 using DorviLin;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 using DorviLin.RPC.ConnectionSettings.Zmq;
 using DorviLin.RPC.ConnectionSettings.Zmq.Helpers;
 using DorviLin.RPC.ConnectionSettings.Zmq.Helpers.Options;

@@ -1,6 +1,6 @@
 using amazon.lib;
 using DorviLin;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 using System;
 using System.Collections.Generic;
 using System.IO;

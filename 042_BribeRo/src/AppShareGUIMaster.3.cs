@@ -8,7 +8,7 @@ using System.IO;
 using System.Windows;
 
 using amazon.lib;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using amazon.lib.WebSocketWrap;
 using amazon.lib.Web;
 
@@ -16,13 +16,12 @@ using PellaTia;
 
 using Evvirel.Scheduler.Library.Wrappers;
 using Scheduler.Library;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 
 using SharedGui.CustomControls;
 
 using vim;
 using ralveto;
-using vib.Utils;
 using ralveto.db;
 
 

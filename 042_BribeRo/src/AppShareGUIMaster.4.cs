@@ -17,7 +17,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Windows;
 using ralveto;
-using vib.cloud;
 using ralveto.db;
 using vim;
 using vim.AppOp;

@@ -1,7 +1,7 @@
 using Microsoft.Win32.TaskScheduler;
 using BribeRo.Tabs.OptionsTabs;
 using amazon.lib;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 using vim;
 using BribeRo.Tabs;
 using static BribeRo.BaseExportViewModel;

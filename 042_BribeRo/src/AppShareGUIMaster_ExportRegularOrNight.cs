@@ -1,6 +1,6 @@
 using amazon.lib;
 using DorviLin;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 using DorviLinCommon;
 using BribeRo.Tabs;
 using EvvirelWebAPI;

@@ -9,7 +9,6 @@ using DorviLin;
 using BribeRo.Tabs;
 using BribeRo.Tabs.OptionsTabs;
 using ralveto;
-using vib.Utils;
 using Log = amazon.lib.Log;
 
 namespace BribeRo;

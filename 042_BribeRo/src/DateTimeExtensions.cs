@@ -1,3 +1,4 @@
+using System;
 using PellaTia;
 
 namespace BribeRo;

@@ -4,6 +4,7 @@ using OfficeOpenXml.Style;
 using DorviLin;
 using Evvirel.Clashes;
 using System;
+using static vim.BcfAxesExtensions;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;

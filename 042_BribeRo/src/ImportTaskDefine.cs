@@ -1,5 +1,5 @@
 using System;
-using vib.Project;
+using static ralveto.Project;
 
 namespace BribeRo
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Collections.ObjectModel;
-using vib.Project;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;

@@ -17,7 +17,7 @@ using PellaTia;
 using Microsoft.Win32;
 using EvvirelClient.UI;
 using DorviLin;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 using BribeRo.Helpers;
 using Scheduler.Library.Controller;
 using SharedGui;

@@ -13,7 +13,6 @@ using Scheduler.Library.Extensions;
 using SharedGui;
 using SharedGui.CustomControls;
 using SharedGui.Helpers;
-using vib.Utils;
 using vim;
 using vimexp;
 

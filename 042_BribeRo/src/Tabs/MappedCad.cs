@@ -1,6 +1,6 @@
 using System.Text;
+using static ralveto.Project;
 using PellaTia;
-using vib.Project;
 
 namespace BribeRo.Tabs
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using vib.Project;
 using vim;
 using vim.SearchProto;
 using BribeRo.Positioning;

@@ -1,4 +1,4 @@
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using vim;
 using Scheduler.Library.Tasks;
 using Scheduler.Library.Tasks.Export;

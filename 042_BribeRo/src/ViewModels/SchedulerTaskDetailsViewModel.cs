@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using amazon.lib;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using amazon.lib.Statistic;
 using PellaTia;
 using Scheduler.Library.StatisticEvent;

@@ -21,7 +21,6 @@ using System.Windows.Input;
 using amazon.lib;
 using Scheduler.Library.Tasks.Helpers;
 using ralveto.DataModels;
-using vib.Utils;
 using vim;
 using vim.AppOp;
 using SharedScenesData = SharedGui.Scheduler.Data.SharedScenesData;

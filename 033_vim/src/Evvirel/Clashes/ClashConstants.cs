@@ -58,6 +58,9 @@ namespace Evvirel.Clashes
         Clashing = 0,
         Resolved = 1,
         Approved = 2,
+
+        // the spellings 042's Excel export uses
+        CLASHING = Clashing, RESOLVED = Resolved, APPROVED = Approved,
     }
 
     public enum ClashReviewStatus
@@ -66,6 +69,9 @@ namespace Evvirel.Clashes
         Reviewed = 1,    // by ISSUE_REVIEW_STATUS class in C#
         Approved = 2,    // PrivivioRC/Issue/IssueData.h
         OnHold = 3,
+
+        // the spellings 042's Excel export uses
+        NOT_REVIEWED = NotReviewed, REVIEWED = Reviewed, APPROVED = Approved, ON_HOLD = OnHold,
     }
 
     public enum SLocationFilterOperation

@@ -9,7 +9,10 @@ namespace Evvirel.Clashes
         
         Started,
         
-        ReadyForNext
+        ReadyForNext,
+
+        // the spellings 042's Excel export answers with: the workbook created (started), a batch taken (ready for the next)
+        ERROR = Error, CREATED = Started, DATA_PROCESSED = ReadyForNext,
     }
     
     /// <summary>
