@@ -4,7 +4,6 @@ using System.Windows.Threading;
 using amazon.lib;
 using vim;
 using ralveto;
-using vib.Utils;
 using DorviLin;
 
 
