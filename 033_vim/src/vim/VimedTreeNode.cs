@@ -44,6 +44,7 @@ namespace vim
     public ulong unique_id { get; set; }
     public string cad_model_id { get; set; }
     public string display_name { get; set; }
+    public string UserName { get; set; } // the name the user gave the model (a Revit cloud model's), shown before DisplayName; null when none
     public SceneStats stats { get; set; }
     public bool invisible { get; set; }
     /// <summary>
