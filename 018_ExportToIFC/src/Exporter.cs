@@ -17,7 +17,7 @@ using ralveto.ProjectExtensions.Hierarchy;
 using ralveto.ProjectExtensions.Models;
 using ralveto.Utility;
 using vim;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace ExportToIFC
 {
@@ -153,9 +153,9 @@ namespace ExportToIFC
         /// </summary>
         private void ExportModel(IModel model, ProgressWrapper progress)
         {
-            if (model is PointCloudModel && _ifcContext.IfcType == ArgsExportIFC.IFCType.IFC2x3_3)
+            if (model is PointCloudModel && _ifcContext.IfcType == ArgsExportIFC.IFCType.IFC2x3)
             {
-                Log.Warning($"{model.Node.DisplayName} is a Point Cloud. It's not supported by {ArgsExportIFC.IFCType.IFC2x3_3}");
+                Log.Warning($"{model.Node.DisplayName} is a Point Cloud. It's not supported by {ArgsExportIFC.IFCType.IFC2x3}");
                 return;
             }
             
@@ -167,7 +167,7 @@ namespace ExportToIFC
             }
             Log.Write($"propsPath: {propsPath} of node.index: {model.Node.index}");
 
-            using (LogStopwatch.New("Parse scene", null, true, true, maxMsToIgnore: 10))
+            using (LogStopwatch.New("Parse scene", null, true, true, min_total_time_ms_to_log: 10))
             {
                 var ifcProject = IfcProjectFactory.GetProject(GetIfcFilePath(model.FileName), _ifcContext);
 

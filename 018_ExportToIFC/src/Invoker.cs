@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 using vim;
 using ralveto;
 using System.IO;
-using vib.Utils;
+using static ralveto.Utils;
 using DorviLin;
 using System.Threading;
 using PellaTia;
@@ -211,16 +211,16 @@ namespace ExportToIFC
             {
                 case "2x3":
                 case "IFC2x3":
-                    return ArgsExportIFC.IFCType.IFC2x3_3;
+                    return ArgsExportIFC.IFCType.IFC2x3;
                 case "4":
                 case "IFC4":
-                    return ArgsExportIFC.IFCType.IFC4_1;
+                    return ArgsExportIFC.IFCType.IFC4;
             }
 
             // Any unknown value, or a missing one, falls back to IFC4 and is logged rather than
             // rejected.
-            Log.Write($"Unsupported IFC Type ({token}), default is {ArgsExportIFC.IFCType.IFC4_1}");
-            return ArgsExportIFC.IFCType.IFC4_1;
+            Log.Write($"Unsupported IFC Type ({token}), default is {ArgsExportIFC.IFCType.IFC4}");
+            return ArgsExportIFC.IFCType.IFC4;
         }
         
         //------------- evvirelClient ---------------

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using ralveto.db;
 
 namespace ExportToIFC.Evvirel.Extensions;

@@ -10,7 +10,7 @@ using ExportToIFC.IFC.Factories;
 using ExportToIFC.IFC.TypeDeducing;
 using ralveto;
 using ralveto.db;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using ralveto.ProjectExtensions.Fragments.Description;
 using ralveto.ProjectExtensions.Hierarchy;
 using ralveto.ProjectExtensions.Models;
@@ -127,23 +127,23 @@ namespace ExportToIFC.IFC.Buildings
             // never be false there, since that case is handled above.
             switch (obj.NodeType)
             {
-                case HierarchyNodeType.FAMILY_INSTANCE:
+                case HierarchyNodeType.RevitInstance:
                     // Family instance properties are attached to the storey, so an instance with
                     // no matching level writes nothing.
                     if (levelDef != null)
                         ElementFactory.ParseProperties(obj.Properties.ToList(), levelDef.Value.LevelInstance);
                     break;
-                case HierarchyNodeType.GROUP:
+                case HierarchyNodeType.Group:
                     ElementFactory.CreateParentObject(obj, _typeDeducer, levelDef);
                     break;
                 // OBJECT nodes of any other class fall through to the default branch and become
                 // parent objects only when hierarchy export is on.
-                case HierarchyNodeType.OBJECT when obj is RegularObject or PointCloudObject:
+                case HierarchyNodeType.Geometry when obj is RegularObject or PointCloudObject:
                     ElementFactory.CreateGeometryObject(obj, _typeDeducer, levelDef, _scale);
                     break;
                 default:
                 {
-                    if (obj.NodeType != HierarchyNodeType.FAMILY_INSTANCE && _context.IfcExportSettings.ExportHierarchy)
+                    if (obj.NodeType != HierarchyNodeType.RevitInstance && _context.IfcExportSettings.ExportHierarchy)
                         ElementFactory.CreateParentObject(obj, _typeDeducer, levelDef);
                     break;
                 }
@@ -208,7 +208,7 @@ namespace ExportToIFC.IFC.Buildings
         {
             switch (_context.IfcType)
             {
-                case ArgsExportIFC.IFCType.IFC2X3:
+                case ArgsExportIFC.IFCType.IFC2x3:
                 case ArgsExportIFC.IFCType.IFC4:
                 {
                     // Grids are only written for IFC2X3 and IFC4; other schema types log a warning
@@ -270,7 +270,7 @@ namespace ExportToIFC.IFC.Buildings
         {
             switch (_context.IfcType)
             {
-                case ArgsExportIFC.IFCType.IFC2X3:
+                case ArgsExportIFC.IFCType.IFC2x3:
                 case ArgsExportIFC.IFCType.IFC4:
                     return CreatePolyLineGrid(grid, modelScale);
             }

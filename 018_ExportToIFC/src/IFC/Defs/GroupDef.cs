@@ -1,4 +1,3 @@
-using Rooms = vim.Scene3Room3Def;
 
 namespace ExportToIFC.IFC.Defs
 {

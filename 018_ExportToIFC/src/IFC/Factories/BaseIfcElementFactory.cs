@@ -12,7 +12,7 @@ using System.Text;
 using ralveto;
 using ralveto.db;
 using ralveto.ProjectExtensions.Fragments;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using ralveto.ProjectExtensions.Fragments.Description;
 using ralveto.ProjectExtensions.Hierarchy;
 using ralveto.ProjectExtensions.Meshes;
@@ -61,6 +61,23 @@ public abstract class BaseIfcElementFactory<TObject, TMesh, TFragment> : IIfcEle
 		Parents[hierarchyObject.Item.id] = ifcInstance;
 
 		ParseProperties(hierarchyObject.Properties.ToList(), ifcInstance.Handle);
+	}
+
+	public void CreateGeometryObject(IObject meshObject, BaseIfcTypeDeducer typeDeducer, IfcLevelDef? levelDef, double scale)
+	{
+		if (meshObject is not TObject tObject) return;
+		var ifcInstance = CreateElement(tObject, typeDeducer, scale);
+		if (ifcInstance == 0) return;
+
+		// Placed like a parent object: under its exported parent, else the level or building.
+		if (meshObject.Parent != null &&
+		    Parents.TryGetValue(meshObject.Parent.Item.id, out var parentObject) &&
+		    meshObject.Parent == parentObject.BaseObject)
+			sdaiAppend(parentObject.Composition, sdaiINSTANCE, ifcInstance);
+		else
+			sdaiAppend(levelDef?.RelatedElements ?? Building.ElementsHandler, sdaiINSTANCE, ifcInstance);
+
+		ParseProperties(meshObject.Properties.ToList(), ifcInstance);
 	}
 
 	public void ParseProperties(IReadOnlyCollection<AttribValue> properties, nint element)

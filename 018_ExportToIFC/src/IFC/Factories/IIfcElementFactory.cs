@@ -2,7 +2,7 @@ using ExportToIFC.IFC.TypeDeducing;
 using System;
 using System.Collections.Generic;
 using ExportToIFC.IFC.Defs;
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using ralveto.ProjectExtensions.Hierarchy;
 
 namespace ExportToIFC.IFC.Factories;

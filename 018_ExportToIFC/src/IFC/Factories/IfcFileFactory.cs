@@ -268,7 +268,7 @@ public class IfcFileFactory
         return ifcType switch
         {
             ArgsExportIFC.IFCType.IFC4 => "IFC4.exp",
-            ArgsExportIFC.IFCType.IFC2X3_TC1 => "IFC2X3_TC1.exp",
+            ArgsExportIFC.IFCType.IFC2x3 => "IFC2X3_TC1.exp",
             _ => throw new ArgumentOutOfRangeException(nameof(ifcType), ifcType, "Chosen IFC type is unsupported")
         };
     }
@@ -317,7 +317,7 @@ public class IfcFileFactory
         return ifcType switch
         {
             ArgsExportIFC.IFCType.IFC4 => "IFC4",
-            ArgsExportIFC.IFCType.IFC2X3_TC1 => "IFC2X3",
+            ArgsExportIFC.IFCType.IFC2x3 => "IFC2X3",
             _ => "UNKNOWN"
         };
     }

@@ -1,6 +1,5 @@
 using Objects = ralveto.ProjectExtensions.Hierarchy;
 using Meshes = ralveto.ProjectExtensions.Meshes;
-using Rooms = vim.Scene3Room3Def;
 using Fragments = ralveto.ProjectExtensions.Fragments;
 using FragmentDescription = ralveto.ProjectExtensions.Fragments.Description;
 
@@ -12,9 +11,7 @@ using IfcEngine;
 using ExportToIFC.Common;
 using ExportToIFC.IFC.Defs;
 using ExportToIFC.IFC.Buildings;
-using ExportToIFC.IFC.Properties;
 using ExportToIFC.IfcEngine;
-using ExportToIFC.IFC.Extensions;
 
 namespace ExportToIFC.IFC.Factories
 {
@@ -73,7 +70,7 @@ namespace ExportToIFC.IFC.Factories
                 {
                     // Each point is its own nested aggregate of three reals, giving CoordList its
                     // list-of-lists shape.
-                    nint pointListAggregate = Engine.sdaiCreateAggr(ifcItemExtension, nint.Zero);
+                    nint pointListAggregate = Engine.sdaiCreateAggr(ifcItemExtension, IntPtr.Zero);
                     double pointX = point.x;
                     double pointY = point.y;
                     double pointZ = point.z;

@@ -1,7 +1,5 @@
 using Meshes = ralveto.ProjectExtensions.Meshes;
 using Objects = ralveto.ProjectExtensions.Hierarchy;
-using Rooms = vim.Scene3Room3Def;
-using Document = vim.Scene3Document3Def;
 using Fragments = ralveto.ProjectExtensions.Fragments;
 using Scene3Fragment3Def = vim.Scene3Fragment3Def;
 using FragmentDescription = ralveto.ProjectExtensions.Fragments.Description;
@@ -15,7 +13,6 @@ using ExportToIFC.IFC.Defs;
 
 using ExportToIFC.IFC.Buildings;
 using ExportToIFC.IfcEngine;
-using ExportToIFC.IFC.Extensions;
 using ExportToIFC.IFC.Factories;
 
 using vimObjects = vim;
@@ -151,7 +148,7 @@ namespace ExportToIFC.IFC.Factories
             {
                 // Each coordinate triple is a nested aggregate of three reals, as CoordList
                 // expects.
-                nint point = Engine.sdaiCreateAggr(face, nint.Zero);
+                nint point = Engine.sdaiCreateAggr(face, IntPtr.Zero);
                 double x = vertex.x;
                 double y = vertex.y;
                 double z = vertex.z;
@@ -168,7 +165,7 @@ namespace ExportToIFC.IFC.Factories
             // Leftover indices that do not complete a triangle are dropped.
             for (int triIndex = 0; triIndex < fragment.Indices.Length / 3; triIndex++)
             {
-                nint tri = Engine.sdaiCreateAggr(face, nint.Zero);
+                nint tri = Engine.sdaiCreateAggr(face, IntPtr.Zero);
 
                 int pointIndex = triIndex * 3;
 

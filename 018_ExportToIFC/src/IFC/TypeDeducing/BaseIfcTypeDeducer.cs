@@ -7,10 +7,10 @@ using amazon.lib;
 using ExportToIFC.Common.Mapping;
 using ExportToIFC.Evvirel.Extensions;
 
-using vib.Project.Props5;
+using static ralveto.Project.Props5;
 using ralveto.ProjectExtensions.Hierarchy;
 using vim;
-using vim.ArgsExportIFC;
+using static vim.ArgsExportIFC;
 
 namespace ExportToIFC.IFC.TypeDeducing
 {

@@ -1,7 +1,7 @@
 using ralveto.ProjectExtensions.Hierarchy;
 
 using vim;
-using vim.ArgsExportIFC;
+using static vim.ArgsExportIFC;
 
 namespace ExportToIFC.IFC.TypeDeducing
 {

@@ -15,17 +15,17 @@ namespace ExportToIFC.IFC.TypeDeducing
         {
             switch (hostAppId)
             {
-                case HostApp.Id.AUTOCAD:
+                case HostApp.Id.Autocad:
                     return new AutoCadIfcTypeDeducer(exportFullHierarchy);
                 case HostApp.Id.REVIT:
                     return new RevitIfcTypeDeducer(exportFullHierarchy);
-                case HostApp.Id.TEKLA:
+                case HostApp.Id.Tekla:
                     return new TeklaIfcTypeDeducer(exportFullHierarchy);
-                case HostApp.Id.ARCHICAD:
+                case HostApp.Id.Archicad:
                     return new ArchiCadIfcTypeDeducer(exportFullHierarchy);
-                case HostApp.Id.VECTORWORKS:
+                case HostApp.Id.VectorWorks:
                     return new VectorWorksIfcTypeDeducer(exportFullHierarchy);
-                case HostApp.Id.NAVISWORKS:
+                case HostApp.Id.Navisworks:
                     return new Navisworks(exportFullHierarchy);
                 default:
                     return new CommonIfcTypeDeducer(exportFullHierarchy);

@@ -35,6 +35,7 @@ namespace ralveto
         }
 
         public static Matrix4 CreateIdentity() => new Matrix4(true);
+        public static Matrix4 CreateIdentity(bool rotRowMajor) => new Matrix4(true) { rotRowMajor = rotRowMajor };
 
         public double this[int row, int col]
         {
