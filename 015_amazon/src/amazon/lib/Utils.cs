@@ -116,13 +116,13 @@ namespace ralveto
         {
             if (ticket is not Ticket t)
             {
-                Debug.Fail("ITicket isn't Ticket instance.");
+                System.Diagnostics.Debug.Fail("ITicket isn't Ticket instance.");
                 return null;
             }
             string[] split = ticket.Value.Split('&');
             if (split.Length < 2)
             {
-                Debug.Fail("invalid ticket format");
+                System.Diagnostics.Debug.Fail("invalid ticket format");
                 return null;
             }
             return split[0];

@@ -91,7 +91,7 @@ namespace amazon.lib
                 return;
             Task.Run(async () =>
             {
-                var resInfo = (await CachedDownloadAsync(Context.Unsafe, progress, url, addExt)).Item1;
+                var resInfo = (await CachedDownloadAsync(Context.Unsafe, progress as IProgressReporter, url, addExt)).Item1;
 
 
                 answer.Invoke(resInfo.res, resInfo.resultString );

@@ -57,7 +57,7 @@ namespace vim.AppOp
 		/// A context for an operation on this resource, cancelled when the resource closes (or
 		/// when the given token is).
 		/// </summary>
-		public Context NewContext(string appOpName, CancellationToken token = default)
+		public Context NewContext(string appOpName = null, CancellationToken token = default)
 		{
 			var own = Token;
 			if (!token.CanBeCanceled)

@@ -1,0 +1,26 @@
+// Written for the build: the ref overloads of JsonElement.TryGetValue that RevisionControl.9/.17/.18 call
+// (declared nowhere in the tree). Unlike vim.JsonExtMethods' out overloads they leave the value as it was when
+// the key is missing or of another kind (see the comments at the callers in RevisionControl.9.cs).
+using System.Text.Json;
+
+namespace vim
+{
+    public static class JsonExtRefMethods
+    {
+        public static bool TryGetValue(this JsonElement JsonElement, string property, ref JsonElement value)
+        {
+            if (!JsonExtMethods.TryGetValue(JsonElement, property, out JsonElement found))
+                return false;
+            value = found;
+            return true;
+        }
+
+        public static bool TryGetValue(this JsonElement JsonElement, string property, ref bool value)
+        {
+            if (!JsonExtMethods.TryGetValue(JsonElement, property, out bool found))
+                return false;
+            value = found;
+            return true;
+        }
+    }
+}
