@@ -737,6 +737,10 @@ namespace vim.AppOp
 			IncComplete = 0b000_010_000_000,
 			SetTotal = 0b000_100_000_000,
 			IncTotal = 0b001_000_000_000,
+			// the names ClouderProject.4's upload masks use: the title is the operation name; the confirmation bits are their own
+			SetTitle = OperationName,
+			SetConfirmationVisible = 0b010_000_000_000,
+			SetSetConfirmationForce = 0b100_000_000_000,
 		};
 		public CmdEnum cmdEnum { get; set; }
 		/// <summary>

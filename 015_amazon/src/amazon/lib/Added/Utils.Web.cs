@@ -9,6 +9,16 @@ namespace ralveto
 {
     public static partial class Utils
     {
+        /// <summary>A duration in milliseconds for the logs (upload/clash timings): "850ms", "12.3s", "4m 05s".</summary>
+        public static string MillisecToString(long ms)
+        {
+            if (ms < 1000)
+                return ms + "ms";
+            if (ms < 60000)
+                return (ms / 1000.0).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + "s";
+            return (ms / 60000) + "m " + (ms / 1000 % 60).ToString("00") + "s";
+        }
+
         /// <summary>The running program's product name (its AssemblyProduct, else its assembly name).</summary>
         public static string ProductName
         {
