@@ -583,7 +583,7 @@ namespace amazon.lib
             }
         }
 
-        public static Task<(ResultInfo, NameValueCollection)> DownloadFileTryAsync(Context ctx, IProgressReporter pr, string url, string contentFilePath, int timeoutMs = -1)
+        public static Task<(ResultInfo res, NameValueCollection)> DownloadFileTryAsync(Context ctx, IProgressReporter pr, string url, string contentFilePath, int timeoutMs = -1)
         {
             var args = DownloadFileTryArgs();
             args.requestString = url;
@@ -591,7 +591,7 @@ namespace amazon.lib
             return DownloadFileTryAsync(ctx, pr, args, contentFilePath);
         }
 
-        public static Task<(ResultInfo, NameValueCollection)> DownloadFileTryAsync(Context ctx, IProgressReporter pr, SendRequestAsyncArgs args, string contentFilePath)
+        public static Task<(ResultInfo res, NameValueCollection)> DownloadFileTryAsync(Context ctx, IProgressReporter pr, SendRequestAsyncArgs args, string contentFilePath)
         {
             var progress = new RevisionControl.ProgressAsyncBridge(ctx, pr);
             args.progress = progress;
@@ -917,7 +917,7 @@ namespace amazon.lib
 
 
 
-        public static Task<(ResultInfo, ResultJson)> RequestTryAsync(Context ctx, Methods method, params string[] prms)
+        public static Task<(ResultInfo res, ResultJson resJson)> RequestTryAsync(Context ctx, Methods method, params string[] prms)
         {
             var args = new SendRequestAsyncArgs(true);
             return RequestTryAsync(ctx, method, args, prms);
@@ -925,7 +925,7 @@ namespace amazon.lib
 
 
 
-        internal static Task<(ResultInfo, ResultJson)> RequestTryAsync(Context ctx, Methods method, List<MultipartFormDataItem> contentData, params string[] prms)
+        internal static Task<(ResultInfo res, ResultJson resJson)> RequestTryAsync(Context ctx, Methods method, List<MultipartFormDataItem> contentData, params string[] prms)
         {
             var args = new SendRequestAsyncArgs(true) 
             {
@@ -935,7 +935,7 @@ namespace amazon.lib
         }
 
 
-        public static async Task<(ResultInfo, ResultJson)> RequestTryAsync(Context ctx, Methods method, SendRequestAsyncArgs args, params string[] prms)
+        public static async Task<(ResultInfo res, ResultJson resJson)> RequestTryAsync(Context ctx, Methods method, SendRequestAsyncArgs args, params string[] prms)
         {
             int nAttemps = args.numAttemps;
 
