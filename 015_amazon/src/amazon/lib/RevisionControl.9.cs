@@ -25,11 +25,11 @@ public static partial class RevisionControl {
             {
                 // Forward counts only when a related bit changed, so unchanged reports cause no UI
                 // calls.
-                if ((report.changed & (State.Stuff.complete | State.Stuff.total | State.Stuff.custom_operation)) != 0)
+                if ((report.changed & (State.ChangedEnum.Complete | State.ChangedEnum.Total | State.ChangedEnum.CustomOperation)) != 0)
                 {
                     progressAsync.setOperation((int)report.customOperation, report.complete, report.total);
                 }
-                if ((report.changed & State.Stuff.progress) != 0)
+                if ((report.changed & State.ChangedEnum.Progress) != 0)
                 {
                     progressAsync.set(report.progress);
                 }

@@ -721,6 +721,9 @@ namespace vim.AppOp
 	/// </summary>
 	public struct ProgressReporterCmd
 	{
+		/// <summary>An empty command (ClouderProject.6 builds its commands from it).</summary>
+		public static ProgressReporterCmd Create() => new ProgressReporterCmd();
+
 		/// <summary>
 		/// Сообщения в команде
 		/// </summary>
