@@ -19,6 +19,7 @@ using static ralveto.Utils;
 using vim;
 using vimexp;
 using pro = vimexp.Project;
+using LinkState = vim.LinkState;
 
 using PellaTia;
 

@@ -2,6 +2,7 @@ namespace Evvirel
 {
     using ralveto;
     using vimexp;
+    using Project = vimexp.Project;
     using SharedGui.Cads.Sheets.Components;
 
     /// <summary>

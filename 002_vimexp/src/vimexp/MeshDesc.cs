@@ -46,6 +46,8 @@ namespace vimexp
             TriangleList = Triangles, triangles = Triangles, TRIANGLES = Triangles,
             Line = Lines, lines = Lines, LINES = Lines,
             PointList = Points, POINTS = Points,
+            // 011 (AutoCAD) tris/points.
+            tris = Triangles, points = Points,
         }
 
         public enum PointCloudSource

@@ -1,4 +1,4 @@
-using Router;
+using static DorviLin.Router;
 using System;
 
 namespace DorviLin

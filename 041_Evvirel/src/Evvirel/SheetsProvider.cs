@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using Evvirel.SharedGui.Cads.Sheets;
-using Evvirel.SharedGui.Cads.Sheets.Components;
-using Evvirel.SharedGui.Cads.Sheets.Infrastructure;
+using SharedGui.Cads.Sheets;
+using SharedGui.Cads.Sheets.Components;
+using SharedGui.Cads.Sheets.Infrastructure;
 
 namespace Evvirel
 {

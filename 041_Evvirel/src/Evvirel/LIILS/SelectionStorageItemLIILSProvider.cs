@@ -1,4 +1,4 @@
-using static vim.SearchProto;
+using vim.SearchProto;
 
 namespace Evvirel.LIILS
 {
