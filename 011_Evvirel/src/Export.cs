@@ -20,6 +20,7 @@ using vim;
 using vimexp;
 using pro = vimexp.Project;
 using LinkState = vim.LinkState;
+using Exception = System.Exception;
 
 using PellaTia;
 

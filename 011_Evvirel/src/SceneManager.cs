@@ -45,7 +45,7 @@ namespace Evvirel
             if (CurrentScene != null)
             {
                 CurrentScene.Done();
-                CurrentScene.Close();
+                CurrentScene.Close(false);
                 _sceneStack.Pop();
             }
 

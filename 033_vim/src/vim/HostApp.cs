@@ -1270,6 +1270,9 @@ namespace vim
 
             ASDKnmanager, AutodeskNavisworks, Blogger, Desk_ViewerMobile, Revizor, VIEWER_ANDROID, VIEWER_IOS,
 
+            // Names the AutoCAD plug-in (011) uses.
+            autocad = Autocad, ACAD = Autocad, plant3d = Plant3d,
+
             Undefined = -1, // no host app stored
         }
 

@@ -227,6 +227,8 @@ namespace ralveto.db
             DoubleArea = 9,              // {Double}UnitsId+Double          = 9 area
             DoubleVolume = 10,            // {Double}UnitsId+Double          = 10 volume
             String = 16,                  // a plain string property (vimexp.EntityExport's native properties)
+            // Names the AutoCAD plug-in (041 AutoCADEntityExport) uses.
+            Integer = Int64, Length = DoubleLength, Area = DoubleArea,
         }
     }
 }
