@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Autodesk.AutoCAD.ApplicationServices;
+using Document = Autodesk.AutoCAD.ApplicationServices.Document;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
 using ralveto;

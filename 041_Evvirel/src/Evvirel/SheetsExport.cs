@@ -15,6 +15,7 @@ using Autodesk.AutoCAD.Interop;
 using ACSMCOMPONENTS24Lib;
 using SharedGui.Cads.Sheets.Components;
 using PellaTia;
+using BoundingBoxXYZ = vim.BoundingBoxXYZ;
 
 
 namespace Evvirel
@@ -1013,7 +1014,7 @@ namespace Evvirel
                         {
                             minPt = new Vector3d { x = 0, y = 0, z = 0 },
                             maxPt = new Vector3d { x = Math.Abs(vMax.x - vMin.x), y = 0, z = Math.Abs(vMax.y - vMin.y) },
-                            transform = m.ToTransformD(toMeters)
+                            transform = Utils.ToTransformD(m, toMeters)
                         };
 
                         var mt = mo * m * mi;

@@ -228,7 +228,7 @@ namespace ralveto.db
             DoubleVolume = 10,            // {Double}UnitsId+Double          = 10 volume
             String = 16,                  // a plain string property (vimexp.EntityExport's native properties)
             // Names the AutoCAD plug-in (041 AutoCADEntityExport) uses.
-            Integer = Int64, Length = DoubleLength, Area = DoubleArea,
+            Integer = Int64, Length = DoubleLength, Area = DoubleArea, Volume = DoubleVolume, Boolean = Bool,
         }
     }
 }

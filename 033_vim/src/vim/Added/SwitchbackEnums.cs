@@ -9,6 +9,8 @@ namespace vim.Switchback
         Cancelled = 2,
         NotAvailable = 3,
         IssueMode3dPerspective = 4,
+        // Name the AutoCAD plug-in (011) uses.
+        success = Ok,
     }
 
     public enum MarkerVersion
