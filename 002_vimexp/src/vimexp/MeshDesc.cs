@@ -46,8 +46,8 @@ namespace vimexp
             TriangleList = Triangles, triangles = Triangles, TRIANGLES = Triangles,
             Line = Lines, lines = Lines, LINES = Lines,
             PointList = Points, POINTS = Points,
-            // 011 (AutoCAD) tris/points.
-            tris = Triangles, points = Points,
+            // 011/041 (AutoCAD, Advance Steel) names.
+            tris = Triangles, points = Points, Tris = Triangles, TT_Triangle = Triangles,
         }
 
         public enum PointCloudSource
