@@ -19,6 +19,8 @@ using static ralveto.Utils;
 using vim;
 using vimexp;
 using pro = vimexp.Project;
+using LinkState = vim.LinkState;
+using Exception = System.Exception;
 
 using PellaTia;
 
