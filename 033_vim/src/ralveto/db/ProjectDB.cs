@@ -231,7 +231,7 @@ namespace ralveto.db
 		RevitFamily,
 		RevitInstance,
 		LinkedIfcMesh,
-		MAIN, Main, PRB_INFO, PRB_LOCAL, PRB_MAIN, Viewer
+		MAIN, Main, PRB_INFO, PRB_LOCAL, PRB_MAIN, Viewer, ViewReality
 	}
 
 	public enum ImportRecordType
