@@ -8,7 +8,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using ralveto.DataModels;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace DorviLin
 {

@@ -1,7 +1,7 @@
 using amazon;
 using DorviLin;
 using System.Windows;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace Evvirel
 {

@@ -9,7 +9,7 @@ using vim;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Windows.Interop;
-using vib.Utils;
+using static ralveto.Utils;
 using System.Windows;
 using Evvirel.Core.Geometry;
 using System.Security.Permissions;

@@ -7,7 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using amazon.lib;
 using ralveto.DataModels;
-using vib.Utils;
+using static ralveto.Utils;
 using vim;
 using vim.AppOp;
 using vim.CommandLine;

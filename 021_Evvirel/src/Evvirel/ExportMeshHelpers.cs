@@ -1,7 +1,7 @@
 using amazon.lib;
 using vim;
 using vim.geom.ops;
-using vib.Utils;
+using static ralveto.Utils;
 using vimexp;
 using vim.Vimexp2;
 using System;

@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows;
 using amazon.lib;
-using vib.Utils;
+using static ralveto.Utils;
 using vim;
 using vim.AppOp;
 using vim.Rpc;

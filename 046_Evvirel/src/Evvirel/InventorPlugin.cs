@@ -6,7 +6,7 @@ using System.Windows;
 using DorviLin;
 using System;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 using System.Collections.Generic;
 using vim;
 using System.Text;
