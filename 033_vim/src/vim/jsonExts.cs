@@ -166,6 +166,8 @@ namespace vim
                 default: return e.Element.GetRawText();
             }
         }
+        /// <summary>The number; a non-number element throws InvalidOperationException (JsonElement.GetInt32).</summary>
+        public static explicit operator int(JsonElementExt e) => e.Element.GetInt32();
     }
     public readonly struct JsonElementDefault
     {

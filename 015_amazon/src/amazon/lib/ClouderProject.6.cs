@@ -237,7 +237,7 @@ namespace amazon.lib
             if (isCDELink)
             {
                 CDELink link = new CDELink(this, su.item.location);
-                (ResultInfo resultInfo, string path, CDEsCache.FileExt fext) res = await RequestContentAsync(ctx, pr, link).ConfigureAwait(false);
+                (ResultInfo resultInfo, string path, CDEsCache.FileExt fext) res = await RequestContentAsync(ctx, pr, link, CDELink.FileDownloadSrc.Link).ConfigureAwait(false);
                 var resultInfo = res.resultInfo;
                 var path = res.path;
                 var fext = res.fext;
@@ -330,7 +330,7 @@ namespace amazon.lib
 
             ResultInfo res1;
             string cloudUrl;
-            (res1, cloudUrl) = await getPresignedUrlAsync(ctx, chance_to_not_validate: false, su.item.cloudPath, timeoutMinutes).ConfigureAwait(false);
+            (res1, cloudUrl) = await getPresignedUrlAsync(ctx, upload: false, su.item.cloudPath, timeoutMinutes).ConfigureAwait(false);
             if(!res1.IsOk)
             {
                 return completeWaitingRequest(res1, null, ref su);

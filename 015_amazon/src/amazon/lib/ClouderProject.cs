@@ -182,7 +182,7 @@ internal partial class ClouderProject
         int pathes=content.Pathes();
         for (int i=0;i<pathes;++i)
         {
-          var location=content.GetLocation(index:i);
+          var location=content.GetLocation(i);
           if (location is null)
             continue;
 

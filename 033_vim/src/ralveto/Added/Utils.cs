@@ -162,6 +162,33 @@ namespace ralveto
             return ms;
         }
 
+        /// <summary>Inflates the deflated <paramref name="src"/> into <paramref name="dest"/> (the download
+        /// side of an upload deflated with DeflateStream); both streams stay open.</summary>
+        public static void Decompress2Stream(Stream src, Stream dest)
+        {
+            using (var z = new System.IO.Compression.DeflateStream(src, System.IO.Compression.CompressionMode.Decompress, true))
+                z.CopyTo(dest);
+        }
+
+        /// <summary>The MIME type of a file extension (with or without the dot) for uploads;
+        /// application/octet-stream when unknown.</summary>
+        public static string MimeTypeFromExtension(string ext)
+        {
+            switch ((ext ?? "").TrimStart('.').ToLowerInvariant())
+            {
+                case "jpg": case "jpeg": return "image/jpeg";
+                case "png": return "image/png";
+                case "gif": return "image/gif";
+                case "bmp": return "image/bmp";
+                case "webp": return "image/webp";
+                case "pdf": return "application/pdf";
+                case "txt": return "text/plain";
+                case "csv": return "text/csv";
+                case "json": return "application/json";
+                default: return "application/octet-stream";
+            }
+        }
+
         /// <summary>Runs a file operation, trying again a few times while the file is locked by
         /// another process; the last failure is thrown (logged with name).</summary>
         public static void TryIO(Action action, string name)
