@@ -43,7 +43,7 @@ namespace amazon.lib
                 var ok = true;
                 var res = try_transaction_rollback(dbc =>
                 {
-                    var q = dbc.Table<Content>().Where(row => row.project_revision_id == cur.id && row.content_type == ContentType.CT_Project_Thumb);
+                    var q = dbc.Table<ralveto.db.Content>().Where(row => row.project_revision_id == cur.id && row.content_type == ContentType.CT_Project_Thumb);
                     if (q != null && q.Count() > 0)
                     {
                         ok = false;
@@ -295,7 +295,7 @@ namespace amazon.lib
                 {
                     // если были вставлены thumb, то удалем
                     var removed = false;
-                    var q = dbc.Table<Content>().Where(row => row.project_revision_id == cur.id && row.content_type == ContentType.CT_Project_Thumb);
+                    var q = dbc.Table<ralveto.db.Content>().Where(row => row.project_revision_id == cur.id && row.content_type == ContentType.CT_Project_Thumb);
                     if (q != null && q.Count() > 0)
                     {
                         foreach (var row in q) Delete(dbc, row);
@@ -522,7 +522,7 @@ namespace amazon.lib
                 var removedContent = false;
                 res = try_transaction_commit(dbc =>
                 {
-                    var q = dbc.Table<Content>().Where(row => row.project_revision_id == cur.id);
+                    var q = dbc.Table<ralveto.db.Content>().Where(row => row.project_revision_id == cur.id);
                     if (q != null && q.Count() > 0)
                     {
                         foreach (var row in q)
