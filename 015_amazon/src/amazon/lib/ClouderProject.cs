@@ -558,6 +558,8 @@ internal partial class ClouderProject
     return resTransaction;
   }
 
+  // The rows created in this branch revision are exported by ClouderProject.6's ExportProject* helpers
+  // (rows whose revision id is the branch's), the db models this tree has.
   private async ST.Task<ResultInfo> commitDb(vim.AppOp.Context ctx,vim.AppOp.IProgressReporter? pr,ralveto.db.ProjectRev branch)
   {
     ResultInfo res = ResultInfo.Ok;
@@ -566,22 +568,7 @@ internal partial class ClouderProject
     // contents
     List<amazon.lib.db.ContentJsonTo> contentsJson=new();
 
-    res=try_transaction_rollback((dbc) =>
-    {
-      List<ralveto.db.ContentTo> contentsTo =
-        dbc.Query<ralveto.db.ContentTo>($"SELECT * FROM {ralveto.db.ContentTo.TableName} WHERE {RevisionControl.SQL_EXPORT_NEW_REVISION}");
-
-      foreach (var contentTo in contentsTo)
-      {        
-        ralveto.Project.IContent? content = GetContent((ralveto.db.ContentType)contentTo.type,null);
-        if (content is null)
-          return new ResultInfo((Result)Common.Result.ProjectReferenceNotFound);
-
-        contentsJson.Add(content.ToJson(dbc,branch,new Cloud.CloudOperationContext(pr)));
-      }
-
-      return ResultInfo.Ok;
-    });
+    res=try_transaction_rollback((dbc) => ExportProjectContents(dbc,branch,contentsJson));
     if (!res.IsOk)
       return res;
 
@@ -595,20 +582,7 @@ internal partial class ClouderProject
     // documents
     List<amazon.lib.db.DocumentJsonTo> docsJson=new();
 
-    res=try_transaction_rollback((dbc) =>
-    {
-      List<ralveto.db.DocTo> docsTo =
-        dbc.Query<ralveto.db.DocTo>($"SELECT * FROM {ralveto.db.DocTo.TableName} WHERE {RevisionControl.SQL_EXPORT_NEW_REVISION}");
-      foreach (ralveto.db.DocTo docTo in docsTo)
-      {
-        ralveto.Project.Doc? doc = Prj4_MakeDoc((ralveto.db.DocType)docTo.type,docTo,null);
-        if (doc is null)
-          return new ResultInfo((Result)Common.Result.ProjectReferenceNotFound);
-        docsJson.Add(doc.ToJson());
-      }
-
-      return ResultInfo.Ok;
-    });
+    res=try_transaction_rollback((dbc) => ExportProjectDocuments(dbc,branch,docsJson));
     if (!res.IsOk)
       return res;
 
@@ -622,15 +596,7 @@ internal partial class ClouderProject
     // document contents
     List<amazon.lib.db.DocumentContentJsonTo> documentContentsJson=new();
 
-    res=try_transaction_rollback((dbc) =>
-    {
-      List<ralveto.db.DocumentContentTo> documentContentsTo =
-        dbc.Query<ralveto.db.DocumentContentTo>($"SELECT * FROM {ralveto.db.DocumentContentTo.TableName} WHERE {RevisionControl.SQL_EXPORT_NEW_REVISION}");
-      foreach (ralveto.db.DocumentContentTo documentContentTo in documentContentsTo)
-        documentContentsJson.Add(Prj4_MakeDocContent(documentContentTo,null).ToJson());
-
-      return ResultInfo.Ok;
-    });
+    res=try_transaction_rollback((dbc) => ExportProjectDocumentContents(dbc,branch,documentContentsJson));
     if (!res.IsOk)
       return res;
 
@@ -644,15 +610,7 @@ internal partial class ClouderProject
     // document parts
     List<amazon.lib.db.DocumentPartJsonTo> docPartsJson=new();
 
-    res=try_transaction_rollback((dbc) =>
-    {
-      List<ralveto.db.DocPartTo> docPartsTo =
-        dbc.Query<ralveto.db.DocPartTo>($"SELECT * FROM {ralveto.db.DocPartTo.TableName} WHERE {RevisionControl.SQL_EXPORT_NEW_REVISION}");
-      foreach (ralveto.db.DocPartTo docPartTo in docPartsTo)
-        docPartsJson.Add(Prj4_MakeDocPart(docPartTo,null).ToJson());
-
-      return ResultInfo.Ok;
-    });
+    res=try_transaction_rollback((dbc) => ExportProjectDocumentParts(dbc,branch,docPartsJson));
     if (!res.IsOk)
       return res;
 
@@ -666,15 +624,7 @@ internal partial class ClouderProject
     // document partrs contents
     List<amazon.lib.db.DocumentPartContentJsonTo> documentPartContentsJson=new();
 
-    res=try_transaction_rollback((dbc) =>
-    {
-      List<ralveto.db.DocPartContentTo> documentPartContentsTo =
-        dbc.Query<ralveto.db.DocPartContentTo>($"SELECT * FROM {ralveto.db.DocPartContentTo.TableName} WHERE {RevisionControl.SQL_EXPORT_NEW_REVISION}");
-      foreach (ralveto.db.DocPartContentTo documentPartContentTo in documentPartContentsTo)
-        documentPartContentsJson.Add(Prj4_MakeDocPartContent(documentPartContentTo,null).ToJson());
-
-      return ResultInfo.Ok;
-    });
+    res=try_transaction_rollback((dbc) => ExportProjectDocumentPartContents(dbc,branch,documentPartContentsJson));
     if (!res.IsOk)
       return res;
 
