@@ -835,7 +835,7 @@ namespace amazon.lib
             {
                 // This runs only after every download step returns without a cancel. Here the last
                 // main revision number is recorded and the cover thumbnail is written.
-                var result = Prj4_Param_UpdateLastRevisionNumber(ProjectBranchType.PRB_MAIN);
+                var result = updateProjectParamLastRevision();
                 if (!result.IsOk) return result;
 
                 //если не было обновлений viewpoints(пример: просто упорядочили имена), то обновляем дату модификации каждого viewpoint
