@@ -778,6 +778,9 @@ namespace ralveto
 			}
 
 			public override int Pathes() { return 1; }
+			// The thumbnail's one slot is the Preview subtype (RevisionControl.3 calls these without one).
+			public bool IsLocalExist() => IsLocalExist(ContentSubtype.Preview);
+			public string FullLocalPath() => FullLocalPath(ContentSubtype.Preview);
 
 			public override ItemLocation GetLocation(int indx)
 			{

@@ -860,7 +860,7 @@ namespace amazon.lib
                         var builder = new StringBuilder();
                         Log.GetErrorsString(builder);
                         Log.ClearErrors();
-                        ExceptionSubmit.doSendReport("Clouder", builder);
+                        ExceptionSubmit.doSendReport("Clouder", builder, false);
                     }
                     break;
                 }

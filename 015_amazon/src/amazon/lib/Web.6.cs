@@ -533,6 +533,30 @@ namespace amazon.lib
             {
                 Document = document;
             }
+
+            /// <summary>The named property of the "data" object; default (Undefined) when data is no object or lacks it.</summary>
+            public JsonElement GetJsonProperty(string name)
+            {
+                var data = Document != null && Document.RootElement.ValueKind == JsonValueKind.Object && Document.RootElement.TryGetProperty("data", out var d) ? d : default;
+                return data.ValueKind == JsonValueKind.Object && data.TryGetProperty(name, out var p) ? p : default;
+            }
+
+            /// <summary>Reads "data" as a T; Ok when it parsed to a value, else an error result and value = default.</summary>
+            public ResultInfo ReadObject<T>(out T value)
+            {
+                value = default;
+                try
+                {
+                    if (Document == null || !Document.RootElement.TryGetProperty("data", out var data))
+                        return new ResultInfo(Result.BadResponse, "no data in " + typeof(T).Name + " answer");
+                    value = data.Deserialize<T>();
+                    return value != null ? ResultInfo.Ok : new ResultInfo(Result.BadData, typeof(T).Name + " is null");
+                }
+                catch (Exception e)
+                {
+                    return new ResultInfo(Result.ERR_JsonParseResponse, e.Message, e);
+                }
+            }
         }
     }
 }

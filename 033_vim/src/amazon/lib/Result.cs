@@ -99,7 +99,7 @@ namespace amazon.lib
 			// Members added for the callers in 015/039 (amazon.lib); same-meaning names share a value.
 		OK = Ok,
 		Canceled = UserCancel,
-		Cancelled = UserCancel,
+		Cancelled = 19, // own value: TryPostReport (RevisionControl.cs) lists it beside UserCancel; a non-user cancel (skipped / aborted job)
 		Cancel = UserCancel,
 		Error_User_Cancel = UserCancel,
 		Abort = UserCancel,

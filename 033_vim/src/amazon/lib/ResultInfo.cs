@@ -12,6 +12,8 @@ namespace amazon.lib
     public struct ResultInfo
     {
         public readonly Exception ex;
+        /// <summary>The info is the name of the method that gave the result (callers pass MethodBase.GetCurrentMethod()).</summary>
+        public ResultInfo(Result _res, System.Reflection.MethodBase mth) : this(_res, mth?.Name) { }
         public ResultInfo(Result _res, string? info = null, Exception? ex = null)
         {
             // Clears every field first, since a struct constructor must assign all fields before
@@ -42,7 +44,7 @@ namespace amazon.lib
             {
                 switch (res)
                 {
-                    case Result.Ok: case Result.UserCancel: return true;
+                    case Result.Ok: case Result.UserCancel: case Result.Cancelled: return true;
                     default: return false;
                 }
             }
@@ -64,7 +66,7 @@ namespace amazon.lib
             }
         }
         public bool IsUserCancel => res == Result.UserCancel;
-        public bool IsCancel() => res == Result.UserCancel;
+        public bool IsCancel() => res == Result.UserCancel || res == Result.Cancelled;
         public bool IsNotOk => !IsOk;
 
         public void ThrowIfResultWrong()
