@@ -298,8 +298,9 @@ namespace amazon.lib {
 			var (res, resultJson) = await Web.RequestTryAsync(ctx, Web.Methods.sessions).ConfigureAwait(false);
 			// On a read failure the code is forced to InternalError and an empty Sessions is
 			// returned, so the caller never gets null.
+			Sessions result = null;
 			var res2 = res.res == Result.OK ?
-				resultJson.ReadObject(out Sessions result) :
+				resultJson.ReadObject(out result) :
 				new ResultInfo(Result.InternalError, $"{nameof(RequestSessionsAsync)}: {nameof(resultJson)} is null");
 			Log.Write(nameof(RequestSessionsAsync) + " info: " + Profiler.FinishAsString());
 			if (res2.IsOk) return (res, result);
@@ -559,7 +560,7 @@ namespace amazon.lib {
 		/// </summary>
 		public static async Task<ResultInfo> UpdateUserLicensesAsync(Context ctx) {
 			try {
-				ctx?.ThrowIfCancellationRequested();
+				ctx.CancellationToken.ThrowIfCancellationRequested();
 				var (res, result) = await Web.RequestTryAsync(ctx, Web.Methods.getMetaInfo).ConfigureAwait(false);
 				// This throws unless the code runs on the main thread, because the shared user
 				// caps are written below; the exception is returned as an error result.
@@ -581,6 +582,22 @@ namespace amazon.lib {
 				return res;
 			}catch(OperationCanceledException ex) { return res_canceled(ex); } catch (Exception ex) { return res_err(ex); }
 		}
+
+		/// <summary>Times one request per async flow: Start, then FinishAsString gives the elapsed time for the log.</summary>
+		static class Profiler {
+			static readonly AsyncLocal<System.Diagnostics.Stopwatch> watch = new AsyncLocal<System.Diagnostics.Stopwatch>();
+			public static void Start() => watch.Value = System.Diagnostics.Stopwatch.StartNew();
+			public static string FinishAsString() {
+				var w = watch.Value;
+				if (w == null) return "not started";
+				w.Stop();
+				watch.Value = null;
+				return w.ElapsedMilliseconds + " ms";
+			}
+		}
+
+		static ResultInfo res_canceled(OperationCanceledException ex) => new ResultInfo(Result.UserCancel, ex.Message, ex);
+		static ResultInfo res_err(Exception ex) => new ResultInfo(Result.UnexpectedError, ex.Message, ex);
 
 		[Obsolete("Use LicenseUpdateAsync")]
         public static void RequestLicenseUpdate(int licenseId, Action<ResultInfo> answer) {

@@ -81,6 +81,13 @@ namespace amazon.lib
                 }
             }
 
+            /// <summary>Starts loading the item in the background (tryRun) and returns this provider.</summary>
+            public ProjectItemProvider Init()
+            {
+                _ = tryRun();
+                return this;
+            }
+
             private async Task tryRun()
             {
                 try

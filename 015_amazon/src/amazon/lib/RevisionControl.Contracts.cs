@@ -41,6 +41,8 @@ namespace amazon.lib
         READER = 1,
         GuestRestricted = 2,
         Org = 3,
+        /// <summary>The lowest level that may commit (RevisionControl.CommitAsync, as AccessLevel.upload): organisation members and owners.</summary>
+        upload = Org,
         Owner = 4,
         LocalContent = 5,
         Blocked = 6,

@@ -17,6 +17,7 @@ using System.Threading;
 namespace amazon.lib
 {
     using DorviLin;
+    using AccessLevel = ProjectAccess;
 
     public static partial class RevisionControl
     {
@@ -315,7 +316,7 @@ namespace amazon.lib
         /// existing project is updated. Unexpected is returned only if no branch assigns a result.
         /// </summary>
         static async Task<ResultInfo> CommitAsync(vim.AppOp.Context ctx, IProgressReporter pr, bool bNew, ClouderProject project,
-            string licenseIdForNewProject, bool checkPermissions = true)
+            string licenseIdForNewProject = null, bool checkPermissions = true)
         {
             ResultInfo res = new ResultInfo(Result.Unexpected);
 
