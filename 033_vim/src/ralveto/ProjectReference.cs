@@ -72,6 +72,9 @@ namespace ralveto {
 
         public bool IsLocalStorage => !string.IsNullOrEmpty( LocalStoragePath );
 
+        /// <summary>A reference names a project when it has a bucket name or a file path.</summary>
+        public bool IsValid => IsCloudProject() || !string.IsNullOrEmpty( FilePath );
+
         /// <summary>
         /// Compares bucket names when both sides have one, and otherwise file paths when both have
         /// one. Both comparisons ignore case. A side with neither value is never equal to anything

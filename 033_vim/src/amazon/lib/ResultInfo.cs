@@ -84,6 +84,8 @@ namespace amazon.lib
         public static readonly ResultInfo UserCancel = new ResultInfo { res = Result.UserCancel, info = null, user_info = null };
         public static readonly ResultInfo ServerIsNotInitialized = new ResultInfo(Result.UnexpectedError, "server not inited", null);
         public static readonly ResultInfo AccessDenied = new ResultInfo(Result.AccessDenied, "Access denied", null);
+        /// <summary>The caller passed arguments the method cannot work with (e.g. an invalid project reference).</summary>
+        public static readonly ResultInfo BadCaller = new ResultInfo(Result.WrongParameters, "bad caller", null);
         public static readonly ResultInfo UnexpectedError = new ResultInfo(Result.UnexpectedError, null, null);
         public static readonly ResultInfo IosLocalStorage = new ResultInfo { res = Result.UnexpectedError, info = "Trying to modify project on IOS with shared location" };
         public static readonly ResultInfo MethodIsNotImplemented = new ResultInfo() { res = Result.UnexpectedError, info = "Method is not implemented" };
