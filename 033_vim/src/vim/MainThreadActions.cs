@@ -38,6 +38,17 @@ namespace vim
             return WorkersQueue.RemAction(action);
         }
 
+        /// <summary>
+        /// Throws InvalidOperationException when called off the main (GUI) thread, the one that set
+        /// AsyncUtil.SynchronizationContextUI; before that thread is known nothing is checked.
+        /// </summary>
+        public static void AssertMainThreadThrow()
+        {
+            int mainId = vim.AppOp.AsyncUtil.SynchronizationContextManagedThreadId;
+            if (mainId != -1 && mainId != System.Threading.Thread.CurrentThread.ManagedThreadId)
+                throw new InvalidOperationException("must run on the main thread");
+        }
+
         public static void AddExceptionListener(Action<Exception> listener)
         {
             WorkersQueue.AddExceptionListener(listener);

@@ -196,6 +196,26 @@ namespace amazon.lib
         }
 
 
+        /// <summary>Reads the avatar link and uuid of a user from the server's user record (user?id=).</summary>
+        static async Task<(ResultInfo, string avatarUrl, string uuid)> GetAvatarAsync(Context ctx, string userId)
+        {
+            var (res, json) = await Web.RequestTryAsync(ctx, Web.Methods.userGet, "id", userId).ConfigureAwait(false);
+            using (json)
+            {
+                if (!res.IsOk)
+                    return (res, null, null);
+                try
+                {
+                    var user = new UserInfo(json.Data);
+                    return (ResultInfo.Ok, user.AvatarUrl, user.Uuid);
+                }
+                catch (Exception e)
+                {
+                    return (ProcessAsyncExceptionInfo(e), null, null);
+                }
+            }
+        }
+
         /// <summary>
         /// Opens or clones the source project, generates an exported copy (with issues when
         /// requested) and returns its reference; the global progress reporter and sync meter scale
