@@ -90,6 +90,28 @@ namespace amazon.lib
             return ResultInfo.Ok;
         }
 
+        /// <summary>
+        /// The awaited form of RequestUpdateUserCapsInfo: fetches the region services now and applies
+        /// them to the current user (on the UI thread) before returning; a request failure is returned.
+        /// </summary>
+        public static async Task<ResultInfo> WaitUpdateUserCapsInfoAsync(Context ctx)
+        {
+            string userId = UserInfo.CurrentUser?.UserId;
+            var (res, json) = await Web.RequestTryAsync(ctx, Web.Methods.regionServices).ConfigureAwait(false);
+            using (json)
+            {
+                if (!res.IsOk || json is null)
+                    return res.IsOk ? new ResultInfo(Result.BadResponse, "no services data") : res;
+                await AsyncUtil.UI;
+                // Capabilities fetched for one account are never given to another.
+                if (userId != UserInfo.CurrentUser?.UserId)
+                    return new ResultInfo(Result.TASK_INTERRUPTED, UserInfo.IsLogin ? "User relogin" : "User logout");
+                UserInfo.CurrentUser.UpdateCaps_v4(json.Data);
+                RevisionControl.InvokeOnCurrentUserReady();
+                return ResultInfo.Ok;
+            }
+        }
+
         public static ResultInfo RequestCheckTicket()
         {
             var mth = MethodBase.GetCurrentMethod();
