@@ -430,6 +430,11 @@ namespace amazon.lib {
 			}
 		}
 
+		/// <summary>Updates the local copy of a cloud project from the server (UpdateProjectDBAsync), logging to the client log.</summary>
+		static Task<(ResultInfo, ClouderProject)> updateProjectAsync(Context ctx, IProgressReporter pr, VIB.ProjectReference reference, ClouderProject project,
+			bool updateParamsLocal, int revision = -1, bool onlyOpen = false) =>
+			UpdateProjectDBAsync(ctx, s => Log.Write(s), reference, pr, project, null, onlyOpen, revision, updateParamsLocal);
+
 		private static async Task<(ResultInfo, VIB.Project, bool)> updateAndCommitAsync(Context ctx, IProgressReporter pr, ClouderProject clouderProject, VIB.ProjectReference projectReference) {
 			bool openProject = clouderProject == null;
 			var (res, new_project) = await updateProjectAsync(ctx, pr.CreateChild(0.1f), projectReference, clouderProject, true).ConfigureAwait(false);
