@@ -588,6 +588,23 @@ namespace amazon.lib {
 			}catch(OperationCanceledException ex) { return res_canceled(ex); } catch (Exception ex) { return res_err(ex); }
 		}
 
+		/// <summary>Fetches one licence afresh from the server (license/&lt;lid&gt;) and puts it into the current user's list.</summary>
+		public static async Task<ResultInfo> LicenseUpdateAsync(Context? ctxOrNull, int licenseId) {
+			var ctx = ctxOrNull ?? ResourceGuard.App.NewContext(nameof(LicenseUpdateAsync)); // the obsolete callback form passes null
+			var userId = VIM.UserInfo.CurrentUser?.UserId;
+			var (ret, json) = await Web.RequestTryAsync(ctx, Web.Methods.licenseGet, new[] { Web.LICENSE_ID_TAG, licenseId.ToString() }).ConfigureAwait(false);
+			using (json) {
+				if (!ret.IsOk || json == null) return ret.IsOk ? new ResultInfo(Result.BadResponse, "no licence data") : ret;
+				// A licence fetched for one account is never given to another.
+				if (userId == null || userId != VIM.UserInfo.CurrentUser?.UserId)
+					return new ResultInfo(Result.TASK_INTERRUPTED, VIM.UserInfo.IsLogin ? "User relogin" : "User logout");
+				var lic = default(VIM.UserInfo.License);
+				lic.Set(json.Data);
+				VIM.UserInfo.CurrentUser.SetLicense(lic);
+				return ResultInfo.Ok;
+			}
+		}
+
 		/// <summary>Times one request per async flow: Start, then FinishAsString gives the elapsed time for the log.</summary>
 		static class Profiler {
 			static readonly AsyncLocal<System.Diagnostics.Stopwatch> watch = new AsyncLocal<System.Diagnostics.Stopwatch>();
