@@ -298,8 +298,9 @@ namespace amazon.lib {
 			var (res, resultJson) = await Web.RequestTryAsync(ctx, Web.Methods.sessions).ConfigureAwait(false);
 			// On a read failure the code is forced to InternalError and an empty Sessions is
 			// returned, so the caller never gets null.
+			Sessions result = null;
 			var res2 = res.res == Result.OK ?
-				resultJson.ReadObject(out Sessions result) :
+				resultJson.ReadObject(out result) :
 				new ResultInfo(Result.InternalError, $"{nameof(RequestSessionsAsync)}: {nameof(resultJson)} is null");
 			Log.Write(nameof(RequestSessionsAsync) + " info: " + Profiler.FinishAsString());
 			if (res2.IsOk) return (res, result);
@@ -428,6 +429,11 @@ namespace amazon.lib {
 				lockHostDB?.Dispose();
 			}
 		}
+
+		/// <summary>Updates the local copy of a cloud project from the server (UpdateProjectDBAsync), logging to the client log.</summary>
+		static Task<(ResultInfo, ClouderProject)> updateProjectAsync(Context ctx, IProgressReporter pr, VIB.ProjectReference reference, ClouderProject project,
+			bool updateParamsLocal, int revision = -1, bool onlyOpen = false) =>
+			UpdateProjectDBAsync(ctx, s => Log.Write(s), reference, pr, project, null, onlyOpen, revision, updateParamsLocal);
 
 		private static async Task<(ResultInfo, VIB.Project, bool)> updateAndCommitAsync(Context ctx, IProgressReporter pr, ClouderProject clouderProject, VIB.ProjectReference projectReference) {
 			bool openProject = clouderProject == null;
@@ -559,7 +565,7 @@ namespace amazon.lib {
 		/// </summary>
 		public static async Task<ResultInfo> UpdateUserLicensesAsync(Context ctx) {
 			try {
-				ctx?.ThrowIfCancellationRequested();
+				ctx.CancellationToken.ThrowIfCancellationRequested();
 				var (res, result) = await Web.RequestTryAsync(ctx, Web.Methods.getMetaInfo).ConfigureAwait(false);
 				// This throws unless the code runs on the main thread, because the shared user
 				// caps are written below; the exception is returned as an error result.
@@ -581,6 +587,39 @@ namespace amazon.lib {
 				return res;
 			}catch(OperationCanceledException ex) { return res_canceled(ex); } catch (Exception ex) { return res_err(ex); }
 		}
+
+		/// <summary>Fetches one licence afresh from the server (license/&lt;lid&gt;) and puts it into the current user's list.</summary>
+		public static async Task<ResultInfo> LicenseUpdateAsync(Context? ctxOrNull, int licenseId) {
+			var ctx = ctxOrNull ?? ResourceGuard.App.NewContext(nameof(LicenseUpdateAsync)); // the obsolete callback form passes null
+			var userId = VIM.UserInfo.CurrentUser?.UserId;
+			var (ret, json) = await Web.RequestTryAsync(ctx, Web.Methods.licenseGet, new[] { Web.LICENSE_ID_TAG, licenseId.ToString() }).ConfigureAwait(false);
+			using (json) {
+				if (!ret.IsOk || json == null) return ret.IsOk ? new ResultInfo(Result.BadResponse, "no licence data") : ret;
+				// A licence fetched for one account is never given to another.
+				if (userId == null || userId != VIM.UserInfo.CurrentUser?.UserId)
+					return new ResultInfo(Result.TASK_INTERRUPTED, VIM.UserInfo.IsLogin ? "User relogin" : "User logout");
+				var lic = default(VIM.UserInfo.License);
+				lic.Set(json.Data);
+				VIM.UserInfo.CurrentUser.SetLicense(lic);
+				return ResultInfo.Ok;
+			}
+		}
+
+		/// <summary>Times one request per async flow: Start, then FinishAsString gives the elapsed time for the log.</summary>
+		static class Profiler {
+			static readonly AsyncLocal<System.Diagnostics.Stopwatch> watch = new AsyncLocal<System.Diagnostics.Stopwatch>();
+			public static void Start() => watch.Value = System.Diagnostics.Stopwatch.StartNew();
+			public static string FinishAsString() {
+				var w = watch.Value;
+				if (w == null) return "not started";
+				w.Stop();
+				watch.Value = null;
+				return w.ElapsedMilliseconds + " ms";
+			}
+		}
+
+		static ResultInfo res_canceled(OperationCanceledException ex) => new ResultInfo(Result.UserCancel, ex.Message, ex);
+		static ResultInfo res_err(Exception ex) => new ResultInfo(Result.UnexpectedError, ex.Message, ex);
 
 		[Obsolete("Use LicenseUpdateAsync")]
         public static void RequestLicenseUpdate(int licenseId, Action<ResultInfo> answer) {

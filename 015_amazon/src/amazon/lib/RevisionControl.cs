@@ -17,6 +17,7 @@ using System.Threading;
 namespace amazon.lib
 {
     using DorviLin;
+    using AccessLevel = ProjectAccess;
 
     public static partial class RevisionControl
     {
@@ -315,7 +316,7 @@ namespace amazon.lib
         /// existing project is updated. Unexpected is returned only if no branch assigns a result.
         /// </summary>
         static async Task<ResultInfo> CommitAsync(vim.AppOp.Context ctx, IProgressReporter pr, bool bNew, ClouderProject project,
-            string licenseIdForNewProject, bool checkPermissions = true)
+            string licenseIdForNewProject = null, bool checkPermissions = true)
         {
             ResultInfo res = new ResultInfo(Result.Unexpected);
 
@@ -530,6 +531,15 @@ namespace amazon.lib
                     (HostApp.runtime.ToString() + ((HostApp.id != HostApp.Id.Desk_ViewerMobile) ? "Viewer" : "ViewerMobile")) :
                     (HostApp.runtime.ToString() + (((HostApp.runtime & vim.AppRuntime.ViewerFlag) != 0) ? "Viewer" : ""))
             ;
+        }
+
+        /// <summary>A project kept in local storage needs its storage folder to exist; cloud projects always pass.</summary>
+        static ResultInfo CheckLocalStoragePath(Project project)
+        {
+            if (!project.IsLocalStorage)
+                return ResultInfo.Ok;
+            string path = project.Params.GetLocalStoragePath();
+            return Directory.Exists(path) ? ResultInfo.Ok : new ResultInfo(Result.WrongLocalStoragePath, "local storage folder not found: " + path);
         }
 
         /// <summary>
@@ -860,7 +870,7 @@ namespace amazon.lib
                         var builder = new StringBuilder();
                         Log.GetErrorsString(builder);
                         Log.ClearErrors();
-                        ExceptionSubmit.doSendReport("Clouder", builder);
+                        ExceptionSubmit.doSendReport("Clouder", builder, false);
                     }
                     break;
                 }

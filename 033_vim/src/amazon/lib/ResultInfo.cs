@@ -12,6 +12,8 @@ namespace amazon.lib
     public struct ResultInfo
     {
         public readonly Exception ex;
+        /// <summary>The info is the name of the method that gave the result (callers pass MethodBase.GetCurrentMethod()).</summary>
+        public ResultInfo(Result _res, System.Reflection.MethodBase mth) : this(_res, mth?.Name) { }
         public ResultInfo(Result _res, string? info = null, Exception? ex = null)
         {
             // Clears every field first, since a struct constructor must assign all fields before
@@ -42,7 +44,7 @@ namespace amazon.lib
             {
                 switch (res)
                 {
-                    case Result.Ok: case Result.UserCancel: return true;
+                    case Result.Ok: case Result.UserCancel: case Result.Cancelled: return true;
                     default: return false;
                 }
             }
@@ -64,7 +66,7 @@ namespace amazon.lib
             }
         }
         public bool IsUserCancel => res == Result.UserCancel;
-        public bool IsCancel() => res == Result.UserCancel;
+        public bool IsCancel() => res == Result.UserCancel || res == Result.Cancelled;
         public bool IsNotOk => !IsOk;
 
         public void ThrowIfResultWrong()
@@ -82,6 +84,8 @@ namespace amazon.lib
         public static readonly ResultInfo UserCancel = new ResultInfo { res = Result.UserCancel, info = null, user_info = null };
         public static readonly ResultInfo ServerIsNotInitialized = new ResultInfo(Result.UnexpectedError, "server not inited", null);
         public static readonly ResultInfo AccessDenied = new ResultInfo(Result.AccessDenied, "Access denied", null);
+        /// <summary>The caller passed arguments the method cannot work with (e.g. an invalid project reference).</summary>
+        public static readonly ResultInfo BadCaller = new ResultInfo(Result.WrongParameters, "bad caller", null);
         public static readonly ResultInfo UnexpectedError = new ResultInfo(Result.UnexpectedError, null, null);
         public static readonly ResultInfo IosLocalStorage = new ResultInfo { res = Result.UnexpectedError, info = "Trying to modify project on IOS with shared location" };
         public static readonly ResultInfo MethodIsNotImplemented = new ResultInfo() { res = Result.UnexpectedError, info = "Method is not implemented" };
