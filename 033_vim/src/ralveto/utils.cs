@@ -526,6 +526,13 @@ namespace ralveto
             }
         }
 
+        /// <summary>Keys of the ReadProp/WriteProp table (key 1 is taken by the cache and cleanup settings).</summary>
+        public static class StorageProperties
+        {
+            /// <summary>Serialized DorviLin.MsgClockOffset: the last NTP clock offset (Web.TryUpdateClockOffset).</summary>
+            public const int ClockOffset = 2;
+        }
+
         public static ResultInfo ReadProp( int prop_id, out byte[] val )
         {
             byte[] prop_val = null;

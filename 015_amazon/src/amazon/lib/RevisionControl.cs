@@ -812,6 +812,16 @@ namespace amazon.lib
         }
 
         /// <summary>
+        /// As ProcessAsyncExceptionInfo(exception), first logging the failed request's address and error.
+        /// </summary>
+        public static ResultInfo ProcessAsyncExceptionInfo(Exception exception, IWebRequestWrap wrap)
+        {
+            if (wrap != null)
+                Log.Write("Request failed: {0} {1} {2}", wrap.Url, wrap.Error, wrap.ErrorInfo);
+            return ProcessAsyncExceptionInfo(exception);
+        }
+
+        /// <summary>
         /// Process exception asynchronously
         /// </summary>
         public static Result ProcessAsyncException(Exception exception)

@@ -91,10 +91,10 @@ namespace amazon.lib
                 return;
             Task.Run(async () =>
             {
-                var resInfo = (await CachedDownloadAsync(Context.Unsafe, progress as IProgressReporter, url, addExt)).Item1;
+                var (resInfo, resultString) = await CachedDownloadAsync(Context.Unsafe, progress as IProgressReporter, url, addExt);
 
 
-                answer.Invoke(resInfo.res, resInfo.resultString );
+                answer.Invoke(resInfo.res, resultString );
             });
         }
 
@@ -296,7 +296,7 @@ namespace amazon.lib
 
                         // After the last attempt, a 403 response is reported as the file not
                         // existing in storage rather than as a generic download failure.
-                        if (r != null && r.ResponseObject is HttpResponseMessage httpResponse && httpResponse.StatusCode == HttpStatusCode.Forbidden)
+                        if (r != null && r.ResponseStatusCode == HttpStatusCode.Forbidden)
                             answer.Invoke(new ResultInfo(Result.ws_WEB_S3FileNotExists), r, CompletedSynchronously);
                         else
                             answer.Invoke(new ResultInfo(Result.DownloadFailed), r, CompletedSynchronously);

@@ -168,6 +168,13 @@ namespace amazon.lib
             public CrcEnum crcMethod;
             public string crc;
             public string certificateFilePath;
+            // Download bookkeeping read by SendRequestFileTry: the expected length (0 = unknown, which
+            // skips the length checks), the bytes read and the current output position; checkStatus
+            // is cleared after a failed pass. A copy of this struct does not carry them back.
+            public long contentLength;
+            public long read;
+            public long offsetPos;
+            public bool checkStatus;
 
             public enum CrcEnum
             {
