@@ -108,7 +108,7 @@ namespace amazon.lib
                             // The JSON result is disposed once parsed; the parsed ticket must not
                             // keep references to resultJson.Data.
                             using (resultJson)
-                                userTicket = RevisionControl.parseAnswerAuthRequest(resultJson.Data, vim.UserInfo.CurrentUser.ServerRegion, out res);
+                                userTicket = RevisionControl.parseAnswerAuthRequest(resultJson.Data, vim.UserInfo.CurrentUser.ServerRegion, ref res);
                         }
                 }
                 else

@@ -56,7 +56,7 @@ namespace amazon.lib
             }
 
             var parse = Web.ParseServerRespond(args.requestString, request.ResponseType, request.Response, args.checkTicket);
-            var err = parse.info;
+            var err = parse.resInfo;
             var response = parse.data;
             // SsoAlreadyLogedIn still carries a usable token, so it goes through the same ticket
             // path as Ok; the flag below records which of the two it was.
@@ -167,7 +167,7 @@ namespace amazon.lib
             }
 
             var parse = Web.ParseServerRespond(args.requestString, request.ResponseType, request.Response, args.checkTicket);
-            var info = parse.info;
+            var info = parse.resInfo;
             string path_to_login = null, path_to_check = null;
             var jsonResult = parse.data;
             if (info.IsOk && jsonResult != null)

@@ -163,6 +163,7 @@ namespace amazon.lib
 		ProjectDisposed = -84,
 		NotConnected = -85,
 		InternalError = -86,
+		UNKNOWN_INTERNAL_ERROR = InternalError, // 015 RevisionControl.15 (no ticket)
 		ErrCustomer = -87,
 		ErrConvertAnswer = -88,
 		EFileUnknown = -89,
@@ -209,6 +210,7 @@ namespace amazon.lib
 		ERROR_ISE = -1501,
 		ERROR_IAF = -1502,
 		ProtocolError = -1503,
+		INVALID_PROJECT_NAME = -1504, // 015 RevisionControl.2.2: the reference is not a cloud project's
 		Error_WrongVersion = -125,
 		Error_CDE_RequestError = -126,
 		ErrNoViewerRevision = -127,
