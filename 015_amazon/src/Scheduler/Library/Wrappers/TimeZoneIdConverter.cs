@@ -118,7 +118,7 @@ public static class TimeZoneIdConverter
 
         try
         {
-            await using var timeZonesResourceStream = assembly.GetManifestResourceStream(timeZoneFile);
+            using var timeZonesResourceStream = assembly.GetManifestResourceStream(timeZoneFile);
 
             using var data = await JsonDocument.ParseAsync(timeZonesResourceStream!).ConfigureAwait(false);
 
@@ -320,4 +320,13 @@ public static class TimeZoneIdConverter
             { "Asia/Yangon", "Asia/Rangoon" },
         };
     }
+}
+
+/// <summary>
+/// The shape of the web time-zone list (the embedded web-timezones-supported-object.json and the
+/// user/timezones answer): "data" maps each accepted zone id to its name.
+/// </summary>
+public class TimeZoneResult
+{
+    public Dictionary<string, string>? data { get; set; }
 }
