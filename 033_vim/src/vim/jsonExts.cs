@@ -6,6 +6,14 @@ namespace vim
     public static class JsonExtMethods
     {
         /// <summary>
+        /// The element's text when it is a JSON string; false (and null) for any other kind.
+        /// </summary>
+        public static bool TryGetString(this JsonElement JsonElement, out string value)
+        {
+            value = JsonElement.ValueKind == JsonValueKind.String ? JsonElement.GetString() : null;
+            return value != null;
+        }
+        /// <summary>
         /// JsonElement can be null, this method check this and return false - if it null
         /// </summary>
         public static bool Exist(this JsonElement JsonElement)

@@ -77,7 +77,7 @@ namespace amazon.lib
                         if(data.TryGetValue(tag, out JsonElement jemails))
                             foreach(var email in jemails.EnumerateArray())
                                 if(email.TryGetString(out string str))
-                                    result.Members.Add(new ProjectTeamRoleInviteResult.Member{ category = cat, email = str});
+                                    result.members.Add(new ProjectTeamRoleInviteResult.Member{ category = cat, email = str});
                                 else
                                     Log.Write($"exotic email in invite answer : {email}");
                     }

@@ -608,6 +608,28 @@ public static partial class RevisionControl {
         public string link;
 
         public List<Member> members = new List<Member>();
+
+        public ProjectTeamRoleInviteResult() { }
+
+        /// <summary>
+        /// Reads an invite answer as ProjectTeamRoleInvite2 (RevisionControl.2.2) does: link, slots
+        /// busy/total and the e-mails listed under invited, added, guests and changed, in that order.
+        /// </summary>
+        public ProjectTeamRoleInviteResult(System.Text.Json.JsonElement data)
+        {
+            data.TryGetValue("link", out link);
+            if (data.TryGetValue("slots", out System.Text.Json.JsonElement slots))
+            {
+                slots.TryGetValue("busy", out slots_busy);
+                slots.TryGetValue("total", out slots_total);
+            }
+            foreach (var (tag, cat) in new[] { ("invited", Member.Category.Invited), ("added", Member.Category.Added),
+                                               ("guests", Member.Category.Guests), ("changed", Member.Category.Changed) })
+                if (data.TryGetValue(tag, out System.Text.Json.JsonElement emails) && emails.ValueKind == System.Text.Json.JsonValueKind.Array)
+                    foreach (var email in emails.EnumerateArray())
+                        if (email.TryGetString(out string str))
+                            members.Add(new Member { category = cat, email = str });
+        }
     }
     public struct Session
     {
