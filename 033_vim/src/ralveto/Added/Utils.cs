@@ -396,6 +396,43 @@ namespace ralveto
             }
         }
 
+        /// <summary>DirectoryCopy as used by the project exports (RevisionControl.2 ExportToEXE, RevisionControl.14):
+        /// files and folders whose extension is in excludeExt (e.g. ".clashes", ".markers") and files whose name is
+        /// in excludeFiles are left out; ctx cancels between files (UserCancel). pr gets no per-file steps.</summary>
+        public static ResultInfo DirectoryCopy(vim.AppOp.Context ctx, vim.AppOp.IProgressReporter pr, string sourceDir, string destDir,
+            bool overwrite, System.Collections.Generic.ICollection<string> excludeExt, System.Collections.Generic.ICollection<string> excludeFiles)
+        {
+            try
+            {
+                if (!Directory.Exists(sourceDir))
+                    return new ResultInfo(Result.WrongParameters, "directory not found: " + sourceDir, null);
+                Directory.CreateDirectory(destDir);
+                foreach (var file in Directory.GetFiles(sourceDir))
+                {
+                    if (ctx.CancellationToken.IsCancellationRequested)
+                        return new ResultInfo(Result.UserCancel);
+                    var name = Path.GetFileName(file);
+                    if ((excludeExt != null && excludeExt.Contains(Path.GetExtension(name))) || (excludeFiles != null && excludeFiles.Contains(name)))
+                        continue;
+                    File.Copy(file, Path.Combine(destDir, name), overwrite);
+                }
+                foreach (var dir in Directory.GetDirectories(sourceDir))
+                {
+                    var name = Path.GetFileName(dir);
+                    if (excludeExt != null && excludeExt.Contains(Path.GetExtension(name)))
+                        continue;
+                    var res = DirectoryCopy(ctx, pr, dir, Path.Combine(destDir, name), overwrite, excludeExt, excludeFiles);
+                    if (!res.IsOk) return res;
+                }
+                return ResultInfo.Ok;
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                Log.Write($"DirectoryCopy '{sourceDir}' -> '{destDir}': {e.Message}");
+                return parseException(e);
+            }
+        }
+
         /// <summary>Same bytes (two nulls are equal).</summary>
         public static bool IsEquals(byte[] a, byte[] b)
         {
