@@ -152,6 +152,22 @@ namespace amazon.lib
 
         #region /user
 
+        /// <summary>The fields UserEdit sends; "errors" in a failed answer is read for these names.</summary>
+        static readonly string[] userEditFields = { "email", "oldpassword", "newpassword", "firstname", "lastname", "receiveemails" };
+
+        /// <summary>Name/value pairs without the pairs whose value is null (those fields are not sent).</summary>
+        static string[] skipNullFields(string[] pairs)
+        {
+            var ret = new List<string>(pairs.Length);
+            for (int i = 0; i + 1 < pairs.Length; i += 2)
+                if (pairs[i + 1] != null)
+                {
+                    ret.Add(pairs[i]);
+                    ret.Add(pairs[i + 1]);
+                }
+            return ret.ToArray();
+        }
+
         public static async Task<(ResultInfo, Dictionary<string, string>)> UserEdit(AppOp.Context ctx, string email, string oldpassword, string newpassword, string firstName, string lastName, bool? receiveemails)
         {
             Dictionary<string, string> errors = null;
