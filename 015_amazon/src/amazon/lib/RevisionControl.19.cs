@@ -44,6 +44,19 @@ namespace amazon.lib
         /// <param name="onlyOpen"></param>
         /// <param name="revizion"></param>
         /// <returns></returns>
+        /// <summary>
+        /// A project with its own local storage (Params.cloudStorage.localDir) needs that folder to
+        /// be there; without one the cloud storage is used and there is nothing to check.
+        /// </summary>
+        static ResultInfo CheckLocalStoragePath(ralveto.Project project)
+        {
+            var path = project.Params?.GetLocalStoragePath();
+            if (string.IsNullOrEmpty(path) || System.IO.Directory.Exists(path))
+                return ResultInfo.Ok;
+            Log.Write($"local storage path not found: {path}");
+            return new ResultInfo(Result.WrongLocalStoragePath, path);
+        }
+
         internal static async Task<(ResultInfo, ClouderProject)> UpdateProjectDBAsync(
             AppOp.Context ctx,
             Action<string> log,
@@ -151,7 +164,7 @@ namespace amazon.lib
                     return (clouderGetResult, null);
                 }
 
-                var (licenseGetResult, license) = await tryGetLicenseByIdAsync(ctx, projectInfo.license_id).ConfigureAwait(false);
+                var (licenseGetResult, license) = await GetLicenseById(ctx, projectInfo.license_id).ConfigureAwait(false);
 
                 if (licenseGetResult.IsOk == false)
                 {
@@ -317,8 +330,8 @@ namespace amazon.lib
                     project.updateProjectIsSeparatedProcoreStatuses();
 
                     // если первоначальный revision DB меньше, чем последний ревизии в облаке, то догружаем ревизии
-                    var revisionDB = project.ParamAsInt(ProjectParamType.CloudRevisionNumber);
-                    var prj4_lastServerRevisionNumber = project.Prj4_QueryLastRevisionNumber(ProjectBranchType.Main);
+                    var revisionDB = project.ParamAsInt(ralveto.db.ProjectParamType.CloudRevisionNumber);
+                    var prj4_lastServerRevisionNumber = project.Prj4_QueryLastRevisionNumber(ralveto.db.ProjectBranchType.Main);
                     // Start from the lower of the cached revision parameter and the last revision
                     // actually stored, so a cache whose parameter ran ahead of its stored
                     // revisions still reloads the gap. Example: parameter 12, stored 10, target 15
