@@ -530,7 +530,7 @@ namespace ralveto
         public static class StorageProperties
         {
             /// <summary>Serialized DorviLin.MsgClockOffset: the last NTP clock offset (Web.TryUpdateClockOffset).</summary>
-            public const int ClockOffset = 2;
+            public const int ClockOffset = (int)ralveto.db.WorkingFolderPropEnum.LocalClockOffset;
         }
 
         public static ResultInfo ReadProp( int prop_id, out byte[] val )

@@ -95,6 +95,8 @@ namespace ralveto.db
 	  SIZE = 64, BucketRegion, CL_PREVIEW_IMAGE, CL_TITLE, LicenseId, PPT_ActualTitle, PPT_LocalStoragePath, PPT_NeedSetHomeViewpoint, PPT_NeedSetTitle, PPT_PreviewSmallImageDataLink, PPT_RevisionNumber, PreviewLink, PreviewSmall, ProjectPublished, RegularIssuesCreationDisabled = regularIssuesCreationDisabled, Title = title, TitleCommited, TitleLocked, TrumbUrl, 
 	  // ClouderProject.4's names of the same parameters (its IsReadOnly has a slot of its own below SIZE)
 	  cloud_bucket = bucket_name, cloud_project_uuid = uuid, cloud_license_id = license_id, projectRegularIssuesCreationDisabled = regularIssuesCreationDisabled, projectOwnerName = ownerFullName, projectLicenseClashAutomation = clashAutomation, projectLicenseClashBCFExport = allowClashBCFExport, projectLicenseWorkflowAutomation = isWorkflowEnabled, projectLicenseSeparatedProcoreStatuses = isSeparatedProcoreStatuses, serverRegion = region, projectName = title, cloudApi = cloud_storage_api, cloudLocalDir = cloud_storage_local_dir, lastRevID = last_revision_id, lastRevNumber = last_update_revision_number, myCloudPermissions = permissions, externalLinks = external_links, IsReadOnly = SIZE - 1,
+	  // RevisionControl.19's name: the revision number the local DB was last brought up to
+	  CloudRevisionNumber = last_update_revision_number,
 	}
 
 	public enum WorkingFolderPropEnum
