@@ -173,7 +173,7 @@ namespace amazon.lib
             // is not consulted.
             Task.Run(async delegate ()
             {
-                var _res = await CreateProjectAsync(null, prms).ConfigureAwait(false);
+                var _res = await CreateProjectAsync(vim.AppOp.Context.Unsafe, prms).ConfigureAwait(false);
                 answer?.Invoke(_res.Item1, _res.Item2);
             });
         }
@@ -205,7 +205,7 @@ namespace amazon.lib
                     }
 
                     clear_cloud_cache = false;
-                    ResultInfo result = project.CloudToLocal();
+                    ResultInfo result = project.CloudToLocal(-1);
                     if (result.IsOk)
                     {
                         // Unreferenced cache data is collected only after a successful conversion.
