@@ -805,7 +805,7 @@ namespace ralveto
             /// Any previous store is closed first. A viewer revision opens the local store
             /// editable; any other branch opens the revision's cloud content read-only.
             /// </summary>
-            public ResultInfo Open(Project project, Action<SQLiteConnection> icu_init, bool update = true) {
+            public ResultInfo Open(Project project, Action<SQLiteConnection> icu_init = null, bool update = true) {
                 Close ();
                 this.project = project;
                 var currentRevision = project.currentProjectRev;
