@@ -380,7 +380,7 @@ namespace vim
         /// Начать работу
         /// data - пользовательские данные для отображения (попадают в Worker.data)
         /// </summary>
-        public static Worker BeginWork(Work work, object data)
+        public static Worker BeginWork(Work work, object data = null)
         {
             Worker w = new Worker(work, data);
             w.state = Worker.State.Queue;

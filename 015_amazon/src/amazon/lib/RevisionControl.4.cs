@@ -473,7 +473,7 @@ namespace amazon.lib
 						    for (int i = 0; i < arrLen; i++)
 						    {
 							    Project.TeamUser teamUser = new Project.TeamUser(responseStream.Data[i]);
-							    if (IsFullTeam || !(teamUser.UID.Contains("invite:") || string.Compare(teamUser.Email, "robot@example.com", true) == 0))
+							    if (IsFullTeam || !(teamUser.UID.Contains("invite:") || string.Compare(teamUser.EMail, "robot@example.com", true) == 0))
 								    list.Add(teamUser);
 						    }
 					    }
@@ -572,7 +572,7 @@ namespace amazon.lib
 		/// </summary>
 		public async static Task<ResultInfo> RemoveProjectAsync(Context ctx, ProjectReference reference)
         {
-            using var sw = new LogStopwatch(nameof(RemoveProjectAsync), null,
+            using var sw = new ralveto.Utils.LogStopwatch(nameof(RemoveProjectAsync), null,
                 true, true, 10);
 
             // Start's return value is ignored here, unlike in loadProjectsListPrivate, and no End
