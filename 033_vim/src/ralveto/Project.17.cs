@@ -779,6 +779,10 @@ namespace ralveto
 
 			public override int Pathes() { return 1; }
 
+			// A thumbnail has only its Preview item (RevisionControl.6 reads it without a subtype).
+			public bool IsLocalExist() => IsLocalExist(ContentSubtype.Preview);
+			public string FullLocalPath() => FullLocalPath(ContentSubtype.Preview);
+
 			public override ItemLocation GetLocation(int indx)
 			{
 				if (indx < 0 || indx > 0) return null;
