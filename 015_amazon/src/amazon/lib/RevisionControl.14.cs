@@ -343,7 +343,7 @@ namespace amazon.lib
                     { // Simple noauth update
                         foreach (var sh in sheetsConvert)
                         {
-                            resultInfo = sh.UpdateRegular(null, null, null, sh.BodyType, sh.PageNumber, sh.Rotation, sh.sheet, sh.sheet == null ? string.Empty : sh.sheet.GetRevision(), false, false);
+                            resultInfo = sh.UpdateRegular(null, null, null, (ralveto.db.DocumentContentSubType)sh.BodyType, sh.PageNumber, sh.Rotation, sh.sheet, sh.sheet == null ? string.Empty : sh.sheet.GetRevision(), false, false);
                             if (resultInfo.IsNotOk)
                                 break;
                         }
