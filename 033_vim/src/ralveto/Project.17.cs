@@ -782,10 +782,6 @@ namespace ralveto
 			public bool IsLocalExist() => IsLocalExist(ContentSubtype.Preview);
 			public string FullLocalPath() => FullLocalPath(ContentSubtype.Preview);
 
-			// A thumbnail has only its Preview item (RevisionControl.6 reads it without a subtype).
-			public bool IsLocalExist() => IsLocalExist(ContentSubtype.Preview);
-			public string FullLocalPath() => FullLocalPath(ContentSubtype.Preview);
-
 			public override ItemLocation GetLocation(int indx)
 			{
 				if (indx < 0 || indx > 0) return null;
