@@ -533,15 +533,6 @@ namespace amazon.lib
             ;
         }
 
-        /// <summary>A project kept in local storage needs its storage folder to exist; cloud projects always pass.</summary>
-        static ResultInfo CheckLocalStoragePath(Project project)
-        {
-            if (!project.IsLocalStorage)
-                return ResultInfo.Ok;
-            string path = project.Params.GetLocalStoragePath();
-            return Directory.Exists(path) ? ResultInfo.Ok : new ResultInfo(Result.WrongLocalStoragePath, "local storage folder not found: " + path);
-        }
-
         /// <summary>
         /// Some of exceptions not reported to clouder. (restricted ones)
         /// </summary>
