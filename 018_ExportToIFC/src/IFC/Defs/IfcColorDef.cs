@@ -105,7 +105,7 @@ namespace ExportToIFC.IFC.Defs
             Engine.sdaiPutAttrBN(instance, "SurfaceColour", Engine.sdaiINSTANCE, surfaceColourInstance);
             // An equal diffuse colour reuses the surface colour instance instead of writing a
             // duplicate.
-            nint diffuseColourInstance = _clrSurface == _clrDiffuse ? surfaceColourInstance : CreateColourRgb(_clrDiffuse);
+            nint diffuseColourInstance = _clrSurface.Equals(_clrDiffuse) ? surfaceColourInstance : CreateColourRgb(_clrDiffuse);
             Engine.sdaiPutAttrBN(instance, "DiffuseColour", Engine.sdaiINSTANCE, diffuseColourInstance);
             Engine.sdaiPutAttrBN(instance, "Transparency", Engine.sdaiREAL, ref _dTransparency);
         }

@@ -167,7 +167,7 @@ public abstract class BaseIfcElementFactory<TObject, TMesh, TFragment> : IIfcEle
 
 			// toZero leaves PlacementRelTo as 0, so the placement is absolute instead of relative
 			// to the building placement.
-			var placementTo = !toZero ? Building.PlacementHandler : 0;
+			var placementTo = !toZero ? Building.PlacementHandler : IntPtr.Zero;
 			var placement = Building.FileFactory.CreateAxis2Placement3DInstance(0, 0, 0);
 			var axisInstance = Building.FileFactory.CreateInstance("IFCLOCALPLACEMENT");
 			sdaiPutAttrBN(axisInstance, "PlacementRelTo", sdaiINSTANCE, placementTo);
@@ -194,7 +194,7 @@ public abstract class BaseIfcElementFactory<TObject, TMesh, TFragment> : IIfcEle
 					// Scale comes from the IFC instance just created, combined with the mesh
 					// transform and caller scale, so each mesh gets its own mapping target over
 					// the shared zero placement.
-					var targetTransform = CreateObjectTransform(ModelScale.Create(ifcInstance), mesh.Transform, scale);
+					var targetTransform = CreateObjectTransform(tObject.ModelScale, mesh.Transform, scale);
 					sdaiPutAttrBN(instance, "MappingTarget", sdaiINSTANCE, targetTransform);
 					sdaiPutAttrBN(instance, "MappingSource", sdaiINSTANCE, rmap);
 				});
@@ -309,7 +309,7 @@ public abstract class BaseIfcElementFactory<TObject, TMesh, TFragment> : IIfcEle
 
 		// NaN or infinite doubles would write invalid reals, so the property is dropped and a
 		// one-time log entry notes it.
-		if (property.Attrib.IsDouble && !double.IsFinite(property.Value.Double))
+		if (property.Attrib.IsDouble && (double.IsNaN(property.Value.Double) || double.IsInfinity(property.Value.Double)))
 		{
 			Log.WriteOnce($"Property {property.Attrib.category_display_name} > {property.Attrib.display_name} contains invalid value");
 			return;
@@ -365,32 +365,32 @@ public abstract class BaseIfcElementFactory<TObject, TMesh, TFragment> : IIfcEle
 		// just a name.
 		switch (property.Value.Type)
 		{
-			case AttribBase.ValueType.invalid:
+			case AttribBase.ValueType.None:
 				break;
-			case AttribBase.ValueType.integer:
+			case AttribBase.ValueType.Int64:
 				var integerData = property.Value.Long;
 				var integerDataAdb = sdaiCreateADB(sdaiINTEGER, ref integerData);
 				sdaiPutADBTypePath(integerDataAdb, 1, "IFCINTEGER");
 				sdaiPutAttrBN(propertyInstance, "NominalValue", sdaiADB, integerDataAdb);
 				break;
-			case AttribBase.ValueType.real:
+			case AttribBase.ValueType.Double:
 				var realData = property.Value.Double;
 				var realDataAdb = sdaiCreateADB(sdaiREAL, ref realData);
 				sdaiPutADBTypePath(realDataAdb, 1, "IFCREAL");
 				sdaiPutAttrBN(propertyInstance, "NominalValue", sdaiADB, realDataAdb);
 				break;
-			case AttribBase.ValueType.boolean:
+			case AttribBase.ValueType.Bool:
 				// Any non-zero value is true; booleans are written as IFC logicals "T" or "F".
 				var boolVal = property.Value.Long == 0 ? "F" : "T";
 				var boolAdb = sdaiCreateADB(sdaiLOGICAL, boolVal);
 				sdaiPutADBTypePath(boolAdb, 1, "IFCLOGICAL");
 				sdaiPutAttrBN(propertyInstance, "NominalValue", sdaiADB, boolAdb);
 				break;
-			case AttribBase.ValueType.enumeration:
+			case AttribBase.ValueType.IdentifierString:
 				break;
-			case AttribBase.ValueType.enumeration64:
+			case AttribBase.ValueType.DisplayString:
 				break;
-			case AttribBase.ValueType.time:
+			case AttribBase.ValueType.DateTime:
 				if (_context.IfcType == vim.ArgsExportIFC.IFCType.IFC4)
 				{
 					string timestamp;
@@ -426,14 +426,14 @@ public abstract class BaseIfcElementFactory<TObject, TMesh, TFragment> : IIfcEle
 				}
 
 				break;
-			case AttribBase.ValueType.ft:
+			case AttribBase.ValueType.DoubleLength:
 				// Feet to metres: 10 ft gives 3.048 m.
 				var lenData = property.Value.Double * 0.3048;
 				var lenDataAdb = sdaiCreateADB(sdaiREAL, ref lenData);
 				sdaiPutADBTypePath(lenDataAdb, 1, "IFCLENGTHMEASURE");
 				sdaiPutAttrBN(propertyInstance, "NominalValue", sdaiADB, lenDataAdb);
 				break;
-			case AttribBase.ValueType.deg:
+			case AttribBase.ValueType.DoubleAngle:
 				var degData = property.Value.Double;
 				var deg2dataAdb = sdaiCreateADB(sdaiREAL, ref degData);
 				sdaiPutADBTypePath(deg2dataAdb, 1, "IFCPLANEANGLEMEASURE");
@@ -442,28 +442,28 @@ public abstract class BaseIfcElementFactory<TObject, TMesh, TFragment> : IIfcEle
 				// converted.
 				sdaiPutAttrBN(propertyInstance, "Unit", sdaiINSTANCE, Building.DegreesUnit);
 				break;
-			case AttribBase.ValueType.sq_ft:
+			case AttribBase.ValueType.DoubleArea:
 				// Square feet to square metres: 100 sq ft gives about 9.29 m².
 				var areaData = property.Value.Double * Math.Pow(0.3048, 2);
 				var areaDataAdb = sdaiCreateADB(sdaiREAL, ref areaData);
 				sdaiPutADBTypePath(areaDataAdb, 1, "IFCAREAMEASURE");
 				sdaiPutAttrBN(propertyInstance, "NominalValue", sdaiADB, areaDataAdb);
 				break;
-			case AttribBase.ValueType.cu_ft:
+			case AttribBase.ValueType.DoubleVolume:
 				// Cubic feet to cubic metres: 100 cu ft gives about 2.83 m³.
 				var volumeData = property.Value.Double * Math.Pow(0.3048, 3);
 				var volumeDataAdb = sdaiCreateADB(sdaiREAL, ref volumeData);
 				sdaiPutADBTypePath(volumeDataAdb, 1, "IFCVOLUMEMEASURE");
 				sdaiPutAttrBN(propertyInstance, "NominalValue", sdaiADB, volumeDataAdb);
 				break;
-			case AttribBase.ValueType.str:
+			case AttribBase.ValueType.Point2D:
 				break;
-			case AttribBase.ValueType.wstr:
+			case AttribBase.ValueType.Point3D:
 				break;
-			case AttribBase.ValueType.@object:
+			case AttribBase.ValueType.ReferenceId:
 				break;
-			case AttribBase.ValueType.blob:
-			case AttribBase.ValueType.blob_text:
+			case AttribBase.ValueType.SceneNode:
+			case AttribBase.ValueType.Binary:
 				var bytes = property.Value.Blob;
 				var base64String = Convert.ToBase64String(bytes, 0, bytes.Length);
 
