@@ -13,7 +13,7 @@ using System.Text.RegularExpressions;
 
 namespace IfcEngine
 {
-    public static class Engine
+    public static partial class Engine
     {
         public const long sdaiADB = 1;
         public const long sdaiAGGR = sdaiADB + 1;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using ImportIFC.RDF;
 using IfcEngine;
-using IfcEngine.Wrapper;
 namespace ImportIFC
 {
     public sealed class IfcUnitInfo : vimexp.UnitInfo

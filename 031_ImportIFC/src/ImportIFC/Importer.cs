@@ -1,6 +1,5 @@
 using amazon.lib;
-using Service.Common;
-using Utils = vib.Utils.Utils;
+using Utils = ralveto.Utils;
 using System;
 using DorviLin;
 using System.Windows;

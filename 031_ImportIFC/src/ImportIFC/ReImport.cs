@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using amazon.lib;
 using IfcEngine;
-using IfcEngine.Wrapper;
 using ralveto.db;
 
 namespace ImportIFC

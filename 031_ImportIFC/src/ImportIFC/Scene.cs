@@ -3,7 +3,6 @@ using System.Text;
 using IfcEngine;
 using ImportIFC.RDF;
 using Evvirel;
-using Service.Common;
 using vimexp;
 using Log = amazon.lib.Log;
 

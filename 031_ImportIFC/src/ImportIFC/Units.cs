@@ -1,7 +1,5 @@
 using amazon.lib;
-using ImportIFC.RDF.Scopes;
 using vim;
-using IPropertyDefinition = ImportIFC.RDF.Entities.IPropertyDefinition;
 
 namespace ImportIFC;
 

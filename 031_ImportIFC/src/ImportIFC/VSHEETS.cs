@@ -7,7 +7,7 @@ using vimexp;
 namespace ImportIFC;
 public class VSHEETS : PlansExporter
 {
-    public VSHEETS(Project vibProject) : base(vibProject)
+    public VSHEETS(vimexp.Project vibProject) : base(vibProject)
     {
         // Both collections start empty so items can be added right away.
         viewpoints = new vim.SViewPoints();

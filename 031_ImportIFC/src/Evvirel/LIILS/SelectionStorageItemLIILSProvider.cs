@@ -1,5 +1,3 @@
-using LibLIILS2;
-using Service.Common;
 
 namespace Evvirel.LIILS
 {
