@@ -26,6 +26,7 @@ namespace DorviLin
 			Exception     = -4,
 			OK            = Ok, // the names the scheduler's callers use
 			SUCCEEDED     = Ok,
+			ProtocolConflict = -5, // a request the app can't take in its state (a second export): 012's MarkersApp, 031's Importer
 		}
 
 		private interface IRequest

@@ -46,7 +46,7 @@ namespace ImportIFC
             // machine locale.
             System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("en-US");
             System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
-            HostApp.set(HostApp.Runtime.Native, HostApp.Id.Editor);
+            HostApp.set(HostApp.Runtime.PC, HostApp.Id.Editor);
             LogHelper.InitializeLog("ifc", null, null, System.Windows.Forms.Application.ExecutablePath);
             SLog.Write("IFC plugin revizion: {0}", typeof(Utils).Assembly.GetName().Version);
             ServiceClient.Singleton.Init(new AppMaster(), ServiceClient.NewAppMirror);

@@ -21,7 +21,7 @@ public static class EntityStorageExtensions
     /// else falls back to a string attribute, which is written only when a checker is given and
     /// accepts it.
     /// </summary>
-    public static void SavePropertyToStorage(this EntityStorage storage, nint propertyPtr, string propertyName, string categoryName, int itemId, DuplicatePropertiesChecker duplicateChecker)
+    public static void SavePropertyToStorage(this EntityStorage storage, nint propertyPtr, string propertyName, string categoryName, int itemId, DuplicatePropertiesChecker duplicateChecker = null)
     {
         // A null attrib means the pointer was zero or the property duplicates one of the reserved
         // identity attributes, so nothing is stored.
@@ -49,7 +49,7 @@ public static class EntityStorageExtensions
         // which the shown callers never set anyway.
         Engine.sdaiGetAttrBN(propertyPtr, Encoding.Unicode.GetBytes("Unit"), Engine.sdaiUNICODE, out IntPtr id);
         // The fallback always stores text, whatever type the attrib held before.
-        attrib.value_type_enum = AttribBase.ValueType.VT_String;
+        attrib.value_type_enum = AttribBase.ValueType.DisplayString;
         string? propertyName2 = id == IntPtr.Zero ? null : Marshal.PtrToStringUni(id) ?? unit;
 
         // Example: value "12" with unit "mm" is stored as "12 mm"; with no unit the bare value is
@@ -77,7 +77,7 @@ public static class EntityStorageExtensions
             if (string.IsNullOrEmpty(attrValue))
                 return;
 
-            tempAttrib.value_type_enum = AttribBase.ValueType.VT_Length;
+            tempAttrib.value_type_enum = AttribBase.ValueType.DoubleLength;
             // Values that do not parse are skipped silently. Parsing uses the current culture.
             if (!double.TryParse(attrValue, out double value))
                 return;
@@ -159,17 +159,17 @@ public static class EntityStorageExtensions
 
         AttribBase.ValueType value_type_enum = valueAdbTypePathStr switch
         {
-            "IFCPLANEANGLEMEASURE" => AttribBase.ValueType.VT_Angle,
-            "IFCLENGTHMEASURE" => AttribBase.ValueType.VT_Length,
-            "IFCAREAMEASURE" => AttribBase.ValueType.VT_Area,
-            "IFCVOLUMEMEASURE" => AttribBase.ValueType.VT_Volume,
-            "IFCMASSMEASURE" => AttribBase.ValueType.VT_Double,
-            "IFCREAL" => AttribBase.ValueType.VT_Double,
-            "IFCINTEGER" => AttribBase.ValueType.VT_Int,
-            "IFCLOGICAL" => AttribBase.ValueType.VT_Bool,
-            "IFCBOOLEAN" => AttribBase.ValueType.VT_Bool,
-            "IFCTEXT" when isBinaryData => AttribBase.ValueType.VT_Image,
-            _ => AttribBase.ValueType.VT_String,
+            "IFCPLANEANGLEMEASURE" => AttribBase.ValueType.DoubleAngle,
+            "IFCLENGTHMEASURE" => AttribBase.ValueType.DoubleLength,
+            "IFCAREAMEASURE" => AttribBase.ValueType.DoubleArea,
+            "IFCVOLUMEMEASURE" => AttribBase.ValueType.DoubleVolume,
+            "IFCMASSMEASURE" => AttribBase.ValueType.Double,
+            "IFCREAL" => AttribBase.ValueType.Double,
+            "IFCINTEGER" => AttribBase.ValueType.Int64,
+            "IFCLOGICAL" => AttribBase.ValueType.Bool,
+            "IFCBOOLEAN" => AttribBase.ValueType.Bool,
+            "IFCTEXT" when isBinaryData => AttribBase.ValueType.Binary,
+            _ => AttribBase.ValueType.DisplayString,
         };
 
         return value_type_enum;
@@ -253,7 +253,7 @@ public static class EntityStorageExtensions
         // Lengths, areas and volumes are divided by their matching scene scale; count, weight and
         // time are stored unscaled.
         value /= Export.GetScene().UnitInfo.Scale;
-        attrib.value_type_enum = AttribBase.ValueType.VT_Length;
+        attrib.value_type_enum = AttribBase.ValueType.DoubleLength;
         storage.AddAttribute(itemId, attrib, value);
     }
 
@@ -264,7 +264,7 @@ public static class EntityStorageExtensions
             return;
 
         value /= Export.GetScene().UnitInfo.AreaScale;
-        attrib.value_type_enum = AttribBase.ValueType.VT_Area;
+        attrib.value_type_enum = AttribBase.ValueType.DoubleArea;
         storage.AddAttribute(itemId, attrib, value);
     }
 
@@ -275,7 +275,7 @@ public static class EntityStorageExtensions
             return;
 
         value /= Export.GetScene().UnitInfo.VolumeScale;
-        attrib.value_type_enum = AttribBase.ValueType.VT_Volume;
+        attrib.value_type_enum = AttribBase.ValueType.DoubleVolume;
         storage.AddAttribute(itemId, attrib, value);
     }
 
@@ -285,7 +285,7 @@ public static class EntityStorageExtensions
         if (!double.TryParse(Marshal.PtrToStringUni(id), out double value))
             return;
 
-        attrib.value_type_enum = AttribBase.ValueType.VT_Double;
+        attrib.value_type_enum = AttribBase.ValueType.Double;
         storage.AddAttribute(itemId, attrib, value);
     }
 
@@ -295,7 +295,7 @@ public static class EntityStorageExtensions
         if (!double.TryParse(Marshal.PtrToStringUni(id), out double value))
             return;
 
-        attrib.value_type_enum = AttribBase.ValueType.VT_Double;
+        attrib.value_type_enum = AttribBase.ValueType.Double;
         storage.AddAttribute(itemId, attrib, value);
     }
 
@@ -305,7 +305,7 @@ public static class EntityStorageExtensions
         if (!double.TryParse(Marshal.PtrToStringUni(id), out double value))
             return;
 
-        attrib.value_type_enum = AttribBase.ValueType.VT_Double;
+        attrib.value_type_enum = AttribBase.ValueType.Double;
         storage.AddAttribute(itemId, attrib, value);
     }
 
@@ -339,13 +339,13 @@ public static class EntityStorageExtensions
                 double scaleFactor;
                 switch (attrib.value_type_enum)
                 {
-                    case AttribBase.ValueType.VT_Length:
+                    case AttribBase.ValueType.DoubleLength:
                         scaleFactor = Export.GetScene().UnitInfo.Scale;
                         break;
-                    case AttribBase.ValueType.VT_Area:
+                    case AttribBase.ValueType.DoubleArea:
                         scaleFactor = Export.GetScene().UnitInfo.AreaScale;
                         break;
-                    case AttribBase.ValueType.VT_Volume:
+                    case AttribBase.ValueType.DoubleVolume:
                         scaleFactor = Export.GetScene().UnitInfo.VolumeScale;
                         break;
                     default:
@@ -357,14 +357,14 @@ public static class EntityStorageExtensions
                 storage.AddAttribute(itemId, attrib, value);
                 return true;
             }
-            else if (dbType == ADBType.ADB_INTEGER && (attrib.value_type_enum == AttribBase.ValueType.VT_Int))
+            else if (dbType == ADBType.ADB_INTEGER && (attrib.value_type_enum == AttribBase.ValueType.Int64))
             {
                 Engine.sdaiGetADBValue(id, dbType, out long value);
                 ReImport.UpdateEvvirelAttribute(attrib);
                 storage.AddAttribute(itemId, attrib, value);
                 return true;
             }
-            else if ((dbType == ADBType.ADB_BOOLEAN || dbType == ADBType.ADB_ENUMERATION) && (attrib.value_type_enum == AttribBase.ValueType.VT_Bool))
+            else if ((dbType == ADBType.ADB_BOOLEAN || dbType == ADBType.ADB_ENUMERATION) && (attrib.value_type_enum == AttribBase.ValueType.Bool))
             {
                 // The logical is read as text: ".F." maps to 0, and every other value, including
                 // unknown or null, maps to 1.
@@ -375,7 +375,7 @@ public static class EntityStorageExtensions
                 return true;
             }
 
-            else if (attrib.value_type_enum == AttribBase.ValueType.VT_Image)
+            else if (attrib.value_type_enum == AttribBase.ValueType.Binary)
             {
                 Engine.sdaiGetAttrBN(propertyPtr, Encoding.Unicode.GetBytes("NominalValue"), Engine.sdaiUNICODE, out IntPtr nomVal);
                 string? nomValStr = Marshal.PtrToStringUni(nomVal) ?? string.Empty;

@@ -47,9 +47,9 @@ namespace ImportIFC
 		public void PushPathItemFor(int itemId, string sName)
 		{
 			var path = GetPath(null, sName);
-			_entityStorage.StoreEvvirelParams(itemId, HierarchyNodeType.Assembly, null, path, false);
+			_entityStorage.StoreEvvirelParams(itemId, HierarchyNodeType.Group, null, path, false);
 
-			_nodeTypePath.Push(HierarchyNodeType.Assembly);
+			_nodeTypePath.Push(HierarchyNodeType.Group);
 			_evvirelIdPath.Push(path);
 		}
 
@@ -72,28 +72,28 @@ namespace ImportIFC
 			switch (ifcType)
 			{
 				case "IfcProject":
-					return HierarchyNodeType.Level;
+					return HierarchyNodeType.Layer;
 				case "IfcSite" when geometryExists && childrenExists:
-					return HierarchyNodeType.Assembly;
+					return HierarchyNodeType.Group;
 				case "IfcSite" when geometryExists:
-					return HierarchyNodeType.Primitive;
+					return HierarchyNodeType.Composite;
 				case "IfcSite":
-					return HierarchyNodeType.Assembly;
+					return HierarchyNodeType.Group;
 				case "IfcBuilding":
-					return HierarchyNodeType.Assembly;
+					return HierarchyNodeType.Group;
 				case "IfcBuildingStorey":
 					return HierarchyNodeType.Collection;
 				case "IfcSpace":
 					return HierarchyNodeType.Composite;
 				case "IfcElementAssembly":
-					return HierarchyNodeType.Primitive;
+					return HierarchyNodeType.Composite;
 				default:
 				{
 					if (geometryExists && childrenExists)
-						return HierarchyNodeType.Primitive;
+						return HierarchyNodeType.Composite;
 					if (geometryExists)
-						return HierarchyNodeType.Element;
-					return HierarchyNodeType.Assembly;
+						return HierarchyNodeType.Geometry;
+					return HierarchyNodeType.Group;
 				}
 			}
 		}

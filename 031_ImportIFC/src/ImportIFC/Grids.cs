@@ -4,6 +4,7 @@ using amazon.lib;
 
 using IfcEngine;
 
+using vim;
 using vimexp;
 
 namespace ImportIFC;
@@ -24,7 +25,7 @@ public static class Grids
         foreach (var prop in Props)
         {
             // A zero return means the attribute is absent, so that axis family is skipped.
-            if (IfcEngine.Engine.sdaiGetAttrBN(ifcGridPtr, System.Text.Encoding.Unicode.GetBytes(prop), IfcEngine.Engine.sdaiAGGR, out var axis) != nint.Zero)
+            if (IfcEngine.Engine.sdaiGetAttrBN(ifcGridPtr, System.Text.Encoding.Unicode.GetBytes(prop), IfcEngine.Engine.sdaiAGGR, out var axis) != IntPtr.Zero)
             {
                 CreateVimGrid(axis, placement, grids, scale);
             }
@@ -43,11 +44,11 @@ public static class Grids
             {
                 IfcEngine.Engine.engiGetAggrElement(axis, i, IfcEngine.Engine.sdaiINSTANCE, out var ifcGridAxisPtr);
 
-                string gridName = IfcEngine.Engine.sdaiGetAttrBN(ifcGridAxisPtr, System.Text.Encoding.Unicode.GetBytes("AxisTag"), IfcEngine.Engine.sdaiUNICODE, out var axisTag) != nint.Zero ? System.Runtime.InteropServices.Marshal.PtrToStringUni(axisTag) : string.Empty;
+                string gridName = IfcEngine.Engine.sdaiGetAttrBN(ifcGridAxisPtr, System.Text.Encoding.Unicode.GetBytes("AxisTag"), IfcEngine.Engine.sdaiUNICODE, out var axisTag) != IntPtr.Zero ? System.Runtime.InteropServices.Marshal.PtrToStringUni(axisTag) : string.Empty;
 
-                if (IfcEngine.Engine.sdaiGetAttrBN(ifcGridAxisPtr, System.Text.Encoding.Unicode.GetBytes("AxisCurve"), IfcEngine.Engine.sdaiINSTANCE, out var axisCurve) != nint.Zero)
+                if (IfcEngine.Engine.sdaiGetAttrBN(ifcGridAxisPtr, System.Text.Encoding.Unicode.GetBytes("AxisCurve"), IfcEngine.Engine.sdaiINSTANCE, out var axisCurve) != IntPtr.Zero)
                 {
-                    if (IfcEngine.Engine.sdaiGetAttrBN(axisCurve, System.Text.Encoding.Unicode.GetBytes("Points"), IfcEngine.Engine.sdaiAGGR, out var pointList) != nint.Zero)
+                    if (IfcEngine.Engine.sdaiGetAttrBN(axisCurve, System.Text.Encoding.Unicode.GetBytes("Points"), IfcEngine.Engine.sdaiAGGR, out var pointList) != IntPtr.Zero)
                     {
                         GetGridsFromPointList(placement, grids, scale, pointList, gridName);
                     }
@@ -59,7 +60,7 @@ public static class Grids
 
                         nint memberResult = IfcEngine.Engine.sdaiGetAttrBN(pointList2, System.Text.Encoding.Unicode.GetBytes("CoordList"), IfcEngine.Engine.sdaiAGGR, out var points);
 
-                        if (result != nint.Zero && memberResult != nint.Zero)
+                        if (result != IntPtr.Zero && memberResult != IntPtr.Zero)
                         {
                             GetGridsFromPointList(placement, grids, scale, points, gridName);
                         }
@@ -115,7 +116,7 @@ public static class Grids
         IfcEngine.Engine.engiGetAggrElement(pointsAggregate, index, Engine.sdaiINSTANCE, out nint pointInstance);
         nint pointCoordsList = RetrieveCoordinates(index, pointsAggregate, pointInstance);
 
-        if (pointCoordsList == nint.Zero)
+        if (pointCoordsList == IntPtr.Zero)
             return null;
 
         // Two-coordinate points get z = 0; only a count of exactly 3 reads z.
@@ -129,7 +130,7 @@ public static class Grids
         vim.Vector3 point = new((float)xCoord, (float)yCoord, (float)zCoord);
         // The point is placed in world space, then divided into scene units. Example: scale 1000
         // turns 5000 into 5.
-        vim.Vector3 worldPoint = placement.TransformPoint(point) / scale;
+        vim.Vector3 worldPoint = placement.TransformPoint(point) / (float)scale;
 
         return worldPoint.FromBCF();
     }
@@ -142,7 +143,7 @@ public static class Grids
     {
         switch (pointInstance)
         {
-            case nint v when v != nint.Zero:
+            case nint v when v != IntPtr.Zero:
                 Engine.sdaiGetAttrBN(pointInstance, Encoding.Unicode.GetBytes("Coordinates"), Engine.sdaiAGGR, out nint pointCoordsInstance);
                 return pointCoordsInstance;
         }

@@ -143,7 +143,7 @@ namespace ImportIFC
         /// Start a new IFC storage element.
         /// The created entity becomes the Export.ActiveEntity.
         /// </summary>
-        public int StartEntity(IntPtr childPtr, IfcModel model, bool isForceGeometry)
+        public int StartEntity(IntPtr childPtr, IfcModel model, bool isForceGeometry = false)
         {
             // Skip geometry for the removed objects
             if (ReImport?.ShouldNodeBeSkipped(childPtr) ?? false)
@@ -270,13 +270,13 @@ namespace ImportIFC
 
             try
             {
-                var dirInfo = new DirectoryInfo(Utils.CollisionCategoriesDir);
+                var dirInfo = new DirectoryInfo(ralveto.Utils.CollisionCategoriesDir);
                 if (!dirInfo.Exists)
                 {
                     return;
                 }
 
-                using var _ = new Utils.LogStopwatch("loadUserCollisionGroups");
+                using var _ = new ralveto.Utils.LogStopwatch("loadUserCollisionGroups");
                 // Only files whose names start with "ifc" are read. Each line is one lower-cased
                 // category name matched exactly; blank lines and duplicates are kept.
                 foreach (var fileInfo in dirInfo.GetFiles("ifc*"))
@@ -610,7 +610,7 @@ namespace ImportIFC
                                         continue;
                                     
                                     AddTypedPropertyWithInternalNames(dThicknessValue.ToString(CultureInfo.InvariantCulture),
-                                        sMaterial, sMaterial, "Material Layers", "Material Layers", itemId, AttribBase.ValueType.StringValue);
+                                        sMaterial, sMaterial, "Material Layers", "Material Layers", itemId, AttribBase.ValueType.DisplayString);
                                 }
 
                                 // After the layers, the name of the usage itself is also added as
@@ -635,7 +635,7 @@ namespace ImportIFC
 
             // A missing Name gives a null value, which is passed on unchanged.
             AddTypedPropertyWithInternalNames(Marshal.PtrToStringUni(iMaterialNameValue), "Material Name", 
-                "Material Name", groupName, groupName, itemId, AttribBase.ValueType.StringValue);
+                "Material Name", groupName, groupName, itemId, AttribBase.ValueType.DisplayString);
         }
 
         /// <summary>
@@ -664,7 +664,7 @@ namespace ImportIFC
                         category_display_name = categoryDisplayName,
                         display_name = "Profile Name",
                         name = "profile_name",
-                        value_type_enum = AttribBase.ValueType.StringValue
+                        value_type_enum = AttribBase.ValueType.DisplayString
                     };
                     var profileName = Marshal.PtrToStringUni(profileNameValue);
                     AddAttributeValue(profileNameAttrib, profileName, itemId);
@@ -685,7 +685,7 @@ namespace ImportIFC
                             category_display_name = categoryDisplayName,
                             display_name = "Radius",
                             name = "radius",
-                            value_type_enum = AttribBase.ValueType.FloatingPointValue
+                            value_type_enum = AttribBase.ValueType.Double
                         };
 
                         // Lengths are divided by the unit scale, as with the storey elevation; for
@@ -707,7 +707,7 @@ namespace ImportIFC
                             category_display_name = categoryDisplayName,
                             display_name = "XDim",
                             name = "x_dim",
-                            value_type_enum = AttribBase.ValueType.FloatingPointValue
+                            value_type_enum = AttribBase.ValueType.Double
                         };
 
                         var xdimValue = xDim / scale;
@@ -719,7 +719,7 @@ namespace ImportIFC
                             category_display_name = categoryDisplayName,
                             display_name = "YDim",
                             name = "y_dim",
-                            value_type_enum = AttribBase.ValueType.FloatingPointValue
+                            value_type_enum = AttribBase.ValueType.Double
                         };
 
                         var yDimValue = yDim / scale;
@@ -983,7 +983,7 @@ namespace ImportIFC
                 {
                     var subsetProperty = Utils.BuildItemText(iHasPropertyMemberValue);
                     AddTypedPropertyWithInternalNames(subsetProperty, "ComplexProperty", "ComplexProperty",
-                        propertyIfcName, propertyIfcName, itemId, AttribBase.ValueType.StringValue);
+                        propertyIfcName, propertyIfcName, itemId, AttribBase.ValueType.DisplayString);
                     
                     if (Engine.sdaiGetAttrBN(iHasPropertyMemberValue, Encoding.Unicode.GetBytes("HasProperties"), Engine.sdaiAGGR, out var iHasPropertyComplexValue) == IntPtr.Zero)
                         continue;

@@ -60,7 +60,7 @@ public class IfcModel
 
   public void RetrieveVerticesAndIndicesCount(IfcItem ifcItem)
   {
-    if (ifcItem.Instance == nint.Zero)
+    if (ifcItem.Instance == IntPtr.Zero)
     {
       return;
     }
@@ -133,17 +133,17 @@ public class IfcModel
       return;
     }
 
-    if (ModelPtr != nint.Zero)
+    if (ModelPtr != IntPtr.Zero)
     {
       Engine.sdaiCloseModel(ModelPtr);
-      ModelPtr = nint.Zero;
+      ModelPtr = IntPtr.Zero;
     }
 
     Engine.setStringUnicode(new IntPtr(1));
 
     // Open the file with no schema as the first thing we do is check the schema
     ModelPtr = Engine.sdaiOpenModelBNUnicode(0, Encoding.Unicode.GetBytes(strPath), null);
-    if (ModelPtr == nint.Zero)
+    if (ModelPtr == IntPtr.Zero)
     {
       return;
     }
@@ -154,7 +154,7 @@ public class IfcModel
 
     // Close the file and open with the good schema.
     Engine.sdaiCloseModel(ModelPtr);
-    ModelPtr = nint.Zero;
+    ModelPtr = IntPtr.Zero;
 
     var schemaFilePath = GetSchemaPath(schemaVersion);
     if (string.IsNullOrEmpty(schemaFilePath) || !File.Exists(schemaFilePath))
@@ -164,7 +164,7 @@ public class IfcModel
     }
 
     ModelPtr = Engine.sdaiOpenModelBNUnicode(0, Encoding.Unicode.GetBytes(strPath), Encoding.Unicode.GetBytes(schemaFilePath));
-    if (ModelPtr == nint.Zero)
+    if (ModelPtr == IntPtr.Zero)
     {
       return;
     }

@@ -33,9 +33,9 @@ namespace ImportIFC
 
             // A missing unit entry falls back to metre. An unrecognised name falls back to foot in
             // the converters below.
-            var lenUnits = linUnit != null ? GetLinearUnits(linUnit) : vim.Units.Metre;
-            var areaUnits = areaUnit != null ? GetAreaUnits(areaUnit) : vim.Units.Metre;
-            var volUnits = volumeUnit != null ? GetVolumeUnits(volumeUnit) : vim.Units.Metre;
+            var lenUnits = linUnit != null ? GetLinearUnits(linUnit) : vim.Units.Meters;
+            var areaUnits = areaUnit != null ? GetAreaUnits(areaUnit) : vim.Units.Meters;
+            var volUnits = volumeUnit != null ? GetVolumeUnits(volumeUnit) : vim.Units.Meters;
             var units = new vimexp.CustomUnits(lenUnits, areaUnits, volUnits);
             return (units, unitsCollection);
         }
@@ -52,27 +52,27 @@ namespace ImportIFC
             switch (unit?.Name?.ToUpper())
             {
                 case "METRE" when prefix == "MILLI":
-                    return vim.Units.Millimetre;
+                    return vim.Units.Millimeters;
                 case "METRE" when prefix == "CENTI":
-                    return vim.Units.Centimetre;
+                    return vim.Units.Centimeters;
                 case "METRE" when prefix == "KILO":
-                    return vim.Units.Kilometre;
+                    return vim.Units.Kilometers;
                 case "METRE" when prefix == "MICRO":
-                    return vim.Units.Micron;
+                    return vim.Units.Micrometers;
                 case "METRE":
-                    return vim.Units.Metre;
+                    return vim.Units.Meters;
                 // MICRO with INCH is mapped to mil, one thousandth of an inch, not a literal
                 // micro-inch.
                 case "INCH" when prefix == "MICRO":
-                    return vim.Units.Mil;
+                    return vim.Units.Mils;
                 case "INCH":
-                    return vim.Units.Inch;
+                    return vim.Units.Inches;
                 case "YARD":
-                    return vim.Units.Yard;
+                    return vim.Units.Yards;
                 case "MILE":
-                    return vim.Units.Mile;
+                    return vim.Units.Miles;
                 default:
-                    return vim.Units.Foot;
+                    return vim.Units.Feet;
             }
         }
 
@@ -84,25 +84,25 @@ namespace ImportIFC
                 // Area and volume units map to their linear base unit. Square and cubic scaling is
                 // applied later by AreaScale and VolumeScale.
                 case "SQUARE METRE" when prefix == "MILLI":
-                    return vim.Units.Millimetre;
+                    return vim.Units.Millimeters;
                 case "SQUARE METRE" when prefix == "CENTI":
-                    return vim.Units.Centimetre;
+                    return vim.Units.Centimeters;
                 case "SQUARE METRE" when prefix == "KILO":
-                    return vim.Units.Kilometre;
+                    return vim.Units.Kilometers;
                 case "SQUARE METRE" when prefix == "MICRO":
-                    return vim.Units.Micron;
+                    return vim.Units.Micrometers;
                 case "SQUARE METRE":
-                    return vim.Units.Metre;
+                    return vim.Units.Meters;
                 case "SQUARE INCH" when prefix == "MICRO":
-                    return vim.Units.Mil;
+                    return vim.Units.Mils;
                 case "SQUARE INCH":
-                    return vim.Units.Inch;
+                    return vim.Units.Inches;
                 case "SQUARE YARD":
-                    return vim.Units.Yard;
+                    return vim.Units.Yards;
                 case "SQUARE MILE":
-                    return vim.Units.Mile;
+                    return vim.Units.Miles;
                 default:
-                    return vim.Units.Foot;
+                    return vim.Units.Feet;
             }
         }
 
@@ -112,25 +112,25 @@ namespace ImportIFC
             switch (unit?.Name?.ToUpper())
             {
                 case "CUBIC METRE" when prefix == "MILLI":
-                    return vim.Units.Millimetre;
+                    return vim.Units.Millimeters;
                 case "CUBIC METRE" when prefix == "CENTI":
-                    return vim.Units.Centimetre;
+                    return vim.Units.Centimeters;
                 case "CUBIC METRE" when prefix == "KILO":
-                    return vim.Units.Kilometre;
+                    return vim.Units.Kilometers;
                 case "CUBIC METRE" when prefix == "MICRO":
-                    return vim.Units.Micron;
+                    return vim.Units.Micrometers;
                 case "CUBIC METRE":
-                    return vim.Units.Metre;
+                    return vim.Units.Meters;
                 case "CUBIC INCH" when prefix == "MICRO":
-                    return vim.Units.Mil;
+                    return vim.Units.Mils;
                 case "CUBIC INCH":
-                    return vim.Units.Inch;
+                    return vim.Units.Inches;
                 case "CUBIC YARD":
-                    return vim.Units.Yard;
+                    return vim.Units.Yards;
                 case "CUBIC MILE":
-                    return vim.Units.Mile;
+                    return vim.Units.Miles;
                 default:
-                    return vim.Units.Foot;
+                    return vim.Units.Feet;
             }
         }
     }

@@ -19,9 +19,9 @@ namespace ImportIFC
         private void doSendReport(StringBuilder error_sb, bool isInfo)
         {
             var wheel = "IFC import";
-            var subject = isInfo ? ExceptionSubmit.MakeSubjectString(wheel, true) : null;
+            var subject = isInfo ? ralveto.ExceptionSubmit.MakeSubjectString(wheel, true) : null;
 
-            ExceptionSubmit.Send(subject, error_sb.ToString(), wheel, null, null, true);
+            ralveto.ExceptionSubmit.Send(subject, error_sb.ToString(), wheel, null, null, true);
         }
 
         private void DoExport(string ifc_file_path, vim.ExportArgs exportArgs, ProgressBar pb)
@@ -43,7 +43,7 @@ namespace ImportIFC
                     "IfcSlab",
                     "IfcStair"
                 };
-                Utils.PrintCollisionCats("IFC", listCatName);
+                ralveto.Utils.PrintCollisionCats("IFC", listCatName);
             }
 
             // The logged errors are collected before the result text is added, and then cleared,
@@ -84,7 +84,7 @@ namespace ImportIFC
                 {
                     answer(vim.ExportArgs.SerializeToBytes(new vim.ExportArgs()
                     {
-                        res = ExportErr.ProtocolConflict,
+                        res = (int)DorviLin.RPC.Result.ProtocolConflict,
                         error_message = "Protocol conflict"
                     }));
                     (Application.Current as App).DoExit(-1);
@@ -103,7 +103,7 @@ namespace ImportIFC
                     SLog.Write(ex);
                     answer(vim.ExportArgs.SerializeToBytes(new vim.ExportArgs()
                     {
-                        res = ExportErr.ProtocolConflict,
+                        res = (int)DorviLin.RPC.Result.ProtocolConflict,
                         error_message = ex
                     }));
                     (Application.Current as App).DoExit(-1);
@@ -125,7 +125,7 @@ namespace ImportIFC
             {
                 answer(vim.ExportArgs.SerializeToBytes(new vim.ExportArgs()
                 {
-                    res = ExportErr.ProtocolConflict,
+                    res = (int)DorviLin.RPC.Result.ProtocolConflict,
                     error_message = "Protocol conflict"
                 }));
                 (Application.Current as App).DoExit(-1);
@@ -142,7 +142,7 @@ namespace ImportIFC
                 SLog.Write(ex);
                 answer(vim.ExportArgs.SerializeToBytes(new vim.ExportArgs()
                 {
-                    res = ExportErr.ProtocolConflict,
+                    res = (int)DorviLin.RPC.Result.ProtocolConflict,
                     error_message = ex
                 }));
                 (Application.Current as App).DoExit(-1);
@@ -177,7 +177,7 @@ namespace ImportIFC
 
             (ServiceClient.Singleton.appMaster as AppMaster).PostAsBroadcast(new vim.SMarkerApi()
             {
-                code = vim.SMarkerApi.Code.DocumentLoaded,
+                code = vim.SMarkerApi.Code.OnDocumentOpened,
                 file_name = imported_file_path,
                 result = 0
             });

@@ -63,7 +63,7 @@ public class Mesh : vim.Vimexp2.vMesh
         case Vimexp.MeshDesc.TopologyType.TRIANGLES:
           UpdateTrianglesMeshPositions(ifcItem, vertexSource);
           break;
-        case Vimexp.MeshDesc.TopologyType.LINES_ADJACENCY:
+        case Vimexp.MeshDesc.TopologyType.LineStrip:
         case Vimexp.MeshDesc.TopologyType.LINES:
           UpdateLinesMeshPositions(ifcItem, vertexSource);
           break;
@@ -86,7 +86,7 @@ public class Mesh : vim.Vimexp2.vMesh
   {
     return new(materials.Material, ifcType)
     {
-      data = { cullMode = Vimexp.MaterialDesc.CullMode.NONE }
+      data = { cullMode = Vimexp.MaterialDesc.CullMode.MD_CM_NONE }
     };
   }
 
@@ -165,13 +165,13 @@ public class Mesh : vim.Vimexp2.vMesh
       _skinMaterials.Add(CreateNoneMaterial(material, ifcItem.IfcType));
       switch (_linesExportMode)
       {
-        case LinesExportMode.Lines:
+        case LinesExportMode.CompatibilityMode:
           // Thick lines are built as triangles, so the topology is switched before geometry is
           // added.
           data.topology = Vimexp.MeshDesc.TopologyType.TRIANGLES;
           AddLine(ifcItem, material, vertexSource);
           break;
-        case LinesExportMode.LinesAdjacency:
+        case LinesExportMode.New:
           AddLineNew(ifcItem, material, vertexSource);
           break;
         default:

@@ -120,8 +120,8 @@ namespace ImportIFC
 			// Lines are emitted when the mode is Line, or when the mode is None and there are no
 			// triangles, so an item made only of curves still shows.
 			if (facesIndices.LinesIndices.Any() && 
-				(facesIndices.TrianglesIndices.Any() == false && _linesExportMode == LinesExportMode.None || 
-				 _linesExportMode == LinesExportMode.Line))
+				(facesIndices.TrianglesIndices.Any() == false && _linesExportMode == LinesExportMode.CompatibilityMode || 
+				 _linesExportMode == LinesExportMode.True2d))
 			{
 				yield return CreateMesh(vertices, MeshDesc.TopologyType.Lines, _linesExportMode,
 								 isTrimmed ? CreateTrimmedMesh : CreateMesh,
@@ -154,7 +154,7 @@ namespace ImportIFC
 						TryExtractMaterialsIntoItem(Face, ifcItem, progress, vertices);
 						break;
 					case MeshDesc.TopologyType.Lines:
-					case MeshDesc.TopologyType.Polyline:
+					case MeshDesc.TopologyType.LineStrip:
 						TryExtractMaterialsIntoItem(Line, ifcItem, progress, vertices);
 						break;
 					case MeshDesc.TopologyType.Points:
@@ -186,7 +186,7 @@ namespace ImportIFC
 						TryExtractMaterialsIntoItem(Face, ifcItem, progress);
 						break;
 					case MeshDesc.TopologyType.Lines:
-					case MeshDesc.TopologyType.Polyline:
+					case MeshDesc.TopologyType.LineStrip:
 						TryExtractMaterialsIntoItem(Line, ifcItem, progress);
 						break;
 					case MeshDesc.TopologyType.Points:
@@ -333,20 +333,20 @@ namespace ImportIFC
 		private bool CheckIfObjectShouldForceLineRepresentation()
 		{
 			Engine.sdaiGetAttrBN(_ifcItem.Instance, Encoding.Unicode.GetBytes("Representation"), Engine.sdaiINSTANCE, out var iAttrValue);
-			if (iAttrValue == nint.Zero)
+			if (iAttrValue == IntPtr.Zero)
 				return false;
 			Engine.sdaiGetAttrBN(iAttrValue, Encoding.Unicode.GetBytes("Representations"), Engine.sdaiAGGR, out var iAggr);
-			if (iAggr == nint.Zero)
+			if (iAggr == IntPtr.Zero)
 				return false;
 			var cnt = Engine.sdaiGetMemberCount(iAggr);
 			var ret = false;
 			if (cnt > 0)
 			{
 				Engine.engiGetAggrElement(iAggr, 0, Engine.sdaiINSTANCE, out var shapeGeometry);
-				if (shapeGeometry == nint.Zero)
+				if (shapeGeometry == IntPtr.Zero)
 					return false;
 				Engine.sdaiGetAttrBN(shapeGeometry, Encoding.Unicode.GetBytes("RepresentationType"), Engine.sdaiUNICODE, out var iResult);
-				if (iResult == nint.Zero)
+				if (iResult == IntPtr.Zero)
 					return false;
 
 				var repType = Marshal.PtrToStringUni(iResult);

@@ -335,7 +335,7 @@ namespace ImportIFC
             (string forIfcSchemaDefinition, string usesEntityName, string ifcAggregatePropertyName) = traverseType switch
             {
                 TraverseType.Aggregation => ("IsDecomposedBy", "IFCRELAGGREGATES", "RelatedObjects"),
-                TraverseType.Nesting => IfcModel.Version == IfcVersion.Ifc2X3 ? ("IsDecomposedBy", "IFCRELNESTS", "RelatedObjects") : ("IsNestedBy", "IFCRELNESTS", "RelatedObjects"),
+                TraverseType.Nesting => IfcModel.Version == IfcVersion.Ifc2x3 ? ("IsDecomposedBy", "IFCRELNESTS", "RelatedObjects") : ("IsNestedBy", "IFCRELNESTS", "RelatedObjects"),
                 TraverseType.Spatial => ("ContainsElements", "IFCRELCONTAINEDINSPATIALSTRUCTURE", "RelatedElements")
             };
 

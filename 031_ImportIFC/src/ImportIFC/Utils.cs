@@ -13,7 +13,7 @@ namespace ImportIFC
         /// Copies raw bytes of the doubles, eight per value, in machine byte order; for example 3
         /// values give 24 bytes.
         /// </summary>
-        public static byte[] GetBytesAlt(double[] values)
+        public static byte[] GetBytesAlt(this double[] values)
         {
             var memory = new byte[values.Length * 8];
             Buffer.BlockCopy(values, 0, memory, 0, memory.Length);

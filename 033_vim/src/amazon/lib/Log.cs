@@ -814,6 +814,12 @@ namespace amazon.lib
 			}
 			Write(PrepareErrorMessage(funcName, e).MsgWithStackTrace);
 		}
+		/// <summary>With suppressDuplicates, the same exception text is written once only and not sent (031's grid reading).</summary>
+		public static void WriteException(string funcName, Exception e, bool suppressDuplicates)
+		{
+			if (!suppressDuplicates) { WriteException(funcName, e); return; }
+			WriteOnce(1, "{0}", PrepareErrorMessage(funcName, e).MsgWithStackTrace);
+		}
 		public static void WriteError(string funcName, Exception e = null)
 		{
 

@@ -583,6 +583,8 @@ namespace ralveto
                 public IgnoreErrors IgnoreErrorsFlags { get; set; }
                 public ClashDetectFlags CD_Flags { get; set; }
                 public int UpdatePagesTaskLimit { get; set; } = 4;
+                /// <summary>Transparency of room and space bodies (0 opaque .. 1 clear), read by the exporters and the IFC import.</summary>
+                public float RevitRoomTransparency { get; set; } = 0.7f;
                 public int ProcoreApiVer { get; set; } = 1;
                 public int LogWebResponseSize { get; set; } = 4096;
                 // Read by vimexp and the exporters.
