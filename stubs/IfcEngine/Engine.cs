@@ -241,7 +241,7 @@ namespace IfcEngine
                 case null: return "$";
                 case Raw r: return r.Text;
                 case string s: return Str(s);
-                case double d: var t = d.ToString("R", CultureInfo.InvariantCulture); return t.Contains(".") || t.Contains("E") ? t : t + ".";
+                case double d: var t = d.ToString("R", CultureInfo.InvariantCulture); return t.Contains(".") ? t : t.Contains("E") ? t.Replace("E", ".E") : t + ".";
                 case long l: return l.ToString(CultureInfo.InvariantCulture);
                 case Instance i: return "#" + i.Id;
                 case Aggr a: return "(" + string.Join(",", a.Items.Select(Write)) + ")";

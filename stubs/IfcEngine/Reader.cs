@@ -1,6 +1,6 @@
 // Stand-in for the reading half of the native IFC engine's .NET wrapper (IfcEngine.Engine) that 031 (IFC
 // import) calls: opens a STEP physical file (ISO 10303-21), names attributes by the EXPRESS schema file it
-// is opened with (explicit attributes, supertype first), gives entity extents (with subtypes), inverse
+// is opened with (explicit attributes, supertype first), gives entity extents (exact type), inverse
 // relations of the usual IFC relationship entities, header items, and the geometry of triangulated face
 // sets and faceted breps (IfcPolyLoop faces, fan-triangulated). Strings come back as UTF-16 pointers that
 // stay valid until the model is closed. Only the members the callers use.
@@ -329,7 +329,7 @@ namespace IfcEngine
             return v is double || v is long ? new IntPtr(1) : IntPtr.Zero;
         }
 
-        /// <summary>All instances of the entity and of its subtypes, in file order.</summary>
+        /// <summary>The instances of exactly that entity (not of its subtypes, as the engine gives them), in file order.</summary>
         public static IntPtr sdaiGetEntityExtentBN(IntPtr model, byte[] entityName) => Extent(Get<ReadModel>(model), Unicode(entityName).ToUpperInvariant());
 
         public static IntPtr sdaiGetEntityExtent(IntPtr model, IntPtr entity) => Extent(Get<ReadModel>(model), Get<Entity>(entity)?.Name);
@@ -337,7 +337,7 @@ namespace IfcEngine
         static IntPtr Extent(ReadModel m, string entity)
         {
             if (m == null || entity == null) return IntPtr.Zero;
-            var items = m.ById.Values.OrderBy(i => i.Id).Where(i => IsA(m, i.Entity, entity)).Cast<object>().ToList();
+            var items = m.ById.Values.OrderBy(i => i.Id).Where(i => i.Entity == entity).Cast<object>().ToList();
             return HandleOf(new ReadAggr { Model = m, Items = items });
         }
 

@@ -198,7 +198,7 @@ public class IfcModel
   {
     // An exact "<schema>.exp" file next to the assembly wins. Otherwise a family match is tried,
     // with the more specific IFC4 variants checked before the plain IFC4 test.
-    var currentDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)?.ToUpper() ?? string.Empty;
+    var currentDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? string.Empty; // not upper-cased: paths are case-sensitive off Windows
     var schemaPath = Path.Combine(currentDirectory, strVersion + ".exp");
     if (File.Exists(schemaPath))
     {
