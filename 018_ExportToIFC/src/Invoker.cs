@@ -229,9 +229,9 @@ namespace ExportToIFC
 
         public static void startRuntime(string[] args)
         {
-            LogHelper.InitializeLog("ExportToIfc", null, null, Environment.ProcessPath, null, "{0}_{1}.log");
+            LogHelper.InitializeLog("ExportToIfc", null, null, typeof(Program).Assembly.Location, null, "{0}_{1}.log");
             Log.Write("Export to IFC, plugin revizion: {0}", typeof(Utils).Assembly.GetName().Version);
-            HostApp.set(HostApp.Runtime.DOTNETCORE, HostApp.Id.ExportIfcApp);
+            HostApp.set(HostApp.Runtime.PC, HostApp.Id.ExportIFC);
             ServiceClient.Singleton.Init(new AppExportIFCMaster(), ServiceClient.NewAppMirror);
         }
 
