@@ -5,7 +5,7 @@ using System.Text.Json;
 
 namespace vim
 {
-    public class UserInfo
+    public partial class UserInfo
     {
         #region Data structures
         /// <summary>

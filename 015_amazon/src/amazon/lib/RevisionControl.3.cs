@@ -67,8 +67,8 @@ namespace amazon.lib
     public static async Task<ResultInfo> SsoLogedinAsync(ServerNode region, string email, ITicket ticket)
     {
       // Finish setup: обработать полученный Ticket, отправить запрос в Middle и получить UserSessionToken.
-      var userInfo = UserInfo.CreateDummyForSsoLogin(email);
-      var ctx = new Context("SsoLogedinAsync", userInfo);
+      // No user is signed in yet: the ticket request goes out under a plain context (e-mail unused until the ticket is handled).
+      var ctx = new Context("SsoLogedinAsync");
       var (res, _) = await RequestTryAsync(
         ctx,
         Methods.userRegionSsoTicket,
@@ -184,12 +184,13 @@ namespace amazon.lib
         // The size is requested for the revision before the current one, e.g. current revision 7
         // asks for revision 6.
         var revNumber = currentRevisionNumber - 1;
-        var revSizeRequestTask = ClouderProject.GetProjectRevisionSizeAsync(ctx, prj_uuid, revNumber, sceneUxternalUuids);
+        // projectRevisionDiffSize takes the current number and measures it against that previous revision.
+        var revSizeRequestTask = RequestProjectRevisionDiffSize(prj_uuid, currentRevisionNumber, sceneUxternalUuids, ctx);
         var (prevRevResult, prevRevBytes) = await revSizeRequestTask;
 
         if (!prevRevResult.IsOk)
         {
-            var message = $"Cannot retrieve revision #{currentRevisionNumber}. {prevRevResult.Message}";
+            var message = $"Cannot retrieve revision #{currentRevisionNumber}. {prevRevResult.info}";
             Log.Write($"{nameof(RevisionControl)}: {message}");
             SentrySdk.CaptureMessage(message);
             // On failure the difference is reported as zero, so callers must check the result
@@ -363,13 +364,13 @@ namespace amazon.lib
 
       // A project that only has a temporary id is saved first so the settings request can use a
       // real uid; the save result is not checked.
-      if (project.HasTemporaryId())
+      if (!project.GetProjectReference().IsCloudProject())
       {
-        await SaveToCloudAsync(ctx, project).ConfigureAwait(false);
+        await ProjectLocalToCloudAsync(ctx, project).ConfigureAwait(false);
       }
 
       var (res, _) = await RequestTryAsync(ctx, Methods.projectSettings,
-        "project_uuid", project.uid,
+        "project_uuid", project.GetProjectReference().BucketName,
         "param", ((int)ProjectParamType.RegularIssuesCreationDisabled).ToString(),
         "status", RegularIssuesCreationDisabled ? "1" : "0"
         ).ConfigureAwait(false);

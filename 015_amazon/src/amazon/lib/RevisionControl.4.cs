@@ -282,7 +282,8 @@ namespace amazon.lib
 					    if (responseStream.Data.GetArrayLength() > 0)
 					    {
 						    EdAccessRole role = new EdAccessRole(role_header);
-						    return (resultInfo, role.set(responseStream.Data[0]));
+						    role.set(responseStream.Data[0]);
+						    return (resultInfo, role);
 					    }
 				    }
 				    else if (responseStream.Data.ValueKind == JsonValueKind.Object)
@@ -291,7 +292,9 @@ namespace amazon.lib
 					    // the loop.
 					    foreach (JsonProperty c in responseStream.Data.EnumerateObject())
 					    {
-						    return (resultInfo, new EdAccessRole(role_header).set(c.Value));
+						    var role = new EdAccessRole(role_header);
+						    role.set(c.Value);
+						    return (resultInfo, role);
 					    }
 				    }
 			    }
@@ -450,13 +453,13 @@ namespace amazon.lib
 	    }
 
 	    /// <summary>
-	    /// Without IsFullTeam, pending invites (a UID containing "invite:") and the robot account
+	    /// Without IsFullTeam, pending invites (Invited: not yet activated) and the robot account
 	    /// email are left out. The email comparison ignores case.
 	    /// </summary>
 	    public static async Task<(ResultInfo, List<Project.TeamUser>)> GetProjectTeamAsync(Context ctx, ProjectReference projectReference, bool IsFullTeam)
 	    {
 		    List<Project.TeamUser> list = new List<Project.TeamUser>();
-		    (ResultInfo resultInfo, Web.ResultJson responseStream) = await Web.RequestTryAsync(ctx, Web.Methods.projectTeam, true, Web.PROJECT_ID_TAG, projectReference.BucketName).ConfigureAwait(false);
+		    (ResultInfo resultInfo, Web.ResultJson responseStream) = await Web.RequestTryAsync(ctx, Web.Methods.projectTeam, Web.PROJECT_ID_TAG, projectReference.BucketName).ConfigureAwait(false);
 		    if (resultInfo.IsOk && responseStream != null)
 		    {
 			    if (!projectReference.IsCloudProject()) // error project
@@ -473,7 +476,7 @@ namespace amazon.lib
 						    for (int i = 0; i < arrLen; i++)
 						    {
 							    Project.TeamUser teamUser = new Project.TeamUser(responseStream.Data[i]);
-							    if (IsFullTeam || !(teamUser.UID.Contains("invite:") || string.Compare(teamUser.EMail, "robot@example.com", true) == 0))
+							    if (IsFullTeam || !(teamUser.Invited || string.Compare(teamUser.EMail, "robot@example.com", true) == 0))
 								    list.Add(teamUser);
 						    }
 					    }
@@ -631,7 +634,7 @@ namespace amazon.lib
             var pb = new ProgressMiddleBridge("RequestSheetsMeta", progress);
             Task.Run(async () =>
             {
-	            var result = await RequestSheetsMetaAsync(App.ResourceGuard.App.NewContext($"{nameof(RequestSheetsMeta)}"), pb, prj, sheets);
+	            var result = await RequestSheetsMetaAsync(App.ResourceGuard.App.NewContext($"{nameof(RequestSheetsMeta)}"), pb.CreateReporter(), prj, sheets);
 	            splitterExe.post(() => answer?.Invoke(result));
             });
         }
@@ -694,7 +697,7 @@ namespace amazon.lib
             var pb = new ProgressMiddleBridge("RequestHeadScene", progress);
             Task.Run(async () =>
             {
-	            var result = await RequestHeadSceneAsync(App.ResourceGuard.App.NewContext($"{nameof(RequestHeadScene)}"), pb, prj);
+	            var result = await RequestHeadSceneAsync(App.ResourceGuard.App.NewContext($"{nameof(RequestHeadScene)}"), pb.CreateReporter(), prj);
 	            splitterExe.post(() => answer?.Invoke(result));
             });
         }

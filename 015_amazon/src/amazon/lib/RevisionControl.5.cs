@@ -377,7 +377,7 @@ namespace amazon.lib {
 		public static async Task<(ResultInfo, VIB.Project, bool)> SyncAsync(Context ctx, IProgressReporter pr, VIB.Project project, VIB.ProjectReference projectReference, int revision, bool commit, bool alreadyLocked = false) {
 			DorviLin.RPC.Locker lockHostDB = null;
 			if (VIM.HostApp.IsRuntimePcOrUnity) {
-				if (!await DorviLin.ServiceClient.Singleton.WaitConnectAsync(ctx, timeout_sec: 30)) {
+				if (!await DorviLin.ServiceClient.Singleton.WaitConnectAsync(ctx, defaultTimeoutSec: 30)) {
 					return (new ResultInfo(Result.ServerIsUnavailable, "DorviLin is unavailable"), null, false);
 				}
 				// lock to prevent an override database file when doing a Project Sync (by the pair: update+commit)
@@ -486,7 +486,7 @@ namespace amazon.lib {
             VIB.Project project, VIB.ProjectReference projectReference, int revision,
 			bool onlyOpen = false) {
 			if (VIM.HostApp.IsRuntimePcOrUnity) {
-				if (!await DorviLin.ServiceClient.Singleton.WaitConnectAsync(ctx, timeout_sec: 30)) {
+				if (!await DorviLin.ServiceClient.Singleton.WaitConnectAsync(ctx, defaultTimeoutSec: 30)) {
 					return (new ResultInfo(Result.ServerIsUnavailable, "DorviLin is unavailable"), null, false);
 				}
 			}

@@ -51,7 +51,7 @@ namespace amazon.lib
                 return;
 
 
-            var (resInfo, localProject) = await ClouderProject.GetHeaderAsync(ctx, projectReference, adviseAzConnect: false).ConfigureAwait(false);
+            var (resInfo, localProject) = await ClouderProject.GetHeaderAsync(ctx, projectReference).ConfigureAwait(false);
             if (!resInfo.IsOk)
             {
                 Log.Write(resInfo.ToString());
@@ -359,7 +359,7 @@ namespace amazon.lib
 
                         if (res.IsOk)
                         {
-                            (ResultInfo resInfo, ClouderProjectInfo clouderProject) = await ClouderProject.GetHeaderAsync(ctx, project.GetProjectReference(), adviseAzConnect: false).ConfigureAwait(false);
+                            (ResultInfo resInfo, ClouderProjectInfo clouderProject) = await ClouderProject.GetHeaderAsync(ctx, project.GetProjectReference()).ConfigureAwait(false);
                             res = resInfo;
                             if (res.IsOk)
                             {
@@ -420,7 +420,7 @@ namespace amazon.lib
                     }
 
                     (ResultInfo resInfo, ClouderProjectInfo clouderProject) clouderProjectResult =
-                        await ClouderProject.GetHeaderAsync(ctx, project.GetProjectReference(), adviseAzConnect: true).ConfigureAwait(false);
+                        await ClouderProject.GetHeaderAsync(ctx, project.GetProjectReference()).ConfigureAwait(false);
 
                     if (!clouderProjectResult.resInfo.IsOk)
                         return clouderProjectResult.resInfo;

@@ -467,19 +467,20 @@ namespace amazon.lib
                     return;
                 }
 
-                var suc = resp.IsSuccess;
+                // The simple request records any failure, a non-2xx answer included, in ExceptionMessage; it keeps no code or type.
+                var suc = string.IsNullOrEmpty(resp.ExceptionMessage);
                 try
                 {
                     Response respFwd = new Response()
                     {
-                        HttpCode = resp.HttpCode,
-                        ContentType = resp.ResponseType,
-                        Content = resp.Response == null ? null : ralveto.Utils.CodePageEncoding.GetBytes(resp.Response)
+                        HttpCode = suc ? 200 : 0,
+                        ContentType = null,
+                        Content = resp.ResponceData
                     };
 
                     // The response is disposed only after its code, type and body have been copied
                     // into respFwd, which is what gets parsed.
-                    resp.Dispose();
+                    (resp as IDisposable)?.Dispose();
 
                     suc = ParseInternetCheckResponse(respFwd);
 

@@ -36,7 +36,7 @@ namespace amazon.lib
         static readonly List<LogJournalEntry> logJournal = new List<LogJournalEntry>();
         static readonly object logJournalLock = new object();
 
-        class CrashInfo
+        partial class CrashInfo
         {
             /// <summary>When the last report went out; null before the first.</summary>
             public DateTime? lastReportSendTime;
