@@ -146,13 +146,13 @@ namespace amazon.lib
         }
 
         /// <summary>
-        /// migrate_id is nullable and is passed on unchanged to the inner request.
+        /// migrate_id is nullable; null is passed on as 0, which the inner request sends without a migrateId.
         /// </summary>
-        public static Task LicenseRoleDeleteAsync(ralveto.License.Reference licenseId, int role_id, int? migrate_id, Action<ResultInfo> answer = null)
+        public static Task LicenseRoleDeleteAsync(int licenseId, int role_id, int? migrate_id, Action<ResultInfo> answer = null)
         {
             return Task.Run(async () =>
             {
-                ResultInfo result = await LicenseRoleDeleteAsync(ResourceGuard.App.NewContext("Request_LicenseRoleDelete"), licenseId, role_id, migrate_id).ConfigureAwait(false);
+                ResultInfo result = await LicenseRoleDeleteAsync(ResourceGuard.App.NewContext("Request_LicenseRoleDelete"), licenseId, role_id, migrate_id ?? 0).ConfigureAwait(false);
                 if (answer != null)
                 {
                     await AsyncUtil.SynchronizationContextUI;

@@ -105,14 +105,14 @@ namespace amazon.lib
         {
             var exporterPath = Path.Combine(
                 vim.CpuArchitectureProcessDetector.CurrentArchFolder,
-                GlobalConfig.ExporterFile);
+                ralveto.Utils.GlobalConfig.ExporterFile);
 
             var exportArgs = new vim.ArgsExportIFC
             {
                 ifc_file_path = ifc_file_path,
                 evvirel_data_path = evvirel_data_path,
                 ifc_import_map_file_path = ifc_import_map_file_path,
-                project_id = prj.Id,
+                project_id = prj.GetProjectReference().BucketName,
                 ignore_mesh_with_self_intersections = ignoreMeshWithSelfIntersect,
                 ignore_mesh_with_inversed_faces = ignoreMeshWithInversedFaces
             };

@@ -65,7 +65,7 @@ namespace amazon.lib
                             path = path.TrimEnd(Path.PathSeparator);
                             // Only parameters are read, offline, so the folder scan never waits on
                             // the network.
-                            Project prj = Project.TryOpen(path + ".vimproj", onError: null, onlyParams: true, offline: true);
+                            Project prj = Project.TryOpen(path + ".vimproj", readOnly: true);
                             if (prj != null)
                             {
                                 using (prj)

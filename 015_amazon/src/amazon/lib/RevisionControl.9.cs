@@ -54,7 +54,7 @@ public static partial class RevisionControl {
         }
 
         public ProgressMiddleBridge(string appOpName, ralveto.ProgressAsyncInterface progress)
-            : base(new ProgressPresenterEmpty(), isSkipAllowed: false)
+            : base(new ProgressPresenterEmpty())
         {
             progressAsync = progress;
             cancellationTokenSource = new CancellationTokenSource();
@@ -195,7 +195,7 @@ public static partial class RevisionControl {
         /// The check after Register covers a token that is already cancelled.
         /// </summary>
         public ProgressAsyncBridge(vim.AppOp.Context ctx, vim.AppOp.IProgressReporter pr)
-            : base(null, cancelByAppOp: false)
+            : base(null)
         {
             tokenRegistration = ctx.CancellationToken.Register(CancelRequest);
             if (ctx.CancellationToken.IsCancellationRequested)

@@ -3,7 +3,7 @@ namespace amazon.lib
 	/// <summary>
 	/// Message with no fields. Decoding only checks the framing and skips anything it finds.
 	/// </summary>
-	public struct Void 
+	public partial struct Void 
 	{
 		public static Void Deserialize(System.IO.Stream stream)
 		{
