@@ -7,6 +7,7 @@ namespace amazon.lib
 {
     public static partial class RevisionControl
     {
+#if STAGED_SHEETS_LAYER // out of the build: needs a job spooler and a staged-sheet upload the tree does not hold (Spooler.PlanJob, the inner RequestStagedSheetsAsync); nothing calls them
         /// <summary>
         /// Asynchronous request sync (upload) Documents for specified Project.
         /// </summary>
@@ -70,6 +71,7 @@ namespace amazon.lib
                 answer(r);
             });
         }
+#endif
 
         public static Task ProjectTeamRoleEditAsync(ralveto.ProjectReference projectReference, string uid, int role_id, Action<ResultInfo> answer = null)
         {

@@ -238,6 +238,7 @@ namespace amazon.lib
             }
         }
 
+#if PROJECT_REF_EXPORT_LAYER // out of the build: needs a project-reference export layer the tree does not hold (ProjectReferenceArgs, PointDbProject, IProgressFullClientConsole, IReportUi, Web.ClientInfo); nothing calls it
         /// <summary>
         /// Opens or clones the source project, generates an exported copy (with issues when
         /// requested) and returns its reference; the global progress reporter and sync meter scale
@@ -312,5 +313,6 @@ namespace amazon.lib
                 AppOp.progressReporter = oldPr;
             }
         }
+#endif
     }
 }
