@@ -378,7 +378,7 @@ partial class ClouderProject : Project
           , "event_id"          , ((int)event_id).ToString()
           , "datetime"          , dateTime.ConvertToUnixTimestamp().ToString());
 
-        resultJson.resultJson?.Dispose();
+        resultJson.resJson?.Dispose();
       }
     });
 
@@ -708,7 +708,7 @@ partial class ClouderProject : Project
         {
           (ResultInfo res_, string path_)
                 request_result
-                = await RequestContentAsync(ctx, pr_common == null ? null : ProgressReporter.Scaler(pr_common, scale), request, false);
+                = await RequestContentAsync(ctx, pr_common == null ? null : pr_common.CreateChild(scale), request, false);
 
           bool    done
                 = true;
@@ -720,52 +720,49 @@ partial class ClouderProject : Project
           //
           // check cancelled
           //
-          if ( resInfoCommon.IsOk && (cancellationTokenOrigin.IsCancellationRequested || resInfo.Result == Result.Abort) )
+          if ( resInfoCommon.IsOk && (cancellationTokenOrigin.IsCancellationRequested || resInfo.res == Result.Abort) )
             resInfoCommon
                  = resInfo;
           else
           //
           // other error
           //
-          if ( !resInfo.IsOk )
+          if ( !resInfo.IsOk && skipContentProgressReporter == null )
             resInfoCommon
                 = new ResultInfo(Result.Error);
           else
           //
           // skip
           //
-          if ( skipContentProgressReporter != null )
+          if ( !resInfo.IsOk )
           {
-            // A skipped item is not reported as done, so the reported total can exceed the sum of
+            // A failed item is offered to the skip reporter (the one question its interface asks);
+            // a skipped item is not reported as done, so the reported total can exceed the sum of
             // done sizes. A Cancel answer turns the whole batch result into Abort.
-            Project.ContentSkip
+            SkipEnum
                   skip
-                  = skipContentProgressReporter.Stocked(request.content, request.location.type);
+                  = await skipContentProgressReporter.RequestSkipContentAsync(this, request.content, request.location, resInfo);
 
-            if ( skip == Project.ContentSkip.Cancel )
+            if ( skip == SkipEnum.Cancel )
             {
               resInfoCommon
                   = new ResultInfo(Result.Abort);
-              done
-                  = false;
             }
-            else if ( skip != Project.ContentSkip.No )
+            else if ( skip != SkipEnum.Skip )
             {
-              done
-                  = false;
+              // This batch has no retry loop: a Retry answer leaves the item failed.
+              resInfoCommon
+                  = new ResultInfo(Result.Error);
             }
-
-            // The entry is removed from the skip reporter when the item completes normally or the
-            // user cancels, but not for other skip answers.
-            if ( done || skip == Project.ContentSkip.Cancel )
-              skipContentProgressReporter.Remove(request.content, request.location.type);
+            done
+                  = false;
           }
 
           if ( done )
           {
             // The size is cast to uint, so sizes over 4 GiB wrap in the done report, while
             // SetTotal receives the full long sum.
-            pr_common?.Report(new ProgressReporterCmd().SetDone((uint)(request.location?.cloud_size ?? 0)));
+            pr_common?.Report(new ProgressReporterCmd().IncComplete((uint)(request.location?.cloud_size ?? 0)));
           }
         }));
       }

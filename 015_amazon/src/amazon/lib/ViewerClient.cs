@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 using System.Text.Json;
 using System.Threading.Tasks;
 using DorviLin;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 using System;
 using vim.AppOp;
 using vim.ViewerRpc;
@@ -21,7 +21,7 @@ using REQ = System.UInt64;
 public class ViewerClient : RpcClient, IViewer
 {
 
-    public async Task<(Result res, ViewerResponse v)> WaitInitialization( AppCommon app, AppCommon target, Context ctx, Void arg)
+    public async Task<(DorviLin.RPC.Result res, ViewerResponse v)> WaitInitialization( AppCommon app, AppCommon target, Context ctx, Void arg)
     {
         var arg_serialized = Void.SerializeToBytes( arg );
         // The hex constant selects the remote method; it must match the id the viewer side
@@ -34,7 +34,7 @@ public class ViewerClient : RpcClient, IViewer
             vv = ViewerResponse.Deserialize( resp.Item2 );
         return ( resp.Item1, vv );
     }
-    public async Task<(Result res, ViewerResponse v)> RequestOpenProject( AppCommon app, AppCommon target, Context ctx, IProgressReporter pr, OpenProjectArgs arg)
+    public async Task<(DorviLin.RPC.Result res, ViewerResponse v)> RequestOpenProject( AppCommon app, AppCommon target, Context ctx, IProgressReporter pr, OpenProjectArgs arg)
     {
         byte[] arg_serialized = null;
         // A null argument is sent as a null payload rather than failing here.
@@ -48,7 +48,7 @@ public class ViewerClient : RpcClient, IViewer
         return ( resp.Item1, vv );
     }
 
-    public async Task<(Result res, IsInWhiteListResponse v)> RequestIsViewerInWhiteList( AppCommon app, AppCommon target, Context ctx, Void arg)
+    public async Task<(DorviLin.RPC.Result res, IsInWhiteListResponse v)> RequestIsViewerInWhiteList( AppCommon app, AppCommon target, Context ctx, Void arg)
     {
         var arg_serialized = Void.SerializeToBytes( arg );
         var resp = await app.rpc.requestTAsync( 0x08e55c5973f75101, target, ctx, arg_serialized ).ConfigureAwait( false );
@@ -58,7 +58,7 @@ public class ViewerClient : RpcClient, IViewer
         return ( resp.Item1, vv );
     }
     
-    public async Task<(Result res, ResultInfo v)> RequestForceClose( AppCommon app, AppCommon target, Context ctx, Void arg)
+    public async Task<(DorviLin.RPC.Result res, ResultInfo v)> RequestForceClose( AppCommon app, AppCommon target, Context ctx, Void arg)
     {
         var arg_serialized = Void.SerializeToBytes( arg );
         var resp = await app.rpc.requestTAsync( 0x8ae6516bba821fcf, target, ctx, arg_serialized ).ConfigureAwait( false );
@@ -70,7 +70,7 @@ public class ViewerClient : RpcClient, IViewer
         return ( resp.Item1, vv );
     }
 
-    public async Task<(Result res, GetClashTestsResponse v)> RequestClashDetectionTests( AppCommon app, AppCommon target, Context ctx, Void arg)
+    public async Task<(DorviLin.RPC.Result res, GetClashTestsResponse v)> RequestClashDetectionTests( AppCommon app, AppCommon target, Context ctx, Void arg)
     {
         var arg_serialized = Void.SerializeToBytes( arg );
         var resp = await app.rpc.requestTAsync( 0xf46ac79dd06e46cf, target, ctx, arg_serialized ).ConfigureAwait( false );
@@ -80,7 +80,7 @@ public class ViewerClient : RpcClient, IViewer
         return ( resp.Item1, vv );
     }
 
-    public async Task<(Result res, ApproveRunClashDetectionInSilentModeResponse v)> RequestApproveRunClashDetectionInSilentMode( AppCommon app, AppCommon target, Context ctx, Void arg)
+    public async Task<(DorviLin.RPC.Result res, ApproveRunClashDetectionInSilentModeResponse v)> RequestApproveRunClashDetectionInSilentMode( AppCommon app, AppCommon target, Context ctx, Void arg)
     {
         var arg_serialized = Void.SerializeToBytes( arg );
         var resp = await app.rpc.requestTAsync( 0x2dda65bd72669943, target, ctx, arg_serialized ).ConfigureAwait( false );
@@ -90,7 +90,7 @@ public class ViewerClient : RpcClient, IViewer
         return ( resp.Item1, vv );
     }
 
-    public async Task<(Result res, ScheduledClashDetectionResponse v)> RequestRunClashDetection( AppCommon app, AppCommon target, Context ctx, IProgressReporter pr, ClashDetectionRunArgs arg)
+    public async Task<(DorviLin.RPC.Result res, ScheduledClashDetectionResponse v)> RequestRunClashDetection( AppCommon app, AppCommon target, Context ctx, IProgressReporter pr, ClashDetectionRunArgs arg)
     {
         byte[] arg_serialized = null;
         if(arg != null) arg_serialized = ClashDetectionRunArgs.SerializeToBytes( arg );
