@@ -37,6 +37,9 @@ namespace vim
 				public System.Int64 cloud_size { get; set; }
 				public global::System.String cde_provider { get; set; }
 				public global::System.String cde_file_id { get; set; }
+				/// <summary>The revision folder (ProjectRev.branch_folder) a commit moved the local file into;
+				/// not part of the stored location (ClouderProject's commit clears it on undo).</summary>
+				[ralveto.scene.Hidden] public global::System.String revision_dir { get; set; }
 				
 		/// <summary>
 		/// Only the provider decides; a link with a provider but a null file id still counts.

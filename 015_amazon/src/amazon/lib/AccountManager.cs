@@ -379,7 +379,7 @@ namespace amazon.lib {
             // "asite" is read with System.Text.Json by reserialising the whole LitJson object.
             var jsonDoc = JsonDocument.Parse(json.ToJson());
             if(jsonDoc.RootElement.TryGetProperty("asite", out var asiteJson)) {
-                externalLinks.asite = JsonSerializer.Deserialize<ProjectExternalLinks.Asite>(asiteJson, JProjectExternalLinksAsite.Default.Asite);
+                externalLinks.asite = JsonSerializer.Deserialize<ProjectExternalLinks.Asite>(asiteJson, JProjectExternalLinks.Default.Asite);
             }
 
             return externalLinks;

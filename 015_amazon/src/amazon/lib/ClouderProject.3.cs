@@ -715,7 +715,7 @@ namespace amazon.lib
 
                                     var data = Prj5_ContentsAddDuplicates(t);
 
-                                    var result = dbc.InsertOrReplace(data);
+                                    var result = dbc.InsertAll(data, "OR REPLACE", false);
                                     if (result != data.Count)
                                     {
                                         return new ResultInfo(Result.ErrInsert);
@@ -762,7 +762,7 @@ namespace amazon.lib
 
                                     var data = Prj5_DocumentContentsAddDuplicates(t);
 
-                                    var result = dbc.InsertOrReplace(data);
+                                    var result = dbc.InsertAll(data, "OR REPLACE", false);
                                     if (result != data.Count)
                                     {
                                         return new ResultInfo(Result.ErrInsert);
@@ -784,13 +784,13 @@ namespace amazon.lib
                             var result = try_transaction_commit(dbc =>
                             {
                                 // Parts go in chunks of 1000 with no duplicate expansion, so the
-                                // written count must equal the chunk size t.Count.
+                                // written count must equal the chunk size t.Length.
                                 foreach (var t in res.list.Split(1000))
                                 {
                                     if (t.Length < 1) continue;
 
-                                    var result = dbc.InsertOrReplace(t);
-                                    if (result != t.Count)
+                                    var result = dbc.InsertAll(t, "OR REPLACE", false);
+                                    if (result != t.Length)
                                     {
                                         return new ResultInfo(Result.ErrInsert);
                                     }
@@ -816,7 +816,7 @@ namespace amazon.lib
 
                                     var data = Prj5_DocumentPartContentsAddDuplicates(t);
 
-                                    var result = dbc.InsertOrReplace(data);
+                                    var result = dbc.InsertAll(data, "OR REPLACE", false);
                                     if (result != data.Count)
                                     {
                                         return new ResultInfo(Result.ErrInsert);

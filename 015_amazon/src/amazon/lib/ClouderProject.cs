@@ -286,7 +286,7 @@ internal partial class ClouderProject
 
       resRevisionLocal = try_transaction_commit((arg) =>
       {
-        var rev=Prj4_GetLastRevision(arg);
+        var rev=Prj4_GetLastRevision();
         if (rev is not null)
         {
           foreach (var loc in Prj4_AllLocations(null,rev,branch.uuid))

@@ -21,6 +21,9 @@ public class ProjectRevJson
     public string description { get; set; }
     public string project_version { get; set; }
     public string home_viewpoint_uuid { get; set; }
+    public int vp_count { get; set; }
+    public string large_image_base64 { get; set; }
+    public string small_image_base64 { get; set; }
 
     /// <summary>
     /// The local row; branch_type and branch_folder are local choices and are left to the caller.
@@ -37,6 +40,9 @@ public class ProjectRevJson
             description = description,
             project_version = project_version,
             home_viewpoint_uuid = home_viewpoint_uuid,
+            vp_count = vp_count,
+            large_image_base64 = large_image_base64,
+            small_image_base64 = small_image_base64,
         };
     }
 }
