@@ -16,7 +16,7 @@ namespace amazon.lib
 {
 	partial class ClouderProject : Project
 	{
-		async Task pullGetContentAsync(ClouderClient civ, RequestLoaderBase request)
+		async Task pullGetContentAsync(ClouderProject civ, RequestContentItem request)
 		{
 			// Progress for this fetch is a child of the shared pull progress, so a retry can reset
 			// it without touching the overall bar.
@@ -206,7 +206,7 @@ namespace amazon.lib
 						if (rev is null)
 							continue;
 
-						var contents = dbc.Table<Content>()
+						var contents = dbc.Table<ralveto.db.Content>()
 										  .Where(row => row.project_revision_id == rev.id);
 						if (contents is null)
 							continue;
@@ -249,13 +249,13 @@ namespace amazon.lib
 						if (rev is null)
 							continue;
 
-						var documents = dbc.Table<Document>()
+						var documents = dbc.Table<ralveto.db.Document>()
 										   .Where(row => row.created_project_revision_id == rev.id);
 						if (documents is null)
 							continue;
 
 						foreach (var doc in documents)
-							dbc.Delete<Document>(doc.id);
+							dbc.Delete<ralveto.db.Document>(doc.id);
 					}
 					return ResultInfo.Ok;
 				});
@@ -274,7 +274,7 @@ namespace amazon.lib
 				foreach (var documentContentJson in documentContentJsons)
 				{
 					var content = documentContentJson.get(out var body, out var bytes);
-					var doc = dbc.Table<Document>()
+					var doc = dbc.Table<ralveto.db.Document>()
 								 .First(row => row.uuid == documentContentJson.document_uuid);
 					var rev = dbc.Table<ProjectRev>()
 								 .First(row => row.uuid == documentContentJson.revision_uuid);
@@ -326,7 +326,7 @@ namespace amazon.lib
 				foreach (var partJson in partJsons)
 				{
 					var part = partJson.get();
-					var doc = dbc.Table<Document>()
+					var doc = dbc.Table<ralveto.db.Document>()
 								 .First(row => row.uuid == partJson.document_uuid);
 					var rev = dbc.Table<ProjectRev>()
 								 .First(row => row.uuid == partJson.revision_uuid);
@@ -351,13 +351,13 @@ namespace amazon.lib
 						if (rev is null)
 							continue;
 
-						var parts = dbc.Table<DocumentPart>()
+						var parts = dbc.Table<ralveto.db.DocumentPart>()
 									   .Where(row => row.created_project_revision_id == rev.id);
 						if (parts is null)
 							continue;
 
 						foreach (var p in parts)
-							dbc.Delete<DocumentPart>(p.id);
+							dbc.Delete<ralveto.db.DocumentPart>(p.id);
 					}
 					return ResultInfo.Ok;
 				});
@@ -377,7 +377,7 @@ namespace amazon.lib
 					foreach (var partContentJson in partContentJsons)
 					{
 						var content = partContentJson.get(out var body, out var bytes);
-						var part = dbc.Table<DocumentPart>()
+						var part = dbc.Table<ralveto.db.DocumentPart>()
 									  .First(row => row.uuid == partContentJson.document_part_uuid);
 						var rev = dbc.Table<ProjectRev>()
 									 .First(row => row.uuid == partContentJson.revision_uuid);

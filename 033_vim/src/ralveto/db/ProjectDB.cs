@@ -97,6 +97,9 @@ namespace ralveto.db
 	  cloud_bucket = bucket_name, cloud_project_uuid = uuid, cloud_license_id = license_id, projectRegularIssuesCreationDisabled = regularIssuesCreationDisabled, projectOwnerName = ownerFullName, projectLicenseClashAutomation = clashAutomation, projectLicenseClashBCFExport = allowClashBCFExport, projectLicenseWorkflowAutomation = isWorkflowEnabled, projectLicenseSeparatedProcoreStatuses = isSeparatedProcoreStatuses, serverRegion = region, projectName = title, cloudApi = cloud_storage_api, cloudLocalDir = cloud_storage_local_dir, lastRevID = last_revision_id, lastRevNumber = last_update_revision_number, myCloudPermissions = permissions, externalLinks = external_links, IsReadOnly = SIZE - 1,
 	  // RevisionControl.19's name: the revision number the local DB was last brought up to
 	  CloudRevisionNumber = last_update_revision_number,
+	  // ClouderProject.5's pull: the highest revision number pulled so far, and the switch that keeps the
+	  // home viewpoint when a newer revision arrives (values of their own)
+	  maximum_revision = 100, pull_do_skip_home_point_change = 101,
 	}
 
 	public enum WorkingFolderPropEnum
@@ -254,7 +257,10 @@ namespace ralveto.db
 		cloud,
 		unstable, MAIN = main, Main = main, PRB_INFO, PRB_LOCAL, PRB_MAIN = main, Viewer = viewer,
 		// ClouderProject.4's local work revision, built from the last revision
-		work = unstable + 1
+		work = unstable + 1,
+		// ClouderProject.5's pull states: the local head the viewer works on, the settled server
+		// revisions, and pulled rows not settled yet (a value of its own)
+		OnHead = viewer, Tail = main, OnBranch = 16
 	}
 
 	public enum PropVer
