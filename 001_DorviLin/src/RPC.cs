@@ -26,6 +26,7 @@ namespace DorviLin
 			Exception     = -4,
 			OK            = Ok, // the names the scheduler's callers use
 			SUCCEEDED     = Ok,
+			ok            = Ok, // 015 AppViewerMaster
 		}
 
 		private interface IRequest
@@ -229,7 +230,7 @@ namespace DorviLin
 			public AppCommon Target { get; protected set; }
 			public bool IsCompleted { get; protected set; }
 
-			protected readonly SynchronizationContext syncContext = SynchronizationContext.Current;
+			protected SynchronizationContext syncContext = SynchronizationContext.Current;
 
 			internal RpcResponseAwaiter(AppCommon target)
 			{
@@ -276,6 +277,10 @@ namespace DorviLin
 
 			public RpcResponseAwaiter GetAwaiter()
 			{ return this; }
+
+			// false: the continuation runs where the response arrives instead of the caller's context
+			public RpcResponseAwaiter ConfigureAwait(bool continueOnCapturedContext)
+			{ if(!continueOnCapturedContext) syncContext = null; return this; }
 		}
 
 		private void onRequest(AppCommon from, Router.Msg msg, MsgRPC msgRPC)
@@ -1175,7 +1180,7 @@ namespace DorviLin
 		public Locker NewLocker(AppCommon target, string method, string key)
 		{ return new Locker(this, target, method, key);}
 
-		public async Task<(Locker, Result, int)> TryLockAsync(string method, string key)
+		public async Task<(Locker locker, Result result, int peerId)> TryLockAsync(string method, string key)
 		{
 			var locker = new RPC.Locker(this, owner, method, key);
 			var cmd = await locker.ReadAsync(default);

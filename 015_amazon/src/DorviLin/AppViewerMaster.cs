@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Linq;
 using System.Threading;
+using static ralveto.CollectionsExtensions;
 
 namespace DorviLin {
   using vib = ralveto;
@@ -291,7 +292,7 @@ namespace DorviLin {
       else if (project == null) {
         try {
           if (!projectReference.IsCloudProject()) {
-            project = vib.Project.TryOpen(projectReference.FilePath, null, readOnly: false, useCache: false);
+            project = vib.Project.TryOpen(projectReference.FilePath, null, readOnly: false);
           }
           else if (!string.IsNullOrEmpty(projectReference.FilePath)) {
             // project may be temporary moved to another folder
@@ -418,7 +419,7 @@ namespace DorviLin {
           // The export protocol is stateful on the uploader: one start, then append calls, then
           // one finalize. The order must be kept, and any failure stops before finalize.
           var startRequestData = await uploader.rpc.requestAsync(
-            $"RpcRequest_Export_{nameof(Evvirel.Clashes.StartToExcel)}",
+            $"RpcRequest_Export_{nameof(Evvirel.Clashes.IExportSupporter.StartToExcel)}",
             Evvirel.Clashes.StartArgs.SerializeToBytes(new Evvirel.Clashes.StartArgs() {
               Path = path
             })
@@ -495,7 +496,7 @@ namespace DorviLin {
         {
           Log.Write("Finalize export to Excel");
           var finalizeResData = await uploader.rpc.requestAsync(
-            $"RpcRequest_Export_{nameof(Evvirel.Clashes.FinalizeExport)}", 
+            $"RpcRequest_Export_{nameof(Evvirel.Clashes.IExportSupporter.FinalizeExport)}", 
             null
           ).ConfigureAwait(false);
 

@@ -18,8 +18,8 @@ namespace amazon.lib
         /// <summary>
         /// Запрос информации о папке of Project
         /// </summary>
-        static public void RequestFolderInfoAndContents(Project project, string project_id, string folder_id,
-            Action<Project, ResultInfo, AnswerFolderInfo, AnswerFolderContents> answer, bool answerToMainThread = true, bool from_cache = false)
+        static public void RequestFolderInfoAndContents(ralveto.Project project, string project_id, string folder_id,
+            Action<ralveto.Project, ResultInfo, AnswerFolderInfo, AnswerFolderContents> answer, bool answerToMainThread = true, bool from_cache = false)
         {
             // The folder info answer is requested off the main thread so the contents request can
             // be chained straight from its callback. Only the final answer honours
@@ -59,12 +59,12 @@ namespace amazon.lib
         }
 
 
-        static public void RequestItemInfo(Project project, string item_id, Action<Project, ResultInfo, AnswerItemInfo> answer, bool answerToMainThread = true, bool from_cache = false)
+        static public void RequestItemInfo(ralveto.Project project, string item_id, Action<ralveto.Project, ResultInfo, AnswerItemInfo> answer, bool answerToMainThread = true, bool from_cache = false)
         {
             RequestItemInfo(project, null, item_id, answer, answerToMainThread, from_cache);
         }
 
-        static public void RequestItemInfo(Project project, string project_id, string item_id, Action<Project, ResultInfo, AnswerItemInfo> answer, bool answerToMainThread = true, bool from_cache = false)
+        static public void RequestItemInfo(ralveto.Project project, string project_id, string item_id, Action<ralveto.Project, ResultInfo, AnswerItemInfo> answer, bool answerToMainThread = true, bool from_cache = false)
         {
             // This is the single exit of RequestItemInfo. Every path, including early validation
             // failures, goes through it. A fresh, successful network answer is upserted into the
@@ -242,12 +242,12 @@ namespace amazon.lib
                 });
         }
 
-        static public void RequestItemVersions(Project project, string item_id, Action<Project, ResultInfo, AnswerItemVersions> answer, bool answerToMainThread = true, bool from_cache = false)
+        static public void RequestItemVersions(ralveto.Project project, string item_id, Action<ralveto.Project, ResultInfo, AnswerItemVersions> answer, bool answerToMainThread = true, bool from_cache = false)
         {
             RequestItemVersions(project, null, item_id, answer, answerToMainThread, from_cache);
         }
 
-        static public void RequestItemVersions(Project project, string project_id, string item_id, Action<Project, ResultInfo, AnswerItemVersions> answer, bool answerToMainThread = true, bool from_cache = false)
+        static public void RequestItemVersions(ralveto.Project project, string project_id, string item_id, Action<ralveto.Project, ResultInfo, AnswerItemVersions> answer, bool answerToMainThread = true, bool from_cache = false)
         {
             // Same caching rules as RequestItemInfo. The stored body is the merged list of all
             // pages, not a single page.
@@ -438,7 +438,7 @@ namespace amazon.lib
          *  displayName:  https://forge.autodesk.com/en/docs/data/v2/reference/http/projects-project_id-folders-folder_id-search-GET/#filtersattributesdisplayname
          *  extension:    https://forge.autodesk.com/en/docs/data/v2/reference/http/projects-project_id-folders-folder_id-search-GET/#filtersattributesextensiontype 
          */
-        static public void RequestFolderSearchNameContains(Project project, string folder_id, string substring, Action<Project, ResultInfo, AnswerFolderContents> answer, bool answerToMainThread = true)
+        static public void RequestFolderSearchNameContains(ralveto.Project project, string folder_id, string substring, Action<ralveto.Project, ResultInfo, AnswerFolderContents> answer, bool answerToMainThread = true)
         {
             // The substring is inserted into the query exactly as given. type=items,versions makes
             // the search return both kinds of entries.
@@ -452,7 +452,7 @@ namespace amazon.lib
         /// <summary>
         /// Search results are never cached, so this method always needs the network.
         /// </summary>
-        static public void RequestFolderSearch(Project project, string folder_id, List<string> filters, Action<Project, ResultInfo, AnswerFolderContents> answer, bool answerToMainThread = true)
+        static public void RequestFolderSearch(ralveto.Project project, string folder_id, List<string> filters, Action<ralveto.Project, ResultInfo, AnswerFolderContents> answer, bool answerToMainThread = true)
         {
             Action<ResultInfo, AnswerFolderContents> doAnswer = (resInfo, folder) =>
             {
@@ -558,13 +558,13 @@ namespace amazon.lib
         /// <summary>
         /// The project_id is resolved from the project, because null is passed on.
         /// </summary>
-        static public void RequestFileDownload(Project project, VersionInfo version, Action<Project, ResultInfo, string, FileExt> answer, 
+        static public void RequestFileDownload(ralveto.Project project, VersionInfo version, Action<ralveto.Project, ResultInfo, string, FileExt> answer, 
                 FileDownloadSrc src = FileDownloadSrc.CDE, bool answerToMainThread = true, int timeout = 0, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1) 
         {
             RequestFileDownloadInt(project, null, version, answer, src, answerToMainThread, timeout, progress, numAttemps, priority);
         }
 
-        static public void RequestFileDownloadInt(Project project, string project_id, VersionInfo version, Action<Project, ResultInfo, string, FileExt> answer, 
+        static public void RequestFileDownloadInt(ralveto.Project project, string project_id, VersionInfo version, Action<ralveto.Project, ResultInfo, string, FileExt> answer, 
                 FileDownloadSrc src = FileDownloadSrc.CDE, bool answerToMainThread = true, int timeout = 0, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1, 
                 long max_size = -1)
         {
@@ -744,13 +744,13 @@ namespace amazon.lib
             });
         }
 
-        static public void RequestThumbnailDownload(Project project, VersionInfo version, Action<Project, ResultInfo, string> answer,
+        static public void RequestThumbnailDownload(ralveto.Project project, VersionInfo version, Action<ralveto.Project, ResultInfo, string> answer,
             FileDownloadSrc src = FileDownloadSrc.CDE, bool answerToMainThread = true, int timeout = 0, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1)
         {
             RequestThumbnailDownload(project, null, version, answer, src, answerToMainThread, timeout, progress, numAttemps, priority);
         }
 
-        static public void RequestThumbnailDownload(Project project, string project_id, VersionInfo version, Action<Project, ResultInfo, string> answer,
+        static public void RequestThumbnailDownload(ralveto.Project project, string project_id, VersionInfo version, Action<ralveto.Project, ResultInfo, string> answer,
                 FileDownloadSrc src = FileDownloadSrc.CDE, bool answerToMainThread = true, int timeout = 0, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1)
         {
             // A thumbnail download only stamps thumbnail_opened_at, and only when the cached
@@ -895,7 +895,7 @@ namespace amazon.lib
             });
         }
 
-        static public void RequestFileDownload(Project project, string file_id, string version_id, Action<Project, ResultInfo, string, string, VersionInfo, FileExt> answer,
+        static public void RequestFileDownload(ralveto.Project project, string file_id, string version_id, Action<ralveto.Project, ResultInfo, string, string, VersionInfo, FileExt> answer,
             FileDownloadSrc src = FileDownloadSrc.CDE, bool answerToMainThread = true, int timeout = 0, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1)
         {
             // The cast to string selects the overload that takes project_id, so null is passed as

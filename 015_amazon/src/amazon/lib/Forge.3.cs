@@ -13,14 +13,14 @@ namespace amazon.lib
   public partial class Forge
   {
     #region DownloadFile
-    public static void RequestFileDownload(Project project, string project_id, string file_id,
-      string version_id, Action<Project, ResultInfo, string, string, VersionInfo, ralveto.Project.CDEsCache.FileExt>
+    public static void RequestFileDownload(ralveto.Project project, string project_id, string file_id,
+      string version_id, Action<ralveto.Project, ResultInfo, string, string, VersionInfo, ralveto.Project.CDEsCache.FileExt>
       answer, ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.Auto, bool answerToMainThread = true,
       int timeout = 0, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1, long max_size = -1)
     {
       // Wraps answer so it runs once on the chosen thread with the project bound. A null answer
       // still lets the whole request run.
-      Action<ResultInfo, string, string, VersionInfo, Project.CDEsCache.FileExt> doAnswer = (resInfo, path, file, file_version, fileExt)=>
+      Action<ResultInfo, string, string, VersionInfo, ralveto.Project.CDEsCache.FileExt> doAnswer = (resInfo, path, file, file_version, fileExt)=>
       {
         if (answer != null)
         {
@@ -133,12 +133,12 @@ namespace amazon.lib
       }, false, false);
     }
 
-    public static void RequestLinkDownload(Project project, vim.Marker.CDELink link,
-      Action<Project, ResultInfo, string, string, VersionInfo, ralveto.Project.CDEsCache.FileExt> answer,
+    public static void RequestLinkDownload(ralveto.Project project, vim.Marker.CDELink link,
+      Action<ralveto.Project, ResultInfo, string, string, VersionInfo, ralveto.Project.CDEsCache.FileExt> answer,
       ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.Auto, bool answerToMainThread = true,
       int timeout = 0, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1, long max_size = -1)
     {
-      Action<Project, ResultInfo, string, string, VersionInfo, Project.CDEsCache.FileExt>
+      Action<ralveto.Project, ResultInfo, string, string, VersionInfo, ralveto.Project.CDEsCache.FileExt>
         callAnswer = (_project, resInfo, path, file, file_version, fileExt) =>
       {
         if (answer != null)
@@ -189,7 +189,7 @@ namespace amazon.lib
     /// Returns null for a null, disposed or local project, or one with no forge link. Callers then
     /// skip markup access work.
     /// </summary>
-    static string projectId(Project project)
+    static string projectId(ralveto.Project project)
     {
       if (project != null && !project.IsDisposed && project.IsLocal == false &&
         project.Params.ExternalLinks != null && (project.Params.ExternalLinks.forge != null))
@@ -201,7 +201,7 @@ namespace amazon.lib
     /// Upserts the mao flag for each folder and item id in one commit transaction. Null lists are
     /// skipped, and a duplicate id within a list is written twice with the same value.
     /// </summary>
-    public static void SetMAO(Project project, List<string> folders, List<string> files, bool value)
+    public static void SetMAO(ralveto.Project project, List<string> folders, List<string> files, bool value)
     {
       var project_id = projectId(project);
       if (string.IsNullOrEmpty(project_id))
@@ -213,7 +213,7 @@ namespace amazon.lib
         {
           foreach (var folder_id in folders)
           {
-            var r = dbc.Table<Project.CDEsCache.forgeFolderInfo>().Where(row => (row.project_id == project_id && row.folder_id == folder_id)).FirstOrDefault<Project.CDEsCache.forgeFolderInfo>();
+            var r = dbc.Table<ralveto.Project.CDEsCache.forgeFolderInfo>().Where(row => (row.project_id == project_id && row.folder_id == folder_id)).FirstOrDefault<ralveto.Project.CDEsCache.forgeFolderInfo>();
             if (r != null)
             {
               r.mao = value;
@@ -221,7 +221,7 @@ namespace amazon.lib
             }
             else
             {
-              r = new Project.CDEsCache.forgeFolderInfo() { project_id = project_id, folder_id = folder_id, mao = value };
+              r = new ralveto.Project.CDEsCache.forgeFolderInfo() { project_id = project_id, folder_id = folder_id, mao = value };
               dbc.Insert(r);
             }
           }
@@ -231,7 +231,7 @@ namespace amazon.lib
         {
           foreach (var item_id in files)
           {
-            var r = dbc.Table<Project.CDEsCache.forgeItemInfo>().Where(row => (row.project_id == project_id && row.item_id == item_id)).FirstOrDefault<Project.CDEsCache.forgeItemInfo>();
+            var r = dbc.Table<ralveto.Project.CDEsCache.forgeItemInfo>().Where(row => (row.project_id == project_id && row.item_id == item_id)).FirstOrDefault<ralveto.Project.CDEsCache.forgeItemInfo>();
             if (r != null)
             {
               r.mao = value;
@@ -239,7 +239,7 @@ namespace amazon.lib
             }
             else
             {
-              r = new Project.CDEsCache.forgeItemInfo() { project_id = project_id, item_id = item_id, mao = value };
+              r = new ralveto.Project.CDEsCache.forgeItemInfo() { project_id = project_id, item_id = item_id, mao = value };
               dbc.Insert(r);
             }
           }
@@ -253,7 +253,7 @@ namespace amazon.lib
     /// Reads inside a transaction that is rolled back. A missing row or a project with no forge id
     /// reads as false.
     /// </summary>
-    public static bool IsFolderMAO(Project project, string folder_id)
+    public static bool IsFolderMAO(ralveto.Project project, string folder_id)
     {
       var mao = false;
       var project_id = projectId(project);
@@ -262,7 +262,7 @@ namespace amazon.lib
         var ctrl = project.cdesCache;
         ctrl.try_transaction_rollback(dbc =>
         {
-          var r = dbc.Table<Project.CDEsCache.forgeFolderInfo>().Where(row => (row.project_id == project_id && row.folder_id == folder_id)).FirstOrDefault<Project.CDEsCache.forgeFolderInfo>();
+          var r = dbc.Table<ralveto.Project.CDEsCache.forgeFolderInfo>().Where(row => (row.project_id == project_id && row.folder_id == folder_id)).FirstOrDefault<ralveto.Project.CDEsCache.forgeFolderInfo>();
           if (r != null)
             mao = r.mao;
           return ResultInfo.Ok;
@@ -274,7 +274,7 @@ namespace amazon.lib
     /// <summary>
     /// Same rule as for folders: a missing row or a project with no forge id reads as false.
     /// </summary>
-    public static bool IsFileMAO(Project project, string file_id)
+    public static bool IsFileMAO(ralveto.Project project, string file_id)
     {
       var mao = false;
       var project_id = projectId(project);
@@ -283,7 +283,7 @@ namespace amazon.lib
         var ctrl = project.cdesCache;
         ctrl.try_transaction_rollback(dbc =>
         {
-          var r = dbc.Table<Project.CDEsCache.forgeItemInfo>().Where(row => (row.project_id == project_id && row.item_id == file_id)).FirstOrDefault<Project.CDEsCache.forgeItemInfo>();
+          var r = dbc.Table<ralveto.Project.CDEsCache.forgeItemInfo>().Where(row => (row.project_id == project_id && row.item_id == file_id)).FirstOrDefault<ralveto.Project.CDEsCache.forgeItemInfo>();
           if (r != null)
             mao = r.mao;
           return ResultInfo.Ok;
@@ -297,9 +297,9 @@ namespace amazon.lib
     /// <summary>
     /// Download forge all markup access operation files
     /// </summary>
-    public static Task<ResultInfo> DownloadFilesMAOAsync(Context ctx, IProgressReporter pr, Project project)
+    public static Task<ResultInfo> DownloadFilesMAOAsync(Context ctx, IProgressReporter pr, ralveto.Project project)
     {
-      Action<Project, string, string, ItemInfo, VersionInfo, ResultInfo, Action<bool?>>
+      Action<ralveto.Project, string, string, ItemInfo, VersionInfo, ResultInfo, Action<bool?>>
         requestSkip = null;
 
       {
@@ -321,7 +321,7 @@ namespace amazon.lib
       var tcs = new TaskCompletionSource<ResultInfo>();
 
       // execute async
-      RequestDownloadFilesMAO(project, (Project prj, ResultInfo resInfo)=>
+      RequestDownloadFilesMAO(project, (ralveto.Project prj, ResultInfo resInfo)=>
       {
         // The bridge is disposed before the task completes, so awaiting code never sees a live
         // bridge.
@@ -332,8 +332,8 @@ namespace amazon.lib
       return tcs.Task;
     }
 
-    public static void RequestDownloadFilesMAO(Project project, Action<Project, ResultInfo> answer,
-      Action<Project, string, string, ItemInfo, VersionInfo, ResultInfo, Action<bool?>> requestSkip = null,
+    public static void RequestDownloadFilesMAO(ralveto.Project project, Action<ralveto.Project, ResultInfo> answer,
+      Action<ralveto.Project, string, string, ItemInfo, VersionInfo, ResultInfo, Action<bool?>> requestSkip = null,
       ProgressAsyncInterface progress = null)
     {
       // With no answer nothing runs, so no files are downloaded either.

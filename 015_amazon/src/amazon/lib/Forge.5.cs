@@ -23,7 +23,7 @@ namespace amazon.lib
 			/// no longer be resolved, then downloads the files. Progress runs 0..0.1 for resolution
 			/// and 0.1..1.0 for the downloads.
 			/// </summary>
-			public async Task<Res> DoAsync(Project _project, RequestSkip _requestSkip, ProgressAsyncInterface _progress)
+			public async Task<Res> DoAsync(ralveto.Project _project, Action<ralveto.Project, string, string, ItemInfo, VersionInfo, ResultInfo, Action<bool?>> _requestSkip, ProgressAsyncInterface _progress)
 			{
 				project = _project;
 				requestSkip = _requestSkip;
@@ -319,7 +319,7 @@ namespace amazon.lib
 									resInfo = url != null ? ResultInfo.Ok : new ResultInfo(Result.Cancelled),
 									url = url, file_ext = data_ext
 								}),
-							Project.CDELink.FileDownloadSrc.Task, _progress: item.progress);
+							ralveto.Project.CDELink.FileDownloadSrc.Task, _progress: item.progress);
 					}
 
 					bool to_end = true;
@@ -408,7 +408,7 @@ namespace amazon.lib
 														resInfo = url != null ? ResultInfo.Ok : new ResultInfo(Result.Cancelled),
 														url = url, file_ext = data_ext
 													}),
-												Project.CDELink.FileDownloadSrc.Task, _progress: item_try_again.progress);
+												ralveto.Project.CDELink.FileDownloadSrc.Task, _progress: item_try_again.progress);
 										}
 									}
 									// Only the first failure is kept. It then cancels every other

@@ -2730,6 +2730,12 @@ namespace amazon.lib
                     ProjectDetachRight = Marker.OP.ExternalGeneralResourcesLinksDelete,
                 };
             }
+
+            protected internal override void updateExternalLinks(ralveto.Project prj, JsonData response, ExternalLinksData externalLinksData)
+            {
+                // Procore links are set by Procore's own attach/detach requests (prj.onExternalLinksChanged), not through this override.
+                throw new NotSupportedException();
+            }
         }
 
         internal static string parseErrorResponse(string response)

@@ -229,7 +229,7 @@ namespace amazon.lib
     {
       public struct Res
       {
-        public Project project;
+        public ralveto.Project project;
         public ResultInfo resInfo;
         public AnswerTopFolders topFolders;
       }
@@ -238,12 +238,12 @@ namespace amazon.lib
       /// Each Task wrapper turns one callback request into an awaitable task; SetResult means the
       /// request must answer exactly once, a second answer would throw.
       /// </summary>
-      public Task<Res> DoAsync(Project project, string hub_id, string project_id, 
+      public Task<Res> DoAsync(ralveto.Project project, string hub_id, string project_id, 
         bool from_cache = false)
       {
         var tcs = new TaskCompletionSource<Res>();
 
-        var do_answer = new Action<Project, ResultInfo, AnswerTopFolders>((Project prj, ResultInfo resInfo, AnswerTopFolders topFolders) => 
+        var do_answer = new Action<ralveto.Project, ResultInfo, AnswerTopFolders>((ralveto.Project prj, ResultInfo resInfo, AnswerTopFolders topFolders) => 
         {
           tcs.SetResult(new Res() {
             project    = prj,
@@ -260,17 +260,17 @@ namespace amazon.lib
     {
       public struct Res
       {
-        public Project project;
+        public ralveto.Project project;
         public ResultInfo resInfo;
         public AnswerFolderInfo folder;
       }
 
-      public Task<Res> DoAsync(Project project, string project_id, string folder_id,
+      public Task<Res> DoAsync(ralveto.Project project, string project_id, string folder_id,
         bool from_cache = false)
       {
         var tcs = new TaskCompletionSource<Res>();
 
-        var do_answer = new Action<Project, ResultInfo, AnswerFolderInfo>((Project prj, ResultInfo resInfo, AnswerFolderInfo folder) =>
+        var do_answer = new Action<ralveto.Project, ResultInfo, AnswerFolderInfo>((ralveto.Project prj, ResultInfo resInfo, AnswerFolderInfo folder) =>
         {
           tcs.SetResult(new Res()
           {
@@ -288,17 +288,17 @@ namespace amazon.lib
     {
       public struct Res
       {
-        public Project project;
+        public ralveto.Project project;
         public ResultInfo resInfo;
         public AnswerFolderContents collection;
       }
 
-      public Task<Res> DoAsync(Project project, string project_id, string folder_id,
+      public Task<Res> DoAsync(ralveto.Project project, string project_id, string folder_id,
         bool from_cache = false)
       {
         var tcs = new TaskCompletionSource<Res>();
 
-        var do_answer = new Action<Project, ResultInfo, AnswerFolderContents>((Project prj, ResultInfo resInfo, AnswerFolderContents folder) =>
+        var do_answer = new Action<ralveto.Project, ResultInfo, AnswerFolderContents>((ralveto.Project prj, ResultInfo resInfo, AnswerFolderContents folder) =>
         {
           tcs.SetResult(new Res()
           {
@@ -317,19 +317,19 @@ namespace amazon.lib
     {
       public struct Res
       {
-        public Project project;
+        public ralveto.Project project;
         public ResultInfo resInfo;
         public AnswerFolderInfo folder;
         public AnswerFolderContents collection;
       }
 
-      public Task<Res> DoAsync(Project project, string project_id, string folder_id,
+      public Task<Res> DoAsync(ralveto.Project project, string project_id, string folder_id,
         bool from_cache = false)
       {
         var tcs = new TaskCompletionSource<Res>();
 
-        var do_answer = new Action<Project, ResultInfo, AnswerFolderInfo, AnswerFolderContents>((
-          Project prj, ResultInfo resInfo, AnswerFolderInfo folder, AnswerFolderContents collection) =>
+        var do_answer = new Action<ralveto.Project, ResultInfo, AnswerFolderInfo, AnswerFolderContents>((
+          ralveto.Project prj, ResultInfo resInfo, AnswerFolderInfo folder, AnswerFolderContents collection) =>
         {
           tcs.SetResult(new Res()
           {
@@ -349,17 +349,17 @@ namespace amazon.lib
     {
       public struct Res
       {
-        public Project project;
+        public ralveto.Project project;
         public ResultInfo resInfo;
         public AnswerItemInfo item;
       }
 
-      public Task<Res> DoAsync(Project project, string project_id, string item_id,
+      public Task<Res> DoAsync(ralveto.Project project, string project_id, string item_id,
         bool from_cache = false)
       {
         var tcs = new TaskCompletionSource<Res>();
 
-        var do_answer = new Action<Project, ResultInfo, AnswerItemInfo>((Project prj, ResultInfo resInfo, AnswerItemInfo item) =>
+        var do_answer = new Action<ralveto.Project, ResultInfo, AnswerItemInfo>((ralveto.Project prj, ResultInfo resInfo, AnswerItemInfo item) =>
         {
           tcs.SetResult(new Res()
           {
@@ -378,17 +378,17 @@ namespace amazon.lib
     {
       public struct Res
       {
-        public Project project;
+        public ralveto.Project project;
         public ResultInfo resInfo;
         public AnswerItemVersions versions;
       }
 
-      public Task<Res> DoAsync(Project project, string project_id, string item_id,
+      public Task<Res> DoAsync(ralveto.Project project, string project_id, string item_id,
         bool from_cache = false)
       {
         var tcs = new TaskCompletionSource<Res>();
 
-        var do_answer = new Action<Project, ResultInfo, AnswerItemVersions>((Project prj, ResultInfo resInfo, AnswerItemVersions versions) =>
+        var do_answer = new Action<ralveto.Project, ResultInfo, AnswerItemVersions>((ralveto.Project prj, ResultInfo resInfo, AnswerItemVersions versions) =>
         {
           tcs.SetResult(new Res()
           {
@@ -407,21 +407,21 @@ namespace amazon.lib
     {
       public struct Res
       {
-        public Project project;
+        public ralveto.Project project;
         public string project_id;
         public ResultInfo resInfo;
         public string path;
         public ralveto.Project.CDEsCache.FileExt fileExt;
       }
 
-      public Task<Res> DoAsync(Project project, string project_id, VersionInfo version,
+      public Task<Res> DoAsync(ralveto.Project project, string project_id, VersionInfo version,
         ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.Any,
         int timeout = 0, ralveto.ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1)
       {
         var tcs = new TaskCompletionSource<Res>();
 
-        var do_answer = new Action<Project, ResultInfo, string, Project.CDEsCache.FileExt>((
-          Project prj, ResultInfo resInfo, string path, Project.CDEsCache.FileExt fileExt) =>
+        var do_answer = new Action<ralveto.Project, ResultInfo, string, ralveto.Project.CDEsCache.FileExt>((
+          ralveto.Project prj, ResultInfo resInfo, string path, ralveto.Project.CDEsCache.FileExt fileExt) =>
         {
           tcs.SetResult(new Res()
           {

@@ -13,6 +13,7 @@ namespace Evvirel.Clashes
 
         // the spellings 042's Excel export answers with: the workbook created (started), a batch taken (ready for the next)
         ERROR = Error, CREATED = Started, DATA_PROCESSED = ReadyForNext,
+        Ok = Started, // 015 AppViewerMaster: the start answer it waits for
     }
     
     /// <summary>

@@ -97,6 +97,8 @@ namespace ralveto.db
 	  cloud_bucket = bucket_name, cloud_project_uuid = uuid, cloud_license_id = license_id, projectRegularIssuesCreationDisabled = regularIssuesCreationDisabled, projectOwnerName = ownerFullName, projectLicenseClashAutomation = clashAutomation, projectLicenseClashBCFExport = allowClashBCFExport, projectLicenseWorkflowAutomation = isWorkflowEnabled, projectLicenseSeparatedProcoreStatuses = isSeparatedProcoreStatuses, serverRegion = region, projectName = title, cloudApi = cloud_storage_api, cloudLocalDir = cloud_storage_local_dir, lastRevID = last_revision_id, lastRevNumber = last_update_revision_number, myCloudPermissions = permissions, externalLinks = external_links, IsReadOnly = SIZE - 1,
 	  // RevisionControl.19's name: the revision number the local DB was last brought up to
 	  CloudRevisionNumber = last_update_revision_number,
+	  // 015 AppViewerMaster: the bucket the uploader app gave the project on upload (stored as its bucket name)
+	  uploadedBucketName = bucket_name,
 	}
 
 	public enum WorkingFolderPropEnum

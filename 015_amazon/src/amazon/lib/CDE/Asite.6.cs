@@ -20,7 +20,7 @@ namespace amazon.lib.CDE
 	{
 		static string host = "developer.asite.com";
 
-		public async Task RequestRootFolders2Async(ralveto.Project project, [CanBeNull] Action<ralveto.Project, ResultInfo, AnswerFolderInfo> answer, bool answerToMainThread = false, bool from_cache = false)
+		internal async Task RequestRootFolders2Async(ralveto.Project project, [CanBeNull] Action<ralveto.Project, ResultInfo, AnswerFolderInfo> answer, bool answerToMainThread = false, bool from_cache = false)
 		{
 			(ralveto.Project _, ResultInfo resInfo, AnswerFolderInfo folderInfo) = await RequestFolderAsync(project, from_cache).ConfigureAwait(false);
 			if (answer != null)

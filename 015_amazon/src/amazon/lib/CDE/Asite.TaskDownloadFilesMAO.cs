@@ -27,7 +27,7 @@ namespace amazon.lib.CDE
          /// </summary>
          public async Task<TaskDownloadFilesMAO.Res> Task(
             Project project,
-            ralveto.Action _requestSkip = null,
+            Action<Project, Asite.Item, Asite.FileVersionShort, ResultInfo, Action<bool?>> _requestSkip = null,
             ralveto.ProgressAsyncInterface _progress = null)
          {
             using (var tsw = LogStopwatch.New("asite.DownloadMAO", min_to_log_ms: 10))

@@ -103,6 +103,9 @@ namespace amazon.lib.CDE
 
          public Col[] Columns;
          public Item[] Data;
+
+         // the listing answers for one folder: the parent of its rows
+         public override ralveto.CDE.Asite.Id id => new ralveto.CDE.Asite.Id(Data != null && Data.Length > 0 ? Data[0].ParentFolderID : null);
       }
 
       [JsonObject(NamingStrategyType = typeof(DefaultNamingStrategy))]

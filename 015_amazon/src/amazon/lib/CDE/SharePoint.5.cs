@@ -159,7 +159,7 @@ namespace amazon.lib.CDE
                     return;
                 }
 
-                RequestFileDownloadInt(project, hostName, site, new SPFile(file_id), version, (_prj, _resInfo, path, fileExt) =>
+                RequestFileDownloadGraphInt(project, hostName, site, new SPFile(file_id), version, (_prj, _resInfo, path, fileExt) =>
                 {
                     // A download can succeed even when the metadata lookup before it only produced
                     // a cached, non-ok result. In that case the earlier result is passed on, so
@@ -294,7 +294,7 @@ namespace amazon.lib.CDE
             });
         }
 
-        void RequestFileDownloadInt(
+        void RequestFileDownloadGraphInt(
             Project project,
             string hostName,
             string site,
