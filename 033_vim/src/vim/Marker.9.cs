@@ -93,6 +93,7 @@ public partial class Marker {
         ManageSharedEntities,
         ManageIssueWorkflows,
         SIZE, AttachUAFProject, CloudExpertModifyHierarchy, CloudWriteAccess, DEFAULT, DetachUAFProject, OwnIssueCreateAttribute, OwnIssueUpdateAttribute, ProjectChangeRegularIssuesCreationDisabled, SetPublicValuesAttribChanged, SetPublicValuesValueChanged, SetTitle, SheetsEditView, SheetsModifySettings, TracksEditSettings, ViewpointEditSettings, none, ProjectAttachBox, ProjectAttachSharePoint, ProjectDetachBox, ProjectDetachSharePoint 
+        , ExternalGeneralResourcesLinksUse = AttachProjectToProcore, ExternalGeneralResourcesLinksUpdate = ChangeProjectConnectionToProcore, ExternalGeneralResourcesLinksDelete = DetachProjectFromProcore // 015 Procore's names of its link rights
     }
 
     [System.Flags]

@@ -670,7 +670,7 @@ namespace amazon.lib
             var cache = project.cdesCache;
             // The file name depends on project, item and version. Each version gets its own file,
             // and an existing file is reused without checking its content.
-            string fileName = cache.ForgeFileName(project_id, version.item_id, version.id);
+            string fileName = cache.ForgeFileName(project_id, version.item_id, version.id, false);
 
             string downloadFolder = Path.Combine(cache.Folder, ExternalServiceName);
             string download_path = Path.Combine(downloadFolder, fileName);

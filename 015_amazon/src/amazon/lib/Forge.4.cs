@@ -186,7 +186,7 @@ namespace amazon.lib
                     // Files whose names do not parse are not cache files in the expected format,
                     // so they are deleted at once. project_id and the other out variables are
                     // reused across iterations and are copied into each GCItem.
-                    if (cache.ForgeFileNameInfo(name, ref project_id, ref file_id, ref version_id, ref thumbnail))
+                    if (cache.ForgeFileNameInfo(name, out project_id, out file_id, out version_id, out thumbnail))
                         fileMap.Add(name, new GCItem { file = file, project_id = project_id, file_id = file_id, version_id = version_id, thumbnail = thumbnail });
                     else
                     {

@@ -319,7 +319,7 @@ namespace amazon.lib
 									resInfo = url != null ? ResultInfo.Ok : new ResultInfo(Result.Cancelled),
 									url = url, file_ext = data_ext
 								}),
-							ralveto.Project.CDELink.FileDownloadSrc.Task, _progress: item.progress);
+							ralveto.Project.CDELink.FileDownloadSrc.Task, progress: item.progress);
 					}
 
 					bool to_end = true;
@@ -341,7 +341,7 @@ namespace amazon.lib
 								foreach(var item in list)
 								{
 									sum += item.progress.Get();
-									op_local = item.progress.GetOperation(ref current_local, ref total_local);
+									op_local = item.progress.GetOperation(out current_local, out total_local);
 									current_full += current_local;
 									total_full += total_local;
 								}
@@ -408,7 +408,7 @@ namespace amazon.lib
 														resInfo = url != null ? ResultInfo.Ok : new ResultInfo(Result.Cancelled),
 														url = url, file_ext = data_ext
 													}),
-												ralveto.Project.CDELink.FileDownloadSrc.Task, _progress: item_try_again.progress);
+												ralveto.Project.CDELink.FileDownloadSrc.Task, progress: item_try_again.progress);
 										}
 									}
 									// Only the first failure is kept. It then cancels every other

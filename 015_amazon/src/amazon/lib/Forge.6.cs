@@ -90,7 +90,7 @@ namespace amazon.lib {
 								request(token);
 								return;
 							}
-							if (wrap.Error == WebRequestWrapErrorEnum.WebException && wrap.ResponseStatusCode == HttpStatusCode.TooManyRequests) {
+							if (wrap.Error == WebRequestWrapErrorEnum.WebException && wrap.ResponseStatusCode == (HttpStatusCode)429) {
 								// "Too Many Requests" - Exceeding maximum API call limits
 								// https://aps.autodesk.com/en/docs/data/v2/overview/throttling/
 								if (retryCounter++ < 5) {

@@ -2467,7 +2467,7 @@ namespace amazon.lib
                                         foreach (var item in items)
                                         {
                                             inc += item.progress.Get();
-                                            operation = item.progress.GetOperation(ref _volume, ref _volume_all);
+                                            operation = item.progress.GetOperation(out _volume, out _volume_all);
                                             volume += _volume;
                                             volume_all += _volume_all;
                                         }

@@ -583,7 +583,7 @@ namespace ralveto
                 public IgnoreErrors IgnoreErrorsFlags { get; set; }
                 public ClashDetectFlags CD_Flags { get; set; }
                 public int UpdatePagesTaskLimit { get; set; } = 4;
-                public int ProcoreApiVer { get; set; } = 1;
+                public string ProcoreApiVer { get; set; } // Procore API path prefix; none: Procore uses "rest/v1.0"
                 public int LogWebResponseSize { get; set; } = 4096;
                 // Read by vimexp and the exporters.
                 /// <summary>Bits of the exporters' log switches (vimexp.ElementInfo.Flags; 256 logs a project's close).</summary>

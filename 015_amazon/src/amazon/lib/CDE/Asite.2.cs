@@ -221,12 +221,12 @@ namespace amazon.lib.CDE
 
             // **************
 
-            void return_error(ResultInfo resInfo = null)
+            void return_error(ResultInfo? resInfo = null)
             {
-                if (resInfo == null || resInfo.IsOk)
+                if (resInfo == null || resInfo.Value.IsOk)
                     resInfo = new ResultInfo(Result.Bad_arguments, "Asite.RequestFileDownload.version == null");
 
-                answer(project, resInfo, null, null, null, null);
+                answer(project, resInfo.Value, null, null, null, null);
             }
 
         }
@@ -378,14 +378,14 @@ namespace amazon.lib.CDE
                 answer(project, ResultInfo.Ok, _path ?? download_path, Path.GetExtension(item.Name)?.ToLower() == ".dwg" ? Project.CDEsCache.FileExt.dwg : Project.CDEsCache.FileExt.Ignore);
             }
 
-            void return_error(ResultInfo errResInfo = null, bool offline = false)
+            void return_error(ResultInfo? errResInfo = null, bool offline = false)
             {
                 // Callers may pass null or an Ok result. Both are replaced with a Bad_arguments
                 // "undefined" result so that an error answer never reports success.
-                if (errResInfo == null || errResInfo.IsOk) // no error description
+                if (errResInfo == null || errResInfo.Value.IsOk) // no error description
                     errResInfo = new ResultInfo(Result.Bad_arguments, "undefined");
 
-                answer(project, errResInfo, null, null);
+                answer(project, errResInfo.Value, null, null);
             }
             // ***************************
         }

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using SQLite;
 using ralveto;
 using ralveto.CDE;
+using GlobalConfig = ralveto.Utils.GlobalConfig;
 
 namespace amazon.lib.CDE
 {
@@ -772,6 +773,11 @@ namespace amazon.lib.CDE
 				{
 					// -1 marks a queue item that is not tied to any list entry.
 					this.indx = -1;
+				}
+
+				public QueueItem(int indx, TaskDownloadFilesMAO.QueueItem.Op op, ResultInfo resInfo)
+				{
+					this.indx = indx; this.op = op; this.resInfo = resInfo;
 				}
 
 				public enum Op

@@ -14,6 +14,7 @@ using vim.AppOp;
 
 using Id = ralveto.CDE.Asite.Id;
 using ShortId = ralveto.CDE.Asite.ShortId;
+using GlobalConfig = ralveto.Utils.GlobalConfig;
 
 namespace amazon.lib.CDE
 {

@@ -96,19 +96,19 @@ namespace amazon.lib.CDE
                                 dataBase.updated_at = DateTime.UtcNow;
                                 // The full id is stored so a later lookup by short id can recover
                                 // it.
-                                dataBase.fullFileId = item.id;
+                                dataBase.fullFileId = (string)item.id;
                                 dbc.Update(dataBase);
 
                             } else
                             {
                                 dataBase = new ralveto.Project.CDEsCache.asiteFileInfo
                                 {
-                                    file_id = id,
+                                    file_id = (string)id,
                                     host_name = hostName,
                                     workspace = workspace,
                                     body = raw_body,
                                     updated_at = DateTime.UtcNow,
-                                    fullFileId = item.id
+                                    fullFileId = (string)item.id
                                 };
                                 dbc.Insert(dataBase);
                             }
@@ -517,7 +517,7 @@ namespace amazon.lib.CDE
                                 // stored.
                                 if (!item.id.IsShort)
                                 {
-                                    dataBase.fullFileId = item.id;
+                                    dataBase.fullFileId = (string)item.id;
                                 }
                                 dbc.Update(dataBase);
                                 fileExt = new ralveto.Project.CDEsCache.FileExt

@@ -12,6 +12,7 @@ using ralveto.CDE;
 
 using Id = ralveto.CDE.Asite.Id;
 using ShortId = ralveto.CDE.Asite.ShortId;
+using LogStopwatch = ralveto.Utils.LogStopwatch;
 using asiteFolderInfo = ralveto.Project.CDEsCache.asiteFolderInfo;
 using asiteFileInfo = ralveto.Project.CDEsCache.asiteFileInfo;
 
@@ -30,7 +31,7 @@ namespace amazon.lib.CDE
             Action<Project, Asite.Item, Asite.FileVersionShort, ResultInfo, Action<bool?>> _requestSkip = null,
             ralveto.ProgressAsyncInterface _progress = null)
          {
-            using (var tsw = LogStopwatch.New("asite.DownloadMAO", min_to_log_ms: 10))
+            using (var tsw = LogStopwatch.New("asite.DownloadMAO", min_total_time_ms_to_log: 10))
             {
                this.project = project;
                progress = _progress;
@@ -317,7 +318,7 @@ namespace amazon.lib.CDE
                                     long sizeTotal2 = 0, sizeCurrent2 = 0;
                                     // operationN ends up as the last file's operation, while the
                                     // sizes are summed over all files.
-                                    operationN = item2.progress.GetOperation(ref sizeTotal2, ref sizeCurrent2);
+                                    operationN = item2.progress.GetOperation(out sizeTotal2, out sizeCurrent2);
                                     sizeTotal += sizeTotal2;
                                     sizeCurrent += sizeCurrent2;
                                  }

@@ -348,7 +348,7 @@ namespace amazon.lib.CDE {
 
             // A response with no shortcuts calls setShortcutsFunc with null. Detach passes a null
             // response on purpose, so that case goes through here too.
-            if (response?.TryGetValue("shortcuts", out var shortcuts) == true && shortcuts != null) {
+            if (response?.TryGetValue("shortcuts", out JsonData shortcuts) == true && shortcuts != null) {
                 var shortcutsObj = JsonMapper.ToObject<List<ProjectExternalLinks.Shortcut>>(shortcuts.ToJson());
                 setShortcutsFunc(externalLinks, shortcutsObj);
             } else {
@@ -571,8 +571,8 @@ namespace amazon.lib.CDE {
                 Web.RequestTry(@params.TokenRefreshMethod, args,
                     (resInfo, response, CompletedSynchronously) => {
                         if (resInfo.IsOk) {
-                            response.TryGetValue("token", out var upd_token);
-                            response.TryGetValue("login", out var upd_login);
+                            response.TryGetValue("token", out string upd_token);
+                            response.TryGetValue("login", out string upd_login);
                             Token = upd_token;
                             answer(resInfo, upd_token, upd_login);
                         } else {
@@ -604,11 +604,11 @@ namespace amazon.lib.CDE {
                 bool muteTokenErrorMessage = false;
                 var args = new Web.SendRequestAsyncArgs(true) { muteErrorMessage = muteTokenErrorMessage };
 
-                var ctx = AppOp.ResourceGuard.App.NewContext(tag: "RequestTokenRefresh");
+                var ctx = AppOp.ResourceGuard.App.NewContext("RequestTokenRefresh");
                 var (resInfo, result) = await Web.RequestTryAsync(ctx, @params.TokenRefreshMethod, args, requestTokenParams).ConfigureAwait(false);
                 if (resInfo.IsOk) {
-                    result.Data.TryGetValue("token", out var upd_token);
-                    result.Data.TryGetValue("login", out var upd_login);
+                    result.Data.TryGetValue("token", out string upd_token);
+                    result.Data.TryGetValue("login", out string upd_login);
                     Token = upd_token;
                     return (resInfo, upd_token, upd_login);
                 } else {
@@ -678,7 +678,7 @@ namespace amazon.lib.CDE {
 
             var additional = new Web.SendRequestAsyncArgs(true) { muteErrorMessage = onlyCheck };
 
-            var ctx = AppOp.ResourceGuard.App.NewContext(tag: "RequestToken");
+            var ctx = AppOp.ResourceGuard.App.NewContext("RequestToken");
             using var linked = parent_ctx.HasValue
                 ? CancellationTokenSource.CreateLinkedTokenSource(ctx.CancellationToken, parent_ctx.Value.CancellationToken)
                 : null;
@@ -827,7 +827,7 @@ namespace amazon.lib.CDE {
                             if (wrap.Error == WebRequestWrapErrorEnum.WebException && wrap.ResponseStatusCode == HttpStatusCode.Unauthorized) {
                                 Log.Write($"{@params.externalServiceName}.ReTry : {args.requestString} {elapsed}ms");
                                 request(token);
-                            } else if (wrap.Error == WebRequestWrapErrorEnum.WebException && wrap.ResponseStatusCode == HttpStatusCode.TooManyRequests
+                            } else if (wrap.Error == WebRequestWrapErrorEnum.WebException && wrap.ResponseStatusCode == (HttpStatusCode)429
                                 && retryCounter++ < RetryLimit) {
                                 var seconds = Web.GetRetryTimeout(retryCounter).TotalSeconds;
                                 Log.Write($"{@params.externalServiceName}.ReTry (429) : {args.requestString} after {seconds}s");
@@ -919,7 +919,7 @@ namespace amazon.lib.CDE {
                             // The recursive call reuses the same counters because the local
                             // function captures them.
                             return await request(token).ConfigureAwait(false);
-                        } else if (wrap.Error == WebRequestWrapErrorEnum.WebException && wrap.ResponseStatusCode == HttpStatusCode.TooManyRequests) {
+                        } else if (wrap.Error == WebRequestWrapErrorEnum.WebException && wrap.ResponseStatusCode == (HttpStatusCode)429) {
                             if (retryCounter++ < RetryLimit) {
                                 var seconds = Web.GetRetryTimeout(retryCounter).TotalSeconds;
                                 Log.Write($"{@params.externalServiceName}.ReTry (429) : {args.requestString} after {seconds}s");

@@ -11,6 +11,7 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using ralveto;
 using System.Buffers;
+using GlobalConfig = ralveto.Utils.GlobalConfig;
 
 namespace amazon.lib.CDE
 {
@@ -701,6 +702,8 @@ namespace amazon.lib.CDE
                 public Op op;
                 public ResultInfo resInfo;
                 public int indx = -1;
+                public QueueItem() { }
+                public QueueItem(Op op, int indx, ResultInfo resInfo) { this.op = op; this.indx = indx; this.resInfo = resInfo; }
             }
             class ListItem
             {

@@ -458,7 +458,7 @@ namespace amazon.lib.CDE {
                                             // The operation kind is taken from the last item; the
                                             // current and maximum amounts are summed over all
                                             // items.
-                                            operation = it.progress.GetOperation(ref itemCurr, ref itemMax);
+                                            operation = it.progress.GetOperation(out itemCurr, out itemMax);
                                             operationCurr += itemCurr;
                                             operationMax += itemMax;
                                         }

@@ -12,6 +12,7 @@ using ralveto;
 using vim;
 using static amazon.lib.Web;
 using static vim.Marker;
+using GlobalConfig = ralveto.Utils.GlobalConfig;
 
 
 namespace amazon.lib.CDE

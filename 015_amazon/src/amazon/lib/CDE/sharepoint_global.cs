@@ -75,7 +75,7 @@ namespace amazon.lib.CDE
         /// Convenience form that always resolves host and site from the project link, because both
         /// start as null.
         /// </summary>
-        public static (string, string, ResultInfo) CheckProjectHostNameAndSite(Project project)
+        public static (string hostName, string site, ResultInfo projectResult) CheckProjectHostNameAndSite(Project project)
         {
             string hostName = null, site = null;
             var res = CheckProjectHostNameAndSite(project, ref hostName, ref site);
