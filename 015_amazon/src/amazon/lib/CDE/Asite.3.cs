@@ -9,6 +9,7 @@ using SQLite;
 using ralveto;
 using ralveto.CDE;
 using GlobalConfig = ralveto.Utils.GlobalConfig;
+using amazon.lib.CDE.Helpers;
 
 namespace amazon.lib.CDE
 {

@@ -93,7 +93,7 @@ namespace amazon.lib.CDE
 				// The composite id holds both the parent folder and the document id; the file's
 				// own id property recomposes them in the same order.
 				var (parent_id, doc_id) = ralveto.CDE.Asite.DecomposeFileId( id );
-				ParentFolderID = new string( parent_id );
+				ParentFolderID = parent_id;
 				DocumentId = doc_id;
 			}
 

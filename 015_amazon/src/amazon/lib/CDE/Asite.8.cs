@@ -51,12 +51,12 @@ namespace amazon.lib.CDE
 							{
 								var url = jRegion.Value.GetString();
 								// In the plain string form the code doubles as the display name.
-								re = new Region(url, code:jRegion.Name, jRegion.Name);
+								re = new Region(url, ShortName:jRegion.Name, jRegion.Name);
 							}
 							else if(	jRegion.Value.TryGetProperty("id", out var prop_id) && 
 										jRegion.Value.TryGetProperty("name", out var prop_name))
 							{
-								re = new Region(host:prop_id.GetString(), code:jRegion.Name, prop_name.GetString());
+								re = new Region(Key:prop_id.GetString(), ShortName:jRegion.Name, prop_name.GetString());
 							}
 							else
 							{
@@ -611,7 +611,7 @@ namespace amazon.lib.CDE
 			// The setter builds a new string from the value's characters rather than keeping the
 			// deserialized reference. A null value gives an empty span and so stores an empty
 			// string, not null.
-			set { this.ParentFolderID = new string(value.AsSpan()); }
+			set { this.ParentFolderID = value.AsSpan().ToString(); }
 		}
 
 		public string RevisionId

@@ -456,7 +456,7 @@ namespace amazon.lib.CDE
             Project project;
             object tcs_access = new object();
 
-            Res task_res = null;
+            Res task_res = default;
 
             /// <summary>
             /// Ask user about file version skipping

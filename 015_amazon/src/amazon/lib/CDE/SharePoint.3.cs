@@ -12,7 +12,7 @@ namespace amazon.lib.CDE {
             /// revalidate cached files, then download every file left in mao_files. Each early
             /// return first calls doAnswer, so the caller always gets exactly one answer.
             /// </summary>
-            public async Task<TaskDownloadFilesMAO.Res> DoAsync(Project project, Action<Project, ResultInfo>? _requestSkip, ProgressAsyncInterface? _progress) {
+            public async Task<TaskDownloadFilesMAO.Res> DoAsync(Project project, Action<Project, Item, FileVersionShort, ResultInfo, Action<bool?>>? _requestSkip, ProgressAsyncInterface? _progress) {
                 using var logStopwatch = ralveto.Utils.LogStopwatch.New("SharePoint.DownloadMAO", null, true, true, 10);
                 this.project = project;
                 this.requestSkip = _requestSkip;

@@ -70,13 +70,13 @@ namespace amazon.lib.CDE
 
             // The guarded read runs only when the first transaction itself failed, not when it
             // just found nothing.
-            if(cacheInfo != ResultInfo.Ok) {
+            if(!cacheInfo.IsOk) {
                 var trd_res = project.cdesCache.guarded_transaction_rollback<sharePointLibraries>((SQLiteConnection dbc) => {
                     sharePointLibraries cached_siteLibraries = dbc.Table<sharePointLibraries>().Where(row => row.url == url).FirstOrDefault();
                     return cached_siteLibraries;
                 }, Environment.CurrentManagedThreadId);
                 ResultInfo cachedQueryInfo = trd_res.resInfo;
-                if (cachedQueryInfo == ResultInfo.Ok) {
+                if (cachedQueryInfo.IsOk) {
                     sharePointLibraries cached_siteLibraries = trd_res.res;
                     if (!String.IsNullOrEmpty(cached_siteLibraries?.body)) {
                         AnswerLibraries ansLibs = new AnswerLibraries(cached_siteLibraries.body);

@@ -14,6 +14,7 @@ using vim;
 using static ralveto.Project.CDEsCache;
 using static ralveto.Utils.GlobalConfig;
 using Diag = System.Diagnostics;
+using LogStopwatch = ralveto.Utils.LogStopwatch;
 
 namespace amazon.lib.CDE
 {
@@ -643,7 +644,7 @@ namespace amazon.lib.CDE
                 externalLinks.sharepoint = data;
             }, () =>
             {
-                SetToken();
+                SetToken(null);
             });
         }
 
@@ -660,7 +661,7 @@ namespace amazon.lib.CDE
                         if (resInfo.IsOk)
                         {
                             if (data is not null)
-                                data.TryGetValue<string>(RESOURCE_IDENTIFIER, out hostName);
+                                data.TryGetValue(RESOURCE_IDENTIFIER, out hostName);
                             else
                                 Log.Write("RequestTrimUrl : data is null");
                         }
