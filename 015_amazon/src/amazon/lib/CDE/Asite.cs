@@ -38,7 +38,7 @@ namespace amazon.lib.CDE
 		static string GetCachedFileName(string hostName, ShortId workspace, ShortId file_id, ShortId file_version_id)
 		{
 			uint host_hash = Hash.Int(hostName);
-			uint workspace_hash = Hash.Int(workspace);
+			uint workspace_hash = Hash.Int((string)workspace);
 			return string.Join("_", host_hash, workspace_hash, file_id, file_version_id);
 		}
 
@@ -49,7 +49,7 @@ namespace amazon.lib.CDE
 		/// </summary>
 		public static bool ParseCachedFileName(string name, out string hostName, out string workspace, out string file_id, out int file_version_id)
 		{
-			string[] split = name.Split("_", StringSplitOptions.RemoveEmptyEntries);
+			string[] split = name.Split(new[] { "_" }, StringSplitOptions.RemoveEmptyEntries);
 
 			// If a file id contains "_", the name no longer splits into four parts and fails here.
 			if (split != null && split.Length == 4)
@@ -544,12 +544,12 @@ namespace amazon.lib.CDE
 					if (folder != null)
 					{
 						folder.host_name = hostName;
-						folder.workspace = workspace;
+						folder.workspace = (string)workspace;
 					}
 					if (file != null)
 					{
 						file.host_name = hostName;
-						file.workspace = workspace;
+						file.workspace = (string)workspace;
 						file.fullFileId = id;
 					}
 				});
@@ -573,18 +573,18 @@ namespace amazon.lib.CDE
 				requestSkip = async (prj, item, file_version, resInfo, answer) =>
 				{
 					SkipEnum skip = await prs.RequestSkipContentAsync(prj, item, file_version, resInfo).ConfigureAwait(false);
-					answer(skip.ToBool());
+					answer(ProgressReporter.ToBool(skip));
 				};
 			}
 
 			using RevisionControl.ProgressAsyncBridge progress = new(ctx, pr);
-			Res res = await new TaskDownloadFilesMAO().DoAsync(project, requestSkip, progress);
+			Res res = await new TaskDownloadFilesMAO().Task(project, requestSkip, progress);
 			return res.resInfo;
 		}
 
 		public static Task<Res> RequestDownloadFilesMAOAsync(Project project, Action<Project, Item, FileVersionShort, ResultInfo, Action<bool?>> requestSkip = null, ProgressAsyncInterface progress = null)
 		{
-			return new TaskDownloadFilesMAO().DoAsync(project, requestSkip, progress);
+			return new TaskDownloadFilesMAO().Task(project, requestSkip, progress);
 		}
 
 		/// <summary>
@@ -672,7 +672,7 @@ namespace amazon.lib.CDE
 		{
 			get
 			{
-				return UserLogins.FirstOrDefault()?.ResourceTitle ?? "n/a";
+				return UserLogins.Select(l => l.ResourceTitle).FirstOrDefault() ?? "n/a";
 			}
 		}
 
