@@ -127,20 +127,20 @@ namespace amazon.lib.CDE
                               return task_res;
                            case ResCheck.Skip:
                               if (IsSkipCleanMAO(pif.Item2))
-                                 Instance.SetMAO(project, hostName, workspace, new List<Id> { new Id(fi.folder_id) });
+                                 Instance.SetMAO(project, hostName, workspace, new List<Id> { new Id(fi.folder_id) }, null, false);
                               break;
                            case ResCheck.Ok:
                               var fff = pif.Item3;
                               // An inactive folder loses its mark instead of being processed.
                               if (!fff.IsActive) // !exists
-                                 Instance.SetMAO(project, hostName, workspace, new List<Id> { new Id(fi.folder_id) });
+                                 Instance.SetMAO(project, hostName, workspace, new List<Id> { new Id(fi.folder_id) }, null, false);
                               else {
                                  if (!folders.ContainsKey(fff.id)) {
                                     // A folder rejected by checkFolder also loses its mark.
                                     if (checkFolder(pif.Item3))
                                        folders.Add(fff.id, fff);
                                     else
-                                       Instance.SetMAO(project, new List<Id> { new Id(fi.folder_id) });
+                                       Instance.SetMAO(project, new List<Id> { new Id(fi.folder_id) }, null, false);
                                  }
                               }
                               break;
@@ -199,7 +199,7 @@ namespace amazon.lib.CDE
                               return task_res;
                            case ResCheck.Skip:
                               if (IsSkipCleanMAO(pif2.Item2))
-                                 Instance.SetMAO(project, hostName, workspace, null, new List<Id> { fi.id });
+                                 Instance.SetMAO(project, hostName, workspace, null, new List<Id> { fi.id }, false);
                               break;
                         }
                      }
@@ -275,7 +275,7 @@ namespace amazon.lib.CDE
                                     var skip = await requestSkipAsync(files[item.indx].file, ffhp, item.resInfo);
                                     if (skip == true) {
                                        if (IsSkipCleanMAO(item.resInfo)) {
-                                          Instance.SetMAO(project, hostName, workspace, null, new List<Id> { fi.id });
+                                          Instance.SetMAO(project, hostName, workspace, null, new List<Id> { fi.id }, false);
                                        }
                                        item.resInfo = ResultInfo.Ok;
                                        files[item.indx].progress.set(1);

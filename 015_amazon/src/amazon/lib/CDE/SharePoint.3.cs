@@ -170,7 +170,7 @@ namespace amazon.lib.CDE {
                         // for a later run.
                         if (res == ResCheck.Skip) {
                             if (IsSkipCleanMAO(ReqFolderInfo.Item2)) {
-                                Instance.SetMAO(project, hostName!, site!, folderIds: new List<string> { itm.folder_id }, null);
+                                Instance.SetMAO(project, hostName!, site!, folders: new List<string> { itm.folder_id }, null, false); // removed from the offline set
                             }
                             continue;
                         }
@@ -178,7 +178,7 @@ namespace amazon.lib.CDE {
                         // A folder that no longer exists on the server is removed from the offline
                         // set.
                         if (imageFolder.Exists == false) {
-                            Instance.SetMAO(project, hostName!, site!, folderIds: new List<string> { itm.folder_id }, null);
+                            Instance.SetMAO(project, hostName!, site!, folders: new List<string> { itm.folder_id }, null, false); // removed from the offline set
                             continue;
                         }
                         // Walks up through the parent folders until it reaches a folder already
@@ -195,7 +195,7 @@ namespace amazon.lib.CDE {
                             // Without an id the chain cannot be followed, so the cached folder is
                             // forgotten.
                             if (imageFolder.id == null) {
-                                Instance.SetMAO(project, hostName!, site!, folderIds: new List<string> { itm.folder_id }, null);
+                                Instance.SetMAO(project, hostName!, site!, folders: new List<string> { itm.folder_id }, null, false); // removed from the offline set
                                 break;
                             }
                             while (true) {
@@ -215,7 +215,7 @@ namespace amazon.lib.CDE {
                             }
                             imageFolder = ReqFolderInfo.Item3!.folder;
                             if (imageFolder.Exists == false) {
-                                Instance.SetMAO(project, hostName!, site!, folderIds: new List<string> { itm.folder_id }, null);
+                                Instance.SetMAO(project, hostName!, site!, folders: new List<string> { itm.folder_id }, null, false); // removed from the offline set
                                 break;
                             }
                         }
@@ -274,7 +274,7 @@ namespace amazon.lib.CDE {
                         }
                         if (res == ResCheck.Skip) {
                             if (IsSkipCleanMAO(fileInfoRes.resInfo)) {
-                                Instance.SetMAO(project, hostName!, site!, folderIds: null, new List<string> { itr.file_id });
+                                Instance.SetMAO(project, hostName!, site!, folders: null, new List<string> { itr.file_id }, false); // removed from the offline set
                             }
                             continue;
                         }
@@ -285,7 +285,7 @@ namespace amazon.lib.CDE {
                             // Reaching the top without meeting a root means the file is no longer
                             // under any linked folder, so it is forgotten.
                             if (parentId == null) {
-                                Instance.SetMAO(project, hostName!, site!, folderIds: null, new List<string> { itr.file_id });
+                                Instance.SetMAO(project, hostName!, site!, folders: null, new List<string> { itr.file_id }, false); // removed from the offline set
                                 break;
                             }
                             if (root_folder_ids.ContainsKey(parentId)) {
@@ -384,7 +384,7 @@ namespace amazon.lib.CDE {
                                             if (resSkip == true) {
                                                 // Task skip
                                                 if (CDEBase.IsSkipCleanMAO(qItem.resInfo)) {
-                                                    Instance.SetMAO(project, hostName!, site!, folderIds: null, filesIds: new List<string> { items[qItem.indx].file.id });
+                                                    Instance.SetMAO(project, hostName!, site!, folders: null, files: new List<string> { items[qItem.indx].file.id }, false); // removed from the offline set
                                                 }
                                                 // A skipped file counts as a success and as fully
                                                 // done, so the task still succeeds.
