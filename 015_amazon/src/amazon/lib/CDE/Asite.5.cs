@@ -72,7 +72,7 @@ namespace amazon.lib.CDE
 
         public async System.Threading.Tasks.Task RequestRegionsAsync(System.Action<ResultInfo, IReadOnlyList<Region>> answer, bool answerToMainThread)
         {
-            var (ok, regions) = await this.RequestRegionsAsync(ResourceGuard.App.NewContext("RequestRegions")).ConfigureAwait(false);
+            var (ok, regions) = await RequestRegionsAsync(ResourceGuard.App.NewContext("RequestRegions")).ConfigureAwait(false);
 
             if(answerToMainThread)
                 await AsyncUtil.SynchronizationContextUI;

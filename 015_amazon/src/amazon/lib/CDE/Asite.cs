@@ -284,7 +284,7 @@ namespace amazon.lib.CDE
 					// offline mark.
 					if (marker_api != null && marker_api.IsOpen())
 					{
-						marker_api.GetAllLoaded(out Marker[] markers);
+						marker_api.GetAllLoaded(out List<Marker> markers);
 
 						cdesCache.try_transaction_rollback(dbc =>
 						{
