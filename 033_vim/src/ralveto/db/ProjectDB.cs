@@ -100,6 +100,8 @@ namespace ralveto.db
 	  // ClouderProject.5's pull: the highest revision number pulled so far, and the switch that keeps the
 	  // home viewpoint when a newer revision arrives (values of their own)
 	  maximum_revision = 100, pull_do_skip_home_point_change = 101,
+	  // 015 AppViewerMaster: the bucket the uploader app gave the project on upload (stored as its bucket name)
+	  uploadedBucketName = bucket_name,
 	}
 
 	public enum WorkingFolderPropEnum
