@@ -28,6 +28,9 @@ namespace vim
             WorkersQueue.AddTimeout(timeout_sec, action);
         }
 
+        // Forge's retries give the action first and the delay in milliseconds.
+        public static void Add(Action action, int timeout_ms) => Add(timeout_ms / 1000.0, action);
+
         /// <summary>
         /// Удалить действие из очереди действий
         /// </summary>

@@ -103,16 +103,12 @@ namespace amazon.lib
 				var res_transaction_rollback = cde_cache.try_transaction_rollback((SQLite.SQLiteConnection sql)=>
 				{
 					mao_folder_ids = new List<forgeFolderInfo>();
-					var table_mao = sql.Table<MAOFolder>();
-					var query = table_mao.Where(v => v.ss_id == project_id);
-					// Folders with type 1 are read before those with type -1, and both kinds are
-					// then resolved the same way.
-					foreach(var type in new int[]{1, -1})
+					// The folders of the project flagged available offline (Forge.3's mao flag).
+					var table_mao = sql.Table<forgeFolderInfo>();
+					var query = table_mao.Where(v => v.project_id == project_id && v.mao);
+					foreach(var v in query.ToList().Select(v => new forgeFolderInfo { folder_id = v.folder_id }))
 					{
-						foreach(var v in query.Where(v => v.type == type).Select(v => new forgeFolderInfo { folder_id = v.folder_id }))
-						{
-							mao_folder_ids.Add(v);
-						}
+						mao_folder_ids.Add(v);
 					}
 					return ResultInfo.Ok;
 				});
@@ -198,9 +194,9 @@ namespace amazon.lib
 				var res_transaction_rollback_final = cde_cache.try_transaction_rollback((SQLite.SQLiteConnection sql)=>
 				{
 					mao_file_ids = new List<forgeItemInfo>();
-					var table_mao = sql.Table<MAOFile>();
-					var query = table_mao.Where(v => v.ss_id == project_id);
-					foreach(var v in query.Where(v => v.type == 1 || v.type == -1).Select(v => new forgeItemInfo { item_id = v.file_id }))
+					var table_mao = sql.Table<forgeItemInfo>();
+					var query = table_mao.Where(v => v.project_id == project_id && v.mao);
+					foreach(var v in query.ToList().Select(v => new forgeItemInfo { item_id = v.item_id }))
 					{
 						mao_file_ids.Add(v);
 					}

@@ -117,7 +117,7 @@ namespace amazon.lib {
 							// found replaces the generic exception text shown to the user.
 							if (wrap.ResponseStatusCode != HttpStatusCode.OK) {
 								Log.Write("  responce: " + wrap.Response);
-								var user_info = parseErrorResponse(wrap.Response);
+								var user_info = Procore.parseErrorResponse(wrap.Response);
 								if (!string.IsNullOrEmpty(user_info)) {
 									errInfo.info = errInfo.user_info = user_info;
 								}
@@ -141,6 +141,7 @@ namespace amazon.lib {
 			public string version_id;
 			public bool thumbnail;
 		}
+#if FORGE_GC_V2 // out of the build: a second cache-GC design over a cache shape the tree does not hold (CDEsCache local dir/file ext/key, ConnOpenSQLite); nothing calls it, Forge.4's GC does this job
 		public List<ralveto.Project.GCLastOpenFile> GCAfterLoadAll(
 			LoadFullCahceAndGCSettings settings,
 			List<ralveto.Project.IContent> all_content,
@@ -595,5 +596,6 @@ namespace amazon.lib {
 			}
 			return res;
 		}
+#endif
 	}
 }

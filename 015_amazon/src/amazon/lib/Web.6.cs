@@ -145,7 +145,7 @@ namespace amazon.lib
         /// carry changes back to the caller. This matters for response_metadata, which is a
         /// reference and so is shared between copies.
         /// </summary>
-        public struct SendRequestAsyncArgs
+        public partial struct SendRequestAsyncArgs
         {
             public string requestString;
             public string contentString;

@@ -433,9 +433,9 @@ namespace amazon.lib
           });
         });
 
-        // In-progress downloads are not ignored here; the other arguments are passed through
-        // unchanged.
-        RequestFileDownloadInt(project, project_id, version, do_answer, src, ignoreInprogress: false,
+        // The answer only completes the task, so it need not wait for the main thread; the other
+        // arguments are passed through unchanged.
+        RequestFileDownloadInt(project, project_id, version, do_answer, src, answerToMainThread: false,
           timeout, progress, numAttemps, priority);
         return tcs.Task;
       }

@@ -2,7 +2,11 @@
 // beside Procore.setLogged and Forge.setLogged; the provider is BoxInstance, a CDEBase that keeps
 // the logins itself), the file description cached in boxFileInfo.body (Box API JSON) and where a
 // downloaded version lies in the CDE cache (ClouderProject.2).
+using System;
+using System.Collections.Generic;
+using System.IO;
 using Notifier.protocol;
+using vim;
 
 namespace amazon.lib
 {
@@ -33,6 +37,28 @@ namespace amazon.lib
 		public static string GetCachedFilePath(ralveto.Project.CDEsCache cache, string file_id, string version_id)
 		{
 			return System.IO.Path.Combine(cache.Folder, ExternalServiceName, $"{file_id}_{version_id}");
+		}
+
+		// ClouderProject.2 downloads a Box link like a Procore or Forge one; the provider is BoxInstance.
+		public static void RequestLinkDownload(ralveto.Project project, Marker.CDELink link, Action<ralveto.Project, ResultInfo, string, string, CDE.CDEBase.IVersionInfo, ralveto.Project.CDEsCache.FileExt> answer, ralveto.Project.CDELink.FileDownloadSrc src, bool answerToMainThread, int timeout, ralveto.ProgressAsyncInterface progress, int numAttemps, int priority, long max_size)
+			=> BoxInstance.Instance.RequestLinkDownload(project, link, answer, src, answerToMainThread, timeout, progress, numAttemps, priority, max_size);
+
+		// Box's part of ClouderProject's cache cleaning: with document cleaning on, cached Box files
+		// last used before the settings' age are deleted; none of them is a last-open file to report.
+		public static List<ralveto.Project.GCLastOpenFile> GC(ralveto.Project project, MarkerAPI marker_api, LoadFullCahceAndGCSettings settings, List<ralveto.Project.IContent> all_content)
+		{
+			var res = new List<ralveto.Project.GCLastOpenFile>();
+			var dir = new DirectoryInfo(System.IO.Path.Combine(project.cdesCache.Folder, ExternalServiceName));
+			if (!settings.cde.IsDocsCleaningEnabled() || !dir.Exists)
+				return res;
+			foreach (var file in dir.GetFiles())
+			{
+				if (!settings.cde.IsShouldRemoveDocByLastUsingDate(file.LastAccessTime))
+					continue;
+				try { file.Delete(); }
+				catch (IOException e) { Log.Write("Box.GC: " + e.Message); }
+			}
+			return res;
 		}
 	}
 }
