@@ -585,7 +585,7 @@ namespace ralveto
                 public int UpdatePagesTaskLimit { get; set; } = 4;
                 /// <summary>Transparency of room and space bodies (0 opaque .. 1 clear), read by the exporters and the IFC import.</summary>
                 public float RevitRoomTransparency { get; set; } = 0.7f;
-                public int ProcoreApiVer { get; set; } = 1;
+                public string ProcoreApiVer { get; set; } // Procore API path prefix; none: Procore uses "rest/v1.0"
                 public int LogWebResponseSize { get; set; } = 4096;
                 // Read by vimexp and the exporters.
                 /// <summary>Bits of the exporters' log switches (vimexp.ElementInfo.Flags; 256 logs a project's close).</summary>
