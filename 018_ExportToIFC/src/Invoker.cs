@@ -39,7 +39,7 @@ namespace ExportToIFC
 
             var isClient = args.Length == 1 && args[0].Equals("--wait");
             var caller = isClient ? "viewer" : "console";
-            Statistic.Init();
+            Statistic.Init(Statistic.DefaultAutoSendTimeSec);
             Statistic.Add(vim.StatActionType.EXPORT_IFC, new Dictionary<string, string> { { "caller", caller } });
             Statistic.Post();
 
