@@ -3,6 +3,7 @@ using System;
 using vim;
 using vim.Vimexp2;
 using vimexp;
+using Matrix4 = ralveto.Matrix4;
 
 namespace Evvirel
 {

@@ -1,6 +1,5 @@
 #pragma warning disable IDE1006 // Naming Styles
 
-using Evvirel.Core.Geometry;
 using DorviLin;
 using System;
 using System.Diagnostics;
@@ -19,7 +18,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Xml;
 
-using Loc5Resources.Messages;
 
 using Microsoft.Win32;
 using stdole;

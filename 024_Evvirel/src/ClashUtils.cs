@@ -5,7 +5,6 @@ using System.Diagnostics;
 using vim;
 
 
-using Presentation = Autodesk.Navisworks.Api.Presentation;
 
 using Autodesk.Navisworks.Api;
 using Autodesk.Navisworks.Api.Clash;

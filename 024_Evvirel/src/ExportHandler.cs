@@ -10,7 +10,6 @@ using PellaTia;
 using ralveto;
 using System.Linq;
 using System.Threading.Tasks;
-using vib.Utils;
 using Application = Autodesk.Navisworks.Api.Application;
 using BoundingBox3D = Autodesk.Navisworks.Api.BoundingBox3D;
 using Model = Autodesk.Navisworks.Api.Model;

@@ -1,6 +1,5 @@
 using amazon.lib;
 using DorviLin;
-using vib.Utils;
 
 namespace Evvirel
 {

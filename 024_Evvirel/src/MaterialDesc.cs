@@ -1,5 +1,4 @@
 using amazon.lib;
-using amazon.lib.mesh.basicmesh;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -10,6 +10,7 @@ using vim.Vimexp2;
 using vimexp;
 using static amazon.lib.Log;
 using Math = System.Math;
+using Matrix4 = ralveto.Matrix4;
 
 namespace Evvirel
 {

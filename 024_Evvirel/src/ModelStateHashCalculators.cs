@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using vim;
-using vib.Utils;
 using amazon.lib;
 using Autodesk.Navisworks.Api;
 using Autodesk.Navisworks.Api.ComApi;

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using ralveto;
 using vim;
+using vimexp;
 
 namespace Evvirel
 {

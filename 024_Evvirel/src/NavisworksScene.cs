@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using vim;
 using vimexp;
+using Matrix4 = ralveto.Matrix4;
 
 namespace Evvirel
 {

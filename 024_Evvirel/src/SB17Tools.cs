@@ -5,6 +5,7 @@ using LitJson;
 using vim;
 using amazon.lib;
 using Autodesk.Navisworks.Api;
+using Matrix4 = ralveto.Matrix4;
 
 namespace Evvirel
 {

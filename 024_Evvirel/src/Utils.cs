@@ -16,15 +16,12 @@ using vim;
 using vim.Switchback;
 using amazon.lib;
 using ralveto;
-using NavisCSModeFlags = vib.Utils.GlobalConfig.ConfigFile.NavisCSModeFlags;
+using NavisCSModeFlags = ralveto.Utils.GlobalConfig.ConfigFile.NavisCSModeFlags;
 using vimexp;
-using vimexp.GltfClasses;
-using vimexp.GltfClasses.TogltfConverter;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using PellaTia;
-using LIIL = Evvirel.LIILS.Private.LIIL;
 using SelectionStorageItemLIIL = vim.SearchProto.SelectionStorageItemLIIL;
 using SelectionStorageItem = vim.SearchProto.SelectionStorageItem;
 using SelectionCondition = vim.SearchProto.SelectionCondition;
@@ -34,7 +31,9 @@ using SelectionStorageItemLIILS = vim.SearchProto.SelectionStorageItemLIILS;
 using Condition = vim.SearchProto.Condition;
 using SmartSelectionCondition = vim.SearchProto.SmartSelectionCondition;
 using VisualOperation = vim.SearchProto.VisualOperation;
-using PermanentInstanceCadPartId = vib.Project.PermanentInstanceCadPartId;
+using PermanentInstanceCadPartId = ralveto.Project.PermanentInstanceCadPartId;
+using Project = vimexp.Project;
+using Matrix3x3d = vimexp.Matrix3x3d;
 
 namespace Evvirel
 {

@@ -612,9 +612,45 @@ namespace ralveto
                 /// <summary>Spec ids added to the plug-in's defaults, and spec ids taken out of them.</summary>
                 public DefinitionUnitTypes RevitDefinitionUnitTypes { get; set; }
                 public DefinitionUnitTypes RevitIgnoreDefinitionUnitTypes { get; set; }
+                /// <summary>How the Navisworks plug-in (024) takes the coordinate system from a model.</summary>
+                [Flags]
+                public enum NavisCSModeFlags
+                {
+                    None = 0,
+                    ExtractRommonForIdenticalRootItem = 1,
+                    SkipFrontVectorIfAxisVector = 2,
+                    ExtractRotationFromFrontVector = 4,
+                }
+                public NavisCSModeFlags NavisCSMode { get; set; }
             }
 
             public static ConfigFile SettingsInstance { get; set; } = new ConfigFile();
+
+            /// <summary>An exporter's settings: the JSON object in fileName (working folder) sets the
+            /// properties it names on settings (private setters too); then check runs on them. With no
+            /// file, or one that can't be read, the defaults are returned.</summary>
+            public static T LoadSettings<T>(string fileName, T defaults, T settings, Action<T> check) where T : class
+            {
+                var path = Path.Combine(WorkingFolder, fileName);
+                if (!File.Exists(path)) return defaults;
+                try
+                {
+                    var json = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(path));
+                    foreach (var p in json.Properties())
+                    {
+                        var prop = typeof(T).GetProperty(p.Name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+                        if (prop == null || prop.SetMethod == null) continue;
+                        prop.SetValue(settings, p.Value.ToObject(prop.PropertyType));
+                    }
+                    check?.Invoke(settings);
+                    return settings;
+                }
+                catch (Exception ex) when (ex is IOException || ex is Newtonsoft.Json.JsonException || ex is ArgumentException || ex is FormatException)
+                {
+                    Log.Write($"settings '{path}' not read: {ex.Message}");
+                    return defaults;
+                }
+            }
 
             public static LogFlag LogFlags { get; set; }
             public static bool HasLogFlags(LogFlag flags) => (LogFlags & flags) != 0;
