@@ -28,7 +28,7 @@ namespace Evvirel
             var clash = doc.GetClash();
             foreach (var savedItem in clash.TestsData.Tests)
             {
-                var test = (ClashTest)savedItem;
+                var test = (Autodesk.Navisworks.Api.Clash.ClashTest)savedItem;
                 RecurseTestChildren(test);
             }
         }

@@ -342,7 +342,7 @@ namespace Evvirel
             try
             {
                 DocumentClash dc = Autodesk.Navisworks.Api.Application.MainDocument.GetClash();
-                foreach(ClashTest test in dc.TestsData.Tests)
+                foreach(Autodesk.Navisworks.Api.Clash.ClashTest test in dc.TestsData.Tests)
                 {
                     if (hash.Contains(((SavedItem)test).Guid))
                         dc.TestsData.TestsRunTest(test);

@@ -8,12 +8,14 @@ using System;
 using amazon.lib;
 using PellaTia;
 using ralveto;
+using static ralveto.Utils;
 using System.Linq;
 using System.Threading.Tasks;
 using Application = Autodesk.Navisworks.Api.Application;
 using BoundingBox3D = Autodesk.Navisworks.Api.BoundingBox3D;
 using Model = Autodesk.Navisworks.Api.Model;
 using Project = vimexp.Project;
+using Guid = System.Guid;
 
 namespace Evvirel
 {
@@ -65,7 +67,7 @@ namespace Evvirel
                 CadModelName      = Application.ActiveDocument.Title,
                 ExportArgs        = _options.ExportArgs,
             };
-            Project = Project.OpenProject(exportContext, storage => _nodesEntities = NavisworksEntityExport.Create(storage, isForceRootLink: true), new NavisworksLinkMergeFactory());
+            Project = Project.OpenProject(exportContext, storage => _nodesEntities = NavisworksEntityExport.Create(storage, true), new NavisworksLinkMergeFactory());
             Project.planesExp = PlanesExp = new VSHEETS(Project);
         }
 

@@ -1,5 +1,6 @@
 using amazon.lib;
 using DorviLin;
+using static ralveto.Utils;
 
 namespace Evvirel
 {

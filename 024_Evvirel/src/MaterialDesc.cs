@@ -14,7 +14,7 @@ namespace Evvirel
 	/// The Id is hashed from the file name alone, so two files with the same name in different
 	/// folders get the same Id.
 	/// </summary>
-	internal class TextureDesc : SceneTexture{ public TextureDesc(string _path) { path = _path; Id = Utils.LongToGUID( Hash.Long(Path.GetFileName(path)) ); } }
+	internal class TextureDesc : SceneTexture{ public TextureDesc(string _path) { path = _path; Id = vimexp.Utils.LongToGUID( Hash.Long(Path.GetFileName(path)) ); } }
 	
 	public class MaterialDesc : SceneMaterial
 	{

@@ -423,7 +423,7 @@ namespace Evvirel
                         }
                 }
 
-                mesh.CheckFarMesh(_maxFarSceneDistSq, check_far: true);
+                mesh.CheckFarMesh(_maxFarSceneDistSq, true);
                 mesh.CalculateGuid(0);
 
                 // Faces are counted as indexes/3, and line meshes are included in this count as

@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using vim;
 using amazon.lib;
+using static ralveto.Utils;
 using Autodesk.Navisworks.Api;
 using Autodesk.Navisworks.Api.ComApi;
 using Autodesk.Navisworks.Api.Interop;

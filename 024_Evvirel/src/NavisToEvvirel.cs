@@ -800,8 +800,8 @@ namespace Evvirel
             DorviLin.SLog.Write("OnGetViews");
             var views = ViewPoints.GetViewpointsData();
 
-            var msg = new Evvirel.vim.ExportNightViewsAndWorksets();
-            msg.current_view = new Evvirel.vim.ExportWorkset { name = "Default view" };
+            var msg = new global::vim.ExportNightViewsAndWorksets();
+            msg.current_view = new global::vim.ExportWorkset { name = "Default view" };
             msg.views = new List<vim.ExportWorkset>();
             foreach (var item in views)
             {

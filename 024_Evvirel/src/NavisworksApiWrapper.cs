@@ -355,7 +355,7 @@ namespace Evvirel
             // The path runs from the root down to the leaf. Reversing it and skipping the first
             // entry drops the leaf, which the caller has already matched. For example, [A, B, C]
             // checks the item's parent against B and its grandparent against A.
-            var arrayPath = path.path.Reverse().Skip(1);//trim-start
+            var arrayPath = path.path.AsEnumerable().Reverse().Skip(1);//trim-start
             foreach (var p in arrayPath)
             {
                 if (cancellationToken.IsCancellationRequested)

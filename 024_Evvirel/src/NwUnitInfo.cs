@@ -20,27 +20,27 @@ namespace Evvirel
         {
             switch (Application.ActiveDocument.Units)
             {
-                case Units.Meters:
+                case Autodesk.Navisworks.Api.Units.Meters:
                     return vim.Units.meter;
-                case Units.Centimeters:
+                case Autodesk.Navisworks.Api.Units.Centimeters:
                     return vim.Units.centimeter;
-                case Units.Millimeters:
+                case Autodesk.Navisworks.Api.Units.Millimeters:
                     return vim.Units.millimeter;
-                case Units.Feet:
+                case Autodesk.Navisworks.Api.Units.Feet:
                     return vim.Units.foot;
-                case Units.Inches:
+                case Autodesk.Navisworks.Api.Units.Inches:
                     return vim.Units.inch;
-                case Units.Yards:
+                case Autodesk.Navisworks.Api.Units.Yards:
                     return vim.Units.yard;
-                case Units.Kilometers:
+                case Autodesk.Navisworks.Api.Units.Kilometers:
                     return vim.Units.kilometer;
-                case Units.Microinches:
+                case Autodesk.Navisworks.Api.Units.Microinches:
                     return vim.Units.microinch;
-                case Units.Micrometers:
+                case Autodesk.Navisworks.Api.Units.Micrometers:
                     return vim.Units.micrometer;
-                case Units.Miles:
+                case Autodesk.Navisworks.Api.Units.Miles:
                     return vim.Units.mile;
-                case Units.Mils:
+                case Autodesk.Navisworks.Api.Units.Mils:
                     return vim.Units.mil;
                 // Any document unit not listed falls back to feet.
                 default:

@@ -6,6 +6,7 @@ namespace Evvirel
     {
         Unknown,
         REVIT,
+        RVT = REVIT,
         AUTOCAD,
         IFC,
         DWF,

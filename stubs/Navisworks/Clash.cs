@@ -127,18 +127,10 @@ namespace Autodesk.Navisworks.Api.Clash
         }
     }
 
-    /// <summary>The items one side of a test checks (ClashSelection.Selection).</summary>
-    public class Selection
-    {
-        readonly ModelItemCollection items;
-        public Selection(ModelItemCollection items) { this.items = items; }
-        public ModelItemCollection GetSelectedItems() => new ModelItemCollection(items);
-    }
-
     public class ClashSelection
     {
-        public ClashSelection() { Selection = new Selection(new ModelItemCollection()); }
-        public ClashSelection(ModelItemCollection items) { Selection = new Selection(items); }
+        public ClashSelection() { Selection = new Selection(); }
+        public ClashSelection(IEnumerable<ModelItem> items) { Selection = new Selection(items); }
         public Selection Selection { get; set; }
         public bool SelfIntersect { get; set; }
         public PrimitiveTypes PrimitiveTypes { get; set; } = PrimitiveTypes.Triangles;

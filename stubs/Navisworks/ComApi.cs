@@ -98,10 +98,37 @@ namespace Autodesk.Navisworks.Api.ComApi
         }
     }
 
+    /// <summary>A bitmap as an OLE picture; Handle is the bitmap's handle (0 when it does not fit an int).</summary>
+    class NwPicture : stdole.IPictureDisp
+    {
+        readonly System.Drawing.Bitmap bmp;
+        public NwPicture(System.Drawing.Bitmap bmp) { this.bmp = bmp; }
+        public int Handle { get { var h = bmp.GetHbitmap().ToInt64(); return h > int.MaxValue || h < int.MinValue ? 0 : (int)h; } }
+        public int Width => bmp.Width;
+        public int Height => bmp.Height;
+    }
+
+    class NwOaNode : InwOaGroup
+    {
+        readonly ModelItem item;
+        public NwOaNode(ModelItem item) { this.item = item; }
+        public bool IsOverrideHide => item.IsHidden;
+        public bool IsGeometry => item.HasGeometry;
+        public bool IsGroup => !item.HasGeometry;
+        public string UserName => item.DisplayName;
+        public InwNodeNodesColl Children() => new NwNodeNodesColl(item.Children.Select(c => new NwOaNode(c)));
+    }
+    class NwNodeNodesColl : NwColl, InwNodeNodesColl { public NwNodeNodesColl(IEnumerable i) : base(i) { } }
+
     class NwOaPartition : InwOaPartition3
     {
         readonly Document doc;
         public NwOaPartition(Document doc) { this.doc = doc; }
+        public bool IsOverrideHide => false;
+        public bool IsGeometry => false;
+        public bool IsGroup => true;
+        public string UserName => doc.Title;
+        public InwNodeNodesColl Children() => new NwNodeNodesColl(doc.Models.Select(m => new NwOaNode(m.RootItem)));
         public nwEAngularUnits AngularUnits { get; set; } = nwEAngularUnits.eAngularUnits_DEGREES;
         public string FileName => doc.FileName;
     }
@@ -280,6 +307,7 @@ namespace Autodesk.Navisworks.Api.ComApi
         public NwNvViewPoint(Viewpoint vp) { Viewpoint = vp; }
         public Viewpoint Viewpoint { get; }
         public InwNvCamera Camera => new NwNvCamera(Viewpoint);
+        public object Copy() => new NwNvViewPoint(Viewpoint.CreateCopy());
     }
 
     class NwOpAnonView : InwOpAnonView
@@ -361,6 +389,12 @@ namespace Autodesk.Navisworks.Api.ComApi
         }
         public InwCommentsColl Comments() => new NwCommentsColl(r.Comments.Select(c => new NwOpComment(c)));
         public InwLPos3f GetClashCenter() => new NwLVec { data1 = r.Center.X, data2 = r.Center.Y, data3 = r.Center.Z };
+        public object CreatePicture(object viewpoint, object style, double width, double height)
+        {
+            var doc = Application.ActiveDocument;
+            var bmp = doc.ActiveView.GenerateImage(ImageGenerationStyle.Scene, (int)width, (int)height);
+            return new NwPicture(bmp);
+        }
         public object GetSuitableViewPoint()
         {
             var vp = r.Viewpoint?.CreateCopy() ?? new Viewpoint();
@@ -408,10 +442,10 @@ namespace Autodesk.Navisworks.Api.Interop.ComApi
     }
     public interface InwOpState10 : InwOpState { }
     public interface InwOaPath : InwBase { object ArrayData { get; } InwNodeFragsColl Fragments(); }
-    public interface InwOaNode : InwBase { }
-    public interface InwOaPartition : InwOaNode { }
+    public interface InwOaNode : InwBase { bool IsOverrideHide { get; } bool IsGeometry { get; } bool IsGroup { get; } string UserName { get; } }
+    public interface InwOaPartition : InwOaGroup { }
     public interface InwOaPartition3 : InwOaPartition { nwEAngularUnits AngularUnits { get; set; } string FileName { get; } }
-    public interface InwOaGroup : InwOaNode { }
+    public interface InwOaGroup : InwOaNode { InwNodeNodesColl Children(); }
     public interface InwOaFragment : InwBase { InwOaPath path { get; } }
     public interface InwOaFragment3 : InwOaFragment
     {
@@ -451,7 +485,7 @@ namespace Autodesk.Navisworks.Api.Interop.ComApi
         void AlignUp(InwLVec3f up);
         void AlignDirection(InwLVec3f dir);
     }
-    public interface InwNvViewPoint : InwBase { InwNvCamera Camera { get; } }
+    public interface InwNvViewPoint : InwBase { InwNvCamera Camera { get; } object Copy(); }
     public interface InwOpSavedView : InwBase { string name { get; set; } }
     public interface InwOpView : InwOpSavedView { InwOpAnonView anonview { get; } }
     public interface InwOpAnonView : InwOpView { InwNvViewPoint ViewPoint { get; } }
@@ -482,10 +516,12 @@ namespace Autodesk.Navisworks.Api.Interop.ComApi
         string AssignedTo { get; set; }
         string GroupPath { get; }
         InwCommentsColl Comments();
+        /// <summary>An OLE picture (stdole.IPictureDisp) of the clash seen from its viewpoint.</summary>
+        object CreatePicture(object viewpoint, object style, double width, double height);
     }
     public interface InwAeStringOutOfRange : InwBase { }
 
-    public enum nwETestResultStatus { eTestResultStatus_NEW, eTestResultStatus_ACTIVE, eTestResultStatus_REVIEWED, eTestResultStatus_APPROVED, eTestResultStatus_RESOLVED }
+    public enum nwETestResultStatus { eTestResultStatus_NEW, eTestResultStatus_ACTIVE, eTestResultStatus_REVIEWED, eTestResultStatus_APPROVED, eTestResultStatus_RESOLVED, eTestResultStatus_UNMERGED, eTestResultStatus_NUM }
     public enum nwECommentStatus { eCommentStatus_NEW, eCommentStatus_ACTIVE, eCommentStatus_APPROVED, eCommentStatus_RESOLVED }
     [Flags] public enum nwEVertexProperty { eNORMAL = 1, eCOLOR = 2, eTEX_COORD = 4 }
     public enum nwEAngularUnits { eAngularUnits_DEGREES, eAngularUnits_RADIANS, eAngularUnits_GRADIANS }

@@ -41,6 +41,10 @@ namespace Autodesk.Navisworks.Api
             return (i == 0 ? x : i == 1 ? y : z) / l;
         }
         public new UnitVector3D Negate() => new UnitVector3D(-X, -Y, -Z);
+        public static UnitVector3D UnitX => new UnitVector3D(1, 0, 0);
+        public static UnitVector3D UnitY => new UnitVector3D(0, 1, 0);
+        public static UnitVector3D UnitZ => new UnitVector3D(0, 0, 1);
+        public bool TolerantEquals(Vector3D o, double tolerance = 1e-6) => Math.Abs(X - o.X) <= tolerance && Math.Abs(Y - o.Y) <= tolerance && Math.Abs(Z - o.Z) <= tolerance;
     }
 
     public class Point3D
@@ -125,7 +129,11 @@ namespace Autodesk.Navisworks.Api
         }
         public double A { get; private set; } public double B { get; private set; } public double C { get; private set; } public double D { get; private set; }
         public static Rotation3D Identity => new Rotation3D();
-        public bool IsIdentity => Math.Abs(D) > 1 - 1e-12;
+        public bool IsIdentity() => Math.Abs(D) > 1 - 1e-12;
+        /// <summary>Same rotation within tolerance (q and -q are the same rotation).</summary>
+        public bool TolerantEquals(Rotation3D o, double tolerance = 1e-6) =>
+            (Math.Abs(A - o.A) <= tolerance && Math.Abs(B - o.B) <= tolerance && Math.Abs(C - o.C) <= tolerance && Math.Abs(D - o.D) <= tolerance) ||
+            (Math.Abs(A + o.A) <= tolerance && Math.Abs(B + o.B) <= tolerance && Math.Abs(C + o.C) <= tolerance && Math.Abs(D + o.D) <= tolerance);
         Rotation3D Normalized() { var l = Math.Sqrt(A * A + B * B + C * C + D * D); return l == 0 ? new Rotation3D() : new Rotation3D(A / l, B / l, C / l, D / l); }
         public void Normalize() { var n = Normalized(); A = n.A; B = n.B; C = n.C; D = n.D; }
         public Rotation3D Invert() => new Rotation3D(-A, -B, -C, D);
@@ -189,6 +197,11 @@ namespace Autodesk.Navisworks.Api
         public Vector3D Translation { get; private set; }
         internal void CopyFrom(Transform3D o) { Linear = o.Linear; Translation = o.Translation; }
         public bool IsIdentity() => Linear.IsIdentity() && Translation.IsZero;
+        public bool TolerantEquals(Transform3D o, double tolerance = 1e-6)
+        {
+            for (int r = 0; r < 3; r++) for (int c = 0; c < 3; c++) if (Math.Abs(Linear.Get(r, c) - o.Linear.Get(r, c)) > tolerance) return false;
+            return Math.Abs(Translation.X - o.Translation.X) <= tolerance && Math.Abs(Translation.Y - o.Translation.Y) <= tolerance && Math.Abs(Translation.Z - o.Translation.Z) <= tolerance;
+        }
         public Transform3D Inverse()
         {
             var inv = Linear.Inverse();
@@ -242,6 +255,7 @@ namespace Autodesk.Navisworks.Api
         public bool IsEmpty { get; }
         public Point3D Center => new Point3D((Min.X + Max.X) / 2, (Min.Y + Max.Y) / 2, (Min.Z + Max.Z) / 2);
         public Vector3D Size => Max.Subtract(Min);
+        public double Volume => IsEmpty ? 0 : Size.X * Size.Y * Size.Z;
         public BoundingBox3D Extend(BoundingBox3D o)
         {
             if (o == null || o.IsEmpty) return this;

@@ -86,11 +86,24 @@ namespace Autodesk.Navisworks.Api
         public DocumentCurrentViewpoint CurrentViewpoint { get; }
         public DocumentGrids Grids { get; }
         public View ActiveView { get; }
-        public DocumentTool Tool { get; set; }
+        public DocumentTool Tool { get; } = new DocumentTool();
+        /// <summary>The sheets and models of the document (SheetInfo items).</summary>
+        public DocumentInfo DocumentInfo { get; } = new DocumentInfo();
+        public SheetInfo ActiveSheet => DocumentInfo.Children.OfType<SheetInfo>().FirstOrDefault(s => s.Id == activeSheetId) ?? DocumentInfo.Children.OfType<SheetInfo>().FirstOrDefault() ?? defaultSheet;
+        readonly SheetInfo defaultSheet = new SheetInfo("default", SheetType.ModelBase) { DisplayName = "3D" };
+        string activeSheetId;
+        public void SetActiveSheet(string id) => activeSheetId = id;
+        public BoundingBox3D GetBoundingBox(bool ignoreHidden)
+        {
+            BoundingBox3D b = null;
+            foreach (var m in Models) { var x = m.RootItem.BoundingBox(ignoreHidden); b = b == null ? x : b.Extend(x); }
+            return b ?? new BoundingBox3D();
+        }
+        /// <summary>An image of the current view (the stand-in draws the items' boxes from above).</summary>
+        public System.Drawing.Bitmap GenerateImage(ImageGenerationStyle style, int width, int height, int flags) => ActiveView.GenerateImage(style, width, height);
         Interop.LcOpState state;
         /// <summary>The native state of the document.</summary>
         public Interop.LcOpState State => state ?? (state = new Interop.LcOpState(this));
-        public DocumentInfo DocumentInfo { get; } = new DocumentInfo();
 
         /// <summary>The document's clash data (a DocumentClash; Autodesk.Navisworks.Api.Clash.DocumentExtensions.GetClash makes it).</summary>
         public object Clash { get; set; }
@@ -112,12 +125,24 @@ namespace Autodesk.Navisworks.Api
         public void Dispose() { }
     }
 
-    public class DocumentInfo
+    public class DocumentInfo : GroupItem { }
+
+    public enum SheetType { ModelBase, View3d, Sheet2d }
+
+    public class SheetInfo : SavedItem
     {
-        public List<ModelItem> Children { get; } = new List<ModelItem>();
+        public SheetInfo(string id, SheetType type) { Id = id; SheetType = type; }
+        public string Id { get; }
+        public SheetType SheetType { get; }
     }
 
-    public enum DocumentTool { None, Select, SelectBox, Walk, Orbit, Pan, Zoom, ZoomBox, Examine }
+    public enum Tool { None = 0, Select = 1, SelectBox = 2, Walk = 3, Orbit = 4, Pan = 5, Zoom = 6, ZoomBox = 7, Examine = 8, Animation = 9, Section = 10 }
+
+    /// <summary>The document's current tool.</summary>
+    public class DocumentTool
+    {
+        public Tool Value { get; set; } = Tool.Select;
+    }
 
     public class DocumentGrids
     {
@@ -125,8 +150,49 @@ namespace Autodesk.Navisworks.Api
         public GridSystem ActiveSystem { get; set; }
     }
 
+    public class GridLevel
+    {
+        public GridLevel(string name, double elevation) { DisplayName = name; Elevation = elevation; }
+        public string DisplayName { get; }
+        public double Elevation { get; }
+    }
+    public class GridLine
+    {
+        /// <summary>A grid line through Point along Direction (plan, Z ignored).</summary>
+        public GridLine(string name, Point3D point, Vector3D direction) { DisplayName = name; Point = point; Direction = direction; }
+        public string DisplayName { get; }
+        public Point3D Point { get; }
+        public Vector3D Direction { get; }
+        internal double DistanceTo(Point3D p)
+        {
+            var d = new Vector3D(Direction.X, Direction.Y, 0).Normalize();
+            var v = new Vector3D(p.X - Point.X, p.Y - Point.Y, 0);
+            return Math.Abs(v.X * d.Y - v.Y * d.X);
+        }
+    }
+    public class GridLevelCollection : System.Collections.ObjectModel.Collection<GridLevel> { }
+    public class GridIntersection
+    {
+        public GridLevel Level { get; set; }
+        public GridLine Line1 { get; set; }
+        public GridLine Line2 { get; set; }
+        public Point3D Position { get; set; }
+    }
     public class GridSystem
     {
+        /// <summary>Levels by rising elevation.</summary>
+        public GridLevelCollection Levels { get; } = new GridLevelCollection();
+        public List<GridLine> Lines { get; } = new List<GridLine>();
+        /// <summary>The level the point is on (the highest at or below it) and the two nearest crossing lines; null when the grid has no such.</summary>
+        public GridIntersection ClosestIntersection(Point3D p)
+        {
+            var level = Levels.Where(l => l.Elevation <= p.Z).OrderByDescending(l => l.Elevation).FirstOrDefault() ?? Levels.OrderBy(l => l.Elevation).FirstOrDefault();
+            var lines = Lines.OrderBy(l => l.DistanceTo(p)).ToList();
+            if (level == null || lines.Count < 2) return null;
+            var second = lines.Skip(1).FirstOrDefault(l => Math.Abs(l.Direction.Normalize().Cross(lines[0].Direction.Normalize()).Length) > 1e-6);
+            if (second == null) return null;
+            return new GridIntersection { Level = level, Line1 = lines[0], Line2 = second, Position = p };
+        }
         public string DisplayName { get; set; }
         public Transform3D Transform { get; set; } = Transform3D.Identity;
         public Vector3D Origin { get; set; } = new Vector3D();
@@ -185,6 +251,11 @@ namespace Autodesk.Navisworks.Api
         static IEnumerable<ModelItem> AncestorsOf(ModelItem i) { for (var p = i.Parent; p != null; p = p.Parent) yield return p; }
         public PropertyCategoryCollection PropertyCategories { get; } = new PropertyCategoryCollection();
         public ModelGeometry Geometry { get; set; }
+        /// <summary>The items that are instances of the same thing as this one (this one first).</summary>
+        public ModelItemEnumerableCollection Instances => new ModelItemEnumerableCollection(instanceGroup ?? new List<ModelItem> { this });
+        List<ModelItem> instanceGroup;
+        /// <summary>Makes the items instances of one another.</summary>
+        public static void MakeInstances(params ModelItem[] items) { var g = items.ToList(); foreach (var i in items) i.instanceGroup = g; }
         public bool HasGeometry => Geometry != null;
         public bool IsHidden { get; set; }
         public bool IsRequired { get; set; }
@@ -234,7 +305,8 @@ namespace Autodesk.Navisworks.Api
         public IEnumerator<ModelItem> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public ModelItemEnumerableCollection Where(Func<ModelItem, bool> predicate) => new ModelItemEnumerableCollection(items.Where(predicate));
-        public void CopyTo(ModelItemCollection c) { foreach (var i in items) c.Add(i); }
+        public ModelItemEnumerableCollection Where(SearchCondition condition) => new ModelItemEnumerableCollection(items.Where(condition.Matches));
+        public void CopyTo(ICollection<ModelItem> c) { foreach (var i in items) c.Add(i); }
     }
 
     public class ModelItemCollection : Collection<ModelItem>
@@ -256,7 +328,7 @@ namespace Autodesk.Navisworks.Api
         }
     }
 
-    public enum DataPropertyType
+    public enum VariantDataType
     {
         None, Boolean, DateTime, Double, DoubleAngle, DoubleArea, DoubleLength, DoubleVolume,
         DisplayString, IdentifierString, Int32, NamedConstant, Point2D, Point3D,
@@ -264,6 +336,8 @@ namespace Autodesk.Navisworks.Api
 
     public class NamedConstant
     {
+        public NamedConstant(string name) : this(name, name) { }
+        public NamedConstant(string name, string displayName) { Name = name; DisplayName = displayName ?? name; }
         public NamedConstant(int value, string name, string displayName = null) { Value = value; Name = name; DisplayName = displayName ?? name; }
         public int Value { get; }
         public string Name { get; }
@@ -273,30 +347,30 @@ namespace Autodesk.Navisworks.Api
     public class VariantData
     {
         readonly object value;
-        VariantData(DataPropertyType type, object value) { DataType = type; this.value = value; }
-        public DataPropertyType DataType { get; }
-        public bool IsNone => DataType == DataPropertyType.None;
-        public bool IsDisplayString => DataType == DataPropertyType.DisplayString;
-        public bool IsIdentifierString => DataType == DataPropertyType.IdentifierString;
-        public bool IsDouble => DataType == DataPropertyType.Double;
-        public bool IsInt32 => DataType == DataPropertyType.Int32;
-        public bool IsBoolean => DataType == DataPropertyType.Boolean;
+        VariantData(VariantDataType type, object value) { DataType = type; this.value = value; }
+        public VariantDataType DataType { get; }
+        public bool IsNone => DataType == VariantDataType.None;
+        public bool IsDisplayString => DataType == VariantDataType.DisplayString;
+        public bool IsIdentifierString => DataType == VariantDataType.IdentifierString;
+        public bool IsDouble => DataType == VariantDataType.Double;
+        public bool IsInt32 => DataType == VariantDataType.Int32;
+        public bool IsBoolean => DataType == VariantDataType.Boolean;
 
-        public static VariantData FromDisplayString(string s) => new VariantData(DataPropertyType.DisplayString, s);
-        public static VariantData FromIdentifierString(string s) => new VariantData(DataPropertyType.IdentifierString, s);
-        public static VariantData FromDouble(double d) => new VariantData(DataPropertyType.Double, d);
-        public static VariantData FromDoubleLength(double d) => new VariantData(DataPropertyType.DoubleLength, d);
-        public static VariantData FromDoubleArea(double d) => new VariantData(DataPropertyType.DoubleArea, d);
-        public static VariantData FromDoubleVolume(double d) => new VariantData(DataPropertyType.DoubleVolume, d);
-        public static VariantData FromDoubleAngle(double d) => new VariantData(DataPropertyType.DoubleAngle, d);
-        public static VariantData FromInt32(int i) => new VariantData(DataPropertyType.Int32, i);
-        public static VariantData FromBoolean(bool b) => new VariantData(DataPropertyType.Boolean, b);
-        public static VariantData FromDateTime(DateTime d) => new VariantData(DataPropertyType.DateTime, d);
-        public static VariantData FromNamedConstant(NamedConstant c) => new VariantData(DataPropertyType.NamedConstant, c);
-        public static VariantData FromPoint3D(Point3D p) => new VariantData(DataPropertyType.Point3D, p);
-        public static VariantData FromNone() => new VariantData(DataPropertyType.None, null);
+        public static VariantData FromDisplayString(string s) => new VariantData(VariantDataType.DisplayString, s);
+        public static VariantData FromIdentifierString(string s) => new VariantData(VariantDataType.IdentifierString, s);
+        public static VariantData FromDouble(double d) => new VariantData(VariantDataType.Double, d);
+        public static VariantData FromDoubleLength(double d) => new VariantData(VariantDataType.DoubleLength, d);
+        public static VariantData FromDoubleArea(double d) => new VariantData(VariantDataType.DoubleArea, d);
+        public static VariantData FromDoubleVolume(double d) => new VariantData(VariantDataType.DoubleVolume, d);
+        public static VariantData FromDoubleAngle(double d) => new VariantData(VariantDataType.DoubleAngle, d);
+        public static VariantData FromInt32(int i) => new VariantData(VariantDataType.Int32, i);
+        public static VariantData FromBoolean(bool b) => new VariantData(VariantDataType.Boolean, b);
+        public static VariantData FromDateTime(DateTime d) => new VariantData(VariantDataType.DateTime, d);
+        public static VariantData FromNamedConstant(NamedConstant c) => new VariantData(VariantDataType.NamedConstant, c);
+        public static VariantData FromPoint3D(Point3D p) => new VariantData(VariantDataType.Point3D, p);
+        public static VariantData FromNone() => new VariantData(VariantDataType.None, null);
 
-        public string ToDisplayString() => DataType == DataPropertyType.NamedConstant ? ((NamedConstant)value).DisplayName : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) ?? "";
+        public string ToDisplayString() => DataType == VariantDataType.NamedConstant ? ((NamedConstant)value).DisplayName : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) ?? "";
         public string ToIdentifierString() => Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) ?? "";
         public double ToDouble() => Convert.ToDouble(value);
         public double ToDoubleLength() => Convert.ToDouble(value);
@@ -357,6 +431,10 @@ namespace Autodesk.Navisworks.Api
             Item = item; Positions = positions; Triangles = triangles; item.Geometry = this;
             if (item.PropertyCategories.FindCategoryByName(PropertyCategoryNames.Geometry) == null)
                 item.PropertyCategories.Add(PropertyCategoryNames.Geometry, "Geometry");
+            // The Item category's icon of a geometry node.
+            var itemCat = item.PropertyCategories.FindCategoryByName(PropertyCategoryNames.Item) ?? item.PropertyCategories.Add(PropertyCategoryNames.Item, "Item");
+            if (itemCat.FindPropertyByName(DataPropertyNames.ItemIcon) == null)
+                itemCat.Add(DataPropertyNames.ItemIcon, "Icon", VariantData.FromNamedConstant(new NamedConstant(DataPropertyNames.ItemIcon + ":8", "Geometry")));
             OriginalColor = ActiveColor = PermanentColor = new Color(0.7, 0.7, 0.7);
         }
         public ModelItem Item { get; }

@@ -12,6 +12,9 @@ namespace Autodesk.Navisworks.Api.ApplicationParts
         public System.Windows.Forms.IWin32Window MainWindow { get; set; }
         public bool IsVisible { get; set; } = true;
         public IntPtr MainWindowHandle => IntPtr.Zero;
+        readonly Dictionary<string, bool> dockPanes = new Dictionary<string, bool>();
+        public bool GetDockPanePluginVisibility(string pluginId) => dockPanes.TryGetValue(pluginId, out var v) && v;
+        public void SetDockPanePluginVisibility(string pluginId, bool visible) => dockPanes[pluginId] = visible;
     }
 
     public class ApplicationPlugins

@@ -81,7 +81,34 @@ namespace Autodesk.Navisworks.Api
         public int Id { get; set; }
     }
 
-    public class CommentCollection : Collection<Comment> { }
+    public class CommentCollection : Collection<Comment>
+    {
+        public void CopyFrom(IEnumerable<Comment> comments) { var l = comments.ToList(); Clear(); AddRange(l); }
+        public void AddRange(IEnumerable<Comment> comments) { foreach (var c in comments.ToList()) Add(c); }
+    }
+
+    /// <summary>Items a search starts from or a clash side holds: explicit items, or all the document's roots.</summary>
+    public class Selection
+    {
+        readonly ModelItemCollection items = new ModelItemCollection();
+        public Selection() { }
+        public Selection(IEnumerable<ModelItem> items) { this.items.AddRange(items); }
+        public bool IsAll { get; private set; }
+        public bool IsEmpty => !IsAll && items.Count == 0;
+        public int Count => items.Count;
+        public void SelectAll() { IsAll = true; items.Clear(); }
+        public void Clear() { IsAll = false; items.Clear(); }
+        public void CopyFrom(IEnumerable<ModelItem> source) { IsAll = false; items.CopyFrom(source.ToList()); }
+        public ModelItemCollection GetSelectedItems() => GetSelectedItems(Application.ActiveDocument);
+        public ModelItemCollection GetSelectedItems(Document doc) =>
+            IsAll ? new ModelItemCollection(doc?.Models.RootItems ?? Enumerable.Empty<ModelItem>()) : new ModelItemCollection(items);
+    }
+
+    public class PickItemResult
+    {
+        public ModelItem ModelItem { get; set; }
+        public Point3D Point { get; set; }
+    }
 
     public enum ViewpointProjection { Perspective, Orthographic }
     public enum ViewpointRenderStyle { FullRender, Shaded, Wireframe, HiddenLine }
@@ -129,7 +156,40 @@ namespace Autodesk.Navisworks.Api
         public void RequestDelayedRedraw(ViewRedrawRequests requests) { }
         public int Width { get; set; } = 800;
         public int Height { get; set; } = 600;
-        public System.Drawing.Bitmap GenerateImage(ImageGenerationStyle style, int width, int height) => new System.Drawing.Bitmap(width, height);
+        /// <summary>An image of the view: the visible items' boxes seen from above, in their colours.</summary>
+        public System.Drawing.Bitmap GenerateImage(ImageGenerationStyle style, int width, int height)
+        {
+            var bmp = new System.Drawing.Bitmap(width, height);
+            using (var g = System.Drawing.Graphics.FromImage(bmp))
+            {
+                g.Clear(System.Drawing.Color.White);
+                var all = document.GetBoundingBox(true);
+                if (!all.IsEmpty)
+                {
+                    double sx = width / Math.Max(1e-9, all.Size.X), sy = height / Math.Max(1e-9, all.Size.Y), s = Math.Min(sx, sy);
+                    foreach (var i in document.Models.RootItemDescendantsAndSelf.Where(i => i.HasGeometry && !i.IsHidden))
+                    {
+                        var b = i.Geometry.BoundingBox; var c = i.Geometry.ActiveColor;
+                        using (var brush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb((int)(c.R * 255), (int)(c.G * 255), (int)(c.B * 255))))
+                            g.FillRectangle(brush, (float)((b.Min.X - all.Min.X) * s), (float)(height - (b.Max.Y - all.Min.Y) * s), (float)Math.Max(1, b.Size.X * s), (float)Math.Max(1, b.Size.Y * s));
+                    }
+                }
+            }
+            return bmp;
+        }
+
+        /// <summary>The item under a pixel: the stand-in takes the nearest visible geometry to the camera along the view direction.</summary>
+        public PickItemResult PickItemFromPoint(int x, int y)
+        {
+            var vp = document.CurrentViewpoint.Value;
+            var items = document.Models.RootItemDescendantsAndSelf.Where(i => i.HasGeometry && !i.IsHidden).ToList();
+            if (items.Count == 0) return null;
+            var dir = vp.Direction.Normalize();
+            var hit = items.Select(i => new { i, c = i.BoundingBox().Center }).Where(o => o.c.Subtract(vp.Position).Dot(dir) > 0)
+                .OrderBy(o => o.c.Subtract(vp.Position).Cross(dir).Length).FirstOrDefault();
+            return hit == null ? null : new PickItemResult { ModelItem = hit.i, Point = hit.c };
+        }
+        public PickItemResult PickItemFromRectangle(int x, int y, int width, int height) => PickItemFromPoint(x + width / 2, y + height / 2);
     }
 
     [Flags] public enum ViewRedrawRequests { None = 0, Render = 1, All = 3 }
@@ -148,11 +208,20 @@ namespace Autodesk.Navisworks.Api
 
     public enum SearchConditionComparison { Equal, NotEqual, Contains, HasProperty, HasCategory, DisplayStringContains, DisplayStringWildcard }
 
-    [Flags] public enum SearchConditionOptions { None = 0, IgnoreNames = 1, IgnoreDisplayNames = 2, IgnoreStringValueCase = 4, IgnoreNameCase = 8 }
+    [Flags] public enum SearchConditionOptions { None = 0, IgnoreNames = 1, IgnoreDisplayNames = 2, IgnoreStringValueCase = 4, IgnoreNameCase = 8, Tokens = 16 }
 
     /// <summary>A condition on a property (category and property by name or display name).</summary>
     public class SearchCondition
     {
+        public SearchCondition() { }
+        /// <summary>category and property by their internal names (display names when options ignore names); Tokens compares named constants by name.</summary>
+        public SearchCondition(NamedConstant category, NamedConstant property, SearchConditionOptions options, SearchConditionComparison comparison, VariantData value)
+        {
+            ByDisplayName = (options & SearchConditionOptions.IgnoreNames) != 0;
+            CategoryName = ByDisplayName ? category?.DisplayName : category?.Name;
+            PropertyName = ByDisplayName ? property?.DisplayName : property?.Name;
+            Options = options; Comparison = comparison; Value = value;
+        }
         public string CategoryName { get; private set; }
         public string PropertyName { get; private set; }
         public bool ByDisplayName { get; private set; }
@@ -182,8 +251,9 @@ namespace Autodesk.Navisworks.Api
             var p = ByDisplayName ? cat.FindPropertyByDisplayName(PropertyName) : cat.FindPropertyByName(PropertyName);
             if (p == null) return false;
             var ic = (Options & SearchConditionOptions.IgnoreStringValueCase) != 0 ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
-            var have = p.Value?.ToDisplayString() ?? "";
-            var want = Value?.ToDisplayString() ?? "";
+            bool tokens = (Options & SearchConditionOptions.Tokens) != 0 && p.Value?.DataType == VariantDataType.NamedConstant && Value?.DataType == VariantDataType.NamedConstant;
+            var have = tokens ? p.Value.ToNamedConstant().Name : p.Value?.ToDisplayString() ?? "";
+            var want = tokens ? Value.ToNamedConstant().Name : Value?.ToDisplayString() ?? "";
             switch (Comparison)
             {
                 case SearchConditionComparison.HasProperty: return true;
@@ -206,7 +276,7 @@ namespace Autodesk.Navisworks.Api
     /// <summary>Finds items: every condition of one of the groups matches (groups are OR'd).</summary>
     public class Search
     {
-        public ModelItemCollection Selection { get; } = new ModelItemCollection();
+        public Selection Selection { get; } = new Selection();
         public SearchConditionCollection SearchConditions { get; } = new SearchConditionCollection();
         public List<List<SearchCondition>> ConditionGroups { get; } = new List<List<SearchCondition>>();
         public SearchLocations Locations { get; set; } = SearchLocations.DescendantsAndSelf;
@@ -214,7 +284,7 @@ namespace Autodesk.Navisworks.Api
         public void SelectAll() { }
         public ModelItemCollection FindAll(Document doc, bool firstOnly)
         {
-            var roots = Selection.Count > 0 ? Selection.AsEnumerable() : doc.Models.RootItems;
+            var roots = Selection.IsEmpty ? doc.Models.RootItems : (IEnumerable<ModelItem>)Selection.GetSelectedItems(doc);
             var groups = ConditionGroups.Count > 0 ? ConditionGroups : new List<List<SearchCondition>> { SearchConditions.ToList() };
             var found = roots.SelectMany(r => (Locations & SearchLocations.DescendantsAndSelf) == SearchLocations.Self ? new[] { r } : (Locations & SearchLocations.DescendantsAndSelf) == SearchLocations.Descendants ? r.Descendants.ToArray() : r.DescendantsAndSelf.ToArray())
                 .Where(i => groups.Any(g => g.All(c => c.Matches(i))));
@@ -226,15 +296,19 @@ namespace Autodesk.Navisworks.Api
 
 namespace Autodesk.Navisworks.Api.DocumentParts
 {
-    public class DocumentModels : ObservableCollection<Model>
+    public class DocumentModels : Collection<Model>
     {
         readonly Document document;
         public DocumentModels(Document document) { this.document = document; }
+        /// <summary>Raised (sender: the document) when models are added or removed.</summary>
+        public event EventHandler CollectionChanged;
+        protected override void RemoveItem(int index) { base.RemoveItem(index); CollectionChanged?.Invoke(document, EventArgs.Empty); }
+        protected override void ClearItems() { base.ClearItems(); CollectionChanged?.Invoke(document, EventArgs.Empty); }
         public Document Document => document;
         public ModelItemEnumerableCollection RootItems => new ModelItemEnumerableCollection(this.Select(m => m.RootItem).ToList());
         public ModelItemEnumerableCollection RootItemDescendantsAndSelf => new ModelItemEnumerableCollection(this.SelectMany(m => m.RootItem.DescendantsAndSelf).ToList());
         public Model First => Count > 0 ? this[0] : null;
-        protected override void InsertItem(int index, Model item) { item.Document = document; base.InsertItem(index, item); }
+        protected override void InsertItem(int index, Model item) { item.Document = document; base.InsertItem(index, item); CollectionChanged?.Invoke(document, EventArgs.Empty); }
 
         /// <summary>The temporary (session) colour and transparency overrides, per item.</summary>
         public Dictionary<ModelItem, Color> TemporaryColors { get; } = new Dictionary<ModelItem, Color>();
@@ -249,7 +323,7 @@ namespace Autodesk.Navisworks.Api.DocumentParts
         public void ResetAllHidden() { foreach (var i in RootItemDescendantsAndSelf) i.IsHidden = false; }
 
         /// <summary>The path of child indices from the model's root down to item, led by the model's index.</summary>
-        public IEnumerable<int> CreateIndexPath(ModelItem item)
+        public Collection<int> CreateIndexPath(ModelItem item)
         {
             var path = new List<int>();
             for (var i = item; i != null; i = i.Parent)
@@ -258,7 +332,7 @@ namespace Autodesk.Navisworks.Api.DocumentParts
                 path.Add(i.Parent.Children.ToList().IndexOf(i));
             }
             path.Reverse();
-            return path;
+            return new Collection<int>(path);
         }
     }
 
@@ -311,6 +385,7 @@ namespace Autodesk.Navisworks.Api.DocumentParts
     public class DocumentCurrentViewpoint
     {
         public Viewpoint Value { get; private set; } = new Viewpoint();
+        public static explicit operator Viewpoint(DocumentCurrentViewpoint current) => current.Value.CreateCopy();
         public event EventHandler Changed;
         public void CopyFrom(Viewpoint viewpoint) { Value = viewpoint.CreateCopy(); Changed?.Invoke(this, EventArgs.Empty); }
     }

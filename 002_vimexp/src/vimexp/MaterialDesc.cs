@@ -76,7 +76,11 @@ namespace vimexp
 		{
 			NMT_UNKNOWN = 0,
 			NMT_HEIGHTMAP = 1,
-			NMT_NORMALMAP = 2
+			NMT_NORMALMAP = 2,
+			// 024 (Navisworks) names; a DirectX normal map has its green channel flipped.
+			NORMAL_MAP_NONE = NMT_UNKNOWN,
+			NORMAL_MAP_OPENGL = NMT_NORMALMAP,
+			NORMAL_MAP_DIRECTX = 3,
 		}
 
 		public vim.Vector3 tint_color;
@@ -135,7 +139,8 @@ namespace vimexp
 		{
 			MD_CM_BACK = 0,
 			MD_CM_FRONT = 1,
-			MD_CM_NONE = 2
+			MD_CM_NONE = 2,
+			CULLING_BACK = MD_CM_BACK,
 		}
 
 		public static MaterialDesc Deserialize(System.IO.Stream stream)

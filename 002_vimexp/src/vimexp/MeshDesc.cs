@@ -46,6 +46,8 @@ namespace vimexp
             TriangleList = Triangles, triangles = Triangles, TRIANGLES = Triangles,
             Line = Lines, lines = Lines, LINES = Lines,
             PointList = Points, POINTS = Points,
+            // 024 (Navisworks) names.
+            Faces = Triangles, LinesLines = Lines, Point = Points, LINE_STRIP = LineStrip,
             // 011/041 (AutoCAD, Advance Steel) names.
             tris = Triangles, points = Points, Tris = Triangles, TT_Triangle = Triangles,
         }

@@ -687,7 +687,9 @@ namespace vimexp
         {
             Present,
             Hidden,
-            Skipped
+            Skipped,
+            /// <summary>Exported for the first time.</summary>
+            NEW_EXPORT,
         }
 
         [Conditional("DEBUG")]

@@ -1,12 +1,7 @@
 using Autodesk.Navisworks.Api;
-using Autodesk.Navisworks.Api.MovieRecord;
 using NwCom = Autodesk.Navisworks.Api.Interop.ComApi;
 using NwCT = Autodesk.Navisworks.Api.ComApi;
 using Evvirel;
-using RPC;
-using RPCWorkerNwComApi;
-using Service.Common;
-using Service.Services.ObrorexService.NavisApp;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -264,6 +264,9 @@ namespace vim {
             Perspective = 0,
             Orthogonal = 1,
             FieldOfView = Perspective,
+            Orthographic = Orthogonal,
+            CameraType_Perspective = Perspective,
+            CameraType_Ortho = Orthogonal,
         }
     }
 }

@@ -28,6 +28,8 @@ namespace vim
         public bool only_selected { get; set; }
 
         public int res { get; set; }
+        public const int RES_OK = 0;
+        public const int RES_ERROR = -1;
 
         public string error_message { get; set; }
 

@@ -1272,6 +1272,8 @@ namespace vim
 
             // Names the AutoCAD plug-in (011) uses.
             autocad = Autocad, ACAD = Autocad, plant3d = Plant3d,
+            // The Navisworks plug-in's (024) name.
+            NAVISWORKS = Navisworks,
 
             Undefined = -1, // no host app stored
         }
@@ -1298,6 +1300,15 @@ namespace vim
             AndroidPhone = 128 | Unity,
             Unknown = 256,
             Cmd = 512,
+            /// <summary>The .NET desktop runtime (the CAD plug-ins' name for PC).</summary>
+            Net = PC,
+        }
+
+        /// <summary>Host app ids as the issue requests carry them (ToIssue_Request.CadHostAppId).</summary>
+        public static class Base
+        {
+            public const int Navis = (int)Id.Navisworks;
+            public const int NavisClashExport = (int)Id.NavisworksClashes;
         }
 
         /// <summary>

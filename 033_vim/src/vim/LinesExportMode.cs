@@ -8,6 +8,8 @@ namespace vim {
 		/// В виде тел ограниченных линий.
 		/// </summary>
         CompatibilityMode = 0,
+        /// <summary>The Navisworks plug-in's name: lines exported as thin faces.</summary>
+        Faces = CompatibilityMode,
 
 		/// <summary>
 		/// В виде конечных линий, без "строгой" привязки к вложенности по z (т.е. конечные линии экспортятся даже если они расположены за горизонтом);

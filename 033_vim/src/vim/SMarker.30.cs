@@ -871,7 +871,10 @@ namespace vim
 			InProgress			= 1,
 			Solved				= 2,
 			Closed				= 3,
-			Deleted				= 4
+			Deleted				= 4,
+			// The Navisworks plug-in's names for clash statuses.
+			Active = Open,
+			Resolved = Solved,
 		}
 
 		public enum PriorityEnum

@@ -39,7 +39,17 @@ namespace vim
             ClashesGetPreview = 5,
             ClashesGet = 6,
             ClashesUpdate = 7,
+            // The Navisworks plug-in's names: the replies and the hub's requests of the clash passes,
+            // and the document's path.
+            ClashesGetQuick = ClashesGetPreview,
+            ClashesGetFull = ClashesGet,
+            RpcCheckClashes = ClashesGetPreview,
+            RpcGetClashes = ClashesGet,
+            RpcUpdateClashes = ClashesUpdate,
+            FilePath = OnDocumentRenamed,
         }
+        public const int RET_OK = 0;
+        public const int RET_ERROR = -1;
         
         /// <summary>
         /// Field 1, varint. It is always written, even when it is Unknown.

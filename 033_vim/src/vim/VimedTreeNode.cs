@@ -59,6 +59,9 @@ namespace vim
       Default = 0,
       BATId = 1,
       NoIfcGuid = Default,
+      None = Default,
+      /// <summary>The IFC GUID an IFC exporter wrote (Navisworks IFC models).</summary>
+      IfcExporterEvvirelId = 2,
     } // enum IfcGuidAttribs
 
     public enum IfcGuidFormat
@@ -66,6 +69,7 @@ namespace vim
       Default = 0,
       Guid = 1,
       NoIfcGuid = Default,
+      None = Default,
     } // enum IfcGuidFormat
 
     /// <summary>

@@ -536,6 +536,11 @@ namespace amazon.lib
 		{
 			return WriteOnce(10, format, prms);
 		}
+		/// <summary>WriteOnce for a message of a level (the Navisworks plug-in's verbose notes).</summary>
+		public static bool WriteOnce(LogLevel level, string format, params object[] prms)
+		{
+			return WriteOnce(10, format, prms);
+		}
 		public static bool WriteOnce(int n_repeats, string format, params object[] prms)
 		{
 			return WriteWarningOnce(false, n_repeats, format, prms);

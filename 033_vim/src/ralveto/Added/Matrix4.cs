@@ -143,6 +143,26 @@ namespace ralveto
             return m;
         }
 
+        /// <summary>Point as a row vector through the matrix, position in the fourth row (p * M) (024's fragment transforms).</summary>
+        public void Mul(ref Vector3d p)
+        {
+            double x = p.x, y = p.y, z = p.z;
+            p = new Vector3d(x * _11 + y * _21 + z * _31 + _41, x * _12 + y * _22 + z * _32 + _42, x * _13 + y * _23 + z * _33 + _43);
+        }
+        public Vector3d Mul(Vector3d p) { Mul(ref p); return p; }
+        /// <summary>Determinant of the 4x4 matrix.</summary>
+        public double Determinant
+        {
+            get
+            {
+                double Minor(double a, double b, double c, double d, double e, double f, double g, double h, double i) => a * (e * i - f * h) - b * (d * i - f * g) + c * (d * h - e * g);
+                return _11 * Minor(_22, _23, _24, _32, _33, _34, _42, _43, _44) - _12 * Minor(_21, _23, _24, _31, _33, _34, _41, _43, _44)
+                     + _13 * Minor(_21, _22, _24, _31, _32, _34, _41, _42, _44) - _14 * Minor(_21, _22, _23, _31, _32, _33, _41, _42, _43);
+            }
+        }
+        /// <summary>The basis rows and the fourth-row position as a Transform_d.</summary>
+        public Transform_d ToTransformD() => new Transform_d { BasisX = BasisX, BasisY = BasisY, BasisZ = BasisZ, Orig = GetPosition(true) };
+
         /// <summary>Point through the matrix with the position in the fourth column (M * p).</summary>
         public Vector3d TransformPoint(Vector3d p) => new Vector3d(
             _11 * p.x + _12 * p.y + _13 * p.z + _14,

@@ -792,6 +792,9 @@ namespace ralveto
             public static LogStopwatch New(string name, Action onDispose = null, bool skip_log_name_and_parent_group_name = false,
                 bool log_in_child_group = false, int min_total_time_ms_to_log = 0, bool disabled = false)
                 => new LogStopwatch(name, onDispose, skip_log_name_and_parent_group_name, log_in_child_group, min_total_time_ms_to_log, disabled);
+            /// <summary>forceInitialMsg: the "> name" line is written when the watch starts (024).</summary>
+            public static LogStopwatch New(string name, bool forceInitialMsg)
+                => new LogStopwatch(name, null, !forceInitialMsg, false, 0, false);
 
             public void Dispose()
             {

@@ -223,12 +223,18 @@ namespace ralveto.db
 	public enum HierarchyNodeType
 	{
 		Unknown,
-
+		// The Navisworks plug-in (024) compares these by order: a model and folders above layers
+		// and groups; ITEM and BODY bound the instanceable kinds (instances, composites, geometry).
+		Model,
+		Folder,
 		Partition,
 		Layer,
 		Collection,
 		Insert,
 		Group,
+		ITEM,
+		BODY,
+		Instance,
 		Composite,
 		Geometry,
 		Other,

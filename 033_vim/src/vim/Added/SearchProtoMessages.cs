@@ -175,6 +175,7 @@ namespace vim.SearchProto
     /// <summary>Items picked by hand, kept in a storage slot. operaion=1, storage_slot=2.</summary>
     public class SelectionCondition
     {
+        public enum SelectionOpEnum { SOE_ADD = 0, SOE_REMOVE = 1 }
         public int operaion { get; set; }
         public SelectionStorageSlot storage_slot { get; set; }
 

@@ -19,6 +19,9 @@ namespace vim
         INCH = Inches, FEET = Feet, MILLIMETER = Millimeters, METER = Meters, CENTIMETER = Centimeters,
         KILOMETER = Kilometers, YARD = Yards, MILE = Miles, MICROMETER = Micrometers, MIL = Mils, MICROINCH = Microinches,
         Centi = Centimeters, Kilo = Kilometers, Micro = Micrometers, MicroInches = Microinches,
+        // the Navisworks plug-in's names (024 NwUnitInfo)
+        inch = Inches, foot = Feet, millimeter = Millimeters, meter = Meters, centimeter = Centimeters,
+        kilometer = Kilometers, yard = Yards, mile = Miles, micrometer = Micrometers, mil = Mils, microinch = Microinches,
         // the unit systems SharedGui's point-cloud spacing names pick: feet, else millimetres
         IMPERIAL = Feet, METRIC = Millimeters,
         // vimexp's names (UnitInfo scales, the model record's default Metric).

@@ -58,6 +58,16 @@ namespace vim
             public void Update(Guid v) => h = HashV4.incLong(h, B(v));
             public void Update(byte[] v) { if (v != null) h = HashV4.incLong(h, v); }
             public void Update(int[] v) { if (v != null) h = HashV4.incLong(h, v); }
+            /// <summary>The first count values of v.</summary>
+            public void Update(int[] v, int count) { for (int i = 0; i < count; i++) Update(v[i]); }
+            public unsafe void Update(double* v, int count) { for (int i = 0; i < count; i++) Update(v[i]); }
+            public void Update(System.Collections.Generic.IReadOnlyList<vim.Plane3d> planes)
+            {
+                if (planes == null) return;
+                foreach (var p in planes) { Update(p.normal.x); Update(p.normal.y); Update(p.normal.z); Update(p.dist); }
+            }
+            public void Update(System.Collections.Generic.IReadOnlyList<int> v) { if (v != null) for (int i = 0; i < v.Count; i++) Update(v[i]); }
+            public unsafe void Update(byte* p, int length) { var b = new byte[length]; for (int i = 0; i < length; i++) b[i] = p[i]; Update(b); }
             public void Update(uint[] v) { if (v != null) h = HashV4.incLong(h, v); }
             public void Update(float[] v) { if (v != null) h = HashV4.incLong(h, v); }
             public void Update(double[] v) { if (v != null) h = HashV4.incLong(h, v); }
