@@ -166,14 +166,17 @@ namespace Autodesk.Navisworks.Api.ComApi
         public NwOaPath(ModelItem item) { Item = item; }
         public ModelItem Item { get; }
 
-        /// <summary>1-based child indices from the model's root, led by the model's 1-based index.</summary>
+        /// <summary>The item's index path (DocumentModels.CreateIndexPath) with 1-based indices, as a COM
+        /// SAFEARRAY: an array whose lower bound is 1.</summary>
         public object ArrayData
         {
             get
             {
                 var doc = Item.OwnerModel?.Document ?? Application.ActiveDocument;
-                var p = doc.Models.CreateIndexPath(Item).Select(i => i + 1).ToArray();
-                return p;
+                var p = doc.Models.CreateIndexPath(Item);
+                var a = Array.CreateInstance(typeof(int), new[] { p.Count }, new[] { 1 });
+                for (int i = 0; i < p.Count; i++) a.SetValue(p[i] + 1, i + 1);
+                return a;
             }
         }
 

@@ -127,7 +127,8 @@ namespace Autodesk.Navisworks.Api
 
     public class DocumentInfo : GroupItem { }
 
-    public enum SheetType { ModelBase, View3d, Sheet2d }
+    /// <summary>A sheet's kind: the 3D model sheet (ModelBase, seen as View3d) or a 2D sheet.</summary>
+    public enum SheetType { Sheet2d = 0, ModelBase = 1, View3d = ModelBase }
 
     public class SheetInfo : SavedItem
     {
@@ -214,13 +215,15 @@ namespace Autodesk.Navisworks.Api
         public Units Units { get; set; } = Units.Meters;
         public Transform3D Transform { get; set; } = Transform3D.Identity;
         public Document Document { get; internal set; }
-        public bool HasFrontVector => FrontVector != null;
-        public bool HasUpVector => UpVector != null;
-        public bool HasNorthVector => NorthVector != null;
-        public UnitVector3D FrontVector { get; set; }
-        public UnitVector3D UpVector { get; set; }
-        public UnitVector3D NorthVector { get; set; }
-        public UnitVector3D RightVector { get; set; }
+        // The model's axes; the Has flags tell whether its source file set them (else the defaults: Y front and north, Z up).
+        UnitVector3D front = new UnitVector3D(0, 1, 0), up = new UnitVector3D(0, 0, 1), north = new UnitVector3D(0, 1, 0);
+        public bool HasFrontVector { get; private set; }
+        public bool HasUpVector { get; private set; }
+        public bool HasNorthVector { get; private set; }
+        public UnitVector3D FrontVector { get => front; set { front = value; HasFrontVector = true; } }
+        public UnitVector3D UpVector { get => up; set { up = value; HasUpVector = true; } }
+        public UnitVector3D NorthVector { get => north; set { north = value; HasNorthVector = true; } }
+        public UnitVector3D RightVector => new UnitVector3D(front.Cross(up));
         public Point3D SurveyPoint { get; set; }
         public bool IsHidden { get; set; }
         public Model Parent { get; set; }
@@ -236,6 +239,11 @@ namespace Autodesk.Navisworks.Api
         {
             DisplayName = displayName; ClassDisplayName = classDisplayName; ClassName = className;
             InstanceGuid = Guid.NewGuid();
+            // Every item has the Item category: its name, type and GUID.
+            PropertyCategories.Add(PropertyCategoryNames.Item, "Item")
+                .Add(DataPropertyNames.ItemName, "Name", VariantData.FromDisplayString(displayName))
+                .Add(DataPropertyNames.ItemType, "Type", VariantData.FromDisplayString(classDisplayName))
+                .Add(DataPropertyNames.ItemGuid, "GUID", VariantData.FromDisplayString(InstanceGuid.ToString()));
         }
 
         public string DisplayName { get; set; }

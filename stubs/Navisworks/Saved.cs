@@ -185,9 +185,9 @@ namespace Autodesk.Navisworks.Api
             var items = document.Models.RootItemDescendantsAndSelf.Where(i => i.HasGeometry && !i.IsHidden).ToList();
             if (items.Count == 0) return null;
             var dir = vp.Direction.Normalize();
-            var hit = items.Select(i => new { i, c = i.BoundingBox().Center }).Where(o => o.c.Subtract(vp.Position).Dot(dir) > 0)
-                .OrderBy(o => o.c.Subtract(vp.Position).Cross(dir).Length).FirstOrDefault();
-            return hit == null ? null : new PickItemResult { ModelItem = hit.i, Point = hit.c };
+            var hit = items.Where(i => i.BoundingBox().Center.Subtract(vp.Position).Dot(dir) > 0)
+                .OrderBy(i => i.BoundingBox().Center.Subtract(vp.Position).Cross(dir).Length).FirstOrDefault();
+            return hit == null ? null : new PickItemResult { ModelItem = hit, Point = hit.BoundingBox().Center };
         }
         public PickItemResult PickItemFromRectangle(int x, int y, int width, int height) => PickItemFromPoint(x + width / 2, y + height / 2);
     }

@@ -1,5 +1,6 @@
 // Stand-in for WPF's PresentationFramework binding contracts (System.Windows.Data.IValueConverter,
-// IMultiValueConverter, Binding.DoNothing) so the converters load and run under Mono in the tests.
+// IMultiValueConverter, Binding.DoNothing) so the converters load and run under Mono in the tests;
+// the Microsoft.Win32 file dialogs at the end.
 using System;
 using System.Globalization;
 
@@ -21,5 +22,49 @@ namespace System.Windows.Data
     {
         /// <summary>Returned by a converter to leave the target (or source) unchanged.</summary>
         public static readonly object DoNothing = new object();
+    }
+}
+
+namespace Microsoft.Win32
+{
+    // The WPF file dialogs (Microsoft.Win32.OpenFileDialog/SaveFileDialog) the Navisworks plug-in (024)
+    // opens: shown through the Windows Forms dialogs.
+    public abstract class CommonDialog
+    {
+        public abstract bool? ShowDialog();
+    }
+
+    public abstract class FileDialog : CommonDialog
+    {
+        public string DefaultExt { get; set; } = "";
+        public string Filter { get; set; } = "";
+        public string FileName { get; set; } = "";
+        public string Title { get; set; } = "";
+        public string InitialDirectory { get; set; } = "";
+        public bool CheckFileExists { get; set; } = true;
+        public bool Multiselect { get; set; }
+        protected abstract System.Windows.Forms.FileDialog Create();
+        public override bool? ShowDialog()
+        {
+            using (var d = Create())
+            {
+                d.DefaultExt = DefaultExt; d.Filter = Filter; d.FileName = FileName; d.Title = Title; d.InitialDirectory = InitialDirectory;
+                var ok = d.ShowDialog() == System.Windows.Forms.DialogResult.OK;
+                if (ok) FileName = d.FileName;
+                return ok;
+            }
+        }
+    }
+
+    public sealed class OpenFileDialog : FileDialog
+    {
+        protected override System.Windows.Forms.FileDialog Create() => new System.Windows.Forms.OpenFileDialog();
+        public System.IO.Stream OpenFile() => System.IO.File.OpenRead(FileName);
+    }
+
+    public sealed class SaveFileDialog : FileDialog
+    {
+        protected override System.Windows.Forms.FileDialog Create() => new System.Windows.Forms.SaveFileDialog();
+        public System.IO.Stream OpenFile() => System.IO.File.Create(FileName);
     }
 }
