@@ -79,15 +79,22 @@ namespace Program.Tests.Navisworks
         [Fact]
         public void Job2_ClashesGoToTheHubAndAStatusChangeComesBack()
         {
-            vim.SMarkerApi sent = null;
-            plugin.OpClashesGet(NavisToEvvirel.ClashesGetPass.Short, null, false, false, 1.0f, r => sent = r);
-            Assert.NotNull(sent);
-            Assert.Equal(vim.SMarkerApi.RET_OK, sent.result);
-            var test = Assert.Single(sent.clash_tests);
+            // The hub asks first for the clash list (RpcCheckClashes: the short pass), then for the clashes
+            // with their cameras (RpcGetClashes: the full pass over the markers it got).
+            vim.SMarkerApi quick = null;
+            plugin.OpClashesGet(NavisToEvvirel.ClashesGetPass.Short, null, false, false, 1.0f, r => quick = r);
+            Assert.NotNull(quick);
+            Assert.Equal(vim.SMarkerApi.RET_OK, quick.result);
+            var test = Assert.Single(quick.clash_tests);
             Assert.Equal("Walls vs Services", test.name);
             var results = doc.GetClash().TestsData.Tests.OfType<ClashTest>().Single().Children.OfType<ClashResult>().ToList();
             Assert.Equal(2, results.Count);
-            Assert.Equal(results.Count, sent.markers.Count(m => m.clash != null));
+            Assert.Equal(results.Count, quick.markers.Count(m => m.clash != null));
+
+            vim.SMarkerApi sent = null;
+            plugin.OpClashesGet(NavisToEvvirel.ClashesGetPass.Full, quick.markers, false, false, 1.0f, r => sent = r);
+            Assert.Equal(vim.SMarkerApi.RET_OK, sent.result);
+            Assert.Equal(2, sent.markers.Count(m => m.clash != null && m.camera != null));
 
             var marker = sent.markers.First(m => m.clash != null);
             marker.clash.navisworks_status = (int)Autodesk.Navisworks.Api.Interop.ComApi.nwETestResultStatus.eTestResultStatus_RESOLVED;
