@@ -12,7 +12,7 @@ namespace Evvirel
     /// A scene material with an Id derived from its property values, so identical appearances share
     /// one Id.
     /// </summary>
-    class MaterialDesc : Vimexp2.SceneMaterial
+    class MaterialDesc : vim.Vimexp2.SceneMaterial
     {
         public MaterialDesc()
         {
@@ -24,7 +24,7 @@ namespace Evvirel
         }
         public MaterialDesc(ModelObject mo)
         {
-            Color c = new Tekla.Structures.Model.UI.Color();
+            Tekla.Structures.Model.UI.Color c = new Tekla.Structures.Model.UI.Color();
             // When no representation colour is found, the material is left without a name or
             // colour, and no Id is calculated.
             if (ModelObjectVisualization.GetRepresentation(mo, ref c))

@@ -15,7 +15,7 @@ namespace Evvirel
     /// A scene mesh built from a solid's faces, a beam drawn as a line or as crossed quads, or
     /// rebar drawn as box segments.
     /// </summary>
-    class MeshComponent : Vimexp2.vMesh
+    class MeshComponent : vim.Vimexp2.vMesh
     {
         public bool isValid = false;
         /// <summary>

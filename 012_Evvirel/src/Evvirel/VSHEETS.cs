@@ -6,7 +6,7 @@ namespace Evvirel
 {
     public class VSHEETS : PlansExporter
     {
-        public VSHEETS(Project prj)
+        public VSHEETS(vimexp.Project prj)
             : base(prj)
         {
             // Sheet folders are created at construction, before any export.
