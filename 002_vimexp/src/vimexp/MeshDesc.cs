@@ -48,6 +48,8 @@ namespace vimexp
             PointList = Points, POINTS = Points,
             // 011/041 (AutoCAD, Advance Steel) names.
             tris = Triangles, points = Points, Tris = Triangles, TT_Triangle = Triangles,
+            // 007 (MicroStation) names.
+            Faces = Triangles, PointCloud = Points,
         }
 
         public enum PointCloudSource

@@ -16,6 +16,8 @@ using System.Runtime.InteropServices;
 using ralveto;
 using vim;
 using vimexp;
+using Units = Bentley.MstnPlatformNET.Print.Units;
+using BoundingBoxXYZ = vim.BoundingBoxXYZ;
 
 
 namespace Evvirel

@@ -11,7 +11,6 @@ using Bentley.DgnPlatformNET.DgnEC;
 using Bentley.DgnPlatformNET.Elements;
 using Bentley.ECObjects.Instance;
 using Bentley.MstnPlatformNET;
-using vib.anim;
 using ralveto.db;
 using vim;
 using vimexp;
@@ -59,7 +58,7 @@ namespace Evvirel
             return new BentleyEntityExport(storage);
         }
 
-        public void ExportEntityAttributes(int item_id, DgnModel model, DgnAttachment attach)
+        public void ExportEntityAttributes(int item_id, DgnModel model, DgnAttachment attach = null)
         {
             string scene_name = Export.GetSceneName(model, attach);
             string source_file_name = model.GetDgnFile().GetFileName();

@@ -10,8 +10,9 @@ using Bentley.GeometryNET;
 
 using vim;
 using vimexp;
-using vimexp.Project;
-using vib.Utils;
+using static vimexp.Project;
+using Guid = System.Guid;
+using static ralveto.Utils;
 
 
 namespace Evvirel

@@ -12,12 +12,12 @@ using Bentley.GeometryNET;
 using Bentley.GeometryNET.Structs;
 using Bentley.DgnPlatformNET.Elements;
 
-using Loc = Loc5Resources.Properties.Resources;
 
 using DorviLin;
 using vim;
+using Switchback = vim.Switchback;
 using ralveto;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace Evvirel
 {

@@ -7,6 +7,9 @@ using amazon.lib;
 using vim;
 using vim.SearchProto;
 using vimexp;
+using Switchback = vim.Switchback;
+using Guid = System.Guid;
+using GridDef = vim.GridDef;
 using Bentley.Building.Api;
 using Bentley.DgnPlatformNET;
 using Bentley.DgnPlatformNET.Elements;
@@ -15,7 +18,6 @@ using Bentley.MstnPlatformNET;
 using Bentley.MstnPlatformNET.InteropServices;
 using Evvirel.LIILS;
 using Evvirel.LIILS.BENTLEY;
-using EvvirelPlugin;
 using Element = Bentley.DgnPlatformNET.Elements.Element;
 using Attachment = Bentley.Interop.MicroStationDGN.Attachment;
 using DesignFile = Bentley.Interop.MicroStationDGN.DesignFile;
@@ -709,7 +711,7 @@ namespace Evvirel
             dgnFile = _dgnFile;
         }
 
-        public DGNPair(DgnModel _model, DgnAttachment _attach, PointCloudQuery _pq = null)
+        public DGNPair(DgnModel _model, DgnAttachment _attach = null, PointCloudQuery _pq = null)
         {
             model = _model;
             attach = _attach;

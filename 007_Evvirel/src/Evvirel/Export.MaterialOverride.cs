@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 
 using vim;
+using Vimexp2 = vim.Vimexp2;
 using vimexp;
 using Bentley.DgnPlatformNET;
 using Bentley.DgnPlatformNET.Elements;

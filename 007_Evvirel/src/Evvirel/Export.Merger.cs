@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using ralveto;
 using vim;
 using vimexp;
+using Project = vimexp.Project;
 
 namespace Evvirel {
     /// <summary>

@@ -17,6 +17,7 @@ using ralveto.Utility;
 using vim;
 using vimexp;
 using static vimexp.Project;
+using Project = vimexp.Project;
 using static Bentley.MstnPlatformNET.InteropServices.Utilities;
 
 namespace Evvirel
@@ -25,7 +26,7 @@ namespace Evvirel
     {
         public static ExportArgs exportArgs;
         public static ExportParams.TriangQual m_triangulQual;
-        private Project project;
+        private vimexp.Project project;
 
         private Stack<string> _currentItemPath = new Stack<string>();
 
@@ -201,7 +202,7 @@ namespace Evvirel
             return System.IO.Path.GetFileName(dgnFile.GetFileName());
         }
 
-        public static String GetSceneName(DgnModel model, DgnAttachment attach)
+        public static String GetSceneName(DgnModel model, DgnAttachment attach = null)
         {
             string file_path = model.GetDgnFile().GetFileName();
             ModelInfo model_info = model.GetModelInfo();

@@ -56,9 +56,9 @@ namespace Evvirel
             return materialId;
         }
 
-        public void InitSurface(MaterialDesc mat, TopologyType topology = TopologyType.Triangle)
+        public void InitSurface(MaterialDesc mat, TopologyType topology = TopologyType.Triangles)
         {
-            if (topology == TopologyType.Triangle)
+            if (topology == TopologyType.Triangles)
             {
                 isNewSurface = true;
                 // A triangle surface whose material id equals the last surface's material id
@@ -99,7 +99,7 @@ namespace Evvirel
 
         public void CloseAndAddSurface()
         {
-            if (m_current_surface.topology == TopologyType.Triangle)
+            if (m_current_surface.topology == TopologyType.Triangles)
             {
                 m_current_surface.face_count = Indexes.Count / 3 - m_current_surface.first_face;
                 // An empty triangle surface is dropped, but the material added for it in

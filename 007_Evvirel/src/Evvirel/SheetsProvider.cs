@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Evvirel.EvvirelPlugin;
 using SharedGui.Cads.Sheets.Components;
 using SharedGui.Cads.Sheets.Infrastructure;
 using SharedGui.Cads.Sheets.ViewModels;

@@ -9,7 +9,6 @@ using Bentley.MstnPlatformNET;
 using Bentley.Interop.MicroStationDGN;
 
 
-using Evvirel.EvvirelPlugin;
 using vim;
 using vimexp;
 using Point = System.Drawing.Point;

@@ -5,7 +5,6 @@ using Bentley.DgnPlatformNET;
 using Bentley.DgnPlatformNET.Elements;
 using Bentley.Interop.MicroStationDGN;
 using Bentley.MstnPlatformNET;
-using Evvirel.EvvirelPlugin;
 using vim;
 using vimexp;
 using ralveto;

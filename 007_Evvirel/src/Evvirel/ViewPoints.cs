@@ -9,6 +9,7 @@ using Bentley.MstnPlatformNET;
 using Bentley.MstnPlatformNET.InteropServices;
 using vim;
 using vimexp;
+using Switchback = vim.Switchback;
 namespace Evvirel
 {
 	internal class ViewPoints

@@ -264,6 +264,8 @@ namespace vim {
             Perspective = 0,
             Orthogonal = 1,
             FieldOfView = Perspective,
+            // 007 (MicroStation) names.
+            perspective = Perspective, orthographic = Orthogonal,
         }
     }
 }

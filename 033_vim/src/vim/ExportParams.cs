@@ -2340,6 +2340,8 @@ namespace vim
             HighPerformance = 0,
             Balanced = 1,
             HighQuality = 2,
+            // Names the MicroStation plug-in (007) uses.
+            Medium = Balanced, High = HighQuality,
         }
 
 		/// <summary>

@@ -1286,6 +1286,7 @@ namespace vim
         public enum Runtime
         {
             PC = 0,
+            CLR = PC, // 007 (MicroStation): the add-in runs in the host's CLR
             Unity = 1,
             Web = 2 | Unity,
 

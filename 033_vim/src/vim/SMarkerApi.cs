@@ -34,6 +34,8 @@ namespace vim
             Unknown = 0,
             OnViewActivated = 1,
             OnDocumentOpened = 2,
+            /// <summary>The MicroStation plug-in's name: a model made active is announced as opened.</summary>
+            OnDocumentActivate = OnDocumentOpened,
             OnDocumentClosed = 3,
             OnDocumentRenamed = 4,
             ClashesGetPreview = 5,

@@ -590,6 +590,8 @@ namespace ralveto
                 public int RevitLogFlags { get; set; }
                 /// <summary>Faces one exported mesh holds at most; bigger meshes are split (vim.Vimexp2.MeshData.SplitMesh).</summary>
                 public int MaxMeshFaces { get; set; } = 1000000;
+                /// <summary>Transparency the exporters give room and space elements (007, 031, 037).</summary>
+                public float RevitRoomTransparency { get; set; } = 0.8f;
                 /// <summary>When set, vimexp.EntityStorage checks that no two entities share an Evvirel id.</summary>
                 public bool CheckUniqueEvvirelId { get; set; }
                 [Flags]

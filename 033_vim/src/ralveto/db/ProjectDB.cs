@@ -235,7 +235,9 @@ namespace ralveto.db
 		RevitFamily,
 		RevitInstance,
 		LinkedIfcMesh,
-		MAIN, Main, PRB_INFO, PRB_LOCAL, PRB_MAIN, Viewer, ViewReality
+		MAIN, Main, PRB_INFO, PRB_LOCAL, PRB_MAIN, Viewer, ViewReality,
+		// Names the MicroStation plug-in (007) gives its element and level nodes.
+		Element = Geometry, In_Model_DocumentSet = Layer,
 	}
 
 	public enum ImportRecordType

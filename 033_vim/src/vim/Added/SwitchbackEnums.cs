@@ -34,5 +34,7 @@ namespace vim.Switchback
         RecolorRed = 8,
         RecolorOrange = 9,
         ZoomHide = 10,
+        // 007 (MicroStation) names.
+        hide = Hide, isolate = Isolate,
     }
 }

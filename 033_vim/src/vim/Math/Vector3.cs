@@ -100,6 +100,7 @@ namespace vim
         public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator *(Vector3 a, double d) => a * (float)d; // a double factor (042's feet to metres)
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
+        public static Vector3 operator /(Vector3 a, double d) => a / (float)d; // a double scale (007's grid points)
         public static bool operator ==(Vector3 a, Vector3 b) => a.x == b.x && a.y == b.y && a.z == b.z;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
         public bool Equals(Vector3 other) => this == other;
