@@ -29,6 +29,7 @@ namespace DorviLin
         Rhino = 13,
         WelraRio = 14,
         Tekla = 15,
+        TeklaStructures = Tekla, // the Tekla plug-in's (012) name
         ExportIFC = 16,
         ImportOBJ = 17,
         Inventor = 18,

@@ -26,6 +26,7 @@ namespace DorviLin
 			Exception     = -4,
 			OK            = Ok, // the names the scheduler's callers use
 			SUCCEEDED     = Ok,
+			ProtocolConflict = Dublicate, // a second export while one runs (the plug-ins answer res = -3)
 		}
 
 		private interface IRequest

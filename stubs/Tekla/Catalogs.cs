@@ -45,6 +45,7 @@ namespace Tekla.Structures.Catalogs
         public bool GetConnectionStatus() => Model.Model.Store.Connected;
         public UserPropertyItemEnumerator GetUserPropertyItems() => new UserPropertyItemEnumerator(UserProperties);
         public MaterialItemEnumerator GetMaterialItems() => new MaterialItemEnumerator(Materials);
+        public PrinterItemEnumerator GetPrinterItems() => new PrinterItemEnumerator(CatalogHandlerPrinters.Printers);
     }
 }
 

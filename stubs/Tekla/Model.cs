@@ -60,21 +60,12 @@ namespace Tekla.Structures.Model
         public ModelInfo GetInfo() => Store.Info;
         public ProjectInfo GetProjectInfo() => Store.Project;
         public bool CommitChanges() => true;
-        public ModelObjectSelector GetModelObjectSelector() => new ModelObjectSelector();
+        public UI.ModelObjectSelector GetModelObjectSelector() => new UI.ModelObjectSelector();
         public ModelObject SelectModelObject(Identifier id)
         {
             if (id == null) return null;
             return Store.Objects.FirstOrDefault(o => (id.ID != 0 && o.Identifier.ID == id.ID) || (id.GUID != Guid.Empty && o.Identifier.GUID == id.GUID));
         }
-    }
-
-    public class ModelObjectSelector
-    {
-        public ModelObjectEnumerator GetAllObjects() => new ModelObjectEnumerator(Model.Store.Objects);
-        public ModelObjectEnumerator GetAllObjectsWithType(ModelObject.ModelObjectEnum type)
-            => new ModelObjectEnumerator(Model.Store.Objects.Where(o => o.ObjectType == type));
-        public ModelObjectEnumerator GetAllObjectsWithType(Type[] types)
-            => new ModelObjectEnumerator(Model.Store.Objects.Where(o => types.Any(t => t.IsInstanceOfType(o))));
     }
 
     public class ModelObjectEnumerator : IEnumerator
@@ -184,12 +175,12 @@ namespace Tekla.Structures.Model
         public NumberingSeries AssemblyNumber = new NumberingSeries();
         public NumberingSeries PartNumber = new NumberingSeries();
         /// <summary>The solid of the part, set by the host (faces of loops of vertices).</summary>
-        public Solid.Solid Solid;
+        public Solid Solid;
         internal Assembly assembly;
         public readonly List<BoltGroup> Bolts = new List<BoltGroup>();
         public Assembly GetAssembly() => assembly;
-        public Solid.Solid GetSolid() => Solid;
-        public Solid.Solid GetSolid(Solid.Solid.SolidCreationTypeEnum type) => Solid;
+        public Solid GetSolid() => Solid;
+        public Solid GetSolid(Solid.SolidCreationTypeEnum type) => Solid;
         public ModelObjectEnumerator GetBolts() => new ModelObjectEnumerator(Bolts);
     }
 
@@ -235,13 +226,26 @@ namespace Tekla.Structures.Model
 
     public abstract class BoltGroup : ModelObject
     {
-        public Solid.Solid Solid;
-        public Solid.Solid GetSolid() => Solid;
+        public enum BoltTypeEnum { BOLT_TYPE_SITE, BOLT_TYPE_WORKSHOP }
+        public Solid Solid;
+        public Solid GetSolid() => Solid;
+        public double BoltSize = 20, CutLength = 100, Tolerance = 2, Length, ExtraLength;
+        public string BoltStandard = "7990";
+        public BoltTypeEnum BoltType;
+        public readonly List<ModelObject> Children = new List<ModelObject>();
+        public ModelObjectEnumerator GetChildren() => new ModelObjectEnumerator(Children);
     }
 
     public class BoltArray : BoltGroup
     {
         internal override ModelObjectEnum ObjectType => ModelObjectEnum.BOLT_ARRAY;
+        readonly List<double> distX = new List<double>(), distY = new List<double>();
+        public bool AddBoltDistX(double d) { distX.Add(d); return true; }
+        public bool AddBoltDistY(double d) { distY.Add(d); return true; }
+        public int GetBoltDistXCount() => distX.Count;
+        public int GetBoltDistYCount() => distY.Count;
+        public double GetBoltDistX(int i) => distX[i];
+        public double GetBoltDistY(int i) => distY[i];
     }
 
     public class Polygon
@@ -268,9 +272,9 @@ namespace Tekla.Structures.Model
         public string Grade = "";
         public NumberingSeries NumberingSeries = new NumberingSeries();
         public readonly ArrayList RebarGeometries = new ArrayList();
-        public Solid.Solid Solid;
+        public Solid Solid;
         public ArrayList GetRebarGeometries(bool withHooks) => RebarGeometries;
-        public Solid.Solid GetSolid() => Solid;
+        public Solid GetSolid() => Solid;
     }
 
     public class SingleRebar : Reinforcement { }
@@ -314,6 +318,7 @@ namespace Tekla.Structures.Model
         public readonly ArrayList Input = new ArrayList();
         public bool AddOneInputPosition(Point p) { Input.Add(p); return true; }
         public bool AddToInputObjects(ModelObject o) { Input.Add(o); return true; }
+        public bool AddInputObjects(ArrayList objects) { Input.AddRange(objects); return true; }
     }
 
     public class Component : ModelObject

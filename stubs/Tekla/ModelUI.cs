@@ -32,6 +32,11 @@ namespace Tekla.Structures.Model.UI
     public class ModelObjectSelector
     {
         public ModelObjectEnumerator GetSelectedObjects() => new ModelObjectEnumerator(Model.Store.Selected);
+        public ModelObjectEnumerator GetAllObjects() => new ModelObjectEnumerator(Model.Store.Objects);
+        public ModelObjectEnumerator GetAllObjectsWithType(ModelObject.ModelObjectEnum type)
+            => new ModelObjectEnumerator(Model.Store.Objects.Where(o => o.ObjectType == type));
+        public ModelObjectEnumerator GetAllObjectsWithType(System.Type[] types)
+            => new ModelObjectEnumerator(Model.Store.Objects.Where(o => types.Any(t => t.IsInstanceOfType(o))));
         public bool Select(ArrayList objects)
         {
             Model.Store.Selected.Clear();
@@ -133,15 +138,15 @@ namespace Tekla.Structures.Model.Operations
         public enum ExportBasePoint { MODEL_ORIGIN, WORK_PLANE, GLOBAL }
         public class IFCExportFlags
         {
-            public bool IsLocationFromOrganizer, IsPoursEnabled, IsLayersNameAsPart, IsPLprofileToPlate, IsExcludeSingleAssembly, IsExcludeUnusedAssemblies, IsExportEmptyAssemblies;
+            public bool IsLocationFromOrganizer, IsLocationFromBuildingHierarchy, IsFlatBeamsAsPlates, IsPoursEnabled, IsLayersNameAsPart, IsPLprofileToPlate, IsExcludeSingleAssembly, IsExcludeUnusedAssemblies, IsExportEmptyAssemblies;
         }
         /// <summary>The mode of the last ShowOnlySelected (null when all shown).</summary>
         public static UnselectedModeEnum? ShownOnlySelected;
         public static bool ShowOnlySelected(UnselectedModeEnum mode) { ShownOnlySelected = mode; return true; }
         /// <summary>Writes the IFC4 file for all objects (a STEP header and the object list).</summary>
-        public static bool CreateIFC4ExportFromAll(string file, IFCExportViewTypeEnum view, string propertySets, ExportBasePoint basePoint, string layerName, string layerInfo, IFCExportFlags flags, string basePointGuid)
+        public static bool CreateIFC4ExportFromAll(string file, IFCExportViewTypeEnum view, List<string> propertySets, ExportBasePoint basePoint, string layerName, string layerInfo, IFCExportFlags flags, string basePointGuid)
             => WriteIfc(file, Model.Store.Objects);
-        public static bool CreateIFC4ExportFromSelected(string file, IFCExportViewTypeEnum view, string propertySets, ExportBasePoint basePoint, string layerName, string layerInfo, IFCExportFlags flags, string basePointGuid)
+        public static bool CreateIFC4ExportFromSelected(string file, IFCExportViewTypeEnum view, List<string> propertySets, ExportBasePoint basePoint, string layerName, string layerInfo, IFCExportFlags flags, string basePointGuid)
             => WriteIfc(file, Model.Store.Selected);
         static bool WriteIfc(string file, List<ModelObject> objects)
         {

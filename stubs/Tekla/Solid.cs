@@ -32,6 +32,12 @@ namespace Tekla.Structures.Solid
     public class LoopEnumerator : Enumerator<Loop> { internal LoopEnumerator(IList<Loop> i) : base(i) { } }
     public class FaceEnumerator : Enumerator<Face> { internal FaceEnumerator(IList<Face> i) : base(i) { } }
 
+}
+
+namespace Tekla.Structures.Model
+{
+    using Tekla.Structures.Solid;
+
     public class Solid
     {
         public enum SolidCreationTypeEnum { NORMAL, RAW, HIGH_ACCURACY, FITTED, PLANECUTTED }

@@ -475,10 +475,11 @@ namespace vimexp
         /// </summary>
         public void AddNodeData(int instanceHashCode, int entityIdx) => AddNodeInstance(instanceHashCode, entityIdx);
 
-        public void AddNodeData(int instanceHashCode, int entityIdx, NodeData nodeData, int nodeId = -1)
+        /// <summary>Returns the stored node data's index (-1 when there is none); the Tekla plug-in keeps it.</summary>
+        public int AddNodeData(int instanceHashCode, int entityIdx, NodeData nodeData, int nodeId = -1)
         {
             if (nodeData == null)
-                return;
+                return -1;
             stats.nodes++;
             if(nodeData.meshCount > 0)
             { 
@@ -489,6 +490,7 @@ namespace vimexp
             var nodeDataIdx = NodeDataStorage.AddNodeDataAndInstance(entityIdx, nodeData, nodeId);
             if (instanceHashCode != 0)
                 _nodeDataIdByInstanceHash[instanceHashCode] = nodeDataIdx;
+            return nodeDataIdx;
         }
 
         public bool ExistNodeDataIdByInstanceHash(int instanceHashCode)

@@ -1,7 +1,7 @@
 using Evvirel;
-using RPC;
 using System;
 using vim;
+using static DorviLin.RPC;
 
 namespace DorviLin
 {
@@ -67,7 +67,7 @@ namespace DorviLin
             if (MarkersApp.Instance == null) return;
 
             var api = SMarkerApi.Deserialize(data);
-            string CADId = api.code;
+            string CADId = api.code.ToString();
          }));
       }
    }

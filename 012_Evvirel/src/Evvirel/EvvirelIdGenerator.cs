@@ -5,6 +5,7 @@ using ralveto.db;
 using vim;
 using vim.Vimexp2;
 using vimexp;
+using Guid = System.Guid;
 
 namespace Evvirel
 {
@@ -138,7 +139,7 @@ namespace Evvirel
             HierarchyNodeType nodeType = HierarchyNodeType.Group;
             var entityPath = EntityPath.CreateFromName(systemType.ToString());
             _entityStorage.StoreEvvirelParams(itemId: itemId, nodeType: nodeType,
-                    authoringToolId: null, path: entityPath, objectPoint: false);
+                    authoringToolId: null, path: entityPath);
             _nodeTypePath.Push(nodeType);
             _evvirelIdPath.Push(entityPath);
         }
@@ -148,7 +149,7 @@ namespace Evvirel
             HierarchyNodeType nodeType = HierarchyNodeType.Group;
             var entityPath = EntityPath.CreateFromName(group_name);
             _entityStorage.StoreEvvirelParams(itemId: itemId, nodeType: nodeType,
-                    authoringToolId: null, path: entityPath, objectPoint: false);
+                    authoringToolId: null, path: entityPath);
             _nodeTypePath.Push(nodeType);
             _evvirelIdPath.Push(entityPath);
         }
@@ -164,7 +165,7 @@ namespace Evvirel
             EntityPath path = GetPath(modelObject, nodeType, authoringToolId);
 
             _entityStorage.StoreEvvirelParams(itemId: itemId, nodeType: nodeType,
-                    authoringToolId: authoringToolId, path: path, objectPoint: false);
+                    authoringToolId: authoringToolId, path: path);
 
             _nodeTypePath.Push(nodeType);
             _evvirelIdPath.Push(path);

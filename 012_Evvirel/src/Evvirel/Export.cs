@@ -15,8 +15,8 @@ using vim;
 using PellaTia;
 
 using vimexp;
+using GridDef = vim.GridDef;
 
-using MarkersApp = ObneRen.MarkersApp;
 using AR = amazon.lib.Result;
 using MAR = amazon.lib.ResultInfo;
 

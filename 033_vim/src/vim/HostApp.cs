@@ -1272,6 +1272,8 @@ namespace vim
 
             // Names the AutoCAD plug-in (011) uses.
             autocad = Autocad, ACAD = Autocad, plant3d = Plant3d,
+            // The Tekla plug-in's (012) name.
+            TEKLA = Tekla,
 
             Undefined = -1, // no host app stored
         }
@@ -1287,6 +1289,7 @@ namespace vim
         {
             PC = 0,
             CLR = PC, // 007 (MicroStation): the add-in runs in the host's CLR
+            Unmanaged = PC, // 012 (Tekla): the plug-in runs in the desktop host
             Unity = 1,
             Web = 2 | Unity,
 

@@ -18,5 +18,8 @@ namespace vim {
 		/// The newer line export (vimexp.DefaultExportParams sets it for projects from 5.13 whose plugin supports it).
 		/// </summary>
         New = 2,
+
+		/// <summary>The Tekla plug-in's (012) name for lines exported as lines (True2d).</summary>
+        Native = True2d,
 	}
 }

@@ -36,6 +36,8 @@ namespace vim
             OnDocumentOpened = 2,
             /// <summary>The MicroStation plug-in's name: a model made active is announced as opened.</summary>
             OnDocumentActivate = OnDocumentOpened,
+            /// <summary>The Tekla plug-in's name: the open model's file is announced as opened.</summary>
+            EVVIREL_DIRECT_API_PIPE_set_file = OnDocumentOpened,
             OnDocumentClosed = 3,
             OnDocumentRenamed = 4,
             ClashesGetPreview = 5,

@@ -37,6 +37,8 @@ namespace vim
 		Direct,
 		VIA_IFC2X3,
 		VIA_IFC4,
+		// The Tekla plug-in's (012) names.
+		VIM = Direct, IFC = VIA_IFC2X3, IFC4 = VIA_IFC4,
 	}
 
 	/// <summary>

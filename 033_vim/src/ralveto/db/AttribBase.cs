@@ -229,6 +229,7 @@ namespace ralveto.db
             String = 16,                  // a plain string property (vimexp.EntityExport's native properties)
             // Names the AutoCAD plug-in (041 AutoCADEntityExport) uses.
             Integer = Int64, Length = DoubleLength, Area = DoubleArea, Volume = DoubleVolume, Boolean = Bool,
+            Real = Double, // the Tekla plug-in (012)
         }
     }
 }

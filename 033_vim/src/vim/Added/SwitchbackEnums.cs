@@ -11,6 +11,7 @@ namespace vim.Switchback
         IssueMode3dPerspective = 4,
         // Name the AutoCAD plug-in (011) uses.
         success = Ok,
+        OK = Ok, // the Tekla plug-in (012)
     }
 
     public enum MarkerVersion

@@ -25,6 +25,6 @@ namespace vim
         vim_in = Inches, vim_ft = Feet, vim_mm = Millimeters, vim_m = Meters, vim_cm = Centimeters, vim_km = Kilometers,
         vim_yd = Yards, vim_mile = Miles, vim_um = Micrometers, vim_mil = Mils, vim_nmile = 11, Metric = Meters,
         // 007 (MicroStation) names.
-        mm = Millimeters, cm = Centimeters, m = Meters, in_ = Inches, ft = Feet,
+        mm = Millimeters, Mm = Millimeters, cm = Centimeters, m = Meters, in_ = Inches, ft = Feet,
     }
 }
