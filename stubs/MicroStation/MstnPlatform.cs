@@ -14,7 +14,44 @@ namespace Bentley.MstnPlatformNET
 {
     public class Session
     {
+        // Declared before Instance: static fields are set in order, and the constructor hands this on.
+        static readonly SelectionClear selectionClear = SelectionSetManager.EmptyAll;
         public static Session Instance { get; } = new Session();
+
+        // The view state the native stand-in (stubs/MicroStationNative) keeps, as MicroStation does.
+        const string Native = "Evvirel.Bentley.Native.dll";
+        [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        delegate void SelectionClear();
+        [System.Runtime.InteropServices.DllImport(Native, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        static extern void EvvirelStandin_SetSelectionClear(SelectionClear callback);
+        [System.Runtime.InteropServices.DllImport("stdmdlbltin.dll", EntryPoint = "EvvirelStandin_SetSelectionClear", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        static extern void MdlSetSelectionClear(SelectionClear callback); // the MDL built-ins are a library of their own
+        [System.Runtime.InteropServices.DllImport(Native, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        static extern void EvvirelStandin_SetActiveView(int view);
+        [System.Runtime.InteropServices.DllImport(Native, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        static extern int EvvirelStandin_IsIsolated();
+        [System.Runtime.InteropServices.DllImport(Native, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        static extern long EvvirelStandin_ClipElement();
+        [System.Runtime.InteropServices.DllImport(Native, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        static extern void EvvirelStandin_GetCamera([System.Runtime.InteropServices.In, System.Runtime.InteropServices.Out] double[] camera);
+        Session()
+        {
+            try { EvvirelStandin_SetSelectionClear(selectionClear); MdlSetSelectionClear(selectionClear); }
+            catch (DllNotFoundException) { } // off Linux/Mono builds the native stand-in is absent
+        }
+        int activeView;
+        /// <summary>The active view's number (0-7), which mdl calls and GetActiveViewNumber see.</summary>
+        public int ActiveViewNumber
+        {
+            get => activeView;
+            set { activeView = value; try { EvvirelStandin_SetActiveView(value); } catch (DllNotFoundException) { } }
+        }
+        /// <summary>Whether the selection is shown isolated (IsolateSelectElements).</summary>
+        public bool IsIsolated => EvvirelStandin_IsIsolated() != 0;
+        /// <summary>The element clipping the active view (ApplyClipElement), 0 when none.</summary>
+        public long ClipElementId => EvvirelStandin_ClipElement();
+        /// <summary>The active view's camera: eye, target, up and lens angle.</summary>
+        public double[] GetCamera() { var c = new double[10]; EvvirelStandin_GetCamera(c); return c; }
         /// <summary>The open design files; the host opens them (OpenDesignFile makes one active).</summary>
         public static readonly Dictionary<string, DgnFile> Files = new Dictionary<string, DgnFile>(StringComparer.OrdinalIgnoreCase);
         DgnFile activeFile;
