@@ -27,7 +27,7 @@ namespace DorviLin
 			OK            = Ok, // the names the scheduler's callers use
 			SUCCEEDED     = Ok,
 			ok            = Ok, // 015 AppViewerMaster
-			ProtocolConflict = -5, // a request the app can't take in its state (a second export): 012's MarkersApp, 031's Importer
+			ProtocolConflict = Dublicate, // a second export while one runs (the plug-ins answer res = -3)
 		}
 
 		private interface IRequest

@@ -50,6 +50,8 @@ namespace vimexp
             Faces = Triangles, LinesLines = Lines, Point = Points, LINE_STRIP = LineStrip,
             // 011/041 (AutoCAD, Advance Steel) names.
             tris = Triangles, points = Points, Tris = Triangles, TT_Triangle = Triangles,
+            // 007 (MicroStation) names.
+            Faces = Triangles, PointCloud = Points,
         }
 
         public enum PointCloudSource

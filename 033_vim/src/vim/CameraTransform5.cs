@@ -267,6 +267,8 @@ namespace vim {
             Orthographic = Orthogonal,
             CameraType_Perspective = Perspective,
             CameraType_Ortho = Orthogonal,
+            // 007 (MicroStation) names.
+            perspective = Perspective, orthographic = Orthogonal,
         }
     }
 }

@@ -1274,6 +1274,8 @@ namespace vim
             autocad = Autocad, ACAD = Autocad, plant3d = Plant3d,
             // The Navisworks plug-in's (024) name.
             NAVISWORKS = Navisworks,
+            // The Tekla plug-in's (012) name.
+            TEKLA = Tekla,
 
             Undefined = -1, // no host app stored
         }
@@ -1288,6 +1290,8 @@ namespace vim
         public enum Runtime
         {
             PC = 0,
+            CLR = PC, // 007 (MicroStation): the add-in runs in the host's CLR
+            Unmanaged = PC, // 012 (Tekla): the plug-in runs in the desktop host
             Unity = 1,
             Web = 2 | Unity,
 
