@@ -1,10 +1,6 @@
 using amazon;
 using amazon.lib;
 using Evvirel;
-using Evvirel3;
-using Service;
-using Service.Common;
-using Service.Common.CadApi;
 using SharedGui.Cads;
 using System;
 using System.Windows;

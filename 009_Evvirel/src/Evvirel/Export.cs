@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.IO;
 using vim;
 using vimexp;
-using vib.Project;
 
 namespace Evvirel
 {

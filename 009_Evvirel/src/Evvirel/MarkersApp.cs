@@ -3,7 +3,6 @@ using amazon.lib;
 using System.Security.Policy;
 using DorviLin;
 using SharedGui.Cads;
-using PubSub;
 using vimexp;
 using vim;
 using System.Runtime.CompilerServices;
@@ -11,7 +10,6 @@ using System.Runtime.ExceptionServices;
 using System.Windows.Interop;
 using static ralveto.Utils;
 using System.Windows;
-using Evvirel.Core.Geometry;
 using System.Security.Permissions;
 
 namespace Evvirel

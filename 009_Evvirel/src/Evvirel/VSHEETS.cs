@@ -10,7 +10,6 @@ using vimexp;
 using System.Runtime.InteropServices;
 using System.Text;
 using DorviLin;
-using Evvirel.Core.Geometry;
 using System.Text.Json;
 
 namespace Evvirel

@@ -16,14 +16,11 @@ using Trace = System.Diagnostics.Trace;
 using amazon;
 using amazon.lib;
 using vimexp;
-using Evvirel.CS3D;
 using SharedGui.Cads.Sheets.Components;
 using SharedGui.Cads.Sheets.Views.Windows;
 using SharedGui.Cads.Sheets.Infrastructure.Interfaces;
 using vim.Switchback;
-using Utils = vib.Utils;
-using Evvirel.CS3D.Interfaces;
-using Vectorworks;
+using Utils = Evvirel.Utils;
 using static vim.ExportParams;
 
 namespace Evvirel {

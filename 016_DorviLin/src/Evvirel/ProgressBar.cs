@@ -217,7 +217,7 @@ namespace Evvirel
             return _prevProgressInfo;
         }
 
-        public void SetInfo(string info, bool forceUpdate)
+        public void SetInfo(string info, bool forceUpdate = false)
         {
             Step(null, info, forceUpdate);
         }

@@ -1,13 +1,7 @@
-using Geometry;
-using Translation;
 using System.Collections.Concurrent;
-using Service.Common;
 using System.Windows.Forms;
 using SharedGui.Cads;
-using Evvirel.Core.Geometry;
 
-using static DorviLin.Archicad;
-using TrackerUtility;
 using System.Security.Cryptography;
 
 namespace DorviLin
@@ -19,7 +13,7 @@ namespace DorviLin
     /// </summary>
     class AppArchiCADMaster:AppCadMasterClient
     {
-        public AppArchiCADMaster(Service.Common.AppType app_type, string cad_custom_id) :
+        public AppArchiCADMaster(AppType app_type, string cad_custom_id) :
             base(new AppConfig(cad_custom_id) { type = app_type, major_version = 5, minor_version = 0 }, null)
         { }
     }

@@ -1,11 +1,10 @@
 using System;
 using System.IO;
-using ArchicadAPI;
 using ralveto.db;
-using ralveto.db.file_navigation;
 using vimexp;
 using vim;
 using Array = System.Array;
+using ValueTypes = ralveto.db.AttribBase.ValueType;
 
 namespace Evvirel
 {

@@ -287,7 +287,7 @@ namespace Evvirel
                     Previews_WaitUntilFinished(null);
                 }
 
-                if (export_args.export_params.export_type != vim.ExportType.NO_IFC)
+                if (export_args.export_params.export_type != vim.ExportType.Direct)
                     Utilites.PrepareIFCExport(appCommon, m_scene_name);
 
                 // Reads the static progress bar directly, so Finish throws here if it is null; the

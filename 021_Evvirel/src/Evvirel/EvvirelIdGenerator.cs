@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using DorviLin;
 using ralveto.db;
 using vim;
-using vim.geom.ops;
 using vimexp;
 
 namespace Evvirel

@@ -1,6 +1,5 @@
 using amazon.lib;
 using vim;
-using vim.geom.ops;
 using static ralveto.Utils;
 using vimexp;
 using vim.Vimexp2;

@@ -1,4 +1,3 @@
-using ArchicadAPI;
 
 namespace Evvirel
 {

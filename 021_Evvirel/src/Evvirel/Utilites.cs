@@ -1,5 +1,5 @@
 using DorviLin;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 using SharedGui.Cads.Sheets.Components;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 using System;
 using DorviLin;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 using vim;
 using vimexp;
 using LitJson;
@@ -59,7 +59,7 @@ namespace Evvirel
                 viewPorts = new System.Collections.Generic.List<SViewPort>(1),
                 OwningFilename = Path.GetFileNameWithoutExtension(scene_name),
                 TempFilePath = Path.Combine(((ralveto.Project)export.project).GetSheetFolderPath(), Path.GetFileName(jdata["pfd_path"].GetString())),
-                cad_creator = (int)DorviLin.HostApp.ArchiCAD,
+                cad_creator = (int)vim.HostApp.Id.ARCHICAD,
                 dir = BridgeVIM5.Instance.GetSheetDIR(jdata["guid"].GetString(), null)
             };
             amazon.lib.Log.Write("Sheet created: {0} : {1}", new_sheet.name, new_sheet.number.ToString());
@@ -161,7 +161,7 @@ namespace Evvirel
                         }
                     };
 
-                    var box = new BoundingBoxXYZ
+                    var box = new vim.BoundingBoxXYZ
                     {
                         minPt = min,
                         maxPt = max,

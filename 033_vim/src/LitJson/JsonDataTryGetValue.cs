@@ -18,6 +18,38 @@ using LitJson;
             return json.IsString ? (string)json : (json.IsObject || json.IsArray) ? json.ToJson() : json.ToString();
         }
 
+        // The number/boolean readers the host bridges (021 Archicad, 009 Vectorworks) call: a whole
+        // number read as double (or the reverse) is converted, numeric text is parsed (invariant culture).
+        public static double GetDouble(this JsonData json)
+        {
+            if (json.IsDouble) return (double)json;
+            if (json.IsInt) return (int)json;
+            if (json.IsLong) return (long)json;
+            return double.Parse(json.GetString(), CultureInfo.InvariantCulture);
+        }
+
+        public static int GetInt(this JsonData json)
+        {
+            if (json.IsInt) return (int)json;
+            if (json.IsLong) return (int)(long)json;
+            if (json.IsDouble) return (int)(double)json;
+            return int.Parse(json.GetString(), CultureInfo.InvariantCulture);
+        }
+
+        public static long GetLong(this JsonData json)
+        {
+            if (json.IsLong) return (long)json;
+            if (json.IsInt) return (int)json;
+            if (json.IsDouble) return (long)(double)json;
+            return long.Parse(json.GetString(), CultureInfo.InvariantCulture);
+        }
+
+        public static bool GetBoolean(this JsonData json)
+        {
+            if (json.IsBoolean) return (bool)json;
+            return bool.Parse(json.GetString());
+        }
+
         public static bool TryGetValue(this JsonData json, string property, out JsonData value)
         {
             value = null;

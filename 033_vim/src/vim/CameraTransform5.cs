@@ -264,6 +264,7 @@ namespace vim {
             Perspective = 0,
             Orthogonal = 1,
             FieldOfView = Perspective,
+            PERSPECTIVE = Perspective, // name the Archicad bridge (021) uses
         }
     }
 }

@@ -1272,6 +1272,8 @@ namespace vim
 
             // Names the AutoCAD plug-in (011) uses.
             autocad = Autocad, ACAD = Autocad, plant3d = Plant3d,
+            // Names the host bridges use (021 Archicad, 009 Vectorworks, 038 SketchUp).
+            ARCHICAD = Archicad, HI_VectorWorks = VectorWorks, SKP = Sketchup,
 
             Undefined = -1, // no host app stored
         }
@@ -1298,6 +1300,8 @@ namespace vim
             AndroidPhone = 128 | Unity,
             Unknown = 256,
             Cmd = 512,
+            // Names the host bridges use: a native host (021 Archicad, 009 Vectorworks) or a .NET one (038 SketchUp).
+            NATIVE = 1024, HR_ModelInterchange = NATIVE, NET = PC,
         }
 
         /// <summary>

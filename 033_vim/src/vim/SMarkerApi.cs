@@ -39,6 +39,10 @@ namespace vim
             ClashesGetPreview = 5,
             ClashesGet = 6,
             ClashesUpdate = 7,
+            // Names the host bridges use: 021 Archicad tells a document was opened, 009 Vectorworks
+            // which file is now the current one.
+            DOCUMENT_ACTIVATED = OnDocumentOpened,
+            MSG_REVEAL_FILE = 8,
         }
         
         /// <summary>

@@ -134,6 +134,9 @@ namespace vim
 		NOMESHES,
 		INDETERMINATE_START,
 		INDETERMINATE_STOP,
+		FINISH_ERROR, // the host stopped the export with an error (021 Archicad)
+		// Names the Archicad bridge (021) uses.
+		BEGIN = START, PERFORM_STEP = STEP, SUCCESS = END, START_INDERMINATE = INDETERMINATE_START, END_INDERMINATE = INDETERMINATE_STOP,
 	}
 
 	public enum RevitLinksSetting

@@ -320,5 +320,7 @@ namespace amazon.lib
 		BadFileName = -231,
 		AmazonBadStructure = -232, Connecting, False, login,
 		RpcFailed = -233, // a request to the hub (DorviLin) got no answer: 015's AppMasterClient
+		// Names the host bridges use (021 Archicad, 009 Vectorworks, 038 SketchUp).
+		PROTOCOL_ERROR = ProtocolError, STOPED = Failed, Skipped = Skip,
 	}
 }

@@ -235,7 +235,9 @@ namespace ralveto.db
 		RevitFamily,
 		RevitInstance,
 		LinkedIfcMesh,
-		MAIN, Main, PRB_INFO, PRB_LOCAL, PRB_MAIN, Viewer, ViewReality
+		MAIN, Main, PRB_INFO, PRB_LOCAL, PRB_MAIN, Viewer, ViewReality,
+		// Node kinds the host bridges (021 Archicad, 038 SketchUp) build.
+		Component, Story, Entity
 	}
 
 	public enum ImportRecordType

@@ -204,6 +204,11 @@ namespace vim.SearchProto
         }
     }
 
+    /// <summary>Names the Archicad bridge (021) uses for SelectionCondition.operaion and
+    /// SelectionStorageSlot.storage_format (the other bridges write 0 and 2 for the same).</summary>
+    public static class SelectionOperation { public const int ADD_WITH_EDIT = 0; }
+    public enum StorageFormat { LIIL = 0, JSON_LIILS_ARRAY = 2 }
+
     /// <summary>Packed selection items; storage_hash names the blob once it is moved to the cloud.
     /// count=1, storage_format=2, storage_hash=3, storage=4.</summary>
     public class SelectionStorageSlot

@@ -11,6 +11,8 @@ namespace vim.Switchback
         IssueMode3dPerspective = 4,
         // Name the AutoCAD plug-in (011) uses.
         success = Ok,
+        // Name the host bridges (021 Archicad, 009 Vectorworks) use.
+        SUPPORTED = Ok,
     }
 
     public enum MarkerVersion
