@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using vim;
 using vimexp;
+using PermanentInstanceCadPartId = ralveto.Project.PermanentInstanceCadPartId;
 
 namespace Evvirel
 {
@@ -189,7 +190,7 @@ namespace Evvirel
 
                 result = new vim.Switchback.ToIssue_Request {
                     CadHostAppId = 22,
-                    Guid = Guid.NewGuid().ToString(),
+                    Guid = System.Guid.NewGuid().ToString(),
                     Version = 1,
                     Snapshot = snapshot,
                     VisualOperations = null,

@@ -164,7 +164,7 @@ namespace Evvirel
                         transform.Orig = new Vector3d(){ x = -port.PLEFT ,y  =  port.ELEVATION  , z = -port.PBOTTOM  };
                         transform.Orig /= unitScale;
 
-                        var cropBox = new BoundingBoxXYZ
+                        var cropBox = new vim.BoundingBoxXYZ
                                             {
                                                 minPt = default(Vector3d),
                                                 maxPt = maxPt - minPt,
@@ -218,7 +218,7 @@ namespace Evvirel
 
 
 
-                        var cropBox = new BoundingBoxXYZ
+                        var cropBox = new vim.BoundingBoxXYZ
                         {
                             minPt = default(Vector3d),
                             maxPt = maxPt - minPt,

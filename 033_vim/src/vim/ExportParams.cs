@@ -2271,7 +2271,7 @@ namespace vim
             EF_HI_RES_TEXTURES = 8,
             // sheets keep only their coordinates (the sheet picker's check box); next free bit above the mask
             ExportSheetCoordinatesOnly = 1024, SHEETS_COORDINATES_ONLY = ExportSheetCoordinatesOnly,
-            BINDING_SHEET_ONLY = EF_SHEET_BINDING_ONLY, // name the Archicad bridge (021) uses
+            BINDING_SHEET_ONLY = EF_SHEET_BINDING_ONLY, SheetBindingOnly = EF_SHEET_BINDING_ONLY, // names the bridges (021 Archicad, 009 Vectorworks) use
         }
 
         /// <summary>

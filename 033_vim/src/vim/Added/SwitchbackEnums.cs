@@ -12,7 +12,7 @@ namespace vim.Switchback
         // Name the AutoCAD plug-in (011) uses.
         success = Ok,
         // Name the host bridges (021 Archicad, 009 Vectorworks) use.
-        SUPPORTED = Ok,
+        SUPPORTED = Ok, OK = Ok,
     }
 
     public enum MarkerVersion
