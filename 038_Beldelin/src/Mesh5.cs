@@ -98,14 +98,14 @@ namespace Beldelin
             // 0 or near 1 it stays Standard.
             if (data.transparency > 0.01f && data.transparency < 0.99f)
             {
-                data.material_type = (uint)SceneMaterialTypes.Transparent;
+                data.material_type = (int)SceneMaterialTypes.Transparent;
                 data.specular_color = new Vector3() { x = 1, y = 1, z = 1 };
                 data.roughness = 0.0f;
                 data.glossness = 1.0f;
             }
             else
             {
-                data.material_type = (uint)SceneMaterialTypes.Standard;
+                data.material_type = (int)SceneMaterialTypes.Standard;
                 data.roughness = 0.0f;
                 data.glossness = 0.0f;
             }

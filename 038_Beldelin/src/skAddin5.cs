@@ -11,6 +11,7 @@ namespace Beldelin
     using System.Runtime.InteropServices;
 
     using vimexp;
+    using PB_command = vim.PB_command;
 
     /// <summary>
     /// COM-visible add-in entry point; the host calls the On*5 methods for UI events and the dll_*

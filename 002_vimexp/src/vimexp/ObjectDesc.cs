@@ -50,6 +50,11 @@ namespace vimexp
             ANOTHER = 15,
 
             LIGHTS = 16,
+
+            // Kinds the SketchUp bridge (038 Mesh5) gives its meshes: a large mesh, or a small generic one.
+            Mesh = 17,
+
+            GenericMeshOptimized = 18,
         }
 
         /// <summary>

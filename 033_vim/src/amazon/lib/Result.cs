@@ -321,6 +321,6 @@ namespace amazon.lib
 		AmazonBadStructure = -232, Connecting, False, login,
 		RpcFailed = -233, // a request to the hub (DorviLin) got no answer: 015's AppMasterClient
 		// Names the host bridges use (021 Archicad, 009 Vectorworks, 038 SketchUp).
-		PROTOCOL_ERROR = ProtocolError, STOPED = Failed, Skipped = Skip,
+		PROTOCOL_ERROR = ProtocolError, STOPED = Failed, Skipped = Skip, Fail = Failed, FailException = Exception,
 	}
 }
