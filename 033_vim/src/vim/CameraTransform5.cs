@@ -269,6 +269,7 @@ namespace vim {
             CameraType_Ortho = Orthogonal,
             // 007 (MicroStation) names.
             perspective = Perspective, orthographic = Orthogonal,
+            PERSPECTIVE = Perspective, // name the Archicad bridge (021) uses
         }
     }
 }

@@ -1276,6 +1276,8 @@ namespace vim
             NAVISWORKS = Navisworks,
             // The Tekla plug-in's (012) name.
             TEKLA = Tekla,
+            // Names the host bridges use (021 Archicad, 009 Vectorworks, 038 SketchUp).
+            ARCHICAD = Archicad, HI_VectorWorks = VectorWorks, SKP = Sketchup,
 
             Undefined = -1, // no host app stored
         }
@@ -1304,6 +1306,8 @@ namespace vim
             AndroidPhone = 128 | Unity,
             Unknown = 256,
             Cmd = 512,
+            // Names the host bridges use: a native host (021 Archicad, 009 Vectorworks) or a .NET one (038 SketchUp).
+            NATIVE = 1024, HR_ModelInterchange = NATIVE, NET = PC,
             /// <summary>The .NET desktop runtime (the CAD plug-ins' name for PC).</summary>
             Net = PC,
         }

@@ -51,6 +51,10 @@ namespace vim
             RpcGetClashes = ClashesGet,
             RpcUpdateClashes = ClashesUpdate,
             FilePath = OnDocumentRenamed,
+            // Names the host bridges use: 021 Archicad tells a document was opened, 009 Vectorworks
+            // which file is now the current one.
+            DOCUMENT_ACTIVATED = OnDocumentOpened,
+            MSG_REVEAL_FILE = 8,
         }
         public const int RET_OK = 0;
         public const int RET_ERROR = -1;

@@ -247,6 +247,8 @@ namespace ralveto.db
 		RevitInstance,
 		LinkedIfcMesh,
 		MAIN, Main, PRB_INFO, PRB_LOCAL, PRB_MAIN, Viewer, ViewReality,
+		// Node kinds the host bridges (021 Archicad, 038 SketchUp) build.
+		Component, Story, Entity,
 		// Names the MicroStation plug-in (007) gives its element and level nodes.
 		Element = Geometry, In_Model_DocumentSet = Layer,
 	}

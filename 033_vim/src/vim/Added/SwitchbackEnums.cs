@@ -12,6 +12,8 @@ namespace vim.Switchback
         // Name the AutoCAD plug-in (011) uses.
         success = Ok,
         OK = Ok, // the Tekla plug-in (012)
+        // Name the host bridges (021 Archicad, 009 Vectorworks) use.
+        SUPPORTED = Ok,
     }
 
     public enum MarkerVersion
