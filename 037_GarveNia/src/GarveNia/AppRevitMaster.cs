@@ -9,7 +9,6 @@ using System.Windows;
 using ralveto;
 using static ralveto.Utils;
 using vimexp;
-using static ralveto.Utils.TypeConversions;
 namespace GarveNia
 {
     /// <summary>

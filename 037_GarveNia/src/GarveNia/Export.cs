@@ -26,8 +26,6 @@ using static ralveto.Utils;
 using ElementId = Autodesk.Revit.DB.ElementId;
 using vimexp;
 using vim;
-using vimexp2;
-using GridProperties = vimexp.GridProperties;
 using Guid = vimexp.Guid;
 using Document = Autodesk.Revit.DB.Document;
 using Color = Autodesk.Revit.DB.Color;

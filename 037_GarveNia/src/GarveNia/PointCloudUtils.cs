@@ -143,7 +143,7 @@ namespace GarveNia
             CurrentElemInfo.MeshData.AddMaterial(ref materialId);
         }
 
-        private static void AddMesh(vim.Vimexp2.MeshComponent mesh)
+        private static void AddMesh(MeshComponent mesh)
         {
             Scene vimScene = DocumentStack.GetCurrentScene();
             vimScene.stats.geom.points += (ulong)mesh.NumPoints;

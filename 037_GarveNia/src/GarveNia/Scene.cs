@@ -1,15 +1,13 @@
 using Autodesk.Revit.DB;
 using vimexp;
+using static vimexp.Project;
 using ralveto.db;
 using static ralveto.Utils;
 using amazon.lib;
-using SharedGUI.Cads;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using vProperty = Evvirel.Core.Geometry.vProperty;
 using vim.Vimexp2;
-using Evvirel.Core.Geometry;
 
 namespace GarveNia
 {

@@ -9,6 +9,12 @@ namespace vim.Switchback
         PlainResponse FromClash(FromClash_Request request);
         PlainResponse From2d(From2d_Request request);
     }
+
+    // Hosts that hand the hub their positioning transform (AppCadMasterClient's TransformProvider request).
+    public interface ITransformProviderSupporter
+    {
+        GetTransform_Response GetTransformForPositioning(GetTransform_Request request);
+    }
 }
 
 namespace DorviLin
