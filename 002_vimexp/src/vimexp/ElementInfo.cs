@@ -26,6 +26,10 @@ namespace vimexp
             SheetUseFirstMatch = 1 << 7, // 128
             CollectDoublePropsStats = 1 << 11,
             All              =   -1,
+            // Names and log/debug bits of the Revit plug-in's TreeFlags (037).
+            Elements = Elems, Instances = Inst, mesh = Polymesh, LogRpc = RPC, MirrorLinks = AddMirroredProps,
+            Transforms = 1 << 3, MatManipulations = 1 << 8, Shared = 1 << 9, UseOldUUIDLogic = 1 << 10,
+            UnprocessedParams = 1 << 12, UseSheetMatchingLog = 1 << 13,
         }
 
         public struct Node

@@ -48,6 +48,8 @@ namespace vimexp
             PointList = Points, POINTS = Points,
             // 011/041 (AutoCAD, Advance Steel) names.
             tris = Triangles, points = Points, Tris = Triangles, TT_Triangle = Triangles,
+            // Revit plug-in (037) names.
+            point = Points, kLine = Lines, kSplines = LineStrip, LINESTRIP = LineStrip,
         }
 
         public enum PointCloudSource

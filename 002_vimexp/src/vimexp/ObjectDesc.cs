@@ -50,6 +50,10 @@ namespace vimexp
             ANOTHER = 15,
 
             LIGHTS = 16,
+            // Names the Revit plug-in (037 CommonUtils, MeshComponent) uses.
+            Other = ANOTHER, kOther = ANOTHER, Topography = TOPOGRAPHY, Wall = WALLS, kWall = WALLS, Slab = FLOORS, Ceiling = CEILINGS,
+            Roof = ROOFS, Pad = PADS, Stairs = STAIRS, Column = COLUMNS, Railing = RAILINGS, Door = DOORS, Window = eWINDOWS,
+            Furniture = FURNITURE, Planting = PLANTING, Entourage = ENTOURAGE, Accessory = ACCESSORIES,
         }
 
         /// <summary>

@@ -219,7 +219,8 @@ namespace vimexp
 			/// </summary>
 			ST_Cylindic = 1,
 			// vMesh's name for a plain triangle surface.
-			MESH_TRIANGLES = ST_Regular
+			MESH_TRIANGLES = ST_Regular,
+			kCylindric = ST_Cylindic, // the Revit plug-in's (037) name
 		}
 	}
 }

@@ -20,7 +20,10 @@ namespace Evvirel
         Polish = 24,
         BrazilianPortuguese = 28,
         Russian = 30,
-        Spanish = 34
+        Spanish = 34,
+        // Language codes the Revit plug-in (037 CommonUtils) maps Revit's languages to.
+        en = EnglishUSA, en_gb = EnglishGB, de = German, es = Spanish, fr = French, it = Italian, zh_hans = ChineseSimplified,
+        zh_hant = ChineseTraditional, ja = Japanese, ko = Korean, ru = Russian, cs = Czech, pl = Polish, pt = BrazilianPortuguese,
     }
 
     public static class Version

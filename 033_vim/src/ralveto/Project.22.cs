@@ -268,6 +268,7 @@ namespace ralveto {
             Sheet = 4,
             Meta = 5,
             NumElems = 6, Blob, FullBodyHierarchyFilter, Index2D, Main, 
+            SHEET3D = Sheet, // the Revit plug-in's (037) name
         }
 
         public enum FileType {

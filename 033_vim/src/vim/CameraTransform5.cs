@@ -264,6 +264,7 @@ namespace vim {
             Perspective = 0,
             Orthogonal = 1,
             FieldOfView = Perspective,
+            Orthographic = Orthogonal, ORTHOGRAPHIC = Orthogonal, PERSPECTIVE = Perspective, // the Revit plug-in's (037) names
         }
     }
 }

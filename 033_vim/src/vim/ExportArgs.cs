@@ -10,6 +10,9 @@ namespace vim
     /// </summary>
     public class ExportArgs
     {
+        /// <summary>Outcomes written to res besides amazon.lib.Result's own codes (037's export answer).</summary>
+        public enum Result { Succeeded = 0, Canceled = 4 }
+
         #region Properties
 
         public ExportParams export_params { get; set; }

@@ -2271,6 +2271,16 @@ namespace vim
             EF_HI_RES_TEXTURES = 8,
             // sheets keep only their coordinates (the sheet picker's check box); next free bit above the mask
             ExportSheetCoordinatesOnly = 1024, SHEETS_COORDINATES_ONLY = ExportSheetCoordinatesOnly,
+            // Names the Revit plug-in uses for the same bits: 037 PlansExporter, 045 PrinterManager, 037 SheetsProvider (by printer).
+            None = EF_NONE, Default = EF_NONE, sheet_binding_only = EF_SHEET_BINDING_ONLY, ExportSheetsAsBinding = EF_SHEET_BINDING_ONLY,
+            ExportAsDwfFromPlainPdf = EF_EXPORT_DWF_TO_PDF, ExportAsDwf = EF_EXPORT_DWFX, UseAdobeAcrobat = EF_EXPORT_PDF_ADOBE,
+            UseBluebeamRevu = EF_EXPORT_PDF_MS, UseCutePdf = EF_EXPORT_PDF_CUTE, UseBullzipPdf = EF_EXPORT_PDF_BULLZIP, UseRevitNativePrinter = EF_EXPORT_PDF_REVIT,
+            PdfViaDwf = EF_EXPORT_DWF_TO_PDF, PdfViaDwfx = EF_EXPORT_DWFX, PdfViaAdobe = EF_EXPORT_PDF_ADOBE, PdfViaBluebeam = EF_EXPORT_PDF_MS,
+            PdfViaCutePdf = EF_EXPORT_PDF_CUTE, PdfViaBullZip = EF_EXPORT_PDF_BULLZIP, PdfViaRevit = EF_EXPORT_PDF_REVIT,
+            ExportPDF = EF_EXPORT_DWF_TO_PDF, Export_120_60_v1_5 = EF_EXPORT_DWFX, Export_120_107_v1_7 = EF_EXPORT_PDF_ADOBE, Export_127_107_v1_8 = EF_EXPORT_PDF_MS,
+            Export_120_60_v1_4 = EF_EXPORT_PDF_CUTE, Export_120_60_v1_7_image = EF_EXPORT_PDF_BULLZIP, Export_120_60_v1_7 = EF_EXPORT_PDF_REVIT,
+            // sheets written as PDF by Revit itself (037 SheetExportState, ExportedFilesScanner); DWF: printed to DWF(x), then converted
+            PdfSheets = EF_EXPORT_PDF_REVIT, PDF = EF_EXPORT_PDF_REVIT, DWF = EF_EXPORT_DWF_TO_PDF,
         }
 
         /// <summary>
@@ -2333,6 +2343,8 @@ namespace vim
 			SheetNumber = 4,
 			SheetNumber_SheetName = 5,
 			Legacy = 6,
+			// 037 PlansExporter's names
+			RevitFileName_RevitGuid = RevitGuid_RevitFileName, UUID_legacy = Legacy, Number_Combo = SheetNumber, Combo_And_SheetName = SheetNumber_SheetName,
 		}
 
         public enum TriangQual

@@ -1298,6 +1298,7 @@ namespace vim
             AndroidPhone = 128 | Unity,
             Unknown = 256,
             Cmd = 512,
+            Native = PC, // the Revit plug-in's (037) name
         }
 
         /// <summary>

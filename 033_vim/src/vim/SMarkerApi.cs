@@ -39,6 +39,8 @@ namespace vim
             ClashesGetPreview = 5,
             ClashesGet = 6,
             ClashesUpdate = 7,
+            // the Revit plug-in's (037) names
+            DocumentActivated = OnViewActivated, DocumentOpened = OnDocumentOpened, DocumentClosed = OnDocumentClosed, DocumentRenamed = OnDocumentRenamed,
         }
         
         /// <summary>

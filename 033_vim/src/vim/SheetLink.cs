@@ -242,6 +242,7 @@ namespace vim {
 			ElevationMarker = 1,
 			RectangleArea = 2,
 			Level = 3,
+			Elevation = ElevationMarker, Section = 4, // the Revit plug-in's (037) names
 		}
 
 	} //END SheetLink

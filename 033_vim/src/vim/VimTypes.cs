@@ -141,5 +141,7 @@ namespace vim
 		SkipBrokenLinks,
 		SkipBrokenLinksAndSetToPartialFailure,
 		DoNotPublishAndSetStatusToFailure,
+		// the Revit plug-in's (037) names
+		Skip = SkipBrokenLinks, Fail = DoNotPublishAndSetStatusToFailure,
 	}
 }

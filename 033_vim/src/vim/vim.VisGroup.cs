@@ -22,6 +22,8 @@ namespace vim
         Opaque = 4,
         SheetSet = 16,
         Undefined = -1,
+        // the Revit plug-in's (037) names; Selected is its own bit
+        enabled = Visible, Sheet_Set = SheetSet, Selected = 8,
       }
 
       public enum GroupType : int
@@ -33,6 +35,8 @@ namespace vim
         Family = 4,
         Object = 5,
         Level = 6,
+        // the Revit plug-in's (037) sheet groups
+        GROUP_SET = 7, GROUP_FILTER = 8, Actions = 9, Sheet = 10,
       }
 
       public string name { get; set; }

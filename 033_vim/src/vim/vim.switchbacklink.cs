@@ -12,7 +12,8 @@ namespace vim {
 
 		public enum LinkType {
 			Model = 0,       //Тип привязки к модели
-			Positioning = 1  //Тип привязки к позиционированию
+			Positioning = 1,  //Тип привязки к позиционированию
+			Cad = Model, additional = Positioning, // the Revit plug-in's (037) names
 		}
 		public LinkType Type { get; set; }
 		/*	Type == Model - мировая модель. Полная модель - объект с куском пространства (в т.ч. и пересечение с объектами модели)

@@ -174,7 +174,8 @@ namespace vim {
       Mechanical = 0x4,
       Electrical = 0x8,
       Plumbing = 0x10,
-      Coordination = 0xFFF
+      Coordination = 0xFFF,
+      Unknown = None, NONE = None, Architecture = Architectural, // the Revit plug-in's (037) names
     }
 
     ///<summary>

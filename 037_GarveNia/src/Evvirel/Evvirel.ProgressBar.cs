@@ -156,7 +156,7 @@ namespace Evvirel
             // result code.
             _answer.Invoke(ExportArgs.SerializeToBytes(new ExportArgs
             {
-                res = res.IsOk ? ExportArgs.Result.Succeeded : (ProgressAsync.isCancelRequest() ? ExportArgs.Result.Canceled : (ExportArgs.Result)res.res),
+                res = (int)(res.IsOk ? ExportArgs.Result.Succeeded : (ProgressAsync.isCancelRequest() ? ExportArgs.Result.Canceled : (ExportArgs.Result)res.res)),
                 error_message = res.info,
                 user_message = res.user_info
             }));

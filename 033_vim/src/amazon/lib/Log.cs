@@ -528,6 +528,11 @@ namespace amazon.lib
 		/// <summary>Repeat limits callers pass to WriteOnce(int, ...) by name (10 is WriteOnce's default).</summary>
 		public enum Code { WEB_Custom = 10 }
 
+		/// <summary>Levels the Revit plug-in (045) passes to WriteOnce/WarningOnce; a Warning is written as a warning.</summary>
+		public enum Lvl { Info, UserInfo, Warning }
+		public static bool WriteOnce(Lvl level, string format, params object[] prms) => WriteWarningOnce(level == Lvl.Warning, 10, format, prms);
+		public static bool WarningOnce(Lvl level, string text) => WarningOnce(10, text);
+
 		/// <summary>
 		/// Logs the first 10 uses of a format string. The 10th gets a " .... " marker and later
 		/// calls log nothing.

@@ -320,5 +320,7 @@ namespace amazon.lib
 		BadFileName = -231,
 		AmazonBadStructure = -232, Connecting, False, login,
 		RpcFailed = -233, // a request to the hub (DorviLin) got no answer: 015's AppMasterClient
+		// the Revit plug-in's (037) export outcomes
+		InnerSuccess = 20, Warning = 21, Skipped = Skip, Interrupted = UserCancel, CancelledByUser = UserCancel, RevitException = -234,
 	}
 }

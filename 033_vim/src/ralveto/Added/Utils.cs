@@ -612,6 +612,26 @@ namespace ralveto
                 /// <summary>Spec ids added to the plug-in's defaults, and spec ids taken out of them.</summary>
                 public DefinitionUnitTypes RevitDefinitionUnitTypes { get; set; }
                 public DefinitionUnitTypes RevitIgnoreDefinitionUnitTypes { get; set; }
+                // The Revit plug-in's (037/045) switches.
+                /// <summary>GarveNia.TreeFlags of the exported tree; null: the plug-in's default.</summary>
+                public int? RevitTreeFlags { get; set; }
+                /// <summary>Geometry instances (family symbols) are processed once and shared.</summary>
+                public bool ProcessGeomInst { get; set; } = true;
+                /// <summary>Debug: only elements whose name or category contains this text are exported.</summary>
+                public string RevitObjectsFilter { get; set; }
+                /// <summary>Parameter groups are stored under Revit's localised names (else the invariant ones).</summary>
+                public bool RevitStoreLocalizedPropGroups { get; set; }
+                /// <summary>Cylindrical faces with a larger radius (feet) are exported as triangles.</summary>
+                public double RevitMaxCylinderRadius { get; set; } = 1000;
+                public bool RevitCustomSheetBatch { get; set; }
+                /// <summary>Digits kept after the point when sheet number parameters are written.</summary>
+                public int RevitSheetNumDoubleDigits { get; set; } = 2;
+                public float RevitAreaTransparency { get; set; } = 0.5f;
+                public float RevitRoomTransparency { get; set; } = 0.5f;
+                /// <summary>Sheet parameter kinds written besides the text ones.</summary>
+                [Flags]
+                public enum AdditionalSheetParameterTypes { None = 0, Number = 1, Integer = 2 }
+                public AdditionalSheetParameterTypes RevitAdditionalSheetParameterTypes { get; set; }
             }
 
             public static ConfigFile SettingsInstance { get; set; } = new ConfigFile();

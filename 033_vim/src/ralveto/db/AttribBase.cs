@@ -229,6 +229,8 @@ namespace ralveto.db
             String = 16,                  // a plain string property (vimexp.EntityExport's native properties)
             // Names the AutoCAD plug-in (041 AutoCADEntityExport) uses.
             Integer = Int64, Length = DoubleLength, Area = DoubleArea, Volume = DoubleVolume, Boolean = Bool,
+            // Names the Revit plug-in (045 RevitEntityExport) uses; a View value refers to another element.
+            Text = DisplayString, Number = Double, Angle = DoubleAngle, View = ReferenceId,
         }
     }
 }

@@ -238,7 +238,10 @@ namespace ralveto.db
 		RevitFamily,
 		RevitInstance,
 		LinkedIfcMesh,
-		MAIN, Main, PRB_INFO, PRB_LOCAL, PRB_MAIN, Viewer, ViewReality
+		MAIN, Main, PRB_INFO, PRB_LOCAL, PRB_MAIN, Viewer, ViewReality,
+		// the Revit plug-in's (037) tree nodes
+		Element, Room, Level,
+		Instance = RevitInstance, CompositeElementWithGeometry = Composite, FamilyType = RevitFamily,
 	}
 
 	public enum ImportRecordType

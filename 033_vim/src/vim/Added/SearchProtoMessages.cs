@@ -211,6 +211,7 @@ namespace vim.SearchProto
         public enum StorageFormat
         {
             LIIL = 0,
+            VimBinaryLIILS = LIIL, // the Revit plug-in's (037) name
         }
         public int count { get; set; }
         public int storage_format { get; set; }

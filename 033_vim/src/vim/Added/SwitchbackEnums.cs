@@ -34,5 +34,8 @@ namespace vim.Switchback
         RecolorRed = 8,
         RecolorOrange = 9,
         ZoomHide = 10,
+        // the Revit plug-in's (037 SwitchbackHelper) names
+        VisualOperationUnspecified = Pass, VisualOperationUnchanged = None, VisualOperationIsolate = Isolate,
+        VisualOperationUnisolate = 11, VisualOperationIsolateInTransparency = 12, VisualOperationIsolateInHalfTransparent = 13,
     }
 }
