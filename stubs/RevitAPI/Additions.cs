@@ -191,6 +191,7 @@ namespace Autodesk.Revit.DB
         public string RevisionNumber { get; set; }
         public string Description { get; set; } = "";
         public string RevisionDate { get; set; } = "";
+        public int SequenceNumber { get; set; }
     }
 
     public enum ViewFamily { Invalid, ThreeDimensional, Walkthrough, ImageView, Schedule, CostReport, LoadsReport, PressureLossReport, PanelSchedule, GraphicalColumnSchedule, StructuralPlan, FloorPlan, CeilingPlan, AreaPlan, Elevation, Section, Detail, Drafting, Legend, Sheet }

@@ -40,6 +40,11 @@ namespace vimexp {
 		public float progress { get; set; }
 		public float tm_sheets { get; set; }
 		public float tm_commit { get; set; }
+		// Sheet collection counters the Revit plug-in (037) reports (not written to the stream).
+		public int NumDocs { get; set; }
+		public int SkippedSameUniqueId { get; set; }
+		public int SkippedSameUuidEx { get; set; }
+		public int SkippedFiltered { get; set; }
 
 		public static SheetStats Deserialize(Stream stream)
 		{

@@ -167,6 +167,9 @@ namespace vim {
     }
 
     [Flags]
+    /// <summary>cad_creator values (a Revit sheet is 7, as the viewer reads it).</summary>
+    public enum CadCreator { UNKNOWN = 0, REVIT = 7 }
+
     public enum SheetDiscipline : int {
       None = 0x0,
       Architectural = 0x1,

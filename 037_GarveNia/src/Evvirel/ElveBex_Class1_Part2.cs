@@ -635,7 +635,7 @@ namespace Evvirel
             // The printer-settings suppression is restored only if it was off before, so an outer
             // caller's suppression is kept.
             var muted = InternalInstance.IgnoreIncompatiblePrinterSettingMessage;
-            using (var stopwatch = new LogStopwatch("collectSheets", endAction: () =>
+            using (var stopwatch = new LogStopwatch("collectSheets", onDispose: () =>
                    {
                        if (!muted)
                        {
@@ -1009,7 +1009,7 @@ namespace Evvirel
                             item.open = true;
                         }
                         item.owner = user.Owner;
-                        item.kind = user.Kind;
+                        item.kind = (vim.ExportWorkset.Kind)user.Kind;
 
                         viewsAndWorksets.worksets.Add(item);
                     }
@@ -2422,7 +2422,7 @@ namespace Evvirel
                                         storage_slot = new vim.SearchProto.SelectionStorageSlot
                                         {
                                             storage_format =
-                                                vim.SearchProto.SelectionStorageSlot.StorageFormat
+                                                (int)vim.SearchProto.SelectionStorageSlot.StorageFormat
                                                     .VimBinaryLIILS,
                                             count = elementIds.Count, storage = data,
                                             storage_hash = (long) Hash.Long(data)

@@ -35,7 +35,7 @@ namespace GarveNia
           var transform = rpcNode.GetTransform();
 
           // StartNode must come before FinishElement, which completes the node just opened.
-          scene.StartNode(name, "RPC", null, null, ref elementInfo.entityId);
+          scene.StartNode(name, "RPC", null, null, out elementInfo.entityId);
           Export.FinishElement(null, null, elementInfo, transform, rpcinfo);
           return true;
         }
@@ -45,7 +45,7 @@ namespace GarveNia
           var geoElem = element.get_Geometry(new Autodesk.Revit.DB.Options());
           ExportGeometryElement(geoElem);
           elementInfo.MeshData.mesh = mc;
-          scene.StartNode(name, "RPC", null, null, ref elementInfo.entityId);
+          scene.StartNode(name, "RPC", null, null, out elementInfo.entityId);
           var meshInfo = Export.FinishElement(null, null, elementInfo, rpcNode.GetTransform());
 
 

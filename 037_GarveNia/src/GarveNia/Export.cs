@@ -178,7 +178,7 @@ namespace GarveNia
             }
 
             // The cancel state is passed to Close, which decides how the scene is finished.
-            ResultInfo = DocumentStack.Close(isCanceled: ProgressBar.isCanceled);
+            ResultInfo = DocumentStack.Close(cancel: ProgressBar.isCanceled);
             if (!ResultInfo.IsSucceeded)
             {
                 Log.WriteError($"{nameof(DocumentStack)}.{nameof(DocumentStack.Close)} {ResultInfo}");
@@ -744,7 +744,7 @@ namespace GarveNia
                     // the parent's current entity.
                     if (ExtendedInstanceHierarchy)
                     {
-                        scene.StartNode(symbElem.Name, "Instance", null, instInfo.Path, ref instInfo.entityId, 0, HierarchyNodeType.Instance);
+                        scene.StartNode(symbElem.Name, "Instance", null, instInfo.Path, out instInfo.entityId, 0, HierarchyNodeType.Instance);
                         instInfo.parentEntityId = instInfo.entityId;
                     }
                     else
@@ -1049,7 +1049,7 @@ namespace GarveNia
                 if ((_logFlags & ElementInfo.Flags.MatManipulations) != 0)
                 {
                     var matIndex = 0;
-                    scene.GetMaterialId(ref meshData.CurrentMaterialId, ref matIndex);
+                    scene.GetMaterialId(ref meshData.CurrentMaterialId, out matIndex);
                     Log.Write($"OnPolymesh: {_faceType?.Name} mat:{matIndex} faces:{node.NumberOfFacets}");
                 }
 
@@ -1338,7 +1338,7 @@ namespace GarveNia
                     };
                     if (instancing)
                     {
-                        scene.StartNode(md.CurrentMaterialName, "Solid", null, curElemInfo.Path, ref curElemInfo.entityId, 0, HierarchyNodeType.Element);
+                        scene.StartNode(md.CurrentMaterialName, "Solid", null, curElemInfo.Path, out curElemInfo.entityId, 0, HierarchyNodeType.Element);
                     }
                     FinishElementCore(null, md, curElemInfo);
                 }

@@ -132,7 +132,7 @@ namespace GarveNia
             };
             LevelInfo levelInfo = vimScene.TryAddLevel(pointCloudType.LevelId, CurrentElemInfo);
             vimScene.TryAddCategory(levelInfo, pointCloudType.Category, CurrentElemInfo);
-            CurrentElemInfo.InstanceExists = vimScene.StartPointCloud(pointCloudType.Name, ref CurrentElemInfo.entityId);
+            CurrentElemInfo.InstanceExists = vimScene.StartPointCloud(pointCloudType.Name, out CurrentElemInfo.entityId);
             CurrentNodeData = new vimexp.NodeData();
             var materialLinker = new vim.Vimexp2.vMaterialLinker();
             MaterialDesc materialDesc = new MaterialDesc(1, null);

@@ -90,6 +90,10 @@ namespace GarveNia
         {
             return StartElement(element, isInstance, itemName, typeName, nodeType, path, null, out entityId, 0);
         }
+        public bool StartElement(Element element, bool isInstance, string itemName, string typeName, out int entityId, HierarchyNodeType? nodeType = null, vim.EntityPath path = null, Element sym = null, int discipline = 0)
+        {
+            return StartElement(element, isInstance, itemName, typeName, nodeType, path, sym, out entityId, discipline);
+        }
 
         public bool StartNodeInstance(Element element, bool isInstance, out int nodeId)
         {
@@ -189,7 +193,7 @@ namespace GarveNia
             if (Export.TreeFlags.HasFlag(TreeFlags.Category) && !levelInfo.Categories.TryGetValue(elemInfo.nodes_category.elementId, out categoryInfo))
             {
                 var catPath = levelInfo.Path.AppendName(_currentCategoryName);
-                StartCategory(elementCategory.Name, elementCategory.Id.IntegerValue, catPath, ref elemInfo.nodes_category.id);
+                StartCategory(elementCategory.Name, elementCategory.Id.IntegerValue, catPath, out elemInfo.nodes_category.id);
                 levelInfo.Categories.Add(elemInfo.nodes_category.elementId, categoryInfo = new CategoryInfo { NodeId = elemInfo.nodes_category.id, Path = catPath });
                 elemInfo.nodes_category.needSave = true;
             }
@@ -370,7 +374,7 @@ namespace GarveNia
             SpatialType spatialType = spatialElement is Area ? SpatialType.Area : spatialElement is Autodesk.Revit.DB.Mechanical.Space ? SpatialType.Space : SpatialType.Room;
             var elemInfo = new ElementInfo(ElementInfo.Flags.Shared, spatialElement.Id, null, null) { MeshData = new RevitMeshData() };
 
-            var curNodeData = new NodeData
+            var curNodeData = new vimexp.NodeData
             {
                 transform = null
             };

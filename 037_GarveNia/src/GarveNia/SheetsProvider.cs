@@ -192,7 +192,7 @@ namespace GarveNia
                     return;
                 foreach (var item in TreeSelection)
                 {
-                    UiSheet uiSheet = GetSheetById(item.id, item.DocName);
+                    UiSheet uiSheet = GetSheetById(item.Id, item.DocName);
                     if (uiSheet?.Sheet != null)
                     {
                         ViewSheets.Add(uiSheet.Sheet);
@@ -739,7 +739,7 @@ namespace GarveNia
             bool commonFlags = true;
             // All bits set marks "no flags seen yet"; the first child's flags replace it, later
             // differing flags are OR-ed in and mark the children as not uniform.
-            VisGroup.Flags commonFlagsValue = unchecked((VisGroup.Flags)-1);
+            VisGroup.Flags commonFlagsValue = unchecked((VisGroup.Flags)(-1));
             bool hasChilds = false;
             foreach (SheetNode node in items)
             {
@@ -791,7 +791,7 @@ namespace GarveNia
                     }
                 }
 
-                if (commonFlagsValue == unchecked((VisGroup.Flags)-1))
+                if (commonFlagsValue == unchecked((VisGroup.Flags)(-1)))
                 {
                     commonFlagsValue = vis.flags;
                 }
@@ -801,7 +801,7 @@ namespace GarveNia
                     {
                         commonFlags = false;
 
-                        if (vis.flags != unchecked((VisGroup.Flags)-1))
+                        if (vis.flags != unchecked((VisGroup.Flags)(-1)))
                         {
                             commonFlagsValue = commonFlagsValue | vis.flags;
                         }
@@ -822,7 +822,7 @@ namespace GarveNia
                 parentVis.childs = null;
             }
 
-            if (commonFlagsValue != unchecked((VisGroup.Flags)-1))
+            if (commonFlagsValue != unchecked((VisGroup.Flags)(-1)))
             {
                 parentVis.flags |= commonFlagsValue;
             }

@@ -20,7 +20,7 @@ public class TextureDesc : SceneTexture
     {
         path = texturePath;
         ulong fileNameHash = vim.Hash.Long(Path.GetFileName(path), 0);
-        Id = fileNameHash.LongToGUID(0);
+        Id = vimexp.Utils.LongToGUID(fileNameHash, 0);
     }
 }
 

@@ -758,6 +758,11 @@ namespace ralveto
             /// <summary>Set when the timed scope ended by an exception; the end line then says so.</summary>
             public bool ExceptionWasThrown { get; set; }
 
+            /// <summary>Times the calling method (037 CommonUtils).</summary>
+            public LogStopwatch() : this(new StackFrame(1).GetMethod()?.Name ?? nameof(LogStopwatch)) { }
+            /// <summary>037's form: show asks for the line even when the scope is short (every scope is logged here).</summary>
+            public LogStopwatch(string name, bool show) : this(name) { }
+
             public LogStopwatch(string name, Action onDispose = null, bool skip_log_name_and_parent_group_name = false,
                 bool log_in_child_group = false, int min_total_time_ms_to_log = 0, bool disabled = false)
             {

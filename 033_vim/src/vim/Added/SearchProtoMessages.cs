@@ -61,6 +61,8 @@ namespace vim.SearchProto
         public bool prune_below { get; set; }
         public int resolution { get; set; }
         public List<Token> expression { get; set; } = new List<Token>();
+        /// <summary>resolution values (Project.Props5 Set.ResolutionEnum order): any match, or the element (first object) matched.</summary>
+        public enum Resolution { ANY = 0, ELEMENT = 1 }
 
         /// <summary>type=1 (a TokenType value), condition=2 (only for CONDITION tokens).</summary>
         public class Token
@@ -76,6 +78,9 @@ namespace vim.SearchProto
                 public const int NOT = 5;
                 public const int SEARCH_IN = 6;
             }
+            /// <summary>The same kinds by the names the Revit plug-in (037 PlansExporter) uses.</summary>
+            public enum Type { CONDITION = TokenType.CONDITION, LEFT_BRACKET = TokenType.LEFT_BRACKET, RIGHT_BRACKET = TokenType.RIGHT_BRACKET,
+                OP_OR = TokenType.OR, OP_AND = TokenType.AND, OP_NOT = TokenType.NOT, SEARCH_IN = TokenType.SEARCH_IN }
             public int type { get; set; }
             public Condition condition { get; set; }
 
@@ -175,6 +180,8 @@ namespace vim.SearchProto
     /// <summary>Items picked by hand, kept in a storage slot. operaion=1, storage_slot=2.</summary>
     public class SelectionCondition
     {
+        /// <summary>operaion values: 0 adds the stored items to the selection (the plug-ins' "in").</summary>
+        public static class Operation { public const int Add = 0; }
         public int operaion { get; set; }
         public SelectionStorageSlot storage_slot { get; set; }
 

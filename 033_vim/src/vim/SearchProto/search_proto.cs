@@ -312,6 +312,9 @@ namespace vim.SearchProto {
       IgnoreStringValueCharacterWidths = 64
     }
 
+    /// <summary>The Revit plug-in's (037) name for an equality test.</summary>
+    public enum Test { COMPARE_EQ = TestEnum.equals }
+
     public enum TestEnum {
       /// <summary>
       /// match nothing

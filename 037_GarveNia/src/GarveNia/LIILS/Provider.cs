@@ -15,7 +15,7 @@ namespace GarveNia.LIILS
                 result.sceneBindUniqueId = SceneData.Link.LIIL.sceneBindUniqueId;
                 result.cad_id = SceneData.Link.LIIL.cad_id;
                 result.instance_cad_part_id = SceneData.Link.LIIL.instance_cad_part_id;
-                result.entity_id = entityPath.Hash;
+                result.entity_id = (long)entityPath.Hash;
             }
             
             return result;

@@ -1254,6 +1254,121 @@ namespace GarveNia.Sheets.PlansExport
             return cond;
         }
 
+        // Add3dView as 045's copy of this class has it (037's Add3dViews calls it).
+        private void Add3dView(View3D view, bool homeViewpoint = false)
+        {
+            try
+            {
+                if (!view.CanBePrinted)
+                {
+                    return;
+                }
+
+                string viewName = view.Name;
+
+                if (HasViewpointWithSameName(viewName))
+                {
+                    return;
+                }
+
+                string docId = CommonUtils.GetDocId(view.Document);
+                _doc2Bind.TryGetValue(docId, out vimexp.BindingData binding);
+                int itemPosition = ViewpointsCount;
+
+                List<vim.SearchProto.VisualOperation> visualOperations;
+                // Views without a discipline use the value 1. Values 0 and 4095 get no highlight
+                // operation.
+                int discipline = view.HasViewDiscipline() ? (int)view.Discipline : 1;
+                if (discipline == 0 || discipline == 4095)
+                    visualOperations = null;
+                else
+                    visualOperations = new List<vim.SearchProto.VisualOperation>
+                    {
+                        new vim.SearchProto.VisualOperation
+                        {
+                            op = 3, //OP_HIGHLIGHT
+                            selection = new vim.SearchProto.SmartSelectionCondition
+                            {
+                                mode = 0, //keep full value at highlight
+                                items = new List<vim.SearchProto.Condition>{ CreateDisciplineConditions(discipline) }
+                            }
+                        }
+                    };
+
+
+                SViewPoint5Import viewpoint = new SViewPoint5Import
+                {
+                    guid = view.UniqueId,
+                    name = viewName,
+                    camera = ToSCamera(view),
+                    itemPosition = itemPosition,
+                    owningSourceId = docId,
+                    visualOperations = visualOperations
+                };
+
+                string msg = "";
+
+                if (!view.HasViewDiscipline())
+                    msg = " no discipline, use Architectural";
+                else
+                    msg = $" disc: {view.Discipline}";
+
+                Log.Write(GlobalConfig.LogFlag.DEBUG_INFO, $"view: {viewpoint.name}, pos: {viewpoint.camera.position}, {msg}");
+
+                viewpoint.SetBindingData(binding);
+                
+                if (view.IsSectionBoxActive)
+                {
+                    try
+                    {
+                        Autodesk.Revit.DB.BoundingBoxXYZ sectionBox = view.GetSectionBox();
+
+                        viewpoint.sections = new List<SPlane5>();
+
+                        List<SPlane5> viewPointSections = viewpoint.sections;
+                        XYZ transformOrigin = sectionBox.Transform.Origin;
+
+                        // Each face becomes a plane with an inward normal, its distance offset by
+                        // the box origin projected on the axis.
+                        void ProcessSectionBoxPlane(XYZ basis, double magnitude)
+                        {
+                            SPlane5 section = new SPlane5
+                            {
+                                normal = CommonUtils.ToSVector3(-basis),
+                                dist = basis.DotProduct(transformOrigin) + magnitude
+                            };
+                            viewPointSections.Add(section);
+                        }
+
+                        XYZ basis = sectionBox.Transform.BasisX.Normalize();
+                        ProcessSectionBoxPlane(-basis, -sectionBox.Min.X);
+                        ProcessSectionBoxPlane(basis, sectionBox.Max.X);
+
+                        basis = sectionBox.Transform.BasisY.Normalize();
+                        ProcessSectionBoxPlane(-basis, -sectionBox.Min.Y);
+                        ProcessSectionBoxPlane(basis, sectionBox.Max.Y);
+
+                        basis = sectionBox.Transform.BasisZ.Normalize();
+                        ProcessSectionBoxPlane(-basis, -sectionBox.Min.Z);
+                        ProcessSectionBoxPlane(basis, sectionBox.Max.Z);
+                    }
+                    catch (Exception e)
+                    {
+                        Log.WriteError("view.SectionBox", e);
+                    }
+                }
+                Add(viewpoint);
+                if(homeViewpoint)
+                {
+                    viewpoints5.homeGuid = viewpoint.guid;
+                }
+            }
+            catch (Exception exception)
+            {
+                Log.WriteError("AddView", exception);
+            }
+        }
+
         private void Add3dViews(Document document, ProgressBar progressBar, ProgressViewsInfo progressViewsInfo)
         {
             ICollection<ElementId> elementIds = new FilteredElementCollector(document)
