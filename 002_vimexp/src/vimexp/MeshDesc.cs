@@ -52,6 +52,8 @@ namespace vimexp
             tris = Triangles, points = Points, Tris = Triangles, TT_Triangle = Triangles,
             // 007 (MicroStation) names.
             Faces = Triangles, PointCloud = Points,
+            // Revit plug-in (037) names.
+            point = Points, kLine = Lines, kSplines = LineStrip, LINESTRIP = LineStrip,
         }
 
         public enum PointCloudSource

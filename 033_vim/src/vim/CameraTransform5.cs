@@ -270,6 +270,7 @@ namespace vim {
             // 007 (MicroStation) names.
             perspective = Perspective, orthographic = Orthogonal,
             PERSPECTIVE = Perspective, // name the Archicad bridge (021) uses
+            ORTHOGRAPHIC = Orthogonal, // the Revit plug-in's (037) name
         }
     }
 }

@@ -1308,6 +1308,7 @@ namespace vim
             Cmd = 512,
             // Names the host bridges use: a native host (021 Archicad, 009 Vectorworks) or a .NET one (038 SketchUp).
             NATIVE = 1024, HR_ModelInterchange = NATIVE, NET = PC,
+            Native = PC, // the Revit plug-in's (037) name
             /// <summary>The .NET desktop runtime (the CAD plug-ins' name for PC).</summary>
             Net = PC,
         }

@@ -55,6 +55,8 @@ namespace vim
             // which file is now the current one.
             DOCUMENT_ACTIVATED = OnDocumentOpened,
             MSG_REVEAL_FILE = 8,
+            // the Revit plug-in's (037) names
+            DocumentActivated = OnViewActivated, DocumentOpened = OnDocumentOpened, DocumentClosed = OnDocumentClosed, DocumentRenamed = OnDocumentRenamed,
         }
         public const int RET_OK = 0;
         public const int RET_ERROR = -1;

@@ -326,5 +326,7 @@ namespace amazon.lib
 		None = -237, // 015 Asite.2: no answer found yet (its "file not found" until the cache says otherwise)
 		// Names the host bridges use (021 Archicad, 009 Vectorworks, 038 SketchUp).
 		PROTOCOL_ERROR = ProtocolError, STOPED = Failed, Skipped = Skip, Fail = Failed, FailException = Exception,
+		// the Revit plug-in's (037) export outcomes
+		InnerSuccess = 20, Warning = 21, Interrupted = UserCancel, CancelledByUser = UserCancel, RevitException = -238,
 	}
 }

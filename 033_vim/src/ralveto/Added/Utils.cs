@@ -626,6 +626,26 @@ namespace ralveto
                     ExtractRotationFromFrontVector = 4,
                 }
                 public NavisCSModeFlags NavisCSMode { get; set; }
+                // The Revit plug-in's (037/045) switches.
+                /// <summary>GarveNia.TreeFlags of the exported tree; null: the plug-in's default.</summary>
+                public int? RevitTreeFlags { get; set; }
+                /// <summary>Geometry instances (family symbols) are processed once and shared.</summary>
+                public bool ProcessGeomInst { get; set; } = true;
+                /// <summary>Debug: only elements whose name or category contains this text are exported.</summary>
+                public string RevitObjectsFilter { get; set; }
+                /// <summary>Parameter groups are stored under Revit's localised names (else the invariant ones).</summary>
+                public bool RevitStoreLocalizedPropGroups { get; set; }
+                /// <summary>Cylindrical faces with a larger radius (feet) are exported as triangles.</summary>
+                public double RevitMaxCylinderRadius { get; set; } = 1000;
+                public bool RevitCustomSheetBatch { get; set; }
+                /// <summary>Digits kept after the point when sheet number parameters are written.</summary>
+                public int RevitSheetNumDoubleDigits { get; set; } = 2;
+                public float RevitAreaTransparency { get; set; } = 0.5f;
+                public float RevitRoomTransparency { get; set; } = 0.5f;
+                /// <summary>Sheet parameter kinds written besides the text ones.</summary>
+                [Flags]
+                public enum AdditionalSheetParameterTypes { None = 0, Number = 1, Integer = 2 }
+                public AdditionalSheetParameterTypes RevitAdditionalSheetParameterTypes { get; set; }
             }
 
             public static ConfigFile SettingsInstance { get; set; } = new ConfigFile();
@@ -777,6 +797,11 @@ namespace ralveto
             public string ExtInfo { get; set; }
             /// <summary>Set when the timed scope ended by an exception; the end line then says so.</summary>
             public bool ExceptionWasThrown { get; set; }
+
+            /// <summary>Times the calling method (037 CommonUtils).</summary>
+            public LogStopwatch() : this(new StackFrame(1).GetMethod()?.Name ?? nameof(LogStopwatch)) { }
+            /// <summary>037's form: show asks for the line even when the scope is short (every scope is logged here).</summary>
+            public LogStopwatch(string name, bool show) : this(name) { }
 
             public LogStopwatch(string name, Action onDispose = null, bool skip_log_name_and_parent_group_name = false,
                 bool log_in_child_group = false, int min_total_time_ms_to_log = 0, bool disabled = false)

@@ -249,8 +249,11 @@ namespace ralveto.db
 		MAIN, Main, PRB_INFO, PRB_LOCAL, PRB_MAIN, Viewer, ViewReality,
 		// Node kinds the host bridges (021 Archicad, 038 SketchUp) build.
 		Component, Story, Entity,
-		// Names the MicroStation plug-in (007) gives its element and level nodes.
+		// the Revit plug-in's (037) tree nodes
+		Room, Level,
+		// Names the MicroStation plug-in (007) gives its element and level nodes; the Revit plug-in's (037) element nodes too.
 		Element = Geometry, In_Model_DocumentSet = Layer,
+		Instance = RevitInstance, CompositeElementWithGeometry = Composite, FamilyType = RevitFamily,
 	}
 
 	public enum ImportRecordType

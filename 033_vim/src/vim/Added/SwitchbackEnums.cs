@@ -39,5 +39,8 @@ namespace vim.Switchback
         ZoomHide = 10,
         // 007 (MicroStation) names.
         hide = Hide, isolate = Isolate,
+        // the Revit plug-in's (037 SwitchbackHelper) names
+        VisualOperationUnspecified = Pass, VisualOperationUnchanged = None, VisualOperationIsolate = Isolate,
+        VisualOperationUnisolate = 11, VisualOperationIsolateInTransparency = 12, VisualOperationIsolateInHalfTransparent = 13,
     }
 }
