@@ -1,7 +1,6 @@
 using amazon.lib;
 using aux;
 using input2;
-using QRCoder.Unity;
 using System;
 using System.Collections.Generic;
 using System.Linq;

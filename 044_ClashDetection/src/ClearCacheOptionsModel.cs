@@ -1,5 +1,7 @@
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using System;
+using amazon.lib;
+using aux;
 
 /// <summary>
 /// Checkbox state for the clear-cache popup; each option raises OnChanged so the popup can repaint.

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using application.logic;
 using @async;
 using aux;
@@ -8,6 +8,7 @@ using input2;
 using ui7;
 using UnityEngine;
 using UnityEngine.UI;
+using amazon.lib;
 
 /// <summary>
 /// Modal popup asking which cached project data to clear, shown while the features controller is in

@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using UnityEngine.UI.Extensions;
 
 /// <summary>
 /// Holds the date-picker colour sets per cell state; other code reads them, as nothing here uses

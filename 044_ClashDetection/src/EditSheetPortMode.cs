@@ -1,9 +1,6 @@
 using UnityEngine;
 using markup;
 using markup.create;
-using UnityEngine.U2D;
-using static UnityEngine.GraphicsBuffer;
-using UnityEngine.XR.Interaction.Toolkit.UI;
 
 /// <summary>
 /// Edit mode for a single, always-selected viewport: it only drags or resizes that markup and sets

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using ralveto;
 using vim;
-using static amazon.lib.ProcoreSkipContext;
 
 /// <summary>
 /// Holds the state of one attach-to-request session: the issues to attach, the search results, the

@@ -16,7 +16,6 @@ using input2;
 
 using ralveto;
 
-using static input2.ReusableDataHelper;
 using markup;
 using embedded_viewer;
 using Object = UnityEngine.Object;

@@ -8,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ui6;
-using ui6.elements;
 using UnityEngine;
 using vim;
 using static vim.Marker;

@@ -10,6 +10,7 @@ using project;
 using project.settings;
 using UnityEngine.EventSystems;
 using ralveto;
+using ui5;
 using EntityIdNamed = ralveto.Project.Props5.EntityIdNamed;
 using Object = UnityEngine.Object;
 

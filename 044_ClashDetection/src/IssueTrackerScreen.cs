@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using aux;
-using com.evvirel.layout;
 using ui.screens;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -13,7 +12,6 @@ using input2.tools;
 using System.Threading.Tasks;
 using issue;
 using issue.filter;
-using static layout;
 
 public class IssueTrackerScreen : MonoBehaviour, IToggleConsumer, IConsumer
 {

@@ -9,6 +9,7 @@ using UnityEngine.EventSystems;
 using static ralveto.Project.Props5;
 using System.Collections.ObjectModel;
 using aux;
+using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
 [RequireComponent(typeof(Canvas))]

@@ -14,6 +14,7 @@ using ralveto;
 using static ralveto.Project.Props5;
 using static vim.Marker;
 using static aux.ModelStateHelper;
+using ui5;
 
 /// <summary>
 /// Popup that picks whether a clash test uses the project levels or its own custom levels.

@@ -1,6 +1,7 @@
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using ui5;
 
 /// <summary>
 /// base class for "Tree Element" or "List Element" to imporve performance

@@ -1,12 +1,11 @@
 using System;
 using System.Collections.Generic;
 using amazon.lib;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using aux;
 using ClashDetection;
 using input2;
 using Localization;
-using static layout;
 using project.settings;
 using Properties;
 using ui5;

@@ -1,4 +1,4 @@
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using aux;
 using project.settings;
 using System;

@@ -2,6 +2,7 @@ using System;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using ui5;
 using Text = UnityEngine.UI.Text;
 
 public sealed class RoomNodeView : ListNodeView

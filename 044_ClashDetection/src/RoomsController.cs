@@ -6,6 +6,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using ui.text;
 using static vim.Marker;
+using ui5;
 
 /// <summary>
 /// Virtual list of rooms or levels. Node ids run from 0 to Model.TotalElementCount - 1, and ids in

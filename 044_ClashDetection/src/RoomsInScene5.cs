@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using aux;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.UI.Extensions;
 using ui;
 using static ralveto.Project.Props5;
 

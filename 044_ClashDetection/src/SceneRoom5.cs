@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.UI.Extensions;
 
 /// <summary>
 /// Pooled label view used by RoomsInScene5; LastIconSize holds the icon size from the last repaint.

@@ -18,7 +18,7 @@ using static ralveto.Project.Props5.Search;
 using static ralveto.Project.Properties;
 using ralveto.db;
 using vim;
-using vim.FavoriteAttrib;
+using static vim.FavoriteAttrib;
 using static ralveto.Project.Statistics;
 using System.Text.Json;
 using EntityID = ralveto.Project.Props5.EntityID;

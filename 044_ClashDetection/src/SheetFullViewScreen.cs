@@ -20,7 +20,6 @@ using vim;
 
 using view = vim.view.view;
 using SThemeDescriptor = vim.Layout.SThemeDescriptor;
-using static mod;
 using BasicToggleButton = ui6.BasicToggleButton;
 using ui6Connection;
 using embedded_viewer;

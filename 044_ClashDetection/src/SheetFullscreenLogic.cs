@@ -28,7 +28,6 @@ using UnityEngine.UI;
 using ralveto;
 using vim;
 using vim.Switchback;
-using static GUIMain4;
 using static SheetFullViewScreen.SheetMeasurementModeUI;
 using Vector2 = UnityEngine.Vector2;
 

@@ -6,7 +6,6 @@ using input2;
 using List = System.Collections.Generic.List<vim.Marker>;
 using UnityEngine;
 using vim;
-using vim.language;
 using issue;
 using markup;
 using UnityEngine.UI;

@@ -1,7 +1,6 @@
 using UnityEngine;
 using cde;
 using aux;
-using cde.language;
 
 /// <summary>
 /// Mode that hides every sheet overlay except the selected issue pin, and that shows no bottom

@@ -1,6 +1,7 @@
 using static SceneBuilder;
 using UnityEngine.UI;
 using vim;
+using aux;
 
 /// <summary>
 /// Toolbar button that runs one visual operation, Isolate or Remove, on the current 3D selection.

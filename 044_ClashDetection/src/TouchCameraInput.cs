@@ -3,7 +3,6 @@ using application.logic;
 using aux;
 using InteractiveCamera;
 using UnityEngine;
-using UnityEngine.InputSystem.LowLevel;
 
 
 /// <summary>

@@ -8,6 +8,7 @@ using ui.common;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using ui5;
 using Object = UnityEngine.Object;
 using Toggle = ui.common.Toggle;
 

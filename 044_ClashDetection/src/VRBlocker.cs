@@ -1,7 +1,6 @@
 using System;
 using MotionInput;
 using UnityEngine;
-using UnityEngine.XR.Interaction.Toolkit;
 
 public abstract class BlockerBase : MonoBehaviour
 {

@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.XR;
 using UnityEngine.InputSystem.XR;
-using UnityEngine.XR.Management;
 using GameController = com.cyrorex.sublime.Controller.GameController;
 using SceneController = com.cyrorex.sublime.Controller.Scene.SceneController;
 using Time = UnityEngine.Time;

@@ -3,7 +3,7 @@ using ralveto;
 using amazon.lib;
 using static amazon.lib.Web;
 using DorviLin;
-using DorviLin.RPC;
+using static DorviLin.RPC;
 using amazon.lib.WebSocketWrap;
 
 /// <summary>

@@ -4,6 +4,7 @@ global using IMeasurementInspector = Measurements2D.IMeasurementInspector;
 using System;
 using input2;
 using UnityEngine;
+using vim;
 
 namespace Measurements2D
 {

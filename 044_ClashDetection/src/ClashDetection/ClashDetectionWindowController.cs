@@ -10,7 +10,6 @@ using ClashDetection.ResultsPanel;
 using Service.Common.Modules.Misc.Data;
 using Newtonsoft.Json;
 using ClashDetection.Mode;
-using static ClashDetection.ResultsPanel.ResultsTabView;
 
 namespace ClashDetection
 {

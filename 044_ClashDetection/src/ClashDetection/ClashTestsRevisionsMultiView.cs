@@ -1,4 +1,3 @@
-using application.ui.text;
 using ClashDetection.ClashTestRevision;
 using UnityEngine;
 using UnityEngine.UI;

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using Evvirel;
 
 namespace CyteMex

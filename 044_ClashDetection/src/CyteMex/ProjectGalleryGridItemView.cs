@@ -4,6 +4,7 @@ using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using Evvirel;
 using ui6;
+using ui5;
 
 namespace CyteMex
 {

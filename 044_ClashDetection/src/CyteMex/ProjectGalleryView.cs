@@ -12,8 +12,6 @@ using ui7;
 using Evvirel;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
-using UnityEngine.XR.Interaction.Toolkit;
-using UnityEngine.XR.Interaction.Toolkit.UI;
 using UnityEngine.SceneManagement;
 
 namespace CyteMex

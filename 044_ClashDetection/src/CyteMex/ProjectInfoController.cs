@@ -2,7 +2,7 @@ using application.logic;
 using aux;
 using System;
 using vim;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 
 namespace CyteMex
 {

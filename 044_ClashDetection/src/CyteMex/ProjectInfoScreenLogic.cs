@@ -1,7 +1,7 @@
 using application.logic;
 using aux;
 
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 
 namespace CyteMex
 {

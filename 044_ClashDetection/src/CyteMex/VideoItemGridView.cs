@@ -5,6 +5,7 @@ using ui7;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using ui5;
 using EventSystems = UnityEngine.EventSystems;
 
 namespace CyteMex

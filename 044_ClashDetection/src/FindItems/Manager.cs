@@ -16,6 +16,7 @@ using vim;
 using input2;
 
 using static FindItems.HelperV5;
+using aux;
 
 namespace FindItems
 {

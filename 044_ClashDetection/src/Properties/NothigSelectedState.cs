@@ -6,7 +6,6 @@ using amazon.lib;
 using aux;
 using iGUI;
 using ui5;
-using ui5.text;
 using Object = UnityEngine.Object;
 
 namespace Properties {

@@ -8,7 +8,6 @@ using JetBrains.Annotations;
 using ui6;
 using ui.groups_list;
 using input2;
-using static Service.Common.VimVisuals;
 using ui;
 
 namespace Split

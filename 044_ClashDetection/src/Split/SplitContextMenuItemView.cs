@@ -3,7 +3,6 @@ using JetBrains.Annotations;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;
-using static Service.Common.VimVisuals;
 
 namespace Split
 {

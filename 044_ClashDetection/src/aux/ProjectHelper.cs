@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using clashes;
 using ClashDetection;
 using project.settings;

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using aux;
 using project.settings;
 using Evvirel.Clashes;

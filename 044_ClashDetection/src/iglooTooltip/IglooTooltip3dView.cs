@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using static EasySlicing.Extensions.ObjectPoolExtensions;
 using UnityEngine;
 using UnityEngine.UI;
 

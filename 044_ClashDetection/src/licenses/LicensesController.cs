@@ -5,6 +5,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using vim.AppOp;
+using ui5;
 using Void = ui5.Void;
 
 namespace licenses

@@ -6,6 +6,7 @@ using input2;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using ui5;
 
 namespace login
 {

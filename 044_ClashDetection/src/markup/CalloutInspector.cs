@@ -5,6 +5,7 @@ using ui.text;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;
+using iGUI;
 
 namespace markup
 {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using ui.common;
 using UnityEngine;
 using vim;
+using iGUI;
 
 namespace markup
 {

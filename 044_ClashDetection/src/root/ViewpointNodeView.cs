@@ -2,6 +2,7 @@ using System;
 using documents;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using ui5;
 
 namespace root
 {

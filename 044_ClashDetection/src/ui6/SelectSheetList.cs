@@ -4,6 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using ralveto;
 using aux;
+using ui6;
 
 namespace ui6
 {

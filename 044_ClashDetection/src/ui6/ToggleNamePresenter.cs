@@ -2,6 +2,7 @@ using aux;
 using System;
 using UnityEngine;
 using UnityEngine.UI;
+using ui6;
 
 namespace ui6
 {

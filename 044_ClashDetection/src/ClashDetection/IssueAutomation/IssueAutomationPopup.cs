@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.XR.Interaction.Toolkit;
 
 namespace ClashDetection.IssueAutomation
 {

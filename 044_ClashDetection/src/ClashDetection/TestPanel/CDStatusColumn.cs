@@ -1,6 +1,5 @@
 using ClashDetection.ResultsPanel;
 using UnityEngine;
-using UnityEngine.U2D;
 using UnityEngine.UI;
 
 namespace ClashDetection.TestPanel

@@ -9,6 +9,7 @@ using ClashDetection.ResultsPanel;
 using Common;
 using input2;
 using ui6;
+using UnityEngine.EventSystems;
 using Cursor = UnityEngine.Cursor;
 using Project = ralveto.Project;
 

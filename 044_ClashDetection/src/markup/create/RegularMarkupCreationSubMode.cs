@@ -5,7 +5,6 @@ using issue;
 using markup;
 using UnityEngine;
 using aux;
-using static markup.issue.SimpleMarkupIssueModes;
 
 namespace markup.create
 {

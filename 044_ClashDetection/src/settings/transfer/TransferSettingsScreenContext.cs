@@ -1,3 +1,4 @@
+using aux;
 namespace settings.transfer
 {
     /// <summary>

@@ -1,4 +1,4 @@
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using application.logic;
 using ui.screens.revisions;
 using aux;

@@ -8,6 +8,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using vim;
+using ui5;
 
 namespace settings.transfer.export
 {

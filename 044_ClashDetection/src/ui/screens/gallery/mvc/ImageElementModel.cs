@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using amazon.lib;
 using aux;
 using application.logic;
-using core.types;
 using UnityEngine;
 using Web;
 

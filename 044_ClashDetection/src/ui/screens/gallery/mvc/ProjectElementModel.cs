@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using amazon.lib;
 using aux;
 using application.logic;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using UnityEngine;
 using vim;
 using vim.AppOp;

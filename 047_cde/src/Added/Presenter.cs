@@ -1,0 +1,57 @@
+using UnityEngine;
+
+namespace ui6
+{
+    /// <summary>
+    /// Presenter of one pooled view. The state lives in the presenter; the view is spawned from the
+    /// prefab in Create (then SubscribeForView and RefreshView run) and goes back to the pool in
+    /// Release (after UnsubscribeFromView).
+    /// </summary>
+    public abstract class Presenter<VIEW> : IDrawable where VIEW : class, IViewPrefab
+    {
+        protected readonly VIEW prefab;
+
+        public VIEW View { get; private set; }
+
+        public bool IsViewExist => View != null;
+
+        public bool isFiltered { get; set; }
+
+        protected Presenter(VIEW prefab)
+        {
+            this.prefab = prefab;
+        }
+
+        public void Create(Transform parent)
+        {
+            if (View == null)
+            {
+                View = ElementsPool.Spawn(prefab.GAME_OBJ, parent).GetComponent<VIEW>();
+                View.AfterSpawn();
+                SubscribeForView();
+            }
+            RefreshView();
+        }
+
+        public void SetPosition(float x, float y)
+        {
+            View?.SetPosition(x, y);
+        }
+
+        public virtual void Release()
+        {
+            if (View == null)
+                return;
+            UnsubscribeFromView();
+            View.BeforeRelease();
+            View.CallRecycle();
+            View = null;
+        }
+
+        protected virtual void SubscribeForView() { }
+
+        protected virtual void UnsubscribeFromView() { }
+
+        protected virtual void RefreshView() { }
+    }
+}
