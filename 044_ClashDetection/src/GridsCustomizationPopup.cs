@@ -9,7 +9,7 @@ using ui5;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using UnityHelpers;
+using static aux.UnityHelpers;
 using ralveto.db;
 using static ralveto.Project.Props5;
 using IConsumer = input2.IConsumer;

@@ -7,7 +7,7 @@ using aux;
 using ClashDetection.ClashTestRevision;
 using static ClashDetection.Context;
 using ClashDetection.TestPanel;
-using IglooInputHelper;
+using static IglooIntegration.IglooInputHelper;
 using input2;
 using Localization;
 using static Evvirel.Clashes.ClashesAPI;

@@ -2,7 +2,7 @@ using amazon.lib;
 using application.logic;
 using aux;
 using markup;
-using QrPdfLayout;
+using static QR.QrPdfLayout;
 using System;
 using System.Collections.Generic;
 using System.Threading;

@@ -13,13 +13,13 @@ namespace SSet
         /// </summary>
         private SearchSetController.Context context;
         
-        public IMode.StateEnum currentState => IMode.StateEnum.Default;
+        public StateEnum currentState => StateEnum.Default;
         public bool IsDragAndDropEnabled => true;
         
         public DefaultMode(SearchSetController.Context context)
         {
             this.context = context;
-            this.context.controller.SetWindowState(IMode.StateEnum.Default);
+            this.context.controller.SetWindowState(StateEnum.Default);
             this.context.controller.Presenter_OnClick += OnClick;
             this.context.controller.Presenter_OnDoubleClick += OnDoubleClick;
             this.context.controller.Presenter_OnRightClick += OnRightClick;

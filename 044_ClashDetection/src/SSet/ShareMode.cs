@@ -9,7 +9,7 @@ namespace SSet
     {
         private SearchSetController.Context context;
         
-        public IMode.StateEnum currentState => IMode.StateEnum.Share;
+        public StateEnum currentState => StateEnum.Share;
         public bool IsDragAndDropEnabled => false;
         
         /// <summary>
@@ -19,7 +19,7 @@ namespace SSet
         public ShareMode(SearchSetController.Context context)
         {
             this.context = context;
-            context.controller.SetWindowState(IMode.StateEnum.Share);
+            context.controller.SetWindowState(StateEnum.Share);
             context.controller.Presenter_OnClick += OnClick;
 
             context.controller.Presenter_OnActivateClicked += OnClick;

@@ -5,7 +5,7 @@ using static GestureSystem;
 using GestureSystem.Interfaces;
 using RTLService.Utils;
 using RTLService.XRWrap.Proc.Text;
-using SheetViewer;
+using static embedded_viewer.SheetViewer;
 using System.Threading;
 using RevisionStory;
 using UnityEngine;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using aux;
 using input2;
-using Input2;
+using static input2.Input2;
 using Localization;
 using ui6;
 using UnityEngine;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using aux;
 using Date;
 using input2;
-using Input2;
+using static input2.Input2;
 using Localization;
 using ui6;
 using UnityEngine;

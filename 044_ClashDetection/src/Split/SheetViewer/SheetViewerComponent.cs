@@ -1,7 +1,7 @@
 using aux;
 using embedded_viewer;
 using iGUI;
-using IglooInputHelper;
+using static IglooIntegration.IglooInputHelper;
 using System;
 using System.Collections.Generic;
 using System.Linq;

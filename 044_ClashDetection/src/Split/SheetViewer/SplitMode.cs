@@ -1,4 +1,4 @@
-using IglooInputHelper;
+using static IglooIntegration.IglooInputHelper;
 using System;
 using System.Collections.Generic;
 using System.Linq;

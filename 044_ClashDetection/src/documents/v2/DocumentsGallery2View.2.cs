@@ -1,6 +1,6 @@
 using System;
 using aux;
-using CollectionsExtensions;
+using static ralveto.CollectionsExtensions;
 using documents.v2.dragNDrop;
 using documents.v2.infoPanel;
 using documents.v2.infoPanel.multiEditTags;

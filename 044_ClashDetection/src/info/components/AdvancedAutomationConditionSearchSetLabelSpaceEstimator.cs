@@ -1,9 +1,9 @@
 using ralveto;
 using UnityEngine;
 using UnityEngine.Localization.Components;
-using UI = UnityEngine.UI;
 
 namespace info.components {
+    using UI = UnityEngine.UI;
     /// <summary>
     /// Estimates the width left for content beside the matching search-set label and the right-hand
     /// buttons, at the default row height.

@@ -1,7 +1,7 @@
 using UnityEngine;
-using UI = UnityEngine.UI;
 
 namespace info.components {
+    using UI = UnityEngine.UI;
     /// <summary>
     /// Estimates the width left in a list row's main line after the title, count, middle icons and
     /// right buttons. The visibility of each is read from the current activeSelf state.

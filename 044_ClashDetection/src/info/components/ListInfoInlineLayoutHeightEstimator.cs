@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using UnityEngine;
-using UI = UnityEngine.UI;
 
 namespace info.components {
+    using UI = UnityEngine.UI;
     public class ListInfoInlineLayoutHeightEstimator : ListInfoLayoutHeightEstimator {
         [SerializeField] private float mainRowDefaultHeight = 24f;
         [SerializeField] private UI.VerticalLayoutGroup expandedRowLayout;

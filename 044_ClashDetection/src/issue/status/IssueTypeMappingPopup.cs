@@ -6,7 +6,7 @@ using aux;
 using info;
 using input2;
 using iGUI;
-using IglooInputHelper;
+using static IglooIntegration.IglooInputHelper;
 using ui6;
 using UnityEngine;
 using UnityEngine.EventSystems;

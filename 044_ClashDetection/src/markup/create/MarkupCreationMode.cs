@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using static InputSystem;
-using CopyPasteMarkups;
+using static markup.create.CopyPasteMarkups;
 using aux;
 using issue;
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using CopyPasteMarkups;
+using static markup.create.CopyPasteMarkups;
 using aux;
 using issue;
 

@@ -6,7 +6,7 @@ using static amazon.lib.TransferSettings;
 using aux;
 using input2;
 using loader;
-using ProjectSettings;
+using static ralveto.JsonSerializable.ProjectSettings;
 using ProjectSettings.Export;
 using UI;
 using ui5;

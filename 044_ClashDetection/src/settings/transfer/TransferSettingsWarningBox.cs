@@ -4,7 +4,7 @@ using System.Linq;
 using amazon.lib;
 using aux;
 using input2;
-using ProjectSettings;
+using static ralveto.JsonSerializable.ProjectSettings;
 using ProjectSettings.Export;
 using UI;
 using UnityEngine;

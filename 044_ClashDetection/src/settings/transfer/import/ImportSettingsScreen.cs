@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 using amazon.lib;
-using IglooInputHelper;
+using static IglooIntegration.IglooInputHelper;
 using input2;
 using aux;
 using application.logic;

@@ -1,6 +1,6 @@
 using System;
 using UnityEngine;
-using Viewer;
+using static embedded_viewer.Viewer;
 using embedded_viewer;
 
 namespace ui.screens.SceneAndScheduler
