@@ -13,6 +13,7 @@ using ViewerData.Utils;
 using DynamicGesturesHandler = aux.DynamicGesturesHandler<UnityEngine.UI.Graphic>;
 using Vector2 = UnityEngine.Vector2;
 using FindItems;
+using PropertyConditionPresenter = FindItems.PropertyConditionPresenter;
 
 public class FindItemsConditionList : MonoBehaviour, input2.IInteractableConsumer, FindItems.IConditionBuildSource
 {

@@ -8,6 +8,7 @@ using UnityEngine.UI;
 using vim;
 using amazon.lib;
 using AppProfiler;
+using Dropdown = AppProfiler.Dropdown;
 using application.logic;
 using aux;
 using input2;

@@ -10,6 +10,7 @@ using application.logic;
 using vim.AppOp;
 using RememberChoiceParams = IMessageBoxWithRememberedChoiceAsync.RememberChoiceParams;
 using async;
+using InterruptionViewParams = async.InterruptionViewParams;
 
 public sealed partial class MessageBoxPopup : MonoBehaviour, IToggleConsumer, IConsumer, @async.IInterruptionView,
 IMessageBoxPopup, IMessageBoxAsync, IMessageBoxWithRememberedChoiceAsync

@@ -30,6 +30,7 @@ using cde;
 using cde.homefolder;
 using cde.maingallery;
 using Vector3 = UnityEngine.Vector3;
+using Context = vim.AppOp.Context;
 using com.evvirel.shared.Runtime;
 
 /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using settings;
 using UnityEngine;
+using QualityLevel = settings.QualityLevel;
 using vim;
 using aux;
 using ralveto;

@@ -399,6 +399,7 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount => EngineLoop.FrameCount;
+        public static int renderedFrameCount => EngineLoop.FrameCount;
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
         public static double realtimeSinceStartupAsDouble => clock.Elapsed.TotalSeconds;
         public static float timeSinceLevelLoad => time;

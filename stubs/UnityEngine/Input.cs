@@ -60,6 +60,8 @@ namespace UnityEngine
         public static Compass compass { get; } = new Compass();
         public static bool backButtonLeavesApp { get; set; }
         public static Touch GetTouch(int index) => touches[index];
+        /// <summary>No joysticks are connected to the stand-in.</summary>
+        public static string[] GetJoystickNames() => new string[0];
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => up.Contains(key);

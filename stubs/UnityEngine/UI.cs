@@ -23,41 +23,42 @@ namespace UnityEngine
     /// <summary>Measures text with a fixed advance per character (no font rasterizer here).</summary>
     public sealed class TextGenerator
     {
-        readonly List<UICharInfo> chars = new List<UICharInfo>(); readonly List<UILineInfo> lines = new List<UILineInfo>(); readonly List<UIVertex> verts = new List<UIVertex>();
+        readonly List<UICharInfo> chars = new List<UICharInfo>(); readonly List<UILineInfo> lineInfos = new List<UILineInfo>(); readonly List<UIVertex> verts = new List<UIVertex>();
         public TextGenerator() { }
         public TextGenerator(int initialCapacity) { }
         public int characterCount => chars.Count;
         public int characterCountVisible => chars.Count;
-        public int lineCount => lines.Count;
+        public int lineCount => lineInfos.Count;
         public int vertexCount => verts.Count;
         public int fontSizeUsedForBestFit { get; private set; }
         public Rect rectExtents { get; private set; }
         public IList<UICharInfo> characters => chars;
-        public IList<UILineInfo> lines_ => lines;
+        public IList<UILineInfo> lines_ => lineInfos;
+        public IList<UILineInfo> lines => lineInfos;
         public IList<UIVertex> verts_ => verts;
         public UICharInfo[] GetCharactersArray() => chars.ToArray();
-        public UILineInfo[] GetLinesArray() => lines.ToArray();
+        public UILineInfo[] GetLinesArray() => lineInfos.ToArray();
         public UIVertex[] GetVerticesArray() => verts.ToArray();
         public void GetCharacters(List<UICharInfo> characters) { characters.Clear(); characters.AddRange(chars); }
-        public void GetLines(List<UILineInfo> l) { l.Clear(); l.AddRange(lines); }
+        public void GetLines(List<UILineInfo> l) { l.Clear(); l.AddRange(lineInfos); }
         static float Advance(TextGenerationSettings s) => Math.Max(1, s.fontSize) * 0.55f;
         public float GetPreferredWidth(string str, TextGenerationSettings settings) => (str ?? "").Split('\n').Max(l => l.Length) * Advance(settings);
         public float GetPreferredHeight(string str, TextGenerationSettings settings) => (str ?? "").Split('\n').Length * Math.Max(1, settings.fontSize) * 1.15f * Math.Max(settings.lineSpacing, 1f);
         public bool PopulateWithErrors(string str, TextGenerationSettings settings, GameObject context) => Populate(str, settings);
         public bool Populate(string str, TextGenerationSettings settings)
         {
-            chars.Clear(); lines.Clear(); verts.Clear(); str = str ?? ""; fontSizeUsedForBestFit = settings.fontSize;
-            float adv = Advance(settings), lh = Math.Max(1, settings.fontSize) * 1.15f; float x = 0, y = 0; lines.Add(new UILineInfo { startCharIdx = 0, height = (int)lh, topY = 0 });
+            chars.Clear(); lineInfos.Clear(); verts.Clear(); str = str ?? ""; fontSizeUsedForBestFit = settings.fontSize;
+            float adv = Advance(settings), lh = Math.Max(1, settings.fontSize) * 1.15f; float x = 0, y = 0; lineInfos.Add(new UILineInfo { startCharIdx = 0, height = (int)lh, topY = 0 });
             for (int i = 0; i < str.Length; i++)
             {
                 chars.Add(new UICharInfo { cursorPos = new Vector2(x, y), charWidth = adv });
-                if (str[i] == '\n') { x = 0; y -= lh; lines.Add(new UILineInfo { startCharIdx = i + 1, height = (int)lh, topY = y }); } else x += adv;
+                if (str[i] == '\n') { x = 0; y -= lh; lineInfos.Add(new UILineInfo { startCharIdx = i + 1, height = (int)lh, topY = y }); } else x += adv;
             }
             chars.Add(new UICharInfo { cursorPos = new Vector2(x, y), charWidth = 0 });
             rectExtents = new Rect(0, y - lh, GetPreferredWidth(str, settings), -y + lh);
             return true;
         }
-        public void Invalidate() { chars.Clear(); lines.Clear(); verts.Clear(); }
+        public void Invalidate() { chars.Clear(); lineInfos.Clear(); verts.Clear(); }
     }
 }
 
@@ -804,6 +805,8 @@ namespace UnityEngine.UI
         public enum InputType { Standard, AutoCorrect, Password }
         public enum CharacterValidation { None, Integer, Decimal, Alphanumeric, Name, EmailAddress }
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        /// <summary>The project's fork: the edited text, caret and time of the last change (spell checking).</summary>
+        public struct ParamsOfEditedText { public string text; public int caretPosition; public float modificationTime; }
         protected enum EditState { Continue, Finish }
         /// <summary>One key press: Escape cancels and Return ends a single-line edit (Finish); any other character is appended.</summary>
         protected EditState KeyPressed(Event evt)

@@ -5,6 +5,7 @@ using System;
 using input2;
 using UnityEngine;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace Measurements2D
 {

@@ -18,6 +18,7 @@ using UnityEngine.UI;
 using vim;
 using Connector = Properties.InputWindow.Connector;
 using Marker = vim.Marker;
+using FiltersController = ClashDetection.ResultsPanel.FiltersController;
 
 namespace ClashDetection
 {

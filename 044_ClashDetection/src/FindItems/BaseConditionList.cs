@@ -16,6 +16,11 @@ using PropertyCondition = ralveto.Project.Props5.Search.PropertyCondition;
 using Plane = vim.Marker.Plane;
 using ralveto;
 using vim.SearchProto;
+using Dropdown = AppProfiler.Dropdown;
+using Condition = ralveto.Project.Props5.Search.Condition;
+using SectionBoxCondition = ralveto.Project.Props5.Search.SectionBoxCondition;
+using SetCondition = ralveto.Project.Props5.Search.SetCondition;
+using SmartSelectionCondition = ralveto.Project.Props5.Search.SmartSelectionCondition;
 
 namespace FindItems
 {

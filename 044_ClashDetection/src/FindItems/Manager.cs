@@ -8,7 +8,6 @@ using UnityEngine;
 using ralveto.db;
 using static ralveto.Project;
 using static ralveto.Project.Props5;
-using static ralveto.Project.Props5.Properties;
 using static ralveto.Project.Props5.Search;
 
 using vim;

@@ -6,7 +6,6 @@ using amazon.lib;
 using vim;
 
 using static ralveto.Project.Props5;
-using static ralveto.Project.Props5.Properties;
 using static ralveto.Project.Props5.Search;
 
 using input2;

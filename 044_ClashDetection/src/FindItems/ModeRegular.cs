@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 
 using static ralveto.Project.Props5;
-using static ralveto.Project.Props5.Properties;
 using static ralveto.Project.Props5.Search;
 
 using input2;

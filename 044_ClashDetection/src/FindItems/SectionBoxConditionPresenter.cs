@@ -6,6 +6,9 @@ using static ralveto.Project.Props5.Search;
 using static vim.Marker;
 using vim;
 using vim.SearchProto;
+using Plane = vim.Marker.Plane;
+using Condition = ralveto.Project.Props5.Search.Condition;
+using SectionBoxCondition = ralveto.Project.Props5.Search.SectionBoxCondition;
 
 namespace FindItems
 {

@@ -6,6 +6,7 @@ using aux;
 using static SceneBuilder;
 using UnityEngine;
 using UnityEngine.UI;
+using Dropdown = AppProfiler.Dropdown;
 using ralveto.db;
 
 namespace Properties

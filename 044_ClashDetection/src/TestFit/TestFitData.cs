@@ -636,7 +636,7 @@ namespace TestFit
             /// The sets use MovedEntityComparer, so membership depends on EntityID and not on the
             /// reference. The release action clears a set before reuse.
             /// </summary>
-            private static readonly ObjectPool<HashSet<MovedEntity>> SetPool = new ObjectPool<HashSet<MovedEntity>>(
+            private static readonly UnityEngine.Pool.ObjectPool<HashSet<MovedEntity>> SetPool = new UnityEngine.Pool.ObjectPool<HashSet<MovedEntity>>(
                 () => new HashSet<MovedEntity>(MovedEntityComparer.Instance), null, set => set.Clear());
             
             public MovedEntity FirstEntity

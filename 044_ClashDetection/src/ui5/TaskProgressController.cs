@@ -10,6 +10,7 @@ using async;
 using aux;
 using application.logic;
 using vim.AppOp;
+using InterruptionViewParams = async.InterruptionViewParams;
 
 namespace ui5 {
 	public sealed class TaskProgressController : Screen5, input2.IToggleConsumer, input2.IConsumer {

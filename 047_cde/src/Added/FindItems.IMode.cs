@@ -3,7 +3,6 @@
 using System.Collections.Generic;
 using input2;
 using static ralveto.Project.Props5;
-using static ralveto.Project.Props5.Properties;
 using static ralveto.Project.Props5.Search;
 
 namespace FindItems

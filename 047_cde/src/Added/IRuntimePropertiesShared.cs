@@ -4,6 +4,10 @@ using UnityEngine.EventSystems;
 using UnityEngine;
 using aux;
 using integration.asite;
+using forge = integration.forge;
+using box = integration.box;
+using procore = integration.procore;
+using sharepoint = integration.sharepoint;
 using ralveto;
 using vim;
 

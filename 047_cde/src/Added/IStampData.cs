@@ -1,4 +1,5 @@
 // Written from their callers: what a stamp list shows and what creating an issue from a stamp needs.
+using vim;
 public interface IStampDataForList
 {
     StampType TryGetStamp();

@@ -5,6 +5,7 @@ using aux;
 using static Evvirel.Clashes.ClashesAPI;
 using UnityEngine;
 using UnityEngine.UI;
+using Dropdown = AppProfiler.Dropdown;
 using UnityEngine.Events;
 
 using ralveto.db;

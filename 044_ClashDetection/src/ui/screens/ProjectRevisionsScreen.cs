@@ -5,6 +5,7 @@ using aux;
 using System;
 using UnityEngine;
 using ui.common;
+using Screen = ui.common.Screen;
 using ralveto;
 
 namespace ui.screens {

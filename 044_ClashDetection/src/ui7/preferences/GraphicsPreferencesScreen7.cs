@@ -4,6 +4,7 @@ using JetBrains.Annotations;
 using settings;
 using UI;
 using UnityEngine;
+using QualityLevel = settings.QualityLevel;
 
 namespace ui7.preferences
 {
