@@ -1,6 +1,5 @@
 using application.logic;
 using aux;
-using Game.Sessions;
 using System.Linq;
 using UnityEngine;
 using System;

@@ -1,7 +1,6 @@
 using iGUI;
 using ui7;
 using UnityEngine;
-using Game.Sessions;
 using System;
 using System.Collections.Generic;
 using aux;

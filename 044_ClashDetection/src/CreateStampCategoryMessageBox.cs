@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Bcf.Helpers;
-using Bcf5Api.Stamps;
 using UnityEngine;
 
 /// <summary>

@@ -1,5 +1,4 @@
 using System;
-using vim.desktop.Input;
 using UnityEngine;
 
 public interface IChangeEventHolder

@@ -1,5 +1,4 @@
 using input2;
-using Evvirel.vim.Marker;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

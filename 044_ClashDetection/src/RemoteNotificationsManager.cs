@@ -1,4 +1,3 @@
-using Aux.Log;
 using Microsoft.Win32;
 using System;
 using System.Collections;

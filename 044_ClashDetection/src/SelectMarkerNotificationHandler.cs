@@ -1,4 +1,3 @@
-using Aux.Log;
 using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;

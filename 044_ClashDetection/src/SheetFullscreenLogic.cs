@@ -9,7 +9,6 @@ using application.logic;
 using aux;
 using documents;
 using documents.v2;
-using FileExportHelpers.Model;
 using issue;
 using issue.filter;
 using issue.status;

@@ -1,7 +1,6 @@
 using System;
 using aux;
 using UnityEngine;
-using vim.desktop.Input;
 
 /// <summary>
 /// Turns a single touch into click, double click, long press or teleport click events by switching

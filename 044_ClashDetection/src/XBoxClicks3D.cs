@@ -1,7 +1,6 @@
 using aux;
 using System;
 using UnityEngine;
-using vim.desktop.Input;
 
 /// <summary>
 /// Gamepad click, double click and a hover that starts once the camera has stayed still for

@@ -7,7 +7,6 @@ using UnityEngine;
 using ralveto;
 using ClashDetection.TestPanel;
 using ClashDetection.ResultsPanel;
-using Service.Common.Modules.Misc.Data;
 using Newtonsoft.Json;
 using ClashDetection.Mode;
 

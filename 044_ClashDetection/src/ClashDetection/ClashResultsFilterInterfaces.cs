@@ -1,7 +1,6 @@
 using ui6;
 using UnityEngine;
 using System;
-using Date.CommonUI.Filter;
 using Date.Filter;
 
 namespace ClashDetection

@@ -67,6 +67,7 @@ public partial class ClashTestsManager : IClashTestsManager
         callback?.Invoke(result);
     }
 
+#if REPEAT_OF_CLASHTESTSMANAGER_2_EXPORTCLASHTESTS // repeat of ClashTestsManager.2.cs ExportClashTests (the fuller copy is built)
     public void ExportClashTests(List<ClashDetection.TestPanel.ClashTestDataWrapper> clashTests)
     {
         ui.screens.BrowserScreen.OpenExportClashTestsBrowser(delegate (bool confirm, string path)
@@ -107,6 +108,7 @@ public partial class ClashTestsManager : IClashTestsManager
             }
         }, ACollaborationToolsData.ExportClashTestsExtension, "", true);
     }
+#endif
 
     public void ImportClashTestsOld(Action<List<ClashDetection.TestPanel.ClashTestDataWrapper>> callback)
     {

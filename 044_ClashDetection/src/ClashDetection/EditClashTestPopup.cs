@@ -14,7 +14,6 @@ using UnityEngine.UI;
 using static ralveto.Project.Props5.Search;
 using vim;
 using static vim.Marker;
-using VSFB.Common.Extension;
 using static ClashTestCreationWizard;
 using static Evvirel.Clashes.ClashesAPI;
 using static SearchSetPickerComponent.SearchSetPickerComponentController;

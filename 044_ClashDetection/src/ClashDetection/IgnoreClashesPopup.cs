@@ -6,7 +6,6 @@ using ClashDetection.TestPanel;
 using input2;
 using UnityEngine;
 using ui6;
-using Service.Common.Contracts.Data.Refs;
 using aux;
 
 namespace ClashDetection

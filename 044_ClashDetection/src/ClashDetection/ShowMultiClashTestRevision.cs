@@ -1,7 +1,5 @@
 using application.logic;
 using ClashDetection.TestPanel;
-using ClashDetection.UI.Element;
-using ClashDetection.Utils.Source;
 using iGUI;
 using System.Collections.Generic;
 

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using UnityEngine;
 using vim;
 using vim.Switchback;
-using vim.Swampworks.Command;
 using static ralveto.Project.Props5;
 using static ralveto.Project.Props5.Search;
 using ralveto.db;

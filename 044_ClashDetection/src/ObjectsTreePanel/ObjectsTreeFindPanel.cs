@@ -1,4 +1,3 @@
-using vim.desktop.Input;
 using UnityEngine;
 using UnityEngine.UI;
 using static ralveto.Project.Props5.Search;

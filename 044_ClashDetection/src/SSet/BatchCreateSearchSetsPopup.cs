@@ -9,7 +9,6 @@ using input2;
 using loader;
 using ralveto.db;
 using UnityEngine.UI;
-using RevUI.Core.Dropdown;
 using static ralveto.Project.Props5.Search;
 using ClashDetection.GroupingPopupComponents;
 

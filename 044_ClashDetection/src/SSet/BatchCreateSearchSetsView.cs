@@ -1,7 +1,6 @@
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;
-using RevUI.Core.Dropdown;
 using ClashDetection.GroupingPopupComponents;
 
 namespace SSet

@@ -3,8 +3,6 @@ using application.logic;
 using aux;
 using static GestureSystem;
 using GestureSystem.Interfaces;
-using RTLService.Utils;
-using RTLService.XRWrap.Proc.Text;
 using static embedded_viewer.SheetViewer;
 using System.Threading;
 using RevisionStory;

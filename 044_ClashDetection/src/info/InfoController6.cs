@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using amazon.lib;
-using shared.ImportNormalNavService.Procore;
 using UnityEngine;
 using UnityEngine.Assertions;
 using UnityEngine.UI;

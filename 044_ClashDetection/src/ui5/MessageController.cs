@@ -1,10 +1,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using app.data;
 using @async;
 using aux;
-using Service.Common.Contracts.Message;
 using static UIHelperShared;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,4 +1,3 @@
-using app.data;
 using application;
 using application.logic;
 using aux;

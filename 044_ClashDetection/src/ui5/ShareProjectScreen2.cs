@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using app.data;
 using vim;
 using ralveto;
 using application;

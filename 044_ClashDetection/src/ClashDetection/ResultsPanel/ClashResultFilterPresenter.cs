@@ -1,4 +1,3 @@
-using Date.CommonUI.Filter;
 using System;
 using System.Collections.Generic;
 using System.Threading;

@@ -7,7 +7,6 @@ using ui.screens;
 using UnityEngine.Pool;
 using static ralveto.Project;
 using vim;
-using vim.Evvirel.Core.Geometry;
 using ralveto;
 
 namespace Split.SheetViewer

@@ -1,4 +1,3 @@
-using GUI2D.State;
 using TypeHelperShared = aux.TypeHelperShared;
 using UnityHelpersShared = aux.UnityHelpersShared;
 

@@ -7,7 +7,6 @@ using aux;
 using input2;
 using loader;
 using static ralveto.JsonSerializable.ProjectSettings;
-using ProjectSettings.Export;
 using UI;
 using ui5;
 using UnityEngine;

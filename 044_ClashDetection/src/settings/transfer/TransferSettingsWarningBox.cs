@@ -5,7 +5,6 @@ using amazon.lib;
 using aux;
 using input2;
 using static ralveto.JsonSerializable.ProjectSettings;
-using ProjectSettings.Export;
 using UI;
 using UnityEngine;
 using UnityEngine.UI;

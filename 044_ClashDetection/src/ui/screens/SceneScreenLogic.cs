@@ -53,7 +53,6 @@ using vim.AppOp;
 using static vim.Marker;
 using static vim.SMarker;
 
-using Service.Geometry;
 
 #if UNITY_STANDALONE_WIN || UNITY_STANDALONE_OSX || UNITY_STANDALONE_LINUX
 using Viewer.CameraShare;
