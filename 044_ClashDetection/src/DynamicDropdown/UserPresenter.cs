@@ -13,7 +13,7 @@ namespace DynamicDropdown
     /// </summary>
     public class UserPresenter :
         SelectableToggleablePresenter<UserView, UserSelectableData>,
-        ICommonPresenterInGroup,
+        ICommonPresenterInGroup, IToggleablePresenterInGroup, IOrderInGroupSetter,
         IHasCaption,
         IHoverable
     {
