@@ -10,7 +10,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using ui5;
 using Object = UnityEngine.Object;
-using Toggle = ui.common.Toggle;
 
 public static class UIHelper
 {

@@ -1,6 +1,4 @@
 using UnityEngine;
-using clashes;
-using services;
 
 
 namespace aux {

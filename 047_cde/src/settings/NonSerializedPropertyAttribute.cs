@@ -10,10 +10,10 @@ namespace settings {
     /// <summary>
     /// Holds the preferences key passed at construction; the key cannot be changed afterwards.
     /// </summary>
-    public sealed class PlayerPrefsKeyAttributeAttribute : Attribute {
+    public sealed class PlayerPrefsKeyAttribute : Attribute {
         public string Key { get; private set; }
         
-        public PlayerPrefsKeyAttributeAttribute(string key) {
+        public PlayerPrefsKeyAttribute(string key) {
             Key = key;
         }
     }
