@@ -2,7 +2,6 @@ using aux;
 using cde.maingallery;
 using fts;
 using paramData;
-using scene;
 using System.Collections.Generic;
 using System.Linq;
 using ui5;
@@ -10,7 +9,6 @@ using ui6;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using util;
 using vim;
 using Object = UnityEngine.Object;
 

@@ -1,8 +1,6 @@
 using System;
 using aux;
 using vim;
-using stamp;
-using filter.clash.@base;
 
 /// <summary>
 /// Bit flags, so several changes can be combined with | in one value.

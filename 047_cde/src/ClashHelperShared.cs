@@ -13,7 +13,6 @@ using UnityEngine.Pool;
 using ralveto.db;
 using static ralveto.Project.Markup;
 using vim;
-using static aux.RevitDescriptionTemplateParser;
 using static SceneBuilder;
 using static V50;
 using Color = UnityEngine.Color;

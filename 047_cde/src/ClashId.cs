@@ -4,7 +4,6 @@ using amazon.lib;
 using aux;
 using JetBrains.Annotations;
 using Newtonsoft.Json.Linq;
-using Evvirel.Data;
 using Debug = UnityEngine.Debug;
 using vim;
 

@@ -1,4 +1,3 @@
-using Evvirel.Data;
 using Evvirel.Clashes;
 using ClashesAPI = Evvirel.Clashes.ClashesAPI;
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using paramData;
 using UnityEngine;
 using ZXing.Common.ReedSolomon;
-using vim.Properties;
 using vim;
 
 

@@ -1,7 +1,6 @@
 using amazon.lib;
 using cde.maingallery;
 using static ClashHelperShared;
-using Notification;
 using settings;
 using Shared;
 using static State;
@@ -17,7 +16,6 @@ using static ralveto.Project;
 using static ralveto.Project.Props5;
 using static ralveto.Project.Sheet;
 using static ralveto.Project.Props5.EntityProperties.change.Request;
-using static ralveto.ProjectAsyncExporter;
 using static vim.AppOp.Exec;
 using CDE = amazon.lib.RevisionControl.CDE;
 using Vector3 = UnityEngine.Vector3;

@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using static TextContextMenuView;
 
 /// <summary>
 /// Text context menu that can be positioned either in Unity UI or in iGui coordinates.

@@ -5,7 +5,6 @@ using amazon.lib;
 using static SceneBuilder;
 using aux;
 using JetBrains.Annotations;
-using Evvirel.Data;
 using Evvirel.Clashes;
 using vim;
 

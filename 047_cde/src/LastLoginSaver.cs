@@ -7,7 +7,6 @@ using UnityEngine;
 using vim;
 using config;
 using services;
-using lib;
 
 /// <summary>
 /// Persists the last login, ticket and region in PlayerPrefs and restores the session on startup.

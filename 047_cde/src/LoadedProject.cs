@@ -3,7 +3,6 @@ using amazon.lib;
 using aux;
 using ClashDetection;
 using Evvirel.Clashes;
-using Evvirel.Storage;
 using messagesqueue;
 using DorviLin;
 using UnityEngine;

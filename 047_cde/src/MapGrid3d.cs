@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Collections.ObjectModel;
 using aux;
-using dependencies_extractor.Settings;
 using settings;
 using static SceneBuilder;
 using UnityEngine;

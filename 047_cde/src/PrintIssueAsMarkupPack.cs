@@ -1,7 +1,6 @@
 using markup;
 using System.Collections.Generic;
 using UnityEngine;
-using vim.math;
 using vim;
 using Vector2 = UnityEngine.Vector2;
 

@@ -9,7 +9,6 @@ using issue;
 using loader;
 
 using RevisionStory;
-using sheet;
 
 using System;
 using System.Collections.Generic;

@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using amazon;
 using amazon.lib;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using aux;
 using licenses;
 using Localization;

@@ -10,22 +10,14 @@ using System.Threading.Tasks;
 using UnityEngine;
 using ClashDetection;
 using ralveto.db;
-using static aux.StatsHelperShared;
 using vim;
 using Evvirel.Clashes;
 using System.Text.Json;
 using vim.AppOp;
 using static vim.MarkerAPI;
-using vim.MarkerAPI.Sheets;
-using amazon.lib.CDE.Asite;
 using amazon.lib.CDE;
-using amazon.lib.CDE.SharePoint;
-using amazon.lib.Box;
-using amazon.lib.Procore;
-using amazon.lib.Forge;
 using DorviLin;
 using static vim.Text;
-using static events.IssueCreateEdit;
 using com.evvirel.shared.Runtime;
 
 public sealed partial class ProjectOpener : MonoBehaviour

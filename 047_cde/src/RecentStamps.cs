@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using aux;
 using vim;
-using vim.Helpers;
 
 public class RecentStamps : IGeneralCategoryData, ICategoryDataForList<IStampDataForList>, IGotName, UIHelperShared.IElementsHolder<IStampDataForList>
 {

@@ -4,7 +4,6 @@ using System.IO;
 using System.Threading.Tasks;
 using aux;
 using amazon.lib;
-using amazon.lib.Procore;
 using vim;
 using vim.AppOp;
 using UnityEngine;

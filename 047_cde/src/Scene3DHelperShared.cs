@@ -14,7 +14,6 @@ using static ralveto.Project;
 using static ralveto.Project.Props5;
 using vim;
 using vim.AppOp;
-using vim.Json;
 using Plane = UnityEngine.Plane;
 using Vector3 = UnityEngine.Vector3;
 

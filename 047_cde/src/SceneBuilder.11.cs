@@ -12,14 +12,12 @@ using ralveto.db;
 using static ralveto.Project.Props5;
 using static ralveto.Utils;
 using vim;
-using static vim.BLS;
 using Vector3 = UnityEngine.Vector3;
 using Matrix4x4 = UnityEngine.Matrix4x4;
 using EntityID = ralveto.Project.Props5.EntityID;
 using Debug = UnityEngine.Debug;
 using static SceneBuilder;
 using static ralveto.Project.Props5;
-using Service.Common.Data;
 
 
 public sealed partial class SceneBuilder

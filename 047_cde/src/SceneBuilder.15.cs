@@ -20,7 +20,6 @@ using static ralveto.Project.Props5;
 using vim;
 
 using Rect = UnityEngine.Rect;
-using rt = Evvirel.Core.Geometry;
 
 public sealed partial class SceneBuilder {
 

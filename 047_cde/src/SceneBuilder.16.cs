@@ -13,7 +13,6 @@ using UnityEngine;
 using static ralveto.Project.Props5;
 using static SceneBuilder;
 using static ralveto.Utils;
-using Notifier.protocol.Scene;
 using System.Threading;
 using static ralveto.Project;
 using static Notifier.protocol.ShareClashes;
@@ -642,7 +641,7 @@ public sealed partial class SceneBuilder
         /// <param name="VOs">VisualOperations list for merge</param>
         /// <param name="checkColor">Check color params for ColorizeByGroup VO</param>
         /// <param name="a">TreeModelScene instance context</param>
-        bool fce(HashSet<VisualOperationEnum> VOs, bool checkColor, ref bif a)
+        bool fce(HashSet<VisualOperationEnum> VOs, bool checkColor, ref big a)
         {
             // Compares the VO sequences pairwise: the one before and the current one. The merge is
             // allowed only when both have the same length, type, colour and selection, and when
@@ -772,7 +771,7 @@ public sealed partial class SceneBuilder
         /// </summary>
         /// <param name="VOs">VisualOperations list for merge</param>
         /// <param name="a">TreeModelScene instance context</param>
-        void fcf(HashSet<VisualOperationEnum> VOs, ref TreeModelScene.bif a)
+        void fcf(HashSet<VisualOperationEnum> VOs, ref TreeModelScene.big a)
         {
             int vo_count = a.vops.Count;
             for (int i = 0; i < vo_count; i++)

@@ -15,7 +15,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
 using static ralveto.Project;
-using static SceneConstants;
 using static ralveto.Project.Props5;
 using static ralveto.Project.Props5.Search;
 

@@ -14,7 +14,6 @@ using static ralveto.Project;
 using System.Data;
 using System.Buffers;
 using static ralveto.Project.Props5;
-using NodeView = vim.lib.NodeAccess;
 using ralveto.db;
 using AttribBase = ralveto.db.AttribBase;
 using Vector3 = UnityEngine.Vector3;

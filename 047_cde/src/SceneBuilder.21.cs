@@ -812,7 +812,7 @@ public sealed partial class SceneBuilder
       }
     }
 
-    private void traverseNode(SQLiteConnection.QueryProxy<ValueBlob> itemSceneDataQuery, EntityID entityId, Transform_d world_transform)
+    private void traverseNode(QueryProxy<ValueBlob> itemSceneDataQuery, EntityID entityId, Transform_d world_transform)
     {
       // Children inherit this transform; it is replaced only when the node has its own transform.
       var transform = world_transform;
@@ -894,7 +894,7 @@ public sealed partial class SceneBuilder
       }
     }
 
-    private SQLiteConnection.QueryProxy<ValueBlob> GetSceneDataQueryProxy(SQLiteConnection sqlc)
+    private QueryProxy<ValueBlob> GetSceneDataQueryProxy(SQLiteConnection sqlc)
     {
       var attrib = sqlc.Table<Attrib>().First(row => row.category_name == EntityAttributes.EvvirelSceneNodeDataAttrib.category_name && row.name == EntityAttributes.EvvirelSceneNodeDataAttrib.name);
 
@@ -902,7 +902,7 @@ public sealed partial class SceneBuilder
       return sqlc.QueryWith<ValueBlob>(sql);
     }
 
-    private SQLiteConnection.QueryProxy<ValueString> GetSceneUidQueryProxy(SQLiteConnection sqlc)
+    private QueryProxy<ValueString> GetSceneUidQueryProxy(SQLiteConnection sqlc)
     {
       var attrib = sqlc.Table<Attrib>().First(row => row.category_name == EntityAttributes.EvvirelSceneIdAttrib.category_name && row.name == EntityAttributes.EvvirelSceneIdAttrib.name);
 

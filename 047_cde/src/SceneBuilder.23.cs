@@ -16,6 +16,7 @@ using Plane = UnityEngine.Plane;
 using Vector3 = vim.Vector3;
 using Debug = UnityEngine.Debug;
 using ralveto.ProjectExtensions.CadParts;
+using ArrayStates = ralveto.Project.Props5.ArrayStates;
 
 public sealed partial class SceneBuilder
 {

@@ -15,13 +15,11 @@ using UnityEngine.Rendering;
 using amazon.lib;
 using ProtoBuf;
 using protects = vim;
-using props3 = ralveto.Project.Props3;
 using messagesqueue;
 using static ralveto.Project.Props5;
 using static ralveto.Project.Props5.Search;
 using EntityID = ralveto.Project.Props5.EntityID;
 using Color32 = UnityEngine.Color32;
-using Domain.Geometry.Utils;
 using ralveto;
 using ralveto.ProjectExtensions.CadParts;
 

@@ -407,12 +407,6 @@ public sealed partial class SceneBuilder
         public int indxB;
     }
 
-    private enum ClippingSegmentPlaneType
-    {
-        NO_CLIP = 0,
-        EMPTY = 1,
-        SEGMENT = 2,
-    }
 
     public enum Code
     {
@@ -421,7 +415,7 @@ public sealed partial class SceneBuilder
         PARTIAL = 2,
     }
 
-    private struct Collect
+    public struct Collect
     {
         public List<ObjID> Items;
         public int ItemsCount;

@@ -2,14 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Linq;
-using evvirel;
 using UnityEngine;
 using Newtonsoft.Json;
 
 using vim;
 using UnityEngine.UI;
 using Unity.Mathematics;
-using static Evvirel.Core.Geometry.GeometryOps;
 using static SceneBuilder;
 
 using amazon.lib;

@@ -15,7 +15,7 @@ using Tls = System.Threading.Thread;
 using assert = System.Diagnostics.Debug;
 using Object = UnityEngine.Object;
 using vim;
-using vim.HostApp;
+using static vim.HostApp;
 using static ralveto.Project;
 using static ralveto.Project.Props5;
 using UnityEngine.Rendering;

@@ -1,9 +1,6 @@
 using amazon.lib;
 using aux;
-using Burst;
 using ExportTests.Comparer;
-using Service.Common.Utils;
-using StreamVIM.Sources.Settings;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -423,7 +420,7 @@ public sealed partial class SceneBuilder
         /// Reports progress, then returns true and sets resInfo to UserCancel if cancellation was
         /// requested, so callers can stop right away.
         /// </summary>
-        private static bool MakeProgress(float progress, ref wk a)
+        private static bool MakeProgress(float progress, ref LoadUnloadProgress a)
         {
             a.pr?.Report(default(vim.AppOp.ProgressReporterCmd).SetProgress(progress));
 

@@ -4,14 +4,13 @@ using System.Runtime;
 using System.Security;
 using Log = amazon.lib.Log;
 using UnityEngine;
-using static ralveto.Project.Props5.Clashes;
 using static ralveto.Utils;
 using vim;
 using System.Collections.Generic;
 using Matrix4x4 = UnityEngine.Matrix4x4;
 using Vector3 = UnityEngine.Vector3;
-using Matrix4x4d = vib.Matrix4x4d;
-using Vector4d = vib.Vector4d;
+using Matrix4x4d = ralveto.Matrix4x4d;
+using Vector4d = ralveto.Vector4d;
 using System.Transactions;
 
 public sealed partial class SceneBuilder
@@ -112,18 +111,18 @@ public sealed partial class SceneBuilder
         void assignTransform(int combined_indx, Transform_d linkTransform, Matrix4x4 objMatrix, double minMax, out Vector3d matrixScale)
         {
             {
-                var bjtObj = new bjt()
+                var bjtObj = new TransformArgs()
                 {
                     linkTransform = linkTransform,
                     objMatrix = objMatrix,
-                    knd = this,
+                    owner = this,
                 };
 
                 // In the double-precision path the position is taken from the double matrix, so
                 // large world coordinates keep their precision before reaching the native call.
                 if (useMatrix_d == true)
                 {
-                    fcn(out matrixScale, out Matrix4x4d matrix, ref bjtObj);
+                    ComputeBulletTransformD(out matrixScale, out Matrix4x4d matrix, ref bjtObj);
 
                     var rotationMatrixUnity = ToUnityRotate(matrix);
                     var position = matrix.Position;
@@ -132,7 +131,7 @@ public sealed partial class SceneBuilder
                     return;
                 }
 
-                fcm(out matrixScale, out Matrix4x4 matrixUnity, ref bjtObj);
+                ComputeBulletTransform(out matrixScale, out Matrix4x4 matrixUnity, ref bjtObj);
 
                 var posUnity = matrixUnity.GetPosition();
                 nativeAssignTransform(combined_indx, matrixUnity,

@@ -16,6 +16,7 @@ using Unity.Mathematics;
 using aux;
 using System.Text.Json.Serialization;
 using Vector3 = UnityEngine.Vector3;
+using ArrayStates = ralveto.Project.Props5.ArrayStates;
 
 public sealed partial class SceneBuilder
 {
@@ -751,7 +752,7 @@ public sealed partial class SceneBuilder
                     return numResults;
                 }
 
-                protected override (bool clashed, ExecResult res) NarrowPhaseItemExec(ClashNarrowPhaseItem narrowPhaseItem, int duplicatesOpt, ref ClashesPairEx pair)
+                protected override (bool, ExecResult) NarrowPhaseItemExec(ClashNarrowPhaseItem narrowPhaseItem, int duplicatesOpt, ref ClashesPairEx pair)
                 {
                     return narrowPhaseItem.Exec(duplicatesOpt, ref pair);
                 }

@@ -1,11 +1,9 @@
 using amazon.lib;
 using FTS;
-using FTS.Renderer;
 using ICSharpCode.SharpZipLib.Zip;
 using Newtonsoft.Json.Serialization;
 using Evvirel;
 using Evvirel.Clashes;
-using Evvirel.Geometry;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -14,20 +12,14 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using UnityEngine;
 using UnityEngine.Video;
-using UI;
 using Object = UnityEngine.Object;
-using GFXO_pair_t = System.Collections.Generic.KeyValuePair<string, Service.Common.GFXO>;
 using static ralveto.Project;
 using static ralveto.Project.Props5;
 using static ralveto.Utils;
 using ralveto;
 using static SceneBuilder;
-using static ralveto.Utils.Project5.SceneUtils;
-using static ralveto.Utils.Project5.RenderingUtils;
-using static vim.Project.DirectXCompression;
 using vim;
 using static Extension;
-using static ralveto.VimApp;
 using ralveto.ProjectExtensions.CadParts;
 
 sealed public partial class SceneBuilder
@@ -652,7 +644,7 @@ sealed public partial class SceneBuilder
 					return total_num_contacts;
 				}
 
-				protected override (bool intersect, ExecResult result) NarrowPhaseItemExec(ClashNarrowPhaseItem narrowPhaseItem, int duplicatesOpt, ref ClashesPairEx pair)
+				protected override (bool, ExecResult) NarrowPhaseItemExec(ClashNarrowPhaseItem narrowPhaseItem, int duplicatesOpt, ref ClashesPairEx pair)
 				{
 					bool as_non_clashed;
 					// as_non_clashed marks pairs the item resolves as not clashing, which are
@@ -855,13 +847,7 @@ sealed public partial class SceneBuilder
 
 		Flags flags;
 
-		[Flags]
-		enum Flags
-		{
-			Skipped = 1 << 0,
-			NoClashed = 1 << 2,
-			Completed = 1 << 3
-		};
+		// enum Flags: declared once, in SceneBuilder.24.cs
 
 		public bool IsSkipped
 		{

@@ -9,9 +9,8 @@ using UnityEngine;
 using static ralveto.Utils;
 using Debug = UnityEngine.Debug;
 using Object = System.Object;
-using Ray = vrc.Ray;
+using Ray = UnityEngine.Ray;
 using Vector3 = UnityEngine.Vector3;
-using static ralveto.Utils.Common;
 
 public sealed partial class SceneBuilder
 {

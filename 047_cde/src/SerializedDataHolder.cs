@@ -5,7 +5,6 @@ using Evvirel.Clashes;
 using UnityEngine;
 using static vim.Marker;
 using aux;
-using RTL.CDE;
 using vim;
 using Color = UnityEngine.Color;
 

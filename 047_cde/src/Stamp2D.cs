@@ -1,5 +1,4 @@
 using aux;
-using UI.Libs.Text;
 using UnityEngine;
 using UnityEngine.UI;
 

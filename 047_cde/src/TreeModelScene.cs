@@ -19,12 +19,8 @@ using ralveto.db;
     using static ralveto.Project.Props5;
     using static ralveto.Utils;
     using vim;
-    using static amazon.lib.BCFGeneralTools;
-    using static SceneBuilder.ContentTrees;
     using static ralveto.db.AttribBase;
     using static ralveto.Project.Props5.DBConnection;
-    using static ralveto.RTL.RtlGenerateHelper;
-    using static ralveto.Service.Common.Strings;
     using static ralveto.Utils.GlobalConfig;
 
     partial class SceneBuilder 

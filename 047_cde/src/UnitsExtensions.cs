@@ -1,4 +1,3 @@
-using Service.Common.Settings;
 using settings;
 using UnitsEnum = settings.UnitsEnum;
 using UnitsManager = settings.UnitsManager;

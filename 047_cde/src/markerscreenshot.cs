@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using Service.Common.Settings;
 using UnityEngine;
 using aux;
 using settings;

@@ -11,8 +11,6 @@ using static ralveto.Project.Props5.DBConnection;
 using ViewSetupHints = bcf21.ViewSetupHints;
 using vim.SearchProto;
 
-namespace BIM_Viewer
-{
     public sealed partial class SceneBuilder
     {
         private partial class TreeModelScene : ITreeModel, ISceneProps, IHeads, ITreeModelSwitchback
@@ -440,4 +438,3 @@ namespace BIM_Viewer
             }
         }
     }
-}

@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityEngine.Pool;
 using vim;
 using System.Runtime.CompilerServices;
-using Evvirel.Data;
 
 namespace ClashDetection
 {

@@ -1,5 +1,5 @@
 using amazon.lib;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using aux;
 using JetBrains.Annotations;
 using licenses;
@@ -12,7 +12,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using static licenses.LicensesHelper;
-using VIB.Web;
 
 namespace Evvirel
 {

@@ -1,5 +1,5 @@
 using amazon.lib;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using aux;
 using JetBrains.Annotations;
 using licenses;

@@ -1,5 +1,4 @@
 using UnityEngine;
-using vim.Project;
 using markup.create;
 
 namespace Measurements2D

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using vim;
-using vim.Project;
 using Vector2 = UnityEngine.Vector2;
 using markup.create;
 

@@ -1,4 +1,3 @@
-using amazon.lib.Box.Model;
 using static BoxHelper;
 using ralveto.db;
 using static ralveto.Project;

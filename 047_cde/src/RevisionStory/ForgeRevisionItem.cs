@@ -1,4 +1,3 @@
-using amazon.lib.Forge;
 using static ForgeHelper;
 using ralveto.db;
 

@@ -1,4 +1,3 @@
-using amazon.lib.Procore;
 using static ProcoreHelper;
 using ralveto.db;
 

@@ -4,7 +4,6 @@ using Localization;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.UI.Extensions;
 
 namespace RevisionStory
 {

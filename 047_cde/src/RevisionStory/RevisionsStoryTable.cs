@@ -6,7 +6,6 @@ using aux;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.UI.Extensions;
 using static ralveto.Project;
 
 namespace RevisionStory

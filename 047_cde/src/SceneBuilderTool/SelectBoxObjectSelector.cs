@@ -7,7 +7,7 @@ using System.Threading;
 using UnityEngine;
 using ralveto;
 using static ralveto.Project.Props5;
-using Code = SceneBuilderTool.SceneBuilder.Code;
+using Code = SceneBuilder.Code;
 
 namespace SceneBuilderTool
 {

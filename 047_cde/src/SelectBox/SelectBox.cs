@@ -6,7 +6,6 @@ using amazon;
 using amazon.lib;
 using aux;
 using JetBrains.Annotations;
-using scene;
 using settings;
 using UI;
 using UnityEngine;

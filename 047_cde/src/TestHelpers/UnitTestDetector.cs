@@ -1,4 +1,3 @@
-using UnityEditor;
 
 namespace TestHelpers
 {

@@ -1,13 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Car.Model;
 using amazon.lib;
 using amazon.lib.CDE;
-using amazon.lib.CDE.Asite;
-using amazon.lib.CDE.SharePoint;
-using amazon.lib.Box;
-using amazon.lib.Forge;
-using amazon.lib.Procore;
 
 namespace cde
 {

@@ -5,7 +5,6 @@ using aux;
 
 
 using static vim.Marker;
-using static vim.Marker.SectionBox;
 
 
 using Bounds = unity.geometry.Bounds;

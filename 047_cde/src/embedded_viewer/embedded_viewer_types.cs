@@ -18,7 +18,6 @@ using Vector2 = UnityEngine.Vector2;
 using Action = System.Action;
 using Object = UnityEngine.Object;
 
-using ResMap = aux.Or<amazon.lib.ResultMap, string>;
 
 using aux;
 using fts;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using amazon.lib;
 using amazon.lib.CDE;
-using amazon.lib.CDE.CDEBase;
 using async;
 using aux;
 using fts;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using info;
-using Service;
 using UnityEngine;
 using vim;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using JetBrains.Annotations;
-using Evvirel.Issue;
 using UnityEngine;
 using vim;
 

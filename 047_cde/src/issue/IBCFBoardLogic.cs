@@ -1,8 +1,5 @@
 using amazon.lib;
 using vim;
-using shared;
-using static pdf_helper.ISheetzCreator;
-using sharepoint;
 
 namespace issue {
 	public enum IssueViewOptions {

@@ -1,5 +1,4 @@
 using System;
-using amazon.lib.CDE.Asite;
 using aux;
 using static ralveto.CDE.Asite;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using amazon.lib.CDE.Asite;
 using aux;
 using static ralveto.CDE.Asite;
 

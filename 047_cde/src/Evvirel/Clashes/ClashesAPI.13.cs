@@ -8,15 +8,12 @@ using SQLite;
 
 using services;
 using vim;
-using static IssuesAPI;
 using aux;
 using static ralveto.Project;
 using static ralveto.Project.Props5;
 using static ralveto.Utils;
 using amazon.lib;
-using static BuildInfo;
 using FTSearchPredictiveSuggestions = aux.FTSearchPredictiveSuggestions;
-using Plan2 = vim.Plan.Cameras.Camera;
 using Vector3 = UnityEngine.Vector3;
 using System.Text.Json;
 

@@ -7,7 +7,6 @@ using amazon.lib;
 using aux;
 using FTS.Core;
 using LitJson;
-using Evvirel.Utils;
 using UnityEngine;
 using static ralveto.Project;
 using static ralveto.Project.Props5;

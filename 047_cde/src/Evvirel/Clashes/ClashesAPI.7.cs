@@ -10,7 +10,6 @@ using SQLite;
 using static ralveto.Project.Props5.Model;
 using System.Collections.Immutable;
 using static Evvirel.Clashes.ClashesAPI;
-using static Evvirel.Clashes.ClashesAPI.ClashesRecordParser;
 using vim;
 
 namespace Evvirel.Clashes

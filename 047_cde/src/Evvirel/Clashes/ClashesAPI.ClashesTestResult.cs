@@ -15,7 +15,6 @@ using ralveto;
 using amazon.lib;
 using amazon;
 using vim;
-using static RTL.Misc;
 using Math = System.Math;
 using Object = UnityEngine.Object;
 using vml = global::vml;

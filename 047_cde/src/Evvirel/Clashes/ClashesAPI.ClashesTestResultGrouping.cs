@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using System.Text.Json;
 using UnityEngine;
 using aux;
-using static EmbedObjects;
 using static SClashesTestCustomization;
 using static SClashesTestGrouping;
 using amazon.lib;

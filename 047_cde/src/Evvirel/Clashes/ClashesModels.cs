@@ -1,4 +1,3 @@
-using ClashesAPI;
 using LitJson;
 using Newtonsoft.Json;
 using System;

@@ -4,7 +4,6 @@ using cde.navhistory;
 using Unity.Burst;
 using UnityEngine;
 using aux;
-using aux.types;
 using cde.maingallery;
 
 

@@ -1,5 +1,4 @@
 using amazon.lib;
-using amazon.lib.CDE.Asite;
 using cde.multioperations;
 using cde.util;
 using UnityEngine;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using amazon.lib.CDE.Asite;
 using aux;
 using cde.multioperations;
 using cde.util;

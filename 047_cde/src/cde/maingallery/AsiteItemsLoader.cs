@@ -1,6 +1,5 @@
 using System.Linq;
 using amazon.lib;
-using amazon.lib.CDE.Asite;
 using aux;
 using cde.util;
 using static ralveto.CDE.Asite;

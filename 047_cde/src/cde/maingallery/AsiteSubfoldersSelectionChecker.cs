@@ -1,4 +1,3 @@
-using amazon.lib.CDE.Asite;
 using cde.multioperations;
 using cde.util;
 using static ralveto.CDE.Asite;

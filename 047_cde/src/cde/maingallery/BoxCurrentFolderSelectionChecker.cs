@@ -1,4 +1,3 @@
-using amazon.lib.Box;
 using cde.multioperations;
 using cde.util;
 

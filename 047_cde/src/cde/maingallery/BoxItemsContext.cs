@@ -1,5 +1,4 @@
 using amazon.lib;
-using amazon.lib.Box;
 using cde.util;
 using System.Collections.Generic;
 using cde.multioperations;

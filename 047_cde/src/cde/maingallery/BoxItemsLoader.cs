@@ -1,6 +1,5 @@
 using System;
 using amazon.lib;
-using amazon.lib.Box;
 using aux;
 using cde.util;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using amazon.lib.Box;
 using cde.multioperations;
 using cde.util;
 

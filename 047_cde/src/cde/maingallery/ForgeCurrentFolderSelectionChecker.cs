@@ -1,5 +1,4 @@
 using amazon.lib;
-using amazon.lib.Forge;
 using cde.multioperations;
 using cde.util;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 using System;
 using amazon.lib;
-using amazon.lib.Forge;
 using aux;
 using cde.util;
 using ralveto;

@@ -1,5 +1,4 @@
 using amazon.lib;
-using amazon.lib.Forge;
 using UnityEngine;
 
 namespace cde.maingallery

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using amazon.lib.Forge;
 using cde.multioperations;
 
 namespace cde.maingallery

@@ -1,4 +1,3 @@
-using amazon.lib.Forge;
 using cde.multioperations;
 using cde.util;
 

@@ -1,13 +1,7 @@
 using System;
 using System.Text;
-using amazon.lib.CDE.Asite;
-using amazon.lib.Box;
 using static ralveto.Project;
 using amazon.lib;
-using shared;
-using amazon.lib.Procore;
-using amazon.lib.CDE.SharePoint;
-using amazon.lib.Forge;
 using static cde.maingallery.ForgeHelper;
 using cde.util;
 using loader;

@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
 using amazon.lib;
-using amazon.lib.Box;
-using amazon.lib.CDE.Asite;
-using amazon.lib.CDE.SharePoint;
-using amazon.lib.Forge;
 using cde.treetrace;
 using cde.util;
 using UnityEngine;

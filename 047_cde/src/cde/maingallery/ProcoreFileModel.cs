@@ -1,5 +1,4 @@
 using System;
-using amazon.lib.Procore;
 using cde.maingallery;
 using cde.multioperations;
 using cde.treetrace;

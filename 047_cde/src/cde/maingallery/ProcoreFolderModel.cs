@@ -1,4 +1,3 @@
-using amazon.lib.Procore;
 using cde.maingallery;
 using cde.multioperations;
 using cde.treetrace;

@@ -1,4 +1,3 @@
-using amazon.lib.Procore;
 
 namespace cde.maingallery
 {

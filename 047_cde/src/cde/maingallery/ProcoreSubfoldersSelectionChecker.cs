@@ -1,4 +1,3 @@
-using amazon.lib.Procore;
 using cde.multioperations;
 using cde.util;
 

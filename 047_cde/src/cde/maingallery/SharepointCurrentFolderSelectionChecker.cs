@@ -1,4 +1,3 @@
-using amazon.lib.CDE.SharePoint;
 using cde.multioperations;
 using cde.multioperations.Sharepoint;
 using cde.util;

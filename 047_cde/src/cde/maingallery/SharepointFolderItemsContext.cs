@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using amazon.lib.CDE.SharePoint;
 
 
 using cde.multioperations;

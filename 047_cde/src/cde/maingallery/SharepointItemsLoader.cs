@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using amazon.lib;
-using amazon.lib.CDE.SharePoint;
 using aux;
 using cde.util;
 using ralveto;

@@ -1,6 +1,5 @@
 using System;
 using static ralveto.Project;
-using amazon.lib.CDE.SharePoint;
 using cde.maingallery;
 using cde.multioperations;
 using cde.treetrace;

@@ -1,4 +1,3 @@
-using amazon.lib.CDE.SharePoint;
 
 namespace cde.maingallery
 {

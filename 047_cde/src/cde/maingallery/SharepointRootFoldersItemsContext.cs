@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using amazon.lib.CDE.SharePoint;
 
 
 using cde.multioperations;

@@ -1,7 +1,5 @@
-using amazon.lib.CDE.SharePoint;
 using aux;
 using cde.util;
-using Helpers;
 using System.Collections.Generic;
 using HUD;
 

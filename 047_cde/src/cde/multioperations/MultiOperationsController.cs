@@ -4,7 +4,6 @@ using aux;
 using ralveto;
 using static ralveto.CDE.Asite;
 using issue;
-using amazon.lib.CDE.Asite;
 
 namespace cde.multioperations
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using aux;
 using loader;
 using @async;
-using amazon.lib.CDE.SharePoint;
 
 namespace cde.multioperations
 {

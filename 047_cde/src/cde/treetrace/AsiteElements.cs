@@ -1,4 +1,3 @@
-using amazon.lib.CDE.Asite;
 
 namespace cde.treetrace
 {

@@ -1,4 +1,3 @@
-using amazon.lib.Box;
 using static vim.ProjectExternalLinks;
 
 namespace cde.treetrace

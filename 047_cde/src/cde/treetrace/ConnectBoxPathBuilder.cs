@@ -1,5 +1,4 @@
 using System;
-using amazon.lib.Box;
 using System.Collections.Generic;
 
 namespace cde.treetrace

@@ -1,4 +1,3 @@
-using amazon.lib.Forge;
 
 namespace cde.treetrace
 {

@@ -1,4 +1,3 @@
-using amazon.lib.CDE.SharePoint;
 using cde.maingallery;
 
 namespace cde.treetrace

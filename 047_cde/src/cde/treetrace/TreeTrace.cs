@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using amazon.lib.TreeTrace;
 using UnityEngine;
 
 namespace cde.treetrace

@@ -1,6 +1,4 @@
 using System;
-using amazon.lib.Box;
-using amazon.lib.Procore;
 using cde.maingallery;
 
 namespace cde.treetrace

@@ -5,7 +5,6 @@ using aux;
 using ralveto;
 using static ralveto.CDE.Asite;
 using amazon.lib;
-using amazon.lib.CDE.Asite;
 
 namespace cde.util
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using amazon.lib.CDE;
-using amazon.lib.CDE.Asite;
 using static ralveto.CDE.Asite;
 
 namespace cde.util

@@ -1,5 +1,4 @@
 using amazon.lib;
-using amazon.lib.Box;
 using System.Collections.Generic;
 using LogTag = RTL.RTLog.LogTag;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using amazon.lib;
-using amazon.lib.Forge;
 using ralveto;
 
 namespace cde.util

@@ -1,6 +1,4 @@
 using amazon.lib;
-using amazon.lib.CDE.SharePoint;
-using amazon.lib.Forge;
 using loader;
 using UnityEngine;
 using ralveto;

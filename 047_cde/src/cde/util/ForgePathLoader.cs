@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using amazon.lib;
-using amazon.lib.CDE.SharePoint;
-using amazon.lib.Forge;
 using LogTag = RTL.RTLog.LogTag;
 
 namespace cde.util

@@ -1,4 +1,3 @@
-using amazon.lib.Forge;
 using System.Collections.Generic;
 
 namespace cde.util

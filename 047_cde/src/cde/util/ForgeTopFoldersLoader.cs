@@ -1,5 +1,4 @@
 using amazon.lib;
-using amazon.lib.Forge;
 using loader;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using amazon.lib;
-using amazon.lib.Procore;
 using Folder = amazon.lib.Procore.Folder;
 
 namespace cde.util

@@ -1,5 +1,4 @@
 using amazon.lib;
-using amazon.lib.Procore;
 using System;
 using System.Collections.Generic;
 using Folder = amazon.lib.Procore.Folder;

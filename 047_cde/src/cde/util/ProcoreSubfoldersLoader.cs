@@ -1,4 +1,3 @@
-using amazon.lib.Procore;
 using System.Collections.Generic;
 using Folder = amazon.lib.Procore.Folder;
 

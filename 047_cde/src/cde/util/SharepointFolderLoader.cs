@@ -1,5 +1,4 @@
 using amazon.lib;
-using amazon.lib.CDE.SharePoint;
 using System;
 
 namespace cde.util

@@ -1,4 +1,3 @@
-using amazon.lib.CDE.SharePoint;
 using amazon.lib;
 using System;
 using System.Collections.Generic;

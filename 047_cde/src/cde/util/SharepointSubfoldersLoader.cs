@@ -1,5 +1,4 @@
 using amazon.lib;
-using amazon.lib.CDE.SharePoint;
 using loader;
 using System.Collections.Generic;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using amazon.lib.CDE.Asite;
 using loader;
 
 namespace integration.asite

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using FilterModel = issue.filter.IIssueFilterCore<string>;
 
 namespace issue.filter
 {

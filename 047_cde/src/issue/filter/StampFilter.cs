@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using aux;
 using services;
-using FilterModel = issue.filter.IIssueFilterCore<string>;
 
 namespace issue.filter
 {

@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using input2;
 using System.Collections.Generic;
-using Evvirel.GraphDesigner2.Model;
 using UI;
 using aux;
 

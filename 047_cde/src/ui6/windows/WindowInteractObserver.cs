@@ -2,7 +2,6 @@ using System;
 using aux;
 using ui6;
 using UnityEngine;
-using windows;
 
 namespace ui6.windows
 {

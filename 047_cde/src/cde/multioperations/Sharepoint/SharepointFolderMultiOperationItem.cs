@@ -1,4 +1,3 @@
-using amazon.lib.CDE.SharePoint;
 using cde.util;
 using issue;
 

@@ -1,5 +1,5 @@
 using ui.screens.SceneAndScheduler;
-using vim.HostApp;
+using static vim.HostApp;
 using static ralveto.Project.Props5;
 using System.Collections.Generic;
 using System;

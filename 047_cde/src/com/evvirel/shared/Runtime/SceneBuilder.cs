@@ -1,7 +1,6 @@
 using ralveto;
 using ralveto.ProjectExtensions.Fragments;
-namespace com.evvirel.shared.Runtime
-{
+using ArrayStates = ralveto.Project.Props5.ArrayStates;
     using System;
     using System.Collections.Generic;
     using System.Linq;
@@ -764,4 +763,3 @@ namespace com.evvirel.shared.Runtime
             public SceneCorruptedException(String msg) : base(msg) { }
         }
     }
-}

@@ -6,33 +6,25 @@ using System.Runtime.InteropServices;
 using System.Runtime.Remoting.Messaging;
 using System.Security.Cryptography;
 using aux;
-using CompTransform = Unity.Transforms.Transform;
 using vim;
 using ralveto;
 using static ralveto.Project;
-using static vim.LineBuffer;
-using static vim.MeshBuffer;
 using System.Collections.Concurrent;
-using System.Diagnostics;
-using System.Security.Policy;
 using static UnityEngine.UI.GridLayoutGroup;
 using Debug = UnityEngine.Debug;
+using UnityEngine;
 using Unity.Collections;
 using Evvirel.Clashes;
 using vim.SearchProto;
 
 using Newtonsoft.Json;
 using System.Runtime.InteropServices.WindowsRuntime;
-using static EvvirelCSharp.SceneBuilder.ClippingPlaneController;
 using JetBrains.Annotations;
 using UnityEngine.Localization.Settings;
-using static Packages.com.evvirel.shared.Runtime.SceneBuilder.SceneBuilder;
+using static SceneBuilder;
 using ralveto.ProjectExtensions.CadParts;
+using Vector3 = UnityEngine.Vector3;
 
-namespace Packages.com.evvirel.shared.Runtime.SceneBuilder
-{
-    using Matrix4x4d = Matrix4x4d;
-    using Vector3d = Vector3d;
 
     public sealed partial class SceneBuilder
     {
@@ -313,7 +305,7 @@ namespace Packages.com.evvirel.shared.Runtime.SceneBuilder
             /// Tests whether the clash center or any of its contacts lies inside the B node box;
             /// any pair whose B is not a regular instance returns true.
             /// </summary>
-            public bool IsExistingPointInBox(Clashes.ClashesAPI.Clash clash)
+            public bool IsExistingPointInBox(Evvirel.Clashes.ClashesAPI.Clash clash)
             {
                 if (THIS.instanceCadParts[objB.IndxInstanceCadPart] is InstanceCadPartRegular iar)
                 {
@@ -533,7 +525,7 @@ namespace Packages.com.evvirel.shared.Runtime.SceneBuilder
             }
         }
 
-        internal class SceneTransformInfo : IFarScene
+        public class SceneTransformInfo : IFarScene
         {
             public bool isFar { get; set; }
 
@@ -988,4 +980,3 @@ namespace Packages.com.evvirel.shared.Runtime.SceneBuilder
             }
         }
     }
-}
