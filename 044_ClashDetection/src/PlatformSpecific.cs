@@ -1,5 +1,5 @@
 using amazon.lib;
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using ClashDetection;
 using application.logic;
 using aux;
@@ -30,6 +30,7 @@ using cde;
 using cde.homefolder;
 using cde.maingallery;
 using Vector3 = UnityEngine.Vector3;
+using Context = vim.AppOp.Context;
 using com.evvirel.shared.Runtime;
 
 /// <summary>

@@ -4,6 +4,8 @@ global using IMeasurementInspector = Measurements2D.IMeasurementInspector;
 using System;
 using input2;
 using UnityEngine;
+using vim;
+using Vector2 = UnityEngine.Vector2;
 
 namespace Measurements2D
 {
