@@ -51,7 +51,7 @@ namespace vimexp
             // 011/041 (AutoCAD, Advance Steel) names.
             tris = Triangles, points = Points, Tris = Triangles, TT_Triangle = Triangles,
             // 007 (MicroStation) names.
-            Faces = Triangles, PointCloud = Points,
+            PointCloud = Points,
             // Revit plug-in (037) names.
             point = Points, kLine = Lines, kSplines = LineStrip, LINESTRIP = LineStrip,
         }

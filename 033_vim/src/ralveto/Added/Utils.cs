@@ -592,8 +592,6 @@ namespace ralveto
                 public int RevitLogFlags { get; set; }
                 /// <summary>Faces one exported mesh holds at most; bigger meshes are split (vim.Vimexp2.MeshData.SplitMesh).</summary>
                 public int MaxMeshFaces { get; set; } = 1000000;
-                /// <summary>Transparency the exporters give room and space elements (007, 031, 037).</summary>
-                public float RevitRoomTransparency { get; set; } = 0.8f;
                 /// <summary>When set, vimexp.EntityStorage checks that no two entities share an Evvirel id.</summary>
                 public bool CheckUniqueEvvirelId { get; set; }
                 [Flags]
@@ -641,7 +639,6 @@ namespace ralveto
                 /// <summary>Digits kept after the point when sheet number parameters are written.</summary>
                 public int RevitSheetNumDoubleDigits { get; set; } = 2;
                 public float RevitAreaTransparency { get; set; } = 0.5f;
-                public float RevitRoomTransparency { get; set; } = 0.5f;
                 /// <summary>Sheet parameter kinds written besides the text ones.</summary>
                 [Flags]
                 public enum AdditionalSheetParameterTypes { None = 0, Number = 1, Integer = 2 }

@@ -253,7 +253,7 @@ namespace ralveto.db
 		Room, Level,
 		// Names the MicroStation plug-in (007) gives its element and level nodes; the Revit plug-in's (037) element nodes too.
 		Element = Geometry, In_Model_DocumentSet = Layer,
-		Instance = RevitInstance, CompositeElementWithGeometry = Composite, FamilyType = RevitFamily,
+		CompositeElementWithGeometry = Composite, FamilyType = RevitFamily,
 	}
 
 	public enum ImportRecordType
