@@ -67,7 +67,7 @@ namespace ralveto
             /// <summary>
             /// Holds the per-file timestamps that each service-specific file row also carries.
             /// </summary>
-            public class FileExt
+            public partial class FileExt
             {
                 public bool mao { get; set; }
                 public DateTime updated_at { get; set; }

@@ -150,6 +150,13 @@ namespace amazon.lib.CDE
 			{
 			}
 
+			// Item.operator values the search code uses (names from the callers; numbers only tell them apart)
+			public static class Operator
+			{
+				public new const int Equals = 1;
+				public const int Like = 2;
+			}
+
 			public class Item
 			{
 				public string field

@@ -15,8 +15,8 @@ namespace amazon.lib.CDE
 {
     public partial class Asite : CDEBase
     {
-        public async System.Threading.Tasks.Task<(ralveto.Project project, ResultInfo answer, AnswerItemVersions versions)> RequestItemVersionsAsync(
-            string hostName, ralveto.Project project, bool revertOrder = false)
+        private async System.Threading.Tasks.Task<(ralveto.Project project, ResultInfo answer, AnswerItemVersions versions)> RequestItemVersionsAsync(
+            string hostName, ralveto.Project project, UrlBuilder builder, bool revertOrder = false)
         {
             ResultInfo ok;
             string answerJsonText;
@@ -40,7 +40,7 @@ namespace amazon.lib.CDE
                     {
                         await builder.RefreshDocumentIdAsync(null).ConfigureAwait(false);
 
-                        return await RequestItemVersionsAsync(hostName, project).ConfigureAwait(false);
+                        return await RequestItemVersionsAsync(hostName, project, builder, revertOrder).ConfigureAwait(false);
                     }
                     else
                         return (project, parse_result, null);

@@ -219,7 +219,7 @@ namespace amazon.lib.CDE
                 {
                     try
                     {
-                        var (_collection, _cursorMark, more) = parse(text);
+                        var (_collection, _cursorMark, more) = ParseDocumentsResponse(text);
                         if (_collection != null)
                         {
                             collection.AddRange(_collection);

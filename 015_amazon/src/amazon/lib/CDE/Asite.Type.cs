@@ -47,7 +47,7 @@ namespace amazon.lib.CDE
       public record Region(string Key, string ShortName, string Name);
 
       [JsonObject(NamingStrategyType = typeof(DefaultNamingStrategy))]
-      public class Workspace
+      public partial class Workspace
       {
          public Guid id;
          public string label;

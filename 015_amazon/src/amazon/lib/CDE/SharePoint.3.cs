@@ -51,7 +51,7 @@ namespace amazon.lib.CDE {
                     {
                         // Root folders are read with the cache allowed, while later revalidation
                         // passes noCache: true to get fresh answers.
-                        ReqFolderInfo = await Instance.RequestFolderInfoAsync(project, shortCut.path_id, processed_folders.Contains(root_folder.id), noCache: false);
+                        ReqFolderInfo = await Instance.RequestFolderInfoAsync(project, shortCut.path_id, processed_folders.Contains(root_folder.id));
                         res = await checkAndRegister(root_folder, ReqFolderInfo);
                         if (res == ResCheck.Exit) {
                             return task_res;
@@ -156,7 +156,7 @@ namespace amazon.lib.CDE {
                         }
                         while (true)
                         {
-                            ReqFolderInfo = await Instance.RequestFolderInfoAsync(project, itm.folder_id, processed_folders.Contains(itm.folder_id), noCache: true);
+                            ReqFolderInfo = await Instance.RequestFolderInfoAsync(project, itm.folder_id, processed_folders.Contains(itm.folder_id));
                             res = await checkAndRegister(fld, ReqFolderInfo);
                             if (res == ResCheck.Exit) {   // ExitTask
                                 return task_res;
@@ -199,7 +199,7 @@ namespace amazon.lib.CDE {
                                 break;
                             }
                             while (true) {
-                                ReqFolderInfo = await Instance.RequestFolderInfoAsync(project, imageFolder.ParentFolderId!, processed_folders.Contains(imageFolder.ParentFolderId!), noCache: true);
+                                ReqFolderInfo = await Instance.RequestFolderInfoAsync(project, imageFolder.ParentFolderId!, processed_folders.Contains(imageFolder.ParentFolderId!));
                                 res = await checkAndRegister(new SharePoint.SPFolder(imageFolder.ParentFolderId!), ReqFolderInfo);
                                 if (res == ResCheck.Exit) {   // ExitTask
                                     return task_res;
@@ -263,7 +263,7 @@ namespace amazon.lib.CDE {
                         }
                         TaskFileInfo.Res fileInfoRes = default;
                         while (true) {
-                            fileInfoRes = await new TaskFileInfo().DoAsync(project, hostName, site, itr.file_id, noCache: false);
+                            fileInfoRes = await new TaskFileInfo().DoAsync(project, hostName, site, itr.file_id);
                             res = await check(file, fileInfoRes);
                             if (res == ResCheck.Exit) {   // ExitTask
                                 return task_res;
@@ -293,7 +293,7 @@ namespace amazon.lib.CDE {
                                 break;
                             }
                             while (true) {
-                                ReqFolderInfo = await Instance.RequestFolderInfoAsync(project, parentId, processed_folders.Contains(parentId), noCache: true);
+                                ReqFolderInfo = await Instance.RequestFolderInfoAsync(project, parentId, processed_folders.Contains(parentId));
                                 res = await checkAndRegister(new SPFolder(parentId), ReqFolderInfo);
                                 if (res == ResCheck.Exit) {   // ExitTask
                                     return task_res;

@@ -71,7 +71,7 @@ namespace amazon.lib.CDE
                 }
             };
 
-            if (file_id.IsNullOrEmpty()) {
+            if (string.IsNullOrEmpty(file_id)) {
                 answer(project, new ResultInfo(Result.CDE_FileIdIsNull, "SharePoint.RequestFileInfo.file_id == null"), null);
                 return;
             }
@@ -213,12 +213,12 @@ namespace amazon.lib.CDE
             } else {
                 RequestFileVersions(project, hostName, site, file_id, false, (prj, resInfo, answerVersions) => {
                     if (resInfo.IsOk) {
-                        if (answerVersions.versions.TryGet((int) version_id, out var version)) {
+                        if ((answerVersions.versions.Find(v => v.ID == (int) version_id) is var version && version != null)) {
                             onGotVersion(version, null);
                         } else {
                             Log.Write("SharePoint.RequestFileDownload: no requested version (id = " + version_id + ") in answer, version_id = null");
                             onGotVersion(null, null);
-                            answer(project, Common.GetFileVersionNotExist(), null, null, null, null);
+                            answer(project, new ResultInfo(Result.NotFound, "SharePoint.RequestFileDownload: no requested version (id = " + version_id + ")"), null, null, null, null);
                         }
                     } else {
                         Log.Write("SharePoint.RequestFileDownload: version couldn't be requested, version_id = null");
@@ -261,13 +261,13 @@ namespace amazon.lib.CDE
                 string[] parameters = CreateTokenParams(hostName);
 
                 requestToken(parameters, null, (result2, sense) => {
-                    if (!result2.IsLogicOK()) {
+                    if (!result2.IsOk) {
                         doAnswer(result2, null, null, null, ralveto.Project.CDEsCache.FileExt.GetCachedFile.SetFlag(ralveto.Project.CDEsCache.FileExt.GetCachedFile.NotFoundInCDE));
                         return;
                     }
 
                     _requestFileDownload(result => {
-                        if (result.IsLogicOK()) {
+                        if (result.IsOk) {
                             doAnswer(ResultInfo.Ok, download_path, file_id, version, null);
                         } else {
                             doAnswer(result, null, null, null, ralveto.Project.CDEsCache.FileExt.GetCachedFile.SetFlag(ralveto.Project.CDEsCache.FileExt.GetCachedFile.NotFoundInCDE));
@@ -405,7 +405,7 @@ namespace amazon.lib.CDE
             string[] parameters = CreateTokenParams(hostName);
 
             requestToken(parameters, null, (result, sense) => {
-                if (!result.IsLogicOK()) {
+                if (!result.IsOk) {
                     doAnswer(result, null, ralveto.Project.CDEsCache.FileExt.GetCachedFile.SetFlag(ralveto.Project.CDEsCache.FileExt.GetCachedFile.NotFoundInCDE));
                     return;
                 }
@@ -506,7 +506,7 @@ namespace amazon.lib.CDE
 
         public (SPFolder folder, ResultInfo resInfo) GetCachedFolderByFileId(ralveto.Project project, string file_id) {
             Log.Write(GlobalConfig.LogFlag.CDE, "Sharepoint.GetCachedFolderByFileId");
-            if (file_id.IsNullOrEmpty()) {
+            if (string.IsNullOrEmpty(file_id)) {
                 return (null, new ResultInfo(Result.CDE_FileIdIsNull, "no file_id"));
             }
 
@@ -586,8 +586,8 @@ namespace amazon.lib.CDE
                     return res;
                 }
 
-                var TotalRows       = RelevantResults.tryGetLong("TotalRows");
-                var RowCount        = RelevantResults.tryGetLong("RowCount");
+                var TotalRows       = JsonHelper.tryGetLong(RelevantResults, "TotalRows");
+                var RowCount        = JsonHelper.tryGetLong(RelevantResults, "RowCount");
                 hasMoreData = RowCount > 0 && (start_row + RowCount < TotalRows);
 
                 var jrows = RelevantResults["Table"]["Rows"]["results"];
@@ -628,7 +628,7 @@ namespace amazon.lib.CDE
                 }
             };
 
-            if (hostName.IsNullOrEmpty()) {
+            if (string.IsNullOrEmpty(hostName)) {
                 answer(new ResultInfo(Result.CDE_FileIdIsNull, "hostName is null or empty"), null);
                 return;
             }
