@@ -176,8 +176,12 @@ namespace amazon.lib.CDE
 
 			public IReadOnlyList<File> Files { get => Items; }
 
+			// the page number this answer was built for (the step it was made with)
+			public int Version { get; private set; }
+
 			public AnswerFolderInfo( string response, int step = 0 )
 			{
+				Version = step;
 				var info = Helpers.ParseHelpers.ParseAsiteResponceXML( response );
 
 				if( info.URI != null )

@@ -473,7 +473,7 @@ namespace amazon.lib.CDE
 					rowLimit = SEARCH_FILES_LIMIT;
 					return (project, ResultInfo.Ok, ret_files);
 				}
-				if (rowLimit--.NotPositive())
+				if (rowLimit-- <= 0)
 				{
 					// The counter is reset on both exits, because the local is shared by the
 					// recursive calls.
@@ -484,7 +484,7 @@ namespace amazon.lib.CDE
 				ResultInfo res;
 				string response;
 				{
-					(ResultInfo res, string response) res2 = await RequestApiAsync(hostName, project, args => args with { uri = HttpUtils.AppendPathToBaseUri(args.uri, uri), ct = ct }).ConfigureAwait(false);
+					(ResultInfo res, string response) res2 = await RequestApiAsync(hostName, project, args => { args.requestString = uri; return args; }).ConfigureAwait(false);
 					(res, response) = res2;
 				}
 				if (res.IsOk)
@@ -629,7 +629,7 @@ namespace amazon.lib.CDE
 
 			string certificationPath = Path.Combine(installedPath, "certificate", fileName);
 
-			if (File.Exists(certificationPath))
+			if (System.IO.File.Exists(certificationPath))
 			{
 				return certificationPath;
 			}
@@ -659,8 +659,8 @@ namespace amazon.lib.CDE
 				LoginMethod = Web.Methods.asiteLoggedIn,
 				ProjectAttachMethod = Web.Methods.projectAttachASite,
 				ProjectDetachMethod = Web.Methods.projectDetachASite,
-				ProjectAttachRight = Marker.OP.Open_All_Data_from_Asite,
-				ProjectDetachRight = Marker.OP.Admin_Access_to_Asite,
+				ProjectAttachRight = Marker.OP.AttachProjectToAsite,
+				ProjectDetachRight = Marker.OP.DetachProjectFromAsite,
 				AcceptHeaderValue = "application/xml",
 				UseProjectUUID = true
 			};
@@ -764,7 +764,7 @@ namespace amazon.lib.CDE
 				return;
 			_ = Task.Run(async () =>
 			{
-				(ResultInfo resInfo, IReadOnlyList<Region> regions) = await RequestRegionsAsync(new(uiName: Localization.Get00(Localization.T3006 /* "get CDN list" */)));
+				(ResultInfo resInfo, IReadOnlyList<Region> regions) = await RequestRegionsAsync(ResourceGuard.App.NewContext("get CDN list"));
 				if (answerToMainThread)
 				{
 					MainThreadActions.Add(() => answer(resInfo, regions));
@@ -860,7 +860,7 @@ namespace amazon.lib.CDE
 				AnswerFolderInfo folderInfo = null;
 				ResultInfo fromCache = project.cdesCache.try_transaction_rollback(dbc =>
 				{
-					folderInfo = AsiteGetFolderInfo(dbc, RootFolderID, hostName, workspaceId);
+					folderInfo = AsiteGetFolderInfo(dbc, RootFolderID, hostName, workspaceId) is { } row && !string.IsNullOrEmpty(row.body) ? new AnswerFolderInfo(row.body, 0) : null;
 					return ResultInfo.Ok;
 				});
 				if (folderInfo != null)
@@ -880,7 +880,7 @@ namespace amazon.lib.CDE
 			}
 
 			(ResultInfo res, string response) resIT = await RequestApiAsync(hostName, project,
-				args => args with { uri = builder.RootFoldersUrl() })
+				args => { args.requestString = builder.FoldersUrl(); return args; })
 				.ConfigureAwait(false);
 			(ResultInfo resInfo, string response) = resIT;
 			if (resInfo.IsOk)
@@ -977,7 +977,7 @@ namespace amazon.lib.CDE
 				AnswerFolderInfo folder = null;
 				ResultInfo fromCache = project.cdesCache.try_transaction_rollback(dbc =>
 				{
-					folder = AsiteGetFolderInfo(dbc, shortFolderId);
+					folder = AsiteGetFolderInfo(dbc, shortFolderId, hostName, workspaceId) is { } row && !string.IsNullOrEmpty(row.body) ? new AnswerFolderInfo(row.body) : null;
 					return ResultInfo.Ok;
 				});
 				if (folder != null)
@@ -1011,7 +1011,7 @@ namespace amazon.lib.CDE
 				if (uris.TryDequeue(out string uri))
 				{
 					(ResultInfo res, string response) = await RequestApiAsync(hostName, project,
-						args => args with { uri = uri, ct = ct })
+						args => { args.requestString = uri; return args; })
 						.ConfigureAwait(false);
 
 					if (res.IsOk)
@@ -1021,7 +1021,7 @@ namespace amazon.lib.CDE
 							// Each page builds a new answer object from that page's response and
 							// the next version number.
 							answer = new(response, answer == null ? 1 : answer.Version + 1);
-							foreach (string item in answer.Files)
+							foreach (string item in answer.NextUrls ?? Enumerable.Empty<string>())
 							{
 								uris.Enqueue(item);
 							}
@@ -1038,7 +1038,7 @@ namespace amazon.lib.CDE
 					}
 					else
 					{
-						string message = "Asite!RequestFolderFiles2 Error: " + res.reason + ":" + res.code + " uri: " + uri;
+						string message = "Asite!RequestFolderFiles2 Error: " + res.info + ":" + res.res + " uri: " + uri;
 						Log.Write(LogFlag.INFO_VERBOSE, message);
 						return (project, new ResultInfo(Result.Failed, message), null);
 					}

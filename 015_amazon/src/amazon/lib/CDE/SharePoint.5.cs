@@ -73,7 +73,7 @@ namespace amazon.lib.CDE
                     }
                     else if (useCache(resInfo))
                     {
-                        project.cdesCache.try_transaction(dbc =>
+                        project.cdesCache.try_transaction_rollback(dbc =>
                         {
                             sharePointFolderInfo? dbfi = SharepointGetFolderInfo(dbc, folder_id, hostName, site);
                             if (dbfi != null && !string.IsNullOrEmpty(dbfi.body))
@@ -424,7 +424,7 @@ namespace amazon.lib.CDE
             // below treats any folder that reaches one of them through its parents as alive.
             var  alreadyCheckedFolderIds  = new HashSet<string>();
             bool hasRemovedSharePointData = false;
-            GetProjectHostNameAndSite(project, out string projectHostName, out string projectSite);
+            string projectHostName = null, projectSite = null; CheckProjectHostNameAndSite(project, ref projectHostName, ref projectSite);
             // fileMap starts as every cached file. Each pass below removes the files that are
             // still in use, and whatever is left is judged in the last pass.
             Dictionary<string, GCItem> fileMap = GetGCItems(project.cdesCache);
@@ -516,7 +516,7 @@ namespace amazon.lib.CDE
                 }
             });
 
-            project.cdesCache.try_transaction(dbc =>
+            project.cdesCache.try_transaction_rollback(dbc =>
             {
                 foreach (IContent content in all_content)
                 {
@@ -539,7 +539,7 @@ namespace amazon.lib.CDE
                 return ResultInfo.Ok;
             });
 
-            project.cdesCache.try_transaction(dbc =>
+            project.cdesCache.try_transaction_rollback(dbc =>
             {
                 // Folders flagged mao keep every file under them, including files in their
                 // subfolders, to any depth.
@@ -585,7 +585,7 @@ namespace amazon.lib.CDE
                 return ResultInfo.Ok;
             });
 
-            project.cdesCache.try_transaction(dbc =>
+            project.cdesCache.try_transaction_rollback(dbc =>
             {
                 // Files flagged mao are kept only where a cached folder without the mao flag lists
                 // them. A flagged folder has already kept its files in the previous pass.
@@ -635,7 +635,7 @@ namespace amazon.lib.CDE
             });
 
             List<Marker> markers = GetProjectMarkers(project);
-            project.cdesCache.try_transaction(dbc =>
+            project.cdesCache.try_transaction_rollback(dbc =>
             {
                 foreach (Marker marker in markers)
                 {
@@ -677,7 +677,7 @@ namespace amazon.lib.CDE
                 return ResultInfo.Ok;
             });
 
-            project.cdesCache.try_transaction(dbc =>
+            project.cdesCache.try_transaction_rollback(dbc =>
             {
                 foreach (KeyValuePair<string, GCItem> pair in fileMap)
                 {
