@@ -30,15 +30,15 @@ namespace amazon.lib.CDE
 			Action<Project, ResultInfo, AnswerFolderInfo?>?           answer          = null
 		)
 		{
-			Log.WriteL();
-            Log.Write($"SP.RequestFileList {project.ProjectLinkInfo.title}");
+			Log.Write("SharePoint.RequestFileList");
+            Log.Write($"SP.RequestFileList {project.Title}");
            
             void doAnswer(
                 ResultInfo          resInfo,
                 AnswerFolderInfo?   folder
             )
             {
-                Log.Write($"> SP.RequestFileList {project.ProjectLinkInfo.title}: {resInfo}");
+                Log.Write($"> SP.RequestFileList {project.Title}: {resInfo}");
                 // The cache is touched only while the project is still valid. A successful listing
                 // overwrites the cached body. A failure that allows the cache replaces the folder
                 // with the last cached listing, if one exists.
