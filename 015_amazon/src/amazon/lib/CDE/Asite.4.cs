@@ -480,7 +480,7 @@ namespace amazon.lib.CDE
 				}
 				catch( Exception ex )
 				{
-					Log.WriteException( $"{nameof( RequestFolderVersions )}.{nameof( answer )}", ex );
+					Log.WriteException( $"{nameof( RequestFileVersionsAsync )}.{nameof( answer )}", ex );
 				}
 			}
 		}

@@ -89,7 +89,7 @@ namespace amazon.lib.CDE
                List<asiteFolderInfo> mao_folders = null;
                var res1 = cdesCache.try_transaction_rollback(
                   dbConnection => {
-                     mao_folders = dbConnection.Query<asiteFolderInfo>("SELECT * FROM [" + asiteFolderInfo.Table + "] WHERE type = ?", (int)box.boxOpType.File);
+                     mao_folders = dbConnection.Query<asiteFolderInfo>("SELECT * FROM [asiteFolderInfo] WHERE mao = ?", true);
                      return ResultInfo.Ok;
                   });
                if (!res1.IsOk) {
@@ -164,7 +164,7 @@ namespace amazon.lib.CDE
                List<asiteFileInfo> mao_files_db = null;
                res1 = cdesCache.try_transaction_rollback(
                   dbConnection => {
-                     mao_files_db = dbConnection.Query<asiteFileInfo>("SELECT * FROM [" + asiteFileInfo.Table + "] WHERE type = ?", (int)box.boxOpType.File);
+                     mao_files_db = dbConnection.Query<asiteFileInfo>("SELECT * FROM [asiteFileInfo] WHERE mao = ?", true);
                      return ResultInfo.Ok;
                   });
                if (!res1.IsOk) {

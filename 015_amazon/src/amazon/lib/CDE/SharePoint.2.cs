@@ -262,7 +262,7 @@ namespace amazon.lib.CDE
                     {
                         try
                         {
-                            var files = ParseTableData(response, (cells) => parseSearchResult(cells), 0, out bool next);
+                            var files = ParseTableData<SPFile, SPSite.Cells>(response, (cells) => parseSearchResult(cells), 0, out bool next);
                             if (collection == null)
                                 collection = files;
                             else

@@ -207,7 +207,7 @@ namespace amazon.lib.CDE
                 }, false, true);
             }
 
-            requestFileVersions(project, hostName, site, file_id,
+            RequestFileVersions(project, hostName, site, file_id, false,
             (prj, resInfo, ans_vers) =>
             {
                 if (!resInfo.IsOk)

@@ -88,7 +88,7 @@ namespace amazon.lib.CDE
             
             // Paging state is the accumulated collection plus the next start row, advanced by
             // rowLimit per page.
-            var hostName = Utilities.ExtractHostName(url);
+            var hostName = new Uri(url).Host;
             int rowLimit = 200;
             Action<AnswerLibraries, long> step = null;
             step = (collection, startRow) => {
@@ -284,7 +284,7 @@ namespace amazon.lib.CDE
                             // startRow is passed so the parser can decide hasMoreData for this
                             // page.
                             var list = ParseTableData<Item, SPSite.Cells>(response, (cells) => {
-                                return CreateItem(cells);
+                                return parseSearchResult2(cells);
                             }, startRow, out bool hasMoreData);
                             // The first step passes null, so the first page's list becomes the
                             // collection.
