@@ -119,7 +119,7 @@ namespace amazon.lib.CDE
                     return Answer(resInfo);
                 }
 
-                return await getFileInfoAsync(project, item, resInfo, builder, file_id).ConfigureAwait(false);
+                return await new FileInfoRequest { owner = this, hostName = hostName, workspace = (string)workspace, project = project, item = item, builder = builder, useCache = useCache }.RequestFileInfoAsync().ConfigureAwait(false);
             }
 
             (Project project, ResultInfo info, AnswerFileInfo answer) Answer(ResultInfo resInfo, AnswerFileInfo answer = null)
