@@ -135,7 +135,7 @@ namespace amazon.lib.CDE
                     }
                 });
             };
-            step(new AnswerLibraries(), 0);
+            step(null, 0);
         }
         #endregion
 
