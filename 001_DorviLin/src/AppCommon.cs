@@ -15,14 +15,6 @@ namespace DorviLin
         public AppConfig config;
         public readonly RPC rpc;
 
-        /// <summary>Answer codes an app's RPC handlers put in their answer's res (018's export: ACCEPTED when
-        /// carried out, ERROR_UNKNOWN when it threw), as amazon.lib.Result numbers.</summary>
-        public enum Result
-        {
-            ACCEPTED = (int)amazon.lib.Result.Ok,
-            ERROR_UNKNOWN = (int)amazon.lib.Result.UnknownError,
-        }
-
         protected AppCommon(AppConfig config)
         {
             this.config = config;

@@ -288,7 +288,7 @@ namespace ExportToIFC
                 var ret = new ArgsExportIFC();
                 // ACCEPTED is sent even when Export returned early or logged a failure internally;
                 // only exceptions that escape it report an error.
-                ret.res = (int)DorviLin.AppCommon.Result.ACCEPTED;
+                ret.res = (int)amazon.lib.Result.ACCEPTED;
                 answer(ArgsExportIFC.SerializeToBytes(ret));
 
             }
@@ -296,7 +296,7 @@ namespace ExportToIFC
             {
                 Log.WriteException("OnExport", e);
                 var ret = new ArgsExportIFC();
-                ret.res = (int)DorviLin.AppCommon.Result.ERROR_UNKNOWN;
+                ret.res = (int)amazon.lib.Result.ERROR_UNKNOWN;
                 ret.error_message = e.Message;
                 answer(ArgsExportIFC.SerializeToBytes(ret));
             }

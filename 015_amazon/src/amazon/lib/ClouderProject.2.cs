@@ -223,7 +223,7 @@ partial class ClouderProject : Project
         string json     = a?.body;
         if ( !string.IsNullOrEmpty(json) )
         {
-          CDE.Asite.AnswerFileInfo fi = new CDE.Asite.AnswerFileInfo(json);
+          CDE.Asite.AnswerFileInfo fi = new CDE.Asite.AnswerFileInfo(json, null);
           filename      = fi.file?.name;
         }
         

@@ -323,6 +323,7 @@ namespace amazon.lib
 		AmazonBadStructure = -232, Connecting, False, login,
 		RpcFailed = -233, // a request to the hub (DorviLin) got no answer: 015's AppMasterClient
 		FailedApp = -234, FailedOpen = -235, FailedFilesystem = -236, ok = Ok, AlreadyCommited = RevisionIsAlreadyCommited, // 015 AppViewerMaster: the uploader app failed to start / open / write
+		ACCEPTED = Ok, ERROR_UNKNOWN = UnknownError, // 018's export answer (Invoker)
 		None = -237, // 015 Asite.2: no answer found yet (its "file not found" until the cache says otherwise)
 		// Names the host bridges use (021 Archicad, 009 Vectorworks, 038 SketchUp).
 		PROTOCOL_ERROR = ProtocolError, STOPED = Failed, Skipped = Skip, Fail = Failed, FailException = Exception,

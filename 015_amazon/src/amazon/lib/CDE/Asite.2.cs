@@ -255,6 +255,7 @@ namespace amazon.lib.CDE
             return path;
         }
 
+#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
         public void RequestFileDownloadInt(Project project, string hostName, ShortId workspace, File item, FileVersionShort version, Action<Project, ResultInfo, string, Project.CDEsCache.FileExt> answer, Project.CDELink.FileDownloadSrc src = Project.CDELink.FileDownloadSrc.log, bool answerToMainThread = true, int timeout = 0, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1)
         {
             var itemId = item.id;
@@ -389,6 +390,12 @@ namespace amazon.lib.CDE
             }
             // ***************************
         }
+#else
+        public void RequestFileDownloadInt(Project project, string hostName, ShortId workspace, File item, FileVersionShort version, Action<Project, ResultInfo, string, Project.CDEsCache.FileExt> answer, Project.CDELink.FileDownloadSrc src = Project.CDELink.FileDownloadSrc.log, bool answerToMainThread = true, int timeout = 0, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1)
+        {
+            answer(project, new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null, null);
+        }
+#endif
 
         public void RequestLinkDownload2(Project project, vim.Marker.CDELink link, Action<Project, ResultInfo, string, string, FileVersionShort, Project.CDEsCache.FileExt> answer,
                                         Project.CDELink.FileDownloadSrc src = Project.CDELink.FileDownloadSrc.log, 
@@ -499,6 +506,7 @@ namespace amazon.lib.CDE
         //                  Requests
         // ***********************************************
 
+#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
         public async Task<(ResultInfo resInfo, AnswerWorkspaces projectsCache)> RequestWorkspacesAsync(string hostName)
         {
             Log.Write(LogFlag.CDE, "Asite.RequestWorkspaces");
@@ -588,6 +596,12 @@ namespace amazon.lib.CDE
 
             return (_resInfo, _answer);
         }
+#else
+        public async Task<(ResultInfo resInfo, AnswerWorkspaces projectsCache)> RequestWorkspacesAsync(string hostName)
+        {
+            return (new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null);
+        }
+#endif
 
         public void RequestWorkspaces(string hostName, Action<ResultInfo, AnswerWorkspaces> answer, bool answerToMainThread = true)
         {

@@ -35,6 +35,7 @@ namespace amazon.lib.CDE
 			}
 		}
 
+#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
 		async Task<(ralveto.Project project, ResultInfo resInfo, AnswerFolderInfo folderInfo)> RequestFolderAsync(ralveto.Project project, bool from_cache = false)
 		{
 			ShortId builder_workspace = new ShortId(project.asite_workspace);
@@ -105,6 +106,12 @@ namespace amazon.lib.CDE
 
 			return (project, resInfo, folderInfo);
 		}
+#else
+		async Task<(ralveto.Project project, ResultInfo resInfo, AnswerFolderInfo folderInfo)> RequestFolderAsync(ralveto.Project project, bool from_cache = false)
+		{
+		    return (project, new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null);
+		}
+#endif
 
 		async Task<(ralveto.Project project, ResultInfo resInfo, AnswerFolderInfo folderInfo)>RequestFolderFilesAsync(ShortId shortFolderId, string hostName, ShortId workspaceId, CancellationToken ct, ralveto.Project project, Queue<string> uris, AnswerFolderInfo collection, bool from_cache = false)
 		{

@@ -152,11 +152,13 @@ namespace amazon.lib.CDE
          /// path gets the folder's name, not a full path. The location goes in workspacePath and
          /// parentId.
          /// </summary>
+#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
          public UploadfolderUploadPropertiesVO(Folder folder) {
             workspacePath = folder.WorkspacePath;
             path = folder.Name;
             parentId = folder.ParentFolderID;
          }
+#endif
       }
 
       [JsonObject(NamingStrategyType = typeof(DefaultNamingStrategy))]
@@ -201,6 +203,7 @@ namespace amazon.lib.CDE
          /// version carries only the major number, as a string. priorityUpload is always false
          /// here.
          /// </summary>
+#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
          public UploadfileUploadPropertiesVO(File file, string file_path) {
             fileName = file.Name;
             parentId = file.ParentFolderID;
@@ -209,6 +212,7 @@ namespace amazon.lib.CDE
             workspace_path = file.WorkspacePath;
             priorityUpload = false;
          }
+#endif
       }
 
       [JsonObject(NamingStrategyType = typeof(DefaultNamingStrategy))]

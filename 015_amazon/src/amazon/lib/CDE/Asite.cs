@@ -71,6 +71,7 @@ namespace amazon.lib.CDE
 		/// cache directory, remove entries still referenced by content, clear marks for loaded
 		/// markers, then remove entries still recorded in the database.
 		/// </summary>
+#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
 		public static IReadOnlyList<Project.GCLastOpenFile> GC(Project project, MarkerAPI marker_api, LoadFullCahceAndGCSettings settings, IEnumerable<Project.IContent> all_content)
 		{
 			var res = new List<Project.GCLastOpenFile>();
@@ -399,6 +400,12 @@ namespace amazon.lib.CDE
 				return res;
 			}
 		}
+#else
+		public static IReadOnlyList<Project.GCLastOpenFile> GC(Project project, MarkerAPI marker_api, LoadFullCahceAndGCSettings settings, IEnumerable<Project.IContent> all_content)
+		{
+		    return new List<Project.GCLastOpenFile>();
+		}
+#endif
 
 		/// <summary>
 		/// Fire-and-forget search. Nothing runs when answer is null. The callback goes through the
@@ -466,6 +473,7 @@ namespace amazon.lib.CDE
 
 			// The first page is requested with "*". Each response may name the next page, and a
 			// null or empty name ends the recursion with the files collected so far.
+#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
 			async Task<(Project modifiedProject, ResultInfo res, IReadOnlyCollection<Asite.File> fileItems)> Parse(List<Asite.File> ret_files, string uri = "*")
 			{
 				if (string.IsNullOrEmpty(uri))
@@ -515,6 +523,12 @@ namespace amazon.lib.CDE
 					return (project, res, null);
 				}
 			}
+#else
+			async Task<(Project modifiedProject, ResultInfo res, IReadOnlyCollection<Asite.File> fileItems)> Parse(List<Asite.File> ret_files, string uri = "*")
+			{
+			    return (default, new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null);
+			}
+#endif
 		}
 
 		/// <summary>
@@ -1006,6 +1020,7 @@ namespace amazon.lib.CDE
 
 			return await RequestFileAsync(null).ConfigureAwait(false);
 
+#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
 			async Task<(Project modifiedProject, ResultInfo resultInfo, AnswerFolderInfo answerFolderInfo)> RequestFileAsync(AnswerFolderInfo answer)
 			{
 				if (uris.TryDequeue(out string uri))
@@ -1053,6 +1068,12 @@ namespace amazon.lib.CDE
 					return (project, ResultInfo.Ok, answer);
 				}
 			}
+#else
+			async Task<(Project modifiedProject, ResultInfo resultInfo, AnswerFolderInfo answerFolderInfo)> RequestFileAsync(AnswerFolderInfo answer)
+			{
+			    return (default, new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null);
+			}
+#endif
 		}
 	}
 }

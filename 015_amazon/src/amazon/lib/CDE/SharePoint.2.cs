@@ -17,6 +17,7 @@ namespace amazon.lib.CDE
 {
     public partial class SharePoint : CDEBase
     {
+#if SHAREPOINT_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
         private void RequestLibraries(Project project, string hostName, Action<ResultInfo, AnswerLibraries> answer, bool answerToMainThread = true, bool force_from_cache = false)
         {
             Log.Write(GlobalConfig.LogFlag.SharepointUpload, "Sharepoint.RequestLibraries");
@@ -132,6 +133,12 @@ namespace amazon.lib.CDE
 
             step(null, 0);
         }
+#else
+        private void RequestLibraries(Project project, string hostName, Action<ResultInfo, AnswerLibraries> answer, bool answerToMainThread = true, bool force_from_cache = false)
+        {
+            answer(new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null);
+        }
+#endif
 
         public Task<ResultInfo> RequestAttachCurrentProjectAsync(string hostName, ICollection<SPLibrary> libraries)
         {

@@ -12,6 +12,7 @@ namespace amazon.lib.CDE {
             /// revalidate cached files, then download every file left in mao_files. Each early
             /// return first calls doAnswer, so the caller always gets exactly one answer.
             /// </summary>
+#if SHAREPOINT_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
             public async Task<TaskDownloadFilesMAO.Res> DoAsync(Project project, Action<Project, Item, FileVersionShort, ResultInfo, Action<bool?>>? _requestSkip, ProgressAsyncInterface? _progress) {
                 using var logStopwatch = ralveto.Utils.LogStopwatch.New("SharePoint.DownloadMAO", null, true, true, 10);
                 this.project = project;
@@ -494,6 +495,12 @@ namespace amazon.lib.CDE {
                 doAnswer(task_res.resInfo);
                 return task_res;
             }
+#else
+            public async Task<TaskDownloadFilesMAO.Res> DoAsync(Project project, Action<Project, Item, FileVersionShort, ResultInfo, Action<bool?>>? _requestSkip, ProgressAsyncInterface? _progress)
+            {
+                return new TaskDownloadFilesMAO.Res { project = project, resInfo = new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build") };
+            }
+#endif
         }
     }
 }

@@ -179,6 +179,7 @@ namespace amazon.lib.CDE
                                 timeout, progress, numAttemps, priority, max_size);
         }
 
+#if SHAREPOINT_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
         public void RequestFileDownload(ralveto.Project project, string hostName, string site,
                                         string file_id, int? version_id,
                                         Action<ralveto.Project, ResultInfo, string, string, FileVersionShort, ralveto.Project.CDEsCache.FileExt> answer,
@@ -307,6 +308,17 @@ namespace amazon.lib.CDE
                 }
             }
         }
+#else
+        public void RequestFileDownload(ralveto.Project project, string hostName, string site,
+                                        string file_id, int? version_id,
+                                        Action<ralveto.Project, ResultInfo, string, string, FileVersionShort, ralveto.Project.CDEsCache.FileExt> answer,
+                                        ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.Normal,
+                                        bool answerToMainThread = true, 
+                                        int timeout=0, ralveto.ProgressAsyncInterface progress=null, int numAttemps=-1, int priority=1, long max_size = -1)
+        {
+            answer(project, new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null, null, null, null);
+        }
+#endif
 
         public override string GetCachedFilePath(ralveto.Project.CDEsCache cdesCache, ralveto.Project.CDELink link) {
             string path = null;
@@ -341,6 +353,7 @@ namespace amazon.lib.CDE
             );
         }
 
+#if SHAREPOINT_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
         public void RequestFileDownloadInt(ralveto.Project project, string hostName, string site,
                                            SPFile item, FileVersionShort version, 
                                            Action<ralveto.Project, ResultInfo, string, ralveto.Project.CDEsCache.FileExt> answer, ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.Normal,
@@ -445,6 +458,17 @@ namespace amazon.lib.CDE
                 }
             });
         }
+#else
+        public void RequestFileDownloadInt(ralveto.Project project, string hostName, string site,
+                                           SPFile item, FileVersionShort version, 
+                                           Action<ralveto.Project, ResultInfo, string, ralveto.Project.CDEsCache.FileExt> answer, ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.Normal,
+                                           bool answerToMainThread = true,
+                                            int timeout=0, ralveto.ProgressAsyncInterface progress=null, int numAttemps=-1, int priority=1
+                                            )
+        {
+            answer(project, new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null, null);
+        }
+#endif
 
         public override void RequestLinkDownload(ralveto.Project project, vim.Marker.CDELink link, Action<ralveto.Project, ResultInfo, string, string, CDEBase.IVersionInfo, ralveto.Project.CDEsCache.FileExt> answer,
             ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.Normal, bool answerToMainThread = true, int timeout = 0, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1, long max_size = -1) {

@@ -125,6 +125,7 @@ namespace amazon.lib.CDE
         /// Removes SharePoint cache data the project no longer needs. Errors are logged and
         /// swallowed, so the caller always gets the list, possibly empty.
         /// </summary>
+#if SHAREPOINT_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
         public static IReadOnlyList<Project.GCLastOpenFile> GC(Project project, MarkerAPI marker_api, LoadFullCahceAndGCSettings settings, IEnumerable<Project.IContent> all_content)
         {
             const string logPrefix = "SharePoint.CG";
@@ -209,6 +210,14 @@ namespace amazon.lib.CDE
 
             return res;
         }
+#else
+        public static IReadOnlyList<Project.GCLastOpenFile> GC(Project project, MarkerAPI marker_api, LoadFullCahceAndGCSettings settings, IEnumerable<Project.IContent> all_content)
+        {
+            var res = new List<Project.GCLastOpenFile>();
+            GarbageCollect(project, settings, all_content, res);
+            return res;
+        }
+#endif
 
         #endregion
 
