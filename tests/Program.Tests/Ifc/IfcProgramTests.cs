@@ -60,7 +60,7 @@ namespace Program.Tests.Ifc
             var request = new vim.ArgsExportIFC { project_path = prj.Project.GetProjectReference().FilePath, ifc_path = output, ifc_type = (int)vim.ArgsExportIFC.IFCType.IFC4, user_info = new vim.ArgsExportIFC.UserInfo() };
             vim.ArgsExportIFC answer = null;
             ExportToIFC.Program.OnExport(vim.ArgsExportIFC.SerializeToBytes(request), bytes => answer = vim.ArgsExportIFC.Deserialize(bytes), new ralveto.ProgressAsyncBase());
-            Assert.Equal((int)DorviLin.AppCommon.Result.ACCEPTED, answer.res);
+            Assert.Equal((int)amazon.lib.Result.ACCEPTED, answer.res);
             Assert.True(Directory.Exists(output));
         }
 
@@ -69,7 +69,7 @@ namespace Program.Tests.Ifc
         {
             vim.ArgsExportIFC answer = null;
             ExportToIFC.Program.OnExport(new byte[] { 0x0A, 0x7F }, bytes => answer = vim.ArgsExportIFC.Deserialize(bytes), new ralveto.ProgressAsyncBase());
-            Assert.Equal((int)DorviLin.AppCommon.Result.ERROR_UNKNOWN, answer.res);
+            Assert.Equal((int)amazon.lib.Result.ERROR_UNKNOWN, answer.res);
             Assert.False(string.IsNullOrEmpty(answer.error_message));
         }
     }
