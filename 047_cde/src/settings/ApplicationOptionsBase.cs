@@ -176,9 +176,9 @@ namespace settings
 		/// The setters for these display options store the value with no equality check and no
 		/// event.
 		/// </summary>
-		private global::StampListMode _StampListMode = global::StampListMode.FULL_LIST;
+		private global::settings.StampListMode _StampListMode = global::settings.StampListMode.FULL_LIST;
 
-		public global::StampListMode StampListMode
+		public global::settings.StampListMode StampListMode
 		{
 			get
 			{
