@@ -39,7 +39,7 @@ namespace ExportToIFC
 
             var isClient = args.Length == 1 && args[0].Equals("--wait");
             var caller = isClient ? "viewer" : "console";
-            Statistic.Init();
+            Statistic.Init(Statistic.DefaultAutoSendTimeSec);
             Statistic.Add(vim.StatActionType.EXPORT_IFC, new Dictionary<string, string> { { "caller", caller } });
             Statistic.Post();
 
@@ -229,9 +229,9 @@ namespace ExportToIFC
 
         public static void startRuntime(string[] args)
         {
-            LogHelper.InitializeLog("ExportToIfc", null, null, Environment.ProcessPath, null, "{0}_{1}.log");
+            LogHelper.InitializeLog("ExportToIfc", null, null, typeof(Program).Assembly.Location, null, "{0}_{1}.log");
             Log.Write("Export to IFC, plugin revizion: {0}", typeof(Utils).Assembly.GetName().Version);
-            HostApp.set(HostApp.Runtime.DOTNETCORE, HostApp.Id.ExportIfcApp);
+            HostApp.set(HostApp.Runtime.PC, HostApp.Id.ExportIFC);
             ServiceClient.Singleton.Init(new AppExportIFCMaster(), ServiceClient.NewAppMirror);
         }
 
@@ -288,7 +288,7 @@ namespace ExportToIFC
                 var ret = new ArgsExportIFC();
                 // ACCEPTED is sent even when Export returned early or logged a failure internally;
                 // only exceptions that escape it report an error.
-                ret.res = (int)DorviLin.AppCommon.Result.ACCEPTED;
+                ret.res = (int)amazon.lib.Result.ACCEPTED;
                 answer(ArgsExportIFC.SerializeToBytes(ret));
 
             }
@@ -296,7 +296,7 @@ namespace ExportToIFC
             {
                 Log.WriteException("OnExport", e);
                 var ret = new ArgsExportIFC();
-                ret.res = (int)DorviLin.AppCommon.Result.ERROR_UNKNOWN;
+                ret.res = (int)amazon.lib.Result.ERROR_UNKNOWN;
                 ret.error_message = e.Message;
                 answer(ArgsExportIFC.SerializeToBytes(ret));
             }

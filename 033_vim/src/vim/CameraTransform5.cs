@@ -264,6 +264,13 @@ namespace vim {
             Perspective = 0,
             Orthogonal = 1,
             FieldOfView = Perspective,
+            Orthographic = Orthogonal,
+            CameraType_Perspective = Perspective,
+            CameraType_Ortho = Orthogonal,
+            // 007 (MicroStation) names.
+            perspective = Perspective, orthographic = Orthogonal,
+            PERSPECTIVE = Perspective, // name the Archicad bridge (021) uses
+            ORTHOGRAPHIC = Orthogonal, // the Revit plug-in's (037) name
         }
     }
 }

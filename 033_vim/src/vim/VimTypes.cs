@@ -37,6 +37,8 @@ namespace vim
 		Direct,
 		VIA_IFC2X3,
 		VIA_IFC4,
+		// The Tekla plug-in's (012) names.
+		VIM = Direct, IFC = VIA_IFC2X3, IFC4 = VIA_IFC4,
 	}
 
 	/// <summary>
@@ -134,6 +136,9 @@ namespace vim
 		NOMESHES,
 		INDETERMINATE_START,
 		INDETERMINATE_STOP,
+		FINISH_ERROR, // the host stopped the export with an error (021 Archicad)
+		// Names the Archicad bridge (021) uses.
+		BEGIN = START, PERFORM_STEP = STEP, SUCCESS = END, START_INDERMINATE = INDETERMINATE_START, END_INDERMINATE = INDETERMINATE_STOP,
 	}
 
 	public enum RevitLinksSetting
@@ -141,5 +146,7 @@ namespace vim
 		SkipBrokenLinks,
 		SkipBrokenLinksAndSetToPartialFailure,
 		DoNotPublishAndSetStatusToFailure,
+		// the Revit plug-in's (037) names
+		Skip = SkipBrokenLinks, Fail = DoNotPublishAndSetStatusToFailure,
 	}
 }

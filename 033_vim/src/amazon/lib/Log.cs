@@ -528,11 +528,21 @@ namespace amazon.lib
 		/// <summary>Repeat limits callers pass to WriteOnce(int, ...) by name (10 is WriteOnce's default).</summary>
 		public enum Code { WEB_Custom = 10 }
 
+		/// <summary>Levels the Revit plug-in (045) passes to WriteOnce/WarningOnce; a Warning is written as a warning.</summary>
+		public enum Lvl { Info, UserInfo, Warning }
+		public static bool WriteOnce(Lvl level, string format, params object[] prms) => WriteWarningOnce(level == Lvl.Warning, 10, format, prms);
+		public static bool WarningOnce(Lvl level, string text) => WarningOnce(10, text);
+
 		/// <summary>
 		/// Logs the first 10 uses of a format string. The 10th gets a " .... " marker and later
 		/// calls log nothing.
 		/// </summary>
 		public static bool WriteOnce(string format, params object[] prms)
+		{
+			return WriteOnce(10, format, prms);
+		}
+		/// <summary>WriteOnce for a message of a level (the Navisworks plug-in's verbose notes).</summary>
+		public static bool WriteOnce(LogLevel level, string format, params object[] prms)
 		{
 			return WriteOnce(10, format, prms);
 		}
@@ -813,6 +823,12 @@ namespace amazon.lib
 				Task.Run(()=>ExceptionSubmit.SendException(e, body));
 			}
 			Write(PrepareErrorMessage(funcName, e).MsgWithStackTrace);
+		}
+		/// <summary>With suppressDuplicates, the same exception text is written once only and not sent (031's grid reading).</summary>
+		public static void WriteException(string funcName, Exception e, bool suppressDuplicates)
+		{
+			if (!suppressDuplicates) { WriteException(funcName, e); return; }
+			WriteOnce(1, "{0}", PrepareErrorMessage(funcName, e).MsgWithStackTrace);
 		}
 		public static void WriteError(string funcName, Exception e = null)
 		{

@@ -11,6 +11,9 @@ namespace vim.Switchback
         IssueMode3dPerspective = 4,
         // Name the AutoCAD plug-in (011) uses.
         success = Ok,
+        OK = Ok, // the Tekla plug-in (012)
+        // Name the host bridges (021 Archicad, 009 Vectorworks) use.
+        SUPPORTED = Ok,
     }
 
     public enum MarkerVersion
@@ -34,5 +37,10 @@ namespace vim.Switchback
         RecolorRed = 8,
         RecolorOrange = 9,
         ZoomHide = 10,
+        // 007 (MicroStation) names.
+        hide = Hide, isolate = Isolate,
+        // the Revit plug-in's (037 SwitchbackHelper) names
+        VisualOperationUnspecified = Pass, VisualOperationUnchanged = None, VisualOperationIsolate = Isolate,
+        VisualOperationUnisolate = 11, VisualOperationIsolateInTransparency = 12, VisualOperationIsolateInHalfTransparent = 13,
     }
 }

@@ -38,7 +38,7 @@ namespace amazon.lib.CDE
 		static string GetCachedFileName(string hostName, ShortId workspace, ShortId file_id, ShortId file_version_id)
 		{
 			uint host_hash = Hash.Int(hostName);
-			uint workspace_hash = Hash.Int(workspace);
+			uint workspace_hash = Hash.Int((string)workspace);
 			return string.Join("_", host_hash, workspace_hash, file_id, file_version_id);
 		}
 
@@ -49,7 +49,7 @@ namespace amazon.lib.CDE
 		/// </summary>
 		public static bool ParseCachedFileName(string name, out string hostName, out string workspace, out string file_id, out int file_version_id)
 		{
-			string[] split = name.Split("_", StringSplitOptions.RemoveEmptyEntries);
+			string[] split = name.Split(new[] { "_" }, StringSplitOptions.RemoveEmptyEntries);
 
 			// If a file id contains "_", the name no longer splits into four parts and fails here.
 			if (split != null && split.Length == 4)
@@ -71,6 +71,7 @@ namespace amazon.lib.CDE
 		/// cache directory, remove entries still referenced by content, clear marks for loaded
 		/// markers, then remove entries still recorded in the database.
 		/// </summary>
+#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
 		public static IReadOnlyList<Project.GCLastOpenFile> GC(Project project, MarkerAPI marker_api, LoadFullCahceAndGCSettings settings, IEnumerable<Project.IContent> all_content)
 		{
 			var res = new List<Project.GCLastOpenFile>();
@@ -284,7 +285,7 @@ namespace amazon.lib.CDE
 					// offline mark.
 					if (marker_api != null && marker_api.IsOpen())
 					{
-						marker_api.GetAllLoaded(out Marker[] markers);
+						marker_api.GetAllLoaded(out List<Marker> markers);
 
 						cdesCache.try_transaction_rollback(dbc =>
 						{
@@ -399,6 +400,12 @@ namespace amazon.lib.CDE
 				return res;
 			}
 		}
+#else
+		public static IReadOnlyList<Project.GCLastOpenFile> GC(Project project, MarkerAPI marker_api, LoadFullCahceAndGCSettings settings, IEnumerable<Project.IContent> all_content)
+		{
+		    return new List<Project.GCLastOpenFile>();
+		}
+#endif
 
 		/// <summary>
 		/// Fire-and-forget search. Nothing runs when answer is null. The callback goes through the
@@ -466,6 +473,7 @@ namespace amazon.lib.CDE
 
 			// The first page is requested with "*". Each response may name the next page, and a
 			// null or empty name ends the recursion with the files collected so far.
+#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
 			async Task<(Project modifiedProject, ResultInfo res, IReadOnlyCollection<Asite.File> fileItems)> Parse(List<Asite.File> ret_files, string uri = "*")
 			{
 				if (string.IsNullOrEmpty(uri))
@@ -473,7 +481,7 @@ namespace amazon.lib.CDE
 					rowLimit = SEARCH_FILES_LIMIT;
 					return (project, ResultInfo.Ok, ret_files);
 				}
-				if (rowLimit--.NotPositive())
+				if (rowLimit-- <= 0)
 				{
 					// The counter is reset on both exits, because the local is shared by the
 					// recursive calls.
@@ -484,7 +492,7 @@ namespace amazon.lib.CDE
 				ResultInfo res;
 				string response;
 				{
-					(ResultInfo res, string response) res2 = await RequestApiAsync(hostName, project, args => args with { uri = HttpUtils.AppendPathToBaseUri(args.uri, uri), ct = ct }).ConfigureAwait(false);
+					(ResultInfo res, string response) res2 = await RequestApiAsync(hostName, project, args => { args.requestString = uri; return args; }).ConfigureAwait(false);
 					(res, response) = res2;
 				}
 				if (res.IsOk)
@@ -515,6 +523,12 @@ namespace amazon.lib.CDE
 					return (project, res, null);
 				}
 			}
+#else
+			async Task<(Project modifiedProject, ResultInfo res, IReadOnlyCollection<Asite.File> fileItems)> Parse(List<Asite.File> ret_files, string uri = "*")
+			{
+			    return (default, new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null);
+			}
+#endif
 		}
 
 		/// <summary>
@@ -544,12 +558,12 @@ namespace amazon.lib.CDE
 					if (folder != null)
 					{
 						folder.host_name = hostName;
-						folder.workspace = workspace;
+						folder.workspace = (string)workspace;
 					}
 					if (file != null)
 					{
 						file.host_name = hostName;
-						file.workspace = workspace;
+						file.workspace = (string)workspace;
 						file.fullFileId = id;
 					}
 				});
@@ -573,18 +587,18 @@ namespace amazon.lib.CDE
 				requestSkip = async (prj, item, file_version, resInfo, answer) =>
 				{
 					SkipEnum skip = await prs.RequestSkipContentAsync(prj, item, file_version, resInfo).ConfigureAwait(false);
-					answer(skip.ToBool());
+					answer(ProgressReporter.ToBool(skip));
 				};
 			}
 
 			using RevisionControl.ProgressAsyncBridge progress = new(ctx, pr);
-			Res res = await new TaskDownloadFilesMAO().DoAsync(project, requestSkip, progress);
+			Res res = await new TaskDownloadFilesMAO().Task(project, requestSkip, progress);
 			return res.resInfo;
 		}
 
 		public static Task<Res> RequestDownloadFilesMAOAsync(Project project, Action<Project, Item, FileVersionShort, ResultInfo, Action<bool?>> requestSkip = null, ProgressAsyncInterface progress = null)
 		{
-			return new TaskDownloadFilesMAO().DoAsync(project, requestSkip, progress);
+			return new TaskDownloadFilesMAO().Task(project, requestSkip, progress);
 		}
 
 		/// <summary>
@@ -629,7 +643,7 @@ namespace amazon.lib.CDE
 
 			string certificationPath = Path.Combine(installedPath, "certificate", fileName);
 
-			if (File.Exists(certificationPath))
+			if (System.IO.File.Exists(certificationPath))
 			{
 				return certificationPath;
 			}
@@ -659,8 +673,8 @@ namespace amazon.lib.CDE
 				LoginMethod = Web.Methods.asiteLoggedIn,
 				ProjectAttachMethod = Web.Methods.projectAttachASite,
 				ProjectDetachMethod = Web.Methods.projectDetachASite,
-				ProjectAttachRight = Marker.OP.Open_All_Data_from_Asite,
-				ProjectDetachRight = Marker.OP.Admin_Access_to_Asite,
+				ProjectAttachRight = Marker.OP.AttachProjectToAsite,
+				ProjectDetachRight = Marker.OP.DetachProjectFromAsite,
 				AcceptHeaderValue = "application/xml",
 				UseProjectUUID = true
 			};
@@ -672,7 +686,7 @@ namespace amazon.lib.CDE
 		{
 			get
 			{
-				return UserLogins.FirstOrDefault()?.ResourceTitle ?? "n/a";
+				return UserLogins.Select(l => l.ResourceTitle).FirstOrDefault() ?? "n/a";
 			}
 		}
 
@@ -764,7 +778,7 @@ namespace amazon.lib.CDE
 				return;
 			_ = Task.Run(async () =>
 			{
-				(ResultInfo resInfo, IReadOnlyList<Region> regions) = await RequestRegionsAsync(new(uiName: Localization.Get00(Localization.T3006 /* "get CDN list" */)));
+				(ResultInfo resInfo, IReadOnlyList<Region> regions) = await RequestRegionsAsync(ResourceGuard.App.NewContext("get CDN list"));
 				if (answerToMainThread)
 				{
 					MainThreadActions.Add(() => answer(resInfo, regions));
@@ -860,7 +874,7 @@ namespace amazon.lib.CDE
 				AnswerFolderInfo folderInfo = null;
 				ResultInfo fromCache = project.cdesCache.try_transaction_rollback(dbc =>
 				{
-					folderInfo = AsiteGetFolderInfo(dbc, RootFolderID, hostName, workspaceId);
+					folderInfo = AsiteGetFolderInfo(dbc, RootFolderID, hostName, workspaceId) is { } row && !string.IsNullOrEmpty(row.body) ? new AnswerFolderInfo(row.body, 0) : null;
 					return ResultInfo.Ok;
 				});
 				if (folderInfo != null)
@@ -880,7 +894,7 @@ namespace amazon.lib.CDE
 			}
 
 			(ResultInfo res, string response) resIT = await RequestApiAsync(hostName, project,
-				args => args with { uri = builder.RootFoldersUrl() })
+				args => { args.requestString = builder.FoldersUrl(); return args; })
 				.ConfigureAwait(false);
 			(ResultInfo resInfo, string response) = resIT;
 			if (resInfo.IsOk)
@@ -977,7 +991,7 @@ namespace amazon.lib.CDE
 				AnswerFolderInfo folder = null;
 				ResultInfo fromCache = project.cdesCache.try_transaction_rollback(dbc =>
 				{
-					folder = AsiteGetFolderInfo(dbc, shortFolderId);
+					folder = AsiteGetFolderInfo(dbc, shortFolderId, hostName, workspaceId) is { } row && !string.IsNullOrEmpty(row.body) ? new AnswerFolderInfo(row.body) : null;
 					return ResultInfo.Ok;
 				});
 				if (folder != null)
@@ -1006,12 +1020,13 @@ namespace amazon.lib.CDE
 
 			return await RequestFileAsync(null).ConfigureAwait(false);
 
+#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
 			async Task<(Project modifiedProject, ResultInfo resultInfo, AnswerFolderInfo answerFolderInfo)> RequestFileAsync(AnswerFolderInfo answer)
 			{
 				if (uris.TryDequeue(out string uri))
 				{
 					(ResultInfo res, string response) = await RequestApiAsync(hostName, project,
-						args => args with { uri = uri, ct = ct })
+						args => { args.requestString = uri; return args; })
 						.ConfigureAwait(false);
 
 					if (res.IsOk)
@@ -1021,7 +1036,7 @@ namespace amazon.lib.CDE
 							// Each page builds a new answer object from that page's response and
 							// the next version number.
 							answer = new(response, answer == null ? 1 : answer.Version + 1);
-							foreach (string item in answer.Files)
+							foreach (string item in answer.NextUrls ?? Enumerable.Empty<string>())
 							{
 								uris.Enqueue(item);
 							}
@@ -1038,7 +1053,7 @@ namespace amazon.lib.CDE
 					}
 					else
 					{
-						string message = "Asite!RequestFolderFiles2 Error: " + res.reason + ":" + res.code + " uri: " + uri;
+						string message = "Asite!RequestFolderFiles2 Error: " + res.info + ":" + res.res + " uri: " + uri;
 						Log.Write(LogFlag.INFO_VERBOSE, message);
 						return (project, new ResultInfo(Result.Failed, message), null);
 					}
@@ -1053,6 +1068,12 @@ namespace amazon.lib.CDE
 					return (project, ResultInfo.Ok, answer);
 				}
 			}
+#else
+			async Task<(Project modifiedProject, ResultInfo resultInfo, AnswerFolderInfo answerFolderInfo)> RequestFileAsync(AnswerFolderInfo answer)
+			{
+			    return (default, new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null);
+			}
+#endif
 		}
 	}
 }

@@ -11,11 +11,13 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using ralveto;
 using System.Buffers;
+using GlobalConfig = ralveto.Utils.GlobalConfig;
 
 namespace amazon.lib.CDE
 {
     public partial class SharePoint : CDEBase
     {
+#if SHAREPOINT_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
         private void RequestLibraries(Project project, string hostName, Action<ResultInfo, AnswerLibraries> answer, bool answerToMainThread = true, bool force_from_cache = false)
         {
             Log.Write(GlobalConfig.LogFlag.SharepointUpload, "Sharepoint.RequestLibraries");
@@ -131,6 +133,12 @@ namespace amazon.lib.CDE
 
             step(null, 0);
         }
+#else
+        private void RequestLibraries(Project project, string hostName, Action<ResultInfo, AnswerLibraries> answer, bool answerToMainThread = true, bool force_from_cache = false)
+        {
+            answer(new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null);
+        }
+#endif
 
         public Task<ResultInfo> RequestAttachCurrentProjectAsync(string hostName, ICollection<SPLibrary> libraries)
         {
@@ -261,7 +269,7 @@ namespace amazon.lib.CDE
                     {
                         try
                         {
-                            var files = ParseTableData(response, (cells) => parseSearchResult(cells), 0, out bool next);
+                            var files = ParseTableData<SPFile, SPSite.Cells>(response, (cells) => parseSearchResult(cells), 0, out bool next);
                             if (collection == null)
                                 collection = files;
                             else
@@ -455,7 +463,7 @@ namespace amazon.lib.CDE
             Project project;
             object tcs_access = new object();
 
-            Res task_res = null;
+            Res task_res = default;
 
             /// <summary>
             /// Ask user about file version skipping
@@ -701,6 +709,8 @@ namespace amazon.lib.CDE
                 public Op op;
                 public ResultInfo resInfo;
                 public int indx = -1;
+                public QueueItem() { }
+                public QueueItem(Op op, int indx, ResultInfo resInfo) { this.op = op; this.indx = indx; this.resInfo = resInfo; }
             }
             class ListItem
             {

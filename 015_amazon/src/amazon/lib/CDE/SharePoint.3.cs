@@ -12,7 +12,8 @@ namespace amazon.lib.CDE {
             /// revalidate cached files, then download every file left in mao_files. Each early
             /// return first calls doAnswer, so the caller always gets exactly one answer.
             /// </summary>
-            public async Task<TaskDownloadFilesMAO.Res> DoAsync(Project project, Action<Project, ResultInfo>? _requestSkip, ProgressAsyncInterface? _progress) {
+#if SHAREPOINT_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
+            public async Task<TaskDownloadFilesMAO.Res> DoAsync(Project project, Action<Project, Item, FileVersionShort, ResultInfo, Action<bool?>>? _requestSkip, ProgressAsyncInterface? _progress) {
                 using var logStopwatch = ralveto.Utils.LogStopwatch.New("SharePoint.DownloadMAO", null, true, true, 10);
                 this.project = project;
                 this.requestSkip = _requestSkip;
@@ -51,7 +52,7 @@ namespace amazon.lib.CDE {
                     {
                         // Root folders are read with the cache allowed, while later revalidation
                         // passes noCache: true to get fresh answers.
-                        ReqFolderInfo = await Instance.RequestFolderInfoAsync(project, shortCut.path_id, processed_folders.Contains(root_folder.id), noCache: false);
+                        ReqFolderInfo = await Instance.RequestFolderInfoAsync(project, shortCut.path_id, processed_folders.Contains(root_folder.id));
                         res = await checkAndRegister(root_folder, ReqFolderInfo);
                         if (res == ResCheck.Exit) {
                             return task_res;
@@ -156,7 +157,7 @@ namespace amazon.lib.CDE {
                         }
                         while (true)
                         {
-                            ReqFolderInfo = await Instance.RequestFolderInfoAsync(project, itm.folder_id, processed_folders.Contains(itm.folder_id), noCache: true);
+                            ReqFolderInfo = await Instance.RequestFolderInfoAsync(project, itm.folder_id, processed_folders.Contains(itm.folder_id));
                             res = await checkAndRegister(fld, ReqFolderInfo);
                             if (res == ResCheck.Exit) {   // ExitTask
                                 return task_res;
@@ -170,7 +171,7 @@ namespace amazon.lib.CDE {
                         // for a later run.
                         if (res == ResCheck.Skip) {
                             if (IsSkipCleanMAO(ReqFolderInfo.Item2)) {
-                                Instance.SetMAO(project, hostName!, site!, folderIds: new List<string> { itm.folder_id }, null);
+                                Instance.SetMAO(project, hostName!, site!, folders: new List<string> { itm.folder_id }, null, false); // removed from the offline set
                             }
                             continue;
                         }
@@ -178,7 +179,7 @@ namespace amazon.lib.CDE {
                         // A folder that no longer exists on the server is removed from the offline
                         // set.
                         if (imageFolder.Exists == false) {
-                            Instance.SetMAO(project, hostName!, site!, folderIds: new List<string> { itm.folder_id }, null);
+                            Instance.SetMAO(project, hostName!, site!, folders: new List<string> { itm.folder_id }, null, false); // removed from the offline set
                             continue;
                         }
                         // Walks up through the parent folders until it reaches a folder already
@@ -195,11 +196,11 @@ namespace amazon.lib.CDE {
                             // Without an id the chain cannot be followed, so the cached folder is
                             // forgotten.
                             if (imageFolder.id == null) {
-                                Instance.SetMAO(project, hostName!, site!, folderIds: new List<string> { itm.folder_id }, null);
+                                Instance.SetMAO(project, hostName!, site!, folders: new List<string> { itm.folder_id }, null, false); // removed from the offline set
                                 break;
                             }
                             while (true) {
-                                ReqFolderInfo = await Instance.RequestFolderInfoAsync(project, imageFolder.ParentFolderId!, processed_folders.Contains(imageFolder.ParentFolderId!), noCache: true);
+                                ReqFolderInfo = await Instance.RequestFolderInfoAsync(project, imageFolder.ParentFolderId!, processed_folders.Contains(imageFolder.ParentFolderId!));
                                 res = await checkAndRegister(new SharePoint.SPFolder(imageFolder.ParentFolderId!), ReqFolderInfo);
                                 if (res == ResCheck.Exit) {   // ExitTask
                                     return task_res;
@@ -215,7 +216,7 @@ namespace amazon.lib.CDE {
                             }
                             imageFolder = ReqFolderInfo.Item3!.folder;
                             if (imageFolder.Exists == false) {
-                                Instance.SetMAO(project, hostName!, site!, folderIds: new List<string> { itm.folder_id }, null);
+                                Instance.SetMAO(project, hostName!, site!, folders: new List<string> { itm.folder_id }, null, false); // removed from the offline set
                                 break;
                             }
                         }
@@ -263,7 +264,7 @@ namespace amazon.lib.CDE {
                         }
                         TaskFileInfo.Res fileInfoRes = default;
                         while (true) {
-                            fileInfoRes = await new TaskFileInfo().DoAsync(project, hostName, site, itr.file_id, noCache: false);
+                            fileInfoRes = await new TaskFileInfo().DoAsync(project, hostName, site, itr.file_id);
                             res = await check(file, fileInfoRes);
                             if (res == ResCheck.Exit) {   // ExitTask
                                 return task_res;
@@ -274,7 +275,7 @@ namespace amazon.lib.CDE {
                         }
                         if (res == ResCheck.Skip) {
                             if (IsSkipCleanMAO(fileInfoRes.resInfo)) {
-                                Instance.SetMAO(project, hostName!, site!, folderIds: null, new List<string> { itr.file_id });
+                                Instance.SetMAO(project, hostName!, site!, folders: null, new List<string> { itr.file_id }, false); // removed from the offline set
                             }
                             continue;
                         }
@@ -285,7 +286,7 @@ namespace amazon.lib.CDE {
                             // Reaching the top without meeting a root means the file is no longer
                             // under any linked folder, so it is forgotten.
                             if (parentId == null) {
-                                Instance.SetMAO(project, hostName!, site!, folderIds: null, new List<string> { itr.file_id });
+                                Instance.SetMAO(project, hostName!, site!, folders: null, new List<string> { itr.file_id }, false); // removed from the offline set
                                 break;
                             }
                             if (root_folder_ids.ContainsKey(parentId)) {
@@ -293,7 +294,7 @@ namespace amazon.lib.CDE {
                                 break;
                             }
                             while (true) {
-                                ReqFolderInfo = await Instance.RequestFolderInfoAsync(project, parentId, processed_folders.Contains(parentId), noCache: true);
+                                ReqFolderInfo = await Instance.RequestFolderInfoAsync(project, parentId, processed_folders.Contains(parentId));
                                 res = await checkAndRegister(new SPFolder(parentId), ReqFolderInfo);
                                 if (res == ResCheck.Exit) {   // ExitTask
                                     return task_res;
@@ -384,7 +385,7 @@ namespace amazon.lib.CDE {
                                             if (resSkip == true) {
                                                 // Task skip
                                                 if (CDEBase.IsSkipCleanMAO(qItem.resInfo)) {
-                                                    Instance.SetMAO(project, hostName!, site!, folderIds: null, filesIds: new List<string> { items[qItem.indx].file.id });
+                                                    Instance.SetMAO(project, hostName!, site!, folders: null, files: new List<string> { items[qItem.indx].file.id }, false); // removed from the offline set
                                                 }
                                                 // A skipped file counts as a success and as fully
                                                 // done, so the task still succeeds.
@@ -458,7 +459,7 @@ namespace amazon.lib.CDE {
                                             // The operation kind is taken from the last item; the
                                             // current and maximum amounts are summed over all
                                             // items.
-                                            operation = it.progress.GetOperation(ref itemCurr, ref itemMax);
+                                            operation = it.progress.GetOperation(out itemCurr, out itemMax);
                                             operationCurr += itemCurr;
                                             operationMax += itemMax;
                                         }
@@ -494,6 +495,12 @@ namespace amazon.lib.CDE {
                 doAnswer(task_res.resInfo);
                 return task_res;
             }
+#else
+            public async Task<TaskDownloadFilesMAO.Res> DoAsync(Project project, Action<Project, Item, FileVersionShort, ResultInfo, Action<bool?>>? _requestSkip, ProgressAsyncInterface? _progress)
+            {
+                return new TaskDownloadFilesMAO.Res { project = project, resInfo = new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build") };
+            }
+#endif
         }
     }
 }

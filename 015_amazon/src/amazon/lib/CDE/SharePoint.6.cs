@@ -70,13 +70,13 @@ namespace amazon.lib.CDE
 
             // The guarded read runs only when the first transaction itself failed, not when it
             // just found nothing.
-            if(cacheInfo != ResultInfo.Ok) {
+            if(!cacheInfo.IsOk) {
                 var trd_res = project.cdesCache.guarded_transaction_rollback<sharePointLibraries>((SQLiteConnection dbc) => {
                     sharePointLibraries cached_siteLibraries = dbc.Table<sharePointLibraries>().Where(row => row.url == url).FirstOrDefault();
                     return cached_siteLibraries;
                 }, Environment.CurrentManagedThreadId);
                 ResultInfo cachedQueryInfo = trd_res.resInfo;
-                if (cachedQueryInfo == ResultInfo.Ok) {
+                if (cachedQueryInfo.IsOk) {
                     sharePointLibraries cached_siteLibraries = trd_res.res;
                     if (!String.IsNullOrEmpty(cached_siteLibraries?.body)) {
                         AnswerLibraries ansLibs = new AnswerLibraries(cached_siteLibraries.body);
@@ -88,7 +88,7 @@ namespace amazon.lib.CDE
             
             // Paging state is the accumulated collection plus the next start row, advanced by
             // rowLimit per page.
-            var hostName = Utilities.ExtractHostName(url);
+            var hostName = new Uri(url).Host;
             int rowLimit = 200;
             Action<AnswerLibraries, long> step = null;
             step = (collection, startRow) => {
@@ -135,7 +135,7 @@ namespace amazon.lib.CDE
                     }
                 });
             };
-            step(new AnswerLibraries(), 0);
+            step(null, 0);
         }
         #endregion
 
@@ -183,6 +183,7 @@ namespace amazon.lib.CDE
         }
 
         ///<summary>Search in absolute folder path</summary>
+#if SHAREPOINT_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
         public async Task<(Project project, ResultInfo, IReadOnlyCollection<Item>)> RequestSearchAsync(Project project, SPFolder folder, string filter, bool wholeWord, CancellationToken cancellationToken = new CancellationToken()) {
             // Completed from the paged response callbacks, so the awaited result arrives only
             // after the last page or the first error.
@@ -284,7 +285,7 @@ namespace amazon.lib.CDE
                             // startRow is passed so the parser can decide hasMoreData for this
                             // page.
                             var list = ParseTableData<Item, SPSite.Cells>(response, (cells) => {
-                                return CreateItem(cells);
+                                return parseSearchResult2(cells);
                             }, startRow, out bool hasMoreData);
                             // The first step passes null, so the first page's list becomes the
                             // collection.
@@ -325,6 +326,12 @@ namespace amazon.lib.CDE
             step(null, 0);
             return await taskCs.Task;
         }
+#else
+        public async Task<(Project project, ResultInfo, IReadOnlyCollection<Item>)> RequestSearchAsync(Project project, SPFolder folder, string filter, bool wholeWord, CancellationToken cancellationToken = new CancellationToken())
+        {
+            return (project, new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), Array.Empty<Item>());
+        }
+#endif
         #endregion
     }
 
