@@ -11,7 +11,6 @@ using UnityEngine.EventSystems;
 using Debug = UnityEngine.Debug;
 using Object = UnityEngine.Object;
 using QualityLevel = settings.QualityLevel;
-using Scene = Vimsense.Scene;
 using Time = UnityEngine.Time;
 
 namespace aux
