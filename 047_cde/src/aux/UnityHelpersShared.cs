@@ -10,6 +10,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using Debug = UnityEngine.Debug;
 using Object = UnityEngine.Object;
+using Component = UnityEngine.Component;
 using QualityLevel = settings.QualityLevel;
 using Time = UnityEngine.Time;
 
