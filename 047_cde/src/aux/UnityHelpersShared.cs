@@ -10,8 +10,8 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using Debug = UnityEngine.Debug;
 using Object = UnityEngine.Object;
+using Component = UnityEngine.Component;
 using QualityLevel = settings.QualityLevel;
-using Scene = Vimsense.Scene;
 using Time = UnityEngine.Time;
 
 namespace aux
