@@ -119,11 +119,11 @@ namespace FTS.Core
             {
                 // A file that cannot be opened will not open after deleting it either, so the
                 // error is rethrown without retrying.
-                if (sqex.Result == SQLite3.Result.CantOpen)
+                if (sqex.Result == SQLite3.Result.CannotOpen)
                     throw;
 
                 if (depth > 0)
-                    throw SQLiteException.New(SQLite3.Result.Error, "Unable create cache database file", sqex);
+                    throw SQLiteException.New(SQLite3.Result.Error, "Unable create cache database file: " + sqex.Message);
                 else
                 {
                     // delete and repeat

@@ -30,7 +30,7 @@ public class AdvancedClashAutomator
         // Run does not clear clash2LocationFilters, so entries from an earlier run stay for
         // clashes that are missing from this run or that have no ItemsLocations.
         clash2Rule.Clear();
-        var auxList = new List<V5::EntityID>();
+        var auxList = new List<V5.EntityID>();
 
         foreach (var clash in clashes)
         {
@@ -233,7 +233,7 @@ public class AdvancedClashAutomator
         return ClashIsFilteredOutByLocation(clash, filters);
     }
 
-    bool PassTwoConditions(List<V5::EntityID> auxList, SceneBuilder.ITreeModel treeModel,
+    bool PassTwoConditions(List<V5.EntityID> auxList, SceneBuilder.ITreeModel treeModel,
                            bool firstRulePassed, SAdvancedAutomationCondition secondCondition, IAutomatedClash clash)
     {
         // If any condition fits and the logicOP is or, then return true
@@ -266,7 +266,7 @@ public class AdvancedClashAutomator
     /// auxList is shared scratch space: each GetSource or GetTarget call overwrites it with that
     /// side's clashing items before the selection test reads it.
     /// </summary>
-    bool CheckConditionByCurrentSelection(SceneBuilder.ITreeModel treeModel, IAutomatedClash highClash, SAdvancedAutomationCondition condition, List<V5::EntityID> auxList)
+    bool CheckConditionByCurrentSelection(SceneBuilder.ITreeModel treeModel, IAutomatedClash highClash, SAdvancedAutomationCondition condition, List<V5.EntityID> auxList)
     {
         void GetSource()
         {

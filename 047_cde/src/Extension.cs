@@ -92,14 +92,14 @@ public static class Extension {
     // assign version (to avoid allocations)
     public static Vector2 toUnity(this vim.Vector2 v, ref Vector2 r) { r.Set(v.x, v.y); return r; }
 
-    public static Vector3 toUnity(this ralveto.Vector3 v) { return new Vector3(v.x, v.y, v.z); }
+    public static Vector3 toUnity(this vim.Vector3 v) { return new Vector3(v.x, v.y, v.z); }
 
-    public static Vector3 toUnity(this ralveto.Vector3 v, ref Vector3 r) { r.Set(v.x, v.y, v.z); return r; }
+    public static Vector3 toUnity(this vim.Vector3 v, ref Vector3 r) { r.Set(v.x, v.y, v.z); return r; }
 
     /// <summary>
     /// Alpha is always set to 1 because the source has only three components.
     /// </summary>
-    public static Color toUnity(this ralveto.Vector3 v, ref Color r) { r.a = 1; r.r = v.x; r.g = v.y; r.b = v.z; return r; }
+    public static Color toUnity(this vim.Vector3 v, ref Color r) { r.a = 1; r.r = v.x; r.g = v.y; r.b = v.z; return r; }
 
     public static Vector4 toUnity(this vim.Vector4 v) { return new Vector4(v.x, v.y, v.z, v.w); }
 
@@ -117,7 +117,7 @@ public static class Extension {
         return r;
     }
 
-    public static Vector3[] toUnity(this ralveto.Vector3[] vector) {
+    public static Vector3[] toUnity(this vim.Vector3[] vector) {
         var r = new Vector3[vector.Length];
         for (int i = 0; i < vector.Length; i++) {
             vector[i].toUnity(ref r[i]);
@@ -125,7 +125,7 @@ public static class Extension {
         return r;
     }
 
-    public static Color[] toUnityColor(this ralveto.Vector3[] vector) {
+    public static Color[] toUnityColor(this vim.Vector3[] vector) {
         var r = new Color[vector.Length];
         for (int i = 0; i < vector.Length; i++) {
             vector[i].toUnity(ref r[i]);

@@ -9,5 +9,5 @@ public interface IPageDesc
     /// A page counts as valid only while it holds a native handle; zero means not opened or already
     /// closed.
     /// </summary>
-    public bool IsValid => Handle != IntPtr.Zero;
+    bool IsValid { get; }
 }

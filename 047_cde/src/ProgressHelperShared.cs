@@ -8,6 +8,8 @@ using vim.AppOp;
 using vim;
 using System.Threading;
 using async;
+using IconTypeEnum = async.IconTypeEnum;
+using InterruptionViewParams = async.InterruptionViewParams;
 
 public static class ProgressHelperShared
 {

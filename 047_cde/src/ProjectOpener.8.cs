@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using AppOp = vim.AppOp;
 using amazon.lib;
 using aux;
 using UnityEngine;

@@ -18,7 +18,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
     /// per-error recovery, optional full cache download, sheets, scene and markers. Returns
     /// UserCancel when the user backs out, and returns the failing ResultInfo otherwise.
     /// </summary>
-    internal async Task<ResultInfo> Open(ewh ctx, IInteractableProgressReporter pr, OpenArgs args)
+    internal async Task<ResultInfo> Open(Context ctx, IInteractableProgressReporter pr, ProjectOpenerArgs args)
     {
         using var openStopwatch = LogStopwatch.New("project.OpenCloud", null, true, true);
 

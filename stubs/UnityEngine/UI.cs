@@ -862,7 +862,19 @@ namespace UnityEngine.UI
         protected void SendOnEndEdit() => onEndEdit?.Invoke(m_Text);
         protected void SendOnSubmit() => onSubmit?.Invoke(m_Text);
         public void ActivateInputField() { isFocused = true; }
-        public void DeactivateInputField() { if (!isFocused) return; isFocused = false; SendOnEndEdit(); }
+        public virtual void DeactivateInputField() { if (!isFocused) return; isFocused = false; SendOnEndEdit(); }
+        /// <summary>The forked InputField's copy/paste menu request: what the field offers and where the menu goes.</summary>
+        public class CopyPasteMenuContext
+        {
+            public bool isExistText;
+            public bool isReadOnly;
+            public bool isExtendedPasteAvailable;
+            public RectTransform layoutAnchor;
+            public RectTransform safeClickArea;
+            public System.Action copyAction;
+            public System.Action copyAllAction;
+            public System.Action pasteAction;
+        }
         public void ForceLabelUpdate() => UpdateLabel();
         public void MoveTextStart(bool shift) { m_CaretSelectPosition = 0; if (!shift) m_CaretPosition = 0; }
         public void MoveTextEnd(bool shift) { m_CaretSelectPosition = m_Text.Length; if (!shift) m_CaretPosition = m_Text.Length; }

@@ -1,4 +1,5 @@
 using aux;
+using JetBrains.Annotations;
 using UnityEngine;
 
 namespace SheetCompare

@@ -1,3 +1,4 @@
+using UnityEditor;
 
 namespace TestHelpers
 {

@@ -11,7 +11,9 @@ using UnityEngine.EventSystems;
 using Debug = UnityEngine.Debug;
 using Object = UnityEngine.Object;
 using QualityLevel = settings.QualityLevel;
-using Scene = Vimsense.Scene;
+using Scene = global::Scene;
+using RTL;
+using Component = UnityEngine.Component;
 using Time = UnityEngine.Time;
 
 namespace aux

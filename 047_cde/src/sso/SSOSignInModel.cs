@@ -1,4 +1,5 @@
 using System;
+using AppOp = vim.AppOp;
 using System.Threading.Tasks;
 using vim;
 using amazon.lib;

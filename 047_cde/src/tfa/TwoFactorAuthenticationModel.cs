@@ -1,4 +1,5 @@
 using amazon.lib;
+using AppOp = vim.AppOp;
 using aux;
 using System;
 using System.Threading.Tasks;

@@ -14,25 +14,27 @@ namespace Date.Filter
 
         void WriteInto(IRuleWriter writer);
         void ShowIn(IDateFilterRuleView view);
-        
+    }
+
+    public static class DateFilterRuleExtensions {
         /// <summary>
         /// Rules match when they have the same runtime type and bounds whose origins report IsSame.
         /// Bounds are compared by origin, not by matching date.
         /// </summary>
-        bool IsSame(IDateFilterRule other) {
+        public static bool IsSame(this IDateFilterRule rule, IDateFilterRule other) {
             if (other == null) {
                 return false;
             }
 
-            if (ReferenceEquals(this, other)) {
+            if (ReferenceEquals(rule, other)) {
                 return true;
             }
 
-            if (GetType() != other.GetType()) {
+            if (rule.GetType() != other.GetType()) {
                 return false;
             }
 
-            return CheckDates(From, other.From) && CheckDates(To, other.To);
+            return CheckDates(rule.From, other.From) && CheckDates(rule.To, other.To);
 
             bool CheckDates(RuleDate? date1, RuleDate? date2) {
                 if (date1 == null && date2 == null) {

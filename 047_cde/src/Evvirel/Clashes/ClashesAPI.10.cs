@@ -26,7 +26,6 @@ namespace Evvirel.Clashes {
 
         // ---- TEST APPLY -------------
         public sealed partial class ClashesTestResult : IClashesTestResult {
-            internal HashSet<clashing_core.Entity> groupExts;
 
             async Task<ResultInfo> SaveChanges(CancellationToken cancellationToken, ProgressData progress) {
                 var watchManualReopened = Stopwatch.StartNew();

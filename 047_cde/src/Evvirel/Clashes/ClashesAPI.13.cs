@@ -13,7 +13,6 @@ using static ralveto.Project;
 using static ralveto.Project.Props5;
 using static ralveto.Utils;
 using amazon.lib;
-using FTSearchPredictiveSuggestions = aux.FTSearchPredictiveSuggestions;
 using Vector3 = UnityEngine.Vector3;
 using System.Text.Json;
 

@@ -13,7 +13,7 @@ using static ralveto.Project.Props5;
 using static ralveto.Project.Props5.Search;
 using static ralveto.Utils;
 using vim;
-using Vector3 = RTL.Vector3;
+using Vector3 = UnityEngine.Vector3;
 
 using static Evvirel.Clashes.ClashesAPI;
 // ReSharper disable JoinNullCheckWithUsage

@@ -1,4 +1,5 @@
 using System;
+using AppOp = vim.AppOp;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;

@@ -15,7 +15,6 @@ using static ralveto.Project;
 using static ralveto.Project.Props5;
 using static ralveto.Utils;
 using amazon.lib;
-using FTSearchPredictiveSuggestions = aux.FTSearchPredictiveSuggestions;
 using System.Text.Json;
 
 namespace Evvirel.Clashes

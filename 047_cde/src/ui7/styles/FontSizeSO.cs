@@ -14,7 +14,7 @@ namespace ui7.styles
 
         public void UpdateValuesFromJson(JToken token)
         {
-            Name = IUpdateableFromJson.GetName(token);
+            Name = UpdateableFromJson.GetName(token);
             // Reads "value" from the token's first child, so the token must have one holding an
             // integer.
             Value = token.First["value"].Value<int>();

@@ -6,6 +6,10 @@ namespace ui7.styles
     public interface IUpdateableFromJson
     {
         void UpdateValuesFromJson(JToken token);
+    }
+
+    public static class UpdateableFromJson
+    {
 
         /// <summary>
         /// Last dot-separated segment of the path, e.g. "sizes.body.m" gives "m".

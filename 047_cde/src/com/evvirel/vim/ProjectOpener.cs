@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace com.evvirel.vim
-{
     /// <summary>
     /// Handles interactive project opening with UI state management and user feedback.
     /// </summary>
@@ -280,4 +278,3 @@ namespace com.evvirel.vim
             }
         }
     }
-}

@@ -1,6 +1,8 @@
 using System.Threading.Tasks;
 using vim.AppOp;
 using async;
+using IconTypeEnum = async.IconTypeEnum;
+using InterruptionViewParams = async.InterruptionViewParams;
 
 namespace com.evvirel.shared.Runtime
 {

@@ -4,6 +4,8 @@ using System.Threading.Tasks;
 using aux;
 using vim.AppOp;
 using async;
+using IconTypeEnum = async.IconTypeEnum;
+using InterruptionViewParams = async.InterruptionViewParams;
 
 namespace com.evvirel.shared.Runtime
 {

@@ -1,0 +1,9 @@
+// Written from its callers: a chat item that may open an attachment in the embedded viewer
+// (EmbeddedViewer collects the callers of an issue's comments).
+namespace Chat
+{
+    public interface IHasEmbeddedViewer
+    {
+        IAttachmentViewerCaller TryGetEmbeddedViewerCaller();
+    }
+}

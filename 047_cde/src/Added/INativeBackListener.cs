@@ -1,0 +1,5 @@
+// Written from its caller NativeBackListenersStack: a screen that handles the Android back button while it is on top.
+public interface INativeBackListener
+{
+    void HandleAndroidNativeBack();
+}
