@@ -8,7 +8,6 @@ using amazon.lib;
 using aux;
 using JetBrains.Annotations;
 using settings;
-using UI;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;

@@ -6,7 +6,6 @@ using static ralveto.Project.Props5.Search;
 using static ralveto.Project.Props5;
 using static Evvirel.Clashes.ClashesAPI;
 using vim;
-using static ralveto.Project.Props5.Model;
 using System.Text.Json;
 using SQLite;
 

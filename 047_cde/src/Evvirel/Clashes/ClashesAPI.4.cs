@@ -16,7 +16,6 @@ using static ralveto.Project;
 using static ralveto.Project.Props5;
 using static ralveto.Utils;
 using vim;
-using SharedAuthentication = Service.Common.SharedAuthentication;
 using System.Collections.Immutable;
 
 namespace Evvirel.Clashes {

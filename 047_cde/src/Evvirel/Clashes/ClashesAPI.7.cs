@@ -7,7 +7,6 @@ using static ralveto.Project.Props5.Search;
 using UnityEngine;
 using amazon.lib;
 using SQLite;
-using static ralveto.Project.Props5.Model;
 using System.Collections.Immutable;
 using static Evvirel.Clashes.ClashesAPI;
 using vim;

@@ -17,17 +17,12 @@ using amazon;
 using vim;
 using Math = System.Math;
 using Object = UnityEngine.Object;
-using vml = global::vml;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
 using Vector4 = UnityEngine.Vector4;
 using Quaternion = UnityEngine.Quaternion;
 using Mathf = UnityEngine.Mathf;
-using tv = global::vml.parser.token.Variable;
-using tvi = global::vml.parser.token.VariableId;
-using tvs = global::vml.parser.token.VariableStatement;
 using cie = System.Runtime.CompilerServices.ConfiguredTaskAwaitable<bool>;
-using tcvi = System.Collections.Generic.Dictionary<string, global::vml.parser.token.VariableId>;
 using static ralveto.Project;
 using static ralveto.Project.Props5;
 

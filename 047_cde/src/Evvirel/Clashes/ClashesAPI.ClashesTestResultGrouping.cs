@@ -1,4 +1,3 @@
-using static State;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -9,10 +8,9 @@ using System.Threading.Tasks;
 using System.Text.Json;
 using UnityEngine;
 using aux;
-using static SClashesTestCustomization;
-using static SClashesTestGrouping;
+using static Evvirel.Clashes.SClashesTestCustomization;
+using static Evvirel.Clashes.SClashesTestGrouping;
 using amazon.lib;
-using static Geometry;
 using vim;
 using Vector3 = UnityEngine.Vector3;
 

@@ -3,6 +3,8 @@ using Newtonsoft.Json;
 using System;
 using UnityEngine;
 using vim;
+using JsonWriter = LitJson.JsonWriter;
+using static Evvirel.Clashes.ClashesAPI;
 
 namespace Evvirel.Clashes
 {
