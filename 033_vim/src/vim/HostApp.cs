@@ -1272,6 +1272,12 @@ namespace vim
 
             // Names the AutoCAD plug-in (011) uses.
             autocad = Autocad, ACAD = Autocad, plant3d = Plant3d,
+            // The Navisworks plug-in's (024) name.
+            NAVISWORKS = Navisworks,
+            // The Tekla plug-in's (012) name.
+            TEKLA = Tekla,
+            // Names the host bridges use (021 Archicad, 009 Vectorworks, 038 SketchUp).
+            ARCHICAD = Archicad, HI_VectorWorks = VectorWorks, SKP = Sketchup,
 
             Undefined = -1, // no host app stored
         }
@@ -1286,6 +1292,8 @@ namespace vim
         public enum Runtime
         {
             PC = 0,
+            CLR = PC, // 007 (MicroStation): the add-in runs in the host's CLR
+            Unmanaged = PC, // 012 (Tekla): the plug-in runs in the desktop host
             Unity = 1,
             Web = 2 | Unity,
 
@@ -1298,6 +1306,18 @@ namespace vim
             AndroidPhone = 128 | Unity,
             Unknown = 256,
             Cmd = 512,
+            // Names the host bridges use: a native host (021 Archicad, 009 Vectorworks) or a .NET one (038 SketchUp).
+            NATIVE = 1024, HR_ModelInterchange = NATIVE, NET = PC,
+            Native = PC, // the Revit plug-in's (037) name
+            /// <summary>The .NET desktop runtime (the CAD plug-ins' name for PC).</summary>
+            Net = PC,
+        }
+
+        /// <summary>Host app ids as the issue requests carry them (ToIssue_Request.CadHostAppId).</summary>
+        public static class Base
+        {
+            public const int Navis = (int)Id.Navisworks;
+            public const int NavisClashExport = (int)Id.NavisworksClashes;
         }
 
         /// <summary>

@@ -8,6 +8,8 @@ namespace vim {
 		/// В виде тел ограниченных линий.
 		/// </summary>
         CompatibilityMode = 0,
+        /// <summary>The Navisworks plug-in's name: lines exported as thin faces.</summary>
+        Faces = CompatibilityMode,
 
 		/// <summary>
 		/// В виде конечных линий, без "строгой" привязки к вложенности по z (т.е. конечные линии экспортятся даже если они расположены за горизонтом);
@@ -18,5 +20,8 @@ namespace vim {
 		/// The newer line export (vimexp.DefaultExportParams sets it for projects from 5.13 whose plugin supports it).
 		/// </summary>
         New = 2,
+
+		/// <summary>The Tekla plug-in's (012) name for lines exported as lines (True2d).</summary>
+        Native = True2d,
 	}
 }

@@ -167,6 +167,9 @@ namespace vim {
     }
 
     [Flags]
+    /// <summary>cad_creator values (a Revit sheet is 7, as the viewer reads it).</summary>
+    public enum CadCreator { UNKNOWN = 0, REVIT = 7 }
+
     public enum SheetDiscipline : int {
       None = 0x0,
       Architectural = 0x1,
@@ -174,7 +177,8 @@ namespace vim {
       Mechanical = 0x4,
       Electrical = 0x8,
       Plumbing = 0x10,
-      Coordination = 0xFFF
+      Coordination = 0xFFF,
+      Unknown = None, NONE = None, Architecture = Architectural, // the Revit plug-in's (037) names
     }
 
     ///<summary>

@@ -132,7 +132,7 @@ namespace GarveNia
             };
             LevelInfo levelInfo = vimScene.TryAddLevel(pointCloudType.LevelId, CurrentElemInfo);
             vimScene.TryAddCategory(levelInfo, pointCloudType.Category, CurrentElemInfo);
-            CurrentElemInfo.InstanceExists = vimScene.StartPointCloud(pointCloudType.Name, ref CurrentElemInfo.entityId);
+            CurrentElemInfo.InstanceExists = vimScene.StartPointCloud(pointCloudType.Name, out CurrentElemInfo.entityId);
             CurrentNodeData = new vimexp.NodeData();
             var materialLinker = new vim.Vimexp2.vMaterialLinker();
             MaterialDesc materialDesc = new MaterialDesc(1, null);
@@ -143,7 +143,7 @@ namespace GarveNia
             CurrentElemInfo.MeshData.AddMaterial(ref materialId);
         }
 
-        private static void AddMesh(vim.Vimexp2.MeshComponent mesh)
+        private static void AddMesh(MeshComponent mesh)
         {
             Scene vimScene = DocumentStack.GetCurrentScene();
             vimScene.stats.geom.points += (ulong)mesh.NumPoints;

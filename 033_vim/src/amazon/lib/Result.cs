@@ -148,6 +148,8 @@ namespace amazon.lib
 		BadData = -69,
 		UNKNOWN = -70,
 		RequestError = -71,
+		// The Tekla plug-in's (012) names: an export that changed nothing, and its IFC-part importer failing to start or ending early.
+		Succeded = Ok, SAME = NoChanges, ErrLaunchCad = -72, ErrEndCad = -73,
 		InvalidArgument = -72,
 		WRONG_RESPONSE_FROM_SERVER = -73,
 		Unexpected = -74,
@@ -320,5 +322,12 @@ namespace amazon.lib
 		BadFileName = -231,
 		AmazonBadStructure = -232, Connecting, False, login,
 		RpcFailed = -233, // a request to the hub (DorviLin) got no answer: 015's AppMasterClient
+		FailedApp = -234, FailedOpen = -235, FailedFilesystem = -236, ok = Ok, AlreadyCommited = RevisionIsAlreadyCommited, // 015 AppViewerMaster: the uploader app failed to start / open / write
+		ACCEPTED = Ok, ERROR_UNKNOWN = UnknownError, // 018's export answer (Invoker)
+		None = -237, // 015 Asite.2: no answer found yet (its "file not found" until the cache says otherwise)
+		// Names the host bridges use (021 Archicad, 009 Vectorworks, 038 SketchUp).
+		PROTOCOL_ERROR = ProtocolError, STOPED = Failed, Skipped = Skip, Fail = Failed, FailException = Exception,
+		// the Revit plug-in's (037) export outcomes
+		InnerSuccess = 20, Warning = 21, Interrupted = UserCancel, CancelledByUser = UserCancel, RevitException = -238,
 	}
 }

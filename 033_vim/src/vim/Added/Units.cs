@@ -19,10 +19,15 @@ namespace vim
         INCH = Inches, FEET = Feet, MILLIMETER = Millimeters, METER = Meters, CENTIMETER = Centimeters,
         KILOMETER = Kilometers, YARD = Yards, MILE = Miles, MICROMETER = Micrometers, MIL = Mils, MICROINCH = Microinches,
         Centi = Centimeters, Kilo = Kilometers, Micro = Micrometers, MicroInches = Microinches,
+        // the Navisworks plug-in's names (024 NwUnitInfo)
+        inch = Inches, foot = Feet, millimeter = Millimeters, meter = Meters, centimeter = Centimeters,
+        kilometer = Kilometers, yard = Yards, mile = Miles, micrometer = Micrometers, mil = Mils, microinch = Microinches,
         // the unit systems SharedGui's point-cloud spacing names pick: feet, else millimetres
         IMPERIAL = Feet, METRIC = Millimeters,
         // vimexp's names (UnitInfo scales, the model record's default Metric).
         vim_in = Inches, vim_ft = Feet, vim_mm = Millimeters, vim_m = Meters, vim_cm = Centimeters, vim_km = Kilometers,
         vim_yd = Yards, vim_mile = Miles, vim_um = Micrometers, vim_mil = Mils, vim_nmile = 11, Metric = Meters,
+        // 007 (MicroStation) names.
+        mm = Millimeters, Mm = Millimeters, cm = Centimeters, m = Meters, in_ = Inches, ft = Feet,
     }
 }

@@ -119,7 +119,7 @@ namespace amazon.lib.CDE
                     return Answer(resInfo);
                 }
 
-                return await getFileInfoAsync(project, item, resInfo, builder, file_id).ConfigureAwait(false);
+                return await new FileInfoRequest { owner = this, hostName = hostName, workspace = (string)workspace, project = project, item = item, builder = builder, useCache = useCache }.RequestFileInfoAsync().ConfigureAwait(false);
             }
 
             (Project project, ResultInfo info, AnswerFileInfo answer) Answer(ResultInfo resInfo, AnswerFileInfo answer = null)
@@ -221,12 +221,12 @@ namespace amazon.lib.CDE
 
             // **************
 
-            void return_error(ResultInfo resInfo = null)
+            void return_error(ResultInfo? resInfo = null)
             {
-                if (resInfo == null || resInfo.IsOk)
+                if (resInfo == null || resInfo.Value.IsOk)
                     resInfo = new ResultInfo(Result.Bad_arguments, "Asite.RequestFileDownload.version == null");
 
-                answer(project, resInfo, null, null, null, null);
+                answer(project, resInfo.Value, null, null, null, null);
             }
 
         }
@@ -255,6 +255,7 @@ namespace amazon.lib.CDE
             return path;
         }
 
+#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
         public void RequestFileDownloadInt(Project project, string hostName, ShortId workspace, File item, FileVersionShort version, Action<Project, ResultInfo, string, Project.CDEsCache.FileExt> answer, Project.CDELink.FileDownloadSrc src = Project.CDELink.FileDownloadSrc.log, bool answerToMainThread = true, int timeout = 0, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1)
         {
             var itemId = item.id;
@@ -378,17 +379,23 @@ namespace amazon.lib.CDE
                 answer(project, ResultInfo.Ok, _path ?? download_path, Path.GetExtension(item.Name)?.ToLower() == ".dwg" ? Project.CDEsCache.FileExt.dwg : Project.CDEsCache.FileExt.Ignore);
             }
 
-            void return_error(ResultInfo errResInfo = null, bool offline = false)
+            void return_error(ResultInfo? errResInfo = null, bool offline = false)
             {
                 // Callers may pass null or an Ok result. Both are replaced with a Bad_arguments
                 // "undefined" result so that an error answer never reports success.
-                if (errResInfo == null || errResInfo.IsOk) // no error description
+                if (errResInfo == null || errResInfo.Value.IsOk) // no error description
                     errResInfo = new ResultInfo(Result.Bad_arguments, "undefined");
 
-                answer(project, errResInfo, null, null);
+                answer(project, errResInfo.Value, null, null);
             }
             // ***************************
         }
+#else
+        public void RequestFileDownloadInt(Project project, string hostName, ShortId workspace, File item, FileVersionShort version, Action<Project, ResultInfo, string, Project.CDEsCache.FileExt> answer, Project.CDELink.FileDownloadSrc src = Project.CDELink.FileDownloadSrc.log, bool answerToMainThread = true, int timeout = 0, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1)
+        {
+            answer(project, new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null, null);
+        }
+#endif
 
         public void RequestLinkDownload2(Project project, vim.Marker.CDELink link, Action<Project, ResultInfo, string, string, FileVersionShort, Project.CDEsCache.FileExt> answer,
                                         Project.CDELink.FileDownloadSrc src = Project.CDELink.FileDownloadSrc.log, 
@@ -499,6 +506,7 @@ namespace amazon.lib.CDE
         //                  Requests
         // ***********************************************
 
+#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
         public async Task<(ResultInfo resInfo, AnswerWorkspaces projectsCache)> RequestWorkspacesAsync(string hostName)
         {
             Log.Write(LogFlag.CDE, "Asite.RequestWorkspaces");
@@ -588,6 +596,12 @@ namespace amazon.lib.CDE
 
             return (_resInfo, _answer);
         }
+#else
+        public async Task<(ResultInfo resInfo, AnswerWorkspaces projectsCache)> RequestWorkspacesAsync(string hostName)
+        {
+            return (new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null);
+        }
+#endif
 
         public void RequestWorkspaces(string hostName, Action<ResultInfo, AnswerWorkspaces> answer, bool answerToMainThread = true)
         {

@@ -12,6 +12,7 @@ using ralveto.CDE;
 
 using Id = ralveto.CDE.Asite.Id;
 using ShortId = ralveto.CDE.Asite.ShortId;
+using LogStopwatch = ralveto.Utils.LogStopwatch;
 using asiteFolderInfo = ralveto.Project.CDEsCache.asiteFolderInfo;
 using asiteFileInfo = ralveto.Project.CDEsCache.asiteFileInfo;
 
@@ -25,12 +26,13 @@ namespace amazon.lib.CDE
          /// Returns task_res on every path. Most early exits report through doAnswer first. Exit
          /// from check and a false checkProgress return without calling it here.
          /// </summary>
+#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
          public async Task<TaskDownloadFilesMAO.Res> Task(
             Project project,
-            ralveto.Action _requestSkip = null,
+            Action<Project, Asite.Item, Asite.FileVersionShort, ResultInfo, Action<bool?>> _requestSkip = null,
             ralveto.ProgressAsyncInterface _progress = null)
          {
-            using (var tsw = LogStopwatch.New("asite.DownloadMAO", min_to_log_ms: 10))
+            using (var tsw = LogStopwatch.New("asite.DownloadMAO", min_total_time_ms_to_log: 10))
             {
                this.project = project;
                progress = _progress;
@@ -88,7 +90,7 @@ namespace amazon.lib.CDE
                List<asiteFolderInfo> mao_folders = null;
                var res1 = cdesCache.try_transaction_rollback(
                   dbConnection => {
-                     mao_folders = dbConnection.Query<asiteFolderInfo>("SELECT * FROM [" + asiteFolderInfo.Table + "] WHERE type = ?", (int)box.boxOpType.File);
+                     mao_folders = dbConnection.Query<asiteFolderInfo>("SELECT * FROM [asiteFolderInfo] WHERE mao = ?", true);
                      return ResultInfo.Ok;
                   });
                if (!res1.IsOk) {
@@ -126,20 +128,20 @@ namespace amazon.lib.CDE
                               return task_res;
                            case ResCheck.Skip:
                               if (IsSkipCleanMAO(pif.Item2))
-                                 Instance.SetMAO(project, hostName, workspace, new List<Id> { new Id(fi.folder_id) });
+                                 Instance.SetMAO(project, hostName, workspace, new List<Id> { new Id(fi.folder_id) }, null, false);
                               break;
                            case ResCheck.Ok:
                               var fff = pif.Item3;
                               // An inactive folder loses its mark instead of being processed.
                               if (!fff.IsActive) // !exists
-                                 Instance.SetMAO(project, hostName, workspace, new List<Id> { new Id(fi.folder_id) });
+                                 Instance.SetMAO(project, hostName, workspace, new List<Id> { new Id(fi.folder_id) }, null, false);
                               else {
                                  if (!folders.ContainsKey(fff.id)) {
                                     // A folder rejected by checkFolder also loses its mark.
                                     if (checkFolder(pif.Item3))
                                        folders.Add(fff.id, fff);
                                     else
-                                       Instance.SetMAO(project, new List<Id> { new Id(fi.folder_id) });
+                                       Instance.SetMAO(project, new List<Id> { new Id(fi.folder_id) }, null, false);
                                  }
                               }
                               break;
@@ -163,7 +165,7 @@ namespace amazon.lib.CDE
                List<asiteFileInfo> mao_files_db = null;
                res1 = cdesCache.try_transaction_rollback(
                   dbConnection => {
-                     mao_files_db = dbConnection.Query<asiteFileInfo>("SELECT * FROM [" + asiteFileInfo.Table + "] WHERE type = ?", (int)box.boxOpType.File);
+                     mao_files_db = dbConnection.Query<asiteFileInfo>("SELECT * FROM [asiteFileInfo] WHERE mao = ?", true);
                      return ResultInfo.Ok;
                   });
                if (!res1.IsOk) {
@@ -198,7 +200,7 @@ namespace amazon.lib.CDE
                               return task_res;
                            case ResCheck.Skip:
                               if (IsSkipCleanMAO(pif2.Item2))
-                                 Instance.SetMAO(project, hostName, workspace, null, new List<Id> { fi.id });
+                                 Instance.SetMAO(project, hostName, workspace, null, new List<Id> { fi.id }, false);
                               break;
                         }
                      }
@@ -274,7 +276,7 @@ namespace amazon.lib.CDE
                                     var skip = await requestSkipAsync(files[item.indx].file, ffhp, item.resInfo);
                                     if (skip == true) {
                                        if (IsSkipCleanMAO(item.resInfo)) {
-                                          Instance.SetMAO(project, hostName, workspace, null, new List<Id> { fi.id });
+                                          Instance.SetMAO(project, hostName, workspace, null, new List<Id> { fi.id }, false);
                                        }
                                        item.resInfo = ResultInfo.Ok;
                                        files[item.indx].progress.set(1);
@@ -317,7 +319,7 @@ namespace amazon.lib.CDE
                                     long sizeTotal2 = 0, sizeCurrent2 = 0;
                                     // operationN ends up as the last file's operation, while the
                                     // sizes are summed over all files.
-                                    operationN = item2.progress.GetOperation(ref sizeTotal2, ref sizeCurrent2);
+                                    operationN = item2.progress.GetOperation(out sizeTotal2, out sizeCurrent2);
                                     sizeTotal += sizeTotal2;
                                     sizeCurrent += sizeCurrent2;
                                  }
@@ -355,6 +357,15 @@ namespace amazon.lib.CDE
             }
             return task_res;
          }
+#else
+         public async Task<TaskDownloadFilesMAO.Res> Task(
+            Project project,
+            Action<Project, Asite.Item, Asite.FileVersionShort, ResultInfo, Action<bool?>> _requestSkip = null,
+            ralveto.ProgressAsyncInterface _progress = null)
+         {
+             return new TaskDownloadFilesMAO.Res { project = project, resInfo = new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build") };
+         }
+#endif
 
          public struct Res
          {

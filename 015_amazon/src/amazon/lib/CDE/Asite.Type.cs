@@ -47,7 +47,7 @@ namespace amazon.lib.CDE
       public record Region(string Key, string ShortName, string Name);
 
       [JsonObject(NamingStrategyType = typeof(DefaultNamingStrategy))]
-      public class Workspace
+      public partial class Workspace
       {
          public Guid id;
          public string label;
@@ -103,6 +103,9 @@ namespace amazon.lib.CDE
 
          public Col[] Columns;
          public Item[] Data;
+
+         // the listing answers for one folder: the parent of its rows
+         public override ralveto.CDE.Asite.Id id => new ralveto.CDE.Asite.Id(Data != null && Data.Length > 0 ? Data[0].ParentFolderID : null);
       }
 
       [JsonObject(NamingStrategyType = typeof(DefaultNamingStrategy))]
@@ -149,11 +152,13 @@ namespace amazon.lib.CDE
          /// path gets the folder's name, not a full path. The location goes in workspacePath and
          /// parentId.
          /// </summary>
+#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
          public UploadfolderUploadPropertiesVO(Folder folder) {
             workspacePath = folder.WorkspacePath;
             path = folder.Name;
             parentId = folder.ParentFolderID;
          }
+#endif
       }
 
       [JsonObject(NamingStrategyType = typeof(DefaultNamingStrategy))]
@@ -198,6 +203,7 @@ namespace amazon.lib.CDE
          /// version carries only the major number, as a string. priorityUpload is always false
          /// here.
          /// </summary>
+#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
          public UploadfileUploadPropertiesVO(File file, string file_path) {
             fileName = file.Name;
             parentId = file.ParentFolderID;
@@ -206,6 +212,7 @@ namespace amazon.lib.CDE
             workspace_path = file.WorkspacePath;
             priorityUpload = false;
          }
+#endif
       }
 
       [JsonObject(NamingStrategyType = typeof(DefaultNamingStrategy))]

@@ -14,6 +14,7 @@ using vim;
 using static ralveto.Project.CDEsCache;
 using static ralveto.Utils.GlobalConfig;
 using Diag = System.Diagnostics;
+using LogStopwatch = ralveto.Utils.LogStopwatch;
 
 namespace amazon.lib.CDE
 {
@@ -75,7 +76,7 @@ namespace amazon.lib.CDE
         /// Convenience form that always resolves host and site from the project link, because both
         /// start as null.
         /// </summary>
-        public static (string, string, ResultInfo) CheckProjectHostNameAndSite(Project project)
+        public static (string hostName, string site, ResultInfo projectResult) CheckProjectHostNameAndSite(Project project)
         {
             string hostName = null, site = null;
             var res = CheckProjectHostNameAndSite(project, ref hostName, ref site);
@@ -124,6 +125,7 @@ namespace amazon.lib.CDE
         /// Removes SharePoint cache data the project no longer needs. Errors are logged and
         /// swallowed, so the caller always gets the list, possibly empty.
         /// </summary>
+#if SHAREPOINT_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
         public static IReadOnlyList<Project.GCLastOpenFile> GC(Project project, MarkerAPI marker_api, LoadFullCahceAndGCSettings settings, IEnumerable<Project.IContent> all_content)
         {
             const string logPrefix = "SharePoint.CG";
@@ -208,6 +210,14 @@ namespace amazon.lib.CDE
 
             return res;
         }
+#else
+        public static IReadOnlyList<Project.GCLastOpenFile> GC(Project project, MarkerAPI marker_api, LoadFullCahceAndGCSettings settings, IEnumerable<Project.IContent> all_content)
+        {
+            var res = new List<Project.GCLastOpenFile>();
+            GarbageCollect(project, settings, all_content, res);
+            return res;
+        }
+#endif
 
         #endregion
 
@@ -643,7 +653,7 @@ namespace amazon.lib.CDE
                 externalLinks.sharepoint = data;
             }, () =>
             {
-                SetToken();
+                SetToken(null);
             });
         }
 
@@ -660,7 +670,7 @@ namespace amazon.lib.CDE
                         if (resInfo.IsOk)
                         {
                             if (data is not null)
-                                data.TryGetValue<string>(RESOURCE_IDENTIFIER, out hostName);
+                                data.TryGetValue(RESOURCE_IDENTIFIER, out hostName);
                             else
                                 Log.Write("RequestTrimUrl : data is null");
                         }
