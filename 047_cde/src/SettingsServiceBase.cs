@@ -5,6 +5,7 @@ using QualityLevel = settings.QualityLevel;
 using vim;
 using aux;
 using ralveto;
+using QualityLevel = settings.QualityLevel;
 
 public abstract class SettingsServiceBase : MonoBehaviour
 {

@@ -7,7 +7,6 @@ using aux;
 using static vim.Marker;
 
 
-using Bounds = unity.geometry.Bounds;
 
 public enum DocumentNodeTypeEnum
 {

@@ -176,9 +176,9 @@ namespace settings
 		/// The setters for these display options store the value with no equality check and no
 		/// event.
 		/// </summary>
-		private global::StampListMode _StampListMode = global::StampListMode.FULL_LIST;
+		private settings.StampListMode _StampListMode = settings.StampListMode.FULL_LIST;
 
-		public global::StampListMode StampListMode
+		public settings.StampListMode StampListMode
 		{
 			get
 			{

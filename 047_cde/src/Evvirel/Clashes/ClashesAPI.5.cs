@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using System.Text;
 using System.Security.Cryptography;
 using System.IO;
+using Web = amazon.lib.Web;
 
 namespace Evvirel.Clashes
 {

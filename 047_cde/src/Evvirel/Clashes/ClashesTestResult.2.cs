@@ -6,7 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using amazon.lib;
 using aux;
-using global::SceneBuilder;
+using static global::SceneBuilder;
 using UnityEngine;
 using vim;
 using vim.AppOp;
