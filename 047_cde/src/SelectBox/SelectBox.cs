@@ -1,4 +1,5 @@
 using System;
+using AppOp = vim.AppOp;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -7,7 +8,6 @@ using amazon.lib;
 using aux;
 using JetBrains.Annotations;
 using settings;
-using UI;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;

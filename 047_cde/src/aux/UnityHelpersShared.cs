@@ -12,6 +12,8 @@ using Debug = UnityEngine.Debug;
 using Object = UnityEngine.Object;
 using Component = UnityEngine.Component;
 using QualityLevel = settings.QualityLevel;
+using Scene = global::Scene;
+using RTL;
 using Time = UnityEngine.Time;
 
 namespace aux
