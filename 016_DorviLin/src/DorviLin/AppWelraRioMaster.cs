@@ -291,7 +291,7 @@ namespace DorviLin
 			{
 				RpcResponse res = await this.rpc.requestAsync(this.appShare, "rpcRequestCloseApp", MsgArg.FromInt(appCad.PeerID).ToBytes());
 				bool result = false;
-				MsgArg.TryAsBool(res.data, false, ref result);
+				MsgArg.TryAsBool(res.data, false, out result);
 				if( !result )
 				{
 					Log.Warning("closeCad: Revit may not be closed properly");

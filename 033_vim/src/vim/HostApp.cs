@@ -1270,6 +1270,9 @@ namespace vim
 
             ASDKnmanager, AutodeskNavisworks, Blogger, Desk_ViewerMobile, Revizor, VIEWER_ANDROID, VIEWER_IOS,
 
+            // the export supervisor (016) that runs Revit for scheduled exports
+            RVTBuilder,
+
             // Names the AutoCAD plug-in (011) uses.
             autocad = Autocad, ACAD = Autocad, plant3d = Plant3d,
 
@@ -1299,6 +1302,7 @@ namespace vim
             Unknown = 256,
             Cmd = 512,
             Native = PC, // the Revit plug-in's (037) name
+            Standalone = PC, // the export supervisor (016): a windowless program of its own
         }
 
         /// <summary>

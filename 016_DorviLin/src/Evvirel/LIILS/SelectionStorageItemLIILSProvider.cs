@@ -1,4 +1,3 @@
-using amazon.lib.mono;
 using System.Diagnostics.CodeAnalysis;
 using vim;
 using vim.SearchProto;

@@ -322,5 +322,7 @@ namespace amazon.lib
 		RpcFailed = -233, // a request to the hub (DorviLin) got no answer: 015's AppMasterClient
 		// the Revit plug-in's (037) export outcomes
 		InnerSuccess = 20, Warning = 21, Skipped = Skip, Interrupted = UserCancel, CancelledByUser = UserCancel, RevitException = -234,
+		// the export supervisor's (016) exit codes: user_error is an export that ended with notes for the user
+		ok = Ok, user_error = Warning, ERR_CANCEL = UserCancel, ERR_OTHER = UnexpectedError, ERR_HOST_NOT_SUPPORTED = NotSupported,
 	}
 }

@@ -1,4 +1,5 @@
 // Written for the build: the log folder and category listing the Revit plug-in (037) and the export supervisor (016) call.
+using System;
 using System.Collections.Generic;
 using System.IO;
 using Log = ralveto.Utils.LogLines;
@@ -20,6 +21,28 @@ namespace ralveto
         {
             if (GlobalConfig.HasLogFlags(GlobalConfig.LogFlag.Collisions))
                 Log.Write($"{name}: collision categories ({categories?.Count ?? 0}): {string.Join(", ", categories ?? new List<string>())}");
+        }
+    }
+}
+
+namespace ralveto
+{
+    public static partial class Utils
+    {
+        /// <summary>Where the export supervisor (016) looks up its CAD settings, in order: the user's key, then the machine's.</summary>
+        public static System.Collections.Generic.IEnumerable<(UIntPtr hive, string path)> GetCadPathSearchSequence()
+        {
+            yield return (HKEY_CURRENT_USER, @"Software\Evvirel SA\Beldelin\CADs");
+            yield return (HKEY_LOCAL_MACHINE, @"Software\Evvirel SA\Beldelin\CADs");
+        }
+
+        /// <summary>RegGetString that logs a failed read unless silent (a missing value is no failure).</summary>
+        public static string RegGetString(UIntPtr hKey, string subKey, string valueName, bool silent)
+        {
+            var value = RegGetString(hKey, subKey, valueName);
+            if (value == null && !silent)
+                Log.Write($"RegGetString: no value '{valueName}' under '{subKey}'");
+            return value;
         }
     }
 }
