@@ -2271,6 +2271,7 @@ namespace vim
             EF_HI_RES_TEXTURES = 8,
             // sheets keep only their coordinates (the sheet picker's check box); next free bit above the mask
             ExportSheetCoordinatesOnly = 1024, SHEETS_COORDINATES_ONLY = ExportSheetCoordinatesOnly,
+            BINDING_SHEET_ONLY = EF_SHEET_BINDING_ONLY, SheetBindingOnly = EF_SHEET_BINDING_ONLY, // names the bridges (021 Archicad, 009 Vectorworks) use
             // Names the Revit plug-in uses for the same bits: 037 PlansExporter, 045 PrinterManager, 037 SheetsProvider (by printer).
             None = EF_NONE, Default = EF_NONE, sheet_binding_only = EF_SHEET_BINDING_ONLY, ExportSheetsAsBinding = EF_SHEET_BINDING_ONLY,
             ExportAsDwfFromPlainPdf = EF_EXPORT_DWF_TO_PDF, ExportAsDwf = EF_EXPORT_DWFX, UseAdobeAcrobat = EF_EXPORT_PDF_ADOBE,
@@ -2352,6 +2353,8 @@ namespace vim
             HighPerformance = 0,
             Balanced = 1,
             HighQuality = 2,
+            // Names the MicroStation plug-in (007) uses.
+            Medium = Balanced, High = HighQuality,
         }
 
 		/// <summary>

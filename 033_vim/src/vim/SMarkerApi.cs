@@ -34,14 +34,32 @@ namespace vim
             Unknown = 0,
             OnViewActivated = 1,
             OnDocumentOpened = 2,
+            /// <summary>The MicroStation plug-in's name: a model made active is announced as opened.</summary>
+            OnDocumentActivate = OnDocumentOpened,
+            /// <summary>The Tekla plug-in's name: the open model's file is announced as opened.</summary>
+            EVVIREL_DIRECT_API_PIPE_set_file = OnDocumentOpened,
             OnDocumentClosed = 3,
             OnDocumentRenamed = 4,
             ClashesGetPreview = 5,
             ClashesGet = 6,
             ClashesUpdate = 7,
+            // The Navisworks plug-in's names: the replies and the hub's requests of the clash passes,
+            // and the document's path.
+            ClashesGetQuick = ClashesGetPreview,
+            ClashesGetFull = ClashesGet,
+            RpcCheckClashes = ClashesGetPreview,
+            RpcGetClashes = ClashesGet,
+            RpcUpdateClashes = ClashesUpdate,
+            FilePath = OnDocumentRenamed,
+            // Names the host bridges use: 021 Archicad tells a document was opened, 009 Vectorworks
+            // which file is now the current one.
+            DOCUMENT_ACTIVATED = OnDocumentOpened,
+            MSG_REVEAL_FILE = 8,
             // the Revit plug-in's (037) names
             DocumentActivated = OnViewActivated, DocumentOpened = OnDocumentOpened, DocumentClosed = OnDocumentClosed, DocumentRenamed = OnDocumentRenamed,
         }
+        public const int RET_OK = 0;
+        public const int RET_ERROR = -1;
         
         /// <summary>
         /// Field 1, varint. It is always written, even when it is Unknown.

@@ -23,7 +23,7 @@ namespace amazon.lib
 			/// no longer be resolved, then downloads the files. Progress runs 0..0.1 for resolution
 			/// and 0.1..1.0 for the downloads.
 			/// </summary>
-			public async Task<Res> DoAsync(Project _project, RequestSkip _requestSkip, ProgressAsyncInterface _progress)
+			public async Task<Res> DoAsync(ralveto.Project _project, Action<ralveto.Project, string, string, ItemInfo, VersionInfo, ResultInfo, Action<bool?>> _requestSkip, ProgressAsyncInterface _progress)
 			{
 				project = _project;
 				requestSkip = _requestSkip;
@@ -103,16 +103,12 @@ namespace amazon.lib
 				var res_transaction_rollback = cde_cache.try_transaction_rollback((SQLite.SQLiteConnection sql)=>
 				{
 					mao_folder_ids = new List<forgeFolderInfo>();
-					var table_mao = sql.Table<MAOFolder>();
-					var query = table_mao.Where(v => v.ss_id == project_id);
-					// Folders with type 1 are read before those with type -1, and both kinds are
-					// then resolved the same way.
-					foreach(var type in new int[]{1, -1})
+					// The folders of the project flagged available offline (Forge.3's mao flag).
+					var table_mao = sql.Table<forgeFolderInfo>();
+					var query = table_mao.Where(v => v.project_id == project_id && v.mao);
+					foreach(var v in query.ToList().Select(v => new forgeFolderInfo { folder_id = v.folder_id }))
 					{
-						foreach(var v in query.Where(v => v.type == type).Select(v => new forgeFolderInfo { folder_id = v.folder_id }))
-						{
-							mao_folder_ids.Add(v);
-						}
+						mao_folder_ids.Add(v);
 					}
 					return ResultInfo.Ok;
 				});
@@ -198,9 +194,9 @@ namespace amazon.lib
 				var res_transaction_rollback_final = cde_cache.try_transaction_rollback((SQLite.SQLiteConnection sql)=>
 				{
 					mao_file_ids = new List<forgeItemInfo>();
-					var table_mao = sql.Table<MAOFile>();
-					var query = table_mao.Where(v => v.ss_id == project_id);
-					foreach(var v in query.Where(v => v.type == 1 || v.type == -1).Select(v => new forgeItemInfo { item_id = v.file_id }))
+					var table_mao = sql.Table<forgeItemInfo>();
+					var query = table_mao.Where(v => v.project_id == project_id && v.mao);
+					foreach(var v in query.ToList().Select(v => new forgeItemInfo { item_id = v.item_id }))
 					{
 						mao_file_ids.Add(v);
 					}
@@ -319,7 +315,7 @@ namespace amazon.lib
 									resInfo = url != null ? ResultInfo.Ok : new ResultInfo(Result.Cancelled),
 									url = url, file_ext = data_ext
 								}),
-							Project.CDELink.FileDownloadSrc.Task, _progress: item.progress);
+							ralveto.Project.CDELink.FileDownloadSrc.Task, progress: item.progress);
 					}
 
 					bool to_end = true;
@@ -341,7 +337,7 @@ namespace amazon.lib
 								foreach(var item in list)
 								{
 									sum += item.progress.Get();
-									op_local = item.progress.GetOperation(ref current_local, ref total_local);
+									op_local = item.progress.GetOperation(out current_local, out total_local);
 									current_full += current_local;
 									total_full += total_local;
 								}
@@ -408,7 +404,7 @@ namespace amazon.lib
 														resInfo = url != null ? ResultInfo.Ok : new ResultInfo(Result.Cancelled),
 														url = url, file_ext = data_ext
 													}),
-												Project.CDELink.FileDownloadSrc.Task, _progress: item_try_again.progress);
+												ralveto.Project.CDELink.FileDownloadSrc.Task, progress: item_try_again.progress);
 										}
 									}
 									// Only the first failure is kept. It then cancels every other

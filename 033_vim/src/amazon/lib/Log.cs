@@ -541,6 +541,11 @@ namespace amazon.lib
 		{
 			return WriteOnce(10, format, prms);
 		}
+		/// <summary>WriteOnce for a message of a level (the Navisworks plug-in's verbose notes).</summary>
+		public static bool WriteOnce(LogLevel level, string format, params object[] prms)
+		{
+			return WriteOnce(10, format, prms);
+		}
 		public static bool WriteOnce(int n_repeats, string format, params object[] prms)
 		{
 			return WriteWarningOnce(false, n_repeats, format, prms);
@@ -818,6 +823,12 @@ namespace amazon.lib
 				Task.Run(()=>ExceptionSubmit.SendException(e, body));
 			}
 			Write(PrepareErrorMessage(funcName, e).MsgWithStackTrace);
+		}
+		/// <summary>With suppressDuplicates, the same exception text is written once only and not sent (031's grid reading).</summary>
+		public static void WriteException(string funcName, Exception e, bool suppressDuplicates)
+		{
+			if (!suppressDuplicates) { WriteException(funcName, e); return; }
+			WriteOnce(1, "{0}", PrepareErrorMessage(funcName, e).MsgWithStackTrace);
 		}
 		public static void WriteError(string funcName, Exception e = null)
 		{

@@ -583,7 +583,9 @@ namespace ralveto
                 public IgnoreErrors IgnoreErrorsFlags { get; set; }
                 public ClashDetectFlags CD_Flags { get; set; }
                 public int UpdatePagesTaskLimit { get; set; } = 4;
-                public int ProcoreApiVer { get; set; } = 1;
+                /// <summary>Transparency of room and space bodies (0 opaque .. 1 clear), read by the exporters and the IFC import.</summary>
+                public float RevitRoomTransparency { get; set; } = 0.7f;
+                public string ProcoreApiVer { get; set; } // Procore API path prefix; none: Procore uses "rest/v1.0"
                 public int LogWebResponseSize { get; set; } = 4096;
                 // Read by vimexp and the exporters.
                 /// <summary>Bits of the exporters' log switches (vimexp.ElementInfo.Flags; 256 logs a project's close).</summary>
@@ -612,6 +614,16 @@ namespace ralveto
                 /// <summary>Spec ids added to the plug-in's defaults, and spec ids taken out of them.</summary>
                 public DefinitionUnitTypes RevitDefinitionUnitTypes { get; set; }
                 public DefinitionUnitTypes RevitIgnoreDefinitionUnitTypes { get; set; }
+                /// <summary>How the Navisworks plug-in (024) takes the coordinate system from a model.</summary>
+                [Flags]
+                public enum NavisCSModeFlags
+                {
+                    None = 0,
+                    ExtractRommonForIdenticalRootItem = 1,
+                    SkipFrontVectorIfAxisVector = 2,
+                    ExtractRotationFromFrontVector = 4,
+                }
+                public NavisCSModeFlags NavisCSMode { get; set; }
                 // The Revit plug-in's (037/045) switches.
                 /// <summary>GarveNia.TreeFlags of the exported tree; null: the plug-in's default.</summary>
                 public int? RevitTreeFlags { get; set; }
@@ -627,7 +639,6 @@ namespace ralveto
                 /// <summary>Digits kept after the point when sheet number parameters are written.</summary>
                 public int RevitSheetNumDoubleDigits { get; set; } = 2;
                 public float RevitAreaTransparency { get; set; } = 0.5f;
-                public float RevitRoomTransparency { get; set; } = 0.5f;
                 /// <summary>Sheet parameter kinds written besides the text ones.</summary>
                 [Flags]
                 public enum AdditionalSheetParameterTypes { None = 0, Number = 1, Integer = 2 }
@@ -635,6 +646,32 @@ namespace ralveto
             }
 
             public static ConfigFile SettingsInstance { get; set; } = new ConfigFile();
+
+            /// <summary>An exporter's settings: the JSON object in fileName (working folder) sets the
+            /// properties it names on settings (private setters too); then check runs on them. With no
+            /// file, or one that can't be read, the defaults are returned.</summary>
+            public static T LoadSettings<T>(string fileName, T defaults, T settings, Action<T> check) where T : class
+            {
+                var path = Path.Combine(WorkingFolder, fileName);
+                if (!File.Exists(path)) return defaults;
+                try
+                {
+                    var json = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(path));
+                    foreach (var p in json.Properties())
+                    {
+                        var prop = typeof(T).GetProperty(p.Name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+                        if (prop == null || prop.SetMethod == null) continue;
+                        prop.SetValue(settings, p.Value.ToObject(prop.PropertyType));
+                    }
+                    check?.Invoke(settings);
+                    return settings;
+                }
+                catch (Exception ex) when (ex is IOException || ex is Newtonsoft.Json.JsonException || ex is ArgumentException || ex is FormatException)
+                {
+                    Log.Write($"settings '{path}' not read: {ex.Message}");
+                    return defaults;
+                }
+            }
 
             public static LogFlag LogFlags { get; set; }
             public static bool HasLogFlags(LogFlag flags) => (LogFlags & flags) != 0;
@@ -781,6 +818,9 @@ namespace ralveto
             public static LogStopwatch New(string name, Action onDispose = null, bool skip_log_name_and_parent_group_name = false,
                 bool log_in_child_group = false, int min_total_time_ms_to_log = 0, bool disabled = false)
                 => new LogStopwatch(name, onDispose, skip_log_name_and_parent_group_name, log_in_child_group, min_total_time_ms_to_log, disabled);
+            /// <summary>forceInitialMsg: the "> name" line is written when the watch starts (024).</summary>
+            public static LogStopwatch New(string name, bool forceInitialMsg)
+                => new LogStopwatch(name, null, !forceInitialMsg, false, 0, false);
 
             public void Dispose()
             {

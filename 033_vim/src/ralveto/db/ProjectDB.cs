@@ -100,6 +100,8 @@ namespace ralveto.db
 	  // ClouderProject.5's pull: the highest revision number pulled so far, and the switch that keeps the
 	  // home viewpoint when a newer revision arrives (values of their own)
 	  maximum_revision = 100, pull_do_skip_home_point_change = 101,
+	  // 015 AppViewerMaster: the bucket the uploader app gave the project on upload (stored as its bucket name)
+	  uploadedBucketName = bucket_name,
 	}
 
 	public enum WorkingFolderPropEnum
@@ -226,12 +228,18 @@ namespace ralveto.db
 	public enum HierarchyNodeType
 	{
 		Unknown,
-
+		// The Navisworks plug-in (024) compares these by order: a model and folders above layers
+		// and groups; ITEM and BODY bound the instanceable kinds (instances, composites, geometry).
+		Model,
+		Folder,
 		Partition,
 		Layer,
 		Collection,
 		Insert,
 		Group,
+		ITEM,
+		BODY,
+		Instance,
 		Composite,
 		Geometry,
 		Other,
@@ -239,9 +247,13 @@ namespace ralveto.db
 		RevitInstance,
 		LinkedIfcMesh,
 		MAIN, Main, PRB_INFO, PRB_LOCAL, PRB_MAIN, Viewer, ViewReality,
+		// Node kinds the host bridges (021 Archicad, 038 SketchUp) build.
+		Component, Story, Entity,
 		// the Revit plug-in's (037) tree nodes
-		Element, Room, Level,
-		Instance = RevitInstance, CompositeElementWithGeometry = Composite, FamilyType = RevitFamily,
+		Room, Level,
+		// Names the MicroStation plug-in (007) gives its element and level nodes; the Revit plug-in's (037) element nodes too.
+		Element = Geometry, In_Model_DocumentSet = Layer,
+		CompositeElementWithGeometry = Composite, FamilyType = RevitFamily,
 	}
 
 	public enum ImportRecordType

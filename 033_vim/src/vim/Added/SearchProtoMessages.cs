@@ -180,6 +180,7 @@ namespace vim.SearchProto
     /// <summary>Items picked by hand, kept in a storage slot. operaion=1, storage_slot=2.</summary>
     public class SelectionCondition
     {
+        public enum SelectionOpEnum { SOE_ADD = 0, SOE_REMOVE = 1 }
         /// <summary>operaion values: 0 adds the stored items to the selection (the plug-ins' "in").</summary>
         public static class Operation { public const int Add = 0; }
         public int operaion { get; set; }
@@ -210,6 +211,11 @@ namespace vim.SearchProto
             return instance;
         }
     }
+
+    /// <summary>Names the Archicad bridge (021) uses for SelectionCondition.operaion and
+    /// SelectionStorageSlot.storage_format (the other bridges write 0 and 2 for the same).</summary>
+    public static class SelectionOperation { public const int ADD_WITH_EDIT = 0; }
+    public enum StorageFormat { LIIL = 0, JSON_LIILS_ARRAY = 2 }
 
     /// <summary>Packed selection items; storage_hash names the blob once it is moved to the cloud.
     /// count=1, storage_format=2, storage_hash=3, storage=4.</summary>

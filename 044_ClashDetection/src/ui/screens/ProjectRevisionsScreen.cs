@@ -1,10 +1,11 @@
-using amazon.lib.RevisionControl;
+using static amazon.lib.RevisionControl;
 using application.logic;
 using ui.screens.revisions;
 using aux;
 using System;
 using UnityEngine;
 using ui.common;
+using Screen = ui.common.Screen;
 using ralveto;
 
 namespace ui.screens {

@@ -14,6 +14,7 @@ using vim;
 using static ralveto.Project.CDEsCache;
 using static ralveto.Utils.GlobalConfig;
 using Diag = System.Diagnostics;
+using LogStopwatch = ralveto.Utils.LogStopwatch;
 
 namespace amazon.lib.CDE
 {
@@ -75,7 +76,7 @@ namespace amazon.lib.CDE
         /// Convenience form that always resolves host and site from the project link, because both
         /// start as null.
         /// </summary>
-        public static (string, string, ResultInfo) CheckProjectHostNameAndSite(Project project)
+        public static (string hostName, string site, ResultInfo projectResult) CheckProjectHostNameAndSite(Project project)
         {
             string hostName = null, site = null;
             var res = CheckProjectHostNameAndSite(project, ref hostName, ref site);
@@ -643,7 +644,7 @@ namespace amazon.lib.CDE
                 externalLinks.sharepoint = data;
             }, () =>
             {
-                SetToken();
+                SetToken(null);
             });
         }
 
@@ -660,7 +661,7 @@ namespace amazon.lib.CDE
                         if (resInfo.IsOk)
                         {
                             if (data is not null)
-                                data.TryGetValue<string>(RESOURCE_IDENTIFIER, out hostName);
+                                data.TryGetValue(RESOURCE_IDENTIFIER, out hostName);
                             else
                                 Log.Write("RequestTrimUrl : data is null");
                         }
