@@ -71,7 +71,7 @@ namespace amazon.lib.CDE
                 }
             };
 
-            if (file_id.IsNullOrEmpty()) {
+            if (string.IsNullOrEmpty(file_id)) {
                 answer(project, new ResultInfo(Result.CDE_FileIdIsNull, "SharePoint.RequestFileInfo.file_id == null"), null);
                 return;
             }
@@ -179,6 +179,7 @@ namespace amazon.lib.CDE
                                 timeout, progress, numAttemps, priority, max_size);
         }
 
+#if SHAREPOINT_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
         public void RequestFileDownload(ralveto.Project project, string hostName, string site,
                                         string file_id, int? version_id,
                                         Action<ralveto.Project, ResultInfo, string, string, FileVersionShort, ralveto.Project.CDEsCache.FileExt> answer,
@@ -213,12 +214,12 @@ namespace amazon.lib.CDE
             } else {
                 RequestFileVersions(project, hostName, site, file_id, false, (prj, resInfo, answerVersions) => {
                     if (resInfo.IsOk) {
-                        if (answerVersions.versions.TryGet((int) version_id, out var version)) {
+                        if ((answerVersions.versions.Find(v => v.ID == (int) version_id) is var version && version != null)) {
                             onGotVersion(version, null);
                         } else {
                             Log.Write("SharePoint.RequestFileDownload: no requested version (id = " + version_id + ") in answer, version_id = null");
                             onGotVersion(null, null);
-                            answer(project, Common.GetFileVersionNotExist(), null, null, null, null);
+                            answer(project, new ResultInfo(Result.NotFound, "SharePoint.RequestFileDownload: no requested version (id = " + version_id + ")"), null, null, null, null);
                         }
                     } else {
                         Log.Write("SharePoint.RequestFileDownload: version couldn't be requested, version_id = null");
@@ -261,13 +262,13 @@ namespace amazon.lib.CDE
                 string[] parameters = CreateTokenParams(hostName);
 
                 requestToken(parameters, null, (result2, sense) => {
-                    if (!result2.IsLogicOK()) {
+                    if (!result2.IsOk) {
                         doAnswer(result2, null, null, null, ralveto.Project.CDEsCache.FileExt.GetCachedFile.SetFlag(ralveto.Project.CDEsCache.FileExt.GetCachedFile.NotFoundInCDE));
                         return;
                     }
 
                     _requestFileDownload(result => {
-                        if (result.IsLogicOK()) {
+                        if (result.IsOk) {
                             doAnswer(ResultInfo.Ok, download_path, file_id, version, null);
                         } else {
                             doAnswer(result, null, null, null, ralveto.Project.CDEsCache.FileExt.GetCachedFile.SetFlag(ralveto.Project.CDEsCache.FileExt.GetCachedFile.NotFoundInCDE));
@@ -307,6 +308,17 @@ namespace amazon.lib.CDE
                 }
             }
         }
+#else
+        public void RequestFileDownload(ralveto.Project project, string hostName, string site,
+                                        string file_id, int? version_id,
+                                        Action<ralveto.Project, ResultInfo, string, string, FileVersionShort, ralveto.Project.CDEsCache.FileExt> answer,
+                                        ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.Normal,
+                                        bool answerToMainThread = true, 
+                                        int timeout=0, ralveto.ProgressAsyncInterface progress=null, int numAttemps=-1, int priority=1, long max_size = -1)
+        {
+            answer(project, new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null, null, null, null);
+        }
+#endif
 
         public override string GetCachedFilePath(ralveto.Project.CDEsCache cdesCache, ralveto.Project.CDELink link) {
             string path = null;
@@ -341,6 +353,7 @@ namespace amazon.lib.CDE
             );
         }
 
+#if SHAREPOINT_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
         public void RequestFileDownloadInt(ralveto.Project project, string hostName, string site,
                                            SPFile item, FileVersionShort version, 
                                            Action<ralveto.Project, ResultInfo, string, ralveto.Project.CDEsCache.FileExt> answer, ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.Normal,
@@ -405,7 +418,7 @@ namespace amazon.lib.CDE
             string[] parameters = CreateTokenParams(hostName);
 
             requestToken(parameters, null, (result, sense) => {
-                if (!result.IsLogicOK()) {
+                if (!result.IsOk) {
                     doAnswer(result, null, ralveto.Project.CDEsCache.FileExt.GetCachedFile.SetFlag(ralveto.Project.CDEsCache.FileExt.GetCachedFile.NotFoundInCDE));
                     return;
                 }
@@ -445,6 +458,17 @@ namespace amazon.lib.CDE
                 }
             });
         }
+#else
+        public void RequestFileDownloadInt(ralveto.Project project, string hostName, string site,
+                                           SPFile item, FileVersionShort version, 
+                                           Action<ralveto.Project, ResultInfo, string, ralveto.Project.CDEsCache.FileExt> answer, ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.Normal,
+                                           bool answerToMainThread = true,
+                                            int timeout=0, ralveto.ProgressAsyncInterface progress=null, int numAttemps=-1, int priority=1
+                                            )
+        {
+            answer(project, new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null, null);
+        }
+#endif
 
         public override void RequestLinkDownload(ralveto.Project project, vim.Marker.CDELink link, Action<ralveto.Project, ResultInfo, string, string, CDEBase.IVersionInfo, ralveto.Project.CDEsCache.FileExt> answer,
             ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.Normal, bool answerToMainThread = true, int timeout = 0, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1, long max_size = -1) {
@@ -506,7 +530,7 @@ namespace amazon.lib.CDE
 
         public (SPFolder folder, ResultInfo resInfo) GetCachedFolderByFileId(ralveto.Project project, string file_id) {
             Log.Write(GlobalConfig.LogFlag.CDE, "Sharepoint.GetCachedFolderByFileId");
-            if (file_id.IsNullOrEmpty()) {
+            if (string.IsNullOrEmpty(file_id)) {
                 return (null, new ResultInfo(Result.CDE_FileIdIsNull, "no file_id"));
             }
 
@@ -586,8 +610,8 @@ namespace amazon.lib.CDE
                     return res;
                 }
 
-                var TotalRows       = RelevantResults.tryGetLong("TotalRows");
-                var RowCount        = RelevantResults.tryGetLong("RowCount");
+                var TotalRows       = JsonHelper.tryGetLong(RelevantResults, "TotalRows");
+                var RowCount        = JsonHelper.tryGetLong(RelevantResults, "RowCount");
                 hasMoreData = RowCount > 0 && (start_row + RowCount < TotalRows);
 
                 var jrows = RelevantResults["Table"]["Rows"]["results"];
@@ -628,7 +652,7 @@ namespace amazon.lib.CDE
                 }
             };
 
-            if (hostName.IsNullOrEmpty()) {
+            if (string.IsNullOrEmpty(hostName)) {
                 answer(new ResultInfo(Result.CDE_FileIdIsNull, "hostName is null or empty"), null);
                 return;
             }
