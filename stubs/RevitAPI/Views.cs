@@ -400,6 +400,7 @@ namespace Autodesk.Revit.DB
         {
             IsShared = shared;
             Category = document.Settings.Categories.Get(shared ? BuiltInCategory.OST_SharedBasePoint : BuiltInCategory.OST_ProjectBasePoint);
+            BoundingBox = new BoundingBoxXYZ { Min = XYZ.Zero, Max = XYZ.Zero }; // Revit boxes a base point at its position
         }
         public bool IsShared { get; }
         public XYZ Position { get; set; } = XYZ.Zero;

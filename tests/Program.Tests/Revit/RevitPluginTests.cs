@@ -53,5 +53,45 @@ namespace Program.Tests.Revit
             Assert.Contains("Evvirel.NewIssueCommand", commands);
             Assert.Equal(Result.Succeeded, app.OnShutdown(controlled));
         }
+
+        [Fact]
+        public void FromIssue_selects_the_element_the_request_names()
+        {
+            var model = Path.Combine(Path.GetTempPath(), "rvt_issue_" + Guid.NewGuid().ToString("N") + ".rvt");
+            var (app, ui, controlled) = Start(model);
+            var wall = new Autodesk.Revit.DB.FilteredElementCollector(ui.ActiveUIDocument.Document)
+                .OfClass(typeof(Autodesk.Revit.DB.Wall)).First();
+            var request = new vim.Switchback.From3d_Request
+            {
+                Selected = new System.Collections.Generic.List<vim.Switchback.Entity> { new vim.Switchback.Entity { AuthoringToolId = wall.Id.IntegerValue.ToString() } },
+                VisualOperation = vim.Switchback.VisualOperation.Select,
+                CommonArgs = new vim.Switchback.CommonArgs
+                {
+                    Camera = new vim.Switchback.CameraSwitchback
+                    {
+                        Position = new vim.Vector3d(60, 60, 40), Forward = new vim.Vector3(-0.6f, -0.6f, -0.5f), Up = new vim.Vector3(0, 0, 1),
+                        Type = vim.CameraTransform5.CameraType.Orthogonal, ViewToWorldScale = 1,
+                    },
+                },
+            };
+            var answer = app.FromIssue(request);
+            Assert.True(answer.Result == vim.Switchback.Result.Ok, answer.ErrorMessage);
+            for (int i = 0; i < 3; i++) ui.RaiseIdling(); // the view switch, then the selection, run as external events
+            Assert.Contains(wall.Id, ui.ActiveUIDocument.Selection.GetElementIds());
+            Assert.Equal(Result.Succeeded, app.OnShutdown(controlled));
+        }
+
+        [Fact]
+        public void FromIssue_without_an_open_document_is_refused()
+        {
+            var revit = new RevitApplication();
+            var controlled = new UIControlledApplication(revit);
+            var app = new revit::Evvirel.MarkersApp();
+            vim.HostApp.Restart();
+            Assert.Equal(Result.Succeeded, app.OnStartup(controlled));
+            var answer = app.FromIssue(new vim.Switchback.From3d_Request());
+            Assert.Equal(vim.Switchback.Result.Error, answer.Result);
+            app.OnShutdown(controlled);
+        }
     }
 }

@@ -40,7 +40,7 @@ namespace vim.Switchback
         // 007 (MicroStation) names.
         hide = Hide, isolate = Isolate,
         // the Revit plug-in's (037 SwitchbackHelper) names
-        VisualOperationUnspecified = Pass, VisualOperationUnchanged = None, VisualOperationIsolate = Isolate,
+        VisualOperationUnspecified = Pass, VisualOperationUnchanged = Hide, VisualOperationIsolate = Select, // its switch hides on the first and selects on the second
         VisualOperationUnisolate = 11, VisualOperationIsolateInTransparency = 12, VisualOperationIsolateInHalfTransparent = 13,
     }
 }
