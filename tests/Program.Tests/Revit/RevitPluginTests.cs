@@ -93,5 +93,18 @@ namespace Program.Tests.Revit
             Assert.Equal(vim.Switchback.Result.Error, answer.Result);
             app.OnShutdown(controlled);
         }
+        [Fact]
+        public void Export_request_that_cannot_be_read_is_answered_with_an_error()
+        {
+            var model = Path.Combine(Path.GetTempPath(), "rvt_export_" + Guid.NewGuid().ToString("N") + ".rvt");
+            var (app, ui, controlled) = Start(model);
+            byte[] answer = null;
+            app.OnExport(null, new byte[] { 0x0a, 0xff, 0xff }, bytes => answer = bytes, null);
+            Assert.NotNull(answer);
+            var args = vim.ExportArgs.Deserialize(new MemoryStream(answer));
+            Assert.Equal(-3, args.res);
+            Assert.False(string.IsNullOrEmpty(args.error_message));
+            Assert.Equal(Result.Succeeded, app.OnShutdown(controlled));
+        }
     }
 }
