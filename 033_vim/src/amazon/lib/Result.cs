@@ -329,5 +329,7 @@ namespace amazon.lib
 		PROTOCOL_ERROR = ProtocolError, STOPED = Failed, Skipped = Skip, Fail = Failed, FailException = Exception,
 		// the Revit plug-in's (037) export outcomes
 		InnerSuccess = 20, Warning = 21, Interrupted = UserCancel, CancelledByUser = UserCancel, RevitException = -238,
+		// the export supervisor's (016) exit codes: user_error is an export that ended with notes for the user
+		user_error = Warning, ERR_CANCEL = UserCancel, ERR_OTHER = UnexpectedError, ERR_HOST_NOT_SUPPORTED = NotSupported,
 	}
 }
