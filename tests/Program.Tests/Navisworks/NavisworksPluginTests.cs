@@ -28,7 +28,7 @@ namespace Program.Tests.Navisworks
             doc = ExampleModel.Build(nwd);
             Application.Open(doc);
             // Navisworks loads the plug-in once per process; its startup (OnLoaded) keeps that instance.
-            if (NavisToEvvirel.Instance == null) new NavisToEvvirel().OnLoaded();
+            if (NavisToEvvirel.Instance == null) { vim.HostApp.Restart(); new NavisToEvvirel().OnLoaded(); } // other hosts' tests may have set HostApp in this process
             plugin = (NavisToEvvirel)NavisToEvvirel.Instance;
         }
 
