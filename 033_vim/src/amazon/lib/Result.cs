@@ -150,6 +150,7 @@ namespace amazon.lib
 		RequestError = -71,
 		// The Tekla plug-in's (012) names: an export that changed nothing, and its IFC-part importer failing to start or ending early.
 		Succeded = Ok, SAME = NoChanges, ErrLaunchCad = -72, ErrEndCad = -73,
+		RpcRequestError = RequestError, WrongData = BadData,
 		InvalidArgument = -72,
 		WRONG_RESPONSE_FROM_SERVER = -73,
 		Unexpected = -74,

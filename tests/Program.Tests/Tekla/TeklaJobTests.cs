@@ -1,0 +1,143 @@
+// Issue 14, the Tekla plug-in's (012) jobs as Tekla and the hub join it: the plug-in's TeklaPlugin, made as
+// EvvirelPluginExport.Run makes it, over a small model in the Tekla stand-in; the hub's requests arrive as
+// calls of its ICadExporter / ISwitchbackSupporter methods with the request bytes.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using amazon.lib;
+using ralveto;
+using ralveto.db;
+using Tekla.Structures;
+using Tekla.Structures.Drawing;
+using Tekla.Structures.Geometry3d;
+using Tekla.Structures.Model;
+using vim;
+using Xunit;
+using TeklaModel = Tekla.Structures.Model.Model;
+using UIView = Tekla.Structures.Model.UI.View;
+
+namespace Program.Tests.TeklaJobs
+{
+    public class TeklaJobTests : IDisposable
+    {
+        static readonly Lazy<Evvirel.TeklaPlugin> plugin = new Lazy<Evvirel.TeklaPlugin>(() => new Evvirel.TeklaPlugin(new ObneRen.EvvirelPluginExport()));
+        readonly List<string> paths = new List<string>();
+        readonly Beam column;
+
+        public TeklaJobTests()
+        {
+            TeklaModel.Store = new ModelStore { Info = new ModelInfo { ModelName = "example.db1", ModelPath = Path.GetTempPath() } };
+            Tekla.Structures.Model.UI.ViewHandler.Views.Clear();
+            Tekla.Structures.Model.UI.ViewHandler.Views.Add(new UIView { Name = "3d" });
+            DrawingHandler.Drawings.Clear();
+            DrawingHandler.Drawings.Add(new Drawing { Name = "GA", Mark = "[A1]", Title1 = "Ground floor" });
+
+            var beam = new Beam(new Point(0, 0, 3000), new Point(6000, 0, 3000)) { Name = "BEAM", Material = new Material { MaterialString = "S355" } };
+            beam.Solid = Solid.Box(new Point(0, -100, 2800), new Point(6000, 100, 3000));
+            column = new Beam(new Point(0, 0, 0), new Point(0, 0, 3000)) { Name = "COLUMN", Material = new Material { MaterialString = "S275" } };
+            column.Solid = Solid.Box(new Point(-150, -150, 0), new Point(150, 150, 3000));
+            beam.Insert();
+            column.Insert();
+            var assembly = new Assembly { Name = "FRAME", AssemblyNumber = new NumberingSeries("A", 1) };
+            assembly.SetMainPart(column);
+            assembly.Add(beam);
+            assembly.Insert();
+        }
+
+        public void Dispose()
+        {
+            foreach (var path in paths)
+            {
+                var dir = Path.Combine(Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path));
+                try { if (Directory.Exists(dir)) Directory.Delete(dir, true); if (File.Exists(path)) File.Delete(path); } catch { }
+            }
+        }
+
+        (string folder, int revId, int docId) NewProject()
+        {
+            var folder = "T_" + System.Guid.NewGuid().ToString("N").Substring(0, 12);
+            var path = ProjectReference.MakeFilePath(folder);
+            paths.Add(path);
+            using (var p = ralveto.Project.OpenOrCreate(path, null))
+            {
+                var rev = p.initProjectV4("tekla", null, default);
+                p.SelectRevisonById(rev.id, false);
+                Assert.True(p.CreateRevisionBranch(ProjectBranchType.import, true, true));
+                var cad = p.Prj4_AddCad(new List<string> { "example.db1" }, "example");
+                cad.UpdateModelNameAndHostAppId("example", (int)HostApp.Id.Tekla);
+                return (folder, p.currentProjectRev.id, cad.id);
+            }
+        }
+
+        static List<string> Values(string folder, int revId, int docId, string property)
+        {
+            using (var p = ralveto.Project.OpenOrCreate(ProjectReference.MakeFilePath(folder), null))
+            {
+                p.SelectRevisonById(revId, false);
+                var values = new List<string>();
+                foreach (var part in p.Prj5_GetCadPartsByDocId(docId))
+                    foreach (var item in part.scene_props.Location.items)
+                        foreach (var dbFile in Directory.GetFiles(p.CurrentBranchFolderPath(), item.file_name, SearchOption.AllDirectories))
+                            using (var db = new SQLite.SQLiteConnection(dbFile))
+                                foreach (var a in db.Table<Attrib>().Where(a => a.display_name == property).ToList())
+                                    values.AddRange(db.Query<StringRow>($"SELECT v.value AS Value FROM EntityAttribValue{a.table_num} eav JOIN Value{a.table_num} v ON v.id = eav.value_id WHERE eav.attrib_id = ?", a.id).Select(r => r.Value));
+                return values;
+            }
+        }
+
+        class StringRow { public string Value { get; set; } }
+
+        [Fact]
+        public void Job1_ExportThroughOnExport_WritesThePartsIntoTheProject()
+        {
+            var target = NewProject();
+            var args = new ExportArgs { project_folder_name = target.folder, project_revision_id = target.revId, document_cad_id = target.docId,
+                export_params = new ExportParams { model3d = true, view = "3d", settings_dictionary = new Dictionary<string, string>() } };
+            byte[] reply = null;
+            var done = new ManualResetEventSlim();
+            plugin.Value.OnExport(null, ExportArgs.SerializeToBytes(args), r => { reply = r; done.Set(); }, new ProgressAsyncBase());
+
+            Assert.True(done.Wait(TimeSpan.FromSeconds(60)));
+            Assert.Equal(0, ExportArgs.Deserialize(reply).res);
+            Assert.Equal(new[] { "S275", "S355" }, Values(target.folder, target.revId, target.docId, "Material").OrderBy(m => m));
+        }
+
+        [Fact]
+        public void Job2_ViewsAndDrawingsAreListed()
+        {
+            byte[] reply = null;
+            plugin.Value.OnGetViews(null, null, r => reply = r);
+            Assert.Equal(new[] { "3d" }, ExportNightViewsAndWorksets.Deserialize(reply).views.Select(v => v.name));
+
+            var sheets = Evvirel.Sheets.GetListSheets();
+            Assert.Equal(new[] { "[A1]-GA-Ground floor" }, sheets.Sheets.Select(s => s.name));
+        }
+
+        [Fact]
+        public void Job3_FromIssue_SelectsThePartNamedByItsIfcGuid_AndMovesTheCamera()
+        {
+            var ifcGuid = Evvirel.IfcGuidConversion.ConvertToIfcGuid(column.Identifier.GUID).value;
+            var request = new vim.Switchback.From3d_Request
+            {
+                CommonArgs = new vim.Switchback.CommonArgs { Camera = new vim.Switchback.CameraSwitchback { Position = new Vector3d { x = 1, y = 2, z = 3 }, Forward = new Vector3 { x = 0, y = 0, z = -1 }, Up = new Vector3 { x = 0, y = 1, z = 0 } } },
+                Selected = new List<vim.Switchback.Entity> { new vim.Switchback.Entity { AuthoringToolId = ifcGuid } },
+                VisualOperation = vim.Switchback.VisualOperation.Select,
+            };
+
+            Assert.Equal(vim.Switchback.Result.Ok, plugin.Value.FromIssue(request).Result);
+
+            var selected = new Tekla.Structures.Model.UI.ModelObjectSelector().GetSelectedObjects();
+            Assert.True(selected.MoveNext());
+            Assert.Same(column, selected.Current);
+            Assert.False(selected.MoveNext());
+            var camera = new Tekla.Structures.Model.UI.ViewCamera { View = Tekla.Structures.Model.UI.ViewHandler.Views[0] };
+            camera.Select();
+            // (-x, -z, y) of the service's position in feet, as millimetres
+            Assert.Equal(-1 * 304.8, camera.Location.X, 6);
+            Assert.Equal(-3 * 304.8, camera.Location.Y, 6);
+            Assert.Equal(2 * 304.8, camera.Location.Z, 6);
+        }
+    }
+}
