@@ -13,7 +13,7 @@ using System.Text.RegularExpressions;
 
 namespace IfcEngine
 {
-    public static class Engine
+    public static partial class Engine
     {
         public const long sdaiADB = 1;
         public const long sdaiAGGR = sdaiADB + 1;
@@ -241,7 +241,7 @@ namespace IfcEngine
                 case null: return "$";
                 case Raw r: return r.Text;
                 case string s: return Str(s);
-                case double d: var t = d.ToString("R", CultureInfo.InvariantCulture); return t.Contains(".") || t.Contains("E") ? t : t + ".";
+                case double d: var t = d.ToString("R", CultureInfo.InvariantCulture); return t.Contains(".") ? t : t.Contains("E") ? t.Replace("E", ".E") : t + ".";
                 case long l: return l.ToString(CultureInfo.InvariantCulture);
                 case Instance i: return "#" + i.Id;
                 case Aggr a: return "(" + string.Join(",", a.Items.Select(Write)) + ")";

@@ -46,10 +46,14 @@ namespace vimexp
             TriangleList = Triangles, triangles = Triangles, TRIANGLES = Triangles,
             Line = Lines, lines = Lines, LINES = Lines,
             PointList = Points, POINTS = Points,
+            // 024 (Navisworks) names.
+            Faces = Triangles, LinesLines = Lines, Point = Points, LINE_STRIP = LineStrip,
             // 011/041 (AutoCAD, Advance Steel) names.
             tris = Triangles, points = Points, Tris = Triangles, TT_Triangle = Triangles,
             // 007 (MicroStation) names.
-            Faces = Triangles, PointCloud = Points,
+            PointCloud = Points,
+            // Revit plug-in (037) names.
+            point = Points, kLine = Lines, kSplines = LineStrip, LINESTRIP = LineStrip,
         }
 
         public enum PointCloudSource

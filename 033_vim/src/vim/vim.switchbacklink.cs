@@ -13,7 +13,7 @@ namespace vim {
 		public enum LinkType {
 			Model = 0,       //Тип привязки к модели
 			Positioning = 1,  //Тип привязки к позиционированию
-			Cad = Model       // the plug-ins' LIILS providers' name for a model link
+			Cad = Model, additional = Positioning, // the Revit plug-in's (037) names
 		}
 		public LinkType Type { get; set; }
 		/*	Type == Model - мировая модель. Полная модель - объект с куском пространства (в т.ч. и пересечение с объектами модели)

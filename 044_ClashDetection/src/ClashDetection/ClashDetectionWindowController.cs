@@ -7,10 +7,8 @@ using UnityEngine;
 using ralveto;
 using ClashDetection.TestPanel;
 using ClashDetection.ResultsPanel;
-using Service.Common.Modules.Misc.Data;
 using Newtonsoft.Json;
 using ClashDetection.Mode;
-using static ClashDetection.ResultsPanel.ResultsTabView;
 
 namespace ClashDetection
 {

@@ -2467,7 +2467,7 @@ namespace amazon.lib
                                         foreach (var item in items)
                                         {
                                             inc += item.progress.Get();
-                                            operation = item.progress.GetOperation(ref _volume, ref _volume_all);
+                                            operation = item.progress.GetOperation(out _volume, out _volume_all);
                                             volume += _volume;
                                             volume_all += _volume_all;
                                         }
@@ -2729,6 +2729,12 @@ namespace amazon.lib
                     ProjectAttachRight = Marker.OP.ExternalGeneralResourcesLinksUse,
                     ProjectDetachRight = Marker.OP.ExternalGeneralResourcesLinksDelete,
                 };
+            }
+
+            protected internal override void updateExternalLinks(ralveto.Project prj, JsonData response, ExternalLinksData externalLinksData)
+            {
+                // Procore links are set by Procore's own attach/detach requests (prj.onExternalLinksChanged), not through this override.
+                throw new NotSupportedException();
             }
         }
 

@@ -7,6 +7,7 @@ namespace amazon.lib
 {
     public static partial class RevisionControl
     {
+#if STAGED_SHEETS_LAYER // out of the build: needs a job spooler and a staged-sheet upload the tree does not hold (Spooler.PlanJob, the inner RequestStagedSheetsAsync); nothing calls them
         /// <summary>
         /// Asynchronous request sync (upload) Documents for specified Project.
         /// </summary>
@@ -70,6 +71,7 @@ namespace amazon.lib
                 answer(r);
             });
         }
+#endif
 
         public static Task ProjectTeamRoleEditAsync(ralveto.ProjectReference projectReference, string uid, int role_id, Action<ResultInfo> answer = null)
         {
@@ -146,13 +148,13 @@ namespace amazon.lib
         }
 
         /// <summary>
-        /// migrate_id is nullable and is passed on unchanged to the inner request.
+        /// migrate_id is nullable; null is passed on as 0, which the inner request sends without a migrateId.
         /// </summary>
-        public static Task LicenseRoleDeleteAsync(ralveto.License.Reference licenseId, int role_id, int? migrate_id, Action<ResultInfo> answer = null)
+        public static Task LicenseRoleDeleteAsync(int licenseId, int role_id, int? migrate_id, Action<ResultInfo> answer = null)
         {
             return Task.Run(async () =>
             {
-                ResultInfo result = await LicenseRoleDeleteAsync(ResourceGuard.App.NewContext("Request_LicenseRoleDelete"), licenseId, role_id, migrate_id).ConfigureAwait(false);
+                ResultInfo result = await LicenseRoleDeleteAsync(ResourceGuard.App.NewContext("Request_LicenseRoleDelete"), licenseId, role_id, migrate_id ?? 0).ConfigureAwait(false);
                 if (answer != null)
                 {
                     await AsyncUtil.SynchronizationContextUI;

@@ -230,6 +230,8 @@ namespace ralveto.db
             // Names the AutoCAD plug-in (041 AutoCADEntityExport) uses.
             Integer = Int64, Length = DoubleLength, Area = DoubleArea, Volume = DoubleVolume, Boolean = Bool,
             Real = Double, // the Tekla plug-in (012)
+            // Names the Revit plug-in (045 RevitEntityExport) uses; a View value refers to another element.
+            Text = DisplayString, Number = Double, Angle = DoubleAngle, View = ReferenceId,
         }
     }
 }

@@ -12,6 +12,8 @@ namespace vim.Switchback
         // Name the AutoCAD plug-in (011) uses.
         success = Ok,
         OK = Ok, // the Tekla plug-in (012)
+        // Name the host bridges (021 Archicad, 009 Vectorworks) use.
+        SUPPORTED = Ok,
     }
 
     public enum MarkerVersion
@@ -37,5 +39,8 @@ namespace vim.Switchback
         ZoomHide = 10,
         // 007 (MicroStation) names.
         hide = Hide, isolate = Isolate,
+        // the Revit plug-in's (037 SwitchbackHelper) names
+        VisualOperationUnspecified = Pass, VisualOperationUnchanged = None, VisualOperationIsolate = Isolate,
+        VisualOperationUnisolate = 11, VisualOperationIsolateInTransparency = 12, VisualOperationIsolateInHalfTransparent = 13,
     }
 }

@@ -12,6 +12,7 @@ using ralveto.CDE;
 
 using Id = ralveto.CDE.Asite.Id;
 using ShortId = ralveto.CDE.Asite.ShortId;
+using LogStopwatch = ralveto.Utils.LogStopwatch;
 using asiteFolderInfo = ralveto.Project.CDEsCache.asiteFolderInfo;
 using asiteFileInfo = ralveto.Project.CDEsCache.asiteFileInfo;
 
@@ -27,10 +28,10 @@ namespace amazon.lib.CDE
          /// </summary>
          public async Task<TaskDownloadFilesMAO.Res> Task(
             Project project,
-            ralveto.Action _requestSkip = null,
+            Action<Project, Asite.Item, Asite.FileVersionShort, ResultInfo, Action<bool?>> _requestSkip = null,
             ralveto.ProgressAsyncInterface _progress = null)
          {
-            using (var tsw = LogStopwatch.New("asite.DownloadMAO", min_to_log_ms: 10))
+            using (var tsw = LogStopwatch.New("asite.DownloadMAO", min_total_time_ms_to_log: 10))
             {
                this.project = project;
                progress = _progress;
@@ -126,20 +127,20 @@ namespace amazon.lib.CDE
                               return task_res;
                            case ResCheck.Skip:
                               if (IsSkipCleanMAO(pif.Item2))
-                                 Instance.SetMAO(project, hostName, workspace, new List<Id> { new Id(fi.folder_id) });
+                                 Instance.SetMAO(project, hostName, workspace, new List<Id> { new Id(fi.folder_id) }, null, false);
                               break;
                            case ResCheck.Ok:
                               var fff = pif.Item3;
                               // An inactive folder loses its mark instead of being processed.
                               if (!fff.IsActive) // !exists
-                                 Instance.SetMAO(project, hostName, workspace, new List<Id> { new Id(fi.folder_id) });
+                                 Instance.SetMAO(project, hostName, workspace, new List<Id> { new Id(fi.folder_id) }, null, false);
                               else {
                                  if (!folders.ContainsKey(fff.id)) {
                                     // A folder rejected by checkFolder also loses its mark.
                                     if (checkFolder(pif.Item3))
                                        folders.Add(fff.id, fff);
                                     else
-                                       Instance.SetMAO(project, new List<Id> { new Id(fi.folder_id) });
+                                       Instance.SetMAO(project, new List<Id> { new Id(fi.folder_id) }, null, false);
                                  }
                               }
                               break;
@@ -198,7 +199,7 @@ namespace amazon.lib.CDE
                               return task_res;
                            case ResCheck.Skip:
                               if (IsSkipCleanMAO(pif2.Item2))
-                                 Instance.SetMAO(project, hostName, workspace, null, new List<Id> { fi.id });
+                                 Instance.SetMAO(project, hostName, workspace, null, new List<Id> { fi.id }, false);
                               break;
                         }
                      }
@@ -274,7 +275,7 @@ namespace amazon.lib.CDE
                                     var skip = await requestSkipAsync(files[item.indx].file, ffhp, item.resInfo);
                                     if (skip == true) {
                                        if (IsSkipCleanMAO(item.resInfo)) {
-                                          Instance.SetMAO(project, hostName, workspace, null, new List<Id> { fi.id });
+                                          Instance.SetMAO(project, hostName, workspace, null, new List<Id> { fi.id }, false);
                                        }
                                        item.resInfo = ResultInfo.Ok;
                                        files[item.indx].progress.set(1);
@@ -317,7 +318,7 @@ namespace amazon.lib.CDE
                                     long sizeTotal2 = 0, sizeCurrent2 = 0;
                                     // operationN ends up as the last file's operation, while the
                                     // sizes are summed over all files.
-                                    operationN = item2.progress.GetOperation(ref sizeTotal2, ref sizeCurrent2);
+                                    operationN = item2.progress.GetOperation(out sizeTotal2, out sizeCurrent2);
                                     sizeTotal += sizeTotal2;
                                     sizeCurrent += sizeCurrent2;
                                  }
