@@ -22,6 +22,7 @@ namespace amazon.lib.CDE
 {
     public partial class SharePoint : CDEBase
     {
+#if SHAREPOINT_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
 		public void RequestFileList(
 			Project                                                   project,
             string                                                    hostName,
@@ -30,15 +31,15 @@ namespace amazon.lib.CDE
 			Action<Project, ResultInfo, AnswerFolderInfo?>?           answer          = null
 		)
 		{
-			Log.WriteL();
-            Log.Write($"SP.RequestFileList {project.ProjectLinkInfo.title}");
+			Log.Write("SharePoint.RequestFileList");
+            Log.Write($"SP.RequestFileList {project.Title}");
            
             void doAnswer(
                 ResultInfo          resInfo,
                 AnswerFolderInfo?   folder
             )
             {
-                Log.Write($"> SP.RequestFileList {project.ProjectLinkInfo.title}: {resInfo}");
+                Log.Write($"> SP.RequestFileList {project.Title}: {resInfo}");
                 // The cache is touched only while the project is still valid. A successful listing
                 // overwrites the cached body. A failure that allows the cache replaces the folder
                 // with the last cached listing, if one exists.
@@ -73,7 +74,7 @@ namespace amazon.lib.CDE
                     }
                     else if (useCache(resInfo))
                     {
-                        project.cdesCache.try_transaction(dbc =>
+                        project.cdesCache.try_transaction_rollback(dbc =>
                         {
                             sharePointFolderInfo? dbfi = SharepointGetFolderInfo(dbc, folder_id, hostName, site);
                             if (dbfi != null && !string.IsNullOrEmpty(dbfi.body))
@@ -106,6 +107,18 @@ namespace amazon.lib.CDE
                 }
             );
         }
+#else
+		public void RequestFileList(
+			Project                                                   project,
+            string                                                    hostName,
+            string                                                    site,
+            string                                                    folder_id,
+			Action<Project, ResultInfo, AnswerFolderInfo?>?           answer          = null
+		)
+		{
+		    answer?.Invoke(project, new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null);
+		}
+#endif
 
 
         public void RequestFileDownloadByVersion(
@@ -207,7 +220,7 @@ namespace amazon.lib.CDE
                 }, false, true);
             }
 
-            requestFileVersions(project, hostName, site, file_id,
+            RequestFileVersions(project, hostName, site, file_id, false,
             (prj, resInfo, ans_vers) =>
             {
                 if (!resInfo.IsOk)
@@ -294,6 +307,7 @@ namespace amazon.lib.CDE
             });
         }
 
+#if SHAREPOINT_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
         void RequestFileDownloadGraphInt(
             Project project,
             string hostName,
@@ -412,6 +426,25 @@ namespace amazon.lib.CDE
                 }
             });
         }
+#else
+        void RequestFileDownloadGraphInt(
+            Project project,
+            string hostName,
+            string site,
+            SPFile file,
+            FileVersionShort? version,
+            Action<Project, ResultInfo, string?, FileExt?>? answer,
+            FileDownloadSrc src,
+            bool answerToMainThread = true,
+            int timeout = 0,
+            ProgressAsyncInterface? progress = null,
+            int numAttemps = 1,
+            int priority = 0
+            )
+        {
+            answer?.Invoke(project, new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null, null);
+        }
+#endif
 
         public static void GarbageCollect(
             Project                          project,
@@ -424,7 +457,7 @@ namespace amazon.lib.CDE
             // below treats any folder that reaches one of them through its parents as alive.
             var  alreadyCheckedFolderIds  = new HashSet<string>();
             bool hasRemovedSharePointData = false;
-            GetProjectHostNameAndSite(project, out string projectHostName, out string projectSite);
+            string projectHostName = null, projectSite = null; CheckProjectHostNameAndSite(project, ref projectHostName, ref projectSite);
             // fileMap starts as every cached file. Each pass below removes the files that are
             // still in use, and whatever is left is judged in the last pass.
             Dictionary<string, GCItem> fileMap = GetGCItems(project.cdesCache);
@@ -516,7 +549,7 @@ namespace amazon.lib.CDE
                 }
             });
 
-            project.cdesCache.try_transaction(dbc =>
+            project.cdesCache.try_transaction_rollback(dbc =>
             {
                 foreach (IContent content in all_content)
                 {
@@ -539,7 +572,7 @@ namespace amazon.lib.CDE
                 return ResultInfo.Ok;
             });
 
-            project.cdesCache.try_transaction(dbc =>
+            project.cdesCache.try_transaction_rollback(dbc =>
             {
                 // Folders flagged mao keep every file under them, including files in their
                 // subfolders, to any depth.
@@ -585,7 +618,7 @@ namespace amazon.lib.CDE
                 return ResultInfo.Ok;
             });
 
-            project.cdesCache.try_transaction(dbc =>
+            project.cdesCache.try_transaction_rollback(dbc =>
             {
                 // Files flagged mao are kept only where a cached folder without the mao flag lists
                 // them. A flagged folder has already kept its files in the previous pass.
@@ -635,7 +668,7 @@ namespace amazon.lib.CDE
             });
 
             List<Marker> markers = GetProjectMarkers(project);
-            project.cdesCache.try_transaction(dbc =>
+            project.cdesCache.try_transaction_rollback(dbc =>
             {
                 foreach (Marker marker in markers)
                 {
@@ -677,7 +710,7 @@ namespace amazon.lib.CDE
                 return ResultInfo.Ok;
             });
 
-            project.cdesCache.try_transaction(dbc =>
+            project.cdesCache.try_transaction_rollback(dbc =>
             {
                 foreach (KeyValuePair<string, GCItem> pair in fileMap)
                 {
