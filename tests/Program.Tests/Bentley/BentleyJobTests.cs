@@ -18,7 +18,7 @@ using Xunit;
 
 namespace Program.Tests.Bentley
 {
-    public class BentleyJobTests : IDisposable
+    public class BentleyJobs : MarshalByRefObject, IDisposable
     {
         static readonly Lazy<Evvirel.BentleyToEvvirel> plugin = new Lazy<Evvirel.BentleyToEvvirel>(() => new Evvirel.BentleyToEvvirel());
         readonly List<string> paths = new List<string>();
@@ -26,7 +26,7 @@ namespace Program.Tests.Bentley
         readonly DgnModel model;
         readonly Element column;
 
-        public BentleyJobTests()
+        public BentleyJobs()
         {
             var file = new DgnFile(dgn);
             model = file.CreateModel("Default", DgnModelType.Normal);
@@ -104,8 +104,6 @@ namespace Program.Tests.Bentley
         }
 
         class StringRow { public string Value { get; set; } }
-
-        [Fact]
         public void Job1_ExportThroughOnExport_WritesTheModelsElementsIntoTheProject()
         {
             var target = NewProject();
@@ -114,8 +112,6 @@ namespace Program.Tests.Bentley
             Assert.Equal(0, result.res);
             Assert.Equal(new[] { "C-1", "S-1" }, Marks(target.folder, target.revId, target.docId).OrderBy(m => m));
         }
-
-        [Fact]
         public void Job1_ASecondExportWhileOneRuns_IsRefusedAsAProtocolConflict()
         {
             var running = new Evvirel.ProgressBar(plugin.Value, _ => { }, new ProgressAsyncBase());
@@ -128,8 +124,6 @@ namespace Program.Tests.Bentley
             }
             finally { plugin.Value.exportProgress = null; }
         }
-
-        [Fact]
         public void Job2_ViewsAndSheetsAreListed_AndASheetIsExportedAsPdf()
         {
             byte[] reply = null;
@@ -147,8 +141,6 @@ namespace Program.Tests.Bentley
                 Assert.NotEmpty(pdf);
             }
         }
-
-        [Fact]
         public void Job3_FromIssue_SelectsTheNamedElement_AndIsolatesIt()
         {
             var request = new vim.Switchback.From3d_Request
@@ -167,8 +159,6 @@ namespace Program.Tests.Bentley
             Assert.Equal(column.ElementId, picked.ElementId);
             Assert.True(Session.Instance.IsIsolated);
         }
-
-        [Fact]
         public void Job3_From3dWithNothingSelected_ClearsTheSelectionAndTheIsolation()
         {
             SelectionSetManager.AddElement(column, model);
@@ -178,5 +168,31 @@ namespace Program.Tests.Bentley
             Assert.Equal(0u, SelectionSetManager.NumSelected());
             Assert.False(Session.Instance.IsIsolated);
         }
+
+        /// <summary>Runs one job in this instance, then disposes it.</summary>
+        public void RunJob(string name)
+        {
+            try { GetType().GetMethod(name).Invoke(this, null); }
+            catch (System.Reflection.TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
+            finally { Dispose(); }
+        }
+    }
+
+    /// <summary>The jobs, each run in the plug-in's own application domain: a host runs one plug-in per process (HostApp and the service client are process-wide).</summary>
+    public class BentleyJobTests
+    {
+        static readonly Lazy<AppDomain> domain = new Lazy<AppDomain>(() => AppDomain.CreateDomain("MicroStation plug-in", null, AppDomain.CurrentDomain.SetupInformation));
+
+        static void Run(string job)
+        {
+            var jobs = (BentleyJobs)domain.Value.CreateInstanceAndUnwrap(typeof(BentleyJobs).Assembly.FullName, typeof(BentleyJobs).FullName);
+            jobs.RunJob(job);
+        }
+
+        [Fact] public void Job1_ExportThroughOnExport_WritesTheModelsElementsIntoTheProject() => Run(nameof(BentleyJobs.Job1_ExportThroughOnExport_WritesTheModelsElementsIntoTheProject));
+        [Fact] public void Job1_ASecondExportWhileOneRuns_IsRefusedAsAProtocolConflict() => Run(nameof(BentleyJobs.Job1_ASecondExportWhileOneRuns_IsRefusedAsAProtocolConflict));
+        [Fact] public void Job2_ViewsAndSheetsAreListed_AndASheetIsExportedAsPdf() => Run(nameof(BentleyJobs.Job2_ViewsAndSheetsAreListed_AndASheetIsExportedAsPdf));
+        [Fact] public void Job3_FromIssue_SelectsTheNamedElement_AndIsolatesIt() => Run(nameof(BentleyJobs.Job3_FromIssue_SelectsTheNamedElement_AndIsolatesIt));
+        [Fact] public void Job3_From3dWithNothingSelected_ClearsTheSelectionAndTheIsolation() => Run(nameof(BentleyJobs.Job3_From3dWithNothingSelected_ClearsTheSelectionAndTheIsolation));
     }
 }

@@ -20,13 +20,13 @@ using UIView = Tekla.Structures.Model.UI.View;
 
 namespace Program.Tests.TeklaJobs
 {
-    public class TeklaJobTests : IDisposable
+    public class TeklaJobs : MarshalByRefObject, IDisposable
     {
         static readonly Lazy<Evvirel.TeklaPlugin> plugin = new Lazy<Evvirel.TeklaPlugin>(() => new Evvirel.TeklaPlugin(new ObneRen.EvvirelPluginExport()));
         readonly List<string> paths = new List<string>();
         readonly Beam column;
 
-        public TeklaJobTests()
+        public TeklaJobs()
         {
             TeklaModel.Store = new ModelStore { Info = new ModelInfo { ModelName = "example.db1", ModelPath = Path.GetTempPath() } };
             Tekla.Structures.Model.UI.ViewHandler.Views.Clear();
@@ -88,8 +88,6 @@ namespace Program.Tests.TeklaJobs
         }
 
         class StringRow { public string Value { get; set; } }
-
-        [Fact]
         public void Job1_ExportThroughOnExport_WritesThePartsIntoTheProject()
         {
             var target = NewProject();
@@ -103,8 +101,6 @@ namespace Program.Tests.TeklaJobs
             Assert.Equal(0, ExportArgs.Deserialize(reply).res);
             Assert.Equal(new[] { "S275", "S355" }, Values(target.folder, target.revId, target.docId, "Material").OrderBy(m => m));
         }
-
-        [Fact]
         public void Job2_ViewsAndDrawingsAreListed()
         {
             byte[] reply = null;
@@ -114,8 +110,6 @@ namespace Program.Tests.TeklaJobs
             var sheets = Evvirel.Sheets.GetListSheets();
             Assert.Equal(new[] { "[A1]-GA-Ground floor" }, sheets.Sheets.Select(s => s.name));
         }
-
-        [Fact]
         public void Job3_FromIssue_SelectsThePartNamedByItsIfcGuid_AndMovesTheCamera()
         {
             var ifcGuid = Evvirel.IfcGuidConversion.ConvertToIfcGuid(column.Identifier.GUID).value;
@@ -139,5 +133,29 @@ namespace Program.Tests.TeklaJobs
             Assert.Equal(-3 * 304.8, camera.Location.Y, 6);
             Assert.Equal(2 * 304.8, camera.Location.Z, 6);
         }
+
+        /// <summary>Runs one job in this instance, then disposes it.</summary>
+        public void RunJob(string name)
+        {
+            try { GetType().GetMethod(name).Invoke(this, null); }
+            catch (System.Reflection.TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
+            finally { Dispose(); }
+        }
+    }
+
+    /// <summary>The jobs, each run in the plug-in's own application domain: a host runs one plug-in per process (HostApp and the service client are process-wide).</summary>
+    public class TeklaJobTests
+    {
+        static readonly Lazy<AppDomain> domain = new Lazy<AppDomain>(() => AppDomain.CreateDomain("Tekla plug-in", null, AppDomain.CurrentDomain.SetupInformation));
+
+        static void Run(string job)
+        {
+            var jobs = (TeklaJobs)domain.Value.CreateInstanceAndUnwrap(typeof(TeklaJobs).Assembly.FullName, typeof(TeklaJobs).FullName);
+            jobs.RunJob(job);
+        }
+
+        [Fact] public void Job1_ExportThroughOnExport_WritesThePartsIntoTheProject() => Run(nameof(TeklaJobs.Job1_ExportThroughOnExport_WritesThePartsIntoTheProject));
+        [Fact] public void Job2_ViewsAndDrawingsAreListed() => Run(nameof(TeklaJobs.Job2_ViewsAndDrawingsAreListed));
+        [Fact] public void Job3_FromIssue_SelectsThePartNamedByItsIfcGuid_AndMovesTheCamera() => Run(nameof(TeklaJobs.Job3_FromIssue_SelectsThePartNamedByItsIfcGuid_AndMovesTheCamera));
     }
 }
