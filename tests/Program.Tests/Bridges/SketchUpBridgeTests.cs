@@ -1,0 +1,88 @@
+// Issue 15, SketchUp add-in (038, skAddin5): SketchUp's calls made as the extension makes them (OnStartUp5,
+// OnOpen5, its event handlers, the dll_* calls that stream the model) and the hub's export and switchback
+// requests as the hub makes them (through the add-in's SketchUPClient5).
+extern alias sketchup;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Program.Tests.Importers;
+using Xunit;
+using Addin = sketchup::Beldelin.skAddin5;
+using Client = sketchup::Beldelin.SketchUPClient5;
+
+namespace Program.Tests.Bridges
+{
+    [Collection(ImportersCollection.Name)]
+    public class SketchUpBridgeTests
+    {
+        sealed class SketchUpHost
+        {
+            public readonly Addin addin = new Addin();
+            public readonly List<object> shownIssues = new List<object>();
+            public int exportEvents;
+
+            public SketchUpHost(string file)
+            {
+                addin.OnExport5Event += code => { exportEvents++; StreamModel(); };
+                addin.OnCancel5Event += code => { };
+                addin.OnIssue3dEvent += data => shownIssues.Add(data);
+                addin.OnStartUp5("23.1.340");
+                addin.OnOpen5(file);
+            }
+
+            // One component (a wall) of two triangles, a material and one scene.
+            void StreamModel()
+            {
+                addin.ProgressBar("Export", 2, (int)vim.PB_command.START);
+                addin.dll_AddMaterial(new object[] { "Brick", null, 200, 80, 60, 0, 0.0 });
+                addin.dll_CreatePositionComponent(new object[] { 1.0, 0.0, 0.0, 0.0, 0.0, 1.0, 0.0, 0.0, 0.0, 0.0, 1.0, 0.0, 0.0, 0.0, 0.0, 1.0 }, "Wall", 7);
+                addin.dll_AddFace(2, new double[] { 0, 0, 0, 0, 0, 100, 0, 0, 1, 0, 100, 0, 80, 1, 1, 0, 0, 0, 0, 0, 100, 0, 80, 1, 1, 0, 0, 80, 0, 1 }, "def-wall");
+                addin.dll_PopTransform(7);
+                addin.dll_CreateViewpoints(new object[] { new object[] { "Scene 1", 0.0, -500.0, 60.0, 0.0, 1.0, 0.0, 0.0, 0.0, 1.0 } });
+                addin.dll_Finish();
+            }
+        }
+
+        [Fact]
+        public void StreamedModelIsExportedAnsweringTheHubsOnExport()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "Shed.skp");
+            using var prj = new ImporterProject(file);
+            var host = new SketchUpHost(file);
+            vim.ExportArgs answer = null;
+            Client.Instance.OnExport(null, vim.ExportArgs.SerializeToBytes(prj.ExportArgs()), b => answer = vim.ExportArgs.Deserialize(b), new ralveto.ProgressAsyncBase());
+            Client.Instance.exportProgress = null;
+            Assert.Equal(1, host.exportEvents);
+            Assert.NotNull(answer);
+            Assert.Equal(0, answer.res);
+            ImporterProject.AssertSceneWritten(prj);
+        }
+
+        [Fact]
+        public void NewIssueCarriesTheViewAndTheSelection()
+        {
+            var host = new SketchUpHost(Path.Combine(Path.GetTempPath(), "Shed.skp"));
+            var ok = host.addin.m_issueTracker.CreateNewIssue(new vim.SwitchbackLink(), null,
+                new double[] { 120.0, -240.0, 60.0, 0.0, 1.0, 0.0, 0.0, 0.0, 1.0 }, new object[] { "7" }, out var request);
+            Assert.True(ok);
+            Assert.Equal(10.0, request.Camera.Position.x, 6);   // 120 in = 10 ft
+            Assert.Equal(5.0, request.Camera.Position.y, 6);    // z up becomes y up
+            Assert.Single(request.VisualOperations);
+            Assert.False(host.addin.m_issueTracker.CreateNewIssue(null, null, new double[] { 1.0 }, null, out _));
+        }
+
+        [Fact]
+        public void SwitchbackShowsTheIssueInSketchUp()
+        {
+            var host = new SketchUpHost(Path.Combine(Path.GetTempPath(), "Shed.skp"));
+            var response = Client.Instance.From3d(new vim.Switchback.From3d_Request
+            {
+                Guid = "issue-7",
+                Selected = new List<vim.Switchback.Entity> { new vim.Switchback.Entity { AuthoringToolId = "7" } },
+            });
+            Assert.Equal(vim.Switchback.Result.SUPPORTED, response.Result);
+            Assert.Contains("issue-7", (string)host.shownIssues.Single());
+        }
+    }
+}
