@@ -39,7 +39,7 @@ namespace ExportToIFC
 
             var isClient = args.Length == 1 && args[0].Equals("--wait");
             var caller = isClient ? "viewer" : "console";
-            Statistic.Init();
+            Statistic.Init(Statistic.DefaultAutoSendTimeSec);
             Statistic.Add(vim.StatActionType.EXPORT_IFC, new Dictionary<string, string> { { "caller", caller } });
             Statistic.Post();
 
@@ -229,9 +229,9 @@ namespace ExportToIFC
 
         public static void startRuntime(string[] args)
         {
-            LogHelper.InitializeLog("ExportToIfc", null, null, Environment.ProcessPath, null, "{0}_{1}.log");
+            LogHelper.InitializeLog("ExportToIfc", null, null, typeof(Program).Assembly.Location, null, "{0}_{1}.log");
             Log.Write("Export to IFC, plugin revizion: {0}", typeof(Utils).Assembly.GetName().Version);
-            HostApp.set(HostApp.Runtime.DOTNETCORE, HostApp.Id.ExportIfcApp);
+            HostApp.set(HostApp.Runtime.PC, HostApp.Id.ExportIFC);
             ServiceClient.Singleton.Init(new AppExportIFCMaster(), ServiceClient.NewAppMirror);
         }
 

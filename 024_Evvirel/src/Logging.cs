@@ -1,6 +1,6 @@
 using amazon.lib;
 using DorviLin;
-using vib.Utils;
+using static ralveto.Utils;
 
 namespace Evvirel
 {

@@ -9,7 +9,6 @@ using application.logic;
 using aux;
 using documents;
 using documents.v2;
-using FileExportHelpers.Model;
 using issue;
 using issue.filter;
 using issue.status;
@@ -28,7 +27,6 @@ using UnityEngine.UI;
 using ralveto;
 using vim;
 using vim.Switchback;
-using static GUIMain4;
 using static SheetFullViewScreen.SheetMeasurementModeUI;
 using Vector2 = UnityEngine.Vector2;
 

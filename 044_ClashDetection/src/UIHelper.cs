@@ -8,8 +8,8 @@ using ui.common;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using ui5;
 using Object = UnityEngine.Object;
-using Toggle = ui.common.Toggle;
 
 public static class UIHelper
 {

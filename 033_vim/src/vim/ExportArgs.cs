@@ -10,6 +10,9 @@ namespace vim
     /// </summary>
     public class ExportArgs
     {
+        /// <summary>Outcomes written to res besides amazon.lib.Result's own codes (037's export answer).</summary>
+        public enum Result { Succeeded = 0, Canceled = 4 }
+
         #region Properties
 
         public ExportParams export_params { get; set; }
@@ -28,6 +31,8 @@ namespace vim
         public bool only_selected { get; set; }
 
         public int res { get; set; }
+        public const int RES_OK = 0;
+        public const int RES_ERROR = -1;
 
         public string error_message { get; set; }
 

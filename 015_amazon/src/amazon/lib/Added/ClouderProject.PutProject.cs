@@ -1,37 +1,20 @@
-// Written for the build: the two upload steps RevisionControl.CommitAsync hands to
-// WebStorage.Client.CommitProcessAsync ("PutNewProject4" for a project just created in the cloud,
-// "PutProject" for one that exists there); no file of the tree declares them. Both upload the project's
-// viewer branch through ClouderProject.CommitAsync, whose commit also writes the revision's scene
-// statistics (fillRevisionSceneStats) into the revision description sent to the server.
-using System.Linq;
+// Written from its caller (RevisionControl.CommitAsync, run inside WebStorage.ClientFactory.CommitProcessAsync
+// with commitClient set): no file of the tree holds PutNewProject4UpdateUploaderStats or
+// PutProjectUpdateUploaderStats. Both put the project's current branch to the cloud with CommitAsync (which
+// takes only the viewer branch and checks the user's rights when asked); for a new project there is no last
+// revision yet and the commit sends none. The tree keeps no uploader statistics beyond what the commit
+// reports on pr.
 using System.Threading.Tasks;
-using vim;
-using ralveto.db;
+using vim.AppOp;
 
 namespace amazon.lib
 {
-	internal partial class ClouderProject
-	{
-		internal Task<ResultInfo> PutNewProject4UpdateUploaderStats(vim.AppOp.Context ctx, vim.AppOp.IProgressReporter pr, bool checkPermissions)
-			=> putViewerBranchAsync(ctx, pr, checkPermissions);
+    internal partial class ClouderProject
+    {
+        internal Task<ResultInfo> PutNewProject4UpdateUploaderStats(Context ctx, IProgressReporter pr, bool checkPermissions)
+            => CommitAsync(ctx, pr, currentProjectRev, checkPermissions);
 
-		internal Task<ResultInfo> PutProjectUpdateUploaderStats(vim.AppOp.Context ctx, vim.AppOp.IProgressReporter pr, bool checkPermissions)
-			=> putViewerBranchAsync(ctx, pr, checkPermissions);
-
-		/// <summary>Commits the viewer branch; a project without one has nothing to upload (EmptyReference).</summary>
-		async Task<ResultInfo> putViewerBranchAsync(vim.AppOp.Context ctx, vim.AppOp.IProgressReporter pr, bool checkPermissions)
-		{
-			ProjectRev viewer = null;
-			var res = try_transaction_rollback(dbc =>
-			{
-				viewer = dbc.Table<ProjectRev>().FirstOrDefault(row => row.branch_type == ProjectBranchType.viewer);
-				return ResultInfo.Ok;
-			});
-			if (!res.IsOk)
-				return res;
-			if (viewer == null)
-				return new ResultInfo(Result.EmptyReference, "no viewer branch to upload");
-			return await CommitAsync(ctx, pr, viewer, checkPermissions).ConfigureAwait(false);
-		}
-	}
+        internal Task<ResultInfo> PutProjectUpdateUploaderStats(Context ctx, IProgressReporter pr, bool checkPermissions)
+            => CommitAsync(ctx, pr, currentProjectRev, checkPermissions);
+    }
 }
