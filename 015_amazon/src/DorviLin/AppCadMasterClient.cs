@@ -14,7 +14,7 @@ namespace DorviLin;
 /// Links the CAD document to one viewer. A marker, issue request or preview that arrives before the
 /// viewer is ready is held and sent once the link completes.
 /// </summary>
-public class AppCadMasterClient : AppMasterClient
+public partial class AppCadMasterClient : AppMasterClient
 {
     public string? documentActive;
     public string? modelActive;

@@ -25,6 +25,7 @@ namespace Program.Tests.Bridges
 
             public ArchicadHost(string sceneName)
             {
+                vim.HostApp.Restart();   // each host runs the add-in in its own process
                 bridge.OnStartUp("{\"releaseVersion\":4000,\"mainVersion\":27,\"language\":\"ENG\"}");
                 bridge.OnDocumentOpen(sceneName);
                 bridge.ShowExportDialog(OnExport, (json, show) => shownMarkers.Add(json), Location,

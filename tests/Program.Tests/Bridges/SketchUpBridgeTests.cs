@@ -27,6 +27,7 @@ namespace Program.Tests.Bridges
                 addin.OnExport5Event += code => { exportEvents++; StreamModel(); };
                 addin.OnCancel5Event += code => { };
                 addin.OnIssue3dEvent += data => shownIssues.Add(data);
+                vim.HostApp.Restart();   // each host runs the add-in in its own process
                 addin.OnStartUp5("23.1.340");
                 addin.OnOpen5(file);
             }

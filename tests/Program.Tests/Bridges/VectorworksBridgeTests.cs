@@ -24,6 +24,7 @@ namespace Program.Tests.Bridges
 
             public VectorworksHost(string file)
             {
+                vim.HostApp.Restart();   // each host runs the add-in in its own process
                 bridge.OnStartUp5("Vectorworks Architect", "2024 SP2");
                 bridge.OnDocumentChanged(file);
                 bridge.OnGetListOfViews("{\"VIEW\":[\"Top/Plan\"],\"SHEETS\":[\"A-101\",\"A-102\"],\"PLANS2D\":[]}");
