@@ -92,7 +92,7 @@ namespace Beldelin
             if (dispatcher == null || dispatcher.CheckAccess())
                 ask();
             else
-                dispatcher.Invoke(ask);
+                dispatcher.Invoke(DispatcherPriority.Normal, ask);
         }
 
         public void ExitApp(bool isOk)

@@ -28,8 +28,15 @@ namespace Program.Tests.Bridges
                 vim.HostApp.Restart();   // each host runs the add-in in its own process
                 bridge.OnStartUp("{\"releaseVersion\":4000,\"mainVersion\":27,\"language\":\"ENG\"}");
                 bridge.OnDocumentOpen(sceneName);
-                bridge.ShowExportDialog(OnExport, (json, show) => shownMarkers.Add(json), Location,
-                    sheet => 0, sheet => 0, sceneName);
+                // What ShowExportDialog stores before it asks the hub to start an export (the hub then
+                // sends OnExport); with no hub running in the tests the callbacks are handed in directly.
+                Bridge.exportCallback = OnExport;
+                Bridge.itOnMarkerViewCallback = (json, show) => shownMarkers.Add(json);
+                Bridge.GetProjectLocation = Location;
+                Bridge.openSheetCallback = sheet => 0;
+                Bridge.isSheetOpenCallback = sheet => 0;
+                Bridge.m_scene_name = sceneName;
+                bridge.exportProgress = null;
             }
 
             static string Location() =>

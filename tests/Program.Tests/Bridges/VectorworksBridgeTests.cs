@@ -28,8 +28,12 @@ namespace Program.Tests.Bridges
                 bridge.OnStartUp5("Vectorworks Architect", "2024 SP2");
                 bridge.OnDocumentChanged(file);
                 bridge.OnGetListOfViews("{\"VIEW\":[\"Top/Plan\"],\"SHEETS\":[\"A-101\",\"A-102\"],\"PLANS2D\":[]}");
-                bridge.ShowExportDialog5(OnExport, (json, show) => shownMarkers.Add(json), json => shownMarkers.Add(json),
-                    (ref double left, ref double top, ref double bottom, ref double angle) => { }, false);
+                // What ShowExportDialog5 stores before it asks the hub to start an export (the hub then
+                // sends OnExport); with no hub running in the tests the callbacks are handed in directly.
+                Bridge.m_exportCallback = OnExport;
+                Bridge.m_OnMarkerViewCallback = (json, show) => shownMarkers.Add(json);
+                Bridge.m_On2dIssueCallback = json => shownMarkers.Add(json);
+                Bridge.m_projectOriginCallback = (ref double left, ref double top, ref double bottom, ref double angle) => { };
             }
 
             // The plug-in streams one story and one wall, then finishes the export.
