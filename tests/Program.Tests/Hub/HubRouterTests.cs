@@ -102,7 +102,8 @@ namespace Program.Tests.Hub
             if (app == null) return "no " + to;
             var res = Task.Run(async () => await app.rpc.requestAsync(method, text == null ? null : Encoding.UTF8.GetBytes(text)));
             if (!res.Wait(15000)) return "timeout";
-            return res.Result.status + (res.Result.data == null ? "" : ": " + Encoding.UTF8.GetString(res.Result.data));
+            // RPC.Result has aliases (Ok/OK/ok), so Ok is named here rather than through ToString
+            return (res.Result.status == RPC.Result.Ok ? "Ok" : res.Result.status.ToString()) + (res.Result.data == null ? "" : ": " + Encoding.UTF8.GetString(res.Result.data));
         }
 
         public void Broadcast(string method, string text) => ServiceClient.Singleton.appMaster.rpc.actionBroadcast(method, Encoding.UTF8.GetBytes(text));
