@@ -197,7 +197,26 @@ namespace CloudServer
 		User signedIn(NameValueCollection prms, NameValueCollection headers)
 		{
 			var t = prms["ticket"] ?? headers["ticket"] ?? headers["Authorization"]?.Replace("Bearer ", "");
+			// signed requests carry signature, nonce and device id in the query or (device-id) in the headers
+			var sig = prms["signature"] ?? headers["signature"];
+			var nonce = prms["nonce"] ?? headers["nonce"];
+			if (t == null && sig != null && nonce != null)
+				t = tickets.Keys.FirstOrDefault(k => signature(nonce, k, signedPath, prms["device_id"] ?? headers["device-id"]) == sig);
 			return t != null && tickets.TryGetValue(t, out var u) ? u : null;
+		}
+
+		/// <summary>The path of the request being answered, as the client signs it ("/v5/...").</summary>
+		string signedPath;
+
+		/// <summary>The client's request signature (amazon.lib.Web.getSignature): the first 32 hex digits of
+		/// SHA1(hex(SHA1(nonce + token + path + device id)) + nonce); a signed-in client signs with its ticket's token.</summary>
+		static string signature(string nonce, string token, string path, string deviceId)
+		{
+			using (var sha1 = System.Security.Cryptography.SHA1.Create())
+			{
+				string hex(string text) => string.Concat(sha1.ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2")));
+				return hex(hex(nonce + token + path + deviceId) + nonce).Substring(0, 32);
+			}
 		}
 
 		JObject project(string id) => projects.FirstOrDefault(p => (string)p["id"] == id || (string)p["uuid"] == id);
@@ -206,6 +225,7 @@ namespace CloudServer
 		JObject api(string route, ReceivedRequest rec, JToken json, NameValueCollection headers)
 		{
 			var prms = rec.Params;
+			signedPath = "/" + rec.Route;
 			var parts = route.Split('/');
 
 			// licences: always refused

@@ -1,6 +1,4 @@
-// Issue 6 jobs 1, 3 and 4. Out of the test build (tests csproj) until 029 compiles whole: it waits for
-// amazon.lib Web/RevisionControl (Web.ShareOnlineGetMsg, CheckConnect*, OnSharedOnlineState, RevisionControl.OnCurrentUser*,
-// TicketCheckedAfterStartup, LoginCommonAsync, Login2fa, cloudProjectsPath; Added/RevisionControl.Lifetime.cs) and Utils.CreateTicket.
+// Issue 6 jobs 1-4: the hub (029) started the way its App starts it, with apps joining it through the core's ServiceClient.
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
@@ -13,18 +11,34 @@ using Xunit;
 namespace Program.Tests.Hub
 {
     /// <summary>
-    /// The hub started as its App does (ServiceServer.Begin, then WorkersQueue.update ticking under
-    /// the server's lock), with apps that join it through the program's own ServiceClient over the
-    /// named pipes. ServiceClient is one per process, so the second app runs in its own AppDomain.
+    /// The hub started as its App (ServiceApp.cs, App.OnStartup) starts it, minus the WPF parts (working-folder
+    /// lock dialog, DispatcherTimer): ServiceServer.Begin, the cloud folders, the online session (OnlineStart),
+    /// then WorkersQueue.update ticking under the server's lock as the timer does. The cloud is the loopback
+    /// server stand-in, found through custom-regions.json; the connection ping (to the fixed regions host)
+    /// goes there through the host's request hook, ralveto.WebRequestSimpleFactory.External.
+    /// Apps join it through the program's own ServiceClient over the named pipes; ServiceClient is one per
+    /// process, so each app runs in its own AppDomain.
     /// </summary>
     public sealed class HubFixture : IDisposable
     {
+        public const string User = "hub.user@example.com", Password = "secret";
+        public readonly CloudServer.CloudServer Server = new CloudServer.CloudServer().Start();
         private volatile bool run = true;
         private readonly Thread ticker;
 
         public HubFixture()
         {
+            // The stand-in is a plain-http test deployment: in the release mode every api call is https
+            // (WebStorage.Client.Settings.UseSSL), a test deployment takes the protocol from its region.
+            ralveto.Utils.GlobalConfig.SettingsMode = ralveto.Utils.GlobalConfig.Mode.Stage;
+            Server.AddUser(User, Password, "Hub User");
+            Server.WriteRegionsFile(ralveto.Utils.GlobalConfig.GetWorkingFolder());
+            ralveto.WebRequestSimpleFactory.External = () => new LoopbackRequest(Server.BaseUrl);
+
             Assert.True(ServiceServer.Singleton.Begin(), "hub did not start");
+            amazon.lib.RevisionControl.cloudProjectsPath = ralveto.Utils.GlobalConfig.GetWorkingFolder();
+            vim.MarkerAPI.Cache.FolderStorage.SetWorkingFolder(amazon.lib.RevisionControl.cloudProjectsPath);
+            amazon.lib.Web.SetCachedDownloadFolder(amazon.lib.RevisionControl.cloudProjectsPath);
             ticker = new Thread(() =>
             {
                 while (run)
@@ -35,13 +49,51 @@ namespace Program.Tests.Hub
                 }
             }) { IsBackground = true };
             ticker.Start();
+            lock (ServiceServer.Singleton)
+                ServiceServer.Singleton.appShare.OnlineStart();
         }
 
         public void Dispose()
         {
             run = false;
             ServiceServer.Singleton.router?.Stop();
+            ralveto.WebRequestSimpleFactory.External = null;
+            Server.Dispose();
+            ralveto.Utils.GlobalConfig.SettingsMode = ralveto.Utils.GlobalConfig.Mode.Prod;
         }
+    }
+
+    /// <summary>The host's simple request (as a platform plugs it into WebRequestSimpleFactory.External), sent to
+    /// the loopback server whatever host the URL names.</summary>
+    public sealed class LoopbackRequest : ralveto.IWebRequestSimpleWrap
+    {
+        private readonly string baseUrl;
+        public LoopbackRequest(string baseUrl) { this.baseUrl = baseUrl; }
+        public string Url { get; set; }
+        public bool KeepAlive { get; set; }
+        public int Timeout { get; set; }
+        public string UserAgent { get; set; }
+        public string ContentType { get; set; }
+        public byte[] ContentData { get; set; }
+        public byte[] ResponceData { get; private set; }
+        public string ExceptionMessage { get; private set; }
+        public string CertificateFilePath => null;
+
+        public ralveto.IWebRequestSimpleWrap RequestSync()
+        {
+            try
+            {
+                using (var client = new System.Net.WebClient())
+                {
+                    var url = baseUrl + new Uri(Url).PathAndQuery.TrimStart('/');
+                    ResponceData = ContentData is { Length: > 0 } ? client.UploadData(url, ContentData) : client.DownloadData(url);
+                }
+            }
+            catch (Exception e) { ExceptionMessage = e.Message; }
+            return this;
+        }
+
+        public void RequestAsync(Action<ralveto.IWebRequestSimpleWrap> answer) => Task.Run(() => answer?.Invoke(RequestSync()));
     }
 
     [CollectionDefinition("Hub")]
@@ -55,6 +107,19 @@ namespace Program.Tests.Hub
         public void rpcEcho(AppCommon from, byte[] data, Action<byte[]> answer)
         {
             answer(Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(data) + " from " + config.appname + " to " + from.config.appname));
+        }
+    }
+
+    /// <summary>An app whose sign-in goes through the hub: on each connect it hands the cloud session to the hub's
+    /// share app, as the viewer's master (AppViewerMaster.OnConnected) does.</summary>
+    public class SessionMaster : TestMaster
+    {
+        public SessionMaster(AppConfig config) : base(config) { }
+
+        public override void OnConnected(AppClient app)
+        {
+            base.OnConnected(app);
+            webShareFullOnlineOnConnected();
         }
     }
 
@@ -72,15 +137,54 @@ namespace Program.Tests.Hub
         private readonly TaskCompletionSource<bool> gone = new TaskCompletionSource<bool>();
         private RPC.Locker locker;
 
-        public bool Start(string name, AppType type, AppType watched)
+        public bool Start(string name, AppType type, AppType watched, bool online = false)
         {
-            var master = new TestMaster(new AppConfig(name) { type = type });
+            TestMaster master;
+            if (online)
+            {
+                // The app's start (AppEntryPointBase.RunAsync) with the online state mirrored from the hub,
+                // and its main loop ticking.
+                amazon.lib.Web.CheckConnectStart(true);
+                new Thread(() => { while (true) { vim.WorkersQueue.update(); Thread.Sleep(20); } }) { IsBackground = true }.Start();
+                master = new SessionMaster(new AppConfig(name) { type = type });
+            }
+            else
+                master = new TestMaster(new AppConfig(name) { type = type });
             ServiceClient.Singleton.Init(master, m => m.config?.type is AppType.Editor or AppType.SchedulerService ? new TestMirror(m.router_id, m.config) : ServiceClient.NewAppMirror(m));
             master.ActionOnDisconnected += a => { if (a.config.type == watched) gone.TrySetResult(!a.IsConnected); };
             var done = new ManualResetEventSlim();
             bool ok = false;
             ServiceClient.Singleton.Begin(10, tryStartService: false, onConnectedCallback: r => { ok = r; done.Set(); });
-            return done.Wait(15000) && ok;
+            if (!done.Wait(15000) || !ok)
+                return false;
+            return !online || Task.Run(() => WaitShare() && ServiceClient.Singleton.appMaster is AppMasterClient m && m.webShareOnlineRequestStateAsync().Result).Wait(30000);
+        }
+
+        private static bool WaitShare()
+        {
+            for (int i = 0; i < 500 && ((AppMasterClient)ServiceClient.Singleton.appMaster).appShare == null; i++)
+                Thread.Sleep(20);
+            return ((AppMasterClient)ServiceClient.Singleton.appMaster).appShare != null;
+        }
+
+        // The cloud session as the app sees it (its sign-in calls go to the hub).
+        public bool? Online => amazon.lib.Web.IsConnected;
+        public string UserEmail => vim.UserInfo.IsLogin ? vim.UserInfo.CurrentUserEMail : null;
+        public string Ticket => vim.UserInfo.CurrentTicket?.Value;
+
+        public string LogIn(string user, string password, string regionsJson)
+        {
+            var region = vim.ServerNodes.FromJson(regionsJson).GetServerInfoById(CloudServer.CloudServer.RegionId);
+            var t = amazon.lib.RevisionControl.LoginCommonAsync(new vim.AppOp.Context("LogIn"), user, password.ToCharArray(), region, true);
+            return !t.Wait(30000) ? "timeout" : t.Result.ok.IsOk ? "Ok" : t.Result.ok.res.ToString();
+        }
+
+        public void CheckTicket() => amazon.lib.Web.sharedOnlineForceCheckTicketDelegate?.Invoke();
+
+        public string LogOut()
+        {
+            var t = amazon.lib.RevisionControl.LogoutAsync(new vim.AppOp.Context("LogOut"));
+            return !t.Wait(30000) ? "timeout" : t.Result.IsOk ? "Ok" : t.Result.res.ToString();
         }
 
         public int PeerId => ServiceClient.Singleton.appMaster.PeerID;
@@ -149,12 +253,12 @@ namespace Program.Tests.Hub
     {
         private readonly System.Collections.Generic.List<AppDomain> domains = new System.Collections.Generic.List<AppDomain>();
 
-        protected RemoteApp StartApp(string name, AppType type, AppType watched = AppType.Unknown)
+        protected RemoteApp StartApp(string name, AppType type, AppType watched = AppType.Unknown, bool online = false)
         {
             var domain = AppDomain.CreateDomain(name + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
             domains.Add(domain);
             var app = (RemoteApp)domain.CreateInstanceAndUnwrap(typeof(RemoteApp).Assembly.FullName, typeof(RemoteApp).FullName);
-            Assert.True(app.Start(name, type, watched), name + " did not connect to the hub");
+            Assert.True(app.Start(name, type, watched, online), name + " did not connect to the hub");
             return app;
         }
 
@@ -224,6 +328,55 @@ namespace Program.Tests.Hub
                 first.ReleaseLock();
                 Assert.Equal("Lock", second.NextLockEvent());
                 second.ReleaseLock();
+            }
+            finally
+            {
+                StopApps();
+            }
+        }
+    }
+
+    [Collection("Hub")]
+    public class HubSessionTests : HubTestBase
+    {
+        private readonly HubFixture hub;
+        public HubSessionTests(HubFixture hub) { this.hub = hub; }
+
+        [Fact]
+        public void LogInThroughTheHubTicketCheckAndLogOutReachEveryApp()
+        {
+            var viewer = StartApp("Viewer", AppType.Editor, online: true);
+            var scheduler = StartApp("Scheduler", AppType.SchedulerService, online: true);
+            try
+            {
+                // The hub reached the cloud and told the apps it is online.
+                Assert.True(viewer.Online);
+                Assert.True(scheduler.Online);
+
+                Assert.NotEqual("Ok", viewer.LogIn(HubFixture.User, "wrong", hub.Server.RegionsJson()));
+                Assert.Null(vim.UserInfo.CurrentUser);
+                Assert.Null(scheduler.UserEmail);
+
+                Assert.Equal("Ok", viewer.LogIn(HubFixture.User, HubFixture.Password, hub.Server.RegionsJson()));
+                Assert.Equal(HubFixture.User, vim.UserInfo.CurrentUserEMail);
+                // Every app is told the session: the one that signed in and the others.
+                Assert.Equal(HubFixture.User, WaitFor(() => viewer.UserEmail));
+                Assert.Equal(HubFixture.User, WaitFor(() => scheduler.UserEmail));
+                Assert.Equal(vim.UserInfo.CurrentTicket.Value, scheduler.Ticket);
+
+                // The app asks the hub to check the ticket with the cloud (the hub lets one check run per 10 s).
+                for (int i = 0; i < 60 && !amazon.lib.RevisionControl.TicketCheckedAfterStartup; i++)
+                {
+                    viewer.CheckTicket();
+                    Thread.Sleep(500);
+                }
+                Assert.True(amazon.lib.RevisionControl.TicketCheckedAfterStartup, "the hub did not check the ticket");
+                Assert.Contains(hub.Server.Requests, r => r.Route.EndsWith("auth/check"));
+
+                Assert.Equal("Ok", viewer.LogOut());
+                Assert.Equal("out", WaitFor(() => vim.UserInfo.CurrentUser == null ? "out" : null));
+                Assert.Equal("out", WaitFor(() => scheduler.UserEmail == null ? "out" : null));
+                Assert.Contains(hub.Server.Requests, r => r.Route.EndsWith("auth/withdraw"));
             }
             finally
             {

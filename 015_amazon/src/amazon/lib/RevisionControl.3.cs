@@ -51,6 +51,13 @@ namespace amazon.lib
     public static async Task<ResultInfo> RequestLogoutAsync(Context ctx)
     {
       var (res, _) = await RequestTryAsync(ctx, Methods.userLogout).ConfigureAwait(false);
+      // the session is set to null as LogoutAsync does it (the hub's Usr saves the login after this without a ticket)
+      await AsyncUtil.UI;
+      if (vim.UserInfo.CurrentUser != null)
+      {
+        vim.UserInfo.CurrentUser = null;
+        InvokeOnCurrentUserLogout(false);
+      }
       return res;
     }
 
