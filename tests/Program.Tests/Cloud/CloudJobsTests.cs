@@ -21,6 +21,7 @@ namespace Program.Tests.Cloud
 
         public CloudJobsTests()
         {
+            LocalDeployment();
             server.AddUser(User, Password, "Test User");
             var folder = ralveto.Utils.GlobalConfig.WorkingFolder;
             Directory.CreateDirectory(folder);
@@ -29,6 +30,20 @@ namespace Program.Tests.Cloud
         }
 
         public void Dispose() => server.Dispose();
+
+        /// <summary>
+        /// The state a plain-http local deployment leaves the client in: the storage/API scheme comes
+        /// from WebStorage.Client.Settings.UseSSL (set from the storage endpoint's protocol), and the
+        /// connection state from Web's ping of the fixed regions host (Web.EvvirelDomainPing), which no
+        /// test reaches; both setters are private, so they are set as those paths would set them.
+        /// </summary>
+        static void LocalDeployment()
+        {
+            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+            typeof(amazon.lib.WebStorage.Client.Settings).GetProperty("UseSSL", flags).GetSetMethod(true).Invoke(amazon.lib.WebStorage.Client.settings, new object[] { false });
+            if (Web.IsConnected != true)
+                typeof(Web).GetProperty("IsConnected", flags).GetSetMethod(true).Invoke(null, new object[] { (bool?)true });
+        }
 
         static vim.AppOp.Context NewContext() => new vim.AppOp.Context("CloudJobsTests");
 
