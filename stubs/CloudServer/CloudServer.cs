@@ -194,10 +194,28 @@ namespace CloudServer
 			return o;
 		}
 
+		ReceivedRequest current;
+
 		User signedIn(NameValueCollection prms, NameValueCollection headers)
 		{
 			var t = prms["ticket"] ?? headers["ticket"] ?? headers["Authorization"]?.Replace("Bearer ", "");
-			return t != null && tickets.TryGetValue(t, out var u) ? u : null;
+			if (t != null) return tickets.TryGetValue(t, out var u) ? u : null;
+			// Web signs each request with the ticket's token (Web.getSignature): the user is the ticket whose signature matches
+			string sig = prms["signature"] ?? headers["signature"], nonce = prms["nonce"] ?? headers["nonce"] ?? "",
+				device = prms["device_id"] ?? headers["device-id"] ?? "";
+			if (sig == null || current == null) return null;
+			var path = "/" + current.Route;
+			return tickets.Where(kv => signature(nonce + kv.Key + path + device, nonce) == sig).Select(kv => kv.Value).FirstOrDefault();
+		}
+
+		static string signature(string text, string nonce)
+		{
+			using (var sha1 = System.Security.Cryptography.SHA1.Create())
+			{
+				string hex(byte[] b) => string.Concat(b.Select(x => x.ToString("x2")));
+				var first = hex(sha1.ComputeHash(Encoding.UTF8.GetBytes(text)));
+				return hex(sha1.ComputeHash(Encoding.UTF8.GetBytes(first + nonce))).Substring(0, 32);
+			}
 		}
 
 		JObject project(string id) => projects.FirstOrDefault(p => (string)p["id"] == id || (string)p["uuid"] == id);
@@ -206,6 +224,7 @@ namespace CloudServer
 		JObject api(string route, ReceivedRequest rec, JToken json, NameValueCollection headers)
 		{
 			var prms = rec.Params;
+			current = rec;
 			var parts = route.Split('/');
 
 			// licences: always refused
@@ -263,7 +282,9 @@ namespace CloudServer
 					p["id"] = nextId++;
 					p["uuid"] = Guid.NewGuid().ToString();
 					p["created"] = p["updated"] = DateTime.UtcNow.ToString("o");
-					p["owner"] = new JObject { ["fullname"] = signedIn(prms, headers)?.fullname ?? "" };
+					var owner = signedIn(prms, headers);
+					p["owner"] = new JObject { ["id"] = owner?.id ?? 0, ["fullname"] = owner?.fullname ?? "" };
+					p["role"] = new JObject { ["class"] = "owner" };
 					p["revision"] = null;
 					projects.Add(p);
 					revisions[(int)p["id"]] = new List<JObject>();
@@ -300,14 +321,16 @@ namespace CloudServer
 			{
 				if (parts.Length == 4 && parts[1] == "revision" && (parts[3] == "commit" || parts[3] == "commit_and_transfer"))
 				{
-					var p = project(parts[2]);
+					// ClouderProject commits by the revision's uuid (its branch uuid); a project id/uuid commits its last revision
+					var p = project(parts[2]) ?? projects.FirstOrDefault(x => revisions[(int)x["id"]].Any(r => (string)r["uuid"] == parts[2]));
 					if (p == null) return fail(PROJECT_NOT_EXISTS, "project not found");
 					var list = revisions[(int)p["id"]];
 					if (list.Count == 0) return fail(INVALID_PARAMS, "no revision to commit");
-					var last = list[list.Count - 1];
+					var last = list.FirstOrDefault(r => (string)r["uuid"] == parts[2]) ?? list[list.Count - 1];
 					last["committed"] = true;
 					foreach (var kv in paramsObject(prms, json)) last[kv.Key] = kv.Value;
-					p["revision"] = new JObject { ["number"] = last["number"], ["project_version"] = last["project_version"] };
+					p["revision"] = new JObject { ["number"] = last["number"], ["project_version"] = last["project_version"], ["description"] = last["description"],
+						["created"] = last["created"], ["author"] = last["author"] };
 					p["updated"] = DateTime.UtcNow.ToString("o");
 					return ok(last);
 				}
@@ -324,13 +347,19 @@ namespace CloudServer
 						r["number"] = revs.Count + 1;
 						r["uuid"] = (string)r["uuid"] ?? Guid.NewGuid().ToString();
 						r["created"] = DateTime.UtcNow.ToString("o");
+						var author = signedIn(prms, headers);
+						r["author"] = new JObject { ["id"] = author?.id ?? 0, ["fullname"] = author?.fullname ?? "" };
 						revs.Add(r);
 						return ok(r);
 					}
 					case "revisions":
 					{
+						// paged as Web's WebPaginatedRequestHandler reads it: { pages, data: [...] } for page/limit of the from..to range
 						int from = int.TryParse(prms["from"], out var f) ? f : 0, to = int.TryParse(prms["to"], out var t) ? t : int.MaxValue;
-						return ok(new JArray(revs.Where(r => (int)r["number"] >= from && (int)r["number"] <= to)));
+						int page = int.TryParse(prms["page"], out var pg) ? pg : 0, limit = int.TryParse(prms["limit"], out var l) && l > 0 ? l : 1000;
+						var range = revs.Where(r => (int)r["number"] >= from && (int)r["number"] <= to).ToList();
+						return ok(new JObject { ["count"] = range.Count, ["pages"] = Math.Max(1, (range.Count + limit - 1) / limit), ["limit"] = limit,
+							["data"] = new JArray(range.Skip(page * limit).Take(limit)) });
 					}
 					case "issues":
 						return ok(new JArray(issues.Where(i => (string)i["project_id"] == (string)proj["id"] || (string)i["project_id"] == (string)proj["uuid"]
