@@ -192,6 +192,16 @@ namespace Program.Tests.Cloud
         }
 
         [Fact]
+        public void HardwareReport_WithoutWmi_FallsBack()
+        {
+            // 039's Win.Configure installs the WMI hardware report; under Mono WMI is absent and its own fallbacks answer
+            Win.Configure();
+            var info = ralveto.Utils.GetHardwareInfo();
+            Assert.Equal("desktop", info.device_model);
+            Assert.False(string.IsNullOrEmpty(info.system_memory));
+        }
+
+        [Fact]
         public async Task LogIn_WrongPasswordIsRefused()
         {
             var (ok, _, _, _) = await RevisionControl.LoginCommonAsync(NewContext(), User, "wrong".ToCharArray(), region, false);
