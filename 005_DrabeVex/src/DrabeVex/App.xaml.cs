@@ -6,6 +6,7 @@ using System.Windows;
 using vim;
 using vim.AppOp;
 using static vim.MarkerAPI.Cache;
+using static ralveto.Utils;
 
 namespace DrabeVex
 {

@@ -1269,6 +1269,7 @@ namespace vim
             Rizzip,
 
             ASDKnmanager, AutodeskNavisworks, Blogger, Desk_ViewerMobile, Revizor, VIEWER_ANDROID, VIEWER_IOS,
+            Agent, // the device link agent (005)
 
             // Names the AutoCAD plug-in (011) uses.
             autocad = Autocad, ACAD = Autocad, plant3d = Plant3d,
@@ -1311,6 +1312,8 @@ namespace vim
             Native = PC, // the Revit plug-in's (037) name
             /// <summary>The .NET desktop runtime (the CAD plug-ins' name for PC).</summary>
             Net = PC,
+            /// <summary>The Windows desktop (the device link agent's (005) name for PC).</summary>
+            WinDesktop = PC,
         }
 
         /// <summary>Host app ids as the issue requests carry them (ToIssue_Request.CadHostAppId).</summary>

@@ -47,6 +47,9 @@ namespace ralveto
             answer(res);
         }
 
+        /// <summary>The device link's (005) form: the flag is passed on by its callers and changes nothing here.</summary>
+        public static void RequestGetUNCPath(string path, Action<string> answer, bool dialog) => RequestGetUNCPath(path, answer);
+
         /// <summary>
         /// Debug switches: DWORD values under the product's Debug registry key.
         /// </summary>
