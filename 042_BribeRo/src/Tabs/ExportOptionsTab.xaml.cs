@@ -8,13 +8,13 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Xml.Linq;
 using DorviLin;
-using DorviLin.Utils;
 using Scheduler.Library.Extensions;
 using SharedGui;
 using SharedGui.CustomControls;
 using SharedGui.Helpers;
 using vim;
 using vimexp;
+using ComboBox = System.Windows.Controls.ComboBox;
 
 namespace BribeRo.Tabs
 {

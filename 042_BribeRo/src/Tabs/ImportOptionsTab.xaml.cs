@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
 using amazon.lib;
-using OptionsTabs;
+using static BribeRo.Tabs.OptionsTabs;
 using DorviLin;
 using SharedGui;
 using SharedGui.Helpers;

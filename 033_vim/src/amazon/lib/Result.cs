@@ -329,5 +329,7 @@ namespace amazon.lib
 		PROTOCOL_ERROR = ProtocolError, STOPED = Failed, Skipped = Skip, Fail = Failed, FailException = Exception,
 		// the Revit plug-in's (037) export outcomes
 		InnerSuccess = 20, Warning = 21, Interrupted = UserCancel, CancelledByUser = UserCancel, RevitException = -238,
+		// 042's import history (UITask): the stored import results under their E- names
+		ECancel = UserCancel, EOk = Ok, EOfflineCancel = Offline, EAuthDeny = AccessDeniedByAuth, EExceptionError = Exception, EFileVersion = WrongVersion,
 	}
 }
