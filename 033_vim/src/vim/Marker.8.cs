@@ -1303,6 +1303,8 @@ namespace vim
             BCF,
             TWO_D,
             THREE_D,
+            // The kinds 042's issue export writes by name (SMarkersHelper.GetIdentificationType); BCF is shared.
+            Issue, ClashTest, Plan, Camera,
         }
     }
 }
