@@ -1269,6 +1269,7 @@ namespace vim
             Rizzip,
 
             ASDKnmanager, AutodeskNavisworks, Blogger, Desk_ViewerMobile, Revizor, VIEWER_ANDROID, VIEWER_IOS,
+            Agent, // the device link agent (005)
 
             // the export supervisor (016) that runs Revit for scheduled exports
             RVTBuilder,
@@ -1315,6 +1316,8 @@ namespace vim
             Standalone = PC, // the export supervisor (016): a windowless program of its own
             /// <summary>The .NET desktop runtime (the CAD plug-ins' name for PC).</summary>
             Net = PC,
+            /// <summary>The Windows desktop (the device link agent's (005) name for PC).</summary>
+            WinDesktop = PC,
         }
 
         /// <summary>Host app ids as the issue requests carry them (ToIssue_Request.CadHostAppId).</summary>

@@ -332,5 +332,7 @@ namespace amazon.lib
 		InnerSuccess = 20, Warning = 21, Interrupted = UserCancel, CancelledByUser = UserCancel, RevitException = -238,
 		// the export supervisor's (016) exit codes: user_error is an export that ended with notes for the user
 		user_error = Warning, ERR_CANCEL = UserCancel, ERR_OTHER = UnexpectedError, ERR_HOST_NOT_SUPPORTED = NotSupported,
+		// 042's import history (UITask): the stored import results under their E- names
+		ECancel = UserCancel, EOk = Ok, EOfflineCancel = Offline, EAuthDeny = AccessDeniedByAuth, EExceptionError = Exception, EFileVersion = WrongVersion,
 	}
 }
