@@ -30,6 +30,8 @@ namespace vimexp
             Elements = Elems, Instances = Inst, mesh = Polymesh, LogRpc = RPC, MirrorLinks = AddMirroredProps,
             Transforms = 1 << 3, MatManipulations = 1 << 8, Shared = 1 << 9, UseOldUUIDLogic = 1 << 10,
             UnprocessedParams = 1 << 12, UseSheetMatchingLog = 1 << 13,
+            // The FBX importer's (025) name for a plain node instance.
+            node_instance = None,
         }
 
         public struct Node

@@ -81,6 +81,8 @@ namespace vimexp
 			NORMAL_MAP_NONE = NMT_UNKNOWN,
 			NORMAL_MAP_OPENGL = NMT_NORMALMAP,
 			NORMAL_MAP_DIRECTX = 3,
+			// 025 (FBX) names: a normal map, or a bump (height) map.
+			Common = NMT_NORMALMAP, Bump = NMT_HEIGHTMAP,
 		}
 
 		public vim.Vector3 tint_color;

@@ -5,6 +5,8 @@ using FbxWrapper;
 using vim;
 using vim.Vimexp2;
 using vimexp;
+using Vector2 = vim.Vector2;
+using Vector3 = vim.Vector3;
 
 namespace ImportFBX
 {

@@ -10,7 +10,9 @@ using ralveto;
 using FbxWrapper;
 using static ralveto.Utils;
 using Guid = vimexp.Guid;
-using Matrix4 = vib.Matrix4;
+using Matrix4 = ralveto.Matrix4;
+using Project = vimexp.Project;
+using NodeData = vimexp.NodeData;
 using Scene = vimexp.Scene;
 
 namespace ImportFBX

@@ -1,4 +1,5 @@
 using FbxWrapper;
+using amazon.lib;
 using vim;
 using vimexp;
 using Scene = FbxWrapper.Scene;

@@ -95,7 +95,7 @@ namespace ImportFBX
             // Throws if no argument is given. The path is broadcast so the suite knows which file
             // this helper holds.
             imported_file_path = args[0];
-            (ServiceClient.Singleton.appMaster as AppMaster).PostAsBroadcast(new SMarkerApi() { code = SMarkerApi.Code.FBX, file_name = imported_file_path, result = 0 });
+            (ServiceClient.Singleton.appMaster as AppMaster).PostAsBroadcast(new SMarkerApi() { code = SMarkerApi.Code.OnDocumentOpened, file_name = imported_file_path, result = 0 });
         }
     }
 }

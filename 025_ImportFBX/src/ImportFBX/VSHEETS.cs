@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using ralveto;
 using vimexp;
+using Project = vimexp.Project;
 using vim;
 using System.Dynamic;
 using System.IO;

@@ -2,6 +2,7 @@ using FbxWrapper;
 using vim;
 using vim.Vimexp2;
 using vimexp;
+using Project = vimexp.Project;
 using ralveto;
 using ralveto.db;
 

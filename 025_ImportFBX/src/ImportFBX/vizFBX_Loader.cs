@@ -7,6 +7,9 @@ using System.Collections.Generic;
 using System.IO;
 using vim;
 using vimexp;
+using Scene = FbxWrapper.Scene;
+using Vector3 = vim.Vector3;
+using BoundingBoxXYZ = vim.BoundingBoxXYZ;
 
 
 namespace ImportFBX
@@ -24,7 +27,7 @@ namespace ImportFBX
         public static Scene m_model = null;
         public static string m_fbx_path;
 
-        public static vimexp.Guid Fake_color = null;
+        public static vimexp.Guid Fake_color = default;
 
         /// <summary>
         /// Returns S_OK or E_FAIL results rather than throwing; the outer catch turns anything that

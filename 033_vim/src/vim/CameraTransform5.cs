@@ -269,6 +269,8 @@ namespace vim {
             CameraType_Ortho = Orthogonal,
             // 007 (MicroStation) names.
             perspective = Perspective, orthographic = Orthogonal,
+            // 025 (FBX): a perspective camera orbiting freely.
+            FreeOrbit = Perspective,
             PERSPECTIVE = Perspective, // name the Archicad bridge (021) uses
             ORTHOGRAPHIC = Orthogonal, // the Revit plug-in's (037) name
         }

@@ -1278,6 +1278,8 @@ namespace vim
             TEKLA = Tekla,
             // Names the host bridges use (021 Archicad, 009 Vectorworks, 038 SketchUp).
             ARCHICAD = Archicad, HI_VectorWorks = VectorWorks, SKP = Sketchup,
+            // The FBX importer's (025) name.
+            FBX = ImportFBX,
 
             Undefined = -1, // no host app stored
         }
@@ -1311,6 +1313,8 @@ namespace vim
             Native = PC, // the Revit plug-in's (037) name
             /// <summary>The .NET desktop runtime (the CAD plug-ins' name for PC).</summary>
             Net = PC,
+            /// <summary>A standalone desktop process (the FBX importer's, 025, name for PC).</summary>
+            Standalone = PC,
         }
 
         /// <summary>Host app ids as the issue requests carry them (ToIssue_Request.CadHostAppId).</summary>

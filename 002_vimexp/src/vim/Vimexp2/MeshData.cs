@@ -48,6 +48,7 @@ namespace vim.Vimexp2 {
         /// <summary>
         /// The first mesh added sets meshId; extra meshes only raise the count.
         /// </summary>
+        public void AddMesh(vMesh _mesh) => AddMesh(_mesh, false); // 025 (FBX): a mesh of its own, not an extra
         public void AddMesh(vMesh _mesh, bool extra) {
             if(meshId < 0) {
                 meshId = _mesh.InstanceId;

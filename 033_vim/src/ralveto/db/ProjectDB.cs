@@ -254,6 +254,8 @@ namespace ralveto.db
 		// Names the MicroStation plug-in (007) gives its element and level nodes; the Revit plug-in's (037) element nodes too.
 		Element = Geometry, In_Model_DocumentSet = Layer,
 		CompositeElementWithGeometry = Composite, FamilyType = RevitFamily,
+		// The FBX importer's (025) name for a scene node with its mesh.
+		Feature = Geometry,
 	}
 
 	public enum ImportRecordType

@@ -31,6 +31,7 @@ namespace vim
         public double LenghtSquared => LenghtSq();
         /// <summary>A copy in the same axes: the exporters' native (CAD) coordinates are the scene's.</summary>
         public Vector3d FromNative() => this;
+        public T FromNative<T>() => (T)(object)FromNative(); // 025 (FBX) names the result type
         public double magnitude => Lengh();
 
         /// <summary>Makes this vector unit length (a zero vector stays zero) and returns it.</summary>

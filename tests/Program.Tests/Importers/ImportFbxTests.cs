@@ -1,0 +1,126 @@
+// Issue 9, job 2 (FBX): the FBX importer's export, as its rpcExport handler runs it (025 Importer.DoExport:
+// vizFBX_Loader.Load_FBX with the ExportArgs the scheduler sent, then ProgressBar.End answers the request).
+// The FBX SDK wrapper is the stand-in in stubs/FbxWrapper, which reads ASCII FBX.
+using System;
+using System.IO;
+using amazon.lib;
+using Xunit;
+
+namespace Program.Tests.Importers
+{
+    [Collection(ImportersCollection.Name)]
+    public class ImportFbxTests
+    {
+        sealed class Holder : Evvirel.IProgressBarHolder
+        {
+            public Evvirel.ProgressBar exportProgress { get; set; }
+            public bool? exited;
+            public void ExitApp(bool isOk) => exited = isOk;
+        }
+
+        // a quad (two triangles' worth, one polygon) with a red material, in meters
+        const string Quad = @"; FBX 7.4.0 project file
+FBXHeaderExtension:  {
+	FBXHeaderVersion: 1003
+	FBXVersion: 7400
+}
+GlobalSettings:  {
+	Version: 1000
+	Properties70:  {
+		P: ""UnitScaleFactor"", ""double"", ""Number"", """",100
+	}
+}
+Objects:  {
+	Geometry: 1001, ""Geometry::Plate"", ""Mesh"" {
+		Vertices: *12 {
+			a: 0,0,0,1,0,0,
+			1,1,0,0,1,0
+		}
+		PolygonVertexIndex: *4 {
+			a: 0,1,2,-4
+		}
+		LayerElementMaterial: 0 {
+			MappingInformationType: ""AllSame""
+			ReferenceInformationType: ""IndexToDirect""
+			Materials: *1 {
+				a: 0
+			}
+		}
+	}
+	Model: 2001, ""Model::Plate"", ""Mesh"" {
+		Properties70:  {
+			P: ""Lcl Translation"", ""Lcl Translation"", """", ""A"",5,0,0
+		}
+	}
+	Material: 3001, ""Material::Red"", """" {
+		Properties70:  {
+			P: ""DiffuseColor"", ""Color"", """", ""A"",1,0,0
+		}
+	}
+}
+Connections:  {
+	C: ""OO"",2001,0
+	C: ""OO"",1001,2001
+	C: ""OO"",3001,2001
+}
+";
+
+        // the loader is internal to the importer (025 Importer.DoExport calls it)
+        static readonly Type Loader = typeof(ImportFBX.FbxUnitInfo).Assembly.GetType("ImportFBX.vizFBX_Loader");
+
+        static (ResultInfo result, vim.ExportArgs answer, Holder holder) Export(string file, ImporterProject prj)
+        {
+            var holder = new Holder();
+            vim.ExportArgs answer = null;
+            var pb = new Evvirel.ProgressBar(holder, bytes => answer = vim.ExportArgs.Deserialize(bytes), new ralveto.ProgressAsyncBase());
+            holder.exportProgress = pb;
+            var result = (ResultInfo)Loader.GetMethod("Load_FBX").Invoke(null, new object[] { prj.ExportArgs(), file, pb });
+            pb.End(result);
+            return (result, answer, holder);
+        }
+
+        [Fact]
+        public void FbxQuadIsWrittenIntoTheProject()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "plate_" + Guid.NewGuid().ToString("N") + ".fbx");
+            File.WriteAllText(file, Quad);
+            try
+            {
+                using var prj = new ImporterProject(file);
+                var (result, answer, holder) = Export(file, prj);
+                Assert.True(result.IsOk, result.ToString());
+                Assert.Equal(0, answer.res);
+                Assert.True(holder.exited);
+                Assert.Equal(vim.Units.Meters, ImportFBX.FbxUnitInfo.GetUnits((FbxWrapper.Scene)Loader.GetField("m_model").GetValue(null)));
+                ImporterProject.AssertSceneWritten(prj);
+            }
+            finally { File.Delete(file); }
+        }
+
+        [Fact]
+        public void BinaryFbxAnswersWithTheParseError()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "bin_" + Guid.NewGuid().ToString("N") + ".fbx");
+            File.WriteAllText(file, "Kaydara FBX Binary  \0");
+            try
+            {
+                using var prj = new ImporterProject(file);
+                var (result, answer, holder) = Export(file, prj);
+                Assert.False(result.IsSucceeded);
+                Assert.Contains("Error parsing FBX file", answer.error_message);
+                Assert.False(holder.exited);
+            }
+            finally { File.Delete(file); }
+        }
+
+        [Fact]
+        public void MissingFileAnswersWithItsError()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "missing_" + Guid.NewGuid().ToString("N") + ".fbx");
+            using var prj = new ImporterProject(file);
+            var (result, answer, _) = Export(file, prj);
+            Assert.False(result.IsSucceeded);
+            Assert.Contains("doesn't exist", answer.error_message);
+        }
+    }
+}
