@@ -1280,6 +1280,8 @@ namespace vim
             ARCHICAD = Archicad, HI_VectorWorks = VectorWorks, SKP = Sketchup,
             // The FBX importer's (025) name.
             FBX = ImportFBX,
+            // The OBJ and point cloud importer's (048) name.
+            IFCLoader = ImportOBJ,
 
             Undefined = -1, // no host app stored
         }

@@ -55,6 +55,8 @@ namespace vim
             // which file is now the current one.
             DOCUMENT_ACTIVATED = OnDocumentOpened,
             MSG_REVEAL_FILE = 8,
+            // The OBJ and point cloud importer's (048) name: its model is opened and ready to export.
+            c_Isready = OnDocumentOpened,
             // the Revit plug-in's (037) names
             DocumentActivated = OnViewActivated, DocumentOpened = OnDocumentOpened, DocumentClosed = OnDocumentClosed, DocumentRenamed = OnDocumentRenamed,
         }

@@ -25,7 +25,8 @@ namespace ImportGLTF
         private static void Main(string[] args)
         {
             // comment for debugging purposes
-            ShowWindow(GetConsoleWindow(), SW_HIDE);
+            try { ShowWindow(GetConsoleWindow(), SW_HIDE); }
+            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException) { } // no user32/kernel32 console window (Mono off Windows)
             startRuntime(args);
 
             loopEvvirelClient();

@@ -343,6 +343,9 @@ namespace ralveto
                     default: return -1;
                 }
             }
+
+            /// <summary>The point cloud extensions as a list for the log (048 with no file argument).</summary>
+            public static string GetTypes() => string.Join(", ", Exts);
         }
 
         /// <summary>Makes the folder that the file path goes into.</summary>
