@@ -93,6 +93,9 @@ Connections:  {
                 Assert.True(holder.exited);
                 Assert.Equal(vim.Units.Meters, ImportFBX.FbxUnitInfo.GetUnits((FbxWrapper.Scene)Loader.GetField("m_model").GetValue(null)));
                 ImporterProject.AssertSceneWritten(prj);
+                var scene = (vimexp.Scene)Loader.GetField("m_scene").GetValue(null);
+                Assert.Equal(1, scene.stats.meshes);
+                Assert.Equal(2UL, scene.stats.geom.faces);
             }
             finally { File.Delete(file); }
         }

@@ -76,6 +76,9 @@ namespace Program.Tests.Importers
                 Assert.Equal(0, answer.res);
                 Assert.True(holder.exited);
                 ImporterProject.AssertSceneWritten(prj);
+                // the box's 12 triangles (Export is internal to the importer)
+                var scene = (vimexp.Scene)typeof(ImportRVM.RVMLoader).Assembly.GetType("ImportRVM.Export").GetProperty("CurrentScenePart").GetValue(null);
+                Assert.Equal(12UL, scene.stats.geom.faces);
             }
             finally { File.Delete(file); }
         }
