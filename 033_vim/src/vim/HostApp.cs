@@ -1270,6 +1270,9 @@ namespace vim
 
             ASDKnmanager, AutodeskNavisworks, Blogger, Desk_ViewerMobile, Revizor, VIEWER_ANDROID, VIEWER_IOS,
 
+            // the export supervisor (016) that runs Revit for scheduled exports
+            RVTBuilder,
+
             // Names the AutoCAD plug-in (011) uses.
             autocad = Autocad, ACAD = Autocad, plant3d = Plant3d,
             // The Navisworks plug-in's (024) name.
@@ -1313,10 +1316,9 @@ namespace vim
             // Names the host bridges use: a native host (021 Archicad, 009 Vectorworks) or a .NET one (038 SketchUp).
             NATIVE = 1024, HR_ModelInterchange = NATIVE, NET = PC,
             Native = PC, // the Revit plug-in's (037) name
+            Standalone = PC, // the export supervisor (016): a windowless program of its own
             /// <summary>The .NET desktop runtime (the CAD plug-ins' name for PC).</summary>
             Net = PC,
-            /// <summary>A standalone desktop process (the FBX importer's, 025, name for PC).</summary>
-            Standalone = PC,
         }
 
         /// <summary>Host app ids as the issue requests carry them (ToIssue_Request.CadHostAppId).</summary>

@@ -1,6 +1,7 @@
 // Issue 9, job 1 (glTF): the glTF importer's export as its rpcExport handler runs it (049 AppImportGLTFMaster.rpcExport
 // queues Program.OnExport: the Parser reads the model named on the command line and writes it into the project the
 // ExportArgs name, then the answer carries the result code).
+extern alias gltf;
 using System;
 using System.IO;
 using System.Linq;
@@ -14,7 +15,7 @@ namespace Program.Tests.Importers
     public class ImportGltfTests
     {
         // the program class is internal to the importer
-        static readonly Type ProgramType = typeof(ImportGLTF.Material).Assembly.GetType("ImportGLTF.Program");
+        static readonly Type ProgramType = typeof(gltf::ImportGLTF.Material).Assembly.GetType("ImportGLTF.Program");
 
         static readonly float[] Positions = { 0, 0, 0, 1, 0, 0, 0, 1, 0 };
         static readonly float[] Uvs = { 0, 0, 1, 0, 0, 1 };

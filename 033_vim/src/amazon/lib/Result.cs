@@ -150,6 +150,7 @@ namespace amazon.lib
 		RequestError = -71,
 		// The Tekla plug-in's (012) names: an export that changed nothing, and its IFC-part importer failing to start or ending early.
 		Succeded = Ok, SAME = NoChanges, ErrLaunchCad = -72, ErrEndCad = -73,
+		RpcRequestError = RequestError, WrongData = BadData,
 		InvalidArgument = -72,
 		WRONG_RESPONSE_FROM_SERVER = -73,
 		Unexpected = -74,
@@ -329,5 +330,7 @@ namespace amazon.lib
 		PROTOCOL_ERROR = ProtocolError, STOPED = Failed, Skipped = Skip, Fail = Failed, FailException = Exception,
 		// the Revit plug-in's (037) export outcomes
 		InnerSuccess = 20, Warning = 21, Interrupted = UserCancel, CancelledByUser = UserCancel, RevitException = -238,
+		// the export supervisor's (016) exit codes: user_error is an export that ended with notes for the user
+		user_error = Warning, ERR_CANCEL = UserCancel, ERR_OTHER = UnexpectedError, ERR_HOST_NOT_SUPPORTED = NotSupported,
 	}
 }

@@ -1,4 +1,5 @@
 using System;
+using AppOp = vim.AppOp;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;
@@ -16,12 +17,8 @@ using ralveto;
 using static ralveto.Project.Props5;
 using vim;
 using Object = UnityEngine.Object;
-using BatchIDKey = vim.Marker.RClashItem.BatchIDKey;
-using BatchKey = vim.Marker.RClashItem.BatchKey;
 using RCI = vim.Marker.RClashItem;
 using RClashItem = vim.Marker.RClashItem;
-using static ralveto.Helper;
-using static aux.File;
 using static MarkersHelperShared;
 using static HelperV5;
 using static ClashHelperShared;
