@@ -1282,6 +1282,10 @@ namespace vim
             TEKLA = Tekla,
             // Names the host bridges use (021 Archicad, 009 Vectorworks, 038 SketchUp).
             ARCHICAD = Archicad, HI_VectorWorks = VectorWorks, SKP = Sketchup,
+            // The FBX importer's (025) name.
+            FBX = ImportFBX,
+            // The OBJ and point cloud importer's (048) name.
+            IFCLoader = ImportOBJ,
 
             Undefined = -1, // no host app stored
         }
