@@ -29,7 +29,12 @@ namespace Program.Tests.Cloud
             region = ServerNodes.FromJson(server.RegionsJson()).GetServerInfoById(CloudServer.CloudServer.RegionId);
         }
 
-        public void Dispose() => server.Dispose();
+        public void Dispose()
+        {
+            // the session is process-wide: sign out so later tests (the hub's) start signed out
+            RevisionControl.RequestLogoutAsync(NewContext()).Wait(5000);
+            server.Dispose();
+        }
 
         /// <summary>
         /// The state a plain-http local deployment leaves the client in: the storage/API scheme comes
