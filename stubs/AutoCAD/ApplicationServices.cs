@@ -160,6 +160,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
     /// <summary>Extension-style helpers of the document collection (accoremgd).</summary>
     public static class DocumentCollectionExtension
     {
+        public static Document Open(DocumentCollection docs, string fileName) => docs.Open(fileName, false);
         public static Document Open(DocumentCollection docs, string fileName, bool forReadOnly) => docs.Open(fileName, forReadOnly);
         public static Document Open(DocumentCollection docs, string fileName, bool forReadOnly, string password) => docs.Open(fileName, forReadOnly, password);
         public static Document Add(DocumentCollection docs, string templateFileName) => docs.Add(templateFileName);

@@ -59,6 +59,12 @@ namespace Autodesk.ProcessPower.ProjectManager
         public string ProjectFolderPath => Owner?.ProjectFolderPath ?? "";
         public DataLinksManager DataLinksManager { get; } = new DataLinksManager();
         public List<PnPProjectDrawing> GetPnPDrawingFiles() => new List<PnPProjectDrawing>(m_drawings);
+        /// <summary>When the drawing with the given guid was last written (its file's time, as text); null for an unknown or missing drawing.</summary>
+        public string GetDwgLastWriteTime(string guid)
+        {
+            var d = m_drawings.FirstOrDefault(x => x.Guid == guid);
+            return d != null && File.Exists(d.ResolvedFilePath) ? File.GetLastWriteTime(d.ResolvedFilePath).ToString() : null;
+        }
 
         /// <summary>Adds a drawing and raises the owner's DrawingEndAdd.</summary>
         public PnPProjectDrawing AddPnPDrawingFile(string relativeFileName)

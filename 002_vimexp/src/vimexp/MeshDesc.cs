@@ -49,7 +49,7 @@ namespace vimexp
             // 024 (Navisworks) names.
             Faces = Triangles, LinesLines = Lines, Point = Points, LINE_STRIP = LineStrip,
             // 011/041 (AutoCAD, Advance Steel) names.
-            tris = Triangles, points = Points, Tris = Triangles, TT_Triangle = Triangles,
+            tris = Triangles, points = Points, Tris = Triangles, TT_Triangle = Triangles, Polygon = Triangles, TriWiredLines = Lines,
             // 007 (MicroStation) names.
             PointCloud = Points,
             // Revit plug-in (037) names.
@@ -64,6 +64,9 @@ namespace vimexp
             Faro = 1,
 
             Las = 2,
+
+            // The AutoCAD plug-in's (011) names for AutoCAD's own point clouds (ReCap files).
+            Regular = Recap, Self = Recap,
         }
 
         public System.Collections.Generic.List<CylindricSurface> cylindricSurfaces { get; set; }

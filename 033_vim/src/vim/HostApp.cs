@@ -1296,6 +1296,7 @@ namespace vim
         {
             PC = 0,
             CLR = PC, // 007 (MicroStation): the add-in runs in the host's CLR
+            dotnet_core = PC, // 011 (AutoCAD): the plug-in runs in the desktop host's .NET
             Unmanaged = PC, // 012 (Tekla): the plug-in runs in the desktop host
             Unity = 1,
             Web = 2 | Unity,

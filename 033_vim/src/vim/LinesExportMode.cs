@@ -23,5 +23,8 @@ namespace vim {
 
 		/// <summary>The Tekla plug-in's (012) name for lines exported as lines (True2d).</summary>
         Native = True2d,
+
+		/// <summary>The AutoCAD plug-in's (011) name for lines exported as solids.</summary>
+        Solid = CompatibilityMode,
 	}
 }

@@ -55,6 +55,8 @@ namespace vim
             // which file is now the current one.
             DOCUMENT_ACTIVATED = OnDocumentOpened,
             MSG_REVEAL_FILE = 8,
+            // the AutoCAD plug-in's (011) name: the exported file is shown to the other apps
+            open_file = MSG_REVEAL_FILE,
             // the Revit plug-in's (037) names
             DocumentActivated = OnViewActivated, DocumentOpened = OnDocumentOpened, DocumentClosed = OnDocumentClosed, DocumentRenamed = OnDocumentRenamed,
         }

@@ -168,7 +168,7 @@ namespace vim {
 
     [Flags]
     /// <summary>cad_creator values (a Revit sheet is 7, as the viewer reads it).</summary>
-    public enum CadCreator { UNKNOWN = 0, REVIT = 7 }
+    public enum CadCreator { UNKNOWN = 0, REVIT = 7, AutoCad = (int)HostApp.Id.Autocad, AutoCadPlant = (int)HostApp.Id.Plant3d } // the AutoCAD plug-in's (041) names: the HostApp.Id numbers
 
     public enum SheetDiscipline : int {
       None = 0x0,

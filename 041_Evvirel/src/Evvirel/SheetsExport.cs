@@ -16,6 +16,7 @@ using ACSMCOMPONENTS24Lib;
 using SharedGui.Cads.Sheets.Components;
 using PellaTia;
 using BoundingBoxXYZ = vim.BoundingBoxXYZ;
+using CadCreator = vim.SSheet.CadCreator;
 
 
 namespace Evvirel

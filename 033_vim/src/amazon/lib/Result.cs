@@ -114,6 +114,7 @@ namespace amazon.lib
 		OutOfMemoryException = OutOfMemory,
 		IOException = IOError,
 		ERR_Cancel = UserCancel,
+		SceneClosingError = UnexpectedError, // the AutoCAD plug-in (011): closing the exported scene threw
 		DB_ERROR = DBError,
 		timeout = TimeOut,
 		USER_CANCEL = UserCancel,

@@ -216,6 +216,9 @@ namespace vim.SearchProto
     /// SelectionStorageSlot.storage_format (the other bridges write 0 and 2 for the same).</summary>
     public static class SelectionOperation { public const int ADD_WITH_EDIT = 0; }
     public enum StorageFormat { LIIL = 0, JSON_LIILS_ARRAY = 2 }
+    /// <summary>The AutoCAD plug-in's (011) names for the same values.</summary>
+    public static class DSubject { public const int set_external = SelectionOperation.ADD_WITH_EDIT; }
+    public static class DStorageFormat { public const int STORAGE_LIILS_3 = (int)StorageFormat.JSON_LIILS_ARRAY; }
 
     /// <summary>Packed selection items; storage_hash names the blob once it is moved to the cloud.
     /// count=1, storage_format=2, storage_hash=3, storage=4.</summary>
