@@ -57,6 +57,8 @@ namespace vim
             MSG_REVEAL_FILE = 8,
             // The OBJ and point cloud importer's (048) name: its model is opened and ready to export.
             c_Isready = OnDocumentOpened,
+            // the AutoCAD plug-in's (011) name: the exported file is shown to the other apps
+            open_file = MSG_REVEAL_FILE,
             // the Revit plug-in's (037) names
             DocumentActivated = OnViewActivated, DocumentOpened = OnDocumentOpened, DocumentClosed = OnDocumentClosed, DocumentRenamed = OnDocumentRenamed,
         }
