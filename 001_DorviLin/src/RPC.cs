@@ -28,6 +28,7 @@ namespace DorviLin
 			SUCCEEDED     = Ok,
 			ok            = Ok, // 015 AppViewerMaster
 			ProtocolConflict = Dublicate, // a second export while one runs (the plug-ins answer res = -3)
+			TimeoutError = -5, Timeout = TimeoutError, Failed = Exception, // the scheduler's (020) names: no answer in time, a failed call
 		}
 
 		private interface IRequest
@@ -193,7 +194,7 @@ namespace DorviLin
 			{ _Answer(status, data); }
 		}
 
-		public RpcResponseAwaiter requestAsync(string method, byte[] dataToSend)
+		public RpcResponseAwaiter requestAsync(string method, byte[] dataToSend = null)
 		{ return requestAsync(owner, method, dataToSend); }
 
 		public RpcResponseAwaiter requestAsync(AppCommon target, string method, byte[] dataToSend)

@@ -18,5 +18,5 @@ public interface ISchedulerWebSimulator
     /// <summary>
     /// Registers the caller to receive the listener notifications.
     /// </summary>
-    Task<(RPC.Result result, SimpleResponse response)> RegisterListenerRequest(AppCommon from, AppCommon to, Context context, Void p3);
+    Task<(RPC.Result result, SimpleResponse response)> RegisterListenerRequest(AppCommon from, AppCommon to, Context context, Void p3 = default);
 }

@@ -2282,6 +2282,8 @@ namespace vim
             Export_120_60_v1_4 = EF_EXPORT_PDF_CUTE, Export_120_60_v1_7_image = EF_EXPORT_PDF_BULLZIP, Export_120_60_v1_7 = EF_EXPORT_PDF_REVIT,
             // sheets written as PDF by Revit itself (037 SheetExportState, ExportedFilesScanner); DWF: printed to DWF(x), then converted
             PdfSheets = EF_EXPORT_PDF_REVIT, PDF = EF_EXPORT_PDF_REVIT, DWF = EF_EXPORT_DWF_TO_PDF,
+            // the scheduler's (020) statistics names for the sheet output formats
+            SHEETS_FORMAT_PDF = PDF, SHEETS_FORMAT_DWFX = EF_EXPORT_DWFX, SHEETS_FORMAT_BOTH = SHEETS_FORMAT_PDF | SHEETS_FORMAT_DWFX,
         }
 
         /// <summary>

@@ -1278,6 +1278,9 @@ namespace vim
             TEKLA = Tekla,
             // Names the host bridges use (021 Archicad, 009 Vectorworks, 038 SketchUp).
             ARCHICAD = Archicad, HI_VectorWorks = VectorWorks, SKP = Sketchup,
+            // The scheduler's (020) names, and the source file kinds its statistics tell apart.
+            RVT = Revit, AUTOCAD = Autocad, ARCHI = Archicad, NAVIS = Navisworks, eTypeUnknow = Unknown, eTypeAcad = Autocad,
+            NAVIS2024 = VIEWER_IOS + 1, RVM5, IFC, IFC2x3, NWD, DWG, eTypeCeColl, eTypeITres, Point, eTypeRevit = Revit,
 
             Undefined = -1, // no host app stored
         }

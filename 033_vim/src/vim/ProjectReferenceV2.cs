@@ -16,6 +16,8 @@ namespace vim {
         REX = 3,
         BIM360 = 4,
         Local = 5, Bucket, BucketName, File, FilePath, 
+        // The scheduler's (020) names: a project by its file path, by its cloud uuid, a local one, none.
+        LOCAL_PATH = File, UUID = Cloud, Compact = Local, ProjectReferenceSchemaUnknown = EmptySchema,
     }
 
     /// <summary>

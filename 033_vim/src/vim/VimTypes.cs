@@ -148,5 +148,6 @@ namespace vim
 		DoNotPublishAndSetStatusToFailure,
 		// the Revit plug-in's (037) names
 		Skip = SkipBrokenLinks, Fail = DoNotPublishAndSetStatusToFailure,
+		PartiallyFail = SkipBrokenLinksAndSetToPartialFailure, // the scheduler's (020) name
 	}
 }

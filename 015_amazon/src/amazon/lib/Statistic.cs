@@ -75,7 +75,7 @@ namespace amazon.lib
         /// Only the first call has effect; later calls with another interval neither restart nor
         /// change the timer.
         /// </summary>
-        public static void Init(float intervalSec)
+        public static void Init(float intervalSec = DefaultAutoSendTimeSec)
         {
             if (_instance == null)
             {

@@ -16,6 +16,10 @@ public static class JsonHelper
         return TryGetPropertySafe(json.RootElement, propertyName, out _);
     }
 
+    // Written for the build (callers check for a settings key under either spelling).
+    public static bool HasAnyOfProperties(this JsonDocument json, params string[] propertyNames) =>
+        propertyNames.Any(json.HasProperty);
+
     public static bool TryGetPropertyValue<T>(this JsonDocument json, string propertyName, out T value)
     {
         if (TryGetPropertySafe(json.RootElement, propertyName, out var element))
@@ -43,7 +47,7 @@ public static class JsonHelper
     }
 
     // this is a workaround for common manual management of the versions
-    public static int? TryReadVersion(JsonDocument publicBody)
+    public static int? TryReadVersion(this JsonDocument publicBody)
     {
         // The lowercase key wins; the capitalized key is read only when the lowercase one is
         // missing or not an Int32.

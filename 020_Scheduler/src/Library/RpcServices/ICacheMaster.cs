@@ -31,7 +31,7 @@ public interface ICacheMaster
     Task ActionNotifyTaskRunEnqueued(AppCommon from, string taskName);
 
     Task<(RPC.Result result, Void response)
-            > RequestMigrateOldToNewTasks(AppCommon from, AppCommon to, Context context, Void p3);
+            > RequestMigrateOldToNewTasks(AppCommon from, AppCommon to, Context context, Void p3 = default);
     Task<(RPC.Result result, RestoreTasksResponse response)
             > RequestRestoreOldTasksFromBackup(AppCommon from, AppCommon to, Context context, string pathToBackup);
     Task<(RPC.Result result, Void response)
@@ -39,7 +39,7 @@ public interface ICacheMaster
     Task<(RPC.Result result, Void response)
             > RequestBackupNewTasks(AppCommon from, AppCommon to, Context context, string pathToBackup);
     Task<(RPC.Result result, Void response)
-            > RequestDeleteAllNewTasks(AppCommon from, AppCommon to, Context context, Void p3);
+            > RequestDeleteAllNewTasks(AppCommon from, AppCommon to, Context context, Void p3 = default);
     /// <summary>
     /// Removes task history past the date given in the arguments.
     /// </summary>

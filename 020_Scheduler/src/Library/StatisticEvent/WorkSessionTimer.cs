@@ -180,7 +180,7 @@ public sealed class WorkSessionTimer : IDisposable, IAsyncDisposable
 	/// </summary>
 	private void ThrowIfDisposed()
 	{
-		ObjectDisposedException.ThrowIf(_disposeState != 0, this);
+		if (_disposeState != 0) throw new ObjectDisposedException(GetType().FullName); // net48 has no ObjectDisposedException.ThrowIf
 	}
 
 	#endregion

@@ -64,7 +64,7 @@ public record JsonTaskRun
     /// Add fills header and state; ModifyState fills only state, leaving the definition null so
     /// ToProto reads it back as ModifyState.
     /// </summary>
-    public JsonTaskRun(in TaskRun taskRun, TaskRunOperationType operation)
+    public JsonTaskRun(in Proto.TaskRun taskRun, TaskRunOperationType operation)
     {
         this.Uuid = taskRun.Uuid;
 
@@ -108,9 +108,9 @@ public record JsonTaskRun
     /// Reverses the constructor: a null definition yields ModifyState, and null times become
     /// default so that they read as unset again.
     /// </summary>
-    public TaskRun ToProto(out TaskRunOperationType operation)
+    public Proto.TaskRun ToProto(out TaskRunOperationType operation)
     {
-        var taskRun = new TaskRun
+        var taskRun = new Proto.TaskRun
         {
             Uuid = this.Uuid
         };

@@ -35,7 +35,7 @@ public record JsonTaskRunMessage
     [JsonPropertyName("description")]
     public string Description { get; init; } = string.Empty;
 
-    public JsonTaskRunMessage(in TaskRunMessage taskRunMessage)
+    public JsonTaskRunMessage(in Proto.TaskRunMessage taskRunMessage)
     {
         this.Uuid = taskRunMessage.Uuid;
         this.TaskRunUuid = taskRunMessage.TaskRunUuid;
@@ -52,9 +52,9 @@ public record JsonTaskRunMessage
     {
     }
 
-    public TaskRunMessage ToProto()
+    public Proto.TaskRunMessage ToProto()
     {
-        return new TaskRunMessage
+        return new Proto.TaskRunMessage
         {
             Uuid = this.Uuid,
             TaskRunUuid = this.TaskRunUuid,

@@ -143,7 +143,7 @@ namespace Scheduler.Library.Tasks
                     {
                         // Connectivity is read again on the worker because it can change after the
                         // offline check above.
-                        bool isWebConnected = Web.IsConnected ?? false;
+                        bool isWebConnected = amazon.lib.Web.IsConnected ?? false;
                         if (!isWebConnected)
                         {
                             ResultInfo result = new ResultInfo(Result.CONNECTION_ERROR);

@@ -188,7 +188,7 @@ public static class ServiceDialogs
             resultWrapper,
             new("ShowProgressPresenter", token),
             progress,
-            taskRunInfo
+            taskRunInfo ?? default
         );
     }
 }

@@ -8,6 +8,8 @@ namespace Evvirel.Clashes
         UserApproved = 1,
         TimeoutApproved,
         NotApproved,
-        NotWhiteState
+        NotWhiteState,
+        // the scheduler's (020) names: popup closed (approved), popup timed out, task cancelled, viewer not ready
+        ClosePopup = UserApproved, Timeout = TimeoutApproved, CancelTask = NotApproved, WhiteStateTimeout = NotWhiteState,
     }
 }

@@ -126,7 +126,8 @@ namespace Evvirel.Clashes
         Failure = 0,
         Success,
         PartialFailure,
-        Cancelled
+        Cancelled,
+        Ok = Success, PartialError = PartialFailure, Cancel = Cancelled, // the scheduler's (020) names
     }
 
     public enum ClashDetectionOperation

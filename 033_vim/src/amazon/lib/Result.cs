@@ -329,5 +329,9 @@ namespace amazon.lib
 		PROTOCOL_ERROR = ProtocolError, STOPED = Failed, Skipped = Skip, Fail = Failed, FailException = Exception,
 		// the Revit plug-in's (037) export outcomes
 		InnerSuccess = 20, Warning = 21, Interrupted = UserCancel, CancelledByUser = UserCancel, RevitException = -238,
+		// the scheduler's (020) names for a project update's and an export's outcomes
+		ERROR_FILE_NOT_FOUND = FileNotFound, ERROR_UNKNOWN_FORMAT = UnknowProjectVersion, ERROR_NEED_TO_UPDATE = NeedsUpdate, CONNECTION_ERROR = NoConnections,
+		ERROR_ACCESS_IS_NOT_GRANTED = AccessDenied, ERROR_PROJECT_DELETED = NoRemoteProject, ERROR_WITH_VIEWER = -239, BrokenLinksError = -240,
+		_EN_EMPTY_PATH_IS_SPECIFIED = WrongParameters, _EN_FAIL = Failed, NotReady = -241,
 	}
 }

@@ -87,6 +87,10 @@ namespace amazon.lib
         /// <summary>The caller passed arguments the method cannot work with (e.g. an invalid project reference).</summary>
         public static readonly ResultInfo BadCaller = new ResultInfo(Result.WrongParameters, "bad caller", null);
         public static readonly ResultInfo UnexpectedError = new ResultInfo(Result.UnexpectedError, null, null);
+        // the scheduler's (020) cache errors: on this side, on the service's side, the hub call failing
+        public static ResultInfo ErrorClientSide(string info) => new ResultInfo(Result.UnexpectedError, info);
+        public static ResultInfo ErrorServerSide(string info) => new ResultInfo(Result.ServerDown, info);
+        public static ResultInfo ErrorRpc(string info) => new ResultInfo(Result.RpcFailed, info);
         public static readonly ResultInfo IosLocalStorage = new ResultInfo { res = Result.UnexpectedError, info = "Trying to modify project on IOS with shared location" };
         public static readonly ResultInfo MethodIsNotImplemented = new ResultInfo() { res = Result.UnexpectedError, info = "Method is not implemented" };
 

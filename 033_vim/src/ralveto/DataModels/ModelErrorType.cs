@@ -21,4 +21,6 @@ public enum ModelErrorType {
 	DifferentModelAndCadFullPath   = DifferentModel | DifferentCadFullPath,
 	DifferentModelAndCadFamily     = DifferentModel | DifferentCadFamily,
 	DifferentModelAndCad           = DifferentModel | DifferentCadFullPath | DifferentCadFamily,
+	// the scheduler's (020) task import names; a CAD version mismatch has its own bit
+	ImportWithoutModel = ModelNotFound, ImportWithOtherModel = DifferentModel, DifferentCadVersion = 1 << 5,
 }

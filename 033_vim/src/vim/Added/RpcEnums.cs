@@ -7,6 +7,7 @@ namespace vim.Rpc
         Failed = 0,
         Ok = 1,
         Error = 2,
+        Fail = Failed, // the scheduler's (020) name
     }
 
     public enum SetParentTransformStatus

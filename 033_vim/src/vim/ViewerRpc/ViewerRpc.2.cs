@@ -13,6 +13,7 @@ namespace vim.ViewerRpc
 		Failed=0,
 		Nominal,
 		AlreadyExists,
+		Aborted, Success = Nominal, // the scheduler's (020) names
 	}
 
 	/// <summary>

@@ -11,10 +11,10 @@ namespace amazon.lib
     [RpcActor]
     public interface IViewer
     {
-        Task<(RPC.Result res, ViewerResponse v)> WaitInitialization(AppCommon app, AppCommon target, Context ctx, Void arg);
+        Task<(RPC.Result res, ViewerResponse v)> WaitInitialization(AppCommon app, AppCommon target, Context ctx, Void arg = default);
         Task<(RPC.Result res, ViewerResponse v)> RequestOpenProject(AppCommon app, AppCommon target, Context ctx, IProgressReporter pr, OpenProjectArgs arg);
-        Task<(RPC.Result res, IsInWhiteListResponse v)> RequestIsViewerInWhiteList(AppCommon app, AppCommon target, Context ctx, Void arg);
-        Task<(RPC.Result res, ResultInfo v)> RequestForceClose(AppCommon app, AppCommon target, Context ctx, Void arg);
+        Task<(RPC.Result res, IsInWhiteListResponse v)> RequestIsViewerInWhiteList(AppCommon app, AppCommon target, Context ctx, Void arg = default);
+        Task<(RPC.Result res, ResultInfo v)> RequestForceClose(AppCommon app, AppCommon target, Context ctx, Void arg = default);
         Task<(RPC.Result res, GetClashTestsResponse v)> RequestClashDetectionTests(AppCommon app, AppCommon target, Context ctx, Void arg);
         Task<(RPC.Result res, ApproveRunClashDetectionInSilentModeResponse v)> RequestApproveRunClashDetectionInSilentMode(AppCommon app, AppCommon target, Context ctx, Void arg);
         Task<(RPC.Result res, ScheduledClashDetectionResponse v)> RequestRunClashDetection(AppCommon app, AppCommon target, Context ctx, IProgressReporter pr, ClashDetectionRunArgs arg);

@@ -6,6 +6,7 @@ using ralveto.DataModels;
 using static ralveto.Utils;
 using vim;
 using vimexp;
+using Project = ralveto.Project;
 using Guid = System.Guid;
 
 #pragma warning disable CA1801

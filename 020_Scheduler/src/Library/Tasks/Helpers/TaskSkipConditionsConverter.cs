@@ -163,7 +163,7 @@ public static class TaskSkipConditionsConverter
         {
             SaveConditionsFilter.EmptyList => new List<SkipCondition>(),
             SaveConditionsFilter.SaveNewOnly => skipConditions.Conditions
-                .Where(c => c.SkipDateTime > DateTime.Now - Constants.LowEdge * 2)
+                .Where(c => c.SkipDateTime > DateTime.Now - TimeSpan.FromTicks(Constants.LowEdge.Ticks * 2)) // net48 TimeSpan has no * operator
                 .ToList(),
             SaveConditionsFilter.PreserveAll => skipConditions.Conditions,
             _ => throw new ArgumentOutOfRangeException(nameof(filter), filter, null)

@@ -7,6 +7,7 @@ using PellaTia;
 using ralveto;
 using vim;
 using vimexp;
+using Project = ralveto.Project;
 
 namespace Scheduler.Library.Tasks.Export.Steps
 {

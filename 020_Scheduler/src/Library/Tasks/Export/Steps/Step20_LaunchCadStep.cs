@@ -6,6 +6,7 @@ using Scheduler.Library.Tasks.RunContext;
 using Scheduler.Library.Wrappers;
 using ralveto;
 using vim;
+using AppOp = vim.AppOp;
 
 namespace Scheduler.Library.Tasks.Export.Steps
 {

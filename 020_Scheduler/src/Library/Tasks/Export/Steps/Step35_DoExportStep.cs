@@ -9,6 +9,7 @@ using Scheduler.Library.Tasks.RunContext;
 using Scheduler.Library.Wrappers;
 using ralveto;
 using vim;
+using AppOp = vim.AppOp;
 using vimexp;
 
 namespace Scheduler.Library.Tasks.Export.Steps

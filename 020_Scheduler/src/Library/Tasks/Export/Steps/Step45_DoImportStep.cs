@@ -4,6 +4,8 @@ using DorviLin;
 using Scheduler.Library.Tasks.RunContext;
 using Scheduler.Library.Wrappers;
 using vim;
+using TaskInternalException = ralveto.TaskInternalException;
+using AppOp = vim.AppOp;
 
 namespace Scheduler.Library.Tasks.Export.Steps
 {
