@@ -409,7 +409,7 @@ namespace DorviLin
 			}
 		}
 
-		public void task(string method, byte[] data, Action<Result, byte[]> answer, ProgressAsyncInterface progress, TaskPipeClient pipeClient = null)
+		public void task(string method, byte[] data, Action<Result, byte[]> answer, ProgressAsyncInterface progress = null, TaskPipeClient pipeClient = null)
 		{ task(owner, method, data, answer, progress, pipeClient); }
 
 		public void task(AppCommon target, string method, byte[] data, Action<Result, byte[]> answer, ProgressAsyncInterface progress, TaskPipeClient pipeClient = null)

@@ -20,6 +20,9 @@ public struct Version
     public static implicit operator Version(TaskCustomActionsVersion v) => ((int)v);
     public static implicit operator Version(TaskSkipConditionsVersion v) => ((int)v);
     public static implicit operator Version(int l) => new() { Value = l };
+    // the serializers read a settings body's version back as their own enum
+    public static explicit operator ExportSettingsVersion(Version v) => (ExportSettingsVersion)v.Value;
+    public static explicit operator ClashDetectionSettingsVersion(Version v) => (ClashDetectionSettingsVersion)v.Value;
 
     /// <summary>
     /// Hash and equality both use only Value, so Versions built from different enums with the same

@@ -1314,6 +1314,7 @@ namespace vim
             Native = PC, // the Revit plug-in's (037) name
             /// <summary>The .NET desktop runtime (the CAD plug-ins' name for PC).</summary>
             Net = PC,
+            CollabSchedulerService = PC, // the scheduler service (020 ServiceWrapper): a desktop process
         }
 
         /// <summary>Host app ids as the issue requests carry them (ToIssue_Request.CadHostAppId).</summary>

@@ -94,6 +94,9 @@ namespace amazon.lib
         /// The awaited form of RequestUpdateUserCapsInfo: fetches the region services now and applies
         /// them to the current user (on the UI thread) before returning; a request failure is returned.
         /// </summary>
+        // the scheduler's (020) call, made from a worker thread that waits for the answer
+        public static ResultInfo WaitUpdateUserCapsInfo() => WaitUpdateUserCapsInfoAsync(new Context("WaitUpdateUserCapsInfo")).GetAwaiter().GetResult();
+
         public static async Task<ResultInfo> WaitUpdateUserCapsInfoAsync(Context ctx)
         {
             string userId = UserInfo.CurrentUser?.UserId;

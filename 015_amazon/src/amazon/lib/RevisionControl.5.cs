@@ -371,6 +371,10 @@ namespace amazon.lib {
 			return project;
 		}
 
+		// the scheduler's (020) call: commit and update (revision -1)
+		public static Task<(ResultInfo result, VIB.Project project, bool updated)> SyncAsync(Context ctx, IProgressReporter pr, VIB.Project project, VIB.ProjectReference projectReference) =>
+			SyncAsync(ctx, pr, project, projectReference, -1, true);
+
 		/// <summary>
 		/// if revision = -1 - commit and update
 		/// </summary>

@@ -176,7 +176,7 @@ namespace Scheduler.Library.Tasks
                         // ResultInfo instead of escaping the worker.
                         resInfoSync = RevisionControl.Try(() =>
                         {
-                            access = ClouderProjectInfo.GetAccessLevel(prjRef, ref suspended, ref archived);
+                            access = ClouderProjectInfo.GetAccessLevel(prjRef, out suspended, out archived);
                             return ResultInfo.Ok;
                         }, "BribeRo:GetAccessLevel");
                         if (!resInfoSync.IsOk)
@@ -211,7 +211,7 @@ namespace Scheduler.Library.Tasks
                         bool outIsProjectUpdated = false;
                         var project = 
                             RevisionControl.Update(prjRef,
-                                ref resInfoSync, ref outIsProjectUpdated, timeMs: -1,progress: cancelListener, skipRevisionUpdate: false);
+                                out resInfoSync, out outIsProjectUpdated, -1, progress: cancelListener, onlyOpen: false); // latest revision (-1), as RevisionControl.Update takes it
 
                         cancelListener.SetParent(null);
 

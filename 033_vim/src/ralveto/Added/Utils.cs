@@ -560,6 +560,8 @@ namespace ralveto
             /// <summary>Settings read from the config file; defaults when there is none.</summary>
             public class ConfigFile
             {
+                /// <summary>The settings with every value at its default (020 GlobalSettingsHelper compares against it).</summary>
+                public static ConfigFile CreateDefault() => new ConfigFile();
                 /// <summary>0: a ReCap cloud stores only its first 64,000-point part (048); else all parts.</summary>
                 public int loadRecapToVimexp { get; set; }
                 [Flags]

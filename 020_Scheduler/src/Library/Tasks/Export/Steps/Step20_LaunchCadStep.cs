@@ -62,14 +62,14 @@ namespace Scheduler.Library.Tasks.Export.Steps
 
             // Both the adjusted and the original model are checked, since either may match an
             // already open instance. This only warns; a new instance is still launched.
-            if (ServiceClient.Singleton.TryFindLoadedAppCad(adjustedModel, ref appCad)
-                || ServiceClient.Singleton.TryFindLoadedAppCad(model, ref appCadByInfo))
+            if (ServiceClient.Singleton.TryFindLoadedAppCad(adjustedModel, out appCad)
+                || ServiceClient.Singleton.TryFindLoadedAppCad(model, out appCadByInfo))
 			{
 				var cadName = HostApp.GetPublicId(model.CadFullId, model.CadId);
 				context.AddMessage(MessageLevel.Warn, new LocalizedString(string.Format(Resources.Scheduler_RunWarning_InstanceWithTheSameProjectIsAlreadyOpened, cadName)), null);
 			}
 
-			appCad = await ExportTask.LaunchCad(adjustedModel, runtime.Settings.ExportParams, timeout: context.TimeoutLoadingCad);
+			appCad = await ExportTask.LaunchCad(adjustedModel, runtime.Settings.ExportParams, false, timeoutLoadingCad: context.TimeoutLoadingCad);
 			if (appCad == null)
 			{
 				var cadName = HostApp.GetPublicId(adjustedModel.CadFullId, adjustedModel.CadId);

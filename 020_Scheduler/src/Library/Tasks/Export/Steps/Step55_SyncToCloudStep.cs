@@ -115,7 +115,7 @@ public static class Step55_SyncToCloudStep
         if (!syncRes.result.IsOk)
             return false;
 
-        project.UpdateViewerRevizionBranch(updateTreeInUI: false, proto: true);
+        project.UpdateViewerRevizionBranch(false, true); // as ProjectUpdate calls it
 
         return true;
     }
