@@ -1,0 +1,55 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Program.Tests.Scheduler
+{
+    // The watchdog (027) started as its README says; the service it watches is a script that exits at once,
+    // so every start fails and the watchdog tries again after its back-off (5 s start check, then 20 s, 40 s ... up to 1 h).
+    [Collection("SchedulerSettings")]
+    public class WatchdogTests : IDisposable
+    {
+        const string Key = "Software\\Evvirel SA\\Beldelin\\Scheduler";
+        readonly string _dir = Path.Combine(Path.GetTempPath(), "sched-watchdog-" + Guid.NewGuid());
+        Process _worker;
+
+        public WatchdogTests() => Registry.CurrentUser.DeleteSubKeyTree(Key, false);
+
+        public void Dispose()
+        {
+            if (_worker != null && !_worker.HasExited) _worker.Kill();
+            Registry.CurrentUser.DeleteSubKeyTree(Key, false);
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
+        }
+
+        [Fact]
+        public void ServiceThatExitsIsStartedAgainAfterTheBackOff()
+        {
+            Directory.CreateDirectory(_dir);
+            var runs = Path.Combine(_dir, "runs.txt");
+            var service = Path.Combine(_dir, "service.sh");
+            File.WriteAllText(service, "#!/bin/sh\ndate +%s >> '" + runs + "'\n");
+            Process.Start("chmod", "+x '" + service + "'").WaitForExit();
+            using (var key = Registry.CurrentUser.CreateSubKey(Key)) key.SetValue("ServiceLocation", service);
+
+            // the exe in its own output folder (tests/Program.Tests/bin/Debug/net48 -> 027_WindowsWorker/bin/Debug/net48)
+            var exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../027_WindowsWorker/bin/Debug/net48/Evvirel.Scheduler.WindowsWorker.exe"));
+            _worker = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            _worker.BeginOutputReadLine();
+
+            var deadline = DateTime.Now.AddSeconds(45);
+            while (DateTime.Now < deadline && (!File.Exists(runs) || File.ReadAllLines(runs).Length < 2))
+                Thread.Sleep(500);
+
+            var starts = File.ReadAllLines(runs).Select(long.Parse).ToArray();
+            Assert.True(starts.Length >= 2);
+            // 5 s waiting for the start to hold, then the 10 s interval doubled after the failed start
+            Assert.InRange(starts[1] - starts[0], 24, 30);
+            Assert.False(_worker.HasExited);
+        }
+    }
+}
