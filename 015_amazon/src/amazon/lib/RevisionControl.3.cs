@@ -438,7 +438,7 @@ namespace amazon.lib
     /// </summary>
     public static bool IsLoadingProjectsList => projectsList_worker?.state == Worker.State.Active || projectsList_worker?.state == Worker.State.Starting;
 
-    public static ProjectItemProvider GetProjectItemProvider(ProjectReferenceV2 projectReference)
+    public static ProjectItemProvider GetProjectItemProvider(this ProjectReferenceV2 projectReference) // also called on the reference (020)
     {
       // The new provider is built and initialised before GetOrAdd checks the cache, so a call for
       // an existing reference still constructs a provider that is then discarded.

@@ -22,6 +22,9 @@ using TaskRunState = Scheduler.Library.Database.Tables1.TaskRunState;
 using TaskSchedule = Scheduler.Library.Database.Tables1.TaskSchedule;
 using TaskScheduleSkipCondition = Scheduler.Library.Database.Tables1.TaskScheduleSkipCondition;
 using ralveto;
+using ProtoCache = Scheduler.Library.Cache.AbstractCacheWorker; // its former name, kept in its log lines
+using TaskSettings = Scheduler.Library.Database.Tables1.TaskSettings;
+using TaskStatistics = Scheduler.Library.Database.Tables1.TaskStatistics;
 using static amazon.lib.RevisionControl;
 
 namespace Scheduler.Library.Cache
@@ -105,14 +108,14 @@ namespace Scheduler.Library.Cache
             Context               ctx, 
             TaskDefinitionEventArgs args)
         {
-            return Task.FromResult(value: ResultInfo.MethodIsNotImplemented);
+            return Task.FromResult(ResultInfo.MethodIsNotImplemented);
         }
 
         public virtual Task<ResultInfo> OnTaskRunEventAsync(
             Context       ctx,
             TaskRunEventArgs args)
         {
-            return Task.FromResult(value: ResultInfo.MethodIsNotImplemented);
+            return Task.FromResult(ResultInfo.MethodIsNotImplemented);
         }
 
         public async Task<(ResultInfo resultInfo, List<TaskDefinition> taskDefinitions)> GetTaskDefinitionsAsync(Context ctx)
@@ -916,7 +919,7 @@ namespace Scheduler.Library.Cache
                 runningTaskRuns = dbc.Table<Tables.TaskRun>().ToList().Select(r => GetTaskRun(dbc, r.Id)).ToList();
 
                 return ResultInfo.Ok;
-            }, forced: false);
+            }, isThrow: false);
 
             // runningTaskRuns stays null when the delegate never ran.
             return runningTaskRuns ?? Enumerable.Empty<Scheduler.Proto.TaskRun>().ToList();

@@ -301,7 +301,7 @@ public class CacheClientWorker : AbstractCacheWorker, IHostedService
                 await Guard.Close();
             }
         
-            _ = DB.Close();
+            DB.Close();
 
             // A service that is still connected is kept, so that a later start can reuse it.
             if (_schedulerService is { IsConnected: false })

@@ -136,5 +136,6 @@ namespace Evvirel.Clashes
         Regroup,
         Sync,
         ClashDetectionAndSync,
+        All = ClashDetectionAndSync, // the scheduler's (020) name: every step
     }
 }

@@ -33,6 +33,8 @@ namespace vim.AppOp
 		public CancellationToken Token { get { lock (mutex) return cancellationTokenSource?.Token ?? new CancellationToken(true); } }
 		public bool IsClosing { get { lock (mutex) return semaphore != null; } }
 		public bool IsClosed { get { lock (mutex) return cancellationTokenSource == null; } }
+		/// <summary>Open and not closing: new work may start under it (020's cache workers ask).</summary>
+		public bool IsReady => !IsClosed && !IsClosing;
 
 		public ResourceGuard(ResourceGuard parentGuard, string name, TimeSpan closeTimeout)
 		{

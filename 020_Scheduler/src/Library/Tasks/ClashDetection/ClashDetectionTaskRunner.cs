@@ -158,7 +158,7 @@ public static class ClashDetectionTaskRunner
                 case ApproveRunClashDetectionInSilentMode.WhiteStateTimeout:
                     string whiteStateReason = approveResponse.NotWhiteStateReason;
                     var message2 = string.Format(Resources.Scheduler_PopupWithTimeout_ClashDetection_ViewerIsNotInWhiteListState, task.TaskName, runtime.ProjectItem.Title, whiteStateReason);
-                    var (result2, popupResponse) = await ServiceDialogs.ShowPopupAsync(context, runtime, task.TaskName, message2, cancelOnEscape: false);
+                    var (result2, popupResponse) = await ServiceDialogs.ShowPopupAsync(context, runtime, task.TaskName, message2, proceedOnViewerDisconnected: false);
                     if (result2 == RPC.Result.TimeoutError)
                     {
                         // Clearing the viewer makes the next pass find or launch one again.

@@ -43,7 +43,7 @@ public class ClashDetectionSettingsSerializer
         return new Sched.TaskSettings
         {
             BodyVersion = (Sched.Version)jsonSettings.ProtoVersion!,
-            PublicBody = JsonSerializer.Serialize(jsonSettings.PublicBody, Common.Json.Constants.SerializerOptions),
+            PublicBody = JsonSerializer.Serialize(jsonSettings.PublicBody, Constants.SerializerOptions),
             PrivateBody = jsonSettings.PrivateBody,
         };
     }
@@ -86,7 +86,7 @@ public class ClashDetectionSettingsSerializer
                         throw new NotSupportedException($"Public settings must contain 'version' property, settings type: {settings.GetType().Name}");
                 }
 
-                var deserialized = JsonSerializer.Deserialize<ClashDetectionPublicSettings>(settings.PublicBody, Common.Json.Constants.SerializerOptions);
+                var deserialized = JsonSerializer.Deserialize<ClashDetectionPublicSettings>(settings.PublicBody, Constants.SerializerOptions);
 
                 if (deserialized is null)
                     throw new NotSupportedException("Invalid clash detection task settings");
