@@ -1,6 +1,7 @@
 using SQLite;
 using ralveto;
 using vim;
+using db = ralveto.db;
 
 namespace Scheduler.Library.MigrateOldTask;
 

@@ -271,7 +271,7 @@ namespace ralveto.db
 		import,
 		cloud,
 		unstable, MAIN = main, Main = main, PRB_INFO, PRB_LOCAL, PRB_MAIN = main, Viewer = viewer,
-		Import = import, // the scheduler's (020) name
+		Import = import, MASTER = main, // the scheduler's (020) names
 		// ClouderProject.4's local work revision, built from the last revision
 		work = unstable + 1,
 		// ClouderProject.5's pull states: the local head the viewer works on, the settled server

@@ -153,6 +153,14 @@ public static class SchedulerTaskHelpers
 		return t;
 	}
 
+	// Written for the build (QueuedTaskExtensions reads the skip conditions this way): as Cast above, for skip conditions.
+	public static T Cast<T>(this PropertyWithTimestamp<ITaskSkipConditions> skipConditions) where T : class, ITaskSkipConditions
+	{
+		if (skipConditions.Value is not T t)
+			throw new NotSupportedException("Unsupported task skip conditions type: " + skipConditions.Value?.GetType().FullName);
+		return t;
+	}
+
 	public static T Settings<T>(this ISchedulerTask task) where T : class, ITaskSettings
 	{
 		if (task.Data.Value is not T settings)
