@@ -1286,6 +1286,9 @@ namespace vim
             FBX = ImportFBX,
             // The OBJ and point cloud importer's (048) name.
             IFCLoader = ImportOBJ,
+            // The scheduler's (020) names, and the source file kinds its statistics tell apart.
+            RVT = Revit, AUTOCAD = Autocad, ARCHI = Archicad, NAVIS = Navisworks, eTypeUnknow = Unknown, eTypeAcad = Autocad,
+            NAVIS2024 = Agent + 1, RVM5, IFC, IFC2x3, NWD, DWG, eTypeCeColl, eTypeITres, Point, eTypeRevit = Revit,
 
             Undefined = -1, // no host app stored
         }
@@ -1323,6 +1326,7 @@ namespace vim
             Net = PC,
             /// <summary>The Windows desktop (the device link agent's (005) name for PC).</summary>
             WinDesktop = PC,
+            CollabSchedulerService = PC, // the scheduler service (020 ServiceWrapper): a desktop process
         }
 
         /// <summary>Host app ids as the issue requests carry them (ToIssue_Request.CadHostAppId).</summary>

@@ -335,5 +335,9 @@ namespace amazon.lib
 		user_error = Warning, ERR_CANCEL = UserCancel, ERR_OTHER = UnexpectedError, ERR_HOST_NOT_SUPPORTED = NotSupported,
 		// 042's import history (UITask): the stored import results under their E- names
 		ECancel = UserCancel, EOk = Ok, EOfflineCancel = Offline, EAuthDeny = AccessDeniedByAuth, EExceptionError = Exception, EFileVersion = WrongVersion,
+		// the scheduler's (020) names for a project update's and an export's outcomes
+		ERROR_FILE_NOT_FOUND = FileNotFound, ERROR_UNKNOWN_FORMAT = UnknowProjectVersion, ERROR_NEED_TO_UPDATE = NeedsUpdate, CONNECTION_ERROR = NoConnections,
+		ERROR_ACCESS_IS_NOT_GRANTED = AccessDenied, ERROR_PROJECT_DELETED = NoRemoteProject, ERROR_WITH_VIEWER = -239, BrokenLinksError = -240,
+		_EN_EMPTY_PATH_IS_SPECIFIED = WrongParameters, _EN_FAIL = Failed, NotReady = -241,
 	}
 }
