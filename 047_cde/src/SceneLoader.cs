@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.Networking;
 using aux;
 using vim;
-using evvirel;
 
 /// <summary>
 /// A singleton that tracks the model load state. Setting SceneState raises SceneLoaded or
