@@ -6,7 +6,7 @@ namespace CyteTra
     /// Base of the four ribbon buttons; the Inventor application reference is static and shared by
     /// all of them.
     /// </summary>
-    abstract class Button
+    abstract partial class Button
     {
         static Inventor.Application m_inventorApplication;
 

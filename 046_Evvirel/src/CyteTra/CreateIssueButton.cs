@@ -5,7 +5,6 @@ using amazon.lib;
 using Evvirel;
 using DorviLin;
 using vim;
-using vimDataExchange;
 
 namespace CyteTra
 {

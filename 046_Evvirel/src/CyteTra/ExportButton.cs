@@ -2,7 +2,6 @@ using System.Drawing;
 using Inventor;
 using amazon.lib;
 using System;
-using vimDataExchange;
 using System.Windows.Threading;
 using DorviLin;
 

@@ -14,7 +14,7 @@ namespace CyteTra
     /// This GUID identifies the add-in to Inventor and is also the client id of its ribbon panel.
     /// </summary>
     [GuidAttribute("f409fa05-7b49-4c96-a10b-c389d58fb9df")]
-    public class StandardAddInServer : Inventor.ApplicationAddInServer
+    public partial class StandardAddInServer : Inventor.ApplicationAddInServer
     {
 
         private Inventor.Application m_inventorApplication;
@@ -34,7 +34,7 @@ namespace CyteTra
         {
             get
             {
-                String guidStr = "{" + ((GuidAttribute)Attribute.GetCustomAttribute(typeof(StandardAddInServer), typeof(GuidAttribute)))?.Value + "}";
+                String guidStr = "{" + ((GuidAttribute)System.Attribute.GetCustomAttribute(typeof(StandardAddInServer), typeof(GuidAttribute)))?.Value + "}";
 
                 return guidStr;
             }

@@ -5,6 +5,7 @@ using ralveto.db;
 using SharedGui.Cads;
 using vim;
 using amazon.lib;
+using Document = Inventor.Document;
 
 namespace Evvirel
 {

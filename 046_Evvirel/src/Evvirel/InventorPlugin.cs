@@ -1,6 +1,5 @@
 using SharedGui.Cads.Sheets.Infrastructure.Interfaces;
 using SharedGui.Cads.Sheets.ViewModels;
-using SharedGui.Cads.Sheets.Views.CustomViews;
 using SharedGui.Cads.Sheets.Views.Windows;
 using System.Windows;
 using DorviLin;

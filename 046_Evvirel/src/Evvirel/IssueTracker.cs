@@ -10,6 +10,7 @@ using vim;
 using vim.SearchProto;
 using vim.Switchback;
 using static DorviLin.SLog;
+using VisualOperation = vim.SearchProto.VisualOperation;
 using Condition = vim.SearchProto.Condition;
 using SearchSelectionStorageSlot = vim.SearchProto.SelectionStorageSlot;
 

@@ -3,6 +3,7 @@ using System;
 using System.Linq;
 using vim;
 using vimexp;
+using Color = Inventor.Color;
 
 namespace Evvirel
 {
