@@ -271,6 +271,7 @@ namespace vim {
             perspective = Perspective, orthographic = Orthogonal,
             PERSPECTIVE = Perspective, // name the Archicad bridge (021) uses
             ORTHOGRAPHIC = Orthogonal, // the Revit plug-in's (037) name
+            CT_Perspective = Perspective, // the Inventor plug-in (046)
         }
     }
 }

@@ -55,6 +55,7 @@ namespace vim
             // which file is now the current one.
             DOCUMENT_ACTIVATED = OnDocumentOpened,
             MSG_REVEAL_FILE = 8,
+            DOC_OPEN = OnDocumentOpened, DOC_CLOSE = OnDocumentClosed, // the Inventor plug-in's (046) names
             // the Revit plug-in's (037) names
             DocumentActivated = OnViewActivated, DocumentOpened = OnDocumentOpened, DocumentClosed = OnDocumentClosed, DocumentRenamed = OnDocumentRenamed,
         }

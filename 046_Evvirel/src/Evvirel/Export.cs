@@ -128,7 +128,7 @@ namespace Evvirel
 				CurrentScenePart?.Node,
 				Transform_d.CreateIdentity(),
 				model_name,
-				modelExporter: new vimexp.DefaultModelAttributesExporter(OnNodeExport: nodeId => { nodesEntities.ExportEntityAttributes(nodeId, m_appSite.Application.ActiveDocument); })
+				modelTag: null, modelAttsExporter: new vimexp.DefaultModelAttributesExporter(action: nodeId => { nodesEntities.ExportEntityAttributes(nodeId, m_appSite.Application.ActiveDocument); })
 			), unitInfo, m_pb);
 
 			// Closes the entity opened while the root scene part was created. It must follow

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using vimexp;
 using vim;
+using BoundingBoxXYZ = vim.BoundingBoxXYZ;
 
 namespace Evvirel
 {

@@ -6,6 +6,7 @@ using amazon.lib;
 using vimexp;
 using vim;
 using ralveto;
+using BoundingBoxXYZ = vim.BoundingBoxXYZ;
 
 namespace Evvirel
 {
@@ -139,7 +140,7 @@ namespace Evvirel
                                     break;
                                 }
                                 Log.Write(@"Printing success...");
-                                (((DorviLin.AppCadMasterClient)DorviLin.ServiceClient.Singleton.appMaster).CmdRequestPreview(imagePath));
+                                ((DorviLin.AppCadMasterClient)DorviLin.ServiceClient.Singleton.appMaster).CmdRequestPreview(imagePath);
                                 m_vsheets.Add(vSheet);
                                 break;
                             }

@@ -230,6 +230,7 @@ namespace ralveto.db
             // Names the AutoCAD plug-in (041 AutoCADEntityExport) uses.
             Integer = Int64, Length = DoubleLength, Area = DoubleArea, Volume = DoubleVolume, Boolean = Bool,
             Real = Double, // the Tekla plug-in (012)
+            DOUBLE = Double, DOUBLE_AREA = DoubleArea, DOUBLE_VOLUME = DoubleVolume, DOUBLE_DISTANCE = DoubleLength, // the Inventor plug-in (046)
             // Names the Revit plug-in (045 RevitEntityExport) uses; a View value refers to another element.
             Text = DisplayString, Number = Double, Angle = DoubleAngle, View = ReferenceId,
         }

@@ -14,6 +14,7 @@ namespace vim.Switchback
         OK = Ok, // the Tekla plug-in (012)
         // Name the host bridges (021 Archicad, 009 Vectorworks) use.
         SUPPORTED = Ok,
+        Succeeded = Ok, // the Inventor plug-in (046)
     }
 
     public enum MarkerVersion
