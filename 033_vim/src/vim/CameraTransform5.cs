@@ -273,6 +273,7 @@ namespace vim {
             FreeOrbit = Perspective,
             PERSPECTIVE = Perspective, // name the Archicad bridge (021) uses
             ORTHOGRAPHIC = Orthogonal, // the Revit plug-in's (037) name
+            CT_Perspective = Perspective, // the Inventor plug-in (046)
         }
     }
 }
