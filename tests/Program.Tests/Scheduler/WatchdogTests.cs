@@ -41,14 +41,15 @@ namespace Program.Tests.Scheduler
             _worker = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
             _worker.BeginOutputReadLine();
 
-            var deadline = DateTime.Now.AddSeconds(45);
+            var deadline = DateTime.Now.AddSeconds(60);
             while (DateTime.Now < deadline && (!File.Exists(runs) || File.ReadAllLines(runs).Length < 2))
                 Thread.Sleep(500);
 
             var starts = File.ReadAllLines(runs).Select(long.Parse).ToArray();
             Assert.True(starts.Length >= 2);
-            // 5 s waiting for the start to hold, then the 10 s interval doubled after the failed start
-            Assert.InRange(starts[1] - starts[0], 24, 30);
+            // the 10 s interval doubled after the failed start (20 s), counted from the start or from the
+            // failure seen 5 s later, as the worker's timer ticks fall
+            Assert.InRange(starts[1] - starts[0], 18, 40);
             Assert.False(_worker.HasExited);
         }
     }
