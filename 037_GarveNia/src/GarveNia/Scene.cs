@@ -22,7 +22,7 @@ namespace GarveNia
         readonly LevelInfo _defaultLevelInfo;
         public bool IsLinkedIfcModel { get; private set; }
         readonly HashSet<Type> _dbgGeomTypes;
-        internal Dictionary<ElementId, System.Guid> _elementLastIFCSeed;
+        internal Dictionary<ElementId, System.Guid> _elementLastIFCSeed = new Dictionary<ElementId, System.Guid>();
 
         internal Scene(SceneStorageDesc sc, string sceneName, Dictionary<ElementId, string> fabricationPartsName, bool isLinkedIfc) : base(sc, new DefaultUnitInfo())
         {

@@ -106,5 +106,70 @@ namespace Program.Tests.Revit
             Assert.False(string.IsNullOrEmpty(args.error_message));
             Assert.Equal(Result.Succeeded, app.OnShutdown(controlled));
         }
+            static (string folder, int revId, int docId) NewProject(string model)
+        {
+            var folder = "R_" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            using (var p = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath(folder), null))
+            {
+                var rev = p.initProjectV4("revit", null, default);
+                p.SelectRevisonById(rev.id, false);
+                Assert.True(p.CreateRevisionBranch(ralveto.db.ProjectBranchType.import, true, true));
+                var cad = p.Prj4_AddCad(new System.Collections.Generic.List<string> { model }, "example");
+                cad.UpdateModelNameAndHostAppId("example", (int)vim.HostApp.Id.Revit);
+                return (folder, p.currentProjectRev.id, cad.id);
+            }
+        }
+
+        static vim.ExportArgs Export(revit::Evvirel.MarkersApp app, UIApplication ui, (string folder, int revId, int docId) target, ralveto.ProgressAsyncInterface progress)
+        {
+            var args = new vim.ExportArgs { project_folder_name = target.folder, project_revision_id = target.revId, document_cad_id = target.docId, export_params = new vim.ExportParams { model3d = true } };
+            byte[] answer = null;
+            app.OnExport(null, vim.ExportArgs.SerializeToBytes(args), bytes => answer = bytes, progress);
+            ui.RaiseIdling(); // the export body runs in Revit's external event
+            Assert.NotNull(answer);
+            return vim.ExportArgs.Deserialize(new MemoryStream(answer));
+        }
+
+        [Fact]
+        public void Export_writes_the_documents_model_into_the_project()
+        {
+            var model = Path.Combine(Path.GetTempPath(), "rvt_exp_" + Guid.NewGuid().ToString("N") + ".rvt");
+            var (app, ui, controlled) = Start(model);
+            var target = NewProject(model);
+            var result = Export(app, ui, target, new ralveto.ProgressAsyncBase());
+            Assert.True(result.res == 0, result.error_message);
+            var values = new System.Collections.Generic.List<string>();
+            using (var p = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath(target.folder), null))
+            {
+                p.SelectRevisonById(target.revId, false);
+                foreach (var part in p.Prj5_GetCadPartsByDocId(target.docId))
+                    foreach (var item in part.scene_props.Location.items)
+                        foreach (var dbFile in Directory.GetFiles(p.CurrentBranchFolderPath(), item.file_name, SearchOption.AllDirectories))
+                            using (var db = new SQLite.SQLiteConnection(dbFile))
+                                foreach (var attrib in db.Table<ralveto.db.Attrib>().ToList().Where(a => db.GetTableInfo("Value" + a.table_num).Count > 0))
+                                    values.AddRange(db.Query<StringRow>($"SELECT v.value AS Value FROM EntityAttribValue{attrib.table_num} eav JOIN Value{attrib.table_num} v ON v.id = eav.value_id WHERE eav.attrib_id = ?", attrib.id).Select(r => r.Value));
+            }
+            // the room and the levels reached the scene's properties
+            Assert.Contains("Office", values);
+            Assert.Contains("Level 1", values);
+            Assert.Equal(Result.Succeeded, app.OnShutdown(controlled));
+        }
+
+        class StringRow { public string Value { get; set; } }
+
+        sealed class CancelledProgress : ralveto.ProgressAsyncBase
+        {
+            public CancelledProgress() { CancelRequest(); }
+        }
+
+        [Fact]
+        public void Cancelled_export_stops_and_answers_canceled()
+        {
+            var model = Path.Combine(Path.GetTempPath(), "rvt_cancel_" + Guid.NewGuid().ToString("N") + ".rvt");
+            var (app, ui, controlled) = Start(model);
+            var result = Export(app, ui, NewProject(model), new CancelledProgress());
+            Assert.Equal((int)vim.ExportArgs.Result.Canceled, result.res);
+            Assert.Equal(Result.Succeeded, app.OnShutdown(controlled));
+        }
     }
 }
