@@ -120,9 +120,9 @@ namespace Program.Tests.Revit
             }
         }
 
-        static vim.ExportArgs Export(revit::Evvirel.MarkersApp app, UIApplication ui, (string folder, int revId, int docId) target, ralveto.ProgressAsyncInterface progress)
+        static vim.ExportArgs Export(revit::Evvirel.MarkersApp app, UIApplication ui, (string folder, int revId, int docId) target, ralveto.ProgressAsyncInterface progress, vim.ExportParams exportParams = null)
         {
-            var args = new vim.ExportArgs { project_folder_name = target.folder, project_revision_id = target.revId, document_cad_id = target.docId, export_params = new vim.ExportParams { model3d = true } };
+            var args = new vim.ExportArgs { project_folder_name = target.folder, project_revision_id = target.revId, document_cad_id = target.docId, export_params = exportParams ?? new vim.ExportParams { model3d = true } };
             byte[] answer = null;
             app.OnExport(null, vim.ExportArgs.SerializeToBytes(args), bytes => answer = bytes, progress);
             ui.RaiseIdling(); // the export body runs in Revit's external event
@@ -152,6 +152,24 @@ namespace Program.Tests.Revit
             // the room and the levels reached the scene's properties
             Assert.Contains("Office", values);
             Assert.Contains("Level 1", values);
+            Assert.Equal(Result.Succeeded, app.OnShutdown(controlled));
+        }
+
+        [Fact]
+        public void Sheet_export_writes_the_sheets_file_into_the_project()
+        {
+            var model = Path.Combine(Path.GetTempPath(), "rvt_sheet_" + Guid.NewGuid().ToString("N") + ".rvt");
+            var (app, ui, controlled) = Start(model);
+            var sheet = new Autodesk.Revit.DB.FilteredElementCollector(ui.ActiveUIDocument.Document)
+                .OfClass(typeof(Autodesk.Revit.DB.ViewSheet)).First();
+            var target = NewProject(model);
+            var result = Export(app, ui, target, new ralveto.ProgressAsyncBase(),
+                new vim.ExportParams { model3d = true, sheets = true, all_sheets = true, int_sheets = new System.Collections.Generic.List<int> { sheet.Id.IntegerValue } });
+            Assert.True(result.res == 0, result.error_message);
+            // each of the document's two sheets is printed into the project's sheets folder
+            var files = Directory.GetFiles(Path.GetDirectoryName(ralveto.ProjectReference.MakeFilePath(target.folder)), "*.dwfx", SearchOption.AllDirectories).Where(f => f.Contains(target.folder)).ToArray();
+            Assert.Equal(2, files.Length);
+            Assert.All(files, f => Assert.True(new FileInfo(f).Length > 0));
             Assert.Equal(Result.Succeeded, app.OnShutdown(controlled));
         }
 
