@@ -364,8 +364,9 @@ namespace Program.Tests.Hub
                 Assert.Equal(HubFixture.User, WaitFor(() => scheduler.UserEmail));
                 Assert.Equal(vim.UserInfo.CurrentTicket.Value, scheduler.Ticket);
 
-                // The app asks the hub to check the ticket with the cloud (the hub lets one check run per 10 s).
-                for (int i = 0; i < 60 && !amazon.lib.RevisionControl.TicketCheckedAfterStartup; i++)
+                // The app asks the hub to check the ticket with the cloud (the hub lets one check run per 10 s; a check
+                // that got no definite answer is asked again, for up to 90 s on a busy machine).
+                for (int i = 0; i < 180 && !amazon.lib.RevisionControl.TicketCheckedAfterStartup; i++)
                 {
                     viewer.CheckTicket();
                     Thread.Sleep(500);
