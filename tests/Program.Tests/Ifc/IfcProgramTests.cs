@@ -25,6 +25,10 @@ namespace Program.Tests.Ifc
             var output = p.StandardOutput.ReadToEndAsync();
             var error = p.StandardError.ReadToEnd();
             Assert.True(p.WaitForExit(120000));
+            // Mono can abort at exit while the thread pool still runs the start-up statistics request
+            // (mono/mono#20181, "is_ok (error)" on ThreadAbortException): that run says nothing of the program.
+            if (p.ExitCode == 134 && error.Contains("Native Crash Reporting") && error.Contains("ThreadAbortException"))
+                return Run(args);
             return (p.ExitCode, output.Result + error);
         }
 
@@ -37,7 +41,7 @@ namespace Program.Tests.Ifc
             prj.Project.Prj4_selectViewerRevision();
             var projectPath = prj.Project.GetProjectReference().FilePath;
             var (code, text) = Run("\"" + projectPath + "\"", "\"" + output + "\"", "--ifc", "2x3", "--first-name", "Ann");
-            Assert.Equal(0, code);
+            Assert.True(code == 0, code + ": " + text);
             Assert.True(Directory.Exists(output), text);
             Assert.DoesNotContain("ERROR at 'Export'", text);
         }
