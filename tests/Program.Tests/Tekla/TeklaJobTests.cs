@@ -110,6 +110,51 @@ namespace Program.Tests.TeklaJobs
             var sheets = Evvirel.Sheets.GetListSheets();
             Assert.Equal(new[] { "[A1]-GA-Ground floor" }, sheets.Sheets.Select(s => s.name));
         }
+        /// <summary>What the installations hold: Tekla's printer (the DPMPrinterCommand stand-in built next to the
+        /// tests) under Tekla's bin folder, and the plug-in's PdfPrintOptions.xml under the product's location. The
+        /// plug-in joins these with Windows separators: the printer is started by the real path (Mono turns '\'
+        /// into '/'), its existence checked by the literal one, so both are written.</summary>
+        static void InstallPrinter()
+        {
+            StructuresInstallation.BinFolder = Path.Combine(Path.GetTempPath(), "TeklaStructures_" + Guid.NewGuid().ToString("N"), "bin");
+            var printer = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DPMPrinterCommand.exe");
+            var dir = Path.Combine(StructuresInstallation.BinFolder, "applications", "Tekla", "Model", "DPMPrinter");
+            Directory.CreateDirectory(dir);
+            File.Copy(printer, Path.Combine(dir, "DPMPrinterCommand.exe"));
+            File.Copy(printer, Path.Combine(StructuresInstallation.BinFolder, "applications\\Tekla\\Model\\DPMPrinter\\DPMPrinterCommand.exe"));
+            // the product's location (machine-wide in Mono's registry): set once, to a shared folder, when not set
+            string location;
+            using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Evvirel SA\Beldelin"))
+            {
+                location = key.GetValue("Location") as string;
+                if (string.IsNullOrEmpty(location))
+                    key.SetValue("Location", location = Path.Combine(Path.GetTempPath(), "EvvirelInstall"));
+            }
+            Directory.CreateDirectory(location);
+            var options = Path.Combine(location, @"Bin\PdfPrintOptions.xml");
+            if (!File.Exists(options))
+                File.WriteAllText(options, "<PdfPrintOptions />");
+        }
+
+        public void Job2_ADrawingIsPrintedThroughTeklasPrinter_IntoTheProject()
+        {
+            InstallPrinter();
+            var target = NewProject();
+            var args = new ExportArgs { project_folder_name = target.folder, project_revision_id = target.revId, document_cad_id = target.docId,
+                export_params = new ExportParams { model3d = false, sheets = true, all_sheets = true, string_sheets = new List<string>(), settings_dictionary = new Dictionary<string, string>() } };
+            byte[] reply = null;
+            var done = new ManualResetEventSlim();
+            plugin.Value.OnExport(null, ExportArgs.SerializeToBytes(args), r => { reply = r; done.Set(); }, new ProgressAsyncBase());
+
+            Assert.True(done.Wait(TimeSpan.FromSeconds(60)));
+            Assert.Equal(0, ExportArgs.Deserialize(reply).res);
+            var pdf = Directory.GetFiles(Path.GetDirectoryName(ProjectReference.MakeFilePath(target.folder)), "*.pdf", SearchOption.AllDirectories)
+                .Where(f => f.Contains(target.folder)).ToArray();
+            Assert.Single(pdf);
+            Assert.StartsWith("%PDF", File.ReadAllText(pdf[0]));
+            // the printed drawing is closed again
+            Assert.Null(new DrawingHandler().GetActiveDrawing());
+        }
         public void Job3_FromIssue_SelectsThePartNamedByItsIfcGuid_AndMovesTheCamera()
         {
             var ifcGuid = Evvirel.IfcGuidConversion.ConvertToIfcGuid(column.Identifier.GUID).value;
@@ -156,6 +201,7 @@ namespace Program.Tests.TeklaJobs
 
         [Fact] public void Job1_ExportThroughOnExport_WritesThePartsIntoTheProject() => Run(nameof(TeklaJobs.Job1_ExportThroughOnExport_WritesThePartsIntoTheProject));
         [Fact] public void Job2_ViewsAndDrawingsAreListed() => Run(nameof(TeklaJobs.Job2_ViewsAndDrawingsAreListed));
+        [Fact] public void Job2_ADrawingIsPrintedThroughTeklasPrinter_IntoTheProject() => Run(nameof(TeklaJobs.Job2_ADrawingIsPrintedThroughTeklasPrinter_IntoTheProject));
         [Fact] public void Job3_FromIssue_SelectsThePartNamedByItsIfcGuid_AndMovesTheCamera() => Run(nameof(TeklaJobs.Job3_FromIssue_SelectsThePartNamedByItsIfcGuid_AndMovesTheCamera));
     }
 }
