@@ -136,12 +136,28 @@ namespace Program.Tests.Revit
             var model = Path.Combine(Path.GetTempPath(), "rvt_exp_" + Guid.NewGuid().ToString("N") + ".rvt");
             var (app, ui, controlled) = Start(model);
             var target = NewProject(model);
-            var result = Export(app, ui, target, new ralveto.ProgressAsyncBase());
-            Assert.True(result.res == 0, result.error_message);
+            // the views are exported with the sheets (without sheets to print the plans exporter answers Skip)
+            var result = Export(app, ui, target, new ralveto.ProgressAsyncBase(), new vim.ExportParams { model3d = true, views = true, sheets = true, all_sheets = true });
+            Assert.True(result.res == 0, result.res + " " + result.error_message + " " + result.user_message);
             var values = new System.Collections.Generic.List<string>();
+            var materials = new System.Collections.Generic.List<string>();
             using (var p = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath(target.folder), null))
             {
                 p.SelectRevisonById(target.revId, false);
+                // the document's 3D view became a view point of the project
+                var viewPoints = p.GetViewPoints(false).Select(v => v.path == null ? null : string.Join("/", v.path)).ToList();
+                Assert.True(viewPoints.Any(v => v != null && v.EndsWith("{3D}")), "view points: " + string.Join(", ", viewPoints));
+                // the scene file: the last 8 bytes point at its header, then the version table and the scene definition
+                foreach (var sceneFile in Directory.GetFiles(p.CurrentBranchFolderPath(), "*.vimexp", SearchOption.AllDirectories))
+                    using (var r = new BinaryReader(File.OpenRead(sceneFile)))
+                    {
+                        r.BaseStream.Seek(-8, SeekOrigin.End);
+                        r.BaseStream.Seek(r.ReadInt64(), SeekOrigin.Begin);
+                        Assert.Equal("VXP2", new string(r.ReadChars(4)));
+                        r.ReadInt32();
+                        r.BaseStream.Seek(r.ReadInt32() * 4, SeekOrigin.Current);
+                        materials.AddRange(vimexp.SceneDef.Deserialize(r.ReadBytes(r.ReadInt32())).materials.Select(m => m.name));
+                    }
                 foreach (var part in p.Prj5_GetCadPartsByDocId(target.docId))
                     foreach (var item in part.scene_props.Location.items)
                         foreach (var dbFile in Directory.GetFiles(p.CurrentBranchFolderPath(), item.file_name, SearchOption.AllDirectories))
@@ -152,6 +168,9 @@ namespace Program.Tests.Revit
             // the room and the levels reached the scene's properties
             Assert.Contains("Office", values);
             Assert.Contains("Level 1", values);
+            // the walls' materials reached the scene
+            Assert.Contains("Concrete", materials);
+            Assert.Contains("Glass", materials);
             Assert.Equal(Result.Succeeded, app.OnShutdown(controlled));
         }
 
