@@ -1288,7 +1288,7 @@ namespace vim
             IFCLoader = ImportOBJ,
             // The scheduler's (020) names, and the source file kinds its statistics tell apart.
             RVT = Revit, AUTOCAD = Autocad, ARCHI = Archicad, NAVIS = Navisworks, eTypeUnknow = Unknown, eTypeAcad = Autocad,
-            NAVIS2024 = Agent + 1, RVM5, IFC, IFC2x3, NWD, DWG, eTypeCeColl, eTypeITres, Point, eTypeRevit = Revit,
+            NAVIS2024 = RVTBuilder + 1, RVM5, IFC, IFC2x3, NWD, DWG, eTypeCeColl, eTypeITres, Point, eTypeRevit = Revit,
 
             Undefined = -1, // no host app stored
         }

@@ -23,7 +23,7 @@ namespace vim {
 					DownloadSnapshots = Snapshot,
 					DownloadDocumentAttachment = CDELink,
 					DownloadAttachments = Attachment,
-					UploadSnapshots,
+					UploadSnapshots = VisualOperations + 1,
 					UploadAttachments,
 					CHECK_AVAILABILITY,
 					UPLOAD

@@ -322,7 +322,7 @@ namespace amazon.lib
 		CantUploadCloudFile = -229,
 		CacheOpenFailed = -230,
 		BadFileName = -231,
-		AmazonBadStructure = -232, Connecting, False, login,
+		AmazonBadStructure = -232, Connecting = -242, False = -243, login = -244,
 		RpcFailed = -233, // a request to the hub (DorviLin) got no answer: 015's AppMasterClient
 		FailedApp = -234, FailedOpen = -235, FailedFilesystem = -236, ok = Ok, AlreadyCommited = RevisionIsAlreadyCommited, // 015 AppViewerMaster: the uploader app failed to start / open / write
 		ACCEPTED = Ok, ERROR_UNKNOWN = UnknownError, // 018's export answer (Invoker)

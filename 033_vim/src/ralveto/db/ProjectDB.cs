@@ -92,7 +92,7 @@ namespace ralveto.db
 	  /// SIZE is fixed at 64 and not derived, so it caps how many parameters there can be and must
 	  /// stay above the last real member.
 	  /// </summary>
-	  SIZE = 64, BucketRegion, CL_PREVIEW_IMAGE, CL_TITLE, LicenseId, PPT_ActualTitle, PPT_LocalStoragePath, PPT_NeedSetHomeViewpoint, PPT_NeedSetTitle, PPT_PreviewSmallImageDataLink, PPT_RevisionNumber, PreviewLink, PreviewSmall, ProjectPublished, RegularIssuesCreationDisabled = regularIssuesCreationDisabled, Title = title, TitleCommited, TitleLocked, TrumbUrl, 
+	  SIZE = 64, BucketRegion, CL_PREVIEW_IMAGE, CL_TITLE, LicenseId, PPT_ActualTitle, PPT_LocalStoragePath, PPT_NeedSetHomeViewpoint, PPT_NeedSetTitle, PPT_PreviewSmallImageDataLink, PPT_RevisionNumber, PreviewLink, PreviewSmall, ProjectPublished, RegularIssuesCreationDisabled = regularIssuesCreationDisabled, Title = title, TitleCommited = title_changed, TitleLocked = title_changed, TrumbUrl = thumb_url, 
 	  // ClouderProject.4's names of the same parameters (its IsReadOnly has a slot of its own below SIZE)
 	  cloud_bucket = bucket_name, cloud_project_uuid = uuid, cloud_license_id = license_id, projectRegularIssuesCreationDisabled = regularIssuesCreationDisabled, projectOwnerName = ownerFullName, projectLicenseClashAutomation = clashAutomation, projectLicenseClashBCFExport = allowClashBCFExport, projectLicenseWorkflowAutomation = isWorkflowEnabled, projectLicenseSeparatedProcoreStatuses = isSeparatedProcoreStatuses, serverRegion = region, projectName = title, cloudApi = cloud_storage_api, cloudLocalDir = cloud_storage_local_dir, lastRevID = last_revision_id, lastRevNumber = last_update_revision_number, myCloudPermissions = permissions, externalLinks = external_links, IsReadOnly = SIZE - 1,
 	  // RevisionControl.19's name: the revision number the local DB was last brought up to
@@ -272,7 +272,7 @@ namespace ralveto.db
 		viewer,
 		import,
 		cloud,
-		unstable, MAIN = main, Main = main, PRB_INFO, PRB_LOCAL, PRB_MAIN = main, Viewer = viewer,
+		unstable, MAIN = main, Main = main, PRB_INFO = OnBranch, PRB_LOCAL = work, PRB_MAIN = main, Viewer = viewer,
 		Import = import, MASTER = main, // the scheduler's (020) names
 		// ClouderProject.4's local work revision, built from the last revision
 		work = unstable + 1,
