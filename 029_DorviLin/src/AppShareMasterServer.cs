@@ -399,6 +399,8 @@ namespace DorviLin
 			eventOnConnected += new_app;
 			try
 			{
+				// Environment variables need a direct start (the default of the hub's original runtime; net48's is the shell).
+				processStartInfo.UseShellExecute = false;
 				processStartInfo.Environment["BELDELIN_CLIENT"] = environment;
 				Log.Write("Launch " + processStartInfo.FileName + ", counter: " + environment);
 				if (!string.IsNullOrEmpty(processStartInfo.Arguments))

@@ -14,6 +14,9 @@ namespace RevitHost
     /// opens a model, runs the commands of the buttons the add-in put on the ribbon, lets Revit go idle so raised
     /// external events run, and shuts the add-in down.
     /// Usage: RevitHost [manifest.addin] [model.rvt]
+    /// Started by the hub without a model (a scheduled export: the hub sets BELDELIN_CLIENT), Revit opens nothing
+    /// and runs no command: it idles until it is closed, the add-in opening what it is asked to. Files on disk
+    /// open as the sample model.
     /// </summary>
     public static class Program
     {
@@ -32,11 +35,22 @@ namespace RevitHost
             var controlled = new UIControlledApplication(revit);
             var ui = new UIApplication(revit, controlled);
             Application.AddModelFile(modelPath, SampleModel.Build);
+            Application.DefaultModel = SampleModel.Build;
+            bool session = args.Length < 2 && Environment.GetEnvironmentVariable("BELDELIN_CLIENT") != null;
 
             var started = app.OnStartup(controlled);
             Console.WriteLine($"{appType.FullName}.OnStartup: {started}");
             if (started != Result.Succeeded) return 1;
             ui.LoadedApplications.Add(app);
+            if (session)
+            {
+                // Revit's idle loop on its UI thread: raised external events and Idling handlers run between messages
+                var idle = new System.Windows.Threading.DispatcherTimer(TimeSpan.FromMilliseconds(50), System.Windows.Threading.DispatcherPriority.Background,
+                    (s, e) => ui.RaiseIdling(), System.Windows.Threading.Dispatcher.CurrentDispatcher);
+                idle.Start();
+                System.Windows.Threading.Dispatcher.Run();
+                return 0;
+            }
 
             var uiDoc = ui.OpenAndActivateDocument(modelPath);
             Console.WriteLine($"opened {uiDoc.Document.Title}: {new FilteredElementCollector(uiDoc.Document).GetElementCount()} elements");

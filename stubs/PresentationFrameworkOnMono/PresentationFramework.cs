@@ -49,6 +49,7 @@ namespace System.Windows
         protected virtual void OnStartup(StartupEventArgs e) { }
         protected virtual void OnExit(ExitEventArgs e) { }
         public void Shutdown(int exitCode) => OnExit(new ExitEventArgs { ApplicationExitCode = exitCode });
+        public void Shutdown() => Shutdown(0);
     }
 }
 

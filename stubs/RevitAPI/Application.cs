@@ -50,6 +50,8 @@ namespace Autodesk.Revit.ApplicationServices
         public event EventHandler<DocumentWorksharingEnabledEventArgs> DocumentWorksharingEnabled;
         public event EventHandler<DocumentSynchronizedWithCentralEventArgs> DocumentSynchronizedWithCentral;
 
+        /// <summary>The session's UI half (a UIControlledApplication) and active UIDocument, shared by the UIApplications made over it.</summary>
+        internal object UiSession, ActiveUiDocument;
         internal void RaiseOpened(Document d) => DocumentOpened?.Invoke(this, new DocumentOpenedEventArgs(d));
         internal void RaiseClosing(Document d) => DocumentClosing?.Invoke(this, new DocumentClosingEventArgs(d));
         internal void RaiseClosed(int id) => DocumentClosed?.Invoke(this, new DocumentClosedEventArgs(id));
@@ -62,6 +64,8 @@ namespace Autodesk.Revit.ApplicationServices
         static readonly Dictionary<string, Func<Application, Document>> _files = new Dictionary<string, Func<Application, Document>>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Registers a model file of the stand-in's "disk": opening <paramref name="path"/> builds the document.</summary>
         public static void AddModelFile(string path, Func<Application, Document> build) => _files[Path.GetFullPath(path)] = build;
+        /// <summary>How a real file on disk that was not registered opens (the host sets it); null: such files don't open.</summary>
+        public static Func<Application, Document> DefaultModel;
 
         public DocumentSet Documents => OpenDocuments;
         internal DocumentSet OpenDocuments { get; } = new DocumentSet();
@@ -86,7 +90,7 @@ namespace Autodesk.Revit.ApplicationServices
             var full = Path.GetFullPath(path);
             var open = OpenDocuments.Cast<Document>().FirstOrDefault(d => string.Equals(Path.GetFullPath(d.PathName == "" ? "." : d.PathName), full, StringComparison.OrdinalIgnoreCase));
             if (open != null) return open;
-            if (!_files.TryGetValue(full, out var build))
+            if (!_files.TryGetValue(full, out var build) && (DefaultModel == null || !File.Exists(full) || (build = DefaultModel) == null))
                 throw new Autodesk.Revit.Exceptions.FileNotFoundException("The file " + path + " does not exist.");
             var doc = build(this);
             doc.PathName = full;

@@ -57,7 +57,12 @@ namespace Autodesk.Revit.UI
 
     public partial class UIControlledApplication
     {
-        public UIControlledApplication(Autodesk.Revit.ApplicationServices.ControlledApplication application) { ControlledApplication = application; }
+        public UIControlledApplication(Autodesk.Revit.ApplicationServices.ControlledApplication application)
+        {
+            ControlledApplication = application;
+            // the session's UI (ribbon, events) is the first one made over the application
+            if (application.UiSession == null) application.UiSession = this;
+        }
         public Autodesk.Revit.ApplicationServices.ControlledApplication ControlledApplication { get; }
         public IntPtr MainWindowHandle { get; set; }
         public bool IsViewerModeActive { get; set; }
@@ -90,11 +95,12 @@ namespace Autodesk.Revit.UI
     {
         public UIApplication(Autodesk.Revit.ApplicationServices.Application application, UIControlledApplication controlled = null)
         {
-            Application = application; Controlled = controlled ?? new UIControlledApplication(application);
+            Application = application; Controlled = controlled ?? application.UiSession as UIControlledApplication ?? new UIControlledApplication(application);
         }
         public Autodesk.Revit.ApplicationServices.Application Application { get; }
         internal UIControlledApplication Controlled { get; }
-        public UIDocument ActiveUIDocument { get; private set; }
+        /// <summary>The session's active document: every UIApplication over the same application sees the same one.</summary>
+        public UIDocument ActiveUIDocument { get => Application.ActiveUiDocument as UIDocument; private set => Application.ActiveUiDocument = value; }
         public IntPtr MainWindowHandle { get; set; }
         public Rectangle MainWindowExtents => new Rectangle(0, 0, 1920, 1080);
         public Rectangle DrawingAreaExtents => new Rectangle(0, 0, 1600, 900);

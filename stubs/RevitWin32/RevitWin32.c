@@ -1,0 +1,53 @@
+/* Stand-in for the Win32 calls (user32.dll, kernel32.dll) the Revit plug-in (037) makes to suppress Revit's dialogs
+ * during a scheduled export (WindowInterceptor: a WH_CALLWNDPROCRET hook on Revit's UI thread) and to close Revit
+ * (SendMessage WM_CLOSE to its main window). Mapped for the plug-in's assembly only (Evvirel.Revit.dll.config).
+ * Off Windows there are no Win32 windows: the hook is installed and never fires, window searches find nothing,
+ * messages to windows are not delivered. */
+#define _GNU_SOURCE
+#include <errno.h>
+#include <stdint.h>
+#include <unistd.h>
+#include <sys/syscall.h>
+
+typedef intptr_t (*HookProc)(int code, intptr_t wParam, intptr_t lParam);
+
+static int hooks;
+
+intptr_t SetWindowsHookEx(int idHook, HookProc lpfn, intptr_t hMod, unsigned threadId)
+{
+    (void)idHook; (void)hMod; (void)threadId;
+    errno = 0;
+    if (!lpfn) { errno = EINVAL; return 0; }
+    return ++hooks; /* a handle for UnhookWindowsHookEx */
+}
+
+int UnhookWindowsHookEx(intptr_t hook) { errno = 0; return hook > 0 && hook <= hooks; }
+
+intptr_t CallNextHookEx(intptr_t hook, int code, intptr_t wParam, intptr_t lParam)
+{
+    (void)hook; (void)code; (void)wParam; (void)lParam;
+    return 0;
+}
+
+unsigned GetCurrentThreadId(void) { return (unsigned)syscall(SYS_gettid); }
+
+int GetWindow(intptr_t hWnd, unsigned cmd) { (void)hWnd; (void)cmd; return 0; }
+
+int GetWindowText(intptr_t hWnd, char *text, int max)
+{
+    (void)hWnd;
+    if (text && max > 0) text[0] = 0;
+    return 0;
+}
+
+intptr_t FindWindowEx(intptr_t parent, intptr_t after, const char *className, const char *title)
+{
+    (void)parent; (void)after; (void)className; (void)title;
+    return 0;
+}
+
+intptr_t SendMessage(intptr_t hWnd, unsigned msg, intptr_t wParam, intptr_t lParam)
+{
+    (void)hWnd; (void)msg; (void)wParam; (void)lParam;
+    return 0;
+}

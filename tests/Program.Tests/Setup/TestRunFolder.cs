@@ -1,0 +1,21 @@
+// Each test run has a working folder of its own (ralveto.Utils.GlobalConfig's VIM_WORKING_FOLDER): the hub's pipe
+// name and the local projects follow it, so test runs of other checkouts on the same machine neither reach this
+// run's hub nor share its projects. Set once per process, before any test reads it; the application domains the
+// tests make and the programs the hub starts inherit it.
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+
+namespace Program.Tests
+{
+    static class TestRunFolder
+    {
+        [ModuleInitializer]
+        internal static void Set()
+        {
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("VIM_WORKING_FOLDER")))
+                Environment.SetEnvironmentVariable("VIM_WORKING_FOLDER",
+                    Path.Combine(Path.GetTempPath(), "vim_tests_" + System.Diagnostics.Process.GetCurrentProcess().Id));
+        }
+    }
+}
