@@ -161,6 +161,10 @@ public class ServiceServer
             case AppType.Editor:
                 return new AppEditorMirrorServer(peer, msgConnect.config);
             case AppType.CAD:case AppType.Test:case AppType.Link1:case AppType.Updater:
+            // the CAD hosts' plug-ins, each under its own type in this AppType (the apps' side mirrors them as CADs too)
+            case AppType.Revit:case AppType.Autocad:case AppType.Navisworks:case AppType.NavisworksClashes:case AppType.Archicad:
+            case AppType.Sketchup:case AppType.Rhino:case AppType.Tekla:case AppType.Inventor:case AppType.VectorWorks:
+            case AppType.Bentley:case AppType.Plant3D:
                 return new AppCadMirrorServer(peer, msgConnect.config);
         }
 

@@ -3,6 +3,7 @@
 // the plug-in, the CAD location read from the registry as the installer writes it), waits for the plug-in to open
 // the model, sends it the export, sees it finish, closes Revit and answers the scheduler.
 extern alias supervisor;
+extern alias revit;
 using System;
 using System.IO;
 using System.Linq;
@@ -78,9 +79,108 @@ namespace Program.Tests.Revit
         }
     }
 
+    /// <summary>Revit with the plug-in in its own application domain (its own ServiceClient), joined to the hub.</summary>
+    public class RevitSession : MarshalByRefObject
+    {
+        Autodesk.Revit.UI.UIApplication ui;
+
+        public bool Start(string model)
+        {
+            var revit = new Autodesk.Revit.ApplicationServices.Application();
+            var controlled = new Autodesk.Revit.UI.UIControlledApplication(revit);
+            ui = new Autodesk.Revit.UI.UIApplication(revit, controlled);
+            Autodesk.Revit.ApplicationServices.Application.AddModelFile(model, RevitHost.SampleModel.Build);
+            var app = new revit::Evvirel.MarkersApp();
+            if (app.OnStartup(controlled) != Autodesk.Revit.UI.Result.Succeeded) return false;
+            ui.LoadedApplications.Add(app);
+            ui.OpenAndActivateDocument(model);
+            ui.RaiseIdling();
+            for (int i = 0; i < 750 && !ServiceClient.Singleton.IsConnected; i++) Thread.Sleep(20);
+            return ServiceClient.Singleton.IsConnected;
+        }
+
+        /// <summary>The user clicks the ribbon's scheduled-export button.</summary>
+        public string ClickNight()
+        {
+            string message = "";
+            var result = new revit::Evvirel.NightCommand().Execute(new Autodesk.Revit.UI.ExternalCommandData(ui), ref message, new Autodesk.Revit.DB.ElementSet());
+            return result + " " + message;
+        }
+    }
+
     [Collection("Hub")]
     public class NightExportTests : HubTestBase
     {
+        // The share GUI the hub starts (its location in the registry, as the installer writes it): it joins the hub as
+        // the share GUI and writes down the export request it gets (night flag and the asking CAD's peer id).
+        const string ShareGui = @"
+using System;
+using System.IO;
+using System.Threading;
+using DorviLin;
+public class GuiMaster : AppMasterClient
+{
+    public GuiMaster() : base(new AppConfig(""ShareGUI"") { type = AppType.ShareGUI }) { }
+    public void rpcRequestExport(AppCommon from, byte[] data, Action<byte[]> answer)
+    {
+        var arg = MsgArg.Deserialize(data);
+        File.WriteAllText(Environment.GetEnvironmentVariable(""RVT_NIGHT_REQUEST_FILE""), arg.asBool.val + "" "" + arg.asInt.val);
+        answer(null);
+        new Thread(() => { Thread.Sleep(1000); Environment.Exit(0); }).Start(); // done: the test's GUI leaves
+    }
+}
+static class ShareGui
+{
+    static int Main()
+    {
+        ServiceClient.Singleton.Init(new GuiMaster());
+        ServiceClient.Singleton.Begin(10, false, r => { });
+        Thread.Sleep(120000); // never left running by a failed test
+        return 0;
+    }
+}";
+
+        [Fact]
+        public void NightCommand_asks_the_hub_for_the_scheduled_export_which_reaches_the_share_gui()
+        {
+            var dir = AppDomain.CurrentDomain.BaseDirectory;
+            var exe = Path.Combine(dir, "NightShareGui.exe");
+            var options = new System.CodeDom.Compiler.CompilerParameters { GenerateExecutable = true, OutputAssembly = exe };
+            options.ReferencedAssemblies.Add("System.dll");
+            options.ReferencedAssemblies.Add(Path.Combine(dir, "vim.dll"));
+            var compiled = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(options, ShareGui);
+            Assert.False(compiled.Errors.HasErrors, string.Join("\n", compiled.Errors.Cast<System.CodeDom.Compiler.CompilerError>()));
+            var requestFile = Path.Combine(Path.GetTempPath(), "night-request-" + Guid.NewGuid().ToString("N") + ".txt");
+            Environment.SetEnvironmentVariable("RVT_NIGHT_REQUEST_FILE", requestFile);
+            string previous;
+            using (var service = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Evvirel SA\Beldelin\Service"))
+            {
+                previous = service.GetValue("LocationGUI") as string;
+                service.SetValue("LocationGUI", exe);
+            }
+            var model = Path.Combine(Path.GetTempPath(), "night_cmd_" + Guid.NewGuid().ToString("N") + ".rvt");
+            var revitDomain = AppDomain.CreateDomain("Revit" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                var revit = Start<RevitSession>(revitDomain);
+                Assert.True(revit.Start(model), "the plug-in did not connect to the hub");
+                var revitPeer = WaitFor(() => ServiceServer.Singleton.apps.ToArray().FirstOrDefault(a => a.config.type == AppType.Revit));
+                Assert.NotNull(revitPeer);
+
+                Assert.Equal("Succeeded ", revit.ClickNight());
+                // the share GUI was started and got the request: a scheduled (night) export for this Revit
+                var request = WaitFor(() => File.Exists(requestFile) ? File.ReadAllText(requestFile) : null, 60000);
+                Assert.True("True " + revitPeer.PeerID == request, request + "; hub apps: " + string.Join(", ", ServiceServer.Singleton.apps.ToArray().Select(a => a.config.type)));
+            }
+            finally
+            {
+                AppDomain.Unload(revitDomain);
+                using (var service = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Evvirel SA\Beldelin\Service"))
+                    if (previous == null) service.DeleteValue("LocationGUI", false); else service.SetValue("LocationGUI", previous);
+                File.Delete(requestFile);
+            }
+        }
+
         static T Start<T>(AppDomain domain) where T : MarshalByRefObject =>
             (T)domain.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName);
 
