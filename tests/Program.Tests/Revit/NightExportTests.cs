@@ -83,14 +83,16 @@ namespace Program.Tests.Revit
     public class RevitSession : MarshalByRefObject
     {
         Autodesk.Revit.UI.UIApplication ui;
+        Autodesk.Revit.UI.UIControlledApplication controlled;
+        revit::Evvirel.MarkersApp app;
 
         public bool Start(string model)
         {
             var revit = new Autodesk.Revit.ApplicationServices.Application();
-            var controlled = new Autodesk.Revit.UI.UIControlledApplication(revit);
+            controlled = new Autodesk.Revit.UI.UIControlledApplication(revit);
             ui = new Autodesk.Revit.UI.UIApplication(revit, controlled);
             Autodesk.Revit.ApplicationServices.Application.AddModelFile(model, RevitHost.SampleModel.Build);
-            var app = new revit::Evvirel.MarkersApp();
+            app = new revit::Evvirel.MarkersApp();
             if (app.OnStartup(controlled) != Autodesk.Revit.UI.Result.Succeeded) return false;
             ui.LoadedApplications.Add(app);
             ui.OpenAndActivateDocument(model);
@@ -99,11 +101,16 @@ namespace Program.Tests.Revit
             return ServiceClient.Singleton.IsConnected;
         }
 
-        /// <summary>The user clicks the ribbon's scheduled-export button.</summary>
-        public string ClickNight()
+        /// <summary>Revit closes: the add-in shuts down (and leaves the hub).</summary>
+        public bool Stop() => app.OnShutdown(controlled) == Autodesk.Revit.UI.Result.Succeeded;
+
+        /// <summary>The user clicks a ribbon button (the command's class name in the plug-in).</summary>
+        public string Click(string command)
         {
             string message = "";
-            var result = new revit::Evvirel.NightCommand().Execute(new Autodesk.Revit.UI.ExternalCommandData(ui), ref message, new Autodesk.Revit.DB.ElementSet());
+            var type = typeof(revit::Evvirel.NightCommand).Assembly.GetType(command, true);
+            var result = ((Autodesk.Revit.UI.IExternalCommand)Activator.CreateInstance(type))
+                .Execute(new Autodesk.Revit.UI.ExternalCommandData(ui), ref message, new Autodesk.Revit.DB.ElementSet());
             return result + " " + message;
         }
     }
@@ -121,12 +128,28 @@ using DorviLin;
 public class GuiMaster : AppMasterClient
 {
     public GuiMaster() : base(new AppConfig(""ShareGUI"") { type = AppType.ShareGUI }) { }
+    static void Note(string line)
+    {
+        File.AppendAllText(Environment.GetEnvironmentVariable(""RVT_SHARE_GUI_FILE""), line + ""\n"");
+        new Thread(() => { Thread.Sleep(1000); System.Diagnostics.Process.GetCurrentProcess().Kill(); }).Start(); // done: the test's GUI leaves
+    }
     public void rpcRequestExport(AppCommon from, byte[] data, Action<byte[]> answer)
     {
         var arg = MsgArg.Deserialize(data);
-        File.WriteAllText(Environment.GetEnvironmentVariable(""RVT_NIGHT_REQUEST_FILE""), arg.asBool.val + "" "" + arg.asInt.val);
         answer(null);
-        new Thread(() => { Thread.Sleep(1000); Environment.Exit(0); }).Start(); // done: the test's GUI leaves
+        Note(""export "" + arg.asBool.val + "" "" + arg.asInt.val);
+    }
+    public void rpcRequestGetSwitchbackLink(AppCommon from, byte[] data, Action<byte[]> answer)
+    {
+        var link = new vim.SwitchbackLink { Type = vim.SwitchbackLink.LinkType.Model, WorldToLocal = vim.Transform_d.CreateIdentity() };
+        answer(MsgArg.SerializeToBytes(new MsgArg { asBinary = vim.SwitchbackLink.SerializeToBytes(link) }));
+        Note(""switchbacklink "" + MsgArg.Deserialize(data).asInt.val);
+    }
+    public void rpcRequestLinkViewer(AppCommon from, byte[] data, Action<byte[]> answer)
+    {
+        var arg = MsgArg.Deserialize(data);
+        answer(null);
+        Note(""linkviewer "" + arg.asBool.val + "" "" + arg.asInt.val);
     }
 }
 static class ShareGui
@@ -136,49 +159,65 @@ static class ShareGui
         ServiceClient.Singleton.Init(new GuiMaster());
         ServiceClient.Singleton.Begin(10, false, r => { });
         Thread.Sleep(120000); // never left running by a failed test
+        System.Diagnostics.Process.GetCurrentProcess().Kill();
         return 0;
     }
 }";
 
-        [Fact]
-        public void NightCommand_asks_the_hub_for_the_scheduled_export_which_reaches_the_share_gui()
+        /// <summary>Revit with the plug-in joined to the hub, the share GUI stand-in installed; clicks the command and
+        /// returns the lines the GUI wrote once it wrote <paramref name="lines"/> of them, with the Revit's peer id.
+        /// (The new-issue command goes the same way but doesn't run under Mono: the plug-in's Dispatcher.Invoke(Action)
+        /// is missing from Mono's WindowsBase.)</summary>
+        static (string[] lines, int revitPeer) ClickAndListenAtTheShareGui(string command, int lines)
         {
             var dir = AppDomain.CurrentDomain.BaseDirectory;
-            var exe = Path.Combine(dir, "NightShareGui.exe");
-            var options = new System.CodeDom.Compiler.CompilerParameters { GenerateExecutable = true, OutputAssembly = exe };
-            options.ReferencedAssemblies.Add("System.dll");
-            options.ReferencedAssemblies.Add(Path.Combine(dir, "vim.dll"));
-            var compiled = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(options, ShareGui);
-            Assert.False(compiled.Errors.HasErrors, string.Join("\n", compiled.Errors.Cast<System.CodeDom.Compiler.CompilerError>()));
-            var requestFile = Path.Combine(Path.GetTempPath(), "night-request-" + Guid.NewGuid().ToString("N") + ".txt");
-            Environment.SetEnvironmentVariable("RVT_NIGHT_REQUEST_FILE", requestFile);
+            var exe = Path.Combine(dir, "TestShareGui.exe");
+            lock (ShareGui)
+                if (!File.Exists(exe))
+                {
+                    var options = new System.CodeDom.Compiler.CompilerParameters { GenerateExecutable = true, OutputAssembly = exe };
+                    options.ReferencedAssemblies.Add("System.dll");
+                    options.ReferencedAssemblies.Add(Path.Combine(dir, "vim.dll"));
+                    var compiled = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(options, ShareGui);
+                    Assert.False(compiled.Errors.HasErrors, string.Join("\n", compiled.Errors.Cast<System.CodeDom.Compiler.CompilerError>()));
+                }
+            var notes = Path.Combine(Path.GetTempPath(), "share-gui-" + Guid.NewGuid().ToString("N") + ".txt");
+            Environment.SetEnvironmentVariable("RVT_SHARE_GUI_FILE", notes);
             string previous;
             using (var service = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Evvirel SA\Beldelin\Service"))
             {
                 previous = service.GetValue("LocationGUI") as string;
                 service.SetValue("LocationGUI", exe);
             }
-            var model = Path.Combine(Path.GetTempPath(), "night_cmd_" + Guid.NewGuid().ToString("N") + ".rvt");
+            var model = Path.Combine(Path.GetTempPath(), "rvt_session_" + Guid.NewGuid().ToString("N") + ".rvt");
             var revitDomain = AppDomain.CreateDomain("Revit" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
+            var revit = Start<RevitSession>(revitDomain);
             try
             {
-                var revit = Start<RevitSession>(revitDomain);
                 Assert.True(revit.Start(model), "the plug-in did not connect to the hub");
                 var revitPeer = WaitFor(() => ServiceServer.Singleton.apps.ToArray().FirstOrDefault(a => a.config.type == AppType.Revit));
                 Assert.NotNull(revitPeer);
 
-                Assert.Equal("Succeeded ", revit.ClickNight());
-                // the share GUI was started and got the request: a scheduled (night) export for this Revit
-                var request = WaitFor(() => File.Exists(requestFile) ? File.ReadAllText(requestFile) : null, 60000);
-                Assert.True("True " + revitPeer.PeerID == request, request + "; hub apps: " + string.Join(", ", ServiceServer.Singleton.apps.ToArray().Select(a => a.config.type)));
+                Assert.Equal("Succeeded ", revit.Click(command));
+                var written = WaitFor(() => File.Exists(notes) && File.ReadAllLines(notes).Length >= lines ? File.ReadAllLines(notes) : null, 60000);
+                Assert.True(written != null, (File.Exists(notes) ? File.ReadAllText(notes) : "nothing") + "; hub apps: " + string.Join(", ", ServiceServer.Singleton.apps.ToArray().Select(a => a.config.type)));
+                return (written, revitPeer.PeerID);
             }
             finally
             {
-                AppDomain.Unload(revitDomain);
+                revit.Stop(); // the domain stays: unloading it with the plug-in's threads about can take Mono down
                 using (var service = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Evvirel SA\Beldelin\Service"))
                     if (previous == null) service.DeleteValue("LocationGUI", false); else service.SetValue("LocationGUI", previous);
-                File.Delete(requestFile);
+                File.Delete(notes);
             }
+        }
+
+        [Fact]
+        public void NightCommand_asks_the_hub_for_the_scheduled_export_which_reaches_the_share_gui()
+        {
+            var (lines, revitPeer) = ClickAndListenAtTheShareGui("Evvirel.NightCommand", 1);
+            // the share GUI the hub started got the request: a scheduled (night) export for this Revit
+            Assert.Equal(new[] { "export True " + revitPeer }, lines);
         }
 
         static T Start<T>(AppDomain domain) where T : MarshalByRefObject =>
@@ -253,6 +292,9 @@ static class ShareGui
             }
             finally
             {
+                // a Revit left by a failed run is closed by the hub, as the supervisor would
+                foreach (var cad in ServiceServer.Singleton.apps.ToArray().Where(a => a.config.type == AppType.Revit))
+                    ServiceServer.Singleton.appShare.CloseAppProcess(cad, 1);
                 AppDomain.Unload(schedulerDomain);
                 AppDomain.Unload(supervisorDomain);
                 Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\Evvirel SA\Beldelin\CADs\" + cadId, false);
