@@ -220,6 +220,38 @@ static class ShareGui
             Assert.Equal(new[] { "export True " + revitPeer }, lines);
         }
 
+        [Fact]
+        public void Supervisor_answers_an_export_for_a_CAD_it_cannot_find_with_an_error_and_starts_nothing()
+        {
+            var supervisorDomain = AppDomain.CreateDomain("Supervisor" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
+            var schedulerDomain = AppDomain.CreateDomain("Scheduler" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                var started = Start<Supervisor>(supervisorDomain).Start();
+                Assert.True(started == "connected", started);
+                var scheduler = Start<Scheduler>(schedulerDomain);
+                Assert.True(scheduler.Start(), "the scheduler did not connect to the hub");
+                var args = new vim.ExportHandlerArgs
+                {
+                    // a CAD id no installer recorded
+                    cad_id = "Revit2024_missing_" + Guid.NewGuid().ToString("N").Substring(0, 8), cad_host_app_id = (int)vim.HostApp.Id.REVIT,
+                    cad_file_path = "/nowhere/model.rvt", ModelName = "model",
+                    exportArgs = new vim.ExportArgs { is_night = true, export_params = new vim.ExportParams { model3d = true } },
+                };
+                var answer = scheduler.Export(vim.ExportHandlerArgs.SerializeToBytes(args), 60000);
+                Assert.NotNull(answer);
+                var result = vim.ExportArgs.Deserialize(new MemoryStream(answer));
+                Assert.NotEqual(0, result.res);
+                Assert.Contains(args.cad_id, result.error_message);
+                Assert.DoesNotContain(ServiceServer.Singleton.apps.ToArray(), a => a.config.type == AppType.Revit);
+            }
+            finally
+            {
+                AppDomain.Unload(schedulerDomain);
+                AppDomain.Unload(supervisorDomain);
+            }
+        }
+
         static T Start<T>(AppDomain domain) where T : MarshalByRefObject =>
             (T)domain.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName);
 

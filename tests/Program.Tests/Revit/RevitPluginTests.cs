@@ -82,6 +82,35 @@ namespace Program.Tests.Revit
         }
 
         [Fact]
+        public void FromClash_selects_the_clashing_element()
+        {
+            var model = Path.Combine(Path.GetTempPath(), "rvt_clash_" + Guid.NewGuid().ToString("N") + ".rvt");
+            var (app, ui, controlled) = Start(model);
+            var walls = new Autodesk.Revit.DB.FilteredElementCollector(ui.ActiveUIDocument.Document)
+                .OfClass(typeof(Autodesk.Revit.DB.Wall)).ToElements().ToList();
+            var request = new vim.Switchback.FromClash_Request
+            {
+                Selected = new System.Collections.Generic.List<vim.Switchback.Entity> { new vim.Switchback.Entity { AuthoringToolId = walls[1].Id.IntegerValue.ToString() } },
+                VisualOperation = vim.Switchback.VisualOperation.Select,
+                CommonArgs = new vim.Switchback.CommonArgs
+                {
+                    Camera = new vim.Switchback.CameraSwitchback
+                    {
+                        Position = new vim.Vector3d(60, 60, 40), Forward = new vim.Vector3(-0.6f, -0.6f, -0.5f), Up = new vim.Vector3(0, 0, 1),
+                        Type = vim.CameraTransform5.CameraType.Orthogonal, ViewToWorldScale = 1,
+                    },
+                },
+            };
+            var answer = app.FromClash(request);
+            Assert.True(answer.Result == vim.Switchback.Result.Ok, answer.ErrorMessage);
+            for (int i = 0; i < 3; i++) ui.RaiseIdling();
+            var selected = ui.ActiveUIDocument.Selection.GetElementIds();
+            Assert.Contains(walls[1].Id, selected);
+            Assert.DoesNotContain(walls[0].Id, selected);
+            Assert.Equal(Result.Succeeded, app.OnShutdown(controlled));
+        }
+
+        [Fact]
         public void FromIssue_without_an_open_document_is_refused()
         {
             var revit = new RevitApplication();
