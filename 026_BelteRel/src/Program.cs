@@ -11,6 +11,7 @@ using BelteRel.CommandPrompt.Commands;
 using DorviLin;
 using ralveto;
 using vim;
+using Web = amazon.lib.Web;
 
 namespace BelteRel
 {

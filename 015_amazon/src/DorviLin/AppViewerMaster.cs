@@ -547,7 +547,7 @@ namespace DorviLin {
       PostBroadcast(MsgViewer.SerializeToBytes(m));
     }
 
-    public AppViewerMaster(string custom_id, ulong hwnd) : base(new AppConfig("Viewer") {
+    public AppViewerMaster(string custom_id, ulong hwnd = 0) : base(new AppConfig("Viewer") {
       type = AppType.Viewer,
       major_version = 1, minor_version = 0, custom_id = custom_id
     }) {

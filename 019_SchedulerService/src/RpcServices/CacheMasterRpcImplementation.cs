@@ -36,7 +36,7 @@ public sealed class CacheMasterRpcImplementation : RpcService, ICacheMaster
         _master = master;
     }
      
-     public Task<(RPC.Result result, ResultInfo info)> RequestSubscribeClient(AppCommon app, AppCommon source,
+     public Task<(RPC.Result result, ResultInfo resultInfo)> RequestSubscribeClient(AppCommon app, AppCommon source,
          Context ctx, Void a)
      {
          if (_master == null)
@@ -67,7 +67,7 @@ public sealed class CacheMasterRpcImplementation : RpcService, ICacheMaster
          }
      }
 
-     public Task<(RPC.Result result, ResultInfo info)> RequestUnsubscribeClient(AppCommon app, AppCommon source, Context ctx, Void a)
+     public Task<(RPC.Result result, ResultInfo resultInfo)> RequestUnsubscribeClient(AppCommon app, AppCommon source, Context ctx, Void a)
     {
         if (_master == null)
         {
@@ -87,7 +87,7 @@ public sealed class CacheMasterRpcImplementation : RpcService, ICacheMaster
         return Task.FromResult((RPC.Result.Error, response));
     }
 
-    public async Task<(RPC.Result result, ResultInfo info)>
+    public async Task<(RPC.Result result, ResultInfo resultInfo)>
         RequestApplyTaskDefinitionEventAsync(AppCommon app, AppCommon target,
             Context ctx, TaskDefinitionEventArgs args)
     {
@@ -103,7 +103,7 @@ public sealed class CacheMasterRpcImplementation : RpcService, ICacheMaster
         return (RPC.Result.Error, info);
     }
 
-    public async Task<(RPC.Result result, ResultInfo info)>
+    public async Task<(RPC.Result result, ResultInfo resultInfo)>
       RequestApplyTaskRunEventAsync(AppCommon app, AppCommon source, Context ctx, TaskRunEventArgs args)
     {
         if (_master == null)

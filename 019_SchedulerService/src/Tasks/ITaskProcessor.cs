@@ -1,4 +1,5 @@
 using Scheduler.Proto;
+using TaskRun = Scheduler.Library.Tasks.TaskRun;
 using Scheduler.Library.Tasks;
 using Scheduler.Library.Tasks.RunContext;
 

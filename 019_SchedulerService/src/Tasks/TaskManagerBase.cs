@@ -23,7 +23,7 @@ using DorviLin;
 using static DorviLin.RPC;
 using static vim.AppOp.ResourceGuard;
 using System.Collections.Immutable;
-using static vim.AppOp.ProgressHandle;
+using TaskRun = Scheduler.Library.Tasks.TaskRun;
 using System.Drawing;
 using Scheduler.Library.Wrappers;
 using static ralveto.Utility.WaitHelper;

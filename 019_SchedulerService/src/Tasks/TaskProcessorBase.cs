@@ -2,6 +2,7 @@ using Microsoft.Extensions.Logging;
 using Scheduler.Library.Tasks;
 using Scheduler.Library.Tasks.RunContext;
 using Scheduler.Proto;
+using TaskRun = Scheduler.Library.Tasks.TaskRun;
 
 namespace Scheduler.Service.Tasks;
 

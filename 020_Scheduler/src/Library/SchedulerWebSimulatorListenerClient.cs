@@ -28,7 +28,7 @@ namespace Scheduler.Library
                 arg_array = Encoding.UTF8.GetBytes(arg);
             }
             var _value = await app.rpc
-                .requestTAsync(rpcId: 13247693143740043753, target: target, ctx: ctx, arg: arg_array)
+                .requestTAsync(method_hash: 13247693143740043753, target: target, ctx: ctx, arg: arg_array)
                 .ConfigureAwait(continueOnCapturedContext: false);
             String _value_2 = null;
             if (_value.Item2 != null)
@@ -50,10 +50,10 @@ namespace Scheduler.Library
             {
                 arg_array = Scheduler.Proto.Web.Ping.SerializeToBytes(arg);
             }
-            return app.rpc.actionT(rpcId: 2570434569793086347,
-                                 arg: arg_array,
-                                 target: target,
-                                 rpcName: "ActionNotifyAboutTaskDefinitionEvents");
+            return app.rpc.actionT(method_hash: 2570434569793086347,
+                                 data: arg_array,
+                                 to_app: target,
+                                 memberName: "ActionNotifyAboutTaskDefinitionEvents");
         }
 
         public Task ActionNotifyAboutCloudReady(AppCommon     app,
@@ -62,10 +62,10 @@ namespace Scheduler.Library
         {
             // Unlike the ping action, the argument is serialized without a null check.
             byte[] arg_array = Scheduler.Proto.ReadyResponse.SerializeToBytes(arg);
-            return app.rpc.actionT(rpcId: 5866051453294559743,
-                                 arg: arg_array,
-                                 target: target,
-                                 rpcName: "ActionNotifyAboutCloudReady");
+            return app.rpc.actionT(method_hash: 5866051453294559743,
+                                 data: arg_array,
+                                 to_app: target,
+                                 memberName: "ActionNotifyAboutCloudReady");
         }
     }
 }

@@ -18,5 +18,11 @@ namespace BelteRel.CommandPrompt
 		ProjectOpenError      = 9,
 		Error                 = 10,
 		NoArgumentsProvided   = 11,
+		// the names the commands and Program use: the same codes, and three of their own
+		ServiceNotConnected = ServiceDown, NotLoggedIntoEvvirel = NotLogin, CommandRequired = NoArgumentsProvided,
+		UnknownException = Exception, ProjectInvalid = ProjectNotFound, OpenProjectException = ProjectOpenError,
+		DocumentIdsInvalid    = 12,
+		OpenPropertiesException = 13,
+		OpenDbConnectionException = 14,
 	}
 }

@@ -139,7 +139,7 @@ namespace BelteRel.CommandPrompt
 
             // Only a Done result is followed by UpdateAndOpenProject; any other result goes
             // straight to the IsOk check below.
-            if (resultInfo.res == Result.Done)
+            if (resultInfo.res == Result.NeedsUpdate)
             {
                 Context ctx = ResourceGuard.App.NewContext("UpdateAndOpenProject", token);
                 resultInfo = await vim.Marker.api.UpdateAndOpenProject(ctx, openProjectArgs);

@@ -13,7 +13,7 @@ namespace vim
     /// commit to true and keeps any days_exclude entries already in a passed-in instance, so
     /// reusing an instance appends to that list instead of replacing it.
     /// </summary>
-    public class ImportLocalLocation
+    public partial class ImportLocalLocation
     {
         /// <summary>
         /// Id of CAD host app (main_container_with_json_file.cad_host_app_id)

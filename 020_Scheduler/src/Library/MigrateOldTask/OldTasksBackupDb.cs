@@ -62,8 +62,8 @@ public class OldTasksBackupDb : AbstractSqliteDb, IOldTasksBackup, IReadOnlyOldT
         SQLiteConnection sqlc = null;
         try
         {
-            sqlc = new SQLiteConnection(dbPath,
-                SQLiteOpenFlags.ReadOnly | SQLiteOpenFlags.FullMutex, true, true);
+            sqlc = new SQLiteConnection(new SQLiteConnectionString(dbPath,
+                SQLiteOpenFlags.ReadOnly | SQLiteOpenFlags.FullMutex, true, storeTimeSpanAsTicks: true));
             var versions = sqlc.Get<IntParam>(IntParam.Key.MajorFormatVersion);
             // Only a newer major version is refused, so minor version differences are read as they
             // are.
@@ -93,8 +93,8 @@ public class OldTasksBackupDb : AbstractSqliteDb, IOldTasksBackup, IReadOnlyOldT
             throw new Exception(LocalizationStringExtensions.LocalizeLater("File already exists", null));
         }
 
-        var sqlc = new SQLiteConnection(dbPath,
-            SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex, true, true);
+        var sqlc = new SQLiteConnection(new SQLiteConnectionString(dbPath,
+            SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex, true, storeTimeSpanAsTicks: true));
 
         return new OldTasksBackupDb(sqlc).Initialize();
     }

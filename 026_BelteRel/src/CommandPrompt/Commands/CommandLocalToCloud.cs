@@ -11,6 +11,7 @@ using SQLite;
 using ralveto;
 using ralveto.db;
 using vim;
+using Utils = ralveto.Utils;
 
 namespace BelteRel.CommandPrompt.Commands;
 

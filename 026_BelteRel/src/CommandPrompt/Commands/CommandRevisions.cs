@@ -196,7 +196,7 @@ public class CommandRevisions : EvvirelCommandHandlerBase
                 // previous revision.
                 foreach (var docContent in dbc.Table<DocumentContent>().Where(
                              row => row.project_revision_id == rev.id &&
-                                    row.type == ContentType.File &&
+                                    row.type == DocumentContentType.path &&
                                     row.loc_id == 0
                          ))
                 {
@@ -221,7 +221,7 @@ public class CommandRevisions : EvvirelCommandHandlerBase
                 
                 foreach (var docPartContent in dbc.Table<DocumentPartContent>().Where(
                              row => row.project_revision_id == rev.id &&
-                                    row.type == ContentType.File &&
+                                    row.type == DocumentContentType.path &&
                                     row.loc_id == 0
                          ))
                 {

@@ -228,7 +228,7 @@ namespace BelteRel.CommandPrompt.Commands
             // counts as failure. An empty list counts as success, because All over nothing is
             // true.
             return result == DorviLin.RPC.Result.Ok &&
-                   (resp.Result?.All(r => r.Status == RestoreStatus.RestoreOk) ?? false) ? Success : Failure;
+                   (resp.Result?.All(r => r.Status == RestoreStatus.Ok) ?? false) ? Success : Failure;
         }
 
         /// <summary>

@@ -128,7 +128,7 @@ namespace BelteRel.CommandPrompt.Commands;
                 var client = RPC.GetClient<ISchedulerService>();
                 if (ServiceClient.Singleton.FindApp(x => x.config.type == AppType.SchedulerService) == null) return;
                 
-                var title = taskRuntime.TaskActionType == TaskRuntime.ActionType.Pre
+                var title = taskRuntime.TaskActionType == TaskRuntime.ActionType.Before
                     ? PellaTia.Resources.ConsoleCommandCustomActionBeforeFailedTitle
                     : PellaTia.Resources.ConsoleCommandCustomActionAfterFailedTitle;
 

@@ -120,6 +120,7 @@ namespace amazon.lib
 		USER_CANCEL = UserCancel,
 		RPC_CANCEL = UserCancel,
 		NoError = Ok,
+		LowIsSameData = NoChanges, // the command line (026): the update found the same data (nothing loaded)
 		DiskIsFull = DiskFull,
 		Cancellation = UserCancel,
 		Skip = 7,

@@ -46,6 +46,8 @@ namespace ralveto.db
 	  SIZE,
 	  // names the cloud client uses: the thumbnail kinds are thumb; the others are kinds of their own past the count
 	  Thumbnail = thumb, CT_Project_Thumb = thumb, ADMIN_HEADER = SIZE + 1, ENTRY_PARAMS, RevitLinkSettings,
+	  // the command line's (026) revisions list: the revision contents by their displayed names
+	  ViewerScene = v_scene_definition, Description = scene_desc, EditorSettings = e_settings, Sky = e_sky, Watermark = e_watermark, Thumb = thumb,
 	}
 
 	/// <summary>
@@ -102,6 +104,8 @@ namespace ralveto.db
 	  maximum_revision = 100, pull_do_skip_home_point_change = 101,
 	  // 015 AppViewerMaster: the bucket the uploader app gave the project on upload (stored as its bucket name)
 	  uploadedBucketName = bucket_name,
+	  // the command line's (026) revisions list: whether the home viewpoint was changed
+	  HomeViewPointUuid = home_viewpoint_changed,
 	}
 
 	public enum WorkingFolderPropEnum
@@ -278,7 +282,9 @@ namespace ralveto.db
 		work = unstable + 1,
 		// ClouderProject.5's pull states: the local head the viewer works on, the settled server
 		// revisions, and pulled rows not settled yet (a value of its own)
-		OnHead = viewer, Tail = main, OnBranch = 16
+		OnHead = viewer, Tail = main, OnBranch = 16,
+		// 020's scene matching and 026's revisions list: the local development head the viewer works on
+		Developement = viewer, Branch = viewer
 	}
 
 	public enum PropVer

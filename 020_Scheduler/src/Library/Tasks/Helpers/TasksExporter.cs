@@ -74,7 +74,7 @@ public static class TasksExporter
 			// mask all properties
 			string protoJson = JsonSerializer.Serialize(new JsonTaskDefinition(proto, TaskDefinitionFields.All), Constants.SerializerOptions);
 
-			await using var sw = File.CreateText(exportingFilePath);
+			using var sw = File.CreateText(exportingFilePath);
 			await sw.WriteAsync(protoJson);
 			return new ExportResult { ResultInfo = ResultInfo.Ok, Task = task, ExportedFilePath = exportingFilePath };
 		}

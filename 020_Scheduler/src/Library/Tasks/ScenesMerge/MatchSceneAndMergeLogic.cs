@@ -169,8 +169,8 @@ public static class MatchSceneAndMergeLogic
 		}
 
 		//Ask user to select model to modify
-		var (result, cad) = await context.AskUserSelectSingleSceneAsync(project, model, cads);
-		return (result, result == Finished ? cad : null);
+		var (result, selectedCad) = await context.AskUserSelectSingleSceneAsync(project, model, cads);
+		return (result, result == Finished ? selectedCad : null);
 	}
 
 	public class MultiImportItem : IMergeEvvirelItem
