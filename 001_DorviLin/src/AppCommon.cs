@@ -100,6 +100,26 @@ namespace DorviLin
             return SetForegroundWindow(new IntPtr((long)hwnd));
         }
 
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool IsIconic(IntPtr hWnd);
+
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
+
+        /// <summary>
+        /// As Windows_SetForegroundWindow, but a minimised window is restored first (the CAD master
+        /// brings its own host window up for a switchback).
+        /// </summary>
+        public static bool Windows_ForceSetForegroundWindow(ulong hwnd)
+        {
+            if (hwnd == 0 || Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return false;
+            var h = new IntPtr((long)hwnd);
+            if (IsIconic(h))
+                ShowWindow(h, 9); // SW_RESTORE
+            return SetForegroundWindow(h);
+        }
+
         public override string ToString() => $"{config?.type} {config?.custom_id} #{PeerID}";
     }
 }

@@ -49,6 +49,8 @@ namespace DorviLin
         Test = 31,
         Link1 = 32,
         Updater = 33,
+        // the DWG hosts the AutoCAD family's CAD master client (041 AppCadMasterClient) names: plug-ins, not headless CADs
+        Nucleus = 34, Bricscad = 35, ZWCAD = 36, ZWCAD20183 = 37, ARES = 38, OZENG = 39, OZENGV2 = 40, SW2019 = 41,
         // 015 AppViewerMaster.newAppMirror's names of the CAD/plug-in types, at the numbers its comments give
         ViewerCadMaster = 5, ViewerCadMirror = 6, ViewerCadHybrid = 7, AminRevitHybrid = 8, ViewerAutodeskConverter = 9, AminFbx = 10, AminObj = 11, AminNavisworks = 12, AminArchicad = 13, AminVw = 14,
         AminRevitUnload = 15, ClashesArtist = 17, AminRevitClashes = 18, AminUpdater = 19, AminRevitToolset = 20, AminPublishSchedule = 21, AminRevitMasterMaterials = 22, AminRevitSharepointViews = 23, AminRevitOpenSheets = 25, AminRevitExportJpg = 26,

@@ -57,8 +57,8 @@ namespace vim
             MSG_REVEAL_FILE = 8,
             // The OBJ and point cloud importer's (048) name: its model is opened and ready to export.
             c_Isready = OnDocumentOpened,
-            // the AutoCAD plug-in's (011) name: the exported file is shown to the other apps
-            open_file = MSG_REVEAL_FILE,
+            // the AutoCAD plug-in's names (011, 041): the active drawing (or Plant 3D project) is announced as opened
+            open_file = OnDocumentOpened, DocumentActive = OnDocumentOpened,
             DOC_OPEN = OnDocumentOpened, DOC_CLOSE = OnDocumentClosed, // the Inventor plug-in's (046) names
             // the Revit plug-in's (037) names
             DocumentActivated = OnViewActivated, DocumentOpened = OnDocumentOpened, DocumentClosed = OnDocumentClosed, DocumentRenamed = OnDocumentRenamed,
