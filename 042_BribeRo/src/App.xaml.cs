@@ -1,5 +1,4 @@
 using DorviLin;
-using SharedGui.Windows;
 using System;
 using System.IO;
 using System.Runtime.InteropServices;

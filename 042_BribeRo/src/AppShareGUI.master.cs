@@ -12,15 +12,12 @@ using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 
 using amazon.lib;
-using amazon.lib.win;
 using SharedGui;
 using SharedGui.Scheduler;
 using SharedGui.Scheduler.Helpers;
 
 using SQLite;
 
-using Loc5Resources;
-using BribeRo.Schedule;
 using BribeRo.Tabs;
 
 using static amazon.lib.Vector3EX;
@@ -35,8 +32,6 @@ using ralveto;
 using vim;
 using vim.Rpc;
 using vim.SearchProto;
-using vimexp5;
-using vimexp5.Exts;
 using static vim.AppMaster;
 using static DorviLin.Service;
 

@@ -10,11 +10,9 @@ using System.Windows;
 using amazon.lib;
 using static amazon.lib.RevisionControl;
 using amazon.lib.WebSocketWrap;
-using amazon.lib.Web;
 
 using PellaTia;
 
-using Evvirel.Scheduler.Library.Wrappers;
 using Scheduler.Library;
 using static DorviLin.RPC;
 

@@ -1,6 +1,4 @@
 using amazon.lib;
-using amazon.lib.win;
-using Loc5Resources;
 using MessageBox = System.Windows.MessageBox;
 using Microsoft.Win32;
 using DorviLin;
@@ -20,7 +18,6 @@ using ralveto;
 using ralveto.db;
 using vim;
 using vim.AppOp;
-using vim.AppOp.Auth;
 using vim.Rpc;
 using vim.ViewerRpc;
 using static ralveto.Utils;

@@ -1,16 +1,7 @@
 using amazon.lib;
-using amazon.lib.Helpers;
-using amazon.lib.com;
-using amazon.lib.com.pipe;
-using amazon.lib.win;
 using PellaTia;
 using Microsoft.Win32;
 using DorviLin;
-using DorviLin.Services;
-using DorviLin.Services.MSServices;
-using BribeRo.Export.RMExport;
-using BribeRo.Utils;
-using SharedGui.SharedTypes.ViewerSettings;
 using System;
 using System.IO;
 using System.IO.Compression;

@@ -5,10 +5,6 @@ using System.Security.Authentication;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Text.Json;
-using Common;
-using Evvirel.Common;
-using vim5;
-using vimexp5;
 using DorviLin;
 using ralveto;
 using ralveto.db;
@@ -18,7 +14,6 @@ using BribeRo;
 using SharedGui.Scheduler.Helpers;
 using SharedGui;
 using amazon.lib;
-using Loc5Resources;
 using BribeRo.Positioning;
 using BribeRo.Tabs;
 

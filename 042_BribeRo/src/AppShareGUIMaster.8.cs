@@ -1,5 +1,5 @@
 using Microsoft.Win32.TaskScheduler;
-using BribeRo.Tabs.OptionsTabs;
+using static BribeRo.Tabs.OptionsTabs;
 using amazon.lib;
 using static DorviLin.RPC;
 using vim;
@@ -8,7 +8,6 @@ using static BribeRo.BaseExportViewModel;
 using ralveto;
 using PellaTia;
 using ExportResult = BribeRo.BaseExportViewModel.ExportResult;
-using Scheduler.Library.RestApi;
 using Scheduler.Library.Cache;
 using Scheduler.Library.RpcServices;
 using BribeRo.Views;

@@ -1,6 +1,4 @@
 using amazon.lib;
-using amazon.lib.Misc;
-using amazon.lib.ObjectProjectStructure;
 using PellaTia;
 using Evvirel;
 using DorviLin;
@@ -9,7 +7,6 @@ using BribeRo.ViewModels;
 using BribeRo.Views;
 using Scheduler.Library.Cache;
 using SharedGui.CustomControls;
-using SharedGui.Scheduler.Model;
 using System;
 using System.ComponentModel;
 using System.Linq;

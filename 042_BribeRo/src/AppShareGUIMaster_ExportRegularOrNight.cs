@@ -1,9 +1,7 @@
 using amazon.lib;
 using DorviLin;
 using static DorviLin.RPC;
-using DorviLinCommon;
 using BribeRo.Tabs;
-using EvvirelWebAPI;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,7 +15,6 @@ using vim;
 using vim.Rpc;
 using vim.ViewerRpc;
 using ralveto;
-using DorviLin.AppWindow;
 
 namespace BribeRo
 {

@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using amazon.lib;
 using DorviLin;
 using BribeRo.Tabs;
-using BribeRo.Tabs.OptionsTabs;
+using static BribeRo.Tabs.OptionsTabs;
 using ralveto;
 using Log = amazon.lib.Log;
 

@@ -1,7 +1,4 @@
-using amazon.lib.Helpers;
-using amazon.lib.win;
 using DorviLin;
-using BribeRo.Utils;
 using vim;
 using ServiceProcess = amazon.lib.win.ServiceProcess;
 

@@ -1,8 +1,5 @@
 using amazon.lib;
-using amazon.lib.Extensions;
-using amazon.lib.win;
 using DorviLin;
-using BribeRo.Export.RMExport;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

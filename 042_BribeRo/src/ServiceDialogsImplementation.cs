@@ -15,7 +15,6 @@ using vim.AppOp;
 using ralveto;
 
 using SharedGui;
-using SharedGui.Themes;
 using SharedGui.CustomControls;
 
 using Scheduler.Gui.ProgressBar;

@@ -16,7 +16,6 @@ using ralveto;
 using ralveto.ProjectExtensions.Extensions;
 using vim;
 using vim.AppOp;
-using vim.Marker;
 
 namespace BribeRo
 {

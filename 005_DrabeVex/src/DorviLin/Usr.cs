@@ -53,7 +53,7 @@ namespace DorviLin
 
             // On an exception the caller's region is returned with null method and key, and the
             // error is turned into a ResultInfo.
-            var (res, reg, method, key) = await Op.App("RequestLogin2fa", ctx => RevisionControl.RequestLogin2faAsync(ctx, login, pwd.ToCharArray(), _region, true),
+            var (res, reg, method, key) = await Op.App("RequestLogin2fa", ctx => RevisionControl.LoginCommonAsync(ctx, login, pwd.ToCharArray(), _region, rememberMy: true),
                     ex => (RevisionControl.ProcessAsyncExceptionInfo(ex), _region, null, null));
 
             if (res.IsOk)
@@ -73,7 +73,7 @@ namespace DorviLin
             login = _login.ToLowerInvariant();
             rememberMe = true;
 
-            ResultInfo res = await Op.App("RequestLogin2fa", ctx => RevisionControl.Request2faAsync(ctx, login, _region, true, key, code, method),
+            ResultInfo res = await Op.App("RequestLogin2fa", ctx => RevisionControl.Login2fa(login, _region, true, key, code, method, ctx),
                     RevisionControl.ProcessAsyncExceptionInfo);
 
             if (res.IsOk) {
@@ -184,8 +184,8 @@ namespace DorviLin
 
                 // An invalid stored ticket leads to save(), which, with no valid current ticket,
                 // deletes the stored one so the next start does not retry it.
-                RevisionControl.CreateTicket(v, false, login, region, ref ri, true);
-                if (ri.res == Result.InvalidTicket)
+                RevisionControl.CreateTicket(v, false, login, region, out ri, true);
+                if (ri.res == Result.UserTicketIsInvalid)
                     save();
             }
 

@@ -5,7 +5,6 @@ using BribeRo.Tabs.Overrides;
 using SharedGui;
 using SharedGui.CustomControls;
 using SharedGui.Helpers;
-using SharedGui.Scheduler.Windows;
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using amazon.lib;
 using static amazon.lib.RevisionControl;
-using amazon.lib.Statistic;
 using PellaTia;
 using Scheduler.Library.StatisticEvent;
 using Scheduler.Library.Tasks.Export;

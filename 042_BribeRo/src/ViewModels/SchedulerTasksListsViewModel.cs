@@ -10,7 +10,6 @@ using SharedGui.Scheduler.Data.Type;
 using SharedGui.Scheduler.Extensions;
 using SharedGui.Scheduler.Helpers;
 using SharedGui.Scheduler.ViewModels;
-using SharedGui.Scheduler.ViewModels.ScenesMerge;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
