@@ -7,6 +7,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Windows.Threading;
 using Evvirel;
 using ralveto;
 using ralveto.db;
@@ -27,7 +28,7 @@ namespace ArchicadHost
             bridge.CreateSheetsArray("{\"m_item_name\":\"root\",\"m_sheets\":[],\"m_child\":[{\"m_item_name\":\"Plans\"," +
                 "\"m_sheets\":[{\"m_name\":\"Ground Floor\",\"m_guid\":\"SHEET-1\",\"m_number\":\"A01\"}],\"m_child\":[]}]}");
             bridge.ShowExportDialog(StreamModel, (json, show) => Console.WriteLine("Archicad shows: " + json),
-                () => "{\"OFFSET_X\":0.0,\"OFFSET_Y\":0.0,\"USE_MATRIX\":false}", sheet => 0, sheet => 0, model);
+                () => "{\"OFFSET_X\":0.0,\"OFFSET_Y\":0.0,\"X\":0.0,\"Y\":0.0,\"Z\":0.0,\"ANGLE\":0.0,\"USE_MATRIX\":false}", sheet => 0, sheet => 0, model);
             Console.WriteLine("Sheet SHEET-1 is in: " + string.Join("/", bridge.GetSheetDIR("SHEET-1", null)));
 
             // The hub: an export request into a new local project.
@@ -40,9 +41,18 @@ namespace ArchicadHost
                 export_params = new vim.ExportParams { model3d = true, render_appearance = true },
                 branch_folder = project.CurrentBranchFolderPath(),
             };
+            // The request arrives on the hub link's thread (ICadExporter.OnExport runs ExportProcess on a worker);
+            // the bridge calls the add-on back on its UI thread, so this thread keeps its dispatcher running
+            // until the answer is in.
             vim.ExportArgs answer = null;
-            bridge.ExportProcess(null, vim.ExportArgs.SerializeToBytes(exportArgs), bytes => answer = vim.ExportArgs.Deserialize(bytes),
-                new ProgressAsyncBase());
+            var hostLoop = new DispatcherFrame();
+            var ui = Dispatcher.CurrentDispatcher;
+            bridge.OnExport(null, vim.ExportArgs.SerializeToBytes(exportArgs), bytes =>
+            {
+                answer = vim.ExportArgs.Deserialize(bytes);
+                ui.BeginInvoke(DispatcherPriority.Normal, new Action(() => hostLoop.Continue = false));
+            }, new ProgressAsyncBase());
+            Dispatcher.PushFrame(hostLoop);
             Console.WriteLine("Export answered: res=" + (answer?.res.ToString() ?? "none") + ", branch " + project.CurrentBranchFolderPath());
             foreach (var f in Directory.GetFiles(project.CurrentBranchFolderPath(), "*.vimexp", SearchOption.AllDirectories))
                 Console.WriteLine("  wrote " + f + " (" + new FileInfo(f).Length + " bytes)");

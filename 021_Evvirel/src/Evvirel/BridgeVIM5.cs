@@ -220,7 +220,7 @@ namespace Evvirel
             // The host callback must run on the add-on's UI dispatcher; this worker thread blocks
             // in Invoke until the host has streamed every mesh, sheet and viewpoint back through
             // the COM methods.
-            MarkersApp.Instance.dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+            Utilites.InvokeOnHost(new Action(() =>
             {
                 // With neither the model nor sheets requested, the host is not called and Finish
                 // runs on an empty export.

@@ -14,6 +14,25 @@ namespace Evvirel
 {
     class Utilites
     {
+        /// <summary>
+        /// Runs a host call on the add-on's UI dispatcher and waits for it, as Dispatcher.Invoke does (which
+        /// Mono's WindowsBase leaves unimplemented: its Invoke never returns): on the UI thread it runs at once,
+        /// from a worker it is queued there and waited for; an exception thrown by the call is thrown here.
+        /// </summary>
+        public static void InvokeOnHost(Action call)
+        {
+            var dispatcher = MarkersApp.Instance.dispatcher;
+            if (dispatcher.CheckAccess()) { call(); return; }
+            Exception error = null;
+            using (var done = new System.Threading.ManualResetEventSlim())
+            {
+                dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => { try { call(); } catch (Exception e) { error = e; } finally { done.Set(); } }));
+                done.Wait();
+            }
+            if (error != null)
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+        }
+
 
         public static void CreatePreview()
         {
@@ -349,7 +368,7 @@ namespace Evvirel
                 BridgeVIM5.Instance.exportProgress.SetInfo("Looking for Survey Point...", true);
                 // The host query runs on the markers app dispatcher; if it fails, res stays empty
                 // and the parse below fails with it.
-                MarkersApp.Instance.dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+                InvokeOnHost(new Action(() =>
                 {
                     res = BridgeVIM5.GetProjectLocation();
                 }));

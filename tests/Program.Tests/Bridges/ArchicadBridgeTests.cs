@@ -40,7 +40,7 @@ namespace Program.Tests.Bridges
             }
 
             static string Location() =>
-                "{\"OFFSET_X\":0.0,\"OFFSET_Y\":0.0,\"OFFSET_Z\":0.0,\"ANGLE\":0.0,\"USE_MATRIX\":false}";
+                "{\"OFFSET_X\":0.0,\"OFFSET_Y\":0.0,\"X\":0.0,\"Y\":0.0,\"Z\":0.0,\"ANGLE\":0.0,\"USE_MATRIX\":false}";
 
             // The add-on streams a one-wall model: a material, a story, the wall's transform and mesh.
             void OnExport(string jArgs)
