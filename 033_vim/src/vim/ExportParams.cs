@@ -2357,6 +2357,8 @@ namespace vim
             HighQuality = 2,
             // Names the MicroStation plug-in (007) uses.
             Medium = Balanced, High = HighQuality,
+            // the Rhino plug-in's (051) names: render meshes for the best quality, preview meshes for the fastest
+            Perfect = HighQuality, Fast = HighPerformance,
         }
 
 		/// <summary>

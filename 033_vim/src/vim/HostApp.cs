@@ -1327,6 +1327,7 @@ namespace vim
             /// <summary>The Windows desktop (the device link agent's (005) name for PC).</summary>
             WinDesktop = PC,
             CollabSchedulerService = PC, // the scheduler service (020 ServiceWrapper): a desktop process
+            DLL = PC, // the Rhino plug-in (051): a .NET plug-in DLL in the desktop host
         }
 
         /// <summary>Host app ids as the issue requests carry them (ToIssue_Request.CadHostAppId).</summary>

@@ -60,6 +60,7 @@ namespace vim
             // the AutoCAD plug-in's (011) name: the exported file is shown to the other apps
             open_file = MSG_REVEAL_FILE,
             DOC_OPEN = OnDocumentOpened, DOC_CLOSE = OnDocumentClosed, // the Inventor plug-in's (046) names
+            OpenedProject = OnDocumentOpened, // the Rhino plug-in's (051) name
             // the Revit plug-in's (037) names
             DocumentActivated = OnViewActivated, DocumentOpened = OnDocumentOpened, DocumentClosed = OnDocumentClosed, DocumentRenamed = OnDocumentRenamed,
         }

@@ -2,12 +2,7 @@ using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;
 using Rhino.Commands;
-using Rhino.Input.Custom;
-using EvvirelIPC;
-using Service.Common;
-using app_proto;
 using System.Windows;
-using Evvirelproto;
 using System.Security.Cryptography;
 
 namespace DorviLin

@@ -11,6 +11,8 @@ using vim.SearchProto;
 using vim.Switchback;
 using Evvirel.LIILS;
 using Evvirel.LIILS.RHINO;
+using VisualOperation = vim.SearchProto.VisualOperation;
+using Plane = Rhino.Geometry.Plane;
 
 namespace Evvirel
 {

@@ -1,10 +1,7 @@
 using System.Windows;
 using Rhino;
 using Rhino.Commands;
-using Rhino.Input;
-using Rhino.Input.Custom;
 using vimexp;
-using ralveto.db.mesher;
 
 namespace Evvirel
 {

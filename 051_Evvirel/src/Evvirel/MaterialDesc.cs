@@ -4,7 +4,6 @@ using System.Text;
 using vim;
 using Rhino;
 using Rhino.DocObjects;
-using vimexp = vim.Vimexp2;
 
 namespace Evvirel
 {
@@ -160,7 +159,7 @@ namespace Evvirel
 			sb.Append(data.transparency);
 			sb.Append(data.bump_map_id);
 
-			base.Id = vim.Vimexp2.Utils.IntToGUID(Hash.Int(sb.ToString(), 0));
+			base.Id = vimexp.Utils.IntToGUID(Hash.Int(sb.ToString(), 0));
 		}
 
     }

@@ -3,7 +3,6 @@ using Rhino.Geometry;
 using System;
 using System.Collections.Generic;
 using vim;
-using vimexp = vim.Vimexp2;
 using amazon.lib;
 
 
@@ -14,7 +13,7 @@ namespace Evvirel
 	/// Brep_meshes - how many brep meshes have been extracted since a start
 	/// </summary>
 
-	class MeshComponent : vimexp.vMesh
+	class MeshComponent : vim.Vimexp2.vMesh
 	{
 		/// <summary>
 		/// Counters are static and never reset in this class, so they add up across exports.
@@ -76,7 +75,7 @@ namespace Evvirel
 						surface.face_count = Indexes.Count / 3;
 						this.data.surfaces.Add(surface);
 						base.CheckFarMesh(maxFarSceneDistSq);
-						base.CalculateGuid((uint)0);
+						base.CalculateGuid((int)0);
 						return true;
 					}
 				}

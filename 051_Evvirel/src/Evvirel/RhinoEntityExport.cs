@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using amazon.lib;
 using Rhino;
-using Rhino.Collections;
 using Rhino.DocObjects;
 using ralveto.db;
 using vim;

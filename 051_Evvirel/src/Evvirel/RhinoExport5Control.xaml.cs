@@ -11,6 +11,8 @@ using DorviLin;
 using System.Windows;
 using System.Windows.Forms;
 using Rhino.ApplicationSettings;
+using ApplicationSettings = Rhino.ApplicationSettings;
+using Switchback = vim.Switchback;
 using System.Windows.Media.Imaging;
 using System.Windows.Interop;
 using System.Windows.Media;

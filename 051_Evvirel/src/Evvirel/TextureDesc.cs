@@ -1,9 +1,8 @@
 using vim;
-using vimexp = vim.Vimexp2;
 
 namespace Evvirel
 {
-	class TextureDesc : vimexp.SceneTexture
+	class TextureDesc : vim.Vimexp2.SceneTexture
 	{
 
 		/// <summary>
@@ -13,7 +12,7 @@ namespace Evvirel
 		public TextureDesc(string _path)
 		{
 			path = _path;
-			Id = vim.Vimexp2.Utils.LongToGUID(Hash.Long(System.IO.Path.GetFileName(path), 0), 0);
+			Id = vimexp.Utils.LongToGUID(Hash.Long(System.IO.Path.GetFileName(path), 0), 0);
 		}   
 
 	}

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using vim;
 using vimexp;
+using SViewPoints = vim.SViewPoints;
 
 using Floats = System.Collections.Generic.List<float>;
 using Index = System.Int32;

@@ -29,5 +29,7 @@ namespace vim
         vim_yd = Yards, vim_mile = Miles, vim_um = Micrometers, vim_mil = Mils, vim_nmile = 11, Metric = Meters,
         // 007 (MicroStation) names.
         mm = Millimeters, Mm = Millimeters, cm = Centimeters, m = Meters, in_ = Inches, ft = Feet,
+        // the Rhino plug-in's (051 RhinoUnitInfo) names
+        Inch = Inches, Foot = Feet, Yard = Yards, Microinch = Microinches, Cm = Centimeters, Meter = Meters, Km = Kilometers, Micron = Micrometers,
     }
 }
