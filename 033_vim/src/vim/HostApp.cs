@@ -1328,6 +1328,7 @@ namespace vim
             WinDesktop = PC,
             CollabSchedulerService = PC, // the scheduler service (020 ServiceWrapper): a desktop process
             Console = Cmd, // the command line (026)
+            DLL = PC, // the Rhino plug-in (051): a .NET plug-in DLL in the desktop host
         }
 
         /// <summary>Host app ids as the issue requests carry them (ToIssue_Request.CadHostAppId).</summary>

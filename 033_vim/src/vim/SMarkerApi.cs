@@ -60,6 +60,7 @@ namespace vim
             // the AutoCAD plug-in's names (011, 041): the active drawing (or Plant 3D project) is announced as opened
             open_file = OnDocumentOpened, DocumentActive = OnDocumentOpened,
             DOC_OPEN = OnDocumentOpened, DOC_CLOSE = OnDocumentClosed, // the Inventor plug-in's (046) names
+            OpenedProject = OnDocumentOpened, // the Rhino plug-in's (051) name
             // the Revit plug-in's (037) names
             DocumentActivated = OnViewActivated, DocumentOpened = OnDocumentOpened, DocumentClosed = OnDocumentClosed, DocumentRenamed = OnDocumentRenamed,
         }
