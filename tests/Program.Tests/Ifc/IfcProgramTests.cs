@@ -1,11 +1,14 @@
 // Issue 10, jobs 1 and 2 through 018's program: its console mode started as README says (mono ExportToIFC.exe
 // <from> <to> [--ifc 2x3|4] ...) and its RPC handler (Program.OnExport, what AppExportIFCMaster.rpcExport runs
 // on the main thread for an export request from the hub) answering the request.
-// The project here is a local project without models: the models an export writes come from the scene
-// processor's output in the project (cad link roots, cad-part scene storage), which no part in the build writes.
+// The project is made as the scheduler makes it: 048's OBJ import writes two named objects through 002 into
+// an import branch, the scene processor's output (stand-in SceneProcessorOutput) gives them their viewer
+// scene, and the import is moved to the viewer revision the export reads.
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
+using ExportToIFC.Common.Mapping;
 using Program.Tests.Importers;
 using Xunit;
 
@@ -14,13 +17,30 @@ namespace Program.Tests.Ifc
     [Collection(ImportersCollection.Name)]
     public class IfcProgramTests
     {
-        static (int code, string output) Run(params string[] args)
+        const string Model = "o Wall\nv 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nf 1 2 3 4\no Slab\nv 0 0 1\nv 1 0 1\nv 1 1 1\nv 0 1 1\nf 5 6 7 8\n";
+
+        /// <summary>A local project holding the imported Wall and Slab objects in its viewer revision.</summary>
+        static ImporterProject ProjectWithElements(string file)
+        {
+            File.WriteAllText(file, Model);
+            var prj = new ImporterProject(file);
+            var (result, _, _) = ImportObjTests.Export(file, prj);
+            Assert.True(result.IsOk, result.ToString());
+            Assert.Equal(2, SceneProcessorOutput.Write(prj.Project, prj.Cad.id));
+            return prj;
+        }
+
+        static (int code, string output) Run(params string[] args) => RunIn(null, args);
+
+        static (int code, string output) RunIn(string workingFolder, params string[] args)
         {
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExportToIFC.exe");
             var start = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args))
             {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Path.GetTempPath(),
             };
+            if (workingFolder != null)
+                start.EnvironmentVariables["VIM_WORKING_FOLDER"] = workingFolder;
             using var p = Process.Start(start);
             var output = p.StandardOutput.ReadToEndAsync();
             var error = p.StandardError.ReadToEnd();
@@ -28,22 +48,40 @@ namespace Program.Tests.Ifc
             // Mono can abort at exit while the thread pool still runs the start-up statistics request
             // (mono/mono#20181, "is_ok (error)" on ThreadAbortException): that run says nothing of the program.
             if (p.ExitCode == 134 && error.Contains("Native Crash Reporting") && error.Contains("ThreadAbortException"))
-                return Run(args);
+                return RunIn(workingFolder, args);
             return (p.ExitCode, output.Result + error);
         }
 
         [Fact]
-        public void ConsoleExportsTheProjectIntoTheOutputFolder()
+        public void ConsoleExportsTheProjectsElementsToIfc2x3AndIfc4WithTheTypeMapping()
         {
             var file = Path.Combine(Path.GetTempPath(), "model_" + Guid.NewGuid().ToString("N") + ".obj");
-            var output = Path.Combine(Path.GetTempPath(), "ifc_cli_" + Guid.NewGuid().ToString("N"));
-            using var prj = new ImporterProject(file);
-            prj.Project.Prj4_selectViewerRevision();
-            var projectPath = prj.Project.GetProjectReference().FilePath;
-            var (code, text) = Run("\"" + projectPath + "\"", "\"" + output + "\"", "--ifc", "2x3", "--first-name", "Ann");
-            Assert.True(code == 0, code + ": " + text);
-            Assert.True(Directory.Exists(output), text);
-            Assert.DoesNotContain("ERROR at 'Export'", text);
+            var settings = Path.Combine(Path.GetTempPath(), "ifc_wf_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(settings);
+            // the type-mapping file as the settings window saves it in the exporter's working folder
+            File.WriteAllText(Path.Combine(settings, "ifc_type_mapping.txt"),
+                "{\"AssignTypes\": true, \"TypeMappings\": [{\"IfcType\": \"IfcCovering\", \"Conditions\": [{\"Property\": \"Evvirel > Evvirel Name\", \"Value\": \"Slab\"}]}]}");
+            try
+            {
+                using var prj = ProjectWithElements(file);
+                var projectPath = prj.Project.GetProjectReference().FilePath;
+                foreach (var (option, schema) in new[] { ("2x3", "IFC2X3"), ("4", "IFC4") })
+                {
+                    var output = Path.Combine(Path.GetTempPath(), "ifc_cli_" + Guid.NewGuid().ToString("N"));
+                    var (code, text) = RunIn(settings, "\"" + projectPath + "\"", "\"" + output + "\"", "--ifc", option, "--first-name", "Ann");
+                    Assert.True(code == 0, code + ": " + text);
+                    var ifc = File.ReadAllText(Assert.Single(Directory.GetFiles(output, "*.ifc")));
+                    Assert.Contains("FILE_SCHEMA(('" + schema + "'));", ifc);
+                    Assert.Matches(@"=IFCWALL\('[^']+',#\d+,'Wall'", ifc);
+                    Assert.Matches(@"=IFCCOVERING\('[^']+',#\d+,'Slab'", ifc);
+                    Assert.DoesNotContain("IFCSLAB(", ifc);
+                    Assert.Equal(2, Regex.Matches(ifc, "=IFCPRODUCTDEFINITIONSHAPE\\(").Count);
+                    Assert.Contains("IFCPROPERTYSET(", ifc);
+                    Assert.DoesNotContain("NaN", ifc);
+                    Directory.Delete(output, true);
+                }
+            }
+            finally { File.Delete(file); Directory.Delete(settings, true); }
         }
 
         [Fact]
@@ -59,6 +97,7 @@ namespace Program.Tests.Ifc
         {
             var file = Path.Combine(Path.GetTempPath(), "model_" + Guid.NewGuid().ToString("N") + ".obj");
             var output = Path.Combine(Path.GetTempPath(), "ifc_rpc_" + Guid.NewGuid().ToString("N"));
+            // no elements here: 018's type deduction reads the mapping file once per process (IfcTypeMappingTests)
             using var prj = new ImporterProject(file);
             prj.Project.Prj4_selectViewerRevision();
             var request = new vim.ArgsExportIFC { project_path = prj.Project.GetProjectReference().FilePath, ifc_path = output, ifc_type = (int)vim.ArgsExportIFC.IFCType.IFC4, user_info = new vim.ArgsExportIFC.UserInfo() };

@@ -10,7 +10,7 @@ namespace Program.Tests.Importers
     [Collection(ImportersCollection.Name)]
     public partial class ImportObjTests
     {
-        sealed class Holder : Evvirel.IProgressBarHolder
+        internal sealed class Holder : Evvirel.IProgressBarHolder
         {
             public Evvirel.ProgressBar exportProgress { get; set; }
             public bool? exited;
@@ -20,7 +20,7 @@ namespace Program.Tests.Importers
         internal const string Cube = "mtllib none.mtl\no Box\nv 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nv 0 0 1\nv 1 0 1\nv 1 1 1\nv 0 1 1\n" +
             "f 1 2 3 4\nf 5 6 7 8\nf 1 2 6 5\nf 2 3 7 6\nf 3 4 8 7\nf 4 1 5 8\n";
 
-        static (ResultInfo result, vim.ExportArgs answer, Holder holder) Export(string file, ImporterProject prj)
+        internal static (ResultInfo result, vim.ExportArgs answer, Holder holder) Export(string file, ImporterProject prj)
         {
             var holder = new Holder();
             vim.ExportArgs answer = null;

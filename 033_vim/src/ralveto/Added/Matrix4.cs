@@ -16,12 +16,14 @@ namespace ralveto
         /// <summary>True when the rotation part was stored transposed (basis vectors as rows).</summary>
         public bool rotRowMajor { get; set; }
 
-        public Matrix4() : this(true) { }
+        public Matrix4() : this(false) { }
 
-        /// <summary>identity: start as the identity matrix; otherwise all zero.</summary>
-        public Matrix4(bool identity)
+        /// <summary>Starts as the identity (callers fill in a translation or basis, e.g. 012's base-point matrices);
+        /// the flag says whether the rotation is stored transposed.</summary>
+        public Matrix4(bool rotRowMajor)
         {
-            if (identity) _11 = _22 = _33 = _44 = 1;
+            _11 = _22 = _33 = _44 = 1;
+            this.rotRowMajor = rotRowMajor;
         }
 
         public Matrix4(Matrix4 other)
@@ -34,8 +36,8 @@ namespace ralveto
             rotRowMajor = other.rotRowMajor;
         }
 
-        public static Matrix4 CreateIdentity() => new Matrix4(true);
-        public static Matrix4 CreateIdentity(bool rotRowMajor) => new Matrix4(true) { rotRowMajor = rotRowMajor };
+        public static Matrix4 CreateIdentity() => new Matrix4(false);
+        public static Matrix4 CreateIdentity(bool rotRowMajor) => new Matrix4(rotRowMajor);
 
         public double this[int row, int col]
         {
