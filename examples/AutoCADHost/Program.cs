@@ -40,11 +40,21 @@ namespace AutoCADHost
             int failed = 0;
             foreach (var c in commands)
             {
-                try { host.Run(c); Console.WriteLine($"Command: {c} done"); }
+                try { host.Run(c); DoEvents(); Console.WriteLine($"Command: {c} done"); }
                 catch (System.Exception e) { failed++; Console.Error.WriteLine($"Command: {c} failed: {(e is TargetInvocationException t ? t.InnerException : e)}"); }
             }
             host.Terminate();
             return failed == 0 ? 0 : 1;
+        }
+
+        /// <summary>AutoCAD's UI thread runs its message loop between commands: the work the plug-in
+        /// queued on its dispatcher runs then.</summary>
+        static void DoEvents()
+        {
+            var frame = new System.Windows.Threading.DispatcherFrame();
+            System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background,
+                new Action(() => frame.Continue = false));
+            System.Windows.Threading.Dispatcher.PushFrame(frame);
         }
     }
 

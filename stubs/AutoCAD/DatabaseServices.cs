@@ -212,6 +212,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var layouts = new DBDictionary(); LayoutDictionaryId = AddObject(layouts, NamedObjectsDictionaryId); nod.SetAt("ACAD_LAYOUT", layouts);
             var mats = new DBDictionary(); MaterialDictionaryId = AddObject(mats, NamedObjectsDictionaryId); nod.SetAt("ACAD_MATERIAL", mats);
             var vs = new DBDictionary(); VisualStyleDictionaryId = AddObject(vs, NamedObjectsDictionaryId); nod.SetAt("ACAD_VISUALSTYLE", vs);
+            // a new drawing holds AutoCAD's standard visual styles
+            foreach (var style in new[] { "2dWireframe", "Wireframe", "Hidden", "Realistic", "Conceptual", "Shaded", "Shaded with edges", "Shades of Gray", "Sketchy", "X-Ray" })
+                vs.SetAt(style, new DBVisualStyle { Name = style });
             var layer0 = new LayerTableRecord { Name = "0" }; lt.Add(layer0); Clayer = layer0.ObjectId;
             var cont = new LinetypeTableRecord { Name = "Continuous" }; ((LinetypeTable)LinetypeTableId.GetObject(OpenMode.ForWrite)).Add(cont);
             ((TextStyleTable)TextStyleTableId.GetObject(OpenMode.ForWrite)).Add(new TextStyleTableRecord { Name = "Standard" });
@@ -560,6 +563,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public DBDictionaryEntry(string key, ObjectId value) { Key = key; Value = value; }
         public string Key { get; }
         public ObjectId Value { get; }
+    }
+
+    /// <summary>A visual style of the drawing's ACAD_VISUALSTYLE dictionary.</summary>
+    public class DBVisualStyle : DBObject
+    {
+        public string Name { get; set; }
     }
 
     public class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>, IEnumerable

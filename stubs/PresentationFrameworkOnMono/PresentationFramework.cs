@@ -52,6 +52,20 @@ namespace System.Windows
     }
 }
 
+// WPF's message box (the AutoCAD plug-in, 011, warns with it), shown through the Windows Forms one; the enum
+// values are WPF's (the same numbers as the Windows Forms ones).
+namespace System.Windows
+{
+    public enum MessageBoxButton { OK = 0, OKCancel = 1, YesNoCancel = 3, YesNo = 4 }
+    public enum MessageBoxResult { None = 0, OK = 1, Cancel = 2, Yes = 6, No = 7 }
+
+    public static class MessageBox
+    {
+        public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button)
+            => (MessageBoxResult)System.Windows.Forms.MessageBox.Show(messageBoxText, caption, (System.Windows.Forms.MessageBoxButtons)button);
+    }
+}
+
 namespace Microsoft.Win32
 {
     // The WPF file dialogs (Microsoft.Win32.OpenFileDialog/SaveFileDialog) the Navisworks plug-in (024)
