@@ -1,11 +1,12 @@
 // Issue 15, SketchUp add-in (038, skAddin5): SketchUp's calls made as the extension makes them (OnStartUp5,
 // OnOpen5, its event handlers, the dll_* calls that stream the model) and the hub's export and switchback
-// requests as the hub makes them (through the add-in's SketchUPClient5).
+// requests as the hub makes them (through the add-in's SketchUPClient5). Each SketchUp runs in its own process
+// (an AppDomain here) and links to the Hub fixture's hub at start-up.
 extern alias sketchup;
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Program.Tests.Hub;
 using Program.Tests.Importers;
 using Xunit;
 using Addin = sketchup::Beldelin.skAddin5;
@@ -13,21 +14,24 @@ using Client = sketchup::Beldelin.SketchUPClient5;
 
 namespace Program.Tests.Bridges
 {
-    [Collection(ImportersCollection.Name)]
-    public class SketchUpBridgeTests
+    [Collection("Hub")]
+    public class SketchUpBridgeTests : BridgeTests<SketchUpBridgeTests.SketchUpHost>
     {
-        sealed class SketchUpHost
-        {
-            public readonly Addin addin = new Addin();
-            public readonly List<object> shownIssues = new List<object>();
-            public int exportEvents;
+        public SketchUpBridgeTests(HubFixture hub) : base(hub) { }
 
-            public SketchUpHost(string file)
+        public sealed class SketchUpHost : BridgeHost
+        {
+            readonly List<object> shownIssues = new List<object>();
+            readonly string file = Path.Combine(Path.GetTempPath(), "Shed.skp");
+            Addin addin;
+            int exportEvents;
+
+            void Start()
             {
+                addin = new Addin();
                 addin.OnExport5Event += code => { exportEvents++; StreamModel(); };
                 addin.OnCancel5Event += code => { };
                 addin.OnIssue3dEvent += data => shownIssues.Add(data);
-                vim.HostApp.Restart();   // each host runs the add-in in its own process
                 addin.OnStartUp5("23.1.340");
                 addin.OnOpen5(file);
             }
@@ -43,47 +47,54 @@ namespace Program.Tests.Bridges
                 addin.dll_CreateViewpoints(new object[] { new object[] { "Scene 1", 0.0, -500.0, 60.0, 0.0, 1.0, 0.0, 0.0, 0.0, 1.0 } });
                 addin.dll_Finish();
             }
-        }
 
-        [Fact]
-        public void StreamedModelIsExportedAnsweringTheHubsOnExport()
-        {
-            var file = Path.Combine(Path.GetTempPath(), "Shed.skp");
-            using var prj = new ImporterProject(file);
-            var host = new SketchUpHost(file);
-            vim.ExportArgs answer = null;
-            Client.Instance.OnExport(null, vim.ExportArgs.SerializeToBytes(prj.ExportArgs()), b => answer = vim.ExportArgs.Deserialize(b), new ralveto.ProgressAsyncBase());
-            Client.Instance.exportProgress = null;
-            Assert.Equal(1, host.exportEvents);
-            Assert.NotNull(answer);
-            Assert.Equal(0, answer.res);
-            ImporterProject.AssertSceneWritten(prj);
-        }
-
-        [Fact]
-        public void NewIssueCarriesTheViewAndTheSelection()
-        {
-            var host = new SketchUpHost(Path.Combine(Path.GetTempPath(), "Shed.skp"));
-            var ok = host.addin.m_issueTracker.CreateNewIssue(new vim.SwitchbackLink(), null,
-                new double[] { 120.0, -240.0, 60.0, 0.0, 1.0, 0.0, 0.0, 0.0, 1.0 }, new object[] { "7" }, out var request);
-            Assert.True(ok);
-            Assert.Equal(10.0, request.Camera.Position.x, 6);   // 120 in = 10 ft
-            Assert.Equal(5.0, request.Camera.Position.y, 6);    // z up becomes y up
-            Assert.Single(request.VisualOperations);
-            Assert.False(host.addin.m_issueTracker.CreateNewIssue(null, null, new double[] { 1.0 }, null, out _));
-        }
-
-        [Fact]
-        public void SwitchbackShowsTheIssueInSketchUp()
-        {
-            var host = new SketchUpHost(Path.Combine(Path.GetTempPath(), "Shed.skp"));
-            var response = Client.Instance.From3d(new vim.Switchback.From3d_Request
+            public void StreamedModelIsExported()
             {
-                Guid = "issue-7",
-                Selected = new List<vim.Switchback.Entity> { new vim.Switchback.Entity { AuthoringToolId = "7" } },
-            });
-            Assert.Equal(vim.Switchback.Result.SUPPORTED, response.Result);
-            Assert.Contains("issue-7", (string)host.shownIssues.Single());
+                Start();
+                Assert.True(LinkedToHub(), "SketchUp did not link to the hub");
+                using var prj = new ImporterProject(file);
+                vim.ExportArgs answer = null;
+                Client.Instance.OnExport(null, vim.ExportArgs.SerializeToBytes(prj.ExportArgs()), b => answer = vim.ExportArgs.Deserialize(b), new ralveto.ProgressAsyncBase());
+                Assert.True(PumpUntil(() => answer != null), "no answer to the export");
+                Client.Instance.exportProgress = null;
+                Assert.Equal(1, exportEvents);
+                Assert.Equal(0, answer.res);
+                ImporterProject.AssertSceneWritten(prj);
+            }
+
+            public void NewIssueCarriesTheView()
+            {
+                Start();
+                var ok = addin.m_issueTracker.CreateNewIssue(new vim.SwitchbackLink(), null,
+                    new double[] { 120.0, -240.0, 60.0, 0.0, 1.0, 0.0, 0.0, 0.0, 1.0 }, new object[] { "7" }, out var request);
+                Assert.True(ok);
+                Assert.Equal(10.0, request.Camera.Position.x, 6);   // 120 in = 10 ft
+                Assert.Equal(5.0, request.Camera.Position.y, 6);    // z up becomes y up
+                Assert.Single(request.VisualOperations);
+                Assert.False(addin.m_issueTracker.CreateNewIssue(null, null, new double[] { 1.0 }, null, out _));
+            }
+
+            public void SwitchbackShowsTheIssue()
+            {
+                Start();
+                var response = Client.Instance.From3d(new vim.Switchback.From3d_Request
+                {
+                    Guid = "issue-7",
+                    Selected = new List<vim.Switchback.Entity> { new vim.Switchback.Entity { AuthoringToolId = "7" } },
+                });
+                Assert.Equal(vim.Switchback.Result.SUPPORTED, response.Result);
+                Assert.True(PumpUntil(() => shownIssues.Count > 0, 10000));
+                Assert.Contains("issue-7", (string)shownIssues.Single());
+            }
         }
+
+        [Fact]
+        public void StreamedModelIsExportedAnsweringTheHubsOnExport() => InHost(h => h.StreamedModelIsExported());
+
+        [Fact]
+        public void NewIssueCarriesTheViewAndTheSelection() => InHost(h => h.NewIssueCarriesTheView());
+
+        [Fact]
+        public void SwitchbackShowsTheIssueInSketchUp() => InHost(h => h.SwitchbackShowsTheIssue());
     }
 }
