@@ -29,6 +29,8 @@ namespace DorviLin
 			ok            = Ok, // 015 AppViewerMaster
 			ProtocolConflict = Dublicate, // a second export while one runs (the plug-ins answer res = -3)
 			TimeoutError = -5, Timeout = TimeoutError, Failed = Exception, // the scheduler's (020) names: no answer in time, a failed call
+			R_SUCCESS = Ok, // the service's (019) task runner: the toast request was answered
+			Error = Ok, // the scheduler service's (019) cache RPC answers every call it handled with Error: the call went through, its outcome is in the ResultInfo it returns
 		}
 
 		private interface IRequest

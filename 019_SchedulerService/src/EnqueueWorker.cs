@@ -11,6 +11,7 @@ using Scheduler.Library.Wrappers;
 using Scheduler.Proto;
 using vim;
 using vim.AppOp;
+using Constants = Scheduler.Library.Constants;
 
 namespace Scheduler.Service
 {
@@ -71,7 +72,7 @@ namespace Scheduler.Service
                     }
                     catch (Exception e)
                     {
-                        Log.WriteException("EnqueueWorker", e, log_to_console: true);
+                        Log.WriteException("EnqueueWorker", e);
                     }
                 }
             }
@@ -125,7 +126,7 @@ namespace Scheduler.Service
                     }
                     catch (Exception e)
                     {
-                        Log.WriteException("EnqueueWorker.Work", e, log_to_console: true);
+                        Log.WriteException("EnqueueWorker.Work", e);
                     }
                 }
             }
@@ -157,7 +158,7 @@ namespace Scheduler.Service
             }
             catch (Exception e)
             {
-                Log.WriteException("EnqueueWorker.CheckTimedOutTaskRuns", e, log_to_console: true);
+                Log.WriteException("EnqueueWorker.CheckTimedOutTaskRuns", e);
             }
         }
     }

@@ -131,7 +131,7 @@ namespace Scheduler.Service
                 }
                 catch (Exception e)
                 {
-                    Log.WriteException("RunWorker", e, log_to_console: true);
+                    Log.WriteException("RunWorker", e);
                 }
             }
         }
@@ -185,7 +185,7 @@ namespace Scheduler.Service
             // and the timeout watcher cancel just this source.
             _cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(context.CancellationToken);
             var                 lctx        = new Context("RunningTask") { CancellationToken = _cancellationTokenSource.Token };
-            var                 connector   = new EvvirelConnector(_appMaster.rpc, ((AppCommon)_appMaster).appShare);
+            var                 connector   = new EvvirelConnector(_appMaster.rpc, _appMaster.appShare);
 
             RevisionControl.ProjectItem prj = await amazon.lib.RevisionControl.GetProjectItemAsync(taskRun.ProjectReference);
             string              cadPid  = string.Empty;
@@ -262,7 +262,7 @@ namespace Scheduler.Service
             }
             catch (Exception e)
             {
-                Log.WriteException("RunWorker.CancelTaskRunByTimeout", e, log_to_console: true);
+                Log.WriteException("RunWorker.CancelTaskRunByTimeout", e);
             }
         }
 

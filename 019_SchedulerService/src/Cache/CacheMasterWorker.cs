@@ -33,6 +33,11 @@ using TaskRunState = Scheduler.Library.Database.Tables1.TaskRunState;
 
 using Microsoft.Extensions.Hosting;
 using AppOp = vim.AppOp;
+using Constants = Scheduler.Library.Constants;
+using TaskSchedule = Scheduler.Library.Database.Tables1.TaskSchedule;
+using TaskScheduleSkipCondition = Scheduler.Library.Database.Tables1.TaskScheduleSkipCondition;
+using TaskSettings = Scheduler.Library.Database.Tables1.TaskSettings;
+using TaskStatistics = Scheduler.Library.Database.Tables1.TaskStatistics;
 
 namespace Scheduler.Service.Cache;
 
@@ -199,7 +204,7 @@ public class CacheMasterWorker :
 		{
 			return Task.FromResult(DB.TryTransactionRollback(dbc =>
 			{
-				result.AddRange(GetTaskDefinitions(dbc));
+				result.AddRange(GetTaskDefinitions(dbc, Constants.CurrentRegion));
 				return ResultInfo.Ok;
 			}));
 		}, RevisionControl.ProcessAsyncExceptionInfo).ConfigureAwait(false);
@@ -275,7 +280,7 @@ public class CacheMasterWorker :
 			dbc.Update(existingRow);
 			Update(dbc, existingRow.Id, in args.Task,
 				  TaskDefinitionFields.Project
-				| TaskDefinitionFields.CustomProperties
+				| TaskDefinitionFields.AdditionalProperties
 				| TaskDefinitionFields.UsersNotify
 				);
 			args.Task = GetTaskDefinition(dbc, existingRow.Id);
@@ -454,7 +459,7 @@ public class CacheMasterWorker :
 
 		if (foundRow?.StateEnum is TaskRunStateEnum.Queued)
 		{
-			args.TaskRun.State.State = TaskRunStateEnum.Canceled;
+			args.TaskRun.State.State = TaskRunStateEnum.UserCancel;
 			args.Message = new TaskRunMessage
 			{
 				Level = MessageLevel.Warning,
@@ -468,7 +473,7 @@ public class CacheMasterWorker :
 		}
 		else if (foundRow?.StateEnum is TaskRunStateEnum.Running)
 		{
-			args.TaskRun.State.State = TaskRunStateEnum.Canceled;
+			args.TaskRun.State.State = TaskRunStateEnum.UserCancel;
 			args.Message = new TaskRunMessage
 			{
 				Level = MessageLevel.Warning,
@@ -484,7 +489,7 @@ public class CacheMasterWorker :
 		// the skipped slot. Only manual starts return the error.
 		if(!res.IsOk)
 		{
-			if (args.TaskRun.Header.TriggerKind == TaskRunTriggerKind.Start)
+			if (args.TaskRun.Header.TriggerKind == TaskRunTriggerKind.Manual)
 				return res;
 		}
 
@@ -647,7 +652,7 @@ public class CacheMasterWorker :
 		var taskRun = new Library.Tasks.TaskRun(proto) { StartTime = DateTime.Now };
 		Log.Write($"Failed task run {taskRun.Uuid} message: {message}");
 
-		await SwitchTaskRunState(taskRun, TaskRunStateEnum.Failed);
+		await SwitchTaskRunState(taskRun, TaskRunStateEnum.Failure);
 		if (message == null)
 			return;
 
@@ -684,7 +689,7 @@ public class CacheMasterWorker :
 	{
 		if ((fields & (TaskDefinitionFields.Header
 					   | TaskDefinitionFields.Project
-					   | TaskDefinitionFields.DisplayName
+					   | TaskDefinitionFields.Name
 					   | TaskDefinitionFields.Alias
 					   | TaskDefinitionFields.CustomActions
 					   | TaskDefinitionFields.UsersNotify)) != 0)
@@ -695,7 +700,7 @@ public class CacheMasterWorker :
 				_.Header = td.Header;
 			if (fields.HasFlag(TaskDefinitionFields.Project))
 				_.Project = td.Project;
-			if (fields.HasFlag(TaskDefinitionFields.DisplayName))
+			if (fields.HasFlag(TaskDefinitionFields.Name))
 				_.DisplayName = td.DisplayName;
 			if (fields.HasFlag(TaskDefinitionFields.Alias))
 				_.Alias = td.Alias;
@@ -710,7 +715,7 @@ public class CacheMasterWorker :
 			dbc.Update(new TaskSchedule(id, in td));
 		if (fields.HasFlag(TaskDefinitionFields.SkipCondition))
 			dbc.Update(new TaskScheduleSkipCondition(id, in td));
-		if (fields.HasFlag(TaskDefinitionFields.CustomProperties))
+		if (fields.HasFlag(TaskDefinitionFields.AdditionalProperties))
 			dbc.Update(new TaskAdditionalProperties(id, in td));
 		if (fields.HasFlag(TaskDefinitionFields.Settings))
 			dbc.Update(new TaskSettings(id, in td));
@@ -731,7 +736,7 @@ public class CacheMasterWorker :
 	{
 		if ((fields & (TaskDefinitionFields.Header
 					   | TaskDefinitionFields.Project
-					   | TaskDefinitionFields.DisplayName
+					   | TaskDefinitionFields.Name
 					   | TaskDefinitionFields.Alias
 					   | TaskDefinitionFields.CustomActions
 					   | TaskDefinitionFields.UsersNotify)) != 0)
@@ -755,9 +760,9 @@ public class CacheMasterWorker :
 					changed = true;
 					_.Project = td.Project;
 				}
-			if ((fields & TaskDefinitionFields.DisplayName) != 0)
-				if (_.IsCloudEquals(in td, TaskDefinitionFields.DisplayName))
-					fields &= ~TaskDefinitionFields.DisplayName;
+			if ((fields & TaskDefinitionFields.Name) != 0)
+				if (_.IsCloudEquals(in td, TaskDefinitionFields.Name))
+					fields &= ~TaskDefinitionFields.Name;
 				else
 				{
 					changed = true;
@@ -813,12 +818,12 @@ public class CacheMasterWorker :
 				dbc.Update(new TaskScheduleSkipCondition(id, in td));
 		}
 
-		if ((fields & TaskDefinitionFields.CustomProperties) != 0)
+		if ((fields & TaskDefinitionFields.AdditionalProperties) != 0)
 		{
 			var _ = default(TaskDefinition);
 			dbc.Find<TaskAdditionalProperties>(id).Get(ref _);
-			if (_.IsCloudEquals(in td, TaskDefinitionFields.CustomProperties))
-				fields &= ~TaskDefinitionFields.CustomProperties;
+			if (_.IsCloudEquals(in td, TaskDefinitionFields.AdditionalProperties))
+				fields &= ~TaskDefinitionFields.AdditionalProperties;
 			else
 				dbc.Update(new TaskAdditionalProperties(id, in td));
 		}
@@ -876,7 +881,7 @@ public class CacheMasterWorker :
 			task.Task.Header = etd.Task.Header;
 		if (etd.ModifiedFields.HasFlag(TaskDefinitionFields.Project))
 			task.Task.Project = etd.Task.Project;
-		if (etd.ModifiedFields.HasFlag(TaskDefinitionFields.DisplayName))
+		if (etd.ModifiedFields.HasFlag(TaskDefinitionFields.Name))
 			task.Task.DisplayName = etd.Task.DisplayName;
 		if (etd.ModifiedFields.HasFlag(TaskDefinitionFields.Alias))
 			task.Task.Alias = etd.Task.Alias;
@@ -889,7 +894,7 @@ public class CacheMasterWorker :
 		if (etd.ModifiedFields.HasFlag(TaskDefinitionFields.SkipCondition))
 			task.Task.SkipCondition = etd.Task.SkipCondition;
 		// The CustomProperties flag carries SyncProject in event payloads.
-		if (etd.ModifiedFields.HasFlag(TaskDefinitionFields.CustomProperties))
+		if (etd.ModifiedFields.HasFlag(TaskDefinitionFields.AdditionalProperties))
 			task.Task.SyncProject = etd.Task.SyncProject;
 		if (etd.ModifiedFields.HasFlag(TaskDefinitionFields.Settings))
 			task.Task.Settings = etd.Task.Settings;
@@ -1098,7 +1103,7 @@ public class CacheMasterWorker :
 
 		void ReportRunFailed(Library.Tasks.TaskRun tr)
 		{
-			tr.StateEnum = TaskRunStateEnum.Failed;
+			tr.StateEnum = TaskRunStateEnum.Failure;
 			var arg = new TaskRunEventArgs
 			{
 				Operation = TaskRunOperationType.ModifyState,
@@ -1161,7 +1166,7 @@ public class CacheMasterWorker :
 		var stampRegion = default(TimeStampRegion);
 		var stampRrez = await ExecBuilder<ResultInfo>.With(Guard, QueueDB, ctx)
 			.Do(context => TimeStampRegionManager.EnsureTimeStampRegion(DB, context, Constants.CurrentRegion.ToString(),
-				ref stampRegion)).OnException(RevisionControl.ProcessAsyncExceptionInfo).RunAsyncResultOnly()
+				out stampRegion)).OnException(RevisionControl.ProcessAsyncExceptionInfo).RunAsyncResultOnly()
 			.ConfigureAwait(false);
 
 		if (!stampRrez.IsOkOrNoChanges) return stampRrez;
@@ -1642,7 +1647,7 @@ public class CacheMasterWorker :
 		var localRow = dbc.Table<Scheduler.Library.Database.Tables1.TaskRun>()
 			.FirstOrDefault(rec => rec.Uuid == unreachableTaskRun.Uuid);
 		var duplicatedTaskRuns = FindDuplicatedTaskRuns(dbc, unreachableTaskRun)
-			.Where(run => run.Header.TriggerKind == TaskRunTriggerKind.Schedule)
+			.Where(run => run.Header.TriggerKind == TaskRunTriggerKind.Trigger)
 			.Where(run => run.State.State != TaskRunStateEnum.DeviceUnreachable)
 			.ToList();
 
@@ -1679,7 +1684,7 @@ public class CacheMasterWorker :
 			return TaskRunChangedResult.Ok(unreachableTaskRun);
 		}
 
-		unreachableTaskRun.State.State = TaskRunStateEnum.Failed;
+		unreachableTaskRun.State.State = TaskRunStateEnum.Failure;
 		if (localRow != null)
 		{
 			Update(dbc, localRow.Id, in unreachableTaskRun);
@@ -2333,7 +2338,7 @@ public class CacheMasterWorker :
 	{
 		return DB.TryTransactionCommit(dbc =>
 		{
-			var taskDefinitions = GetTaskDefinitions(dbc);
+			var taskDefinitions = GetTaskDefinitions(dbc, Constants.CurrentRegion);
 			foreach (var taskDefinition in taskDefinitions)
 			{
 				var project = taskDefinition.Project;

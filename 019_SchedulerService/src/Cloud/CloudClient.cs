@@ -14,6 +14,7 @@ using vim;
 using vim.AppOp;
 
 using Scheduler.Proto;
+using Constants = Scheduler.Library.Constants;
 
 
 namespace Scheduler.Service.Cloud;
@@ -256,7 +257,7 @@ public class CloudClient : ICloudClient
             ResultInfo resultInfo;
             switch (taskDefinitionEventArgs.Operation)
             {
-                case TaskDefinitionOperationType.New:
+                case TaskDefinitionOperationType.Add:
                 {
                     JsonTaskDefinition taskDefinition = new JsonTaskDefinition(taskDefinitionEventArgs.Task, 
                                                             (TaskDefinitionFields)2047); // mask to 11 bit all - all fields !!!
@@ -270,7 +271,7 @@ public class CloudClient : ICloudClient
                     resultInfo = res;
                 } // case New:
                 break;
-                case TaskDefinitionOperationType.Update:
+                case TaskDefinitionOperationType.Modify:
                 {
                     // Only the fields in ModifiedFields are sent, so an update with an empty mask
                     // sends no field values.
@@ -318,7 +319,7 @@ public class CloudClient : ICloudClient
             ResultInfo resultInfo;
             switch (taskRunEventArgs.Operation)
             {
-                case TaskRunOperationType.New:
+                case TaskRunOperationType.Add:
                 {
                     // Both New and Update send the whole run serialized. The operation is passed
                     // in so JsonTaskRun can shape the body for it.
@@ -348,7 +349,7 @@ public class CloudClient : ICloudClient
                     resultInfo = res;
                 }// case Update: 
                 break;
-                case TaskRunOperationType.Message:
+                case TaskRunOperationType.SetMessage:
                 {
                     JsonTaskRunMessage taskRunMessage = new JsonTaskRunMessage(ref taskRunEventArgs.Message);
                     SendRequestAsyncArgs args = new SendRequestAsyncArgs(true)
@@ -453,7 +454,7 @@ public class CloudClient : ICloudClient
                 // A mask with all 11 bits set (0x7FF) means the server sent every field, which is
                 // read as a new definition; any other mask, zero included, becomes an Update.
                 TaskDefinitionOperationType operation = (int)modifiedStates == 0x7FF ?
-                        TaskDefinitionOperationType.New : TaskDefinitionOperationType.Update;
+                        TaskDefinitionOperationType.Add : TaskDefinitionOperationType.Modify;
                 TaskDefinitionEventArgs definitionEventArgs = new TaskDefinitionEventArgs
                 {
                     Operation = operation,
@@ -514,7 +515,7 @@ public class CloudClient : ICloudClient
                 modifiedStates.TaskRun = item.ToProto(out operation);
                 modifiedStates.Operation = operation;
                 // Region is set only on New runs, so Updates keep the region the run already has.
-                if(operation == TaskRunOperationType.New)
+                if(operation == TaskRunOperationType.Add)
                     modifiedStates.TaskRun.Region = Constants.CurrentRegion?.ToString();
                 
                 resultList.Add(modifiedStates);
@@ -527,7 +528,7 @@ public class CloudClient : ICloudClient
                     {
                         TaskRunEventArgs runTaskArgs = new TaskRunEventArgs()
                         {
-                            Operation = TaskRunOperationType.Message,
+                            Operation = TaskRunOperationType.SetMessage,
                             Message = message.ToProto(),
                         };
                         resultList.Add(runTaskArgs);

@@ -8,6 +8,7 @@ using amazon;
 using amazon.lib;
 using static ralveto.Utils;
 using AppOp = vim.AppOp;
+using Web = amazon.lib.Web;
 
 /// <summary>
 /// Connection stays disabled until this device is registered in the cloud with the current time
@@ -107,7 +108,7 @@ public class NotifierClient : amazon.lib.Notifier.NetworkBaseClient
             await Task.Delay(delay, ctx.CancellationToken);
 
             // Increase the delay time after each attempt and limit it at 2 hours
-            delay *= 2;
+            delay = TimeSpan.FromTicks(delay.Ticks * 2);
             if (delay > maxDelay)
                 delay = maxDelay;
         }

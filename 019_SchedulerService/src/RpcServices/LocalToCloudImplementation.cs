@@ -67,7 +67,7 @@ public class LocalToCloudImplementation : RpcService, amazon.lib.ISchedulerLocal
             var taskdef = new TaskDefinitionEventArgs
             {
                 Task = clone,
-                Operation = TaskDefinitionOperationType.OperationUpdate,
+                Operation = TaskDefinitionOperationType.Modify,
             };
             // info is overwritten on each update, so the method returns the result of the last
             // update it attempted.

@@ -127,7 +127,7 @@ public class SchedulerImplementation : RpcService, ISchedulerService, IHostedSer
         // not seen here. A null sender is labelled as type -1.
         _ = _master.OnTaskRunEventAsync( new Context($"Add message from {from?.config.type ?? (AppType)(-1)}"), new TaskRunEventArgs()
         {
-            Operation = TaskRunOperationType.AddMessage,
+            Operation = TaskRunOperationType.SetMessage,
             Message = message
         } );
     }

@@ -24,6 +24,8 @@ using static DorviLin.RPC;
 using static vim.AppOp.ResourceGuard;
 using System.Collections.Immutable;
 using TaskRun = Scheduler.Library.Tasks.TaskRun;
+using Result = DorviLin.RPC.Result;
+using LogHelper = Scheduler.Service.Hosting.Logging.LogHelper;
 using System.Drawing;
 using Scheduler.Library.Wrappers;
 using static ralveto.Utility.WaitHelper;
@@ -347,7 +349,7 @@ public abstract class TaskManagerBase<TTask> : ITaskManager<TTask> where TTask :
 
         await CacheMasterWorker.OnTaskDefinitionEventAsync(Context, new TaskDefinitionEventArgs
         {
-            Operation = TaskDefinitionOperationType.Update,
+            Operation = TaskDefinitionOperationType.Modify,
             ModifiedFields = TaskDefinitionFields.Project,
             Task = modifyTask.ToProto()
         });
@@ -373,8 +375,8 @@ public abstract class TaskManagerBase<TTask> : ITaskManager<TTask> where TTask :
 
         await CacheMasterWorker.OnTaskDefinitionEventAsync(Context, new TaskDefinitionEventArgs
         {
-            Operation = TaskDefinitionOperationType.Update,
-            ModifiedFields = TaskDefinitionFields.DisplayName,
+            Operation = TaskDefinitionOperationType.Modify,
+            ModifiedFields = TaskDefinitionFields.Name,
             Task = taskProto
         });
         
@@ -393,9 +395,9 @@ public abstract class TaskManagerBase<TTask> : ITaskManager<TTask> where TTask :
         {
             // An upcoming run has not started, so it is cancelled by marking it Cancelled in the
             // cache directly.
-            case TaskRunStateEnum.Upcoming:
+            case TaskRunStateEnum.Queued:
             {
-                taskRun.StateEnum = TaskRunStateEnum.Cancelled;
+                taskRun.StateEnum = TaskRunStateEnum.UserCancel;
                 taskRun.EndTime = DateTime.Now;
                 
                 var result = await CacheMasterWorker.OnTaskRunEventAsync(Context,  new TaskRunEventArgs
@@ -433,9 +435,9 @@ public abstract class TaskManagerBase<TTask> : ITaskManager<TTask> where TTask :
             }
             // Completed runs, runs waiting on dependencies and runs with a cancel already
             // requested are left as they are without error.
-            case TaskRunStateEnum.Finished:
-            case TaskRunStateEnum.Cancelled:
-            case TaskRunStateEnum.Failed:
+            case TaskRunStateEnum.Success:
+            case TaskRunStateEnum.UserCancel:
+            case TaskRunStateEnum.Failure:
             case TaskRunStateEnum.Timeout:
             case TaskRunStateEnum.WaitingDependencies:
             case TaskRunStateEnum.CancelRequest:

@@ -58,7 +58,7 @@ namespace Scheduler.Service.Workers
                 }
                 catch( Exception e )
                 {
-                    Log.WriteException("EnqueueWorker", e, log_to_console: true);
+                    Log.WriteException("EnqueueWorker", e);
                 }
             }
         }

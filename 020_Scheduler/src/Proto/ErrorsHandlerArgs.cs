@@ -13,6 +13,7 @@ namespace Scheduler.Proto
 		{
 			Definition = 0,
 			Run = 1,
+			Discussion = Definition, // the service's (019) cloud client: an error about a task definition
 		}
 		public  ErrorsHandlerArgs.TypeEnum Type { get; set; }
 

@@ -14,4 +14,5 @@ public enum RestoreStatus
     TaskAlreadyExists = 6,
     RestoreFailed = 7,
     FailToInitScheduledTask = 8, // RestoreOldTasks: the scene's import task could not be set up
+    InvalidOldTaskInfo = 9, // the service (019): the restore request carried no usable task info
 }

@@ -13,4 +13,8 @@ public enum TaskRunStateEnum
     Skipped = 5,
     UserCancel = 6,
     DeviceUnreachable = 7,
+    // the service's (019) task managers' states of their own: run out of time, waiting on other runs, a cancel asked for
+    Timeout = 8,
+    WaitingDependencies = 9,
+    CancelRequest = 10,
 }

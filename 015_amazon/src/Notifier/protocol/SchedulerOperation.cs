@@ -27,7 +27,10 @@ namespace Notifier.protocol
 
             TaskRunModify = 5,
 
-            MessageAdd = 6
+            MessageAdd = 6,
+
+            // the scheduler service's (019) cloud observer: a modified definition, and run deletes and cancels (codes of their own)
+            TaskDefinitionUpdate = TaskDefinitionModify, TaskRunDelete = 7, TaskRunCancel = 8
         }
 
 

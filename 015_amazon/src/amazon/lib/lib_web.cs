@@ -247,6 +247,10 @@ using vim;
             customAddWorkflow,
             customAddType,
             customDeleteType, getMetaInfo, licenseProjectApproverUsers, licenseProjectTeamUsers, licenseRoleGet, login2fa, none, projectGetLinkPresets, projectSettings, sessions, userLoginFinish, userRegionSsoTicket, 
+            // the scheduler service's (019) names of the device task calls and of the project info by uuid
+            GetTaskDefinitionChangedEvents = taskDefinitionsList, DeletedTaskDefinitions = taskDefinitionsDeletedList, NewTaskDefinition = taskDefinitionAdd,
+            UpdateTaskDefinition = taskDefinitionModify, DeleteTaskDefinition = taskDefinitionDelete, GetTaskRunEvents = taskRunsList, NewTaskRun = taskRunAdd,
+            PutTaskRun = taskRunModify, PostTaskRunMessage = taskMessageAdd, GetExtensions = projectGetV2,
         }
 
         /// <summary>

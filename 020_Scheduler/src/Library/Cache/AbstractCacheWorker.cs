@@ -547,7 +547,7 @@ namespace Scheduler.Library.Cache
             return proto is { } protoVal ? TaskConverter.TryParseProto(protoVal) : null;
         }
 
-        public async Task<ResultInfo> Enqueue(UpcomingTask upcomingTask, Boolean isManualRun)
+        public async Task<ResultInfo> Enqueue(UpcomingTask upcomingTask, Boolean isManualRun = false)
         {
             if (Guard == null)
                 throw new Exception("Cache is not ready");

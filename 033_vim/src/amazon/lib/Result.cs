@@ -340,5 +340,8 @@ namespace amazon.lib
 		ERROR_FILE_NOT_FOUND = FileNotFound, ERROR_UNKNOWN_FORMAT = UnknowProjectVersion, ERROR_NEED_TO_UPDATE = NeedsUpdate, CONNECTION_ERROR = NoConnections,
 		ERROR_ACCESS_IS_NOT_GRANTED = AccessDenied, ERROR_PROJECT_DELETED = NoRemoteProject, ERROR_WITH_VIEWER = -239, BrokenLinksError = -240,
 		_EN_EMPTY_PATH_IS_SPECIFIED = WrongParameters, _EN_FAIL = Failed, NotReady = -241,
+		// the scheduler service's (019) names: its task database's and the cloud task API's outcomes
+		TableIsNotSetupOrCorrupt = DBError, SqliteUnknownError = DBError, InvalidQueryParameter = WrongParameters, AddEntityAlreadyExist = AlreadyExists,
+		VaultNotFound = NoRemoteProject, CLOUD_ERROR_USER_IS_NOT_LOGIN = NotLogin, CLOUD_API_WRONG_PARAMETER = WrongParameters,
 	}
 }

@@ -540,7 +540,7 @@ namespace ralveto
             public bool IsValid => !IsOn || (!string.IsNullOrEmpty(host) && port > 0 && port < 65536);
         }
 
-        public static class GlobalConfig
+        public static partial class GlobalConfig
         {
             public enum Mode { Prod = 0, Production = Prod, release = Prod, Stage = 1, Sandbox = 2, store = 3 }
 

@@ -28,6 +28,7 @@ using Windows.UI.Notifications;
 using vim;
 using ralveto.Utility;
 using static ralveto.Utils;
+using Result = DorviLin.RPC.Result;
 
 namespace Scheduler.Library.Tasks
 {
@@ -86,7 +87,7 @@ namespace Scheduler.Library.Tasks
 
             await context.CacheMaster.SwitchTaskRunState(taskRun, runResult);
 
-            if (runResult == TaskRunStateEnum.Completed)
+            if (runResult == TaskRunStateEnum.Success)
             {
                 // Only the worker cache keeps average durations. A failed update is logged and
                 // does not change the run result.
@@ -99,7 +100,7 @@ namespace Scheduler.Library.Tasks
 
                 // Passing the token to Task.Run only stops the actions from starting if it is
                 // already cancelled. It does not stop actions that are running.
-                var onSuccessActionTask = Task.Run(() => CustomActionRunner.ExecuteExternalCommands(customActions, TaskActionType.Success, context), token);
+                var onSuccessActionTask = Task.Run(() => CustomActionRunner.ExecuteExternalCommands(customActions, TaskActionType.OnSuccess, context), token);
 
                 if (GlobalConfig.WaitActionsOnSuccess)
                 {
@@ -109,11 +110,11 @@ namespace Scheduler.Library.Tasks
                     await Task.WhenAny(onSuccessActionTask, tcs.Task);
                 }
             }
-            else if (runResult is TaskRunStateEnum.Failed or TaskRunStateEnum.CompletedWithErrors)
+            else if (runResult is TaskRunStateEnum.Failure or TaskRunStateEnum.PartialFailure)
             {
                 // Fail actions run for both Failed and CompletedWithErrors. Cancelled runs get
                 // neither success nor fail actions.
-                var onFailActionTask = Task.Run(() => CustomActionRunner.ExecuteExternalCommands(customActions, TaskActionType.Fail, context), token);
+                var onFailActionTask = Task.Run(() => CustomActionRunner.ExecuteExternalCommands(customActions, TaskActionType.OnFailure, context), token);
 
                 if (GlobalConfig.WaitActionsOnFailure)
                 {
@@ -129,19 +130,19 @@ namespace Scheduler.Library.Tasks
 
             switch (runResult)
             {
-                case TaskRunStateEnum.Completed:
+                case TaskRunStateEnum.Success:
                     endMessage = string.Format(Resources.Scheduler_ToastNotification_TaskCompleted, taskRun.TaskName);
                     notifyLevel = MessageLevel.Info;
                     break;
-                case TaskRunStateEnum.Failed:
+                case TaskRunStateEnum.Failure:
                     endMessage = string.Format(Resources.Scheduler_ToastNotification_TaskFailed, taskRun.TaskName);
                     notifyLevel = MessageLevel.Error;
                     break;
-                case TaskRunStateEnum.CompletedWithErrors:
+                case TaskRunStateEnum.PartialFailure:
                     endMessage = string.Format(Resources.Scheduler_ToastNotification_TaskPartiallyFailed, taskRun.TaskName);
                     notifyLevel = MessageLevel.Error;
                     break;
-                case TaskRunStateEnum.Cancelled:
+                case TaskRunStateEnum.UserCancel:
                     endMessage = string.Format(Resources.Scheduler_ToastNotification_TaskCanceled, taskRun.TaskName);
                     // Cancellation is a user choice, so its notification level is not Error.
                     notifyLevel = MessageLevel.Success;
@@ -238,32 +239,32 @@ namespace Scheduler.Library.Tasks
                 if (context.FailedOnTimeout)
                 {
                     context.AddMessage(MessageLevel.Error, new LocalizedString(
-                        string.Format(Resources.Scheduler_Timeout_TaksRunRunning, context.LimitRunTime.ConvertToString(showMilliseconds: false))));
-                    return TaskRunStateEnum.Failed;
+                        string.Format(Resources.Scheduler_Timeout_TaksRunRunning, context.LimitRunTime.ConvertToString(showSeconds: false))));
+                    return TaskRunStateEnum.Failure;
                 }
                 else if (UserInfo.CurrentUser == null || !UserInfo.IsLogin)
                 {
                     context.AddMessage(MessageLevel.Error, new LocalizedString(string.Format(Resources.Scheduler_RunError_UserLogOut, originalUser)));
-                    return TaskRunStateEnum.Failed;
+                    return TaskRunStateEnum.Failure;
                 }
                 else
                 {
                     context.AddMessage(MessageLevel.Success, new LocalizedString(string.Format(Resources.Scheduler_RunTask_TaskWasCancelled, UserInfo.CurrentUser.FullName)));
-                    return TaskRunStateEnum.Cancelled;
+                    return TaskRunStateEnum.UserCancel;
                 }
             }
             catch (TaskRunException e)
             {
                 context.AddMessage(MessageLevel.Error, new LocalizedString(e.Message), new LocalizedString(e.Description));
                 taskRun.EndTime = DateTime.Now;
-                return TaskRunStateEnum.Failed;
+                return TaskRunStateEnum.Failure;
             }
             catch (Exception e)
             {
                 Log.WriteError(nameof(RunWrapper), e);
                 context.AddMessage(MessageLevel.Error, new LocalizedString(Resources.Scheduler_UnexpectedError), new LocalizedString(e.ToString()));
                 taskRun.EndTime = DateTime.Now;
-                return TaskRunStateEnum.Failed;
+                return TaskRunStateEnum.Failure;
             }
         }
 
@@ -298,7 +299,7 @@ namespace Scheduler.Library.Tasks
         private static Task<TaskRunStateEnum> Failure(TaskType taskType, ITaskRunContext context)
         {
             context.AddMessage(MessageLevel.Error, new LocalizedString(string.Format(Resources.Scheduler_NotImplementTaskType, taskType)));
-            return Task.FromResult(TaskRunStateEnum.Failed);
+            return Task.FromResult(TaskRunStateEnum.Failure);
         }
     }
 }

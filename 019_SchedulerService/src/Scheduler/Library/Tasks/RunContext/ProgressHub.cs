@@ -184,13 +184,13 @@ namespace Scheduler.Library.Tasks.RunContext
             var asService = ServiceClient.Singleton.FindApp(app => app.config.type == AppType.SchedulerService);
             if (asService != null)
             {
-                ServiceDialogs.FocusAnySchedulerGui(byForce: false);
+                ServiceDialogs.FocusAnySchedulerGui(false);
             }
             else
             {
                 // Without a scheduler service app, this process shows its own progress window,
                 // which closes through the adapter's token.
-                ServiceDialogs.ShowProgressPresenterAsync(evvirel, scope, cancellationToken: scope.CancellationToken, taskRunInfo);
+                ServiceDialogs.ShowProgressPresenterAsync(evvirel, scope, token: scope.CancellationToken, taskRunInfo);
             }
             return scope;
         }
