@@ -342,5 +342,8 @@ namespace amazon.lib
 		_EN_EMPTY_PATH_IS_SPECIFIED = WrongParameters, _EN_FAIL = Failed, NotReady = -241,
 		// the Rhino plug-in's (051) export outcomes: nothing was exported, closing the exported scene threw
 		Not = Skip, ExceptionCloseScene = SceneClosingError,
+		// the scheduler service's (019) names: its task database's and the cloud task API's outcomes
+		TableIsNotSetupOrCorrupt = DBError, SqliteUnknownError = DBError, InvalidQueryParameter = WrongParameters, AddEntityAlreadyExist = AlreadyExists,
+		VaultNotFound = NoRemoteProject, CLOUD_ERROR_USER_IS_NOT_LOGIN = NotLogin, CLOUD_API_WRONG_PARAMETER = WrongParameters,
 	}
 }
