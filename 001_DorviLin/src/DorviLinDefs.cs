@@ -52,6 +52,7 @@ namespace DorviLin
         // 015 AppViewerMaster.newAppMirror's names of the CAD/plug-in types, at the numbers its comments give
         ViewerCadMaster = 5, ViewerCadMirror = 6, ViewerCadHybrid = 7, AminRevitHybrid = 8, ViewerAutodeskConverter = 9, AminFbx = 10, AminObj = 11, AminNavisworks = 12, AminArchicad = 13, AminVw = 14,
         AminRevitUnload = 15, ClashesArtist = 17, AminRevitClashes = 18, AminUpdater = 19, AminRevitToolset = 20, AminPublishSchedule = 21, AminRevitMasterMaterials = 22, AminRevitSharepointViews = 23, AminRevitOpenSheets = 25, AminRevitExportJpg = 26,
+        AT_RESERVED = SchedulerService, // the task queue's (034) name for the scheduler service
     }
 
     public static class Constants

@@ -209,7 +209,7 @@ public sealed class ScenesMergeResolver : IScenesMergeResolverForNewModels, ISce
 				// reported as MergeUiCanceled and the earlier state is kept.
 				if (resultCode == MatchSceneAndMergeLogic.MatchScenesResultCode.Ok)
 				{
-					_scenesMapping = scanSceneResult!.ModelPathToUuidMapping ?? ImmutableDictionary<string, string>.Empty;
+					_scenesMapping = (IReadOnlyDictionary<string, string>?)scanSceneResult!.ModelPathToUuidMapping ?? ImmutableDictionary<string, string>.Empty;
 					_linksMergeData = cadMergeData?.models ?? ([]);
 					_projectItem = projectItem;
 				}
@@ -253,7 +253,7 @@ public sealed class ScenesMergeResolver : IScenesMergeResolverForNewModels, ISce
 			return await asyncFuncGenerator().RunWithLoader(Resources.Status_GettingChanges);
 		}
 
-		public async Task<(MatchSceneAndMergeLogic.MatchScenesResultCode resultCode, Cad? selectedCad)>
+		public async Task<(MatchSceneAndMergeLogic.MatchScenesResultCode, Cad?)>
 			AskUserSelectSingleSceneAsync(Project project, Model model, IReadOnlyList<Cad> cads)
 		{
 			var id = model.CadId;
@@ -300,7 +300,7 @@ public sealed class ScenesMergeResolver : IScenesMergeResolverForNewModels, ISce
 				if (_scenesMapping.TryGetValue(cadMergeItem.FilePath, out var cadUuid))
 				{
 					var matchedItem =
-						evvirelItems.FirstOrDefault(ri => ri.Value != null && ri.Value.Cad.external_uuid == cadUuid);
+						evvirelItems.FirstOrDefault(ri => ri.Value is MatchSceneAndMergeLogic.MultiImportItem { Cad: var riCad } && riCad.external_uuid == cadUuid);
 
 					if (matchedItem != null)
 					{

@@ -14,5 +14,6 @@ namespace vimexp
         Import12DXML,
         ImportReCap,
         ImportFaroLas,
+        PointCloudModel, NONE = None, IFC = ImportIFC, // the names 034's import editor uses
     }
 }

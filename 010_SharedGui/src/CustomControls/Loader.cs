@@ -13,7 +13,8 @@ namespace SharedGui.CustomControls
 		{
 			ExtraSmall,
 			Small,
-			Medium
+			Medium,
+			Big, Regular = Medium, // the names 034's view models use
 		}
 
 		/// <summary>

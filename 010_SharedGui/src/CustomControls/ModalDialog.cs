@@ -63,7 +63,7 @@ public class ModalDialog : Window
     public MessageLevel MessageLevel
     {
         get => (MessageLevel)GetValue(MessageLevelProperty);
-        init => SetValue(MessageLevelProperty, value);
+        set => SetValue(MessageLevelProperty, value);
     }
 
     public static readonly DependencyProperty InnerContentProperty =
@@ -74,7 +74,7 @@ public class ModalDialog : Window
         get => GetValue(InnerContentProperty);
         // Strings are turned into formatted text blocks on set, and null into an empty string, so
         // the getter never returns the raw string passed in.
-        init => SetValue(InnerContentProperty, GetContent(value));
+        set => SetValue(InnerContentProperty, GetContent(value));
     }
 
     public static readonly DependencyProperty ProceedButtonContentProperty =
@@ -83,7 +83,7 @@ public class ModalDialog : Window
     public object ProceedButtonContent
     {
         get => GetValue(ProceedButtonContentProperty);
-        init => SetValue(ProceedButtonContentProperty, value);
+        set => SetValue(ProceedButtonContentProperty, value);
     }
 
     public static readonly DependencyProperty ProceedButtonEnabledProperty =
@@ -164,7 +164,7 @@ public class ModalDialog : Window
     public ModalDialogButtons ButtonsType
     {
         get => (ModalDialogButtons)GetValue(ButtonsTypeProperty);
-        init => SetValue(ButtonsTypeProperty, value);
+        set => SetValue(ButtonsTypeProperty, value);
     }
 
     public static readonly DependencyProperty HorizontalScrollBarVisibilityProperty = DependencyProperty.Register(
@@ -238,7 +238,7 @@ public class ModalDialog : Window
     
     #region Static Methods
 
-    public static bool ShowError(string title, object content = null, bool viewLogs = false, bool showInTaskbar = false, bool forceActivate = true)
+    public static bool ShowError(string title, object content = null, bool viewLogs = false, bool showInTaskbar = false, bool forceActivate = true, bool cancelButtonVisibility = false)
     {
         // Opens the .logs folder under the working folder in Explorer; the path is quoted so
         // spaces survive.
@@ -255,7 +255,7 @@ public class ModalDialog : Window
             Title = title,
             InnerContent = content ?? string.Empty,
             MessageLevel = MessageLevel.Error,
-            ButtonsType = viewLogs ? ModalDialogButtons.Regular : ModalDialogButtons.SingleProceed,
+            ButtonsType = viewLogs || cancelButtonVisibility ? ModalDialogButtons.Regular : ModalDialogButtons.SingleProceed,
             ProceedButtonContent = viewLogs ? PellaTia.Resources.Scheduler_TaskRun_ViewLogsButton : PellaTia.Resources.Ok
         };
 

@@ -6,7 +6,8 @@ namespace SharedGui.Data;
 public enum TreeNodeType
 {
     Parent,
-    Child
+    Child,
+    JsonObject, Root = Parent, Leaf = Child, // the names 034's tree nodes use
 }
 
 /// <summary>

@@ -12,5 +12,6 @@ public enum Status
     Error,
     Canceled,
     Skipped,
-    Queued
+    Queued,
+    Running, Ok = Success, Neutral = Queued, Unknown = None, // the names 034's run and file-error view models use
 }

@@ -14,15 +14,22 @@ namespace SharedGui.Extensions
         /// <summary>
         /// Shows the dialog modally, flagging its owner as showing a dialog for the whole time it
         /// is open, and returns the ShowDialog result.
+        /// withBlur blurs the owner while the dialog is open, animate fades the dialog in, and
+        /// setMessageBoxResult returns a ModalDialog's own Result (null when closed by the title bar).
         /// </summary>
-        public static bool? ShowDialogWithOverlay(this Window dialog, bool showInTaskbar = false, bool forceActivate = true)
+        public static bool? ShowDialogWithOverlay(this Window dialog, bool showInTaskbar = false, bool forceActivate = true,
+            bool withBlur = false, bool animate = false, bool setMessageBoxResult = false)
         {
             dialog.ShowInTaskbar = showInTaskbar;
 
             if (dialog.Owner != null)
             {
                 DialogManager.SetIsDialogShown(dialog.Owner, true);
+                if (withBlur)
+                    dialog.Owner.Effect = new System.Windows.Media.Effects.BlurEffect();
             }
+            if (animate)
+                dialog.BeginAnimation(UIElement.OpacityProperty, new System.Windows.Media.Animation.DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(200)));
 
             if (forceActivate)
             {
@@ -56,8 +63,10 @@ namespace SharedGui.Extensions
             if (dialog.Owner != null)
             {
                 DialogManager.SetIsDialogShown(dialog.Owner, false);
+                if (withBlur)
+                    dialog.Owner.Effect = null;
             }
-            return result;
+            return setMessageBoxResult && dialog is ModalDialog modalDialog ? modalDialog.Result : result;
         }
     }
 }

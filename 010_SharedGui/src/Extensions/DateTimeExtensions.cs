@@ -7,6 +7,11 @@ namespace SharedGui.Extensions
     public static class DateTimeExtensions
     {
         /// <summary>
+        /// The black out dates with no date excluded: every day before today (the schedule editors' start value)
+        /// </summary>
+        public static IList<CalendarDateRange> GetBlackoutDates() => GetBlackoutDates(default(DateTime));
+
+        /// <summary>
         /// Calculates the black out dates according to the exclusion date
         /// </summary>
         /// <param name="exclusion">The date to be excluded from the calendar</param>

@@ -11,7 +11,8 @@ namespace SharedGui.Helpers
         {
             NoTextures,
             StandardTextures,
-            HighResolutionTextures
+            HighResolutionTextures,
+            Nothing = NoTextures, ReflectionColor = StandardTextures, ReflectionColorTransparency = HighResolutionTextures, // the names 034's import settings use
         }
 
         /// <summary>

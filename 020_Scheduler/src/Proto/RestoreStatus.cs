@@ -14,4 +14,7 @@ public enum RestoreStatus
     TaskAlreadyExists = 6,
     RestoreFailed = 7,
     FailToInitScheduledTask = 8, // RestoreOldTasks: the scene's import task could not be set up
+    // the names 034's restore report uses
+    RestoreComplete = Ok, RestoreNotABackup = NotABackup, RestoreProjectsNotFound = ProjectNotFound, RestoreProjectsSceneNotFound = SceneNotFound,
+    RestoreTaskAlreadyExists = TaskAlreadyExists, RestoreProjectsCannotOpen = CannotOpenProject, RestoreOperationFailed = RestoreFailed, RestoreCannotRestoreTasks = FailToInitScheduledTask,
 }

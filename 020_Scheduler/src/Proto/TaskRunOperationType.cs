@@ -11,4 +11,5 @@ public enum TaskRunOperationType
     Update = ModifyState, // the name the run-event table uses for a state change
     Create = Add, // the names the service's run sync map uses
     UpdateState = SetMessage,
+    CREATE = Add, MODIFY = ModifyState, // the names 034's run queue uses
 }

@@ -13,4 +13,6 @@ public enum TaskRunStateEnum
     Skipped = 5,
     UserCancel = 6,
     DeviceUnreachable = 7,
+    Failed = Failure, Canceled = UserCancel, Aborted = UserCancel, TaskrunstateRunning = Running, // the names 034's and 030's view models use
+    TASK_RUN_STATE_ACTIVE = Queued, TASK_RUN_STATE_RUNNING = Running, TASK_RUN_STATE_FAILED = Failure, // the names 034's run queue uses
 }

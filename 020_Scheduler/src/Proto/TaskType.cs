@@ -5,6 +5,7 @@ namespace Scheduler.Proto;
 /// </summary>
 public enum TaskType
 {
+    Ex = Export, ExportNwf = Export, Im = Import, ImportModels = Import, Publish = Import, SimpleImport = Import, Cd = ClashDetection, // the names 034's task editor uses
     Export = 0,
     Import = 1,
     ClashDetection = 6,

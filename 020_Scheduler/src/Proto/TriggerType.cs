@@ -26,4 +26,6 @@ public enum TriggerType
     MonthlyWeekly = 7,
 
     NWeekly = 8,
+    // the names 034's schedule editor uses
+    OneTimeTrigger = OneTime, Custom = OneTime, CustomDates = OneTime, WeeklyTrigger = Weekly, WeeklyByDaysOfTheWeek = Weekly, BiWeeklyTrigger = BiWeekly, BiWeeklyByDaysOfTheWeek = BiWeekly,
 }

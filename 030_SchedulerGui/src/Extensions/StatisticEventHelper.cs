@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using amazon.lib;
+using StatisticEvent = amazon.lib.StatisticEvent;
 using Scheduler.Library.Tasks.ClashDetection;
 using Scheduler.Library.Tasks.Export;
 

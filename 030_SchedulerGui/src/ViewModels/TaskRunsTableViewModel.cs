@@ -13,6 +13,7 @@ using PellaTia;
 using Scheduler.Gui.Extensions;
 using Scheduler.Library.Cache;
 using Scheduler.Proto;
+using TaskRun = Scheduler.Library.Tasks.TaskRun;
 using Scheduler.Library;
 using Scheduler.Library.Extensions;
 using Scheduler.Library.Tasks;

@@ -10,6 +10,7 @@ using Scheduler.Library.Extensions;
 using Scheduler.Library.RpcServices;
 using Scheduler.Library.Tasks;
 using Scheduler.Proto;
+using TaskRun = Scheduler.Library.Tasks.TaskRun;
 using SharedGui.Commands.Async;
 using SharedGui.Scheduler.Data.Type;
 using SharedGui.Scheduler.Extensions;

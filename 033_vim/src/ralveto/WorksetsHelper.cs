@@ -17,7 +17,8 @@ namespace ralveto
             Previously,
             All,
             Selected,
-            ExceptSelected
+            ExceptSelected,
+            NoneOpen, AllOpen = All, CurrentOpen = Selected, CurrentClosed = ExceptSelected, // the worksets window's (034) names
         }
     }
 }

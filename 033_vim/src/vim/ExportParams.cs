@@ -2284,6 +2284,7 @@ namespace vim
             PdfSheets = EF_EXPORT_PDF_REVIT, PDF = EF_EXPORT_PDF_REVIT, DWF = EF_EXPORT_DWF_TO_PDF,
             // the scheduler's (020) statistics names for the sheet output formats
             SHEETS_FORMAT_PDF = PDF, SHEETS_FORMAT_DWFX = EF_EXPORT_DWFX, SHEETS_FORMAT_BOTH = SHEETS_FORMAT_PDF | SHEETS_FORMAT_DWFX,
+            UseRevitTransparency = 2048, // the import editor's (034) "reflection colour with transparency" textures choice
         }
 
         /// <summary>

@@ -26,5 +26,7 @@ namespace vim {
 
 		/// <summary>The AutoCAD plug-in's (011) name for lines exported as solids.</summary>
         Solid = CompatibilityMode,
+        /// <summary>The task editor's (034) name: lines exported as meshes (CompatibilityMode).</summary>
+        GenerateMeshes = CompatibilityMode,
 	}
 }

@@ -94,6 +94,7 @@ public partial class Marker {
         ManageIssueWorkflows,
         SIZE, AttachUAFProject, CloudExpertModifyHierarchy, CloudWriteAccess, DEFAULT, DetachUAFProject, OwnIssueCreateAttribute, OwnIssueUpdateAttribute, ProjectChangeRegularIssuesCreationDisabled, SetPublicValuesAttribChanged, SetPublicValuesValueChanged, SetTitle, SheetsEditView, SheetsModifySettings, TracksEditSettings, ViewpointEditSettings, none, ProjectAttachBox, ProjectAttachSharePoint, ProjectDetachBox, ProjectDetachSharePoint, comment_read 
         , ExternalGeneralResourcesLinksUse = AttachProjectToProcore, ExternalGeneralResourcesLinksUpdate = ChangeProjectConnectionToProcore, ExternalGeneralResourcesLinksDelete = DetachProjectFromProcore // 015 Procore's names of its link rights
+        , DownloadUserAssets = comment_read + 1 // the scene picker's (034) right to download a scene
     }
 
     [System.Flags]

@@ -22,6 +22,7 @@ namespace vim
 		Shared = SharedCoordinates,
 		TrueNorth = 10,
 		SpaceShared = 11,
+		Custom_1 = 12, Custom_2 = 13, // the task editor's (034) names; shown by their own name
 	}
 
 	public interface IPositioningsSupporter

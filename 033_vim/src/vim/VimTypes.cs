@@ -22,6 +22,7 @@ namespace vim
 		Purple,
 		Pink,
 		Black,
+		CT_NONE = -1, CT_YELLOW = Yellow, // the clash test picker's (034) names: no colour of its own (inherit), and the default stamp colour
 	}
 
 	public enum ComponentType
@@ -149,5 +150,6 @@ namespace vim
 		// the Revit plug-in's (037) names
 		Skip = SkipBrokenLinks, Fail = DoNotPublishAndSetStatusToFailure,
 		PartiallyFail = SkipBrokenLinksAndSetToPartialFailure, // the scheduler's (020) name
+		SkipBrokenLinksAndSetPartialFailure = SkipBrokenLinksAndSetToPartialFailure, DoNotPublishAndSetFailure = DoNotPublishAndSetStatusToFailure, // the task editor's (034) names
 	}
 }

@@ -15,7 +15,7 @@ public class ExportTaskDetailsViewModelArgs : TaskDetailsViewModelArgs
     /// <summary>
     /// By default no master access of any kind is granted.
     /// </summary>
-    public SceneAccessRights AccessRights { get; init; } = new(isFullMasterAccess: false, hasMasterExportAccess: false, hasMasterImportAccess: false);
+    public SceneAccessRights AccessRights { get; init; } = new(false, false, false);
     public ExportNightViewsAndWorksets ViewsAndWorksets { get; init; }
     public Model Model { get; init; }
     public bool IsPointCloudImport { get; init; }

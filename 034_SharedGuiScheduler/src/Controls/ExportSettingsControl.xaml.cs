@@ -35,7 +35,7 @@ public partial class ExportSettingsControl : UserControl
             : Visibility.Collapsed;
 
         // Autocad specific, always export models
-        if (hostId == HostApp.Id.AutoCad)
+        if (hostId == HostApp.Id.Autocad)
         {
             // AutoCAD has no view choice, so the 3D model is forced on and the view picker is
             // hidden.

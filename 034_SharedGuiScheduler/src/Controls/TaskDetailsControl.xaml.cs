@@ -40,8 +40,8 @@ public partial class TaskDetailsControl : UserControl
             : string.Format(PellaTia.Resources.Scheduler_ExportModel_Unlink_ApproveMessage, taskName, projectName, modelName, cadFamily);
         
         var window = new ModalDialog(
-            leftCommand: null,
-            rightCommand: null)
+            proceed: null,
+            cancel: null)
         {
             Title = PellaTia.Resources.Scheduler_SourceModels_UnlinkMessageTitle,
             InnerContent = confirmationMessage

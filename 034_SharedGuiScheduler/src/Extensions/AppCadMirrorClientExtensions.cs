@@ -11,7 +11,7 @@ public static class AppCadMirrorClientExtensions
 	/// </summary>
 	public static ralveto.DataModels.Model GetCurrentModel(this AppCadMirrorClient appCad)
 	{
-		HostApp.Id cadId = Converters.HostAppId(appCad.config.type);
+		HostApp.Id cadId = DorviLin.Converters.HostAppId(appCad.config.type);
 		
 		return new ralveto.DataModels.Model
 		{

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using amazon.lib;
 using SharedGui.CustomControls;

@@ -67,7 +67,7 @@ public static class TaskDetailsViewModelExtensions
         var persistentOptions = viewModel.TaskHeaderVm.TaskType switch
         {
             TaskType.Ex => viewModel.ExportSettingsVm?.ExportParams?.Clone() ?? vimexp.DefaultExportParams.CreateWithoutPersistent(viewModel.TaskHeaderVm.CadId),
-            TaskType.Im => viewModel.ImportSettingsVm?.ExportParams?.Clone() ?? vimexp.DefaultExportParams.CreateWithoutPersistent(vim.HostApp.Id.SocialCloud),
+            TaskType.Im => viewModel.ImportSettingsVm?.ExportParams?.Clone() ?? vimexp.DefaultExportParams.CreateWithoutPersistent(vim.HostApp.Id.Clouder),
         };
         // Storing persistent options in the project is best effort; any failure is logged and the
         // task is still built with the same options.
@@ -78,7 +78,7 @@ public static class TaskDetailsViewModelExtensions
             {
                 // The project is opened without fetching models and is disposed at the end of this
                 // block.
-                using var projectFromSelectedTask = ralveto.Project.TryOpen(selectedProject.FilePath, selectedProject.BucketName, fetch_models: false);
+                using var projectFromSelectedTask = ralveto.Project.TryOpen(selectedProject.FilePath, selectedProject.BucketName);
                 if (projectFromSelectedTask is not null)
                 {
                     // A viewer revision is selected before the options are stored.
@@ -95,10 +95,10 @@ public static class TaskDetailsViewModelExtensions
         // lists even when a sub view model is absent.
         var exportData = new ExportTaskData
         {
-            CadId = viewModel.ExportSettingsVm?.CadId ?? vim.HostApp.Id.None,
+            CadId = viewModel.ExportSettingsVm?.CadId ?? vim.HostApp.Id.Unknown,
             ExportParams = persistentOptions,
             Models = viewModel.ImportModelsVm?.GetSelectedModels().ToList() ?? new List<ralveto.DataModels.Model>(),
-            PathsToDocumentUuids = viewModel.ScenesMergeResolver != null ? new Dictionary<string, string>(viewModel.ScenesMergeResolver.GetScenesMapping()) : new Dictionary<string, string>(),
+            PathsToDocumentUuids = viewModel.ScenesMergeResolver != null ? viewModel.ScenesMergeResolver.GetScenesMapping().ToDictionary(p => p.Key, p => p.Value) : new Dictionary<string, string>(),
             LinksMergeData = viewModel.ScenesMergeResolver != null ? new List<vim.CadModelMergeData>(viewModel.ScenesMergeResolver.GetLinksMergeData()) : new List<vim.CadModelMergeData>()
         };
         

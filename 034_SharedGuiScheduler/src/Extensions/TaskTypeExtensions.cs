@@ -36,8 +36,8 @@ public static class TaskTypeExtensions
         
         return cadId switch
         {
-            HostApp.Id.AutocadcivilDOTnet => Resources.Scheduler_TaskHeader_TaskTypeExport_AutoCAD,
-            HostApp.Id.Naviswork or HostApp.Id.NaviswornOld => string.Format(Resources.Scheduler_TaskHeader_TaskTypeExport, "Navisworks"),
+            HostApp.Id.Autocad => Resources.Scheduler_TaskHeader_TaskTypeExport_AutoCAD,
+            HostApp.Id.Navisworks or HostApp.Id.NavisworksClashes => string.Format(Resources.Scheduler_TaskHeader_TaskTypeExport, "Navisworks"),
             _ => string.Format(Resources.Scheduler_TaskHeader_TaskTypeExport, cadId)
         };
     }

@@ -42,7 +42,7 @@ public class AdditionalActionsViewModelFactory : BaseViewModelFactory<Additional
       TaskType = baseTask.Header.Type,
       PerformCommandLineActions = customAction.Enabled,
       SendNotifications = userNotifications.Enabled,
-      NotificationEmails = string.Join(';', userNotifications.Emails),
+      NotificationEmails = string.Join(";", userNotifications.Emails),
       CompleteNotificationEnabled = userNotifications.CompleteNotificationEnabled,
       FailNotificationEnabled = userNotifications.FailNotificationEnabled,
       SkipNotificationEnabled = userNotifications.SkipNotificationEnabled,

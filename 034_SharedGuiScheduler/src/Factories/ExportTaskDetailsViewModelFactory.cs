@@ -116,7 +116,7 @@ public class ExportTaskDetailsViewModelFactory<TTaskDetailsViewModel> : BaseView
             scenesMergeResolver = ScenesMergeResolver.CreateExport(originalPathsToDocUuids, originalLinksMergeData, originalModels, projectItemProvider, rpc);
             // Saved params are cloned; when none were saved, defaults are created for the task's
             // CAD id.
-            exportParams = exportTaskData.ExportParams?.Clone() ?? vimexp.DefaultExportParams.Create(exportTaskData.CadId);
+            exportParams = exportTaskData.ExportParams?.Clone() ?? vimexp.DefaultExportParams.CreateWithoutPersistent(exportTaskData.CadId);
             cadId = exportTaskData.CadId;
             // Unlike CreateEmpty, the public id here comes from the saved data, not from the
             // source model.

@@ -90,7 +90,7 @@ public class ScheduleViewModelFactory: BaseViewModelFactory<ScheduleViewModel, I
         foreach (var weekDay in vm.WeekDays)
         {
             // DaysOfTheWeek is a flag set; a day is checked when its bit is present in it.
-            weekDay.IsChecked = (weekDay.Day & data.DaysOfTheWeek) != DayOfWeek.None;
+            weekDay.IsChecked = (weekDay.Day & data.DaysOfTheWeek) != DaysOfTheWeek.None;
         }
 
         vm.Schedule.Clear();
@@ -109,7 +109,7 @@ public class ScheduleViewModelFactory: BaseViewModelFactory<ScheduleViewModel, I
         var data = biWeekly.TriggerData;
         foreach (var weekDay in vm.WeekDays)
         {
-            weekDay.IsChecked = (weekDay.Day & data.DaysOfTheWeek) != DayOfWeek.None;
+            weekDay.IsChecked = (weekDay.Day & data.DaysOfTheWeek) != DaysOfTheWeek.None;
         }
 
         vm.Schedule.Clear();

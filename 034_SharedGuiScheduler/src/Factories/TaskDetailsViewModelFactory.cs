@@ -14,7 +14,7 @@ namespace SharedGui.Scheduler.Factories
 	{
 		public override TTaskDetailsViewModel CreateEmpty(TaskDetailsViewModelArgs args)
 		{
-			IViewModelFactory<TaskDetailsViewModel, TaskDetailsViewModelArgs> taskDetailsViewModelFactory = args.TaskType switch
+			IViewModelFactory taskDetailsViewModelFactory = args.TaskType switch
 			{
 				global::Scheduler.Proto.TaskType.ExportNwf => new ExportTaskDetailsViewModelFactory<TTaskDetailsViewModel>(),
 				global::Scheduler.Proto.TaskType.ImportModels => new ImportModelsViewModelFactory(),
@@ -31,7 +31,7 @@ namespace SharedGui.Scheduler.Factories
 
 		public override TTaskDetailsViewModel CreateFromTaskData(TaskDetailsViewModelArgs args)
 		{
-			IViewModelFactory<TaskDetailsViewModel, TaskDetailsViewModelArgs> taskDetailsViewModelFactory = args.TaskType switch
+			IViewModelFactory taskDetailsViewModelFactory = args.TaskType switch
 			{
 				global::Scheduler.Proto.TaskType.ExportNwf => new ExportTaskDetailsViewModelFactory<TTaskDetailsViewModel>(),
 				global::Scheduler.Proto.TaskType.ImportModels => new ImportModelsViewModelFactory(),

@@ -7,6 +7,7 @@ using amazon.lib;
 using PellaTia;
 using SharedGui.Scheduler.Controls;
 using SharedGui.CustomControls;
+using vim.AppOp;
 namespace SharedGui.Scheduler.Helpers;
 
 /// <summary>
@@ -51,7 +52,7 @@ public class AsyncCommandResultsParser
     {
         return results.Where(r => !r.IsOk && !r.IsUserCancel)
                       .GroupBy(r => r.res)
-                      .Select(g => string.Join('\n', g.Distinct().Select(r => r.info)));
+                      .Select(g => string.Join("\n", g.Distinct().Select(r => r.info)));
     }
     
     static void ShowError(string dialogTitle, ICollection<ResultInfo> results, bool viewLogs)

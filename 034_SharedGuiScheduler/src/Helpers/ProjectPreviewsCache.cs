@@ -5,6 +5,7 @@ using amazon.lib;
 using SharedGui.Helpers;
 using static amazon.lib.RevisionControl;
 using ralveto;
+using Web = amazon.lib.Web;
 
 namespace SharedGui.Scheduler.Helpers;
 

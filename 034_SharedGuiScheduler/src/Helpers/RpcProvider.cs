@@ -285,7 +285,7 @@ namespace SharedGui.Scheduler.Helpers
                     return;
                 }
 
-                var hostAppId = Converters.HostAppId(appCad.config.type);
+                var hostAppId = DorviLin.Converters.HostAppId(appCad.config.type);
                 // Sets sheets to true only when the host reports a non-empty sheet selection.
                 export_params.sheets = !HostApp.IsNullOrEmptySheetArray(hostAppId, export_params);
                 tcs.TrySetResult(export_params);

@@ -26,7 +26,7 @@ public record TaskMessage(string Title, string Description, MessageLevel Level, 
     /// </summary>
     public override int GetHashCode()
     {
-        var hash = new Hash.Fnv1AHash32();
+        var hash = new ralveto.Hash.Fnv1AHash32();
         hash.Add(Title.GetHashCode());
         hash.Add(Description.GetHashCode());
         hash.Add(Level.GetHashCode());
@@ -40,7 +40,7 @@ public static class TaskMessageHelper
     /// Picks the format without a project name when projectName is null or empty. The title's
     /// resource name is stored as LocKey.
     /// </summary>
-    public static TaskMessage LastRunFailed(string taskName, string projectName)
+    public static TaskMessage LastRunFailed(string taskName, string projectName = null)
     {
         return new TaskMessage(
             Resources.Scheduler_LastRunFailed_ErrorDialogTitle,
@@ -53,7 +53,7 @@ public static class TaskMessageHelper
     /// <summary>
     /// Same shape as LastRunFailed, but at Warn level.
     /// </summary>
-    public static TaskMessage LastRunHasErrors(string taskName, string projectName)
+    public static TaskMessage LastRunHasErrors(string taskName, string projectName = null)
     {
         return new TaskMessage(
             Resources.Scheduler_LastRunHasErrors_ErrorDialogTitle,

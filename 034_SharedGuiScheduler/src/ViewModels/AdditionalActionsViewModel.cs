@@ -318,7 +318,7 @@ public class AdditionalActionsViewModel : BaseViewModel, INotifyDataErrorInfo
     {
         // Splitting on ", " yields the separate addresses; a blank field gives an empty list
         // instead of one empty entry.
-        var emails = string.IsNullOrWhiteSpace(NotificationEmails) ? new List<string>() : NotificationEmails.Split(", ")
+        var emails = string.IsNullOrWhiteSpace(NotificationEmails) ? new List<string>() : NotificationEmails.Split(new[] { ", " }, StringSplitOptions.None)
                                                                                    .Select(s => s.Trim())
                                                                                    .ToList();
 

@@ -267,7 +267,7 @@ public class ClashDetectionViewModel : BaseViewModel, INotifyDataErrorInfo
             AppViewerMirrorClient viewer = null;
             try
             {
-                (viewer, _) = await ViewerHelper.GetViewerForClashDetectionOrLaunchNew(new SimpleViewerRuntime
+                (viewer, _) = await global::Scheduler.Library.Wrappers.ViewerHelper.GetViewerForClashDetectionOrLaunchNew(new SimpleViewerRuntime
                                                                                            {
                                                                                                RpcClient   = RPC.GetClient<IViewer>(),
                                                                                                ProjectItem = EvvirelProjectItem,

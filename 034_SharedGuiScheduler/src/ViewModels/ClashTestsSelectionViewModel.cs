@@ -38,7 +38,7 @@ public class ClashTestsSelectionItem : BaseViewModel
         Priority = (SMarker.PriorityEnum)wrapper.PriorityDefault;
         Assignee = wrapper.AssigneeDefault;
         // e.g. "General (G)" should get back "G"
-        Stamp = wrapper.StampDefault.Split('(', ')').Skip(1).FirstOrDefault(string.Empty);
+        Stamp = wrapper.StampDefault.Split('(', ')').Skip(1).FirstOrDefault() ?? string.Empty;
         StampColor = GetStampColor(cache, Stamp);
     }
 
@@ -65,16 +65,16 @@ public class ClashTestsSelectionItem : BaseViewModel
         if (preset == null)
             return ColorTypeEnum.CT_YELLOW;
         // CT_NONE means "inherit", so the parent preset's colour is tried next.
-        if (preset.StampColor != ColorTypeEnum.CT_NONE)
-            return preset.StampColor;
+        if ((ColorTypeEnum)preset.StampColor != ColorTypeEnum.CT_NONE)
+            return (ColorTypeEnum)preset.StampColor;
         
         var parentPreset = cache?.presets.Get(preset.ParentGUID);
         if (parentPreset == null
-            || parentPreset.StampColor == ColorTypeEnum.CT_NONE)
+            || (ColorTypeEnum)parentPreset.StampColor == ColorTypeEnum.CT_NONE)
         {
             return ColorTypeEnum.CT_YELLOW;
         }
 
-        return parentPreset.StampColor;
+        return (ColorTypeEnum)parentPreset.StampColor;
     }
 }

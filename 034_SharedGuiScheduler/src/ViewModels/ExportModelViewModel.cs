@@ -159,7 +159,7 @@ public class ExportModelViewModel : BaseViewModel, INotifyDataErrorInfo
         string message;
         // The AutoCAD message takes no format argument; the other messages insert the product
         // family or id.
-        if (CadId == HostApp.Id.AutoCad)
+        if (CadId == HostApp.Id.Autocad)
             message = Resources.Scheduler_ExportModel_ImportModelIsUnlinkedWarning_AutoCAD_Message;
         else
             message = string.Format(
@@ -172,7 +172,7 @@ public class ExportModelViewModel : BaseViewModel, INotifyDataErrorInfo
     private string GetModelIsNotFoundMessage()
     {
         string message;
-        if (CadId == HostApp.Id.AutoCad)
+        if (CadId == HostApp.Id.Autocad)
             message = Resources.Scheduler_ExportModel_ImportModelIsNotFoundWarning_AutoCAD;
         else
             message = string.Format(

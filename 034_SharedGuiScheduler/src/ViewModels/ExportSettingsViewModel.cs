@@ -141,7 +141,7 @@ namespace SharedGui.Scheduler.ViewModels
                 return false;
             }
 
-            (bool _, List<global::Scheduler.Library.Tasks.TaskRun> taskRuns) = await _cacheClientWorker.GetTaskRunsAsync(new Context("IsExistRunningCadInTaskRun"), global::Scheduler.Proto.TaskRunStateEnum.TaskrunstateRunning);
+            var (_, taskRuns) = await _cacheClientWorker.GetTaskRunsAsync(new Context("IsExistRunningCadInTaskRun"), global::Scheduler.Proto.TaskRunStateEnum.TaskrunstateRunning);
             return taskRuns.Exists(t => t.Settings is ExportTaskData exportTaskData && exportTaskData.CadId == CadId);
         }
 
@@ -512,7 +512,7 @@ namespace SharedGui.Scheduler.ViewModels
         /// </summary>
         public bool IsValid()
         {
-            if (CadId == HostApp.Id.UNKNOWN)
+            if (CadId == HostApp.Id.Unknown)
             {
                 return true;
             }
@@ -657,7 +657,7 @@ namespace SharedGui.Scheduler.ViewModels
                 return false;
             }
             
-            var cadLaunched = await CadLauncher.FindOrLaunchCad(RpcProvider, CadId, ExportParams, useExportSettings: true);
+            var cadLaunched = await CadLauncher.FindOrLaunchCad(RpcProvider, CadId, ExportParams, forceGuiForSettings: true);
             if (!cadLaunched)
             {
                 return false;

@@ -128,7 +128,7 @@ namespace SharedGui.Scheduler.ViewModels
         public ExportParams GenerateDefaultExportParams()
         {
             var hostAppId = ImportTypesConverter.GetHostAppIdByImportType(SelectedImportType);
-            if (hostAppId == HostApp.Id.NONE)
+            if (hostAppId == HostApp.Id.Unknown)
                 return null;
 
             return DefaultExportParams.CreateWithoutPersistent(hostAppId);
@@ -302,7 +302,7 @@ namespace SharedGui.Scheduler.ViewModels
             return filePaths
                 .Select(path =>
                 {
-                    var hostAppId = Utils.GetImporterAppIdByFileName(path);
+                    var hostAppId = ralveto.Utils.GetImporterAppIdByFileName(path);
                     return new Model
                     {
                         FilePath = path,

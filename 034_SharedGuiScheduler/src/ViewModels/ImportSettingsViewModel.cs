@@ -46,7 +46,7 @@ namespace SharedGui.Scheduler.ViewModels
         /// </summary>
         public bool IsSupportedVersion { get; init; } = true;
 
-        public IEnumerable<Units> UnitsSource { get; } = Enum.GetValues<Units>();
+        public IEnumerable<Units> UnitsSource { get; } = Enum.GetValues(typeof(Units)).Cast<Units>();
 
         public IEnumerable<TextureNames> TexturesSource { get; } = Textures.Get();
 

@@ -90,7 +90,7 @@ public class ScheduleDataViewModel
     /// </summary>
     public Command<ScheduleDataViewModel> RemoveCommand { get; }
 
-    private IList<CalendarDateRange> _blackoutDates = DateTimeExtensions.GetBlackoutDates();
+    private IList<CalendarDateRange> _blackoutDates = SharedGui.Extensions.DateTimeExtensions.GetBlackoutDates();
     /// <summary>
     /// Represents a date selected in for custom dates schedules and for weekly and biweekly
     /// schedules, the date is set when user selects days of a week.

@@ -144,7 +144,7 @@ public class ScheduleViewModel : BaseViewModel, INotifyDataErrorInfo
         }
     }
     
-    private IList<CalendarDateRange> _blackoutDates = DateTimeExtensions.GetBlackoutDates();
+    private IList<CalendarDateRange> _blackoutDates = SharedGui.Extensions.DateTimeExtensions.GetBlackoutDates();
     /// <summary>
     /// Represents a list of dates that cannot be selected for a schedule.
     /// </summary>

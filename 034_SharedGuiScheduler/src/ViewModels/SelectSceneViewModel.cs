@@ -136,7 +136,7 @@ namespace SharedGui.Scheduler.ViewModels
             // Edit rights are enough on their own. Otherwise the user must have the download right
             // and be the CAD's author.
             return project.IsEnableEdit(candidateCad) 
-                || project.IsEnable(vim.Marker.OP.DownloadUserAssets, fromRemote: true)
+                || project.IsEnable(vim.Marker.OP.DownloadUserAssets, true)
                     && vim.UserInfo.IsUserEmailSameAsCurrent(candidateCad.author);
         }
 

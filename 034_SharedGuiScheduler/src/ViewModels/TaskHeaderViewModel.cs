@@ -8,6 +8,7 @@ using SharedGui.Extensions;
 using SharedGui.ViewModels;
 using vim;
 using static vim.AppOp.AsyncUtil;
+using vim.AppOp;
 using System.Windows;
 using amazon.lib;
 using SharedGui.Scheduler.Extensions;
@@ -91,7 +92,7 @@ namespace SharedGui.Scheduler.ViewModels
             if (TaskType is TaskType.Export
                 && _cacheClientWorker is { IsReady: true })
             {
-                isAllowed = (await _cacheClientWorker.GetTaskRunsAsync(new AppOp.Context(nameof(IsExistRunningCadInTaskRun)),TaskRunStateEnum.Running))
+                isAllowed = (await _cacheClientWorker.GetTaskRunsAsync(new vim.AppOp.Context(nameof(IsExistRunningCadInTaskRun)),TaskRunStateEnum.Running))
                     .Item2.Exists(t =>
                     {
                         var taskSettings = t.Settings as global::Scheduler.Library.Tasks.Export.ExportTaskData;
@@ -373,7 +374,7 @@ namespace SharedGui.Scheduler.ViewModels
                 Log.Write(e);
                 // Unexpected exceptions are turned into an Error result so the async command does
                 // not fault.
-                return new ResultInfo(Result.Error, sUserInfo: null, ex: e);
+                return new ResultInfo(Result.Error, null, ex: e);
             }
         }
         

@@ -8,6 +8,7 @@ using SharedGui.ViewModels;
 using Scheduler.Library.Tasks;
 using Scheduler.Library.Tasks.Helpers;
 using Scheduler.Proto;
+using TaskRun = Scheduler.Library.Tasks.TaskRun;
 using amazon.lib;
 using SharedGui.Extensions;
 

@@ -8,6 +8,7 @@ using Scheduler.Library.Tasks.Export;
 using Scheduler.Library.Tasks.ScenesMerge;
 using Scheduler.Library.Triggers;
 using Scheduler.Proto;
+using TaskRun = Scheduler.Library.Tasks.TaskRun;
 using static amazon.lib.RevisionControl;
 using SharedGui.Extensions;
 using SharedGui.Scheduler.Args;
@@ -26,7 +27,7 @@ namespace SharedGui.Scheduler.ViewModels;
 public class TaskViewModel : BaseViewModel, IEquatable<TaskViewModel> {
 
 
-    public TaskViewModel(ISchedulerTask task, TaskRun? lastTaskRun) {
+    public TaskViewModel(ISchedulerTask task, TaskRun? lastTaskRun = null) {
         Task = task;
         Created = task.Header.CreatedAt;
         Name = task.DisplayName.Value;
@@ -42,7 +43,7 @@ public class TaskViewModel : BaseViewModel, IEquatable<TaskViewModel> {
         // for every warning added below.
         Messages.CollectionChanged += Messages_OnCollectionChanged;
 
-        ProjectItemProvider = ProjectExtensions.GetProjectItemProvider(task.ProjectReference);
+        ProjectItemProvider = task.ProjectReference.GetProjectItemProvider();
         // The callback runs now if the provider has already loaded, otherwise later, so the
         // project name and project warnings can appear after construction.
         ProjectItemProvider.AddOnLoadedOrInvoke(ProjectItemProvider_OnLoaded);

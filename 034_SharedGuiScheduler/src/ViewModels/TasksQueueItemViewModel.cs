@@ -7,6 +7,7 @@ using SharedGui.Data;
 using SharedGui.ViewModels;
 using Scheduler.Library.Tasks;
 using Scheduler.Proto;
+using TaskRun = Scheduler.Library.Tasks.TaskRun;
 
 namespace SharedGui.Scheduler.ViewModels
 {

@@ -81,25 +81,25 @@ namespace SharedGui.Scheduler.ViewModels
 			        await _cacheClientWorker.Reconnect();
 		        }
 		        var result = await _cacheClientWorker.GetTaskRunsAsync(new Context("SharedGui.Scheduler"), TaskRunStateEnum.TASK_RUN_STATE_RUNNING);
-		        if (!result.res.IsOk)
+		        if (!result.info.IsOk)
 		        {
 			        await SynchronizationContextUI;
-			        CustomControls.ModalDialog.ShowError(
-				        Loc.Scheduler_TasksQueue_UnableToLoadTasksQueue_ModalDialogTitle, result.res.info);
+			        global::SharedGui.CustomControls.ModalDialog.ShowError(
+				        Loc.Scheduler_TasksQueue_UnableToLoadTasksQueue_ModalDialogTitle, result.info.info);
 			        return;
 		        }
-		        var runningTasks = result.runs;
+		        var runningTasks = result.list;
 		        var activeTasks = await _cacheClientWorker.GetTaskRunsAsync(new Context("SharedGui.Scheduler"), TaskRunStateEnum.TASK_RUN_STATE_ACTIVE);
-		        if (!activeTasks.res.IsOk)
+		        if (!activeTasks.info.IsOk)
 		        {
 			        await SynchronizationContextUI;
-			        CustomControls.ModalDialog.ShowError(
-				        Loc.Scheduler_TasksQueue_UnableToLoadTasksQueue_ModalDialogTitle, activeTasks.res.info);
+			        global::SharedGui.CustomControls.ModalDialog.ShowError(
+				        Loc.Scheduler_TasksQueue_UnableToLoadTasksQueue_ModalDialogTitle, activeTasks.info.info);
 			        return;
 		        }
 		        // Running runs come first, then waiting runs by scheduled time, giving start
 		        // order.
-		        var orderedTasks = runningTasks.Concat(activeTasks.runs.OrderBy(t => t.ScheduledTime));
+		        var orderedTasks = runningTasks.Concat(activeTasks.list.OrderBy(t => t.ScheduledTime));
 
 		        // Clear and the adds run on the UI thread because Queue is bound to the view; the
 		        // semaphore keeps event handling out until the list is complete.
@@ -159,7 +159,7 @@ namespace SharedGui.Scheduler.ViewModels
 		        {
 			        cancelSource = "QueuePopup";
 			        await SynchronizationContextUI;
-			        var dlg = new CustomControls.ModalDialog
+			        var dlg = new global::SharedGui.CustomControls.ModalDialog
 			        {
 				        Title = Loc.Scheduler_CancellationTaskDialog_Title,
 				        InnerContent =
@@ -188,7 +188,7 @@ namespace SharedGui.Scheduler.ViewModels
 		        _cacheClientWorker.TaskRunEvent += CacheClientWorker_OnTaskRunEvent;
 		        var context = new Context(nameof(CancelCurrentRun));
 		        var (result, _) = await _schedulerClient
-			        .RequestCancelTask(_appMaster, client, context, name: selectedItem.TaskName)
+			        .RequestCancelTask(_appMaster, client, context, null, selectedItem.TaskName)
 			        .ConfigureAwait(false);
 		        return result;
 	        }

@@ -37,6 +37,7 @@ using MessageBox = SharedGui.CustomControls.MessageBox;
 using OpenFileDialog = System.Windows.Forms.OpenFileDialog;
 using Timer = System.Threading.Timer;
 using Void = amazon.lib.Void;
+using Web = amazon.lib.Web;
 
 namespace SharedGui.Scheduler.ViewModels
 {

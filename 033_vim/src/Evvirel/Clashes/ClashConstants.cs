@@ -137,5 +137,6 @@ namespace Evvirel.Clashes
         Sync,
         ClashDetectionAndSync,
         All = ClashDetectionAndSync, // the scheduler's (020) name: every step
+        Detection = ClashDetection, AnalyzeClashes = ClashDetection, Both = ClashDetectionAndSync, AnalyzeSyncAndReport = ClashDetectionAndSync, // the task editor's (034) names
     }
 }

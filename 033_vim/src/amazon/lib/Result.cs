@@ -339,5 +339,9 @@ namespace amazon.lib
 		ERROR_FILE_NOT_FOUND = FileNotFound, ERROR_UNKNOWN_FORMAT = UnknowProjectVersion, ERROR_NEED_TO_UPDATE = NeedsUpdate, CONNECTION_ERROR = NoConnections,
 		ERROR_ACCESS_IS_NOT_GRANTED = AccessDenied, ERROR_PROJECT_DELETED = NoRemoteProject, ERROR_WITH_VIEWER = -239, BrokenLinksError = -240,
 		_EN_EMPTY_PATH_IS_SPECIFIED = WrongParameters, _EN_FAIL = Failed, NotReady = -241,
+		// the task editor's (034) outcomes
+		E_CANCELED = UserCancel, E_INVALID_ARGUMENT = InvalidArgument, Error_UserCancel = UserCancel, FilesNotFound = FileNotFound, OfflineNotAvailable = Offline,
+		Error_EvvirelPlus_IsNotActivated = -3401, Error_InvalidProjectSelection = -3402, Error_ProjectScenesMergeIsIncompleted = -3403, InactiveProjectLogin = -3404,
+		NetworkPathUnavailable = -3405, SchedulerMergeTargetSceneIncluded = -3406, SchedulerModelsCrossReferenceTargetScene = -3407, SchedulerTargetModelsCrossReferenceTargetScene = -3408,
 	}
 }

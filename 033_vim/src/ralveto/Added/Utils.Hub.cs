@@ -58,6 +58,7 @@ namespace ralveto
             public enum RegistryFlag
             {
                 DebugPointCloudUploader,
+                Topmost,
             }
 
             public enum RegistryValue
@@ -68,6 +69,9 @@ namespace ralveto
             public static bool GetFlag(RegistryFlag flag, bool defaultValue) => (RegGetDword("Debug", flag.ToString()) ?? (defaultValue ? 1 : 0)) != 0;
 
             public static int GetValue(RegistryValue value) => RegGetDword("Debug", value.ToString()) ?? 0;
+
+            /// <summary>Whether the project picker (034) stays above other windows after sign-in (off unless set).</summary>
+            public static bool Topmost => GetFlag(RegistryFlag.Topmost, false);
         }
     }
 }

@@ -269,6 +269,28 @@ namespace ralveto
             return defaultValue;
         }
 
+        /// <summary>Writes a DWORD value of the product settings under HKCU (the scheduler GUI's (034) limits);
+        /// false, logged, when the key cannot be written.</summary>
+        public static bool RegSetDword(string subKey, string name, int value)
+        {
+            var path = string.IsNullOrEmpty(subKey) ? RegRoot : RegRoot + "\\" + subKey;
+            try
+            {
+                using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(path))
+                    key.SetValue(name, value, Microsoft.Win32.RegistryValueKind.DWord);
+                return true;
+            }
+            catch (Exception e)
+            {
+                Log.Write($"RegSetDword '{path}\\{name}': {e.Message}");
+                return false;
+            }
+        }
+
+        /// <summary>Where the command line app (026) is installed, which the task editor (034) shows in its
+        /// command line hint: its "Location" under the CADs branches as for a CAD; null when not installed.</summary>
+        public static string RegGetConsoleLocation() => RegGetCadLocation(vim.HostApp.Id.Console.ToString());
+
         /// <summary>Where the CAD (or importer) with this id is installed: the "Location" value of its key
         /// under the CADs branches, HKCU before HKLM; null when no branch has it.</summary>
         public static string RegGetCadLocation(string cadId)

@@ -23,4 +23,5 @@ public enum ModelErrorType {
 	DifferentModelAndCad           = DifferentModel | DifferentCadFullPath | DifferentCadFamily,
 	// the scheduler's (020) task import names; a CAD version mismatch has its own bit
 	ImportWithoutModel = ModelNotFound, ImportWithOtherModel = DifferentModel, DifferentCadVersion = 1 << 5,
+	Ok = None, NoProxy = ModelNotFound, Different = DifferentModel, // the names 034's task link check uses
 }

@@ -14,5 +14,6 @@ public enum ClashDetectionTestsSyncType
     ReviewedOnly,
 
     [Description("#ID_STR_SHARED_GUI_SCHEDULER_INCLUDE_FILTERED_CLASH_TESTS")]
-    ReviewedAndNotReviewed
+    ReviewedAndNotReviewed,
+    AllTests = ReviewedAndNotReviewed, // the name the clash task factory uses
 }

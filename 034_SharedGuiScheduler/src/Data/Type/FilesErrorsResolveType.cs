@@ -13,5 +13,6 @@ public enum FilesErrorsResolveType
     SelectNewPath,
 
     [Description("#ID_STR_SHARED_GUI_SCHEDULER_REMOVE_FILES")]
-    DeleteAll
+    DeleteAll,
+    SkipModel, // the model is left out of the task
 }

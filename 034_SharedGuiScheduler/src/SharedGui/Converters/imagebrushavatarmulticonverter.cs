@@ -5,6 +5,7 @@ using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using ralveto;
+using Web = amazon.lib.Web;
 
 namespace SharedGui.Converters
 {

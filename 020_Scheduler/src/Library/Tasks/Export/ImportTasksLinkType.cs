@@ -8,5 +8,6 @@ public enum ImportTasksLinkType
     NotRelated,
     AllSelectedFiles,
     SomeOfSelectedFiles,
-    SameTypeFilesOnly
+    SameTypeFilesOnly,
+    NothingSelected, LinkedToThisModel, LinkedToThisModelAndOtherModels, LinkedToThisCad, // how 034's import editor reports a task's link to the open model
 }

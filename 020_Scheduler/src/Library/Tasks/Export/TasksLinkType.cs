@@ -8,5 +8,6 @@ public enum TasksLinkType
     NotRelated,
     SameCadAndVersion,
     SameCadOtherVersion,
-    Unlinked
+    Unlinked,
+    LinkedToThisModel, LinkedToThisCad, LinkedToAnotherModel, NoLink, // how 034's task editor reports a task's link to the open model
 }

@@ -18,7 +18,10 @@ public static class MatchSceneAndMergeLogic
 		Back,
 		ErrorUserHasNotEnoughtRightsToDoAnything,
 		ErrorProjectIsLocked,
-		ErrorOnProjectOpenUpdate
+		ErrorOnProjectOpenUpdate,
+		// the task editor's (034) names, and the outcomes it tells apart
+		Ok = Finished, MenuRequested = Back, MergeUiCanceled = Cancel, Error = ErrorOnProjectOpenUpdate, NothingToMerge = ErrorProjectIsLocked, NothingPartlyToMerge = ErrorUserHasNotEnoughtRightsToDoAnything,
+		Error_SelectAnotherProject = ErrorOnProjectOpenUpdate + 1, Incompleted, InvalidInput, TargetModelsCrossReferencesTargetScene, ModelTargetSceneIncluded, MergeTargetSceneIncluded,
 	}
 
 	public static async Task<ScenesMatchResult> MatchTargetScenesAsync(Proto.TaskType taskType, IReadOnlyList<Model> models, amazon.lib.RevisionControl.ProjectItem projectItem, CadMergeData linksMergeData, ISceneMatchContext context)
