@@ -345,5 +345,9 @@ namespace amazon.lib
 		// the scheduler service's (019) names: its task database's and the cloud task API's outcomes
 		TableIsNotSetupOrCorrupt = DBError, SqliteUnknownError = DBError, InvalidQueryParameter = WrongParameters, AddEntityAlreadyExist = AlreadyExists,
 		VaultNotFound = NoRemoteProject, CLOUD_ERROR_USER_IS_NOT_LOGIN = NotLogin, CLOUD_API_WRONG_PARAMETER = WrongParameters,
+		// the task editor's (034) outcomes
+		E_CANCELED = UserCancel, E_INVALID_ARGUMENT = InvalidArgument, Error_UserCancel = UserCancel, FilesNotFound = FileNotFound, OfflineNotAvailable = Offline,
+		Error_EvvirelPlus_IsNotActivated = -3401, Error_InvalidProjectSelection = -3402, Error_ProjectScenesMergeIsIncompleted = -3403, InactiveProjectLogin = -3404,
+		NetworkPathUnavailable = -3405, SchedulerMergeTargetSceneIncluded = -3406, SchedulerModelsCrossReferenceTargetScene = -3407, SchedulerTargetModelsCrossReferenceTargetScene = -3408,
 	}
 }
