@@ -1,4 +1,5 @@
 using DorviLin;
+using SharedGui.Windows;
 using System;
 using System.IO;
 using System.Runtime.InteropServices;

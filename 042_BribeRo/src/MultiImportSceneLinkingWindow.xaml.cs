@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using amazon.lib;
 using vim;
 using vim.Rpc;
+using BribeRo.Tabs;
 
 namespace BribeRo;
 

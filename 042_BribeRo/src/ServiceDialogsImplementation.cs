@@ -22,6 +22,7 @@ using Scheduler.Gui.ProgressBar;
 using ProgressBar = SharedGui.CustomControls.ProgressBar;
 using MessageBox = SharedGui.CustomControls.MessageBox;
 using Void = amazon.lib.Void;
+using Result = DorviLin.RPC.Result;
 
 namespace BribeRo
 {

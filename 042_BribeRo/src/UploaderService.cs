@@ -16,6 +16,7 @@ using ralveto;
 using ralveto.ProjectExtensions.Extensions;
 using vim;
 using vim.AppOp;
+using static vim.Marker;
 
 namespace BribeRo
 {
@@ -43,7 +44,7 @@ namespace BribeRo
 		/// arg.TargetPath. Errors are logged and reported inside ResultInfo while the RPC result
 		/// stays OK, so the caller has to inspect the ResultInfo.
 		/// </summary>
-		public async Task<(RPC.Result result, ResultInfo res)> RequestExportModelsToExcelAsync(AppCommon app, AppCommon target, Context ctx,
+		public async Task<(RPC.Result, ResultInfo)> RequestExportModelsToExcelAsync(AppCommon app, AppCommon target, Context ctx,
 			IProgressReporter pr, ExportModelsToExcelPayload? arg, IAsyncEnumerable<ExportModelsDataPack>? enumerable)
 		{
 			try
@@ -162,7 +163,7 @@ namespace BribeRo
 		/// <summary>
 		/// Same flow as the models export, with fixed sheet columns and a localized worksheet name.
 		/// </summary>
-		public async Task<(RPC.Result result, ResultInfo res)> RequestExportSheetsToExcelAsync(AppCommon app, AppCommon target, Context ctx,
+		public async Task<(RPC.Result, ResultInfo)> RequestExportSheetsToExcelAsync(AppCommon app, AppCommon target, Context ctx,
 			IProgressReporter pr, ExportSheetsToExcelPayload? arg, IAsyncEnumerable<ExportSheetsDataPack>? enumerable)
 		{
 			try
@@ -273,7 +274,7 @@ namespace BribeRo
 		/// Requires a logged-in user. Otherwise it returns code -9 in ResultInfo, with an OK RPC
 		/// result.
 		/// </summary>
-		public async Task<(RPC.Result result, ResultInfo res)> UploadAsync(AppCommon app, AppCommon target, Context ctx, IProgressReporter pr, UploadArgs arg)
+		public async Task<(RPC.Result, ResultInfo)> UploadAsync(AppCommon app, AppCommon target, Context ctx, IProgressReporter pr, UploadArgs arg)
 		{
 			if (!UserInfo.IsLogin)
 			{
@@ -333,7 +334,7 @@ namespace BribeRo
 		/// Syncs the project given by bucket and folder. License and folder details are copied from
 		/// the returned project before it is disposed.
 		/// </summary>
-		public async Task<(RPC.Result result, SyncResult? res)> SyncAsync(AppCommon app, AppCommon target, Context ctx, IProgressReporter pr, SyncArgs arg)
+		public async Task<(RPC.Result, SyncResult?)> SyncAsync(AppCommon app, AppCommon target, Context ctx, IProgressReporter pr, SyncArgs arg)
 		{
 			if (!UserInfo.IsLogin)
 			{
@@ -389,7 +390,7 @@ namespace BribeRo
 		/// raw-data sheets, then the info sheet, in that order. The cache is always closed in
 		/// finally.
 		/// </summary>
-		public Task<(RPC.Result result, ResultInfo res)> ExportToExcelAsync(AppCommon app, AppCommon target, Context ctx, IProgressReporter pr, ExportToExcelArgs arg)
+		public Task<(RPC.Result, ResultInfo)> ExportToExcelAsync(AppCommon app, AppCommon target, Context ctx, IProgressReporter pr, ExportToExcelArgs arg)
 		{
 			MarkerAPI.Cache cache = null;
 			try

@@ -1273,6 +1273,8 @@ namespace vim
 
             // the export supervisor (016) that runs Revit for scheduled exports
             RVTBuilder,
+            // The scene processor (040) starts under this name; it connects as the editor.
+            RevizitoSP = Editor,
 
             // Names the AutoCAD plug-in (011) uses.
             autocad = Autocad, ACAD = Autocad, plant3d = Plant3d,
@@ -1303,6 +1305,7 @@ namespace vim
         public enum Runtime
         {
             PC = 0,
+            Desktop = PC, // 040 (scene processor): a desktop program
             CLR = PC, // 007 (MicroStation): the add-in runs in the host's CLR
             dotnet_core = PC, // 011 (AutoCAD): the plug-in runs in the desktop host's .NET
             Unmanaged = PC, // 012 (Tekla): the plug-in runs in the desktop host

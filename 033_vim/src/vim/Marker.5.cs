@@ -105,7 +105,8 @@ namespace vim {
             public enum CategoryEnum {
                 ToDo = 0,
                 Tracking = 1,
-                Completed = 2
+                Completed = 2,
+                Todo = ToDo, Done = Completed, // 042's issue export
             }
 
             public int TextColor { get; init; }

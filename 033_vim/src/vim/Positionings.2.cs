@@ -22,6 +22,12 @@ namespace vim
 		Shared = SharedCoordinates,
 		TrueNorth = 10,
 		SpaceShared = 11,
+		// The user's own positionings listed by 034's positioning picker (PositioningUiItem).
+		Custom_1 = 12,
+		Custom_2 = 13,
+		// 042's names: every custom entry of the picker, and no positioning chosen.
+		eCustom = Custom,
+		None = -1,
 	}
 
 	public interface IPositioningsSupporter

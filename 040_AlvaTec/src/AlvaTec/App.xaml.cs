@@ -5,6 +5,8 @@ using amazon.lib;
 using vim;
 using ralveto;
 using DorviLin;
+using static ralveto.Utils;
+using Web = amazon.lib.Web;
 
 
 namespace AlvaTec
@@ -53,7 +55,7 @@ namespace AlvaTec
             msg += Log.FullLog(0);
             string deviceId = GlobalConfig.DeviceId;
             Action SendReport = () => {
-                ExceptionSubmit.Send(ExceptionSubmit.MakeSubjectString("AlvaTec"), msg, editorversion: RevisionControl.BuildNumber, deviceid: deviceId);
+                ExceptionSubmit.Send(ExceptionSubmit.MakeSubjectString("AlvaTec"), msg, version: RevisionControl.BuildNumber, deviceId: deviceId);
             };
 
             Action act = () => {

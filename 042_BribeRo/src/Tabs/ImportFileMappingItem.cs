@@ -17,7 +17,7 @@ namespace BribeRo.Tabs
         public readonly Transform_d ParentTransform;
         
         private IEnumerable<MappedCad> _availableCads;
-        public ImportFileMappingItem(Rpc.Model model)
+        public ImportFileMappingItem(vim.Rpc.Model model)
         {
             FilePath = model.Path;
             ParentTransform = model.ParentTransform;

@@ -3,6 +3,7 @@ using System.Windows;
 using DorviLin;
 using BribeRo.Positioning;
 using SharedGui.Scheduler.Helpers;
+using Converters = Scheduler.Library.Converters;
 
 namespace BribeRo.Tabs
 {

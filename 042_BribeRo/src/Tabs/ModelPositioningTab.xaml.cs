@@ -8,6 +8,7 @@ using vim.SearchProto;
 using BribeRo.Positioning;
 using SharedGui.Scheduler.Helpers;
 using BribeRo.Tabs.Overrides;
+using Cad = ralveto.Project.Cad;
 
 namespace BribeRo.Tabs
 {

@@ -855,7 +855,7 @@ namespace ralveto
             /// <summary>The programs' form: the log of <paramref name="key"/> goes to logFilePath, else to
             /// logsFolder (else the executable's folder, else the working folder) named by filenameFormat
             /// ({0} key, {1} process id; "{0}.log" when none).</summary>
-            public static void InitializeLog(string key, string logFilePath, System.Diagnostics.TraceListener logTraceListener = null,
+            public static void InitializeLog(string key, string logFilePath = null, System.Diagnostics.TraceListener logTraceListener = null,
                 string exePath = null, string logsFolder = null, string filenameFormat = null)
             {
                 if (string.IsNullOrEmpty(logFilePath))
