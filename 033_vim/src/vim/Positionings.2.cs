@@ -23,6 +23,9 @@ namespace vim
 		TrueNorth = 10,
 		SpaceShared = 11,
 		Custom_1 = 12, Custom_2 = 13, // the task editor's (034) names; shown by their own name
+		// 042's names: every custom entry of the picker, and no positioning chosen.
+		eCustom = Custom,
+		None = -1,
 	}
 
 	public interface IPositioningsSupporter
