@@ -20,7 +20,7 @@ namespace Program.Tests.Ifc
         const string Model = "o Wall\nv 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nf 1 2 3 4\no Slab\nv 0 0 1\nv 1 0 1\nv 1 1 1\nv 0 1 1\nf 5 6 7 8\n";
 
         /// <summary>A local project holding the imported Wall and Slab objects in its viewer revision.</summary>
-        static ImporterProject ProjectWithElements(string file)
+        internal static ImporterProject ProjectWithElements(string file)
         {
             File.WriteAllText(file, Model);
             var prj = new ImporterProject(file);

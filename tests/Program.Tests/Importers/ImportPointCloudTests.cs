@@ -1,6 +1,6 @@
-// Issue 9, job 2 (LAS point clouds): 048's export handler (Importer.DoExport -> ImportOBJ.LoadOBJ) on a .las file:
-// the LAS header is read through AlvaTecCore's getLASProjectInfo (stand-in stubs/PointCloudReaders) and the cloud is
-// written as one point mesh under a "Scan" node.
+// Issue 9, job 2 (LAS, ReCap and FARO point clouds): 048's export handler (Importer.DoExport -> ImportOBJ.LoadOBJ) on
+// a .las, .rcp or .fls file: the cloud is read through AlvaTecCore's getLASProjectInfo, RCPReader's or FaroReader's
+// getProjectInfo (stand-ins in stubs/PointCloudReaders) and written as point meshes under its scan nodes.
 using System;
 using System.IO;
 using amazon.lib;
@@ -52,6 +52,42 @@ namespace Program.Tests.Importers
                 using var prj = new ImporterProject(file);
                 var (result, answer, _) = Export(file, prj);
                 Assert.Equal(Result.IOError, result.res);
+                Assert.NotEqual(0, answer.res);
+            }
+            finally { File.Delete(file); }
+        }
+
+        [Theory]
+        [InlineData(".rcp", "scan 150000 1 2 3\nscan 20000 3 2 1\n")]
+        [InlineData(".fls", "scan 70000 1 2 3 0 0 1 0.5\nscan 1000 0 0 0 1 0 0 0\n")]
+        public void ReCapAndFaroScansAreWrittenIntoTheProject(string ext, string scans)
+        {
+            var file = Path.Combine(Path.GetTempPath(), "scans_" + Guid.NewGuid().ToString("N") + ext);
+            File.WriteAllText(file, "# two scans\n" + scans);
+            try
+            {
+                using var prj = new ImporterProject(file);
+                var (result, answer, holder) = Export(file, prj);
+                Assert.True(result.IsOk, result.ToString());
+                Assert.Equal(0, answer.res);
+                Assert.True(holder.exited);
+                ImporterProject.AssertSceneWritten(prj);
+            }
+            finally { File.Delete(file); }
+        }
+
+        [Theory]
+        [InlineData(".rcp", Result.UnexpectedError)]
+        [InlineData(".fls", Result.IOError)]
+        public void ScanFileWithoutScansAnswersWithTheReadersError(string ext, Result error)
+        {
+            var file = Path.Combine(Path.GetTempPath(), "empty_" + Guid.NewGuid().ToString("N") + ext);
+            File.WriteAllText(file, "no scans here\n");
+            try
+            {
+                using var prj = new ImporterProject(file);
+                var (result, answer, _) = Export(file, prj);
+                Assert.Equal(error, result.res);
                 Assert.NotEqual(0, answer.res);
             }
             finally { File.Delete(file); }
