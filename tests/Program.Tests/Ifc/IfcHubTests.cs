@@ -13,8 +13,8 @@ using Xunit;
 
 namespace Program.Tests.Ifc
 {
-    /// <summary>An app in its own AppDomain that sends the export request as a task to the exporter it launched.</summary>
-    public class IfcRequester : RemoteApp
+    /// <summary>An app in its own AppDomain that sends an export request as the task "rpcExport" to an app of the hub.</summary>
+    public class ExportRequester : RemoteApp
     {
         public byte[] Export(int peer, byte[] request, out string status)
         {
@@ -46,7 +46,7 @@ namespace Program.Tests.Ifc
             var domain = AppDomain.CreateDomain("Viewer" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
-                var viewer = (IfcRequester)domain.CreateInstanceAndUnwrap(typeof(IfcRequester).Assembly.FullName, typeof(IfcRequester).FullName);
+                var viewer = (ExportRequester)domain.CreateInstanceAndUnwrap(typeof(ExportRequester).Assembly.FullName, typeof(ExportRequester).FullName);
                 Assert.True(viewer.Start("Viewer", AppType.Editor, AppType.Unknown), "the viewer did not connect to the hub");
                 var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExportToIFC.exe");
                 // Under Mono the exe is started through the mono launcher.

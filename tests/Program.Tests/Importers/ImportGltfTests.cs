@@ -17,13 +17,13 @@ namespace Program.Tests.Importers
         // the program class is internal to the importer
         static readonly Type ProgramType = typeof(gltf::ImportGLTF.Material).Assembly.GetType("ImportGLTF.Program");
 
-        static readonly float[] Positions = { 0, 0, 0, 1, 0, 0, 0, 1, 0 };
+        internal static readonly float[] Positions = { 0, 0, 0, 1, 0, 0, 0, 1, 0 };
         static readonly float[] Uvs = { 0, 0, 1, 0, 0, 1 };
         static readonly ushort[] Indices = { 0, 1, 2, 0 }; // padded to 4 bytes
         // a 1x1 PNG
         const string Png = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==";
 
-        static byte[] Buffer(byte[] image)
+        internal static byte[] Buffer(byte[] image)
         {
             var b = new MemoryStream();
             foreach (var f in Positions) b.Write(BitConverter.GetBytes(f), 0, 4);
@@ -34,7 +34,7 @@ namespace Program.Tests.Importers
         }
 
         // positions at 0 (36 bytes), uvs at 36 (24), indices at 60 (6 of 8), image at 68
-        static string Json(string bufferUri, int bufferLength, int imageLength) => @"{
+        internal static string Json(string bufferUri, int bufferLength, int imageLength) => @"{
   ""asset"": { ""version"": ""2.0"", ""generator"": ""test"" },
   ""scene"": 0,
   ""scenes"": [ { ""nodes"": [ 0 ] } ],
