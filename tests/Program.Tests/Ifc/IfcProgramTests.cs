@@ -84,6 +84,33 @@ namespace Program.Tests.Ifc
             finally { File.Delete(file); Directory.Delete(settings, true); }
         }
 
+        // Job 3 at the 018 end: the settings window saves the mapping file with "Assign types" unchecked
+        // (MainWindow.SaveSettings: AssignTypes, then IfcTypeMappingFile.ToFile), and the export types nothing:
+        // its mappings and its own deduction are skipped, the elements are written as proxies.
+        [Fact]
+        public void MappingSavedWithTypeAssignmentOffIsNotUsedByTheExport()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "model_" + Guid.NewGuid().ToString("N") + ".obj");
+            var settings = Path.Combine(Path.GetTempPath(), "ifc_wf_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(settings);
+            var mapping = new IfcTypeMappingFile { AssignTypes = false };
+            mapping.TypeMappings.Add(new TypeMapping { IfcType = "IfcCovering", Conditions = new() { new PropertyCondition { Property = "Evvirel > Evvirel Name", Value = "Slab" } } });
+            File.WriteAllText(Path.Combine(settings, "ifc_type_mapping.txt"), Newtonsoft.Json.JsonConvert.SerializeObject(mapping, Newtonsoft.Json.Formatting.Indented));
+            var output = Path.Combine(Path.GetTempPath(), "ifc_off_" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                using var prj = ProjectWithElements(file);
+                var (code, text) = RunIn(settings, "\"" + prj.Project.GetProjectReference().FilePath + "\"", "\"" + output + "\"", "--ifc", "4");
+                Assert.True(code == 0, code + ": " + text);
+                var ifc = File.ReadAllText(Assert.Single(Directory.GetFiles(output, "*.ifc")));
+                Assert.Matches(@"=IFCBUILDINGELEMENTPROXY\('[^']+',#\d+,'Slab'", ifc);
+                Assert.Matches(@"=IFCBUILDINGELEMENTPROXY\('[^']+',#\d+,'Wall'", ifc);
+                Assert.DoesNotContain("IFCCOVERING(", ifc);
+                Assert.DoesNotContain("IFCWALL(", ifc);
+            }
+            finally { File.Delete(file); Directory.Delete(settings, true); if (Directory.Exists(output)) Directory.Delete(output, true); }
+        }
+
         [Fact]
         public void BadArgumentsPrintTheCommandsError()
         {
