@@ -1,6 +1,7 @@
-// Issue 10, job 2: the RPC mode through the hub. 018 is started with "--wait" (as RevisionControl's IFC
-// launch starts its exporter), joins the hub as the ExportIFC app, and the export request another app sends
-// it through the hub as the task "rpcExport" is carried out and answered (ArgsExportIFC, ACCEPTED).
+// Issue 10, job 2: the RPC mode through the hub. 018 is started by the hub's shared service with "--wait" (as
+// RevisionControl's IFC launch starts its exporter), joins the hub as the ExportIFC app, and the export request
+// another app sends it through the hub as the task "rpcExport" is carried out and answered (ArgsExportIFC,
+// ACCEPTED). The hub's pipe is named after the working folder: runs at the same time on one machine share it.
 using System;
 using System.IO;
 using System.Linq;
@@ -42,25 +43,17 @@ namespace Program.Tests.Ifc
             var file = Path.Combine(Path.GetTempPath(), "model_" + Guid.NewGuid().ToString("N") + ".obj");
             var output = Path.Combine(Path.GetTempPath(), "ifc_hub_" + Guid.NewGuid().ToString("N"));
             using var prj = IfcProgramTests.ProjectWithElements(file);
-            System.Diagnostics.Process exporter = null;
+            int peer = 0;
+            ExportRequester app = null;
             var domain = AppDomain.CreateDomain("Viewer" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
-                var viewer = (ExportRequester)domain.CreateInstanceAndUnwrap(typeof(ExportRequester).Assembly.FullName, typeof(ExportRequester).FullName);
+                var viewer = app = (ExportRequester)domain.CreateInstanceAndUnwrap(typeof(ExportRequester).Assembly.FullName, typeof(ExportRequester).FullName);
                 Assert.True(viewer.Start("Viewer", AppType.Editor, AppType.Unknown), "the viewer did not connect to the hub");
                 var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExportToIFC.exe");
-                // Under Mono the exe is started through the mono launcher.
-                // started as the IFC launch starts it ("--wait"); it joins the hub as the ExportIFC app
-                // (its output is read here, so it holds none of the test run's own pipes)
-                exporter = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + exe + "\" --wait")
-                    { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-                exporter.OutputDataReceived += (_, _) => { };
-                exporter.ErrorDataReceived += (_, _) => { };
-                exporter.BeginOutputReadLine();
-                exporter.BeginErrorReadLine();
-                var joined = WaitFor(() => ServiceServer.Singleton.apps.ToArray().FirstOrDefault(a => a.config?.type == AppType.ExportIFC));
-                Assert.NotNull(joined);
-                int peer = joined.PeerID;
+                // started through the hub's shared service as the IFC launch starts it ("--wait"; under Mono through
+                // the mono launcher); it joins the hub as the ExportIFC app
+                peer = viewer.Launch("mono", new[] { exe, "--wait" });
                 Assert.True(peer > 0, "launch answered " + peer);
 
                 var request = new vim.ArgsExportIFC
@@ -76,12 +69,12 @@ namespace Program.Tests.Ifc
                 Assert.Contains(",'Wall',", ifc);
                 Assert.Contains(",'Slab',", ifc);
                 // the exporter ends once the request is answered
-                Assert.True(exporter.WaitForExit(30000));
+                Assert.Equal("gone", WaitFor(() => ServiceServer.Singleton.apps.ToArray().Any(a => a.PeerID == peer) ? null : "gone", 30000));
             }
             finally
             {
-                if (exporter != null && !exporter.HasExited) exporter.Kill();
-                exporter?.Dispose();
+                // an app still running (its request never came) is closed by the hub
+                if (peer > 0 && ServiceServer.Singleton.apps.ToArray().Any(a => a.PeerID == peer)) app.Close(peer);
                 AppDomain.Unload(domain);
                 File.Delete(file);
                 if (Directory.Exists(output)) Directory.Delete(output, true);

@@ -1,5 +1,5 @@
-// Issue 9, job 1 with the hub running: "mono ImportGLTF.exe model.gltf" (049's README command) joins the hub as
-// the ImportGLTF app, and the export request the scheduler sends it through the hub as the task "rpcExport"
+// Issue 9, job 1 with the hub running: "mono ImportGLTF.exe model.gltf" (049's README command), started by the
+// hub's shared service, joins the hub as the ImportGLTF app, and the export request the scheduler sends it through the hub as the task "rpcExport"
 // (with the ExportArgs of the project's import branch) writes the model into the project and is answered Ok;
 // the importer then ends.
 using System;
@@ -23,34 +23,30 @@ namespace Program.Tests.Importers
             var json = ImportGltfTests.Json("data:application/octet-stream;base64," + Convert.ToBase64String(buffer), buffer.Length, 0);
             var file = Path.Combine(Path.GetTempPath(), "tri_" + Guid.NewGuid().ToString("N") + ".gltf");
             File.WriteAllBytes(file, Encoding.UTF8.GetBytes(json));
-            System.Diagnostics.Process importer = null;
+            int peer = 0;
+            ExportRequester app = null;
             var domain = AppDomain.CreateDomain("Scheduler" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
                 using var prj = new ImporterProject(file);
-                var scheduler = (ExportRequester)domain.CreateInstanceAndUnwrap(typeof(ExportRequester).Assembly.FullName, typeof(ExportRequester).FullName);
+                var scheduler = app = (ExportRequester)domain.CreateInstanceAndUnwrap(typeof(ExportRequester).Assembly.FullName, typeof(ExportRequester).FullName);
                 Assert.True(scheduler.Start("Scheduler", AppType.SchedulerService, AppType.Unknown), "the scheduler did not connect to the hub");
 
                 var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ImportGLTF.exe");
-                importer = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + exe + "\" \"" + file + "\"")
-                    { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-                importer.OutputDataReceived += (_, _) => { };
-                importer.ErrorDataReceived += (_, _) => { };
-                importer.BeginOutputReadLine();
-                importer.BeginErrorReadLine();
-                var joined = WaitFor(() => ServiceServer.Singleton.apps.ToArray().FirstOrDefault(a => a.config?.appname == "ImportGLTF"));
-                Assert.NotNull(joined);
+                // started by the hub's shared service with the model path (under Mono through the mono launcher)
+                peer = scheduler.Launch("mono", new[] { exe, file });
+                Assert.True(peer > 0, "launch answered " + peer);
 
-                var data = scheduler.Export(joined.PeerID, vim.ExportArgs.SerializeToBytes(prj.ExportArgs()), out var status);
+                var data = scheduler.Export(peer, vim.ExportArgs.SerializeToBytes(prj.ExportArgs()), out var status);
                 Assert.Equal("Ok", status);
                 Assert.Equal((int)amazon.lib.Result.Ok, vim.ExportArgs.Deserialize(data).res);
                 ImporterProject.AssertSceneWritten(prj);
-                Assert.True(importer.WaitForExit(30000), "the importer did not end after its export");
+                Assert.Equal("gone", WaitFor(() => ServiceServer.Singleton.apps.ToArray().Any(a => a.PeerID == peer) ? null : "gone", 30000));
             }
             finally
             {
-                if (importer != null && !importer.HasExited) importer.Kill();
-                importer?.Dispose();
+                // an app still running (its request never came) is closed by the hub
+                if (peer > 0 && ServiceServer.Singleton.apps.ToArray().Any(a => a.PeerID == peer)) app.Close(peer);
                 AppDomain.Unload(domain);
                 File.Delete(file);
             }
