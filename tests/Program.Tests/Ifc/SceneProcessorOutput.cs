@@ -1,10 +1,10 @@
 // Stands in for the scene processor's output (the editor app the scheduler launches after an import,
-// 020 Step40/Step45, is not in the tree), written into the viewer revision once the import an importer wrote through 002 is moved there:
-// the cad's link (002's LinkLocation content) and node-tree properties (002's LinkVimeds content) as the
-// cad contents the viewer side reads (link, property); for each cad part a viewer scene (scene3 definition
-// and one blob with the materials, fragments and objects records 033's CadPart reads) with one box per
-// geometry entity of the part's property database, the entity -> object rows (EntityObject), and the
-// part's scene-definition location.
+// 020 Step40/Step45, is not in the tree) for the import an importer wrote through 002: in the import revision
+// the cad's link (002's LinkLocation content) and node-tree properties (002's LinkVimeds content) as the cad
+// contents the viewer side reads (link, property); then, once the import is moved to the viewer revision, for
+// each cad part a viewer scene (scene3 definition and one blob with the materials, fragments and objects
+// records 033's CadPart reads) with one box per geometry entity of the part's property database, the
+// entity -> object rows (EntityObject), and the part's scene-definition location.
 using System;
 using System.Collections.Generic;
 using System.IO;
