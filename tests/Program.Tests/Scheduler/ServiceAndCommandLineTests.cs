@@ -19,11 +19,16 @@ namespace Program.Tests.Scheduler
     {
         public bool Start()
         {
-            ServiceClient.Singleton.Init(new AppMasterClient(new AppConfig("SchedulerGui") { type = AppType.SchedulerGui }), ServiceClient.NewAppMirror);
+            // the GUI's start: the online state and session mirrored from the hub, its main loop ticking
+            amazon.lib.Web.CheckConnectStart(true);
+            new Thread(() => { while (true) { vim.WorkersQueue.update(); Thread.Sleep(20); } }) { IsBackground = true }.Start();
+            ServiceClient.Singleton.Init(new SessionMaster(new AppConfig("SchedulerGui") { type = AppType.SchedulerGui }), ServiceClient.NewAppMirror);
             var done = new ManualResetEventSlim();
             bool ok = false;
             ServiceClient.Singleton.Begin(10, tryStartService: false, onConnectedCallback: r => { ok = r; done.Set(); });
-            return done.Wait(15000) && ok;
+            if (!done.Wait(15000) || !ok) return false;
+            for (int i = 0; i < 1500 && !vim.UserInfo.IsLogin; i++) Thread.Sleep(20);
+            return vim.UserInfo.IsLogin;
         }
 
         /// <summary>The service's answer to the GUI's "is the cache ready" request; null while no service is seen.</summary>
@@ -34,6 +39,52 @@ namespace Program.Tests.Scheduler
             var t = RPC.GetClient<ICacheMaster>().RequestIsReadyAsync(service, service, new vim.AppOp.Context("IsReady"), default);
             if (!t.Wait(15000)) return "timeout";
             return t.Result.result == RPC.Result.Ok ? t.Result.response.IsReady.ToString() : "rpc " + (int)t.Result.result;
+        }
+
+        // The GUI's task list: its cache worker (CacheClientWorker, as the GUI's host runs it) reads the service's
+        // task database once the service says it is ready, and sends every change to the service over the hub.
+        private global::Scheduler.Library.Cache.CacheClientWorker cache;
+        private readonly vim.AppOp.Context ctx = new vim.AppOp.Context("SchedulerGui");
+
+        public bool StartCache()
+        {
+            cache = new global::Scheduler.Library.Cache.CacheClientWorker(new CacheClientRpcImplementation());
+            cache.StartAsync(CancellationToken.None).Wait(30000);
+            for (int i = 0; i < 500 && !cache.IsReady; i++) Thread.Sleep(20);
+            return cache.IsReady;
+        }
+
+        public string Apply(global::Scheduler.Proto.TaskDefinitionOperationType operation, string uuid, string name)
+        {
+            var args = new global::Scheduler.Proto.TaskDefinitionEventArgs
+            {
+                Operation = operation,
+                ModifiedFields = global::Scheduler.Proto.TaskDefinitionFields.Name,
+                Task = new global::Scheduler.Proto.TaskDefinition
+                {
+                    Uuid = uuid,
+                    Header = new global::Scheduler.Proto.TaskHeader { Type = global::Scheduler.Proto.TaskType.Export, CreatedAt = DateTime.Now, OwnerEmail = "hub.user@example.com" },
+                    DisplayName = new global::Scheduler.Proto.StringWithTimestamp { Value = name, Timestamp = DateTime.Now },
+                    Alias = new global::Scheduler.Proto.StringWithTimestamp { Value = uuid.Substring(0, 8), Timestamp = DateTime.Now },
+                    // the stored parts carry their change times (a zero time does not go through the wire format)
+                    Schedule = new global::Scheduler.Proto.TaskSchedule { ModifiedAt = DateTime.UtcNow },
+                    SkipCondition = new global::Scheduler.Proto.TaskScheduleSkipCondition { ModifiedAt = DateTime.UtcNow },
+                    Settings = new global::Scheduler.Proto.TaskSettings { ModifiedAt = DateTime.UtcNow },
+                    CustomActions = new global::Scheduler.Proto.TaskCustomActions { ModifiedAt = DateTime.UtcNow },
+                    UsersNotify = new global::Scheduler.Proto.TaskUsersNotify { ModifiedAt = DateTime.UtcNow },
+                    Statistics = new global::Scheduler.Proto.TaskStatistics { ModifiedAt = DateTime.UtcNow },
+                },
+            };
+            var t = cache.OnTaskDefinitionEventAsync(ctx, args);
+            return !t.Wait(30000) ? "timeout" : t.Result.IsOk ? "Ok" : t.Result.ToString();
+        }
+
+        public string[] List()
+        {
+            var t = cache.GetTaskDefinitionsAsync(ctx);
+            if (!t.Wait(30000)) return new[] { "timeout" };
+            if (!t.Result.resultInfo.IsOk) return new[] { t.Result.resultInfo.ToString() };
+            return t.Result.taskDefinitions.Select(d => d.Uuid + " " + d.DisplayName.Value).OrderBy(x => x).ToArray();
         }
 
         public void Stop() => ServiceClient.Singleton.End();
@@ -83,7 +134,7 @@ namespace Program.Tests.Scheduler
         {
             guiDomain = AppDomain.CreateDomain("SchedulerGui" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
             gui = (RemoteSchedulerGui)guiDomain.CreateInstanceAndUnwrap(typeof(RemoteSchedulerGui).Assembly.FullName, typeof(RemoteSchedulerGui).FullName);
-            Assert.True(gui.Start(), "the GUI did not connect to the hub");
+            Assert.True(gui.Start(), "the GUI did not connect to the hub or get the session");
             return gui;
         }
 
@@ -100,8 +151,12 @@ namespace Program.Tests.Scheduler
             SignIn();
             service = Process.Start(new ProcessStartInfo("mono", "\"" + Exe("019_SchedulerService", "Evvirel.Scheduler.Service.exe") + "\"")
                 { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            var log = new StringBuilder();
+            service.OutputDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
+            service.ErrorDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
             service.BeginOutputReadLine();
             service.BeginErrorReadLine();
+            string Log() { lock (log) return log.ToString(); }
 
             // The service registers at the hub as the scheduler service.
             Assert.NotNull(WaitFor(() => ServiceServer.Singleton.apps.ToArray().FirstOrDefault(a => a.config.type == AppType.SchedulerService), 60000));
@@ -111,6 +166,19 @@ namespace Program.Tests.Scheduler
             StartGui();
             Assert.Equal("True", WaitFor(() => gui.IsReady() is "True" ? "True" : null, 60000));
             Assert.True(File.Exists(global::Scheduler.Library.Constants.DatabasePath));
+
+            // The GUI's add, edit, delete and list of tasks, through its cache worker and the service.
+            Assert.True(gui.StartCache(), "the GUI's task cache did not open");
+            var uuid = Guid.NewGuid().ToString();
+            var added = gui.Apply(global::Scheduler.Proto.TaskDefinitionOperationType.Add, uuid, "Nightly export");
+            Assert.True(added == "Ok", added + "\n" + Log());
+            Assert.Contains(uuid + " Nightly export", gui.List());
+            Assert.Equal("Ok", gui.Apply(global::Scheduler.Proto.TaskDefinitionOperationType.Modify, uuid, "Weekly export"));
+            Assert.Contains(uuid + " Weekly export", gui.List());
+            // editing a task the service does not hold is its error
+            Assert.Contains("not found", gui.Apply(global::Scheduler.Proto.TaskDefinitionOperationType.Modify, Guid.NewGuid().ToString(), "Nobody's"));
+            Assert.Equal("Ok", gui.Apply(global::Scheduler.Proto.TaskDefinitionOperationType.Delete, uuid, "Weekly export"));
+            Assert.DoesNotContain(gui.List(), x => x.StartsWith(uuid));
             Assert.False(service.HasExited);
         }
 
