@@ -31,6 +31,7 @@ namespace DorviLin
 			TimeoutError = -5, Timeout = TimeoutError, Failed = Exception, // the scheduler's (020) names: no answer in time, a failed call
 			Success = Ok, SUCCESS_RESULT = Ok, Fail = Exception, NoConnection = Disconnected, FAILURE_RESULT_NO_VIEWER_INSTANCE = Disconnected, // the task editor's (034) names
 			Reject = -6, FAILURE_RESULT_WRONG_PROJECT = -7, // 034: the service refused a cancel; the viewer holds another project
+			Error = Exception, // the scheduler app's (030) name
 		}
 
 		private interface IRequest

@@ -51,7 +51,7 @@ public partial class App : Application
         // check has passed, and OnExit disposes it before the host is stopped.
         _service = new ServiceWrapper(_master, new()
         {
-            HostId = HostApp.Id.Scheduler,
+            HostId = HostApp.Id.SchedulerGui,
             LogName = "scheduler_gui"
         });
 
@@ -121,7 +121,7 @@ public partial class App : Application
         // a timeout here is not fatal by itself.
         await WaitHelper.TryWaitUntil(() => cache.CheckConnections().IsOk, TimeSpan.FromSeconds(5));
         // Login is checked first, so the cache error dialog is shown only to a logged-in user.
-        if (!await ViewerHelper.EnsureUserLoggedInAsync() || !EnsureCacheConnection(cache))
+        if (!await SharedGui.Scheduler.Helpers.ViewerHelper.EnsureUserLoggedInAsync() || !EnsureCacheConnection(cache))
         {
             Current?.Shutdown();
             return;

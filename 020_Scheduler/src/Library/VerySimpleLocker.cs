@@ -33,5 +33,8 @@ public sealed class VerySimpleLocker : IDisposable
 	public class LockObject
 	{
 		public bool IsLocked { get; protected internal set; }
+
+		// the scheduler app's (030) form: _lock.TryLock()
+		public IDisposable? TryLock() => VerySimpleLocker.TryLock(this);
 	}
 }

@@ -31,4 +31,6 @@ public enum TaskDefinitionFields
         | Alias
         | CustomActions
         | UsersNotify,
+        // the scheduler app's (030) names: nothing changed, the task's project and naming, its source model (settings), its skip conditions
+    NothingTaskDefinitionFields = None, Meta = Project | Name | Alias, Source = Settings, TaskSkipConditions = SkipCondition,
 }

@@ -8,4 +8,5 @@ public enum TaskDefinitionOperationType
     Add = 0,
     Modify = 1,
     Delete = 2,
+    Added = Add, Modified = Modify, Deleted = Delete, // the scheduler app's (030) names
 }

@@ -12,4 +12,5 @@ public enum TaskRunOperationType
     Create = Add, // the names the service's run sync map uses
     UpdateState = SetMessage,
     CREATE = Add, MODIFY = ModifyState, // the names 034's run queue uses
+    Enqueued = 3, Dequeued = 4, OperationUpdated = ModifyState, // the scheduler app's (030) names: a run put into / taken out of the queue, a state change
 }

@@ -15,4 +15,6 @@ public enum TaskRunStateEnum
     DeviceUnreachable = 7,
     Failed = Failure, Canceled = UserCancel, Aborted = UserCancel, TaskrunstateRunning = Running, // the names 034's and 030's view models use
     TASK_RUN_STATE_ACTIVE = Queued, TASK_RUN_STATE_RUNNING = Running, TASK_RUN_STATE_FAILED = Failure, // the names 034's run queue uses
+    // the scheduler app's (030) names: the steps around a run and a cancel asked for while queued have values of their own
+    PreRun = 8, PostRun = 9, CancelingRequestedWhileInQueue = 10, Scheduled = Queued, Created = Queued, ExecutionStarted = Running, RsRunning = Running,
 }

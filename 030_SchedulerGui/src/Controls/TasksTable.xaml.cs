@@ -688,7 +688,7 @@ public partial class TasksTable
         }
 
         // Zero is excluded because HasFlag(0) is true for any value.
-        var columnSet = Enum.GetValues<TasksTableColumns>()
+        var columnSet = Enum.GetValues(typeof(TasksTableColumns)).Cast<TasksTableColumns>()
                                 .Where(v => v != 0 && ActiveColumns.HasFlag(v))
                                 .Select(i => i.ToString())
                                 .ToList();

@@ -38,6 +38,8 @@ using ralveto;
 using static Scheduler.Library.VerySimpleLocker;
 using LibSchedulerTask = Scheduler.Library.Tasks.ISchedulerTask;
 using SchedulerTask = SharedGui.Scheduler.ViewModels.TaskViewModel;
+using TasksExporter = SharedGui.Scheduler.Helpers.TasksExporter;
+using TasksImporter = SharedGui.Scheduler.Helpers.TasksImporter;
 
 namespace Scheduler.Gui.ViewModels;
 
@@ -627,7 +629,7 @@ public class MasterTableViewModel : BaseViewModel
 
             ModalDialog.ShowError(
                 title: PellaTia.Resources.Scheduler_DuplicateError_UnsupportedTaskFormatTitle,
-                message: string.Format(PellaTia.Resources.Scheduler_DuplicateError_UnsupportedTaskFormatMessage,
+                content: string.Format(PellaTia.Resources.Scheduler_DuplicateError_UnsupportedTaskFormatMessage,
                     displayName));
 
             return new List<ResultInfo>() {ResultInfo.UserCancel};
@@ -813,7 +815,7 @@ public class MasterTableViewModel : BaseViewModel
 
         if (schedulerMaster is null)
         {
-            return new List<ResultInfo> { new(Result.SchedulerServiceNotStartedError, PellaTia.Resources.Scheduler_ServiceIsNotRunningError) };
+            return new List<ResultInfo> { new(Result.SchedulerServiceNotStartedError, info: PellaTia.Resources.Scheduler_ServiceIsNotRunningError) };
         }
 
         if (tasks.Any(t => t.HasNotSupportedConfiguration()))
@@ -822,7 +824,7 @@ public class MasterTableViewModel : BaseViewModel
             
             ModalDialog.ShowError(
                 title: PellaTia.Resources.Scheduler_RunError_UnsupportedTaskFormatTitle, 
-                message: string.Format(PellaTia.Resources.Scheduler_RunError_UnsupportedTaskFormatMessage, displayName));
+                content: string.Format(PellaTia.Resources.Scheduler_RunError_UnsupportedTaskFormatMessage, displayName));
 
             return new List<ResultInfo> { ResultInfo.UserCancel};
         }
@@ -832,7 +834,7 @@ public class MasterTableViewModel : BaseViewModel
         {
             ModalDialog.ShowError(
                 title: PellaTia.Resources.Scheduler_RunError_ProjectDataIsUnavailable, 
-                message: PellaTia.Resources.Scheduler_RunError_ProjectDataIsUnavailable_Description);
+                content: PellaTia.Resources.Scheduler_RunError_ProjectDataIsUnavailable_Description);
 
             return new List<ResultInfo> { ResultInfo.UserCancel};
         }
@@ -848,16 +850,14 @@ public class MasterTableViewModel : BaseViewModel
             {
                 ModalDialog.ShowError(
                     PellaTia.Resources.Scheduler_TasksTable_NoSourceModelTitle,
-                    string.Format(PellaTia.Resources.Scheduler_TasksTable_NoSourceModelMessage, task.DisplayName.Value),
-                    preferMainWindow: false,
-                    makeWindowOverlayed: false);
+                    string.Format(PellaTia.Resources.Scheduler_TasksTable_NoSourceModelMessage, task.DisplayName.Value));
 
                 continue;
             }
             
             UpcomingTask upcomingTask = new(DateTime.Now, task);
             // forceStart puts the task in the queue at once, whatever its schedule.
-            ResultInfo res = await _cacheClientWorker.Enqueue(upcomingTask, forceStart: true);
+            ResultInfo res = await _cacheClientWorker.Enqueue(upcomingTask, isManualRun: true);
             
             results.Add(res);
 
@@ -1217,9 +1217,9 @@ public class MasterTableViewModel : BaseViewModel
         if (importResults is null || importResults.All(ir => string.IsNullOrEmpty(ir.FilePath)))
         {
             await AsyncCommandResultsParser.ParseAsync(
-                caption: importResults?.Count == 1 ? PellaTia.Resources.Scheduler_ImportFailedTitle_SingleTask : PellaTia.Resources.Scheduler_ImportFailedTitle_MultipleTasks,
-                exception: e.Exception,
-                results: new ResultInfo(Result.Fail, PellaTia.Resources.PleaseContactService));
+                importResults?.Count == 1 ? PellaTia.Resources.Scheduler_ImportFailedTitle_SingleTask : PellaTia.Resources.Scheduler_ImportFailedTitle_MultipleTasks,
+                e.Exception,
+                new ResultInfo(Result.Fail, PellaTia.Resources.PleaseContactService));
 
             return;
         }
@@ -1330,7 +1330,7 @@ public class MasterTableViewModel : BaseViewModel
     
     private async Task<bool> IsUpdatableCloudProject(ProjectReferenceV2 projectReference, Context context)
     {
-        var cloudProjectInfo = await RevisionControl.CloudProjectClient.GetProjectInfoAsync(context, projectReference);
+        (ResultInfo result, ClouderProjectInfo info) cloudProjectInfo = await RevisionControl.CloudProjectClient.GetProjectInfoAsync(context, projectReference);
 
         if (cloudProjectInfo.result.res is Result.ProjectNotFound or Result.NotFound)
         {

@@ -92,7 +92,7 @@ namespace Scheduler.Gui.ViewModels
             // Assumes at most one run is in the running state; Single throws if the cache returns
             // more than one.
             var taskRun = tasks.Single();
-            var projectItem = await RevisionControl.GetProjectItemAsync(taskRun.ProjectReference);
+            var projectItem = await amazon.lib.RevisionControl.GetProjectItemAsync(taskRun.ProjectReference);
             
             // The dialog is a WPF control, so the rest of this method must continue on the UI
             // thread.

@@ -14,6 +14,7 @@ using Scheduler.Gui.Extensions;
 using Scheduler.Library.Cache;
 using Scheduler.Proto;
 using TaskRun = Scheduler.Library.Tasks.TaskRun;
+using TaskRunMessage = Scheduler.Proto.TaskRunMessage;
 using Scheduler.Library;
 using Scheduler.Library.Extensions;
 using Scheduler.Library.Tasks;

@@ -155,7 +155,7 @@ public class UpcomingTableViewModel : BaseViewModel
     {
         var task = taskVm.Task;
         SceneAccessRights? accessRights = await task.GetLinkedAccessRightsAsync().RunWithLoader(Resources.Scheduler_GettingProjectAccessRights);
-        var options = task.Header.Type switch
+        TaskDetailsViewModelArgs options = task.Header.Type switch
         {
             TaskType.Export => new ExportTaskDetailsViewModelArgs
             {

@@ -176,7 +176,7 @@ public partial class MainWindow : SharedGui.CustomControls.Window
 
         ToastNotificationService.NotifyLocal(new ToastNotificationArgs
         {
-            Level = MessageLevel.Info,
+            Level = (int)MessageLevel.Info,
             Message = string.Format(PellaTia.Resources.Scheduler_ToastNotification_TaskQueued, taskName)
         });
     }

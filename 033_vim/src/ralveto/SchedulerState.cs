@@ -6,7 +6,8 @@ namespace ralveto
 	{
 		Undefined,
 		Old,
-		New
+		New,
+		Elevated, // the scheduler app (030): running with administrator rights
 	}
 
 	public interface ISceneWithOldTask

@@ -14,7 +14,7 @@ public static class DataGridExtensions
 		"Id", typeof(Enum), typeof(DataGridExtensions), new PropertyMetadata(default(Enum)));
 
 
-	public static Enum GetId(DependencyObject obj)
+	public static Enum GetId(this DependencyObject obj)
 	{
 		// Non-column objects read as null and writes to them are ignored.
 		if (obj is not DataGridColumn)

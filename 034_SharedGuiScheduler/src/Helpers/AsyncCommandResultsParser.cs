@@ -21,7 +21,7 @@ public class AsyncCommandResultsParser
         await ParseAsync(dialogTitle, e, new[] { result }, false);
     }
 
-    public static async Task ParseAsync(string dialogTitle, Exception e, object content, bool viewLogs = false)
+    public static async Task ParseAsync(string dialogTitle, Exception e, object content, bool viewLogs = false, bool showWindowInTaskbar = false)
     {
         // Switches to the UI context before any dialog is created, because the dialogs below are
         // WPF controls.
@@ -30,7 +30,7 @@ public class AsyncCommandResultsParser
         // An exception takes priority, and the results are then ignored.
         if (e != null)
         {
-            ModalDialog.ShowError(dialogTitle, e.Message, true, false, cancelButtonVisibility: true);
+            ModalDialog.ShowError(dialogTitle, e.Message, true, showWindowInTaskbar, cancelButtonVisibility: true);
             return;
         }
         
@@ -41,7 +41,7 @@ public class AsyncCommandResultsParser
 		}
 		
 		// Any other content object is handed to the dialog unchanged.
-		ModalDialog.ShowError(dialogTitle, content, viewLogs, false, cancelButtonVisibility: true);
+		ModalDialog.ShowError(dialogTitle, content, viewLogs, showWindowInTaskbar, cancelButtonVisibility: true);
     }
     
     /// <summary>

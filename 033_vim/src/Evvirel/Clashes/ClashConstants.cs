@@ -138,5 +138,6 @@ namespace Evvirel.Clashes
         ClashDetectionAndSync,
         All = ClashDetectionAndSync, // the scheduler's (020) name: every step
         Detection = ClashDetection, AnalyzeClashes = ClashDetection, Both = ClashDetectionAndSync, AnalyzeSyncAndReport = ClashDetectionAndSync, // the task editor's (034) names
+        ClashingDataSync = Sync, ClashDetectionAndClashingDataSync = ClashDetectionAndSync, // the scheduler app's (030) statistics names
     }
 }

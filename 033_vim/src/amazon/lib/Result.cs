@@ -344,5 +344,8 @@ namespace amazon.lib
 		E_CANCELED = UserCancel, E_INVALID_ARGUMENT = InvalidArgument, Error_UserCancel = UserCancel, FilesNotFound = FileNotFound, OfflineNotAvailable = Offline,
 		Error_EvvirelPlus_IsNotActivated = -3401, Error_InvalidProjectSelection = -3402, Error_ProjectScenesMergeIsIncompleted = -3403, InactiveProjectLogin = -3404,
 		NetworkPathUnavailable = -3405, SchedulerMergeTargetSceneIncluded = -3406, SchedulerModelsCrossReferenceTargetScene = -3407, SchedulerTargetModelsCrossReferenceTargetScene = -3408,
+		// the scheduler app's (030) outcomes and exit codes
+		E_INTERNAL_FAIL = InternalError, NoAccess = AccessDenied, E_DATA_MODEL_NOT_EXIST = -3409, E_APP_NOT_EXIST = -3410, TaskNotFound = -3411, AlreadyRunning = -3412,
+		FillTaskForm = -3413, SchedulerServiceNotStartedError = -3414,
 	}
 }

@@ -13,5 +13,6 @@ public enum DetailsMode
     /// <summary>
     ///     Details is used in edit/add mode.
     /// </summary>
-    Modify
+    Modify,
+    Viewing = View, Edit = Modify, // the scheduler app's (030) names
 }

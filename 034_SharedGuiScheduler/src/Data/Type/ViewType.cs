@@ -6,5 +6,7 @@ namespace SharedGui.Scheduler.Data.Type;
 public enum ViewType
 {
     Default,
-    Details
+    Details,
+    // the scheduler app's (030) names: its tables' main view, and a task (or run) opened beside them
+    MasterTable = Default, Table = Default, TableMainView = Default, Draft = Default, TaskDetails = Details, History = Details, TableViewAndSubTask = Details, Preview = Details,
 }
