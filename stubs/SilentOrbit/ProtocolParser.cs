@@ -135,10 +135,11 @@ namespace SilentOrbit.ProtocolBuffers
         public static void WriteFixed64(Stream stream, ulong value) => stream.Write(BitConverter.GetBytes(value), 0, 8);
 
         /// <summary>Milliseconds since the Unix epoch, as a varint.</summary>
-        public static DateTime ReadDateTimeUtc(Stream stream) => Epoch.AddMilliseconds(ReadUInt64(stream));
+        // milliseconds from the epoch as a signed number, so times before 1970 (an unset DateTime.MinValue) come back
+        public static DateTime ReadDateTimeUtc(Stream stream) => Epoch.AddMilliseconds((long)ReadUInt64(stream));
 
         public static void WriteDateTimeUtc(Stream stream, DateTime value) =>
-            WriteUInt64(stream, (ulong)(value.ToUniversalTime() - Epoch).TotalMilliseconds);
+            WriteUInt64(stream, (ulong)(long)(value.ToUniversalTime() - Epoch).TotalMilliseconds);
 
         /// <summary>Reads a key whose first byte the caller has already taken from the stream.</summary>
         public static Key ReadKey(byte firstByte, Stream stream)
