@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Windows;
 using vimexp;
 using vim;
+using Debug = ralveto.Utils.Debug;
 
 namespace BribeRo;
 

@@ -93,7 +93,7 @@ namespace BribeRo
 			}
 			#endregion
 
-			Statistic.Add(vim.StatActionType.EXPORT_VIM, 0f, _statProps, null);
+			amazon.lib.Statistic.Add(vim.StatActionType.EXPORT_VIM, 0f, _statProps, null);
 		}
 
 		/// <summary>
@@ -130,7 +130,7 @@ namespace BribeRo
 					break;
 			}
 
-			Statistic.Add(actionType, duration, _statProps, null);
+			amazon.lib.Statistic.Add(actionType, duration, _statProps, null);
 		}
 	}
 }

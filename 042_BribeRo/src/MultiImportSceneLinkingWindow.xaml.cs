@@ -77,7 +77,7 @@ public partial class MultiImportSceneLinkingWindow
         {
             // Records one statistic per file. Files with no existing scene count as creating a new
             // one.
-            Statistic.Add(
+            amazon.lib.Statistic.Add(
                 mapping.MappedCad?.Cad == null
                     ? StatActionType.ImportFilesCreateNewCad
                     : StatActionType.ImportFilesUseExistingCad

@@ -848,7 +848,7 @@ namespace BribeRo
 					var positionInWorldCoordinates = project.bind3D.ConvertViewerToWorld(marker.camera.position);
 					ws.Cells[row, 28].Value = positionInWorldCoordinates.ToBCF() * MetersPerFoot;
 					ws.Cells[row, 29].Value = positionInWorldCoordinates.ToBCF();
-					if (projectOffset.TryGetIssuePosition(marker, ref issuePosition))
+					if (projectOffset.TryGetIssuePosition(marker, out issuePosition))
 					{
 						ws.Cells[row, 30].Value = issuePosition.ToBCF() * MetersPerFoot;
 						ws.Cells[row, 31].Value = issuePosition.ToBCF();
@@ -1218,7 +1218,7 @@ namespace BribeRo
 						var positionInWorldCoordinates = project.bind3D.ConvertViewerToWorld(marker.camera.position);
 						ws.Cells[row, 45].Value = positionInWorldCoordinates.ToBCF() * MetersPerFoot;
 						ws.Cells[row, 46].Value = positionInWorldCoordinates.ToBCF();
-						if (projectOffset.TryGetIssuePosition(marker, ref issuePosition))
+						if (projectOffset.TryGetIssuePosition(marker, out issuePosition))
 						{
 							ws.Cells[row, 47].Value = issuePosition.ToBCF() * MetersPerFoot;
 							ws.Cells[row, 48].Value = issuePosition.ToBCF();
@@ -1744,7 +1744,7 @@ namespace BribeRo
 			if (bytes_enumerable != null)
 			{
 				// Each pack is deserialized lazily, as the export method enumerates.
-				enumerable = bytes_enumerable.Select(bytes => ExportModelsDataPack.Deserialize(bytes));
+				enumerable = ralveto.CollectionsExtensions.Select(bytes_enumerable, bytes => ExportModelsDataPack.Deserialize(bytes));
 			}
 			var (result, res) = await _nninstance.RequestExportModelsToExcelAsync(app, source, ctx, pr, arg, enumerable).ConfigureAwait(false);
 			return (result, ResultInfo.SerializeToBytes(res));
@@ -1761,7 +1761,7 @@ namespace BribeRo
 			IAsyncEnumerable<ExportSheetsDataPack>? enumerable = null;
 			if (bytes_enumerable != null)
 			{
-				enumerable = bytes_enumerable.Select(bytes => ExportSheetsDataPack.Deserialize(bytes));
+				enumerable = ralveto.CollectionsExtensions.Select(bytes_enumerable, bytes => ExportSheetsDataPack.Deserialize(bytes));
 			}
 			var (result, res) = await _nninstance.RequestExportSheetsToExcelAsync(app, source, ctx, pr, arg, enumerable).ConfigureAwait(false);
 			return (result, ResultInfo.SerializeToBytes(res));

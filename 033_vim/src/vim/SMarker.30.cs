@@ -22,6 +22,7 @@ namespace vim
 		{
 			All      = 0x0,
 			Watchers = 0x1,
+			Public = All, // 042's issue export
 		}
 
 		public enum Field0
@@ -875,6 +876,14 @@ namespace vim
 			// The Navisworks plug-in's names for clash statuses.
 			Active = Open,
 			Resolved = Solved,
+			// 042's issue export (UploaderService) names
+			IN_PROGRESS = InProgress, SOLVED = Solved, CLOSED = Closed,
+		}
+
+		/// <summary>042's issue export reads a change comment's differences (Marker.Field) through these names.</summary>
+		public static class DifferenceEnum
+		{
+			public const Marker.Field STATUS = Marker.Field.Status;
 		}
 
 		public enum PriorityEnum

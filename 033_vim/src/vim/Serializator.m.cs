@@ -315,6 +315,8 @@ namespace vim {
         Differences = 2,
         Markups     = 3,
         Status      = 4, FILE_DATA, SNAPSHOT, 
+        // 042's issue export (UploaderService) names
+        ORIGINAL_MARKUP = Markups, MARKER_CHANGE = Differences, USER_COMMENT = Text, FILE = Attachment, USER_FILE = FILE_DATA, UNKNOWN = -1,
       }
     }
 

@@ -8,6 +8,8 @@ using SharedGui.CustomControls;
 using ralveto;
 using vim;
 using vim.AppOp;
+using Wrappers = Scheduler.Library.Wrappers;
+using AppOp = vim.AppOp;
 
 namespace BribeRo.Helpers
 {

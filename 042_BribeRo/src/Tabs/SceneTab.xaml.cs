@@ -41,7 +41,7 @@ public partial class SceneTab
     {
         Answer = answer;
 
-        var hostAppId = DorviLin.Converters.HostAppId(args.CadAppType);
+        var hostAppId = Scheduler.Library.Converters.HostAppId(args.CadAppType);
 
         _cadScenes.Clear();
         SceneList.ItemsSource = _cadScenes;

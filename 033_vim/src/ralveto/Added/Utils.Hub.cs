@@ -58,6 +58,7 @@ namespace ralveto
             public enum RegistryFlag
             {
                 DebugPointCloudUploader,
+                Topmost,
             }
 
             public enum RegistryValue
@@ -66,6 +67,9 @@ namespace ralveto
             }
 
             public static bool GetFlag(RegistryFlag flag, bool defaultValue) => (RegGetDword("Debug", flag.ToString()) ?? (defaultValue ? 1 : 0)) != 0;
+
+            /// <summary>The GUI windows (042, 034) stay on top while debugging.</summary>
+            public static bool Topmost => GetFlag(RegistryFlag.Topmost, false);
 
             public static int GetValue(RegistryValue value) => RegGetDword("Debug", value.ToString()) ?? 0;
         }

@@ -19,6 +19,10 @@ namespace ralveto
         /// next to this program; null when neither is there.</summary>
         public static string GetSchedulerWorkerLocation() => GetSchedulerLocation("WorkerLocation", "Evvirel.Scheduler.WindowsWorker.exe");
 
+        /// <summary>The scheduler GUI (030) executable (042's "open scheduler"): the "GuiLocation" setting, else the GUI
+        /// next to this program; null when neither is there.</summary>
+        public static string GetSchedulerGuiLocation() => GetSchedulerLocation("GuiLocation", "Evvirel.Scheduler.Gui.exe", "SchedulerGui.exe");
+
         static string GetSchedulerLocation(string setting, params string[] fileNames)
         {
             foreach (var hKey in new[] { HKEY_CURRENT_USER, HKEY_LOCAL_MACHINE })
