@@ -352,5 +352,6 @@ namespace amazon.lib
 		// the scheduler app's (030) outcomes and exit codes
 		E_INTERNAL_FAIL = InternalError, NoAccess = AccessDenied, E_DATA_MODEL_NOT_EXIST = -3409, E_APP_NOT_EXIST = -3410, TaskNotFound = -3411, AlreadyRunning = -3412,
 		FillTaskForm = -3413, SchedulerServiceNotStartedError = -3414,
+		PluginException = -245, // 042's export statistics: the CAD plug-in threw during the export
 	}
 }
