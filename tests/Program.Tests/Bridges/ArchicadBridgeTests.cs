@@ -128,15 +128,15 @@ namespace Program.Tests.Bridges
         }
 
         [Fact]
-        public void StreamedModelIsExportedAnsweringTheHubsOnExport() => InHost(h => h.StreamedModelIsExported());
+        public void StreamedModelIsExportedAnsweringTheHubsOnExport() => InHost(nameof(ArchicadHost.StreamedModelIsExported));
 
         [Fact]
-        public void AllSheetsOfTheHostsTreeAreAskedForInTheExport() => InHost(h => h.AllSheetsAreAskedFor());
+        public void AllSheetsOfTheHostsTreeAreAskedForInTheExport() => InHost(nameof(ArchicadHost.AllSheetsAreAskedFor));
 
         [Fact]
-        public void SecondExportWhileOneRunsIsAProtocolConflict() => InHost(h => h.SecondExportIsAConflict());
+        public void SecondExportWhileOneRunsIsAProtocolConflict() => InHost(nameof(ArchicadHost.SecondExportIsAConflict));
 
         [Fact]
-        public void SwitchbackShowsTheNamedElementInArchicad() => InHost(h => h.SwitchbackShowsTheWall());
+        public void SwitchbackShowsTheNamedElementInArchicad() => InHost(nameof(ArchicadHost.SwitchbackShowsTheWall));
     }
 }

@@ -2,6 +2,7 @@
 // process, with one hub link (ServiceClient) per process: here each test's host runs in its own AppDomain, and the
 // hub of the Hub fixture is up, so the host's start-up (ServiceClient.Begin) links to it at once.
 using System;
+using System.Linq;
 using System.Threading;
 using System.Windows.Threading;
 using DorviLin;
@@ -38,6 +39,20 @@ namespace Program.Tests.Bridges
         }
 
         public void Stop() => ServiceClient.Singleton.End();
+
+        /// <summary>Runs one of the host's test methods here; a failure comes back as its text (xunit's
+        /// assertion exceptions don't cross AppDomains).</summary>
+        public void Run(string testMethod)
+        {
+            var log = new System.IO.StringWriter();
+            Console.SetOut(log);
+            try { GetType().GetMethod(testMethod).Invoke(this, null); }
+            catch (System.Reflection.TargetInvocationException e)
+            {
+                var text = string.Join("\n", log.ToString().Split('\n').Where(l => !l.TrimStart().StartsWith("at ")));
+                throw new Exception(e.InnerException + "\nThe host's log:\n" + text.Substring(Math.Max(0, text.Length - 6000)));
+            }
+        }
     }
 
     public abstract class BridgeTests<THost> where THost : BridgeHost
@@ -46,19 +61,20 @@ namespace Program.Tests.Bridges
         protected BridgeTests(HubFixture hub) { this.hub = hub; }
 
         /// <summary>Starts the host in a process of its own (an AppDomain), runs the test there, then ends it.</summary>
-        protected static void InHost(Action<THost> test)
+        protected static void InHost(string testMethod)
         {
             var domain = AppDomain.CreateDomain(typeof(THost).Name + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
             THost host = null;
             try
             {
                 host = (THost)domain.CreateInstanceAndUnwrap(typeof(THost).Assembly.FullName, typeof(THost).FullName);
-                test(host);
+                host.Run(testMethod);
             }
             finally
             {
+                // The host's link is closed; its domain stays (unloading it while the error reporter's background
+                // threads run crashed Mono).
                 try { host?.Stop(); } catch (Exception) { }
-                try { AppDomain.Unload(domain); } catch (CannotUnloadAppDomainException) { }
             }
         }
     }

@@ -89,12 +89,12 @@ namespace Program.Tests.Bridges
         }
 
         [Fact]
-        public void StreamedModelIsExportedAnsweringTheHubsOnExport() => InHost(h => h.StreamedModelIsExported());
+        public void StreamedModelIsExportedAnsweringTheHubsOnExport() => InHost(nameof(SketchUpHost.StreamedModelIsExported));
 
         [Fact]
-        public void NewIssueCarriesTheViewAndTheSelection() => InHost(h => h.NewIssueCarriesTheView());
+        public void NewIssueCarriesTheViewAndTheSelection() => InHost(nameof(SketchUpHost.NewIssueCarriesTheView));
 
         [Fact]
-        public void SwitchbackShowsTheIssueInSketchUp() => InHost(h => h.SwitchbackShowsTheIssue());
+        public void SwitchbackShowsTheIssueInSketchUp() => InHost(nameof(SketchUpHost.SwitchbackShowsTheIssue));
     }
 }

@@ -120,15 +120,15 @@ namespace Program.Tests.Bridges
         }
 
         [Fact]
-        public void StreamedModelIsExportedAnsweringTheHubsOnExport() => InHost(h => h.StreamedModelIsExported());
+        public void StreamedModelIsExportedAnsweringTheHubsOnExport() => InHost(nameof(VectorworksHost.StreamedModelIsExported));
 
         [Fact]
-        public void SheetsAndViewsOfThePlugInAreListedToTheHub() => InHost(h => h.SheetsAndViewsAreListed());
+        public void SheetsAndViewsOfThePlugInAreListedToTheHub() => InHost(nameof(VectorworksHost.SheetsAndViewsAreListed));
 
         [Fact]
-        public void SecondExportWhileOneRunsIsAProtocolConflict() => InHost(h => h.SecondExportIsAConflict());
+        public void SecondExportWhileOneRunsIsAProtocolConflict() => InHost(nameof(VectorworksHost.SecondExportIsAConflict));
 
         [Fact]
-        public void SwitchbackShowsTheNamedObjectInVectorworks() => InHost(h => h.SwitchbackShowsTheObject());
+        public void SwitchbackShowsTheNamedObjectInVectorworks() => InHost(nameof(VectorworksHost.SwitchbackShowsTheObject));
     }
 }
