@@ -28,6 +28,7 @@ namespace AutoCADHost
             }
 
             var db = ExampleDrawing.Build();
+            db.SaveAs(dwg, DwgVersion.Current); // a saved drawing: unsaved ones are not exported
             Application.DocumentManager.AddDocument(dwg, db);
             Console.WriteLine($"Drawing {dwg}: {db.ApproxNumObjects} objects");
 

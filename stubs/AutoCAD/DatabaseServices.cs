@@ -310,6 +310,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void SaveAs(string fileName, DwgVersion version)
         {
             if (string.IsNullOrEmpty(fileName)) throw new Runtime.Exception(ErrorStatus.eNullFileName);
+            // the drawing stays in memory; its file is written so the drawing counts as saved there
+            System.IO.File.WriteAllText(fileName, "AutoCAD drawing (stand-in): " + ApproxNumObjects + " objects\n");
             Filename = fileName;
         }
         public void CloseInput(bool closeFile) { }

@@ -33,7 +33,9 @@ namespace Program.Tests.Acad
             {
                 try
                 {
-                    Application.DocumentManager.AddDocument(Dwg, ExampleDrawing.Build());
+                    var db = ExampleDrawing.Build();
+                    db.SaveAs(Dwg, DwgVersion.Current);
+                    Application.DocumentManager.AddDocument(Dwg, db);
                     vim.HostApp.Restart(); // other hosts' tests may have set HostApp in this process
                     Host = new PluginHost(typeof(AutocadToBeldelin).Assembly);
                     Host.Initialize();
