@@ -33,7 +33,6 @@ namespace DorviLin
 			Error = Ok, // the scheduler service's (019) cache RPC answers every call it handled with Error: the call went through, its outcome is in the ResultInfo it returns
 			Success = Ok, SUCCESS_RESULT = Ok, Fail = Exception, NoConnection = Disconnected, FAILURE_RESULT_NO_VIEWER_INSTANCE = Disconnected, // the task editor's (034) names
 			Reject = -6, FAILURE_RESULT_WRONG_PROJECT = -7, // 034: the service refused a cancel; the viewer holds another project
-			Error = Exception, // the scheduler app's (030) name
 		}
 
 		private interface IRequest

@@ -68,13 +68,10 @@ namespace ralveto
 
             public static bool GetFlag(RegistryFlag flag, bool defaultValue) => (RegGetDword("Debug", flag.ToString()) ?? (defaultValue ? 1 : 0)) != 0;
 
-            /// <summary>The GUI windows (042, 034) stay on top while debugging.</summary>
+            /// <summary>The GUI windows (042, 034: the project picker after sign-in) stay on top while debugging (off unless set).</summary>
             public static bool Topmost => GetFlag(RegistryFlag.Topmost, false);
 
             public static int GetValue(RegistryValue value) => RegGetDword("Debug", value.ToString()) ?? 0;
-
-            /// <summary>Whether the project picker (034) stays above other windows after sign-in (off unless set).</summary>
-            public static bool Topmost => GetFlag(RegistryFlag.Topmost, false);
         }
     }
 }
