@@ -25,7 +25,8 @@ namespace Rhino.PlugIns
         public static LoadPlugInResult LoadPlugIn(string path, out Guid plugInId)
         {
             var assembly = Assembly.LoadFrom(path);
-            var type = assembly.GetTypes().Single(t => typeof(PlugIn).IsAssignableFrom(t) && !t.IsAbstract);
+            var types = LoadableTypes(assembly);
+            var type = types.Single(t => typeof(PlugIn).IsAssignableFrom(t) && !t.IsAbstract);
             var existing = loaded.FirstOrDefault(p => p.GetType() == type);
             if (existing != null) { plugInId = existing.Id; return LoadPlugInResult.SuccessAlreadyLoaded; }
             var plugIn = (PlugIn)Activator.CreateInstance(type);
@@ -34,9 +35,16 @@ namespace Rhino.PlugIns
             if (plugIn.OnLoad(ref error) != LoadReturnCode.Success)
                 return LoadPlugInResult.ErrorUnknown;
             loaded.Add(plugIn);
-            foreach (var t in assembly.GetTypes().Where(t => typeof(Commands.Command).IsAssignableFrom(t) && !t.IsAbstract))
+            foreach (var t in types.Where(t => typeof(Commands.Command).IsAssignableFrom(t) && !t.IsAbstract))
                 Commands.Command.Registered.Add((Commands.Command)Activator.CreateInstance(t));
             return LoadPlugInResult.Success;
+        }
+
+        /// <summary>The assembly's types that load (a type over a framework part the process lacks is skipped).</summary>
+        static Type[] LoadableTypes(Assembly assembly)
+        {
+            try { return assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); }
         }
 
         internal static void ShutdownAll()

@@ -58,7 +58,7 @@ namespace Program.Tests.Bridges
     public abstract class BridgeTests<THost> where THost : BridgeHost
     {
         protected readonly HubFixture hub;
-        protected BridgeTests(HubFixture hub) { this.hub = hub; }
+        protected BridgeTests(HubFixture hub = null) { this.hub = hub; }
 
         /// <summary>Starts the host in a process of its own (an AppDomain), runs the test there, then ends it.</summary>
         protected static void InHost(string testMethod)
