@@ -269,6 +269,28 @@ namespace ralveto
             return defaultValue;
         }
 
+        /// <summary>Writes a DWORD value of the product settings under HKCU (the scheduler GUI's (034) limits);
+        /// false, logged, when the key cannot be written.</summary>
+        public static bool RegSetDword(string subKey, string name, int value)
+        {
+            var path = string.IsNullOrEmpty(subKey) ? RegRoot : RegRoot + "\\" + subKey;
+            try
+            {
+                using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(path))
+                    key.SetValue(name, value, Microsoft.Win32.RegistryValueKind.DWord);
+                return true;
+            }
+            catch (Exception e)
+            {
+                Log.Write($"RegSetDword '{path}\\{name}': {e.Message}");
+                return false;
+            }
+        }
+
+        /// <summary>Where the command line app (026) is installed, which the task editor (034) shows in its
+        /// command line hint: its "Location" under the CADs branches as for a CAD; null when not installed.</summary>
+        public static string RegGetConsoleLocation() => RegGetCadLocation(vim.HostApp.Id.Console.ToString());
+
         /// <summary>Where the CAD (or importer) with this id is installed: the "Location" value of its key
         /// under the CADs branches, HKCU before HKLM; null when no branch has it.</summary>
         public static string RegGetCadLocation(string cadId)
@@ -540,7 +562,7 @@ namespace ralveto
             public bool IsValid => !IsOn || (!string.IsNullOrEmpty(host) && port > 0 && port < 65536);
         }
 
-        public static class GlobalConfig
+        public static partial class GlobalConfig
         {
             public enum Mode { Prod = 0, Production = Prod, release = Prod, Stage = 1, Sandbox = 2, store = 3 }
 
@@ -855,7 +877,7 @@ namespace ralveto
             /// <summary>The programs' form: the log of <paramref name="key"/> goes to logFilePath, else to
             /// logsFolder (else the executable's folder, else the working folder) named by filenameFormat
             /// ({0} key, {1} process id; "{0}.log" when none).</summary>
-            public static void InitializeLog(string key, string logFilePath, System.Diagnostics.TraceListener logTraceListener = null,
+            public static void InitializeLog(string key, string logFilePath = null, System.Diagnostics.TraceListener logTraceListener = null,
                 string exePath = null, string logsFolder = null, string filenameFormat = null)
             {
                 if (string.IsNullOrEmpty(logFilePath))

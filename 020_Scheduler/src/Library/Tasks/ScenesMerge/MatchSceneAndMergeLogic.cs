@@ -18,7 +18,10 @@ public static class MatchSceneAndMergeLogic
 		Back,
 		ErrorUserHasNotEnoughtRightsToDoAnything,
 		ErrorProjectIsLocked,
-		ErrorOnProjectOpenUpdate
+		ErrorOnProjectOpenUpdate,
+		// the task editor's (034) names, and the outcomes it tells apart
+		Ok = Finished, MenuRequested = Back, MergeUiCanceled = Cancel, Error = ErrorOnProjectOpenUpdate, NothingToMerge = ErrorProjectIsLocked, NothingPartlyToMerge = ErrorUserHasNotEnoughtRightsToDoAnything,
+		Error_SelectAnotherProject = ErrorOnProjectOpenUpdate + 1, Incompleted, InvalidInput, TargetModelsCrossReferencesTargetScene, ModelTargetSceneIncluded, MergeTargetSceneIncluded,
 	}
 
 	public static async Task<ScenesMatchResult> MatchTargetScenesAsync(Proto.TaskType taskType, IReadOnlyList<Model> models, amazon.lib.RevisionControl.ProjectItem projectItem, CadMergeData linksMergeData, ISceneMatchContext context)
@@ -169,8 +172,8 @@ public static class MatchSceneAndMergeLogic
 		}
 
 		//Ask user to select model to modify
-		var (result, cad) = await context.AskUserSelectSingleSceneAsync(project, model, cads);
-		return (result, result == Finished ? cad : null);
+		var (result, selectedCad) = await context.AskUserSelectSingleSceneAsync(project, model, cads);
+		return (result, result == Finished ? selectedCad : null);
 	}
 
 	public class MultiImportItem : IMergeEvvirelItem
