@@ -1,6 +1,6 @@
 namespace DorviLin
 {
-    public class AppAutocadMaster : AppCadMasterClient
+    public class AppAutocadMaster : AppCadMasterClient, ICadViewerLink // the core's viewer mirror tells it about the linked viewer
     {
         /// <summary>
         /// Reports itself to the service as version 5.0 of the given app type, passing null as the

@@ -31,7 +31,7 @@ namespace DorviLin
             this.projectRef = projectRef;
             this.projectTitle = projectTitle;
             this.projectPositioning = projectPositioning;
-            AppCadMasterClient ed = ServiceClient.Singleton.appMaster as AppCadMasterClient;
+            ICadViewerLink ed = ServiceClient.Singleton.appMaster as ICadViewerLink;
             if (ed != null && ed.linkedViewer == this) ed.onViewerChangeProject(this, projectRef, projectPositioning);
             if (OnProjectOpenned != null) OnProjectOpenned();
         }
@@ -44,7 +44,7 @@ namespace DorviLin
         {
             // The master is updated only when this viewer is its linked viewer.
             projectPositioning = MsgArg.Deserialize(data).asInt.val;
-            AppCadMasterClient ed = ServiceClient.Singleton.appMaster as AppCadMasterClient;
+            ICadViewerLink ed = ServiceClient.Singleton.appMaster as ICadViewerLink;
             if (ed != null && ed.linkedViewer == this) ed.ProjectPositioning = projectPositioning;
         }
 
