@@ -124,6 +124,26 @@ namespace Program.Tests.Acad
         }
 
         [Fact]
+        public void Job1_TheMasterTakesOneHubRequestAtATime_AndTellsTheSchedulerWhichProduct()
+        {
+            var master = Plugin.appMaster;
+            byte[] fileDesc = null;
+            vim.ExportArgs busy = null;
+            AcadSession.OnUi(() =>
+            {
+                // The scheduler's file request is queued for the UI thread, which is busy with this call: an
+                // export arriving meanwhile is refused as Busy.
+                master.rpcRequestGetFileDesc(null, null, b => fileDesc = b);
+                master.rpcExport(null, new byte[0], b => busy = vim.ExportArgs.Deserialize(b), new ralveto.ProgressAsyncBase());
+            });
+            Assert.Equal(-3, busy.res);
+            Assert.Equal("Busy", busy.error_message);
+            SpinWait.SpinUntil(() => fileDesc != null, TimeSpan.FromSeconds(30));
+            var desc = vim.ObjectDescripData.Deserialize(fileDesc);
+            Assert.Contains(desc.descriptions, d => d.key == "ACAD_TYPE" && d.value == "/product ACAD");
+        }
+
+        [Fact]
         public void Job2_SheetsAreListedAndThePickedOnesPlotted()
         {
             // What the hub's sheet request (OnSheets) shows in the sheet picker: the drawing's sheets, as the
