@@ -305,7 +305,7 @@ namespace Scheduler.Proto
     {
       if (instance.AdditionalProperties == null)
         instance.AdditionalProperties = new scg::Dictionary<string, TaskProperty>();
-      long limit = stream.Position + SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+      long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream); limit += stream.Position; // the length is read before the position is taken
       while (true)
       {
         if (stream.Position >= limit)
@@ -624,7 +624,7 @@ namespace Scheduler.Proto
 
       private static kvp_10_string_TaskProperty DeserializeLengthDelimited(Stream stream, kvp_10_string_TaskProperty instance)
       {
-        long limit = stream.Position + SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
+        long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream); limit += stream.Position; // the length is read before the position is taken
         while (true)
         {
           if (stream.Position >= limit)

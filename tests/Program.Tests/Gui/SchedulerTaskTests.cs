@@ -98,13 +98,15 @@ namespace Program.Tests.Gui
             Assert.Empty(header.GetErrors("TaskName").Cast<string>());
             Assert.Contains(PellaTia.Resources.Scheduler_TaskHeader_EvvirelProjectEmptyErrorMessage, header.GetErrors("EvvirelProjectName").Cast<string>());
 
-            // the save: the editor's task goes to the service as a task definition (TaskDiff.TaskDefinition in a
-            // TaskDefinitionEventArgs, CacheClientWorker -> ICacheMaster), which the service parses back into a task
+            // the save: the editor's task goes to the service as a task definition (TaskDiff.TaskDefinition) in a
+            // TaskDefinitionEventArgs message (CacheClientWorker -> ICacheMaster.RequestApplyTaskDefinitionEventAsync),
+            // which the service reads from the wire and parses back into a task
             var task = NightlyExport(header.TaskName, Tower());
             var sent = new TaskDefinitionEventArgs { Task = TaskDiff.Get(task, null).TaskDefinition, Operation = TaskDefinitionOperationType.Added };
-            var received = sent.Task.ParseProto();
+            var wire = TaskDefinitionEventArgs.Deserialize(TaskDefinitionEventArgs.SerializeToBytes(sent));
+            var received = wire.Task.ParseProto();
 
-            Assert.Equal(TaskDefinitionOperationType.Add, sent.Operation);
+            Assert.Equal(TaskDefinitionOperationType.Add, wire.Operation);
             Assert.Equal(task.Uuid, received.Uuid);
             Assert.Equal(task.ProjectReference.Value, received.ProjectReference.Value);
             AssertSameTask(task, received);
