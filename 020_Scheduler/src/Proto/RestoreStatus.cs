@@ -17,4 +17,5 @@ public enum RestoreStatus
     // the names 034's restore report uses
     RestoreComplete = Ok, RestoreNotABackup = NotABackup, RestoreProjectsNotFound = ProjectNotFound, RestoreProjectsSceneNotFound = SceneNotFound,
     RestoreTaskAlreadyExists = TaskAlreadyExists, RestoreProjectsCannotOpen = CannotOpenProject, RestoreOperationFailed = RestoreFailed, RestoreCannotRestoreTasks = FailToInitScheduledTask,
+    InvalidOldTaskInfo = 9, // the service (019): the restore request carried no usable task info
 }

@@ -80,7 +80,7 @@ namespace Scheduler.Gui.ViewModels
             // command reports an error without asking the user.
             if (!IsAttached || SchedulerServiceApp is not { IsConnected: true })
             {
-                return Result.Error;
+                return Result.Failed;
             }
 
             var (_, tasks) = await _cacheClientWorker.GetTaskRunsAsync(new Context(nameof(CancelCurrentRun)), TaskRunStateEnum.RsRunning);

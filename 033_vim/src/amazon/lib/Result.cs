@@ -347,5 +347,8 @@ namespace amazon.lib
 		// the scheduler app's (030) outcomes and exit codes
 		E_INTERNAL_FAIL = InternalError, NoAccess = AccessDenied, E_DATA_MODEL_NOT_EXIST = -3409, E_APP_NOT_EXIST = -3410, TaskNotFound = -3411, AlreadyRunning = -3412,
 		FillTaskForm = -3413, SchedulerServiceNotStartedError = -3414,
+		// the scheduler service's (019) names: its task database's and the cloud task API's outcomes
+		TableIsNotSetupOrCorrupt = DBError, SqliteUnknownError = DBError, InvalidQueryParameter = WrongParameters, AddEntityAlreadyExist = AlreadyExists,
+		VaultNotFound = NoRemoteProject, CLOUD_ERROR_USER_IS_NOT_LOGIN = NotLogin, CLOUD_API_WRONG_PARAMETER = WrongParameters,
 	}
 }
