@@ -38,13 +38,13 @@ namespace Program.Tests.Gui
             try { Directory.Delete(_dir, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
         }
 
-        static Model Tower(HostApp.Id cad = HostApp.Id.Revit) => new Model
+        internal static Model Tower(HostApp.Id cad = HostApp.Id.Revit) => new Model
         {
             CadId = cad, CadPublicId = "Revit 2024", CadFullId = "Revit 2024", FilePath = "/models/tower.rvt", ModelName = "Tower",
         };
 
         // The export task the editor builds (TaskDetailsViewModelExtensions.GetExportTask) for a weekly run of one model.
-        static ExportTask NightlyExport(string name, Model model)
+        internal static ExportTask NightlyExport(string name, Model model)
         {
             var schedule = new Schedule { Enabled = true };
             schedule.Triggers.Add(new Weekly(new DateTime(2026, 3, 2), new[] { new TimeSpan(2, 30, 0) }, DaysOfTheWeek.Monday | DaysOfTheWeek.Thursday));
@@ -72,7 +72,7 @@ namespace Program.Tests.Gui
             };
         }
 
-        static void AssertSameTask(ExportTask expected, ISchedulerTask actual)
+        internal static void AssertSameTask(ExportTask expected, ISchedulerTask actual)
         {
             var task = Assert.IsType<ExportTask>(actual);
             Assert.Equal(expected.DisplayName.Value, task.DisplayName.Value);

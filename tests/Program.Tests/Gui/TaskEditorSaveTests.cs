@@ -1,0 +1,125 @@
+// Job 1 end to end: the task the editor builds is saved through the scheduler GUI's cache worker and the scheduler
+// service (019 exe) over the hub of the hub tests, and read back from the service's task list equal.
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using DorviLin;
+using Program.Tests.Hub;
+using Scheduler.Library.RpcServices;
+using Scheduler.Library.Tasks;
+using Scheduler.Proto;
+using Xunit;
+
+namespace Program.Tests.Gui
+{
+    /// <summary>The scheduler GUI's task editor save, in an AppDomain of its own (its own ServiceClient).</summary>
+    public class RemoteTaskEditor : MarshalByRefObject
+    {
+        private global::Scheduler.Library.Cache.CacheClientWorker cache;
+        private readonly vim.AppOp.Context ctx = new vim.AppOp.Context("SchedulerGui");
+
+        public bool Start()
+        {
+            amazon.lib.Web.CheckConnectStart(true);
+            new Thread(() => { while (true) { vim.WorkersQueue.update(); Thread.Sleep(20); } }) { IsBackground = true }.Start();
+            ServiceClient.Singleton.Init(new SessionMaster(new AppConfig("SchedulerGui") { type = AppType.SchedulerGui }), ServiceClient.NewAppMirror);
+            var done = new ManualResetEventSlim();
+            bool ok = false;
+            ServiceClient.Singleton.Begin(10, tryStartService: false, onConnectedCallback: r => { ok = r; done.Set(); });
+            if (!done.Wait(15000) || !ok) return false;
+            for (int i = 0; i < 1500 && !vim.UserInfo.IsLogin; i++) Thread.Sleep(20);
+            if (!vim.UserInfo.IsLogin) return false;
+            cache = new global::Scheduler.Library.Cache.CacheClientWorker(new CacheClientRpcImplementation());
+            cache.StartAsync(CancellationToken.None).Wait(30000);
+            for (int i = 0; i < 3000 && !cache.IsReady; i++) Thread.Sleep(20);
+            return cache.IsReady;
+        }
+
+        /// <summary>The editor's save of a new task (MasterTableViewModel: OnTaskDefinitionEventAsync with Added).</summary>
+        public string Save(byte[] taskDefinition)
+        {
+            var t = cache.OnTaskDefinitionEventAsync(ctx, new TaskDefinitionEventArgs
+            {
+                Task = TaskDefinition.Deserialize(taskDefinition),
+                Operation = TaskDefinitionOperationType.Added,
+            });
+            return !t.Wait(30000) ? "timeout" : t.Result.IsOk ? "Ok" : t.Result.ToString();
+        }
+
+        public byte[] Read(string uuid)
+        {
+            var t = cache.GetTaskDefinitionAsync(ctx, uuid);
+            return t.Wait(30000) && t.Result.resultInfo.IsOk && t.Result.taskDefinition.HasValue ? TaskDefinition.SerializeToBytes(t.Result.taskDefinition.Value) : null;
+        }
+
+        /// <summary>Job 3: the scheduler app's upcoming runs (UpcomingTasksTableViewModel) as loaded from the service's tasks.</summary>
+        public string[] Upcoming(DateTime since, DateTime until)
+        {
+            var upcoming = new global::Scheduler.Gui.ViewModels.UpcomingTasksTableViewModel { Since = since, Until = until };
+            if (!upcoming.LoadTasksAsync(cache).Wait(30000)) return new[] { "timeout" };
+            return new[] { "dates filter " + upcoming.DatesFilterEnabled }
+                .Concat(upcoming.UpcomingTasks.Select(u => u.TaskName + " " + u.ScheduledDateTime.ToString("yyyy-MM-dd HH:mm")).OrderBy(x => x)).ToArray();
+        }
+
+        public void Stop() => ServiceClient.Singleton.End();
+    }
+
+    [Collection("Hub")]
+    public class TaskEditorSaveTests : HubTestBase, IDisposable
+    {
+        private readonly HubFixture hub;
+        private Process service;
+        private AppDomain editorDomain;
+        private RemoteTaskEditor editor;
+        private RemoteApp viewer;
+        public TaskEditorSaveTests(HubFixture hub) { this.hub = hub; }
+
+        public void Dispose()
+        {
+            if (service != null && !service.HasExited) { service.Kill(); service.WaitForExit(10000); }
+            editor?.Stop();
+            if (editorDomain != null) AppDomain.Unload(editorDomain);
+            if (viewer != null && vim.UserInfo.IsLogin) viewer.LogOut();
+            WaitFor(() => vim.UserInfo.CurrentUser == null ? "out" : null);
+            StopApps();
+        }
+
+        [Fact]
+        public void NewExportTaskIsSavedThroughTheServiceAndReadBackEqual()
+        {
+            viewer = StartApp("Viewer", AppType.Editor, online: true);
+            if (!vim.UserInfo.IsLogin)
+                Assert.Equal("Ok", viewer.LogIn(HubFixture.User, HubFixture.Password, hub.Server.RegionsJson()));
+            var exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../019_SchedulerService/bin/Debug/net48/Evvirel.Scheduler.Service.exe"));
+            service = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            var log = new StringBuilder();
+            service.OutputDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
+            service.ErrorDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
+            service.BeginOutputReadLine();
+            service.BeginErrorReadLine();
+            Assert.NotNull(WaitFor(() => ServiceServer.Singleton.apps.ToArray().FirstOrDefault(a => a.config.type == AppType.SchedulerService), 60000));
+
+            editorDomain = AppDomain.CreateDomain("TaskEditor" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
+            editor = (RemoteTaskEditor)editorDomain.CreateInstanceAndUnwrap(typeof(RemoteTaskEditor).Assembly.FullName, typeof(RemoteTaskEditor).FullName);
+            Assert.True(editor.Start(), "the editor's task cache did not open");
+
+            // the task the editor builds for a weekly export of one model (as in SchedulerTaskTests), its save and read back
+            global::Scheduler.Library.Constants.InitializeSerializerOptions(TimeZoneInfo.Utc, false);
+            var task = SchedulerTaskTests.NightlyExport("Nightly tower", SchedulerTaskTests.Tower());
+            var saved = editor.Save(TaskDefinition.SerializeToBytes(TaskDiff.Get(task, null).TaskDefinition));
+            string Log() { lock (log) return log.ToString(); }
+            Assert.True(saved == "Ok", saved + "\n" + Log());
+
+            var stored = editor.Read(task.Uuid);
+            Assert.NotNull(stored);
+            SchedulerTaskTests.AssertSameTask(task, TaskDefinition.Deserialize(stored).ParseProto());
+
+            // job 3 (a rule of the upcoming runs): the scheduler app loads the service's enabled task (its date filter turns
+            // on), yet a task whose project cannot be found on this computer lists no runs
+            Assert.Equal(new[] { "dates filter True" }, editor.Upcoming(new DateTime(2027, 1, 4), new DateTime(2027, 1, 10)));
+        }
+    }
+}
