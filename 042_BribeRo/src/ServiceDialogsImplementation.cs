@@ -15,7 +15,6 @@ using vim.AppOp;
 using ralveto;
 
 using SharedGui;
-using SharedGui.Themes;
 using SharedGui.CustomControls;
 
 using Scheduler.Gui.ProgressBar;
@@ -23,6 +22,7 @@ using Scheduler.Gui.ProgressBar;
 using ProgressBar = SharedGui.CustomControls.ProgressBar;
 using MessageBox = SharedGui.CustomControls.MessageBox;
 using Void = amazon.lib.Void;
+using Result = DorviLin.RPC.Result;
 
 namespace BribeRo
 {

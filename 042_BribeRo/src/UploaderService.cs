@@ -16,7 +16,7 @@ using ralveto;
 using ralveto.ProjectExtensions.Extensions;
 using vim;
 using vim.AppOp;
-using vim.Marker;
+using static vim.Marker;
 
 namespace BribeRo
 {
@@ -44,7 +44,7 @@ namespace BribeRo
 		/// arg.TargetPath. Errors are logged and reported inside ResultInfo while the RPC result
 		/// stays OK, so the caller has to inspect the ResultInfo.
 		/// </summary>
-		public async Task<(RPC.Result result, ResultInfo res)> RequestExportModelsToExcelAsync(AppCommon app, AppCommon target, Context ctx,
+		public async Task<(RPC.Result, ResultInfo)> RequestExportModelsToExcelAsync(AppCommon app, AppCommon target, Context ctx,
 			IProgressReporter pr, ExportModelsToExcelPayload? arg, IAsyncEnumerable<ExportModelsDataPack>? enumerable)
 		{
 			try
@@ -163,7 +163,7 @@ namespace BribeRo
 		/// <summary>
 		/// Same flow as the models export, with fixed sheet columns and a localized worksheet name.
 		/// </summary>
-		public async Task<(RPC.Result result, ResultInfo res)> RequestExportSheetsToExcelAsync(AppCommon app, AppCommon target, Context ctx,
+		public async Task<(RPC.Result, ResultInfo)> RequestExportSheetsToExcelAsync(AppCommon app, AppCommon target, Context ctx,
 			IProgressReporter pr, ExportSheetsToExcelPayload? arg, IAsyncEnumerable<ExportSheetsDataPack>? enumerable)
 		{
 			try
@@ -274,7 +274,7 @@ namespace BribeRo
 		/// Requires a logged-in user. Otherwise it returns code -9 in ResultInfo, with an OK RPC
 		/// result.
 		/// </summary>
-		public async Task<(RPC.Result result, ResultInfo res)> UploadAsync(AppCommon app, AppCommon target, Context ctx, IProgressReporter pr, UploadArgs arg)
+		public async Task<(RPC.Result, ResultInfo)> UploadAsync(AppCommon app, AppCommon target, Context ctx, IProgressReporter pr, UploadArgs arg)
 		{
 			if (!UserInfo.IsLogin)
 			{
@@ -334,7 +334,7 @@ namespace BribeRo
 		/// Syncs the project given by bucket and folder. License and folder details are copied from
 		/// the returned project before it is disposed.
 		/// </summary>
-		public async Task<(RPC.Result result, SyncResult? res)> SyncAsync(AppCommon app, AppCommon target, Context ctx, IProgressReporter pr, SyncArgs arg)
+		public async Task<(RPC.Result, SyncResult?)> SyncAsync(AppCommon app, AppCommon target, Context ctx, IProgressReporter pr, SyncArgs arg)
 		{
 			if (!UserInfo.IsLogin)
 			{
@@ -390,7 +390,7 @@ namespace BribeRo
 		/// raw-data sheets, then the info sheet, in that order. The cache is always closed in
 		/// finally.
 		/// </summary>
-		public Task<(RPC.Result result, ResultInfo res)> ExportToExcelAsync(AppCommon app, AppCommon target, Context ctx, IProgressReporter pr, ExportToExcelArgs arg)
+		public Task<(RPC.Result, ResultInfo)> ExportToExcelAsync(AppCommon app, AppCommon target, Context ctx, IProgressReporter pr, ExportToExcelArgs arg)
 		{
 			MarkerAPI.Cache cache = null;
 			try
@@ -848,7 +848,7 @@ namespace BribeRo
 					var positionInWorldCoordinates = project.bind3D.ConvertViewerToWorld(marker.camera.position);
 					ws.Cells[row, 28].Value = positionInWorldCoordinates.ToBCF() * MetersPerFoot;
 					ws.Cells[row, 29].Value = positionInWorldCoordinates.ToBCF();
-					if (projectOffset.TryGetIssuePosition(marker, ref issuePosition))
+					if (projectOffset.TryGetIssuePosition(marker, out issuePosition))
 					{
 						ws.Cells[row, 30].Value = issuePosition.ToBCF() * MetersPerFoot;
 						ws.Cells[row, 31].Value = issuePosition.ToBCF();
@@ -1218,7 +1218,7 @@ namespace BribeRo
 						var positionInWorldCoordinates = project.bind3D.ConvertViewerToWorld(marker.camera.position);
 						ws.Cells[row, 45].Value = positionInWorldCoordinates.ToBCF() * MetersPerFoot;
 						ws.Cells[row, 46].Value = positionInWorldCoordinates.ToBCF();
-						if (projectOffset.TryGetIssuePosition(marker, ref issuePosition))
+						if (projectOffset.TryGetIssuePosition(marker, out issuePosition))
 						{
 							ws.Cells[row, 47].Value = issuePosition.ToBCF() * MetersPerFoot;
 							ws.Cells[row, 48].Value = issuePosition.ToBCF();
@@ -1744,7 +1744,7 @@ namespace BribeRo
 			if (bytes_enumerable != null)
 			{
 				// Each pack is deserialized lazily, as the export method enumerates.
-				enumerable = bytes_enumerable.Select(bytes => ExportModelsDataPack.Deserialize(bytes));
+				enumerable = ralveto.CollectionsExtensions.Select(bytes_enumerable, bytes => ExportModelsDataPack.Deserialize(bytes));
 			}
 			var (result, res) = await _nninstance.RequestExportModelsToExcelAsync(app, source, ctx, pr, arg, enumerable).ConfigureAwait(false);
 			return (result, ResultInfo.SerializeToBytes(res));
@@ -1761,7 +1761,7 @@ namespace BribeRo
 			IAsyncEnumerable<ExportSheetsDataPack>? enumerable = null;
 			if (bytes_enumerable != null)
 			{
-				enumerable = bytes_enumerable.Select(bytes => ExportSheetsDataPack.Deserialize(bytes));
+				enumerable = ralveto.CollectionsExtensions.Select(bytes_enumerable, bytes => ExportSheetsDataPack.Deserialize(bytes));
 			}
 			var (result, res) = await _nninstance.RequestExportSheetsToExcelAsync(app, source, ctx, pr, arg, enumerable).ConfigureAwait(false);
 			return (result, ResultInfo.SerializeToBytes(res));

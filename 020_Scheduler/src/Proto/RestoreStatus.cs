@@ -14,8 +14,8 @@ public enum RestoreStatus
     TaskAlreadyExists = 6,
     RestoreFailed = 7,
     FailToInitScheduledTask = 8, // RestoreOldTasks: the scene's import task could not be set up
+    InvalidOldTaskInfo = 9, // the service (019): the restore request carried no usable task info
     // the names 034's restore report uses
     RestoreComplete = Ok, RestoreNotABackup = NotABackup, RestoreProjectsNotFound = ProjectNotFound, RestoreProjectsSceneNotFound = SceneNotFound,
     RestoreTaskAlreadyExists = TaskAlreadyExists, RestoreProjectsCannotOpen = CannotOpenProject, RestoreOperationFailed = RestoreFailed, RestoreCannotRestoreTasks = FailToInitScheduledTask,
-    InvalidOldTaskInfo = 9, // the service (019): the restore request carried no usable task info
 }

@@ -82,6 +82,35 @@ namespace Program.Tests.Revit
         }
 
         [Fact]
+        public void FromClash_selects_the_clashing_element()
+        {
+            var model = Path.Combine(Path.GetTempPath(), "rvt_clash_" + Guid.NewGuid().ToString("N") + ".rvt");
+            var (app, ui, controlled) = Start(model);
+            var walls = new Autodesk.Revit.DB.FilteredElementCollector(ui.ActiveUIDocument.Document)
+                .OfClass(typeof(Autodesk.Revit.DB.Wall)).ToElements().ToList();
+            var request = new vim.Switchback.FromClash_Request
+            {
+                Selected = new System.Collections.Generic.List<vim.Switchback.Entity> { new vim.Switchback.Entity { AuthoringToolId = walls[1].Id.IntegerValue.ToString() } },
+                VisualOperation = vim.Switchback.VisualOperation.Select,
+                CommonArgs = new vim.Switchback.CommonArgs
+                {
+                    Camera = new vim.Switchback.CameraSwitchback
+                    {
+                        Position = new vim.Vector3d(60, 60, 40), Forward = new vim.Vector3(-0.6f, -0.6f, -0.5f), Up = new vim.Vector3(0, 0, 1),
+                        Type = vim.CameraTransform5.CameraType.Orthogonal, ViewToWorldScale = 1,
+                    },
+                },
+            };
+            var answer = app.FromClash(request);
+            Assert.True(answer.Result == vim.Switchback.Result.Ok, answer.ErrorMessage);
+            for (int i = 0; i < 3; i++) ui.RaiseIdling();
+            var selected = ui.ActiveUIDocument.Selection.GetElementIds();
+            Assert.Contains(walls[1].Id, selected);
+            Assert.DoesNotContain(walls[0].Id, selected);
+            Assert.Equal(Result.Succeeded, app.OnShutdown(controlled));
+        }
+
+        [Fact]
         public void FromIssue_without_an_open_document_is_refused()
         {
             var revit = new RevitApplication();
@@ -136,12 +165,28 @@ namespace Program.Tests.Revit
             var model = Path.Combine(Path.GetTempPath(), "rvt_exp_" + Guid.NewGuid().ToString("N") + ".rvt");
             var (app, ui, controlled) = Start(model);
             var target = NewProject(model);
-            var result = Export(app, ui, target, new ralveto.ProgressAsyncBase());
-            Assert.True(result.res == 0, result.error_message);
+            // the views are exported with the sheets (without sheets to print the plans exporter answers Skip)
+            var result = Export(app, ui, target, new ralveto.ProgressAsyncBase(), new vim.ExportParams { model3d = true, views = true, sheets = true, all_sheets = true });
+            Assert.True(result.res == 0, result.res + " " + result.error_message + " " + result.user_message);
             var values = new System.Collections.Generic.List<string>();
+            var materials = new System.Collections.Generic.List<string>();
             using (var p = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath(target.folder), null))
             {
                 p.SelectRevisonById(target.revId, false);
+                // the document's 3D view became a view point of the project
+                var viewPoints = p.GetViewPoints(false).Select(v => v.path == null ? null : string.Join("/", v.path)).ToList();
+                Assert.True(viewPoints.Any(v => v != null && v.EndsWith("{3D}")), "view points: " + string.Join(", ", viewPoints));
+                // the scene file: the last 8 bytes point at its header, then the version table and the scene definition
+                foreach (var sceneFile in Directory.GetFiles(p.CurrentBranchFolderPath(), "*.vimexp", SearchOption.AllDirectories))
+                    using (var r = new BinaryReader(File.OpenRead(sceneFile)))
+                    {
+                        r.BaseStream.Seek(-8, SeekOrigin.End);
+                        r.BaseStream.Seek(r.ReadInt64(), SeekOrigin.Begin);
+                        Assert.Equal("VXP2", new string(r.ReadChars(4)));
+                        r.ReadInt32();
+                        r.BaseStream.Seek(r.ReadInt32() * 4, SeekOrigin.Current);
+                        materials.AddRange(vimexp.SceneDef.Deserialize(r.ReadBytes(r.ReadInt32())).materials.Select(m => m.name));
+                    }
                 foreach (var part in p.Prj5_GetCadPartsByDocId(target.docId))
                     foreach (var item in part.scene_props.Location.items)
                         foreach (var dbFile in Directory.GetFiles(p.CurrentBranchFolderPath(), item.file_name, SearchOption.AllDirectories))
@@ -152,6 +197,9 @@ namespace Program.Tests.Revit
             // the room and the levels reached the scene's properties
             Assert.Contains("Office", values);
             Assert.Contains("Level 1", values);
+            // the walls' materials reached the scene
+            Assert.Contains("Concrete", materials);
+            Assert.Contains("Glass", materials);
             Assert.Equal(Result.Succeeded, app.OnShutdown(controlled));
         }
 

@@ -323,13 +323,13 @@ namespace amazon.lib
 		CantUploadCloudFile = -229,
 		CacheOpenFailed = -230,
 		BadFileName = -231,
-		AmazonBadStructure = -232, Connecting, False, login,
+		AmazonBadStructure = -232, Connecting = -242, False = -243, login = -244,
 		RpcFailed = -233, // a request to the hub (DorviLin) got no answer: 015's AppMasterClient
 		FailedApp = -234, FailedOpen = -235, FailedFilesystem = -236, ok = Ok, AlreadyCommited = RevisionIsAlreadyCommited, // 015 AppViewerMaster: the uploader app failed to start / open / write
 		ACCEPTED = Ok, ERROR_UNKNOWN = UnknownError, // 018's export answer (Invoker)
 		None = -237, // 015 Asite.2: no answer found yet (its "file not found" until the cache says otherwise)
 		// Names the host bridges use (021 Archicad, 009 Vectorworks, 038 SketchUp).
-		PROTOCOL_ERROR = ProtocolError, STOPED = Failed, Skipped = Skip, Fail = Failed, FailException = Exception,
+		PROTOCOL_ERROR = ProtocolError, STOPED = Failed, Skipped = Skip, Fail = Failed, FailException = Exception, EXCEPTION = Exception, // 040's App
 		// the Revit plug-in's (037) export outcomes
 		InnerSuccess = 20, Warning = 21, Interrupted = UserCancel, CancelledByUser = UserCancel, RevitException = -238,
 		// the export supervisor's (016) exit codes: user_error is an export that ended with notes for the user
@@ -340,6 +340,11 @@ namespace amazon.lib
 		ERROR_FILE_NOT_FOUND = FileNotFound, ERROR_UNKNOWN_FORMAT = UnknowProjectVersion, ERROR_NEED_TO_UPDATE = NeedsUpdate, CONNECTION_ERROR = NoConnections,
 		ERROR_ACCESS_IS_NOT_GRANTED = AccessDenied, ERROR_PROJECT_DELETED = NoRemoteProject, ERROR_WITH_VIEWER = -239, BrokenLinksError = -240,
 		_EN_EMPTY_PATH_IS_SPECIFIED = WrongParameters, _EN_FAIL = Failed, NotReady = -241,
+		// the Rhino plug-in's (051) export outcomes: nothing was exported, closing the exported scene threw
+		Not = Skip, ExceptionCloseScene = SceneClosingError,
+		// the scheduler service's (019) names: its task database's and the cloud task API's outcomes
+		TableIsNotSetupOrCorrupt = DBError, SqliteUnknownError = DBError, InvalidQueryParameter = WrongParameters, AddEntityAlreadyExist = AlreadyExists,
+		VaultNotFound = NoRemoteProject, CLOUD_ERROR_USER_IS_NOT_LOGIN = NotLogin, CLOUD_API_WRONG_PARAMETER = WrongParameters,
 		// the task editor's (034) outcomes
 		E_CANCELED = UserCancel, E_INVALID_ARGUMENT = InvalidArgument, Error_UserCancel = UserCancel, FilesNotFound = FileNotFound, OfflineNotAvailable = Offline,
 		Error_EvvirelPlus_IsNotActivated = -3401, Error_InvalidProjectSelection = -3402, Error_ProjectScenesMergeIsIncompleted = -3403, InactiveProjectLogin = -3404,
@@ -347,8 +352,6 @@ namespace amazon.lib
 		// the scheduler app's (030) outcomes and exit codes
 		E_INTERNAL_FAIL = InternalError, NoAccess = AccessDenied, E_DATA_MODEL_NOT_EXIST = -3409, E_APP_NOT_EXIST = -3410, TaskNotFound = -3411, AlreadyRunning = -3412,
 		FillTaskForm = -3413, SchedulerServiceNotStartedError = -3414,
-		// the scheduler service's (019) names: its task database's and the cloud task API's outcomes
-		TableIsNotSetupOrCorrupt = DBError, SqliteUnknownError = DBError, InvalidQueryParameter = WrongParameters, AddEntityAlreadyExist = AlreadyExists,
-		VaultNotFound = NoRemoteProject, CLOUD_ERROR_USER_IS_NOT_LOGIN = NotLogin, CLOUD_API_WRONG_PARAMETER = WrongParameters,
+		PluginException = -245, // 042's export statistics: the CAD plug-in threw during the export
 	}
 }

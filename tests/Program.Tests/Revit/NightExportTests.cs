@@ -1,0 +1,337 @@
+// Issue 11 job 4, the scheduled (night) export: the scheduler hands the export to the export supervisor (016,
+// started as its App starts it) through the hub; the supervisor has the hub start "Revit" (examples/RevitHost with
+// the plug-in, the CAD location read from the registry as the installer writes it), waits for the plug-in to open
+// the model, sends it the export, sees it finish, closes Revit and answers the scheduler.
+extern alias supervisor;
+extern alias revit;
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Threading;
+using DorviLin;
+using Program.Tests.Hub;
+using Xunit;
+
+namespace Program.Tests.Revit
+{
+    /// <summary>The export supervisor in its own application domain (its own ServiceClient), on a dispatcher
+    /// thread, started through its App's OnStartup as WPF's Application.Run calls it.</summary>
+    public class Supervisor : MarshalByRefObject
+    {
+        public string Start()
+        {
+            var started = new ManualResetEventSlim();
+            string error = null;
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                SynchronizationContext.SetSynchronizationContext(new DispatcherContext(Dispatcher.CurrentDispatcher));
+                var app = new supervisor::Evvirel.App();
+                typeof(supervisor::Evvirel.App).GetMethod("OnStartup", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .Invoke(app, new object[] { new System.Windows.StartupEventArgs() });
+                }
+                catch (Exception e) { error = e.ToString(); }
+                started.Set();
+                if (error == null) Dispatcher.Run();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            if (!started.Wait(15000)) return "not started";
+            if (error != null) return error;
+            for (int i = 0; i < 750 && !ServiceClient.Singleton.IsConnected; i++) Thread.Sleep(20);
+            return ServiceClient.Singleton.IsConnected ? "connected" : "not connected";
+        }
+    }
+
+    /// <summary>WPF's DispatcherSynchronizationContext (not implemented by Mono's WindowsBase): posts run on the dispatcher.</summary>
+    sealed class DispatcherContext : SynchronizationContext
+    {
+        readonly Dispatcher dispatcher;
+        public DispatcherContext(Dispatcher dispatcher) { this.dispatcher = dispatcher; }
+        public override void Post(SendOrPostCallback d, object state) => dispatcher.BeginInvoke(DispatcherPriority.Normal, d, state);
+        public override void Send(SendOrPostCallback d, object state) => dispatcher.Invoke(DispatcherPriority.Normal, d, state);
+        public override SynchronizationContext CreateCopy() => this;
+    }
+
+    /// <summary>The scheduler's side: an app of the hub that sends the export to the supervisor (Step35_DoExportStep's call).</summary>
+    public class Scheduler : MarshalByRefObject
+    {
+        public bool Start()
+        {
+            ServiceClient.Singleton.Init(new TestMaster(new AppConfig("Scheduler") { type = AppType.SchedulerService }));
+            var done = new ManualResetEventSlim();
+            bool ok = false;
+            ServiceClient.Singleton.Begin(10, tryStartService: false, onConnectedCallback: r => { ok = r; done.Set(); });
+            return done.Wait(15000) && ok;
+        }
+
+        public byte[] Export(byte[] handlerArgs, int timeoutMs)
+        {
+            AppMirrorClient handler = null;
+            for (int i = 0; i < 500 && (handler = ServiceClient.Singleton.FindApp<AppMirrorClient>(a => a.config.type == AppType.WelraRio)) == null; i++)
+                Thread.Sleep(20);
+            if (handler == null) return null;
+            var t = Task.Run(async () => await handler.rpc.taskAsync("rpcExport", handlerArgs, new ralveto.ProgressAsyncBase()));
+            return t.Wait(timeoutMs) && t.Result.status == RPC.Result.Ok ? t.Result.data : null;
+        }
+    }
+
+    /// <summary>Revit with the plug-in in its own application domain (its own ServiceClient), joined to the hub.</summary>
+    public class RevitSession : MarshalByRefObject
+    {
+        Autodesk.Revit.UI.UIApplication ui;
+        Autodesk.Revit.UI.UIControlledApplication controlled;
+        revit::Evvirel.MarkersApp app;
+
+        public bool Start(string model)
+        {
+            var revit = new Autodesk.Revit.ApplicationServices.Application();
+            controlled = new Autodesk.Revit.UI.UIControlledApplication(revit);
+            ui = new Autodesk.Revit.UI.UIApplication(revit, controlled);
+            Autodesk.Revit.ApplicationServices.Application.AddModelFile(model, RevitHost.SampleModel.Build);
+            app = new revit::Evvirel.MarkersApp();
+            if (app.OnStartup(controlled) != Autodesk.Revit.UI.Result.Succeeded) return false;
+            ui.LoadedApplications.Add(app);
+            ui.OpenAndActivateDocument(model);
+            ui.RaiseIdling();
+            for (int i = 0; i < 750 && !ServiceClient.Singleton.IsConnected; i++) Thread.Sleep(20);
+            return ServiceClient.Singleton.IsConnected;
+        }
+
+        /// <summary>Revit closes: the add-in shuts down (and leaves the hub).</summary>
+        public bool Stop() => app.OnShutdown(controlled) == Autodesk.Revit.UI.Result.Succeeded;
+
+        /// <summary>The user clicks a ribbon button (the command's class name in the plug-in).</summary>
+        public string Click(string command)
+        {
+            string message = "";
+            var type = typeof(revit::Evvirel.NightCommand).Assembly.GetType(command, true);
+            var result = ((Autodesk.Revit.UI.IExternalCommand)Activator.CreateInstance(type))
+                .Execute(new Autodesk.Revit.UI.ExternalCommandData(ui), ref message, new Autodesk.Revit.DB.ElementSet());
+            return result + " " + message;
+        }
+    }
+
+    [Collection("Hub")]
+    public class NightExportTests : HubTestBase
+    {
+        // The share GUI the hub starts (its location in the registry, as the installer writes it): it joins the hub as
+        // the share GUI and writes down the export request it gets (night flag and the asking CAD's peer id).
+        const string ShareGui = @"
+using System;
+using System.IO;
+using System.Threading;
+using DorviLin;
+public class GuiMaster : AppMasterClient
+{
+    public GuiMaster() : base(new AppConfig(""ShareGUI"") { type = AppType.ShareGUI }) { }
+    static void Note(string line)
+    {
+        File.AppendAllText(Environment.GetEnvironmentVariable(""RVT_SHARE_GUI_FILE""), line + ""\n"");
+        new Thread(() => { Thread.Sleep(1000); System.Diagnostics.Process.GetCurrentProcess().Kill(); }).Start(); // done: the test's GUI leaves
+    }
+    public void rpcRequestExport(AppCommon from, byte[] data, Action<byte[]> answer)
+    {
+        var arg = MsgArg.Deserialize(data);
+        answer(null);
+        Note(""export "" + arg.asBool.val + "" "" + arg.asInt.val);
+    }
+    public void rpcRequestGetSwitchbackLink(AppCommon from, byte[] data, Action<byte[]> answer)
+    {
+        var link = new vim.SwitchbackLink { Type = vim.SwitchbackLink.LinkType.Model, WorldToLocal = vim.Transform_d.CreateIdentity() };
+        answer(MsgArg.SerializeToBytes(new MsgArg { asBinary = vim.SwitchbackLink.SerializeToBytes(link) }));
+        Note(""switchbacklink "" + MsgArg.Deserialize(data).asInt.val);
+    }
+    public void rpcRequestLinkViewer(AppCommon from, byte[] data, Action<byte[]> answer)
+    {
+        var arg = MsgArg.Deserialize(data);
+        answer(null);
+        Note(""linkviewer "" + arg.asBool.val + "" "" + arg.asInt.val);
+    }
+}
+static class ShareGui
+{
+    static int Main()
+    {
+        ServiceClient.Singleton.Init(new GuiMaster());
+        ServiceClient.Singleton.Begin(10, false, r => { });
+        Thread.Sleep(120000); // never left running by a failed test
+        System.Diagnostics.Process.GetCurrentProcess().Kill();
+        return 0;
+    }
+}";
+
+        /// <summary>Revit with the plug-in joined to the hub, the share GUI stand-in installed; clicks the command and
+        /// returns the lines the GUI wrote once it wrote <paramref name="lines"/> of them, with the Revit's peer id.
+        /// (The new-issue command goes the same way but doesn't run under Mono: the plug-in's Dispatcher.Invoke(Action)
+        /// is missing from Mono's WindowsBase.)</summary>
+        static (string[] lines, int revitPeer) ClickAndListenAtTheShareGui(string command, int lines)
+        {
+            var dir = AppDomain.CurrentDomain.BaseDirectory;
+            var exe = Path.Combine(dir, "TestShareGui.exe");
+            lock (ShareGui)
+                if (!File.Exists(exe))
+                {
+                    var options = new System.CodeDom.Compiler.CompilerParameters { GenerateExecutable = true, OutputAssembly = exe };
+                    options.ReferencedAssemblies.Add("System.dll");
+                    options.ReferencedAssemblies.Add(Path.Combine(dir, "vim.dll"));
+                    var compiled = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(options, ShareGui);
+                    Assert.False(compiled.Errors.HasErrors, string.Join("\n", compiled.Errors.Cast<System.CodeDom.Compiler.CompilerError>()));
+                }
+            var notes = Path.Combine(Path.GetTempPath(), "share-gui-" + Guid.NewGuid().ToString("N") + ".txt");
+            Environment.SetEnvironmentVariable("RVT_SHARE_GUI_FILE", notes);
+            string previous;
+            using (var service = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Evvirel SA\Beldelin\Service"))
+            {
+                previous = service.GetValue("LocationGUI") as string;
+                service.SetValue("LocationGUI", exe);
+            }
+            var model = Path.Combine(Path.GetTempPath(), "rvt_session_" + Guid.NewGuid().ToString("N") + ".rvt");
+            var revitDomain = AppDomain.CreateDomain("Revit" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
+            var revit = Start<RevitSession>(revitDomain);
+            try
+            {
+                Assert.True(revit.Start(model), "the plug-in did not connect to the hub");
+                var revitPeer = WaitFor(() => ServiceServer.Singleton.apps.ToArray().FirstOrDefault(a => a.config.type == AppType.Revit));
+                Assert.NotNull(revitPeer);
+
+                Assert.Equal("Succeeded ", revit.Click(command));
+                var written = WaitFor(() => File.Exists(notes) && File.ReadAllLines(notes).Length >= lines ? File.ReadAllLines(notes) : null, 60000);
+                Assert.True(written != null, (File.Exists(notes) ? File.ReadAllText(notes) : "nothing") + "; hub apps: " + string.Join(", ", ServiceServer.Singleton.apps.ToArray().Select(a => a.config.type)));
+                return (written, revitPeer.PeerID);
+            }
+            finally
+            {
+                revit.Stop(); // the domain stays: unloading it with the plug-in's threads about can take Mono down
+                using (var service = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Evvirel SA\Beldelin\Service"))
+                    if (previous == null) service.DeleteValue("LocationGUI", false); else service.SetValue("LocationGUI", previous);
+                File.Delete(notes);
+            }
+        }
+
+        [Fact]
+        public void NightCommand_asks_the_hub_for_the_scheduled_export_which_reaches_the_share_gui()
+        {
+            var (lines, revitPeer) = ClickAndListenAtTheShareGui("Evvirel.NightCommand", 1);
+            // the share GUI the hub started got the request: a scheduled (night) export for this Revit
+            Assert.Equal(new[] { "export True " + revitPeer }, lines);
+        }
+
+        [Fact]
+        public void Supervisor_answers_an_export_for_a_CAD_it_cannot_find_with_an_error_and_starts_nothing()
+        {
+            var supervisorDomain = AppDomain.CreateDomain("Supervisor" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
+            var schedulerDomain = AppDomain.CreateDomain("Scheduler" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                var started = Start<Supervisor>(supervisorDomain).Start();
+                Assert.True(started == "connected", started);
+                var scheduler = Start<Scheduler>(schedulerDomain);
+                Assert.True(scheduler.Start(), "the scheduler did not connect to the hub");
+                var args = new vim.ExportHandlerArgs
+                {
+                    // a CAD id no installer recorded
+                    cad_id = "Revit2024_missing_" + Guid.NewGuid().ToString("N").Substring(0, 8), cad_host_app_id = (int)vim.HostApp.Id.REVIT,
+                    cad_file_path = "/nowhere/model.rvt", ModelName = "model",
+                    exportArgs = new vim.ExportArgs { is_night = true, export_params = new vim.ExportParams { model3d = true } },
+                };
+                var answer = scheduler.Export(vim.ExportHandlerArgs.SerializeToBytes(args), 60000);
+                Assert.NotNull(answer);
+                var result = vim.ExportArgs.Deserialize(new MemoryStream(answer));
+                Assert.NotEqual(0, result.res);
+                Assert.Contains(args.cad_id, result.error_message);
+                Assert.DoesNotContain(ServiceServer.Singleton.apps.ToArray(), a => a.config.type == AppType.Revit);
+            }
+            finally
+            {
+                AppDomain.Unload(schedulerDomain);
+                AppDomain.Unload(supervisorDomain);
+            }
+        }
+
+        static T Start<T>(AppDomain domain) where T : MarshalByRefObject =>
+            (T)domain.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName);
+
+        [Fact]
+        public void Supervisor_starts_Revit_has_it_export_the_model_sees_it_finish_and_closes_it()
+        {
+            var revitHost = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../examples/RevitHost/bin/Debug/net48/RevitHost.exe"));
+            Assert.True(File.Exists(revitHost), revitHost);
+            // the installer's record of the CAD (a unique id, the registry being machine-wide) and the supervisor's
+            // wait before it starts the export (only the supervisor reads it)
+            var cadId = "Revit2024_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            using (var cads = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Evvirel SA\Beldelin\CADs"))
+            {
+                cads.SetValue("exportHandlerDelayBeforeExport", "0");
+                using (var cad = cads.CreateSubKey(cadId))
+                    cad.SetValue("Location", revitHost);
+            }
+            var model = Path.Combine(Path.GetTempPath(), "night_" + Guid.NewGuid().ToString("N") + ".rvt");
+            File.WriteAllText(model, "");
+            var supervisorDomain = AppDomain.CreateDomain("Supervisor" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
+            var schedulerDomain = AppDomain.CreateDomain("Scheduler" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                var started = Start<Supervisor>(supervisorDomain).Start();
+                Assert.True(started == "connected", started);
+                var scheduler = Start<Scheduler>(schedulerDomain);
+                Assert.True(scheduler.Start(), "the scheduler did not connect to the hub");
+
+                string folder; int revId, docId; string branch;
+                folder = "N_" + Guid.NewGuid().ToString("N").Substring(0, 12);
+                using (var p = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath(folder), null))
+                {
+                    var rev = p.initProjectV4("revit", null, default);
+                    p.SelectRevisonById(rev.id, false);
+                    Assert.True(p.CreateRevisionBranch(ralveto.db.ProjectBranchType.import, true, true));
+                    var cad = p.Prj4_AddCad(new System.Collections.Generic.List<string> { model }, "night");
+                    cad.UpdateModelNameAndHostAppId("night", (int)vim.HostApp.Id.Revit);
+                    revId = p.currentProjectRev.id; docId = cad.id; branch = p.CurrentBranchFolderPath();
+                }
+                var args = new vim.ExportHandlerArgs
+                {
+                    cad_id = cadId, cad_host_app_id = (int)vim.HostApp.Id.REVIT, cad_file_path = model, ModelName = model,
+                    exportArgs = new vim.ExportArgs
+                    {
+                        project_folder_name = folder, project_revision_id = revId, document_cad_id = docId, is_night = true, branch_folder = branch,
+                        export_params = new vim.ExportParams { model3d = true },
+                    },
+                };
+                // the hub sees "Revit" come (started for the export)
+                bool revitSeen = false, watching = true;
+                var watcher = new Thread(() => { while (watching) { revitSeen |= ServiceServer.Singleton.apps.ToArray().Any(a => a.config.type == AppType.Revit); Thread.Sleep(20); } }) { IsBackground = true };
+                watcher.Start();
+                var answer = scheduler.Export(vim.ExportHandlerArgs.SerializeToBytes(args), 180000);
+                watching = false;
+                watcher.Join();
+                Assert.True(revitSeen, "Revit was not started");
+                Assert.NotNull(answer);
+                var result = vim.ExportArgs.Deserialize(new MemoryStream(answer));
+                Assert.True(result.res == 0, result.res + " " + result.error_message + " " + result.user_message);
+
+                using (var p = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath(folder), null))
+                {
+                    p.SelectRevisonById(revId, false);
+                    Assert.NotEmpty(p.Prj5_GetCadPartsByDocId(docId));
+                }
+                // the model's scene was written into the export's branch
+                Assert.NotEmpty(Directory.GetFiles(branch, "*.vimexp", SearchOption.AllDirectories));
+                // Revit was closed again
+                Assert.Equal("gone", WaitFor(() => ServiceServer.Singleton.apps.ToArray().Any(a => a.config.type == AppType.Revit) ? null : "gone", 30000));
+            }
+            finally
+            {
+                // a Revit left by a failed run is closed by the hub, as the supervisor would
+                foreach (var cad in ServiceServer.Singleton.apps.ToArray().Where(a => a.config.type == AppType.Revit))
+                    ServiceServer.Singleton.appShare.CloseAppProcess(cad, 1);
+                AppDomain.Unload(schedulerDomain);
+                AppDomain.Unload(supervisorDomain);
+                Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\Evvirel SA\Beldelin\CADs\" + cadId, false);
+                File.Delete(model);
+            }
+        }
+    }
+}
