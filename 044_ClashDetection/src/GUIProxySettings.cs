@@ -11,6 +11,7 @@ using ui.text;
 using System;
 using vim;
 using ralveto;
+using Web = amazon.lib.Web;
 
 public class GUIProxySettings : MonoBehaviour
 {

@@ -5,6 +5,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using vim;
 using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Tag management screen. tagsToRemove holds the names awaiting removal or merge between the

@@ -4,6 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using ralveto;
 using static vim.Marker;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Shows the empty-project hint only when no issues exist and no scene is open. While the issue

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ui5;
-using UI.Helpers;
 using UnityEngine.Events;
 using ui6;
 using UnityEngine;

@@ -9,6 +9,7 @@ using ui6;
 using UnityEngine;
 using UnityEngine.Localization;
 using UnityEngine.UI;
+using Group = ui.groups_list.Group;
 
 /// <summary>
 /// Dropdown for choosing a property, grouped as recent, paired and normal entries. Input is

@@ -9,6 +9,7 @@ using ralveto;
 /// Contract for one sheet-view mode: which toolbars, overlays and pins it shows, plus its gesture
 /// handlers and history/next-prev button refresh hooks.
 /// </summary>
+#if ISHEETMODE_REPEAT // repeat of ISheetMode in iControls.cs (the fuller copy; it takes GetMouseOverUiHandler from here)
 public interface ISheetMode
 {
     public void Exit();
@@ -43,6 +44,7 @@ public interface ISheetMode
     public List<IGestureHandler2> GetGestureHandlers();
     public IGestureHandler2 GetMouseOverUiHandler(params IGestureHandler2[] topLevelBlockers);
 }
+#endif
 
 /// <summary>
 /// Base for sheet view modes. Holds the shared sheet state, the evented visibility flags the view

@@ -7,6 +7,8 @@ using UnityEngine;
 using UnityEngine.UI;
 using ui.common;
 using vim;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Context menu with up to three actions (copy, copy all, paste), laid out in iGUI, with a Unity UI

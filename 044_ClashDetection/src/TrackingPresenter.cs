@@ -9,6 +9,7 @@ using UnityEngine;
 using vim;
 using ralveto;
 using static ralveto.Project;
+using Color = UnityEngine.Color;
 /// <summary>
 /// Drives recording and playback of camera tracks; the AudioSource holds either the live microphone
 /// clip or the decoded narration.

@@ -23,6 +23,7 @@ using static ralveto.Utils;
 using EntityID = ralveto.Project.Props5.EntityID;
 using Random = System.Random;
 using Double = System.Double;
+using Debug = UnityEngine.Debug;
 
 /// <summary>
 /// Controller for the transform dialog. It edits a batch of TransformData, one per entity, and

@@ -9,6 +9,7 @@ using ui6;
 using UnityEngine;
 using UnityEngine.Assertions;
 using input2;
+using Group = ui.groups_list.Group;
 
 public class ValuesPicker : MonoBehaviour, IInteractableConsumer
 {

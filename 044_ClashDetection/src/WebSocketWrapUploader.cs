@@ -5,6 +5,7 @@ using static amazon.lib.Web;
 using DorviLin;
 using static DorviLin.RPC;
 using amazon.lib.WebSocketWrap;
+using Web = amazon.lib.Web;
 
 /// <summary>
 /// Web socket whose connection lives in the helper service; data and control messages travel over a

@@ -57,6 +57,7 @@ public interface ISheetMode : ISheetViewMargins, input2.IConsumer
     event System.Action OnMarkupsChanged;
     SheetModeBase.MarkupsData markupsData { get; }
     System.Collections.Generic.List<IGestureHandler2> GetGestureHandlers();
+    IGestureHandler2 GetMouseOverUiHandler(params IGestureHandler2[] topLevelBlockers);
     void RefreshMarkupsOnVisibleMarkersChanged();
     void ZoomInHandler();
     void ZoomOutHandler();

@@ -11,6 +11,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using vim;
 using Object = UnityEngine.Object;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Which image area is shown: a preview texture (Loading/Texture) or a type icon (FileExt/Folder).

@@ -22,7 +22,6 @@ public interface ISheetView : IBasicSheetView, IGestureHandler2, IZoomButtonsHan
 	/// Width divided by height; 1 when the sheet has no extents. Example: extents (800, 400) give
 	/// 2.
 	/// </summary>
-	public float AspectRatio => !HasExtents ? 1 : SheetExtents.x / SheetExtents.y;
 	Rect GetCurrentViewUV();
 	IVectorTexureView GetVectorTexureView();
 	void RefreshRender();

@@ -9,6 +9,7 @@ using UnityEngine;
 using static ralveto.Utils;
 using ralveto;
 using vim;
+using Debug = UnityEngine.Debug;
 
 /// <summary>
 /// Удерживает ссылку на объект загруженного проекта.

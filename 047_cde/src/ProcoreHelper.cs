@@ -20,6 +20,7 @@ using UnityEngine;
 using Attacher = cde.marker.Attacher;
 using Detacher = cde.marker.Detacher;
 using ralveto;
+using Project = amazon.lib.Procore.Project;
 
 public static class ProcoreHelper
 {

@@ -11,6 +11,7 @@ using vim.AppOp;
 using ralveto;
 using static ralveto.Project.Props5;
 using UnityEngine;
+using Web = amazon.lib.Web;
 
 /// <summary>
 /// Singleton MonoBehaviour that forwards project, document and project-list events, keeps the

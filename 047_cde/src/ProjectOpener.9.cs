@@ -10,6 +10,8 @@ using ralveto.db;
 using static ralveto.Utils;
 using vim;
 using vim.AppOp;
+using Debug = UnityEngine.Debug;
+using Web = amazon.lib.Web;
 
 public sealed partial class ProjectOpener : MonoBehaviour
 {

@@ -12,7 +12,7 @@ using UnityEngine;
 /// App-side wrapper over the library revision control for login, logout with sync, cache paths,
 /// update sizes and unsubscribing.
 /// </summary>
-public static class RevisionControl
+public static partial class RevisionControl
 {
     public static bool RestoreTicket(string value, string email, ServerNode region, out ResultInfo resInfo)
     {

@@ -5,7 +5,6 @@ using QualityLevel = settings.QualityLevel;
 using vim;
 using aux;
 using ralveto;
-using QualityLevel = settings.QualityLevel;
 
 public abstract class SettingsServiceBase : MonoBehaviour
 {

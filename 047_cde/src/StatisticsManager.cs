@@ -9,6 +9,7 @@ using DorviLin;
 using Result = amazon.lib.Result;
 using System.Collections;
 using static ralveto.Utils;
+using Debug = UnityEngine.Debug;
 
 
 // Collects data via Statistics class

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using markup;
 using ralveto;
+using static ralveto.Project;
 
 // Export task item
 public sealed class VectorDocumentExportItem

@@ -107,6 +107,8 @@ namespace iGUI
         public void removeElement(iGUIElement element) { if (element != null && element.transform.parent == transform) Destroy(element.gameObject); }
         public void removeAll() { foreach (var i in items) Destroy(i.gameObject); }
         protected virtual void fetchItems() { }
+        protected virtual void beforeDrawItems() { }
+        protected virtual void afterDrawItems() { }
         public override void refreshRect() { base.refreshRect(); foreach (var i in items) i.refreshRect(); }
     }
     public class iGUIPanel : iGUIContainer { }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using AppSetPicker;
 using ui6;
-using UIHelperShared.ColorPicker;
 using UnityEngine;
 using vim;
 using ViewerData.GUI_5.Common.DragNDrop;

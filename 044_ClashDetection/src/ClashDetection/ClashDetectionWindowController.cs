@@ -8,7 +8,6 @@ using ralveto;
 using ClashDetection.TestPanel;
 using ClashDetection.ResultsPanel;
 using Newtonsoft.Json;
-using ClashDetection.Mode;
 
 namespace ClashDetection
 {

@@ -9,6 +9,7 @@ using ui.groups_list;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;
+using Group = ui.groups_list.Group;
 
 namespace Measurements2D
 {

@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using SSet = SignatureSets.SignatureSetsTypes;
 
 namespace SearchSetPickerComponent
 {

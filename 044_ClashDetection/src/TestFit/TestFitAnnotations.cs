@@ -5,6 +5,7 @@ using UnityEngine;
 using UnityEngine.Pool;
 using vim;
 using Vector3 = UnityEngine.Vector3;
+using Color = UnityEngine.Color;
 
 namespace TestFit
 {

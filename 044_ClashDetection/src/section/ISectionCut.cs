@@ -1,6 +1,6 @@
 using System;
 using UnityEngine;
-using static OpenData;
+using static markup.create.OpenData;
 using ui5;
 using UnityEngine.UI;
 using markup.create;

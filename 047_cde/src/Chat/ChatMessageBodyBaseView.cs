@@ -5,6 +5,7 @@ using services;
 using UnityEngine;
 using UnityEngine.UI;
 using ralveto;
+using Web = amazon.lib.Web;
 
 namespace Chat
 {

@@ -12,6 +12,7 @@ using licenses;
 using amazon.lib;
 using System.Threading.Tasks;
 using Localization;
+using Web = amazon.lib.Web;
 
 namespace Evvirel
 {

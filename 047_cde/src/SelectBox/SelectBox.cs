@@ -14,6 +14,7 @@ using vim;
 using Unity.Mathematics;
 using Plane = UnityEngine.Plane;
 using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 
 namespace SelectBox {

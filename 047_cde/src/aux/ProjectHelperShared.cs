@@ -18,6 +18,7 @@ using UnityEngine;
 using UnityEngine.Localization;
 using Application = UnityEngine.Application;
 using Time = UnityEngine.Time;
+using Utils = ralveto.Utils;
 
 namespace aux
 {

@@ -3,6 +3,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.Pool;
 using vim;
+using Debug = UnityEngine.Debug;
 
 namespace aux
 {

@@ -9,6 +9,7 @@ using amazon.lib;
 using ralveto;
 using vim;
 using vim.AppOp;
+using Web = amazon.lib.Web;
 
 namespace aux
 {

@@ -3,6 +3,7 @@ using vim;
 using static ralveto.Project;
 using UnityEngine;
 using Plane = UnityEngine.Plane;
+using Vector3 = UnityEngine.Vector3;
 
 namespace documents
 {

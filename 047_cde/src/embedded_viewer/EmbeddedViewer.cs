@@ -1,7 +1,6 @@
 #nullable enable
 using aux;
 using markup;
-using evvirel;
 using System;
 using UnityEngine;
 using System.Collections.Generic;

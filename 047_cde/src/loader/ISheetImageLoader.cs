@@ -187,7 +187,7 @@ namespace loader
             return error;
         }
 
-        public static string DownloadFileError_NoLogin(NN<vim.Cde.ICde> cde, string optionalFilename = null)
+        public static string DownloadFileError_NoLogin(NN<global::ICde> cde, string optionalFilename = null)
         {
             var error = GetDownloadError(CdeHelper.GetNotLoggedInText(cde), optionalFilename);
             return error;

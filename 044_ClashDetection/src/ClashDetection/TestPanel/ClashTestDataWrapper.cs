@@ -6,7 +6,6 @@ using Date;
 using Evvirel.Clashes;
 using static Evvirel.Clashes.ClashesAPI;
 using SelInspector;
-using Stamps.Models;
 using ui6;
 using UnityEngine;
 using UnityEngine.Pool;

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using static amazon.lib.Forge;
 using UnityEngine;
 using ralveto;
+using Project = amazon.lib.Forge.Project;
 
 namespace integration.forge
 {

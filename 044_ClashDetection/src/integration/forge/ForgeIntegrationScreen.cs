@@ -12,6 +12,7 @@ using UnityEngine.UI;
 using ui5;
 using amazon.lib;
 using ralveto;
+using Project = amazon.lib.Forge.Project;
 
 namespace integration.forge
 {

@@ -5,6 +5,7 @@ using application.logic;
 using aux;
 using loader;
 using ralveto;
+using Project = amazon.lib.Forge.Project;
 
 namespace integration.forge
 {

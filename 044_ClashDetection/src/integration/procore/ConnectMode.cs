@@ -15,6 +15,7 @@ using services;
 
 using UnityEngine.UI;
 using ralveto;
+using Project = amazon.lib.Procore.Project;
 
 namespace integration.procore
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using amazon.lib;
 using static amazon.lib.Procore;
 using ralveto;
+using Project = amazon.lib.Procore.Project;
 
 namespace integration.procore
 {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using static amazon.lib.Procore;
 using ralveto;
+using Project = amazon.lib.Procore.Project;
 
 namespace integration.procore
 {

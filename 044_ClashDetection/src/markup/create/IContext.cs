@@ -1,7 +1,7 @@
 using UnityEngine;
 
 using ralveto;
-using static OpenData;
+using static markup.create.OpenData;
 
 namespace markup.create
 {

@@ -12,6 +12,7 @@ using ui5;
 using UnityEngine;
 using Input2 = input2.Input2;
 using ralveto.db;
+using Responce = amazon.lib.TransferSettings.Responce;
 
 namespace settings.transfer
 {

@@ -6,6 +6,7 @@ using vim;
 using ui;
 using aux;
 using Color = UnityEngine.Color;
+using Vector2 = UnityEngine.Vector2;
 
 namespace ui.clashgroup
 {

@@ -1,6 +1,7 @@
 using UnityEngine;
 
 using vim;
+using Color = UnityEngine.Color;
 
 namespace ui.common
 {

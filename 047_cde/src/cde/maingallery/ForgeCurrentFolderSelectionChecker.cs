@@ -3,6 +3,7 @@ using cde.multioperations;
 using cde.util;
 using System.Collections.Generic;
 using UnityEngine;
+using static amazon.lib.Forge;
 
 namespace cde.maingallery
 {

@@ -1,4 +1,5 @@
 using cde.multioperations;
+using static amazon.lib.Forge;
 
 namespace cde.maingallery
 {

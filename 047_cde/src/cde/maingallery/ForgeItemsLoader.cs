@@ -3,6 +3,7 @@ using amazon.lib;
 using aux;
 using cde.util;
 using ralveto;
+using static amazon.lib.Forge;
 
 namespace cde.maingallery
 {

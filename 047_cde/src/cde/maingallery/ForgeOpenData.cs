@@ -1,5 +1,6 @@
 using amazon.lib;
 using UnityEngine;
+using static amazon.lib.Forge;
 
 namespace cde.maingallery
 {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using cde.multioperations;
+using static amazon.lib.Forge;
 
 namespace cde.maingallery
 {

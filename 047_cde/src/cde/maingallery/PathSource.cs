@@ -7,6 +7,7 @@ using UnityEngine;
 using static ralveto.CDE.Asite;
 using vim;
 using static vim.ProjectExternalLinks;
+using static amazon.lib.CDE.SharePoint;
 
 namespace cde.maingallery
 {

@@ -2,6 +2,7 @@ using cde.multioperations;
 using cde.multioperations.Sharepoint;
 using cde.util;
 using UnityEngine;
+using static amazon.lib.CDE.SharePoint;
 
 namespace cde.maingallery
 {

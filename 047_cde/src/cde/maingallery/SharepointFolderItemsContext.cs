@@ -2,6 +2,7 @@ using System.Collections.Generic;
 
 
 using cde.multioperations;
+using static amazon.lib.CDE.SharePoint;
 
 namespace cde.maingallery
 {

@@ -9,6 +9,7 @@ using RevisionStory;
 using System;
 using static ralveto.Project;
 using ralveto;
+using static amazon.lib.CDE.SharePoint;
 
 namespace cde.maingallery
 {

@@ -4,6 +4,7 @@ using amazon.lib;
 using aux;
 using cde.util;
 using ralveto;
+using static amazon.lib.CDE.SharePoint;
 
 namespace cde.maingallery
 {

@@ -9,6 +9,7 @@ using loader;
 using paramData;
 using RevisionStory;
 using ralveto;
+using static amazon.lib.CDE.SharePoint;
 namespace cde.maingallery
 {
     /// <summary>

@@ -1,3 +1,4 @@
+using static amazon.lib.CDE.SharePoint;
 
 namespace cde.maingallery
 {

@@ -3,6 +3,7 @@ using System.Linq;
 
 
 using cde.multioperations;
+using static amazon.lib.CDE.SharePoint;
 
 namespace cde.maingallery
 {

@@ -2,6 +2,7 @@ using aux;
 using cde.util;
 using System.Collections.Generic;
 using HUD;
+using static amazon.lib.CDE.SharePoint;
 
 
 namespace cde.maingallery {

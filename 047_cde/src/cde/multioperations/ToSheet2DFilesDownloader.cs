@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using aux;
 using loader;
 using @async;
+using static amazon.lib.CDE.SharePoint;
 
 namespace cde.multioperations
 {

@@ -1,3 +1,4 @@
+using static amazon.lib.Forge;
 
 namespace cde.treetrace
 {

@@ -1,4 +1,5 @@
 using cde.maingallery;
+using static amazon.lib.CDE.SharePoint;
 
 namespace cde.treetrace
 {

@@ -1,6 +1,5 @@
 using amazon.lib;
 using System.Collections.Generic;
-using LogTag = RTL.RTLog.LogTag;
 
 namespace cde.util
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using amazon.lib;
+using static amazon.lib.CDE.SharePoint;
 
 namespace cde.util
 {

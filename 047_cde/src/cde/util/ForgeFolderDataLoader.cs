@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using amazon.lib;
 using ralveto;
+using static amazon.lib.Forge;
 
 namespace cde.util
 {

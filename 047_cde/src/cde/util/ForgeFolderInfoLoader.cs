@@ -2,6 +2,7 @@ using amazon.lib;
 using loader;
 using UnityEngine;
 using ralveto;
+using static amazon.lib.Forge;
 
 namespace cde.util
 {

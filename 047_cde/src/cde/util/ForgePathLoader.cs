@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using amazon.lib;
-using LogTag = RTL.RTLog.LogTag;
+using static amazon.lib.Forge;
 
 namespace cde.util
 {

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using static amazon.lib.Forge;
 
 namespace cde.util
 {

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using ralveto;
-using LogTag = RTL.RTLog.LogTag;
+using static amazon.lib.Forge;
 
 namespace cde.util
 {

@@ -1,5 +1,6 @@
 using amazon.lib;
 using System;
+using static amazon.lib.CDE.SharePoint;
 
 namespace cde.util
 {

@@ -1,6 +1,7 @@
 using amazon.lib;
 using System;
 using System.Collections.Generic;
+using static amazon.lib.CDE.SharePoint;
 
 namespace cde.util
 {

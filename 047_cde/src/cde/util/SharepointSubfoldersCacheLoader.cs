@@ -3,6 +3,7 @@ using loader;
 using System;
 using System.Collections.Generic;
 using ralveto;
+using static amazon.lib.CDE.SharePoint;
 
 namespace cde.util
 {

@@ -1,6 +1,7 @@
 using amazon.lib;
 using loader;
 using System.Collections.Generic;
+using static amazon.lib.CDE.SharePoint;
 
 namespace cde.util
 {

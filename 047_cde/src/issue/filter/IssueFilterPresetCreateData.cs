@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using static PresetCore;
+using static issue.PresetCore;
 
 namespace issue.filter
 {

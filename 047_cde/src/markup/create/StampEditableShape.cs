@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using vim;
-using Polygon = Evvirel.Geometry.Polygon;
+using Polygon = markup.Polygon;
 using Color = UnityEngine.Color;
 using Vector2 = UnityEngine.Vector2;
 

@@ -10,6 +10,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using ralveto;
 using vim;
+using Web = amazon.lib.Web;
 
 namespace project.settings
 {

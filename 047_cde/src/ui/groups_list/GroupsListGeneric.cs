@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace ui.groups_list
 {
-	public class GroupsListGeneric<PRESENTER>: IToggleConsumer where PRESENTER: class, IToggleablePresenterInGroup
+	public class GroupsListGeneric<PRESENTER>: IToggleConsumer where PRESENTER: class, IToggleablePresenterInGroup, ui6.ISelectable
 	{
 		private ui6.IListBuilder listBuilder;
 		private UpDownArrowsConsumer arrowsConsumer;

@@ -11,6 +11,8 @@ namespace ui7.styles
         Selected = 3,
         Focus = 4,
         Error = 5,
-        ErrorDisabled = 6
+        ErrorDisabled = 6,
+        // the 044 styled controls' name of the default state
+        Normal = Default
     }
 }

@@ -1,5 +1,6 @@
 using cde.util;
 using issue;
+using static amazon.lib.CDE.SharePoint;
 
 namespace cde.multioperations.Sharepoint;
 

@@ -11,6 +11,7 @@ using static ralveto.Project;
 using System.Threading.Tasks;
 using aux;
 using fts;
+using Web = amazon.lib.Web;
 
 
 namespace documents.v2.filtering

@@ -9,6 +9,7 @@ using ui.groups_list;
 using ui6;
 using UnityEngine;
 using UnityEngine.Pool;
+using Group = ui.groups_list.Group;
 
 namespace documents.v2.infoPanel.multiEditTags
 {
