@@ -393,6 +393,7 @@ namespace UnityEngine
         public static double timeAsDouble => time;
         public static float unscaledTime { get; private set; }
         public static double unscaledTimeAsDouble => unscaledTime;
+        public static double fixedUnscaledTimeAsDouble => unscaledTime;
         public static float deltaTime { get; private set; } = 1f / 60f;
         public static float unscaledDeltaTime { get; private set; } = 1f / 60f;
         public static float smoothDeltaTime => deltaTime;

@@ -84,8 +84,17 @@ namespace UnityEngine
         public GUIStyle verticalScrollbar { get; set; } = new GUIStyle();
         public GUIStyle scrollView { get; set; } = new GUIStyle();
         public GUIStyle[] customStyles { get; set; } = new GUIStyle[0];
+        public GUISettings settings { get; } = new GUISettings();
         public GUIStyle GetStyle(string styleName) => FindStyle(styleName) ?? new GUIStyle();
         public GUIStyle FindStyle(string styleName) { foreach (var s in customStyles) if (s?.name == styleName) return s; return null; }
+    }
+    public sealed class GUISettings
+    {
+        public bool doubleClickSelectsWord { get; set; } = true;
+        public bool tripleClickSelectsLine { get; set; } = true;
+        public Color cursorColor { get; set; } = Color.white;
+        public float cursorFlashSpeed { get; set; } = -1f;
+        public Color selectionColor { get; set; } = new Color(0.5f, 0.5f, 1f);
     }
     public static class GUIUtility
     {
@@ -315,6 +324,8 @@ namespace UnityEngine
         public float speed { get; set; } = 1f;
         public bool applyRootMotion { get; set; }
         public bool isInitialized => true;
+        public bool keepAnimatorStateOnDisable { get; set; }
+        public bool IsInTransition(int layerIndex) => false;
         public void SetTrigger(string name) => p[name] = true;
         public void SetTrigger(int id) => p[id.ToString()] = true;
         public void ResetTrigger(string name) => p.Remove(name);

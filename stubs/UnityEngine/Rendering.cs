@@ -123,6 +123,8 @@ namespace UnityEngine
         public RenderTextureMemoryless memorylessMode { get; set; }
         public VRTextureUsage vrUsage { get; set; }
         public RenderTextureDescriptor descriptor => new RenderTextureDescriptor(width, height, format, depth);
+        public RenderBuffer colorBuffer => default;
+        public RenderBuffer depthBuffer => default;
         public static RenderTexture active { get; set; }
         public bool Create() => true;
         public void Release() { }
@@ -543,6 +545,7 @@ namespace UnityEngine
         public DepthTextureMode depthTextureMode { get; set; }
         public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
         public RenderTexture targetTexture { get; set; }
+        public void SetTargetBuffers(RenderBuffer colorBuffer, RenderBuffer depthBuffer) { }
         public int targetDisplay { get; set; }
         public bool allowHDR { get; set; }
         public bool allowMSAA { get; set; }
@@ -691,6 +694,7 @@ namespace UnityEngine
         public float planeDistance { get; set; } = 100f;
         public bool overrideSorting { get; set; }
         public bool pixelPerfect { get; set; }
+        public bool overridePixelPerfect { get; set; }
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
         public string sortingLayerName { get; set; }
@@ -714,6 +718,7 @@ namespace UnityEngine
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
         public bool ignoreParentGroups { get; set; }
+        public bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => blocksRaycasts;
     }
     public sealed class CanvasRenderer : Component
     {

@@ -7,7 +7,6 @@ using System;
 using System.Linq;
 using aux;
 using UnityEngine;
-using vim;
 
 public class SceneSheet : MonoBehaviour
 {
@@ -21,8 +20,8 @@ public class SceneSheet : MonoBehaviour
     public event Action<Vector3> positionChanged;
 
     public ralveto.Project.Sheet currentSheetDoc { get; private set; }
-    public SSheet currentSSheet => currentSheetDoc?.sheet;
-    public SViewPort sheetPort { get; private set; }
+    public vim.SSheet currentSSheet => currentSheetDoc?.sheet;
+    public vim.SViewPort sheetPort { get; private set; }
 
     private Transform sheetContainer;
     private bool visible;
@@ -53,12 +52,12 @@ public class SceneSheet : MonoBehaviour
     }
 
     /// <summary>Shows the viewport of the sheet where it stands now; lookAtSheet is the camera's concern.</summary>
-    public void SetSheet(ralveto.Project.Sheet doc, SViewPort port, bool lookAtSheet = false)
+    public void SetSheet(ralveto.Project.Sheet doc, vim.SViewPort port, bool lookAtSheet = false)
     {
         SetSheet(doc, port, GetSheetContainer().position, true);
     }
 
-    public void SetSheet(ralveto.Project.Sheet doc, SViewPort port, Vector3 position, bool initAfterLoad = true)
+    public void SetSheet(ralveto.Project.Sheet doc, vim.SViewPort port, Vector3 position, bool initAfterLoad = true)
     {
         currentSheetDoc = doc;
         sheetPort = port;

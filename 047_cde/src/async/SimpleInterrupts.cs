@@ -59,6 +59,8 @@ public interface IAsyncProcess : IDisposable
 public enum IconTypeEnum
 {
 	Information, Error, Warning, Confirmation, Success, None,
+	// the names 044's UIHelper colours interruptions by (a question is a confirmation)
+	INFORMATION = Information, ERROR = Error, WARNING = Warning, QUESTION = Confirmation, NULL = None,
 }
 
 public interface IInterruptHandler

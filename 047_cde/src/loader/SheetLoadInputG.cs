@@ -12,14 +12,14 @@ namespace loader
     {
         public DATA data                    { get; }
         public bool useMulipagedViewer      { get; }
-        public ralveto.Page page                { get; }
+        public global::Page page                { get; }
         public bool tryLoadFirstPage        { get; }
         public ISheetSuccessHandler successHandler { get; }
         public SheetViewType viewType { get; }
         public MarkupsFilterMode pyre2dMode { get; }
         public bool isHalftone { get; }
 
-        public SheetLoadInputG(DATA data, bool useMulipagedViewer, ralveto.Page page, bool tryLoadFirstPage, ISheetSuccessHandler successHandler, SheetViewType viewType, MarkupsFilterMode pyre2dMode, bool isHalftone)
+        public SheetLoadInputG(DATA data, bool useMulipagedViewer, global::Page page, bool tryLoadFirstPage, ISheetSuccessHandler successHandler, SheetViewType viewType, MarkupsFilterMode pyre2dMode, bool isHalftone)
         {
             this.data = data;
             this.useMulipagedViewer = useMulipagedViewer;
