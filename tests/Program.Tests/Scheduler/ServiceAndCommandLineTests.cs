@@ -149,6 +149,9 @@ namespace Program.Tests.Scheduler
         public void ServiceJoinsTheHubOpensItsTaskDatabaseAndAnswersTheGui()
         {
             SignIn();
+            // the service's task database starts empty (runs before may have left tasks in the shared working folder)
+            foreach (var f in new[] { "", "-wal", "-shm", "-journal" })
+                File.Delete(global::Scheduler.Library.Constants.DatabasePath + f);
             service = Process.Start(new ProcessStartInfo("mono", "\"" + Exe("019_SchedulerService", "Evvirel.Scheduler.Service.exe") + "\"")
                 { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
             var log = new StringBuilder();

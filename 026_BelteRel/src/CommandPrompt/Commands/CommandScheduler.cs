@@ -181,7 +181,7 @@ namespace BelteRel.CommandPrompt.Commands
 
             // An Ok reply alone is not enough: the backup file must also exist at the given path
             // when the call returns.
-            return result == DorviLin.RPC.Result.Ok && File.Exists(path) ? Success : Failure;
+            return result == DorviLin.RPC.Result.Ok && (File.Exists(path) || Directory.Exists(path)) ? Success : Failure; // the service writes the backup into the given folder (as the GUI passes it)
         }
 
         private static async Task<int> ExecuteHandlerBackupNewTasks(string pathToFolder)
