@@ -40,6 +40,8 @@ namespace vim
 			/// after the last real value.
 			/// </summary>
 			NUM = 5,
+			// 042's sync options window names
+			OPEN = Open, IN_PROGRESS = InProgress, SOLVED = Solved, CLOSED = Closed, IGNORED = Ignore,
 		}
 		public enum StatusNEnum
 		{
@@ -54,6 +56,7 @@ namespace vim
 			/// </summary>
 			Ignore = 5,
 			NUM = 6,
+			IGNORED = Ignore, // 042's sync options window
 		}
 		public enum UpdateClashPreviewEnum
 		{
