@@ -39,19 +39,19 @@ namespace BribeRo
             // wins, DWFX before DWF before the PDF printers.
             string GetSheetFormat(vim.ExportParams.ExportFlags exportFlags)
 			{
-				if (exportFlags.HasFlag(vim.ExportParams.ExportFlags.DWFX))
+				if (exportFlags.HasFlag(vim.ExportParams.ExportFlags.EF_EXPORT_DWFX))
                     return "DWFX";
                 if (exportFlags.HasFlag(vim.ExportParams.ExportFlags.DWF))
                     return "DWF";
-                if (exportFlags.HasFlag(vim.ExportParams.ExportFlags.NET_DWG_REVIT_PDF))
+                if (exportFlags.HasFlag(vim.ExportParams.ExportFlags.EF_EXPORT_PDF_REVIT))
                     return "Revit PDF";
-                if (exportFlags.HasFlag(vim.ExportParams.ExportFlags.NET_DWG_ADOBE_PDF))
+                if (exportFlags.HasFlag(vim.ExportParams.ExportFlags.EF_EXPORT_PDF_ADOBE))
                     return "Adobe PDF";
-                if (exportFlags.HasFlag(vim.ExportParams.ExportFlags.NET_DWG_BLUEBEAM_PDF))
+                if (exportFlags.HasFlag(vim.ExportParams.ExportFlags.EF_EXPORT_PDF_MS))
                     return "Bluebeam PDF";
-                if (exportFlags.HasFlag(vim.ExportParams.ExportFlags.NET_DWG_BULLZIP_PDF))
+                if (exportFlags.HasFlag(vim.ExportParams.ExportFlags.EF_EXPORT_PDF_BULLZIP))
                     return "Bullzip PDF";
-                if (exportFlags.HasFlag(vim.ExportParams.ExportFlags.NET_DWG_CUTE_PDF))
+                if (exportFlags.HasFlag(vim.ExportParams.ExportFlags.EF_EXPORT_PDF_CUTE))
                     return "CutePDF";
 
 				return null;

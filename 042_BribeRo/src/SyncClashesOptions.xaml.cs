@@ -253,7 +253,7 @@ namespace BribeRo
             {
                 new ComboBoxItemR (){ValueEnum = vim.SyncClashesOptions.StatusREnum.OPEN,        ValueString = PellaTia.Resources.IssueStatus_Open,        ValueColor = new SolidColorBrush(Color.FromRgb(204, 41, 41))},
                 new ComboBoxItemR (){ValueEnum = vim.SyncClashesOptions.StatusREnum.IN_PROGRESS, ValueString = PellaTia.Resources.IssueStatus_InProgress, ValueColor = new SolidColorBrush(Color.FromRgb(255, 140, 25))},
-                new ComboBoxItemR (){ValueEnum = vim.SyncClashesOptions.StatusREnum.SOLVED,      ValueString = PellaTia.Resources.IssueStatus_Solved,      ValueColor = new SolidColorBrush(Color.FromRgb(44, 185, 44))},
+                new ComboBoxItemR (){ValueEnum = vim.SyncClashesOptions.StatusREnum.Solved,      ValueString = PellaTia.Resources.IssueStatus_Solved,      ValueColor = new SolidColorBrush(Color.FromRgb(44, 185, 44))},
                 new ComboBoxItemR (){ValueEnum = vim.SyncClashesOptions.StatusREnum.CLOSED,      ValueString = PellaTia.Resources.IssueStatus_Closed,      ValueColor = new SolidColorBrush(Color.FromRgb(140, 140, 140))},
                 new ComboBoxItemR (){ValueEnum = vim.SyncClashesOptions.StatusREnum.IGNORED,     ValueString = "------",                                       ValueColor = new SolidColorBrush(Color.FromRgb(0, 0, 0))},
             };
@@ -305,17 +305,17 @@ namespace BribeRo
             R2NInProgressApproved = new ViewModelR2NEnum(this, vim.SyncClashesOptions.StatusREnum.IN_PROGRESS, vim.SyncClashesOptions.StatusNEnum.APPROVED, false);
             R2NInProgressResolved = new ViewModelR2NEnum(this, vim.SyncClashesOptions.StatusREnum.IN_PROGRESS, vim.SyncClashesOptions.StatusNEnum.RESOLVED, false);
 
-            N2RSolvedNew      = new ViewModelN2REnum(this, vim.SyncClashesOptions.StatusREnum.SOLVED, vim.SyncClashesOptions.StatusNEnum.NEW, false);
-            N2RSolvedActive   = new ViewModelN2REnum(this, vim.SyncClashesOptions.StatusREnum.SOLVED, vim.SyncClashesOptions.StatusNEnum.ACTIVE, false);
-            N2RSolvedReviewed = new ViewModelN2REnum(this, vim.SyncClashesOptions.StatusREnum.SOLVED, vim.SyncClashesOptions.StatusNEnum.REVIEWED, false);
-            N2RSolvedApproved = new ViewModelN2REnum(this, vim.SyncClashesOptions.StatusREnum.SOLVED, vim.SyncClashesOptions.StatusNEnum.APPROVED, false);
-            N2RSolvedResolved = new ViewModelN2REnum(this, vim.SyncClashesOptions.StatusREnum.SOLVED, vim.SyncClashesOptions.StatusNEnum.RESOLVED, false);
+            N2RSolvedNew      = new ViewModelN2REnum(this, vim.SyncClashesOptions.StatusREnum.Solved, vim.SyncClashesOptions.StatusNEnum.NEW, false);
+            N2RSolvedActive   = new ViewModelN2REnum(this, vim.SyncClashesOptions.StatusREnum.Solved, vim.SyncClashesOptions.StatusNEnum.ACTIVE, false);
+            N2RSolvedReviewed = new ViewModelN2REnum(this, vim.SyncClashesOptions.StatusREnum.Solved, vim.SyncClashesOptions.StatusNEnum.REVIEWED, false);
+            N2RSolvedApproved = new ViewModelN2REnum(this, vim.SyncClashesOptions.StatusREnum.Solved, vim.SyncClashesOptions.StatusNEnum.APPROVED, false);
+            N2RSolvedResolved = new ViewModelN2REnum(this, vim.SyncClashesOptions.StatusREnum.Solved, vim.SyncClashesOptions.StatusNEnum.RESOLVED, false);
 
-            R2NSolvedNew      = new ViewModelR2NEnum(this, vim.SyncClashesOptions.StatusREnum.SOLVED, vim.SyncClashesOptions.StatusNEnum.NEW, false);
-            R2NSolvedActive   = new ViewModelR2NEnum(this, vim.SyncClashesOptions.StatusREnum.SOLVED, vim.SyncClashesOptions.StatusNEnum.ACTIVE, false);
-            R2NSolvedReviewed = new ViewModelR2NEnum(this, vim.SyncClashesOptions.StatusREnum.SOLVED, vim.SyncClashesOptions.StatusNEnum.REVIEWED, false);
-            R2NSolvedApproved = new ViewModelR2NEnum(this, vim.SyncClashesOptions.StatusREnum.SOLVED, vim.SyncClashesOptions.StatusNEnum.APPROVED, false);
-            R2NSolvedResolved = new ViewModelR2NEnum(this, vim.SyncClashesOptions.StatusREnum.SOLVED, vim.SyncClashesOptions.StatusNEnum.RESOLVED, false);
+            R2NSolvedNew      = new ViewModelR2NEnum(this, vim.SyncClashesOptions.StatusREnum.Solved, vim.SyncClashesOptions.StatusNEnum.NEW, false);
+            R2NSolvedActive   = new ViewModelR2NEnum(this, vim.SyncClashesOptions.StatusREnum.Solved, vim.SyncClashesOptions.StatusNEnum.ACTIVE, false);
+            R2NSolvedReviewed = new ViewModelR2NEnum(this, vim.SyncClashesOptions.StatusREnum.Solved, vim.SyncClashesOptions.StatusNEnum.REVIEWED, false);
+            R2NSolvedApproved = new ViewModelR2NEnum(this, vim.SyncClashesOptions.StatusREnum.Solved, vim.SyncClashesOptions.StatusNEnum.APPROVED, false);
+            R2NSolvedResolved = new ViewModelR2NEnum(this, vim.SyncClashesOptions.StatusREnum.Solved, vim.SyncClashesOptions.StatusNEnum.RESOLVED, false);
 
             N2RClosedNew      = new ViewModelN2REnum(this, vim.SyncClashesOptions.StatusREnum.CLOSED, vim.SyncClashesOptions.StatusNEnum.NEW, false);
             N2RClosedActive   = new ViewModelN2REnum(this, vim.SyncClashesOptions.StatusREnum.CLOSED, vim.SyncClashesOptions.StatusNEnum.ACTIVE, false);
@@ -340,7 +340,7 @@ namespace BribeRo
             // whole row in the simple view.
             R2NSimpleOpen       = new ViewModelR2NEnum(this, vim.SyncClashesOptions.StatusREnum.OPEN, vim.SyncClashesOptions.StatusNEnum.ACTIVE, true);
             R2NSimpleInProgress = new ViewModelR2NEnum(this, vim.SyncClashesOptions.StatusREnum.IN_PROGRESS, vim.SyncClashesOptions.StatusNEnum.ACTIVE, true);
-            R2NSimpleSolved     = new ViewModelR2NEnum(this, vim.SyncClashesOptions.StatusREnum.SOLVED, vim.SyncClashesOptions.StatusNEnum.ACTIVE, true);
+            R2NSimpleSolved     = new ViewModelR2NEnum(this, vim.SyncClashesOptions.StatusREnum.Solved, vim.SyncClashesOptions.StatusNEnum.ACTIVE, true);
             R2NSimpleClosed     = new ViewModelR2NEnum(this, vim.SyncClashesOptions.StatusREnum.CLOSED, vim.SyncClashesOptions.StatusNEnum.ACTIVE, true);
 
             // DataContext is set before InitializeComponent so the bindings resolve against a

@@ -1133,7 +1133,7 @@ namespace BribeRo
 					ws.Cells[row, 14].Value = findStampCategoryByAbbr(cache, marker.stamp_abbr);
 					ws.Cells[row, 43].Value = findStampTitleByAbbr(cache, marker.stamp_abbr);
 				}
-				ws.Cells[row, 15].Value = marker.visibility == SMarker.VisibilityEnum.Public ? "true" : "false"; // public visibility
+				ws.Cells[row, 15].Value = marker.visibility == SMarker.VisibilityEnum.All ? "true" : "false"; // public visibility
 				var last_updated = DateTime.MinValue;
 				// "Last updated" is the created time of the last comment in list order. It stays
 				// MinValue when there are no comments.

@@ -2284,9 +2284,8 @@ namespace vim
             PdfSheets = EF_EXPORT_PDF_REVIT, PDF = EF_EXPORT_PDF_REVIT, DWF = EF_EXPORT_DWF_TO_PDF,
             // the scheduler's (020) statistics names for the sheet output formats
             SHEETS_FORMAT_PDF = PDF, SHEETS_FORMAT_DWFX = EF_EXPORT_DWFX, SHEETS_FORMAT_BOTH = SHEETS_FORMAT_PDF | SHEETS_FORMAT_DWFX,
-            // 042's export statistics names for the sheet outputs, and the switch that keeps Revit's own PDF out (next free bit)
-            DWFX = EF_EXPORT_DWFX, NET_DWG_REVIT_PDF = EF_EXPORT_PDF_REVIT, NET_DWG_ADOBE_PDF = EF_EXPORT_PDF_ADOBE, NET_DWG_BLUEBEAM_PDF = EF_EXPORT_PDF_MS,
-            NET_DWG_BULLZIP_PDF = EF_EXPORT_PDF_BULLZIP, NET_DWG_CUTE_PDF = EF_EXPORT_PDF_CUTE, IGNORE_REVIT_PDF = 2048,
+            // 042's export statistics: the switch that keeps Revit's own PDF out (next free bit)
+            IGNORE_REVIT_PDF = 2048,
         }
 
         /// <summary>

@@ -25,8 +25,7 @@ namespace vim
 		// The user's own positionings listed by 034's positioning picker (PositioningUiItem).
 		Custom_1 = 12,
 		Custom_2 = 13,
-		// 042's names: every custom entry of the picker, and no positioning chosen.
-		eCustom = Custom,
+		// 042's name for no positioning chosen.
 		None = -1,
 	}
 

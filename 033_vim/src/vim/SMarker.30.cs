@@ -22,7 +22,6 @@ namespace vim
 		{
 			All      = 0x0,
 			Watchers = 0x1,
-			Public = All, // 042's issue export
 		}
 
 		public enum Field0

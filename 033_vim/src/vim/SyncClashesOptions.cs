@@ -41,7 +41,7 @@ namespace vim
 			/// </summary>
 			NUM = 5,
 			// 042's sync options window names
-			OPEN = Open, IN_PROGRESS = InProgress, SOLVED = Solved, CLOSED = Closed, IGNORED = Ignore,
+			OPEN = Open, IN_PROGRESS = InProgress, CLOSED = Closed, IGNORED = Ignore,
 		}
 		public enum StatusNEnum
 		{

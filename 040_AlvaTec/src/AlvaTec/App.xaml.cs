@@ -60,7 +60,7 @@ namespace AlvaTec
 
             Action act = () => {
                 SendReport();
-                OpAppExit(new ResultInfo(Result.EXCEPTION));
+                OpAppExit(new ResultInfo(Result.Exception));
             };
             act();
         }
@@ -173,14 +173,14 @@ namespace AlvaTec
                             timer.Stop();
                             if (!AppSP.Active)
                             {
-                                OpAppExit(new ResultInfo(Result.EXCEPTION, "AppSP is inactive"));
+                                OpAppExit(new ResultInfo(Result.Exception, "AppSP is inactive"));
                             }
                         };
                         timer.Start();
                     }
                     else
                     {
-                        OpAppExit(new ResultInfo(Result.EXCEPTION, "AppSP is not connected"));
+                        OpAppExit(new ResultInfo(Result.Exception, "AppSP is not connected"));
                     }
                 }));
             });

@@ -34,7 +34,7 @@ namespace BribeRo.Positioning
 
             // All custom entries share eCustom and differ only by name.
             var customItems = Positionings.Deserialize(response.data).list.Select(
-                p => new PositioningUiItem(PositioningType.eCustom, p.Name));
+                p => new PositioningUiItem(PositioningType.Custom, p.Name));
 
             return items.Concat(customItems).ToList();
         }

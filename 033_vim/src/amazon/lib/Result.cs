@@ -328,7 +328,7 @@ namespace amazon.lib
 		ACCEPTED = Ok, ERROR_UNKNOWN = UnknownError, // 018's export answer (Invoker)
 		None = -237, // 015 Asite.2: no answer found yet (its "file not found" until the cache says otherwise)
 		// Names the host bridges use (021 Archicad, 009 Vectorworks, 038 SketchUp).
-		PROTOCOL_ERROR = ProtocolError, STOPED = Failed, Skipped = Skip, Fail = Failed, FailException = Exception, EXCEPTION = Exception, // 040's App
+		PROTOCOL_ERROR = ProtocolError, STOPED = Failed, Skipped = Skip, Fail = Failed, FailException = Exception,
 		// the Revit plug-in's (037) export outcomes
 		InnerSuccess = 20, Warning = 21, Interrupted = UserCancel, CancelledByUser = UserCancel, RevitException = -238,
 		// the export supervisor's (016) exit codes: user_error is an export that ended with notes for the user
