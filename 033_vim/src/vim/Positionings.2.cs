@@ -22,9 +22,10 @@ namespace vim
 		Shared = SharedCoordinates,
 		TrueNorth = 10,
 		SpaceShared = 11,
-		Custom_1 = 12, Custom_2 = 13, // the task editor's (034) names; shown by their own name
-		// 042's names: every custom entry of the picker, and no positioning chosen.
-		eCustom = Custom,
+		// The user's own positionings listed by 034's positioning picker (PositioningUiItem).
+		Custom_1 = 12,
+		Custom_2 = 13,
+		// 042's name for no positioning chosen.
 		None = -1,
 	}
 
