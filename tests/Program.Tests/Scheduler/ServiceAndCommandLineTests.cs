@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using DorviLin;
 using Program.Tests.Hub;
 using Scheduler.Library.RpcServices;
+using vim;
 using Xunit;
 
 namespace Program.Tests.Scheduler
@@ -145,24 +146,30 @@ namespace Program.Tests.Scheduler
                 Assert.Equal("Ok", viewer.LogIn(HubFixture.User, HubFixture.Password, hub.Server.RegionsJson()));
         }
 
-        [Fact]
-        public void ServiceJoinsTheHubOpensItsTaskDatabaseAndAnswersTheGui()
+        private readonly StringBuilder log = new StringBuilder();
+        string Log() { lock (log) return log.ToString(); }
+
+        void StartService()
         {
-            SignIn();
             // the service's task database starts empty (runs before may have left tasks in the shared working folder)
             foreach (var f in new[] { "", "-wal", "-shm", "-journal" })
                 File.Delete(global::Scheduler.Library.Constants.DatabasePath + f);
             service = Process.Start(new ProcessStartInfo("mono", "\"" + Exe("019_SchedulerService", "Evvirel.Scheduler.Service.exe") + "\"")
                 { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-            var log = new StringBuilder();
             service.OutputDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
             service.ErrorDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
             service.BeginOutputReadLine();
             service.BeginErrorReadLine();
-            string Log() { lock (log) return log.ToString(); }
 
             // The service registers at the hub as the scheduler service.
             Assert.NotNull(WaitFor(() => ServiceServer.Singleton.apps.ToArray().FirstOrDefault(a => a.config.type == AppType.SchedulerService), 60000));
+        }
+
+        [Fact]
+        public void ServiceJoinsTheHubOpensItsTaskDatabaseAndAnswersTheGui()
+        {
+            SignIn();
+            StartService();
 
             // The GUI asks it over the hub whether its task cache is ready: the service got the session from the hub,
             // opened (and migrated) its task database.
@@ -198,6 +205,51 @@ namespace Program.Tests.Scheduler
             var missing = Run(exe, "revisions");
             Assert.NotEqual(0, missing.code);
             Assert.Contains("--project", missing.output);
+        }
+
+        [Fact]
+        public void CommandLineBacksUpTheOldTasksAndRestoresThem()
+        {
+            SignIn();
+            // a local project with one scene whose import is scheduled (an "old" task: Mondays, set by the user)
+            var path = ralveto.ProjectReference.MakeFilePath("S_" + Guid.NewGuid().ToString("N").Substring(0, 12));
+            var scheduled = new ImportLocalLocation { cad_file_path = "model.rvt", model_name = "model", export_params = new ExportParams(),
+                days_of_week = ImportLocalLocation.DAY_USER | ImportLocalLocation.DAY_MON, time_of_day = 3600 };
+            string uuid;
+            using (var project = ralveto.Project.OpenOrCreate(path, null))
+            {
+                var rev = project.initProjectV4("Scheduler", null, default);
+                project.SelectRevisonById(rev.id, false);
+                project.Prj4_selectViewerRevision();
+                var cad = project.Prj4_AddCad(new System.Collections.Generic.List<string> { "model.rvt" }, "model");
+                Assert.True(cad.ImportLocalUpdate(scheduled, true));
+                uuid = cad.external_uuid;
+            }
+            StartService();
+            var exe = Exe("026_BelteRel", "BelteRel.exe");
+            var folder = Path.Combine(Path.GetTempPath(), "sched_backup_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+
+            var backup = Run(exe, "scheduler backup-old-tasks --to \"" + folder + "\"");
+            Assert.True(backup.code == 0, backup.output + "\n" + Log());
+            var file = Assert.Single(Directory.GetFiles(folder, "*.bak"));
+
+            // the task is switched off in the project, then the restore gives it back
+            using (var project = ralveto.Project.TryOpen(path))
+            {
+                project.Prj4_selectViewerRevision();
+                var cad = project.Prj5_GetCadsExcludeHierarchy().Single(c => c.external_uuid == uuid);
+                Assert.True(cad.ImportLocalUpdate(new ImportLocalLocation { export_params = new ExportParams() }, true));
+            }
+            var restore = Run(exe, "scheduler restore-old-tasks --from \"" + file + "\"");
+            Assert.True(restore.code == 0, restore.output + "\n" + Log());
+            Assert.Contains(uuid, restore.output);
+            using (var project = ralveto.Project.TryOpen(path))
+            {
+                project.Prj4_selectViewerRevision();
+                var cad = project.Prj5_GetCadsExcludeHierarchy().Single(c => c.external_uuid == uuid);
+                Assert.True(cad.import_local.IsScheduledWithSameSettings(scheduled));
+            }
         }
     }
 }

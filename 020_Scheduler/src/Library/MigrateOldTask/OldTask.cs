@@ -26,7 +26,9 @@ public class OldTask
     /// stored as null.
     /// </summary>
     [SerializedToBytes(typeof(OldTask), nameof(SerializeSettings), nameof(DeserializeSettings))]
-    public ImportLocalLocation TaskSettings { get; set; }
+    [Ignore] public ImportLocalLocation TaskSettings { get; set; }
+    // The served sqlite-net has no SerializedToBytes: this blob column runs the converters.
+    [Column(nameof(TaskSettings))] public byte[] TaskSettingsBlob { get => SerializeSettings(this); set => DeserializeSettings(this, value); }
 
     public OldTask()
     {
