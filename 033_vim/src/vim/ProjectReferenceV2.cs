@@ -15,7 +15,7 @@ namespace vim {
         Cloud = 2,
         REX = 3,
         BIM360 = 4,
-        Local = 5, Bucket, BucketName, File, FilePath, 
+        Local = 5, Bucket, BucketName, File, FilePath = File, // the project picker's FilePath (ProjectItem.ToProjectReferenceV2) is the path the list looks up as File
         // The scheduler's (020) names: a project by its file path, by its cloud uuid, a local one, none.
         LOCAL_PATH = File, UUID = Cloud, Compact = Local, ProjectReferenceSchemaUnknown = EmptySchema,
     }

@@ -44,7 +44,7 @@ namespace Program.Tests.Gui
         };
 
         // The export task the editor builds (TaskDetailsViewModelExtensions.GetExportTask) for a weekly run of one model.
-        internal static ExportTask NightlyExport(string name, Model model)
+        internal static ExportTask NightlyExport(string name, Model model, ProjectReferenceV2? project = null)
         {
             var schedule = new Schedule { Enabled = true };
             schedule.Triggers.Add(new Weekly(new DateTime(2026, 3, 2), new[] { new TimeSpan(2, 30, 0) }, DaysOfTheWeek.Monday | DaysOfTheWeek.Thursday));
@@ -68,7 +68,7 @@ namespace Program.Tests.Gui
                 CustomActions = new PropertyWithTimestamp<ITaskCustomActions> { Value = CustomActionsView.Default },
                 UserNotifications = new PropertyWithTimestamp<ITaskUserNotifications> { Value = UserNotificationsView.Default },
                 Statistics = new TaskStatistics(),
-                ProjectReference = new ProjectReferenceV2 { Schema = ProjectReferenceSchema.FilePath, Value = "/projects/tower" },
+                ProjectReference = project ?? new ProjectReferenceV2 { Schema = ProjectReferenceSchema.FilePath, Value = "/projects/tower" },
             };
         }
 

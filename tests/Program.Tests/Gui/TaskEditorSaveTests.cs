@@ -24,6 +24,8 @@ namespace Program.Tests.Gui
         public bool Start()
         {
             amazon.lib.Web.CheckConnectStart(true);
+            // the projects list of this computer is read from the working folder (as the apps set it up)
+            amazon.lib.RevisionControl.cloudProjectsPath = ralveto.Utils.GlobalConfig.GetWorkingFolder();
             new Thread(() => { while (true) { vim.WorkersQueue.update(); Thread.Sleep(20); } }) { IsBackground = true }.Start();
             ServiceClient.Singleton.Init(new SessionMaster(new AppConfig("SchedulerGui") { type = AppType.SchedulerGui }), ServiceClient.NewAppMirror);
             var done = new ManualResetEventSlim();
@@ -35,6 +37,8 @@ namespace Program.Tests.Gui
             cache = new global::Scheduler.Library.Cache.CacheClientWorker(new CacheClientRpcImplementation());
             cache.StartAsync(CancellationToken.None).Wait(30000);
             for (int i = 0; i < 3000 && !cache.IsReady; i++) Thread.Sleep(20);
+            // the app's start loads the projects list of this computer (App.OnStartup)
+            amazon.lib.RevisionControl.LoadProjectsListAsync().Wait(30000);
             return cache.IsReady;
         }
 
@@ -60,8 +64,10 @@ namespace Program.Tests.Gui
         {
             var upcoming = new global::Scheduler.Gui.ViewModels.UpcomingTasksTableViewModel { Since = since, Until = until };
             if (!upcoming.LoadTasksAsync(cache).Wait(30000)) return new[] { "timeout" };
+            // the project column fills in once each row's project lookup has finished
+            for (int i = 0; i < 500 && upcoming.UpcomingTasks.Any(u => !u.ProjectItemProvider.IsFinished); i++) Thread.Sleep(20);
             return new[] { "dates filter " + upcoming.DatesFilterEnabled }
-                .Concat(upcoming.UpcomingTasks.Select(u => u.TaskName + " " + u.ScheduledDateTime.ToString("yyyy-MM-dd HH:mm")).OrderBy(x => x)).ToArray();
+                .Concat(upcoming.UpcomingTasks.Select(u => u.TaskName + " " + u.ScheduledDateTime.ToString("yyyy-MM-dd HH:mm") + " " + u.ProjectName).OrderBy(x => x)).ToArray();
         }
 
         public void Stop() => ServiceClient.Singleton.End();
@@ -102,13 +108,23 @@ namespace Program.Tests.Gui
             service.BeginErrorReadLine();
             Assert.NotNull(WaitFor(() => ServiceServer.Singleton.apps.ToArray().FirstOrDefault(a => a.config.type == AppType.SchedulerService), 60000));
 
+            // the task's project: a local project on this computer, as the editor's project picker offers it (its folder)
+            using var project = new Importers.ImporterProject("/models/tower.rvt");
+            var projectPath = project.Project.GetProjectReference().FilePath;
+            // a published project (the projects list offers only those)
+            string dbPath = null;
+            project.Project.try_transaction_rollback(dbc => { dbPath = dbc.DatabasePath; return amazon.lib.ResultInfo.Ok; });
+            using (var db = new SQLite.SQLiteConnection(dbPath))
+                db.InsertOrReplace(new ralveto.db.ProjectParamAsBool { id = ralveto.db.ProjectParamType.ProjectPublished, value = true });
+
             editorDomain = AppDomain.CreateDomain("TaskEditor" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
             editor = (RemoteTaskEditor)editorDomain.CreateInstanceAndUnwrap(typeof(RemoteTaskEditor).Assembly.FullName, typeof(RemoteTaskEditor).FullName);
             Assert.True(editor.Start(), "the editor's task cache did not open");
 
             // the task the editor builds for a weekly export of one model (as in SchedulerTaskTests), its save and read back
             global::Scheduler.Library.Constants.InitializeSerializerOptions(TimeZoneInfo.Utc, false);
-            var task = SchedulerTaskTests.NightlyExport("Nightly tower", SchedulerTaskTests.Tower());
+            var task = SchedulerTaskTests.NightlyExport("Nightly tower", SchedulerTaskTests.Tower(),
+                new vim.ProjectReferenceV2 { Schema = vim.ProjectReferenceSchema.FilePath, Value = Path.ChangeExtension(projectPath, null) });
             var saved = editor.Save(TaskDefinition.SerializeToBytes(TaskDiff.Get(task, null).TaskDefinition));
             string Log() { lock (log) return log.ToString(); }
             Assert.True(saved == "Ok", saved + "\n" + Log());
@@ -117,9 +133,10 @@ namespace Program.Tests.Gui
             Assert.NotNull(stored);
             SchedulerTaskTests.AssertSameTask(task, TaskDefinition.Deserialize(stored).ParseProto());
 
-            // job 3 (a rule of the upcoming runs): the scheduler app loads the service's enabled task (its date filter turns
-            // on), yet a task whose project cannot be found on this computer lists no runs
-            Assert.Equal(new[] { "dates filter True" }, editor.Upcoming(new DateTime(2027, 1, 4), new DateTime(2027, 1, 10)));
+            // job 3: the scheduler app's upcoming runs list the service's enabled task on its weekdays (Monday and
+            // Thursday at 02:30) within the dates picked, with the task's project
+            Assert.Equal(new[] { "dates filter True", "Nightly tower 2027-01-04 02:30 Importers", "Nightly tower 2027-01-07 02:30 Importers" },
+                editor.Upcoming(new DateTime(2027, 1, 4), new DateTime(2027, 1, 10)));
         }
     }
 }

@@ -21,9 +21,11 @@ namespace amazon.lib
 
         /// <summary>Guards projectsList.</summary>
         static readonly object _listLocker = new object();
-        static List<ProjectItem> m_projectsList;
+        /// <summary>The list once a load has begun since the last logout, null before: a lookup of the list
+        /// (made at login) must not count as a load (loadProjectsListPrivate loads only while it is null).</summary>
+        static List<ProjectItem> m_projectsList => projectsList_worker == null ? null : projectsList;
         /// <summary>The current user's projects, filled by Work_GetProjectsList; guarded by _listLocker.</summary>
-        static List<ProjectItem> projectsList => m_projectsList ?? (m_projectsList = new List<ProjectItem>());
+        static readonly List<ProjectItem> projectsList = new List<ProjectItem>();
         /// <summary>The running (or last) project-list load; null before the first load and after logout.</summary>
         static Worker projectsList_worker;
 
