@@ -70,6 +70,29 @@ namespace Program.Tests.Gui
                 .Concat(upcoming.UpcomingTasks.Select(u => u.TaskName + " " + u.ScheduledDateTime.ToString("yyyy-MM-dd HH:mm") + " " + u.ProjectName).OrderBy(x => x)).ToArray();
         }
 
+        /// <summary>Job 3: a failed run of the task recorded by the service (a runner's TaskRunEvent Add), then the
+        /// scheduler app's history tab (HistoryTableViewModel) loaded and its state filter picked.</summary>
+        public string[] History(byte[] taskDefinition)
+        {
+            var now = DateTime.Now;
+            var run = new global::Scheduler.Proto.TaskRun
+            {
+                Uuid = Guid.NewGuid().ToString(),
+                Header = new TaskRunHeader { Definition = TaskDefinition.Deserialize(taskDefinition), TriggerKind = TaskRunTriggerKind.Trigger, ScheduledTime = now.AddMinutes(-10), CreatedAt = now.AddMinutes(-10) },
+                State = new TaskRunState { State = TaskRunStateEnum.Failure, StartTime = now.AddMinutes(-10), EndTime = now.AddMinutes(-5), ModifiedAt = now, ErrorMessage = "model not found" },
+            };
+            var t = cache.OnTaskRunEventAsync(ctx, new TaskRunEventArgs { TaskRun = run, Operation = TaskRunOperationType.Add });
+            if (!t.Wait(30000) || !t.Result.IsOk) return new[] { "run not recorded " + (t.IsCompleted ? t.Result.ToString() : "timeout") };
+            var history = new global::Scheduler.Gui.ViewModels.HistoryTableViewModel(cache);
+            history.IsActive = true;
+            if (!history.LoadTaskRunsAsync().Wait(30000)) return new[] { "timeout" };
+            // turning the tab active starts a load of its own (the call above is skipped while that one runs)
+            for (int i = 0; i < 500 && history.TaskRunsTableVm.TaskRuns.Count == 0; i++) Thread.Sleep(20);
+            history.FilterVm.SelectedStates = new System.Collections.Generic.List<TaskRunStateEnum> { TaskRunStateEnum.Failure };
+            return history.TaskRunsTableVm.TaskRuns.Select(r => r.TaskName + " failed " + (r.State == TaskRunStateEnum.Failure) + " " + (r.Uuid == run.Uuid))
+                .Concat(new[] { "filter failed " + history.TaskRunsTableVm.Filter.States.SequenceEqual(new[] { TaskRunStateEnum.Failure }) }).ToArray();
+        }
+
         public void Stop() => ServiceClient.Singleton.End();
     }
 
@@ -137,6 +160,8 @@ namespace Program.Tests.Gui
             // Thursday at 02:30) within the dates picked, with the task's project
             Assert.Equal(new[] { "dates filter True", "Nightly tower 2027-01-04 02:30 Importers", "Nightly tower 2027-01-07 02:30 Importers" },
                 editor.Upcoming(new DateTime(2027, 1, 4), new DateTime(2027, 1, 10)));
+            // and its history: the run the service recorded, with the state filter picked on the filter bar
+            Assert.Equal(new[] { "Nightly tower failed True True", "filter failed True" }, editor.History(TaskDefinition.SerializeToBytes(TaskDiff.Get(task, null).TaskDefinition)));
         }
     }
 }
