@@ -121,7 +121,7 @@ namespace Program.Tests.TeklaJobs
             var dir = Path.Combine(StructuresInstallation.BinFolder, "applications", "Tekla", "Model", "DPMPrinter");
             Directory.CreateDirectory(dir);
             File.Copy(printer, Path.Combine(dir, "DPMPrinterCommand.exe"));
-            File.Copy(printer, Path.Combine(StructuresInstallation.BinFolder, "applications\\Tekla\\Model\\DPMPrinter\\DPMPrinterCommand.exe"));
+            File.Copy(printer, Path.Combine(StructuresInstallation.BinFolder, "applications\\Tekla\\Model\\DPMPrinter\\DPMPrinterCommand.exe"), true); // one file with the first under MONO_IOMAP (.ci/run)
             // the product's location (machine-wide in Mono's registry): set once, to a shared folder, when not set
             string location;
             using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Evvirel SA\Beldelin"))
