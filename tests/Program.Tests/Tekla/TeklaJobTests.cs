@@ -130,7 +130,7 @@ namespace Program.Tests.TeklaJobs
                 if (string.IsNullOrEmpty(location))
                     key.SetValue("Location", location = Path.Combine(Path.GetTempPath(), "EvvirelInstall"));
             }
-            Directory.CreateDirectory(location);
+            Directory.CreateDirectory(Path.Combine(location, "Bin")); // where Bin\ leads under MONO_IOMAP
             var options = Path.Combine(location, @"Bin\PdfPrintOptions.xml");
             if (!File.Exists(options))
                 File.WriteAllText(options, "<PdfPrintOptions />");
