@@ -43,13 +43,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsNull => m_db == null || m_handle == 0;
         public bool IsValid => !IsNull && m_db.Contains(m_handle);
         public bool IsErased => !IsNull && m_db.Find(m_handle) is DBObject o && o.IsErased;
-        public bool IsEffectivelyErased => IsErased;
-        public bool IsResident => IsValid;
         public Handle Handle => new Handle(m_handle);
         public Database Database => m_db;
-        public Database OriginalDatabase => m_db;
         public IntPtr OldIdPtr => new IntPtr(m_handle);
-        public long OldId => m_handle;
         public RXClass ObjectClass => IsNull ? null : m_db.Find(m_handle)?.GetRXClass();
         public DBObject GetObject(OpenMode mode) => GetObject(mode, false);
         public DBObject GetObject(OpenMode mode, bool openErased)
@@ -93,7 +89,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             MaxPoint = new Point3d(Math.Max(MaxPoint.X, p.X), Math.Max(MaxPoint.Y, p.Y), Math.Max(MaxPoint.Z, p.Z));
         }
         private bool m_set;
-        public void AddExtents(Extents3d e) { AddPoint(e.MinPoint); AddPoint(e.MaxPoint); }
         public void TransformBy(Matrix3d m)
         {
             var a = MinPoint; var b = MaxPoint; m_set = false; MinPoint = MaxPoint = Point3d.Origin;
@@ -147,13 +142,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Handle Handle => ObjectId.Handle;
         public bool IsErased { get; private set; }
         public bool IsWriteEnabled { get; private set; } = true;
-        public bool IsReadEnabled => true;
-        public bool IsNewObject => ObjectId.IsNull;
         public ObjectId ExtensionDictionary { get; private set; }
         public override bool IsPersistent => !ObjectId.IsNull;
 
         public void UpgradeOpen() { IsWriteEnabled = true; }
-        public void DowngradeOpen() { }
         public void Erase() => Erase(true);
         public void Erase(bool erasing) { IsErased = erasing; }
         public void Close() { }
@@ -186,7 +178,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 }
             }
         }
-        public ResultBuffer GetXDataForApplication(string appName) => m_xdata.TryGetValue(appName, out var rb) ? rb : null;
     }
 
     /// <summary>The in-memory drawing: all objects by handle, with the standard tables and dictionaries.</summary>
@@ -258,7 +249,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Clayer { get; set; }
         /// <summary>The drawing's GeoLocationData, or Null when it has none.</summary>
         public ObjectId GeoDataObject { get; internal set; }
-        public ObjectId ByLayerLinetype => ObjectId.Null;
         public string Filename { get; set; } = "";
         public string OriginalFileName { get; set; } = "";
         public UnitsValue Insunits { get; set; }
@@ -267,12 +257,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Extmax { get; set; } = Point3d.Origin;
         public Point2d Plimmin { get; set; } = Point2d.Origin;
         public Point2d Plimmax { get; set; } = new Point2d(420, 297);
-        public bool XrefEditEnabled { get; set; } = true;
-        public bool IsPartiallyOpened => false;
         public DatabaseSummaryInfo SummaryInfo { get; set; } = new DatabaseSummaryInfo();
         public int ApproxNumObjects => m_objects.Count;
 
-        public void SetVariable(string name, object value) => m_vars[name] = value;
         public object GetVariable(string name) => m_vars.TryGetValue(name, out var v) ? v : null;
 
         public ObjectId GetObjectId(bool createIfNotFound, Handle objHandle, int identifier)
@@ -327,13 +314,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Title { get; set; } = "";
         public string Subject { get; set; } = "";
         public string Author { get; set; } = "";
-        public string Keywords { get; set; } = "";
         public string Comments { get; set; } = "";
-        public string LastSavedBy { get; set; } = "";
         public string RevisionNumber { get; set; } = "";
-        public string HyperlinkBase { get; set; } = "";
         public Dictionary<string, string> CustomProperties { get; } = new Dictionary<string, string>();
-        public IDictionaryEnumerator CustomPropertyTable => new Hashtable(CustomProperties).GetEnumerator();
     }
 
     public static class HostApplicationServices
@@ -346,7 +329,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public string FindFile(string fileName, Database db, FindFileHint hint) => System.IO.File.Exists(fileName) ? fileName : throw new Runtime.Exception(ErrorStatus.FileNotFound);
         public string UserRegistryProductRootKey { get; set; } = @"Software\Autodesk\AutoCAD\R24.0\ACAD-4101:409";
-        public string MachineRegistryProductRootKey { get; set; } = @"Software\Autodesk\AutoCAD\R24.0\ACAD-4101:409";
         public string Product => "AutoCAD";
         public string Program => "acad";
         public string CompanyName => "Autodesk";
@@ -361,12 +343,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal TransactionManager(Database db) { m_db = db; }
         public Transaction StartTransaction() { var t = new Transaction(this); m_stack.Push(t); return t; }
         public OpenCloseTransaction StartOpenCloseTransaction() => new OpenCloseTransaction(null);
-        public Transaction TopTransaction => m_stack.Count > 0 ? m_stack.Peek() : null;
-        public int NumberOfActiveTransactions => m_stack.Count;
         internal void End(Transaction t) { if (m_stack.Count > 0 && m_stack.Peek() == t) m_stack.Pop(); }
         public DBObject GetObject(ObjectId id, OpenMode mode) => id.GetObject(mode);
-        public void QueueForGraphicsFlush() { }
-        public void FlushGraphics() { }
     }
 
     /// <summary>Objects opened in a transaction are the live objects; Abort undoes nothing in the stand-in,
@@ -431,8 +409,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public abstract class SymbolTableRecord : DBObject
     {
         public string Name { get; set; } = "";
-        public bool IsDependent => Name.Contains("|");
-        public bool IsResolved => true;
     }
 
     public sealed class BlockTable : SymbolTable { }
@@ -450,7 +426,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
     public sealed class LinetypeTableRecord : SymbolTableRecord
     {
-        public string AsciiDescription { get; set; } = "";
     }
     public sealed class RegAppTableRecord : SymbolTableRecord { }
 
@@ -485,13 +460,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsFrozen { get; set; }
         public bool IsHidden { get; set; }
         public bool IsLocked { get; set; }
-        public bool IsPlottable { get; set; } = true;
-        public ObjectId LinetypeObjectId { get; set; }
         public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
         public ObjectId MaterialId { get; set; }
         public Colors.Transparency Transparency { get; set; }
         public string Description { get; set; } = "";
-        public bool IsUsed => true;
     }
 
     public enum XrefStatus { NotAnXref = 0, Resolved = 1, Unloaded = 2, Unreferenced = 3, FileNotFound = 4, Unresolved = 5 }
@@ -515,7 +487,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public XrefStatus XrefStatus { get; set; } = XrefStatus.NotAnXref;
         public Database XrefDatabase { get; set; }
         public string Comments { get; set; } = "";
-        public bool HasAttributeDefinitions { get; set; }
 
         public ObjectId AppendEntity(Entity entity)
         {
@@ -528,7 +499,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return id;
         }
         public ObjectIdCollection GetBlockReferenceIds(bool directOnly, bool forceValidity) => new ObjectIdCollection(m_references.Where(i => !i.IsErased).ToArray());
-        public ObjectIdCollection GetAnonymousBlockIds() => new ObjectIdCollection();
         public IEnumerator<ObjectId> GetEnumerator() => m_entities.Where(i => !i.IsErased).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -537,7 +507,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly List<XrefGraphNode> m_nodes = new List<XrefGraphNode>();
         internal void Add(XrefGraphNode n) => m_nodes.Add(n);
-        public int NumNodes => m_nodes.Count;
         public XrefGraphNode RootNode => m_nodes.Count > 0 ? m_nodes[0] : null;
         public XrefGraphNode GetXrefNode(int index) => m_nodes[index];
         public XrefGraphNode GetXrefNode(string name) => m_nodes.FirstOrDefault(n => n.Name == name);
@@ -557,7 +526,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsNested => false;
         public int NumOut => m_children.Count;
         public XrefGraphNode Out(int index) => m_children[index];
-        public int NumIn => 0;
     }
 
     public struct DBDictionaryEntry
@@ -593,7 +561,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return value.ObjectId;
         }
         public void Remove(string key) => m_entries.RemoveAll(e => string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase));
-        public string NameAt(ObjectId id) => m_entries.FirstOrDefault(e => e.Value == id).Key;
         public IEnumerator<DBDictionaryEntry> GetEnumerator() => m_entries.Where(e => !e.Value.IsErased).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -608,15 +575,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public PlotSettings() { }
         public PlotSettings(bool modelType) { ModelType = modelType; }
         public bool ModelType { get; set; }
-        public string PlotSettingsName { get; set; } = "";
         public string PlotConfigurationName { get; set; } = "None";
         public string CanonicalMediaName { get; set; } = "ISO_A3_(420.00_x_297.00_MM)";
         public string CurrentStyleSheet { get; set; } = "";
         public PlotRotation PlotRotation { get; set; }
         public PlotType PlotType { get; set; } = PlotType.Layout;
         public PlotPaperUnit PlotPaperUnits { get; set; } = PlotPaperUnit.Millimeters;
-        public Point2d PlotPaperSize { get; set; } = new Point2d(420, 297);
-        public Extents2d PlotPaperMargins { get; set; }
         public Extents2d PlotWindowArea { get; set; }
         public bool PlotCentered { get; set; }
         public bool UseStandardScale { get; set; } = true;
@@ -641,16 +605,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             ps.PlotConfigurationName = plotDeviceName;
             if (mediaName != null) ps.CanonicalMediaName = mediaName;
         }
-        public void SetCanonicalMediaName(PlotSettings ps, string mediaName) => ps.CanonicalMediaName = mediaName;
-        public void SetPlotType(PlotSettings ps, PlotType t) => ps.PlotType = t;
-        public void SetPlotWindowArea(PlotSettings ps, Extents2d w) => ps.PlotWindowArea = w;
-        public void SetPlotRotation(PlotSettings ps, PlotRotation r) => ps.PlotRotation = r;
-        public void SetPlotCentered(PlotSettings ps, bool c) => ps.PlotCentered = c;
-        public void SetUseStandardScale(PlotSettings ps, bool u) => ps.UseStandardScale = u;
-        public void SetStdScaleType(PlotSettings ps, StdScaleType t) => ps.StdScaleType = t;
-        public void SetPlotPaperUnits(PlotSettings ps, PlotPaperUnit u) => ps.PlotPaperUnits = u;
-        public void SetCurrentStyleSheet(PlotSettings ps, string s) => ps.CurrentStyleSheet = s;
-        public void RefreshLists(PlotSettings ps) { }
         public System.Collections.Specialized.StringCollection GetPlotDeviceList()
             => new System.Collections.Specialized.StringCollection { "None", "DWF6 ePlot.pc3", "PublishToWeb PNG.pc3", "DWG To PDF.pc3" };
         public System.Collections.Specialized.StringCollection GetCanonicalMediaNameList(PlotSettings ps)
@@ -662,7 +616,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Layout() : base(false) { }
         public string LayoutName { get; set; } = "";
         public int TabOrder { get; set; }
-        public bool TabSelected { get; set; }
         public ObjectId BlockTableRecordId { get; set; }
         public Point2d Limits { get; set; }
         public Extents3d Extents { get; set; }
@@ -706,9 +659,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 LayoutSwitched?.Invoke(this, new LayoutEventArgs(l.ObjectId, value));
             }
         }
-        public int LayoutCount => Layouts.Count;
         public bool LayoutExists(string name) => Layouts.Contains(name);
-        public ObjectId GetLayoutId(string name) => Layouts.Contains(name) ? Layouts.GetAt(name) : ObjectId.Null;
         public ObjectId CreateLayout(string name)
         {
             if (LayoutExists(name)) throw new Runtime.Exception(ErrorStatus.DuplicateKey, name);

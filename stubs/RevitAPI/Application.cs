@@ -35,28 +35,20 @@ namespace Autodesk.Revit.ApplicationServices
         public LanguageType Language { get; set; } = LanguageType.English_USA;
         public ProductType Product { get; set; } = ProductType.Revit;
         public string RecordingJournalFilename { get; set; } = "";
-        public string CurrentUserAddinsLocation { get; set; } = "";
-        public string AllUsersAddinsLocation { get; set; } = "";
-        public bool IsLateAddinLoading { get; set; }
         public event EventHandler<DocumentOpenedEventArgs> DocumentOpened;
-        public event EventHandler<DocumentOpeningEventArgs> DocumentOpening;
         public event EventHandler<DocumentClosingEventArgs> DocumentClosing;
         public event EventHandler<DocumentClosedEventArgs> DocumentClosed;
         public event EventHandler<DocumentCreatedEventArgs> DocumentCreated;
         public event EventHandler<DocumentSavedAsEventArgs> DocumentSavedAs;
-        public event EventHandler<DocumentSavedEventArgs> DocumentSaved;
         public event EventHandler<DocumentChangedEventArgs> DocumentChanged;
         public event EventHandler<FailuresProcessingEventArgs> FailuresProcessing;
         public event EventHandler<DocumentWorksharingEnabledEventArgs> DocumentWorksharingEnabled;
-        public event EventHandler<DocumentSynchronizedWithCentralEventArgs> DocumentSynchronizedWithCentral;
 
         /// <summary>The session's UI half (a UIControlledApplication) and active UIDocument, shared by the UIApplications made over it.</summary>
         internal object UiSession, ActiveUiDocument;
         internal void RaiseOpened(Document d) => DocumentOpened?.Invoke(this, new DocumentOpenedEventArgs(d));
         internal void RaiseClosing(Document d) => DocumentClosing?.Invoke(this, new DocumentClosingEventArgs(d));
         internal void RaiseClosed(int id) => DocumentClosed?.Invoke(this, new DocumentClosedEventArgs(id));
-        internal void RaiseSavedAs(Document d, string original) => DocumentSavedAs?.Invoke(this, new DocumentSavedAsEventArgs(d, original));
-        internal void RaiseFailures(FailuresAccessor a) => FailuresProcessing?.Invoke(this, new FailuresProcessingEventArgs(a));
     }
 
     public partial class Application : ControlledApplication
@@ -70,12 +62,8 @@ namespace Autodesk.Revit.ApplicationServices
         public DocumentSet Documents => OpenDocuments;
         internal DocumentSet OpenDocuments { get; } = new DocumentSet();
         public string Username { get; set; } = Environment.UserName;
-        public string LoginUserId { get; set; } = "";
         public bool IsLoggedIn { get; set; }
         public string ExecutablePath { get; set; } = AppDomain.CurrentDomain.BaseDirectory;
-        public string SharedParametersFilename { get; set; } = "";
-        public double ShortCurveTolerance => 0.00256;
-        public double VertexTolerance => 0.0005;
         public Autodesk.Revit.Creation.Application Create => new Autodesk.Revit.Creation.Application(this);
         readonly List<Autodesk.Revit.DB.Visual.Asset> _assets = new List<Autodesk.Revit.DB.Visual.Asset>();
         public IList<Autodesk.Revit.DB.Visual.Asset> GetAssets(Autodesk.Revit.DB.Visual.AssetType type) => _assets.Where(a => a.AssetType == type).ToList();
@@ -105,8 +93,6 @@ namespace Autodesk.Revit.ApplicationServices
             RaiseClosed(d.GetHashCode());
         }
         public static void DoEvents() { }
-        public void PurgeReleasedAPIObjects() { }
-        public FailureDefinitionRegistry GetFailureDefinitionRegistry() => new FailureDefinitionRegistry();
     }
     public partial class FailureDefinitionRegistry { }
 }
@@ -152,7 +138,6 @@ namespace Autodesk.Revit.DB.Events
     public partial class DocumentChangedEventArgs : RevitAPIEventArgs
     {
         public Document GetDocument() => null;
-        public ICollection<ElementId> GetModifiedElementIds() => new List<ElementId>();
     }
     public partial class DocumentWorksharingEnabledEventArgs : RevitAPIEventArgs
     {
@@ -167,7 +152,6 @@ namespace Autodesk.Revit.DB.Events
         public FailuresAccessor GetFailuresAccessor() => _accessor;
         public FailureProcessingResult ProcessingResult { get; private set; } = FailureProcessingResult.Continue;
         public void SetProcessingResult(FailureProcessingResult r) => ProcessingResult = r;
-        public FailureProcessingResult GetProcessingResult() => ProcessingResult;
     }
 }
 
@@ -222,7 +206,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public static Schema Lookup(Guid guid) => _all.TryGetValue(guid, out var s) ? s : null;
         internal static void Register(Schema s) => _all[s.GUID] = s;
         public Field GetField(string name) => Fields.FirstOrDefault(f => f.FieldName == name);
-        public IList<Field> ListFields() => Fields;
     }
     public enum AccessLevel { Public, Vendor, Application }
     public partial class FieldBuilder { }
@@ -230,12 +213,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     {
         readonly Schema _schema;
         public SchemaBuilder(Guid guid) { _schema = new Schema(guid, ""); }
-        public SchemaBuilder SetSchemaName(string name) { _name = name; return this; }
         string _name;
-        public SchemaBuilder SetReadAccessLevel(AccessLevel l) => this;
-        public SchemaBuilder SetWriteAccessLevel(AccessLevel l) => this;
-        public SchemaBuilder SetVendorId(string id) => this;
-        public FieldBuilder AddSimpleField(string name, Type type) { _schema.Fields.Add(new Field(name, type)); return new FieldBuilder(); }
         public Schema Finish()
         {
             var s = new Schema(_schema.GUID, _name ?? "");
@@ -273,6 +251,5 @@ namespace Autodesk.Revit.Creation
     {
         internal Application(Autodesk.Revit.ApplicationServices.Application app) { }
         public Options NewGeometryOptions() => new Options();
-        public XYZ NewXYZ(double x, double y, double z) => new XYZ(x, y, z);
     }
 }

@@ -51,7 +51,6 @@ namespace Autodesk.Revit.UI
     {
         public ExternalCommandData(UIApplication application) { Application = application; }
         public UIApplication Application { get; }
-        public IDictionary<string, string> JournalData { get; } = new Dictionary<string, string>();
         public View View => Application.ActiveUIDocument?.ActiveView;
     }
 
@@ -66,7 +65,6 @@ namespace Autodesk.Revit.UI
         public Autodesk.Revit.ApplicationServices.ControlledApplication ControlledApplication { get; }
         public IntPtr MainWindowHandle { get; set; }
         public bool IsViewerModeActive { get; set; }
-        public string ActiveAddInId { get; set; }
         internal readonly List<string> Tabs = new List<string>();
         internal readonly List<RibbonPanel> Panels = new List<RibbonPanel>();
         public void CreateRibbonTab(string name)
@@ -83,7 +81,6 @@ namespace Autodesk.Revit.UI
         public event EventHandler<IdlingEventArgs> Idling;
         public event EventHandler<DialogBoxShowingEventArgs> DialogBoxShowing;
         public event EventHandler<ThemeChangedEventArgs> ThemeChanged;
-        public event EventHandler<ApplicationClosingEventArgs> ApplicationClosing;
         internal void RaiseViewActivated(UIApplication app, View previous, View current) =>
             ViewActivated?.Invoke(app, new ViewActivatedEventArgs(current?.Document, previous, current));
         internal void RaiseIdling(UIApplication app) => Idling?.Invoke(app, new IdlingEventArgs());
@@ -102,8 +99,6 @@ namespace Autodesk.Revit.UI
         /// <summary>The session's active document: every UIApplication over the same application sees the same one.</summary>
         public UIDocument ActiveUIDocument { get => Application.ActiveUiDocument as UIDocument; private set => Application.ActiveUiDocument = value; }
         public IntPtr MainWindowHandle { get; set; }
-        public Rectangle MainWindowExtents => new Rectangle(0, 0, 1920, 1080);
-        public Rectangle DrawingAreaExtents => new Rectangle(0, 0, 1600, 900);
         public bool IsViewerModeActive => false;
         public UIDocument OpenAndActivateDocument(string path) => Activate(Application.Open(path));
         public UIDocument OpenAndActivateDocument(ModelPath path, OpenOptions options, bool detachAndPrompt) =>
@@ -131,9 +126,7 @@ namespace Autodesk.Revit.UI
             Controlled.RaiseDialog(this, e);
             return e.Result;
         }
-        public bool PostCommand(RevitCommandId id) { Posted.Add(id); return true; }
         internal readonly List<RevitCommandId> Posted = new List<RevitCommandId>();
-        public bool CanPostCommand(RevitCommandId id) => true;
         public event EventHandler<IdlingEventArgs> Idling { add => Controlled.Idling += value; remove => Controlled.Idling -= value; }
         public event EventHandler<ViewActivatedEventArgs> ViewActivated { add => Controlled.ViewActivated += value; remove => Controlled.ViewActivated -= value; }
         public event EventHandler<DialogBoxShowingEventArgs> DialogBoxShowing { add => Controlled.DialogBoxShowing += value; remove => Controlled.DialogBoxShowing -= value; }
@@ -147,8 +140,6 @@ namespace Autodesk.Revit.UI
     {
         RevitCommandId(string name) { Name = name; }
         public string Name { get; }
-        public static RevitCommandId LookupCommandId(string name) => new RevitCommandId(name);
-        public static RevitCommandId LookupPostableCommandId(PostableCommand c) => new RevitCommandId(c.ToString());
     }
     public enum PostableCommand { Default3DView, CloseHiddenWindows, ExitRevit, Save }
 
@@ -186,7 +177,6 @@ namespace Autodesk.Revit.UI
         /// <summary>The elements last shown (zoomed to) in the active view.</summary>
         public IList<ElementId> Shown { get; private set; } = new List<ElementId>();
         public void RequestViewChange(View view) => ActiveView = view;
-        public bool SaveAndClose() { Document.Save(); return Document.Close(); }
     }
     public partial class Application
     {
@@ -221,10 +211,8 @@ namespace Autodesk.Revit.UI
         public string AssemblyName { get; }
         public string ClassName { get; }
         public string ToolTip { get; set; }
-        public string LongDescription { get; set; }
         public System.Windows.Media.ImageSource Image { get; set; }
         public System.Windows.Media.ImageSource LargeImage { get; set; }
-        public string AvailabilityClassName { get; set; }
     }
     public partial class RibbonItem
     {
@@ -256,7 +244,6 @@ namespace Autodesk.Revit.UI
             return b;
         }
         public IList<RibbonItem> GetItems() => _items;
-        public void AddSeparator() { }
     }
 
     public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8, CommandLink1 = 1001, CommandLink2, CommandLink3, CommandLink4 }
@@ -271,15 +258,10 @@ namespace Autodesk.Revit.UI
         public string Title { get; }
         public string MainInstruction { get; set; }
         public string MainContent { get; set; }
-        public string FooterText { get; set; }
         public string ExpandedContent { get; set; }
-        public string VerificationText { get; set; }
         public TaskDialogCommonButtons CommonButtons { get; set; } = TaskDialogCommonButtons.Close;
         public TaskDialogResult DefaultButton { get; set; } = TaskDialogResult.None;
-        public TaskDialogIcon MainIcon { get; set; }
-        public bool AllowCancellation { get; set; }
         public string Id { get; set; }
-        public bool WasVerificationChecked() => false;
         public void AddCommandLink(TaskDialogCommandLinkId id, string text) { }
         public void AddCommandLink(TaskDialogCommandLinkId id, string text, string more) { }
         public TaskDialogResult Show()
@@ -303,7 +285,6 @@ namespace Autodesk.Revit.UI.Selection
         internal Selection(Document doc) { _doc = doc; }
         public ICollection<ElementId> GetElementIds() => _ids.ToList();
         public void SetElementIds(ICollection<ElementId> ids) => _ids = ids.ToList();
-        public IList<Reference> GetReferences() => _ids.Select(_doc.GetElement).Where(e => e != null).Select(e => new Reference(e)).ToList();
     }
     public enum ObjectType { Nothing, Element, PointOnElement, Edge, Face, LinkedElement, Subelement }
 }
@@ -337,7 +318,6 @@ namespace Autodesk.Revit.UI.Events
     {
         public MessageBoxShowingEventArgs(string message) : base("") { Message = message; }
         public string Message { get; }
-        public int DialogType { get; set; }
     }
     public partial class ThemeChangedEventArgs : RevitAPIEventArgs { public ThemeType ThemeChangedType { get; set; } }
     public enum ThemeType { UITheme, CanvasTheme }

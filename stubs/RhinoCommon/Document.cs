@@ -78,7 +78,6 @@ namespace Rhino
         }
 
         /// <summary>A new, unnamed document (one "Default" layer), made the active one.</summary>
-        public static RhinoDoc CreateHeadless(string modelTemplateFileName) => ActiveDoc = new RhinoDoc(null);
 
         /// <summary>Opens a document at the path (an empty one when the file doesn't exist), raising the open events.</summary>
         public static RhinoDoc Open(string filePath, out bool wasAlreadyOpen)
@@ -129,7 +128,6 @@ namespace Rhino.Render
         public string Name { get; set; }
 
         /// <summary>A basic render material over a plain material.</summary>
-        public static RenderMaterial CreateBasicMaterial(Material material) => new RenderMaterial { Name = material?.Name, simulation = material };
 
         /// <summary>The plain material this render material looks like (its colours, transparency, shine and textures).</summary>
         public void SimulateMaterial(ref Material simulation, bool forDataOnly) => simulation = this.simulation ?? new Material { Name = Name };
@@ -163,7 +161,6 @@ namespace Rhino.DocObjects
         public ObjectMaterialSource MaterialSource { get; set; } = ObjectMaterialSource.MaterialFromLayer;
         public int MaterialIndex { get; set; } = -1;
 
-        public bool SetUserString(string key, string value) { userStrings[key] = value; return true; }
         public string GetUserString(string key) => userStrings.TryGetValue(key, out var v) ? v : null;
         public string[] GetUserStrings() => userStrings.Keys.ToArray();
         public ObjectAttributes Duplicate()
@@ -191,8 +188,6 @@ namespace Rhino.DocObjects
         public double Shine { get; set; }
         public Render.RenderMaterial RenderMaterial { get; set; }
 
-        public bool SetBitmapTexture(string filename) { bitmap = new Texture { FileName = filename }; return true; }
-        public bool SetBumpTexture(string filename) { bump = new Texture { FileName = filename }; return true; }
         public Texture GetBitmapTexture() => bitmap;
         public Texture GetBumpTexture() => bump;
     }
@@ -325,7 +320,6 @@ namespace Rhino.DocObjects.Tables
         public Guid Add(GeometryBase geometry, ObjectAttributes attributes) => Add(new RhinoObject { Geometry = geometry, Attributes = attributes?.Duplicate() ?? new ObjectAttributes() });
         public Guid AddMesh(Mesh mesh, ObjectAttributes attributes = null) => Add(mesh, attributes);
         public Guid AddBrep(Brep brep, ObjectAttributes attributes = null) => Add(brep, attributes);
-        public Guid AddExtrusion(Extrusion extrusion, ObjectAttributes attributes = null) => Add(extrusion, attributes);
 
         /// <summary>A block instance of the definition at the index, placed by the transform.</summary>
         public Guid AddInstanceObject(int instanceDefinitionIndex, Transform instanceXform, ObjectAttributes attributes = null) =>
@@ -498,7 +492,6 @@ namespace Rhino.Display
         private static readonly DisplayModeDescription[] modes =
             new[] { "Wireframe", "Shaded", "Rendered", "Ghosted", "X-Ray", "Technical", "Artistic", "Pen" }.Select(n => new DisplayModeDescription(n)).ToArray();
 
-        public static DisplayModeDescription[] GetDisplayModes() => modes.ToArray();
         public static DisplayModeDescription FindByName(string englishName) => modes.FirstOrDefault(m => m.EnglishName == englishName);
     }
 
@@ -509,7 +502,6 @@ namespace Rhino.Display
         public string Name { get; set; }
         public DisplayModeDescription DisplayMode { get; set; } = DisplayModeDescription.FindByName("Shaded");
         public bool IsPerspectiveProjection { get; set; }
-        public bool IsParallelProjection => !IsPerspectiveProjection;
         public Point3d CameraLocation { get; private set; }
         public Point3d CameraTarget { get; private set; }
         public Vector3d CameraDirection => direction;

@@ -167,7 +167,6 @@ namespace Rhino.Geometry
             Origin = origin; XAxis = x; YAxis = y; ZAxis = z;
         }
 
-        public static Plane WorldXY => new Plane(Point3d.Origin, Vector3d.ZAxis);
 
         /// <summary>Signed distance from the plane to the point, positive on the normal's side.</summary>
         public double DistanceTo(Point3d testPoint) => (testPoint - Origin) * Normal;
@@ -200,7 +199,6 @@ namespace Rhino.Geometry
         public MeshFace(int a, int b, int c) { A = a; B = b; C = c; D = c; }
         public MeshFace(int a, int b, int c, int d) { A = a; B = b; C = c; D = d; }
         public bool IsTriangle => C == D;
-        public bool IsQuad => C != D;
     }
 
     public class Mesh : GeometryBase

@@ -77,7 +77,6 @@ namespace Rhino.UI
     public static class PanelIds
     {
         public static Guid Layers => new Guid("3610bf83-047d-4f7f-93fd-163ea305b493");
-        public static Guid ObjectProperties => new Guid("34ffb674-c504-49d9-9fcd-99cc811dcda2");
     }
 
     public static class Panels
@@ -97,8 +96,6 @@ namespace Rhino.UI
         }
 
         public static bool IsPanelVisible(Guid panelId) => open.Contains(panelId);
-        public static string PanelCaption(Guid panelId) => registered.TryGetValue(panelId, out var p) ? p.caption : null;
-        public static void ClosePanel(Guid panelId) => open.Remove(panelId);
     }
 }
 

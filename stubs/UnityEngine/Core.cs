@@ -39,7 +39,6 @@ namespace UnityEngine
         public static void Destroy(Object obj, float t) => Destroy(obj);
         public static void DestroyImmediate(Object obj) => Destroy(obj);
         public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Destroy(obj);
-        public static void DontDestroyOnLoad(Object target) { }
         public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)FindObjectOfType(typeof(T), includeInactive);
         public static Object FindObjectOfType(Type type) => FindObjectOfType(type, false);
@@ -88,7 +87,6 @@ namespace UnityEngine
         public Transform transform => (Transform)components[0];
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
         public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
         public GameObject gameObject => this;
         public bool activeSelf => m_Active;
@@ -160,8 +158,6 @@ namespace UnityEngine
         }
         public static GameObject Find(string name) => FindObjectsOfType<Transform>().Select(t => t.gameObject).FirstOrDefault(g => g.name == name);
         public static GameObject FindWithTag(string tag) => FindObjectsOfType<Transform>().Select(t => t.gameObject).FirstOrDefault(g => g.tag == tag);
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => FindObjectsOfType<Transform>().Select(t => t.gameObject).Where(g => g.tag == tag).ToArray();
         public static GameObject CreatePrimitive(PrimitiveType type) { var g = new GameObject(type.ToString()); g.AddComponent<MeshFilter>().mesh = new Mesh(); g.AddComponent<MeshRenderer>(); return g; }
         internal override void OnDestroyInternal()
         {
@@ -250,7 +246,6 @@ namespace UnityEngine
         public void StopCoroutine(string methodName) => EngineLoop.StopAllCoroutines(this);
         public void StopAllCoroutines() => EngineLoop.StopAllCoroutines(this);
         public void Invoke(string methodName, float time) => EngineLoop.Invoke(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => EngineLoop.Invoke(this, methodName, time, repeatRate);
         public void CancelInvoke() => EngineLoop.CancelInvoke(this, null);
         public void CancelInvoke(string methodName) => EngineLoop.CancelInvoke(this, methodName);
         public bool IsInvoking() => EngineLoop.IsInvoking(this, null);
@@ -291,7 +286,6 @@ namespace UnityEngine
         public bool isDone { get; internal set; } = true;
         public float progress => isDone ? 1f : 0f;
         public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
         public event Action<AsyncOperation> completed { add { value?.Invoke(this); } remove { } }
     }
 
@@ -390,9 +384,7 @@ namespace UnityEngine
     {
         static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
         public static float time { get; private set; }
-        public static double timeAsDouble => time;
         public static float unscaledTime { get; private set; }
-        public static double unscaledTimeAsDouble => unscaledTime;
         public static double fixedUnscaledTimeAsDouble => unscaledTime;
         public static float deltaTime { get; private set; } = 1f / 60f;
         public static float unscaledDeltaTime { get; private set; } = 1f / 60f;
@@ -402,10 +394,6 @@ namespace UnityEngine
         public static int frameCount => EngineLoop.FrameCount;
         public static int renderedFrameCount => EngineLoop.FrameCount;
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
-        public static double realtimeSinceStartupAsDouble => clock.Elapsed.TotalSeconds;
-        public static float timeSinceLevelLoad => time;
-        public static int captureFramerate { get; set; }
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
         internal static void Advance(float dt) { unscaledDeltaTime = dt; deltaTime = dt * timeScale; time += deltaTime; unscaledTime += dt; }
     }
 
@@ -438,7 +426,6 @@ namespace UnityEngine
     {
         public static ILogger unityLogger { get; } = new Logger(new ConsoleLogHandler());
         public static bool isDebugBuild => true;
-        public static bool developerConsoleVisible { get; set; }
         public static void Log(object message) => unityLogger.Log(LogType.Log, message);
         public static void Log(object message, Object context) => unityLogger.Log(LogType.Log, message);
         public static void LogFormat(string format, params object[] args) => unityLogger.LogFormat(LogType.Log, null, format, args);
@@ -459,7 +446,6 @@ namespace UnityEngine
         public static void Assert(bool condition, object message) { if (!condition) unityLogger.Log(LogType.Assert, message); }
         public static void Assert(bool condition, string message) { if (!condition) unityLogger.Log(LogType.Assert, message); }
         public static void Assert(bool condition, object message, Object context) { if (!condition) unityLogger.Log(LogType.Assert, message); }
-        public static void AssertFormat(bool condition, string format, params object[] args) { if (!condition) unityLogger.LogFormat(LogType.Assert, null, format, args); }
         public static void DrawLine(Vector3 start, Vector3 end) { }
         public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
         public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
@@ -467,6 +453,5 @@ namespace UnityEngine
         public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
         public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration) { }
         public static void Break() { }
-        public static void ClearDeveloperConsole() { }
     }
 }

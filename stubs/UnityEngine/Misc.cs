@@ -36,9 +36,6 @@ namespace UnityEngine
         public GUIStyleState active { get; set; } = new GUIStyleState();
         public GUIStyleState focused { get; set; } = new GUIStyleState();
         public GUIStyleState onNormal { get; set; } = new GUIStyleState();
-        public GUIStyleState onHover { get; set; } = new GUIStyleState();
-        public GUIStyleState onActive { get; set; } = new GUIStyleState();
-        public GUIStyleState onFocused { get; set; } = new GUIStyleState();
         public float lineHeight => (fontSize == 0 ? 13 : fontSize) * 1.15f;
         public Vector2 CalcSize(GUIContent content) { var t = content?.text ?? ""; var fs = fontSize == 0 ? 13 : fontSize; return new Vector2(t.Length * fs * 0.55f + padding.horizontal, lineHeight + padding.vertical); }
         public float CalcHeight(GUIContent content, float width) { var s = CalcSize(content); if (!wordWrap || width <= 0) return s.y; var lines = Math.Max(1, (int)Math.Ceiling((s.x - padding.horizontal) / Math.Max(1, width - padding.horizontal))); return lines * lineHeight + padding.vertical; }
@@ -49,7 +46,6 @@ namespace UnityEngine
         public void Draw(Rect position, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { }
         public void Draw(Rect position, GUIContent content, int controlID) { }
         public void DrawCursor(Rect position, GUIContent content, int controlID, int character) { }
-        public void DrawWithTextSelection(Rect position, GUIContent content, int controlID, int firstSelectedCharacter, int lastSelectedCharacter) { }
         public static implicit operator GUIStyle(string str) => new GUIStyle { name = str };
     }
     public class GUIContent
@@ -72,14 +68,9 @@ namespace UnityEngine
         public GUIStyle box { get; set; } = new GUIStyle();
         public GUIStyle label { get; set; } = new GUIStyle();
         public GUIStyle textField { get; set; } = new GUIStyle();
-        public GUIStyle textArea { get; set; } = new GUIStyle();
         public GUIStyle button { get; set; } = new GUIStyle();
         public GUIStyle toggle { get; set; } = new GUIStyle();
         public GUIStyle window { get; set; } = new GUIStyle();
-        public GUIStyle horizontalSlider { get; set; } = new GUIStyle();
-        public GUIStyle horizontalSliderThumb { get; set; } = new GUIStyle();
-        public GUIStyle verticalSlider { get; set; } = new GUIStyle();
-        public GUIStyle verticalSliderThumb { get; set; } = new GUIStyle();
         public GUIStyle horizontalScrollbar { get; set; } = new GUIStyle();
         public GUIStyle verticalScrollbar { get; set; } = new GUIStyle();
         public GUIStyle scrollView { get; set; } = new GUIStyle();
@@ -93,12 +84,10 @@ namespace UnityEngine
         public bool doubleClickSelectsWord { get; set; } = true;
         public bool tripleClickSelectsLine { get; set; } = true;
         public Color cursorColor { get; set; } = Color.white;
-        public float cursorFlashSpeed { get; set; } = -1f;
         public Color selectionColor { get; set; } = new Color(0.5f, 0.5f, 1f);
     }
     public static class GUIUtility
     {
-        public static int hotControl { get; set; }
         public static int keyboardControl { get; set; }
         public static string systemCopyBuffer { get => Application.systemCopyBuffer; set => Application.systemCopyBuffer = value; }
         static int nextId = 1;
@@ -106,13 +95,7 @@ namespace UnityEngine
         public static int GetControlID(int hint, FocusType focus) => nextId++;
         public static int GetControlID(FocusType focus, Rect position) => nextId++;
         public static int GetControlID(int hint, FocusType focus, Rect position) => nextId++;
-        public static Vector2 GUIToScreenPoint(Vector2 guiPoint) => guiPoint;
-        public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) => screenPoint;
-        public static Rect GUIToScreenRect(Rect guiRect) => guiRect;
-        public static void ExitGUI() { }
         public static object GetStateObject(Type t, int controlID) => Activator.CreateInstance(t);
-        public static void RotateAroundPivot(float angle, Vector2 pivotPoint) { }
-        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivotPoint) { }
     }
     public enum FocusType { Native, Keyboard, Passive }
     public static class GUI
@@ -120,7 +103,6 @@ namespace UnityEngine
         public static GUISkin skin { get; set; } = ScriptableObject.CreateInstance<GUISkin>();
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
         public static bool changed { get; set; }
         public static int depth { get; set; }
@@ -141,7 +123,6 @@ namespace UnityEngine
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => false;
         public static bool Button(Rect position, Texture image) => false;
         public static bool Button(Rect position, Texture image, GUIStyle style) => false;
-        public static bool RepeatButton(Rect position, string text) => false;
         public static bool Toggle(Rect position, bool value, string text) => value;
         public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => value;
         public static bool Toggle(Rect position, bool value, GUIContent content, GUIStyle style) => value;
@@ -151,7 +132,6 @@ namespace UnityEngine
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => text;
         public static string TextArea(Rect position, string text) => text;
         public static string TextArea(Rect position, string text, GUIStyle style) => text;
-        public static string PasswordField(Rect position, string password, char maskChar) => password;
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) => value;
         public static float VerticalSlider(Rect position, float value, float topValue, float bottomValue) => value;
         public static void DrawTexture(Rect position, Texture image) { }
@@ -163,14 +143,9 @@ namespace UnityEngine
         public static void BeginGroup(Rect position) { }
         public static void BeginGroup(Rect position, GUIStyle style) { }
         public static void EndGroup() { }
-        public static void BeginClip(Rect position) { }
-        public static void EndClip() { }
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) => scrollPosition;
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical) => scrollPosition;
         public static void EndScrollView() { }
-        public static void FocusControl(string name) { }
-        public static void SetNextControlName(string name) { }
-        public static string GetNameOfFocusedControl() => "";
         public delegate void WindowFunction(int id);
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) => clientRect;
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) => clientRect;
@@ -178,7 +153,6 @@ namespace UnityEngine
         public static void DragWindow(Rect position) { }
         public static void BringWindowToFront(int windowID) { }
         public static void FocusWindow(int windowID) { }
-        public static void UnfocusWindow() { }
     }
     public class GUILayoutOption { }
     public static class GUILayout
@@ -189,8 +163,6 @@ namespace UnityEngine
         public static GUILayoutOption MaxWidth(float maxWidth) => new GUILayoutOption();
         public static GUILayoutOption MinHeight(float minHeight) => new GUILayoutOption();
         public static GUILayoutOption MaxHeight(float maxHeight) => new GUILayoutOption();
-        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption();
-        public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption();
         public static void Label(string text, params GUILayoutOption[] options) { }
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
         public static void Label(GUIContent content, params GUILayoutOption[] options) { }
@@ -216,7 +188,6 @@ namespace UnityEngine
         public static void EndVertical() { }
         public static void BeginArea(Rect screenRect) { }
         public static void BeginArea(Rect screenRect, GUIStyle style) { }
-        public static void EndArea() { }
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
         public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }
@@ -226,7 +197,6 @@ namespace UnityEngine
     }
     public static class GUILayoutUtility
     {
-        public static Rect GetLastRect() => new Rect();
         public static Rect GetRect(float width, float height) => new Rect(0, 0, width, height);
         public static Rect GetRect(GUIContent content, GUIStyle style) => new Rect(Vector2.zero, style.CalcSize(content));
         public static Rect GetRect(float width, float height, params GUILayoutOption[] options) => new Rect(0, 0, width, height);
@@ -238,7 +208,6 @@ namespace UnityEngine
         public Rect position { get; set; }
         public GUIStyle style { get; set; } = GUIStyle.none;
         public bool multiline { get; set; }
-        public bool isPasswordField { get; set; }
         public int controlID { get; set; }
         public Vector2 scrollOffset { get; set; }
         public int cursorIndex { get; set; }
@@ -247,7 +216,6 @@ namespace UnityEngine
         public string SelectedText => hasSelection ? text.Substring(Math.Min(cursorIndex, selectIndex), Math.Abs(cursorIndex - selectIndex)) : "";
         public Vector2 graphicalCursorPos => new Vector2(cursorIndex * 7, 0);
         public void SelectAll() { selectIndex = 0; cursorIndex = text.Length; }
-        public void SelectNone() { selectIndex = cursorIndex; }
         public void Copy() { GUIUtility.systemCopyBuffer = SelectedText; }
         public bool Paste() { var p = GUIUtility.systemCopyBuffer; if (string.IsNullOrEmpty(p)) return false; ReplaceSelection(p); return true; }
         public bool Cut() { if (!hasSelection) return false; Copy(); return DeleteSelection(); }
@@ -255,9 +223,7 @@ namespace UnityEngine
         public void ReplaceSelection(string replace) { DeleteSelection(); text = text.Insert(cursorIndex, replace); cursorIndex = selectIndex = cursorIndex + replace.Length; }
         public void MoveTextEnd() { cursorIndex = selectIndex = text.Length; }
         public void MoveTextStart() { cursorIndex = selectIndex = 0; }
-        public void OnFocus() { SelectAll(); }
         public void OnLostFocus() { }
-        public void UpdateScrollOffsetIfNeeded(Event evt) { }
     }
 
     public enum TouchScreenKeyboardType { Default, ASCIICapable, NumbersAndPunctuation, URL, NumberPad, PhonePad, NamePhonePad, EmailAddress, NintendoNetworkAccount, Social, Search, DecimalPad, OneTimeCode }
@@ -267,15 +233,11 @@ namespace UnityEngine
         public static bool isSupported => false;
         public static bool visible => false;
         public static Rect area => new Rect();
-        public static bool hideInput { get; set; }
-        public static bool isInPlaceEditingAllowed => false;
         public string text { get; set; } = "";
         public bool active { get; set; }
         public Status status => Status.Done;
         public RangeInt selection { get; set; }
         public int characterLimit { get; set; }
-        public bool canGetSelection => false;
-        public bool canSetSelection => false;
         public static TouchScreenKeyboard Open(string text, TouchScreenKeyboardType keyboardType = TouchScreenKeyboardType.Default, bool autocorrection = true, bool multiline = false, bool secure = false, bool alert = false, string textPlaceholder = "", int characterLimit = 0) => new TouchScreenKeyboard { text = text, characterLimit = characterLimit };
     }
 
@@ -289,7 +251,6 @@ namespace UnityEngine
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
         public bool GetData(float[] d, int offsetSamples) { Array.Copy(data, offsetSamples * channels, d, 0, Math.Min(d.Length, data.Length - offsetSamples * channels)); return true; }
         public bool SetData(float[] d, int offsetSamples) { Array.Copy(d, 0, data, offsetSamples * channels, Math.Min(d.Length, data.Length - offsetSamples * channels)); return true; }
-        public bool LoadAudioData() => true;
     }
     public class AudioSource : Behaviour
     {
@@ -299,7 +260,6 @@ namespace UnityEngine
         public bool loop { get; set; }
         public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public float spatialBlend { get; set; }
         public float time { get; set; }
         public bool isPlaying { get; private set; }
         public void Play() { isPlaying = clip != null; }
@@ -308,8 +268,6 @@ namespace UnityEngine
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
         public void Stop() { isPlaying = false; }
         public void Pause() { isPlaying = false; }
-        public void UnPause() { isPlaying = clip != null; }
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { }
     }
     public sealed class AudioListener : Behaviour { public static float volume { get; set; } = 1f; public static bool pause { get; set; } }
     public sealed class Microphone { public static string[] devices => new string[0]; public static AudioClip Start(string deviceName, bool loop, int lengthSec, int frequency) => null; public static void End(string deviceName) { } public static bool IsRecording(string deviceName) => false; public static int GetPosition(string deviceName) => 0; }
@@ -322,7 +280,6 @@ namespace UnityEngine
         readonly Dictionary<string, object> p = new Dictionary<string, object>();
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public float speed { get; set; } = 1f;
-        public bool applyRootMotion { get; set; }
         public bool isInitialized => true;
         public bool keepAnimatorStateOnDisable { get; set; }
         public bool IsInTransition(int layerIndex) => false;
@@ -339,16 +296,11 @@ namespace UnityEngine
         public float GetFloat(string name) => p.TryGetValue(name, out var v) && v is float f ? f : 0f;
         public void SetInteger(string name, int value) => p[name] = value;
         public void SetInteger(int id, int value) => p[id.ToString()] = value;
-        public int GetInteger(string name) => p.TryGetValue(name, out var v) && v is int i ? i : 0;
         public void Play(string stateName) { }
         public void Play(string stateName, int layer) { }
         public void Play(string stateName, int layer, float normalizedTime) { }
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity) { }
-        public void CrossFade(string stateName, float transitionDuration) { }
-        public void Rebind() { p.Clear(); }
         public void Update(float deltaTime) { }
-        public static int StringToHash(string name) => name.GetHashCode();
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new AnimatorStateInfo();
     }
     public struct AnimatorStateInfo { public float normalizedTime => 1f; public float length => 0f; public bool IsName(string name) => false; public int shortNameHash => 0; public int fullPathHash => 0; public bool loop => false; }
     public class Animation : Behaviour { public bool isPlaying => false; public bool Play() => true; public bool Play(string animation) => true; public void Stop() { } public AnimationClip clip { get; set; } }
@@ -367,9 +319,6 @@ namespace UnityEngine
         public int requestedHeight { get; set; }
         public float requestedFPS { get; set; }
         public bool isPlaying { get; private set; }
-        public bool didUpdateThisFrame => false;
-        public int videoRotationAngle => 0;
-        public bool videoVerticallyMirrored => false;
         public void Play() { isPlaying = false; }
         public void Pause() { isPlaying = false; }
         public void Stop() { isPlaying = false; }
@@ -378,14 +327,12 @@ namespace UnityEngine
         public Color32[] GetPixels32(Color32[] colors) => colors ?? new Color32[width * height];
     }
     public static class Handheld { public static void Vibrate() { } }
-    public enum ScreenCapture_StereoScreenCaptureMode { LeftEye = 1, RightEye, BothEyes }
     public static class ScreenCapture
     {
         public static Texture2D CaptureScreenshotAsTexture() => new Texture2D(Screen.width, Screen.height);
         public static Texture2D CaptureScreenshotAsTexture(int superSize) => CaptureScreenshotAsTexture();
         public static void CaptureScreenshot(string filename) { }
         public static void CaptureScreenshot(string filename, int superSize) { }
-        public static void CaptureScreenshotIntoRenderTexture(RenderTexture renderTexture) { }
     }
     public static class ImageConversion
     {
@@ -399,7 +346,6 @@ namespace UnityEngine
         public static byte[] EncodeToPNG(this Texture2D tex) => Tga(tex);
         public static byte[] EncodeToJPG(this Texture2D tex) => Tga(tex);
         public static byte[] EncodeToJPG(this Texture2D tex, int quality) => Tga(tex);
-        public static byte[] EncodeToTGA(this Texture2D tex) => Tga(tex);
         public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
         {
@@ -434,28 +380,18 @@ namespace UnityEngine.Video
         public bool isPlaying { get; private set; }
         public bool isPrepared { get; private set; }
         public bool isPaused => !isPlaying;
-        public bool waitForFirstFrame { get; set; }
-        public bool skipOnDrop { get; set; }
-        public bool sendFrameReadyEvents { get; set; }
         public double time { get; set; }
         public long frame { get; set; }
         public ulong frameCount => clip?.frameCount ?? 0;
         public double length => clip?.length ?? 0;
-        public float playbackSpeed { get; set; } = 1f;
         public uint width => clip?.width ?? 0;
         public uint height => clip?.height ?? 0;
         public VideoAspectRatio aspectRatio { get; set; }
-        public VideoAudioOutputMode audioOutputMode { get; set; }
-        public event EventHandler prepareCompleted, loopPointReached, started, seekCompleted, frameDropped;
+        public event EventHandler prepareCompleted, loopPointReached, started, seekCompleted;
         public event ErrorEventHandler errorReceived;
-        public event FrameReadyEventHandler frameReady;
         public void Prepare() { if (clip == null && string.IsNullOrEmpty(url)) { errorReceived?.Invoke(this, "No video source"); return; } isPrepared = true; prepareCompleted?.Invoke(this); }
         public void Play() { if (!isPrepared) Prepare(); if (!isPrepared) return; isPlaying = true; started?.Invoke(this); }
         public void Pause() { isPlaying = false; }
         public void Stop() { isPlaying = false; time = 0; frame = 0; }
-        public void StepForward() { frame++; }
-        public void SetDirectAudioMute(ushort trackIndex, bool mute) { }
-        public void SetDirectAudioVolume(ushort trackIndex, float volume) { }
-        public void SetTargetAudioSource(ushort trackIndex, AudioSource source) { }
     }
 }

@@ -15,7 +15,6 @@ namespace UnityEngine
     public enum RenderTextureMemoryless { None = 0, Color = 1, Depth = 2, MSAA = 4 }
     public enum VRTextureUsage { None, OneEye, TwoEyes, DeviceSpecific }
     public enum SpriteMeshType { FullRect, Tight }
-    public enum SpritePackingMode { Tight, Rectangle }
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
     public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
     public enum RenderingPath { UsePlayerSettings = -1, VertexLit, Forward, DeferredLighting, DeferredShading }
@@ -41,18 +40,12 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public TextureWrapMode wrapModeU { get; set; }
-        public TextureWrapMode wrapModeV { get; set; }
-        public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
         public int mipmapCount { get; protected set; } = 1;
         public bool isReadable { get; set; } = true;
         public Rendering.TextureDimension dimension { get; set; } = Rendering.TextureDimension.Tex2D;
-        public Vector2 texelSize => new Vector2(width > 0 ? 1f / width : 0, height > 0 ? 1f / height : 0);
         public IntPtr GetNativeTexturePtr() => IntPtr.Zero;
         public uint updateCount { get; protected set; }
         public void IncrementUpdateCount() { updateCount++; }
-        public static int globalMipmapLimit { get; set; }
     }
 
     public class Texture2D : Texture
@@ -65,8 +58,6 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear) { Init(width, height, textureFormat); }
         void Init(int w, int h, TextureFormat f) { base.width = w; base.height = h; format = f; pixels = new Color32[Math.Max(0, w * h)]; }
         public static Texture2D whiteTexture => Filled(Color.white);
-        public static Texture2D blackTexture => Filled(Color.black);
-        public static Texture2D grayTexture => Filled(Color.gray);
         public static Texture2D normalTexture => Filled(new Color(0.5f, 0.5f, 1f));
         static Texture2D Filled(Color c) { var t = new Texture2D(4, 4); t.SetPixels(Enumerable.Repeat(c, 16).ToArray()); return t; }
         public bool Reinitialize(int width, int height) { Init(width, height, format); return true; }
@@ -95,10 +86,8 @@ namespace UnityEngine
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps) { }
         public void Compress(bool highQuality) { }
         public static Texture2D CreateExternalTexture(int width, int height, TextureFormat format, bool mipChain, bool linear, IntPtr nativeTex) => new Texture2D(width, height, format, mipChain);
-        public void UpdateExternalTexture(IntPtr nativeTex) { }
         public Rect[] PackTextures(Texture2D[] textures, int padding, int maximumAtlasSize) => textures.Select(t => new Rect(0, 0, 1, 1)).ToArray();
         public Rect[] PackTextures(Texture2D[] textures, int padding) => PackTextures(textures, padding, 2048);
-        public bool alphaIsTransparency { get; set; }
     }
 
     public class Cubemap : Texture { }
@@ -118,7 +107,6 @@ namespace UnityEngine
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
         public bool enableRandomWrite { get; set; }
-        public bool useDynamicScale { get; set; }
         public bool sRGB => true;
         public RenderTextureMemoryless memorylessMode { get; set; }
         public VRTextureUsage vrUsage { get; set; }
@@ -130,7 +118,6 @@ namespace UnityEngine
         public void Release() { }
         public bool IsCreated() => true;
         public void DiscardContents() { }
-        public void MarkRestoreExpected() { }
         public static RenderTexture GetTemporary(int width, int height) => new RenderTexture(width, height, 0);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => new RenderTexture(width, height, depthBuffer);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => new RenderTexture(width, height, depthBuffer, format);
@@ -161,7 +148,6 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
         public Vector4 border { get; private set; }
@@ -183,11 +169,8 @@ namespace UnityEngine
         static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
         public static Shader Find(string name) => new Shader { name = name };
         public static int PropertyToID(string name) { lock (ids) { if (!ids.TryGetValue(name, out var id)) ids[name] = id = ids.Count + 1; return id; } }
-        internal static string IdToName(int id) { lock (ids) foreach (var kv in ids) if (kv.Value == id) return kv.Key; return id.ToString(); }
         public bool isSupported => true;
         public int renderQueue => 2000;
-        public int maximumLOD { get; set; }
-        public static int globalMaximumLOD { get; set; }
         public static void EnableKeyword(string keyword) { }
         public static void DisableKeyword(string keyword) { }
         public static bool IsKeywordEnabled(string keyword) => false;
@@ -203,9 +186,6 @@ namespace UnityEngine
         public static void SetGlobalMatrix(int id, Matrix4x4 value) { globals[id] = value; }
         public static void SetGlobalTexture(string name, Texture value) { globals[PropertyToID(name)] = value; }
         public static void SetGlobalTexture(int id, Texture value) { globals[id] = value; }
-        public static void SetGlobalFloatArray(string name, float[] values) { globals[PropertyToID(name)] = values; }
-        public static void SetGlobalVectorArray(string name, Vector4[] values) { globals[PropertyToID(name)] = values; }
-        public static float GetGlobalFloat(string name) => globals.TryGetValue(PropertyToID(name), out var v) && v is float f ? f : 0f;
         static readonly Dictionary<int, object> globals = new Dictionary<int, object>();
     }
 
@@ -217,15 +197,8 @@ namespace UnityEngine
         public Material(Material source) { shader = source.shader; foreach (var kv in source.props) props[kv.Key] = kv.Value; foreach (var k in source.keywords) keywords.Add(k); renderQueue = source.renderQueue; name = source.name; }
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
-        public bool enableInstancing { get; set; }
-        public bool doubleSidedGI { get; set; }
-        public int passCount => 1;
-        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
-        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
-        public string[] shaderKeywords { get => keywords.ToArray(); set { keywords.Clear(); foreach (var k in value) keywords.Add(k); } }
         T Get<T>(int id, T def) => props.TryGetValue(id, out var v) && v is T t ? t : def;
         public bool HasProperty(string name) => props.ContainsKey(Shader.PropertyToID(name));
         public bool HasProperty(int id) => props.ContainsKey(id);
@@ -262,18 +235,12 @@ namespace UnityEngine
         public void SetFloatArray(int id, float[] values) => props[id] = values;
         public void SetVectorArray(string name, Vector4[] values) => props[Shader.PropertyToID(name)] = values;
         public void SetVectorArray(int id, Vector4[] values) => props[id] = values;
-        public void SetColorArray(string name, Color[] values) => props[Shader.PropertyToID(name)] = values;
-        public void SetMatrixArray(string name, Matrix4x4[] values) => props[Shader.PropertyToID(name)] = values;
         public void SetBuffer(string name, ComputeBuffer value) => props[Shader.PropertyToID(name)] = value;
         public void SetBuffer(int id, ComputeBuffer value) => props[id] = value;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
-        public void SetOverrideTag(string tag, string val) { }
-        public string GetTag(string tag, bool searchFallbacks) => "";
         public bool SetPass(int pass) => true;
-        public void CopyPropertiesFromMaterial(Material mat) { foreach (var kv in mat.props) props[kv.Key] = kv.Value; }
-        public void SetShaderPassEnabled(string passName, bool enabled) { }
     }
     [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
 
@@ -330,7 +297,6 @@ namespace UnityEngine
     {
         Vector3[] m_Vertices = new Vector3[0]; int[][] m_Tris = { new int[0] };
         public Mesh() { }
-        public Rendering.IndexFormat indexFormat { get; set; }
         public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set { m_Vertices = (Vector3[])value.Clone(); } }
         public int vertexCount => m_Vertices.Length;
         public Vector3[] normals { get; set; } = new Vector3[0];
@@ -353,7 +319,6 @@ namespace UnityEngine
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
         public void SetNormals(Vector3[] inNormals) => normals = inNormals;
         public void GetNormals(List<Vector3> n) { n.Clear(); n.AddRange(normals); }
-        public void SetTangents(List<Vector4> inTangents) => tangents = inTangents.ToArray();
         public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
         public void SetColors(List<Color32> inColors) => colors32 = inColors.ToArray();
         public void SetColors(Color[] inColors) => colors = inColors;
@@ -374,7 +339,6 @@ namespace UnityEngine
         public int[] GetTriangles(int submesh) => (int[])m_Tris[submesh].Clone();
         public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(m_Tris[submesh]); }
         public int[] GetIndices(int submesh) => GetTriangles(submesh);
-        public uint GetIndexCount(int submesh) => (uint)m_Tris[submesh].Length;
         public MeshTopology GetTopology(int submesh) => MeshTopology.Triangles;
         public void Clear() { m_Vertices = new Vector3[0]; m_Tris = new[] { new int[0] }; normals = new Vector3[0]; uv = new Vector2[0]; colors = new Color[0]; colors32 = new Color32[0]; }
         public void Clear(bool keepVertexLayout) => Clear();
@@ -389,10 +353,7 @@ namespace UnityEngine
             for (int i = 0; i + 2 < t.Length; i += 3) { var f = Vector3.Cross(m_Vertices[t[i + 1]] - m_Vertices[t[i]], m_Vertices[t[i + 2]] - m_Vertices[t[i]]); n[t[i]] += f; n[t[i + 1]] += f; n[t[i + 2]] += f; }
             for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized; normals = n;
         }
-        public void RecalculateTangents() { }
-        public void MarkDynamic() { }
         public void UploadMeshData(bool markNoLongerReadable) { }
-        public void Optimize() { }
         public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true);
         public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices)
         {
@@ -411,7 +372,6 @@ namespace UnityEngine
         public Material material { get => m_Materials.Length > 0 ? m_Materials[0] : null; set => m_Materials = new[] { value }; }
         public Material sharedMaterial { get => material; set => material = value; }
         public Material[] materials { get => (Material[])m_Materials.Clone(); set => m_Materials = (Material[])value.Clone(); }
-        public Material[] sharedMaterials { get => materials; set => materials = value; }
         public Bounds bounds { get { var mf = GetComponent<MeshFilter>(); if (mf?.sharedMesh == null) return new Bounds(transform.position, Vector3.zero); var lb = mf.sharedMesh.bounds; var m = transform.localToWorldMatrix; var b = new Bounds(m.MultiplyPoint3x4(lb.center), Vector3.zero); var e = lb.extents; for (int i = 0; i < 8; i++) b.Encapsulate(m.MultiplyPoint3x4(lb.center + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z))); return b; } }
         public Bounds localBounds { get; set; }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; }
@@ -419,22 +379,13 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
         public string sortingLayerName { get; set; }
-        public int rendererPriority { get; set; }
-        public uint renderingLayerMask { get; set; }
-        public bool allowOcclusionWhenDynamic { get; set; }
         public bool forceRenderingOff { get; set; }
-        public int lightmapIndex { get; set; } = -1;
-        public Rendering.LightProbeUsage lightProbeUsage { get; set; }
-        public Rendering.ReflectionProbeUsage reflectionProbeUsage { get; set; }
-        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; }
         MaterialPropertyBlock block;
         public void SetPropertyBlock(MaterialPropertyBlock properties) { block = properties; }
         public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) { block = properties; }
         public void GetPropertyBlock(MaterialPropertyBlock dest) { }
         public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex) { }
-        public bool HasPropertyBlock() => block != null;
         public void GetMaterials(List<Material> m) { m.Clear(); m.AddRange(m_Materials); }
-        public void GetSharedMaterials(List<Material> m) => GetMaterials(m);
     }
     public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
     public class MeshRenderer : Renderer { public Mesh additionalVertexStreams { get; set; } }
@@ -449,27 +400,16 @@ namespace UnityEngine
     {
         Vector3[] pts = new Vector3[0];
         public int positionCount { get => pts.Length; set => Array.Resize(ref pts, value); }
-        public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
         public float startWidth { get; set; } = 1;
         public float endWidth { get; set; } = 1;
-        public float widthMultiplier { get; set; } = 1;
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
-        public AnimationCurve widthCurve { get; set; }
-        public Gradient colorGradient { get; set; }
-        public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
-        public LineTextureMode textureMode { get; set; }
         public LineAlignment alignment { get; set; }
         public void SetPosition(int index, Vector3 position) => pts[index] = position;
         public Vector3 GetPosition(int index) => pts[index];
-        public void SetPositions(Vector3[] positions) { pts = (Vector3[])positions.Clone(); }
-        public int GetPositions(Vector3[] positions) { Array.Copy(pts, positions, Math.Min(pts.Length, positions.Length)); return pts.Length; }
         public void SetWidth(float start, float end) { startWidth = start; endWidth = end; }
         public void SetColors(Color start, Color end) { startColor = start; endColor = end; }
-        public void SetVertexCount(int count) => positionCount = count;
-        public void Simplify(float tolerance) { }
     }
     public sealed class TrailRenderer : Renderer { public float time { get; set; } public void Clear() { } }
 
@@ -478,7 +418,6 @@ namespace UnityEngine
         public GradientColorKey[] colorKeys { get; set; } = new GradientColorKey[0];
         public GradientAlphaKey[] alphaKeys { get; set; } = new GradientAlphaKey[0];
         public GradientMode mode { get; set; }
-        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
         public Color Evaluate(float time)
         {
             Color c = Color.white;
@@ -505,8 +444,6 @@ namespace UnityEngine
         public AnimationCurve() : this(new Keyframe[0]) { }
         public int length => keys.Length;
         public Keyframe this[int index] => keys[index];
-        public WrapMode preWrapMode { get; set; }
-        public WrapMode postWrapMode { get; set; }
         public int AddKey(float time, float value) { var l = keys.ToList(); l.Add(new Keyframe(time, value)); keys = l.OrderBy(k => k.time).ToArray(); return Array.FindIndex(keys, k => k.time == time); }
         public int AddKey(Keyframe key) { var l = keys.ToList(); l.Add(key); keys = l.OrderBy(k => k.time).ToArray(); return Array.FindIndex(keys, k => k.time == key.time); }
         public float Evaluate(float time)
@@ -521,7 +458,6 @@ namespace UnityEngine
             return keys[keys.Length - 1].value;
         }
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) { var s = (valueEnd - valueStart) / (timeEnd - timeStart); return new AnimationCurve(new Keyframe(timeStart, valueStart, 0, s), new Keyframe(timeEnd, valueEnd, s, 0)); }
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) => new AnimationCurve(new Keyframe(timeStart, valueStart, 0, 0), new Keyframe(timeEnd, valueEnd, 0, 0));
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
     }
 
@@ -531,7 +467,6 @@ namespace UnityEngine
         public static Camera main => allCameras.FirstOrDefault(c => c.CompareTag("MainCamera")) ?? allCameras.FirstOrDefault();
         public static Camera current => main;
         public static Camera[] allCameras => FindObjectsOfType<Camera>();
-        public static int allCamerasCount => allCameras.Length;
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
@@ -543,23 +478,14 @@ namespace UnityEngine
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public DepthTextureMode depthTextureMode { get; set; }
-        public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
         public RenderTexture targetTexture { get; set; }
         public void SetTargetBuffers(RenderBuffer colorBuffer, RenderBuffer depthBuffer) { }
         public int targetDisplay { get; set; }
-        public bool allowHDR { get; set; }
-        public bool allowMSAA { get; set; }
-        public bool useOcclusionCulling { get; set; } = true;
-        public bool stereoEnabled => false;
         public CameraType cameraType { get; set; } = CameraType.Game;
-        public float[] layerCullDistances { get; set; } = new float[32];
-        public bool layerCullSpherical { get; set; }
         public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
         public Rect pixelRect { get => new Rect(rect.x * Screen.width, rect.y * Screen.height, rect.width * Screen.width, rect.height * Screen.height); set => rect = new Rect(value.x / Screen.width, value.y / Screen.height, value.width / Screen.width, value.height / Screen.height); }
         public int pixelWidth => (int)pixelRect.width;
         public int pixelHeight => (int)pixelRect.height;
-        public int scaledPixelWidth => pixelWidth;
-        public int scaledPixelHeight => pixelHeight;
         float? m_Aspect;
         public float aspect { get => m_Aspect ?? (pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f); set => m_Aspect = value; }
         public void ResetAspect() { m_Aspect = null; }
@@ -569,12 +495,7 @@ namespace UnityEngine
             get => m_Proj ?? (orthographic ? Matrix4x4.Ortho(-orthographicSize * aspect, orthographicSize * aspect, -orthographicSize, orthographicSize, nearClipPlane, farClipPlane) : Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane));
             set => m_Proj = value;
         }
-        public void ResetProjectionMatrix() { m_Proj = null; }
-        public Matrix4x4 nonJitteredProjectionMatrix { get => projectionMatrix; set { } }
         public Matrix4x4 worldToCameraMatrix { get => Matrix4x4.Scale(new Vector3(1, 1, -1)) * transform.worldToLocalMatrix; set { } }
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
-        public Matrix4x4 previousViewProjectionMatrix => projectionMatrix * worldToCameraMatrix;
-        public void ResetWorldToCameraMatrix() { }
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
             var v = worldToCameraMatrix.MultiplyPoint3x4(position); var clip = projectionMatrix * new Vector4(v.x, v.y, v.z, 1f);
@@ -591,7 +512,6 @@ namespace UnityEngine
             var fwd = transform.forward; var cos = Vector3.Dot(dir, fwd); return transform.position + dir * (position.z / (cos == 0 ? 1 : cos));
         }
         public Vector3 ScreenToViewportPoint(Vector3 position) { var pr = pixelRect; return new Vector3((position.x - pr.x) / pr.width, (position.y - pr.y) / pr.height, position.z); }
-        public Vector3 ViewportToScreenPoint(Vector3 position) { var pr = pixelRect; return new Vector3(pr.x + position.x * pr.width, pr.y + position.y * pr.height, position.z); }
         public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
         public Ray ViewportPointToRay(Vector3 position)
         {
@@ -601,20 +521,14 @@ namespace UnityEngine
         public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
         public Ray ScreenPointToRay(Vector2 position) => ScreenPointToRay((Vector3)position);
         public void Render() { }
-        public void RenderWithShader(Shader shader, string replacementTag) { }
         public void SetReplacementShader(Shader shader, string replacementTag) { }
-        public void ResetReplacementShader() { }
         public void CopyFrom(Camera other) { fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane; orthographic = other.orthographic; orthographicSize = other.orthographicSize; cullingMask = other.cullingMask; backgroundColor = other.backgroundColor; clearFlags = other.clearFlags; rect = other.rect; transform.position = other.transform.position; transform.rotation = other.transform.rotation; }
-        public void AddCommandBuffer(Rendering.CameraEvent evt, Rendering.CommandBuffer buffer) { }
-        public void RemoveCommandBuffer(Rendering.CameraEvent evt, Rendering.CommandBuffer buffer) { }
-        public void RemoveCommandBuffers(Rendering.CameraEvent evt) { }
         public void CalculateFrustumCorners(Rect viewport, float z, MonoOrStereoscopicEye eye, Vector3[] outCorners)
         {
             var inv = projectionMatrix.inverse; var xy = new[] { new Vector2(viewport.xMin, viewport.yMin), new Vector2(viewport.xMin, viewport.yMax), new Vector2(viewport.xMax, viewport.yMax), new Vector2(viewport.xMax, viewport.yMin) };
             for (int i = 0; i < 4; i++) { var p = inv * new Vector4(xy[i].x * 2 - 1, xy[i].y * 2 - 1, 1, 1); var v = (Vector3)(p / p.w); outCorners[i] = v / Math.Abs(v.z) * z; }
         }
         public enum MonoOrStereoscopicEye { Left, Right, Mono }
-        public static event Action<Camera> onPreCull, onPreRender, onPostRender;
     }
     public static class GeometryUtility
     {
@@ -639,50 +553,30 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public float shadowStrength { get; set; } = 1f;
         public LightShadows shadows { get; set; }
-        public float bounceIntensity { get; set; } = 1f;
         public int cullingMask { get; set; } = -1;
-        public Rendering.LightShadowResolution shadowResolution { get; set; }
-        public float shadowBias { get; set; }
-        public float shadowNormalBias { get; set; }
     }
     public static class RenderSettings
     {
         public static Color ambientLight { get; set; } = Color.gray;
-        public static Color ambientSkyColor { get; set; } = Color.gray;
-        public static Color ambientEquatorColor { get; set; } = Color.gray;
-        public static Color ambientGroundColor { get; set; } = Color.gray;
         public static float ambientIntensity { get; set; } = 1f;
         public static Rendering.AmbientMode ambientMode { get; set; }
         public static Material skybox { get; set; }
         public static bool fog { get; set; }
         public static Color fogColor { get; set; }
-        public static float fogDensity { get; set; }
         public static Light sun { get; set; }
-        public static float reflectionIntensity { get; set; } = 1f;
     }
     public enum QualityLevel { Fastest, Fast, Simple, Good, Beautiful, Fantastic }
     public static class QualitySettings
     {
-        public static int vSyncCount { get; set; } = 1;
         public static int antiAliasing { get; set; }
         public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
         public static float shadowDistance { get; set; } = 150f;
-        public static int pixelLightCount { get; set; } = 4;
-        public static int masterTextureLimit { get; set; }
-        public static AnisotropicFiltering anisotropicFiltering { get; set; }
-        public static float lodBias { get; set; } = 1f;
-        public static int maximumLODLevel { get; set; }
-        public static ColorSpace activeColorSpace => ColorSpace.Linear;
-        public static ColorSpace desiredColorSpace => ColorSpace.Linear;
         public static string[] names => new[] { "Low", "Medium", "High" };
         static int level = 2;
         public static int GetQualityLevel() => level;
         public static void SetQualityLevel(int index) { level = index; }
         public static void SetQualityLevel(int index, bool applyExpensiveChanges) { level = index; }
-        public static Rendering.RenderPipelineAsset renderPipeline { get; set; }
     }
 
     public sealed class Canvas : Behaviour
@@ -691,7 +585,6 @@ namespace UnityEngine
         public Camera worldCamera { get; set; }
         public float scaleFactor { get; set; } = 1f;
         public float referencePixelsPerUnit { get; set; } = 100f;
-        public float planeDistance { get; set; } = 100f;
         public bool overrideSorting { get; set; }
         public bool pixelPerfect { get; set; }
         public bool overridePixelPerfect { get; set; }
@@ -703,14 +596,10 @@ namespace UnityEngine
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
         public Canvas rootCanvas { get { var c = this; for (var t = transform.parent; t != null; t = t.parent) { var p = t.GetComponent<Canvas>(); if (p != null) c = p; } return c; } }
         public Rect pixelRect => new Rect(0, 0, Screen.width, Screen.height);
-        public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
-        public float normalizedSortingGridSize { get; set; }
         public static void ForceUpdateCanvases() { willRenderCanvases?.Invoke(); }
         public delegate void WillRenderCanvases();
         public static event WillRenderCanvases willRenderCanvases;
-        public static event WillRenderCanvases preWillRenderCanvases;
         public static Material GetDefaultCanvasMaterial() => new Material(Shader.Find("UI/Default"));
-        public static Material GetETC1SupportedCanvasMaterial() => GetDefaultCanvasMaterial();
     }
     public sealed class CanvasGroup : Behaviour
     {
@@ -724,23 +613,14 @@ namespace UnityEngine
     {
         Color m_Color = Color.white; float m_Alpha = 1f;
         public bool cull { get; set; }
-        public bool hasMoved => false;
-        public int materialCount { get; set; }
-        public int absoluteDepth => 0;
-        public bool cullTransparentMesh { get; set; }
         public void SetColor(Color color) => m_Color = color;
         public Color GetColor() => m_Color;
         public void SetAlpha(float alpha) => m_Alpha = alpha;
         public float GetAlpha() => m_Alpha;
-        public float GetInheritedAlpha() => m_Alpha;
-        public void SetMesh(Mesh mesh) { }
         public void SetMaterial(Material material, int index) { }
         public void SetMaterial(Material material, Texture texture) { }
         public void SetTexture(Texture texture) { }
-        public void SetAlphaTexture(Texture texture) { }
         public void Clear() { }
-        public void EnableRectClipping(Rect rect) { }
-        public void DisableRectClipping() { }
     }
 
     public sealed class Font : Object
@@ -751,12 +631,8 @@ namespace UnityEngine
         public int lineHeight => fontSize + 2;
         public bool dynamic => true;
         public Material material { get; set; }
-        public string[] fontNames { get; set; } = new string[0];
-        public CharacterInfo[] characterInfo { get; set; } = new CharacterInfo[0];
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
         public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font(fontnames.FirstOrDefault()) { fontSize = size };
-        public static string[] GetOSInstalledFontNames() => new[] { "Arial" };
-        public static string[] GetPathsToOSFonts() => new string[0];
         public bool HasCharacter(char c) => true;
         public void RequestCharactersInTexture(string characters) { }
         public void RequestCharactersInTexture(string characters, int size) { }
@@ -764,7 +640,6 @@ namespace UnityEngine
         public bool GetCharacterInfo(char ch, out CharacterInfo info) => GetCharacterInfo(ch, out info, fontSize, FontStyle.Normal);
         public bool GetCharacterInfo(char ch, out CharacterInfo info, int size) => GetCharacterInfo(ch, out info, size, FontStyle.Normal);
         public bool GetCharacterInfo(char ch, out CharacterInfo info, int size, FontStyle style) { info = new CharacterInfo { index = ch, advance = (int)Math.Ceiling((size == 0 ? fontSize : size) * 0.55f), size = size }; return true; }
-        public static event Action<Font> textureRebuilt;
     }
     public struct CharacterInfo { public int index; public int size; public FontStyle style; public int advance { get; set; } public int glyphWidth { get; set; } public int glyphHeight { get; set; } public int minX { get; set; } public int maxX { get; set; } public int minY { get; set; } public int maxY { get; set; } }
     public sealed class TextMesh : Component
@@ -780,7 +655,6 @@ namespace UnityEngine
         public TextAsset(byte[] bytes) { data = bytes; }
         public string text => System.Text.Encoding.UTF8.GetString(data);
         public byte[] bytes => data;
-        public long dataSize => data.Length;
         public override string ToString() => text;
     }
 
@@ -789,9 +663,7 @@ namespace UnityEngine
     {
         public const int TRIANGLES = 4, TRIANGLE_STRIP = 5, QUADS = 7, LINES = 1, LINE_STRIP = 2;
         public static bool wireframe { get; set; }
-        public static bool sRGBWrite { get; set; }
         public static bool invertCulling { get; set; }
-        public static Matrix4x4 modelview { get; set; } = Matrix4x4.identity;
         public static void PushMatrix() { }
         public static void PopMatrix() { }
         public static void LoadOrtho() { }
@@ -799,13 +671,11 @@ namespace UnityEngine
         public static void LoadPixelMatrix(float left, float right, float bottom, float top) { }
         public static void LoadIdentity() { }
         public static void LoadProjectionMatrix(Matrix4x4 mat) { }
-        public static void MultMatrix(Matrix4x4 m) { }
         public static void Begin(int mode) { }
         public static void End() { }
         public static void Vertex(Vector3 v) { }
         public static void Vertex3(float x, float y, float z) { }
         public static void Color(Color c) { }
-        public static void TexCoord(Vector3 v) { }
         public static void TexCoord2(float x, float y) { }
         public static void MultiTexCoord2(int unit, float x, float y) { }
         public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { }
@@ -813,8 +683,6 @@ namespace UnityEngine
         public static void Viewport(Rect pixelRect) { }
         public static void Flush() { }
         public static void IssuePluginEvent(IntPtr callback, int eventID) { }
-        public static Matrix4x4 GetGPUProjectionMatrix(Matrix4x4 proj, bool renderIntoTexture) => proj;
-        public static void InvalidateState() { }
     }
     public static class Graphics
     {
@@ -843,15 +711,10 @@ namespace UnityEngine
         public static void DrawTexture(Rect screenRect, Texture texture, Material mat) { }
         public static void DrawTexture(Rect screenRect, Texture texture, Rect sourceRect, int leftBorder, int rightBorder, int topBorder, int bottomBorder) { }
         public static void SetRenderTarget(RenderTexture rt) { RenderTexture.active = rt; }
-        public static void ExecuteCommandBuffer(Rendering.CommandBuffer buffer) { }
-        public static RenderBuffer activeColorBuffer => default;
-        public static RenderBuffer activeDepthBuffer => default;
-        public static void ClearRandomWriteTargets() { }
     }
     public struct RenderBuffer { }
     public class ComputeShader : Object
     {
-        public int FindKernel(string name) => 0;
         public void SetBuffer(int kernelIndex, string name, ComputeBuffer buffer) { }
         public void SetTexture(int kernelIndex, string name, Texture texture) { }
         public void SetInt(string name, int val) { }
@@ -870,17 +733,11 @@ namespace UnityEngine.Rendering
     public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
     public enum IndexFormat { UInt16, UInt32 }
     public enum CameraEvent { BeforeDepthTexture, AfterDepthTexture, BeforeDepthNormalsTexture, AfterDepthNormalsTexture, BeforeGBuffer, AfterGBuffer, BeforeLighting, AfterLighting, BeforeFinalPass, AfterFinalPass, BeforeForwardOpaque, AfterForwardOpaque, BeforeImageEffectsOpaque, AfterImageEffectsOpaque, BeforeSkybox, AfterSkybox, BeforeForwardAlpha, AfterForwardAlpha, BeforeImageEffects, AfterImageEffects, AfterEverything }
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
-    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
     public enum CullMode { Off, Front, Back }
-    public enum StencilOp { Keep, Zero, Replace, IncrementSaturate, DecrementSaturate, Invert, IncrementWrap, DecrementWrap }
-    public enum ColorWriteMask { Alpha = 1, Blue = 2, Green = 4, Red = 8, All = 15 }
     public enum AmbientMode { Skybox, Trilight, Flat = 3, Custom }
     public enum GraphicsDeviceType { OpenGL2 = 0, Direct3D11 = 2, Null = 4, OpenGLES2 = 8, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
     public enum LightShadowResolution { FromQualitySettings = -1, Low, Medium, High, VeryHigh }
     public enum BuiltinRenderTextureType { CameraTarget = 2, CurrentActive = 1, None = 0 }
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
-    public enum OpaqueSortMode { Default, FrontToBack, NoDistanceSort }
     public struct RenderTargetIdentifier
     {
         public RenderTargetIdentifier(BuiltinRenderTextureType type) { }
@@ -893,7 +750,6 @@ namespace UnityEngine.Rendering
     public class CommandBuffer : IDisposable
     {
         public string name { get; set; }
-        public int sizeInBytes => 0;
         public void Clear() { }
         public void Release() { }
         public void Dispose() { }
@@ -903,7 +759,6 @@ namespace UnityEngine.Rendering
         public void Blit(Texture source, RenderTargetIdentifier dest) { }
         public void Blit(Texture source, RenderTargetIdentifier dest, Material mat) { }
         public void SetRenderTarget(RenderTargetIdentifier rt) { }
-        public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor) { }
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material) { }
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex) { }
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex, int shaderPass) { }
@@ -917,29 +772,20 @@ namespace UnityEngine.Rendering
         public void GetTemporaryRT(int nameID, int width, int height) { }
         public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer, FilterMode filter) { }
         public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer, FilterMode filter, RenderTextureFormat format) { }
-        public void ReleaseTemporaryRT(int nameID) { }
         public void SetGlobalTexture(string name, RenderTargetIdentifier value) { }
         public void SetGlobalTexture(int nameID, RenderTargetIdentifier value) { }
         public void SetGlobalFloat(string name, float value) { }
         public void SetGlobalVector(string name, Vector4 value) { }
         public void SetGlobalMatrix(string name, Matrix4x4 value) { }
         public void SetGlobalColor(string name, Color value) { }
-        public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 proj) { }
-        public void SetViewport(Rect pixelRect) { }
-        public void EnableScissorRect(Rect scissor) { }
-        public void DisableScissorRect() { }
         public void IssuePluginEvent(IntPtr callback, int eventID) { }
-        public void SetGlobalBuffer(string name, ComputeBuffer value) { }
     }
     public abstract class RenderPipelineAsset : ScriptableObject { }
     public static class GraphicsSettings
     {
         public static RenderPipelineAsset renderPipelineAsset { get; set; }
-        public static RenderPipelineAsset currentRenderPipeline => renderPipelineAsset;
-        public static bool useScriptableRenderPipelineBatching { get; set; }
     }
     public class Volume : MonoBehaviour { public float weight { get; set; } = 1; public bool isGlobal { get; set; } = true; public float priority { get; set; } public VolumeProfile profile { get; set; } public VolumeProfile sharedProfile { get; set; } }
     public class VolumeProfile : ScriptableObject { public bool TryGet<T>(out T component) where T : VolumeComponent { component = null; return false; } public T Add<T>(bool overrides = false) where T : VolumeComponent => (T)Activator.CreateInstance(typeof(T)); }
     public class VolumeComponent : ScriptableObject { public bool active { get; set; } = true; }
-    public struct SphericalHarmonicsL2 { }
 }

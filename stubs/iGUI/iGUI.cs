@@ -30,7 +30,6 @@ namespace iGUI
         public bool passive;
         public bool ignoreMouseOver;
         public new bool enabled = true;
-        public string variableName;
         public List<string> eventNames = new List<string>();
         [NonSerialized] public iGUIEventCallback enableCallback;
         [NonSerialized] public iGUIEventCallback disableCallback;
@@ -103,8 +102,6 @@ namespace iGUI
         public iGUILayout layout;
         public iGUIElement[] items => Enumerable.Range(0, transform.childCount).Select(i => transform.GetChild(i).GetComponent<iGUIElement>()).Where(x => x != null).ToArray();
         public int itemCount => items.Length;
-        public void addElement(iGUIElement element) { element.transform.SetParent(transform, false); refreshRect(); }
-        public void removeElement(iGUIElement element) { if (element != null && element.transform.parent == transform) Destroy(element.gameObject); }
         public void removeAll() { foreach (var i in items) Destroy(i.gameObject); }
         protected virtual void fetchItems() { }
         protected virtual void beforeDrawItems() { }
@@ -119,7 +116,6 @@ namespace iGUI
         public bool draggable;
         static int nextWindowId = 1;
         public int windowId = nextWindowId++;
-        public void bringToFront() { transform.SetAsLastSibling(); }
         public void bringToFrontLate() { transform.SetAsLastSibling(); }
     }
     public class iGUIScrollView : iGUIContainer
@@ -128,15 +124,12 @@ namespace iGUI
         public float areaWidth = 1f;
         public float areaHeight = 1f;
         public void setAreaHeight(float h) { areaHeight = h; refreshRect(); }
-        public void setAreaWidth(float w) { areaWidth = w; refreshRect(); }
         public void setVerticalScrollPosition(float y) { scrollPosition.y = y; }
-        public void setHorizontalScrollPosition(float x) { scrollPosition.x = x; }
     }
     public class iGUIRoot : iGUIContainer
     {
         public static iGUIRoot instance;
         public static iGUIElement mouseOverElement;
-        public static Vector2 mousePositionGUI => new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
         public GUIStyle tipStyle = new GUIStyle();
         public float tooltipAppearTime = 0.5f;
         [NonSerialized] public iGUIEventCallback afterDrawCallback;
