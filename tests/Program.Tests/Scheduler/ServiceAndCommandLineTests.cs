@@ -118,6 +118,8 @@ namespace Program.Tests.Scheduler
         static (int code, string output) Run(string exe, string args, int timeoutMs = 90000)
         {
             var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            // the test deployment: the cloud stand-in's region (custom-regions.json in the working folder) is plain http
+            psi.EnvironmentVariables["VIM_SETTINGS_MODE"] = "Stage";
             using (var p = Process.Start(psi))
             {
                 var output = new StringBuilder();
@@ -205,6 +207,38 @@ namespace Program.Tests.Scheduler
             var missing = Run(exe, "revisions");
             Assert.NotEqual(0, missing.code);
             Assert.Contains("--project", missing.output);
+        }
+
+        /// <summary>A cloud project of the signed-in user on the cloud stand-in, with one committed revision of this
+        /// program's project version (the list leaves out projects of older versions).</summary>
+        static async Task<string> CreateCloudProject(string title)
+        {
+            var ctx = new vim.AppOp.Context("test");
+            var (created, data) = await amazon.lib.Web.RequestTryAsync(ctx, amazon.lib.Web.Methods.projectCreate, "title", title, "madeby", "0");
+            Assert.True(created.IsOk, created.ToString());
+            string id;
+            using (data) id = data.Data.GetProperty("id").ToString();
+            var rev = Guid.NewGuid().ToString();
+            var (added, r) = await amazon.lib.Web.RequestTryAsync(ctx, amazon.lib.Web.Methods.projectAddRevision, amazon.lib.Web.PROJECT_ID_TAG, id,
+                "uuid", rev, "notes", "first", "description", "", "project_version", ralveto.ProjectParams.ClassVersion);
+            r?.Dispose();
+            Assert.True(added.IsOk, added.ToString());
+            var (committed, c) = await amazon.lib.Web.RequestTryAsync(ctx, amazon.lib.Web.Methods.projectCommitRevision, amazon.lib.Web.PROJECT_ID_TAG, rev, "home_viewpoint_uuid", "");
+            c?.Dispose();
+            Assert.True(committed.IsOk, committed.ToString());
+            return id;
+        }
+
+        [Fact]
+        public async Task CommandLineListsTheCloudProjects()
+        {
+            SignIn();
+            var title = "CLI " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            await CreateCloudProject(title);
+
+            var projects = Run(Exe("026_BelteRel", "BelteRel.exe"), "projects");
+            Assert.True(projects.code == 0, projects.code + "\n" + projects.output);
+            Assert.True(projects.output.Contains("'" + title + "'"), projects.output);
         }
 
         [Fact]

@@ -758,7 +758,10 @@ namespace ralveto
                 }
             }
 
-            public static Mode SettingsMode { get; set; } = Mode.Prod;
+            /// <summary>The cloud deployment the program talks to; Prod unless the environment names another
+            /// (VIM_SETTINGS_MODE, e.g. Stage: the api's protocol then comes from the region, as a test deployment's).</summary>
+            public static Mode SettingsMode { get; set; } =
+                Enum.TryParse(Environment.GetEnvironmentVariable("VIM_SETTINGS_MODE"), true, out Mode mode) ? mode : Mode.Prod;
             public static Mode GetSettingsMode() => SettingsMode;
 
             public static bool IsDoNotDisturbMode { get; set; }

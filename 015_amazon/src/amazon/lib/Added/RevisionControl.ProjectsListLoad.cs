@@ -32,12 +32,25 @@ namespace amazon.lib
 
     public static class WorkersQueueWorkerJoin
     {
-        /// <summary>Blocks the calling thread while the worker is queued or running (the WorkersQueue update loop moves it on).</summary>
+        /// <summary>Blocks the calling thread while the worker is queued or running (the WorkersQueue update loop moves it on;
+        /// called on that loop's own thread, it moves the queue while it waits).</summary>
         public static void Join(this WorkersQueue.Worker worker)
         {
             while (worker.state == WorkersQueue.Worker.State.Queue || worker.state == WorkersQueue.Worker.State.Busy
                 || worker.state == WorkersQueue.Worker.State.Starting || worker.state == WorkersQueue.Worker.State.Active)
+            {
+                // On the thread that moves the queue (the UI context's, e.g. the command line's only thread) the wait
+                // moves it itself, else the worker would never leave the queue; the works' awaits then go on on the
+                // pool (as in the hub, which has no UI context), the UI context's thread being the one that waits.
+                if (vim.AppOp.AsyncUtil.SynchronizationContextManagedThreadId == Thread.CurrentThread.ManagedThreadId)
+                {
+                    var ui = SynchronizationContext.Current;
+                    SynchronizationContext.SetSynchronizationContext(null);
+                    try { WorkersQueue.update(); }
+                    finally { SynchronizationContext.SetSynchronizationContext(ui); }
+                }
                 Thread.Sleep(10);
+            }
         }
     }
 }
