@@ -230,15 +230,46 @@ namespace Program.Tests.Scheduler
         }
 
         [Fact]
-        public async Task CommandLineListsTheCloudProjects()
+        public async Task CommandLineVerbsOnACloudAndALocalProject()
         {
             SignIn();
             var title = "CLI " + Guid.NewGuid().ToString("N").Substring(0, 8);
-            await CreateCloudProject(title);
+            var id = await CreateCloudProject(title);
+            // a local project made for the verbs (published: the list offers only those)
+            using var local = new Importers.ImporterProject("/models/tower.rvt");
+            string dbPath = null;
+            local.Project.try_transaction_rollback(dbc => { dbPath = dbc.DatabasePath; return amazon.lib.ResultInfo.Ok; });
+            using (var db = new SQLite.SQLiteConnection(dbPath))
+                db.InsertOrReplace(new ralveto.db.ProjectParamAsBool { id = ralveto.db.ProjectParamType.ProjectPublished, value = true });
+            var folder = local.Project.GetProjectReference().FolderName;
+            local.Project.Dispose();
+            var exe = Exe("026_BelteRel", "BelteRel.exe");
 
-            var projects = Run(Exe("026_BelteRel", "BelteRel.exe"), "projects");
+            // projects: the cloud project (by its id) and the local one (by its folder)
+            var projects = Run(exe, "projects");
             Assert.True(projects.code == 0, projects.code + "\n" + projects.output);
-            Assert.True(projects.output.Contains("'" + title + "'"), projects.output);
+            Assert.Matches(@"\d+\s+" + id + @"\s+'" + title + "'", projects.output);
+            Assert.Matches(@"\d+\s+'Importers'\s+" + folder, projects.output);
+
+            // revisions: a local project has no revision history
+            var revisions = Run(exe, "revisions --project " + folder);
+            Assert.True(revisions.code == 0 && revisions.output.Contains("revisions message project local"), revisions.output);
+            var missing = Run(exe, "revisions --project NoSuchProject");
+            Assert.True(missing.output.Contains("project not found error: NoSuchProject"), missing.output);
+
+            // issues: the list goes to the uploader app for the workbook; with none about, the tool's export error
+            var issues = Run(exe, "issues --project " + folder + " --out-file \"" + Path.Combine(Path.GetTempPath(), id + ".xlsx") + "\"");
+            Assert.True(issues.code == 10 && issues.output.Contains("issues message export error: res=FailedApp"), issues.output);
+
+            // user properties of a document the project does not hold: the tool's error, nothing written
+            var export = Run(exe, "exportuserproperties --project " + folder + " --export 999 props.json");
+            Assert.True(export.output.Contains("model not found error"), export.output);
+            var import = Run(exe, "importuserproperties --project " + folder + " --import 999 props.json");
+            Assert.True(import.output.Contains("model not found error"), import.output);
+
+            // localtocloud: the project opens and its cloud contents (none yet) are copied
+            var toCloud = Run(exe, "localtocloud --project " + folder);
+            Assert.True(toCloud.code == 0 && toCloud.output.Contains("project opened"), toCloud.output);
         }
 
         [Fact]
