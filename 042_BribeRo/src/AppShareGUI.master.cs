@@ -20,20 +20,17 @@ using SQLite;
 
 using BribeRo.Tabs;
 
-using static amazon.lib.Vector3EX;
 using static BribeRo.App;
 using static DorviLin.AppCadMirror;
 using static ralveto.Utils;
 
 using Image = System.Windows.Controls.Image;
-using Service = DorviLin.Service;
 
 using ralveto;
 using vim;
 using vim.Rpc;
+using ViewerRpc = vim.ViewerRpc;
 using vim.SearchProto;
-using static vim.AppMaster;
-using static DorviLin.Service;
 
 namespace BribeRo;
 

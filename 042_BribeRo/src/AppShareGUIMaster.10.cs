@@ -23,6 +23,7 @@ using vim.Rpc;
 using vim.ViewerRpc;
 using vimexp;
 using Result = DorviLin.RPC.Result;
+using Project = ralveto.Project;
 
 namespace BribeRo
 {

@@ -2,9 +2,6 @@ using amazon.lib;
 using Microsoft.Win32;
 using DorviLin;
 using static DorviLin.RPC;
-using DorviLin.RPC.ConnectionSettings.Zmq;
-using DorviLin.RPC.ConnectionSettings.Zmq.Helpers;
-using DorviLin.RPC.ConnectionSettings.Zmq.Helpers.Options;
 using SharedGui;
 using SharedGui.Extensions;
 using SharedGui.Scheduler.Helpers;
@@ -28,16 +25,11 @@ using vim;
 using vim.AppOp;
 using ralveto;
 using ralveto.Utility;
-using ConnectionSetting = DorviLin.RPC.ConnectionSettings.Zmq.Helpers.ConnectionSetting;
-using OpenLinkRecord = SharedGui.Options.OpenLinkRecord;
 using Point = System.Windows.Point;
-using Project = vib.Project;
 using Window = System.Windows.Window;
-using PublishOk = vim.PublishOk;
 using Match = System.Text.RegularExpressions.Match;
 using SharedGui.Scheduler.Controls;
 using Scheduler.Library.Controller;
-using SchedulerExportProgressVm = SharedGui.Windows.Scheduler.ExportProgress.SchedulerExportProgressVm;
 
 namespace BribeRo
 {

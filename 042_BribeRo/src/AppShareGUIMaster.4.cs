@@ -21,7 +21,6 @@ using vim.AppOp;
 using vim.Rpc;
 using vim.ViewerRpc;
 using static ralveto.Utils;
-using static DorviLin.PathMan;
 using static DorviLin.Converters;
 
 namespace BribeRo

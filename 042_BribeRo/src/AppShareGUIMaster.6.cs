@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using System.Web;
 using vim;
 using Point = System.Windows.Point;
-using ServiceProcess = amazon.lib.win.ServiceProcess;
 
 namespace BribeRo
 {

@@ -4,10 +4,8 @@ using amazon.lib;
 using static DorviLin.RPC;
 using vim;
 using BribeRo.Tabs;
-using static BribeRo.BaseExportViewModel;
 using ralveto;
 using PellaTia;
-using ExportResult = BribeRo.BaseExportViewModel.ExportResult;
 using Scheduler.Library.Cache;
 using Scheduler.Library.RpcServices;
 using BribeRo.Views;
@@ -23,6 +21,10 @@ using System.Windows;
 using static MarkersWindow.TabType;
 using DorviLin;
 using System.Windows.Controls;
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace BribeRo;
 

@@ -11,7 +11,7 @@ using vim.Rpc;
 using vimexp;
 using PellaTia;
 using static vim.AppOp.AsyncUtil;
-using LogHelper = vib.Utils.LogHelper;
+using LogHelper = ralveto.Utils.LogHelper;
 using Result = amazon.lib.Result;
 using RpcResult = DorviLin.RPC.Result;
 

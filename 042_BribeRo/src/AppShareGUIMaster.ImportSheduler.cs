@@ -12,7 +12,7 @@ using ralveto;
 using vim;
 using vim.Rpc;
 using vim.ViewerRpc;
-using static amazon.lib.Export;
+using db = ralveto.db;
 using File = System.IO.File;
 using ImportRecordType = ralveto.db.ImportRecordType;
 using Task = System.Threading.Tasks.Task;

@@ -16,9 +16,9 @@ using vim;
 using vim.Rpc;
 using vim.ViewerRpc;
 using MainThreadActions = vim.MainThreadActions;
-using Dialogs = vim.Dialogs;
 using Result = DorviLin.RPC.Result;
-using File = vim.FileEx;
+using db = ralveto.db;
+using Rpc = vim.Rpc;
 
 
 

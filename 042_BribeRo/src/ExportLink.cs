@@ -1,6 +1,5 @@
 using DorviLin;
 using vim;
-using ServiceProcess = amazon.lib.win.ServiceProcess;
 
 namespace BribeRo
 {

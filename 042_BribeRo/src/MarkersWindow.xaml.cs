@@ -17,7 +17,7 @@ using System.Windows.Threading;
 using vim;
 using ralveto;
 using static ralveto.Utils;
-using Debug = vib.Utils.Debug;
+using Debug = ralveto.Utils.Debug;
 
 namespace BribeRo
 {

@@ -23,7 +23,7 @@ using SharedGui.CustomControls;
 using SharedGui.Commands.Async;
 using amazon.lib;
 using ralveto;
-using Cad = vib.Project.Cad;
+using Cad = ralveto.Project.Cad;
 using static ralveto.Utils;
 using vim;
 using static vim.ImportLocalLocationExtension;
