@@ -147,7 +147,7 @@ public class ModalDialog : Window
     /// Registered with null metadata, so the default is false when read through the bool getter.
     /// </summary>
     public static readonly DependencyProperty CanCloseProperty = DependencyProperty.Register(
-        "CanClose", typeof(bool), typeof(Window), new PropertyMetadata(null));
+        "CanClose", typeof(bool), typeof(ModalDialog), new PropertyMetadata(null));
     
     /// <summary>
     /// Use this property to hide or show the close system button in the title bar

@@ -1,6 +1,8 @@
 using System;
 using System.Globalization;
 using System.Windows;
+using System.Windows.Data;
+using Scheduler.Gui.Converters;
 using SharedGui.Converters;
 using vim;
 using Xunit;
@@ -52,6 +54,27 @@ namespace Program.Tests.Gui
             Assert.Equal(true, converter.Convert(ExportType.Direct, null, "direct", Culture));
             Assert.Equal(ExportType.VIA_IFC4, converter.ConvertBack(true, typeof(ExportType), "VIA_IFC4", Culture));
             Assert.Same(System.Windows.Data.Binding.DoNothing, converter.ConvertBack(false, typeof(ExportType), "VIA_IFC4", Culture));
+        }
+
+        private sealed class DayGroup : CollectionViewGroup
+        {
+            public DayGroup(object name) : base(name) { }
+            public override bool IsBottomLevel => true;
+        }
+
+        [Fact]
+        public void UpcomingRunsAreHeadedByTheirDayAndTodayIsNamed()
+        {
+            var converter = new CollectionViewGroupToUpcomingGroupNameConverter();
+            var ui = new CultureInfo(CultureInfo.CurrentUICulture.Name);
+            var today = DateTime.Today.AddHours(15);
+            var later = new DateTime(2031, 3, 4, 8, 0, 0);
+
+            Assert.Equal(string.Format(R.Scheduler_UpcomingSchedule_TodayWithDate, today.ToString("dd MMMM yyyy", ui)),
+                converter.Convert(new DayGroup(today), typeof(string), null, Culture));
+            Assert.Equal(later.ToString("dddd, dd MMMM yyyy", ui), converter.Convert(new DayGroup(later), typeof(string), null, Culture));
+            Assert.Equal("Paused", converter.Convert(new DayGroup("Paused"), typeof(string), null, Culture));
+            Assert.Equal(5, converter.Convert(5, typeof(string), null, Culture));
         }
 
         [Fact]
