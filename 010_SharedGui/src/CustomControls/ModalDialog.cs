@@ -144,10 +144,10 @@ public class ModalDialog : Window
     }
     
     /// <summary>
-    /// Registered with null metadata, so the default is false when read through the bool getter.
+    /// Defaults to false.
     /// </summary>
     public static readonly DependencyProperty CanCloseProperty = DependencyProperty.Register(
-        "CanClose", typeof(bool), typeof(ModalDialog), new PropertyMetadata(null));
+        "CanClose", typeof(bool), typeof(ModalDialog), new PropertyMetadata(false));
     
     /// <summary>
     /// Use this property to hide or show the close system button in the title bar
