@@ -17,7 +17,6 @@ using static ralveto.Project.Props5;
 using static ralveto.Project.Sheet;
 using static ralveto.Project.Props5.EntityProperties.change.Request;
 using static vim.AppOp.Exec;
-using CDE = amazon.lib.RevisionControl.CDE;
 using Vector3 = UnityEngine.Vector3;
 using com.evvirel.shared.Runtime;
 

@@ -15,7 +15,7 @@ using evvirel;
 /// </summary>
 public struct ProjectInfoData : IEquatable<ProjectInfoData>
 {
-    public RevisionControl.ProjectItem item;
+    public amazon.lib.RevisionControl.ProjectItem item;
     public Texture Preview;
     public bool IsUpdateAvailable;
     public bool IsProjectLoaded;
@@ -40,7 +40,7 @@ public struct ProjectInfoData : IEquatable<ProjectInfoData>
     /// project must not be null; most lines dereference it, so the null check in IsUpdateAvailable
     /// does not protect the constructor.
     /// </summary>
-    public ProjectInfoData(RevisionControl.ProjectItem project)
+    public ProjectInfoData(amazon.lib.RevisionControl.ProjectItem project)
     {
         item = project;
         IsProjectLoaded = ProjectHelperShared.Match(LoadedProject.Instance, project.Id);

@@ -23,7 +23,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
     public partial class ProgressMiddle : TaskProgressMiddle
     {
         protected partial class ReporterImpl : InteractableReporterImpl,
-            RevisionControl.ISkipContentProgressReporter,
+            amazon.lib.RevisionControl.ISkipContentProgressReporter,
             Procore.ISkipContentProgressReporter,
             Box.ISkipContentProgressReporter,
             Forge.ISkipContentProgressReporter,

@@ -27,7 +27,7 @@ namespace CloudServer
 		public string Body;
 	}
 
-	public sealed class CloudServer : IDisposable
+	public sealed partial class CloudServer : IDisposable
 	{
 		// Result codes of the web API (amazon.lib.Web.WebAPIResult).
 		public const int OK = 0, INVALID_PARAMS = -1, OBJECT_NOT_EXISTS = -10, USER_NOT_EXISTS = -11,
@@ -150,6 +150,11 @@ namespace CloudServer
 					write(ctx, 200, RegionsJson());
 					return;
 				}
+				if (route.StartsWith(BoxApiPrefix))
+				{
+					lock (sync) boxApi(ctx, route.Substring(BoxApiPrefix.Length).TrimEnd('/'), prms, body);
+					return;
+				}
 				if (!route.StartsWith(ApiPrefix))
 					answer = fail(OBJECT_NOT_EXISTS, "unknown route " + route);
 				else
@@ -239,6 +244,8 @@ namespace CloudServer
 					if (login == null || !users.ContainsKey(login)) return fail(USER_NOT_EXISTS, "user not found");
 					return ok(RegionId);
 				}
+				case "box/token/information":
+					return boxToken(signedIn(prms, headers));
 				case "check-connect":
 					return new JObject { ["result"] = OK, ["data"] = new JObject { ["environment"] = "production" }, ["message"] = "Success" };
 				case "region/services":

@@ -284,7 +284,9 @@ namespace ralveto.db
 		// revisions, and pulled rows not settled yet (a value of its own)
 		OnHead = viewer, Tail = main, OnBranch = 16,
 		// 020's scene matching and 026's revisions list: the local development head the viewer works on
-		Developement = viewer, Branch = viewer
+		Developement = viewer, Branch = viewer,
+		// SheetsHelper's pending (not yet sent) revision: the local work revision
+		Local = work
 	}
 
 	public enum PropVer

@@ -2,7 +2,7 @@ using System;
 using UnityEngine;
 using UnityEngine.UI;
 using amazon.lib;
-using amazon.lib.Box;
+using static amazon.lib.Box;
 using aux;
 using Object = UnityEngine.Object;
 

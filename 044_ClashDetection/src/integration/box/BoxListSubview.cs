@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using amazon.lib;
-using amazon.lib.Box;
+using static amazon.lib.Box;
 using cde;
 using cde.maingallery;
 using cde.util;

@@ -1,5 +1,5 @@
 using UnityEngine;
-using amazon.lib.Box;
+using static amazon.lib.Box;
 
 namespace integration.box
 {

@@ -2,7 +2,7 @@ using System;
 using UnityEngine;
 using ui.groups_list;
 using ui6;
-using amazon.lib.Box;
+using static amazon.lib.Box;
 
 namespace integration.box
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using amazon.lib.Box;
+using static amazon.lib.Box;
 using application.logic;
 using cde;
 using cde.treetrace;

@@ -3,7 +3,7 @@ using loader;
 using messagesqueue;
 using aux;
 using amazon.lib;
-using amazon.lib.Box;
+using static amazon.lib.Box;
 
 namespace integration.box
 {

@@ -9,7 +9,7 @@ namespace settings.transfer
     /// </summary>
     public class ProjectWrapper : IGotName
     {
-        public ProjectWrapper(RevisionControl.ProjectItem projectListItem)
+        public ProjectWrapper(amazon.lib.RevisionControl.ProjectItem projectListItem)
         {
             Title = projectListItem.Title;
             Uuid = projectListItem.CloudUUID;

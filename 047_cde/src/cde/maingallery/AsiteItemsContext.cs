@@ -4,6 +4,7 @@ using aux;
 using cde.multioperations;
 using cde.util;
 using static ralveto.CDE.Asite;
+using static amazon.lib.CDE.Asite;
 
 namespace cde.maingallery
 {

@@ -3,6 +3,7 @@ using amazon.lib;
 using aux;
 using cde.util;
 using static ralveto.CDE.Asite;
+using static amazon.lib.CDE.Asite;
 
 namespace cde.maingallery
 {

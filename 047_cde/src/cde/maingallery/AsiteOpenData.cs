@@ -1,3 +1,4 @@
+using static amazon.lib.CDE.Asite;
 using amazon.lib;
 using UnityEngine;
 

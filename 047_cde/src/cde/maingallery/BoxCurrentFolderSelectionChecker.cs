@@ -1,3 +1,4 @@
+using static amazon.lib.Box;
 using cde.multioperations;
 using cde.util;
 

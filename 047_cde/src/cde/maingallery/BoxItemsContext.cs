@@ -1,3 +1,4 @@
+using static amazon.lib.Box;
 using amazon.lib;
 using cde.util;
 using System.Collections.Generic;

@@ -1,3 +1,4 @@
+using static amazon.lib.Box;
 using System;
 using amazon.lib;
 using aux;

@@ -1,3 +1,4 @@
+using static amazon.lib.Box;
 using System.Collections.Generic;
 using cde.multioperations;
 using cde.util;

@@ -1,8 +1,10 @@
+using static amazon.lib.Forge;
+using static amazon.lib.Box;
 using System;
 using System.Text;
 using static ralveto.Project;
 using amazon.lib;
-using static cde.maingallery.ForgeHelper;
+using static ForgeHelper;
 using cde.util;
 using loader;
 using aux;

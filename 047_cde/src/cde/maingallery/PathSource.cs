@@ -1,3 +1,5 @@
+using static amazon.lib.Forge;
+using static amazon.lib.Box;
 using System;
 using System.Collections.Generic;
 using amazon.lib;
@@ -1335,7 +1337,7 @@ namespace cde.maingallery
 			return new PathSource(new AsiteItemId(null), new List<Element>() { new AsiteElement(null, true) }, null);
 		}
 
-		public static PathSource CreateForAsite(AnswerFolders answerFolders)
+		public static PathSource CreateForAsite(amazon.lib.CDE.Asite.AnswerFolders answerFolders)
 		{
 			// The id is read without a null check here but with one on the next line, so a null
 			// Folder throws before the loadable is ever created.

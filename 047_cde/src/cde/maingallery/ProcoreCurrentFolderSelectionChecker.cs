@@ -1,3 +1,4 @@
+using static amazon.lib.Procore;
 using cde.multioperations;
 using cde.util;
 using UnityEngine;

@@ -1,3 +1,4 @@
+using static amazon.lib.Procore;
 
 namespace cde.maingallery
 {

@@ -1,3 +1,4 @@
+using static amazon.lib.CDE.Asite;
 
 namespace cde.treetrace
 {

@@ -1,3 +1,4 @@
+using static amazon.lib.Box;
 using static vim.ProjectExternalLinks;
 
 namespace cde.treetrace

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using amazon.lib.CDE;
 using static ralveto.CDE.Asite;
+using static amazon.lib.CDE.Asite;
 
 namespace cde.util
 {

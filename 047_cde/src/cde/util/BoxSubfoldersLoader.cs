@@ -1,3 +1,4 @@
+using static amazon.lib.Box;
 using amazon.lib;
 using System.Collections.Generic;
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using amazon.lib;
 using static amazon.lib.CDE.SharePoint;
+using static amazon.lib.Forge;
 
 namespace cde.util
 {

@@ -58,8 +58,8 @@ namespace project.settings
 
         #region IChangeable
         
-        RevisionControl.EdAccessRoleHeader _ed;
-        public RevisionControl.EdAccessRoleHeader ed => _ed;
+        amazon.lib.RevisionControl.EdAccessRoleHeader _ed;
+        public amazon.lib.RevisionControl.EdAccessRoleHeader ed => _ed;
         /// <summary>
         /// Always false with no header; otherwise true when the edited name differs from the header
         /// name by ordinal comparison.
@@ -72,7 +72,7 @@ namespace project.settings
         /// Replacing the header doesn't touch the edited name or raise OnWasChanged, even if
         /// IsChanged flips.
         /// </summary>
-        public void set(RevisionControl.EdAccessRoleHeader ed)
+        public void set(amazon.lib.RevisionControl.EdAccessRoleHeader ed)
         {
             _ed = ed;
         }
@@ -129,7 +129,7 @@ namespace project.settings
         /// Starts unchanged because the edited name is copied from the header; a null header throws
         /// here.
         /// </summary>
-        public RightLevelDescriptor(RevisionControl.EdAccessRoleHeader ed)
+        public RightLevelDescriptor(amazon.lib.RevisionControl.EdAccessRoleHeader ed)
         {
             this._ed = ed;
             this._name = ed.Name;
