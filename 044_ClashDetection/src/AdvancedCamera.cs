@@ -4,7 +4,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.XR;
 
-using static Evvirel.Utils;
 using aux;
 using iGUI;
 

@@ -22,7 +22,6 @@ using ViewerData.GUI_5.Common.DragNDrop;
 using Object = UnityEngine.Object;
 
 using SmartSelection = SceneBuilder.SmartSelection;
-using ScenePropSet = SceneBuilder.ScenePropSet;
 using VisualOperationEnum = SceneBuilder.VisualOperationEnum;
 using ConditionType = AppProfiler.ConditionType;
 

@@ -3,7 +3,6 @@ using aux;
 using input2;
 using ralveto;
 using static ralveto.Project.Props5.Search;
-using ViewerData.GUI_5.Search;
 using vim;
 
 

@@ -10,7 +10,6 @@ using UnityEngine.UI;
 using UnityEngine.Video;
 using input2;
 using messagesqueue;
-using SceneBuilder.Model;
 using ui6;
 using ui7.bottomToolbar;
 using UnityEngine.Events;

@@ -13,7 +13,6 @@ using issue;
 using services;
 using vim;
 using static vim.Marker;
-using vim.User;
 using Object = UnityEngine.Object;
 using issue.chat;
 

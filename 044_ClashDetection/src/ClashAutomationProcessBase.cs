@@ -37,7 +37,7 @@ public abstract class ClashAutomationProcessBase
 	private readonly HashSet<EntityID> loadedLinks = new HashSet<EntityID>();
 	private SmartSelection savedSelection;
 	protected abstract string operationNameXofYTest { get; }
-	protected Evvirel.Clashes.ClashesAPI.ClashesAPI api => Evvirel.Clashes.ClashesAPI.ClashesAPI.Instance;
+	protected Evvirel.Clashes.ClashesAPI api => Evvirel.Clashes.ClashesAPI.Instance;
 	protected ITreeModel treeModel => SceneBuilder.Instance?.TreeModel;
 	public abstract ClashHelperShared.CD_Operation operationType { get; }
 

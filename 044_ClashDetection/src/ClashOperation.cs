@@ -11,7 +11,6 @@ using vim;
 using static ralveto.Project.Props5;
 using Task = System.Threading.Tasks.Task;
 using Newtonsoft.Json.Linq;
-using Stream = vim.Stream;
 using Event = UnityEngine.Event;
 using Box = Evvirel.Clashes.ClashesAPI.Box;
 using ClashHandlerResult = amazon.lib.Result;

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using CursorLockMode = UnityEngine.CursorLockMode;
-using SceneStampPositioningGO = CreateStampView.SceneStampPositioningGO;
 
 /// <summary>
 /// Presenter for placing a new marker: a bubble follows the pointer and a click or finished drag

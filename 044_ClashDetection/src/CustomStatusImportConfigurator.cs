@@ -17,7 +17,7 @@ using Context = vim.AppOp.Context;
 /// </summary>
 public sealed class CustomStatusImportConfigurator : MarkerAPI.ITypeAndStatusMappingUI
 {
-    public async Task<(ResultInfo resultInfo, Dictionary<string, Dictionary<string, MarkerAPI.TypeStatus>>)> MatchToCurrentWorkflowBcfAsync(
+    public async Task<(ResultInfo, Dictionary<string, Dictionary<string, MarkerAPI.TypeStatus>>)> MatchToCurrentWorkflowBcfAsync(
         Context ctx, 
         Dictionary<string, HashSet<string>> typeStatuses
     )
@@ -33,7 +33,7 @@ public sealed class CustomStatusImportConfigurator : MarkerAPI.ITypeAndStatusMap
         return await CommonMatchToCurrentWorkflowAsync(ctx, unmappedPlaneCollection);
     }
 
-    public async Task<(ResultInfo resultInfo, Dictionary<string, Dictionary<string, MarkerAPI.TypeStatus>>)> MatchToCurrentWorkflowAsync(
+    public async Task<(ResultInfo, Dictionary<string, Dictionary<string, MarkerAPI.TypeStatus>>)> MatchToCurrentWorkflowAsync(
         Context ctx, 
         MarkerAPI.CustomAPI inCustom, 
         Dictionary<string, HashSet<string>> typeStatuses

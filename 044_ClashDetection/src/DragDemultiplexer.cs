@@ -3,7 +3,7 @@ using Evvirel;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using static aux.UserActivityMonitor;
+using static UserActivityMonitor;
 
 /// <summary>
 /// Routes one pointer gesture either to the parent ScrollRect or to a drag controller; the choice

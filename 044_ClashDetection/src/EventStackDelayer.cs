@@ -1,10 +1,12 @@
 using System;
 using UnityEngine;
 
+#if REPEAT_OF_047_ICHANGEEVENTHOLDER // repeat of IChangeEventHolder in 047_cde/src/IChangeEventHolder.cs
 public interface IChangeEventHolder
 {
     public event Action OnChanged;
 }
+#endif
 
 /// <summary>
 /// Merges a burst of OnChanged events into one event that fires once no event has arrived for more

@@ -8,7 +8,6 @@ using Measurements2D;
 using ui.common;
 using UnityEngine;
 using vim;
-using Screen = UnityEngine.Device.Screen;
 using static StampsHelperShared;
 using static System.FormattableString;
 using static System.String;
@@ -66,10 +65,10 @@ public class GUICreateIssueMarkup : MonoBehaviour,
     public markup.create.IssueTypesDropdown IssueTypeDropdown;
 
     [SerializeField]
-    public markup.create.MarkupManager markupsOnSheet;
+    public markup.MarkupManager markupsOnSheet;
 
     [SerializeField]
-    public markup.create.MarkupManager markupsOnImage;
+    public markup.MarkupManager markupsOnImage;
 
     [SerializeField]
     private Area screenBlockClicksArea;

@@ -1,9 +1,9 @@
 /// <summary>
 /// Blocks gestures based on the shared visibility observer of IGUIMsg.
 /// </summary>
-public class IGUIMessageGestureBlocker : SelInspector.BoolGestureBlocker
+public class IGUIMessageGestureBlocker : BoolGestureBlocker
 {
-	public static input2.IGestureHandler2 Instance
+	public static IGestureHandler2 Instance
 	{
 		get
 		{

@@ -1,7 +1,6 @@
 using System.Collections.Generic; // List
 using System.Linq;
 
-using Ext = VRExtensions;
 
 using UnityEngine;
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using application.logic;
 using aux;
 using input2;
-using UIHelper = ui.UIHelper;
 using ui.common;
 using UnityEngine;
 using vim;

@@ -15,7 +15,6 @@ using input2;
 using input2.tools;
 using ui5;
 using ui6;
-using StampsListBuilder = aux.StampsListBuilder<StampCategoryPresenterSpecific, StampsCategory, StampTypePresenterSpecific, StampType>;
 using ui.screens;
 using ralveto;
 using vim;

@@ -1,7 +1,6 @@
 using UnityEngine;
 
 using aux;
-using static issue.Utils;
 
 /// <summary>
 /// List row for one marker. The view is pooled and may be absent; all state lives here and is

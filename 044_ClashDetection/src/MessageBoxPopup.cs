@@ -493,7 +493,7 @@ IMessageBoxPopup, IMessageBoxAsync, IMessageBoxWithRememberedChoiceAsync
     /// <summary>
     /// Remembered choice message box.
     /// </summary>
-    public Task<(UserDecisionEnum buttonIndex, bool rememberChoice)> ShowMessageAsync(string message,
+    public Task<(UserDecisionEnum decision, bool rememberChoice)> ShowMessageAsync(string message,
         InterruptionViewParams viewParams, RememberChoiceParams rememberChoiceParams, Context? context)
     {
         // Without a context the call goes through the foreground executor, which supplies one;

@@ -825,7 +825,7 @@ public class MinimapController : MonoBehaviour, IToggleConsumer
         Strategy.Consume(inputData, triggers);
     }
 
-    void IConsumer.Fill(Input2.Input2Log log)
+    void IConsumer.Fill(Input2Log log)
     {
         log.Add("Map");
         UIHelperShared.Fill(log, triggers, true);

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using UnityEngine;
 using aux;
 using amazon.lib;
-using App = vim.AppOp.ResourceGuard.App;
+using static vim.AppOp.ResourceGuard;
 using EntityID = ralveto.Project.Props5.EntityID;
 using System.Diagnostics;
 using vim.AppOp;

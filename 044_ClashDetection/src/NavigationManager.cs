@@ -2,7 +2,6 @@ using System;
 using application.logic;
 using aux;
 using common;
-using common.data;
 using settings;
 using UnityEngine;
 

@@ -2,7 +2,6 @@ using amazon.lib.Notifier;
 using aux;
 using UnityEngine;
 using documents;
-using NewViewPointNotification = notifications.NewViewPointNotification;
 
 /// <summary>
 /// Factory for in-app notification views: each Build method instantiates a prefab and wraps it in a

@@ -12,7 +12,6 @@ using ui;
 using ui.common;
 using ui5;
 using vim;
-using UIHelper = ui.UIHelper;
 using ralveto;
 using System.Collections.Generic;
 using Color = UnityEngine.Color;

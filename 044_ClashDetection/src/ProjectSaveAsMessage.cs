@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using ui.common;
 using UnityEngine;
-using l = sharing.LocalisationSystem;
 using ui;
 
 /// <summary>

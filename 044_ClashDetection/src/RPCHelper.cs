@@ -3,6 +3,7 @@ using ClashDetection;
 using System;
 using amazon.lib;
 using vim;
+using ViewerRpc = vim.ViewerRpc;
 using static ClashDetection.ClashTestsManager;
 
 /// <summary>

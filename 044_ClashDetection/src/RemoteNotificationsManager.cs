@@ -7,8 +7,6 @@ using aux;
 using documents;
 using UnityEngine;
 using LightWeightSaga;
-using OpenProjectWindow = ui.screens.OpenProjectWindow;
-using Steps = ui.common.Wizard.Steps;
 
 public class RemoteNotificationsManager : MonoBehaviour
 {

@@ -15,7 +15,6 @@ using ui5;
 using ui7;
 using vim;
 using static vim.Marker;
-using vim.Marker.Create;
 using XR;
 using Button = UnityEngine.UI.Button;
 using Object = UnityEngine.Object;

@@ -8,7 +8,6 @@ using ui5;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;
-using VectorInt = Evvirel.Math.Vector2int;
 using aux;
 using input2;
 using iGUI;

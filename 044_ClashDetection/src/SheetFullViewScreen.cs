@@ -9,7 +9,7 @@ using ui5;
 using UnityEngine.UI;
 
 using static aux.UnityHelpersShared;
-using static markup.MarkupsViewDecorator;
+using static MarkupsViewDecorator;
 using IGestureHandler = IGestureHandler2;
 
 using Rect8f = UnityEngine.Rect;
@@ -18,13 +18,9 @@ using aux;
 using static ralveto.Project;
 using vim;
 
-using view = vim.view.view;
-using SThemeDescriptor = vim.Layout.SThemeDescriptor;
-using BasicToggleButton = ui6.BasicToggleButton;
 using ui6Connection;
 using embedded_viewer;
 using documents;
-using ApplicationLifetimeIndicator = settings.ApplicationLifetimeIndicator;
 using Vector2 = UnityEngine.Vector2;
 using ralveto;
 

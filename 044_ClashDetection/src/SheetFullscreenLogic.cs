@@ -15,7 +15,6 @@ using issue.status;
 using markup;
 using markup.create;
 using QR;
-using evvirel.data;
 using settings;
 using Split;
 using ui;
@@ -27,7 +26,6 @@ using UnityEngine.UI;
 using ralveto;
 using vim;
 using vim.Switchback;
-using static SheetFullViewScreen.SheetMeasurementModeUI;
 using Vector2 = UnityEngine.Vector2;
 
 public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,

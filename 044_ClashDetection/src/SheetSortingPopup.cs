@@ -4,7 +4,6 @@ using info;
 using input2;
 using SelInspector;
 using UnityEngine;
-using DropMenuGestureBlocker = SelInspector.BoolGestureBlocker;
 using Vector2 = UnityEngine.Vector2;
 using ClashDetection.GroupingPopupComponents;
 using aux;

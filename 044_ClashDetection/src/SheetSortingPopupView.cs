@@ -20,7 +20,7 @@ public class SheetSortingPopupView : PopupBaseView
 	public SheetSortingRuleView sortPresenterPrefab;
 #pragma warning restore 169
 
-	public ui6.DragGhost DragGhost;
+	public DragGhost DragGhost;
 
 	[Header("add sorting dropdown")]
 	public MultiStateButton6 addNewSortButton;

@@ -8,7 +8,6 @@ using UnityEngine.UI;
 
 using aux;
 using application.logic;
-using data;
 using System.Text.Json.Nodes;
 using com.evvirel.shared.Runtime;
 

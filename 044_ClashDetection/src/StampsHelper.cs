@@ -10,7 +10,6 @@ using ui6;
 using ui6.ImporterLogic;
 using UnityEngine;
 using vim;
-using vim.Marker.api;
 using Object = UnityEngine.Object;
 
 /// <summary>

@@ -1,6 +1,7 @@
 using System.Linq;
 using Localization;
 using ui6;
+using ImporterLogic = ui6.ImporterLogic;
 using ui6.ConflictResolve;
 using vim;
 using System.Collections.Generic;

@@ -6,7 +6,6 @@ using ui6;
 using UnityEngine;
 using UnityEngine.UI;
 using vim;
-using ClickCallback = ui.common.Element.ClickCallback;
 using aux;
 
 public sealed class ToggleIssueModes : MonoBehaviour, IToggleConsumer

@@ -3,8 +3,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.XR;
 using UnityEngine.InputSystem.XR;
-using GameController = com.cyrorex.sublime.Controller.GameController;
-using SceneController = com.cyrorex.sublime.Controller.Scene.SceneController;
 using Time = UnityEngine.Time;
 using System.Text.Json.Nodes;
 using XR;

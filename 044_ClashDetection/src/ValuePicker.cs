@@ -11,7 +11,6 @@ using input2;
 
 using UnityEngine;
 using UnityEngine.UI;
-using VectorInt = Evvirel.Math.Vector2int;
 using ValueType = ralveto.db.AttribBase.ValueType;
 
 

@@ -18,6 +18,7 @@ using System;
 using System.Linq;
 using Debug = UnityEngine.Debug;
 using vim;
+using AppOp = vim.AppOp;
 using Vector2 = UnityEngine.Vector2;
 using root;
 

@@ -418,6 +418,22 @@ public static class DeepLinksManager
 			return BuildCommandLink() + "/" + issueId + "/" + ToLinkTypeStr(linkType);
 		}
 
+		/// <summary>
+		/// Reads issue_tracker/&lt;issue id&gt;/&lt;link type&gt;, the form BuildLinkToIssue writes.
+		/// </summary>
+		public override ParsingResult Parse(in DeepLinkParams linkParams)
+		{
+			var commandParams = linkParams.CommandParams;
+			if (commandParams.Length < 1 || !int.TryParse(commandParams[0], out var issueId) || issueId == 0)
+			{
+				return new ParsingResult("Issue id is invalid", LinkErrorCode.IssueIdIsInvalid);
+			}
+
+			var linkType = TryGetLinkType(commandParams.Length > 1 ? commandParams[1] : null);
+			var projectId = linkParams.ProjectId;
+			return new ParsingResult(() => OpenProjectAndIssueByLinkAsync(projectId, issueId), linkType);
+		}
+
 		private static async Task OpenProjectAndIssueByLinkAsync(string projectId, int issueId)
 		{
 			if (await OpenProjectAsync(projectId))
@@ -450,6 +466,56 @@ public static class DeepLinksManager
 		}
 
 		public override string Name => "obj";
+
+		/// <summary>
+		/// Reads obj/&lt;evvirel id&gt;/&lt;link type&gt;/&lt;camera type&gt;&lt;select&gt;&lt;properties&gt;[/&lt;camera data&gt;],
+		/// the form BuildLinkToEntity writes. The current-view camera needs its camera data.
+		/// </summary>
+		public override ParsingResult Parse(in DeepLinkParams linkParams)
+		{
+			var commandParams = linkParams.CommandParams;
+			if (commandParams.Length < 3 || commandParams[2].Length < 3)
+			{
+				return new ParsingResult("Not enough parameters for the object link", LinkErrorCode.NotEnoughParameters);
+			}
+
+			var linkType = TryGetLinkType(commandParams[1]);
+			var flags = commandParams[2];
+			long evvirelId;
+			try
+			{
+				evvirelId = BitConverter.ToInt64(FromUrlSafeBase64(commandParams[0]), 0);
+			}
+			catch (Exception)
+			{
+				return new ParsingResult("Object id is invalid: " + commandParams[0], LinkErrorCode.NotEnoughParameters, linkType);
+			}
+
+			var camType = (CameraType)(flags[0] - '0');
+			var select = CharToBool(flags[1]);
+			var properties = CharToBool(flags[2]);
+
+			CameraData? cameraData = null;
+			if (commandParams.Length > 3)
+			{
+				try
+				{
+					using var reader = new BinaryReader(new MemoryStream(FromUrlSafeBase64(commandParams[3])));
+					cameraData = CameraData.DeSerialize(reader);
+				}
+				catch (Exception e)
+				{
+					return new ParsingResult("Camera data can't be read: " + e.Message, LinkErrorCode.CameraDataDeserializeException, linkType);
+				}
+			}
+			else if (camType == CameraType.CurrentView)
+			{
+				return new ParsingResult("The link has no camera data", LinkErrorCode.NoCameraData, linkType);
+			}
+
+			var projectId = linkParams.ProjectId;
+			return new ParsingResult(() => OpenSceneAndApplyDataAsync(projectId, evvirelId, select, properties, camType, cameraData), linkType);
+		}
 
 		public string BuildLinkToEntity(EntityID entity, in LinkData linkData)
 		{
@@ -629,6 +695,12 @@ public static class DeepLinksManager
 				LSingleton<FlyCameraShared>.Instance.FlyCamera(viewerPosition, forward, up, quick: false);
 			}
 			
+			public static void Serialize(in CameraData data, BinaryWriter writer)
+			{
+				writer.Write(data.WorldPosition.x); writer.Write(data.WorldPosition.y); writer.Write(data.WorldPosition.z);
+				writer.Write(data.Forward.x); writer.Write(data.Forward.y); writer.Write(data.Forward.z);
+			}
+
 			public static CameraData DeSerialize(BinaryReader reader)
 			{
 				var worldPosition = new vim.Vector3d(reader.ReadDouble(), reader.ReadDouble(), reader.ReadDouble());

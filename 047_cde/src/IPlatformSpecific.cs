@@ -15,9 +15,7 @@ using ralveto;
 using static ralveto.Project;
 using static ralveto.Project.Props5;
 using static ralveto.Project.Sheet;
-using static ralveto.Project.Props5.EntityProperties.change.Request;
 using static vim.AppOp.Exec;
-using CDE = amazon.lib.RevisionControl.CDE;
 using Vector3 = UnityEngine.Vector3;
 using com.evvirel.shared.Runtime;
 
@@ -236,7 +234,7 @@ public interface IPlatformSpecific
 
     ralveto.IWebRequestSimpleWrap CreateRequestSimpleWrapUploader();
     amazon.lib.IWebRequestWrap CreateRequestWrapUploader();
-    IWebSocketWrap CreateWebSocketWrapUploader(string url);
+    amazon.lib.WebSocketWrap.IWebSocketWrap CreateWebSocketWrapUploader(string url);
 
     void DisableiGUI();
 

@@ -4,7 +4,6 @@ using System.Linq;
 using UnityEngine;
 using aux;
 
-using IssueClashId = IssueInfo.IssueClashId;
 using static IssueSheetCache;
 using markup.create;
 

@@ -5,7 +5,6 @@ using Stopwatch = System.Diagnostics.Stopwatch;
 using UnityEngine;
 using vim;
 
-using IssueClashId = IssueInfo.IssueClashId;
 using static IssueSheetCache;
 using Vector2 = UnityEngine.Vector2;
 

@@ -24,6 +24,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
         public bool IsSuspended;
     }
 
+#if REPEAT_OF_PROJECTOPENER_2 // repeat of ProjectOpener.2.cs OpenLocalProcess (the fuller copy, the one the open flow calls)
     private async Task<ResultInfo> OpenLocalProcess(vim.AppOp.Context ctx, IInteractableProgressReporter pr, string projectTitle,
         ProjectReference reference)
     {
@@ -114,6 +115,8 @@ public sealed partial class ProjectOpener : MonoBehaviour
         return ResultInfo.Ok;
     }
 
+#endif
+#if REPEAT_OF_PROJECTOPENER_3 // repeat of ProjectOpener.3.cs SyncLoadedProject (the fuller copy: local projects go to upload)
     /// <summary>
     /// Returns void, so callers cannot await the sync or observe its result.
     /// </summary>
@@ -171,6 +174,8 @@ public sealed partial class ProjectOpener : MonoBehaviour
             }
         }
     }
+
+#endif
 
     public async Task<Result> ReopenSceneAndMarkersAsync(string projectTitle, ProjectReference projectReference,
         SilentReporter silentReporter = null, CancellationToken? externalToken = null)

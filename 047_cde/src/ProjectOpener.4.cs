@@ -17,7 +17,6 @@ using vim.AppOp;
 using static vim.MarkerAPI;
 using amazon.lib.CDE;
 using DorviLin;
-using static vim.Text;
 using com.evvirel.shared.Runtime;
 
 public sealed partial class ProjectOpener : MonoBehaviour

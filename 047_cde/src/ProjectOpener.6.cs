@@ -15,6 +15,7 @@ using ResultInfo = amazon.lib.ResultInfo;
 using static ralveto.Utils;
 using async;
 using com.evvirel.shared.Runtime;
+using InterruptionViewParams = async.InterruptionViewParams;
 
 #nullable enable
 

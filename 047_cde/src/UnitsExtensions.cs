@@ -1,6 +1,5 @@
 using settings;
 using UnitsEnum = settings.UnitsEnum;
-using UnitsManager = settings.UnitsManager;
 
 public static class UnitsExtensions
 {

@@ -7,6 +7,8 @@ namespace vim
 	{
 		Bcf30,
 		Bcf21,
+		// the viewer's issue exporter names BCF 2.x so (its default export version)
+		Index_2_0 = Bcf21,
 	}
 
 	public enum ColorTypeEnum

@@ -22,6 +22,8 @@ public abstract class BaseWindowPresenter<VIEW> : IWindowPresenter3D where VIEW 
     public event Action OnClose;
     public event Action OnInteracted;
 
+    protected void CallOnInteracted() => OnInteracted?.Invoke();
+
     protected BaseWindowPresenter(VIEW view)
     {
         this.view = view;
@@ -67,9 +69,10 @@ public abstract class BaseWindowPresenter<VIEW> : IWindowPresenter3D where VIEW 
 
     IGestureHandler IWindowPresenter3D.TryGetGestureHandler() => TryGetGestureHandler();
 
-    protected abstract IAdvancedGestureHandler TryGetGestureHandler();
+    // A window without gestures of its own hands none (Panels3D's TryAddHandler skips null).
+    protected virtual IAdvancedGestureHandler TryGetGestureHandler() => null;
 
-    public abstract IGestureHandler TryGetGestureBlockerHandler();
+    public virtual IGestureHandler TryGetGestureBlockerHandler() => null;
 
     public abstract void RefreshCanvasHack();
 }

@@ -1,6 +1,9 @@
-// Written from its callers (InfoFieldEditorController): a field editor that is filled with the
-// edit data of the field it opens for.
-public interface IFieldEditor<in TEditData> : IFieldEditor
+// Written from its callers (InfoFieldEditorController, IFieldEditorConsumer): a field editor that is
+// filled with the edit data of the field it opens for.
+namespace info
 {
-    void Refresh(TEditData data);
+    public interface IFieldEditor<in TEditData> : IFieldEditor
+    {
+        void Refresh(TEditData data);
+    }
 }

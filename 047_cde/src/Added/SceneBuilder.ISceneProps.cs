@@ -7,7 +7,9 @@ using System.Threading.Tasks;
 using UnityEngine;
 using amazon.lib;
 using EntityID = ralveto.Project.Props5.EntityID;
-using AttribBase = ralveto.Project.Props5.AttribBase;
+using AttribBase = ralveto.db.AttribBase;
+using EntityIdNamed = ralveto.Project.Props5.EntityIdNamed;
+using HierarchyNodeType = ralveto.db.HierarchyNodeType;
 public sealed partial class SceneBuilder
 {
     public interface ISceneProps : IHeads

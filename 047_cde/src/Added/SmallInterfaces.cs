@@ -8,12 +8,6 @@ public interface IStampExistsChecker
     bool IsExistsAbreviation(string abr);
 }
 
-// Written from its callers: a stamp category (recent, copied, or a project one) as the stamp lists show it.
-public interface IGeneralCategoryData
-{
-    string id { get; }
-}
-
 // Written from its callers: a tumbler (segmented switch) seen through its selected value (TumblerModel).
 public interface ITumblerValueAccessor<T>
 {

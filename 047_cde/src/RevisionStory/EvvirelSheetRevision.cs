@@ -4,7 +4,6 @@ using services;
 using ralveto;
 using ralveto.db;
 using static ralveto.Project;
-using evvirel;
 using RevisionStory;
 using UnityEngine;
 

@@ -10,7 +10,7 @@ using FTS;
 using UnityEngine;
 using ralveto;
 using vim;
-using static aux.MarkersHelperShared;
+using static MarkersHelperShared;
 using Exec = vim.AppOp.Exec;
 
 namespace aux

@@ -3,7 +3,6 @@ using static amazon.lib.RevisionControl;
 using System;
 using UnityEngine;
 using vim;
-using CDE = amazon.lib.RevisionControl.CDE;
 
 namespace loader
 {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using aux;
+using FarScenesReport = SceneBuilder.FarScenesReport;
 
 namespace messagesqueue
 {

@@ -11,6 +11,12 @@ namespace settings
         Revit,
         SketchUp,
         Hybrid,
-        Naviswork
+        Naviswork,
+
+        // The names the navigation mode screen (ViewerData.GUI_5.NavigationMode) uses for the same modes.
+        HYBRID = Hybrid,
+        GAME = Game,
+        REVIT = Revit,
+        Navisworks = Naviswork
     }
 }
