@@ -14,7 +14,7 @@ using amazon.lib;
 /// </summary>
 public struct ProjectInfoData : IEquatable<ProjectInfoData>
 {
-    public RevisionControl.ProjectItem item;
+    public amazon.lib.RevisionControl.ProjectItem item;
     public Texture Preview;
     public bool IsUpdateAvailable;
     public bool IsProjectLoaded;
@@ -39,7 +39,7 @@ public struct ProjectInfoData : IEquatable<ProjectInfoData>
     /// project must not be null; most lines dereference it, so the null check in IsUpdateAvailable
     /// does not protect the constructor.
     /// </summary>
-    public ProjectInfoData(RevisionControl.ProjectItem project)
+    public ProjectInfoData(amazon.lib.RevisionControl.ProjectItem project)
     {
         item = project;
         IsProjectLoaded = ProjectHelperShared.Match(LoadedProject.Instance, project.Id);
