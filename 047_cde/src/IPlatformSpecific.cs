@@ -15,7 +15,6 @@ using ralveto;
 using static ralveto.Project;
 using static ralveto.Project.Props5;
 using static ralveto.Project.Sheet;
-using static ralveto.Project.Props5.EntityProperties.change.Request;
 using static vim.AppOp.Exec;
 using Vector3 = UnityEngine.Vector3;
 using com.evvirel.shared.Runtime;
@@ -235,7 +234,7 @@ public interface IPlatformSpecific
 
     ralveto.IWebRequestSimpleWrap CreateRequestSimpleWrapUploader();
     amazon.lib.IWebRequestWrap CreateRequestWrapUploader();
-    IWebSocketWrap CreateWebSocketWrapUploader(string url);
+    amazon.lib.WebSocketWrap.IWebSocketWrap CreateWebSocketWrapUploader(string url);
 
     void DisableiGUI();
 
