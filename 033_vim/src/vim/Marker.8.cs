@@ -1039,7 +1039,11 @@ namespace vim
             CustomStatus = 68719476736L,
             CustomType = 137438953472L,
             DeletedAt = 274877906944L,
+            Stamp = StampColor | StampAbbr, // the viewer's (047) stamp field: abbreviation and colour together
         }
+
+        // The stamp field's bits as numbers, OR-ed by the viewer's (047) single stamp field.
+        public const ulong FieldStampAbbrInt = (ulong)Field.StampAbbr, FieldColorEnumInt = (ulong)Field.StampColor;
 
         /// <summary>
         /// Auto layout lets the runtime order the fields. The struct is private, so its layout is

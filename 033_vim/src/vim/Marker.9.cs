@@ -96,6 +96,7 @@ public partial class Marker {
         , ExternalGeneralResourcesLinksUse = AttachProjectToProcore, ExternalGeneralResourcesLinksUpdate = ChangeProjectConnectionToProcore, ExternalGeneralResourcesLinksDelete = DetachProjectFromProcore // 015 Procore's names of its link rights
         , DownloadUserAssets = comment_read + 1 // the scene picker's (034) right to download a scene
         , topviews = EditViewpoints // 020's scene access: the viewpoints right
+        , Stamp_ABR = ChangeStampAbbr, issue_set_stampInfo = ChangeStampAbbr, issue_set_stampColor = ChangeStampColor // the viewer's (047) stamp field: its rights are checked with the abbreviation operation
     }
 
     [System.Flags]

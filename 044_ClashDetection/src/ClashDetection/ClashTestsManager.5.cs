@@ -10,8 +10,6 @@ using System.Threading.Tasks;
 using System.Transactions;
 using UnityEngine;
 using UnityEngine.Pool;
-using Timer = IglooToolkit.Timer;
-using Status = Evvirel.Clashes.ClashesAPI.ClashesTestResult.Status;
 
 namespace ClashDetection
 {

@@ -9,7 +9,7 @@ using fts;
 using Evvirel.Clashes;
 using UnityEngine;
 using UnityEngine.Pool;
-using static ClashDetection.ClashTestRevision;
+using ClashDetection.ClashTestRevision;
 using static Evvirel.Clashes.ClashesAPI;
 using ClashDetection.ClashTestRevision;
 

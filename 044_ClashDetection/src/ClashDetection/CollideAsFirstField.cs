@@ -1,6 +1,6 @@
 using System;
 using Evvirel.Clashes;
-using static ClashDetection.ClashIssueViewSettings;
+using ClashDetection.ClashIssueViewSettings;
 
 namespace ClashDetection
 {

@@ -14,7 +14,7 @@ using vim;
 
 using input2;
 
-using static FindItems.HelperV5;
+using static global::HelperV5;
 using aux;
 
 namespace FindItems

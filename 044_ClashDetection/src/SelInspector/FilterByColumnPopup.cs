@@ -4,7 +4,7 @@ using UnityEngine.UI;
 using vim;
 using static ralveto.Project.Props5.Search;
 using Set = ralveto.Project.Props5.Search.Set;
-using static SelInspector.HelperV5;
+using static global::HelperV5;
 
 namespace SelInspector
 {

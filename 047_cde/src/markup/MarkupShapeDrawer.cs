@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using static UnityEngine.EventSystems.PointerEventData;
-using static aux.SheetsHelper;
+using static global::SheetsHelper;
 using vim;
 using Vector2 = UnityEngine.Vector2;
 

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using ClashDetection.ResultsPanel;
 using Localization;
-using ObjectPool;
+using static ObjectPool;
 using ui6;
 using UnityEngine;
 using UnityEngine.UI;

@@ -13,9 +13,9 @@ using input2;
 using input2.tools;
 using Color = UnityEngine.Color;
 using Rect = UnityEngine.Rect;
-using Statistics = aux.Statistics;
+using Statistics = global::Statistics;
 using KeyCode = UnityEngine.KeyCode;
-using Page = PyreCommon.Page;
+using Page = global::Page;
 using SheetStatSource = SheetStatistics.SheetStatSource;
 using Vector2 = UnityEngine.Vector2;
 

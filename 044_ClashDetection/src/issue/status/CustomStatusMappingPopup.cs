@@ -13,7 +13,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using vim;
 using vim.AppOp;
-using vim.Log;
 using static vim.Marker;
 
 namespace issue.status

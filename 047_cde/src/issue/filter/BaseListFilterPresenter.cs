@@ -469,7 +469,7 @@ namespace issue.filter
             itemsList.OnItemsSelectedByEnter += ItemsList_OnSelectedByEnter;
         }
 
-        protected abstract ui.groups_list.IDelimeterInGroup CreateDelimiter();
+        protected virtual ui.groups_list.IDelimeterInGroup CreateDelimiter() => null; // no delimiter rows unless a filter supplies its own
 
         protected virtual IEnumerable<Group> GetGroups()
         {

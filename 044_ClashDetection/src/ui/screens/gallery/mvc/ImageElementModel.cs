@@ -3,7 +3,6 @@ using amazon.lib;
 using aux;
 using application.logic;
 using UnityEngine;
-using Web;
 
 namespace ui.screens.gallery.mvc
 {

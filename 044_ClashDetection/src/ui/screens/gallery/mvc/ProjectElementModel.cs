@@ -8,8 +8,6 @@ using static amazon.lib.RevisionControl;
 using UnityEngine;
 using vim;
 using vim.AppOp;
-using vim.Utils;
-using Web;
 using Object = UnityEngine.Object;
 
 namespace ui.screens.gallery.mvc
