@@ -17,9 +17,13 @@ namespace RTL
         Native,
     }
 
-    /// <summary>Glyph metrics of the font used to measure wrapped lines.</summary>
+    /// <summary>Glyph metrics of the font used to measure wrapped lines: the font, size and style the
+    /// text is drawn with.</summary>
     public class UnityFontInfo
     {
+        public UnityEngine.Font Font;
+        public int FontSize;
+        public UnityEngine.FontStyle FontStyle;
     }
 
     public static class RTLService

@@ -11,7 +11,7 @@ namespace DynamicDropdown
     /// Base for search over a GenericListPresenter; runs Search whenever the search value changes
     /// and never unsubscribes.
     /// </summary>
-    public abstract class BaseGenericListSearch<TPresenter> where TPresenter : class, IToggleablePresenterInGroup, IOrderInGroupSetter, IHoverable
+    public abstract class BaseGenericListSearch<TPresenter> where TPresenter : class, IToggleablePresenterInGroup, IOrderInGroupSetter, IHoverable, ui6.ISelectable
     {
         protected IEventedProperty<string> searchValue { get; }
         protected GenericListPresenter<TPresenter> listPresenter { get; }
@@ -29,7 +29,7 @@ namespace DynamicDropdown
     }
 
     public class DefaultGenericListSearchLogic<TPresenter> : BaseGenericListSearch<TPresenter>
-        where TPresenter : class, IToggleablePresenterInGroup, IOrderInGroupSetter, IHoverable
+        where TPresenter : class, IToggleablePresenterInGroup, IOrderInGroupSetter, IHoverable, ui6.ISelectable
     {
         private bool inDefaultGroup;
 

@@ -10,7 +10,7 @@ namespace DynamicDropdown
     /// Model whose drawables are the top elements, then the list, then the bottom elements.
     /// </summary>
     public class DynamicDropdownWithGenericListModel<TPresenter> : IDynamicDropdownModel 
-        where TPresenter : class, IToggleablePresenterInGroup, info.IOrderInGroupSetter, IHoverable
+        where TPresenter : class, IToggleablePresenterInGroup, info.IOrderInGroupSetter, IHoverable, ui6.ISelectable
     {
         public GenericListPresenter<TPresenter> Presenter;
         public DynamicLayoutElementCollection Top = new DynamicLayoutElementCollection();

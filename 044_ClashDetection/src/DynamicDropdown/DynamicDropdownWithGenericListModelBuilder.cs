@@ -13,7 +13,7 @@ namespace DynamicDropdown
     /// Esc between them.
     /// </summary>
     public class DynamicDropdownWithGenericListModelBuilder<TPresenter> where TPresenter : 
-        class, IToggleablePresenterInGroup, IOrderInGroupSetter, IHoverable
+        class, IToggleablePresenterInGroup, IOrderInGroupSetter, IHoverable, ui6.ISelectable
     {
         public delegate BaseGenericListSearch<TPresenter> SearchPropertyConstruct(
             IEventedProperty<string> search, GenericListPresenter<TPresenter> genericListPresenter);

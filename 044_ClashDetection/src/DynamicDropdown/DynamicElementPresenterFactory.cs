@@ -65,7 +65,7 @@ namespace DynamicDropdown
         #region generic ListPpresenter
 
         public GenericListPresenter<TPresenter> GenericListScrollView<TPresenter> () where TPresenter : 
-            class, IToggleablePresenterInGroup, IOrderInGroupSetter, IHoverable
+            class, IToggleablePresenterInGroup, IOrderInGroupSetter, IHoverable, ui6.ISelectable
         {
             // One natural-order comparer serves as both of the list's comparers.
             var comparer = new NaturalOrderComparer();

@@ -10,7 +10,7 @@ namespace DynamicDropdown
     /// if none was added.
     /// </summary>
     public class DynamicGenericListBuilder<TPresenter> where TPresenter : 
-        class, IToggleablePresenterInGroup, info.IOrderInGroupSetter, IHoverable
+        class, IToggleablePresenterInGroup, info.IOrderInGroupSetter, IHoverable, ui6.ISelectable
     {
         private GenericListPresenter<TPresenter> presenter;
         

@@ -11,7 +11,7 @@ namespace DynamicDropdown
     /// Scrollable grouped list of presenters; its height is the sum of item heights.
     /// </summary>
     public class GenericListPresenter<TPresenter> : DynamicElementPresenter<GenericListScrollView>
-        where TPresenter : class, IToggleablePresenterInGroup, IOrderInGroupSetter, IHoverable
+        where TPresenter : class, IToggleablePresenterInGroup, IOrderInGroupSetter, IHoverable, ui6.ISelectable
     {
         public GroupInfoCollection<TPresenter> GroupCollection { get; }
         public GroupsListGeneric<TPresenter> ItemList { get; }

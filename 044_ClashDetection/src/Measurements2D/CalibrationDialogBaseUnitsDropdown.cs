@@ -199,7 +199,7 @@ namespace Measurements2D
             (itemsListConsumer as IConsumer)?.Fill(log);
         }
 
-        protected interface IItemPresenter : IClickable, IToggleablePresenterInGroup, ICommonPresenterInGroup
+        public interface IItemPresenter : IClickable, IToggleablePresenterInGroup, ICommonPresenterInGroup, ui6.ISelectable
         {
             event System.Action OnBeginHover;
             event System.Action OnEndHover;

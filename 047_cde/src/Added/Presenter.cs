@@ -26,7 +26,7 @@ namespace ui6
         {
             if (View == null)
             {
-                View = ElementsPool.Spawn(prefab.GAME_OBJ, parent).GetComponent<VIEW>();
+                View = Spawn(prefab.GAME_OBJ, parent).GetComponent<VIEW>();
                 View.AfterSpawn();
                 SubscribeForView();
             }
@@ -47,6 +47,9 @@ namespace ui6
             View.CallRecycle();
             View = null;
         }
+
+        // Where the view's game object comes from; DynamicDropdown's elements take theirs from ObjectPool.
+        protected virtual GameObject Spawn(GameObject gameObject, Transform root) => ElementsPool.Spawn(gameObject, root);
 
         protected virtual void SubscribeForView() { }
 

@@ -9,6 +9,12 @@ namespace ClashDetection.ResultsPanel
 
         private readonly SAdvancedAutomationRule rule;
 
+        // The default entry has no rule of its own; a rule row shows the rule's title.
+        public string Title => IsDefaultRule ? aux.UserText.GetLocalizedString("IssueAutomation.Advanced.DefaultRuleName") : rule.Title;
+
+        // Two rules are the same when they hold the same title, conditions and action (their stored form is equal).
+        public bool RuleEquals(SAdvancedAutomationRule other) => !IsDefaultRule && System.Linq.Enumerable.SequenceEqual(SAdvancedAutomationRule.SerializeToBytes(rule), SAdvancedAutomationRule.SerializeToBytes(other));
+
         public AdvancedAutomationRuleWrapper(int order, SAdvancedAutomationRule rule)
         {
             OrderNumber = order;

@@ -1,6 +1,7 @@
 using System;
 using UnityEngine;
 using iGUI;
+using async;
 
 namespace ui.common
 {

@@ -2,6 +2,7 @@ using application.logic;
 using aux;
 using iGUI;
 using UnityEngine;
+using RTL;
 
 namespace ui.common
 {

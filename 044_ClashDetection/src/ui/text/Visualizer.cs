@@ -2,6 +2,7 @@ using System;
 using aux;
 using ui.common;
 using UnityEngine;
+using RTL;
 
 namespace ui.text {
 
