@@ -88,6 +88,28 @@ namespace Program.Tests.Scheduler
             return t.Result.taskDefinitions.Select(d => d.Uuid + " " + d.DisplayName.Value).OrderBy(x => x).ToArray();
         }
 
+        /// <summary>The editor's save of a new task (OnTaskDefinitionEventAsync with Added), sent to the service.</summary>
+        public string Save(byte[] taskDefinition)
+        {
+            var t = cache.OnTaskDefinitionEventAsync(ctx, new global::Scheduler.Proto.TaskDefinitionEventArgs
+                { Task = global::Scheduler.Proto.TaskDefinition.Deserialize(taskDefinition), Operation = global::Scheduler.Proto.TaskDefinitionOperationType.Added });
+            return !t.Wait(30000) ? "timeout" : t.Result.IsOk ? "Ok" : t.Result.ToString();
+        }
+
+        /// <summary>The history's last run of the task once it ended: its state and its messages; null while none ended.</summary>
+        public string LastRun(string taskUuid)
+        {
+            var t = cache.GetLastTaskRunAsync(ctx, taskUuid);
+            if (!t.Wait(30000) || !t.Result.Item1.IsOk || t.Result.Item2?.Uuid == null) return null;
+            var state = t.Result.Item2.StateEnum;
+            if (state is global::Scheduler.Proto.TaskRunStateEnum.Queued or global::Scheduler.Proto.TaskRunStateEnum.Running) return null;
+            var m = cache.GetTaskRunMessagesAsync(ctx, t.Result.Item2.Uuid);
+            m.Wait(30000);
+            // (the enum's names have aliases: the state is named here as the history shows it)
+            var name = state == global::Scheduler.Proto.TaskRunStateEnum.Success ? "Success" : state == global::Scheduler.Proto.TaskRunStateEnum.Failure ? "Failure" : "state " + (int)state;
+            return name + ": " + string.Join(" | ", m.Result.protos.Select(x => x.Message + " / " + x.Description));
+        }
+
         public void Stop() => ServiceClient.Singleton.End();
     }
 
@@ -156,8 +178,10 @@ namespace Program.Tests.Scheduler
             // the service's task database starts empty (runs before may have left tasks in the shared working folder)
             foreach (var f in new[] { "", "-wal", "-shm", "-journal" })
                 File.Delete(global::Scheduler.Library.Constants.DatabasePath + f);
-            service = Process.Start(new ProcessStartInfo("mono", "\"" + Exe("019_SchedulerService", "Evvirel.Scheduler.Service.exe") + "\"")
-                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            var start = new ProcessStartInfo("mono", "\"" + Exe("019_SchedulerService", "Evvirel.Scheduler.Service.exe") + "\"")
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            start.EnvironmentVariables["VIM_SETTINGS_MODE"] = "Stage"; // the cloud stand-in's test deployment (plain http)
+            service = Process.Start(start);
             service.OutputDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
             service.ErrorDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
             service.BeginOutputReadLine();
@@ -192,6 +216,155 @@ namespace Program.Tests.Scheduler
             Assert.Equal("Ok", gui.Apply(global::Scheduler.Proto.TaskDefinitionOperationType.Delete, uuid, "Weekly export"));
             Assert.DoesNotContain(gui.List(), x => x.StartsWith(uuid));
             Assert.False(service.HasExited);
+        }
+
+        // The CAD the service has the hub start for an export task (its location recorded under the CAD's id, as the
+        // installer writes it), which is also the scene processor the hub starts for the import (the editor's
+        // location): it joins the hub, as the CAD it opens the model the hub started it with and announces it, and
+        // answers the export (rpcExport), as the scene processor the import (rpcImport); it notes what it was asked.
+        const string TestCad = @"
+using System;
+using System.IO;
+using System.Threading;
+using DorviLin;
+public class CadMaster : AppMasterClient
+{
+    readonly string model;
+    public CadMaster(string model) : base(new AppConfig(model != null ? ""TestCad"" : ""TestSceneProcessor"") { type = model != null ? AppType.Revit : AppType.Editor }) { this.model = model; }
+    static void Note(string line) { lock (typeof(CadMaster)) File.AppendAllText(Environment.GetEnvironmentVariable(""SCHED_TEST_CAD_FILE""), line + ""\n""); }
+    public override void OnConnected(AppClient app)
+    {
+        base.OnConnected(app);
+        if (app == this && model != null)
+            PostBroadcast(vim.SMarkerApi.SerializeToBytes(new vim.SMarkerApi { code = vim.SMarkerApi.Code.OnDocumentOpened, file_name = model, model_name = Path.GetFileNameWithoutExtension(model) }), 0);
+    }
+    public void rpcRequestGetMergeData(AppCommon from, byte[] data, Action<byte[]> answer) { answer(null); }
+    public void rpcExport(AppCommon from, byte[] data, Action<byte[]> answer, ralveto.ProgressAsyncInterface progress) { Answer(""export"", data, answer); }
+    public void rpcImport(AppCommon from, byte[] data, Action<byte[]> answer, ralveto.ProgressAsyncInterface progress) { Answer(""import"", data, answer); }
+    void Answer(string what, byte[] data, Action<byte[]> answer)
+    {
+        var args = vim.ExportArgs.Deserialize(new MemoryStream(data));
+        Note(what + "" "" + args.project_folder_name + "" "" + args.document_cad_id + "" night "" + args.is_night);
+        args.res = 0;
+        answer(vim.ExportArgs.SerializeToBytes(args));
+    }
+}
+static class TestCadProgram
+{
+    static int Main(string[] args)
+    {
+        ServiceClient.Singleton.Init(new CadMaster(args.Length > 0 ? args[0] : null));
+        ServiceClient.Singleton.Begin(10, false, r => { });
+        Thread.Sleep(180000); // never left running by a failed test
+        System.Diagnostics.Process.GetCurrentProcess().Kill();
+        return 0;
+    }
+}";
+
+        static string CompileTestCad()
+        {
+            var dir = AppDomain.CurrentDomain.BaseDirectory;
+            var exe = Path.Combine(dir, "TestSchedulerCad.exe");
+            lock (TestCad)
+                if (!File.Exists(exe))
+                {
+                    var options = new System.CodeDom.Compiler.CompilerParameters { GenerateExecutable = true, OutputAssembly = exe };
+                    options.ReferencedAssemblies.Add("System.dll");
+                    options.ReferencedAssemblies.Add(Path.Combine(dir, "vim.dll"));
+                    var compiled = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(options, TestCad);
+                    Assert.False(compiled.Errors.HasErrors, string.Join("\n", compiled.Errors.Cast<System.CodeDom.Compiler.CompilerError>()));
+                }
+            return exe;
+        }
+
+        /// <summary>An export task of one model of the project, due two minutes ago (a one-time trigger), as the editor
+        /// builds it.</summary>
+        static global::Scheduler.Library.Tasks.Export.ExportTask DueExport(string name, string cadId, string model, string projectPath)
+        {
+            var now = DateTime.Now;
+            var schedule = new global::Scheduler.Library.Triggers.Schedule { Enabled = true };
+            schedule.Triggers.Add(new global::Scheduler.Library.Triggers.OneTime(new[] { now.AddMinutes(-2) }));
+            var built = Gui.SchedulerTaskTests.NightlyExport(name, new ralveto.DataModels.Model
+                { CadId = vim.HostApp.Id.Revit, CadPublicId = "Revit 2024", CadFullId = cadId, FilePath = model, ModelName = Path.GetFileNameWithoutExtension(model) },
+                new vim.ProjectReferenceV2 { Schema = vim.ProjectReferenceSchema.FilePath, Value = Path.ChangeExtension(projectPath, null) });
+            var task = new global::Scheduler.Library.Tasks.Export.ExportTask
+            {
+                Uuid = built.Uuid, Data = built.Data, SkipConditions = built.SkipConditions, DisplayName = built.DisplayName, Alias = built.Alias,
+                CustomActions = built.CustomActions, UserNotifications = built.UserNotifications, Statistics = built.Statistics, ProjectReference = built.ProjectReference,
+                Header = new global::Scheduler.Proto.TaskHeader { Type = global::Scheduler.Proto.TaskType.Export, CreatedAt = now.AddMinutes(-10) },
+                Schedule = new global::Scheduler.Library.Tasks.PropertyWithTimestamp<global::Scheduler.Library.Triggers.ITaskSchedule> { Value = schedule },
+            };
+            task.ExportData.PathsToDocumentUuids[model] = Guid.NewGuid().ToString("N"); // a project document uuid (ProjectGuid)
+            return task;
+        }
+
+        [Fact]
+        public void ServiceRunsADueExportThroughTheCadAndRecordsItAndFailsOneWhoseCadIsMissing()
+        {
+            SignIn();
+            // the task's project: a published local project of this computer
+            using var project = new Importers.ImporterProject("/models/tower.rvt");
+            var projectPath = project.Project.GetProjectReference().FilePath;
+            var folder = project.Project.GetProjectReference().FolderName;
+            string dbPath = null;
+            project.Project.try_transaction_rollback(dbc => { dbPath = dbc.DatabasePath; return amazon.lib.ResultInfo.Ok; });
+            using (var db = new SQLite.SQLiteConnection(dbPath))
+                db.InsertOrReplace(new ralveto.db.ProjectParamAsBool { id = ralveto.db.ProjectParamType.ProjectPublished, value = true });
+            project.Project.Dispose();
+
+            // the CAD installed under an id of its own (the registry is machine-wide), the scene processor as the editor
+            var exe = CompileTestCad();
+            var cadId = "Revit2024_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var notes = Path.Combine(Path.GetTempPath(), "sched-cad-" + Guid.NewGuid().ToString("N") + ".txt");
+            Environment.SetEnvironmentVariable("SCHED_TEST_CAD_FILE", notes);
+            var model = Path.Combine(Path.GetTempPath(), "sched_" + Guid.NewGuid().ToString("N") + ".rvt");
+            File.WriteAllText(model, "");
+            string previousEditor;
+            using (var cads = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Evvirel SA\Beldelin\CADs\" + cadId))
+                cads.SetValue("Location", exe);
+            using (var editorKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Evvirel SA\Beldelin\Editor"))
+            {
+                previousEditor = editorKey.GetValue("Location") as string;
+                editorKey.SetValue("Location", exe);
+            }
+            ralveto.Utils.SetSchedulerState(ralveto.SchedulerState.New);
+            try
+            {
+                StartService();
+                StartGui();
+                Assert.True(gui.StartCache(), "the GUI's task cache did not open");
+                global::Scheduler.Library.Constants.InitializeSerializerOptions(TimeZoneInfo.Local, false);
+                var export = DueExport("Tower export", cadId, model, projectPath);
+                var missing = DueExport("Missing CAD export", "Revit2024_missing_" + Guid.NewGuid().ToString("N").Substring(0, 8), model, projectPath);
+                foreach (var task in new[] { export, missing })
+                {
+                    // made ten minutes ago (the save stamps the time it is made; a task runs from a minute after that)
+                    var definition = global::Scheduler.Library.Tasks.TaskDiff.Get(task, null).TaskDefinition;
+                    var header = definition.Header;
+                    header.CreatedAt = DateTime.Now.AddMinutes(-10);
+                    definition.Header = header;
+                    var saved = gui.Save(global::Scheduler.Proto.TaskDefinition.SerializeToBytes(definition));
+                    Assert.True(saved == "Ok", saved + "\n" + Log());
+                }
+
+                // the service enqueues both (due), runs them one after the other and records each run in its history
+                var ran = WaitFor(() => gui.LastRun(export.Uuid), 120000);
+                var failed = WaitFor(() => gui.LastRun(missing.Uuid), 60000);
+                var asked = File.Exists(notes) ? File.ReadAllText(notes) : "";
+                Assert.True(ran != null && ran.StartsWith("Success"), ran + "\n" + asked + "\n" + Log());
+                Assert.Contains("export " + folder, asked);
+                Assert.Contains("import " + folder, asked);
+                // the CAD the other task names was never installed: the code's error, the run recorded as failed
+                Assert.True(failed != null && failed.StartsWith("Failure") && failed.Contains("Could not find cad in registry: " + missing.ExportData.Models[0].CadFullId), failed + "\n" + Log());
+            }
+            finally
+            {
+                Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\Evvirel SA\Beldelin\CADs\" + cadId, false);
+                using (var editorKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Evvirel SA\Beldelin\Editor"))
+                    if (previousEditor == null) editorKey.DeleteValue("Location", false); else editorKey.SetValue("Location", previousEditor);
+                File.Delete(model);
+                File.Delete(notes);
+            }
         }
 
         [Fact]
