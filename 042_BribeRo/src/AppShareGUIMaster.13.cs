@@ -77,7 +77,7 @@ namespace BribeRo
                     IsScheduling = true;
 
                     // App.THIS != null and App.THIS.viewer == null until await STA thread if start in background
-                    App.App.THIS.HostStartup(ExportBase.GetLogKey(exportType), true, true);
+                    App.THIS.HostStartup(ExportBase.GetLogKey(exportType), true, true);
                     // Waits up to 7 seconds for the signed-in user to appear. The loader window is
                     // shown only if the wait takes longer than 1 second.
                     await WaitHelper
@@ -149,7 +149,7 @@ namespace BribeRo
                 DirectImportState = DirectImportState.Idle;
                 Log.Write(e.ToString());
                 answer(null);
-                App.App.OpAppExit(-1);
+                App.OpAppExit(-1);
             }
         }
 
@@ -179,7 +179,7 @@ namespace BribeRo
             {
                 Log.Write(e.ToString());
                 answer(null);
-                App.App.OpAppExit(-1);
+                App.OpAppExit(-1);
             }
         }
 
@@ -224,7 +224,7 @@ namespace BribeRo
             {
                 Log.Write(e.ToString());
                 answer(null);
-                App.App.OpAppExit(-1);
+                App.OpAppExit(-1);
             }
         }
 
@@ -253,7 +253,7 @@ namespace BribeRo
             {
                 Log.Write(e.ToString());
                 answer(null);
-                App.App.OpAppExit(-1);
+                App.OpAppExit(-1);
             }
         }
 
@@ -287,7 +287,7 @@ namespace BribeRo
             {
                 Log.Write(e.ToString());
                 answer(null);
-                App.App.OpAppExit(-1);
+                App.OpAppExit(-1);
             }
         }
 
@@ -416,7 +416,7 @@ namespace BribeRo
                 catch (Exception e)
                 {
                     Log.Write(e.ToString());
-                    App.App.OpAppExit(-1);
+                    App.OpAppExit(-1);
                     res3 = ResultExportClashes.CreateCanceledByUser();
                 }
             }

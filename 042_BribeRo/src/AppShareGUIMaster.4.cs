@@ -38,7 +38,7 @@ namespace BribeRo
                 this.appCad = appCad;
             }
 
-            internal enum CheckRes { Back, Continue, Cancel }
+            internal enum CheckRes { Back, Continue, Cancel, None, ConfirmSave }
 
             protected static void checkFarScene(ExportParams exportParams, Project project, Project.Cad cadScene, bool saveParams, ExportBase handler, Action<CheckRes, bool> answer)
             {

@@ -11,20 +11,20 @@ using Scheduler.Library.RpcServices;
 using BribeRo.Views;
 using Scheduler.Library.Services;
 using BribeRo.ViewModels;
-using static MarkersWindow;
+using static BribeRo.MarkersWindow;
 using System.IO;
 using BribeRo;
 using Scheduler.Library;
 using vim.AppOp;
 using System.Windows.Input;
 using System.Windows;
-using static MarkersWindow.TabType;
 using DorviLin;
 using System.Windows.Controls;
 using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace BribeRo;
 

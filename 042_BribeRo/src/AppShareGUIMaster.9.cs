@@ -36,7 +36,7 @@ namespace BribeRo
             /// and saves it into each file's import record. Any failure or cancel returns at once,
             /// so settings saved for earlier files in the save loop stay saved.
             /// </summary>
-            public async override Task<Response> Exec()
+            internal async override Task<Response> Exec()
             {
                 // The rest of the method touches WPF windows and the project, so it has to resume
                 // on the UI synchronization context.

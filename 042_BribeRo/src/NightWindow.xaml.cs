@@ -26,7 +26,6 @@ using ralveto;
 using Cad = ralveto.Project.Cad;
 using static ralveto.Utils;
 using vim;
-using static vim.ImportLocalLocationExtension;
 using Application = System.Windows.Application;
 using Button = System.Windows.Controls.Button;
 using Color = System.Windows.Media.Color;

@@ -9,6 +9,7 @@ using SharedGui.Scheduler.ViewModels;
 
 namespace BribeRo.Helpers
 {
+    using Statistic = amazon.lib.Statistic;
     public static class StatisticHelper
     {
         /// <summary>
@@ -29,7 +30,7 @@ namespace BribeRo.Helpers
                               {
                                   // Uses user_info as the error text. If importResult or user_info
                                   // is null, the name of Result.eNone is used instead.
-                                  builder.WithError(importResult?.ResultInfo.user_info ?? Result.eNone.ToString());
+                                  builder.WithError(importResult?.ResultInfo.user_info ?? Result.None.ToString());
                               }
                           });
         }

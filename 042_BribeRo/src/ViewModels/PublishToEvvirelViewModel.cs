@@ -36,7 +36,6 @@ using ralveto.DataModels;
 using vim;
 using vim.AppOp;
 using vimexp;
-using InitialSetupSource = SharedGui.Scheduler.Data.Xml.InitialSetupSource;
 using PellaTia = PellaTia.Resources;
 using Void = amazon.lib.Void;
 

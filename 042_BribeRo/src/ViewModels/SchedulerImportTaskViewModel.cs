@@ -27,7 +27,7 @@ namespace BribeRo.ViewModels
             var data = ExportTask.ExportData;
             // Only the first model's CadId is used; with no export data the id falls back to
             // HostApp.Id.None, while an empty Models list makes First() throw.
-            var cadId = data?.Models.First().CadId ?? HostApp.Id.None;
+            var cadId = data?.Models.First().CadId ?? HostApp.Id.Unknown;
 
             var args = new ImportTaskDetailsViewModelArgs()
             {

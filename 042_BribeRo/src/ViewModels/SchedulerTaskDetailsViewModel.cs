@@ -18,6 +18,7 @@ using ralveto;
 
 namespace BribeRo.ViewModels
 {
+    using Statistic = amazon.lib.Statistic;
     /// <summary>
     /// Details view model for an export task: collects problems found in the task's view, worksets
     /// and project, and exposes them to the panel and an error dialog.
@@ -74,7 +75,7 @@ namespace BribeRo.ViewModels
             });
         }
 
-        protected override SchedulerTaskDetailsViewModel CreateBackUpVm(TaskDetailsViewModelArgs args)
+        protected override TaskDetailsViewModel CreateBackUpVm(TaskDetailsViewModelArgs args)
         {
             return args.Create<SchedulerTaskDetailsViewModel>();
         }

@@ -22,7 +22,6 @@ using Scheduler.Library.Tasks.Helpers;
 using ralveto.DataModels;
 using vim;
 using vim.AppOp;
-using SharedScenesData = SharedGui.Scheduler.Data.SharedScenesData;
 
 namespace BribeRo.ViewModels;
 

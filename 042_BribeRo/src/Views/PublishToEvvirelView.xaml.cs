@@ -11,6 +11,8 @@ using SchedulerTaskDetailsControl = BribeRo.Controls.SchedulerTaskDetailsControl
 
 namespace BribeRo.Views
 {
+	using Statistic = amazon.lib.Statistic;
+	using Window = System.Windows.Window;
 	/// <summary>
 	/// Interaction logic for PublishToEvvirelView.xaml
 	/// </summary>

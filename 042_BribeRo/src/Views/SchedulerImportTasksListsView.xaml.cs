@@ -22,7 +22,7 @@ namespace BribeRo.Views
 		{
 			var item = e.Item as SchedulerImportTaskViewModel;
 			if (item != null)
-				e.Accepted = (item.LinkType == ImportTasksLinkType.Default);
+				e.Accepted = (item.LinkType == ImportTasksLinkType.AllSelectedFiles);
 			else
 				e.Accepted = false;
 		}
@@ -31,7 +31,7 @@ namespace BribeRo.Views
 		{
 			var item = e.Item as SchedulerImportTaskViewModel;
 			if (item != null)
-				e.Accepted = (item.LinkType == ImportTasksLinkType.SomeSelected);
+				e.Accepted = (item.LinkType == ImportTasksLinkType.SomeOfSelectedFiles);
 			else
 				e.Accepted = false;
 		}
@@ -40,7 +40,7 @@ namespace BribeRo.Views
 		{
 			var item = e.Item as SchedulerImportTaskViewModel;
 			if (item != null)
-				e.Accepted = (item.LinkType == ImportTasksLinkType.SameType);
+				e.Accepted = (item.LinkType == ImportTasksLinkType.SameTypeFilesOnly);
 			else
 				e.Accepted = false;
 		}

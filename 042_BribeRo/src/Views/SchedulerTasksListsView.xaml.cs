@@ -104,7 +104,7 @@ public partial class SchedulerTasksListsView
         {
             // Each list shows one link type only, so a task appears in at most one of the three
             // lists.
-            e.Accepted = taskViewModel.LinkType == TasksLinkType.New && 
+            e.Accepted = taskViewModel.LinkType == TasksLinkType.SameCadAndVersion && 
                          IsTaskMatchingSearchText(taskViewModel, _searchText);
         }
         else
@@ -121,7 +121,7 @@ public partial class SchedulerTasksListsView
     {
         if (e.Item is SchedulerTaskViewModel taskViewModel)
         {
-            e.Accepted = taskViewModel.LinkType == TasksLinkType.OtherVersion && 
+            e.Accepted = taskViewModel.LinkType == TasksLinkType.SameCadOtherVersion && 
                          IsTaskMatchingSearchText(taskViewModel, _searchText);
         }
         else
@@ -137,7 +137,7 @@ public partial class SchedulerTasksListsView
     {
         if (e.Item is SchedulerTaskViewModel taskViewModel)
         {
-            e.Accepted = taskViewModel.LinkType == TasksLinkType.NotLinked && 
+            e.Accepted = taskViewModel.LinkType == TasksLinkType.Unlinked && 
                          IsTaskMatchingSearchText(taskViewModel, _searchText);
         }
         else
@@ -157,8 +157,8 @@ public partial class SchedulerTasksListsView
 
         // Case-insensitive substring match: "exp" matches a task named "Export" or one whose
         // project is "EXPORTS".
-        return task.Name.Contains(text, System.StringComparison.OrdinalIgnoreCase) ||
-               task.ProjectName.Contains(text, System.StringComparison.OrdinalIgnoreCase);
+        return task.Name.IndexOf(text, System.StringComparison.OrdinalIgnoreCase) >= 0 ||
+               task.ProjectName.IndexOf(text, System.StringComparison.OrdinalIgnoreCase) >= 0;
     }
 
     /// <summary>
