@@ -242,7 +242,14 @@ namespace CloudServer
 				case "check-connect":
 					return new JObject { ["result"] = OK, ["data"] = new JObject { ["environment"] = "production" }, ["message"] = "Success" };
 				case "region/services":
-					return ok(JArray.Parse(RegionsJson()));
+				{
+					// the services of the region asked (its id, as the nearest-region lookup reads it, and the notifier/ntp/storage
+					// servers, as the signed-in user's capabilities read them: vim.ServersInfo)
+					var local = (JObject)JArray.Parse(RegionsJson()).Last;
+					var services = (JObject)local["services"].DeepClone();
+					services["id"] = RegionId;
+					return ok(services);
+				}
 				case "auth/issue":
 				{
 					var login = prms["login"];
@@ -279,6 +286,10 @@ namespace CloudServer
 				case "project/create":
 				{
 					var p = paramsObject(prms, json);
+					// form values come as text: the project record carries the licence id and author as numbers and is_local as a flag
+					foreach (var key in new[] { "license_id", "madeby" })
+						if (p[key]?.Type == JTokenType.String && int.TryParse((string)p[key], out var number)) p[key] = number;
+					if (p["is_local"]?.Type == JTokenType.String) p["is_local"] = (string)p["is_local"] == "true";
 					p["id"] = nextId++;
 					p["uuid"] = Guid.NewGuid().ToString();
 					p["created"] = p["updated"] = DateTime.UtcNow.ToString("o");
@@ -348,7 +359,7 @@ namespace CloudServer
 						r["uuid"] = (string)r["uuid"] ?? Guid.NewGuid().ToString();
 						r["created"] = DateTime.UtcNow.ToString("o");
 						var author = signedIn(prms, headers);
-						r["author"] = new JObject { ["id"] = author?.id ?? 0, ["fullname"] = author?.fullname ?? "" };
+						r["author"] = new JObject { ["id"] = author?.id ?? 0, ["fullname"] = author?.fullname ?? "", ["email"] = author?.login ?? "" };
 						revs.Add(r);
 						return ok(r);
 					}
