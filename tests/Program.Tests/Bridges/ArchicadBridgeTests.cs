@@ -26,7 +26,7 @@ namespace Program.Tests.Bridges
             readonly List<string> shownMarkers = new List<string>();
             readonly string scene = Path.Combine(Path.GetTempPath(), "Tower.pln");
             Bridge bridge;
-            bool streamModel = true;
+            bool streamModel = true, streamSheets;
 
             void Start()
             {
@@ -47,6 +47,15 @@ namespace Program.Tests.Bridges
             void OnExport(string jArgs)
             {
                 exportRequests.Add(jArgs);
+                if (streamSheets)
+                {
+                    // the add-on prints each asked-for sheet to a PDF in the sheets folder, then hands it in
+                    var request = LitJson.JsonMapper.ToObject(jArgs);
+                    var pdf = Path.Combine((string)request["sheets_location"], "A01_Ground.pdf");
+                    PreviewGenerator.WritePdf(pdf);
+                    bridge.CreateSheet("{\"name\":\"Ground\",\"number\":\"A01\",\"guid\":\"S-1\",\"pfd_path\":" + System.Text.Json.JsonSerializer.Serialize(pdf) +
+                        ",\"revision\":\"B\",\"bb_min\":[0.0,0.0],\"bb_max\":[420.0,297.0],\"ports\":[]}");
+                }
                 if (!streamModel)
                     return;
                 bridge.ExportMaterial("Concrete", new object[] { 0.6, 0.6, 0.6, 0.0, 0.0, 0.0, 0.0, 0.2, 0.5, 0.0, 1.0, 1.0, 0.0 }, 1);
@@ -84,10 +93,12 @@ namespace Program.Tests.Bridges
                 ImporterProject.AssertSceneWritten(prj);
             }
 
-            public void AllSheetsAreAskedFor()
+            public void AllSheetsAreAskedForAndExported()
             {
                 Start();
+                Assert.True(LinkedToHub(), "Archicad did not link to the hub");
                 streamModel = false;
+                streamSheets = true;
                 using var prj = new ImporterProject(scene);
                 bridge.CreateSheetsArray("{\"m_item_name\":\"root\",\"m_sheets\":[],\"m_child\":[" +
                     "{\"m_item_name\":\"Plans\",\"m_sheets\":[{\"m_name\":\"Ground\",\"m_guid\":\"S-1\",\"m_number\":\"A01\"}," +
@@ -96,12 +107,14 @@ namespace Program.Tests.Bridges
                 Assert.Equal(new[] { "Plans" }, bridge.GetSheetDIR("S-2", null));
                 Assert.Null(bridge.GetSheetDIR("S-9", null));
 
-                Export(prj, p => { p.model3d = false; p.sheets = true; p.all_sheets = true; });
+                Assert.Equal(0, Export(prj, p => { p.model3d = false; p.sheets = true; p.all_sheets = true; }).res);
                 var request = LitJson.JsonMapper.ToObject(exportRequests.Single());
                 var sheets = Enumerable.Range(0, request["sheets"].Count).Select(i => (string)request["sheets"][i]).ToList();
                 Assert.Equal("none", sheets[0]);
                 Assert.Contains("S-1", string.Join(",", sheets) + LitJson.JsonMapper.ToJson(request["sheets"]));
                 Assert.Equal(true, (bool)request["isSheetExport"]);
+                // the sheet's thumbnail came from the preview generator the hub started, so the project kept it
+                PreviewGenerator.AssertSheetKept(prj, "S-1");
             }
 
             public void SecondExportIsAConflict()
@@ -131,7 +144,11 @@ namespace Program.Tests.Bridges
         public void StreamedModelIsExportedAnsweringTheHubsOnExport() => InHost(nameof(ArchicadHost.StreamedModelIsExported));
 
         [Fact]
-        public void AllSheetsOfTheHostsTreeAreAskedForInTheExport() => InHost(nameof(ArchicadHost.AllSheetsAreAskedFor));
+        public void AllSheetsOfTheHostsTreeAreAskedForAndExportedWithTheirThumbnails()
+        {
+            using (PreviewGenerator.Installed())
+                InHost(nameof(ArchicadHost.AllSheetsAreAskedForAndExported));
+        }
 
         [Fact]
         public void SecondExportWhileOneRunsIsAProtocolConflict() => InHost(nameof(ArchicadHost.SecondExportIsAConflict));

@@ -82,11 +82,7 @@ namespace Program.Tests.Bridges
             public void SheetIsExported()
             {
                 Start();
-                // Each printed sheet asks the hub's preview generator for its thumbnail and the export then waits for
-                // it (Export.Previews_WaitUntilFinished); the hub here starts no viewer to make them (its share app
-                // answers rpcRequestPreviewGenerator with "not found", and the wait has no end), so this Inventor
-                // exports unlinked, as it does with no hub running: the thumbnails are skipped.
-                Stop();
+                Assert.True(LinkedToHub(), "Inventor did not link to the hub");
                 using var prj = new ImporterProject(house.FullFileName);
                 var answer = Export(prj, p =>
                 {
@@ -98,6 +94,9 @@ namespace Program.Tests.Bridges
                 var pdfs = Directory.GetFiles(prj.Project.CurrentBranchFolderPath(), "*.pdf", SearchOption.AllDirectories);
                 // the sheet printed by Inventor's PDF translator into the export's sheets folder
                 Assert.Contains(pdfs, f => File.ReadAllText(f).Contains("Plan.idw"));
+                // each printed sheet's thumbnail came from the preview generator the hub started, so the project kept it
+                byte[] key = plan.Sheets[1].Key;
+                PreviewGenerator.AssertSheetKept(prj, house.ReferenceKeyManager.KeyToString(ref key));
             }
 
             public void SecondExportIsRefused()
@@ -131,7 +130,11 @@ namespace Program.Tests.Bridges
         public void AssemblyIsExportedAnsweringTheHubsOnExport() => InHost(nameof(InventorHost.AssemblyIsExported));
 
         [Fact]
-        public void DrawingSheetIsExportedAsPdf() => InHost(nameof(InventorHost.SheetIsExported));
+        public void DrawingSheetIsExportedAsPdfWithItsThumbnail()
+        {
+            using (PreviewGenerator.Installed())
+                InHost(nameof(InventorHost.SheetIsExported));
+        }
 
         [Fact]
         public void SecondExportWhileOneRunsIsRefused() => InHost(nameof(InventorHost.SecondExportIsRefused));

@@ -25,7 +25,7 @@ namespace Program.Tests.Bridges
             readonly List<string> shownMarkers = new List<string>();
             readonly string file = Path.Combine(Path.GetTempPath(), "House.vwx");
             Bridge bridge;
-            bool streamModel = true;
+            bool streamModel = true, streamSheets;
 
             void Start()
             {
@@ -44,6 +44,15 @@ namespace Program.Tests.Bridges
             void OnExport(string json)
             {
                 exportRequests.Add(json);
+                if (streamSheets)
+                {
+                    // the plug-in prints the first asked-for sheet to a PDF in the sheets folder, then hands it in
+                    var request = System.Text.Json.JsonDocument.Parse(json).RootElement;
+                    var pdf = Path.Combine(request.GetProperty("PDF_PATH").GetString(), "A-101.pdf");
+                    PreviewGenerator.WritePdf(pdf);
+                    bridge.OnSheets("{\"SHEETS\":[{\"NAME\":\"Ground Floor\",\"NUMBER\":\"A-101\",\"ID\":\"VW-SHEET-1\",\"PATH\":" +
+                        System.Text.Json.JsonSerializer.Serialize(pdf) + ",\"WIDTH\":420.0,\"HEIGTH\":297.0,\"IsSheetBindingOnly\":false,\"PORTS\":[]}]}");
+                }
                 if (!streamModel)
                 {
                     bridge.OnFinish(false);
@@ -78,19 +87,23 @@ namespace Program.Tests.Bridges
                 ImporterProject.AssertSceneWritten(prj);
             }
 
-            public void SheetsAndViewsAreListed()
+            public void SheetsAndViewsAreListedAndExported()
             {
                 Start();
+                Assert.True(LinkedToHub(), "Vectorworks did not link to the hub");
                 streamModel = false;
+                streamSheets = true;
                 using var prj = new ImporterProject(file);
                 vim.ExportNightViewsAndWorksets views = null;
                 bridge.OnGetViews(null, null, b => views = vim.ExportNightViewsAndWorksets.Deserialize(b));
                 Assert.Equal("Top/Plan", views.views.Single().name);
 
-                Export(prj, p => { p.model3d = false; p.sheets = true; p.all_sheets = true; });
+                Assert.Equal(0, Export(prj, p => { p.model3d = false; p.sheets = true; p.all_sheets = true; }).res);
                 var request = System.Text.Json.JsonDocument.Parse(exportRequests.Single()).RootElement;
                 Assert.Equal(new[] { "A-101", "A-102" }, request.GetProperty("SHEETS").EnumerateArray().Select(e => e.GetString()));
                 Assert.True(request.GetProperty("IS_SHEETS_EXPORT").GetBoolean());
+                // the sheet's thumbnail came from the preview generator the hub started, so the project kept it
+                PreviewGenerator.AssertSheetKept(prj, "VW-SHEET-1");
             }
 
             public void SecondExportIsAConflict()
@@ -123,7 +136,11 @@ namespace Program.Tests.Bridges
         public void StreamedModelIsExportedAnsweringTheHubsOnExport() => InHost(nameof(VectorworksHost.StreamedModelIsExported));
 
         [Fact]
-        public void SheetsAndViewsOfThePlugInAreListedToTheHub() => InHost(nameof(VectorworksHost.SheetsAndViewsAreListed));
+        public void SheetsAndViewsOfThePlugInAreListedToTheHubAndTheSheetsExported()
+        {
+            using (PreviewGenerator.Installed())
+                InHost(nameof(VectorworksHost.SheetsAndViewsAreListedAndExported));
+        }
 
         [Fact]
         public void SecondExportWhileOneRunsIsAProtocolConflict() => InHost(nameof(VectorworksHost.SecondExportIsAConflict));
