@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using SharedGui.Commands.Async;
@@ -53,6 +54,30 @@ namespace Program.Tests.Gui
 
             Assert.True(command.Execution.IsFaulted);
             Assert.Equal("no service", command.Execution.ErrorMessage);
+        }
+
+        [Fact]
+        public async Task ViewIsToldWhenARunStartsAndEndsAndOnlyOfItsOutcome()
+        {
+            var gate = new TaskCompletionSource<int>();
+            var command = new AsyncCommand<int>((p, t) => gate.Task);
+            var canExecuteChanges = 0;
+            command.CanExecuteChanged += (_, _) => canExecuteChanges++;
+
+            var run = command.ExecuteAsync(null);
+            var told = new List<string>();
+            command.Execution.PropertyChanged += (_, e) => told.Add(e.PropertyName);
+            Assert.Equal(1, canExecuteChanges);
+
+            gate.SetCanceled();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
+
+            Assert.Equal(2, canExecuteChanges);
+            Assert.True(command.CanExecute(null));
+            Assert.Contains(nameof(NotifyTaskCompletion<int>.IsNotCompleted), told);
+            Assert.Contains(nameof(NotifyTaskCompletion<int>.IsCanceled), told);
+            Assert.DoesNotContain(nameof(NotifyTaskCompletion<int>.Result), told);
+            Assert.DoesNotContain(nameof(NotifyTaskCompletion<int>.ErrorMessage), told);
         }
 
         [Fact]

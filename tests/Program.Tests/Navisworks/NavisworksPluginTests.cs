@@ -45,6 +45,8 @@ namespace Program.Tests.Navisworks
             SpinWait.SpinUntil(() => reply != null, TimeSpan.FromSeconds(60));
             Assert.NotNull(reply);
             Assert.True(reply.res == 0, reply.error_message);
+            // End clears the running export just after it sends the reply (on the export's thread)
+            SpinWait.SpinUntil(() => plugin.exportProgress == null, TimeSpan.FromSeconds(10));
             Assert.Null(plugin.exportProgress);
             Program.Tests.Importers.ImporterProject.AssertSceneWritten(prj);
         }

@@ -59,11 +59,17 @@ namespace SharedGui.Commands.Async
             RaiseCanExecuteChanged();
 
             // Completed is raised inside Invoke, before this await returns.
-            await Execution.Invoke(parameter, _cancelCommand.Token);
+            try
+            {
+                await Execution.Invoke(parameter, _cancelCommand.Token);
+            }
+            finally
+            {
+                // also after a cancelled or failed run, so the button is enabled again
+                _cancelCommand.NotifyCommandFinished();
 
-            _cancelCommand.NotifyCommandFinished();
-
-            RaiseCanExecuteChanged();
+                RaiseCanExecuteChanged();
+            }
         }
 
         private void OnPropertyChanged([CallerMemberName] string propertyName = null)
