@@ -17,8 +17,6 @@ using System.Threading.Tasks;
 
 using UnityEngine;
 
-using Attacher = cde.marker.Attacher;
-using Detacher = cde.marker.Detacher;
 using ralveto;
 using Project = amazon.lib.Procore.Project;
 

@@ -12,7 +12,6 @@ using cde.util;
 using loader;
 using RevisionStory;
 using integration.sharepoint;
-using StringExtensions = RevitStringExtensions.StringExtensions;
 using CDEBase = amazon.lib.CDE.CDEBase;
 using SharePoint = amazon.lib.CDE.SharePoint;
 using vim;

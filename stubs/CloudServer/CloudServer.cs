@@ -244,6 +244,10 @@ namespace CloudServer
 					if (login == null || !users.ContainsKey(login)) return fail(USER_NOT_EXISTS, "user not found");
 					return ok(RegionId);
 				}
+				case "sessions/data":
+					return sessionsData(signedIn(prms, headers));
+				case "sessions/delete":
+					return sessionDelete(signedIn(prms, headers), prms["deviceIdToRemove"]);
 				case "box/token/information":
 					return boxToken(signedIn(prms, headers));
 				case "check-connect":
@@ -257,6 +261,7 @@ namespace CloudServer
 					if (u.password != prms["password"]) return fail(SECURITY_ERROR, "wrong password");
 					var token = Guid.NewGuid().ToString("N");
 					tickets[token] = u;
+					addSession(u.login, prms["device_id"]);
 					var expires = DateTime.UtcNow.AddDays(1).ToString("o");
 					return ok(new JObject
 					{

@@ -1,3 +1,4 @@
+using static ralveto.Project;
 using System;
 using aux;
 using ui;

@@ -29,6 +29,9 @@ namespace Properties
             DISABLED = 3,
         }
 
+        // the scene screen's facade (PropertiesFacadeSceneScreen) extends the start-up; the base has nothing to set up
+        protected virtual void Awake() { }
+
         public event Action OnClose;
         public event Action OnExitCommonPropsBtnClicked;
         public event Action OnInteracted;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using static SceneBuilder;
-using SceneBuilder.query;
 using static ralveto.Project.Props5;
 using ralveto.db;
 

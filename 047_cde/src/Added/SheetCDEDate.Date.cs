@@ -7,6 +7,7 @@ namespace SheetCDEDate
     public enum OtherDateStatus
     {
         IS_LOADING,
+        LOADING = IS_LOADING, // CdeModifiedDateFieldView's name
         OFFLINE,
         ERROR,
     }

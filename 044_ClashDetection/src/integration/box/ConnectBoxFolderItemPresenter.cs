@@ -11,7 +11,7 @@ namespace integration.box
   /// </summary>
   public class ConnectBoxFolderItemPresenter :
     ToggleablePresenter<ConnectBoxFolderItem, ConnectBoxFolderItemModel>,
-    IToggleablePresenterInGroup
+    IToggleablePresenterInGroup, ui6.ISelectable
   {
     public event Action OnDoubleClick;
     public event Action OnIsSelectedChanged;

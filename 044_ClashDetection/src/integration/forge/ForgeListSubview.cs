@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using ui5;
 using amazon.lib;
-using FlagProp = FlagProps;
 using aux;
 
 namespace integration.forge

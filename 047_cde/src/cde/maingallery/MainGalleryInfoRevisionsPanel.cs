@@ -1,3 +1,4 @@
+using RevisionStory;
 using aux;
 using System;
 using UnityEngine;

@@ -178,6 +178,8 @@ namespace cde.maingallery
 			}
 		}
 	}
+	// repeat of IForgeItemModel in cde/cde_query.cs (the fuller copy, the one the gallery builds on)
+#if CDE_QUERY_REPEAT
 	/// <summary>
 	/// Shared view of Forge files and folders; the new members hide the base ones of the same name.
 	/// </summary>
@@ -193,6 +195,7 @@ namespace cde.maingallery
 
 		ICdeFile CreateCdeFile();
 	}
+#endif
 	public class ForgeFileModel : IForgeItemModel
 	{
 		private CDEItemFlags? _itemFlags;

@@ -7,6 +7,8 @@ using UnityEngine.UI;
 
 namespace cde.maingallery
 {
+    // repeat of IMainGalleryPropertyPresenter in cde/cde_query.cs (the fuller copy, the one the gallery builds on)
+#if CDE_QUERY_REPEAT
     public interface IMainGalleryPropertyPresenter : IClickable, IDoubleClickable, ISelectable, ITogglable, IFilterable, IHasWidth
     {
         PropTypeFlags Type { get; }
@@ -14,6 +16,7 @@ namespace cde.maingallery
         event Action OnDoubleClick;
         event Action OnDoubleShiftClick;
     }
+#endif
 
     /// <summary>
     /// Base for one non-name cell of a gallery row; each subclass supplies the cell text through

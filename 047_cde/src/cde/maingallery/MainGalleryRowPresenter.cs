@@ -6,6 +6,8 @@ using UnityEngine;
 
 namespace cde.maingallery
 {
+    // repeat of IMainGalleryRowPresenter in cde/cde_query.cs (the fuller copy, the one the gallery builds on)
+#if CDE_QUERY_REPEAT
     public interface IMainGalleryRowPresenter : IClickable, IDoubleClickable, ISelectable, ITogglable, IFilterable
     {
         event Action OnMultiselectClick;
@@ -23,6 +25,7 @@ namespace cde.maingallery
         void Create(Transform parent);
         void Release();
     }
+#endif
 
 
     /// <summary>

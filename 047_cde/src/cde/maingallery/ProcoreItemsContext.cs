@@ -44,7 +44,7 @@ namespace cde.maingallery
             return new ProcoreTablePresenter(prefabs);
         }
 
-        public override cde.multioperations.IMultiOperationSelectionChecker
+        public override cde.maingallery.IMultiOperationSelectionChecker
             GetMultiOperationSelectionChecker(cde.multioperations.IMultiOperationDataProvider dataProvider)
         {
             // Bulk selection is limited to the current folder. The recursive search context widens

@@ -46,7 +46,7 @@ namespace cde.maingallery
             return new SharepointTablePresenter(tablePrefabSource, false);
         }
 
-        public override cde.multioperations.IMultiOperationSelectionChecker
+        public override cde.maingallery.IMultiOperationSelectionChecker
             GetMultiOperationSelectionChecker(cde.multioperations.IMultiOperationDataProvider dataProvider)
         {
             // Bulk selection is limited to this folder.

@@ -40,7 +40,7 @@ namespace cde.maingallery
             return new SharepointTablePresenter(tablePrefabSource, true);
         }
 
-        public override cde.multioperations.IMultiOperationSelectionChecker GetMultiOperationSelectionChecker(cde.multioperations.IMultiOperationDataProvider dataProvider)
+        public override cde.maingallery.IMultiOperationSelectionChecker GetMultiOperationSelectionChecker(cde.multioperations.IMultiOperationDataProvider dataProvider)
         {
             // One checker per library root folder, so items from any library can be picked
             // together. With no libraries this gives an empty composite.

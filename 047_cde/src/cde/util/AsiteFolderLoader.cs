@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using aux;
 using ralveto;
 using static ralveto.CDE.Asite;
+using static amazon.lib.CDE.Asite;
 using amazon.lib;
 
 namespace cde.util

@@ -1,3 +1,4 @@
+using Project = ralveto.Project;
 using System.Collections.Generic;
 using amazon.lib;
 using ralveto;

@@ -1,3 +1,4 @@
+using Project = ralveto.Project;
 using amazon.lib;
 using loader;
 using System;

@@ -1,7 +1,6 @@
 using aux;
 using UnityEngine;
 using UnityEngine.UI;
-using SheetCDEDate = Sheet2.SheetCDEDate;
 
 namespace documents.v2.infoPanel
 {

@@ -284,11 +284,11 @@ namespace documents.v2.infoPanel
             public void Refresh(IReadOnlyList<DocumentNode> nodes)
             {
                 bool isMultiple = false;
-                Date? commonDate = null;
+                SheetCDEDate.Date? commonDate = null;
                 for (int i = 0; i < nodes.Count; i++)
                 {
                     DocumentNode node = nodes[i];
-                    Date? date = node.CDEDate;
+                    SheetCDEDate.Date? date = node.CDEDate;
                     if (date == null)
                     {
                         commonDate = null;
@@ -335,7 +335,7 @@ namespace documents.v2.infoPanel
 
             public void Refresh(DocumentNode node)
             {
-                Date? date = node.CDEDate;
+                SheetCDEDate.Date? date = node.CDEDate;
 
                 if (date != null)
                 {
@@ -366,7 +366,7 @@ namespace documents.v2.infoPanel
             /// A known modification time wins; otherwise the loading status picks the text, and an
             /// unknown error falls back to a fixed message when no error text is given.
             /// </summary>
-            string ValueToString(Date info)
+            string ValueToString(SheetCDEDate.Date info)
             {
                 string value = null;
                 if (info.dateCdeModified != null)

@@ -12,6 +12,9 @@ namespace documents.v2.infoPanel
 
         public abstract void Refresh(IReadOnlyList<DocumentNode> nodes);
 
+        // the panel view state the state shows (SheetsState overrides it; None and Common declare their own)
+        public virtual DocumentsInfoPanelView.ViewState State => DocumentsInfoPanelView.ViewState.None;
+
         public StateBase(DocumentsInfoPanelView view)
         {
             this.view = view;
