@@ -9,7 +9,7 @@ using DorviLin;
 using UnityEngine;
 using ralveto;
 using Evvirel.Clashes;
-using File = aux.File;
+using File = aux.FilePath;
 using ClashDetection.ArchivedTestsScreen;
 using NativeDialogs = global::NativeDialogs;
 

@@ -13,8 +13,6 @@ using static Evvirel.Clashes.ClashesAPI.ClashesGrouping;
 using Newtonsoft.Json.Linq;
 using UnityEngine.SceneManagement;
 using System.Linq;
-using ClashDetection.Camera;
-using static global::LogicProxy;
 
 namespace ClashDetection
 {

@@ -2,7 +2,6 @@ using ClashDetection.GroupingPopupComponents;
 using ClashDetection.GroupingPopupComponents.SelectionAB;
 using UnityEngine;
 using UnityEngine.UI;
-using Toggle = ClashDetection.ClashIssueViewSettings.Toggle;
 using RadioGroup = ClashDetection.ClashIssueViewSettings.RadioGroup;
 using AppProfiler;
 

@@ -93,6 +93,9 @@ namespace info
 			};
 		}
 
+		// The editor offers the two ways to attach: a new RFI (true) or an existing one (false); none is picked at first.
+		protected override IssueInfoData.BoolEdit GetEditData() => new IssueInfoData.BoolEdit { refvalue = null, OnReturn = HandleEditComplete, OnCancel = HandleEditCancel, canSelectNone = false };
+
 		private void OnDetachBtnClick(RectTransform sourceTransform)
 		{
 			SingletonShared<IMessageBoxPopup>.Instance.ShowConfirmation(UserText.DetachFromProcoreWarning, UserText.Yes, UserText.No, (bool isConfirmed) =>
