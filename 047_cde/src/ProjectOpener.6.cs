@@ -15,6 +15,7 @@ using ResultInfo = amazon.lib.ResultInfo;
 using static ralveto.Utils;
 using async;
 using com.evvirel.shared.Runtime;
+using InterruptionViewParams = async.InterruptionViewParams;
 
 #nullable enable
 
@@ -23,7 +24,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
     public partial class ProgressMiddle : TaskProgressMiddle
     {
         protected partial class ReporterImpl : InteractableReporterImpl,
-            RevisionControl.ISkipContentProgressReporter,
+            amazon.lib.RevisionControl.ISkipContentProgressReporter,
             Procore.ISkipContentProgressReporter,
             Box.ISkipContentProgressReporter,
             Forge.ISkipContentProgressReporter,
