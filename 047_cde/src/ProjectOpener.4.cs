@@ -18,6 +18,7 @@ using static vim.MarkerAPI;
 using amazon.lib.CDE;
 using DorviLin;
 using com.evvirel.shared.Runtime;
+using SilentModeParameters = async.SilentModeParameters;
 
 public sealed partial class ProjectOpener : MonoBehaviour
 {

@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using System.Transactions;
 using UnityEngine;
 using UnityEngine.Pool;
-using Status = Evvirel.Clashes.ClashesAPI.ClashesTestResult.Status;
 
 namespace ClashDetection
 {

@@ -1,4 +1,5 @@
 using static ForgeHelper;
+using VersionInfo = amazon.lib.Forge.VersionInfo;
 using ralveto.db;
 
 namespace RevisionStory

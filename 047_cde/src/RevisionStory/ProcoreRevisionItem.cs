@@ -1,4 +1,5 @@
 using static ProcoreHelper;
+using FileVersion = amazon.lib.Procore.FileVersion;
 using ralveto.db;
 
 namespace RevisionStory

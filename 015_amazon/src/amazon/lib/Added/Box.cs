@@ -149,7 +149,7 @@ namespace amazon.lib
 		/// <summary>Asked, while the offline files download, whether a file that failed is skipped.</summary>
 		public interface ISkipContentProgressReporter
 		{
-			Task<SkipEnum> SkipFileVersionRequest(ralveto.Project prj, ItemShort item_short, FileVersionShort file_version, ResultInfo resInfo);
+			Task<SkipEnum> RequestSkipContentAsync(ralveto.Project prj, ItemShort item_short, FileVersionShort file_version, ResultInfo resInfo);
 		}
 		#endregion
 
@@ -426,7 +426,7 @@ namespace amazon.lib
 					}
 					else if (resInfo.IsOk) resInfo = new ResultInfo(Result.BadData, "Box: no file");
 					if (resInfo.IsOk) break;
-					var decision = skipper == null ? SkipEnum.Skip : await skipper.SkipFileVersionRequest(project, file ?? new ItemShort { id = files[i] }, file?.file_version, resInfo).ConfigureAwait(false);
+					var decision = skipper == null ? SkipEnum.Skip : await skipper.RequestSkipContentAsync(project, file ?? new ItemShort { id = files[i] }, file?.file_version, resInfo).ConfigureAwait(false);
 					if (decision == SkipEnum.Cancel) return new ResultInfo(Result.Cancel);
 					if (decision == SkipEnum.Skip) break;
 				}
