@@ -13,7 +13,9 @@ using GlobalConfig = ralveto.Utils.GlobalConfig;
 namespace Program.Tests.Scheduler
 {
     // The service's task database (job 1: the service migrates it when it starts).
-    [Collection("SchedulerSettings")]
+    // with the hub tests: their scheduler service (process name the watchdog looks for) and the scheduler
+    // settings in the machine-wide registry are never about while these run
+    [Collection("Hub")]
     public class TaskDatabaseTests : IDisposable
     {
         readonly string _folder = Path.Combine(Path.GetTempPath(), "sched-db-" + Guid.NewGuid().ToString("N"));

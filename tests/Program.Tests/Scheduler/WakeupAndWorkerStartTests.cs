@@ -12,7 +12,9 @@ namespace Program.Tests.Scheduler
 {
     // The wake-up task (Windows Task Scheduler) and the worker start, as the service and the GUI use them.
     // There is no Windows Task Scheduler here: the code's own error path is what runs.
-    [Collection("SchedulerSettings")]
+    // with the hub tests: their scheduler service (process name the watchdog looks for) and the scheduler
+    // settings in the machine-wide registry are never about while these run
+    [Collection("Hub")]
     public class WakeupAndWorkerStartTests : IDisposable
     {
         const string Key = "Software\\Evvirel SA\\Beldelin\\Scheduler";

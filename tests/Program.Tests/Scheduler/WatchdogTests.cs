@@ -10,7 +10,9 @@ namespace Program.Tests.Scheduler
 {
     // The watchdog (027) started as its README says; the service it watches is a script that exits at once,
     // so every start fails and the watchdog tries again after its back-off (5 s start check, then 20 s, 40 s ... up to 1 h).
-    [Collection("SchedulerSettings")]
+    // with the hub tests: their scheduler service (process name the watchdog looks for) and the scheduler
+    // settings in the machine-wide registry are never about while these run
+    [Collection("Hub")]
     public class WatchdogTests : IDisposable
     {
         const string Key = "Software\\Evvirel SA\\Beldelin\\Scheduler";
@@ -38,6 +40,10 @@ namespace Program.Tests.Scheduler
 
             // the exe in its own output folder (tests/Program.Tests/bin/Debug/net48 -> 027_WindowsWorker/bin/Debug/net48)
             var exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../027_WindowsWorker/bin/Debug/net48/Evvirel.Scheduler.WindowsWorker.exe"));
+            // the watchdog takes any process of the service's name for the service (test runs of other checkouts on
+            // this machine start theirs): it starts once none is about
+            for (var until = DateTime.Now.AddSeconds(90); DateTime.Now < until && ralveto.AppState.SchedulerServiceAppStateProvider.FindActiveServiceProcess() != null; )
+                Thread.Sleep(500);
             _worker = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
             _worker.BeginOutputReadLine();
 
