@@ -449,5 +449,6 @@ namespace vim
         userProps_editValues,
         ww_makepresetactive,
         ww_makepresetactive_click,
+        Application, // 042's scheduler task details: the errors the task shows (FRAppStat.Application)
     }
 }

@@ -64,7 +64,7 @@ namespace BribeRo.Controls
             nameof(MessageLevel),
             typeof(ralveto.MessageLevel),
             typeof(SchedulerTasksListControl),
-            new PropertyMetadata(ralveto.MessageLevel.eMuted));
+            new PropertyMetadata(ralveto.MessageLevel.None));
 
         public SchedulerTasksListControl()
         {

@@ -19,6 +19,7 @@ using ralveto;
 namespace BribeRo.ViewModels
 {
     using Statistic = amazon.lib.Statistic;
+    using FRAppStat = vim.StatActionType;
     /// <summary>
     /// Details view model for an export task: collects problems found in the task's view, worksets
     /// and project, and exposes them to the panel and an error dialog.

@@ -22,6 +22,7 @@ using Scheduler.Library.Tasks.Helpers;
 using ralveto.DataModels;
 using vim;
 using vim.AppOp;
+using static ralveto.Utils;
 
 namespace BribeRo.ViewModels;
 
@@ -131,7 +132,7 @@ public class SchedulerTasksListsViewModel : SharedGui.ViewModels.BaseViewModel
             // Tasks whose link type is None relate to neither the open model nor to no design
             // file, so they are not listed.
             var taskLinkType = task.ExportData.GetTasksLinkType(CurrentModel);
-            if (taskLinkType == TasksLinkType.None)
+            if (taskLinkType == TasksLinkType.NotRelated)
             {
                 continue;
             }
@@ -167,16 +168,16 @@ public class SchedulerTasksListsViewModel : SharedGui.ViewModels.BaseViewModel
         // the open model. Any other value throws from the switch.
         ICommand actionButton = tasksLinkType switch
         {
-            TasksLinkType.BelongsToThisModel => null,
-            TasksLinkType.BelongsToAnotherRevitVersion => LinkToCurrentModelCommand,
-            TasksLinkType.IsNotLinkedToCAD => LinkToCurrentModelCommand
+            TasksLinkType.SameCadAndVersion => null,
+            TasksLinkType.SameCadOtherVersion => LinkToCurrentModelCommand,
+            TasksLinkType.Unlinked => LinkToCurrentModelCommand
         };
 
         var actionButtonName = tasksLinkType switch
         {
-            TasksLinkType.BelongsToThisModel => null,
-            TasksLinkType.BelongsToAnotherRevitVersion => string.Format(PellaTia.Resources.Scheduler_SchedulerTasksListsView_UseCadButton, CurrentModel.CadPublicId),
-            TasksLinkType.IsNotLinkedToCAD => PellaTia.Resources.Scheduler_SchedulerTasksListsView_LinkToCurrentModelButton
+            TasksLinkType.SameCadAndVersion => null,
+            TasksLinkType.SameCadOtherVersion => string.Format(PellaTia.Resources.Scheduler_SchedulerTasksListsView_UseCadButton, CurrentModel.CadPublicId),
+            TasksLinkType.Unlinked => PellaTia.Resources.Scheduler_SchedulerTasksListsView_LinkToCurrentModelButton
         };
 
         var errors = await GetErrorFromTaskOrTaskRun(task, taskRun, cancellationToken);
@@ -202,14 +203,14 @@ public class SchedulerTasksListsViewModel : SharedGui.ViewModels.BaseViewModel
         // error.
         if (task.HasNotSupportedProperties())
         {
-            errors.Add(TaskErrorCode.NotSupportedProperty);
+            errors.Add(TaskErrorCode.UnsupportedTask);
             return errors;
         }
 
         // A last run counts as failed if it ended with an error state or carries any error
         // message, whatever its state.
-        if ((taskRun is { StateEnum: Scheduler.Proto.TaskRunStateEnum.TASK_RUN_STATE_DONE_WITH_ERROR }) || !string.IsNullOrEmpty(taskRun?.ErrorMessage))
-            errors.Add(TaskErrorCode.HasErrorStatusOnLastRun);
+        if ((taskRun is { StateEnum: Scheduler.Proto.TaskRunStateEnum.TASK_RUN_STATE_FAILED }) || !string.IsNullOrEmpty(taskRun?.ErrorMessage))
+            errors.Add(TaskErrorCode.LastRunFailed);
 
         // When cancelled after the lookup, the project and settings checks are skipped and only
         // the errors found so far are returned.
@@ -220,7 +221,7 @@ public class SchedulerTasksListsViewModel : SharedGui.ViewModels.BaseViewModel
         // A missing project and invalid settings both map to HasWarnings, so the code can appear
         // twice in the list.
         if (obrorexProject == null)
-            errors.Add(TaskErrorCode.HasWarnings);
+            errors.Add(TaskErrorCode.InvalidTaskSettings);
 
         // Full access rights and a running design application are assumed, so validation checks
         // only the task's own settings.
@@ -233,7 +234,7 @@ public class SchedulerTasksListsViewModel : SharedGui.ViewModels.BaseViewModel
         }.Create<SchedulerTaskDetailsViewModel>();
         exportTaskDetailsVm.TaskHeaderVm.EvvirelProjectName = obrorexProject?.Title;
         if (!exportTaskDetailsVm.IsValid())
-            errors.Add(TaskErrorCode.HasWarnings);
+            errors.Add(TaskErrorCode.InvalidTaskSettings);
 
         return errors;
     }
@@ -245,8 +246,8 @@ public class SchedulerTasksListsViewModel : SharedGui.ViewModels.BaseViewModel
     private void SchedulerTasks_OnCollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
     {
         HasTasks = SchedulerTasks.Any();
-        HasDefaultTasks = SchedulerTasks.Any(t => t.LinkType == TasksLinkType.BelongsToThisModel);
-        HasOtherVersionTasks = SchedulerTasks.Any(t => t.LinkType == TasksLinkType.BelongsToAnotherRevitVersion);
-        HasUnLinkTasks = SchedulerTasks.Any(t => t.LinkType == TasksLinkType.IsNotLinkedToCAD);
+        HasDefaultTasks = SchedulerTasks.Any(t => t.LinkType == TasksLinkType.SameCadAndVersion);
+        HasOtherVersionTasks = SchedulerTasks.Any(t => t.LinkType == TasksLinkType.SameCadOtherVersion);
+        HasUnLinkTasks = SchedulerTasks.Any(t => t.LinkType == TasksLinkType.Unlinked);
     }
 }
