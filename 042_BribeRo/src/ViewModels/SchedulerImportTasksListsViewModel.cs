@@ -137,7 +137,7 @@ namespace BribeRo.ViewModels
 				// Only tasks linked to the selection in some way (default, some of the selected
 				// files, or same file type) are listed; None drops the task.
 				var linkedTaskData = task.ExportData.GetTasksLinkType(SelectedModels, PathToExternalUuids);
-				if (linkedTaskData.LinkType == ImportTasksLinkType.None)
+				if (linkedTaskData.LinkType == ImportTasksLinkType.NotRelated)
 				{
 					continue;
 				}
@@ -168,7 +168,7 @@ namespace BribeRo.ViewModels
 		private static async Task<ICollection<TaskErrorCode>> GetErrorFromTaskOrTaskRun(ISchedulerTask task, TaskRun taskRun, CancellationToken cancellationToken)
 		{
 			var resultErrors = new List<TaskErrorCode>();
-			if (taskRun?.StateEnum == Scheduler.Proto.TaskRunStateEnum.TASKRUNSTATEENUM_TERMINATING_WITH_FAILURE
+			if (taskRun?.StateEnum == Scheduler.Proto.TaskRunStateEnum.TASK_RUN_STATE_FAILED
 				|| !string.IsNullOrEmpty(taskRun?.ErrorMessage))
 			{
 				resultErrors.Add(TaskErrorCode.LastRunFailed);
@@ -182,7 +182,7 @@ namespace BribeRo.ViewModels
 			}
 			if (projectItem == null)
 			{
-				resultErrors.Add(TaskErrorCode.ProjectDataNotLoaded);
+				resultErrors.Add(TaskErrorCode.InvalidTaskSettings);
 			}
 			// Builds a throwaway details view model only to reuse its validation; the project
 			// title is set before IsValid so a missing project counts against it.
@@ -196,7 +196,7 @@ namespace BribeRo.ViewModels
 			bindedTaskDetailsViewModel.TaskHeaderVm.EvvirelProjectName = projectItem?.Title;
 			if (!bindedTaskDetailsViewModel.IsValid())
 			{
-				resultErrors.Add(TaskErrorCode.ProjectDataNotLoaded);
+				resultErrors.Add(TaskErrorCode.InvalidTaskSettings);
 			}
 
 			return resultErrors;
@@ -209,9 +209,9 @@ namespace BribeRo.ViewModels
 		/// </summary>
 		private static bool LinkedToCurrentProject(RevisionControl.ProjectItem currentProjectItem, vim.ProjectReferenceV2 taskProjectReference) => taskProjectReference.Schema switch
 		{
-			vim.ProjectReferenceSchema.rfa when !currentProjectItem.IsCloud => currentProjectItem.FilePath == taskProjectReference.Value,
-			vim.ProjectReferenceSchema.ContainerId when currentProjectItem.IsCloud => currentProjectItem.CloudUUID == taskProjectReference.Value,
-			vim.ProjectReferenceSchema.ProjectId when currentProjectItem.IsCloud => currentProjectItem.BucketName == taskProjectReference.Value,
+			vim.ProjectReferenceSchema.File when !currentProjectItem.IsCloud => currentProjectItem.FilePath == taskProjectReference.Value,
+			vim.ProjectReferenceSchema.Cloud when currentProjectItem.IsCloud => currentProjectItem.CloudUUID == taskProjectReference.Value,
+			vim.ProjectReferenceSchema.BucketName when currentProjectItem.IsCloud => currentProjectItem.BucketName == taskProjectReference.Value,
 			_ => false,
 		};
 
@@ -224,16 +224,16 @@ namespace BribeRo.ViewModels
 			// SwitchExpressionException; None is filtered out before this method is called.
 			var actionButtonCommand = importTaskLinkData.LinkType switch
 			{
-				ImportTasksLinkType.Default => (AsyncCommandBase)RunCommand,
+				ImportTasksLinkType.AllSelectedFiles => (AsyncCommandBase)RunCommand,
 				ImportTasksLinkType.SomeOfSelectedFiles => AddSelectedModelsCommand,
-				ImportTasksLinkType.SameTypeFiles => AddSelectedModelsCommand,
+				ImportTasksLinkType.SameTypeFilesOnly => AddSelectedModelsCommand,
 			};
 
 			var actionButtonName = importTaskLinkData.LinkType switch
 			{
-				ImportTasksLinkType.Default => PellaTia.Resources.Scheduler_TaskRun_RunNowButton,
+				ImportTasksLinkType.AllSelectedFiles => PellaTia.Resources.Scheduler_TaskRun_RunNowButton,
 				ImportTasksLinkType.SomeOfSelectedFiles => PellaTia.Resources.Scheduler_SchedulerTasksListsView_AddSelectedModelsButton,
-				ImportTasksLinkType.SameTypeFiles => PellaTia.Resources.Scheduler_SchedulerTasksListsView_AddSelectedModelsButton,
+				ImportTasksLinkType.SameTypeFilesOnly => PellaTia.Resources.Scheduler_SchedulerTasksListsView_AddSelectedModelsButton,
 			};
 			// Resolving the error text waits on a project lookup, so each task is built one after
 			// another while the load runs.
@@ -273,9 +273,9 @@ namespace BribeRo.ViewModels
 		private void SchedulerTasks_OnCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
 		{
 			HasTasks = SchedulerTasks.Any();
-			HasDefaultTasks = SchedulerTasks.Any(t => t.LinkType == ImportTasksLinkType.Default);
+			HasDefaultTasks = SchedulerTasks.Any(t => t.LinkType == ImportTasksLinkType.AllSelectedFiles);
 			HasSomeOfSelectedFilesTasks = SchedulerTasks.Any(t => t.LinkType == ImportTasksLinkType.SomeOfSelectedFiles);
-			HasSameTypeFilesTasks = SchedulerTasks.Any(t => t.LinkType == ImportTasksLinkType.SameTypeFiles);
+			HasSameTypeFilesTasks = SchedulerTasks.Any(t => t.LinkType == ImportTasksLinkType.SameTypeFilesOnly);
 		}
 
 		#endregion
