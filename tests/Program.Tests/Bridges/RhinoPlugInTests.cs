@@ -1,9 +1,7 @@
 // Issue 15, Rhino plug-in (051, EvvirelExport5 : PlugIn): Rhino loads the plug-in assembly (its PlugIn class and its
 // EvvirelExport5 command) over the RhinoCommon stand-in, with a small document (a layer holding a mesh wall and a
 // one-face brep slab, a perspective view); the hub's export (OnExport), the view list and a switchback come as the hub
-// sends them. Each Rhino runs in its own process (an AppDomain here). It runs with no hub: with the Hub fixture's hub
-// linked, the hub tests that ran after it lost their links (the hub stopped logging and answering after the Rhino
-// hosts left), which is still open.
+// sends them. Each Rhino runs in its own process (an AppDomain here) and links to the Hub fixture's hub at start-up.
 extern alias rhino;
 using System;
 using System.Collections.Generic;
@@ -21,9 +19,10 @@ using RhinoToBeldelin = rhino::Evvirel.RhinoToBeldelin;
 
 namespace Program.Tests.Bridges
 {
-    [Collection("Rhino")]
+    [Collection("Hub")]
     public class RhinoPlugInTests : BridgeTests<RhinoPlugInTests.RhinoHost>
     {
+        public RhinoPlugInTests(HubFixture hub) : base(hub) { }
 
         public sealed class RhinoHost : BridgeHost
         {
@@ -55,6 +54,7 @@ namespace Program.Tests.Bridges
             public void ModelIsExported()
             {
                 Start();
+                Assert.True(LinkedToHub(), "Rhino did not link to the hub");
                 using var prj = new ImporterProject(doc.Path);
                 vim.ExportArgs answer = null;
                 RhinoToBeldelin.Instance.OnExport(null, vim.ExportArgs.SerializeToBytes(prj.ExportArgs()), b => answer = vim.ExportArgs.Deserialize(b), new ralveto.ProgressAsyncBase());
