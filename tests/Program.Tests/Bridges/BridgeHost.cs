@@ -16,12 +16,14 @@ namespace Program.Tests.Bridges
     {
         public override object InitializeLifetimeService() => null;
 
-        /// <summary>Whether the host's hub link came up (the master connected to the hub) within the time.</summary>
+        /// <summary>Whether the host's hub link came up (the master connected to the hub and sees the hub's share app,
+        /// which the preview requests go to) within the time.</summary>
         public bool LinkedToHub(int ms = 15000)
         {
-            for (int i = 0; i < ms / 20 && !ServiceClient.Singleton.IsConnected; i++)
+            static bool linked() => ServiceClient.Singleton.IsConnected && ServiceClient.Singleton.appMaster?.appShare != null;
+            for (int i = 0; i < ms / 20 && !linked(); i++)
                 Thread.Sleep(20);
-            return ServiceClient.Singleton.IsConnected;
+            return linked();
         }
 
         /// <summary>Runs this thread's dispatcher (the host's UI loop) until done() or the time is up.</summary>

@@ -112,13 +112,17 @@ static class PreviewGenerator
         /// <summary>The sheet the export saved in the project (read back as the viewer reads it), with its thumbnail.</summary>
         public static void AssertSheetKept(Program.Tests.Importers.ImporterProject prj, string guid)
         {
+            Assert.True(HasSheet(prj, guid), "the project has no sheet " + guid);
+            var thumbs = Directory.GetFiles(prj.Project.CurrentBranchFolderPath(), "*.png", SearchOption.AllDirectories);
+            Assert.Contains(thumbs, t => t.Contains(".thumbnails"));
+        }
+
+        public static bool HasSheet(Program.Tests.Importers.ImporterProject prj, string guid)
+        {
             var folder = prj.Project.GetProjectReference().FolderName;
             using var p = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath(folder), null);
             p.SelectRevisonById(prj.Project.currentProjectRev.id, false);
-            var sheet = p.GetSheet(guid);
-            Assert.True(sheet != null, "the project has no sheet " + guid);
-            var thumbs = Directory.GetFiles(prj.Project.CurrentBranchFolderPath(), "*.png", SearchOption.AllDirectories);
-            Assert.Contains(thumbs, t => t.Contains(".thumbnails"));
+            return p.GetSheet(guid) != null;
         }
     }
 }

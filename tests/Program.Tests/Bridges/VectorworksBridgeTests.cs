@@ -51,7 +51,10 @@ namespace Program.Tests.Bridges
                     var pdf = Path.Combine(request.GetProperty("PDF_PATH").GetString(), "A-101.pdf");
                     PreviewGenerator.WritePdf(pdf);
                     bridge.OnSheets("{\"SHEETS\":[{\"NAME\":\"Ground Floor\",\"NUMBER\":\"A-101\",\"ID\":\"VW-SHEET-1\",\"PATH\":" +
-                        System.Text.Json.JsonSerializer.Serialize(pdf) + ",\"WIDTH\":420.0,\"HEIGTH\":297.0,\"IsSheetBindingOnly\":false,\"PORTS\":[]}]}");
+                        System.Text.Json.JsonSerializer.Serialize(pdf) + ",\"WIDTH\":420.0,\"HEIGTH\":297.0,\"IsSheetBindingOnly\":false,\"PORTS\":[]}," +
+                        // the second sheet's print failed: no PDF
+                        "{\"NAME\":\"First Floor\",\"NUMBER\":\"A-102\",\"ID\":\"VW-SHEET-2\",\"PATH\":" + System.Text.Json.JsonSerializer.Serialize(Path.ChangeExtension(pdf, ".missing.pdf")) +
+                        ",\"WIDTH\":420.0,\"HEIGTH\":297.0,\"IsSheetBindingOnly\":false,\"PORTS\":[]}]}");
                 }
                 if (!streamModel)
                 {
@@ -104,6 +107,8 @@ namespace Program.Tests.Bridges
                 Assert.True(request.GetProperty("IS_SHEETS_EXPORT").GetBoolean());
                 // the sheet's thumbnail came from the preview generator the hub started, so the project kept it
                 PreviewGenerator.AssertSheetKept(prj, "VW-SHEET-1");
+                // a sheet without its printed file is left out
+                Assert.False(PreviewGenerator.HasSheet(prj, "VW-SHEET-2"));
             }
 
             public void SecondExportIsAConflict()
