@@ -289,6 +289,7 @@ namespace DorviLin
 			AppCadMirrorClient appCad = this.export_request.appCad;
 			if (appCad != null && appCad.IsConnected)
 			{
+				this.export_request.appCad = null; // before the close: the closing CAD's pending export then fails (Disconnected) as an answer of no CAD, not as an error of this export
 				RpcResponse res = await this.rpc.requestAsync(this.appShare, "rpcRequestCloseApp", MsgArg.FromInt(appCad.PeerID).ToBytes());
 				bool result = false;
 				MsgArg.TryAsBool(res.data, false, out result);

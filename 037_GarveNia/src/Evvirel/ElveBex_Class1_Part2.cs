@@ -2079,13 +2079,13 @@ namespace Evvirel
             {
                 // The link arrives on another thread; creating the issue must run on Revit's UI
                 // thread.
-                dispatcher.Invoke(() =>
+                dispatcher.BeginInvoke(Win.Threading.DispatcherPriority.Normal, new Action(() => // queued, not waited for: Mono's WindowsBase has no Invoke(Action) and its Invoke never returns
                 {
                     if (TryCreateNewIssueRequest(switchbackLink, ActiveView, out var issueRequest))
                     {
                         client.CommandNewIssueExecuted(issueRequest);
                     }
-                });
+                }));
             });
         }
         

@@ -408,7 +408,7 @@ namespace GarveNia
                         await DispatcherHelper.BeginInvoke(new Action(() =>
                         {
                             progress.Report((double)progressCurrent / progressTotal);
-                        }), DispatcherPriority.Background);
+                        }), DispatcherPriority.Background).Task; // the operation's task: Mono's WindowsBase has no DispatcherOperation.GetAwaiter
                     }
                     ct.ThrowIfCancellationRequested();
                 }

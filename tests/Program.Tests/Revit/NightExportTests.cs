@@ -44,6 +44,29 @@ namespace Program.Tests.Revit
             for (int i = 0; i < 750 && !ServiceClient.Singleton.IsConnected; i++) Thread.Sleep(20);
             return ServiceClient.Singleton.IsConnected ? "connected" : "not connected";
         }
+
+        /// <summary>The supervisor stops watching and leaves the hub, as its process end would. Its domain stays: under
+        /// Mono, unloading a domain whose error reporting (Sentry, started once the log is open) ran takes the process
+        /// down when the next supervisor starts its own.</summary>
+        public void Leave()
+        {
+            var master = supervisor::DorviLin.AppWelraRioMaster.Instance;
+            if (master != null)
+            {
+                var done = new ManualResetEventSlim();
+                master.dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
+                {
+                    try
+                    {
+                        var timer = typeof(supervisor::DorviLin.AppWelraRioMaster).GetField("timerTick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                        ((DispatcherTimer)timer.GetValue(master)).Stop();
+                    }
+                    finally { done.Set(); }
+                }));
+                done.Wait(10000);
+            }
+            ServiceClient.Singleton.End();
+        }
     }
 
     /// <summary>WPF's DispatcherSynchronizationContext (not implemented by Mono's WindowsBase): posts run on the dispatcher.</summary>
@@ -79,40 +102,73 @@ namespace Program.Tests.Revit
         }
     }
 
-    /// <summary>Revit with the plug-in in its own application domain (its own ServiceClient), joined to the hub.</summary>
+    /// <summary>Revit with the plug-in in its own application domain (its own ServiceClient), joined to the hub; the
+    /// add-in runs on Revit's UI thread, whose dispatcher runs (and Revit goes idle) between the user's clicks.</summary>
     public class RevitSession : MarshalByRefObject
     {
         Autodesk.Revit.UI.UIApplication ui;
         Autodesk.Revit.UI.UIControlledApplication controlled;
         revit::Evvirel.MarkersApp app;
+        Dispatcher uiThread;
+        DispatcherTimer idle;
 
         public bool Start(string model)
         {
-            var revit = new Autodesk.Revit.ApplicationServices.Application();
-            controlled = new Autodesk.Revit.UI.UIControlledApplication(revit);
-            ui = new Autodesk.Revit.UI.UIApplication(revit, controlled);
-            Autodesk.Revit.ApplicationServices.Application.AddModelFile(model, RevitHost.SampleModel.Build);
-            app = new revit::Evvirel.MarkersApp();
-            if (app.OnStartup(controlled) != Autodesk.Revit.UI.Result.Succeeded) return false;
-            ui.LoadedApplications.Add(app);
-            ui.OpenAndActivateDocument(model);
-            ui.RaiseIdling();
+            var started = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                var revit = new Autodesk.Revit.ApplicationServices.Application();
+                controlled = new Autodesk.Revit.UI.UIControlledApplication(revit);
+                ui = new Autodesk.Revit.UI.UIApplication(revit, controlled);
+                Autodesk.Revit.ApplicationServices.Application.AddModelFile(model, RevitHost.SampleModel.Build);
+                app = new revit::Evvirel.MarkersApp();
+                uiThread = Dispatcher.CurrentDispatcher;
+                bool ok = app.OnStartup(controlled) == Autodesk.Revit.UI.Result.Succeeded;
+                if (ok)
+                {
+                    ui.LoadedApplications.Add(app);
+                    ui.OpenAndActivateDocument(model);
+                    ui.RaiseIdling();
+                }
+                started.Set();
+                if (!ok) return;
+                idle = new DispatcherTimer(TimeSpan.FromMilliseconds(50), DispatcherPriority.Background, (s, e) => ui.RaiseIdling(), uiThread);
+                idle.Start();
+                Dispatcher.Run();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            if (!started.Wait(15000) || app == null) return false;
             for (int i = 0; i < 750 && !ServiceClient.Singleton.IsConnected; i++) Thread.Sleep(20);
             return ServiceClient.Singleton.IsConnected;
         }
 
+        /// <summary>Runs on Revit's UI thread and waits for it (queued: Mono's Dispatcher.Invoke never returns, and of its BeginInvoke only the (priority, delegate) form is there).</summary>
+        T OnUiThread<T>(Func<T> f)
+        {
+            T result = default;
+            var done = new ManualResetEventSlim();
+            uiThread.BeginInvoke(DispatcherPriority.Normal, new Action(() => { try { result = f(); } finally { done.Set(); } }));
+            if (!done.Wait(30000)) throw new TimeoutException("Revit's UI thread did not run the call");
+            return result;
+        }
+
         /// <summary>Revit closes: the add-in shuts down (and leaves the hub).</summary>
-        public bool Stop() => app.OnShutdown(controlled) == Autodesk.Revit.UI.Result.Succeeded;
+        public bool Stop()
+        {
+            // the UI thread (a background one) stays, idle: Mono's dispatcher has no shutdown
+            return OnUiThread(() => { idle.Stop(); return app.OnShutdown(controlled) == Autodesk.Revit.UI.Result.Succeeded; });
+        }
 
         /// <summary>The user clicks a ribbon button (the command's class name in the plug-in).</summary>
-        public string Click(string command)
+        public string Click(string command) => OnUiThread(() =>
         {
             string message = "";
             var type = typeof(revit::Evvirel.NightCommand).Assembly.GetType(command, true);
             var result = ((Autodesk.Revit.UI.IExternalCommand)Activator.CreateInstance(type))
                 .Execute(new Autodesk.Revit.UI.ExternalCommandData(ui), ref message, new Autodesk.Revit.DB.ElementSet());
             return result + " " + message;
-        }
+        });
     }
 
     [Collection("Hub")]
@@ -165,9 +221,7 @@ static class ShareGui
 }";
 
         /// <summary>Revit with the plug-in joined to the hub, the share GUI stand-in installed; clicks the command and
-        /// returns the lines the GUI wrote once it wrote <paramref name="lines"/> of them, with the Revit's peer id.
-        /// (The new-issue command goes the same way but doesn't run under Mono: the plug-in's Dispatcher.Invoke(Action)
-        /// is missing from Mono's WindowsBase.)</summary>
+        /// returns the lines the GUI wrote once it wrote <paramref name="lines"/> of them, with the Revit's peer id.</summary>
         static (string[] lines, int revitPeer) ClickAndListenAtTheShareGui(string command, int lines)
         {
             var dir = AppDomain.CurrentDomain.BaseDirectory;
@@ -221,13 +275,22 @@ static class ShareGui
         }
 
         [Fact]
+        public void NewIssueCommand_takes_the_switchback_link_from_the_hub_and_asks_it_for_a_viewer_for_the_new_issue()
+        {
+            var (lines, revitPeer) = ClickAndListenAtTheShareGui("Evvirel.NewIssueCommand", 2);
+            // the link to place the issue, then a viewer to show the new issue (held until the viewer is there: False)
+            Assert.Equal(new[] { "switchbacklink " + revitPeer, "linkviewer False " + revitPeer }, lines);
+        }
+
+        [Fact]
         public void Supervisor_answers_an_export_for_a_CAD_it_cannot_find_with_an_error_and_starts_nothing()
         {
             var supervisorDomain = AppDomain.CreateDomain("Supervisor" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
+            var supervisor = Start<Supervisor>(supervisorDomain);
             var schedulerDomain = AppDomain.CreateDomain("Scheduler" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
-                var started = Start<Supervisor>(supervisorDomain).Start();
+                var started = supervisor.Start();
                 Assert.True(started == "connected", started);
                 var scheduler = Start<Scheduler>(schedulerDomain);
                 Assert.True(scheduler.Start(), "the scheduler did not connect to the hub");
@@ -248,8 +311,15 @@ static class ShareGui
             finally
             {
                 AppDomain.Unload(schedulerDomain);
-                AppDomain.Unload(supervisorDomain);
+                LeaveTheHub(supervisor);
             }
+        }
+
+        /// <summary>The supervisor leaves the hub (its domain stays, see <see cref="Supervisor.Leave"/>).</summary>
+        internal static void LeaveTheHub(Supervisor supervisor)
+        {
+            supervisor.Leave();
+            WaitFor(() => ServiceServer.Singleton.apps.ToArray().Any(a => a.config.type == AppType.WelraRio) ? null : "gone", 15000);
         }
 
         static T Start<T>(AppDomain domain) where T : MarshalByRefObject =>
@@ -272,10 +342,11 @@ static class ShareGui
             var model = Path.Combine(Path.GetTempPath(), "night_" + Guid.NewGuid().ToString("N") + ".rvt");
             File.WriteAllText(model, "");
             var supervisorDomain = AppDomain.CreateDomain("Supervisor" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
+            var supervisor = Start<Supervisor>(supervisorDomain);
             var schedulerDomain = AppDomain.CreateDomain("Scheduler" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
-                var started = Start<Supervisor>(supervisorDomain).Start();
+                var started = supervisor.Start();
                 Assert.True(started == "connected", started);
                 var scheduler = Start<Scheduler>(schedulerDomain);
                 Assert.True(scheduler.Start(), "the scheduler did not connect to the hub");
@@ -328,7 +399,7 @@ static class ShareGui
                 foreach (var cad in ServiceServer.Singleton.apps.ToArray().Where(a => a.config.type == AppType.Revit))
                     ServiceServer.Singleton.appShare.CloseAppProcess(cad, 1);
                 AppDomain.Unload(schedulerDomain);
-                AppDomain.Unload(supervisorDomain);
+                LeaveTheHub(supervisor);
                 Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\Evvirel SA\Beldelin\CADs\" + cadId, false);
                 File.Delete(model);
             }
