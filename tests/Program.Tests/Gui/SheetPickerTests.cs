@@ -17,6 +17,7 @@ namespace Program.Tests.Gui
             public HostSheets(SheetContainer sheets, ExportParams exportParams)
                 : base(sheets, exportParams, HostApp.Id.Autocad)
             {
+                SheetNode.NodeCheckedHandler = null; // a CAD provider of another test sets its own static handler
                 InitTreeSelection(ExportParams);
             }
         }
