@@ -10,7 +10,6 @@ using UnityEngine.UI;
 
 using static aux.UnityHelpersShared;
 using static MarkupsViewDecorator;
-using IGestureHandler = IGestureHandler2;
 
 using Rect8f = UnityEngine.Rect;
 using rect8f = UnityEngine.Rect;
@@ -164,7 +163,7 @@ public class SheetFullViewScreen : MonoBehaviour, ISheetViewTest, Split.ICompare
     bool started = false;
 
     public event Action OnCurrentViewDoubleClick;
-    public IGestureHandler sheethandler { get => currentSheetView;}
+    public IGestureHandler2 sheethandler { get => currentSheetView;}
 
     public ISheetView GetView() => currentSheetView;
 
@@ -275,7 +274,7 @@ public class SheetFullViewScreen : MonoBehaviour, ISheetViewTest, Split.ICompare
             act => settings.OnOtherMarkupsTransparencyChanged += act
         );
 
-        markerLargePreview.SetGuiBlockers(new List<IGestureHandler> {
+        markerLargePreview.SetGuiBlockers(new List<IGestureHandler2> {
             issueTracker.GetGestureBlocker(),
             guiBlockers,
             IGUIMessageGestureBlocker.Instance,
@@ -485,7 +484,7 @@ public class SheetFullViewScreen : MonoBehaviour, ISheetViewTest, Split.ICompare
         OnCurrentViewDoubleClick?.Invoke();
     }
 
-    public void ShowMarkupsOnSheet(List<app_ui.IssueAndMarkupsPack> markupsOpaque, List<app_ui.IssueAndMarkupsPack> markupsTransparent, bool animateTransparent, bool focusOnMarkups, rect8f? customVectorDocumentViewportUIRect)
+    public void ShowMarkupsOnSheet(List<IssueAndMarkupsPack> markupsOpaque, List<IssueAndMarkupsPack> markupsTransparent, bool animateTransparent, bool focusOnMarkups, rect8f? customVectorDocumentViewportUIRect)
     {
         // A true result from the sheet logic closes the snapshot preview, so only one of the two
         // markup displays is shown at a time.
