@@ -35,6 +35,8 @@ using vim.AppOp;
 using static vim.HostApp;
 using vimexp;
 using Void = amazon.lib.Void;
+using Utils = ralveto.Utils;
+using TasksImporter = SharedGui.Scheduler.Helpers.TasksImporter;
 
 namespace BribeRo.ViewModels
 {
@@ -111,10 +113,10 @@ namespace BribeRo.ViewModels
 			// and a local one uses its file path with every ".vimproj" removed, e.g.
 			// "C:\p\site.vimproj" becomes "C:\p\site".
 			var newProjectReference = projectReference.IsCloudProject()
-				? new ProjectReferenceV2 { Schema = ProjectReferenceSchema.CloudUrl, Value = projectReference.BucketName }
+				? new ProjectReferenceV2 { Schema = ProjectReferenceSchema.BucketName, Value = projectReference.BucketName }
 				: new ProjectReferenceV2
 				{
-					Schema = ProjectReferenceSchema.LocalFilePath, 
+					Schema = ProjectReferenceSchema.File, 
 					Value = projectReference.FilePath.Replace(".vimproj", string.Empty)
 				};
 			_projectItemProvider = amazon.lib.RevisionControl.GetProjectItemProvider(newProjectReference);
@@ -177,13 +179,13 @@ namespace BribeRo.ViewModels
 				// giving one message per code whose text is the distinct info lines joined by
 				// newlines, e.g. two NotFound results with the same info give a single line.
 				foreach (var exceptionResult in resultInfos.Where(r =>
-					         !r.IsOk && r.res is not Result.UserCancelReadOnly)
+					         !r.IsOk && r.res is not Result.UserCancel)
 					         .GroupBy(r => r.res))
 				{
 					string resultInfoInfo =
-						string.Join('\n', exceptionResult.Distinct().Select(r => r.info));
+						string.Join("\n", exceptionResult.Distinct().Select(r => r.info));
 					var message =
-						new TaskMessage(string.Empty, resultInfoInfo, MessageLevel.ERR);
+						new TaskMessage(string.Empty, resultInfoInfo, MessageLevel.Error);
 					taskMessages.Add(message);
 				}
 
@@ -222,7 +224,7 @@ namespace BribeRo.ViewModels
 				// NameNotSpecified is what SaveTaskChangesAsync returns for an invalid form. It
 				// gets its own message only while the details view still reports errors; otherwise
 				// the generic parser handles it.
-				if (result.res == Result.NameNotSpecified && (SchedulerTaskDetailsVm?.HasErrors ?? false))
+				if (result.res == Result.FillTaskForm && (SchedulerTaskDetailsVm?.HasErrors ?? false))
 				{
 					// The handler may resume off the UI thread, so switch back before showing the
 					// dialog.
@@ -276,7 +278,7 @@ namespace BribeRo.ViewModels
 		{
 			// Records which kind of save SaveTaskChangesAsync must send; EditSchedulerTaskAsync
 			// sets Modify.
-			_currentOperationType = TaskDefinitionOperationType.Create;
+			_currentOperationType = TaskDefinitionOperationType.Add;
 
 			Id firstCadId = _models.First().CadId;
 			var args = new ImportTaskDetailsViewModelArgs
@@ -313,9 +315,9 @@ namespace BribeRo.ViewModels
 				_projectItemProvider.Loaded += reset;
 			}
 
-			ViewMode = ViewType.Edit;
+			ViewMode = ViewType.Details;
 			// Must follow creation of the details view model, which this sets up as a new task.
-			SchedulerTaskDetailsVm.ViewMode = DetailsMode.Add;
+			SchedulerTaskDetailsVm.ViewMode = DetailsMode.Modify;
 		}
 
 		private async Task<ResultInfo> SaveTaskChangesAsync(TaskDetailsViewModel viewModel,
@@ -325,7 +327,7 @@ namespace BribeRo.ViewModels
 			// so the user can correct it.
 			if (viewModel?.IsValid() != true)
 			{
-				var resultInfo = new ResultInfo(Result.NameNotSpecified);
+				var resultInfo = new ResultInfo(Result.FillTaskForm);
 				return resultInfo;
 			}
 
@@ -333,7 +335,7 @@ namespace BribeRo.ViewModels
 			// started in this panel.
 			TaskDefinitionEventArgs? args = _currentOperationType switch
 			{
-				TaskDefinitionOperationType.Create =>
+				TaskDefinitionOperationType.Add =>
 					GetAddDefinitionEventArgs(viewModel.GetTaskDiff()),
 				TaskDefinitionOperationType.Modify =>
 					GetModifyDefinitionEventArgs(viewModel.GetTaskDiff()),
@@ -342,7 +344,7 @@ namespace BribeRo.ViewModels
 
 			// The editor is closed before the save is sent, so the view returns to the list while
 			// the cache request is in flight.
-			ViewMode = ViewType.View;
+			ViewMode = ViewType.Default;
 			SchedulerTaskDetailsVm = null;
 
 			var tokenSource = CancellationTokenSource.CreateLinkedTokenSource(t);
@@ -387,7 +389,7 @@ namespace BribeRo.ViewModels
 			if (!await vm.RequestToDiscardChangesAsync()) return;
 
 			SchedulerTaskDetailsVm?.StopEditing();
-			ViewMode = ViewType.View;
+			ViewMode = ViewType.Default;
 			SchedulerTaskDetailsVm = null;
 		}
 
@@ -399,14 +401,14 @@ namespace BribeRo.ViewModels
 				app.config.type == AppType.SchedulerWebConnector);
 			if (schedulerWebServiceApp == null)
 			{
-				return new ResultInfo(Result.ServiceNotFound,
+				return new ResultInfo(Result.SchedulerServiceNotStartedError,
 					Resources.Scheduler_RunTask_UnableToFindServiceError);
 			}
 
 			var upcomingTask = new UpcomingTask(DateTime.Now, task);
 			// Queued for the current local time with force set. The cache master is then told the
 			// task's display name.
-			_cacheClientWorker?.Enqueue(upcomingTask, force: true);
+			_cacheClientWorker?.Enqueue(upcomingTask, isManualRun: true);
 			await RPC.GetClient<ICacheMaster>()
 				.ActionNotifyTaskRunEnqueued(ServiceClient.Singleton.appMaster,
 					task.DisplayName.Value).ConfigureAwait(false);
@@ -417,7 +419,7 @@ namespace BribeRo.ViewModels
 			CancellationToken token)
 		{
 			// The copy is saved as a new task through an add event built from its full diff.
-			var duplicatedTask = task.Duplicate();
+			var duplicatedTask = task.Duplicate(1);
 			TaskDiff diff = TaskDiff.Get(duplicatedTask);
 			TaskDefinitionEventArgs? args = GetAddDefinitionEventArgs(diff);
 
@@ -511,7 +513,7 @@ namespace BribeRo.ViewModels
 				}
 			}
 
-			ViewMode = ViewType.Edit;
+			ViewMode = ViewType.Details;
 			// Editing starts only after the view switches to Edit, and it is handed the cache
 			// worker.
 			SchedulerTaskDetailsVm.StartEditing(_cacheClientWorker);
@@ -540,7 +542,7 @@ namespace BribeRo.ViewModels
 		private async void CacheClientWorker_OnTaskDefinitionEvent(TaskDefinitionEventArgs e)
 		{
 			await LoadTasksAsync().ConfigureAwait(false);
-			if (e.Operation == TaskDefinitionOperationType.Delete && ViewMode == ViewType.Edit)
+			if (e.Operation == TaskDefinitionOperationType.Delete && ViewMode == ViewType.Details)
 			{
 				// Compared by Uuid against the task the editor was opened from, so deletes of
 				// other tasks leave the editor open.
@@ -556,7 +558,7 @@ namespace BribeRo.ViewModels
 							SchedulerTaskDetailsVm.TaskHeaderVm.TaskName);
 					ModalDialog.ShowWarning(modalDialogTitle, message);
 					// The editor is closed only after the user has seen the warning.
-					ViewMode = ViewType.View;
+					ViewMode = ViewType.Default;
 					SchedulerTaskDetailsVm = null;
 				}
 			}
