@@ -181,6 +181,13 @@ namespace Program.Tests.Scheduler
             var start = new ProcessStartInfo("mono", "\"" + Exe("019_SchedulerService", "Evvirel.Scheduler.Service.exe") + "\"")
                 { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             start.EnvironmentVariables["VIM_SETTINGS_MODE"] = "Stage"; // the cloud stand-in's test deployment (plain http)
+            // the desktop's file browser the service shows a written backup folder in (explorer.exe): a stand-in that
+            // notes the folder it was asked to show
+            var desktop = Path.Combine(Path.GetTempPath(), "sched_desktop_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(desktop);
+            File.WriteAllText(Path.Combine(desktop, "explorer.exe"), "#!/bin/sh\necho \"$@\" >> '" + Path.Combine(desktop, "shown.txt") + "'\n");
+            Process.Start("chmod", "+x '" + Path.Combine(desktop, "explorer.exe") + "'").WaitForExit();
+            start.EnvironmentVariables["PATH"] = desktop + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
             service = Process.Start(start);
             service.OutputDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
             service.ErrorDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
@@ -279,11 +286,11 @@ static class TestCadProgram
 
         /// <summary>An export task of one model of the project, due two minutes ago (a one-time trigger), as the editor
         /// builds it.</summary>
-        static global::Scheduler.Library.Tasks.Export.ExportTask DueExport(string name, string cadId, string model, string projectPath)
+        static global::Scheduler.Library.Tasks.Export.ExportTask DueExport(string name, string cadId, string model, string projectPath, TimeSpan? due = null)
         {
             var now = DateTime.Now;
             var schedule = new global::Scheduler.Library.Triggers.Schedule { Enabled = true };
-            schedule.Triggers.Add(new global::Scheduler.Library.Triggers.OneTime(new[] { now.AddMinutes(-2) }));
+            schedule.Triggers.Add(new global::Scheduler.Library.Triggers.OneTime(new[] { now + (due ?? TimeSpan.FromMinutes(-2)) }));
             var built = Gui.SchedulerTaskTests.NightlyExport(name, new ralveto.DataModels.Model
                 { CadId = vim.HostApp.Id.Revit, CadPublicId = "Revit 2024", CadFullId = cadId, FilePath = model, ModelName = Path.GetFileNameWithoutExtension(model) },
                 new vim.ProjectReferenceV2 { Schema = vim.ProjectReferenceSchema.FilePath, Value = Path.ChangeExtension(projectPath, null) });
@@ -365,6 +372,61 @@ static class TestCadProgram
                 File.Delete(model);
                 File.Delete(notes);
             }
+        }
+
+        /// <summary>A published local project of this computer made for a test (the list offers only those); closed,
+        /// it stays on disk until the returned project is disposed.</summary>
+        static Importers.ImporterProject PublishedLocalProject()
+        {
+            var project = new Importers.ImporterProject("/models/tower.rvt");
+            string dbPath = null;
+            project.Project.try_transaction_rollback(dbc => { dbPath = dbc.DatabasePath; return amazon.lib.ResultInfo.Ok; });
+            using (var db = new SQLite.SQLiteConnection(dbPath))
+                db.InsertOrReplace(new ralveto.db.ProjectParamAsBool { id = ralveto.db.ProjectParamType.ProjectPublished, value = true });
+            project.Project.Dispose();
+            return project;
+        }
+
+        [Fact]
+        public void CommandLineSchedulerVerbsGoToTheService()
+        {
+            SignIn();
+            using var project = PublishedLocalProject();
+            var projectPath = project.Project.GetProjectReference().FilePath;
+            ralveto.Utils.SetSchedulerState(ralveto.SchedulerState.New);
+            StartService();
+            StartGui();
+            Assert.True(gui.StartCache(), "the GUI's task cache did not open");
+            // a task due tomorrow, of a CAD not installed here
+            global::Scheduler.Library.Constants.InitializeSerializerOptions(TimeZoneInfo.Local, false);
+            var task = DueExport("Tomorrow's export", "Revit2024_missing_" + Guid.NewGuid().ToString("N").Substring(0, 8), "/models/tower.rvt", projectPath, TimeSpan.FromDays(1));
+            Assert.Equal("Ok", gui.Save(global::Scheduler.Proto.TaskDefinition.SerializeToBytes(global::Scheduler.Library.Tasks.TaskDiff.Get(task, null).TaskDefinition)));
+            var exe = Exe("026_BelteRel", "BelteRel.exe");
+
+            // run: the task is queued now and the service runs it (its CAD is missing: a failed run in the history)
+            var run = Run(exe, "scheduler run " + task.Uuid);
+            Assert.True(run.code == 0, "run " + run.code + "\n" + run.output + "\n" + Log());
+            var ran = WaitFor(() => gui.LastRun(task.Uuid), 60000);
+            Assert.True(ran != null && ran.StartsWith("Failure"), ran + "\n" + Log());
+            Assert.NotEqual(0, Run(exe, "scheduler run no-such-task").code);
+
+            // backup-new-tasks: the service writes its tasks into the folder given
+            var folder = Path.Combine(Path.GetTempPath(), "sched_new_backup_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var backup = Run(exe, "scheduler backup-new-tasks --to \"" + folder + "\"");
+            Assert.True(backup.code == 0 && Directory.EnumerateFileSystemEntries(folder).Any(), "backup " + backup.code + "\n" + backup.output + "\n" + Log());
+            Assert.Equal(0, Run(exe, "scheduler migrate").code);
+
+            // clear-history --all: the run is gone from the history
+            var clear = Run(exe, "scheduler clear-history --all");
+            Assert.True(clear.code == 0, clear.output);
+            Assert.Null(gui.LastRun(task.Uuid));
+            // delete wants a task id or --all, not neither
+            var neither = Run(exe, "scheduler delete");
+            Assert.NotEqual(0, neither.code);
+            var delete = Run(exe, "scheduler delete " + task.Uuid);
+            Assert.True(delete.code == 0, delete.output);
+            Assert.DoesNotContain(gui.List(), x => x.StartsWith(task.Uuid));
         }
 
         [Fact]

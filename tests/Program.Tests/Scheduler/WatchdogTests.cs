@@ -15,16 +15,12 @@ namespace Program.Tests.Scheduler
     [Collection("Hub")]
     public class WatchdogTests : IDisposable
     {
-        const string Key = "Software\\Evvirel SA\\Beldelin\\Scheduler";
         readonly string _dir = Path.Combine(Path.GetTempPath(), "sched-watchdog-" + Guid.NewGuid());
         Process _worker;
-
-        public WatchdogTests() => Registry.CurrentUser.DeleteSubKeyTree(Key, false);
 
         public void Dispose()
         {
             if (_worker != null && !_worker.HasExited) _worker.Kill();
-            Registry.CurrentUser.DeleteSubKeyTree(Key, false);
             try { Directory.Delete(_dir, true); } catch (IOException) { }
         }
 
@@ -36,7 +32,14 @@ namespace Program.Tests.Scheduler
             var service = Path.Combine(_dir, "service.sh");
             File.WriteAllText(service, "#!/bin/sh\ndate +%s >> '" + runs + "'\n");
             Process.Start("chmod", "+x '" + service + "'").WaitForExit();
-            using (var key = Registry.CurrentUser.CreateSubKey(Key)) key.SetValue("ServiceLocation", service);
+            // the watchdog runs with a home of its own, so its user registry (Mono keeps it in ~/.mono/registry) is
+            // this test's alone, not the machine's that test runs of other checkouts write at the same time: the
+            // service's location is written there as the registry stores it
+            var home = Path.Combine(_dir, "home");
+            var scheduler = Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "evvirel sa", "beldelin", "scheduler");
+            Directory.CreateDirectory(scheduler);
+            File.WriteAllText(Path.Combine(scheduler, "values.xml"),
+                "<values>\n<value name=\"ServiceLocation\" type=\"string\">" + System.Security.SecurityElement.Escape(service) + "</value>\n</values>\n");
 
             // the exe in its own output folder (tests/Program.Tests/bin/Debug/net48 -> 027_WindowsWorker/bin/Debug/net48)
             var exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../027_WindowsWorker/bin/Debug/net48/Evvirel.Scheduler.WindowsWorker.exe"));
@@ -44,7 +47,9 @@ namespace Program.Tests.Scheduler
             // this machine start theirs): it starts once none is about
             for (var until = DateTime.Now.AddSeconds(90); DateTime.Now < until && ralveto.AppState.SchedulerServiceAppStateProvider.FindActiveServiceProcess() != null; )
                 Thread.Sleep(500);
-            _worker = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            var start = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            start.EnvironmentVariables["HOME"] = home;
+            _worker = Process.Start(start);
             _worker.BeginOutputReadLine();
 
             var deadline = DateTime.Now.AddSeconds(60);
