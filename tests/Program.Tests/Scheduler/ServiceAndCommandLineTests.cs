@@ -123,9 +123,19 @@ namespace Program.Tests.Scheduler
         private RemoteApp viewer;
         public ServiceAndCommandLineTests(HubFixture hub) { this.hub = hub; }
 
+        private ralveto.SchedulerState? previousState;
+
+        /// <summary>The machine's scheduler is the new one for this test (the machine-wide setting is put back after it).</summary>
+        void UseNewScheduler()
+        {
+            previousState = ralveto.Utils.GetSchedulerState();
+            ralveto.Utils.SetSchedulerState(ralveto.SchedulerState.New);
+        }
+
         public void Dispose()
         {
             if (service != null && !service.HasExited) { service.Kill(); service.WaitForExit(10000); }
+            if (previousState.HasValue) ralveto.Utils.SetSchedulerState(previousState.Value);
             gui?.Stop();
             if (guiDomain != null) AppDomain.Unload(guiDomain);
             // the session is left as the hub tests expect it: signed out
@@ -334,11 +344,12 @@ static class TestCadProgram
                 previousEditor = editorKey.GetValue("Location") as string;
                 editorKey.SetValue("Location", exe);
             }
-            ralveto.Utils.SetSchedulerState(ralveto.SchedulerState.New);
+            UseNewScheduler();
             try
             {
                 StartService();
                 StartGui();
+                Assert.Equal("True", WaitFor(() => gui.IsReady() is "True" ? "True" : null, 60000));
                 Assert.True(gui.StartCache(), "the GUI's task cache did not open");
                 global::Scheduler.Library.Constants.InitializeSerializerOptions(TimeZoneInfo.Local, false);
                 var export = DueExport("Tower export", cadId, model, projectPath);
@@ -393,9 +404,10 @@ static class TestCadProgram
             SignIn();
             using var project = PublishedLocalProject();
             var projectPath = project.Project.GetProjectReference().FilePath;
-            ralveto.Utils.SetSchedulerState(ralveto.SchedulerState.New);
+            UseNewScheduler();
             StartService();
             StartGui();
+            Assert.Equal("True", WaitFor(() => gui.IsReady() is "True" ? "True" : null, 60000));
             Assert.True(gui.StartCache(), "the GUI's task cache did not open");
             // a task due tomorrow, of a CAD not installed here
             global::Scheduler.Library.Constants.InitializeSerializerOptions(TimeZoneInfo.Local, false);
