@@ -66,6 +66,8 @@ namespace Program.Tests.Bridges
                 bridge.CreateMesh(pos, uv, new int[] { 1, 0, 2 },
                     new string[] { "Id", "3F1A-WALL-0001", "<IFC Attributes>Name", "Wall 001", "Type", "Wall" },
                     0, 1234, "Ground Floor");
+                // one saved 3D view (position, forward, up, no clip plane), named and with its id
+                bridge.CreateViewPoints(new object[] { 2.0, 1.6, 8.0, 0.0, 0.0, -1.0, 0.0, 1.0, 0.0, 0.0, 0.0, 0.0, 0.0, 0.0 }, new object[] { "3D Front", "VP-1" });
                 var progress = 0;
                 bridge.ProgressBar("done", 1, (int)vim.PB_command.PERFORM_STEP, ref progress);
             }
@@ -91,6 +93,7 @@ namespace Program.Tests.Bridges
                 Assert.Equal(0, answer.res);
                 Assert.Contains("\"is3dExport\":true", exportRequests.Single());
                 ImporterProject.AssertSceneWritten(prj);
+                Assert.True(PreviewGenerator.HasViewPoint(prj, "VP-1"), "the view is not the project's viewpoint");
             }
 
             public void AllSheetsAreAskedForAndExported()

@@ -117,12 +117,18 @@ static class PreviewGenerator
             Assert.Contains(thumbs, t => t.Contains(".thumbnails"));
         }
 
-        public static bool HasSheet(Program.Tests.Importers.ImporterProject prj, string guid)
+        public static bool HasSheet(Program.Tests.Importers.ImporterProject prj, string guid) => Saved(prj, p => p.GetSheet(guid) != null);
+
+        /// <summary>Whether the export saved the host's view (by its id) as a viewpoint of the project.</summary>
+        public static bool HasViewPoint(Program.Tests.Importers.ImporterProject prj, string guid) => Saved(prj, p => p.GetViewPoint(guid) != null);
+
+        // the project as the viewer reads it after the export
+        static bool Saved(Program.Tests.Importers.ImporterProject prj, Func<ralveto.Project, bool> has)
         {
             var folder = prj.Project.GetProjectReference().FolderName;
             using var p = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath(folder), null);
             p.SelectRevisonById(prj.Project.currentProjectRev.id, false);
-            return p.GetSheet(guid) != null;
+            return has(p);
         }
     }
 }

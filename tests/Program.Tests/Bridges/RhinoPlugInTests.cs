@@ -62,6 +62,8 @@ namespace Program.Tests.Bridges
                 Assert.Equal(0, answer.res);
                 ImporterProject.AssertSceneWritten(prj);
                 Assert.Null(RhinoToBeldelin.Instance.exportProgress);
+                // each Rhino view is the project's viewpoint
+                Assert.True(PreviewGenerator.HasViewPoint(prj, doc.Views.ActiveView.ActiveViewport.Id.ToString()));
             }
 
             public void SecondExportIsRefused()

@@ -65,6 +65,8 @@ namespace Program.Tests.Bridges
                 bridge.OnStories("{\"STORIES\":[{\"NAME\":\"Ground\",\"ELEVATION\":0.0}]}");
                 bridge.OnMesh("{\"PROPS\":[{\"KEY\":\"name\",\"VAL\":\"Wall-1\"},{\"KEY\":\"LevelName\",\"VAL\":\"Ground\"},{\"KEY\":\"ID\",\"VAL\":\"VW-UUID-1\"}]," +
                     "\"VERTICES\":[0,0,0,4000,0,0,4000,0,3000,0,0,3000],\"TRIANGLES\":[0,1,2,0,2,3],\"MATERIAL\":\"Brick\",\"COLOR\":[200,80,60],\"TRANSPARENCY\":0}");
+                bridge.OnViewPoints("{\"VIEWPOINTS\":[{\"NAME\":\"Top/Plan\",\"FROM_PT\":{\"X\":2000,\"Y\":-8000,\"Z\":1600},\"DIR\":{\"X\":0,\"Y\":1,\"Z\":0}," +
+                    "\"UP\":{\"X\":0,\"Y\":0,\"Z\":1},\"IS_HOME\":true,\"CLIP\":[0]}]}");
                 bridge.OnFinish(false);
             }
 
@@ -88,6 +90,8 @@ namespace Program.Tests.Bridges
                 Assert.Equal(0, answer.res);
                 Assert.Contains("\"IS3DEXPORT\":true", exportRequests.Single());
                 ImporterProject.AssertSceneWritten(prj);
+                // the plug-in's saved view is the project's viewpoint
+                Assert.True(PreviewGenerator.HasViewPoint(prj, "Top/Plan"));
             }
 
             public void SheetsAndViewsAreListedAndExported()
