@@ -63,8 +63,9 @@ static class PreviewGenerator
 
         static readonly object built = new object();
 
-        /// <summary>Installs the generator as the share GUI the hub starts (HKCU ...\Service LocationGUI) until
-        /// disposed, when the earlier value comes back.</summary>
+        /// <summary>Installs the generator as the share GUI the hub starts (...\Service LocationGUI, under the
+        /// machine's key, which each test run has of its own: Setup/TestRunFolder.cs) until disposed, when the earlier
+        /// value comes back.</summary>
         public static IDisposable Installed()
         {
             var dir = AppDomain.CurrentDomain.BaseDirectory;
@@ -80,7 +81,7 @@ static class PreviewGenerator
                     Assert.False(compiled.Errors.HasErrors, string.Join("\n", compiled.Errors.Cast<System.CodeDom.Compiler.CompilerError>()));
                 }
             string previous;
-            using (var service = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Evvirel SA\Beldelin\Service"))
+            using (var service = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\Evvirel SA\Beldelin\Service"))
             {
                 previous = service.GetValue("LocationGUI") as string;
                 service.SetValue("LocationGUI", exe);
@@ -94,7 +95,7 @@ static class PreviewGenerator
             public Restore(string previous) { this.previous = previous; }
             public void Dispose()
             {
-                using var service = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Evvirel SA\Beldelin\Service");
+                using var service = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\Evvirel SA\Beldelin\Service");
                 if (previous == null) service.DeleteValue("LocationGUI", false); else service.SetValue("LocationGUI", previous);
             }
         }

@@ -16,6 +16,11 @@ namespace Program.Tests
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("VIM_WORKING_FOLDER")))
                 Environment.SetEnvironmentVariable("VIM_WORKING_FOLDER",
                     Path.Combine(Path.GetTempPath(), "vim_tests_" + System.Diagnostics.Process.GetCurrentProcess().Id));
+            // The registry's machine part too (Mono keeps it under MONO_REGISTRY_PATH): a key a test installs there
+            // reaches this run's programs only.
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")))
+                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH",
+                    Path.Combine(Environment.GetEnvironmentVariable("VIM_WORKING_FOLDER"), "registry"));
         }
     }
 }
