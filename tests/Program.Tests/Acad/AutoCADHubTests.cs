@@ -81,7 +81,9 @@ namespace Program.Tests.Acad
             }
             finally
             {
-                AppDomain.Unload(domain);
+                // The domain stays: the plug-in's error reporter (Sentry) starts in it once its log is set up, and
+                // unloading a domain while it does crashed Mono (the whole test run aborted).
+                GC.KeepAlive(domain);
             }
         }
 
