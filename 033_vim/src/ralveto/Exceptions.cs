@@ -278,6 +278,9 @@ public class ExceptionSubmit
         threadInit.Start();
     }
 
+    // one at a time: apps started in one process each init Sentry, and the IsEnabled check below only holds if
+    // they don't race (two SentrySdk.Init at once crash Mono)
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
     private static void InitSentry2(string product = "Evvirel")
     {
 #if SENTRY

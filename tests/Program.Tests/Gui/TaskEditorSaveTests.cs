@@ -130,6 +130,10 @@ namespace Program.Tests.Gui
             service.BeginOutputReadLine();
             service.BeginErrorReadLine();
             Assert.NotNull(WaitFor(() => ServiceServer.Singleton.apps.ToArray().FirstOrDefault(a => a.config.type == AppType.SchedulerService), 60000));
+            string Log() { lock (log) return log.ToString(); }
+            // the editor's cache joins a service whose task cache is open (CacheClientWorker.TryStart gives up on a
+            // service not ready yet and, once the service reports ready, has no service to send to)
+            Assert.NotNull(WaitFor(() => Log().Contains("Master cache is ready") ? "ready" : null, 60000));
 
             // the task's project: a local project on this computer, as the editor's project picker offers it (its folder)
             using var project = new Importers.ImporterProject("/models/tower.rvt");
@@ -149,7 +153,6 @@ namespace Program.Tests.Gui
             var task = SchedulerTaskTests.NightlyExport("Nightly tower", SchedulerTaskTests.Tower(),
                 new vim.ProjectReferenceV2 { Schema = vim.ProjectReferenceSchema.FilePath, Value = Path.ChangeExtension(projectPath, null) });
             var saved = editor.Save(TaskDefinition.SerializeToBytes(TaskDiff.Get(task, null).TaskDefinition));
-            string Log() { lock (log) return log.ToString(); }
             Assert.True(saved == "Ok", saved + "\n" + Log());
 
             var stored = editor.Read(task.Uuid);
