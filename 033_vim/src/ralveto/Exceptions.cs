@@ -271,7 +271,13 @@ public class ExceptionSubmit
                 }
                 Thread.Sleep(200);
             }
-            InitSentry2(product);
+            // one at a time in the whole process: InitSentry2's lock is its application domain's, and inits of apps in
+            // other domains at once crashed Mono too (threads of several domains in SentrySdk.Init in the crash report)
+            using (var oneAtATime = new Mutex(false, "Evvirel.InitSentry." + System.Diagnostics.Process.GetCurrentProcess().Id))
+            {
+                oneAtATime.WaitOne();
+                try { InitSentry2(product); } finally { oneAtATime.ReleaseMutex(); }
+            }
 #endif
         })
         { IsBackground = true };

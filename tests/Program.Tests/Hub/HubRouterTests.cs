@@ -357,6 +357,7 @@ namespace Program.Tests.Hub
                 Assert.Null(vim.UserInfo.CurrentUser);
                 Assert.Null(scheduler.UserEmail);
 
+                int checks = hub.Server.Requests.Count(r => r.Route.EndsWith("auth/check"));
                 Assert.Equal("Ok", viewer.LogIn(HubFixture.User, HubFixture.Password, hub.Server.RegionsJson()));
                 Assert.Equal(HubFixture.User, vim.UserInfo.CurrentUserEMail);
                 // Every app is told the session: the one that signed in and the others.
@@ -365,14 +366,15 @@ namespace Program.Tests.Hub
                 Assert.Equal(vim.UserInfo.CurrentTicket.Value, scheduler.Ticket);
 
                 // The app asks the hub to check the ticket with the cloud (the hub lets one check run per 10 s; a check
-                // that got no definite answer is asked again, for up to 90 s on a busy machine).
-                for (int i = 0; i < 180 && !amazon.lib.RevisionControl.TicketCheckedAfterStartup; i++)
+                // that got no definite answer is asked again, for up to 90 s on a busy machine). The flag is the process's:
+                // a sign-in of an earlier test may have set it, so the wait is also for this session's check at the cloud.
+                for (int i = 0; i < 180 && !(amazon.lib.RevisionControl.TicketCheckedAfterStartup && hub.Server.Requests.Count(r => r.Route.EndsWith("auth/check")) > checks); i++)
                 {
                     viewer.CheckTicket();
                     Thread.Sleep(500);
                 }
                 Assert.True(amazon.lib.RevisionControl.TicketCheckedAfterStartup, "the hub did not check the ticket");
-                Assert.Contains(hub.Server.Requests, r => r.Route.EndsWith("auth/check"));
+                Assert.True(hub.Server.Requests.Count(r => r.Route.EndsWith("auth/check")) > checks, "the cloud was not asked to check the ticket");
 
                 Assert.Equal("Ok", viewer.LogOut());
                 Assert.Equal("out", WaitFor(() => vim.UserInfo.CurrentUser == null ? "out" : null));
