@@ -180,6 +180,8 @@ public class CacheClientWorker : AbstractCacheWorker, IHostedService
                 if (!access.IsLocked) return;
                 if (IsReady) return;
             
+                // a start that ran before the service was ready cleared it: the calls made once ready need it again
+                _schedulerService ??= ServiceClient.Singleton.FindApp(client => client.config.type == AppType.SchedulerService);
                 openDB();
             }
 
