@@ -25,8 +25,6 @@ namespace vim
 		Pink,
 		Black,
 		CT_NONE = -1, CT_YELLOW = Yellow, // the clash test picker's (034) names: no colour of its own (inherit), and the default stamp colour
-		// The viewer's (047 ColorsDef) markup palette names; eNone is the first entry, shown white.
-		eNone = White, eRed = Red, eOrange = Orange, eYellow = Yellow, eLightGreen = LightGreen, eGreen = Green, eLightBlue = LightBlue, eBlue = Blue, ePurple = Purple, ePink = Pink, eBlack = Black,
 	}
 
 	public enum ComponentType
