@@ -1039,19 +1039,7 @@ namespace vim
             CustomStatus = 68719476736L,
             CustomType = 137438953472L,
             DeletedAt = 274877906944L,
-            Stamp = StampColor | StampAbbr, // the viewer's (047) stamp field: abbreviation and colour together
-            // The viewer's (044/047) issue info fields' names for the same bits.
-            assigned = Assigned, ASSIGNED = Assigned, deadline = Deadline, DEADLINE = Deadline, PRIORITY = Priority, MARKER_REPORTER = Reporter,
-            STATUS = Status, Status_Value = Status | CustomStatus, Type_Id = CustomType, CUSTOM_TYPE = CustomType, CustomTypeList = CustomType, CustomStatusList = CustomStatus,
-            TITLE = Title, TAGS = Tags, WATCHERS = Watchers, my_watch = Watchers, Public = Visibility, IS_PUBLIC = Visibility, PRIVATE = Visibility,
-            Color = StampColor, Colors = StampColor, ABR = StampAbbr, ProcoreId = Procore, Procore_Rfi_Info = Procore, Location_Grids = Prop,
-            ClashArea = Clash | RClash, ClashSubIndex = Clash | RClash, ClashIdList = Clash | RClash, default_sheet = DefaultSheet, Default_Sheet = DefaultSheet,
-            sheet = Sheet, sectioncuts = Sectioncuts, Section = Sectioncuts, Selection = Selections, Viewpoint = Camera, Deleted = DeletedAt, none = None, cde_links = CDELinks,
         }
-
-        // The stamp field's bits as numbers, OR-ed by the viewer's (047) single stamp field.
-        public const ulong FieldStampAbbrInt = (ulong)Field.StampAbbr, FieldColorEnumInt = (ulong)Field.StampColor;
-        public const ulong FieldVisibilityInt = (ulong)Field.Visibility, FieldPriorityInt = (ulong)Field.Priority, FieldDeadlineInt = (ulong)Field.Deadline, FieldAssignedInt = (ulong)Field.Assigned;
 
         /// <summary>
         /// Auto layout lets the runtime order the fields. The struct is private, so its layout is

@@ -96,15 +96,6 @@ public partial class Marker {
         , ExternalGeneralResourcesLinksUse = AttachProjectToProcore, ExternalGeneralResourcesLinksUpdate = ChangeProjectConnectionToProcore, ExternalGeneralResourcesLinksDelete = DetachProjectFromProcore // 015 Procore's names of its link rights
         , DownloadUserAssets = comment_read + 1 // the scene picker's (034) right to download a scene
         , topviews = EditViewpoints // 020's scene access: the viewpoints right
-        , Stamp_ABR = ChangeStampAbbr, issue_set_stampInfo = ChangeStampAbbr, issue_set_stampColor = ChangeStampColor // the viewer's (047) stamp field: its rights are checked with the abbreviation operation
-        // The viewer's (044/047) issue info fields' names of the issue edit rights.
-        , OP_ASSIGNED = EditAssigned, change_assignee = EditAssigned, OP_DEADLINE = EditDeadline, change_due = EditDeadline
-        , MANAGE_PRIORITY = EditPriority, F_EDIT_PRIORITY = EditPriority, PRIORITY = EditPriority, MANAGE_REPORTER = EditReporter, H_EDIT_REPORTER = EditReporter
-        , Stamp_Color = ChangeStampColor, D_EDIT_ACCESS = EditVisibility, B_EDIT_WATCHERS_SET_MYSELF_ONLY = EditIAmWathcher, Issue_IAmWatcher = EditIAmWathcher
-        , C_EDIT_WATCHERS_SET_ANY = EditWatchers, Issue_Watchers = EditWatchers, G_EDIT_TAGS = EditTags, EDIT_TAGS = EditTags, change_tags = EditTags
-        , A_EDIT_TAGS_SET_ADD_NEW_TAGS = ManageIssueTagsAcrossProject, E_EDIT_TITLE_VALUE = EditTitle, M_EDIT_DEFAULT_SHEET = ChangeDefaultSheet
-        , OP_DEFAULT_SHEET = ChangeDefaultSheet, DEFAULT_SHEET = ChangeDefaultSheet, STATUS = EditStatus, change_state = EditStatus, change_type = EditCustomType
-        , UPDATE_COMMENTS = CreateComment
     }
 
     [System.Flags]
