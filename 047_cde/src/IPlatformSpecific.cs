@@ -1,3 +1,4 @@
+using amazon.lib.WebSocketWrap;
 using amazon.lib;
 using cde.maingallery;
 using static ClashHelperShared;
@@ -15,7 +16,6 @@ using ralveto;
 using static ralveto.Project;
 using static ralveto.Project.Props5;
 using static ralveto.Project.Sheet;
-using static ralveto.Project.Props5.EntityProperties.change.Request;
 using static vim.AppOp.Exec;
 using Vector3 = UnityEngine.Vector3;
 using com.evvirel.shared.Runtime;

@@ -5,7 +5,6 @@ using aux;
 using vim;
 
 using amazon.lib;
-using evvirel;
 
 
 

@@ -36,7 +36,7 @@ public static partial class RevisionControl
         remove => amazon.lib.RevisionControl.OnCurrentUserLogout -= value;
     }
 
-    public static event Action<UserDataInfo> OnCurrentUserDataChanged
+    public static event Action<amazon.lib.RevisionControl.UserDataInfo> OnCurrentUserDataChanged
     {
         add => amazon.lib.RevisionControl.OnCurrentUserDataChanged += value;
         remove => amazon.lib.RevisionControl.OnCurrentUserDataChanged -= value;

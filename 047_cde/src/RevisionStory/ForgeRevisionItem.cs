@@ -1,3 +1,4 @@
+using static amazon.lib.Forge;
 using static ForgeHelper;
 using ralveto.db;
 

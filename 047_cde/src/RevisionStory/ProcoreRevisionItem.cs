@@ -1,3 +1,4 @@
+using static amazon.lib.Procore;
 using static ProcoreHelper;
 using ralveto.db;
 

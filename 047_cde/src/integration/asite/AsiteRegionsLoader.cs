@@ -1,3 +1,4 @@
+using static amazon.lib.CDE.Asite;
 using System;
 using System.Collections.Generic;
 using loader;
