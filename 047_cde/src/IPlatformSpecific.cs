@@ -235,7 +235,7 @@ public interface IPlatformSpecific
 
     ralveto.IWebRequestSimpleWrap CreateRequestSimpleWrapUploader();
     amazon.lib.IWebRequestWrap CreateRequestWrapUploader();
-    IWebSocketWrap CreateWebSocketWrapUploader(string url);
+    amazon.lib.WebSocketWrap.IWebSocketWrap CreateWebSocketWrapUploader(string url);
 
     void DisableiGUI();
 

@@ -17,8 +17,8 @@ using vim.AppOp;
 using static vim.MarkerAPI;
 using amazon.lib.CDE;
 using DorviLin;
-using static vim.Text;
 using com.evvirel.shared.Runtime;
+using SilentModeParameters = async.SilentModeParameters;
 
 public sealed partial class ProjectOpener : MonoBehaviour
 {

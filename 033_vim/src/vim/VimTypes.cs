@@ -7,6 +7,8 @@ namespace vim
 	{
 		Bcf30,
 		Bcf21,
+		// the viewer's issue exporter names BCF 2.x so (its default export version)
+		Index_2_0 = Bcf21,
 	}
 
 	public enum ColorTypeEnum
@@ -23,6 +25,8 @@ namespace vim
 		Pink,
 		Black,
 		CT_NONE = -1, CT_YELLOW = Yellow, // the clash test picker's (034) names: no colour of its own (inherit), and the default stamp colour
+		// The viewer's (047 ColorsDef) markup palette names; eNone is the first entry, shown white.
+		eNone = White, eRed = Red, eOrange = Orange, eYellow = Yellow, eLightGreen = LightGreen, eGreen = Green, eLightBlue = LightBlue, eBlue = Blue, ePurple = Purple, ePink = Pink, eBlack = Black,
 	}
 
 	public enum ComponentType

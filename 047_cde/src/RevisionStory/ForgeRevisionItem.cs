@@ -1,5 +1,6 @@
 using static amazon.lib.Forge;
 using static ForgeHelper;
+using VersionInfo = amazon.lib.Forge.VersionInfo;
 using ralveto.db;
 
 namespace RevisionStory

@@ -1,5 +1,6 @@
 using static amazon.lib.Procore;
 using static ProcoreHelper;
+using FileVersion = amazon.lib.Procore.FileVersion;
 using ralveto.db;
 
 namespace RevisionStory
