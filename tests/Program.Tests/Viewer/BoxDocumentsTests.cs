@@ -112,6 +112,21 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
+        public async Task Gallery_search_finds_the_pdf_by_its_text()
+        {
+            // BoxHelper.GetFilesByContentTextAsync: the ids of the Box PDFs whose text holds the words
+            server.ConnectBox(User);
+            var spec = server.AddBoxFile("Spec.pdf", "0", Encoding.UTF8.GetBytes("fire rated doors"));
+            server.AddBoxFile("Notes.pdf", "0", Encoding.UTF8.GetBytes("window schedule"));
+            server.AddBoxFile("Doors.txt", "0", Encoding.UTF8.GetBytes("fire rated doors"));
+            await SignIn();
+            var prj = OpenCloudProject();
+            var (_, res, items) = await Box.RequestSearchPdfContentAsync(prj, "fire rated");
+            Assert.True(res.IsOk, res.ToString());
+            Assert.Equal(new[] { spec }, items.entries.Select(e => e.id));
+        }
+
+        [Fact]
         public async Task Without_a_connected_Box_account_the_listing_is_refused()
         {
             await SignIn();
