@@ -4,6 +4,7 @@ using vim;
 using embedded_viewer;
 using issueTracker.chat;
 using UnityEngine;
+using Vector2 = UnityEngine.Vector2;
 using Mathf = UnityEngine.Mathf;
 
 namespace Chat

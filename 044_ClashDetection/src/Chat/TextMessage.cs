@@ -4,6 +4,7 @@ using aux;
 using embedded_viewer;
 using issueTracker.chat;
 using UnityEngine;
+using Vector2 = UnityEngine.Vector2;
 using vim;
 
 namespace Chat
