@@ -238,7 +238,7 @@ static class ShareGui
             var notes = Path.Combine(Path.GetTempPath(), "share-gui-" + Guid.NewGuid().ToString("N") + ".txt");
             Environment.SetEnvironmentVariable("RVT_SHARE_GUI_FILE", notes);
             string previous;
-            using (var service = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Evvirel SA\Beldelin\Service"))
+            using (var service = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\Evvirel SA\Beldelin\Service"))
             {
                 previous = service.GetValue("LocationGUI") as string;
                 service.SetValue("LocationGUI", exe);
@@ -260,7 +260,7 @@ static class ShareGui
             finally
             {
                 revit.Stop(); // the domain stays: unloading it with the plug-in's threads about can take Mono down
-                using (var service = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Evvirel SA\Beldelin\Service"))
+                using (var service = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\Evvirel SA\Beldelin\Service"))
                     if (previous == null) service.DeleteValue("LocationGUI", false); else service.SetValue("LocationGUI", previous);
                 File.Delete(notes);
             }
