@@ -1,3 +1,4 @@
+using amazon.lib.WebSocketWrap;
 using amazon.lib;
 using cde.maingallery;
 using static ClashHelperShared;

@@ -1,3 +1,4 @@
+using static amazon.lib.Procore;
 using static ProcoreHelper;
 using FileVersion = amazon.lib.Procore.FileVersion;
 using ralveto.db;
