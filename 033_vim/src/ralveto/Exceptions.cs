@@ -275,7 +275,7 @@ public class ExceptionSubmit
             // other domains at once crashed Mono too (threads of several domains in SentrySdk.Init in the crash report)
             using (var oneAtATime = new Mutex(false, "Evvirel.InitSentry." + System.Diagnostics.Process.GetCurrentProcess().Id))
             {
-                oneAtATime.WaitOne();
+                try { oneAtATime.WaitOne(); } catch (AbandonedMutexException) { } // held by a domain unloaded meanwhile: this thread's now
                 try { InitSentry2(product); } finally { oneAtATime.ReleaseMutex(); }
             }
 #endif
