@@ -132,6 +132,29 @@ public sealed partial class SceneBuilder
     internal static GCHandle GCHandleAlloc(object o) => GCHandle.Alloc(o);
     internal static IntPtr GCHandleAddr(GCHandle h) => GCHandle.ToIntPtr(h);
 
+    // Test fit: objects moved temporarily (testFitObjects); shown or hidden as a whole.
+    public static event Action OnTestFitStateChanged;
+    public static event Action OnTestFitCleared;
+    private bool isShowTestFit = true;
+    public bool IsShowTestFit
+    {
+        get => isShowTestFit;
+        set { if (isShowTestFit == value) return; isShowTestFit = value; OnTestFitStateChanged?.Invoke(); }
+    }
+    public bool IsExistTestFit { get { lock (testFitObjects) return testFitObjects.Count > 0; } }
+    public bool IsVisibleTestFit => IsShowTestFit && IsExistTestFit;
+
+    public void TestFitClear()
+    {
+        lock (testFitObjects)
+        {
+            if (testFitObjects.Count == 0) return;
+            testFitObjects.Clear();
+        }
+        OnTestFitCleared?.Invoke();
+        OnTestFitStateChanged?.Invoke();
+    }
+
     // The native renderer library (StreamVIM): declarations of the calls the partials make.
     private const string StreamVIMLib = "StreamVIM";
     [DllImport(StreamVIMLib)] private static extern void SceneBuilder_CancelTextures();
