@@ -25,7 +25,7 @@ public sealed partial class SceneBuilder
     private TreeModelScene treeModelSceneImpl;
     private CycleList<FragmentLoad> worksList;
     private FileMapManager fileMapManager = new FileMapManager();
-    private int loadUnloadCounter;
+    private static int loadUnloadCounter;
     private int workExecCounter;
     private int isRenderAll;
     private bool _applicationPaused;
@@ -36,7 +36,7 @@ public sealed partial class SceneBuilder
     public static int UserPropValuesModifyCounter;
 
     // Model content loaded from the project.
-    private readonly List<Cad> cads = new List<Cad>();
+    private static readonly List<Cad> cads = new List<Cad>();
     private readonly List<InstanceCadPart> instanceCadParts = new List<InstanceCadPart>();
     private readonly List<LevelMem> levels = new List<LevelMem>();
     private readonly List<GridMem> grids = new List<GridMem>();
@@ -103,11 +103,11 @@ public sealed partial class SceneBuilder
     private FragmentCombine fragmentCombineFree;
 
     // Native intersect arguments, pinned once.
-    private GCHandle _intersectHandle;
-    private bool _intersectHandleInited;
+    private static GCHandle _intersectHandle;
+    private static bool _intersectHandleInited;
 
     // Work buffers of the nearest-segment search.
-    private TriangleVertices cur_triangle_for_nearestSegment;
+    private static TriangleVertices cur_triangle_for_nearestSegment;
 
     // Fixed limits.
     private const float ZERO_TOLERANCE = 1e-06f;
@@ -153,6 +153,39 @@ public sealed partial class SceneBuilder
         }
         OnTestFitCleared?.Invoke();
         OnTestFitStateChanged?.Invoke();
+    }
+
+    // Load/unload steps: reports the step's progress and stops at a user cancel (the result says so).
+    private static bool IsLoadUnloadAborted(float progressValue, ref LoadUnloadProgress progress)
+    {
+        progress.pr?.Report(default(vim.AppOp.ProgressReporterCmd).SetProgress(progressValue));
+        if (progress.ctx.CancellationToken.IsCancellationRequested)
+        {
+            progress.resInfo = amazon.lib.ResultInfo.UserCancel;
+            return true;
+        }
+        return !progress.resInfo.IsOk;
+    }
+
+    // Material property ids of the scene shaders.
+    private static class ShaderProperty
+    {
+        public static readonly int _Color = Shader.PropertyToID("_Color");
+        public static readonly int _Color_Main = Shader.PropertyToID("_Color_Main");
+        public static readonly int _Color_None = Shader.PropertyToID("_Color_None");
+        public static readonly int _Color_Select = Shader.PropertyToID("_Color_Select");
+        public static readonly int _Color_Transparency = Shader.PropertyToID("_Color_Transparency");
+    }
+
+    private partial class TreeModelScene
+    {
+        // mergeVisualOperations' comparer: are the cached and the requested operations of these kinds
+        // the same (kind, selection and, with checkColor, colour)? The walk itself is fce.
+        private bool SelectedStatesComparer(HashSet<VisualOperationEnum> VOs, bool checkColor)
+        {
+            var a = new big { khn = this };
+            return fce(VOs, checkColor, ref a);
+        }
     }
 
     // The native renderer library (StreamVIM): declarations of the calls the partials make.
