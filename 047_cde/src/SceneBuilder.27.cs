@@ -269,7 +269,7 @@ public sealed partial class SceneBuilder
         private long computeMemStatic(SceneBuilder builder)
         {
             long res = 0;
-            foreach (var cad in SceneBuilder.cads)
+            foreach (var cad in builder.cads)
             {
                 foreach (var cadPart in cad.cadParts)
                 {

@@ -832,7 +832,7 @@ public sealed partial class SceneBuilder
         public static TreeModelResultCommonAttribValues From(Exception e) => new TreeModelResultCommonAttribValues { Result = TreeModelResultFrom(e) };
     }
 
-    public class TreeModelCancelToken
+    public partial class TreeModelCancelToken
     {
         public long busy_count;
     }

@@ -281,7 +281,7 @@ public sealed partial class SceneBuilder
             }
         }
 
-        foreach (Cad vc in SceneBuilder.cads)
+        foreach (Cad vc in cads)
         {
             foreach (InstanceCadPart instPart in vc.instanceCadParts)
             {
@@ -489,7 +489,7 @@ public sealed partial class SceneBuilder
         w.curSource = default(Vector3);
         w.curTarget = default(Vector3);
         w.curInstanceSource = null;
-        foreach (Cad vc in SceneBuilder.cads)
+        foreach (Cad vc in cads)
         {
             foreach (InstanceCadPart instPart in vc.instanceCadParts)
             {

@@ -36,7 +36,7 @@ public sealed partial class SceneBuilder
     public static int UserPropValuesModifyCounter;
 
     // Model content loaded from the project.
-    private static readonly List<Cad> cads = new List<Cad>();
+    private List<Cad> cads = new List<Cad>();
     private readonly List<InstanceCadPart> instanceCadParts = new List<InstanceCadPart>();
     private readonly List<LevelMem> levels = new List<LevelMem>();
     private readonly List<GridMem> grids = new List<GridMem>();
@@ -185,6 +185,22 @@ public sealed partial class SceneBuilder
         {
             var a = new big { khn = this };
             return fce(VOs, checkColor, ref a);
+        }
+    }
+
+    public partial class TreeModelCancelToken
+    {
+        // Thrown inside a tree-model operation when its cancel was requested; the operation turns it into UserCancel.
+        public class CancelException : OperationCanceledException
+        {
+        }
+
+        // A cancel request reaches only the operation this token was given to (RequestCancel checks busy_count).
+        public void throwIfCancel()
+        {
+            var model = THIS?.treeModelSceneImpl;
+            if (model != null && model.IsCancelRequested)
+                throw new CancelException();
         }
     }
 
