@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using static ralveto.Project.Props5;
+using ArrayStates = ralveto.Project.Props5.ArrayStates;
 using vim;
 using Color = UnityEngine.Color;
 

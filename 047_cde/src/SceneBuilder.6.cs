@@ -18,6 +18,7 @@ using vim;
 using static vim.HostApp;
 using static ralveto.Project;
 using static ralveto.Project.Props5;
+using ArrayStates = ralveto.Project.Props5.ArrayStates;
 using UnityEngine.Rendering;
 
 #if !UNITY_STANDALONE || UNITY_EDITOR || UNITY_SA

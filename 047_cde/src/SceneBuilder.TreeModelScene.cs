@@ -11,6 +11,7 @@ using UnityEngine;
 using ralveto.db;
 using static ralveto.Project;
 using static ralveto.Project.Props5;
+using ArrayStates = ralveto.Project.Props5.ArrayStates;
 using static ralveto.Utils;
 using vim;
 using project;

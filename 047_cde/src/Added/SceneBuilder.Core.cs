@@ -72,6 +72,10 @@ public sealed partial class SceneBuilder
     private ChangedVisualState changedVisualStateCache;
     private int changedVisualStateCacheLockCounter;
     private readonly Dictionary<ObjID, TestFitObject> testFitObjects = new Dictionary<ObjID, TestFitObject>();
+    // Test fit (SceneBuilder.6.cs): the moved entities' container and the show/exist flags.
+    private ITestFitData testFitData;
+    private bool isShowTestFit = true;
+    private bool isExistTestFit;
     private bool sceneAabbValid;
 
     // Rendering.
@@ -132,29 +136,6 @@ public sealed partial class SceneBuilder
     internal static GCHandle GCHandleAlloc(object o) => GCHandle.Alloc(o);
     internal static IntPtr GCHandleAddr(GCHandle h) => GCHandle.ToIntPtr(h);
 
-    // Test fit: objects moved temporarily (testFitObjects); shown or hidden as a whole.
-    public static event Action OnTestFitStateChanged;
-    public static event Action OnTestFitCleared;
-    private bool isShowTestFit = true;
-    public bool IsShowTestFit
-    {
-        get => isShowTestFit;
-        set { if (isShowTestFit == value) return; isShowTestFit = value; OnTestFitStateChanged?.Invoke(); }
-    }
-    public bool IsExistTestFit { get { lock (testFitObjects) return testFitObjects.Count > 0; } }
-    public bool IsVisibleTestFit => IsShowTestFit && IsExistTestFit;
-
-    public void TestFitClear()
-    {
-        lock (testFitObjects)
-        {
-            if (testFitObjects.Count == 0) return;
-            testFitObjects.Clear();
-        }
-        OnTestFitCleared?.Invoke();
-        OnTestFitStateChanged?.Invoke();
-    }
-
     // Load/unload steps: reports the step's progress and stops at a user cancel (the result says so).
     private static bool IsLoadUnloadAborted(float progressValue, ref LoadUnloadProgress progress)
     {
@@ -202,6 +183,44 @@ public sealed partial class SceneBuilder
             if (model != null && model.IsCancelRequested)
                 throw new CancelException();
         }
+    }
+
+    // Arguments handed to the native loader through a GC handle; the native side fills or reads the arrays.
+    private class LoadFragmentArgs
+    {
+        public Vector3[] vertices;
+        public int[] indexes;
+        public Color32[] colors;
+        public Vector2[] uvs1;
+        public Vector2[] uvs2;
+        public Vector3[] normals;
+        public Vector4[] tangents;
+        public IntPtr pVertices;
+        public IntPtr pNormals;
+        public int vertices_offset;
+        public int vertices_count;
+        public int indexes_offset;
+        public int indexes_count;
+    }
+
+    private class LoadTextureArgs
+    {
+        public byte[] buf;
+    }
+
+    // What the scene asks the test-fit container (044's TestFit.TestFitData) about moved entities.
+    public interface ITestFitData
+    {
+        bool GetMatrix(EntityID entity, out Matrix4x4 matrix);
+        bool GetTestFitRenderData(EntityID entity, int visible_color, out Matrix4x4 matrix, out int transformed_visible_color);
+        bool IsExist(EntityID entity);
+    }
+
+    // A removed test-fit entity and the entity that takes its place (its parent), if any.
+    public struct ResetTestFitArg
+    {
+        public EntityID exist;
+        public EntityID? target;
     }
 
     // The native renderer library (StreamVIM): declarations of the calls the partials make.
