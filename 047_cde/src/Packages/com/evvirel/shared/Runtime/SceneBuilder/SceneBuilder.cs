@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.Remoting.Messaging;
 using System.Security.Cryptography;
 using aux;
+using amazon.lib;
 using vim;
 using ralveto;
 using static ralveto.Project;
