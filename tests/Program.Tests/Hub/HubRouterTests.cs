@@ -440,7 +440,7 @@ static class TinyApp
                 Assert.True(peer > 0, "launch answered " + peer);
                 var launched = ServiceServer.Singleton.apps.ToArray().FirstOrDefault(a => a.PeerID == peer);
                 Assert.Equal(AppType.Test, launched?.config.type);
-                Assert.Equal("True " + argsFile + "|model one.rvt", WaitFor(() => System.IO.File.Exists(argsFile) ? System.IO.File.ReadAllText(argsFile) : null));
+                Assert.Equal("True " + argsFile + "|model one.rvt", WaitFor(() => System.IO.File.Exists(argsFile) && System.IO.File.ReadAllText(argsFile) is { Length: > 0 } text ? text : null)); // the file shows before its text
 
                 Assert.True(editor.Close(peer), "the hub did not close the app");
                 Assert.Equal("gone", WaitFor(() => ServiceServer.Singleton.apps.ToArray().Any(a => a.PeerID == peer) ? null : "gone"));
