@@ -7,16 +7,10 @@ namespace aux
     public static partial class TypeHelperShared
     {
         // Grows the list's capacity to at least count (never shrinks it).
-        public static void EnsureCapacity<T>(List<T> list, int count)
-        {
-            if (list != null && list.Capacity < count)
-                list.Capacity = count;
-        }
+        public static void EnsureCapacity<T>(List<T> list, int count) => list?.EnsureCapacity(count);
 
         // A HashSet cannot grow ahead on net48: nothing to do.
-        public static void EnsureCapacity<T>(HashSet<T> set, int count)
-        {
-        }
+        public static void EnsureCapacity<T>(HashSet<T> set, int count) => set?.EnsureCapacity(count);
     }
 }
 
