@@ -12,6 +12,8 @@ using System.Windows.Media.Imaging;
 using vim;
 using vim.ViewerRpc;
 using vimexp;
+using Guid = System.Guid;
+using Result = DorviLin.RPC.Result;
 
 namespace BribeRo {
 public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportSupporter, vim.ViewerRpc.IAsyncImportSupporter {
@@ -23,7 +25,7 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
         );
 
         if (!result)
-            vim.Log.Write($"{nameof(canSetPositioning)} == false: Edit3d == {project.IsEnable(vim.Marker.OP.Edit3d, true)}; AssignObjectProperties == {project.IsEnable(vim.Marker.OP.AssignObjectProperties, true)}");
+            Log.Write($"{nameof(IsEnabledPositioning)} == false: Edit3d == {project.IsEnable(vim.Marker.OP.Edit3d, true)}; AssignObjectProperties == {project.IsEnable(vim.Marker.OP.AssignObjectProperties, true)}");
 
         return result;
     }
@@ -65,7 +67,7 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
             if (File.Exists(import_local.cad_file_path))
                 defaultExportSize = new FileInfo(import_local.cad_file_path).Length;
         } catch (System.Exception ex) {
-            vim.Log.Write($"Failed to get fileSize for '{import_local.cad_file_path}', ({ex})");
+            Log.Write($"Failed to get fileSize for '{import_local.cad_file_path}', ({ex})");
         }
 
         bool compareWithProjectSize = true;
@@ -80,21 +82,19 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
 
         var pointCloudType = ralveto.Utils.PointCloud.GetType(cadExt);
         switch (exportHostAppId) {
-            case vim.HostApp.Id.VECTORWORKS:
+            case vim.HostApp.Id.VectorWorks:
             return (defaultExportSize, true);
-            case vim.HostApp.Id.SolidWorks:
-            return (defaultExportSize, true);
-            case vim.HostApp.Id.AutoCAD_Architecture:
+            case vim.HostApp.Id.Solidworks:
             return (defaultExportSize, true);
             case vim.HostApp.Id.AutoCAD:
             // For AutoCAD, the point-cloud source decides the result. Only .pts and non-.rcs ReCap
             // sources keep the comparison decided by scene info. rdbx and real .rcs files use the
             // size as is.
-            if (pointCloudType == (int)vimexp.MeshDesc.PointCloudSource.CloudCompare_rdbx) {
+            if (cadExt == ".rdbx") { // the core numbers no .rdbx source (GetType gives -1)
                 return (defaultExportSize, false);
-            } else if (pointCloudType == (int)vimexp.MeshDesc.PointCloudSource.Recap_pts) {
+            } else if (cadExt == ".pts") {
                 return (defaultExportSize, compareWithProjectSize);
-            } else if (pointCloudType == (int)vimexp.MeshDesc.PointCloudSource.Recap_rcs) {
+            } else if (pointCloudType == (int)vimexp.MeshDesc.PointCloudSource.Recap) {
                 if (cadExt == ".rcs")
                     return (defaultExportSize, false);
                 else
@@ -162,7 +162,7 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
                 App.THIS.markersWindow?.show_retrycancel(message,
                     (MarkersWindow.OutOfMemoryRes res_dlg) => {
                         bool result = false;
-                        if ((int)res_dlg == (int)MarkersWindow.OutOfMemoryRes.MOR_REDUCE_SETTINGS)
+                        if ((int)res_dlg == (int)MarkersWindow.OutOfMemoryRes.Retry)
                             result = true;
 
                         App.THIS.markersWindow?.show_progress(null, isImport);
@@ -215,6 +215,7 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
         }
     }
 
+#if SESSION_RPC_LAYER // written for the session/IoC export layer (ExportRequestObject, RevizoSession, IFullSupport*), which the tree does not hold
     /// <summary>
     /// Handles an export request from a design-tool plugin: it validates the input, checks disk
     /// space, runs the export, then copies the results into the export cache. Every path answers
@@ -333,7 +334,7 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
                         var freeDriveChacheMb = freeDriveChache / (1024 * 1024);
                         lowDiskSpaceMessage = PellaTia.Resources.InsufficientDiskSpace;
                         lowDiskSpaceMessage = string.Format(lowDiskSpaceMessage, freeDriveChacheMb, Path.GetPathRoot(VimNetUtils.GetCacheFolder()));
-                        vim.Log.Write($"Export 3DModel, low disk space: {freeDriveChacheMb} M.");
+                        Log.Write($"Export 3DModel, low disk space: {freeDriveChacheMb} M.");
                         // Setting ok to false skips the export call below. The request then ends
                         // with a response whose ok is false.
                         preExportResponseObject.ok = false;
@@ -360,7 +361,7 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
                 };
             } else {
                 if (exportResponseObject.ok) {
-                    vim.Log.Write("Export.RpcProvider: OK", amazon.lib.Log.priorities.critical);
+                    Log.Write("Export.RpcProvider: OK", amazon.lib.Log.priorities.critical);
                     string cad_in_project_path = Path.Combine(exportCommon, "cad.in.project");
                     // cad.in.project is written under a named mutex, so other processes do not
                     // read the reference point while it is half written.
@@ -369,7 +370,7 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
                             writer.Write(exportResponseObject.reference_point);
                         }
                     }
-                    vim.Log.Critical("Export.RpcProvider: write cad.in.project");
+                    Log.Write("Export.RpcProvider: write cad.in.project");
                     // for new export
                     if (newExport) {
                         exportResponseObject.folder_path = cad_folder_path;
@@ -434,13 +435,13 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
             answer(prpResp.Serialize());
         }
         catch (System.OperationCanceledException canceled_e) {
-            vim.Log.Write("Export.RpcProvider: cancelled: " + canceled_e.Message, vim.Log.priorities.err);
+            Log.Write("Export.RpcProvider: cancelled: " + canceled_e.Message, vim.Log.priorities.err);
             answer(null);
         }
         catch (Exception e) {
-            vim.Log.Write("Export.RpcProvider: error" + e.ToString(), vim.Log.priorities.err);
+            Log.Write("Export.RpcProvider: error" + e.ToString(), vim.Log.priorities.err);
             if (ret != null && ret.import_local != null) {
-                vim.Log.Write("Export.RpcProvider: error: " + ret.import_local.cad_file_path);
+                Log.Write("Export.RpcProvider: error: " + ret.import_local.cad_file_path);
             }
             answer(null);
         }
@@ -531,6 +532,18 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
         });
     }
 
+#else
+    // The hub hands a plug-in's requests over as MsgArg (asInt: the CAD's peer id, asBool: night, asStrings: the project);
+    // the handlers that read them are the do* ones of AppShareGUIMaster.13.cs.
+    public void rpcRequestExport(AppCommon from, byte[] data, Action<byte[]> answer) => doExportRegularOrNight(data, answer);
+
+    public void rpcRequestProjectLink(AppCommon from, byte[] data, Action<byte[]> answer) => doExportLinkAndOpenViewer(data, answer);
+
+    public void rpcRequestExportClashes(AppCommon from, byte[] data, Action<byte[]> answer) => doExportClashes(data, answer);
+
+    public void rpcRequestGetSwitchbackLink(AppCommon from, byte[] data, Action<byte[]> answer) => doExportLink(data, answer);
+#endif
+
     /// <summary>
     /// Copies type, LIIL and positioning from the local record. For two-way links it looks for a
     /// CAD whose hashed UUID matches LIIL.cad_id. A missing CAD is only logged, and the link is
@@ -546,10 +559,10 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
             Positioning = record.Positioning
         };
 
-        if (result.Type == vim.SwitchbackLink.LinkType.TwoWay) {
+        if (result.Type == vim.SwitchbackLink.LinkType.Model) {
             var cad = cads.FirstOrDefault(cad => (int)vim.Hash.Int(cad.UUID, 0) == result.LIIL.cad_id);
             if (cad == null) {
-                vim.Log.Write($"Not found cad with uuid {result.LIIL.cad_id}");
+                Log.Write($"Not found cad with uuid {result.LIIL.cad_id}");
                 return result;
             }
         }
@@ -557,6 +570,7 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
         return result;
     }
 
+#if SESSION_RPC_LAYER
     [Obsolete("For legacy support. Used for loading defaultDistanceBetweenCloudPoints from 4.x projects")]
     static float getPointCloudMinSpacingV4(ralveto.Project project) {
         ralveto.JsonSerializable.EditorSettings editorSettigns = project.Prj5_EditorSceneSettings();
@@ -572,12 +586,13 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
         return vimexp.MeshDesc.Recap2Potree.DefaultMinSpacing;
     }
 
+#endif
     /// <summary>
     /// Returns true only when e_settings exist and a cancel was requested during the download. A
     /// project with no e_settings returns false.
     /// </summary>
     private static async Task<bool> TryDownloadESettingsV4(ralveto.Project project, ralveto.ProgressAsyncBase progress) {
-        var esettings = project.GetContent(ralveto.db.ContentType.E_SETTINGS);
+        var esettings = project.GetContent(ralveto.db.ContentType.e_settings);
         if (esettings != null) {
             ProgressEncapsulator progressEncapsulator = new ProgressEncapsulator();
             progressEncapsulator.progressUpdate = new ralveto.ProgressAsync((ralveto.ProgressAsyncInterface prs) => { });
@@ -585,7 +600,7 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
             // afterwards so later cancels do not reach the finished download.
             progress.AddCancelRequestListener(progressEncapsulator.cancel);
 
-            vim.Log.Write("RequestExport.Stage: request e_settings");
+            Log.Write("RequestExport.Stage: request e_settings");
             await RevisionControl.DownloadContentByIndexAsync(esettings, 0, progressEncapsulator.progressUpdate);
 
             progress.RemCancelRequestListener(progressEncapsulator.cancel);
@@ -595,6 +610,7 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
         return false;
     }
 
+#if SESSION_RPC_LAYER
     //legacy interface
     public void RpcRequest_Import_MultiImport(AppCommon from, byte[] data, Action<byte[]> answer) {
         var request = vim.ViewerRpc.MultiImportRequest.Deserialize(data);
@@ -632,7 +648,7 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
             return await tsk;
         }
         catch (Exception e) {
-            vim.Log.Write("MultiMessageProcessor.MultiImport:\n" + e.Message + "\n" + e.StackTrace);
+            Log.Write("MultiMessageProcessor.MultiImport:\n" + e.Message + "\n" + e.StackTrace);
         }
 
         return null;
@@ -660,6 +676,12 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
             answer(response?.data);
         });
     }
+
+#else
+    public void RpcRequest_Import_MultiImport(AppCommon from, byte[] data, Action<byte[]> answer) => _ = MultiImportAsync(MultiImportRequest.Deserialize(data), answer);
+
+    public void RpcRequest_Import_MultiScheduling(AppCommon from, byte[] data, Action<byte[]> answer) => _ = MultiSchedulingAsync(MultiSchedulingRequest.Deserialize(data), answer);
+#endif
 
     /// <summary>
     /// Starts the preview host on the UI thread. A non-negative CAD id chooses the app to watch.
@@ -689,7 +711,7 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
                             });
                         }
                     };
-                    OnAppDisconnected += act;
+                    ActionOnDisconnected += act;
                     answer(null);
                 }
                 catch (Exception ex) {
@@ -839,10 +861,11 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
         Application.Current.Dispatcher.BeginInvoke(
             System.Windows.Threading.DispatcherPriority.Normal,
             new Action(() => {
-                vim.Log.Write("Start ImportSheduler GUI");
+                Log.Write("Start ImportSheduler GUI");
                 requestActivateImportShedulerGUI();
             }));
     }
+#if SESSION_RPC_LAYER
     /// <summary>
     /// Accepts a schedule only from appShare, when no scheduler is running, and when data is
     /// present. Otherwise it answers null at once. If the CAD app disconnects, the caller gets a
@@ -855,7 +878,7 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
 
         reset_import_local = () => {
             if (onAppDisconect != null)
-                OnAppDisconnected -= onAppDisconect;
+                ActionOnDisconnected -= onAppDisconect;
         };
 
         send_answer_and_reset = () => {
@@ -877,13 +900,13 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
                     onAppDisconect = (AppClient app) => {
                         if (app == appCad) {
                             vim.MainThreadActions.Add(() => {
-                                vim.Log.Write("ImportSheduler: exit because Cad was disconnected");
+                                Log.Write("ImportSheduler: exit because Cad was disconnected");
                                 send_answer_and_reset();
                             });
                         }
                     };
 
-                    OnAppDisconnected += onAppDisconect;
+                    ActionOnDisconnected += onAppDisconect;
 
                     ImportRequestObject.Request importRequest = ImportRequestObject.Request.Deserialize(data);
                     ImportScheduleRequestObject.ScheduleRequest.ImportSchedule importSchedule = new ImportScheduleRequestObject.ScheduleRequest.ImportSchedule();
@@ -915,6 +938,10 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
             }));
     }
 
+#else
+    public void rpcRequestImportShedule(AppCommon from, byte[] data, Action<byte[]> answer) => StartSchedulerIfNeeded(data, answer);
+#endif
+
     public bool ScriptCommandsModeInitialized { get; private set; } = false;
 
     /// <summary>
@@ -928,20 +955,20 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
             if (app == viewerMirrorClient) {
                 vim.MainThreadActions.Add(() => {
                     viewerMirrorClient = null;
-                    vim.Log.Write("script_commands: Viewer app closed");
+                    Log.Write("script_commands: Viewer app closed");
                     App.OpAppExit((int)App.CloseAppResult.AfterDisconnectCad);
                 });
             }
         };
 
-        OnAppDisconnected += on_app_diconnected;
+        ActionOnDisconnected += on_app_diconnected;
 
         viewerMirrorClient = DorviLin.ServiceClient.Singleton.FindApp<AppViewerMirrorClient>(null);
         if (viewerMirrorClient != null) {
-            vim.Log.Write($"script_commands: Connected viewer app with peer id {viewerMirrorClient.PeerID}");
+            Log.Write($"script_commands: Connected viewer app with peer id {viewerMirrorClient.PeerID}");
         }
         else {
-            vim.Log.Write($@"script_commands: Error: No viewer apps found");
+            Log.Write($@"script_commands: Error: No viewer apps found");
         }
 
         ScriptCommandsModeInitialized = true;
@@ -953,9 +980,9 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
     /// </summary>
     public void OverlaySheet(string sheetName, int viewportIndex) {
         vim.MainThreadActions.Add(() => {
-            vim.Log.Write($"script_commands: Called OverlaySheet {sheetName}, {viewportIndex}");
+            Log.Write($"script_commands: Called OverlaySheet {sheetName}, {viewportIndex}");
             if (viewerMirrorClient == null) {
-                vim.Log.Write($"script_commands: Peer viewer not connected");
+                Log.Write($"script_commands: Peer viewer not connected");
                 return;
             }
             var overlaySheet = new ScriptCommands.OverlaySheet() {
@@ -1076,7 +1103,7 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
                             });
                         }
                     };
-                    OnAppDisconnected += act;
+                    ActionOnDisconnected += act;
 
                     webShareOnlineRequestState(() => {
                         answer(null);

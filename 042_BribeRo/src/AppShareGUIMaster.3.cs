@@ -592,7 +592,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 				// when the application goes away.
 				if (!HostApp.IsImportPlugin(DorviLin.Converters.HostAppId(appCad.config.type)))
 				{
-					THIS.OnAppDisconnected += onAppDisconnected;
+					THIS.ActionOnDisconnected += onAppDisconnected;
 				}
 				DorviLin.SLog.Write("---------------------------------------------------------------");
 				DorviLin.SLog.Write($"Export from {appCad.config.type}, type {type} (custom_id: {appCad.config.custom_id})");

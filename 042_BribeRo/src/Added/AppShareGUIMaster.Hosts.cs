@@ -1,0 +1,84 @@
+// Written for 042 (declared nowhere in the tree): the master's state for the helper modes the hub starts it in
+// (preview renderer, uploader, import scheduler, script commands), the exit codes of those modes, and the small
+// types AppShareGUIMaster.2.cs uses. Members are the ones the master's files use.
+using System;
+using System.Runtime.InteropServices;
+using DorviLin;
+
+namespace BribeRo
+{
+    public partial class App
+    {
+        /// <summary>Exit codes of the helper modes (App.OpAppExit): 0 when closed as asked, negative otherwise.</summary>
+        public enum CloseAppResult { Nothing = 0, AfterException = -1, AfterDisconnectCad = -2, AfterDisconnectViewer = -3 }
+    }
+
+    public partial class AppShareGUIMaster
+    {
+        /// <summary>A request of a helper mode (export, preview, uploader, scheduler) is being served.</summary>
+        internal bool active;
+
+        /// <summary>The CAD the preview renderer serves; it ends with it.</summary>
+        AppClient preview_cad_app;
+
+        /// <summary>The viewer the uploader serves; it ends with it.</summary>
+        AppCommon uploader_viewer_app;
+
+        /// <summary>The viewer script commands go to.</summary>
+        AppViewerMirrorClient viewerMirrorClient;
+
+        internal ImportSheduler importSheduler;
+
+        /// <summary>A download's own progress whose cancel follows the caller's (TryDownloadESettingsV4).</summary>
+        class ProgressEncapsulator
+        {
+            public ralveto.ProgressAsync progressUpdate;
+
+            public void cancel() => progressUpdate?.CancelRequest();
+        }
+
+        /// <summary>The DIB header the clipboard's "DeviceIndependentBitmap" starts with.</summary>
+        [StructLayout(LayoutKind.Sequential)]
+        struct BITMAPINFOHEADER
+        {
+            public int biSize;
+            public int biWidth;
+            public int biHeight;
+            public short biPlanes;
+            public short biBitCount;
+            public int biCompression;
+            public int biSizeImage;
+            public int biXPelsPerMeter;
+            public int biYPelsPerMeter;
+            public int biClrUsed;
+            public int biClrImportant;
+        }
+    }
+}
+
+namespace ScriptCommands
+{
+    /// <summary>A script command to the viewer (rpcScriptCommand): field 1 type (varint), field 2 overlaySheet (message).</summary>
+    public class Command
+    {
+        public enum CommandType { OverlaySheet = 0 }
+
+        public CommandType type { get; set; }
+        public OverlaySheet overlaySheet { get; set; }
+
+        public static byte[] SerializeToBytes(Command instance)
+        {
+            using (var stream = new System.IO.MemoryStream())
+            {
+                stream.WriteByte(0x8);
+                SilentOrbit.ProtocolBuffers.ProtocolParser.WriteUInt64(stream, (ulong)instance.type);
+                if (instance.overlaySheet != null)
+                {
+                    stream.WriteByte(0x12);
+                    SilentOrbit.ProtocolBuffers.ProtocolParser.WriteBytes(stream, OverlaySheet.SerializeToBytes(instance.overlaySheet));
+                }
+                return stream.ToArray();
+            }
+        }
+    }
+}
