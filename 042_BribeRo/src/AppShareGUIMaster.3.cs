@@ -21,6 +21,9 @@ using SharedGui.CustomControls;
 using vim;
 using ralveto;
 using ralveto.db;
+using Scheduler.Library.Wrappers;
+using MessageBox = System.Windows.MessageBox;
+using Result = amazon.lib.Result;
 
 
 namespace BribeRo
@@ -573,19 +576,19 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 				if (appCad == null)
 				{
 					DorviLin.SLog.Write("Export.InitializeServiceGUI: appCad is null");
-					return new App.ResultExt(new ResultInfo(Result.DEFAULT, "AppCad is null"));
+					return new App.ResultExt(new ResultInfo(Result.UnexpectedError, "AppCad is null"));
 				}
 
 				if (!appCad.isConnected)
 				{
 					DorviLin.SLog.Write("Export.InitializeServiceGUI: appCad is not connected");
-					return new App.ResultExt(new ResultInfo(Result.DEFAULT, "AppCad is not connected"));
+					return new App.ResultExt(new ResultInfo(Result.UnexpectedError, "AppCad is not connected"));
 				}
 
 				if (string.IsNullOrEmpty(appCad.documentActive))
 				{
 					DorviLin.SLog.Write("Export.InitializeServiceGUI: appCad doesn't have active document");
-					return new App.ResultExt(new ResultInfo(Result.DEFAULT, "AppCad doesn't have active document"));
+					return new App.ResultExt(new ResultInfo(Result.UnexpectedError, "AppCad doesn't have active document"));
 				}
 
 				// Only non-import-plugin hosts get the disconnect handler, so their export stops
@@ -651,7 +654,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 						string projectPath = null;
 						if (!string.IsNullOrEmpty(link.folderName))
 						{
-							projectPath = Path.Combine(GlobalConfig.WorkingFolder, link.folderName);
+							projectPath = Path.Combine(ralveto.Utils.GlobalConfig.WorkingFolder, link.folderName);
 						}
 
 						if (!string.IsNullOrEmpty(projectPath) && Directory.Exists(projectPath))
@@ -678,7 +681,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 						}
 						else if (!string.IsNullOrEmpty(link.bucketName))
 						{
-							projectPath = Path.Combine(GlobalConfig.WorkingFolder, link.bucketName);
+							projectPath = Path.Combine(ralveto.Utils.GlobalConfig.WorkingFolder, link.bucketName);
 							if (Directory.Exists(projectPath))
 							{
 								// A folder named after the bucket is used as the link's project
@@ -718,7 +721,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 			try_reauth = false;
 
 			// An RPC failure leaves all the retry flags false and the method still returns true.
-			// Only DISK_ACCESS_ERROR returns false.
+			// Only FileAccessError returns false.
 			if (resExt.rpcRes != DorviLin.RPC.Result.Ok)
 			{
 				message = Resources.Error_Internal + ". Rpc: " + resExt.rpcRes.ToString();
@@ -728,25 +731,25 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 				Result resCode = resExt.resInfo.res;
 				switch (resCode)
 				{
-				case Result.AUTH_NEED: try_reauth = true; break;
-				case Result.MIRROR_PROBLEM: //AppShareMirror - не подключен
+				case Result.Unauthorized: try_reauth = true; break;
+				case Result.AccessDenied: //AppShareMirror - не подключен
 					message = Resources.Error_NotEnoughRights;
 					try_renew = true;
 					break;
-				case Result.FILE_NOT_FOUND:
+				case Result.FileNotFound:
 					message = Resources.Error_LinkedProjectNotFound;
 					try_renew = true;
 					break; //проробуем запустить Markers с параметрами проекта, секретный ключ у нас есть
-				case Result.NO_CONNECTION:
+				case Result.Offline:
 					message = Resources.Error_CantExportOffline;
 					try_renew = true;
 					break; //проробуем запустить Markers с параметрами проекта, секретный ключ у нас есть
-				case Result.PROJECT_CLOSED:
+				case Result.InactiveProjectLogin:
 					message = Resources.Error_ProjectInactive;
 					try_renew = true;
 					break;//проробуем запустить Markers с параметрами проекта, секретный ключ у нас есть
 
-				case Result.DISK_ACCESS_ERROR: //выключен сетевой диск
+				case Result.FileAccessError: //выключен сетевой диск
 					message = String.Format(Resources.Error_NetworkPathUnavailable1, projectReference.LocalStoragePath);
 					App.THIS.markersWindow.show_warning(message, Resources.Error_NetworkPathUnavailable2, false);
 					return false;//ни при каких условиях не продолжаем
@@ -783,7 +786,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 					access.enable3d = cadScenes.All(scene => project.IsEnableEdit(scene));
 					access.enable2d = cadScenes.All(scene => project.IsEnableCreate2d(scene));
 				}
-				access.enableView = project.IsEnable(vim.Marker.OP.ViewCreate);
+				access.enableView = project.IsEnable(vim.Marker.OP.EditViewpoints);
 			}
 
 			if (HostApp.IsImportPlugin(hostAppId))
@@ -819,7 +822,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 			// made of digits compare one character at a time. For example, "10" sorts before "9".
 			if (String.Compare(project.Params.version, ProjectParams.ClassVersion, StringComparison.InvariantCultureIgnoreCase) < 0)
 			{
-				return new ResultInfo(Result.DEFAULT, "Export to Evvirel 4 project is not supported");
+				return new ResultInfo(Result.UnexpectedError, "Export to Evvirel 4 project is not supported");
 			}
 			return ResultInfo.Ok;
 		}

@@ -22,6 +22,7 @@ using vim.Rpc;
 using vim.ViewerRpc;
 using static ralveto.Utils;
 using static DorviLin.Converters;
+using Utils = ralveto.Utils;
 
 namespace BribeRo
 {
@@ -42,7 +43,7 @@ namespace BribeRo
 
             protected static void checkFarScene(ExportParams exportParams, Project project, Project.Cad cadScene, bool saveParams, ExportBase handler, Action<CheckRes, bool> answer)
             {
-                using var __method_scope = LogStopwatch.New();
+                using var __method_scope = new LogStopwatch();
 
                 // skip this check in case or source file was not saved before export from host app
                 if (exportParams.file_descrip?.sceneInfo == null)
@@ -127,7 +128,7 @@ namespace BribeRo
                                 cadModelMatrix = CoordinateSystem.BuildTransform(coord_sys);
                             }
 
-                            cad.TryGetTransformData(ref cadMtrxData);
+                            cad.TryGetTransformData(out cadMtrxData);
                             var cadMatrix = cad.CombinedMatrix;
                             cad.link.traverseNodes((node) =>
                             {
@@ -139,7 +140,7 @@ namespace BribeRo
                                     return true;
                                 try
                                 {
-                                    var scene = FolderStorage3.Open(cadPart.scene_definition.FullLocalPathByIndex()).scene3Def;
+                                    var scene = FolderStorage3.Open(cadPart.scene_definition.FullLocalPathByIndex(0)).scene3Def;
 
                                     var sceneBox = scene.scene_box;
                                     Vector3d sceneBoxOrig = new Vector3d(), sceneBoxSize = new Vector3d();
@@ -362,7 +363,7 @@ namespace BribeRo
             ralveto.ProjectReference projectReference = null;
             ralveto.db.ProjectLink dbProjectLinkRec = null;
             ralveto.ProgressAsyncInterface lockDBProgress = null;
-            State state = State.None;
+            State state = State.RestoreLogin;
             Project project = null;
             SwitchbackLinkLocal switchbackLinkLocal = null;
             vim.SwitchbackLinkLocalRecord switchbackLinkLocalRecord = null;

@@ -82,7 +82,7 @@ namespace BribeRo
                             { 
                                 state = State.ReadProjectLink;
                             }
-                            else if (res2.resExt.resInfo!.res == vim.Rpc.Result.eLoginTemporary)
+                            else if (res2.resExt.resInfo!.res == amazon.lib.Result.LoginTemporaryByLimit)
                             {
                                 var res1 = await THIS.launchViewerAsync(cancelSource.Token, new(string.Empty), null);
                                 res1.CatchResult();
@@ -308,9 +308,9 @@ namespace BribeRo
                                 if (wasCreated.HasValue)
                                 {
                                     if (wasCreated.Value)
-                                        Statistic.Add(StatActionType.LinkCreated);
+                                        amazon.lib.Statistic.Add(StatActionType.LinkCreated);
 
-                                    Statistic.Add(StatActionType.LinkChanged);
+                                    amazon.lib.Statistic.Add(StatActionType.LinkChanged);
                                 }
                                 // A successful update moves straight to Linked.
                                 // SelectModelPositioning is reached only through the change-scene
@@ -673,9 +673,9 @@ namespace BribeRo
                                 if (wasCreated.HasValue)
                                 {
                                     if (wasCreated.Value)
-                                        Statistic.Add(StatActionType.LinkCreated);
+                                        amazon.lib.Statistic.Add(StatActionType.LinkCreated);
 
-                                    Statistic.Add(StatActionType.LinkChanged);
+                                    amazon.lib.Statistic.Add(StatActionType.LinkChanged);
                                 }
                             }
 

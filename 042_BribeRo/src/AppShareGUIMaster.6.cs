@@ -120,7 +120,7 @@ namespace BribeRo
                             {
                                 // A temporary login chosen in the login dialog ends the same way
                                 // as a restored temporary login.
-                                if (resLogin.resExt.resInfo.res == amazon.lib.JBException.EC.LOGIN_TEMPORATY)
+                                if (resLogin.resExt.resInfo.res == amazon.lib.Result.LoginTemporaryByLimit)
                                 {
                                     await THIS.launchViewerAsync(cancelSource.Token, new ralveto.ProjectReference(string.Empty));
                                     return new ResultExport(App.ResultExt.UserCancel);
@@ -191,8 +191,8 @@ namespace BribeRo
                                 if (jbStat != null)
                                 {
                                     if (jbStat.Value)
-                                        Statistic.Add(vim.StatActionType.linkProject3d);
-                                    Statistic.Add(vim.StatActionType.linkProject);
+                                        amazon.lib.Statistic.Add(vim.StatActionType.linkProject3d);
+                                    amazon.lib.Statistic.Add(vim.StatActionType.linkProject);
                                 }
                                 // A new project needs no region, lock or update check, so it goes
                                 // straight to Work.
@@ -269,8 +269,8 @@ namespace BribeRo
                                 if (jbStat != null)
                                 {
                                     if (jbStat.Value)
-                                        Statistic.Add(vim.StatActionType.linkProject3d);
-                                    Statistic.Add(vim.StatActionType.linkProject);
+                                        amazon.lib.Statistic.Add(vim.StatActionType.linkProject3d);
+                                    amazon.lib.Statistic.Add(vim.StatActionType.linkProject);
                                 }
                                 state = State.Work;
                             }
@@ -395,9 +395,9 @@ namespace BribeRo
                                     }
                                 case ExportType.Clashes:
                                     {
-                                        // Clash sync needs the marker Manage right; without it the
+                                        // Clash sync needs the clash sync right; without it the
                                         // user may pick another project or cancel.
-                                        if (!project.IsEnable(vim.Marker.OP.Manage))
+                                        if (!project.IsEnable(vim.Marker.OP.AllowClashSync))
                                         {
                                             string msg = string.Format(Resources.Info_NotEnoughRightsSyncClashes, project.Title);
                                             var resShowRenew = await App.THIS.markersWindow.show_renewAsync(cancelSource.Token, msg);

@@ -51,7 +51,7 @@ namespace BribeRo
                             if (!cancelSource.IsCancellationRequested)
                                 cancelSource.Cancel();
 
-                        if (Utils.UseNewScheduler())
+                        if (ralveto.Utils.UseNewScheduler())
                         {
                             // The check keeps Cancel from being called again once the token is
                             // already cancelled.
@@ -102,7 +102,7 @@ namespace BribeRo
                                 state = State.ReadProjectLink;
                             else
                             {
-                                if (args.resExt.resInfo.res == amazon.lib.Result.ErrUserCancel)
+                                if (args.resExt.resInfo.res == amazon.lib.Result.UserCancel)
                                 {
                                     // When the user cancels the login, the viewer is still opened
                                     // with an empty reference, and the result is UserCancel, not
@@ -487,7 +487,7 @@ namespace BribeRo
                             // Cleared first so hierarchy data from an earlier pass isn't reused
                             // with hosts that can't select 3D models.
                             _ModelHierarchyData = null;
-                            if (vim.HostApp.IsSupportSelect3dModels(this.appCad.config.type.HostAppId()))
+                            if (vim.HostApp.IsSupportSelect3dModels(Converters.HostAppId(this.appCad.config.type)))
                             {
                                 _ModelHierarchyData = await ExportMergeDataAsync(this.cancelSource.Token);
                             }
@@ -496,7 +496,7 @@ namespace BribeRo
 
                             // Bit 256 of the log flags sends a test exception report. It doesn't
                             // change the flow.
-                            if ((Utils.GlobalConfig.SettingsInstance.RevitLogFlags & 256) != 0)
+                            if ((ralveto.Utils.GlobalConfig.SettingsInstance.RevitLogFlags & 256) != 0)
                                 ralveto.ExceptionSubmit.SendException(new ApplicationException("Test exception from ServiceGUI"), false);
 
                             // next_step has three values: true goes on, false cancels, null means
@@ -628,9 +628,9 @@ namespace BribeRo
                                         // status goes on to PostExport.
                                         switch (response.Status)
                                         {
-                                            case vim.Rpc.ResultStatus.ERROR:
+                                            case vim.Rpc.ResultStatus.Error:
                                                 {
-                                                    return new ResultExport(new App.ResultExt(DorviLin.RPC.Result.NoResult, new amazon.lib.ResultInfo(amazon.lib.Result.ErrExceptionInRemote, response.Message), response.Message));
+                                                    return new ResultExport(new App.ResultExt(DorviLin.RPC.Result.NoResult, new amazon.lib.ResultInfo(amazon.lib.Result.RemoteError, response.Message), response.Message));
                                                 }
                                             case vim.Rpc.ResultStatus.CANCELLED:
                                                 {
@@ -641,7 +641,7 @@ namespace BribeRo
                                     catch (Exception ex)
                                     {
                                         Log.WriteError(nameof(State.DirectImport), ex);
-                                        return new ResultExport(new App.ResultExt(DorviLin.RPC.Result.NoResult, new amazon.lib.ResultInfo(amazon.lib.Result.ErrExceptionInRemote, ex.Message), ex.Message));
+                                        return new ResultExport(new App.ResultExt(DorviLin.RPC.Result.NoResult, new amazon.lib.ResultInfo(amazon.lib.Result.RemoteError, ex.Message), ex.Message));
                                     }
                                     
                                 }
@@ -681,7 +681,7 @@ namespace BribeRo
                             // As in ExportOptions, hierarchy data is only kept for hosts that can
                             // select 3D models.
                             _ModelHierarchyData = null;
-                            if (vim.HostApp.IsSupportSelect3dModels(this.appCad.config.type.HostAppId()))
+                            if (vim.HostApp.IsSupportSelect3dModels(Converters.HostAppId(this.appCad.config.type)))
                             {
                                 _ModelHierarchyData = await this.ExportMergeDataAsync(this.cancelSource.Token);
                             }

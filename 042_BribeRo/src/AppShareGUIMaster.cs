@@ -10,6 +10,7 @@ using static amazon.lib.RevisionControl;
 using PellaTia;
 using DorviLin;
 using static DorviLin.RPC;
+using static BribeRo.App;
 using Scheduler.Library.Wrappers;
 using ralveto;
 using vim;
@@ -19,6 +20,7 @@ using MainThreadActions = vim.MainThreadActions;
 using Result = DorviLin.RPC.Result;
 using db = ralveto.db;
 using Rpc = vim.Rpc;
+using Web = amazon.lib.Web;
 
 
 
@@ -39,12 +41,12 @@ namespace BribeRo
 
         public void lockDB(ProjectReference projectReference, Action<RPC.Result, ProgressAsyncInterface> answer)
         {
-            // Fails fast with ERROR_CUSTOM when no service link exists, so callers always get
+            // Fails fast with Disconnected when no service link exists, so callers always get
             // exactly one answer.
             if (!IsConnected || appShare == null)
             {
                 Log.Write("Evvirel Service: Not connected");
-                answer(Result.ERROR_CUSTOM, null);
+                answer(Result.Disconnected, null);
                 return;
             }
             ProgressAsyncInterface lockProgress = null;
@@ -100,21 +102,21 @@ namespace BribeRo
 
                 // While the viewer holds the project, the progress callback shows a "blocked by
                 // app" warning in whichever windows are open.
-                var progress = new ProgressAsync(_ => {
-                    App.App.THIS.markersWindow?.show_warning(string.Empty, Resources.Status_ProjectIsBlockedByApp);
-                    App.App.THIS.nightWindow?.show_warning(Resources.Status_ProjectIsBlockedByApp);
+                var progress = new RPC.ProgressAsync(_ => {
+                    App.THIS.markersWindow?.show_warning(string.Empty, Resources.Status_ProjectIsBlockedByApp);
+                    App.THIS.nightWindow?.show_warning(Resources.Status_ProjectIsBlockedByApp);
                 }, true);
 
 
-                if (App.App.THIS.markersWindow != null)
+                if (App.THIS.markersWindow != null)
                 {
                     // The current markers tab is captured now, so that cancelling can restore it
                     // after the warning has replaced it.
-                    var (tab, onClose, closing) = App.App.THIS.markersWindow.GetCurrentTab();
-                    progress.AddCancelRequestListener(() => { App.App.THIS.markersWindow.showTab(tab, onClose, closing); });
+                    var (tab, onClose, closing) = App.THIS.markersWindow.GetCurrentTab();
+                    progress.AddCancelRequestListener(() => { App.THIS.markersWindow.showTab(tab, onClose, closing); });
                 }
-                if (App.App.THIS.nightWindow != null)
-                    progress.AddCancelRequestListener(() => { App.App.THIS.nightWindow?.continue_progress(); });
+                if (App.THIS.nightWindow != null)
+                    progress.AddCancelRequestListener(() => { App.THIS.nightWindow?.continue_progress(); });
 
                 viewer.rpc.task("rpcRequestMoveImportToViewer", MoveImportToViewerArgs.SerializeToBytes(moveImportToViewerArgs),
                    (res, data) =>
@@ -123,7 +125,7 @@ namespace BribeRo
                        // must run on the main thread.
                        vim.MainThreadActions.Add(() =>
                        {
-                           App.App.THIS.nightWindow?.continue_progress();
+                           App.THIS.nightWindow?.continue_progress();
 
                            if (res != Result.OK)
                            {
@@ -203,7 +205,7 @@ namespace BribeRo
                      {
                          if (res_launch != Result.OK)
                          {
-                             ResultInfo result = new ResultInfo(amazon.lib.Result.ERROR_CUSTOM, res_launch.ToString());
+                             ResultInfo result = new ResultInfo(amazon.lib.Result.Error, res_launch.ToString());
                              Log.Write($"launchViewer: rpc.error: {res_launch}");
                              onViewerLaunched(result, null);
                              return;
@@ -215,7 +217,7 @@ namespace BribeRo
                          var ret = MsgArgInt.Deserialize(data_launch);
                          if (ret.val < 0)
                          {
-                             ResultInfo result = new ResultInfo(amazon.lib.Result.ERROR_CUSTOM, "Error launch viewer");
+                             ResultInfo result = new ResultInfo(amazon.lib.Result.Error, "Error launch viewer");
                              Log.Write($"launchViewer: error: {result}");
                              onViewerLaunched(result, null);
                              return;
@@ -228,7 +230,7 @@ namespace BribeRo
         }
 
 
-        public Task<ResultLaunchViewer> launchViewerAsync(CancellationToken cancellationToken, ProjectReference reference, string viewer_arg)
+        public Task<ResultLaunchViewer> launchViewerAsync(CancellationToken cancellationToken, ProjectReference reference, string viewer_arg = null)
         {
             var tcs = new TaskCompletionSource<ResultLaunchViewer>();
             cancellationToken.Register(() => { tcs.TrySetResult(new ResultLaunchViewer { resExt = ResultExt.UserCancel }); });
@@ -282,7 +284,7 @@ namespace BribeRo
                         {
                             if (res == amazon.lib.Result.OK && !String.IsNullOrEmpty(path))
                             {
-                                System.Windows.Media.Imaging.BitmapImage bitmp = App.App.BitmapImageFromFile(path);
+                                System.Windows.Media.Imaging.BitmapImage bitmp = App.BitmapImageFromFile(path);
                                 preview(bitmp);
                             }
                         });
@@ -290,7 +292,7 @@ namespace BribeRo
                     else
                     {
                         var bytesArr = System.IO.File.ReadAllBytes(td_file_path);
-                        System.Windows.Media.Imaging.BitmapImage bitmp = App.App.BitmapImageFromByteArray((bytesArr));
+                        System.Windows.Media.Imaging.BitmapImage bitmp = App.BitmapImageFromByteArray((bytesArr));
                         if (bitmp != null) preview(bitmp);
                     }
                 }
@@ -319,7 +321,7 @@ namespace BribeRo
                     {
                         if (res == amazon.lib.Result.OK && !string.IsNullOrEmpty(path))
                         {
-                            System.Windows.Media.Imaging.BitmapImage bitmp = App.App.BitmapImageFromFile(path);
+                            System.Windows.Media.Imaging.BitmapImage bitmp = App.BitmapImageFromFile(path);
                             preview(bitmp);
                         }
                     });
@@ -365,7 +367,7 @@ namespace BribeRo
             {
                 using (var project = Project.Open(projectReference.FilePath))
                 {
-                    return project.ParamAsString(db.ProjectParamType.Region);
+                    return project.ParamAsString(db.ProjectParamType.region);
                 }
             }
             catch (Exception e)
@@ -375,6 +377,7 @@ namespace BribeRo
             return null;
         }
 
+#if PULL_URL_LAYER // written for the pulled-project open of the url layer (inOpenUrlEnd, getProjectNameData, ProjectReference.region)
         /// <summary>
         /// Locks the pulled project on the service, then pulls and updates it on a worker thread.
         /// answer can be called twice: once with the update error from createUpdateProject, and
@@ -409,7 +412,7 @@ namespace BribeRo
                 }
                 catch (Exception e)
                 {
-                    answer(RPC.Result.Ok, new ResultInfo(amazon.lib.Result.ERROR_CUSTOM, e.Message), null, null);
+                    answer(RPC.Result.Ok, new ResultInfo(amazon.lib.Result.Error, e.Message), null, null);
                     Log.Write((string)$"BribeRo: inOpenUrl open project [2]: ERROR");
                     return null;
                 }
@@ -419,7 +422,7 @@ namespace BribeRo
 
             // Shows the locking wait. Dismissing the wait cancels the pending lock request on the
             // service.
-            App.App.THIS.markersWindow?.show_wait(() => appShare?.rpc.cancelRequest(), MarkersWindow.WaitMessageId.LockingProject);
+            App.THIS.markersWindow?.show_wait(() => appShare?.rpc.cancelRequest(), MarkersWindow.WaitMessageId.LockingProject);
             ThreadPool.QueueUserWorkItem(_ =>
             {
                 string title = null;
@@ -460,12 +463,18 @@ namespace BribeRo
 
         }
 
+#else
+        // The tree's update of a local or pulled project is AppShareGUIMaster.11.cs's updateProject.
+        void tryUpdate(ProjectReference projectReference, bool isClashesOrMarkers, System.Action<RPC.Result, ResultInfo, ProgressAsyncInterface, Project> answer, bool skipRevisionUpdate = false)
+            => _ = updateProject(projectReference, skipRevisionUpdate, isClashesOrMarkers, answer);
+#endif
+
         Task<ResultTryUpdate> tryUpdateAsync(CancellationToken cancellationToken, ProjectReference projectReference, bool isClashesOrMarkers, bool skipRevisionUpdate = false)
         {
             var tcs = new TaskCompletionSource<ResultTryUpdate>();
             // Unlike the other wrappers, this one takes no cancellation; the token is never
             // registered.
-            this.tryUpdate(projectReference, isClashesOrMarkers, (rpcRes, resInfo, progress, project) => { tcs.TrySetResult(new ResultTryUpdate { resExt = new ResultExt(rpcRes, resInfo), progress = progress, project = project }); }, skipRevisionUpdate);
+            this.tryUpdate(projectReference, isClashesOrMarkers, (rpcRes, resInfo, progress, project) => { tcs.TrySetResult(new ResultTryUpdate { resExt = new ResultExt(rpcRes, resInfo, null), progress = progress, project = project }); }, skipRevisionUpdate);
             return tcs.Task;
         }
 
@@ -501,7 +510,7 @@ namespace BribeRo
         {
             mivArgs = CreateNewImportBranch(project);
             if (mivArgs == null)
-                return new ResultInfo(amazon.lib.Result.ERROR_MI_CANT_REVISION, "Can't create Import branch");
+                return new ResultInfo(amazon.lib.Result.Error, "Can't create Import branch");
 
             return ResultInfo.Ok;
         }
@@ -557,7 +566,7 @@ namespace BribeRo
             // its cached link whenever the link changed or was newly inserted.
             updateCadLink(import, out relink, out bool inserted);
             if (relink == true || inserted)
-                cad.rpc.actionBroadcast("rpcActionClearLink");
+                cad.rpc.actionBroadcast("rpcActionClearLink", null);
 
             return import;
         }
@@ -571,7 +580,7 @@ namespace BribeRo
             {
                 using (var wFolder = new WorkingFolderDB())
                 {
-                    wFolder.UpdateCadLink(import, ref updated, ref inserted);
+                    wFolder.UpdateCadLink(import, out updated, out inserted);
                 }
             }
             catch (Exception e)
@@ -688,7 +697,7 @@ namespace BribeRo
             answerClashesParts = null;
             appCad.rpc.request("rpcRequestClashes", SMarkerApi.SerializeToBytes(new SMarkerApi
             {
-                code = SMarkerApi.Code.getPreview
+                code = SMarkerApi.Code.ClashesGetPreview
             }),
                 (rpcRes, data) =>
                 {
@@ -697,14 +706,14 @@ namespace BribeRo
                         if (rpcRes != Result.OK)
                         {
                             Log.Write((string)$"OpClashesGetPreview rpc error: {rpcRes}");
-                            App.App.THIS.markersWindow?.close();
+                            App.THIS.markersWindow?.close();
                             opEnded(false, null, null);
                             return;
                         }
                         if (data == null)
                         {
                             Log.Write("OpClashesGetPreview return null");
-                            App.App.THIS.markersWindow?.close();
+                            App.THIS.markersWindow?.close();
                             opEnded(false, null, null);
                             return;
                         }
@@ -724,7 +733,7 @@ namespace BribeRo
             answerClashesParts = null;
             appCad.rpc.request("rpcRequestClashes", SMarkerApi.SerializeToBytes(new SMarkerApi
             {
-                code = SMarkerApi.Code.get,
+                code = SMarkerApi.Code.ClashesGet,
                 markers = clashes,
                 clash_import_xml = import_xml,
                 clash_box_height_as_level = box_height_as_level,
@@ -737,14 +746,14 @@ namespace BribeRo
                         if (rpcRes != Result.OK)
                         {
                             Log.Write((string)$"OpClashesGet rpc error: {rpcRes}");
-                            App.App.THIS.markersWindow?.close();
+                            App.THIS.markersWindow?.close();
                             opEnded(false, null, null);
                             return;
                         }
                         if (data == null)
                         {
                             Log.Write("OpClashesGet return null");
-                            App.App.THIS.markersWindow?.close();
+                            App.THIS.markersWindow?.close();
                             opEnded(false, null, null);
                             return;
                         }
@@ -762,7 +771,7 @@ namespace BribeRo
             answerClashesParts = null;
             appCad.rpc.request("rpcRequestClashes", SMarkerApi.SerializeToBytes(new SMarkerApi
             {
-                code = SMarkerApi.Code.update,
+                code = SMarkerApi.Code.ClashesUpdate,
                 markers = clashes,
                 clash_tests = tests,
             }),
@@ -773,14 +782,14 @@ namespace BribeRo
                         if (rpcRes != Result.OK)
                         {
                             Log.Write((string)$"OpClashesUpdate rpc error: {rpcRes}");
-                            App.App.THIS.markersWindow?.close();
+                            App.THIS.markersWindow?.close();
                             opEnded(false, null, null);
                             return;
                         }
                         if (data == null)
                         {
                             Log.Write("OpClashesUpdate return null");
-                            App.App.THIS.markersWindow?.close();
+                            App.THIS.markersWindow?.close();
                             opEnded(false, null, null);
                             return;
                         }
@@ -804,7 +813,7 @@ namespace BribeRo
 
         public AppShareGUIMaster(AppConfig config) : base(config)
         {
-            App.App.ShareGUI = this;
+            App.ShareGUI = this;
             this.SharedServiceDialogsImplementation = new ServiceDialogsImplementation(this);
         }
 
@@ -818,7 +827,7 @@ namespace BribeRo
         /// </summary>
         private static void GetMergeData(AppCadMirrorClient appCad, Action<CadMergeData> answer)
         {
-            if (HostApp.IsPluginSupportLinksMerge(appCad.config.type.HostAppId()))
+            if (HostApp.IsPluginSupportLinksMerge(Converters.HostAppId(appCad.config.type)))
             {
                 appCad.rpc.request("rpcRequestGetMergeData", null, (res, data) =>
                 {
@@ -857,7 +866,7 @@ namespace BribeRo
             catch (Exception e)
             {
                 Log.WriteError(nameof(RpcRequest_DirectImport_ImportModels), e);
-                var response = new SimpleResponse { Result = amazon.lib.Result.ERROR_CUSTOM, ErrorMessage = e.ToString() };
+                var response = new SimpleResponse { Result = amazon.lib.Result.Error, ErrorMessage = e.ToString() };
                 answer(SimpleResponse.SerializeToBytes(response));
             }
         }
@@ -870,9 +879,9 @@ namespace BribeRo
         /// </summary>
         public SimpleResponse ImportModels(Rpc.ImportModelsRequest request)
         {
-            if (DirectImportState == DirectImportState.None)
+            if (DirectImportState == DirectImportState.Idle)
             {
-                return new SimpleResponse { Result = amazon.lib.Result.ERROR_CUSTOM, ErrorMessage = "DirectImport supposed to be used during regular or scheduled export procedure" };
+                return new SimpleResponse { Result = amazon.lib.Result.Error, ErrorMessage = "DirectImport supposed to be used during regular or scheduled export procedure" };
             }
 
             Log.Write($"Direct import of these files was requested:\n{string.Join("\n", request.Models.Select(m => m.Path))}");

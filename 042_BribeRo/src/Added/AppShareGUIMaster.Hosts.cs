@@ -3,6 +3,7 @@
 // types AppShareGUIMaster.2.cs uses. Members are the ones the master's files use.
 using System;
 using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 using DorviLin;
 
 namespace BribeRo
@@ -28,6 +29,18 @@ namespace BribeRo
         AppViewerMirrorClient viewerMirrorClient;
 
         internal ImportSheduler importSheduler;
+
+        /// <summary>Answers the connected viewer that has the project open, null when none has.</summary>
+        internal void requestFindViewer(ralveto.ProjectReference reference, Action<AppViewerMirrorClient> answer)
+            => answer(ServiceClient.Singleton.FindApp<AppViewerMirrorClient>(viewer => viewer.projectRef != null
+                && string.Equals(viewer.projectRef.filePath, reference.FilePath, StringComparison.OrdinalIgnoreCase)));
+
+        internal Task<AppViewerMirrorClient> requestFindViewerAsync(ralveto.ProjectReference reference)
+        {
+            var tcs = new TaskCompletionSource<AppViewerMirrorClient>();
+            requestFindViewer(reference, viewer => tcs.TrySetResult(viewer));
+            return tcs.Task;
+        }
 
         /// <summary>A download's own progress whose cancel follows the caller's (TryDownloadESettingsV4).</summary>
         class ProgressEncapsulator
