@@ -46,7 +46,7 @@ namespace BribeRo
                         {
                             // The wait window is shown with a cancel callback, so the user can
                             // abort while the restore awaits.
-                            App.THIS.markersWindow.show_wait(() => { exportCanceled(false); }, MarkersWindow.WaitMessageId.RestoreLogin);
+                            App.THIS.markersWindow.show_wait(() => { cancelSource.Cancel(); }, MarkersWindow.WaitMessageId.RestoreLogin);
                             var res2 = await RestoreLogin(cancelSource.Token);
                             if (!res2.resExt.IsOk)
                                 return new(res2.resExt);
@@ -107,7 +107,7 @@ namespace BribeRo
                                 // projectReference holds a path rather than the raw stored name.
                                 projectReference = new(
                                     projectLink.bucketName,
-                                    ProjectReference.MakeFilePath(projectLink.folderName));
+                                    ralveto.ProjectReference.MakeFilePath(projectLink.folderName));
                                 state = State.CheckRegion;
                             }
                             else
@@ -466,7 +466,7 @@ namespace BribeRo
                             var execSQL = project!.InsertOrReplaceSwitchbackLinkLocal(switchbackLinkLocal);
 
                             if (!execSQL.IsOk)
-                                return new(new(execSQL));
+                                return new(new App.ResultExt(execSQL));
 
                             state = State.Linked;
                             break;
@@ -526,6 +526,7 @@ namespace BribeRo
 
                             void PrepareLinked(ref State? nextState, ref ResultExport? resExport)
                             {
+#if PHANTOM_LAYER // the phantom (cloud-model) requests of the CAD mirror, which the tree does not hold
                                 // If phantom, determine the host attributes.
                                 if (appCad.UseCadFile)
                                 {
@@ -584,6 +585,7 @@ namespace BribeRo
                                     
                                     sceneFileName = this.appCad.GetModelName();
                                 }
+#endif
                             }
 
                             // In collect mode the link dialog, the link update and the viewer
@@ -616,7 +618,7 @@ namespace BribeRo
                                 switch (Mode)
                                 {
                                     case Tabs.LinkTab.Mode.UseThisModelsCoordinates:
-                                    case Tabs.LinkTab.Mode.UserCoordinates:
+                                    case Tabs.LinkTab.Mode.AlignWithExistingModel:
                                         // selectedPositioningTypeIndex is used as an index into
                                         // the host's positioning enumeration. It must be within
                                         // range, or ElementAt throws.

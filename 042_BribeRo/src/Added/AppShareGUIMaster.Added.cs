@@ -35,6 +35,13 @@ namespace BribeRo
         {
             public App.ResultExt resExt;
             public AppViewerMirrorClient client;
+
+            /// <summary>Logs a failed launch (callers that go on either way).</summary>
+            public void CatchResult()
+            {
+                if (!resExt.IsOk)
+                    amazon.lib.Log.Write($"launchViewer: {resExt.rpcRes}, {resExt.resInfo}");
+            }
         }
 
         public struct ResultGetProjectTitleAndPreview

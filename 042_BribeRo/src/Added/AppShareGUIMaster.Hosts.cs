@@ -3,7 +3,9 @@
 // types AppShareGUIMaster.2.cs uses. Members are the ones the master's files use.
 using System;
 using System.Runtime.InteropServices;
+using System.Threading;
 using System.Threading.Tasks;
+using SharedGui.Windows;
 using DorviLin;
 
 namespace BribeRo
@@ -34,6 +36,59 @@ namespace BribeRo
         internal void requestFindViewer(ralveto.ProjectReference reference, Action<AppViewerMirrorClient> answer)
             => answer(ServiceClient.Singleton.FindApp<AppViewerMirrorClient>(viewer => viewer.projectRef != null
                 && string.Equals(viewer.projectRef.filePath, reference.FilePath, StringComparison.OrdinalIgnoreCase)));
+
+        internal struct ResultCreateProject
+        {
+            public App.ResultExt resExt;
+            public bool back;
+            public ralveto.Project project;
+        }
+
+        /// <summary>The new-project tab of the markers window, then the project made from its answer (back: its cancel button).</summary>
+        internal Task<ResultCreateProject> CreateProjectAsync(CancellationToken cancellationToken, string title)
+        {
+            var tcs = new TaskCompletionSource<ResultCreateProject>();
+            cancellationToken.Register(() => tcs.TrySetResult(new ResultCreateProject { resExt = App.ResultExt.UserCancel }));
+            App.THIS.markersWindow.show_new(title, (prms, back) =>
+            {
+                if (prms == null)
+                {
+                    tcs.TrySetResult(new ResultCreateProject { resExt = new App.ResultExt(RPC.Result.Ok), back = back });
+                    return;
+                }
+                amazon.lib.RevisionControl.RequestCreateProject(prms, (res, project) =>
+                    tcs.TrySetResult(new ResultCreateProject { resExt = new App.ResultExt(res), project = project }), true);
+            });
+            return tcs.Task;
+        }
+
+        internal struct ResultSelectProject
+        {
+            public enum Answer { Ok, Back, Cancel }
+
+            public App.ResultExt resExt;
+            public Answer answer;
+            public amazon.lib.RevisionControl.ProjectItem projectItem;
+        }
+
+        /// <summary>The projects window: a picked project, Back on its cancel button, Cancel when it is closed.</summary>
+        internal Task<ResultSelectProject> SelectProjectAsync(CancellationToken cancellationToken)
+        {
+            var tcs = new TaskCompletionSource<ResultSelectProject>();
+            cancellationToken.Register(() => tcs.TrySetResult(new ResultSelectProject { resExt = App.ResultExt.UserCancel }));
+            var projectsWindow = new ProjectsWindow();
+            App.THIS.projectsWindow = projectsWindow;
+            projectsWindow.Init(ProjectsWindow.ProjectFilterToApply.None, (item, ok) =>
+            {
+                App.THIS.projectsWindow = null;
+                projectsWindow.Hide();
+                projectsWindow.CloseWindow();
+                var answer = ok == true ? ResultSelectProject.Answer.Ok : ok == false ? ResultSelectProject.Answer.Back : ResultSelectProject.Answer.Cancel;
+                tcs.TrySetResult(new ResultSelectProject { resExt = new App.ResultExt(RPC.Result.Ok), answer = answer, projectItem = item });
+            });
+            projectsWindow.Show();
+            return tcs.Task;
+        }
 
         internal Task<AppViewerMirrorClient> requestFindViewerAsync(ralveto.ProjectReference reference)
         {
