@@ -56,7 +56,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 				{
 					DorviLin.MsgWebSocket msg = new()
 					{
-						code = DorviLin.MsgWebSocket.Code.Error,
+						code = DorviLin.MsgWebSocket.Code.Log,
 						log_msg = log_msg,
 					};
 					taskPipeHost.PutControl(DorviLin.MsgWebSocket.SerializeToBytes(msg));
@@ -94,7 +94,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 				{
 					DorviLin.MsgWebSocket msg = new()
 					{
-						code = DorviLin.MsgWebSocket.Code.Open,
+						code = DorviLin.MsgWebSocket.Code.Connect,
 					};
 					taskPipeHost.PutControl(DorviLin.MsgWebSocket.SerializeToBytes(msg));
 				}
@@ -106,7 +106,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 			{
 				MainThreadActions.Add(delegate
 				{
-					if (socket != null && MsgWebSocket.Deserialize(data).code == MsgWebSocket.Code.Close &&
+					if (socket != null && DorviLin.MsgWebSocket.Deserialize(data).code == DorviLin.MsgWebSocket.Code.Close &&
 						(socket.ReadyState == WebSocketWrapState.CONNECTING ||
 						socket.ReadyState == WebSocketWrapState.OPEN))
 					{
@@ -145,7 +145,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 			{
 				DorviLin.MsgWebSocket msg = new()
 				{
-					code = DorviLin.MsgWebSocket.Code.Error,
+					code = DorviLin.MsgWebSocket.Code.Log,
 					log_msg = ex.ToString(),
 				};
 				taskPipeHost.PutControl(DorviLin.MsgWebSocket.SerializeToBytes(msg));
@@ -220,7 +220,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 			ask_req.ContentData = new();
 			foreach (DorviLin.MsgMultipartFormDataItem msg in data_wr.ContentData)
 			{
-				var amazon_item = new MultipartFormDataItem()
+				var amazon_item = new amazon.lib.Web.MultipartFormDataItem()
 				{
 					name = msg.name,
 					filename = msg.filename,
@@ -481,14 +481,14 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 				byte[] dataArg = DorviLin.MsgArg.SerializeToBytes(new DorviLin.MsgArg { asString = url, });
 				// RPC failures are only logged, and any reply still ends the manager. ExitCode is
 				// 1 only when the viewer reports success.
-				viewer.rpc.request(nameof(DorviLin.AppShareMirrorClient.rpcRequestHandleDeepLink), dataArg,
+				viewer.rpc.request("rpcRequestHandleDeepLink", dataArg,
 					 (res, data) =>
 					 {
 						 MainThreadActions.Add(() =>
 						 {
 							 if (res != DorviLin.RPC.Result.Ok)
 							 {
-								 DorviLin.SLog.Write(nameof(DorviLin.AppShareMirrorClient.rpcRequestHandleDeepLink) + " rpc.error " + res.ToString() + " -  ignore");
+								 DorviLin.SLog.Write("rpcRequestHandleDeepLink" + " rpc.error " + res.ToString() + " -  ignore");
 							 }
 							 else
 							 {
@@ -503,7 +503,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 									 // If the viewer gives no text of its own, the launch result
 									 // is shown instead.
 									 var userMsg = !string.IsNullOrEmpty(resSub.info) ? resSub.info : resInfo.ToString();
-									 DorviLin.SLog.Write(nameof(DorviLin.AppShareMirrorClient.rpcRequestHandleDeepLink) + " error " + resSub.ToString() + ", user msg: " + userMsg);
+									 DorviLin.SLog.Write("rpcRequestHandleDeepLink" + " error " + resSub.ToString() + ", user msg: " + userMsg);
 									 MessageBox.Show(userMsg, "Evvirel");
 								 }
 							 }

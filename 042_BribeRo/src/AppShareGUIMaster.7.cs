@@ -214,7 +214,7 @@ namespace BribeRo
                                     if (!res_cad.IsOk)
                                         return new ResultExport(new App.ResultExt(res_cad));
 
-                                    vim.StatActionType.exportToEvvirel.Add();
+                                    amazon.lib.Statistic.Add(vim.StatActionType.exportToEvvirel);
                                     state = State.SelectExportModelPositioning;
                                 }
                             }
@@ -323,7 +323,7 @@ namespace BribeRo
                             }
                             break;
                         case State.UpdateProject: // try check link to project on the server
-                            var resTryUpdate = await THIS.tryUpdateAsync(cancelSource.Token, this.projectReference, needEmulateConnectionProgress: false, needSaveLocalChanges: false);
+                            var resTryUpdate = await THIS.tryUpdateAsync(cancelSource.Token, this.projectReference, false, false);
                             // The progress is always stored, even when the update fails, so the
                             // reauth path can cancel it.
                             this.lockDBProgress = resTryUpdate.progress;
@@ -334,7 +334,7 @@ namespace BribeRo
 
                                 // Opens the last import-branch revision. If there is none (id 0),
                                 // a viewer revision is created.
-                                int lastRevisionId = this.project.Prj4_QueryLastRevision(ProjectBranchType.TYPE_IMPORT);
+                                int lastRevisionId = this.project.Prj4_QueryLastRevision(ProjectBranchType.Import);
                                 if (lastRevisionId != 0)
                                     this.project.Prj4_SelectRevisonById(lastRevisionId);
                                 else
@@ -560,7 +560,7 @@ namespace BribeRo
                             break;
                         case State.Export:
                             {
-                                var progress = new DorviLin.RPC.ProgressAsync(null, doDispatcherInvokeForIvokeIfExists: true); // works from that class by local knowledge for handling progressbar on UI thread
+                                var progress = new DorviLin.RPC.ProgressAsync(null, isMainThreadUpdate: true); // works from that class by local knowledge for handling progressbar on UI thread
                                 // Cancelling the flow also cancels the project's database critical
                                 // section, so a long database step can stop.
                                 cancelSource.Token.Register(() => this.project.CritSectForDB.Cancel());
@@ -624,15 +624,15 @@ namespace BribeRo
                                     try
                                     {
                                         vim.Rpc.Response response = await importHandler.Exec();
-                                        // Only ERROR and CANCELLED stop the flow. Every other
+                                        // Only Error and UserCancel stop the flow. Every other
                                         // status goes on to PostExport.
                                         switch (response.Status)
                                         {
                                             case vim.Rpc.ResultStatus.Error:
                                                 {
-                                                    return new ResultExport(new App.ResultExt(DorviLin.RPC.Result.NoResult, new amazon.lib.ResultInfo(amazon.lib.Result.RemoteError, response.Message), response.Message));
+                                                    return new ResultExport(new App.ResultExt(DorviLin.RPC.Result.Ok, new amazon.lib.ResultInfo(amazon.lib.Result.RemoteError, response.Message), response.Message));
                                                 }
-                                            case vim.Rpc.ResultStatus.CANCELLED:
+                                            case vim.Rpc.ResultStatus.UserCancel:
                                                 {
                                                     return new ResultExport(App.ResultExt.UserCancel);
                                                 }
@@ -641,7 +641,7 @@ namespace BribeRo
                                     catch (Exception ex)
                                     {
                                         Log.WriteError(nameof(State.DirectImport), ex);
-                                        return new ResultExport(new App.ResultExt(DorviLin.RPC.Result.NoResult, new amazon.lib.ResultInfo(amazon.lib.Result.RemoteError, ex.Message), ex.Message));
+                                        return new ResultExport(new App.ResultExt(DorviLin.RPC.Result.Ok, new amazon.lib.ResultInfo(amazon.lib.Result.RemoteError, ex.Message), ex.Message));
                                     }
                                     
                                 }

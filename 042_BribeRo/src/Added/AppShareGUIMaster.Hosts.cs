@@ -37,6 +37,16 @@ namespace BribeRo
             => answer(ServiceClient.Singleton.FindApp<AppViewerMirrorClient>(viewer => viewer.projectRef != null
                 && string.Equals(viewer.projectRef.filePath, reference.FilePath, StringComparison.OrdinalIgnoreCase)));
 
+        /// <summary>Shows the markers window (made on first use) with the flow's title.</summary>
+        internal void showMarkersWindow(string title = null)
+        {
+            if (App.THIS.markersWindow == null)
+                App.THIS.markersWindow = new MarkersWindow();
+            if (title != null)
+                App.THIS.markersWindow.Title = title;
+            App.THIS.markersWindow.Show();
+        }
+
         internal struct ResultCreateProject
         {
             public App.ResultExt resExt;
@@ -97,6 +107,21 @@ namespace BribeRo
             return tcs.Task;
         }
 
+        internal partial class ExportRegularOrNight
+        {
+            internal ExportRegularOrNight(AppShareGUIMaster THIS, AppCadMirrorClient appCad) : base(THIS, appCad)
+            {
+                _hostAppId = Converters.HostAppId(appCad.config.type);
+            }
+
+            /// <summary>The options step of the export type: the night settings for a night export, the export options otherwise.</summary>
+            ResultExport OpenOptions(ExportType exportType, ref State state)
+            {
+                state = exportType == ExportType.Night ? State.NightSettings : State.ExportOptions;
+                return new ResultExport(new App.ResultExt(RPC.Result.Ok));
+            }
+        }
+
         /// <summary>A download's own progress whose cancel follows the caller's (TryDownloadESettingsV4).</summary>
         class ProgressEncapsulator
         {
@@ -148,5 +173,43 @@ namespace ScriptCommands
                 return stream.ToArray();
             }
         }
+    }
+}
+
+namespace amazon.lib.WebSocketWrap
+{
+    /// <summary>
+    /// Binary-message socket over websocket-sharp (the uploader's fallback, which can go through a proxy):
+    /// OnOpen, OnMessage and OnClose are websocket-sharp's events; OnClose is raised once.
+    /// </summary>
+    public class WebSocketWrapSharp : IWebSocketWrap
+    {
+        readonly WebSocketSharp.WebSocket socket;
+        int closeRaised;
+
+        public WebSocketWrapSharp(string url)
+        {
+            socket = new WebSocketSharp.WebSocket(url);
+            socket.OnOpen += (s, e) => OnOpen?.Invoke();
+            socket.OnMessage += (s, e) => OnMessage?.Invoke(e.RawData);
+            socket.OnError += (s, e) => { if (LogLevel <= WebSocketWrapLogLevel.Error) LogOutput?.Invoke("WebSocketWrapSharp: " + e.Message); };
+            socket.OnClose += (s, e) => { if (System.Threading.Interlocked.Exchange(ref closeRaised, 1) == 0) OnClose?.Invoke(); };
+        }
+
+        public WebSocketWrapState ReadyState => (WebSocketWrapState)(int)socket.ReadyState;
+        public WebSocketWrapLogLevel LogLevel { get; set; } = WebSocketWrapLogLevel.Warn;
+        public TimeSpan WaitTime { get => socket.WaitTime; set => socket.WaitTime = value; }
+        public object InternalImpl => socket;
+
+        public event Action OnOpen;
+        public event Action<byte[]> OnMessage;
+        public event Action OnClose;
+        public event Action<string> LogOutput;
+
+        public void ConnectAsync() => socket.ConnectAsync();
+
+        public void Send(byte[] data) => socket.Send(data);
+
+        public void Close() => socket.CloseAsync();
     }
 }
