@@ -81,7 +81,7 @@ namespace BribeRo
                     // becomes the root node offset.
                     var sceneRootNodeTrans = Utils.BuildNodeTransform(Transform_d.CreateIdentity(), new Vector3d(centerCadCS.x, centerCadCS.y, centerCadCS.z) * cadScene.UnitScale);
                     var exportedSceneCombinedMatrix = new Transform_d(
-                        Utils.BuildSceneWorldMatrix(cadCoordinateSystem, sceneCadMatrix, sceneRootNodeTrans),
+                        Transform_d.makeMatrix(cadCoordinateSystem, sceneCadMatrix, sceneRootNodeTrans),
                         true, false);
                     exportedCenterViewerCS = exportedSceneCombinedMatrix.Orig;
                 }
@@ -174,7 +174,7 @@ namespace BribeRo
                                         }
                                         var sceneNodeTransform = Utils.BuildNodeTransform(nodeAbsMatrix, sceneBoxOrig);
                                         // combined scene matrix
-                                        var cmpMatrix = new Transform_d(Utils.BuildSceneWorldMatrix(cadModelMatrix, cadMatrix, sceneNodeTransform), true, false);
+                                        var cmpMatrix = new Transform_d(Transform_d.makeMatrix(cadModelMatrix, cadMatrix, sceneNodeTransform), true, false);
                                         // apply transfrom to scene bounding box directly because VIM scene has no one
                                         sceneBoxSize = cmpMatrix.TransformVector(sceneBoxSize);
                                         var center = cmpMatrix.Orig;
