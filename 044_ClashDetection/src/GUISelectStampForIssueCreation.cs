@@ -12,6 +12,7 @@ using ui6;
 using UnityEngine;
 using UnityEngine.Assertions;
 using UnityEngine.Serialization;
+using com.evvirel.shared.Runtime;
 
 
 /// <summary>
@@ -29,7 +30,7 @@ public class GUISelectStampForIssueCreation : MonoBehaviour, IToggleConsumer, IC
 	[SerializeField] Element clearButton;
 	[SerializeField] Element blocker;
 	[SerializeField, Header("prefabs")] SelectAbrInfoElementView stampsPrefab;
-	[SerializeField] DelimeterView delimeterPrefab;
+	[SerializeField] DelimeterView5 delimeterPrefab;
 
 	/// <summary>
 	/// Setting IsVisible also switches the container and the list builder, so they never disagree.

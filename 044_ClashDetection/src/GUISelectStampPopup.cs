@@ -12,6 +12,7 @@ using ui6;
 using UnityEngine;
 using UnityEngine.Assertions;
 using UnityEngine.Serialization;
+using com.evvirel.shared.Runtime;
 
 
 /// <summary>
@@ -28,7 +29,7 @@ public class GUISelectStampPopup : MonoBehaviour, IToggleConsumer, IConsumer
 	[SerializeField] Element closeButton;
 	[SerializeField] Element blocker;
 	[SerializeField, Header("prefabs")] SelectAbrInfoElementView stampsPrefab;
-	[SerializeField] DelimeterView delimeterPrefab;
+	[SerializeField] DelimeterView5 delimeterPrefab;
 
 	EventedProperty<bool> VisibleProp = new EventedProperty<bool>();
 	Action<NN<IStampDataForList>> onSelect;

@@ -70,7 +70,7 @@ namespace DynamicDropdown
             // One natural-order comparer serves as both of the list's comparers.
             var comparer = new NaturalOrderComparer();
             var presenter = new GenericListPresenter<TPresenter>(genericListScrollView, 
-                () => new CommonDelimeterWithLocalizedTextPresenter(delimeterPrefab), comparer, comparer);
+                () => new DelimeterPresenter(delimeterPrefab), comparer, comparer);
             return presenter;
         }
 

@@ -106,7 +106,7 @@ namespace QR
 			RectMarkupData singleQrBitShape = new RectMarkupData(eRectType.Square, qrBitCenterUnits, qrBitSizeUnits)
 			{
 				eFillColor = ColorTypeEnum.black,
-				eOpacity = OpacityTypeEnum.full,
+				eOpacity = OpacityTypeEnum.Opacity100,
 				eStrokeColor = ColorTypeEnum.black,
 				eStrokeType = LineTypeEnum.solid,
 			};
@@ -116,7 +116,7 @@ namespace QR
 		}
 		
 		private static IReadOnlyList<VectorDocumentProcessor.MarkupData> CreateText(string text, float fontSizePoints, TextStyleEnum style, Rect rectPoints, PdfSpace pdfCoords, out Vector2 resultTextExtentsPoints, 
-			TextAlignmentEnum textAlignment = TextAlignmentEnum.left, VectorDocumentProcessor.TextWrapMode wrapMode = VectorDocumentProcessor.TextWrapMode.Unlimited, VectorDocumentProcessor.TextTrimMode trimMode = VectorDocumentProcessor.TextTrimMode.NoTrim)
+			TextAlignmentEnum textAlignment = TextAlignmentEnum.Left, VectorDocumentProcessor.TextWrapMode wrapMode = VectorDocumentProcessor.TextWrapMode.WrapInfinit, VectorDocumentProcessor.TextTrimMode trimMode = VectorDocumentProcessor.TextTrimMode.None)
 		{
 			// Empty or whitespace text draws nothing and reports zero extents, so callers advance
 			// only by their spacing.
@@ -146,7 +146,7 @@ namespace QR
 			positionUnits.y -= 0.5f * rectUnits.y;
 			TextBoxZeroMarginsData textLayout = new TextBoxZeroMarginsData(positionUnits, rectUnits)
 			{
-				eOpacity = OpacityTypeEnum.null0,
+				eOpacity = OpacityTypeEnum.None,
 				eFillColor = ColorTypeEnum.null0,
 				eTextColor = ColorTypeEnum.black,
 				eStrokeType = LineTypeEnum.solid,
@@ -163,7 +163,7 @@ namespace QR
 			return textLayout.GetRenderData();
 		}
 
-		private static IReadOnlyList<VectorDocumentProcessor.MarkupData> CreateDivider(Rect rectPoints, PdfSpace pdfCoords, LineTypeEnum type, OpacityTypeEnum opacityTypeEnum = OpacityTypeEnum.full)
+		private static IReadOnlyList<VectorDocumentProcessor.MarkupData> CreateDivider(Rect rectPoints, PdfSpace pdfCoords, LineTypeEnum type, OpacityTypeEnum opacityTypeEnum = OpacityTypeEnum.Opacity100)
 		{
 			Vector2 positionUnits = pdfCoords.TransformToMarkupsCoordinateUnits(rectPoints.center);
 			Vector2 sizeUnits = pdfCoords.ToUnits(rectPoints.size);
@@ -201,7 +201,7 @@ namespace QR
 			markups.AddRange(new RectMarkupData(eRectType.Square, position, size)
 			{
 				eFillColor = color,
-				eOpacity = OpacityTypeEnum.full,
+				eOpacity = OpacityTypeEnum.Opacity100,
 				eStrokeColor = color,
 				eStrokeType = LineTypeEnum.solid
 			}.GetRenderData());

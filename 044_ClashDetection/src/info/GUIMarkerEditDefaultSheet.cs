@@ -4,6 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 using ui.groups_list;
+using com.evvirel.shared.Runtime;
 
 namespace info
 {
@@ -16,7 +17,7 @@ namespace info
         private ListInfoPickerDropdown dropdown;
         private DefaultSheetSinglePickerPresenter presenter;
 
-        private CommonDelimeterView delimeterPrefab;
+        private DelimeterView5 delimeterPrefab;
 
         private Action<ralveto.Project.Sheet> OnDone;
         private Action OnCancel;
@@ -33,7 +34,7 @@ namespace info
 
         #endregion
 
-        public GUIMarkerEditDefaultSheet(ListInfoPickerDropdown dropdown, DropdownItemSimple itemPrefab, CommonDelimeterView delimeterPrefab)
+        public GUIMarkerEditDefaultSheet(ListInfoPickerDropdown dropdown, DropdownItemSimple itemPrefab, DelimeterView5 delimeterPrefab)
         {
             this.dropdown = dropdown;
             this.delimeterPrefab = delimeterPrefab;
@@ -133,7 +134,7 @@ namespace info
 
         private IDelimeterInGroup CreateDelimeter()
         {
-            return new CommonDelimeterPresenter(delimeterPrefab);
+            return new DelimeterPresenter(delimeterPrefab);
         }
 
         #endregion

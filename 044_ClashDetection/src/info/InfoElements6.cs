@@ -6,6 +6,7 @@ using DorviLin;
 using UnityEngine;
 using UnityEngine.Localization;
 using UnityEngine.UI;
+using com.evvirel.shared.Runtime;
 
 namespace info
 {
@@ -106,7 +107,7 @@ namespace info
         [SerializeField] private StampDropdownItem dropdownItemStamp;
         [SerializeField] private CustomStatusDropdownItem dropdownItemCustomStatus;
         [SerializeField] private CustomTypeDropdownItem dropdownItemCustomType;
-        [SerializeField] private CommonDelimeterView commonDelimeterPrefab;
+        [SerializeField] private DelimeterView5 commonDelimeterPrefab;
         [SerializeField] private CommonDelimeterWithLocalizedTextView delimeterView;
         [SerializeField] private UserInfoWithDetailDropdownItem selectUserDropdownPrefab;
         [SerializeField] private UserInfoWithDetailDropdownItem selectWatcherDropdownPrefab;

@@ -1,10 +1,10 @@
 // Written from their callers: what a stamp list shows and what creating an issue from a stamp needs.
 using vim;
-public interface IStampDataForList
+// Every stamp a list shows can also create an issue (StampType, StampCopy): the list takes its id,
+// abbreviation and description from the creation data.
+public interface IStampDataForList : IStampDataForCreation
 {
     StampType TryGetStamp();
-    string ABR { get; }
-    string desc { get; }
     int order { get; set; }
 }
 

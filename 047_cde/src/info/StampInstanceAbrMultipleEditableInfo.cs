@@ -17,7 +17,7 @@ namespace info
         /// <param name="allIssues">Issues used to collect had fields</param>
         /// <param name="exporter">Exports warnings if this field is inherited</param>
         public StampInstanceAbrMultipleEditableInfo(IssuesHolder stampIssues, IssuesHolder allIssues, IIssueWarningsExporter exporter)
-            : base(stampIssues, allIssues, exporter, Marker.Field.ABR, Marker.OP.Stamp_ABR)
+            : base(stampIssues, allIssues, exporter, Marker.Field.StampAbbr, Marker.OP.ChangeStampAbbr)
         {
         }
 

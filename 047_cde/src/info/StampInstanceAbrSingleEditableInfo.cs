@@ -6,7 +6,7 @@ namespace info;
 /// </summary>
 public sealed class StampInstanceAbrSingleEditableInfo : SingleIssueEditInfoField<IssueInfoData.CommonInfo, IssueInfoData.SelectStampEdit, StampSelectableData>
 {
-    public StampInstanceAbrSingleEditableInfo(MarkerComponent issue) : base(issue, (vim.Marker.Field)vim.Marker.FieldStampAbbrInt, vim.Marker.OP.issue_set_stampInfo)
+    public StampInstanceAbrSingleEditableInfo(MarkerComponent issue) : base(issue, vim.Marker.Field.StampAbbr, vim.Marker.OP.ChangeStampAbbr)
     {
 
     }

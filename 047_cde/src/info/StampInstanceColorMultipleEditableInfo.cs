@@ -15,7 +15,7 @@ namespace info
         /// <param name="allIssues">Issues used to collect had fields</param>
         /// <param name="exporter">Exports warnings if this field is inherited</param>
         public StampInstanceColorMultipleEditableInfo(IssuesHolder stampIssues, IssuesHolder allIssues, IIssueWarningsExporter exporter) 
-            : base(stampIssues, allIssues, exporter, Marker.Field.Color, Marker.OP.Stamp_Color)
+            : base(stampIssues, allIssues, exporter, Marker.Field.StampColor, Marker.OP.ChangeStampColor)
         {
         }
         

@@ -1,11 +1,11 @@
 namespace info;
 
 /// <summary>
-/// Editable color of the stamp on one issue, guarded by the issue_set_stampColor operation.
+/// Editable color of the stamp on one issue, guarded by the ChangeStampColor operation.
 /// </summary>
 public sealed class StampInstanceColorSingleEditableInfo : SingleIssueEditInfoField<IssueInfoData.ColorInfo, IssueInfoData.ColorEdit, RefNullable<vim.ColorTypeEnum>>
 {
-    public StampInstanceColorSingleEditableInfo(MarkerComponent issue) : base(issue, (vim.Marker.Field)vim.Marker.FieldColorEnumInt, vim.Marker.OP.issue_set_stampColor)
+    public StampInstanceColorSingleEditableInfo(MarkerComponent issue) : base(issue, vim.Marker.Field.StampColor, vim.Marker.OP.ChangeStampColor)
     {
     }
 

@@ -15,11 +15,11 @@ namespace info
     /// </summary>
     public sealed class StampInstanceMultipleEditableInfo : MultiStampEditInfoField<IssueInfoData.StampInfo, IssueInfoData.SelectStampEdit, StampInstanceMultipleEditableInfo.StampData>
     {
-        private const Marker.Field Field = Marker.Field.Stamp;
+        private const Marker.Field Field = Marker.Field.StampAbbr | Marker.Field.StampColor;
         /// <summary>
         /// Stamp access is checked with the abbreviation operation, not a stamp-specific one.
         /// </summary>
-        private const Marker.OP AccessOperation = Marker.OP.Stamp_ABR;
+        private const Marker.OP AccessOperation = Marker.OP.ChangeStampAbbr;
 
         /// <param name="stampIssues">Issues to fetch data from and display data for</param>
         /// <param name="allIssues">Issues used to collect had fields</param>       

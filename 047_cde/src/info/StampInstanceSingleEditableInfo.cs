@@ -9,10 +9,9 @@ public sealed class StampInstanceSingleEditableInfo : SingleIssueEditInfoField<I
     /// Both field bits are OR-ed so a change to either the abbreviation or the color refreshes this
     /// field.
     /// </summary>
-    private const vim.Marker.Field Field = (vim.Marker.Field)(vim.Marker.FieldStampAbbrInt
-                                                            | vim.Marker.FieldColorEnumInt);
+    private const vim.Marker.Field Field = vim.Marker.Field.StampAbbr | vim.Marker.Field.StampColor;
 
-    private const vim.Marker.OP AccessOperation = vim.Marker.OP.issue_set_stampInfo;
+    private const vim.Marker.OP AccessOperation = vim.Marker.OP.ChangeStampAbbr;
 
     public StampInstanceSingleEditableInfo(MarkerComponent issue) : base(issue, Field, AccessOperation)
     {
