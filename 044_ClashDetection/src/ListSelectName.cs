@@ -109,6 +109,14 @@ public class SelectNameModel : ViewModelBase<SelectNameView>
     {
         this.OnClick();
     }
+
+    protected override void RefreshView()
+    {
+        // A recycled view may still carry the previous model's handler.
+        View.ResetEvents();
+        View.OnCickEvent += HandleClick;
+        View.text = name.nameStr;
+    }
 }
 
 public class SelectNameView : TextButton5, IView5

@@ -864,7 +864,11 @@ namespace UnityEngine.UI
         protected void SendOnValueChanged() => onValueChanged?.Invoke(m_Text);
         protected void SendOnEndEdit() => onEndEdit?.Invoke(m_Text);
         protected void SendOnSubmit() => onSubmit?.Invoke(m_Text);
-        public void ActivateInputField() { isFocused = true; }
+        public void ActivateInputField() => ActivateInputFieldInternal();
+        /// <summary>The fork's activation step: focuses the field; false when it already had focus.</summary>
+        protected virtual bool ActivateInputFieldInternal() { if (isFocused) return false; isFocused = true; return true; }
+        protected int caretPositionInternal { get => m_CaretPosition; set => m_CaretPosition = Mathf.Clamp(value, 0, m_Text.Length); }
+        protected int caretSelectPositionInternal { get => m_CaretSelectPosition; set => m_CaretSelectPosition = Mathf.Clamp(value, 0, m_Text.Length); }
         public virtual void DeactivateInputField() { if (!isFocused) return; isFocused = false; SendOnEndEdit(); }
         /// <summary>The forked InputField's copy/paste menu request: what the field offers and where the menu goes.</summary>
         public class CopyPasteMenuContext

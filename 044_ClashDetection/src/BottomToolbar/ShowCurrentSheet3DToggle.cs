@@ -2,7 +2,6 @@ using aux;
 using ui6;
 using UnityEngine;
 using UnityEngine.Events;
-using XDGE = XDGUIElements;
 
 namespace BottomToolbar
 {

@@ -10,7 +10,6 @@ using ui6;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using Text = ui6.Text;
 
 namespace info
 {

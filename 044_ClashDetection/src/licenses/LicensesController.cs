@@ -6,7 +6,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using vim.AppOp;
 using ui5;
-using Void = ui5.Void;
 
 namespace licenses
 {

@@ -10,7 +10,6 @@ using ui.screens;
 using ralveto;
 using amazon.lib;
 using settings;
-using Helper;
 using UnityEngine.Assertions;
 using Vector2 = UnityEngine.Vector2;
 using @async;

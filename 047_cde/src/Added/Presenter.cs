@@ -4,7 +4,7 @@ namespace ui6
 {
     /// <summary>
     /// Presenter of one pooled view. The state lives in the presenter; the view is spawned from the
-    /// prefab in Create (then SubscribeForView and RefreshView run) and goes back to the pool in
+    /// prefab in Create (then InitializeView, SubscribeForView and RefreshView run) and goes back to the pool in
     /// Release (after UnsubscribeFromView).
     /// </summary>
     public abstract class Presenter<VIEW> : IDrawable where VIEW : class, IViewPrefab
@@ -28,6 +28,7 @@ namespace ui6
             {
                 View = Spawn(prefab.GAME_OBJ, parent).GetComponent<VIEW>();
                 View.AfterSpawn();
+                InitializeView();
                 SubscribeForView();
             }
             RefreshView();
@@ -50,6 +51,9 @@ namespace ui6
 
         // Where the view's game object comes from; DynamicDropdown's elements take theirs from ObjectPool.
         protected virtual GameObject Spawn(GameObject gameObject, Transform root) => ElementsPool.Spawn(gameObject, root);
+
+        // Once per spawned view, before the subscriptions (e.g. its height).
+        protected virtual void InitializeView() { }
 
         protected virtual void SubscribeForView() { }
 

@@ -1,4 +1,3 @@
-using application.data;
 using issueTracker;
 
 namespace ui.screens

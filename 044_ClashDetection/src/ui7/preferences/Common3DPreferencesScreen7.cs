@@ -17,7 +17,7 @@ namespace ui7.preferences
         /// Maps a value in [min, max] to a slider position in [0, 1] on a square-root curve, giving
         /// more slider travel to small values.
         /// </summary>
-        public class LogarithmicSliderValueMapper : Extensions.ITwoWaysEventedPropertyValueMapper<float, float>
+        public class LogarithmicSliderValueMapper : aux.Extensions.ITwoWaysEventedPropertyValueMapper<float, float>
         {
             private readonly float minValue;
             private readonly float maxValue;

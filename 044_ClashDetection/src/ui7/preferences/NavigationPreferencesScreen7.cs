@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using AppProfiler;
 using aux;
 using settings;
-using Debug = aux.Debug;
 
 namespace ui7.preferences
 {

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace ui.moview.capture
 {
     [RequireComponent(typeof(iGUIImage))]
-    public class PreviewHighlighter: ui.common.IHighlighter
+    public class PreviewHighlighter: IHighlighter
     {
         private iGUIImage image;
         private void Awake() {

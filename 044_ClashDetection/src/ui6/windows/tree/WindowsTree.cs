@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using ralveto.db;
+using NodeData = ui6.windows.tree.serialization.NodeData;
 
 namespace ui6.windows.tree
 {
