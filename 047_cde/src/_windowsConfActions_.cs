@@ -6,6 +6,7 @@ using aux;
 using amazon.lib;
 using vim;
 using QuavoBex;
+using MsgStrings = DorviLin.MsgStrings;
 
 public static class Ipad2WindowsLink
 {

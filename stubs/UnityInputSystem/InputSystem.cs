@@ -79,6 +79,8 @@ namespace UnityEngine.InputSystem
 
         public InputAction action => _action ??= new InputAction(name);
 
+        public static implicit operator InputAction(InputActionReference reference) => reference?.action;
+
         public static InputActionReference Create(InputAction action)
         {
             return new InputActionReference { _action = action };

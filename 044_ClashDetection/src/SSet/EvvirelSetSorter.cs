@@ -72,7 +72,7 @@ namespace SSet{
                     continue;
                 }
 
-                foreach (SearchProto.Set.Token token in proto.expression)
+                foreach (vim.SearchProto.Set.Token token in proto.expression)
                 {
                     if (token.condition?.set_cond?.set_ref == null)
                     {

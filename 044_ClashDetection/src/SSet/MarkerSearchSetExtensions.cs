@@ -4,12 +4,12 @@ namespace SSet
     {
         public static bool IsFolder(this vim.MarkerSearchSet sset)
         {
-            return sset.Role == vim.MarkerSearchSet.NodeRole.folder;
+            return sset.Role == vim.MarkerSearchSet.NodeRole.Folder;
         }
         
         public static bool IsShared(this vim.MarkerSearchSet sset)
         {
-            return sset.share == vim.MarkerSearchSet.ShareEnum.yes;
+            return sset.share == vim.MarkerSearchSet.ShareEnum.Everyone;
         }
         
         /// <summary>

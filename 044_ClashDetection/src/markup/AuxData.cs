@@ -48,5 +48,13 @@ namespace markup
 		{
 			return handlePrefab.Spawn(markupsContainer);
 		}
+
+		/// <summary>
+		/// The iGUI layer holds no ruler: sheets are measured on the UI5 layer (MarkupUIData5).
+		/// </summary>
+		public SnappingSheetHandle5 SpawnRulerSnap()
+		{
+			throw new System.NotSupportedException("the iGUI markup layer has no ruler snap");
+		}
 	}
 }

@@ -131,7 +131,7 @@ public interface IEmbeddedViewer
     void OpenImg(ImageAttachConfig input, AuxData auxData);
     void OpenImg(NN<ICdeFile> file, bool as360, AuxData auxData);
 
-    void OpenSheet(NN<SheetRevision> revision, AuxData auxData, SheetViewType viewType);
+    void OpenSheet(NN<global::SheetRevision> revision, AuxData auxData, SheetViewType viewType);
     void OpenSheet(NN<ICdeFile> file, Page page, AuxData auxData, SheetViewType viewType);
 
     void OpenSheet(MarkerAttach pdfAttach, AuxData auxData);
