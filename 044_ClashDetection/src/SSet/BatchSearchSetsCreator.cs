@@ -8,7 +8,6 @@ using amazon.lib;
 using static ralveto.Project.Props5;
 using System.Threading;
 using static ralveto.Project.Props5.Search;
-using static ralveto.Project.Props5.Filter;
 using System.Threading.Tasks;
 using FindItems;
 

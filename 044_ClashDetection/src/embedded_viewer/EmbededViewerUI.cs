@@ -2,7 +2,6 @@ using System;
 using application.logic;
 using aux;
 using static GestureSystem;
-using GestureSystem.Interfaces;
 using static embedded_viewer.SheetViewer;
 using System.Threading;
 using RevisionStory;
@@ -11,7 +10,6 @@ using UnityEngine.UI;
 using view360;
 using ui5;
 using UIConnection;
-using Timer = service.settings.Timer;
 using embedded_viewer;
 
 namespace embedded_viewer

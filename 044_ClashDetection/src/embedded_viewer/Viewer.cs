@@ -3,17 +3,16 @@ using UnityEngine;
 using vim;
 using Object = UnityEngine.Object;
 using Vector2 = UnityEngine.Vector2;
-using IMode = embedded_viewer.Views.IMode;
+using IMode = embedded_viewer.IMode;
 using RevisionStory;
-using Image360Viewer = embedded_viewer.Views.Image360Viewer;
-using ImageViewer = embedded_viewer.Views.ImageViewer;
-using SheetViewer = embedded_viewer.Views.SheetViewer;
+using Image360Viewer = embedded_viewer.Image360Viewer;
+using ImageViewer = embedded_viewer.ImageViewer;
+using SheetViewer = embedded_viewer.SheetViewer;
 
 namespace embedded_viewer
 {
     using System.Text.Json.Nodes;
     using aux;
-    using static Evvirel.Sheets;
     using static SheetViewer;
     using static ImageViewer;
     using view360;
