@@ -28,7 +28,7 @@ namespace BribeRo
             public string resCustom;
 
             public bool IsOk => rpcRes == RPC.Result.ok && resInfo.res == amazon.lib.Result.ok;
-            public static App.ResultExt UserCancel => new App.ResultExt(new amazon.lib.ResultInfo(amazon.lib.Result.user_cancel, null));
+            public static App.ResultExt UserCancel => new App.ResultExt(new amazon.lib.ResultInfo(amazon.lib.Result.UserCancel, null));
 
             public ResultExt(RPC.Result rpcRes, amazon.lib.ResultInfo resInfo, string custom)
             {
@@ -151,8 +151,8 @@ namespace BribeRo
                         if (this.markersWindow != null)
                         {
                             amazon.lib.ResultInfo res = 
-                                e is UserEMailEmptyException ? new amazon.lib.ResultInfo(amazon.lib.Result.client_error_identification, "IdentificationFailed", e)
-                                                             : new amazon.lib.ResultInfo(amazon.lib.Result.internal_error, "UnhandledException", e);
+                                e is UserEMailEmptyException ? new amazon.lib.ResultInfo(amazon.lib.Result.IdentificationFailed, "IdentificationFailed", e)
+                                                             : new amazon.lib.ResultInfo(amazon.lib.Result.InternalError, "UnhandledException", e);
                             ShareGUI.showError(res);
                             // Send report
                             ThreadPool.QueueUserWorkItem(
@@ -207,9 +207,9 @@ namespace BribeRo
 
         private static void HostInit()
         {
-            vim.HostApp.set(vim.HostApp.Runtime.dotnet, vim.HostApp.Id.editor);
+            vim.HostApp.set(vim.HostApp.Runtime.PC, vim.HostApp.Id.Editor);
             ralveto.Utils.LogHelper.InitializeLog(
-                $"tmp_service_gui_{System.Environment.ProcessId}",
+                $"tmp_service_gui_{System.Diagnostics.Process.GetCurrentProcess().Id}",
                 null,
                 null,
                 System.Windows.Forms.Application.ExecutablePath,
@@ -266,7 +266,7 @@ namespace BribeRo
             if (enableStats)
                 amazon.lib.Statistic.Init(120f);
             if (enableWeb)
-                amazon.lib.Web.CheckConnectStart(allow_fallback: true);
+                amazon.lib.Web.CheckConnectStart(true);
             else
                 amazon.lib.Log.Write($"Disable Web connect");
 

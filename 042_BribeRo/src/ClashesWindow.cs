@@ -212,7 +212,7 @@ namespace BribeRo
         private void OnTeamChanged()
         {
             markersTeam.Clear();
-            vim.Marker.api.GetTeam(ref markersTeam);
+            vim.Marker.api.GetTeam(out markersTeam);
         }
 
         /// <summary>
@@ -533,15 +533,15 @@ namespace BribeRo
             {
                 switch (st)
                 {
-                    case vim.Marker.Clash.NavisworksClashStatus.New:
+                    case vim.Marker.Clash.NavisworksClashStatus.NEW:
                         return PellaTia.Resources.New;
-                    case vim.Marker.Clash.NavisworksClashStatus.Active:
+                    case vim.Marker.Clash.NavisworksClashStatus.ACTIVE:
                         return PellaTia.Resources.Active_Clash_Singular;
-                    case vim.Marker.Clash.NavisworksClashStatus.Approved:
+                    case vim.Marker.Clash.NavisworksClashStatus.APPROVED:
                         return PellaTia.Resources.Approved;
-                    case vim.Marker.Clash.NavisworksClashStatus.Resolved:
+                    case vim.Marker.Clash.NavisworksClashStatus.RESOLVED:
                         return PellaTia.Resources.Resolved;
-                    case vim.Marker.Clash.NavisworksClashStatus.Reviewed:
+                    case vim.Marker.Clash.NavisworksClashStatus.REVIEWED:
                         return PellaTia.Resources.Reviewed;
                     default:
                         return PellaTia.Resources.Multiple;
@@ -1272,7 +1272,7 @@ namespace BribeRo
                     tclashes_filter_border_clashes_level.Visibility = visibility;
                     tclashes_filter_clashes_level_count.Text = listCounts2String(filt);
                     break;
-                case vim.Marker.ClashProp.Source:
+                case vim.Marker.ClashProp.SourceFile:
                     tclashes_filter_border_clashes_src.Visibility = visibility;
                     tclashes_filter_clashes_src_count.Text = listCounts2String(filt);
                     break;
@@ -1280,11 +1280,11 @@ namespace BribeRo
                     tclashes_filter_border_clashes_test.Visibility = visibility;
                     tclashes_filter_clashes_test_count.Text = listCounts2String(filt);
                     break;
-                case vim.Marker.ClashProp.GridX:
+                case vim.Marker.ClashProp.GridLine1:
                     tclashes_filter_border_clashes_gridx.Visibility = visibility;
                     tclashes_filter_clashes_gridx_count.Text = listCounts2String(filt);
                     break;
-                case vim.Marker.ClashProp.GridY:
+                case vim.Marker.ClashProp.GridLine2:
                     tclashes_filter_border_clashes_gridy.Visibility = visibility;
                     tclashes_filter_clashes_gridy_count.Text = listCounts2String(filt);
                     break;
@@ -1394,10 +1394,10 @@ namespace BribeRo
             tclashes_status_filter.statuses.Clear();
 
             tclashes_filter.clash_or[(int)vim.Marker.ClashProp.Test] = true;
-            tclashes_filter.clash_or[(int)vim.Marker.ClashProp.Source] = true;
+            tclashes_filter.clash_or[(int)vim.Marker.ClashProp.SourceFile] = true;
             tclashes_filter.clash_or[(int)vim.Marker.ClashProp.Level] = true;
-            tclashes_filter.clash_or[(int)vim.Marker.ClashProp.GridX] = true;
-            tclashes_filter.clash_or[(int)vim.Marker.ClashProp.GridY] = true;
+            tclashes_filter.clash_or[(int)vim.Marker.ClashProp.GridLine1] = true;
+            tclashes_filter.clash_or[(int)vim.Marker.ClashProp.GridLine2] = true;
 
             tclashes_filter_clashes_status_count.Text = "";
             tclashes_filter_clashes_discipline_count.Text = "";
@@ -1471,16 +1471,16 @@ namespace BribeRo
                         case vim.Marker.ClashProp.Level:
                             tclashes_filter_clashes_level_count.Text = listCounts2String(lst);
                             break;
-                        case vim.Marker.ClashProp.Source:
+                        case vim.Marker.ClashProp.SourceFile:
                             tclashes_filter_clashes_src_count.Text = listCounts2String(lst);
                             break;
                         case vim.Marker.ClashProp.Test:
                             tclashes_filter_clashes_test_count.Text = listCounts2String(lst);
                             break;
-                        case vim.Marker.ClashProp.GridX:
+                        case vim.Marker.ClashProp.GridLine1:
                             tclashes_filter_clashes_gridx_count.Text = listCounts2String(lst);
                             break;
-                        case vim.Marker.ClashProp.GridY:
+                        case vim.Marker.ClashProp.GridLine2:
                             tclashes_filter_clashes_gridy_count.Text = listCounts2String(lst);
                             break;
                     }
@@ -1499,11 +1499,11 @@ namespace BribeRo
         {
             var suggestions = new List<string>(5)
             {
-                UIClash.StatusStr(vim.Marker.Clash.NavisworksClashStatus.New),
-                UIClash.StatusStr(vim.Marker.Clash.NavisworksClashStatus.Active),
-                UIClash.StatusStr(vim.Marker.Clash.NavisworksClashStatus.Reviewed),
-                UIClash.StatusStr(vim.Marker.Clash.NavisworksClashStatus.Approved),
-                UIClash.StatusStr(vim.Marker.Clash.NavisworksClashStatus.Resolved)
+                UIClash.StatusStr(vim.Marker.Clash.NavisworksClashStatus.NEW),
+                UIClash.StatusStr(vim.Marker.Clash.NavisworksClashStatus.ACTIVE),
+                UIClash.StatusStr(vim.Marker.Clash.NavisworksClashStatus.REVIEWED),
+                UIClash.StatusStr(vim.Marker.Clash.NavisworksClashStatus.APPROVED),
+                UIClash.StatusStr(vim.Marker.Clash.NavisworksClashStatus.RESOLVED)
             };
 
             var enabled = new List<string>();
@@ -1559,7 +1559,7 @@ namespace BribeRo
 
         private void tclashes_filter_clashes_src_Click(object sender, RoutedEventArgs e)
         {
-            tclashes_filter_clashes_prop_OnClick(vim.Marker.ClashProp.Source);
+            tclashes_filter_clashes_prop_OnClick(vim.Marker.ClashProp.SourceFile);
         }
 
         private void tclashes_filter_clashes_test_Click(object sender, RoutedEventArgs e)
@@ -1569,12 +1569,12 @@ namespace BribeRo
 
         private void tclashes_filter_clashes_gridx_Click(object sender, RoutedEventArgs e)
         {
-            tclashes_filter_clashes_prop_OnClick(vim.Marker.ClashProp.GridX);
+            tclashes_filter_clashes_prop_OnClick(vim.Marker.ClashProp.GridLine1);
         }
 
         private void tclashes_filter_clashes_gridy_Click(object sender, RoutedEventArgs e)
         {
-            tclashes_filter_clashes_prop_OnClick(vim.Marker.ClashProp.GridY);
+            tclashes_filter_clashes_prop_OnClick(vim.Marker.ClashProp.GridLine2);
         }
 
         private void tclashes_filter_clashes_clear_all_Click(object sender, RoutedEventArgs e)
@@ -1948,7 +1948,7 @@ namespace BribeRo
                 };
                 foreach (var p in lstPresets)
                 {
-                    if (p.Role == vim.MarkerPreset.NodeRole.Preset)
+                    if (p.Role == vim.MarkerPreset.NodeRole.Node)
                     {
                         var stamp = new UIStamp()
                         {
@@ -2470,8 +2470,8 @@ namespace BribeRo
                         clash = clash
                     });
                     mrk.Title = m.title;
-                    mrk.StatusExtend = new vim.Marker.StatusExt(m.status, true);
-                    mrk.Priority = m.priority;
+                    mrk.StatusExtend = new vim.Marker.StatusExt((vim.Marker.StatusEnum)m.status, true);
+                    mrk.Priority = (vim.Marker.PriorityEnum)m.priority;
                     if (m.tags != null && m.tags.Count > 0)
                     {
                         mrk.Tags = m.tags;
@@ -2677,7 +2677,7 @@ namespace BribeRo
                 {
                     case vim.SyncClashesOptions.StatusREnum.CLOSED:
                         return "CLOSED";
-                    case vim.SyncClashesOptions.StatusREnum.IGNORE:
+                    case vim.SyncClashesOptions.StatusREnum.Ignore:
                         return "IGNORE";
                     case vim.SyncClashesOptions.StatusREnum.IN_PROGRESS:
                         return "IN PROGRESS";
@@ -2685,7 +2685,7 @@ namespace BribeRo
                         return "NUM";
                     case vim.SyncClashesOptions.StatusREnum.OPEN:
                         return "OPEN";
-                    case vim.SyncClashesOptions.StatusREnum.SOLVED:
+                    case vim.SyncClashesOptions.StatusREnum.Solved:
                         return "SOLVED";
                     default:
                         return "UNKNOWN";
@@ -2864,7 +2864,7 @@ namespace BribeRo
         {
             static string S(vim.SyncClashesOptions.StatusREnum R)
             {
-                if (R == vim.SyncClashesOptions.StatusREnum.IGNORE)
+                if (R == vim.SyncClashesOptions.StatusREnum.Ignore)
                 {
                     return "------";
                 }
@@ -2891,20 +2891,20 @@ namespace BribeRo
             }
             void Q(vim.SyncClashesOptions.StatusREnum R)
             {
-                var nNew = vim.SyncClashesOptions.StatusNEnum.New;
-                var nActive = vim.SyncClashesOptions.StatusNEnum.Active;
-                var nReviewed = vim.SyncClashesOptions.StatusNEnum.Reviewed;
-                var nApproved = vim.SyncClashesOptions.StatusNEnum.Approved;
-                var nResolved = vim.SyncClashesOptions.StatusNEnum.Resolved;
+                var nNew = vim.SyncClashesOptions.StatusNEnum.NEW;
+                var nActive = vim.SyncClashesOptions.StatusNEnum.ACTIVE;
+                var nReviewed = vim.SyncClashesOptions.StatusNEnum.REVIEWED;
+                var nApproved = vim.SyncClashesOptions.StatusNEnum.APPROVED;
+                var nResolved = vim.SyncClashesOptions.StatusNEnum.RESOLVED;
                 amazon.lib.Log.Write($"  {S(R)} N2R {nNew}({SR(R, nNew)}) {nActive}({SR(R, nActive)}) {nReviewed}({SR(R, nReviewed)}) {nApproved}({SR(R, nApproved)}) {nResolved}({SR(R, nResolved)})");
                 amazon.lib.Log.Write($"  {S(R)} R2N {nNew}({SN(R, nNew)}) {nActive}({SN(R, nActive)}) {nReviewed}({SN(R, nReviewed)}) {nApproved}({SN(R, nApproved)}) {nResolved}({SN(R, nResolved)})");
             }
 
             amazon.lib.Log.Write($"Sync Options");
-            Q(vim.SyncClashesOptions.StatusREnum.IGNORE);
+            Q(vim.SyncClashesOptions.StatusREnum.Ignore);
             Q(vim.SyncClashesOptions.StatusREnum.OPEN);
             Q(vim.SyncClashesOptions.StatusREnum.IN_PROGRESS);
-            Q(vim.SyncClashesOptions.StatusREnum.SOLVED);
+            Q(vim.SyncClashesOptions.StatusREnum.Solved);
             Q(vim.SyncClashesOptions.StatusREnum.CLOSED);
         }
 
@@ -2973,9 +2973,9 @@ namespace BribeRo
                                 bool needSnapshotSync = false;
                                 if (uic.loadedGUID == Guid.Empty)
                                 {
-                                    var evvirelStatus = vim.SyncClashesOptions.StatusREnum.IGNORE;
+                                    var evvirelStatus = vim.SyncClashesOptions.StatusREnum.Ignore;
                                     translateStatus(false, true, ref evvirelStatus, ref nstatus);
-                                    if (evvirelStatus != vim.SyncClashesOptions.StatusREnum.IGNORE)
+                                    if (evvirelStatus != vim.SyncClashesOptions.StatusREnum.Ignore)
                                     {
                                         needSnapshotSync = true;
                                         needClashSync = true;
@@ -3017,7 +3017,7 @@ namespace BribeRo
                                             // the translated status is not the IGNORE or NUM
                                             // sentinel and differs from the current one. Keep the
                                             // three copies in step.
-                                            if (newRStatus != vim.SyncClashesOptions.StatusREnum.IGNORE && newRStatus != rsOld ||
+                                            if (newRStatus != vim.SyncClashesOptions.StatusREnum.Ignore && newRStatus != rsOld ||
                                                 newNStatus != vim.SyncClashesOptions.StatusNEnum.NUM && newNStatus != nstatus)
                                             {
                                                 needClashSync = true;
@@ -3180,13 +3180,13 @@ namespace BribeRo
                                             {
                                                 // Case the shot has not found in the project
                                                 var log = new LogSync();
-                                                var evvirelStatus = vim.SyncClashesOptions.StatusREnum.IGNORE;
+                                                var evvirelStatus = vim.SyncClashesOptions.StatusREnum.Ignore;
                                                 // For a new issue, the clash side is treated as
                                                 // changed against an IGNORE issue, so the issue
                                                 // status comes straight from N2R. IGNORE here means
                                                 // this status is not imported.
                                                 translateStatus(false, true, ref evvirelStatus, ref nstatus);
-                                                if (evvirelStatus == vim.SyncClashesOptions.StatusREnum.IGNORE)
+                                                if (evvirelStatus == vim.SyncClashesOptions.StatusREnum.Ignore)
                                                 {
                                                     log.nStatusPrev = nstatus;
                                                     log.LogNewIgnoreWrite("SyncNewIgnore", uic.m);
@@ -3232,7 +3232,7 @@ namespace BribeRo
                                                 }
                                                 else
                                                 {
-                                                    vim.Marker.api.Add(uic.m, vim.SMarkerOperation.Src.SyncClashes);
+                                                    vim.Marker.api.Add(uic.m, vim.SMarkerOperation.Src.ClashImport);
                                                 }
 
                                                 var data = uic.m.data as vim.SMarker;
@@ -3256,7 +3256,7 @@ namespace BribeRo
                                                     }
                                                     if (comments.Count > 0)
                                                     {
-                                                        vim.Marker.api.AddComments(uic.m, comments, vim.SMarkerOperation.Src.SyncClashes, true);
+                                                        vim.Marker.api.AddComments(uic.m, comments, vim.SMarkerOperation.Src.ClashImport, true);
                                                     }
                                                 }
 
@@ -3264,7 +3264,7 @@ namespace BribeRo
                                                 if (uic.m.Status != rNewAddedSync)
                                                 {
                                                     uic.m.StatusExtend = new vim.Marker.StatusExt(rNewAddedSync, true);
-                                                    vim.Marker.api.Change(uic.m, vim.SMarkerOperation.Src.SyncClashes, true, false);
+                                                    vim.Marker.api.Change(uic.m, vim.SMarkerOperation.Src.ClashImport, true, false);
                                                 }
 
                                                 log.nStatusPrev = log.nStatusNew = nstatusor;
@@ -3325,7 +3325,7 @@ namespace BribeRo
                                                     var newNStatus = nstatus;
                                                     var newRStatus = rsOld;
                                                     translateStatus(isEvvirelStatusChanged, isNavisStatusChanged, ref newRStatus, ref newNStatus);
-                                                    if (newRStatus != vim.SyncClashesOptions.StatusREnum.IGNORE && newRStatus != rsOld)
+                                                    if (newRStatus != vim.SyncClashesOptions.StatusREnum.Ignore && newRStatus != rsOld)
                                                     {
                                                         loaded.StatusExtend = new vim.Marker.StatusExt(statusREnum2R(newRStatus), true);
                                                         needSync = true;
@@ -3363,7 +3363,7 @@ namespace BribeRo
                                                         }
                                                         if (comments.Count > 0)
                                                         {
-                                                            vim.Marker.api.AddComments(loaded, comments, vim.SMarkerOperation.Src.SyncClashes, true);
+                                                            vim.Marker.api.AddComments(loaded, comments, vim.SMarkerOperation.Src.ClashImport, true);
                                                         }
                                                     }
 
@@ -3395,8 +3395,8 @@ namespace BribeRo
                                                             // the clash status moved to something other than the
                                                             // Reviewed and Approved swap. Swapping between those
                                                             // two needs no re-test.
-                                                            if ((nstatus == vim.SyncClashesOptions.StatusNEnum.Reviewed && newNStatus != vim.SyncClashesOptions.StatusNEnum.Approved) ||
-                                                                (nstatus == vim.SyncClashesOptions.StatusNEnum.Approved && newNStatus != vim.SyncClashesOptions.StatusNEnum.Reviewed))
+                                                            if ((nstatus == vim.SyncClashesOptions.StatusNEnum.REVIEWED && newNStatus != vim.SyncClashesOptions.StatusNEnum.APPROVED) ||
+                                                                (nstatus == vim.SyncClashesOptions.StatusNEnum.APPROVED && newNStatus != vim.SyncClashesOptions.StatusNEnum.REVIEWED))
                                                             {
                                                                 if (!updateTestMap.ContainsKey(uic.m.clash.test_guid))
                                                                 {
@@ -3425,18 +3425,18 @@ namespace BribeRo
                                                         if (uic.m.snapshot != null)
                                                         {
                                                             log.updateScreenshot = true;
-                                                            vim.Marker.api.ChangeSnapshot(loaded, uic.m.snapshot.Data_original, uic.m.snapshot.Data_small, uic.m.snapshot.sub_markups_type, vim.SMarkerOperation.Src.SyncClashes, true, false);
+                                                            vim.Marker.api.ChangeSnapshot(loaded, uic.m.snapshot.Data_original, uic.m.snapshot.Data_small, uic.m.snapshot.sub_markups_type, vim.SMarkerOperation.Src.ClashImport, true, false);
                                                             addMarkup(loaded, data_small, data_original);
                                                         }
                                                         else
                                                         {
-                                                            vim.Marker.api.Change(loaded, vim.SMarkerOperation.Src.SyncClashes, true, false);
+                                                            vim.Marker.api.Change(loaded, vim.SMarkerOperation.Src.ClashImport, true, false);
                                                         }
                                                     }
                                                     else if (needSync)
                                                     {
                                                         loaded.clash = uic.m.clash;
-                                                        vim.Marker.api.Change(loaded, vim.SMarkerOperation.Src.SyncClashes, true, false);
+                                                        vim.Marker.api.Change(loaded, vim.SMarkerOperation.Src.ClashImport, true, false);
                                                         tclashes_deleteSnapshotFiles(uic.m);
                                                     }
                                                     else
@@ -3495,7 +3495,7 @@ namespace BribeRo
                                                         log.rStatusPrev = statusR2REnum(m.Status);
                                                         m.StatusExtend = new vim.Marker.StatusExt(vim.Marker.StatusEnum.Closed, true);
                                                         log.rStatusNew = statusR2REnum(m.Status);
-                                                        vim.Marker.api.Change(m, vim.SMarkerOperation.Src.SyncClashes, true, false);
+                                                        vim.Marker.api.Change(m, vim.SMarkerOperation.Src.ClashImport, true, false);
                                                         log.LogCloseWrite("SyncClose", m);
                                                     }
                                                 }
@@ -3568,13 +3568,13 @@ namespace BribeRo
                                                                 // the only change, so the issue takes the N2R
                                                                 // mapping of it.
                                                                 translateStatus(false, true, ref rsOld, ref newNStatus0);
-                                                                if (rsOld != vim.SyncClashesOptions.StatusREnum.IGNORE && rsOld != rsOld0)
+                                                                if (rsOld != vim.SyncClashesOptions.StatusREnum.Ignore && rsOld != rsOld0)
                                                                 {
                                                                     cm.StatusExtend = new vim.Marker.StatusExt(statusREnum2R(rsOld), true);
                                                                 }
 
                                                                 cm.clash = new vim.Marker.Clash(um.clash);
-                                                                vim.Marker.api.Change(cm, vim.SMarkerOperation.Src.SyncClashes, true, false);
+                                                                vim.Marker.api.Change(cm, vim.SMarkerOperation.Src.ClashImport, true, false);
 
                                                                 log.nStatusChanged = true;
                                                                 log.nStatusPrev = statusN2NEnum(cm.clash.navisworks_status);
@@ -3606,7 +3606,7 @@ namespace BribeRo
                                                         if (!vim.Marker.Clash.IsEquals(cm.clash, smClash, true))
                                                         {
                                                             cm.clash = smClash;
-                                                            vim.Marker.api.Change(cm, vim.SMarkerOperation.Src.SyncClashes, true, false);
+                                                            vim.Marker.api.Change(cm, vim.SMarkerOperation.Src.ClashImport, true, false);
                                                         }
 
                                                         var log = new LogSync();
@@ -3998,20 +3998,20 @@ namespace BribeRo
             var navisEnum = vim.SyncClashesOptions.StatusNEnum.NUM;
             switch (navis)
             {
-                case vim.Marker.Clash.NavisworksClashStatus.New:
-                    navisEnum = vim.SyncClashesOptions.StatusNEnum.New;
+                case vim.Marker.Clash.NavisworksClashStatus.NEW:
+                    navisEnum = vim.SyncClashesOptions.StatusNEnum.NEW;
                     break;
-                case vim.Marker.Clash.NavisworksClashStatus.Active:
-                    navisEnum = vim.SyncClashesOptions.StatusNEnum.Active;
+                case vim.Marker.Clash.NavisworksClashStatus.ACTIVE:
+                    navisEnum = vim.SyncClashesOptions.StatusNEnum.ACTIVE;
                     break;
-                case vim.Marker.Clash.NavisworksClashStatus.Reviewed:
-                    navisEnum = vim.SyncClashesOptions.StatusNEnum.Reviewed;
+                case vim.Marker.Clash.NavisworksClashStatus.REVIEWED:
+                    navisEnum = vim.SyncClashesOptions.StatusNEnum.REVIEWED;
                     break;
-                case vim.Marker.Clash.NavisworksClashStatus.Approved:
-                    navisEnum = vim.SyncClashesOptions.StatusNEnum.Approved;
+                case vim.Marker.Clash.NavisworksClashStatus.APPROVED:
+                    navisEnum = vim.SyncClashesOptions.StatusNEnum.APPROVED;
                     break;
-                case vim.Marker.Clash.NavisworksClashStatus.Resolved:
-                    navisEnum = vim.SyncClashesOptions.StatusNEnum.Resolved;
+                case vim.Marker.Clash.NavisworksClashStatus.RESOLVED:
+                    navisEnum = vim.SyncClashesOptions.StatusNEnum.RESOLVED;
                     break;
             }
 
@@ -4021,23 +4021,23 @@ namespace BribeRo
         private vim.Marker.Clash.NavisworksClashStatus statusNEnum2N(vim.SyncClashesOptions.StatusNEnum nenum)
         {
             // Every unmapped value, including NUM, becomes New. Callers guard NUM before calling.
-            var navis = vim.Marker.Clash.NavisworksClashStatus.New;
+            var navis = vim.Marker.Clash.NavisworksClashStatus.NEW;
             switch (nenum)
             {
-                case vim.SyncClashesOptions.StatusNEnum.New:
-                    navis = vim.Marker.Clash.NavisworksClashStatus.New;
+                case vim.SyncClashesOptions.StatusNEnum.NEW:
+                    navis = vim.Marker.Clash.NavisworksClashStatus.NEW;
                     break;
-                case vim.SyncClashesOptions.StatusNEnum.Active:
-                    navis = vim.Marker.Clash.NavisworksClashStatus.Active;
+                case vim.SyncClashesOptions.StatusNEnum.ACTIVE:
+                    navis = vim.Marker.Clash.NavisworksClashStatus.ACTIVE;
                     break;
-                case vim.SyncClashesOptions.StatusNEnum.Approved:
-                    navis = vim.Marker.Clash.NavisworksClashStatus.Approved;
+                case vim.SyncClashesOptions.StatusNEnum.APPROVED:
+                    navis = vim.Marker.Clash.NavisworksClashStatus.APPROVED;
                     break;
-                case vim.SyncClashesOptions.StatusNEnum.Reviewed:
-                    navis = vim.Marker.Clash.NavisworksClashStatus.Reviewed;
+                case vim.SyncClashesOptions.StatusNEnum.REVIEWED:
+                    navis = vim.Marker.Clash.NavisworksClashStatus.REVIEWED;
                     break;
-                case vim.SyncClashesOptions.StatusNEnum.Resolved:
-                    navis = vim.Marker.Clash.NavisworksClashStatus.Resolved;
+                case vim.SyncClashesOptions.StatusNEnum.RESOLVED:
+                    navis = vim.Marker.Clash.NavisworksClashStatus.RESOLVED;
                     break;
             }
 
@@ -4048,7 +4048,7 @@ namespace BribeRo
         {
             // Issue statuses outside the four mapped ones become IGNORE, which translateStatus
             // treats as "no issue status".
-            var evvirelEnum = vim.SyncClashesOptions.StatusREnum.IGNORE;
+            var evvirelEnum = vim.SyncClashesOptions.StatusREnum.Ignore;
 
             switch (evvirel)
             {
@@ -4059,7 +4059,7 @@ namespace BribeRo
                     evvirelEnum = vim.SyncClashesOptions.StatusREnum.IN_PROGRESS;
                     break;
                 case vim.Marker.StatusEnum.Solved:
-                    evvirelEnum = vim.SyncClashesOptions.StatusREnum.SOLVED;
+                    evvirelEnum = vim.SyncClashesOptions.StatusREnum.Solved;
                     break;
                 case vim.Marker.StatusEnum.Closed:
                     evvirelEnum = vim.SyncClashesOptions.StatusREnum.CLOSED;
@@ -4082,7 +4082,7 @@ namespace BribeRo
                 case vim.SyncClashesOptions.StatusREnum.IN_PROGRESS:
                     evvirelEnum = vim.Marker.StatusEnum.InProgress;
                     break;
-                case vim.SyncClashesOptions.StatusREnum.SOLVED:
+                case vim.SyncClashesOptions.StatusREnum.Solved:
                     evvirelEnum = vim.Marker.StatusEnum.Solved;
                     break;
                 case vim.SyncClashesOptions.StatusREnum.CLOSED:
@@ -4117,17 +4117,17 @@ namespace BribeRo
                     return;
                 }
 
-                if (navisStatus == vim.SyncClashesOptions.StatusNEnum.Reviewed ||
-                    navisStatus == vim.SyncClashesOptions.StatusNEnum.Approved ||
-                    navisStatus == vim.SyncClashesOptions.StatusNEnum.Resolved)
+                if (navisStatus == vim.SyncClashesOptions.StatusNEnum.REVIEWED ||
+                    navisStatus == vim.SyncClashesOptions.StatusNEnum.APPROVED ||
+                    navisStatus == vim.SyncClashesOptions.StatusNEnum.RESOLVED)
                 {
                     evvirelStatus = syncClashesOptions.GetN2R(evvirelStatus, navisStatus);
                     return;
                 }
 
                 var proposedNavis = syncClashesOptions.GetR2N(evvirelStatus, navisStatus);
-                if (proposedNavis == vim.SyncClashesOptions.StatusNEnum.Reviewed ||
-                    proposedNavis == vim.SyncClashesOptions.StatusNEnum.Approved)
+                if (proposedNavis == vim.SyncClashesOptions.StatusNEnum.REVIEWED ||
+                    proposedNavis == vim.SyncClashesOptions.StatusNEnum.APPROVED)
                 {
                     // The proposal is fed back as the current clash status so the mapping row for
                     // the target status is used.
@@ -4519,7 +4519,7 @@ namespace BribeRo
         {
             var markup_comment = newMarkup(m, data_small, data_original);
 
-            vim.Marker.api.Add(m, markup_comment, vim.SMarkerOperation.Src.SyncClashes);
+            vim.Marker.api.Add(m, markup_comment, vim.SMarkerOperation.Src.ClashImport);
         }
 
         private void addMarkup(vim.Marker m, byte[] data_small, byte[] data_original)
@@ -4527,7 +4527,7 @@ namespace BribeRo
             var comments = new List<vim.Marker.Comment>(1);
             comments.Add(newMarkup(m, data_small, data_original));
 
-            vim.Marker.api.AddComments(m, comments, vim.SMarkerOperation.Src.SyncClashes, true);
+            vim.Marker.api.AddComments(m, comments, vim.SMarkerOperation.Src.ClashImport, true);
         }
 
         /// <summary>
@@ -4556,7 +4556,7 @@ namespace BribeRo
                     var newNStatus = nstatus;
                     var newRStatus = rsOld;
                     translateStatus(rStatusChanged, nStatusChanged, ref newRStatus, ref newNStatus);
-                    if (newRStatus != vim.SyncClashesOptions.StatusREnum.IGNORE && newRStatus != rsOld ||
+                    if (newRStatus != vim.SyncClashesOptions.StatusREnum.Ignore && newRStatus != rsOld ||
                         newNStatus != vim.SyncClashesOptions.StatusNEnum.NUM && newNStatus != nstatus)
                     {
                         new_uiclash.IsRequiredSync = true;
@@ -4891,9 +4891,9 @@ namespace BribeRo
                         var newNStatus = statusN2NEnum(new_clash.navisworks_status);
                         if (newNStatus != vim.SyncClashesOptions.StatusNEnum.NUM)
                         {
-                            var testTolerance_evvirelStatus = vim.SyncClashesOptions.StatusREnum.IGNORE;
+                            var testTolerance_evvirelStatus = vim.SyncClashesOptions.StatusREnum.Ignore;
                             translateStatus(false, true, ref testTolerance_evvirelStatus, ref newNStatus);
-                            if (testTolerance_evvirelStatus != vim.SyncClashesOptions.StatusREnum.IGNORE)
+                            if (testTolerance_evvirelStatus != vim.SyncClashesOptions.StatusREnum.Ignore)
                             {
                                 isValid_status = false;
                             }

@@ -540,7 +540,7 @@ namespace BribeRo
                 // login successful
                 login_end(new App.ResultExt(resInfo));
             }
-            else if (resInfo.res == amazon.lib.Result.Login2faRequiredLogin)
+            else if (resInfo.res == amazon.lib.Result.Need2fa)
             {
                 // 2fa require
                 tab_login.Visibility = Visibility.Hidden;
@@ -567,8 +567,8 @@ namespace BribeRo
                 SLog.Write("Login error: {0}", resInfo.ToString());
                 // Both unreachable and malformed responses are shown as a connection problem, with
                 // a proxy hint only when a proxy is on.
-                if (res == amazon.lib.Result.ServerUnreachable ||
-                    res == amazon.lib.Result.InvalidServerResponse)
+                if (res == amazon.lib.Result.NoConnections ||
+                    res == amazon.lib.Result.InvalidResponce)
                 {
                     msg = PellaTia.Resources.Warning_ServerUnreachable;
                     if (amazon.lib.Web.ProxySettings.IsOn)
@@ -576,24 +576,24 @@ namespace BribeRo
                         msg += " " + PellaTia.Resources.PleaseCheckProxy;
                     }
                 }
-                else if (res == amazon.lib.Result.InvalidLoginOrPassword ||
-                         res == amazon.lib.Result.IncorrectLoginOrPassword)
+                else if (res == amazon.lib.Result.ERROR_BAD_LOGIN_PASSWORD ||
+                         res == amazon.lib.Result.AuthenticationFailed)
                 {
                     msg = PellaTia.Resources.Error_IncorrectLogin;
                 }
-                else if (res == amazon.lib.Result.OutdatedClient)
+                else if (res == amazon.lib.Result.VersionOutdated)
                 {
                     msg = PellaTia.Resources.InstallNewVersion;
                 }
-                else if (res == amazon.lib.Result.LocalError)
+                else if (res == amazon.lib.Result.InternalError)
                 {
                     msg = PellaTia.Resources.Error_Internal;
                 }
-                else if (res == amazon.lib.Result.RegistrationNotConfirmed)
+                else if (res == amazon.lib.Result.UserPending)
                 {
                     msg = PellaTia.Resources.Error_RegistrationNotConfirmed;
                 }
-                else if (res == amazon.lib.Result.UserHasNoLicense)
+                else if (res == amazon.lib.Result.LicenseRequired)
                 {
                     msg = PellaTia.Resources.Error_InvalidLicense;
                 }
@@ -657,7 +657,7 @@ namespace BribeRo
             if (string.IsNullOrWhiteSpace(login.Text) ||
                 string.IsNullOrWhiteSpace(password.Password))
             {
-                sing_in_onLogin(new amazon.lib.ResultInfo(amazon.lib.Result.InvalidParametrs, null, null));
+                sing_in_onLogin(new amazon.lib.ResultInfo(amazon.lib.Result.WrongParameters, null, null));
                 return;
             }
 
@@ -738,7 +738,7 @@ namespace BribeRo
         private async void b2fa_google_one_time_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             this.IsEnabled = false;
-            var (resInfo, key) = await vim.AppOp.Exec.App("Request2faOneTime", ctx => amazon.lib.RevisionControl.Request2faOneTimeAsync(ctx, login.Text, password.Password.ToCharArray(), "email"), ex => (amazon.lib.RevisionControl.ProcessAsyncExceptionInfo(ex), null));
+            var (resInfo, key) = await vim.AppOp.Exec.App("Request2faOneTime", ctx => amazon.lib.RevisionControl.Login2faOneTime(login.Text, ctx, password.Password.ToCharArray(), "email"), ex => (amazon.lib.RevisionControl.ProcessAsyncExceptionInfo(ex), null));
             if (resInfo.IsUserCancel)
             {
                 return;
@@ -1454,7 +1454,7 @@ namespace BribeRo
             SLog.Write("RequestExport.Stage: requestExportSheetOptions");
             _appCad.rpc.request("rpcRequestSheets", ExportSheetsDialog.SerializeToBytes(sheetOptions), (res, data) =>
             {
-                if (res == RPC.Result.Cancel)
+                if (res == RPC.Result.Disconnected)
                 {
                     return;
                 }

@@ -38,6 +38,8 @@ using Task = System.Threading.Tasks.Task;
 using TextBox = System.Windows.Controls.TextBox;
 using Timer = System.Timers.Timer;
 using Void = amazon.lib.Void;
+using Import = ralveto.db.Import;
+using ImportRecordType = ralveto.db.ImportRecordType;
 using Window = System.Windows.Window;
 
 namespace BribeRo
@@ -66,7 +68,7 @@ namespace BribeRo
 
             InitializeComponent();
             this.Closing += OnWindowClosing;
-            Web.OnConnectionChanged += OnConnectionChanged;
+            amazon.lib.Web.OnConnectionChanged += OnConnectionChanged;
             UserInfo.OnChange += updateSignControl;
             App.THIS.nightWindow = this;
             updateSignControl();
@@ -106,7 +108,7 @@ namespace BribeRo
                 App.THIS.nightWindow = null;
             }
 
-            Web.OnConnectionChanged -= OnConnectionChanged;
+            amazon.lib.Web.OnConnectionChanged -= OnConnectionChanged;
             UserInfo.OnChange -= updateSignControl;
             if (progressa != null)
             {
@@ -509,7 +511,7 @@ namespace BribeRo
             // The scheduler state decides which page is shown, so it is read before any list is
             // built. When Idle, the new-scheduler page replaces the task list.
             st.InitializeAsync().Wait();
-            if (st.CurrentState == SchedulerState.Idle)
+            if (st.CurrentState == SchedulerState.New)
             {
                 selectTask(null);
                 PageNewSchedulerIsActive.Visibility = Visibility.Visible;
@@ -527,7 +529,7 @@ namespace BribeRo
                 {
                     // Only Started rows are read. The 7-day cutoff is applied while iterating, not
                     // in the query.
-                    TableQuery<Import> j = db_conn.Table<Import>().Where(row => row.type == (short)ImportType.Started);
+                    SQLite.TableQuery<Import> j = db_conn.Table<Import>().Where(row => row.type == ImportRecordType.started);
                     if (j == null)
                         return ResultInfo.Ok;
                     foreach (Import i in j)
@@ -844,7 +846,7 @@ namespace BribeRo
                 var response = tmp;
                 MainThreadActions.Add(() =>
                 {
-                    if (response.status != Result.Ok)
+                    if (response.status != RPC.Result.Ok)
                     {
                         Log.Write("OptionsTask: Error launch {0}: {1} {2}", cad.import_local.cad_id, cadPath, cad.import_local.cad_file_path);
                     }
@@ -907,7 +909,7 @@ namespace BribeRo
                             launchArgs.Args = new List<string> { cad.import_local.cad_file_path };
                         }
                         break;
-                    case (int)HostApp.Id.AUTO_CAD:
+                    case (int)HostApp.Id.Autocad:
                         launchArgs.Args = new List<string> { cad.import_local.cad_file_path };
                         var acad_type = cad.import_local.export_params.file_descrip?.GetDesc("ACAD_TYPE");
                         // The ACAD_TYPE description is split on spaces into extra launch
@@ -915,7 +917,7 @@ namespace BribeRo
                         if (acad_type != null)
                             launchArgs.Args.AddRange(acad_type.Split(' '));
                         break;
-                    case (int)HostApp.Id.PLANT3D:
+                    case (int)HostApp.Id.Plant3d:
                         // If the project path description is missing, the argument is just
                         // "projectpath=".
                         string arg0 = "projectpath=" + cad.import_local.export_params.file_descrip?.GetDesc("PLAN3D_PROJECT_PATH");

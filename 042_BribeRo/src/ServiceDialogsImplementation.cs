@@ -53,7 +53,7 @@ namespace BribeRo
         await AsyncUtil.SynchronizationContextUI;
         App.OpAppExit(0);
       });
-      return (Result.SUCCESS, new PopupWithTimeoutResponse { Status = popupWithTimeoutStatus});
+      return (Result.Success, new PopupWithTimeoutResponse { Status = popupWithTimeoutStatus});
     }
 
     private void InitializeServiceGUI(ExportType schedulerPopup)
@@ -66,7 +66,8 @@ namespace BribeRo
     {
       this.InitializeServiceGUI(ExportType.SchedulerProgress);
       var scheduler = RPC.GetClient<ISchedulerService>();
-      using var m = new ProgressMediator(progress: new ProgressPresenterViewModel(), @internal: true);
+      var progress = new ProgressPresenterViewModel();
+      using var m = new ProgressMediator(progress);
       var reporter = m.CreateReporter();
       // The reporter is attached before the dialog opens, so progress events already feed the view
       // model when it shows.
@@ -74,7 +75,7 @@ namespace BribeRo
       // Returns only once the progress window closes: after the user confirms cancellation, or
       // when the RPC context is cancelled. The cancel action reuses the same reporter to name the
       // attached task.
-      await ShowProgressAssync(m.Data, taskRunInfo, context.CancellationToken, obj => { RPC.GetClient<ISchedulerService>().RequestCancelTask(to,to,context,reporter,String.Empty); });
+      await ShowProgressAssync(progress, taskRunInfo, context.CancellationToken, obj => { RPC.GetClient<ISchedulerService>().RequestCancelTask(to,to,context,reporter,String.Empty); });
       // Unlike the popup, the exit follows right after the window closes, with no delay.
       _ = Task.Run(async () =>
       {
@@ -82,7 +83,7 @@ namespace BribeRo
         await AsyncUtil.SynchronizationContextUI;
         App.OpAppExit(0);
       });
-      return (Result.SUCCESS, new Void());
+      return (Result.Success, new Void());
     }
 
     internal static async Task ShowProgressAssync(ProgressPresenterViewModel progress, TaskRunInfo taskRunInfo, System.Threading.CancellationToken cancellationToken, Action<object> cancelTaskAction)
@@ -178,11 +179,11 @@ namespace BribeRo
 
         if (confirmed is true)
         {
-          Statistic.Add(StatActionType.CancelTask, builder => builder.WithProperty("userOption", "CancelTask"));
+          amazon.lib.Statistic.Add(StatActionType.CancelTask, builder => builder.WithProperty("userOption", "CancelTask"));
           // The duration is recorded only when the user cancels; a close caused by the token
           // records nothing.
           durationStopWatch.Stop();
-          Statistic.Add(StatActionType.TaskDuration, builder =>
+          amazon.lib.Statistic.Add(StatActionType.TaskDuration, builder =>
               builder
               .WithProperty("taskType", taskRunInfo.TaskType)
               .WithProperty("taskDuration", durationStopWatch.Elapsed.TotalSeconds)
@@ -192,7 +193,7 @@ namespace BribeRo
         }
         else
         {
-          Statistic.Add(StatActionType.CancelTask, builder => builder.WithProperty("userOption", "ClosePopup"));
+          amazon.lib.Statistic.Add(StatActionType.CancelTask, builder => builder.WithProperty("userOption", "ClosePopup"));
           return;
         }
       };

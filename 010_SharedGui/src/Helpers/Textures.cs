@@ -13,6 +13,7 @@ namespace SharedGui.Helpers
             StandardTextures,
             HighResolutionTextures,
             Nothing = NoTextures, ReflectionColor = StandardTextures, ReflectionColorTransparency = HighResolutionTextures, // the names 034's import settings use
+            None = NoTextures, Original = StandardTextures, VisualMaterials = StandardTextures, BaseMaterials = HighResolutionTextures, AppearanceAssets = HighResolutionTextures, // 042's import and night tabs
         }
 
         /// <summary>

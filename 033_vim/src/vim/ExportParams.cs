@@ -2287,6 +2287,8 @@ namespace vim
             UseRevitTransparency = 2048, // the import editor's (034) "reflection colour with transparency" textures choice
             // 042's export statistics: the switch that keeps Revit's own PDF out (next free bit)
             IGNORE_REVIT_PDF = 4096,
+            // 042's textures choices: basic materials (Unreal import), the appearance assets' own textures (night export)
+            UseBasicMaterials = 8192, SaveAppearanceTextures = 16384,
         }
 
         /// <summary>

@@ -1291,6 +1291,8 @@ namespace vim
             // The scheduler's (020) names, and the source file kinds its statistics tell apart.
             RVT = Revit, AUTOCAD = Autocad, ARCHI = Archicad, NAVIS = Navisworks, eTypeUnknow = Unknown, eTypeAcad = Autocad,
             NAVIS2024 = RVTBuilder + 1, RVM5, IFC, IFC2x3, NWD, DWG, eTypeCeColl, eTypeITres, Point, eTypeRevit = Revit,
+            // hosts the share GUI's (042) night and import tabs name; no plug-in of theirs is in this tree
+            spm = Point + 1, pds, civil, accaCmd, allplan, UeUnreal, ovipsurek, ovipkondor,
 
             Undefined = -1, // no host app stored
         }

@@ -14,6 +14,7 @@ using SharedGui.CustomControls;
 using SharedGui.Helpers;
 using vim;
 using vimexp;
+using static ralveto.Utils;
 using ComboBox = System.Windows.Controls.ComboBox;
 
 namespace BribeRo.Tabs
@@ -83,7 +84,7 @@ namespace BribeRo.Tabs
         internal void Show(OptionsTabs.ShowExportArgs args, OptionsTabs.AnswerDelegate answer)
         {
             PointCloudDistance.UpdateNames();
-            var cadHostId = args.AppCad!.config.type.HostAppId();
+            var cadHostId = Converters.HostAppId(args.AppCad!.config.type);
             ExportParams = args.ExportParams!;
             Answer = answer;
             LinkedProjectNameLabel.Text = args.ExportTo;
@@ -103,14 +104,14 @@ namespace BribeRo.Tabs
             ExportAreasCheckBox.IsChecked = ExportParams.areas;
             ExportGridsCheckBox.IsChecked = ExportParams.grids;
             // Some hosts always export lines, so the box shows checked whatever was saved.
-            ExportLinesCheckBox.IsChecked = ExportParams.lines || cadHostId.IsPluginAlwaysExportLines();
+            ExportLinesCheckBox.IsChecked = ExportParams.lines || HostApp.IsPluginAlwaysExportLines(cadHostId);
             ExportModelTypeBox.SelectedIndex = (int)ExportParams.export_type;
             CurveTriangulationComboBox.SelectedIndex = (int)ExportParams.Triangulation_Quality;
             ExportPointCloudCheckBox.IsChecked = ExportParams.point_cloud;
 
             VisualSettings visualSettings = VisualSettings.GetByHost(cadHostId, ExportParams.file_descrip);
 
-            if (cadHostId.IsPluginSupportAdditionalPropertySets())
+            if (HostApp.IsPluginSupportAdditionalPropertySets(cadHostId))
             {
                 ExternalPropertySets.Clear();
 
@@ -122,7 +123,7 @@ namespace BribeRo.Tabs
                 // A stored path that is no longer in the list gives a null FirstOrDefault, so
                 // nothing is selected. With no stored path the first entry is picked, which is
                 // always the None entry.
-                var selectedPath = ExportParams.settings_dictionary.GetValueOrDefault("EXTERNAL_PROPERTY_SET");
+                ExportParams.settings_dictionary.TryGetValue("EXTERNAL_PROPERTY_SET", out var selectedPath);
                 if (selectedPath != null)
                 {
                     AdditionalPropertySetsComboBox.SelectedItem = ExternalPropertySets.FirstOrDefault(p => p.Path == selectedPath);
@@ -134,14 +135,14 @@ namespace BribeRo.Tabs
                 
             }
 
-            if (!cadHostId.IsPluginSupportExportViewSelection())
+            if (!HostApp.IsPluginSupportExportViewSelection(cadHostId))
             {
                 ViewsComboBox.Visibility = Visibility.Collapsed;
             }
 
             // Import hosts and hosts that always need a view force the 3D model on and hide its
             // checkbox. The view picker then moves left to take its place.
-            if (cadHostId.IsImportPlugin() || cadHostId.IsPluginAlwaysNeedExportViewSelection())
+            if (HostApp.IsImportPlugin(cadHostId) || HostApp.IsPluginAlwaysNeedExportViewSelection(cadHostId))
             {
                 OptionExportModel3d.IsChecked = true;
                 OptionExportModel3d.Visibility = Visibility.Collapsed;
@@ -153,7 +154,7 @@ namespace BribeRo.Tabs
                 ExportOptionsBlock.Margin = new Thickness(0,0,0,0);
             }
             
-            if (cadHostId == HostApp.Id.iAutoCAD)
+            if (cadHostId == HostApp.Id.Autocad)
             {
                 ExportTexturesCheckBox.Content = PellaTia.Resources.ImportTextures;
             }
@@ -193,7 +194,7 @@ namespace BribeRo.Tabs
                 ? 1
                 : PointCloudDistance.GetClosestDistanceIndex(ExportParams.pointCloudDistance);
             
-            if (ExportParams.LinesExportMode == LinesExportMode.True)
+            if (ExportParams.LinesExportMode == LinesExportMode.True2d)
                 LinesTrueOption.IsChecked = true;
             else
                 LinesCompatibilityOption.IsChecked = true;
@@ -312,7 +313,7 @@ namespace BribeRo.Tabs
             ExportParams.areas = ExportAreasCheckBox.IsChecked ?? false;
             ExportParams.grids = ExportGridsCheckBox.IsChecked ?? false;
             ExportParams.lines = ExportLinesCheckBox.IsChecked ?? false;
-            ExportParams.export_type = (ExportType) ExportModelTypeBox.SelectedIndex;
+            ExportParams.export_type = (vim.ExportType) ExportModelTypeBox.SelectedIndex;
             ExportParams.Triangulation_Quality = (ExportParams.TriangQual) CurveTriangulationComboBox.SelectedIndex;
             // Levels are always exported. No control on this form can turn them off.
             ExportParams.levels = true;
@@ -355,7 +356,7 @@ namespace BribeRo.Tabs
             // LinesExportMode is only kept while lines are exported. With lines off it becomes
             // null, whatever radio button is checked.
             if (ExportParams.lines)
-                ExportParams.LinesExportMode = LinesTrueOption.IsChecked == true ? LinesExportMode.True : LinesExportMode.Compatibility;
+                ExportParams.LinesExportMode = LinesTrueOption.IsChecked == true ? LinesExportMode.True2d : LinesExportMode.CompatibilityMode;
             else
                 ExportParams.LinesExportMode = null;
         }

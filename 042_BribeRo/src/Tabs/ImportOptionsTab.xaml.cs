@@ -52,7 +52,7 @@ public partial class ImportOptionsTab
                 return Units.Meter;
 
             case 2:
-                return Units.Millimeter;
+                return Units.Millimeters;
 
             default:
                 SLog.Write($"Unknown value from LinearUnitsKey : {unitsFormat}");
@@ -203,7 +203,7 @@ public partial class ImportOptionsTab
         // Hosts that always export lines show the box checked even when the parameters say
         // otherwise.
         ExportLinesCheckBox.IsChecked = _importParams.lines || HostApp.IsPluginAlwaysExportLines(host);
-        if (_importParams.LinesExportMode == LinesExportMode.Visible)
+        if (_importParams.LinesExportMode == LinesExportMode.True2d)
         {
             LinesTrueOption.IsChecked = true;
         }
@@ -224,11 +224,11 @@ public partial class ImportOptionsTab
         UnitsComboBox.SelectedIndex = _importParams.units;
 
         PointCloudBlock.Visibility = args.IsPointCloudImport ? Visibility.Visible : Visibility.Collapsed;
-        PointCloudLabel.Visibility = args.AppCadType != AppType.Ifc ? Visibility.Visible : Visibility.Collapsed;
-        IfcPointCloudCaption.Visibility = args.AppCadType == AppType.Ifc ? Visibility.Visible : Visibility.Collapsed;
+        PointCloudLabel.Visibility = args.AppCadType != AppType.ImportIFC ? Visibility.Visible : Visibility.Collapsed;
+        IfcPointCloudCaption.Visibility = args.AppCadType == AppType.ImportIFC ? Visibility.Visible : Visibility.Collapsed;
         // Stored separately from the visibility of the point-cloud block because IFC imports also
         // set point_cloud even when that block is hidden.
-        _pointCloudEnabled = args.IsPointCloudImport || args.AppCadType == AppType.Ifc;
+        _pointCloudEnabled = args.IsPointCloudImport || args.AppCadType == AppType.ImportIFC;
         PointCloudQualityComboBox.SelectedIndex = PointCloudDistance.GetClosestDistanceIndex(_importParams.pointCloudDistance);
 
         // The labels get the same minimum width when both rows are visible so that their combo
@@ -384,7 +384,7 @@ public partial class ImportOptionsTab
 
         // The lines mode is recorded only when lines are enabled; otherwise it is null.
         _importParams.LinesExportMode = _importParams.lines
-            ? (LinesTrueOption.IsChecked ?? false ? LinesExportMode.Visible : LinesExportMode.All)
+            ? (LinesTrueOption.IsChecked ?? false ? LinesExportMode.True2d : LinesExportMode.CompatibilityMode)
             : null;
     }
 

@@ -16,6 +16,9 @@ using System.Runtime.CompilerServices;
 using vim;
 using vimexp;
 using TextureNames = SharedGui.Helpers.Textures.TextureNames;
+using SharedGui.Scheduler.Windows;
+using Window = System.Windows.Window;
+using CheckBox = System.Windows.Controls.CheckBox;
 
 namespace BribeRo.Tabs
 {
@@ -33,7 +36,7 @@ namespace BribeRo.Tabs
         {
             private DorviLin.AppCadMirrorClient _appCad = null;
             public DorviLin.AppType AppType;
-            public DorviLin.AppCadMirrorClient appCad { get { return _appCad; } set { _appCad = value; AppType = value != null ? _appCad.config.type : DorviLin.AppType.invalid; } }
+            public DorviLin.AppCadMirrorClient appCad { get { return _appCad; } set { _appCad = value; AppType = value != null ? _appCad.config.type : DorviLin.AppType.Unknown; } }
             public vim.CadMergeData cadMergeData = null;
             public string exportTo;
             public vim.ImportLocalLocation night_params;
@@ -196,7 +199,7 @@ namespace BribeRo.Tabs
 
             if (ExportParams.lines)
             {
-                ExportParams.LinesExportMode = (LinesTrueOption.IsChecked ?? false) ? vim.LinesExportMode.TrueMode : vim.LinesExportMode.Compatibility;
+                ExportParams.LinesExportMode = (LinesTrueOption.IsChecked ?? false) ? vim.LinesExportMode.True2d : vim.LinesExportMode.CompatibilityMode;
             }
             else
             {
@@ -305,7 +308,7 @@ namespace BribeRo.Tabs
             }
 
             // License
-            ExportParams.night_license = (night_license_bim360.IsChecked ?? false) ? ExportParams.LicenseType.bim360 : ExportParams.LicenseType.adlm;
+            ExportParams.night_license = (night_license_bim360.IsChecked ?? false) ? ExportParams.LicenseType.BIM360 : ExportParams.LicenseType.AdLM;
 
             if (units_comboBox.Visibility == Visibility.Visible)
             {
@@ -363,7 +366,7 @@ namespace BribeRo.Tabs
             {
                 night_page_view.Visibility = Visibility.Collapsed;
             }
-            night_page_workset.Visibility = (hostAppId == HostApp.Id.navisworks) ? Visibility.Visible : Visibility.Collapsed;
+            night_page_workset.Visibility = (hostAppId == HostApp.Id.Navisworks) ? Visibility.Visible : Visibility.Collapsed;
 
             LinkedProjectNameLabel.Text = args.exportTo;
 
@@ -392,7 +395,7 @@ namespace BribeRo.Tabs
             // off.
             ExportLinesCheckBox.IsChecked = ExportParams.lines || HostApp.IsPluginAlwaysExportLines(hostAppId);
 
-            if (ExportParams.LinesExportMode == vim.LinesExportMode.TrueMode)
+            if (ExportParams.LinesExportMode == vim.LinesExportMode.True2d)
             {
                 LinesTrueOption.IsChecked = true;
             }
@@ -571,9 +574,9 @@ namespace BribeRo.Tabs
             }
 
             // License
-            night_license.Visibility = (hostAppId == vim.HostApp.Id.archicad || hostAppId == vim.HostApp.Id.allplan) ? Visibility.Visible : Visibility.Collapsed;
-            night_license_adlm.IsChecked = ExportParams.night_license == ExportParams.LicenseType.adlm;
-            night_license_bim360.IsChecked = ExportParams.night_license == ExportParams.LicenseType.bim360;
+            night_license.Visibility = (hostAppId == vim.HostApp.Id.Archicad || hostAppId == vim.HostApp.Id.allplan) ? Visibility.Visible : Visibility.Collapsed;
+            night_license_adlm.IsChecked = ExportParams.night_license == ExportParams.LicenseType.AdLM;
+            night_license_bim360.IsChecked = ExportParams.night_license == ExportParams.LicenseType.BIM360;
 
             // Hosts that always need a view selection force the 3D model on and hide its checkbox.
             // This runs after the general 3D visibility settings, so it overrides them.
@@ -648,7 +651,7 @@ namespace BribeRo.Tabs
                     {
                         ["initiator"] = "exporter" };
 
-                    Statistic.Add(StatActionType.NightOn, 0.0f, statProps);
+                    amazon.lib.Statistic.Add(StatActionType.NightOn, 0.0f, statProps);
                 }
 
                 ActualizeNightParams();

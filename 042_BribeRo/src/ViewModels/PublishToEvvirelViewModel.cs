@@ -36,11 +36,11 @@ using ralveto.DataModels;
 using vim;
 using vim.AppOp;
 using vimexp;
-using PellaTia = PellaTia.Resources;
 using Void = amazon.lib.Void;
 
 namespace BribeRo.ViewModels
 {
+    using PellaTia = PellaTia.Resources;
     /// <summary>
     /// Screen model for the publish-task list and the task editor. It switches between the list
     /// view and the workstation (editor) view, and tracks whether the open editor is adding or
@@ -72,7 +72,7 @@ namespace BribeRo.ViewModels
         /// passed to this screen.
         /// </summary>
         public TopBarViewModel TopBarVm { get; } = new TopBarViewModel(cacheClientWorker: null,
-            schedulerStateController: null);
+            stateController: null);
 
         public PublishToEvvirelViewModel(AppCadMirrorClient appCad, CacheClientWorker cacheClientWorker)
         {
@@ -119,7 +119,7 @@ namespace BribeRo.ViewModels
                     _openNewSchedulerInProgress = false;
 
                     var cadName = HostApp.GetPublicId(_appCad.config.custom_id, Converters.HostAppId(_appCad.config.type));
-                    Statistic.Add(StatActionType.SchedulerActionOpenNewScheduler,
+                    amazon.lib.Statistic.Add(StatActionType.SchedulerActionOpenNewScheduler,
                         builder => builder.WithCad(cadName));
 
                     return default;
@@ -189,7 +189,7 @@ namespace BribeRo.ViewModels
         {
             // Work-session time is counted only while the editor is shown. Switching windows from
             // the list view leaves the timer alone.
-            if (ViewMode == SharedGui.Scheduler.Data.Type.ViewType.Workstation)
+            if (ViewMode == SharedGui.Scheduler.Data.Type.ViewType.Details)
             {
                 _workSessionTimer.Pause();
             }
@@ -197,7 +197,7 @@ namespace BribeRo.ViewModels
 
         public void Activated()
         {
-            if (ViewMode == SharedGui.Scheduler.Data.Type.ViewType.Workstation)
+            if (ViewMode == SharedGui.Scheduler.Data.Type.ViewType.Details)
             {
                 _workSessionTimer.Resume();
             }
@@ -262,7 +262,7 @@ namespace BribeRo.ViewModels
         {
             if (viewModel?.IsValid() != true)
             {
-                return new ResultInfo(Result.Err_InvalidParam, null);
+                return new ResultInfo(Result.InvalidParam, null);
             }
 
             if (_currentOperationType == TaskDefinitionOperationType.Add)
@@ -276,7 +276,7 @@ namespace BribeRo.ViewModels
             var taskDiff = viewModel.GetTaskDiff();
             // An unchanged Modify sends nothing and still reports Ok, so the view returns to the
             // list. An Add is always sent, even with no edits.
-            if (taskDiff.ModifiedFields == TaskDefinitionFields.Unspecified &&
+            if (taskDiff.ModifiedFields == TaskDefinitionFields.None &&
                 _currentOperationType != TaskDefinitionOperationType.Add)
             {
                 Log.Write("Task details cannot be saved: nothing were changed.");
@@ -349,7 +349,7 @@ namespace BribeRo.ViewModels
                 return;
             }
 
-            using var project = Project.TryOpen(
+            using var project = ralveto.Project.TryOpen(
                 projectReference.FilePath,
                 projectReference.BucketName
             );
@@ -379,7 +379,7 @@ namespace BribeRo.ViewModels
 
                 _workSessionTimer.Reset();
 
-                ViewMode = SharedGui.Scheduler.Data.Type.ViewType.List;
+                ViewMode = SharedGui.Scheduler.Data.Type.ViewType.Default;
                 SchedulerTaskDetailsVm?.StopEditing();
                 UnloadSchedulerTaskDetailsVm();
             }
@@ -403,7 +403,7 @@ namespace BribeRo.ViewModels
                 return result2;
             }
 
-            ViewMode = SharedGui.Scheduler.Data.Type.ViewType.Workstation;
+            ViewMode = SharedGui.Scheduler.Data.Type.ViewType.Details;
             // The editor opens the cached definition, not the list item, so it shows the stored
             // state after any link made just above.
             var definitionFromCache = await _cacheClientWorker.TryGetTaskValueByIdAsync(task.Uuid);
@@ -426,13 +426,13 @@ namespace BribeRo.ViewModels
 
             // A run needs the workflow service app to be present; otherwise a localized error is
             // returned and nothing is queued.
-            var serviceIsRunning = ServiceClient.Singleton.FindApp(app => app.config.type == AppType.workflow) != null;
+            var serviceIsRunning = ServiceClient.Singleton.FindApp(app => app.config.type == AppType.SchedulerService) != null;
             if (!serviceIsRunning)
             {
-                return new ResultInfo(Result.Err_System_execution_error, PellaTia.Scheduler_ServiceIsNotRunningError);
+                return new ResultInfo(Result.ServiceUnavailable, PellaTia.Scheduler_ServiceIsNotRunningError);
             }
 
-            _cacheClientWorker?.Enqueue(new UpcomingTask(DateTime.Now, task), forcedRunning: true);
+            _cacheClientWorker?.Enqueue(new UpcomingTask(DateTime.Now, task), isManualRun: true);
 
             await RPC
                 .GetClient<ICacheMaster>()
@@ -529,7 +529,7 @@ namespace BribeRo.ViewModels
 
             var publicCadId = HostApp.GetPublicId(_appCad.config.custom_id, currentModel.CadId);
             // Both Navisworks app types show one shared label. Other types use their enum name.
-            var cadType = _appCad.config.type is AppType.navisworks_manage or AppType.navisworks_simulate
+            var cadType = _appCad.config.type is AppType.Navisworks or AppType.NavisworksClashes
                 ? "Navisworks"
                 : _appCad.config.type.ToString();
 
@@ -537,8 +537,8 @@ namespace BribeRo.ViewModels
 
             var dialog = tasksLinkType switch
             {
-                TasksLinkType.Migrate => GetMigrateTaskDialog(cadType, publicCadId),
-                TasksLinkType.Link => GetLinkTaskDialog(publicCadId, currentModel.ModelName),
+                TasksLinkType.LinkedToThisCad => GetMigrateTaskDialog(cadType, publicCadId),
+                TasksLinkType.LinkedToAnotherModel => GetLinkTaskDialog(publicCadId, currentModel.ModelName),
                 _ => null
             };
 
@@ -568,7 +568,7 @@ namespace BribeRo.ViewModels
             // Linking a cloud-project task needs a web connection. The error is shown here
             // directly and UserCancel is returned, so the completion handler does not show a
             // second dialog.
-            if (task.ProjectReference.IsCloud && Web.IsConnected == false)
+            if (task.ProjectReference.IsCloud && amazon.lib.Web.IsConnected == false)
             {
                 ModalDialog.ShowError(PellaTia.Scheduler_LinkTaskToCurrentModelFromPlugin_ErrorDialogTitle,
                     PellaTia.Scheduler_PublishToEvvirel_CantLinkCloudTaskToModelWhileOffline);
@@ -580,12 +580,12 @@ namespace BribeRo.ViewModels
             var currentModel = _appCad.GetCurrentModel();
             // The clone is changed by linking, and the untouched task is kept for the diff. The
             // diff then holds only the fields that linking changed.
-            var linkedTask = exportTask!.Clone();
+            var linkedTask = (ExportTask)exportTask!.Clone();
             var exportData = linkedTask.ExportData;
             if (exportData is null)
             {
                 Log.Write("Data in scheduler task is empty");
-                return new ResultInfo(Result.Err_Fail, PellaTia.Scheduler_PublishToEvvirel_DataEmpty, null);
+                return new ResultInfo(Result.Failed, PellaTia.Scheduler_PublishToEvvirel_DataEmpty, null);
             }
 
             result = await LinkModelToEvvirelProject(currentModel, task.ProjectReference, exportData, token);
@@ -619,20 +619,20 @@ namespace BribeRo.ViewModels
             var tasksLinkType = exportTask.ExportData?.GetTasksLinkType(currentModel);
             switch (tasksLinkType)
             {
-                case TasksLinkType.Migrate:
+                case TasksLinkType.LinkedToThisCad:
                 {
                     // The old CAD is taken from the task's first model before the link.
                     var oldCad = exportTask.ExportData?.Models?.FirstOrDefault()?.CadPublicId;
-                    Statistic.Add(StatActionType.SchedulerActionMigrateTask, builder =>
+                    amazon.lib.Statistic.Add(StatActionType.SchedulerActionMigrateTask, builder =>
                     {
                         builder.WithOldCad(oldCad)
                             .WithNewCad(cadName);
                     });
                     break;
                 }
-                case TasksLinkType.Link:
+                case TasksLinkType.LinkedToAnotherModel:
                 {
-                    Statistic.Add(StatActionType.SchedulerActionLinkTask, builder =>
+                    amazon.lib.Statistic.Add(StatActionType.SchedulerActionLinkTask, builder =>
                     {
                         builder.WithCad(cadName);
                     });
@@ -657,7 +657,7 @@ namespace BribeRo.ViewModels
 
             _addingTaskSource = AddingTaskSource.Import;
 
-            return await TasksImporter.ImportTaskAsync(_appCad.GetCurrentModel());
+            return await SharedGui.Scheduler.Helpers.TasksImporter.ImportTaskAsync(_appCad.GetCurrentModel());
         }
 
         /// <summary>
@@ -688,7 +688,7 @@ namespace BribeRo.ViewModels
 
             SchedulerTaskDetailsVm.StartEditing(_cacheClientWorker);
 
-            ViewMode = SharedGui.Scheduler.Data.Type.ViewType.Workstation;
+            ViewMode = SharedGui.Scheduler.Data.Type.ViewType.Details;
         }
 
         /// <summary>
@@ -747,13 +747,13 @@ namespace BribeRo.ViewModels
                     await ResultsParseAsync(
                         dialogTitle,
                         e.Exception,
-                        new ResultInfo(Result.Err_Fail, PellaTia.PleaseContactService)
+                        new ResultInfo(Result.Failed, PellaTia.PleaseContactService)
                     );
                     return;
                 }
 
                 // Logs are offered for generic failures and for thrown exceptions.
-                var viewLogs = e.Result.ResultInfo.res == Result.Err_Fail || e.Exception is not null;
+                var viewLogs = e.Result.ResultInfo.res == Result.Failed || e.Exception is not null;
                 await ResultsParseAsync(dialogTitle, e.Exception, e.Result.ResultInfo, viewLogs);
             }
 
@@ -779,7 +779,7 @@ namespace BribeRo.ViewModels
             // deleted.
             await LoadTasksAsync().ConfigureAwait(false);
 
-            if (e.Operation == TaskDefinitionOperationType.Delete && ViewMode == SharedGui.Scheduler.Data.Type.ViewType.Workstation)
+            if (e.Operation == TaskDefinitionOperationType.Delete && ViewMode == SharedGui.Scheduler.Data.Type.ViewType.Details)
             {
                 if (SchedulerTaskDetailsVm?.OriginalTask?.Uuid == e.Task.Uuid)
                 {
@@ -800,7 +800,7 @@ namespace BribeRo.ViewModels
                         SchedulerTaskDetailsVm.TaskHeaderVm.TaskName);
                     ModalDialog.ShowWarning(title, content);
 
-                    ViewMode = SharedGui.Scheduler.Data.Type.ViewType.List;
+                    ViewMode = SharedGui.Scheduler.Data.Type.ViewType.Default;
                     UnloadSchedulerTaskDetailsVm();
                 }
             }
@@ -820,7 +820,7 @@ namespace BribeRo.ViewModels
                 return;
             }
 
-            ViewMode = SharedGui.Scheduler.Data.Type.ViewType.Workstation;
+            ViewMode = SharedGui.Scheduler.Data.Type.ViewType.Details;
             _addingTaskSource = AddingTaskSource.Manual;
             _currentOperationType = TaskDefinitionOperationType.Add;
 
@@ -864,7 +864,7 @@ namespace BribeRo.ViewModels
                 SchedulerTaskDetailsVm.ExportSettingsVm.AnotherWindowUnloaded += AnotherWindow_OnUnloaded;
             }
 
-            SchedulerTaskDetailsVm.ViewMode = DetailsMode.Create;
+            SchedulerTaskDetailsVm.ViewMode = DetailsMode.Modify;
             _workSessionTimer.Start();
         }
 
@@ -888,7 +888,7 @@ namespace BribeRo.ViewModels
             }
 
             var cadName = HostApp.GetPublicId(_appCad.config.custom_id, Converters.HostAppId(_appCad.config.type));
-            Statistic.Add(StatActionType.SchedulerActionDuplicateCadTask,
+            amazon.lib.Statistic.Add(StatActionType.SchedulerActionDuplicateCadTask,
                 builder => builder.WithCad(cadName));
         }
 
@@ -897,7 +897,7 @@ namespace BribeRo.ViewModels
             var dialogTitle = PellaTia.Scheduler_SaveTasksErrorDialog_Title;
             // Validation failure with visible errors keeps the editor open and shows an error.
             // Every other outcome, including a cache failure, returns to the list.
-            if (e.IsSuccessfullyCompleted && e.Result.res == Result.Err_InvalidParam && (SchedulerTaskDetailsVm?.HasErrors ?? false))
+            if (e.IsSuccessfullyCompleted && e.Result.res == Result.InvalidParam && (SchedulerTaskDetailsVm?.HasErrors ?? false))
             {
                 await AsyncUtil.SynchronizationContextUI;
                 var content = PellaTia.Scheduler_SaveTasksErrorDialog_Message;
@@ -906,7 +906,7 @@ namespace BribeRo.ViewModels
             else
             {
                 _addingTaskSource = null;
-                ViewMode = SharedGui.Scheduler.Data.Type.ViewType.List;
+                ViewMode = SharedGui.Scheduler.Data.Type.ViewType.Default;
                 await ResultsParseAsync(dialogTitle, e.Exception, e.Result);
             }
         }
@@ -922,7 +922,7 @@ namespace BribeRo.ViewModels
             }
 
             var cadName = HostApp.GetPublicId(_appCad.config.custom_id, Converters.HostAppId(_appCad.config.type));
-            Statistic.Add(StatActionType.SchedulerActionDeleteCadTask,
+            amazon.lib.Statistic.Add(StatActionType.SchedulerActionDeleteCadTask,
                 builder => builder.WithCad(cadName));
         }
 
@@ -1003,9 +1003,9 @@ namespace BribeRo.ViewModels
                 }
             }
 
-            // Err_InstanceForProcessNotFound is also the code that makes ResultsParseAsync close
+            // ApplicationDisconected is also the code that makes ResultsParseAsync close
             // the markers window.
-            var resultInfo = new ResultInfo(Result.Err_InstanceForProcessNotFound, PellaTia.Scheduler_PublishToEvvirel_ErrorCadLostConnected);
+            var resultInfo = new ResultInfo(Result.ApplicationDisconected, PellaTia.Scheduler_PublishToEvvirel_ErrorCadLostConnected);
             Log.Write(resultInfo.info);
             return resultInfo;
         }
@@ -1023,7 +1023,7 @@ namespace BribeRo.ViewModels
             await AsyncCommandResultsParser.ParseAsync(dialogTitle, e, content, viewLogs);
 
             // A lost-CAD result closes the markers window after the message has been shown.
-            if ((content as ICollection<ResultInfo>)?.Any(r => r.res == Result.Err_InstanceForProcessNotFound) == true)
+            if ((content as ICollection<ResultInfo>)?.Any(r => r.res == Result.ApplicationDisconected) == true)
             {
                 App.THIS.markersWindow.close();
             }
@@ -1040,7 +1040,7 @@ namespace BribeRo.ViewModels
             if (!await CadLauncher.FindOrLaunchCad(rpcProvider, model.CadId, exportData.ExportParams, true))
             {
                 Log.Write($"Can't find or launch {model.CadId}");
-                return new ResultInfo(Result.Err_Fail,
+                return new ResultInfo(Result.Failed,
                     string.Format(PellaTia.Scheduler_PublishToEvvirel_CadNotFound, model.CadPublicId));
             }
 
@@ -1056,7 +1056,7 @@ namespace BribeRo.ViewModels
             if (projectItem is null)
             {
                 Log.Write("Can't get project item by reference: " + reference.Value);
-                return new ResultInfo(Result.Err_Fail,
+                return new ResultInfo(Result.Failed,
                     string.Format(PellaTia.Scheduler_PublishToEvvirel_ProjectNotFound, reference.Value));
             }
 
