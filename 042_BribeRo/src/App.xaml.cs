@@ -153,7 +153,7 @@ namespace BribeRo
                             amazon.lib.ResultInfo res = 
                                 e is UserEMailEmptyException ? new amazon.lib.ResultInfo(amazon.lib.Result.IdentificationFailed, "IdentificationFailed", e)
                                                              : new amazon.lib.ResultInfo(amazon.lib.Result.InternalError, "UnhandledException", e);
-                            ShareGUI.showError(res);
+                            ShareGUI.showError(new ResultExt(res));
                             // Send report
                             ThreadPool.QueueUserWorkItem(
                                 (_) => { try { SendReport(); } catch {  } });
@@ -432,10 +432,10 @@ namespace BribeRo
                     cmd = args[nameTokenIndex + 1];
                     if (cmd.Length > 0)
                     {
-                        if (cmd[cmd.Length - 1] == '\"')
-                            inQuotes = false;
                         if (!inQuotes && cmd[0] == '-')
                             break;
+                        if (cmd[cmd.Length - 1] == '\"')
+                            inQuotes = false;
                     }
                     if (res.Length != 0)
                         res += " ";

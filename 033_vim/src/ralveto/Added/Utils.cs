@@ -703,6 +703,8 @@ namespace ralveto
             public static LogFlag LogFlags { get; set; }
             public static bool HasLogFlags(LogFlag flags) => (LogFlags & flags) != 0;
             public static void ResetLogFlags() => LogFlags = LogFlag.None;
+            /// <summary>A crash report's text (042's App): the report followed by the settings it ran with (deployment mode, log flags).</summary>
+            public static string Response(string report) => $"{report}{Environment.NewLine}settings mode: {SettingsMode}, log flags: {LogFlags}";
 
             static string workingFolder;
             static string windowsWorkingFolder;

@@ -1,5 +1,5 @@
 // Written from its callers (020's old-task migration and restore, 042's night schedule window and
-// import scheduler): the days_of_week bits of a scheduled local import and the checks on them.
+// import scheduler): the days_of_week bits of a scheduled local import and the checks on them, and whether a CAD has its model file open.
 // Bits as 042's NightTab sets them: Sunday 0x01, Monday 0x02 ... Saturday 0x40; 0x80 marks a
 // schedule the user set (scheduling switched on).
 using System.Linq;
@@ -31,5 +31,11 @@ namespace vim
         /// <summary>The model file this import reads for the host app <paramref name="hostAppId"/>: the
         /// stored cad file path (for hosts that take several files, the ';'-joined list as stored).</summary>
         public string GetFilePath(HostApp.Id hostAppId) => cad_file_path;
+
+        /// <summary>True when the document the CAD has active (<paramref name="documentActive"/>) is this import's model file
+        /// (any of them when several are stored), compared as full paths without regard to case.</summary>
+        public bool CompareDocumentActiveWithFilePath(string documentActive, HostApp.Id hostAppId)
+            => !string.IsNullOrEmpty(documentActive) && (GetFilePath(hostAppId) ?? "").Split(System.IO.Path.PathSeparator)
+                .Any(path => path.Length > 0 && string.Equals(System.IO.Path.GetFullPath(path), System.IO.Path.GetFullPath(documentActive), System.StringComparison.OrdinalIgnoreCase));
     }
 }

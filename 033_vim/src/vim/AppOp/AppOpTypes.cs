@@ -92,6 +92,7 @@ namespace vim.AppOp
 		ProjectLoading,
 		UpdateProjectDB,
 		Uploading,
+		OldAppExit, // 042's markers window shows its bar indeterminate while this runs
 	}
 
 	/// <summary>
