@@ -53,7 +53,7 @@ public partial class AppShareGUIMaster : AppMasterClient, IDirectImportSupporter
 			public bool IsOk => resExt.IsOk;
 
 			public ResultExport(ResultExt resExt) : this(resExt, null) { }
-			public ResultExport(SwitchbackLink switchbackLink) : this(new ResultExt(Result.Ok), switchbackLink) { }
+			public ResultExport(SwitchbackLink switchbackLink) : this(new ResultExt(RPC.Result.Ok), switchbackLink) { }
 			private ResultExport(ResultExt resExt, SwitchbackLink switchbackLink)
 			{
 				this.resExt = resExt;
@@ -61,6 +61,7 @@ public partial class AppShareGUIMaster : AppMasterClient, IDirectImportSupporter
 			}
 		}
 
+#if false // repeat of ExportLink.ExecLink in AppShareGUIMaster.5.cs (the state-machine copy the link handlers call)
 		internal async Task<ResultExport> ExportLinkAsync(bool collectSwitchbackLink)
 		{
 			Log.Write("Collect cad errors for \"" + requestCad + "\"");
@@ -652,6 +653,7 @@ public partial class AppShareGUIMaster : AppMasterClient, IDirectImportSupporter
 			sceneFileName = validCad.GetModelName();
 			return true;
 		}
+#endif
 
 		/// <summary>
 		/// This is the reverse of the lookup in ExportLinkAsync: a node matches only when its id,

@@ -71,7 +71,7 @@ namespace BribeRo
                 // SchedulingNight export type.
                 bool isSchedulingExport = isSchedulingSupported && isExportNight && !isImportPlugin;
 
-                ExportType exportType = isExportNight ? ExportType.SchedulingNight : ExportType.Regular;
+                ExportType exportType = isExportNight ? ExportType.Night : ExportType.Export;
                 if (isSchedulingExport)
                 {
                     IsScheduling = true;
@@ -121,8 +121,8 @@ namespace BribeRo
                 catch (Exception e)
                 {
                     Log.WriteError(nameof(ExportRegularOrNight), e);
-                    result = new PublishPrototype.ResultExport(new ResultExt(RPC.Result.Error,
-                        new ResultInfo(Result.Viewer_FatalError, e.Message, null), e.Message));
+                    result = new PublishPrototype.ResultExport(new App.ResultExt(RPC.Result.Error,
+                        new ResultInfo(amazon.lib.Result.Exception, e.Message, null), e.Message));
                 }
                 finally
                 {
@@ -198,7 +198,7 @@ namespace BribeRo
                 await vim.AppOp.AsyncUtil.SynchronizationContextUI;
 
                 ExportLink export = new ExportLink(this, appCad);
-                ExportLink.ResultExport result = await export.Exec(true);
+                ExportLink.ResultExport result = await export.ExecLink(true);
 
                 if (!result.IsOk)
                     showError(result.resExt);
@@ -270,7 +270,7 @@ namespace BribeRo
                 await vim.AppOp.AsyncUtil.SynchronizationContextUI;
 
                 ExportLink export = new ExportLink(this, appCad);
-                ExportLink.ResultExport result = await export.Exec(false);
+                ExportLink.ResultExport result = await export.ExecLink(false);
 
                 if (!result.IsOk)
                     showError(result.resExt);
@@ -291,6 +291,7 @@ namespace BribeRo
             }
         }
 
+#if false // written for a clash export the tree does not hold (its ExportClashes handler, LockerController, SettingsClashes, the viewer's OpenViewerRpc); nothing calls it: clashes go through doExportClashes (ExportMarkersOrClashes)
         /// <summary>
         /// Exports clashes for the given project and opens the viewer on the results. Returns
         /// UpToDate when a file export found nothing new to send, CanceledByUser when the viewer
@@ -428,5 +429,6 @@ namespace BribeRo
 
             return res3;
         }
+#endif
     }
 }

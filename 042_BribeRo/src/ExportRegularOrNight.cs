@@ -30,13 +30,18 @@ namespace BribeRo
             private PositioningType? _selectedPositioningType;
             private string _selectedPositioningName;
 
-            private readonly vim.HostApp.Id _hostAppId = HostApp.Id.jbRevitAddin;
+            private readonly vim.HostApp.Id _hostAppId = HostApp.Id.Revit;
             
             private ResultExportProcess ExportResult;
             
             private CadMergeData _cadMergeData;
             private CadMergeData _ModelHierarchyData;
             private PersistentExportOptions _persistentOptions;
+
+            internal ExportRegularOrNight(AppShareGUIMaster THIS, AppCadMirrorClient appCad) : base(THIS, appCad)
+            {
+                _hostAppId = Converters.HostAppId(appCad.config.type);
+            }
 
             /// <summary>
             /// Unlike the markers export, this version checks IsDisposed, so calling it twice does
@@ -104,7 +109,7 @@ namespace BribeRo
             {
                 ExportParams exportParams = moveImportToViewerArgs.import_local.export_params;
                 int pointCloudType = -1;
-                if (appCad.config.type == AppType.Model)
+                if (appCad.config.type == AppType.ImportOBJ)
                 {
                     string ext = Path.GetExtension(moveImportToViewerArgs.import_local.cad_file_path);
                     // The extension from GetExtension carries its leading dot, so this compare
@@ -113,7 +118,7 @@ namespace BribeRo
                         pointCloudType = ralveto.Utils.PointCloud.GetType(ext);
                 }
 
-                ExportStatisticsReporter exportStatistics = new ExportStatisticsReporter(appCad, exportParams, pointCloudType, false);
+                ExportStatisticsReporter exportStatistics = new ExportStatisticsReporter(appCad.config.custom_id, appCad.config.type, exportParams, pointCloudType, false);
 
                 void reply(RPC.Result rpcRes, ResultInfo resInfo)
                 {
@@ -209,6 +214,7 @@ namespace BribeRo
             }
 
 #pragma warning restore S3776
+#if false // written for another host's file description (MsgArgCadFileDesc, JBException codes, clash-code licences); the export options are asked in Added/share2.cs
             /// <summary>
             /// Asks the CAD host for its file description and deals with its read result;
             /// initParams false skips reapplying params on the recursive retries.
@@ -324,6 +330,7 @@ namespace BribeRo
                     return new ResultExportOptions(MsgArgCloseTask.ResultClose.OK, exportParams, cadFileDescr, modelInfo);
                 }
             }
+#endif
 
             /// <summary>
             /// Calls answer with (true, false) unless a 3D export has a selection in the host, in
@@ -362,6 +369,7 @@ namespace BribeRo
                     });
             }
 #pragma warning restore S3776
+#if false // written for another host's file description (MsgArgCadFileDesc, JBException codes); the night options are asked in Added/share2.cs
             /// <summary>
             /// Night export asks nothing of the user: the params are built up front, and only OK, a
             /// name mismatch or stats already sent count as success.
@@ -401,6 +409,7 @@ namespace BribeRo
                     }
                 );
             }
+#endif
             private Task<ResultNightExport> NightExportAsync(CancellationToken cancellationToken)
             {
                 var tcs = new TaskCompletionSource<ResultNightExport>();

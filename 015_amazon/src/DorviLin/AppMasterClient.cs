@@ -256,6 +256,16 @@ namespace DorviLin
             webShareOnlineOnConnected();
         }
 
+        /// <summary>
+        /// Has the hub check the connection again: the online state it then sends every app (the
+        /// viewers show it in their status bar) carries the user signed in meanwhile.
+        /// </summary>
+        public static Task doViewerUpdateStatusBarInfo()
+        {
+            Web.sharedOnlineForceUpdateDelegate?.Invoke();
+            return Task.CompletedTask;
+        }
+
         protected void webShareOnlineOnConnected()
         {
             if (appShare == null) return;

@@ -111,6 +111,7 @@ namespace amazon.lib
 		ErrorArgument = ArgumentError, // the scheduler's task database (020)
 		DatabaseNotFound = FileNotFound,
 		Exists = AlreadyExists,
+		AlreadyDone = NothingToDo, // 042: an Excel export finalized with none started; 044: a test lock the user already holds
 		OutOfMemoryException = OutOfMemory,
 		IOException = IOError,
 		ERR_Cancel = UserCancel,

@@ -59,6 +59,7 @@ namespace ralveto
             {
                 DebugPointCloudUploader,
                 Topmost,
+                UseNewSchedulerGui,
             }
 
             public enum RegistryValue
@@ -70,6 +71,9 @@ namespace ralveto
 
             /// <summary>The GUI windows (042, 034: the project picker after sign-in) stay on top while debugging (off unless set).</summary>
             public static bool Topmost => GetFlag(RegistryFlag.Topmost, false);
+
+            /// <summary>The share GUI (042) publishes through its scheduler-aware Publish flow (off unless set).</summary>
+            public static bool UseNewSchedulerGui => GetFlag(RegistryFlag.UseNewSchedulerGui, false);
 
             public static int GetValue(RegistryValue value) => RegGetDword("Debug", value.ToString()) ?? 0;
         }

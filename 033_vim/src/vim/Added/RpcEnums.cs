@@ -8,6 +8,14 @@ namespace vim.Rpc
         Ok = 1,
         Error = 2,
         Fail = Failed, // the scheduler's (020) name
+        // the share GUI's (042) import, publish and scheduling answers
+        UserCancel = 3,
+        FatalError = 4,
+        Completed = 5,
+        ShowUp = 6,
+        Relogin = 7,
+        RESULT_OK = Ok,
+        RESULT_CANCEL = UserCancel,
     }
 
     public enum SetParentTransformStatus
