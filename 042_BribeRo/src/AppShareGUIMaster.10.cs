@@ -43,6 +43,7 @@ namespace BribeRo
 
             public enum State
             {
+                Init,
                 Update,
                 LaunchCad,
                 LoadingCad,
@@ -99,9 +100,9 @@ namespace BribeRo
 
                 // статистика по сценам
                 stat_export_params = cadScene.import_local.export_params;
-                AppType appType = IsRevitExport() ? AppType.AppRevit : appCad.config.type;
+                AppType appType = IsRevitExport() ? AppType.Revit : appCad.config.type;
                 var sceneType = -1;
-                if (appType == AppType.AppBim360)
+                if (appType == AppType.ImportOBJ)
                 {
                     var ext = System.IO.Path.GetExtension(cadScene.import_local.cad_file_path);
                     if (!string.Equals(ext, "obj", StringComparison.OrdinalIgnoreCase))
@@ -165,7 +166,7 @@ namespace BribeRo
                         }
                         else if (data == null)
                         {
-                            doEnd(Result.Ok, new ResultInfo(amazon.lib.Result.ZeroReturnData, "exporter return data == null"));
+                            doEnd(Result.Ok, new ResultInfo(amazon.lib.Result.NoData, "exporter return data == null"));
                             return;
                         }
                         else
@@ -174,7 +175,7 @@ namespace BribeRo
                             if (resultArgs.res != 0)
                             {
                                 if (exportProgress.isCancelRequest())
-                                    doEnd(Result.Ok, new ResultInfo(amazon.lib.Result.ExportUserCancel, resultArgs.error_message));
+                                    doEnd(Result.Ok, new ResultInfo(amazon.lib.Result.UserCancel, resultArgs.error_message));
                                 else
                                     doEnd(Result.Ok, new ResultInfo((amazon.lib.Result)resultArgs.res, resultArgs.error_message), resultArgs.user_message);
                                 return;
@@ -200,7 +201,7 @@ namespace BribeRo
                     ResultInfo res = TryCreateNewImportBranch(project, out moveImportToViewerArgs);
                     if (!res.IsOk)
                     {
-                        res = new ResultInfo(amazon.lib.Result.ImportErrorBranch, "Can't create Import branch");
+                        res = new ResultInfo(amazon.lib.Result.DBError, "Can't create Import branch");
                         doEnd(Result.Ok, res);
                     }
                     else
@@ -223,13 +224,13 @@ namespace BribeRo
                 }
                 else if ((DateTime.Now - startLoading) > TimeSpan.FromMinutes(timeoutLoaingCad))
                 {
-                    ResultInfo res = new ResultInfo(amazon.lib.Result.Cad_timeout, "Timeout Cad loading scene");
+                    ResultInfo res = new ResultInfo(amazon.lib.Result.Timeout, "Timeout Cad loading scene");
                     ScreenshotUtil.MakeScreenshot();
                     doEnd(Result.Ok, res);
                 }
                 else if (!appCad.IsConnected)
                 {
-                    ResultInfo res = new ResultInfo(amazon.lib.Result.Cad_timeout, "Cad ended on open scene");
+                    ResultInfo res = new ResultInfo(amazon.lib.Result.Timeout, "Cad ended on open scene");
                     doEnd(Result.Ok, res);
                 }
                 else
@@ -295,20 +296,20 @@ namespace BribeRo
 
                         project = prj;
                         project.Prj4_selectViewerRevision();
-                        project.UserProps.Open(project, disableLog: true);
+                        project.UserProps.Open(project);
                         List<Project.Cad> cads = project.Prj5_GetCadsExcludeHierarchy();
                         cadScene = cads.LastOrDefault(cad => string.Equals(cad.UUID, TaskDefinition.cad_uuid));
                         if (cadScene == null)
                         {
                             string message = Resources.SchedulerErrorSceneRemoved;
-                            doEnd(Result.Ok, new ResultInfo(amazon.lib.Result.Cad_not_found, message), message);
+                            doEnd(Result.Ok, new ResultInfo(amazon.lib.Result.NotFound, message), message);
                             return;
                         }
                         if (cadScene.import_local == null)
                         {
                             string message = string.Format(Resources.SchedulerErrorMissingParams,
                                                             cadScene.path[cadScene.path.Count - 1]);
-                            doEnd(Result.Ok, new ResultInfo(amazon.lib.Result.ExportFailed, message), message);
+                            doEnd(Result.Ok, new ResultInfo(amazon.lib.Result.Failed, message), message);
                             return;
                         }
 
@@ -318,7 +319,7 @@ namespace BribeRo
 
                         _cadMergeData.modelPersistentData = 
                             cadScene.GetModelsPersistentDataImportOnly(HostApp.IsPluginSupportSkipUnchangedModels(cadScene.GetHostAppId()))
-                            .modelPersistentData;
+                            .ModelsPersistentData;
 
                         doLaunchCad();
 
@@ -334,7 +335,7 @@ namespace BribeRo
                 if (IsEnded)
                     return;
 
-                if (Web.IsConnected == true || sec <= 0)
+                if (amazon.lib.Web.IsConnected == true || sec <= 0)
                 {
                     tryUpdate();
                     return;
@@ -375,10 +376,10 @@ namespace BribeRo
             public void Begin(ImportTaskDefine taskDefine)
             {
                 SLog.Write("TaskImport: Begin: {0}", DateTime.Now);
-                Statistic.Add(StatActionType.ActionNightImport, 0f);
+                amazon.lib.Statistic.Add(StatActionType.ActionNightImport, 0f);
 
                 TaskDefinition = taskDefine;
-                String timeoutLoadingCad = ralveto.Utils.RegGetString("Software\\Evvirel SA\\Beldelin\\CADs", "timeoutLoadingCad", true);
+                String timeoutLoadingCad = ralveto.Utils.RegGetString(ralveto.Utils.HKEY_CURRENT_USER, "Software\\Evvirel SA\\Beldelin\\CADs", "timeoutLoadingCad", true);
                 if (!String.IsNullOrEmpty(timeoutLoadingCad) && Int32.TryParse(timeoutLoadingCad, out int timeoutMinutes))
                     timeoutLoaingCad = timeoutMinutes;
                 SLog.Write("LaunchCad: {0}, timeout = {1}min", DateTime.Now, timeoutLoaingCad);
@@ -470,14 +471,14 @@ namespace BribeRo
 
                     if (resInfo.IsOk)
                     {
-                        Statistic.Add(StatActionType.ActionNightImportOk, (float)totalSeconds, timeParams);
+                        amazon.lib.Statistic.Add(StatActionType.ActionNightImportOk, (float)totalSeconds, timeParams);
                     }
                     else
                     {
                         timeParams.Add("result", resInfo.res.ToString());
                         timeParams.Add("result_info", resInfo.info);
                         timeParams.Add("user_info", user_info);
-                        Statistic.Add(StatActionType.ActionNightImportFailed, (float)totalSeconds, timeParams);
+                        amazon.lib.Statistic.Add(StatActionType.ActionNightImportFailed, (float)totalSeconds, timeParams);
                     }
                 }
                 catch (Exception ex)
@@ -491,7 +492,7 @@ namespace BribeRo
                     {
                         Import importRecord = new Import()
                         {
-                            type = ImportRecordType.ScheduledImport,
+                            type = ImportRecordType.started,
                             date = DateTime.Now,
                             bucketName = TaskDefinition.bucketName,
                             folderName = TaskDefinition.folderName,
@@ -691,7 +692,7 @@ namespace BribeRo
                             {
                                 THIS.appShare.eventOnOnline += async online =>
                                 {
-                                    var isReLoginSucceeded = await ViewerHelper.EnsureUserLoggedInAsync(string.IsNullOrEmpty(online?.email));
+                                    var isReLoginSucceeded = await SharedGui.Scheduler.Helpers.ViewerHelper.EnsureUserLoggedInAsync(string.IsNullOrEmpty(online?.email));
 
                                     if (isReLoginSucceeded)
                                         return;
@@ -705,7 +706,7 @@ namespace BribeRo
                             {
                                 if (!UserInfo.IsLoginTemporaty)
                                 {
-                                    var isMustBeLogin = await ViewerHelper.EnsureUserLoggedInAsync(false);
+                                    var isMustBeLogin = await SharedGui.Scheduler.Helpers.ViewerHelper.EnsureUserLoggedInAsync(false);
                                     if (isMustBeLogin)
                                     {
                                         var result = cacheClientWorker.CheckConnections();
@@ -724,7 +725,7 @@ namespace BribeRo
                                 }
                                 else
                                 {
-                                    await THIS.launchViewerAsync(cancelSource.Token, new ProjectReference(String.Empty));
+                                    await THIS.launchViewerAsync(cancelSource.Token, new ProjectReference(String.Empty), null);
                                     return new ResultExport(App.ResultExt.UserCancel);
                                 }
                             }
@@ -732,7 +733,7 @@ namespace BribeRo
                             break;
 
                         case State.PublishSettings:
-                            var isPointCloud = appCad.config.type == AppType.AppBim360 && 
+                            var isPointCloud = appCad.config.type == AppType.ImportOBJ && 
                                                ralveto.Utils.PointCloud.IsPointCloudExt(System.IO.Path.GetExtension(appCad.documentActive));
 
                             await ShowPublishTasks(cacheClientWorker, isPointCloud, cancelSource.Token);

@@ -90,6 +90,7 @@ public partial class AppShareGUIMaster : AppMasterClient, IDirectImportSupporter
         }
     }
 
+#if false // written for another web layer (a request wrapper with Open/SetResponseType/SendAsync, MsgWebRequest's URL and streams); nothing calls it
     private async Task PerformWebRequest(string answer_id, byte[] data, Action<byte[]> answer)
     {
         IWebRequestWrap ask_req = Web.NewRequestWrap("Agent");
@@ -186,6 +187,7 @@ public partial class AppShareGUIMaster : AppMasterClient, IDirectImportSupporter
 
         rTypetoBytes(ask_req);
     }
+#endif
 
     private async Task updateProject(ProjectReference projectReference, bool skipRevisionUpdate, bool isClashesOrMarkers,
         Action<Result, ResultInfo, ProgressAsyncInterface, Project> answer)
@@ -198,7 +200,7 @@ public partial class AppShareGUIMaster : AppMasterClient, IDirectImportSupporter
             App.THIS.markersWindow?.show_wait(() => {}, MarkersWindow.WaitMessageId.UpdateViewer);
 
             var taskData =
-                new ProgressAsync(_ =>
+                new DorviLin.RPC.ProgressAsync(_ =>
                 {
                     App.THIS.markersWindow?.show_warning(string.Empty, Resources.Status_ProjectIsBlockedByApp, true);
                     App.THIS.nightWindow?.show_warning(Resources.Status_ProjectIsBlockedByApp);
@@ -241,7 +243,7 @@ public partial class AppShareGUIMaster : AppMasterClient, IDirectImportSupporter
                         // that is neither Ok nor no changes.
                         if (!project.UpdateViewerRevizionBranch().IsOkOrNoChanges)
                         {
-                            var errorInfo = new ResultInfo(amazon.lib.Result.ErrorRevizion, "can't update viewer revision");
+                            var errorInfo = new ResultInfo(amazon.lib.Result.ErrNoViewerRevision, "can't update viewer revision");
                             Log.Write($"UpdateViewerRevizionBranch error {errorInfo}");
                             answer(Result.Ok, errorInfo, lockProgress, null);
                             return;
@@ -270,7 +272,7 @@ public partial class AppShareGUIMaster : AppMasterClient, IDirectImportSupporter
                         answer(Result.Ok, ResultInfo.Ok, lockProgress, project);
                     else
                         answer(Result.Ok,
-                            new ResultInfo(amazon.lib.Result.ErrorRevizion, "can't update viewer revision"),
+                            new ResultInfo(amazon.lib.Result.ErrNoViewerRevision, "can't update viewer revision"),
                             lockProgress,
                             null);
                 }
@@ -316,7 +318,7 @@ public partial class AppShareGUIMaster : AppMasterClient, IDirectImportSupporter
                     // Offline, a clash or marker request may use the project already on disk, as
                     // long as a file path is known. If it was cleared it needs an online update
                     // first.
-                    if (!Web.IsConnected.GetValueOrDefault() && isClashesOrMarkers &&
+                    if (!amazon.lib.Web.IsConnected.GetValueOrDefault() && isClashesOrMarkers &&
                         !string.IsNullOrEmpty(projectReference.FilePath))
                     {
                         project = RevisionControl.TryOpenProject(projectReference);
@@ -364,7 +366,7 @@ public partial class AppShareGUIMaster : AppMasterClient, IDirectImportSupporter
                         {
                             // The connection is checked again on the worker, because it can drop
                             // between queuing and running.
-                            if (!Web.IsConnected.GetValueOrDefault())
+                            if (!amazon.lib.Web.IsConnected.GetValueOrDefault())
                             {
                                 var errorInfo = new ResultInfo(amazon.lib.Result.NotConnected);
                                 Log.Write($"BribeRo: UpdateProject error {errorInfo}");
@@ -397,7 +399,7 @@ public partial class AppShareGUIMaster : AppMasterClient, IDirectImportSupporter
                             ProjectAccess access = ProjectAccess.GuestRestricted;
                             resInfoSync = RevisionControl.Try(() =>
                             {
-                                access = ClouderProjectInfo.GetAccessLevel(prjRef, ref suspended, ref archived);
+                                access = ClouderProjectInfo.GetAccessLevel(prjRef, out suspended, out archived);
 
                                 return ResultInfo.Ok;
                             }, "BribeRo:GetAccessLevel", -1, false);
@@ -434,7 +436,7 @@ public partial class AppShareGUIMaster : AppMasterClient, IDirectImportSupporter
                             // report into it.
                             cancelListener.SetParent(lockProgress, 0, 1);
                             bool changes = false;
-                            project = RevisionControl.Update(prjRef, ref resInfoSync, ref changes, -1, cancelListener);
+                            project = RevisionControl.Update(prjRef, out resInfoSync, out changes, -1, cancelListener);
                             cancelListener.SetParent(null, 0, 1);
 
                             MainThreadActions.Add(() =>

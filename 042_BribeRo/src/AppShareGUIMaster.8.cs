@@ -22,6 +22,7 @@ using DorviLin;
 using System.Windows.Controls;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Task = System.Threading.Tasks.Task;
@@ -122,8 +123,8 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
             App.THIS.markersWindow.PreviewKeyDown += MarkersWindow_OnPreviewKeyDown;
 
             var viewModel = new ImportPublishToEvvirelViewModel(cacheClientWorker,
-                                                                PathsToExternalUuids,
-                                                                ProjectReference);
+                                                                pathsToExternalUuids,
+                                                                importProjectReference);
 
             // Tasks are reloaded on every activation, so returning to the window shows changes
             // made elsewhere. These handlers are never detached, so each call to this method adds
@@ -241,7 +242,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
                         }
                         else if (UserInfo.IsLoginTemporaty)
                         {
-                            await THIS.launchViewerAsync(this.cancelSource.Token, new(string.Empty));
+                            await THIS.launchViewerAsync(this.cancelSource.Token, new(string.Empty), null);
                             return new vim.Rpc.Response
                             {
                                 Status = vim.Rpc.ResultStatus.ShowUp,
@@ -261,7 +262,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
                             // Offline login refused: the viewer is launched, as with a temporary
                             // login. Any other failure returns an error.
                             case (false, { res: App.Res.OfflineLoginNotAllowed }):
-                                await THIS.launchViewerAsync(this.cancelSource.Token, new(string.Empty));
+                                await THIS.launchViewerAsync(this.cancelSource.Token, new(string.Empty), null);
                                 return new vim.Rpc.Response
                                 {
                                     Status = vim.Rpc.ResultStatus.ShowUp,
@@ -478,7 +479,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 
         void initExportParams(out exportAccessRights access, out bool enablePositioning)
         {
-            var hostAppId = Converters.HostAppId(appCad.config.type);
+            var hostAppId = DorviLin.Converters.HostAppId(appCad.config.type);
             // Default params are created only once; later calls reuse and update the params
             // already stored on the import arguments.
             if (MoveImportToViewerArgs.import_local.export_params == null)
@@ -497,7 +498,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
             ExportBase.UpdateExportParamsFromAccess(exportParams, in access);
 
             ralveto.Project.Cad.TransformData transformData = default;
-            if (this.CadScene.TryGetTransformData(ref transformData))
+            if (this.CadScene.TryGetTransformData(out transformData))
             {
                 transformData.ToExportParams(exportParams);
             }
@@ -505,7 +506,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
             // Positioning is offered only when 3D export is allowed and the plugin for this host
             // app supports positioning.
             enablePositioning = access.enable3d &&
-                vim.HostApp.IsPluginSupportPositioning(Converters.HostAppId(appCad.config.type));
+                vim.HostApp.IsPluginSupportPositioning(DorviLin.Converters.HostAppId(appCad.config.type));
         }
 
         private void requestExportOptions(OnRequestExportOptionsFinished answer)
@@ -556,7 +557,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
         {
             // The far-scene check runs first; only a Continue result goes on to the point-cloud,
             // disk-space and open-document checks.
-            ExportBase.checkFarScene(exportParams, Project, CadScene, silentMode: false, this, (continueExport, saveParams) =>
+            ExportBase.checkFarScene(exportParams, Project, CadScene, false, this, (continueExport, saveParams) =>
             {
                 if (continueExport != CheckRes.Continue)
                 {

@@ -131,7 +131,7 @@ namespace BribeRo
                             var cads = Project.Prj5_GetCadsExcludeHierarchy(revision).Where(c => Project.IsEnableEdit(c) || Project.IsEnableCreate2d(c)).ToList();
                             var missing_paths = PathsToExternalUuids.Keys;
 
-                            Log.Write($"Going to process: \n{string.Join('\n', missing_paths)}");
+                            Log.Write($"Going to process: \n{string.Join("\n", missing_paths)}");
 
                             // Find corresponding CADs
                             foreach (string path in missing_paths)
@@ -167,7 +167,7 @@ namespace BribeRo
                                     cad.LoadSceneHierarchyImportOnly();
                                     return $"{cad.link?.root?.DisplayName} exported from {cad.import_local?.cad_file_path ?? "<null>"}";
                                 });
-                                Log.Write($"All cads: \n{string.Join('\n', msg_cads)}");
+                                Log.Write($"All cads: \n{string.Join("\n", msg_cads)}");
 
                                 return new Response { Status = ResultStatus.FatalError, Message = "Some of files could not be mapped to cads" };
                             }
@@ -503,14 +503,14 @@ namespace BribeRo
                                         doEnd(RpcResult.Ok, ResultInfo.Ok, null);
                                         return;
                                     }
-                                    uj();
+                                    doCommitSync();
                                 });
                             });
                         });
                     });
                     return;
                 }
-                uj();
+                doCommitSync();
             }
 
             private void doMoveToViewer()

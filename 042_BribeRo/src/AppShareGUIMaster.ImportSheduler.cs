@@ -60,7 +60,7 @@ public partial class AppShareGUIMaster
                         var r = dbc.Table<db.Import>().FirstOrDefault(row => row.type == ImportRecordType.marker);
                         if (r == null)
                             return new ResultInfo(Result.Fail);
-                        var resInfo = new db.Import { type = ImportRecordType.end, date = DateTime.Now, result = (int)Import.ResCode.NotLogin, result_info = ("Not login") };
+                        var resInfo = new db.Import { type = ImportRecordType.ended, date = DateTime.Now, result = (int)amazon.lib.Result.NotLogin, result_info = ("Not login") };
                         dbc.Insert(resInfo);
                             
                         return ResultInfo.Ok;
@@ -107,7 +107,7 @@ public partial class AppShareGUIMaster
                     if (importMarker.date < limitOffline)
                     {
                         Log.Write($"ImportSheduler: skip long offline period {importMarker.date} -> {limitOffline}");
-                        var resInfo = new db.Import { type = ImportRecordType.end, date = _importEnd, result = (int)Import.ResCode.TooLongInterval, result_info = ($"Skip long offline to {limitOffline}") };
+                        var resInfo = new db.Import { type = ImportRecordType.ended, date = _importEnd, result = (int)amazon.lib.Result.EOfflineCancel, result_info = ($"Skip long offline to {limitOffline}") };
                         wfDB.try_transaction_commit_retry(
                             dbc =>
                             {
@@ -331,7 +331,7 @@ public partial class AppShareGUIMaster
         {
             Log.Write($"ImportSheduler.{nameof(doBeginTask)} {DateTime.Now} -> {taskDefine.date} {taskDefine.folderName}:{taskDefine.cad_uuid}");
 
-            var started = new db.Import { type = ImportRecordType.begin, date = DateTime.Now,
+            var started = new db.Import { type = ImportRecordType.started, date = DateTime.Now,
                     folderName = taskDefine.folderName, cad_uuid = taskDefine.cad_uuid, cad_file_path = taskDefine.cad_file_path, model_name = taskDefine.modelName, project_title = taskDefine.project_title, };
             wfDB.try_transaction_commit_retry(
                 dbc =>
@@ -432,7 +432,7 @@ public partial class AppShareGUIMaster
             {
                 // The wake-up timer is set before any waiting, so the machine still wakes for the
                 // task even if this process ends.
-                Helpers.WindowsScheduler.setNextWakeup(outPeriod.date);
+                Helpers.WindowsScheduler.SetNextWakeup(outPeriod.date);
                 saveMarker();
                 TimeSpan span = outPeriod.date - _importEnd;
                 // The one extra second makes the timer fire just after the due time, so the task
@@ -561,7 +561,7 @@ public partial class AppShareGUIMaster
                             App.THIS.markersWindow.Close();
                             App.THIS.markersWindow = null;
                         }
-                        if (res_login.resInfo.res == Result._LIB_USERINFO_NO_LOGIN_ACCESS)
+                        if (res_login.resInfo.res == amazon.lib.Result.LoginTemporaryByLimit)
                         {
                             App.ShareGUI.launchViewer(new ProjectReference(String.Empty), String.Empty, (_, _) => Exec(true) );
                         }

@@ -93,16 +93,16 @@ public partial class AppShareGUIMaster : AppMasterClient, IDirectImportSupporter
             if (cancellationToken.IsCancellationRequested)
                 return;
 
-            var tcs = new TaskCompletionSource();
+            var tcs = new TaskCompletionSource<bool>();
             // Cancelling completes the same task as closing does; TrySetResult makes a second
             // completion harmless.
-            cancellationToken.Register(() => tcs.TrySetResult());
+            cancellationToken.Register(() => tcs.TrySetResult(true));
             App.THIS.markersWindow.showTab(publishToEvvirelView,
                 () =>
                 {
                     if (Application.Current.MainWindow is MarkersWindow)
                         Application.Current.MainWindow = App.THIS.MainAppWindow;
-                    tcs.TrySetResult();
+                    tcs.TrySetResult(true);
                 });
 
             await tcs.Task;
@@ -112,10 +112,10 @@ public partial class AppShareGUIMaster : AppMasterClient, IDirectImportSupporter
         private void MarkersWindow_OnDeactivated(object sender, EventArgs e)
         {
             var dlg = Application.Current.Windows.OfType<ModalDialog>().FirstOrDefault(m => m.IsHelpDialog);
-            if (dlg == null || dlg.MessageLevel == MessageLevel.none)
+            if (dlg == null || dlg.MessageLevel == default(MessageLevel))
                 return;
 
-            Statistic.Add(StatActionType.PopupHelpOpened, builder =>
+            amazon.lib.Statistic.Add(StatActionType.PopupHelpOpened, builder =>
             {
                 builder.WithProperty("popupName", dlg.MessageLevel);
             });

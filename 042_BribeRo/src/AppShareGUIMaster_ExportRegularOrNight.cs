@@ -300,7 +300,7 @@ namespace BribeRo
 
             private void requestSelectScene(DorviLin.AppType cad_app_type, string cad_id, string cad_file_path, string cad_model_name, SelectCadCallback answer)
             {
-                db.ProjectRev rev = project.GetRevision(db.ProjectBranchType.TEST, project.currentProjectRev.number);
+                ralveto.db.ProjectRev rev = project.GetRevision(ralveto.db.ProjectBranchType.Viewer, project.currentProjectRev.number);
                 List<Project.Cad> candidate_cads = project.Prj5_GetCadsExcludeHierarchy(rev);
                 // The first editable scene that was already imported from the same file and model
                 // is chosen without showing a dialog. Its import location is overwritten with the
@@ -333,7 +333,7 @@ namespace BribeRo
                     // The scene dialog is offered if there is at least one editable scene or the
                     // user may create a new 3D or 2D scene. Otherwise execution falls through to
                     // the rights check below.
-                    if (edit_cads_num > 0 || project.IsEnableCreate3d() || project.IsEnableCreate2d(null))
+                    if (edit_cads_num > 0 || project.IsEnableCreate3d() || project.IsEnableCreate2d((Project.Cad)null))
                     {
                         SceneTab.ShowArgs sceneTabShowArgs = new SceneTab.ShowArgs {
                             Project = project,
@@ -357,7 +357,7 @@ namespace BribeRo
                                 // A null scene from the dialog means the user asked for a new one.
                                 bool newCad = cad == null;
 
-                                Statistic.Add(newCad ? StatActionType.CadSceneNew : StatActionType.CadSceneOld);
+                                amazon.lib.Statistic.Add(newCad ? StatActionType.CadSceneNew : StatActionType.CadSceneOld);
 
 
                                 ResultInfo res;
@@ -400,7 +400,7 @@ namespace BribeRo
 
                 // This is reached when there are no candidate scenes, or none usable and no create
                 // rights. Without any create right the user can only renew access.
-                if (!project.IsEnableCreate3d() && !project.IsEnableCreate2d(null))
+                if (!project.IsEnableCreate3d() && !project.IsEnableCreate2d((Project.Cad)null))
                 {
                     string message = string.Format(PellaTia.Resources.Info_ExportNotEnoughRightsAnything, project.Title);
                     App.THIS.markersWindow.show_renew(message, (renew) =>
@@ -412,7 +412,7 @@ namespace BribeRo
                 {
                     // A scene is created directly, without a dialog, because nothing existing can
                     // be picked.
-                    Statistic.Add(StatActionType.CadSceneNew);
+                    amazon.lib.Statistic.Add(StatActionType.CadSceneNew);
 
                     ResultInfo resCreate = TryCreateCadScene(cad_app_type, cad_id, cad_file_path, cad_model_name, out var cad);
 
@@ -502,7 +502,7 @@ namespace BribeRo
                 cad = createCadScene(cad_app_type, cad_id, cad_file_path, model_name);
                 // The null from createCadScene is turned into an InvalidDocument result, so
                 // callers see an error instead of a missing scene.
-                return cad == null ? new ResultInfo(Result.InvalidDocument, "Can't create cad scene") : ResultInfo.Ok;
+                return cad == null ? new ResultInfo(amazon.lib.Result.DBError, "Can't create cad scene") : ResultInfo.Ok;
             }
 
             // Update the system idle timer every 30 seconds.

@@ -126,7 +126,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 			var linkingWindow = new MultiImportSceneLinkingWindow();
 			var newCad = new MappedCad(null);
 			var project = Project;
-			var projectRev = project.GetRevision(ralveto.db.ProjectBranchType.LIVE, project.currentProjectRev.number);
+			var projectRev = project.GetRevision(ralveto.db.ProjectBranchType.Viewer, project.currentProjectRev.number);
 			
 			var availableCads = project.Prj5_GetCadsExcludeHierarchy(projectRev)
 				.Where(c => project.IsEnableEdit(c) || project.IsEnableCreate2d(c))
@@ -146,7 +146,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 			
 			// The topmost flag is handed to the linking window while the markers window is hidden,
 			// then given back afterwards, so the dialog is not covered.
-			if (App.THIS.markersWindow.Topmost && Debug.Topmost)
+			if (App.THIS.markersWindow.Topmost && ralveto.Utils.Debug.Topmost)
 			{
 				App.THIS.markersWindow.Topmost = false;
 				linkingWindow.Topmost = true;
@@ -156,7 +156,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 			var result = await linkingWindow.ShowWindow(availableCads, mapping, cancellationToken);
 			App.THIS.markersWindow.Show();
 
-			if (linkingWindow.Topmost && Debug.Topmost)
+			if (linkingWindow.Topmost && ralveto.Utils.Debug.Topmost)
 			{
 				linkingWindow.Topmost = false;
 				App.THIS.markersWindow.Topmost = true;
@@ -166,7 +166,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 			// recorded only for a confirmed mapping.
 			if (result == null) return new ResultSelectScene { Status = vim.Rpc.ResultStatus.RESULT_CANCEL };
 
-			Statistic.Add(vim.StatActionType.MULTI_IMPORT_DIALOG); 
+			amazon.lib.Statistic.Add(vim.StatActionType.MULTI_IMPORT_DIALOG); 
 			
 			return new ResultSelectScene { Status = vim.Rpc.ResultStatus.RESULT_OK, MappedCads = result };
 		}
@@ -253,7 +253,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 		{
 			cad = createCadScene(cad_app_type, cad_id, cad_file_path, model_name);
 			if (cad != null) return amazon.lib.ResultInfo.Ok;
-			return new amazon.lib.ResultInfo(amazon.lib.Result.ERR_REV_API, "Can't create cad scene");
+			return new amazon.lib.ResultInfo(amazon.lib.Result.DBError, "Can't create cad scene");
 		}
 
 		private enum State

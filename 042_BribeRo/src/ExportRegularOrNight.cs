@@ -200,7 +200,7 @@ namespace BribeRo
                     UpdateExportParamsFromAccess(ep, access);
 
                     ralveto.Project.Cad.TransformData transformData = default;
-                    if (cadScene.TryGetTransformData(ref transformData))
+                    if (cadScene.TryGetTransformData(out transformData))
                         transformData.ToExportParams(ep);
 
                     // Options held by this export win over those already on the params; the

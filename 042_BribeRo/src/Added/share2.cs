@@ -2,6 +2,7 @@
 // (AppShareGUIMaster.13.cs) use, and the regular/night export's option steps (ExportRegularOrNight.cs
 // holds another host's versions of them, out of the build) shown on the markers window's tabs.
 using System;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using BribeRo.Tabs;
@@ -15,8 +16,49 @@ namespace BribeRo
         /// <summary>Set when a night request runs as a scheduled export (the plug-in supports scheduling).</summary>
         internal bool IsScheduling { get; set; }
 
+        /// <summary>Set while the app serves a request of its own (a scheduled import, a preview, an uploader session).</summary>
+        internal bool active;
+
+        /// <summary>The night import scheduler StartSchedulerIfNeeded runs; null when none runs.</summary>
+        private ImportSheduler importSheduler;
+
+        /// <summary>Finds the viewer that holds the project open (the hub names the app holding its lock, as the scheduler's connector asks); null if none.</summary>
+        internal void requestFindViewer(ralveto.ProjectReference reference, Action<AppViewerMirrorClient> answer)
+            => new Scheduler.Library.Tasks.RunContext.EvvirelConnector(null, appShare).RequestFindViewer(reference, answer);
+
+        internal Task<AppViewerMirrorClient> requestFindViewerAsync(ralveto.ProjectReference reference)
+            => new Scheduler.Library.Tasks.RunContext.EvvirelConnector(null, appShare).RequestFindViewerAsync(reference);
+
         /// <summary>The viewer's clash export to Excel (started, appended to and finalized over RPC); null when none runs.</summary>
         private ExcelExporter Exporter;
+
+        [Flags]
+        internal enum EXECUTION_STATE : uint
+        {
+            ES_SYSTEM_REQUIRED = 0x00000001,
+            ES_CONTINUOUS = 0x80000000,
+        }
+
+        [DllImport("kernel32.dll", EntryPoint = "SetThreadExecutionState")]
+        private static extern EXECUTION_STATE SetThreadExecutionStateWin32(EXECUTION_STATE esFlags);
+
+        /// <summary>Keeps Windows from sleeping while an export or a night import runs (elsewhere there is no sleep to hold off).</summary>
+        private static void SetThreadExecutionState(EXECUTION_STATE esFlags)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                SetThreadExecutionStateWin32(esFlags);
+        }
+
+        /// <summary>Opens the markers window (the window of the export, import and sign-in steps) unless it is open, titled when a title is given.</summary>
+        internal void showMarkersWindow(string title = null)
+        {
+            if (App.THIS.markersWindow == null)
+                App.THIS.markersWindow = new MarkersWindow();
+            if (title != null)
+                App.THIS.markersWindow.Title = title;
+            App.THIS.markersWindow.Show();
+            App.THIS.markersWindow.Activate();
+        }
 
         /// <summary>Shows a failed export's result on the markers window's error tab.</summary>
         internal void showError(App.ResultExt resExt)
@@ -29,7 +71,6 @@ namespace BribeRo
         {
             App.OpAppExit(exitCode);
         }
-    }
 
         internal partial class ExportRegularOrNight
         {

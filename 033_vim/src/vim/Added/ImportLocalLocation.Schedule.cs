@@ -31,5 +31,8 @@ namespace vim
         /// <summary>The model file this import reads for the host app <paramref name="hostAppId"/>: the
         /// stored cad file path (for hosts that take several files, the ';'-joined list as stored).</summary>
         public string GetFilePath(HostApp.Id hostAppId) => cad_file_path;
+
+        /// <summary>True when the day's bit is set (042's import scheduler looks for the next day to run on).</summary>
+        public bool IsDayIncluded(System.DayOfWeek day) => (days_of_week & (DAY_SUN << (int)day)) != 0;
     }
 }
