@@ -389,7 +389,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 
             // -1 means no point-cloud export type; it is replaced only for IFC-type import apps.
             var exportType = -1;
-            if (appCad.config.type == DorviLin.AppType.cadIFC)
+            if (appCad.config.type == DorviLin.AppType.ImportOBJ)
             {
                 var extension = Path.GetExtension(MoveImportToViewerArgs.import_local.cad_file_path);
                 if (!string.Equals(extension, "obj", StringComparison.OrdinalIgnoreCase))
@@ -398,7 +398,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
                 }
             }
 
-            var exportStatistics = new ExportStatisticsReporter(ImportApp, exportParams, exportType);
+            var exportStatistics = new ExportStatisticsReporter(ImportApp.config.custom_id, ImportApp.config.type, exportParams, exportType);
 
             // The project version is checked before the scene is changed, so a failed check leaves
             // the cad path and model name untouched.
