@@ -37,5 +37,7 @@ namespace vim
         public bool CompareDocumentActiveWithFilePath(string documentActive, HostApp.Id hostAppId)
             => !string.IsNullOrEmpty(documentActive) && (GetFilePath(hostAppId) ?? "").Split(System.IO.Path.PathSeparator)
                 .Any(path => path.Length > 0 && string.Equals(System.IO.Path.GetFullPath(path), System.IO.Path.GetFullPath(documentActive), System.StringComparison.OrdinalIgnoreCase));
+        /// <summary>True when the day's bit is set (042's import scheduler looks for the next day to run on).</summary>
+        public bool IsDayIncluded(System.DayOfWeek day) => (days_of_week & (DAY_SUN << (int)day)) != 0;
     }
 }
