@@ -434,17 +434,15 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 
             ImportApp.rpc.task("rpcExport", vim.ExportArgs.SerializeToBytes(exportArgs), (result, outBuffer) =>
             {
-                if (result.status != DorviLin.RPC.ResultStatus.Ok)
+                if (result != DorviLin.RPC.Result.Ok)
                 {
-                    answer(new App.ResultExt(result.status, result.message, result.error), exportParams);
+                    answer(new App.ResultExt(result), exportParams);
                     return;
                 }
 
-                // Statistics are sent and disposed only on success; on an error answer the
-                // reporter is not disposed here.
-                exportStatistics.SendStatistics(outBuffer);
-                exportStatistics.Dispose();
-                answer(new App.ResultExt(iResult: DorviLin.RPC.Result.Ok), exportParams);
+                // Statistics are reported only on success.
+                exportStatistics.ReportFinish(result, amazon.lib.ResultInfo.Ok);
+                answer(new App.ResultExt(DorviLin.RPC.Result.Ok), exportParams);
             }, progress);
 
             return;
