@@ -109,11 +109,6 @@ namespace BribeRo
 
         internal partial class ExportRegularOrNight
         {
-            internal ExportRegularOrNight(AppShareGUIMaster THIS, AppCadMirrorClient appCad) : base(THIS, appCad)
-            {
-                _hostAppId = Converters.HostAppId(appCad.config.type);
-            }
-
             /// <summary>The options step of the export type: the night settings for a night export, the export options otherwise.</summary>
             ResultExport OpenOptions(ExportType exportType, ref State state)
             {

@@ -16,19 +16,6 @@ namespace BribeRo
         /// <summary>Set when a night request runs as a scheduled export (the plug-in supports scheduling).</summary>
         internal bool IsScheduling { get; set; }
 
-        /// <summary>Set while the app serves a request of its own (a scheduled import, a preview, an uploader session).</summary>
-        internal bool active;
-
-        /// <summary>The night import scheduler StartSchedulerIfNeeded runs; null when none runs.</summary>
-        private ImportSheduler importSheduler;
-
-        /// <summary>Finds the viewer that holds the project open (the hub names the app holding its lock, as the scheduler's connector asks); null if none.</summary>
-        internal void requestFindViewer(ralveto.ProjectReference reference, Action<AppViewerMirrorClient> answer)
-            => new Scheduler.Library.Tasks.RunContext.EvvirelConnector(null, appShare).RequestFindViewer(reference, answer);
-
-        internal Task<AppViewerMirrorClient> requestFindViewerAsync(ralveto.ProjectReference reference)
-            => new Scheduler.Library.Tasks.RunContext.EvvirelConnector(null, appShare).RequestFindViewerAsync(reference);
-
         /// <summary>The viewer's clash export to Excel (started, appended to and finalized over RPC); null when none runs.</summary>
         private ExcelExporter Exporter;
 
@@ -47,17 +34,6 @@ namespace BribeRo
         {
             if (Environment.OSVersion.Platform == PlatformID.Win32NT)
                 SetThreadExecutionStateWin32(esFlags);
-        }
-
-        /// <summary>Opens the markers window (the window of the export, import and sign-in steps) unless it is open, titled when a title is given.</summary>
-        internal void showMarkersWindow(string title = null)
-        {
-            if (App.THIS.markersWindow == null)
-                App.THIS.markersWindow = new MarkersWindow();
-            if (title != null)
-                App.THIS.markersWindow.Title = title;
-            App.THIS.markersWindow.Show();
-            App.THIS.markersWindow.Activate();
         }
 
         /// <summary>Shows a failed export's result on the markers window's error tab.</summary>
