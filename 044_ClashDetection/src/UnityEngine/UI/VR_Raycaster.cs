@@ -100,8 +100,8 @@ namespace UnityEngine.UI
             }
             
             // Camera.main must exist. The ray starts at the camera and passes through the position
-            // from VR_UI5Transform.Instance.
-            var sd = VR_UI5Transform.Instance.GetMouse3dPos();
+            // from Singleton<VR_UI5Transform>.Instance.
+            var sd = Singleton<VR_UI5Transform>.Instance.GetMouse3dPos();
             var rayOrg = Camera.main.transform.position;
             Ray ray = new Ray(rayOrg, (sd - rayOrg).normalized);
 
