@@ -33,6 +33,7 @@ namespace SSet{
             var guidToNode = allNodes.ToDictionary(x => x.set.GUID, x => x);
             
             BuildHierarchy(guidToNode, topLevelParent);
+            allNodes = _nodes.SelectMany(GetEnumerationOfSelfAndChilds).ToArray();
 
             RefreshGUIDS(allNodes);
 
