@@ -108,7 +108,7 @@ namespace QR
 				eFillColor = ColorTypeEnum.black,
 				eOpacity = OpacityTypeEnum.Opacity100,
 				eStrokeColor = ColorTypeEnum.black,
-				eStrokeType = LineTypeEnum.solid,
+				eStrokeType = LineTypeEnum.Type1,
 			};
 			VectorDocumentProcessor.MarkupData singleQrBitRect = default;
 			singleQrBitShape.UpdateRenderData(ref singleQrBitRect);
@@ -149,7 +149,7 @@ namespace QR
 				eOpacity = OpacityTypeEnum.None,
 				eFillColor = ColorTypeEnum.null0,
 				eTextColor = ColorTypeEnum.black,
-				eStrokeType = LineTypeEnum.solid,
+				eStrokeType = LineTypeEnum.Type1,
 				textAlignment = textAlignment,
 				textSize = fontSizeUnits,
 				textStyle = style,
@@ -203,7 +203,7 @@ namespace QR
 				eFillColor = color,
 				eOpacity = OpacityTypeEnum.Opacity100,
 				eStrokeColor = color,
-				eStrokeType = LineTypeEnum.solid
+				eStrokeType = LineTypeEnum.Type1
 			}.GetRenderData());
 		}
 	}

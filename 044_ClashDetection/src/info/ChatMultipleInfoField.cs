@@ -79,7 +79,7 @@ namespace info
 
         public bool CanSendMessageToIssue(MarkerComponent issue)
         {
-            return MarkersHelperShared.IsEnabled(vim.Marker.OP.chats, issue.data);
+            return MarkersHelperShared.IsEnabled(vim.Marker.OP.CreateComment, issue.data);
         }
         
         public void SaveDataToContainer(MultiEditIssuesOpenData dataContainer)

@@ -270,7 +270,7 @@ namespace info
 
 		public void HandleFieldChanged(System.Collections.Generic.List<IssueChange> changes)
 		{
-			if (MarkersHelperShared.IssuesHaveChange(issues.list, Marker.Field.ProcoreId, changes))
+			if (MarkersHelperShared.IssuesHaveChange(issues.list, Marker.Field.Procore, changes))
 				RefreshData();
 		}
 

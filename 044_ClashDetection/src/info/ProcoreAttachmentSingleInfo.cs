@@ -11,13 +11,13 @@ namespace info
 		private string errorMessage;
 		private bool isWaitingToOpenUrl;
 
-		public ProcoreAttachmentSingleInfo(MarkerComponent issue) : base(issue, Marker.Field.ProcoreId, Marker.OP.eq)
+		public ProcoreAttachmentSingleInfo(MarkerComponent issue) : base(issue, Marker.Field.Procore, Marker.OP.AttachIssueToProcore)
 		{
 		}
 
 		public void HandleFieldChanged(System.Collections.Generic.List<IssueChange> changes)
 		{
-			if (MarkersHelperShared.IssueHasChange(issue, Marker.Field.ProcoreId, changes))
+			if (MarkersHelperShared.IssueHasChange(issue, Marker.Field.Procore, changes))
 			{
 				// The URL is opened only after the change comes back with the new ProcoreId,
 				// because the RFI link does not exist until then.

@@ -73,7 +73,7 @@ namespace info
 
         void IRespondToIssueFieldChange.HandleFieldChanged(System.Collections.Generic.List<IssueChange> changes)
         {
-            if (MarkersHelperShared.IssueHasChange(issue, Marker.Field.ClashArea, changes))
+            if (MarkersHelperShared.IssueHasChange(issue, Marker.Field.Clash | Marker.Field.RClash, changes))
             {
                 RefreshData();
             }

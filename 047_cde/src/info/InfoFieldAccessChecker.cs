@@ -86,8 +86,8 @@ namespace info
 
         protected override bool HasFieldAccess(MarkerComponent issue)
         {
-            return MarkersHelperShared.IsEnabled(Marker.OP.Issue_Watchers, issue.data) 
-                || MarkersHelperShared.IsEnabled(Marker.OP.Issue_IAmWatcher, issue.data);
+            return MarkersHelperShared.IsEnabled(Marker.OP.EditWatchers, issue.data) 
+                || MarkersHelperShared.IsEnabled(Marker.OP.EditIAmWathcher, issue.data);
         }
 
         bool IIssueFieldAccessChecker.HasAccess(MarkerComponent issue)

@@ -10,7 +10,7 @@ namespace info
         private bool isMultiple;
         private UserSelectableData userSelectableData;
 
-        public IssueAssigneeMultipleInfo(IssuesHolder issues, IIssueWarningsExporter exporter) : base(issues, exporter, Marker.Field.assigned, Marker.OP.OP_ASSIGNED)
+        public IssueAssigneeMultipleInfo(IssuesHolder issues, IIssueWarningsExporter exporter) : base(issues, exporter, Marker.Field.Assigned, Marker.OP.EditAssigned)
         {
         }
 

@@ -11,7 +11,7 @@ namespace info
     {
         public event System.Action OnValueEdited;
 
-        public IssueAssigneeSingleInfo(MarkerComponent issue) : base(issue, Marker.Field.Assigned, Marker.OP.UPDATE_COMMENTS)
+        public IssueAssigneeSingleInfo(MarkerComponent issue) : base(issue, Marker.Field.Assigned, Marker.OP.CreateComment)
         {
         }
 

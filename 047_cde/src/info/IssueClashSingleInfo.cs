@@ -43,7 +43,7 @@ namespace info
 
         void IRespondToIssueFieldChange.HandleFieldChanged(FieldChanges changes)
         {
-            if (MarkersHelperShared.IssueHasChange(issue, Marker.Field.ClashSubIndex, changes))
+            if (MarkersHelperShared.IssueHasChange(issue, Marker.Field.Clash | Marker.Field.RClash, changes))
             {
                 RefreshData();
             }

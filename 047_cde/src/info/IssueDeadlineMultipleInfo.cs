@@ -5,7 +5,7 @@ namespace info
 {
     public sealed class IssueDeadlineMultipleInfo : MultiIssueNullableEditInfoField<IssueInfoData.CommonInfo, IssueInfoData.DateEdit, RefNullable<DateTime>>
     {
-        public IssueDeadlineMultipleInfo(IssuesHolder issues, IIssueWarningsExporter exporter) : base(issues, exporter, Marker.Field.deadline, Marker.OP.OP_DEADLINE)
+        public IssueDeadlineMultipleInfo(IssuesHolder issues, IIssueWarningsExporter exporter) : base(issues, exporter, Marker.Field.Deadline, Marker.OP.EditDeadline)
         {
         }
 

@@ -9,7 +9,7 @@ namespace info
     public sealed class IssueDeadlineSingleInfo : SingleIssueEditInfoField<IssueInfoData.CommonInfo, IssueInfoData.DateEdit, RefNullable<DateTime>>
     {
         public IssueDeadlineSingleInfo(MarkerComponent issue) : base(issue, vim.Marker.Field.Deadline,
-            vim.Marker.OP.UPDATE_LINK)
+            vim.Marker.OP.EditDeadline)
         {
 
         }

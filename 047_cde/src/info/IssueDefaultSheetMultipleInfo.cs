@@ -11,7 +11,7 @@ namespace info
 {
     public sealed class IssueDefaultSheetMultipleInfo : MultiIssueNullableEditInfoField<IssueInfoData.CommonInfo, IssueInfoData.DefaultSheetEdit, Sheet>
     {
-        public IssueDefaultSheetMultipleInfo(IssuesHolder issues, IIssueWarningsExporter exporter) : base(issues, exporter, Marker.Field.default_sheet, Marker.OP.OP_DEFAULT_SHEET)
+        public IssueDefaultSheetMultipleInfo(IssuesHolder issues, IIssueWarningsExporter exporter) : base(issues, exporter, Marker.Field.DefaultSheet, Marker.OP.ChangeDefaultSheet)
         {
         }
 

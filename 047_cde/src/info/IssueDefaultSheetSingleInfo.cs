@@ -16,8 +16,8 @@ namespace info
 		SingleIssueEditInfoField<IssueInfoData.CommonInfo, IssueInfoData.DefaultSheetEdit, Sheet>
 	{
 		public IssueDefaultSheetSingleInfo(MarkerComponent issue) : base(issue,
-			Marker.Field.Default_Sheet,
-			Marker.OP.M_EDIT_DEFAULT_SHEET
+			Marker.Field.DefaultSheet,
+			Marker.OP.ChangeDefaultSheet
 		)
 		{ }
 

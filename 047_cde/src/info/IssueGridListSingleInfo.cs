@@ -62,7 +62,7 @@ namespace info
 		{
 			// Only a change to the grid location field rebuilds the list; other issue edits leave
 			// it as it is.
-			if (MarkersHelperShared.IssueHasChange(issue, Marker.Field.Location_Grids, changes))
+			if (MarkersHelperShared.IssueHasChange(issue, Marker.Field.Prop, changes))
 				RefreshData();
 		}
 	}

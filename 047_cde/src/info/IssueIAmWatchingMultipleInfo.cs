@@ -14,7 +14,7 @@ namespace info
         /// may watch or unwatch an issue.
         /// </summary>
         public IssueIAmWatchingMultipleInfo(IssuesHolder issues, IIssueWarningsExporter exporter)
-            : base(issues, exporter, Marker.Field.my_watch, new IssueIAmWatcherMultipleInfoAccessChecker(issues, RuntimePropertiesShared.Instance.IsChangeOperationsEnabled))
+            : base(issues, exporter, Marker.Field.Watchers, new IssueIAmWatcherMultipleInfoAccessChecker(issues, RuntimePropertiesShared.Instance.IsChangeOperationsEnabled))
         {
         }
 

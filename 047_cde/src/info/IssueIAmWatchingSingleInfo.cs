@@ -37,8 +37,8 @@ namespace info
 			{
 				EditHandler = HandleToggle,
 				isInteractable = RuntimePropertiesShared.Instance.IsChangeOperationsEnabled.Value
-					&& (MarkersHelperShared.IsEnabled(Marker.OP.B_EDIT_WATCHERS_SET_MYSELF_ONLY, marker)
-						|| MarkersHelperShared.IsEnabled(Marker.OP.C_EDIT_WATCHERS_SET_ANY, marker)),
+					&& (MarkersHelperShared.IsEnabled(Marker.OP.EditIAmWathcher, marker)
+						|| MarkersHelperShared.IsEnabled(Marker.OP.EditWatchers, marker)),
 				state = MarkersHelperShared.UserIsWatcher(marker)
 			};
 		}

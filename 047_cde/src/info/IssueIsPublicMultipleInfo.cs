@@ -10,7 +10,7 @@ namespace info
     public sealed class IssueIsPublicMultipleInfo : MultiIssueNullableEditInfoField<IssueInfoData.CommonInfo, IssueInfoData.BoolEdit, RefNullable<bool>>
     {
         public IssueIsPublicMultipleInfo(IssuesHolder issues, IIssueWarningsExporter exporter)
-            : base(issues, exporter, Marker.Field.IS_PUBLIC, Marker.OP.CREATE | Marker.OP.UPDATE)
+            : base(issues, exporter, Marker.Field.Visibility, Marker.OP.EditVisibility)
         {
         }
 

@@ -20,7 +20,7 @@ namespace info
 
 		void IRespondToIssueFieldChange.HandleFieldChanged(List<IssueChange> changes)
 		{
-			if (MarkersHelperShared.IssueHasChange(issue, Marker.Field.Public, changes))
+			if (MarkersHelperShared.IssueHasChange(issue, Marker.Field.Visibility, changes))
 				RefreshData();
 		}
 
@@ -37,7 +37,7 @@ namespace info
 			{
 				EditHandler = HandleToggle,
 				isInteractable = RuntimePropertiesShared.Instance.IsChangeOperationsEnabled.Value
-					&& MarkersHelperShared.IsEnabled(Marker.OP.D_EDIT_ACCESS, marker),
+					&& MarkersHelperShared.IsEnabled(Marker.OP.EditVisibility, marker),
 				state = MarkersHelperShared.IsPublic(marker)
 			};
 		}

@@ -55,7 +55,7 @@ namespace info
 		{
 			// Listens to the grid location field for every location type, so level, room, space
 			// and zone lists refresh only when that field changes.
-			if (MarkersHelperShared.IssueHasChange(issue, Marker.Field.Location_Grids, changes))
+			if (MarkersHelperShared.IssueHasChange(issue, Marker.Field.Prop, changes))
 				RefreshData();
 		}
 		protected sealed override IssueInfoData.ReadonlyList<string> BuildViewData()

@@ -10,7 +10,7 @@ namespace info
     public sealed class IssuePriorityMultipleInfo : MultiIssueNullableEditInfoField<IssueInfoData.Priority, IssueInfoData.PriorityEdit, RefNullable<Marker.PriorityEnum>>
     {
         public IssuePriorityMultipleInfo(IssuesHolder issues, IIssueWarningsExporter exporter)
-            : base(issues, exporter, Marker.Field.PRIORITY, Marker.OP.MANAGE_PRIORITY)
+            : base(issues, exporter, Marker.Field.Priority, Marker.OP.EditPriority)
         {
         }
 

@@ -10,7 +10,7 @@ SingleIssueEditInfoField<IssueInfoData.Priority, IssueInfoData.PriorityEdit, Ref
 	{
 		public IssuePrioritySingleEditableInfo(MarkerComponent issue) : base(issue,
 			Marker.Field.Priority,
-			Marker.OP.F_EDIT_PRIORITY
+			Marker.OP.EditPriority
 		) { }
 
 		protected override IssueInfoData.Priority BuildViewData()

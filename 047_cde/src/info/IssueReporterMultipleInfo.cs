@@ -11,7 +11,7 @@ namespace info
     public sealed class IssueReporterMultipleInfo : MultiIssueNullableEditInfoField<IssueInfoData.CommonInfo, IssueInfoData.SelectUserEdit, UserSelectableData>
     {
         public IssueReporterMultipleInfo(IssuesHolder issues, IIssueWarningsExporter exporter)
-            : base(issues, exporter, Marker.Field.MARKER_REPORTER, Marker.OP.MANAGE_REPORTER)
+            : base(issues, exporter, Marker.Field.Reporter, Marker.OP.EditReporter)
         {
         }
 

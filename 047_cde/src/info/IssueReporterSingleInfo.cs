@@ -12,7 +12,7 @@ namespace info
 	{
 		public IssueReporterSingleInfo(MarkerComponent issue) : base(issue,
 			Marker.Field.Reporter,
-			Marker.OP.H_EDIT_REPORTER
+			Marker.OP.EditReporter
 		) { }
 
 		protected override IssueInfoData.CommonInfo BuildViewData()

@@ -15,7 +15,7 @@ namespace info
         public event Action<string> OnValueEdited;
 
         public IssueStatusMultipleInfo(IssuesHolder issues, IIssueWarningsExporter exporter)
-            : base(issues, exporter, Marker.Field.STATUS, new IssueStatusMultipleInfoAccessChecker(issues, RuntimePropertiesShared.Instance.IsChangeOperationsEnabled))
+            : base(issues, exporter, Marker.Field.Status, new IssueStatusMultipleInfoAccessChecker(issues, RuntimePropertiesShared.Instance.IsChangeOperationsEnabled))
         {
         }
 

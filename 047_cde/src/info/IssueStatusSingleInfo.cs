@@ -13,7 +13,7 @@ namespace info
 		SingleIssueEditInfoField<IssueInfoData.Status, IssueInfoData.StatusEdit, string> 
 	{
 		public IssueStatusSingleInfo(MarkerComponent issue) : base(issue,
-			Marker.Field.Status_Value,
+			Marker.Field.Status | Marker.Field.CustomStatus,
 			new IssueStatusAccessChecker(issue.data)
 		)
 		{ }

@@ -14,7 +14,7 @@ namespace info
     public sealed class IssueTagsMultipleInfo : MultiIssueAddRemoveInfoField<IssueInfoData.TagsEdit, string>
     {
         public IssueTagsMultipleInfo(IssuesHolder issues, IIssueWarningsExporter exporter)
-            :base(issues, Marker.Field.TAGS, Marker.OP.EDIT_TAGS, exporter)
+            :base(issues, Marker.Field.Tags, Marker.OP.EditTags, exporter)
         {
         }
         
@@ -71,7 +71,7 @@ namespace info
 
                 allTags = allTags,
                 addAccessGranted = RuntimePropertiesShared.Instance.IsChangeOperationsEnabled.Value &&
-                    issues.list.Exists(m => MarkersHelperShared.IsEnabled(Marker.OP.EDIT_MARKER, m.data)),
+                    issues.list.Exists(m => MarkersHelperShared.IsEnabled(Marker.OP.EditTags, m.data)),
                 selected = addedValues,
 
                 OnReturn = HandleAddEditComplete,
@@ -91,7 +91,7 @@ namespace info
 
                 allTags = GetAllTagsForEditor(),
                 addAccessGranted = RuntimePropertiesShared.Instance.IsChangeOperationsEnabled.Value &&
-                    issues.list.Exists(m => MarkersHelperShared.IsEnabled(Marker.OP.EDIT_MARKER, m.data)),
+                    issues.list.Exists(m => MarkersHelperShared.IsEnabled(Marker.OP.EditTags, m.data)),
                 forceHideAddButton = true,
                 selected = removedValues,
 

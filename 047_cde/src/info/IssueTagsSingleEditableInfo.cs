@@ -14,7 +14,7 @@ namespace info
 	{
 		public IssueTagsSingleEditableInfo(MarkerComponent issue) : base(issue,
 			Marker.Field.Tags,
-			Marker.OP.G_EDIT_TAGS
+			Marker.OP.EditTags
 		) { }
 
 		/// <summary>
@@ -53,7 +53,7 @@ namespace info
 			return new IssueInfoData.TagsEdit()
 			{
 				addAccessGranted = RuntimePropertiesShared.Instance.IsChangeOperationsEnabled.Value
-					&& MarkersHelperShared.IsEnabled(Marker.OP.A_EDIT_TAGS_SET_ADD_NEW_TAGS),
+					&& MarkersHelperShared.IsEnabled(Marker.OP.ManageIssueTagsAcrossProject),
 				allTags = allTags,
 				selected = tagsSelected,
 				OnReturn = HandleEditComplete,

@@ -11,7 +11,7 @@ namespace info
 		private const int MaxIssueTitleLength = 255;
 
 		public IssueTitleMultipleInfo(IssuesHolder issues, IIssueWarningsExporter exporter) : 
-			base(issues, exporter, Marker.Field.TITLE, Marker.OP.NEW_MARKER_TITLE)
+			base(issues, exporter, Marker.Field.Title, Marker.OP.EditTitle)
 		{
 		}
 

@@ -13,7 +13,7 @@ SingleIssueEditInfoField<IssueInfoData.CommonInfo, IssueInfoData.TitleEdit, stri
 	{
 		public IssueTitleSingleInfo(MarkerComponent issue) : base(issue,
 			Marker.Field.Title,
-			Marker.OP.E_EDIT_TITLE_VALUE
+			Marker.OP.EditTitle
 		){}
 
 		private const int MaxIssueTitleLength = 255;

@@ -25,7 +25,7 @@ namespace info
         private Dictionary<MarkerComponent, string> newStatusPerIssue = new Dictionary<MarkerComponent, string>();
 
         public IssueTypeMultipleInfo(IssuesHolder issues, IIssueWarningsExporter exporter) : 
-            base(issues, exporter, vim.Marker.Field.CUSTOM_TYPE, 
+            base(issues, exporter, vim.Marker.Field.CustomType, 
                 new IssueTypeMultipleInfoAccessChecker(issues, RuntimePropertiesShared.Instance.IsChangeOperationsEnabled))
         {
             

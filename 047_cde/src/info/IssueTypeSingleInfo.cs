@@ -10,7 +10,7 @@ namespace info
 	{
 		public event Action<string> OnValueEdited;
 		public IssueTypeSingleInfo(MarkerComponent issue) : base(issue,
-			Marker.Field.Type_Id,
+			Marker.Field.CustomType,
 			new IssueTypeAccessChecker(issue.data)
 		)
 		{ }

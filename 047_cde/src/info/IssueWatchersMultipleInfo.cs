@@ -20,7 +20,7 @@ namespace info
         /// <param name="issues">List of issues for which to calculate watchers</param>
         /// <param name="exporter">Exports warnings if this field is inherited</param>
         public IssueWatchersMultipleInfo(IssuesHolder issues, IIssueWarningsExporter exporter)
-            : base(issues, Marker.Field.Watchers, Marker.OP.Issue_Watchers, exporter)
+            : base(issues, Marker.Field.Watchers, Marker.OP.EditWatchers, exporter)
         {
         }
 

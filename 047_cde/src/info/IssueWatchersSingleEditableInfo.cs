@@ -12,7 +12,7 @@ namespace info
 	{
 		public IssueWatchersSingleEditableInfo(MarkerComponent issue) : base(issue,
 			Marker.Field.Watchers,
-			Marker.OP.C_EDIT_WATCHERS_SET_ANY
+			Marker.OP.EditWatchers
 		) { }
 
 		private bool isExpanded;

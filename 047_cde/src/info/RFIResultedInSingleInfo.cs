@@ -17,7 +17,7 @@ namespace info
 		/// </summary>
 		public void HandleFieldChanged(List<IssueChange> changes)
 		{
-			if (MarkersHelperShared.IssueHasChange(issue, vim.Marker.Field.Procore_Rfi_Info, changes))
+			if (MarkersHelperShared.IssueHasChange(issue, vim.Marker.Field.Procore, changes))
 				RefreshData();
 		}
 

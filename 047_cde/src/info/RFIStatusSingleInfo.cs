@@ -14,7 +14,7 @@ namespace info
 		}
 		void IRespondToIssueFieldChange.HandleFieldChanged(List<IssueChange> changes)
 		{
-			if (MarkersHelperShared.IssueHasChange(issue, vim.Marker.Field.Procore_Rfi_Info, changes))
+			if (MarkersHelperShared.IssueHasChange(issue, vim.Marker.Field.Procore, changes))
 				RefreshData();
 		}
 

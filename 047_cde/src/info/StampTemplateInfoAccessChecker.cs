@@ -9,6 +9,6 @@ public sealed class StampTemplateInfoAccessChecker : IAccessChecker
     bool IAccessChecker.HasAccess()
     {
         return RuntimePropertiesShared.Instance.IsChangeOperationsEnabled.Value
-               && vim.Marker.api.IsEnable(null, vim.Marker.OP.system_modify_StampPreset);
+               && vim.Marker.api.IsEnable(null, vim.Marker.OP.ManageIssuePreset);
     }
 }
