@@ -60,7 +60,7 @@ public static class IssueChatHelper
             // one text message for all other changed fields.
             if (cmnt is Marker.DiffComment withCdeLinks)
             {
-                if ((withCdeLinks.Fields & Marker.Field.cde_links) != 0)
+                if ((withCdeLinks.Fields & Marker.Field.CDELinks) != 0)
                 {
                     var fieldBeforeChanges = withCdeLinks.Prev.cde_links;
                     var fieldAfterChanges = withCdeLinks.New.cde_links;
@@ -85,7 +85,7 @@ public static class IssueChatHelper
 
                 //cde_links обработан, но в DiffComment также были старые поля, которые тоже нужно отобразить
 
-                if ((withCdeLinks.Fields & ~Marker.Field.cde_links) != 0)
+                if ((withCdeLinks.Fields & ~Marker.Field.CDELinks) != 0)
                 {
                     using var _ = UnityEngine.Pool.CollectionPool<List<string>, string>.Get(out var renderedFields);
                     withCdeLinks.GetMobileTexts(renderedFields);

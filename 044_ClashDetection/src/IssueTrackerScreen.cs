@@ -586,7 +586,7 @@ public class IssueTrackerScreen : MonoBehaviour, IToggleConsumer, IConsumer
         // Without a loaded scene a stored camera is ignored, so camera and map modes stay off.
         bool has3dPosition = sceneLoaded && mc.selectedData.Camera != null;
         bool isCreatedOnSheet = MarkersHelperShared.IsMarkerCreatedOnSheet(mc.selectedData);
-        bool canUse3dMode = MarkersHelperShared.IsEnabled(Marker.OP.Issue_Camera_Set, mc.selectedData);
+        bool canUse3dMode = MarkersHelperShared.IsEnabled(Marker.OP.ChangeCamera, mc.selectedData);
         // Add 3D is offered only for sheet-created issues that lack a 3D position and allow
         // setting the camera, with a scene loaded.
         issueModes.ActivateAdd3dButton(sceneLoaded && canUse3dMode && isCreatedOnSheet && !has3dPosition);

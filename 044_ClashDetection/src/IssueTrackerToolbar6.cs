@@ -366,7 +366,7 @@ public class IssueTrackerToolbar6 : MonoBehaviour, IToggleConsumer, IConsumer
 		dropdownMenuBuilder.IncreaseGroup();
 		dropdownMenuBuilder.Add(UserText.IssueTracker_Toolbar_ManageTags, false, editTagsButtonInteractableFlags.Value, ManageTagsClickedHandler);
 		dropdownMenuBuilder.Add(UserText.IssueTracker_Toolbar_ManageStamps, false, manageStampsButtonInteractableFlags.Value, ManageStampsClickedHandler);
-		if (LoadedProject.Instance.Params.isWorkflowEnabled && LoadedProject.IsProjectOperationEnabled(Marker.OP.OP_MARKER_WORKFLOW))
+		if (LoadedProject.Instance.Params.isWorkflowEnabled && LoadedProject.IsProjectOperationEnabled(Marker.OP.ManageIssueWorkflows))
 		{
 			// This entry is always passed as interactable. Its only condition is the workflow
 			// check above it, and it is not tied to isButtonsStateActive.

@@ -161,21 +161,21 @@ public class MarkerElement6 : ui6.IDrawableCustomHeight, ui6.IFilterable, ui6.IH
             !LoadedProject.AllChangeOperationsDisabled() &&
             //менять приоритет, тип, статус, теги
             (
-                MarkersHelperShared.IsEnabled(vim.Marker.OP.change_state, m) ||
-                MarkersHelperShared.IsEnabled(vim.Marker.OP.change_type, m) ||
+                MarkersHelperShared.IsEnabled(vim.Marker.OP.EditStatus, m) ||
+                MarkersHelperShared.IsEnabled(vim.Marker.OP.EditCustomType, m) ||
                 MarkersHelperShared.IsEnabled(vim.Marker.OP.export, m) ||
-                MarkersHelperShared.IsEnabled(vim.Marker.OP.change_assignee, m) ||
+                MarkersHelperShared.IsEnabled(vim.Marker.OP.EditAssigned, m) ||
                 MarkersHelperShared.CanChangeSomePriority(m) ||
                 MarkersHelperShared.IsEnabled(vim.Marker.OP.change_milestone_or_points, m) ||
-                MarkersHelperShared.IsEnabled(vim.Marker.OP.change_tags, m) ||
-                MarkersHelperShared.IsEnabled(vim.Marker.OP.change_due, m) 
+                MarkersHelperShared.IsEnabled(vim.Marker.OP.EditTags, m) ||
+                MarkersHelperShared.IsEnabled(vim.Marker.OP.EditDeadline, m) 
             );
 
     }
 
     bool CanDelete()
     {
-        return MarkersHelperShared.IsEnabled(vim.Marker.OP.remove, markerComponent.data);
+        return MarkersHelperShared.IsEnabled(vim.Marker.OP.DeleteMarker, markerComponent.data);
     }
 
     /// <summary>
@@ -185,7 +185,7 @@ public class MarkerElement6 : ui6.IDrawableCustomHeight, ui6.IFilterable, ui6.IH
     {
         return 
             MarkersHelperShared.CanChangeLocationTagOnIssue(markerComponent.data) &&
-            MarkersHelperShared.IsEnabled(vim.Marker.OP.change_camera_params, markerComponent.data);
+            MarkersHelperShared.IsEnabled(vim.Marker.OP.ChangeCamera, markerComponent.data);
     }
 
     public void SetIsHighlighted(bool value)

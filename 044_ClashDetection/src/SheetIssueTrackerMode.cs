@@ -611,7 +611,7 @@ public class SheetIssueTrackerMode : SheetModeBase, ITHandler
 
     private void RefreshEditMarkupAccessibility()
     {
-        bool interactable = markersList.selectedIssue != null && MarkersHelperShared.IsEnabled(Marker.OP.EditIssueMarkup, markersList.selectedIssue.data);
+        bool interactable = markersList.selectedIssue != null && MarkersHelperShared.IsEnabled(Marker.OP.EditMarkup, markersList.selectedIssue.data);
         view.ButtonEditMarkup.interactable = interactable;
     }
 

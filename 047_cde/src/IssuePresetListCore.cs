@@ -445,7 +445,7 @@ public class IssuePresetListCore
 
     public void RefreshRights()
     {
-        hasRights = Marker.api.IsEnable(null, Marker.OP.FilterPresets);
+        hasRights = Marker.api.IsEnable(null, Marker.OP.ManageIssueFilterSet);
         OnRightsChanged?.Invoke();
     }
 

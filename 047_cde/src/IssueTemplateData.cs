@@ -49,18 +49,18 @@ public class IssueTemplateData
         SetPinData(new MarkupHelper.StampIssueApplyData
             (finalStampSize, StampsHelperShared.GetColor(mainData, parentData) ?? ColorTypeEnum.Blue, mainData.StampAbbr, true));
 
-        Assignee = StampsHelperShared.GetTotalClassSingleValue(Marker.Field.ASSIGNED, p => p.Assigned, mainData, parentData);
-        Priority = StampsHelperShared.GetTotalStructSingleValue(Marker.Field.PRIORITY, p => p.Priority, mainData, parentData);
+        Assignee = StampsHelperShared.GetTotalClassSingleValue(Marker.Field.Assigned, p => p.Assigned, mainData, parentData);
+        Priority = StampsHelperShared.GetTotalStructSingleValue(Marker.Field.Priority, p => p.Priority, mainData, parentData);
         Deadline = StampsHelperShared.GetTotalClassSingleValue(
-                Marker.Field.DEADLINE,
+                Marker.Field.Deadline,
                 p => p.DeadlineOffset == null ? null : DateDataHelper.GetDateData(p.DeadlineOffset),
                 mainData,
                 parentData);
 
-        IsPublic = StampsHelperShared.GetTotalStructSingleValue(Marker.Field.PRIVATE, p => p.Visibility == Marker.VisibilityEnum.EVERYONE, mainData, parentData);
+        IsPublic = StampsHelperShared.GetTotalStructSingleValue(Marker.Field.Visibility, p => p.Visibility == Marker.VisibilityEnum.EVERYONE, mainData, parentData);
         // Watchers are compared as emails, so one address in both presets appears once.
-        Watchers = StampsHelperShared.GetTotalListMergeValue(Marker.Field.WATCHERS, p => p.Watchers, mainData, parentData, services.AccountController.EmailEqualityComparer);
-        Tags = StampsHelperShared.GetTotalListMergeValue(Marker.Field.TAGS, p => p.Tags, mainData, parentData);
+        Watchers = StampsHelperShared.GetTotalListMergeValue(Marker.Field.Watchers, p => p.Watchers, mainData, parentData, services.AccountController.EmailEqualityComparer);
+        Tags = StampsHelperShared.GetTotalListMergeValue(Marker.Field.Tags, p => p.Tags, mainData, parentData);
 
         // A custom type is kept only while issue types are enabled and the type is visible;
         // otherwise the parent's type is tried, and then null.

@@ -1676,7 +1676,7 @@ public class Markers2 : MonoBehaviour
 		issue.SetReplacementData(data, cmnt);
 		issueSheetCache.RefreshMarkerCache(issue);
 		MarkersHelperShared.marker2bestPosCache.Remove(issue.data.GUID);
-		if (changes != vim.Marker.Field.none && OnMarkersChanged != null)
+		if (changes != vim.Marker.Field.None && OnMarkersChanged != null)
 		{
 			var changedIssues = new List<IssueChange> { new IssueChange(issue, changes,
 				isPositionChanged: true, isReplacement: true) };
@@ -1840,9 +1840,9 @@ public class Markers2 : MonoBehaviour
 			{
 				// A sheet change counts as a position change only for clashes. Bound-object and
 				// section-cut changes always count.
-				bool change2dorsectioncut = (what & vim.Marker.Field.sheet) != 0;
-				bool changeBinding = (what & vim.Marker.Field.reporting_objects) != 0;
-				bool changeSectionCuts = (what & vim.Marker.Field.sectioncuts) != 0;
+				bool change2dorsectioncut = (what & vim.Marker.Field.Sheet) != 0;
+				bool changeBinding = (what & vim.Marker.Field.Bind3d) != 0;
+				bool changeSectionCuts = (what & vim.Marker.Field.Sectioncuts) != 0;
 				bool isPositionChanged = changeBinding || changeSectionCuts
 									  || ((MarkersHelperShared.IsClash(issueData)) && change2dorsectioncut);
 				issueComponent.SetStatusColor(issueData);

@@ -1566,7 +1566,7 @@ public static partial class MarkersHelperShared
 
 	public static bool CanChangeSomePriority(Marker marker)
 	{
-		return api.IsEnable(marker, Marker.OP.PRIORITY | Marker.OP.PRIORITY_NUMERIC);
+		return api.IsEnable(marker, Marker.OP.EditPriority);
 	}
 
 	public static bool CanChangeStatus(Marker marker)
@@ -1584,7 +1584,7 @@ public static partial class MarkersHelperShared
 
 	public static bool ChangeStatusIsAllowedByApi(Marker marker)
     {
-		return api.IsEnable(marker, Marker.OP.STATUS);
+		return api.IsEnable(marker, Marker.OP.EditStatus);
 	}
 
 	public static bool ShouldChangeTypeWithStatus(Marker marker)
@@ -1609,7 +1609,7 @@ public static partial class MarkersHelperShared
 
 	public static bool CanChangeIssueType(Marker marker)
 	{
-		return api.IsEnable(marker, Marker.OP.RFI_TYPE)
+		return api.IsEnable(marker, Marker.OP.EditCustomType)
 			   && CustomStatusHelper.TypeIsNotNullOrNavisworks(marker);
 	}
 
@@ -1830,7 +1830,7 @@ public static partial class MarkersHelperShared
 
 	public static bool CanCloseIssue(Marker marker)
 	{
-		return api.IsEnable(marker, Marker.OP.CLOSE);
+		return api.IsEnable(marker, Marker.OP.CloseIssue);
 	}
 
 	public static bool CanCloseAnyIssue(IEnumerable<MarkerComponent> markers)
@@ -3141,7 +3141,7 @@ public static partial class MarkersHelperShared
 		}
 		bool isInteractable()
 		{
-			return RuntimePropertiesShared.Instance.IsChangeOperationsEnabled.Value && IsEnabled(Marker.OP.DEFAULT_SHEET, marker);
+			return RuntimePropertiesShared.Instance.IsChangeOperationsEnabled.Value && IsEnabled(Marker.OP.ChangeDefaultSheet, marker);
 		}
 
 		var visible = isVisible();

@@ -739,7 +739,7 @@ public static class StampsHelperShared
 
     public static void ChangeStampDeadline(MarkerPreset preset, Date.DerivativeDateData dateData)
     {
-        vim.Marker.Field bit = vim.Marker.Field.DeadlineOffset;
+        vim.Marker.Field bit = vim.Marker.Field.Deadline;
         bool showChange = preset.IsExist(bit) != (dateData != null);
         showChange = showChange
                      || (dateData != null

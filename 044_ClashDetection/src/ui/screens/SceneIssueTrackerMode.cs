@@ -544,7 +544,7 @@ namespace ui.screens
         void RefreshEditIssueAccessability()
         {
             Marker authorMarker = markersList.GetSelectedNotHistoryIssueData();
-            bool isMarkupEditAvailable = authorMarker != null && MarkersHelperShared.IsEnabled(vim.Marker.OP.edit_markup, authorMarker);
+            bool isMarkupEditAvailable = authorMarker != null && MarkersHelperShared.IsEnabled(vim.Marker.OP.EditMarkup, authorMarker);
             view.editMarkup.interactable = isMarkupEditAvailable;
 
             bool isSceneIndependent = isMarkupEditAvailable && SceneLoader.IsLoaded && authorMarker != null && !MarkersHelperShared.IsMarkerCreatedOnSheet(authorMarker);

@@ -1582,7 +1582,7 @@ namespace ClashDetection.IssueAutomation
             switch (automationField)
             {
                 case SClashesTestIssueAutomation.Field.Stamp:
-                    return Marker.Field.Stamp;
+                    return Marker.Field.StampAbbr | Marker.Field.StampColor;
                 case SClashesTestIssueAutomation.Field.CustomType:
                     return Marker.Field.CustomType;
                 case SClashesTestIssueAutomation.Field.Assigned:
