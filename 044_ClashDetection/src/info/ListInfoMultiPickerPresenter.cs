@@ -22,10 +22,11 @@ namespace info
             var comparer = NaturalOrderComparer.Instance;
             var itemsList = new GroupsListGeneric<PRESENTER>(
                 dropdown.ListBuilder,
-                keyComparer: comparer,
-                groupComparer: comparer);
+                null,
+                groupsComparer: comparer,
+                orderInGroupComparer: comparer);
 
-            itemsList.ToggleMultiOpertaions(isEnabled: true);
+            itemsList.ToggleMultiOpertaions(true);
 
             return itemsList;
         }

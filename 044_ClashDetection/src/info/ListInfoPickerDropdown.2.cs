@@ -404,7 +404,7 @@ namespace info
         protected override GroupsListGeneric<PRESENTER> CreateItemsList()
         {
             NaturalOrderComparer comparer = NaturalOrderComparer.Instance;
-            GroupsListGeneric<PRESENTER> list = new GroupsListGeneric<PRESENTER>(dropdown.ListBuilder, null, comparer, comparer, isMultiEditPossible: false);
+            GroupsListGeneric<PRESENTER> list = new GroupsListGeneric<PRESENTER>(dropdown.ListBuilder, null, comparer, comparer);
             list.ToggleMultiOpertaions(false);
             
             return list;
