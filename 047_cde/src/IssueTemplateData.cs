@@ -57,7 +57,7 @@ public class IssueTemplateData
                 mainData,
                 parentData);
 
-        IsPublic = StampsHelperShared.GetTotalStructSingleValue(Marker.Field.Visibility, p => p.Visibility == Marker.VisibilityEnum.EVERYONE, mainData, parentData);
+        IsPublic = StampsHelperShared.GetTotalStructSingleValue(Marker.Field.Visibility, p => p.Visibility == Marker.VisibilityEnum.All, mainData, parentData);
         // Watchers are compared as emails, so one address in both presets appears once.
         Watchers = StampsHelperShared.GetTotalListMergeValue(Marker.Field.Watchers, p => p.Watchers, mainData, parentData, services.AccountController.EmailEqualityComparer);
         Tags = StampsHelperShared.GetTotalListMergeValue(Marker.Field.Tags, p => p.Tags, mainData, parentData);
@@ -91,7 +91,7 @@ public class IssueTemplateData
         Watchers = new List<string>(MarkersHelperShared.notNullWatchers(stampMarker));
         // A marker with no deadline gives a null Deadline, not a date.
         Deadline = MarkersHelperShared.IsDeadlineNone(stampMarker.Deadline) ? null : new AbsoluteDateData(stampMarker.Deadline);
-        IsPublic = stampMarker.Visibility == Marker.VisibilityEnum.EVERYONE;
+        IsPublic = stampMarker.Visibility == Marker.VisibilityEnum.All;
         CustomTypeName = CustomStatusHelper.GetCustomTypeName(stampMarker);
     }
 

@@ -2,6 +2,7 @@
 // MultiIssueInfoContainer): the issue info panel's chat field, its date picker and the batch
 // "elevate to RFI" choice.
 using System;
+using aux;
 using ui.common;
 using ui6;
 using UnityEngine;

@@ -25,11 +25,11 @@ namespace info {
         }
 
         private void RefreshMode(IssueInfoData.ViewMode mode, bool isInherited) {
-            regularView.SetActive(mode == IssueInfoData.ViewMode.Regular);
-            multipleView.SetActive(mode == IssueInfoData.ViewMode.Multiple);
-            noneView.SetActive(mode == IssueInfoData.ViewMode.None);
+            regularView.SetActive(mode == IssueInfoData.ViewMode.NORMAL);
+            multipleView.SetActive(mode == IssueInfoData.ViewMode.MULTIPLE);
+            noneView.SetActive(mode == IssueInfoData.ViewMode.NONE);
             // The inherited mark is hidden in Multiple mode even when isInherited is true.
-            inheritedView.SetActive(isInherited && mode != IssueInfoData.ViewMode.Multiple);
+            inheritedView.SetActive(isInherited && mode != IssueInfoData.ViewMode.MULTIPLE);
         }
 
         public static IssueInfoData.ViewMode GetModeFor(bool isValueExist, bool isMultiple) {

@@ -41,18 +41,18 @@ namespace info {
 
 			var bgColor = Color.white;
 			switch (style) {
-				case IssueInfoData.CommonInfo.Style.warn:
+				case IssueInfoData.CommonInfo.Style.Red:
 					bgColor = ColorsDef.lightRedInfo;
 					break;
-				case IssueInfoData.CommonInfo.Style.info:
+				case IssueInfoData.CommonInfo.Style.Blue:
 					bgColor = ColorsDef.lightBlueInfo;
 					break;
 			}
 
 			bg.color = bgColor;
 			// Warn uses fixed colours; every other style restores the captured base colours.
-			headerLabel.color = style == IssueInfoData.CommonInfo.Style.warn ? UnityEngine.Color.black : baseHeaderColor;
-			valueLabel.color = style == IssueInfoData.CommonInfo.Style.warn ? ColorsDef.redDeadlineText : baseValueColor;
+			headerLabel.color = style == IssueInfoData.CommonInfo.Style.Red ? UnityEngine.Color.black : baseHeaderColor;
+			valueLabel.color = style == IssueInfoData.CommonInfo.Style.Red ? ColorsDef.redDeadlineText : baseValueColor;
 		}
 
 		void InitBaseColors() {

@@ -48,12 +48,12 @@ namespace info {
 		public override void Refresh(IssueInfoData.CommonInfo refreshData) {
 			base.Refresh(refreshData);
 			expandedValueLabel.text = refreshData.text;
-			expandedValueLabel.color = refreshData.style == IssueInfoData.CommonInfo.Style.warn
+			expandedValueLabel.color = refreshData.style == IssueInfoData.CommonInfo.Style.Red
 				? ColorsDef.redDeadlineText
 				: baseValueColor;
 			// Any mode other than Normal forces the empty state; returning to Normal resumes
 			// collapsed, while an existing collapsed or expanded choice is kept.
-			if (refreshData.mode != IssueInfoData.ViewMode.Normal) {
+			if (refreshData.mode != IssueInfoData.ViewMode.NORMAL) {
 				expandStateProp.Value = ExpandState.EmptyOrMultiple;
 			} else if (expandStateProp.Value == ExpandState.EmptyOrMultiple) {
 				expandStateProp.Value = ExpandState.Collapsed;

@@ -82,7 +82,7 @@ namespace info
             OnDone = data.OnReturn;
             OnCancel = data.OnCancel;
 
-            dropdown.SetBottomBarButtonsActive(data.CanSelectNone);
+            dropdown.SetBottomBarButtonsActive(data.CanSelectNone, false, false);
 
             presenter.RefreshItems(data.Sheets);
            

@@ -45,7 +45,7 @@ namespace info
 
         public void Refresh(IssueInfoData.StatusEdit data)
         {
-            dropdown.SetBottomBarButtonsActive(data.canSelectNone);
+            dropdown.SetBottomBarButtonsActive(data.canSelectNone, false, false);
 
             IEnumerable<Marker.CustomStatus> filteredStatuses = data.availableStatuses;
 

@@ -121,8 +121,8 @@ namespace info
         {
             switch (contentType)
             {
-                case IssueInfoData.TagsEdit.ContentType.Tag: return aux.UserText.NewTag;
-                case IssueInfoData.TagsEdit.ContentType.Label: return aux.UserText.NewLabel;
+                case IssueInfoData.TagsEdit.ContentType.Tags: return aux.UserText.NewTag;
+                case IssueInfoData.TagsEdit.ContentType.Labels: return aux.UserText.NewLabel;
                 default: return aux.UserText.NewValue;
             }
         }
@@ -186,11 +186,11 @@ namespace info
             string caption = null;
             if (!model.IsAnyVisible)
             {
-                if (contentType == IssueInfoData.TagsEdit.ContentType.Tag)
+                if (contentType == IssueInfoData.TagsEdit.ContentType.Tags)
                 {
                     caption = model.GetEmptyTagsCaption();
                 }
-                else if (contentType == IssueInfoData.TagsEdit.ContentType.Label)
+                else if (contentType == IssueInfoData.TagsEdit.ContentType.Labels)
                 {
                     caption = model.GetEmptyLabelsCaption();
                 }

@@ -213,8 +213,8 @@ namespace info
         {
             triggers = new List<TriggerData>()
             {
-                new TriggerData(actionKey:"Esc", HandleEscapeHotkey, new HotKeyConfig(KeyCode.Escape, HotkeyOptions.FullMatch_Blocker_NotLetter)),
-                new TriggerData(actionKey:"Enter", HandleEnterHotkey, new HotKeyConfig(KeyCode.Return, HotkeyOptions.FullMatch_Blocker_NotLetter))
+                new TriggerData("Esc", HandleEscapeHotkey, new HotKeyConfig(KeyCode.Escape, HotkeyOptions.FullMatch_Blocker_NotLetter)),
+                new TriggerData("Enter", HandleEnterHotkey, new HotKeyConfig(KeyCode.Return, HotkeyOptions.FullMatch_Blocker_NotLetter))
             };
         }
 
@@ -255,7 +255,7 @@ namespace info
 
         public void Fill(Input2Log log)
         {
-            UIHelperShared.Fill(log, this.triggers, debug: true);
+            UIHelperShared.Fill(log, this.triggers);
         }
     }
 }

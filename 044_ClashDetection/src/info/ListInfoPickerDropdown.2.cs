@@ -341,9 +341,9 @@ namespace info
             triggers = new List<TriggerData>()
             {
                 new TriggerData(
-                    name: "Esc",
-                    action: HandleEscapeHotkey,
-                    config: new HotKeyConfig(KeyCode.Escape, HotkeyOptions.FullMatch_Blocker_NotLetter)
+                    "Esc",
+                    HandleEscapeHotkey,
+                    new HotKeyConfig(KeyCode.Escape, HotkeyOptions.FullMatch_Blocker_NotLetter)
                 )
             };
         }

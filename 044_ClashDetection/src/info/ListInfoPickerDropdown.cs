@@ -234,7 +234,7 @@ namespace info
         {
             this.triggers = new TriggerData[]
             {
-                new TriggerData(actionKey: "ListInfoPickerDropdown", () => Expanded = false, key: KeyCode.Escape),
+                new TriggerData("ListInfoPickerDropdown", () => Expanded = false, KeyCode.Escape),
             };
         }
 
@@ -245,7 +245,7 @@ namespace info
 
         void IConsumer.Fill(Input2Log log)
         {
-            UIHelperShared.Fill(log, this.triggers, debug: true);
+            UIHelperShared.Fill(log, this.triggers);
         }
     }
 }

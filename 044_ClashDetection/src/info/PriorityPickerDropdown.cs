@@ -151,9 +151,9 @@ namespace info
             triggers = new List<TriggerData>()
             {
                 new TriggerData(
-                    name: "Esc",
-                    action: delegate { Expanded = false; },
-                    keyCode: KeyCode.Escape
+                    "Esc",
+                    delegate { Expanded = false; },
+                    KeyCode.Escape
                 )
             };
         }

@@ -290,14 +290,14 @@ namespace info
             triggers = new List<TriggerData>()
             {
                 new TriggerData(
-                    name: "Esc",
-                    action: HandleEscapeHotkey,
-                    config: new HotKeyConfig(KeyCode.Escape, HotkeyOptions.FullMatch_Blocker_NotLetter)
+                    "Esc",
+                    HandleEscapeHotkey,
+                    new HotKeyConfig(KeyCode.Escape, HotkeyOptions.FullMatch_Blocker_NotLetter)
                 ),
                 new TriggerData(
-                    name: "Enter",
-                    action: HandleEnterHotkey,
-                    config: new HotKeyConfig(KeyCode.Return, HotkeyOptions.FullMatch_Blocker_NotLetter)
+                    "Enter",
+                    HandleEnterHotkey,
+                    new HotKeyConfig(KeyCode.Return, HotkeyOptions.FullMatch_Blocker_NotLetter)
                 )
             };
         }

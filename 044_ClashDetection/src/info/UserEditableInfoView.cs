@@ -69,10 +69,10 @@ namespace info
             Color bgColor = Color.white;
             switch (style)
             {
-                case IssueInfoData.CommonInfo.Style.Negative:
+                case IssueInfoData.CommonInfo.Style.Red:
                     bgColor = ColorsDef.lightRedInfo;
                     break;
-                case IssueInfoData.CommonInfo.Style.Positive:
+                case IssueInfoData.CommonInfo.Style.Blue:
                     bgColor = ColorsDef.lightBlueInfo;
                     break;
             }
@@ -80,8 +80,8 @@ namespace info
             bg.color = bgColor;
             // Negative style turns the header black and the values red; every other style restores
             // the captured base colours.
-            headerLabel.color = style == IssueInfoData.CommonInfo.Style.Negative ? Color.black : baseHeaderColor;
-            RefreshContentStyle(style == IssueInfoData.CommonInfo.Style.Negative ? ColorsDef.redDeadlineText : baseValueColor);
+            headerLabel.color = style == IssueInfoData.CommonInfo.Style.Red ? Color.black : baseHeaderColor;
+            RefreshContentStyle(style == IssueInfoData.CommonInfo.Style.Red ? ColorsDef.redDeadlineText : baseValueColor);
         }
         
         private void RefreshContent(string userName, string userDetails)

@@ -18,7 +18,7 @@ namespace info
         {
             // Overdue deadlines are shown in red text.
             var style = MarkersHelperShared.IsDeadline(marker)
-                ? IssueInfoData.CommonInfo.Style.RedText
+                ? IssueInfoData.CommonInfo.Style.Red
                 : IssueInfoData.CommonInfo.Style.Normal;
             string deadlineString = MarkersHelperShared.GetDeadlineString(marker.Deadline);
             return new IssueInfoData.CommonInfo

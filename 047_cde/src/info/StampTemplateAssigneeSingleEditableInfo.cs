@@ -12,15 +12,15 @@ public sealed class StampTemplateAssigneeSingleEditableInfo : StampTemplateEditI
 
     protected override IssueInfoData.CommonInfo BuildViewData()
     {
-        StampsHelperShared.GetTotalClassSingleValue((vim.Marker.Field)vim.Marker.FieldAssignedInt, (vim.MarkerPreset p) => p.Assigned, mainData, parentData, out var value, out var isInherited);
+        StampsHelperShared.GetTotalClassSingleValue(vim.Marker.Field.Assigned, (vim.MarkerPreset p) => p.Assigned, mainData, parentData, out var value, out var isInherited);
         // No assignee on the template or parent shows the empty view mode.
-        var viewMode = value != null ? IssueInfoData.ViewMode.NORMAL : IssueInfoData.ViewMode.EMPTY;
+        var viewMode = value != null ? IssueInfoData.ViewMode.NORMAL : IssueInfoData.ViewMode.NONE;
         return new IssueInfoData.CommonInfo(base.GetBaseViewData(), value, viewMode, isInherited);
     }
     
     protected override IssueInfoData.SelectUserEdit GetEditData()
     {
-        StampsHelperShared.GetTotalClassSingleValue((vim.Marker.Field)vim.Marker.FieldAssignedInt, (vim.MarkerPreset p) => p.Assigned, mainData, parentData, out var assigned, out var isInherited);
+        StampsHelperShared.GetTotalClassSingleValue(vim.Marker.Field.Assigned, (vim.MarkerPreset p) => p.Assigned, mainData, parentData, out var assigned, out var isInherited);
         var selectables = UserSelectableData.GetListFromAccountService();
 
         // An assignee missing from the account list is added so it can still be preselected.

@@ -11,17 +11,17 @@ public sealed class StampTemplateDeadlineSingleEditableInfo : StampTemplateEditI
 
     protected override IssueInfoData.CommonInfo BuildViewData()
     {
-        StampsHelperShared.GetTotalClassSingleValue((vim.Marker.Field)vim.Marker.FieldDeadlineInt, GetDeadlineData, mainData, parentData, out var dateText, out var isInherited);
+        StampsHelperShared.GetTotalClassSingleValue(vim.Marker.Field.Deadline, GetDeadlineData, mainData, parentData, out var dateText, out var isInherited);
         // A null date gives a null caption and the empty view mode.
         var dateCaption = dateText != null ? Date.DateDataHelper.GetCaption(dateText) : null;
-        var viewMode = dateText != null ? IssueInfoData.ViewMode.NORMAL : IssueInfoData.ViewMode.EMPTY;
+        var viewMode = dateText != null ? IssueInfoData.ViewMode.NORMAL : IssueInfoData.ViewMode.NONE;
 
         return new IssueInfoData.CommonInfo(base.GetBaseViewData(), dateCaption, viewMode, isInherited);
     }
 
     protected override IssueInfoData.DateOffsetEdit GetEditData()
     {
-        StampsHelperShared.GetTotalClassSingleValue((vim.Marker.Field)vim.Marker.FieldDeadlineInt, GetDeadlineData, mainData, parentData, out var dateText, out var isInherited);
+        StampsHelperShared.GetTotalClassSingleValue(vim.Marker.Field.Deadline, GetDeadlineData, mainData, parentData, out var dateText, out var isInherited);
         return new IssueInfoData.DateOffsetEdit
                {
                    dateData = dateText,

@@ -11,23 +11,23 @@ public sealed class StampTemplateIsPublicSingleInfo : StampTemplateEditInfoField
 
     protected override IssueInfoData.CommonInfo BuildViewData()
     {
-        StampsHelperShared.GetTotalStructSingleValue((vim.Marker.Field)vim.Marker.FieldVisibilityInt, (vim.MarkerPreset p) => p.Visibility, mainData, parentData, out var visibility, out var isInherited);
+        StampsHelperShared.GetTotalStructSingleValue(vim.Marker.Field.Visibility, (vim.MarkerPreset p) => p.Visibility, mainData, parentData, out var visibility, out var isInherited);
         string text = null;
 
         if (visibility != null)
         {
             // Only Public reads as Yes; any other value shows No.
-            text = visibility.Value == vim.Marker.VisibilityEnum.Public ? aux.UserText.Yes : aux.UserText.No;
+            text = visibility.Value == vim.Marker.VisibilityEnum.All ? aux.UserText.Yes : aux.UserText.No;
         }
 
         // No value on the template or parent shows the empty view mode.
-        var viewMode = visibility != null ? IssueInfoData.ViewMode.NORMAL : IssueInfoData.ViewMode.EMPTY;
+        var viewMode = visibility != null ? IssueInfoData.ViewMode.NORMAL : IssueInfoData.ViewMode.NONE;
         return new IssueInfoData.CommonInfo(base.GetBaseViewData(), text, viewMode, isInherited);
     }
 
     protected override IssueInfoData.BoolEdit GetEditData()
     {
-        StampsHelperShared.GetTotalStructSingleValue((vim.Marker.Field)vim.Marker.FieldVisibilityInt, (vim.MarkerPreset p) => p.Visibility, mainData, parentData, out var visibility, out var isInherited);
+        StampsHelperShared.GetTotalStructSingleValue(vim.Marker.Field.Visibility, (vim.MarkerPreset p) => p.Visibility, mainData, parentData, out var visibility, out var isInherited);
         return new IssueInfoData.BoolEdit
                {
                    refvalue = Convert(visibility),
@@ -54,7 +54,7 @@ public sealed class StampTemplateIsPublicSingleInfo : StampTemplateEditInfoField
 
         if (boolValue != null)
         {
-            enumValue = new RefNullable<vim.Marker.VisibilityEnum>(boolValue.Value ? vim.Marker.VisibilityEnum.Public : vim.Marker.VisibilityEnum.Hidden);
+            enumValue = new RefNullable<vim.Marker.VisibilityEnum>(boolValue.Value ? vim.Marker.VisibilityEnum.All : vim.Marker.VisibilityEnum.Watchers);
         }
 
         return enumValue;
@@ -69,7 +69,7 @@ public sealed class StampTemplateIsPublicSingleInfo : StampTemplateEditInfoField
 
         if (enumValue != null)
         {
-            boolValue = new RefNullable<bool>(enumValue.Value == vim.Marker.VisibilityEnum.Public);
+            boolValue = new RefNullable<bool>(enumValue.Value == vim.Marker.VisibilityEnum.All);
         }
 
         return boolValue;

@@ -11,7 +11,7 @@ public sealed class StampTemplatePrioritySingleEditableInfo : StampTemplateEditI
 
     protected override IssueInfoData.Priority BuildViewData()
     {
-        StampsHelperShared.GetTotalStructSingleValue((vim.Marker.Field)vim.Marker.FieldPriorityInt, static (vim.MarkerPreset p) => p.Priority, mainData, parentData, out var priority, out var isInherited);
+        StampsHelperShared.GetTotalStructSingleValue(vim.Marker.Field.Priority, static (vim.MarkerPreset p) => p.Priority, mainData, parentData, out var priority, out var isInherited);
         return new IssueInfoData.Priority
                {
                    priorityEnum = priority,
@@ -23,7 +23,7 @@ public sealed class StampTemplatePrioritySingleEditableInfo : StampTemplateEditI
 
     protected override IssueInfoData.PriorityEdit GetEditData()
     {
-        StampsHelperShared.GetTotalStructSingleValue((vim.Marker.Field)vim.Marker.FieldPriorityInt, static (vim.MarkerPreset p) => p.Priority, mainData, parentData, out var priority, out var isInherited);
+        StampsHelperShared.GetTotalStructSingleValue(vim.Marker.Field.Priority, static (vim.MarkerPreset p) => p.Priority, mainData, parentData, out var priority, out var isInherited);
         return new IssueInfoData.PriorityEdit
                {
                    toSelect = priority,
