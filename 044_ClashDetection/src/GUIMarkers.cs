@@ -15,6 +15,8 @@ using static GUIMarkersList6;
 
 public class GUIMarkers : MonoBehaviour, IToggleConsumer, IConsumer
 {
+    public static GUIMarkers Instance => Singleton<GUIMarkers>.Instance;
+
     private const int ExpectedPanelWidth = 256;
     private const int MinSupportedScreenWidth = 1024;
 

@@ -125,7 +125,7 @@ public class GUISelectStampForIssueCreation : MonoBehaviour, IToggleConsumer, IC
 		for (int i = 0; i < categories.Count; i++)
 		{
 			var cat = categories[i];
-			itemsList.SetGroup(cat.id, new ui.groups_list.Group(i.ToString(), cat.nameStr));
+			itemsList.SetGroup(cat.id, new ui.groups_list.Group(i.ToString(), cat.nameStr), false, false);
 		}
 
 		foreach (var cat in categories)
@@ -157,7 +157,7 @@ public class GUISelectStampForIssueCreation : MonoBehaviour, IToggleConsumer, IC
 		if (selected != null)
 		{
 			itemsList.Presenter_OnClick(selected);
-			itemsList.FocusOnElem(selected);
+			itemsList.FocusOnElem(selected, 0, false, false, false);
 		}
 		else
 		{

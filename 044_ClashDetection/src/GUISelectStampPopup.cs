@@ -122,7 +122,7 @@ public class GUISelectStampPopup : MonoBehaviour, IToggleConsumer, IConsumer
 		for (int i = 0; i < categories.Count; i++)
 		{
 			var cat = categories[i];
-			itemsList.SetGroup(cat.id, new ui.groups_list.Group(i.ToString(), cat.nameStr));
+			itemsList.SetGroup(cat.id, new ui.groups_list.Group(i.ToString(), cat.nameStr), false, false);
 		}
 
 		foreach (var cat in categories)

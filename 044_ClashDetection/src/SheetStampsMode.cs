@@ -498,7 +498,7 @@ public class SheetStampsMode : SheetModeBase, IGestureHandler2
                 // This happens as soon as the screenshot is requested, not when the issue is
                 // created, so a stamp whose creation later fails still appears in the recent list.
                 if (addToRecent != null)
-                    Stamps.Instance.AddToRecent(addToRecent);
+                    LSingleton<Stamps>.Instance.AddToRecent(addToRecent);
             }
             else
             {

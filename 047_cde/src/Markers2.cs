@@ -15,6 +15,8 @@ using JetBrains.Annotations;
 
 public class Markers2 : MonoBehaviour
 {
+	public static Markers2 Instance => Singleton<Markers2>.Instance;
+
 	public enum PinsMode
 	{
 		ISSUE_TRACKER,

@@ -12,11 +12,16 @@ namespace info
 {
     /// <summary>
     /// The chat message field of the multi-issue panel: shown while a selected issue takes chat,
-    /// hidden otherwise; the typed message stays in View until View.Clear.
+    /// hidden otherwise; the typed message stays in View until View.Clear. Its paste, edit and
+    /// attach requests are the chat field's own.
     /// </summary>
     public sealed class ChatMessageInfoView : IFieldViewController
     {
         public ChatMessageController6 View { get; }
+
+        public event Action<Texture2D> OnPasteTextureRequested { add => View.OnTexturePasted += value; remove => View.OnTexturePasted -= value; }
+        public event Action<ChatMessageController6.EditTextureData> OnEditTextureRequested { add => View.OnTextureEditPressed += value; remove => View.OnTextureEditPressed -= value; }
+        public event Action OnAttachCdeFileClicked { add => View.OnNeedAttachCDELinks += value; remove => View.OnNeedAttachCDELinks -= value; }
 
         public ChatMessageInfoView(ChatMessageController6 view)
         {

@@ -119,7 +119,7 @@ namespace info
         {
             if (data != null)
             {
-                var stamp = Stamps.Instance.GetStampByABR(data.Abr);
+                var stamp = LSingleton<Stamps>.Instance.GetStampByABR(data.Abr);
                 if (stamp != null)
                 {
                     var template = stamp.CreateIssueTemplate();
