@@ -18,6 +18,8 @@ using vim.AppOp;
 
 public partial class GUIMarkersList6 : MonoBehaviour, input2.IToggleConsumer
 {
+	public static GUIMarkersList6 Instance => Singleton<GUIMarkersList6>.Instance;
+
 	[SerializeField]
 	private GameObject searchBar;
 	[SerializeField]

@@ -15,6 +15,8 @@ using issue.filter;
 
 public class IssueTrackerScreen : MonoBehaviour, IToggleConsumer, IConsumer
 {
+    public static IssueTrackerScreen Instance => Singleton<IssueTrackerScreen>.Instance;
+
     public ITHandler currentHandler { get; private set; }
 
     [SerializeField] private IssueTrackerToolbar6 toolbar;

@@ -646,7 +646,7 @@ public static class MarkersHelper
                 applyChangesToMarker = true;
             }
 
-            if (applyChangesToMarker) vim.Marker.api.Change(issue.data, vim.SMarkerOperation.Src.UserAction);
+            if (applyChangesToMarker) vim.Marker.api.Change(issue.data, vim.SMarkerOperation.Src.Regular);
 
 
             foreach (var cdeLinkData in cdeLinksData)
@@ -657,7 +657,7 @@ public static class MarkersHelper
                 needToApplyChanges = true;
             }
 
-            if (needToApplyChanges) vim.Marker.api.Change(issue.data, vim.SMarkerOperation.Src.UserAction);
+            if (needToApplyChanges) vim.Marker.api.Change(issue.data, vim.SMarkerOperation.Src.Regular);
         });
 
     }

@@ -591,14 +591,14 @@ public class Markers2 : MonoBehaviour
 				// A cancelled selection aborts creation before any marker is added.
 				if (selectionResult == SceneBuilder.TreeModelResult.UserCancel)
 				{
-					return (Result.USER_CANCELED, null);
+					return (Result.UserCancel, null);
 				}
 
 				using (var treeModelCancelToken = HelperV5.CreateAndLinkTreeModelCancelToken(cancelToken))
 				{
 					var (selectionNames, selectionNamesResult) = await MarkersHelperShared.GetCurrentSelectionNamesForIssueSave(treeModelCancelToken, false, ralveto.Project.Props5.EntityID.Empty);
 					if (selectionNamesResult == SceneBuilder.TreeModelResult.UserCancel)
-						return (Result.USER_CANCELED, null);
+						return (Result.UserCancel, null);
 					// Selection names are kept only on an OK result. Any other non-cancel result
 					// creates the issue without them.
 					if (selectionNamesResult == SceneBuilder.TreeModelResult.OK)
@@ -755,8 +755,8 @@ public class Markers2 : MonoBehaviour
 			// The target is preferred over the camera position as the point used for location.
 			var issuePosForLocation = markerCamera.IsExistTarget ? markerCamera.Target.ToV3() : markerCamera.Position.ToV3();
 			var (locationResult, markerPropResult) = await MarkersHelperShared.GetIssueLocationIfEnabled(cancelToken, issuePosForLocation);
-			if (locationResult.res == Result.USER_CANCELED)
-				return (Result.USER_CANCELED, null);
+			if (locationResult.res == Result.UserCancel)
+				return (Result.UserCancel, null);
 			markerProp = markerPropResult;
 		}
 
@@ -976,7 +976,7 @@ public class Markers2 : MonoBehaviour
 
 		var issuePosForLocation = cameraTransform.IsExistTarget ? cameraTransform.Target.ToV3() : cameraTransform.Position.ToV3();
 		var (locationResult, markerProp) = await MarkersHelperShared.GetIssueLocationIfEnabled(cancelToken, issuePosForLocation);
-		if (locationResult.res == Result.USER_CANCELED)
+		if (locationResult.res == Result.UserCancel)
 			return;
 
 		// Selection binding wins; a camera ray binding is used only when nothing is selected.
@@ -1072,7 +1072,7 @@ public class Markers2 : MonoBehaviour
 			{
 				var issuePosForLocation = sceneCameraTransform.IsExistTarget ? sceneCameraTransform.Target.ToV3() : sceneCameraTransform.Position.ToV3();
 				var (locationResult, markerPropResult) = await MarkersHelperShared.GetIssueLocationIfEnabled(cancelToken, issuePosForLocation);
-				if (locationResult.res == Result.USER_CANCELED)
+				if (locationResult.res == Result.UserCancel)
 					return;
 				markerProp = markerPropResult;
 				hasNewMarkerPos = true;
@@ -1210,7 +1210,7 @@ public class Markers2 : MonoBehaviour
 		{
 			var issuePosForLocation = sceneCameraTransform.IsExistTarget ? sceneCameraTransform.Target.ToV3() : sceneCameraTransform.Position.ToV3();
 			var (locationResult, markerPropResult) = await MarkersHelperShared.GetIssueLocationIfEnabled(cancelToken, issuePosForLocation);
-			if (locationResult.res == Result.USER_CANCELED)
+			if (locationResult.res == Result.UserCancel)
 				return;
 			markerProp = markerPropResult;
 			hasNewMarkerPos = true;

@@ -339,7 +339,7 @@ public static partial class MarkersHelperShared
 			var newBackgroundMainStream = new System.IO.MemoryStream(issueSnapshot.Snapshot);
 			var newBackgroundPreviewStream = new System.IO.MemoryStream(issueSnapshot.Preview);
 			api.ChangeSnapshot(marker,
-				newBackgroundMainStream, newBackgroundPreviewStream, (int)newIssueBackground.Value.etype, SMarkerOperation.Src.USER, false, false);
+				newBackgroundMainStream, newBackgroundPreviewStream, (int)newIssueBackground.Value.etype, SMarkerOperation.Src.Regular, false, false);
 		}
 
 		string backgroundName = null;
@@ -1853,7 +1853,7 @@ public static partial class MarkersHelperShared
 
 		if (applyImmediately)
 		{
-			api.Change(marker, src: SMarkerOperation.Src.USER);
+			api.Change(marker, src: SMarkerOperation.Src.Regular);
 		}
 
 		DisableScreenshot.Call();
@@ -1877,7 +1877,7 @@ public static partial class MarkersHelperShared
 
 		if (applyImmediately)
 		{
-			api.Change(marker, src: SMarkerOperation.Src.USER);
+			api.Change(marker, src: SMarkerOperation.Src.Regular);
 		}
 
 		DisableScreenshot.Call();
@@ -1912,7 +1912,7 @@ public static partial class MarkersHelperShared
 		CustomStatusHelper.SetCustomStatusName(marker, customStatusName);
 		if (applyImmediately)
 		{
-			api.Change(marker, src: SMarkerOperation.Src.USER);
+			api.Change(marker, src: SMarkerOperation.Src.Regular);
 		}
 
 		DisableScreenshot.Call();
@@ -1941,7 +1941,7 @@ public static partial class MarkersHelperShared
 		marker.Priority = priority;
 		if (applyImmediately)
 		{
-			api.Change(marker, src: SMarkerOperation.Src.USER);
+			api.Change(marker, src: SMarkerOperation.Src.Regular);
 		}
 	}
 
@@ -2006,7 +2006,7 @@ public static partial class MarkersHelperShared
 		marker.default_sheet = ds;
 		if (applyImmediately)
 		{
-			api.Change(marker, src: SMarkerOperation.Src.USER);
+			api.Change(marker, src: SMarkerOperation.Src.Regular);
 		}
 	}
 
@@ -2020,7 +2020,7 @@ public static partial class MarkersHelperShared
 		marker.Title = title;
 		if (applyImmediately)
 		{
-			api.Change(marker, src: SMarkerOperation.Src.USER);
+			api.Change(marker, src: SMarkerOperation.Src.Regular);
 		}
 		Statistics.AddStat(StatActionType.ChangeTitle);
 	}
@@ -2032,7 +2032,7 @@ public static partial class MarkersHelperShared
 			marker.Assigned = email;
 			if (applyImmediately)
 			{
-				api.Change(marker, src: SMarkerOperation.Src.USER);
+				api.Change(marker, src: SMarkerOperation.Src.Regular);
 			}
 
 			Statistics.AddStat(StatActionType.ChangeAssignee);
@@ -2046,7 +2046,7 @@ public static partial class MarkersHelperShared
 			marker.Reporter = email;
 			if (applyImmediately)
 			{
-				api.Change(marker, src: SMarkerOperation.Src.USER);
+				api.Change(marker, src: SMarkerOperation.Src.Regular);
 			}
 
 			Statistics.AddStat(StatActionType.ChangeReporter);
@@ -2062,7 +2062,7 @@ public static partial class MarkersHelperShared
 			marker.StampColor = color;
 			if (applyImmediately)
 			{
-				api.Change(marker, src: SMarkerOperation.Src.USER);
+				api.Change(marker, src: SMarkerOperation.Src.Regular);
 			}
 
 			Statistics.AddStat(StatActionType.STAMP_COLOR);
@@ -2076,7 +2076,7 @@ public static partial class MarkersHelperShared
 			marker.StampAbbr = abr;
 			if (applyImmediately)
 			{
-				api.Change(marker, src: SMarkerOperation.Src.USER);
+				api.Change(marker, src: SMarkerOperation.Src.Regular);
 			}
 
 			Statistics.AddStat(StatActionType.STAMP_ABBR);
@@ -2100,7 +2100,7 @@ public static partial class MarkersHelperShared
             marker.Deadline = old_deadline;
             if (applyImmediately)
             {
-                api.Change(marker, src: SMarkerOperation.Src.USER);
+                api.Change(marker, src: SMarkerOperation.Src.Regular);
             }
 
             Statistics.AddStat(StatActionType.ChangeDeadline);
@@ -2116,7 +2116,7 @@ public static partial class MarkersHelperShared
 			Statistics.AddStat(StatActionType.ChangeWatchers);
 			if (applyImmediately)
 			{
-				api.Change(marker, src: SMarkerOperation.Src.USER);
+				api.Change(marker, src: SMarkerOperation.Src.Regular);
 			}
 		}
 	}
@@ -2135,7 +2135,7 @@ public static partial class MarkersHelperShared
 		Statistics.AddStat(StatActionType.ChangeWatchers);
 		if (applyImmediately)
 		{
-			api.Change(marker, src: SMarkerOperation.Src.USER);
+			api.Change(marker, src: SMarkerOperation.Src.Regular);
 		}
 	}
 
@@ -2147,7 +2147,7 @@ public static partial class MarkersHelperShared
 			Statistics.AddStat(StatActionType.ChangeWatchers);
 			if (applyImmediately)
 			{
-				api.Change(marker, src: SMarkerOperation.Src.USER);
+				api.Change(marker, src: SMarkerOperation.Src.Regular);
 			}
 		}
 	}
@@ -2165,7 +2165,7 @@ public static partial class MarkersHelperShared
 		marker.Tags = new List<string>(list);
 		if (applyImmediately)
 		{
-			api.Change(marker, src: SMarkerOperation.Src.USER);
+			api.Change(marker, src: SMarkerOperation.Src.Regular);
 		}
 		Statistics.AddStat(StatActionType.ChangeTags);
 	}
@@ -2178,7 +2178,7 @@ public static partial class MarkersHelperShared
 			Statistics.AddStat(StatActionType.ChangeTags);
 			if (applyImmediately)
 			{
-				api.Change(marker, src: SMarkerOperation.Src.USER);
+				api.Change(marker, src: SMarkerOperation.Src.Regular);
 			}
 		}
 	}
@@ -2191,7 +2191,7 @@ public static partial class MarkersHelperShared
 			Statistics.AddStat(StatActionType.ChangeTags);
 			if (applyImmediately)
 			{
-				api.Change(marker, src: SMarkerOperation.Src.USER);
+				api.Change(marker, src: SMarkerOperation.Src.Regular);
 			}
 		}
 	}
@@ -2233,10 +2233,10 @@ public static partial class MarkersHelperShared
 		{
 			AddUserToTheWatchers(marker, applyImmediately);
 		}
-		marker.Visibility = isPublic ? Marker.VisibilityEnum.VISIBILITY_PUBLIC : Marker.VisibilityEnum.VISIBILITY_PRIVATE;
+		marker.Visibility = isPublic ? Marker.VisibilityEnum.All : Marker.VisibilityEnum.Watchers;
 		if (applyImmediately)
 		{
-			api.Change(marker, src: SMarkerOperation.Src.USER);
+			api.Change(marker, src: SMarkerOperation.Src.Regular);
 		}
 		Statistics.AddStat(StatActionType.ChangeAccess);
 	}
@@ -2287,7 +2287,7 @@ public static partial class MarkersHelperShared
 
 	public static bool IsPublic(this Marker m)
 	{
-		return m.Visibility == Marker.VisibilityEnum.VISIBILITY_PUBLIC;
+		return m.Visibility == Marker.VisibilityEnum.All;
 	}
 
 	public static string notNullTitle(this Marker m)
@@ -2846,7 +2846,7 @@ public static partial class MarkersHelperShared
 		}
 		if (templateData.IsPublic != null)
 		{
-			markerData.Visibility = templateData.IsPublic.Value ? Marker.VisibilityEnum.VISIBILITY_PUBLIC : Marker.VisibilityEnum.VISIBILITY_PRIVATE;
+			markerData.Visibility = templateData.IsPublic.Value ? Marker.VisibilityEnum.All : Marker.VisibilityEnum.Watchers;
 		}
 		if (templateData.Tags != null)
 		{
@@ -3175,7 +3175,7 @@ public static partial class MarkersHelperShared
 		}
 		else if (string.IsNullOrEmpty(backgroundName) || !marker.IsLastMarkupBackground(backgroundName))
 		{
-			if (!api.ChangeToPrevSnapshot(marker, backgroundName, SMarkerOperation.Src.USER))
+			if (!api.ChangeToPrevSnapshot(marker, backgroundName, SMarkerOperation.Src.Regular))
 			{
 				newBackground = prevTexture;
 			}

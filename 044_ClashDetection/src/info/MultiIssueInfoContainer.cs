@@ -503,7 +503,7 @@ namespace info
                         }
                     }
                     
-                    Marker.api.Change(issue.data, SMarkerOperation.Src.IT_INFO_MULTI);
+                    Marker.api.Change(issue.data, SMarkerOperation.Src.Regular);
                 }
                 FireEndEvent(ApplyOperationResult.Success);
             }
