@@ -1192,10 +1192,10 @@ public static partial class MarkersHelperShared
 	{
 		aux.TypeHelperShared.LogTask("REV-21195");
 		_statuses = new Dictionary<vim.Marker.StatusEnum, Status>(4); //these colors will be used in all parts - issue, issue in list, filters and status buttons.
-		var open = new Status(vim.Marker.StatusEnum.StatusOpen, "StatusOpen", ColorsDef.statusColorOpen);
-		var inprogress = new Status(vim.Marker.StatusEnum.StatusInProgress, "In Progress", ColorsDef.statusColorInProgress);
-		var closed = new Status(vim.Marker.StatusEnum.StatusClosed, "Closed", ColorsDef.statusColorClosed);
-		var solved = new Status(vim.Marker.StatusEnum.StatusSolved, "Solved", ColorsDef.statusColorSolved);
+		var open = new Status(vim.Marker.StatusEnum.Open, "StatusOpen", ColorsDef.statusColorOpen);
+		var inprogress = new Status(vim.Marker.StatusEnum.InProgress, "In Progress", ColorsDef.statusColorInProgress);
+		var closed = new Status(vim.Marker.StatusEnum.Closed, "Closed", ColorsDef.statusColorClosed);
+		var solved = new Status(vim.Marker.StatusEnum.Solved, "Solved", ColorsDef.statusColorSolved);
 
 		AddStatus(open);
 		AddStatus(inprogress);

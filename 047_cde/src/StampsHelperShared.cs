@@ -119,7 +119,7 @@ public static class StampsHelperShared
     }
 
     public static vim.ColorTypeEnum GetStampEnumColor(this vim.Marker data) =>
-        MarkupHelper.Convert2ColorEnum(data.StampColor, vim.ColorTypeEnum.BLUE);
+        MarkupHelper.Convert2ColorEnum(data.StampColor, vim.ColorTypeEnum.Blue);
 
     public static Color GetStampColor(this vim.Marker data) => ColorsDef.ConvertToColor(data.GetStampEnumColor());
 
@@ -412,7 +412,7 @@ public static class StampsHelperShared
             eStrokeType = markup.LineTypeEnum.None,
             textAlignment = markup.TextAlignmentEnum.Center,
             textStyle = markup.TextStyleEnum.CondensedBold,
-            eTextColor = vim.ColorTypeEnum.YELLOW,
+            eTextColor = vim.ColorTypeEnum.Yellow,
             text = idText,
             textSize = textHeight,
             margins = 0f
@@ -580,16 +580,16 @@ public static class StampsHelperShared
     {
         switch (status)
         {
-            case vim.Marker.StatusEnum.OPEN:
-                return vim.ColorTypeEnum.BLUE;
-            case vim.Marker.StatusEnum.IN_PROGRESS:
-                return vim.ColorTypeEnum.GREEN;
-            case vim.Marker.StatusEnum.CLOSED:
-                return vim.ColorTypeEnum.RED;
+            case vim.Marker.StatusEnum.Open:
+                return vim.ColorTypeEnum.Blue;
+            case vim.Marker.StatusEnum.InProgress:
+                return vim.ColorTypeEnum.Green;
+            case vim.Marker.StatusEnum.Closed:
+                return vim.ColorTypeEnum.Red;
             case vim.Marker.StatusEnum.CHECKED:
                 return vim.ColorTypeEnum.BROWN;
             default:
-                return vim.ColorTypeEnum.BLUE;
+                return vim.ColorTypeEnum.Blue;
         }
     }
 
@@ -716,7 +716,7 @@ public static class StampsHelperShared
         bool showChange = preset.IsExist(bit) != (colref != null);
         showChange = showChange
                      || (colref != null
-                         && colref.Value != MarkupHelper.Convert2ColorEnum(preset.StampColor, vim.ColorTypeEnum.BLUE));
+                         && colref.Value != MarkupHelper.Convert2ColorEnum(preset.StampColor, vim.ColorTypeEnum.Blue));
         if (showChange)
         {
             if (colref != null)
@@ -964,7 +964,7 @@ public static class StampsHelperShared
         var color = GetColor(mainPreset, parentPreset);
         // No colour on either preset is resolved through the converter's default with an invalid
         // value.
-        return color?.Value ?? MarkupHelper.Convert2ColorEnum(-1, vim.ColorTypeEnum.BLUE);
+        return color?.Value ?? MarkupHelper.Convert2ColorEnum(-1, vim.ColorTypeEnum.Blue);
     }
 
     public static RefNullable<vim.ColorTypeEnum> GetColor(MarkerPreset mainPreset, MarkerPreset parentPreset)
@@ -987,7 +987,7 @@ public static class StampsHelperShared
         if (totalValuePreset != null)
         {
             totalValueStamp = new RefNullable<vim.ColorTypeEnum>(MarkupHelper.Convert2ColorEnum(value: totalValuePreset.Value,
-                defaultColor: vim.ColorTypeEnum.BLUE));
+                defaultColor: vim.ColorTypeEnum.Blue));
         }
         else
         {

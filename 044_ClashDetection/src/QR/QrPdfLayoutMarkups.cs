@@ -105,9 +105,9 @@ namespace QR
 			Vector2 qrBitSizeUnits = pdfSpace.ToUnits(qrBitRect.size);
 			RectMarkupData singleQrBitShape = new RectMarkupData(eRectType.Square, qrBitCenterUnits, qrBitSizeUnits)
 			{
-				eFillColor = ColorTypeEnum.black,
+				eFillColor = ColorTypeEnum.Black,
 				eOpacity = OpacityTypeEnum.Opacity100,
-				eStrokeColor = ColorTypeEnum.black,
+				eStrokeColor = ColorTypeEnum.Black,
 				eStrokeType = LineTypeEnum.Type1,
 			};
 			VectorDocumentProcessor.MarkupData singleQrBitRect = default;
@@ -148,7 +148,7 @@ namespace QR
 			{
 				eOpacity = OpacityTypeEnum.None,
 				eFillColor = ColorTypeEnum.null0,
-				eTextColor = ColorTypeEnum.black,
+				eTextColor = ColorTypeEnum.Black,
 				eStrokeType = LineTypeEnum.Type1,
 				textAlignment = textAlignment,
 				textSize = fontSizeUnits,
@@ -170,8 +170,8 @@ namespace QR
 			RectMarkupData divider = new RectMarkupData(eRectType.Square, positionUnits, sizeUnits)
 			{
 				eOpacity = opacityTypeEnum,
-				eFillColor = ColorTypeEnum.black,
-				eStrokeColor = ColorTypeEnum.black,
+				eFillColor = ColorTypeEnum.Black,
+				eStrokeColor = ColorTypeEnum.Black,
 				eStrokeType = type
 			};
 			

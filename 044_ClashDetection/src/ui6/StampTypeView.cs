@@ -112,7 +112,7 @@ namespace ui6
 			var colorType = stamp.colorEnum;
 			// Yellow gets a white backing for contrast. The circle-selected state below turns it
 			// off because the stroke becomes white.
-			var brightStroke = colorType == vim.ColorTypeEnum.YELLOW;
+			var brightStroke = colorType == vim.ColorTypeEnum.Yellow;
 			var color = ColorsDef.ConvertToColor(colorType);
 			var labelColor = color;
 

@@ -11,7 +11,7 @@ namespace issue.filter.date
             TypeHelperShared.LogTask("REV-21195");
             
             // Issues that are not closed, or that have no status timestamp, have no closed date.
-            if (marker.Status != vim.Marker.StatusEnum.CLOSED || MarkersHelperShared.IsDeadlineNone(marker.t_Status)) 
+            if (marker.Status != vim.Marker.StatusEnum.Closed || MarkersHelperShared.IsDeadlineNone(marker.t_Status)) 
                 return null;   
             
             // The stored time is UTC with an unspecified kind; it is tagged as UTC and then
