@@ -13,7 +13,7 @@ public sealed class StampConflictFinder : PresetConflictFinder {
         var stamps = aux.LSingleton<Stamps>.Instance.GetStamps();
         nonConflictedPreset = new List<MarkerPreset>();
         var conflicts = new List<StampPresetConflict>();
-        foreach (var stampPreset in presets.Where(x => x.Role == MarkerPreset.NodeRole.Stamp)) {
+        foreach (var stampPreset in presets.Where(x => x.Role == MarkerPreset.NodeRole.Node)) {
             // Abbreviations are compared ordinally and case-sensitively; other roles end up in
             // neither returned list.
             var alreadyExistStamp = stamps.Find(x => string.Equals(stampPreset.stamp_abbr, x.ABR));

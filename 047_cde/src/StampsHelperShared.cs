@@ -872,7 +872,7 @@ public static class StampsHelperShared
         // Only SYMBOL presets with a non-empty cleaned abbreviation that no other stamp already
         // uses are edited. Everything else is only logged as a warning. A null checker skips the
         // uniqueness test.
-        if (preset.node_role == MarkerPreset.NodeRole.SYMBOL &&
+        if (preset.node_role == MarkerPreset.NodeRole.Node &&
             !string.IsNullOrEmpty(abr) &&
             (stampExistsChecker == null || !stampExistsChecker.IsExistsAbreviation(abr)))
         {
@@ -1162,7 +1162,7 @@ public static class StampsHelperShared
         AssignNewGuidsForCategoriesAndStamps(IEnumerable<MarkerPreset> presets)
     {
         // Presets with any other role are dropped and appear in neither returned list.
-        List<MarkerPreset> stamps = presets.Where(x => x.Role == MarkerPreset.NodeRole.SYMBOL).ToList();
+        List<MarkerPreset> stamps = presets.Where(x => x.Role == MarkerPreset.NodeRole.Node).ToList();
         List<MarkerPreset> categories = presets.Where(x => x.Role == MarkerPreset.NodeRole.CATEGORY).ToList();
         // This map is keyed by each stamp's parent GUID as read before any category gets a new
         // GUID. That is what lets stamps be re-linked to their category afterwards, so it must be

@@ -116,7 +116,7 @@ public partial class Stamps : IStampExistsChecker {
     private void Presets_OnChanged(List<MarkerPreset> markerPresets) {
         for (int i = 0; i < markerPresets.Count; i++) {
             var preset = markerPresets[i];
-            if (preset.Role == MarkerPreset.NodeRole.Stamp) {
+            if (preset.Role == MarkerPreset.NodeRole.Node) {
                 var stamp = GetStampByGuid(preset.GUID);
                 if (stamp != null) {
                     var category = GetNotNullCategoryForStamp(preset);
@@ -126,7 +126,7 @@ public partial class Stamps : IStampExistsChecker {
                     stamp.HandleStampDataChange();
                 }
             }
-            else if (preset.Role == MarkerPreset.NodeRole.Menu) {
+            else if (preset.Role == MarkerPreset.NodeRole.Folder) {
                 GetCategoryByGuid(preset.GUID)?.HandleDataChange();
             }
         }
@@ -138,13 +138,13 @@ public partial class Stamps : IStampExistsChecker {
         var toRemoveCategories = new List<StampsCategory>();
         for (int i = 0; i < markerPresets.Count; i++) {
             var preset = markerPresets[i];
-            if (preset.Role == MarkerPreset.NodeRole.Stamp) {
+            if (preset.Role == MarkerPreset.NodeRole.Node) {
                 var stamp = GetStampByGuid(preset.GUID);
                 if (stamp != null) {
                     toRemove.Add(stamp);
                 }
             }
-            else if (preset.Role == MarkerPreset.NodeRole.Menu) {
+            else if (preset.Role == MarkerPreset.NodeRole.Folder) {
                 var category = GetCategoryByGuid(preset.GUID);
                 if (category != null) {
                     toRemoveCategories.Add(category);
@@ -269,7 +269,7 @@ public partial class Stamps : IStampExistsChecker {
     private void AddCategories(List<MarkerPreset> markerPresets) {
         for (int i = 0; i < markerPresets.Count; i++) {
             var preset = markerPresets[i];
-            if (preset.Role == MarkerPreset.NodeRole.Menu) {
+            if (preset.Role == MarkerPreset.NodeRole.Folder) {
                 if (GetCategoryByGuid(preset.GUID) == null) {
                     var category = new StampCategoryVim(preset);
                     categoriesList.Add(category);
@@ -305,7 +305,7 @@ public partial class Stamps : IStampExistsChecker {
         for (int i = 0; i < markerPresets.Count; i++) {
             var presetInfo = markerPresets[i];
             // Stamp presets with an empty abbreviation are skipped and never listed.
-            if (presetInfo.Role == MarkerPreset.NodeRole.Stamp && !string.IsNullOrEmpty(presetInfo.StampAbbr)) {
+            if (presetInfo.Role == MarkerPreset.NodeRole.Node && !string.IsNullOrEmpty(presetInfo.StampAbbr)) {
                 if (GetStampByGuid(presetInfo.GUID) == null) {
                     var category = GetNotNullCategoryForStamp(presetInfo);
                     var stamp = new StampType(presetInfo, category);

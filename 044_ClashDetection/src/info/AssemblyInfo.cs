@@ -229,7 +229,7 @@ namespace info
 			{
 				Id = Id + parentData.GUID.ToString();
 			}
-			if (mainData.node_role == vim.MarkerPreset.NodeRole.Stamp)
+			if (mainData.node_role == vim.MarkerPreset.NodeRole.Node)
 			{
 				AddFieldWithEditor<IssueInfoData.CommonInfo, IssueInfoData.StampTemplateAbrEdit, StampTemplateAbrSingleEditableInfo>(new StampTemplateAbrSingleEditableInfo(mainData, parentData, stampsProvider), InfoElementsAdapters.StampTemplate.Abr);
 			}
@@ -237,7 +237,7 @@ namespace info
 			{
 				AddField<IssueInfoData.SingleButton, DuplicateTemplateInfo>(new DuplicateTemplateInfo(duplicateHandler), InfoElementsAdapters.StampTemplate.Duplicate);
 			}
-			AddFieldWithEditor<IssueInfoData.CommonInfo, IssueInfoData.TitleEdit, StampTemplateTitleSingleEditableInfo>(new StampTemplateTitleSingleEditableInfo(mainData, mainData.node_role == vim.MarkerPreset.NodeRole.Group), InfoElementsAdapters.Issue.Title);
+			AddFieldWithEditor<IssueInfoData.CommonInfo, IssueInfoData.TitleEdit, StampTemplateTitleSingleEditableInfo>(new StampTemplateTitleSingleEditableInfo(mainData, mainData.node_role == vim.MarkerPreset.NodeRole.Folder), InfoElementsAdapters.Issue.Title);
 			if (((IHasValue<bool>)CustomStatusHelper.IssueTypeEnabled).Value)
 			{
 				AddFieldWithEditor<IssueInfoData.CustomType, IssueInfoData.TypeEdit, StampTemplateCustomTypeSingleInfo>(new StampTemplateCustomTypeSingleInfo(mainData, parentData), InfoElementsAdapters.Issue.IssueType);
