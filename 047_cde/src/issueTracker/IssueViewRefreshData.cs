@@ -59,7 +59,7 @@ namespace issueTracker
       var status = CustomStatusHelper.GetStatusByName(CustomStatusHelper.GetCustomStatusName(marker));
       // If the status cannot be found, CustomStatus keeps its default value.
       if (status != null) CustomStatus = status.Value;
-      IsStatusAuto = CustomStatus.Category == Marker.CustomStatus.CategoryEnum.Resolved &&
+      IsStatusAuto = CustomStatus.Category == Marker.CustomStatus.CategoryEnum.Completed &&
                      marker.CustomStatusIsAuto;
       Priority = marker.Priority;
       IsNew = MarkersHelperShared.IsNew(marker);
@@ -69,7 +69,7 @@ namespace issueTracker
       UnreadedCommentsCount = marker.UnreadComments;
 
       // A deadline is shown only for issues that are not resolved and that have a real deadline.
-      if (CustomStatus.Category != Marker.CustomStatus.CategoryEnum.Resolved &&
+      if (CustomStatus.Category != Marker.CustomStatus.CategoryEnum.Completed &&
           MarkersHelperShared.IsDeadlineNone(marker.Deadline) == false)
       {
         Deadline = marker.Deadline;

@@ -71,7 +71,7 @@ public class IssueFilterPresetView : BaseView5, IIssueFilterPresetView
     // The broken icon appears only in normal and reorder modes. In the other modes a broken preset
     // is marked by a yellow label instead.
     var isBrokenIconInCurrentMode = model.CurrentState == IssueFilterPresetPresenter.State.NORMAL ||
-                                    model.CurrentState == IssueFilterPresetPresenter.State.REORDER_MODE;
+                                    model.CurrentState == IssueFilterPresetPresenter.State.REORDER;
     var isBrokenIconShouldBeEnabled = model.isBroken && isBrokenIconInCurrentMode;
     RefreshText(model, isBrokenIconShouldBeEnabled);
 
@@ -86,7 +86,7 @@ public class IssueFilterPresetView : BaseView5, IIssueFilterPresetView
 
     brokenBtn.gameObject.SetActive(isBrokenIconShouldBeEnabled);
     SetState(model.IsSelected);
-    RefreshDragableState(model.CurrentState == IssueFilterPresetPresenter.State.REORDER_MODE);
+    RefreshDragableState(model.CurrentState == IssueFilterPresetPresenter.State.REORDER);
     RefreshRenameState(model);
     RefreshToggleSelectButton(model);
     RefreshShareIconVisibility(model);
@@ -117,7 +117,7 @@ public class IssueFilterPresetView : BaseView5, IIssueFilterPresetView
 
     // The passive label is used only for the default viewpoint preset while in rename, remove or
     // update modes.
-    var useLabel = model.CurrentState == IssueFilterPresetPresenter.State.NORMAL || model.CurrentState == IssueFilterPresetPresenter.State.REORDER_MODE ||
+    var useLabel = model.CurrentState == IssueFilterPresetPresenter.State.NORMAL || model.CurrentState == IssueFilterPresetPresenter.State.REORDER ||
                     model.type != issue.PresetCore.pType.VIEWPOINT_DEFAULT;
     passiveLabelElem.gameObject.SetActive(!useLabel);
     labelElem.gameObject.SetActive(useLabel);
@@ -136,9 +136,9 @@ public class IssueFilterPresetView : BaseView5, IIssueFilterPresetView
                               (model.CurrentState == IssueFilterPresetPresenter.State.REMOVE_MODE ||
                               model.CurrentState == IssueFilterPresetPresenter.State.REMOVE_SHARED_MODE ||
                               model.CurrentState == IssueFilterPresetPresenter.State.NORMAL ||
-                              model.CurrentState == IssueFilterPresetPresenter.State.REORDER_MODE);
+                              model.CurrentState == IssueFilterPresetPresenter.State.REORDER);
     var shouldUseRightSlot = model.CurrentState == IssueFilterPresetPresenter.State.NORMAL || 
-                             model.CurrentState == IssueFilterPresetPresenter.State.REORDER_MODE;
+                             model.CurrentState == IssueFilterPresetPresenter.State.REORDER;
     shareButtonRightSlot.SetActive(isShareStuffVisible && shouldUseRightSlot);
     shareButtonLeftSlot.SetActive(isShareStuffVisible && !shouldUseRightSlot);
   }

@@ -260,7 +260,7 @@ namespace issue.filter
             // Only an existing, unshared preset is updated in place; anything else is logged and
             // left unchanged.
             var presetToUpdate = MarkerFilterPreset.api.FilterPresets.GetLoaded(c.current.GUID);
-            if (presetToUpdate != null && presetToUpdate.Share == MarkerFilterPreset.ShareEnum.NO)
+            if (presetToUpdate != null && presetToUpdate.Share == MarkerFilterPreset.ShareEnum.Personal)
             {
               presetToUpdate.Name = c.importData.Name;
               presetToUpdate.Rules = c.importData.Rules;
@@ -285,7 +285,7 @@ namespace issue.filter
         // Each imported copy gets a new GUID and an unshared status, so a "keep both" copy never
         // clashes with the preset it conflicted with.
         p.AssignNewGuid();
-        p.Share = MarkerFilterPreset.ShareEnum.NO; //reset share status
+        p.Share = MarkerFilterPreset.ShareEnum.Personal; //reset share status
         // The name check covers both the other presets being imported and the existing list, so
         // two imports cannot end up with the same name either.
         IssueFiltersHelper.AssignUniqueName(p, forImport, current);

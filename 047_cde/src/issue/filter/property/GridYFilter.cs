@@ -35,7 +35,7 @@ namespace issue.filter.property
         private void HandlePropChanged(Marker.PropEnum prop)
         {
             // Changes to either GridX or GridY refresh this list.
-            if (prop == Marker.PropEnum.GridX || prop == Marker.PropEnum.GridY)
+            if (prop == Marker.PropEnum.GridLine1 || prop == Marker.PropEnum.GridLine2)
             {
                 RefreshFromData();
             }
