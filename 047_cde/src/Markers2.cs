@@ -15,6 +15,8 @@ using JetBrains.Annotations;
 
 public class Markers2 : MonoBehaviour
 {
+	public static Markers2 Instance => Singleton<Markers2>.Instance;
+
 	public enum PinsMode
 	{
 		ISSUE_TRACKER,
@@ -589,14 +591,14 @@ public class Markers2 : MonoBehaviour
 				// A cancelled selection aborts creation before any marker is added.
 				if (selectionResult == SceneBuilder.TreeModelResult.UserCancel)
 				{
-					return (Result.USER_CANCELED, null);
+					return (Result.UserCancel, null);
 				}
 
 				using (var treeModelCancelToken = HelperV5.CreateAndLinkTreeModelCancelToken(cancelToken))
 				{
 					var (selectionNames, selectionNamesResult) = await MarkersHelperShared.GetCurrentSelectionNamesForIssueSave(treeModelCancelToken, false, ralveto.Project.Props5.EntityID.Empty);
 					if (selectionNamesResult == SceneBuilder.TreeModelResult.UserCancel)
-						return (Result.USER_CANCELED, null);
+						return (Result.UserCancel, null);
 					// Selection names are kept only on an OK result. Any other non-cancel result
 					// creates the issue without them.
 					if (selectionNamesResult == SceneBuilder.TreeModelResult.OK)
@@ -753,8 +755,8 @@ public class Markers2 : MonoBehaviour
 			// The target is preferred over the camera position as the point used for location.
 			var issuePosForLocation = markerCamera.IsExistTarget ? markerCamera.Target.ToV3() : markerCamera.Position.ToV3();
 			var (locationResult, markerPropResult) = await MarkersHelperShared.GetIssueLocationIfEnabled(cancelToken, issuePosForLocation);
-			if (locationResult.res == Result.USER_CANCELED)
-				return (Result.USER_CANCELED, null);
+			if (locationResult.res == Result.UserCancel)
+				return (Result.UserCancel, null);
 			markerProp = markerPropResult;
 		}
 
@@ -974,7 +976,7 @@ public class Markers2 : MonoBehaviour
 
 		var issuePosForLocation = cameraTransform.IsExistTarget ? cameraTransform.Target.ToV3() : cameraTransform.Position.ToV3();
 		var (locationResult, markerProp) = await MarkersHelperShared.GetIssueLocationIfEnabled(cancelToken, issuePosForLocation);
-		if (locationResult.res == Result.USER_CANCELED)
+		if (locationResult.res == Result.UserCancel)
 			return;
 
 		// Selection binding wins; a camera ray binding is used only when nothing is selected.
@@ -1070,7 +1072,7 @@ public class Markers2 : MonoBehaviour
 			{
 				var issuePosForLocation = sceneCameraTransform.IsExistTarget ? sceneCameraTransform.Target.ToV3() : sceneCameraTransform.Position.ToV3();
 				var (locationResult, markerPropResult) = await MarkersHelperShared.GetIssueLocationIfEnabled(cancelToken, issuePosForLocation);
-				if (locationResult.res == Result.USER_CANCELED)
+				if (locationResult.res == Result.UserCancel)
 					return;
 				markerProp = markerPropResult;
 				hasNewMarkerPos = true;
@@ -1208,7 +1210,7 @@ public class Markers2 : MonoBehaviour
 		{
 			var issuePosForLocation = sceneCameraTransform.IsExistTarget ? sceneCameraTransform.Target.ToV3() : sceneCameraTransform.Position.ToV3();
 			var (locationResult, markerPropResult) = await MarkersHelperShared.GetIssueLocationIfEnabled(cancelToken, issuePosForLocation);
-			if (locationResult.res == Result.USER_CANCELED)
+			if (locationResult.res == Result.UserCancel)
 				return;
 			markerProp = markerPropResult;
 			hasNewMarkerPos = true;
@@ -1676,7 +1678,7 @@ public class Markers2 : MonoBehaviour
 		issue.SetReplacementData(data, cmnt);
 		issueSheetCache.RefreshMarkerCache(issue);
 		MarkersHelperShared.marker2bestPosCache.Remove(issue.data.GUID);
-		if (changes != vim.Marker.Field.none && OnMarkersChanged != null)
+		if (changes != vim.Marker.Field.None && OnMarkersChanged != null)
 		{
 			var changedIssues = new List<IssueChange> { new IssueChange(issue, changes,
 				isPositionChanged: true, isReplacement: true) };
@@ -1840,9 +1842,9 @@ public class Markers2 : MonoBehaviour
 			{
 				// A sheet change counts as a position change only for clashes. Bound-object and
 				// section-cut changes always count.
-				bool change2dorsectioncut = (what & vim.Marker.Field.sheet) != 0;
-				bool changeBinding = (what & vim.Marker.Field.reporting_objects) != 0;
-				bool changeSectionCuts = (what & vim.Marker.Field.sectioncuts) != 0;
+				bool change2dorsectioncut = (what & vim.Marker.Field.Sheet) != 0;
+				bool changeBinding = (what & vim.Marker.Field.Bind3d) != 0;
+				bool changeSectionCuts = (what & vim.Marker.Field.Sectioncuts) != 0;
 				bool isPositionChanged = changeBinding || changeSectionCuts
 									  || ((MarkersHelperShared.IsClash(issueData)) && change2dorsectioncut);
 				issueComponent.SetStatusColor(issueData);

@@ -105,10 +105,10 @@ namespace QR
 			Vector2 qrBitSizeUnits = pdfSpace.ToUnits(qrBitRect.size);
 			RectMarkupData singleQrBitShape = new RectMarkupData(eRectType.Square, qrBitCenterUnits, qrBitSizeUnits)
 			{
-				eFillColor = ColorTypeEnum.black,
+				eFillColor = ColorTypeEnum.Black,
 				eOpacity = OpacityTypeEnum.Opacity100,
-				eStrokeColor = ColorTypeEnum.black,
-				eStrokeType = LineTypeEnum.solid,
+				eStrokeColor = ColorTypeEnum.Black,
+				eStrokeType = LineTypeEnum.Type1,
 			};
 			VectorDocumentProcessor.MarkupData singleQrBitRect = default;
 			singleQrBitShape.UpdateRenderData(ref singleQrBitRect);
@@ -148,8 +148,8 @@ namespace QR
 			{
 				eOpacity = OpacityTypeEnum.None,
 				eFillColor = ColorTypeEnum.null0,
-				eTextColor = ColorTypeEnum.black,
-				eStrokeType = LineTypeEnum.solid,
+				eTextColor = ColorTypeEnum.Black,
+				eStrokeType = LineTypeEnum.Type1,
 				textAlignment = textAlignment,
 				textSize = fontSizeUnits,
 				textStyle = style,
@@ -170,8 +170,8 @@ namespace QR
 			RectMarkupData divider = new RectMarkupData(eRectType.Square, positionUnits, sizeUnits)
 			{
 				eOpacity = opacityTypeEnum,
-				eFillColor = ColorTypeEnum.black,
-				eStrokeColor = ColorTypeEnum.black,
+				eFillColor = ColorTypeEnum.Black,
+				eStrokeColor = ColorTypeEnum.Black,
 				eStrokeType = type
 			};
 			
@@ -203,7 +203,7 @@ namespace QR
 				eFillColor = color,
 				eOpacity = OpacityTypeEnum.Opacity100,
 				eStrokeColor = color,
-				eStrokeType = LineTypeEnum.solid
+				eStrokeType = LineTypeEnum.Type1
 			}.GetRenderData());
 		}
 	}

@@ -341,9 +341,9 @@ namespace info
             triggers = new List<TriggerData>()
             {
                 new TriggerData(
-                    name: "Esc",
-                    action: HandleEscapeHotkey,
-                    config: new HotKeyConfig(KeyCode.Escape, HotkeyOptions.FullMatch_Blocker_NotLetter)
+                    "Esc",
+                    HandleEscapeHotkey,
+                    new HotKeyConfig(KeyCode.Escape, HotkeyOptions.FullMatch_Blocker_NotLetter)
                 )
             };
         }
@@ -404,7 +404,7 @@ namespace info
         protected override GroupsListGeneric<PRESENTER> CreateItemsList()
         {
             NaturalOrderComparer comparer = NaturalOrderComparer.Instance;
-            GroupsListGeneric<PRESENTER> list = new GroupsListGeneric<PRESENTER>(dropdown.ListBuilder, null, comparer, comparer, isMultiEditPossible: false);
+            GroupsListGeneric<PRESENTER> list = new GroupsListGeneric<PRESENTER>(dropdown.ListBuilder, null, comparer, comparer);
             list.ToggleMultiOpertaions(false);
             
             return list;

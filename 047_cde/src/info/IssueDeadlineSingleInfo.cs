@@ -9,7 +9,7 @@ namespace info
     public sealed class IssueDeadlineSingleInfo : SingleIssueEditInfoField<IssueInfoData.CommonInfo, IssueInfoData.DateEdit, RefNullable<DateTime>>
     {
         public IssueDeadlineSingleInfo(MarkerComponent issue) : base(issue, vim.Marker.Field.Deadline,
-            vim.Marker.OP.UPDATE_LINK)
+            vim.Marker.OP.EditDeadline)
         {
 
         }
@@ -18,7 +18,7 @@ namespace info
         {
             // Overdue deadlines are shown in red text.
             var style = MarkersHelperShared.IsDeadline(marker)
-                ? IssueInfoData.CommonInfo.Style.RedText
+                ? IssueInfoData.CommonInfo.Style.Red
                 : IssueInfoData.CommonInfo.Style.Normal;
             string deadlineString = MarkersHelperShared.GetDeadlineString(marker.Deadline);
             return new IssueInfoData.CommonInfo
