@@ -9,6 +9,7 @@ using UnityEngine;
 using aux;
 using iGUI;
 using vim.AppOp;
+using InterruptionViewParams = @async.InterruptionViewParams;
 
 namespace ui
 {

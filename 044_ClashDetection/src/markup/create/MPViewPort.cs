@@ -257,7 +257,7 @@ namespace markup.create
             RecycleItems(spawnedLines);
         }
 
-        public override void CallInspector(core.IHasInspectors inspectors, bool dummyInspector, core.InspectorOpenData openData)
+        public override void CallInspector(IHasInspectors inspectors, bool dummyInspector, InspectorOpenData openData)
         {
         }
     }

@@ -6,10 +6,10 @@ using Element = ui.common.Element;
 
 namespace ui.screens.gallery.mvc
 {
-	[DAMkit.DAMkitAttribute]
+	[DAMkitAttribute]
 	public class ImageElementView : GalleryElementView
 	{
-		[DAMkit.DAMkit(true)]
+		[DAMkit(true)]
 		[SerializeField] private MultistateButton selectionElement;
 
 		public event Action OnSelectWasClicked;

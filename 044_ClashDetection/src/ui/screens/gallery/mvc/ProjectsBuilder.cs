@@ -8,7 +8,6 @@ using static amazon.lib.RevisionControl;
 namespace ui.screens.gallery.mvc
 {
 	using licenses;
-	using User = amazon.lib.UserInfo;
 
 	/// <summary>
 	/// Builds gallery elements from the project manager's list and keeps them in step with its add,

@@ -11,7 +11,6 @@ using ralveto;
 using ui.screens.login;
 using UnityEngine;
 using vim.AppOp;
-using UserInfo = amazon.lib.UserInfo;
 
 namespace ui.screens.gallery.mvc
 {
