@@ -14,7 +14,7 @@ using UnityEngine.UI;
 using static ralveto.Project.Props5.Search;
 using vim;
 using static vim.Marker;
-using static ClashTestCreationWizard;
+using static ClashDetection.ClashTestCreationWizard;
 using static Evvirel.Clashes.ClashesAPI;
 using static SearchSetPickerComponent.SearchSetPickerComponentController;
 

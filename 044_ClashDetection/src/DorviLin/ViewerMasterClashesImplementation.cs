@@ -18,7 +18,7 @@ public sealed class ViewerMasterClashesImplementation : RpcService, IViewerClash
 static ViewerMasterClashesImplementation _instance;
 
 // async Task export UpdateMarkersAsync(AppCommon App) :: 16913583801811140603
-public async Task<(RPC.Result result, ResultInfo resultInfo)> UpdateMarkersAsync(AppCommon app, AppCommon target, vim.AppOp.Context ctx, string ignore)
+public async Task<(RPC.Result, ResultInfo)> UpdateMarkersAsync(AppCommon app, AppCommon target, vim.AppOp.Context ctx, string ignore)
 {
     // Возврат в основной поток
     await AsyncUtil.SynchronizationContextUI;
@@ -73,7 +73,7 @@ public async Task<(RPC.Result result, ResultInfo resultInfo)> UpdateMarkersAsync
 
 }
 // async Task export MarkerApiCloseLockAsync(AppCommon App) :: 1073789795582386789
-public async Task<(RPC.Result result, ResultInfo resultInfo)> MarkerApiCloseLockAsync(AppCommon app, AppCommon target, vim.AppOp.Context ctx, string ignore)
+public async Task<(RPC.Result, ResultInfo)> MarkerApiCloseLockAsync(AppCommon app, AppCommon target, vim.AppOp.Context ctx, string ignore)
 {
     // Возврат в основной поток
     await AsyncUtil.SynchronizationContextUI;
@@ -95,7 +95,7 @@ public async Task<(RPC.Result result, ResultInfo resultInfo)> MarkerApiCloseLock
     return (result:RPC.Result.Ok, resultInfo:ResultInfo.Ok);
 }
 // async Task export MarkerApiCloseUnLockAsync(AppCommon App) :: 17723060729697055497
-public async Task<(RPC.Result result, ResultInfo resultInfo)> MarkerApiCloseUnLockAsync(AppCommon app, AppCommon target, vim.AppOp.Context ctx, string ignore)
+public async Task<(RPC.Result, ResultInfo)> MarkerApiCloseUnLockAsync(AppCommon app, AppCommon target, vim.AppOp.Context ctx, string ignore)
 {
     // Возврат в основной поток
     await AsyncUtil.SynchronizationContextUI;
@@ -103,7 +103,7 @@ public async Task<(RPC.Result result, ResultInfo resultInfo)> MarkerApiCloseUnLo
     return (result:RPC.Result.Ok, resultInfo:ResultInfo.Ok);
 }
 // async Task export ImportClashesAsync(AppCommon App, SMarkerOperations Ops) :: 16633732850408377297
-public async Task<(RPC.Result result, ResultInfo resultInfo)> ImportClashesAsync(AppCommon app, AppCommon target, vim.AppOp.Context ctx, vim.SMarkerOperations ops)
+public async Task<(RPC.Result, ResultInfo)> ImportClashesAsync(AppCommon app, AppCommon target, vim.AppOp.Context ctx, vim.SMarkerOperations ops)
 {
     // Возврат в основной поток
     await AsyncUtil.SynchronizationContextUI;
@@ -115,7 +115,7 @@ public async Task<(RPC.Result result, ResultInfo resultInfo)> ImportClashesAsync
     return (result:RPC.Result.Ok, resultInfo:ResultInfo.Ok);
 }
 // async Task export UpdateSceneDescAsync(AppCommon App, SceneDescContent Desc) :: 4022341935541374567
-public async Task<(RPC.Result result, ResultInfo resultInfo)> UpdateSceneDescAsync(AppCommon app, AppCommon target, vim.AppOp.Context ctx, vim.SceneDescContent desc)
+public async Task<(RPC.Result, ResultInfo)> UpdateSceneDescAsync(AppCommon app, AppCommon target, vim.AppOp.Context ctx, vim.SceneDescContent desc)
 {
     // Возврат в основной поток
     await AsyncUtil.SynchronizationContextUI;

@@ -307,7 +307,7 @@ namespace ClashDetection.TestPanel.Info
     public class CustomTypeAutomationQuickActionController : BaseMultiEditFieldController<IssueInfoData.CustomType, IssueTypeEditableInfoView>, IToggleConsumer
     {
         private ListInfoPickerDropdown editView;
-        private IssueTypePickerPresenter editPresenter = new IssueTypePickerPresenter(true);
+        private issue.status.IssueTypePickerPresenter editPresenter = new issue.status.IssueTypePickerPresenter(true);
 
         protected override bool HasLocalizableViewData => true;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using aux;
 using static ralveto.Project.Props5.Search;
-using vim.Marker.api;
+using static vim.Marker;
 
 namespace ClashDetection.TestPanel.Info
 {
@@ -45,7 +45,7 @@ namespace ClashDetection.TestPanel.Info
         private string GetSetCaption(SetRef setRef)
         {
             // A null set reference skips the loaded-set lookup and passes null for both arguments.
-            return HelperV5.TryGetSearchSetDisplayName(setRef == null ? null : SearchSets.GetLoaded(setRef.GUID), setRef);
+            return HelperV5.TryGetSearchSetDisplayName(setRef == null ? null : api.SearchSets.GetLoaded(setRef.GUID), setRef);
         }
 
         protected override void TryOpenEditView(bool hasAccess)

@@ -40,7 +40,7 @@ namespace ui.screens.SceneAndScheduler
         List<SelectionPreset> allPresets = new List<SelectionPreset>();
         public SelectionPreset SelectedPreset { get; private set; }
 
-        private LinkPresetsAPI api => vim.Marker.api.LinkPresets;
+        private MarkerAPI.LinkPresetsAPI api => vim.Marker.api.LinkPresets;
         private LoadUnloadComponent loadUnloadComponent => LSingleton<LoadUnloadComponent>.Instance;
         private SceneBuilder.ISceneProps props => SceneProps.Instance;
 
