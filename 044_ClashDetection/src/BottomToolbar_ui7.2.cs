@@ -47,7 +47,7 @@ public partial class BottomToolbar_ui7
             public void Init()
             {
                 LSingleton<ClashOperation>.Instance.OnChanged += RefreshView;
-                SceneBuilder.SceneBuilder.OnChangedVisualState += (_) => RefreshView();
+                SceneBuilder.OnChangedVisualState += (_) => RefreshView();
             }
 
             /// <summary>
@@ -65,7 +65,7 @@ public partial class BottomToolbar_ui7
             {
                 string caption = "";
 
-                int? count = SceneBuilder.SceneBuilder.Instance?.TreeModel.CountSelected;
+                int? count = SceneBuilder.Instance?.TreeModel.CountSelected;
 
                 if (count != null && GetCountTitle(count) is {} c)
                 {
@@ -143,7 +143,7 @@ public partial class BottomToolbar_ui7
                 isVisible.SetHandlerAndCall(clickArea.gameObject.SetActive);
                 clickArea.onClick.AddListener(ClickHandler);
 
-                SceneBuilder.SceneBuilder.OnChangedVisualState += SceneBuilder_OnChangedVisualState;
+                SceneBuilder.OnChangedVisualState += SceneBuilder_OnChangedVisualState;
                 SceneLoader.Instance.SceneLoaded += RefreshState;
                 SceneLoader.Instance.SceneClosed += RefreshState;
 
@@ -172,7 +172,7 @@ public partial class BottomToolbar_ui7
             /// </summary>
             private async void Unisolate()
             {
-                var ops = SceneBuilder.SceneBuilder.Instance?.TreeModel.GetVisualOperations();
+                var ops = SceneBuilder.Instance?.TreeModel.GetVisualOperations();
                 
                 if (ops != null)
                 {
@@ -198,7 +198,7 @@ public partial class BottomToolbar_ui7
             /// </summary>
             private BtnState? TryGetUnisolateState()
             {
-                var ops = SceneBuilder.SceneBuilder.Instance?.TreeModel.GetVisualOperations();
+                var ops = SceneBuilder.Instance?.TreeModel.GetVisualOperations();
             
                 if (ops != null)
                 {
@@ -238,7 +238,7 @@ public partial class BottomToolbar_ui7
                 // is present; with no scene it is disabled.
                 var btnState = TryGetUnisolateState() ?? 
                                new BtnState(ButtonStateEnum.Default,
-                                   SceneBuilder.SceneBuilder.Instance?.TreeModel.GetVisualOperations() is { } ops && 
+                                   SceneBuilder.Instance?.TreeModel.GetVisualOperations() is { } ops && 
                                    ops.Exists((vop) => vop.Op == VisualOperationEnum.HideSelected ||
                                                      vop.Op == VisualOperationEnum.Isolate ||
                                                      vop.Op == VisualOperationEnum.IsolateInTransparency ||

@@ -23,7 +23,7 @@ public class ClashDetectionClashOperation
     /// </summary>
     public async Task<TreeModelResult> ApplyClashesAndSaveBox(int clashes, List<ClashV70> clashColors, Box sectionBox, TreeModelCancelToken cancelToken)
     {
-        ITreeModel tm = SceneBuilder.SceneBuilder.Instance?.TreeModel;
+        ITreeModel tm = SceneBuilder.Instance?.TreeModel;
         if (tm != null)
         {
             clashCount = clashes;
@@ -50,7 +50,7 @@ public class ClashDetectionClashOperation
 
     public TreeModelResult SelectClashesAndExpandToSelectionAsync()
     {
-        ITreeModel tm = SceneBuilder.SceneBuilder.Instance?.TreeModel;
+        ITreeModel tm = SceneBuilder.Instance?.TreeModel;
         if (Exists && tm != null)
         {
             // Selection changes are grouped inside this scope before the tree expands.

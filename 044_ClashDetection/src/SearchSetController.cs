@@ -75,7 +75,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 	private SSet.ISetMode currentMode;
 	private bool isActive;
 
-	private SceneBuilder.ITreeModel treeModel => SceneBuilder.SceneBuilder.Instance.TreeModel;
+	private SceneBuilder.ITreeModel treeModel => SceneBuilder.Instance.TreeModel;
 	public bool IsFinding => !viewer.SimpliFilterView.IsNullOrEmpty;
 
 	public bool IsActive

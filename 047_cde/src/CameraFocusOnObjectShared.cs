@@ -51,7 +51,7 @@ public static class CameraFocusOnObjectShared
     {
         using (var undoIgnore = V50.UndoRedo3D.Instance.GetIgnoreChangesDisposable())
         {
-            SceneBuilder.SceneBuilder.ClearSectionCut(); // Remove Section Cut if any.
+            SceneBuilder.ClearSectionCut(); // Remove Section Cut if any.
             Singleton<SectionBoxModel>.Instance.Clear(); // Reset Section Box
             GetBestCameraPosition(treeModel, entityID, out var posAndTarget);
             SetCamera(in posAndTarget, out var cameraTransform);
@@ -78,7 +78,7 @@ public static class CameraFocusOnObjectShared
         using (V50.UndoRedo3D.Instance.GetIgnoreChangesDisposable())
         using (SectionCutSave.GetCurrent())
         {
-            SceneBuilder.SceneBuilder.ClearSectionCut(); // Remove Section Cut if any.
+            SceneBuilder.ClearSectionCut(); // Remove Section Cut if any.
             Singleton<SectionBoxModel>.Instance.Clear(); // Reset Section Box
             GetBestCameraPosition(treeModel, targetID, out var posAndTarget);
             return posAndTarget;
@@ -313,7 +313,7 @@ public static class CameraFocusOnObjectShared
                 var fromPinRaycasting = new Ray(pinPos, pinPos - ray.origin);
                 // Casting outward from the pin measures how much free space lies behind it for the
                 // camera.
-                var hitFromPoint = SceneBuilder.SceneBuilder.Instance.Raycast(fromPinRaycasting, out var hitpoint, 1000000f); //pinPos works nicely //ray.origin diverge
+                var hitFromPoint = SceneBuilder.Instance.Raycast(fromPinRaycasting, out var hitpoint, 1000000f); //pinPos works nicely //ray.origin diverge
 
                 Vector3? camPoint = null;
                 if (!hitFromPoint)
@@ -455,7 +455,7 @@ public static class CameraFocusOnObjectShared
         Vector3 pinPos;
         var checkNewPinPos = pinPositionUpFrontTheBox + direction * distanceToMove;
         var fromCam = new Ray(cameraPos, checkNewPinPos - cameraPos);
-        var hitCheck = SceneBuilder.SceneBuilder.Instance.Raycast(fromCam, out var hitObj);
+        var hitCheck = SceneBuilder.Instance.Raycast(fromCam, out var hitObj);
         if (hitCheck)
         {
             // If the first hit lies farther than the hit-to-pin gap, the hit is taken to be beyond
@@ -492,7 +492,7 @@ public static class CameraFocusOnObjectShared
         int raycastCount = claustrafobicRays.Count;
         foreach (var ray in claustrafobicRays)
         {
-            var hit = SceneBuilder.SceneBuilder.Instance.Raycast(ray, out var hitInfo);
+            var hit = SceneBuilder.Instance.Raycast(ray, out var hitInfo);
             if (hit)
             {
                 averageDistance += hitInfo.distance;
@@ -544,7 +544,7 @@ public static class CameraFocusOnObjectShared
     private static bool RaycastTargetEntityID(Ray ray, EntityID targetID, out RaycastHitObj hit)
     {
         hit = default;
-        var builder = SceneBuilder.SceneBuilder.Instance;
+        var builder = SceneBuilder.Instance;
         var treeModel = builder?.TreeModel;
         if (builder == null || treeModel == null) return false;
 

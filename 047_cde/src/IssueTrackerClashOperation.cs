@@ -14,7 +14,7 @@ using vim;
 /// </summary>
 public class IssueTrackerClashOperation
 {
-	public ITreeModel? model => SceneBuilder.SceneBuilder.Instance?.TreeModel;
+	public ITreeModel? model => SceneBuilder.Instance?.TreeModel;
 	public Marker? currentClash { get; private set; }
 	public int? clashIndex { get; private set; }
 	public bool Exists => currentClash != null;
@@ -40,7 +40,7 @@ public class IssueTrackerClashOperation
 		// Records the marker before the scene work, so it stays current even if there is no tree
 		// model or the apply fails.
 		SetCurrentData(marker, clashIndex);
-		var treeModel = SceneBuilder.SceneBuilder.Instance?.TreeModel;
+		var treeModel = SceneBuilder.Instance?.TreeModel;
 		if (treeModel != null)
 			return await treeModel.ApplyClashesAsync(clashColors, cancelToken);
 

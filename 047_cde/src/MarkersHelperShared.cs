@@ -92,7 +92,7 @@ public static partial class MarkersHelperShared
 	{
 		AddHideUnloadedLinksVisualOP(visualOperations);
 		MoveSelectionOperationToTheLastPlace(visualOperations);
-		return await SceneBuilder.SceneBuilder.Instance.VisualOperationsPrepareForSaveToMarker(visualOperations, cancelToken);
+		return await SceneBuilder.Instance.VisualOperationsPrepareForSaveToMarker(visualOperations, cancelToken);
 	}
 
 	private static void MoveSelectionOperationToTheLastPlace(List<VisualOperation> visualOperations)
@@ -118,7 +118,7 @@ public static partial class MarkersHelperShared
 	/// </summary>
 	public static async Task<(vim.SMarker.VisualOperations visual_operations, ResultInfo error)> GetCurrentVisualOperations(CancellationToken cancelToken, bool removeIsolation, bool removeSelection)
 	{
-		var model = SceneBuilder.SceneBuilder.Instance?.TreeModel;
+		var model = SceneBuilder.Instance?.TreeModel;
 		if (model == null)
 		{
 			return (null, new ResultInfo(amazon.lib.Result.Ok));
@@ -301,7 +301,7 @@ public static partial class MarkersHelperShared
 
 	public static async Task<(amazon.lib.Result, SmartSelection)> GetSelectionConditionFromMarker(vim.Marker data, CancellationToken token)
 	{
-		var getVisualOpsResult = await SceneBuilder.SceneBuilder.Instance.GetVisualOpsFromMarker(data, token);
+		var getVisualOpsResult = await SceneBuilder.Instance.GetVisualOpsFromMarker(data, token);
 		if (getVisualOpsResult.resInfo.res != amazon.lib.Result.Ok)
 		{
 			return (getVisualOpsResult.resInfo.res, null);
@@ -367,7 +367,7 @@ public static partial class MarkersHelperShared
 
 	private static async Task<TreeModelResult> TryReplaceSelectionOperationWithOperationFromSelectionNames(vim.Marker.SelectionNames selectionNames, List<VisualOperation> vpos, CancellationToken cancelToken)
 	{
-		var model = SceneBuilder.SceneBuilder.Instance?.TreeModel;
+		var model = SceneBuilder.Instance?.TreeModel;
 		// Missing inputs or an empty name list count as OK and leave vpos untouched.
 		if (vpos == null || model == null || selectionNames?.Items == null || selectionNames.Items.Count <= 0)
 		{
@@ -392,7 +392,7 @@ public static partial class MarkersHelperShared
 	public static async Task<(vim.SMarker.VisualOperations visual_operations, ResultInfo error)> GetCurrentVisualOperationsForIssueSave(CancellationToken cancelToken,
 		bool isOverrideSelection, EntityID selectionOverrideId, bool addIsolateSelectionInTransparencyOperation, bool isolateFirst = true)
     {
-		var model = SceneBuilder.SceneBuilder.Instance?.TreeModel;
+		var model = SceneBuilder.Instance?.TreeModel;
 		if (model != null)
         {
 			var visual_operations = model.GetVisualOperations();
@@ -460,7 +460,7 @@ public static partial class MarkersHelperShared
 	public static async Task<(vim.Marker.SelectionNames selectionNames, TreeModelResult error)> GetCurrentSelectionNamesForIssueSave(
 		TreeModelCancelToken cancelToken)
 	{
-		var model = SceneBuilder.SceneBuilder.Instance?.TreeModel;
+		var model = SceneBuilder.Instance?.TreeModel;
 		if (model != null)
 		{
 			SelectionNames selectionNames = null;
@@ -487,7 +487,7 @@ public static partial class MarkersHelperShared
 	public static async Task<(vim.Marker.SelectionNames selectionNames, TreeModelResult error)> GetCurrentSelectionNamesForIssueSave(
 		TreeModelCancelToken cancelToken, bool isOverrideSelection, EntityID selectionOverrideId)
 	{
-		var model = SceneBuilder.SceneBuilder.Instance?.TreeModel;
+		var model = SceneBuilder.Instance?.TreeModel;
 		if (model != null)
 		{
 			SelectionNames selectionNames;
@@ -517,7 +517,7 @@ public static partial class MarkersHelperShared
 	private static List<EntityID> idsForSelectionNameConversion = new List<EntityID>(MAX_SELECTED_NAMES);
 	private static SelectionNames GetCurrentSelectionNames()
     {
-		return GetSelectionNames(list => SceneBuilder.SceneBuilder.Instance?.TreeModel?.GetSelected(list, 0, SceneBuilder.SceneBuilder.Instance.TreeModel.CountSelected));
+		return GetSelectionNames(list => SceneBuilder.Instance?.TreeModel?.GetSelected(list, 0, SceneBuilder.Instance.TreeModel.CountSelected));
 	}
 	private static SelectionNames GetSelectionNames(EntityID selectionOverride)
     {
@@ -526,7 +526,7 @@ public static partial class MarkersHelperShared
 
 	private static SelectionNames GetSelectionNames(Action<List<EntityID>> FillEntityIds)
     {
-		if (SceneBuilder.SceneBuilder.Instance?.TreeModel is var model && model != null)
+		if (SceneBuilder.Instance?.TreeModel is var model && model != null)
 		{
 			idsForSelectionNameConversion.Clear();
 			FillEntityIds(idsForSelectionNameConversion);
@@ -673,12 +673,12 @@ public static partial class MarkersHelperShared
 		undoRedo.NotifyCameraChanged(true);
 		using (var undoPartAccumulator = V50.UndoRedo3D.AccumulateChangesS())
 		{
-			if (SceneBuilder.SceneBuilder.Instance == null)
+			if (SceneBuilder.Instance == null)
 			{
 				// A missing scene or tree model returns early without running onSuccessCallback.
 				return amazon.lib.Result.Ok;//Can't operate on 3d. not even showing warning. Just treat this as OK, there was no errors
 			}
-			var model = SceneBuilder.SceneBuilder.Instance?.TreeModel;
+			var model = SceneBuilder.Instance?.TreeModel;
 			if (model == null)
 			{
 				return amazon.lib.Result.Ok;//Can't operate on 3d. not even showing warning. Just treat this as OK, there was no errors
@@ -691,7 +691,7 @@ public static partial class MarkersHelperShared
 
 			if (clearTestFit)
 			{
-				SceneBuilder.SceneBuilder.Instance.TestFitClear();
+				SceneBuilder.Instance.TestFitClear();
 			}
 
 			// overrideWithThis replaces the issue's stored data for this call only.
@@ -843,7 +843,7 @@ public static partial class MarkersHelperShared
 		}
 		else
 		{
-			var getVisualOperationsResult = await SceneBuilder.SceneBuilder.Instance.GetVisualOpsFromMarker(marker, cancelToken);
+			var getVisualOperationsResult = await SceneBuilder.Instance.GetVisualOpsFromMarker(marker, cancelToken);
 			if (getVisualOperationsResult.resInfo.res != amazon.lib.Result.Ok)
 			{
 				return (getVisualOperationsResult.resInfo.res, null);
@@ -914,7 +914,7 @@ public static partial class MarkersHelperShared
         }
         else
         {
-            SceneBuilder.SceneBuilder.Instance.DisableClipping(false);
+            SceneBuilder.Instance.DisableClipping(false);
         }
     }
 
@@ -2244,13 +2244,13 @@ public static partial class MarkersHelperShared
 	public static List<Marker.Plane> GetCurrentCut_VimPlanes()
 	{
 		var list = new List<Marker.Plane>();
-		if (SceneBuilder.SceneBuilder.IsBoxCutPresentProp.Value)//Is this check could be dropped, as we create planes from obtained data
+		if (SceneBuilder.IsBoxCutPresentProp.Value)//Is this check could be dropped, as we create planes from obtained data
 		{
-			list.AddRange(SceneBuilder.SceneBuilder.Instance.clippingBoxPlanes.ConvertAll(p => toMinusMarkerPlane(p)));
+			list.AddRange(SceneBuilder.Instance.clippingBoxPlanes.ConvertAll(p => toMinusMarkerPlane(p)));
 		}
-		else if (SceneBuilder.SceneBuilder.IsPlaneCutPresentProp.Value)
+		else if (SceneBuilder.IsPlaneCutPresentProp.Value)
 		{
-			list.Add(toMinusMarkerPlane(SceneBuilder.SceneBuilder.Instance.ClippingPlane));
+			list.Add(toMinusMarkerPlane(SceneBuilder.Instance.ClippingPlane));
 		}
 		return list;
 	}
@@ -2570,7 +2570,7 @@ public static partial class MarkersHelperShared
 			Vector3? point = null;
 			foreach (var collider in colliders)
 			{
-				if (SceneBuilder.SceneBuilder.Instance.RaycastClash(camPos, collider, out var hit, 100000f) && hit.distance < smallestDist)
+				if (SceneBuilder.Instance.RaycastClash(camPos, collider, out var hit, 100000f) && hit.distance < smallestDist)
 				{
 					point = hit.point;
 					smallestDist = hit.distance;
@@ -2759,7 +2759,7 @@ public static partial class MarkersHelperShared
 
 	public static vim.Marker.CameraTransform RaycastAndGetVimCameraTransform(Vector3 camPosition, Vector3 camForward, Vector3 up, float fov)
 	{
-		if (SceneBuilder.SceneBuilder.Instance != null)
+		if (SceneBuilder.Instance != null)
 		{
 			var distance = GetViewDistance(camPosition, camForward);
 			return new vim.Marker.CameraTransform(vim.Marker.CameraTransform.CameraType.CAMERA_PERSPECTIVE,
@@ -2809,7 +2809,7 @@ public static partial class MarkersHelperShared
 	{
 		if (HelperV5.HasEvvirelPlusClashAutomation())
 		{
-			return await SceneBuilder.SceneBuilder.Instance.FillMarkerProp(cancellationToken, pos);
+			return await SceneBuilder.Instance.FillMarkerProp(cancellationToken, pos);
 		}
 		return (new ResultInfo(amazon.lib.Result.Ok), null);
 	}

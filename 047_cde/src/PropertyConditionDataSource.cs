@@ -12,7 +12,7 @@ using static ralveto.Project;
 /// </summary>
 public class PropertyConditionDataSource
 {
-	public bool IsBusy => SceneBuilder.SceneBuilder.Instance.TreeModel.IsBusy;
+	public bool IsBusy => SceneBuilder.Instance.TreeModel.IsBusy;
 
 
 
@@ -72,7 +72,7 @@ public class PropertyConditionDataSource
 			callback?.Invoke(list, cancelation);
 		});
 
-		SceneBuilder.SceneBuilder.Instance.TreeModel.RequestCategories(dataSourceCallback, cancelation.Token);
+		SceneBuilder.Instance.TreeModel.RequestCategories(dataSourceCallback, cancelation.Token);
 	}
 
 	public List<CategoryData> GetRecentCategories()
@@ -173,7 +173,7 @@ public class PropertyConditionDataSource
 			callback?.Invoke(list, cancelation);
 		});
 
-		SceneBuilder.SceneBuilder.Instance.TreeModel.RequestAttribs(category.NameType, dataSourceCallback, cancelation.Token);
+		SceneBuilder.Instance.TreeModel.RequestAttribs(category.NameType, dataSourceCallback, cancelation.Token);
 	}
 
 	public void GetPropertiesBySearch(
@@ -203,7 +203,7 @@ public class PropertyConditionDataSource
 			callback?.Invoke(list, cancelation);
 		});
 
-		SceneBuilder.SceneBuilder.Instance.TreeModel.RequestAttribsByNameContains(
+		SceneBuilder.Instance.TreeModel.RequestAttribsByNameContains(
 			searchString,
 			dataSourceCallback,
 			cancelation.Token);

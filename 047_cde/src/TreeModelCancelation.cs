@@ -15,6 +15,6 @@ public class TreeModelCancelation : loader.ICancelable
 
     public void Cancel()
     {
-        SceneBuilder.SceneBuilder.Instance.TreeModel.RequestCancel(this.Token);
+        SceneBuilder.Instance.TreeModel.RequestCancel(this.Token);
     }
 }

@@ -7,7 +7,7 @@ public class TreeModelOperation : IOperation
 {
     public string description { get; private set; }
 
-    private ITreeModel model => SceneBuilder.SceneBuilder.Instance?.TreeModel;
+    private ITreeModel model => SceneBuilder.Instance?.TreeModel;
 
     private TreeModelCancelToken token;
 
@@ -19,7 +19,7 @@ public class TreeModelOperation : IOperation
 
     public bool InProgress => TreeModelIsBusy;
 
-    bool TreeModelIsBusy => SceneBuilder.SceneBuilder.Instance != null && SceneBuilder.SceneBuilder.Instance.TreeModel.IsBusy;
+    bool TreeModelIsBusy => SceneBuilder.Instance != null && SceneBuilder.Instance.TreeModel.IsBusy;
 
     public void Cancel() 
     {

@@ -33,7 +33,7 @@ public static class TreeModelValuesLoader
 		});
 
 
-		SceneBuilder.SceneBuilder.Instance.TreeModel.RequestAttribValues(property.Attribute, dataSourceCallback, cancelation.Token, timeoutSeconds);
+		SceneBuilder.Instance.TreeModel.RequestAttribValues(property.Attribute, dataSourceCallback, cancelation.Token, timeoutSeconds);
 	}
 
     public static async Task<IValuesAccessor> TryGetAllValuesAccessAsync(
@@ -44,7 +44,7 @@ public static class TreeModelValuesLoader
             var boolResult = new ValuesBoolAccessor();
             return boolResult;
         }
-        var result = await SceneBuilder.SceneBuilder.Instance.TreeModel.GetAttribValuesAsync(property.Attribute, cancellation.Token, timeoutSeconds);
+        var result = await SceneBuilder.Instance.TreeModel.GetAttribValuesAsync(property.Attribute, cancellation.Token, timeoutSeconds);
         var resultParsed = TryParseValuesResult(result);
         return resultParsed;
     }
@@ -70,7 +70,7 @@ public static class TreeModelValuesLoader
         var currnetFeetPrecision = UnitsConverter.CurrentFractionPrecision;
         var anglePrecision = UnitsConverter.CurrentAngularUnits;
 
-        SceneBuilder.SceneBuilder.Instance.TreeModel.RequestAttribValuesContains(property.Attribute, searchString, (valueType, doubleLong) =>
+        SceneBuilder.Instance.TreeModel.RequestAttribValuesContains(property.Attribute, searchString, (valueType, doubleLong) =>
         {
             return UnitsConverter.FormatDoubleLongToString_THREAD_SAFE(
                 valueType, doubleLong, currentUnits, currentMetersPrecision, currnetFeetPrecision, anglePrecision);

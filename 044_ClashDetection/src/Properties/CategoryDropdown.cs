@@ -61,7 +61,7 @@ namespace Properties
 		{
 			// With no tree model nothing happens; the new property goes to every currently
 			// selected entity.
-			var model = SceneBuilder.SceneBuilder.Instance?.TreeModel;
+			var model = SceneBuilder.Instance?.TreeModel;
 			if (model != null)
 			{
 				Action<bool> callback = (value) =>
@@ -86,10 +86,10 @@ namespace Properties
 			{
 				if (value)
 				{
-					if (SceneBuilder.SceneBuilder.Instance?.TreeModel != null)
+					if (SceneBuilder.Instance?.TreeModel != null)
 					{
 						var selected = new List<EntityID>();
-						SceneBuilder.SceneBuilder.Instance.TreeModel.GetAllSelected(selected);
+						SceneBuilder.Instance.TreeModel.GetAllSelected(selected);
 						
 						// Only user attributes are removed; other attribute kinds in the category
 						// are skipped, and each failed delete is logged without stopping the rest.
@@ -98,7 +98,7 @@ namespace Properties
 							var attrib = property.attribValue.Attrib as ralveto.db.UserAttrib;
 							if (attrib != null)
 							{
-								var result = SceneBuilder.SceneBuilder.Instance.TreeModel.Delete(selected, attrib);
+								var result = SceneBuilder.Instance.TreeModel.Delete(selected, attrib);
 								if (!result.IsOk)
 								{
 									UnityEngine.Debug.LogError("Can't remove property " + attrib.display_name + ". Reason: " + result);
@@ -111,7 +111,7 @@ namespace Properties
 			};
 			
 			// Recorded when the confirmation is shown, before the user confirms or cancels.
-			Statistics.AddStat(vim.StatActionType.ItemDeleted, "objectCount", SceneBuilder.SceneBuilder.Instance?.TreeModel?.CountSelected.ToString() ?? "0");
+			Statistics.AddStat(vim.StatActionType.ItemDeleted, "objectCount", SceneBuilder.Instance?.TreeModel?.CountSelected.ToString() ?? "0");
 			SingletonShared<IMessageBoxPopup>.Instance.ShowConfirmation(categoryName, UserText.OK, UserText.Cancel, callback);
 		}
 		

@@ -35,7 +35,7 @@ namespace Properties
 
 		public void ReloadProps()
 		{
-			var model = SceneBuilder.SceneBuilder.Instance?.TreeModel;
+			var model = SceneBuilder.Instance?.TreeModel;
 			if (model == null)
 			{
 				return;

@@ -31,7 +31,7 @@ namespace Properties
 					{
 						// Token saved so StopLoad can cancel the running request.
 						this.cancelToken = cancelToken;
-						return SceneBuilder.SceneBuilder.Instance.TreeModel.GetCommonAttribValuesForSelectedAsync(cancelToken);
+						return SceneBuilder.Instance.TreeModel.GetCommonAttribValuesForSelectedAsync(cancelToken);
 					}, 
 					TreeModelResultCommonAttribValues.From);
 				HandleEndRequest(result);
@@ -43,7 +43,7 @@ namespace Properties
 			if (inProgress)
 			{
 				inProgress = false;
-				SceneBuilder.SceneBuilder.Instance.TreeModel.Cancel(cancelToken);
+				SceneBuilder.Instance.TreeModel.Cancel(cancelToken);
 				// Dropping the callback means a request finishing after a stop is ignored.
 				OnEndLoading = null;
 			}

@@ -34,7 +34,7 @@ namespace Properties
 				inProgress = true;
 
 				// No tree model yields an empty OK result, so the view still gets a callback.
-				if (SceneBuilder.SceneBuilder.Instance?.TreeModel == null)
+				if (SceneBuilder.Instance?.TreeModel == null)
 				{
 					var result = new TreeModelResultAllProps()
 					{
@@ -48,7 +48,7 @@ namespace Properties
 						$"Load properties of {entity}",
 						(cancelToken) => {
 							this.cancelToken = cancelToken;
-							return SceneBuilder.SceneBuilder.Instance
+							return SceneBuilder.Instance
 								.TreeModel.GetAllPropsAsync(entity, cancelToken);
 						},
 						TreeModelResultAllProps.From);
@@ -64,7 +64,7 @@ namespace Properties
 			{
 				inProgress = false;
 				// Also clears the callback so a late result after cancelling is discarded.
-				SceneBuilder.SceneBuilder.Instance.TreeModel.Cancel(cancelToken);
+				SceneBuilder.Instance.TreeModel.Cancel(cancelToken);
 				OnEndLoading = null;
 			}
 		}

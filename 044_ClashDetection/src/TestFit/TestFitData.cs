@@ -182,7 +182,7 @@ namespace TestFit
             using (new ProfilerMarker("TestFitData.RebuildParents").Auto())
             {
                 using var pooled = CollectionPool<List<EntityID>, EntityID>.Get(out var foundEntities);
-                var treeModel = SceneBuilder.SceneBuilder.Instance.TreeModel;
+                var treeModel = SceneBuilder.Instance.TreeModel;
                 
                 foreach (var movedEntity in allEntities.Values)
                 {
@@ -538,7 +538,7 @@ namespace TestFit
                 // as a parent.
                 if (MovedEntityComparer.Instance.Equals(this, parent))
                 {
-                    Debug.LogError($"Entity {SceneBuilder.SceneBuilder.Instance.TreeModel.GetEvvirelName(EntityID, "Unknown")} cannot be self parent");
+                    Debug.LogError($"Entity {SceneBuilder.Instance.TreeModel.GetEvvirelName(EntityID, "Unknown")} cannot be self parent");
                     return;
                 }
 
@@ -1019,7 +1019,7 @@ namespace TestFit
             foreach (var entity in entities)
                 entityIDs.Add(entity.EntityID);
 
-            if (SceneBuilder.SceneBuilder.Instance.TreeModel.GetAABB(entityIDs, ref min, ref max, moved))
+            if (SceneBuilder.Instance.TreeModel.GetAABB(entityIDs, ref min, ref max, moved))
             {
                 center = Vector3.Lerp(min, max, 0.5f);
                 return true;
@@ -1038,7 +1038,7 @@ namespace TestFit
         static bool TryGetAABBCenterFor(EntityID entityID, bool moved, out Vector3 center)
         {
             Vector3 min = default, max = default;
-            if (SceneBuilder.SceneBuilder.Instance.TreeModel.GetAABB(entityID, ref min, ref max, moved))
+            if (SceneBuilder.Instance.TreeModel.GetAABB(entityID, ref min, ref max, moved))
             {
                 center = Vector3.Lerp(min, max, 0.5f);
                 return true;

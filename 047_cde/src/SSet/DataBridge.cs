@@ -120,7 +120,7 @@ namespace SSet
             {
                 // Suppresses visual-state collection while the selection is cleared.
                 using (new CollectChangedVisualState(false))
-                    SceneBuilder.SceneBuilder.Instance.TreeModel?.UnSelectedAll();
+                    SceneBuilder.Instance.TreeModel?.UnSelectedAll();
                 callback?.Invoke(BuildListResult.EMPTY_LIST, null);
 
                 return;
@@ -151,7 +151,7 @@ namespace SSet
             if (list.Count == 0)
             {
                 using (new CollectChangedVisualState(false))
-                    SceneBuilder.SceneBuilder.Instance.TreeModel?.UnSelectedAll();
+                    SceneBuilder.Instance.TreeModel?.UnSelectedAll();
                 callback?.Invoke(BuildListResult.EMPTY_LIST, null, null);
 
                 return;

@@ -51,7 +51,7 @@ namespace V50
         private EventedProperty<bool> _canRedo = new EventedProperty<bool>();
         
         public static UndoRedo3D Instance => LSingleton<UndoRedo3D>.Instance;
-        private static ITreeModel treeModel => SceneBuilder.SceneBuilder.Instance?.TreeModel;
+        private static ITreeModel treeModel => SceneBuilder.Instance?.TreeModel;
 
 
         public UndoRedo3D()
@@ -62,11 +62,11 @@ namespace V50
             MIN_HISTORY_LENGTH = RuntimePropertiesShared.IsStandalone.Value ? MIN_HISTORY_LENGTH_STANDALONE : MIN_HISTORY_LENGTH_TABLET;
             this.allChangeTypes = aux.EnumUtil.GetValues<ChangeType>();
             LoadedProject.OnProjectWillUnloaded += HandleProjectUnloading;
-            SceneBuilder.SceneBuilder.OnChangedVisualState += HandleChangedVisualState;
+            SceneBuilder.OnChangedVisualState += HandleChangedVisualState;
             // Loading a scene or unloading the project clears all history, because the entries
             // refer to that scene's objects.
             SceneLoader.Instance.SceneLoaded += Instance_SceneLoaded;
-            SceneBuilder.SceneBuilder.ClippingModeChanged += SceneBuilder2_ClippingModeChanged;
+            SceneBuilder.ClippingModeChanged += SceneBuilder2_ClippingModeChanged;
             RefreshCanUndoRedo();
         }
 
@@ -307,7 +307,7 @@ namespace V50
         /// </summary>
         private void TickCameraChanges()
         {
-            if (!IgnoreChanges && !ignoreSingleCameraChanges && SceneBuilder.SceneBuilder.Instance != null) {
+            if (!IgnoreChanges && !ignoreSingleCameraChanges && SceneBuilder.Instance != null) {
                 var camera = GetLastCameraChange(out float lastSaveTime);
                 bool changed = false;
                 if (camera != null) {
@@ -428,7 +428,7 @@ namespace V50
         {
             // Without a tree model, the collected data is dropped instead of recorded, because the
             // selection and visual parts read from it.
-            if (SceneBuilder.SceneBuilder.Instance?.TreeModel == null) {
+            if (SceneBuilder.Instance?.TreeModel == null) {
                 accumulatedChanges.Clear();
                 return;
             }
