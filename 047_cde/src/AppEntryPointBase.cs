@@ -31,6 +31,9 @@ using ralveto;
 using static ralveto.Utils;
 
 using Log = amazon.lib.Log;
+using SystemInfo = UnityEngine.SystemInfo;
+using Screen = UnityEngine.Screen;
+using FolderStorage = vim.MarkerAPI.Cache.FolderStorage;
 
 /// <summary>
 /// Abstract startup MonoBehaviour. It initialises from Awake, runs the asynchronous startup from

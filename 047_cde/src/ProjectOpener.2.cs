@@ -24,6 +24,8 @@ using SQLite;
 
 using Result = amazon.lib.Result;
 using async;
+using Debug = UnityEngine.Debug;
+using Web = amazon.lib.Web;
 
 
 public sealed partial class ProjectOpener : MonoBehaviour

@@ -27,6 +27,8 @@ using ResultInfo = amazon.lib.ResultInfo;
 using U = UnityEngine;
 using project.settings;
 using async;
+using Debug = UnityEngine.Debug;
+using Web = amazon.lib.Web;
 
 public sealed partial class ProjectOpener : MonoBehaviour
 {

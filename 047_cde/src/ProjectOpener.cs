@@ -13,6 +13,9 @@ using UnityEngine;
 using Newtonsoft.Json;
 using fts;
 using static ralveto.Utils;
+using Debug = UnityEngine.Debug;
+using SystemInfo = UnityEngine.SystemInfo;
+using Web = amazon.lib.Web;
 
 public sealed partial class ProjectOpener : MonoBehaviour
 {

@@ -10,6 +10,7 @@ using amazon.lib;
 using aux;
 using UnityEngine;
 using Vector3 = UnityEngine.Vector3;
+using Utils = ralveto.Utils;
 
 public sealed partial class SceneBuilder
 {

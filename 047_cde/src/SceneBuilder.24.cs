@@ -18,6 +18,7 @@ using Evvirel.Clashes;
 using ralveto;
 using static ralveto.Utils;
 using Vector3 = UnityEngine.Vector3;
+using Debug = UnityEngine.Debug;
 
 
 // note: SceneBuilder using Roslyn compiler so it can use latest C# features
