@@ -327,7 +327,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
         {
             // Fills the project title into the operation name, which holds a format placeholder,
             // only when the total changes.
-            if (report.changed.HasFlag(ProgressMiddleBase.State.ChangedEnum.total))
+            if (report.changed.HasFlag(ProgressMiddleBase.State.ChangedEnum.Total))
             {
                 report.operationName = string.Format(report.operationName, ProjectTitle);
             }
@@ -338,7 +338,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
                 // move without new progress data. Others are rebuilt only when their name,
                 // progress or operation changes. The custom operation is cleared once turned into
                 // text.
-                if ((report.changed & (ProgressMiddleBase.State.ChangedEnum.operationName | ProgressMiddleBase.State.ChangedEnum.complete | ProgressMiddleBase.State.ChangedEnum.customOperation)) != 0
+                if ((report.changed & (ProgressMiddleBase.State.ChangedEnum.OperationName | ProgressMiddleBase.State.ChangedEnum.Complete | ProgressMiddleBase.State.ChangedEnum.CustomOperation)) != 0
                     || report.customOperation == ProgressCustomOperation.GetSheets
                     || report.customOperation == ProgressCustomOperation.ProjectPrepareCommit
                     || report.customOperation == ProgressCustomOperation.ProjectPrepare
@@ -346,7 +346,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
                     || report.customOperation == ProgressCustomOperation.UploadIssues)
                 {
                     report.information = Information(report.customOperation, report.complete, report.total);
-                    report.changed |= ProgressMiddleBase.State.ChangedEnum.information;
+                    report.changed |= ProgressMiddleBase.State.ChangedEnum.Information;
                     report.customOperation = ProgressCustomOperation.None;
                 }
             }

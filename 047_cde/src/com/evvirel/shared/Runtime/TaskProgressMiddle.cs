@@ -50,15 +50,15 @@ namespace com.evvirel.shared.Runtime
     /// </summary>
     protected override void GuiProgressReport(IProgressPresenter progressGui, State report)
     {
-      if ((report.changed & State.ChangedEnum.OperationNameChange) != 0)
+      if ((report.changed & State.ChangedEnum.OperationName) != 0)
       {
         progressGui.LocalizedOperationName = report.operationName;
       }
-      if ((report.changed & State.ChangedEnum.InfoChange) != 0)
+      if ((report.changed & State.ChangedEnum.Information) != 0)
       {
         progressGui.LocalizedInformation = report.information;
       }
-      if ((report.changed & State.ChangedEnum.ProgressChange) != 0)
+      if ((report.changed & State.ChangedEnum.Progress) != 0)
       {
         progressGui.Progress = report.progress;
       }
@@ -136,15 +136,15 @@ namespace com.evvirel.shared.Runtime
 
     protected override void GuiProgressReport(IProgressPresenter progressGui, State report)
     {
-      if ((report.changed & State.ChangedEnum.OperationNameChange) != 0)
+      if ((report.changed & State.ChangedEnum.OperationName) != 0)
       {
         progressGui.LocalizedOperationName = UserText.GetLocalizedString(report.operationName);
       }
-      if ((report.changed & State.ChangedEnum.InfoChange) != 0)
+      if ((report.changed & State.ChangedEnum.Information) != 0)
       {
         progressGui.LocalizedInformation = UserText.GetLocalizedString(report.information);
       }
-      if ((report.changed & State.ChangedEnum.ProgressChange) != 0)
+      if ((report.changed & State.ChangedEnum.Progress) != 0)
       {
         progressGui.Progress = report.progress;
       }
