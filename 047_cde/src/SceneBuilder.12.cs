@@ -114,7 +114,7 @@ public sealed partial class SceneBuilder
                     hostAppId = prj_cad.GetHostAppId();
                     // If there is no import location, the id falls back to the host app name, or
                     // to empty when the host app is unknown.
-                    fullCadId = il?.cad_id ?? ((hostAppId != vim.HostApp.Id.UNKNOWN) ? hostAppId.ToString() : string.Empty);
+                    fullCadId = il?.cad_id ?? ((hostAppId != vim.HostApp.Id.Unknown) ? hostAppId.ToString() : string.Empty);
                     sourceFilePath = il?.cad_file_path ?? prj_cad.GetModelName();
                     return;
                 }
@@ -126,14 +126,14 @@ public sealed partial class SceneBuilder
                         // In this branch, a missing import location falls through to the empty
                         // defaults below, apart from externalUuid, which is also reset there.
                         hostAppId = (vim.HostApp.Id)il.cad_host_app_id;
-                        fullCadId = il.cad_id ?? ((hostAppId != vim.HostApp.Id.UNKNOWN) ? hostAppId.ToString() : string.Empty);
+                        fullCadId = il.cad_id ?? ((hostAppId != vim.HostApp.Id.Unknown) ? hostAppId.ToString() : string.Empty);
                         sourceFilePath = il.cad_file_path;
                         return;
                     }
                 }
             }
             // Every non-CAD or unresolved entity gets empty strings and UNKNOWN, never null.
-            hostAppId = vim.HostApp.Id.UNKNOWN;
+            hostAppId = vim.HostApp.Id.Unknown;
             fullCadId = string.Empty;
             sourceFilePath = string.Empty;
             externalUuid = string.Empty;
@@ -493,15 +493,15 @@ public sealed partial class SceneBuilder
         {
             if (entityID.IsEmpty)
             {
-                return HierarchyNodeType.UNKNOWN;
+                return HierarchyNodeType.Unknown;
             }
             var fac = TryGetFactory(entityID);
-            return fac?.EntityNodeType(entityID) ?? HierarchyNodeType.UNKNOWN;
+            return fac?.EntityNodeType(entityID) ?? HierarchyNodeType.Unknown;
         }
 
         public bool ChildrenNodeTypeTheSame(EntityID entityID, out HierarchyNodeType nodeType)
         {
-            nodeType = HierarchyNodeType.UNKNOWN;
+            nodeType = HierarchyNodeType.Unknown;
             if (entityID.IsEmpty)
             {
                 return false;
