@@ -8,5 +8,7 @@ namespace ui7
         bool IsSelected { get; }
         event Action<ISelectableBehaviour, bool> SelectedChanged;
         void SetSelected(bool state, bool silent = false);
+        /// <summary>Asked whether hovering may move the selection (a group holds it back right after keyboard moves).</summary>
+        event Func<bool> ShouldRedirectHoveredToSelectedChecker;
     }
 }

@@ -13,6 +13,16 @@ namespace ui7.styles
         Error = 5,
         ErrorDisabled = 6,
         // the 044 styled controls' name of the default state
-        Normal = Default
+        Normal = Default,
+        // the 044 widget controllers' names of the other states
+        Presed = Selected,
+        Pressed = Selected,
+        Active = Focus,
+        Focused = Focus,
+        Error_Disabled = ErrorDisabled,
+        NonInteractable = Disabled,
+        NonInteractable_WithError = ErrorDisabled,
+        // a disabled look the colour controllers draw like Disabled
+        DisabledSafety = 7
     }
 }
