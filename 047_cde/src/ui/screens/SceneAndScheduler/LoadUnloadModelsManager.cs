@@ -4,6 +4,7 @@ using aux;
 using vim;
 using ralveto;
 using amazon.lib;
+using LinkPresetsAPI = vim.MarkerAPI.LinkPresetsAPI;
 
 namespace ui.screens.SceneAndScheduler
 {
