@@ -44,7 +44,20 @@ namespace BribeRo
             public ResultExt(amazon.lib.ResultInfo resInfo)
                 : this(RPC.Result.ok, resInfo, null)
             { }
+
+            /// <summary>The outcome as the flows switch on it: a login refused while offline is OfflineLoginNotAllowed.</summary>
+            public bool userStop => resInfo.IsUserCancel;
+
+            public Res res => IsOk ? Res.Ok : resInfo.res == amazon.lib.Result.Offline ? Res.OfflineLoginNotAllowed : Res.Failed;
+
+            public void Deconstruct(out bool isOk, out ResultExt resExt)
+            {
+                isOk = IsOk;
+                resExt = this;
+            }
         }
+
+        public enum Res { Ok, Failed, OfflineLoginNotAllowed }
         #endregion
 
         public static App THIS

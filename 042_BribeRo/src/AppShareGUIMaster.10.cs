@@ -260,7 +260,7 @@ namespace BribeRo
                 }
                 else
                 {
-                    CADFileDescription fileDesc = cadScene.import_local.export_params.file_descrip;
+                    ObjectDescripData fileDesc = cadScene.import_local.export_params.file_descrip;
                     string _type = fileDesc?.GetDesc("ACAD_TYPE");
                     var isPlant = ( _type == "/product PLNT3D");
 

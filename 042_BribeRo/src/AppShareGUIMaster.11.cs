@@ -25,7 +25,7 @@ public partial class AppShareGUIMaster : AppMasterClient, IDirectImportSupporter
 {
     private async Task MultiImportAsync(MultiImportRequest request, Action<byte[]> answer)
     {
-        var resp = await MultiImport(request);
+        var resp = await MultiImportAsync(request);
         answer(Response.SerializeToBytes(resp));
 
         // The process exits after answering, unless the markers window is showing an error the
@@ -41,7 +41,7 @@ public partial class AppShareGUIMaster : AppMasterClient, IDirectImportSupporter
 
     private async Task MultiSchedulingAsync(MultiSchedulingRequest request, Action<byte[]> answer)
     {
-        var resp = await MultiScheduling(request);
+        var resp = await MultiSchedulingAsync(request);
         answer(Response.SerializeToBytes(resp));
 
         if (App.THIS.markersWindow?.error_show != true)

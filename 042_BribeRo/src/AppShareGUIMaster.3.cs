@@ -24,6 +24,7 @@ using ralveto.db;
 using Scheduler.Library.Wrappers;
 using MessageBox = System.Windows.MessageBox;
 using Result = amazon.lib.Result;
+using ResultExt = BribeRo.App.ResultExt;
 
 
 namespace BribeRo
@@ -540,7 +541,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 		{
 			// When the design application disconnects, the running background task is stopped and
 			// its result is logged.
-			ResultExt resExt = await THIS.stoppingBackgroundTask();
+			ResultExt resExt = await stoppingBackgroundTask();
 			DorviLin.SLog.Write(app.config.appname + " was disconnect, export result :" + resExt.resInfo.ToString() + "  user stop :" + resExt.userStop.ToString());
 		}
 

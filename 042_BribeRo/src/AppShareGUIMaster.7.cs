@@ -563,7 +563,9 @@ namespace BribeRo
                                 var progress = new DorviLin.RPC.ProgressAsync(null, isMainThreadUpdate: true); // works from that class by local knowledge for handling progressbar on UI thread
                                 // Cancelling the flow also cancels the project's database critical
                                 // section, so a long database step can stop.
+#if DB_CRITSECT_LAYER // the project database's cancellable critical section is not in this tree
                                 cancelSource.Token.Register(() => this.project.CritSectForDB.Cancel());
+#endif
                                 dontWindowsSleep();
 
                                 if (App.THIS.markersWindow != null)

@@ -428,7 +428,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 
             // The transform is calculated after the positioning settings have been copied into the
             // params, and before they are sent.
-            exportParams.CalculateTransform();
+            exportParams.CalculateTransform(1d);
             Log.Write($"RequestExport.Stage: doExport");
             ExportBase.logExportArgs(Project, exportArgs, MoveImportToViewerArgs.import_local.cad_file_path);
 
@@ -628,6 +628,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 
             // The import app is asked about unsaved changes only when sheets from linked documents
             // are exported.
+#if UNSAVED_CHANGES_LAYER // no plug-in in this tree answers rpcRequestIsUnsavedChanges (its reply, too-many-documents dialog); without it the export goes on
             if (exportParams.sheets && exportParams.sheets_from_linked_docs)
             {
                 this.ImportApp.rpc.request("rpcRequestIsUnsavedChanges", null, (result, outBuffer) =>
@@ -676,6 +677,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
                 });
             }
             else
+#endif
             {
                 answer(CheckRes.Continue, saveParams);
             }

@@ -12,6 +12,7 @@ using vimexp;
 using PellaTia;
 using static vim.AppOp.AsyncUtil;
 using LogHelper = ralveto.Utils.LogHelper;
+using Utils = ralveto.Utils;
 using Result = amazon.lib.Result;
 using RpcResult = DorviLin.RPC.Result;
 

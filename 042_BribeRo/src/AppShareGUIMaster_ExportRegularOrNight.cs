@@ -131,6 +131,7 @@ namespace BribeRo
                     return;
                 }
 
+#if UNSAVED_CHANGES_LAYER // no plug-in in this tree answers rpcRequestIsUnsavedChanges; its reply, the score and LogicChecker are not here: the export goes on
                 appCad.rpc.request("rpcRequestIsUnsavedChanges", null, (result, unsaved_data) =>
                 {
                     RPCRequestIsUnsavedChangesReply unsavedReply = unsaved_data;
@@ -177,6 +178,9 @@ namespace BribeRo
                     // applies, and the setting combination allows saving.
                     answer(CheckRes.ConfirmSave, saveParams);
                 });
+#else
+                answer(CheckRes.Continue, saveParams);
+#endif
             }
 
 

@@ -1293,6 +1293,7 @@ namespace vim
             NAVIS2024 = RVTBuilder + 1, RVM5, IFC, IFC2x3, NWD, DWG, eTypeCeColl, eTypeITres, Point, eTypeRevit = Revit,
             // hosts the share GUI's (042) night and import tabs name; no plug-in of theirs is in this tree
             spm = Point + 1, pds, civil, accaCmd, allplan, UeUnreal, ovipsurek, ovipkondor,
+            REVIT_MASSING_ADSK, // a Revit model of the massing kind; its night launch takes Revit's licence switches
 
             Undefined = -1, // no host app stored
         }

@@ -44,5 +44,22 @@ namespace ralveto
                 Log.Write($"RegGetString: no value '{valueName}' under '{subKey}'");
             return value;
         }
+
+        /// <summary>Writes a string value (HKEY_CURRENT_USER or HKEY_LOCAL_MACHINE); false when the key cannot be written.</summary>
+        public static bool RegSetString(UIntPtr hKey, string subKey, string valueName, string value)
+        {
+            try
+            {
+                var root = hKey == HKEY_LOCAL_MACHINE ? Microsoft.Win32.Registry.LocalMachine : Microsoft.Win32.Registry.CurrentUser;
+                using (var key = root.CreateSubKey(subKey))
+                    key.SetValue(valueName, value);
+                return true;
+            }
+            catch (Exception e)
+            {
+                Log.Write($"RegSetString '{subKey}\\{valueName}': {e.Message}");
+                return false;
+            }
+        }
     }
 }

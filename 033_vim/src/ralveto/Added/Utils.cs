@@ -938,6 +938,29 @@ namespace ralveto
                 return info;
             }
 
+            /// <summary>
+            /// Deletes the oldest log files of the log folder (not the current log) until the rest fit in maxBytes;
+            /// onceADay: only when the date getLastDate gives is not today's (setLastDate keeps today's).
+            /// </summary>
+            public static void Cleanup(long maxBytes, Func<string> getLastDate, Action<string> setLastDate, bool onceADay)
+            {
+                var today = DateTime.Today.ToString("yyyy-MM-dd");
+                if (string.IsNullOrEmpty(LogFilePath) || (onceADay && getLastDate?.Invoke() == today))
+                    return;
+                setLastDate?.Invoke(today);
+                var current = Path.GetFullPath(LogFilePath);
+                var files = new DirectoryInfo(Path.GetDirectoryName(current)).GetFiles("*.log");
+                Array.Sort(files, (a, b) => b.LastWriteTimeUtc.CompareTo(a.LastWriteTimeUtc));
+                long total = 0;
+                foreach (var f in files)
+                {
+                    if (f.FullName == current) continue;
+                    total += f.Length;
+                    if (total <= maxBytes) continue;
+                    try { f.Delete(); } catch (IOException) { }
+                }
+            }
+
             /// <summary>Stops copying the log into the attached file and closes it; null is ignored.</summary>
             public static void DetachLog(LogStreamInfo info)
             {

@@ -46,6 +46,7 @@ namespace ralveto.db
 	  SIZE,
 	  // names the cloud client uses: the thumbnail kinds are thumb; the others are kinds of their own past the count
 	  Thumbnail = thumb, CT_Project_Thumb = thumb, ADMIN_HEADER = SIZE + 1, ENTRY_PARAMS, RevitLinkSettings,
+	  LinkedScenes, // the share GUI's (042) night import: the project's linked scenes, fetched before the merge
 	  // the command line's (026) revisions list: the revision contents by their displayed names
 	  ViewerScene = v_scene_definition, Description = scene_desc, EditorSettings = e_settings, Sky = e_sky, Watermark = e_watermark, Thumb = thumb,
 	}
