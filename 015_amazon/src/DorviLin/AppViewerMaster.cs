@@ -155,7 +155,7 @@ namespace DorviLin {
         stop(null);
       }
     }
-    public Task<bool> UploaderStopAsync(bool disableStart) {
+    public Task<bool> UploaderStopAsync(bool disableStart = false) {
       TaskCompletionSource<bool> tcs = new TaskCompletionSource<bool>();
       RequestUploaderStop(disableStart, () => {
         tcs.SetResult(true);

@@ -8,10 +8,10 @@ namespace DorviLin
     [RpcActor]
     public interface IViewerClashes
     {
-        Task<(RPC.Result, ResultInfo)> UpdateMarkersAsync(AppCommon app, AppCommon target, vim.AppOp.Context ctx, string arg);
-        Task<(RPC.Result, ResultInfo)> MarkerApiCloseLockAsync(AppCommon app, AppCommon target, vim.AppOp.Context ctx, string arg);
-        Task<(RPC.Result, ResultInfo)> MarkerApiCloseUnLockAsync(AppCommon app, AppCommon target, vim.AppOp.Context ctx, string arg);
-        Task<(RPC.Result, ResultInfo)> ImportClashesAsync(AppCommon app, AppCommon target, vim.AppOp.Context ctx, vim.SMarkerOperations arg);
-        Task<(RPC.Result, ResultInfo)> UpdateSceneDescAsync(AppCommon app, AppCommon target, vim.AppOp.Context ctx, vim.SceneDescContent arg);
+        Task<(RPC.Result result, ResultInfo resultInfo)> UpdateMarkersAsync(AppCommon app, AppCommon target, vim.AppOp.Context ctx, string arg);
+        Task<(RPC.Result result, ResultInfo resultInfo)> MarkerApiCloseLockAsync(AppCommon app, AppCommon target, vim.AppOp.Context ctx, string arg);
+        Task<(RPC.Result result, ResultInfo resultInfo)> MarkerApiCloseUnLockAsync(AppCommon app, AppCommon target, vim.AppOp.Context ctx, string arg);
+        Task<(RPC.Result result, ResultInfo resultInfo)> ImportClashesAsync(AppCommon app, AppCommon target, vim.AppOp.Context ctx, vim.SMarkerOperations arg);
+        Task<(RPC.Result result, ResultInfo resultInfo)> UpdateSceneDescAsync(AppCommon app, AppCommon target, vim.AppOp.Context ctx, vim.SceneDescContent arg);
     }
 }

@@ -20,7 +20,7 @@ namespace DorviLin
     /// </summary>
     public class ViewerClashesClient : RpcClient, IViewerClashes
     {
-        public async Task<(RPC.Result, ResultInfo)> UpdateMarkersAsync(AppCommon app, AppCommon target, AppOp.Context ctx, string arg)
+        public async Task<(RPC.Result result, ResultInfo resultInfo)> UpdateMarkersAsync(AppCommon app, AppCommon target, AppOp.Context ctx, string arg)
         {
             // A null argument is sent as a null body rather than an empty UTF-8 buffer, so the
             // service can tell "no argument" from an empty string.
@@ -30,13 +30,13 @@ namespace DorviLin
             return (result, data != null ? ResultInfo.Deserialize(data) : default);
         }
 
-        public async Task<(RPC.Result, ResultInfo)> MarkerApiCloseLockAsync(AppCommon app, AppCommon target, AppOp.Context ctx, string arg)
+        public async Task<(RPC.Result result, ResultInfo resultInfo)> MarkerApiCloseLockAsync(AppCommon app, AppCommon target, AppOp.Context ctx, string arg)
         {
             var (result, data) = await app.rpc.requestTAsync(1073789795582386789ul, target, ctx, arg != null ? Encoding.UTF8.GetBytes(arg) : null).ConfigureAwait(false);
             return (result, data != null ? ResultInfo.Deserialize(data) : default);
         }
 
-        public async Task<(RPC.Result, ResultInfo)> MarkerApiCloseUnLockAsync(AppCommon app, AppCommon target, AppOp.Context ctx, string arg)
+        public async Task<(RPC.Result result, ResultInfo resultInfo)> MarkerApiCloseUnLockAsync(AppCommon app, AppCommon target, AppOp.Context ctx, string arg)
         {
             var (result, data) =
                 await app.rpc.requestTAsync(17723060729697055497, target, ctx, arg != null ? Encoding.UTF8.GetBytes(arg) : null).ConfigureAwait(false);
@@ -46,7 +46,7 @@ namespace DorviLin
         /// <summary>
         /// The marker operations travel in their own binary form, not as UTF-8 text.
         /// </summary>
-        public async Task<(RPC.Result, ResultInfo)> ImportClashesAsync(AppCommon app, AppCommon target, AppOp.Context ctx, SMarkerOperations arg)
+        public async Task<(RPC.Result result, ResultInfo resultInfo)> ImportClashesAsync(AppCommon app, AppCommon target, AppOp.Context ctx, SMarkerOperations arg)
         {
             var (result, data) = await app.rpc.requestTAsync(16633732850408377297, target, ctx, arg != null ? SMarkerOperations.SerializeToBytes(arg) : null).ConfigureAwait(false);
             return (result, data != null ? ResultInfo.Deserialize(data) : default);
@@ -55,7 +55,7 @@ namespace DorviLin
         /// <summary>
         /// A null scene description is sent as a null body, as with the other calls.
         /// </summary>
-        public async Task<(RPC.Result, ResultInfo)> UpdateSceneDescAsync(AppCommon app, AppCommon target, AppOp.Context ctx, SceneDescContent arg)
+        public async Task<(RPC.Result result, ResultInfo resultInfo)> UpdateSceneDescAsync(AppCommon app, AppCommon target, AppOp.Context ctx, SceneDescContent arg)
         {
             var (result, data) = await app.rpc.requestTAsync(4022341935541374567ul, target, ctx, arg != null ? SceneDescContent.SerializeToBytes(arg) : null).ConfigureAwait(false);
             return (result, data != null ? ResultInfo.Deserialize(data) : default);

@@ -614,7 +614,7 @@ namespace vim
 				Log.Write(ex2.ToString());
 			}
 		}
-		public Task<ResultInfo> SyncMarkersCommentsAsync(vim.AppOp.Context ctx, List<Marker> lst)
+		public Task<ResultInfo> SyncMarkersCommentsAsync(vim.AppOp.Context ctx, List<Marker> lst = null)
 		{
 			var tcs = new TaskCompletionSource<ResultInfo>();
 			if (this.projectReference == null)

@@ -32,10 +32,10 @@ public async Task<(RPC.Result result, ResultInfo resultInfo)> UpdateMarkersAsync
     }
 
     if (!(ViewerMaster.Instance?.LoadedProjectIsLocked ?? false))
-        return (result:RPC.Result.Ok, resultInfo:new ResultInfo(amazon.lib.Result._RPC.E_UNSPECIFIED, "Viewer: Project not opened"));
+        return (result:RPC.Result.Ok, resultInfo:new ResultInfo(amazon.lib.Result.RPC_ERROR, "Viewer: Project not opened"));
 
     if (!ViewerMaster.Instance.MarkerApiCloseLock(app))
-        return (result:RPC.Result.Ok, resultInfo:new ResultInfo(amazon.lib.Result._RPC.E_UNSPECIFIED, "Viewer: Locked other App"));
+        return (result:RPC.Result.Ok, resultInfo:new ResultInfo(amazon.lib.Result.RPC_ERROR, "Viewer: Locked other App"));
 
     try
     {
@@ -50,19 +50,19 @@ public async Task<(RPC.Result result, ResultInfo resultInfo)> UpdateMarkersAsync
 
         // Если проект автоматом закрылся после окончания синхронизации
         if (!ViewerMaster.Instance.LoadedProjectIsLocked || !vim.Marker.api.IsOpen())
-            return (result:RPC.Result.Ok, resultInfo:new ResultInfo(amazon.lib.Result._RPC.E_UNSPECIFIED, "Viewer: Project closed"));
+            return (result:RPC.Result.Ok, resultInfo:new ResultInfo(amazon.lib.Result.RPC_ERROR, "Viewer: Project closed"));
 
         // Предотвращаем постоянное сохранение объектов
         var guard = LoadedProject.Instance?.Guard.Subscribe(ctx) ?? default;
         if (guard.Item2 == null)
-            return (result:RPC.Result.Ok, resultInfo:new ResultInfo(amazon.lib.Result._RPC.E_UNSPECIFIED, "Viewer: Project closed"));
+            return (result:RPC.Result.Ok, resultInfo:new ResultInfo(amazon.lib.Result.RPC_ERROR, "Viewer: Project closed"));
 
         using var guardDisp = guard.Item2;
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ctx.CancellationToken, guard.Item1);
 
         var res = await vim.Marker.api.SyncMarkersCommentsAsync(ctx);
         if (res.IsUserCancel && guard.Item1.IsCancellationRequested)
-            res = new ResultInfo(amazon.lib.Result._RPC.E_UNSPECIFIED, "Viewer: App or Project closed");
+            res = new ResultInfo(amazon.lib.Result.RPC_ERROR, "Viewer: App or Project closed");
         return (result:RPC.Result.Ok, resultInfo:res);
     }
 
@@ -87,10 +87,10 @@ public async Task<(RPC.Result result, ResultInfo resultInfo)> MarkerApiCloseLock
     }
 
     if (!(ViewerMaster.Instance?.LoadedProjectIsLocked ?? false))
-        return (result:RPC.Result.Ok, resultInfo:new ResultInfo(amazon.lib.Result._RPC.E_UNSPECIFIED, "Viewer: Project not opened"));
+        return (result:RPC.Result.Ok, resultInfo:new ResultInfo(amazon.lib.Result.RPC_ERROR, "Viewer: Project not opened"));
 
     if (!ViewerMaster.Instance.MarkerApiCloseLock(app))
-        return (result:RPC.Result.Ok, resultInfo:new ResultInfo(amazon.lib.Result._RPC.E_UNSPECIFIED, "Viewer: Locked other App"));
+        return (result:RPC.Result.Ok, resultInfo:new ResultInfo(amazon.lib.Result.RPC_ERROR, "Viewer: Locked other App"));
 
     return (result:RPC.Result.Ok, resultInfo:ResultInfo.Ok);
 }
@@ -109,7 +109,7 @@ public async Task<(RPC.Result result, ResultInfo resultInfo)> ImportClashesAsync
     await AsyncUtil.SynchronizationContextUI;
 
     if (ViewerMaster.Instance.MarkerApiCloseLockClient != app) // Заблокировано другим АПП
-        return (result:RPC.Result.Ok, resultInfo:new ResultInfo(amazon.lib.Result._RPC.E_UNSPECIFIED, "Viewer: MarkerApiClose not locked"));
+        return (result:RPC.Result.Ok, resultInfo:new ResultInfo(amazon.lib.Result.RPC_ERROR, "Viewer: MarkerApiClose not locked"));
     
     vim.Marker.api.addImportClashOps(ops.operations);
     return (result:RPC.Result.Ok, resultInfo:ResultInfo.Ok);
@@ -121,7 +121,7 @@ public async Task<(RPC.Result result, ResultInfo resultInfo)> UpdateSceneDescAsy
     await AsyncUtil.SynchronizationContextUI;
     
     if (ViewerMaster.Instance.MarkerApiCloseLockClient != app) // Заблокировано другим АПП
-        return (result:RPC.Result.Ok, resultInfo:new ResultInfo(amazon.lib.Result._RPC.E_UNSPECIFIED, "Viewer: MarkerApiClose not locked"));
+        return (result:RPC.Result.Ok, resultInfo:new ResultInfo(amazon.lib.Result.RPC_ERROR, "Viewer: MarkerApiClose not locked"));
 
     LoadedProject.Instance?.Prj4_UpdateSceneDesc(desc);
     LoadedProject.Instance?.UpdateViewerBranchChanges();

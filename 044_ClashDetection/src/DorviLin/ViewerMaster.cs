@@ -1,0 +1,142 @@
+// Written from its callers (EntryPoint, ViewerMasterClashesImplementation, PlatformSpecific, the project
+// screens and ViewerMasterShared's IViewerMaster): the viewer app's master, its link to the hub.
+using System;
+using System.Diagnostics;
+using System.Threading.Tasks;
+using amazon.lib;
+using ralveto;
+
+namespace DorviLin
+{
+    public class ViewerMaster : AppViewerMaster, IViewerMaster
+    {
+        public static ViewerMaster Instance { get; private set; }
+
+        /// <summary>Raised on the main thread when the hub reports that a host app takes (true) or frees (false)
+        /// the database of the open project.</summary>
+        public static event Action<bool> OnLockHostDB;
+
+        private RPC.Locker loadedProjectLocker;
+
+        /// <summary>The app whose marker API close lock is held (ViewerMasterClashesImplementation), or null.</summary>
+        public AppCommon MarkerApiCloseLockClient { get; private set; }
+
+        public ViewerMaster() : base(null, (ulong)Process.GetCurrentProcess().MainWindowHandle) { }
+
+        /// <summary>Creates the master, registers the viewer's RPC services and connects to the hub.</summary>
+        public static void Initialize()
+        {
+            Instance = new ViewerMaster();
+            ServiceClient.Singleton.Init(Instance, newAppMirror);
+            ServiceClient.Singleton.Begin();
+        }
+
+        public static void OnAppQuit()
+        {
+            Instance?.LoadedProjectUnLock();
+            ServiceClient.Singleton.End();
+        }
+
+        public override void OnConnected(AppClient app)
+        {
+            base.OnConnected(app);
+            if (app is AppShareMirrorClient share)
+                share.eventOnLockHost += onLockHost;
+        }
+
+        void onLockHost(string lockHostId, string folder, int peerId)
+        {
+            if (lockHostId == "LockHostDB" && vim.Marker.api.IsOpen()
+                && string.Equals(folder, ProjectFolder(vim.Marker.api.CurrentProjectReference()), StringComparison.OrdinalIgnoreCase))
+                vim.MainThreadActions.Add(() => OnLockHostDB?.Invoke(peerId >= 0));
+        }
+
+        static string ProjectFolder(ProjectReference reference) =>
+            (string.IsNullOrEmpty(reference.FilePath) ? reference.BucketName : ProjectReference.GetFolderName(reference.FilePath)).ToLowerInvariant();
+
+        int lockHolder(string lockHostId, ProjectReference reference) =>
+            reference == null || appShare == null ? -1 : appShare.GetLockHost(lockHostId, ProjectFolder(reference));
+
+        public bool IsLockHostDB => vim.Marker.api.IsOpen() && IsLockHostDBProject(vim.Marker.api.CurrentProjectReference());
+
+        public bool IsLockHostDBProject(ProjectReference reference) => lockHolder("LockHostDB", reference) >= 0;
+
+        /// <summary>Another app (a second viewer) has the project open: it holds the project's lock.</summary>
+        public bool IsOtherViewerActive(ProjectReference reference)
+        {
+            var holder = lockHolder("LockHostProject", reference);
+            return holder >= 0 && holder != PeerID;
+        }
+
+        /// <summary>An app holds the project or its database, so its local data must stay; unknown without the hub.</summary>
+        public bool IsBlockerLaunched(ProjectReference reference) =>
+            appShare == null || lockHolder("LockHostProject", reference) >= 0 || IsLockHostDBProject(reference);
+
+        /// <summary>The project cache may be collected when no other app uses the project (the open one by default).</summary>
+        public bool IsEnableGC(ProjectReference reference = null)
+        {
+            reference ??= vim.Marker.api.CurrentProjectReference();
+            return appShare != null && !IsLockHostDBProject(reference) && !IsOtherViewerActive(reference);
+        }
+
+        public bool LoadedProjectIsLocked => loadedProjectLocker != null;
+
+        /// <summary>Takes the hub's lock on the project the viewer opens; false when another app holds it.</summary>
+        public async Task<bool> LoadedProjectLockAsync(vim.AppOp.Context ctx, ProjectReference reference)
+        {
+            LoadedProjectUnLock();
+            if (appShare == null) return false;
+            var r = await appShare.rpc.TryLockAsync("rpcLockHostProject", ProjectFolder(reference));
+            loadedProjectLocker = r.locker;
+            return r.locker != null;
+        }
+
+        public void LoadedProjectUnLock()
+        {
+            loadedProjectLocker?.Dispose();
+            loadedProjectLocker = null;
+        }
+
+        public bool IsMarkerApiCloseLocked => MarkerApiCloseLockClient != null;
+
+        public bool MarkerApiCloseLock(AppCommon app)
+        {
+            if (MarkerApiCloseLockClient != null && MarkerApiCloseLockClient != app) return false;
+            MarkerApiCloseLockClient = app;
+            return true;
+        }
+
+        public void MarkerApiCloseUnLock(AppCommon app)
+        {
+            if (MarkerApiCloseLockClient == app) MarkerApiCloseLockClient = null;
+        }
+
+        /// <summary>No app but the hub and this viewer is connected.</summary>
+        public bool IsNotExistOtherApps() => ServiceClient.Singleton.Count(app => app != this && app != appShare && app.IsConnected) == 0;
+
+        /// <summary>Asks the hub to import each file into the open project.</summary>
+        public void ActivateImport(string[] paths)
+        {
+            foreach (var path in paths)
+                rpc.request(appShare, "rpcRequestImport", MsgArg.SerializeToBytes(new MsgArg { asString = path }), (res, data) =>
+                {
+                    if (data != null && MsgArg.Deserialize(data).asInt.val != (int)Result.Success)
+                        Log.Write($"Import {path}: {MsgArg.Deserialize(data).asString}");
+                });
+        }
+
+        /// <summary>Asks the hub for the UNC form of a path; the path itself when the hub gives none.</summary>
+        public void ValidateUNC(string value, Action<string> answer)
+        {
+            appShare.rpc.request("rpcRequestValidateUNC", MsgArg.SerializeToBytes(new MsgArg { asString = value }), (res, data) =>
+                answer(res == RPC.Result.Ok && data != null ? MsgArg.Deserialize(data).asString : value));
+        }
+
+        public Task<string> ValidateUNCAsync(string value)
+        {
+            var tcs = new TaskCompletionSource<string>();
+            ValidateUNC(value, tcs.SetResult);
+            return tcs.Task;
+        }
+    }
+}
