@@ -12,7 +12,8 @@ namespace DorviLin
         {
             Connect = 0,
             Close = 1,
-            Log = 2
+            Log = 2,
+            Open = Connect // the viewer's (044) name: the uploader answers a connect with it once the socket is open
         }
         public MsgWebSocket.Code code { get; set; }
         public string url { get; set; }
