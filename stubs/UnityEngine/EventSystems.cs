@@ -239,6 +239,11 @@ namespace UnityEngine.EventSystems
         public GameObject lastSelectedGameObject { get; private set; }
         public bool alreadySelecting { get; private set; }
         public bool isFocused => true;
+        /// <summary>The project's UGUI patch: a field focused outside uGUI (the viewer's own text controls) reports through this.</summary>
+        public static event Func<bool> IsExternalInputFieldFocusedCallback;
+        /// <summary>The project's UGUI patch: the selected object's input field has focus, or an external one has.</summary>
+        public bool IsInputFieldFocused => currentSelectedGameObject != null && currentSelectedGameObject.GetComponent<UnityEngine.UI.InputField>() is UnityEngine.UI.InputField f && f.isFocused
+            || (IsExternalInputFieldFocusedCallback?.GetInvocationList().Any(d => ((Func<bool>)d)()) ?? false);
         public BaseInputModule currentInputModule => GetComponent<BaseInputModule>();
         protected override void OnEnable() { base.OnEnable(); systems.Add(this); }
         protected override void OnDisable() { systems.Remove(this); base.OnDisable(); }
@@ -327,4 +332,12 @@ namespace UnityEngine.EventSystems
         public virtual void OnScroll(PointerEventData d) => Fire(EventTriggerType.Scroll, d);
     }
     public enum EventTriggerType { PointerEnter, PointerExit, PointerDown, PointerUp, PointerClick, Drag, Drop, Scroll, UpdateSelected, Select, Deselect, Move, InitializePotentialDrag, BeginDrag, EndDrag, Submit, Cancel }
+
+    /// <summary>The project's UGUI patch: whether an object is shown (active in the hierarchy; a component also enabled).</summary>
+    public static class UIHelper
+    {
+        public static bool IsVisible(Transform transform) => transform != null && transform.gameObject.activeInHierarchy;
+        public static bool IsVisible(UIBehaviour element) => element != null && element.IsActive();
+        public static bool IsVisible(Canvas canvas) => canvas != null && canvas.isActiveAndEnabled;
+    }
 }

@@ -8,5 +8,8 @@ public sealed partial class SceneBuilder
     public interface ITreeModel
     {
         Task<(TreeModelResult, List<EntityID>)> Search(ralveto.Project.Props5.Search.Condition condition, bool doPruneBelow, bool Internal);
+        int CountSelected { get; }
+        bool IsAllSelectedAreHidden();
+        void UnSelectedAll();
     }
 }

@@ -112,7 +112,7 @@ namespace aux
         /// ToString(), which throws on a null item. For example, [1, 2, 3] with " | " gives "1 | 2
         /// | 3".
         /// </summary>
-        public static string FormStringGeneric<T>(IReadOnlyList<T> list, string separator = null, Func<T, string> converter = null)
+        public static string FormStringGeneric<T>(this IReadOnlyList<T> list, string separator = null, Func<T, string> converter = null)
         {
             if (list == null)
             {
