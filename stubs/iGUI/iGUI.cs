@@ -29,6 +29,8 @@ namespace iGUI
         public int order;
         public bool passive;
         public bool ignoreMouseOver;
+        /// <summary>The pointer is over this element: it is the root's mouse-over element.</summary>
+        public bool isMouseOver => !ignoreMouseOver && iGUIRoot.mouseOverElement == this;
         public new bool enabled = true;
         public List<string> eventNames = new List<string>();
         [NonSerialized] public iGUIEventCallback enableCallback;
@@ -130,6 +132,8 @@ namespace iGUI
     {
         public static iGUIRoot instance;
         public static iGUIElement mouseOverElement;
+        /// <summary>The app's input block (held; the stand-in dispatches no input).</summary>
+        public bool ignoreInput;
         public GUIStyle tipStyle = new GUIStyle();
         public float tooltipAppearTime = 0.5f;
         [NonSerialized] public iGUIEventCallback afterDrawCallback;

@@ -29,6 +29,9 @@ namespace ui5
                 onPointerClickWasOccurred?.Invoke(eventData);
         }
 
+        /// <summary>A click from code (a hot key): a left click at the area.</summary>
+        public void FireOnClick() => onPointerClickWasOccurred?.Invoke(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, clickCount = 1 });
+
         public void OnPointerDown(PointerEventData eventData)
         {
             if (IsInteractable())
