@@ -133,6 +133,9 @@ public static class Statistics
     {
         AddStat(data.Key, data.SerializeParams());
     }
+
+    /// <summary> An event that carries no values: its default data. </summary>
+    public static void AddStat<T>() where T : IStatisticData, new() => AddStat(new T());
     
     public static void AddStat(StatActionType type, IDictionary<string, string> parameters = null, ValueTuple<string, ICollection<string>> collection = default, JsonObject jsonParams = null)
     {

@@ -1,4 +1,4 @@
-// Written from its callers (UIHelperShared, the clash extents, the map grid, the selection inspector's scroll).
+// Written from its callers (UIHelperShared, UnityHelpersShared, the clash extents, the map grid, the selection inspector's scroll).
 using System;
 using System.Collections.Generic;
 
@@ -18,6 +18,14 @@ public static class Mathd
 
 namespace aux
 {
+    public static partial class TypeHelperShared
+    {
+        /// <summary> Unity vectors as the core's (vim) vectors: camera transforms, scene boxes, clash extents. </summary>
+        public static vim.Vector3 ToVimVector3(this UnityEngine.Vector3 v) => new vim.Vector3(v.x, v.y, v.z);
+
+        public static vim.Vector3d ToVimVector3d(this UnityEngine.Vector3 v) => new vim.Vector3d(v.x, v.y, v.z);
+    }
+
     public static class ReadOnlyListExtensions
     {
         /// <summary>
