@@ -339,5 +339,8 @@ namespace UnityEngine.EventSystems
         public static bool IsVisible(Transform transform) => transform != null && transform.gameObject.activeInHierarchy;
         public static bool IsVisible(UIBehaviour element) => element != null && element.IsActive();
         public static bool IsVisible(Canvas canvas) => canvas != null && canvas.isActiveAndEnabled;
+        /// <summary>The object's path in the scene tree: its parents' names and its own, joined by '/'.</summary>
+        public static string FullName(Component element) => element == null ? "null" : FullName(element.transform);
+        public static string FullName(Transform element) => element == null ? "null" : element.parent == null ? element.name : FullName(element.parent) + "/" + element.name;
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine's IMGUI (GUI, GUILayout, GUIStyle, GUIContent, GUISkin, TextEditor), audio,
-// video, animation, web-camera and touch-keyboard types: they hold their values and draw/play nothing.
+// video, animation, web-camera and touch-keyboard types: they hold their values and draw/play nothing;
+// the Android Java bridge (no Java VM here).
 using System;
 using System.Collections.Generic;
 
@@ -393,5 +394,22 @@ namespace UnityEngine.Video
         public void Play() { if (!isPrepared) Prepare(); if (!isPrepared) return; isPlaying = true; started?.Invoke(this); }
         public void Pause() { isPlaying = false; }
         public void Stop() { isPlaying = false; time = 0; frame = 0; }
+    }
+}
+
+namespace UnityEngine
+{
+    /// <summary>Unity's Java bridge: there is no Java VM off Android, so an object cannot be made.</summary>
+    public class AndroidJavaObject : IDisposable
+    {
+        public AndroidJavaObject(string className, params object[] args) => throw new PlatformNotSupportedException("AndroidJavaObject " + className + ": no Java VM (not on Android)");
+        public T GetStatic<T>(string fieldName) => throw new PlatformNotSupportedException(fieldName);
+        public void Call(string methodName, params object[] args) => throw new PlatformNotSupportedException(methodName);
+        public void Dispose() { }
+    }
+
+    public class AndroidJavaClass : AndroidJavaObject
+    {
+        public AndroidJavaClass(string className) : base(className) { }
     }
 }

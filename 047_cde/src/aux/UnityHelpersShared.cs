@@ -12,7 +12,6 @@ using Debug = UnityEngine.Debug;
 using Object = UnityEngine.Object;
 using Component = UnityEngine.Component;
 using QualityLevel = settings.QualityLevel;
-using Scene = global::Scene;
 using RTL;
 using Time = UnityEngine.Time;
 
@@ -952,12 +951,12 @@ namespace aux
 		/// </summary>
 		public static string FullName(this Component element)
 		{
-			return UIHelper.FullName (element);
+			return UnityEngine.EventSystems.UIHelper.FullName (element);
 		}
 
 		public static string FullName(this Transform element)
 		{
-			return UIHelper.FullName (element);
+			return UnityEngine.EventSystems.UIHelper.FullName (element);
 		}
 
 		public static Color WithAlpha(this Color color, float alpha)
