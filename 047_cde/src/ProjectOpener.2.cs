@@ -182,7 +182,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
         catch (Exception exc)
         {
             Log.Write(exc.ToString());
-            resInfo = new ResultInfo(Result.OtherError, exc.Message, exc);
+            resInfo = new ResultInfo(Result.UnexpectedError, exc.Message, exc);
         }
 
         if (!resInfo.IsOk)
@@ -509,7 +509,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
         if (string.IsNullOrEmpty(path_no_ext))
         {
             Debug.LogError(@"No project path");
-            return new ResultInfo(Result.OtherError, @"No project path");
+            return new ResultInfo(Result.UnexpectedError, @"No project path");
         }
 
         // A path without extension longer than 256 characters clears the reference's file path.
@@ -886,7 +886,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
             }, silentReporter, externalToken);
         }
 
-        return Task.FromResult(Result.OtherError);
+        return Task.FromResult(Result.UnexpectedError);
     }
 
 	void TryOpenAgain()
@@ -1028,7 +1028,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
         var (canOpen, title) = PreProjectOpening(projectOpenerArgs);
         projectOpenerArgs.Title = title;
         if (!canOpen)
-            return Task.FromResult(Result.OtherError);
+            return Task.FromResult(Result.UnexpectedError);
 
         return OpenProjectAsync(projectOpenerArgs, silentReporter, externalToken);
     }

@@ -34,7 +34,7 @@ public sealed partial class SceneBuilder
                 SmartSelection createSmartSelection(List<ralveto.Project.Props5.EntityID> entities)
                 {
                     var modeSelection = ralveto.Project.Props5.Search.SmartSelectionCondition.ModeEnum.Begin;
-                    var selectionCondition = new SelectionCondition(ralveto.Project.Props5.Search.SelectionCondition.OperationEnum.In, entities);
+                    var selectionCondition = new SelectionCondition(ralveto.Project.Props5.Search.SelectionCondition.OperationEnum.Add, entities);
                     var resultCondition = new List<ralveto.Project.Props5.Search.Condition>() { selectionCondition };
                     return new SmartSelection(modeSelection, resultCondition);
                 }
@@ -295,7 +295,7 @@ public sealed partial class SceneBuilder
                 switch (result)
                 {
                     case TreeModelResult.UserCancel:
-                        return (new ResultInfo(Result.ReqCanceled), null);
+                        return (new ResultInfo(Result.UserCancel), null);
                     case TreeModelResult.UnexpectedError:
                     default:
                         return (new ResultInfo(Result.Unexpected), null);
@@ -312,7 +312,7 @@ public sealed partial class SceneBuilder
                         switch (fillResult)
                         {
                             case TreeModelResult.UserCancel:
-                                return (new ResultInfo(Result.ReqCanceled), null);
+                                return (new ResultInfo(Result.UserCancel), null);
                             case TreeModelResult.UnexpectedError:
                             default:
                                 return (new ResultInfo(Result.Unexpected), null);
@@ -346,7 +346,7 @@ public sealed partial class SceneBuilder
                 switch (result)
                 {
                     case TreeModelResult.UserCancel:
-                        return (new ResultInfo(Result.ReqCanceled), null);
+                        return (new ResultInfo(Result.UserCancel), null);
                     case TreeModelResult.UnexpectedError:
                     default:
                         return (new ResultInfo(Result.Unexpected), null);
@@ -361,7 +361,7 @@ public sealed partial class SceneBuilder
                         switch (fillResult)
                         {
                             case TreeModelResult.UserCancel:
-                                return (new ResultInfo(Result.ReqCanceled), null);
+                                return (new ResultInfo(Result.UserCancel), null);
                             case TreeModelResult.UnexpectedError:
                             default:
                                 return (new ResultInfo(Result.Unexpected), null);
@@ -384,7 +384,7 @@ public sealed partial class SceneBuilder
             /// <summary>
             /// Rebuilds view operations from imported BCF 3.0 components in a fixed order:
             /// isolation, then one entry per color, then selection. A cancel at any step returns
-            /// ReqCanceled and discards any operations already built.
+            /// UserCancel and discards any operations already built.
             /// </summary>
             public vim.MarkerAPI.EnvBCFImportResult ImportVisual(string title, BCF30.Components components)
             {
@@ -399,7 +399,7 @@ public sealed partial class SceneBuilder
                     var selection = model.SelectionByBCFComponets(components.Visibility.Exceptions, MAX_IMPORT_EXPORT_ELEMENTS, title, "isolate");
                     if (model.userCancelState.request)
                     {
-                        result.Result = new ResultInfo(Result.ReqCanceled);
+                        result.Result = new ResultInfo(Result.UserCancel);
                         return result;
                     }
                     if (selection != null)
@@ -419,7 +419,7 @@ public sealed partial class SceneBuilder
                             var selection = model.SelectionByBCFComponets(bcfColor.Components, MAX_IMPORT_EXPORT_ELEMENTS, title, "coloring");
                             if (model.userCancelState.request)
                             {
-                                result.Result = new ResultInfo(Result.ReqCanceled);
+                                result.Result = new ResultInfo(Result.UserCancel);
                                 return result;
                             }
                             if (selection != null)
@@ -438,7 +438,7 @@ public sealed partial class SceneBuilder
                     var selection = model.SelectionByBCFComponets(components.Selection, MAX_IMPORT_EXPORT_ELEMENTS, title, "selection");
                     if (model.userCancelState.request)
                     {
-                        result.Result = new ResultInfo(Result.ReqCanceled);
+                        result.Result = new ResultInfo(Result.UserCancel);
                         return result;
                     }
                     if (selection != null)
@@ -455,7 +455,7 @@ public sealed partial class SceneBuilder
                     switch (_res)
                     {
                         case TreeModelResult.UserCancel:
-                            result.Result = new ResultInfo(Result.ReqCanceled);
+                            result.Result = new ResultInfo(Result.UserCancel);
                             return result;
                         case TreeModelResult.UnexpectedError:
                         default:
@@ -477,7 +477,7 @@ public sealed partial class SceneBuilder
             {
                 var result = new vim.MarkerAPI.EnvBCFFindTargetResult() { Result = ResultInfo.Ok, Finded = false };
                 var objects = model.ObjectsBySelected();
-                // On cancel this returns Ok with Finded false, not ReqCanceled, so callers see it
+                // On cancel this returns Ok with Finded false, not UserCancel, so callers see it
                 // as "no target".
                 if (model.userCancelState.request)
                 {

@@ -22,7 +22,7 @@ public sealed partial class SceneBuilder
             // UnselectRange{b,c} becomes [Or{a}, Not{c}].
             if (Items[Items.Count - 1] as SelectionCondition is SelectionCondition prevSelect)
             {
-                if (prevSelect.Operation == SelectionCondition.OperationEnum.Not)
+                if (prevSelect.Operation == SelectionCondition.OperationEnum.Remove)
                 {
                     select = prevSelect;
                     if(Items.Count > 1)
@@ -30,7 +30,7 @@ public sealed partial class SceneBuilder
                         // If the tail is Or then Not, ids added by that Or are first taken back
                         // out of it instead of being excluded again, so the Or and Not do not grow
                         // in step.
-                        if (Items[Items.Count - 2] as SelectionCondition is SelectionCondition last && last.Operation == SelectionCondition.OperationEnum.Or) // try subtract
+                        if (Items[Items.Count - 2] as SelectionCondition is SelectionCondition last && last.Operation == SelectionCondition.OperationEnum.Add) // try subtract
                         {
                             if (last.TryRemoveRange(entityIds, out var rest))
                             {
@@ -59,7 +59,7 @@ public sealed partial class SceneBuilder
 
             if (select == null)
             {
-                select = new SelectionCondition(SelectionCondition.OperationEnum.Not, new List<EntityID>());
+                select = new SelectionCondition(SelectionCondition.OperationEnum.Remove, new List<EntityID>());
                 Items.Add(select);
             }
 
@@ -73,7 +73,7 @@ public sealed partial class SceneBuilder
             {
                 if (Items[Items.Count - 1] as SelectionCondition is SelectionCondition prevSelect)
                 {
-                    if (prevSelect.Operation == SelectionCondition.OperationEnum.Or)
+                    if (prevSelect.Operation == SelectionCondition.OperationEnum.Add)
                     {
                         select = prevSelect;
                         // Already selected by the trailing Or: a second Add would duplicate the
@@ -84,7 +84,7 @@ public sealed partial class SceneBuilder
                         {
                             // An id that an earlier Not excluded is re-selected by removing it
                             // from that Not rather than adding it to the Or.
-                            if (Items[Items.Count - 2] as SelectionCondition is SelectionCondition last && last.Operation == SelectionCondition.OperationEnum.Not) // try subtract
+                            if (Items[Items.Count - 2] as SelectionCondition is SelectionCondition last && last.Operation == SelectionCondition.OperationEnum.Remove) // try subtract
                             {
                                 if (last.Remove(entityId))
                                 {
@@ -104,7 +104,7 @@ public sealed partial class SceneBuilder
 
             if (select == null)
             {
-                select = new SelectionCondition(SelectionCondition.OperationEnum.Or, new List<EntityID>());
+                select = new SelectionCondition(SelectionCondition.OperationEnum.Add, new List<EntityID>());
                 Items.Add(select);
             }
             select.Add(entityId);
@@ -117,7 +117,7 @@ public sealed partial class SceneBuilder
             SelectionCondition select = null;
             if(Items[Items.Count - 1] as SelectionCondition is SelectionCondition prevSelect)
             {
-                if(prevSelect.Operation == SelectionCondition.OperationEnum.Not)
+                if(prevSelect.Operation == SelectionCondition.OperationEnum.Remove)
                 {
                     select = prevSelect;
                     // Already excluded by the trailing Not, so nothing changes.
@@ -127,7 +127,7 @@ public sealed partial class SceneBuilder
                     {
                         // Unselecting an id that the preceding Or added just removes it from that
                         // Or.
-                        if (Items[Items.Count - 2] as SelectionCondition is SelectionCondition last && last.Operation == SelectionCondition.OperationEnum.Or) // try subtract
+                        if (Items[Items.Count - 2] as SelectionCondition is SelectionCondition last && last.Operation == SelectionCondition.OperationEnum.Add) // try subtract
                         {
                             if (last.Remove(entityId))
                             {
@@ -146,7 +146,7 @@ public sealed partial class SceneBuilder
 
             if(select == null)
             {
-                select = new SelectionCondition(SelectionCondition.OperationEnum.Not, new List<EntityID>());
+                select = new SelectionCondition(SelectionCondition.OperationEnum.Remove, new List<EntityID>());
                 Items.Add(select);
             }
             select.Add(entityId);

@@ -492,7 +492,7 @@ public sealed partial class SceneBuilder
                 }
                 else
                 {
-                    result.resInfo = new ResultInfo(Result.SystemError, null);
+                    result.resInfo = new ResultInfo(Result.UnexpectedError, null);
                 }
                 return result;
             }
@@ -503,7 +503,7 @@ public sealed partial class SceneBuilder
         catch (Exception ex)
         {
             Log.Write(ex.ToString());
-            result.resInfo = new ResultInfo(Result.SystemError, ex.Message, ex);
+            result.resInfo = new ResultInfo(Result.UnexpectedError, ex.Message, ex);
         }
 
         return result;
@@ -566,7 +566,7 @@ public sealed partial class SceneBuilder
                 if (marker.visual_operations.storage_format != 0)
                 {
                     Log.Write($"VisualOperationsApplayFromMarker: unsupported storage format: {marker.visual_operations.storage_format}");
-                    return new GetVisualOpsResult(new ResultInfo(Result.SystemError, "Unsupported visual operations storage format"), null);
+                    return new GetVisualOpsResult(new ResultInfo(Result.UnexpectedError, "Unsupported visual operations storage format"), null);
                 }
 
                 byte[] storage = null;
@@ -667,7 +667,7 @@ public sealed partial class SceneBuilder
         catch (Exception ex)
         {
             Log.Write($"{ex}");
-            return new GetVisualOpsResult(new ResultInfo(Result.SystemError, ex.Message, ex), null);
+            return new GetVisualOpsResult(new ResultInfo(Result.UnexpectedError, ex.Message, ex), null);
         }
     }
 
@@ -692,7 +692,7 @@ public sealed partial class SceneBuilder
                     if (visualOps.storage_format != 0)
                     {
                         Log.Write($"GetVisualOpsFromAppearSet: unsupported storage format: {visualOps.storage_format}");
-                        return new GetVisualOpsResult(new ResultInfo(Result.SystemError, "Unsupported visual operations storage format"), null);
+                        return new GetVisualOpsResult(new ResultInfo(Result.UnexpectedError, "Unsupported visual operations storage format"), null);
                     }
                     if (visualOps.storage != null)
                     {
@@ -717,7 +717,7 @@ public sealed partial class SceneBuilder
         catch (Exception ex)
         {
             Log.Write($"{ex}");
-            return new GetVisualOpsResult(new ResultInfo(Result.SystemError, ex.Message, ex), null);
+            return new GetVisualOpsResult(new ResultInfo(Result.UnexpectedError, ex.Message, ex), null);
         }
     }
 
