@@ -34,6 +34,7 @@ using Log = amazon.lib.Log;
 using SystemInfo = UnityEngine.SystemInfo;
 using Screen = UnityEngine.Screen;
 using FolderStorage = vim.MarkerAPI.Cache.FolderStorage;
+using com.evvirel.shared.Runtime;
 
 /// <summary>
 /// Abstract startup MonoBehaviour. It initialises from Awake, runs the asynchronous startup from

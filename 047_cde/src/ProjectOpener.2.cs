@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using UnityEngine;
+using Vector3 = UnityEngine.Vector3;
 using UnityEngine.SceneManagement;
 
 using vim;

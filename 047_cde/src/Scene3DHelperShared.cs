@@ -24,7 +24,7 @@ public static class Scene3DHelperShared
 	/// <summary>
 	/// Does nothing while no scene root exists.
 	/// </summary>
-	public static void SetOrbitPoint(Vector3? pos, bool setByUser)
+	public static void SetOrbitPoint(Vector3? pos, bool setByUser = false)
 	{
 		if (!(Scene.vimRoot == null))
 		{

@@ -13,6 +13,7 @@ using Unity.Collections;
 using System.Runtime.CompilerServices;
 using static System.Runtime.InteropServices.Marshal;
 using static ralveto.Utils;
+using com.evvirel.shared.Runtime;
 
 public sealed partial class SceneBuilder {
   [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -10,6 +10,7 @@ using System.Threading;
 using UnityEngine.Rendering;
 #endif
 using UnityEngine;
+using Vector3 = UnityEngine.Vector3;
 
 using Tls = System.Threading.Thread;
 using assert = System.Diagnostics.Debug;

@@ -11,6 +11,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
 using UnityEngine;
+using Vector3 = UnityEngine.Vector3;
 using UnityEngine.Video;
 using Object = UnityEngine.Object;
 using static ralveto.Project;

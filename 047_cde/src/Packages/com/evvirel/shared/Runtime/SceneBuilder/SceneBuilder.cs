@@ -24,6 +24,7 @@ using JetBrains.Annotations;
 using UnityEngine.Localization.Settings;
 using static SceneBuilder;
 using ralveto.ProjectExtensions.CadParts;
+using com.evvirel.shared.Runtime;
 using Vector3 = UnityEngine.Vector3;
 
 
@@ -388,7 +389,7 @@ using Vector3 = UnityEngine.Vector3;
                     // The box is stored relative to the scene center, so the scene center is added
                     // back to give absolute coordinates in double precision.
                     result.center = TypeHelperShared.ToVimVector3d(c) + icp.sceneCenterD;
-                    result.size = TypeHelperShared.ToVimVector3(s);
+                    result.size = TypeHelperShared.ToMrkrV3(s);
                     result.mesh_hash = icp.objConsts[obj.IndxObj].mesh_hash;
                 }
 
