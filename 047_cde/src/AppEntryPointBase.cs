@@ -725,11 +725,11 @@ public abstract class AppEntryPointBase : MonoBehaviour
 
         // A language from the startup settings always wins. Otherwise the system language is used,
         // but only when no language has been stored yet.
-        if (SettingsServiceBase.Instance.CurrentSettings.CurrentLanguage == LanguageId.Undefined ||
-            config.StartupSettings.Language != LanguageId.Undefined)
+        if (SettingsServiceBase.Instance.CurrentSettings.CurrentLanguage == LanguageId.None ||
+            config.StartupSettings.Language != LanguageId.None)
         {
             var lang = config.StartupSettings.Language;
-            if (lang == LanguageId.Undefined)
+            if (lang == LanguageId.None)
             {
                 lang = SystemLanguage2SupportedLanguage();
             }

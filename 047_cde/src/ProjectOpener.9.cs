@@ -10,6 +10,7 @@ using ralveto.db;
 using static ralveto.Utils;
 using vim;
 using vim.AppOp;
+using async;
 using Debug = UnityEngine.Debug;
 using Web = amazon.lib.Web;
 
