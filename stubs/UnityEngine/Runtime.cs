@@ -85,7 +85,7 @@ namespace UnityEngine
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
         public static event LogCallback logMessageReceivedThreaded;
-        internal static void RaiseLog(string c, string s, LogType t) { logMessageReceived?.Invoke(c, s, t); logMessageReceivedThreaded?.Invoke(c, s, t); }
+        internal static void RaiseLog(string c, string s, LogType t) { lock (stackTraceLogTypes) if (stackTraceLogTypes.TryGetValue(t, out var st) && st == StackTraceLogType.None) s = ""; logMessageReceived?.Invoke(c, s, t); logMessageReceivedThreaded?.Invoke(c, s, t); }
         public static event Action quitting;
         public static event Func<bool> wantsToQuit;
         public static event Action<bool> focusChanged;
@@ -103,7 +103,11 @@ namespace UnityEngine
         public static bool CanStreamedLevelBeLoaded(string levelName) => false;
         public static bool HasUserAuthorization(UserAuthorization mode) => true;
         public static AsyncOperation RequestUserAuthorization(UserAuthorization mode) => new AsyncOperation();
+        static readonly Dictionary<LogType, StackTraceLogType> stackTraceLogTypes = new Dictionary<LogType, StackTraceLogType>();
+        /// <summary>Kept per log type: a type set to None reaches the log callbacks without its stack trace.</summary>
+        public static void SetStackTraceLogType(LogType logType, StackTraceLogType stackTraceType) { lock (stackTraceLogTypes) stackTraceLogTypes[logType] = stackTraceType; }
     }
+    public enum StackTraceLogType { None, ScriptOnly, Full }
     public enum UserAuthorization { WebCam = 1, Microphone }
 
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
