@@ -1051,7 +1051,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 
 
 
-    public static Task<UserDecisionEnum> Error(IInteractableProgressReporter pr, string message, string title1, SilentModeParameters silentParameters = default)
+    public static Task<UserDecisionEnum> Error(IInteractableProgressReporter pr, string message, string title1 = null, SilentModeParameters silentParameters = default)
     {
         // A null button title falls back to OK, and Return activates it.
         var dialogParam = new InterruptionViewParams
