@@ -41,7 +41,6 @@ namespace aux
         public static UnityEngine.Vector3 ToV3(this vim.Vector3 v) => new UnityEngine.Vector3(v.x, v.y, v.z);
         public static UnityEngine.Vector2 ToV2(this vim.Vector2 v) => new UnityEngine.Vector2(v.x, v.y);
         public static vim.Vector3 ToMrkrV3(this UnityEngine.Vector3 v) => new vim.Vector3(v.x, v.y, v.z);
-        public static vim.Vector3d ToVimVector3d(this UnityEngine.Vector3 v) => new vim.Vector3d(v.x, v.y, v.z);
         public static vim.Vector2 ToMrkrV2(this UnityEngine.Vector2 v) => new vim.Vector2(v.x, v.y);
 
         /// <summary> Unpacks a colour stored as one int, red in the high byte: 0xRRGGBBAA. </summary>
