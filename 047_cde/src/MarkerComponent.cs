@@ -4,6 +4,7 @@ using UnityEngine;
 using vim;
 using Markers = Markers2;
 using Vector3 = UnityEngine.Vector3;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Wraps one issue marker and owns its scene pin. The pin exists only while CreateGameObject is in

@@ -27,14 +27,14 @@ public abstract class RuntimePropertiesShared : MonoBehaviour, IRuntimePropertie
     private readonly IsLoaded3dSceneObserver _isLoaded3dScene = new IsLoaded3dSceneObserver();
     private readonly IsLoadedProjectHas3dSceneObserver _isLoadedProjectHasScene = new IsLoadedProjectHas3dSceneObserver();
     private readonly IsProjectChangeableObserver _isChangeOperationsEnabled = new IsProjectChangeableObserver();
-    private readonly ProjectRightsObserver _isManageStampsOperationEnabled = new ProjectRightsObserver(Marker.OP.EditIssueStamps);
-    private readonly ProjectRightsObserver _isCreateIssueOperationEnabled = new ProjectRightsObserver(Marker.OP.AddIssue);
-    private readonly ProjectRightsObserver _isCreateTagOperationEnabled = new ProjectRightsObserver(Marker.OP.AddTag);
-    private readonly ProjectRightsObserver _isExportSheetToPdfEnabled = new ProjectRightsObserver(Marker.OP.ExportToPdf);
-    private readonly ProjectRightsObserver _isManageFavoriteAttribOperationEnabled = new ProjectRightsObserver(Marker.OP.ManageFavorites);
+    private readonly ProjectRightsObserver _isManageStampsOperationEnabled = new ProjectRightsObserver(Marker.OP.ManageIssuePreset);
+    private readonly ProjectRightsObserver _isCreateIssueOperationEnabled = new ProjectRightsObserver(Marker.OP.CreateMarker);
+    private readonly ProjectRightsObserver _isCreateTagOperationEnabled = new ProjectRightsObserver(Marker.OP.CreateTag);
+    private readonly ProjectRightsObserver _isExportSheetToPdfEnabled = new ProjectRightsObserver(Marker.OP.ExportSheetsToPdf);
+    private readonly ProjectRightsObserver _isManageFavoriteAttribOperationEnabled = new ProjectRightsObserver(Marker.OP.ManageFavoriteAttribs);
     private readonly ProjectRightsObserver _isManageAppearanceTemplatesEnabled = new ProjectRightsObserver(Marker.OP.ManageAppearanceTemplates);
-    private readonly ProjectRightsObserver _isAppend2dEnabled = new ProjectRightsObserver(Marker.OP.Edit2D);
-    private readonly ProjectRightsObserver _isEdit2dEnabled = new ProjectRightsObserver(Marker.OP.Create2D);
+    private readonly ProjectRightsObserver _isAppend2dEnabled = new ProjectRightsObserver(Marker.OP.Append2d);
+    private readonly ProjectRightsObserver _isEdit2dEnabled = new ProjectRightsObserver(Marker.OP.Edit2d);
     private readonly RegularIssuesCreationDisabledObserver _regularIssuesCreationDisabled = new RegularIssuesCreationDisabledObserver();
     private IsIOSSharedLocationProp _isIOSSharedLocation = new IsIOSSharedLocationProp();
     
@@ -198,47 +198,47 @@ public abstract class RuntimePropertiesShared : MonoBehaviour, IRuntimePropertie
 
         // These right observers are local, so the composites built from them are the only thing
         // that keeps them reachable.
-        var isCreatePBIE = new ProjectRightsObserver(Marker.OP.CreateProcoreBid);
+        var isCreatePBIE = new ProjectRightsObserver(Marker.OP.AttachProjectToProcore);
         isCreatePBIE.Awake();
-        var isDeletePBIE = new ProjectRightsObserver(Marker.OP.DeleteProcoreBid);
+        var isDeletePBIE = new ProjectRightsObserver(Marker.OP.DetachProjectFromProcore);
         isDeletePBIE.Awake();
 
         CanAttachProjectToProcore = new AllTrueProps(CanOperateWithIntegrations, isCreatePBIE);
         CanDetachProjectFromProcore = new AllTrueProps(CanOperateWithIntegrations, isDeletePBIE);
 
-        var isCreateAECCIE = new ProjectRightsObserver(Marker.OP.CreateAecOp);
+        var isCreateAECCIE = new ProjectRightsObserver(Marker.OP.AttachProjectToForge);
         isCreateAECCIE.Awake();
 
-        var isDeleteAECCIE = new ProjectRightsObserver(Marker.OP.DeleteAecOp);
+        var isDeleteAECCIE = new ProjectRightsObserver(Marker.OP.DetachProjectFromForge);
         isDeleteAECCIE.Awake();
 
         CanAttachProjectToForge = new AllTrueProps(CanOperateWithIntegrations, isCreateAECCIE);
         CanDetachProjectFromForge = new AllTrueProps(CanOperateWithIntegrations, isDeleteAECCIE);
 
 
-        var isCreateSharepointIE = new ProjectRightsObserver(Marker.OP.CreateSharepoint);
+        var isCreateSharepointIE = new ProjectRightsObserver(Marker.OP.AttachProjectToSharePoint);
         isCreateSharepointIE.Awake();
-        var isDeleteSharepointIE = new ProjectRightsObserver(Marker.OP.DeleteSharepoint);
+        var isDeleteSharepointIE = new ProjectRightsObserver(Marker.OP.DetachProjectFromSharePoint);
         isDeleteSharepointIE.Awake();
 
         CanAttachProjectToSharepoint = new AllTrueProps(CanOperateWithIntegrations, isCreateSharepointIE);
         CanDetachProjectFromSharepoint = new AllTrueProps(CanOperateWithIntegrations, isDeleteSharepointIE);
 
-        var isCreateAsiteIE = new ProjectRightsObserver(Marker.OP.CreateAsiteIssue);
+        var isCreateAsiteIE = new ProjectRightsObserver(Marker.OP.AttachProjectToAsite);
         isCreateAsiteIE.Awake();
-        var isDeleteAsiteIE = new ProjectRightsObserver(Marker.OP.DeleteAsiteIssue);
+        var isDeleteAsiteIE = new ProjectRightsObserver(Marker.OP.DetachProjectFromAsite);
         isDeleteAsiteIE.Awake();
         CanAttachProjectToAsite = new AllTrueProps(CanOperateWithIntegrations, isCreateAsiteIE);
         CanDetachProjectFromAsite = new AllTrueProps(CanOperateWithIntegrations, isDeleteAsiteIE);
 
-        var isAddBoxShortscutIE = new ProjectRightsObserver(Marker.OP.BoxForgeCreateCache);
+        var isAddBoxShortscutIE = new ProjectRightsObserver(Marker.OP.ChangeConnectedShortcutsToExternalService);
         isAddBoxShortscutIE.Awake();
 
       
-        var isEdiBoxShortcutIE = new ProjectRightsObserver(Marker.OP.BoxForgeDeleteCache);
+        var isEdiBoxShortcutIE = new ProjectRightsObserver(Marker.OP.AttachProjectToBox);
         isEdiBoxShortcutIE.Awake();
 
-        var isBoxForgeOnMown = new ProjectRightsObserver(Marker.OP.BoxForgeUpModel);
+        var isBoxForgeOnMown = new ProjectRightsObserver(Marker.OP.DetachProjectFromBox);
         isBoxForgeOnMown.Awake();
 
         // Adding a shortcut needs the create-cache right plus either an active Box integration or
@@ -275,11 +275,11 @@ public abstract class RuntimePropertiesShared : MonoBehaviour, IRuntimePropertie
         PropertyNot isNotIOSSharedLocation = new PropertyNot(_isIOSSharedLocation);
 
 
-        ProjectRightsObserver propertiesObserver = new ProjectRightsObserver(Marker.OP.Access2DPropertiesView);
+        ProjectRightsObserver propertiesObserver = new ProjectRightsObserver(Marker.OP.AssignObjectProperties);
         propertiesObserver.Awake();
         _isAssignObjectPropertiesEnabled = new AllTrueProps(propertiesObserver, isNotIOSSharedLocation);
 
-        ProjectRightsObserver isManagePropertiesEnabled = new ProjectRightsObserver(Marker.OP.EditProperty);
+        ProjectRightsObserver isManagePropertiesEnabled = new ProjectRightsObserver(Marker.OP.ManageObjectProperties);
         isManagePropertiesEnabled.Awake();
         _isManageObjectPropertiesEnabled = new AllTrueProps(isManagePropertiesEnabled, isNotIOSSharedLocation);
     }

@@ -10,6 +10,8 @@ using UnityEngine.Localization.Tables;
 
 namespace Localization
 {
+    using Language = Evvirel.Language;
+
     /// <summary>
     /// Maps the language chosen in settings to a Unity Localization locale and a CultureInfo for
     /// number formats, and looks up interface texts by key in one string table.

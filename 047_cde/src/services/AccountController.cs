@@ -314,7 +314,7 @@ namespace services
 
             if (string.IsNullOrEmpty(userId))
             {
-                return (Result.INVALID_ARG, null);
+                return (Result.InvalidArgument, null);
             }
 
             // Waits for another caller's request for the same id to finish, then reads its cached
@@ -342,7 +342,7 @@ namespace services
                 return (Result.OK, newInfo);
             }
             userInfoRequests.Add(userId);
-            var (res, newUserInfo) = (await Exec.AppForeground("GetUserInfo", ctx => AccountManager.RequestGetUserInfoAsync(ctx, userId), ex => (RevisionControl.ProcessAsyncExceptionInfo(ex), default), noQueue: false)).Item2;
+            var (res, newUserInfo) = (await Exec.AppForeground("GetUserInfo", ctx => AccountManager.RequestGetUserInfoAsync(ctx, userId), ex => (RevisionControl.ProcessAsyncExceptionInfo(ex), default))).Item2;
 
             if (res.res == Result.OK && !userInfoCache.ContainsKey(userId) && newUserInfo != null)
             {
