@@ -117,6 +117,56 @@ public sealed partial class SceneBuilder {
     [DllImport(ClashDetectLib)]
     static extern void ClashDetectClose();
 
+    // Argument blocks of the ClashDetect calls, handed by pointer (blittable, sequential).
+    [StructLayout(LayoutKind.Sequential)]
+    struct CD_ParamsArgs { public float tx, ty, tz; public int testType; }
+    [StructLayout(LayoutKind.Sequential)]
+    struct CD_TransformArgs { public float m00, m01, m02, m10, m11, m12, m20, m21, m22; public double px, py, pz, minMax; }
+    [StructLayout(LayoutKind.Sequential)]
+    struct CD_DataArgs { public IntPtr mem; public long offset; public int tree_len, verticesCount, indicesCount, format, topology; public double sx, sy, sz; }
+    [StructLayout(LayoutKind.Sequential)]
+    struct CD_ResultArgs { public double distance, x0, y0, z0, x1, y1, z1, minMaxA, minMaxB; public int triIndex0, triIndex1, contactType, aboveBelowFound; }
+
+    public partial class ClashNarrowPhaseItem
+    {
+        internal unsafe void nativeAssignParams(in Vector3 tolerance, int testType)
+        {
+            var a = new CD_ParamsArgs { tx = tolerance.x, ty = tolerance.y, tz = tolerance.z, testType = testType };
+            ClashDetectNarrowPhaseItemAssignParams(nativeItem, new IntPtr(&a));
+        }
+        unsafe void nativeAssignTransform(int combined_indx, Matrix4x4 m, double x, double y, double z, double minMax)
+        {
+            var a = new CD_TransformArgs { m00 = m.m00, m01 = m.m01, m02 = m.m02, m10 = m.m10, m11 = m.m11, m12 = m.m12,
+                m20 = m.m20, m21 = m.m21, m22 = m.m22, px = x, py = y, pz = z, minMax = minMax };
+            ClashDetectNarrowPhaseItemAssignTransform(nativeItem, combined_indx, new IntPtr(&a));
+        }
+        unsafe bool nativeAssignData(int indx, FileMapManager.FileMap fileMap, vim.Fragment3Def def, in vim.Vector3d matrixScale)
+        {
+            var a = new CD_DataArgs { mem = fileMap.basePtr, offset = fileMap.baseOffset + def.storage.offset, tree_len = def.tree_len,
+                verticesCount = def.verticesCount, indicesCount = def.indicesCount, format = def.storage.format, topology = def.topology,
+                sx = matrixScale.x, sy = matrixScale.y, sz = matrixScale.z };
+            return ClashDetectNarrowPhaseItemAssignData(nativeItem, indx, new IntPtr(&a));
+        }
+        unsafe bool nativeAssignPCData(int indx, FileMapManager.FileMap fileMap, FragmentPointCloud fragment, in Vector3 min, in Vector3 max,
+            int pointStride, float pointSize, double treeScale, in vim.Vector3d matrixScale, int level)
+        {
+            var a = new CD_DataArgs { mem = fileMap.basePtr, offset = fileMap.baseOffset + fragment.def.storage.offset, tree_len = fragment.def.tree_len,
+                verticesCount = fragment.def.verticesCount, format = fragment.def.storage.format, topology = pointStride,
+                sx = matrixScale.x, sy = matrixScale.y, sz = matrixScale.z };
+            return ClashDetectNarrowPhaseItemAssignPCData(nativeItem, indx, new IntPtr(&a));
+        }
+        // A negative index reads the pair's state (min/max, above/below) without a contact.
+        unsafe bool nativeGetResult(int indx, out ContactPoint point)
+        {
+            var a = new CD_ResultArgs();
+            var ok = ClashDetectNarrowPhaseItemGetResult(nativeItem, indx, new IntPtr(&a));
+            point = new ContactPoint { distance = a.distance, worldPos0 = FromBTtoUnityCS(a.x0, a.y0, a.z0), worldPos1 = FromBTtoUnityCS(a.x1, a.y1, a.z1),
+                triIndex0 = a.triIndex0, triIndex1 = a.triIndex1, contactType = (Evvirel.Clashes.TestTypeEnum)a.contactType,
+                aboveBelowFound = a.aboveBelowFound != 0, minMaxA = a.minMaxA, minMaxB = a.minMaxB };
+            return ok;
+        }
+    }
+
 
     public bool CheckClashEntity(bool isCollideAsFirstObject, ConcurrentDictionary<RestoreClashItem, RestoreClashItem> restored, Clash clash, bool B, float clearance) {
         RestoreClashItem key = new RestoreClashItem(clash, B);
