@@ -361,11 +361,30 @@ namespace Evvirel.Clashes
 
 			public readonly RunTestStat stats;
 
+			// Run timing: the selection search (seconds until the first UpdateTimeStat) and the
+			// operand preparation (milliseconds between the later updates).
+			public double SearchingSelection;
+			public int PreparingOperands;
+			public int allSetAItemCount, allSetBItemCount;
+			public int overall;
+			private readonly System.Diagnostics.Stopwatch timeStat = System.Diagnostics.Stopwatch.StartNew();
+			private long lastTimeStat = -1;
+
 			public ProgressData(string clashTestName)
 			{
 				this.clashTestName = clashTestName;
 				clashing = new Progress();
 				stats = new RunTestStat(clashTestName);
+			}
+
+			public void UpdateTimeStat()
+			{
+				var now = timeStat.ElapsedMilliseconds;
+				if (lastTimeStat < 0)
+					SearchingSelection = now / 1000.0;
+				else
+					PreparingOperands = (int)(now - lastTimeStat);
+				lastTimeStat = now;
 			}
 		}
 
@@ -412,6 +431,9 @@ namespace Evvirel.Clashes
 			internal long debugGroupingTotalElasped = 0;
 			internal long CheckingAndRestoringObjectIDsElapsedSec = 0;
 			internal long FindPairElapsedSec = 0;
+			public double SearchingSelection = 0;
+			public long OverallClashing = 0;
+			public int overall = 0;
 
 			/// <summary>
 			/// Merges the counters of another run into this one and returns this, so calls can be
@@ -638,6 +660,7 @@ namespace Evvirel.Clashes
 			private double value = 0;
 			private double stepScale = 1;
 			private Stack<double> stackScale = new Stack<double>();
+			private Stack<long> stackTimeInit = new Stack<long>();
 
 			public double Value
 			{
@@ -657,6 +680,14 @@ namespace Evvirel.Clashes
 			{
 				this.stackScale.Push(this.StepScale);
 				this.stepScale = newStepScale * this.stepScale;
+			}
+
+			/// <summary>
+			/// Marks the start of the stage that follows (Stopwatch ticks).
+			/// </summary>
+			public void pushTimeInit()
+			{
+				this.stackTimeInit.Push(System.Diagnostics.Stopwatch.GetTimestamp());
 			}
 
 			public void PopStepScale()
