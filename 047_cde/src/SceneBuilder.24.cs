@@ -88,9 +88,9 @@ public sealed partial class SceneBuilder
 		{
 			var val = GetItemFlag(A);
 			if (complex)
-				val |= ItemFlags.Complex;
+				val |= ItemFlags.CIF_Complex;
 			else
-				val &= ~ItemFlags.Complex;
+				val &= ~ItemFlags.CIF_Complex;
 			// The caller's A is flipped when Swapped is set, so the flag lands on the item the
 			// caller meant and not on whichever item was stored first.
 			if (flags.HasFlag(Flags.Swapped))
@@ -103,10 +103,10 @@ public sealed partial class SceneBuilder
 		public void SetData(bool A, ItemFlags newFlags, double minMax)
 		{
 			var val = GetItemFlag(A);
-			if (newFlags.HasFlag(ItemFlags.Complex))
-				val |= ItemFlags.Complex;
+			if (newFlags.HasFlag(ItemFlags.CIF_Complex))
+				val |= ItemFlags.CIF_Complex;
 			else
-				val &= ~ItemFlags.Complex;
+				val &= ~ItemFlags.CIF_Complex;
 			if (newFlags.HasFlag(ItemFlags.Skipped))
 				val |= ItemFlags.Skipped;
 			else
@@ -155,18 +155,18 @@ public sealed partial class SceneBuilder
         /// </summary>
         public bool				AboveBelowFound
         {
-            get => ItemAFlag.HasFlag(ItemFlags.Complex) || ItemBFlag.HasFlag(ItemFlags.Complex);
+            get => ItemAFlag.HasFlag(ItemFlags.CIF_Complex) || ItemBFlag.HasFlag(ItemFlags.CIF_Complex);
             set
             {
                 if (value)
                 {
-                    ItemAFlag |= ItemFlags.Complex;
-                    ItemBFlag |= ItemFlags.Complex;
+                    ItemAFlag |= ItemFlags.CIF_Complex;
+                    ItemBFlag |= ItemFlags.CIF_Complex;
                 }
                 else
                 {
-                    ItemAFlag &= ~ItemFlags.Complex;
-                    ItemBFlag &= ~ItemFlags.Complex;
+                    ItemAFlag &= ~ItemFlags.CIF_Complex;
+                    ItemBFlag &= ~ItemFlags.CIF_Complex;
                 }
             }
         }
@@ -244,15 +244,15 @@ public sealed partial class SceneBuilder
 		internal static bool IsRequireAllPartsTest(TestTypeEnum type) => 
 				type == TestTypeEnum.TP_FIND_BELOW
 			 || type == TestTypeEnum.TP_HARD_BELOW
-			 || type == TestTypeEnum.TP_CLEARANCE_ABOVE
-			 || type == TestTypeEnum.TP_CLEARANCE_BELOW;
+			 || type == TestTypeEnum.DirectAbove
+			 || type == TestTypeEnum.DirectBelow;
 
 		internal bool RequireAllPartsTest => IsRequireAllPartsTest(TestTypeEnum);
 		/// <summary>
 		/// Only the three lowest option bits are read as the duplicate setting.
 		/// </summary>
 		internal int DublicateOpt => (int)optTestTypeFlags & 7;
-		internal bool CheckInside => !optTestTypeFlags.HasFlag(TestRuleFlags.DoNotCheckInside);
+		internal bool CheckInside => !optTestTypeFlags.HasFlag(TestRuleFlags.NotCheckInside);
 
 		public (bool, TreeModelResult) Validate()
 		{
@@ -267,13 +267,13 @@ public sealed partial class SceneBuilder
 				default:
 					Debug.LogWarning($"UnknownTestType: {TestType}");
 					return (false, TreeModelResult.UnknownTestType);
-				case TestTypeEnum.TP_HARD:
+				case TestTypeEnum.Hard:
 					Tolerance = Vector3.zero;
-					TestType = (int)TestTypeEnum.TP_HARD;
-					notCollideInSameModel = optTestTypeFlags.HasFlag(TestRuleFlags.MEMORY_ALL);
+					TestType = (int)TestTypeEnum.Hard;
+					notCollideInSameModel = optTestTypeFlags.HasFlag(TestRuleFlags.NotCollideInSameModel);
 					break;
-				case TestTypeEnum.TP_PROXIMITY:
-				case TestTypeEnum.TP_CLEARANCE:
+				case TestTypeEnum.TT_Tolerance:
+				case TestTypeEnum.Clearance:
 				{
 					var t = Mathf.Abs(Tolerance.x);
 					// A zero tolerance makes proximity or clearance behave like a hard test, so
@@ -282,14 +282,14 @@ public sealed partial class SceneBuilder
 					if (t == 0f)
 					{
 						Tolerance = Vector3.zero;
-						TestType = (int)TestTypeEnum.TP_HARD;
+						TestType = (int)TestTypeEnum.Hard;
 					}
 					else
 						Tolerance = new Vector3(t, t, t);
 					break;
 				}
-				case TestTypeEnum.TP_PROXIMITY_XY:
-				case TestTypeEnum.TP_CLEARANCE_XY:
+				case TestTypeEnum.ToleranceSplit:
+				case TestTypeEnum.ClearanceSplit:
 				{
 					var t = Mathf.Abs(Tolerance.x);
 					var t2 = Mathf.Abs(Tolerance.y);
@@ -299,31 +299,31 @@ public sealed partial class SceneBuilder
 					if (t == 0f && t2 == 0f)
 					{
 						Tolerance = Vector3.zero;
-						TestType = (int)TestTypeEnum.TP_HARD;
+						TestType = (int)TestTypeEnum.Hard;
 					}
 					else if (t == t2)
 					{
 						Tolerance = new Vector3(t, t, t);
-						if (TestType == (int)TestTypeEnum.TP_CLEARANCE_XY)
-							TestType = (int)TestTypeEnum.TP_CLEARANCE;
+						if (TestType == (int)TestTypeEnum.ClearanceSplit)
+							TestType = (int)TestTypeEnum.Clearance;
 						else
-							TestType = (int)TestTypeEnum.TP_PROXIMITY;
+							TestType = (int)TestTypeEnum.TT_Tolerance;
 					}
 					else
 						Tolerance = new Vector3(t, t2, t);
 					break;
 				}
-				case TestTypeEnum.TP_CLEARANCE_ABOVE:
-				case TestTypeEnum.TP_CLEARANCE_BELOW:
+				case TestTypeEnum.DirectAbove:
+				case TestTypeEnum.DirectBelow:
 				{
-					optTestTypeFlags |= TestRuleFlags.DoNotCheckInside;	// previously it was below/above with check inside
+					optTestTypeFlags |= TestRuleFlags.NotCheckInside;	// previously it was below/above with check inside
 
 					var t = Mathf.Abs(Tolerance.x);
 					if (t == 0f)
 						Tolerance = Vector3.zero;
 					else
 						Tolerance = new Vector3(t, t, t);
-					notCollideInSameModel = optTestTypeFlags.HasFlag(TestRuleFlags.MEMORY_ALL);
+					notCollideInSameModel = optTestTypeFlags.HasFlag(TestRuleFlags.NotCollideInSameModel);
 					// теперь можно проверить и для элеменов одной модели
 					break;
 				}			
@@ -337,7 +337,7 @@ public sealed partial class SceneBuilder
 					// hardBelow is always false here, so this case always sets HardAbove.
 					var hardBelow = false;
 					optTestTypeFlags |= hardBelow ? TestRuleFlags.HardBelow : TestRuleFlags.HardAbove;
-					optTestTypeFlags |= TestRuleFlags.DoNotCheckInside;	// can clash above and below the same
+					optTestTypeFlags |= TestRuleFlags.NotCheckInside;	// can clash above and below the same
 					Tolerance = Vector3.zero;
 					break;
 				}
@@ -347,12 +347,12 @@ public sealed partial class SceneBuilder
 				case TestTypeEnum.TP_CLASH_IGNORE_HARD_SOFT:
 				case TestTypeEnum.TP_CLASH_RULESET_HARD_SOFT:
 				{
-					optTestTypeFlags &= ~TestRuleFlags.DoNotCheckInside;
+					optTestTypeFlags &= ~TestRuleFlags.NotCheckInside;
 					// This local TestTypeEnum value hides the TestType field inside this case
 					// block only.
 					var TestType = TestTypeEnum;
 					if (TestType == TestTypeEnum.TP_CLASH_IGNORE || TestType == TestTypeEnum.TP_CLASH_IGNORE_HARD_SOFT)
-						notCollideInSameModel = optTestTypeFlags.HasFlag(TestRuleFlags.MEMORY_ALL);
+						notCollideInSameModel = optTestTypeFlags.HasFlag(TestRuleFlags.NotCollideInSameModel);
 					break;
 				}
 			}
@@ -360,12 +360,12 @@ public sealed partial class SceneBuilder
             switch (TestTypeEnum)
             {
 				// clearance test is not reversible and shall be performed on both sides
-                case TestTypeEnum.TP_CLEARANCE:	
-                case TestTypeEnum.TP_CLEARANCE_XY:
+                case TestTypeEnum.Clearance:	
+                case TestTypeEnum.ClearanceSplit:
                     // This runs after the first switch, so a clearance test keeps inside checking
                     // even when DoNotCheckInside was set earlier.
-                    if (optTestTypeFlags.HasFlag(TestRuleFlags.DoNotCheckInside))
-						optTestTypeFlags &= ~TestRuleFlags.DoNotCheckInside;
+                    if (optTestTypeFlags.HasFlag(TestRuleFlags.NotCheckInside))
+						optTestTypeFlags &= ~TestRuleFlags.NotCheckInside;
 					break;
 				default:
 					break;
@@ -374,7 +374,7 @@ public sealed partial class SceneBuilder
 			if (notCollideInSameModel)
 			{
 				Log.Write($"turn on touch is not clash");
-				optTestTypeFlags |= TestRuleFlags.MEMORY_ALL;
+				optTestTypeFlags |= TestRuleFlags.NotCollideInSameModel;
 			}
 
 			// A test that needs no required object always gets 0. Otherwise a 0 count is raised to
@@ -394,25 +394,25 @@ public sealed partial class SceneBuilder
 		/// Only the two position bits are compared, so the result is true only when those bits
 		/// match val exactly, and never for a partial overlap.
 		/// </summary>
-		private bool IsTopBottom(TestRuleFlags val) => (((int)optTestTypeFlags) & (int)(TestRuleFlags.clashOnAboveBelow | TestRuleFlags.clashOnLevelBelow)) == (int)val;
+		private bool IsTopBottom(TestRuleFlags val) => (((int)optTestTypeFlags) & (int)(TestRuleFlags.TopToTop | TestRuleFlags.BottomToBottom)) == (int)val;
 
 		internal static IEnumerable<TestRuleFlags> fck(ClashesPairRules THIS)
 		{
 			// The position flags are listed only for the clearance above/below tests; the other
 			// flags are listed for any type.
-			if (THIS.TestType == (int)TestTypeEnum.TP_CLEARANCE_ABOVE || THIS.TestType == (int)TestTypeEnum.TP_CLEARANCE_BELOW)
+			if (THIS.TestType == (int)TestTypeEnum.DirectAbove || THIS.TestType == (int)TestTypeEnum.DirectBelow)
 			{
-				if (THIS.IsTopBottom(TestRuleFlags.clashOnAbove))
-					yield return TestRuleFlags.clashOnAbove;
-				if (THIS.IsTopBottom(TestRuleFlags.clashOnBelow))
-					yield return TestRuleFlags.clashOnBelow;
-				if (THIS.IsTopBottom(TestRuleFlags.clashOnAboveBelow))
-					yield return TestRuleFlags.clashOnAboveBelow;
-				if (THIS.IsTopBottom(TestRuleFlags.clashOnLevelBelow) )
-					yield return TestRuleFlags.clashOnLevelBelow;
+				if (THIS.IsTopBottom(TestRuleFlags.TopToBottom))
+					yield return TestRuleFlags.TopToBottom;
+				if (THIS.IsTopBottom(TestRuleFlags.BottomToTop))
+					yield return TestRuleFlags.BottomToTop;
+				if (THIS.IsTopBottom(TestRuleFlags.TopToTop))
+					yield return TestRuleFlags.TopToTop;
+				if (THIS.IsTopBottom(TestRuleFlags.BottomToBottom) )
+					yield return TestRuleFlags.BottomToBottom;
 			}
-			if (THIS.TestType == 0 && THIS.optTestTypeFlags.HasFlag(TestRuleFlags.MEMORY_ALL))
-				yield return TestRuleFlags.MEMORY_ALL;
+			if (THIS.TestType == 0 && THIS.optTestTypeFlags.HasFlag(TestRuleFlags.NotCollideInSameModel))
+				yield return TestRuleFlags.NotCollideInSameModel;
 			if (THIS.optTestTypeFlags.HasFlag(TestRuleFlags.CollideInFirstObject))
 				yield return TestRuleFlags.CollideInFirstObject;
 			if (THIS.optTestTypeFlags.HasFlag(TestRuleFlags.CollideAsFirstObject))
@@ -423,8 +423,8 @@ public sealed partial class SceneBuilder
 				yield return TestRuleFlags.DublicateInB;
 			if (THIS.optTestTypeFlags.HasFlag(TestRuleFlags.DublicateInBoth))
 				yield return TestRuleFlags.DublicateInBoth;
-			if (THIS.optTestTypeFlags.HasFlag(TestRuleFlags.DoNotCheckInside))
-				yield return TestRuleFlags.DoNotCheckInside;
+			if (THIS.optTestTypeFlags.HasFlag(TestRuleFlags.NotCheckInside))
+				yield return TestRuleFlags.NotCheckInside;
 		}
 
         public override string ToString()
@@ -510,8 +510,8 @@ public sealed partial class SceneBuilder
 				var mA = iMatrixA.toUnity2();
 				switch ((TestTypeEnum)rules.TestType)
 				{
-					case TestTypeEnum.TP_CLEARANCE_ABOVE:
-					case TestTypeEnum.TP_CLEARANCE_BELOW:
+					case TestTypeEnum.DirectAbove:
+					case TestTypeEnum.DirectBelow:
 					{
                         tolerance = new Vector3(0f, Math.Abs(rules.Tolerance.y), 0f);
 						// Above/below tests use only the vertical y tolerance, and it is negated.
@@ -531,8 +531,8 @@ public sealed partial class SceneBuilder
 
 						switch ((TestTypeEnum)rules.TestType)
 						{
-							case TestTypeEnum.TP_CLEARANCE:
-							case TestTypeEnum.TP_CLEARANCE_XY:
+							case TestTypeEnum.Clearance:
+							case TestTypeEnum.ClearanceSplit:
 							case TestTypeEnum.TP_CLASH:
 							case TestTypeEnum.TP_CLASH_RULESET:
 							case TestTypeEnum.TP_CLASH_IGNORE:

@@ -229,7 +229,7 @@ public sealed partial class SceneBuilder
                 if (obj0.fragment_count != obj1.fragment_count)
                     return (false, execResult);
 
-            ItemFlags pairflags = pairEx.AboveBelowFound ? ItemFlags.AboveBelowFound : 0;
+            ItemFlags pairflags = pairEx.AboveBelowFound ? ItemFlags.CIF_AboveBelowFound : 0;
 
             assignTransform(ObjectState(0, obj0.fragment_count, pairEx.ItemAFlag | pairflags), oa0.instanceCadPart.transform_collision, obj0.matrix, pairEx.minMaxA, out vim.Vector3d matrixScale0);
             assignTransform(ObjectState(1, obj1.fragment_count, pairEx.ItemBFlag | pairflags), oa1.instanceCadPart.transform_collision, obj1.matrix, pairEx.minMaxB, out vim.Vector3d matrixScale1);

@@ -168,7 +168,7 @@ public sealed partial class SceneBuilder
                     // For duplicates, two entities count only when their object counts match, or,
                     // with the UseGeometryCountOld flag off, when both objects sit at the same
                     // position within their entity, e.g. both are the third object of their run.
-                    if (rules.TestTypeEnum == TestTypeEnum.Duplicates)
+                    if (rules.TestTypeEnum == TestTypeEnum.FindDublicates)
                     {
                         bool UseGeometryCount = GlobalConfig.SettingsInstance.CD_Flags.HasFlag(GlobalConfig.ConfigFile.ClashDetectFlags.UseGeometryCountOld);
                         if (UseGeometryCount)
@@ -331,7 +331,7 @@ public sealed partial class SceneBuilder
                                 {
                                     sortedPairGeometry.clashedPair = clashesFound;
 
-                                    if (rules.TestTypeEnum == TestTypeEnum.Duplicates)
+                                    if (rules.TestTypeEnum == TestTypeEnum.FindDublicates)
                                     {
                                         // For duplicates, the set starts as every object of entity
                                         // A; each object that is matched is taken out.
@@ -342,7 +342,7 @@ public sealed partial class SceneBuilder
                                     needUpdatePairs = true;
                                 }
                             }
-                            else if (rules.TestTypeEnum == TestTypeEnum.Duplicates)
+                            else if (rules.TestTypeEnum == TestTypeEnum.FindDublicates)
                             {
                                 needUpdatePairs = sortedPairGeometry.nonDublicatedObjects.Remove(geometryObjIndA);
                             }
@@ -352,7 +352,7 @@ public sealed partial class SceneBuilder
                             // A non-clashing object marks the whole entity pair as non-clashing
                             // and clears any clash found so far. An above/below intersect result
                             // also marks it completed.
-                            if (rules.TestTypeEnum != TestTypeEnum.Duplicates && 
+                            if (rules.TestTypeEnum != TestTypeEnum.FindDublicates && 
                                 !sortedPairGeometry.HasNonClashed && 
                                 IsWithinFaceBounds())
                             {
@@ -709,7 +709,7 @@ public sealed partial class SceneBuilder
                         {
                             // When AABB comparison is on, duplicates are looked for only between
                             // leaf boxes found equal.
-                            if (rules.TestTypeEnum == TestTypeEnum.Duplicates &&
+                            if (rules.TestTypeEnum == TestTypeEnum.FindDublicates &&
                                 GlobalConfig.SettingsInstance.CD_Flags.HasFlag(GlobalConfig.ConfigFile.ClashDetectFlags.AABBComparison) &&
                                 overlapResult != OverlapResult.Equals)
                             {
