@@ -114,15 +114,15 @@ namespace ClashDetection.TestPanel
             {
                 case TestTypeEnum.Hard: videoPath = "ClashingType_Hard"; break;
                 case TestTypeEnum.Clearance: videoPath = "ClashingType_Clearance"; break;
-                case TestTypeEnum.ClearanceHV: videoPath = "ClashingType_Clearance H&V"; break;
-                case TestTypeEnum.Tolerance: videoPath = "ClashingType_Tolerance"; break;
-                case TestTypeEnum.ToleranceHV: videoPath = "ClashingType_Tolerance H&V"; break;
+                case TestTypeEnum.ClearanceSplit: videoPath = "ClashingType_Clearance H&V"; break;
+                case TestTypeEnum.TT_Tolerance: videoPath = "ClashingType_Tolerance"; break;
+                case TestTypeEnum.ToleranceSplit: videoPath = "ClashingType_Tolerance H&V"; break;
                 case TestTypeEnum.Inside: videoPath = "ClashingType_Inside"; break;
-                case TestTypeEnum.Duplicates: videoPath = "ClashingType_Duplicates"; break;
+                case TestTypeEnum.FindDublicates: videoPath = "ClashingType_Duplicates"; break;
 
                 // The useVerticalDistance branches swap the clip pair relative to the enum name,
                 // for example MinA_MaxB with the flag off loads the MaxA_MinB clip.
-                case TestTypeEnum.DirectlyAbove:
+                case TestTypeEnum.DirectAbove:
                     switch (surfaceType)
                     {
                         case SurfaceType.MaxA_MaxB: videoPath = "ClashingType_MaxA_MaxB"; break;
@@ -134,7 +134,7 @@ namespace ClashDetection.TestPanel
 
                 // Below reuses the Above clips with Max and Min swapped, and the caller receives a
                 // 180 degree rotation for this type to play them flipped.
-                case TestTypeEnum.DirectlyBelow:
+                case TestTypeEnum.DirectBelow:
                     switch (surfaceType)
                     {
                         case SurfaceType.MaxA_MaxB: videoPath = "ClashingType_MinA_MinB"; break;
@@ -175,7 +175,7 @@ namespace ClashDetection.TestPanel
 
             // Only DirectlyBelow is rotated; RequiredDirectlybelow has its own clips and stays at
             // 0.
-            rotation = type == TestTypeEnum.DirectlyBelow ? 180f : 0f;
+            rotation = type == TestTypeEnum.DirectBelow ? 180f : 0f;
 
             if (!string.IsNullOrEmpty(videoPath))
                 clip = Resources.Load<VideoClip>(videoPath);
@@ -194,8 +194,8 @@ namespace ClashDetection.TestPanel
         {
             switch (type)
             {
-                case TestTypeEnum.ClearanceHV: return TestTypeEnum.Clearance;
-                case TestTypeEnum.ToleranceHV: return TestTypeEnum.Tolerance;
+                case TestTypeEnum.ClearanceSplit: return TestTypeEnum.Clearance;
+                case TestTypeEnum.ToleranceSplit: return TestTypeEnum.TT_Tolerance;
                 case TestTypeEnum.RequiredVerticalProximity: return TestTypeEnum.RequiredProximity;
                 default: return type;
             }
