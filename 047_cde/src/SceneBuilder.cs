@@ -66,7 +66,7 @@ public sealed partial class SceneBuilder {
         cdNarrowPhaseFlags = CD_NarrowFlags.OneContactPoint | CD_NarrowFlags.UsePCMultithread;
         // A negative CD_MaxPCNodeVerts setting turns off the multithreaded flag.
         if (ralveto.Utils.GlobalConfig.SettingsInstance.CD_MaxPCNodeVerts < 0) {
-            cdNarrowPhaseFlags &= ~CD_NarrowFlags.PC_Multithread;
+            cdNarrowPhaseFlags &= ~CD_NarrowFlags.UsePCMultithread;
         }
 
         if (cdNarrowPhaseFlags.HasFlag(CD_NarrowFlags.UsePCMultithread)) {
@@ -90,7 +90,7 @@ public sealed partial class SceneBuilder {
             cdNarrowPhaseFlags |= CD_NarrowFlags.UsePCMultithread;
         }
         else {
-            cdNarrowPhaseFlags &= ~CD_NarrowFlags.PC_Multithread;
+            cdNarrowPhaseFlags &= ~CD_NarrowFlags.UsePCMultithread;
         }
     }
     [DllImport(ClashDetectLib)]

@@ -609,6 +609,8 @@ namespace ralveto
                 }
                 public IgnoreErrors IgnoreErrorsFlags { get; set; }
                 public ClashDetectFlags CD_Flags { get; set; }
+                /// <summary>Vertex limit of a point cloud node in the viewer's narrow phase (its modulus); negative: no multithreaded point cloud test.</summary>
+                public int CD_MaxPCNodeVerts { get; set; }
                 public int UpdatePagesTaskLimit { get; set; } = 4;
                 /// <summary>Transparency of room and space bodies (0 opaque .. 1 clear), read by the exporters and the IFC import.</summary>
                 public float RevitRoomTransparency { get; set; } = 0.7f;

@@ -200,7 +200,7 @@ using Vector3 = UnityEngine.Vector3;
             {
                 trans2_ = a.linkTransform.ToMatrix4(true).toUnity2() * a.objMatrix;
 
-                var m = SceneBuilder.GetMatToBulletCS();            
+                var m = GetMatToBulletCS();            
                 // The matrix is conjugated by the conversion matrix so it is expressed in the
                 // collision library's coordinate system.
                 trans2_ = m.transpose * trans2_ * m;                                
@@ -220,7 +220,7 @@ using Vector3 = UnityEngine.Vector3;
 
                 var m = m_link * m_obj;
 
-                var m1 = SceneBuilder.GetMatToBulletCS_d();
+                var m1 = GetMatToBulletCS_d();
                 trans2_ = m1.transpose * m * m1;
                 var scale2 = trans2_.Scale;                
                 
