@@ -1400,13 +1400,17 @@ namespace DorviLin
 				Assemblies.Add(assembly);
 				Type[] types;
 				// Types whose base lives in an assembly this runtime lacks (WPF's Application under
-				// Mono) don't load; the others are still registered.
+				// Mono, or a field's WPF control type) don't load; the others are still registered.
 				try { types = assembly.GetTypes(); }
 				catch(ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
 				foreach(var type in types)
 				{
-					TryRegisterClient(type);
-					TryRegisterService(type);
+					try
+					{
+						TryRegisterClient(type);
+						TryRegisterService(type);
+					}
+					catch(TypeLoadException) { }
 				}
 			}
 		}

@@ -50,7 +50,7 @@ namespace System.Windows
         public int ApplicationExitCode { get; set; }
     }
 
-    public class Application
+    public class Application : System.Windows.Threading.DispatcherObject
     {
         public Application() { if (Current == null) Current = this; }
         public static Application Current { get; private set; }
