@@ -13,6 +13,7 @@ namespace Program.Tests.Cloud
     /// The cloud client jobs (issue 4) against the loopback server stand-in. The client finds the
     /// server through custom-regions.json in its working folder, the way a custom deployment is set.
     /// </summary>
+    [Collection(Program.Tests.Core.SignedInUserCollection.Name)]
     public class CloudJobsTests : IDisposable
     {
         const string User = "user@example.com", Password = "secret";

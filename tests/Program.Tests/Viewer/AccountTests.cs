@@ -13,6 +13,7 @@ using Xunit;
 
 namespace Program.Tests.Viewer
 {
+    [Collection(Program.Tests.Core.SignedInUserCollection.Name)]
     public class AccountTests : IDisposable
     {
         const string User = "account-user@example.com", Password = "secret";

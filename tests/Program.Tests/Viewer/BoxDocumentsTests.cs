@@ -13,6 +13,7 @@ using Xunit;
 
 namespace Program.Tests.Viewer
 {
+    [Collection(Program.Tests.Core.SignedInUserCollection.Name)]
     public class BoxDocumentsTests : IDisposable
     {
         const string User = "box-user@example.com", Password = "secret";
