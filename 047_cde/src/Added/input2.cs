@@ -21,7 +21,7 @@ namespace aux
     public static partial class TypeHelperShared
     {
         /// <summary> Unity vectors as the core's (vim) vectors: camera transforms, scene boxes, clash extents. </summary>
-        public static vim.Vector3 ToVimVector3(this UnityEngine.Vector3 v) => new vim.Vector3(v.x, v.y, v.z);
+        public static vim.Vector3 ToVimVector3(this UnityEngine.Vector3 v) => v.ToMrkrV3();
 
         public static vim.Vector3d ToVimVector3d(this UnityEngine.Vector3 v) => new vim.Vector3d(v.x, v.y, v.z);
     }
