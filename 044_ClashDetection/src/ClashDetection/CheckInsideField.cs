@@ -21,9 +21,9 @@ namespace ClashDetection
         {
             switch (type)
             {
-                case TestTypeEnum.TwoSets:
-                case TestTypeEnum.HardHardHard:
-                case TestTypeEnum.PairwiseVerticalProximity:
+                case TestTypeEnum.DirectAbove:
+                case TestTypeEnum.DirectBelow:
+                case TestTypeEnum.RequiredObjectProximityAbove:
                     return true;
                 default:
                     return false;

@@ -270,49 +270,49 @@ namespace ClashDetection
 			{
 				switch (type)
 				{
-					case TestTypeEnum.ClearanceGroupSplit:
-						type = TestTypeEnum.ClearanceSimple;
+					case TestTypeEnum.ClearanceSplit:
+						type = TestTypeEnum.Clearance;
 						break;
-					case TestTypeEnum.ToleranceGroupSplit:
-						type = TestTypeEnum.ToleranceSimple;
+					case TestTypeEnum.ToleranceSplit:
+						type = TestTypeEnum.TT_Tolerance;
 						break;
-					case TestTypeEnum.RequiredObjectGroupSplit:
-						type = TestTypeEnum.RequiredObject;
+					case TestTypeEnum.RequiredObjectProximitySplit:
+						type = TestTypeEnum.RequiredObjectProximity;
 						break;
 				}
 			}
 
 			switch (type)
 			{
-				case TestTypeEnum.SimpleHard:
+				case TestTypeEnum.Hard:
 				{
 					name        = UserText.ClashDetection_ClashingType_Hard;
 					description = UserText.GetLocalizedString("CD.ClashingType.Hard.Description");
 					example     = null;
 					break;
 				}
-				case TestTypeEnum.ClearanceSimple:
+				case TestTypeEnum.Clearance:
 				{
 					name        = UserText.ClashDetection_ClashingType_Clearance;
 					description = UserText.GetLocalizedString("CD.ClashingType.Clearance.Proximity.Description");
 					example     = UserText.GetLocalizedString("CD.ClashingType.Clearance.Proximity.Example");
 					break;
 				}
-				case TestTypeEnum.ClearanceGroupSplit:
+				case TestTypeEnum.ClearanceSplit:
 				{
 					name        = UserText.ClashDetection_ClashingType_ClearanceHorVert;
 					description = null;
 					example     = null;
 					break;
 				}
-				case TestTypeEnum.ToleranceSimple:
+				case TestTypeEnum.TT_Tolerance:
 				{
 					name        = UserText.ClashDetection_ClashingType_Tolerance;
 					description = UserText.GetLocalizedString("CD.ClashingType.Tolerance.Description");
 					example     = null;
 					break;
 				}
-				case TestTypeEnum.ToleranceGroupSplit:
+				case TestTypeEnum.ToleranceSplit:
 				{
 					name        = UserText.ClashDetection_ClashingType_ToleranceHorVert;
 					description = null;
@@ -320,56 +320,56 @@ namespace ClashDetection
 					break;
 				}
 
-				case TestTypeEnum.SimpleAbove:
+				case TestTypeEnum.DirectAbove:
 				{
 					name        = UserText.ClashDetection_ClashingType_DirectlyAbove;
 					description = UserText.GetLocalizedString("CD.ClashingType.Clearance.Above.Description");
 					example     = null;
 					break;
 				}
-				case TestTypeEnum.SimpleBelow:
+				case TestTypeEnum.DirectBelow:
 				{
 					name        = UserText.ClashDetection_ClashingType_DirectlyBelow;
 					description = UserText.GetLocalizedString("CD.ClashingType.Clearance.Below.Description");
 					example     = null;
 					break;
 				}
-				case TestTypeEnum.SimpleInside:
+				case TestTypeEnum.Inside:
 				{
 					name        = UserText.ClashDetection_ClashingType_Inside;
 					description = UserText.GetLocalizedString("CD.ClashingType.Inside.Description");
 					example     = null;
 					break;
 				}
-				case TestTypeEnum.FindDuplicates:
+				case TestTypeEnum.FindDublicates:
 				{
 					name        = UserText.ClashDetection_ClashingType_FindDuplicates;
 					description = UserText.GetLocalizedString("CD.ClashingType.Duplicates.Description");
 					example     = UserText.GetLocalizedString("CD.ClashingType.Duplicates.Example");
 					break;
 				}
-				case TestTypeEnum.RequiredObject:
+				case TestTypeEnum.RequiredObjectProximity:
 				{
 					name        = UserText.ClashDetection_ClashingType_Required;
 					description = UserText.GetLocalizedString("CD.ClashingType.RequiredObject.Proximity.Description");
 					example     = UserText.GetLocalizedString("CD.ClashingType.RequiredObject.Proximity.Example");
 					break;
 				}
-				case TestTypeEnum.RequiredObjectAbove:
+				case TestTypeEnum.RequiredObjectProximityAbove:
 				{
 					name        = UserText.ClashDetection_ClashingType_RequiredAbove;
 					description = UserText.GetLocalizedString("CD.ClashingType.RequiredObject.Above.Description");
 					example     = UserText.GetLocalizedString("CD.ClashingType.RequiredObject.Above.Example");
 					break;
 				}
-				case TestTypeEnum.RequiredObjectBelow:
+				case TestTypeEnum.RequiredObjectProximityBelow:
 				{
 					name        = UserText.ClashDetection_ClashingType_RequiredBelow;
 					description = UserText.GetLocalizedString("CD.ClashingType.RequiredObject.Below.Description");
 					example     = UserText.GetLocalizedString("CD.ClashingType.RequiredObject.Below.Example");
 					break;
 				}
-				case TestTypeEnum.RequiredObjectInside:
+				case TestTypeEnum.RequiredObjectProximityInside:
 				{
 					name        = UserText.ClashDetection_ClashingType_RequiredInside;
 					description = UserText.GetLocalizedString("CD.ClashingType.RequiredObject.Inside.Description");
@@ -378,7 +378,7 @@ namespace ClashDetection
 				}
 				// Same texts as RequiredObject, so split and common required-object tests look
 				// alike even when they are told apart.
-				case TestTypeEnum.RequiredObjectGroupSplit:
+				case TestTypeEnum.RequiredObjectProximitySplit:
 				{
 					name        = UserText.ClashDetection_ClashingType_Required;
 					description = UserText.GetLocalizedString("CD.ClashingType.RequiredObject.Proximity.Description");

@@ -794,7 +794,7 @@ namespace ClashDetection
 
         private static bool TryGetTestType(ClashDetection.TestPanel.ClashTestDataWrapper ct, out TestTypeEnum clashTestType)
         {
-            return ct.Data.Revision.Customization.Rule.TestType.TryFromInt(TestTypeEnum.DefaultValue, out clashTestType);
+            return ct.Data.Revision.Customization.Rule.TestType.TryFromInt(TestTypeEnum.Hard, out clashTestType);
         }
 
         private void CheckOutClashTests(List<ClashDetection.TestPanel.ClashTestDataWrapper> clashTests)

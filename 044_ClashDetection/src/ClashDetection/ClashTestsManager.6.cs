@@ -227,13 +227,13 @@ namespace ClashDetection
 			// category, so the supported version used for them is the Document one.
 			if (clashTest == null || clashTest.Revision == null)
 			{
-				return TestTypeCategoryEnum.Document;
+				return TestTypeCategoryEnum.Unknown;
 			}
 			int num = clashTest.Revision?.Customization?.Rule.TestType ?? (-1);
 			TestTypeEnum tryResult = default(TestTypeEnum);
 			if (!EnumUtil.TryFromInt(num, default(TestTypeEnum), ref tryResult))
 			{
-				return TestTypeCategoryEnum.Document;
+				return TestTypeCategoryEnum.Unknown;
 			}
 			return GetCategory(tryResult);
 		}

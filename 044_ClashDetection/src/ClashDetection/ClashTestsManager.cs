@@ -44,14 +44,14 @@ namespace ClashDetection
             // call. Unknown categories fall back to the clash rule.
             var defaultRule = GetCategory(type) switch
             {
-                ClashesAPI.TestTypeCategoryEnum.Clash => defaultRuleOldClashType,
-                ClashesAPI.TestTypeCategoryEnum.ObjectRequirement => defaultRuleRequiredObject,
+                ClashesAPI.TestTypeCategoryEnum.OldType => defaultRuleOldClashType,
+                ClashesAPI.TestTypeCategoryEnum.RequiredObject => defaultRuleRequiredObject,
                 _ => defaultRuleOldClashType
             };
 
             // Object-requirement rules keep their stored TouchIsClash (false); for clash rules
             // touching counts as a clash except for the two area test types.
-            if (GetCategory(type) != ClashesAPI.TestTypeCategoryEnum.ObjectRequirement)
+            if (GetCategory(type) != ClashesAPI.TestTypeCategoryEnum.RequiredObject)
             {
                 defaultRule.TouchIsClash = type != TestTypeEnum.ClashWithArea && type != TestTypeEnum.ClashWithAreaExceptRooms;
             }
@@ -76,7 +76,7 @@ namespace ClashDetection
                     return SurfaceType.TopSurface;
 
                 default:
-                    return SurfaceType.Floor;
+                    return SurfaceType.TopToTop;
             }
         }
 

@@ -117,13 +117,13 @@ namespace ClashDetection
 				// clashTest may be null here and clashTest.Name is read unguarded, both in this
 				// message and in the title below.
 				Debug.LogError($"Can't get clash test {clashTest.Name}[{clashTest.GUID}] customization");
-				currentRule = ClashTestsManager.Instance.GetDefaultRule(Evvirel.Clashes.TestTypeEnum.ClashTestRule_Hard);
+				currentRule = ClashTestsManager.Instance.GetDefaultRule(Evvirel.Clashes.TestTypeEnum.Hard);
 			}
 
 			SetIsEditMode(isEditMode);
 			// An int with no matching enum value marks the type as unknown. currentType then keeps
 			// its previous value, and editing and the video are disabled.
-			if (EnumUtil.TryFromInt(currentRule.TestType, Evvirel.Clashes.TestTypeEnum.ClashTestRule_Hard, out Evvirel.Clashes.TestTypeEnum type))
+			if (EnumUtil.TryFromInt(currentRule.TestType, Evvirel.Clashes.TestTypeEnum.Hard, out Evvirel.Clashes.TestTypeEnum type))
 			{
 				isUnknownClashingType = false;
 				currentType = type;
@@ -305,21 +305,21 @@ namespace ClashDetection
 
 			oldClashingTypeOptions = new List<DropdownOptions>
 			{
-				GetTypeDropdownOption(Evvirel.Clashes.TestTypeEnum.ClashTestRule_Hard, selectClashingType),
-				GetTypeDropdownOption(Evvirel.Clashes.TestTypeEnum.ClashTestRule_HardOrAbove, selectClashingType),
-				GetTypeDropdownOption(Evvirel.Clashes.TestTypeEnum.ClashTestRule_HardOrClearance, selectClashingType),
-				GetTypeDropdownOption(Evvirel.Clashes.TestTypeEnum.ClashTestRule_Surface, selectClashingType),
-				GetTypeDropdownOption(Evvirel.Clashes.TestTypeEnum.ClashTestRule_AboveBelow, selectClashingType),
-				GetTypeDropdownOption(Evvirel.Clashes.TestTypeEnum.ClashTestRule_Duplicates, selectClashingType),
-				GetTypeDropdownOption(Evvirel.Clashes.TestTypeEnum.ClashTestRule_Inside, selectClashingType),
+				GetTypeDropdownOption(Evvirel.Clashes.TestTypeEnum.Hard, selectClashingType),
+				GetTypeDropdownOption(Evvirel.Clashes.TestTypeEnum.TT_Tolerance, selectClashingType),
+				GetTypeDropdownOption(Evvirel.Clashes.TestTypeEnum.Clearance, selectClashingType),
+				GetTypeDropdownOption(Evvirel.Clashes.TestTypeEnum.DirectAbove, selectClashingType),
+				GetTypeDropdownOption(Evvirel.Clashes.TestTypeEnum.DirectBelow, selectClashingType),
+				GetTypeDropdownOption(Evvirel.Clashes.TestTypeEnum.FindDublicates, selectClashingType),
+				GetTypeDropdownOption(Evvirel.Clashes.TestTypeEnum.Inside, selectClashingType),
 			};
 
 			requiredTypeOptions = new List<DropdownOptions>
 			{
-				GetTypeDropdownOption(Evvirel.Clashes.TestTypeEnum.ClashTestRule_MissingHardOrClearance, selectClashingType),
-				GetTypeDropdownOption(Evvirel.Clashes.TestTypeEnum.ClashTestRule_MissingInside, selectClashingType),
-				GetTypeDropdownOption(Evvirel.Clashes.TestTypeEnum.ClashTestRule_MissingHardOrAbove, selectClashingType),
-				GetTypeDropdownOption(Evvirel.Clashes.TestTypeEnum.ClashTestRule_MissingHardOrSurface, selectClashingType),
+				GetTypeDropdownOption(Evvirel.Clashes.TestTypeEnum.RequiredObjectProximity, selectClashingType),
+				GetTypeDropdownOption(Evvirel.Clashes.TestTypeEnum.RequiredObjectProximityInside, selectClashingType),
+				GetTypeDropdownOption(Evvirel.Clashes.TestTypeEnum.RequiredObjectProximityAbove, selectClashingType),
+				GetTypeDropdownOption(Evvirel.Clashes.TestTypeEnum.RequiredObjectProximityBelow, selectClashingType),
 			};
 		}
 
@@ -329,8 +329,8 @@ namespace ClashDetection
 			// A category other than Clash or Requirement gets an empty list.
 			List<DropdownOptions> options = currentCategory switch
 			{
-				Evvirel.Clashes.ClashesAPI.TestTypeCategoryEnum.Clash => oldClashingTypeOptions,
-				Evvirel.Clashes.ClashesAPI.TestTypeCategoryEnum.Requirement => requiredTypeOptions,
+				Evvirel.Clashes.ClashesAPI.TestTypeCategoryEnum.OldType => oldClashingTypeOptions,
+				Evvirel.Clashes.ClashesAPI.TestTypeCategoryEnum.RequiredObject => requiredTypeOptions,
 				_ => new List<DropdownOptions>(),
 			};
 			view.ClashingTypeDropdown.SetOptions(options);
@@ -350,9 +350,9 @@ namespace ClashDetection
 			{
 				return testType switch
 				{
-					Evvirel.Clashes.TestTypeEnum.ClashTestRule_Cartesian_HardOrClearance => Evvirel.Clashes.TestTypeEnum.ClashTestRule_HardOrClearance,
-					Evvirel.Clashes.TestTypeEnum.ClashTestRule_Cartesian_HardOrAbove => Evvirel.Clashes.TestTypeEnum.ClashTestRule_HardOrAbove,
-					Evvirel.Clashes.TestTypeEnum.ClashTestRule_MissingCartesian_HardOrClearance => Evvirel.Clashes.TestTypeEnum.ClashTestRule_MissingHardOrClearance,
+					Evvirel.Clashes.TestTypeEnum.ClearanceSplit => Evvirel.Clashes.TestTypeEnum.Clearance,
+					Evvirel.Clashes.TestTypeEnum.ToleranceSplit => Evvirel.Clashes.TestTypeEnum.TT_Tolerance,
+					Evvirel.Clashes.TestTypeEnum.RequiredObjectProximitySplit => Evvirel.Clashes.TestTypeEnum.RequiredObjectProximity,
 					_ => testType,
 				};
 			}
@@ -360,9 +360,9 @@ namespace ClashDetection
 			{
 				return testType switch
 				{
-					Evvirel.Clashes.TestTypeEnum.ClashTestRule_HardOrClearance => Evvirel.Clashes.TestTypeEnum.ClashTestRule_Cartesian_HardOrClearance,
-					Evvirel.Clashes.TestTypeEnum.ClashTestRule_HardOrAbove => Evvirel.Clashes.TestTypeEnum.ClashTestRule_Cartesian_HardOrAbove,
-					Evvirel.Clashes.TestTypeEnum.ClashTestRule_MissingHardOrClearance => Evvirel.Clashes.TestTypeEnum.ClashTestRule_MissingCartesian_HardOrClearance,
+					Evvirel.Clashes.TestTypeEnum.Clearance => Evvirel.Clashes.TestTypeEnum.ClearanceSplit,
+					Evvirel.Clashes.TestTypeEnum.TT_Tolerance => Evvirel.Clashes.TestTypeEnum.ToleranceSplit,
+					Evvirel.Clashes.TestTypeEnum.RequiredObjectProximity => Evvirel.Clashes.TestTypeEnum.RequiredObjectProximitySplit,
 					_ => testType,
 				};
 			}

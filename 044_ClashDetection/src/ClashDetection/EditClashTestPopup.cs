@@ -672,10 +672,10 @@ namespace ClashDetection
             string captionTextKey;
             switch (category)
             {
-                case TestTypeCategoryEnum.CommonTestType:
+                case TestTypeCategoryEnum.OldType:
                     captionTextKey = "CD.Common.SearchSetPopup.Title";
                     break;
-                case TestTypeCategoryEnum.RequiredType:
+                case TestTypeCategoryEnum.RequiredObject:
                     captionTextKey = "CD.Required.SearchSetPopup.Title";
                     break;
                 default:
@@ -686,7 +686,7 @@ namespace ClashDetection
             TitleComponent.SetTitleKey(captionTextKey);
             TitleComponent.Refresh(isWizardMode, currentTest.Name);
 
-            if (category == TestTypeCategoryEnum.RequiredType)
+            if (category == TestTypeCategoryEnum.RequiredObject)
             {
                 view.TitleSearchSetPickerA.text = "CD.Required.SearchSetPopup.A".LocalizeString();
                 view.TitleSearchSetPickerB.text = "CD.Required.SearchSetPopup.B".LocalizeString();

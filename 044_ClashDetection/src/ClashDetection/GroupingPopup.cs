@@ -161,10 +161,10 @@ namespace ClashDetection
                 case SClashesTestGrouping.TypeEnum.ChainedProximity:
                     this.AddProximityGroupingRule(new ProximityGroupingRule(item as GroupingByChainedProximity));
                     break;
-                case SClashesTestGrouping.TypeEnum.GridIntersection:
+                case SClashesTestGrouping.TypeEnum.Grid:
                     this.AddGridIntersectionGroupingRule(new GridIntersectionGroupingRule());
                     break;
-                case SClashesTestGrouping.TypeEnum.NoGrouping:
+                case SClashesTestGrouping.TypeEnum.GroupAllTogether:
                     this.AddAllClashInOneGroupGroupingRule(new AllClashInOneGroupGroupingRule());
                     break;
                 case SClashesTestGrouping.TypeEnum.Level:
@@ -179,7 +179,7 @@ namespace ClashDetection
                 case SClashesTestGrouping.TypeEnum.Room:
                     this.AddRoomGroupingRule(new RoomsGroupingRule());
                     break;
-                case SClashesTestGrouping.TypeEnum.SelectionAB:
+                case SClashesTestGrouping.TypeEnum.Selection:
                     this.AddSelectionABGroup(new SelectionABGroupingRule(item as GroupingBySelection));
                     break;
                 case SClashesTestGrouping.TypeEnum.Zone:

@@ -62,10 +62,10 @@ namespace ClashDetection
         {
             var type = (TestTypeEnum)rule.TestType;
             // Vertical-proximity and TouchingV types load unlocked; every other type loads locked.
-            FieldsSynced = !(type == TestTypeEnum.VerticalProximity || type == TestTypeEnum.PairwiseVerticalProximity || type == TestTypeEnum.TouchingV);
+            FieldsSynced = !(type == TestTypeEnum.ClearanceSplit || type == TestTypeEnum.ToleranceSplit || type == TestTypeEnum.RequiredObjectProximitySplit);
 
             // These types show zero in both inputs regardless of the stored tolerance.
-            if (type == TestTypeEnum.OneSetOfSpecificObjects || type == TestTypeEnum.SpecificObjects)
+            if (type == TestTypeEnum.DirectBelow || type == TestTypeEnum.DirectAbove)
             {
                 horizontal.Refresh(0);
                 vertical.Refresh(0);
@@ -90,7 +90,7 @@ namespace ClashDetection
 
                 // HoningDistance uses horizontal on all axes; otherwise y takes vertical, e.g.
                 // h=1, v=3 gives (1, 3, 1).
-                if (testType == TestTypeEnum.HoningDistance)
+                if (testType == TestTypeEnum.RequiredObjectProximity)
                 {
 
                     return new vim.Vector3(_horizontal, _horizontal, _horizontal);
@@ -113,12 +113,12 @@ namespace ClashDetection
         {
             switch (type)
             {
-                case TestTypeEnum.HardHardHard:
-                case TestTypeEnum.HardHardSoft:
-                case TestTypeEnum.VerticalProximity:
-                case TestTypeEnum.PairwiseVerticalProximity:
-                case TestTypeEnum.HoningDistance:
-                case TestTypeEnum.TouchingV: 
+                case TestTypeEnum.Clearance:
+                case TestTypeEnum.TT_Tolerance:
+                case TestTypeEnum.ClearanceSplit:
+                case TestTypeEnum.ToleranceSplit:
+                case TestTypeEnum.RequiredObjectProximity:
+                case TestTypeEnum.RequiredObjectProximitySplit: 
                     return true;
                 default:
                     return false;

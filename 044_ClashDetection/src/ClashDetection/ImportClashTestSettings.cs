@@ -326,7 +326,7 @@ namespace ClashDetection
 				if (rule.HasValue)
 					return rule.Value.TestType.GetCategory();
 				// A test without a rule counts as the Clashes category.
-				return ClashesAPI.TestTypeCategoryEnum.Clashes;
+				return ClashesAPI.TestTypeCategoryEnum.OldType;
 			}
 			
 			bool shouldEnable = result.SelectedTest != null;

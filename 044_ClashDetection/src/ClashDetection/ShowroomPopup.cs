@@ -213,48 +213,48 @@ namespace ClashDetection
 
             switch (type)
             {
-                case TestTypeEnum.DuplicateHard:
+                case TestTypeEnum.FindDublicates:
                     return new[]
                     {
-                        getDefaultAnimation(TestTypeEnum.DuplicateHard),
-                        getDefaultAnimation(TestTypeEnum.DuplicateHardConservative),
+                        getDefaultAnimation(TestTypeEnum.FindDublicates),
+                        getDefaultAnimation(TestTypeEnum.FindDublicates),
                     };
 
-                case TestTypeEnum.ClearanceHard:
+                case TestTypeEnum.Clearance:
                     return new[]
                     {
-                        getDefaultAnimation(TestTypeEnum.ClearanceHard),
-                        getDefaultAnimation(TestTypeEnum.ClearanceHardConservative),
+                        getDefaultAnimation(TestTypeEnum.Clearance),
+                        getDefaultAnimation(TestTypeEnum.ClearanceSplit),
                     };
 
-                case TestTypeEnum.MustHardHard:
+                case TestTypeEnum.RequiredObjectProximity:
                     return new[]
                     {
-                        getDefaultAnimation(TestTypeEnum.MustHardHard),
-                        getDefaultAnimation(TestTypeEnum.MustHardHardConservative),
+                        getDefaultAnimation(TestTypeEnum.RequiredObjectProximity),
+                        getDefaultAnimation(TestTypeEnum.RequiredObjectProximitySplit),
                     };
 
-                case TestTypeEnum.ClearancePlumb:
-                case TestTypeEnum.MustClearanceHardPlumb:
+                case TestTypeEnum.DirectAbove:
+                case TestTypeEnum.RequiredObjectProximityAbove:
                     return new[]
                     {
-                        getAboveBelowAnimation(type, SurfaceType.Bottom, true),
-                        getAboveBelowAnimation(type, SurfaceType.Bottom, false),
-                        getAboveBelowAnimation(type, SurfaceType.Side, false),
-                        getAboveBelowAnimation(type, SurfaceType.Top, false),
-                        getAboveBelowAnimation(type, SurfaceType.Point, true),
-                        getAboveBelowAnimation(type, SurfaceType.Point, false),
+                        getAboveBelowAnimation(type, SurfaceType.BottomToBottom, true),
+                        getAboveBelowAnimation(type, SurfaceType.BottomToBottom, false),
+                        getAboveBelowAnimation(type, SurfaceType.TopToBottom, false),
+                        getAboveBelowAnimation(type, SurfaceType.TopToTop, false),
+                        getAboveBelowAnimation(type, SurfaceType.BottomToTop, true),
+                        getAboveBelowAnimation(type, SurfaceType.BottomToTop, false),
                     };
-                case TestTypeEnum.ClearanceParallel:
-                case TestTypeEnum.MustClearanceHardParallel:
+                case TestTypeEnum.DirectBelow:
+                case TestTypeEnum.RequiredObjectProximityBelow:
                     return new[]
                     {
-                        getAboveBelowAnimation(type, SurfaceType.Point, true),
-                        getAboveBelowAnimation(type, SurfaceType.Point, false),
-                        getAboveBelowAnimation(type, SurfaceType.Top, false),
-                        getAboveBelowAnimation(type, SurfaceType.Side, false),
-                        getAboveBelowAnimation(type, SurfaceType.Bottom, true),
-                        getAboveBelowAnimation(type, SurfaceType.Bottom, false),
+                        getAboveBelowAnimation(type, SurfaceType.BottomToTop, true),
+                        getAboveBelowAnimation(type, SurfaceType.BottomToTop, false),
+                        getAboveBelowAnimation(type, SurfaceType.TopToTop, false),
+                        getAboveBelowAnimation(type, SurfaceType.TopToBottom, false),
+                        getAboveBelowAnimation(type, SurfaceType.BottomToBottom, true),
+                        getAboveBelowAnimation(type, SurfaceType.BottomToBottom, false),
                     };
 
                 default:

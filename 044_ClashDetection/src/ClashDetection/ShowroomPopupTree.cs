@@ -68,26 +68,26 @@ namespace ClashDetection
             }
 
             CategoryPresenter clashingCategory = CreateCategory("CD.ClashingType.ClashingCategory");
-            clashingCategory.AddChild(CreateType(TestTypeEnum.HardHard), true);
-            clashingCategory.AddChild(CreateType(TestTypeEnum.DuplicateHard), true);
+            clashingCategory.AddChild(CreateType(TestTypeEnum.Hard), true);
+            clashingCategory.AddChild(CreateType(TestTypeEnum.FindDublicates), true);
 
             CategoryPresenter clearanceCategory = CreateCategory("CD.ClashingType.ClearanceCategory");
-            clearanceCategory.AddChild(CreateType(TestTypeEnum.ClearanceHard), true);
-            clearanceCategory.AddChild(CreateType(TestTypeEnum.ClearancePlumb), true);
-            clearanceCategory.AddChild(CreateType(TestTypeEnum.ClearanceParallel), true);
+            clearanceCategory.AddChild(CreateType(TestTypeEnum.Clearance), true);
+            clearanceCategory.AddChild(CreateType(TestTypeEnum.DirectAbove), true);
+            clearanceCategory.AddChild(CreateType(TestTypeEnum.DirectBelow), true);
 
             CategoryPresenter requiredCategory = CreateCategory("CD.ClashingType.RequiredCategory");
-            requiredCategory.AddChild(CreateType(TestTypeEnum.MustHardHard), true);
-            requiredCategory.AddChild(CreateType(TestTypeEnum.MustClearanceHardPlumb), true);
-            requiredCategory.AddChild(CreateType(TestTypeEnum.MustClearanceHardParallel), true);
-            requiredCategory.AddChild(CreateType(TestTypeEnum.MustInside), true);
+            requiredCategory.AddChild(CreateType(TestTypeEnum.RequiredObjectProximity), true);
+            requiredCategory.AddChild(CreateType(TestTypeEnum.RequiredObjectProximityAbove), true);
+            requiredCategory.AddChild(CreateType(TestTypeEnum.RequiredObjectProximityBelow), true);
+            requiredCategory.AddChild(CreateType(TestTypeEnum.RequiredObjectProximityInside), true);
 
             var rootPresenters = new List<Presenter>
             {
                 clashingCategory,
                 clearanceCategory,
-                CreateType(TestTypeEnum.ClashingDuplicates),
-                CreateType(TestTypeEnum.HardExceptDuplicates),
+                CreateType(TestTypeEnum.Inside),
+                CreateType(TestTypeEnum.TT_Tolerance),
                 requiredCategory,
             };
 

@@ -35,7 +35,7 @@ namespace ClashDetection
         /// <summary>
         /// Starts as Top, so Init shows the Top caption until a rule is loaded.
         /// </summary>
-        SurfaceType _currentSurface = SurfaceType.Top;
+        SurfaceType _currentSurface = SurfaceType.TopToTop;
         public SurfaceType CurrentSurface
         {
             get { return _currentSurface; }
@@ -68,7 +68,7 @@ namespace ClashDetection
             // Only the x component is read; all three components are written equal on apply.
             clearanceInputField.Refresh(rule.Tolerance.x);
 
-            if (ClashTestHelperShared.GetCategory(testType) == TestTypeCategoryEnum.SpecificObjects)
+            if (ClashTestHelperShared.GetCategory(testType) == TestTypeCategoryEnum.RequiredObject)
             {
                 clearanceInputField.SetCaptionLocKey(requiredObjLocKey);
             }
@@ -86,22 +86,22 @@ namespace ClashDetection
             var tolerance = clearanceInputField.GetFeets();
             // The single clearance value fills every axis, e.g. 2 ft gives (2, 2, 2).
             rule.Tolerance = new vim.Vector3(tolerance, tolerance, tolerance);
-            // Top and Bottom force horizontal distance; Free and Edge leave UseVerticalDistance as
+            // TopToTop and BottomToBottom force horizontal distance; the other two leave UseVerticalDistance as
             // the rule had it.
             switch (CurrentSurface)
             {
-                case SurfaceType.Bottom:
-                case SurfaceType.Top: rule.UseVerticalDistance = false; break;
+                case SurfaceType.BottomToBottom:
+                case SurfaceType.TopToTop: rule.UseVerticalDistance = false; break;
             }
         }
         protected override bool IsVisibleOnType(TestTypeEnum type)
         {
             switch (type)
             {
-                case TestTypeEnum.SpecificObjects:
-                case TestTypeEnum.OneSetOfSpecificObjects:
-                case TestTypeEnum.PairwiseSpecificObjects:
-                case TestTypeEnum.OneSetOfPairwiseSpecificObjects:
+                case TestTypeEnum.DirectAbove:
+                case TestTypeEnum.DirectBelow:
+                case TestTypeEnum.RequiredObjectProximityAbove:
+                case TestTypeEnum.RequiredObjectProximityBelow:
                     return true;
                 default:
                     return false;
@@ -111,10 +111,10 @@ namespace ClashDetection
         {
             var ls = new List<DropdownOptions>()
             {
-                 new DropdownOptions(ClashDetectionDataHelper.GetLocalizedCaption(SurfaceType.Free), null, null, () => SelectSurface(SurfaceType.Free), 0, true, "", "", DropdownOptions.StyleEnum.Normal),
-                 new DropdownOptions(ClashDetectionDataHelper.GetLocalizedCaption(SurfaceType.Bottom), null, null, () => SelectSurface(SurfaceType.Bottom), 0, true, "", "", DropdownOptions.StyleEnum.Normal),
-                 new DropdownOptions(ClashDetectionDataHelper.GetLocalizedCaption(SurfaceType.Edge), null, null, () => SelectSurface(SurfaceType.Edge), 0, true, "", "", DropdownOptions.StyleEnum.Normal),
-                 new DropdownOptions(ClashDetectionDataHelper.GetLocalizedCaption(SurfaceType.Top), null, null, () => SelectSurface(SurfaceType.Top), 0, true, "", "", DropdownOptions.StyleEnum.Normal),
+                 new DropdownOptions(ClashDetectionDataHelper.GetLocalizedCaption(SurfaceType.BottomToTop), null, null, () => SelectSurface(SurfaceType.BottomToTop), 0, true, "", "", DropdownOptions.StyleEnum.Normal),
+                 new DropdownOptions(ClashDetectionDataHelper.GetLocalizedCaption(SurfaceType.BottomToBottom), null, null, () => SelectSurface(SurfaceType.BottomToBottom), 0, true, "", "", DropdownOptions.StyleEnum.Normal),
+                 new DropdownOptions(ClashDetectionDataHelper.GetLocalizedCaption(SurfaceType.TopToBottom), null, null, () => SelectSurface(SurfaceType.TopToBottom), 0, true, "", "", DropdownOptions.StyleEnum.Normal),
+                 new DropdownOptions(ClashDetectionDataHelper.GetLocalizedCaption(SurfaceType.TopToTop), null, null, () => SelectSurface(SurfaceType.TopToTop), 0, true, "", "", DropdownOptions.StyleEnum.Normal),
             };
             dropdown.SetOptions(ls);
 
@@ -151,9 +151,9 @@ namespace ClashDetection
             string locKey = null;
             switch(CurrentSurface)
             {
-                case SurfaceType.Bottom: locKey = "CD.ClashingType.Tip.BotToBot".LocalizeString();
+                case SurfaceType.BottomToBottom: locKey = "CD.ClashingType.Tip.BotToBot".LocalizeString();
                     break;
-                case SurfaceType.Top: locKey = topToTopTipKey.LocalizeString();
+                case SurfaceType.TopToTop: locKey = topToTopTipKey.LocalizeString();
                     break;
             }
 

@@ -19,7 +19,7 @@ namespace ClashDetection
         }
         protected override bool IsVisibleOnType(TestTypeEnum type)
         {
-            return type == TestTypeEnum.TwoSets;
+            return type == TestTypeEnum.Clearance;
         }
     }
 }

@@ -12,7 +12,7 @@ namespace ClashDetection.GroupingPopupComponents
         public bool HasBrick => false;
         public ClashesAPI.GroupingItem ConvertToAPIGroupingItem()
         {
-            return new ClashesAPI.GroupingItem(SClashesTestGrouping.TypeEnum.AllInOne);
+            return new ClashesAPI.GroupingItem(SClashesTestGrouping.TypeEnum.GroupAllTogether);
         }
 
         public string GetBrickName()

@@ -22,7 +22,7 @@ namespace ClashDetection.GroupingPopupComponents
 
         public SClashesNameFormatItem GetAsNameFormat()
         {
-            return new SClashesNameFormatItem {Key = (int) SClashesTestClashNaming.NameFormatKeys.Area, Text = GetBrickName()};
+            return new SClashesNameFormatItem {Key = (int) SClashesTestGrouping.NameFormatKeys.SelectionArea, Text = GetBrickName()};
         }
 
         public string GetBrickName() => BrickName;

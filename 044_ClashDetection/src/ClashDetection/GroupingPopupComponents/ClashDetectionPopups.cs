@@ -718,7 +718,7 @@ namespace ClashDetection.GroupingPopupComponents
         public bool HasBrick => true;
         public GroupingItem ConvertToAPIGroupingItem()
         {
-            return new GroupingItem(SClashesTestGrouping.TypeEnum.Rooms);
+            return new GroupingItem(SClashesTestGrouping.TypeEnum.Room);
         }
 
         public string GetBrickName()
@@ -735,7 +735,7 @@ namespace ClashDetection.GroupingPopupComponents
         {
             return new SClashesNameFormatItem()
             {
-                Key = (int)SClashesTestGrouping.NameFormatKeys.Room,
+                Key = (int)SClashesTestGrouping.NameFormatKeys.SelectionRoom,
                 Text = GetBrickName()
             };
         }
@@ -919,22 +919,22 @@ namespace ClashDetection.GroupingPopupComponents
 
         public SClashesNameFormatItem GetAsNameFormat()
         {
-            // Unlisted values keep the None key.
-            var key = SClashesTestGrouping.NameFormatKeys.None;
+            // Unlisted values keep the Text key.
+            var key = SClashesTestGrouping.NameFormatKeys.Text;
 
             switch (Value)
             {
                 case eSelectionABValue.ElementA:
-                    key = SClashesTestGrouping.NameFormatKeys.ElementA;
+                    key = SClashesTestGrouping.NameFormatKeys.SelectionElementA;
                     break;
                 case eSelectionABValue.ElementB:
-                    key = SClashesTestGrouping.NameFormatKeys.ElementB;
+                    key = SClashesTestGrouping.NameFormatKeys.SelectionElementB;
                     break;
                 case eSelectionABValue.GeometryA:
-                    key = SClashesTestGrouping.NameFormatKeys.GeometryA;
+                    key = SClashesTestGrouping.NameFormatKeys.SelectionGeometryA;
                     break;
                 case eSelectionABValue.GeometryB:
-                    key = SClashesTestGrouping.NameFormatKeys.GeometryB;
+                    key = SClashesTestGrouping.NameFormatKeys.SelectionGeometryB;
                     break;
                 default:
                     break;
@@ -968,7 +968,7 @@ namespace ClashDetection.GroupingPopupComponents
         {
             return new SClashesNameFormatItem()
             {
-                Key = (int)SClashesTestGrouping.NameFormatKeys.Space,
+                Key = (int)SClashesTestGrouping.NameFormatKeys.SelectionSpace,
                 Text = GetBrickName()
             };
         }
@@ -997,7 +997,7 @@ namespace ClashDetection.GroupingPopupComponents
         public bool HasBrick => true;
         public GroupingItem ConvertToAPIGroupingItem()
         {
-            return new GroupingItem(SClashesTestGrouping.TypeEnum.Zones);
+            return new GroupingItem(SClashesTestGrouping.TypeEnum.Zone);
         }
 
         public string GetBrickName()
@@ -1014,7 +1014,7 @@ namespace ClashDetection.GroupingPopupComponents
         {
             return new SClashesNameFormatItem
             {
-                Key = (int)SClashesTestGrouping.NameFormatKeys.Zone,
+                Key = (int)SClashesTestGrouping.NameFormatKeys.SelectionZone,
                 Text = GetBrickName()
             };
         }

@@ -46,7 +46,7 @@ namespace ClashDetection.GroupingPopupComponents
             // Accepts every brick, so any test category other than Coordination shows all four.
             bool defaultFilter(GroupNameBricks.IBrick b) => true;
 
-            if (category == ClashesAPI.TestTypeCategoryEnum.Coordination)
+            if (category == ClashesAPI.TestTypeCategoryEnum.OldType)
                 view.BricksController.FilterBricks(b => b != geometryBBrick && b != elementBBrick);
             else
                 view.BricksController.FilterBricks(defaultFilter);
@@ -62,11 +62,11 @@ namespace ClashDetection.GroupingPopupComponents
 
             switch (key)
             {
-                case SClashesTestClashNaming.NameFormatKeys.FreeText:           return item.Text;
-                case SClashesTestClashNaming.NameFormatKeys.ElementAProperty:   return $"{{{ElementABrickName}}}";
-                case SClashesTestClashNaming.NameFormatKeys.ElementBProperty:   return $"{{{ElementBBrickName}}}";
-                case SClashesTestClashNaming.NameFormatKeys.GeometryAProperty:  return $"{{{GeometryABrickName}}}";
-                case SClashesTestClashNaming.NameFormatKeys.GeometryBProperty:  return $"{{{GeometryBBrickName}}}";
+                case SClashesTestClashNaming.NameFormatKeys.Text:           return item.Text;
+                case SClashesTestClashNaming.NameFormatKeys.ElementA:   return $"{{{ElementABrickName}}}";
+                case SClashesTestClashNaming.NameFormatKeys.ElementB:   return $"{{{ElementBBrickName}}}";
+                case SClashesTestClashNaming.NameFormatKeys.GeometryA:  return $"{{{GeometryABrickName}}}";
+                case SClashesTestClashNaming.NameFormatKeys.GeometryB:  return $"{{{GeometryBBrickName}}}";
             }
 
             // Keys such as Level, Grid or Area reach this point, are logged and fall back to the
@@ -123,10 +123,10 @@ namespace ClashDetection.GroupingPopupComponents
             {
                 bricksNameFormat = new List<SClashesNameFormatItem>
                 {
-                    new SClashesNameFormatItem{Key = (int)SClashesTestClashNaming.NameFormatKeys.GeometryAProperty, Text = GeometryABrickName},
-                    new SClashesNameFormatItem{Key = (int)SClashesTestClashNaming.NameFormatKeys.ElementAProperty, Text = ElementABrickName},
-                    new SClashesNameFormatItem{Key = (int)SClashesTestClashNaming.NameFormatKeys.GeometryBProperty, Text = GeometryBBrickName},
-                    new SClashesNameFormatItem{Key = (int)SClashesTestClashNaming.NameFormatKeys.ElementBProperty, Text = ElementBBrickName},
+                    new SClashesNameFormatItem{Key = (int)SClashesTestClashNaming.NameFormatKeys.GeometryA, Text = GeometryABrickName},
+                    new SClashesNameFormatItem{Key = (int)SClashesTestClashNaming.NameFormatKeys.ElementA, Text = ElementABrickName},
+                    new SClashesNameFormatItem{Key = (int)SClashesTestClashNaming.NameFormatKeys.GeometryB, Text = GeometryBBrickName},
+                    new SClashesNameFormatItem{Key = (int)SClashesTestClashNaming.NameFormatKeys.ElementB, Text = ElementBBrickName},
                 };
             }
 

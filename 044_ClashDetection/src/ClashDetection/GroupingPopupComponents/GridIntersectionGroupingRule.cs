@@ -14,7 +14,7 @@ namespace ClashDetection.GroupingPopupComponents
         
         public ClashesAPI.GroupingItem ConvertToAPIGroupingItem()
         {
-            return new ClashesAPI.GroupingItem(SClashesTestGrouping.TypeEnum.Intersections);
+            return new ClashesAPI.GroupingItem(SClashesTestGrouping.TypeEnum.Grid);
         }
 
         public string GetBrickName() => BrickName;
@@ -26,7 +26,7 @@ namespace ClashDetection.GroupingPopupComponents
 
         public SClashesNameFormatItem GetAsNameFormat()
         {
-            return new SClashesNameFormatItem { Key = (int)SClashesTestClashNaming.NameFormatKeys.Grid, Text = GetBrickName()};
+            return new SClashesNameFormatItem { Key = (int)SClashesTestGrouping.NameFormatKeys.SelectionGrid, Text = GetBrickName()};
         }
     }
 }

@@ -37,40 +37,40 @@ namespace ClashDetection.GroupingPopupComponents
                 case SClashesTestGrouping.NameFormatKeys.Text:
                     return item.Text;
                 
-                case SClashesTestGrouping.NameFormatKeys.PropertyA:
-                case SClashesTestGrouping.NameFormatKeys.PropertyB:
-                case SClashesTestGrouping.NameFormatKeys.CombinedProperty: 
-                case SClashesTestGrouping.NameFormatKeys.IntersectionProperty:
+                case SClashesTestGrouping.NameFormatKeys.PropertyElementA:
+                case SClashesTestGrouping.NameFormatKeys.PropertyElementB:
+                case SClashesTestGrouping.NameFormatKeys.PropertyGeometryA: 
+                case SClashesTestGrouping.NameFormatKeys.PropertyGeometryB:
                     return $"{{{item.Condition.Category.Value} {item.Condition.Property.Value} {PropertyGroupingRule.GetSelectionSuffix(key)}}}";
                 
-                case SClashesTestGrouping.NameFormatKeys.AreaName:
+                case SClashesTestGrouping.NameFormatKeys.SelectionArea:
                     return "{" + AreaGroupingRule.BrickName + "}";
                     
-                case SClashesTestGrouping.NameFormatKeys.ElementA: 
+                case SClashesTestGrouping.NameFormatKeys.SelectionElementA: 
                     return "{Element A}";
                     
-                case SClashesTestGrouping.NameFormatKeys.ElementB: 
+                case SClashesTestGrouping.NameFormatKeys.SelectionElementB: 
                     return "{Element B}";
                     
-                case SClashesTestGrouping.NameFormatKeys.GeometryA:
+                case SClashesTestGrouping.NameFormatKeys.SelectionGeometryA:
                     return "{Geometry A}";
                     
-                case SClashesTestGrouping.NameFormatKeys.GeometryB:
+                case SClashesTestGrouping.NameFormatKeys.SelectionGeometryB:
                     return "{Geometry B}";
                     
-                case SClashesTestGrouping.NameFormatKeys.GridsIntersection: 
+                case SClashesTestGrouping.NameFormatKeys.SelectionGrid: 
                     return "{" + GridIntersectionGroupingRule.BrickName + "}";
                     
-                case SClashesTestGrouping.NameFormatKeys.LevelNames:
+                case SClashesTestGrouping.NameFormatKeys.SelectionLevel:
                     return "{" + LevelsGroupingRule.BrickName + "}";
                     
-                case SClashesTestGrouping.NameFormatKeys.RoomNames:
+                case SClashesTestGrouping.NameFormatKeys.SelectionRoom:
                     return "{" + RoomsGroupingRule.BrickName + "}";
                     
-                case SClashesTestGrouping.NameFormatKeys.SpaceNames:
+                case SClashesTestGrouping.NameFormatKeys.SelectionSpace:
                     return "{" + SpaceGroupingRule.BrickName + "}";
                     
-                case SClashesTestGrouping.NameFormatKeys.ZoneNames: 
+                case SClashesTestGrouping.NameFormatKeys.SelectionZone: 
                     return "{" + ZonesGroupingRule.BrickName + "}";
                     
                 // Unknown keys log and fall back to the raw text so a caption is still shown.

@@ -36,7 +36,7 @@ namespace ClashDetection.GroupingPopupComponents
 
         public SClashesNameFormatItem GetAsNameFormat()
         {
-            return new SClashesNameFormatItem {Key = (int) SClashesTestClashNaming.NameFormatKeys.Level, Text = GetBrickName()};
+            return new SClashesNameFormatItem {Key = (int) SClashesTestGrouping.NameFormatKeys.SelectionLevel, Text = GetBrickName()};
         }
     }
 }

@@ -57,7 +57,7 @@ namespace ClashDetection.IgnoreClashes
             else
             {
                 Debug.LogError($"Can't get clash test {clashTest.Name}[{clashTest.GUID}] customization");
-                rule = ClashTestsManager.Instance.GetDefaultRule(TestTypeEnum.ObjectA_vs_ObjectB);
+                rule = ClashTestsManager.Instance.GetDefaultRule(TestTypeEnum.Hard);
             }
 
             this.IgnoreDuplicates = rule.IgnoreDublicates;

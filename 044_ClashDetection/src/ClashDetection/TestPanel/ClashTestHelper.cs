@@ -121,14 +121,14 @@ namespace ClashDetection.TestPanel
                 case TestTypeEnum.FindDublicates: videoPath = "ClashingType_Duplicates"; break;
 
                 // The useVerticalDistance branches swap the clip pair relative to the enum name,
-                // for example MinA_MaxB with the flag off loads the MaxA_MinB clip.
+                // for example BottomToTop with the flag off loads the MaxA_MinB clip.
                 case TestTypeEnum.DirectAbove:
                     switch (surfaceType)
                     {
-                        case SurfaceType.MaxA_MaxB: videoPath = "ClashingType_MaxA_MaxB"; break;
-                        case SurfaceType.MinA_MaxB: videoPath = useVerticalDistance ? "ClashingType_TopA_to_BottomB" : "ClashingType_MaxA_MinB"; break;
-                        case SurfaceType.MaxA_MinB: videoPath = useVerticalDistance ? "ClashingType_BottomA_to_TopB" : "ClashingType_MinA_MaxB"; break;
-                        case SurfaceType.MinA_MinB: videoPath = "ClashingType_MinA_MinB"; break;
+                        case SurfaceType.TopToTop: videoPath = "ClashingType_MaxA_MaxB"; break;
+                        case SurfaceType.BottomToTop: videoPath = useVerticalDistance ? "ClashingType_TopA_to_BottomB" : "ClashingType_MaxA_MinB"; break;
+                        case SurfaceType.TopToBottom: videoPath = useVerticalDistance ? "ClashingType_BottomA_to_TopB" : "ClashingType_MinA_MaxB"; break;
+                        case SurfaceType.BottomToBottom: videoPath = "ClashingType_MinA_MinB"; break;
                     }
                     break;
 
@@ -137,38 +137,38 @@ namespace ClashDetection.TestPanel
                 case TestTypeEnum.DirectBelow:
                     switch (surfaceType)
                     {
-                        case SurfaceType.MaxA_MaxB: videoPath = "ClashingType_MinA_MinB"; break;
+                        case SurfaceType.TopToTop: videoPath = "ClashingType_MinA_MinB"; break;
                         //this fliping is to fix wrong clip direction clip 
-                        case SurfaceType.MinA_MaxB: videoPath = useVerticalDistance ? "ClashingType_BottomA_to_TopB" : "ClashingType_MinA_MaxB"; break;
-                        case SurfaceType.MaxA_MinB: videoPath = useVerticalDistance ? "ClashingType_TopA_to_BottomB" : "ClashingType_MaxA_MinB"; break;
-                        case SurfaceType.MinA_MinB: videoPath = "ClashingType_MaxA_MaxB"; break;
+                        case SurfaceType.BottomToTop: videoPath = useVerticalDistance ? "ClashingType_BottomA_to_TopB" : "ClashingType_MinA_MaxB"; break;
+                        case SurfaceType.TopToBottom: videoPath = useVerticalDistance ? "ClashingType_TopA_to_BottomB" : "ClashingType_MaxA_MinB"; break;
+                        case SurfaceType.BottomToBottom: videoPath = "ClashingType_MaxA_MaxB"; break;
                     }
                     break;
 
 
                 // An unmatched type or surface leaves videoPath null, which falls through to the
                 // error log and a null clip.
-                case TestTypeEnum.RequiredProximity: videoPath = "Required_Type_Proximity"; break;
-                case TestTypeEnum.RequiredVerticalProximity: videoPath = "Required_Type_Vertical_Proximity"; break;
-                case TestTypeEnum.RequiredInside: videoPath = "Required_Type_Inside"; break;
+                case TestTypeEnum.RequiredObjectProximity: videoPath = "Required_Type_Proximity"; break;
+                case TestTypeEnum.RequiredObjectProximitySplit: videoPath = "Required_Type_Vertical_Proximity"; break;
+                case TestTypeEnum.RequiredObjectProximityInside: videoPath = "Required_Type_Inside"; break;
 
-                case TestTypeEnum.RequiredDirectlyAbove:
+                case TestTypeEnum.RequiredObjectProximityAbove:
                     switch (surfaceType)
                     {
-                        case SurfaceType.MaxA_MaxB: videoPath = "Required type_Directly above Max A Max B"; break;
-                        case SurfaceType.MinA_MaxB: videoPath = useVerticalDistance ? "Required type_Directly above_Top A Bottom B" : "Required type_Directly above Max A Min B"; break;
-                        case SurfaceType.MaxA_MinB: videoPath = useVerticalDistance ? "Required type_Directly above_Bottom A Top B" : "Required type_Directly above Min A Max B"; break;
-                        case SurfaceType.MinA_MinB: videoPath = "Required type_Directly above Min A Min B"; break;
+                        case SurfaceType.TopToTop: videoPath = "Required type_Directly above Max A Max B"; break;
+                        case SurfaceType.BottomToTop: videoPath = useVerticalDistance ? "Required type_Directly above_Top A Bottom B" : "Required type_Directly above Max A Min B"; break;
+                        case SurfaceType.TopToBottom: videoPath = useVerticalDistance ? "Required type_Directly above_Bottom A Top B" : "Required type_Directly above Min A Max B"; break;
+                        case SurfaceType.BottomToBottom: videoPath = "Required type_Directly above Min A Min B"; break;
                     }
                     break;
 
-                case TestTypeEnum.RequiredDirectlybelow:
+                case TestTypeEnum.RequiredObjectProximityBelow:
                     switch (surfaceType)
                     {
-                        case SurfaceType.MaxA_MaxB: videoPath = "Required type Directly bellow Max A Max B"; break;
-                        case SurfaceType.MinA_MaxB: videoPath = useVerticalDistance ? "Required type_Directly bellow_Top A Bottom B" : "Required type Directly bellow Max A Min B"; break;
-                        case SurfaceType.MaxA_MinB: videoPath = useVerticalDistance ? "Required type_Directly bellow_Bottom A top B" : "Required type Directly bellow Min A Max B"; break;
-                        case SurfaceType.MinA_MinB: videoPath = "Required type Directly bellow Min A Min B"; break;
+                        case SurfaceType.TopToTop: videoPath = "Required type Directly bellow Max A Max B"; break;
+                        case SurfaceType.BottomToTop: videoPath = useVerticalDistance ? "Required type_Directly bellow_Top A Bottom B" : "Required type Directly bellow Max A Min B"; break;
+                        case SurfaceType.TopToBottom: videoPath = useVerticalDistance ? "Required type_Directly bellow_Bottom A top B" : "Required type Directly bellow Min A Max B"; break;
+                        case SurfaceType.BottomToBottom: videoPath = "Required type Directly bellow Min A Min B"; break;
                     }
                     break;
             }
@@ -196,7 +196,7 @@ namespace ClashDetection.TestPanel
             {
                 case TestTypeEnum.ClearanceSplit: return TestTypeEnum.Clearance;
                 case TestTypeEnum.ToleranceSplit: return TestTypeEnum.TT_Tolerance;
-                case TestTypeEnum.RequiredVerticalProximity: return TestTypeEnum.RequiredProximity;
+                case TestTypeEnum.RequiredObjectProximitySplit: return TestTypeEnum.RequiredObjectProximity;
                 default: return type;
             }
         }

@@ -71,15 +71,15 @@ namespace ClashDetection.clashingType
             string secondRadioButtonCaptionKey = null;
             // Inverse tests swap min and max in the first caption: Above shows max top-to-bottom
             // instead of min, Below shows min bottom-to-top instead of max.
-            if (testType == TestTypeEnum.Clearance_Inverse || testType == TestTypeEnum.Above_Inverse)
+            if (testType == TestTypeEnum.ClearanceSplit || testType == TestTypeEnum.DirectBelow)
             {
                 switch (surfaceType)
                 {
-                    case SurfaceType.Above:
+                    case SurfaceType.TopToBottom:
                         firstRadioButtonCaptionKey = maxVertTopToBot;
                         secondRadioButtonCaptionKey = distMinMaxTopToBotKey;
                         break;
-                    case SurfaceType.Below:
+                    case SurfaceType.BottomToTop:
                         firstRadioButtonCaptionKey = minVertBotToTop;
                         secondRadioButtonCaptionKey = distMinMaxBotToTopKey;
                         break;
@@ -93,11 +93,11 @@ namespace ClashDetection.clashingType
             {
                 switch (surfaceType)
                 {
-                    case SurfaceType.Above:
+                    case SurfaceType.TopToBottom:
                         firstRadioButtonCaptionKey = minVertTopToBot;
                         secondRadioButtonCaptionKey = distMinMaxTopToBotKey;
                         break;
-                    case SurfaceType.Below:
+                    case SurfaceType.BottomToTop:
                         firstRadioButtonCaptionKey = maxVertBotToTop;
                         secondRadioButtonCaptionKey = distMinMaxBotToTopKey;
                         break;
@@ -123,9 +123,9 @@ namespace ClashDetection.clashingType
         protected override bool IsVisibleOnType(TestTypeEnum type)
         {
             return type == TestTypeEnum.Clearance ||
-                   type == TestTypeEnum.Clearance_Inverse ||
-                   type == TestTypeEnum.Above ||
-                   type == TestTypeEnum.Above_Inverse;
+                   type == TestTypeEnum.ClearanceSplit ||
+                   type == TestTypeEnum.DirectAbove ||
+                   type == TestTypeEnum.DirectBelow;
         }
 
         protected override void OnInteractableChanged()
@@ -143,7 +143,7 @@ namespace ClashDetection.clashingType
 
         private bool IsVisibleOnCurrentSurface()
         {
-            return surfaceType == SurfaceType.Above || surfaceType == SurfaceType.Below;
+            return surfaceType == SurfaceType.TopToBottom || surfaceType == SurfaceType.BottomToTop;
         }
     }
 }

@@ -58,9 +58,9 @@ namespace ClashDetection.clashingType
         protected override bool IsVisibleOnType(TestTypeEnum type)
         {
             return type == TestTypeEnum.Clearance ||
-                   type == TestTypeEnum.Clearance_Inverse ||
-                   type == TestTypeEnum.Above ||
-                   type == TestTypeEnum.Above_Inverse;
+                   type == TestTypeEnum.ClearanceSplit ||
+                   type == TestTypeEnum.DirectAbove ||
+                   type == TestTypeEnum.DirectBelow;
         }
 
         public string GetTouchIsClashToggleCaption(in TestTypeEnum type)
@@ -70,11 +70,11 @@ namespace ClashDetection.clashingType
             ClashesAPI.TestTypeCategoryEnum cat = ClashTestsManager.GetCategory(type);
             switch (cat)
             {
-                case ClashesAPI.TestTypeCategoryEnum.None:
+                case ClashesAPI.TestTypeCategoryEnum.Unknown:
                     return string.Empty;
-                case ClashesAPI.TestTypeCategoryEnum.Clash:
+                case ClashesAPI.TestTypeCategoryEnum.OldType:
                     return touchingToggleRegularKey.LocalizeString();
-                case ClashesAPI.TestTypeCategoryEnum.MissingClash:
+                case ClashesAPI.TestTypeCategoryEnum.RequiredObject:
                     return touchingToggleRequireKey.LocalizeString();
                 default:
                     // A new category lands here and shows an empty caption rather than throwing.

@@ -198,7 +198,7 @@ namespace ClashDetection.IssueAutomation
         public static string GetSimpleAutomationAssigneeEmail(this SClashesTestIssueAutomation automation)
         {
             return automation.GetTotalClassSingleValue(
-                SClashesTestIssueAutomation.Field.Assigned, 
+                SClashesTestIssueAutomation.Field.Assignee, 
                 a => a.Assignee,
                 s => s.Assigned);
         }
@@ -230,7 +230,7 @@ namespace ClashDetection.IssueAutomation
         public static List<string> GetSimpleAutomationWatchersEmailsMerged(this SClashesTestIssueAutomation automation)
         {
             return automation.GetTotalListMergedValue(
-                SClashesTestIssueAutomation.Field.Watchers, 
+                SClashesTestIssueAutomation.Field.Wathers, 
                 a => a.Wathers, 
                 s => s.Watchers, 
                 AccountController.EmailEqualityComparer);
@@ -238,7 +238,7 @@ namespace ClashDetection.IssueAutomation
         public static List<string> GetSimpleAutomationTagsMerged(this SClashesTestIssueAutomation automation)
         {
             return automation.GetTotalListMergedValue(
-                SClashesTestIssueAutomation.Field.Tags, 
+                SClashesTestIssueAutomation.Field.WathersTags, 
                 a => a.Tags, 
                 s => s.Tags, 
                 EqualityComparer<string>.Default);
@@ -250,7 +250,7 @@ namespace ClashDetection.IssueAutomation
             out List<string> automationValues, out List<string> stampValues)
         {
             automation.GetTotalListUniqueSeparateValues(
-                SClashesTestIssueAutomation.Field.Watchers, 
+                SClashesTestIssueAutomation.Field.Wathers, 
                 a => a.Wathers, 
                 s => s.Watchers, 
                 AccountController.EmailEqualityComparer,
@@ -260,7 +260,7 @@ namespace ClashDetection.IssueAutomation
             out List<string> automationValues, out List<string> stampValues)
         {
             automation.GetTotalListUniqueSeparateValues(
-                SClashesTestIssueAutomation.Field.Tags,
+                SClashesTestIssueAutomation.Field.WathersTags,
                 a => a.Tags,
                 s => s.Tags,
                 EqualityComparer<string>.Default,
@@ -329,7 +329,7 @@ namespace ClashDetection.IssueAutomation
         public static string GetAssigneeEmail(SAdvancedAutomationActionCreateIssue data)
         {
             return GetTotalClassSingleValue(data,
-                SClashesTestIssueAutomation.Field.Assigned,
+                SClashesTestIssueAutomation.Field.Assignee,
                 ci => ci.Assignee,
                 s => s.Assigned);
         }
@@ -350,7 +350,7 @@ namespace ClashDetection.IssueAutomation
         public static List<string> GetWatchersEmailsMerged(SAdvancedAutomationActionCreateIssue data)
         {
             return GetTotalListMergedValue(data,
-                SClashesTestIssueAutomation.Field.Watchers,
+                SClashesTestIssueAutomation.Field.Wathers,
                 ci => ci.Wathers,
                 s => s.Watchers,
                 AccountController.EmailEqualityComparer);
@@ -358,7 +358,7 @@ namespace ClashDetection.IssueAutomation
         public static List<string> GetTagsMerged(SAdvancedAutomationActionCreateIssue data)
         {
             return GetTotalListMergedValue(data,
-                SClashesTestIssueAutomation.Field.Tags,
+                SClashesTestIssueAutomation.Field.WathersTags,
                 ci => ci.Tags,
                 s => s.Tags,
                 EqualityComparer<string>.Default);
@@ -367,7 +367,7 @@ namespace ClashDetection.IssueAutomation
             out List<string> mainValues, out List<string> inheritedValues)
         {
             GetTotalListUniqueSeparateValues(data,
-                SClashesTestIssueAutomation.Field.Watchers,
+                SClashesTestIssueAutomation.Field.Wathers,
                 ci => ci.Wathers,
                 s => s.Watchers,
                 AccountController.EmailEqualityComparer,
@@ -377,7 +377,7 @@ namespace ClashDetection.IssueAutomation
             out List<string> mainValues, out List<string> inheritedValues)
         {
             GetTotalListUniqueSeparateValues(data,
-                SClashesTestIssueAutomation.Field.Tags,
+                SClashesTestIssueAutomation.Field.WathersTags,
                 ci => ci.Tags,
                 s => s.Tags,
                 EqualityComparer<string>.Default,
@@ -1120,7 +1120,7 @@ namespace ClashDetection.IssueAutomation
         {
             bool isNewValueSet = !string.IsNullOrEmpty(email);
             var newFields = (SClashesTestIssueAutomation.Field)baseAutomation.Fields;
-            newFields = SetFieldsState(newFields, SClashesTestIssueAutomation.Field.Assigned, isNewValueSet);
+            newFields = SetFieldsState(newFields, SClashesTestIssueAutomation.Field.Assignee, isNewValueSet);
 
             return new SClashesTestIssueAutomation()
             {
@@ -1200,7 +1200,7 @@ namespace ClashDetection.IssueAutomation
         {
             bool isNewValueSet = userEmails != null && userEmails.Count > 0;
             var newFields = (SClashesTestIssueAutomation.Field)baseAutomation.Fields;
-            newFields = SetFieldsState(newFields, SClashesTestIssueAutomation.Field.Watchers, isNewValueSet);
+            newFields = SetFieldsState(newFields, SClashesTestIssueAutomation.Field.Wathers, isNewValueSet);
             
             return new SClashesTestIssueAutomation()
             {
@@ -1226,7 +1226,7 @@ namespace ClashDetection.IssueAutomation
         {
             bool isNewValueSet = tags != null && tags.Count > 0;
             var newFields = (SClashesTestIssueAutomation.Field)baseAutomation.Fields;
-            newFields = SetFieldsState(newFields, SClashesTestIssueAutomation.Field.Tags, isNewValueSet);
+            newFields = SetFieldsState(newFields, SClashesTestIssueAutomation.Field.WathersTags, isNewValueSet);
             
             return new SClashesTestIssueAutomation()
             {
@@ -1286,7 +1286,7 @@ namespace ClashDetection.IssueAutomation
         {
             bool isNewValueSet = !string.IsNullOrEmpty(email);
             var newFields = (SClashesTestIssueAutomation.Field)baseCreateIssueAction.Fields;
-            newFields = SetFieldsState(newFields, SClashesTestIssueAutomation.Field.Assigned, isNewValueSet);
+            newFields = SetFieldsState(newFields, SClashesTestIssueAutomation.Field.Assignee, isNewValueSet);
 
             return new SAdvancedAutomationActionCreateIssue()
             {
@@ -1365,7 +1365,7 @@ namespace ClashDetection.IssueAutomation
         {
             bool isNewValueSet = userEmails != null && userEmails.Count > 0;
             var newFields = (SClashesTestIssueAutomation.Field)baseCreateIssueAction.Fields;
-            newFields = SetFieldsState(newFields, SClashesTestIssueAutomation.Field.Watchers, isNewValueSet);
+            newFields = SetFieldsState(newFields, SClashesTestIssueAutomation.Field.Wathers, isNewValueSet);
             
             return new SAdvancedAutomationActionCreateIssue()
             {
@@ -1384,7 +1384,7 @@ namespace ClashDetection.IssueAutomation
         {
             bool isNewValueSet = tags != null && tags.Count > 0;
             var newFields = (SClashesTestIssueAutomation.Field)baseCreateIssueAction.Fields;
-            newFields = SetFieldsState(newFields, SClashesTestIssueAutomation.Field.Tags, isNewValueSet);
+            newFields = SetFieldsState(newFields, SClashesTestIssueAutomation.Field.WathersTags, isNewValueSet);
             
             return new SAdvancedAutomationActionCreateIssue()
             {
@@ -1585,15 +1585,15 @@ namespace ClashDetection.IssueAutomation
                     return Marker.Field.StampAbbr | Marker.Field.StampColor;
                 case SClashesTestIssueAutomation.Field.CustomType:
                     return Marker.Field.CustomType;
-                case SClashesTestIssueAutomation.Field.Assigned:
+                case SClashesTestIssueAutomation.Field.Assignee:
                     return Marker.Field.Assigned;
                 case SClashesTestIssueAutomation.Field.Prority:
                     return Marker.Field.Priority;
                 case SClashesTestIssueAutomation.Field.Deadline:
                     return Marker.Field.Deadline;
-                case SClashesTestIssueAutomation.Field.Watchers:
+                case SClashesTestIssueAutomation.Field.Wathers:
                     return Marker.Field.Watchers;
-                case SClashesTestIssueAutomation.Field.Tags:
+                case SClashesTestIssueAutomation.Field.WathersTags:
                     return Marker.Field.Tags;
             }
 

@@ -363,29 +363,32 @@ namespace Evvirel.Clashes {
         public static TestTypeEnum TestTypeDefault(TestTypeCategoryEnum testTypeCategoryEnum) {
             switch (testTypeCategoryEnum) {
                 case TestTypeCategoryEnum.OldType:
-                    return TestTypeEnum.ColumnsBeamsOrColumnsWalls;
+                    return TestTypeEnum.Hard;
                 case TestTypeCategoryEnum.RequiredObject:
-                    return TestTypeEnum.Required;
+                    return TestTypeEnum.RequiredObjectProximity;
                 default:
                     return default;
             }
         }
 
         /// <summary>
-        /// Every enum value from ColumnsBeamsOrColumnsWalls up to but not including Required counts
+        /// Every enum value from Hard up to but not including RequiredObjectProximity counts
         /// as OldType. This depends on the numeric order of TestTypeEnum, so new members must be
         /// placed with care.
         /// </summary>
         public static TestTypeCategoryEnum GetCategory(TestTypeEnum type) {
-            if (type >= TestTypeEnum.ColumnsBeamsOrColumnsWalls && type < TestTypeEnum.Required) {
+            if (type >= TestTypeEnum.Hard && type < TestTypeEnum.RequiredObjectProximity) {
                 return TestTypeCategoryEnum.OldType;
             }
             switch (type) {
-                case TestTypeEnum.Required:
-                case TestTypeEnum.RequiredObjectBIM:
-                case TestTypeEnum.RequiredObjectGIS:
-                case TestTypeEnum.RequiredObjectIFC:
-                case TestTypeEnum.RequiredFilesFromGeometry:
+                case TestTypeEnum.RequiredObjectProximity:
+                case TestTypeEnum.RequiredObjectProximityVH:
+                case TestTypeEnum.RequiredObjectProximityAbove:
+                case TestTypeEnum.RequiredObjectProximityBelow:
+                case TestTypeEnum.RequiredObjectProximityInside:
+                case TestTypeEnum.RequiredObjectDistOrProx:
+                case TestTypeEnum.RequiredObjectProximityIgnZ:
+                case TestTypeEnum.RequiredObjectProximitySplit:
                     return TestTypeCategoryEnum.RequiredObject;
 
                 default:

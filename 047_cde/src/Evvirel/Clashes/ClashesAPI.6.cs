@@ -41,8 +41,8 @@ namespace Evvirel.Clashes
 			/// </summary>
 			public GroupingItem(SClashesTestGrouping.TypeEnum type)
 			{
-				if(type == SClashesTestGrouping.TypeEnum.GroupingBySelection
-				|| type == SClashesTestGrouping.TypeEnum.GroupingByProximity || type == SClashesTestGrouping.TypeEnum.GroupingByChainedProximity || type == SClashesTestGrouping.TypeEnum.GroupingByProperty ) throw new ArgumentException();
+				if(type == SClashesTestGrouping.TypeEnum.Selection
+				|| type == SClashesTestGrouping.TypeEnum.Proximity || type == SClashesTestGrouping.TypeEnum.ChainedProximity || type == SClashesTestGrouping.TypeEnum.Property ) throw new ArgumentException();
 				this.type = type;
 			}
 		}
@@ -52,7 +52,7 @@ namespace Evvirel.Clashes
 			public SGroupingBySelection Selection { get; }
 			public GroupingBySelection(SGroupingBySelection Selection)
 			{
-				this.type = SClashesTestGrouping.TypeEnum.GroupingBySelection;
+				this.type = SClashesTestGrouping.TypeEnum.Selection;
 				this.Selection = Selection;
 			}
 		}
@@ -62,7 +62,7 @@ namespace Evvirel.Clashes
 			public SGroupingByProximity Proximity { get; }
 			public GroupingByProximity(SGroupingByProximity Proximity)
 			{
-				this.type = SClashesTestGrouping.TypeEnum.GroupingByProximity;
+				this.type = SClashesTestGrouping.TypeEnum.Proximity;
 				this.Proximity = Proximity;
 			}
 		}
@@ -72,7 +72,7 @@ namespace Evvirel.Clashes
 			public SGroupingByChainedProximity ChainedProximity { get; }
 			public GroupingByChainedProximity(SGroupingByChainedProximity ChainedProximity)
 			{
-				this.type = SClashesTestGrouping.TypeEnum.GroupingByChainedProximity;
+				this.type = SClashesTestGrouping.TypeEnum.ChainedProximity;
 				this.ChainedProximity = ChainedProximity;
 			}
 		}
@@ -82,7 +82,7 @@ namespace Evvirel.Clashes
 			public SGroupingByProperty Property { get; }
 			public GroupingByProperty(SGroupingByProperty Property)
 			{
-				this.type = SClashesTestGrouping.TypeEnum.GroupingByProperty;
+				this.type = SClashesTestGrouping.TypeEnum.Property;
 				this.Property = Property;
 			}
 		}

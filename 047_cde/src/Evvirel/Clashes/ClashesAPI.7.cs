@@ -148,12 +148,12 @@ namespace Evvirel.Clashes
                                     case SClashesTestGrouping.TypeEnum.Level:
                                     // These types carry no extra parameters, so only the type is
                                     // kept. SetGrouping writes only Type for them.
-                                    case SClashesTestGrouping.TypeEnum.GridIntersection:
-                                    case SClashesTestGrouping.TypeEnum.Model:
-                                    case SClashesTestGrouping.TypeEnum.Category:
-                                    case SClashesTestGrouping.TypeEnum.Family:
-                                    case SClashesTestGrouping.TypeEnum.FamilyType:
-                                    case SClashesTestGrouping.TypeEnum.Status:
+                                    case SClashesTestGrouping.TypeEnum.Grid:
+                                    case SClashesTestGrouping.TypeEnum.Room:
+                                    case SClashesTestGrouping.TypeEnum.Zone:
+                                    case SClashesTestGrouping.TypeEnum.Area:
+                                    case SClashesTestGrouping.TypeEnum.Space:
+                                    case SClashesTestGrouping.TypeEnum.GroupAllTogether:
                                         groupingItem = new GroupingItem((SClashesTestGrouping.TypeEnum)item.Type);
                                         break;
                                 }

@@ -699,7 +699,7 @@ public partial class ClashesAPI
             foreach (var item in nameFormat)
             {
                 EntityID entityID = new (-1, -1, 0);
-                switch ((SClashesNameFormatItem.NameFormatKey)item.Key)
+                switch ((SClashesTestClashNaming.NameFormatKeys)item.Key)
                 {
                     case 0:
                         {
@@ -707,16 +707,16 @@ public partial class ClashesAPI
                                 name.Append(item.Text);
                         }
                         break;
-                    case SClashesNameFormatItem.NameFormatKey.FirstMeshElementName:
+                    case SClashesTestClashNaming.NameFormatKeys.ElementA:
                         entityID = pair.FirstObject(false);
                         break;
-                    case SClashesNameFormatItem.NameFormatKey.SecondMeshElementName:
+                    case SClashesTestClashNaming.NameFormatKeys.ElementB:
                         entityID = pair.FirstObject(true);
                         break;
-                    case SClashesNameFormatItem.NameFormatKey.FirstMeshPartName:
+                    case SClashesTestClashNaming.NameFormatKeys.GeometryA:
                         entityID = pair.Geometry(false);
                         break;
-                    case SClashesNameFormatItem.NameFormatKey.SecondMeshPartName:
+                    case SClashesTestClashNaming.NameFormatKeys.GeometryB:
                         entityID = pair.Geometry(true);
                         break;
                 }
@@ -893,14 +893,14 @@ public partial class ClashesAPI
                 return;
             if (custom.Grouping.NameFormat?.Count > 0)
                 foreach (var nf in custom.Grouping.NameFormat)
-                    switch ((SClashesNameFormatItem.NameFormatKey)nf.Key)
+                    switch ((SClashesTestGrouping.NameFormatKeys)nf.Key)
                     {
-                        case SClashesNameFormatItem.NameFormatKey.Level: custom.ClashMetadata.IsLevel = true; break;
-                        case SClashesNameFormatItem.NameFormatKey.Grid: custom.ClashMetadata.IsGrid = true; break;
-                        case SClashesNameFormatItem.NameFormatKey.Room: custom.ClashMetadata.IsRoom = true; break;
-                        case SClashesNameFormatItem.NameFormatKey.Zone: custom.ClashMetadata.IsZone = true; break;
-                        case SClashesNameFormatItem.NameFormatKey.Area: custom.ClashMetadata.IsArea = true; break;
-                        case SClashesNameFormatItem.NameFormatKey.Space: custom.ClashMetadata.IsSpace = true; break;
+                        case SClashesTestGrouping.NameFormatKeys.SelectionLevel: custom.ClashMetadata.IsLevel = true; break;
+                        case SClashesTestGrouping.NameFormatKeys.SelectionGrid: custom.ClashMetadata.IsGrid = true; break;
+                        case SClashesTestGrouping.NameFormatKeys.SelectionRoom: custom.ClashMetadata.IsRoom = true; break;
+                        case SClashesTestGrouping.NameFormatKeys.SelectionZone: custom.ClashMetadata.IsZone = true; break;
+                        case SClashesTestGrouping.NameFormatKeys.SelectionArea: custom.ClashMetadata.IsArea = true; break;
+                        case SClashesTestGrouping.NameFormatKeys.SelectionSpace: custom.ClashMetadata.IsSpace = true; break;
                     }
             foreach (var item in custom.Grouping.Items)
             {

@@ -81,7 +81,7 @@ namespace ClashDetection.IssueAutomation.Simple
 		{
 			Evvirel.Clashes.SClashesTestIssueAutomation? automationSettings = clashTest?.Data?.Revision?.Customization?.IssueAutomation;
 
-			return automationSettings?.IsExist(Evvirel.Clashes.SClashesTestIssueAutomation.Field.AssigneeEmail) == false;
+			return automationSettings?.IsExist(Evvirel.Clashes.SClashesTestIssueAutomation.Field.Assignee) == false;
 		}
 
 		/// <summary>

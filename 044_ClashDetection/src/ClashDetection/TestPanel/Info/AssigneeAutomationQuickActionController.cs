@@ -268,7 +268,7 @@ namespace ClashDetection.TestPanel.Info
         private static bool CheckAssigneeIsInherited(ClashTestDataWrapper clashTest)
         {
             return clashTest.Data?.Revision?.Customization?.IssueAutomation is SClashesTestIssueAutomation automationSettings
-                && !automationSettings.IsExist(SClashesTestIssueAutomation.Field.SimpleAssigneeEmail);
+                && !automationSettings.IsExist(SClashesTestIssueAutomation.Field.Assignee);
         }
 
         private static bool IsSameAssigneeEmail(string a, string b)

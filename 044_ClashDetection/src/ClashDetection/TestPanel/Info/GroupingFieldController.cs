@@ -34,7 +34,7 @@ namespace ClashDetection.TestPanel.Info
                     string? cap;
                     switch (item.type)
                     {
-                        case SClashesTestGrouping.TypeEnum.SelectionGroups:
+                        case SClashesTestGrouping.TypeEnum.Selection:
                             // Stays empty when the item is not a GroupingBySelection, so the
                             // format still gets an argument.
                             string selectionS = string.Empty;
@@ -46,22 +46,22 @@ namespace ClashDetection.TestPanel.Info
 
                             cap = string.Format(UserText.ClashTestInfo_Grouping_BySelectionFormat, selectionS);
                             break;
-                        case SClashesTestGrouping.TypeEnum.Levels:
+                        case SClashesTestGrouping.TypeEnum.Level:
                             cap = UserText.ClashTestInfo_Grouping_ByLevel;
                             break;
-                        case SClashesTestGrouping.TypeEnum.Grids:
+                        case SClashesTestGrouping.TypeEnum.Grid:
                             cap = UserText.ClashTestInfo_Grouping_ByGrid;
                             break;
-                        case SClashesTestGrouping.TypeEnum.Rooms:
+                        case SClashesTestGrouping.TypeEnum.Room:
                             cap = UserText.ClashTestInfo_Grouping_ByRoom;
                             break;
-                        case SClashesTestGrouping.TypeEnum.Zones:
+                        case SClashesTestGrouping.TypeEnum.Zone:
                             cap = UserText.ClashTestInfo_Grouping_ByZone;
                             break;
-                        case SClashesTestGrouping.TypeEnum.Areas:
+                        case SClashesTestGrouping.TypeEnum.Area:
                             cap = UserText.ClashTestInfo_Grouping_ByArea;
                             break;
-                        case SClashesTestGrouping.TypeEnum.Spaces:
+                        case SClashesTestGrouping.TypeEnum.Space:
                             cap = UserText.ClashTestInfo_Grouping_BySpace;
                             break;
                         case SClashesTestGrouping.TypeEnum.Proximity:
@@ -170,15 +170,15 @@ namespace ClashDetection.TestPanel.Info
                     string? cap;
                     switch (item.type)
                     {
-                        case SClashesTestGrouping.TypeEnum.Levels:
+                        case SClashesTestGrouping.TypeEnum.Level:
                             var (_, levelWarningMessage) = ModelStateHelper.GetCantUseLevelsWarning(clashTest?.Data?.Revision?.Customization?.LevelModel.LinkIdNamed, VisualTabModelImpl.Instance?.Level.LinkIdNamed);
                             cap = levelWarningMessage;
                             break;
-                        case SClashesTestGrouping.TypeEnum.Grids:
+                        case SClashesTestGrouping.TypeEnum.Grid:
                             var (_, girdWarningMessage) = ModelStateHelper.GetCantUseGridsWarning(clashTest?.Data?.Revision?.Customization?.GridModels.LinkIdNameds, VisualTabModelImpl.Instance?.Grids.LinkIdNameds, false);
                             cap = girdWarningMessage;
                             break;
-                        case SClashesTestGrouping.TypeEnum.Zones:
+                        case SClashesTestGrouping.TypeEnum.Zone:
                             var (_, zonesWarningMessage) = ModelStateHelper.GetCantUseZonesWarning(VisualTabModelImpl.Instance?.Zones.SearchSetRef, false);
                             cap = zonesWarningMessage;
                             break;

@@ -137,7 +137,7 @@ namespace ClashDetection.TestPanel.Info
             // A test without a custom issue automation is not treated as inherited.
             if (clashTest.Data?.Revision?.Customization?.IssueAutomation is SClashesTestIssueAutomation custom)
             {
-                return !custom.IsExist(SClashesTestIssueAutomation.Field.Priority);
+                return !custom.IsExist(SClashesTestIssueAutomation.Field.Prority);
             }
 
             return false;

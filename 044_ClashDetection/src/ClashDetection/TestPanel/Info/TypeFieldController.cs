@@ -35,50 +35,50 @@ namespace ClashDetection.TestPanel.Info
                 if (aux.EnumUtil.TryFromInt(testRule.TestType, default(TestTypeEnum), out var testTypeEnum))
                     switch (testTypeEnum)
                     {
-                        case TestTypeEnum.HardCollision:
+                        case TestTypeEnum.Hard:
                             s = aux.UserText.ClashTestInfo_Type_HardCollision;
                             break;
                         // Single-tolerance types use only tolerance.x; the XY variants below also
                         // use tolerance.y.
-                        case TestTypeEnum.ClearenceX:
+                        case TestTypeEnum.Clearance:
                             s = string.Format(aux.UserText.ClashTestInfo_Type_ClearanceXFormat, ClashDetectionDataHelper.FeetToStringWithUnits(tolerance.x));
                             break;
-                        case TestTypeEnum.ToleranceX:
+                        case TestTypeEnum.TT_Tolerance:
                             s = string.Format(aux.UserText.ClashTestInfo_Type_ToleranceXFormat, ClashDetectionDataHelper.FeetToStringWithUnits(tolerance.x));
                             break;
-                        case TestTypeEnum.RequiredX:
+                        case TestTypeEnum.RequiredObjectProximity:
                             s = string.Format(aux.UserText.ClashTestInfo_Type_RequiredXFormat, ClashDetectionDataHelper.FeetToStringWithUnits(tolerance.x));
                             break;
-                        case TestTypeEnum.SplitClearenceXY:
+                        case TestTypeEnum.ClearanceSplit:
                             s = string.Format(aux.UserText.ClashTestInfo_Type_SplitClearanceXYFormat, ClashDetectionDataHelper.FeetToStringWithUnits(tolerance.x), ClashDetectionDataHelper.FeetToStringWithUnits(tolerance.y));
                             break;
-                        case TestTypeEnum.SplitToleranceXY:
+                        case TestTypeEnum.ToleranceSplit:
                             s = string.Format(aux.UserText.ClashTestInfo_Type_SplitToleranceXYFormat, ClashDetectionDataHelper.FeetToStringWithUnits(tolerance.x), ClashDetectionDataHelper.FeetToStringWithUnits(tolerance.y));
                             break;
-                        case TestTypeEnum.RequiredXY:
+                        case TestTypeEnum.RequiredObjectProximitySplit:
                             s = string.Format(aux.UserText.ClashTestInfo_Type_RequiredXYFormat, ClashDetectionDataHelper.FeetToStringWithUnits(tolerance.x), ClashDetectionDataHelper.FeetToStringWithUnits(tolerance.y));
                             break;
                         // Above and below variants share one format, so the direction word is
                         // passed in as the first argument.
-                        case TestTypeEnum.DirectlyAbove:
+                        case TestTypeEnum.DirectAbove:
                             s = string.Format(aux.UserText.ClashTestInfo_Type_DirectlyAboveBelowFormat, UserText.ClashDetection_ClashingType_DirectlyAbove, getSurfaceCaption(testRule), ClashDetectionDataHelper.FeetToStringWithUnits(tolerance.x));
                             break;
-                        case TestTypeEnum.DirectlyBelow:
+                        case TestTypeEnum.DirectBelow:
                             s = string.Format(aux.UserText.ClashTestInfo_Type_DirectlyAboveBelowFormat, UserText.ClashDetection_ClashingType_DirectlyBelow, getSurfaceCaption(testRule), ClashDetectionDataHelper.FeetToStringWithUnits(tolerance.x));
                             break;
-                        case TestTypeEnum.RequiredDirectlyAbove:
+                        case TestTypeEnum.RequiredObjectProximityAbove:
                             s = string.Format(aux.UserText.ClashTestInfo_Type_RequiredAboveBelowFormat, aux.UserText.ClashDetection_ClashingType_RequiredAbove, getSurfaceCaption(testRule), ClashDetectionDataHelper.FeetToStringWithUnits(tolerance.x));
                             break;
-                        case TestTypeEnum.RequiredDirectlyBelow:
+                        case TestTypeEnum.RequiredObjectProximityBelow:
                             s = string.Format(aux.UserText.ClashTestInfo_Type_RequiredAboveBelowFormat, aux.UserText.ClashDetection_ClashingType_RequiredBelow, getSurfaceCaption(testRule), ClashDetectionDataHelper.FeetToStringWithUnits(tolerance.x));
                             break;
                         case TestTypeEnum.Inside:
                             s = aux.UserText.ClashDetection_ClashingType_Inside;
                             break;
-                        case TestTypeEnum.RequiredInside:
+                        case TestTypeEnum.RequiredObjectProximityInside:
                             s = aux.UserText.ClashDetection_ClashingType_RequiredInside;
                             break;
-                        case TestTypeEnum.FindDuplicates:
+                        case TestTypeEnum.FindDublicates:
                             s = aux.UserText.ClashDetection_ClashingType_FindDuplicates;
                             break;
                         default:
@@ -109,7 +109,7 @@ namespace ClashDetection.TestPanel.Info
                     case SurfaceType.TopToTop: return UserText.ClashDetection_Surface_TopToTop;
                     case SurfaceType.TopToBottom: return UserText.ClashDetection_Surface_TopToBottom;
                     case SurfaceType.BottomToTop: return UserText.ClashDetection_Surface_BottomToTop;
-                    case SurfaceType.BottomToBot: return UserText.ClashDetection_Surface_BottomToBottom;
+                    case SurfaceType.BottomToBottom: return UserText.ClashDetection_Surface_BottomToBottom;
                 }
 
                 UnityEngine.Debug.LogError(string.Format("Can't get surface type. Value: {0}", testRule.SurfaceType));

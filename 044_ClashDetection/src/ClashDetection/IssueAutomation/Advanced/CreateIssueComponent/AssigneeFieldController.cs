@@ -12,7 +12,7 @@ namespace ClashDetection.IssueAutomation.Advanced.CreateIssueComponent
     /// </summary>
     public class AssigneeFieldController : CreateIssueSingleFieldController<string, IssueInfoData.CommonInfo, CommonEditableInfoView>
     {
-        protected override SClashesTestIssueAutomation.Field Field => SClashesTestIssueAutomation.Field.ASSIGNEE;
+        protected override SClashesTestIssueAutomation.Field Field => SClashesTestIssueAutomation.Field.Assignee;
 
         protected override string GetValueFromData(SAdvancedAutomationActionCreateIssue data)
         {

@@ -12,7 +12,7 @@ namespace ClashDetection.IssueAutomation.Advanced.CreateIssueComponent
     /// </summary>
     public class CustomTypeFieldController : CreateIssueSingleFieldController<string, IssueInfoData.CustomType, IssueTypeEditableInfoView>
     {
-        protected override SClashesTestIssueAutomation.Field Field => SClashesTestIssueAutomation.Field.ISSUE_CUSTOM_TYPE;
+        protected override SClashesTestIssueAutomation.Field Field => SClashesTestIssueAutomation.Field.CustomType;
 
         protected override string GetValueFromData(SAdvancedAutomationActionCreateIssue data)
         {

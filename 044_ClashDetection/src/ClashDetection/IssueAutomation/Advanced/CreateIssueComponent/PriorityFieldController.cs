@@ -10,7 +10,7 @@ namespace ClashDetection.IssueAutomation.Advanced.CreateIssueComponent
 	/// </summary>
 	public class PriorityFieldController : CreateIssueSingleFieldController<RefNullable<Marker.PriorityEnum>, IssueInfoData.Priority, PriorityEditableInfoView>
 	{
-		protected override SClashesTestIssueAutomation.Field Field => SClashesTestIssueAutomation.Field.Priority;
+		protected override SClashesTestIssueAutomation.Field Field => SClashesTestIssueAutomation.Field.Prority;
 		protected override RefNullable<Marker.PriorityEnum> GetValueFromData(SAdvancedAutomationActionCreateIssue data)
 			=> IssueAutomationHelperShared.GetPriority(data);
 
