@@ -122,7 +122,7 @@ public static class ClashHelper
     var at = ClashSettings.Isolation;
     // Dimming is on for any setting other than OthersColor.None.
     var dim = rtSettings.othersColor != ClashHelperShared.OthersColor.None;
-    if (at == ClashSettings.Visual.Hide){
+    if (at == ClashSettings.Visual.AS_IS){
       // Hide mode merges the clash selection into the existing operations and removes
       // intersections. Every other isolation mode puts its own isolation operation first in the
       // list.
@@ -188,15 +188,15 @@ public static class ClashHelper
     List<SceneBuilder.VisualOperation> visualOperations;
     switch (rtSettings.sceneColor)
     {
-      case ClashHelperShared.SceneColor.White:
+      case ClashHelperShared.SceneColor.WHITE:
         visualOperations = new List<SceneBuilder.VisualOperation>{ HelperV5.GetColorAllWhiteVOP() };
         break;
-      case ClashHelperShared.SceneColor.Original:
+      case ClashHelperShared.SceneColor.CURRENT:
         // Original colours reuse the tree model's current operations. If there is no model, the
         // result is an empty list.
         visualOperations = SceneBuilder.Instance?.TreeModel?.GetVisualOperations() ?? new List<SceneBuilder.VisualOperation>();
         break;
-      case ClashHelperShared.SceneColor.AppearanceTemplate:
+      case ClashHelperShared.SceneColor.USER_APPEARANCE_TEMPLATE:
         vim.AppearSet template = rtSettings.sceneAT;
         if (template != null){
           SceneBuilder.GetVisualOpsResult opsResult = await SceneBuilder.Instance.GetVisualOpsFromAppearSet(cancelTokenParam, template);
@@ -280,8 +280,8 @@ public static class ClashHelper
     Box levelBox = null;
     // The standard box is also needed in Levels mode when the camera does not focus on the level.
     // In that case the section box fits the level while the camera frames the clashes.
-    bool needStandardBox = viewSettings.FitSectionBoxTarget == ClashHelperShared.SectionBoxFitAround.Clashes || viewSettings.FocusCameraOnLevel == false;
-    bool needLevelBox = viewSettings.FitSectionBoxTarget == ClashHelperShared.SectionBoxFitAround.Levels;
+    bool needStandardBox = viewSettings.FitSectionBoxTarget == ClashHelperShared.SectionBoxFitAround.Clash || viewSettings.FocusCameraOnLevel == false;
+    bool needLevelBox = viewSettings.FitSectionBoxTarget == ClashHelperShared.SectionBoxFitAround.Level;
     // Without a level model, Levels mode builds no level box at all. The section box then stays
     // null and the caller logs an error.
     if (needLevelBox && ! viewSettings.getLevelModel.HasValue){
@@ -337,11 +337,11 @@ public static class ClashHelper
 
     // The early return only happens when the box came from a stored value.
     if(sectionBox != null && cameraBox != null) return;
-    if (viewSettings.FitSectionBoxTarget == ClashHelperShared.SectionBoxFitAround.Clashes)
+    if (viewSettings.FitSectionBoxTarget == ClashHelperShared.SectionBoxFitAround.Clash)
     {
       sectionBox = standardBox; cameraBox = standardBox;
     }
-    else if (viewSettings.FitSectionBoxTarget == ClashHelperShared.SectionBoxFitAround.Levels)
+    else if (viewSettings.FitSectionBoxTarget == ClashHelperShared.SectionBoxFitAround.Level)
     {
       sectionBox = levelBox;
       if (viewSettings.FocusCameraOnLevel) cameraBox = levelBox;
@@ -435,7 +435,7 @@ public static class ClashHelper
     // Only the Clashes fit mode uses per-clash automatic placement. Level fitting always looks
     // from the south. In Clashes mode with no single selection the result is null and the caller
     // falls back.
-    if (viewSettings.FitSectionBoxTarget == ClashHelperShared.SectionBoxFitAround.Clashes)
+    if (viewSettings.FitSectionBoxTarget == ClashHelperShared.SectionBoxFitAround.Clash)
     {
       if (theOnlyHighClash != null)
       {
@@ -452,7 +452,7 @@ public static class ClashHelper
     }
     else
     {
-      var v = ClashHelperShared.ToVector3(ClashHelperShared.CameraAngle.South);
+      var v = ClashHelperShared.ToVector3(ClashHelperShared.CameraAngle.Front);
       Vector3 min = default, max = default;
       sectionBox.nn.GetMinMax(ref min, ref max);
       camera = ClashCameraHelper.GetClashCamera(AdvancedCameraHelper.GetCameraByAABB(v, min, max, zoomFactor01), v);
@@ -999,14 +999,14 @@ public static class ClashHelper
     if (ClashesAPI.Instance?.IsOpen() != true)
     {
       logger.Report(ralveto.MessageLevel.Error, "ClashDetection.Notification.Scheduler.Errors.ClashesAPINotInitialized.Title".LocalizeString(), string.Empty);
-      return ClashDetectionRunStatus.Failed;
+      return ClashDetectionRunStatus.Failure;
     }
 
     // Both a null list and an empty list fail here.
     if (clashTests?.Count is not > 0)
     {
       logger.Report(ralveto.MessageLevel.Error, "ClashDetection.Notification.Scheduler.Errors.NoTestsToRun.Title".LocalizeString(), string.Empty);
-      return ClashDetectionRunStatus.Failed;
+      return ClashDetectionRunStatus.Failure;
     }
 
     var (suitableTests, intransigentTests, lockedTests) = CheckClashTestSuitabitityForCDRun(clashTests);
@@ -1027,7 +1027,7 @@ public static class ClashHelper
 
     if (token.IsCancellationRequested)
     {
-      return ClashDetectionRunStatus.CancelledByUser;
+      return ClashDetectionRunStatus.Cancelled;
     }
     #endregion
 
@@ -1047,7 +1047,7 @@ public static class ClashHelper
 
     if (token.IsCancellationRequested)
     {
-      return ClashDetectionRunStatus.CancelledByUser;
+      return ClashDetectionRunStatus.Cancelled;
     }
 
     #region Step 3: Handle overlapping clash tests
@@ -1063,7 +1063,7 @@ public static class ClashHelper
 
     if (token.IsCancellationRequested)
     {
-      return ClashDetectionRunStatus.CancelledByUser;
+      return ClashDetectionRunStatus.Cancelled;
     }
 
     #endregion
@@ -1086,7 +1086,7 @@ public static class ClashHelper
 
     if (token.IsCancellationRequested)
     {
-      return ClashDetectionRunStatus.CancelledByUser;
+      return ClashDetectionRunStatus.Cancelled;
     }
     #endregion
 
@@ -1107,7 +1107,7 @@ public static class ClashHelper
 
     if (res.IsUserCancel)
     {
-      return ClashDetectionRunStatus.CancelledByUser;
+      return ClashDetectionRunStatus.Cancelled;
     }
     #endregion
 
@@ -1116,11 +1116,11 @@ public static class ClashHelper
     // an otherwise clean run into PartialFailure. Ok with zero successful tests is Failed.
     ClashDetectionRunStatus section_status = res.res switch
     {
-      amazon.lib.Result.Ok when successful_tests == 0  => ClashDetectionRunStatus.Failed,
+      amazon.lib.Result.Ok when successful_tests == 0  => ClashDetectionRunStatus.Failure,
       amazon.lib.Result.Ok when successful_tests == clashTests.Count => ClashDetectionRunStatus.Success,
       amazon.lib.Result.Ok   => ClashDetectionRunStatus.PartialFailure,
-      amazon.lib.Result.UserCancel => ClashDetectionRunStatus.CancelledByUser,
-      _ => ClashDetectionRunStatus.Failed
+      amazon.lib.Result.UserCancel => ClashDetectionRunStatus.Cancelled,
+      _ => ClashDetectionRunStatus.Failure
     };
     #region Step 6: Report to the user page about what has happened here
     ILogger section_logger = logger;
@@ -1143,16 +1143,14 @@ public static class ClashHelper
       // status, including unknown ones, counts as a test that cannot be locked.
       switch (ClashTestsRightsHelper.CanCurrentUserProcessTest(clashTest))
       {
-        case ClashTestsRightsHelper.ClashTestLockStatusEnum.Ok:
+        case ClashTestsRightsHelper.ClashTestLockStatusEnum.CanBeLocked:
           suitableTests.Add(clashTest);
           break;
-        case ClashTestsRightsHelper.ClashTestLockStatusEnum.ClashTestReviewed:
-        case ClashTestsRightsHelper.ClashTestLockStatusEnum.HighClashTestStatus:
+        case ClashTestsRightsHelper.ClashTestLockStatusEnum.NoRightsToCreateClashTest:
+        case ClashTestsRightsHelper.ClashTestLockStatusEnum.NoRightsToEditClashTest:
           lockedTests.Add(clashTest);
           break;
-        case ClashTestsRightsHelper.ClashTestLockStatusEnum.LocalClashTestLockStatus:
-        case ClashTestsRightsHelper.ClashTestLockStatusEnum.LowClashTestLockStatus:
-        case ClashTestsRightsHelper.ClashTestLockStatusEnum.Locked:
+        case ClashTestsRightsHelper.ClashTestLockStatusEnum.AlreadyLocked:
         default:
           intransigentTests.Add(clashTest);
           break;

@@ -489,7 +489,7 @@ namespace ClashDetection
                 {
                     var viewSettings = customization.IssueViewSettings;
                     if (viewSettings.SectionBoxFitAroundAsEnum() ==
-                        ClashHelperShared.SectionBoxFitAround.LevelModelExtents)
+                        ClashHelperShared.SectionBoxFitAround.Level)
                     {
                         // The shared builder is returned when the scope ends. All level-extent
                         // problems are gathered into it and reported as a single blocking message.

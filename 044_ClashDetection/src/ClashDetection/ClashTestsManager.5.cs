@@ -531,11 +531,11 @@ namespace ClashDetection
             {
                 clashTestField |= eClashTestChangedField.IsLocal;
             }
-            if(apiField.HasFlag(ClashesAPI.ChangedField.IsLocked))
+            if(apiField.HasFlag(ClashesAPI.ChangedField.Locked))
             {
                 clashTestField |= eClashTestChangedField.IsLocked;
             }
-            if(apiField.HasFlag(ClashesAPI.ChangedField.ResultState))
+            if(apiField.HasFlag(ClashesAPI.ChangedField.Result))
             {
                 clashTestField |= eClashTestChangedField.ResultState;
             }
@@ -547,11 +547,11 @@ namespace ClashDetection
             {
                 clashTestField |= eClashTestChangedField.Name;
             }
-            if(apiField.HasFlag(ClashesAPI.ChangedField.ClashStats))
+            if(apiField.HasFlag(ClashesAPI.ChangedField.Stats))
             {
                 clashTestField |= eClashTestChangedField.ClashStats;
             }
-            if(apiField.HasFlag(ClashesAPI.ChangedField.LastITSyncResultState))
+            if(apiField.HasFlag(ClashesAPI.ChangedField.LastITSyncedResultState))
             {
                 clashTestField |= eClashTestChangedField.LastITSyncResultState;
             }
@@ -568,12 +568,12 @@ namespace ClashDetection
                 clashTestField |= eClashTestChangedField.Editors;
             }
 
-            if(apiField.HasFlag(ClashesAPI.ChangedField.SetsSelection))
+            if(apiField.HasFlag(ClashesAPI.ChangedField.Customization))
             {
                 clashTestField |= eClashTestChangedField.SetsSelection;
             }
 
-            if(apiField.HasFlag(ClashesAPI.ChangedField.Labels))
+            if(apiField.HasFlag(ClashesAPI.ChangedField.Tags))
             {
                 clashTestField |= eClashTestChangedField.Labels;
 
@@ -591,7 +591,7 @@ namespace ClashDetection
             {
                 clashTestField |= eClashTestChangedField.SyncITAt;
             }
-            if (apiField.HasFlag(ClashesAPI.ChangedField.IssueAutomation))
+            if (apiField.HasFlag(ClashesAPI.ChangedField.Customization))
             {
                 clashTestField |= eClashTestChangedField.IssueAutomation;
             }

@@ -300,9 +300,9 @@ namespace ClashDetection
         /// </summary>
         private void RestoreDefaultState()
         {
-            SetSceneColor(SceneColor.White, null);
-            SetSelectedClashColor(SelectedClashColor.By3Colors, null);
-            SetOtherClashColor(OtherClashesColor.NoHighlight);
+            SetSceneColor(SceneColor.WHITE, null);
+            SetSelectedClashColor(SelectedClashColor.A_B_SOLVED, null);
+            SetOtherClashColor(OtherClashesColor.NONE);
             SetLockSectionBoxValue(false);
             SetLockCameraValue(false);
             SetAutoSaveViewpointState(false, false);
@@ -329,13 +329,13 @@ namespace ClashDetection
             string caption = string.Empty;
             switch (SceneColor)
             {
-                case SceneColor.White:
+                case SceneColor.WHITE:
                     caption = UserText.ClashDetection_ClashIssueViewSettings_White;
                     break;
-                case SceneColor.Current:
+                case SceneColor.CURRENT:
                     caption = UserText.ClashDetection_RuntimeClashViewSettings_Appearance_Current;
                     break;
-                case SceneColor.Template:
+                case SceneColor.USER_APPEARANCE_TEMPLATE:
                     // A template with no set shows an empty caption instead of failing.
                     caption = SceneAppearanceSet?.Name ?? string.Empty;
                     break;
@@ -367,13 +367,13 @@ namespace ClashDetection
         {
             switch (otherColor)
             {
-                case OtherClashesColor.NoHighlight:
+                case OtherClashesColor.NONE:
                     return UserText.ClashDetection_RuntimeClashViewSettings_OtherColor_NoHighlight;
-                case OtherClashesColor.Dimmed:
+                case OtherClashesColor.DIMMED:
                     return UserText.ClashDetection_RuntimeClashViewSettings_OtherColor_Dimmed;
-                case OtherClashesColor.Grey:
+                case OtherClashesColor.GREY:
                     return UserText.ClashDetection_RuntimeClashViewSettings_OtherColor_Grey;
-                case OtherClashesColor.Bright:
+                case OtherClashesColor.SAME:
                     return UserText.ClashDetection_RuntimeClashViewSettings_OtherColor_Bright;
                 default:
                     UnityEngine.Debug.LogError($"Unhandled other color. Type: {otherColor}");
@@ -390,27 +390,27 @@ namespace ClashDetection
         {
             switch (selectedColor)
             {
-                case SelectedClashColor.By3Colors:
+                case SelectedClashColor.A_B_SOLVED:
                     return $"3 {UserText.ClashDetection_ClashIssueViewSettings_Colors}";
-                case SelectedClashColor.By2Colors:
+                case SelectedClashColor.A_B:
                     return $"2 {UserText.ClashDetection_ClashIssueViewSettings_Colors}";
-                case SelectedClashColor.EachGroupDifferently:
+                case SelectedClashColor.COLOR_EACH_GROUP_DIFFERENTLY:
                     return UserText.ClashDetection_RuntimeClashViewSettings_SelectedColor_EachGroupDifferently;
-                case SelectedClashColor.ByLevel:
+                case SelectedClashColor.COLOR_EACH_GROUP_BY_LEVEL:
                     return UserText.ClashTestInfo_Grouping_ByLevel;
-                case SelectedClashColor.ByGrid:
+                case SelectedClashColor.COLOR_EACH_GROUP_BY_GRID:
                     return UserText.ClashTestInfo_Grouping_ByGrid;
-                case SelectedClashColor.ByRoom:
+                case SelectedClashColor.COLOR_EACH_GROUP_BY_ROOM:
                     return UserText.ClashTestInfo_Grouping_ByRoom;
-                case SelectedClashColor.ByZone:
+                case SelectedClashColor.COLOR_EACH_GROUP_BY_EVVIREL_ZONE:
                     return UserText.ClashDetection_RuntimeClashViewSettings_SelectedColor_ByZone;
-                case SelectedClashColor.ByArea:
+                case SelectedClashColor.COLOR_EACH_GROUP_BY_AREA:
                     return UserText.ClashTestInfo_Grouping_ByArea;
-                case SelectedClashColor.BySpace:
+                case SelectedClashColor.COLOR_EACH_GROUP_BY_SPACE:
                     return UserText.ClashDetection_RuntimeClashViewSettings_SelectedColor_BySpace;
-                case SelectedClashColor.Template:
+                case SelectedClashColor.USER_APPEARANCE_TEMPLATE:
                     return ClashAppearanceSet?.Name ?? string.Empty;
-                case SelectedClashColor.ByProperty:
+                case SelectedClashColor.BY_PROPERTY:
                     return UserText.ClashDetection_RuntimeClashViewSettings_SelectedColor_ByProperty;
                 default:
                     UnityEngine.Debug.LogError($"Unhandled selected color type. Type: {selectedColor}");
@@ -443,11 +443,11 @@ namespace ClashDetection
         {
             List<DropdownOptions> options = new List<DropdownOptions>
             {
-                new DropdownOptions(UserText.ClashDetection_ClashIssueViewSettings_White, onClick: () => { SetSceneColor(SceneColor.White, null); }),
-                new DropdownOptions(UserText.ClashDetection_RuntimeClashViewSettings_Appearance_Current, onClick: () => { SetSceneColor(SceneColor.Current, null); })
+                new DropdownOptions(UserText.ClashDetection_ClashIssueViewSettings_White, onClick: () => { SetSceneColor(SceneColor.WHITE, null); }),
+                new DropdownOptions(UserText.ClashDetection_RuntimeClashViewSettings_Appearance_Current, onClick: () => { SetSceneColor(SceneColor.CURRENT, null); })
             };
 
-            FillWithAppearanceTemplates(options, set => SetSceneColor(SceneColor.Template, set));
+            FillWithAppearanceTemplates(options, set => SetSceneColor(SceneColor.USER_APPEARANCE_TEMPLATE, set));
 
             view.DropdownMenuWithSearch.SetOptions(options);
         }
@@ -467,27 +467,27 @@ namespace ClashDetection
                 }));
             }
 
-            AddOption(SelectedClashColor.By3Colors);
-            AddOption(SelectedClashColor.By2Colors);
-            AddOption(SelectedClashColor.EachGroupDifferently);
-            AddOption(SelectedClashColor.ByArea);
-            AddOption(SelectedClashColor.ByLevel);
-            AddOption(SelectedClashColor.ByZone);
-            AddOption(SelectedClashColor.ByGrid);
-            AddOption(SelectedClashColor.ByRoom);
-            AddOption(SelectedClashColor.BySpace);
-            options.Add(new DropdownOptions(GetCaptionSelectedClashColor(SelectedClashColor.ByProperty), onClick: () =>
+            AddOption(SelectedClashColor.A_B_SOLVED);
+            AddOption(SelectedClashColor.A_B);
+            AddOption(SelectedClashColor.COLOR_EACH_GROUP_DIFFERENTLY);
+            AddOption(SelectedClashColor.COLOR_EACH_GROUP_BY_AREA);
+            AddOption(SelectedClashColor.COLOR_EACH_GROUP_BY_LEVEL);
+            AddOption(SelectedClashColor.COLOR_EACH_GROUP_BY_EVVIREL_ZONE);
+            AddOption(SelectedClashColor.COLOR_EACH_GROUP_BY_GRID);
+            AddOption(SelectedClashColor.COLOR_EACH_GROUP_BY_ROOM);
+            AddOption(SelectedClashColor.COLOR_EACH_GROUP_BY_SPACE);
+            options.Add(new DropdownOptions(GetCaptionSelectedClashColor(SelectedClashColor.BY_PROPERTY), onClick: () =>
             {
                 // ByProperty is applied only after the popup returns a property; cancelling leaves
                 // the current colouring unchanged.
                 SelectPropertyPopup.Instance.Show(prop =>
                 {                
                     selectedProperty = prop;
-                    SetSelectedClashColor(SelectedClashColor.ByProperty, null);
+                    SetSelectedClashColor(SelectedClashColor.BY_PROPERTY, null);
                 });
             }));
 
-            FillWithAppearanceTemplates(options, set => SetSelectedClashColor(SelectedClashColor.Template, set));
+            FillWithAppearanceTemplates(options, set => SetSelectedClashColor(SelectedClashColor.USER_APPEARANCE_TEMPLATE, set));
 
             view.DropdownMenuWithSearch.SetOptions(options);
         }
@@ -508,10 +508,10 @@ namespace ClashDetection
         {
             List<DropdownOptions> options = new List<DropdownOptions>
             {
-                new DropdownOptions(UserText.ClashDetection_RuntimeClashViewSettings_OtherColor_NoHighlight, onClick: () => { SetOtherClashColor(OtherClashesColor.NoHighlight); }),
-                new DropdownOptions(UserText.ClashDetection_RuntimeClashViewSettings_OtherColor_Dimmed, onClick: () => { SetOtherClashColor(OtherClashesColor.Dimmed); }),
-                new DropdownOptions(UserText.ClashDetection_RuntimeClashViewSettings_OtherColor_Grey, onClick: () => { SetOtherClashColor(OtherClashesColor.Grey); }),
-                new DropdownOptions(UserText.ClashDetection_RuntimeClashViewSettings_OtherColor_Bright, onClick: () => { SetOtherClashColor(OtherClashesColor.Bright); })
+                new DropdownOptions(UserText.ClashDetection_RuntimeClashViewSettings_OtherColor_NoHighlight, onClick: () => { SetOtherClashColor(OtherClashesColor.NONE); }),
+                new DropdownOptions(UserText.ClashDetection_RuntimeClashViewSettings_OtherColor_Dimmed, onClick: () => { SetOtherClashColor(OtherClashesColor.DIMMED); }),
+                new DropdownOptions(UserText.ClashDetection_RuntimeClashViewSettings_OtherColor_Grey, onClick: () => { SetOtherClashColor(OtherClashesColor.GREY); }),
+                new DropdownOptions(UserText.ClashDetection_RuntimeClashViewSettings_OtherColor_Bright, onClick: () => { SetOtherClashColor(OtherClashesColor.SAME); })
             };
 
             view.DropdownMenu.SetOptions(options);
@@ -550,12 +550,12 @@ namespace ClashDetection
 
         private void RestoreSceneColorToDefaultValue()
         {
-            SetSceneColor(SceneColor.White, null);
+            SetSceneColor(SceneColor.WHITE, null);
         }
 
         private void RestoreSelectedClashColorToDefaultValue()
         {
-            SetSelectedClashColor(SelectedClashColor.By3Colors, null);
+            SetSelectedClashColor(SelectedClashColor.A_B_SOLVED, null);
         }
 
         private void ButtonSaveViewpointClickedHandler()

@@ -436,7 +436,7 @@ namespace ClashDetection.ClashIssueViewSettings
                     return;
                 
                 var clashSettingsCameraUsed  = new System.Collections.Generic.Dictionary<string, string>{{"type", angle.ToString()}};
-                if (angle == ClashHelperShared.CameraAngle.Custom)
+                if (angle == ClashHelperShared.CameraAngle.Manual)
                 {
                     clashSettingsCameraUsed["Horizontal"] = hor.ToString();
                     clashSettingsCameraUsed["Vertical"] = ver.ToString();
@@ -450,7 +450,7 @@ namespace ClashDetection.ClashIssueViewSettings
                 if (angle != CameraAngle)
                     return true;
 
-                if(angle == CameraAngle && angle != ClashHelperShared.CameraAngle.Custom)
+                if(angle == CameraAngle && angle != ClashHelperShared.CameraAngle.Manual)
                     return false;
 
                 // A custom angle counts as changed only when an angle moves by more than 0.01, so

@@ -94,7 +94,7 @@ namespace ClashDetection.IgnoreClashes
             {
                 var bothObjRule = new ClashTestIgnoreRule
                 {
-                    RuleType = (int) IgnoreRuleType.IgnoreBothObjects,
+                    RuleType = (int) IgnoreRuleType.ABSearchSet,
                     SearchSets = new List <SetRef> (BothObjectsSets)
                 };
                 results.Add(bothObjRule);
@@ -104,7 +104,7 @@ namespace ClashDetection.IgnoreClashes
             {
                 var ignoreObjARule = new ClashTestIgnoreRule
                 {
-                    RuleType = (int) IgnoreRuleType.IgnoreObjectsA,
+                    RuleType = (int) IgnoreRuleType.ASearchSet,
                     SearchSets = new List<SetRef>(ObjectsASets)
                 };
                 results.Add(ignoreObjARule);
@@ -114,7 +114,7 @@ namespace ClashDetection.IgnoreClashes
             {
                 var ignoreObjBRule = new ClashTestIgnoreRule
                 {
-                    RuleType = (int) IgnoreRuleType.IgnoreObjectsB,
+                    RuleType = (int) IgnoreRuleType.BSearchSet,
                     SearchSets = new List<SetRef>(ObjectsBSets)
                 };
                 results.Add(ignoreObjBRule);
@@ -192,19 +192,19 @@ namespace ClashDetection.IgnoreClashes
                     IgnoreRuleType ruleType = (IgnoreRuleType)rule.RuleType;
                     switch (ruleType)
                     {
-                        case IgnoreRuleType.IgnoreBothObjects:
+                        case IgnoreRuleType.ABSearchSet:
                             BothObjectsSets.Clear();
                             BothObjectsSets.AddRange(rule.SearchSets);
                             break;
-                        case IgnoreRuleType.IgnoreObjectsA:
+                        case IgnoreRuleType.ASearchSet:
                             ObjectsASets.Clear();
                             ObjectsASets.AddRange(rule.SearchSets);
                             break;
-                        case IgnoreRuleType.IgnoreObjectsB:
+                        case IgnoreRuleType.BSearchSet:
                             ObjectsBSets.Clear();
                             ObjectsBSets.AddRange(rule.SearchSets);
                             break;
-                        case IgnoreRuleType.SameProperty:
+                        case IgnoreRuleType.BothProperty:
                             var sameProperty = new IgnoreClashesRuleData()
                             {
                                 Type = eRuleType.SameProperties,
@@ -212,8 +212,8 @@ namespace ClashDetection.IgnoreClashes
                             };
                             Rules.Add(sameProperty);
                             break;
-                        case IgnoreRuleType.SameSet:
-                            // A SameSet rule with no sets is dropped; only its first set is kept.
+                        case IgnoreRuleType.BothSearchSet:
+                            // A BothSearchSet rule with no sets is dropped; only its first set is kept.
                             if (rule.SearchSets?.Count > 0)
                             {
                                 var sameSet = new IgnoreClashesRuleData()
@@ -225,7 +225,7 @@ namespace ClashDetection.IgnoreClashes
                             }
 
                             break;
-                        case IgnoreRuleType.SpecifiedSets:
+                        case IgnoreRuleType.BothABSearchSet:
                             if (rule.SearchSets?.Count > 0)
                             {
                                 // Both sides must have at least one set, else the rule is dropped;

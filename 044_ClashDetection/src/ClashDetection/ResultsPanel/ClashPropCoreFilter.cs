@@ -51,7 +51,7 @@ namespace ClashDetection.ResultsPanel
             if (clashData is IClashGroupData groupData)
             {
                 var subDatas = clashData.Children.ConvertAll(x => x as ClashDetectionDataWrapper);
-                if (Scope == ClashResultFilterScope.Group)
+                if (Scope == ClashResultFilterScope.Groups)
                 {
                     // In group scope a group matches if any child matches; an empty group never
                     // matches.

@@ -52,7 +52,7 @@ namespace ClashDetection.ResultsPanel
         {
             if (clashData is IClashGroupData groupData)
             {
-                if (Scope == ClashResultFilterScope.Group)
+                if (Scope == ClashResultFilterScope.Groups)
                 {
                     // In group scope only the group's own state is tested; its children are left
                     // untouched.

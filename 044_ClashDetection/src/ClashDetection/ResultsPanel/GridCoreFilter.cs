@@ -103,7 +103,7 @@ namespace ClashDetection.ResultsPanel
             if (clashData is IClashGroupData groupData)
             {
                 var subDatas = clashData.Children.ConvertAll(x => x as ClashDetectionDataWrapper);
-                if (Scope == ClashResultFilterScope.Group)
+                if (Scope == ClashResultFilterScope.Groups)
                 {
                     // In group scope a group stays only if at least one child would stay; the
                     // children themselves are not marked.

@@ -74,7 +74,7 @@ namespace ClashDetection.ResultsPanel
         {
             if (clashData is IClashGroupData groupData)
             {
-                if (Scope == ClashResultFilterScope.Group)
+                if (Scope == ClashResultFilterScope.Groups)
                 {
                     if (CheckIsNeedFilterOut(groupData))
                     {

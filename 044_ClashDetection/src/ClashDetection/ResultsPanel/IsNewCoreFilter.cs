@@ -55,7 +55,7 @@ namespace ClashDetection.ResultsPanel
             if (clashData is IClashGroupData groupData)
             {
                 var subDatas = clashData.Children.ConvertAll(x => x as ClashDetectionDataWrapper);
-                if (Scope == ClashResultFilterScope.Group)
+                if (Scope == ClashResultFilterScope.Groups)
                 {
                     // In group scope a group stays if at least one child is new or old as
                     // selected; children are not marked.

@@ -84,7 +84,7 @@ namespace ClashDetection.ResultsPanel
             // neither toggled shows All.
             if (presenters.First(p => p.data).IsToggled != presenters.First(p => !p.data).IsToggled)
             {
-                if (scopeRadioGroup.Value == ClashResultFilterScope.Clashes)
+                if (scopeRadioGroup.Value == ClashResultFilterScope.Subclashes)
                 {
                     return "ClashDetection.ResultPanel.Filter.New.ClashesInTheHeader".LocalizeString();
                 }

@@ -832,7 +832,7 @@ namespace ClashDetection.ResultsPanel
 
             void Implementation(bool onlyVisible)
             {
-                var varToTrueAndByCondToBool = LSingleton<RuntimeClashViewSettingsController>.Instance.SelectedClashColor == SelectedClashColor.FollowToStatus;
+                var varToTrueAndByCondToBool = LSingleton<RuntimeClashViewSettingsController>.Instance.SelectedClashColor == SelectedClashColor.A_B_SOLVED;
 
                 using (new ClashSetterLocker(this, moveCamera: false, refreshView: varToTrueAndByCondToBool, lockSectionBox: true))
                 {
@@ -924,7 +924,7 @@ namespace ClashDetection.ResultsPanel
 
             void Implementation(bool onlyVisible)
             {
-                var varToTrueAndByCondToBool = LSingleton<RuntimeClashViewSettingsController>.Instance.SelectedClashColor == SelectedClashColor.FollowToStatus;
+                var varToTrueAndByCondToBool = LSingleton<RuntimeClashViewSettingsController>.Instance.SelectedClashColor == SelectedClashColor.A_B_SOLVED;
 
                 using (new ClashSetterLocker(this, moveCamera: false, refreshView: varToTrueAndByCondToBool, lockSectionBox: true))
                 {
@@ -1063,7 +1063,7 @@ namespace ClashDetection.ResultsPanel
 
                 int issuesCount = enumeration.Count(CanCreateIssueFromClash);
 
-                var varToTrueAndByCondToBool = LSingleton<RuntimeClashViewSettingsController>.Instance.SelectedClashColor == SelectedClashColor.FollowToStatus;
+                var varToTrueAndByCondToBool = LSingleton<RuntimeClashViewSettingsController>.Instance.SelectedClashColor == SelectedClashColor.A_B_SOLVED;
 
                 ConfigureManualIssueCreationFromCD(ClashTestsManager.Instance.GetCurrentTest(), issuesCount, (issueTemplateData, comment) =>
                 {

@@ -268,7 +268,7 @@ namespace Evvirel.Clashes
         {
           // A clash no longer clashing counts as coordinated with exceptions whatever its
           // approval; otherwise approval decides between coordinated and not coordinated.
-          return !IsClashing ? ClashStatus.CoordinatedWithExceptions : (IsApproved ? ClashStatus.Coordinated : ClashStatus.NotCoordinated);
+          return !IsClashing ? ClashStatus.Resolved : (IsApproved ? ClashStatus.Approved : ClashStatus.Clashing);
         }
       }
 

@@ -512,14 +512,14 @@ namespace Evvirel.Clashes
             if (clash.IsNew) testStat.ClashesNew += 1;
             // Every status other than Clash counts as resolved, so ClashesClashing plus
             // ClashesResolved always equals the number of clashes passed in.
-            if (clash.Status == ClashStatus.Clash) testStat.ClashesClashing += 1;
+            if (clash.Status == ClashStatus.Clashing) testStat.ClashesClashing += 1;
             else testStat.ClashesResolved += 1;
 
             // group
             if (clash.GroupGUID == Guid.Empty)
             {
                 if (clash.IsNew) testStat.GroupsNew += 1;
-                if (clash.Status == ClashStatus.Clash) testStat.GroupsClashing += 1;
+                if (clash.Status == ClashStatus.Clashing) testStat.GroupsClashing += 1;
                 else testStat.GroupsResolved += 1;
 
                 // As with real groups, only clashes without a linked issue add to the review
@@ -559,7 +559,7 @@ namespace Evvirel.Clashes
             // The group's clashing or resolved state comes from GetClashStatus over its member
             // clashes, not from a stored status, so every group lands in exactly one of the two
             // counters.
-            if (group.GetClashStatus(clashes) == ClashStatus.Clash) testStat.GroupsClashing += 1;
+            if (group.GetClashStatus(clashes) == ClashStatus.Clashing) testStat.GroupsClashing += 1;
             else testStat.GroupsResolved += 1;
 
             // Review counts only cover groups with no linked issue; once an issue exists, the

@@ -157,12 +157,12 @@ namespace Evvirel.Clashes
                     // approved items qualify, and every other review status is skipped.
                     if (reviewedOnly)
                     {
-                        return clashBase.ReviewStatus == ClashReviewStatus.StatusApproved;
+                        return clashBase.ReviewStatus == ClashReviewStatus.Approved;
                     }
                     else
                     {
-                        return clashBase.ReviewStatus == ClashReviewStatus.StatusNew 
-                            || clashBase.ReviewStatus == ClashReviewStatus.StatusApproved;
+                        return clashBase.ReviewStatus == ClashReviewStatus.NotReviewed 
+                            || clashBase.ReviewStatus == ClashReviewStatus.Approved;
                     }
                 }
                 return false;

@@ -42,7 +42,7 @@ namespace Evvirel.Clashes {
                     // StatusByName.
                     var ms = Marker.api.Custom.StatusByName[m.CustomStatusName];
                     var msCategory = ms.Category;
-                    if (clashStatus == ClashStatus.NotClashing) {
+                    if (clashStatus == ClashStatus.Resolved) {
                         // hex = RED = NotClashing
                         return msCategory == Marker.CustomStatus.CategoryEnum.Open ? IssueActionEnum.Reopen : IssueActionEnum.None;
                     }
@@ -413,9 +413,9 @@ namespace Evvirel.Clashes {
                     // back to Fit.
                     var clashApp = viewSettings.IssueScreenshotSettings.Isolation switch
                     {
-                        (int) SClashesTestIssueViewSettings.ScreenshotSettings.IsolationEnum.None => ClashSettings.Visual.None,
-                        (int) SClashesTestIssueViewSettings.ScreenshotSettings.IsolationEnum.Isolate => ClashSettings.Visual.Isolate,
-                        _ => ClashSettings.Visual.Fit,
+                        (int) SClashesTestIssueViewSettings.ScreenshotSettings.IsolationEnum.None => ClashSettings.Visual.AS_IS,
+                        (int) SClashesTestIssueViewSettings.ScreenshotSettings.IsolationEnum.Isolate => ClashSettings.Visual.ISOLATE,
+                        _ => ClashSettings.Visual.ISOLATE_IN_TRASPARENCY,
                     };
                     bool includeAllClashes = false;
 
@@ -469,7 +469,7 @@ namespace Evvirel.Clashes {
 
                     // Fit adds the clash selection into the isolate operation. Other modes put the
                     // isolation operation first so later operations are applied on top of it.
-                    if (clashApp == ClashSettings.Visual.Fit){
+                    if (clashApp == ClashSettings.Visual.ISOLATE_IN_TRASPARENCY){
                         var selection = ClashHelperShared.GetSelectionFromClashes((IHighClashesList<RClashWrapper, RLowClashWrapper>) wrapper, includeAllClashes);
                         await HelperV5.MergeSelectionWithIsolateOperation(vops,
                                 selection,

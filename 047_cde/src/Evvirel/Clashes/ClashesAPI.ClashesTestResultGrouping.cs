@@ -93,7 +93,7 @@ namespace Evvirel.Clashes
                     // Only groups that are automatic, not linked to an issue and not reviewed are
                     // removed; manual, issued or reviewed groups and their clashes are kept.
                     foreach (var group in groups.Values)
-                        if (group.IssueGUID == Guid.Empty && group.ReviewStatus == ClashReviewStatus.No
+                        if (group.IssueGUID == Guid.Empty && group.ReviewStatus == ClashReviewStatus.NotReviewed
                             && !group.IsManual)
                         {
                             if (groupsToRemove == null)
@@ -109,7 +109,7 @@ namespace Evvirel.Clashes
                 foreach (var clash in clashes.Values)
                 {
                     if (clash.GroupGUID == Guid.Empty && clash.IssueGUID == Guid.Empty
-                        && clash.ReviewStatus == ClashReviewStatus.No)
+                        && clash.ReviewStatus == ClashReviewStatus.NotReviewed)
                         initialList.Add(clash);
                 }
                 // With nothing to group the method returns before the status updates and before
@@ -260,7 +260,7 @@ namespace Evvirel.Clashes
                     Group group = groupExt.group;
                     // A group becomes Approved only when all its clashes are approved; an empty
                     // group counts as complete.
-                    if (group.IssueGUID == Guid.Empty && group.ReviewStatus == ClashReviewStatus.No && !group.IsManual)
+                    if (group.IssueGUID == Guid.Empty && group.ReviewStatus == ClashReviewStatus.NotReviewed && !group.IsManual)
                     {
                         bool isComplete = true;
                         foreach (var clash in groupExt.clashes.Values)
@@ -281,7 +281,7 @@ namespace Evvirel.Clashes
                 {
                     // Clashes left outside any group get their own approved status here.
                     if (clash.GroupGUID == Guid.Empty && clash.IssueGUID == Guid.Empty &&
-                        clash.ReviewStatus == ClashReviewStatus.No && clash.IsApproved)
+                        clash.ReviewStatus == ClashReviewStatus.NotReviewed && clash.IsApproved)
                     {
                         clash.ReviewStatus = ClashReviewStatus.Approved;
                     }

@@ -109,18 +109,18 @@ namespace Evvirel.Clashes
       /// </summary>
       public ClashStatus GetClashStatus(IEnumerable<IClash> clashes)
       {
-        ClashStatus Status = ClashStatus.CoordinatedWithExceptions;
+        ClashStatus Status = ClashStatus.Resolved;
         foreach (var clash in clashes)
-          if (clash.Status == ClashStatus.NotCoordinated)
+          if (clash.Status == ClashStatus.Clashing)
           {
-            Status = ClashStatus.NotCoordinated;
+            Status = ClashStatus.Clashing;
             break;
           }
-        if (Status == ClashStatus.CoordinatedWithExceptions)
+        if (Status == ClashStatus.Resolved)
           foreach (var clash in clashes)
-            if (clash.Status == ClashStatus.Coordinated)
+            if (clash.Status == ClashStatus.Approved)
             {
-              Status = ClashStatus.Coordinated;
+              Status = ClashStatus.Approved;
               break;
             }
         return Status;

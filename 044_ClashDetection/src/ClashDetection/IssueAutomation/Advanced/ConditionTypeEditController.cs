@@ -72,7 +72,7 @@ namespace ClashDetection.IssueAutomation.Advanced
         {
             // anyObject is passed only to fill the argument, and the false flag tells the caller
             // to ignore it.
-            callback?.Invoke(false, SAdvancedAutomationConditionEnum.anyObject);
+            callback?.Invoke(false, SAdvancedAutomationConditionEnum.AnyObject);
             callback = null;
         }
         

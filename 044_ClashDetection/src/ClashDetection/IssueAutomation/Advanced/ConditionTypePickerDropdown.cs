@@ -77,15 +77,15 @@ namespace ClashDetection.IssueAutomation.Advanced
         {
             buttonsByValues = new Dictionary<SAdvancedAutomationConditionEnum, SmartHoverTextButton>
             {
-                {SAdvancedAutomationConditionEnum.anyObject, anyObjectBtn},
-                {SAdvancedAutomationConditionEnum.anyObjectA, anyObjectABtn},
-                {SAdvancedAutomationConditionEnum.anyObjectB, anyObjectBBtn},
-                {SAdvancedAutomationConditionEnum.noObjects, noObjectsBtn},
-                {SAdvancedAutomationConditionEnum.noObjectsA, noObjectsABtn},
-                {SAdvancedAutomationConditionEnum.noObjectsB, noObjectsBBtn},
-                {SAdvancedAutomationConditionEnum.allObjects, allObjectsBtn},
-                {SAdvancedAutomationConditionEnum.allObjectsA, allObjectsABtn},
-                {SAdvancedAutomationConditionEnum.allObjectsB, allObjectsBBtn}
+                {SAdvancedAutomationConditionEnum.AnyObject, anyObjectBtn},
+                {SAdvancedAutomationConditionEnum.AnyObjectA, anyObjectABtn},
+                {SAdvancedAutomationConditionEnum.AnyObjectB, anyObjectBBtn},
+                {SAdvancedAutomationConditionEnum.NoObjects, noObjectsBtn},
+                {SAdvancedAutomationConditionEnum.NoObjectsA, noObjectsABtn},
+                {SAdvancedAutomationConditionEnum.NoObjectsB, noObjectsBBtn},
+                {SAdvancedAutomationConditionEnum.AllObjects, allObjectsBtn},
+                {SAdvancedAutomationConditionEnum.AllObjectsA, allObjectsABtn},
+                {SAdvancedAutomationConditionEnum.AllObjectsB, allObjectsBBtn}
             }; 
             
             actionList = new SmartHoverActionList();

@@ -48,16 +48,16 @@ namespace ClashDetection.TestPanel.Info
                 {
                     switch ((IgnoreRuleType) rule.RuleType)
                     {
-                        case IgnoreRuleType.IgoreModels:
-                        case IgnoreRuleType.IgnoreLayers:
-                        case IgnoreRuleType.IgnoreModelGroups:
+                        case IgnoreRuleType.ABSearchSet:
+                        case IgnoreRuleType.ASearchSet:
+                        case IgnoreRuleType.BSearchSet:
                             // Rules that work on search sets count one per search set, and a
                             // missing list counts as zero; for example, a model rule with 3 sets
                             // adds 3.
                             totalCount += rule.SearchSets?.Count ?? 0;
                             break;
-                        case IgnoreRuleType.IgnoreVisibility:
-                        case IgnoreRuleType.IgoreSelfIntersections:
+                        case IgnoreRuleType.BothProperty:
+                        case IgnoreRuleType.BothSearchSet:
                         default:
                             // Every other rule type, including unknown ones, counts as one.
                             totalCount++;

@@ -18,9 +18,9 @@ namespace ClashDetection.IssueAutomation.Advanced.FilterByLocationTags
         {
             if (includeFiltersSelected)
             {
-                return atLeastOneClashSelected ? (int)SLocationFilterOperation.AtLeastOne_Include_Filter : (int)SLocationFilterOperation.AllHit_Include_Filter;
+                return atLeastOneClashSelected ? (int)SLocationFilterOperation.OnlyCreateIfAny : (int)SLocationFilterOperation.OnlyCreateIfAll;
             }
-            return atLeastOneClashSelected ? (int)SLocationFilterOperation.AtLeastOne_Exclude_Filter : (int)SLocationFilterOperation.AllHit_Exclude_Filter;
+            return atLeastOneClashSelected ? (int)SLocationFilterOperation.DontCreateIfAny : (int)SLocationFilterOperation.DontCreateIfAll;
         }
 
         /// <summary>
@@ -30,7 +30,7 @@ namespace ClashDetection.IssueAutomation.Advanced.FilterByLocationTags
         public static bool IsIncludeFiltersSelected(int operation)
         {
             var selectedOperation = (SLocationFilterOperation)operation;
-            return selectedOperation == SLocationFilterOperation.AllHit_Include_Filter || selectedOperation == SLocationFilterOperation.AtLeastOne_Include_Filter;
+            return selectedOperation == SLocationFilterOperation.OnlyCreateIfAll || selectedOperation == SLocationFilterOperation.OnlyCreateIfAny;
         }
 
         /// <summary>
@@ -40,7 +40,7 @@ namespace ClashDetection.IssueAutomation.Advanced.FilterByLocationTags
         public static bool IsAtLeastOneClashSelected(int operation)
         {
             var selectedOperation = (SLocationFilterOperation)operation;
-            return selectedOperation == SLocationFilterOperation.AtLeastOne_Include_Filter || selectedOperation == SLocationFilterOperation.AtLeastOne_Exclude_Filter;
+            return selectedOperation == SLocationFilterOperation.OnlyCreateIfAny || selectedOperation == SLocationFilterOperation.DontCreateIfAny;
         }
 
         /// <summary>
