@@ -237,11 +237,11 @@ public class ClashDetectionProcess : ClashAutomationProcessBase
 
 		switch (currentTestProgress.state)
 		{
-			case ProgressState.LoadingClashes:
+			case ProgressState.LOADING_ISSUES:
 				detailBuilder.Append(loc.loadingIssues);
 				break;
 
-			case ProgressState.Detecting:
+			case ProgressState.CLASH_DETECTION:
 				// Within clashing, restoring weighs 0.3 and the squared clash progress 0.7;
 				// squaring holds the bar back early, so clashing 0.5 with restoring 1 gives 0.1 +
 				// 0.6 * (0.3 + 0.175) = 0.385.
@@ -251,7 +251,7 @@ public class ClashDetectionProcess : ClashAutomationProcessBase
 				AddLineClashesFound(detailBuilder);
 				break;
 
-			case ProgressState.Grouping:
+			case ProgressState.GROUPING:
 				// Grouping starts at 0.7, after loading and clashing are full.
 				Progress = loadingIssuesPrc + clashingPrc + groupingPrc * currentTestProgress.grouping_Progress;
 				AddLineClashesFound(detailBuilder);
@@ -259,8 +259,8 @@ public class ClashDetectionProcess : ClashAutomationProcessBase
 				detailBuilder.Append(loc.grouping);
 				break;
 
-			case ProgressState.LoadingExisting:
-				// LoadingExisting reports a fixed 0.8; its 0.2 share never advances here.
+			case ProgressState.PROCESSING_ISSUES:
+				// PROCESSING_ISSUES reports a fixed 0.8; its 0.2 share never advances here.
 				Progress = loadingIssuesPrc + clashingPrc + groupingPrc;
 				AddLineClashesFound(detailBuilder);
 				detailBuilder.Append(" ");

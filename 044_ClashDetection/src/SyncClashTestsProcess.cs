@@ -302,10 +302,10 @@ public class SyncClashTestsProcess : ClashAutomationProcessBase
 
         switch (currentTestProgress.state)
         {
-            case ProgressState.LoadingIssues:
+            case ProgressState.LOADING_ISSUES:
                 detailBuilder.Append(loc.loadingIssues);
                 break;
-            case ProgressState.Syncing:
+            case ProgressState.PROCESSING_ISSUES:
                 Progress = changingExistingIssuesPersents * currentTestProgress.changeExistingIssuesInIT_Progress;
 
                 // With no new issues to create, half of the creation share is shown, e.g. 0.3 +

@@ -41,7 +41,7 @@ public static class ClashCameraHelper
         // Zoom is clamped to 0..1 before use by every strategy.
         float zoomFactor = Mathf.Clamp01(viewSettings.DefaultZoomFactor);
 
-        if (SectionBoxFitAroundAsEnum(viewSettings) == SectionBoxFitAround.Selection &&
+        if (SectionBoxFitAroundAsEnum(viewSettings) == SectionBoxFitAround.Clash &&
             CameraAngleAsEnum(viewSettings) == CameraAngle.Automatic)
         {
             cameraPos = GetAutomaticCameraPosition<HC, LC>(highClash, sectionBox, zoomFactor);

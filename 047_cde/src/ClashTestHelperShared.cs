@@ -18,21 +18,25 @@ public static class ClashTestHelperShared
 		// Test types not listed here, including ones added later, map to Unknown.
 		switch (type)
 		{
-			case TestTypeEnum.AirIntersect:
+			case TestTypeEnum.Hard:
 			case TestTypeEnum.Clearance:
-			case TestTypeEnum.ElementDuplication:
-			case TestTypeEnum.GridPlacement:
-			case TestTypeEnum.GridNamePlacement:
-			case TestTypeEnum.LevelNamePlacement:
-			case TestTypeEnum.LevelHeightPlacement:
-			case TestTypeEnum.LeveLPlacement:
+			case TestTypeEnum.TT_Tolerance:
+			case TestTypeEnum.ClearanceSplit:
+			case TestTypeEnum.ToleranceSplit:
+			case TestTypeEnum.DirectAbove:
+			case TestTypeEnum.DirectBelow:
+			case TestTypeEnum.Inside:
+			case TestTypeEnum.FindDublicates:
 				return ClashesAPI.TestTypeCategoryEnum.OldType;
 
-			case TestTypeEnum.RequiredDistance:
-			case TestTypeEnum.RequiredObjectAir:
-			case TestTypeEnum.RequiredObjectEmptiness:
-			case TestTypeEnum.RequiredObjectHardness:
-			case TestTypeEnum.RequiredObjectPlacement:
+			case TestTypeEnum.RequiredObjectProximity:
+			case TestTypeEnum.RequiredObjectProximityVH:
+			case TestTypeEnum.RequiredObjectProximityAbove:
+			case TestTypeEnum.RequiredObjectProximityBelow:
+			case TestTypeEnum.RequiredObjectProximityInside:
+			case TestTypeEnum.RequiredObjectDistOrProx:
+			case TestTypeEnum.RequiredObjectProximityIgnZ:
+			case TestTypeEnum.RequiredObjectProximitySplit:
 				return ClashesAPI.TestTypeCategoryEnum.RequiredObject;
 
 			default:

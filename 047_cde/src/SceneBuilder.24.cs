@@ -108,10 +108,10 @@ public sealed partial class SceneBuilder
 				val |= ItemFlags.CIF_Complex;
 			else
 				val &= ~ItemFlags.CIF_Complex;
-			if (newFlags.HasFlag(ItemFlags.Skipped))
-				val |= ItemFlags.Skipped;
+			if (newFlags.HasFlag(ItemFlags.AboveBelowSkip))
+				val |= ItemFlags.AboveBelowSkip;
 			else
-				val &= ~(ItemFlags.Skipped);
+				val &= ~(ItemFlags.AboveBelowSkip);
 			// Same flip as in SetComplex; the caller's A/B must be mapped onto the stored order
 			// before writing both the flag and minMax.
 			if (flags.HasFlag(Flags.Swapped))

@@ -197,21 +197,21 @@ public sealed partial class SceneBuilder
 
             // These test types may return a state and min/max data even when no contact is
             // reported, so those results are carried over into pairEx.
-            bool testMayProcessed = testType == TestTypeEnum.Near ||
-                                    testType == TestTypeEnum.IntersectBB ||
-                                    testType == TestTypeEnum.NearBB ||
-                                    testType == TestTypeEnum.AboveBelowIntersect;
+            bool testMayProcessed = testType == TestTypeEnum.TT_Tolerance ||
+                                    testType == TestTypeEnum.DirectBelow ||
+                                    testType == TestTypeEnum.ToleranceSplit ||
+                                    testType == TestTypeEnum.DirectAbove;
 
             // Only the lowest three rule flags count as test flags.
             bool hasTestFlags = ((int)rulesFlags & 0x7) != 0;
 
-            bool dublicateDataTest = testType == TestTypeEnum.CheckDuplicates;
+            bool dublicateDataTest = testType == TestTypeEnum.FindDublicates;
             bool testDuplicate = dublicateDataTest;
             bool thenIgnoreIfHasDuplicate = hasTestFlags;
 
             // A plain intersect test without flags still takes the duplicate branch, but a
             // duplicate found there is reported as a clash rather than ignored.
-            if (hasTestFlags == false && testType == TestTypeEnum.Intersect)
+            if (hasTestFlags == false && testType == TestTypeEnum.Hard)
             {
                 hasTestFlags = true;
                 thenIgnoreIfHasDuplicate = false;

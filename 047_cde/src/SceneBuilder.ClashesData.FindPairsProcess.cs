@@ -62,7 +62,7 @@ public sealed partial class SceneBuilder
                     {
                         // In a duplicate check a pair is reported only when no non-duplicated
                         // objects remain. Every other test type reports every clashed pair.
-                        if (p.NonDublicatedObjectsRemains == 0 || rules.TestTypeEnum != TestTypeEnum.CheckDuplicates)
+                        if (p.NonDublicatedObjectsRemains == 0 || rules.TestTypeEnum != TestTypeEnum.FindDublicates)
                             yield return p.clashedPair.Value;
                     }
                 }

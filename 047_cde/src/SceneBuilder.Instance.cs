@@ -203,8 +203,8 @@ public sealed partial class SceneBuilder
 
                     // Soft and clearance tests always go on testing further object pairs of an
                     // entity pair already seen.
-                    if (rules.TestTypeEnum == TestTypeEnum.Clash_Soft ||
-                        rules.TestTypeEnum == TestTypeEnum.Clash_Clearance)
+                    if (rules.TestTypeEnum == TestTypeEnum.TT_Tolerance ||
+                        rules.TestTypeEnum == TestTypeEnum.Clearance)
                     {
                         testGeometry = false;
                     }
@@ -325,9 +325,9 @@ public sealed partial class SceneBuilder
                             {
                                 // A clash is recorded only if no part of the entity pair has been
                                 // found not clashing yet. Under CheckInside any contact other than
-                                // Clash_Exact is recorded anyway.
+                                // Hard is recorded anyway.
                                 if (!sortedPairGeometry.HasNonClashed ||
-                                    (rules.CheckInside && clashesFound.contactType != TestTypeEnum.Clash_Exact))
+                                    (rules.CheckInside && clashesFound.contactType != TestTypeEnum.Hard))
                                 {
                                     sortedPairGeometry.clashedPair = clashesFound;
 
@@ -500,8 +500,8 @@ public sealed partial class SceneBuilder
                         {
                             return true;
                         }
-                        if (rules.TestTypeEnum == TestTypeEnum.Clash_AboveBelow ||
-                            rules.TestTypeEnum == TestTypeEnum.Clash_BelowAbove)
+                        if (rules.TestTypeEnum == TestTypeEnum.DirectAbove ||
+                            rules.TestTypeEnum == TestTypeEnum.DirectBelow)
                         {
                             return false;
                         }

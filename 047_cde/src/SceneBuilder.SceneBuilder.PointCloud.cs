@@ -297,7 +297,7 @@ sealed public partial class SceneBuilder
 					// Duplicate and redundant tests use plain touching overlap. Other tests shrink
 					// A by the tolerance on every axis, so boxes must penetrate by more than the
 					// tolerance to count.
-					if (testType == TestTypeEnum.CollideAsDuplicates || testType == TestTypeEnum.CollideAsRedundant)
+					if (testType == TestTypeEnum.FindDublicates || testType == TestTypeEnum.Inside)
 					{
 						// isOverlapping(objs, idxs) =
 						//	0.x > 1.x || 0.max.x < 1.min.x ||

@@ -26,13 +26,13 @@ public static class SectionBoxHelperShared
         ClashHelperShared.SectionBoxFitAround sectionBoxFitAround = ClashHelperShared.SectionBoxFitAroundAsEnum(viewSettings);
         // In element mode, or when the camera should not focus on the level, the tight element box
         // is still computed, but in level mode it only serves as the camera box.
-        var isCameraBoxInited = sectionBoxFitAround == ClashHelperShared.SectionBoxFitAround.Element || viewSettings.FocusCameraOnLevel == false;
+        var isCameraBoxInited = sectionBoxFitAround == ClashHelperShared.SectionBoxFitAround.Clash || viewSettings.FocusCameraOnLevel == false;
         var isCameraBoxNeedsToBeInited = sectionBoxFitAround == ClashHelperShared.SectionBoxFitAround.Level;
         if (isCameraBoxInited)
         {
             var calculatedBox = CalculateSectionBoxE(source, viewSettings.DefaultBoxSize, useLevels);
             cameraBox = calculatedBox;
-            if (sectionBoxFitAround == ClashHelperShared.SectionBoxFitAround.Element)
+            if (sectionBoxFitAround == ClashHelperShared.SectionBoxFitAround.Clash)
             {
                 sectionBox = calculatedBox;
             }

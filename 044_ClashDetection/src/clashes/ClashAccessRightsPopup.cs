@@ -556,7 +556,7 @@ namespace clashes
 
 				bool needsReload = false;
 
-				if (changedField.HasFlag(ChangedField.Public))
+				if (changedField.HasFlag(ChangedField.IsPublic))
 				{
 					if (requestedClashTestPrivacy != null)
 					{
@@ -572,7 +572,7 @@ namespace clashes
 						needsReload = true;
 					}
 				}
-				if (changedField.HasFlag(ChangedField.Rights))
+				if (changedField.HasFlag(ChangedField.Editors))
 				{
 					if (membersWithRequestedRole != null)
 					{

@@ -7,7 +7,8 @@ namespace Evvirel.Clashes
         CIF_None             = 0,      // not flags
         CIF_HasState         = 1,      // reserved
         CIF_Complex          = 2,      // complex clash
-        CIF_AboveBelowFound  = 4       // If group includes "may be" pair then this flag is ON
+        CIF_AboveBelowFound  = 4,      // If group includes "may be" pair then this flag is ON
+        AboveBelowSkip       = 1       // the viewer's narrow phase: the reserved bit marks an object later above/below tests skip
     };
 
     /// <summary>

@@ -27,6 +27,15 @@ namespace Evvirel.Clashes
         RequiredObjectDistOrProx,
         RequiredObjectProximityIgnZ,
         RequiredObjectProximitySplit,
+
+        // the viewer's narrow-phase test types (SceneBuilder's pair rules)
+        TP_FIND_BELOW = 17,
+        TP_HARD_BELOW = 18,
+        TP_CLASH = 19,
+        TP_CLASH_RULESET = 20,
+        TP_CLASH_IGNORE = 21,
+        TP_CLASH_IGNORE_HARD_SOFT = 22,
+        TP_CLASH_RULESET_HARD_SOFT = 23,
     };
 
     public enum TestRuleFlags
@@ -52,9 +61,14 @@ namespace Evvirel.Clashes
         // This value is only set when use special value is used
         TopBottomMask = TopToBottom | BottomToTop | TopToTop | BottomToBottom,
 
-        /// <summary>
-        /// Bit 64 is not assigned to any flag.
-        /// </summary>
+        // FindDublicates reads the surface bits as where duplicates are looked for, TP_HARD_BELOW as the side
+        DublicateInA = TopToBottom, DublicateInB = BottomToTop, DublicateInBoth = TopToTop,
+        HardAbove = TopToBottom, HardBelow = BottomToTop,
+
+        // the viewer's pair rules keep these two in the flags (SClashesTestRule holds them as bools)
+        CollideInFirstObject = 64,
+        CollideAsFirstObject = 32768,
+
         NotCollideInSameModel = 128,
 
         // Same spatial element won't be checked as clash

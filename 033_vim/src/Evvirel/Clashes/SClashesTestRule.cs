@@ -164,6 +164,8 @@ namespace Evvirel.Clashes
 			set => SetTestRuleFlag(TestRuleFlags.DontUseVerticalDistance, !value);
 		}
 
+		public static bool IsClearanceTest(int testType) => (TestTypeEnum)testType is TestTypeEnum.Clearance or TestTypeEnum.ClearanceSplit;
+
 		/// <summary>
 		/// Takes the raw int stored in TestType.
 		/// </summary>
