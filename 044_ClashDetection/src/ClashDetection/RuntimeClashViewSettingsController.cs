@@ -443,8 +443,8 @@ namespace ClashDetection
         {
             List<DropdownOptions> options = new List<DropdownOptions>
             {
-                new DropdownOptions(UserText.ClashDetection_ClashIssueViewSettings_White, onClick: () => { SetSceneColor(SceneColor.WHITE, null); }),
-                new DropdownOptions(UserText.ClashDetection_RuntimeClashViewSettings_Appearance_Current, onClick: () => { SetSceneColor(SceneColor.CURRENT, null); })
+                new DropdownOptions(UserText.ClashDetection_ClashIssueViewSettings_White, action: () => { SetSceneColor(SceneColor.WHITE, null); }),
+                new DropdownOptions(UserText.ClashDetection_RuntimeClashViewSettings_Appearance_Current, action: () => { SetSceneColor(SceneColor.CURRENT, null); })
             };
 
             FillWithAppearanceTemplates(options, set => SetSceneColor(SceneColor.USER_APPEARANCE_TEMPLATE, set));
@@ -458,7 +458,7 @@ namespace ClashDetection
 
             void AddOption(SelectedClashColor option)
             {
-                options.Add(new DropdownOptions(GetCaptionSelectedClashColor(option), onClick: () =>
+                options.Add(new DropdownOptions(GetCaptionSelectedClashColor(option), action: () =>
                 {
                     // Fixed colouring modes clear the chosen property so it is not carried into
                     // the settings object.
@@ -476,7 +476,7 @@ namespace ClashDetection
             AddOption(SelectedClashColor.COLOR_EACH_GROUP_BY_GRID);
             AddOption(SelectedClashColor.COLOR_EACH_GROUP_BY_ROOM);
             AddOption(SelectedClashColor.COLOR_EACH_GROUP_BY_SPACE);
-            options.Add(new DropdownOptions(GetCaptionSelectedClashColor(SelectedClashColor.BY_PROPERTY), onClick: () =>
+            options.Add(new DropdownOptions(GetCaptionSelectedClashColor(SelectedClashColor.BY_PROPERTY), action: () =>
             {
                 // ByProperty is applied only after the popup returns a property; cancelling leaves
                 // the current colouring unchanged.
@@ -508,10 +508,10 @@ namespace ClashDetection
         {
             List<DropdownOptions> options = new List<DropdownOptions>
             {
-                new DropdownOptions(UserText.ClashDetection_RuntimeClashViewSettings_OtherColor_NoHighlight, onClick: () => { SetOtherClashColor(OtherClashesColor.NONE); }),
-                new DropdownOptions(UserText.ClashDetection_RuntimeClashViewSettings_OtherColor_Dimmed, onClick: () => { SetOtherClashColor(OtherClashesColor.DIMMED); }),
-                new DropdownOptions(UserText.ClashDetection_RuntimeClashViewSettings_OtherColor_Grey, onClick: () => { SetOtherClashColor(OtherClashesColor.GREY); }),
-                new DropdownOptions(UserText.ClashDetection_RuntimeClashViewSettings_OtherColor_Bright, onClick: () => { SetOtherClashColor(OtherClashesColor.SAME); })
+                new DropdownOptions(UserText.ClashDetection_RuntimeClashViewSettings_OtherColor_NoHighlight, action: () => { SetOtherClashColor(OtherClashesColor.NONE); }),
+                new DropdownOptions(UserText.ClashDetection_RuntimeClashViewSettings_OtherColor_Dimmed, action: () => { SetOtherClashColor(OtherClashesColor.DIMMED); }),
+                new DropdownOptions(UserText.ClashDetection_RuntimeClashViewSettings_OtherColor_Grey, action: () => { SetOtherClashColor(OtherClashesColor.GREY); }),
+                new DropdownOptions(UserText.ClashDetection_RuntimeClashViewSettings_OtherColor_Bright, action: () => { SetOtherClashColor(OtherClashesColor.SAME); })
             };
 
             view.DropdownMenu.SetOptions(options);

@@ -144,8 +144,8 @@ namespace ClashDetection.ClashIssueViewSettings
         private void BuildCameraAngleDropdownOptions()
         {
             List<DropdownOptions> items = new List<DropdownOptions>();
-            items.Add(new DropdownOptions(UserText.ClashDetection_CameraAngle_Automatic, onClick: () => cameraAngle.Value = ClashHelperShared.CameraAngle.Automatic));
-            items.Add(new DropdownOptions(UserText.ClashDetection_CameraAngle_Manual, onClick: () => cameraAngle.Value = ClashHelperShared.CameraAngle.Manual));
+            items.Add(new DropdownOptions(UserText.ClashDetection_CameraAngle_Automatic, action: () => cameraAngle.Value = ClashHelperShared.CameraAngle.Automatic));
+            items.Add(new DropdownOptions(UserText.ClashDetection_CameraAngle_Manual, action: () => cameraAngle.Value = ClashHelperShared.CameraAngle.Manual));
             items.Add(DropdownOptions.Header(
                 UserText.Presets,
                 cameraAngleDropdownButton.LinkedDropdown

@@ -233,8 +233,8 @@ namespace ClashDetection.ClashIssueViewSettings
         {
             var items = new List<DropdownOptions>()
             {
-                new DropdownOptions(UserText.ClashDetection_FitToClash, onClick: () => fitToClashValue.Value = true),
-                new DropdownOptions(UserText.ClashDetection_FitToLevel, onClick: () => fitToClashValue.Value = false)
+                new DropdownOptions(UserText.ClashDetection_FitToClash, action: () => fitToClashValue.Value = true),
+                new DropdownOptions(UserText.ClashDetection_FitToLevel, action: () => fitToClashValue.Value = false)
             };
             selectModeButton.LinkedDropdown.SetOptions(items);
         }
@@ -285,7 +285,7 @@ namespace ClashDetection.ClashIssueViewSettings
                     name = m.Name;
                 }
 
-                items.Add(new DropdownOptions(name, onClick: () => selectedHorExtendsModel.Value = local));
+                items.Add(new DropdownOptions(name, action: () => selectedHorExtendsModel.Value = local));
             }
             horExtendsModelButton.LinkedDropdown.SetOptions(items);
         }

@@ -29,7 +29,7 @@ namespace ClashDetection.ResultsPanel
 			LocalizationImpl.Instance.OnLanguageWasChanged += () => multipleCaption.text = UserText.multiple;
 		}
 
-		public void Refresh(string caption, bool isMultiple)
+		public void Refresh(string caption, bool isMultiple = false)
 		{
 			Caption.text = caption;
 			SetIsMultipleMode(isMultiple);

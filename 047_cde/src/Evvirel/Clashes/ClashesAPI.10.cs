@@ -224,6 +224,7 @@ namespace Evvirel.Clashes {
 	            return (result, resultData);
             }
 
+#if REPEAT_OF_COMPUTEGROUPNAME // repeat of computeGroupName in ClashesAPI.ClashesTestResult.cs (the fuller copy, with the run's MetadataContext, is built)
             /// <summary>
             /// Builds the name from the first clash only; an empty list throws. Each format item
             /// adds one piece, and empty pieces are dropped.
@@ -362,6 +363,7 @@ namespace Evvirel.Clashes {
 
                 return (ResultInfo.Ok, groupName);
             }
+#endif
         }
     }
 }

@@ -598,10 +598,10 @@ public partial class ClashesAPI
             context.groupsByString = new Dictionary<string, List<Clash>>();
             context.groupsByLong = new Dictionary<long, List<Clash>>();
             context.groupNoProp = new List<Clash>();
-            context.validMetadata.Add((int)SClashesTestGrouping.TypeEnum.MetadataSelection);
-            context.validMetadata.Add((int)SClashesTestGrouping.TypeEnum.CombineWorksets);
-            context.validMetadata.Add((int)SClashesTestGrouping.TypeEnum.Workset);
-            context.validMetadata.Add((int)SClashesTestGrouping.TypeEnum.Category);
+            context.validMetadata.Add((int)SClashesTestGrouping.TypeEnum.Selection);
+            context.validMetadata.Add((int)SClashesTestGrouping.TypeEnum.Proximity);
+            context.validMetadata.Add((int)SClashesTestGrouping.TypeEnum.ChainedProximity);
+            context.validMetadata.Add((int)SClashesTestGrouping.TypeEnum.Property);
             if (custom.ClashMetadata.IsLevel || custom.ClashMetadata.CollectAll)
             {
                 // The test's own level settings win over the project-wide level settings. In both
@@ -904,7 +904,7 @@ public partial class ClashesAPI
                     }
             foreach (var item in custom.Grouping.Items)
             {
-                switch (item.Type)
+                switch ((SClashesTestGrouping.TypeEnum)item.Type)
                 {
                     case SClashesTestGrouping.TypeEnum.Level: custom.ClashMetadata.IsLevel = true; break;
                     case SClashesTestGrouping.TypeEnum.Grid: custom.ClashMetadata.IsGrid = true; break;
@@ -1064,7 +1064,7 @@ public partial class ClashesAPI
         /// </summary>
         string? getClashMetadata(MetadataContext context, ref SClashesTestGrouping.Item groupingItem, Clash clash)
         {
-            switch (groupingItem.Type)
+            switch ((SClashesTestGrouping.TypeEnum)groupingItem.Type)
             {
                 case SClashesTestGrouping.TypeEnum.Level: return clash.Level;
                 case SClashesTestGrouping.TypeEnum.Grid: return clash.ClosestGrid?.ToString();

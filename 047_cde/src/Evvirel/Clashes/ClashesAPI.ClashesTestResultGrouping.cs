@@ -154,7 +154,7 @@ namespace Evvirel.Clashes
                             Stopwatch watchType = Stopwatch.StartNew();
                             switch (item.Type)
                             {
-                                case (int)TypeEnum.EntityGUID:
+                                case (int)TypeEnum.Selection:
                                     {
                                         foreach (var all_item in all)
                                         {
@@ -163,12 +163,12 @@ namespace Evvirel.Clashes
                                         all = new_all;
                                         break;
                                     }
-                                case (int)TypeEnum.Model:
-                                case (int)TypeEnum.ModelDiscipline:
-                                case (int)TypeEnum.Element:
-                                case (int)TypeEnum.ElementLayer:
-                                case (int)TypeEnum.ElementType:
-                                case (int)TypeEnum.ElementFamily:
+                                case (int)TypeEnum.Level:
+                                case (int)TypeEnum.Grid:
+                                case (int)TypeEnum.Room:
+                                case (int)TypeEnum.Zone:
+                                case (int)TypeEnum.Area:
+                                case (int)TypeEnum.Space:
                                     {
                                         foreach (var all_item in all)
                                         {
@@ -220,7 +220,7 @@ namespace Evvirel.Clashes
                                     break;
                             }
                             watchType.Stop();
-                            runStat.debugGroupingsString += $"\n grouping {aux.EnumUtil.FromInt(item.Type, TypeEnum.MaxCount)}  {watchType.ElapsedMilliseconds} ms";
+                            runStat.debugGroupingsString += $"\n grouping {aux.EnumUtil.FromInt(item.Type, TypeEnum.GroupAllTogether)}  {watchType.ElapsedMilliseconds} ms";
                         }
                         ++rulesCounter;
                     }

@@ -22,7 +22,7 @@ namespace ClashDetection.IssueAutomation.Advanced.CreateIssueComponent
 			bool isInherited = CheckIsInherited();
 			// The display mode depends only on whether a deadline is set, so a null value shows
 			// the empty state.
-			var mode = BaseMultiModeEditableInfoView.GetModeFor(val != null);
+			var mode = BaseMultiModeEditableInfoView.GetModeFor(val != null, false);
 			return new IssueInfoData.CommonInfo(GetBaseData(), caption, mode, isInherited);
 		}
 

@@ -33,7 +33,7 @@ namespace ClashDetection.IssueAutomation.Advanced.CreateIssueComponent
 			}
 
 			var baseData = GetBaseData(warning);
-			var mode = BaseMultiModeEditableInfoView.GetModeFor(val != null);
+			var mode = BaseMultiModeEditableInfoView.GetModeFor(val != null, false);
 			bool isInherited = CheckIsInherited();
 			return new StampEditableInfo.RefreshData(baseData, val, mode, isInherited);
 		}

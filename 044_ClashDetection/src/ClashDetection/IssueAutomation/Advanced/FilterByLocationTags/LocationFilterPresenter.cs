@@ -41,7 +41,7 @@ namespace ClashDetection.IssueAutomation.Advanced.FilterByLocationTags
 
         public DropdownOptions CreateDropdownOption(Action<LocationFilterPresenter> actionOnSelect)
         {
-            return new DropdownOptions(localizations.localizedName, actionOnSelect: () =>
+            return new DropdownOptions(localizations.localizedName, action: () =>
             {
                 actionOnSelect.Invoke(this);
             });
