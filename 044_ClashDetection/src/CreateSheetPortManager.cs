@@ -106,9 +106,9 @@ public class CreateSheetPortManager : MarkupsShapeDrawer5WithUI<IEditableMarkup>
 			currentPortBounds.eStrokeType = LineTypeEnum.None;
 			currentPortBounds.eFillColor = ColorTypeEnum.CM3_5;
 
-			MPRect sheet = new MPRect(new RectMarkupData(eRectType.Rectangle, sheetRect.center, sheetRect.size), GetAuxData());
+			MPRect sheet = new MPRect(new RectMarkupData(eRectType.RECT, sheetRect.center, sheetRect.size), GetAuxData());
 			sheet.eOpacity = OpacityTypeEnum.O_000;
-			sheet.eStrokeType = LineTypeEnum.Solid;
+			sheet.eStrokeType = LineTypeEnum.Type1;
 			sheet.eStrokeColor = ColorTypeEnum.CM8_5;
 			// Four pixels of the sheet width, expressed in the width-normalised space.
 			sheet.strokeThickness = 4f / sheetSize.x;
@@ -258,7 +258,7 @@ public class CreateSheetPortManager : MarkupsShapeDrawer5WithUI<IEditableMarkup>
 		{
 			shape.eOpacity = OpacityTypeEnum.O_050;
 			shape.eFillColor = ColorTypeEnum.CM8_0;
-			shape.eStrokeType = LineTypeEnum.Solid;
+			shape.eStrokeType = LineTypeEnum.Type1;
 			// The stroke is one point wide, converted into sheet space using widthPoints.
 			shape.strokeThickness = 1f / widthPoints;
 			shape.eStrokeColor = ColorTypeEnum.CM8_0;
@@ -268,7 +268,7 @@ public class CreateSheetPortManager : MarkupsShapeDrawer5WithUI<IEditableMarkup>
 			shape.eOpacity = OpacityTypeEnum.O_020;
 			shape.eFillColor = ColorTypeEnum.CM3_5;
 			shape.eStrokeType = LineTypeEnum.None;
-			shape.eStrokeType = LineTypeEnum.Solid;
+			shape.eStrokeType = LineTypeEnum.Type1;
 			shape.strokeThickness = 1f / widthPoints;
 			shape.eStrokeColor = ColorTypeEnum.CM3_5;
 		}
@@ -330,7 +330,7 @@ public class CreateSheetPortManager : MarkupsShapeDrawer5WithUI<IEditableMarkup>
 		center.y *= sheetRect.height;
 		size.y *= sheetRect.height;
 
-		return new MPRect(new RectMarkupData(eRectType.Rectangle, center, size), GetAuxData());
+		return new MPRect(new RectMarkupData(eRectType.RECT, center, size), GetAuxData());
 	}
 
 	#region gestures

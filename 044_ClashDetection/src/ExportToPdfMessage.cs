@@ -87,15 +87,15 @@ public class ExportToPdfMessage : MonoBehaviour, IToggleConsumer
 
     private void Awake()
     {
-        markupsNoneTgl.clickCallback += () => SetIssuesIncludeState(ExportToPdfOptions.IssuesIncluded.none);
-        markupsCurrentIssuesTgl.clickCallback += () => SetIssuesIncludeState(ExportToPdfOptions.IssuesIncluded.currentIssues);
-        markupsSomePresetTgl.clickCallback += () => SetIssuesIncludeState(ExportToPdfOptions.IssuesIncluded.somePreset);
+        markupsNoneTgl.clickCallback += () => SetIssuesIncludeState(ExportToPdfOptions.IssuesIncluded.NONE);
+        markupsCurrentIssuesTgl.clickCallback += () => SetIssuesIncludeState(ExportToPdfOptions.IssuesIncluded.CURRENT);
+        markupsSomePresetTgl.clickCallback += () => SetIssuesIncludeState(ExportToPdfOptions.IssuesIncluded.BY_PRESET);
 
-        issuesAsMarkupsTgl.clickCallback += () => SetIssuesFormat(ExportToPdfOptions.IssuesFormat.markup);
-        issuesAsPinsTgl.clickCallback += () => SetIssuesFormat(ExportToPdfOptions.IssuesFormat.pins);
+        issuesAsMarkupsTgl.clickCallback += () => SetIssuesFormat(ExportToPdfOptions.IssuesFormat.MARKUPS);
+        issuesAsPinsTgl.clickCallback += () => SetIssuesFormat(ExportToPdfOptions.IssuesFormat.PINS);
 
-        markupsPagesTgle.clickCallback += () => SetPDFFormat(ExportToPdfOptions.PDFFormat.markupsPages);
-        multiplePDFsTgl.clickCallback += () => SetPDFFormat(ExportToPdfOptions.PDFFormat.multiplePDFs);
+        markupsPagesTgle.clickCallback += () => SetPDFFormat(ExportToPdfOptions.PDFFormat.MULTIPLE_PAGE);
+        multiplePDFsTgl.clickCallback += () => SetPDFFormat(ExportToPdfOptions.PDFFormat.MULTIPLE_PDFS);
 
         issuePinSizeInputControl.ShouldChangeValue += ValidateIssuePinSize;
         issuePinSizeInputControl.unFocusCallback += HandleIssuePinSizeInputUnfocus;
@@ -131,7 +131,7 @@ public class ExportToPdfMessage : MonoBehaviour, IToggleConsumer
 
     private void RefreshIssuesFormatContainer()
     {
-        bool enabled = currentOptions.issuesIncluded != ExportToPdfOptions.IssuesIncluded.none;
+        bool enabled = currentOptions.issuesIncluded != ExportToPdfOptions.IssuesIncluded.NONE;
         // Issue format only matters when issues are included; otherwise it is passive but still
         // visible.
         issuesFormatContainer.passive = !enabled;
@@ -139,8 +139,8 @@ public class ExportToPdfMessage : MonoBehaviour, IToggleConsumer
 
     private void RefreshIssuePinsSizeContainer()
     {
-        bool enabled = currentOptions.issuesIncluded != ExportToPdfOptions.IssuesIncluded.none
-            && currentOptions.issuesFormat == ExportToPdfOptions.IssuesFormat.pins;
+        bool enabled = currentOptions.issuesIncluded != ExportToPdfOptions.IssuesIncluded.NONE
+            && currentOptions.issuesFormat == ExportToPdfOptions.IssuesFormat.PINS;
         issuePinSizeContainer.passive = !enabled;
         issuePinSizeInputStateControl.CurrentState = enabled ? 1 : 0;
     }
@@ -166,15 +166,15 @@ public class ExportToPdfMessage : MonoBehaviour, IToggleConsumer
         currentOptions.issuesIncluded = state;
         settings.exportToPdfIssuesState = state;
 
-        markupsNoneTgl.CurrentState = (state == ExportToPdfOptions.IssuesIncluded.none) ? 1 : 0;
-        markupsCurrentIssuesTgl.CurrentState = (state == ExportToPdfOptions.IssuesIncluded.currentIssues) ? 1 : 0;
-        markupsSomePresetTgl.CurrentState = (state == ExportToPdfOptions.IssuesIncluded.somePreset) ? 1 : 0;
+        markupsNoneTgl.CurrentState = (state == ExportToPdfOptions.IssuesIncluded.NONE) ? 1 : 0;
+        markupsCurrentIssuesTgl.CurrentState = (state == ExportToPdfOptions.IssuesIncluded.CURRENT) ? 1 : 0;
+        markupsSomePresetTgl.CurrentState = (state == ExportToPdfOptions.IssuesIncluded.BY_PRESET) ? 1 : 0;
 
         // Leaving the preset mode collapses the dropdown and disables it, so SelectedItem stays
         // whatever it was.
-        if(state != ExportToPdfOptions.IssuesIncluded.somePreset)
+        if(state != ExportToPdfOptions.IssuesIncluded.BY_PRESET)
             dropDown.Expanded = false;
-        dropDown.Interactable = state == ExportToPdfOptions.IssuesIncluded.somePreset;
+        dropDown.Interactable = state == ExportToPdfOptions.IssuesIncluded.BY_PRESET;
 
         RefreshIssuesFormatContainer();
         RefreshIssuePinsSizeContainer();
@@ -185,8 +185,8 @@ public class ExportToPdfMessage : MonoBehaviour, IToggleConsumer
         currentOptions.issuesFormat = format;
         settings.exportToPdfIssuesFormat = format;
 
-        issuesAsMarkupsTgl.CurrentState = (currentOptions.issuesFormat == ExportToPdfOptions.IssuesFormat.markup) ? 1 : 0;
-        issuesAsPinsTgl.CurrentState = (currentOptions.issuesFormat == ExportToPdfOptions.IssuesFormat.pins) ? 1 : 0;
+        issuesAsMarkupsTgl.CurrentState = (currentOptions.issuesFormat == ExportToPdfOptions.IssuesFormat.MARKUPS) ? 1 : 0;
+        issuesAsPinsTgl.CurrentState = (currentOptions.issuesFormat == ExportToPdfOptions.IssuesFormat.PINS) ? 1 : 0;
 
         RefreshIssuePinsSizeContainer();
     }
@@ -196,8 +196,8 @@ public class ExportToPdfMessage : MonoBehaviour, IToggleConsumer
         currentOptions.pdfFormat = format;
         settings.exportToPdfFormat = format;
 
-        markupsPagesTgle.CurrentState = (format == ExportToPdfOptions.PDFFormat.markupsPages) ? 1 : 0;
-        multiplePDFsTgl.CurrentState = (format == ExportToPdfOptions.PDFFormat.multiplePDFs) ? 1 : 0;
+        markupsPagesTgle.CurrentState = (format == ExportToPdfOptions.PDFFormat.MULTIPLE_PAGE) ? 1 : 0;
+        multiplePDFsTgl.CurrentState = (format == ExportToPdfOptions.PDFFormat.MULTIPLE_PDFS) ? 1 : 0;
     }
 
     /// <summary>

@@ -514,8 +514,8 @@ public class GUICreateIssueMarkup : MonoBehaviour,
         }
 
         if (data.historyAction != null) {
-            // original image case as HistoryAction.AddImageToSheet
-            if (data.historyAction == markup.create.HistoryAction.AddImageToSheet) {
+            // original image case as HistoryAction.SAVE_TEXTURE_CHANGE_WHITH_MARKUPS
+            if (data.historyAction == markup.create.HistoryAction.SAVE_TEXTURE_CHANGE_WHITH_MARKUPS) {
                 var tmp = new List<markup.create.MarkupsHistory.IHistoryElem>();
 
                 if (deletedSheetMarkupsHistoryElem != null) {

@@ -386,8 +386,8 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler2, markup.cre
         context.openData = openData;
         context.undoNotification.HideIfVisible();
 
-        bool IsCreation = openData.editMode == OpenData.Mode.Creation;
-        bool IsEdit = openData.editMode == OpenData.Mode.Edit;
+        bool IsCreation = openData.editMode == OpenData.Mode.eCREATION;
+        bool IsEdit = openData.editMode == OpenData.Mode.eEDIT;
 
         selectedCustomType.Value = CustomStatusHelper.GetDefaultCustomType();
 
@@ -428,12 +428,12 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler2, markup.cre
 
         // A requested positioning is dropped when the thing it needs is missing: the sheet view
         // for sheet positioning, or a loaded scene and non-BCF data for 3D.
-        if (context.enabledPositioning is OpenData.PositionMode.Sheet) {
+        if (context.enabledPositioning is OpenData.PositionMode.Mode2D) {
             if (openData.sheetView == null) {
                 context.enabledPositioning = null;
             }
         }
-        else if (context.enabledPositioning is OpenData.PositionMode.ThreeD) {
+        else if (context.enabledPositioning is OpenData.PositionMode.Mode3D) {
             if (!LoadedProject.HasScene() || isBCF) {
                 context.enabledPositioning = null;
             }
@@ -601,7 +601,7 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler2, markup.cre
             return;
         }
 
-        if (context.openData.editMode == OpenData.Mode.Creation) {
+        if (context.openData.editMode == OpenData.Mode.eCREATION) {
 
             Styles.MessageBoxContext context = new Styles.MessageBoxContext {
                 HeaderContext = new Styles.MessageBoxHeader(Styles.eMessageBoxHeaderType.Warning),
@@ -1159,7 +1159,7 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler2, markup.cre
                 ChangePin(stamp);
             }
         }
-        else if (openData.enabledPositioning is OpenData.PositionMode.ThreeD) {
+        else if (openData.enabledPositioning is OpenData.PositionMode.Mode3D) {
             if (!currentMode.IsPosition3DIssueMode) {
                 EnterPositionMode3D();
             }
@@ -1249,7 +1249,7 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler2, markup.cre
             bool withPin = res.IsShowPinOnSheenshot;
             ChangeCurrentMode(() => TakingShotAt3D_Getter(withPin, (textureInfo) => {
                 ChangeImageLayerData imageData = new(textureInfo) {
-                    historyAction = HistoryAction.ReplaceScreenshot,
+                    historyAction = HistoryAction.ALLOW_MARKUPS_ON_NEW_TEXTURE,
                     positionChangingHistory = positionChangingHistory,
                 };
 
@@ -1390,7 +1390,7 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler2, markup.cre
             Action<bool> HandleTake = (resultPinVisible) => {
                 Action<issue.TextureInfo> whenTextureTaken = (textureInfo) => {
                     ChangeImageLayerData imageData = new ChangeImageLayerData(textureInfo) {
-                        historyAction = HistoryAction.ReplaceScreenshot,
+                        historyAction = HistoryAction.ALLOW_MARKUPS_ON_NEW_TEXTURE,
                     };
                     ChangeCurrentMode(() => ChangingImageContext_Getter(() => EnterDefaultMode(), imageData));
                 };
@@ -1436,11 +1436,11 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler2, markup.cre
     /// </summary>
     bool EnterAllowedPositioningMode() {
         if (context.enabledPositioning != null) {
-            if (context.enabledPositioning is OpenData.PositionMode.Sheet) {
+            if (context.enabledPositioning is OpenData.PositionMode.Mode2D) {
                 EnterPositionMode2DOrCancel();
                 return true;
             }
-            else if (context.enabledPositioning is OpenData.PositionMode.ThreeD) {
+            else if (context.enabledPositioning is OpenData.PositionMode.Mode3D) {
                 EnterPositionMode3D();
                 return true;
             }
@@ -1544,7 +1544,7 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler2, markup.cre
     /// and nothing changed, in which case the original texture is returned as it is.
     /// </summary>
     void EnterFinishAllMode() {
-        if (openData.issueWrapper != null && openData.editMode == OpenData.Mode.Edit) {
+        if (openData.issueWrapper != null && openData.editMode == OpenData.Mode.eEDIT) {
             Statistics.AddStat(vim.StatActionType.Edited_Done);
         }
         void HandleScreenshotReady(Texture2D screenshot) {
@@ -1553,7 +1553,7 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler2, markup.cre
             // Template
 
             IssueTemplateData template = null;
-            if (openData.editMode == OpenData.Mode.Creation) {
+            if (openData.editMode == OpenData.Mode.eCREATION) {
                 template = context.stampTemplate?.CreateIssueTemplate().nn;
                 template?.SetTitle(title);
 
@@ -1679,19 +1679,19 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler2, markup.cre
     #region MarkupManipulate
 
     void BringToFront() {
-        ChangeMarkupLayer(eDrawOrederOperation.BringToFront);
+        ChangeMarkupLayer(eDrawOrederOperation.BRING_TO_FRONT);
     }
 
     void BringForward() {
-        ChangeMarkupLayer(eDrawOrederOperation.BringForward);
+        ChangeMarkupLayer(eDrawOrederOperation.BRING_FORWARD);
     }
 
     void SendBackward() {
-        ChangeMarkupLayer(eDrawOrederOperation.SendBackward);
+        ChangeMarkupLayer(eDrawOrederOperation.SEND_BACKWARD);
     }
 
     void SendToBack() {
-        ChangeMarkupLayer(eDrawOrederOperation.SendToBack);
+        ChangeMarkupLayer(eDrawOrederOperation.SEND_TO_BACK);
     }
 
     /// <summary>
@@ -1833,7 +1833,7 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler2, markup.cre
 
     private void ChangeTextureByPhotoOrAttachAndGoDefaultMode(issue.TextureInfo info) {
         ChangeImageLayerData imageData = new(info) {
-            historyAction = HistoryAction.ReplacePhotoOrAttach,
+            historyAction = HistoryAction.ALLOW_MARKUPS_ON_NEW_TEXTURE,
         };
         ChangeCurrentMode(() => ChangingImageContext_Getter(() => EnterDefaultMode(), imageData));
     }
@@ -1931,13 +1931,13 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler2, markup.cre
 
     public bool IsOnTheView(HistoryOverView historyOverView) {
         switch (historyOverView) {
-            case HistoryOverView.Sheet:
+            case HistoryOverView.SHEET:
                 return context.CurrentLayerIsSheet.Value;
-            case HistoryOverView.Texture:
+            case HistoryOverView.IMAGE:
                 return context.CurrentLayerIsImage.Value;
-            case HistoryOverView.IssueBubblePosition:
+            case HistoryOverView.POSITION_3D:
                 return currentMode.IsPosition3DIssueMode;
-            case HistoryOverView.RegularPin:
+            case HistoryOverView.SHEET_PIN_2D:
                 return currentMode.IsPin2DMode;
             default:
                 return false;
@@ -1952,24 +1952,24 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler2, markup.cre
             return true;
         }
         switch (historyOverView) {
-            case HistoryOverView.Sheet:
+            case HistoryOverView.SHEET:
                 if (context.markupsLayer != null && context.markupsLayer == context.sheetLayer) {
                     EnterDefaultMode();
                     return true;
                 }
                 break;
-            case HistoryOverView.RegularPin:
+            case HistoryOverView.SHEET_PIN_2D:
                 if (TryEnterPositionMode2D()) {
                     return true;
                 }
                 break;
-            case HistoryOverView.Texture:
+            case HistoryOverView.IMAGE:
                 if (context.markupsLayer != null && context.markupsLayer == context.imageLayer) {
                     EnterDefaultMode();
                     return true;
                 }
                 break;
-            case HistoryOverView.IssueBubblePosition:
+            case HistoryOverView.POSITION_3D:
                 if (SceneLoader.IsLoaded) {
                     LoadSceneAndEnterPin3DMode();
                     return true;
@@ -2032,9 +2032,9 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler2, markup.cre
     /// layer. Other kinds return null, so the history step is skipped.
     /// </summary>
     IMarkupLayer Getlayer(MarkupsHistory.MarkupHistoryElem historyElem) {
-        if (historyElem.historyOverView == HistoryOverView.Texture) {
+        if (historyElem.historyOverView == HistoryOverView.IMAGE) {
             return context.imageLayer;
-        } else if (historyElem.historyOverView == HistoryOverView.Sheet || historyElem.historyOverView == HistoryOverView.RegularPin) {
+        } else if (historyElem.historyOverView == HistoryOverView.SHEET || historyElem.historyOverView == HistoryOverView.SHEET_PIN_2D) {
             return context.sheetLayer;
         } else {
             Debug.LogError("unhandled layer type: " + historyElem.historyOverView);

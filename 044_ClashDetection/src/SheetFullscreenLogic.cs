@@ -27,10 +27,13 @@ using ralveto;
 using vim;
 using vim.Switchback;
 using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
   input2.IToggleConsumer
 {
+  public static SheetFullscreenLogic Instance => LSingleton<SheetFullscreenLogic>.Instance;
+
   public class SharedData : SheetBaseSharedData<SheetFullViewScreen>
   {
     private readonly Func<float> stampSizeSettingGetter;
@@ -2182,7 +2185,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
     bool create3DOverlayEnabled = LoadedProject.Instance != null
                                  && !LoadedProject.AllChangeOperationsDisabled()
                                  && SheetDocument != null
-                                 && SheetsHelper.HasActionRights(SheetDocument, SheetsHelper.eSheetActions.CreateViewport);
+                                 && SheetsHelper.HasActionRights(SheetDocument, SheetsHelper.eSheetActions.OVERLAY);
     View.ButtonSetup3DOverlay.interactable = create3DOverlayEnabled;
   }
 

@@ -59,9 +59,9 @@ public class SheetJumpTo3D : MarkupShapeDrawer5Base<SingleShapeData>, IGestureHa
         
         Refresh(() =>
         {
-            var whole_Sheet = new RectMarkupData(eRectType.FreeRect, sheetRect.center, sheetRect.size, 0, 0, null);
+            var whole_Sheet = new RectMarkupData(eRectType.RECT, sheetRect.center, sheetRect.size, 0, 0, null);
             whole_Sheet.eOpacity = OpacityTypeEnum.Normal; // the sheets always have white background Opacity.Filled makes them black/implicit background
-            whole_Sheet.eStrokeType = LineTypeEnum.Dinamic;
+            whole_Sheet.eStrokeType = LineTypeEnum.Type2;
             whole_Sheet.eStrokeColor = ColorTypeEnum.TransparentWhite;
             // Dividing by the sheet width keeps the frame about 4 units thick in normalized space.
             whole_Sheet.strokeThickness = 4 / sheetSize.x;
@@ -101,8 +101,8 @@ public class SheetJumpTo3D : MarkupShapeDrawer5Base<SingleShapeData>, IGestureHa
     {
         shape.eOpacity = OpacityTypeEnum.Transparent;
         shape.eFillColor = ColorTypeEnum.None;
-        shape.eStrokeType = LineTypeEnum.Solid;
-        shape.eStrokeType = LineTypeEnum.Dinamic;
+        shape.eStrokeType = LineTypeEnum.Type1;
+        shape.eStrokeType = LineTypeEnum.Type2;
         // A thickness of 1 / widthPoints gives about one point per line, so widthPoints 1000 gives
         // 0.001.
         shape.strokeThickness = 1f / widthPoints;
@@ -119,7 +119,7 @@ public class SheetJumpTo3D : MarkupShapeDrawer5Base<SingleShapeData>, IGestureHa
         var size = portUV.size;
         center.y *= sheetRect.height;
         size.y *= sheetRect.height;
-        return new RectMarkupData(eRectType.FreeRect, center, size, 0, 0, null);
+        return new RectMarkupData(eRectType.RECT, center, size, 0, 0, null);
     }
 
     private void Jump(Vector2 mouse)

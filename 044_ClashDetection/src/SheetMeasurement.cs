@@ -396,8 +396,8 @@ public class SheetMeasurement : MonoBehaviour, IGestureHandler2, input2.IToggleC
     {
         shape.eOpacity = markup.OpacityTypeEnum.Opacity_20;
         shape.eFillColor = vim.ColorTypeEnum.COLOR_4;
-        shape.eStrokeType = markup.LineTypeEnum.LINE;
-        shape.eStrokeType = markup.LineTypeEnum.DASH;
+        shape.eStrokeType = markup.LineTypeEnum.Type1;
+        shape.eStrokeType = markup.LineTypeEnum.Type2;
         // Stroke thickness is divided by the page width in points so the outline stays about one
         // point wide in unit-width sheet coordinates; widthPoints must not be zero.
         shape.strokeThickness = 1.0f / widthPoints; 
@@ -1070,7 +1070,7 @@ public class SheetMeasurement : MonoBehaviour, IGestureHandler2, input2.IToggleC
         
         void Refresh()
         {
-            // No sheet means editing is denied; otherwise the MODERATE right decides, and the
+            // No sheet means editing is denied; otherwise the EDIT_VIEWPORTS right decides, and the
             // value updates again whenever permissions change.
             var doc = currentDocGetter?.Invoke() ?? null;
             if (doc == null)
@@ -1079,7 +1079,7 @@ public class SheetMeasurement : MonoBehaviour, IGestureHandler2, input2.IToggleC
                 return;
             }
 
-            Value = SheetsHelper.HasActionRights(doc, SheetsHelper.eSheetActions.MODERATE);
+            Value = SheetsHelper.HasActionRights(doc, SheetsHelper.eSheetActions.EDIT_VIEWPORTS);
         }
     }
 }

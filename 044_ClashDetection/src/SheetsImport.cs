@@ -13,6 +13,8 @@ using com.evvirel.shared.Runtime;
 
 public class SheetsImport : MonoBehaviour
 {
+    public static SheetsImport Instance => Singleton<SheetsImport>.Instance;
+
     public struct SheetData
     {
         public string filePath { get; }

@@ -7,6 +7,8 @@ using vim;
 /// </summary>
 public class IssueInHistory
 {
+    public static IssueInHistory Instance => aux.LSingleton<IssueInHistory>.Instance;
+
     /// <summary>
     /// While true, new comments on the selected issue snap its view back to the current state;
     /// viewing an older comment sets it to false.

@@ -2663,7 +2663,7 @@ public static partial class MarkersHelperShared
         if (setting.single != null)
         {
             mode = 1;
-            modeParam1 = setting.single == SheetCompare.MODE_SINGLE.B ? 1 : 0;
+            modeParam1 = setting.single == SheetCompare.MODE_SINGLE.SECOND_SHEET ? 1 : 0;
             return;
         }
         mode = 0;
@@ -2681,7 +2681,7 @@ public static partial class MarkersHelperShared
 
         if (mode == (int)SheetCompare.SetCompareMode.SINGLE)
         {
-            SheetCompare.MODE_SINGLE single = modeParam1 == 0 ? SheetCompare.MODE_SINGLE.A : SheetCompare.MODE_SINGLE.B;
+            SheetCompare.MODE_SINGLE single = modeParam1 == 0 ? SheetCompare.MODE_SINGLE.FIRST_SHEET : SheetCompare.MODE_SINGLE.SECOND_SHEET;
             return new SheetCompare.ModeSettings(single);
         }
 

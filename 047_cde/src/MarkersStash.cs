@@ -9,6 +9,8 @@ using vim;
 
 public class MarkersStash 
 {
+    public static MarkersStash Instance => aux.LSingleton<MarkersStash>.Instance;
+
     public MarkersStash()
     {
         LoadedProject.OnProjectWillUnloaded += (_,_) => ClearData();

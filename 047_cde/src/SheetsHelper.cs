@@ -17,6 +17,7 @@ using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
 using Color = UnityEngine.Color;
 using Plane = UnityEngine.Plane;
+using Vector4 = UnityEngine.Vector4;
 
 static public class SheetsHelper {
 	static readonly private HashSet<List<Project.Sheet>> sheetListsCounter = new HashSet<List<Project.Sheet>>();
@@ -342,7 +343,7 @@ static public class SheetsHelper {
 	/// <summary>
 	/// Returns date in UTC format for last synced body with CDE.
 	/// </summary>
-	public static DateTime? GetLastBodySynDate_UTC( Project.Sheet sheet ) {
+	public static DateTime? GetLastBodySynDate_UTC( this Project.Sheet sheet ) {
 		var bodyRevs        = sheet?.Revisions( DocumentContentType.Body );
 		// Sorts the returned list in place by creation date, so FindLast picks the newest cloud
 		// body revision.
@@ -435,7 +436,7 @@ static public class SheetsHelper {
 		return rev == null || !IsCloudRevision(rev);
 	}
 
-	public static bool SheetHasOverlays( Project.Sheet sheetDoc ) {
+	public static bool SheetHasOverlays( this Project.Sheet sheetDoc ) {
 		return sheetDoc != null && sheetDoc.GetOverlayViewports().Any();
 	}
 
@@ -1424,7 +1425,7 @@ static public class SheetsHelper {
 		return r;
 	}
 
-	public static Vector3 GetForwardOrCurrentCameraIfPortHorizontal(Project.Sheet sheet, SViewPort port) {
+	public static Vector3 GetForwardOrCurrentCameraIfPortHorizontal(this Project.Sheet sheet, SViewPort port) {
 		Vector3 dir;
 		var isHorizontalViewPort = SheetsHelper.IsHorizontalViewport( sheet, port, out Vector3 vecViewPortNomrlXYZ, 0.1f );
 		if ( !isHorizontalViewPort ) {
@@ -1486,7 +1487,7 @@ static public class SheetsHelper {
     /// <summary>
     /// Determines whether use has right to do action with given sheet document. You can pass null for single 2d files (no sheets in storage).
 	/// </summary>
-    public static bool HasActionRights(Project.Sheet doc, eSheetActions action) {
+    public static bool HasActionRights(this Project.Sheet doc, eSheetActions action) {
 		// Null always gives false, including for EXPORT.
 		if(doc == null)//empty call? multi-select?
 			return false;
@@ -1538,11 +1539,11 @@ static public class SheetsHelper {
 		return GeneralHelper.CreateNN<ProjectRev>( doc.nn.Revision() ).Value;
 	}
 
-	public static bool IsConnectedToCDE(Project.Sheet doc) {
+	public static bool IsConnectedToCDE(this Project.Sheet doc) {
 		return GetCdeLink(doc) != null;
 	}
 
-    public static ICde GetCdeType(Project.Sheet doc)
+    public static ICde GetCdeType(this Project.Sheet doc)
     {
         return CdeHelper.GetCdeType(GetCdeLink(doc));
     }
@@ -1567,7 +1568,7 @@ static public class SheetsHelper {
 
 
 
-    public static bool HasEditRights(Project.Sheet doc) {
+    public static bool HasEditRights(this Project.Sheet doc) {
 		var project = LoadedProject.Instance;
 		return project != null && project.IsEnableEdit( doc );
 	}

@@ -9,6 +9,8 @@ using ralveto;
 /// </summary>
 public class SheetsTagsCollector
 {
+    public static SheetsTagsCollector Instance => aux.LSingleton<SheetsTagsCollector>.Instance;
+
     public IReadOnlyCollection<string> Tags => tags;
     public event Action<IReadOnlyCollection<string>> OnAdded;
     public event Action OnFullRefreshed;

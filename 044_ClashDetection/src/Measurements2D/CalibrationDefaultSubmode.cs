@@ -138,7 +138,7 @@ namespace Measurements2D
                 {
                     foreach (Sheet doc in sheets)
                     {
-                        if (SheetsHelper.HasActionRights(doc, SheetsHelper.eSheetActions.edit))
+                        if (SheetsHelper.HasActionRights(doc, SheetsHelper.eSheetActions.EDIT_VIEWPORTS))
                         {
                             ApplyViewportsToSheet(viewports, doc);
                         }

@@ -164,7 +164,7 @@ namespace Measurements2D
 		{
 			ChooseSheetsSheetPresenter presenter = new ChooseSheetsSheetPresenter(sheet.GetFullName(), isFolder: false, sheet, view.SheetElementPrefab);
 
-			presenter.SetIsLocked(SheetsHelper.HasActionRights(sheet, SheetsHelper.eSheetActions.EditSheetProperties) == false);
+			presenter.SetIsLocked(SheetsHelper.HasActionRights(sheet, SheetsHelper.eSheetActions.EDIT_VIEWPORTS) == false);
 			presenter.OnClick += () => OnDocumentClickHandler(presenter);
 			presenter.OnToggle += () => OnPresenterToggleClickHandler(presenter);
 

@@ -19,6 +19,7 @@ using vim;
 using Debug = UnityEngine.Debug;
 using Object = UnityEngine.Object;
 using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 namespace QR
 {
@@ -615,7 +616,7 @@ namespace QR
 				// The header text is narrowed by rightTextPadding, for example to leave room for a
 				// stamp, but the divider below it always spans the full width.
 				BuildA4HeaderText(text, pdfSpace, markups, 495.27557f - rightTextPadding, ref currentY);
-				BuildA4Divider(pdfSpace, markups, 2, 495.27557f, LineTypeEnum.dashed, OpacityTypeEnum.full, ref currentY);
+				BuildA4Divider(pdfSpace, markups, 2, 495.27557f, LineTypeEnum.Type2, OpacityTypeEnum.full, ref currentY);
 				currentY += LargeSpacing;
 			}
 			
@@ -654,7 +655,7 @@ namespace QR
 				// The header box is capped at 76 points high. Longer titles wrap at any character
 				// and are trimmed.
 				Rect headerTextRect = new Rect(positionPoints, new Vector2(widthPoints, 76));
-				IReadOnlyList<VectorDocumentProcessor.MarkupData> headerMarkups = CreateText(text, fontSizePoints, TextStyleEnum.bold, headerTextRect, pdfSpace, out var extents, wrapMode: textWrapMode, trimMode: textTrimMode);
+				IReadOnlyList<VectorDocumentProcessor.MarkupData> headerMarkups = CreateText(text, fontSizePoints, TextStyleEnum.CondensedBold, headerTextRect, pdfSpace, out var extents, wrapMode: textWrapMode, trimMode: textTrimMode);
 				markups.AddRange(headerMarkups);
 
 				// Advances by the measured text height, not the box height, so short titles leave
@@ -681,11 +682,11 @@ namespace QR
 				// margin under the name.
 				string nameWithWhitespaces = name + " ";
 				
-				float charWidthPoints = EstimateTextWidth(' '.ToString(), pdfSpace, fontSizePoints, TextStyleEnum.regular);
-				float nameWidthPoints = EstimateTextWidth(nameWithWhitespaces, pdfSpace, fontSizePoints, TextStyleEnum.regular);
+				float charWidthPoints = EstimateTextWidth(' '.ToString(), pdfSpace, fontSizePoints, TextStyleEnum.Regular);
+				float nameWidthPoints = EstimateTextWidth(nameWithWhitespaces, pdfSpace, fontSizePoints, TextStyleEnum.Regular);
 				
 				const float nameRectHeightPoints = 0;
-				IReadOnlyList<VectorDocumentProcessor.MarkupData> nameMarkups = CreateText(nameWithWhitespaces, fontSizePoints, TextStyleEnum.regular,
+				IReadOnlyList<VectorDocumentProcessor.MarkupData> nameMarkups = CreateText(nameWithWhitespaces, fontSizePoints, TextStyleEnum.Regular,
 					new Rect(new Vector2(TextLinesGapBlockWidthSticker, currentY), new Vector2(nameWidthPoints, nameRectHeightPoints)), pdfSpace, out _, wrapMode: VectorDocumentProcessor.TextWrapMode.NoWrap, trimMode: VectorDocumentProcessor.TextTrimMode.NoTrim);
 				markups.AddRange(nameMarkups);
 				
@@ -695,7 +696,7 @@ namespace QR
 				string textWithPadding = new string(' ', whitespaceCount) + text;
 
 				const float textRectHeightPoints = 60;
-				IReadOnlyList<VectorDocumentProcessor.MarkupData> messageMarkups = CreateText(textWithPadding, fontSizePoints, TextStyleEnum.bold,
+				IReadOnlyList<VectorDocumentProcessor.MarkupData> messageMarkups = CreateText(textWithPadding, fontSizePoints, TextStyleEnum.CondensedBold,
 					new Rect(new Vector2(TextLinesGapBlockWidthSticker, currentY), new Vector2(widthPoints, textRectHeightPoints)), pdfSpace, out var extents, wrapMode: VectorDocumentProcessor.TextWrapMode.AnySymbol, trimMode: VectorDocumentProcessor.TextTrimMode.Trim);
 				markups.AddRange(messageMarkups);
 				
@@ -708,7 +709,7 @@ namespace QR
 			{
 				// Zero height, no line and no opacity: in effect this is only vertical spacing, 0
 				// plus 12 points.
-				BuildA4Divider(pdfSpace, markups, 0, width, LineTypeEnum.none, OpacityTypeEnum.null0, ref currentY);
+				BuildA4Divider(pdfSpace, markups, 0, width, LineTypeEnum.None, OpacityTypeEnum.null0, ref currentY);
 				currentY += SmallSpacing;
 			}
 			
@@ -730,7 +731,7 @@ namespace QR
 			
 			protected static Vector2 CreateStickerText(string headerText, PdfSpace pdfSpace, List<VectorDocumentProcessor.MarkupData> markups, Rect textRect)
 			{
-				IReadOnlyList<VectorDocumentProcessor.MarkupData> printerCodeMarkup = CreateText(headerText, FontSizeHeaderSticker, TextStyleEnum.bold, textRect, pdfSpace, out var sizeSticker, TextAlignmentEnum.center, VectorDocumentProcessor.TextWrapMode.NoWrap, VectorDocumentProcessor.TextTrimMode.Trim);
+				IReadOnlyList<VectorDocumentProcessor.MarkupData> printerCodeMarkup = CreateText(headerText, FontSizeHeaderSticker, TextStyleEnum.CondensedBold, textRect, pdfSpace, out var sizeSticker, TextAlignmentEnum.center, VectorDocumentProcessor.TextWrapMode.NoWrap, VectorDocumentProcessor.TextTrimMode.Trim);
 				markups.AddRange(printerCodeMarkup);
 				// Returns the measured size of the text drawn, which callers use to place what
 				// follows.
@@ -741,7 +742,7 @@ namespace QR
 			{
 				// Measured in regular style although sticker text is drawn bold, so real widths
 				// can differ from this estimate.
-				return EstimateTextWidth(text, pdfSpace, FontSizeHeaderSticker, TextStyleEnum.regular);
+				return EstimateTextWidth(text, pdfSpace, FontSizeHeaderSticker, TextStyleEnum.Regular);
 			}
 			
 			protected static void BuildStickerLocations(PdfSpace pdfSpace, List<VectorDocumentProcessor.MarkupData> markups, float currentY, (string text, float widthPoints) level, (string text, float widthPoints) grid, (string text, float widthPoints) room, out bool fitsInOneLine)
@@ -803,7 +804,7 @@ namespace QR
 						float dividerStartX = currentX + actualTextLocationSize + TextLinesGapBlockWidthSticker / 2;
 						float dividerStartY = startPosPoints.y + 7;
 						Rect dividerRect = new Rect(new Vector2(dividerStartX, dividerStartY), new Vector2(TextLinesDividerWidthSticker, TextLinesDividerHeightSticker));
-						markups.AddRange(CreateDivider(dividerRect, pdfSpace, LineTypeEnum.dashed, OpacityTypeEnum.full));
+						markups.AddRange(CreateDivider(dividerRect, pdfSpace, LineTypeEnum.Type2, OpacityTypeEnum.full));
 						actualTextLocationSize += TextLinesGapBlockWidthSticker;
 					}
 					
@@ -883,7 +884,7 @@ namespace QR
 		{
 			return style switch
 			{
-				TextStyleEnum.regular => VectorDocumentProcessor.TextStyle.Regular,
+				TextStyleEnum.Regular => VectorDocumentProcessor.TextStyle.Regular,
 				_ => VectorDocumentProcessor.TextStyle.Bold
 			};
 		}

@@ -103,7 +103,7 @@ namespace QR
 		{
 			Vector2 qrBitCenterUnits = pdfSpace.TransformToMarkupsCoordinateUnits(qrBitRect.center);
 			Vector2 qrBitSizeUnits = pdfSpace.ToUnits(qrBitRect.size);
-			RectMarkupData singleQrBitShape = new RectMarkupData(eRectType.Square, qrBitCenterUnits, qrBitSizeUnits)
+			RectMarkupData singleQrBitShape = new RectMarkupData(eRectType.RECT, qrBitCenterUnits, qrBitSizeUnits)
 			{
 				eFillColor = ColorTypeEnum.Black,
 				eOpacity = OpacityTypeEnum.Opacity100,
@@ -167,7 +167,7 @@ namespace QR
 		{
 			Vector2 positionUnits = pdfCoords.TransformToMarkupsCoordinateUnits(rectPoints.center);
 			Vector2 sizeUnits = pdfCoords.ToUnits(rectPoints.size);
-			RectMarkupData divider = new RectMarkupData(eRectType.Square, positionUnits, sizeUnits)
+			RectMarkupData divider = new RectMarkupData(eRectType.RECT, positionUnits, sizeUnits)
 			{
 				eOpacity = opacityTypeEnum,
 				eFillColor = ColorTypeEnum.Black,
@@ -198,7 +198,7 @@ namespace QR
 		[Conditional("DEBUG")]
 		private static void DrawDebugDotUnits(List<VectorDocumentProcessor.MarkupData> markups, Vector2 position, Vector2 size, ColorTypeEnum color)
 		{
-			markups.AddRange(new RectMarkupData(eRectType.Square, position, size)
+			markups.AddRange(new RectMarkupData(eRectType.RECT, position, size)
 			{
 				eFillColor = color,
 				eOpacity = OpacityTypeEnum.Opacity100,

@@ -24,7 +24,7 @@ namespace SheetExport
 		public void Export(Sheet sheetDocument, ExportToPdfOptions options)
 		{
 			// A single sheet always goes to one file, whatever format the caller set.
-			options.pdfFormat = ExportToPdfOptions.PDFFormat.pdf;
+			options.pdfFormat = ExportToPdfOptions.PDFFormat.MULTIPLE_PAGE;
 
 			Export(new List<Sheet>() { sheetDocument }, options);
 		}
@@ -35,7 +35,7 @@ namespace SheetExport
 			if (sheetDocuments.Count == 0)
 				return;
 
-			if (options.pdfFormat == ExportToPdfOptions.PDFFormat.pdf)
+			if (options.pdfFormat == ExportToPdfOptions.PDFFormat.MULTIPLE_PAGE)
 			{
 				string tempName = string.Empty;
 				// A suggested name is offered only for one sheet; with several the dialog starts
@@ -83,12 +83,12 @@ namespace SheetExport
 			IssueFilteringCore filteringCore = null;
 			switch (options.issuesIncluded)
 			{
-				case ExportToPdfOptions.IssuesIncluded.FromPreset:
+				case ExportToPdfOptions.IssuesIncluded.BY_PRESET:
 					if (options.issuesPresetCore != null)
 						filteringCore = CreateCoreByPreset(options.issuesPresetCore);
 					break;
 
-				case ExportToPdfOptions.IssuesIncluded.CurrentPresetWYSIWYG:
+				case ExportToPdfOptions.IssuesIncluded.CURRENT:
 					// A clone is used so SetCurrentSheet during export does not change the live
 					// filter.
 					filteringCore = LSingleton<IssueFilteringHost>.Instance.GetFilteringCoreClone();
@@ -263,11 +263,11 @@ namespace SheetExport
 		{
 			switch (options.issuesIncluded)
 			{
-				case ExportToPdfOptions.IssuesIncluded.FromPreset:
+				case ExportToPdfOptions.IssuesIncluded.BY_PRESET:
 					AddIssuesCreatedOnSheetWithFilter(item, options.issuesFormat, sheetDoc, filteringCore, options.issuePinSize);
 					break;
 
-				case ExportToPdfOptions.IssuesIncluded.CurrentPresetWYSIWYG:
+				case ExportToPdfOptions.IssuesIncluded.CURRENT:
 					AddIssuesCreatedOnSheetWithFilter(item, options.issuesFormat, sheetDoc, filteringCore, options.issuePinSize);
 					break;
 			}
@@ -285,7 +285,7 @@ namespace SheetExport
 
 			// Set before matching so the filter judges markers against this sheet.
 			filteringCore.SetCurrentSheet(sheetDoc);
-			if (issuesFormat == ExportToPdfOptions.IssuesFormat.MarkupsAndPinsOnSheet)
+			if (issuesFormat == ExportToPdfOptions.IssuesFormat.MARKUPS)
 			{
 				foreach (var createData in Singleton<Markers2>.Instance.GetSheetMarkers(sheetDoc))
 				{
@@ -296,7 +296,7 @@ namespace SheetExport
 					item.markups.Add(new PrintMarkupsPack(createData.marker.data, createData.pos, issuePinSize));
 				}
 			}
-			else if (issuesFormat == ExportToPdfOptions.IssuesFormat.AsPins)
+			else if (issuesFormat == ExportToPdfOptions.IssuesFormat.PINS)
 			{
 				foreach (var createData in Singleton<Markers2>.Instance.GetSheetMarkers(sheetDoc))
 				{

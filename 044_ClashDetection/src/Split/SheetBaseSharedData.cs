@@ -60,7 +60,7 @@ namespace Split
             // These defaults must be set before SetCompareSettings, which reads and overwrites
             // them; the first settings are colour mode with onion skin.
             LastCompareColors = SheetCompare.Colors.OnionSkin;
-            LastCompareFirst = SheetCompare.MODE_SINGLE.First;
+            LastCompareFirst = SheetCompare.MODE_SINGLE.FIRST_SHEET;
             // Runs before compareOffsetPoints is created, so SetCompareSettings must not touch the
             // offset property.
             SetCompareSettings(new SheetCompare.ModeSettings(LastCompareColors));
@@ -125,7 +125,7 @@ namespace Split
         public void Compare_SwitchSingle()
         {
             // Flips First to Second and back; any value other than First becomes First.
-            var newValue = (LastCompareFirst == SheetCompare.MODE_SINGLE.First) ? SheetCompare.MODE_SINGLE.Second : SheetCompare.MODE_SINGLE.First;
+            var newValue = (LastCompareFirst == SheetCompare.MODE_SINGLE.FIRST_SHEET) ? SheetCompare.MODE_SINGLE.SECOND_SHEET : SheetCompare.MODE_SINGLE.FIRST_SHEET;
             
             SetCompareSettings(new SheetCompare.ModeSettings(newValue));
         }
@@ -133,13 +133,13 @@ namespace Split
         {
             // Picks the single sheet that matches the colour scheme last used, so leaving colour
             // mode keeps the same sheet emphasised.
-            var newValue = SheetCompare.Helper.IsFirstMoreOrEqual(LastCompareColors) ? SheetCompare.MODE_SINGLE.First : SheetCompare.MODE_SINGLE.Second;
+            var newValue = SheetCompare.Helper.IsFirstMoreOrEqual(LastCompareColors) ? SheetCompare.MODE_SINGLE.FIRST_SHEET : SheetCompare.MODE_SINGLE.SECOND_SHEET;
             SetCompareSettings(new SheetCompare.ModeSettings(newValue));
         }
         public void Compare_SetColorsMode()
         {
             // Reverse of Compare_SetSingleMode: First maps to SplitOnionSkin, Second to Split.
-            var newValue = LastCompareFirst == SheetCompare.MODE_SINGLE.First ? SheetCompare.Colors.SplitOnionSkin : SheetCompare.Colors.Split;
+            var newValue = LastCompareFirst == SheetCompare.MODE_SINGLE.FIRST_SHEET ? SheetCompare.Colors.SplitOnionSkin : SheetCompare.Colors.Split;
             SetCompareSettings(new SheetCompare.ModeSettings(newValue));
         }
         /// <summary>
@@ -155,7 +155,7 @@ namespace Split
             }
             else
             {
-                SetCompareSettings(new SheetCompare.ModeSettings(SheetCompare.MODE_SINGLE.First));
+                SetCompareSettings(new SheetCompare.ModeSettings(SheetCompare.MODE_SINGLE.FIRST_SHEET));
             }
         }
         /// <summary>
@@ -171,7 +171,7 @@ namespace Split
             }
             else
             {
-                SetCompareSettings(new SheetCompare.ModeSettings(SheetCompare.MODE_SINGLE.Second));
+                SetCompareSettings(new SheetCompare.ModeSettings(SheetCompare.MODE_SINGLE.SECOND_SHEET));
             }
         }
     }

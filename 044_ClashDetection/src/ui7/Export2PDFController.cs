@@ -70,7 +70,7 @@ public class Export2PDFController : HotkeyBlockerBase, IGestureHandlerProvider
 
 		// The revision option is shown for single-sheet export, or when each sheet goes to its own
 		// PDF.
-		includeSheetRevisionArea.SetActive(!allowMultipleChoice || currentOptions.pdfFormat == ExportToPdfOptions.PDFFormat.EachSheetOnSeparatePDF);
+		includeSheetRevisionArea.SetActive(!allowMultipleChoice || currentOptions.pdfFormat == ExportToPdfOptions.PDFFormat.MULTIPLE_PDFS);
 		var pinSize = SetIssuePinSize(settings.exportToPdfIssuePinSize);
 
 		inputField7.SetValue(pinSize.ToString());
@@ -117,32 +117,32 @@ public class Export2PDFController : HotkeyBlockerBase, IGestureHandlerProvider
 
 	private void OnNoneStateChanged(bool value)
 	{
-		if (value) SetIssuesIncludeState(ExportToPdfOptions.IssuesIncluded.None);
+		if (value) SetIssuesIncludeState(ExportToPdfOptions.IssuesIncluded.NONE);
 	}
 
 	private void OnCurrentFilterIssuesStateChanged(bool value)
 	{
-		if (value) SetIssuesIncludeState(ExportToPdfOptions.IssuesIncluded.CurrentFilter);
+		if (value) SetIssuesIncludeState(ExportToPdfOptions.IssuesIncluded.CURRENT);
 	}
 
 	private void OnSelectedPresetIssuesStateChanged(bool value)
 	{
-		if (value) SetIssuesIncludeState(ExportToPdfOptions.IssuesIncluded.SelectedPreset);
+		if (value) SetIssuesIncludeState(ExportToPdfOptions.IssuesIncluded.BY_PRESET);
 	}
 
 	private void OnPrintIssuesAsMarkupsStateChanged(bool value)
 	{
-		if (value) SetIssuesFormat(ExportToPdfOptions.IssuesFormat.Markups);
+		if (value) SetIssuesFormat(ExportToPdfOptions.IssuesFormat.MARKUPS);
 	}
 
 	private void OnPrintIssuesAsPinsStateChanged(bool value)
 	{
-		if (value) SetIssuesFormat(ExportToPdfOptions.IssuesFormat.Pins);
+		if (value) SetIssuesFormat(ExportToPdfOptions.IssuesFormat.PINS);
 	}
 
 	private void OnSinglePDFMultipleSheetsStateChanged(bool value)
 	{
-		if (value) SetPDFFormat(ExportToPdfOptions.PDFFormat.SinglePDFMultipleSheets);
+		if (value) SetPDFFormat(ExportToPdfOptions.PDFFormat.MULTIPLE_PAGE);
 
 		// Runs on both check and uncheck, so the revision area hides when one combined PDF is
 		// chosen and shows again when that choice is left.
@@ -151,7 +151,7 @@ public class Export2PDFController : HotkeyBlockerBase, IGestureHandlerProvider
 
 	private void OnEachSheetOnSeparatePDFSStateChanged(bool value)
 	{
-		if (value) SetPDFFormat(ExportToPdfOptions.PDFFormat.EachSheetOnSeparatePDF);
+		if (value) SetPDFFormat(ExportToPdfOptions.PDFFormat.MULTIPLE_PDFS);
 	}
 
 	private void OnIncludeSheetRevisionStateChanged(bool value)
@@ -183,11 +183,11 @@ public class Export2PDFController : HotkeyBlockerBase, IGestureHandlerProvider
 	{
 		currentOptions.issuesIncluded = state;
 		settings.exportToPdfIssuesState = state;
-		presetsDropdownArea.SetActive(state == ExportToPdfOptions.IssuesIncluded.SelectedPreset);
+		presetsDropdownArea.SetActive(state == ExportToPdfOptions.IssuesIncluded.BY_PRESET);
 
-		noneRadioButton.SetIsChecked(state == ExportToPdfOptions.IssuesIncluded.None, true);
-		currentFilerRadioButton.SetIsChecked(state == ExportToPdfOptions.IssuesIncluded.CurrentFilter, true);
-		presetsRadioButton.SetIsChecked(state == ExportToPdfOptions.IssuesIncluded.SelectedPreset, true);
+		noneRadioButton.SetIsChecked(state == ExportToPdfOptions.IssuesIncluded.NONE, true);
+		currentFilerRadioButton.SetIsChecked(state == ExportToPdfOptions.IssuesIncluded.CURRENT, true);
+		presetsRadioButton.SetIsChecked(state == ExportToPdfOptions.IssuesIncluded.BY_PRESET, true);
 
 		RefreshIssuesFormatContainer();
 	}
@@ -196,7 +196,7 @@ public class Export2PDFController : HotkeyBlockerBase, IGestureHandlerProvider
 	{
 		// A format only matters when some issues are exported, so the format group is disabled for
 		// None.
-		bool shouldShowIssuesFormat = currentOptions.issuesIncluded != ExportToPdfOptions.IssuesIncluded.None;
+		bool shouldShowIssuesFormat = currentOptions.issuesIncluded != ExportToPdfOptions.IssuesIncluded.NONE;
 		printIssuesAsGroup.SetInteractable(shouldShowIssuesFormat);
 	}
 
@@ -204,10 +204,10 @@ public class Export2PDFController : HotkeyBlockerBase, IGestureHandlerProvider
 	{
 		currentOptions.issuesFormat = state;
 		settings.exportToPdfIssuesFormat = state;
-		pinSizeInputArea.SetActive(state == ExportToPdfOptions.IssuesFormat.Pins);
+		pinSizeInputArea.SetActive(state == ExportToPdfOptions.IssuesFormat.PINS);
 
-		markupsRadioButton.SetIsChecked(state == ExportToPdfOptions.IssuesFormat.Markups, true);
-		pinsRadioButton.SetIsChecked(state == ExportToPdfOptions.IssuesFormat.Pins, true);
+		markupsRadioButton.SetIsChecked(state == ExportToPdfOptions.IssuesFormat.MARKUPS, true);
+		pinsRadioButton.SetIsChecked(state == ExportToPdfOptions.IssuesFormat.PINS, true);
 	}
 
 	private void InitializeDropdown(List<PresetCore> elements, int defaultElementIndex)
@@ -236,8 +236,8 @@ public class Export2PDFController : HotkeyBlockerBase, IGestureHandlerProvider
 		currentOptions.pdfFormat = format;
 		settings.exportToPdfFormat = format;
 
-		multiplePdfsRadioButton.SetIsChecked(format == ExportToPdfOptions.PDFFormat.EachSheetOnSeparatePDF, true);
-		multiplePagesRadioButton.SetIsChecked(format == ExportToPdfOptions.PDFFormat.SinglePDFMultipleSheets, true);
+		multiplePdfsRadioButton.SetIsChecked(format == ExportToPdfOptions.PDFFormat.MULTIPLE_PDFS, true);
+		multiplePagesRadioButton.SetIsChecked(format == ExportToPdfOptions.PDFFormat.MULTIPLE_PAGE, true);
 	}
 
 	private void OnPinSizeChanged(string inputFieldValue)

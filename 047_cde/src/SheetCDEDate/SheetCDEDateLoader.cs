@@ -17,6 +17,8 @@ namespace SheetCDEDate
     /// </summary>
     public class Loader
     {
+        public static Loader Instance => LSingleton<Loader>.Instance;
+
         private enum LoaderStatus
         {
             IS_LOADING,

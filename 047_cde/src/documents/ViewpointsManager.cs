@@ -12,6 +12,7 @@ using vim;
 using static SceneBuilder;
 using Plane = UnityEngine.Plane;
 using Vector3 = UnityEngine.Vector3;
+using Debug = UnityEngine.Debug;
 
 namespace documents
 {

@@ -7,6 +7,7 @@ using static UnityEngine.EventSystems.PointerEventData;
 using static global::SheetsHelper;
 using vim;
 using Vector2 = UnityEngine.Vector2;
+using Color = UnityEngine.Color;
 
 namespace markup
 {

@@ -356,7 +356,7 @@ namespace markup
             var st = eStrokeType;
             // Invisible strokes keep their thickness but get a fully transparent colour and type
             // 0.
-            if (st == LineTypeEnum.Invisible)
+            if (st == LineTypeEnum.None)
             {
                 Color transparentColor = new Color(0.0f, 0.0f, 0.0f, 0.0f);
                 data.strokeColor = transparentColor.ToIntBGRA();

@@ -14,6 +14,8 @@ namespace services
     /// </summary>
     public class MissingStampTracker
     {
+        public static MissingStampTracker Instance => LSingleton<MissingStampTracker>.Instance;
+
         public event Action OnUpdated;
 
         public HashSet<string> Abbrs { get; private set; }
@@ -116,6 +118,8 @@ namespace services
     /// </summary>
     public class CompaniesTracker
     {
+        public static CompaniesTracker Instance => LSingleton<CompaniesTracker>.Instance;
+
         public event Action OnCompaniesChanged;
         public HashSet<string> Companies { get; private set; }
 
@@ -196,6 +200,8 @@ namespace services
     /// </summary>
     public class DepartmentsTracker
     {
+        public static DepartmentsTracker Instance => LSingleton<DepartmentsTracker>.Instance;
+
         public event Action OnDepartmentsChanged;
         public HashSet<string> Departments { get; private set; }
 
@@ -347,6 +353,8 @@ namespace services
     /// </summary>
     public class MissingAssigneeTracker
     {
+        public static MissingAssigneeTracker Instance => LSingleton<MissingAssigneeTracker>.Instance;
+
         public event Action OnCollectionChanged;
 
         public HashSet<string> Emails { get; }

@@ -18,6 +18,8 @@ using KeyCode = UnityEngine.KeyCode;
 using Page = global::Page;
 using SheetStatSource = SheetStatistics.SheetStatSource;
 using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
+using Plane = UnityEngine.Plane;
 
 namespace Split.SheetViewer
 {

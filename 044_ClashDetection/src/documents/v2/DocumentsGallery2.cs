@@ -23,6 +23,7 @@ using application.logic;
 using Localization;
 using project.settings;
 using static ralveto.Utils;
+using Debug = UnityEngine.Debug;
 
 
 namespace documents.v2
@@ -1340,9 +1341,9 @@ namespace documents.v2
             info.HasRightsToRenameAllSelectedSheets = tablePresenter.SelectedCount > 0;
 
             var checker = new ListChecker<ralveto.Project.Sheet>(tablePresenter.GetSelectedSheets().ToList())
-                .FindFirst(sheet => !sheet.HasActionRights(SheetsHelper.eSheetActions.RenameFile), _ => info.HasRightsToRenameAllSelectedSheets = false)
+                .FindFirst(sheet => !sheet.HasActionRights(SheetsHelper.eSheetActions.RENAME), _ => info.HasRightsToRenameAllSelectedSheets = false)
                 .FindFirst(
-                    sheet => !sheet.HasActionRights(SheetsHelper.eSheetActions.DeleteFile),
+                    sheet => !sheet.HasActionRights(SheetsHelper.eSheetActions.DELETE),
                     _ => info.HasRightsToDeleteAllSelectedNodes = false
                 );
             if (hasCdeSheets.Value)
@@ -1350,7 +1351,7 @@ namespace documents.v2
                 info.CanRefreshCDEDate = tablePresenter.SelectedCount == 0;
                 checker
                     .FindFirst(SheetsHelper.IsConnectedToCDE, _ => info.CanRefreshCDEDate = true)
-                    .FindFirst(sheet => sheet.HasActionRights(SheetsHelper.eSheetActions.SheetDetachFromCDE), _ => info.HasRightsToDetachAnySheetFromDoc = true);
+                    .FindFirst(sheet => sheet.HasActionRights(SheetsHelper.eSheetActions.DETACH_FROM_CDE), _ => info.HasRightsToDetachAnySheetFromDoc = true);
             }
             checker.StartCheck();
 

@@ -220,7 +220,7 @@ namespace documents.v2
 						{
 							FilterModeEnum.All => StatisticController.UseFilterCondition.all,
 							FilterModeEnum.Any => StatisticController.UseFilterCondition.any,
-							FilterModeEnum.ExcludeSelected => StatisticController.UseFilterCondition.none_of,
+							FilterModeEnum.NoneOf => StatisticController.UseFilterCondition.none_of,
 							_ => StatisticController.UseFilterCondition.none
 						};
 					}
@@ -301,7 +301,7 @@ namespace documents.v2
 
 				// The negated title appears only while exclude mode is active. An inactive filter
 				// in exclude mode keeps its normal name.
-				if (filterMode == FilterModeEnum.ExcludeSelected && Model.IsActive)
+				if (filterMode == FilterModeEnum.NoneOf && Model.IsActive)
 				{
 					return GetNoneOfModeTitle();
 				}

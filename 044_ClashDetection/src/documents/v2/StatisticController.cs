@@ -559,11 +559,11 @@ namespace documents.v2
 				{
 					switch (value)
 					{
-						case ExportToPdfOptions.IssuesIncluded.None:
+						case ExportToPdfOptions.IssuesIncluded.NONE:
 							return ExportIncludeIssues.None;
-						case ExportToPdfOptions.IssuesIncluded.CurrentVersions:
+						case ExportToPdfOptions.IssuesIncluded.CURRENT:
 							return ExportIncludeIssues.Currently;
-						case ExportToPdfOptions.IssuesIncluded.PresetsFromFolders:
+						case ExportToPdfOptions.IssuesIncluded.BY_PRESET:
 							return ExportIncludeIssues.Preset;
 					}
 
@@ -575,7 +575,7 @@ namespace documents.v2
 			}
 
 			/// <summary>
-			/// Text maps to Markups. No dialog value maps to None, so None appears only when this
+			/// MARKUPS maps to Markups. No dialog value maps to None, so None appears only when this
 			/// setter is not called or the value is unmapped.
 			/// </summary>
 			public void SetPrintIssues(ExportToPdfOptions.IssuesFormat value)
@@ -584,9 +584,9 @@ namespace documents.v2
 				{
 					switch (value)
 					{
-						case ExportToPdfOptions.IssuesFormat.Text:
+						case ExportToPdfOptions.IssuesFormat.MARKUPS:
 							return ExportPrintIssue.Markups;
-						case ExportToPdfOptions.IssuesFormat.Pins:
+						case ExportToPdfOptions.IssuesFormat.PINS:
 							return ExportPrintIssue.Pins;
 					}
 

@@ -118,7 +118,7 @@ public class IssueFilterPresetView : BaseView5, IIssueFilterPresetView
     // The passive label is used only for the default viewpoint preset while in rename, remove or
     // update modes.
     var useLabel = model.CurrentState == IssueFilterPresetPresenter.State.NORMAL || model.CurrentState == IssueFilterPresetPresenter.State.REORDER ||
-                    model.type != issue.PresetCore.pType.VIEWPOINT_DEFAULT;
+                    model.type != issue.PresetCore.pType.HARDCODED;
     passiveLabelElem.gameObject.SetActive(!useLabel);
     labelElem.gameObject.SetActive(useLabel);
 
@@ -132,7 +132,7 @@ public class IssueFilterPresetView : BaseView5, IIssueFilterPresetView
   {
     // Only extern presets show the share icon. It takes the right slot in normal and reorder modes
     // and the left slot in remove modes, where the select toggle is also present.
-    var isShareStuffVisible = model.type == issue.PresetCore.pType.EXTERN &&
+    var isShareStuffVisible = model.type == issue.PresetCore.pType.SHARED &&
                               (model.CurrentState == IssueFilterPresetPresenter.State.REMOVE_MODE ||
                               model.CurrentState == IssueFilterPresetPresenter.State.REMOVE_SHARED_MODE ||
                               model.CurrentState == IssueFilterPresetPresenter.State.NORMAL ||
@@ -148,8 +148,8 @@ public class IssueFilterPresetView : BaseView5, IIssueFilterPresetView
     // In remove mode the select toggle appears only if this preset may be removed. The default
     // viewpoint preset never gets the toggle in remove-shared or update mode.
     var isVisible = (model.CurrentState == IssueFilterPresetPresenter.State.REMOVE_MODE && IssueFilterPresetPresenter.CanRemovePreset(model, model.hasRightsToDeleteShared))
-                    || (model.CurrentState == IssueFilterPresetPresenter.State.REMOVE_SHARED_MODE && model.type != issue.PresetCore.pType.VIEWPOINT_DEFAULT)
-                    || (model.CurrentState == IssueFilterPresetPresenter.State.UPDATE_MODE && model.type != issue.PresetCore.pType.VIEWPOINT_DEFAULT);
+                    || (model.CurrentState == IssueFilterPresetPresenter.State.REMOVE_SHARED_MODE && model.type != issue.PresetCore.pType.HARDCODED)
+                    || (model.CurrentState == IssueFilterPresetPresenter.State.UPDATE_MODE && model.type != issue.PresetCore.pType.HARDCODED);
 
     toggleSelect.gameObject.SetActive(isVisible);
     if (isVisible)

@@ -427,7 +427,7 @@ namespace issue.filter
             var core = presetModel.core;
             // A preset can be removed by a user with rights, or by anyone when it is of session
             // type.
-            bool mayBeRemoved = this.core.hasRights || core.type == PresetCore.pType.session;
+            bool mayBeRemoved = this.core.hasRights || core.type == PresetCore.pType.PERSONAL;
 
             Singleton<BrokenPresetMessage>.Instance.Show(presetModel.core, () => HandleUserWantsToRemoveMissings(core), HandleCancel, mayBeRemoved);
         }
@@ -468,7 +468,7 @@ namespace issue.filter
             {
                 ChangeCurrentState(State.EXPORT);
                 modeLabel.text = UserText.Export;
-                presets.ForEach(p => p.EnterExportState(p.type != PresetCore.pType.user));
+                presets.ForEach(p => p.EnterExportState(p.type != PresetCore.pType.HARDCODED));
             }
         }
 
@@ -501,7 +501,7 @@ namespace issue.filter
             {
                 // Selection is captured before ResumeNormalMode runs, because leaving the mode may
                 // clear the toggled flags. Presets of type user never reach any handler.
-                var selectedPresets = presets.FindAll(p => p.IsToggled && p.type != PresetCore.pType.user);
+                var selectedPresets = presets.FindAll(p => p.IsToggled && p.type != PresetCore.pType.HARDCODED);
                 var oldState = CurrentState;
                 ChangeCurrentState(State.NORMAL);
                 presets.ForEach(p => p.ResumeNormalMode());
@@ -551,7 +551,7 @@ namespace issue.filter
             foreach (var p in presets)
             {
                 var doShare = mpresets.Contains(p);
-                if (doShare != (p.type == PresetCore.pType.site))
+                if (doShare != (p.type == PresetCore.pType.SHARED))
                 {
                     // changed it's status
                     var mpreset = vim.Marker.api.FilterPresets.GetLoaded(p.GUID);
@@ -707,7 +707,7 @@ namespace issue.filter
 
             // Conflicts are checked only against session-type presets, by exact, case-sensitive
             // name.
-            var loadedPresets = core.GetPresetsListLink().FindAll(p => p.type == PresetCore.pType.session);
+            var loadedPresets = core.GetPresetsListLink().FindAll(p => p.type == PresetCore.pType.PERSONAL);
             int sameCnt = 0;
 
             var conflicts = new List<PresetsImportConflictsMessageBox.IConflict>();

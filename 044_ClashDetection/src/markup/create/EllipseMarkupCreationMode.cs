@@ -14,7 +14,7 @@ namespace markup.create
 
         protected override MPRect Constuctor()
         {
-            return MPRect.CreateDummy(eRectType.Ellipse, context.GetAuxData());
+            return MPRect.CreateDummy(eRectType.ELLIPSE, context.GetAuxData());
         }
 
         public override bool OverrideEllipseModeClicked() => true;

@@ -11,7 +11,7 @@ namespace markup.create
 
         protected override MPRect Constuctor()
         {
-            return MPRect.CreateDummy(eRectType.Solid, this.context.GetAuxData());
+            return MPRect.CreateDummy(eRectType.RECT, this.context.GetAuxData());
         }
 
         /// <summary>

@@ -7,7 +7,7 @@ namespace markup.create {
         public TextMarkupCreationMode(IContext context) : base(context, context.toolbar.text, true) { }
 
         protected override MPRect Constuctor() {
-            return MPRect.CreateDummy(eRectType.Text, context.GetAuxData());
+            return MPRect.CreateDummy(eRectType.TEXT, context.GetAuxData());
         }
         /// <summary>
         /// Returning true swallows a second click on the text tool while this mode is active.

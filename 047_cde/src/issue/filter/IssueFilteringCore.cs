@@ -360,27 +360,27 @@ namespace issue.filter
                 listFilters.Add(IssueFilterRuleType.ByStampColor, stampColorFilter);
             }
 
-            clashDisciplineFilter = CreatePropertyFilter(Marker.PropEnum.ClashDiscipline, IssueFilterRuleType.ByDiscipline);
+            clashDisciplineFilter = CreatePropertyFilter(Marker.PropEnum.Discipline, IssueFilterRuleType.ByDiscipline);
 
-            clashCategoryFilter = CreatePropertyFilter(Marker.PropEnum.ClashCategory, IssueFilterRuleType.ByCategory);
+            clashCategoryFilter = CreatePropertyFilter(Marker.PropEnum.Category, IssueFilterRuleType.ByCategory);
 
             levelFilter = CreatePropertyFilter(Marker.PropEnum.Level, IssueFilterRuleType.ByLevel);
 
-            zoneFilter = CreatePropertyFilter(Marker.PropEnum.ZoneName, IssueFilterRuleType.ByZone);
+            zoneFilter = CreatePropertyFilter(Marker.PropEnum.Zone, IssueFilterRuleType.ByZone);
 
-            areaFilter = CreatePropertyFilter(Marker.PropEnum.AreaName, IssueFilterRuleType.ByArea);
+            areaFilter = CreatePropertyFilter(Marker.PropEnum.Area, IssueFilterRuleType.ByArea);
 
-            roomFilter = CreatePropertyFilter(Marker.PropEnum.RoomName, IssueFilterRuleType.ByRoom);
+            roomFilter = CreatePropertyFilter(Marker.PropEnum.Room, IssueFilterRuleType.ByRoom);
 
-            spaceFilter = CreatePropertyFilter(Marker.PropEnum.SpaceName, IssueFilterRuleType.BySpace);
+            spaceFilter = CreatePropertyFilter(Marker.PropEnum.Space, IssueFilterRuleType.BySpace);
 
-            sourceFileFilter = CreatePropertyFilter(Marker.PropEnum.WarningSource, IssueFilterRuleType.BySourceFile);
+            sourceFileFilter = CreatePropertyFilter(Marker.PropEnum.SourceFile, IssueFilterRuleType.BySourceFile);
 
-            clashTestFilter = CreatePropertyFilter(Marker.PropEnum.WarningID, IssueFilterRuleType.ByTest);
+            clashTestFilter = CreatePropertyFilter(Marker.PropEnum.Test, IssueFilterRuleType.ByTest);
 
-            gridXFilter = CreatePropertyFilter(Marker.PropEnum.CoordinatesX, IssueFilterRuleType.ByGridX);
+            gridXFilter = CreatePropertyFilter(Marker.PropEnum.GridLine1, IssueFilterRuleType.ByGridX);
 
-            gridYFilter = CreatePropertyFilter(Marker.PropEnum.CoordinatesY, IssueFilterRuleType.ByGridY);
+            gridYFilter = CreatePropertyFilter(Marker.PropEnum.GridLine2, IssueFilterRuleType.ByGridY);
 
             {
                 procoreRFIFilter = new ProcoreRFICoreFilter();

@@ -13,6 +13,8 @@ namespace issue.filter
 {
 	public class IssueFilteringHost
 	{
+		public static IssueFilteringHost Instance => LSingleton<IssueFilteringHost>.Instance;
+
 		public interface IChangeAccumulator
 		{
 			bool HasChange(IssueFilterRuleType ruleType);

@@ -15,27 +15,27 @@ namespace issue.filter
         private Dictionary<string, VisibilityEnum> idToEnum =
             new()
             {
-                [ConvertToId(VisibilityEnum.PUBLIC)] = VisibilityEnum.PUBLIC,
-                [ConvertToId(VisibilityEnum.PRIVATE)] = VisibilityEnum.PRIVATE,
+                [ConvertToId(VisibilityEnum.All)] = VisibilityEnum.All,
+                [ConvertToId(VisibilityEnum.Watchers)] = VisibilityEnum.Watchers,
             };
 
         public IEnumerable<ListFilterData<string>> GetDatas()
         {
-            string pubId = ConvertToId(VisibilityEnum.PUBLIC);
+            string pubId = ConvertToId(VisibilityEnum.All);
             yield return new ListFilterData<string>
             {
                 id = pubId,
                 orderString = pubId,
-                isSelected = selected.Contains(VisibilityEnum.PUBLIC),
+                isSelected = selected.Contains(VisibilityEnum.All),
                 specificData = UserText.Public,
             };
 
-            string privateId = ConvertToId(VisibilityEnum.PRIVATE);
+            string privateId = ConvertToId(VisibilityEnum.Watchers);
             yield return new ListFilterData<string>
             {
                 id = privateId,
                 orderString = privateId,
-                isSelected = selected.Contains(VisibilityEnum.PRIVATE),
+                isSelected = selected.Contains(VisibilityEnum.Watchers),
                 specificData = UserText.Private,
             };
         }

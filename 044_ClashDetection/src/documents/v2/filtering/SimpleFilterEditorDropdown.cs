@@ -416,13 +416,13 @@ namespace documents.v2.filtering
             public void Init()
             {
                 buttonAll.OnIsToggledChanged += isToggled =>
-                    ModeButtonToggleStateChangedHandler(isToggled, FilterModeEnum.SelectedItemsMustContainAllSelectedTags);
+                    ModeButtonToggleStateChangedHandler(isToggled, FilterModeEnum.All);
 
                 buttonAny.OnIsToggledChanged += isToggled =>
-                    ModeButtonToggleStateChangedHandler(isToggled, FilterModeEnum.SelectedItemsMustContainAnySelectedTag);
+                    ModeButtonToggleStateChangedHandler(isToggled, FilterModeEnum.Any);
 
                 buttonNoneOf.OnIsToggledChanged += isToggled =>
-                    ModeButtonToggleStateChangedHandler(isToggled, FilterModeEnum.SelectedItemsMustNotContainAnySelectedTags);
+                    ModeButtonToggleStateChangedHandler(isToggled, FilterModeEnum.NoneOf);
 
                 RefreshView();
             }
@@ -459,9 +459,9 @@ namespace documents.v2.filtering
 
             private void RefreshView()
             {
-                buttonAll.SetIsToggled(SelectedMode == FilterModeEnum.SelectedItemsMustContainAllSelectedTags, animate: true);
-                buttonAny.SetIsToggled(SelectedMode == FilterModeEnum.SelectedItemsMustContainAnySelectedTag, animate: true);
-                buttonNoneOf.SetIsToggled(SelectedMode == FilterModeEnum.SelectedItemsMustNotContainAnySelectedTags, animate: true);
+                buttonAll.SetIsToggled(SelectedMode == FilterModeEnum.All, animate: true);
+                buttonAny.SetIsToggled(SelectedMode == FilterModeEnum.Any, animate: true);
+                buttonNoneOf.SetIsToggled(SelectedMode == FilterModeEnum.NoneOf, animate: true);
             }
         }
 

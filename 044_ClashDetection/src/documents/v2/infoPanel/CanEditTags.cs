@@ -38,7 +38,7 @@ namespace documents.v2.infoPanel
                 {
                     // One folder or one sheet without rights turns editing off for the whole
                     // selection.
-                    canEdit &= node != null && node.Sheet != null && SheetsHelper.HasActionRights(node.Sheet, SheetsHelper.eSheetActions.kEditTags);
+                    canEdit &= node != null && node.Sheet != null && SheetsHelper.HasActionRights(node.Sheet, SheetsHelper.eSheetActions.TAG);
                     if (!canEdit)
                         break;
                 }

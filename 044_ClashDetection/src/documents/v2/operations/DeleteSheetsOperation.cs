@@ -84,7 +84,7 @@ namespace documents.v2.operations
             {
                 // Rights are checked on the node together with all its children, so one protected
                 // child refuses the whole folder.
-                if (n.HasRightsForOperationWithSelfAndChildren(SheetsHelper.eSheetActions.Delete))
+                if (n.HasRightsForOperationWithSelfAndChildren(SheetsHelper.eSheetActions.DELETE))
                 {
                     addSuccess(n);
                     nodesToDelete.Add(n);

@@ -43,7 +43,7 @@ namespace documents.v2.operations
                 var sheets = n.GetSheets();
                 foreach (var sheet in sheets)
                 {
-                    if (SheetsHelper.HasActionRights(sheet, SheetsHelper.eSheetActions.Detach))
+                    if (SheetsHelper.HasActionRights(sheet, SheetsHelper.eSheetActions.DETACH_FROM_CDE))
                     {
                         cdeSheets.Add(sheet);
                     }

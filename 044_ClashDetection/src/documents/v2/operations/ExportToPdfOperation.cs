@@ -90,7 +90,7 @@ namespace documents.v2.operations
             for (int n = 0; n < selectedFiles.Count; n++)
             {
                 var _file = selectedFiles[n];
-                if (_file.HasRightsForOperationWithSelfAndChildren(SheetsHelper.eSheetActions.Export))
+                if (_file.HasRightsForOperationWithSelfAndChildren(SheetsHelper.eSheetActions.EXPORT))
                 {
                     resultsItems.Add(new OperationResultsPopup.ResultItem(_file.GetSprite(), _file.GetNameAndDescription(), true));
                 }

@@ -211,7 +211,7 @@ namespace documents.v2.operations
                 return "DocumentsGallery.WillBeMoved.Fail.AlreadyInFolder".LocalizeString();
 
             // Moving is gated on the Edit right across the node and all its children.
-            if (!n.HasRightsForOperationWithSelfAndChildren(SheetsHelper.eSheetActions.Edit))
+            if (!n.HasRightsForOperationWithSelfAndChildren(SheetsHelper.eSheetActions.MOVE))
             {
                 return n.IsFolder
                     ? "DocumentsGallery.NoRightsToMoveFolder".LocalizeString()
