@@ -264,14 +264,14 @@ public class GUICreateIssueMarkup : MonoBehaviour,
         TypeHelperShared.SetHandlerAndCall<bool>(CurrentLayerIsImage, ToggleImgContainer);
 
         markupsOnSheet.Init(MarkupsViewDecorator.TextureType.SheetMarkupsRT);
-        markupsOnSheet.SetMarkupsType(markup.MarkupLayerType.Sheet);
+        markupsOnSheet.SetMarkupsType(markup.MarkupLayerType.SHEET);
 
         otherSheetMarkups.Init(MarkupsViewDecorator.TextureType.OthersSheetMarkupsRT);
 
         // The image manager uses the same texture type as the sheet. Only one of them is visible
         // at a time, as set in RefreshCurrentLayer.
         markupsOnImage.Init(MarkupsViewDecorator.TextureType.SheetMarkupsRT);
-        markupsOnImage.SetMarkupsType(markup.MarkupLayerType.Image);
+        markupsOnImage.SetMarkupsType(markup.MarkupLayerType.IMAGE);
 
         zoomIn.clickCallback += ZoomInHandler;
         fitToScreen.clickCallback += FitHandler;

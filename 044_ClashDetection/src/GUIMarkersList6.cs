@@ -217,13 +217,13 @@ public partial class GUIMarkersList6 : MonoBehaviour, input2.IToggleConsumer
 	}
 
 	/// <summary>
-	/// assignedDate sorting only becomes valid once the team is ready, so the list is sorted again
+	/// Assignee sorting only becomes valid once the team is ready, so the list is sorted again
 	/// then. The first marker is selected if nothing is selected or RebuildList deferred its
 	/// choice.
 	/// </summary>
 	private void AccountController_OnTeamReady(bool isReady)
 	{
-		if (isReady && markerComparer?.HasSortingOfType(issue.sorting.SortingType.assignedDate) == true)
+		if (isReady && markerComparer?.HasSortingOfType(issue.sorting.SortingType.Assignee) == true)
 		{
 			SortMarkers(false);
 			
@@ -768,8 +768,8 @@ public partial class GUIMarkersList6 : MonoBehaviour, input2.IToggleConsumer
 		bool needFocus=false;
 		
 		bool hasUnreadFirst = markerComparer.IsUnreadFirst();
-		bool hasUpdatedDate = markerComparer.HasSortingOfType(issue.sorting.SortingType.updatedDate);
-		bool hasCreateCommentDate = markerComparer.HasSortingOfType(issue.sorting.SortingType.commentDate);
+		bool hasUpdatedDate = markerComparer.HasSortingOfType(issue.sorting.SortingType.LastUpdateDate);
+		bool hasCreateCommentDate = markerComparer.HasSortingOfType(issue.sorting.SortingType.LastCommentDate);
 
 		if (hasUnreadFirst || hasUpdatedDate || hasCreateCommentDate)
 		{
@@ -1579,7 +1579,7 @@ public partial class GUIMarkersList6 : MonoBehaviour, input2.IToggleConsumer
 		}
 
 		issue.IssueClick issueClick = new issue.IssueClick(selectedIssueElem.markerComponent, isClashGroupMode: true, newClashId: clash.id);
-		issue.ApplyIssueView view = new issue.ApplyIssueView(issue.IssueCameraOptions.None, issue.IssueViewOptions.None, true, false);
+		issue.ApplyIssueView view = new issue.ApplyIssueView(issue.IssueCameraOptions.DONT_MOVE, issue.IssueViewOptions.DONT_APPLY, true, false);
 		MarkersHelper.MarkerClicked(issueClick, view);
 	}
 	
@@ -1606,7 +1606,7 @@ public partial class GUIMarkersList6 : MonoBehaviour, input2.IToggleConsumer
 				selectedIssueByArrow = true;
 
 				issue.IssueClick issueClick = new issue.IssueClick(selectedIssueElem.markerComponent, isClashGroupMode: true, newClashId: newId);
-				issue.ApplyIssueView view = new issue.ApplyIssueView(issue.IssueCameraOptions.None, issue.IssueViewOptions.None, true, false);
+				issue.ApplyIssueView view = new issue.ApplyIssueView(issue.IssueCameraOptions.DONT_MOVE, issue.IssueViewOptions.DONT_APPLY, true, false);
 				MarkersHelper.MarkerClicked(issueClick, view);
 			}
 		}
@@ -1614,7 +1614,7 @@ public partial class GUIMarkersList6 : MonoBehaviour, input2.IToggleConsumer
 		{
 			selectedIssueByArrow = true;
 			issue.IssueClick issueClick = new issue.IssueClick(selectedIssueElem.markerComponent, isClashGroupMode: true);
-			issue.ApplyIssueView view = new issue.ApplyIssueView(issue.IssueCameraOptions.None, issue.IssueViewOptions.None, true, false);
+			issue.ApplyIssueView view = new issue.ApplyIssueView(issue.IssueCameraOptions.DONT_MOVE, issue.IssueViewOptions.DONT_APPLY, true, false);
 			MarkersHelper.MarkerClicked(issueClick, view);
 		}
 	}

@@ -76,7 +76,7 @@ public static class MarkersHelper
                 if (issueModes.current == eToggleIssueMode.Mode3D)
                     return defaultChoise;
 
-                return new ApplyIssueView(IssueCameraOptions.AlwaysFlyTo, IssueViewOptions.AlwaysApplyViewToCamera, false, reselectIssue: false);
+                return new ApplyIssueView(IssueCameraOptions.FLY, IssueViewOptions.APPLY_ALL, false, reselectIssue: false);
             }
 
             //always apply fly to issue in markup data, without changing user 2d choise
@@ -557,7 +557,7 @@ public static class MarkersHelper
         // The pasted image is appended after copies of the existing attaches; the input list
         // itself is not modified.
         var attachList = new List<Attach>(inputData.attaches);
-        attachList.Add(new Attach(attachment, eAttachType.Png));
+        attachList.Add(new Attach(attachment, eAttachType.IMG));
         var chatData = new ChatData(attachList, inputData.text);
 
         ReturnToChatPanel(pasteData.marker, chatData, goBackTo);
@@ -574,7 +574,7 @@ public static class MarkersHelper
         string name = Path.GetFileNameWithoutExtension(oldAttach.Filename);
         var attachment = MarkersHelperShared.CreateAttach(data, name, is360);
         var attachList = new List<Attach>(inputData.attaches);
-        attachList[inputData.editedTextureIndex] = new Attach(attachment, eAttachType.Png);
+        attachList[inputData.editedTextureIndex] = new Attach(attachment, eAttachType.IMG);
         var chatData = new ChatData(attachList, inputData.text);
         // The edit callback is carried over so that later edits of the same draft still reach the
         // original handler.

@@ -232,7 +232,7 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler2, markup.cre
         var settings = Singleton<SettingsService>.Instance.CurrentSettings;
         settings.Halftone2dMode.Value = !settings.Halftone2dMode.Value;
         if (settings.Halftone2dMode.Value) {
-            Statistics.AddSheetStat(vim.StatActionType.Halftone_Turn_On, SheetStatistics.SheetStatSource.Right_Toolbar);
+            Statistics.AddSheetStat(vim.StatActionType.Halftone_Turn_On, SheetStatistics.SheetStatSource.Regular);
         }
     }
 

@@ -28,7 +28,7 @@ public class SheetDateDisplay : MonoBehaviour
 
 	void SetView(SheetsHelper.CompleteDateInfoType mode)
 	{
-		regularLabel.gameObject.SetActive(mode == SheetsHelper.CompleteDateInfoType.Regular || mode == SheetsHelper.CompleteDateInfoType.Timestamp);
+		regularLabel.gameObject.SetActive(mode == SheetsHelper.CompleteDateInfoType.Text || mode == SheetsHelper.CompleteDateInfoType.DateTime);
 		offlineLabel.gameObject.SetActive(mode == SheetsHelper.CompleteDateInfoType.Offline);
 		errorComponent.SetActive(mode == SheetsHelper.CompleteDateInfoType.Error);
 		loadingComponent.SetActive(mode == SheetsHelper.CompleteDateInfoType.Loading);

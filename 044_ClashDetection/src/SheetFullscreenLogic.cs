@@ -305,7 +305,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
     View.ButtonSetup3DOverlay.onClick.AddListener(View_positionOn3d_clickCallback);
     View.OnUpdate += HandleUpdate;
 
-    View.sheetCompareControlsUI.InitStatistics(SheetStatistics.SheetStatSource.FullView);
+    View.sheetCompareControlsUI.InitStatistics(SheetStatistics.SheetStatSource.Regular);
     View.sheetCompareControlsUI.OnSetColorsMode += CompareControlsUI_OnSetColorsMode;
     View.sheetCompareControlsUI.OnSetSingleMode += CompareControlsUI_OnSetSingleMode;
     View.sheetCompareControlsUI.OnColorsChange += CompareControlsUI_OnColorsChange;
@@ -1226,7 +1226,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
   private void View_Sheet3dViewportButton_OnClick(ralveto.Project.Sheet sheetDoc, vim.SViewPort port)
   {
     documents.OpenSheetIn3DStrategy.LoadSceneIfNotLoaderAndOpenSheetIn3D(sheetDoc, port, View.sheetViewportButtons,
-      SheetStatistics.SectionCutOverSheetStatisticEvent.Source.Sheet);
+      SheetStatistics.SectionCutOverSheetStatisticEvent.Source.Standard);
   }
 
   private void View_jumpTo3d_clickCallback()
@@ -1311,7 +1311,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
   private static void OpenSheetIn3d(ralveto.Project.Sheet sheetDoc, SheetsHelper.Transfrom2SceneData data)
   {
     Statistics.AddStat(new SheetStatistics.SectionCutOverSheetStatisticEvent(
-      SheetStatistics.SectionCutOverSheetStatisticEvent.Source.ContextMenu));
+      SheetStatistics.SectionCutOverSheetStatisticEvent.Source.JumpToSpecificPoint));
     Singleton<FeaturesController>.Instance.CurrentState = ScreensEnum.SCENE_SCREEN;
     Scene3DHelperShared.PositionUserIn3DWith2DOverlay(sheetDoc, data);
   }

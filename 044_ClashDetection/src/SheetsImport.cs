@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 using aux;
+using ralveto;
 using application.logic;
 using System.Text.Json.Nodes;
 using com.evvirel.shared.Runtime;

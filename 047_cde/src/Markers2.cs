@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using UnityEngine;
 using amazon.lib;
 using aux;
+using ralveto;
 using System.IO;
 using Snapshot = vim.Marker.Snapshot;
 using Markup = vim.Marker.Markup;
@@ -934,7 +935,7 @@ public class Markers2 : MonoBehaviour
 			int prevTransfType = previewSnapshot?.sub_markups_type ?? 0;
 			var previewMarkupsComment = MarkersHelperShared.CreateMarkupComment(
 				creationData.issueScreenshot, markups, prevFilename, prevTransfType);
-			vim.Marker.api.Add(markerData, previewMarkupsComment, vim.SMarkerOperation.Src.Off3DPosition);
+			vim.Marker.api.Add(markerData, previewMarkupsComment, vim.SMarkerOperation.Src.Regular);
 		}
 		else
 		{
@@ -986,7 +987,7 @@ public class Markers2 : MonoBehaviour
 		data.Set(bind3d, cameraTransform, data.Sectioncuts, data.sheet, true, markerProp);
 
 		DisableScreenshot.Call();
-		vim.Marker.api.Change(data, vim.SMarkerOperation.Src.Off3DPosition); //need to confirm that operation was succeeded
+		vim.Marker.api.Change(data, vim.SMarkerOperation.Src.Regular); //need to confirm that operation was succeeded
 
 		var viewOptions = new issue.ApplyIssueView(
 			issue.IssueCameraOptions.IMMEDIATELY,
@@ -1084,7 +1085,7 @@ public class Markers2 : MonoBehaviour
 			DisableScreenshot.Call();
 			MarkersHelperShared.SendMarkup(markerData, markups, newIssueBackground, snapshot);
 
-			vim.Marker.api.Change(markerData, vim.SMarkerOperation.Src.Off3DPosition); //need to confirm that operation was succeeded
+			vim.Marker.api.Change(markerData, vim.SMarkerOperation.Src.Regular); //need to confirm that operation was succeeded
 
 			var viewOptions = new global::issue.ApplyIssueView(
 				global::issue.IssueCameraOptions.IMMEDIATELY,
@@ -1220,7 +1221,7 @@ public class Markers2 : MonoBehaviour
 		var snapshot2 = new SnapshotAndPreview(snapshot, isIssueView: true);
 		MarkersHelperShared.SendMarkup(markerData, markups, newIssueBackground, snapshot2);
 
-		vim.Marker.api.Change(markerData, vim.SMarkerOperation.Src.Off3DPosition); //need to confirm that operation was succeeded
+		vim.Marker.api.Change(markerData, vim.SMarkerOperation.Src.Regular); //need to confirm that operation was succeeded
 		DisableScreenshot.Call();
 
 		var viewOptions = new global::issue.ApplyIssueView(

@@ -704,7 +704,7 @@ public static partial class MarkersHelperShared
 			}
 			// The sheet is reapplied for every refresh mode except NONE, including the modes that
 			// only touch selection.
-			if (viewParams.viewOptions.refresh_view != issue.IssueViewOptions.NONE)
+			if (viewParams.viewOptions.refresh_view != issue.IssueViewOptions.DONT_APPLY)
 			{
 				ApplySheet(setup_plane_data);
 			}
@@ -728,7 +728,7 @@ public static partial class MarkersHelperShared
 			switch (viewOption)
 			{
 				default:
-				case issue.IssueViewOptions.NONE:
+				case issue.IssueViewOptions.DONT_APPLY:
 					//Do nothing
 					break;
 
@@ -817,7 +817,7 @@ public static partial class MarkersHelperShared
 
 			// The camera moves last, after appearance and clash colors are set.
 			var cameraChange = viewParams.viewOptions.moveCamera;
-			if (cameraChange != issue.IssueCameraOptions.NOOP)
+			if (cameraChange != issue.IssueCameraOptions.DONT_MOVE)
 			{
 				var immediate = cameraChange == issue.IssueCameraOptions.IMMEDIATELY;
 				RepositionCameraOnIssue(immediate, component, data);
@@ -1387,12 +1387,12 @@ public static partial class MarkersHelperShared
 		return identificationType;
 	}
 
-	public static bool IsMarkerCreatedOnSheet(Marker data)
+	public static bool IsMarkerCreatedOnSheet(this Marker data)
     {
 		return data.sheet != null && !data.sheet.Is3d;
 	}
 
-	public static bool IsMarkerCreatedOnSheet(Marker data, string sheetUUID)
+	public static bool IsMarkerCreatedOnSheet(this Marker data, string sheetUUID)
 	{
 		return IsMarkerCreatedOnSheet(data) && data.sheet.UUID == sheetUUID;
 	}
@@ -1426,7 +1426,7 @@ public static partial class MarkersHelperShared
 	{
 		// A deadline counts as reached from the start of its local day, so it is flagged on the
 		// day itself; DONE statuses and the none value are never flagged.
-		return category != Marker.CustomStatus.CategoryEnum.DONE
+		return category != Marker.CustomStatus.CategoryEnum.Completed
 			   && !Deadline.IsDeadlineNone()
 			   && DateTime.Today >= Deadline.ToLocalTime().Date;
 	}
@@ -2333,7 +2333,7 @@ public static partial class MarkersHelperShared
 	public static bool ShouldShowNotification(this Marker m)
 	{
 		var cs = CustomStatusHelper.GetStatus(m);
-		var done = cs.HasValue && cs.Value.Category == Marker.CustomStatus.CategoryEnum.DONE;
+		var done = cs.HasValue && cs.Value.Category == Marker.CustomStatus.CategoryEnum.Completed;
 		return !done && (UserIsWatcher(m) || UserIsAssignee(m));
 	}
 

@@ -99,8 +99,8 @@ namespace Measurements2D
                 new ArrowMarkupData(Vector2.zero, Vector2.zero, null),
                 _measurementContext.ShapeDrawer.GetAuxData(), true);
 
-            creatingMP.eArrowStart = ArrowheadTypeEnum.none;
-            creatingMP.eArrowEnd = ArrowheadTypeEnum.none;
+            creatingMP.eArrowStart = ArrowheadTypeEnum.None;
+            creatingMP.eArrowEnd = ArrowheadTypeEnum.None;
             _measurementContext.ShapeDrawer.AddMarkup(creatingMP, -1);
         }
 

@@ -15,6 +15,11 @@ namespace QR
     public static class QrCodesHelper
     {
         /// <summary>
+        /// Modules of quiet zone QRCoder puts around each side of the module matrix.
+        /// </summary>
+        public const int QrBorder = 4;
+
+        /// <summary>
         /// Codes are generated only in the standalone build with a loaded, non-local project.
         /// </summary>
         public static bool IsQrCodesAvailable => RuntimePropertiesShared.IsStandalone.Value && LoadedProject.Instance != null && !LoadedProject.Instance.IsLocal;

@@ -121,7 +121,7 @@ namespace QR
 				}
 				
 				const float fontSize = 0.026248014f;
-				float textWidthUnits = VectorDocumentProcessor.Instance.GetTextWidth(StampsHelperShared.GetABR(issue), fontSize, VectorDocumentProcessor.TextStyle.Bold);
+				float textWidthUnits = VectorDocumentProcessor.Instance.GetTextWidth(StampsHelperShared.GetABR(issue), fontSize, VectorDocumentProcessor.TextStyle.CondensedBold);
 				
 				const float adtScale = 1.5f;
 				const float adtExtraPadding = 1.25f;
@@ -649,8 +649,8 @@ namespace QR
 				currentY += MediumSpacing;
 
 				const float fontSizePoints = FontSizeHeader;
-				const VectorDocumentProcessor.TextWrapMode textWrapMode = VectorDocumentProcessor.TextWrapMode.AnySymbol;
-				const VectorDocumentProcessor.TextTrimMode textTrimMode = VectorDocumentProcessor.TextTrimMode.Trim;
+				const VectorDocumentProcessor.TextWrapMode textWrapMode = VectorDocumentProcessor.TextWrapMode.Wrap;
+				const VectorDocumentProcessor.TextTrimMode textTrimMode = VectorDocumentProcessor.TextTrimMode.CharacterEllipsis;
 				Vector2 positionPoints = new Vector2(TextLinesGapBlockWidthSticker, currentY);
 				// The header box is capped at 76 points high. Longer titles wrap at any character
 				// and are trimmed.
@@ -687,7 +687,7 @@ namespace QR
 				
 				const float nameRectHeightPoints = 0;
 				IReadOnlyList<VectorDocumentProcessor.MarkupData> nameMarkups = CreateText(nameWithWhitespaces, fontSizePoints, TextStyleEnum.Regular,
-					new Rect(new Vector2(TextLinesGapBlockWidthSticker, currentY), new Vector2(nameWidthPoints, nameRectHeightPoints)), pdfSpace, out _, wrapMode: VectorDocumentProcessor.TextWrapMode.NoWrap, trimMode: VectorDocumentProcessor.TextTrimMode.NoTrim);
+					new Rect(new Vector2(TextLinesGapBlockWidthSticker, currentY), new Vector2(nameWidthPoints, nameRectHeightPoints)), pdfSpace, out _, wrapMode: VectorDocumentProcessor.TextWrapMode.None, trimMode: VectorDocumentProcessor.TextTrimMode.None);
 				markups.AddRange(nameMarkups);
 				
 				// The count is rounded up so the value never overlaps the name, e.g. a 40.5 point
@@ -697,7 +697,7 @@ namespace QR
 
 				const float textRectHeightPoints = 60;
 				IReadOnlyList<VectorDocumentProcessor.MarkupData> messageMarkups = CreateText(textWithPadding, fontSizePoints, TextStyleEnum.CondensedBold,
-					new Rect(new Vector2(TextLinesGapBlockWidthSticker, currentY), new Vector2(widthPoints, textRectHeightPoints)), pdfSpace, out var extents, wrapMode: VectorDocumentProcessor.TextWrapMode.AnySymbol, trimMode: VectorDocumentProcessor.TextTrimMode.Trim);
+					new Rect(new Vector2(TextLinesGapBlockWidthSticker, currentY), new Vector2(widthPoints, textRectHeightPoints)), pdfSpace, out var extents, wrapMode: VectorDocumentProcessor.TextWrapMode.Wrap, trimMode: VectorDocumentProcessor.TextTrimMode.CharacterEllipsis);
 				markups.AddRange(messageMarkups);
 				
 				// Advances only by the value's height. If the value is empty or whitespace its
@@ -724,14 +724,14 @@ namespace QR
 				VectorDocumentProcessor.TextStyle vectorStyle = TextStyleToVectorStyle(style);
 				float fontSizeUnits = pdfCoords.ToUnits(fontSizePoints);
 				const float markupBoxWidthUnits = 0;
-				(float textWidthUnits, _) = VectorDocumentProcessor.GetTextExtents(text, fontSizeUnits, vectorStyle, VectorDocumentProcessor.TextWrapMode.Unlimited, VectorDocumentProcessor.TextTrimMode.NoTrim, markupBoxWidthUnits, 0);
+				(float textWidthUnits, _) = VectorDocumentProcessor.GetTextExtents(text, fontSizeUnits, vectorStyle, VectorDocumentProcessor.TextWrapMode.WrapInfinit, VectorDocumentProcessor.TextTrimMode.None, markupBoxWidthUnits, 0);
 				Vector2 sizeUnits = new Vector2(textWidthUnits, 0);
 				return pdfCoords.ToPoints(sizeUnits).x;
 			}
 			
 			protected static Vector2 CreateStickerText(string headerText, PdfSpace pdfSpace, List<VectorDocumentProcessor.MarkupData> markups, Rect textRect)
 			{
-				IReadOnlyList<VectorDocumentProcessor.MarkupData> printerCodeMarkup = CreateText(headerText, FontSizeHeaderSticker, TextStyleEnum.CondensedBold, textRect, pdfSpace, out var sizeSticker, TextAlignmentEnum.center, VectorDocumentProcessor.TextWrapMode.NoWrap, VectorDocumentProcessor.TextTrimMode.Trim);
+				IReadOnlyList<VectorDocumentProcessor.MarkupData> printerCodeMarkup = CreateText(headerText, FontSizeHeaderSticker, TextStyleEnum.CondensedBold, textRect, pdfSpace, out var sizeSticker, TextAlignmentEnum.Center, VectorDocumentProcessor.TextWrapMode.None, VectorDocumentProcessor.TextTrimMode.CharacterEllipsis);
 				markups.AddRange(printerCodeMarkup);
 				// Returns the measured size of the text drawn, which callers use to place what
 				// follows.
@@ -885,7 +885,7 @@ namespace QR
 			return style switch
 			{
 				TextStyleEnum.Regular => VectorDocumentProcessor.TextStyle.Regular,
-				_ => VectorDocumentProcessor.TextStyle.Bold
+				_ => VectorDocumentProcessor.TextStyle.CondensedBold
 			};
 		}
 

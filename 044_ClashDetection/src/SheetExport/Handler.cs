@@ -165,8 +165,8 @@ namespace SheetExport
 	    /// </summary>
 	    private static void ShowExportMsg(List<ResultData> resultList)
 	    {
-			string msgError = GetMsg(resultList, eResult.error, UserText.LotsOfSheetsExportFailed);
-			string msgWarnings = GetMsg(resultList, eResult.warning, UserText.WarningsFormat);
+			string msgError = GetMsg(resultList, eResult.ERROR, UserText.LotsOfSheetsExportFailed);
+			string msgWarnings = GetMsg(resultList, eResult.WARNING, UserText.WarningsFormat);
 			bool hasErrors = !string.IsNullOrEmpty(msgError);
 			bool hasWarnings = !string.IsNullOrEmpty(msgWarnings);
 			if (hasErrors || hasWarnings)

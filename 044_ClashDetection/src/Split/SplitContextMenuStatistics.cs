@@ -12,7 +12,7 @@ namespace Split
         {
             if (isOptionNowEnabled)
             {
-                Statistics.AddSheetStat(StatActionType.BoldButton, SheetStatistics.SheetStatSource.Markups); 
+                Statistics.AddSheetStat(StatActionType.BoldButton, SheetStatistics.SheetStatSource.Split); 
             }
         }
 
@@ -20,7 +20,7 @@ namespace Split
         {
             if (isOptionNowEnabled)
             {
-                Statistics.AddSheetStat(StatActionType.BoldButton2, SheetStatistics.SheetStatSource.Markups);
+                Statistics.AddSheetStat(StatActionType.BoldButton2, SheetStatistics.SheetStatSource.Split);
             }
         }
 
@@ -29,7 +29,7 @@ namespace Split
             var showOverlaysEvent = new SheetStatistics.SheetShowOverlaysStatisticEvent
             {
                 isOptionEnabled = isOptionNowEnabled,
-                source = SheetStatistics.SheetStatSource.Markups
+                source = SheetStatistics.SheetStatSource.Split
             };
             showOverlaysEvent.Send();
         }

@@ -91,7 +91,7 @@ namespace documents
 
             switch (node.NodeType)
             {
-                case DocumentNodeTypeEnum.Folder:
+                case DocumentNodeTypeEnum.Catalog:
                 case DocumentNodeTypeEnum.Item:
                     return node.Document == null || node.Document.UUID != id ? null : node;
             }
@@ -323,7 +323,7 @@ namespace documents
             {
                 var path = item.path;
                 var type = item is Folder
-                    ? DocumentNodeTypeEnum.Folder
+                    ? DocumentNodeTypeEnum.Catalog
                     : DocumentNodeTypeEnum.Item;
                 var node = Build(type, item);
                 
@@ -435,7 +435,7 @@ namespace documents
         /// </summary>
         public static void ChangePath(DocumentNode node, string folderPath)
         {
-            if (node.NodeType is DocumentNodeTypeEnum.Item or DocumentNodeTypeEnum.Folder)
+            if (node.NodeType is DocumentNodeTypeEnum.Item or DocumentNodeTypeEnum.Catalog)
             {
                 var path = node.Document.path;
                 var title = node.Title;

@@ -8,7 +8,7 @@ namespace issue
         /// The section box is applied only when the view is actually refreshed and the box is not
         /// locked; UNCHANGED or a locked box both skip it.
         /// </summary>
-        public bool ApplySectionBox => refresh_view != IssueViewOptions.UNCHANGED && !lockSectionBox;
+        public bool ApplySectionBox => refresh_view != IssueViewOptions.DONT_APPLY && !lockSectionBox;
 
         public IssueCameraOptions moveCamera;
         public IssueViewOptions refresh_view;

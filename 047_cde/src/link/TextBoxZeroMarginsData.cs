@@ -9,7 +9,7 @@ namespace link
     /// </summary>
     public class TextBoxZeroMarginsData : RectMarkupData
     {
-        public TextBoxZeroMarginsData(Vector2 positionCenter, Vector2 pSize, float pRotation)
+        public TextBoxZeroMarginsData(Vector2 positionCenter, Vector2 pSize, float pRotation = 0)
             : base(eRectType.TEXT, positionCenter, pSize, pRotation)
         {
         }

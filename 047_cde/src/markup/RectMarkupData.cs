@@ -53,7 +53,7 @@ namespace markup
             return new RectMarkupData(type, Vector2.zero, Vector2.zero, 0f, 0f);
         }
 
-        public RectMarkupData(eRectType type, Vector2 positionCenter, Vector2 pSize, float pRotation, float rounding = 0, RawRectMarkupData rawMarkup = null)
+        public RectMarkupData(eRectType type, Vector2 positionCenter, Vector2 pSize, float pRotation = 0, float rounding = 0, RawRectMarkupData rawMarkup = null)
             : base(rawMarkup)
         {
             this.type = type;
@@ -67,7 +67,7 @@ namespace markup
             }
         }
 
-        public void SetPosition(Vector2 positionCenter, Vector2 pSize, float pRotation)
+        public void SetPosition(Vector2 positionCenter, Vector2 pSize, float pRotation = 0)
         {
             position = positionCenter;
             size = pSize;

@@ -202,7 +202,7 @@ namespace Split.SheetViewer
             View.OnUpdate += HandleUpdate;
 
             SheetCompareControlsUI compareControlsUI = View.SheetCompareControlsUI;
-            compareControlsUI.InitStatistics(SheetStatSource.Compare);
+            compareControlsUI.InitStatistics(SheetStatSource.Split);
             compareControlsUI.OnSetColorsMode += CompareControlsUI_OnSetColorsMode;
             compareControlsUI.OnSetSingleMode += CompareControlsUI_OnSetSingleMode;
             compareControlsUI.OnColorsChange += CompareControlsUI_OnColorsChange;
@@ -412,7 +412,7 @@ namespace Split.SheetViewer
 
         private static void View_Sheet3dViewportButton_OnClick(Project.Sheet sheetDoc, SViewPort port)
         {
-            Statistics.AddStat(new SheetStatistics.SectionCutOverSheetStatisticEvent(SheetStatistics.SectionCutOverSheetStatisticEvent.Source.ViewportInSheet));
+            Statistics.AddStat(new SheetStatistics.SectionCutOverSheetStatisticEvent(SheetStatistics.SectionCutOverSheetStatisticEvent.Source.Split));
             Plane plane = default;
             Vector3 up = default;
             SheetsHelper.GetSheetPlaneExtended(sheetDoc, port, out plane, out up);

@@ -1596,7 +1596,7 @@ namespace documents.v2
                 node.Sheet,
                 viewPort,
                 context: this,
-                SheetStatistics.SectionCutOverSheetStatisticEvent.Source.Gallery_2D
+                SheetStatistics.SectionCutOverSheetStatisticEvent.Source.FromGallery
             );
         }
 

@@ -103,8 +103,8 @@ public class IssueFilterPresetView : BaseView5, IIssueFilterPresetView
 
   private void RefreshRenameState(IssueFilterPresetPresenter model)
   {
-    containerInputName.SetActive(model.CurrentState == IssueFilterPresetPresenter.State.RENAME_MODE);
-    if (model.CurrentState == IssueFilterPresetPresenter.State.RENAME_MODE)
+    containerInputName.SetActive(model.CurrentState == IssueFilterPresetPresenter.State.RENAME);
+    if (model.CurrentState == IssueFilterPresetPresenter.State.RENAME)
     {
       SetRenameStringSilent(model.currentRenameString);
     }
@@ -133,7 +133,7 @@ public class IssueFilterPresetView : BaseView5, IIssueFilterPresetView
     // Only extern presets show the share icon. It takes the right slot in normal and reorder modes
     // and the left slot in remove modes, where the select toggle is also present.
     var isShareStuffVisible = model.type == issue.PresetCore.pType.SHARED &&
-                              (model.CurrentState == IssueFilterPresetPresenter.State.REMOVE_MODE ||
+                              (model.CurrentState == IssueFilterPresetPresenter.State.DELETE ||
                               model.CurrentState == IssueFilterPresetPresenter.State.REMOVE_SHARED_MODE ||
                               model.CurrentState == IssueFilterPresetPresenter.State.NORMAL ||
                               model.CurrentState == IssueFilterPresetPresenter.State.REORDER);
@@ -147,7 +147,7 @@ public class IssueFilterPresetView : BaseView5, IIssueFilterPresetView
   {
     // In remove mode the select toggle appears only if this preset may be removed. The default
     // viewpoint preset never gets the toggle in remove-shared or update mode.
-    var isVisible = (model.CurrentState == IssueFilterPresetPresenter.State.REMOVE_MODE && IssueFilterPresetPresenter.CanRemovePreset(model, model.hasRightsToDeleteShared))
+    var isVisible = (model.CurrentState == IssueFilterPresetPresenter.State.DELETE && IssueFilterPresetPresenter.CanRemovePreset(model, model.hasRightsToDeleteShared))
                     || (model.CurrentState == IssueFilterPresetPresenter.State.REMOVE_SHARED_MODE && model.type != issue.PresetCore.pType.HARDCODED)
                     || (model.CurrentState == IssueFilterPresetPresenter.State.UPDATE_MODE && model.type != issue.PresetCore.pType.HARDCODED);
 

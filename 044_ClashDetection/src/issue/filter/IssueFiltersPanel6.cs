@@ -315,9 +315,9 @@ namespace issue.filter
       {
         foreach (var rule in p.Rules)
         {
-          if (rule == null || rule.RuleType != IssueFilterRuleType.Tags) continue; 
+          if (rule == null || rule.RuleType != (int)IssueFilterRuleType.ByTag) continue; 
           var items = new HashSet<string>(rule.Items);
-          filteringHost.coreReadonlyAccess.CheckIfFilterIdsHasMissings(IssueFilterRuleType.Tags, items, out var missingInPreset);
+          filteringHost.coreReadonlyAccess.CheckIfFilterIdsHasMissings(IssueFilterRuleType.ByTag, items, out var missingInPreset);
           missingTags.AddRange(missingInPreset);
         }
       }

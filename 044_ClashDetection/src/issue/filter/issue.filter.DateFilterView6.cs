@@ -27,7 +27,7 @@ namespace issue.filter
         {
             // Only the Deadline rule type uses the deadline rule set; every other type uses the
             // regular one.
-            isUsingDeadlineRuleSet = ruleType == IssueFilterRuleType.Deadline;
+            isUsingDeadlineRuleSet = ruleType == IssueFilterRuleType.ByDeadline;
             container.SetActive(true);
             mainView.Show(isUsingDeadlineRuleSet);
             calendarView.Hide();

@@ -16,7 +16,7 @@ namespace markup.create
             // An arrow with no head at either end gets a closed end head, so it doesn't look like
             // a plain line.
             if(arrow.eArrowEnd == ArrowheadTypeEnum.None && arrow.eArrowStart == ArrowheadTypeEnum.None)
-                arrow.eArrowEnd = ArrowheadTypeEnum.Closed;
+                arrow.eArrowEnd = ArrowheadTypeEnum.Type1;
         }
         public override bool OverrideArrowModeClicked()
         {

@@ -154,7 +154,7 @@ namespace cde.treetrace {
         /// must be set correctly on each prefab.
         /// </summary>
         private void LogStatisticsIfRequired() {
-            if (SupportedElementType == TreeTraceElementType.Home_Folder) {
+            if (SupportedElementType == TreeTraceElementType.Home) {
                 Statistics.AddStat(StatActionType.BreadCrumbHome);
             }
         }

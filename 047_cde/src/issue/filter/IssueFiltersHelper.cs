@@ -363,7 +363,7 @@ namespace issue.filter
                     standard = status.Value.Category switch
                     {
                         maxApi.CustomStatus.CategoryEnum.ToDo => maxApi.StatusEnum.Open,
-                        maxApi.CustomStatus.CategoryEnum.InProgress => maxApi.StatusEnum.InProgress,
+                        maxApi.CustomStatus.CategoryEnum.Tracking => maxApi.StatusEnum.InProgress,
                         maxApi.CustomStatus.CategoryEnum.Done => maxApi.StatusEnum.Closed,
                         _ => maxApi.StatusEnum.Open
                     };
@@ -609,7 +609,7 @@ namespace issue.filter
             return new FilteringRule(new() 
             {
                 CustomStatusHelper.GetStatusCategoryId(maxApi.CustomStatus.CategoryEnum.ToDo),
-                CustomStatusHelper.GetStatusCategoryId(maxApi.CustomStatus.CategoryEnum.InProgress)
+                CustomStatusHelper.GetStatusCategoryId(maxApi.CustomStatus.CategoryEnum.Tracking)
             }, 
             IssueFilterMode.OR);
         }

@@ -52,10 +52,10 @@ public class SheetDateFieldView : MonoBehaviour
 
   private void RefreshView(SheetsHelper.CompleteDateInfoType mode)
   {
-    // The caption is visible for both Regular and Timer modes; each other mode shows only its own
+    // The caption is visible for both Text and DateTime modes; each other mode shows only its own
     // component.
-    caption.gameObject.SetActive(mode == SheetsHelper.CompleteDateInfoType.Regular ||
-                                 mode == SheetsHelper.CompleteDateInfoType.Timer);
+    caption.gameObject.SetActive(mode == SheetsHelper.CompleteDateInfoType.Text ||
+                                 mode == SheetsHelper.CompleteDateInfoType.DateTime);
     offlineLabel.gameObject.SetActive(mode == SheetsHelper.CompleteDateInfoType.Offline);
     loadingComponent.SetActive(mode == SheetsHelper.CompleteDateInfoType.Loading);
     errorComponent.SetActive(mode == SheetsHelper.CompleteDateInfoType.Error);
