@@ -27,10 +27,13 @@ using ralveto;
 using vim;
 using vim.Switchback;
 using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
   input2.IToggleConsumer
 {
+  public static SheetFullscreenLogic Instance => LSingleton<SheetFullscreenLogic>.Instance;
+
   public class SharedData : SheetBaseSharedData<SheetFullViewScreen>
   {
     private readonly Func<float> stampSizeSettingGetter;
@@ -302,7 +305,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
     View.ButtonSetup3DOverlay.onClick.AddListener(View_positionOn3d_clickCallback);
     View.OnUpdate += HandleUpdate;
 
-    View.sheetCompareControlsUI.InitStatistics(SheetStatistics.SheetStatSource.FullView);
+    View.sheetCompareControlsUI.InitStatistics(SheetStatistics.SheetStatSource.Regular);
     View.sheetCompareControlsUI.OnSetColorsMode += CompareControlsUI_OnSetColorsMode;
     View.sheetCompareControlsUI.OnSetSingleMode += CompareControlsUI_OnSetSingleMode;
     View.sheetCompareControlsUI.OnColorsChange += CompareControlsUI_OnColorsChange;
@@ -1223,7 +1226,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
   private void View_Sheet3dViewportButton_OnClick(ralveto.Project.Sheet sheetDoc, vim.SViewPort port)
   {
     documents.OpenSheetIn3DStrategy.LoadSceneIfNotLoaderAndOpenSheetIn3D(sheetDoc, port, View.sheetViewportButtons,
-      SheetStatistics.SectionCutOverSheetStatisticEvent.Source.Sheet);
+      SheetStatistics.SectionCutOverSheetStatisticEvent.Source.Standard);
   }
 
   private void View_jumpTo3d_clickCallback()
@@ -1308,7 +1311,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
   private static void OpenSheetIn3d(ralveto.Project.Sheet sheetDoc, SheetsHelper.Transfrom2SceneData data)
   {
     Statistics.AddStat(new SheetStatistics.SectionCutOverSheetStatisticEvent(
-      SheetStatistics.SectionCutOverSheetStatisticEvent.Source.ContextMenu));
+      SheetStatistics.SectionCutOverSheetStatisticEvent.Source.JumpToSpecificPoint));
     Singleton<FeaturesController>.Instance.CurrentState = ScreensEnum.SCENE_SCREEN;
     Scene3DHelperShared.PositionUserIn3DWith2DOverlay(sheetDoc, data);
   }
@@ -2182,7 +2185,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
     bool create3DOverlayEnabled = LoadedProject.Instance != null
                                  && !LoadedProject.AllChangeOperationsDisabled()
                                  && SheetDocument != null
-                                 && SheetsHelper.HasActionRights(SheetDocument, SheetsHelper.eSheetActions.CreateViewport);
+                                 && SheetsHelper.HasActionRights(SheetDocument, SheetsHelper.eSheetActions.OVERLAY);
     View.ButtonSetup3DOverlay.interactable = create3DOverlayEnabled;
   }
 

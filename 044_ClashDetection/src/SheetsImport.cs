@@ -7,12 +7,15 @@ using UnityEngine;
 using UnityEngine.UI;
 
 using aux;
+using ralveto;
 using application.logic;
 using System.Text.Json.Nodes;
 using com.evvirel.shared.Runtime;
 
 public class SheetsImport : MonoBehaviour
 {
+    public static SheetsImport Instance => Singleton<SheetsImport>.Instance;
+
     public struct SheetData
     {
         public string filePath { get; }

@@ -19,6 +19,7 @@ using vim;
 using Debug = UnityEngine.Debug;
 using Object = UnityEngine.Object;
 using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
 
 namespace QR
 {
@@ -120,7 +121,7 @@ namespace QR
 				}
 				
 				const float fontSize = 0.026248014f;
-				float textWidthUnits = VectorDocumentProcessor.Instance.GetTextWidth(StampsHelperShared.GetABR(issue), fontSize, VectorDocumentProcessor.TextStyle.Bold);
+				float textWidthUnits = VectorDocumentProcessor.Instance.GetTextWidth(StampsHelperShared.GetABR(issue), fontSize, VectorDocumentProcessor.TextStyle.CondensedBold);
 				
 				const float adtScale = 1.5f;
 				const float adtExtraPadding = 1.25f;
@@ -615,7 +616,7 @@ namespace QR
 				// The header text is narrowed by rightTextPadding, for example to leave room for a
 				// stamp, but the divider below it always spans the full width.
 				BuildA4HeaderText(text, pdfSpace, markups, 495.27557f - rightTextPadding, ref currentY);
-				BuildA4Divider(pdfSpace, markups, 2, 495.27557f, LineTypeEnum.dashed, OpacityTypeEnum.full, ref currentY);
+				BuildA4Divider(pdfSpace, markups, 2, 495.27557f, LineTypeEnum.Type2, OpacityTypeEnum.full, ref currentY);
 				currentY += LargeSpacing;
 			}
 			
@@ -648,13 +649,13 @@ namespace QR
 				currentY += MediumSpacing;
 
 				const float fontSizePoints = FontSizeHeader;
-				const VectorDocumentProcessor.TextWrapMode textWrapMode = VectorDocumentProcessor.TextWrapMode.AnySymbol;
-				const VectorDocumentProcessor.TextTrimMode textTrimMode = VectorDocumentProcessor.TextTrimMode.Trim;
+				const VectorDocumentProcessor.TextWrapMode textWrapMode = VectorDocumentProcessor.TextWrapMode.Wrap;
+				const VectorDocumentProcessor.TextTrimMode textTrimMode = VectorDocumentProcessor.TextTrimMode.CharacterEllipsis;
 				Vector2 positionPoints = new Vector2(TextLinesGapBlockWidthSticker, currentY);
 				// The header box is capped at 76 points high. Longer titles wrap at any character
 				// and are trimmed.
 				Rect headerTextRect = new Rect(positionPoints, new Vector2(widthPoints, 76));
-				IReadOnlyList<VectorDocumentProcessor.MarkupData> headerMarkups = CreateText(text, fontSizePoints, TextStyleEnum.bold, headerTextRect, pdfSpace, out var extents, wrapMode: textWrapMode, trimMode: textTrimMode);
+				IReadOnlyList<VectorDocumentProcessor.MarkupData> headerMarkups = CreateText(text, fontSizePoints, TextStyleEnum.CondensedBold, headerTextRect, pdfSpace, out var extents, wrapMode: textWrapMode, trimMode: textTrimMode);
 				markups.AddRange(headerMarkups);
 
 				// Advances by the measured text height, not the box height, so short titles leave
@@ -681,12 +682,12 @@ namespace QR
 				// margin under the name.
 				string nameWithWhitespaces = name + " ";
 				
-				float charWidthPoints = EstimateTextWidth(' '.ToString(), pdfSpace, fontSizePoints, TextStyleEnum.regular);
-				float nameWidthPoints = EstimateTextWidth(nameWithWhitespaces, pdfSpace, fontSizePoints, TextStyleEnum.regular);
+				float charWidthPoints = EstimateTextWidth(' '.ToString(), pdfSpace, fontSizePoints, TextStyleEnum.Regular);
+				float nameWidthPoints = EstimateTextWidth(nameWithWhitespaces, pdfSpace, fontSizePoints, TextStyleEnum.Regular);
 				
 				const float nameRectHeightPoints = 0;
-				IReadOnlyList<VectorDocumentProcessor.MarkupData> nameMarkups = CreateText(nameWithWhitespaces, fontSizePoints, TextStyleEnum.regular,
-					new Rect(new Vector2(TextLinesGapBlockWidthSticker, currentY), new Vector2(nameWidthPoints, nameRectHeightPoints)), pdfSpace, out _, wrapMode: VectorDocumentProcessor.TextWrapMode.NoWrap, trimMode: VectorDocumentProcessor.TextTrimMode.NoTrim);
+				IReadOnlyList<VectorDocumentProcessor.MarkupData> nameMarkups = CreateText(nameWithWhitespaces, fontSizePoints, TextStyleEnum.Regular,
+					new Rect(new Vector2(TextLinesGapBlockWidthSticker, currentY), new Vector2(nameWidthPoints, nameRectHeightPoints)), pdfSpace, out _, wrapMode: VectorDocumentProcessor.TextWrapMode.None, trimMode: VectorDocumentProcessor.TextTrimMode.None);
 				markups.AddRange(nameMarkups);
 				
 				// The count is rounded up so the value never overlaps the name, e.g. a 40.5 point
@@ -695,8 +696,8 @@ namespace QR
 				string textWithPadding = new string(' ', whitespaceCount) + text;
 
 				const float textRectHeightPoints = 60;
-				IReadOnlyList<VectorDocumentProcessor.MarkupData> messageMarkups = CreateText(textWithPadding, fontSizePoints, TextStyleEnum.bold,
-					new Rect(new Vector2(TextLinesGapBlockWidthSticker, currentY), new Vector2(widthPoints, textRectHeightPoints)), pdfSpace, out var extents, wrapMode: VectorDocumentProcessor.TextWrapMode.AnySymbol, trimMode: VectorDocumentProcessor.TextTrimMode.Trim);
+				IReadOnlyList<VectorDocumentProcessor.MarkupData> messageMarkups = CreateText(textWithPadding, fontSizePoints, TextStyleEnum.CondensedBold,
+					new Rect(new Vector2(TextLinesGapBlockWidthSticker, currentY), new Vector2(widthPoints, textRectHeightPoints)), pdfSpace, out var extents, wrapMode: VectorDocumentProcessor.TextWrapMode.Wrap, trimMode: VectorDocumentProcessor.TextTrimMode.CharacterEllipsis);
 				markups.AddRange(messageMarkups);
 				
 				// Advances only by the value's height. If the value is empty or whitespace its
@@ -708,7 +709,7 @@ namespace QR
 			{
 				// Zero height, no line and no opacity: in effect this is only vertical spacing, 0
 				// plus 12 points.
-				BuildA4Divider(pdfSpace, markups, 0, width, LineTypeEnum.none, OpacityTypeEnum.null0, ref currentY);
+				BuildA4Divider(pdfSpace, markups, 0, width, LineTypeEnum.None, OpacityTypeEnum.null0, ref currentY);
 				currentY += SmallSpacing;
 			}
 			
@@ -723,14 +724,14 @@ namespace QR
 				VectorDocumentProcessor.TextStyle vectorStyle = TextStyleToVectorStyle(style);
 				float fontSizeUnits = pdfCoords.ToUnits(fontSizePoints);
 				const float markupBoxWidthUnits = 0;
-				(float textWidthUnits, _) = VectorDocumentProcessor.GetTextExtents(text, fontSizeUnits, vectorStyle, VectorDocumentProcessor.TextWrapMode.Unlimited, VectorDocumentProcessor.TextTrimMode.NoTrim, markupBoxWidthUnits, 0);
+				(float textWidthUnits, _) = VectorDocumentProcessor.GetTextExtents(text, fontSizeUnits, vectorStyle, VectorDocumentProcessor.TextWrapMode.WrapInfinit, VectorDocumentProcessor.TextTrimMode.None, markupBoxWidthUnits, 0);
 				Vector2 sizeUnits = new Vector2(textWidthUnits, 0);
 				return pdfCoords.ToPoints(sizeUnits).x;
 			}
 			
 			protected static Vector2 CreateStickerText(string headerText, PdfSpace pdfSpace, List<VectorDocumentProcessor.MarkupData> markups, Rect textRect)
 			{
-				IReadOnlyList<VectorDocumentProcessor.MarkupData> printerCodeMarkup = CreateText(headerText, FontSizeHeaderSticker, TextStyleEnum.bold, textRect, pdfSpace, out var sizeSticker, TextAlignmentEnum.center, VectorDocumentProcessor.TextWrapMode.NoWrap, VectorDocumentProcessor.TextTrimMode.Trim);
+				IReadOnlyList<VectorDocumentProcessor.MarkupData> printerCodeMarkup = CreateText(headerText, FontSizeHeaderSticker, TextStyleEnum.CondensedBold, textRect, pdfSpace, out var sizeSticker, TextAlignmentEnum.Center, VectorDocumentProcessor.TextWrapMode.None, VectorDocumentProcessor.TextTrimMode.CharacterEllipsis);
 				markups.AddRange(printerCodeMarkup);
 				// Returns the measured size of the text drawn, which callers use to place what
 				// follows.
@@ -741,7 +742,7 @@ namespace QR
 			{
 				// Measured in regular style although sticker text is drawn bold, so real widths
 				// can differ from this estimate.
-				return EstimateTextWidth(text, pdfSpace, FontSizeHeaderSticker, TextStyleEnum.regular);
+				return EstimateTextWidth(text, pdfSpace, FontSizeHeaderSticker, TextStyleEnum.Regular);
 			}
 			
 			protected static void BuildStickerLocations(PdfSpace pdfSpace, List<VectorDocumentProcessor.MarkupData> markups, float currentY, (string text, float widthPoints) level, (string text, float widthPoints) grid, (string text, float widthPoints) room, out bool fitsInOneLine)
@@ -803,7 +804,7 @@ namespace QR
 						float dividerStartX = currentX + actualTextLocationSize + TextLinesGapBlockWidthSticker / 2;
 						float dividerStartY = startPosPoints.y + 7;
 						Rect dividerRect = new Rect(new Vector2(dividerStartX, dividerStartY), new Vector2(TextLinesDividerWidthSticker, TextLinesDividerHeightSticker));
-						markups.AddRange(CreateDivider(dividerRect, pdfSpace, LineTypeEnum.dashed, OpacityTypeEnum.full));
+						markups.AddRange(CreateDivider(dividerRect, pdfSpace, LineTypeEnum.Type2, OpacityTypeEnum.full));
 						actualTextLocationSize += TextLinesGapBlockWidthSticker;
 					}
 					
@@ -883,8 +884,8 @@ namespace QR
 		{
 			return style switch
 			{
-				TextStyleEnum.regular => VectorDocumentProcessor.TextStyle.Regular,
-				_ => VectorDocumentProcessor.TextStyle.Bold
+				TextStyleEnum.Regular => VectorDocumentProcessor.TextStyle.Regular,
+				_ => VectorDocumentProcessor.TextStyle.CondensedBold
 			};
 		}
 

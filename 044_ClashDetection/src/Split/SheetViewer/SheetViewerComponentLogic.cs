@@ -18,6 +18,8 @@ using KeyCode = UnityEngine.KeyCode;
 using Page = global::Page;
 using SheetStatSource = SheetStatistics.SheetStatSource;
 using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
+using Plane = UnityEngine.Plane;
 
 namespace Split.SheetViewer
 {
@@ -200,7 +202,7 @@ namespace Split.SheetViewer
             View.OnUpdate += HandleUpdate;
 
             SheetCompareControlsUI compareControlsUI = View.SheetCompareControlsUI;
-            compareControlsUI.InitStatistics(SheetStatSource.Compare);
+            compareControlsUI.InitStatistics(SheetStatSource.Split);
             compareControlsUI.OnSetColorsMode += CompareControlsUI_OnSetColorsMode;
             compareControlsUI.OnSetSingleMode += CompareControlsUI_OnSetSingleMode;
             compareControlsUI.OnColorsChange += CompareControlsUI_OnColorsChange;
@@ -410,7 +412,7 @@ namespace Split.SheetViewer
 
         private static void View_Sheet3dViewportButton_OnClick(Project.Sheet sheetDoc, SViewPort port)
         {
-            Statistics.AddStat(new SheetStatistics.SectionCutOverSheetStatisticEvent(SheetStatistics.SectionCutOverSheetStatisticEvent.Source.ViewportInSheet));
+            Statistics.AddStat(new SheetStatistics.SectionCutOverSheetStatisticEvent(SheetStatistics.SectionCutOverSheetStatisticEvent.Source.Split));
             Plane plane = default;
             Vector3 up = default;
             SheetsHelper.GetSheetPlaneExtended(sheetDoc, port, out plane, out up);
