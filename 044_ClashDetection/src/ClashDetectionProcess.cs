@@ -7,6 +7,7 @@ using UnityEngine;
 using vim.AppOp;
 using static ralveto.Utils;
 using amazon.lib;
+using aux;
 
 /// <summary>
 /// Same pipeline as run-and-sync but without the issue-list sync; each test is checked out,

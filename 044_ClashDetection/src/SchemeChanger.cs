@@ -111,8 +111,8 @@ public class SchemeChanger : MonoBehaviour
             var scheme_cont = t.GetComponent<SchemeController>();
             {
                 if (scheme_cont != null && scheme_cont.ColorScheme == ColorSchemeEnum.red &&
-                    scheme_cont.FontScheme == FontSchemeEnum.light)
-                    scheme_cont.FontScheme = FontSchemeEnum.regular;
+                    scheme_cont.FontScheme == FontSchemeEnum.FontLight14)
+                    scheme_cont.FontScheme = FontSchemeEnum.FontRegular14;
             }
 
             var style_cont = t.GetComponent<StyleController>();

@@ -414,19 +414,19 @@ public class VideoTrackExporter : MonoBehaviour
                 aviWidth = 640;
                 aviHeight = 360;
                 break;
-            case settings.ApplicationOptionsBase.VideoResolutionEnum.low:
+            case settings.ApplicationOptionsBase.VideoResolutionEnum.P480:
                 aviWidth = 854;
                 aviHeight = 480;
                 break;
-            case settings.ApplicationOptionsBase.VideoResolutionEnum.medium:
+            case settings.ApplicationOptionsBase.VideoResolutionEnum.P540:
                 aviWidth = 960;
                 aviHeight = 540;
                 break;
-            case settings.ApplicationOptionsBase.VideoResolutionEnum.high:
+            case settings.ApplicationOptionsBase.VideoResolutionEnum.P720:
                 aviWidth = 1280;
                 aviHeight = 720;
                 break;
-            case settings.ApplicationOptionsBase.VideoResolutionEnum.full:
+            case settings.ApplicationOptionsBase.VideoResolutionEnum.P1080:
                 aviWidth = 1920;
                 aviHeight = 1080;
                 break;

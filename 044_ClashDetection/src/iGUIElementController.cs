@@ -79,15 +79,15 @@ public class iGUIElementController : iGUIStyleController
         {
 			// NONE leaves both color sets and the current style untouched, since it returns before
 			// RefreshStyle.
-			case ColorSchemeEnum.NONE:
+			case ColorSchemeEnum.None:
 				return;
-			case ColorSchemeEnum.GRAY_BUTTON:
+			case ColorSchemeEnum.OnGray:
                 {
 					labelColors.SetColors(ColorsDef.gb_def, ColorsDef.gb_over, ColorsDef.gb_dis);
                     backgroundColors.SetColors(ColorsDef.gb_def, ColorsDef.gb_over, ColorsDef.gb_dis);
                 }
 				break;
-            case ColorSchemeEnum.WHITE_BUTTON:
+            case ColorSchemeEnum.OnWhite:
                 {
 					// The white button has its own default text color; its hover and disabled
 					// colors are shared with the background.
@@ -95,7 +95,7 @@ public class iGUIElementController : iGUIStyleController
                     backgroundColors.SetColors(ColorsDef.wb_def, ColorsDef.wb_over, ColorsDef.wb_dis);
                 }
                 break;
-			case ColorSchemeEnum.BLACK_BUTTON:
+			case ColorSchemeEnum.OnBlack:
 				{
 					labelColors.SetColors(ColorsDef.bb_def, ColorsDef.bb_over, ColorsDef.bb_dis);
 					backgroundColors.SetColors(ColorsDef.bb_def, ColorsDef.bb_over, ColorsDef.bb_dis);
@@ -109,23 +109,23 @@ public class iGUIElementController : iGUIStyleController
     protected override void SetFontSheme(FontSchemeEnum scheme)
     {
         // While fontScheme is NONE, label fonts are left as they are.
-        if (fontScheme == FontSchemeEnum.NONE)
+        if (fontScheme == FontSchemeEnum.None)
         {
             return;
         }
         switch (scheme)
         {
             // Every scheme uses font size 14 and differs only in the face.
-            case FontSchemeEnum.RobotoLight:
+            case FontSchemeEnum.FontLight14:
                 labelElements.ForEach((label) => { SetFont(label, FontsDef.RobotoLight, FontsDef.FontSize14); });
                 break;
-			case FontSchemeEnum.RobotoMedium:
+			case FontSchemeEnum.FontMedium14:
 				labelElements.ForEach((label) => { SetFont(label, FontsDef.RobotoMedium, FontsDef.FontSize14); });
 				break;
-			case FontSchemeEnum.RobotoBold:
+			case FontSchemeEnum.FontBold14:
 				labelElements.ForEach((label) => { SetFont(label, FontsDef.RobotoBold, FontsDef.FontSize14); });
 				break;
-			case FontSchemeEnum.RobotoRegular:
+			case FontSchemeEnum.FontRegular14:
 				labelElements.ForEach((label) => { SetFont(label, FontsDef.RobotoRegular, FontsDef.FontSize14); });
 				break;
             default:

@@ -214,7 +214,7 @@ public static class iGUIHelper
 		}
 	}
 
-	public static void SetScrollsContainerPassive (iGUIScrollView scrollView, bool passive)
+	public static void SetScrollsContainerPassive (this iGUIScrollView scrollView, bool passive)
 	{
 		scrollView.container.gameObject.GetComponentsInChildren<iGUIScrollView> ().ToList ().ForEach (
 		scroll => scroll.passive = passive);

@@ -111,26 +111,26 @@ using iGUI;
         {
             switch (scheme)
             {
-                case ColorSchemeEnum.Default_Black:
+                case ColorSchemeEnum.OnGray:
                     stateOff.textureStyle.SetColors(ColorsDef.gb_def, ColorsDef.gb_over, ColorsDef.gb_dis);
                     stateOn.textureStyle.SetColors(ColorsDef.gb_def, ColorsDef.gb_over, ColorsDef.gb_dis);
                     stateOff.textStyle.SetColors(ColorsDef.gb_def, ColorsDef.gb_over, ColorsDef.gb_dis);
                     stateOn.textStyle.SetColors(ColorsDef.gb_def, ColorsDef.gb_over, ColorsDef.gb_dis);
                     break;
-                case ColorSchemeEnum.Default_White:
+                case ColorSchemeEnum.OnWhite:
                     stateOff.textureStyle.SetColors(ColorsDef.wb_def, ColorsDef.wb_over, ColorsDef.wb_dis);
                     stateOn.textureStyle.SetColors(ColorsDef.wb_def, ColorsDef.wb_over, ColorsDef.wb_dis);
                     stateOff.textStyle.SetColors(ColorsDef.wb_def_text, ColorsDef.wb_over, ColorsDef.wb_dis);
                     stateOn.textStyle.SetColors(ColorsDef.wb_def_text, ColorsDef.wb_over, ColorsDef.wb_dis);
                     break;
-                case ColorSchemeEnum.Default_Blue:
+                case ColorSchemeEnum.OnBlack:
                     stateOff.textureStyle.SetColors(ColorsDef.bb_def, ColorsDef.bb_over, ColorsDef.bb_dis);
                     stateOn.textureStyle.SetColors(ColorsDef.bb_def, ColorsDef.bb_over, ColorsDef.bb_dis);
                     stateOff.textStyle.SetColors(ColorsDef.bb_def, ColorsDef.bb_over, ColorsDef.bb_dis);
                     stateOn.textStyle.SetColors(ColorsDef.bb_def, ColorsDef.bb_over, ColorsDef.bb_dis);
                     break;
                 // NotSet leaves the colours as they are and skips the restyle.
-                case ColorSchemeEnum.NotSet:
+                case ColorSchemeEnum.None:
                     return;
             }
             RefreshStyle();
@@ -140,19 +140,19 @@ using iGUI;
         {
             // The stored fontScheme is checked, not the argument, so while it is NotSet any
             // requested scheme is ignored.
-            if (fontScheme == FontSchemeEnum.NotSet) return;
+            if (fontScheme == FontSchemeEnum.None) return;
             switch (scheme)
             {
-                case FontSchemeEnum.Font_Roboto_RULight:
+                case FontSchemeEnum.FontLight14:
                     SetFont(label, FontsDef.RobotoLight, FontsDef.FontSize14);
                     break;
-                case FontSchemeEnum.Font_Roboto_RUMedium:
+                case FontSchemeEnum.FontBold14:
                     SetFont(label, FontsDef.RobotoBold, FontsDef.FontSize14);
                     break;
-                case FontSchemeEnum.Font_Roboto_REMedium:
+                case FontSchemeEnum.FontMedium14:
                     SetFont(label, FontsDef.RobotoMedium, FontsDef.FontSize14);
                     break;
-                case FontSchemeEnum.Font_Roboto_REMedium_Under_Micro:
+                case FontSchemeEnum.FontRegular14:
                     SetFont(label, FontsDef.RobotoRegular, FontsDef.FontSize14);
                     break;
             }

@@ -60,7 +60,7 @@ public struct StampTemplateDescriptor {
                 }
                 // GB is the fallback for EMEA users whose own language has no template set, so the
                 // UK sets come next, before German or French.
-                var defaultEurop = Evvirel.LanguageId.GB;
+                var defaultEurop = Evvirel.LanguageId.EnglishGB;
                 if (x.language == defaultEurop && y.language != defaultEurop)
                 {
                     return -1;
@@ -107,11 +107,11 @@ public struct StampTemplateDescriptor {
     }
 
     static readonly IReadOnlyList<StampTemplateDescriptor> TemplateDescriptors = new List<StampTemplateDescriptor> {
-        new StampTemplateDescriptor { region = StampRegionEnum.NA, titleLocalizationKey = "StampTemplate.NA.Common", language = Evvirel.LanguageId.Eng, fileName = "NorthAmerica demo stamps.vimtmpl" },
-        new StampTemplateDescriptor { region = StampRegionEnum.APAC, titleLocalizationKey = "StampTemplate.APAC.Common", language = Evvirel.LanguageId.Eng, fileName = "APAC demo stamps.vimtmpl" },
-        new StampTemplateDescriptor { region = StampRegionEnum.EMEA, titleLocalizationKey = "StampTemplate.EMEA.UKConstruction", language = Evvirel.LanguageId.GB, fileName = "UK Construction demo stamps.vimtmpl" },
-        new StampTemplateDescriptor { region = StampRegionEnum.EMEA, titleLocalizationKey = "StampTemplate.EMEA.UKDesign", language = Evvirel.LanguageId.GB, fileName = "UK Design demo stamps.vimtmpl" },
-        new StampTemplateDescriptor { region = StampRegionEnum.EMEA, titleLocalizationKey = "StampTemplate.EMEA.DACHPlanungsstempel", language = Evvirel.LanguageId.Ger, fileName = "DACH Planungsstempel demo stamps.vimtmpl" },
-        new StampTemplateDescriptor { region = StampRegionEnum.EMEA, titleLocalizationKey = "StampTemplate.EMEA.FRTampons", language = Evvirel.LanguageId.Fr, fileName = "Evvirel_FR_Template stamp templates.vimtmpl" },
+        new StampTemplateDescriptor { region = StampRegionEnum.NA, titleLocalizationKey = "StampTemplate.NA.Common", language = Evvirel.LanguageId.EnglishUSA, fileName = "NorthAmerica demo stamps.vimtmpl" },
+        new StampTemplateDescriptor { region = StampRegionEnum.APAC, titleLocalizationKey = "StampTemplate.APAC.Common", language = Evvirel.LanguageId.EnglishUSA, fileName = "APAC demo stamps.vimtmpl" },
+        new StampTemplateDescriptor { region = StampRegionEnum.EMEA, titleLocalizationKey = "StampTemplate.EMEA.UKConstruction", language = Evvirel.LanguageId.EnglishGB, fileName = "UK Construction demo stamps.vimtmpl" },
+        new StampTemplateDescriptor { region = StampRegionEnum.EMEA, titleLocalizationKey = "StampTemplate.EMEA.UKDesign", language = Evvirel.LanguageId.EnglishGB, fileName = "UK Design demo stamps.vimtmpl" },
+        new StampTemplateDescriptor { region = StampRegionEnum.EMEA, titleLocalizationKey = "StampTemplate.EMEA.DACHPlanungsstempel", language = Evvirel.LanguageId.German, fileName = "DACH Planungsstempel demo stamps.vimtmpl" },
+        new StampTemplateDescriptor { region = StampRegionEnum.EMEA, titleLocalizationKey = "StampTemplate.EMEA.FRTampons", language = Evvirel.LanguageId.French, fileName = "Evvirel_FR_Template stamp templates.vimtmpl" },
     };
 }

@@ -27,6 +27,9 @@ namespace iGUI
         public float rotation;
         public Vector2 scale = Vector2.one;
         public int order;
+        /// <summary>Draw layer among the container's items (higher draws above).</summary>
+        public int layer;
+        public float opacity = 1f;
         public bool passive;
         public bool ignoreMouseOver;
         /// <summary>The pointer is over this element: it is the root's mouse-over element.</summary>
@@ -81,6 +84,11 @@ namespace iGUI
         public void setPosition(Vector2 p) { positionAndSize.x = p.x; positionAndSize.y = p.y; refreshRect(); }
         public void setPositionAndSize(Rect r) { positionAndSize = r; refreshRect(); }
         public void setMargin(RectOffset m) { margin = m; refreshRect(); }
+        public void setLayer(int l) { layer = l; }
+        public void setOpacity(float o) { opacity = o; }
+        public void setScale(float s) { scale = new Vector2(s, s); }
+        /// <summary>Moves the element by diff (in its position units); refreshes its rect when asked.</summary>
+        public void updatePositionDiff(Vector2 diff, bool refresh) { positionAndSize.x += diff.x; positionAndSize.y += diff.y; if (refresh) refreshRect(); }
         public virtual void refreshRect() { baseRect = rect; refreshRectCallback?.Invoke(this); }
         public virtual void refreshStyle() { }
 
@@ -102,6 +110,9 @@ namespace iGUI
     {
         public RectOffset padding = new RectOffset();
         public iGUILayout layout;
+        /// <summary>Space the layout keeps around each item.</summary>
+        public RectOffset itemsMargin = new RectOffset();
+        public bool ignoreDisabledElements;
         public iGUIElement[] items => Enumerable.Range(0, transform.childCount).Select(i => transform.GetChild(i).GetComponent<iGUIElement>()).Where(x => x != null).ToArray();
         public int itemCount => items.Length;
         public void removeAll() { foreach (var i in items) Destroy(i.gameObject); }
@@ -125,13 +136,20 @@ namespace iGUI
         public Vector2 scrollPosition;
         public float areaWidth = 1f;
         public float areaHeight = 1f;
+        /// <summary>The view's scrolling is locked by the app (held).</summary>
+        public bool isLocked;
         public void setAreaHeight(float h) { areaHeight = h; refreshRect(); }
         public void setVerticalScrollPosition(float y) { scrollPosition.y = y; }
+        public void scrollToVertical(float y) { scrollPosition.y = y; }
     }
     public class iGUIRoot : iGUIContainer
     {
         public static iGUIRoot instance;
         public static iGUIElement mouseOverElement;
+        /// <summary>The pointer in GUI coordinates, as the elements test it for hover and clicks.</summary>
+        public static Vector2 mousePositionGUI2D;
+        public float dpiScale = 1f;
+        public GUISkin guiSkin;
         /// <summary>The app's input block (held; the stand-in dispatches no input).</summary>
         public bool ignoreInput;
         public GUIStyle tipStyle = new GUIStyle();

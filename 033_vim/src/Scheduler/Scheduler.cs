@@ -536,6 +536,9 @@ public static class Languages
 
     public static readonly Language Default = EnglishUSA;
 
+    // The viewer's spell checker with no language chosen for it (its preferences show it as "Auto").
+    public static readonly Language SpellCheckerDisabled = new Language { LanguageId = LanguageId.None };
+
     public static readonly IReadOnlyDictionary<LanguageId, string> LanguageToRevitIdDictionary = new Dictionary<LanguageId, string>() {
         [LanguageId.ChineseSimplified]    = "CHS",
         [LanguageId.ChineseTraditional]   = "CHT",

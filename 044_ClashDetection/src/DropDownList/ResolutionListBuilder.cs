@@ -20,7 +20,7 @@ namespace DropDownList
             foreach (ApplicationOptionsBase.VideoResolutionEnum resolution in Enum.GetValues(typeof(ApplicationOptionsBase.VideoResolutionEnum)))
             {
                 // Unknown is the parse-failure value and is never offered as a choice.
-                if (resolution == ApplicationOptionsBase.VideoResolutionEnum.Unknown)
+                if (resolution == ApplicationOptionsBase.VideoResolutionEnum.None)
                 {
                     continue;
                 }
@@ -45,15 +45,15 @@ namespace DropDownList
         {
             switch (value)
             {
-                case ApplicationOptionsBase.VideoResolutionEnum.Resolution480:
+                case ApplicationOptionsBase.VideoResolutionEnum.P480:
                     return "854x480 (480p)";
-                case ApplicationOptionsBase.VideoResolutionEnum.Resolution540:
+                case ApplicationOptionsBase.VideoResolutionEnum.P540:
                     return "960x540 (540p)";
-                case ApplicationOptionsBase.VideoResolutionEnum.Resolution720:
+                case ApplicationOptionsBase.VideoResolutionEnum.P720:
                     return "1280x720 (720p)";
-                case ApplicationOptionsBase.VideoResolutionEnum.Resolution1080:
+                case ApplicationOptionsBase.VideoResolutionEnum.P1080:
                     return "1920x1080 (1080p)";
-                case ApplicationOptionsBase.VideoResolutionEnum.Resolution360:
+                case ApplicationOptionsBase.VideoResolutionEnum.P360:
                 // Any unmapped value, Unknown included, is shown as 360p, so converting back can
                 // yield Resolution360 instead of the original value.
                 default:
@@ -69,29 +69,29 @@ namespace DropDownList
         {
             if (string.IsNullOrEmpty(id))
             {
-                return ApplicationOptionsBase.VideoResolutionEnum.Unknown;
+                return ApplicationOptionsBase.VideoResolutionEnum.None;
             }
             if (id.Equals("854x480 (480p)", StringComparison.InvariantCultureIgnoreCase))
             {
-                return ApplicationOptionsBase.VideoResolutionEnum.Resolution480;
+                return ApplicationOptionsBase.VideoResolutionEnum.P480;
             }
             if (id.Equals("960x540 (540p)", StringComparison.InvariantCultureIgnoreCase))
             {
-                return ApplicationOptionsBase.VideoResolutionEnum.Resolution540;
+                return ApplicationOptionsBase.VideoResolutionEnum.P540;
             }
             if (id.Equals("1280x720 (720p)", StringComparison.InvariantCultureIgnoreCase))
             {
-                return ApplicationOptionsBase.VideoResolutionEnum.Resolution720;
+                return ApplicationOptionsBase.VideoResolutionEnum.P720;
             }
             if (id.Equals("1920x1080 (1080p)", StringComparison.InvariantCultureIgnoreCase))
             {
-                return ApplicationOptionsBase.VideoResolutionEnum.Resolution1080;
+                return ApplicationOptionsBase.VideoResolutionEnum.P1080;
             }
             if (id.Equals("640x360 (360p)", StringComparison.InvariantCultureIgnoreCase))
             {
-                return ApplicationOptionsBase.VideoResolutionEnum.Resolution360;
+                return ApplicationOptionsBase.VideoResolutionEnum.P360;
             }
-            return ApplicationOptionsBase.VideoResolutionEnum.Unknown;
+            return ApplicationOptionsBase.VideoResolutionEnum.None;
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using aux;
 using ui6;
 using UnityEngine;
 using vim;

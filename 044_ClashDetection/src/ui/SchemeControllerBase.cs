@@ -7,7 +7,7 @@ namespace ui
     public class SchemeControllerBase: MonoBehaviour
     {
         [SerializeField]
-        protected ColorSchemeEnum colorScheme = ColorSchemeEnum.GREY_BACKGROUND;
+        protected ColorSchemeEnum colorScheme = ColorSchemeEnum.OnGray;
 
         protected class ColorSchemeData
         {
@@ -23,7 +23,7 @@ namespace ui
         protected static IDictionary<ColorSchemeEnum, ColorSchemeData> colorSchemes = new Dictionary<ColorSchemeEnum, ColorSchemeData>(new ColorSchemeEnumComparer())
         {
             {
-                ColorSchemeEnum.GREY_BACKGROUND,
+                ColorSchemeEnum.OnGray,
                 new ColorSchemeData()
                 {
                     text = new ColorSet(ColorsDef.gb_def, ColorsDef.gb_over, ColorsDef.gb_dis),
@@ -31,7 +31,7 @@ namespace ui
                 }
             },
             {
-                ColorSchemeEnum.WHITE_BACKGROUND,
+                ColorSchemeEnum.OnWhite,
                 new ColorSchemeData()
                 {
                     text = new ColorSet(ColorsDef.wb_def_text, ColorsDef.wb_over, ColorsDef.wb_dis),
@@ -39,7 +39,7 @@ namespace ui
                 }
             },
             {
-                ColorSchemeEnum.BLUE_BACKGROUND,
+                ColorSchemeEnum.OnBlack,
                 new ColorSchemeData()
                 {
                     text = new ColorSet(ColorsDef.bb_def, ColorsDef.bb_over, ColorsDef.bb_dis),

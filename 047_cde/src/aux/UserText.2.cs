@@ -185,6 +185,12 @@ namespace aux
 		public static string selectDropDownListItem { get { return GetLocalizedString("Select ..."); } }
 		public static string resetSettingsConfirmation { get { return GetLocalizedString("{0} settings in the program will be reset to default values. Current settings will be lost. Do you want to proceed?"); } }
 
+		// Project open steps
+		public static string InvokingJob { get { return GetLocalizedString("Starting..."); } }
+		public static string Load { get { return GetLocalizedString("Loading project data..."); } }
+		public static string loadingScene { get { return GetLocalizedString("Loading scene..."); } }
+		public static string cantConfigSheetCDE { get { return GetLocalizedString("Can't configure the document storage of the sheet \"{0}\""); } }
+
 		//Progress bar
 		public static string progressBarProjectLoading { get { return GetLocalizedString("Loading {0,-3}"); } }
 		public static string progressBarProjectDownloading { get { return GetLocalizedString("Downloading model: {0} of {1}"); } }

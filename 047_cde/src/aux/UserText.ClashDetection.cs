@@ -10,6 +10,12 @@ namespace aux
         public static string CD_ReferToAutomation => GetLocalizedString("Refer to the issue automation settings");
         public static string CD_ReferToIgnoreClashes => GetLocalizedString("Refer to the ignore clashes settings");
         public static string CD_ReferToIssueViewSettings => GetLocalizedString("Refer to the issue view settings");
+        public static string ClashDetection_AT_Broken_CommonMessage => GetLocalizedString("There is a problem with the appearance template \"{0}\"");
+        public static string ClashDetection_AT_IsLocal => GetLocalizedString("The appearance template \"{0}\" is private. Share it so that others can use it");
+        public static string ClashDetection_AT_LinkToLocalSearchSet => GetLocalizedString("The appearance template \"{0}\" refers to a local search set");
+        public static string ClashDetection_AT_LinkToMissingSearchSet => GetLocalizedString("The appearance template \"{0}\" refers to a missing search set");
+        public static string ClashDetection_AT_LinkToRecursiveSearchSet => GetLocalizedString("The appearance template \"{0}\" refers to a search set that refers to itself");
+        public static string ClashDetection_AT_NotFound => GetLocalizedString("The appearance template \"{0}\" was not found");
         public static string ClashDetection_AdvancedAutomationFilter_ProblemInSearchSets => GetLocalizedString("There is a problem in the search sets");
         public static string ClashDetection_AssigneeMissing => GetLocalizedString("The assignee {0} is missing in the project");
         public static string ClashDetection_CameraAngle_Automatic => GetLocalizedString("Automatic");
@@ -36,6 +42,8 @@ namespace aux
         public static string ClashDetection_ClashingType_RequiredInside => GetLocalizedString("Required inside");
         public static string ClashDetection_ClashingType_Tolerance => GetLocalizedString("Tolerance");
         public static string ClashDetection_ClashingType_ToleranceHorVert => GetLocalizedString("Tolerance (horizontal / vertical)");
+        public static string ClashDetection_DoNotCreateIssueDueAdvancedAutomation => GetLocalizedString("{0} issues were {1}not created{2} because of the advanced automation rules");
+        public static string ClashDetection_FewWatchersMissing => GetLocalizedString("The watchers {0} are missing in the project");
         public static string ClashDetection_FitToClash => GetLocalizedString("Fit to clash");
         public static string ClashDetection_FitToLevel => GetLocalizedString("Fit to level");
         public static string ClashDetection_GroupingPopup_ChainedProximityRuleCaption => GetLocalizedString("Chained proximity: {0}, max length {1}");
@@ -58,6 +66,7 @@ namespace aux
         public static string ClashDetection_ImportSettings_ImportAndContinue => GetLocalizedString("Import and continue");
         public static string ClashDetection_ImportSettings_Labels => GetLocalizedString("Labels");
         public static string ClashDetection_ImportSettings_Labels_New => GetLocalizedString("New");
+        public static string ClashDetection_ManyWatchersMissing => GetLocalizedString("The watchers {0} and {1} more are missing in the project");
         public static string ClashDetection_ResultPanel_BatchEditInIT => GetLocalizedString("Batch edit in the issue tracker");
         public static string ClashDetection_ResultsPanel_CheckingOut => GetLocalizedString("Checking out...");
         public static string ClashDetection_ResultsPanel_Checkout => GetLocalizedString("Check out");
@@ -157,6 +166,15 @@ namespace aux
         public static string Import_DataImported => GetLocalizedString("Data imported");
         public static string IssueAutomation_Advanced_ConditionOTHERWISE => GetLocalizedString("OTHERWISE");
         public static string IssueAutomation_Advanced_ConditionTHEN => GetLocalizedString("THEN");
+        public static string IssueAutomation_Advanced_ConditionType_AllObjects => GetLocalizedString("All objects");
+        public static string IssueAutomation_Advanced_ConditionType_AllObjectsA => GetLocalizedString("All objects A");
+        public static string IssueAutomation_Advanced_ConditionType_AllObjectsB => GetLocalizedString("All objects B");
+        public static string IssueAutomation_Advanced_ConditionType_AnyObject => GetLocalizedString("Any object");
+        public static string IssueAutomation_Advanced_ConditionType_AnyObjectA => GetLocalizedString("Any object A");
+        public static string IssueAutomation_Advanced_ConditionType_AnyObjectB => GetLocalizedString("Any object B");
+        public static string IssueAutomation_Advanced_ConditionType_NoObjects => GetLocalizedString("No objects");
+        public static string IssueAutomation_Advanced_ConditionType_NoObjectsA => GetLocalizedString("No objects A");
+        public static string IssueAutomation_Advanced_ConditionType_NoObjectsB => GetLocalizedString("No objects B");
         public static string IssueAutomation_Advanced_ConditionX => GetLocalizedString("Condition {0}");
         public static string IssueAutomation_Advanced_ConfirmRemoveMissingSearchSetsOnEditFormat => GetLocalizedString("The search sets {0} are missing. Remove them from the rules?");
         public static string IssueAutomation_Advanced_FiltersHintFormat => GetLocalizedString("Issues are created only for clashes that match the filter \"{0}\"");
@@ -165,6 +183,7 @@ namespace aux
         public static string IssueAutomation_Advanced_ProblematicSearchsetFormat => GetLocalizedString("There is a problem with the search set \"{0}\"");
         public static string IssueAutomation_Advanced_ProblematicSearchsetReferToPickerFormat => GetLocalizedString("There is a problem with the search set \"{0}\". Refer to the search set picker");
         public static string IssueAutomation_Advanced_WarningLoseAdvancedRulesWhenSwitchToSimple => GetLocalizedString("The advanced rules will be lost when you switch to simple mode");
+        public static string IssueAutomation_Advanced_XAndYOthersFormat => GetLocalizedString("{0} and {1} others");
         public static string IssueAutomation_Advanced_XMissingAssigneesFormat => GetLocalizedString("{0} missing assignees: {1}");
         public static string IssueAutomation_Advanced_XMissingSearchsetsFormat => GetLocalizedString("{0} missing search sets: {1}");
         public static string IssueAutomation_Advanced_XMissingStampsFormat => GetLocalizedString("{0} missing stamps: {1}");

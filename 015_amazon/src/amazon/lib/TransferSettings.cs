@@ -26,7 +26,9 @@ namespace amazon.lib
                 DENY = 0,
                 ALLOW = 1,
                 ALLOW_ONLY_YOURS = 2,
-                ALLOW_ONLY_PUBLIC = 3
+                ALLOW_ONLY_PUBLIC = 3,
+                // not sent by the service: the viewer's mark for an option its licence doesn't cover
+                NO_LICENSE = 4
             }
 
 			public string UUID { get; private set; }

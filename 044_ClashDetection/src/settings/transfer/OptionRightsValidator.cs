@@ -69,7 +69,7 @@ namespace settings.transfer
                 }
 
                 var right = rightAccessor.Invoke(project.Rights);
-                if (right == TransferSettings.Responce.Right.Deny)
+                if (right == TransferSettings.Responce.Right.DENY)
                 {
                     result.restrictedTargetProjects.Add(project);
                     continue;
@@ -78,7 +78,7 @@ namespace settings.transfer
                 // Complete and Partially mark a target as limited while still transferable; any
                 // other non-Deny right is transferable without a limit. For targets A (Allow), B
                 // (Partially) and C (Deny): transferable A,B; limited B; restricted C.
-                if (right == TransferSettings.Responce.Right.Complete || right == TransferSettings.Responce.Right.Partially)
+                if (right == TransferSettings.Responce.Right.ALLOW_ONLY_PUBLIC || right == TransferSettings.Responce.Right.ALLOW_ONLY_YOURS)
                     result.limitedTargetProjects.Add(project);
 
                 result.transferableTargetProjects.Add(project);

@@ -13,7 +13,7 @@ namespace settings.transfer
         {
             if (x == null)
             {
-                return TransferSettings.Responce.Right.Nothing;
+                return TransferSettings.Responce.Right.DENY;
             }
             
             // Must list the same option types as GetRightAccessor; an unlisted type logs an error
@@ -49,7 +49,7 @@ namespace settings.transfer
             }
             
             Debug.LogErrorFormat("Not implemented GetRights for {0}", type);
-            return TransferSettings.Responce.Right.Nothing;
+            return TransferSettings.Responce.Right.DENY;
         }
         
         /// <summary>

@@ -105,23 +105,23 @@ namespace settings.transfer
                 {
                     UUID = target,
                     DashboardsConflict = options.replaceExistingValuesInGeneralConflicts
-                        ? TransferSettings.Request.ConflictEnum.ReplaceOldValues
-                        : TransferSettings.Request.ConflictEnum.KeepNewValues,
+                        ? TransferSettings.Request.ConflictEnum.REPLACE
+                        : TransferSettings.Request.ConflictEnum.KEEP_BOTH,
                     FilterPresetsConflict = options.replaceExistingValuesInGeneralConflicts
-                        ? TransferSettings.Request.ConflictEnum.ReplaceOldValues
-                        : TransferSettings.Request.ConflictEnum.KeepNewValues,
+                        ? TransferSettings.Request.ConflictEnum.REPLACE
+                        : TransferSettings.Request.ConflictEnum.KEEP_BOTH,
                     ReportsConflict = options.replaceExistingValuesInGeneralConflicts
-                        ? TransferSettings.Request.ConflictEnum.ReplaceOldValues
-                        : TransferSettings.Request.ConflictEnum.KeepNewValues,
+                        ? TransferSettings.Request.ConflictEnum.REPLACE
+                        : TransferSettings.Request.ConflictEnum.KEEP_BOTH,
                     StampsTemplatesConflict = options.replaceExistingValuesInGeneralConflicts
-                        ? TransferSettings.Request.ConflictEnum.ReplaceOldValues
-                        : TransferSettings.Request.ConflictEnum.KeepNewValues,
+                        ? TransferSettings.Request.ConflictEnum.REPLACE
+                        : TransferSettings.Request.ConflictEnum.KEEP_BOTH,
                     MembersConflict = options.setNewUserRoleOnConflict
-                        ? TransferSettings.Request.MembersConflictEnum.SetDefaultValue
-                        : TransferSettings.Request.MembersConflictEnum.KeepOldValues,
+                        ? TransferSettings.Request.MembersConflictEnum.DONOR_ROLES
+                        : TransferSettings.Request.MembersConflictEnum.RECEIVER_ROLES,
                     MembersExist = options.removeNonExistingUser
-                        ? TransferSettings.Request.MembersExistEnum.RemoveOldValue
-                        : TransferSettings.Request.MembersExistEnum.KeepOldValue,
+                        ? TransferSettings.Request.MembersExistEnum.REMOVE
+                        : TransferSettings.Request.MembersExistEnum.KEEP,
                     ClashSync = GetTransferAct(options, targetProject, OptionType.ClashSyncSettings),
                     Dashboards = GetTransferAct(options, targetProject, OptionType.Dashboards),
                     FilterPresets = GetTransferAct(options, targetProject, OptionType.SharedIssueFilters),
@@ -131,22 +131,22 @@ namespace settings.transfer
                     Tags = GetTransferAct(options, targetProject, OptionType.Tags),
                     Viewpoints = GetTransferAct(options, targetProject, OptionType.Viewpoints),
                     ViewpointsConflict = options.replaceExistingValuesInGeneralConflicts
-                        ? TransferSettings.Request.ConflictEnum.ReplaceOldValues
-                        : TransferSettings.Request.ConflictEnum.KeepNewValues,
+                        ? TransferSettings.Request.ConflictEnum.REPLACE
+                        : TransferSettings.Request.ConflictEnum.KEEP_BOTH,
                     SearchSets = GetTransferAct(options, targetProject, OptionType.SharedSearchSets),
                     SearchSetsConflict = options.replaceExistingValuesInGeneralConflicts
-                        ? TransferSettings.Request.ConflictEnum.ReplaceOldValues
-                        : TransferSettings.Request.ConflictEnum.KeepNewValues,
+                        ? TransferSettings.Request.ConflictEnum.REPLACE
+                        : TransferSettings.Request.ConflictEnum.KEEP_BOTH,
                     AppearSets = GetTransferAct(options, targetProject, OptionType.SharedAppearanceTemplates),
                     AppearSetsConflict = options.replaceExistingValuesInGeneralConflicts
-                        ? TransferSettings.Request.ConflictEnum.ReplaceOldValues
-                        : TransferSettings.Request.ConflictEnum.KeepNewValues,
+                        ? TransferSettings.Request.ConflictEnum.REPLACE
+                        : TransferSettings.Request.ConflictEnum.KEEP_BOTH,
                     CustomPropertySet = GetTransferAct(options, targetProject, OptionType.CustomObjectProperties),
-                    CustomPropertySetConflict = TransferSettings.Request.ConflictEnum.KeepNewValues,
+                    CustomPropertySetConflict = TransferSettings.Request.ConflictEnum.KEEP_BOTH,
                     FavoritePropertySet = GetTransferAct(options, targetProject, OptionType.SharedFavoriteProperties),
                     FavoritePropertySetConflict = options.replaceExistingValuesInGeneralConflicts
-                        ? TransferSettings.Request.ConflictEnum.ReplaceOldValues
-                        : TransferSettings.Request.ConflictEnum.KeepNewValues,
+                        ? TransferSettings.Request.ConflictEnum.REPLACE
+                        : TransferSettings.Request.ConflictEnum.KEEP_BOTH,
                     IssueWorkflows = GetTransferAct(options, targetProject, OptionType.IssueWorkflows),
                 };
                 requests.Add(req);
@@ -164,12 +164,12 @@ namespace settings.transfer
             // checked option the user lacks rights for sends Nothing.
             if (!options.IsChecked(type) || proj.Rights == null)
             {
-                return TransferSettings.Request.Act.Nothing;
+                return TransferSettings.Request.Act.NONE;
             }
             var accessor = type.GetRightAccessor();
             if (accessor == null)
             {
-                return TransferSettings.Request.Act.Nothing;
+                return TransferSettings.Request.Act.NONE;
             }
             return accessor(proj.Rights).GetCorrespondingAct();
         }
@@ -200,23 +200,23 @@ namespace settings.transfer
             {
                 IsSuccess = false;
                 // Access denied is shown as a network error alongside lost connectivity.
-                if (result.res == RC.ACCESS_DENIED
-                    || result.res == RC.NO_INTERNET_ACCESS)
+                if (result.res == Result.AccessDenied
+                    || result.res == Result.NoInternetConnection)
                 {
                     loaderView.ShowError(
                         errorCaption: UserText.SettingsTransferFailedNetworkError,
                         showRetryBtn: true,
                         cancelBtnCaption: null);
                 }
-                else if (result.res == RC.NO_SIGNIN 
-                         || result.res == RC.WRONG_PASSWORD)
+                else if (result.res == Result.NotLoggedIn 
+                         || result.res == Result.WrongPassword)
                 {
                     loaderView.ShowError(
                         errorCaption: UserText.SettingsTransferFailedServerError,
                         showRetryBtn: true,
                         cancelBtnCaption: null);
                 }
-                else if (result.res == RC.BLOCKED_OPERATION
+                else if (result.res == Result.PROJECT_ACCESS_WAS_UPDATED
                          && responces != null && responces.Count > 0)
                 {
                     loaderView.ShowError(

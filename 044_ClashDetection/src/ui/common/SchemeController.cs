@@ -33,7 +33,7 @@ namespace ui.common
             colorSchemes = new Dictionary<ColorSchemeEnum, ColorSchemeData>()
             {
                 { 
-                    ColorSchemeEnum.Gray_Scheme,
+                    ColorSchemeEnum.OnGray,
                     new ColorSchemeData()
                         {
                             text = new ColorSet
@@ -53,7 +53,7 @@ namespace ui.common
                 },
 
                 {
-                    ColorSchemeEnum.White_Scheme,
+                    ColorSchemeEnum.OnWhite,
                     new ColorSchemeData()
                         {
                             text = new ColorSet
@@ -74,7 +74,7 @@ namespace ui.common
                 },
 
                 {
-                    ColorSchemeEnum.Black_Scheme,
+                    ColorSchemeEnum.OnBlack,
                     new ColorSchemeData()
                         {
                             text = new ColorSet
@@ -164,16 +164,16 @@ namespace ui.common
         {
             switch(scheme)
             {
-                case FontSchemeEnum.Roboto_Light_Scheme:
+                case FontSchemeEnum.FontLight14:
                     return new KeyValuePair<UnityEngine.Font, int>(FontsDef.RobotoLight, FontsDef.FontSize14);
 
-                case FontSchemeEnum.Roboto_Regular_Scheme:
+                case FontSchemeEnum.FontRegular14:
                     return new KeyValuePair<UnityEngine.Font, int>(FontsDef.RobotoRegular, FontsDef.FontSize14);
 
-                case FontSchemeEnum.Roboto_Medium_13:
+                case FontSchemeEnum.FontMedium13:
                     return new KeyValuePair<UnityEngine.Font, int>(FontsDef.RobotoMedium, FontsDef.FontSize13);
 
-                case FontSchemeEnum.Roboto_Medium_14:
+                case FontSchemeEnum.FontMedium14:
                     return new KeyValuePair<UnityEngine.Font, int>(FontsDef.RobotoMedium, FontsDef.FontSize14);
 
                 // Any scheme not listed here yields a null font, which the caller treats as no

@@ -113,13 +113,13 @@ namespace ui7.preferences
             // The interface language list includes Chinese and Japanese but not Default.
             var availableLanguagesList = new List<LanguageId>
             {
-                LanguageId.English,
+                LanguageId.EnglishUSA,
                 LanguageId.French,
                 LanguageId.German,
-                LanguageId.Portuguese,
+                LanguageId.BrazilianPortuguese,
                 LanguageId.Russian,
                 LanguageId.Spanish,
-                LanguageId.Chinese,
+                LanguageId.ChineseSimplified,
                 LanguageId.Japanese
             };
 
@@ -134,11 +134,11 @@ namespace ui7.preferences
             // is kept apart from the interface language list above.
             var spellCheckLanguagesList = new List<LanguageId>
             {
-                LanguageId.Default,
-                LanguageId.English,
+                LanguageId.None,
+                LanguageId.EnglishUSA,
                 LanguageId.French,
                 LanguageId.German,
-                LanguageId.Portuguese,
+                LanguageId.BrazilianPortuguese,
                 LanguageId.Russian,
                 LanguageId.Spanish
             };
@@ -275,12 +275,12 @@ namespace ui7.preferences
             // fall back to the enum name.
             return language switch
             {
-                LanguageId.Default => "Auto",
-                LanguageId.English => "English",
+                LanguageId.None => "Auto",
+                LanguageId.EnglishUSA => "English",
                 LanguageId.French => "Français",
                 LanguageId.German => "Deutsch",
-                LanguageId.Chinese => "中文",
-                LanguageId.Portuguese => "Português",
+                LanguageId.ChineseSimplified => "中文",
+                LanguageId.BrazilianPortuguese => "Português",
                 LanguageId.Russian => "Русский",
                 LanguageId.Spanish => "Español",
                 LanguageId.Japanese => "日本語",

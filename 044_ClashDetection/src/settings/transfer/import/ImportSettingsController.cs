@@ -253,19 +253,19 @@ namespace settings.transfer.import
 			// The icon shows when any right is not Allow; with a shared-location publish, custom
 			// object properties are left out because that option is forced off anyway.
 			bool need_warning = OptionsRights != null && !(
-				OptionsRights.GetRights(OptionType.ClashSyncSettings) == TransferSettings.Responce.Right.Allow &&
-				OptionsRights.GetRights(OptionType.Dashboards) == TransferSettings.Responce.Right.Allow &&
-				OptionsRights.GetRights(OptionType.Reports) == TransferSettings.Responce.Right.Allow &&
-				OptionsRights.GetRights(OptionType.SharedIssueFilters) == TransferSettings.Responce.Right.Allow &&
-				OptionsRights.GetRights(OptionType.StampTemplates) == TransferSettings.Responce.Right.Allow &&
-				OptionsRights.GetRights(OptionType.Tags) == TransferSettings.Responce.Right.Allow &&
-				OptionsRights.GetRights(OptionType.UsersAndPermissions) == TransferSettings.Responce.Right.Allow &&
-				(IsPublishToSharedLocation || OptionsRights.GetRights(OptionType.CustomObjectProperties) == TransferSettings.Responce.Right.Allow) &&
-				OptionsRights.GetRights(OptionType.SharedSearchSets) == TransferSettings.Responce.Right.Allow &&
-				OptionsRights.GetRights(OptionType.SharedFavoriteProperties) == TransferSettings.Responce.Right.Allow &&
-				OptionsRights.GetRights(OptionType.Viewpoints) == TransferSettings.Responce.Right.Allow &&
-				OptionsRights.GetRights(OptionType.SharedAppearanceTemplates) == TransferSettings.Responce.Right.Allow &&
-				OptionsRights.GetRights(OptionType.IssueWorkflows) == TransferSettings.Responce.Right.Allow);
+				OptionsRights.GetRights(OptionType.ClashSyncSettings) == TransferSettings.Responce.Right.ALLOW &&
+				OptionsRights.GetRights(OptionType.Dashboards) == TransferSettings.Responce.Right.ALLOW &&
+				OptionsRights.GetRights(OptionType.Reports) == TransferSettings.Responce.Right.ALLOW &&
+				OptionsRights.GetRights(OptionType.SharedIssueFilters) == TransferSettings.Responce.Right.ALLOW &&
+				OptionsRights.GetRights(OptionType.StampTemplates) == TransferSettings.Responce.Right.ALLOW &&
+				OptionsRights.GetRights(OptionType.Tags) == TransferSettings.Responce.Right.ALLOW &&
+				OptionsRights.GetRights(OptionType.UsersAndPermissions) == TransferSettings.Responce.Right.ALLOW &&
+				(IsPublishToSharedLocation || OptionsRights.GetRights(OptionType.CustomObjectProperties) == TransferSettings.Responce.Right.ALLOW) &&
+				OptionsRights.GetRights(OptionType.SharedSearchSets) == TransferSettings.Responce.Right.ALLOW &&
+				OptionsRights.GetRights(OptionType.SharedFavoriteProperties) == TransferSettings.Responce.Right.ALLOW &&
+				OptionsRights.GetRights(OptionType.Viewpoints) == TransferSettings.Responce.Right.ALLOW &&
+				OptionsRights.GetRights(OptionType.SharedAppearanceTemplates) == TransferSettings.Responce.Right.ALLOW &&
+				OptionsRights.GetRights(OptionType.IssueWorkflows) == TransferSettings.Responce.Right.ALLOW);
 			warningIconElement.gameObject.SetActive(need_warning);
 			
 			editOptionsHolder.enabled = VisualState == VisualStateEnum.EditingOptions;
@@ -311,7 +311,7 @@ namespace settings.transfer.import
 			};
 
 			var right = OptionsRights.GetRights(type);
-			var is_blocked = right == TransferSettings.Responce.Right.None;
+			var is_blocked = right == TransferSettings.Responce.Right.DENY;
 			// Checkbox states: 2 = no right at all, 1 = picked, 0 = not picked.
 			view.checkbox.State = is_blocked ? 2 : (Options?.IsChecked(type) ?? false) ? 1 : 0;
 
@@ -319,7 +319,7 @@ namespace settings.transfer.import
 
 			// A warning marker shows for a missing license or partial rights, never for plain
 			// None, which greys the box instead.
-			var need_warning = right == TransferSettings.Responce.Right.NoLicense || right == TransferSettings.Responce.Right.Partially;
+			var need_warning = right == TransferSettings.Responce.Right.NO_LICENSE || right == TransferSettings.Responce.Right.ALLOW_ONLY_YOURS;
 			view.warning.gameObject.SetActive(need_warning);
 		}
 
@@ -491,7 +491,7 @@ namespace settings.transfer.import
 			if (Options == null) return;
 			
 			// Check rights
-			if (OptionsRights.GetRights(type) == TransferSettings.Responce.Right.None)
+			if (OptionsRights.GetRights(type) == TransferSettings.Responce.Right.DENY)
 			{
 				Func<OptionType, string> type2warning =  (_type) => {
 					switch(_type)

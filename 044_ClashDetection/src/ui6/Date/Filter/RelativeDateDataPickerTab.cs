@@ -1,3 +1,4 @@
+using aux;
 using Date;
 using Localization;
 using System;
