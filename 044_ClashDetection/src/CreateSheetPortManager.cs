@@ -42,17 +42,17 @@ public class CreateSheetPortManager : MarkupsShapeDrawer5WithUI<IEditableMarkup>
 
 	static public Dictionary<OpacityTypeEnum, float> opacityValues = new Dictionary<OpacityTypeEnum, float>
 	{
-		{OpacityTypeEnum.O_000, 0f},
-		{OpacityTypeEnum.O_010, 0.1f},
-		{OpacityTypeEnum.O_020, 0.2f},
-		{OpacityTypeEnum.O_030, 0.3f},
-		{OpacityTypeEnum.O_040, 0.4f},
-		{OpacityTypeEnum.O_050, 0.5f},
-		{OpacityTypeEnum.O_060, 0.6f},
-		{OpacityTypeEnum.O_070, 0.7f},
-		{OpacityTypeEnum.O_080, 0.8f},
-		{OpacityTypeEnum.O_090, 0.9f},
-		{OpacityTypeEnum.O_100, 1f},
+		{OpacityTypeEnum.None, 0f},
+		{OpacityTypeEnum.Opacity10, 0.1f},
+		{OpacityTypeEnum.Opacity20, 0.2f},
+		{OpacityTypeEnum.Opacity30, 0.3f},
+		{OpacityTypeEnum.Opacity40, 0.4f},
+		{OpacityTypeEnum.Opacity50, 0.5f},
+		{OpacityTypeEnum.Opacity60, 0.6f},
+		{OpacityTypeEnum.Opacity70, 0.7f},
+		{OpacityTypeEnum.Opacity80, 0.8f},
+		{OpacityTypeEnum.Opacity90, 0.9f},
+		{OpacityTypeEnum.Opacity100, 1f},
 	};
 
 	public void Init(MarkupsViewDecorator.TextureType textureType, CreateSheetPortUI ui)
@@ -102,12 +102,12 @@ public class CreateSheetPortManager : MarkupsShapeDrawer5WithUI<IEditableMarkup>
 			// into sheet space.
 			currentPortBounds = new MPViewPort(new ViewportMarkupData(Vector2.zero, Vector2.one), GetAuxData());
 			SetPortByUV(currentPortBounds, viewUVRect);
-			currentPortBounds.eOpacity = OpacityTypeEnum.O_020;
+			currentPortBounds.eOpacity = OpacityTypeEnum.Opacity20;
 			currentPortBounds.eStrokeType = LineTypeEnum.None;
 			currentPortBounds.eFillColor = ColorTypeEnum.CM3_5;
 
 			MPRect sheet = new MPRect(new RectMarkupData(eRectType.Rectangle, sheetRect.center, sheetRect.size), GetAuxData());
-			sheet.eOpacity = OpacityTypeEnum.O_000;
+			sheet.eOpacity = OpacityTypeEnum.None;
 			sheet.eStrokeType = LineTypeEnum.Solid;
 			sheet.eStrokeColor = ColorTypeEnum.CM8_5;
 			// Four pixels of the sheet width, expressed in the width-normalised space.
@@ -256,7 +256,7 @@ public class CreateSheetPortManager : MarkupsShapeDrawer5WithUI<IEditableMarkup>
 	{
 		if (intersection)
 		{
-			shape.eOpacity = OpacityTypeEnum.O_050;
+			shape.eOpacity = OpacityTypeEnum.Opacity50;
 			shape.eFillColor = ColorTypeEnum.CM8_0;
 			shape.eStrokeType = LineTypeEnum.Solid;
 			// The stroke is one point wide, converted into sheet space using widthPoints.
@@ -265,7 +265,7 @@ public class CreateSheetPortManager : MarkupsShapeDrawer5WithUI<IEditableMarkup>
 		}
 		else
 		{
-			shape.eOpacity = OpacityTypeEnum.O_020;
+			shape.eOpacity = OpacityTypeEnum.Opacity20;
 			shape.eFillColor = ColorTypeEnum.CM3_5;
 			shape.eStrokeType = LineTypeEnum.None;
 			shape.eStrokeType = LineTypeEnum.Solid;

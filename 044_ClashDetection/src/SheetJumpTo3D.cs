@@ -60,7 +60,7 @@ public class SheetJumpTo3D : MarkupShapeDrawer5Base<SingleShapeData>, IGestureHa
         Refresh(() =>
         {
             var whole_Sheet = new RectMarkupData(eRectType.FreeRect, sheetRect.center, sheetRect.size, 0, 0, null);
-            whole_Sheet.eOpacity = OpacityTypeEnum.Normal; // the sheets always have white background Opacity.Filled makes them black/implicit background
+            whole_Sheet.eOpacity = OpacityTypeEnum.Opacity100; // the sheets always have white background Opacity.Filled makes them black/implicit background
             whole_Sheet.eStrokeType = LineTypeEnum.Dinamic;
             whole_Sheet.eStrokeColor = ColorTypeEnum.TransparentWhite;
             // Dividing by the sheet width keeps the frame about 4 units thick in normalized space.
@@ -99,8 +99,8 @@ public class SheetJumpTo3D : MarkupShapeDrawer5Base<SingleShapeData>, IGestureHa
 
     private void SetColor(SingleShapeData shape)
     {
-        shape.eOpacity = OpacityTypeEnum.Transparent;
-        shape.eFillColor = ColorTypeEnum.None;
+        shape.eOpacity = OpacityTypeEnum.None;
+        shape.eFillColor = ColorTypeEnum.CT_NONE;
         shape.eStrokeType = LineTypeEnum.Solid;
         shape.eStrokeType = LineTypeEnum.Dinamic;
         // A thickness of 1 / widthPoints gives about one point per line, so widthPoints 1000 gives

@@ -394,7 +394,7 @@ public class SheetMeasurement : MonoBehaviour, IGestureHandler2, input2.IToggleC
 
     void SetColor(markup.create.MPRect shape)
     {
-        shape.eOpacity = markup.OpacityTypeEnum.Opacity_20;
+        shape.eOpacity = markup.OpacityTypeEnum.Opacity20;
         shape.eFillColor = vim.ColorTypeEnum.COLOR_4;
         shape.eStrokeType = markup.LineTypeEnum.LINE;
         shape.eStrokeType = markup.LineTypeEnum.DASH;
@@ -1044,7 +1044,7 @@ public class SheetMeasurement : MonoBehaviour, IGestureHandler2, input2.IToggleC
             {
                 // A selected viewport is drawn opaque; unselected ones return to the 20 percent
                 // opacity set in SetColor.
-                SheetMeasurement.customViewportsMarkups[vp].eOpacity = value ? markup.OpacityTypeEnum.Opacity_100 : markup.OpacityTypeEnum.Opacity_20;
+                SheetMeasurement.customViewportsMarkups[vp].eOpacity = value ? markup.OpacityTypeEnum.Opacity100 : markup.OpacityTypeEnum.Opacity20;
             }
         }
     }

@@ -109,17 +109,17 @@ public static class ColorsDef
     /// </summary>
     public static Dictionary<ColorType, Color> markupColors = new Dictionary<ColorType, Color>()
     {
-        { ColorType.eNone, Color.white },
-        { ColorType.eRed, markupPickerRed },
-        { ColorType.eOrange, markupPickerOrange},
-        { ColorType.eYellow, markupPickerYellow},
-        { ColorType.eLightGreen, markupPickerLightGreen},
-        { ColorType.eGreen, markupPickerDarkGreen},
-        { ColorType.eLightBlue, markupPickerLightBlue },
-        { ColorType.eBlue, markupPickerDarkBlue },
-        { ColorType.ePurple, markupPickerViolet },
-        { ColorType.ePink, markupPickerPink },
-        { ColorType.eBlack, Color.black },
+        { ColorType.White, Color.white },
+        { ColorType.Red, markupPickerRed },
+        { ColorType.Orange, markupPickerOrange},
+        { ColorType.Yellow, markupPickerYellow},
+        { ColorType.LightGreen, markupPickerLightGreen},
+        { ColorType.Green, markupPickerDarkGreen},
+        { ColorType.LightBlue, markupPickerLightBlue },
+        { ColorType.Blue, markupPickerDarkBlue },
+        { ColorType.Purple, markupPickerViolet },
+        { ColorType.Pink, markupPickerPink },
+        { ColorType.Black, Color.black },
     };
 
     /// <summary>

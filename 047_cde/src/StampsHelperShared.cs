@@ -48,7 +48,7 @@ public static class StampsHelperShared
     /// </summary>
     private static HashSet<vim.ColorTypeEnum> notSupportedColors = new HashSet<vim.ColorTypeEnum>()
     {
-        vim.ColorTypeEnum.UNCHANGED
+        vim.ColorTypeEnum.CT_NONE
     };
 
     /// <summary>
@@ -240,7 +240,7 @@ public static class StampsHelperShared
             eStrokeType = visible ? markup.LineTypeEnum.Type1 : markup.LineTypeEnum.None,
             strokeThickness = STROKE_THICKNESS_TO_TEXT_HEIGHT_FACTOR * textHeight,
             eStrokeColor = color,
-            eFillColor = vim.ColorTypeEnum.UNCHANGED
+            eFillColor = vim.ColorTypeEnum.CT_NONE
         };
 
         Vector2 textSize =
@@ -311,7 +311,7 @@ public static class StampsHelperShared
             eStrokeType = markup.LineTypeEnum.Type1,
             strokeThickness = strokeThickness,
             eStrokeColor = color,
-            eFillColor = vim.ColorTypeEnum.UNCHANGED
+            eFillColor = vim.ColorTypeEnum.CT_NONE
         });
 
         // draw text
@@ -408,7 +408,7 @@ public static class StampsHelperShared
         return new markup.RectMarkupData(markup.eRectType.TEXT, textRectPos, textRectSize, 0f, 0, null)
         {
             eOpacity = markup.OpacityTypeEnum.Opacity50,
-            eFillColor = vim.ColorTypeEnum.UNCHANGED,
+            eFillColor = vim.ColorTypeEnum.CT_NONE,
             eStrokeType = markup.LineTypeEnum.None,
             textAlignment = markup.TextAlignmentEnum.Center,
             textStyle = markup.TextStyleEnum.CondensedBold,
@@ -492,7 +492,7 @@ public static class StampsHelperShared
                 scale,
                 isUsingShaders: false,
                 opacity: markup.OpacityTypeEnum.Opacity80,
-                ColorsDef.ConvertToColor(vim.ColorTypeEnum.UNCHANGED),
+                ColorsDef.ConvertToColor(vim.ColorTypeEnum.CT_NONE),
                 out Rect _);
         
             renderData.Add(pin);
@@ -540,7 +540,7 @@ public static class StampsHelperShared
             scale,
             isUsingShaders: false,
             opacity: markup.OpacityTypeEnum.Opacity80,
-            ColorsDef.ConvertToColor(vim.ColorTypeEnum.UNCHANGED),
+            ColorsDef.ConvertToColor(vim.ColorTypeEnum.CT_NONE),
             out Rect _);
         
         renderData.Add(pin);

@@ -210,12 +210,53 @@ namespace UnityEngine
         public GUIStyle style { get; set; } = GUIStyle.none;
         public bool multiline { get; set; }
         public int controlID { get; set; }
-        public Vector2 scrollOffset { get; set; }
+        public Vector2 scrollOffset;
         public int cursorIndex { get; set; }
         public int selectIndex { get; set; }
         public bool hasSelection => cursorIndex != selectIndex;
         public string SelectedText => hasSelection ? text.Substring(Math.Min(cursorIndex, selectIndex), Math.Abs(cursorIndex - selectIndex)) : "";
-        public Vector2 graphicalCursorPos => new Vector2(cursorIndex * 7, 0);
+        /// <summary>The cursor's pixel position, as the text field's layout last set it.</summary>
+        public Vector2 graphicalCursorPos;
+        public enum DblClickSnapping : byte { WORDS, PARAGRAPHS }
+        DblClickSnapping snapping; bool dragWholeWords;
+        int IndexAt(Vector2 p) => style.GetCursorStringIndex(position, new GUIContent(text), p + scrollOffset);
+        public void MoveCursorToPosition(Vector2 p) { cursorIndex = selectIndex = IndexAt(p); }
+        /// <summary>Drags the selection's moving end to p (to whole words or paragraphs after a double or triple click).</summary>
+        public void SelectToPosition(Vector2 p) { cursorIndex = IndexAt(p); if (dragWholeWords) cursorIndex = Bound(cursorIndex, cursorIndex < selectIndex ? -1 : 1); }
+        public void DblClickSnap(DblClickSnapping snap) { snapping = snap; }
+        public void MouseDragSelectsWholeWords(bool on) { dragWholeWords = on; }
+        int Bound(int i, int dir)
+        {
+            Func<char, bool> inside = snapping == DblClickSnapping.PARAGRAPHS ? (Func<char, bool>)(c => c != '\n') : char.IsLetterOrDigit;
+            if (dir < 0) { while (i > 0 && inside(text[i - 1])) i--; } else { while (i < text.Length && inside(text[i])) i++; }
+            return i;
+        }
+        public void SelectCurrentWord() { snapping = DblClickSnapping.WORDS; selectIndex = Bound(cursorIndex, -1); cursorIndex = Bound(cursorIndex, 1); }
+        public void SelectCurrentParagraph() { snapping = DblClickSnapping.PARAGRAPHS; selectIndex = Bound(cursorIndex, -1); cursorIndex = Bound(cursorIndex, 1); }
+        public void Insert(char c) { ReplaceSelection(c.ToString()); }
+        /// <summary>Editing keys: arrows, Home/End, Backspace/Delete, Ctrl/Cmd+A/C/V/X; false for any other key.</summary>
+        public bool HandleKeyEvent(Event e)
+        {
+            bool ctrl = e.control || e.command;
+            switch (e.keyCode)
+            {
+                case KeyCode.LeftArrow: cursorIndex = Math.Max(0, cursorIndex - 1); break;
+                case KeyCode.RightArrow: cursorIndex = Math.Min(text.Length, cursorIndex + 1); break;
+                case KeyCode.Home: cursorIndex = 0; break;
+                case KeyCode.End: cursorIndex = text.Length; break;
+                case KeyCode.Backspace: if (!DeleteSelection() && cursorIndex > 0) { text = text.Remove(--cursorIndex, 1); selectIndex = cursorIndex; } return true;
+                case KeyCode.Delete: if (!DeleteSelection() && cursorIndex < text.Length) text = text.Remove(cursorIndex, 1); return true;
+                case KeyCode.A when ctrl: SelectAll(); return true;
+                case KeyCode.C when ctrl: Copy(); return true;
+                case KeyCode.V when ctrl: Paste(); return true;
+                case KeyCode.X when ctrl: Cut(); return true;
+                default: return false;
+            }
+            if (!e.shift) selectIndex = cursorIndex;
+            return true;
+        }
+        /// <summary>Draws the text with its cursor: nothing is drawn here.</summary>
+        public void DrawCursor(string newText) { }
         public void SelectAll() { selectIndex = 0; cursorIndex = text.Length; }
         public void Copy() { GUIUtility.systemCopyBuffer = SelectedText; }
         public bool Paste() { var p = GUIUtility.systemCopyBuffer; if (string.IsNullOrEmpty(p)) return false; ReplaceSelection(p); return true; }

@@ -119,7 +119,7 @@ namespace Measurements2D
 
             creatingMP.eStrokeColor = ColorTypeEnum.user5;
             creatingMP.eFillColor = ColorTypeEnum.user5;
-            creatingMP.eOpacity = OpacityTypeEnum.percent30;
+            creatingMP.eOpacity = OpacityTypeEnum.Opacity30;
             _measurementContext.ShapeDrawer.AddMarkup(creatingMP, -1);
             toolbar.SetCanBeDone(true);
         }

@@ -78,7 +78,7 @@ namespace QR
 				// The stamp is scaled so its height matches stampHeightPoints, e.g. 36.5 / 32.5 ≈
 				// 1.12 for the A4 page.
 				float adtScale = stampHeightPoints / PointsPerSingleStampSizeUnit;
-				StampsHelperShared.CreateMarkups(ColorTypeEnum.black, StampsHelperShared.GetABR(issue), 495.27557f, default, adtScale, true, out var markupLayer, out var adtLayer);
+				StampsHelperShared.CreateMarkups(ColorTypeEnum.Black, StampsHelperShared.GetABR(issue), 495.27557f, default, adtScale, true, out var markupLayer, out var adtLayer);
 
 				Vector2 sizeUnits = markupLayer.size;
 				Vector2 sizePoints = pdfSpace.ToPoints(sizeUnits);
@@ -615,7 +615,7 @@ namespace QR
 				// The header text is narrowed by rightTextPadding, for example to leave room for a
 				// stamp, but the divider below it always spans the full width.
 				BuildA4HeaderText(text, pdfSpace, markups, 495.27557f - rightTextPadding, ref currentY);
-				BuildA4Divider(pdfSpace, markups, 2, 495.27557f, LineTypeEnum.dashed, OpacityTypeEnum.full, ref currentY);
+				BuildA4Divider(pdfSpace, markups, 2, 495.27557f, LineTypeEnum.dashed, OpacityTypeEnum.Opacity100, ref currentY);
 				currentY += LargeSpacing;
 			}
 			
@@ -708,7 +708,7 @@ namespace QR
 			{
 				// Zero height, no line and no opacity: in effect this is only vertical spacing, 0
 				// plus 12 points.
-				BuildA4Divider(pdfSpace, markups, 0, width, LineTypeEnum.none, OpacityTypeEnum.null0, ref currentY);
+				BuildA4Divider(pdfSpace, markups, 0, width, LineTypeEnum.none, OpacityTypeEnum.None, ref currentY);
 				currentY += SmallSpacing;
 			}
 			
@@ -803,7 +803,7 @@ namespace QR
 						float dividerStartX = currentX + actualTextLocationSize + TextLinesGapBlockWidthSticker / 2;
 						float dividerStartY = startPosPoints.y + 7;
 						Rect dividerRect = new Rect(new Vector2(dividerStartX, dividerStartY), new Vector2(TextLinesDividerWidthSticker, TextLinesDividerHeightSticker));
-						markups.AddRange(CreateDivider(dividerRect, pdfSpace, LineTypeEnum.dashed, OpacityTypeEnum.full));
+						markups.AddRange(CreateDivider(dividerRect, pdfSpace, LineTypeEnum.dashed, OpacityTypeEnum.Opacity100));
 						actualTextLocationSize += TextLinesGapBlockWidthSticker;
 					}
 					

@@ -15,6 +15,8 @@ using ralveto;
 using static ralveto.Utils;
 using vim;
 using vim.AppOp;
+using Debug = UnityEngine.Debug;
+using Web = amazon.lib.Web;
 
 namespace ui5
 {

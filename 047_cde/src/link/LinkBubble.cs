@@ -62,7 +62,7 @@ namespace link
             callout.strokeThickness = lineThickness;
 
             circle = markup.RectMarkupData.CreateDummy(markup.eRectType.ELLIPSE);
-            circle.eFillColor = ColorTypeEnum.None;
+            circle.eFillColor = ColorTypeEnum.CT_NONE;
             circle.eStrokeColor = ColorTypeEnum.Orange;
             circle.eStrokeType = markup.LineTypeEnum.Type1;
             circle.eOpacity = markup.OpacityTypeEnum.Opacity100;

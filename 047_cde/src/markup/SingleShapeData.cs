@@ -104,7 +104,7 @@ namespace markup
                     this.textAlignment = MarkupHelper.Convert2AlignmentEnum(text.alignment);
                     this.textSize = text.size;
                     // Unknown colours fall back to black.
-                    this.eTextColor = MarkupHelper.Convert2ColorEnum(text.color, ColorTypeEnum.Black_000_100);
+                    this.eTextColor = MarkupHelper.Convert2ColorEnum(text.color, ColorTypeEnum.Black);
                 }
             }
             
@@ -114,7 +114,7 @@ namespace markup
                 if (stroke != null)
                 {
                     eStrokeType = MarkupHelper.Convert2StrokeEnum(stroke.type);
-                    eStrokeColor = MarkupHelper.Convert2ColorEnum(stroke.color, ColorTypeEnum.Black_000_100);
+                    eStrokeColor = MarkupHelper.Convert2ColorEnum(stroke.color, ColorTypeEnum.Black);
                     strokeThickness = stroke.thickness;
                 }
             }
@@ -135,7 +135,7 @@ namespace markup
                 MarkupFill fill = markup.fill;
                 if (fill != null)
                 {
-                    eFillColor = MarkupHelper.Convert2ColorEnum(fill.color, ColorTypeEnum.Black_000_100);
+                    eFillColor = MarkupHelper.Convert2ColorEnum(fill.color, ColorTypeEnum.Black);
                     eOpacity = MarkupHelper.Convert2OpacityEnum(fill.opacity);
                 }
             }
@@ -185,7 +185,7 @@ namespace markup
             }
         }
 
-        private ColorTypeEnum _eTextColor = ColorTypeEnum.Black_000_100;
+        private ColorTypeEnum _eTextColor = ColorTypeEnum.Black;
         public Color textColor => _eTextColor.ConvertToColor();
         public ColorTypeEnum eTextColor
         {
@@ -236,7 +236,7 @@ namespace markup
             }
         }
         
-        private ColorTypeEnum _eStrokeColor = ColorTypeEnum.Black_000_100;
+        private ColorTypeEnum _eStrokeColor = ColorTypeEnum.Black;
         public Color strokeColor => _eStrokeColor.ConvertToColor();
         public ColorTypeEnum eStrokeColor
         {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using application.logic;
+using aux;
 using input2;
 using input2.tools;
 using ui5;

@@ -32,7 +32,7 @@ namespace ui.common
 
                     // The Unknown entry is the white option; it is disabled here when white is not
                     // allowed.
-                    if (markupType == ColorTypeEnum.Unknown && !allowWhiteColor)
+                    if (markupType == ColorTypeEnum.White && !allowWhiteColor)
                     {
                         colorRadioGroupItem.holder.setEnabled(false);
                     }

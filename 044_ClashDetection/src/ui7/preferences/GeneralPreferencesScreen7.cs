@@ -8,6 +8,7 @@ using UI;
 using UnityEngine;
 using UnityEngine.UI;
 using static ralveto.Utils;
+using Debug = UnityEngine.Debug;
 
 namespace ui7.preferences
 {

@@ -217,7 +217,7 @@ namespace markup.create
       eFillColor = MarkupHelper.Convert2ColorEnum(GetSavedInt(GetKey_FillColor, (int) eFillColor));
       // A shape with default opacity starts at 70 percent, and any other shape starts at 0 percent
       // when no value is saved.
-      var defaultOpacity = (int) (HasDefaultOpacity ? OpacityTypeEnum.op_70p : OpacityTypeEnum.op_0p);
+      var defaultOpacity = (int) (HasDefaultOpacity ? OpacityTypeEnum.Opacity70 : OpacityTypeEnum.None);
       eOpacity = MarkupHelper.Convert2OpacityEnumFromInt(GetSavedInt(GetKey_Opacity, defaultOpacity));
 
       arrowSize = GetSavedFloat(GetKey_ArrowSize, arrowSize);

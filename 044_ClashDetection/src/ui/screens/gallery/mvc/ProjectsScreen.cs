@@ -11,6 +11,7 @@ using ralveto;
 using ui.screens.login;
 using UnityEngine;
 using vim.AppOp;
+using Web = amazon.lib.Web;
 
 namespace ui.screens.gallery.mvc
 {
