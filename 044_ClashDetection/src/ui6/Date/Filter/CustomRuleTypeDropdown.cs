@@ -92,7 +92,7 @@ namespace ui6.Date.Filter
 
         public void Clear()
         {
-            SetValue(CustomRuleType.Unknown);
+            SetValue(CustomRuleType.NONE);
         }
 
         /// <summary>
@@ -111,7 +111,7 @@ namespace ui6.Date.Filter
 
         private void RefreshExpandBtnCaption()
         {
-            if (Value != CustomRuleType.Unknown && type2Button.TryGetValue(Value, out SmartHoverTextButton element))
+            if (Value != CustomRuleType.NONE && type2Button.TryGetValue(Value, out SmartHoverTextButton element))
             {
                 expandBtnLabel.text = element.Caption;
             }

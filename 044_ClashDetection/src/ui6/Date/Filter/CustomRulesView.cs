@@ -103,7 +103,7 @@ namespace ui6.Date.Filter
         public void Refresh(EqualCustomRule rule)
         {
             mainDateDataPicker.RefreshFromData(rule.From);
-            ruleTypeDropdown.SetValue(CustomRuleType.Is);
+            ruleTypeDropdown.SetValue(CustomRuleType.Equal);
 
             currentRule = rule;
         }
@@ -111,7 +111,7 @@ namespace ui6.Date.Filter
         public void Refresh(MoreCustomRule rule)
         {
             mainDateDataPicker.RefreshFromData(rule.From);
-            ruleTypeDropdown.SetValue(CustomRuleType.After);
+            ruleTypeDropdown.SetValue(CustomRuleType.More);
 
             currentRule = rule;
         }
@@ -119,7 +119,7 @@ namespace ui6.Date.Filter
         public void Refresh(MoreOrEqualCustomRule rule)
         {
             mainDateDataPicker.RefreshFromData(rule.From);
-            ruleTypeDropdown.SetValue(CustomRuleType.OnOrAfter);
+            ruleTypeDropdown.SetValue(CustomRuleType.MoreOrEqual);
 
             currentRule = rule;
         }
@@ -130,7 +130,7 @@ namespace ui6.Date.Filter
         public void Refresh(LessCustomRule rule)
         {
             mainDateDataPicker.RefreshFromData(rule.To);
-            ruleTypeDropdown.SetValue(CustomRuleType.Before);
+            ruleTypeDropdown.SetValue(CustomRuleType.Less);
 
             currentRule = rule;
         }
@@ -138,7 +138,7 @@ namespace ui6.Date.Filter
         public void Refresh(LessOrEqualCustomRule rule)
         {
             mainDateDataPicker.RefreshFromData(rule.To);
-            ruleTypeDropdown.SetValue(CustomRuleType.OnOrBefore);
+            ruleTypeDropdown.SetValue(CustomRuleType.LessOrEqual);
 
             currentRule = rule;
         }
@@ -204,7 +204,7 @@ namespace ui6.Date.Filter
         {
             var ruleType = ruleTypeDropdown.Value;
 
-            if (ruleType == CustomRuleType.Unknown
+            if (ruleType == CustomRuleType.NONE
                 || mainDateDataPicker.Value == null
                 || ruleType == CustomRuleType.Between && secondaryDateDataPicker.Value == null)
             {
@@ -214,19 +214,19 @@ namespace ui6.Date.Filter
             {
                 switch (ruleType)
                 {
-                    case CustomRuleType.Is:
+                    case CustomRuleType.Equal:
                         currentRule = new EqualCustomRule(mainDateDataPicker.Value);
                         break;
-                    case CustomRuleType.After:
+                    case CustomRuleType.More:
                         currentRule = new MoreCustomRule(mainDateDataPicker.Value);
                         break;
-                    case CustomRuleType.OnOrAfter:
+                    case CustomRuleType.MoreOrEqual:
                         currentRule = new MoreOrEqualCustomRule(mainDateDataPicker.Value);
                         break;
-                    case CustomRuleType.Before:
+                    case CustomRuleType.Less:
                         currentRule = new LessCustomRule(mainDateDataPicker.Value);
                         break;
-                    case CustomRuleType.OnOrBefore:
+                    case CustomRuleType.LessOrEqual:
                         currentRule = new LessOrEqualCustomRule(mainDateDataPicker.Value);
                         break;
                     case CustomRuleType.Between:
@@ -247,7 +247,7 @@ namespace ui6.Date.Filter
             var ruleType = ruleTypeDropdown.Value;
 
             // Pickers stay hidden while the row is not toggled, even when a type is chosen.
-            if (ruleType == CustomRuleType.Unknown || !IsToggled)
+            if (ruleType == CustomRuleType.NONE || !IsToggled)
             {
                 mainDateDataPicker.Hide();
                 datePickerSeparator.gameObject.SetActive(false);
