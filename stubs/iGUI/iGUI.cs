@@ -51,17 +51,32 @@ namespace iGUI
 
         public iGUIContainer container => transform.parent != null ? transform.parent.GetComponent<iGUIContainer>() : null;
 
-        /// <summary>The element's rectangle in pixels inside its container.</summary>
-        public Rect rect
+        Rect? assignedRect;
+        /// <summary>The element's rectangle in pixels inside its container (as last laid out, else from positionAndSize).</summary>
+        public Rect rect { get => assignedRect ?? generateRect(containerRect, positionAndSize); set => assignedRect = value; }
+        /// <summary>The container's rectangle (the screen for a top element).</summary>
+        public Rect containerRect => container != null ? container.rect : new Rect(0, 0, Screen.width, Screen.height);
+        public iGUIRoot root => iGUIRoot.instance;
+        /// <summary>Scaled layout state the elements keep for hit tests (dpi scale about the container).</summary>
+        [NonSerialized] public Rect scaledRect;
+        [NonSerialized] public Vector2 scaledCenter;
+        protected Vector2 m_center;
+        /// <summary>Not inside a scroll view: no scroll offset applies.</summary>
+        public bool isRectStatic => getXYDiff(false) == Vector2.zero;
+        protected Rect generateRect(Rect parent, Rect ps)
         {
-            get
-            {
-                var parent = container != null ? container.rect : new Rect(0, 0, Screen.width, Screen.height);
-                float Dim(float v, float whole) => Math.Abs(v) <= 1f ? v * whole : v;
-                var r = new Rect(Dim(positionAndSize.x, parent.width), Dim(positionAndSize.y, parent.height), Dim(positionAndSize.width, parent.width), Dim(positionAndSize.height, parent.height));
-                r.x += margin.left; r.y += margin.top; r.width -= margin.horizontal; r.height -= margin.vertical;
-                return r;
-            }
+            float Dim(float v, float whole) => Math.Abs(v) <= 1f ? v * whole : v;
+            var r = new Rect(Dim(ps.x, parent.width), Dim(ps.y, parent.height), Dim(ps.width, parent.width), Dim(ps.height, parent.height));
+            r.x += margin.left; r.y += margin.top; r.width -= margin.horizontal; r.height -= margin.vertical;
+            return r;
+        }
+        protected static Vector2 getRectCenter(Rect r) => r.center;
+        /// <summary>The scroll offset of the enclosing scroll views (scaled by the root's dpi when asked).</summary>
+        protected Vector2 getXYDiff(bool scaled)
+        {
+            var d = Vector2.zero;
+            for (var c = container; c != null; c = c.container) if (c is iGUIScrollView sv) d -= sv.scrollPosition;
+            return scaled && root != null ? d * root.dpiScale : d;
         }
         public Rect getAbsoluteRect()
         {
@@ -89,7 +104,7 @@ namespace iGUI
         public void setScale(float s) { scale = new Vector2(s, s); }
         /// <summary>Moves the element by diff (in its position units); refreshes its rect when asked.</summary>
         public void updatePositionDiff(Vector2 diff, bool refresh) { positionAndSize.x += diff.x; positionAndSize.y += diff.y; if (refresh) refreshRect(); }
-        public virtual void refreshRect() { baseRect = rect; refreshRectCallback?.Invoke(this); }
+        public virtual void refreshRect() { assignedRect = null; baseRect = rect; refreshRectCallback?.Invoke(this); }
         public virtual void refreshStyle() { }
 
         public virtual void onCreate() { }
@@ -117,6 +132,11 @@ namespace iGUI
         public int itemCount => items.Length;
         public void removeAll() { foreach (var i in items) Destroy(i.gameObject); }
         protected virtual void fetchItems() { }
+        protected void fetchItems(bool ignoreDisabled) { ignoreDisabledElements = ignoreDisabled; fetchItems(); }
+        protected virtual void beforeInitItems() { }
+        /// <summary>Lays the items out in the container's new rectangle.</summary>
+        protected virtual void initItems() { foreach (var i in items) i.refreshRect(); }
+        protected virtual void afterInitItems() { }
         protected virtual void beforeDrawItems() { }
         protected virtual void afterDrawItems() { }
         public override void refreshRect() { base.refreshRect(); foreach (var i in items) i.refreshRect(); }
@@ -207,5 +227,8 @@ namespace iGUI
         public static float scale = 1f;
         public static Vector2 scalePoint(Vector2 p) => p * scale;
         public static Rect scaleRect(Rect r) => new Rect(r.x * scale, r.y * scale, r.width * scale, r.height * scale);
+        /// <summary>Scales about a pivot point.</summary>
+        public static Vector2 scalePoint(Vector2 p, Vector2 pivot, float s) => pivot + (p - pivot) * s;
+        public static Rect scaleRect(Rect r, Vector2 pivot, float s) { var min = scalePoint(r.position, pivot, s); return new Rect(min.x, min.y, r.width * s, r.height * s); }
     }
 }

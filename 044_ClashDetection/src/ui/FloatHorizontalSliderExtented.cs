@@ -1,6 +1,7 @@
 using System;
 using application.logic;
 using iGUI;
+using aux;
 using UnityEngine;
 
 namespace ui

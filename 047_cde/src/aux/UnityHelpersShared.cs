@@ -842,7 +842,7 @@ namespace aux
 
 		public static bool IsRTLEnabled => SettingsServiceBase.Instance != null && SettingsServiceBase.Instance.CurrentSettings.IsRTLEnabled;
 
-		public static string RTLConvert(string value)
+		public static string RTLConvert(this string value)
 		{
 			if(string.IsNullOrEmpty(value))
 				return value;
@@ -852,7 +852,7 @@ namespace aux
 			return value;
 		}
 
-		public static string RTLConvert(string value, float width, UnityFontInfo fontInfo = null, bool forceConversion = false)
+		public static string RTLConvert(this string value, float width, UnityFontInfo fontInfo = null, bool forceConversion = false)
 		{
 			if(string.IsNullOrEmpty(value))
 				return value;

@@ -4,6 +4,7 @@ using application.logic;
 using @async;
 using aux;
 using vim;
+using AppOp = vim.AppOp;
 using tfa;
 using ui.common;
 using UnityEngine;

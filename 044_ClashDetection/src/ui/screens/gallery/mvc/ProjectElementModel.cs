@@ -9,6 +9,7 @@ using UnityEngine;
 using vim;
 using vim.AppOp;
 using Object = UnityEngine.Object;
+using AppOp = vim.AppOp;
 
 namespace ui.screens.gallery.mvc
 {
