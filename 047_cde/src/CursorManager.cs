@@ -14,8 +14,29 @@ public class CursorManager : MonoBehaviour
         eCIRCLE = 12,
         eDRAG_HORIZONTAL = 13,
         eDRAG_VERTICAL = 14,
-        eCROSS = 15
+        eCROSS = 15,
+        // No cursor of their own: as unmapped values they keep the current cursor.
+        eMAGNIFY_MINUS = 16, eMINI_VIEW_AREA = 17,
 
+        // The names the screens and modes use for the same cursors.
+        DEFAULT = eNONE, NORMAL = eNONE, Normal = eNONE, ARROW = eNONE, Arrow = eNONE, arrow = eNONE,
+        CURSOR_ARROW = eNONE, CURSOR_DEFAULT = eNONE, default_cursor = eNONE, none = eNONE, Simple = eNONE,
+        IDLE = eNONE, RESET = eNONE,
+        CURSOR_POINT_HAND = eCAN_SELECT, POINT = eCAN_SELECT, LINK_SELECT = eCAN_SELECT, issueHand = eCAN_SELECT,
+        MOVE = eMOVE, MOVE_V1 = eMOVE, cMOVE_TABLE = eMOVE, Pan = eMOVE, NEED_2 = eMOVE,
+        DRAG = eDRAG, CURSOR_DRAG = eDRAG, DRAG_UP = eDRAG, MOVE_V2 = eDRAG,
+        RotateZ = eROTATE,
+        draw = eCREATING, MEASURE_CREATE = eCREATING, createViewport = eCREATING, PENCIL_MOVE_END = eCREATING,
+        HAND = eHAND, HAND_OPEN = eHAND, HAND_INTERACT = eHAND, GRAB = eHAND, Grabbe = eHAND,
+        PRIMARY = eHAND_HOLD, dragHand = eHAND_HOLD,
+        TELEPORT = eTELEPORT_CLICK,
+        busy = eCIRCLE,
+        DragHorizontal = eDRAG_HORIZONTAL, RESIZEH = eDRAG_HORIZONTAL, RESIZE_COLUMN = eDRAG_HORIZONTAL,
+        RESIZE_WE = eDRAG_HORIZONTAL, ResizeHorizontal = eDRAG_HORIZONTAL, cHOR_ARROW = eDRAG_HORIZONTAL,
+        Default_LeftRight = eDRAG_HORIZONTAL, WINDOW_RIGHT = eDRAG_HORIZONTAL, WIN_H = eDRAG_HORIZONTAL,
+        WIN_V = eDRAG_VERTICAL,
+        crosshair = eCROSS,
+        magnifyMinus = eMAGNIFY_MINUS, MiniViewArea = eMINI_VIEW_AREA
     };
 
     [System.Serializable]

@@ -18,6 +18,17 @@ public class GestureHandlersBuilder : IDisposable
         Layout = 2,
         Panel = 3,
         HoverNoneHandler = 4,
+
+        // A popup over a menu: checked before the menus' blockers.
+        AboveMenu = -1,
+
+        // The names the panels and popups use: the gesture system asks the last handler of the
+        // list first, so Highest is Blocker and Lowest is HoverNoneHandler.
+        Highest = Blocker, TOP_LEVEL = Blocker,
+        High = PanelBlocker, MouseOverAreasTransparrentOrHigher = PanelBlocker,
+        MIDDLE = Layout, NotSelectedAreOrHigher = Layout,
+        Default = Panel, SelectedAreasOrHigher = Panel,
+        Lowest = HoverNoneHandler, INFINITELY_LOW = HoverNoneHandler,
     }
 
     /// <summary>

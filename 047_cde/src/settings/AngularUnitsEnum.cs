@@ -8,6 +8,10 @@ namespace settings
         None = -1,
 
         Radians,
-        Degrees
+        Degrees,
+
+        // The names the transform and measurement screens use for the same units.
+        Radian = Radians, radian = Radians,
+        Degree = Degrees, degree = Degrees, Deg = Degrees
     }
 }

@@ -17,6 +17,18 @@ namespace settings
         HYBRID = Hybrid,
         GAME = Game,
         REVIT = Revit,
-        Navisworks = Naviswork
+        Navisworks = Naviswork,
+        Sketchup = SketchUp,
+        Evvirel = Hybrid,
+        NavisworksWalk = Naviswork,
+        FIRST_PERSON = Game,
+        // The camera's and the navigation manager's names for the Revit-style and hybrid modes.
+        Revitizer = Revit,
+        Zoompan = Revit,
+        HybridUV = Hybrid,
+        Target = Hybrid,
+
+        // A rotation setting the cursor controller asks about; no mode of the list above.
+        SinglePointRotationStrong = 5
     }
 }

@@ -15,11 +15,11 @@ namespace ui7.preferences
     {
         public static readonly IReadOnlyDictionary<KeyCode, NavigationModeEnum> hotkeys = new Dictionary<KeyCode, NavigationModeEnum>
         {
-            {KeyCode.F5, NavigationModeEnum.Pan},
-            {KeyCode.F6, NavigationModeEnum.RotateAndWalk},
-            {KeyCode.F7, NavigationModeEnum.RotateObject},
-            {KeyCode.F8, NavigationModeEnum.VrLaser},
-            {KeyCode.F9, NavigationModeEnum.VrLaserForObjects},
+            {KeyCode.F5, NavigationModeEnum.Game},
+            {KeyCode.F6, NavigationModeEnum.Revit},
+            {KeyCode.F7, NavigationModeEnum.SketchUp},
+            {KeyCode.F8, NavigationModeEnum.Evvirel},
+            {KeyCode.F9, NavigationModeEnum.NavisworksWalk},
         };
 
         private readonly List<TriggerData> triggers;

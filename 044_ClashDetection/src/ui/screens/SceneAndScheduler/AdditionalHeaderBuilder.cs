@@ -38,7 +38,7 @@ namespace ui.screens.SceneAndScheduler
                 SpawnColumnPresenter(ColumnType.ORIGINALNAME, data => new ColumnPresenter.Data(data.OriginalName)),
                 SpawnColumnPresenter(ColumnType.POSITIONING, data => new ColumnPresenter.Data(data.Positioning)),
                 SpawnColumnPresenter(ColumnType.UNITTRNASFORM, data => new ColumnPresenter.Data(data.UnitTransform)),
-                SpawnColumnPresenter(ColumnType.REVIZ_EXPORTVERSION, data => new ColumnPresenter.Data(data.EvvirelExportVersion)),
+                SpawnColumnPresenter(ColumnType.EvvirelExportVersion, data => new ColumnPresenter.Data(data.EvvirelExportVersion)),
                 SpawnColumnPresenter(ColumnType.LINKID, data => new ColumnPresenter.Data(data.LinkID)),
             };
         }

@@ -158,7 +158,7 @@ namespace ui.screens.SceneAndScheduler
                     return UserText.SceneAndSchedulerV5_Header_Positioning;
                 case ColumnType.UNITTRNASFORM:
                     return UserText.SceneAndSchedulerV5_Header_UnitTransform;
-                case ColumnType.REVIZ_EXPORTVERSION:
+                case ColumnType.EvvirelExportVersion:
                     return UserText.SceneAndSchedulerV5_Header_EvvirelExportVersion;
                 case ColumnType.LINKID:
                     return UserText.SceneAndSchedulerV5_Header_LinkID;
@@ -180,7 +180,7 @@ namespace ui.screens.SceneAndScheduler
             ColumnType.SIZE => "SceneAndScheduler.Export.Size".LocalizeString(),
             ColumnType.POSITIONING => "SceneAndScheduler.Export.Positioning".LocalizeString(),
             ColumnType.UNITTRNASFORM => "SceneAndScheduler.Export.UnitTransform".LocalizeString(),
-            ColumnType.REVIZ_EXPORTVERSION => "SceneAndScheduler.Export.EvvirelExportVersion".LocalizeString(),
+            ColumnType.EvvirelExportVersion => "SceneAndScheduler.Export.EvvirelExportVersion".LocalizeString(),
             ColumnType.LINKID => "SceneAndScheduler.Export.LinkID".LocalizeString(),
             _ => type.ToString(),
         };

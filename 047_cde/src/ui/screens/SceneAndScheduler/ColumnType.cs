@@ -18,6 +18,12 @@ namespace ui.screens.SceneAndScheduler
         /// <summary>
         /// Add columns above this one
         /// </summary>
-        Count = 10
+        Count = 10,
+
+        // The names the header builder, the copy helper and the controller use for the same columns;
+        // the scene column is the first one.
+        SIZE = Size, Scene = Size, LASTEXPORT = LastExported, LASTEXPORTBY = LastExportedBy,
+        LASTSYNC = LastSynced, LASTSYNCBY = LastSyncedBy, ORIGINALNAME = OriginalName,
+        POSITIONING = Positioning, UNITTRNASFORM = UnitTransform, LINKID = LinkID, COUNT = Count
     }
 }
