@@ -231,13 +231,13 @@ public class AppearanceProfilerController : MonoBehaviour
         RefreshAppearanceSetToUpdateRequested?.Invoke();
 
         saveAppearanceSetOptions.Clear();
-        saveAppearanceSetOptions.Add(new AppProfiler.DropdownOptions(UserText.AP_SaveAsNewAppearnceSet, onClickAction: OnSaveAsNewAppearanceSetClicked));
-        saveAppearanceSetOptions.Add(new AppProfiler.DropdownOptions(UserText.AP_UpdateExistingAppearanceSet, onClickAction: OnUpdateExistingAppearanceSet));
+        saveAppearanceSetOptions.Add(new AppProfiler.DropdownOptions(UserText.AP_SaveAsNewAppearnceSet, action: OnSaveAsNewAppearanceSetClicked));
+        saveAppearanceSetOptions.Add(new AppProfiler.DropdownOptions(UserText.AP_UpdateExistingAppearanceSet, action: OnUpdateExistingAppearanceSet));
         // The option to update the selected template appears only when a target set has been
         // assigned. The refresh event is raised first so listeners can assign it.
         if (setToUpdate != null)
         {
-            saveAppearanceSetOptions.Add(new AppProfiler.DropdownOptions(string.Format(UserText.AP_UpdateSelectedAppearanceSet, setToUpdate.Name), onClickAction: OnUpdateSelectedAppearanceSet));
+            saveAppearanceSetOptions.Add(new AppProfiler.DropdownOptions(string.Format(UserText.AP_UpdateSelectedAppearanceSet, setToUpdate.Name), action: OnUpdateSelectedAppearanceSet));
         }
 
         viewer.DropdownSaveAppearanceSet.SetOptions(saveAppearanceSetOptions);
@@ -496,7 +496,7 @@ public class AppearanceProfilerController : MonoBehaviour
         {
             // Each option's lambda captures its own copy of the phase.
             var curPhase = phase;
-            options.Add(new AppProfiler.DropdownOptions(phase.Name, onClickAction: () => PhaseDropdown_SelectPhase(curPhase)));
+            options.Add(new AppProfiler.DropdownOptions(phase.Name, action: () => PhaseDropdown_SelectPhase(curPhase)));
         }
         var width = (viewer.PhasesDropdownBtn.transform as RectTransform).rect.width;
         viewer.PhasesDropdown.SetWidth(width);
@@ -514,10 +514,10 @@ public class AppearanceProfilerController : MonoBehaviour
     {
         var options = new List<AppProfiler.DropdownOptions>()
         {
-            new AppProfiler.DropdownOptions(UserText.AP_CurrentSelection, onClickAction: CurrentSelection_ClickHandler),
-            new AppProfiler.DropdownOptions(UserText.AP_SearchSet, onClickAction: SearchSet_ClickHandler),
-            new AppProfiler.DropdownOptions(UserText.AP_PropertyCondition, onClickAction : PropertyCondition_ClickHandler),
-            new AppProfiler.DropdownOptions(UserText.AP_ApperanceTemplate, onClickAction: AppearanceTemplatesClickHandler),
+            new AppProfiler.DropdownOptions(UserText.AP_CurrentSelection, action: CurrentSelection_ClickHandler),
+            new AppProfiler.DropdownOptions(UserText.AP_SearchSet, action: SearchSet_ClickHandler),
+            new AppProfiler.DropdownOptions(UserText.AP_PropertyCondition, action: PropertyCondition_ClickHandler),
+            new AppProfiler.DropdownOptions(UserText.AP_ApperanceTemplate, action: AppearanceTemplatesClickHandler),
         };
         viewer.DropdownAddNewOperation.SetOptions(options);
     }
@@ -681,11 +681,11 @@ public class AppearanceProfilerController : MonoBehaviour
     {
         var options = new List<AppProfiler.DropdownOptions>()
         {
-            new AppProfiler.DropdownOptions(UserText.AP_TestSelection, onClickAction: () => Settings_TestSelection_ClickHandler(presenter)),
-            new AppProfiler.DropdownOptions(UserText.Duplicate, onClickAction: () => Settings_Duplicate_ClickHandler(presenter)),
-            new AppProfiler.DropdownOptions(UserText.AP_ToPropertyCondition, onClickAction: () => Settings_ToPropertyCondition_ClickHandler(presenter), lineNumber: 1),
-            new AppProfiler.DropdownOptions(UserText.AP_ToCurrentSelection, onClickAction: () => Settings_ToCurrentSelection_ClickHandler(presenter), lineNumber: 1),
-            new AppProfiler.DropdownOptions(UserText.AP_ToSearchSet, onClickAction: () => Settings_ToSearchSet_ClickHandler(presenter), lineNumber: 1),
+            new AppProfiler.DropdownOptions(UserText.AP_TestSelection, action: () => Settings_TestSelection_ClickHandler(presenter)),
+            new AppProfiler.DropdownOptions(UserText.Duplicate, action: () => Settings_Duplicate_ClickHandler(presenter)),
+            new AppProfiler.DropdownOptions(UserText.AP_ToPropertyCondition, action: () => Settings_ToPropertyCondition_ClickHandler(presenter), groupID: 1),
+            new AppProfiler.DropdownOptions(UserText.AP_ToCurrentSelection, action: () => Settings_ToCurrentSelection_ClickHandler(presenter), groupID: 1),
+            new AppProfiler.DropdownOptions(UserText.AP_ToSearchSet, action: () => Settings_ToSearchSet_ClickHandler(presenter), groupID: 1),
         };
 
         if (presenter is AppProfiler.PropertyConditionPresenter propCondition)

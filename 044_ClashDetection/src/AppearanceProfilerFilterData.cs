@@ -102,12 +102,11 @@ public class AppearanceProfilerFilterData
             }
 
             options.Add(new DropdownOptions(
-                text: text,
-                backSprite: null,
-                icon: null,
-                callback: () => { action?.Invoke(op.Operation); },
-                group: groupNumber,
-                interactable: true,
+                name: text,
+                spr: null,
+                action: () => { action?.Invoke(op.Operation); },
+                groupID: groupNumber,
+                isInteractable: true,
                 tooltip: toolTip));
             
             if (DrawLineAfterOperation(op.Operation))

@@ -47,14 +47,14 @@ public sealed class EntryPoint : AppEntryPointBase {
 
 
     protected override void InitializeBigScreenshot () {
-	global::scene.SceneBuilder.bigScreenshotCounter = 1;
-	global::scene.SceneBuilder.makeBigScreenshot = TypeHelper.HasCommandLineArgForBigScreenshot (ref global::scene.SceneBuilder.bigScreenshotWidth, ref global::scene.SceneBuilder.bigScreenshotHeight);
+	global::SceneBuilder.bigScreenshotCounter = 1;
+	global::SceneBuilder.makeBigScreenshot = TypeHelper.HasCommandLineArgForBigScreenshot (ref global::SceneBuilder.bigScreenshotWidth, ref global::SceneBuilder.bigScreenshotHeight);
     }
 
     protected override void Initialize () {
 	// The state is set before base initialization so screen listeners see INITIALIZATiON from the
 	// start.
-	global::aux.Singleton<application.logic.FeaturesController> ().Instance.CurrentState = ScreensEnum.INITIALIZATiON;
+	global::aux.Singleton<application.logic.FeaturesController>.Instance.CurrentState = ScreensEnum.INITIALIZATiON;
 	base.Initialize ();
     }
 
@@ -85,14 +85,14 @@ public sealed class EntryPoint : AppEntryPointBase {
 
 	// Issue pins in IssueTracker mode should be visible along with the issue tracker screen. When the mode is closed, they should be hided
 	new global::aux.LinkedProps<bool> (
-		global::aux.Singleton<IssueTrackerScreen>.Instance.VisibleProp, global::aux.Singleton<global::scene.Markers2>.Instance.IsPinsIssueTrackerMode, false);
+		global::aux.Singleton<IssueTrackerScreen>.Instance.VisibleProp, global::aux.Singleton<global::Markers2>.Instance.IsPinsIssueTrackerMode, false);
 
 	new global::aux.LinkedProps<bool> (
-		LSingleton<StampsMode3DPresenter>.Instance.VisibleProp, global::aux.Singleton<global::scene.Markers2>.Instance.IsPinsStamp3DMode, false);
+		LSingleton<StampsMode3DPresenter>.Instance.VisibleProp, global::aux.Singleton<global::Markers2>.Instance.IsPinsStamp3DMode, false);
 
 	// Keeps gesture margins matched to the camera area whenever it changes.
-	global::scene.CameraArea.Instance.OnChanged += () => {
-	    global::aux.Singleton<global::scene.GestureSystem3D>.Instance.SetCameraAreaMargins (global::scene.CameraArea.Instance.GetCurrentNativeMargins ());
+	global::CameraArea.Instance.OnChanged += () => {
+	    global::aux.Singleton<global::GestureSystem3D>.Instance.SetCameraAreaMargins (global::CameraArea.Instance.GetCurrentNativeMargins ());
 	};
 
 	RetinaSupportFull.Initialize ();
@@ -212,14 +212,14 @@ public sealed class EntryPoint : AppEntryPointBase {
 		} else if (parameter == "bucketName") {
 		    bucketName = value;
 		} else if (parameter == "navigationMode") {
-		    NavigationModeEnum navigationMode = Enum.Parse<NavigationModeEnum> (value, true);
+		    NavigationModeEnum navigationMode = (NavigationModeEnum)Enum.Parse (typeof (NavigationModeEnum), value, true);
 		    SettingsService.Instance.CurrentSettings.NavigationMode = navigationMode;
 		    StartupSettings.NavigationMode = navigationMode;
 		} else if (parameter == "navigation3dConnexionMode") {
-		    Navigation3dConnexionModeEnum navigationMode = Enum.Parse<Navigation3dConnexionModeEnum> (value, true);
+		    Navigation3dConnexionModeEnum navigationMode = (Navigation3dConnexionModeEnum)Enum.Parse (typeof (Navigation3dConnexionModeEnum), value, true);
 		    SettingsService.Instance.CurrentSettings.Navigation3dConnexionMode = navigationMode;
 		} else if (parameter == "afterLoadingSceneMode") {
-		    config.StartupSettings.AfterLoadingSceneMode = Enum.Parse<StartupSettings.AfterLoadingSceneModeEnum> (value, true);
+		    config.StartupSettings.AfterLoadingSceneMode = (StartupSettings.AfterLoadingSceneModeEnum)Enum.Parse (typeof (StartupSettings.AfterLoadingSceneModeEnum), value, true);
 		} else if (parameter == "displayMode") {
 		    // Any displayMode other than "force2x" turns forced retina off.
 		    StartupSettings.IsRetinaForciblyActivated = value == "force2x";
@@ -228,7 +228,7 @@ public sealed class EntryPoint : AppEntryPointBase {
 		    // ApplyStartupSettings.
 		    StartupSettings.UIScale = float.TryParse (value, out float scale) ? scale : 1.0f;
 		} else if (parameter == "interactivityMode") {
-		    config.StartupSettings.InteractivityMode = Enum.Parse<StartupSettings.InteractivityModeEnum> (value, true);
+		    config.StartupSettings.InteractivityMode = (StartupSettings.InteractivityModeEnum)Enum.Parse (typeof (StartupSettings.InteractivityModeEnum), value, true);
 		}
 	    } catch (Exception e) {
 		Debug.LogException (e);
@@ -252,14 +252,14 @@ public sealed class EntryPoint : AppEntryPointBase {
     protected override IUserActivityMonitor GetUserActivityMonitor => Singleton<UserActivityMonitor>.Instance;
     protected override IPlatformSpecific GetPlatformSpecific => LSingleton<PlatformSpecific>.Instance;
     protected override IVRManager GetVRManager => Singleton<VRManager>.Instance;
-    protected override IARManager GetARManager => LSingleton<ARManagerEmpty>.Instance;
+    protected override IARManager GetARManager => LSingleton<com.evvirel.shared.Runtime.ARManagerEmpty>.Instance;
     protected override IRuntimePropertiesShared GetRuntimeProperties => Singleton<RuntimeProperties>.Instance;
     protected override IMessageBoxPopup GetMessageBoxPopup => Singleton<MessageBoxPopup>.Instance;
     protected override IMessageBoxAsync GetMessageBoxAsync => Singleton<MessageBoxPopup>.Instance;
     protected override IMessageBoxWithRememberedChoiceAsync GetMessageBoxWithRememberedChoicePopup => Singleton<MessageBoxPopup>.Instance;
     protected override IMessageBoxWithCountDown GetMessageBoxWithCountDown => MessageBoxWithCountDownPopup.Instance;
     protected override ClashDetection.IClashTestsManager GetClashTestsManager => ClashDetection.ClashTestsManager.Instance;
-    protected override IClashOperation GetClashOperation => LSingleton<BRALETOR.Evvirel.Unity.ClashDetection.ClashOperation>.Instance;
+    protected override IClashOperation GetClashOperation => LSingleton<ClashOperation>.Instance;
     protected override IWidget3DXYZ GetWidget3DXYZ => Singleton<Widget3DXYZ>.Instance;
     protected override IIntegrationLoginUI GetIntegrationLoginWindow => LSingleton<IntegrationLoginWindowLogic>.Instance;
     protected override IEnterSharepointURLScreen GetEnterSharepointURLScreen => LSingleton<EnterSharepointURLScreenLogic>.Instance;

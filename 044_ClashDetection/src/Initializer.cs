@@ -21,69 +21,69 @@ public class Initializer : MonoBehaviour
         // Cached here so Update does not look the instance up every frame.
         clciker = Clicks3D.Instance;
 
-        input2.Input2.CreateInstance();
+        LSingleton<input2.Input2>.CreateInstance();
 
-        SectionCutManager.CreateInstance();
-        SceneScreenLogic.CreateInstance();
+        LSingleton<SectionCutManager>.CreateInstance();
+        LSingleton<SceneScreenLogic>.CreateInstance();
 
-        SheetFullscreenLogic.CreateInstance();
-        ManageStampsLogic.CreateInstance();
+        LSingleton<SheetFullscreenLogic>.CreateInstance();
+        LSingleton<ManageStampsLogic>.CreateInstance();
 
-        SheetsTagsCollector.CreateInstance();
-        SheetSourceFileCollector.CreateInstance();
-        LastSheetRevisionUpdateDatesCollector.CreateInstance();
-        StampsMode3DPresenter.CreateInstance();
-        Stamps.CreateInstance();
-        cde.Gallery.CreateInstance();
+        LSingleton<SheetsTagsCollector>.CreateInstance();
+        LSingleton<SheetSourceFileCollector>.CreateInstance();
+        LSingleton<LastSheetRevisionUpdateDatesCollector>.CreateInstance();
+        LSingleton<StampsMode3DPresenter>.CreateInstance();
+        LSingleton<Stamps>.CreateInstance();
+        LSingleton<cde.Gallery>.CreateInstance();
 
         //embedded_viewer
-        embedded_viewer.Controller.CreateInstance();
-        SimpleWaitingWindowLogic.CreateInstance();
-        SelectLinksForReload3D.CreateInstance();
-        ShowSingleClashTestRevision.CreateInstance();
-        ShowMultiClashTestRevision.CreateInstance();
-        ShowArchivedClashTestsScreen.CreateInstance();
-        SceneAndSchedulerV5.CreateInstance();
-        UserPropertiesManager.CreateInstance();
-        Properties.PropertiesController.CreateInstance();
-        AppearanceTemplatesController.CreateInstance();
-        UndoRedo3D.CreateInstance();
-        ProjectRevisionsScreenLogic.CreateInstance();
-        TrackingViewRecorderScreenLogic.CreateInstance();
-        integration.IntegrationListScreenLogic.CreateInstance();
+        LSingleton<embedded_viewer.Controller>.CreateInstance();
+        LSingleton<SimpleWaitingWindowLogic>.CreateInstance();
+        LSingleton<SelectLinksForReload3D>.CreateInstance();
+        LSingleton<ShowSingleClashTestRevision>.CreateInstance();
+        LSingleton<ShowMultiClashTestRevision>.CreateInstance();
+        LSingleton<ShowArchivedClashTestsScreen>.CreateInstance();
+        LSingleton<SceneAndSchedulerV5>.CreateInstance();
+        LSingleton<UserPropertiesManager>.CreateInstance();
+        LSingleton<Properties.PropertiesController>.CreateInstance();
+        LSingleton<AppearanceTemplatesController>.CreateInstance();
+        LSingleton<UndoRedo3D>.CreateInstance();
+        LSingleton<ProjectRevisionsScreenLogic>.CreateInstance();
+        LSingleton<TrackingViewRecorderScreenLogic>.CreateInstance();
+        LSingleton<integration.IntegrationListScreenLogic>.CreateInstance();
 
-        integration.forge.ForgeIntegrationScreenLogic.CreateInstance();
-        integration.procore.ProcoreIntegrationScreenLogic.CreateInstance();
-        integration.box.ConnectBoxFolderScreen.CreateInstance();
-        integration.sharepoint.EnterSharepointURLScreenLogic.CreateInstance();
-        integration.sharepoint.ConnectSharepointLibrariesScreenLogic.CreateInstance();
-        integration.asite.SelectAsiteRegionScreenLogic.CreateInstance();
-        integration.asite.AsiteIntegrationScreenLogic.CreateInstance();
+        LSingleton<integration.forge.ForgeIntegrationScreenLogic>.CreateInstance();
+        LSingleton<integration.procore.ProcoreIntegrationScreenLogic>.CreateInstance();
+        LSingleton<integration.box.ConnectBoxFolderScreen>.CreateInstance();
+        LSingleton<integration.sharepoint.EnterSharepointURLScreenLogic>.CreateInstance();
+        LSingleton<integration.sharepoint.ConnectSharepointLibrariesScreenLogic>.CreateInstance();
+        LSingleton<integration.asite.SelectAsiteRegionScreenLogic>.CreateInstance();
+        LSingleton<integration.asite.AsiteIntegrationScreenLogic>.CreateInstance();
 
-        settings.transfer.import.ImportSettingsScreenLogic.CreateInstance();
-        settings.transfer.export.ExportSettingsScreenLogic.CreateInstance();
+        LSingleton<settings.transfer.import.ImportSettingsScreenLogic>.CreateInstance();
+        LSingleton<settings.transfer.export.ExportSettingsScreenLogic>.CreateInstance();
 
-        IssueTagsEditScreenLogic.CreateInstance();
-        GridsController.CreateInstance();
-        tools.ConnectionContextWindow.DynamicResourcesController.CreateInstance();
-        SuggesionContextMenu.Controller.CreateInstance();      
-        ui.screens.LoginScreen.Controller.CreateInstance();
-        ui.screens.ProfileScreen.Controller.CreateInstance();
-        ui5.ShareProjectScreen2.Controller.CreateInstance();
-        ui5.VisualSettingsScreen.Controller.CreateInstance();
-        ui5.ProjectOptimizationScreen.Controller.CreateInstance();
-        ui5.ProjectPropertiesSettingsScreen.Controller.CreateInstance();
-        ui5.AboutScreen.Controller.CreateInstance();
-        ui5.NewProjectScreen.Controller.CreateInstance();
+        LSingleton<IssueTagsEditScreenLogic>.CreateInstance();
+        LSingleton<GridsController>.CreateInstance();
+        LSingleton<tools.ConnectionContextWindow.DynamicResourcesController>.CreateInstance();
+        LSingleton<SuggesionContextMenu.Controller>.CreateInstance();      
+        LSingleton<ui.screens.LoginScreen.Controller>.CreateInstance();
+        LSingleton<ui.screens.ProfileScreen.Controller>.CreateInstance();
+        LSingleton<ui5.ShareProjectScreen2.Controller>.CreateInstance();
+        LSingleton<ui5.VisualSettingsScreen.Controller>.CreateInstance();
+        LSingleton<ui5.ProjectOptimizationScreen.Controller>.CreateInstance();
+        LSingleton<ui5.ProjectPropertiesSettingsScreen.Controller>.CreateInstance();
+        LSingleton<ui5.AboutScreen.Controller>.CreateInstance();
+        LSingleton<ui5.NewProjectScreen.Controller>.CreateInstance();
 
-        login.DeviceLimitScreen.Controller.CreateInstance();
-        IssueFadeDistanceController.CreateInstance();
-        ClashDetection.RuntimeClashViewSettingsController.CreateInstance();
-        ClashDetection.ClashDetectionWindowController.CreateInstance();
-        ApplicationQuitter.CreateInstance();
+        LSingleton<login.DeviceLimitScreen.Controller>.CreateInstance();
+        LSingleton<IssueFadeDistanceController>.CreateInstance();
+        LSingleton<ClashDetection.RuntimeClashViewSettingsController>.CreateInstance();
+        LSingleton<ClashDetection.ClashDetectionWindowController>.CreateInstance();
+        Singleton<ApplicationQuitter>.CreateInstance();
 
-        LogAfterAppStarts.CreateInstance();
-        ui.screens.SceneAndScheduler.LoadUnloadComponent.CreateInstance();
+        Singleton<LogAfterAppStarts>.CreateInstance();
+        LSingleton<ui.screens.SceneAndScheduler.LoadUnloadComponent>.CreateInstance();
 
         // Runs last, after all controllers above exist.
         CurrentSheetGlobalContext.Instance.Initialize();
@@ -118,7 +118,7 @@ public class Initializer : MonoBehaviour
             {
                 // Keeps only the text after the last redirect marker, so a wrapped link is
                 // unwrapped; a link without the marker passes through unchanged.
-                str = str.Split("redirect?url=").Last();
+                str = str.Split(new[] { "redirect?url=" }, System.StringSplitOptions.None).Last();
             }
 
             DeepLinksManager.HandleDeepLink(str);

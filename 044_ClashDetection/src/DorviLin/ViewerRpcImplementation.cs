@@ -7,7 +7,6 @@ using Evvirel.Clashes;
 using UnityEngine;
 using vim.AppOp;
 using vim.ViewerRpc;
-using IMessageBoxWithCountDown = aux.SingletonShared<IMessageBoxWithCountDown>;
 using ralveto;
 
 namespace DorviLin
@@ -96,7 +95,7 @@ namespace DorviLin
                     {
                         return (RPC.Result.Ok, new vim.ViewerRpc.ViewerResponse()
                         {
-                            Result = ViewerResult.Cancelled
+                            Result = ViewerResult.Aborted
                         });
                     }
                 }
@@ -108,14 +107,14 @@ namespace DorviLin
                 {
                     Result = whiteListed
                         ? ViewerResult.Success
-                        : ViewerResult.Failure,
+                        : ViewerResult.Failed,
                     Reason = reason
                 });
             }
             catch (Exception e)
             {
                 UnityEngine.Debug.LogException(e);
-                return (RPC.Result.InternalError, global::RPCHelper.ConvertToViewerResponse(e));
+                return (RPC.Result.Exception, global::RPCHelper.ConvertToViewerResponse(e));
             }
         }
 
@@ -136,7 +135,7 @@ namespace DorviLin
 
                 // Silent mode has to be set before OpenAsync runs, so that loading the scene does
                 // not stop to prompt the user.
-                config.StartupSettings.AfterLoadingSceneMode = config.StartupSettings.AfterLoadingSceneModeEnum.SILENT;
+                config.StartupSettings.InteractivityMode = config.StartupSettings.InteractivityModeEnum.Silent;
 
                 // When a scheduler task id is given, open-project messages are sent to that task
                 // run. Otherwise they go only to the Unity log.
@@ -164,7 +163,7 @@ namespace DorviLin
             catch (Exception e)
             {
                 UnityEngine.Debug.LogException(e);
-                return (RPC.Result.InternalError, global::RPCHelper.ConvertToViewerResponse(e));
+                return (RPC.Result.Exception, global::RPCHelper.ConvertToViewerResponse(e));
             }
         }
 
@@ -180,16 +179,16 @@ namespace DorviLin
                 if (!whiteListed)
                 {
                     return (RPC.Result.Ok, new vim.ViewerRpc.IsInWhiteListResponse()
-                        {  State = IsInWhiteListState.Failure, Reason = reason });
+                        {  State = IsInWhiteListState.NotInWhiteList, Reason = reason });
                 }
 
                 return (RPC.Result.Ok, new vim.ViewerRpc.IsInWhiteListResponse()
-                    { State = IsInWhiteListState.Success });
+                    { State = IsInWhiteListState.InWhiteList });
             }
             catch (Exception e)
             {
                 UnityEngine.Debug.LogException(e);
-                return (RPC.Result.InternalError, global::RPCHelper.ConvertToWhiteListResponse(e));
+                return (RPC.Result.Exception, global::RPCHelper.ConvertToWhiteListResponse(e));
             }
         }
 
@@ -212,7 +211,7 @@ namespace DorviLin
             {
                 UnityEngine.Debug.LogException(e);
                 // On error this method returns no body, so its wrapper sends null bytes.
-                return (RPC.Result.InternalError, null);
+                return (RPC.Result.Exception, null);
             }
         }
 
@@ -240,14 +239,14 @@ namespace DorviLin
                 // The prompt counts down from 120 seconds. Return confirms the run and Escape
                 // cancels it. Whatever the decision is, including an expired countdown, it is
                 // passed on through ConvertToApproveRunClashDetectionInSilentModeResponse.
-                var decision = await IMessageBoxWithCountDown.Instance.ShowAsync(context, "Scheduler.ClashAutomation.TaskConfirmationPopup.ConfirmationText".LocalizeString(), "Scheduler.ClashAutomation.TaskConfirmationPopup.CountDownTimer.Title".LocalizeString(), 120.0f, new InterruptionViewParams()
+                var decision = await aux.SingletonShared<IMessageBoxWithCountDown>.Instance.ShowAsync(context, "Scheduler.ClashAutomation.TaskConfirmationPopup.ConfirmationText".LocalizeString(), "Scheduler.ClashAutomation.TaskConfirmationPopup.CountDownTimer.Title".LocalizeString(), 120.0f, new InterruptionViewParams()
                 {
-                    iconType = IconTypeEnum.QUESTION,
+                    iconType = IconTypeEnum.Confirmation,
                     WindowTitle = "Scheduler.ClashAutomation.TaskConfirmationPopup.Window.Title".LocalizeString(),
                     DecisionTitle1 = "Scheduler.ClashAutomation.TaskConfirmationPopup.RunButton.Title".LocalizeString(),
-                    DecisionHotkey1 = KeyCodeEnum.RETURN,
+                    DecisionHotkey1 = KeyCodeEnum.Return,
                     DecisionTitle2 = "Scheduler.ClashAutomation.TaskConfirmationPopup.CancelButton.Title".LocalizeString(),
-                    DecisionHotkey2 = KeyCodeEnum.ESCAPE
+                    DecisionHotkey2 = KeyCodeEnum.Escape
                 });
 
                 return (RPC.Result.Ok, global::RPCHelper.ConvertToApproveRunClashDetectionInSilentModeResponse(decision));
@@ -257,7 +256,7 @@ namespace DorviLin
                 UnityEngine.Debug.LogException(e);
                 // Errors are returned in the not-whitelisted response shape, with the exception
                 // text as the reason.
-                return (RPC.Result.InternalError, global::RPCHelper.ConvertToNotWhiteListState(e.ToString()));
+                return (RPC.Result.Exception, global::RPCHelper.ConvertToNotWhiteListState(e.ToString()));
             }
         }
         
@@ -312,7 +311,7 @@ namespace DorviLin
                 }
                 // Any state short of all assets loaded counts as a failure. Tests must not run
                 // against a partly loaded scene.
-                if (sceneState != SceneLoader.StateEnum.LOADED_ALL_ASSETS)
+                if (sceneState != SceneLoader.StateEnum.Loaded)
                 {
                     logger.Report(MessageLevel.Error, "ClashDetection.Notification.Scheduler.Errors.CantLoad3dScene.Title".LocalizeString(), string.Empty);        
                     return (RPC.Result.Ok, global::RPCHelper.ConvertToFailureResponse(string.Empty));
@@ -335,7 +334,7 @@ namespace DorviLin
             catch (Exception e)
             {
                 logger.Report(MessageLevel.Info, "Exception", e.ToString());
-                return (RPC.Result.InternalError, global::RPCHelper.ConvertToFailureResponse(e.ToString()));
+                return (RPC.Result.Exception, global::RPCHelper.ConvertToFailureResponse(e.ToString()));
             }
         }
 
@@ -379,7 +378,7 @@ namespace DorviLin
             catch (Exception e)
             {
                 UnityEngine.Debug.LogException(e);
-                return (RPC.Result.InternalError, new amazon.lib.ResultInfo(amazon.lib.Result.local_failure, null, e));
+                return (RPC.Result.Exception, new amazon.lib.ResultInfo(amazon.lib.Result.local_failure, null, e));
             }
         }
 
