@@ -648,7 +648,7 @@ public class AppearanceProfilerController : MonoBehaviour
 
                 SceneBuilder.VisualOperation op;
 
-                var condition = new SceneBuilder.SmartSelection(SmartSelectionCondition.ModeEnum.LocalLinks, new List<Condition>() { new SetCondition(setRef) });
+                var condition = new SceneBuilder.SmartSelection(SmartSelectionCondition.ModeEnum.Selected, new List<Condition>() { new SetCondition(setRef, null) });
                 if (vopData != null)
                     op = SceneBuilder.VisualOperation.SafeCreate(condition, vopData.Value);
                 else
@@ -668,8 +668,8 @@ public class AppearanceProfilerController : MonoBehaviour
 
     private void AddPropertyConditionOperation()
     {
-        var propCondValue = new PropertyCondition(PropertyCondition.FlagsEnum.None, null, null, null, PropertyCondition.TestEnum.Exist);
-        var cachedMode = SmartSelectionCondition.ModeEnum.Local;
+        var propCondValue = new PropertyCondition(0, null, null, null, PropertyCondition.TestEnum.prop);
+        var cachedMode = SmartSelectionCondition.ModeEnum.Selected;
         var newVop = SceneBuilder.VisualOperation.SafeCreate(new SmartSelection(cachedMode, new List<Condition>() { propCondValue }), SceneBuilder.VisualOpData.NONE);
 
         SpawnPropertyConditionPresenter(newVop, new PropertyConditionData(), HelperV5.GetDefaultPropertyConditionFlags(), false, true);
@@ -743,7 +743,7 @@ public class AppearanceProfilerController : MonoBehaviour
         }
         else if (selection.Items.Count == 1 && selection.Items[0] == null)
         {
-            CallTestSelection(new SceneBuilder.SmartSelection(SmartSelectionCondition.ModeEnum.LocalLinks, new List<Condition>()));
+            CallTestSelection(new SceneBuilder.SmartSelection(SmartSelectionCondition.ModeEnum.Selected, new List<Condition>()));
         }
         else
         {
@@ -1027,7 +1027,7 @@ public class AppearanceProfilerController : MonoBehaviour
         StringBuilder mainTextOfText = new StringBuilder();
         // A removed or unloaded set cannot be opened in Find Objects, so the popup offers only
         // Select Another Set and OK.
-        if (presenter.LinkFoundStatus == LinkFoundStatusEnum.SearchSetRemoved || mss == null)
+        if (presenter.LinkFoundStatus == LinkFoundStatusEnum.NotFound || mss == null)
         {
             canOpenInFindObject = false;
             string removedSetPath = BuildRemovedSetPath(presenter.setRef);
@@ -1420,7 +1420,7 @@ public class AppearanceProfilerController : MonoBehaviour
         var items = vop.Selection.Items;
         if (items.Count == 1)
         {
-            if (items[0].ConditionType == ConditionEnum.SearchSet)
+            if (items[0].ConditionType == ConditionEnum.Set)
             {
                 // A search set condition item that is not a SetCondition falls through to the
                 // custom selection presenter at the end.
@@ -1459,7 +1459,7 @@ public class AppearanceProfilerController : MonoBehaviour
         {
             // Only a set whose expression has exactly one token is unpacked. Its prune and
             // resolution settings carry over into the presenter.
-            SpawnExpressions(vop, condition.set.Expression[0], condition.set.IsPruneBelow, condition.set.Resolution == Set.ResolutionEnum.Elements, insertIndex);
+            SpawnExpressions(vop, condition.set.Expression[0], condition.set.IsPruneBelow, condition.set.Resolution == Set.ResolutionEnum.FirstObject, insertIndex);
         }
         else
         {

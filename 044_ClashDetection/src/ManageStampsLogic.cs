@@ -18,6 +18,7 @@ using ui6;
 using ui.screens;
 using ralveto;
 using vim;
+using Vector2 = UnityEngine.Vector2;
 
 public class ManageStampsLogic : IDragableController, IToggleConsumer, IConsumer
 {
@@ -776,7 +777,7 @@ public class ManageStampsLogic : IDragableController, IToggleConsumer, IConsumer
     {
         if (!GoBack())
         {
-            aux.Singleton<FeaturesController>.Instance.RevertState(releaseStatesHistory: true);
+            aux.Singleton<FeaturesController>.Instance.RevertState(true);
         }
     }
 

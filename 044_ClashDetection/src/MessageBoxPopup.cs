@@ -483,8 +483,8 @@ IMessageBoxPopup, IMessageBoxAsync, IMessageBoxWithRememberedChoiceAsync
         return new TriggerData
                     (
                          name: $"{hotkey}",
-                         action: () => clickCallback(hotkey),
-                         condition: () => condition(hotkey),
+                         () => clickCallback(hotkey),
+                         () => condition(hotkey),
                          new HotKeyConfig(hotkey)
                     );
     }

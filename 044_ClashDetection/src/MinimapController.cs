@@ -12,6 +12,7 @@ using input = UnityEngine.Input;
 using vim;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
+using Color = UnityEngine.Color;
 
 public class MinimapController : MonoBehaviour, IToggleConsumer
 {

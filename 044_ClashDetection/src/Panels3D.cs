@@ -28,10 +28,14 @@ using project;
 using clashes;
 using System.Text.Json.Nodes;
 using ui6;
+using Button = UnityEngine.UI.Button;
+using MoreContextMenu = Panels3D_UI.MoreContextMenu;
+using NodeData = ui6.windows.tree.serialization.NodeData;
 using ui6.windows;
 using ui6.windows.tree;
 using ClashDetection;
 using documents;
+using Vector2 = UnityEngine.Vector2;
 
 public class Panels3D : IConsumer, RoomsInScene5.IConnection
 {
@@ -260,16 +264,16 @@ public class Panels3D : IConsumer, RoomsInScene5.IConnection
 			view.MoreDropdown.RegisterAction("Clash Automation", icons => icons.ClashAutomation, () => Toggle(clashDetection), MoreContextMenu.VisibilityEnum.OnlyWhileCollapsed);
 		}
 		view.MoreDropdown.RegisterAction(
-			actionName: "Camera share", 
-			getSpriteMethod: icons => icons.CameraShare, 
-			action: () => Toggle(cameraSharePresenter),
+			nameLocKey: "Camera share", 
+			iconGetter: icons => icons.CameraShare, 
+			clickCallback: () => Toggle(cameraSharePresenter),
 			MoreContextMenu.VisibilityEnum.Always,
-			() => Web.LastConnected && LoadedProject.Instance != null && !LoadedProject.Instance.IsLocal && RuntimeProperties.Instance.IsChangeOperationsEnabled.Value
+			() => amazon.lib.Web.LastConnected && LoadedProject.Instance != null && !LoadedProject.Instance.IsLocal && RuntimeProperties.Instance.IsChangeOperationsEnabled.Value
 		);
 		if(!RuntimeProperties.IsMacStandalone.Value)
 		{
 			view.MoreDropdown.RegisterAction("Video", icons => icons.Video, SwitchToVideo, MoreContextMenu.VisibilityEnum.Always, 
-				tooltip: UIHelperShared.GetHotKeyTooltip(new HotKeyConfig(KeyCode.T, KeyCode.LeftAlt)));
+				hotkeyCaption: UIHelperShared.GetHotKeyTooltip(new HotKeyConfig(KeyCode.T, KeyCode.LeftAlt)));
 		}
 	}
 
@@ -294,8 +298,8 @@ public class Panels3D : IConsumer, RoomsInScene5.IConnection
 		// toolbar on standalone builds and compact elsewhere.
 		return settingsP.toolbar3dLastState.Value switch
 		{
-			LAST_3D_TOOLBAR_STATE.NORMAL       => true,
-			LAST_3D_TOOLBAR_STATE.COMPACT      => false,
+			LAST_3D_TOOLBAR_STATE.ToolbarFull      => true,
+			LAST_3D_TOOLBAR_STATE.ToolbarMinimized     => false,
 			_ => RuntimeProperties.IsStandalone.Value
 		};
 	}
@@ -834,19 +838,19 @@ public class Panels3D : IConsumer, RoomsInScene5.IConnection
 		if (SearchSetController.LastSelectedSearchSet is { } lastSelectedSearchSet)
 		{
 			SearchSetPicker.Instance.OpenAndSelectSets(
-				sets: new List<Guid>(){lastSelectedSearchSet.GUID},
-				isCallFromPanel: false,
-				isCallFromSelectionInspector: false,
-				onOk: selected => UpdateExistingSet(selected.Set, set),
+				new List<Guid>(){lastSelectedSearchSet.GUID},
+				false,
+				false,
+				selected => UpdateExistingSet(selected.Set, set),
 				onCancel: null
 			);
 			return;
 		}
 		
 		SearchSetPicker.Instance.Open(
-			isCallFromPanel: false,
-			isCallFromSelectionInspector: false,
-			onOk: selected => UpdateExistingSet(selected.Set, set),
+			false,
+			false,
+			selected => UpdateExistingSet(selected.Set, set),
 			onCancel: null
 		);
 	}
@@ -911,9 +915,9 @@ public class Panels3D : IConsumer, RoomsInScene5.IConnection
 	{
 		var data = new SectionCutManager.OpenBoxData(
 			presenter.GetPlanesCopy(),
-			onBoxEntered: planes => OpenFindItemsAndReplaceConditionWithBoxCondition(presenter, planes),
-			onBack: OpenPanels3dWithFindItems,
-			onClose: OpenPanels3dWithFindItems);
+			planes => OpenFindItemsAndReplaceConditionWithBoxCondition(presenter, planes),
+			OpenPanels3dWithFindItems,
+			OpenPanels3dWithFindItems);
 
 		LSingleton<SectionCutManager>.Instance.OpenEditBox(data);
 		// Zoom to fit happens only when an existing box is edited; new boxes keep the current
@@ -925,9 +929,9 @@ public class Panels3D : IConsumer, RoomsInScene5.IConnection
 	{
 		var data = new SectionCutManager.OpenBoxData(
 			planes: null,
-			onBoxEntered: planes => OpenFindItemsAndReplaceConditionWithBoxCondition(presenter, planes),
-			onBack: OpenPanels3dWithFindItems,
-			onClose: OpenPanels3dWithFindItems);
+			planes => OpenFindItemsAndReplaceConditionWithBoxCondition(presenter, planes),
+			OpenPanels3dWithFindItems,
+			OpenPanels3dWithFindItems);
 		LSingleton<SectionCutManager>.Instance.OpenEditBox(data);
 	}
 
@@ -954,9 +958,9 @@ public class Panels3D : IConsumer, RoomsInScene5.IConnection
 	{
 		var data = new SectionCutManager.OpenBoxData(
 			planes: null,
-			onBoxEntered: planes => HandleBoxForConditionDone(group, planes),
-			onBack: OpenPanels3dWithFindItems,
-			onClose: OpenPanels3dWithFindItems);
+			planes => HandleBoxForConditionDone(group, planes),
+			OpenPanels3dWithFindItems,
+			OpenPanels3dWithFindItems);
 		LSingleton<SectionCutManager>.Instance.OpenEditBox(data);
 	}
 	
@@ -1296,8 +1300,8 @@ public class Panels3D : IConsumer, RoomsInScene5.IConnection
 		
 		triggersData.Add(new TriggerData(
 			name: "Video", 
-			action: SwitchToVideo,
-			new HotKeyConfig(keyCode: KeyCode.T, modifierKey: KeyCode.LeftAlt)
+			SwitchToVideo,
+			new HotKeyConfig(KeyCode.T, KeyCode.LeftAlt)
 		));
 
 		return new TriggersContainer("Common", triggersData);

@@ -103,6 +103,12 @@ public class Panels3D_UI : MonoBehaviour
         {
             dropdown.Hide();
         }
+
+        public void Init(EventedProperty<bool> isFullToolbar)
+        {
+            toolbarFullView = isFullToolbar;
+            openDropdownButton.OnClick.AddListener(DropdownButtonClickedHandler);
+        }
         
         /// <summary>
         /// The icon is resolved from iconsHolder once, at registration. Changing a sprite in

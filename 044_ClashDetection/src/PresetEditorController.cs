@@ -105,9 +105,9 @@ public class PresetEditorController : MonoBehaviour, IGestureHandler, IInteracta
 
         viewer.SetGhostSize(new Vector2(260, 60));
 
-        Panels3D.Instance.AddGestureBlocker(DropdownGestureBlocker);
-        Panels3D.Instance.AddGestureBlocker(this, GestureHandlersBuilder.Priority.Default, true);
-        Panels3D.Instance.AddKeyConsumer(this);
+        LSingleton<Panels3D>.Instance.AddGestureBlocker(DropdownGestureBlocker);
+        LSingleton<Panels3D>.Instance.AddGestureBlocker(this, GestureHandlersBuilder.Priority.Default, true);
+        LSingleton<Panels3D>.Instance.AddKeyConsumer(this);
 
         // The first activation always rebuilds the list, because presets loaded earlier than this
         // may have caused no refresh event.

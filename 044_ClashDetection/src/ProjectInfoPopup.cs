@@ -15,6 +15,7 @@ using vim;
 using ralveto;
 using System.Collections.Generic;
 using Color = UnityEngine.Color;
+using Web = amazon.lib.Web;
 
 /// <summary>
 /// Details popup for one gallery project. All state changes only set a dirty flag; the actual

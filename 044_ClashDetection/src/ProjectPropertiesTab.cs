@@ -17,6 +17,7 @@ using UnityEngine.UI;
 using ralveto;
 using static ralveto.Project;
 using vim;
+using Web = amazon.lib.Web;
 
 
 /// <summary>

@@ -228,6 +228,6 @@ public class PropertiesElementProps : BaseView5
 	public override void BeforeRelease()
 	{
 		base.BeforeRelease();
-		editButton.SetState(value: false);
+		editButton.SetState(false);
 	}
 }

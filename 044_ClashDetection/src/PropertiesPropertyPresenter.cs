@@ -5,6 +5,7 @@ using ui6;
 using UnityEngine;
 using UnityEngine.UI;
 using static ralveto.Project.Props5;
+using PropertyData = Properties.PropertyData;
 
 /// <summary>
 /// One property row: holds its data, find highlight, selection and favourite flag, and works out

@@ -196,7 +196,7 @@ public class PropertyPicker : MonoBehaviour, IInteractableConsumer, IToggleConsu
             dropdown.SetPreferredContentHeight(0);
         }
         // forceEmpty is passed so the list rebuilds even though the collection is now empty.
-        itemsList.FullRefresh(presenters, forceEmpty: true);
+        itemsList.FullRefresh(presenters, true);
     }
 
     public void Clear()
@@ -260,7 +260,7 @@ public class PropertyPicker : MonoBehaviour, IInteractableConsumer, IToggleConsu
 
         RefreshDropdownHeightByPresenters();
 
-        itemsList.FullRefresh(presenters, forceEmpty: true);
+        itemsList.FullRefresh(presenters, true);
     }
 
     private IDelimeterInGroup GetDelimeter()
@@ -376,7 +376,7 @@ public class PropertyPicker : MonoBehaviour, IInteractableConsumer, IToggleConsu
 
     private void HandleItemBeginHover(Presenter presenter)
     {
-        itemsList.SelectSpecificPresenterPassive(presenter, fromPointerDevice: false);
+        itemsList.SelectSpecificPresenterPassive(presenter, false);
     }
 
     private void HandleItemEndHover(Presenter presenter)

@@ -320,9 +320,9 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 	private void RefreshTextRTSize(Vector2 size, Text text)
 	{
 		float width = 24;
-		Vector2 messageMaxSize = new Vector2(width: size.x - width, height: 24);
+		Vector2 messageMaxSize = new Vector2(size.x - width, 24);
 		var messageHeight = UIHelper.GetPreferredHeight(text, ref messageMaxSize);
-		text.rectTransform.sizeDelta = new Vector2(width: size.x, height: messageHeight);
+		text.rectTransform.sizeDelta = new Vector2(size.x, messageHeight);
 	}
 
 	/// <summary>
@@ -412,7 +412,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 			child.markerSearchSet.share = shareValue;
 			child.SetIsShared(value);
 			changedSets?.Add(child.markerSearchSet);
-		}, includingSelf: false);
+		}, false);
 	}
 
 	private void ExpandPathByUser(SearchSetRowPresenter target)
@@ -431,7 +431,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 	{
 		if (row.HasChildRecursive(target.markerSearchSet.GUID))
 		{
-			row.SetIsOpen(state: true, closeOthers: true);
+			row.SetIsOpen(true, true);
 
 			foreach (var child in row.children)
 			{
@@ -479,7 +479,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 
 		if (!multiselection)
 		{
-			contextMenuOptions.Add(new DropdownOptions($"{selectedPresenters[0].Name.ToUpper()}:", null, optionRect: viewer.selectedNameDropdownElement));
+			contextMenuOptions.Add(new DropdownOptions($"{selectedPresenters[0].Name.ToUpper()}:", null, viewer.selectedNameDropdownElement));
 		}
 
 		contextMenuOptions.Add(new DropdownOptions(string.Format(UserText.OpenIn, UserText.FindObjects), null, null, AddSelectedSetsToFindItems));
@@ -507,7 +507,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 
 		if (!multiselection)
 		{
-			contextMenuOptions.Add(new DropdownOptions(UserText.Rename, null, null, () => RenamePresenter(selectedPresenters[0]), state: canRename));
+			contextMenuOptions.Add(new DropdownOptions(UserText.Rename, null, null, () => RenamePresenter(selectedPresenters[0]), isInteractable: canRename));
 		}
 
 		AddCreateFolderOption();
@@ -515,8 +515,8 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 		{
 			contextMenuOptions.Add(new DropdownOptions(UserText.Export, null, null, ExportButton_ClickHandler));
 		}
-		contextMenuOptions.Add(new DropdownOptions(UserText.Delete, null, null, () => RemovePresenters(selectedPresenters), state: canRemove));
-		contextMenuOptions.Add(new DropdownOptions(UserText.Duplicate, null, null, DuplicateSet, state: canDuplicate));
+		contextMenuOptions.Add(new DropdownOptions(UserText.Delete, null, null, () => RemovePresenters(selectedPresenters), isInteractable: canRemove));
+		contextMenuOptions.Add(new DropdownOptions(UserText.Duplicate, null, null, DuplicateSet, isInteractable: canDuplicate));
 
 		AddBatchSearchSetsOption();
 
@@ -527,7 +527,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 		if (multiselection)
 		{
 			// Caption row showing the selection count, placed at the end of the menu.
-			contextMenuOptions.Add(new DropdownOptions(string.Format(UserText.Properties_ItemsSelectedMessage, SelectionData.SelectedCount), optionRect: viewer.countSelectedDropdownElement, warningsCount: MaxWarningsInCaption));
+			contextMenuOptions.Add(new DropdownOptions(string.Format(UserText.Properties_ItemsSelectedMessage, SelectionData.SelectedCount), dropDownBtnPf: viewer.countSelectedDropdownElement, warningsCount: MaxWarningsInCaption));
 		}
 	}
 
@@ -539,7 +539,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 
 	private void AddCreateFolderOption()
 	{
-		contextMenuOptions.Add(new DropdownOptions(UserText.SS_CreateFolder, null, null, () => CreateFolder(false), state: canCreateFolder.Value));
+		contextMenuOptions.Add(new DropdownOptions(UserText.SS_CreateFolder, null, null, () => CreateFolder(false), isInteractable: canCreateFolder.Value));
 	}
 
 	private void AddBatchSearchSetsOption()
@@ -582,9 +582,9 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 		// Folders expand to their contained sets, then one condition is built for all of them
 		// before any visual operation runs.
 		var sets = SelectionData.GetSelectedSearchSetsOrSetsFromSelectedFolders();
-		SSet.DataBridge.BuildConditionList(ralveto.Project.Props5.Search.Set.ResolutionEnum.Full, sets, (result, condition, errors) =>
+		SSet.DataBridge.BuildConditionList(ralveto.Project.Props5.Search.Set.ResolutionEnum.Any, sets, (result, condition, errors) =>
 		{
-			if (result == SSet.DataBridge.BuildListResult.Succes)
+			if (result == SSet.DataBridge.BuildListResult.DONE)
 			{
 				switch (op)
 				{
@@ -614,7 +614,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 						break;
 				}
 			}
-			else if (result == SSet.DataBridge.BuildListResult.Errors)
+			else if (result == SSet.DataBridge.BuildListResult.DONE_WITH_ERRORS)
 			{
 				Trace.Warning(errors.FormStringGeneric("\n"));
 			}
@@ -625,8 +625,8 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 	{
 		var dropdown = viewer.DropdownTransparencyPicker;
 		var options = Scene3DHelper.CreateDropdownLocalizedOptions(
-			onLevelPicked: level => HandleTransparencyPicked(condition, level),
-			onResetPicked: () => HandleResetTransparency(condition)
+			level => HandleTransparencyPicked(condition, level),
+			() => HandleResetTransparency(condition)
 		);
 		dropdown.SetOptions(options);
 
@@ -797,7 +797,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 				presenter.RunActionRecursive((child) =>
 				{
 					child.Release();
-				}, includingSelf: false);
+				}, false);
 				// A missing parent GUID means the row is top-level.
 				if (guidToPresenterMap.TryGetValue(set.ParentGUID, out var parent))
 				{
@@ -847,7 +847,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 				presenter.RunActionRecursive((child) =>
 				{
 					child.Release();
-				}, includingSelf: false);
+				}, false);
 			}
 		}
 
@@ -943,7 +943,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 					r.ReturnToUserOpenState();
 
 					r.isFilteredBySearching = false;
-				}, includingSelf: false);
+				}, false);
 			}
 			// The select-all checkbox is only shown on tablets in default mode with no filter.
 			viewer.MainCheckbox.gameObject.SetActive(RuntimeProperties.IsTablet.Value && currentMode?.currentState == SSet.StateEnum.Default);
@@ -1072,7 +1072,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 			topLevelRow.RunActionRecursive((r) =>
 			{
 				r.Release();
-			}, includingSelf: false);
+			}, false);
 		}
 		topLevelRows.Clear();
 
@@ -1095,7 +1095,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 		foreach (var row in topLevelRows)
 		{
 			bool isShared = row.markerSearchSet.IsShared();
-			row.RunActionRecursive((r) => r.SetIsShared(isShared), includingSelf: false);
+			row.RunActionRecursive((r) => r.SetIsShared(isShared), false);
 		}
 	}
 
@@ -1166,7 +1166,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 
 		foreach (var topLevelRow in topLevelRows)
 		{
-			topLevelRow.RunActionRecursive(r => r.children.Sort((presenter, rowPresenter) => SearchSetComparer(presenter, rowPresenter)), includingSelf: false);
+			topLevelRow.RunActionRecursive(r => r.children.Sort((presenter, rowPresenter) => SearchSetComparer(presenter, rowPresenter)), false);
 		}
 		listBuilder.SetDirty();
 	}
@@ -1211,8 +1211,8 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 			if (canShareSearchSet.Value)
 			{
 				Singleton<SSet.InputPopupWithCheckbox>.Instance.OpenWithCheckbox(
-					topText: UserText.SS_CreateFolder_NewFolder,
-					bodyText: UserText.SS_CreateFolder_EnterFolderName,
+					UserText.SS_CreateFolder_NewFolder,
+					UserText.SS_CreateFolder_EnterFolderName,
 					checkboxText: UserText.SS_CreateFolder_CheckboxText,
 					checkboxOn: defaultIsShared,
 					onDone: onDone,
@@ -1221,8 +1221,8 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 			else
 			{
 				Singleton<SSet.InputPopupWithCheckbox>.Instance.OpenWithInfo(
-					topText: UserText.SS_CreateFolder_NewFolder,
-					bodyText: UserText.SS_CreateFolder_EnterFolderName,
+					UserText.SS_CreateFolder_NewFolder,
+					UserText.SS_CreateFolder_EnterFolderName,
 					additionalText: UserText.SS_CreateFolder_HasNotRightsToCreateSharedFolder,
 					onDone: onDone,
 					onCancel: onCancel);
@@ -1237,8 +1237,8 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 			additionalText = string.Format(additionalText, anyParent.Name);
 
 			Singleton<SSet.InputPopupWithCheckbox>.Instance.OpenWithInfo(
-				topText: UserText.SS_CreateFolder_NewFolder,
-				bodyText: UserText.SS_CreateFolder_EnterFolderName,
+				UserText.SS_CreateFolder_NewFolder,
+				UserText.SS_CreateFolder_EnterFolderName,
 				additionalText: additionalText,
 				onDone: onDone,
 				onCancel: onCancel);
@@ -1588,7 +1588,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 
 	private float GetPreferredWidthForText(string str)
 	{
-		Vector2 size = new Vector2(width: 0, height: 32);
+		Vector2 size = new Vector2(0, 32);
 		return UIHelper.GetPreferredWidth(viewer.mainPrefab.Name, ref size, text: str);
 	}
 
@@ -1626,7 +1626,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 
 	private void Row_OnCheckboxToggle(SearchSetRowPresenter row)
 	{
-		SelectionData.Select(row, SSet.SelectionData.ChangesSource.User, singleSelect: true);
+		SelectionData.Select(row, SSet.SelectionData.ChangesSource.User, true);
 	}
 
 	private void Folder_OnExpandClicked(SearchSetRowPresenter folder)
@@ -1664,20 +1664,20 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 	{
 		if (!presenter.IsSelected)
 		{
-			SelectionData.Select(presenter, SSet.SelectionData.ChangesSource.User, singleSelect: false);
+			SelectionData.Select(presenter, SSet.SelectionData.ChangesSource.User, false);
 		}
 	}
 
 	private void ActivateSelectedSetsRequest()
 	{
 		var sets = SelectionData.GetSelectedSearchSetsOrSetsFromSelectedFolders();
-		SSet.DataBridge.BuildConditionListWitoutLoadSets(ralveto.Project.Props5.Search.Set.ResolutionEnum.Full, sets, (result, condition) =>
+		SSet.DataBridge.BuildConditionListWitoutLoadSets(ralveto.Project.Props5.Search.Set.ResolutionEnum.Any, sets, (result, condition) =>
 		{
-			if (result == SSet.DataBridge.BuildListResult.Succes)
+			if (result == SSet.DataBridge.BuildListResult.DONE)
 			{
 				OnApplyClicked?.Invoke(condition);
 			}
-			else if (result == SSet.DataBridge.BuildListResult.Errors)
+			else if (result == SSet.DataBridge.BuildListResult.DONE_WITH_ERRORS)
 			{
 				Trace.Warning(UserText.UnexpectedErrorSimple);
 			}
@@ -1888,7 +1888,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 		}
 		if (folder != null)
 		{
-			SelectionData.Select(folder, SSet.SelectionData.ChangesSource.User, singleSelect: false);
+			SelectionData.Select(folder, SSet.SelectionData.ChangesSource.User, false);
 			ScrollTo(folder);
 		}
 	}
@@ -1911,7 +1911,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 				var parentPresenter = SelectionData.FindRowByGUID(selectedPresenter.markerSearchSet.ParentGUID);
 				if (parentPresenter != null)
 				{
-					SelectionData.Select(parentPresenter, SSet.SelectionData.ChangesSource.User, singleSelect: false);
+					SelectionData.Select(parentPresenter, SSet.SelectionData.ChangesSource.User, false);
 					ScrollTo(parentPresenter);
 				}
 			}
@@ -2168,7 +2168,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 				if (selfConsume)
 				{
 					// initialize dragAndDrop
-					dragAndDropHelper.OnPress(mouse, isTriggeredByInertionMove: false);
+					dragAndDropHelper.OnPress(mouse, false);
 					break;
 				}
 			}
@@ -2395,7 +2395,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 	{
 		if (!presenter.IsSelected)
 		{
-			SelectionData.Select(presenter, SSet.SelectionData.ChangesSource.User, singleSelect: false);
+			SelectionData.Select(presenter, SSet.SelectionData.ChangesSource.User, false);
 		}
 		AddSelectedSetsToFindItems();
 	}
@@ -2416,7 +2416,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 
 		if (!presenter.IsSelected)
 		{
-			SelectionData.Select(presenter, SSet.SelectionData.ChangesSource.User, singleSelect: false);
+			SelectionData.Select(presenter, SSet.SelectionData.ChangesSource.User, false);
 		}
 		Init_ContextMenu();
 		OpenContextMenu();

@@ -9,6 +9,7 @@ using UnityEngine.Events;
 using ui;
 using System.Linq;
 using Coroutine = UnityEngine.Coroutine;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Modal picker for search sets shown as a folder tree. The result goes to OnSuccess, or OnCancel

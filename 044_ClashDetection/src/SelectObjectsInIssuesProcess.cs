@@ -69,7 +69,7 @@ public static class SelectObjectsInIssuesProcess
         // against the tree model, which appends into directSelection itself.
         if (MarkersHelperShared.IsClash(data))
         {
-            var entities = await HelperV5.GetEntitiesFromClash(data, cancellationToken: cancellationToken);
+            var entities = await HelperV5.GetEntitiesFromClash(data, cancellationToken);
             directSelection.AddRange(entities);
         }
         else if (data.selectionNames?.Items != null)
@@ -82,9 +82,9 @@ public static class SelectObjectsInIssuesProcess
     {
         // The Or condition selects any entity in the list; the And smart selection wraps just this
         // one condition.
-        conditions.Add(new Project.Props5.Search.SelectionCondition(Project.Props5.Search.SelectionCondition.OperationEnum.Or, selection));
+        conditions.Add(new Project.Props5.Search.SelectionCondition(Project.Props5.Search.SelectionCondition.OperationEnum.Add, selection));
 
-        var smart     = new SmartSelection(Project.Props5.Search.SmartSelectionCondition.ModeEnum.And, conditions);
+        var smart     = new SmartSelection(Project.Props5.Search.SmartSelectionCondition.ModeEnum.Selected, conditions);
         var tokenLink = HelperV5.CreateAndLinkTreeModelCancelToken(token);
 
         await model.SetIsSelectedAsync(smart, tokenLink);

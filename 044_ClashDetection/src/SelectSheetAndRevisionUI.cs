@@ -87,7 +87,7 @@ public class SelectSheetAndRevisionUI : MonoBehaviour
 				itemPrefab.CreatePool();
 				delimeterPrefab.CreatePool();
 				_itemsList = new GroupsListGeneric<SheetSelectableToggleablePresenter>(listBuilder, DelimeterBuilder, null, new NaturalOrderComparer());
-				_itemsList.ToggleMultiOpertaions(t: false);
+				_itemsList.ToggleMultiOpertaions(false);
 				_itemsList.ReOrder();
 			}
 			return _itemsList;

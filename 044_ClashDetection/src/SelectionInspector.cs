@@ -618,11 +618,11 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
 			return;
 		}
 
-		var flags = PropertyCondition.FlagsEnum.None;
+		var flags = default(PropertyCondition.FlagsEnum);
 		var category = column.attrib.CategoryAsNameType;
 		var property = column.attrib.PropertyAsNameType;
 		var data = column.attrib.ValueTypeAsDataTypeEnum;
-		var operation = PropertyCondition.TestEnum.EQUALS;
+		var operation = PropertyCondition.TestEnum.equals;
 		List<ralveto.Project.Props5.Value> values = new List<ralveto.Project.Props5.Value>();
 		// With nothing post-selected, the popup opens with an empty value list.
 		if (treeModel.CountPostSelected > 0) {
@@ -1071,7 +1071,7 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
 			if (canManageCurrentPreset) {
 				preset.attribs.Clear();
 				foreach (var newColumn in columns) {
-					preset.attribs.Add(new Attrib(newColumn.attrib));
+					preset.attribs.Add(new FavoriteAttrib.Attrib(newColumn.attrib));
 				}
 				PropertiesPresetController.Instance.TryUpdatePresets(new List<PropertiesPresetData>() { preset });
 			}

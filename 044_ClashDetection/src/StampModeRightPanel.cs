@@ -11,6 +11,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using vim;
 using static vim.Marker;
+using Vector2 = UnityEngine.Vector2;
 
 public class StampModeRightPanel : MonoBehaviour, IToggleConsumer
 {

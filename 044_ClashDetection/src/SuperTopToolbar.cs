@@ -68,13 +68,13 @@ public class SuperTopToolbar : MonoBehaviour, IToggleConsumer, IConsumer
         // One flag per ForceHideReasons entry; COUNT only sets the size and must stay last in the
         // enum.
         forceHideFlags = new((int)ForceHideReasons.COUNT);
-        forceHideFlags.SetFalse( ForceHideReasons.FULLSCREEN );
-        forceHideFlags.SetFalse( ForceHideReasons.SHEET_SUB_MODE );
-        forceHideFlags.SetFalse( ForceHideReasons.SHEET_SET_3D_POS );
-        forceHideFlags.SetFalse( ForceHideReasons.RULER_PROGRESS);
-        forceHideFlags.SetFalse( ForceHideReasons.SETTINGS_CONFIRMATION );
-        forceHideFlags.SetFalse( ForceHideReasons.PROPERTIES_SCREEN_MODE );
-        forceHideFlags.SetFalse(ForceHideReasons.SHOW_SELECTED_BY_ISSUE_MODE);
+        forceHideFlags.Set((int)ForceHideReasons.FULLSCREEN, false);
+        forceHideFlags.Set((int)ForceHideReasons.SHEET_SUB_MODE, false);
+        forceHideFlags.Set((int)ForceHideReasons.SHEET_SET_3D_POS, false);
+        forceHideFlags.Set((int)ForceHideReasons.RULER_PROGRESS, false);
+        forceHideFlags.Set((int)ForceHideReasons.SETTINGS_CONFIRMATION, false);
+        forceHideFlags.Set((int)ForceHideReasons.PROPERTIES_SCREEN_MODE, false);
+        forceHideFlags.Set((int)ForceHideReasons.SHOW_SELECTED_BY_ISSUE_MODE, false);
 
         InitHotkeys();
     }
@@ -414,47 +414,47 @@ public class SuperTopToolbar : MonoBehaviour, IToggleConsumer, IConsumer
 
     public bool forceHideOnSettingsConfirmation
     {
-        set => forceHideFlags.Set(ForceHideReasons.SETTINGS_CONFIRMATION, value);
+        set => forceHideFlags.Set((int)ForceHideReasons.SETTINGS_CONFIRMATION, value);
     }
 
     public bool forceHideOnFullScreen
     {
-        set => forceHideFlags.Set(ForceHideReasons.FULLSCREEN, value);
+        set => forceHideFlags.Set((int)ForceHideReasons.FULLSCREEN, value);
     }
 
     public bool forceHideOnSheetSubMode
     {
-        set => forceHideFlags.Set(ForceHideReasons.SHEET_SUB_MODE, value);
+        set => forceHideFlags.Set((int)ForceHideReasons.SHEET_SUB_MODE, value);
     }
 
     public bool forceHideOnPositionSheetIn3D
     {
-        set => forceHideFlags.Set(ForceHideReasons.SHEET_SET_3D_POS, value);
+        set => forceHideFlags.Set((int)ForceHideReasons.SHEET_SET_3D_POS, value);
     }
 
     public bool forceHideOnRulerProgress
     {
-        set => forceHideFlags.Set(ForceHideReasons.RULER_PROGRESS, value);
+        set => forceHideFlags.Set((int)ForceHideReasons.RULER_PROGRESS, value);
     }
     
     public bool forceHideOnPropertiesScreenMode
     {
-        set => forceHideFlags.Set(ForceHideReasons.PROPERTIES_SCREEN_MODE, value);
+        set => forceHideFlags.Set((int)ForceHideReasons.PROPERTIES_SCREEN_MODE, value);
     }
 
     public bool forceHideByShowSelectedByIssueMode
     {
-        set => forceHideFlags.Set(ForceHideReasons.SHOW_SELECTED_BY_ISSUE_MODE, value);
+        set => forceHideFlags.Set((int)ForceHideReasons.SHOW_SELECTED_BY_ISSUE_MODE, value);
     }
 
     public bool forceHideBySelectLinksBeforeLoad3D
     {
-        set => forceHideFlags.Set(ForceHideReasons.SELECT_LINKS_BEFORE_LOAD_3D, value);
+        set => forceHideFlags.Set((int)ForceHideReasons.SELECT_LINKS_BEFORE_LOAD_3D, value);
     }
     
     public bool forceHideByPositionPointIn3D
     {
-        set => forceHideFlags.Set(ForceHideReasons.POSITION_POINT_IN_3D, value);
+        set => forceHideFlags.Set((int)ForceHideReasons.POSITION_POINT_IN_3D, value);
     }
 
     public bool forceHideOnScreenShot

@@ -6,6 +6,7 @@ using issue.filter;
 using UnityEngine;
 using vim;
 using static vim.Marker;
+using Vector2 = UnityEngine.Vector2;
 
 /// <summary>
 /// Opens a sheet that has at least two 2D issues and changes the markups of the first issue twice.

@@ -77,7 +77,7 @@ public class ToggleClashGroup6 : MonoBehaviour
 		styleController.AddColorStyle(new ColorStyle6(arrowUp, new ColorStyle6.Preset(color, selectedColor, passiveColor)));
 		styleController.AddColorStyle(new ColorStyle6(arrowDown, new ColorStyle6.Preset(color, selectedColor, passiveColor)));
 		styleController.AddColorStyle(new ColorStyle6(countLbl, new ColorStyle6.Preset(color, selectedColor, passiveColor)));
-		styleController.AddColorStyle(new ColorStyle6(clashGroupIcon, new ColorStyle6.Preset(color, selectedColor, passiveColor)), acceptMainColor: true);
+		styleController.AddColorStyle(new ColorStyle6(clashGroupIcon, new ColorStyle6.Preset(color, selectedColor, passiveColor)), true);
 	}
 
 	/// <summary>

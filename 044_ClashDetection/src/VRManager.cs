@@ -6,6 +6,7 @@ using UnityEngine.InputSystem.XR;
 using Time = UnityEngine.Time;
 using System.Text.Json.Nodes;
 using XR;
+using aux;
 
 /// <summary>
 /// Drives VR mode only when the process was launched with the Oculus or HTC Vive flag; without

@@ -43,7 +43,7 @@ public class ValuePicker : MonoBehaviour, input2.IInteractableConsumer, input2.I
         inputHolder.gameObject.SetActive(true);
         radioHolder.gameObject.SetActive(false);
         // Starts with no type, so controls are non-interactable until a real type is set.
-        SetDataType(ValueType.none);
+        SetDataType(ValueType.None);
     }
 
     public void SetExistingValues(List<ValueData> values)
@@ -58,7 +58,7 @@ public class ValuePicker : MonoBehaviour, input2.IInteractableConsumer, input2.I
 
     public void Clear()
     {
-        SetDataType(ValueType.none);
+        SetDataType(ValueType.None);
     }
 
     public void SetIsLoading(bool isLoading)
@@ -75,7 +75,7 @@ public class ValuePicker : MonoBehaviour, input2.IInteractableConsumer, input2.I
     {
         currentValueType = valueType;
 
-        bool isBoolType = valueType == ValueType.boolean;
+        bool isBoolType = valueType == ValueType.Bool;
         radioHolder.gameObject.SetActive(isBoolType);
         inputHolder.gameObject.SetActive(!isBoolType);
 
@@ -84,7 +84,7 @@ public class ValuePicker : MonoBehaviour, input2.IInteractableConsumer, input2.I
 
         RefreshTitleCaption();
 
-        SetInteractable(currentValueType != ValueType.none);
+        SetInteractable(currentValueType != ValueType.None);
         // Booleans start at true so the radio group always has a selection; other types start
         // empty.
         SetValue(isBoolType ? new ValueData(true) : null);
@@ -105,7 +105,7 @@ public class ValuePicker : MonoBehaviour, input2.IInteractableConsumer, input2.I
     {
         if (TrySetValueInternal(newValue))
         {
-            if (currentValueType == ValueType.boolean)
+            if (currentValueType == ValueType.Bool)
             {
                 // Radio item 0 stands for true and item 1 for false; HandleRadioItemClicked uses
                 // the same mapping.
@@ -146,7 +146,7 @@ public class ValuePicker : MonoBehaviour, input2.IInteractableConsumer, input2.I
 
     private void HandleRadioItemClicked(ulong clickedItemId)
     {
-        if (currentValueType == ValueType.boolean)
+        if (currentValueType == ValueType.Bool)
         {
             radioGroup.SelectedItem = clickedItemId;
 

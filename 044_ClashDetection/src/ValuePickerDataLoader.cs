@@ -70,7 +70,7 @@ public class ValuePickerDataLoader
             picker.SetInteractable(isInteractable);
             // Boolean properties are chosen from the list only, so typed search is turned off for
             // them.
-            picker.SetSearchAvailable(isInteractable && selectedProperty.ValueType != AttribBase.ValueType.VALUE_TYPE_BOOLEAN);
+            picker.SetSearchAvailable(isInteractable && selectedProperty.ValueType != AttribBase.ValueType.Bool);
         }
 
         // An operation change alone keeps the selection. Changing the category or property, or
@@ -105,16 +105,16 @@ public class ValuePickerDataLoader
 
     void Settings_FindItemsAngularUnitsChanged(AngularUnitsEnum units)
     {
-        if (selectedProperty != null && selectedProperty.ValueType == AttribBase.ValueType.VALUE_TYPE_ANGLE)
+        if (selectedProperty != null && selectedProperty.ValueType == AttribBase.ValueType.DoubleAngle)
             picker.RefreshItemsCaptions();
     }
 
     void Settings_FindItemsLinearUnitsChanged(UnitsEnum units)
     {
         if (selectedProperty != null &&
-            (selectedProperty.ValueType == AttribBase.ValueType.VALUE_TYPE_LENGTH ||
-            selectedProperty.ValueType == AttribBase.ValueType.VALUE_TYPE_AREA ||
-            selectedProperty.ValueType == AttribBase.ValueType.VALUE_TYPE_VOLUME))
+            (selectedProperty.ValueType == AttribBase.ValueType.DoubleLength ||
+            selectedProperty.ValueType == AttribBase.ValueType.DoubleArea ||
+            selectedProperty.ValueType == AttribBase.ValueType.DoubleVolume))
         {
             picker.RefreshItemsCaptions();
         }
@@ -125,7 +125,7 @@ public class ValuePickerDataLoader
         // In feet-inches mode, length captions follow fraction precision instead. Those are
         // refreshed by the fraction handler, not this one.
         if (selectedProperty != null &&
-            (selectedProperty.ValueType != AttribBase.ValueType.VALUE_TYPE_LENGTH ||
+            (selectedProperty.ValueType != AttribBase.ValueType.DoubleLength ||
              Settings.LinearUnits.Value != UnitsEnum.UNITS_TYPE_FEET_INCHES) &&
             UnitsConverter.IsDouble(selectedProperty.ValueType))
         {
@@ -136,7 +136,7 @@ public class ValuePickerDataLoader
     void Settings_FindItemsFractionPrecisionChanged(FeetAccuracyEnum accuracy)
     {
         if (selectedProperty != null &&
-            selectedProperty.ValueType == AttribBase.ValueType.VALUE_TYPE_LENGTH &&
+            selectedProperty.ValueType == AttribBase.ValueType.DoubleLength &&
             Settings.LinearUnits.Value == UnitsEnum.UNITS_TYPE_FEET_INCHES)
         {
             picker.RefreshItemsCaptions();
@@ -457,26 +457,26 @@ public class ValuePickerDataLoader
 
             switch (type)
             {
-                case AttribBase.ValueType.VALUE_TYPE_BOOLEAN:
+                case AttribBase.ValueType.Bool:
                     caption = UnitsConverter.FormatBoolToString(longValue > 0);
                     break;
-                case AttribBase.ValueType.VALUE_TYPE_DATE:
+                case AttribBase.ValueType.DateTime:
                     caption = UnitsConverter.FormatDateToString(longValue);
                     break;
-                case AttribBase.ValueType.VALUE_TYPE_DOUBLE:
+                case AttribBase.ValueType.Double:
                     caption = UnitsConverter.FormatDoubleToString(doubleValue, accuracy);
                     break;
-                case AttribBase.ValueType.VALUE_TYPE_LENGTH:
-                    caption = UnitsConverter.FormatLengthToString(doubleValue, UnitsConverter.CurrentLinearUnits, accuracy, UnitsConverter.CurrentFractionPrecision, showUnits: true);
+                case AttribBase.ValueType.DoubleLength:
+                    caption = UnitsConverter.FormatLengthToString(doubleValue, UnitsConverter.CurrentLinearUnits, accuracy, UnitsConverter.CurrentFractionPrecision, true);
                     break;
-                case AttribBase.ValueType.VALUE_TYPE_ANGLE:
-                    caption = UnitsConverter.FormatAngleToString(doubleValue, UnitsConverter.CurrentAngularUnits, accuracy, showUnits: true);
+                case AttribBase.ValueType.DoubleAngle:
+                    caption = UnitsConverter.FormatAngleToString(doubleValue, UnitsConverter.CurrentAngularUnits, accuracy, true);
                     break;
-                case AttribBase.ValueType.VALUE_TYPE_AREA:
-                    caption = UnitsConverter.FormatAreaFeetToString(doubleValue, UnitsConverter.CurrentLinearUnits, accuracy, showUnits: true);
+                case AttribBase.ValueType.DoubleArea:
+                    caption = UnitsConverter.FormatAreaFeetToString(doubleValue, UnitsConverter.CurrentLinearUnits, accuracy, true);
                     break;
-                case AttribBase.ValueType.VALUE_TYPE_VOLUME:
-                    caption = UnitsConverter.FormatVolumeToString(doubleValue, UnitsConverter.CurrentLinearUnits, accuracy, showUnits: true);
+                case AttribBase.ValueType.DoubleVolume:
+                    caption = UnitsConverter.FormatVolumeToString(doubleValue, UnitsConverter.CurrentLinearUnits, accuracy, true);
                     break;
                 default:
                     caption = lastSearchValue.Value.ToString();

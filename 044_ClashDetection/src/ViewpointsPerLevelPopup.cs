@@ -15,6 +15,8 @@ using ralveto.db;
 using static ralveto.Project;
 using vim;
 using vim.AppOp;
+using Plane = UnityEngine.Plane;
+using Vector3 = UnityEngine.Vector3;
 
 // ReSharper disable once CheckNamespace
 [RequireComponent(typeof(Canvas))]

@@ -91,8 +91,8 @@ public class XBoxClicks3D
     {
         // Adds analog reads from two sources, so input from either source counts as stick
         // movement.
-        float right = GamepadRightAnalog.GetXAxis(changesOnly: true).Abs() + Input.GetAxis("Right Stick X Axis").Abs();
-        float left = GamepadRightAnalog.GetYAxis(changesOnly: true).Abs() + Input.GetAxis("Right Stick Y Axis").Abs();
+        float right = GamepadRightAnalog.GetXAxis(true).Abs() + Input.GetAxis("Right Stick X Axis").Abs();
+        float left = GamepadRightAnalog.GetYAxis(true).Abs() + Input.GetAxis("Right Stick Y Axis").Abs();
         if (right > 0 || left > 0)
         {
             waitForCameraMovement.StartWait();

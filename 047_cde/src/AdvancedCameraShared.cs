@@ -716,7 +716,7 @@ public static class AppearanceHelper
         // recursively.
         foreach (var token in set.Expression)
         {
-            if (token.Type == ralveto.Project.Props5.Search.Set.TokenEnum.Placeholder)
+            if (token.Type == ralveto.Project.Props5.Search.Set.TokenEnum.Condition)
             {
                 if (token.condition.ConditionType == ralveto.Project.Props5.Search.ConditionEnum.Property)
                 {

@@ -169,7 +169,7 @@ public static class ClashHelperShared
         highClashes.AddIdsFromClashes(includeAllClashes, vItems);
 
         ralveto.Project.Props5.Search.SelectionCondition condition = new ralveto.Project.Props5.Search.SelectionCondition(
-            ralveto.Project.Props5.Search.SelectionCondition.OperationEnum.Include,
+            ralveto.Project.Props5.Search.SelectionCondition.OperationEnum.Add,
             vItems);
         return condition;
     }
@@ -235,7 +235,7 @@ public static class ClashHelperShared
     {
         var condition = GetSelectionConditionFromClashes(highClashes, includeAllClashes);
         return new SmartSelection(
-            ralveto.Project.Props5.Search.SmartSelectionCondition.ModeEnum.Filter,
+            ralveto.Project.Props5.Search.SmartSelectionCondition.ModeEnum.Selected,
             new System.Collections.Generic.List<ralveto.Project.Props5.Search.Condition>() { condition });
     }
 

@@ -261,7 +261,7 @@ public static class HelperV5
 
     public static List<ralveto.Project.Props5.Search.Set.Token> CreateSearchSetsTokensViaOr(List<vim.MarkerSearchSet> list)
     {
-        var result = HelperV5.JoinConditionsByOperation(list.Select(searhSet => HelperV5.Convert(searhSet)), ralveto.Project.Props5.Search.Set.TokenEnum.OrOperation);
+        var result = HelperV5.JoinConditionsByOperation(list.Select(searhSet => HelperV5.Convert(searhSet)), ralveto.Project.Props5.Search.Set.TokenEnum.OR);
         return result;
     }
 
@@ -293,18 +293,18 @@ public static class HelperV5
 
     public static void FindSameProps(List<ralveto.Project.Props5.AttribValue> list, bool expandTreeToSelection, bool showWarningIfNothingFound)
     {     
-        ralveto.Project.Props5.Search.PropertyCondition.FlagsEnum flags = ralveto.Project.Props5.Search.PropertyCondition.FlagsEnum.REVIT_EXTERNAL;
+        ralveto.Project.Props5.Search.PropertyCondition.FlagsEnum flags = GetDefaultPropertyConditionFlags();
         bool isAllConditionsMustBeMatched = false;
 
         var conditions = HelperV5.Convert(list, flags);
-        var tokens = HelperV5.JoinConditionsByOperation(conditions, ralveto.Project.Props5.Search.Set.TokenEnum.AndOperation);
-        var condition = HelperV5.GetSetConditionFromTokens(tokens, isAllConditionsMustBeMatched, ralveto.Project.Props5.Search.Set.ResolutionEnum.AllElements);
+        var tokens = HelperV5.JoinConditionsByOperation(conditions, ralveto.Project.Props5.Search.Set.TokenEnum.AND);
+        var condition = HelperV5.GetSetConditionFromTokens(tokens, isAllConditionsMustBeMatched, ralveto.Project.Props5.Search.Set.ResolutionEnum.Any);
         HelperV5.ApplySearchToScene(condition, expandTreeToSelection, showWarningIfNothingFound);
     }
 
-    public static ralveto.Project.Props5.Search.PropertyCondition.FlagsEnum GetDefaultPropertyConditionFlags() => ralveto.Project.Props5.Search.PropertyCondition.FlagsEnum.REVIT_EXTERNAL;
-    public static ralveto.Project.Props5.Search.Set.ResolutionEnum GetSSetResolutionFilter(bool isElementOnly) => isElementOnly ? ralveto.Project.Props5.Search.Set.ResolutionEnum.ElementLinkedWithNotElementTypeLinked : ralveto.Project.Props5.Search.Set.ResolutionEnum.AllElements;
-    public static ralveto.Project.Props5.Search.Set.ResolutionEnum GetDefaultSSetResolutionFilter() => ralveto.Project.Props5.Search.Set.ResolutionEnum.AllElements;
+    public static ralveto.Project.Props5.Search.PropertyCondition.FlagsEnum GetDefaultPropertyConditionFlags() => default;
+    public static ralveto.Project.Props5.Search.Set.ResolutionEnum GetSSetResolutionFilter(bool isElementOnly) => isElementOnly ? ralveto.Project.Props5.Search.Set.ResolutionEnum.FirstObject : ralveto.Project.Props5.Search.Set.ResolutionEnum.Any;
+    public static ralveto.Project.Props5.Search.Set.ResolutionEnum GetDefaultSSetResolutionFilter() => ralveto.Project.Props5.Search.Set.ResolutionEnum.Any;
 
     /// <summary>
     /// Sets or clears only the bits in changedFlags and leaves every other flag in originalFlags
@@ -372,7 +372,7 @@ public static class HelperV5
             var category = attribv.Attrib.CategoryAsNameType;
             var property = attribv.Attrib.PropertyAsNameType;
             var data = new ralveto.Project.Props5.Search.PropertyCondition.DataType(attribv.Attrib.ValueTypeAsDataTypeEnum, new List<ralveto.Project.Props5.Value>() { attribv.Value });
-            return new ralveto.Project.Props5.Search.PropertyCondition(flags, category, property, data, ralveto.Project.Props5.Search.PropertyCondition.TestEnum.Equal);
+            return new ralveto.Project.Props5.Search.PropertyCondition(flags, category, property, data, ralveto.Project.Props5.Search.PropertyCondition.TestEnum.equals);
         }
         return null;
     }
@@ -447,10 +447,10 @@ public static class HelperV5
             sb.Append(' ');
             switch (token.Type)
             {
-                case ralveto.Project.Props5.Search.Set.TokenEnum.OpenBracket:
+                case ralveto.Project.Props5.Search.Set.TokenEnum.LeftBracket:
                     sb.Append('{');
                     break;
-                case ralveto.Project.Props5.Search.Set.TokenEnum.CloseBracket:
+                case ralveto.Project.Props5.Search.Set.TokenEnum.RightBracket:
                     sb.Append('}');
                     break;
                 case ralveto.Project.Props5.Search.Set.TokenEnum.Condition:
@@ -539,7 +539,7 @@ public static class HelperV5
             case ralveto.db.AttribBase.ValueType.Time: return ralveto.Project.Props5.Search.PropertyCondition.DataType.TypeEnum.Time;
             case ralveto.db.AttribBase.ValueType.Long: return ralveto.Project.Props5.Search.PropertyCondition.DataType.TypeEnum.Long;
             case ralveto.db.AttribBase.ValueType.DisplayString: return ralveto.Project.Props5.Search.PropertyCondition.DataType.TypeEnum.DisplayString;
-            case ralveto.db.AttribBase.ValueType.String: return ralveto.Project.Props5.Search.PropertyCondition.DataType.TypeEnum.String;
+            case ralveto.db.AttribBase.ValueType.String: return ralveto.Project.Props5.Search.PropertyCondition.DataType.TypeEnum.DisplayString;
             default: return ralveto.Project.Props5.Search.PropertyCondition.DataType.TypeEnum.None;
         }
     }
@@ -550,18 +550,18 @@ public static class HelperV5
     /// </summary>
     public static VOP GetColorAllWhiteVOP()
     {
-        var flags = ralveto.Project.Props5.Search.PropertyCondition.FlagsEnum.REVIT_EXTERNAL;
+        var flags = GetDefaultPropertyConditionFlags();
         var categoryName = ralveto.db.EntityAttributes.EvvirelNodeTypeAttrib.CategoryAsNameType;
-        const ralveto.Project.Props5.Search.PropertyCondition.TestEnum operatorStr = ralveto.Project.Props5.Search.PropertyCondition.TestEnum.Has_Any;
+        const ralveto.Project.Props5.Search.PropertyCondition.TestEnum operatorStr = ralveto.Project.Props5.Search.PropertyCondition.TestEnum.attrib;
         var condition = new ralveto.Project.Props5.Search.PropertyCondition(flags, categoryName, null, null, operatorStr);
 
         var token = new ralveto.Project.Props5.Search.Set.Token(ralveto.Project.Props5.Search.Set.TokenEnum.Condition, condition);
         List<ralveto.Project.Props5.Search.Set.Token> tokens = new List<ralveto.Project.Props5.Search.Set.Token>() { token };
 
-        const ralveto.Project.Props5.Search.Set.ResolutionEnum resolutionFilter = ralveto.Project.Props5.Search.Set.ResolutionEnum.AllElements;
+        const ralveto.Project.Props5.Search.Set.ResolutionEnum resolutionFilter = ralveto.Project.Props5.Search.Set.ResolutionEnum.Any;
         var SSet = HelperV5.GetSetConditionFromTokens(tokens, false, resolutionFilter);
 
-        const ralveto.Project.Props5.Search.SmartSelectionCondition.ModeEnum mode = ralveto.Project.Props5.Search.SmartSelectionCondition.ModeEnum.Children;
+        const ralveto.Project.Props5.Search.SmartSelectionCondition.ModeEnum mode = ralveto.Project.Props5.Search.SmartSelectionCondition.ModeEnum.Below;
         var smartSelection = new SceneBuilder.SmartSelection(mode, new() { SSet });
 
         var VOperation_data = VOP_data.CreateColor(new Color32(255, 255, 255, 255));
@@ -782,7 +782,7 @@ public static class HelperV5
         for (var i = 1; i < operations.Count; i++)
         {
             var operation = operations[i];
-            tokens.Add(new ralveto.Project.Props5.Search.Set.Token(ralveto.Project.Props5.Search.Set.TokenEnum.OrOperation));
+            tokens.Add(new ralveto.Project.Props5.Search.Set.Token(ralveto.Project.Props5.Search.Set.TokenEnum.OR));
             tokens.Add(new ralveto.Project.Props5.Search.Set.Token(ralveto.Project.Props5.Search.Set.TokenEnum.Condition, operation.Selection));
         }
         return tokens;
@@ -802,7 +802,7 @@ public static class HelperV5
         for (var i = 1; i < operations.Count; i++)
         {
             var operation = operations[i];
-            tokens.Add(new ralveto.Project.Props5.Search.Set.Token(ralveto.Project.Props5.Search.Set.TokenEnum.AndOperation));
+            tokens.Add(new ralveto.Project.Props5.Search.Set.Token(ralveto.Project.Props5.Search.Set.TokenEnum.AND));
             tokens.Add(new ralveto.Project.Props5.Search.Set.Token(ralveto.Project.Props5.Search.Set.TokenEnum.Condition, ConvertToBelowCondition(operation.Selection)));
         }
 
@@ -952,7 +952,7 @@ public static class HelperV5
 
             await FillConditionWithSetAndRef(existingIsolateOperation, cancel);
             newTokens.Add(new ralveto.Project.Props5.Search.Set.Token(ralveto.Project.Props5.Search.Set.TokenEnum.Condition, existingIsolateOperation.Selection));
-            newTokens.Add(new ralveto.Project.Props5.Search.Set.Token(ralveto.Project.Props5.Search.Set.TokenEnum.OrOperation));
+            newTokens.Add(new ralveto.Project.Props5.Search.Set.Token(ralveto.Project.Props5.Search.Set.TokenEnum.OR));
             newTokens.Add(new ralveto.Project.Props5.Search.Set.Token(ralveto.Project.Props5.Search.Set.TokenEnum.Condition, selection));
 
             var set = new ralveto.Project.Props5.Search.Set(false, 0, newTokens);

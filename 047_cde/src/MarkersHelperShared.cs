@@ -557,8 +557,8 @@ public static partial class MarkersHelperShared
 
 	private static SmartSelection CreateSmartSelectionFromRestoredSelectionNames(List<EntityID> selection)
 	{
-		var selectionCondition = new Search.SelectionCondition(Search.SelectionCondition.OperationEnum.Set, selection);
-		return new SmartSelection(Search.SmartSelectionCondition.ModeEnum.And, new List<Search.Condition>() { selectionCondition });
+		var selectionCondition = new Search.SelectionCondition(Search.SelectionCondition.OperationEnum.Add, selection);
+		return new SmartSelection(Search.SmartSelectionCondition.ModeEnum.Selected, new List<Search.Condition>() { selectionCondition });
 	}
 
 	//Call this anywhere we need to resture camera

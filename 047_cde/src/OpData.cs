@@ -66,21 +66,21 @@ public class OpData
     {
         // Category-level tests use EXISTS and NOT_EXISTS. The property-level ones below share the
         // same captions but use the _PROPERTY tests.
-        var definedOnly = new OpData("FindObjects.Operation.Defined", PropertyCondition.TestEnum.EXISTS, false, true);
-        var undefinedOnly = new OpData("FindObjects.Operation.Undefined", PropertyCondition.TestEnum.NOT_EXISTS, false, true);
+        var definedOnly = new OpData("FindObjects.Operation.Defined", PropertyCondition.TestEnum.attrib, false, true);
+        var undefinedOnly = new OpData("FindObjects.Operation.Undefined", PropertyCondition.TestEnum.no_attrib, false, true);
 
-        var isDefined = new OpData("FindObjects.Operation.Defined", PropertyCondition.TestEnum.EXISTS_PROPERTY, false, true);
-        var notDefined = new OpData("FindObjects.Operation.Undefined", PropertyCondition.TestEnum.NOT_EXISTS_PROPERTY, false, true);
+        var isDefined = new OpData("FindObjects.Operation.Defined", PropertyCondition.TestEnum.prop, false, true);
+        var notDefined = new OpData("FindObjects.Operation.Undefined", PropertyCondition.TestEnum.no_prop, false, true);
 
-        var equals = new OpData("=", PropertyCondition.TestEnum.EQUALS);
-        var notEquals = new OpData("≠", PropertyCondition.TestEnum.NOT_EQUALS);
-        var greater = new OpData(">", PropertyCondition.TestEnum.IS_GREATER);
-        var greaterOrEquals = new OpData("≥", PropertyCondition.TestEnum.IS_GREATER_OR_EQUALS);
-        var less = new OpData("<", PropertyCondition.TestEnum.IS_LESS);
-        var lessOrEquals = new OpData("≤", PropertyCondition.TestEnum.IS_LESS_OR_EQUALS);
+        var equals = new OpData("=", PropertyCondition.TestEnum.equals);
+        var notEquals = new OpData("≠", PropertyCondition.TestEnum.not_equals);
+        var greater = new OpData(">", PropertyCondition.TestEnum.greater_than);
+        var greaterOrEquals = new OpData("≥", PropertyCondition.TestEnum.greater_equal);
+        var less = new OpData("<", PropertyCondition.TestEnum.less_than);
+        var lessOrEquals = new OpData("≤", PropertyCondition.TestEnum.less_equal);
 
-        var contains = new OpData("FindObjects.Operation.Contains", PropertyCondition.TestEnum.CONTAINS, true, true);
-        var wildcard = new OpData("FindObjects.Operation.Wildcard", PropertyCondition.TestEnum.WILDCARD, true, true);
+        var contains = new OpData("FindObjects.Operation.Contains", PropertyCondition.TestEnum.contains, true, true);
+        var wildcard = new OpData("FindObjects.Operation.Wildcard", PropertyCondition.TestEnum.wildcard, true, true);
 
         // EqualOp is assigned here, inside the static initializer of supportedOperations, so it is
         // set before any caller can read it.

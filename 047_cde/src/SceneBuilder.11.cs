@@ -247,18 +247,18 @@ public sealed partial class SceneBuilder
             }
             attribName = new Search.PropertyCondition.NameType(attrib.name, attrib.display_name);
             propertyName = new Search.PropertyCondition.NameType(attrib.category_name, attrib.category_display_name);
-            var dataType = new Search.PropertyCondition.DataType(Search.PropertyCondition.DataType.TypeEnum.Any);
+            var dataType = new Search.PropertyCondition.DataType(Search.PropertyCondition.DataType.TypeEnum.None, null);
             // This matches every entity that has the type's flag attribute, whatever its value,
             // because the test is Exists with an Any data type.
-            var propertyCondition = new Search.PropertyCondition(Search.PropertyCondition.FlagsEnum.Nothing,
-                propertyName, attribName, dataType, Search.PropertyCondition.TestEnum.Exists);
+            var propertyCondition = new Search.PropertyCondition(0,
+                propertyName, attribName, dataType, Search.PropertyCondition.TestEnum.prop);
 
             var listTokens = new List<Search.Set.Token>
             {
-                new Search.Set.Token(Search.Set.TokenEnum.Term, propertyCondition)
+                new Search.Set.Token(Search.Set.TokenEnum.Condition, propertyCondition)
             };
             var set = new Search.Set(false,
-                    Search.Set.ResolutionEnum.Database, listTokens);
+                    Search.Set.ResolutionEnum.Any, listTokens);
             var setCondition = new Search.SetCondition(null,
                                                 set);
 

@@ -348,7 +348,7 @@ public sealed partial class SceneBuilder {
                 // Searches again only when the link status is still undefined; a failed search
                 // clears the selection and stops at that op, leaving earlier ops applied.
                 vop.Selection.ExecLinkFoundStatus = vop.Selection.CurrentLinkFoundStatus;
-                if (vop.Selection.ExecLinkFoundStatus == Search.LinkFoundStatusEnum.undef) {
+                if (vop.Selection.ExecLinkFoundStatus == Search.LinkFoundStatusEnum.Ok) {
                     var res = await search(vop.Selection);
                     if (res != TreeModelResult.OK) {
                         unSelectedAll();
@@ -393,7 +393,7 @@ public sealed partial class SceneBuilder {
                         if (vop.Op == VisualOperationEnum.None)
                             continue;
                     } else {
-                        if (vop.Selection.CurrentLinkFoundStatus != Search.LinkFoundStatusEnum.undef)
+                        if (vop.Selection.CurrentLinkFoundStatus != Search.LinkFoundStatusEnum.Ok)
                             continue;
                     }
 

@@ -33,7 +33,7 @@ public sealed partial class SceneBuilder
             {
                 SmartSelection createSmartSelection(List<ralveto.Project.Props5.EntityID> entities)
                 {
-                    var modeSelection = ralveto.Project.Props5.Search.SmartSelectionCondition.ModeEnum.Begin;
+                    var modeSelection = ralveto.Project.Props5.Search.SmartSelectionCondition.ModeEnum.Selected;
                     var selectionCondition = new SelectionCondition(ralveto.Project.Props5.Search.SelectionCondition.OperationEnum.Add, entities);
                     var resultCondition = new List<ralveto.Project.Props5.Search.Condition>() { selectionCondition };
                     return new SmartSelection(modeSelection, resultCondition);

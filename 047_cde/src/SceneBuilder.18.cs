@@ -222,9 +222,9 @@ public sealed partial class SceneBuilder
 
                         var resultStep  = dbc.SearchContext.resultStep;
 
-                        if      ( resultStep == ResultExecStep.Done ) break;
+                        if      ( resultStep == ResultExecStep.End ) break;
 
-                        else if ( resultStep == ResultExecStep.Step1 )
+                        else if ( resultStep == ResultExecStep.Below )
                         {
                             // The order matters. Own models are expanded first, then each factory
                             // sets isAnyParentSelected, and only then are linked parts expanded,
@@ -234,11 +234,11 @@ public sealed partial class SceneBuilder
                             if ( await loopFactories( setIsAnyParentSelected ) ) continue;
                             if ( await loopCollection( workBelow, false, true ) ) continue;
                         }
-                        else if ( resultStep == ResultExecStep.Step2 )
+                        else if ( resultStep == ResultExecStep.PruneBelow )
                         {
                             if ( await loopCollection( workBelow, true, false ) ) continue;
                             if ( await loopFactories( setIsAnyParentSelected ) ) continue;
-                            // Step2 differs from Step1 in its last pass, which prunes below on
+                            // PruneBelow differs from Below in its last pass, which prunes below on
                             // both models and linked parts instead of expanding linked parts.
                             if ( await loopCollection( workBelowBool, true, true ) ) continue;
                         }

@@ -189,7 +189,7 @@ public sealed partial class SceneBuilder
             else
             {
                 var tokens = new List<Set.Token>();
-                tokens.Add(new Set.Token(Set.TokenEnum.OP_BR));
+                tokens.Add(new Set.Token(Set.TokenEnum.LeftBracket));
                 var flag = true;
                 foreach (var SearchSet in SearchSets)
                 {
@@ -199,13 +199,13 @@ public sealed partial class SceneBuilder
                     else
                         tokens.Add(new Set.Token(Set.TokenEnum.OR));
 
-                    tokens.Add(new Set.Token(Set.TokenEnum.COND, 
+                    tokens.Add(new Set.Token(Set.TokenEnum.Condition, 
                             new SetCondition(new SetRef(SearchSet.GUID, SearchSet.path), null)));
                 }
 
-                tokens.Add(new Set.Token(Set.TokenEnum.CL_BR));
+                tokens.Add(new Set.Token(Set.TokenEnum.RightBracket));
 
-                var tSet = new Set(false, Set.ResolutionEnum.PERMANENT_INSTANCES, tokens);
+                var tSet = new Set(false, Set.ResolutionEnum.Any, tokens);
                 condition = new SetCondition(null, tSet);
             }
 
@@ -530,7 +530,7 @@ public sealed partial class SceneBuilder
                         ClashesBothPropertyIgnoreRule rule;
                         rule = new ClashesBothPropertyIgnoreRule();
                         var rBAttribs = new List<AttribBase>() { acc.base_attrib };
-                        THIS.project.UserProps.GetQuickAttribs(rBAttribs, acc.flags, out var outAttribs);
+                        THIS.project.UserProps.GetQuickAttribs(rBAttribs, (AttribBase.FlagsEnum)acc.flags, out var outAttribs);
                         if (outAttribs?.Count > 0)
                             rule.userAttrib = outAttribs[0];
                         else

@@ -596,7 +596,7 @@ public static class UnitsConverter
         switch (type)
         {
             case ralveto.Project.Props5.Search.PropertyCondition.DataType.TypeEnum.Double:
-            case ralveto.Project.Props5.Search.PropertyCondition.DataType.TypeEnum.Length:
+            case ralveto.Project.Props5.Search.PropertyCondition.DataType.TypeEnum.Linear:
             case ralveto.Project.Props5.Search.PropertyCondition.DataType.TypeEnum.Area:
             case ralveto.Project.Props5.Search.PropertyCondition.DataType.TypeEnum.Volume:
             case ralveto.Project.Props5.Search.PropertyCondition.DataType.TypeEnum.Angle:

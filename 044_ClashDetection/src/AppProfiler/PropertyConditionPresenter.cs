@@ -84,7 +84,7 @@ namespace AppProfiler {
             }
 
             List<Set.Token> tokens = new List<Set.Token> {
-                new Set.Token(Set.TokenEnum.Cond, GetPropCondition()),
+                new Set.Token(Set.TokenEnum.Condition, GetPropCondition()),
             };
 
             return HelperV5.GetSetConditionFromTokens(tokens, IsPrune, HelperV5.GetSSetResolutionFilter(ElementsOnly));
@@ -205,7 +205,7 @@ namespace AppProfiler {
         /// </summary>
         public SceneBuilder.VisualOperation GetOperation() {
             return SceneBuilder.VisualOperation.SafeCreate(new SceneBuilder.SmartSelection(
-                ralveto.Project.Props5.Search.SmartSelectionCondition.ModeEnum.Include,
+                ralveto.Project.Props5.Search.SmartSelectionCondition.ModeEnum.Selected,
                 new List<ralveto.Project.Props5.Search.Condition> { GetCondition() }
             ), opData);
         }

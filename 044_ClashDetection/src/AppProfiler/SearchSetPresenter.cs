@@ -82,7 +82,7 @@ namespace AppProfiler {
         }
 
         private void RefreshIsBrokenStatus(LinkFoundStatusEnum linkFoundStatus) {
-            bool hasBrokenLink = linkFoundStatus != LinkFoundStatusEnum.Found;
+            bool hasBrokenLink = linkFoundStatus != LinkFoundStatusEnum.Ok;
             SetIsBroken(hasBrokenLink);
         }
 

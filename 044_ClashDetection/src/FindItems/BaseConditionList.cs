@@ -21,6 +21,8 @@ using Condition = ralveto.Project.Props5.Search.Condition;
 using SectionBoxCondition = ralveto.Project.Props5.Search.SectionBoxCondition;
 using SetCondition = ralveto.Project.Props5.Search.SetCondition;
 using SmartSelectionCondition = ralveto.Project.Props5.Search.SmartSelectionCondition;
+using Vector2 = UnityEngine.Vector2;
+using Bind3d = vim.Marker.Bind3d;
 
 namespace FindItems
 {
@@ -350,7 +352,7 @@ namespace FindItems
             {
                 foreach (Token token in expression)
                 {
-                    if (token.Type == TokenEnum.OPEN_PARENTHESIS)
+                    if (token.Type == TokenEnum.LeftBracket)
                     {
                         // The outermost opening parenthesis is dropped; nested ones are kept for
                         // the sub-group to parse.
@@ -362,7 +364,7 @@ namespace FindItems
 
                     if (groupDepth > 0)
                     {
-                        if (token.Type == TokenEnum.CLOSE_PARENTHESIS)
+                        if (token.Type == TokenEnum.RightBracket)
                         {
                             groupDepth--;
                             // Only the matching outer closing parenthesis is dropped; inner
@@ -383,7 +385,7 @@ namespace FindItems
                     {
                         logicalTokens.Add(token);
                     }
-                    else if (token.Type == TokenEnum.CONDITION)
+                    else if (token.Type == TokenEnum.Condition)
                     {
                         var logicTokens = GetLogicalTokensAndClear(logicalTokens);
                         LogicalOP logicalOP = logicTokens.logicalOp;
@@ -458,13 +460,13 @@ namespace FindItems
             int groupDepth = 0;
             foreach (var token in subGroupTokens)
             {
-                if (token.Type == TokenEnum.OPEN_PARENTHESIS)
+                if (token.Type == TokenEnum.LeftBracket)
                 {
                     groupDepth++;
                     // An opening parenthesis that enters depth 1 starts a part and is not copied.
                     if (groupDepth == 1) continue;
                 }
-                else if (token.Type == TokenEnum.CLOSE_PARENTHESIS)
+                else if (token.Type == TokenEnum.RightBracket)
                 {
                     groupDepth--;
                 }
@@ -497,7 +499,7 @@ namespace FindItems
                     {
                         onSLToken = true;
                     }
-                    else if(token.Type == TokenEnum.LOGICAL_OP_AND)
+                    else if(token.Type == TokenEnum.AND)
                     {
                         onSSBlock = true;
                     }
@@ -512,7 +514,7 @@ namespace FindItems
 
         private bool AddLogicalToken(Token token, List<Token> logicalTokens)
         {
-            if (token.Type == TokenEnum.LOGICAL_OP_AND || token.Type == TokenEnum.LOGICAL_OP_OR || token.Type == TokenEnum.NOT)
+            if (token.Type == TokenEnum.AND || token.Type == TokenEnum.OR || token.Type == TokenEnum.NOT)
             {
                 logicalTokens.Add(token);
                 return true;
@@ -527,7 +529,7 @@ namespace FindItems
         /// </summary>
         private (LogicalOP logicalOp, bool logicalNot) GetLogicalTokensAndClear(List<Token> logicalTokens)
         {
-            var logicalOP = logicalTokens.Exists((x) => x.Type == TokenEnum.LOGICAL_OP_OR)
+            var logicalOP = logicalTokens.Exists((x) => x.Type == TokenEnum.OR)
                 ? LogicalOP.OR
                 : LogicalOP.AND;
 
@@ -861,7 +863,7 @@ namespace FindItems
         {
             switch (condition.ConditionType)
             {
-                case ConditionEnum.PROPERTY:
+                case ConditionEnum.Property:
                     var propertyCondition = condition as PropertyCondition;
                     if (propertyCondition != null)
                     {
@@ -872,7 +874,7 @@ namespace FindItems
                     Debug.LogError("Exception TryCreateConditionPresenterFromData unsupported property class");
                     return null;
 
-                case ConditionEnum.SET:
+                case ConditionEnum.Set:
                     var setCondition = condition as SetCondition;
                     if (setCondition != null)
                     {
@@ -882,7 +884,7 @@ namespace FindItems
                     Debug.LogError("Exception TryCreateConditionPresenterFromData unsupported set class");
                     return null;
 
-                case ConditionEnum.SMART_SELECTION:
+                case ConditionEnum.SmartSelection:
                     var smartSelectionCondition = condition as SmartSelectionCondition;
                     if (smartSelectionCondition != null)
                     {
@@ -892,7 +894,7 @@ namespace FindItems
                     Debug.LogError("Exception TryCreateConditionPresenterFromData unsupported smartSelection class");
                     return null;
 
-                case ConditionEnum.SECTION_BOX:
+                case ConditionEnum.SectionBox:
 
                     var sectionBoxCondition = condition as SectionBoxCondition;
                     if (sectionBoxCondition != null)
@@ -1035,13 +1037,13 @@ namespace FindItems
         private void ReplaceWithCurrentSelection(ISingleConditionPresenter presenter)
         {
             ReplacePresenterWithOther(presenter, () => 
-                CreateCurrentSelectionPresenterOrThrowAnErrorIfEmpty(SmartSelectionCondition.ModeEnum.CURRENT));
+                CreateCurrentSelectionPresenterOrThrowAnErrorIfEmpty(SmartSelectionCondition.ModeEnum.Selected));
         }
         
         private void ReplaceWithBelowCurrentSelection(ISingleConditionPresenter presenter)
         {
             ReplacePresenterWithOther(presenter, () => 
-                CreateCurrentSelectionPresenterOrThrowAnErrorIfEmpty(SmartSelectionCondition.ModeEnum.BELOW_CURRENT_SELECTION));
+                CreateCurrentSelectionPresenterOrThrowAnErrorIfEmpty(SmartSelectionCondition.ModeEnum.Below));
         }
         
         /// <summary>
@@ -1051,8 +1053,8 @@ namespace FindItems
         private void ReplaceWithSearchset(ISingleConditionPresenter presenter)
         {
             SearchSetPicker.Instance.Open(
-                selectWholeGroup: true,
-                packMultipleMarkers: false,
+                true,
+                false,
                 onResultsSelected: result => HandleReplacePresenterWithPickedSet(result.Set, presenter),
                 onCancel: null);
         }
@@ -1271,8 +1273,8 @@ namespace FindItems
         private void Presenter_OnAddSearchSetRequested()
         {
             SearchSetPicker.Instance.Open(
-                selectWholeGroup: true,
-                packMultipleMarkers: true,
+                true,
+                true,
                 onResultsSelected: TryAddSearchSetConditions,
                 onCancel: null);
 
@@ -1282,8 +1284,8 @@ namespace FindItems
         private void Presenter_OnAddSearchSetConditionsRequested()
         {
             SearchSetPicker.Instance.Open(
-                selectWholeGroup: true,
-                packMultipleMarkers: false,
+                true,
+                false,
                 onResultsSelected: TryAddUnpackedSearchSetCondition,
                 onCancel: null);
             
@@ -1307,14 +1309,14 @@ namespace FindItems
 
         private void TryAddCurrentSelectionCondition()
         {
-            SelectionConditionPresenter presenter = CreateCurrentSelectionPresenterOrThrowAnErrorIfEmpty(SmartSelectionCondition.ModeEnum.CURRENT);
+            SelectionConditionPresenter presenter = CreateCurrentSelectionPresenterOrThrowAnErrorIfEmpty(SmartSelectionCondition.ModeEnum.Selected);
             if (presenter != null)
                 AddPresenter(presenter);
         }
         
         private void TryAddBelowCurrentSelectionCondition()
         {
-            SelectionConditionPresenter presenter = CreateCurrentSelectionPresenterOrThrowAnErrorIfEmpty(SmartSelectionCondition.ModeEnum.BELOW_CURRENT_SELECTION);
+            SelectionConditionPresenter presenter = CreateCurrentSelectionPresenterOrThrowAnErrorIfEmpty(SmartSelectionCondition.ModeEnum.Below);
             if (presenter != null)
                 AddPresenter(presenter);
         }

@@ -94,7 +94,7 @@ namespace FindItems
 
         public void AddSearchIn()
         {
-            expression.Add(new Set.Token(Set.TokenEnum.SearchIn, null));
+            expression.Add(new Set.Token(Set.TokenEnum.SEARCH_IN, null));
         }
 
         private void TryAddCurrentLogical()
@@ -108,21 +108,21 @@ namespace FindItems
 
                 // automatically add operators in case search set expression is building incorrectly
                 if (hasAny && (lastToken.Type == Set.TokenEnum.RightBracket || 
-                               lastToken.Type == Set.TokenEnum.SearchOption))
+                               lastToken.Type == Set.TokenEnum.Condition))
                 {
                     if (op == LogicalOP.AND)
                     {
-                        expression.Add(new Set.Token(Set.TokenEnum.BinaryAND, null));
+                        expression.Add(new Set.Token(Set.TokenEnum.AND, null));
                     }
                     else if (op == LogicalOP.OR)
                     {
-                        expression.Add(new Set.Token(Set.TokenEnum.BinaryOR, null));
+                        expression.Add(new Set.Token(Set.TokenEnum.OR, null));
                     }
                 }
 
                 if (notOp)
                 {
-                    expression.Add(new Set.Token(Set.TokenEnum.UnaryNOT, null));
+                    expression.Add(new Set.Token(Set.TokenEnum.NOT, null));
                 }
                 
                 currentLogical = null;

@@ -74,7 +74,7 @@ namespace FindItems
 		{
 			// A null set turns prune-below off and elements-only off.
 			view.pruneBelowResultTgl.SetState(searchSet?.IsPruneBelow ?? false);
-			view.elementsOnlyTgl.SetState(searchSet?.Resolution == Set.ResolutionEnum.Elements);
+			view.elementsOnlyTgl.SetState(searchSet?.Resolution == Set.ResolutionEnum.FirstObject);
 			conditionList.Refresh(searchSet?.Expression);
 			// Flags are derived from the list afterwards, so the list must be filled first.
 			RefreshFlagsStateFromList();
@@ -164,9 +164,9 @@ namespace FindItems
 		/// </summary>
 		private void RefreshFlagsStateFromList()
 		{
-			var caseSensitive = conditionList.CheckPropertyConditionFlag(PropertyCondition.FlagsEnum.MatchCase);
-			var exactValue = conditionList.CheckPropertyConditionFlag(PropertyCondition.FlagsEnum.ExactAttribute);
-			var onlyAttrName = conditionList.CheckPropertyConditionFlag(PropertyCondition.FlagsEnum.OnlyAttribute);
+			var caseSensitive = conditionList.CheckPropertyConditionFlag(PropertyCondition.FlagsEnum.IgnoreStringValueCase);
+			var exactValue = conditionList.CheckPropertyConditionFlag(PropertyCondition.FlagsEnum.IgnoreStringValueCharacterWidths);
+			var onlyAttrName = conditionList.CheckPropertyConditionFlag(PropertyCondition.FlagsEnum.IgnoreStringValueDiacritics);
 			view.flagsDropdown.SetState(
 				caseSensitive.GetOppositeOrSome(),
 				exactValue.GetOppositeOrSome(),

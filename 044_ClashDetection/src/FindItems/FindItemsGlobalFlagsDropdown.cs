@@ -87,14 +87,14 @@ namespace FindItems
             FlagState ret = FlagState.NONE;
             switch (singleFlag)
             {
-                case FlagsEnum.MATCH_CASE:
+                case FlagsEnum.IgnoreStringValueCase:
                     // Returns the opposite of the shown state.
                     ret = matchCaseBtn.State.GetOpposite();
                 break;
-                case FlagsEnum.MATCH_CHAR_WIDTH:
+                case FlagsEnum.IgnoreStringValueCharacterWidths:
                     ret = matchCharacterWidthsBtn.State.GetOpposite();
                 break;
-                case FlagsEnum.MATCH_DIACRITICS:
+                case FlagsEnum.IgnoreStringValueDiacritics:
                     ret = matchDiacriticsBtn.State.GetOpposite();
                 break;   
             }
@@ -124,17 +124,17 @@ namespace FindItems
 
         private void MatchCaseBtn_OnClick()
         {
-            ToggleFlagStateByClick(FlagsEnum.MATCH_CASE, matchCaseBtn);
+            ToggleFlagStateByClick(FlagsEnum.IgnoreStringValueCase, matchCaseBtn);
         }
         
         private void MatchCharWidthsBtn_OnClick()
         {
-            ToggleFlagStateByClick(FlagsEnum.MATCH_CHAR_WIDTH, matchCharacterWidthsBtn);
+            ToggleFlagStateByClick(FlagsEnum.IgnoreStringValueCharacterWidths, matchCharacterWidthsBtn);
         }
         
         private void MatchDiacritics_OnClick()
         {
-            ToggleFlagStateByClick(FlagsEnum.MATCH_DIACRITICS, matchDiacriticsBtn);
+            ToggleFlagStateByClick(FlagsEnum.IgnoreStringValueDiacritics, matchDiacriticsBtn);
         }
 
         private void ToggleFlagStateByClick(FlagsEnum singleFlag, MultiStateBtn button)

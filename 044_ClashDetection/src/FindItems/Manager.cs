@@ -453,7 +453,7 @@ namespace FindItems
 
         private void ConditionList_OnConditionReplaceBySearchSetConditionsRequested(ISingleConditionPresenter obj)
         {
-            SearchSetPicker.Instance.Open(popupHierarchy: true, isMultiSelect: false,
+            SearchSetPicker.Instance.Open(true, false,
                 set =>
                     ReplaceWithUnpackedSearchSetCondition(set.Set, obj)
             );
@@ -509,7 +509,7 @@ namespace FindItems
             };
 
             var popup = aux.Singleton<SSet.BatchCreateSearchSetsPopup>.Instance;
-            popup.Open(onResult: HandlePropertyBatchResult);
+            popup.Open(HandlePropertyBatchResult);
 
             // Category or property can be null. In that case null is passed and the popup opens
             // with no property preselected.
@@ -579,9 +579,9 @@ namespace FindItems
         private PropertyCondition.FlagsEnum ModifyFlagsByCurrentButtonsState(PropertyCondition.FlagsEnum originalFlags)
         {
             PropertyCondition.FlagsEnum flags = originalFlags;
-            flags = TryModifySingleFlagByCurrentButtonState(flags, PropertyCondition.FlagsEnum.Hidden);
-            flags = TryModifySingleFlagByCurrentButtonState(flags, PropertyCondition.FlagsEnum.CaseSensitive);
-            flags = TryModifySingleFlagByCurrentButtonState(flags, PropertyCondition.FlagsEnum.Strict);
+            flags = TryModifySingleFlagByCurrentButtonState(flags, PropertyCondition.FlagsEnum.IgnoreStringValueCase);
+            flags = TryModifySingleFlagByCurrentButtonState(flags, PropertyCondition.FlagsEnum.IgnoreStringValueCharacterWidths);
+            flags = TryModifySingleFlagByCurrentButtonState(flags, PropertyCondition.FlagsEnum.IgnoreStringValueDiacritics);
             return flags;
         }
 

@@ -54,21 +54,21 @@ namespace FindItems
         /// </summary>
         private void BelowSelectedToggle_OnClick()
         {
-            OnModeClicked?.Invoke(SmartSelectionCondition.ModeEnum.BelowSelection);
+            OnModeClicked?.Invoke(SmartSelectionCondition.ModeEnum.Below);
         }
 
         private void SelectedOnlyToggle_OnClick()
         {
-            OnModeClicked?.Invoke(SmartSelectionCondition.ModeEnum.SelectedOnly);
+            OnModeClicked?.Invoke(SmartSelectionCondition.ModeEnum.Selected);
         }
 
         private string GetCaption(SmartSelectionCondition.ModeEnum mode)
         {
             switch (mode)
             {
-                case SmartSelectionCondition.ModeEnum.SelectedOnly:
+                case SmartSelectionCondition.ModeEnum.Selected:
                     return UserText.SelectedPathsOnly;
-                case SmartSelectionCondition.ModeEnum.BelowSelection:
+                case SmartSelectionCondition.ModeEnum.Below:
                     return UserText.BelowSelectedPaths;
                 
                 // An unknown mode shows a localized placeholder instead of throwing.

@@ -90,7 +90,7 @@ namespace ObjectsTreePanel
                 additionalFailedMessage = $"\r\n\r\n" + UserText.NoItemsFoundInObjectsTreeWithElementOnlyEnabled;
             }
             Statistics.AddStat(vim.StatActionType.ObjectTreeFind, "ElementsOnly", searchForFirstObjectsOnly.ToString());
-            HelperV5.ApplySearchToScene(setCondition, expand: true, showSmartSelectionWarning: true, OnEndSearchingHandler, additionalFailedMessage); ;
+            HelperV5.ApplySearchToScene(setCondition, true, true, OnEndSearchingHandler, additionalFailedMessage); ;
         }
 
         private void OnEndSearchingHandler(ObjectsSearchResult result)
@@ -117,17 +117,17 @@ namespace ObjectsTreePanel
             if(searchForFirstObjectsOnly)
             {
                 List<Token> find = new List<Token>() { GetFindStringToken(findString) };
-                var searchFirsthObjects = new Set(negation: false, Set.ResolutionEnum.AND, find);
+                var searchFirsthObjects = new Set(false, Set.ResolutionEnum.FirstObject, find);
                 var setCondition = new SetCondition(null, searchFirsthObjects);
                 // The BubbleUp mode wraps the plain match, so matching objects are reported
                 // through their first objects.
-                var smartSelectionCondition = new SmartSelectionCondition(SmartSelectionCondition.ModeEnum.BubbleUp, new List<Condition>() { setCondition });
-                return new Set(negation: false, Set.ResolutionEnum.OR, new List<Token>() { 
+                var smartSelectionCondition = new SmartSelectionCondition(SmartSelectionCondition.ModeEnum.Selected, new List<Condition>() { setCondition });
+                return new Set(false, Set.ResolutionEnum.Any, new List<Token>() { 
                     new Token(Set.TokenEnum.Condition, smartSelectionCondition) 
                 });
             }
             List<Token> findTokens = new List<Token>() { GetFindStringToken(findString) };
-            return new Set(negation: false, Set.ResolutionEnum.AND, findTokens);
+            return new Set(false, Set.ResolutionEnum.Any, findTokens);
         }
 
         private Token GetFindStringToken(string findString)
@@ -135,12 +135,12 @@ namespace ObjectsTreePanel
             var matchingPropnamesTokens = new List<Token>();
             // A case-insensitive Contains test of the text against property values whose category
             // and property are given by name type.
-            var flags = FlagsEnum.None | FlagsEnum.CaseInsensitive;
+            var flags = FlagsEnum.IgnoreStringValueCase;
             var catType = EntityAttributes.EvvirelNameAttrib.CategoryAsNameType;
             var propType = EntityAttributes.EvvirelNameAttrib.PropertyAsNameType;
-            var dataType = new DataType(DataType.TypeEnum.String,
+            var dataType = new DataType(DataType.TypeEnum.DisplayString,
                                         new List<ralveto.Project.Props5.Value>() { new ralveto.Project.Props5.Value(AttribBase.ValueType.String, findString) });
-            var test = PropertyCondition.TestEnum.Contains;
+            var test = PropertyCondition.TestEnum.contains;
             return new Token(Set.TokenEnum.Condition, new PropertyCondition(flags, catType, propType, dataType, test));
         }
     }

@@ -16,6 +16,7 @@ using input2;
 using UserProps;
 using Debug = UnityEngine.Debug;
 using UnityEngine.Pool;
+using Vector2 = UnityEngine.Vector2;
 
 namespace Properties
 {
@@ -282,7 +283,7 @@ namespace Properties
             SetCommonPropsBoxState(mode == DrawPropertiesMode.Common, selectedCount);
 
             Viewer.SelectAllBtn.SetState(0);
-            selection.ClearSelected(setAllSelectedSate: true);
+            selection.ClearSelected(true);
 
             var isCurrentModeChanged = currentMode != mode;
             currentMode = mode;
@@ -392,10 +393,10 @@ namespace Properties
                 var propData = favoritePropsBuffer.Find(p => PropertiesPresetController.IsFavAttribEqualsToAttribBase(prop, p.attribValue.Attrib));
                 if (propData == null)
                 {
-                    propData = new PropertyData(new AttribValue(prop.Get(), new ralveto.Project.Props5.Value(AttribBase.ValueType.STRING, string.Empty)));
+                    propData = new PropertyData(new AttribValue(prop.Get(), new ralveto.Project.Props5.Value(AttribBase.ValueType.String, string.Empty)));
                 }
 
-                var favPropPresentere = factory.CreateFavoriteProperty(propData, prop.category_display_name, prop.display_name);
+                var favPropPresentere = factory.CreateFavoriteProperty(propData, prop.category_display_name, prop.display_name, false);
                 favPropPresentere.SetIsCustomProperty(UserPropertiesManager.Instance.IsUserCategory(nameType.Hash));
 
                 favPropPresentere.SetHasRightsToEditProperties(RuntimeProperties.Instance.IsAssignOrManageObjectPropertiesEnabled.Value);
@@ -475,7 +476,7 @@ namespace Properties
         {
             SetCategoryIsOpen(category, true);
 
-            Viewer.listBuilder.FocusOnElem(property, 0, changeHighlightState: false);
+            Viewer.listBuilder.FocusOnElem(property, 0, false);
         }
 
         /// <summary>
@@ -700,7 +701,7 @@ namespace Properties
 
         private void RightClickHandler()
         {
-            selection.ClearSelected(setAllSelectedSate: true);
+            selection.ClearSelected(true);
             OpenContextMenu();
             OnInteracted?.Invoke();
         }
@@ -747,7 +748,7 @@ namespace Properties
 
         private void Viewer_ClickNowhereHandler()
         {
-            selection.ClearSelected(setAllSelectedSate: true);
+            selection.ClearSelected(true);
             OnInteracted?.Invoke();
         }
 
@@ -764,7 +765,7 @@ namespace Properties
         private void ChangePreset_Handler()
         {
             RefreshCurrentPresetView();
-            selection.ClearSelected(setAllSelectedSate: true);
+            selection.ClearSelected(true);
             SetDirty();
         }
 
@@ -837,7 +838,7 @@ namespace Properties
         {
             if (!presenter.IsSelected)
             {
-                selection.SelectProperty(presenter, isToogle: false);
+                selection.SelectProperty(presenter, false);
             }
             OpenContextMenu();
             OnInteracted?.Invoke();
@@ -845,13 +846,13 @@ namespace Properties
 
         private void PropertyPresenter_OnClick(PropertiesPropertyPresenter presenter)
         {
-            selection.SelectProperty(presenter, isToogle: false);
+            selection.SelectProperty(presenter, false);
             OnInteracted?.Invoke();
         }
 
         private void PropertyPresenter_OnToggleClick(PropertiesPropertyPresenter presenter)
         {
-            selection.SelectProperty(presenter, isToogle: true);
+            selection.SelectProperty(presenter, true);
             OnInteracted?.Invoke();
         }
 
@@ -934,8 +935,8 @@ namespace Properties
         private void CreateNewFavSet(PropertiesPresetController.eNewSetBasedOnCaption basedOn)
         {
             var attribs = selection.GetSelectedAttribs();
-            PropertiesHelper.CreateNewPreset(basedOn, presetController.CurrentPreset, attribs: attribs);
-            selection.ClearSelected(setAllSelectedSate: true);
+            PropertiesHelper.CreateNewPreset(basedOn, presetController.CurrentPreset, attribs);
+            selection.ClearSelected(true);
         }
 
         private void AddSelectedFavoritesToCurrentSet()
@@ -946,7 +947,7 @@ namespace Properties
                 presetController.AddPropertyToCurrentPreset(attribs);
                 presetController.TryUpdatePresets(new List<PropertiesPresetData> { presetController.CurrentPreset });
                 SetDirty();
-                selection.ClearSelected(setAllSelectedSate: true);
+                selection.ClearSelected(true);
             }
         }
 
@@ -1069,13 +1070,13 @@ namespace Properties
                 });
 
             groupID = 2;
-            dropdownOptionsList.Add(new DropdownOptions(UserText.Properties_CopyAll, null, null, CMCopyAll, groupID, enable: true));
-            dropdownOptionsList.Add(new DropdownOptions(UserText.Properties_CopyRows, null, null, CMCopyRows, groupID, enable: true));
-            if (isSelectionContainsOnlyOneItem) dropdownOptionsList.Add(new DropdownOptions(UserText.Properties_CopyValue, null, null, CMCopyValue, groupID, enable: true));
+            dropdownOptionsList.Add(new DropdownOptions(UserText.Properties_CopyAll, null, null, CMCopyAll, groupID, true));
+            dropdownOptionsList.Add(new DropdownOptions(UserText.Properties_CopyRows, null, null, CMCopyRows, groupID, true));
+            if (isSelectionContainsOnlyOneItem) dropdownOptionsList.Add(new DropdownOptions(UserText.Properties_CopyValue, null, null, CMCopyValue, groupID, true));
 
             groupID = 3;
             if (!RuntimePropertiesShared.IsTablet.Value)
-                dropdownOptionsList.Add(new DropdownOptions(UserText.Properties_ExportToCSV, null, null, CMExportToCSV, groupID, enable: true));
+                dropdownOptionsList.Add(new DropdownOptions(UserText.Properties_ExportToCSV, null, null, CMExportToCSV, groupID, true));
 
             groupID = 4;
 
@@ -1091,7 +1092,7 @@ namespace Properties
 
             if (HasRightsToChangePresets)
             {
-                dropdownOptionsList.Add(new DropdownOptions(OpenFavoritePropertyEditorCaption, null, null, CMShowFavoritePropertyEditor, groupID, enable: true));
+                dropdownOptionsList.Add(new DropdownOptions(OpenFavoritePropertyEditorCaption, null, null, CMShowFavoritePropertyEditor, groupID, true));
             }
 
         }
@@ -1109,7 +1110,7 @@ namespace Properties
             }
             if (HasRightsToChangePresets)
             {
-                dropdownOptionsList.Add(new DropdownOptions(OpenFavoritePropertyEditorCaption, null, null, CMShowFavoritePropertyEditor, 0, enable: true));
+                dropdownOptionsList.Add(new DropdownOptions(OpenFavoritePropertyEditorCaption, null, null, CMShowFavoritePropertyEditor, 0, true));
             }
         }
 
@@ -1154,7 +1155,7 @@ namespace Properties
             }
             if (HasRightsToChangePresets)
             {
-                dropdownOptionsList.Add(new DropdownOptions(OpenFavoritePropertyEditorCaption, null, null, CMShowFavoritePropertyEditor, 0, enable: true));
+                dropdownOptionsList.Add(new DropdownOptions(OpenFavoritePropertyEditorCaption, null, null, CMShowFavoritePropertyEditor, 0, true));
             }
         }
 

@@ -62,7 +62,7 @@ namespace SSet
         protected override void Awake()
         {
             base.Awake();
-            var dataSource = Panels3D.Instance.dataSource;
+            var dataSource = LSingleton<Panels3D>.Instance.dataSource;
             view.categoryAndPropPicker.Init(dataSource);
             view.categoryAndPropPicker.OnUserChangedSelection += RefreshOkButtonAvailability;
             view.createFolderRadioToggle.OnClick.AddListener(CreateFolderRadioToggle_OnClick);

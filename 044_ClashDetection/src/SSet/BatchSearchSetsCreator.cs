@@ -325,10 +325,10 @@ namespace SSet
                 return set;
             }
 
-            return new System.Collections.Generic.List<Set.Token>()
+            return HelperV5.GetSearchSetFromTokens(new System.Collections.Generic.List<Set.Token>()
                     {
-                        propertyCondition.CreateConditionToken()
-                    }.GetSearchSetFromTokens(baseSearchSetContext.pruneBelowResult, baseSearchSetContext.resolutionFilter);
+                        HelperV5.CreateConditionToken(propertyCondition)
+                    }, baseSearchSetContext.pruneBelowResult, baseSearchSetContext.resolutionFilter);
         }
 
         private static BaseSearchSetContext CreateDefaultSearchSetContext()

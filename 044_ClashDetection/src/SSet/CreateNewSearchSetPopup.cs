@@ -57,8 +57,8 @@ namespace SSet
 
 			InitHotkeys();
 
-			Panels3D.Instance.AddGestureBlocker(GetBlocker(), GestureHandlersBuilder.Priority.MIDDLE);
-            Panels3D.Instance.AddKeyConsumer(this);
+			LSingleton<Panels3D>.Instance.AddGestureBlocker(GetBlocker(), GestureHandlersBuilder.Priority.MIDDLE);
+            LSingleton<Panels3D>.Instance.AddKeyConsumer(this);
 		}
 
 		public void OpenWithoutFolder(IEnumerable<MarkerSearchSetWrapper> markerSearchSets, bool hasRightsToManageSharedSets, Action<string, Guid> _okCallback)

@@ -129,8 +129,8 @@ namespace SSet
 			// The field starts empty, so OK stays disabled until a non-whitespace name is typed.
 			buttonOK.interactable = false;
 
-			Panels3D.Instance.AddGestureBlocker(GetBlocker(), GestureHandlersBuilder.Priority.MIDDLE);
-			Panels3D.Instance.AddKeyConsumer(this);
+			LSingleton<Panels3D>.Instance.AddGestureBlocker(GetBlocker(), GestureHandlersBuilder.Priority.MIDDLE);
+			LSingleton<Panels3D>.Instance.AddKeyConsumer(this);
 		}
 		
 		void InputFieldName_ChangeValueHandler (string value)

@@ -142,12 +142,12 @@ namespace SearchSetPickerComponent
         /// </summary>
         public void SelectSearchSets(List<vim.MarkerSearchSet> sets)
         {
-            selectionData.ClearSelection(isEvent: false);
+            selectionData.ClearSelection(false);
             foreach (var p in selectionData.GetEnumerationOfAll())
             {
                 if (sets.Contains(p.MarkerSearchSet))
                 {
-                    selectionData.ToggleIsPresenterSelected(p,  isEvent: false);
+                    selectionData.ToggleIsPresenterSelected(p,  false);
                     OpenPath(p);
                 }
             }

@@ -5,6 +5,7 @@ using UnityEngine;
 using vim;
 using aux;
 using SSet;
+using Vector2 = UnityEngine.Vector2;
 
 namespace SearchSetPickerComponent
 {

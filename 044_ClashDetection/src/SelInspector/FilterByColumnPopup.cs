@@ -113,12 +113,12 @@ namespace SelInspector
 		/// </summary>
 		private SetCondition BuildSetCondition(PropertyCondition propCondition) {
 			// Формируем запрос на набор
-			Set.Token token1 = new Set.Token(Set.TokenEnum.BEGIN, SceneBuilder.Instance.TreeModel.GetCurrentSelection());
+			Set.Token token1 = new Set.Token(Set.TokenEnum.Condition, SceneBuilder.Instance.TreeModel.GetCurrentSelection());
 			Set.Token token2 = new Set.Token(Set.TokenEnum.AND, null);
-			Set.Token token3 = new Set.Token(Set.TokenEnum.BEGIN, propCondition);
+			Set.Token token3 = new Set.Token(Set.TokenEnum.Condition, propCondition);
 			List<Set.Token> list = new List<Set.Token>() { token1, token2, token3 };
 
-			return GetSetConditionFromTokens(list, false, Set.ResolutionEnum.REASON_USER);
+			return GetSetConditionFromTokens(list, false, Set.ResolutionEnum.Any);
 		}
 		private void RefreshButtonOkInteractable() {
 			PropertyConditionData data = propertyConditionPicker.GetSelection();

@@ -82,7 +82,7 @@ namespace TestFit
                 if (!string.IsNullOrEmpty(customText))
                 {
                     ApplyNewValue(customText);
-                    inputField.SetTextBypassValidation(customText, addEvent: false);
+                    inputField.SetTextBypassValidation(customText, false);
                     inputField.removeSelectionAfterActivateInput = true;
                     customText = null;
                     return;
@@ -166,7 +166,7 @@ namespace TestFit
 
                 // if text changed, but user is editing value - don't change value, otherwise refresh test fit
                 if (!inputField.isFocused )
-                    inputField.SetTextBypassValidation($"{valueText} {unitsText}", addEvent: false);
+                    inputField.SetTextBypassValidation($"{valueText} {unitsText}", false);
             }
 
             /// <summary>
@@ -183,7 +183,7 @@ namespace TestFit
                 // position on this axis.
                 var newDelta = 0f;
                 // if invalid string - zero delta is applied
-                if (ValueDataParser.TryParseValue(newValue, AttribBase.ValueType.Float, out var parsedValue))
+                if (ValueDataParser.TryParseValue(newValue, AttribBase.ValueType.Double, out var parsedValue))
                     newDelta = (float)parsedValue.Value.Double;
 
                 // Called on every text change, so the selection follows the value while typing,

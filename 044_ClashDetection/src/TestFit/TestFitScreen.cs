@@ -421,7 +421,7 @@ namespace TestFit
             }
 
             tree.UnSelectedAll();
-            using (new SceneBuilder.CollectChangedVisualState(doHandle: false))
+            using (new SceneBuilder.CollectChangedVisualState(false))
             {
                 foreach (var id in container.MovedEntityIds)
                 {

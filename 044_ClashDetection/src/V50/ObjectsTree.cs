@@ -825,7 +825,7 @@ namespace V50
 		/// </summary>
 		private static void ApplyExpandByUser(ObjectsTreeNodeRegular node, bool expandByUser)
 		{
-			if (node.expandPriority == ObjectsTreeNodeRegular.ExpandPriority.NONE)
+			if (node.expandPriority == ObjectsTreeNodeRegular.ExpandPriority.NOT)
 			{
 				if (expandByUser)
 				{
@@ -1017,7 +1017,7 @@ namespace V50
 			}
 			else
 			{
-				Debug.LogError("ScrollToChildOrSelfInPath: Node not present in the path: " + node.RevitoName);
+				Debug.LogError("ScrollToChildOrSelfInPath: Node not present in the path: " + node.NormeraName);
 			}
 
 			view.listBuilder.ScrollTo(toScroll, ObjectsTree_ListBuilderV50.FocusOptions.CENTER_ON_ELEMENT);
@@ -1093,7 +1093,7 @@ namespace V50
 
 					if (currentNode.IsFolder == false)
 					{
-						Debug.LogError($"could not find child in {currentNode.RevitoName} because it is not a folder");
+						Debug.LogError($"could not find child in {currentNode.NormeraName} because it is not a folder");
 						break;
 					}
 
@@ -1294,7 +1294,7 @@ namespace V50
 			time.Start();
 			if (node.IsFolder == false)
 			{
-				Debug.LogError("trying to open a node that is not a folder: " + node.RevitoName);
+				Debug.LogError("trying to open a node that is not a folder: " + node.NormeraName);
 				return;
 			}
 			
@@ -1355,7 +1355,7 @@ namespace V50
 
 			int Comparison(ObjectsTreeNodeRegular x, ObjectsTreeNodeRegular y)
 			{
-				return NaturalOrderComparer.Instance.Compare(x.RevitoName, y.RevitoName);
+				return NaturalOrderComparer.Instance.Compare(x.NormeraName, y.NormeraName);
 			}
 		}
 

@@ -97,7 +97,7 @@ namespace V50
                     : isRequired ? 4
                     : isSelected ? 1
                     : 0);
-            nameLabel.text = node.RevitoName ?? "";
+            nameLabel.text = node.NormeraName ?? "";
 
             var isExpanded = node.IsExpanded;
             leftOffset.minWidth = node.offset;

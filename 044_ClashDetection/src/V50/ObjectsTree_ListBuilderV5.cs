@@ -302,7 +302,7 @@ namespace V50
 			// SetAreaHeight's result keeps the list dirty, so the next frame rebuilds again until
 			// the area height settles.
 			listIsDirty = UIHelperShared.SetAreaHeight(y, scrollMiddle, scrollMiddle.content,
-													   scrollMiddle.GetComponent<RectTransform>(), expand: true);
+													   scrollMiddle.GetComponent<RectTransform>(), true);
 			allScrolls.ForEach(f =>
 {
 	f.content.sizeDelta = new Vector2(f.content.sizeDelta.x, y);

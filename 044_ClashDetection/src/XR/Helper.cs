@@ -15,7 +15,7 @@ namespace XR
             var v2 = TryReadVector2Value(action);
             // Logs only when the action shows a value or a state change this frame; a threshold of
             // 0.01 hides resting stick and trigger noise.
-            if (v1Bool || Mathf.Abs(v1Float) > 0.01f || !aux.MarkupHelper.Math2d.ApproximatelySame(v2, Vector2.zero, downThreshold: 0.01f)
+            if (v1Bool || Mathf.Abs(v1Float) > 0.01f || !aux.MarkupHelper.Math2d.ApproximatelySame(v2, Vector2.zero, 0.01f)
                 || action.WasPressedThisFrame() || action.WasReleasedThisFrame() || action.WasPerformedThisFrame()
                 )
                 Debug.LogWarning($"{action.name} {action.phase}" + $" WasPressedThisFrame:{action.WasPressedThisFrame()}" + $" WasReleasedThisFrame:{action.WasReleasedThisFrame()}" + $" WasPerformedThisFrame:{action.WasPerformedThisFrame()}" + $" {v1Bool} {v1Float} {v2}");

@@ -40,7 +40,7 @@ namespace ui6
 			// Registers as an input blocker, and IsActive reports the visibility. While shown,
 			// Consume swallows all input.
 			Input2.Instance.RegisterBlocker(this);
-			Panels3D.Instance.AddGestureBlocker(this.gestureHandler);
+			LSingleton<Panels3D>.Instance.AddGestureBlocker(this.gestureHandler);
 		}
 
 		public void Show(IEnumerable<SheetFilterWrapper> sheetsWrapped, SheetFilterWrapper sheet2Select, System.Action<SheetFilterWrapper> onFinalChoise)

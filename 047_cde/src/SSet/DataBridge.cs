@@ -266,8 +266,8 @@ namespace SSet
                 list.ForEach(c =>
                 {
                     if (tokens.Count > 0)
-                        tokens.Add(new Token(TokenEnum.LogicAnd));
-                    tokens.Add(new Token(TokenEnum.Operand, c));
+                        tokens.Add(new Token(TokenEnum.AND));
+                    tokens.Add(new Token(TokenEnum.Condition, c));
                 });
 
                 return HelperV5.GetSetConditionFromTokens(tokens, false, filter);
@@ -334,7 +334,7 @@ namespace SSet
             SingletonShared<IPlatformSpecific>.Instance.AppearanceProfiler_AddVisualOperations_WithBlockerUI(visualOperations, preserveCurrentSelection);
         }
 
-        static SmartSelection ConditionOnSmartSelection(ralveto.Project.Props5.Search.Condition condition) => new SmartSelection(ralveto.Project.Props5.Search.SmartSelectionCondition.ModeEnum.Merge, new List<ralveto.Project.Props5.Search.Condition> { condition });
+        static SmartSelection ConditionOnSmartSelection(ralveto.Project.Props5.Search.Condition condition) => new SmartSelection(ralveto.Project.Props5.Search.SmartSelectionCondition.ModeEnum.Selected, new List<ralveto.Project.Props5.Search.Condition> { condition });
 
         #endregion Search Sets
 

@@ -746,14 +746,14 @@ namespace aux {
 				if (at == null)
 					return CDAppearanceTemplateStatus.NOT_FOUND;
 				// Link statuses other than Found that are not listed fall through to OK.
-				if (at.LinkFoundStatus != LinkFoundStatusEnum.Found) {
+				if (at.LinkFoundStatus != LinkFoundStatusEnum.Ok) {
 					switch (at.LinkFoundStatus) {
-						case LinkFoundStatusEnum.PreloadingDisabled:
-						case LinkFoundStatusEnum.RecursiveSearchset:
+						case LinkFoundStatusEnum.NotFound:
+						case LinkFoundStatusEnum.Broken:
 							return CDAppearanceTemplateStatus.LINK_TO_MISSING_SEARCHSET;
-						case LinkFoundStatusEnum.Loop:
+						case LinkFoundStatusEnum.Recursive:
 							return CDAppearanceTemplateStatus.LINK_TO_RECURSIVE_SEARCHSET;
-						case LinkFoundStatusEnum.TrashedSearchset:
+						case LinkFoundStatusEnum.SharedToPersonal:
 							return CDAppearanceTemplateStatus.LINK_TO_LOCAL_SEARCHSET;
 					}
 				} else if (IsPersonalATOnCloudProject(at)) {

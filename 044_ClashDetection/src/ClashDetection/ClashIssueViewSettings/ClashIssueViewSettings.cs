@@ -259,7 +259,7 @@ namespace ClashDetection.ClashIssueViewSettings
             viewer.AppearanceDropdown.SetOptions(dropdowns);
         }
         
-        private bool IsAtBroken(AppearSet set) => set.LinkFoundStatus != ralveto.Project.Props5.Search.LinkFoundStatusEnum.Found || IsPersonalATOnCloudProject(set);
+        private bool IsAtBroken(AppearSet set) => set.LinkFoundStatus != ralveto.Project.Props5.Search.LinkFoundStatusEnum.Ok || IsPersonalATOnCloudProject(set);
 
         /// <summary>
         /// Only applies when a project is loaded and it is not local.

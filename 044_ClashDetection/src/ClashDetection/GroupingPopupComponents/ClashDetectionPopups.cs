@@ -219,7 +219,7 @@ namespace ClashDetection.GroupingPopupComponents
                 Attrib.ValueTypeAsDataTypeEnum,
                 new List<ralveto.Project.Props5.Value>());
 
-            var operation = PropertyCondition.TestEnum.is_not_set;
+            var operation = PropertyCondition.TestEnum.no_prop;
 
             return new PropertyCondition(
                 flags,

@@ -205,7 +205,7 @@ namespace ClashDetection.IgnoreClashes
 
 			var this_dt = new ralveto.Project.Props5.Search.PropertyCondition.DataType(Attrib.ValueTypeAsDataTypeEnum, null);
 
-			const PropertyCondition.TestEnum val_test = PropertyCondition.TestEnum.Exists;
+			const PropertyCondition.TestEnum val_test = PropertyCondition.TestEnum.prop;
 
 			return new ralveto.Project.Props5.Search.PropertyCondition(this_flags,
 				Attrib.CategoryAsNameType, Attrib.PropertyAsNameType, this_dt, val_test);

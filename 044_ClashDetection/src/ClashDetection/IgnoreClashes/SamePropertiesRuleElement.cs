@@ -33,7 +33,7 @@ namespace ClashDetection.IgnoreClashes
 			// Only user changes are forwarded; SetData from Refresh is expected to raise nothing
 			// here.
 			categoryAndPropertyPickers.OnUserChangedSelection += () => OnSelectionChanged?.Invoke();
-			categoryAndPropertyPickers.Init(Panels3D.Instance.dataSource);
+			categoryAndPropertyPickers.Init(aux.LSingleton<Panels3D>.Instance.dataSource);
 		}
 
 		public void Refresh(AttribBase attr)

@@ -180,8 +180,8 @@ namespace ClashDetection.ResultsPanel
                         if (token.condition is SetCondition setCondition)
                         {
                             var linkFoundStatus = api.SearchSets.GetLinkFoundStatus(setCondition.Ref);
-                            needsToClearSelection |= linkFoundStatus == LinkFoundStatusEnum.Missing2;
-                            needsToClearSelection |= linkFoundStatus == LinkFoundStatusEnum.Missing1;
+                            needsToClearSelection |= linkFoundStatus == LinkFoundStatusEnum.Broken;
+                            needsToClearSelection |= linkFoundStatus == LinkFoundStatusEnum.NotFound;
                         }
                     }
                     

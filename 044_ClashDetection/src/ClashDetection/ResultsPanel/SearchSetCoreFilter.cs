@@ -37,10 +37,10 @@ namespace ClashDetection.ResultsPanel
 				return;
 			}
 			
-			var conditionList = setRefs.ConvertAll(x => new SetCondition(x));
+			var conditionList = setRefs.ConvertAll(x => new SetCondition(x, null));
 			// All chosen sets are joined by the same operator token into one condition.
-			var joinedSetTokens = HelperV5.JoinConditionsByOperation(conditionList, SetTokenEnum.OP1);
-			Selection = HelperV5.GetSetConditionFromTokens(joinedSetTokens);
+			var joinedSetTokens = HelperV5.JoinConditionsByOperation(conditionList, SetTokenEnum.OR);
+			Selection = HelperV5.GetSetConditionFromTokens(joinedSetTokens, false, HelperV5.GetDefaultSSetResolutionFilter());
 		}
 		
 		private bool CheckCurrentSelectionIsValid()
@@ -49,18 +49,17 @@ namespace ClashDetection.ResultsPanel
 			{
 				foreach (var selToken in Selection.@set.Expression)
 				{
-					if (selToken.Type == SetTokenEnum.SET)
+					if (selToken.Type == SetTokenEnum.Condition)
 					{
 						if (selToken.condition is SetCondition setCondition)
 						{
 							var setRefStatus = vim.Marker.api.SearchSets.GetLinkFoundStatus(setCondition.Ref);
-							// Only these three missing-link statuses invalidate the selection; any
+							// Only these two missing-link statuses invalidate the selection; any
 							// other status, including other errors, counts as valid.
 							switch (setRefStatus)
 							{
-								case ralveto.Project.Props5.Search.LinkFoundStatusEnum.ERROR_NO_SET:
-								case ralveto.Project.Props5.Search.LinkFoundStatusEnum.ERROR_NO_SET_GUID:
-								case ralveto.Project.Props5.Search.LinkFoundStatusEnum.ERROR_NO_SET_CACHED_NAME:
+								case ralveto.Project.Props5.Search.LinkFoundStatusEnum.NotFound:
+								case ralveto.Project.Props5.Search.LinkFoundStatusEnum.Broken:
 									return false;
 							}
 						}

@@ -315,7 +315,7 @@ namespace Evvirel.Clashes {
                                     new List<ralveto.Project.Props5.EntityID> { ids[0] },
                                     new List<AttribBase> { attrib },
                                     false,
-                                    item.Condition.Flags,
+                                    (AttribBase.FlagsEnum)item.Condition.Flags,
                                     null,
                                     0.0,
                                     true

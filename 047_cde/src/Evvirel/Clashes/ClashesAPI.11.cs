@@ -347,7 +347,7 @@ namespace Evvirel.Clashes {
                         entities.Add(EntityID.Invalid);
                     }
                 }
-                var quick = await SceneProps.Instance.GetQuickAttribValuesAsync(new List<EntityID>(values.Keys), new List<AttribBase>() { attrib }, false, groupingItem.Property.Condition.Flags, null, 0d, true);
+                var quick = await SceneProps.Instance.GetQuickAttribValuesAsync(new List<EntityID>(values.Keys), new List<AttribBase>() { attrib }, false, (AttribBase.FlagsEnum)groupingItem.Property.Condition.Flags, null, 0d, true);
                 if (quick.Result != TreeModelResult.Ok) {
                     return TreeModelResult2ResultInfo(quick.Result);
                 }
