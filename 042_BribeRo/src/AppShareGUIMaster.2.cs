@@ -939,7 +939,9 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
     }
 
 #else
-    public void rpcRequestImportShedule(AppCommon from, byte[] data, Action<byte[]> answer) => StartSchedulerIfNeeded(data, answer);
+    // the request comes on the hub's thread: the scheduler starts on the main thread, whose timer runs its steps
+    public void rpcRequestImportShedule(AppCommon from, byte[] data, Action<byte[]> answer) =>
+        Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() => StartSchedulerIfNeeded(data, answer)));
 #endif
 
     public bool ScriptCommandsModeInitialized { get; private set; } = false;
