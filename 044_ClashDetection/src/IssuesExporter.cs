@@ -112,7 +112,7 @@ public static class IssuesExporter
                 if (selectedNoEvvirelClash.Count < selectedMarkers.Count) {
                     var count = selectedMarkers.Count - selectedNoEvvirelClash.Count;
                     if (selectedNoEvvirelClash.Any()) {
-                        if (await SingletonShared<IMessageBoxAsync>.Instance.ShowConfirmation(string.Format(UserText.XClashesCantBeExportedToBCF, count, selectedNoEvvirelClash.Count), UserText.Export, UserText.Cancel) == AppOp.UserDecisionEnum.Yes) {
+                        if (await SingletonShared<IMessageBoxAsync>.Instance.ShowConfirmation(string.Format(UserText.XClashesCantBeExportedToBCF, count, selectedNoEvvirelClash.Count), UserText.Export, UserText.Cancel) == @async.UserDecisionEnum.Yes) {
                             await exportLoginCheckBcf(selectedNoEvvirelClash);
                         } else {
                             used = false;

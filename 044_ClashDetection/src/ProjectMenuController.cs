@@ -133,12 +133,12 @@ public sealed class ProjectMenuController
     {
         if (LoadedProject.Instance == null) return;
 
-        vim.AppOp.UserDecisionEnum userDecision = await ProjectOpener.Instance.IsSaveProjectChanges();
+        @async.UserDecisionEnum userDecision = await ProjectOpener.Instance.IsSaveProjectChanges();
 
         // Cancel leaves the project open and untouched.
-        if (userDecision == vim.AppOp.UserDecisionEnum.Cancel) return;
+        if (userDecision == @async.UserDecisionEnum.Cancel) return;
 
-        if (userDecision == vim.AppOp.UserDecisionEnum.Yes)
+        if (userDecision == @async.UserDecisionEnum.Yes)
         {
             var progressCaption = string.Format(UserText.UploadingChangesFor, LoadedProject.Instance.Title);
             bool shouldSynk = await SingletonShared<IPlatformSpecific>.Instance.OpenProgressStateAsync(progressCaption, "", 0, true);

@@ -155,7 +155,7 @@ public static class SwitchbackHelper {
                             RememberChoiceDefaultState = false
                         });
 
-                isChecked = userAnswer == AppOp.UserDecisionEnum.DECISION_1;
+                isChecked = userAnswer == @async.UserDecisionEnum.DECISION_1;
                 var rememberIsChecked = rememberChoice;
 
                 SettingsService.Instance.CurrentSettings.SwitchbackOnIssueDoubleRememberedChoice.Value = rememberIsChecked;

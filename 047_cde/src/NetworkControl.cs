@@ -5,6 +5,9 @@ using FTS;
 // main wrapper around the network client, drives it from the Unity frame loop
 public sealed class NetworkControl : MonoBehaviour {
 
+	// the scene's instance (044's callers name it here, 047's through Singleton<NetworkControl>)
+	public static NetworkControl Instance => aux.Singleton<NetworkControl>.Instance;
+
 	// Network client instance
 	public NetworkClient Client {
 		// Yields null when the shared instance is missing or not a NetworkClient, so callers use

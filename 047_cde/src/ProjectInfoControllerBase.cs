@@ -314,8 +314,8 @@ public abstract class ProjectInfoControllerBase : IDisposable
         var result = await SingletonShared<IMessageBoxAsync>.Instance.ShowConfirmation(message, UserText.OK, UserText.Cancel);
         // Any other decision goes on to the delete. A failure is reported to the user and is also
         // returned.
-        if (result is AppOp.UserDecisionEnum.No
-            or AppOp.UserDecisionEnum.UserCancel)
+        if (result is @async.UserDecisionEnum.No
+            or @async.UserDecisionEnum.UserCancel)
         {
             return ResultInfo.UserCancel;
         }
@@ -343,8 +343,8 @@ public abstract class ProjectInfoControllerBase : IDisposable
         var message = "ProjectInfo.UnsubscribeAction.Confirmation.Message".LocalizeString();
 
         var result = await SingletonShared<IMessageBoxAsync>.Instance.ShowConfirmation(message, UserText.OK, UserText.Cancel);
-        if (result is AppOp.UserDecisionEnum.No
-            or AppOp.UserDecisionEnum.UserCancel)
+        if (result is @async.UserDecisionEnum.No
+            or @async.UserDecisionEnum.UserCancel)
         {
             return ResultInfo.UserCancel;
         }

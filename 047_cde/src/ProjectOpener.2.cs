@@ -25,6 +25,8 @@ using SQLite;
 
 using Result = amazon.lib.Result;
 using async;
+using IconTypeEnum = async.IconTypeEnum;
+using InterruptionViewParams = async.InterruptionViewParams;
 using Debug = UnityEngine.Debug;
 using Web = amazon.lib.Web;
 
@@ -446,7 +448,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
             // 3.a, 3.b
             ((_3D.Scene3DActiveTooltipsMonitor)Scene.vimRoot.GetAppearSetsModeNotify()).CloseAllForSure(); //NOTE: clear active tooltips
 
-            ApplicationShared.Instance.OnProjectLoadedInUnity(LoadedProject.Instance, false);
+            AfterLoad?.Invoke(LoadedProject.Instance, false);
 
             AddToRecentProjectCollection(reference);
             updateLastReference(reference, revision, title);
@@ -574,7 +576,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
             LoadedProject.Instance.WebLoaded.Value = WebLoadedEnum.NOWEB;
         }
 
-        ApplicationShared.Instance.OnProjectLoadedInUnity(loadedProject, false);
+        AfterLoad?.Invoke(loadedProject, false);
 
         GlobalConfig.NumberOpens.Value = Math.Max(GlobalConfig.NumberOpens.Value - 1, 0);
 
@@ -803,7 +805,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 
         ((_3D.Scene3DActiveTooltipsMonitor)Scene.vimRoot.GetAppearSetsModeNotify()).CloseAllForSure(); //NOTE: clear active tooltips
 
-        ApplicationShared.Instance.OnProjectLoadedInUnity(LoadedProject.Instance, false);
+        AfterLoad?.Invoke(LoadedProject.Instance, false);
 
         updateLastReference(reference, 0, projectTitle);
         AddToRecentProjectCollection(reference);

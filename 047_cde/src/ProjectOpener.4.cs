@@ -19,6 +19,9 @@ using amazon.lib.CDE;
 using DorviLin;
 using com.evvirel.shared.Runtime;
 using SilentModeParameters = async.SilentModeParameters;
+using UserDecisionEnum = async.UserDecisionEnum;
+using IconTypeEnum = async.IconTypeEnum;
+using InterruptionViewParams = async.InterruptionViewParams;
 
 public sealed partial class ProjectOpener : MonoBehaviour
 {

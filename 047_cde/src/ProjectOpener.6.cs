@@ -16,6 +16,7 @@ using static ralveto.Utils;
 using async;
 using com.evvirel.shared.Runtime;
 using InterruptionViewParams = async.InterruptionViewParams;
+using IconTypeEnum = async.IconTypeEnum;
 
 #nullable enable
 

@@ -16,6 +16,7 @@ using static ralveto.Utils;
 using Debug = UnityEngine.Debug;
 using SystemInfo = UnityEngine.SystemInfo;
 using Web = amazon.lib.Web;
+using UserDecisionEnum = async.UserDecisionEnum;
 
 public sealed partial class ProjectOpener : MonoBehaviour
 {

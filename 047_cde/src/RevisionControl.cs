@@ -67,11 +67,11 @@ public static partial class RevisionControl
     {
         try
         {
-            vim.AppOp.UserDecisionEnum result = await ProjectOpener.Instance.IsSaveProjectChanges();
-            if (result == vim.AppOp.UserDecisionEnum.Cancel)
+            @async.UserDecisionEnum result = await ProjectOpener.Instance.IsSaveProjectChanges();
+            if (result == @async.UserDecisionEnum.Cancel)
                 return Result.UserCancel;
 
-            if (result == vim.AppOp.UserDecisionEnum.Save)
+            if (result == @async.UserDecisionEnum.Save)
             {
                 string text = string.Format(UserText.UploadingChangesFor, LoadedProject.Instance.Title);
                 // If the progress screen cannot open, nothing is uploaded and logout is abandoned.

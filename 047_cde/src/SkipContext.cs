@@ -89,7 +89,7 @@ public abstract class SkipContextBase
     /// Same as the overload below with no details, so an UnexpectedError gives only the generic
     /// text.
     /// </summary>
-    public static string GetReason(Result result, string serviceNameUI)
+    public static string GetReason(Result result, string serviceNameUI = "")
     {
         return GetReason(result, null, serviceNameUI);
     }
@@ -173,7 +173,7 @@ public abstract class SkipContextBase
     /// When the code has no mapped text and the result is not OK, the reason falls back to
     /// info.UserInfo. An OK result with no mapping still returns an empty string.
     /// </summary>
-    public static string GetReason(ResultInfo info, string serviceNameUI)
+    public static string GetReason(ResultInfo info, string serviceNameUI = "")
     {
         var reason = GetReason(info.res, serviceNameUI);
         if (string.IsNullOrEmpty(reason) && !info.IsOk)

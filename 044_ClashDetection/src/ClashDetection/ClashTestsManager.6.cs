@@ -120,8 +120,8 @@ namespace ClashDetection
 				// DontShow is passed as the remember-choice setting; only the decision is read
 				// from the returned tuple.
 				IMessageBoxWithRememberedChoiceAsync.RememberChoiceParams rememberChoiceParams = IMessageBoxWithRememberedChoiceAsync.RememberChoiceParams.DontShow;
-				(vim.AppOp.UserDecisionEnum, bool) tuple = await MessageBoxPopup.Instance.ShowMessageAsync("ClashDetection.TemporalMoveWillBeCanceled".LocalizeString(), arg, rememberChoiceParams);
-				vim.AppOp.UserDecisionEnum item = tuple.Item1;
+				(@async.UserDecisionEnum, bool) tuple = await MessageBoxPopup.Instance.ShowMessageAsync("ClashDetection.TemporalMoveWillBeCanceled".LocalizeString(), arg, rememberChoiceParams);
+				@async.UserDecisionEnum item = tuple.Item1;
 				// Only the first decision (Proceed, value 0) lets the caller go on; Cancel, Escape
 				// or any other result keeps the temporary move and returns false.
 				if (item != 0)

@@ -44,7 +44,7 @@ namespace ClashDetection
                                                                                                             interruptionViewParams,
                                                                                                             messageBoxPrams );
 
-            bool result = decision == vim.AppOp.UserDecisionEnum.Decision1;
+            bool result = decision == @async.UserDecisionEnum.Decision1;
 
             // The opt-out is stored only when the user both ticked the box and chose Continue, so
             // cancelling with the box ticked still shows the warning next time.

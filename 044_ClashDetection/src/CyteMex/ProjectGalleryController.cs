@@ -142,7 +142,7 @@ namespace CyteMex
                 : "Full.SyncConfirmation.Message.PublishOnly";
             var message = StringExtensions.LocalizeString(messageKey);
             var userDecision = await MessageBoxPopup.Instance.ShowMessage(message, options);
-            return userDecision == vim.AppOp.UserDecisionEnum.YES;
+            return userDecision == @async.UserDecisionEnum.YES;
         }
 
         private void SetProjectType(amazon.lib.ProjectsFilterType value)

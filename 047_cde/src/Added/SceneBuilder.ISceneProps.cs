@@ -12,7 +12,7 @@ using EntityIdNamed = ralveto.Project.Props5.EntityIdNamed;
 using HierarchyNodeType = ralveto.db.HierarchyNodeType;
 public sealed partial class SceneBuilder
 {
-    public interface ISceneProps : IHeads
+    public partial interface ISceneProps : IHeads
     {
         ResultInfo SetUnitTransform(EntityID entity, ref vim.UnitTransform unitTransform, in Vector3? rotationPoint, bool fromUndoRedo, bool updateProjectOffset);
         vim.UnitTransform GetUnitTransform(EntityID entity);

@@ -5,7 +5,7 @@ using EntityID = ralveto.Project.Props5.EntityID;
 
 public sealed partial class SceneBuilder
 {
-    public interface ITreeModel
+    public partial interface ITreeModel
     {
         Task<(TreeModelResult, List<EntityID>)> Search(ralveto.Project.Props5.Search.Condition condition, bool doPruneBelow, bool Internal);
         int CountSelected { get; }

@@ -61,6 +61,10 @@ public enum IconTypeEnum
 	Information, Error, Warning, Confirmation, Success, None,
 	// the names 044's UIHelper colours interruptions by (a question is a confirmation)
 	INFORMATION = Information, ERROR = Error, WARNING = Warning, QUESTION = Confirmation, NULL = None,
+	// the other names the viewer's prompts use; Loop is the indexing prompt's own icon
+	ICON_INFORMATION = Information, ICON_ERROR = Error, ICON_WARNING = Warning, ICON_CONFIRMATION = Confirmation, ICON_NONE = None,
+	Info = Information, system = Information, warning = Warning, eWarning = Warning, Attention = Warning, Exclamation = Warning,
+	eConfirmation = Confirmation, Question = Confirmation, Questionmark = Confirmation, eDeny = Error, NoIcon = None, Loop = 6,
 }
 
 public interface IInterruptHandler
@@ -99,6 +103,12 @@ public enum UserDecisionEnum
 	/// Value 3 applies one answer to every later prompt.
 	/// </summary>
 	SkippAll = 3,
+	// the viewer's names: the first, second and third button, a prompt closed without an answer (None)
+	OK = Ok, Save = Ok, Decision1 = Ok, DECISION1 = Ok, DECISION_1 = Ok, USER_DECISION_1 = Ok, eFirstDecision = Ok, Option1 = Ok,
+	DontSave = No, AlternateDecision = No, CANCEL = Cancel, Decision2 = No, DECISION2 = No, USER_DECISION_2 = No, eSecondDecision = No, Option2 = No,
+	Reject = Terminate, Abort = Terminate, ABORT = Terminate, Decision3 = Terminate, DECISION3 = Terminate, USER_DECISION_3 = Terminate, eThirdDecision = Terminate, Option3 = Terminate,
+	USER_DECISION_CANCELED = None, eCanceled = None, Unobtainable = None, Other = None,
+	YES = Yes, UserOK = Ok, FirstOption = Ok, SecondOption = No, Hotkey1 = Terminate, UserCancel = None,
 }
 
 public interface IInterruptionView

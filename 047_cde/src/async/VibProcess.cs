@@ -28,6 +28,11 @@ namespace async
 		public Action NativeBackAction;
 		public bool CloseOnNativeBack;
 
+		// a button's reaction hands its decision to the given action (TaskProgressMiddle's prompts)
+		public void Decision1ActionOption_set(Action<UserDecisionEnum> action) => DecisionReaction1 = () => action(UserDecisionEnum.Option1);
+		public void Decision2ActionOption_set(Action<UserDecisionEnum> action) => DecisionReaction2 = () => action(UserDecisionEnum.Option2);
+		public void Decision3ActionOption_set(Action<UserDecisionEnum> action) => DecisionReaction3 = () => action(UserDecisionEnum.Option3);
+
 		/// <summary>
 		/// Clears every field to empty, None, null or false. WindowTitle is cleared too.
 		/// </summary>

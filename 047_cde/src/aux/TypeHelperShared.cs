@@ -48,17 +48,20 @@ namespace aux
             new Color32((byte)(rgba >> 24 & 0xff), (byte)(rgba >> 16 & 0xff), (byte)(rgba >> 8 & 0xff), (byte)(rgba & 0xff));
 
         /// <summary> Dates stored without a kind are UTC: marks them so, leaving other kinds as they are. </summary>
-        public static DateTime ConvertUnspecifiedUtc_To_Utc(DateTime date) =>
+        public static DateTime ConvertUnspecifiedUtc_To_Utc(this DateTime date) =>
             date.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(date, DateTimeKind.Utc) : date;
 
         /// <summary> A filter where * matches any run of characters and ? one character; the rest is literal. </summary>
-        public static Regex WildcardToRegex(string pattern, RegexOptions options = RegexOptions.IgnoreCase) =>
+        public static Regex WildcardToRegex(this string pattern, RegexOptions options = RegexOptions.IgnoreCase) =>
             new Regex(Regex.Escape(pattern ?? string.Empty).Replace("\\*", ".*").Replace("\\?", "."), options);
 
-        public static bool EqualsCaseInsensitive(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+        public static bool EqualsCaseInsensitive(this string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
-        public static bool ContainsCaseInsensitive(string text, string part) =>
+        public static bool ContainsCaseInsensitive(this string text, string part) =>
             text != null && part != null && text.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0;
+
+        public static bool EndsWithCaseInsensitive(this string text, string end) =>
+            text != null && end != null && text.EndsWith(end, StringComparison.OrdinalIgnoreCase);
 
         /// <summary> A byte count as B, KB, MB, GB or TB with the given number of decimals. </summary>
         public static string size2string(long size, int decimals = 0)
@@ -81,7 +84,31 @@ namespace aux
             return t.TotalHours >= 1 ? $"{(int)t.TotalHours}:{t.Minutes:00}:{t.Seconds:00}" : $"{t.Minutes}:{t.Seconds:00}";
         }
 
-        public static string GetFileExtensionNoDot(string path)
+        /// <summary> The date pattern of the user's culture, for dates shown in full. </summary>
+        public static string currentCultureDateFormat => System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern;
+
+        /// <summary> A team member by full name, or by e-mail when the name is empty. </summary>
+        public static string FullNameOrEmail(this ralveto.Project.TeamUser user) => string.IsNullOrEmpty(user.FullName) ? user.EMail : user.FullName;
+
+        /// <summary> A login or password as sent: without the spaces typed or pasted around it. </summary>
+        public static string ValidateFinalCredentialInput(string input) => input?.Trim() ?? string.Empty;
+
+        /// <summary> Opens the file manager at the path (selected in Explorer); false when it cannot be started. </summary>
+        public static bool TryShowPathInExplorer(this string path)
+        {
+            try
+            {
+                System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + path + "\"");
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Debug.LogException(ex);
+                return false;
+            }
+        }
+
+        public static string GetFileExtensionNoDot(this string path)
         {
             var ext = System.IO.Path.GetExtension(path ?? string.Empty);
             return ext.StartsWith(".") ? ext.Substring(1) : ext;

@@ -54,6 +54,7 @@ namespace amazon.lib
         /// keep to that sign rule.
         /// </summary>
         public bool IsSucceeded => (int)res >= 0;
+        public bool IsAnyError => !IsSucceeded; // the viewer's open flow stops on it
         public bool IsOkOrNoChanges
         {
             get

@@ -233,6 +233,14 @@ namespace ralveto.db
             DOUBLE = Double, DOUBLE_AREA = DoubleArea, DOUBLE_VOLUME = DoubleVolume, DOUBLE_DISTANCE = DoubleLength, // the Inventor plug-in (046)
             // Names the Revit plug-in (045 RevitEntityExport) uses; a View value refers to another element.
             Text = DisplayString, Number = Double, Angle = DoubleAngle, View = ReferenceId,
+            // the viewer's (047/044) names; its operator table lists Int/Short/Byte/Explicit/AutoIndex/Geometry/Secret beside Long, so those are values of their own
+            Long = Int64, Float = Double, boolean = Bool, STRING = String, Description = DisplayString, Date = DateTime, Datetime = DateTime, Time = DateTime,
+            none = None, NoValue = None, NotSet = None, Unknown = None, Linear = DoubleLength, Meter = DoubleLength, Angular = DoubleAngle,
+            Reference = ReferenceId, Vector3 = Point3D, VALUE_TYPE_LENGTH = DoubleLength, VALUE_TYPE_ANGLE = DoubleAngle, VALUE_TYPE_AREA = DoubleArea,
+            VALUE_TYPE_VOLUME = DoubleVolume, VALUE_TYPE_BOOLEAN = Bool, VALUE_TYPE_DATE = DateTime, VALUE_TYPE_DOUBLE = Double,
+            vt_Angle = DoubleAngle, vt_Boolean = Bool, vt_CubicFeets = DoubleVolume, vt_SquareFeets = DoubleArea, vt_Feets = DoubleLength,
+            vt_DateTime = DateTime, vt_Double = Double, vt_Int64 = Int64, vt_String = String,
+            Int = 100, Short, Byte, Explicit, AutoIndex, Geometry, Secret, GeoDimension, vt_MultilineString,
         }
     }
 }

@@ -93,6 +93,10 @@ namespace vim.AppOp
 		UpdateProjectDB,
 		Uploading,
 		OldAppExit, // 042's markers window shows its bar indeterminate while this runs
+		// the viewer's (047/044) steps: the core's prepare/update/commit under the names its texts use, and its own steps
+		ProjectPrepare = Prepare, ProjectUpdate = Update, ProjectCommit = Commit,
+		ProjectPrepareCommit = 100, ProjectPrepareService, GetSheets, DownloadIssues, UploadIssues, ExportingFiles, ExportingIssuesAndFiles,
+		BuildingScene, Cloud, DownloadingSheets, LoadMarkers, LoadingProjectFromCloud, ReadMetaBackup, move,
 	}
 
 	/// <summary>
@@ -114,6 +118,8 @@ namespace vim.AppOp
 		Warning,
 		Confirmation,
 		Success,
+		// the viewer's (047/044) names
+		noIcon = None, INFO = Information, Info = Information, ICON_INFO = Information, Warn = Warning, QUESTION = Confirmation, Question = Confirmation,
 	}
 
 	public enum KeyCodeEnum

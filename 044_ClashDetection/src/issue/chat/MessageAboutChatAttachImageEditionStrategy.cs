@@ -41,7 +41,7 @@ namespace issue.chat
             var (userDecision, isChoiceChecked) = await SingletonShared<IMessageBoxWithRememberedChoiceAsync>.Instance.ShowMessageAsync(
                 UserText.ChatAttachWarningAboutResolution, interruptionViewParams, rememberChoiceParams);
 
-            var allow = userDecision == AppOp.UserDecisionEnum.Decision1;
+            var allow = userDecision == @async.UserDecisionEnum.Decision1;
             // The choice is remembered only on Continue; a checked box with Cancel keeps the
             // warning on.
             if (isChoiceChecked && allow)

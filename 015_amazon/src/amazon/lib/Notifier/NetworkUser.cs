@@ -75,6 +75,9 @@ namespace amazon.lib.Notifier
             CameraShare_SessionStartup = DateTime.UtcNow;
         }
 
-        public enum CameraShareState : byte { Free, Slave, Master, Ignore };
+        public enum CameraShareState : byte { Free, Slave, Master, Ignore,
+            // the viewer's (044) names: a session's leader and its followers; a busy user is ignored; a swap asked of a follower
+            None = Free, NONE = Free, MASTER = Master, OWNER = Master, Leader = Master, MasterPotential = Master, SLAVE = Slave, Folowers = Slave, Client = Slave,
+            Buzy = Ignore, READ_AS_PRIMARY = Slave, Slave_Request = 4 };
     }
 }

@@ -203,8 +203,8 @@ using System.Linq;
                                         errorMessage,
                                         aux.UserText.specifyDifferentPath,
                                         aux.UserText.Cancel,
-                                        new vim.AppOp.SilentModeParameters { Decision = vim.AppOp.UserDecisionEnum.SecondOption });
-                                    if (confirmationResult == vim.AppOp.UserDecisionEnum.FirstOption)
+                                        new @async.SilentModeParameters { Decision = @async.UserDecisionEnum.SecondOption });
+                                    if (confirmationResult == @async.UserDecisionEnum.FirstOption)
                                     {
                                         var localStorage = await opener.SelectLocalStoragePathAsync(ctx, pr);
                                         if (localStorage != null)

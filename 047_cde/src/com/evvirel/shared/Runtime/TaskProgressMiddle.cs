@@ -64,6 +64,10 @@ namespace com.evvirel.shared.Runtime
       }
     }
 
+    // the interactable reporters' question, for callers that hold the core's IInteractableProgressReporter
+    internal static Task<UserDecisionEnum> RequestUserDecision(IInteractableProgressReporter pr, string message, InterruptionViewParams viewParams, SilentModeParameters silentParameters)
+      => ((InteractableReporterImpl)pr).RequestUserDecision(message, viewParams, silentParameters);
+
     protected class InteractableReporterImpl : ProgressReporterImpl, IInteractableProgressReporter
     {
       private event Action<string, @async.InterruptionViewParams> OnRequestUserDecision;
@@ -151,4 +155,17 @@ namespace com.evvirel.shared.Runtime
     }
   }
 
+}
+
+namespace vim.AppOp
+{
+  /// <summary>The members the viewer's callers use on the core's interactable reporter (their types are the viewer's).</summary>
+  public static class InteractableProgressReporterExtensions
+  {
+    public static IInteractableProgressReporter CreateInteractableChild(this IInteractableProgressReporter pr, float scale = 1f)
+      => pr.CreateChild(scale) as IInteractableProgressReporter;
+
+    public static Task<@async.UserDecisionEnum> RequestUserDecision(this IInteractableProgressReporter pr, string message, @async.InterruptionViewParams viewParams, @async.SilentModeParameters silentParameters = default)
+      => com.evvirel.shared.Runtime.TaskProgressMiddle.RequestUserDecision(pr, message, viewParams, silentParameters);
+  }
 }
