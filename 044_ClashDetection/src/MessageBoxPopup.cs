@@ -11,6 +11,7 @@ using vim.AppOp;
 using RememberChoiceParams = IMessageBoxWithRememberedChoiceAsync.RememberChoiceParams;
 using async;
 using InterruptionViewParams = async.InterruptionViewParams;
+using IconTypeEnum = async.IconTypeEnum;
 
 public sealed partial class MessageBoxPopup : MonoBehaviour, IToggleConsumer, IConsumer, @async.IInterruptionView,
 IMessageBoxPopup, IMessageBoxAsync, IMessageBoxWithRememberedChoiceAsync

@@ -17,6 +17,8 @@ using static ralveto.Project.Props5;
 using static ralveto.Utils;
 using vim;
 using vim.AppOp;
+using Debug = UnityEngine.Debug;
+using Web = amazon.lib.Web;
 
 
 public static class DeepLinksManager

@@ -5,6 +5,7 @@ using ralveto;
 using vim;
 using Vector2 = UnityEngine.Vector2;
 using markup.create;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Owns at most one on-sheet bubble for a group of markers: a single pin, stamp or issue marker for

@@ -10,6 +10,7 @@ using SheetDoc = ralveto.Project.Sheet;
 using vim;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
+using Plane = UnityEngine.Plane;
 
 /// <summary>
 /// Two-way cache between issues and sheets: per issue (and per clash) the sheets it appears on, and

@@ -9,6 +9,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using vim;
 using Vector3 = UnityEngine.Vector3;
+using Color = UnityEngine.Color;
 
 /// <summary>
 /// Draws level grid lines on one plane above and one below the camera or pivot, and exposes

@@ -126,7 +126,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
         return result;
     }
 
-    public async Task<amazon.lib.ResultInfo> loadSceneAsync(vim.AppOp.Context ctx, bool isSilentMode, vim.AppOp.IInteractableProgressReporter pr, bool saveHeadsLoadStateForProject, SViewPoint5 savedView, Action manyModelsErrorHandler = null)
+    public async Task<amazon.lib.ResultInfo> LoadSceneAsync(vim.AppOp.Context ctx, bool isSilentMode, vim.AppOp.IInteractableProgressReporter pr, bool saveHeadsLoadStateForProject, SViewPoint5 savedView = null, Action manyModelsErrorHandler = null)
     {
         var result = await loadSceneImplAsync(ctx, isSilentMode, pr, saveHeadsLoadStateForProject, savedView, manyModelsErrorHandler);
 

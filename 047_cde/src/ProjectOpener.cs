@@ -511,8 +511,11 @@ public sealed partial class ProjectOpener : MonoBehaviour
 					// nothing is duplicated.
 					if (!(newTitle.StartsWith(".vim") || newTitle.EndsWith(".vim")))
 					{
-						var info = await RevisionControl.ProjectDuplicate(ctx, pr.CreateChild(progressCloudDublicate), zipPath, newTitle, exportIssues, progressExportToExe, progressOpenLocal, progressCloudIssues, progressCloudContent, progressLocalDublicate);
-						resInfo = info.result;
+						(this.newTitle, this.operationName, this.zipPath, this.forOSX, this.exportIssues, this.linkedResourceGuard) = (newTitle, operationName, zipPath, forOSX, exportIssues, linkedResourceGuard);
+						(this.progressCloudIssues, this.progressCloudContent, this.progressCloudDublicate, this.progressLocalDublicate, this.progressOpenLocal, this.progressExportToExe) =
+							(progressCloudIssues, progressCloudContent, progressCloudDublicate, progressLocalDublicate, progressOpenLocal, progressExportToExe);
+						resInfo = await menuDublicateProject(ctx, pr);
+						linkedResourceGuard = this.linkedResourceGuard; // menuDublicateProject releases it before the copy opens
 					}
 				}
 				return resInfo;

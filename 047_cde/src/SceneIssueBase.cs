@@ -5,6 +5,7 @@ using UnityEngine;
 using ralveto;
 using vim;
 using Color = UnityEngine.Color;
+using Vector3 = UnityEngine.Vector3;
 
 public abstract class SceneIssueBase : MonoBehaviour
 {

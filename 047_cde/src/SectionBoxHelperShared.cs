@@ -7,6 +7,7 @@ using static ralveto.Project.Props5;
 using static vim.Marker;
 using Plane = UnityEngine.Plane;
 using Vector3 = UnityEngine.Vector3;
+using Debug = UnityEngine.Debug;
 
 public static class SectionBoxHelperShared
 {

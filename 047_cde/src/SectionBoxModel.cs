@@ -10,6 +10,7 @@ using V50;
 using static Evvirel.Clashes.ClashesAPI;
 using static Scene3DHelperShared;
 using static vim.StatActionType;
+using Camera = UnityEngine.Camera;
 
 public class SectionBoxModel : MonoBehaviour
 {

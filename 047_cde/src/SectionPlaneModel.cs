@@ -10,6 +10,7 @@ using vim;
 using Color = UnityEngine.Color;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
+using Plane = UnityEngine.Plane;
 
 public class SectionPlaneModel : MonoBehaviour
 {

@@ -12,6 +12,7 @@ using ralveto;
 using aux;
 using application.logic;
 using ui.screens.gallery.mvc;
+using UserDecisionEnum = @async.UserDecisionEnum;
 
 namespace CyteMex
 {

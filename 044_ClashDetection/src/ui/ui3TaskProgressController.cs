@@ -10,6 +10,8 @@ using aux;
 using iGUI;
 using vim.AppOp;
 using InterruptionViewParams = @async.InterruptionViewParams;
+using IconTypeEnum = @async.IconTypeEnum;
+using UserDecisionEnum = @async.UserDecisionEnum;
 
 namespace ui
 {

@@ -11,6 +11,7 @@ using aux;
 using application.logic;
 using vim.AppOp;
 using InterruptionViewParams = async.InterruptionViewParams;
+using IconTypeEnum = async.IconTypeEnum;
 
 namespace ui5 {
 	public sealed class TaskProgressController : Screen5, input2.IToggleConsumer, input2.IConsumer {

@@ -56,4 +56,28 @@ public static partial class RevisionControl
 
     public static ResultInfo SendStats(string value, int timeoutMs = 0)
         => amazon.lib.RevisionControl.SendStats(value, timeoutMs);
+
+    public static Task<ResultInfo> RequestAllContentAsync(Context ctx, IProgressReporter pr, ralveto.Project prj, bool excludeScene = false)
+        => amazon.lib.RevisionControl.RequestAllContentAsync(ctx, pr, prj, excludeScene);
+
+    public static Task<(ResultInfo, string)> RequestContentAsync(Context ctx, IProgressReporter pr, ralveto.Project.IContent content, ralveto.Project.ContentSubtype subtype)
+        => amazon.lib.RevisionControl.RequestContentAsync(ctx, pr, content, subtype);
+
+    public static Task<ResultInfo> RequestContentAsync(Context ctx, IProgressReporter pr, List<ralveto.Project.IContent> contents, ralveto.Project.ContentSubtype subtype)
+        => amazon.lib.RevisionControl.RequestContentAsync(ctx, pr, contents, subtype);
+
+    public static Task<(ResultInfo, string)> RequestContentByIndexAsync(Context ctx, IProgressReporter pr, ralveto.Project.IContent content, int indx)
+        => amazon.lib.RevisionControl.RequestContentByIndexAsync(ctx, pr, content, indx);
+
+    public static Task<ResultInfo> RequestSheetsMetaAsync(Context ctx, IProgressReporter pr, ralveto.Project prj, IEnumerable<ralveto.Project.IDocument> sheets)
+        => amazon.lib.RevisionControl.RequestSheetsMetaAsync(ctx, pr, prj, sheets);
+
+    public static Task<ResultInfo> RequestHeadSceneAsync(Context ctx, IProgressReporter pr, ralveto.Project prj)
+        => amazon.lib.RevisionControl.RequestHeadSceneAsync(ctx, pr, prj);
+
+    public static void Request_ProjectTeam(ralveto.ProjectReference projectReference, bool IsFullTeam, Action<ResultInfo, ralveto.ProjectReference, List<ralveto.Project.TeamUser>> answer)
+        => amazon.lib.RevisionControl.Request_ProjectTeam(projectReference, IsFullTeam, answer);
+
+    public static bool DeleteCaches(ralveto.ProjectReference projectReference)
+        => amazon.lib.RevisionControl.DeleteCaches(projectReference);
 }

@@ -4,6 +4,7 @@ using UnityEngine;
 using vim;
 using Vector2 = UnityEngine.Vector2;
 using markup.create;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Measurements2D
 {

@@ -11,6 +11,7 @@ using amazon.lib;
 using ralveto;
 using aux;
 using Vector3 = UnityEngine.Vector3;
+using Debug = UnityEngine.Debug;
 
 namespace V50
 {

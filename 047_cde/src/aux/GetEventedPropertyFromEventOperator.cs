@@ -160,39 +160,39 @@ namespace aux
         public event Action<T> OnChanged;
         
         public EventedPropertyFromEventOperator(
-            Func<T> valueGetter, 
-            Action<T> valueSetter,
-            SubscriptionOnChangedMethod<T> subscribeToSourceEvent, 
-            SubscriptionOnChangedMethod<T> unsubscribeToSourceEvent)
+            Func<T> getterFunction, 
+            Action<T> setterAction,
+            SubscriptionOnChangedMethod<T> onChangedSubscription, 
+            SubscriptionOnChangedMethod<T> onChangedUnsubscription)
         {
-            _valueGetter = valueGetter;
-            _valueSetter = valueSetter;
-            subscribeToSourceEvent(OnSourceChanged);
-            _unsubscribeMethod = () => unsubscribeToSourceEvent(OnSourceChanged);
+            _valueGetter = getterFunction;
+            _valueSetter = setterAction;
+            onChangedSubscription(OnSourceChanged);
+            _unsubscribeMethod = () => onChangedUnsubscription(OnSourceChanged);
         }
         
         public EventedPropertyFromEventOperator(
-            Func<T> valueGetter,
-            Action<T> valueSetter, 
-            SubscriptionMethod subscribeToSourceEvent, 
-            SubscriptionMethod unsubscribeToSourceEvent)
+            Func<T> getterFunction,
+            Action<T> setterAction, 
+            SubscriptionMethod onChangedSubscription, 
+            SubscriptionMethod onChangedUnsubscription)
         {
-            _valueGetter = valueGetter;
-            _valueSetter = valueSetter;
-            subscribeToSourceEvent(OnSourceChanged);
-            _unsubscribeMethod = () => unsubscribeToSourceEvent(OnSourceChanged);
+            _valueGetter = getterFunction;
+            _valueSetter = setterAction;
+            onChangedSubscription(OnSourceChanged);
+            _unsubscribeMethod = () => onChangedUnsubscription(OnSourceChanged);
         }
         
         public EventedPropertyFromEventOperator(
-            Func<T> valueGetter,
-            Action<T> valueSetter,
-            SubscriptionMethod<T> subscribeToSourceEvent, 
-            SubscriptionMethod<T> unsubscribeToSourceEvent)
+            Func<T> getterFunction,
+            Action<T> setterAction,
+            SubscriptionMethod<T> onChangedSubscription, 
+            SubscriptionMethod<T> onChangedUnsubscription)
         {
-            _valueGetter = valueGetter;
-            _valueSetter = valueSetter;
-            subscribeToSourceEvent(OnSourceChanged);
-            _unsubscribeMethod = () => unsubscribeToSourceEvent(OnSourceChanged);
+            _valueGetter = getterFunction;
+            _valueSetter = setterAction;
+            onChangedSubscription(OnSourceChanged);
+            _unsubscribeMethod = () => onChangedUnsubscription(OnSourceChanged);
         }
 
         protected override void OnDispose()

@@ -83,6 +83,9 @@ namespace loader
             return result.ToString();
         }
 
+        // a download's raw result, as the CDE loaders hand it on
+        public static CdeResult Convert2CdeResult(AmazonFileResult result) => Convert2CdeResult(result.amazonResult.res);
+
         /// <summary>
         /// The order of checks matters: OK with bad data falls through to UNKNOWN_ERROR, and every
         /// status not listed also becomes UNKNOWN_ERROR.
