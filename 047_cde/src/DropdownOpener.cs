@@ -199,7 +199,7 @@ public static class DropdownOpener
         return UpdatePosition(dropdownRT, safeArea, buttonRect, AddOpenDataForRectangleButtonPreferBottomLeft);
     }
 
-    public static PositioningSide UpdatePositionByRectButtonPreferBottom(RectTransform dropdownRT, RectTransform buttonRT, RectTransform safeArea,
+    public static PositioningSide UpdatePositionByRectButtonPreferBottom(RectTransform dropdownRT, RectTransform buttonRT, RectTransform safeArea = null,
                                                                          int offset = DefaultOffset, int crossOffset = 0)
     {
         RefreshOffsets(offset, crossOffset);
@@ -208,7 +208,7 @@ public static class DropdownOpener
         return UpdatePosition(dropdownRT, safeArea, buttonRect, AddOpenDataForRectangleButtonPreferBottom);
     }
 
-    public static PositioningSide UpdatePositionByRectButtonPreferTop(RectTransform dropdownRT, RectTransform buttonRT, RectTransform safeArea,
+    public static PositioningSide UpdatePositionByRectButtonPreferTop(RectTransform dropdownRT, RectTransform buttonRT, RectTransform safeArea = null,
                                                                       int offset = DefaultOffset, int crossOffset = 0)
     {
         RefreshOffsets(offset, crossOffset);

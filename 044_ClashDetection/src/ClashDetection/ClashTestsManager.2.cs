@@ -11,7 +11,6 @@ using ralveto;
 using Evvirel.Clashes;
 using File = aux.FilePath;
 using ClashDetection.ArchivedTestsScreen;
-using NativeDialogs = global::NativeDialogs;
 
 namespace ClashDetection
 {

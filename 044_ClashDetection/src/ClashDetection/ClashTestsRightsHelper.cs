@@ -4,7 +4,6 @@ using static Evvirel.Clashes.ClashesAPI;
 using services;
 using System;
 using System.Collections.Generic;
-using LoadedProject = global::LoadedProject;
 
 namespace ClashDetection
 {

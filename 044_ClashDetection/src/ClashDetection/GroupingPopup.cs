@@ -29,11 +29,11 @@ namespace ClashDetection
         /// Default clash name, which puts the names of element A and element B on either side of "
         /// vs ".
         /// </summary>
-        public static Evvirel.Clashes.SClashesNameFormatItem[] DefaultClashNamingOldClashType = { new Evvirel.Clashes.SClashesNameFormatItem(){Key = TestGroupingManager.eBrickType.NameA, Text = "Element A"}, new Evvirel.Clashes.SClashesNameFormatItem(){Key = TestGroupingManager.eBrickType.Text, Text = " vs "}, new Evvirel.Clashes.SClashesNameFormatItem(){Key = TestGroupingManager.eBrickType.NameB, Text = "Element B"}};
+        public static Evvirel.Clashes.SClashesNameFormatItem[] DefaultClashNamingOldClashType = { new Evvirel.Clashes.SClashesNameFormatItem(){Key = (int)SClashesTestClashNaming.NameFormatKeys.ElementA, Text = "Element A"}, new Evvirel.Clashes.SClashesNameFormatItem(){Key = (int)SClashesTestClashNaming.NameFormatKeys.Text, Text = " vs "}, new Evvirel.Clashes.SClashesNameFormatItem(){Key = (int)SClashesTestClashNaming.NameFormatKeys.ElementB, Text = "Element B"}};
         /// <summary>
         /// Default clash name made only from element A's name.
         /// </summary>
-        public static Evvirel.Clashes.SClashesNameFormatItem[] DefaultClashNamingRequireObject = { new Evvirel.Clashes.SClashesNameFormatItem(){Key = TestGroupingManager.eBrickType.NameA, Text = "Element A"}};
+        public static Evvirel.Clashes.SClashesNameFormatItem[] DefaultClashNamingRequireObject = { new Evvirel.Clashes.SClashesNameFormatItem(){Key = (int)SClashesTestClashNaming.NameFormatKeys.ElementA, Text = "Element A"}};
 
 
         private settings.ApplicationOptions settings => Singleton<SettingsService>.Instance.CurrentSettings;
@@ -260,7 +260,7 @@ namespace ClashDetection
             // land.
             var result = new List<SClashesNameFormatItem>
             {
-                new SClashesNameFormatItem {Key = TestGroupingManager.eBrickType.Text, Text = this.view.ClashNameComponent.GetCaption()}
+                new SClashesNameFormatItem {Key = (int)SClashesTestClashNaming.NameFormatKeys.Text, Text = this.view.ClashNameComponent.GetCaption()}
             };
 
             foreach (var nameFormatItem in this.view.ClashNameComponent.GetBricksNameFormat())
@@ -274,7 +274,7 @@ namespace ClashDetection
         {
             var result = new List<SClashesNameFormatItem>
             {
-                new SClashesNameFormatItem {Key = TestGroupingManager.eBrickType.Text, Text = this.view.GroupNameComponent.GetCaption()}
+                new SClashesNameFormatItem {Key = (int)SClashesTestClashNaming.NameFormatKeys.Text, Text = this.view.GroupNameComponent.GetCaption()}
             };
 
             // Only rules that have a brick can show up as placeholders in the group name. Text
@@ -302,7 +302,7 @@ namespace ClashDetection
             {
                 var nameFormatItem_ = items[i];
 
-                if (nameFormatItem_.Key == TestGroupingManager.eBrickType.Text)
+                if (nameFormatItem_.Key == (int)SClashesTestClashNaming.NameFormatKeys.Text)
                 {
                     var split = nameFormatItem_.Text.Split(new[] {replacementName}, StringSplitOptions.None);
                     if (split.Length > 1)
@@ -314,7 +314,7 @@ namespace ClashDetection
                         for (var j = split.Length - 1; j >= 0; j--)
                         {
                             if (!string.IsNullOrEmpty(split[j]))
-                                items.Insert(i, new SClashesNameFormatItem {Key = TestGroupingManager.eBrickType.Text, Text = split[j]});
+                                items.Insert(i, new SClashesNameFormatItem {Key = (int)SClashesTestClashNaming.NameFormatKeys.Text, Text = split[j]});
 
                             // A brick goes between each pair of adjacent pieces, which means
                             // split.Length - 1 bricks in all, one for each placeholder found.

@@ -6,7 +6,6 @@ using vim;
 using ClashDetection.TestPanel;
 using static ClashHelperShared;
 using iGUI;
-using LoadedProject = global::LoadedProject;
 
 namespace ClashDetection
 {

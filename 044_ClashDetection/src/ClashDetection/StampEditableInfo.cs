@@ -1,4 +1,3 @@
-using ColorsDef = ColorsDef;
 using ClashDetection.IssueAutomation;
 using UnityEngine;
 using UnityEngine.UI;

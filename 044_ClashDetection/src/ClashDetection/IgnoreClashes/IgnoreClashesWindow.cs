@@ -167,7 +167,7 @@ namespace ClashDetection.IgnoreClashes
 				case eRuleType.SameProperties:
 					return new ClashTestIgnoreRule
 					{
-						RuleType = eIgnoreRuleType.SameProperties,
+						RuleType = (int)Evvirel.Clashes.IgnoreRuleType.BothProperty,
 						Condition = AttribToCondition()
 					};
 					
@@ -176,7 +176,7 @@ namespace ClashDetection.IgnoreClashes
 				case eRuleType.SpecifiedSets:
 					return new ClashTestIgnoreRule
 					{
-						RuleType = eIgnoreRuleType.SpecifiedSets,
+						RuleType = (int)Evvirel.Clashes.IgnoreRuleType.BothABSearchSet,
 						SearchSets = new List<SetRef> { SearchSets[0] },
 						SearchSetsB = new List<SetRef> { SearchSets[1] }
 					};
@@ -184,7 +184,7 @@ namespace ClashDetection.IgnoreClashes
 				case eRuleType.SameSet:
 					return new ClashTestIgnoreRule
 					{
-						RuleType = eIgnoreRuleType.SameSearchSet,
+						RuleType = (int)Evvirel.Clashes.IgnoreRuleType.BothSearchSet,
 						SearchSets = new List<SetRef> { SearchSets[0] }
 					};
 					

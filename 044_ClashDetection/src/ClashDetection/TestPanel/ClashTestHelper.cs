@@ -43,10 +43,10 @@ namespace ClashDetection.TestPanel
         {
             switch (value)
             {
-                case SGroupingBySelection.SelectionEnum.SetA:       return UserText.ClashTestInfo_Grouping_ElementA;
-                case SGroupingBySelection.SelectionEnum.SetB:       return UserText.ClashTestInfo_Grouping_ElementB;
-                case SGroupingBySelection.SelectionEnum.LinkA:      return UserText.ClashTestInfo_Grouping_GeometryA;
-                case SGroupingBySelection.SelectionEnum.LinkB:      return UserText.ClashTestInfo_Grouping_GeometryB;
+                case SGroupingBySelection.SelectionEnum.ElementA:       return UserText.ClashTestInfo_Grouping_ElementA;
+                case SGroupingBySelection.SelectionEnum.ElementB:       return UserText.ClashTestInfo_Grouping_ElementB;
+                case SGroupingBySelection.SelectionEnum.GeometryA:      return UserText.ClashTestInfo_Grouping_GeometryA;
+                case SGroupingBySelection.SelectionEnum.GeometryB:      return UserText.ClashTestInfo_Grouping_GeometryB;
 
                 default:
                     Debug.LogErrorFormat("Unknown grouping by selection type {0}", value);
@@ -61,10 +61,10 @@ namespace ClashDetection.TestPanel
         {
             switch (value)
             {
-                case SGroupingByProperty.SelectionEnum.SetA:        return UserText.ClashTestInfo_Grouping_ElementA;
-                case SGroupingByProperty.SelectionEnum.SetB:        return UserText.ClashTestInfo_Grouping_ElementB;
-                case SGroupingByProperty.SelectionEnum.LinkA:       return UserText.ClashTestInfo_Grouping_GeometryA;
-                case SGroupingByProperty.SelectionEnum.LinkB:       return UserText.ClashTestInfo_Grouping_GeometryB;
+                case SGroupingByProperty.SelectionEnum.ElementA:        return UserText.ClashTestInfo_Grouping_ElementA;
+                case SGroupingByProperty.SelectionEnum.ElementB:        return UserText.ClashTestInfo_Grouping_ElementB;
+                case SGroupingByProperty.SelectionEnum.GeometryA:       return UserText.ClashTestInfo_Grouping_GeometryA;
+                case SGroupingByProperty.SelectionEnum.GeometryB:       return UserText.ClashTestInfo_Grouping_GeometryB;
 
                 default:
                     Debug.LogErrorFormat("Unknown grouping by selection type {0}", value);

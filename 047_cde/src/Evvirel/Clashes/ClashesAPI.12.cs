@@ -238,7 +238,7 @@ namespace Evvirel.Clashes
 
 						// Linked issues are updated last. That way they see final numbers and the
 						// removed clashes.
-						return await changeExistingIssuesInIT(cancellationToken, progress, isRunAndSyncOperation, true);
+						return await ProcessIssues(progress, cancellationToken, isRunAndSyncOperation, true);
 					});
 				}, false);
 

@@ -543,8 +543,8 @@ namespace Evvirel.Clashes {
 
                             if (overrideClashIssueGeneration == null)
                             {
-                                var resInfo = await changeExistingIssuesInIT(
-                                    cancellationToken, progress, isRunAndSyncOperation, false);
+                                var resInfo = await ProcessIssues(
+                                    progress, cancellationToken, isRunAndSyncOperation, false);
                                 if (!resInfo.IsOk)
                                 {
                                     return resInfo;

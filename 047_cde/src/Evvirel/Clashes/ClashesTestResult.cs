@@ -419,7 +419,7 @@ namespace Evvirel.Clashes
                         }
 
                         progress.state = ProgressState.PROCESSING_ISSUES;
-                        return await changeExistingIssuesInIT(cancellationToken, progress, isRunAndSyncOperation, true);
+                        return await ProcessIssues(progress, cancellationToken, isRunAndSyncOperation, true);
                     });
                 }, false);
                 if (res.IsOk)
