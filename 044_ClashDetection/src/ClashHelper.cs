@@ -120,8 +120,8 @@ public static class ClashHelper
     }
 
     var at = ClashSettings.Isolation;
-    // Dimming is on for any setting other than OthersColor.None.
-    var dim = rtSettings.othersColor != ClashHelperShared.OthersColor.None;
+    // Dimming is on for any setting other than OtherClashesColor.NONE.
+    var dim = rtSettings.othersColor != ClashHelperShared.OtherClashesColor.NONE;
     if (at == ClashSettings.Visual.AS_IS){
       // Hide mode merges the clash selection into the existing operations and removes
       // intersections. Every other isolation mode puts its own isolation operation first in the

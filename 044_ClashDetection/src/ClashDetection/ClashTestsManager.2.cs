@@ -374,7 +374,7 @@ namespace ClashDetection
             {
                 // One test without admin rights fails the whole request before anything is
                 // restored.
-                if (api.GetRights(test) != ClashesAPI.RightsEnum.TestAdmin)
+                if (api.GetRights(test) != ClashesAPI.RightsEnum.Admin)
                 {
                     resInfo = new ResultInfo(Result.ErrorClashesAPIWrongUserRights,
                         UserText.ClashDetection_ResultsPanel_Checkout_NotBlockedHasntRights);

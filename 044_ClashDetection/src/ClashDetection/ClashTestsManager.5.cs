@@ -570,7 +570,7 @@ namespace ClashDetection
 
             if(apiField.HasFlag(ClashesAPI.ChangedField.Customization))
             {
-                clashTestField |= eClashTestChangedField.SetsSelection;
+                clashTestField |= eClashTestChangedField.Customization;
             }
 
             if(apiField.HasFlag(ClashesAPI.ChangedField.Tags))

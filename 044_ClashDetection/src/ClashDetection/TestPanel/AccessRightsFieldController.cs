@@ -52,9 +52,9 @@ namespace ClashDetection.TestPanel
                     // whatever the call leaves in userName.
                     services.AccountController.Instance.TryResolveUserName(userEmail, out userName);
                     var editor = kvpEditor.Value;
-                    // Permission values that cannot be mapped fall back to Invincible, which falls
+                    // Permission values that cannot be mapped fall back to NoPermissions, which falls
                     // into neither list.
-                    var permission = aux.EnumUtil.FromInt(editor.Permission, SClashesTestEditor.PermissionEnum.Invincible);
+                    var permission = aux.EnumUtil.FromInt(editor.Permission, SClashesTestEditor.PermissionEnum.NoPermissions);
                     switch (permission)
                     {
                         case SClashesTestEditor.PermissionEnum.Admin:
@@ -63,7 +63,7 @@ namespace ClashDetection.TestPanel
                             administratorsCaptions ??= new List<string>();
                             administratorsCaptions.Add(userName);
                             break;
-                        case SClashesTestEditor.PermissionEnum.Editor:
+                        case SClashesTestEditor.PermissionEnum.EditResults:
                             resultEditorsCaptions ??= new List<string>();
                             resultEditorsCaptions.Add(userName);
                             break;

@@ -702,7 +702,7 @@ namespace Evvirel.Clashes
 			{
 				using (new LogStopwatch($"{nameof(ClashesAPI)}.{nameof(RegroupAsync)}"))
 				{
-					rinfo = await currentResult.Regroup(cancellationToken, progress);
+					rinfo = await currentResult.do_local_jobs_with_sync(cancellationToken, progress, false);
 					return (rinfo, progress.stats);
 				}
 			}
