@@ -17,6 +17,8 @@ using static ralveto.Project.Props5;
 using vim;
 using Box = Evvirel.Clashes.ClashesAPI.Box;
 using Camera = Evvirel.Clashes.ClashesAPI.Camera;
+using Vector3 = UnityEngine.Vector3;
+using Color = UnityEngine.Color;
 
 public static class ClashHelper
 {
@@ -1183,9 +1185,9 @@ public static class ClashHelper
   {
     switch (operation)
     {
-      case ClashHelperShared.CD_Operation.CLASH_DETECTION:
+      case ClashHelperShared.CD_Operation.RUN:
         return "ClashDetection.Notification.Scheduler.FailedReport.Errors.CantFinishCDRun.CDOperation.RUN".LocalizeString();
-      case ClashHelperShared.CD_Operation.CD_AND_SYNC:
+      case ClashHelperShared.CD_Operation.RUN_SYNC:
         return "ClashDetection.Notification.Scheduler.FailedReport.Errors.CantFinishCDRun.CDOperation.RUN+SYNC".LocalizeString();
       case ClashHelperShared.CD_Operation.SYNC:
         return "ClashDetection.Notification.Scheduler.FailedReport.Errors.CantFinishCDRun.CDOperation.SYNC".LocalizeString();

@@ -19,6 +19,7 @@ using vim;
 using Connector = Properties.InputWindow.Connector;
 using Marker = vim.Marker;
 using FiltersController = ClashDetection.ResultsPanel.FiltersController;
+using eHeaderType = ClashDetection.ResultsPanel.eHeaderType;
 
 namespace ClashDetection
 {

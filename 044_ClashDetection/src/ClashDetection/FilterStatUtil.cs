@@ -15,7 +15,7 @@ namespace ClashDetection
         /// </summary>
         public static void LogClashResultUsageStat(FilterClashResultStatType statType, ClashResultFilterScope scope = ClashResultFilterScope.Groups)
         {
-            if (statType == FilterClashResultStatType.None)
+            if (statType == FilterClashResultStatType.NONE)
                 return;
 
             var statValue = new Dictionary<string, string>
@@ -32,7 +32,7 @@ namespace ClashDetection
         
         public static void LogClashTestUsageStat(FilterClashTestStatType statType)
         {
-            if (statType == FilterClashTestStatType.None)
+            if (statType == FilterClashTestStatType.NONE)
                 return;
 
             var statValue = new Dictionary<string, string>

@@ -468,7 +468,7 @@ namespace ClashDetection
             var isCustom = levelModel != null && levelModel.Value.LinkIdNamed != null;
             // Tagging is only taken from the model when a custom level model is set. Otherwise
             // Default is used.
-            var tagging = isCustom ? levelModel.Value.IsUseLevelAboveClash ? WayOfLevelTaggingEnum.UseTheLevelAboveTheArtifact : WayOfLevelTaggingEnum.UseTheLevelOfArtifact : WayOfLevelTaggingEnum.Default;
+            var tagging = isCustom ? levelModel.Value.IsUseLevelAboveClash ? WayOfLevelTaggingEnum.UseTheLevelAboveTheArtifact : WayOfLevelTaggingEnum.UseTheLevelOfTheArtifact : WayOfLevelTaggingEnum.Default;
             var descriptor = isCustom ? levelModel.Value.LinkIdNamed.Value : EntityIdNamed.Empty;
 
             Action<bool, WayOfLevelTaggingEnum, EntityIdNamed> innerCallback = (_custom, _tagging, _descriptor) =>
@@ -594,7 +594,7 @@ namespace ClashDetection
             // Grid settings count as custom only when at least one grid is listed. An empty list
             // falls back to Default tagging with a gap of 0.
             var isCustom = gridModels != null && gridModels.Value.LinkIdNameds != null && gridModels.Value.LinkIdNameds.Count > 0;
-            var tagging = isCustom ? gridModels.Value.IsStoreGridIntersectionsInProximity ? WayOfGridTaggingEnum.StoreGridIntersectionsInProximity : WayOfGridTaggingEnum.OnlyClashPointsTag : WayOfGridTaggingEnum.Default;
+            var tagging = isCustom ? gridModels.Value.IsStoreGridIntersectionsInProximity ? WayOfGridTaggingEnum.StoreGridIntersectionsInProximity : WayOfGridTaggingEnum.StoreTheClosestGridIntersection : WayOfGridTaggingEnum.Default;
             var descriptors = isCustom ? gridModels.Value.LinkIdNameds : null;
             var gap = isCustom ? gridModels.Value.ProximityOfGridIntersections : 0f;
 

@@ -324,7 +324,7 @@ namespace ClashDetection
 			{
 				var rule = test.Data.Revision?.Customization?.Rule;
 				if (rule.HasValue)
-					return rule.Value.TestType.GetCategory();
+					return ((TestTypeEnum)rule.Value.TestType).GetCategory();
 				// A test without a rule counts as the Clashes category.
 				return ClashesAPI.TestTypeCategoryEnum.OldType;
 			}

@@ -62,7 +62,7 @@ namespace ClashDetection
 			// The Any mode and unknown modes get an empty title caption.
 			switch (modeRadioGroup.Value)
 			{
-				case ListFilterMode.AllOf: return aux.UserText.Filters_AllOf;
+				case ListFilterMode.All: return aux.UserText.Filters_AllOf;
 				case ListFilterMode.NoneOf: return aux.UserText.Filters_LabelsNot;
 			}
 

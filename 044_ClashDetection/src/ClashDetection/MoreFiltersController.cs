@@ -7,6 +7,7 @@ using input2;
 using ui.groups_list;
 using ui6;
 using UnityEngine;
+using Group = ui.groups_list.Group;
 
 namespace ClashDetection
 {

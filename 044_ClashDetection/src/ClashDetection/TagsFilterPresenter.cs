@@ -61,7 +61,7 @@ namespace ClashDetection
 
 			switch (modeRadioGroup.Value)
 			{
-				case ListFilterMode.AllOf: return aux.UserText.Filters_AllOf;
+				case ListFilterMode.All: return aux.UserText.Filters_AllOf;
 				case ListFilterMode.NoneOf: return aux.UserText.Filters_TagsNot;
 			}
 

@@ -5,6 +5,7 @@ using ui6;
 using static ralveto.Project.Props5.Search;
 using vim;
 using aux;
+using Vector2 = UnityEngine.Vector2;
 
 namespace ClashDetection.IgnoreClashes
 {

@@ -9,6 +9,7 @@ using vim;
 using static ralveto.Project.Props5;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
+using Color = UnityEngine.Color;
 using Camera = Evvirel.Clashes.ClashesAPI.Camera;
 
 namespace ClashDetection.ResultsPanel

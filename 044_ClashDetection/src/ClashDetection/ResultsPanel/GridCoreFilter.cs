@@ -173,7 +173,7 @@ namespace ClashDetection.ResultsPanel
 
             // For example, selecting lines from both directions gives AllOf, so a pair matches
             // only if both of its lines are selected.
-            var gridFilterMode = foundMode ? ListFilterMode.Any : ListFilterMode.AllOf;
+            var gridFilterMode = foundMode ? ListFilterMode.Any : ListFilterMode.All;
 
             {
                 // A match on the closest grid pair keeps the clash whatever is in proximity.
@@ -192,7 +192,7 @@ namespace ClashDetection.ResultsPanel
         {
             var isAMatched = selectedGridLines.ContainsKey(gridPair.ItemA);
             var isBMatched = selectedGridLines.ContainsKey(gridPair.ItemB);
-            if (mode == ListFilterMode.AllOf)
+            if (mode == ListFilterMode.All)
             {
                 return isAMatched && isBMatched;
             }

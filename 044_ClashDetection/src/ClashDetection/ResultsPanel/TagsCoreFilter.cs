@@ -77,7 +77,7 @@ namespace ClashDetection.ResultsPanel
 			var tagIdsInClash = clashData.TargetMarker?.Tags?.ToList() ?? new List<string>() {"_No_Tag_Key_"};
 
 			bool needToFilter;
-			if (Mode == ListFilterMode.Consistently)
+			if (Mode == ListFilterMode.All)
 			{
 				needToFilter = selectedIds.Any(x => !tagIdsInClash.Contains(x));
 			}

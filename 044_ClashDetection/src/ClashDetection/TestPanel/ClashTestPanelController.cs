@@ -170,15 +170,15 @@ namespace ClashDetection.TestPanel
             // Rows are pooled with room for up to 10000 each. Released elements are parked
             // off-screen instead of being deactivated, and elements dropped by the pool destroy
             // their GameObject.
-            context.mainRowElementPool = new ObjectPool<MainRowElement>(mainCreate,
+            context.mainRowElementPool = new UnityEngine.Pool.ObjectPool<MainRowElement>(mainCreate,
                 actionOnRelease: MainRowActionOnRelease, actionOnDestroy: mainDestroy,
                 collectionCheck: true, defaultCapacity: 30, maxSize: 10000);
 
-            context.clashTestRowElementPool = new ObjectPool<ClashTestRowElement>(clashTestCreate,
+            context.clashTestRowElementPool = new UnityEngine.Pool.ObjectPool<ClashTestRowElement>(clashTestCreate,
                 actionOnRelease: ClashTestRowActionOnRelease, actionOnDestroy: clashTestDestroy,
                 collectionCheck: true, defaultCapacity: 30, maxSize: 10000);
 
-            context.buttonOpenElementPool = new ObjectPool<ButtonOpenElement>(btnCreate,
+            context.buttonOpenElementPool = new UnityEngine.Pool.ObjectPool<ButtonOpenElement>(btnCreate,
                 actionOnRelease: ButtonOpenActionOnRelease, actionOnDestroy: btnDestroy,
                 collectionCheck: true, defaultCapacity: 30, maxSize: 10000);
 

@@ -19,6 +19,7 @@ using vim;
 using vim.AppOp;
 using static vim.AppOp.AsyncUtil;
 using static vim.Marker;
+using Vector3 = UnityEngine.Vector3;
 #pragma warning disable CS1591
 
 namespace Evvirel.Clashes {

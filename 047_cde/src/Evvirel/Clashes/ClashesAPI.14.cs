@@ -14,6 +14,7 @@ using static ralveto.Project.Props5.Search;
 using static ralveto.Utils;
 using vim;
 using Vector3 = UnityEngine.Vector3;
+using Debug = UnityEngine.Debug;
 
 using static Evvirel.Clashes.ClashesAPI;
 // ReSharper disable JoinNullCheckWithUsage

@@ -11,6 +11,7 @@ using UnityEngine;
 using UnityEngine.Networking;
 using System.Collections.Concurrent;
 using vim;
+using Web = amazon.lib.Web;
 
 namespace Evvirel.Clashes
 {

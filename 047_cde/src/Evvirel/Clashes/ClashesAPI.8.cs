@@ -587,7 +587,7 @@ namespace Evvirel.Clashes {
                         }
                         catch (Exception exc)
                         {
-                            Log(exc);
+                            Log.Write(exc);
                             return new ResultInfo(Result.ErrorInternal, exc.Message, exc);
                         }
                     });
@@ -781,8 +781,8 @@ namespace Evvirel.Clashes {
                     var sqlc_copy = sqlc;
                     if (sqlc_copy == null)
                     {
-                        Log("ClashesTest.try_transaction_rollback: closed");
-                        Log($"{Environment.StackTrace}");
+                        Log.Write("ClashesTest.try_transaction_rollback: closed");
+                        Log.Write($"{Environment.StackTrace}");
                         if (!isThrow)
                         {
                             return new(Result.ErrorInternal, "ClashesTest is closed");
@@ -808,7 +808,7 @@ namespace Evvirel.Clashes {
                         }
                         catch (Exception exc)
                         {
-                            Log(exc);
+                            Log.Write(exc);
                             if (isThrow)
                             {
                                 throw;
@@ -844,8 +844,8 @@ namespace Evvirel.Clashes {
                     var sqlc_copy = sqlc;
                     if (sqlc_copy == null)
                     {
-                        Log("ClashesTest.try_transaction_commit: closed");
-                        Log($"{Environment.StackTrace}");
+                        Log.Write("ClashesTest.try_transaction_commit: closed");
+                        Log.Write($"{Environment.StackTrace}");
                         if (!isThrow)
                         {
                             return new(Result.ErrorInternal, "ClashesTest is closed");
@@ -884,7 +884,7 @@ namespace Evvirel.Clashes {
                         }
                         catch (Exception exc)
                         {
-                            Log(exc);
+                            Log.Write(exc);
                             // The rollback is attempted before rethrowing so a failed func never
                             // leaves a half-written transaction open on the shared connection.
                             if (!have_transaction)

@@ -10,6 +10,7 @@ using static amazon.lib.Web;
 using vim.AppOp;
 using ralveto;
 using Logger = amazon.lib.Log;
+using Web = amazon.lib.Web;
 
 namespace Evvirel.Clashes
 {

@@ -379,7 +379,7 @@ namespace ClashDetection.IssueAutomation.Advanced
 				conditionController.Refresh(conditionController.Value, nextButtonPassive, isViewOnlyMode);
 			}
 			
-			var newCondition = AdvancedAutomationDefaults.GetConditionData(SLogicalOPEnum.OR);
+			var newCondition = AdvancedAutomationDefaults.GetConditionData(SLogicalOPEnum.Or);
 			InsertConditionControllerAt(index).Refresh(newCondition, nextButtonPassive, isViewOnlyMode);
 			
 			RefreshHeightByComponents(false, true, false);

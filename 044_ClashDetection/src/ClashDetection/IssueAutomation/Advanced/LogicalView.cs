@@ -35,7 +35,7 @@ namespace ClashDetection.IssueAutomation.Advanced
             
             UIHelperShared.SetPassive(andOrButton, isViewOnly);
             // Any value other than AND is shown as OR.
-            andOrLabel.text = logicalOP == SLogicalOPEnum.AND ? UserText.AND : UserText.OR;
+            andOrLabel.text = logicalOP == SLogicalOPEnum.And ? UserText.AND : UserText.OR;
         }
 
         private void HandleAndOrToggle()
