@@ -30,7 +30,7 @@ public static class DropdownHelper
         FreeSpaceOnBottom,
     }
 
-    public static bool IsBottom(PositioningSide side) =>
+    public static bool IsBottom(this PositioningSide side) =>
         side == PositioningSide.BOTTOM || side == PositioningSide.BOTTOM_LEFT || side == PositioningSide.BOTTOM_RIGHT ||
         side == PositioningSide.FreeSpaceOnBottom;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using input2;
 using input2.tools;
 using ClashDetection.IssueAutomation.Simple;
+using ClashDetection.TestPanel.Info;
 
 namespace ClashDetection.TestPanel
 {
