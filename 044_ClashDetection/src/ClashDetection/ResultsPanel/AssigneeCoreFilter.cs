@@ -10,7 +10,7 @@ using aux;
 
 namespace ClashDetection.ResultsPanel
 {
-    public class AssigneeCoreFilter : IListCoreFilter<UserCoreFilterData>
+    public class AssigneeCoreFilter : IListCoreFilter<UserCoreFilterData>, ISimpleCoreFilter
     {
         /// <summary>
         /// The special entries use fixed ids, "_Current_User_Key_" and "_NotSet_User_Key_", that

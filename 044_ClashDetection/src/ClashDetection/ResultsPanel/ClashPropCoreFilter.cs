@@ -8,7 +8,7 @@ namespace ClashDetection.ResultsPanel
     /// Base for list filters on one property of a single clash; subclasses define the candidate
     /// values and the match test.
     /// </summary>
-    public abstract class ClashPropCoreFilter<T> : IListModedCoreFilter<T>, IScopedCoreFilter
+    public abstract class ClashPropCoreFilter<T> : IListModedCoreFilter<T>, IScopedCoreFilter, ISimpleCoreFilter
     {
         public bool IsDefaultState => !selectedDatas.Any();
         public ClashResultFilterScope Scope { get; private set; } = ClashResultFilterScope.Subclashes;

@@ -10,7 +10,7 @@ namespace ClashDetection.ResultsPanel
     /// Filters by clash state; a group or sub-clash is hidden when its state is not among the
     /// selected states.
     /// </summary>
-    public class ClashingStateCoreFilter : IListCoreFilter<eClashState>
+    public class ClashingStateCoreFilter : IListCoreFilter<eClashState>, ISimpleCoreFilter
     {
         /// <summary>
         /// With nothing selected the filter counts as default, though CheckIsNeedFilterOut would

@@ -14,7 +14,7 @@ namespace ClashDetection.ResultsPanel
     /// Filters by grid lines; a clash is kept when its closest grid pair or any grid pair near it
     /// matches the selected lines.
     /// </summary>
-    public class GridCoreFilter : IListCoreFilter<GridMem>
+    public class GridCoreFilter : IListCoreFilter<GridMem>, ISimpleCoreFilter
     {
         public bool IsDefaultState => !selectedGridLines.Any();
         public ClashResultFilterScope Scope { get; private set; } = ClashResultFilterScope.Subclashes;

@@ -9,7 +9,7 @@ namespace ClashDetection.ResultsPanel
     /// <summary>
     /// Filters on whether an item is a group (true) or a single clash (false).
     /// </summary>
-    public class GroupingCoreFilter : IListCoreFilter<bool>
+    public class GroupingCoreFilter : IListCoreFilter<bool>, ISimpleCoreFilter
     {
         public bool IsDefaultState => !selectedStates.Any();
 

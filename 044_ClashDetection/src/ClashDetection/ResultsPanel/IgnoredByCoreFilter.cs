@@ -12,7 +12,7 @@ namespace ClashDetection.ResultsPanel
     /// Filters by the user who approved a clash. Besides real emails there are two special keys:
     /// one for the current user and one for clashes with no approver.
     /// </summary>
-    public class IgnoredByCoreFilter : IListCoreFilter<UserCoreFilterData>
+    public class IgnoredByCoreFilter : IListCoreFilter<UserCoreFilterData>, ISimpleCoreFilter
     {
         private const string currentUserCaption = "Current User";
         private const string notSetUserCaption = "Not Set";

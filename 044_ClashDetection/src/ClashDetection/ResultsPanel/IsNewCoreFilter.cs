@@ -13,7 +13,7 @@ namespace ClashDetection.ResultsPanel
     /// Filters by whether a sub-clash is new; the flag is read only from single clashes, never from
     /// the group itself.
     /// </summary>
-    public class IsNewCoreFilter : IListCoreFilter<bool>
+    public class IsNewCoreFilter : IListCoreFilter<bool>, ISimpleCoreFilter
     {
         public bool IsDefaultState => !selectedStates.Any();
         public ClashResultFilterScope Scope { get; private set; } = ClashResultFilterScope.Subclashes;

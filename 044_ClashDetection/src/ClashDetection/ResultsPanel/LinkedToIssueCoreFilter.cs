@@ -11,7 +11,7 @@ namespace ClashDetection.ResultsPanel
     /// <summary>
     /// Filters on whether an item has any issue markers linked to it.
     /// </summary>
-    public class LinkedToIssueCoreFilter : IListCoreFilter<bool>
+    public class LinkedToIssueCoreFilter : IListCoreFilter<bool>, ISimpleCoreFilter
     {
         public bool IsDefaultState => !selectedStates.Any();
 

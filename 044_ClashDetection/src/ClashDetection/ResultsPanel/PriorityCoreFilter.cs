@@ -12,7 +12,7 @@ namespace ClashDetection.ResultsPanel
 	/// state, yet in Any mode ProcessFilter still hides every clash, so callers are expected to
 	/// skip default-state filters.
 	/// </summary>
-	public class PriorityCoreFilter : IListCoreFilter<Marker.PriorityEnum>
+	public class PriorityCoreFilter : IListCoreFilter<Marker.PriorityEnum>, ISimpleCoreFilter
 	{
 		// =======================================================================================
 

@@ -12,7 +12,7 @@ namespace ClashDetection.ResultsPanel
 	/// Selection is kept as stamp abbreviations, not data objects, so it survives RefreshAllStamps
 	/// rebuilding the item list.
 	/// </summary>
-	public class StampCoreFilter : IListCoreFilter<StampCoreFilterData>
+	public class StampCoreFilter : IListCoreFilter<StampCoreFilterData>, ISimpleCoreFilter
 	{
 		// =======================================================================================
 

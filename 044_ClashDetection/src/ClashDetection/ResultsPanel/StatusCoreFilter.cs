@@ -10,7 +10,7 @@ namespace ClashDetection.ResultsPanel
 	/// <summary>
 	/// Filters by aggregate status. The item list mixes built-in statuses with custom ones.
 	/// </summary>
-	public class StatusCoreFilter : IListCoreFilter<AggregateClashStatus>
+	public class StatusCoreFilter : IListCoreFilter<AggregateClashStatus>, ISimpleCoreFilter
 	{
 		// =======================================================================================
 

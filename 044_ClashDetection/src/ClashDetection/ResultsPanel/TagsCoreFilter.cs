@@ -10,7 +10,7 @@ namespace ClashDetection.ResultsPanel
 	/// Besides Any and NoneOf, this is the only filter here that supports Consistently mode, which
 	/// requires every selected tag.
 	/// </summary>
-	public class TagsCoreFilter : IListCoreFilter<string>
+	public class TagsCoreFilter : IListCoreFilter<string>, ISimpleCoreFilter
 	{
 		// =======================================================================================
 

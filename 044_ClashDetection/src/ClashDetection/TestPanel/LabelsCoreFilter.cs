@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace ClashDetection.TestPanel
 {
-	public class LabelsCoreFilter : IListCoreFilter<string>
+	public class LabelsCoreFilter : IListCoreFilter<string>, ISimpleCoreFilter
 	{
 		/// <summary>
 		/// With no labels selected the filter is in its default state and is skipped, whatever the

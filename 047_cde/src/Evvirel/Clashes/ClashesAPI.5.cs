@@ -297,7 +297,7 @@ namespace Evvirel.Clashes
                 await semaphoreLimit.WaitAsync();
 
                 (ResultInfo resInfo, LitJson.JsonData data) =
-                    await RequestTryAsync(cancellationToken, Web.Methods.GET_PROJECTS_UUID_CLASHES_TESTS,
+                    await RequestTryAsync(cancellationToken, Web.Methods.clashTestList,
                     Web.PROJECT_UUID_TAG, Instance.project.Params.uuid,
                     "synchronized", prevStampSync ?? "",
                     "page", page.ToString());
@@ -438,7 +438,7 @@ namespace Evvirel.Clashes
                     {
                         values.Add(items[i]);
                     }
-                    resTasks.Add(RequestPageRevisionsAsync(cancellationToken, semaphoreLimit, values));
+                    resTasks.Add(RequestRevisionsAsync(cancellationToken, values, semaphoreLimit));
                 }
 
                 {
@@ -493,7 +493,7 @@ namespace Evvirel.Clashes
                     {
                         values.Add(items[i]);
                     }
-                    resTasks.Add(RequestPageCustomizationAsync(cancellationToken, semaphoreLimit, values));
+                    resTasks.Add(RequestCustomizationAsync(cancellationToken, values, semaphoreLimit));
                 }
 
                 {
@@ -545,7 +545,7 @@ namespace Evvirel.Clashes
                     {
                         values.Add(items[i]);
                     }
-                    resTasks.Add(RequestPageResultAsync(cancellationToken, semaphoreLimit, values));
+                    resTasks.Add(RequestResultAsync(cancellationToken, values, semaphoreLimit));
                 }
 
                 {
@@ -594,7 +594,7 @@ namespace Evvirel.Clashes
                     values.WriteArrayEnd();
                     var values_str = values.ToString();
 
-                    (resInfo, _) = await RequestTryAsync(cancellationToken, Web.Methods.PUT_PROJECTS_UUID_CLASHES_TESTS_LOCK,
+                    (resInfo, _) = await RequestTryAsync(cancellationToken, Web.Methods.clashTestLock,
                             Web.PROJECT_UUID_TAG, Instance.project.Params.uuid,
                             "version", "2",
                             "entities", values_str);
@@ -626,7 +626,7 @@ namespace Evvirel.Clashes
                     values.WriteArrayEnd();
                     var values_str = values.ToString();
 
-                    (resInfo, _) = await RequestTryAsync(cancellationToken, Web.Methods.PUT_PROJECTS_UUID_CLASHES_TESTS_UNLOCK,
+                    (resInfo, _) = await RequestTryAsync(cancellationToken, Web.Methods.clashTestUnlock,
                             Web.PROJECT_UUID_TAG, Instance.project.Params.uuid,
                             "force", force ? "1" : "0",
                             "entities", values_str);
@@ -646,7 +646,7 @@ namespace Evvirel.Clashes
                 await semaphoreLimit.WaitAsync();
 
                 (ResultInfo resInfo, LitJson.JsonData data) =
-                    await RequestTryAsync(cancellationToken, Web.Methods.GET_PROJECTS_UUID_CLASHES_TESTS_REMOVED,
+                    await RequestTryAsync(cancellationToken, Web.Methods.clashTestRemoved,
                     Web.PROJECT_UUID_TAG, Instance.project.Params.uuid,
                     "page", page.ToString());
 

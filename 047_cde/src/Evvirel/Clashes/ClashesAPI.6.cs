@@ -160,7 +160,7 @@ namespace Evvirel.Clashes
 				// around the network call. If RequestTryAsync throws or is cancelled, Release is
 				// never reached and the slot stays taken.
 				await semaphoreLimit.WaitAsync();
-				var (res, jsonResult) = await RequestTryAsync(cancellationToken, Web.Methods.POST, new string[] { Web.PROJECT_UUID_TAG, ClashesAPI.Instance.project.Params.uuid, "entities", json });
+				var (res, jsonResult) = await RequestTryAsync(cancellationToken, Web.Methods.clashTestResults, new string[] { Web.PROJECT_UUID_TAG, ClashesAPI.Instance.project.Params.uuid, "entities", json });
 				semaphoreLimit.Release();
 				ret.resInfo = res;
 				if(res.IsOk)

@@ -48,7 +48,7 @@ namespace Evvirel.Clashes
 
                 #endregion
 
-                var (resInfo, resJson) = await RequestTryAsync(cancellationToken, amazon.lib.Web.Methods.GetClashTestByUuids,
+                var (resInfo, resJson) = await RequestTryAsync(cancellationToken, amazon.lib.Web.Methods.clashTestHistory,
                     PROJECT_UUID_TAG, Instance.project.Params.uuid,
                     "entities", params_entities_sb,
                     "synchronized", stampSync);
@@ -112,7 +112,7 @@ namespace Evvirel.Clashes
                 // local test
                 if (arg.Test.IsLocal)
                 {
-                    var (resInfo, _) = await RequestTryAsync(cancellationToken, amazon.lib.Web.Methods.SendClashTest, param.ToArray());
+                    var (resInfo, _) = await RequestTryAsync(cancellationToken, amazon.lib.Web.Methods.clashTestCreate, param.ToArray());
                     return resInfo;
                 }
 
@@ -127,7 +127,7 @@ namespace Evvirel.Clashes
                 param.Add(PROJECT_ID_TAG);
                 param.Add(arg.Test.GUID.ToString());
 
-                var (resInfo2, _) = await RequestTryAsync(cancellationToken, amazon.lib.Web.Methods.CreateClashTest, param.ToArray());
+                var (resInfo2, _) = await RequestTryAsync(cancellationToken, amazon.lib.Web.Methods.clashTestCommit, param.ToArray());
                 return resInfo2;
             }
 
@@ -146,7 +146,7 @@ namespace Evvirel.Clashes
                     param.Add(value);
                 }
 
-                var (resInfo, _) = await RequestTryAsync(cancellationToken, amazon.lib.Web.Methods.CreateClashTestRevision, param.ToArray());
+                var (resInfo, _) = await RequestTryAsync(cancellationToken, amazon.lib.Web.Methods.clashTestHeadCommit, param.ToArray());
                 return resInfo;
             }
 
@@ -413,7 +413,7 @@ namespace Evvirel.Clashes
                 // straight after the call; an exception from RequestTryAsync would skip the
                 // release.
                 await semaphoreLimit.WaitAsync();
-                var (resInfo, resJson) = await RequestTryAsync(cancellationToken, amazon.lib.Web.Methods.GetClashTestRevisions,
+                var (resInfo, resJson) = await RequestTryAsync(cancellationToken, amazon.lib.Web.Methods.clashTestRevisions,
                     PROJECT_UUID_TAG, Instance.project.Params.uuid,
                     "entities", params_entity_sb);
                 semaphoreLimit.Release();
@@ -496,7 +496,7 @@ namespace Evvirel.Clashes
                 #endregion
 
                 await semaphoreLimit.WaitAsync();
-                var (resInfo, resJson) = await RequestTryAsync(cancellationToken, amazon.lib.Web.Methods.GetClashTestCustomizations,
+                var (resInfo, resJson) = await RequestTryAsync(cancellationToken, amazon.lib.Web.Methods.clashTestCustoms,
                     PROJECT_UUID_TAG, Instance.project.Params.uuid,
                     "entities", params_entity_sb);
                 semaphoreLimit.Release();
@@ -569,7 +569,7 @@ namespace Evvirel.Clashes
                 #endregion
 
                 await semaphoreLimit.WaitAsync();
-                var (resInfo, resJson) = await RequestTryAsync(cancellationToken, amazon.lib.Web.Methods.GetClashTestResults,
+                var (resInfo, resJson) = await RequestTryAsync(cancellationToken, amazon.lib.Web.Methods.clashTestResults,
                     PROJECT_UUID_TAG, Instance.project.Params.uuid,
                     "entities", params_entity_sb);
                 semaphoreLimit.Release();
