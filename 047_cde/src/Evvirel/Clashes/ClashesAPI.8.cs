@@ -553,18 +553,18 @@ namespace Evvirel.Clashes {
 
                             if (overrideClashIssueGeneration == null)
                             {
-                                var resInfo = await closeLostNotClosedIssues(cancellationToken, progress);
+                                var resInfo = await trySignOffLostIssues(progress);
                                 if (!resInfo.IsOk)
                                 {
                                     return resInfo;
                                 }
                             }
                             {
-                                var resInfo = await createNewIssues(
+                                var resInfo = await CreateIssues(
                                     cancellationToken,
-                                    reviewedOnlyForManualTest,
+                                    progress,
                                     overrideClashIssueGeneration,
-                                    progress);
+                                    reviewedOnlyForManualTest);
                                 if (!resInfo.IsOk)
                                 {
                                     return resInfo;
