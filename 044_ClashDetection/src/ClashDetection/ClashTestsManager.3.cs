@@ -56,7 +56,9 @@ namespace ClashDetection
 
             var newTestDataWrapperTask =
                 await SceneOperationsQueue.Instance.EnqueueThreadingOperation<ClashTestDataWrapper>(
-                    "Creating clash test", async (token) =>
+                    "Creating clash test",
+#if REPEAT_OF_DOADDCLASHTEST // an older creation sequence over an API the tree does not hold; DoAddClashTest in ClashTestsManager.7.cs creates through ClashesAPI.CreateTest
+                    async (token) =>
                     {
                         // The category result is not checked. Test creation goes ahead even if
                         // adding the category failed.
@@ -112,6 +114,9 @@ namespace ClashDetection
                         // the test after the editor was attached.
                         return new ClashTestDataWrapper(testResult.Value);
                     },
+#else
+                    token => DoAddClashTest(token, name, clashTypeCategory, type),
+#endif
                     _ => null);
 
             callback?.Invoke(newTestDataWrapperTask);

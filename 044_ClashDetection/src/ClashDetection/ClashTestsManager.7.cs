@@ -237,6 +237,10 @@ public partial class ClashTestsManager : IClashTestsManager
                 return defaultNamingRequiredObject;
             return defaultNamingOldClashType;
         }
+
+        // A new test starts with no search sets on either side.
+        ClashTestCustomization GetNewCustomizationInfo() =>
+            new ClashTestCustomization(new List<ralveto.Project.Props5.Search.SetRef>(), new List<ralveto.Project.Props5.Search.SetRef>());
 	}
 
     /// <summary>
