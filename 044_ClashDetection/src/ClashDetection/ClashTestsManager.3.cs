@@ -141,7 +141,7 @@ namespace ClashDetection
             // does not hold the wrappers.
             var tests = clashTestToDuplicate.ConvertAll(test => test.Data);
             SceneOperationsQueue.Instance.EnqueueThreadingOperation("Duplicate clash test",
-                token => DuplicateClashTestsAsync(token, tests, callback));
+                token => DoDuplicateTests(token, tests, callback));
         }
 
         public void ImportSettingsFromClashTestToClashTests(List<ClashTestDataWrapper> clashTests, ImportClashTestSettings.Result result)
@@ -563,7 +563,7 @@ namespace ClashDetection
             // cancellation token rather than a queue token.
             if (await TryToShowErrorsAndWarningsBeforeOperation(OperationCD.CLASH_DETECTION, clashTests))
                 await RunClashDetectionProcessAsync(clashTests, null,
-                    aux.ProjectHelperShared.ProjectOrAppCancellationToken);
+                    aux.ProjectHelperShared.ProjectOrAppCancellationToken, null);
         }
 
 
@@ -576,7 +576,7 @@ namespace ClashDetection
                 // listeners are told the result state changed.
                 await SceneOperationsQueue.Instance.EnqueueThreadingOperation("Regroup clash tests", token =>
                     DoActionWithClashTestsThatNeedToBeOpened(clashTests, eClashTestChangedField.ResultState,
-                        token, RegroupCurrentClashTestAsync),
+                        token, RegroupTestAsync),
                     _ => null);
             }
         }

@@ -161,7 +161,6 @@ namespace ClashDetection
                 await ClashHelper.RunClashDetectionAndSyncProcess(
                     clashTests,
                     isPack,
-                    overrideIssueGeneration: null,
                     ProjectHelperShared.ProjectOrAppCancellationToken,
                     null);
             }

@@ -649,7 +649,7 @@ namespace ClashDetection
             }
         }
 
-        private async Task<bool> TryToShowErrorsAndWarningsBeforeOperation(OperationCD operationCd, List<ClashesAPI.IClashesTest> clashTests, ClashesAPI.ClashesTestResult.OverrideClashIssueGeneration overrideClashIssueGeneration)
+        private async Task<bool> TryToShowErrorsAndWarningsBeforeOperation(OperationCD operationCd, List<ClashesAPI.IClashesTest> clashTests, ClashesAPI.ClashesTestResult.OverrideClashIssueGeneration overrideClashIssueGeneration = null)
         {
             var isContinue = true;
 
