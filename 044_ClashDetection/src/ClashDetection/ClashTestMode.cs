@@ -801,7 +801,7 @@ namespace ClashDetection
         {
             OnEndWaitingForClashTestRequested?.Invoke();
             
-            ClashTestsManager.Instance.LockClashTestsOrShowError(clashTests.ConvertAll(c => (IClashesTest)c.Data));
+            ClashTestsManager.Instance.LockClashTestsOrShowError(clashTests.ConvertAll(c => (IClashesTest)c.Data), null);
         }
 
         private void Toolbar_ToggleClashTestSettingsHandler()

@@ -576,7 +576,7 @@ namespace ClashDetection
                 // listeners are told the result state changed.
                 await SceneOperationsQueue.Instance.EnqueueThreadingOperation("Regroup clash tests", token =>
                     DoActionWithClashTestsThatNeedToBeOpened(clashTests, eClashTestChangedField.ResultState,
-                        token, RegroupTestAsync),
+                        token, RegroupTestAsync, null),
                     _ => null);
             }
         }

@@ -19,7 +19,7 @@ namespace ClashDetection
         /// scene queue, an optional preview, then the sync process. An empty list or an unavailable
         /// API returns without any message.
         /// </summary>
-        public async Task SyncTestsWithIT(List<IClashesTest> clashTests, ClashesTestResult.OverrideClashIssueGeneration overrideClashIssueGeneration)
+        public async Task SyncTestsWithIT(List<IClashesTest> clashTests, ClashesTestResult.OverrideClashIssueGeneration overrideClashIssueGeneration = null)
         {
             if (clashTests.Count < 1)
                 return;
@@ -161,6 +161,7 @@ namespace ClashDetection
                 await ClashHelper.RunClashDetectionAndSyncProcess(
                     clashTests,
                     isPack,
+                    null,
                     ProjectHelperShared.ProjectOrAppCancellationToken,
                     null);
             }

@@ -151,7 +151,7 @@ namespace ClashDetection
 			TestTypeEnum tryResult = default(TestTypeEnum);
 			// An integer that does not map to a TestTypeEnum value also yields null, so callers
 			// must handle null for both unset and unknown types.
-			if (EnumUtil.TryFromInt(num, default(TestTypeEnum), ref tryResult))
+			if (EnumUtil.TryFromInt(num, default(TestTypeEnum), out tryResult))
 			{
 				return tryResult;
 			}
@@ -231,7 +231,7 @@ namespace ClashDetection
 			}
 			int num = clashTest.Revision?.Customization?.Rule.TestType ?? (-1);
 			TestTypeEnum tryResult = default(TestTypeEnum);
-			if (!EnumUtil.TryFromInt(num, default(TestTypeEnum), ref tryResult))
+			if (!EnumUtil.TryFromInt(num, default(TestTypeEnum), out tryResult))
 			{
 				return TestTypeCategoryEnum.Unknown;
 			}

@@ -1,6 +1,7 @@
 using aux;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
 using static Evvirel.Clashes.ClashesAPI;
@@ -356,7 +357,7 @@ namespace ClashDetection
                     var decisionWaiter = new TaskCompletionSource<(bool isConfirmed, bool isReviewedOnly)>();
                     // Disposing the registration when the body ends keeps a later cancellation
                     // from touching a finished wait.
-                    await using var _ = ctx.CancellationToken.Register(decisionWaiter.SetCanceled);
+                    using var _ = ctx.CancellationToken.Register(decisionWaiter.SetCanceled);
 
                     ExceptionDispatchInfo exceptionDispatchInfo = null;
 
@@ -395,7 +396,7 @@ namespace ClashDetection
                 async ctx =>
                 {
                     var decisionWaiter = new TaskCompletionSource<(bool isConfirmed, bool isReviewedOnly)>();
-                    await using var _ = ctx.CancellationToken.Register(decisionWaiter.SetCanceled);
+                    using var _ = ctx.CancellationToken.Register(decisionWaiter.SetCanceled);
 
                     ExceptionDispatchInfo exceptionDispatchInfo = null;
 

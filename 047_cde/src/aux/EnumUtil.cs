@@ -30,7 +30,7 @@ namespace aux
             return val;
         }
         /// <summary>  /// Returns the val, which corresponds with <see cref="id"/> enum.  /// In case not found, you may prefer to use enum with 'Unknown' value first instead of <see cref="defaultV"/>.  /// </summary>  /// <typeparam name="T">Enum with undelying TUnderlying type</typeparam>  /// <param name="id">Should always be same as TUnderlying type</param>  /// <param name="defaultV"></param>  /// <param name="value"></param>  /// <returns>If found return true else returns false</returns>
-        public static bool TryFromInt<T>(int id, T defaultV, out T value) where T : Enum
+        public static bool TryFromInt<T>(this int id, T defaultV, out T value) where T : Enum
         {
             // A miss, including an undefined id, gives defaultV and false.
             if (EnumUtilHelper<T>.ValuesByInt.TryGetValue(id, out value))
