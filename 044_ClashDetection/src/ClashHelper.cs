@@ -931,7 +931,7 @@ public static class ClashHelper
   public static Task<(amazon.lib.ResultInfo res, int successful_tests)> RunClashDetectionProcessAsync(IReadOnlyCollection<IClashesTest> clashTests, SilentReporter silentReporter, CancellationToken token, Action callback)
   {
     // A null reporter selects interactive mode. Any reporter makes the run unattended.
-    var proc = new ClashDetectionProcess(clashTests, isUserInteractionMode: silentReporter == null);
+    var proc = new ClashDetectionProcess(clashTests, breakOnAnyError: silentReporter == null);
     return RunCDProcessAsync(proc, showStatsOnFinish: true, callback, silentReporter, token);  
   }
 
@@ -941,13 +941,13 @@ public static class ClashHelper
     bool showStats = overrideClashIssueGeneration == null;
     var proc = new SyncClashTestsProcess(clashTests, 
                                           reviewedOnlyForManualTest, overrideClashIssueGeneration,
-                                          isUserInteractionMode: silentReporter == null);
+                                          breakOnAnyError: silentReporter == null);
     return RunCDProcessAsync(proc, showStats, callback, silentReporter, token);
   }
 
   public static Task<(amazon.lib.ResultInfo res, int successful_tests)> RunClashDetectionAndSyncProcess(IReadOnlyCollection<IClashesTest> clashTests, bool userResponseReviewedOnlyForManualTest, SilentReporter silentReporter, CancellationToken token, Action callback)
   {
-    var proc = new ClashDetectionAndSyncProcess(clashTests, userResponseReviewedOnlyForManualTest, isUserInteractionMode: silentReporter == null);
+    var proc = new ClashDetectionAndSyncProcess(clashTests, userResponseReviewedOnlyForManualTest, breakOnAnyError: silentReporter == null);
     return RunCDProcessAsync(proc, showStatsOnFinish: true, callback, silentReporter, token);  
   }
 

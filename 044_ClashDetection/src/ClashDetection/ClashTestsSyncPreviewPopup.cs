@@ -383,7 +383,7 @@ namespace ClashDetection
                 },
                 _ => (default, default));
 
-            return openResult.didOpen ? openResult.value : (default, default);
+            return openResult.started ? openResult.result : (default, default);
         }
 
         /// <summary>
@@ -420,7 +420,7 @@ namespace ClashDetection
                 },
                 _ => (default, default));
 
-            return openResult.didOpen ? openResult.value : (default, default);
+            return openResult.started ? openResult.result : (default, default);
         }
 
         private void ToggleRadiogroup(bool value)

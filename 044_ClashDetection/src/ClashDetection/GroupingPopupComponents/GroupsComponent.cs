@@ -80,7 +80,7 @@ namespace ClashDetection.GroupingPopupComponents
                 Clear();
         }
         
-        public GroupsGroupingRulePresenter SpawnGroupPresenter(IGroupingRule group, Action openEditButtonClickHandler)
+        public GroupsGroupingRulePresenter SpawnGroupPresenter(IGroupingRule group, Action openEditButtonClickHandler = null)
         {
             // A presenter starts unbroken, and its edit button is enabled only when an edit
             // handler is supplied.
