@@ -825,7 +825,7 @@ namespace Evvirel.Clashes
 			// bad test locks none.
 			foreach (var i in iTests)
 			{
-				if (GetRights(i.GUID) == Rights.None)
+				if (GetRights(i.GUID) == RightsEnum.None)
 					return new(Result.ClashAPINoRights, UserText.ClashDetection_ResultsPanel_Checkout_NotBlockedHasntRights);
 				if (i.Revision?.Version is > 2)
 					return new(Result.ClashAPINewerVersion, "This clash test has been modified in a newer Evvirel version");

@@ -498,7 +498,7 @@ namespace Evvirel.Clashes
 				var email = vim.UserInfo.CurrentUserEMail;
 				foreach (var e in test.Editors)
 					if (services.AccountController.EmailsAreEqual(e.Email, email))
-						if (e.Permission == ClashesTestEditorRightEnum.Admin)
+						if (e.Permission == (int)SClashesTestEditor.PermissionEnum.Admin)
 							return RightsEnum.Admin;
 						else
 							return RightsEnum.EditResult;
