@@ -17,6 +17,8 @@ using static ralveto.Project.Props5;
 using vim;
 using Box = Evvirel.Clashes.ClashesAPI.Box;
 using Camera = Evvirel.Clashes.ClashesAPI.Camera;
+using Vector3 = UnityEngine.Vector3;
+using Color = UnityEngine.Color;
 
 public static class ClashHelper
 {
@@ -120,8 +122,8 @@ public static class ClashHelper
     }
 
     var at = ClashSettings.Isolation;
-    // Dimming is on for any setting other than OthersColor.None.
-    var dim = rtSettings.othersColor != ClashHelperShared.OthersColor.None;
+    // Dimming is on for any setting other than OtherClashesColor.NONE.
+    var dim = rtSettings.othersColor != ClashHelperShared.OtherClashesColor.NONE;
     if (at == ClashSettings.Visual.AS_IS){
       // Hide mode merges the clash selection into the existing operations and removes
       // intersections. Every other isolation mode puts its own isolation operation first in the
@@ -929,7 +931,7 @@ public static class ClashHelper
   public static Task<(amazon.lib.ResultInfo res, int successful_tests)> RunClashDetectionProcessAsync(IReadOnlyCollection<IClashesTest> clashTests, SilentReporter silentReporter, CancellationToken token, Action callback)
   {
     // A null reporter selects interactive mode. Any reporter makes the run unattended.
-    var proc = new ClashDetectionProcess(clashTests, isUserInteractionMode: silentReporter == null);
+    var proc = new ClashDetectionProcess(clashTests, breakOnAnyError: silentReporter == null);
     return RunCDProcessAsync(proc, showStatsOnFinish: true, callback, silentReporter, token);  
   }
 
@@ -939,13 +941,13 @@ public static class ClashHelper
     bool showStats = overrideClashIssueGeneration == null;
     var proc = new SyncClashTestsProcess(clashTests, 
                                           reviewedOnlyForManualTest, overrideClashIssueGeneration,
-                                          isUserInteractionMode: silentReporter == null);
+                                          breakOnAnyError: silentReporter == null);
     return RunCDProcessAsync(proc, showStats, callback, silentReporter, token);
   }
 
   public static Task<(amazon.lib.ResultInfo res, int successful_tests)> RunClashDetectionAndSyncProcess(IReadOnlyCollection<IClashesTest> clashTests, bool userResponseReviewedOnlyForManualTest, SilentReporter silentReporter, CancellationToken token, Action callback)
   {
-    var proc = new ClashDetectionAndSyncProcess(clashTests, userResponseReviewedOnlyForManualTest, isUserInteractionMode: silentReporter == null);
+    var proc = new ClashDetectionAndSyncProcess(clashTests, userResponseReviewedOnlyForManualTest, breakOnAnyError: silentReporter == null);
     return RunCDProcessAsync(proc, showStatsOnFinish: true, callback, silentReporter, token);  
   }
 
@@ -1183,9 +1185,9 @@ public static class ClashHelper
   {
     switch (operation)
     {
-      case ClashHelperShared.CD_Operation.CLASH_DETECTION:
+      case ClashHelperShared.CD_Operation.RUN:
         return "ClashDetection.Notification.Scheduler.FailedReport.Errors.CantFinishCDRun.CDOperation.RUN".LocalizeString();
-      case ClashHelperShared.CD_Operation.CD_AND_SYNC:
+      case ClashHelperShared.CD_Operation.RUN_SYNC:
         return "ClashDetection.Notification.Scheduler.FailedReport.Errors.CantFinishCDRun.CDOperation.RUN+SYNC".LocalizeString();
       case ClashHelperShared.CD_Operation.SYNC:
         return "ClashDetection.Notification.Scheduler.FailedReport.Errors.CantFinishCDRun.CDOperation.SYNC".LocalizeString();

@@ -11,7 +11,6 @@ using ralveto;
 using Evvirel.Clashes;
 using File = aux.FilePath;
 using ClashDetection.ArchivedTestsScreen;
-using NativeDialogs = global::NativeDialogs;
 
 namespace ClashDetection
 {
@@ -375,7 +374,7 @@ namespace ClashDetection
             {
                 // One test without admin rights fails the whole request before anything is
                 // restored.
-                if (api.GetRights(test) != ClashesAPI.RightsEnum.TestAdmin)
+                if (api.GetRights(test) != ClashesAPI.RightsEnum.Admin)
                 {
                     resInfo = new ResultInfo(Result.ErrorClashesAPIWrongUserRights,
                         UserText.ClashDetection_ResultsPanel_Checkout_NotBlockedHasntRights);

@@ -56,7 +56,9 @@ namespace ClashDetection
 
             var newTestDataWrapperTask =
                 await SceneOperationsQueue.Instance.EnqueueThreadingOperation<ClashTestDataWrapper>(
-                    "Creating clash test", async (token) =>
+                    "Creating clash test",
+#if REPEAT_OF_DOADDCLASHTEST // an older creation sequence over an API the tree does not hold; DoAddClashTest in ClashTestsManager.7.cs creates through ClashesAPI.CreateTest
+                    async (token) =>
                     {
                         // The category result is not checked. Test creation goes ahead even if
                         // adding the category failed.
@@ -112,6 +114,9 @@ namespace ClashDetection
                         // the test after the editor was attached.
                         return new ClashTestDataWrapper(testResult.Value);
                     },
+#else
+                    token => DoAddClashTest(token, name, clashTypeCategory, type),
+#endif
                     _ => null);
 
             callback?.Invoke(newTestDataWrapperTask);
@@ -136,7 +141,7 @@ namespace ClashDetection
             // does not hold the wrappers.
             var tests = clashTestToDuplicate.ConvertAll(test => test.Data);
             SceneOperationsQueue.Instance.EnqueueThreadingOperation("Duplicate clash test",
-                token => DuplicateClashTestsAsync(token, tests, callback));
+                token => DoDuplicateTests(token, tests, callback));
         }
 
         public void ImportSettingsFromClashTestToClashTests(List<ClashTestDataWrapper> clashTests, ImportClashTestSettings.Result result)
@@ -558,7 +563,7 @@ namespace ClashDetection
             // cancellation token rather than a queue token.
             if (await TryToShowErrorsAndWarningsBeforeOperation(OperationCD.CLASH_DETECTION, clashTests))
                 await RunClashDetectionProcessAsync(clashTests, null,
-                    aux.ProjectHelperShared.ProjectOrAppCancellationToken);
+                    aux.ProjectHelperShared.ProjectOrAppCancellationToken, null);
         }
 
 
@@ -571,7 +576,7 @@ namespace ClashDetection
                 // listeners are told the result state changed.
                 await SceneOperationsQueue.Instance.EnqueueThreadingOperation("Regroup clash tests", token =>
                     DoActionWithClashTestsThatNeedToBeOpened(clashTests, eClashTestChangedField.ResultState,
-                        token, RegroupCurrentClashTestAsync),
+                        token, RegroupTestAsync, null),
                     _ => null);
             }
         }

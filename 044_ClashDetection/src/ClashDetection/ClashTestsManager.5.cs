@@ -570,7 +570,7 @@ namespace ClashDetection
 
             if(apiField.HasFlag(ClashesAPI.ChangedField.Customization))
             {
-                clashTestField |= eClashTestChangedField.SetsSelection;
+                clashTestField |= eClashTestChangedField.Customization;
             }
 
             if(apiField.HasFlag(ClashesAPI.ChangedField.Tags))
@@ -649,7 +649,7 @@ namespace ClashDetection
             }
         }
 
-        private async Task<bool> TryToShowErrorsAndWarningsBeforeOperation(OperationCD operationCd, List<ClashesAPI.IClashesTest> clashTests, ClashesAPI.ClashesTestResult.OverrideClashIssueGeneration overrideClashIssueGeneration)
+        private async Task<bool> TryToShowErrorsAndWarningsBeforeOperation(OperationCD operationCd, List<ClashesAPI.IClashesTest> clashTests, ClashesAPI.ClashesTestResult.OverrideClashIssueGeneration overrideClashIssueGeneration = null)
         {
             var isContinue = true;
 

@@ -14,7 +14,7 @@ namespace ClashDetection.ResultsPanel
     /// Filters by grid lines; a clash is kept when its closest grid pair or any grid pair near it
     /// matches the selected lines.
     /// </summary>
-    public class GridCoreFilter : IListCoreFilter<GridMem>
+    public class GridCoreFilter : IListCoreFilter<GridMem>, ISimpleCoreFilter
     {
         public bool IsDefaultState => !selectedGridLines.Any();
         public ClashResultFilterScope Scope { get; private set; } = ClashResultFilterScope.Subclashes;
@@ -173,7 +173,7 @@ namespace ClashDetection.ResultsPanel
 
             // For example, selecting lines from both directions gives AllOf, so a pair matches
             // only if both of its lines are selected.
-            var gridFilterMode = foundMode ? ListFilterMode.Any : ListFilterMode.AllOf;
+            var gridFilterMode = foundMode ? ListFilterMode.Any : ListFilterMode.All;
 
             {
                 // A match on the closest grid pair keeps the clash whatever is in proximity.
@@ -192,7 +192,7 @@ namespace ClashDetection.ResultsPanel
         {
             var isAMatched = selectedGridLines.ContainsKey(gridPair.ItemA);
             var isBMatched = selectedGridLines.ContainsKey(gridPair.ItemB);
-            if (mode == ListFilterMode.AllOf)
+            if (mode == ListFilterMode.All)
             {
                 return isAMatched && isBMatched;
             }
