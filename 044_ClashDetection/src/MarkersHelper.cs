@@ -369,7 +369,7 @@ public static class MarkersHelper
         }
     }
 
-    public static void MarkerClicked(issue.IssueClick clickData, ApplyIssueView? defaultOption)
+    public static void MarkerClicked(issue.IssueClick clickData, ApplyIssueView? defaultOption = null)
     {
         var issue3dPos = MarkersHelperShared.TryGetIssue3dPos(clickData.issue.data);
         if (issue3dPos.HasValue)

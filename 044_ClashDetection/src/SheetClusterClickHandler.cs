@@ -78,7 +78,7 @@ public class SheetClusterClickHandler
         // Called before selecting the marker, so that selection does not pan the sheet.
         DontMoveSheetOnMarkerSelect();
         // add marker on clicked issue
-        MarkersHelper.MarkerClicked(input: new IssueClick(issueInfo.marker, false, issueInfo.clashId));
+        MarkersHelper.MarkerClicked(new IssueClick(issueInfo.marker, false, issueInfo.clashId));
     }
 
     /// <summary>
@@ -95,7 +95,7 @@ public class SheetClusterClickHandler
 
         var issueInfo = infos[0];
         DontMoveSheetOnMarkerSelect();
-        MarkersHelper.MarkerClicked(input: new IssueClick(issueInfo.marker, false, issueInfo.clashId));
+        MarkersHelper.MarkerClicked(new IssueClick(issueInfo.marker, false, issueInfo.clashId));
         var issue = markersList.selectedIssue;
         if (issue?.selectedData.Camera != null)
         {

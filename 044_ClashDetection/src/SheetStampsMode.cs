@@ -414,7 +414,7 @@ public class SheetStampsMode : SheetModeBase, IGestureHandler2
 
             if (templateDataNN.nn.pinData is IIssuePinUpdateData pinData)
             {
-                Markers2.CreatedByHelper createdByHelper = Markers2.CreatedByHelper.None;
+                Markers2.CreatedByHelper createdByHelper = Markers2.CreatedByHelper.NONE;
                 if (categoryType == StampCategoryType.Org)
                 {
                     createdByHelper = Markers2.CreatedByHelper.OrgStamp;

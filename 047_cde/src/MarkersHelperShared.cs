@@ -2762,7 +2762,7 @@ public static partial class MarkersHelperShared
 		if (SceneBuilder.Instance != null)
 		{
 			var distance = GetViewDistance(camPosition, camForward);
-			return new vim.Marker.CameraTransform(vim.Marker.CameraTransform.CameraType.CAMERA_PERSPECTIVE,
+			return new vim.Marker.CameraTransform(vim.Marker.CameraTransform.CameraType.Perspective,
 				TypeHelperShared.ToMrkrV3(camPosition), TypeHelperShared.ToMrkrV3(camForward), TypeHelperShared.ToMrkrV3(up), fov, distance);
 		}
 		return null;

@@ -447,6 +447,12 @@ public sealed class VectorDocumentProcessor
         CharacterEllipsis = 1
     }
 
+    /// <summary>MarkupData.textAlignment codes, in markup.TextAlignmentEnum's order.</summary>
+    public static class TextAlign
+    {
+        public const int Left = 0, Center = 1, Right = 2;
+    }
+
     [DllImport("PDFRenderPlugin")]
     internal static extern int Lib_LoadFont(TextStyle style, IntPtr dataPtr);
 

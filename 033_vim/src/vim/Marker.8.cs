@@ -907,6 +907,10 @@ namespace vim
                     y = y
                 };
             }
+
+            // the viewer's markups hand the core's vectors in and out where a marker vector is stored
+            public static implicit operator Vector2(vim.Vector2 s) => new Vector2(s);
+            public static implicit operator vim.Vector2(Vector2 s) => s.createVector2();
         }
 
         public class VisSelect

@@ -281,6 +281,9 @@ namespace vim
 		public List<Rule> Rules { get; set; }
 		public SortingPreset Sorting { get; set; }
 
+		/// <summary>The preset's rules without the null entries a stored list may hold.</summary>
+		public List<Rule> notNullRules() => Rules == null ? new List<Rule>() : Rules.FindAll(r => r != null);
+
 		/// <summary>
 		/// Field number 0 is never valid, so it signals a corrupt stream. Other unknown fields are
 		/// skipped so newer data still reads.

@@ -109,7 +109,7 @@ namespace QR
             {
                 switch (optionView.type)
                 {
-                    case CameraType.IsolateView:
+                    case CameraType.PutCameraInside:
                         optionView.toggle.gameObject.SetActive(!isSingleEntity);
                         break;
 
@@ -119,7 +119,7 @@ namespace QR
                 }
             }
 
-            var defaultCameraType = isSingleEntity ? CameraType.CurrentView : CameraType.FocusedView;
+            var defaultCameraType = isSingleEntity ? CameraType.CurrentView : CameraType.FocusOnObject;
             SelectCameraType(defaultCameraType);
             SetIsActive(true);
         }
@@ -178,7 +178,7 @@ namespace QR
             {
                 var entityID = entities.First();
 
-                var linkData = GetLinkData(entityID, LinkType.Link);
+                var linkData = GetLinkData(entityID, LinkType.Url);
                 var linkText = DeepLinksManager.Object.BuildLinkToEntity(entityID, ref linkData);
                 ClipboardHelper.CopyTextToClipboard(linkText);
             }
@@ -199,11 +199,11 @@ namespace QR
                 : null;
             if (view.stickerToggle.IsOn)
             {
-                format = LinkType.Sticker;
+                format = LinkType.QrSticker;
             }
             else if (view.a4Toggle.IsOn)
             {
-                format = LinkType.Pdf;
+                format = LinkType.QrA4;
             }
             else
             {
@@ -221,7 +221,7 @@ namespace QR
                 entitiesForQr.Add((entity, link));
             }
 
-            var layout = format is LinkType.Sticker ? QrPdfLayout.ObjectSticker : QrPdfLayout.ObjectA4;
+            var layout = format is LinkType.QrSticker ? QrPdfLayout.ObjectSticker : QrPdfLayout.ObjectA4;
             // The continuation reads the toggles after export; task.Result rethrows an export
             // failure, which HandleExceptions is left to deal with.
             QrCodesPdfExportHandler.Export(entitiesForQr, layout).ContinueWith(task =>
@@ -266,13 +266,13 @@ namespace QR
             {
                 switch (camType)
                 {
-                    case CameraType.IsolateView:
+                    case CameraType.PutCameraInside:
                         // May stay null when the object has no bounding box, giving a link without
                         // camera data.
                         cameraData = GetInsideCameraData(treeModel, scene.project, entityID);
                         break;
 
-                    case CameraType.FocusedView:
+                    case CameraType.FocusOnObject:
                         var focusedCam = CameraFocusOnObjectShared.GetBestCameraPosition(treeModel, entityID);
                         cameraData = new CameraData(scene.project, focusedCam.cameraPos, focusedCam.cameraDir);
                         break;

@@ -67,12 +67,12 @@ namespace issue
     {
     }
 
-    public IssueClick([NotNull] MarkerComponent issue, bool inScene, bool clashMode, ClashPair? clashId)
+    public IssueClick([NotNull] MarkerComponent issue, bool inScene = false, bool isClashGroupMode = false, ClashPair? newClashId = null)
     {
       this.issue = issue;
-      this.clashId = clashId;
+      this.clashId = newClashId;
       // Clash mode is on if it is requested or if a clash id is given.
-      InClashMode = clashMode || clashId.HasValue;
+      InClashMode = isClashGroupMode || newClashId.HasValue;
       this.inScene = inScene;
     }
   }

@@ -2,6 +2,7 @@ using System.Linq;
 using System.Text;
 using UnityEngine;
 using aux;
+using markup.create;
 namespace markup
 {
     /// <summary>
@@ -126,7 +127,7 @@ namespace markup
             vim.Marker.MarkupText text = GetVimText();
             System.Collections.Generic.List<vim.Marker.Vector2> verticies = null;
 
-            return new vim.Marker.Markup(vim.Marker.MarkupType.Pointer, rect, fill, stroke, text, arrow, verticies, hasCalloutBorder);
+            return new vim.Marker.Markup(vim.Marker.MarkupType.Callout, rect, fill, stroke, text, arrow, verticies, hasCalloutBorder);
         }
 
         public override void UpdateRenderData(ref VectorDocumentProcessor.MarkupData data)

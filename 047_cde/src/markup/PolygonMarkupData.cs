@@ -55,7 +55,7 @@ namespace markup
             for (int i = 0; i < vertices.Length; i++)
                 vimVertices.Add(new vim.Marker.Vector2(){x = vertices[i].x, y = vertices[i].y});
             
-            return new Markup(vim.Marker.MarkupType.Poly, rect, fill, stroke, text, arrow, vimVertices, false);
+            return new Markup(vim.Marker.MarkupType.Polyline, rect, fill, stroke, text, arrow, vimVertices, false);
         }
 
         protected override bool IsClickedInternal(Vector2 pos)

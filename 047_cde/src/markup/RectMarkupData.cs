@@ -168,15 +168,15 @@ namespace markup
             data.textMargins = textSize * margins;
             if (textAlignment == TextAlignmentEnum.Left)
             {
-                data.textAlignment = VectorDocumentProcessor.TextAlignment.Left;
+                data.textAlignment = VectorDocumentProcessor.TextAlign.Left;
             }
             else if (textAlignment == TextAlignmentEnum.Right)
             {
-                data.textAlignment = VectorDocumentProcessor.TextAlignment.Right;
+                data.textAlignment = VectorDocumentProcessor.TextAlign.Right;
             }
             else
             {
-                data.textAlignment = VectorDocumentProcessor.TextAlignment.Center;
+                data.textAlignment = VectorDocumentProcessor.TextAlign.Center;
             }
             // This cast relies on TextStyleEnum and TextStyle having matching numeric values.
             data.textStyle = (VectorDocumentProcessor.TextStyle)textStyle;

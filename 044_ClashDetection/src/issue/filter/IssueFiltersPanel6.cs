@@ -259,7 +259,7 @@ namespace issue.filter
           case PresetsImportConflictsMessageBox.State.UPDATE:
             // Only an existing, unshared preset is updated in place; anything else is logged and
             // left unchanged.
-            var presetToUpdate = MarkerFilterPreset.api.FilterPresets.GetLoaded(c.current.GUID);
+            var presetToUpdate = Marker.api.FilterPresets.GetLoaded(c.current.GUID);
             if (presetToUpdate != null && presetToUpdate.Share == MarkerFilterPreset.ShareEnum.Personal)
             {
               presetToUpdate.Name = c.importData.Name;
@@ -274,7 +274,7 @@ namespace issue.filter
         }
       }
       // Updates are sent as one batch before any new presets are added.
-      MarkerFilterPreset.api.FilterPresets.Change(listToUpdate);
+      Marker.api.FilterPresets.Change(listToUpdate);
       
       //sort imported
       IssueFiltersHelper.SortListByOrderMap(ref forImport, orderMap);
@@ -298,7 +298,7 @@ namespace issue.filter
         var missingTags = GetMissingTagsInPresets(forImport);
         Markers2.Instance.CreateTagsInProjectIfAnyNew(missingTags);
       }
-      MarkerFilterPreset.api.FilterPresets.Add(forImport);
+      Marker.api.FilterPresets.Add(forImport);
       // Saving the order after adding stores the new presets' positions together with the existing
       // ones.
       filteringHost.presetsList.SaveCurrentOrder();

@@ -558,7 +558,7 @@ namespace issue.filter
                     // A preset that the API has not loaded is skipped without notice.
                     if (mpreset != null)
                     {
-                        mpreset.Share = doShare ? MarkerFilterPreset.ShareEnum.Site : MarkerFilterPreset.ShareEnum.User;
+                        mpreset.Share = doShare ? MarkerFilterPreset.ShareEnum.Everyone : MarkerFilterPreset.ShareEnum.Personal;
                         change.Add(mpreset);
                     }
                 }

@@ -8,7 +8,7 @@ namespace markup.create
         }
         protected override MPArrow Constuctor()
         {
-            return new MPArrow(ArrowMarkupData.CreateDummy(), context.GetAuxData());
+            return new MPArrow(ArrowMarkupData.CreateDummy(), context.GetAuxData(), false);
         }
         protected override void LoadShapeProps(MPArrow arrow)
         {

@@ -555,7 +555,7 @@ namespace issue.filter
 			caption = IssueFiltersHelper.GetUniqueName(caption, presetsListLink);
 			List<MarkerFilterPreset.Rule> rules = IssueFiltersHelper.CreateApiRulesFromLocal(currentRules);
 			MarkerFilterPreset.SortingPreset sorting = IssueFiltersHelper.CreateApiSortingFromLocal(currentSortingAsPreset);
-			MarkerFilterPreset preset = new MarkerFilterPreset(caption, MarkerFilterPreset.ShareEnum.Shared, rules, sorting);
+			MarkerFilterPreset preset = new MarkerFilterPreset(caption, MarkerFilterPreset.ShareEnum.Everyone, rules, sorting);
 			Marker.api.FilterPresets.Add(new List<MarkerFilterPreset> { preset });
 			presetsList.SaveCurrentOrder();
 			// Preset matching runs right after the add, so the result depends on whether the added

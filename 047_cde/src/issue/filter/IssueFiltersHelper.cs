@@ -249,7 +249,7 @@ namespace issue.filter
         public static IssueFilterPresetCreateData CreatePresetDataFromApi(VIMAPIPreset apiPreset)
         {            
             var rules = CreateLocalRulesFromApi(apiPreset.notNullRules());
-            // Any share value other than WorkspaceMember is treated as personal.
+            // Any share value other than Everyone is treated as personal.
             var presetSharingType = apiPreset.Share == VIMAPIPreset.ShareEnum.WorkspaceMember ? PresetCore.pType.SHARED : PresetCore.pType.PERSONAL;
 
             issue.sorting.SortingPreset sorting = null;

@@ -31,7 +31,7 @@ namespace markup.create
                 if (forceLoadArrowProps) return "arrow";
                 if (forceLoadLineProps) return "line";
                 // Only a shape with no arrowhead at either end counts as a line.
-                return (eArrowEnd == arrowType.NONE && eArrowStart == arrowType.NONE) ? "line" : "arrow";
+                return (eArrowEnd == ArrowheadTypeEnum.None && eArrowStart == ArrowheadTypeEnum.None) ? "line" : "arrow";
             }
         }
         protected override bool HasDefaultOpacity => false;
@@ -43,7 +43,7 @@ namespace markup.create
                 if (forceLoadArrowProps) return Save.LineThicknessBucket.PenAndArrow;
                 if (forceLoadLineProps) return Save.LineThicknessBucket.Private;
                 // Lines keep their own thickness bucket; arrows share theirs with the pen.
-                return (eArrowEnd == arrowType.NONE && eArrowStart == arrowType.NONE) ? 
+                return (eArrowEnd == ArrowheadTypeEnum.None && eArrowStart == ArrowheadTypeEnum.None) ? 
                     Save.LineThicknessBucket.Private : Save.LineThicknessBucket.PenAndArrow;
             }
         }

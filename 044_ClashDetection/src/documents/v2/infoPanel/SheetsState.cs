@@ -377,17 +377,17 @@ namespace documents.v2.infoPanel
                 {
                     switch (info.otherCdeStatus)
                     {
-                        case OtherDateStatus.InProgress:
+                        case OtherDateStatus.IS_LOADING:
                             {
                                 value = "Loading".LocalizeString();
                                 break;
                             }
-                        case OtherDateStatus.UnableToLoad:
+                        case OtherDateStatus.OFFLINE:
                             {
                                 value = "Offline".LocalizeString();
                                 break;
                             }
-                        case OtherDateStatus.UnknownError:
+                        case OtherDateStatus.ERROR:
                             {
                                 value = info.errorString ?? "unknown error";
                                 break;
