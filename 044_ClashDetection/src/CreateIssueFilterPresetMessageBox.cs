@@ -14,6 +14,8 @@ using UnityEngine;
 /// </summary>
 public class CreateIssueFilterPresetMessageBox : MonoBehaviour, IToggleConsumer
 {
+    public static CreateIssueFilterPresetMessageBox Instance => Singleton<CreateIssueFilterPresetMessageBox>.Instance;
+
     [SerializeField] public iGUIElement container;
 
     [SerializeField] private Element closeBtn;

@@ -195,14 +195,14 @@ public class CreateSheetPortManager : MarkupsShapeDrawer5WithUI<IEditableMarkup>
 	private void CheckIntersections()
 	{
 		Rect clampedViewport = default;
-		CreateSheetPortHelper.eRectIntersection clampResult = CreateSheetPortHelper.ClampRect_A_by_B(new Rect(currentPortBounds.center - currentPortBounds.size * 0.5f, currentPortBounds.size), sheetRect, ref clampedViewport);
+		CreateSheetPortHelper.eRectIntersection clampResult = CreateSheetPortHelper.ClampRect_A_by_B(new Rect(currentPortBounds.center - currentPortBounds.size * 0.5f, currentPortBounds.size), sheetRect, out clampedViewport);
 		// A port wholly outside the sheet is reset to fill the whole sheet rather than shrunk to
 		// nothing.
-		if (clampResult == CreateSheetPortHelper.eRectIntersection.None)
+		if (clampResult == CreateSheetPortHelper.eRectIntersection.EMPTY)
 		{
 			currentPortBounds.SetPosition(sheetRect.center, sheetRect.size);
 		}
-		else if (clampResult == CreateSheetPortHelper.eRectIntersection.Partial)
+		else if (clampResult == CreateSheetPortHelper.eRectIntersection.PARTIAL)
 		{
 			currentPortBounds.SetPosition(clampedViewport.center, clampedViewport.size);
 		}

@@ -8,6 +8,8 @@ using documents;
 /// NotificationModel whose Close is wired to the view's click events.
 /// </summary>
 public class NotificationBuilder : MonoBehaviour {
+    public static NotificationBuilder Instance => Singleton<NotificationBuilder>.Instance;
+
     public GameObject cameraShareUserElement;
     [SerializeField] private NewViewPointNotification viewpointNotification;
 

@@ -10,6 +10,8 @@ using aux;
 
 public sealed class ToggleIssueModes : MonoBehaviour, IToggleConsumer
 {
+    public static ToggleIssueModes Instance => Singleton<ToggleIssueModes>.Instance;
+
     private readonly EventedProperty<eToggleIssueMode> _currentModeProp = new(eToggleIssueMode.Nothing);
 
     public event Action<eToggleIssueMode> OnModeClicked;

@@ -210,12 +210,12 @@ public class IssueChange
         this.issue = issue;
     }
 
-    public IssueChange(MarkerComponent issue, vim.Marker.Field change, bool positionChanged, bool filteredChanged)
+    public IssueChange(MarkerComponent issue, vim.Marker.Field change, bool positionChanged, bool wasChangedPassFilter)
     {
         this.issue = issue;
         fields = change;
         this.positionChanged = positionChanged;
-        this.filteredChanged = filteredChanged;
+        this.filteredChanged = wasChangedPassFilter;
     }
 
     /// <summary>

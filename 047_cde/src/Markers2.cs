@@ -419,7 +419,7 @@ public class Markers2 : MonoBehaviour
 	private void RefreshTags()
 	{
 		tagsHashset.Clear();
-		vim.Marker.api.GetTags(ref allTags);
+		vim.Marker.api.GetTags(out allTags);
 		foreach (var tag in allTags)
 		{
 			tagsHashset.Add(tag);

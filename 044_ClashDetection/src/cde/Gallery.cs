@@ -18,6 +18,8 @@ namespace cde
 	/// </summary>
 	public class Gallery : IMultiOperationsAPI, IToggleConsumer
 	{
+		public static Gallery Instance => LSingleton<Gallery>.Instance;
+
 		public bool IsWhitelistState => modesController.IsWhitelistState;
 		public IEventedProperty<bool> isVisibleProp => isVisible;
 		private CdeGalleryUI ui => Singleton<CdeGalleryUI>.Instance;

@@ -14,6 +14,8 @@ namespace notifications
     [RequireComponent(typeof(iGUIContainer))]
     public class NotificationViewer : MonoBehaviour
     {
+        public static NotificationViewer Instance => Singleton<NotificationViewer>.Instance;
+
         public NotificationHolder holder;
         public iGUIContainer garbage;
 

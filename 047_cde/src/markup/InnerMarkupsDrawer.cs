@@ -91,7 +91,7 @@ namespace markup
 
     public virtual void Init(MarkupsViewDecorator.TextureType textureType)
     {
-      if (textureType == MarkupsViewDecorator.TextureType.NONE)
+      if (textureType == MarkupsViewDecorator.TextureType.None)
       {
         Debug.LogError("Invalid TextureType!");
       }

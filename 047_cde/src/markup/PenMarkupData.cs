@@ -4,6 +4,7 @@ using static aux.MarkupHelper;
 using JetBrains.Annotations;
 using UnityEngine;
 using vim;
+using markup.create;
 using static vim.Marker;
 using Vector2 = UnityEngine.Vector2;
 

@@ -103,7 +103,7 @@ namespace cde.maingallery
 
             // The icon shows for any flag, but only these two set a sprite; with both set, the 2D
             // sheet sprite wins. Other flags keep the sprite that was already there.
-            specialModeIcon.gameObject.SetActive((itemFlags != CDEItemFlags.None));
+            specialModeIcon.gameObject.SetActive((itemFlags != CDEItemFlags.NONE));
             if ((itemFlags & CDEItemFlags.Has2DSheet) != 0)
             {
                 specialModeIcon.sprite = specialModeSprites.convertedToSheet;

@@ -166,8 +166,8 @@ namespace issue.filter
             {  id.Zone,         IssueFilterRuleType.ByZone  },
             {  id.Test,         IssueFilterRuleType.ByTest  },
             {  id.SourceFile,   IssueFilterRuleType.BySourceFile  },
-            {  id.GridX,        IssueFilterRuleType.ByGridX  },
-            {  id.GridY,        IssueFilterRuleType.ByGridY  },
+            {  id.GridLine1,        IssueFilterRuleType.ByGridX  },
+            {  id.GridLine2,        IssueFilterRuleType.ByGridY  },
         };
 
         /// <summary>
@@ -250,7 +250,7 @@ namespace issue.filter
         {            
             var rules = CreateLocalRulesFromApi(apiPreset.notNullRules());
             // Any share value other than Everyone is treated as personal.
-            var presetSharingType = apiPreset.Share == VIMAPIPreset.ShareEnum.WorkspaceMember ? PresetCore.pType.SHARED : PresetCore.pType.PERSONAL;
+            var presetSharingType = apiPreset.Share == VIMAPIPreset.ShareEnum.Everyone ? PresetCore.pType.SHARED : PresetCore.pType.PERSONAL;
 
             issue.sorting.SortingPreset sorting = null;
 

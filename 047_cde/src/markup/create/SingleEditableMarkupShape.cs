@@ -183,7 +183,7 @@ namespace markup.create
       float lineWidth;
       // Sheets use fixed sizes. Other layers scale with the UI DPI, so text size 24 at a scale of
       // 2 becomes 48.
-      if (layerType == MarkupLayerType.Sheet)
+      if (layerType == MarkupLayerType.SHEET)
       {
         width = 12f;
         lineWidth = 10f;

@@ -285,7 +285,7 @@ namespace documents.v2.dragNDrop
         /// </summary>
         public bool ZoomGesture(Vector2 center, float value)
         {
-            if (dragAndDropHelper.State != DragAndDropHelper.States.None)
+            if (dragAndDropHelper.State != DragAndDropHelper.States.Default)
                 dragAndDropHelper.Cancel();
 
             return false;

@@ -56,7 +56,7 @@ namespace documents.v2.operations
                 Statistics.AddStat(vim.StatActionType.DetachDialog);
                 var type = await detachingPopup.OpenAsync(defaultType);
 
-                if (type != DetachSheetsFromDocsPopup.DetachedSheetContentEnum.Cancel )
+                if (type != DetachSheetsFromDocsPopup.DetachedSheetContentEnum.None )
                 {
                     DetachSheets(cdeSheets, type);
                     StatisticController.Event_DetachFromDocs(true, type, enterPoint);
