@@ -21,6 +21,8 @@ using vim;
 
 public class ManageStampsLogic : IDragableController, IToggleConsumer, IConsumer
 {
+    public static ManageStampsLogic Instance => LSingleton<ManageStampsLogic>.Instance;
+
     private static readonly Dictionary<string, string> _importFilter = new Dictionary<string, string>
     {
         { "Preset (*.vimtmpl)", "*.vimtmpl" }

@@ -616,7 +616,7 @@ static public class SheetsHelper {
 		return lvec;
 	}
 
-	public static bool TransformSheetPosition2Scene( Project.Sheet sheetDoc, [NotNull]SViewPort port, Vector2 pos, out Transfrom2SceneData data, bool ignorePortBounds ) {
+	public static bool TransformSheetPosition2Scene( Project.Sheet sheetDoc, [NotNull]SViewPort port, Vector2 pos, out Transfrom2SceneData data, bool ignorePortBounds = false ) {
 		data = null;
 		var sheet = sheetDoc?.sheet;
 		if ( sheet == null || sheet.outline == null )

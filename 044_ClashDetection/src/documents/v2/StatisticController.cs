@@ -271,7 +271,7 @@ namespace documents.v2
 				return;
 			}
 
-			jsonObj["errors"] = string.Join(',', errors.Select(ExportErrorsToString));
+			jsonObj["errors"] = string.Join(",", errors.Select(ExportErrorsToString));
 		}
 
 		/// <summary>

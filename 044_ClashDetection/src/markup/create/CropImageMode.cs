@@ -144,12 +144,12 @@ namespace markup.create
             Rect wholeImageRect = new Rect(0f, 0f, 1, markups.currentImageRect.height / markups.currentImageRect.width);
             Rect resRect = default;
             var intersection = CreateSheetPortHelper.ClampRect_A_by_B(new Rect(cropArea.center - 0.5f * cropArea.size, cropArea.size),
-                wholeImageRect, ref resRect);
+                wholeImageRect, out resRect);
             // An area that covers the whole image is snapped to it, and a partial overlap is
             // clipped to the overlapping part. Any other result leaves the area as it was.
             if (intersection == CreateSheetPortHelper.eRectIntersection.CONTAINS_B)
                 cropArea.SetPosition(wholeImageRect.center, wholeImageRect.size);
-            else if (intersection == CreateSheetPortHelper.eRectIntersection.INTERSECTS)
+            else if (intersection == CreateSheetPortHelper.eRectIntersection.PARTIAL)
                 cropArea.SetPosition(resRect.center, resRect.size);
 
             // The position is read after clamping, so history records the final rectangle rather
