@@ -22,6 +22,8 @@ using Vector2 = UnityEngine.Vector2;
 
 public class ManageStampsLogic : IDragableController, IToggleConsumer, IConsumer
 {
+    public static ManageStampsLogic Instance => LSingleton<ManageStampsLogic>.Instance;
+
     private static readonly Dictionary<string, string> _importFilter = new Dictionary<string, string>
     {
         { "Preset (*.vimtmpl)", "*.vimtmpl" }

@@ -166,8 +166,8 @@ namespace issue.filter
             {  id.Zone,         IssueFilterRuleType.ByZone  },
             {  id.Test,         IssueFilterRuleType.ByTest  },
             {  id.SourceFile,   IssueFilterRuleType.BySourceFile  },
-            {  id.GridX,        IssueFilterRuleType.ByGridX  },
-            {  id.GridY,        IssueFilterRuleType.ByGridY  },
+            {  id.GridLine1,        IssueFilterRuleType.ByGridX  },
+            {  id.GridLine2,        IssueFilterRuleType.ByGridY  },
         };
 
         /// <summary>
@@ -249,8 +249,8 @@ namespace issue.filter
         public static IssueFilterPresetCreateData CreatePresetDataFromApi(VIMAPIPreset apiPreset)
         {            
             var rules = CreateLocalRulesFromApi(apiPreset.notNullRules());
-            // Any share value other than WorkspaceMember is treated as personal.
-            var presetSharingType = apiPreset.Share == VIMAPIPreset.ShareEnum.WorkspaceMember ? PresetCore.pType.SHARED : PresetCore.pType.PERSONAL;
+            // Any share value other than Everyone is treated as personal.
+            var presetSharingType = apiPreset.Share == VIMAPIPreset.ShareEnum.Everyone ? PresetCore.pType.SHARED : PresetCore.pType.PERSONAL;
 
             issue.sorting.SortingPreset sorting = null;
 
