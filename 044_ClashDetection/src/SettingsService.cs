@@ -96,7 +96,7 @@ public sealed class SettingsService : SettingsServiceBase
 	{
 		// These values are fixed literals, not DefaultSettings, so changing the defaults leaves
 		// the background reset unchanged.
-		CurrentSettings.BackgroundType.Value = BackgroundTypeEnum.Color;
+		CurrentSettings.BackgroundType.Value = BackgroundTypeEnum.SolidColor;
 		// 0xFFD7E2FA is above int.MaxValue, so the cast needs unchecked and stores a negative int.
 		CurrentSettings.BackgroundColor.Value = unchecked((int)0xFFD7E2FA);
 		CurrentSettings.BackgroundDayTime.Value = 10;

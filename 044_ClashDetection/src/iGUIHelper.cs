@@ -187,7 +187,7 @@ public static class iGUIHelper
 		go.name = string.Format ("{0:000}.{1}", order, go.name.Substring (4));
 	}
 
-	public static void RegisterUI5Msg (IGetEventedProperty<bool> visibleProp)
+	public static void RegisterUI5Msg (this IGetEventedProperty<bool> visibleProp)
 	{
 		SuperTopToolbar.RegisterUI5Popup (visibleProp);
 		hasVisiblePopup.Add (visibleProp);

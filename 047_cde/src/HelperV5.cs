@@ -2076,7 +2076,7 @@ public static class HelperV5
         return stringBuilder.ToString();
     }
 
-    public static Vector2 RTGetCenterPositionAsWorldPos(RectTransform rt)
+    public static Vector2 RTGetCenterPositionAsWorldPos(this RectTransform rt)
     {
         // The rect centre is local to the pivot, so it is scaled by the UI DPI factor before being
         // added to the world position.

@@ -21,7 +21,7 @@ namespace ui5
             
             base.Awake();
             animationTime = 0.3f;
-            AnimationStateSilent = AnimationStateEnum.Inactive;
+            AnimationStateSilent = AnimationStateEnum.Idle;
             corrector = GetComponent<LayoutCorrector>();
         }
 
@@ -49,7 +49,7 @@ namespace ui5
                             "{0}, change position: {2} => {3}, isCorrected: {1}", Element.FullName(), isCorrected,
                 fromPosition,
                 targetPosition);
-            AnimationState = AnimationStateEnum.FromTarget;
+            AnimationState = AnimationStateEnum.ReadyToStart;
         }
 
         private void RestorePosition()

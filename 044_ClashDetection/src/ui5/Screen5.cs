@@ -36,7 +36,7 @@ namespace ui5
                 _isMinimized = value;
 
                 // Changing the state starts the slide toward the new target position.
-                AnimationState = AnimationStateEnum.DirectMoving;
+                AnimationState = AnimationStateEnum.ReadyToStart;
 
                 MinimizedWasChanged?.Invoke(_isMinimized);
             }

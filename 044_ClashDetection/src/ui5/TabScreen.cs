@@ -284,7 +284,7 @@ namespace ui5
         /// </summary>
         void Set(ITabScreen element)
         {
-            if (AnimationState == AnimationStateEnum.Processing)
+            if (AnimationState == AnimationStateEnum.InProgress)
                 AbortAnimation();
             if (toShowElement == element)
                 return;
@@ -302,7 +302,7 @@ namespace ui5
             this.animationType = animationType;
             // A zero animation time makes the transition finish at once.
             animationTime = instantly ? 0 : defaultAnimationTime;
-            AnimationState = AnimationStateEnum.Default;
+            AnimationState = AnimationStateEnum.Idle;
         }
 
         protected override Vector2 FromPosition
@@ -384,7 +384,7 @@ namespace ui5
             animationTime = instantly ? 0 : defaultAnimationTime;
             FromPosition = Element.anchoredPosition;
             TargetPosition = position;
-            AnimationState = AnimationStateEnum.Default;
+            AnimationState = AnimationStateEnum.Idle;
         }
     }
 }

@@ -36,7 +36,7 @@ namespace ui5
         [ContextMenu("Animate")]
         private void StartAnimation()
         {
-            AnimationState = AnimationStateEnum.FromTarget;
+            AnimationState = AnimationStateEnum.ReadyToStart;
         }
 
         private float GetAlpha(int time)

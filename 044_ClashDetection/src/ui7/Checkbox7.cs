@@ -111,7 +111,7 @@ namespace ui7
             var state = amount switch
             {
                 AmountEnum.All => CheckboxStatesEnum.Checked,
-                AmountEnum.Some => CheckboxStatesEnum.Mixed,
+                AmountEnum.Any => CheckboxStatesEnum.Mixed,
                 AmountEnum.None => CheckboxStatesEnum.None,
                 _ => CheckboxStatesEnum.None,
             };

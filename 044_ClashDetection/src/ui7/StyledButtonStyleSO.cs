@@ -1,4 +1,5 @@
 using UnityEngine;
+using ui7.styles;
 
 namespace ui7
 {

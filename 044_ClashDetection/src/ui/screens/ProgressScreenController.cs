@@ -116,7 +116,7 @@ namespace ui.screens
 		private void UpdateErrorInformation(IconTypeEnum? interruptionType)
         {
             if (CurrentProcess != null)
-                CurrentProcess.ExecutionState = interruptionType.HasValue ? ExecutionStateEnum.Failed : ExecutionStateEnum.Active;
+                CurrentProcess.ExecutionState = interruptionType.HasValue ? ExecutionStateEnum.Suspended : ExecutionStateEnum.InProgress;
 
             indicatorController.InterruptionType = interruptionType;
             
@@ -269,8 +269,8 @@ namespace ui.screens
 		{
 			var currentProcess = CurrentProcess;
 			// Sleep mode is allowed only when no process is running or the current one is not
-			// Active.
-			PlatformHelperShared.IsSleepModeActive = currentProcess == null || currentProcess.ExecutionState != ExecutionStateEnum.Active;
+			// in progress.
+			PlatformHelperShared.IsSleepModeActive = currentProcess == null || currentProcess.ExecutionState != ExecutionStateEnum.InProgress;
 		}
 
 		#endregion

@@ -41,8 +41,8 @@ namespace ui.screens {
                 // Arriving from a progress state, the gallery or a modal screen fades in; any
                 // other origin swipes down.
                 var animationToUse = from.IsProgressState() || from == ScreensEnum.PROJECTS_GALLERY_SCREEN || from == ScreensEnum.MODAL_SCREEN
-                    ? Screen.AnimationEnum.DEFAULT_FADE
-                    : Screen.AnimationEnum.SWIPE_DOWN;
+                    ? Screen.AnimationEnum.None
+                    : Screen.AnimationEnum.Down;
                 Singleton<ProjectRevisionsScreen>.Instance.Show(animationToUse);
             }
             else {

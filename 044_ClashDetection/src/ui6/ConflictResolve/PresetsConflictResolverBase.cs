@@ -106,27 +106,27 @@ namespace ui6.ConflictResolve
         {
             switch (result)
             {
-                case ConflictResolveResult.Resolved:
+                case ConflictResolveResult.Rename:
                     var resolvedPreset = ResolveConflictInternal(conflict);
                     // A null from the subclass counts as skipped, so the original preset is still
                     // reported.
                     if (resolvedPreset != null)
                     {
-                        resolvedCollection[ConflictResolveResult.Resolved].Add(resolvedPreset);
+                        resolvedCollection[ConflictResolveResult.Rename].Add(resolvedPreset);
                         RegisterPresetStrategy.RegisterPreset(resolvedPreset);
                     }
                     else
                     {
-                        resolvedCollection[ConflictResolveResult.Skipped].Add(conflict.ConflictedPreset);
+                        resolvedCollection[ConflictResolveResult.Skip].Add(conflict.ConflictedPreset);
                     }
                     break;
-                case ConflictResolveResult.Skipped:
-                    resolvedCollection[ConflictResolveResult.Skipped].Add(conflict.ConflictedPreset);
+                case ConflictResolveResult.Skip:
+                    resolvedCollection[ConflictResolveResult.Skip].Add(conflict.ConflictedPreset);
                     break;
             }
 
             // Any other result, such as Canceled, adds nothing and stops the loop.
-            return result is ConflictResolveResult.Resolved or ConflictResolveResult.Skipped;
+            return result is ConflictResolveResult.Rename or ConflictResolveResult.Skip;
         }
     }
 

@@ -53,7 +53,7 @@ namespace ui6.ImporterLogic
             // Resolved presets are added only on completion; they are not registered here.
             if (result.IsCompleted)
             {
-                var resolvedPresets = result.Results[ConflictResolveResult.Resolved];
+                var resolvedPresets = result.Results[ConflictResolve.ConflictResolveResult.Rename];
                 nonConflictingPresets.AddRange(resolvedPresets);
             }
 

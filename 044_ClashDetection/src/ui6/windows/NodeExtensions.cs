@@ -86,7 +86,7 @@ namespace ui6.windows
         /// minus resource, so with space 300, resource 100 and spaceToFree 250 the result is 200,
         /// not 50.
         /// </summary>
-        public static float GetRemainingSpace(float space, float resource, float spaceToFree)
+        public static float GetRemainingSpace(this float space, float resource, float spaceToFree)
         {
             float withoutFreeingDown = space - resource;
             float withCompleteFreeingDown = space - spaceToFree;

@@ -29,8 +29,8 @@ namespace ui7.preferences
             
             EventedProperty<settings.BackgroundTypeEnum> prop = options.BackgroundType;
             
-            UI7Bindings.Bind(horizonCustomTime, prop, settings.BackgroundTypeEnum.HorizonCustomTime);
-            UI7Bindings.Bind(horizonNight, prop, settings.BackgroundTypeEnum.OldHorizon);
+            UI7Bindings.Bind(horizonCustomTime, prop, settings.BackgroundTypeEnum.HorizonTime);
+            UI7Bindings.Bind(horizonNight, prop, settings.BackgroundTypeEnum.HorizonNight);
             UI7Bindings.Bind(solidColor, prop, settings.BackgroundTypeEnum.SolidColor);
             // Registered after the radio bindings and called once straight away, so the visible
             // container matches the stored type on open.
@@ -53,8 +53,8 @@ namespace ui7.preferences
         }
         
         private void OnBackgroundTypeChanged(settings.BackgroundTypeEnum type) {
-            customTimeContainer.SetActive(type == settings.BackgroundTypeEnum.HorizonCustomTime);
-            nightContainer.SetActive(type == settings.BackgroundTypeEnum.OldHorizon);
+            customTimeContainer.SetActive(type == settings.BackgroundTypeEnum.HorizonTime);
+            nightContainer.SetActive(type == settings.BackgroundTypeEnum.HorizonNight);
             solidColorContainer.SetActive(type == settings.BackgroundTypeEnum.SolidColor);
             // The null-conditional skips the redraw when no scene builder exists yet. The settings
             // value is still kept.

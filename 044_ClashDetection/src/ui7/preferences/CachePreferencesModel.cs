@@ -74,8 +74,8 @@ namespace ui7.preferences
             // Contents count as downloaded only when loading is on and unloading is off. Any other
             // combination reads as false.
             DownloadContents.Value             = settings.LoadClosedIssuesContent && !settings.UnloadClosedIssuesContent;
-            // Filter values that are not in the enum fall back to DoNotUpdate.
-            IssuesOfDownloadsAttachments.Value = EnumUtil.FromInt(settings.cde.IssueFilter, LoadFullCahceAndGCSettings.CDE.IssueFilterEnum.DoNotUpdate);
+            // Filter values that are not in the enum fall back to None.
+            IssuesOfDownloadsAttachments.Value = EnumUtil.FromInt(settings.cde.IssueFilter, LoadFullCahceAndGCSettings.CDE.IssueFilterEnum.None);
             MaxSizeOfAttachment.Value          = settings.cde.IssueMaxFileSizeMB;
             UseCacheSizePerProjectLimit.Value  = settings.cde.EnableMaxTempSize;
             CacheSizePerProject.Value          = settings.cde.MaxTempSizeMB;

@@ -117,7 +117,7 @@ namespace ui7.preferences
             return issueFilter switch
             {
                 IssueFilterEnum.None => "None".LocalizeString(),
-                IssueFilterEnum.CurrentIssue => "Current Issues".LocalizeString(),
+                IssueFilterEnum.CurrentIssues => "Current Issues".LocalizeString(),
                 IssueFilterEnum.All => "All".LocalizeString(),
                 _ => issueFilter.GetInvalidEnumVariantErrorMessage()
             };

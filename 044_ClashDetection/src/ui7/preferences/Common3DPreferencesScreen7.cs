@@ -90,9 +90,9 @@ namespace ui7.preferences
             // the enum holds.
             List<SelectionResolver.SelectionResolutionType> resolutionOptions = new()
             {
-                SelectionResolver.SelectionResolutionType.Object,
-                SelectionResolver.SelectionResolutionType.Instance,
-                SelectionResolver.SelectionResolutionType.Unique,
+                SelectionResolver.SelectionResolutionType.LastObject,
+                SelectionResolver.SelectionResolutionType.FirstObject,
+                SelectionResolver.SelectionResolutionType.Geometry,
                 SelectionResolver.SelectionResolutionType.Layer,
                 SelectionResolver.SelectionResolutionType.File,
             };
@@ -137,16 +137,15 @@ namespace ui7.preferences
         }
 
         /// <summary>
-        /// Display names differ from the enum names: Object is shown as "Last Object" and Instance
-        /// as "First Object".
+        /// Each type is shown under its own name, spaced ("Last Object", "First Object").
         /// </summary>
         static string GetSelectionResolutionName(SelectionResolver.SelectionResolutionType resolutionType)
         {
             return resolutionType switch
             {
-                SelectionResolver.SelectionResolutionType.Object => "Last Object".LocalizeString(),
-                SelectionResolver.SelectionResolutionType.Instance => "First Object".LocalizeString(),
-                SelectionResolver.SelectionResolutionType.Unique => "Geometry".LocalizeString(),
+                SelectionResolver.SelectionResolutionType.LastObject => "Last Object".LocalizeString(),
+                SelectionResolver.SelectionResolutionType.FirstObject => "First Object".LocalizeString(),
+                SelectionResolver.SelectionResolutionType.Geometry => "Geometry".LocalizeString(),
                 SelectionResolver.SelectionResolutionType.Layer => "Layer".LocalizeString(),
                 SelectionResolver.SelectionResolutionType.File => "File".LocalizeString(),
                 _ => resolutionType.GetInvalidEnumVariantErrorMessage()

@@ -68,7 +68,7 @@ namespace ui7.preferences
 
             // The slider works on the integer value of the accuracy enum, and it is converted back
             // with FromInt, which falls back to m3.
-            var sliderPropertyGetter = settings.DecimalPrecision.MapTwoWay(accuracyType => (int)accuracyType, static (val, _) => val.FromInt(MeterAccuracyEnum.m3));
+            var sliderPropertyGetter = settings.DecimalPrecision.MapTwoWay(accuracyType => (int)accuracyType, static (val, _) => val.FromInt(MeterAccuracyEnum.METER_0001));
             UI7Bindings.Bind(decimalPlacesSlider, sliderPropertyGetter, DecimalPrecisionMinSliderValue, DecimalPrecisionMaxSliderValue, DecimalPrecisionSliderSectionsCount);
 
             // The label previews the pattern, for example 3 gives "0.000" in a culture that uses a
@@ -76,7 +76,7 @@ namespace ui7.preferences
             var sliderCaptionGetter = sliderPropertyGetter.Map(GenerateDecimalPrecisionTemplate);
             UI7Bindings.Bind(decimalPlacesLabel, sliderCaptionGetter);
             
-            List<AngularUnitsEnum> angularUnits = new List<AngularUnitsEnum>() { AngularUnitsEnum.radian, AngularUnitsEnum.degree };
+            List<AngularUnitsEnum> angularUnits = new List<AngularUnitsEnum>() { AngularUnitsEnum.Radians, AngularUnitsEnum.Degrees };
             _angularUnitsDropdown = new Dropdown7<AngularUnitsEnum, DropdownList7ItemPresenterWithPreferredWidth<AngularUnitsEnum>>(angularUnitsButton, dropdownList, onNewTitleRequst: null);
             UI7Bindings.Bind(_angularUnitsDropdown, settings.AngularUnits, angularUnits, GetAngularUnitsName, dropdownElementPrefab);
         }
@@ -96,8 +96,8 @@ namespace ui7.preferences
         {
             return angularUnitType switch
             {
-                AngularUnitsEnum.radian => "Radians".LocalizeString(),
-                AngularUnitsEnum.degree => "Degrees".LocalizeString(),
+                AngularUnitsEnum.Radians => "Radians".LocalizeString(),
+                AngularUnitsEnum.Degrees => "Degrees".LocalizeString(),
                 _ => angularUnitType.GetInvalidEnumVariantErrorMessage()
             };
         }
@@ -121,22 +121,22 @@ namespace ui7.preferences
         }
 
         /// <summary>
-        /// These are fixed fraction strings, not localized; inch1 and inch1_1 show different text.
+        /// These are fixed fraction strings, not localized; FEET_1 and FEET_INCH_1 show different text.
         /// </summary>
         static string GetFractionPrecisionCaption(FeetAccuracyEnum accuracyValue)
         {
             return accuracyValue switch
             {
-                FeetAccuracyEnum.inch1 => "1",
-                FeetAccuracyEnum.inch1_1 => "1/1",
-                FeetAccuracyEnum.inch1_2 => "1/2",
-                FeetAccuracyEnum.inch1_4 => "1/4",
-                FeetAccuracyEnum.inch1_8 => "1/8",
-                FeetAccuracyEnum.inch1_16 => "1/16",
-                FeetAccuracyEnum.inch1_32 => "1/32",
-                FeetAccuracyEnum.inch1_64 => "1/64",
-                FeetAccuracyEnum.inch1_128 => "1/128",
-                FeetAccuracyEnum.inch1_256 => "1/256",
+                FeetAccuracyEnum.FEET_1 => "1",
+                FeetAccuracyEnum.FEET_INCH_1 => "1/1",
+                FeetAccuracyEnum.FEET_INCH_2 => "1/2",
+                FeetAccuracyEnum.FEET_INCH_4 => "1/4",
+                FeetAccuracyEnum.FEET_INCH_8 => "1/8",
+                FeetAccuracyEnum.FEET_INCH_16 => "1/16",
+                FeetAccuracyEnum.FEET_INCH_32 => "1/32",
+                FeetAccuracyEnum.FEET_INCH_64 => "1/64",
+                FeetAccuracyEnum.FEET_INCH_128 => "1/128",
+                FeetAccuracyEnum.FEET_INCH_256 => "1/256",
                 _ => accuracyValue.GetInvalidEnumVariantErrorMessage()
             };
         }

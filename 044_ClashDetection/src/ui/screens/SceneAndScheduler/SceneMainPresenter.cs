@@ -81,7 +81,7 @@ namespace ui.screens.SceneAndScheduler
         protected override void RefreshView()
         {
             View.SetIsSelected(isSelected);
-            View.SetCheckboxState(isSelected ? CheckboxState.ON : CheckboxState.OFF);
+            View.SetCheckboxState(isSelected ? CheckboxState.Everything : CheckboxState.Nothing);
             View.SetIsExpanded(isExpanded);
             View.SetText(name);
             View.SetHierarchyLevel(hierarchyLevel);

@@ -101,7 +101,7 @@ namespace ui6.Date.Filter
         /// </summary>
         private void RefreshLocale()
         {
-            if (refreshDelay == null || refreshDelay.state != DelayedCall.State.InProgress)
+            if (refreshDelay == null || refreshDelay.state != DelayedCall.State.Running)
             {
                 refreshDelay = new DelayedCall(null)
                     .WaitNextFrame()
@@ -124,7 +124,7 @@ namespace ui6.Date.Filter
             // twice.
             if (refreshDelay != null)
             {
-                if (refreshDelay.state == DelayedCall.State.InProgress)
+                if (refreshDelay.state == DelayedCall.State.Running)
                 {
                     refreshDelay.Cancel();
                 }

@@ -122,7 +122,7 @@ namespace ui6.windows.tree
                 else
                 {
                     // Only the 3D view is saved with no window id, so this leaf takes its place.
-                    if (nodeData.windowId == WindowId.none)
+                    if (nodeData.windowId == WindowId.NONE)
                     {
                         RemoveNodeInternal(view3dNode);
                         view3dNode = node;
@@ -175,7 +175,7 @@ namespace ui6.windows.tree
                 sizeY = (int)estimateSize.y,
                 layout = node.Layout,
                 visible = node == view3dNode || node.Visible,
-                windowId = node.Window != null ? node.Window.Id : WindowId.none,
+                windowId = node.Window != null ? node.Window.Id : WindowId.NONE,
                 isBorder = node.IsBorder
             };
 
