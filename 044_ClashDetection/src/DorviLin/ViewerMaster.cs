@@ -2,6 +2,7 @@
 // screens and ViewerMasterShared's IViewerMaster): the viewer app's master, its link to the hub.
 using System;
 using System.Diagnostics;
+using System.Threading;
 using System.Threading.Tasks;
 using amazon.lib;
 using ralveto;
@@ -137,6 +138,82 @@ namespace DorviLin
             var tcs = new TaskCompletionSource<string>();
             ValidateUNC(value, tcs.SetResult);
             return tcs.Task;
+        }
+
+        /// <summary>The CAD app switchbacks go to: the first connected CAD with a document open.</summary>
+        AppCadMirrorClient LinkedCad => ServiceClient.Singleton.FindApp<AppCadMirrorClient>(cad => cad.IsConnected && cad.documentActive != null);
+
+        public bool HasLinkedCad() => LinkedCad != null;
+
+        public vim.HostApp.Id LinkedCadId => LinkedCad is AppCadMirrorClient cad ? Converters.HostAppId(cad.config.type) : 0;
+
+        public string LinkedCadFullId => LinkedCad?.config.custom_id;
+
+        public string LinkedCadActiveModel => LinkedCad?.ModelName;
+
+        public bool LinkedCadSupportsSwitchback => HasLinkedCad() && vim.HostApp.IsPluginSupportSwitchbackLink(LinkedCadId);
+
+        AppCadMirrorClient switchbackLinkCad;
+        string switchbackLinkDocument;
+        vim.SwitchbackLink switchbackLink;
+
+        /// <summary>The linked CAD document's switchback link; null until UpdateSwitchbackLinkAsync got it, or when the
+        /// linked CAD or its document changed since.</summary>
+        public vim.SwitchbackLink LinkedCadSwitchbackLink
+        {
+            get
+            {
+                var cad = LinkedCad;
+                return cad != null && cad == switchbackLinkCad && cad.documentActive == switchbackLinkDocument ? switchbackLink : null;
+            }
+        }
+
+        public vim.Transform_d SwitchbackLinkTransform => LinkedCadSwitchbackLink?.WorldToLocal;
+
+        /// <summary>The link gives no world-to-local transform (the platform's unit transform is used instead).</summary>
+        public bool IsInvalidSwitchbackLinkTransform => SwitchbackLinkTransform == null;
+
+        /// <summary>Asks the hub for the linked CAD's switchback link (the share GUI exports the link); ends without one
+        /// when there is no linked CAD or no answer.</summary>
+        public async Task UpdateSwitchbackLinkAsync(CancellationToken cancellationToken)
+        {
+            var cad = LinkedCad;
+            if (cad == null || appShare == null) return;
+            var document = cad.documentActive;
+            var tcs = new TaskCompletionSource<byte[]>();
+            rpc.request(appShare, "rpcRequestGetSwitchbackLink", MsgArg.SerializeToBytes(new MsgArg { asInt = new MsgArgInt { val = cad.PeerID } }),
+                (res, data) => tcs.TrySetResult(res == RPC.Result.Ok ? data : null));
+            using (cancellationToken.Register(() => tcs.TrySetCanceled()))
+            {
+                var data = await tcs.Task;
+                var link = data == null ? null : MsgArg.Deserialize(data).asBinary;
+                if (link == null) return;
+                switchbackLink = vim.SwitchbackLink.Deserialize(link);
+                switchbackLinkCad = cad;
+                switchbackLinkDocument = document;
+            }
+        }
+
+        /// <summary>Sends a request to the linked CAD; answer gets its reply, or default when there is no linked CAD or it
+        /// fails or gives none (on the main thread when asked).</summary>
+        public void RequestCad<TRequest, TResponse>(string method, TRequest request, Func<TRequest, byte[]> serialize,
+            Func<byte[], TResponse> deserialize, Action<TResponse> answer, bool onMainThread)
+        {
+            void reply(TResponse response)
+            {
+                if (onMainThread) vim.MainThreadActions.Add(() => answer(response));
+                else answer(response);
+            }
+            var cad = LinkedCad;
+            if (cad == null) { reply(default); return; }
+            cad.rpc.request(method, serialize(request), (res, data) =>
+            {
+                var response = default(TResponse);
+                if (res == RPC.Result.Ok && data != null)
+                    try { response = deserialize(data); }
+                    catch (Exception e) { Log.Write(e.ToString()); }
+                reply(response);
+            });
         }
     }
 }

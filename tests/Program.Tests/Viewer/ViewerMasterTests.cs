@@ -30,6 +30,56 @@ namespace Program.Tests.Viewer
         public bool BlockerLaunched(string path) => Master.Instance.IsBlockerLaunched(new ralveto.ProjectReference(path));
         public bool EnableGC(string path) => Master.Instance.IsEnableGC(new ralveto.ProjectReference(path));
         public void Quit() => Master.OnAppQuit();
+
+        /// <summary>The linked CAD as the viewer sees it, once it is the expected one (or after 10 s).</summary>
+        public string LinkedCad(string expected)
+        {
+            string seen = null;
+            for (int i = 0; i < 500 && seen != expected; i++, Thread.Sleep(20))
+                seen = Master.Instance.HasLinkedCad()
+                    ? $"{(Master.Instance.LinkedCadId == vim.HostApp.Id.Revit ? "Revit" : "another CAD")} {Master.Instance.LinkedCadActiveModel} {Master.Instance.LinkedCadSupportsSwitchback}" : "none";
+            return seen;
+        }
+
+        /// <summary>A switchback from the 3D view as SwitchbackCads.From3dRaw sends it to the linked CAD.</summary>
+        public string SwitchbackFrom3d(string guid)
+        {
+            var done = new ManualResetEventSlim();
+            string got = "no answer";
+            Master.Instance.RequestCad<vim.Switchback.From3d_Request, vim.Switchback.PlainResponse>("RpcRequest_Switchback_From3d",
+                new vim.Switchback.From3d_Request { Guid = guid }, vim.Switchback.From3d_Request.SerializeToBytes, vim.Switchback.PlainResponse.Deserialize,
+                response => { got = response == null ? "null" : (response.Result == vim.Switchback.Result.Ok ? "Ok " : "failed ") + response.ErrorMessage; done.Set(); }, false);
+            done.Wait(15000);
+            return got;
+
+        }
+    }
+
+    /// <summary>A CAD plug-in's master with a document open; it answers a switchback with the request's guid.</summary>
+    public class CadMaster : AppCadMasterClient
+    {
+        public CadMaster() : base(new AppConfig("Revit") { type = AppType.Revit }) { }
+
+        public void RpcRequest_Switchback_From3d(AppCommon from, byte[] data, Action<byte[]> answer) =>
+            answer(vim.Switchback.PlainResponse.SerializeToBytes(new vim.Switchback.PlainResponse
+                { Result = vim.Switchback.Result.Ok, ErrorMessage = vim.Switchback.From3d_Request.Deserialize(data).Guid }));
+    }
+
+    public class CadApp : MarshalByRefObject
+    {
+        public bool Start(string document)
+        {
+            var master = new CadMaster();
+            ServiceClient.Singleton.Init(master);
+            var done = new ManualResetEventSlim();
+            bool ok = false;
+            ServiceClient.Singleton.Begin(10, tryStartService: false, onConnectedCallback: r => { ok = r; done.Set(); });
+            if (!done.Wait(15000) || !ok) return false;
+            master.PostAsBroadcast(new vim.SMarkerApi { code = vim.SMarkerApi.Code.OnDocumentOpened, file_name = document });
+            return true;
+        }
+
+        public void Quit() => ServiceClient.Singleton.End();
     }
 
     [Collection("Hub")]
@@ -83,6 +133,35 @@ namespace Program.Tests.Viewer
                 Assert.True(second.Lock(path));
                 second.Quit();
                 first.Quit();
+            }
+            finally
+            {
+                foreach (var d in domains)
+                    AppDomain.Unload(d);
+            }
+        }
+
+        [Fact]
+        public void SwitchbackGoesToTheCadWithItsDocumentOpenAndItsAnswerComesBack()
+        {
+            var domains = new System.Collections.Generic.List<AppDomain>();
+            try
+            {
+                var viewer = StartViewer(domains.Add);
+                Assert.Equal("none", viewer.LinkedCad("none"));
+                var domain = AppDomain.CreateDomain("Cad" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
+                domains.Add(domain);
+                var cad = (CadApp)domain.CreateInstanceAndUnwrap(typeof(CadApp).Assembly.FullName, typeof(CadApp).FullName);
+                Assert.True(cad.Start("C:/models/Tower.rvt"));
+
+                Assert.Equal("Revit Tower.rvt True", viewer.LinkedCad("Revit Tower.rvt True"));
+                Assert.Equal("Ok 3f1c", viewer.SwitchbackFrom3d("3f1c"));
+
+                cad.Quit();
+                Assert.Equal("none", viewer.LinkedCad("none"));
+                // without a linked CAD the answer is the empty one (the switchback's ERROR)
+                Assert.Equal("null", viewer.SwitchbackFrom3d("3f1d"));
+                viewer.Quit();
             }
             finally
             {
