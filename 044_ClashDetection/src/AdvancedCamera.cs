@@ -9,6 +9,8 @@ using iGUI;
 
 public class AdvancedCamera : AdvancedCameraShared
 {
+	public static AdvancedCamera Instance => Singleton<AdvancedCamera>.Instance;
+
 	[SerializeField]
 	public GameObject iglooCrosshair;
 
@@ -358,42 +360,42 @@ public class AdvancedCamera : AdvancedCameraShared
 
         // Buttons are bit flags; several may be set in one event and each is handled
         // independently.
-        if ((message.buttons & (int)SpaceWareEvent.ButtonCode.Htp) != 0)
+        if ((message.buttons & (1 << SpaceWareEvent.FIT_BIT)) != 0)
 		{
 			CameraHelper.ZoomToFit(this, true);
 		}
 
-        if ((message.buttons & (int)SpaceWareEvent.ButtonCode.Front) != 0)
+        if ((message.buttons & (1 << SpaceWareEvent.FRONT_BIT)) != 0)
 		{
 			CameraHelper.Camera2Front(this.controlledCamera);
 		}
 
-        if ((message.buttons & (int)SpaceWareEvent.ButtonCode.Right) != 0)
+        if ((message.buttons & (1 << SpaceWareEvent.RIGHT_BIT)) != 0)
 		{
 			CameraHelper.Camera2Right(this.controlledCamera);
 		}
 
-        if ((message.buttons & (int)SpaceWareEvent.ButtonCode.Top) != 0)
+        if ((message.buttons & (1 << SpaceWareEvent.TOP_BIT)) != 0)
 		{
 			CameraHelper.Camera2Top(this.controlledCamera);
 		}
 
-        if ((message.buttons & (int)SpaceWareEvent.ButtonCode.Cam1) != 0)
+        if ((message.buttons & (1 << SpaceWareEvent.OBJECT_BIT)) != 0)
 		{
 			this.navigateSpaceWareMode = settings.Navigation3dConnexionModeEnum.Object;
 		}
 
-        if ((message.buttons & (int)SpaceWareEvent.ButtonCode.Cam2) != 0)
+        if ((message.buttons & (1 << SpaceWareEvent.CAMERA_BIT)) != 0)
 		{
 			this.navigateSpaceWareMode = settings.Navigation3dConnexionModeEnum.Camera;
 		}
 
-        if ((message.buttons & (int)SpaceWareEvent.ButtonCode.Cam3) != 0)
+        if ((message.buttons & (1 << SpaceWareEvent.TARGET_BIT)) != 0)
 		{
 			this.navigateSpaceWareMode = settings.Navigation3dConnexionModeEnum.Target;
 		}
 
-        if ((message.buttons & (int)SpaceWareEvent.ButtonCode.Cam4) != 0)
+        if ((message.buttons & (1 << SpaceWareEvent.HELICOPTER_BIT)) != 0)
 		{
 			this.navigateSpaceWareMode = settings.Navigation3dConnexionModeEnum.Helicopter;
 		}

@@ -45,7 +45,7 @@ public class AppearanceSetPicker : MonoBehaviour, IInteractableConsumer, IToggle
 	private readonly List<AppSetPicker.SetPresenter> presenters = new List<AppSetPicker.SetPresenter>();
 	private readonly FilterImpl<string> filter = new FilterImpl<string>();
 	private EventedProperty<bool> VisibleProp = null!;
-	private EventedProperty<bool> buttonOkInteractable = new EventedProperty<bool>(initValue: false);
+	private EventedProperty<bool> buttonOkInteractable = new EventedProperty<bool>(false);
 	private bool canSelectSharedSetWithoutRights;
 	private Action<SelectionResult>? onSetSelected;
 	private AppSetPicker.IMode? currentMode;
@@ -56,10 +56,10 @@ public class AppearanceSetPicker : MonoBehaviour, IInteractableConsumer, IToggle
 	public event Action? OnInteracted;
 	private void Awake()
 	{
-		VisibleProp = new EventedProperty<bool>(initValue: false);
+		VisibleProp = new EventedProperty<bool>(false);
 		// Visibility is reported through VisibleProp so other UI can react to the picker opening
 		// or closing.
-		iGUIHelper.RegisterUI5Msg((IHasValueChangedEvent<bool>)VisibleProp);
+		iGUIHelper.RegisterUI5Msg((IGetEventedProperty<bool>)VisibleProp);
 		buttonOk.onClick.AddListener(ButtonOkClickHandler);
 		buttonCancel.onClick.AddListener(Hide);
 		ElementsHolderCustom<AppSetPicker.SetPresenter> holder = new ElementsHolderCustom<AppSetPicker.SetPresenter>(presenters);
@@ -115,7 +115,7 @@ public class AppearanceSetPicker : MonoBehaviour, IInteractableConsumer, IToggle
 		{
 			presenters.ForEach(delegate(AppSetPicker.SetPresenter p)
 			{
-				p.SetIsFiltered(isFiltered: false);
+				p.SetIsFiltered(false);
 			});
 		}
 		else
@@ -151,7 +151,7 @@ public class AppearanceSetPicker : MonoBehaviour, IInteractableConsumer, IToggle
 			// The home set is compared by reference against the loaded list.
 			if (homeSet == item)
 			{
-				setPresenter.SetIsHome(isHome: true);
+				setPresenter.SetIsHome(true);
 			}
 		}
 		listBuilder.SetDirty();

@@ -38,8 +38,8 @@ public class AppearanceSetPickerIGUI : MonoBehaviour
 		thisContainer.clickCallback += delegate
 		{
 		};
-		VisibleProp = new EventedProperty<bool>(initValue: false);
-		iGUIHelper.RegisterIGUIMsg((IHasValueChangedEvent<bool>)VisibleProp);
+		VisibleProp = new EventedProperty<bool>(false);
+		iGUIHelper.RegisterIGUIMsg((IGetEventedProperty<bool>)VisibleProp);
 		buttonCancel.clickCallback += Hide;
 		ElementsHolderCustom<AppSetPicker.SetPresenterIGUI> holder = new ElementsHolderCustom<AppSetPicker.SetPresenterIGUI>(presenters);
 		listBuilder.LinkList(holder);
@@ -61,7 +61,7 @@ public class AppearanceSetPickerIGUI : MonoBehaviour
 		{
 			presenters.ForEach(delegate(AppSetPicker.SetPresenterIGUI p)
 			{
-				p.SetIsFiltered(isFiltered: false);
+				p.SetIsFiltered(false);
 			});
 		}
 		else

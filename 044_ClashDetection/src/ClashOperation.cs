@@ -152,7 +152,7 @@ public class ClashOperation : IClashOperation
 	{
 		// The visual setting is stored before dispatching, so it persists even when no clash
 		// operation exists and nothing is re-rendered.
-		LSingleton<ClashSettings>.Instance.visualProp.Value = visualTarget;
+		aux.LSingleton<ClashSettings>.Instance.visualProp.Value = visualTarget;
 		if (issueClashOperation.Exists)
 			return issueClashOperation.HandleClashIsolationClick();
 		else if (clashAutomationOperation.Exists)
@@ -162,7 +162,7 @@ public class ClashOperation : IClashOperation
 
 	public Task<ClashHandlerResult> HandleClashOpaqueToggleClick()
 	{
-		var redclashOpaqueProp = LSingleton<ClashSettings>.Instance.redClashOpaqueProp;
+		var redclashOpaqueProp = aux.LSingleton<ClashSettings>.Instance.redClashOpaqueProp;
 		var currentOpactioty = redclashOpaqueProp.Value;
 		if (issueClashOperation.Exists)
 		{
@@ -184,7 +184,7 @@ public class ClashOperation : IClashOperation
 
 	public Task<ClashHandlerResult> SetClashOpacityForNewClashOnly(ClashSettings.Opacity opacity)
 	{
-		var redclashOpaqueProp = LSingleton<ClashSettings>.Instance.redClashOpaqueProp;
+		var redclashOpaqueProp = aux.LSingleton<ClashSettings>.Instance.redClashOpaqueProp;
 
 		// An issue clash without rclash is left unchanged, so the shared opacity setting is only
 		// written when there is a target that will apply it.
@@ -203,7 +203,7 @@ public class ClashOperation : IClashOperation
 
 	public void HandleClashSectionBoxClick()
 	{
-		var useSectionProp = LSingleton<ClashSettings>.Instance.useSectionProp;
+		var useSectionProp = aux.LSingleton<ClashSettings>.Instance.useSectionProp;
 		// The section box setting flips on every click, even with no active operation, so the next
 		// applied clash picks up the toggled value.
 		useSectionProp.Value = !useSectionProp.Value;

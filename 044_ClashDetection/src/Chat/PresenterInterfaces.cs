@@ -16,6 +16,7 @@ namespace Chat
     public interface IChatMessagePresenter : IFiltarableMessage, IHasEmbeddedViewer, IChatMessageBasePresenter
     {
         ChatMessageBodyPresenter Body { get; set; }
+        bool IsFiltered { get; set; }
         event Action OnClicked;
         event Action OnHeightChanged;
         void Create(ChatMessageBodyView view);

@@ -25,6 +25,8 @@ namespace embedded_viewer
 	}
 	public class Controller
 	{
+		public static Controller Instance => LSingleton<Controller>.Instance;
+
 		public IEventedProperty<bool> IsViewingDocsProp => IsViewingDocs;
 		public IEventedProperty<bool> IsViewingIssueAttachesProp => IsViewingIssueAttaches;
 
