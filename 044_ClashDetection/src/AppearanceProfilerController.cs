@@ -248,7 +248,7 @@ public class AppearanceProfilerController : MonoBehaviour
         Action<string, bool> onInputed = (name, shared) =>
         {
             var newSet = new AppearSet(name);
-            newSet.share = shared ? AppearSet.ShareEnum.Shared : AppearSet.ShareEnum.Private;
+            newSet.share = shared ? AppearSet.ShareEnum.Everyone : AppearSet.ShareEnum.Personal;
             AddCurrentOperationsToAppSet(newSet, (set) => AddAppeanceSetAndRefreshOrderMap(new List<AppearSet> { set }));
         };
         // The shared checkbox is offered only for a non-local project with template management

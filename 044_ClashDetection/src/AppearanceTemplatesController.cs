@@ -487,7 +487,7 @@ public class AppearanceTemplatesController : IAdvancedGestureHandler
         {
             if (presenter.IsShared != value)
             {
-                presenter.Data.share = value ? AppearSet.ShareEnum.SHARED : AppearSet.ShareEnum.NOT_SHARED;
+                presenter.Data.share = value ? AppearSet.ShareEnum.Everyone : AppearSet.ShareEnum.Personal;
                 data.Add(presenter.Data);
             }
         }
@@ -876,7 +876,7 @@ public class AppearanceTemplatesController : IAdvancedGestureHandler
     private void MakeNotSharedAndAssignNewGUID(AppearSet set)
     {
         this.api.AssignNewGuid(set);
-        set.share = AppearSet.ShareEnum.NOT_SHARED;
+        set.share = AppearSet.ShareEnum.Personal;
     }
 
     /// <summary>

@@ -70,10 +70,10 @@ public partial class BottomToolbar_ui7
             private void RefreshView()
             {
                 icon.sprite = GetSprite();
-                contentInfo.SetActive(this.severity == Severity.INFO);
-                contentSuccess.SetActive(this.severity == Severity.SUCCESS);
-                contentWarning.SetActive(this.severity == Severity.WARNING);
-                contentError.SetActive(this.severity == Severity.ERROR);
+                contentInfo.SetActive(this.severity == Severity.Info);
+                contentSuccess.SetActive(this.severity == Severity.Success);
+                contentWarning.SetActive(this.severity == Severity.Warning);
+                contentError.SetActive(this.severity == Severity.Error);
             }
 
             private Sprite GetSprite()

@@ -273,7 +273,7 @@ public class ClashDetectionProcess : ClashAutomationProcessBase
 				if (!loggedError)
 				{
 					loggedError = true;
-					Debug.LogError("unexpected progress state " + currentTestProgress.state.ToString());
+					UnityEngine.Debug.LogError("unexpected progress state " + currentTestProgress.state.ToString());
 				}
 				break;
 		}

@@ -388,7 +388,7 @@ public class Clicks3D
                 LSingleton<Tooltip3D>.Instance.LoadAndShowObjectProps(positionUI, entityID);
             }
         }
-        else if (hit?.hitType == Hit3DType.IssueObj)
+        else if (hit?.hitType == Hit3DType.ISSUE)
         {
             if (hit.issueObj?.issue != null)
             {

@@ -44,7 +44,7 @@ public static class Clicks3DHelper
                 LSingleton<Tooltip3D>.Instance.LoadAndShowObjectProps(positionUI, entityID);
             }
         }
-        else if (hit?.hitType == Hit3DType.IssueObj)
+        else if (hit?.hitType == Hit3DType.ISSUE)
         {
             if (hit.issueObj?.issue != null)
             {
@@ -143,7 +143,7 @@ public static class Clicks3DHelper
     {
         bool somethingClicked;
         
-        if (hitData?.hitType == Hit3DType.IssueObj)
+        if (hitData?.hitType == Hit3DType.ISSUE)
         {
             IssueClick(hitData);
             somethingClicked = true;

@@ -37,8 +37,8 @@ namespace AppSetPicker
             this.isToggleEnabled = isToggleEnabled;
             Name = data.Name;
             // Any link status other than OK counts as broken.
-            IsBroken = data.LinkFoundStatus != AppearSet.FoundStatusEnum.OK;
-            IsShared = data.share == AppearSet.ShareEnum.Shared;
+            IsBroken = data.LinkFoundStatus != ralveto.Project.Props5.Search.LinkFoundStatusEnum.Ok;
+            IsShared = data.share == AppearSet.ShareEnum.Everyone;
             AppSet = data;
         }
 

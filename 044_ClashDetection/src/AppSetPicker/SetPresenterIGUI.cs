@@ -32,8 +32,8 @@ namespace AppSetPicker
         public SetPresenterIGUI(AppearSet data, SetElementIGUI prefab) : base(prefab)
         {
             Name = data.Name;
-            IsBroken = data.LinkFoundStatus != AppearSet.FoundStatusEnum.OK;
-            IsShared = data.share == AppearSet.ShareEnum.Shared;
+            IsBroken = data.LinkFoundStatus != ralveto.Project.Props5.Search.LinkFoundStatusEnum.Ok;
+            IsShared = data.share == AppearSet.ShareEnum.Everyone;
             AppSet = data;
         }
 

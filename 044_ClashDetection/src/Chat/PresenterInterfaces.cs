@@ -17,6 +17,10 @@ namespace Chat
     {
         ChatMessageBodyPresenter Body { get; set; }
         bool IsFiltered { get; set; }
+        bool FirstAttachment { get; set; }
+        bool IsPosted { get; }
+        bool IsDelivering { get; }
+        bool IsOffline { get; }
         event Action OnClicked;
         event Action OnHeightChanged;
         void Create(ChatMessageBodyView view);
