@@ -436,7 +436,7 @@ public class GUIMarkerChat : MonoBehaviour, iMarkerPanel, IChatItemsClickHandler
 		}
 		
 		messages.Clear();
-		scrollView.content.sizeDelta = new Vector2(scrollView.content.sizeDelta.x, 0);
+		scrollView.content.sizeDelta = new UnityEngine.Vector2(scrollView.content.sizeDelta.x, 0);
 		scrollView.SetTopOffset(0);
 	}
 

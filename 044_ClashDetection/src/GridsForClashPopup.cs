@@ -113,7 +113,7 @@ public sealed class GridsForClashPopup : UIBehaviour, IToggleConsumer, IConsumer
         warningElement.gameObject.SetActive(!isConfigureEnabled);
         
         // okButton
-        var canApply = state != ModelStateHelper.GridsState.Nothing && this.Model?.IsWayOfSpesializationChanged == true;
+        var canApply = state != ModelStateHelper.GridsState.NO_CONFIG && this.Model?.IsWayOfSpesializationChanged == true;
         okElement.interactable = canApply;
     }
 
@@ -128,7 +128,7 @@ public sealed class GridsForClashPopup : UIBehaviour, IToggleConsumer, IConsumer
     /// </summary>
     private static (string, string, ModelStateHelper.GridsState) FormInformationText(PopupModel.WayOfSpesializationEnum? wayOfSpecialization, IReadOnlyCollection<EntityIdNamed> appliedDescriptors, float? multiTaggingGap) {
         if (wayOfSpecialization == null) {
-            return (string.Empty, string.Empty, ModelStateHelper.GridsState.Nothing);
+            return (string.Empty, string.Empty, ModelStateHelper.GridsState.NO_CONFIG);
         }
 
         var defaultColor = "2B2B2BFF";
@@ -137,7 +137,7 @@ public sealed class GridsForClashPopup : UIBehaviour, IToggleConsumer, IConsumer
             ModelStateHelper.GetGridsMessage(appliedDescriptors, multiTaggingGap, isProject, defaultColor);
         // The No and Nothing states are recoloured orange over the default dark colour, so the
         // user sees that this choice leaves the clash without usable grids.
-        if (state is ModelStateHelper.GridsState.No or ModelStateHelper.GridsState.Nothing) {
+        if (state is ModelStateHelper.GridsState.ANY_MISSING or ModelStateHelper.GridsState.NO_CONFIG) {
             information = ModelStateHelper.FormatByColor(information, "FF8C19FF");
         }
         return (information, proximity, state);

@@ -34,8 +34,8 @@ public sealed class InstansingTestController : MonoBehaviour
             for (int i = 0; i < instancesCount; i++)
             {
                 //rotate positions
-                Vector3 pos = instancingMatricies[i].GetPosition();
-                instancingMatricies[i].SetTRS(pos, rot, scale);
+                Vector3 position = instancingMatricies[i].GetPosition();
+                instancingMatricies[i].SetTRS(position, rot, scale);
             }
             return instancingMatricies;
         }

@@ -21,6 +21,7 @@ namespace Chat
         bool IsPosted { get; }
         bool IsDelivering { get; }
         bool IsOffline { get; }
+        bool IsPinned { get; set; }
         event Action OnClicked;
         event Action OnHeightChanged;
         void Create(ChatMessageBodyView view);

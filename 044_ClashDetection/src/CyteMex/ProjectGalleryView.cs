@@ -152,16 +152,16 @@ namespace CyteMex
             // covered by the switch below gets a null caption.
             var sortingTypes = new List<ProjectGalleryControllerBase.SortingTypeEnum>
             {
-                ProjectGalleryControllerBase.SortingTypeEnum.RecentDateDescending,
-                ProjectGalleryControllerBase.SortingTypeEnum.NameAlphabeticallyAscending
+                ProjectGalleryControllerBase.SortingTypeEnum.Recent,
+                ProjectGalleryControllerBase.SortingTypeEnum.ByName
             };
             
             dropdown.Initialize(sortingTypes, data => new DropdownList7ItemPresenterWithPreferredWidth<ProjectGalleryControllerBase.SortingTypeEnum>(
                 data, 
                 value => value switch
                 {
-                    ProjectGalleryControllerBase.SortingTypeEnum.RecentDateDescending => StringExtensions.LocalizeString("Full.ProjectGallery.Window.Toolbar.SortByDropdown.Value.Recent"),
-                    ProjectGalleryControllerBase.SortingTypeEnum.NameAlphabeticallyAscending => StringExtensions.LocalizeString("Full.ProjectGallery.Window.Toolbar.SortByDropdown.Value.ByName"),
+                    ProjectGalleryControllerBase.SortingTypeEnum.Recent => StringExtensions.LocalizeString("Full.ProjectGallery.Window.Toolbar.SortByDropdown.Value.Recent"),
+                    ProjectGalleryControllerBase.SortingTypeEnum.ByName => StringExtensions.LocalizeString("Full.ProjectGallery.Window.Toolbar.SortByDropdown.Value.ByName"),
                     _ => null
                 }, 
                 dropdownItemPrefab,

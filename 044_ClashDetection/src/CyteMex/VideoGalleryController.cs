@@ -145,7 +145,7 @@ namespace CyteMex
             ProjectManager.Instance.Prj4_RemovedDocuments += HandleRemoveDocuments;
             ProjectManager.Instance.Prj4_ClosedDocuments += HandleCloseDocuments;
             Localization.LocalizationImpl.Instance.OnLanguageWasChanged += RefreshListItemsAndActivityIndicator;
-            Web.OnConnectionChanged += HandleInternetConnectionChanged;
+            amazon.lib.Web.OnConnectionChanged += HandleInternetConnectionChanged;
             Events.Subscribe<ResolutionChange>(HandleResolutionWasChanged);
             SubscribeToView();
         }
@@ -156,7 +156,7 @@ namespace CyteMex
             ProjectManager.Instance.Prj4_RemovedDocuments -= HandleRemoveDocuments;
             ProjectManager.Instance.Prj4_ClosedDocuments -= HandleCloseDocuments;
             Localization.LocalizationImpl.Instance.OnLanguageWasChanged -= RefreshListItemsAndActivityIndicator;
-            Web.OnConnectionChanged -= HandleInternetConnectionChanged;
+            amazon.lib.Web.OnConnectionChanged -= HandleInternetConnectionChanged;
             Events.Unsubscribe<ResolutionChange>(HandleResolutionWasChanged);
             UnsubscribeFromView();
         }
