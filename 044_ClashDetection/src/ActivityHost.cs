@@ -8,6 +8,8 @@ using UnityEngine;
 /// </summary>
 public class ActivityHost : MonoBehaviour
 {
+    public static ActivityHost Instance => aux.Singleton<ActivityHost>.Instance;
+
     public void AddRoutingSlip(RoutingSlip newRoutingSlip)
     {
         Debug.Log($"Adding RoutingSlip to queue");

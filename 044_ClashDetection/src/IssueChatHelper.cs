@@ -167,7 +167,7 @@ public static class IssueChatHelper
             }
 
             //отправка
-            MarkersStash.Instance.ClearSavedData(markerComponent.data);
+            LSingleton<MarkersStash>.Instance.ClearSavedData(markerComponent.data);
             if (comments.Count > 0)
             {
                 MarkersHelperShared.Send(markerComponent.data, comments);

@@ -214,7 +214,7 @@ public class IssueTrackerScreen : MonoBehaviour, IToggleConsumer, IConsumer
         RectTransform main = (mainContainer.transform as RectTransform);
         // The bottom offset lifts the main container above the bottom toolbar, using its height at
         // Awake time.
-        main.offsetMin = new Vector2(main.offsetMin.x, MainBottomToolbarExpanderer.Instance.BottomToolbarHeight);
+        main.offsetMin = new UnityEngine.Vector2(main.offsetMin.x, MainBottomToolbarExpanderer.Instance.BottomToolbarHeight);
         // The gesture blocker starts disabled to match the screen starting hidden. Visible's
         // setter only toggles it on change.
         guiGestureBlocker5.IsEnabled = false;

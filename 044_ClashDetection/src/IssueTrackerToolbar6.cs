@@ -462,7 +462,7 @@ public class IssueTrackerToolbar6 : MonoBehaviour, IToggleConsumer, IConsumer
 		}
 		else
 		{
-			Scene3DHelper.LoadTheSceneIfNotLoaded(state => { if (state == SceneLoader.StateEnum.LOADED) { successCallback?.Invoke(); } }, true);
+			Scene3DHelper.LoadTheSceneIfNotLoaded(state => { if (state == SceneLoader.StateEnum.Loaded) { successCallback?.Invoke(); } }, true);
 		}
 	}
 }

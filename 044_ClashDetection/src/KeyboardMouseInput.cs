@@ -12,7 +12,7 @@ public class KeyboardMouseInput : InteractiveCamera.StandalongPlatfornInput {
     /// Ramps keyboard movement up by 0.4 per step and down by 0.25, so held keys speed up gradually
     /// and stop smoothly.
     /// </summary>
-    SmoothFloat keyboardButtonsPressValue = new SmoothFloat (ΔSpeedOfIncemental: 0.4f, ΔSpeedOfDecremental:0.25f);
+    SmoothFloat keyboardButtonsPressValue = new SmoothFloat (0.4f, 0.25f);
 
     #region Subscribe/Unsubscribe
     protected override void InputSubscribe() 
