@@ -1334,7 +1334,7 @@ public class AppearanceTemplatesController : IAdvancedGestureHandler
     private void EnableDropLine(float y)
     {
         viewer.DropLineRT.gameObject.SetActive(true);
-        viewer.DropLineRT.position = new Vector3(viewer.DropLineRT.position.x, y);
+        viewer.DropLineRT.position = new UnityEngine.Vector3(viewer.DropLineRT.position.x, y);
     }
 
     private void DisableDropLine()

@@ -245,7 +245,7 @@ public class ClashDetectionProcess : ClashAutomationProcessBase
 				// Within clashing, restoring weighs 0.3 and the squared clash progress 0.7;
 				// squaring holds the bar back early, so clashing 0.5 with restoring 1 gives 0.1 +
 				// 0.6 * (0.3 + 0.175) = 0.385.
-				Progress = loadingIssuesPrc + clashingPrc * (0.3f * currentTestProgress.restoring_Progress + 0.7f * Mathf.Pow(currentTestProgress.clashing.Value, 2));
+				Progress = loadingIssuesPrc + clashingPrc * (0.3f * currentTestProgress.restoring_Progress + 0.7f * Mathf.Pow((float)currentTestProgress.clashing.Value, 2));
 				detailBuilder.Append(loc.detecting);
 				detailBuilder.Append(" ");
 				AddLineClashesFound(detailBuilder);

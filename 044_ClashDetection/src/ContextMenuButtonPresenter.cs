@@ -26,30 +26,26 @@ public class ContextMenuButtonPresenter
         // Before Connect, the entry is shown greyed out with no callback.
         if (connection == null) {
             return new DropdownOptions(
-                text: nameGetter.Invoke(), 
-                backSprite: null, 
-                icon: null, 
-                callback: null, 
-                group: 0, 
-                interactable: false, 
+                name: nameGetter.Invoke(), 
+                spr: null, 
+                action: null, 
+                groupID: 0, 
+                isInteractable: false, 
                 tooltip: "", 
-                iconTooltip: "", 
                 style: DropdownOptions.StyleEnum.Normal);
         }
 
         return new DropdownOptions(
-            text: nameGetter.Invoke(), 
-            backSprite: null, 
-            icon: null, 
-            callback: () => {
+            name: nameGetter.Invoke(), 
+            spr: null, 
+            action: () => {
                 // The callback reads the connection field when clicked, so it uses whatever
                 // connection is current at that moment.
                 connection?.Click();
             }, 
-            group: 0, 
-            interactable: connection.interactable.Value, 
+            groupID: 0, 
+            isInteractable: connection.interactable.Value, 
             tooltip: "", 
-            iconTooltip: "", 
             style: DropdownOptions.StyleEnum.Normal);
     }
 

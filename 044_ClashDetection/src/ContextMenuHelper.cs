@@ -145,7 +145,7 @@ public static class ContextMenuHelper {
 			opActons.Add(new ContextMenu_3D.DropdownActon(UserText.FitSectionBox, PutSectionBoxAroundSelectedObjects, groupID));
 		if(input2.Input2.IsSwitchbackPlatform) {
 			string switchbackSelectedHotKey = input2.Input2.GetSwitchbackHotKeyString();
-			ContextMenu_3D.DropdownActon switchbackMenuAction = new ContextMenu_3D.DropdownActon(SwitchbackHelper.GetSwitchbackCaption(), () => SwitchbackHelper.SwitchbackCurrentViewOrMessage(vim.StatActionType.KEY_SWITCHBACK_PRESSED), groupID, switchbackSelectedHotKey);
+			ContextMenu_3D.DropdownActon switchbackMenuAction = new ContextMenu_3D.DropdownActon(SwitchbackHelper.GetSwitchbackCaption(), () => SwitchbackHelper.SwitchbackCurrentViewOrMessage(vim.StatActionType.KEY_SWITCHBACK_PRESSED, true), groupID, switchbackSelectedHotKey);
 			opActons.Add(switchbackMenuAction);
 		}
 		if(LSingleton<ClashOperation>.Instance.Exists)
