@@ -511,7 +511,7 @@ public class GUIMarkers : MonoBehaviour, IToggleConsumer, IConsumer
                     // loaded, the user is asked before loading, and import runs only once loading
                     // reaches Loaded.
                     if (LoadedProject.HasScene() &&
-                        SceneLoader.State == SceneLoader.StateEnum.Unloaded) // no scene - but need one for BCF import
+                        SceneLoader.State == SceneLoader.StateEnum.NotLoaded) // no scene - but need one for BCF import
                     {
                         Action<bool> onUserChoice = yes =>
                         {
@@ -556,13 +556,13 @@ public class GUIMarkers : MonoBehaviour, IToggleConsumer, IConsumer
 
     private static void LaunchRegularImport(string path)
     {
-        var issuesImporter = new IssuesImporterRegular();
+        var issuesImporter = new JSONMessages.IssuesImporters.IssuesImporterRegular();
         issuesImporter.Import(path);
     }
 
     private static void LaunchBCFImport(string path)
     {
-        var issuesImporter = new IssuesImporterBCF();
+        var issuesImporter = new JSONMessages.IssuesImporters.IssuesImporterBCF();
         issuesImporter.Import(path);
     }
 
