@@ -487,7 +487,7 @@ public class AppearanceTemplatesController : IAdvancedGestureHandler
         {
             if (presenter.IsShared != value)
             {
-                presenter.Data.share = value ? AppearSet.ShareEnum.SHARED : AppearSet.ShareEnum.NOT_SHARED;
+                presenter.Data.share = value ? AppearSet.ShareEnum.Everyone : AppearSet.ShareEnum.Personal;
                 data.Add(presenter.Data);
             }
         }
@@ -876,7 +876,7 @@ public class AppearanceTemplatesController : IAdvancedGestureHandler
     private void MakeNotSharedAndAssignNewGUID(AppearSet set)
     {
         this.api.AssignNewGuid(set);
-        set.share = AppearSet.ShareEnum.NOT_SHARED;
+        set.share = AppearSet.ShareEnum.Personal;
     }
 
     /// <summary>
@@ -1334,7 +1334,7 @@ public class AppearanceTemplatesController : IAdvancedGestureHandler
     private void EnableDropLine(float y)
     {
         viewer.DropLineRT.gameObject.SetActive(true);
-        viewer.DropLineRT.position = new Vector3(viewer.DropLineRT.position.x, y);
+        viewer.DropLineRT.position = new UnityEngine.Vector3(viewer.DropLineRT.position.x, y);
     }
 
     private void DisableDropLine()

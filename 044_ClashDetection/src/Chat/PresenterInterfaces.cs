@@ -16,6 +16,12 @@ namespace Chat
     public interface IChatMessagePresenter : IFiltarableMessage, IHasEmbeddedViewer, IChatMessageBasePresenter
     {
         ChatMessageBodyPresenter Body { get; set; }
+        bool IsFiltered { get; set; }
+        bool FirstAttachment { get; set; }
+        bool IsPosted { get; }
+        bool IsDelivering { get; }
+        bool IsOffline { get; }
+        bool IsPinned { get; set; }
         event Action OnClicked;
         event Action OnHeightChanged;
         void Create(ChatMessageBodyView view);

@@ -146,7 +146,7 @@ namespace CyteMex
             ProjectManager.Instance.Prj4_RemovedDocuments += HandleRemoveDocuments;
             ProjectManager.Instance.Prj4_ClosedDocuments += HandleCloseDocuments;
             Localization.LocalizationImpl.Instance.OnLanguageWasChanged += RefreshListItemsAndActivityIndicator;
-            Web.OnConnectionChanged += HandleInternetConnectionChanged;
+            amazon.lib.Web.OnConnectionChanged += HandleInternetConnectionChanged;
             Events.Subscribe<ResolutionChange>(HandleResolutionWasChanged);
             SubscribeToView();
         }
@@ -157,7 +157,7 @@ namespace CyteMex
             ProjectManager.Instance.Prj4_RemovedDocuments -= HandleRemoveDocuments;
             ProjectManager.Instance.Prj4_ClosedDocuments -= HandleCloseDocuments;
             Localization.LocalizationImpl.Instance.OnLanguageWasChanged -= RefreshListItemsAndActivityIndicator;
-            Web.OnConnectionChanged -= HandleInternetConnectionChanged;
+            amazon.lib.Web.OnConnectionChanged -= HandleInternetConnectionChanged;
             Events.Unsubscribe<ResolutionChange>(HandleResolutionWasChanged);
             UnsubscribeFromView();
         }
