@@ -325,7 +325,7 @@ public class ManageCustomProperties : IGestureHandler, IToggleConsumer
         nameTypeBuffer.Clear();
         // With no loaded project this yields an error result, so nothing is spawned and an error
         // is logged.
-        ResultInfo result = LoadedProject.Instance?.UserProps.GetCategories(ref nameTypeBuffer) ?? new ResultInfo(Result.ERROR_INVALID_ARGUMENT);
+        ResultInfo result = LoadedProject.Instance?.UserProps.GetCategories(out nameTypeBuffer) ?? new ResultInfo(Result.ERROR_INVALID_ARGUMENT);
 
         if (result.IsOk)
         {
@@ -349,7 +349,7 @@ public class ManageCustomProperties : IGestureHandler, IToggleConsumer
     private void SpawnCategory(PropertyCondition.NameType categoryNameType)
     {
         userAttribsBuffer.Clear();
-        LoadedProject.Instance.UserProps.GetAttribs(categoryNameType, ref userAttribsBuffer);
+        LoadedProject.Instance.UserProps.GetAttribs(categoryNameType, out userAttribsBuffer);
 
         var categoryData = new MCPData(categoryNameType);
 

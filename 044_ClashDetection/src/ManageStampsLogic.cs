@@ -1316,7 +1316,7 @@ public class ManageStampsLogic : IDragableController, IToggleConsumer, IConsumer
             return;
         }
 
-        if (!UnityHelpersShared.ScreenPointToLocalPointInRectangle(r: ui.scrollViewport, screenPoint: Input.mousePosition, camera: UnityHelpersShared.UICamera, out Vector2 pos))
+        if (!UnityHelpersShared.ScreenPointToLocalPointInRectangle(ui.scrollViewport, Input.mousePosition, UnityHelpersShared.UICamera, out Vector2 pos))
         {
             return;
         }

@@ -58,7 +58,7 @@ public sealed class MapGridRenderer : GridRenderer
 
         for (var gridIndex = 0; gridIndex < GridModel.Count; gridIndex++)
         {
-            PrepareLabelData(gridIndex, ref pos1Index, ref pos2Index, ref worldPos1, ref worldPos2);
+            PrepareLabelData(gridIndex, out pos1Index, out pos2Index, out worldPos1, out worldPos2);
 
             var screenPos1 = MainCamera.WorldToScreenPoint(worldPos1);
             var screenPos2 = MainCamera.WorldToScreenPoint(worldPos2);

@@ -298,8 +298,8 @@ public class Panels3D : IConsumer, RoomsInScene5.IConnection
 		// toolbar on standalone builds and compact elsewhere.
 		return settingsP.toolbar3dLastState.Value switch
 		{
-			LAST_3D_TOOLBAR_STATE.ToolbarFull      => true,
-			LAST_3D_TOOLBAR_STATE.ToolbarMinimized     => false,
+			LAST_3D_TOOLBAR_STATE.FULL      => true,
+			LAST_3D_TOOLBAR_STATE.SHORT     => false,
 			_ => RuntimeProperties.IsStandalone.Value
 		};
 	}

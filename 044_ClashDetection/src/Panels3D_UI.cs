@@ -180,8 +180,8 @@ public class Panels3D_UI : MonoBehaviour
             }
             toolbarFullView.Value = value;
             // The mode is persisted so the toolbar state survives a restart.
-            settingsP.toolbar3dLastState.Value = value ? settings.LAST_3D_TOOLBAR_STATE.ToolbarFull : settings.LAST_3D_TOOLBAR_STATE.ToolbarMinimized;
-            if (settingsP.toolbar3dLastState.Value == settings.LAST_3D_TOOLBAR_STATE.ToolbarFull)
+            settingsP.toolbar3dLastState.Value = value ? settings.LAST_3D_TOOLBAR_STATE.FULL : settings.LAST_3D_TOOLBAR_STATE.SHORT;
+            if (settingsP.toolbar3dLastState.Value == settings.LAST_3D_TOOLBAR_STATE.FULL)
             {
                 Statistics.AddStat(vim.StatActionType.SetToolbarModeFull, "App", Application.platform.ToString());
             }

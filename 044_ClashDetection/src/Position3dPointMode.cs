@@ -149,12 +149,12 @@ public class Position3dPointMode : MonoBehaviour, IClicks3DConnection
         var hitInfo = default(RaycastHit);
         Vector3 vert0 = default, vert1 = default, vert2 = default;
         if (Clicks3DHelperShared.RaycastOnTriangle(UnityHelpersShared.Camera3d.ScreenPointToRay(screenPos),
-            Clicks3DHelperShared.maskOnlyScene, SettingsServiceBase.ignoreTransparentOnClick, ref hitInfo,
-            ref vert0, ref vert1, ref vert2))
+            Clicks3DHelperShared.maskOnlyScene, SettingsServiceBase.ignoreTransparentOnClick, out hitInfo,
+            out vert0, out vert1, out vert2))
         {
             var newPos = default(Vector3);
             var isSnapped = false;
-            SnappingTo3DHelper.SnapToTriangle(hitInfo.point, hitInfo.distance, vert0, vert1, vert2, ref newPos, ref isSnapped);
+            SnappingTo3DHelper.SnapToTriangle(hitInfo.point, hitInfo.distance, vert0, vert1, vert2, out newPos, out isSnapped);
             currentPoint.transform.position = newPos;
             ColorPoint(isSnapped);
             RefreshText();
@@ -223,7 +223,7 @@ public class Position3dPointMode : MonoBehaviour, IClicks3DConnection
             Vector3 distV;
             var hit = default(Vector3);
 
-            if (UnityHelpersShared.Raycast(cameraRay, ref hit, UnityHelpersShared.Camera3d.farClipPlane,
+            if (UnityHelpersShared.Raycast(cameraRay, out hit, UnityHelpersShared.Camera3d.farClipPlane,
                 Clicks3DHelperShared.maskOnlyScene, SettingsServiceBase.ignoreTransparentOnClick, false))
             {
                 distV = (hit - camTransform.position);

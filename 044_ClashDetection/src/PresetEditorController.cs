@@ -579,7 +579,7 @@ public class PresetEditorController : MonoBehaviour, IGestureHandler, IInteracta
             ScrollToPreset(preset.GUID, true);
         });
 
-        PropertiesHelper.CreateNewPreset(PropertiesPresetController.eNewSetBasedOnCaption.BasedOnDefault, presetController.DefaultPreset,  onCreate);
+        PropertiesHelper.CreateNewPreset(PropertiesPresetController.eNewSetBasedOnCaption.DEFAULT, presetController.DefaultPreset,  onCreate);
     }
 
     private void ScrollToPreset(Guid guid, bool selectIt)
@@ -630,7 +630,7 @@ public class PresetEditorController : MonoBehaviour, IGestureHandler, IInteracta
             var presets = new List<FavoriteAttrib>();
             Dictionary<Guid, int> ids = null;
 
-            vim.Marker.api.FavoriteAttribs.Import(path[0], ref presets, ref ids);
+            vim.Marker.api.FavoriteAttribs.Import(path[0], out presets, out ids);
 
             // Imported presets always arrive unshared, whatever their share value was in the file.
             MakeAllPresetsAsUnshare(presets);

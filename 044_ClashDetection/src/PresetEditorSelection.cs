@@ -61,7 +61,7 @@ public class PresetEditorSelection
 
     private void CallOnSelectionChanged() => OnSelectionChanged?.Invoke();
 
-    public void Select(PresetEditorPresetPresenter element, bool ctrl)
+    public void Select(PresetEditorPresetPresenter element, bool ctrl = false)
     {
         // The ctrl argument lets a caller force additive selection even when the key is up.
         bool shift = InputHelper.IsAnyShiftPressed;
@@ -128,7 +128,7 @@ public class PresetEditorSelection
         CallOnSelectionChanged();
     }
 
-    public void ClearSelection(bool callChangeSelection)
+    public void ClearSelection(bool callChangeSelection = true)
     {
         foreach (var item in list)
         {

@@ -14,13 +14,13 @@ public static class PropertiesHelper
 
         string header = string.Empty;
         switch (basedOn) {
-            case PropertiesPresetController.eNewSetBasedOnCaption.CREATE_NEW_SET:
+            case PropertiesPresetController.eNewSetBasedOnCaption.NONE:
                 header = UserText.PresetEditor_EnterNewSetName;
                 break;
-            case PropertiesPresetController.eNewSetBasedOnCaption.CUSTOMIZED_SET:
+            case PropertiesPresetController.eNewSetBasedOnCaption.DEFAULT:
                 header = UserText.PresetEditor_EnterNewSetNameBasedOnDefault;
                 break;
-            case PropertiesPresetController.eNewSetBasedOnCaption.SHARED_SET://не имеем прав на создание шареного - выбран шаред сет
+            case PropertiesPresetController.eNewSetBasedOnCaption.SHARED://не имеем прав на создание шареного - выбран шаред сет
                 header = UserText.Properties_UserAddToSharedPresetWithoutAccess;
                 break;
         }

@@ -5,7 +5,6 @@ using ui6;
 using UnityEngine;
 using UnityEngine.UI;
 using static ralveto.Project.Props5;
-using PropertyData = Properties.PropertyData;
 
 /// <summary>
 /// One property row: holds its data, find highlight, selection and favourite flag, and works out
@@ -80,7 +79,7 @@ public class PropertiesPropertyPresenter : Presenter<PropertiesElementProps>, ID
     Text NameLabel;
     HorizontalLayoutGroup iconsLayoutGroup; 
 
-    public PropertyData propData;
+    public Properties.PropertyData propData;
     public bool isFavorite { get; private set; }
 
     bool isCustomProperty;
@@ -129,7 +128,7 @@ public class PropertiesPropertyPresenter : Presenter<PropertiesElementProps>, ID
     /// Name and value are applied before the view exists, so URLs are worked out and later picked
     /// up by RefreshView.
     /// </summary>
-    public PropertiesPropertyPresenter(PropertyData propData, PropertiesElementProps prefab, PropertiesFactory factory, RectTransform propertiesViewContent, bool IsRemovable) : base(prefab)
+    public PropertiesPropertyPresenter(Properties.PropertyData propData, PropertiesElementProps prefab, PropertiesFactory factory, RectTransform propertiesViewContent, bool IsRemovable) : base(prefab)
     {
         this.attribValue = propData.attribValue;
         this.propData = propData;

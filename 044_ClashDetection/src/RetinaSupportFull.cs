@@ -36,7 +36,7 @@ public class RetinaSupportFull : MonoBehaviour
     {
         get
         {
-            switch (SettingsService.Instance.CurrentSettings.UIScale)
+            switch (SettingsService.Instance.CurrentSettings.UIScale.Value)
             {
                 case settings.UIScaleEnum.Standard:
                     return false;
@@ -124,7 +124,7 @@ public class RetinaSupportFull : MonoBehaviour
 
     float DetermineDPIScale()
     {
-        switch (SettingsService.Instance.CurrentSettings.UIScale)
+        switch (SettingsService.Instance.CurrentSettings.UIScale.Value)
         {
             case settings.UIScaleEnum.Standard:
                 return DefaultDPIScale;

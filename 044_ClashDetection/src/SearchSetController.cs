@@ -1213,19 +1213,19 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 				Singleton<SSet.InputPopupWithCheckbox>.Instance.OpenWithCheckbox(
 					UserText.SS_CreateFolder_NewFolder,
 					UserText.SS_CreateFolder_EnterFolderName,
-					checkboxText: UserText.SS_CreateFolder_CheckboxText,
-					checkboxOn: defaultIsShared,
-					onDone: onDone,
-					onCancel: onCancel);
+					UserText.SS_CreateFolder_CheckboxText,
+					defaultIsShared,
+					onDone,
+					onCancel);
 			}
 			else
 			{
 				Singleton<SSet.InputPopupWithCheckbox>.Instance.OpenWithInfo(
 					UserText.SS_CreateFolder_NewFolder,
 					UserText.SS_CreateFolder_EnterFolderName,
-					additionalText: UserText.SS_CreateFolder_HasNotRightsToCreateSharedFolder,
-					onDone: onDone,
-					onCancel: onCancel);
+					UserText.SS_CreateFolder_HasNotRightsToCreateSharedFolder,
+					onDone,
+					onCancel);
 			}
 		}
 		else
@@ -1239,9 +1239,9 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 			Singleton<SSet.InputPopupWithCheckbox>.Instance.OpenWithInfo(
 				UserText.SS_CreateFolder_NewFolder,
 				UserText.SS_CreateFolder_EnterFolderName,
-				additionalText: additionalText,
-				onDone: onDone,
-				onCancel: onCancel);
+				additionalText,
+				onDone,
+				onCancel);
 		}
 	}
 
@@ -1416,7 +1416,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 		foreach (var importMarkerFilePath in evvirelFiles)
 		{
 			importedSetsBuffer.Clear();
-			vim.Marker.api.SearchSets.Import(importMarkerFilePath, ref importedSetsBuffer);
+			vim.Marker.api.SearchSets.Import(importMarkerFilePath, out importedSetsBuffer);
 
 			// Reparents each imported .vimsst file's roots under the target folder and orders the
 			// sets before they are merged.

@@ -381,7 +381,7 @@ public class SearchSetPicker : MonoBehaviour, input2.IInteractableConsumer
         }
         else
         {
-            selectionData.ToggleIsPresenterSelected(presenter);
+            selectionData.ToggleIsPresenterSelected(presenter, true);
             selectionData.SetPivot(presenter);
         }
     }

@@ -339,7 +339,7 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
 		List<EntityID> postSelections = new List<EntityID>();
 		if (treeModel != null) {
 			treeModel.GetAllPostSelected(postSelections);
-			postSelections.SwitchbackCurrentViewOrMessage(StatActionType.SelectionInspectorSwitchbackClicked, true);
+			SwitchbackHelper.SwitchbackCurrentViewOrMessage(postSelections, StatActionType.SelectionInspectorSwitchbackClicked, true);
 		}
 	}
 	private void RefreshContextMenu() {
@@ -949,10 +949,10 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
 		if (isConsume) {
 			var dragResult = viewer.ColumnBuilder.ConsumeDragStart(mouse, Vector2.zero);
 			// Pressing a header body starts a column move. Pressing a border starts a resize.
-			if (dragResult.TargetElement == SelInspector.HoverTarget.BODY) {
+			if (dragResult.TargetElement == ui.screens.SceneAndScheduler.HoverTarget.DRAGAREA) {
 				viewer.DraggedGhost.SetWidth(dragResult.Width);
 				dragAndDropHelper.OnPress(mouse, false);
-			} else if (dragResult.TargetElement == SelInspector.HoverTarget.BORDER) {
+			} else if (dragResult.TargetElement == ui.screens.SceneAndScheduler.HoverTarget.BORDER) {
 				dragAndDropHelper.OnPress(mouse, true);
 			}
 		}
@@ -972,9 +972,9 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
 		if (isConsume) {
 			var hoverTarget = viewer.ColumnBuilder.ConsumeHover(mouse);
 			CursorManager.CURSOR cursor = CursorManager.CURSOR.DEFAULT;
-			if (hoverTarget == SelInspector.HoverTarget.BORDER) {
+			if (hoverTarget == ui.screens.SceneAndScheduler.HoverTarget.BORDER) {
 				cursor = CursorManager.CURSOR.RESIZE_COLUMN;
-			} else if (hoverTarget == SelInspector.HoverTarget.BODY) {
+			} else if (hoverTarget == ui.screens.SceneAndScheduler.HoverTarget.DRAGAREA) {
 				cursor = CursorManager.CURSOR.MOVE;
 			}
 			CursorManager.SetCursor(cursor);
@@ -990,7 +990,7 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
 		bool isConsume = IsConsume(mouse);
 		if (isConsume) {
 			var result = viewer.ColumnBuilder.ConsumeDragStart(mouse, Vector2.zero);
-			if (result.TargetElement == SelInspector.HoverTarget.BODY) {
+			if (result.TargetElement == ui.screens.SceneAndScheduler.HoverTarget.DRAGAREA) {
 				viewer.DraggedGhost.UpdatePositionByMousePosition();
 				viewer.DraggedGhost.gameObject.SetActive(true);
 				viewer.DraggedGhost.SetHeight(viewer.ScrollsAreaRT.rect.height);
@@ -1004,12 +1004,12 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
 		// The drop line appears only while the pointer is inside both the panel and its scroll
 		// area.
 		bool isConsume = IsConsume(mouseFrom) && IsConsumedByScrollsArea(mouseFrom);
-		SelInspector.DragResult result = new SelInspector.DragResult(SelInspector.HoverTarget.NONE, 0f);
+		SelInspector.DragResult result = new SelInspector.DragResult(ui.screens.SceneAndScheduler.HoverTarget.NONE, 0f);
 		if (isConsume) {
 			result = viewer.ColumnBuilder.ConsumeDrag(mouseFrom, delta);
 		}
 
-		if (result.TargetElement == SelInspector.HoverTarget.BODY) {
+		if (result.TargetElement == ui.screens.SceneAndScheduler.HoverTarget.DRAGAREA) {
 			viewer.DropColumnLine.gameObject.SetActive(true);
 			viewer.DropColumnLine.position = new Vector2(result.ColumnXPos, viewer.DropColumnLine.position.y);
 		} else {

@@ -208,7 +208,7 @@ public static class UIHelper
         return res;
     }
 
-    public static TriggerData Generate(Area btn, params HotKeyConfig[] keyAndModifiersParams)
+    public static TriggerData Generate(this Area btn, params HotKeyConfig[] keyAndModifiersParams)
     {
         // The visibility check runs when the hotkey fires, not when it is generated, so it
         // reflects the button's later state.
@@ -217,14 +217,14 @@ public static class UIHelper
             keyAndModifiersParams);
     }
 
-    public static TriggerData Generate(Area5 btn, params HotKeyConfig[] keyAndModifiersParams)
+    public static TriggerData Generate(this Area5 btn, params HotKeyConfig[] keyAndModifiersParams)
     {
         Func<bool> isVisibleFunc = () => btn.IsVisible() && btn.IsInteractable();
         return new TriggerData(UIHelperShared.ProcessBtnName(btn.name), () => btn.FireOnClick(), isVisibleFunc,
             keyAndModifiersParams);
     }
 
-    public static TriggerData Generate(UnityEngine.UI.Button btn, params HotKeyConfig[] keyAndModifiersParams)
+    public static TriggerData Generate(this UnityEngine.UI.Button btn, params HotKeyConfig[] keyAndModifiersParams)
     {
         Func<bool> isVisibleFunc = () => btn.IsVisible() && btn.IsInteractable();
         var triggerData = new TriggerData(UIHelperShared.ProcessBtnName(btn.name), () => btn.onClick.Invoke(), isVisibleFunc,

@@ -2,6 +2,7 @@ using System.Collections;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.XR;
+using UnityEngine.XR.Management;
 using UnityEngine.InputSystem.XR;
 using Time = UnityEngine.Time;
 using System.Text.Json.Nodes;

@@ -2110,7 +2110,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
         var isDropTargetFolder = node is ViewpointCatalogNode;
 
         Vector2 offset = default;
-        UnityHelpersShared.ScreenPointToLocalPointInRectangle(view.rect, eventData.position, UnityHelpersShared.UICamera, ref offset);
+        UnityHelpersShared.ScreenPointToLocalPointInRectangle(view.rect, eventData.position, UnityHelpersShared.UICamera, out offset);
         // The local point is flipped so that y grows downward from the row's top edge, which is
         // what the fractions above expect.
         offset *= -1;
@@ -2208,7 +2208,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
             return;
 
         Vector2 pointInRect = default;
-        if (!UnityHelpersShared.ScreenPointToLocalPointInRectangle(Viewport, Input.mousePosition, UnityHelpersShared.UICamera, ref pointInRect))
+        if (!UnityHelpersShared.ScreenPointToLocalPointInRectangle(Viewport, Input.mousePosition, UnityHelpersShared.UICamera, out pointInRect))
             return;
 
         Rect areaRect = Viewport.rect;
@@ -2267,7 +2267,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
         var offset = Vector2.zero;
         if (view != null)
         {
-            UnityHelpersShared.ScreenPointToLocalPointInRectangle(view.rect, eventData.position, UnityHelpersShared.UICamera, ref offset);
+            UnityHelpersShared.ScreenPointToLocalPointInRectangle(view.rect, eventData.position, UnityHelpersShared.UICamera, out offset);
             offset *= -1;
         }
 
@@ -2583,7 +2583,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
             dragTransform.position = nodeTransform.position;
             dragTransform.sizeDelta = nodeTransform.sizeDelta;
 
-            UnityHelpersShared.ScreenPointToLocalPointInRectangle(dragTransform, eventData.position, UnityHelpersShared.UICamera, ref initialPosition);
+            UnityHelpersShared.ScreenPointToLocalPointInRectangle(dragTransform, eventData.position, UnityHelpersShared.UICamera, out initialPosition);
             // Dictionary.Add throws if the node is already present. This relies on
             // ReleaseAllDragables having cleared the map since the last drag.
             node2InitialViewPositionCache.Add(node, initialPosition);
@@ -2599,7 +2599,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
             DragableView view = pair.Value;
             if (node2InitialViewPositionCache.TryGetValue(node, out Vector2 initialPosition))
             {
-                UnityHelpersShared.ScreenPointToLocalPointInRectangle(view.transform as RectTransform, eventData.position, UnityHelpersShared.UICamera, ref relativePosition);
+                UnityHelpersShared.ScreenPointToLocalPointInRectangle(view.transform as RectTransform, eventData.position, UnityHelpersShared.UICamera, out relativePosition);
                 (view.transform as RectTransform).anchoredPosition += (relativePosition - initialPosition);
             }
         }

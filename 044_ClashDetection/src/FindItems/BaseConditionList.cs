@@ -1055,8 +1055,8 @@ namespace FindItems
             SearchSetPicker.Instance.Open(
                 true,
                 false,
-                onResultsSelected: result => HandleReplacePresenterWithPickedSet(result.Set, presenter),
-                onCancel: null);
+                result => HandleReplacePresenterWithPickedSet(result.Set, presenter),
+                null);
         }
 
         private void ReplaceWithSearchsetConditions(ISingleConditionPresenter presenter)
@@ -1275,8 +1275,8 @@ namespace FindItems
             SearchSetPicker.Instance.Open(
                 true,
                 true,
-                onResultsSelected: TryAddSearchSetConditions,
-                onCancel: null);
+                TryAddSearchSetConditions,
+                null);
 
             Statistics.AddStat(StatActionType.TOOLBAR_SMART_SELECTION_SEARCHSET_ADD);
         }
@@ -1286,8 +1286,8 @@ namespace FindItems
             SearchSetPicker.Instance.Open(
                 true,
                 false,
-                onResultsSelected: TryAddUnpackedSearchSetCondition,
-                onCancel: null);
+                TryAddUnpackedSearchSetCondition,
+                null);
             
             Statistics.AddStat(StatActionType.TOOLBAR_SMART_SELECTION_SEARCHSET_CONDITIONS_ADD);
         }

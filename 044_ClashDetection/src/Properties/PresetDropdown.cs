@@ -167,7 +167,7 @@ namespace Properties
         
         private void StartCreatingNewPreset()
         {
-            PropertiesHelper.CreateNewPreset(PropertiesPresetController.eNewSetBasedOnCaption.INPUT_FIELD_BASED_ON_DEFAULT, presetController.DefaultPreset);
+            PropertiesHelper.CreateNewPreset(PropertiesPresetController.eNewSetBasedOnCaption.DEFAULT, presetController.DefaultPreset);
         }
 
         private void OpenPresetDropdown()

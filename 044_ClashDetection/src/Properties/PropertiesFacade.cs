@@ -873,7 +873,7 @@ namespace Properties
             {
                 foreach (var prop in selection.GetSelectedProperties())
                 {
-                    presetController.RemoveAttribFromCurrentPreset(prop.attribValue.Attrib);
+                    presetController.RemoveAttribFromCurrentPreset(prop.attribValue.Attrib, false);
                 }
                 presetController.TryUpdatePresets(new List<PropertiesPresetData> { presetController.CurrentPreset });
             }
@@ -894,10 +894,10 @@ namespace Properties
                     AddSelectedFavoritesToCurrentSet();
                     break;
                 case eAddToFavorite.DONT_HAS_RIGHTS_TO_CHANGE_SHARED__CREATE_NEW:
-                    CreateNewFavSet(PropertiesPresetController.eNewSetBasedOnCaption.CopiedSet);
+                    CreateNewFavSet(PropertiesPresetController.eNewSetBasedOnCaption.SHARED);
                     break;
                 case eAddToFavorite.CURRENT_IS_DEFAULT__CREATE_NEW:
-                    CreateNewFavSet(PropertiesPresetController.eNewSetBasedOnCaption.NewFilteredSet);
+                    CreateNewFavSet(PropertiesPresetController.eNewSetBasedOnCaption.DEFAULT);
                     break;
                 case eAddToFavorite.DISABLED:
 
@@ -935,7 +935,7 @@ namespace Properties
         private void CreateNewFavSet(PropertiesPresetController.eNewSetBasedOnCaption basedOn)
         {
             var attribs = selection.GetSelectedAttribs();
-            PropertiesHelper.CreateNewPreset(basedOn, presetController.CurrentPreset, attribs);
+            PropertiesHelper.CreateNewPreset(basedOn, presetController.CurrentPreset, addAttribs: attribs);
             selection.ClearSelected(true);
         }
 
@@ -1518,7 +1518,7 @@ namespace Properties
             Strategy.Consume(inputData, triggers);
 
             if (valuePickerDropdownController
-                .IsActive) //checking for IsActive instead of IsLinked is sufficient, because it is linked only when active
+                .IsOpen) //checking for IsActive instead of IsLinked is sufficient, because it is linked only when active
             {
                 valuePickerDropdownController.Consume(inputData);
             }

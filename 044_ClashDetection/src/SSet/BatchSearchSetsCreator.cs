@@ -319,7 +319,7 @@ namespace SSet
                 if (set == null)
                 {
                     // Shows why the set could not be built; the caller then aborts the batch.
-                    message.ShowOperationCannotBeExecutedMessage();
+                    HelperV5.ShowOperationCannotBeExecutedMessage(message);
                 }
 
                 return set;

@@ -395,7 +395,7 @@ namespace SearchSetPickerComponent
 
         void Presenter_OnToggleClickHandler(SearchSetPresenter presenter)
         {
-            selectionData.ToggleIsPresenterSelected(presenter);
+            selectionData.ToggleIsPresenterSelected(presenter, true);
         }
 
         void OnSelectionChangedHandler(MultistateCheckbox.eCheckboxState state)

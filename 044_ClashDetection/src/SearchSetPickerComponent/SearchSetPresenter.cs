@@ -168,7 +168,7 @@ namespace SearchSetPickerComponent
 				// rows of their own.
 				if(IsFolder && IsExpanded)
 				{
-					iconView.SetIsBroken(false);
+					iconView.SetIsBroken(false, null);
 				}
 				else
 				{

@@ -114,7 +114,7 @@ namespace SelInspector
 					break;
 				}
 				if (UnityHelpersShared.RectangleContainsScreenPoint(columns[i].RectTransform, mouseToUIScreen)) {
-					result = HoverTarget.BODY;
+					result = HoverTarget.DRAGAREA;
 					break;
 				}
 			}
@@ -138,7 +138,7 @@ namespace SelInspector
 					break;
 				}
 				if (UnityHelpersShared.RectangleContainsScreenPoint(columnPresenter.RectTransform, vector)) {
-					result.TargetElement = HoverTarget.BODY;
+					result.TargetElement = HoverTarget.DRAGAREA;
 					DraggedColumnIndex = i;
 					result.Width = columnPresenter.Width;
 					rightBorderDragged = false;
@@ -188,7 +188,7 @@ namespace SelInspector
 				}
 				indexUnderMouse = Mathf.Clamp(indexUnderMouse, 0, columns.Count - 1);
 				result.ColumnXPos = x;
-				result.TargetElement = HoverTarget.BODY;
+				result.TargetElement = HoverTarget.DRAGAREA;
 			}
 			return result;
 		}

@@ -80,7 +80,7 @@ namespace SelInspector
 			}
 		}
 
-		public void Select(SelectionInspectorRowPresenter row, bool ctrl) {
+		public void Select(SelectionInspectorRowPresenter row, bool ctrl = false) {
 			bool shift = InputHelper.IsAnyShiftPressed;
 			ctrl |= InputHelper.IsAnyControlPressed;
 

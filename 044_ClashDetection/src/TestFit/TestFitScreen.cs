@@ -665,9 +665,9 @@ namespace TestFit
 
         #region Toolbar Actions
 
-        private static void CreateNewIssue() => SceneScreenLogic.Instance.CreateNewIssue(false, null, null, () => Instance.Open(), default(TextureInfo?));
+        private static void CreateNewIssue() => LSingleton<SceneScreenLogic>.Instance.CreateNewIssue(false, null, null, () => Instance.Open(), default(TextureInfo?));
 
-        private static void CreateNewStamp() => StampsMode3DPresenter.Instance.Enter(new SelectStampsMode3DPresenter.SpecificOpenData
+        private static void CreateNewStamp() => LSingleton<StampsMode3DPresenter>.Instance.Enter(new SelectStampsMode3DPresenter.SpecificOpenData
         {
             overrideHooks = new SelectStampsMode3DPresenter.OverrideHooks
             {
@@ -675,7 +675,7 @@ namespace TestFit
             }
         });
 
-        private static void OpenSectionCut() => SectionCutManager.Instance.Open(() => HandleClose());
+        private static void OpenSectionCut() => LSingleton<SectionCutManager>.Instance.Open(() => HandleClose());
 
         private static void HandleClose() => Features.RevertState(true);
 

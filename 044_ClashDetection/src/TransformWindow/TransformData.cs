@@ -42,7 +42,7 @@ namespace TransformWindow
             string appVersion = default;
             HostApp.Id cadID = default;
             string solidoceVersion = default;
-            SceneProps.Instance.GetSourceFileInfo(entity, ref appVersion, ref cadID, ref SourceFilePath, ref solidoceVersion);
+            SceneProps.Instance.GetSourceFileInfo(entity, out appVersion, out cadID, out SourceFilePath, out solidoceVersion);
             useRotationPoint = false;
             Vector3d rotationPoint;
             // Uses the inverse CAD model matrix when there is one; otherwise a plain conversion to

@@ -87,8 +87,8 @@ namespace licenses
                 for (int i = Licenses.Count - 1; i >= 0; i--)
                 {
                     UserInfo.License license = Licenses[i];
-                    // Only licences with a role of EDITOR or above and not frozen stay selectable.
-                    if (license.role < UserInfo.License.Role.EDITOR || license.frozen)
+                    // Only licences with a role of COLLABORATOR or above and not frozen stay selectable.
+                    if (license.role < UserInfo.UserRole.COLLABORATOR || license.frozen)
                     {
                         Licenses.RemoveAt(i);
                     }

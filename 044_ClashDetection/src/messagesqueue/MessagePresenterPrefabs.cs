@@ -20,10 +20,10 @@ namespace messagesqueue
         /// </summary>
         public void InitPools()
         {
-            ElementsPool.CreatePool(simpleMessagePrefab);
-            ElementsPool.CreatePool(markerErrorMessagePrefab);
-            ElementsPool.CreatePool(syncMessageViewPrefab);
-            ElementsPool.CreatePool(procoreAttachStateErrorAggregatePrefab);
+            ElementsPool.CreatePool(simpleMessagePrefab, 0);
+            ElementsPool.CreatePool(markerErrorMessagePrefab, 0);
+            ElementsPool.CreatePool(syncMessageViewPrefab, 0);
+            ElementsPool.CreatePool(procoreAttachStateErrorAggregatePrefab, 0);
         }
 
         IMessagePresenter IFacotry.CreateSyncMessage(SyncMessage msg)

@@ -588,7 +588,7 @@ namespace aux
 		/// </summary>
 		/// <param name="point"></param>
 		/// <returns></returns>
-		public static Vector2 AdoptUIToScreen (Vector2 point)
+		public static Vector2 AdoptUIToScreen (this Vector2 point)
 		{
 			var scale = ui3Scale;
 			return Mathf.Approximately (scale, 1.0f) ? 
@@ -615,7 +615,7 @@ namespace aux
 			return new RectOffsetStruct (topLeftX, rightX, bottomY, topLeftY);
 		}
 
-		public static bool RectangleContainsScreenPoint (RectTransform rectTransform, Vector2 screenPoint)
+		public static bool RectangleContainsScreenPoint (this RectTransform rectTransform, Vector2 screenPoint)
 		{
 			if (!VRManagerShared.Active)
 			{
@@ -630,7 +630,7 @@ namespace aux
 		/// <param name="rectTransform">rectangle</param>
 		/// <param name="uiPoint">ui pointer position</param>
 		/// <returns></returns>
-		public static bool RectangleContainsUIPoint (RectTransform rectTransform, Vector2 uiPoint)
+		public static bool RectangleContainsUIPoint (this RectTransform rectTransform, Vector2 uiPoint)
 		{
 			return RectangleContainsScreenPoint (rectTransform, AdoptUIToScreen (uiPoint));
 		}

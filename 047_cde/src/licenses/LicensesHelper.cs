@@ -181,7 +181,7 @@ namespace licenses
 				foreach (var license in licenses)
 				{
 					// One licence that is not frozen and has at least the View role is enough.
-					if (license.frozen == false && license.role >= UserInfo.License.Role.View)
+					if (license.frozen == false && license.role >= UserInfo.UserRole.GUEST)
 					{
 						return Result.OK;
 					}
