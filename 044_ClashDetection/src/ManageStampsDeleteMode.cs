@@ -45,9 +45,9 @@ public class ManageStampsDeleteMode : ManageStampsSelectMode<IManageStampDeleteU
         // no confirmation appears and OnDone is never called.
         foreach (MarkerPreset preset in presets)
         {
-            if (preset.node_role == MarkerPreset.NodeRole.Category)
+            if (preset.node_role == MarkerPreset.NodeRole.Folder)
                 categoriesToDelete++;
-            else if (preset.node_role == MarkerPreset.NodeRole.Template)
+            else if (preset.node_role == MarkerPreset.NodeRole.Node)
                 templatesToDelete++;
         }
 

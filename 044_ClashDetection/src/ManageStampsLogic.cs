@@ -825,7 +825,7 @@ public class ManageStampsLogic : IDragableController, IToggleConsumer, IConsumer
     void HandleDuplicate(MarkerPreset preset)
     {
         Statistics.AddStat(StatActionType.ManageStampsScreenDuplicate);
-        if (preset.node_role == MarkerPreset.NodeRole.NodeRole_Stamp)
+        if (preset.node_role == MarkerPreset.NodeRole.Node)
         {
             StampType basedOnStamp = stampsProvider.GetStampByGuid(preset.GUID);
             if (basedOnStamp != null)
@@ -834,7 +834,7 @@ public class ManageStampsLogic : IDragableController, IToggleConsumer, IConsumer
                 return;
             }
         }
-        else if (preset.node_role == MarkerPreset.NodeRole.NodeRole_Category)
+        else if (preset.node_role == MarkerPreset.NodeRole.Folder)
         {
             MarkerPreset basedOnVimData = stampsProvider.GetCategoryByGuid(preset.GUID)?.TryGetVimData();
             if (basedOnVimData != null)
@@ -863,7 +863,7 @@ public class ManageStampsLogic : IDragableController, IToggleConsumer, IConsumer
                 MarkerPreset category;
                 if (duplicateFromCategory == null)
                 {
-                    category = new MarkerPreset(MarkerPreset.NodeRole.NodeRole_Category, name);
+                    category = new MarkerPreset(MarkerPreset.NodeRole.Folder, name);
                 }
                 else
                 {
@@ -954,7 +954,7 @@ public class ManageStampsLogic : IDragableController, IToggleConsumer, IConsumer
         // added in the same call ahead of the stamp.
         if (selectedCategory == null && !string.IsNullOrEmpty(createData.newCategoryName))
         {
-            categoryPreset = new MarkerPreset(MarkerPreset.NodeRole.NodeRole_Category, createData.newCategoryName);
+            categoryPreset = new MarkerPreset(MarkerPreset.NodeRole.Folder, createData.newCategoryName);
             presets.Add(categoryPreset);
             Statistics.AddStat(StatActionType.ManageStampsCreateCategory);
         }
@@ -962,7 +962,7 @@ public class ManageStampsLogic : IDragableController, IToggleConsumer, IConsumer
         MarkerPreset preset;
         if (duplicateFromStamp == null)
         {
-            preset = new MarkerPreset(MarkerPreset.NodeRole.NodeRole_Stamp, createData.Description);
+            preset = new MarkerPreset(MarkerPreset.NodeRole.Node, createData.Description);
         }
         else
         {

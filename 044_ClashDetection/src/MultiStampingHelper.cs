@@ -111,7 +111,7 @@ public static class MultiStampingHelper {
 					return;
 				}
 				if (processWasDone && res.IsOk) {
-					Singleton<ToggleIssueModes>.Instance.ToggleOn(ToggleIssueModes.eToggleIssueMode.EDIT_MULTI_ISSUE);
+					Singleton<ToggleIssueModes>.Instance.ToggleOn(eToggleIssueMode.EDIT_MULTI_ISSUE);
 					LSingleton<SceneScreenLogic>.Instance.OpenWithIssueTracker();
 				} else {
 					SingletonShared<IPlatformSpecific>.Instance.RevertScreen();

@@ -240,7 +240,7 @@ public sealed class NavigationManager : MonoBehaviour
     /// </summary>
     private void SynchronizeSubNavigation(bool inNavigationMode)
     {
-        AdvancedCamera advCamera = AdvancedCamera.Instance;
+        AdvancedCamera advCamera = Singleton<AdvancedCamera>.Instance;
         if (SettingsService.Instance == null || advCamera == null)
             return;
 
@@ -348,7 +348,7 @@ public sealed class NavigationManager : MonoBehaviour
             if (Mouse2)
                 return AdvancedCamera.SceneNavigationSubModeEnum.Pan;
 
-            AdvancedCameraShared.InputSettings inputSettings = AdvancedCamera.Instance.inputSettings;
+            AdvancedCameraShared.InputSettings inputSettings = Singleton<AdvancedCamera>.Instance.inputSettings;
             if (Mouse1 || AnyMoveButton || Input.GetKey(KeyCode.V) || AnyLookButton(inputSettings) || isGamepadUsed)
                 return AdvancedCamera.SceneNavigationSubModeEnum.Game;
         }

@@ -139,11 +139,11 @@ public class PropertiesSelection
     /// </summary>
     public bool SelectProperty(PropertiesPropertyPresenter data, bool ctrl)
     {
-        bool shift = aux.InputHelper.IsAnyShiftPressed;
+        bool shift = InputHelper.IsAnyShiftPressed;
 
         if (!ctrl)
         {
-            ctrl = aux.InputHelper.IsAnyControlPressed;
+            ctrl = InputHelper.IsAnyControlPressed;
         }
 
         bool newSelectState = !data.IsSelected;

@@ -47,7 +47,7 @@ public static class RPCHelper
     {
         return new ViewerRpc.ViewerResponse()
         {
-            Result = ViewerRpc.ViewerResult.EViewerFailure,
+            Result = ViewerRpc.ViewerResult.Failed,
             Reason = ex.Message
         };
     }
@@ -56,7 +56,7 @@ public static class RPCHelper
     {
         return new ViewerRpc.IsInWhiteListResponse()
         {
-            State = ViewerRpc.IsInWhiteListState.Error,
+            State = ViewerRpc.IsInWhiteListState.UnableToFindOut,
             Reason = ex.Message
         };
     }
@@ -70,7 +70,7 @@ public static class RPCHelper
     }
 
     /// <summary>
-    /// Only kOk and kYetVersion map to their own results; every other value becomes EViewerFailure.
+    /// Only kOk and kYetVersion map to their own results; every other value becomes Failed.
     /// </summary>
     public static ViewerRpc.ViewerResponse ConvertToViewerResponse(this Result result, string reason = null)
     {
@@ -78,9 +78,9 @@ public static class RPCHelper
         {
             Result = result switch
             {
-                Result.kOk => ViewerRpc.ViewerResult.EViewerOk,
-                Result.kYetVersion => ViewerRpc.ViewerResult.EViewerYetVersion,
-                _ => ViewerRpc.ViewerResult.EViewerFailure
+                Result.kOk => ViewerRpc.ViewerResult.Nominal,
+                Result.kYetVersion => ViewerRpc.ViewerResult.AlreadyExists,
+                _ => ViewerRpc.ViewerResult.Failed
             },
             Reason = reason
         };
@@ -109,7 +109,7 @@ public static class RPCHelper
     {
         return new ViewerRpc.ViewerResponse()
         {
-            Result = ViewerRpc.ViewerResult.EViewerNotCorrectState,
+            Result = ViewerRpc.ViewerResult.Aborted,
             Reason = reason
         };
     }
@@ -119,29 +119,29 @@ public static class RPCHelper
     #region ApproveRunClashDetectionInSilentModeResponse.
 
     /// <summary>
-    /// Builds a response with NonWhitelistState and the reason text in NotWhiteStateReason.
+    /// Builds a response with NotWhiteState and the reason text in NotWhiteStateReason.
     /// </summary>
     public static ApproveRunClashDetectionInSilentModeResponse ConvertToNotWhiteListState(this string reason)
     {
         return new ApproveRunClashDetectionInSilentModeResponse()
         {
-            Status = ApproveRunClashDetectionInSilentMode.NonWhitelistState,
+            Status = ApproveRunClashDetectionInSilentMode.NotWhiteState,
             NotWhiteStateReason = reason
         };
     }
 
     /// <summary>
-    /// Custom maps to HasAlreadyBeenExecuted; any decision not listed falls back to
-    /// NonWhitelistState.
+    /// Custom maps to TimeoutApproved; any decision not listed falls back to
+    /// NotWhiteState.
     /// </summary>
     public static ApproveRunClashDetectionInSilentMode ConvertToApproveRunClashDetectionInSilentMode(this IMessageBoxWithCountDown.Decision decision)
     {
         return decision switch
         {
-            IMessageBoxWithCountDown.Decision.Continue => ApproveRunClashDetectionInSilentMode.AllowRun_UseSilentMode,
-            IMessageBoxWithCountDown.Decision.Revert => ApproveRunClashDetectionInSilentMode.NotAllowRun,
-            IMessageBoxWithCountDown.Decision.Custom => ApproveRunClashDetectionInSilentMode.HasAlreadyBeenExecuted,
-            _ => ApproveRunClashDetectionInSilentMode.NonWhitelistState
+            IMessageBoxWithCountDown.Decision.Continue => ApproveRunClashDetectionInSilentMode.UserApproved,
+            IMessageBoxWithCountDown.Decision.Revert => ApproveRunClashDetectionInSilentMode.NotApproved,
+            IMessageBoxWithCountDown.Decision.Custom => ApproveRunClashDetectionInSilentMode.TimeoutApproved,
+            _ => ApproveRunClashDetectionInSilentMode.NotWhiteState
         };
     }
     public static ApproveRunClashDetectionInSilentModeResponse ConvertToApproveRunClashDetectionInSilentModeResponse(this IMessageBoxWithCountDown.Decision decision)
@@ -164,8 +164,8 @@ public static class RPCHelper
         return operation switch
         {
             ClashDetectionOperation.ClashDetection => OperationCD.CLASH_DETECTION,
-            ClashDetectionOperation.ClashSync => OperationCD.SYNC,
-            ClashDetectionOperation.ClashDetectionAndClashSync => OperationCD.CD_AND_SYNC,
+            ClashDetectionOperation.Sync => OperationCD.SYNC,
+            ClashDetectionOperation.ClashDetectionAndSync => OperationCD.CD_AND_SYNC,
             _ => null
         };
     }

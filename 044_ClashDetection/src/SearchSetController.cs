@@ -522,7 +522,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 
 		if (!hasBroken)
 		{
-			AppearanceProfilerFilterData.Instance.BuildVisualOptionsList(contextMenuOptions, ApplyVisualOperationToSelectedSets, 1);
+			LSingleton<AppearanceProfilerFilterData>.Instance.BuildVisualOptionsList(contextMenuOptions, ApplyVisualOperationToSelectedSets, 1);
 		}
 		if (multiselection)
 		{

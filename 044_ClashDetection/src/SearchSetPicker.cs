@@ -245,7 +245,7 @@ public class SearchSetPicker : MonoBehaviour, input2.IInteractableConsumer
         // left as it is.
         if (data.Parent != null)
         {
-            data.Parent.SetIsExpanded(true);
+            data.Parent.SetIsExpanded(true, false);
             OpenPath(data.Parent);
             
             listBuilder.SetDirty();
@@ -423,7 +423,7 @@ public class SearchSetPicker : MonoBehaviour, input2.IInteractableConsumer
 
     private void Data_OnExpandClicked(SearchSetPickerData data)
     {
-        data.SetIsExpanded(!data.IsExpanded);
+        data.SetIsExpanded(!data.IsExpanded, true);
         if (data.IsExpanded)
         {
             openedSearchSets.Add(data.MarkerSearchSet.guid);

@@ -56,7 +56,7 @@ public class ShowAllUnisolateLogic
 	}
 	private void RefreshState()
 	{
-		((iGUIElement)toggleBtn).setEnabled(visibleRegularToolbar.Value);
+		((iGUI.iGUIElement)toggleBtn).setEnabled(visibleRegularToolbar.Value);
 		// Unisolate takes precedence; Show all is used in state 0 and is interactable only when an
 		// Isolate, Unhide, Transparent or Opacity operation exists, with a missing scene counting
 		// as none.

@@ -74,7 +74,7 @@ public class TestEditNotCurrentMarkup : TestBase
 
 	IEnumerator ShowAllIssuessAndWaitToApply()
 	{
-		IssueFilteringHost.Instance.ResetToALLIssues();
+		LSingleton<IssueFilteringHost>.Instance.ResetToALLIssues();
 		
 		yield return null;
 		yield return null;

@@ -54,7 +54,7 @@ public class Tooltip3D
     private async void LoadPropsOrHide(Vector2 positionUI, EntityID id)
     {
         var currPreset = PropertiesPresetController.Instance?.CurrentPreset;
-        var attribs = new List<AttribBase>();
+        var attribs = new List<ralveto.db.AttribBase>();
         // currPreset is used without a null check even though the preset lookup above is
         // null-conditional.
         foreach (var attrib in currPreset.attribs) {

@@ -199,7 +199,7 @@ public class TrackingModelImplementation : TrackingModel, IDisposable
                 { 
                     isLoaded = true;
                     SerializeSound(presentTrack);
-                    TrackingPresenter.Instance.ConnectSound();
+                    Singleton<TrackingPresenter>.Instance.ConnectSound();
                 });
             }
         }
@@ -259,7 +259,7 @@ public class TrackingModelImplementation : TrackingModel, IDisposable
             if (result.IsOk)
             {
                 SerializeSound(presentTrack);
-                TrackingPresenter.Instance.ConnectSound();
+                Singleton<TrackingPresenter>.Instance.ConnectSound();
             }
 
             isLoaded = true;

@@ -185,7 +185,7 @@ public class OtherMarkupsController : MonoBehaviour {
 	/// </summary>
 	private static void RefreshPresetsDropDown(PresetsDropDown presetsDropDown, int dropDownVisibleItems) {
 		var selectedItemIndex = 0;
-		var items = issue.filter.IssueFilteringHost.Instance.GetCopyOfCurrentPresets(out var currentPresetIndex)
+		var items = LSingleton<issue.filter.IssueFilteringHost>.Instance.GetCopyOfCurrentPresets(out var currentPresetIndex)
 			.ConvertAll(core => new PresetForDropDown(core));
 		items.Insert(0, new PresetForDropDown(UserText.CustomFilter));
 		if (currentPresetIndex >= 0) {

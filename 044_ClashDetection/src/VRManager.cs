@@ -128,11 +128,11 @@ public class VRManager : MonoBehaviour, IVRManager
 
             if (OculusVRForced)
             {
-                Statistics.AddStat(StatActionType.VREnableOculus);
+                Statistics.AddStat(vim.StatActionType.VREnableOculus);
             }
             else if (SteamVRForced)
             {
-                Statistics.AddStat(StatActionType.VREnableSteam);
+                Statistics.AddStat(vim.StatActionType.VREnableSteam);
             }
 
             // Called with true for Oculus and false otherwise, so the SteamVR path receives false.
@@ -237,9 +237,9 @@ public class VRManager : MonoBehaviour, IVRManager
 
     private static void SetGameNavMode()
     {
-        if (Singleton<SettingsService>.Instance.CurrentSettings.NavigationMode != NavigationModeEnum.FIRST_PERSON)
+        if (Singleton<SettingsService>.Instance.CurrentSettings.NavigationMode != settings.NavigationModeEnum.Game)
         {
-            Singleton<SettingsService>.Instance.CurrentSettings.NavigationMode = NavigationModeEnum.FIRST_PERSON;
+            Singleton<SettingsService>.Instance.CurrentSettings.NavigationMode = settings.NavigationModeEnum.Game;
         }
     }
 
@@ -415,7 +415,7 @@ public class VRManager : MonoBehaviour, IVRManager
 
     private static bool GetAnyPropsVisible()
     {
-        return LSingleton<PropertiesController>.Instance.IsAnyFacadeActive;
+        return LSingleton<Properties.PropertiesController>.Instance.IsAnyFacadeActive;
     }
 
     private void RefreshControllersAndRaycast()
@@ -433,12 +433,12 @@ public class VRManager : MonoBehaviour, IVRManager
     {
         switch (Singleton<SettingsService>.Instance.CurrentSettings.OverallQuality)
         {
-            case QualityLevel.LOW:
-            case QualityLevel.MEDIUM:
+            case settings.QualityLevel.Fastest:
+            case settings.QualityLevel.Fast:
                 XRSettings.eyeTextureResolutionScale = 0.8f;
                 break;
-            case QualityLevel.ULTRA:
-            case QualityLevel.ULTRA_PLUS:
+            case settings.QualityLevel.Beautiful:
+            case settings.QualityLevel.Fantastic:
                 XRSettings.eyeTextureResolutionScale = 1.5f;
                 break;
             default:

@@ -1118,7 +1118,7 @@ namespace FindItems
 
         private void Presenter_OnApplyTo3D_Requested(SectionBoxConditionPresenter presenter)
         {
-            SectionBoxModel.Instance.SetSectionBox(presenter.GetPlanesCopy());
+            Singleton<SectionBoxModel>.Instance.SetSectionBox(presenter.GetPlanesCopy());
         }
 
         private SearchSetConditionPresenter SearchSetPresenterCreator(MarkerSearchSet mss)

@@ -61,7 +61,7 @@ namespace ObjectsTreePanel
 
         private bool WasInputCanceled(InputField inputField)
         {
-            if (RuntimePropertiesShared.IsTablet)
+            if (RuntimePropertiesShared.IsTablet.Value)
             {
                 return inputField?.wasCanceled ?? false;
             }
@@ -98,7 +98,7 @@ namespace ObjectsTreePanel
             switch (result)
             {
                 case ObjectsSearchResult.Success:
-                    if(!RuntimePropertiesShared.IsTablet)
+                    if(!RuntimePropertiesShared.IsTablet.Value)
                     {
                         // Puts focus back in the field on desktop so the user can refine the
                         // search. On tablet it is skipped, presumably because refocusing would

@@ -85,7 +85,7 @@ namespace SSet
 
             var currentFilterPassed = findAnyChild || filter.PassFilter(row.Name);
             row.isFiltered = !currentFilterPassed;
-            row.SetIsExpanded(findAnyChild);
+            row.SetIsExpanded(findAnyChild, false);
 
             return currentFilterPassed;
         }

@@ -368,7 +368,7 @@ namespace SearchSetPickerComponent
             // Rows that the user had opened before are spawned expanded.
             if(openedSearchSets.Contains(set.guid))
             {
-                p.SetIsExpanded(true);
+                p.SetIsExpanded(true, true);
             }
 
             presenters.Add(p);
@@ -384,7 +384,7 @@ namespace SearchSetPickerComponent
 
         void Presenter_OnExpandClickHandler(SearchSetPresenter presenter)
         {
-            presenter.SetIsExpanded(!presenter.IsExpanded);
+            presenter.SetIsExpanded(!presenter.IsExpanded, true);
             listBuilder.SetDirty();
         }
 

@@ -6,6 +6,7 @@ using aux;
 using static SceneBuilder;
 using UnityEngine;
 using UnityEngine.Pool;
+using Unity.Profiling;
 using vim;
 using static ralveto.Project.Props5;
 using EntityID = ralveto.Project.Props5.EntityID;

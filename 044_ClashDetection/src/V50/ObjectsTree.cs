@@ -403,7 +403,7 @@ namespace V50
 			contextMenuCheckOptions.Add(() => 
 			{
 				//same as button in transforms
-				if(RuntimeProperties.Instance.IsIOSSharedLocation)
+				if(RuntimeProperties.Instance.IsIOSSharedLocation.Value)
 				{
 					return false;
 				}
@@ -432,7 +432,7 @@ namespace V50
 			
 			});//CAN_EDIT_TRANSFORM
 			CAN_EDIT_TRANSFORM = 3;
-			contextMenuCheckOptions.Add(() => { return RuntimeProperties.Instance.IsAssignOrManageObjectPropertiesEnabled && SceneBuilder.Instance?.TreeModel.CountSelected > 0; });//CAN_EDIT_CUSTOM_PROPS
+			contextMenuCheckOptions.Add(() => { return RuntimeProperties.Instance.IsAssignOrManageObjectPropertiesEnabled.Value && SceneBuilder.Instance?.TreeModel.CountSelected > 0; });//CAN_EDIT_CUSTOM_PROPS
 			CAN_EDIT_CUSTOM_PROPS = 4;
 			contextMenuCheckOptions.Add(() => { return SceneBuilder.Instance?.TreeModel.CountSelected > 1; });//IS_MULTIPLE
 			IS_MULTIPLE = 5;

@@ -18,7 +18,7 @@ namespace notifications
             get
             {
                 float bottomPanelHeight = 0;
-                ui.screens.BottomPanel bottomPanel = ui.screens.BottomPanel.Instance;
+                ui.screens.BottomPanel bottomPanel = aux.Singleton<ui.screens.BottomPanel>.Instance;
                 if (bottomPanel != null && bottomPanel.Visible)
                 {
                     bottomPanelHeight += bottomPanel.Holder.rect.height + 1;
