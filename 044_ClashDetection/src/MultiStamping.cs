@@ -200,7 +200,7 @@ public static class Multistamping
             {
                 // This texture is allocated at full native screen size because the camera rect is
                 // cut from a full-screen render.
-                syncRenderTexture = TextureHelper.GetRenderTexture("MulltiStamp render texture", true, UnityHelpersShared.NativeScreenWidth, UnityHelpersShared.NativeScreenHeight, 24, default);
+                syncRenderTexture = TextureHelper.GetRenderTexture("MulltiStamp render texture", enableRandomWrite: true, UnityHelpersShared.NativeScreenWidth, UnityHelpersShared.NativeScreenHeight, 24, graphicsFormat: default);
             }
 
             // The read-back texture is recreated only when the camera rect size changes. Otherwise

@@ -530,7 +530,7 @@ public class PlatformSpecific : IPlatformSpecific {
     }
 
     public void LoadTheSceneIfNotLoaded(vim.SViewPoint5 savedView) {
-      Scene3DHelper.LoadTheSceneIfNotLoaded(savedView);
+      Scene3DHelper.LoadTheSceneIfNotLoaded(null, savedView: savedView);
     }
 
     public async Task<ResultInfo> OpenScene3DAsync(CancellationToken externalToken, SilentReporter silentReporter) {

@@ -69,7 +69,7 @@ public static class SelectObjectsInIssuesProcess
         // against the tree model, which appends into directSelection itself.
         if (MarkersHelperShared.IsClash(data))
         {
-            var entities = await HelperV5.GetEntitiesFromClash(data, cancellationToken);
+            var entities = await HelperV5.GetEntitiesFromClash(data, null, cancellationToken);
             directSelection.AddRange(entities);
         }
         else if (data.selectionNames?.Items != null)

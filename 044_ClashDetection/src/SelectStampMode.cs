@@ -431,7 +431,7 @@ public class SelectStampMode : EmptyGestureHandler2, IStampMode2D, IConsumer
 
             // The force-include predicate keeps the selected stamp in the list even if the filters
             // exclude it.
-            var issuesToDisplayPacks = SheetsHelper.GetMarkupsOnSheet(sheetDocument, GetForceIncludePredicate());
+            var issuesToDisplayPacks = SheetsHelper.GetMarkupsOnSheet(sheetDocument, predicateForceInclude: GetForceIncludePredicate());
             var sheetSize = view.SheetExtents;
             // Packs are unpacked against the sheet extents, which turns stored data into
             // sheet-space shapes.
@@ -554,7 +554,7 @@ public class SelectStampMode : EmptyGestureHandler2, IStampMode2D, IConsumer
 
         if (sheetDocument != null)
         {
-            if (!SheetsHelper.IsIssueMarkupVisibleOnSheet(issue, sheetDocument, StampsHelperShared.GetIsStampPredicate(),
+            if (!SheetsHelper.IsIssueMarkupVisibleOnSheet(issue, sheetDocument, null, StampsHelperShared.GetIsStampPredicate(),
                     (elem) => false))
             {
                 return this.markupsManager.RemoveIssueMarkup(issue);

@@ -139,7 +139,7 @@ public class TrackingPresenter : MonoBehaviour
 		bool flag = false;
 		if (defaultPreviewTexture == null)
 		{
-			defaultPreviewTexture = TextureHelper.CreateEmpty("TrackingPresenter defaultPreviewTexture", 1, 1, TextureFormat.ARGB32, false, false, linear: false);
+			defaultPreviewTexture = TextureHelper.CreateEmpty("TrackingPresenter defaultPreviewTexture", 1, 1, TextureFormat.ARGB32, false, linear: false);
 			defaultPreviewTexture.SetPixel(0, 0, new Color(134f, 134f, 134f));
 			defaultPreviewTexture.Apply();
 			flag = true;

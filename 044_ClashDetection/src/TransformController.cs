@@ -447,7 +447,7 @@ public class TransformController : input2.IToggleConsumer, input2.IConsumer
         RefreshCurrentDataByView();
         var stats = SaveCurrentData();
         SetIsVisible(false);
-        Statistics.AddStat(StatActionType.ModelTransform, null, stats.GetData());
+        Statistics.AddStat(StatActionType.ModelTransform, null, jsonParams: stats.GetData());
     }
 
     private void RefreshCurrentDataByView()
@@ -943,8 +943,8 @@ public class TransformController : input2.IToggleConsumer, input2.IConsumer
                         Transform = Transform_d.CreateIdentity()
                     };
                     view.RefreshOptions(
-                        flags.HasFlag(DifferentFields.Positioning) ? null : USER_DEFINED,
-                        UnitsTransform.positionings);
+                        UnitsTransform.positionings,
+                        flags.HasFlag(DifferentFields.Positioning) ? null : USER_DEFINED);
                 }
             }
 

@@ -175,7 +175,7 @@ public static class DropdownOpener
         return UpdatePosition(dropdownRT, safeArea, buttonAreaRect, FillList);
     }
 
-    public static PositioningSide UpdatePositionBySquareButtonPreferTop(RectTransform dropdownRT, RectTransform buttonRT, RectTransform safeArea,
+    public static PositioningSide UpdatePositionBySquareButtonPreferTop(RectTransform dropdownRT, RectTransform buttonRT, RectTransform safeArea = null,
                                                                         int offset = DefaultOffset, int crossOffset = 0)
     {
         RefreshOffsets(offset, crossOffset);
@@ -190,7 +190,7 @@ public static class DropdownOpener
         return UpdatePosition(dropdownRT, safeArea, buttonRect, FillList);
     }
 
-    public static PositioningSide UpdatePositionByRectButtonPreferBottomLeft(RectTransform dropdownRT, RectTransform buttonRT, RectTransform safeArea,
+    public static PositioningSide UpdatePositionByRectButtonPreferBottomLeft(RectTransform dropdownRT, RectTransform buttonRT, RectTransform safeArea = null,
                                                                              int offset = DefaultOffset, int crossOffset = 0)
     {
         RefreshOffsets(offset, crossOffset);
@@ -199,7 +199,7 @@ public static class DropdownOpener
         return UpdatePosition(dropdownRT, safeArea, buttonRect, AddOpenDataForRectangleButtonPreferBottomLeft);
     }
 
-    public static PositioningSide UpdatePositionByRectButtonPreferBottom(RectTransform dropdownRT, RectTransform buttonRT, RectTransform safeArea,
+    public static PositioningSide UpdatePositionByRectButtonPreferBottom(RectTransform dropdownRT, RectTransform buttonRT, RectTransform safeArea = null,
                                                                          int offset = DefaultOffset, int crossOffset = 0)
     {
         RefreshOffsets(offset, crossOffset);
@@ -208,7 +208,7 @@ public static class DropdownOpener
         return UpdatePosition(dropdownRT, safeArea, buttonRect, AddOpenDataForRectangleButtonPreferBottom);
     }
 
-    public static PositioningSide UpdatePositionByRectButtonPreferTop(RectTransform dropdownRT, RectTransform buttonRT, RectTransform safeArea,
+    public static PositioningSide UpdatePositionByRectButtonPreferTop(RectTransform dropdownRT, RectTransform buttonRT, RectTransform safeArea = null,
                                                                       int offset = DefaultOffset, int crossOffset = 0)
     {
         RefreshOffsets(offset, crossOffset);
@@ -325,7 +325,7 @@ public static class DropdownOpener
     /// <summary>
     /// A null safeArea means the screen's own safe area is used as the bound.
     /// </summary>
-    public static RectInt GetSafeAreaRect(RectTransform safeArea)
+    public static RectInt GetSafeAreaRect(RectTransform safeArea = null)
     {
         RectInt safeRegion;
 

@@ -131,7 +131,7 @@ namespace FindItems
             // and keeps its old caption.
             if (searchSetToUpdate != null)
             {
-                updateCurrentSetBtn.SetCaption(string.Format(UserText.FI_SaveAsSetDropdown_UpdateCurrentSet, searchSetToUpdate.Name));
+                updateCurrentSetBtn.SetCaption(string.Format(aux.UserText.FI_SaveAsSetDropdown_UpdateCurrentSet, searchSetToUpdate.Name));
             }
         }
     }

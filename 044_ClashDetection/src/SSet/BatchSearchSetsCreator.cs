@@ -298,7 +298,7 @@ namespace SSet
                 }
             };
 
-            return propertyConditionData.CreatePropertyCondition(baseSearchSetContext.flags);
+            return HelperV5.CreatePropertyCondition(propertyConditionData, baseSearchSetContext.flags);
         }
 
         private Set CreateSetForProperty(PropertyCondition propertyCondition)

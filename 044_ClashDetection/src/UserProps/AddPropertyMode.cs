@@ -299,7 +299,7 @@ namespace UserProps
             {
                 if (property is PropertyData)
                 {
-                    valuePicker.Focus();
+                    valuePicker.Focus(true);
                 }
                 else if (!string.IsNullOrWhiteSpace(propertyPicker.Value.Caption))
                 {
@@ -314,7 +314,7 @@ namespace UserProps
 
             valuePicker.SetDataType(dataTypePicker.Value);
 
-            valuePicker.Focus();
+            valuePicker.Focus(true);
 
             OnUserSelectionChanged?.Invoke();
         }
