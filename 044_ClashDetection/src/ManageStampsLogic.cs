@@ -827,7 +827,7 @@ public class ManageStampsLogic : IDragableController, IToggleConsumer, IConsumer
     void HandleDuplicate(MarkerPreset preset)
     {
         Statistics.AddStat(StatActionType.ManageStampsScreenDuplicate);
-        if (preset.node_role == MarkerPreset.NodeRole.NodeRole_Stamp)
+        if (preset.node_role == MarkerPreset.NodeRole.Node)
         {
             StampType basedOnStamp = stampsProvider.GetStampByGuid(preset.GUID);
             if (basedOnStamp != null)
@@ -836,7 +836,7 @@ public class ManageStampsLogic : IDragableController, IToggleConsumer, IConsumer
                 return;
             }
         }
-        else if (preset.node_role == MarkerPreset.NodeRole.NodeRole_Category)
+        else if (preset.node_role == MarkerPreset.NodeRole.Folder)
         {
             MarkerPreset basedOnVimData = stampsProvider.GetCategoryByGuid(preset.GUID)?.TryGetVimData();
             if (basedOnVimData != null)
@@ -865,7 +865,7 @@ public class ManageStampsLogic : IDragableController, IToggleConsumer, IConsumer
                 MarkerPreset category;
                 if (duplicateFromCategory == null)
                 {
-                    category = new MarkerPreset(MarkerPreset.NodeRole.NodeRole_Category, name);
+                    category = new MarkerPreset(MarkerPreset.NodeRole.Folder, name);
                 }
                 else
                 {
@@ -956,7 +956,7 @@ public class ManageStampsLogic : IDragableController, IToggleConsumer, IConsumer
         // added in the same call ahead of the stamp.
         if (selectedCategory == null && !string.IsNullOrEmpty(createData.newCategoryName))
         {
-            categoryPreset = new MarkerPreset(MarkerPreset.NodeRole.NodeRole_Category, createData.newCategoryName);
+            categoryPreset = new MarkerPreset(MarkerPreset.NodeRole.Folder, createData.newCategoryName);
             presets.Add(categoryPreset);
             Statistics.AddStat(StatActionType.ManageStampsCreateCategory);
         }
@@ -964,7 +964,7 @@ public class ManageStampsLogic : IDragableController, IToggleConsumer, IConsumer
         MarkerPreset preset;
         if (duplicateFromStamp == null)
         {
-            preset = new MarkerPreset(MarkerPreset.NodeRole.NodeRole_Stamp, createData.Description);
+            preset = new MarkerPreset(MarkerPreset.NodeRole.Node, createData.Description);
         }
         else
         {
@@ -1318,7 +1318,7 @@ public class ManageStampsLogic : IDragableController, IToggleConsumer, IConsumer
             return;
         }
 
-        if (!UnityHelpersShared.ScreenPointToLocalPointInRectangle(r: ui.scrollViewport, screenPoint: Input.mousePosition, camera: UnityHelpersShared.UICamera, out Vector2 pos))
+        if (!UnityHelpersShared.ScreenPointToLocalPointInRectangle(ui.scrollViewport, Input.mousePosition, UnityHelpersShared.UICamera, out Vector2 pos))
         {
             return;
         }

@@ -630,7 +630,7 @@ namespace aux
 		/// <param name="rectTransform">rectangle</param>
 		/// <param name="uiPoint">ui pointer position</param>
 		/// <returns></returns>
-		public static bool RectangleContainsUIPoint (RectTransform rectTransform, Vector2 uiPoint)
+		public static bool RectangleContainsUIPoint (this RectTransform rectTransform, Vector2 uiPoint)
 		{
 			return RectangleContainsScreenPoint (rectTransform, AdoptUIToScreen (uiPoint));
 		}
