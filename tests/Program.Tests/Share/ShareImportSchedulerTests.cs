@@ -127,4 +127,31 @@ namespace Program.Tests.Share
             Assert.Null(gui.UserEmail);
         }
     }
+
+    // The rule the scheduler's next run rests on (ImportSheduler.NextImportDateTime): the first due time on a chosen day
+    // at or after the marker; an excluded date is passed over unless shown; a task already run in the period waits
+    // for a due time after the period's end.
+    public class ImportScheduleRuleTests
+    {
+        [Fact]
+        public void NextRunIsTheFirstChosenDayAfterTheMarkerPassingOverExcludedDatesAndThePeriodRun()
+        {
+            var wed = new DateTime(2026, 12, 16);
+            var task = new ImportLocalLocation { days_of_week = ImportLocalLocation.DAY_USER | ImportLocalLocation.DAY_MON | ImportLocalLocation.DAY_WED,
+                time_of_day = TimeSpan.FromHours(9).Ticks };
+            var marker = new DateTime(2026, 12, 14, 10, 0, 0); // Monday, after Monday's run
+            Func<bool, DateTime, bool, DateTime> next = (skipInPeriod, end, showExcluded) =>
+                BribeRo.AppShareGUIMaster.ImportSheduler.NextImportDateTime(task, marker, skipInPeriod, end, showExcluded, out _);
+
+            Assert.Equal(wed.AddHours(9), next(false, marker, false));
+            Assert.Equal(new DateTime(2026, 12, 21, 9, 0, 0), next(true, wed.AddHours(9), false));
+
+            task.days_exclude = new List<long> { wed.Ticks };
+            Assert.Equal(new DateTime(2026, 12, 21, 9, 0, 0), next(false, marker, false));
+            Assert.True(BribeRo.AppShareGUIMaster.ImportSheduler.NextImportDateTime(task, marker, false, marker, true, out var excluded) == wed.AddHours(9) && excluded);
+
+            task.days_of_week = ImportLocalLocation.DAY_MON; // days chosen, but not by the user: not scheduled
+            Assert.Equal(DateTime.MinValue, next(false, marker, false));
+        }
+    }
 }
