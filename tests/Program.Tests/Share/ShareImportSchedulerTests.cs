@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using DorviLin;
 using Program.Tests.Hub;
@@ -116,15 +117,32 @@ namespace Program.Tests.Share
         }
 
         [Fact]
-        public void NotSignedInTheSchedulerEndsWithoutAWakeUp()
+        public void NotSignedInTheSchedulerEndsWithoutAWakeUpAndItsHistorySaysWhy()
         {
             var caller = StartCaller();
             caller.LogOut(); // a session the hub restored
+            // the scheduler has run before: its marker is in the working folder's history
+            using (var wf = new WorkingFolderDB())
+                wf.try_transaction_commit_retry(dbc =>
+                {
+                    if (dbc.Table<ralveto.db.Import>().FirstOrDefault(r => r.type == ralveto.db.ImportRecordType.marker) == null)
+                        dbc.Insert(new ralveto.db.Import { type = ralveto.db.ImportRecordType.marker, date = DateTime.Now });
+                    return amazon.lib.ResultInfo.Ok;
+                });
             var gui = InDomain<ShareGuiSchedulerSession>("ShareGUI");
             Assert.Equal("connected", gui.Start());
 
             Assert.Equal("null", caller.RequestImportSchedule(120000));
             Assert.Null(gui.UserEmail);
+            // the history tells why nothing ran
+            ralveto.db.Import ended = null;
+            using (var wf = new WorkingFolderDB())
+                wf.try_transaction_rollback(dbc =>
+                {
+                    ended = dbc.Table<ralveto.db.Import>().Where(r => r.type == ralveto.db.ImportRecordType.ended).OrderByDescending(r => r.id).FirstOrDefault();
+                    return amazon.lib.ResultInfo.Ok;
+                });
+            Assert.Equal((int)amazon.lib.Result.NotLogin, ended?.result);
         }
     }
 
