@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using DorviLin;
 using Program.Tests.Hub;
@@ -116,15 +117,59 @@ namespace Program.Tests.Share
         }
 
         [Fact]
-        public void NotSignedInTheSchedulerEndsWithoutAWakeUp()
+        public void NotSignedInTheSchedulerEndsWithoutAWakeUpAndItsHistorySaysWhy()
         {
             var caller = StartCaller();
             caller.LogOut(); // a session the hub restored
+            // the scheduler has run before: its marker is in the working folder's history
+            using (var wf = new WorkingFolderDB())
+                wf.try_transaction_commit_retry(dbc =>
+                {
+                    if (dbc.Table<ralveto.db.Import>().FirstOrDefault(r => r.type == ralveto.db.ImportRecordType.marker) == null)
+                        dbc.Insert(new ralveto.db.Import { type = ralveto.db.ImportRecordType.marker, date = DateTime.Now });
+                    return amazon.lib.ResultInfo.Ok;
+                });
             var gui = InDomain<ShareGuiSchedulerSession>("ShareGUI");
             Assert.Equal("connected", gui.Start());
 
             Assert.Equal("null", caller.RequestImportSchedule(120000));
             Assert.Null(gui.UserEmail);
+            // the history tells why nothing ran
+            ralveto.db.Import ended = null;
+            using (var wf = new WorkingFolderDB())
+                wf.try_transaction_rollback(dbc =>
+                {
+                    ended = dbc.Table<ralveto.db.Import>().Where(r => r.type == ralveto.db.ImportRecordType.ended).OrderByDescending(r => r.id).FirstOrDefault();
+                    return amazon.lib.ResultInfo.Ok;
+                });
+            Assert.Equal((int)amazon.lib.Result.NotLogin, ended?.result);
+        }
+    }
+
+    // The rule the scheduler's next run rests on (ImportSheduler.NextImportDateTime): the first due time on a chosen day
+    // at or after the marker; an excluded date is passed over unless shown; a task already run in the period waits
+    // for a due time after the period's end.
+    public class ImportScheduleRuleTests
+    {
+        [Fact]
+        public void NextRunIsTheFirstChosenDayAfterTheMarkerPassingOverExcludedDatesAndThePeriodRun()
+        {
+            var wed = new DateTime(2026, 12, 16);
+            var task = new ImportLocalLocation { days_of_week = ImportLocalLocation.DAY_USER | ImportLocalLocation.DAY_MON | ImportLocalLocation.DAY_WED,
+                time_of_day = TimeSpan.FromHours(9).Ticks };
+            var marker = new DateTime(2026, 12, 14, 10, 0, 0); // Monday, after Monday's run
+            Func<bool, DateTime, bool, DateTime> next = (skipInPeriod, end, showExcluded) =>
+                BribeRo.AppShareGUIMaster.ImportSheduler.NextImportDateTime(task, marker, skipInPeriod, end, showExcluded, out _);
+
+            Assert.Equal(wed.AddHours(9), next(false, marker, false));
+            Assert.Equal(new DateTime(2026, 12, 21, 9, 0, 0), next(true, wed.AddHours(9), false));
+
+            task.days_exclude = new List<long> { wed.Ticks };
+            Assert.Equal(new DateTime(2026, 12, 21, 9, 0, 0), next(false, marker, false));
+            Assert.True(BribeRo.AppShareGUIMaster.ImportSheduler.NextImportDateTime(task, marker, false, marker, true, out var excluded) == wed.AddHours(9) && excluded);
+
+            task.days_of_week = ImportLocalLocation.DAY_MON; // days chosen, but not by the user: not scheduled
+            Assert.Equal(DateTime.MinValue, next(false, marker, false));
         }
     }
 }
