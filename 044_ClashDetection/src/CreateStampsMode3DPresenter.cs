@@ -174,7 +174,7 @@ public class CreateStampsMode3DPresenter : EmptyGestureHandler2, IStampsMode3DPr
     private void SetBubblePos(Vector2 pos)
     {
         // The bubble is placed 10 units along the ray from the given screen point.
-        bubble.SetPositionScreenPos(pos, dist: 10);
+        bubble.SetPositionScreenPos(pos, 10);
     }
 
     public void ProcessDragCancelled() { }
