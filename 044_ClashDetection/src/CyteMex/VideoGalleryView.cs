@@ -233,7 +233,7 @@ namespace CyteMex
 
         void IConsumer.Fill(Input2Log log)
         {
-            log.Add(FullName(this));
+            log.Add(this.FullName());
             UIHelperShared.Fill(log, hotkeys, true);
         }
 

@@ -708,7 +708,7 @@ namespace DorviLin
             // answer arrives through onResult as ERROR when there is no response.
             ViewerMaster.Instance.RequestCad<vim.Switchback.From3d_Request, vim.Switchback.PlainResponse>("RpcRequest_Switchback_From3d", request, vim.Switchback.From3d_Request.SerializeToBytes, vim.Switchback.PlainResponse.Deserialize, (vim.Switchback.PlainResponse response) =>
             {
-                onResult?.Invoke(response?.Result ?? vim.Switchback.Result.ERROR);
+                onResult?.Invoke(response?.Result ?? vim.Switchback.Result.Error);
             },
             true);
             return SwitchbackResult.Ok;
@@ -785,7 +785,7 @@ namespace DorviLin
 
             ViewerMaster.Instance?.RequestCad<vim.Switchback.From3d_Request, vim.Switchback.PlainResponse>("RpcRequest_Switchback_FromIssue", request, vim.Switchback.From3d_Request.SerializeToBytes, vim.Switchback.PlainResponse.Deserialize, response =>
             {
-                onResult?.Invoke(response?.Result ?? vim.Switchback.Result.ERROR);
+                onResult?.Invoke(response?.Result ?? vim.Switchback.Result.Error);
             },
             true);
 
@@ -847,7 +847,7 @@ namespace DorviLin
 
             ViewerMaster.Instance.RequestCad<vim.Switchback.FromClash_Request, vim.Switchback.PlainResponse>("RpcRequest_Switchback_FromClash", request, vim.Switchback.FromClash_Request.SerializeToBytes, vim.Switchback.PlainResponse.Deserialize, response =>
             {
-                onResult?.Invoke(response?.Result ?? vim.Switchback.Result.ERROR);
+                onResult?.Invoke(response?.Result ?? vim.Switchback.Result.Error);
             },
             true);
 
@@ -877,7 +877,7 @@ namespace DorviLin
 
             ViewerMaster.Instance.RequestCad<vim.Switchback.From2d_Request, vim.Switchback.PlainResponse>("RpcRequest_Switchback_From2d", request, vim.Switchback.From2d_Request.SerializeToBytes, vim.Switchback.PlainResponse.Deserialize, (vim.Switchback.PlainResponse response) =>
             {
-                onResult?.Invoke(response?.Result ?? vim.Switchback.Result.ERROR);
+                onResult?.Invoke(response?.Result ?? vim.Switchback.Result.Error);
             },
             true);
 
