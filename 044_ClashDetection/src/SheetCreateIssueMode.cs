@@ -30,7 +30,7 @@ public class SheetCreateIssueMode : SheetModeBase
         Action<markup.create.ReturnData> OnMarkupCreated = (returnData) => OnDone?.Invoke(returnData); ;
         Action OnMarkupCanceled = () => OnCancel?.Invoke();
 
-        var data = new markup.create.OpenData(markup.create.OpenData.Mode.New, OnMarkupCreated, OnMarkupCanceled)
+        var data = new markup.create.OpenData(markup.create.OpenData.Mode.eCREATION, OnMarkupCreated, OnMarkupCanceled)
         {
             enterSetPositionMode = true,
             enabledPositioning = markup.create.OpenData.PositionMode.MovingAndRotating,

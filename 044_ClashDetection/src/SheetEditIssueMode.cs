@@ -40,7 +40,7 @@ public class SheetEditIssueMode : SheetModeBase
         Action OnMarkupCanceled = () => OnCancel?.Invoke();
 
         this.issue = input.issue;
-        var data = new markup.create.OpenData(markup.create.OpenData.Mode.Edit, OnMarkupCreated, OnMarkupCanceled)
+        var data = new markup.create.OpenData(markup.create.OpenData.Mode.eEDIT, OnMarkupCreated, OnMarkupCanceled)
         {
             issueWrapper = new markup.create.OpenData.IssueObject(input.issue, input.issueData),
             enterSetPositionMode = !MarkersHelperShared.IsOverTexture(input.issueData),

@@ -29,7 +29,7 @@ public class SheetEditPastedTextureMode : SheetModeBase
         Action<create.ReturnData> OnMarkupCreated = (returnData) => OnDone?.Invoke(returnData); ;
         Action OnMarkupCanceled = () => OnCancel?.Invoke();
 
-        var data = new create.OpenData(create.OpenData.Mode.Edit, OnMarkupCreated, OnMarkupCanceled);
+        var data = new create.OpenData(create.OpenData.Mode.eEDIT, OnMarkupCreated, OnMarkupCanceled);
 
         // Texture only, with no sheet part, so the editor here works on the pasted image alone, on
         // a matte background.

@@ -1373,7 +1373,7 @@ public class SheetsImport : MonoBehaviour
                 resultHandler?.Invoke(result, filePaths);
                 AddSheets(result, filePaths.ConvertAll(path => new SheetsImportFileData(path, null, null)), targetFolderPath,
                     targetSheet);
-            }, AttachPictureWindow.FilterMode.sheet, true
+            }, AttachPictureWindow.FilterMode.PDF_AND_DWF, true
         );
     }
 

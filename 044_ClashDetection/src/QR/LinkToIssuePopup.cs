@@ -112,11 +112,11 @@ namespace QR
             // Sticker is checked first; if neither toggle is on, nothing is exported.
             if (view.stickerToggle.IsOn)
             {
-                format = DeepLinksManager.LinkType.BCFSticker;
+                format = DeepLinksManager.LinkType.QrSticker;
             }
             else if (view.a4Toggle.IsOn)
             {
-                format = DeepLinksManager.LinkType.QR;
+                format = DeepLinksManager.LinkType.QrA4;
             }
             else
             {
@@ -124,7 +124,7 @@ namespace QR
                 return;
             }
 
-            QrPdfLayout.ILayout<Marker> layout = format == DeepLinksManager.LinkType.BCFSticker ? QrPdfLayout.IssueSticker : QrPdfLayout.IssueA4;
+            QrPdfLayout.ILayout<Marker> layout = format == DeepLinksManager.LinkType.QrSticker ? QrPdfLayout.IssueSticker : QrPdfLayout.IssueA4;
 
             var issuesWithLinks = issues
                 .Select(marker => (marker, GenerateLink(marker, format)))

@@ -17,7 +17,7 @@ namespace markup.create
         public readonly ISheetView sheetView;
 
         public MarkupManager markups { get ; set; }
-        public markup.MarkupLayerType layerType => MarkupLayerType.Sheet;
+        public markup.MarkupLayerType layerType => MarkupLayerType.SHEET;
 
         private readonly IGestureHandler2 backgroundHandler;
         private readonly IVectorTexureView markupsOverVector;
