@@ -85,7 +85,7 @@ namespace cde.maingallery
                     {
                         // A null Folders list becomes an empty segment, so the context always gets
                         // a non-null folder list at root.
-                        OnSuccess?.Invoke(GetAsiteContext(answerFile, folderInfoCollection, files.ToList(), rootFolder.Folders ?? System.ArraySegment<Folder>.Empty));    
+                        OnSuccess?.Invoke(GetAsiteContext(answerFile, folderInfoCollection, files.ToList(), rootFolder.Folders ?? System.Array.Empty<Folder>()));    
                     } 
                     else
                     {   
@@ -97,7 +97,7 @@ namespace cde.maingallery
                 }
                 else
                 {
-                    OnSuccess?.Invoke(GetAsiteContext(resultInfo, folderInfoCollection, folders: rootFolder.Folders ?? System.ArraySegment<Folder>.Empty));
+                    OnSuccess?.Invoke(GetAsiteContext(resultInfo, folderInfoCollection, folders: rootFolder.Folders ?? System.Array.Empty<Folder>()));
                 }
             }
             else
