@@ -578,10 +578,10 @@ IMessageBoxPopup, IMessageBoxAsync, IMessageBoxWithRememberedChoiceAsync
     private UnityEngine.Color ctr(eMessageBoxHeaderType? type) =>
         type switch
         {
-            eMessageBoxHeaderType.Information => colorScheme.InformationColor,
+            eMessageBoxHeaderType.Info => colorScheme.InformationColor,
             eMessageBoxHeaderType.Error       => colorScheme.ErrorColor,
             eMessageBoxHeaderType.Warning     => colorScheme.WarningColor,
-            eMessageBoxHeaderType.Question    => colorScheme.ConfirmationColor,
+            eMessageBoxHeaderType.Confirmation    => colorScheme.ConfirmationColor,
             eMessageBoxHeaderType.Success     => colorScheme.SuccessColor,
             _                                 => colorScheme.NoneColor
         };
@@ -592,10 +592,10 @@ IMessageBoxPopup, IMessageBoxAsync, IMessageBoxWithRememberedChoiceAsync
     private UnityEngine.Color cts(eMessageBoxHeaderType? type) =>
         type switch
         {
-            eMessageBoxHeaderType.Information => colorScheme.ConfirmationColor,
+            eMessageBoxHeaderType.Info => colorScheme.ConfirmationColor,
             eMessageBoxHeaderType.Error       => colorScheme.ErrorColor,
             eMessageBoxHeaderType.Warning     => colorScheme.WarningColor,
-            eMessageBoxHeaderType.Question    => colorScheme.ConfirmationColor,
+            eMessageBoxHeaderType.Confirmation    => colorScheme.ConfirmationColor,
             eMessageBoxHeaderType.Success     => colorScheme.SuccessColor,
             _                                 => colorScheme.EmptyColor
         };
@@ -605,10 +605,10 @@ IMessageBoxPopup, IMessageBoxAsync, IMessageBoxWithRememberedChoiceAsync
     private UnityEngine.Texture2D ctt(eMessageBoxHeaderType? type) =>
         type switch
         {
-            eMessageBoxHeaderType.Information => colorScheme.InformationIcon,
+            eMessageBoxHeaderType.Info => colorScheme.InformationIcon,
             eMessageBoxHeaderType.Error       => colorScheme.ErrorIcon,
             eMessageBoxHeaderType.Warning     => colorScheme.InformationIcon,
-            eMessageBoxHeaderType.Question    => colorScheme.ConfirmationIcon,
+            eMessageBoxHeaderType.Confirmation    => colorScheme.ConfirmationIcon,
             eMessageBoxHeaderType.Success     => colorScheme.SuccessIcon,
             _                                 => colorScheme.EmptyIcon
         };

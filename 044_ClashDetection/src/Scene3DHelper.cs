@@ -189,9 +189,9 @@ public static class Scene3DHelper
         // The capacity is 3 but four options are added, so the list grows once.
         return new List<AppProfiler.DropdownOptions>(3)
         {
-            CreateDropdownTransparencyOption(TransparencyV5.Level.OpaqueShown, handleTransparency),
-            CreateDropdownTransparencyOption(TransparencyV5.Level.Main, handleTransparency),
-            CreateDropdownTransparencyOption(TransparencyV5.Level.Show, handleTransparency),
+            CreateDropdownTransparencyOption(TransparencyV5.Level.T_25, handleTransparency),
+            CreateDropdownTransparencyOption(TransparencyV5.Level.T_50, handleTransparency),
+            CreateDropdownTransparencyOption(TransparencyV5.Level.T_75, handleTransparency),
             CreateResetDropdownTransparencyOption(handleResetTransparency)
         };
     }

@@ -321,7 +321,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 	{
 		float width = 24;
 		Vector2 messageMaxSize = new Vector2(size.x - width, 24);
-		var messageHeight = UIHelper.GetPreferredHeight(text, ref messageMaxSize);
+		var messageHeight = UIHelperShared.GetPreferredHeight(text, in messageMaxSize);
 		text.rectTransform.sizeDelta = new Vector2(size.x, messageHeight);
 	}
 
@@ -1263,7 +1263,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 	public string GetUniqName(string name, SearchSetRowPresenter parent)
 	{
 		var existingNames = GetExistingNamesInParent(parent).Keys.ToList();
-		return DocumentHelper.GenerateNewName(name, existingNames);
+		return DocumentHelperShared.GenerateNewName(name, existingNames);
 	}
 
 	/// <summary>
@@ -1517,7 +1517,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 		{
 			if (result)
 			{
-				var opResult = await SceneOperationsQueue.Instance.EnqueueThreadingOperation("Export search set", cancel => vim.Marker.api.SearchSets.ExportAsync(path, setsBuffer, ProjectHelper.ProjectOrAppCancellationToken));
+				var opResult = await SceneOperationsQueue.Instance.EnqueueThreadingOperation("Export search set", cancel => vim.Marker.api.SearchSets.ExportAsync(path, setsBuffer, ProjectHelperShared.ProjectOrAppCancellationToken));
 				if (opResult.IsOk)
 				{
 					TypeHelper.TryShowPathInExplorer(path);
@@ -1534,11 +1534,11 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 		// One set suggests its own name for the file; several suggest the project title.
 		if (setsBuffer.Count == 1)
 		{
-			initialFileName = ProjectHelper.ReplaceInvalidCharsInFileOrFolderName(setsBuffer[0].Name);
+			initialFileName = ProjectHelperShared.ReplaceInvalidCharsInFileOrFolderName(setsBuffer[0].Name);
 		}
 		else
 		{
-			initialFileName = ProjectHelper.ReplaceInvalidCharsInFileOrFolderName(LoadedProject.Instance.Title + " searchsets");
+			initialFileName = ProjectHelperShared.ReplaceInvalidCharsInFileOrFolderName(LoadedProject.Instance.Title + " searchsets");
 		}
 		NativeDialogs.ShowSaveFileDialog(onSelectedFilePath, initialFileName, filter, evvirelSearchSetExtExport);
 		OnInteracted?.Invoke();
@@ -1589,7 +1589,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 	private float GetPreferredWidthForText(string str)
 	{
 		Vector2 size = new Vector2(0, 32);
-		return UIHelper.GetPreferredWidth(viewer.mainPrefab.Name, ref size, text: str);
+		return UIHelperShared.GetPreferredWidth(viewer.mainPrefab.Name, in size, text: str);
 	}
 
 	/// <summary>
@@ -1746,7 +1746,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 		if (presenter != null)
 		{
 			var mss = presenter.markerSearchSet;
-			SSet.DataBridge.searchSetAPI.RequestGetSet(mss, ProjectHelper.ProjectOrAppCancellationToken, (amazon.lib.ResultInfo res, ralveto.Project.Props5.Search.Set set) =>
+			SSet.DataBridge.searchSetAPI.RequestGetSet(mss, ProjectHelperShared.ProjectOrAppCancellationToken, (amazon.lib.ResultInfo res, ralveto.Project.Props5.Search.Set set) =>
 			{
 				if (res.IsOk)
 				{
@@ -1827,12 +1827,12 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 
 	private void KeyEndHandler()
 	{
-		UIHelper.SetTopOffset(viewer.mainScroll, viewer.mainScroll.content.rect.height);
+		UIHelperShared.SetTopOffset(viewer.mainScroll, viewer.mainScroll.content.rect.height);
 	}
 
 	private void KeyHomeHandler()
 	{
-		UIHelper.SetTopOffset(viewer.mainScroll, 0);
+		UIHelperShared.SetTopOffset(viewer.mainScroll, 0);
 	}
 
 	private void RemoveSets()
@@ -1930,7 +1930,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 		// empty yield return needed to wait for all pending items to build, otherwise calculations can be wrong
 		yield return null;
 
-		var visibleStart = UIHelper.TopOffset(viewer.mainScroll);
+		var visibleStart = UIHelperShared.TopOffset(viewer.mainScroll);
 		var visibleEnd = visibleStart + viewer.mainScroll.viewport.rect.height;
 
 		if (position < visibleStart)

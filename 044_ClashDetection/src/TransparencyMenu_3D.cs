@@ -57,9 +57,9 @@ public class TransparencyMenu_3D : MonoBehaviour, IToggleConsumer
 
 	void InitButtons()
 	{
-		InitButton(Transparency25, TransparencyV5.Level._25);
-		InitButton(Transparency50, TransparencyV5.Level._50);
-		InitButton(Transparency75, TransparencyV5.Level._75);
+		InitButton(Transparency25, TransparencyV5.Level.T_25);
+		InitButton(Transparency50, TransparencyV5.Level.T_50);
+		InitButton(Transparency75, TransparencyV5.Level.T_75);
 		// A null level means reset transparency.
 		InitButton(ResetTransparency, null);
 	}

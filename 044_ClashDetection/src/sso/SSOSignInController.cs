@@ -78,11 +78,11 @@ namespace sso
 
         void RepaintElements()
         {
-            var isStartPage = this.Model?.ViewState.Value == SSOSignInModel.ViewStateEnum.StartPage;
-            var isInfoPage = this.Model?.ViewState.Value == SSOSignInModel.ViewStateEnum.InformationPage;
+            var isStartPage = this.Model?.ViewState.Value == SSOSignInModel.ViewStateEnum.SignInPreparation;
+            var isInfoPage = this.Model?.ViewState.Value == SSOSignInModel.ViewStateEnum.StatusChecking;
             var isRegionPage = this.Model?.ViewState.Value == SSOSignInModel.ViewStateEnum.RegionSelectionPage;
 
-            var isSignInWithWebBrowser = this.Model?.RequestType.Value == SSOSignInModel.RequestTypeEnum.WebBrowser;
+            var isSignInWithWebBrowser = this.Model?.RequestType.Value == SSOSignInModel.RequestTypeEnum.WebUrl;
 
             // The region page hides the info group and also drops the bottom layout from layout,
             // see the end of RepaintElements.
@@ -98,7 +98,7 @@ namespace sso
             this.informationElement.Title = this.Model?.InformationText;
             // The region spinner shows only on the start page while no request type is chosen yet
             // and a process is running.
-            this.regionsProgress.enabled = isStartPage && this.Model?.RequestType.Value == SSOSignInModel.RequestTypeEnum.Undefined && (this.Model?.IsAnyProcessActive ?? false);
+            this.regionsProgress.enabled = isStartPage && this.Model?.RequestType.Value == SSOSignInModel.RequestTypeEnum.None && (this.Model?.IsAnyProcessActive ?? false);
 
             this.regionsComboBox.SelectedItem = this.Model?.LicenseRegion;
             // Because && binds tighter than ||, the sign-in group is also shown on any page once a
@@ -109,7 +109,7 @@ namespace sso
             this.requestWebBrowserElement.Passive = isSignInWithWebBrowser && (this.Model?.IsAnyProcessActive ?? false);
 
 
-            var isLastStep = this.Model?.RequestType.Value == SSOSignInModel.RequestTypeEnum.UserAccountIdentification;
+            var isLastStep = this.Model?.RequestType.Value == SSOSignInModel.RequestTypeEnum.SignInStatus;
 
             // The status spinner appears only during the final account identification step on the
             // info page.
@@ -118,7 +118,7 @@ namespace sso
             this.statusProgressGroup.enabled = isLastStepInProgress;
 
             this.requestStatusElement.enabled = isInfoPage;
-            this.requestStatusElement.Passive = this.Model?.RequestType.Value == SSOSignInModel.RequestTypeEnum.UserAccountIdentification &&
+            this.requestStatusElement.Passive = this.Model?.RequestType.Value == SSOSignInModel.RequestTypeEnum.SignInStatus &&
                                                 (this.Model?.IsAnyProcessActive ?? false);
             this.requestStatusElement.Title = aux.UserText.GetLocalizedString("Continue");
             this.errorMessageElement.Title = this.Model?.ErrorMessage.Value ?? string.Empty;

@@ -1,5 +1,5 @@
-// Written from its caller (MessageBoxPopup's colorScheme): the asset holding the header colours of
-// the message box, one per kind of message.
+// Written from its caller (MessageBoxPopup's colorScheme): the asset holding the header colours and icons
+// of the message box, one per kind of message.
 using UnityEngine;
 
 public class MessageBoxScheme : ScriptableObject
@@ -9,4 +9,11 @@ public class MessageBoxScheme : ScriptableObject
     public Color ConfirmationColor;
     public Color WarningColor;
     public Color SuccessColor;
+    public Color NoneColor;
+    public Color EmptyColor;
+    public Texture2D InformationIcon;
+    public Texture2D ErrorIcon;
+    public Texture2D ConfirmationIcon;
+    public Texture2D SuccessIcon;
+    public Texture2D EmptyIcon;
 }
