@@ -104,8 +104,8 @@ public class FindItemsConditionList : MonoBehaviour, input2.IInteractableConsume
         
         // Find and Clear count as available when either the condition list or the search-within
         // picker allows them.
-        IsFindAvailable = new AnyTrueProps(baseList.IsFindAvailable, searchWithinPresenter.IsFindAvailable);
-        IsClearAvailable = new AnyTrueProps(baseList.IsClearAvailable, searchWithinPresenter.IsClearAvailable);
+        IsFindAvailable = new aux.AnyTrueProps(baseList.IsFindAvailable, searchWithinPresenter.IsFindAvailable);
+        IsClearAvailable = new aux.AnyTrueProps(baseList.IsClearAvailable, searchWithinPresenter.IsClearAvailable);
     }
 
     private IEnumerable<DragNDropItemInfo> GetVisibleDropTargets(IItemPresenter skipItem)
@@ -197,7 +197,7 @@ public class FindItemsConditionList : MonoBehaviour, input2.IInteractableConsume
             RefreshList();
         }
         else if (baseList.CheckGroupExistsRecursive(targetGroup))
-            targetGroup.AddConditions(conditions);
+            targetGroup.AddConditions(conditions, LogicalOP.AND);
     }
     
     public void ReplaceCondition(ISingleConditionPresenter presenter, ralveto.Project.Props5.Search.Condition condition)

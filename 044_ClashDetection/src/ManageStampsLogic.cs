@@ -135,7 +135,7 @@ public class ManageStampsLogic : IDragableController, IToggleConsumer, IConsumer
     {
         // Network and timeout errors get a connectivity message; any other result shows its code
         // name.
-        string result = resultInfo.res == res.NO_INTERNET_CONNECTION || resultInfo.res == res.REQUEST_TIMEOUT ? UserText.CheckYourInternetConnection : resultInfo.res.ToString();
+        string result = resultInfo.res == Result.NO_INTERNET_CONNECTION || resultInfo.res == Result.TimeOut ? UserText.CheckYourInternetConnection : resultInfo.res.ToString();
 
         return string.Format(UserText.OperationCannotBeExecutedReasonFormat, result, "");
     }

@@ -403,7 +403,7 @@ public class PresetEditorController : MonoBehaviour, IGestureHandler, IInteracta
 
     private void Presenter_ToggleOnClick(PresetEditorPresetPresenter presenter)
     {
-        Selection.ToggleIsSelected(presenter);
+        Selection.ToggleIsSelected(presenter, true);
     }
 
     private void Presenter_OnRightClick(PresetEditorPresetPresenter presenter)

@@ -154,7 +154,7 @@ public static class DropdownOpener
         return UpdatePosition(dropdownRT, safeArea, GetMousePositionRect(), AddOpenDataForMouseClick, true);
     }
 
-    public static PositioningSide UpdatePositionBySquareButton(RectTransform dropdownRT, RectTransform buttonRT, RectTransform safeArea,
+    public static PositioningSide UpdatePositionBySquareButton(RectTransform dropdownRT, RectTransform buttonRT, RectTransform safeArea = null,
                                                                int offset = DefaultOffset, int crossOffset = 0)
     {
         RectInt buttonAreaRect = RectToWorldPositionRectInt(buttonRT);

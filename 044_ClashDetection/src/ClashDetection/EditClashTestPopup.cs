@@ -181,8 +181,8 @@ namespace ClashDetection
         void SetMode(eMode mode)
         {
             this.currentMode = mode;
-            view.SearchSetPickerA.SetMode(mode == eMode.ViewOnly ? SearchSetPickerComponentController.eMode.ViewOnly : SearchSetPickerComponentController.eMode.Editable);
-            view.SearchSetPickerB.SetMode(mode == eMode.ViewOnly ? SearchSetPickerComponentController.eMode.ViewOnly : SearchSetPickerComponentController.eMode.Editable);
+            view.SearchSetPickerA.SetMode(mode == eMode.ViewOnly ? SearchSetPickerComponentController.eMode.ViewOnly : SearchSetPickerComponentController.eMode.Default);
+            view.SearchSetPickerB.SetMode(mode == eMode.ViewOnly ? SearchSetPickerComponentController.eMode.ViewOnly : SearchSetPickerComponentController.eMode.Default);
 
             // Overrides any earlier value: only Edit counts as editing here, though OpenToEdit
             // sets it to true afterwards.

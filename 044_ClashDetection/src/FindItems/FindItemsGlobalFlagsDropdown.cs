@@ -171,7 +171,6 @@ namespace FindItems
                     RefreshDropdownWidth();
                     DropdownOpener.UpdatePositionBySquareButton(dropdownRT, buttonAreaRT, 
                                                             constraintRT,
-                                                            VerticalPos.Bottom,
                                                             0);
                     OnInteracted?.Invoke();
                 }

@@ -73,7 +73,7 @@ namespace FindItems
                 
                 // An unknown mode shows a localized placeholder instead of throwing.
                 default:
-                    return "Unsupported mode".GetLocalizedString();
+                    return "Unsupported mode".LocalizeString();
             }
         }
 

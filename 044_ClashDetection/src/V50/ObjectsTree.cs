@@ -1809,7 +1809,7 @@ namespace V50
 
 			bool IsPartitionModel(EntityID entityId)
 			{
-				return SceneProps.Instance.GetNodeType(entityId) == HierarchyNodeType.PARTITION;
+				return SceneProps.Instance.GetNodeType(entityId) == HierarchyNodeType.Partition;
 			}
 			
 			SetViewDirty();
