@@ -138,7 +138,7 @@ public class MarkerElementView6 : MonoBehaviour
 		// Brings the layout in line with whatever checkbox visibility the prefab was saved with,
 		// before any state is applied.
 		layoutController.Refresh(layoutController.CheckboxContainer.gameObject.activeSelf);
-		hasAttachesIcon.SetIsActive(isActive: false);
+		hasAttachesIcon.SetIsActive(false);
 	}
 
 	/// <summary>
@@ -213,12 +213,12 @@ public class MarkerElementView6 : MonoBehaviour
 		offlineIconContainer.SetIsActive(issueViewRefreshData.IsOffline);
 		if (issueViewRefreshData.HasCommentNorifications)
 		{
-			notificationsContent.SetIsActive(isActive: true);
+			notificationsContent.SetIsActive(true);
 			notificationsCaption.text = issueViewRefreshData.UnreadedCommentsCount.ToString();
 		}
 		else
 		{
-			notificationsContent.SetIsActive(isActive: false);
+			notificationsContent.SetIsActive(false);
 		}
 		if (issueViewRefreshData.Deadline.HasValue)
 		{

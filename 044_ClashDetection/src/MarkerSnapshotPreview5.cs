@@ -194,7 +194,7 @@ public class MarkerSnapshotPreview5 : MonoBehaviour {
     }
 
     private void CheckForBetterHorisontalPosition(int marginFromRight) {
-        imageGestures.CheckForBetterHorisontalPosition(left: 0, right: UnityHelpersShared.ui3ScreenWidth - marginFromRight - 6);
+        imageGestures.CheckForBetterHorisontalPosition(0, UnityHelpersShared.ui3ScreenWidth - marginFromRight - 6);
     }
 
     public void Refresh(MarkerComponent issue, markup.IMarkupsPack vimMarkups, vim.Marker.Comment comment) {
