@@ -342,7 +342,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 
 		if (!canShareSearchSet.Value)
 		{
-			Singleton<IMessageBoxPopup>.Instance.ShowError(UserText.SS_HasntRightsToShare);
+			SingletonShared<IMessageBoxPopup>.Instance.ShowError(UserText.SS_HasntRightsToShare);
 			return;
 		}
 
@@ -683,7 +683,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 		// partially.
 		if (selectedPresetners.Count > 0 && (selectedPresetners.Find(s => !CanEditSearchSet(s)) == null))
 		{
-			Singleton<IMessageBoxPopup>.Instance.ShowConfirmation(UserText.DeleteSelectedItemsMessage, UserText.Delete, UserText.Cancel,
+			SingletonShared<IMessageBoxPopup>.Instance.ShowConfirmation(UserText.DeleteSelectedItemsMessage, UserText.Delete, UserText.Cancel,
 					(value) =>
 					{
 						if (value)
@@ -1525,7 +1525,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 				else
 				{
 					Debug.LogError($"Can't export sets. Result {opResult}");
-					Singleton<IMessageBoxPopup>.Instance.ShowError(UserText.SS_CantDownloadSearchSetsForExport);
+					SingletonShared<IMessageBoxPopup>.Instance.ShowError(UserText.SS_CantDownloadSearchSetsForExport);
 				}
 				setsBuffer.Clear();
 			}

@@ -161,7 +161,7 @@ public static class DropdownOpener
         return UpdatePositionBySquareButton(dropdownRT, buttonAreaRect, safeArea, offset, crossOffset);
     }
 
-    public static PositioningSide UpdatePositionBySquareButton(RectTransform dropdownRT, RectInt buttonAreaRect, RectTransform safeArea,
+    public static PositioningSide UpdatePositionBySquareButton(RectTransform dropdownRT, RectInt buttonAreaRect, RectTransform safeArea = null,
                                                                int offset = DefaultOffset, int crossOffset = 0)
     {
         RefreshOffsets(offset, crossOffset);
