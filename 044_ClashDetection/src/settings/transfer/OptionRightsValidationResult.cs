@@ -12,7 +12,7 @@ namespace settings.transfer
         public List<ProjectWrapper> transferableTargetProjects { get; private set; }
         public List<ProjectWrapper> restrictedTargetProjects { get; private set; }
         /// <summary>
-        /// If right for transfer is Complete or Partially -> project add here, but also stays in transferableTargetProjects collection 
+        /// If right for transfer is ALLOW_ONLY_PUBLIC or ALLOW_ONLY_YOURS -> project add here, but also stays in transferableTargetProjects collection 
         /// </summary>
         public List<ProjectWrapper> limitedTargetProjects { get; private set; }
 

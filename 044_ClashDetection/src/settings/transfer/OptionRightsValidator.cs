@@ -75,9 +75,10 @@ namespace settings.transfer
                     continue;
                 }
 
-                // Complete and Partially mark a target as limited while still transferable; any
-                // other non-Deny right is transferable without a limit. For targets A (Allow), B
-                // (Partially) and C (Deny): transferable A,B; limited B; restricted C.
+                // Only-public and only-yours rights mark a target as limited while still
+                // transferable; any other non-DENY right is transferable without a limit. For
+                // targets A (ALLOW), B (ALLOW_ONLY_YOURS) and C (DENY): transferable A,B; limited B;
+                // restricted C.
                 if (right == TransferSettings.Responce.Right.ALLOW_ONLY_PUBLIC || right == TransferSettings.Responce.Right.ALLOW_ONLY_YOURS)
                     result.limitedTargetProjects.Add(project);
 

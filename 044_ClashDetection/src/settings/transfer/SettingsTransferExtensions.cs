@@ -6,7 +6,7 @@ namespace settings.transfer
     public static class SettingsTransferExtensions
     {
         /// <summary>
-        /// A null response yields Nothing, so missing rights never enable a transfer.
+        /// A null response yields DENY, so missing rights never enable a transfer.
         /// </summary>
         public static TransferSettings.Responce.Right GetRights(
             this TransferSettings.Responce x, OptionType type)
@@ -17,7 +17,7 @@ namespace settings.transfer
             }
             
             // Must list the same option types as GetRightAccessor; an unlisted type logs an error
-            // and yields Nothing.
+            // and yields DENY.
             switch (type)
             {
                 case OptionType.Tags:
