@@ -108,7 +108,7 @@ public enum UserDecisionEnum
 	DontSave = No, AlternateDecision = No, CANCEL = Cancel, Decision2 = No, DECISION2 = No, USER_DECISION_2 = No, eSecondDecision = No, Option2 = No,
 	Reject = Terminate, Abort = Terminate, ABORT = Terminate, Decision3 = Terminate, DECISION3 = Terminate, USER_DECISION_3 = Terminate, eThirdDecision = Terminate, Option3 = Terminate,
 	USER_DECISION_CANCELED = None, eCanceled = None, Unobtainable = None, Other = None,
-	YES = Yes, UserOK = Ok, FirstOption = Ok, SecondOption = No, Hotkey1 = Terminate, UserCancel = None,
+	YES = Yes, UserOK = Ok, FirstOption = Ok, FIRST_DECISION = Ok, Story1Result = Ok, SecondOption = No, Hotkey1 = Terminate, UserCancel = None,
 }
 
 public interface IInterruptionView

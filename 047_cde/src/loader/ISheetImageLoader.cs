@@ -83,8 +83,10 @@ namespace loader
             return result.ToString();
         }
 
-        // a download's raw result, as the CDE loaders hand it on
-        public static CdeResult Convert2CdeResult(AmazonFileResult result) => Convert2CdeResult(result.amazonResult.res);
+        // a download's raw result, as the CDE loaders hand it on: its file when it has a path
+        public static CdePathResult Convert2CdeResult(this AmazonFileResult res) => new CdePathResult(
+            res.path == null ? (FileLoadResult?)null : new FileLoadResult(new NN<string>(res.path), false, res.syncDate),
+            Convert2CdeResult(res.amazonResult.res, res.path != null));
 
         /// <summary>
         /// The order of checks matters: OK with bad data falls through to UNKNOWN_ERROR, and every

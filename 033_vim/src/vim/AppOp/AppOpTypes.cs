@@ -108,6 +108,7 @@ namespace vim.AppOp
 		Cancel = 0,
 		Skip,
 		Retry,
+		SkipAll = Skip, // the viewer's open flow once the user chose to skip every error
 	}
 
 	public enum IconTypeEnum
