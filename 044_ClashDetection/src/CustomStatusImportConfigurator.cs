@@ -8,8 +8,6 @@ using vim;
 using vim.AppOp;
 using static vim.Marker;
 using Context = vim.AppOp.Context;
-using InterruptionViewParams = @async.InterruptionViewParams;
-using IconTypeEnum = @async.IconTypeEnum;
 using UserDecisionEnum = @async.UserDecisionEnum;
 
 #nullable enable

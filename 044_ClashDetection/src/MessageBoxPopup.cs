@@ -495,7 +495,7 @@ IMessageBoxPopup, IMessageBoxAsync, IMessageBoxWithRememberedChoiceAsync
     /// Remembered choice message box.
     /// </summary>
     public Task<(UserDecisionEnum decision, bool rememberChoice)> ShowMessageAsync(string message,
-        InterruptionViewParams viewParams, RememberChoiceParams rememberChoiceParams, Context? context)
+        vim.AppOp.InterruptionViewParams viewParams, RememberChoiceParams rememberChoiceParams, Context? context)
     {
         // Without a context the call goes through the foreground executor, which supplies one;
         // with a context the dialog runs directly under that context's cancellation.
@@ -505,7 +505,7 @@ IMessageBoxPopup, IMessageBoxAsync, IMessageBoxWithRememberedChoiceAsync
             return ShowMessageAsync(context.Value, message, viewParams, rememberChoiceParams);
     }
     async Task<(UserDecisionEnum buttonIndex, bool rememberChoice)> ShowMessageAsync(string message,
-        InterruptionViewParams viewParams, RememberChoiceParams rememberChoiceParams)
+        vim.AppOp.InterruptionViewParams viewParams, RememberChoiceParams rememberChoiceParams)
     {
         var canceledResult = (
             decisionIndex: UserDecisionEnum.USER_DECISION_CANCELED,
@@ -520,7 +520,7 @@ IMessageBoxPopup, IMessageBoxAsync, IMessageBoxWithRememberedChoiceAsync
         return success ? result : canceledResult;
     }
     async Task<(UserDecisionEnum buttonIndex, bool rememberChoice)> ShowMessageAsync(Context context, string message,
-        InterruptionViewParams viewParams, RememberChoiceParams rememberChoiceParams)
+        vim.AppOp.InterruptionViewParams viewParams, RememberChoiceParams rememberChoiceParams)
     {
         // Returned when the wait is cancelled or fails; the remember flag is always false here, so
         // a cancelled dialog never reports a remembered choice.

@@ -19,5 +19,5 @@ public interface IMessageBoxWithRememberedChoiceAsync
         public static RememberChoiceParams DontShow = new RememberChoiceParams { RememberChoiceTitle = string.Empty, RememberChoiceDefaultState = false };
     }
 
-    Task<(UserDecisionEnum decision, bool rememberChoice)> ShowMessageAsync(string message, InterruptionViewParams viewParams, RememberChoiceParams rememberCoiceParams, Context? context = null);
+    Task<(UserDecisionEnum decision, bool rememberChoice)> ShowMessageAsync(string message, vim.AppOp.InterruptionViewParams viewParams, RememberChoiceParams rememberCoiceParams, Context? context = null);
 }

@@ -2,8 +2,6 @@ using System.Threading.Tasks;
 using aux;
 using vim;
 using vim.AppOp;
-using InterruptionViewParams = @async.InterruptionViewParams;
-using IconTypeEnum = @async.IconTypeEnum;
 using UserDecisionEnum = @async.UserDecisionEnum;
 
 namespace FindItems

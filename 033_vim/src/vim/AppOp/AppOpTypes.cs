@@ -129,6 +129,7 @@ namespace vim.AppOp
 		Return,
 		Escape,
 		Space,
+		KEY_ENTER = Return, VKEY_RETURN = Return, A_return = Return, key_code_enter_key = Return, key_code_escape_key = Escape, // the viewer's (047/044) names
 	}
 }
 
