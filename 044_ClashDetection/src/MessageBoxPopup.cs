@@ -10,8 +10,8 @@ using application.logic;
 using vim.AppOp;
 using RememberChoiceParams = IMessageBoxWithRememberedChoiceAsync.RememberChoiceParams;
 using async;
-using InterruptionViewParams = async.InterruptionViewParams;
-using IconTypeEnum = async.IconTypeEnum;
+using InterruptionViewParams = vim.AppOp.InterruptionViewParams;
+using IconTypeEnum = vim.AppOp.IconTypeEnum;
 
 public sealed partial class MessageBoxPopup : MonoBehaviour, IToggleConsumer, IConsumer, @async.IInterruptionView,
 IMessageBoxPopup, IMessageBoxAsync, IMessageBoxWithRememberedChoiceAsync

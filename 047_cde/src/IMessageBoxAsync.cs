@@ -1,7 +1,7 @@
 using System.Threading.Tasks;
 using vim.AppOp;
 using async;
-using InterruptionViewParams = @async.InterruptionViewParams;
+using InterruptionViewParams = vim.AppOp.InterruptionViewParams;
 
 /// <summary>
 /// Async dialogs that return the user's choice.

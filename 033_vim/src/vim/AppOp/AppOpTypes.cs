@@ -121,6 +121,7 @@ namespace vim.AppOp
 		Success,
 		// the viewer's (047/044) names
 		noIcon = None, INFO = Information, Info = Information, ICON_INFO = Information, Warn = Warning, QUESTION = Confirmation, Question = Confirmation,
+		ICON_INFORMATION = Information, ICON_WARNING = Warning, ICON_ERROR = Error, ICON_CONFIRMATION = Confirmation, ICON_NONE = None,
 	}
 
 	public enum KeyCodeEnum
@@ -130,6 +131,7 @@ namespace vim.AppOp
 		Escape,
 		Space,
 		KEY_ENTER = Return, VKEY_RETURN = Return, A_return = Return, key_code_enter_key = Return, key_code_escape_key = Escape, // the viewer's (047/044) names
+		RETURN = Return, ENTER = Return, ReturnKey = Return, ESCAPE = Escape,
 	}
 }
 
