@@ -89,6 +89,13 @@ namespace System.Windows
 
         public System.Windows.Media.Effects.Effect Effect { get; set; }
 
+        public bool IsEnabled { get; set; } = true;
+        /// <summary>Never raised: no element is shown (IsVisible stays false).</summary>
+        public event DependencyPropertyChangedEventHandler IsVisibleChanged;
+
+        /// <summary>Without a screen no element takes the keyboard focus.</summary>
+        public bool Focus() => false;
+
         /// <summary>Nothing is drawn: the animation's final value is set at once.</summary>
         public void BeginAnimation(DependencyProperty dp, System.Windows.Media.Animation.AnimationTimeline animation)
         {

@@ -26,6 +26,22 @@ namespace System.Windows.Data
         public abstract bool IsBottomLevel { get; }
     }
 
+    public delegate void FilterEventHandler(object sender, FilterEventArgs e);
+
+    public class FilterEventArgs : EventArgs
+    {
+        internal FilterEventArgs(object item) { Item = item; }
+        public object Item { get; }
+        public bool Accepted { get; set; } = true;
+    }
+
+    /// <summary>A view over a source collection (the scheduler task lists): the items its Filter handlers accept.</summary>
+    public class CollectionViewSource : DependencyObject
+    {
+        public object Source { get; set; }
+        public event FilterEventHandler Filter;
+    }
+
     public class Binding
     {
         /// <summary>Returned by a converter to leave the target (or source) unchanged.</summary>
@@ -62,6 +78,20 @@ namespace System.Windows
         public ResourceDictionary Resources { get; set; } = new ResourceDictionary();
         public object FindResource(object resourceKey) => TryFindResource(resourceKey) ?? throw new ResourceReferenceKeyNotFoundException($"'{resourceKey}' resource not found.", resourceKey);
         public object TryFindResource(object resourceKey) => Resources[resourceKey];
+        /// <summary>
+        /// Without WPF no layout (BAML) is read: a component's named elements (its own fields of element types other than
+        /// windows, still unset) are made with their defaults, so its code finds them and they hold what it sets; a name of
+        /// the component's own type is its root, the component itself.
+        /// </summary>
+        public static void LoadComponent(object component, Uri resourceLocator)
+        {
+            foreach (var f in component.GetType().GetFields(Reflection.BindingFlags.Instance | Reflection.BindingFlags.NonPublic | Reflection.BindingFlags.Public | Reflection.BindingFlags.DeclaredOnly))
+                if (f.FieldType == component.GetType())
+                    f.SetValue(component, component);
+                else if (typeof(FrameworkElement).IsAssignableFrom(f.FieldType) && !typeof(Window).IsAssignableFrom(f.FieldType) && !f.FieldType.IsAbstract
+                    && f.GetValue(component) == null && f.FieldType.GetConstructor(Type.EmptyTypes) != null)
+                    f.SetValue(component, Activator.CreateInstance(f.FieldType));
+        }
         protected virtual void OnStartup(StartupEventArgs e) { }
         protected virtual void OnExit(ExitEventArgs e) { }
         public void Shutdown(int exitCode) => OnExit(new ExitEventArgs { ApplicationExitCode = exitCode });
@@ -182,6 +212,17 @@ namespace System.Windows
         public FrameworkPropertyMetadata() { }
         public FrameworkPropertyMetadata(object defaultValue) : base(defaultValue) { }
         public FrameworkPropertyMetadata(object defaultValue, PropertyChangedCallback propertyChangedCallback) : base(defaultValue, propertyChangedCallback) { }
+        /// <summary>The layout and binding options are kept; without a screen they change nothing.</summary>
+        public FrameworkPropertyMetadata(object defaultValue, FrameworkPropertyMetadataOptions flags) : base(defaultValue) { Options = flags; }
+        public FrameworkPropertyMetadataOptions Options { get; }
+    }
+
+    [Flags]
+    public enum FrameworkPropertyMetadataOptions
+    {
+        None = 0, AffectsMeasure = 1, AffectsArrange = 2, AffectsParentMeasure = 4, AffectsParentArrange = 8, AffectsRender = 16,
+        Inherits = 32, OverridesInheritanceBehavior = 64, NotDataBindable = 128, BindsTwoWayByDefault = 256, Journal = 1024,
+        SubPropertiesDoNotAffectRender = 2048,
     }
 
     public class FrameworkElement : UIElement
@@ -208,6 +249,10 @@ namespace System.Windows
         public string Name { get; set; } = "";
         public ResourceDictionary Resources { get; set; } = new ResourceDictionary();
         public bool IsLoaded { get; protected set; }
+        /// <summary>Never raised: nothing is put on a screen.</summary>
+        public event RoutedEventHandler Loaded, Unloaded;
+        public event SizeChangedEventHandler SizeChanged;
+        public event EventHandler Initialized;
 
         /// <summary>The element's own resources first, then the application's; throws when neither has the key.</summary>
         public object FindResource(object resourceKey)
@@ -219,6 +264,16 @@ namespace System.Windows
         protected DependencyObject GetTemplateChild(string childName) => null;
 
         public virtual void OnApplyTemplate() { }
+    }
+
+    public delegate void SizeChangedEventHandler(object sender, SizeChangedEventArgs e);
+
+    public class SizeChangedEventArgs : RoutedEventArgs
+    {
+        public Size PreviousSize { get; }
+        public Size NewSize { get; }
+        public bool WidthChanged => PreviousSize.Width != NewSize.Width;
+        public bool HeightChanged => PreviousSize.Height != NewSize.Height;
     }
 
     public enum ResizeMode { NoResize, CanMinimize, CanResize, CanResizeWithGrip }
@@ -264,8 +319,22 @@ namespace System.Windows
         public bool IsActive => false;
 
         public event EventHandler Closed;
+        public event System.ComponentModel.CancelEventHandler Closing;
+        /// <summary>Never raised: without a screen no window is activated, rendered or resized.</summary>
+        public event EventHandler Activated, Deactivated, ContentRendered, StateChanged, SourceInitialized;
 
         protected override bool IsShown => _shown;
+
+        /// <summary>Shows the window without waiting: it is open (loaded) until closed.</summary>
+        public void Show()
+        {
+            if (_closed)
+                throw new InvalidOperationException("Cannot set Visibility or call Show, ShowDialog, or WindowInteropHelper.EnsureHandle after a Window has closed.");
+            _shown = true;
+            IsLoaded = true;
+        }
+
+        public void Hide() => _shown = false;
 
         /// <summary>Setting a result closes the dialog; only a window shown by ShowDialog takes one.</summary>
         public bool? DialogResult
@@ -299,15 +368,19 @@ namespace System.Windows
         /// <summary>Without a screen, activation has nothing to bring to the front.</summary>
         public bool Activate() => false;
 
+        /// <summary>Asks the Closing handlers first (OnClosing): a cancel keeps the window open.</summary>
         public void Close()
         {
             if (_closed) return;
+            var closing = new System.ComponentModel.CancelEventArgs();
+            OnClosing(closing);
+            if (closing.Cancel) return;
             _closed = true;
             _shown = false;
             IsLoaded = false;
             Application.Current?.Windows.Remove(this);
             if (Application.Current?.MainWindow == this) Application.Current.MainWindow = null;
-            Closed?.Invoke(this, EventArgs.Empty);
+            OnClosed(EventArgs.Empty);
             if (_dialogFrame != null)
             {
                 _dialogFrame.Continue = false;
@@ -316,13 +389,20 @@ namespace System.Windows
             }
         }
 
-        protected virtual void OnActivated(EventArgs e) { }
+        protected virtual void OnActivated(EventArgs e) => Activated?.Invoke(this, e);
+        protected virtual void OnClosing(System.ComponentModel.CancelEventArgs e) => Closing?.Invoke(this, e);
+        protected virtual void OnClosed(EventArgs e) => Closed?.Invoke(this, e);
+        protected virtual void OnSourceInitialized(EventArgs e) => SourceInitialized?.Invoke(this, e);
     }
 }
 
 namespace System.Windows.Controls
 {
+    using System.Collections;
+    using System.Collections.Generic;
     using System.Windows.Documents;
+
+    public enum Orientation { Horizontal, Vertical }
 
     public enum ScrollBarVisibility { Disabled, Auto, Hidden, Visible }
 
@@ -358,8 +438,104 @@ namespace System.Windows.Controls
         public TextBlock() { }
         public TextBlock(Inline inline) { Inlines.Add(inline); }
         public InlineCollection Inlines { get; } = new InlineCollection();
-        /// <summary>The text of the inlines, line breaks as new lines.</summary>
-        public string Text => Inlines.ToText();
+        /// <summary>The text of the inlines, line breaks as new lines; setting it leaves one run of the text.</summary>
+        public string Text
+        {
+            get => Inlines.ToText();
+            set { Inlines.Clear(); Inlines.Add(value ?? ""); }
+        }
+    }
+
+    // The markers window's and its tabs' named elements: they hold what the code sets; nothing is drawn or clicked.
+    public class UserControl : ContentControl { }
+    public class Label : ContentControl { }
+    public class HeaderedContentControl : ContentControl { public object Header { get; set; } }
+    public class TabItem : HeaderedContentControl { public bool IsSelected { get; set; } }
+
+    public abstract class Panel : FrameworkElement
+    {
+        public UIElementCollection Children { get; } = new UIElementCollection();
+    }
+
+    public class UIElementCollection : IEnumerable
+    {
+        private readonly List<UIElement> _items = new List<UIElement>();
+        public int Add(UIElement element) { _items.Add(element); return _items.Count - 1; }
+        public void Clear() => _items.Clear();
+        public void Remove(UIElement element) => _items.RemoveAll(e => ReferenceEquals(e, element));
+        public int Count => _items.Count;
+        public UIElement this[int index] => _items[index];
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+
+    /// <summary>An items control's own items (by reference: Mono's DependencyObject.Equals is not implemented).</summary>
+    public sealed class ItemCollection : IEnumerable
+    {
+        private readonly List<object> _items = new List<object>();
+        public int Add(object newItem) { _items.Add(newItem); return _items.Count - 1; }
+        public void Insert(int insertIndex, object insertItem) => _items.Insert(insertIndex, insertItem);
+        public void Clear() => _items.Clear();
+        public int IndexOf(object item) => _items.FindIndex(i => ReferenceEquals(i, item) || (!(i is DependencyObject) && Equals(i, item)));
+        public bool Contains(object containItem) => IndexOf(containItem) >= 0;
+        public void Remove(object removeItem) { var i = IndexOf(removeItem); if (i >= 0) _items.RemoveAt(i); }
+        public void RemoveAt(int removeIndex) => _items.RemoveAt(removeIndex);
+        public int Count => _items.Count;
+        public object this[int index] { get => _items[index]; set => _items[index] = value; }
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+    public class Grid : Panel { }
+    public class StackPanel : Panel { public Orientation Orientation { get; set; } }
+
+    public class Decorator : FrameworkElement { public virtual UIElement Child { get; set; } }
+    public class Border : Decorator { }
+
+    public class Image : FrameworkElement { public System.Windows.Media.ImageSource Source { get; set; } }
+
+    public class TextBox : Control { public string Text { get; set; } = ""; }
+    public sealed class PasswordBox : Control { public string Password { get; set; } = ""; }
+
+    public class ItemsControl : Control
+    {
+        public ItemCollection Items { get; } = new ItemCollection();
+        public Collections.IEnumerable ItemsSource { get; set; }
+    }
+    public class ComboBox : Primitives.Selector { public string Text { get; set; } = ""; }
+    public class ListBox : Primitives.Selector { }
+    public class ListView : ListBox { }
+    public class TabControl : Primitives.Selector { }
+    public class TreeView : ItemsControl { }
+    public class DataGrid : Primitives.Selector { }
+
+    public class ProgressBar : Primitives.RangeBase { public bool IsIndeterminate { get; set; } }
+    public class Slider : Primitives.RangeBase { }
+    public class Button : Primitives.ButtonBase { }
+    public class CheckBox : Primitives.ToggleButton { }
+    public class RadioButton : Primitives.ToggleButton { public string GroupName { get; set; } }
+}
+
+namespace System.Windows.Controls.Primitives
+{
+    public abstract class Selector : ItemsControl
+    {
+        public int SelectedIndex { get; set; } = -1;
+        public object SelectedItem { get; set; }
+    }
+
+    public abstract class RangeBase : Control
+    {
+        public double Minimum { get; set; }
+        public double Maximum { get; set; } = 1;
+        public double Value { get; set; }
+    }
+
+    public abstract class ButtonBase : ContentControl
+    {
+        public event RoutedEventHandler Click;
+    }
+
+    public class ToggleButton : ButtonBase
+    {
+        public bool? IsChecked { get; set; } = false;
     }
 }
 

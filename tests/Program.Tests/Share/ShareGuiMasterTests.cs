@@ -1,6 +1,7 @@
 // Issue 16 job 3 / issue 9 job 3: the share GUI (042's App started as OnStartup starts it, in its own AppDomain on a
 // dispatcher thread) joins the hub; a plug-in's night-export request goes through the hub to its master's handler.
 using System;
+using System.Linq;
 using System.Threading;
 using System.Windows.Threading;
 using DorviLin;
@@ -39,21 +40,29 @@ namespace Program.Tests.Share
 
 
         public bool Connected => ServiceClient.Singleton.IsConnected;
+
     }
 
     /// <summary>A CAD plug-in's side: joins the hub as SketchUp and asks the share GUI for an export (AppCadMasterClient's request).</summary>
     public class CadSession : MarshalByRefObject
     {
-        public bool Start()
+        public bool Start(string name, AppType type, string document = null)
         {
-            ServiceClient.Singleton.Init(new TestMaster(new AppConfig("SketchUp") { type = AppType.Sketchup }));
+            var cad = new CadMaster(new AppConfig(name) { type = type });
+            ServiceClient.Singleton.Init(cad);
             var done = new ManualResetEventSlim();
             bool ok = false;
             ServiceClient.Singleton.Begin(10, tryStartService: false, onConnectedCallback: r => { ok = r; done.Set(); });
-            return done.Wait(15000) && ok;
+            if (!done.Wait(15000) || !ok) return false;
+            // as the plug-ins tell the hub's apps their active document (Revit's ElveBex on DocumentOpened)
+            if (document != null)
+                cad.PostAsBroadcast(new vim.SMarkerApi { code = vim.SMarkerApi.Code.OnDocumentOpened, file_name = document, model_name = document });
+            return true;
         }
 
-        public string RequestExport(bool night, int timeoutMs)
+        public string[] Asked => CadMaster.Asked.ToArray();
+
+        public string RequestExport(bool night, int timeoutMs, string projectPath = null)
         {
             var master = (AppMasterClient)ServiceClient.Singleton.appMaster;
             AppMirrorClient gui = null;
@@ -61,11 +70,22 @@ namespace Program.Tests.Share
             var done = new ManualResetEventSlim();
             string got = "no answer";
             // as the hub's CAD mirror (AppCadMirrorServer.rpcRequestExport) hands it on: asInt is the asking CAD's peer id
-            gui.rpc.request("rpcRequestExport", MsgArg.SerializeToBytes(new MsgArg { asUInt64 = new MsgArgUInt64(0), asBool = new MsgArgBool(night), asInt = new MsgArgInt(master.PeerID) }),
+            gui.rpc.request("rpcRequestExport", MsgArg.SerializeToBytes(new MsgArg { asUInt64 = new MsgArgUInt64(0), asBool = new MsgArgBool(night), asInt = new MsgArgInt(master.PeerID),
+                    asStrings = projectPath == null ? null : new MsgStrings { list = new System.Collections.Generic.List<string> { "", projectPath } } }),
                 (res, data) => { got = res + " " + (data == null ? "null" : data.Length.ToString()); done.Set(); });
             done.Wait(timeoutMs);
             return got;
         }
+    }
+
+    /// <summary>The CAD plug-in's master (the core's AppCadMasterClient): keeps the requests the share GUI asks it.</summary>
+    public class CadMaster : AppCadMasterClient
+    {
+        public static readonly System.Collections.Concurrent.ConcurrentQueue<string> Asked = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        public CadMaster(AppConfig config) : base(config) { }
+        public void rpcRequestGetViews(AppCommon from, byte[] data, Action<byte[]> answer) { Asked.Enqueue("rpcRequestGetViews"); answer(null); }
+        public void rpcRequestGetMergeData(AppCommon from, byte[] data, Action<byte[]> answer) { Asked.Enqueue("rpcRequestGetMergeData"); answer(null); }
+        public void RpcRequest_Positionings_RpcGetCustomPositionings(AppCommon from, byte[] data, Action<byte[]> answer) { Asked.Enqueue("RpcGetCustomPositionings"); answer(null); }
     }
 
     [Collection("Hub")]
@@ -83,13 +103,45 @@ namespace Program.Tests.Share
             var gui = InDomain<ShareGuiSession>("ShareGUI");
             Assert.Equal("connected", gui.Start());
             var cad = InDomain<CadSession>("SketchUp");
-            Assert.True(cad.Start());
+            Assert.True(cad.Start("SketchUp", AppType.Sketchup));
             var answer = cad.RequestExport(true, 60000);
             // the handler (rpcRequestExport -> doExportRegularOrNight) finds no CAD mirror under the id: it answers
             // null and the GUI ends (App.OpAppExit: it leaves the hub)
             Assert.Equal("R_SUCCESS null", answer);
             for (int i = 0; i < 250 && gui.Connected; i++) Thread.Sleep(20);
             Assert.False(gui.Connected);
+        }
+
+        [Fact]
+        public void NightExportRequestFromArchicadOpensItsProjectAndAsksTheCadForTheNightExportViews()
+        {
+            var gui = InDomain<ShareGuiSession>("ShareGUI");
+            Assert.Equal("connected", gui.Start());
+            using var server = new CloudServer.CloudServer().Start();
+            server.AddUser("night@example.com", "secret", "Night Exporter");
+            System.IO.Directory.CreateDirectory(ralveto.Utils.GlobalConfig.WorkingFolder);
+            server.WriteRegionsFile(ralveto.Utils.GlobalConfig.WorkingFolder);
+            // the user signed in on another app (the viewer): the hub's share app keeps the session
+            Assert.Equal("Ok", StartApp("Viewer", AppType.Viewer, online: true).LogIn("night@example.com", "secret", server.RegionsJson()));
+            var cad = InDomain<CadSession>("Archicad");
+            Assert.True(cad.Start("Archicad", AppType.Archicad, "/tmp/House.pln"));
+            var path = ralveto.ProjectReference.MakeFilePath("P_" + Guid.NewGuid().ToString("N").Substring(0, 12));
+            // a local project the model was published to before: its scene was imported from this CAD's document
+            using (var project = ralveto.Project.OpenOrCreate(path, null))
+            {
+                project.SelectRevisonById(project.initProjectV4("Night", null, default).id, false);
+                var scene = project.Prj4_AddCad(new System.Collections.Generic.List<string> { "House.pln" }, "House.pln");
+                var local = scene.importLocalCreate((int)vim.HostApp.Id.Archicad, "Archicad", "/tmp/House.pln", "House.pln");
+                local.export_params = vimexp.DefaultExportParams.Create(vim.HostApp.Id.Archicad, project, scene.external_uuid);
+                local.export_params.persistent_options = vim.PersistentExportOptions.CreateDefault(project);
+                scene.ImportLocalUpdate(local);
+            }
+            // CmdNight's request with the project (its bucket and path) as the hub hands it on; the master's export
+            // signs in through the hub, opens the project, picks the scene imported from the document and asks the
+            // CAD for its views to offer in the night settings (which then wait for the user)
+            cad.RequestExport(true, 0, path);
+            for (int i = 0; i < 1500 && !cad.Asked.Contains("rpcRequestGetViews"); i++) Thread.Sleep(20);
+            Assert.Equal(new[] { "rpcRequestGetViews" }, cad.Asked);
         }
     }
 }
