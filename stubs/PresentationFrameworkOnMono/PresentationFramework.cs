@@ -6,6 +6,8 @@ using System.Globalization;
 
 namespace System.Windows.Data
 {
+    using System.Collections;
+
     public interface IValueConverter
     {
         object Convert(object value, Type targetType, object parameter, CultureInfo culture);
@@ -24,6 +26,17 @@ namespace System.Windows.Data
         protected CollectionViewGroup(object name) { Name = name; }
         public object Name { get; }
         public abstract bool IsBottomLevel { get; }
+    }
+
+    /// <summary>A view over items (the base of an items control's ItemCollection).</summary>
+    public abstract class CollectionView : IEnumerable
+    {
+        public abstract int Count { get; }
+        public abstract bool Contains(object item);
+        public abstract int IndexOf(object item);
+        public abstract object GetItemAt(int index);
+        protected abstract IEnumerator GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public delegate void FilterEventHandler(object sender, FilterEventArgs e);
@@ -241,6 +254,7 @@ namespace System.Windows
 
         public double Width { get; set; } = double.NaN;
         public double Height { get; set; } = double.NaN;
+        public Thickness Margin { get; set; }
         public double MinWidth { get; set; }
         public double MinHeight { get; set; }
         public double MaxWidth { get; set; } = double.PositiveInfinity;
@@ -469,21 +483,37 @@ namespace System.Windows.Controls
     }
 
     /// <summary>An items control's own items (by reference: Mono's DependencyObject.Equals is not implemented).</summary>
-    public sealed class ItemCollection : IEnumerable
+    public sealed class ItemCollection : System.Windows.Data.CollectionView
     {
         private readonly List<object> _items = new List<object>();
         public int Add(object newItem) { _items.Add(newItem); return _items.Count - 1; }
         public void Insert(int insertIndex, object insertItem) => _items.Insert(insertIndex, insertItem);
         public void Clear() => _items.Clear();
-        public int IndexOf(object item) => _items.FindIndex(i => ReferenceEquals(i, item) || (!(i is DependencyObject) && Equals(i, item)));
-        public bool Contains(object containItem) => IndexOf(containItem) >= 0;
+        public override int IndexOf(object item) => _items.FindIndex(i => ReferenceEquals(i, item) || (!(i is DependencyObject) && Equals(i, item)));
+        public override bool Contains(object containItem) => IndexOf(containItem) >= 0;
         public void Remove(object removeItem) { var i = IndexOf(removeItem); if (i >= 0) _items.RemoveAt(i); }
         public void RemoveAt(int removeIndex) => _items.RemoveAt(removeIndex);
-        public int Count => _items.Count;
+        public override int Count => _items.Count;
+        public override object GetItemAt(int index) => _items[index];
         public object this[int index] { get => _items[index]; set => _items[index] = value; }
+        protected override IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+    public class Grid : Panel
+    {
+        public static readonly DependencyProperty RowProperty = DependencyProperty.RegisterAttached("Row", typeof(int), typeof(Grid), new FrameworkPropertyMetadata(0));
+        public static readonly DependencyProperty ColumnProperty = DependencyProperty.RegisterAttached("Column", typeof(int), typeof(Grid), new FrameworkPropertyMetadata(0));
+        public static void SetRow(UIElement element, int value) => element.SetValue(RowProperty, value);
+        public static void SetColumn(UIElement element, int value) => element.SetValue(ColumnProperty, value);
+        public ColumnDefinitionCollection ColumnDefinitions { get; } = new ColumnDefinitionCollection();
+    }
+    public class ColumnDefinition : DependencyObject { }
+    public sealed class ColumnDefinitionCollection : IEnumerable
+    {
+        private readonly List<ColumnDefinition> _items = new List<ColumnDefinition>();
+        public void Add(ColumnDefinition value) => _items.Add(value);
+        public int Count => _items.Count;
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
-    public class Grid : Panel { }
     public class StackPanel : Panel { public Orientation Orientation { get; set; } }
 
     public class Decorator : FrameworkElement { public virtual UIElement Child { get; set; } }

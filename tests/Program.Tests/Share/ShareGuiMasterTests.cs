@@ -21,6 +21,7 @@ namespace Program.Tests.Share
             {
                 try
                 {
+                    dispatcher = Dispatcher.CurrentDispatcher;
                     SynchronizationContext.SetSynchronizationContext(new DispatcherContext(Dispatcher.CurrentDispatcher));
                     var app = new BribeRo.App();
                     typeof(BribeRo.App).GetMethod("OnStartup", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
@@ -40,6 +41,19 @@ namespace Program.Tests.Share
 
 
         public bool Connected => ServiceClient.Singleton.IsConnected;
+
+        private Dispatcher dispatcher;
+
+        /// <summary>The user confirms the night settings the markers window shows (its night tab's OK), on the GUI's thread.</summary>
+        public bool ConfirmNightSettings()
+        {
+            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+            var window = BribeRo.App.THIS.markersWindow;
+            var tab = window == null ? null : typeof(BribeRo.MarkersWindow).GetField("NightTab", flags).GetValue(window);
+            if (tab == null || typeof(BribeRo.Tabs.NightTab).GetField("Answer", flags).GetValue(tab) == null) return false;
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => typeof(BribeRo.Tabs.NightTab).GetMethod("night_ok_Click", flags).Invoke(tab, new object[] { null, null })));
+            return true;
+        }
 
     }
 
@@ -62,17 +76,29 @@ namespace Program.Tests.Share
 
         public string[] Asked => CadMaster.Asked.ToArray();
 
+        private ManualResetEventSlim answered;
+        private byte[] answer;
+
+        /// <summary>The share GUI's answer to the export request: the viewer it opened (-1: none) and the cancel code.</summary>
+        public string Answer(int timeoutMs)
+        {
+            if (!answered.Wait(timeoutMs)) return "no answer";
+            if (answer == null) return "null";
+            var arg = MsgArg.Deserialize(answer);
+            return arg.asInt.val + " " + arg.asUInt64.val;
+        }
+
         public string RequestExport(bool night, int timeoutMs, string projectPath = null)
         {
             var master = (AppMasterClient)ServiceClient.Singleton.appMaster;
             AppMirrorClient gui = null;
             for (int i = 0; i < 500 && (gui = ServiceClient.Singleton.FindApp<AppMirrorClient>(a => a.config.type == AppType.ShareGUI)) == null; i++) Thread.Sleep(20);
-            var done = new ManualResetEventSlim();
+            var done = answered = new ManualResetEventSlim();
             string got = "no answer";
             // as the hub's CAD mirror (AppCadMirrorServer.rpcRequestExport) hands it on: asInt is the asking CAD's peer id
             gui.rpc.request("rpcRequestExport", MsgArg.SerializeToBytes(new MsgArg { asUInt64 = new MsgArgUInt64(0), asBool = new MsgArgBool(night), asInt = new MsgArgInt(master.PeerID),
                     asStrings = projectPath == null ? null : new MsgStrings { list = new System.Collections.Generic.List<string> { "", projectPath } } }),
-                (res, data) => { got = res + " " + (data == null ? "null" : data.Length.ToString()); done.Set(); });
+                (res, data) => { got = res + " " + (data == null ? "null" : data.Length.ToString()); answer = data; done.Set(); });
             done.Wait(timeoutMs);
             return got;
         }
@@ -113,7 +139,7 @@ namespace Program.Tests.Share
         }
 
         [Fact]
-        public void NightExportRequestFromArchicadOpensItsProjectAndAsksTheCadForTheNightExportViews()
+        public void NightExportRequestFromArchicadOpensItsProjectAsksTheCadForItsViewsAndSavesTheNightSchedule()
         {
             var gui = InDomain<ShareGuiSession>("ShareGUI");
             Assert.Equal("connected", gui.Start());
@@ -138,10 +164,20 @@ namespace Program.Tests.Share
             }
             // CmdNight's request with the project (its bucket and path) as the hub hands it on; the master's export
             // signs in through the hub, opens the project, picks the scene imported from the document and asks the
-            // CAD for its views to offer in the night settings (which then wait for the user)
+            // CAD for its views to offer in the night settings
             cad.RequestExport(true, 0, path);
             for (int i = 0; i < 1500 && !cad.Asked.Contains("rpcRequestGetViews"); i++) Thread.Sleep(20);
             Assert.Equal(new[] { "rpcRequestGetViews" }, cad.Asked);
+            // the user confirms them: the night schedule is saved with the scene and the CAD is answered (no viewer
+            // opened: -1, not cancelled: 0); the GUI then ends
+            bool shown = false;
+            for (int i = 0; i < 500 && !(shown = gui.ConfirmNightSettings()); i++) Thread.Sleep(20);
+            Assert.True(shown);
+            Assert.Equal("-1 0", cad.Answer(30000));
+            for (int i = 0; i < 250 && gui.Connected; i++) Thread.Sleep(20);
+            Assert.False(gui.Connected);
+            using (var project = ralveto.Project.TryOpen(path))
+                Assert.Equal(128, Assert.Single(project.Prj5_GetCadsExcludeHierarchy()).import_local.days_of_week);
         }
     }
 }
