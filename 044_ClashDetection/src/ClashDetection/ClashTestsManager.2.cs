@@ -486,6 +486,17 @@ namespace ClashDetection
                             });
                     }
                 }, fileName, extensionString, clashTestFileExtension);
+
+            Task ExportClashTest(string path)
+            {
+                Statistics.AddStat(vim.StatActionType.ExportClashTest);
+                var result = api.Export(path, clashTests.ConvertAll(c => c.Data));
+                if (!result.IsOk)
+                {
+                    Debug.LogError($"Can't export clash tests. Error: {result}");
+                }
+                return Task.CompletedTask;
+            }
         }
 
         private static async Task ExportClashesToExcel(
@@ -681,7 +692,7 @@ namespace ClashDetection
                 {
                     IMessageBoxPopup.Instance.ShowInformation(String.Format(UserText.ProcessingClashTest, "..."));
                     SceneOperationsQueue.Instance.EnqueueThreadingOperation(UserText.Import,
-                        (progress) => ImportAsync(result, progress, callback),
+                        (progress) => DoImportClashTestsOld(progress, success, result, callback),
                         () => IMessageBoxPopup.Instance.ShowInformation(UserText.Import_DataImported));
                 }
             }, importFilter, true);

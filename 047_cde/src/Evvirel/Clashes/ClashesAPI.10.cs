@@ -28,7 +28,7 @@ namespace Evvirel.Clashes {
         // ---- TEST APPLY -------------
         public sealed partial class ClashesTestResult : IClashesTestResult {
 
-            async Task<ResultInfo> SaveChanges(CancellationToken cancellationToken, ProgressData progress) {
+            public async Task<ResultInfo> CheckManualRemovedClosedReopenedIssues(CancellationToken cancellationToken, ProgressData progress) {
                 var watchManualReopened = Stopwatch.StartNew();
                 {
                     progress.state = ProgressState.LOADING_ISSUES;

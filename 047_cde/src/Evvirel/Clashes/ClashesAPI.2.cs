@@ -539,7 +539,7 @@ namespace Evvirel.Clashes
 			if (IsRO)
 				return new(Result.ClashAPINoRights, UserText.ClashDetection_ClashAPIROMode);
 
-			return cache.try_transaction_commit(cdq, false);
+			return cache.try_transaction_commit(saveCustomizationChanges, false);
 		}
 
 		public async Task<ResultInfo> LoadTestAsync(CancellationToken cancellationToken, IClashesTest iTest)

@@ -297,7 +297,7 @@ namespace Evvirel.Clashes {
                 /// CreateIssue action. Under the default condition it follows whether the
                 /// automation's action is eInclude, and createIssue is then always null.
                 /// </summary>
-                static (bool hasAdvancedRule, SAdvancedAutomationActionCreateIssue? createIssue) GetRuleFromAdvancedAutomation(SClashesTestIssueAutomation automation, AdvancedClashAutomator automator, RAutomatedClash clash)
+                static (bool isCreateIssueRule, SAdvancedAutomationActionCreateIssue? creatingRule) GetRuleFromAdvancedAutomation(SClashesTestIssueAutomation automation, AdvancedClashAutomator automator, RAutomatedClash clash)
                 {
                     var (status, advancedRule) = automator.GetClashStatusRule(clash);
 
@@ -725,12 +725,12 @@ namespace Evvirel.Clashes {
 
 		    bool changed = false;
 		    foreach (var clash in clashes!.Values) {
-			if (check_if_existed_and_manual_removed(clash, ref changed)) {
+			if (ResetLostIssue(clash, ref changed)) {
 			    clearApproved(clash);
 			}
 		    }
 		    foreach (var groupExt in groupExts!.Values) {
-			if (check_if_existed_and_manual_removed(groupExt.group, ref changed)) {
+			if (ResetLostIssue(groupExt.group, ref changed)) {
 			    foreach (var clash in groupExt.clashes.Values) {
 				clearApproved(clash);
 			    }
@@ -738,12 +738,12 @@ namespace Evvirel.Clashes {
 		    }
 
 		    foreach (var clash in clashes!.Values) {
-			var lc = check_if_approved_commented(clash, ref changed);
+			var lc = RemovedRClashComment(clash, ref changed);
 			if (lc != null)
 			    setApproved(clash, lc);
 		    }
 		    foreach (var groupExt in groupExts!.Values) {
-			var lc = check_if_approved_commented(groupExt.group, ref changed);
+			var lc = RemovedRClashComment(groupExt.group, ref changed);
 			if (lc != null) {
 			    foreach (var clash in groupExt.clashes.Values) {
 				setApproved(clash, lc);
@@ -752,12 +752,12 @@ namespace Evvirel.Clashes {
 		    }
 
 		    foreach (var clash in clashes!.Values) {
-			if (check_if_commented_reopened(clash, ref changed)) { 
+			if (RemovedRClashStatus(clash, ref changed)) { 
 			    clearApproved(clash);
 			}
 		    }
 		    foreach (var groupExt in groupExts!.Values) {
-			if (check_if_commented_reopened(groupExt.group, ref changed)) { 
+			if (RemovedRClashStatus(groupExt.group, ref changed)) { 
 			    foreach (var clash in groupExt.clashes.Values) {
 				clearApproved(clash);
 			    }

@@ -36,7 +36,7 @@ namespace Evvirel.Clashes
 					// the loop may resume on another thread.
 					await AsyncUtil.SynchronizationContextUI;
 
-					signOffLostIssue(marker, progress, ref changed);
+					CloseIssueAsResolved(marker, progress, ref changed);
 				}
 
 				// Nothing is flushed when no marker changed, so an empty list or a list with no
@@ -218,8 +218,8 @@ namespace Evvirel.Clashes
 						return new ResultInfo(Result.Cancelled);
 					}
 
-					var (resultInfo, getParams3dResult) = await GetClash3DParams(
-						cancellationToken, rclash, viewSettings, true, useLevels, progress, clashBase);
+					var (resultInfo, getParams3dResult) = await TestSingleClash(
+						progress, rclash, cancellationToken, useLevels, viewSettings, true, clashBase);
 
 					if (!resultInfo.IsOk) return resultInfo;
 

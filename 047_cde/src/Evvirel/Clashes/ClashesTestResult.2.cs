@@ -109,7 +109,7 @@ namespace Evvirel.Clashes
                 }
             }
 
-            private struct GroupExt
+            private class GroupExt
             {
                 public Group group { get; }
                 public Dictionary<Guid, Clash> clashes { get; }
@@ -416,9 +416,9 @@ namespace Evvirel.Clashes
 
                     if ((updateScreenshot || updateViewpoint) && IsValidAnyClashes(rclash))
                     {
-                        var (result, p3d) = await GetClash3DParams(cancellationToken, rclash, viewSettings,
-                            updateScreenshot, useLevels,
-                            progress, clashBase);
+                        var (result, p3d) = await TestSingleClash(progress, rclash, cancellationToken,
+                            useLevels, viewSettings,
+                            updateScreenshot, clashBase);
 
                         if (result.IsOk)
                         {

@@ -88,7 +88,7 @@ namespace Evvirel.Clashes
                                     // scene bind A. Dictionary order decides which one is taken
                                     // when there are several.
                                     ex = mapByEvvirelId.Where(item =>
-                                        item.Key.sceneBindUniqueIdA == (ulong)sceneBindUniqueIdA)
+                                        item.Key.ItemAFactoryId == (ulong)sceneBindUniqueIdA)
                                         .FirstOrDefault().Value;
                                 }
                             }
