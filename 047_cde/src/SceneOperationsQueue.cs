@@ -134,6 +134,19 @@ public partial class SceneOperationsQueue
                 }), e => default(FakeResult));
     }
 
+    /// <summary>
+    /// As above; onDone runs once RunTask has ended.
+    /// </summary>
+    public async void EnqueueThreadingOperation(string name, Func<CancellationToken, Task> RunTask, Action onDone)
+    {
+        await EnqueueThreadingOperation<FakeResult>(name, async token =>
+                {
+                    await RunTask(token);
+                    return default(FakeResult);
+                }, e => default(FakeResult));
+        onDone();
+    }
+
     public void CancelCurrentOp()
     {
         currentOperation?.Cancel();
