@@ -19,11 +19,39 @@ namespace ClashDetection
 	{
 		private class ProgressWithMessage : SimpleProgress
 		{
-			public string Message { get; set; }
+			private readonly LoadingScreen screen;
+			private string message;
+
+			/// <summary>
+			/// A message or progress value reported here is also shown on the loading screen given.
+			/// </summary>
+			public string Message
+			{
+				get => message;
+				set
+				{
+					message = value;
+					if (screen != null)
+						screen.Message = value;
+				}
+			}
 
 			public ProgressWithMessage(float coeff)
 				: base(coeff)
 			{
+			}
+
+			public ProgressWithMessage(CancellationToken token, LoadingScreen screen)
+				: base(1)
+			{
+				this.screen = screen;
+			}
+
+			public new void Report(float value)
+			{
+				base.Report(value);
+				if (screen != null)
+					screen.Progress = Value;
 			}
 		}
 
