@@ -120,7 +120,7 @@ public static class ClashHelperShared
     /// which the caller logs as "deleted". It is not set when there is no scene or no model was
     /// asked for.
     /// </summary>
-    public static ralveto.Project.Props5.EntityID RestoreHorizontalExtendModel(Evvirel.Clashes.SClashesTestIssueViewSettings viewSettings, out bool removed)
+    public static ralveto.Project.Props5.EntityID RestoreHorizontalExtendModel(this Evvirel.Clashes.SClashesTestIssueViewSettings viewSettings, out bool removed)
     {
         removed = false;
         // Without a scene there is nothing to restore into. The method returns Empty with removed
@@ -2694,7 +2694,7 @@ public static class ClashHelperShared
     /// null when that chain is missing.
     /// </summary>
     public static (bool, string, bool) GetClashTestLevelModelsError(
-        Evvirel.Clashes.ClashesAPI.IClashesTest clashTest)
+        this Evvirel.Clashes.ClashesAPI.IClashesTest clashTest)
     {
         ralveto.Project.Props5.EntityIdNamed? guessedLevelModel =
             clashTest?.Revision?.Customization?.LevelModel.LinkIdNamed;

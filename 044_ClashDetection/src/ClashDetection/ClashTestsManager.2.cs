@@ -621,7 +621,7 @@ namespace ClashDetection
                         var sClashWrapper = ((ClashesAPI.Clash)clash).GetSerializable();
                         localClashes.Add(sClashWrapper);
 
-                        List<ralveto.Project.Props5.EntityID> ents = clash.EntityIds();
+                        List<ralveto.Project.Props5.EntityID> ents = clash.EntityIds(false);
                         eids.AddRange(ents);
                         foreach (ralveto.Project.Props5.EntityID eid in ents)
                         {

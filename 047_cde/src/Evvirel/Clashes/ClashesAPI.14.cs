@@ -497,8 +497,8 @@ namespace Evvirel.Clashes
                     false == string.Equals(test.LockAuthor, other.LockAuthor, StringComparison.InvariantCultureIgnoreCase) ||
                     test.LockDateTime != other.LockDateTime
                 ) res |= ChangedField.Locked;
-            if (false == Utils.IsEquals(test.Tags, other.Tags)) res |= ChangedField.Tags;
-            if (false == SClashesTestEditor.IsEquals(test.Editors, other.Editors)) res |= ChangedField.Editors;
+            if (false == Utils.IsEquals(test.Tags, other.Tags, true)) res |= ChangedField.Tags;
+            if (false == SClashesTestEditor.IsEquals(test.Editors, other.Editors, true)) res |= ChangedField.Editors;
             if (test.LastITSyncedResultState_GUID != other.LastITSyncedResultState_GUID) res |= ChangedField.LastITSyncedResultState;
             if (test.IsPublic != other.IsPublic) res |= ChangedField.IsPublic;
             return res;
