@@ -237,7 +237,7 @@ namespace ClashDetection
             else
             {
                 NotifyListenersOfClashTestChange(revision.TestGUID);
-                IMessageBoxPopup.Instance.ShowInformation(String.Format(UserText.ClashTestRevision_AfterRevisionMessage, revision.Number));
+                SingletonShared<IMessageBoxPopup>.Instance.ShowInformation(String.Format(UserText.ClashTestRevision_AfterRevisionMessage, revision.Number));
             }
         }
 
@@ -416,7 +416,7 @@ namespace ClashDetection
 
             if (!resInfo.IsOk)
             {
-                IMessageBoxPopup.Instance.ShowError(resInfo.ToString());
+                SingletonShared<IMessageBoxPopup>.Instance.ShowError(resInfo.ToString());
             }
 
             callback?.Invoke(resInfo);
@@ -477,7 +477,7 @@ namespace ClashDetection
                                 {
                                     LoadingScreen.Singleton.HideLoadingScreen();
                                     Debug.LogWarning("Export Has been COMPLETED");
-                                    IMessageBoxPopup.Instance.ShowInformation(UserText.ExportState_Export_is_completed);
+                                    SingletonShared<IMessageBoxPopup>.Instance.ShowInformation(UserText.ExportState_Export_is_completed);
                                 }
                                 catch (Exception e)
                                 {
@@ -690,10 +690,10 @@ namespace ClashDetection
             {
                 if (success)
                 {
-                    IMessageBoxPopup.Instance.ShowInformation(String.Format(UserText.ProcessingClashTest, "..."));
+                    SingletonShared<IMessageBoxPopup>.Instance.ShowInformation(String.Format(UserText.ProcessingClashTest, "..."));
                     SceneOperationsQueue.Instance.EnqueueThreadingOperation(UserText.Import,
                         (progress) => DoImportClashTestsOld(progress, success, result, callback),
-                        () => IMessageBoxPopup.Instance.ShowInformation(UserText.Import_DataImported));
+                        () => SingletonShared<IMessageBoxPopup>.Instance.ShowInformation(UserText.Import_DataImported));
                 }
             }, importFilter, true);
         }
