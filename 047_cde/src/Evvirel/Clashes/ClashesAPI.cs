@@ -781,7 +781,7 @@ namespace Evvirel.Clashes
             var jsn = new JsonWriter();
             jsn.WriteObjectStart();
             jsn.WritePropertyName("tags");
-            tags.TagsToJson(jsn);
+            TagsToJson(tags, jsn);
             jsn.WriteObjectEnd();
             headArg.Prms.Add(jsn.ToString());
             var headRes = await web.RequestHeadCommitTestAsync(cancellationToken, headArg);
@@ -804,7 +804,7 @@ namespace Evvirel.Clashes
             var jsn = new JsonWriter();
             jsn.WriteObjectStart();
             jsn.WritePropertyName("members");
-            editors.EditorsToJson(jsn);
+            EditorsToJson(editors, jsn);
             jsn.WriteObjectEnd();
             headArg.Prms.Add(jsn.ToString());
             var headRes = await web.RequestHeadCommitTestAsync(cancellationToken, headArg);
