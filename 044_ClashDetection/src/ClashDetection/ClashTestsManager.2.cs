@@ -237,7 +237,7 @@ namespace ClashDetection
             else
             {
                 NotifyListenersOfClashTestChange(revision.TestGUID);
-                IMessageBoxPopup.Instance.ShowInformation(String.Format(UserText.ClashTestRevision_AfterRevisionMessage, revision.Number));
+                SingletonShared<IMessageBoxPopup>.Instance.ShowInformation(String.Format(UserText.ClashTestRevision_AfterRevisionMessage, revision.Number));
             }
         }
 
@@ -416,7 +416,7 @@ namespace ClashDetection
 
             if (!resInfo.IsOk)
             {
-                IMessageBoxPopup.Instance.ShowError(resInfo.ToString());
+                SingletonShared<IMessageBoxPopup>.Instance.ShowError(resInfo.ToString());
             }
 
             callback?.Invoke(resInfo);
@@ -477,7 +477,7 @@ namespace ClashDetection
                                 {
                                     LoadingScreen.Singleton.HideLoadingScreen();
                                     Debug.LogWarning("Export Has been COMPLETED");
-                                    IMessageBoxPopup.Instance.ShowInformation(UserText.ExportState_Export_is_completed);
+                                    SingletonShared<IMessageBoxPopup>.Instance.ShowInformation(UserText.ExportState_Export_is_completed);
                                 }
                                 catch (Exception e)
                                 {
@@ -486,6 +486,17 @@ namespace ClashDetection
                             });
                     }
                 }, fileName, extensionString, clashTestFileExtension);
+
+            Task ExportClashTest(string path)
+            {
+                Statistics.AddStat(vim.StatActionType.ExportClashTest);
+                var result = api.Export(path, clashTests.ConvertAll(c => c.Data));
+                if (!result.IsOk)
+                {
+                    Debug.LogError($"Can't export clash tests. Error: {result}");
+                }
+                return Task.CompletedTask;
+            }
         }
 
         private static async Task ExportClashesToExcel(
@@ -610,7 +621,7 @@ namespace ClashDetection
                         var sClashWrapper = ((ClashesAPI.Clash)clash).GetSerializable();
                         localClashes.Add(sClashWrapper);
 
-                        List<ralveto.Project.Props5.EntityID> ents = clash.EntityIds();
+                        List<ralveto.Project.Props5.EntityID> ents = clash.EntityIds(false);
                         eids.AddRange(ents);
                         foreach (ralveto.Project.Props5.EntityID eid in ents)
                         {
@@ -679,10 +690,10 @@ namespace ClashDetection
             {
                 if (success)
                 {
-                    IMessageBoxPopup.Instance.ShowInformation(String.Format(UserText.ProcessingClashTest, "..."));
+                    SingletonShared<IMessageBoxPopup>.Instance.ShowInformation(String.Format(UserText.ProcessingClashTest, "..."));
                     SceneOperationsQueue.Instance.EnqueueThreadingOperation(UserText.Import,
-                        (progress) => ImportAsync(result, progress, callback),
-                        () => IMessageBoxPopup.Instance.ShowInformation(UserText.Import_DataImported));
+                        (progress) => DoImportClashTestsOld(progress, success, result, callback),
+                        () => SingletonShared<IMessageBoxPopup>.Instance.ShowInformation(UserText.Import_DataImported));
                 }
             }, importFilter, true);
         }
