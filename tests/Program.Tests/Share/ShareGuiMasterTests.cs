@@ -148,7 +148,14 @@ namespace Program.Tests.Share
             System.IO.Directory.CreateDirectory(ralveto.Utils.GlobalConfig.WorkingFolder);
             server.WriteRegionsFile(ralveto.Utils.GlobalConfig.WorkingFolder);
             // the user signed in on another app (the viewer): the hub's share app keeps the session
-            Assert.Equal("Ok", StartApp("Viewer", AppType.Viewer, online: true).LogIn("night@example.com", "secret", server.RegionsJson()));
+            var viewer = StartApp("Viewer", AppType.Viewer, online: true);
+            Assert.Equal("Ok", viewer.LogIn("night@example.com", "secret", server.RegionsJson()));
+            try { NightExportFromArchicad(gui); }
+            finally { viewer.LogOut(); } // the next tests on the hub start signed out
+        }
+
+        void NightExportFromArchicad(ShareGuiSession gui)
+        {
             var cad = InDomain<CadSession>("Archicad");
             Assert.True(cad.Start("Archicad", AppType.Archicad, "/tmp/House.pln"));
             var path = ralveto.ProjectReference.MakeFilePath("P_" + Guid.NewGuid().ToString("N").Substring(0, 12));

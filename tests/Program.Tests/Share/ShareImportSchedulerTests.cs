@@ -92,8 +92,7 @@ namespace Program.Tests.Share
             return caller;
         }
 
-        // the scheduler's steps name the night window, whose panel fields are the PresentationFramework stand-in's (share6)
-        [Fact(Skip = "waits on the stand-in's panel controls (Grid, StackPanel, CheckBox, ...) that NightWindow's fields name")]
+        [Fact]
         public void SignedInScheduledImportIsHandedToTheSchedulerWithItsWakeUpTime()
         {
             var caller = StartCaller();
