@@ -86,6 +86,19 @@ public static class ObjectPool
         pooledObjects[prefab].Add(obj);
     }
 
+    /// <summary>Every instance spawned from the prefab and still out goes back to the pool.</summary>
+    public static void RecycleAll<T>(T prefab, bool changeParent = true) where T : Component => RecycleAll(prefab.gameObject, changeParent);
+
+    public static void RecycleAll(GameObject prefab, bool changeParent = true)
+    {
+        var spawned = new List<GameObject>();
+        foreach (var pair in spawnedObjects)
+            if (pair.Value == prefab)
+                spawned.Add(pair.Key);
+        foreach (var obj in spawned)
+            Recycle(obj, changeParent);
+    }
+
     /// <summary>
     /// Free (recycled) instances of the prefab still lying under parent are moved under the pool's
     /// object, when the parent holds more instances of the prefab than usedCount (the ones in use).
@@ -119,4 +132,5 @@ public static class ObjectPoolExtensions
     public static GameObject Spawn(this GameObject prefab, Transform parent) => ObjectPool.Spawn(prefab, parent);
     public static void Recycle<T>(this T obj, bool changeParent = true) where T : Component => ObjectPool.Recycle(obj, changeParent);
     public static void Recycle(this GameObject obj, bool changeParent = true) => ObjectPool.Recycle(obj, changeParent);
+    public static void RecycleAll<T>(this T prefab, bool changeParent = true) where T : Component => ObjectPool.RecycleAll(prefab, changeParent);
 }

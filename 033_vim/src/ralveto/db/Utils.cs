@@ -4,6 +4,14 @@ namespace ralveto.db
 {
     public static class Utils
     {
+        /// <summary>Exchanges the two values (V50.ObjectsTree swaps its level buffers with it).</summary>
+        public static void Swap<T>(ref T a, ref T b)
+        {
+            var t = a;
+            a = b;
+            b = t;
+        }
+
         /// <summary>
         /// Detects the layout from the presence of the PropertyKeysValues3 table; any database
         /// without it is treated as v2.
