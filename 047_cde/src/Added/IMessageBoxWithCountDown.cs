@@ -7,4 +7,9 @@ public interface IMessageBoxWithCountDown
         Revert,
         Custom,
     }
+
+    /// <summary>
+    /// Shows the message with the countdown's title and time; Custom is the decision when the countdown runs out.
+    /// </summary>
+    System.Threading.Tasks.Task<Decision> ShowAsync(vim.AppOp.Context context, string message, string countDownTitle, float seconds, vim.AppOp.InterruptionViewParams viewParams);
 }

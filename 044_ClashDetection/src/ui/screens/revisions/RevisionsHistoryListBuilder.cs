@@ -61,7 +61,7 @@ namespace ui.screens.revisions
             base.BuildStarted();
 
             ResultInfo resInfo = new ResultInfo();
-            var revisions_list = RevisionControl.Prj4_GetListRevisions(Context.Id, ref resInfo);
+            var revisions_list = RevisionControl.Prj4_GetListRevisions(Context.Id, out resInfo);
             if (resInfo.res != Result.eSuccess)
             {
                 Debug.LogError($"GetListRevisions error:\n\n result: {resInfo.res}\n info: {resInfo.info}\n ex: {resInfo.ex}");
