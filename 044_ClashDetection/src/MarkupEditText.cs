@@ -185,7 +185,7 @@ public class MarkupEditText : MonoBehaviour, IToggleConsumer
 		int KeyboardMargin = 128;
 		// With the keyboard out, the bottom margin is the keyboard height, otherwise 128 like the
 		// top.
-		int BottomMargin = keyboardIsOut ? iOSLayoutCorrector.Instance.TouchScreenKeyboardHeight : KeyboardMargin;
+		int BottomMargin = keyboardIsOut ? Singleton<iOSLayoutCorrector>.Instance.TouchScreenKeyboardHeight : KeyboardMargin;
 		messageContainer.setMargin(new RectOffset(0, 0, KeyboardMargin, BottomMargin));
 		float containerH = messageContainer.getAbsoluteRectNonScaled().height;
 		
