@@ -198,7 +198,7 @@ public class CreateSheetPortManager : MarkupsShapeDrawer5WithUI<IEditableMarkup>
 		CreateSheetPortHelper.eRectIntersection clampResult = CreateSheetPortHelper.ClampRect_A_by_B(new Rect(currentPortBounds.center - currentPortBounds.size * 0.5f, currentPortBounds.size), sheetRect, out clampedViewport);
 		// A port wholly outside the sheet is reset to fill the whole sheet rather than shrunk to
 		// nothing.
-		if (clampResult == CreateSheetPortHelper.eRectIntersection.EMPTY)
+		if (clampResult == CreateSheetPortHelper.eRectIntersection.EMPTY || clampResult == CreateSheetPortHelper.eRectIntersection.CONTAINS_B)
 		{
 			currentPortBounds.SetPosition(sheetRect.center, sheetRect.size);
 		}

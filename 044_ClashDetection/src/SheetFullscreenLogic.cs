@@ -1098,7 +1098,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
   {
     var offset = SheetsHelper.GetAlignOffsetPoints(SheetDocument?.UUID,
       sheetRevision?.sheetDoc.nn.UUID);
-    Compare(sheetRevision, new SheetCompare.Settings(new SheetCompare.ModeSettings(SheetCompare.Colors.Bicolor), offset));
+    Compare(sheetRevision, new SheetCompare.Settings(new SheetCompare.ModeSettings(SheetCompare.Colors.A_100_100_B), offset));
   }
 
   /// <summary>
@@ -1390,7 +1390,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
   {
     var mode = new SheetAlignMode(shared, sheetView);
     // Align mode always resets the compare colors to bicolor before it is used.
-    shared.SetCompareSettings(new SheetCompare.ModeSettings(SheetCompare.Colors.Bicolor));
+    shared.SetCompareSettings(new SheetCompare.ModeSettings(SheetCompare.Colors.A_100_100_B));
     SubscribeForAlignMode(mode);
 
     Statistics.AddStat(vim.StatActionType.AlignModeEnter);

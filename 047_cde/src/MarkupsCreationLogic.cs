@@ -137,6 +137,11 @@ public class MarkupsViewDecorator
     None = 0,
     Default = 1,
     Auxillary = 2,
+    Raster = 3,
+    Vector = 4,
+    Normal = 5,
+    SheetMarkupsRT = 6,
+    OthersSheetMarkupsRT = 7,
   }
 
   /// <summary>

@@ -59,7 +59,7 @@ namespace Split
             );
             // These defaults must be set before SetCompareSettings, which reads and overwrites
             // them; the first settings are colour mode with onion skin.
-            LastCompareColors = SheetCompare.Colors.OnionSkin;
+            LastCompareColors = SheetCompare.Colors.A_100_50_B;
             LastCompareFirst = SheetCompare.MODE_SINGLE.FIRST_SHEET;
             // Runs before compareOffsetPoints is created, so SetCompareSettings must not touch the
             // offset property.
@@ -138,20 +138,20 @@ namespace Split
         }
         public void Compare_SetColorsMode()
         {
-            // Reverse of Compare_SetSingleMode: First maps to SplitOnionSkin, Second to Split.
-            var newValue = LastCompareFirst == SheetCompare.MODE_SINGLE.FIRST_SHEET ? SheetCompare.Colors.SplitOnionSkin : SheetCompare.Colors.Split;
+            // Reverse of Compare_SetSingleMode: First maps to A_100_50_B, Second to A_50_100_B.
+            var newValue = LastCompareFirst == SheetCompare.MODE_SINGLE.FIRST_SHEET ? SheetCompare.Colors.A_100_50_B : SheetCompare.Colors.A_50_100_B;
             SetCompareSettings(new SheetCompare.ModeSettings(newValue));
         }
         /// <summary>
         /// Clicking the first sheet keeps the current mode family: in colour mode it selects
-        /// SplitOnionSkin, otherwise single sheet First.
+        /// A_100_50_B, otherwise single sheet First.
         /// </summary>
         public void Compare_FirstSheetClicked()
         {
             var compareSettings = compareSettingsProp.Value;
             if (compareSettings.colors != null)
             {
-                SetCompareSettings(new SheetCompare.ModeSettings(SheetCompare.Colors.SplitOnionSkin));
+                SetCompareSettings(new SheetCompare.ModeSettings(SheetCompare.Colors.A_100_50_B));
             }
             else
             {
@@ -159,7 +159,7 @@ namespace Split
             }
         }
         /// <summary>
-        /// Mirror of Compare_FirstSheetClicked for the second sheet: Split in colour mode, single
+        /// Mirror of Compare_FirstSheetClicked for the second sheet: A_50_100_B in colour mode, single
         /// sheet Second otherwise.
         /// </summary>
         public void Compare_SecondSheetClicked()
@@ -167,7 +167,7 @@ namespace Split
             var compareSettings = compareSettingsProp.Value;
             if (compareSettings.colors != null)
             {
-                SetCompareSettings(new SheetCompare.ModeSettings(SheetCompare.Colors.Split));
+                SetCompareSettings(new SheetCompare.ModeSettings(SheetCompare.Colors.A_50_100_B));
             }
             else
             {

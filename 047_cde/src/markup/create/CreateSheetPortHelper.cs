@@ -5,7 +5,8 @@ namespace markup.create {
         public enum eRectIntersection {
             EMPTY,
             PARTIAL,
-            FULL_OVERLAY
+            FULL_OVERLAY,
+            CONTAINS_B
         }
 
         public static eRectIntersection ClampRect_A_by_B(Rect A, Rect B, out Rect Inter) {
@@ -24,6 +25,9 @@ namespace markup.create {
             // full overlay
             if (B.xMax >= A.xMax && B.yMax >= A.yMax && B.xMin <= A.xMin && B.yMin <= A.yMin)
                 return eRectIntersection.FULL_OVERLAY;
+
+            if (A.xMax >= B.xMax && A.yMax >= B.yMax && A.xMin <= B.xMin && A.yMin <= B.yMin)
+                return eRectIntersection.CONTAINS_B;
 
             // processing
             Inter.xMax = Mathf.Min(A.xMax, B.xMax);
