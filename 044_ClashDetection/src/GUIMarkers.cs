@@ -316,13 +316,13 @@ public class GUIMarkers : MonoBehaviour, IToggleConsumer, IConsumer
 
     public void HandleCurrentMarkerCommentsAdded(MarkerComponent marker, List<vim.Marker.Comment> comments)
     {
-        markersList.HandleMarkersChanged(new List<IssueChange> { new IssueChange(marker) });
+        markersList.HandleMarkersChanged(new List<IssueChange> { new IssueChange(marker) }, false);
         markerChat.HandleCurrentMarkerCommentsAdded(marker, comments);
     }
 
     public void HandleMarkerCommentsAdded(MarkerComponent marker)
     {
-        markersList.HandleMarkersChanged(new List<IssueChange> { new IssueChange(marker) });
+        markersList.HandleMarkersChanged(new List<IssueChange> { new IssueChange(marker) }, false);
     }
 
     /// <summary>

@@ -42,7 +42,7 @@ public class SheetCreateIssueMode : SheetModeBase
         // Matches halftone to the editor's flag at once; the subscription only catches later
         // changes.
         RefreshHalftoneAvailability();
-        HandleSheetViewportMarginsChanged();
+        HandleSheetViewportMarginsChanged(false);
         Subscribe();
     }
 

@@ -56,7 +56,7 @@ public class SheetEditIssueMode : SheetModeBase
         data.SetSheetPart(sheetView, sheetDocument, sheetView, input.zoomHandler, input.selectedMarkups.markupsOverSheet);
         LSingleton<MarkupEditor>.Instance.Open(data);
         RefreshHalftoneAvailability();
-        HandleSheetViewportMarginsChanged();
+        HandleSheetViewportMarginsChanged(false);
         Subscribe();
     }
 

@@ -2029,7 +2029,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
       var markerComponent = markersList.selectedIssue;
       if (markerComponent != null
           && changes.Exists(change => change.issue == markerComponent
-                                          && (change.fields & IssueChange.Fields.CompareSheet) != 0))
+                                          && (change.fields & vim.Marker.Field.CompareSheet) != 0))
       {
         ApplyIssueCompareSettings(markerComponent);
       }

@@ -212,7 +212,7 @@ public class SheetIssueTrackerMode : SheetModeBase, ITHandler
 
     private void HandlePyre2dModeChanged(MarkupsFilterMode mode)
     {
-        RefreshMarkups();
+        RefreshMarkups(false);
         RefreshVisibility();
     }
 
@@ -223,7 +223,7 @@ public class SheetIssueTrackerMode : SheetModeBase, ITHandler
 
     private void HandleShowOtherMarkupsInITChanged(bool show)
     {
-        RefreshMarkups();
+        RefreshMarkups(false);
     }
 
     private void HandleShowAllBubblesChanged(bool show)
@@ -506,7 +506,7 @@ public class SheetIssueTrackerMode : SheetModeBase, ITHandler
     public override void RefreshMarkupsOnVisibleMarkersChanged()
     {
         base.RefreshMarkupsOnVisibleMarkersChanged();
-        RefreshMarkups();
+        RefreshMarkups(false);
     }
 
     private void RefreshMarkups(bool animateTransparentMarkups, bool focusOnMarkups = false)

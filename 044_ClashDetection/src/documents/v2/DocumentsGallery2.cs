@@ -593,7 +593,7 @@ namespace documents.v2
         {
             if (!sheets.IsNullOrEmpty())
             {
-                filterPanel.ResetFilters();
+                filterPanel.ResetFilters(true);
 
                 var importedFolders = sheets
                     .Select(hierarchyController.FindFolderBySheetPath)
@@ -628,7 +628,7 @@ namespace documents.v2
             if (sheet == null)
                 return;
 
-            filterPanel.ResetFilters();
+            filterPanel.ResetFilters(true);
             DocumentFileNode docNode = hierarchyController.FindSheetByUUIDAtPathLocation(sheet);
             if (docNode != null)
             {
@@ -683,7 +683,7 @@ namespace documents.v2
             treeViewPanel.SelectNodeAndExpandPath(tablePresenter.CurrentFolder);
 
             // Opening any folder drops the active filter.
-            filterPanel.ResetFilters();
+            filterPanel.ResetFilters(true);
             if (scrollToTop)
                 view.TableView.ScrollToTop();
         }

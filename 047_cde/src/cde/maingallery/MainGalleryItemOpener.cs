@@ -36,7 +36,7 @@ namespace cde.maingallery {
                 if(pathSource == null) {
                     Debug.LogWarningFormat("CDE Gallery: Failed to determine pathSource for {0}", boxItemModel.Name);
                 }
-                var boxOpenData = BoxOpenData.GetForFolder(itemId: boxItemModel.Item,
+                var boxOpenData = BoxOpenData.GetForFolder(boxItemModel.Item,
                                                            itemToSelect: null,
                                                            pathSource: pathSource,
                                                            searchData: null);
@@ -55,7 +55,7 @@ namespace cde.maingallery {
                 if (pathSource == null) {
                     Debug.LogWarningFormat("CDE Gallery: Failed to determine pathSource for {0}", asiteItemModel.Name);
                 }
-                var asiteOpenData = AsiteOpenData.GetForFolder(itemId: asiteItemModel.Item.id,
+                var asiteOpenData = AsiteOpenData.GetForFolder(asiteItemModel.Item.id,
                                                                itemToSelect: null,
                                                                pathSource: pathSource,
                                                                searchData: null);
@@ -74,7 +74,7 @@ namespace cde.maingallery {
             if (pathSource == null) {
                 Debug.LogWarningFormat("CDE Gallery: Failed to determine pathSource for {0}", procoreFolderModel.Name);
             }
-            var procoreOpenData = ProcoreOpenData.GetForFolder(itemId: procoreFolderModel.Folder,
+            var procoreOpenData = ProcoreOpenData.GetForFolder(procoreFolderModel.Folder,
                                                                itemToSelect: null,
                                                                pathSource: pathSource,
                                                                searchData: null);
@@ -90,7 +90,7 @@ namespace cde.maingallery {
             if (pathSource == null) {
                 Debug.LogWarningFormat("CDE Gallery: Failed to determine pathSource for {0}", forgeFolderModel.Name);
             }
-            var forgeOpenData = ForgeOpenData.GetForFolder(itemId: forgeFolderModel.Folder,
+            var forgeOpenData = ForgeOpenData.GetForFolder(forgeFolderModel.Folder,
                                                            itemToSelect: null,
                                                            pathSource: pathSource,
                                                            searchData: null);
