@@ -20,7 +20,7 @@ public struct IssueInfo
         return GetId(comp, clashId);
     }
 
-    public static IssueClashId GetId(MarkerComponent comp, ClashPair? clashId)
+    public static IssueClashId GetId(MarkerComponent comp, ClashPair? clashId = null)
     {
         return new IssueClashId(comp, clashId);
     }
