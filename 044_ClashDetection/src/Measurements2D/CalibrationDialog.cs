@@ -31,7 +31,7 @@ namespace Measurements2D
         GUIGesturesHandler5 gestureHandler;
         public IGestureHandler GestureHandler => gestureHandler;
 
-        EventedProperty<bool> IsVisibleProp = new EventedProperty<bool>(initialValue: false);
+        EventedProperty<bool> IsVisibleProp = new EventedProperty<bool>(false);
         public bool Visible => IsVisibleProp.Value;
 
         System.Action onPickFromSheetRequested;

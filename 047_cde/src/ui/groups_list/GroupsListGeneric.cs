@@ -82,7 +82,7 @@ namespace ui.groups_list
 
 		public bool HasAnyGroups => id2group.Count > 0;
 
-		public void SetGroup(string groupid, Group group, bool refreshOrder, bool refreshDelimeters)
+		public void SetGroup(string groupid, Group group, bool refreshOrder = false, bool refreshDelimeters = false)
 		{
 			id2group[groupid] = group;
 			RefreshOrderOrGroups(refreshOrder, refreshDelimeters, true);
