@@ -92,7 +92,7 @@ namespace markup.create
                 return;
             }
 
-            dragComponent.FinishDrag();
+            dragComponent.FinishDrag(canceled);
 
             if (shape != null)
             {

@@ -82,14 +82,14 @@ namespace documents.v2.filtering
 
         private void YesCheckboxCheckChangedHandler(bool state)
         {
-            // notify: false writes the model without raising its own change event; the owner
+            // silent: true writes the model without raising its own change event; the owner
             // learns of edits through the close listener.
-            currentConnection?.Model?.SetYes(state, notify: false);
+            currentConnection?.Model?.SetYes(state, silent: true);
         }
 
         private void NoCheckboxCheckChangedHandler(bool state)
         {
-            currentConnection?.Model?.SetNo(state, notify: false);
+            currentConnection?.Model?.SetNo(state, silent: true);
         }
 
         private void SetConnection(Connection connection)
