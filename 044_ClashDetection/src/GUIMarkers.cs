@@ -927,7 +927,7 @@ public class GUIMarkers : MonoBehaviour, IToggleConsumer, IConsumer
     private void HandleStandardExport()
     {
         var selected = GetSelectedMarkersAndCloseExportView();
-        IssuesExporter.StandardExport(selected);
+        IssuesExporter.StandardExport(selected, false);
     }
 
     /// <summary>

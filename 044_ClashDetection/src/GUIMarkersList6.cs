@@ -1472,7 +1472,7 @@ public partial class GUIMarkersList6 : MonoBehaviour, input2.IToggleConsumer
 				CloseClashGroup();
 			}
 
-			Markers2.Instance.SyncComments(selectedIssueElem.markerComponent.data);
+			Markers2.Instance.SyncComments(selectedIssueElem.markerComponent.data, null);
 
 			RuntimePropertiesShared.Instance.flyAndCollisions.FlyMode = true;
 
