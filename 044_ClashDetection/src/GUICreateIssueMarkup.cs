@@ -535,7 +535,7 @@ public class GUICreateIssueMarkup : MonoBehaviour,
                 }
 
                 if (tmp.Any()) {
-                    history.AddHistory(new markup.create.MarkupsHistory.MultiHistoryElem(tmp));
+                    history.AddHistory(new markup.create.MarkupsHistory.MultiHistoryElem(tmp, tmp[0].historyOverView));
                 }
             }
             // other case
@@ -576,7 +576,7 @@ public class GUICreateIssueMarkup : MonoBehaviour,
                 }
 
                 if (tmp.Any()) {
-                    history.AddHistory(new markup.create.MarkupsHistory.MultiHistoryElem(tmp));
+                    history.AddHistory(new markup.create.MarkupsHistory.MultiHistoryElem(tmp, tmp[0].historyOverView));
                 }
 
                 // The old markups were carried over to the new image. Hint at undo so the user can
