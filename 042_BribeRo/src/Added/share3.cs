@@ -51,7 +51,9 @@ namespace BribeRo
             }
             // 042 holds no splash image among its resources: the splash is made (the manager closes it) but not shown
             var splashScreen = new System.Windows.SplashScreen(typeof(App).Assembly, "splash.png");
-            new ViewerBrowserProtocolManager(url, parts[1], mutex, splashScreen).Start();
+            var manager = new ViewerBrowserProtocolManager(url, parts[1], mutex, splashScreen);
+            App.THIS.HostStartup("browser_protocol");
+            webShareOnlineRequestState(manager.Start);
             return true;
         }
 
