@@ -115,11 +115,21 @@ namespace Program.Tests.Share
     }
 
     [Collection("Hub")]
-    public class ShareGuiMasterTests : HubTestBase
+    public class ShareGuiMasterTests : HubTestBase, IDisposable
     {
-        static T InDomain<T>(string name) where T : MarshalByRefObject
+        private readonly System.Collections.Generic.List<AppDomain> cads = new System.Collections.Generic.List<AppDomain>();
+
+        // the CADs leave the hub with their domain, so the next tests on the hub see no open document
+        public void Dispose()
+        {
+            foreach (var d in cads) AppDomain.Unload(d);
+            StopApps();
+        }
+
+        T InDomain<T>(string name) where T : MarshalByRefObject
         {
             var domain = AppDomain.CreateDomain(name + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
+            if (typeof(T) == typeof(CadSession)) cads.Add(domain);
             return (T)domain.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName);
         }
 
