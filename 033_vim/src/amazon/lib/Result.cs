@@ -362,7 +362,7 @@ namespace amazon.lib
 		_8_CommunicationError = -8, access_denied = AccessDenied, eSuccess = Ok, entity_too_large = RequestEntityTooLarge, invalid_marker = NoSuchMarker, invalid_parameter = WrongParameters,
 		io_error = IOError, kIOError = IOError, kLocalStoragePathIsWrong = WrongLocalStoragePath, kNoLocalStorageDiskSpace = DiskFull, kNoRemoteProjectFile = NoRemoteProject, kOffline = Offline,
 		kOk = Ok, kStorageMismatch = StorageMismatch, modification_expired = ModificationExpired, modification_ignored = ModificationIgnored, success = Ok,
-		// the viewer's own outcomes (each its own value: switches list them beside one another)
+		// the viewer's own outcomes (each its own value: switches list them beside one another; the non-error ones positive)
 		AMAZON_ERROR_AUTHORIZATION = -4001, API_USER_HAS_NOT_ACTUAL_LICENSE = -4002, AUTH_310 = -4003, AWS_EXCODE = -4004, AWS_NO_BOX_OBJECT = -4005, AccessToProjectDenied = -4006,
 		AccountConfigurationChanged = -4007, ApiAccessForbidden = -4008, ApiFileAccessForbidden = -4009, ApiFileIsNotFound = -4010, ApiInsufficientRights = -4011, ApiOutOfMemory = -4012,
 		AttachAttemptWithoutConnections = -4013, AuthAccountExpiry = -4014, AuthorizationFailed = -4015, BadPath = -4016, BadRequest = -4017, BadValidationFormat = -4018,
@@ -381,14 +381,14 @@ namespace amazon.lib
 		MARKERS_FEATURE_LOCKED = -4091, MARKER_PROJECT_NOT_READY = -4092, MarkerNotFound = -4093, MergingChangesFailed = -4094, NETWORK_ERR = -4095, NEW_PASSWORD_INCORRECT = -4096,
 		NOT_AVAILABLE = -4097, NOT_DONE = -4098, NOT_ENOUGH_SPACE = -4099, NOT_FOUND = -4100, NOT_LOGGED_OR_DEMO = -4101, NOT_OPTIMIZED = -4102,
 		NO_ACCESS = -4103, NO_LOCAL_STORAGE = -4104, NetError = -4105, NetworkConnectionError = -4106, NetworkFail = -4107, NoAuthorise = -4108,
-		NoFreeSlotsInLicense = -4109, NoFreeSlotsInLicenseByExpired = -4110, NoFreeSlotsInLicenseBySuspended = -4111, NoPermissions = -4112, NoProjectLoaded = -4113, NotChanged = -4114,
+		NoFreeSlotsInLicense = -4109, NoFreeSlotsInLicenseByExpired = -4110, NoFreeSlotsInLicenseBySuspended = -4111, NoPermissions = -4112, NoProjectLoaded = -4113, NotChanged = 4114,
 		NotEnoughResources = -4115, NotImplemented = -4116, NotOpen = -4117, NotValidated = -4118, OFFLINE_DISABLED = -4119, OS_CANT_CREATE_FOLDER = -4120,
 		Other = -4121, OtherError = -4122, OutOfDiskSpace = -4123, PRIVILEGE_ERROR = -4124, PROCORE_MISSING_ACCESS = -4125, PROCORE_REQUIRE_RFI_MANAGER = -4126,
 		PROJECT_HAS_ERRORS = -4127, PROJECT_OUTDATED = -4128, ParamMissed = -4129, ParseError = -4130, PasswordRequired = -4131, PermissionDenied = -4132,
 		ProjectAccessDenied = -4133, ProjectCreatedFromAnotherCloud = -4134, ProjectIsLocked = -4135, ProjectLocatedAtUnreachablePath = -4136, ProjectNameEmpty = -4137, ProjectNotForEditor = -4138,
 		RES_NOT_FOR_PARTIAL_FOLDERS = -4139, RES_NOT_OPENED_PROJECT = -4140, RR_InvalidProject = -4141, RUNTIME_ERROR = -4142, ReadOnly = -4143, RecycledTarget = -4144,
 		RedirectLooping = -4145, RemoteApiError = -4146, RemoteServerError = -4147, RequestNotAllowed = -4148, RequestedObjectNotFoundOnServer = -4149, RestoreFail = -4150,
-		RestoreOk = -4151, SERVER_ERROR = -4152, SERVICE_NOT_RUNNING = -4153, SHAREPOINT_ERROR_CANT_AUTH = -4154, SHAREPOINT_ERROR_CANT_REQUEST_TOKEN = -4155, SHARE_NOT_AVAILABLE = -4156,
+		RestoreOk = 4151, SERVER_ERROR = -4152, SERVICE_NOT_RUNNING = -4153, SHAREPOINT_ERROR_CANT_AUTH = -4154, SHAREPOINT_ERROR_CANT_REQUEST_TOKEN = -4155, SHARE_NOT_AVAILABLE = -4156,
 		SHORTCUT_INVALID = -4157, SceneNotFound = -4158, SearchSetNotSelected = -4159, ServerDbError = -4160, ServerIsDown = -4161, ServerSideBadRequest = -4162,
 		TEST_WRONG_VERSION = -4163, TooManyItems = -4164, TooManyUsers = -4165, TransferSettings_NotFound = -4166, UNHANDLED_EXCEPTION = -4167, UNKNOWN_ERROR = -4168,
 		USER_EXPIRED = -4169, USER_NOT_AUTHORIZED = -4170, USER_NOT_LOGGED_IN = -4171, USER_PASSWORD_INCORRECT = -4172, UnableToAccessCommonSharedFolder = -4173, UnknowCommand = -4174,
@@ -396,7 +396,7 @@ namespace amazon.lib
 		UploadViewerBranchFailure = -4181, UploadViewerBranchFailureLockIntoProject = -4182, UserDiskHasNoFreeSpace = -4183, UserLicenseExpired = -4184, UserLicenseNotPresent = -4185, UserNotRegistrated = -4186,
 		UserTrialExpired = -4187, VersionMismatch = -4188, WRONG_RECORD_VERSION = -4189, WUnsupportedProtocol = -4190, WebRequestError = -4191, WrongProject = -4192,
 		_ERROR_SCENE_CORRUPTED = -4193, _Error = -4194, _ItemDoesntExist = -4195, _ProjectDoesntExist = -4196, _error_cant_connect_to_SUPER = -4197, _error_cant_open_HTTP_request = -4198,
-		curl = -4199, kRemoteProjectNotChanged = -4200, kYetVersion = -4201, local_failure = -4202, server_dropped = -4203, status_cannot_connect_to_SUPER = -4204,
+		curl = -4199, kRemoteProjectNotChanged = 4200, kYetVersion = -4201, local_failure = -4202, server_dropped = -4203, status_cannot_connect_to_SUPER = -4204,
 		status_location_not_available = -4205, status_no_such_project_offline = -4206, status_no_such_project_shared_service = -4207, status_project_not_accessible = -4208, status_project_not_accessible_offline = -4209,
 	}
 }
