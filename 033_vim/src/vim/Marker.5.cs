@@ -281,6 +281,9 @@ namespace vim {
                 Photo = 30,
                 Envelope = 31,
                 List = 32,
+                COUNT, Unknown, None, Story, Test, // the viewer's (047) icons of older types, past the stored range
+                Clock = Time, Arrowdown = Arrow_down, Arrowup = Arrow_up, Chat = Message, User = Avatar, Light = Lightbulb, Check = Checkmark, Exclamation = Warning,
+                Repeat = Refresh, Search = Magnifier, Description = Text, Curve = Pulse, Camera = Photo, Mail = Envelope, Default = Diamond,
             }
 
             public int IconColor { get; init; }

@@ -1043,6 +1043,12 @@ namespace vim
             CustomStatus = 68719476736L,
             CustomType = 137438953472L,
             DeletedAt = 274877906944L,
+            all = ulong.MaxValue, // every field; callers walking the members skip it
+            // the viewer's (047) names of the same fields
+            Viewpoint = Camera, Position3d = Bind3d, Colors = ColorSelect, Step = PhaseSelect, Section = Sectioncuts, Selection = Selections,
+            VisibilityStyle = VisSelect, VisibilityRule = VisSelect, ClashIdList = Clash, Color = StampColor, CustomStatusList = CustomStatus,
+            CustomTypeList = CustomType, Deleted = DeletedAt, cde_links = CDELinks, OverallStatus = Status, PriorityInfo = Priority,
+            AssigneeID = Assigned, deadline = Deadline,
         }
 
         /// <summary>

@@ -210,6 +210,7 @@ namespace vim
 		{
 			Personal = 0,
 			Everyone = 1
+			, None = Personal, Private = Personal, SHARE_NONE = Personal, Shared = Everyone, Workset = Everyone, SHARE_EDIT = Everyone // the viewer's (047) names
 		}
 		public enum NodeRole
 		{
@@ -223,6 +224,8 @@ namespace vim
 			BrokenLink,
 			RecursiveLink,
 			LinkFromSharedToPersonal
+			, OK = Ok, None = Ok, NoChange = Ok, Delete = BrokenLink, Deleted = BrokenLink, Missing = BrokenLink, LinkToMissingSS = BrokenLink, InBrokenPath = BrokenLink, BelongBroken = BrokenLink // the viewer's (047) names
+			, NestedLoop = RecursiveLink, LocalLink = LinkFromSharedToPersonal, LinkToPersonalFromShared = LinkFromSharedToPersonal, LinkedToShared = LinkFromSharedToPersonal
 		}
 		/// <summary>
 		/// Cached path data with hashes so paths and names can be compared without string-by-string
