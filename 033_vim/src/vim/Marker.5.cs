@@ -107,6 +107,7 @@ namespace vim {
                 Tracking = 1,
                 Completed = 2,
                 Todo = ToDo, Done = Completed, // 042's issue export
+                Open = ToDo, Closed = Completed, // the viewer's (047) names
             }
 
             public int TextColor { get; init; }

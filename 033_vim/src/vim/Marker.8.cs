@@ -1078,7 +1078,9 @@ namespace vim
             Callout = 5,
             Polyline = 6,
             Pen = 7,
-            OpenPolyline = 8
+            OpenPolyline = 8,
+            Polygon, RoundRect, // the viewer's (047) markup shapes
+            Freetext = Text, Square = Rect, Rectangle = Rect, Ink = Pen,
         }
 
         public enum MarkupAlignment

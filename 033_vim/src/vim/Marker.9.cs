@@ -141,6 +141,7 @@ public partial class Marker {
         InProgress,
         Solved,
         Closed
+        , In_Progress = InProgress, CHECKED = Solved // the viewer's (047) names
     };
 
     public enum VisibilityEnum {

@@ -472,7 +472,8 @@ namespace vim
                 RESOLVED,
                 REVIEWED,
                 NUM,
-                UNMERGED = 256
+                UNMERGED = 256,
+                new_ = NEW, active = ACTIVE, approved = APPROVED, resolved = RESOLVED, reviewed = REVIEWED, // the viewer's (047) names
             }
 
             /// <summary>

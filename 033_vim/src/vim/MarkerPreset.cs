@@ -13,6 +13,7 @@ namespace vim {
             Unknown = 0,
             Node = 1,
             Folder = 2,
+            CATEGORY = Folder, Category = Folder, // the viewer's (047) name of a stamp category
         }
 
 

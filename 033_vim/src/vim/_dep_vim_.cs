@@ -217,6 +217,7 @@ namespace vim
 			Unknown = 0, // если прислали Unknown или не прислали role
 			Node    = 1,
 			Folder  = 2
+			, Regular = Node, Query = Node, Set = Node, ROLE_SET = Node, ROLE_SETS = Folder // the viewer's (047) names
 		}
 		public enum SearchSetStatus
 		{

@@ -1,6 +1,7 @@
 using amazon.lib;
 using aux;
 using System;
+using System.Linq;
 using System.Collections.Generic;
 using System.Text;
 using ui6;
@@ -250,7 +251,7 @@ namespace messagesqueue
             var field = (Marker.Field)op.uploading_fields;
             if (field != 0)
             {
-                foreach (Marker.Field possibleField in Enum.GetValues(typeof(Marker.Field)))
+                foreach (Marker.Field possibleField in Enum.GetValues(typeof(Marker.Field)).Cast<Marker.Field>().Distinct()) // a field's other names list it once
                 {
                     // all is skipped because HasFlag would match it on any combination that
                     // contains every bit.

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using vim;
 using static vim.Marker;
 
@@ -24,7 +25,7 @@ namespace issue.filter
         public IEnumerable<ListFilterData<LocalizableData>> GetDatas()
         {
             var selectedIds = GetFoundIds();
-            foreach (CustomStatus.CategoryEnum category in System.Enum.GetValues(typeof(CustomStatus.CategoryEnum)))
+            foreach (CustomStatus.CategoryEnum category in System.Enum.GetValues(typeof(CustomStatus.CategoryEnum)).Cast<CustomStatus.CategoryEnum>().Distinct()) // a category's other names list it once
             {
                 string id = CustomStatusHelper.GetStatusCategoryId(category);
                 var elementData = new ListFilterData<LocalizableData>
