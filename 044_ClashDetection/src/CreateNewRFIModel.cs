@@ -3,6 +3,7 @@ using static amazon.lib.MarkerWebAPI;
 using System.Collections.Generic;
 using ralveto;
 using vim;
+using aux;
 
 /// <summary>
 /// View state for the create-RFI dialog; every visible property re-raises OnChanged so the popup

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using aux;
 using amazon.lib;
 using vim.AppOp;
+using com.evvirel.shared.Runtime;
 
 using vim;
 using System.Threading;

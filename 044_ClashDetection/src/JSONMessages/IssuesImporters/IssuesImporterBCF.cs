@@ -7,6 +7,7 @@ using messagesqueue;
 using ui5;
 using UnityEngine;
 using vim.AppOp;
+using com.evvirel.shared.Runtime;
 using static vim.Marker;
 using static vim.MarkerAPI;
 

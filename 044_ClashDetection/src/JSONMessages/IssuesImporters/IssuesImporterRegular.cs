@@ -6,6 +6,7 @@ using ui5;
 using UnityEngine;
 using amazon.lib;
 using vim.AppOp;
+using com.evvirel.shared.Runtime;
 using static vim.Marker;
 
 namespace JSONMessages.IssuesImporters

@@ -1,6 +1,7 @@
 using System;
 using ViewerData.GUI_5.Common.DragNDrop;
 using UnityEngine;
+using aux;
 using UnityEngine.UI;
 
 namespace ui6.tableView
