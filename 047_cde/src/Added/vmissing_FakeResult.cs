@@ -1,0 +1,6 @@
+/// <summary>
+/// The empty result of a queued scene operation that returns nothing.
+/// </summary>
+public struct FakeResult
+{
+}
