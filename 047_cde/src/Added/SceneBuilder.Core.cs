@@ -81,7 +81,7 @@ public sealed partial class SceneBuilder
     // Rendering.
     private MaterialPropertyBlock tmpPropertyBlock = new MaterialPropertyBlock();
     private bool cachedColorCoding;
-    private Color lastColorCoding;
+    private Color32 lastColorCoding;
     private float lastAlphaBlending;
     private float clippingHighlightThickness;
     private bool _clipping;
