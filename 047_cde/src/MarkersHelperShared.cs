@@ -2701,7 +2701,7 @@ public static partial class MarkersHelperShared
 		}
 	}
 
-	public static string GetTimeString(DateTime date)
+	public static string GetTimeString(this DateTime date)
     {
 		return GetTimeStringNoLocalConvert(date.ToLocalTime());
     }
@@ -2711,7 +2711,7 @@ public static partial class MarkersHelperShared
 		return date.ToShortTimeString();
 	}
 
-	public static string GetDateString_ToLocal(DateTime date, bool shorterMonth = false, bool showTodayOrYesterday = true)
+	public static string GetDateString_ToLocal(this DateTime date, bool shorterMonth = false, bool showTodayOrYesterday = true)
     {
 		date = date.ToLocalTime();
 		return GetDateStringNoLocalConvert(date, shorterMonth, showTodayOrYesterday);

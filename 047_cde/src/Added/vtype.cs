@@ -115,5 +115,8 @@ namespace aux
 
         // As many zeroes as count has digits, to pad numbers up to count to one width.
         public static string GetZeroesStringForCount(int count) => GetXZeroesString(Math.Max(1, count).ToString().Length);
+
+        // string.Format called on its format string.
+        public static string Form(this string format, params object[] args) => string.Format(format, args);
     }
 }

@@ -470,7 +470,7 @@ namespace aux
 		}
 
 		//Инверсия y координаты
-		public static Vector2 screen2ui3(Vector2 mousePos)
+		public static Vector2 screen2ui3(this Vector2 mousePos)
 		{
 			mousePos.y = ui3ScreenHeight - mousePos.y;
 			return mousePos;
@@ -529,7 +529,7 @@ namespace aux
 
 		public static float ui3Scale => RetinaSupport.uiDPIScale;
 
-		public static Vector2 AdoptScreenToUI(Vector2 point)
+		public static Vector2 AdoptScreenToUI(this Vector2 point)
 		{
 			var scale = ui3Scale;
 			return Mathf.Approximately(scale, 1f) ? point : point / scale;
@@ -577,7 +577,7 @@ namespace aux
 		/// </summary>
 		/// <param name="point"></param>
 		/// <returns></returns>
-		public static Vector2 AdoptUIToCamera (Vector2 point)
+		public static Vector2 AdoptUIToCamera (this Vector2 point)
 		{
 			point = AdoptUIToScreen (point);
 			return AdoptScreenToCamera (point);
