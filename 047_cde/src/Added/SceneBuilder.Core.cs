@@ -25,7 +25,7 @@ public sealed partial class SceneBuilder
     private TreeModelScene treeModelSceneImpl;
     private CycleList<FragmentLoad> worksList;
     private FileMapManager fileMapManager = new FileMapManager();
-    private static int loadUnloadCounter;
+    internal static int loadUnloadCounter;
     private int workExecCounter;
     private int isRenderAll;
     private bool _applicationPaused;
