@@ -25,7 +25,7 @@ public sealed partial class SceneBuilder
     private TreeModelScene treeModelSceneImpl;
     private CycleList<FragmentLoad> worksList;
     private FileMapManager fileMapManager = new FileMapManager();
-    private static int loadUnloadCounter;
+    internal static int loadUnloadCounter;
     private int workExecCounter;
     private int isRenderAll;
     private bool _applicationPaused;
@@ -81,7 +81,7 @@ public sealed partial class SceneBuilder
     // Rendering.
     private MaterialPropertyBlock tmpPropertyBlock = new MaterialPropertyBlock();
     private bool cachedColorCoding;
-    private Color lastColorCoding;
+    private Color32 lastColorCoding;
     private float lastAlphaBlending;
     private float clippingHighlightThickness;
     private bool _clipping;
