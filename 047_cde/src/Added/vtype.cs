@@ -85,7 +85,7 @@ namespace aux
             return -1;
         }
 
-        public static int IndexOf<T>(IReadOnlyList<T> list, T item) => FindIndex(list, x => EqualityComparer<T>.Default.Equals(x, item));
+        public static int IndexOf<T>(IReadOnlyList<T> list, T item) => ReadOnlyListExtensions.IndexOf(list, item);
 
         // The public instance properties of the object's type.
         public static PropertyInfo[] GetProperties(object obj) => obj.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public);
