@@ -72,20 +72,26 @@ namespace Program.Tests.Share
         [Fact]
         public async Task ProjectsWindowListsTheCloudsV5ProjectsOnly()
         {
-            var region = ServerNodes.FromJson(server.RegionsJson()).GetServerInfoById(CloudServer.CloudServer.RegionId);
-            var (ok, _, _, _) = await RevisionControl.LoginCommonAsync(Ctx(), User, Password.ToCharArray(), region, false);
-            Assert.True(ok.IsOk, ok.ToString());
+            // the projects stand on the cloud before the sign-in, so any list load after it sees them
             AddProject("Tower A", ProjectParams.ClassVersion);
             AddProject("Old Hall", "v4.10");
-
             var added = new List<RevisionControl.ProjectItem>();
             Action<List<RevisionControl.ProjectItem>> onAdded = list => { lock (added) added.AddRange(list); };
             RevisionControl.OnProjectsListAdded += onAdded;
-            try { Assert.True(RevisionControl.LoadProjectsListAsync(CancellationToken.None).Wait(60000)); }
+            try
+            {
+                var region = ServerNodes.FromJson(server.RegionsJson()).GetServerInfoById(CloudServer.CloudServer.RegionId);
+                var (ok, _, _, _) = await RevisionControl.LoginCommonAsync(Ctx(), User, Password.ToCharArray(), region, false);
+                Assert.True(ok.IsOk, ok.ToString());
+                // as the window: the list held now, then what the load adds until it ends
+                Assert.True(RevisionControl.LoadProjectsListAsync(CancellationToken.None).Wait(60000));
+                for (var i = 0; i < 600 && RevisionControl.IsLoadingProjectsList; i++) Thread.Sleep(100);
+                lock (added) added.AddRange(RevisionControl.ProjectList);
+            }
             finally { RevisionControl.OnProjectsListAdded -= onAdded; }
 
             List<RevisionControl.ProjectItem> ours;
-            lock (added) ours = added.Where(i => i.Title == "Tower A" || i.Title == "Old Hall").ToList();
+            lock (added) ours = added.Where(i => i.Title == "Tower A" || i.Title == "Old Hall").GroupBy(i => i.Title).Select(g => g.First()).ToList();
             var rows = ours.Where(i => i.IsV5Project()).Select(i => new UiProjectItem(i)).Select(r => r.Title + ": " + r.Type);
             Assert.Equal(new[] { "Tower A: " + PellaTia.Resources.ProjectFilter_Cloud }, rows);
         }
