@@ -496,7 +496,7 @@ public static class ClashHelper
     }
   }
 
-  public static void ClearCameraAndBox(ClashBase сlash, bool flushChanges)
+  public static void ClearCameraAndBox(ClashBase сlash, bool flushChanges = false)
   {
     if (сlash.IsGroup) ClearCameraAndBoxForHighClash(сlash, flushChanges);
     else               ClearCameraAndBoxForLowClash(сlash, flushChanges);
@@ -1078,7 +1078,7 @@ public static class ClashHelper
 
     if (operation == ClashTestsManager.OperationCD.SYNC)
     {
-      (amazon.lib.Result prepare_res, string reason, List<ClashesAPI.SyncPreviewData> sync_button_data) = await ClashTestsManager.Instance.PrepareTestsForSyncAsync(token, suitableTests, null);
+      (amazon.lib.Result prepare_res, string reason, List<ClashesAPI.SyncPreviewData> sync_button_data) = await ClashTestsManager.Instance.PerformClashTestsAction(suitableTests, null, token);
       // A failed sync preparation is logged but does not stop the run.
       if (prepare_res != amazon.lib.Result.Ok)
       {

@@ -169,24 +169,24 @@ public class AdvancedClashAutomator
                 return false; // No filter specified -> is not filtered out by this filter
             }
 
-            bool hasFilter = slocationFilter.Operation switch
+            bool hasFilter = (SLocationFilterOperation)slocationFilter.Operation switch
             {
-                SLocationFilterOperation.Contains => items.Any(rAutomatedClashItem =>
+                SLocationFilterOperation.OnlyCreateIfAny => items.Any(rAutomatedClashItem =>
                 {
                     string itemProp = clashLocationGetter(rAutomatedClashItem);
                     return slocationFilter.Values.Contains(itemProp);
                 }),
-                SLocationFilterOperation.AllOfThem => items.All(rAutomatedClashItem =>
+                SLocationFilterOperation.OnlyCreateIfAll => items.All(rAutomatedClashItem =>
                 {
                     string itemProp = clashLocationGetter(rAutomatedClashItem);
                     return slocationFilter.Values.Contains(itemProp);
                 }),
-                SLocationFilterOperation.DoNotContain => !items.Any(rAutomatedClashItem =>
+                SLocationFilterOperation.DontCreateIfAny => !items.Any(rAutomatedClashItem =>
                 {
                     string itemProp = clashLocationGetter(rAutomatedClashItem);
                     return slocationFilter.Values.Contains(itemProp);
                 }),
-                SLocationFilterOperation.NoneHave => !items.All(rAutomatedClashItem =>
+                SLocationFilterOperation.DontCreateIfAll => !items.All(rAutomatedClashItem =>
                 {
                     string itemProp = clashLocationGetter(rAutomatedClashItem);
                     return slocationFilter.Values.Contains(itemProp);
@@ -238,7 +238,7 @@ public class AdvancedClashAutomator
     {
         // If any condition fits and the logicOP is or, then return true
         // If the logicOp is And, then the first conditon needs to be true. In addition, the second condition also needs to be true
-        if (secondCondition.LogicalOP == SLogicalOp.Or)
+        if ((SLogicalOPEnum)secondCondition.LogicalOP == SLogicalOPEnum.Or)
         {
             if (firstRulePassed)
             {
@@ -291,7 +291,8 @@ public class AdvancedClashAutomator
             return auxList.TrueForAll(cl => treeModel.GetIsSelectedInHierarchy(cl));
         }
 
-        if (condition.AdvancedAutomationCondition == SAdvancedAutomationSelection.EitherOnMatch)
+        var selection = (SAdvancedAutomationConditionEnum)condition.AdvancedAutomationCondition;
+        if (selection == SAdvancedAutomationConditionEnum.AnyObject)
         {
             GetSource();
             if (SomeItemIsSelected())
@@ -305,17 +306,17 @@ public class AdvancedClashAutomator
             }
             return false;
         }
-        else if (condition.AdvancedAutomationCondition == SAdvancedAutomationSelection.SourceOnMatch)
+        else if (selection == SAdvancedAutomationConditionEnum.AnyObjectA)
         {
             GetSource();
             return SomeItemIsSelected();
         }
-        else if (condition.AdvancedAutomationCondition == SAdvancedAutomationSelection.TargetOnMatch)
+        else if (selection == SAdvancedAutomationConditionEnum.AnyObjectB)
         {
             GetTarget();
             return SomeItemIsSelected();
         }
-        else if (condition.AdvancedAutomationCondition == SAdvancedAutomationSelection.BothOnMatch)
+        else if (selection == SAdvancedAutomationConditionEnum.AllObjects)
         {
             GetSource();
             if (!AllItemsAreSelected())
@@ -329,17 +330,17 @@ public class AdvancedClashAutomator
             }
             return true;
         }
-        else if (condition.AdvancedAutomationCondition == SAdvancedAutomationSelection.SourceBothOnMatch)
+        else if (selection == SAdvancedAutomationConditionEnum.AllObjectsA)
         {
             GetSource();
             return AllItemsAreSelected();
         }
-        else if (condition.AdvancedAutomationCondition == SAdvancedAutomationSelection.TargetBothOnMatch)
+        else if (selection == SAdvancedAutomationConditionEnum.AllObjectsB)
         {
             GetTarget();
             return AllItemsAreSelected();
         }
-        else if (condition.AdvancedAutomationCondition == SAdvancedAutomationSelection.EitherNotMatch)
+        else if (selection == SAdvancedAutomationConditionEnum.NoObjects)
         {
             GetSource();
             if (SomeItemIsSelected())
@@ -353,12 +354,12 @@ public class AdvancedClashAutomator
             }
             return true;
         }
-        else if (condition.AdvancedAutomationCondition == SAdvancedAutomationSelection.SourceNotMatch)
+        else if (selection == SAdvancedAutomationConditionEnum.NoObjectsA)
         {
             GetSource();
             return !SomeItemIsSelected();
         }
-        else if (condition.AdvancedAutomationCondition == SAdvancedAutomationSelection.TargetNotMatch)
+        else if (selection == SAdvancedAutomationConditionEnum.NoObjectsB)
         {
             GetTarget();
             return !SomeItemIsSelected();
@@ -392,14 +393,14 @@ public class AdvancedClashAutomator
                 }
             }
 
-            var setConditions = new List<V5::Search.SetCondition>();
+            var setConditions = new List<V5.Search.SetCondition>();
             foreach (var marerSearchSet in marerSearchSets)
             {
                 var setCondition = HelperV5.Convert(marerSearchSet);
                 setConditions.Add(setCondition);
             }
 
-            const V5::Search.Set.ResolutionEnum apply = default;
+            const V5.Search.Set.ResolutionEnum apply = default;
             var currentSet = SSet.DataBridge.GetSetConditionFromSetConditions(setConditions, apply);
             await treeModel.SetIsSelectedAsync(currentSet);
         }

@@ -471,7 +471,7 @@ public static class ClashHelperShared
     /// solved clashes differently.
     /// </summary>
     public static async Task<Result> ApplyClashesColors(
-        RClashListWrapper wrapper,
+        this RClashListWrapper wrapper,
         bool isOpaqueA,
         bool isOpaqueB,
         Evvirel.Clashes.SClashesTestIssueViewSettings viewSettings,
@@ -1662,11 +1662,11 @@ public static class ClashHelperShared
 
         public bool IsApproved => clash.IsApproved;
 
-        public Vector3 Center => clash.GetCenter(LoadedProject.Instance).ToV3();
+        public Vector3 Center => clash.GetCenter(LoadedProject.Instance).toUnity2();
 
         public bool IsCollideAsFirstObject => clash.IsCollideAsFirstObject;
 
-        public List<Vector3> OtherContacts => clash.GetContacts(LoadedProject.Instance)?.ConvertAll(contactVim => contactVim.ToV3());
+        public List<Vector3> OtherContacts => clash.GetContacts(LoadedProject.Instance)?.ConvertAll(contactVim => contactVim.toUnity2());
 
         public RLowClashWrapper(vim.Marker.RClashItem lowClash)
         {

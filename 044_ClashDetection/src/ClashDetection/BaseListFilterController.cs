@@ -55,7 +55,7 @@ namespace ClashDetection
         public virtual void Reset()
         {
             coreFilter.Reset();
-            presenter.RefreshSelection(coreFilter.GetSelectedDatas());
+            presenter.RefreshSelection(coreFilter.GetSelectedDatas(), false);
         }
 
         /// <summary>
@@ -77,7 +77,7 @@ namespace ClashDetection
         private void Presenter_OnChangeSelectItemsRequested(IEnumerable<DATA> items, bool state)
         {
             coreFilter.SetSelection(items, state);
-            presenter.RefreshSelection(coreFilter.GetSelectedDatas());
+            presenter.RefreshSelection(coreFilter.GetSelectedDatas(), false);
             
             DispatchSelectionChanged();
 

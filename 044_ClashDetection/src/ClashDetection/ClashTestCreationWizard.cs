@@ -210,14 +210,14 @@ namespace ClashDetection
 
         private static void OpenClashTypePopup(System.Action<WizardResult> resultCallback)
         {
-            Singleton<ClashingTypePopup>.Instance.Open(currentTest, isWizard: true, (result) =>
+            Singleton<ClashingTypePopup>.Instance.Open(currentTest, true, (result) =>
             {
                 if (result.WizardResult.IsSuccess())
                 {
                     ClashTestsManager.Instance.SetClashTestClashingType(currentTest.Data, result.Rule);
                 }
                 resultCallback?.Invoke(result.WizardResult);
-            });
+            }, isWizardMode: true);
         }
 
         private static void OpenGroupingPopup(System.Action<WizardResult> resultCallback)
@@ -226,7 +226,7 @@ namespace ClashDetection
                 currentTest.Data, 
                 currentTest.Data.Revision.Customization.Grouping,
                 currentTest.Data.Revision.Customization.ClashNaming,
-                isWizard: true, 
+                isEditMode: true, 
                 (result) =>
                 {
                     if (result.WizardResult.IsSuccess())
@@ -241,7 +241,7 @@ namespace ClashDetection
 
         private static void OpenIssueAutomationPopup(System.Action<WizardResult> resultCallback)
         {
-            Singleton<IssueAutomationPopup>.Instance.ShowAsWizard(currentTest, isEditing: false, (result) =>
+            Singleton<IssueAutomationPopup>.Instance.ShowAsWizard(currentTest, isViewOnly: false, (result) =>
             {
                 resultCallback?.Invoke(result);
             });

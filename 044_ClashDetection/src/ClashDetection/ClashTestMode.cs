@@ -596,7 +596,7 @@ namespace ClashDetection
         private void ShowArchivedTests()
         {
             Statistics.AddStat(StatActionType.ClashShowArchived);
-            ShowArchivedClashTestsScreen.Instance.Open();
+            LSingleton<ShowArchivedClashTestsScreen>.Instance.Open();
         }
 
         private void ShowVersionsHistory(List<ClashDetection.TestPanel.ClashTestDataWrapper> clashTests)
@@ -604,11 +604,11 @@ namespace ClashDetection
             Statistics.AddStat(StatActionType.ClashHistory);
             if (clashTests.Count == 1)
             {
-                ShowSingleClashTestRevision.Instance.Open(clashTests[0]);
+                LSingleton<ShowSingleClashTestRevision>.Instance.Open(clashTests[0]);
             }
             else if (clashTests.Count > 1)
             {
-                ShowMultiClashTestRevision.Instance.Open(clashTests);
+                LSingleton<ShowMultiClashTestRevision>.Instance.Open(clashTests);
             }
         }
 
@@ -740,15 +740,15 @@ namespace ClashDetection
             else
             {
                 //save odd space in localization for the loc file and generate shorter string
-                string shortString = clashTestsWithLowVersion.Select(t => t.Name).GetGenericShortCaptionForEnumerable(2);
+                string shortString = ListUtil.GetGenericShortCaptionForEnumerable(clashTestsWithLowVersion.Select(t => t.Name), 2);
                 contextWindowContent = CONTENT_ARCHIVE_MANY_WITH_NAME.LocalizeString().FormatString(shortString);
             }
 
             // This local variable hides the field named context inside this method.
             MessageBoxContext context = new MessageBoxContext()
             {
-                HeaderContext = new MessageBoxHeader(eMessageBoxHeaderType.TextOnly, pageTitle),
-                Button1 = new MessageBoxButton(UserText.OK, () => { }, eButtonStyle.Highlighted, KeyCode.Return)
+                HeaderContext = new MessageBoxHeader(eMessageBoxHeaderType.None, pageTitle),
+                Button1 = new MessageBoxButton(UserText.OK, () => { }, eButtonStyle.Primary, KeyCode.Return)
             };
             MessageBoxPopup.Instance.ShowMessage(contextWindowContent, context);
             return true;
@@ -989,9 +989,9 @@ namespace ClashDetection
         public void WindowChangedStateHandler(ClashDetectionWindowController.eWindowState from,
             ClashDetectionWindowController.eWindowState to)
         {
-            // Only the ToDesktop state counts as active. Every other target state, including
-            // unchanged states, defers updates.
-            if (to == ClashDetectionWindowController.eWindowState.ToDesktop)
+            // Only the VisibleActivated state counts as active. Every other target state,
+            // including unchanged states, defers updates.
+            if (to == ClashDetectionWindowController.eWindowState.VisibleActivated)
             {
                 isWindowActive = true;
                 ApplyAccumulatedChanges();

@@ -491,8 +491,8 @@ namespace ClashDetection
                                         {
                                             var tests = new List<ClashTestDataWrapper> { currentTest };
                                             ClashTestsManager.Instance.RelinquishClashTests(tests, null);
-                                        }, eButtonStyle.Default),
-                                        Button2 = new MessageBoxButton("ClashDetection.RelinquishLater.Button".LocalizeString(), () => { }, eButtonStyle.Default)
+                                        }, eButtonStyle.Secondary),
+                                        Button2 = new MessageBoxButton("ClashDetection.RelinquishLater.Button".LocalizeString(), () => { }, eButtonStyle.Secondary)
                                     };
 
                                     SingletonShared<IMessageBoxPopup>.Instance.ShowMessage(message, msgBoxContext);
@@ -546,8 +546,8 @@ namespace ClashDetection
                                 {
                                     var tests = new List<ClashTestDataWrapper> { currentTest };
                                     ClashTestsManager.Instance.RelinquishClashTests(tests, null);
-                                }, eButtonStyle.Default),
-                                Button2 = new MessageBoxButton("ClashDetection.RelinquishLater.Button".LocalizeString(), () => { }, eButtonStyle.Default)
+                                }, eButtonStyle.Secondary),
+                                Button2 = new MessageBoxButton("ClashDetection.RelinquishLater.Button".LocalizeString(), () => { }, eButtonStyle.Secondary)
                             };
 
                             SingletonShared<IMessageBoxPopup>.Instance.ShowMessage(message, msgBoxContext);

@@ -236,7 +236,7 @@ namespace ClashDetection
             }
             else
             {
-                NotifyListenersOfClashTestChange(revision.TestGUID);
+                NotifyListenersOfClashTestChange(revision.TestGUID, eClashTestChangedField.Other, eChangeFieldSource.Local);
                 SingletonShared<IMessageBoxPopup>.Instance.ShowInformation(String.Format(UserText.ClashTestRevision_AfterRevisionMessage, revision.Number));
             }
         }
@@ -328,7 +328,7 @@ namespace ClashDetection
                 // and only after all commits are done.
                 foreach (var revision in listOfRevisions)
                 {
-                    NotifyListenersOfClashTestChange(revision.GUID);
+                    NotifyListenersOfClashTestChange(revision.GUID, eClashTestChangedField.Other, eChangeFieldSource.Local);
                 }
             }
             return result;

@@ -35,7 +35,7 @@ namespace ClashDetection
             // empty error text and no preview data.
             var (result, error, previewDatas) = await SceneOperationsQueue.Instance.EnqueueThreadingOperation(
                 "Get test stats before sync",
-                async token => await PrepareTestsForSyncAsync(token, clashTests, overrideClashIssueGeneration),
+                async token => await PerformClashTestsAction(clashTests, overrideClashIssueGeneration, token),
                 ex => (Result.UNHANDLED_EXCEPTION, string.Empty, null)
             );
 

@@ -118,10 +118,13 @@ namespace ClashDetection
 
 			public string EarliestSupportedVersion;
 
-			public CDVersionInfo(string latestUnsupportedVersion, string earliestSupportedVersion)
+			public string FormatVersion;
+
+			public CDVersionInfo(string latestUnsupportedVersion, string earliestSupportedVersion, string formatVersion)
 			{
 				LatestUnsupportedVersion = latestUnsupportedVersion;
 				EarliestSupportedVersion = earliestSupportedVersion;
+				FormatVersion = formatVersion;
 			}
 		}
 
@@ -148,7 +151,7 @@ namespace ClashDetection
 				// DontShow is passed as the remember-choice setting; only the decision is read
 				// from the returned tuple.
 				IMessageBoxWithRememberedChoiceAsync.RememberChoiceParams rememberChoiceParams = IMessageBoxWithRememberedChoiceAsync.RememberChoiceParams.DontShow;
-				(@async.UserDecisionEnum, bool) tuple = await MessageBoxPopup.Instance.ShowMessageAsync("ClashDetection.TemporalMoveWillBeCanceled".LocalizeString(), arg, rememberChoiceParams);
+				(@async.UserDecisionEnum, bool) tuple = await MessageBoxPopup.Instance.ShowMessageAsync("ClashDetection.TemporalMoveWillBeCanceled".LocalizeString(), arg, rememberChoiceParams, null);
 				@async.UserDecisionEnum item = tuple.Item1;
 				// Only the first decision (Proceed, value 0) lets the caller go on; Cancel, Escape
 				// or any other result keeps the temporary move and returns false.

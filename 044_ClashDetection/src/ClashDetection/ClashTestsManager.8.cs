@@ -86,16 +86,16 @@ namespace ClashDetection
                 return (lockResult, lockErrorMessage, null);
 
             // Sized to the test count; the callback adds one preview per test it visits, even when
-            // TryGetPreviewPreparingInfo fails, so failed entries hold the out default.
+            // GetSyncPreviewData fails, so failed entries hold the default.
             var stats = new List<SyncPreviewData>( clashTests.Count );
 
             await DoActionWithClashTestsThatNeedToBeOpened(
                 clashTests,
                 eClashTestChangedField.None,
                 token,
-                (iClashesTest, _) =>
+                (iClashesTest, t) =>
                 {
-                    _ = clashTests.TryGetPreviewPreparingInfo( iClashesTest, overrideClashIssueGeneration, out var preview );
+                    var (_, preview) = api.GetSyncPreviewData( t );
 
                     stats.Add( preview );
 

@@ -316,8 +316,8 @@ namespace ClashDetection
                 // The queued operation returns an error text or null; an exception in it yields
                 // null, so no popup is shown for a thrown failure.
                 errorCaption = await SceneOperationsQueue.Instance.EnqueueThreadingOperation("Lock clash tests",
-                    callback: token => LockClashTestsAsync(clashTests, token, callback),
-                    exCallback: _ => null);
+                    token => LockClashTestsAsync(clashTests, token, callback),
+                    _ => null);
             }
             else
             {
@@ -476,8 +476,8 @@ namespace ClashDetection
                 Debug.LogError("Clash test not locked");
                 return;
             }
-            Statistics.AddStat(statActionType: vim.StatActionType.TestsUnlocked, "OnQuit", "false");
-            var op = SceneOperationsQueue.Instance.EnqueueThreadingOperation("Relinqusih current test with reopen", async token =>
+            Statistics.AddStat(vim.StatActionType.TestsUnlocked, "OnQuit", "false");
+            SceneOperationsQueue.Instance.EnqueueThreadingOperation("Relinqusih current test with reopen", async token =>
             {
                 //relinquish current test
                 var clashList = new List<IClashesTest>(1) { clashTest };
@@ -528,7 +528,7 @@ namespace ClashDetection
                 callback?.Invoke(new ResultInfo(Result.NotOpen));
                 return;
             }
-            var op = SceneOperationsQueue.Instance.EnqueueThreadingOperation("Relinqusih current test with reopen", async token =>
+            SceneOperationsQueue.Instance.EnqueueThreadingOperation("Relinqusih current test with reopen", async token =>
             {
                 //relinquish current test
                 var clashList = new List<IClashesTest>(1) { clashTest };
@@ -561,7 +561,7 @@ namespace ClashDetection
         {
             if (IsAPIExistAndOpened())
             {
-                var op = SceneOperationsQueue.Instance.EnqueueThreadingOperation("Relinquish tests", token => ForceUnlockClashTestsAsync(token, clashTests, callback));
+                SceneOperationsQueue.Instance.EnqueueThreadingOperation("Relinquish tests", token => ForceUnlockClashTestsAsync(token, clashTests, callback));
                 return;
             }
         }

@@ -583,8 +583,8 @@ namespace ClashDetection
 				var buttons = new Styles.MessageBoxContext
 				{
 					HeaderContext = new Styles.MessageBoxHeader(Styles.eMessageBoxHeaderType.Info),
-					Button1 = new Styles.MessageBoxButton(UserText.GetLocalizedString("ClashDetection.RelinquishNow.Button"), RelinquishNow, Styles.eButtonStyle.AdditionalSecondary),
-					Button2 = new Styles.MessageBoxButton(UserText.GetLocalizedString("ClashDetection.RelinquishLater.Button"), () => { }, Styles.eButtonStyle.AdditionalSecondary)
+					Button1 = new Styles.MessageBoxButton(UserText.GetLocalizedString("ClashDetection.RelinquishNow.Button"), RelinquishNow, Styles.eButtonStyle.Secondary),
+					Button2 = new Styles.MessageBoxButton(UserText.GetLocalizedString("ClashDetection.RelinquishLater.Button"), () => { }, Styles.eButtonStyle.Secondary)
 				};
 				SingletonShared<IMessageBoxPopup>.Instance.ShowMessage(message, buttons);
 			}

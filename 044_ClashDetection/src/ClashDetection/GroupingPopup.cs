@@ -531,8 +531,8 @@ namespace ClashDetection
 
         private string GetEvvirelZoneWarningMessage()
         {
-            var warning = ModelStateHelper.GetCantUseZonesWarning(VisualTabModelImpl.Instance.Zones.SearchSetRef, manualRefresh: true);
-            return warning.shortText;
+            var warning = ModelStateHelper.GetCantUseZonesWarning(VisualTabModelImpl.Instance.Zones.SearchSetRef, true);
+            return warning.warningMsg;
         }
 
 

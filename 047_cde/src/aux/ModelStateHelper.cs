@@ -215,7 +215,7 @@ namespace aux {
 				return string.Format(UserText.ProximityForTagging, distanceStr);
 			}
 		}
-		public static (bool collectSomething, bool isBroken, string message, bool hasProblem) GetGridInfoMetadataWarning(SClashesTestClashMetadata metadata, IEnumerable<EntityIdNamed> clashTestModels, IEnumerable<EntityIdNamed> projectModels, bool shortWaring) {
+		public static (bool collectSomething, bool isBroken, string message, bool hasProblem) GetGridInfoMetadataWarning(SClashesTestClashMetadata metadata, IEnumerable<EntityIdNamed> clashTestModels, IEnumerable<EntityIdNamed> projectModels, bool shortWaring = false) {
 			return GetGridInfoMetadataWarning(metadata.CollectAll, metadata.IsGrid, clashTestModels, projectModels, shortWaring);
 		}
 		public static (bool collectSomething, bool isBroken, string message, bool hasProblem) GetGridInfoMetadataWarning(bool collectAll, bool collectGrids, IEnumerable<EntityIdNamed> clashTestModels, IEnumerable<EntityIdNamed> projectModels, bool shortWaring) {
@@ -258,7 +258,7 @@ namespace aux {
 		/// <summary>
 		/// The strict grid variant also treats a missing grids configuration as broken.
 		/// </summary>
-		public static (bool isBroken, string warningMsg, bool hasProblem) GetCantUseGridsWarning(IEnumerable<EntityIdNamed> clashTestModels, IEnumerable<EntityIdNamed> projectModels, bool shortWaring) {
+		public static (bool isBroken, string warningMsg, bool hasProblem) GetCantUseGridsWarning(IEnumerable<EntityIdNamed> clashTestModels, IEnumerable<EntityIdNamed> projectModels, bool shortWaring = false) {
 			bool isBroken = false;
 			string warningMsg = string.Empty;
 			var (clashTestModelState, clashTestModelMissings) = GetGridModelsState(clashTestModels, !shortWaring);
@@ -399,7 +399,7 @@ namespace aux {
 			}
 			return false;
 		}
-		public static (bool collectSomething, bool isBroken, string message, bool hasProblem) GetZoneInfoMetadataWarning(SClashesTestClashMetadata metadata, SetRef searchsetRef, bool shortWaring) {
+		public static (bool collectSomething, bool isBroken, string message, bool hasProblem) GetZoneInfoMetadataWarning(SClashesTestClashMetadata metadata, SetRef searchsetRef, bool shortWaring = false) {
 			return GetZoneInfoMetadataWarning(metadata.CollectAll, metadata.IsZone, searchsetRef, shortWaring);
 		}
 		public static (bool collectSomething, bool isBroken, string message, bool hasProblem) GetZoneInfoMetadataWarning(bool collectAll, bool collectZones, SetRef searchsetRef, bool shortWaring) {
@@ -453,7 +453,7 @@ namespace aux {
 			bool hasProblem = searchsetSettingStatus != SearchsetSettingStatus.NOT_SET;
 			return (isBroken, warningMsg, hasProblem);
 		}
-		public static (bool isBroken, string warningMsg, bool hasProblem) GetCantUseZonesWarning(SetRef searchsetRef, bool shortWaring) {
+		public static (bool isBroken, string warningMsg, bool hasProblem) GetCantUseZonesWarning(SetRef searchsetRef, bool shortWaring = false) {
 			bool isBroken = false;
 			string warningMsg = string.Empty;
 			var (searchsetSettingStatus, ss) = GetSearchsetStatus(searchsetRef);
@@ -591,7 +591,7 @@ namespace aux {
 		}
 		
 		[CanBeNull]
-		public static string GetIgnoreClashesSearchSetWarningCaption([CanBeNull] List<ClashesAPI.ClashTestIgnoreRule> ignoreRules, bool isShortWarning) {
+		public static string GetIgnoreClashesSearchSetWarningCaption([CanBeNull] List<ClashesAPI.ClashTestIgnoreRule> ignoreRules, bool isShortWarning = false) {
 			// A null or empty rule list gives null, which means no warning.
 			if (ignoreRules.IsNullOrEmpty())
 				return null;

@@ -36,6 +36,12 @@ namespace Evvirel.Clashes
         TP_CLASH_IGNORE = 21,
         TP_CLASH_IGNORE_HARD_SOFT = 22,
         TP_CLASH_RULESET_HARD_SOFT = 23,
+
+        // area tests (ClashTestsManager's default surface: floor, or top surface except rooms)
+        ClashWithArea,
+        ClashWithAreaExceptRooms,
+        RequireAreaChecked,
+        RequireAreaExceptRoomsChecked,
     };
 
     public enum TestRuleFlags
@@ -101,6 +107,8 @@ namespace Evvirel.Clashes
         TopToTop = 0,
         TopToBottom,
         BottomToTop,
-        BottomToBottom
+        BottomToBottom,
+        Floor,
+        TopSurface
     }
 }

@@ -956,6 +956,13 @@ namespace Evvirel.Clashes
           }
         }
 
+        // Type's values as the view settings' appearance dropdown stores them (0 is all white)
+        public enum TypeEnum
+        {
+          AllInvisible = 1,
+          Scheme = 2,
+        }
+
         public int Type { get; set; }
         public string AtName { get; set; }
         /// <summary>
@@ -991,6 +998,13 @@ namespace Evvirel.Clashes
       public float MapZoomFactor { get; set; }
       public int Isolation { get; set; }
       public bool IsApplySectionBox { get; set; }
+
+      // Isolation's values as the isolation radio group stores them
+      public enum IsolationEnum
+      {
+        None = 0,
+        Isolate = 1,
+      }
     }
     public int ClashColorSelectionA { get; set; }
     public int ClashColorSelectionB { get; set; }

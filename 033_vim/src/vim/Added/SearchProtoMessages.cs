@@ -276,6 +276,9 @@ namespace vim.SearchProto
         public long entity_id { get; set; }
         public long sceneBindUniqueId { get; set; }
 
+        // No item stored: every field still zero.
+        public bool IsEmpty => Equals(default(SelectionStorageItemLIIL));
+
         public bool Equals(SelectionStorageItemLIIL o) =>
             cad_id == o.cad_id && instance_cad_part_id == o.instance_cad_part_id && entity_id == o.entity_id && sceneBindUniqueId == o.sceneBindUniqueId;
         public override bool Equals(object obj) => obj is SelectionStorageItemLIIL o && Equals(o);

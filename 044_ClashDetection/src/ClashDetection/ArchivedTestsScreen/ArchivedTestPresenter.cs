@@ -146,8 +146,8 @@ namespace ClashDetection.ArchivedTestsScreen
             if (IsViewExist)
             {
                 UnsubscribeFromEvents();
-                mainView.Release();
-                addView.Release();
+                ElementsPool.Release(mainView, false);
+                ElementsPool.Release(addView, false);
                 mainView = null;
                 addView = null;
             }

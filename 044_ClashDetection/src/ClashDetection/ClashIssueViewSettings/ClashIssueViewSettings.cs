@@ -442,7 +442,7 @@ namespace ClashDetection.ClashIssueViewSettings
                     clashSettingsCameraUsed["Vertical"] = ver.ToString();
                 }
                     
-                Statistics.AddStat(StatActionType.ClashScreenshot_ScreenshotSettings_CameraAngle, props: clashSettingsCameraUsed);
+                Statistics.AddStat(StatActionType.ClashScreenshot_ScreenshotSettings_CameraAngle, clashSettingsCameraUsed);
             }
 
             private bool HasChanges(ClashHelperShared.CameraAngle angle, float hor, float ver)

@@ -63,7 +63,7 @@ namespace ClashDetection.IgnoreClashes
 				UnsubscribeFromEvents();
 				// Unsubscribing before release keeps a pooled view from calling into this
 				// presenter after another rule reuses it.
-				view.Release(false);
+				ElementsPool.Release(view, false);
 				view = null;
 			}
 		}

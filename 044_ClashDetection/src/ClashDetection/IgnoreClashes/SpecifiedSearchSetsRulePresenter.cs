@@ -62,7 +62,7 @@ namespace ClashDetection.IgnoreClashes
 				UnsubscribeFromEvents();
 				// Events are detached first so a pooled view cannot call back into this presenter
 				// after release.
-				view.Release(false);
+				ElementsPool.Release(view, false);
 				view = null;
 			}
 		}

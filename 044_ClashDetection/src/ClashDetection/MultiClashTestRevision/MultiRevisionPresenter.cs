@@ -121,8 +121,8 @@ namespace ClashDetection.MultiClashTestRevision
             if (IsViewExist == true)
             {
                 UnsubscribeFromEvents();
-                mainView.Release();
-                addView.Release();
+                ElementsPool.Release(mainView, false);
+                ElementsPool.Release(addView, false);
                 mainView = null;
                 addView = null;
 

@@ -112,7 +112,7 @@ namespace ClashDetection.ResultsPanel
             void FilterByLocationAndRules()
             {
                 var (automatedClashStatus, Rule) = automator.GetClashStatusRule(clashData);
-                if (automatedClashStatus == AdvancedClashAutomator.Status.MatchedTo)
+                if (automatedClashStatus == AdvancedClashAutomator.Status.ADVANCED_RULE)
                 {
                     var match = selectedRules.Any(ruleWrapper => ruleWrapper.RuleEquals(Rule.Value));
                     if (match && !isFilteredOutByLocationTags || match && isLocationFilterSelected)
@@ -125,7 +125,7 @@ namespace ClashDetection.ResultsPanel
                     return;
                 }
 
-                if (automatedClashStatus == AdvancedClashAutomator.Status.Default)
+                if (automatedClashStatus == AdvancedClashAutomator.Status.DEFAULT_CONDITION)
                 {
                     var match = selectedRules.Any(ruleWrapper => ruleWrapper.IsDefaultRule);
                     if (match && !isFilteredOutByLocationTags || match && isLocationFilterSelected)

@@ -1434,7 +1434,7 @@ namespace ClashDetection.ResultsPanel
         /// <summary>
         /// Refreshes visual state of a main row and releases pooled children if collapsed or returns if expanded  
         /// </summary>
-        public void SetIsExpanded(bool value, bool byUser)
+        public void SetIsExpanded(bool value, bool byUser = false)
         {
             // Only user-driven changes are remembered, so RestoreExpandedByUserStatus can undo
             // automatic expands or collapses, for example expanding a group when a child row is

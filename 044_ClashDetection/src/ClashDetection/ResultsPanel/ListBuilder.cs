@@ -134,7 +134,7 @@ namespace ClashDetection.ResultsPanel
 			isDirty = SetAreaHeight(areaHeight);
 
 			foreach (var clashBase in clashesToRelease)
-				clashBase.Release();
+				clashBase.Release(false);
 
 			foreach (var element in clashesToUpdate)
 			{

@@ -1299,7 +1299,7 @@ namespace ClashDetection.ResultsPanel
             isMainCheckboxOrSelectionDirty = true;
         }
         
-        public void ClearSelection(bool refreshSelection)
+        public void ClearSelection(bool refreshSelection = false)
         {
             foreach (var clash in GetEnumerationOfAllClashPresenters())
             {
@@ -2084,7 +2084,7 @@ namespace ClashDetection.ResultsPanel
         /// appends. The ignored flag follows the group: a child placed in an approved group is
         /// ignored.
         /// </summary>
-        public void MoveClashTestIntoTheGroup(ClashBase clash, ClashBase group, int insertPosition)
+        public void MoveClashTestIntoTheGroup(ClashBase clash, ClashBase group, int insertPosition = -1)
         {
             if (!group.IsGroup)
             {

@@ -574,7 +574,7 @@ namespace ClashDetection.TestPanel
             }
             else
             {
-                ToggleIsSelected(presenter);
+                ToggleIsSelected(presenter, true);
                 // Only non-shift clicks move the pivot. Shift ranges keep their anchor, so
                 // extending a range again starts from the same row.
                 pivotIndex = TestsPresenters.IndexOf(presenter);

@@ -127,9 +127,10 @@ namespace Evvirel.Clashes {
 	                // This is a shared static total that the box calculation adds to, so it is
 	                // zeroed before the call to read only this clash's share.
 	                SectionBoxHelperShared.getAABB_Elapsed = 0;
+					Box actualLevelsBox;
 					{
 						var watchSectionBox = Stopwatch.StartNew();
-	                    SectionBoxHelperShared.CalculateSectionBox(clashList.wrapper, viewSettings, useLevels, out box, out var actualLevelsBox);
+	                    SectionBoxHelperShared.CalculateSectionBox(clashList.wrapper, viewSettings, useLevels, out box, out actualLevelsBox);
 						watchSectionBox.Stop();
 						stats.debugElapsedBox += watchSectionBox.ElapsedMilliseconds;
 	                    stats.debugElapsedBox_GetAABB += SectionBoxHelperShared.getAABB_Elapsed;
@@ -179,8 +180,8 @@ namespace Evvirel.Clashes {
 
 				if (box != null) resultData.sectioncuts = SectionBoxHelperShared.GetPlanesFromBox(box);
 
-				// The texture check is bypassed for every isolation mode except Model.
-				bool bypassArchtextureCheck = viewSettings.IssueScreenshotSettings.Isolation != SClashesCameraSettings.Isolation.Model;
+				// The texture check is bypassed for every isolation mode except None (the model as is).
+				bool bypassArchtextureCheck = viewSettings.IssueScreenshotSettings.Isolation != (int)SClashesTestIssueViewSettings.ScreenshotSettings.IsolationEnum.None;
 				var (visualOperations, resInfo) = await MarkersHelperShared.GetCurrentVisualOperations(cancellationToken, bypassArchtextureCheck: bypassArchtextureCheck);
 				if (!resInfo.IsOk) {
 					result = resInfo;

@@ -295,7 +295,7 @@ namespace Evvirel.Clashes {
                 /// <summary>
                 /// hasAdvancedRule is true under an advanced rule only when the rule has a
                 /// CreateIssue action. Under the default condition it follows whether the
-                /// automation's action is eInclude, and createIssue is then always null.
+                /// automation's default action is CreateIssue, and createIssue is then always null.
                 /// </summary>
                 static (bool isCreateIssueRule, SAdvancedAutomationActionCreateIssue? creatingRule) GetRuleFromAdvancedAutomation(SClashesTestIssueAutomation automation, AdvancedClashAutomator automator, RAutomatedClash clash)
                 {
@@ -317,7 +317,7 @@ namespace Evvirel.Clashes {
                         if (status != AdvancedClashAutomator.Status.DEFAULT_CONDITION) {
                             Debug.LogError($"Exception: unexpected condition status: {status}");
                         }
-                        hasAdvancedRule = automation.AdvancedAutomationData?.Action == SAdvancedAutomationAction.eInclude;
+                        hasAdvancedRule = automation.AdvancedAutomationData?.Action == (int)SAdvancedAutomationDefaultActionType.CreateIssue;
                         createIssue = null;
                     }
 
@@ -424,7 +424,7 @@ namespace Evvirel.Clashes {
 
                     var screenshotSettings = viewSettings.IssueScreenshotSettings;
                     List<SceneBuilder.VisualOperation>? vops;
-                    if (screenshotSettings.Appearence.Type == SClashesTestIssueViewSettings.ScreenshotSettings.AppearenceStruct.TypeEnum.Scheme)
+                    if (screenshotSettings.Appearence.Type == (int)SClashesTestIssueViewSettings.ScreenshotSettings.AppearenceStruct.TypeEnum.Scheme)
                     {
                         var appSet = HelperV5.FindAppearSetByGuidOrName(screenshotSettings.Appearence.AtGUID, screenshotSettings.Appearence.AtName);
                         if (appSet != null)
@@ -453,7 +453,7 @@ namespace Evvirel.Clashes {
                             vops = null;
                         }
                     }
-                    else if (screenshotSettings.Appearence.Type == SClashesTestIssueViewSettings.ScreenshotSettings.AppearenceStruct.TypeEnum.AllInvisible)
+                    else if (screenshotSettings.Appearence.Type == (int)SClashesTestIssueViewSettings.ScreenshotSettings.AppearenceStruct.TypeEnum.AllInvisible)
                     {
                         vops = new List<SceneBuilder.VisualOperation>();
                     }
@@ -490,7 +490,7 @@ namespace Evvirel.Clashes {
                 /// shared and is overwritten by the next call, so a caller must copy it before
                 /// taking another shot.
                 /// </summary>
-                Texture2D? TakeScreenShot(Camera? camera)
+                Texture2D? TakeScreenShot(UnityEngine.Camera? camera)
                 {
                     var cameraRect = CameraArea.Instance.GetCurrentRectInScreen_TopY0();
 
@@ -574,7 +574,7 @@ namespace Evvirel.Clashes {
                             // Stats are worked out only after every issue step has succeeded.
                             ClashesAPI.Instance.currentRevision.internal_body.FillSyncIT();
 
-                            var stat = computeStat(includeNotClosed: true);
+                            var stat = computeStat(true);
                             {
                                 var resInfo = ClashesAPI.Instance.SetCurrentTestStats(stat, true);
                                 if (!resInfo.IsOk)

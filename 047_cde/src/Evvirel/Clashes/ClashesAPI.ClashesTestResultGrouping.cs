@@ -60,7 +60,7 @@ namespace Evvirel.Clashes
                 }
                 foreach (var list in res.data)
                 {
-                    Log.Error("Property Metadata:" + list.Key);
+                    Log.Write("Property Metadata:" + list.Key);
 
                     // Clashes with no value for the property are left out of every group, so they
                     // stop being grouped here.
@@ -505,8 +505,8 @@ namespace Evvirel.Clashes
                     // When grid models are linked, the proximity settings come from the grid
                     // models; otherwise they come from the visual settings.
                     bool isUsingLink = grids.LinkIdNameds != null;
-                    context.GridsStoreInProximity = isUsingLink ? grids.IsStoreGridIntersectionsInProximity : project.settings.VisualTabModelImpl.Instance.Grids.IsStoreGridIntersectionsInProximity;
-                    context.GridsProximityValue = isUsingLink ? grids.ProximityOfGridIntersections : project.settings.VisualTabModelImpl.Instance.Grids.ProximityOfGridIntersections;
+                    context.GridsStoreInProximity = isUsingLink ? grids.IsStoreGridIntersectionsInProximity : VisualTabModelImpl.Instance.Grids.IsStoreGridIntersectionsInProximity;
+                    context.GridsProximityValue = isUsingLink ? grids.ProximityOfGridIntersections : VisualTabModelImpl.Instance.Grids.ProximityOfGridIntersections;
                 }
                 return (ResultInfo.Ok, context, custom);
             }

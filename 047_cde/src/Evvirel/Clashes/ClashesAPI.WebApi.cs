@@ -293,7 +293,7 @@ namespace Evvirel.Clashes
                                 Logger.Write("DownloadTaskResultAsync: downloaded cloud file size mismatch in descriptor");
                                 return new ResultInfo(Result.InternalError, "downloaded cloud file size mismatch in descriptor");
                             }
-                            if (loc.cloud_hash != vim.Hash.file(downloadPath, -1L, buff))
+                            if (loc.cloud_hash != vim.HashV4.file(0, downloadPath, -1L, buff))
                             {
                                 Logger.Write("DownloadTaskResultAsync: downloaded cloud file crc mismatch in descriptor");
                                 return new ResultInfo(Result.InternalError, "downloaded cloud file crc mismatch in descriptor");
@@ -337,7 +337,7 @@ namespace Evvirel.Clashes
                                 Logger.Write("DownloadTaskResultAsync: downloaded file size mismatch in descriptor");
                                 return new ResultInfo(Result.InternalError, "downloaded file size mismatch in descriptor");
                             }
-                            if (loc.hash != vim.Hash.file(localPath, -1L, buff))
+                            if (loc.hash != vim.HashV4.file(0, localPath, -1L, buff))
                             {
                                 Logger.Write("DownloadTaskResultAsync: downloaded file crc mismatch in descriptor");
                                 return new ResultInfo(Result.InternalError, "downloaded file crc mismatch in descriptor");

@@ -278,12 +278,12 @@ namespace Evvirel.Clashes
                             }
                             else
                             {
-                                ClashesLog.Error("Not have cloud_revision.result error!");
+                                Log.Write("Not have cloud_revision.result error!");
                             }
                         }
                         else
                         {
-                            ClashesLog.Error("Not have cloud_revision.customization error!");
+                            Log.Write("Not have cloud_revision.customization error!");
                         }
                     }
                 }
@@ -584,7 +584,7 @@ namespace Evvirel.Clashes
             {
                 // On a timeout over an existing revision the commit may still have been applied.
                 // An update re-syncs the local state, and the original error is still returned.
-                if (resCommit.res == ErrorFlag.ExternalApiTimeout && arg.OverRevisionGUID != Guid.Empty)
+                if (resCommit.res == Result.TimeOut && arg.OverRevisionGUID != Guid.Empty)
                 {
                     await doUpdateAsync();
                 }
@@ -781,7 +781,7 @@ namespace Evvirel.Clashes
             var jsn = new JsonWriter();
             jsn.WriteObjectStart();
             jsn.WritePropertyName("tags");
-            TagsToJson(tags, jsn);
+            SClashesTestExtensions.TagsToJson(tags, jsn);
             jsn.WriteObjectEnd();
             headArg.Prms.Add(jsn.ToString());
             var headRes = await web.RequestHeadCommitTestAsync(cancellationToken, headArg);
@@ -804,7 +804,7 @@ namespace Evvirel.Clashes
             var jsn = new JsonWriter();
             jsn.WriteObjectStart();
             jsn.WritePropertyName("members");
-            EditorsToJson(editors, jsn);
+            SClashesTestExtensions.EditorsToJson(editors, jsn);
             jsn.WriteObjectEnd();
             headArg.Prms.Add(jsn.ToString());
             var headRes = await web.RequestHeadCommitTestAsync(cancellationToken, headArg);

@@ -125,6 +125,12 @@ namespace Evvirel.Clashes
             #region Database
             
             
+            /// <summary> Rows of the Param table (row 1 holds the format). </summary>
+            enum ParamIDX
+            {
+                LastClashNumber = 2,
+            }
+
             /// <summary>
             /// ParamAsInt, ParamAsLong and ParamAsBlob all map to the same Param table, keyed by
             /// id, and read or write the value column as int, long or bytes.

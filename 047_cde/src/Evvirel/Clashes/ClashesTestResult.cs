@@ -651,6 +651,30 @@ namespace Evvirel.Clashes
                 }
                 return true;
             }
+            /// <summary>
+            /// Writes the pair's scene and evvirel ids into the stored clash: both sides on a restore
+            /// pass, otherwise only a side whose slot is empty (B after a new or reopened clash
+            /// cleared it). A side the pair has no ids for is left as it is. True when an id changed.
+            /// </summary>
+            private static bool UpdateClashEntityIDs(bool restore, Clash clash, in SceneBuilder.ClashesPair pair, ref SClash body)
+            {
+                bool changed = false;
+                if ((restore || body.sceneBindUniqueIdA == 0) && pair.GetEvvirelIDs(false, out var sceneA, out var geometryA, out var firstObjectA))
+                {
+                    changed |= body.sceneBindUniqueIdA != (ulong)sceneA || body.geometryA_evvirel_id != (ulong)geometryA || body.firstObjectA_evvirel_id != (ulong)firstObjectA;
+                    body.sceneBindUniqueIdA = (ulong)sceneA;
+                    body.geometryA_evvirel_id = (ulong)geometryA;
+                    body.firstObjectA_evvirel_id = (ulong)firstObjectA;
+                }
+                if ((restore || body.sceneBindUniqueIdB == 0) && pair.GetEvvirelIDs(true, out var sceneB, out var geometryB, out var firstObjectB))
+                {
+                    changed |= body.sceneBindUniqueIdB != (ulong)sceneB || body.geometryB_evvirel_id != (ulong)geometryB || body.firstObjectB_evvirel_id != (ulong)firstObjectB;
+                    body.sceneBindUniqueIdB = (ulong)sceneB;
+                    body.geometryB_evvirel_id = (ulong)geometryB;
+                    body.firstObjectB_evvirel_id = (ulong)firstObjectB;
+                }
+                return changed;
+            }
             private void AddClashContacts(Clash clash, in SceneBuilder.ClashesPair pair)
             {
                 // Contacts are appended, never replaced. Each call adds the pair center and then

@@ -55,7 +55,7 @@ namespace ClashDetection.TestPanel.Info
             string assigneeEmail;
             // If the tests disagree, the view shows a multiple-values state. Emails are compared
             // with AccountController.EmailsAreEqual instead of plain equality.
-            bool hasMultipleValues = !clashTests.IsSameFields((ct) => ct.GetSimpleAutomationAssigneeEmail(), IsSameAssigneeEmail, out assigneeEmail);
+            bool hasMultipleValues = !ListUtil.IsSameFields(clashTests, (ct) => ct.GetSimpleAutomationAssigneeEmail(), IsSameAssigneeEmail, out assigneeEmail);
             // Inherited only when every test lacks its own assignee field while the shared value
             // is non-empty.
             bool isInterited = !hasMultipleValues && !string.IsNullOrEmpty(assigneeEmail) && clashTests.TrueForAll(CheckAssigneeIsInherited);
@@ -454,7 +454,7 @@ namespace ClashDetection.TestPanel.Info
         private static (string, bool, bool) CheckIsMultipleAndInherited(List<ClashTestDataWrapper> clashTests)
         {
             string customTypeName;
-            bool hasMultipleValues = !clashTests.IsSameFields((ct) => ct.GetSimpleAutomationCustomType(), IsSameCustomType, out customTypeName);
+            bool hasMultipleValues = !ListUtil.IsSameFields(clashTests, (ct) => ct.GetSimpleAutomationCustomType(), IsSameCustomType, out customTypeName);
             bool isInherited = !hasMultipleValues && !string.IsNullOrEmpty(customTypeName) && clashTests.TrueForAll(ct => ct.CheckCustomTypeIsInherited());
             return (customTypeName, hasMultipleValues, isInherited);
         }

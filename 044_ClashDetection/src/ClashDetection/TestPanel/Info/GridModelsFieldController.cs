@@ -123,7 +123,7 @@ namespace ClashDetection.TestPanel.Info
             var clashGrids = clashTest?.Data?.Revision?.Customization?.GridModels.LinkIdNameds;
             var projectGrids = VisualTabModelImpl.Instance?.Grids.LinkIdNameds;
 
-            var (_, warningMessage) = ModelStateHelper.GetGridsBrokenWarning(clashGrids, projectGrids, true);
+            var (_, warningMessage, _) = ModelStateHelper.GetGridsBrokenWarning(clashGrids, projectGrids, true);
 
             return warningMessage;
         }

@@ -171,15 +171,15 @@ namespace ClashDetection.TestPanel.Info
                     switch (item.type)
                     {
                         case SClashesTestGrouping.TypeEnum.Level:
-                            var (_, levelWarningMessage) = ModelStateHelper.GetCantUseLevelsWarning(clashTest?.Data?.Revision?.Customization?.LevelModel.LinkIdNamed, VisualTabModelImpl.Instance?.Level.LinkIdNamed);
+                            var (_, levelWarningMessage, _) = ModelStateHelper.GetCantUseLevelsWarning(clashTest?.Data?.Revision?.Customization?.LevelModel.LinkIdNamed, VisualTabModelImpl.Instance?.Level.LinkIdNamed);
                             cap = levelWarningMessage;
                             break;
                         case SClashesTestGrouping.TypeEnum.Grid:
-                            var (_, girdWarningMessage) = ModelStateHelper.GetCantUseGridsWarning(clashTest?.Data?.Revision?.Customization?.GridModels.LinkIdNameds, VisualTabModelImpl.Instance?.Grids.LinkIdNameds, false);
+                            var (_, girdWarningMessage, _) = ModelStateHelper.GetCantUseGridsWarning(clashTest?.Data?.Revision?.Customization?.GridModels.LinkIdNameds, VisualTabModelImpl.Instance?.Grids.LinkIdNameds, false);
                             cap = girdWarningMessage;
                             break;
                         case SClashesTestGrouping.TypeEnum.Zone:
-                            var (_, zonesWarningMessage) = ModelStateHelper.GetCantUseZonesWarning(VisualTabModelImpl.Instance?.Zones.SearchSetRef, false);
+                            var (_, zonesWarningMessage, _) = ModelStateHelper.GetCantUseZonesWarning(VisualTabModelImpl.Instance?.Zones.SearchSetRef, false);
                             cap = zonesWarningMessage;
                             break;
                         default:

@@ -296,14 +296,14 @@ namespace ClashDetection.TestPanel.Info
                 }
                 if (ClashHelperShared.SectionBoxFitAroundAsEnum(issueViewSettings.Value) == ClashHelperShared.SectionBoxFitAround.Level)
                 {
-                    var (isCantUseLevels, cantUseLevelsError, _) = ModelStateHelper.GetCantUseLevelsWarning(clashTest?.Data?.Revision?.Customization?.LevelModel.LinkIdNamed, VisualTabModel.Instance?.Level.LinkIdNamed);
+                    var (isCantUseLevels, cantUseLevelsError, _) = ModelStateHelper.GetCantUseLevelsWarning(clashTest?.Data?.Revision?.Customization?.LevelModel.LinkIdNamed, VisualTabModelImpl.Instance?.Level.LinkIdNamed);
                     if (isCantUseLevels) 
                     {
                         sb.AppendLine(cantUseLevelsError);
                     }
-                    // Only the returned flag is used. A true result means the referenced
-                    // horizontal-extend model no longer exists.
-                    var restored = ClashHelperShared.RestoreHorizontalExtendModel(issueViewSettings.Value, out var _);
+                    // Only the out flag is used. True means the referenced horizontal-extend
+                    // model no longer exists.
+                    ClashHelperShared.RestoreHorizontalExtendModel(issueViewSettings.Value, out bool restored);
                     if (restored) 
                     {
                         // A blank line separates this message from any earlier warning.

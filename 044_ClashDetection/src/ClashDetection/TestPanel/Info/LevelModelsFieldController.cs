@@ -106,7 +106,7 @@ namespace ClashDetection.TestPanel.Info
             EntityIdNamed? testLevel = clashTest?.Data?.Revision?.Customization?.LevelModel.LinkIdNamed;
             EntityIdNamed? visualLevel = project.settings.VisualTabModelImpl.Instance?.Level.LinkIdNamed;
             
-            return ModelStateHelper.GetLevelsBrokenWarning(testLevel, visualLevel).levelsWarningCaption;
+            return ModelStateHelper.GetLevelsBrokenWarning(testLevel, visualLevel).warningMsg;
         }
 
         #region Visual Model

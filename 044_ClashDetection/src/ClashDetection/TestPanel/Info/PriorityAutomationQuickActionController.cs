@@ -29,7 +29,7 @@ namespace ClashDetection.TestPanel.Info
         {
             // isMultiple is true when the selected tests disagree on priority. For example, High
             // and Low give isMultiple, and the priority shown is null.
-            bool isMultiple = !clashTests.IsSameFields(IssueAutomationHelper.GetSimpleAutomationPriority, IsSamePriority, 
+            bool isMultiple = !ListUtil.IsSameFields(clashTests, IssueAutomationHelper.GetSimpleAutomationPriority, IsSamePriority, 
                 out RefNullable<PriorityEnum> commonValue);
             // Shown as inherited only if all tests agree on a non-null priority and none of them
             // sets Priority in its own customization.
@@ -50,7 +50,7 @@ namespace ClashDetection.TestPanel.Info
             
             editView = view.priorityPicker;
             
-            bool isSame = clashTests.IsSameFields(IssueAutomationHelper.GetSimpleAutomationPriority, IsSamePriority,
+            bool isSame = ListUtil.IsSameFields(clashTests, IssueAutomationHelper.GetSimpleAutomationPriority, IsSamePriority,
                 out RefNullable<PriorityEnum> commonPriority);
             // The dropdown preselects only a shared priority. Mixed values show no selection.
             editView.RefreshSelection(isSame ? commonPriority : null);

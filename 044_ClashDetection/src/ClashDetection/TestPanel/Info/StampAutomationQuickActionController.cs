@@ -38,7 +38,7 @@ namespace ClashDetection.TestPanel.Info
         {
             // The caption is set only when all tests share one stamp reference that can no longer
             // be found. It then names the stamp's abbreviation.
-            bool isMultiple = !clashTests.IsSameFields(IssueAutomationHelper.GetSimpleAutomationStampRef, IssueAutomationHelperShared.StampRef.Equals,
+            bool isMultiple = !ListUtil.IsSameFields(clashTests, IssueAutomationHelper.GetSimpleAutomationStampRef, IssueAutomationHelperShared.StampRef.Equals,
                 out IssueAutomationHelperShared.StampRef commonStampRef);
             
             string caption = null;
@@ -92,7 +92,7 @@ namespace ClashDetection.TestPanel.Info
                 if (stampRef != null)
                 {
                     string stampAbr = IssueAutomationHelperShared.FindStampAndResolveAbr(stampRef);
-                    if (!AdvancedAutomationHelper.GetStampWarning(stampAbr).hasWarning)
+                    if (!AdvancedAutomationHelper.GetStampWarning(stampAbr).needsShow)
                     {
                         StampSelectableData.TryFindOrAddInCollection(stampAbr, stamps);
                     }

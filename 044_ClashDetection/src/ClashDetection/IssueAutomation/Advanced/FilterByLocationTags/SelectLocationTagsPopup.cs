@@ -141,7 +141,7 @@ namespace ClashDetection.IssueAutomation.Advanced.FilterByLocationTags
             }
 
             // Re-syncs the row check states and the count text after every bulk change.
-            listPresenter.RefreshSelection(selection);
+            listPresenter.RefreshSelection(selection, false);
             RefreshTexts();
         }
 
