@@ -17,6 +17,9 @@ namespace ClashDetection.ResultsPanel
         eMarkerState MarkerState { get; }
         eReviewStatus ReviewStatus { get; }
         eClashState ClashingState { get; }
+        bool IsFiltered { get; }
+        bool IsApproved { get; }
+        string ZoneCaption { get; }
         void SetIsFiltered(bool value);
         void RefreshItemsLocations();
     }

@@ -232,7 +232,7 @@ namespace ClashDetection
                     if (result.WizardResult.IsSuccess())
                     {
                         // at the moment settings can be edited by one popup
-                        ClashTestsManager.Instance.SetClashTestGrouping(currentTest.Data, result.Grouping, doRecalculateHint: false);
+                        ClashTestsManager.Instance.SetClashTestGrouping(currentTest.Data, result.Grouping);
                         ClashTestsManager.Instance.SetClashTestClashNaming(currentTest.Data, result.ClashNaming);
                     }
                     resultCallback?.Invoke(result.WizardResult);

@@ -573,7 +573,7 @@ namespace ClashDetection
 					Debug.LogError("Can't get reverted tests to relinquish");
 					return;
 				}
-				ClashTestsManager.Instance.RelinquishClashTests(revertResult.RevertedNotRemovedClashTests);
+				ClashTestsManager.Instance.RelinquishClashTests(revertResult.RevertedNotRemovedClashTests, null);
 			}
 
 			// When the format version goes down, the user is offered the choice to release the

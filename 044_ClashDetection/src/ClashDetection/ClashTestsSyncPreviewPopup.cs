@@ -179,7 +179,7 @@ namespace ClashDetection
             // for the longest branch.
             void AddLine(string str)
             {
-                if (view.lines.IsIndexInRange(lineIndex))
+                if (ListUtil.IsIndexInRange(view.lines, lineIndex))
                 {
                     view.lines[lineIndex].text = str;
                     view.lines[lineIndex].gameObject.SetActive(true);

@@ -50,8 +50,8 @@ namespace ClashDetection
 			{
 				header = headerPrefab.Spawn(headerHolder);
 				dropdown = dropdownPrefab.Spawn(dropdownHolder);
-				dropdown.SetRuleSet(includeClearButton: true);
-				header.SetCloseFilterAvailable();
+				dropdown.SetRuleSet(true);
+				header.SetCloseFilterAvailable(true);
 
 				// Captions and toggle state are refreshed right after spawning, because a
 				// selection may have been stored while the views did not exist.
@@ -261,8 +261,8 @@ namespace ClashDetection
 		private void InitHotkeys()
 		{
 			triggers.Add(new input2.TriggerData(
-				key: "Esc",
-				action: HandleEscapeHotkey,
+				name: "Esc",
+				callback: HandleEscapeHotkey,
 				new input2.HotKeyConfig(KeyCode.Escape)));
 		}
 

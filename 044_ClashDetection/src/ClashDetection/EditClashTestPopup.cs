@@ -346,7 +346,7 @@ namespace ClashDetection
             {
                 caption = string.Format(aux.UserText.CreateEditClashTestPopup_PersonalSets, personalSets.Count);
 
-                if (LoadedProject.IsProjectOperationEnabled(cp.ProjOp.PROJOP_SHARE_SEARCHSET))
+                if (LoadedProject.IsProjectOperationEnabled(OP.ManageSearchSets))
                 {
                     buttonCaption = aux.UserText.Fix;
                     buttonClickHandler = () => view.ShareSearchSetsPopup.Open(personalSets, (bool hasChanges) =>
@@ -604,7 +604,7 @@ namespace ClashDetection
             var result = new EditClashTestPopup.EditClashTestResult();
             result.WizardResult = wizResult;
             // On a failed or cancelled wizard result, SetsA and SetsB stay null.
-            if (IsSuccess(wizResult))
+            if (wizResult.IsSuccess())
             {
                 result.SetsA = GetSetRefs(false);
                 result.SetsB = GetSetRefs(true);

@@ -572,7 +572,7 @@ namespace ClashDetection
             if (canEditCurrentTest.Value)
             {
                 Statistics.AddStat(StatActionType.ClashIssueView_SaveViewpoint);
-                ClashHelper.TrySaveCameraAndBoxForCurrentClash(true);
+                ClashHelper.TrySaveCameraAndBoxForCurrentClash(true, null);
             }
         }
 

@@ -68,7 +68,7 @@ namespace ClashDetection
             // reverts nothing.
             if (aux.Singleton<FeaturesController>.Instance.CurrentState == thisState)
             {
-                FeaturesController.Instance.RevertState(withAnimation: true);
+                FeaturesController.Instance.RevertState();
             }
         }
     }

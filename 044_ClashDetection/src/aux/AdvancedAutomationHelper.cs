@@ -25,7 +25,7 @@ namespace aux
         /// a null message. An override template takes precedence over the automation's own
         /// settings, so the automation is not inspected at all when one is given.
         /// </summary>
-        public static bool TryGetITSyncBlockers(SClashesTestIssueAutomation automation, IssueTemplateData overrideTemplate, out string message)
+        public static bool TryGetITSyncBlockers(this SClashesTestIssueAutomation automation, IssueTemplateData overrideTemplate, out string message)
         {
             // The list is rented from a pool and returned on dispose. The message must therefore
             // be formed before the method exits, never by holding the list.
@@ -102,7 +102,7 @@ namespace aux
         /// soon as its own checks are done, so location filters are checked only for advanced
         /// automation.
         /// </summary>
-        public static bool TryGetITSyncWarnings(SClashesTestIssueAutomation automation, IssueTemplateData overrideTemplate, EntityIdNamed? levelsModel, out string message)
+        public static bool TryGetITSyncWarnings(this SClashesTestIssueAutomation automation, IssueTemplateData overrideTemplate, EntityIdNamed? levelsModel, out string message)
         {
             using var _ = CollectionPool<List<string>, string>.Get(out var warnings);
 

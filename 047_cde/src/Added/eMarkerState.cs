@@ -7,5 +7,5 @@ public enum eMarkerState
     Loading,
     New,
     None,
-    WithoutMarker,
+    WithoutMarker = None, // a clash with no issue: the state a clash without a marker GUID is given
 }

@@ -207,7 +207,7 @@ namespace ClashDetection.ClashIssueViewSettings
                 }
                 else if (SceneProps.Instance != null)
                 {
-                    SceneProps.Instance.GetSelectionStorageItemLIIL(selectedHorExtendsModel.Value.EntityId, ref extendTo);
+                    SceneProps.Instance.GetSelectionStorageItemLIIL(selectedHorExtendsModel.Value.EntityId, out extendTo);
                     viewSettings.SectionBoxExtendModelLIIL = extendTo;
                 }
                 else

@@ -357,7 +357,7 @@ namespace ClashDetection.GroupingPopupComponents
             string distanceToString(float distance)
             {
                 var unitns = UnitsConverter.GetCurrentUnitsAsFeetMeters();
-                return UnitsConverter.FormatLengthToString(distance, unitns, UnitsConverter.CurrentDecimalPrecision, UnitsConverter.CurrentFractionPrecision);
+                return UnitsConverter.FormatLengthToString(distance, unitns, UnitsConverter.CurrentDecimalPrecision, UnitsConverter.CurrentFractionPrecision, true);
             }
             
             // Regular and chained captions format length differently: regular uses the feet/meters

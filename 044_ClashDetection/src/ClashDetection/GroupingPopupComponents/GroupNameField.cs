@@ -17,11 +17,11 @@ namespace ClashDetection.GroupingPopupComponents
 
         public bool Interactable
         {
-            get => field.interactable;
-            set => field.interactable = value;
+            get => this.field.interactable;
+            set => this.field.interactable = value;
         }
         
-        public string Value => field.text;
+        public string Value => this.field.text;
         public bool HasCustomValue { get; private set; }
 
         private void Awake()

@@ -51,7 +51,7 @@ namespace ClashDetection.IssueAutomation
 
             foreach (var userData in userCollection)
             {
-                var userPresenter = DynamicElementPresenterFactory.Instance.UserPresenter(userData, false, EditPresenter_OnItemClicked);
+                var userPresenter = aux.Singleton<DynamicElementPresenterFactory>.Instance.UserPresenter(userData, false, EditPresenter_OnItemClicked);
                 userPresenters.Add(userPresenter);
                 // Reference comparison, so only the same instance from the list is marked as
                 // selected.
@@ -72,7 +72,7 @@ namespace ClashDetection.IssueAutomation
             localDropdown.Show(model, 0);
             // Sizes the dropdown for the empty search right after it is shown.
             ResizeDropdownOnSearch(string.Empty);
-            DropdownOpener.UpdatePositionBySquareButton(localDropdown.Root, openBtnTransform, level: 2);
+            DropdownOpener.UpdatePositionBySquareButton(localDropdown.Root, openBtnTransform);
         }
 
         public void CollapseDropdown()

@@ -42,7 +42,7 @@ namespace ClashDetection.IssueAutomation
             // Height assumes 32 units per row, e.g. 5 types give 160.
             editView.RefreshHeight(selectableTypes.Count * 32);
             ToggleVisible(true);
-            DropdownOpener.UpdatePositionBySquareButton(editView.RectTransform, openBtnTransform, level: 2);
+            DropdownOpener.UpdatePositionBySquareButton(editView.RectTransform, openBtnTransform);
         }
 
         public void CollapseDropdown() => ApplyAndFold(false, null);

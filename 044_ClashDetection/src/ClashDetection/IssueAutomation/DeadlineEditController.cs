@@ -26,7 +26,7 @@ namespace ClashDetection.IssueAutomation
             this.callback = callback;
             editView.Refresh(currentDeadline, false, canSelectNone);
             editView.Expanded = true;
-            DropdownOpener.UpdatePositionBySquareButton(editView.RectTransform, openBtnTransform, level: 2);
+            DropdownOpener.UpdatePositionBySquareButton(editView.RectTransform, openBtnTransform);
         }
 
         /// <summary>

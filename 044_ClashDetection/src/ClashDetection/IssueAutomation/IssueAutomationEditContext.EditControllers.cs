@@ -256,7 +256,7 @@ namespace ClashDetection.IssueAutomation
 				addAccessGranted = RuntimeProperties.Instance.IsChangeOperationsEnabled.Value && MarkersHelperShared.IsEnabled(OP.Edit, null),
 				OnReturn = ApplyEditResult,
 				OnCancel = CancelEdit,
-				contentType = IssueInfoData.TagsEdit.ContentType.TagsOnly,
+				contentType = IssueInfoData.TagsEdit.ContentType.Tags,
 				canSelectNone = canSelectNone
 			};
 			editView.ToggleVisible(true);

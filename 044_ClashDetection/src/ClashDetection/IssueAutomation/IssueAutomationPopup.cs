@@ -433,7 +433,7 @@ namespace ClashDetection.IssueAutomation
             TriggerData escapeKeyCloseSimpleTrigger = new TriggerData(
                 "Ok by Escape on simple tab",
                 OnCloseWithOkHandler,
-                isAcceptable: () => basePopupView.ButtonOk.IsVisible() && basePopupView.ButtonOk.IsInteractable() && !isAdvancedTabProp.Value,
+                additionalConditions: () => basePopupView.ButtonOk.IsVisible() && basePopupView.ButtonOk.IsInteractable() && !isAdvancedTabProp.Value,
                 new HotKeyConfig(KeyCode.Escape, HotkeyOptions.FullMatch_Blocker_NotLetter));
 
             triggers.Add(escapeKeyCloseSimpleTrigger);

@@ -126,7 +126,7 @@ namespace ClashDetection.ResultsPanel
             }
 
             string  problems = AdvancedAutomationHelper.GetAdvancedAutomationSearchsetsWarning(
-                                    currentTest.Revision.Customization.IssueAutomation, isActive: true);
+                                    currentTest.Revision.Customization.IssueAutomation, isShortWarning: true);
             // Rules are not loaded when the search sets have problems. The core filter stays
             // reset, and unlike the missing-test path no selection event is raised.
             if (!string.IsNullOrEmpty(problems))

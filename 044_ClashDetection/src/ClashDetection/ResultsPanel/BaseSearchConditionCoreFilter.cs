@@ -149,6 +149,21 @@ namespace ClashDetection.ResultsPanel
         }
 
         /// <summary>
+        /// Which sides of the clash hold an item of the current selection (the condition applied
+        /// as it): both, one of them, or none. The buffers are scratch lists for side A and B.
+        /// </summary>
+        static ClashResultEntitiesMatch GetMatchByCurrentSelection(ClashDetectionDataWrapper clash, List<EntityID> elementsIdBuffer, List<EntityID> propIdBuffer)
+        {
+            elementsIdBuffer.Clear();
+            clash.GetClashingItems(false, elementsIdBuffer);
+            propIdBuffer.Clear();
+            clash.GetClashingItems(true, propIdBuffer);
+            bool a = elementsIdBuffer.Exists(treeModel.GetIsSelectedInHierarchy);
+            bool b = propIdBuffer.Exists(treeModel.GetIsSelectedInHierarchy);
+            return a && b ? ClashResultEntitiesMatch.BothObjects : a || b ? ClashResultEntitiesMatch.AnyObject : ClashResultEntitiesMatch.None;
+        }
+
+        /// <summary>
         /// In subclash scope, non-matching children are hidden; a group is hidden only when no
         /// child matches.
         /// </summary>

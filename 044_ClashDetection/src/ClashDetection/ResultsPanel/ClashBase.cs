@@ -939,7 +939,7 @@ namespace ClashDetection.ResultsPanel
                 case eHeaderType.Stamp:
                     if (TargetMarker == null)
                     {
-                        addView.StampColumn.Refresh(string.Empty, Color.white);
+                        addView.StampColumn.Refresh(string.Empty, Color.white, string.Empty);
                     }
                     else
                     {
@@ -1219,7 +1219,7 @@ namespace ClashDetection.ResultsPanel
                 }
                 else
                 {
-                    addView.StatusColumn.EnableDropdownMode(string.Empty, DropdownColumnElement.eStyle.Normal);
+                    addView.StatusColumn.EnableDropdownMode(string.Empty, DropdownColumnElement.eStyle.Normal, string.Empty);
                     return;
                 }
             }

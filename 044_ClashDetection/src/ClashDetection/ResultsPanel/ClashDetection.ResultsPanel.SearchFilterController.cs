@@ -93,7 +93,7 @@ namespace ClashDetection.ResultsPanel
         
         private void TryCancelDelayedDispatch()
         {
-            if (delayedDispatch != null && delayedDispatch.state == DelayedCall.State.Active)
+            if (delayedDispatch != null && delayedDispatch.state == DelayedCall.State.Running)
             {
                 delayedDispatch.Cancel();
             }

@@ -196,6 +196,31 @@ namespace ClashDetection.ResultsPanel
       RefreshColumnContent(eHeaderType.Level);
     }
 
+    // The children's rooms, zones, areas and spaces, each named once in the order first met.
+    private void RefreshRoom()
+    {
+      RoomCaption = ClashDetectionDataHelper.GetSumOfStringsWithoutDuplicates(GetEnumOfChildsField(c => c.RoomCaption));
+      RefreshColumnContent(eHeaderType.Room);
+    }
+
+    private void RefreshZone()
+    {
+      ZoneCaption = ClashDetectionDataHelper.GetSumOfStringsWithoutDuplicates(GetEnumOfChildsField(c => c.ZoneCaption));
+      RefreshColumnContent(eHeaderType.Zone);
+    }
+
+    private void RefreshArea()
+    {
+      AreaCaption = ClashDetectionDataHelper.GetSumOfStringsWithoutDuplicates(GetEnumOfChildsField(c => c.AreaCaption));
+      RefreshColumnContent(eHeaderType.Area);
+    }
+
+    private void RefreshSpace()
+    {
+      SpaceCaption = ClashDetectionDataHelper.GetSumOfStringsWithoutDuplicates(GetEnumOfChildsField(c => c.SpaceCaption));
+      RefreshColumnContent(eHeaderType.Space);
+    }
+
     /// <summary>
     /// Levels found in Level2Index sort by that index. Unknown levels come after known ones and
     /// sort naturally among themselves, and null sorts last. Example: known 3 vs unknown gives 3

@@ -13,7 +13,7 @@ namespace ClashDetection.ResultsPanel
             statusView.gameObject.SetActive(customStatusIdValueIsNotEmpty);
             
             if (customStatusIdValueIsNotEmpty)
-                statusView.Refresh(ref aggregateStatus.CustomStatusId, aggregateStatus.IsAuto.GetValueOrDefault());
+                statusView.Refresh(in aggregateStatus.CustomStatusId, aggregateStatus.IsAuto.GetValueOrDefault());
             
             // The caption is null when IssueState is null; the base Refresh receives it as is.
             var caption = aggregateStatus.IssueState?.GetCaption();

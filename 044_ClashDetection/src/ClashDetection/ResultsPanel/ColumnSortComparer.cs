@@ -402,8 +402,8 @@ namespace ClashDetection.ResultsPanel
             int result = 0;
             
             result = a.FoundAtValueState.CompareTo(b.FoundAtValueState);
-            // Only two successful values compare FoundAt; other equal states count as equal.
-            if (result == 0 && a.FoundAtValueState == eFoundAtValueState.Success)
+            // Only two single values compare FoundAt; other equal states count as equal.
+            if (result == 0 && a.FoundAtValueState == eHasValue.HasValue)
             {
                 result = a.FoundAt.CompareTo(b.FoundAt);  
             }

@@ -45,7 +45,7 @@ namespace ClashDetection.ResultsPanel
         {
             // Any marker state other than empty counts as linked; a group is judged by its own
             // state, not its children's.
-            var isLinkedToIssue = clashData.MarkerState != eMarkersState.MARKERS_EMPTY;
+            var isLinkedToIssue = clashData.MarkerState != eMarkerState.None;
             if (!selectedStates.Contains(isLinkedToIssue))
             {
                 // A hidden group also hides all its children, even a child that is linked itself.

@@ -2283,7 +2283,7 @@ namespace ClashDetection.ResultsPanel
                         level2Index.Clear();
                         if(SceneBuilder.Instance.LinkToLevelsMap.TryGetValue(targetEntityIdNamed.EntityId, out var meta))
                         {
-                            var levels = DBScenesManager.FormOrderedLevelsList(meta);
+                            var levels = visual.scene.DBScenesManager.FormOrderedLevelsList(meta);
                             for (int i = 0; i < levels.Count; i++)
                             {
                                 var levelName = ((LevelDef)levels[i]).name;

@@ -79,7 +79,7 @@ namespace ClashDetection.TestPanel
 		}
 
 		private void TryCancelDelayedDispatch() {
-			if (delayedDispatch != null && delayedDispatch.state == DelayedCall.State.WaitingWhile) {
+			if (delayedDispatch != null && delayedDispatch.state == DelayedCall.State.Running) {
 				delayedDispatch.Cancel();
 			}
 			delayedDispatch = null;

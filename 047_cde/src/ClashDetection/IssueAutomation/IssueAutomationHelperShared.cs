@@ -319,14 +319,14 @@ namespace ClashDetection.IssueAutomation
             
             return StampRef.TryCreate(advAutomationStampGuid == null ? Guid.Empty : advAutomationStampGuid.Value, advAutomationStampAbr);
         }
-        public static string GetIssueCustomType(SAdvancedAutomationActionCreateIssue data)
+        public static string GetIssueCustomType(this SAdvancedAutomationActionCreateIssue data)
         {
             return GetTotalClassSingleValue(data,
                 SClashesTestIssueAutomation.Field.CustomType,
                 createIssueAction => createIssueAction.CustomType,
                 stampGetter => stampGetter.CustomType);
         }
-        public static string GetAssigneeEmail(SAdvancedAutomationActionCreateIssue data)
+        public static string GetAssigneeEmail(this SAdvancedAutomationActionCreateIssue data)
         {
             return GetTotalClassSingleValue(data,
                 SClashesTestIssueAutomation.Field.Assignee,

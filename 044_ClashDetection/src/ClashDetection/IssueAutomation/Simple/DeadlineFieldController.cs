@@ -63,7 +63,7 @@ namespace ClashDetection.IssueAutomation.Simple
         private bool CheckCurrentDeadlineIsInherited()
         {
             return clashTest?.Data?.Revision?.Customization?.IssueAutomation
-                              ?.IsExist(Evvirel.Clashes.SClashesTestIssueAutomation.Field.Deadline) == false;
+                              .IsExist(Evvirel.Clashes.SClashesTestIssueAutomation.Field.Deadline) == false;
         }
 
         /// <summary>

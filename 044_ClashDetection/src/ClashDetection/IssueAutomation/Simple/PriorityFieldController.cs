@@ -54,7 +54,7 @@ namespace ClashDetection.IssueAutomation.Simple
         private bool CheckCurrentPriorityIsInherited()
         {
             return clashTest?.Data?.Revision?.Customization?.IssueAutomation
-                              ?.IsExist(Evvirel.Clashes.SClashesTestIssueAutomation.Field.Prority) == false;
+                              .IsExist(Evvirel.Clashes.SClashesTestIssueAutomation.Field.Prority) == false;
         }
 
         private void EditController_OnComplete(bool isApplyChanges, RefNullable<PriorityEnum> newValue)

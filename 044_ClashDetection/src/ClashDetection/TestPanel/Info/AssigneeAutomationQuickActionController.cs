@@ -126,7 +126,7 @@ namespace ClashDetection.TestPanel.Info
             userPresenters.Clear();
             foreach (var selectableData in selectableUsers)
             {
-                var userPresenter = Singleton<DynamicElementPresenterFactory>.Instance.UserPresenter(selectableData, isGroup: false, EditPresenter_OnItemClicked);
+                var userPresenter = Singleton<DynamicElementPresenterFactory>.Instance.UserPresenter(selectableData, false, EditPresenter_OnItemClicked);
                 userPresenters.Add(userPresenter);
                 if (assigneeEmail.Value == selectableData.Email)
                 {

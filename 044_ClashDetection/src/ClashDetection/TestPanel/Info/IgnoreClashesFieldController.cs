@@ -82,7 +82,7 @@ namespace ClashDetection.TestPanel.Info
         {
             Singleton<IgnoreClashesPopup>.Instance.Open(clashTest, result =>
             {
-                if (result.Type == IgnoreClashesPopup.eResultType.ApplyChanges)
+                if (result.Type == IgnoreClashesPopup.eResultType.Ok)
                 {
                     // Data is written only when the popup ends with ApplyChanges.
                     ClashTestsManager.Instance.SetClashTestIgnoreClashesData(clashTest.Data, result.Data);

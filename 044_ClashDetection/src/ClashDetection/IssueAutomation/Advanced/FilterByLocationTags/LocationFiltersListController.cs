@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using AppProfiler;
 using aux;
 using Evvirel.Clashes;
 using ClashDetection.TestPanel;

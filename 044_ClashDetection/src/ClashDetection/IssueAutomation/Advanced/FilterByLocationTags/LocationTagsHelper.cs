@@ -172,7 +172,7 @@ namespace ClashDetection.IssueAutomation.Advanced.FilterByLocationTags
             // A missing key leaves levels null; FormOrderedLevelsList then decides the result, and
             // a null result becomes an empty list.
             SceneBuilder.Instance.LinkToLevelsMap.TryGetValue(modelDescriptor.Value.EntityId, out var levels);
-            var levelsSortedByElevation = DBScenesManager.FormOrderedLevelsList(levels);
+            var levelsSortedByElevation = visual.scene.DBScenesManager.FormOrderedLevelsList(levels);
             
             if (levelsSortedByElevation == null)
             {
