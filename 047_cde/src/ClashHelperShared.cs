@@ -684,7 +684,7 @@ public static class ClashHelperShared
 
                 // On failure or cancellation the cache flag stays invalid and empty results are
                 // returned, so the next call queries again.
-                if (classResult.Result == Result.OK && !cancelTokenParam.IsCancellationRequested)
+                if (classResult.Result == SceneBuilder.TreeModelResult.OK && !cancelTokenParam.IsCancellationRequested)
                 {
                     var mapVal2color = new Dictionary<ralveto.Project.Props5.Value, Color32>();
                     var entityToValueDict = new Dictionary<ralveto.Project.Props5.EntityID, ralveto.Project.Props5.Value>();

@@ -110,6 +110,7 @@ public partial class ClashTestsManager : IClashTestsManager
     }
 #endif
 
+#if REPEAT_OF_CLASHTESTSMANAGER_2_IMPORTCLASHTESTS // repeat of ClashTestsManager.2.cs ImportClashTests (the file dialog the clash screen opens; it runs DoImportClashTestsOld below)
     public void ImportClashTestsOld(Action<List<ClashDetection.TestPanel.ClashTestDataWrapper>> callback)
     {
         ui.screens.BrowserScreen.OpenImportClashTestBrowser(delegate (bool success, string[] arrayOfFiles)
@@ -124,6 +125,7 @@ public partial class ClashTestsManager : IClashTestsManager
             }
         }, ACollaborationToolsData.ImportClashTestsExtension);
     }
+#endif
 
     /// <summary>
     /// A file that cannot be read is logged and skipped. An imported test is added only after it
@@ -331,6 +333,7 @@ public partial class ClashTestsManager : IClashTestsManager
         }
     }
 
+#if OLDER_DIALOG_LAYER // nothing calls it; written for a dialog layer the tree does not hold (dialogManager, stats comparison dialogs); the clash screens sync through SyncTestsWithIT in ClashTestsManager.4.cs
     async Task DoSynchronize(CancellationToken token)
     {
         StatsComparisonDialog = null;
@@ -362,5 +365,6 @@ public partial class ClashTestsManager : IClashTestsManager
             dialogManager.OpenDialog(new MessageBoxDialog(iGUI.LocalizationSystem.instance.GetLocalizedString(96), iGUI.LocalizationSystem.instance.GetLocalizedString(98), new List<DialogButton>() { new DialogButton(iGUI.LocalizationSystem.instance.GetLocalizedString(29), 0) }));
         }
     }
+#endif
 }
 }

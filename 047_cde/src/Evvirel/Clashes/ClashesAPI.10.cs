@@ -157,7 +157,7 @@ namespace Evvirel.Clashes {
 						var actualLevelsBox_NN = GeneralHelper.CreateNN(actualLevelsBox);
 						if (actualLevelsBox_NN.HasValue) {
 
-							VimCameraTransform = ClashCameraHelper.GetBestCameraPositionForGroup(clashList.wrapper, actualLevelsBox_NN.Value, viewSettings);
+							VimCameraTransform = ClashCameraHelper.GetBestCameraPositionForGroup<RClashWrapper, RLowClashWrapper>(clashList.wrapper, actualLevelsBox_NN.Value, viewSettings);
 						}
 
 						else

@@ -505,8 +505,8 @@ namespace Evvirel.Clashes
                     // When grid models are linked, the proximity settings come from the grid
                     // models; otherwise they come from the visual settings.
                     bool isUsingLink = grids.LinkIdNameds != null;
-                    context.GridsStoreInProximity = isUsingLink ? grids.IsStoreGridIntersectionsInProximity : VisualTabModelImpl.Instance.Grids.IsStoreGridIntersectionsInProximity;
-                    context.GridsProximityValue = isUsingLink ? grids.ProximityOfGridIntersections : VisualTabModelImpl.Instance.Grids.ProximityOfGridIntersections;
+                    context.GridsStoreInProximity = isUsingLink ? grids.IsStoreGridIntersectionsInProximity : global::project.settings.VisualTabModelImpl.Instance.Grids.IsStoreGridIntersectionsInProximity;
+                    context.GridsProximityValue = isUsingLink ? grids.ProximityOfGridIntersections : global::project.settings.VisualTabModelImpl.Instance.Grids.ProximityOfGridIntersections;
                 }
                 return (ResultInfo.Ok, context, custom);
             }
