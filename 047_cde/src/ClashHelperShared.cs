@@ -1457,7 +1457,7 @@ public static class ClashHelperShared
                 true, 
                 lockSectionBox)
         };
-        return await MarkersHelperShared.SetViewFromMarkerAsync(cancelToken, setViewData, markerComponent, clashId, clearColors: null, clearTestFit: clearTestFit);
+        return await MarkersHelperShared.SetViewFromMarkerAsync(cancelToken, setViewData, markerComponent, clashId, clearTestFit: clearTestFit);
     }
 
     /// <summary>

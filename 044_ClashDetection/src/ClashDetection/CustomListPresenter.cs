@@ -162,7 +162,7 @@ namespace ClashDetection
             itemsList.ReOrder();
             if (focus)
             {
-                itemsList.FocusOnFirstVisibleElem(offset: 0f, onlyTopLevel: true, respectStickySelected: true, inflateRect: false);
+                itemsList.FocusOnFirstVisibleElem(0f, true, true, false);
                 itemsList.SelectFirstPresenterPassive();
             }
         }
@@ -382,7 +382,7 @@ namespace ClashDetection
 
         private void Presenter_OnBeginHover(PRESENTER presenter)
         {
-            itemsList.SelectSpecificPresenterPassive(presenter, showPreSelectVerb: false);
+            itemsList.SelectSpecificPresenterPassive(presenter);
             OnInteracted?.Invoke();
         }
 

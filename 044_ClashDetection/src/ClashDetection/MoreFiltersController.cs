@@ -104,7 +104,7 @@ namespace ClashDetection
                 presenter.groupId = toggled ? ToggledGroupId : NormalGroupId;
             }
             itemsList.ReOrder();
-            itemsList.FocusOnFirstVisibleElem(resetToTop: true);
+            itemsList.FocusOnFirstVisibleElem(0f, true, true, false);
         }
 
         private void AddPresenterFor(IFilterController item)
@@ -159,7 +159,7 @@ namespace ClashDetection
             }
             RefreshContentHeight();
             itemsList.ReOrder();
-            itemsList.FocusOnFirstVisibleElem(resetToTop: true);
+            itemsList.FocusOnFirstVisibleElem(0f, true, true, false);
             itemsList.SelectFirstPresenterPassive();
         }
 

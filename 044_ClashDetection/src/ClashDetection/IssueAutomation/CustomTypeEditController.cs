@@ -38,7 +38,7 @@ namespace ClashDetection.IssueAutomation
             editPresenter.Items = selectableTypes;
             editPresenter.RefreshItems(selectableTypes, true);
             // Reset and other bottom buttons are disabled when the type is inherited.
-            editView.SetBottomBarButtonsActive(!isInherited, false);
+            editView.SetBottomBarButtonsActive(!isInherited, false, false);
             // Height assumes 32 units per row, e.g. 5 types give 160.
             editView.RefreshHeight(selectableTypes.Count * 32);
             ToggleVisible(true);
@@ -70,7 +70,7 @@ namespace ClashDetection.IssueAutomation
         void ToggleVisible(bool enable)
         {
             if (!editPresenter.IsUnfolded && enable)
-                editPresenter.Unfold(editView.RectTransform);
+                editPresenter.Unfold(editView.RectTransform, editPresenter.SelectedItem.Value);
             else
                 editPresenter.Fold();
         }

@@ -1,3 +1,4 @@
+using aux;
 using info.components;
 using Evvirel.Clashes;
 using System;

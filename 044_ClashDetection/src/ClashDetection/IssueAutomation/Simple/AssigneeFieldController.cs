@@ -24,7 +24,7 @@ namespace ClashDetection.IssueAutomation.Simple
 			// settings.
 			bool isInherited = (assignedUserEmail != null) && CheckCurrentAssigneeIsInherited();
 
-			IssueInfoData.ViewMode state = BaseMultiModeEditableInfoView.GetModeFor(string.IsNullOrEmpty(assignedUserName) == false, isMultivalue: false);
+			IssueInfoData.ViewMode state = BaseMultiModeEditableInfoView.GetModeFor(string.IsNullOrEmpty(assignedUserName) == false, isMultiple: false);
 
 			string warning = null;
 			// The warning is set when a stored email matches no known user, so a removed account
@@ -51,7 +51,7 @@ namespace ClashDetection.IssueAutomation.Simple
 				selectedAssignee = UserSelectableData.TryFindOrAddInCollection(assignee, selectable);
 			}
 
-			editContext.OpenAssigneeEdit(selectable, selectedAssignee, sourceTransform, EditController_OnComplete, allowSelectNone: CheckCanSelectNone());
+			editContext.OpenAssigneeEdit(selectable, selectedAssignee, sourceTransform, EditController_OnComplete, canSelectNone: CheckCanSelectNone());
 			return true;
 		}
 

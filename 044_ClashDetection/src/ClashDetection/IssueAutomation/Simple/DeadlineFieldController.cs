@@ -26,7 +26,7 @@ namespace ClashDetection.IssueAutomation.Simple
 
             return new info.IssueInfoData.CommonInfo(
                 baseData: GetBaseData(),
-                commonValue: deadlineData != null ? deadlineDataCaption : null,
+                text: deadlineData != null ? deadlineDataCaption : null,
                 mode: info.BaseMultiModeEditableInfoView.GetModeFor(deadlineData != null, false),
                 isInherited: deadlineIsInherited);
         }
@@ -36,7 +36,7 @@ namespace ClashDetection.IssueAutomation.Simple
             editContext.OpenDeadlineEdit(clashTest == null ? null : IssueAutomationHelper.GetSimpleAutomationDeadline(clashTest),
                                          sourceTransform,
                                          EditController_OnComplete,
-                                         canSelectInherited: CheckCanSelectNone());
+                                         canSelectNone: CheckCanSelectNone());
 
             return true;
         }

@@ -30,7 +30,7 @@ namespace ClashDetection.IssueAutomation.Simple
         protected override bool TryOpenEditView(RectTransform sourceTransform)
         {
             editContext.OpenPriorityEdit(GetCurrentPriority(), sourceTransform, EditController_OnComplete,
-                                         canSelectInherited: CheckCanSelectNone());
+                                         canSelectNone: CheckCanSelectNone());
 
             return true;
         }

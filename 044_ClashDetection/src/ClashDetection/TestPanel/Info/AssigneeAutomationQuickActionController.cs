@@ -159,7 +159,7 @@ namespace ClashDetection.TestPanel.Info
 
         private DynamicDropdownWithGenericListModel<UserPresenter> CreateModel()
         {
-            var builder = new DynamicDropdownWithGenericListModelBuilder<UserPresenter>(fixedWidth: 600, "Assignee dropdown");
+            var builder = new DynamicDropdownWithGenericListModelBuilder<UserPresenter>(600, "Assignee dropdown");
             builder.TopModelBuilder
                 .AddSearch()
                 .AddSingleButton("Dropdown.Assignee.Button.AssignToMe", EditPresenter_AssigneeToMeHandler, isActiveAssigneeButton)
@@ -181,7 +181,7 @@ namespace ClashDetection.TestPanel.Info
 
             builder.BottomModelBuilder
                   .AddLine(resetButtonState.NeedShowButton)
-                  .ControlsButtonsPresenterOld(resetButtonState, lockForBuilding: null, cancelFunctFromBuilding: null);
+                  .ControlsButtonsPresenterOld(resetButtonState);
 
             return builder.Build();
         }
@@ -431,7 +431,7 @@ namespace ClashDetection.TestPanel.Info
             // the dropdown (enable false, or it's already unfolded) folds it.
             if (!editPresenter.IsUnfolded & enable)
             {
-                editPresenter.Unfold(editView.RectTransform);
+                editPresenter.Unfold(editView.RectTransform, editPresenter.SelectedItem.Value);
                 return;
             }
             editPresenter.Fold();
