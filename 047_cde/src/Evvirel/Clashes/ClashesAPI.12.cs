@@ -386,6 +386,10 @@ namespace Evvirel.Clashes
 				}
 			}
 
+			// The stored evvirel ids of a side's first object and geometry; 0 when that side has none.
+			public ulong FirstObject(bool B) => B ? s.firstObjectB_evvirel_id : s.firstObjectA_evvirel_id;
+			public ulong Geometry(bool B) => B ? s.geometryB_evvirel_id : s.geometryA_evvirel_id;
+
 			/// <summary>
 			/// The factory and slot for the side are passed by reference, so sb.Get can fill or
 			/// reuse them between calls. ClearEntitySlots resets them.
