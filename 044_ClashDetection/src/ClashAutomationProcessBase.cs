@@ -105,7 +105,7 @@ public abstract class ClashAutomationProcessBase
 	protected static async Task<(ResultInfo, IReadOnlyList<IClashesTest>)> CheckManualRemovedClosedReopenedIssues(Context ctx, IInteractableProgressReporter pr, IReadOnlyCollection<IClashesTest> clashTests, float checkManualIssuesPrc, bool breakOnAnyError)
 	{
 		ProgressHelperShared.ReportInformation(pr, aux.UserText.Loading);
-		var res = await ClashTestsManager.CheckManualRemovedClosedReopenedIssues(ctx.CancellationToken, clashTests, breakOnAnyError);
+		var res = await ClashTestsManager.CheckManualRemovedClosedReopenedIssuesInTests(clashTests, ctx.CancellationToken, breakOnAnyError);
 		ProgressHelperShared.IncProgress(pr, checkManualIssuesPrc);
 		// A user cancel is passed back without a confirmation prompt, because the user already
 		// chose to stop.

@@ -44,7 +44,7 @@ public class ClashDetectionAndSyncProcess : ClashAutomationProcessBase
 	public override string operationName => localizedStrings.runAndSync;
 	protected override string operationNameXofYTest => localizedStrings.runAndSyncXofY;
 
-	public override ClashHelperShared.CD_Operation operationType => ClashHelperShared.CD_Operation.RunIssueTracking;
+	public override ClashHelperShared.CD_Operation operationType => ClashHelperShared.CD_Operation.RUN_SYNC;
 
 	public ClashDetectionAndSyncProcess(System.Collections.Generic.IReadOnlyCollection<IClashesTest> clashTests, bool reviewedOnlyForManualTest, bool breakOnAnyError) : base(clashTests, breakOnAnyError)
 	{

@@ -41,7 +41,7 @@ public class ClashDetectionProcess : ClashAutomationProcessBase
 	public override string operationName => localizedStrings.clashDetection;
 	protected override string operationNameXofYTest => localizedStrings.clashDetectionXofY;
 
-	public override ClashHelperShared.CD_Operation operationType => ClashHelperShared.CD_Operation.RunOnlyClashAndMaybeGroup;
+	public override ClashHelperShared.CD_Operation operationType => ClashHelperShared.CD_Operation.RUN;
 
 	public ClashDetectionProcess(IReadOnlyCollection<IClashesTest> clashTests, bool breakOnAnyError) : base(clashTests, breakOnAnyError)
 	{

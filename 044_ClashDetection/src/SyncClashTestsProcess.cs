@@ -32,7 +32,7 @@ public class SyncClashTestsProcess : ClashAutomationProcessBase
 
     public override string operationName => localizedStrings.syncToIT;
     protected override string operationNameXofYTest => localizedStrings.syncToITXofY;
-    public override ClashHelperShared.CD_Operation operationType => ClashHelperShared.CD_Operation.syncToIT;
+    public override ClashHelperShared.CD_Operation operationType => ClashHelperShared.CD_Operation.SYNC;
 
     public SyncClashTestsProcess(IReadOnlyCollection<IClashesTest> clashTests, bool reviewedOnlyForManualTest, ClashesTestResult.OverrideClashIssueGeneration overrideClashIssueGeneration, bool breakOnAnyError) : base(clashTests, breakOnAnyError)
     {

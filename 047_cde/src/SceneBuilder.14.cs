@@ -425,7 +425,7 @@ public sealed partial class SceneBuilder {
 			}
 			IEntitiesFactory factory = TryGetFactory(entityID);
 			if (factory != null) {
-				foreach (var item in factory.EntityGetChildrenIsSelectedOrIsAnyChildsSelected(entityID)) {
+				foreach (var item in factory.EntityChildrenIsSelectedOrIsAnyChildsSelected(entityID)) {
 					yield return item;
 				}
 			}

@@ -722,7 +722,7 @@ public sealed partial class SceneBuilder
                         EntityID entity2 = objectInstance.roots[j];
                         // The yielded id is built from node.id + j, the position of the root in
                         // the list, not from the root entity itself.
-                        if (dbcc.EntityGetIsSelected(entity2)|| dbcc.EntityGetIsAnyChildsSelected(entity2))
+                        if (dbcc.EntityGetIsSelected(entity2)|| dbcc.EntityIsAnyChildsSelected(entity2))
                             yield return new EntityID(entitiesFactoryId2, node.id + j, 0);
 
                     }

@@ -297,7 +297,7 @@ namespace ralveto
 					var to = IsRequiredStatesInHierarchy;
 					makeInHierarchy(from, to);
 				}
-				public void MakeBelow(ArrayStates states, bool isAnyParentSelected)
+				public void MakeBelow(ArrayStates states, bool isAnyParentSelected = false)
 				{
 					if (isAnyParentSelected)
 						states.Set();

@@ -85,6 +85,8 @@ namespace ralveto
         /// </summary>
         public int Count { get; private set; }
 
+        public void Set(int indx) => Set(indx, true);
+
         public void Set(int indx, bool value)
         {
           if (indx >= Count)

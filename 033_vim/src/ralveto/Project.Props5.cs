@@ -179,6 +179,9 @@ namespace ralveto
           }
         }
 
+        // One linked model is chosen: neither none nor all models.
+        public bool IsLinkedModelConfigured() => !IsEmpty && !IsAllModels;
+
         public static readonly EntityIdNamed Empty = new EntityIdNamed(EntityID.Empty, null);
         public static readonly EntityIdNamed AllModels = new EntityIdNamed(EntityID.Empty, All_MODELS_TITLE);
       }

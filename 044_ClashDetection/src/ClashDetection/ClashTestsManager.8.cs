@@ -164,7 +164,7 @@ namespace ClashDetection
         /// Loads each test, runs the issue check, then closes it. Only tests whose load and check
         /// both succeeded are returned; on the first failure with breakOnAnyError the list is null.
         /// </summary>
-        static async Task<(ResultInfo result, IReadOnlyList<IClashesTest> checkedTests)> CheckManualRemovedClosedReopenedIssuesInTests(
+        public static async Task<(ResultInfo result, IReadOnlyList<IClashesTest> checkedTests)> CheckManualRemovedClosedReopenedIssuesInTests(
             IReadOnlyCollection<IClashesTest> clashTests,
             CancellationToken token,
             bool breakOnAnyError )

@@ -612,7 +612,7 @@ namespace Evvirel.Clashes
 			return res;
 		}
 
-		public async Task<(ResultInfo, RunTestStat)> RunTestAsync(CancellationToken cancellationToken, bool isRunAndSyncOperation, ProgressData progress = null)
+		public async Task<(ResultInfo result, RunTestStat stat)> RunTestAsync(CancellationToken cancellationToken, bool isRunAndSyncOperation, ProgressData progress = null)
 		{
 			if (!IsOpen())
 				return (new(Result.ClashAPINotOpen, UserText.ClashDetection_ClashAPINotOpen), null);

@@ -229,7 +229,7 @@ namespace Evvirel.Clashes {
             opNotifier(null);
         }
 
-        public async Task<(ResultInfo res, RunTestStat finalProgressData)> SyncITAsync(CancellationToken cancellationToken, bool reviewedOnlyForManualTest, ClashesTestResult.OverrideClashIssueGeneration overrideClashIssueGeneration, ProgressData progress, bool isRunAndSyncOperation) {
+        public async Task<(ResultInfo result, RunTestStat stat)> SyncITAsync(CancellationToken cancellationToken, bool reviewedOnlyForManualTest, ClashesTestResult.OverrideClashIssueGeneration overrideClashIssueGeneration, ProgressData progress, bool isRunAndSyncOperation) {
 
             if (!IsOpen()) {
                 return (new ResultInfo(Result.Failed, UserText.ClashDetection_ClashAPINotOpen), null);

@@ -198,7 +198,7 @@ namespace ClashDetection.IssueAutomation.Advanced.FilterByLocationTags
         /// Returns null, not an empty list, when no category has warnings. Levels is checked first
         /// so its warnings come first in the combined list.
         /// </summary>
-        public static List<string> GetAdvancedAutomationLocationFiltersWarning(SAdvancedAutomationData rawAutomation,
+        public static List<string> GetAdvancedAutomationLocationFiltersWarning(this SAdvancedAutomationData rawAutomation,
             EntityIdNamed? levelsModel) 
         {
             List<string> buffer = null;
