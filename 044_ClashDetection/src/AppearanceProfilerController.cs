@@ -1133,7 +1133,7 @@ public class AppearanceProfilerController : MonoBehaviour
             viewer.DropdownActionType,
             width,
             isPrune: isPrune,
-            isElementOnly: isElementOnly);
+            isElementsOnly: isElementOnly);
         operation.OnClickRemove += () => OperationPresenter_OnClickRemove(operation);
         operation.OnClickSettings += () => OperationPresenter_OnClickSettings(operation);
         operation.OnChangeOperationClicked += () => OperationPresenter_OnChangeOperationClicked(operation);
@@ -1296,7 +1296,7 @@ public class AppearanceProfilerController : MonoBehaviour
                 // operation.
                 lastIsolationOperation = await HelperV5.CombineIsolateOperations(
                     new List<SceneBuilder.VisualOperation> { op, lastIsolationOperation },
-                    HelperV5.MergeVOPSStrategyEnum.Union,
+                    HelperV5.MergeVOPSStrategyEnum.Combine,
                     ct);
             }
             else
@@ -1331,12 +1331,12 @@ public class AppearanceProfilerController : MonoBehaviour
 
         switch (selectResult)
         {
-            case ShowIsolateSelectOptionsDialogStrategy.IsolateDialogResult.ParentChild:
-                isolateMergeStrategy = HelperV5.MergeVOPSStrategyEnum.ParentChild;
+            case ShowIsolateSelectOptionsDialogStrategy.IsolateDialogResult.Intersect:
+                isolateMergeStrategy = HelperV5.MergeVOPSStrategyEnum.Intersect;
                 break;
-            case ShowIsolateSelectOptionsDialogStrategy.IsolateDialogResult.ChildParent:
-                // The ChildParent choice maps to the Union merge strategy.
-                isolateMergeStrategy = HelperV5.MergeVOPSStrategyEnum.Union;
+            case ShowIsolateSelectOptionsDialogStrategy.IsolateDialogResult.Combine:
+                // The Combine choice maps to the Combine merge strategy.
+                isolateMergeStrategy = HelperV5.MergeVOPSStrategyEnum.Combine;
                 break;
         }
 
@@ -1627,7 +1627,7 @@ public class AppearanceProfilerController : MonoBehaviour
         // Showing items on an isolated scene adds them to the current isolation
         if (op.op == VisualOperationEnum.Show)
         {
-            mergeStrategy = HelperV5.MergeVOPSStrategyEnum.Union;
+            mergeStrategy = HelperV5.MergeVOPSStrategyEnum.Combine;
         }
         // Else, user must pick isolation strategy
         else
@@ -1635,11 +1635,11 @@ public class AppearanceProfilerController : MonoBehaviour
             var isolationResult = await ShowIsolateSelectOptionsDialogStrategy.ShowDialogAndSendStatistic(IsolateDialogProvider.GetSelectionPreset());
             switch (isolationResult)
             {
-                case ShowIsolateSelectOptionsDialogStrategy.IsolateDialogResult.ParentChild:                
-                    mergeStrategy = HelperV5.MergeVOPSStrategyEnum.ParentChild;
+                case ShowIsolateSelectOptionsDialogStrategy.IsolateDialogResult.Intersect:                
+                    mergeStrategy = HelperV5.MergeVOPSStrategyEnum.Intersect;
                     break;
-                case ShowIsolateSelectOptionsDialogStrategy.IsolateDialogResult.ChildParent:
-                    mergeStrategy = HelperV5.MergeVOPSStrategyEnum.Union;
+                case ShowIsolateSelectOptionsDialogStrategy.IsolateDialogResult.Combine:
+                    mergeStrategy = HelperV5.MergeVOPSStrategyEnum.Combine;
                     break;
                 // Cancelling the dialog still performs the plain operation without merging. Any
                 // other result does nothing.

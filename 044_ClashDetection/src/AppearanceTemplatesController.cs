@@ -93,7 +93,7 @@ public class AppearanceTemplatesController : IAdvancedGestureHandler
         {
             viewer.ButtonSetHomeSet.interactable = value;
         });
-        scrollOnBorder = new SelInspector.ScrollOnBorder(viewer.ListBuilder.scrollView, viewer.ListBuilder.scrollView.viewport);
+        scrollOnBorder = new SelInspector.ScrollOnBorder(viewer.ListBuilder.scrollView, viewer.ListBuilder.scrollView.viewport, 0.1f, false, true);
         importFilter = new Dictionary<string, string>()
         {
             { $"*.{exportedFileExt}", $"*.{exportedFileExt}" }
@@ -274,7 +274,7 @@ public class AppearanceTemplatesController : IAdvancedGestureHandler
     
     private void Presenter_OnArrowClickHandler(AppearanceSetPresenter presenter)
     {
-        AppearanceTemplatesManager.Instance.ApplyAT_InBlokingUI(presenter.Data);
+        AppearanceTemplatesManager.Instance.ApplyAT_InBlokingUI(presenter.Data, false);
     }
 
     /// <summary>
@@ -282,7 +282,7 @@ public class AppearanceTemplatesController : IAdvancedGestureHandler
     /// </summary>
     private void Presenter_OnDoubleClickHandler(AppearanceSetPresenter presenter)
     {
-        AppearanceTemplatesManager.Instance.ApplyAT_InBlokingUI(presenter.Data);
+        AppearanceTemplatesManager.Instance.ApplyAT_InBlokingUI(presenter.Data, false);
         if(presenter.IsBroken)
         {
             OnOpenAppearanceProfilerRequested?.Invoke();
@@ -1049,7 +1049,7 @@ public class AppearanceTemplatesController : IAdvancedGestureHandler
             
             if(set!=null)
             {
-                AppearanceTemplatesManager.Instance.ApplyAT_InBlokingUI(set);
+                AppearanceTemplatesManager.Instance.ApplyAT_InBlokingUI(set, false);
             }
         }
     }

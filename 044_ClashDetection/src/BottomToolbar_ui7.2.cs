@@ -32,7 +32,7 @@ public partial class BottomToolbar_ui7
 
             if (!isClashSelectionExists)
             {
-                selectionColor = SettingsService.Instance.CurrentSettings.SelectionColor.Value.argb2color();
+                selectionColor = UnityHelpersShared.argb2color(SettingsService.Instance.CurrentSettings.SelectionColor.Value);
             }
 
             SelectionColorImage.color = selectionColor;
@@ -404,7 +404,7 @@ public partial class BottomToolbar_ui7
         public TriggerData BuildTriggerDataShowIssuesBubbles(HotKeyConfig cfg)
         {
             ToggleIssueBubbles3D.GetComponent<StaticTooltip>().SetHotkeys(UIHelperShared.GetHotKeyTooltip(cfg));
-            return new TriggerData(ToggleIssueBubbles3D.name.ProcessBtnName(), ToggleIssueBubbles3D.OnClick.Invoke,
+            return new TriggerData(UIHelperShared.ProcessBtnName(ToggleIssueBubbles3D.name), ToggleIssueBubbles3D.OnClick.Invoke,
                 () => showIssueBubble3DEnabled.Value,
                 cfg);
         }

@@ -206,7 +206,7 @@ public partial class BottomToolbar_ui7
 
         public TriggerData BuildTriggerDataShowIssuesBubbles(HotKeyConfig cfg)
         {
-            return new TriggerData(ToggleIssueBubbles.name.ProcessBtnName(), ToggleIssueBubbles.OnClick.Invoke,
+            return new TriggerData(UIHelperShared.ProcessBtnName(ToggleIssueBubbles.name), ToggleIssueBubbles.OnClick.Invoke,
                 () => showIssueBubble2DEnabled.Value,
                 cfg);
         }

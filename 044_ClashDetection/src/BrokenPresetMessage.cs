@@ -156,12 +156,12 @@ public class BrokenPresetMessage : MonoBehaviour, IToggleConsumer
 
 
     /// <summary>
-    /// Replaces the fixed Stamp id with a localized "&lt;Any stamp&gt;" label, so that entry shows
+    /// Replaces the fixed ByStamp2 id with a localized "&lt;Any stamp&gt;" label, so that entry shows
     /// as a readable name instead of a raw id. Changes the passed list in place.
     /// </summary>
     private List<string> ValidateReadableIdsList(IssueFilterRuleType type, List<string> values, LocalizationImpl localizer)
     {
-        if (type == IssueFilterRuleType.Stamp) // check for special non-error case, because unselected  mean Any stamp
+        if (type == IssueFilterRuleType.ByStamp2) // check for special non-error case, because unselected  mean Any stamp
         {
             for (int i = 0; i < values.Count; i++)
             {

@@ -400,7 +400,7 @@ public class ChatMessageController6 : MonoBehaviour
         string sMime = BaseAttachmentComment.Mime[1];
         var attachComment = new AttachmentComment(AccountController.UserEmail, sMime, snapshot.Length,
             Path.GetFileName(path), snapshot, preview, is360);
-        content.AddAttach(new Attach(attachComment, eAttachType.Image));
+        content.AddAttach(new Attach(attachComment, eAttachType.IMG));
 
         return true;
     }
@@ -420,7 +420,7 @@ public class ChatMessageController6 : MonoBehaviour
         var file = new MemoryStream(array);
         var attachComment = new AttachmentComment(AccountController.UserEmail, mime, file.Length,
             Path.GetFileName(path), file, null, false);
-        content.AddAttach(new Attach(attachComment, eAttachType.File));
+        content.AddAttach(new Attach(attachComment, eAttachType.FILE));
         return true;
     }
 
@@ -455,7 +455,7 @@ public class ChatMessageController6 : MonoBehaviour
             var attachComment = new AttachmentComment(userEmail, sMime, snapshot.Length, pictureExtension, snapshot,
                 preview, is360);
 
-            var attach = new Attach(attachComment, eAttachType.ScreenShot);
+            var attach = new Attach(attachComment, eAttachType.PHOTO);
             content.AddAttach(attach);
             // The index is taken right after adding. The cancel callback uses it later, so it
             // points to the wrong entry if attachments are added or removed while the editor is
@@ -485,7 +485,7 @@ public class ChatMessageController6 : MonoBehaviour
 
     private void EditButtonPressed(Attach attachEnvelope)
     {
-        if (attachEnvelope.type == eAttachType.Image || attachEnvelope.type == eAttachType.ScreenShot)
+        if (attachEnvelope.type == eAttachType.IMG || attachEnvelope.type == eAttachType.PHOTO)
         {
             ShowWarningWindow(attachEnvelope);
         }

@@ -218,6 +218,6 @@ public class CreateStampCategoryMessageBox : MonoBehaviour, input2.IToggleConsum
     public void Fill(input2.Input2Log log) 
     {
         log.Add("CreateStampCategoryMessageBox");
-        UIHelperShared.Fill(log, triggers, joystickTriggersIncluded : true);
+        UIHelperShared.Fill(log, triggers, logTabs: true);
     }
 }

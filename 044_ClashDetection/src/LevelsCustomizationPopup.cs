@@ -212,8 +212,8 @@ public sealed class LevelsCustomizationPopup : UIBehaviour, IToggleConsumer, Cla
         }
 
         var modelState = ModelStateHelper.GetLevelsModelState(descriptor);
-        var isModelForbidden = modelState == ModelStateHelper.LevelsState.ModelForbidden;
-        var isModelNotMatched = modelState == ModelStateHelper.LevelsState.ModelUnloaded;
+        var isModelForbidden = modelState == ModelStateHelper.LevelsState.MISSING;
+        var isModelNotMatched = modelState == ModelStateHelper.LevelsState.EXISTS_NOT_LOADED;
         var isBadModel = isModelForbidden || isModelNotMatched;
 
         // RGBA hex passed to the helpers that colour the model name inside the warning text.

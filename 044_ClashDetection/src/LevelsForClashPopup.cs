@@ -122,7 +122,7 @@ public sealed class LevelsForClashPopup : UIBehaviour, IToggleConsumer, ClashDet
 		
 		// Only the disabled and no-levels states get the orange highlight. Other states keep the
 		// colouring returned by the helper.
-		if (levelsState == LevelsState.ClashDetectionDisabled || levelsState == LevelsState.NoLevels)
+		if (levelsState == LevelsState.MISSING || levelsState == LevelsState.NO_CONFIG)
 		{
 			information = ModelStateHelper.FormatByColor(information, "FF8C19FF");
 		}
@@ -141,7 +141,7 @@ public sealed class LevelsForClashPopup : UIBehaviour, IToggleConsumer, ClashDet
 		
 		// OK needs usable levels and a mode that differs from the one the popup opened with.
 		// Reopening with the same mode keeps OK disabled.
-		okElement.interactable = levelsState != LevelsState.NoLevels && Model?.IsWayOfSpesializationChanged == true;
+		okElement.interactable = levelsState != LevelsState.NO_CONFIG && Model?.IsWayOfSpesializationChanged == true;
 	}
 
 	/// <summary>

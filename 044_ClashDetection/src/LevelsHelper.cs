@@ -19,13 +19,13 @@ internal static class LevelsHelper
 
         switch (state)
         {
-            case ModelStateHelper.LevelsState.NoLevels:
+            case ModelStateHelper.LevelsState.NO_CONFIG:
                 return (UserText.ProjectLevelsAreNotConfigured, state);
-            case ModelStateHelper.LevelsState.NoModel:
+            case ModelStateHelper.LevelsState.EXISTS_NOT_LOADED:
                 return (string.Format(UserText.GetLocalizedString("The model \"{0}\" is currently unloaded. In order to see the levels in the map, you should load it back."),
                     ModelStateHelper.FormatByColor(descriptor.Name, "2B2B2BFF")),
                     state);
-            case ModelStateHelper.LevelsState.ClashDetectionDisabled:
+            case ModelStateHelper.LevelsState.MISSING:
                 var msg = ModelStateHelper.GetMsgMissingLevel(descriptor, string.Empty);
                 return (msg, state);
             default:

@@ -254,16 +254,16 @@ public sealed class LinkedModelCollectionPresenter
 			get
 			{
 				var modelState = ModelStateHelper.GetModelState(data.EntityId);
-				// A grid count is shown only for models in the NoMissedGrids state. A model that
+				// A grid count is shown only for models in the EXISTS_LOADED state. A model that
 				// is not in the grid map shows 0.
-				if (modelState != ModelStateHelper.ModelIdState.NoMissedGrids )	return null;
+				if (modelState != ModelStateHelper.ModelIdState.EXISTS_LOADED )	return null;
 				ReadOnlyCollection<SceneBuilder.GridMem> gridsList = null;
 				SceneBuilder.Instance?.LinkToGridsMap.TryGetValue(data.EntityId, out gridsList);
 				return gridsList?.Count ?? 0;
 			}
 		}
 
-		public bool IsMissed => ModelStateHelper.GetModelState(data.EntityId) == ModelStateHelper.ModelIdState.MissedModelInLoadedProject;
+		public bool IsMissed => ModelStateHelper.GetModelState(data.EntityId) == ModelStateHelper.ModelIdState.MISSING;
 
 		protected override string GetCaption() => data.Name;
 

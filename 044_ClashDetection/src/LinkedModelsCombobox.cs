@@ -75,7 +75,7 @@ public sealed class LinkedModelsCombobox : BaseDynamicComboBox5<EntityIdNamed, E
 		// and any other item shows its own name.
 		string text = ((!selectedItem.IsEmpty) ? ((!selectedItem.IsAllModels) ? selectedItem.Name : UserText.GetLocalizedString("All models")) : UserText.Select_Button);
 		ModelStateHelper.ModelIdState modelState = ModelStateHelper.GetModelState(selectedItem);
-		((Component)warningElement).gameObject.SetActive(modelState == ModelStateHelper.ModelIdState.Missed);
+		((Component)warningElement).gameObject.SetActive(modelState == ModelStateHelper.ModelIdState.MISSING);
 		expandTitleElement.text = text;
 	}
 

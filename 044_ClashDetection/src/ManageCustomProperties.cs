@@ -907,7 +907,7 @@ public class ManageCustomProperties : IGestureHandler, IToggleConsumer
     public void Fill(Input2Log log)
     {
         log.Add(nameof(ManageCustomProperties));
-        triggers.Fill(log, true);
+        UIHelperShared.Fill(log, triggers, true);
     }
 
 

@@ -29,7 +29,7 @@ public class MarkerMessageAttach6 : MonoBehaviour
 
         // Linked documents are labelled with their own name, since the file-name field is used
         // only for other attachment types.
-        if (attachEnvelope.type == eAttachType.Cde)
+        if (attachEnvelope.type == eAttachType.CDE)
         {
             SetText(attachEnvelope.CdeData.name);
         }

@@ -164,8 +164,8 @@ public class MarkerMessageContent6 : MonoBehaviour
     {
         switch (attachEnvelope.type)
         {
-            case issue.eAttachType.eAttach_Screenshot:
-            case issue.eAttachType.eAttach_Snapshot:
+            case issue.eAttachType.PHOTO:
+            case issue.eAttachType.IMG:
                 return true;
             default:
                 return false;

@@ -187,7 +187,7 @@ public sealed class ViewpointsPerLevelPopup :
 			return (UserText.LevelsPreviewUnabaliableNo3D, string.Empty);
 
 		var toUseFromState = ModelStateHelper.GetLevelsModelState(toUseFromDescriptor);
-		var isModelSelected = toUseFromState == ModelStateHelper.LevelsState.Loaded;
+		var isModelSelected = toUseFromState == ModelStateHelper.LevelsState.EXISTS_LOADED;
 		// haveLevels tests the raw level count, so a model with a single level gets no warning yet
 		// OK stays disabled.
 		var haveLevels = levelsCount != 0;

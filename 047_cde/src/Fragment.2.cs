@@ -71,15 +71,15 @@ public sealed partial class SceneBuilder {
                                     // pointAttributes. Changing the order or the read widths
                                     // desynchronises every following point.
                                     foreach (var attr in attribs) {
-                                        if (attr == PointCloudJS.PointAttribute.position)
+                                        if (attr == PointCloudJS.PointAttribute.POSITION_CARTESIAN)
                                             vertices[i] = (float) scale * new Vector3(
                                                               x_sign * reader.ReadInt32(), reader.ReadInt32(),
                                                               reader.ReadInt32()) + aabb_min;
-                                        else if (attr == PointCloudJS.PointAttribute.rgba)
+                                        else if (attr == PointCloudJS.PointAttribute.COLOR_PACKED)
                                             colors[i] = new Color32(
                                                 reader.ReadByte(), reader.ReadByte(), reader.ReadByte(),
                                                 reader.ReadByte());
-                                        else if (attr == PointCloudJS.PointAttribute.intensity) {
+                                        else if (attr == PointCloudJS.PointAttribute.INTENSITY) {
                                             var intensity = reader.ReadUInt16();
                                             // Maps the 16-bit intensity to a single grey byte used
                                             // for all three color channels, with full alpha. The

@@ -195,8 +195,8 @@ public class MapGrid3d : MonoBehaviour
                     break;
                 
                 default: // Levels relative to the camera
-                    levelAbove = currentMode == GridsIn3DMode.Above || currentMode == GridsIn3DMode.ByCamera ? FindLevel(cameraHeight, below: false) : null;
-                    levelBelow = currentMode == GridsIn3DMode.Below || currentMode == GridsIn3DMode.ByCamera ? FindLevel(cameraHeight, below: true) : null;
+                    levelAbove = currentMode == GridsIn3DMode.Above || currentMode == GridsIn3DMode.AboveBelow ? FindLevel(cameraHeight, below: false) : null;
+                    levelBelow = currentMode == GridsIn3DMode.Below || currentMode == GridsIn3DMode.AboveBelow ? FindLevel(cameraHeight, below: true) : null;
                     break;
             }
         }
@@ -210,7 +210,7 @@ public class MapGrid3d : MonoBehaviour
         }
         else
         {
-            if (((currentMode == GridsIn3DMode.ByCamera || currentMode == GridsIn3DMode.Fixed) &&
+            if (((currentMode == GridsIn3DMode.AboveBelow || currentMode == GridsIn3DMode.Fixed) &&
                  (levelAbove == null && levelBelow == null)))
             {
                 gridAbove.Clear();

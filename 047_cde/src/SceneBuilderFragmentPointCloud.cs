@@ -36,10 +36,10 @@ public sealed partial class SceneBuilder
                 {
                     switch (ad)
                     {
-                        case vim.PointCloudJS.PointAttribute.POSITION:
+                        case vim.PointCloudJS.PointAttribute.POSITION_CARTESIAN:
                             indicesCount += 3 * 4;
                             break;
-                        case vim.PointCloudJS.PointAttribute.COLOR:
+                        case vim.PointCloudJS.PointAttribute.COLOR_PACKED:
                             indicesCount += 4;
                             break;
                         case vim.PointCloudJS.PointAttribute.CLASSIFICATION:

@@ -12,7 +12,10 @@ namespace Measurements2D
 {
     public interface IViewportListController
     {
+        bool IsActive { get; }
         void SetIsVisible(bool value);
+        bool HasWholePageViewport();
+        void Consume(IReusableData inputData);
         void SetHasRightsToEditSheet(bool value);
         void Refresh(List<CustomViewport> viewports);
         event Action<CustomViewport, bool> OnViewportChangeIsSelected;

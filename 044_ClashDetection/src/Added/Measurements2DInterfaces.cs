@@ -25,11 +25,14 @@ namespace Measurements2D
         event Action<bool> OnToggleSegmentsLengthChangeValue;
         event Action<bool> OnToggleDrawLabelInsideShapeChangeValue;
         event Action<ColorTypeEnum> OnColorChanged;
+        event Action OnCloseClicked;
+        event Action OnDeleteClicked;
         bool IsActive { get; }
         void EnableToggleTotalLength(bool value);
         void EnableToggleSegmentsLength(bool value);
         void EnableToggleDrawLabelInsideShape(bool value);
         void SetIsVisible(bool value);
+        void OpenWithShape(MPMeasurement shape, bool canDelete);
         void Consume(IReusableData inputData);
     }
 }

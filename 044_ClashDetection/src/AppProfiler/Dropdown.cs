@@ -580,7 +580,7 @@ namespace AppProfiler
 		public void Fill(Input2Log log)
 		{
 			if (IsActive)
-				UIHelperShared.Fill(log, triggers, warningOnlyHotkeys: true);
+				UIHelperShared.Fill(log, triggers, logTabs: true);
 		}
 
 		/// <summary>

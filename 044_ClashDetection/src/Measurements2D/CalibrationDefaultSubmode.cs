@@ -168,7 +168,7 @@ namespace Measurements2D
             }
                 
             ApplyCustomViewportsListToUserViewportsList(viewports, sheetBody.userViewports);
-            doc.UpdateSSheet(sheetBody, SheetBodyChange.ChangeType.InternalChange);
+            doc.UpdateSSheet(sheetBody, SheetBodyChange.ChangeType.UserViewport);
         }
         
         /// <summary>

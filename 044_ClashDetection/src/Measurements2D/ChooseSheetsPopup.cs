@@ -151,7 +151,7 @@ namespace Measurements2D
 
 		private void OnFolderExpandClickHandler(ChooseSheetsSheetPresenter presenter)
 		{
-			presenter.SetIsExpanded(!presenter.IsExpanded, forceRefresh: true);
+			presenter.SetIsExpanded(!presenter.IsExpanded, byUser: true);
 			listBuilder.SetDirty();
 			ExpandPathToNode(presenter);
 		}
@@ -364,7 +364,7 @@ namespace Measurements2D
 			var parent = presenter.Parent;
 			while (parent != null)
 			{
-				parent.SetIsExpanded(value: true, forceRefresh: true);
+				parent.SetIsExpanded(value: true, byUser: false);
 				parent = parent.Parent;
 			}
 		}

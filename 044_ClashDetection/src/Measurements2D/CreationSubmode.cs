@@ -87,7 +87,7 @@ public abstract class CreationSubmode : ICreationSubmode, IGestureHandler2, IGes
 
   protected void SubscribeToInspector()
   {
-    this.MeasurementContext.Inspector.OpenWithShape((IEditableMarkup) this.creatingMP, true);
+    this.MeasurementContext.Inspector.OpenWithShape(this.creatingMP, true);
     this.MeasurementContext.Inspector.OnDeleteClicked += new Action(this.OnDeleteButton_ClickHandler);
     // Close acts like delete here: either button discards the shape being created.
     this.MeasurementContext.Inspector.OnCloseClicked += new Action(this.OnDeleteButton_ClickHandler);

@@ -279,7 +279,7 @@ public class DefaultMode : IMode, IGestureHandler2, IGestureHandlerBase
   {
     this._measurementContext.SelectMarkup(shape);
     if (shape != null)
-      this._measurementContext.Inspector.OpenWithShape((IEditableMarkup) shape, true);
+      this._measurementContext.Inspector.OpenWithShape(shape, true);
     else
       this._measurementContext.Inspector.SetIsVisible(false);
   }

@@ -30,7 +30,7 @@ public class RegularSubmode : ICreationSubmode, IGestureHandler2, IGestureHandle
     measurementContext.Inspector.OnCloseClicked += new Action(this.OnInspector_CloseClickHandler);
   }
 
-  public void Activate() => this._measurementContext.Inspector.OpenWithShape((IEditableMarkup) this.creatingMP, false);
+  public void Activate() => this._measurementContext.Inspector.OpenWithShape(this.creatingMP, false);
 
   public void Close()
   {

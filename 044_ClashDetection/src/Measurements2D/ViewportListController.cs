@@ -336,13 +336,13 @@ namespace Measurements2D
                                           "",
                                           aux.UserText.Measurements_CustomViewport_EnterNameOfTheViewport,
                                           onCancel: null,
-                                          onSubmit: name =>
+                                          onSuccess: name =>
                                                     {
                                                         selected.SetName(name);
                                                         OnSaveCustomViewportsRequested?.Invoke();
                                                     },
-                                                    onValueChange: null,
-                                          startValue: selected.ViewportData.Name);
+                                                    onEdit: null,
+                                          inputFieldValue: selected.ViewportData.Name);
             }
         }
 

@@ -37,7 +37,7 @@ namespace aux
             {
                 // The stamp is checked only when the template's pin data yields stamp data. A
                 // template without a stamp produces no stamp blocker.
-                if (overrideTemplate.pinData != null && overrideTemplate.pinData.TryGetStampData(ref stampAbr, ref stampColor))
+                if (overrideTemplate.pinData != null && overrideTemplate.pinData.TryGetStampData(out stampAbr, out stampColor))
                 {
                     (bool needsShow, var problem) = GetStampWarning(stampAbr);
                     if (needsShow)
@@ -133,7 +133,7 @@ namespace aux
 
             // This may return null when there is nothing to report, so it is guarded before
             // AddRange.
-            var locationProblems = automation.AdvancedAutomationData.GetAdvancedAutomationLocationFiltersWarning(levelsModel);
+            var locationProblems = LocationTagsHelper.GetAdvancedAutomationLocationFiltersWarning(automation.AdvancedAutomationData, levelsModel);
             if (locationProblems is not null)
                 warnings.AddRange(locationProblems);
 
@@ -154,7 +154,7 @@ namespace aux
 
             foreach (var searchSetRef in searchSets)
             {
-                if (ModelStateHelper.GetSearchsetStatus2(searchSetRef) is not ModelStateHelper.SearchsetSettingStatus2.ReferencedSearchSetMissing)
+                if (ModelStateHelper.GetSearchsetStatus2(searchSetRef) is not ModelStateHelper.SearchsetSettingStatus2.NOT_FOUND)
                     continue;
                 missingSetsCaptions ??= new();
                 missingSetsCaptions.Add(HelperV5.GetSearchSetName(searchSetRef));
@@ -183,7 +183,7 @@ namespace aux
         public static string GetAdvancedAutomationWatchersWarning(SClashesTestIssueAutomation automation)
         {
             var tuple = ModelStateHelper.GetWatchersWarning(IssueAutomationHelperShared.GetAdvancedAutomationWatcherEmailsMerged(automation));
-            if (!tuple.needsShow) 
+            if (!tuple.hasProblem) 
                 return null;
             return tuple.message;
         }
@@ -195,13 +195,13 @@ namespace aux
         public static List<string> GetAdvancedAutomationLocationFiltersWarning(ClashTestDataWrapper clashTest)
         {
             var advancedAutomationData = clashTest.Data?.Revision?.Customization?.IssueAutomation.AdvancedAutomationData;
-            return advancedAutomationData.GetAdvancedAutomationLocationFiltersWarning(clashTest?.GetCustomLevelModel());
+            return LocationTagsHelper.GetAdvancedAutomationLocationFiltersWarning(advancedAutomationData, clashTest?.GetCustomLevelModel());
         }
 
 
         /// <summary>
         /// Sorts each referenced search set into missing, not-shared or problematic by its status.
-        /// AllRight sets are ignored, and any unlisted status counts as problematic.
+        /// OK sets are ignored, and any unlisted status counts as problematic.
         /// </summary>
         public static string GetAdvancedAutomationSearchsetsWarning(IEnumerable<SSearchSetRef> searchSets, bool isShortWarning)
         {
@@ -217,17 +217,17 @@ namespace aux
                 var searchsetSettingStatus = ModelStateHelper.GetSearchsetStatus2(searchSetRef);
                 switch (searchsetSettingStatus)
                 {
-                    case ModelStateHelper.SearchsetSettingStatus2.ReferencedSearchSetMissing:
+                    case ModelStateHelper.SearchsetSettingStatus2.NOT_FOUND:
                         missingSetsCaptions ??= new();
                         missingSetsCaptions.Add(HelperV5.GetSearchSetName(searchSetRef));
                         break;
-                    case ModelStateHelper.SearchsetSettingStatus2.ReferencedSearchSetNotShared:
+                    case ModelStateHelper.SearchsetSettingStatus2.NOT_SHARED:
                         nonSharedSetsCaptions ??= new();
                         nonSharedSetsCaptions.Add(HelperV5.GetSearchSetName(searchSetRef));
                         break;
-                    case ModelStateHelper.SearchsetSettingStatus2.AllRight:
+                    case ModelStateHelper.SearchsetSettingStatus2.OK:
                         break;
-                    case ModelStateHelper.SearchsetSettingStatus2.SearchsetNotShared:
+                    case ModelStateHelper.SearchsetSettingStatus2.LINK_TO_LOCAL:
                     default:
                         problematicSetsCaptions ??= new();
                         problematicSetsCaptions.Add(HelperV5.GetSearchSetName(searchSetRef));

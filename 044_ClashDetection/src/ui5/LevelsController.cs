@@ -108,7 +108,7 @@ public sealed class LevelsController : ListController
             // button; everyone else sees the rights group instead.
             if (isProjectMaster && isLoadingMode)
             {
-                var buttonLabel = state == LevelsState.Configure || state == LevelsState.NA
+                var buttonLabel = state == LevelsState.NO_CONFIG || state == LevelsState.MISSING
                     ? UserText.EditProjectLevels
                     : UserText.GetLocalizedString("Load");
 

@@ -1,3 +1,3 @@
 namespace issue {
-	public enum eAttachType { PDF, PHOTO, IMG, CDE }
+	public enum eAttachType { PDF, PHOTO, IMG, CDE, FILE }
 }

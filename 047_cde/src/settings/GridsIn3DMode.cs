@@ -10,5 +10,7 @@ namespace settings
         Below,
         Fixed,
         ByCameraAndPoint,
+        Levels,
+        LogicalPict,
     }
 }

@@ -430,7 +430,7 @@ namespace ui.screens
                     string filename = Path.GetFileNameWithoutExtension(attachmentComment.Filename);
                     bool is360 = attachmentComment.Is360;
                     AttachmentComment att = MarkersHelperShared.CreateAttach(returnData.screenShotTexture.texture, filename, is360, false);
-                    requestData.Data.ChatData.attaches[requestData.Data.ChatData.editedTextureIndex] = new Attach(att, eAttachType.eAttach_img);
+                    requestData.Data.ChatData.attaches[requestData.Data.ChatData.editedTextureIndex] = new Attach(att, eAttachType.IMG);
 
                     MarkersHelper.OpenITWithMultiSelectInfoPanel(requestData.Data);
                 };
@@ -455,7 +455,7 @@ namespace ui.screens
                     bool is360 = false;
                     AttachmentComment att = MarkersHelperShared.CreateAttach(returnData.screenShotTexture.texture, filename, is360, false);
                     List<Attach> attaches = requestData.Data.ChatData.attaches;
-                    Attach item = new Attach(att, eAttachType.eAttach_img);
+                    Attach item = new Attach(att, eAttachType.IMG);
                     attaches.Add(item);
 
                     MarkersHelper.OpenITWithMultiSelectInfoPanel(requestData.Data);

@@ -50,7 +50,7 @@ namespace ui.groups_list
 		/// <param name="needScrollToElement">Don't set with true! Now it's reserved by stupid tests!</param>
 		/// <param name="forceFocusOnTop">Don't set with true! Now it's reserved by stupid tests!</param>
 		/// <param name="tryExecuteThisFrame">Don't set with false! Now it's reserved by stupid tests!</param>
-		public void FocusOnFirstVisibleElem(float time, bool forceFocusOnTop, bool tryExecuteThisFrame, bool centerOnElement)
+		public void FocusOnFirstVisibleElem(float time = 0f, bool forceFocusOnTop = false, bool tryExecuteThisFrame = true, bool centerOnElement = false)
 		{
 			int? next;
 			var first = FindConsecutiveVisibleElement(0, true, out next);
@@ -60,7 +60,7 @@ namespace ui.groups_list
 			}
 		}
 
-		public void FocusOnElem(PRESENTER elem, float time, bool forceFocusOnTop, bool tryExecuteThisFrame, bool centerOnElement)
+		public void FocusOnElem(PRESENTER elem, float time = 0f, bool forceFocusOnTop = false, bool tryExecuteThisFrame = true, bool centerOnElement = false)
 		{
 			if (FindWrapper(elem) is PresenterWrapper<PRESENTER> wrapper)
 			{
@@ -92,7 +92,7 @@ namespace ui.groups_list
 			id2group.Remove(groupid);
 			RefreshOrderOrGroups(refreshOrder, refreshDelimeters, true);
 		}
-		public void RemoveAllGroups(bool refreshOrder, bool refreshDelimeters)
+		public void RemoveAllGroups(bool refreshOrder = true, bool refreshDelimeters = true)
 		{
 			id2group.Clear();
 			RefreshOrderOrGroups(refreshOrder, refreshDelimeters, true);
@@ -116,7 +116,7 @@ namespace ui.groups_list
 		public IReadOnlyList<PresenterWrapper<PRESENTER>> Wrappers => wrappers;
 
 		public GroupsListGeneric(ui6.IListBuilder listBuilder,
-			System.Func<IDelimeterInGroup> delimeterBuilder,
+			System.Func<IDelimeterInGroup> delimeterBuilder = null,
 			IComparer<string> groupsComparer = null, IComparer<string> orderInGroupComparer = null,
 			bool moveSelectorOnEnter = false)
 		{

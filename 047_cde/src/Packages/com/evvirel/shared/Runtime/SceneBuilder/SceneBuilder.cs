@@ -110,15 +110,15 @@ using Vector3 = UnityEngine.Vector3;
                     int pointSize = 0;
                     foreach (var a in attrs)
                     {
-                        if (a == vim.PointCloudJS.PointAttribute.XYZ_F32_3)
+                        if (a == vim.PointCloudJS.PointAttribute.POSITION_CARTESIAN)
                         {
                             pointSize += 12;
                         }
-                        else if (a == vim.PointCloudJS.PointAttribute.RGB_U8_3)
+                        else if (a == vim.PointCloudJS.PointAttribute.COLOR_PACKED)
                         {
                             pointSize += 4;
                         }
-                        else if (a == vim.PointCloudJS.PointAttribute.Intensity_U16_1)
+                        else if (a == vim.PointCloudJS.PointAttribute.INTENSITY)
                         {
                             pointSize += 2;
                         }
