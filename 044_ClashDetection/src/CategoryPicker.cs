@@ -509,7 +509,7 @@ public class CategoryPicker : MonoBehaviour, IInteractableConsumer, IToggleConsu
         // Cancelling the pending call debounces typing: only the last value within the delay is
         // sent.
         searchDelayedCall?.Cancel();
-        searchDelayedCall = new DelayedCall(owner: null)
+        searchDelayedCall = new DelayedCall(coroutineHost: null)
             .WaitSeconds(Params.SearchRequestDelaySeconds).Start(() =>
             {
                 OnSearchRequest?.Invoke(value);

@@ -67,7 +67,7 @@ public class CategoryPickerDataLoader
         TryStopLoaders();
         // Waits until the data source is free before asking, since it may still be serving an
         // earlier request.
-        currentLoader = new aux.DelayedCall(owner: null)
+        currentLoader = new aux.DelayedCall(coroutineHost: null)
             .WaitUntilTrue(() => dataSource.IsBusy == false)
             .Start(LoadAllCategories);
     }
@@ -78,7 +78,7 @@ public class CategoryPickerDataLoader
         // results come back.
         picker.ProcessFilter(value, false);
         TryStopLoaders();
-        currentLoader = new aux.DelayedCall(owner: null)
+        currentLoader = new aux.DelayedCall(coroutineHost: null)
             .WaitSeconds(picker.Params.SearchRequestDelaySeconds)
             .WaitUntilTrue(() => dataSource.IsBusy == false)
             .Start(() => SearchForProperties(value));

@@ -166,7 +166,7 @@ public class ChatMessageController6 : MonoBehaviour
         // autoSend, markAsPanorama and callback are captured here because PhotoTaker only passes
         // back the result and the texture.
         void callback1(bool r, Texture2D tex) => AddScreenShot(r, tex, autoSend, markAsPanorama, callback);
-        PhotoTaker.Instance.TakePhoto(callback1, useCamera);
+        Singleton<PhotoTaker>.Instance.TakePhoto(callback1, useCamera);
     }
 
     public void AddAttach(Attach attach)
@@ -231,7 +231,7 @@ public class ChatMessageController6 : MonoBehaviour
 
     private void GetAttachment()
     {
-        AttachPictureWindow.Instance.BeginInvoke(AddAttachment, AttachPictureWindow.FilterMode.DocsPicture);
+        AttachPictureWindow.Instance.BeginInvoke(AddAttachment, AttachPictureWindow.FilterMode.ISSUE_COMMENT_ATTACH);
     }
 
     private void GetImages()
@@ -304,7 +304,7 @@ public class ChatMessageController6 : MonoBehaviour
             return;
         }
 
-        AttachPictureWindow.Instance.BeginInvoke(AddPanoramaAttachment, AttachPictureWindow.FilterMode.Picture);
+        AttachPictureWindow.Instance.BeginInvoke(AddPanoramaAttachment, AttachPictureWindow.FilterMode.PICTURE);
     }
 
     private void AddPanoramaAttachment(bool result, string path)
@@ -386,7 +386,7 @@ public class ChatMessageController6 : MonoBehaviour
             return false;
         }
 
-        var snapshotAndPreview = new SnapshotAndPreview(texLimit);
+        var snapshotAndPreview = new SnapshotAndPreview(texLimit, false);
         // The limit applies to the encoded snapshot, not to the raw pixels. On this return
         // texLimit is not destroyed.
         if (snapshotAndPreview.Snapshot.Length > Web.MAX_UPLOAD_SIZE)
@@ -468,7 +468,7 @@ public class ChatMessageController6 : MonoBehaviour
                 callback?.Invoke(canceled);
                 if (canceled)
                 {
-                    content.RemoveAttachElement(content.attaches[editedIndex]);
+                    content.RemoveAttachElement(content.attaches[editedIndex], dispose: true);
                     return;
                 }
                 

@@ -152,8 +152,8 @@ public class ClashDetectionAndSyncProcess : ClashAutomationProcessBase
 						await Task.Yield();
 					}
 
-					testResult = task_CD.Result.result;
-					totalStat.Add(task_CD.Result.stat);
+					testResult = task_CD.Result.Item1;
+					totalStat.Add(task_CD.Result.Item2);
 				}
 
 				// A cancel that arrives after a successful step still turns the test's result into
@@ -179,8 +179,8 @@ public class ClashDetectionAndSyncProcess : ClashAutomationProcessBase
 						ReportProgress(true, 1f, Progress, false);
 						await Task.Yield();
 					}
-					testResult = task_ITSync.Result.result;
-					totalStat.Add(task_ITSync.Result.stat);
+					testResult = task_ITSync.Result.Item1;
+					totalStat.Add(task_ITSync.Result.Item2);
 				}
 
 				if (testResult.IsOk && ctx.CancellationToken.IsCancellationRequested)

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using static ralveto.Project.Props5;
+using Evvirel.Clashes;
 using static Evvirel.Clashes.ClashesAPI;
 
 public class ClashDetectionClashOperation
@@ -66,7 +67,7 @@ public class ClashDetectionClashOperation
                 }
             }
 
-            IPlatformSpecific.Instance.ObjectsTree_ExpandToCurrentSelection();
+            aux.SingletonShared<IPlatformSpecific>.Instance.ObjectsTree_ExpandToCurrentSelection();
 
             return TreeModelResult.Success;
         }

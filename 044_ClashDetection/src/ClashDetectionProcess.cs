@@ -147,8 +147,8 @@ public class ClashDetectionProcess : ClashAutomationProcessBase
 						await Task.Yield();
 					}
 
-					testResult = task1.Result.result;
-					totalStat.Add(task1.Result.stat);
+					testResult = task1.Result.Item1;
+					totalStat.Add(task1.Result.Item2);
 				}
 
 				// A cancellation after successful detection is recorded as a cancellation.

@@ -143,7 +143,7 @@ public static class ClashHelper
     // caused by this update itself. If the update throws, the flag is never reset, because nothing
     // here resets it in a finally block.
     ClashHelper.SetIsChangingSelectionState(true);
-    SceneBuilder.TreeModelResult result = await HelperV5.SetVisualOperationsAsync(true, cancelTokenParam, visual_operations);
+    SceneBuilder.TreeModelResult result = await HelperV5.SetVisualOperationsAsync(true, cancelTokenParam, visual_operations, false);
     ClashHelper.SetIsChangingSelectionState(false);
     if (result != SceneBuilder.TreeModelResult.Ok)
     {
@@ -399,7 +399,7 @@ public static class ClashHelper
       {
         Vector3 cameraForward = ClashHelperShared.GetCameraForward(viewSettings.CameraAngle, viewSettings.CameraHorizontalAngle, viewSettings.CameraVerticalAngle);
         Vector3 min = default, max = default;
-        sectionBox.GetMinMax(ref min, ref max);
+        sectionBox.GetMinMax(out min, out max);
 
         camera =  ClashCameraHelper.GetClashCamera(AdvancedCameraHelper.GetCameraByAABB(
             cameraForward,
@@ -414,7 +414,7 @@ public static class ClashHelper
     if (camera == null && sectionBox != null)
     {
       Vector3 min = default, max = default;
-      sectionBox.GetMinMax(ref min, ref max);
+      sectionBox.GetMinMax(out min, out max);
       camera = AdvancedCameraHelper.GetCameraByAABB(min, max, zoomFactor01);
     }
 
@@ -456,7 +456,7 @@ public static class ClashHelper
     {
       var v = ClashHelperShared.ToVector3(ClashHelperShared.CameraAngle.Front);
       Vector3 min = default, max = default;
-      sectionBox.nn.GetMinMax(ref min, ref max);
+      sectionBox.nn.GetMinMax(out min, out max);
       camera = ClashCameraHelper.GetClashCamera(AdvancedCameraHelper.GetCameraByAABB(v, min, max, zoomFactor01), v);
     }
 

@@ -255,7 +255,7 @@ public static class ContextMenuHelper {
 		Vector3 maxBox = new Vector3();
 
 		if(model.CountSelected > 0) {
-			model.GetIsSelectedAABB(ref minBox, ref maxBox);
+			model.GetIsSelectedAABB(out minBox, out maxBox);
 			// An empty bounding box, for example one from selected objects that have no geometry,
 			// leaves the section box unchanged and records no statistic.
 			if(!CameraHelper.IsCubeEmpty(minBox, maxBox)) {

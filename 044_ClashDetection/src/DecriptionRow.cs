@@ -64,7 +64,7 @@ public class DecriptionRow : MonoBehaviour, SearchableItem
     void OnExpand() {
         expandButton.Toggle();
         // Collapsed uses the starting height; expanded uses fullHeight as worked out in Set.
-        height = expandButton.CurrentState == ToggleButton.State.Collapsed ? initialHeight : fullHeight;
+        height = expandButton.IsOff ? initialHeight : fullHeight;
         holder.setHeight(height);
         Expanded();
         // Without this the key text will have an incorrect height level.
@@ -176,13 +176,13 @@ public class DecriptionRow : MonoBehaviour, SearchableItem
         // text height plus 20 units of margin.
         if (value.IsClipped) {
             if (expandButton != null) {
-                expandButton.CurrentState = ToggleButton.State.Collapsed;
+                expandButton.Off();
                 expandButton.enabled = true;
             }                        
             fullHeight = value.RequiredHeight() + 20;
         } else {
             if (expandButton != null) {
-                expandButton.CurrentState = ToggleButton.State.Expanded;
+                expandButton.On();
                 expandButton.enabled = false;
             }
             fullHeight = initialHeight;

@@ -105,7 +105,7 @@ public class DescriptionGroup : MonoBehaviour
         holder.order = 0;
         holder.positionAndSize.y = 0;   
         expanded = true;
-        expandButton.CurrentState = ToggleButton.State.Expanded;
+        expandButton.On();
     }
 
     public void ResetModel()

@@ -311,7 +311,7 @@ public class ElevateToRFIModel
 
     private string FindOutReason(ResultInfo info)
     {
-        var context = ProcoreHelper.GetCde().CloudContext;
+        var context = ProcoreHelper.GetCde().nn;
         var providerName = context.ProviderReadable();
         return SkipContextBase.GetReason(info, providerName);
     }

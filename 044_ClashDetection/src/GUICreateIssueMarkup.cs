@@ -339,10 +339,10 @@ public class GUICreateIssueMarkup : MonoBehaviour,
         StampBubbleData? data = null;
         // Bubble data is built only for a 3D stamp marker. Otherwise null is passed, including for
         // a null wrapper.
-        if (marker is not null && IsStamp3D(marker)) {
+        if (marker is not null && marker.IsStamp3D()) {
             data = new StampBubbleData {
-                ABR = GetABR(marker),
-                color = GetStampColor(marker)
+                ABR = marker.GetABR(),
+                color = marker.GetStampColor()
             };
         }
 

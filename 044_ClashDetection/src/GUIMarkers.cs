@@ -1190,7 +1190,7 @@ public class GUIMarkers : MonoBehaviour, IToggleConsumer, IConsumer
             }
             else
             {
-                markerInfo.RefreshSingleView();
+                markerInfo.RefreshSingleView(null, null);
             }
         }
     }

@@ -48,12 +48,12 @@ public class IssueAppearanceLockedState : IGetEventedProperty<bool> {
     }
 
     private void ApplyIssueState() {
-        var view = new issue.ApplyIssueView(issue.IssueCameraOptions._NoChange, issue.IssueViewOptions.Issue);
+        var view = new issue.ApplyIssueView(issue.IssueCameraOptions.DONT_MOVE, issue.IssueViewOptions.APPLY_ALL);
         MarkersHelper.SetCurrentMarkerView_WithBlockerUI(view);
     }
 
     private void ApplyLockedState() {
-        var view = new issue.ApplyIssueView(issue.IssueCameraOptions._NoChange, issue.IssueViewOptions.IssueLocked);
+        var view = new issue.ApplyIssueView(issue.IssueCameraOptions.DONT_MOVE, issue.IssueViewOptions.APPLY_LAST_APPEARANCE_AND_SELECTION);
         MarkersHelper.SetCurrentMarkerView_WithBlockerUI(view);
     }
 }

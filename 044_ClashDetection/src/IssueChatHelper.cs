@@ -68,8 +68,8 @@ public static class IssueChatHelper
                     // Only links present in New but not in Prev get a message; removed or
                     // unchanged links produce nothing.
                     Marker.CDELinks.Diff(fieldBeforeChanges, fieldAfterChanges,
-                        _out_all: out _,
-                        _out_new: out var newOnlyCDELinks);
+                        removed: out _,
+                        appended: out var newOnlyCDELinks);
 
                     if (newOnlyCDELinks != null && newOnlyCDELinks.Any())
                     {

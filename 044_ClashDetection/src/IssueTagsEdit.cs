@@ -166,7 +166,7 @@ public class IssueTagsEdit : FilteredScroll<ResizableGridListTags, GridEditTagMo
 
     GridEditTagModel CreateModel(string mname)
     {
-        var newModel = new GridEditTagModel(mname);
+        var newModel = new GridEditTagModel(mname, false);
         newModel.Click += () => { Model_Click(newModel); };
         newModel.OnInputFinished += (s) => { Model_InputFinished(newModel, s); };
         return newModel;
@@ -350,7 +350,7 @@ public class IssueTagsEdit : FilteredScroll<ResizableGridListTags, GridEditTagMo
             RemoveModel(model);
         }
         this.listBuilder.SetDirty();
-        vim.Marker.api.RequestDelTags(new List<string>(tagsToRemove),(string)null);
+        vim.Marker.api.RequestDelTags(new List<string>(tagsToRemove),(string)null, null);
         tagsToRemove.Clear();
     }
 
@@ -393,7 +393,7 @@ public class IssueTagsEdit : FilteredScroll<ResizableGridListTags, GridEditTagMo
             }
             this.listBuilder.SetDirty();
             // Deleting with a target name merges the removed tags into the target.
-            vim.Marker.api.RequestDelTags(new List<string>(tagsToRemove),selMergeTag.str);
+            vim.Marker.api.RequestDelTags(new List<string>(tagsToRemove),selMergeTag.str, null);
             tagsToRemove.Clear();
         }
     }

@@ -116,7 +116,7 @@ public class IssueTrackerSelectDocumentPanel6 : MonoBehaviour
 		// Assumes a sheet is selected; persists the default first, then updates the flags in the
 		// list.
 		RefreshData selected = list.Selected;
-		MarkersHelperShared.ChangeDefaultSheet(marker, selected.Sheet, value: true);
+		MarkersHelperShared.ChangeDefaultSheet(marker, selected.Sheet, applyImmediately: true);
 		list.RefreshDefaultSheet(selected.Sheet.UUID);
 	}
 }

@@ -200,7 +200,7 @@ public class IssueTrackerToolbar6 : MonoBehaviour, IToggleConsumer, IConsumer
 		// The previous wrapper is cleared before the new one replaces it, so the presenter stays
 		// connected to only the current connection.
 		currentRulerConnection?.Clear();
-		currentRulerConnection = new IconButtonConnectionWrapper2(connection);
+		currentRulerConnection = new IconButtonConnectionWrapper2(connection, null, null);
 		rulerButtonPS.Connect(currentRulerConnection);
 	}
 
@@ -380,7 +380,7 @@ public class IssueTrackerToolbar6 : MonoBehaviour, IToggleConsumer, IConsumer
 	private void OnReportingClickedHandler()
 	{
 		Statistics.AddStat(StatActionType.openIssueTrackerReporting);
-		Web.GetProjectPageUrl(LoadedProject.Instance.Id(), Web.ProjectPage.Reporting).OpenURL();
+		UnityHelpersShared.OpenURL(Web.GetProjectPageUrl(LoadedProject.Instance.Id(), Web.ProjectPage.reporting));
 	}
 
 	private void ManageTagsClickedHandler()
@@ -398,8 +398,8 @@ public class IssueTrackerToolbar6 : MonoBehaviour, IToggleConsumer, IConsumer
 	private static void ManageStatusesAndTypesHandler()
 	{
 		UserInfo user = UserInfo.CurrentUser;
-		string url = $"{user.ServerRegion.GetProjectBaseUrl(LoadedProject.Instance)}/workflows-settings/workflow";
-		WebHelper.GenerateWorkspaceRedirectUrl(user, url).OpenURL();
+		string url = $"{WebHelper.GetProjectBaseUrl(user.ServerRegion, LoadedProject.Instance)}/workflows-settings/workflow";
+		UnityHelpersShared.OpenURL(WebHelper.GenerateWorkspaceRedirectUrl(user, url));
 	}
 	private void HandleListStateChanged(GUIMarkersList6.ChangeData change)
 	{
@@ -437,10 +437,10 @@ public class IssueTrackerToolbar6 : MonoBehaviour, IToggleConsumer, IConsumer
 	{
 		IssueTrackerToolbar6 obj = this;
 		List<TriggerData> list = new List<TriggerData>();
-		list.Add(createIssue.TryGenerateWithTooltip(Input2.createIssueConfig));
-		list.Add(createStamp.TryGenerateWithTooltip(Input2.createStampConfig));
-		list.Add(ruler.TryGenerateWithTooltip(Input2.rullerShortcut));
-		list.Add(sectionCut.TryGenerateWithTooltip(Input2.sectionCutShortcut));
+		list.Add(UIHelperShared.TryGenerateWithTooltip(createIssue, Input2.createIssueConfig));
+		list.Add(UIHelperShared.TryGenerateWithTooltip(createStamp, Input2.createStampConfig));
+		list.Add(UIHelperShared.TryGenerateWithTooltip(ruler, Input2.rullerShortcut));
+		list.Add(UIHelperShared.TryGenerateWithTooltip(sectionCut, Input2.sectionCutShortcut));
 		obj.triggers = list;
 	}
 

@@ -147,7 +147,7 @@ public static class IssuesExporter
                     var complition = new TaskCompletionSource<bool>();
                     Scene3DHelper.ShowBCFActionRequires3D(UserText.BCFExport, complition.SetResult);
                     if (await complition.Task) {
-                        var (sState, sceneContext) = await Scene3DHelper.LoadTheSceneIfNotLoadedAsync(ResourceGuard.App.Token);
+                        var (sState, sceneContext) = await Scene3DHelper.LoadTheSceneIfNotLoadedAsync(ResourceGuard.App.Token, null);
                         if (sState == SceneLoader.StateEnum.Loaded) {
                             await ExportProgressAsync(path, markers, IsUpdateBCF, bcfVersionIndex);
                         } else{

@@ -154,7 +154,7 @@ public sealed class LevelsCustomizationPopup : UIBehaviour, IToggleConsumer, Cla
         levelsCollection.FireRefreshRequest();
 
         var descriptor = ExplicitModel?.AppliedLinkedModelId.Value ?? EntityIdNamed.Empty;
-        var hasModelLinked = descriptor.IsLinkedModelConfigured();
+        var hasModelLinked = ProjectHelperShared.IsLinkedModelConfigured(descriptor);
 
         previewContainer.gameObject.SetActive(hasModelLinked);
 
@@ -292,7 +292,7 @@ public sealed class LevelsCustomizationPopup : UIBehaviour, IToggleConsumer, Cla
                 return;
             }
 
-            ExplicitModel.WayOfTagging.Value = id.FromInt<WayOfLevelTaggingEnum>(WayOfLevelTaggingEnum.Default);
+            ExplicitModel.WayOfTagging.Value = EnumUtil.FromInt<WayOfLevelTaggingEnum>(id, WayOfLevelTaggingEnum.Default);
         };
 
         // Unlike the radio handler this does not check for a null model; it relies on the combobox
@@ -321,7 +321,7 @@ public sealed class LevelsCustomizationPopup : UIBehaviour, IToggleConsumer, Cla
         IsVisible.OnChanged += UpdateVisibility;
         IsVisible.RegisterUI5Msg();
 
-        holder.InitializeGestureSystemOnPanel3d();
+        UIHelper.InitializeGestureSystemOnPanel3d(holder);
 
         // Applies the initial visibility explicitly, because OnChanged fires only on later
         // changes.
@@ -476,7 +476,7 @@ public sealed class LevelsCustomizationPopup : UIBehaviour, IToggleConsumer, Cla
             // When no scene is built or the model id has no entry, levels stays null and is still
             // passed to FormOrderedLevelsList.
             SceneBuilder.Instance?.LinkToLevelsMap.TryGetValue(descriptor.EntityId, out levels);
-            return DBScenesManager.FormOrderedLevelsList(levels);
+            return visual.scene.DBScenesManager.FormOrderedLevelsList(levels);
         }
 
         /// <summary>

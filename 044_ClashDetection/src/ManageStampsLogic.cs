@@ -801,7 +801,7 @@ public class ManageStampsLogic : IDragableController, IToggleConsumer, IConsumer
         }
         else if (returnMode == ManageStampsUI.ReturnMode.STAMPS_3D)
         {
-            Scene3DHelper.LoadSceneAndOpenStamps3D();
+            Scene3DHelper.LoadSceneAndOpenStamps3D(new SelectStampsMode3DPresenter.SpecificOpenData());
             return true;
         }
         else if (returnMode == ManageStampsUI.ReturnMode.SHEETS_ISSUE_TRACKER)

@@ -13,9 +13,11 @@ public class DoubleClickButton : MonoBehaviour, IPointerClickHandler
 
     public UnityEvent onClick = new UnityEvent();
     public UnityEvent onDoubleClick = new UnityEvent();
+    public event System.Action<PointerEventData> OnPointerClickWasOccurred;
 
     public void OnPointerClick(PointerEventData eventData)
     {
+        OnPointerClickWasOccurred?.Invoke(eventData);
         if (eventData.button != PointerEventData.InputButton.Left)
             return;
         if (button != null && !button.interactable)

@@ -54,7 +54,7 @@ public static class ProgressHelperShared
     /// Completes at once when pr is null; otherwise shows a warning with one button bound to
     /// Return.
     /// </summary>
-    public static async Task Confirmation(this IInteractableProgressReporter pr, string msg, string btn, SilentModeParameters silentParameters)
+    public static async Task Confirmation(this IInteractableProgressReporter pr, string msg, string btn, SilentModeParameters silentParameters = default)
     {
         if (pr != null)
         {

@@ -53,13 +53,13 @@ namespace Chat
             {
                 if (link.cdeObj.nn.IsIntegrationActive())
                 {
-                    viewerCaller = CdeHelper.GetSheetViewerCaller(sheet, default, SheetViewType.MarkerAttachment).nn;
+                    viewerCaller = CdeHelper.GetSheetViewerCaller(new NN<Sheet>(sheet), default, SheetViewType.MarkerAttachment).nn;
                 }
             }
             
             // Otherwise falls back to a generic document viewer built from the link name and file.
             viewerCaller ??= CdeHelper.TryGetCdeViewerCaller(
-                vimCdeLink.Name.IsEmbeddedType(), CdeFileGetter(), SheetViewType.MarkerAttachment);
+                CdeHelper.IsEmbeddedType(vimCdeLink.Name), CdeFileGetter(), SheetViewType.MarkerAttachment);
             
             // With no viewer, null is returned and the message has no embedded preview.
             return viewerCaller != null ? new CdeAttachmentViewerCallerAdapter(comment, vimCdeLink, viewerCaller) : null;

@@ -91,7 +91,7 @@ namespace Chat
             // Pinned messages reserve 24 extra units; the caption is measured at a fixed width of
             // 231. For example, a pinned 40-unit caption with offsets 8 and 0 gives 24 + 40 + 8 =
             // 72.
-            return (IsPinned ? 24 : 0) + viewPrefab.NormalTextComponent.CalculateCaptionHeight(caption, new Vector2(231, 0)) + (offsetBottom + offsetTop);
+            return (IsPinned ? 24 : 0) + HelperV5.CalculateCaptionHeight(viewPrefab.NormalTextComponent, caption, new Vector2(231, 0)) + (offsetBottom + offsetTop);
         }
     }
 }
