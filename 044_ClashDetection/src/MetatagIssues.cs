@@ -69,7 +69,7 @@ public static class MetatagIssues
                     var result = await MarkersHelperShared.GetIssueLocationIfEnabled(ctx.CancellationToken, worldPosition.Value);
                     // Cancellation stops the loop, but the code below still reports 1 and restores
                     // the models.
-                    if (result.result.res == Result.Cancelation)
+                    if (result.Item1.res == Result.Cancelation)
                         break;
 
                     // Every field is passed back unchanged except the location flag, which is set
@@ -80,7 +80,7 @@ public static class MetatagIssues
                             markerData.Sectioncuts,
                             markerData.sheet,
                             true,
-                            result.prop);
+                            result.Item2);
 
                     vim.Marker.api.Change(markerData, vim.SMarkerOperation.Src.Command, false, false);
                 }

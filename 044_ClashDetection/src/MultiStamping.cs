@@ -33,7 +33,7 @@ public static class Multistamping
         var undoIgnore = V50.UndoRedo3D.Instance.GetIgnoreChangesDisposable();
 
         T stampData = stampP.nn;
-        NN<IssueTemplateData> template = stampData.CreateIssueTemplate();
+        NN<IssueTemplateData> template = stampData.CreateIssueTemplate(null);
 
         SceneBuilder sceneBuilder = SceneBuilder.Instance;
         SceneBuilder.ITreeModel treeModel = sceneBuilder?.TreeModel;
@@ -264,7 +264,7 @@ public static class Multistamping
                 templateDataNN = template,
                 issuePos = pinAndCamera.pinPos,
                 sceneCameraTransform = cameraTransform,
-                createdByHelper = Markers2.CreatedByHelper.MultiStamp,
+                createdByHelper = Markers2.CreatedByHelper.MULTI_STAMP,
                 visual_operations = ops.Value.Item1,
                 selectionNames = ops.Value.Item2,
 

@@ -13,7 +13,7 @@ public static class ProjectItemViewHelper
     {
         // The "is" pattern on a nullable enum is false for null, so a null status drops through to
         // Color.clear.
-        if (status is aux.ProjectItemHelperShared.CloudStatusEnum.UpdateAvailable)
+        if (status is aux.ProjectItemHelperShared.CloudStatusEnum.CacheIsOutdated)
         {
             return SemanticHelper.GetColorOrNone("fill/success-solid/default");
         }
@@ -48,7 +48,7 @@ public static class ProjectItemViewHelper
             return "Full.ProjectGallery.GridItem.CloudStatus.Offline.Title".LocalizeString();
         }
 
-        if (status is aux.ProjectItemHelperShared.CloudStatusEnum.UpdateAvailable)
+        if (status is aux.ProjectItemHelperShared.CloudStatusEnum.CacheIsOutdated)
         {
             return "Full.ProjectGallery.GridItem.CloudStatus.UpdateAvailable.Title".LocalizeString();
         }
@@ -112,7 +112,7 @@ public static class ProjectItemViewHelper
         {
             // With no cloud status, only an empty cache raises an alert; a dated cache shows
             // nothing.
-            case aux.ProjectItemHelperShared.CloudStatusEnum.None:
+            case aux.ProjectItemHelperShared.CloudStatusEnum.CacheIsEmpty:
                 if (lastCacheCompletenessDate == DateTime.MinValue)
                 {
                     return (
@@ -147,7 +147,7 @@ public static class ProjectItemViewHelper
                     string.Format(
                         "ProjectInfo.DownloadForFieldAlert.CacheIsOutdated.Message".LocalizeString(),
                         aux.ProjectItemHelperShared.FormatDate(lastCacheCompletenessDate)));
-            case aux.ProjectItemHelperShared.CloudStatusEnum.Latest:
+            case aux.ProjectItemHelperShared.CloudStatusEnum.CacheIsSynchronized:
                 if (lastCacheCompletenessDate == DateTime.MinValue)
                 {
                     return (
@@ -172,7 +172,7 @@ public static class ProjectItemViewHelper
                         aux.ProjectItemHelperShared.FormatDate(lastCacheCompletenessDate)));
             // When an update is available the cache is outdated whatever its date, so there is no
             // "today" check here.
-            case aux.ProjectItemHelperShared.CloudStatusEnum.UpdateAvailable:
+            case aux.ProjectItemHelperShared.CloudStatusEnum.CacheIsOutdated:
                 if (lastCacheCompletenessDate == DateTime.MinValue)
                 {
                     return (

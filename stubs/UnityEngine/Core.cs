@@ -422,6 +422,11 @@ namespace UnityEngine
         public void LogException(Exception exception, Object context) { Console.Error.WriteLine("[Exception] " + exception); Application.RaiseLog(exception.Message, exception.StackTrace, LogType.Exception); }
     }
 
+    public static class StackTraceUtility
+    {
+        public static string ExtractStackTrace() => new System.Diagnostics.StackTrace(1, true).ToString();
+    }
+
     public static class Debug
     {
         public static ILogger unityLogger { get; } = new Logger(new ConsoleLogHandler());

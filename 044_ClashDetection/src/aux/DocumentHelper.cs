@@ -46,7 +46,7 @@ namespace aux
 			{
 				var parent = viewpointsManager.Root as ViewpointCatalogNode;
 				var res = await SceneOperationsQueue.Instance.EnqueueThreadingAppOp("CreateNewViewpoint 2",
-					async (ctx) => await viewpointsManager.CreateNewViewpointAsync(ctx, parent), ViewpointOperationResult.From);
+					async (ctx) => await viewpointsManager.CreateNewViewpointAsync(ctx, parent, parent?.ChildrenCount ?? 0), ViewpointOperationResult.From);
 				if (res.resInfo.IsOk)
 				{
 					var not = NotificationBuilder.Instance.BuildNewViewPointNotification(res.document);

@@ -36,7 +36,7 @@ namespace aux
             };
 
             var footer = " - " + UserText.copySuffix;
-            ProjectSaveAsMessage.Instance.Show(project.Title + footer, callback);
+            Singleton<ProjectSaveAsMessage>.Instance.Show(project.Title + footer, callback, null);
         }
 
         public static void ShowProjectLevelsCustomizationPopup()
@@ -45,7 +45,7 @@ namespace aux
             // current state.
             var selectedTaggingWay = VisualTabModelImpl.Instance.Level.IsUseLevelAbovePoint
                 ? WayOfLevelTaggingEnum.UseTheLevelAboveTheArtifact
-                : WayOfLevelTaggingEnum.UseTheLevelOfArtifact;
+                : WayOfLevelTaggingEnum.UseTheLevelOfTheArtifact;
             var levels = ProjectManager.Instance.OrderedLinkedModels;
             var selectedLevel = project.settings.VisualTabModelImpl.Instance.Level.LinkIdNamed;
             // The selection is stored silently and then applied once through ApplyChanges.
@@ -72,10 +72,10 @@ namespace aux
             // With no linked models, the popup always opens in grid-lines mode, whatever is
             // stored.
             var selectedTaggingWay = levels == null
-                ? WayOfGridTaggingEnum.GridLinesInArtifactLocation
+                ? WayOfGridTaggingEnum.StoreTheClosestGridIntersection
                 : VisualTabModelImpl.Instance.Grids.IsStoreGridIntersectionsInProximity
                     ? WayOfGridTaggingEnum.StoreGridIntersectionsInProximity
-                    : WayOfGridTaggingEnum.GridLinesInArtifactLocation;
+                    : WayOfGridTaggingEnum.StoreTheClosestGridIntersection;
             var within = VisualTabModelImpl.Instance.Grids.ProximityOfGridIntersections;
             var selectedGrids = VisualTabModelImpl.Instance.Grids.LinkIdNameds;
 

@@ -155,7 +155,7 @@ namespace clashes
         void DeserializeInPersistentStorage()
         {
             WayOfSortingEnum sortingEnum = PlayerPrefsHelper.LoadEnum(wayOfSortingKey, WayOfSortingEnum.Default);
-            bool isInverse = PlayerPrefsHelper.LoadBool(isInverseDirection);
+            bool isInverse = PlayerPrefsHelper.LoadBool(isInverseDirection, false);
             WayOfSorting.Value = new SortingWay(sortingEnum, isInverse);
         }
 
@@ -524,7 +524,7 @@ namespace clashes
                                           WayOfSortingEnum wayOfSorting,
                                           bool readonlyMode,
                                           ProjectMemberView prefab)
-                : base(prefab, data)
+                : base(prefab, data, data.Name)
             {
                 this.clashTests = clashTests;
                 isReadonlyMode = readonlyMode;

@@ -116,7 +116,7 @@ namespace clashes
     private Vector2                     screen2menu(Vector2 screenPoint)
     {
       var widgetHolderPoint = default(Vector2);
-      if (UnityHelpersShared.ScreenPointToLocalPointInRectangle(expandElement.Area.transform as RectTransform, screenPoint, UnityHelpersShared.UICamera, ref widgetHolderPoint) == false) return defaultContextMenuAnchoredPosition;
+      if (UnityHelpersShared.ScreenPointToLocalPointInRectangle(expandElement.Area.transform as RectTransform, screenPoint, UnityHelpersShared.UICamera, out widgetHolderPoint) == false) return defaultContextMenuAnchoredPosition;
 
       var holderRect = holder.transform as RectTransform;
       float offset   = menuOffset * UnityHelpersShared.ui3Scale;

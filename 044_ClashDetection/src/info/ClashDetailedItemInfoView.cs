@@ -63,13 +63,13 @@ namespace info {
             var disipline = "";
             if (eDisipline == (int) SViewPoint.ViewDiscipline.None) {
                 disipline = "None";
-            } else if (eDisipline == (int) SViewPoint.ViewDiscipline.All) {
+            } else if (eDisipline == (int) SViewPoint.ViewDiscipline.Coordination) {
                 disipline = "All";
-            } else if ((eDisipline & (int) SViewPoint.ViewDiscipline.All) != 0) {
+            } else if ((eDisipline & (int) SViewPoint.ViewDiscipline.Coordination) != 0) {
                 var first = true;
-                AddText(ref disipline, eDisipline, SViewPoint.ViewDiscipline.Arch, ref first);
+                AddText(ref disipline, eDisipline, SViewPoint.ViewDiscipline.Architectural, ref first);
                 AddText(ref disipline, eDisipline, SViewPoint.ViewDiscipline.Electrical, ref first);
-                AddText(ref disipline, eDisipline, SViewPoint.ViewDiscipline.HVAC, ref first);
+                AddText(ref disipline, eDisipline, SViewPoint.ViewDiscipline.Mechanical, ref first);
                 AddText(ref disipline, eDisipline, SViewPoint.ViewDiscipline.Plumbing, ref first);
                 AddText(ref disipline, eDisipline, SViewPoint.ViewDiscipline.Structural, ref first);
             }

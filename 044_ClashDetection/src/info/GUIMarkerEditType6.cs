@@ -85,7 +85,7 @@ namespace info
             // picker.
             if (!typeDropdownPresenter.IsUnfolded & enable)
             {
-                typeDropdownPresenter.Unfold(dropdown.RectTransform);
+                typeDropdownPresenter.Unfold(dropdown.RectTransform, null);
             }
             else
             {

@@ -181,7 +181,7 @@ namespace info
         private void HandlePresenterBeginHover(StampColorInfoSelectablePresenter presenter)
         {
             // Hover highlights the row passively, without running its Enter action.
-            itemsList.SelectSpecificPresenterPassive(presenter, processStandAloneOnEnter: false);
+            itemsList.SelectSpecificPresenterPassive(presenter, byClick: false);
         }
 
         private void HandlePresenterEndHover(StampColorInfoSelectablePresenter presenter)
@@ -253,7 +253,7 @@ namespace info
                     View.overrideHeight = ElementHeight;
                     // The list's toggled state is shown as hover, while IsSelected marks the
                     // chosen colour.
-                    View.Refresh(color: this.color, caption: this.Caption, isSelected: this.IsSelected, isHovered: this.IsToggled);
+                    View.Refresh(color: this.color, caption: this.Caption, isSelected: this.IsSelected, isToggled: this.IsToggled);
                 }
             }
 

@@ -253,9 +253,9 @@ namespace info
                 comp,
                 clash,
                 takePhotoAction,
-                onIssueLocationClicked: null,
-                onGridsClicked: null,
-                convert2dTo3dAction: show2dTo3dConvertButton
+                issueLocationClickHandler: null,
+                gridsClickHandler: null,
+                set3dPositionAction: show2dTo3dConvertButton
                     ? () =>
                     {
                         // Token comes from the project or app so the async adjustment is cancelled
@@ -475,10 +475,10 @@ namespace info
                 var infoItem = new SingleIssueInfoContainer(
                     markerComp,
                     clashId,
-                    takePhotoAction: null,
-                    onIssueLocationClicked: DispatchIssueLocationClick,
-                    onGridsClicked: DispatchGridsClick,
-                    convert2dTo3dAction: null);
+                    photoTakeAction: null,
+                    issueLocationClickHandler: DispatchIssueLocationClick,
+                    gridsClickHandler: DispatchGridsClick,
+                    set3dPositionAction: null);
                 
                 currentInfoItem = infoItem;
                 guiSingle.Refresh(infoItem);

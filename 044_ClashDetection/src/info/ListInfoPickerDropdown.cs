@@ -223,7 +223,7 @@ namespace info
                 // usable width for measuring wrapped text.
                 if (this.emptyViewLabel.rectTransform.rect.size == Vector2.zero)
                     UnityEngine.UI.LayoutRebuilder.ForceRebuildLayoutImmediate(this.rt);
-                result += this.emptyViewLabel.GetPreferredHeight(this.emptyViewLabel.rectTransform.rect.size);
+                result += UIHelperShared.GetPreferredHeight(this.emptyViewLabel, this.emptyViewLabel.rectTransform.rect.size);
                 result += this.dropdownLayout.spacing;
             }
 

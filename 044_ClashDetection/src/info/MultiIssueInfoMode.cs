@@ -151,7 +151,7 @@ namespace info {
 
             // The panel is reopened with the snapshot only on success; on failure the snapshot is
             // discarded.
-            IssueChatHelper.TryAddCdeFilesToChat(openData.ChatData, onSuccess: () => { MarkersHelper.OpenITWithMultiSelectInfoPanel(openData); } );
+            IssueChatHelper.TryAddCdeFilesToChat(openData.ChatData, callback: () => { MarkersHelper.OpenITWithMultiSelectInfoPanel(openData); } );
         }
     }
 }

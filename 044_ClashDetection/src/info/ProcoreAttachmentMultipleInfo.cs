@@ -244,12 +244,12 @@ namespace info
 		{
 			sameData = null;
 			var isSame = ListUtil.IsSameFields(issues.list,
-				getData: s => //First get the data
+				getter: s => //First get the data
 				{
 					// Any issue whose procore data is present counts as elevated.
 					return s.data.procore != null;
 				},
-				compare: (val1, val2) => //Then compare between all values
+				isEqual: (val1, val2) => //Then compare between all values
 				{
 					return val1 == val2;
 				},

@@ -100,7 +100,7 @@ namespace info
 
             var animationState = progressAnimation.AnimationState;
             // Hides the spinner at startup if the animation is not running.
-            if (animationState == Animatable5.AnimationStateEnum.Stopped)
+            if (animationState == Animatable5.AnimationStateEnum.Idle)
             {
                 progressAnimationHolder.gameObject.SetActive(false);
             }

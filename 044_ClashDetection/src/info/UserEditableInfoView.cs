@@ -54,7 +54,7 @@ namespace info
             
             // In ViewOnly mode the expand toggle can be shown; in edit modes it is always hidden
             // and the view resets to collapsed.
-            expandableViewController.Refresh(data.mode != FrameModes.ViewOnly);
+            expandableViewController.Refresh(data.mode != IssueInfoData.ViewMode.NORMAL);
         }
 
         private void RefreshStyle(IssueInfoData.CommonInfo.Style style)

@@ -130,7 +130,7 @@ namespace messagesqueue
             // The active-filter test is needed because presenters still carry isFiltered from
             // earlier. Without a filter, the label must not claim that everything is filtered out.
             var allElementsFilteredOut =
-                (!string.IsNullOrEmpty(filterView.TextField.Value) || severityFiltersView.SeverityFlags != Severity.None) &&
+                (!string.IsNullOrEmpty(filterView.TextField.Value) || severityFiltersView.SeverityFlags != Severity.NONE) &&
                 presenters.TrueForAll(x => x.isFiltered);
             
             emptyListLabel.enabled = isEmptyQueue || allElementsFilteredOut;

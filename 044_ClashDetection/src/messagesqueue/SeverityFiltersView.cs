@@ -33,7 +33,7 @@ namespace messagesqueue
         private void Awake()
         {
             ResetCounters();
-            SeverityFlags = Severity.None;
+            SeverityFlags = Severity.NONE;
             
             infoToggle.clickCallback += () => ToggleSeverityFilter(Severity.Info);
             successToggle.clickCallback += () => ToggleSeverityFilter(Severity.Success);
@@ -48,7 +48,7 @@ namespace messagesqueue
         public void Refresh(List<IMessagePresenter> presenters)
         {
             ResetCounters();
-            SeverityFlags = Severity.None;
+            SeverityFlags = Severity.NONE;
             foreach (var item in presenters)
             {
                 counters[item.Severity]++;

@@ -60,8 +60,8 @@ namespace integration.asite
         {
             // Both handlers run once here so the canvas and page holders match the initial hidden,
             // Default state before any value changes.
-            SetHandlerAndCall(isVisible, IsThisVisible_OnChanged);
-            SetHandlerAndCall(visualState, VisualState_OnChanged);
+            isVisible.SetHandlerAndCall(IsThisVisible_OnChanged);
+            visualState.SetHandlerAndCall(VisualState_OnChanged);
 
             cancelBtn.onClick.AddListener(Cancel_OnClick);
             regionDropdownToggle.OnClick.AddListener(ToggleRegionDropdown_OnClick);
