@@ -5,7 +5,7 @@ using aux;
 
 internal class ClashFilterRequest6 : SearchRequest6<ClashModel6>
 {
-    public ClashFilterRequest6(SimpleFilterViewImpl6 view, int orderId = 0) : base(view, orderId, isRawRequest: false) { }
+    public ClashFilterRequest6(SimpleFilterViewImpl6 view, int orderId = 0) : base(view, orderId, castStringToLower: true) { }
 
     public override bool MatchFilter(ClashModel6 item)
     {

@@ -481,7 +481,7 @@ public sealed class CustomStatusImportConfigurator : MarkerAPI.ITypeAndStatusMap
         
         // Copies the defaults so the caller's table is not changed; user choices win on equal
         // keys.
-        var customMapping = new Dictionary<string, string>(defaultTypeMapping);
+        var customMapping = defaultTypeMapping.ToDictionary(p => p.Key, p => p.Value);
         foreach (var item in typeMapping)
             customMapping[item.Key] = item.Value;
         

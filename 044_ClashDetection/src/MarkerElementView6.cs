@@ -60,7 +60,7 @@ public class MarkerElementView6 : MonoBehaviour
 	private GameObject issueIcon;
 
 	[SerializeField]
-	private StampView stampView;
+	private Mobile.ui.StampView stampView;
 
 	[SerializeField]
 	private IssuePriorityView priorityView;
@@ -202,7 +202,7 @@ public class MarkerElementView6 : MonoBehaviour
 		rfiCaption.SetIsActive(issueViewRefreshData.IsBCFOrRFI);
 		rfiCaption.Refresh(issueViewRefreshData.GetRFIOrBCFCaption());
 		IssueStatusView issueStatusView = statusView;
-		CustomStatus customStatus = issueViewRefreshData.CustomStatus;
+		vim.Marker.CustomStatus customStatus = issueViewRefreshData.CustomStatus;
 		// Status name is copied into a local because Refresh takes it by ref.
 		string arg = customStatus.Name;
 		issueStatusView.Refresh(ref arg, issueViewRefreshData.IsStatusAuto);

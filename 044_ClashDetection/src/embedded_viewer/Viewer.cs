@@ -66,10 +66,10 @@ namespace embedded_viewer
             this.ui = ui;
             ui.Init();
             var sheetPrefab = Object.Instantiate(this.ui.sheetPresenterPrefab, this.ui.sheetPresenterParent);
-            sheetPresenter = new AnySheetPresenter(sheetPrefab);
+            sheetPresenter = new AnySheetPresenter(sheetPrefab, false, false);
             sheetPresenter.SetWheelIsZoom(false);
             imgPresenter = new ImagePresenter(this.ui.img, this.ui.imgGestureHandler, this.ui.imageBaseUI);
-            img360Presenter = new Image360Presenter(this.ui.img360, this.ui.rawImage360Container, this.ui.img360GestureHandler, view360.View360GyroControl.Instance, this.ui.image360BaseUI);
+            img360Presenter = new Image360Presenter(this.ui.img360, this.ui.rawImage360Container, this.ui.img360GestureHandler, aux.LSingleton<view360.View360GyroControl>.Instance, this.ui.image360BaseUI);
             storyTable = GameObject.Instantiate(this.ui.revisionStoryTablePrefab, this.ui.revisionHistoryContent.gameObject.transform);
             this.ui.independent.exit.onClick.AddListener(() => OnExit?.Invoke());
             this.ui.independent.next.onClick.AddListener(() => OnNext?.Invoke());
@@ -239,7 +239,7 @@ namespace embedded_viewer
 
         private IMode Image360ModeGetter(MarkupConfig input, AuxData auxData, bool wasRevisionsOpened)
         {
-            IImageViewerItem item = new MarkupViewerItem(input);
+            IImageViewerItem item = new ImageViewer.MarkupViewerItem(input);
             return Create360ImageMode(auxData, wasRevisionsOpened, item);
         }
 

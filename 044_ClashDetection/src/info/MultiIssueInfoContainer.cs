@@ -8,6 +8,7 @@ using amazon.lib;
 using aux;
 using issue;
 using vim;
+using vim.AppOp;
 using UserText = aux.UserText;
 
 namespace info
@@ -440,7 +441,7 @@ namespace info
                 var pooledList = ListPool<VimCdeLinkData>.Get(out var cdeLinkList);
                 try
                 {
-                    var comments = messageToSend.GetComments(cdeLinkList, out int linksCount, out int tasksCount, out int clashCount);
+                    var comments = MarkersHelperShared.GetComments(messageToSend, cdeLinkList, out int linksCount, out int tasksCount, out int clashCount);
                     // An empty message with no links ends as Success, so the following operations
                     // still run.
                     if (comments.Count == 0 && cdeLinkList.Count == 0)
@@ -455,14 +456,14 @@ namespace info
                         // stop the others.
                         if (messageContainer.CanSendMessageToIssue(issue))
                         {
-                            issue.TrySendData(comments, cdeLinkList, linksCount, tasksCount, clashCount);
+                            IssueChatHelper.TrySendData(issue, comments, cdeLinkList, linksCount, tasksCount, clashCount);
                         }
                     }
                     FireEndEvent(ApplyOperationResult.Success);
                 }
                 finally
                 {
-                    pooledList.Dispose();
+                    ((IDisposable)pooledList).Dispose();
                 }
             }
         }
@@ -632,7 +633,7 @@ namespace info
             }
             finally
             {
-                pooledList.Dispose();
+                ((IDisposable)pooledList).Dispose();
             }
         }
         

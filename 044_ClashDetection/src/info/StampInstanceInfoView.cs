@@ -12,7 +12,7 @@ namespace info
     {
         [Space]
         [SerializeField]
-        private StampView stampView = default;
+        private Mobile.ui.StampView stampView = default;
 
         public void Refresh(IssueInfoData.StampInfo data)
         {
