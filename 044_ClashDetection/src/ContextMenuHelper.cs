@@ -259,7 +259,7 @@ public static class ContextMenuHelper {
 			// An empty bounding box, for example one from selected objects that have no geometry,
 			// leaves the section box unchanged and records no statistic.
 			if(!CameraHelper.IsCubeEmpty(minBox, maxBox)) {
-				Singleton<SectionBoxModel>.Instance.CutObjectsByBox(minBox, maxBox);
+				Singleton<SectionBoxModel>.Instance.CutObjectsByBox(minBox, maxBox, false);
 				Statistics.AddStat(vim.StatActionType.CONTEXT_MENU_FIT_SECTION_BOX);
 			}
 		}

@@ -11,7 +11,7 @@ namespace ui6
     {
         protected readonly VIEW prefab;
 
-        public VIEW View { get; private set; }
+        public VIEW View { get; protected set; }
 
         public bool IsViewExist => View != null;
 
