@@ -441,7 +441,7 @@ public static class ClashHelper
     {
       if (theOnlyHighClash != null)
       {
-        camera = ClashCameraHelper.GetAutomaticCameraPosition(theOnlyHighClash, sectionBox, zoomFactor01);
+        camera = ClashCameraHelper.GetAutomaticCameraPosition<ClashBase, ClashBase>(theOnlyHighClash, sectionBox, zoomFactor01);
       }
       else
       {
