@@ -32,7 +32,7 @@ namespace aux
                 // The statistic is recorded when the user confirms, not when the dialog opens.
                 Statistics.AddStat(StatActionType.SaveProjectAs);
 
-                ProjectOpener.Instance.Dublicate(name);
+                ProjectOpener.Instance.Dublicate(name, null);
             };
 
             var footer = " - " + UserText.copySuffix;
@@ -117,7 +117,7 @@ namespace aux
                     VisualTabModelImpl.Instance.ApplyChanges();
                     // Visual operations are reapplied so the new zone set takes effect. Exceptions
                     // are handled, not awaited.
-                    HelperV5.ReapplyCurrentVisualOperationsAsync_WithBlockerUI().HandleExceptions();
+                    HelperV5.ReapplyCurrentVisualOperationsAsync_WithBlockerUI(false, true).HandleExceptions();
                 }
                 
                 // The caller is notified on both cancel and confirm.
