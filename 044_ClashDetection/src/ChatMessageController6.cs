@@ -166,7 +166,7 @@ public class ChatMessageController6 : MonoBehaviour
         // autoSend, markAsPanorama and callback are captured here because PhotoTaker only passes
         // back the result and the texture.
         void callback1(bool r, Texture2D tex) => AddScreenShot(r, tex, autoSend, markAsPanorama, callback);
-        PhotoTaker.Instance.TakePhoto(callback1, useCamera);
+        Singleton<PhotoTaker>.Instance.TakePhoto(callback1, useCamera);
     }
 
     public void AddAttach(Attach attach)
@@ -231,7 +231,7 @@ public class ChatMessageController6 : MonoBehaviour
 
     private void GetAttachment()
     {
-        AttachPictureWindow.Instance.BeginInvoke(AddAttachment, AttachPictureWindow.FilterMode.DocsPicture);
+        AttachPictureWindow.Instance.BeginInvoke(AddAttachment, AttachPictureWindow.FilterMode.ISSUE_COMMENT_ATTACH);
     }
 
     private void GetImages()
@@ -304,7 +304,7 @@ public class ChatMessageController6 : MonoBehaviour
             return;
         }
 
-        AttachPictureWindow.Instance.BeginInvoke(AddPanoramaAttachment, AttachPictureWindow.FilterMode.Picture);
+        AttachPictureWindow.Instance.BeginInvoke(AddPanoramaAttachment, AttachPictureWindow.FilterMode.PICTURE);
     }
 
     private void AddPanoramaAttachment(bool result, string path)
@@ -386,7 +386,7 @@ public class ChatMessageController6 : MonoBehaviour
             return false;
         }
 
-        var snapshotAndPreview = new SnapshotAndPreview(texLimit);
+        var snapshotAndPreview = new SnapshotAndPreview(texLimit, false);
         // The limit applies to the encoded snapshot, not to the raw pixels. On this return
         // texLimit is not destroyed.
         if (snapshotAndPreview.Snapshot.Length > Web.MAX_UPLOAD_SIZE)
@@ -400,7 +400,7 @@ public class ChatMessageController6 : MonoBehaviour
         string sMime = BaseAttachmentComment.Mime[1];
         var attachComment = new AttachmentComment(AccountController.UserEmail, sMime, snapshot.Length,
             Path.GetFileName(path), snapshot, preview, is360);
-        content.AddAttach(new Attach(attachComment, eAttachType.Image));
+        content.AddAttach(new Attach(attachComment, eAttachType.IMG));
 
         return true;
     }
@@ -420,7 +420,7 @@ public class ChatMessageController6 : MonoBehaviour
         var file = new MemoryStream(array);
         var attachComment = new AttachmentComment(AccountController.UserEmail, mime, file.Length,
             Path.GetFileName(path), file, null, false);
-        content.AddAttach(new Attach(attachComment, eAttachType.File));
+        content.AddAttach(new Attach(attachComment, eAttachType.FILE));
         return true;
     }
 
@@ -455,7 +455,7 @@ public class ChatMessageController6 : MonoBehaviour
             var attachComment = new AttachmentComment(userEmail, sMime, snapshot.Length, pictureExtension, snapshot,
                 preview, is360);
 
-            var attach = new Attach(attachComment, eAttachType.ScreenShot);
+            var attach = new Attach(attachComment, eAttachType.PHOTO);
             content.AddAttach(attach);
             // The index is taken right after adding. The cancel callback uses it later, so it
             // points to the wrong entry if attachments are added or removed while the editor is
@@ -468,7 +468,7 @@ public class ChatMessageController6 : MonoBehaviour
                 callback?.Invoke(canceled);
                 if (canceled)
                 {
-                    content.RemoveAttachElement(content.attaches[editedIndex]);
+                    content.RemoveAttachElement(content.attaches[editedIndex], dispose: true);
                     return;
                 }
                 
@@ -485,7 +485,7 @@ public class ChatMessageController6 : MonoBehaviour
 
     private void EditButtonPressed(Attach attachEnvelope)
     {
-        if (attachEnvelope.type == eAttachType.Image || attachEnvelope.type == eAttachType.ScreenShot)
+        if (attachEnvelope.type == eAttachType.IMG || attachEnvelope.type == eAttachType.PHOTO)
         {
             ShowWarningWindow(attachEnvelope);
         }
