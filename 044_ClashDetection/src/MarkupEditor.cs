@@ -1044,7 +1044,7 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler2, markup.cre
     }
 
     bool IsPinVisibleOnTexture(BackgroundType etype) {
-        return etype == BackgroundType.FromClash;
+        return etype == BackgroundType.EVVIREL_CLASH;
     }
 
     /// <summary>
@@ -1310,7 +1310,7 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler2, markup.cre
         || context.imageLayer == null
         || IsPinShouldBeVisibleOnTexture != IsPinVisibleOnTexture(context.imageLayer.textureInfo.etype)
         || context.imageLayer.textureInfo.etype == BackgroundType.FromClipper
-        || (isChanged && context.imageLayer.textureInfo.etype == BackgroundType.FromClash);
+        || (isChanged && context.imageLayer.textureInfo.etype == BackgroundType.EVVIREL_CLASH);
 
 
     /// <summary>
@@ -1779,7 +1779,7 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler2, markup.cre
                 } else {
                     screenshot = TextureOperations.Scale2FitIfLargerForIssue(screenshot);
 
-                    issue.TextureInfo textureInfo = new issue.TextureInfo(new aux.LocalTexture(screenshot), BackgroundType.CreateIssueByPhoneAttachment);
+                    issue.TextureInfo textureInfo = new issue.TextureInfo(new aux.LocalTexture(screenshot), BackgroundType.ATTACH);
 
                     if (!currentMode.OverrideChangingImageByPhotoOrAttach(textureInfo)) {
                         ChangeTextureByPhotoOrAttachAndGoDefaultMode(textureInfo);
@@ -1817,7 +1817,7 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler2, markup.cre
                 screenshot = TextureOperations.Scale2FitIfLargerForIssue(screenshot);
                 Statistics.AddStat(StatActionType.Markup_Image_Photo, context.GetMarkupModeStatisticsData());
 
-                issue.TextureInfo textureInfo = new issue.TextureInfo(new aux.LocalTexture(screenshot), BackgroundType.CreateIssueByPhoneCamera);
+                issue.TextureInfo textureInfo = new issue.TextureInfo(new aux.LocalTexture(screenshot), BackgroundType.PHOTO);
 
                 if (!currentMode.OverrideChangingImageByPhotoOrAttach(textureInfo)) {
                     ChangeTextureByPhotoOrAttachAndGoDefaultMode(textureInfo);

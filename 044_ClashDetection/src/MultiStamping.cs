@@ -269,7 +269,7 @@ public static class Multistamping
                 selectionNames = ops.Value.Item2,
 
                 issueScreenshot = new(screenshot, true),
-                textureBackground = new(screenshot, issue.BackgroundType.FromCamera),
+                textureBackground = new(screenshot, issue.BackgroundType.EVVIREL_SCENE_3D_NO_ISSUE_PIN),
 
             };
             await Singleton<Markers2>.Instance.UserFinishedMarkerCreation(cancelToken, issueData);

@@ -41,9 +41,9 @@ public sealed class NavigationManager : MonoBehaviour
             }
 
             FeaturesController featuresController = FeaturesController.Instance;
-            // With no features controller this falls to PROJECTS_SCREENS, which has no case below
+            // With no features controller this falls to PROJECTS_GALLERY_SCREEN, which has no case below
             // and so yields false.
-            ScreensEnum currentScreensEnum = featuresController == null ? ScreensEnum.PROJECTS_SCREENS : featuresController.CurrentState;
+            ScreensEnum currentScreensEnum = featuresController == null ? ScreensEnum.PROJECTS_GALLERY_SCREEN : featuresController.CurrentState;
             switch (currentScreensEnum)
             {
                 case ScreensEnum.SETTINGS_SCREEN:

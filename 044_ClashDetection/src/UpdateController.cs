@@ -445,8 +445,8 @@ public class TakingShotAt3D : IMarkupMode {
 			// When a bubble is shown, the background type records that the issue bubble is part of
 			// the captured image.
 			var backgroundType = bubbleWithData != null ?
-				BackgroundType.VisibleOnIssueUsingSceneTexturePlusIssue :
-				BackgroundType.VisibleOnIssueUsingSceneTexture;
+				BackgroundType.EVVIREL_SCENE_3D_WITH_ISSUE_PIN :
+				BackgroundType.EVVIREL_SCENE_3D_NO_ISSUE_PIN;
 			var issueTexture = new issue.TextureInfo(new LocalTexture(result), backgroundType);
 			OnFinish(issueTexture);
 		}

@@ -200,7 +200,7 @@ public static class iGUIHelper
 		hasVisiblePopup.Add (visibleProp);
 	}
 
-	public static void RegisterIGUIMsg (IGetEventedProperty<bool> visibleProp, bool hasScroll, input2.IToggleConsumer hotkeysComponent)
+	public static void RegisterIGUIMsg (this IGetEventedProperty<bool> visibleProp, bool hasScroll = false, input2.IToggleConsumer hotkeysComponent = null)
 	{
 		hasVisiblePopup.Add (visibleProp);
 		IGUIMsg_VisibilityObserver.RegisterS (visibleProp);

@@ -344,7 +344,7 @@ public static partial class MarkersHelperShared
 
 		string backgroundName = null;
 		// With no snapshot, the comment uses a null background name and the NORMAL type.
-		int backgroundType = (int)issue.BackgroundType.NORMAL;
+		int backgroundType = (int)issue.BackgroundType.UNKNOWN;
 		var snap = marker.GetSnapshot();
 		if (snap != null)
 		{

@@ -62,7 +62,7 @@ public static class ProgressHelperShared
             {
                 iconType = IconTypeEnum.eWarning,
                 DecisionTitle1 = btn,
-                DecisionHotkey1 = KeyCodeEnum.ReturnKey,
+                DecisionHotkey1 = UnityEngine.KeyCode.Return,
             }, silentParameters);
         }
     }

@@ -1060,7 +1060,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
         {
             iconType = IconTypeEnum.Exclamation,
             DecisionTitle1 = title1 ?? UserText.OK,
-            DecisionHotkey1 = KeyCodeEnum.Return
+            DecisionHotkey1 = KeyCode.Return
         };
         return pr.RequestUserDecision(message, dialogParam, silentParameters);
     }
@@ -1071,7 +1071,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
         {
             iconType = IconTypeEnum.Warning,
             DecisionTitle1 = UserText.OK,
-            DecisionHotkey1 = KeyCodeEnum.Return
+            DecisionHotkey1 = KeyCode.Return
         };
         return pr.RequestUserDecision(message, dialogParam, silentParameters);
     }

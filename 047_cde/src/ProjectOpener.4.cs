@@ -488,7 +488,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
                     DecisionTitle1 = required ? null : UserText.SkipAll,
                     DecisionTitle2 = required ? null : UserText.Skip,
                     DecisionTitle3 = UserText.Retry,
-                    DecisionHotkey3 = KeyCodeEnum.Return
+                    DecisionHotkey3 = KeyCode.Return
                 };
 
                 return requestUserDecision(message, viewParams, silentParameters);
@@ -632,7 +632,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
                                 DecisionTitle1 = null,
                                 DecisionTitle2 = UserText.Cancel,
                                 DecisionTitle3 = UserText.Retry,
-                                DecisionHotkey3 = KeyCodeEnum.Return
+                                DecisionHotkey3 = KeyCode.Return
                             }, default) != SkipEnum.Retry)
                             {
                                 return SkipEnum.Cancel;

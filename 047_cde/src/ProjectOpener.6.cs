@@ -92,7 +92,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
                                     DecisionTitle1 = UserText.SkipAll,
                                     DecisionTitle2 = UserText.Skip,
                                     DecisionTitle3 = UserText.LogInTitle,
-                                    DecisionHotkey3 = KeyCodeEnum.Return,
+                                    DecisionHotkey3 = KeyCode.Return,
                                 };
                                 // Loops until the user picks something other than log in, or a
                                 // login succeeds; a failed login shows the same prompt again

@@ -806,7 +806,24 @@ namespace UnityEngine.UI
         public enum CharacterValidation { None, Integer, Decimal, Alphanumeric, Name, EmailAddress }
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
         /// <summary>The project's fork: the edited text, caret and time of the last change (spell checking).</summary>
-        public struct ParamsOfEditedText { public string text; public int caretPosition; public float modificationTime; }
+        public struct ParamsOfEditedText { public string text; public int caretPosition; public float modificationTime; public void Reset() => this = default; }
+        public delegate ICollection<RangeInt> IncorrectedWordDeterminerHandler(ParamsOfEditedText currentParams, ref ParamsOfEditedText cachedParams, ICollection<RangeInt> previousIncorrectedWordIndexes);
+        /// <summary>The fork's hooks the app sets at start (spell checker, copy/paste menu): held here, nothing is drawn.</summary>
+        public static event Action<CopyPasteMenuContext> CopyPasteMenuVisualizer;
+        public static event Action CopyPasteMenuCanceler;
+        public static event Func<Vector2, float, string, Action<string>, Color> SpellCheckerMenuVisualizer;
+        public static event Action ContextMenuHider;
+        public static event IncorrectedWordDeterminerHandler IncorrectedWordDeterminer;
+        public static Func<string, int, ICollection<RangeInt>, string> IncorrectWordsHighlighter;
+        public static Func<string, int, int> HighlightedText2PlaneTextConverter;
+        public static Func<int, int, ICollection<RangeInt>, int> CursorCorrector;
+        public static Func<bool> SpellCheckerAviabilityDeterminer;
+        /// <summary>Extra height kept above the on-screen keyboard (iOS).</summary>
+        public float iOSHeightCorrection { get; set; }
+        protected Func<bool> isExtendedPasteAvailable; protected Action extendedPaste;
+        /// <summary>A paste beside the clipboard's text (an image): offered while isAvailable says so.</summary>
+        public void SetPasteFeatureExtension(Func<bool> isAvailable, Action paste) { isExtendedPasteAvailable = isAvailable; extendedPaste = paste; }
+        protected void SelectAll() { m_CaretPosition = m_Text.Length; m_CaretSelectPosition = 0; }
         protected enum EditState { Continue, Finish }
         /// <summary>One key press: Escape cancels and Return ends a single-line edit (Finish); any other character is appended.</summary>
         protected EditState KeyPressed(Event evt)
@@ -869,7 +886,8 @@ namespace UnityEngine.UI
         protected virtual bool ActivateInputFieldInternal() { if (isFocused) return false; isFocused = true; return true; }
         protected int caretPositionInternal { get => m_CaretPosition; set => m_CaretPosition = Mathf.Clamp(value, 0, m_Text.Length); }
         protected int caretSelectPositionInternal { get => m_CaretSelectPosition; set => m_CaretSelectPosition = Mathf.Clamp(value, 0, m_Text.Length); }
-        public virtual void DeactivateInputField() { if (!isFocused) return; isFocused = false; SendOnEndEdit(); }
+        public virtual void DeactivateInputField() => InnerDeactivateInputField();
+        protected void InnerDeactivateInputField() { if (!isFocused) return; isFocused = false; SendOnEndEdit(); }
         /// <summary>The forked InputField's copy/paste menu request: what the field offers and where the menu goes.</summary>
         public class CopyPasteMenuContext
         {
@@ -881,6 +899,7 @@ namespace UnityEngine.UI
             public System.Action copyAction;
             public System.Action copyAllAction;
             public System.Action pasteAction;
+            public System.Action onDoneCallback;
         }
         public void ForceLabelUpdate() => UpdateLabel();
         public void MoveTextStart(bool shift) { m_CaretSelectPosition = 0; if (!shift) m_CaretPosition = 0; }

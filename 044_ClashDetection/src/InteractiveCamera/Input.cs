@@ -53,8 +53,8 @@ namespace InteractiveCamera
             // Only these screens keep the camera input; any other screen disables it. Nothing here
             // re-enables it, so returning to one of these screens leaves it off until something
             // else sets enabled.
-            bool keep = to == ScreensEnum.LOGIN_SCREEN
-                        || to == ScreensEnum.PROJECT_INITIALIZATION_SCREEN
+            bool keep = to == ScreensEnum.MODAL_SCREEN
+                        || to == ScreensEnum.INITIALIZATiON
                         || to == ScreensEnum.SCENE_SCREEN
                         || to == ScreensEnum.COMMENTFORM_SCREEN
                         || to == ScreensEnum.SELECTEDACTION_SCREEN

@@ -172,6 +172,11 @@ namespace ui
             return y;
         }
 
+        private void RepaintNode(DataType model, float y, int siblingIndex)
+        {
+            this.Spawn(model)?.Repaint(y, this.ViewWidth, siblingIndex);
+        }
+
         public event Func<DataType, bool> IsNodeFilteredExternalChecher;
 
         public virtual float EstimateWidth()

@@ -427,7 +427,7 @@ namespace ui
                         var errProgressViewParams = new InterruptionViewParams {
                             iconType = IconTypeEnum.WARNING,
                             DecisionTitle1 = "Continue",
-                            DecisionHotkey1 = KeyCodeEnum.ENTER
+                            DecisionHotkey1 = KeyCode.Return
                         };
                         var errMessage = "Error happend";
 

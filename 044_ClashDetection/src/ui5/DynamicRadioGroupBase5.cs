@@ -239,6 +239,19 @@ namespace ui5
             return y;
         }
 
+        private void RepaintNode(DataType model, float top, int siblingIndex)
+        {
+            var view = Spawn(model, ContentHolder);
+            if (view == null)
+                return;
+            view.SiblingIndex.Value = siblingIndex;
+            var item = view.RectTransform;
+            var pos = item.anchoredPosition;
+            pos.y = -top;
+            item.anchoredPosition = pos;
+            view.FireRepaintRequest();
+        }
+
         protected override void UpdateImpl()
         {
             var changingDirection = WasScrollChanged(Time.deltaTime);

@@ -435,7 +435,7 @@ namespace ui5 {
 						var parameters = new InterruptionViewParams() {
 						                                              	iconType = IconTypeEnum.Warning,
 						                                              	DecisionTitle1 = "Continue",
-						                                              	DecisionHotkey1 = KeyCodeEnum.Return,
+						                                              	DecisionHotkey1 = KeyCode.Return,
 						                                              };
 						string message = "Error happend";
 						try {

@@ -22,6 +22,7 @@ public interface ITumblerIndexAccessor
     int CurrentSelectedIndex { get; }
     event Action SelectedIndexChanged;
     void SetSelectedIndex(int index);
+    void Clear();
 }
 
 // Written from its callers: one usage-statistics event: its name and its parameters.

@@ -44,6 +44,12 @@ namespace input2
         }
     }
 
+    public static class HotKeyConfigExtensions
+    {
+        /// <summary>The key alone, with no modifiers and the default options.</summary>
+        public static HotKeyConfig PureHotKeyConfig(this KeyCode downKey) => new HotKeyConfig(downKey);
+    }
+
     public class HotKeyConfig
     {
         public readonly KeyCode downKey;

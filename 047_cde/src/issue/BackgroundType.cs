@@ -17,6 +17,12 @@ namespace issue {
 		EVVIREL_SCENE_3D_WITH_ISSUE_PIN = 21,
 		PHOTO = 22,
 		ATTACH = 23,
-		EVVIREL_CLASH = 24
+		EVVIREL_CLASH = 24,
+		// pasted from the clipboard, a measurement's markup, a pasted texture on a matte, white or coloured background
+		FromClipper = 25,
+		MeasurementMarkup = 26,
+		Matte = 27,
+		White = 28,
+		Colored = 29
 	}
 }

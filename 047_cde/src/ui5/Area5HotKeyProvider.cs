@@ -89,9 +89,9 @@ namespace ui5
                 return string.Empty;
             
             var hotKeyString = hotKey.key.ToString();
-            if (hotKey.modifier1 != HotKeyDescriptor.MyKeyModifier.None)
+            if (hotKey.modifier1 != KeyCode.None)
                 hotKeyString += hotKey.modifier1.ToString();
-            if (hotKey.modifier2 != HotKeyDescriptor.MyKeyModifier.None)
+            if (hotKey.modifier2 != KeyCode.None)
                 hotKeyString += hotKey.modifier2.ToString();
 
             return hotKeyString;

@@ -78,7 +78,7 @@ namespace ui5
             // ExternalLinks are not tried.
             try
             {
-                if (foundLink.linkType == UIHelperShared.LinkTypeEnum.Url)
+                if (foundLink.linkType == UIHelperShared.LinkTypeEnum.Web)
                 {
                     UnityHelpersShared.OpenURL(foundLink.url);
                 }

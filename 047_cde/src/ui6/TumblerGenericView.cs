@@ -148,7 +148,7 @@ namespace ui6 {
 
         public void Release() {
             view.Unsubscribe();
-            view.Recycle(disableOnRecycle: true);
+            view.Recycle();
         }
     }
 

@@ -77,5 +77,13 @@ namespace application.logic
         SELECT_ASITE_REGION_SCREEN_LOGIN = 61,
         ASITE_INTEGRATION_SCREEN = 62,
         SELECT_ASITE_REGION_SCREEN_CONNECT = 63,
+        // the export settings' and the project editor's sub-screens, each pair kept next to each other (range checks)
+        PROJECT_EXPORT_SETTINGS_MATERIALS = 64,
+        PROJECT_EXPORT_SETTINGS_MEMBERS = 65,
+        BRANCH_VIEWER = 66,
+        PROJECT_DESCRIPTION_WINDOW = 67,
+        // the comment form and the selected-object actions (the camera input stays on there)
+        COMMENTFORM_SCREEN = 68,
+        SELECTEDACTION_SCREEN = 69,
     }
 }

@@ -47,5 +47,11 @@ namespace ui.common
             }
         }
         public event Action<int> CurrentStateChanged;
+
+        /// <summary>
+        /// The online indicator's states (AccountToolbar): offline (the reset state), internet only,
+        /// signed in to the server over the internet.
+        /// </summary>
+        public enum State { OfflineMode, WAN, ServerAndWAN }
     }
 }

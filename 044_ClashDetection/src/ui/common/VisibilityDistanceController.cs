@@ -52,7 +52,7 @@ namespace ui.common
                 ? UnitsEnum.Feet
                 : UnitsConverter.CurrentLinearUnits;
             
-            return UnitsConverter.FormatLengthToString(value, newUnits, UnitsConverter.CurrentDecimalPrecision, UnitsConverter.CurrentFractionPrecision);
+            return UnitsConverter.FormatLengthToString(value, newUnits, UnitsConverter.CurrentDecimalPrecision, UnitsConverter.CurrentFractionPrecision, true);
         }
     }
 }

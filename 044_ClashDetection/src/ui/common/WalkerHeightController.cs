@@ -45,7 +45,7 @@ namespace ui.common
                 ? UnitsEnum.Feet
                 : UnitsConverter.CurrentLinearUnits;
             var text = UnitsConverter.FormatLengthToString(realValue, newUnits,
-                UnitsConverter.CurrentDecimalPrecision, UnitsConverter.CurrentFractionPrecision);
+                UnitsConverter.CurrentDecimalPrecision, UnitsConverter.CurrentFractionPrecision, true);
             valueElement.Title = text;
         }
     }

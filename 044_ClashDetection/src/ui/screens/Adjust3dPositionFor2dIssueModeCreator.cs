@@ -104,8 +104,8 @@ namespace ui.screens
             )
         {
             SceneOperationsQueue.Instance.EnqueueThreadingOperation(
-                operationName: $"{nameof(ApplyAdjusted3dPositionFor2dIssue)} -> {nameof(Markers2.UserFinishedUpdate3dPositionFor2DIssue)}",
-                operation: token =>
+                name: $"{nameof(ApplyAdjusted3dPositionFor2dIssue)} -> {nameof(Markers2.UserFinishedUpdate3dPositionFor2DIssue)}",
+                RunTask: token =>
                 {
                     return Markers2.Instance.UserFinishedUpdate3dPositionFor2DIssue(
                         token,
@@ -159,7 +159,7 @@ namespace ui.screens
                     }
                     //otherwise, open the 2d issue tracker
                     else {
-                        MarkersHelper.OpenIssue(issueComponent);
+                        MarkersHelper.OpenIssue(issueComponent, null);
                     }
                     
                     //restore the selected toggle

@@ -113,7 +113,7 @@ namespace ui.screens
 
                 var baked = TextureHelper.CreateEmpty("CreateNewIssue blank texture", 1024, 768,
                     UnityEngine.TextureFormat.RGB24);
-                var openIssue = new TextureInfo(new LocalTexture(baked), BackgroundType.None);
+                var openIssue = new TextureInfo(new LocalTexture(baked), BackgroundType.UNKNOWN);
                 openEditUI(openIssue);
             }
             else if (externalTexture != null)
@@ -135,7 +135,7 @@ namespace ui.screens
 
                     var openIssue =
                         new TextureInfo(new LocalTexture(texture), BackgroundType
-                            .UserCamera);
+                            .EVVIREL_SCENE_3D_NO_ISSUE_PIN);
                     openEditUI(openIssue);
                 });
 

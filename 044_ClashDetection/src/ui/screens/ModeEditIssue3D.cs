@@ -194,7 +194,7 @@ namespace ui.screens
                 void onScreenshotTaken(UnityEngine.Texture2D texture)
                 {
                     texture = TextureOperations.Scale2FitIfLargerForIssue(texture);
-                    var textureInfo = new TextureInfo(new LocalTexture(texture), BackgroundType.UserCamera);
+                    var textureInfo = new TextureInfo(new LocalTexture(texture), BackgroundType.EVVIREL_SCENE_3D_NO_ISSUE_PIN);
                     openData.SetTexturePart(textureInfo);
                     LSingleton<MarkupEditor>.Instance.Open(openData);
                 }

@@ -78,7 +78,7 @@ namespace ui.screens
 
             var openData = new OpenData(OpenData.Mode.Edit, onDone, onCancel);
 
-            var textureInfo = new TextureInfo(pasteData.texture, issue.BackgroundType.None);
+            var textureInfo = new TextureInfo(pasteData.texture, issue.BackgroundType.UNKNOWN);
 
             // A texture should be without texture props (View Projection matrix), for proper edit and overwritten back in MarkupEditor
             openData.SetTexturePart(textureInfo, rewriteImgProps: true);

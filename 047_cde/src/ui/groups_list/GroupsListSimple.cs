@@ -6,7 +6,7 @@ namespace ui.groups_list
     /// <summary>
     /// Grouped list of toggleable presenters, with delimiters made by the given builder.
     /// </summary>
-    public class GroupsListSimple : GroupsListGeneric<IToggleablePresenterInGroup>
+    public class GroupsListSimple : GroupsListGeneric<IListItemPresenter>
     {
         public GroupsListSimple(IListBuilder listBuilder, Func<IDelimeterInGroup> delimeterBuilder)
             : base(listBuilder, delimeterBuilder)

@@ -265,7 +265,7 @@ namespace ui.screens.gallery.mvc
 
 				foreach (var element in elementsForAnimatedRemoval)
 				{
-					Controller.RemoveElement(element, completed: animationCompletedCallback);
+					Controller.RemoveElement(element, false, animationCompletedCallback);
 				}
 			});
 		}

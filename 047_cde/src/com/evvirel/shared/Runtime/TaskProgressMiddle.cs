@@ -91,7 +91,7 @@ namespace com.evvirel.shared.Runtime
         {
           iconType = IconTypeEnum.Attention,
           DecisionTitle1 = "Ok",
-          DecisionHotkey1 = KeyCodeEnum.Space
+          DecisionHotkey1 = UnityEngine.KeyCode.Space
         };
 
         return await RequestUserDecision(message, viewParams, silentModeParameters);
