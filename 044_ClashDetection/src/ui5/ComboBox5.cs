@@ -38,7 +38,7 @@ namespace ui5
 			this.expandButton = this.GetComponent<Button>();
 			this.itemsCanvas = this.itemsGroup.GetComponent<Canvas>();
 			if (VRManagerShared.Active)
-				VR_UI5Transform.Instance.ChangeCanvasRaycasterToVR(this.itemsCanvas);
+				Singleton<VR_UI5Transform>.Instance.ChangeCanvasRaycasterToVR(this.itemsCanvas);
 		}
 
 		protected virtual void Start()

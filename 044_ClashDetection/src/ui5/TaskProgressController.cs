@@ -49,7 +49,7 @@ namespace ui5 {
 
 			indicatorController.RefreshModel(title,
 			                               description,
-			                               newProgress: progress,
+			                               progress: progress,
 			                               interruptionType: interruptionType);
 			// The model must be refreshed before the indicator repaints, or it would draw the
 			// previous values.

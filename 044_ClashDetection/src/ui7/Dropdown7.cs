@@ -75,9 +75,9 @@ namespace ui7
             _ = positioning switch
             {
                 DropdownHelper.PositioningSide.FreeSpaceOnTop => DropdownOpener.UpdatePositionByRectButtonPreferTop(dropdownList.ViewAreaRectTransform, 
-                    toggleButton.ListPlacementArea, safeArea, correctionOffset: crossOffset),
+                    toggleButton.ListPlacementArea, safeArea, crossOffset: crossOffset),
                 DropdownHelper.PositioningSide.FreeSpaceOnBottom => DropdownOpener.UpdatePositionByRectButtonPreferBottom(dropdownList.ViewAreaRectTransform, 
-                    toggleButton.ListPlacementArea, safeArea, correctionOffset: crossOffset),
+                    toggleButton.ListPlacementArea, safeArea, crossOffset: crossOffset),
                 _ => (DropdownHelper.PositioningSide?)null
             };
         }

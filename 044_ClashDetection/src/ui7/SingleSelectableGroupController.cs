@@ -65,13 +65,13 @@ namespace ui7
             {
                 new TriggerData(
                     "Escape",
-                    onTriggerActivate: HandleEscape,
-                    hotKeyConfigs: new HotKeyConfig(KeyCode.Escape, HotkeyOptions.FullMatch_Blocker_NotLetter)
+                    HandleEscape,
+                    new HotKeyConfig(KeyCode.Escape, HotkeyOptions.FullMatch_Blocker_NotLetter)
                 ),
                 new TriggerData(
                     "Enter",
-                    onTriggerActivate: HandleEnter,
-                    hotKeyConfigs: new HotKeyConfig(KeyCode.Return, HotkeyOptions.FullMatch_Blocker_NotLetter)
+                    HandleEnter,
+                    new HotKeyConfig(KeyCode.Return, HotkeyOptions.FullMatch_Blocker_NotLetter)
                 ),
             };
         }

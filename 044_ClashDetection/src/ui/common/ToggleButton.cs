@@ -38,5 +38,14 @@ namespace ui.common
 		{
 			get { return !IsOn; }
 		}
+
+		/// <summary>
+		/// The expand button's states (description rows and groups): off is collapsed, on is expanded.
+		/// </summary>
+		public new static class State
+		{
+			public const int Collapsed = 0;
+			public const int Expanded = 1;
+		}
 	}
 }

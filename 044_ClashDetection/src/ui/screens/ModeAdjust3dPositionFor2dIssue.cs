@@ -51,13 +51,13 @@ namespace ui.screens
             // fire.
             viewModel = issueComponent != null ? new Adjust3dPositionScreenViewModel(
                 issueComponent: issueComponent, 
-                markers: Markers2.Instance,
-                settings: SettingsService.Instance.CurrentSettings,
-                messageBoxPopup: SingletonShared<IMessageBoxPopup>.Instance,
-                gyroscopeController: GyroscopeController.Instance,
-                toolbarConnection: context.toolbarConnection,
-                onDone: onDone,
-                onCancel: onCancel
+                markersAPI: Markers2.Instance,
+                optionService: SettingsService.Instance.CurrentSettings,
+                messageBoxService: SingletonShared<IMessageBoxPopup>.Instance,
+                gyroscopeService: GyroscopeController.Instance,
+                bottomToolbarService: context.toolbarConnection,
+                doneHandler: onDone,
+                cancelHandler: onCancel
             ) : null;
         }
         /// <summary>

@@ -42,7 +42,7 @@ namespace ui.screens
         {
             // Callbacks go through the events at call time, so after Close clears them a late done
             // or cancel from the editor reaches no one.
-            var openData = new OpenData(OpenData.Mode.Create, returnData => { OnDone?.Invoke(returnData); },
+            var openData = new OpenData(OpenData.Mode.eCREATION, returnData => { OnDone?.Invoke(returnData); },
                 () => { OnCancel?.Invoke(); });
             OpenWithTexture(externalTexture, openData);
         }
@@ -97,7 +97,7 @@ namespace ui.screens
             // issue; externalTexture may be null here, and then no texture part is set.
             if (SceneBuilder.Instance != null && !VRManagerShared.Active)
             {
-                data.enabledPositioning = OpenData.PositionMode.FollowMouse;
+                data.enabledPositioning = OpenData.PositionMode.Mode3D;
                 data.enterSetPositionMode = true;
                 openEditUI(externalTexture);
             }

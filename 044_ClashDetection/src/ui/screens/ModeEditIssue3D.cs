@@ -174,7 +174,7 @@ namespace ui.screens
 
             var onCancel = new System.Action(() => { OnCancel?.Invoke(); });
 
-            var openData = new OpenData(OpenData.Mode.Edit, onDone, onCancel)
+            var openData = new OpenData(OpenData.Mode.eEDIT, onDone, onCancel)
             {
                 issueWrapper = new OpenData.IssueObject(issue, selectedData),
                 allowTakeSceneScreenshot = true
@@ -183,7 +183,7 @@ namespace ui.screens
             // Mouse-follow positioning is only offered outside VR.
             if (!VRManagerShared.Active)
             {
-                openData.enabledPositioning = OpenData.PositionMode.FollowMouse;
+                openData.enabledPositioning = OpenData.PositionMode.Mode3D;
                 openData.enterSetPositionMode = true;
             }
 

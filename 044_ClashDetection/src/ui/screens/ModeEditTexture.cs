@@ -76,12 +76,12 @@ namespace ui.screens
             var onDone = new System.Action<ReturnData>(r => { OnDone?.Invoke(r); });
             var onCancel = new System.Action(() => { OnCancel?.Invoke(); });
 
-            var openData = new OpenData(OpenData.Mode.Edit, onDone, onCancel);
+            var openData = new OpenData(OpenData.Mode.eEDIT, onDone, onCancel);
 
             var textureInfo = new TextureInfo(pasteData.texture, issue.BackgroundType.UNKNOWN);
 
             // A texture should be without texture props (View Projection matrix), for proper edit and overwritten back in MarkupEditor
-            openData.SetTexturePart(textureInfo, rewriteImgProps: true);
+            openData.SetTexturePart(textureInfo, null, null, true);
             openData.DeleteAttachOnCancel = deleteAttachOnCancel;
             LSingleton<MarkupEditor>.Instance.Open(openData);
         }

@@ -110,7 +110,7 @@ namespace ui.screens {
 
         
         private void Clicks3DHandler_OnSecondClick() {
-            Clicks3DHelper.SecondClickStrategy(onOpenPropertiesPanel: () => { panels3d.Open_Properties(); });
+            Clicks3DHelper.SecondClickStrategy(() => { panels3d.Open_Properties(); });
         }
         
         private void Clicks3DHandler_OnContextMenu(Vector2 positionUI) {
@@ -119,8 +119,8 @@ namespace ui.screens {
 
         private List<ContextMenu_3D.DropdownActon> ContextMenuActionsGetter(Hit3D hit) {
             return ContextMenuHelper.Get3DMenuActions(hit, 
-                onOpenPropertiesPanel: () => { panels3d.Open_Properties(); },
-                onMultiselectModeRequested: () => { OnRequestOpenMultiselectMode?.Invoke(); }, 
+                showPropertiesAction: () => { panels3d.Open_Properties(); },
+                openMultiselectModeAction: () => { OnRequestOpenMultiselectMode?.Invoke(); }, 
                 mostCommonActions: true);
         }
 

@@ -323,12 +323,12 @@ namespace ui.screens
                 if (GUIMarkersList6.Instance.selectedIssueElem != null)
                 {
                     AppearanceTemplatesManager.Instance.SetAppearSetAsLastUsed(AppearanceSet);
-                    IssueAppearanceLockedState.Instance.GoToLockedStateWithAppearanceChange();
+                    LSingleton<IssueAppearanceLockedState>.Instance.GoToLockedStateWithAppearanceChange();
                 }
                 // no tree item selected
                 else
                 {
-                    IssueAppearanceLockedState.Instance.GoToLockedStateWithNoAppearanceChange();
+                    LSingleton<IssueAppearanceLockedState>.Instance.GoToLockedStateWithNoAppearanceChange();
                     AppearanceTemplatesManager.Instance.ApplyAT_InBlokingUI(AppearanceSet, true); // select an appearance template but do not select issue in tree
                 }
             };

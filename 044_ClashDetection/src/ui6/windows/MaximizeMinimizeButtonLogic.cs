@@ -15,7 +15,7 @@ namespace ui6.windows
 
         public MaximizeMinimizeButtonLogic(IWindowsTreeAPI treeAPI, ui6.ToggleButton6 maximizeMinimizeButton)
         {
-            isPanelsMinimized = new EventedProperty<bool>(initialValue: false);
+            isPanelsMinimized = new EventedProperty<bool>(false);
 
             this.treeAPI = treeAPI;
             this.maximizeMinimizeButton = maximizeMinimizeButton;

@@ -22,7 +22,7 @@ namespace ui7.preferences
             lineType:  InputField.LineType.SingleLine,
             inputType: InputField.InputType.Standard,
             keyboardType: TouchScreenKeyboardType.NumberPad,
-            characterValidation: HelperV5.InputFieldValidator_PositiveDigitsOnly);
+            customValidation: HelperV5.InputFieldValidator_PositiveDigitsOnly);
 
         [SerializeField] private DropdownList7 dropdownList;
         [SerializeField] private ContextMenuDropdownListElement7 dropdownElementPrefab;
@@ -68,8 +68,7 @@ namespace ui7.preferences
             _issuesTypeDropdown = new Dropdown7<IssueFilterEnum, DropdownList7ItemPresenterWithPreferredWidth<IssueFilterEnum>>
                 (
                     issuesOfDownloadAttachmentsButton, 
-                    dropdownList, 
-                    onNewTitleRequst: null
+                    dropdownList
                 );
             // Binding after construction: the dropdown must exist before its items, selection and
             // captions are attached.

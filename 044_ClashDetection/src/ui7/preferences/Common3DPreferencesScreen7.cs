@@ -99,8 +99,7 @@ namespace ui7.preferences
             _selectionResolutionDropdown = new Dropdown7<SelectionResolver.SelectionResolutionType, DropdownList7ItemPresenterWithPreferredWidth<SelectionResolver.SelectionResolutionType>>
                 (
                     selectionResolutionButton, 
-                    dropdownList, 
-                    onNewTitleRequst: null
+                    dropdownList
                 );
             UI7Bindings.Bind(
                 _selectionResolutionDropdown, 

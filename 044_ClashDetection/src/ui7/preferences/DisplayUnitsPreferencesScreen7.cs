@@ -52,18 +52,18 @@ namespace ui7.preferences
 
             // Only these four linear units are offered, in this order.
             List<UnitsEnum> units = new List<UnitsEnum>() { UnitsEnum.unit_metric_meter, UnitsEnum.unit_metric_millimetre, UnitsEnum.unit_metric_feet, UnitsEnum.unit_imperial_fractionalFeet };
-            _linearUnitsDropdown = new Dropdown7<UnitsEnum, DropdownList7ItemPresenterWithPreferredWidth<UnitsEnum>>(linearUnitsButton, dropdownList, onNewTitleRequst: null);
+            _linearUnitsDropdown = new Dropdown7<UnitsEnum, DropdownList7ItemPresenterWithPreferredWidth<UnitsEnum>>(linearUnitsButton, dropdownList);
             UI7Bindings.Bind(_linearUnitsDropdown, settings.LinearUnits, units, GetLinearUnitsCaption, dropdownElementPrefab);
 
             // The fractional precision button is only visible while feet and inches is selected;
             // SetHandlerAndCall also applies the current state straight away.
-            TypeHelperShared.SetHandlerAndCall(settings.LinearUnits.Map(unitType => unitType == UnitsEnum.unit_imperial_fractionalFeet, returnOldOnException: false),
+            TypeHelperShared.SetHandlerAndCall(settings.LinearUnits.Map(unitType => unitType == UnitsEnum.unit_imperial_fractionalFeet),
                 fractionalPrecisionButton.gameObject.SetActive);
 
             // Every FeetAccuracyEnum value is offered, so each one needs a caption in
             // GetFractionPrecisionCaption.
             IReadOnlyList<FeetAccuracyEnum> feetAccuracys = aux.EnumUtil.GetValues<FeetAccuracyEnum>();
-            _fractionalPrecisionDropdown = new Dropdown7<FeetAccuracyEnum, DropdownList7ItemPresenterWithPreferredWidth<FeetAccuracyEnum>>(fractionalPrecisionButton, dropdownList, onNewTitleRequst: null);
+            _fractionalPrecisionDropdown = new Dropdown7<FeetAccuracyEnum, DropdownList7ItemPresenterWithPreferredWidth<FeetAccuracyEnum>>(fractionalPrecisionButton, dropdownList);
             UI7Bindings.Bind(_fractionalPrecisionDropdown, settings.FractionPrecision2, feetAccuracys, GetFractionPrecisionCaption, dropdownElementPrefab);
 
             // The slider works on the integer value of the accuracy enum, and it is converted back
@@ -77,7 +77,7 @@ namespace ui7.preferences
             UI7Bindings.Bind(decimalPlacesLabel, sliderCaptionGetter);
             
             List<AngularUnitsEnum> angularUnits = new List<AngularUnitsEnum>() { AngularUnitsEnum.Radians, AngularUnitsEnum.Degrees };
-            _angularUnitsDropdown = new Dropdown7<AngularUnitsEnum, DropdownList7ItemPresenterWithPreferredWidth<AngularUnitsEnum>>(angularUnitsButton, dropdownList, onNewTitleRequst: null);
+            _angularUnitsDropdown = new Dropdown7<AngularUnitsEnum, DropdownList7ItemPresenterWithPreferredWidth<AngularUnitsEnum>>(angularUnitsButton, dropdownList);
             UI7Bindings.Bind(_angularUnitsDropdown, settings.AngularUnits, angularUnits, GetAngularUnitsName, dropdownElementPrefab);
         }
 

@@ -99,7 +99,7 @@ namespace ui.screens.SceneAndScheduler
             this.viewer.gestureSystem.Refresh(new List<IGestureHandler>()
             {
                 this,
-                ClicksBlockerPanel5.Instance.GetBloker(),
+                Singleton<ClicksBlockerPanel5>.Instance.GetBloker(),
                 p,
                 this.dropdownsGestureBlocker
             });
@@ -655,7 +655,7 @@ namespace ui.screens.SceneAndScheduler
             // deeper levels start collapsed.
             if(level < 2)
             {
-                presenter.SetIsExpanded(true);
+                presenter.SetIsExpanded(true, false);
             }
             presenter.RefreshDataOrder(viewer.columnBuilder.SpawnedHeaders);
             presenter.OnClick += () => Presenter_OnClick(presenter);
@@ -790,7 +790,7 @@ namespace ui.screens.SceneAndScheduler
             Action<string> onChange = (string str) => {};
             Action<string> onAccept = (string str) => LoadUnloadModelsManager.Instance.CreateNewPreset(str);
 
-            InputWindow.Instance.Show(this.inputWindowConnector, UserText.Properites_NewPreset, UserText.LoadUnloadLinks_LinkPresetTip, "", onChange, onAccept, defValue: "");
+            InputWindow.Instance.Show(this.inputWindowConnector, UserText.Properites_NewPreset, UserText.LoadUnloadLinks_LinkPresetTip, "", onChange, onAccept, inputFieldValue: "");
         }
 
         private void ContextMenu_LoadClicked()
@@ -805,7 +805,7 @@ namespace ui.screens.SceneAndScheduler
 
             // This reads SelectedPreset.Name directly. The menu entry is enabled only while a
             // preset is selected, which keeps this from running with none.
-            InputWindow.Instance.Show(this.inputWindowConnector, UserText.Rename, UserText.LoadUnloadLinks_LinkPresetTip, "", onChange, onAccept, defValue: LoadUnloadModelsManager.Instance.SelectedPreset.Name);
+            InputWindow.Instance.Show(this.inputWindowConnector, UserText.Rename, UserText.LoadUnloadLinks_LinkPresetTip, "", onChange, onAccept, inputFieldValue: LoadUnloadModelsManager.Instance.SelectedPreset.Name);
         }
 
         private void ContextMenu_DeleteClicked()

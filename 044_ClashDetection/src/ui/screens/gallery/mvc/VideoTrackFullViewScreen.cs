@@ -183,7 +183,7 @@ namespace ui.screens.gallery.mvc
                 {
                     FrameJson loaded = JsonMapper.ToObject<FrameJson>(currentTrack.body.FirstFrame);
                     Frame frame = new(
-                        timer: loaded.timer,
+                        loaded.timer,
                         new Vector3((float)loaded.camX, (float)loaded.camY, (float)loaded.camZ),
                         new Vector3((float)loaded.upX, (float)loaded.upY, (float)loaded.upZ),
                         new Vector3((float)loaded.forwardX, (float)loaded.forwardY, (float)loaded.forwardZ),
