@@ -217,23 +217,23 @@ public class iGUIButtonExtended : iGUICustomElement
                     // following MouseUp is ignored.
                     if (ProccessCkickOnMouseDown)
                     {
-                        aux.Singleton<ui.common.FocusManager>.Instance.HotControl = 0;
+                        aux.Singleton<FocusManager>.Instance.HotControl = 0;
                         ProcessClick();
                     }
                     else
                     {
-                        aux.Singleton<ui.common.FocusManager>.Instance.HotControl = this.id;
+                        aux.Singleton<FocusManager>.Instance.HotControl = this.id;
                     }
                 }
                 break;
 
             case EventType.MouseUp:
                 // При отпускании кнопки проверяем что событие попало в Rect кнопки.
-                if (aux.Singleton<ui.common.FocusManager>.Instance.HotControl != this.id)
+                if (aux.Singleton<FocusManager>.Instance.HotControl != this.id)
                 {
                     break;
                 }
-                aux.Singleton<ui.common.FocusManager>.Instance.HotControl = 0;
+                aux.Singleton<FocusManager>.Instance.HotControl = 0;
                 if (Active == true && rect.Contains(position))
                 {
                     ProcessClick();

@@ -82,7 +82,7 @@ public static class iGUIHelper
 		return action;
 	}
 
-	public static void SetLinePosition (iGUIPanel line, Vector2 start, Vector2 end)
+	public static void SetLinePosition (this iGUIPanel line, Vector2 start, Vector2 end)
 	{
 		var lineVector = (end - start);
 		

@@ -45,6 +45,7 @@ namespace UnityEngine
         public int GetCursorStringIndex(Rect position, GUIContent content, Vector2 cursorPixelPosition) { var fs = fontSize == 0 ? 13 : fontSize; return Mathf.Clamp((int)Math.Round((cursorPixelPosition.x - position.x - padding.left) / (fs * 0.55f)), 0, content?.text?.Length ?? 0); }
         public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { }
         public void Draw(Rect position, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { }
+        public void Draw(Rect position, string text, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { }
         public void Draw(Rect position, GUIContent content, int controlID) { }
         public void DrawCursor(Rect position, GUIContent content, int controlID, int character) { }
         public static implicit operator GUIStyle(string str) => new GUIStyle { name = str };
@@ -169,11 +170,14 @@ namespace UnityEngine
         public static void Label(GUIContent content, params GUILayoutOption[] options) { }
         public static void Label(Texture image, params GUILayoutOption[] options) { }
         public static void Box(string text, params GUILayoutOption[] options) { }
+        public static void Box(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { }
         public static bool Button(string text, params GUILayoutOption[] options) => false;
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => false;
         public static bool Button(GUIContent content, params GUILayoutOption[] options) => false;
+        public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => false;
         public static bool Button(Texture image, params GUILayoutOption[] options) => false;
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => value;
+        public static bool Toggle(bool value, Texture image, GUIStyle style, params GUILayoutOption[] options) => value;
         public static string TextField(string text, params GUILayoutOption[] options) => text;
         public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => text;
         public static string TextArea(string text, params GUILayoutOption[] options) => text;

@@ -103,7 +103,7 @@ namespace iGUI
         public void setOpacity(float o) { opacity = o; }
         public void setScale(float s) { scale = new Vector2(s, s); }
         /// <summary>Moves the element by diff (in its position units); refreshes its rect when asked.</summary>
-        public void updatePositionDiff(Vector2 diff, bool refresh) { positionAndSize.x += diff.x; positionAndSize.y += diff.y; if (refresh) refreshRect(); }
+        public void updatePositionDiff(Vector2 diff, bool refresh = true) { positionAndSize.x += diff.x; positionAndSize.y += diff.y; if (refresh) refreshRect(); }
         public virtual void refreshRect() { assignedRect = null; baseRect = rect; refreshRectCallback?.Invoke(this); }
         public virtual void refreshStyle() { }
 
@@ -113,6 +113,7 @@ namespace iGUI
         protected void initActions(iGUIAction[] actions) { if (actions != null) foreach (var a in actions) if (a != null) a.owner = this; }
         protected void executeActions(iGUIAction[] actions) { if (actions != null) foreach (var a in actions) a?.act(this); }
         protected void executeEvent(string name) { }
+        protected void triggerEvent(string name) => executeEvent(name);
         protected virtual void beforeDraw() { }
         protected virtual void customDraw() { }
         protected virtual void afterDraw() { }

@@ -79,7 +79,7 @@ namespace collaboration
             // The notification below is still added for every non-null user.
             if (user.CameraShare_SwapRequest && isCloseToControl)
             {
-                iGUICollaborationAdminPanelWindow.Instance.SetRequestControlStatus(true);
+                Singleton<iGUICollaborationAdminPanelWindow>.Instance.SetRequestControlStatus(true);
             }
 
             var requestControlNotification = NotificationBuilder.Instance.BuildRequestControlNotification(user);
@@ -201,7 +201,7 @@ namespace collaboration
                     }
                     else
                     {
-                        BottomPanel.Instance.Child = iGUICollaborationUserPanelWindow.Instance;
+                        BottomPanel.Instance.Child = Singleton<iGUICollaborationUserPanelWindow>.Instance;
                         FeaturesController.Instance.CurrentState = ScreensEnum.OBSERVER_SCREEN;
                     }
 
@@ -272,8 +272,8 @@ namespace collaboration
             if (!user.IsLocal)
                 return;
 
-            iGUICollaborationAdminPanelWindow.Instance.Visible = false;
-            iGUICollaborationUserPanelWindow.Instance.Visible = false;
+            Singleton<iGUICollaborationAdminPanelWindow>.Instance.Visible = false;
+            Singleton<iGUICollaborationUserPanelWindow>.Instance.Visible = false;
         }
 
         void UpdateMainToolbarAccessibility(bool accessible)
@@ -291,7 +291,7 @@ namespace collaboration
             if (!FeaturesController.Instance.ChangeCurrentState(ScreensEnum.OBSERVER_SCREEN))
                 return false;
 
-            BottomPanel.Instance.Child = iGUICollaborationUserPanelWindow.Instance;
+            BottomPanel.Instance.Child = Singleton<iGUICollaborationUserPanelWindow>.Instance;
 
             return true;
         }
@@ -373,7 +373,7 @@ namespace collaboration
                 {
                     if (!hasVisiblePopup && !doesCurrentScreenBelongTo2D)
                     {
-                        BottomPanel.Instance.Child = iGUICollaborationAdminPanelWindow.Instance;
+                        BottomPanel.Instance.Child = Singleton<iGUICollaborationAdminPanelWindow>.Instance;
                     }
                     else
                     {

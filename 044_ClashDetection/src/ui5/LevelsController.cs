@@ -34,6 +34,8 @@ public sealed class LevelsController : ListController
 
     [SerializeField]
     private LevelView currentLevelElement = null;
+    // The current-level row's id: never one of the list's indices.
+    const int CurrentLevelRunTimeId = -1;
     [SerializeField]
     private RadioGroup5 offsetModeGroupElement = null;
 
@@ -164,7 +166,7 @@ public sealed class LevelsController : ListController
 
     void RepaintNode(int id, LevelDef level, float y, int siblingIndex)
     {
-        if (Spawn(id) is not LevelView view)
+        if (Spawn(id, 0) is not LevelView view)
             return;
 
         var isSelected = ReferenceEquals(level, Model?.SelectedLevel.Value);

@@ -82,7 +82,7 @@ namespace ui5
             // Layout runs downwards, so the offset is negated.
             levelView.Refresh(-y, siblingIndex, 0, isRoot);
             levelView.Refresh(id);
-            levelView.Repaint(level);
+            levelView.Repaint(level, false);
         }
 
         public IReadOnlyList<SceneBuilder.LevelMem> OrderedLevels

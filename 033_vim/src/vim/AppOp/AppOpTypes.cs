@@ -111,14 +111,16 @@ namespace vim.AppOp
 		SkipAll = Skip, // the viewer's open flow once the user chose to skip every error
 	}
 
+	// The viewer's message box hands icons and hotkeys on to its own (async) prompt by their integer
+	// values: the icons are numbered as the viewer's IconTypeEnum, the keys as Unity's KeyCode.
 	public enum IconTypeEnum
 	{
-		None = 0,
 		Information,
 		Error,
 		Warning,
 		Confirmation,
 		Success,
+		None,
 		// the viewer's (047/044) names
 		noIcon = None, INFO = Information, Info = Information, ICON_INFO = Information, Warn = Warning, QUESTION = Confirmation, Question = Confirmation,
 		ICON_INFORMATION = Information, ICON_WARNING = Warning, ICON_ERROR = Error, ICON_CONFIRMATION = Confirmation, ICON_NONE = None,
@@ -127,9 +129,9 @@ namespace vim.AppOp
 	public enum KeyCodeEnum
 	{
 		None = 0,
-		Return,
-		Escape,
-		Space,
+		Return = 13,
+		Escape = 27,
+		Space = 32,
 		KEY_ENTER = Return, VKEY_RETURN = Return, A_return = Return, key_code_enter_key = Return, key_code_escape_key = Escape, // the viewer's (047/044) names
 		RETURN = Return, ENTER = Return, ReturnKey = Return, ESCAPE = Escape,
 	}

@@ -4,6 +4,7 @@ using aux;
 using vim;
 using static vim.Marker;
 using static ralveto.Project.Props5;
+using Vector2 = UnityEngine.Vector2;
 
 namespace ui.screens.modes.SelectedByIssue
 {

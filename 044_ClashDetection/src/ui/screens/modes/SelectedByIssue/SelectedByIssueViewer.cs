@@ -120,7 +120,7 @@ namespace ui.screens.modes.SelectedByIssue
             float height = MarkersHelperShared.GetMarkerCaptionHeight(issue.data, issueElement.BodyTextComponent, bodyRTWidth) + 100;
             // Setting both min and preferred height fixes the layout height of the header.
             issueViewLayoutElement.minHeight = issueViewLayoutElement.preferredHeight = height;
-            issueElement.RefreshStyle();
+            issueElement.RefreshStyle(false);
         }
     }
 }
