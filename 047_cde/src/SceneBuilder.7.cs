@@ -287,7 +287,7 @@ public sealed partial class SceneBuilder
 
     public void ApplyBackground()
     {
-        if (SettingsServiceBase.Instance.CurrentSettings.BackgroundType.Value == BackgroundTypeEnum.Dynamic_)
+        if (SettingsServiceBase.Instance.CurrentSettings.BackgroundType.Value == BackgroundTypeEnum.HorizonTime)
         {
             var dayTime = SettingsServiceBase.Instance.CurrentSettings.BackgroundDayTime.Value;
             setSkyboxDay(dayTime);

@@ -935,7 +935,7 @@ public static class UIHelperShared
 		return downKey.ToString();
 	}
 
-	public static string LocalizeModifier(this KeyCode modifier)
+	public static string LocalizeModifier(KeyCode modifier)
 	{
 		if (modifier == KeyCode.LeftControl) return "UserInput.Keyboard.Ctrl".LocalizeString();
 		if (modifier == KeyCode.LeftShift) return "Shift";

@@ -799,6 +799,16 @@ namespace UnityEngine.UI
         }
     }
 
+    /// <summary>uGUI's set-if-changed helper (internal in Unity; the project's components under UnityEngine.UI call it).</summary>
+    public static class SetPropertyUtility
+    {
+        public static bool SetStruct<T>(ref T currentValue, T newValue) where T : struct
+        {
+            if (EqualityComparer<T>.Default.Equals(currentValue, newValue)) return false;
+            currentValue = newValue; return true;
+        }
+    }
+
     public class InputField : Selectable, IUpdateSelectedHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IPointerClickHandler, ISubmitHandler, ICanvasElement, ILayoutElement
     {
         public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }

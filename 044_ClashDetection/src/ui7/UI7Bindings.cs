@@ -55,6 +55,16 @@ namespace ui7
             return new InputField7Binding<T>(inputField, property, settings, parseToText, parseFromText);
         }
 
+        /// <summary>
+        /// A distance setting (in feet) as the display units write it, following the setting; the
+        /// rounded form drops the fraction of a foot first.
+        /// </summary>
+        public static IGetEventedProperty<string> GetFormattedDistanceString(this IGetEventedProperty<float> distance) =>
+            distance.Map(feet => UnitsConverter.FormatLengthToString(feet));
+
+        public static IGetEventedProperty<string> GetFormattedRoundedDistanceString(this IGetEventedProperty<float> distance) =>
+            distance.Map(feet => UnitsConverter.FormatLengthToString(Mathf.Round(feet)));
+
         public static IDisposable Bind(this Text text, IGetEventedProperty<string> property)
         {
             return new TextBinding(text, property);

@@ -116,7 +116,7 @@ namespace ui.groups_list
 		public IReadOnlyList<PresenterWrapper<PRESENTER>> Wrappers => wrappers;
 
 		public GroupsListGeneric(ui6.IListBuilder listBuilder,
-			System.Func<IDelimeterInGroup> delimeterBuilder = null,
+			System.Func<IDelimeterInGroup> delimeterBuilder,
 			IComparer<string> groupsComparer = null, IComparer<string> orderInGroupComparer = null,
 			bool moveSelectorOnEnter = false)
 		{
