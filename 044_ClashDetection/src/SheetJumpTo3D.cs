@@ -62,7 +62,7 @@ public class SheetJumpTo3D : MarkupShapeDrawer5Base<SingleShapeData>, IGestureHa
             var whole_Sheet = new RectMarkupData(eRectType.RECT, sheetRect.center, sheetRect.size, 0, 0, null);
             whole_Sheet.eOpacity = OpacityTypeEnum.Opacity100; // the sheets always have white background Opacity.Filled makes them black/implicit background
             whole_Sheet.eStrokeType = LineTypeEnum.Type2;
-            whole_Sheet.eStrokeColor = ColorTypeEnum.TransparentWhite;
+            whole_Sheet.eStrokeColor = ColorTypeEnum.White;
             // Dividing by the sheet width keeps the frame about 4 units thick in normalized space.
             whole_Sheet.strokeThickness = 4 / sheetSize.x;
             var whole_Sheet_data = whole_Sheet;

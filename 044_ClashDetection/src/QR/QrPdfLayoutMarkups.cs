@@ -184,7 +184,7 @@ namespace QR
 		[Conditional("DEBUG")]
 		private static void DrawDebugDotPoints(PdfSpace pdfSpace, List<VectorDocumentProcessor.MarkupData> markups, Vector2 position)
 		{
-			DrawDebugDotPoints(pdfSpace, markups, position, new Vector2(2, 2), ColorTypeEnum.GreenBright);
+			DrawDebugDotPoints(pdfSpace, markups, position, new Vector2(2, 2), ColorTypeEnum.LightGreen);
 		}
 		
 		[Conditional("DEBUG")]

@@ -691,7 +691,7 @@ namespace TestFit
                 ColorsDef.ConvertToColor(ColorTypeEnum.Yellow),
                 ColorsDef.ConvertToColor(ColorTypeEnum.Purple),
                 ColorsDef.ConvertToColor(ColorTypeEnum.Pink),
-                ColorsDef.ConvertToColor(ColorTypeEnum.GreenCyan)
+                ColorsDef.ConvertToColor(ColorTypeEnum.LightBlue)
             };
 
             private Group(HashSet<MovedEntity> entities, Color32 color, TestFitAnnotations.Annotation annotation)

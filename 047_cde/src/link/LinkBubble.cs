@@ -77,14 +77,14 @@ namespace link
 
             textDetail = new TextBoxZeroMarginsData(Vector2.zero, Vector2.zero, 0);
             textDetail.eOpacity = markup.OpacityTypeEnum.None;
-            textDetail.eFillColor = ColorTypeEnum.MaximumBlue;
+            textDetail.eFillColor = ColorTypeEnum.LightBlue;
             textDetail.eTextColor = ColorTypeEnum.Orange;
             textDetail.eStrokeType = markup.LineTypeEnum.None;
             textDetail.textAlignment = markup.TextAlignmentEnum.Center;
 
             textSheet = new TextBoxZeroMarginsData(Vector2.zero, Vector2.zero, 0);
             textSheet.eOpacity = markup.OpacityTypeEnum.None;
-            textSheet.eFillColor = ColorTypeEnum.MaximumBlue;
+            textSheet.eFillColor = ColorTypeEnum.LightBlue;
             textSheet.eTextColor = ColorTypeEnum.Orange;
             textSheet.eStrokeType = markup.LineTypeEnum.None;
             textSheet.textAlignment = markup.TextAlignmentEnum.Center;

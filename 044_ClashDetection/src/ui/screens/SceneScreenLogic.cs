@@ -63,6 +63,8 @@ namespace ui.screens
 {
     public class SceneScreenLogic : IToggleConsumer, IConsumer
     {
+        public static SceneScreenLogic Instance => LSingleton<SceneScreenLogic>.Instance;
+
         private const ScreensEnum THIS_STATE = ScreensEnum.SCENE_SCREEN;
 
         private SceneScreenLogic.ReturnState lastState = SceneScreenLogic.ReturnState.OTHER;
@@ -236,7 +238,7 @@ namespace ui.screens
             CreateNewIssue(false, null, null, null, null);
         }
 
-        public void CreateNewIssue(bool applyIssueView, Action overrideOpenModeOnDone, Action finishHandler, Action overrideCancelHandler, TextureInfo? externalTexture)
+        public void CreateNewIssue(bool applyIssueView, Action overrideOpenModeOnDone, Action finishHandler, Action overrideCancelHandler, TextureInfo? externalTexture = null)
         {
             ChangeCurrentMode(() => ModeCreateIssue_Getter(applyIssueView, overrideOpenModeOnDone, finishHandler, overrideCancelHandler, externalTexture));
         }
@@ -587,7 +589,7 @@ namespace ui.screens
                 var issueData = new Markers2.IssueCreateData
                 {
                     templateDataNN = returnData.createIssueTemplate,
-                    issueScreenshot = new SnapshotAndPreview(returnData.screenShotTexture.texture),
+                    issueScreenshot = new SnapshotAndPreview(returnData.screenShotTexture),
                     applyIssueView = applyIssueView,
                     issuePos = issuePos,
                     textureBackground = returnData.texture,
