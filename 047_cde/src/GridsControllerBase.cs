@@ -18,7 +18,7 @@ public class GridsControllerBase
     public const string Hide = "Hidden";
     
     protected settings.ApplicationOptionsBase csettings => 
-        settings.SettingsServiceBase.Instance.CurrentSettings;
+        SettingsServiceBase.Instance.CurrentSettings;
     
     /// <summary>
     /// Hidden has no entry here; GetLocalisation uses it for null or any mode not in the table.

@@ -19,6 +19,7 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
+        public int colliderInstanceID => collider != null ? collider.GetInstanceID() : 0;
         public Transform transform => collider?.transform;
         public Rigidbody rigidbody => collider?.attachedRigidbody;
         public int triangleIndex { get; set; }

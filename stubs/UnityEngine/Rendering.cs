@@ -332,6 +332,8 @@ namespace UnityEngine
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) { if (submesh >= m_Tris.Length) subMeshCount = submesh + 1; m_Tris[submesh] = (int[])triangles.Clone(); }
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh);
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles.ToArray(), submesh);
+        public Rendering.IndexFormat indexFormat { get; set; }
+        public void SetIndexBufferParams(int indexCount, Rendering.IndexFormat format) => indexFormat = format;
         public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetTriangles(indices, submesh);
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds) => SetTriangles(indices, submesh);
         public void SetIndices(List<int> indices, MeshTopology topology, int submesh) => SetTriangles(indices.ToArray(), submesh);

@@ -255,6 +255,9 @@ namespace UnityEngine.UI
     }
     public class Text : MaskableGraphic, ILayoutElement
     {
+        /// <summary>The project's fork: right-to-left shaping hooks set while an RTL language is on (held; text passes through).</summary>
+        public static Func<string, string> RTLConvertCallback;
+        public static Func<string, float, FontData, string> RTLWrapConvertCallback;
         protected string m_Text = "";
         readonly FontData m_FontData = FontData.defaultFontData;
         TextGenerator m_Cache, m_CacheForLayout;
