@@ -643,7 +643,7 @@ namespace ui.screens
                 {
                     // The password goes to the two-factor model as a char array. A null model
                     // means the second factor type is not supported.
-                    var tfaModel = TwoFactorAuthenticationModel.Create( tfaToken, token, username, password.ToCharArray(), serverNode );
+                    var tfaModel = TwoFactorAuthenticationModel.Create( tfaToken, token, username, password.ToCharArray(), serverNode, true );
                     tfaController.Model = tfaModel;
                     if ( tfaModel == null )
                     {

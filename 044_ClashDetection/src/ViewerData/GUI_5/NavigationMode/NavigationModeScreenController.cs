@@ -30,7 +30,7 @@ namespace ViewerData.GUI_5.NavigationMode
             if (this.settings.CurrentSettings.ShowNavigationModeOn3D == false
                 || Application.isMobilePlatform
                 || VRManagerShared.Active
-                || StartupSettings.InteractivityMode != StartupSettings.InteractivityModeEnum.ManualOnStart) return;
+                || StartupSettings.InteractivityMode != StartupSettings.InteractivityModeEnum.Interactable) return;
 
             using var screenViewModel = new SelectNavigationModeScreenViewModel(this.controller, this.settings);
 
