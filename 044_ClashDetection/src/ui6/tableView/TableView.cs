@@ -1374,7 +1374,7 @@ namespace ui6.tableView
                 bodyDragHandler.Init(context);
                 bodyDragHandler.ChangeColumnPosition += (columnIndex, dropIndex) => OnChangeColumnPosRequested?.Invoke(columnIndex, dropIndex);
 
-                scrollOnBorder = new ScrollOnBorder(contentScroll, componentContainer, minMiddleContainerRelativeWidth);
+                scrollOnBorder = new ScrollOnBorder(contentScroll, componentContainer, minMiddleContainerRelativeWidth, true, false);
                 this.leftHeaderContainer = leftHeaderContainer;
                 this.middleHeaderContainer = middleHeaderContainer;
                 this.rightHeaderContainer = rightHeaderContainer;

@@ -88,7 +88,7 @@ namespace ui.screens.SceneAndScheduler
             this.searchController.OnFilteringEnded += SearchFieldFilteringEndedHandler;
             this.searchController.OnScrollToSelectedPresenterRequested += this.SearchController_OnScrollToSelectedPresenterRequested;
 
-            this.scrollOnBorder = new ScrollOnBorder(this.viewer.addScroll, this.viewer.columnBuilder.viewport);
+            this.scrollOnBorder = new ScrollOnBorder(this.viewer.addScroll, this.viewer.columnBuilder.viewport, ScrollOnBorder.DefaultAreaPercent, true, false);
             this.viewer.listBuilder.LinkList(this.ScenePresenters);
 
             // The blocker takes a callback, so the InputWindow instance is looked up only when
