@@ -1351,7 +1351,7 @@ public static partial class MarkersHelperShared
 		return comments;
 	}
 
-    public static issue.BackgroundType ConvertToSnapshotBackgroundType(int type)
+    public static issue.BackgroundType ConvertToSnapshotBackgroundType(this int type)
     {
         if (Enum.IsDefined(typeof(issue.BackgroundType), type))
         {
