@@ -517,3 +517,79 @@ namespace ui.screens.modes.SelectedByIssue
         }
     }
 }
+
+namespace ui.screens
+{
+    using modes.SelectedByIssue;
+
+    /// <summary>
+    /// The scene beside the list of the objects an issue selected (SelectedByIssueViewer): the list's
+    /// back button closes the mode, the properties panel's search-set requests go on to the screen, and
+    /// the 3D clicks open the properties or, from the context menu, the multiselect mode. The camera
+    /// keeps clear of the list, the top toolbar and, while shown, the properties panel.
+    /// </summary>
+    public class ModeShowSelectedByIssueObjects : IMode, input2.IConsumer
+    {
+        public event System.Action OnRequestCloseMode;
+        public event System.Action<List<AttribValue>> OnAddToCurrentSearchSetRequested;
+        public event System.Action<List<AttribValue>> OnCreateNewSearchSetRequested;
+        public event System.Action OnRequestOpenMultiselectMode;
+
+        public bool IsVisible => true;
+        private readonly EventedProperty<RectOffsetStruct> cameraConnection = new EventedProperty<RectOffsetStruct>();
+        IGetEventedProperty<RectOffsetStruct> IMode.cameraConnection => cameraConnection;
+        private readonly EventedProperty<bool> allows3dToolbar = new EventedProperty<bool>(true);
+        IGetEventedProperty<bool> IMode.Allows3dToolbar => allows3dToolbar;
+        private readonly EventedProperty<bool> allows3dWalk = new EventedProperty<bool>(true);
+        IGetEventedProperty<bool> IMode.Allows3dWalk => allows3dWalk;
+        public IClicks3DConnection clicks3DHandler { get; }
+
+        private SelectedByIssueController controller => LSingleton<SelectedByIssueController>.Instance;
+        private SelectedByIssueViewer viewer => Singleton<SelectedByIssueViewer>.Instance;
+
+        public ModeShowSelectedByIssueObjects(MarkerComponent issue)
+        {
+            var handler = new Clicks3DConnectionDefault();
+            handler.OnSecondClick += () => Clicks3DHelper.SecondClickStrategy(() => controller.SetPropertiesIsShowed(true));
+            handler.OnContextMenu += position => ContextMenuHelper.ClickAndShowContextMenu(position, hit =>
+                ContextMenuHelper.Get3DMenuActions(hit, () => controller.SetPropertiesIsShowed(true), () => OnRequestOpenMultiselectMode?.Invoke()));
+            clicks3DHandler = handler;
+
+            viewer.OnRequestExit += Viewer_OnRequestExit;
+            controller.OnRefreshCameraRequested += RefreshCameraArea;
+            controller.OnCreateSearchSetRequested += Controller_OnCreateSearchSetRequested;
+            controller.OnAddToCurrentSearchSetRequested += Controller_OnAddToCurrentSearchSetRequested;
+            controller.SetIsActive(true);
+            controller.Refresh(issue);
+            RefreshCameraArea();
+        }
+
+        public bool IgnoresStateShageTo(application.logic.ScreensEnum to) => false;
+        public bool IsAllowsNavigation() => true;
+        public void FinishInit() { }
+        public void Tick() { }
+
+        public void Close()
+        {
+            viewer.OnRequestExit -= Viewer_OnRequestExit;
+            controller.OnRefreshCameraRequested -= RefreshCameraArea;
+            controller.OnCreateSearchSetRequested -= Controller_OnCreateSearchSetRequested;
+            controller.OnAddToCurrentSearchSetRequested -= Controller_OnAddToCurrentSearchSetRequested;
+            controller.SetPropertiesIsShowed(false);
+            controller.SetIsActive(false);
+        }
+
+        private void RefreshCameraArea()
+        {
+            var right = viewer.IsPropertiesActive ? controller.GetConnection().width : 0;
+            cameraConnection.Value = new RectOffsetStruct(SelectedByIssueViewer.ObjectListWidth, right, SelectedByIssueViewer.TopToolbarHeight, 0);
+        }
+
+        private void Viewer_OnRequestExit() => OnRequestCloseMode?.Invoke();
+        private void Controller_OnCreateSearchSetRequested(List<AttribValue> list) => OnCreateNewSearchSetRequested?.Invoke(list);
+        private void Controller_OnAddToCurrentSearchSetRequested(List<AttribValue> list) => OnAddToCurrentSearchSetRequested?.Invoke(list);
+
+        void input2.IConsumer.Consume(input2.IReusableData inputData) => controller.Consume(inputData);
+        void input2.IConsumer.Fill(input2.Input2Log log) => controller.Fill(log);
+    }
+}
