@@ -232,4 +232,12 @@ namespace iGUI
         public static Vector2 scalePoint(Vector2 p, Vector2 pivot, float s) => pivot + (p - pivot) * s;
         public static Rect scaleRect(Rect r, Vector2 pivot, float s) { var min = scalePoint(r.position, pivot, s); return new Rect(min.x, min.y, r.width * s, r.height * s); }
     }
+
+    /// <summary>iGUI's localization system: its strings by index, as the host fills them; an index not filled gives an empty string.</summary>
+    public class LocalizationSystem
+    {
+        public static LocalizationSystem instance { get; } = new LocalizationSystem();
+        public readonly Dictionary<int, string> strings = new Dictionary<int, string>();
+        public string GetLocalizedString(int index) => strings.TryGetValue(index, out var text) ? text : string.Empty;
+    }
 }
