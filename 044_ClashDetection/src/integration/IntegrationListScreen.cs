@@ -12,6 +12,7 @@ using UnityEngine.UI;
 using vim;
 using Area5 = ui.common.Area;
 using ToggleButton = ui.common.ToggleButton;
+using Vector2 = UnityEngine.Vector2;
 
 namespace integration
 {
