@@ -82,7 +82,7 @@ public static class iGUIHelper
 		return action;
 	}
 
-	public static void SetLinePosition (iGUIPanel line, Vector2 start, Vector2 end)
+	public static void SetLinePosition (this iGUIPanel line, Vector2 start, Vector2 end)
 	{
 		var lineVector = (end - start);
 		
@@ -200,7 +200,7 @@ public static class iGUIHelper
 		hasVisiblePopup.Add (visibleProp);
 	}
 
-	public static void RegisterIGUIMsg (IGetEventedProperty<bool> visibleProp, bool hasScroll, input2.IToggleConsumer hotkeysComponent)
+	public static void RegisterIGUIMsg (this IGetEventedProperty<bool> visibleProp, bool hasScroll = false, input2.IToggleConsumer hotkeysComponent = null)
 	{
 		hasVisiblePopup.Add (visibleProp);
 		IGUIMsg_VisibilityObserver.RegisterS (visibleProp);

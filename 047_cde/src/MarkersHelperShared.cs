@@ -344,7 +344,7 @@ public static partial class MarkersHelperShared
 
 		string backgroundName = null;
 		// With no snapshot, the comment uses a null background name and the NORMAL type.
-		int backgroundType = (int)issue.BackgroundType.NORMAL;
+		int backgroundType = (int)issue.BackgroundType.UNKNOWN;
 		var snap = marker.GetSnapshot();
 		if (snap != null)
 		{
@@ -1351,7 +1351,7 @@ public static partial class MarkersHelperShared
 		return comments;
 	}
 
-    public static issue.BackgroundType ConvertToSnapshotBackgroundType(int type)
+    public static issue.BackgroundType ConvertToSnapshotBackgroundType(this int type)
     {
         if (Enum.IsDefined(typeof(issue.BackgroundType), type))
         {

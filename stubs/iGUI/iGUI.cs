@@ -103,7 +103,7 @@ namespace iGUI
         public void setOpacity(float o) { opacity = o; }
         public void setScale(float s) { scale = new Vector2(s, s); }
         /// <summary>Moves the element by diff (in its position units); refreshes its rect when asked.</summary>
-        public void updatePositionDiff(Vector2 diff, bool refresh) { positionAndSize.x += diff.x; positionAndSize.y += diff.y; if (refresh) refreshRect(); }
+        public void updatePositionDiff(Vector2 diff, bool refresh = true) { positionAndSize.x += diff.x; positionAndSize.y += diff.y; if (refresh) refreshRect(); }
         public virtual void refreshRect() { assignedRect = null; baseRect = rect; refreshRectCallback?.Invoke(this); }
         public virtual void refreshStyle() { }
 
@@ -113,6 +113,7 @@ namespace iGUI
         protected void initActions(iGUIAction[] actions) { if (actions != null) foreach (var a in actions) if (a != null) a.owner = this; }
         protected void executeActions(iGUIAction[] actions) { if (actions != null) foreach (var a in actions) a?.act(this); }
         protected void executeEvent(string name) { }
+        protected void triggerEvent(string name) => executeEvent(name);
         protected virtual void beforeDraw() { }
         protected virtual void customDraw() { }
         protected virtual void afterDraw() { }
@@ -230,5 +231,13 @@ namespace iGUI
         /// <summary>Scales about a pivot point.</summary>
         public static Vector2 scalePoint(Vector2 p, Vector2 pivot, float s) => pivot + (p - pivot) * s;
         public static Rect scaleRect(Rect r, Vector2 pivot, float s) { var min = scalePoint(r.position, pivot, s); return new Rect(min.x, min.y, r.width * s, r.height * s); }
+    }
+
+    /// <summary>iGUI's localization system: its strings by index, as the host fills them; an index not filled gives an empty string.</summary>
+    public class LocalizationSystem
+    {
+        public static LocalizationSystem instance { get; } = new LocalizationSystem();
+        public readonly Dictionary<int, string> strings = new Dictionary<int, string>();
+        public string GetLocalizedString(int index) => strings.TryGetValue(index, out var text) ? text : string.Empty;
     }
 }

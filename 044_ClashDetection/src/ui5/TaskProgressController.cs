@@ -49,7 +49,7 @@ namespace ui5 {
 
 			indicatorController.RefreshModel(title,
 			                               description,
-			                               newProgress: progress,
+			                               progress: progress,
 			                               interruptionType: interruptionType);
 			// The model must be refreshed before the indicator repaints, or it would draw the
 			// previous values.
@@ -435,7 +435,7 @@ namespace ui5 {
 						var parameters = new InterruptionViewParams() {
 						                                              	iconType = IconTypeEnum.Warning,
 						                                              	DecisionTitle1 = "Continue",
-						                                              	DecisionHotkey1 = KeyCodeEnum.Return,
+						                                              	DecisionHotkey1 = KeyCode.Return,
 						                                              };
 						string message = "Error happend";
 						try {

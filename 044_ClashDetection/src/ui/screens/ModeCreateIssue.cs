@@ -42,7 +42,7 @@ namespace ui.screens
         {
             // Callbacks go through the events at call time, so after Close clears them a late done
             // or cancel from the editor reaches no one.
-            var openData = new OpenData(OpenData.Mode.Create, returnData => { OnDone?.Invoke(returnData); },
+            var openData = new OpenData(OpenData.Mode.eCREATION, returnData => { OnDone?.Invoke(returnData); },
                 () => { OnCancel?.Invoke(); });
             OpenWithTexture(externalTexture, openData);
         }
@@ -97,7 +97,7 @@ namespace ui.screens
             // issue; externalTexture may be null here, and then no texture part is set.
             if (SceneBuilder.Instance != null && !VRManagerShared.Active)
             {
-                data.enabledPositioning = OpenData.PositionMode.FollowMouse;
+                data.enabledPositioning = OpenData.PositionMode.Mode3D;
                 data.enterSetPositionMode = true;
                 openEditUI(externalTexture);
             }
@@ -113,7 +113,7 @@ namespace ui.screens
 
                 var baked = TextureHelper.CreateEmpty("CreateNewIssue blank texture", 1024, 768,
                     UnityEngine.TextureFormat.RGB24);
-                var openIssue = new TextureInfo(new LocalTexture(baked), BackgroundType.None);
+                var openIssue = new TextureInfo(new LocalTexture(baked), BackgroundType.UNKNOWN);
                 openEditUI(openIssue);
             }
             else if (externalTexture != null)
@@ -135,7 +135,7 @@ namespace ui.screens
 
                     var openIssue =
                         new TextureInfo(new LocalTexture(texture), BackgroundType
-                            .UserCamera);
+                            .EVVIREL_SCENE_3D_NO_ISSUE_PIN);
                     openEditUI(openIssue);
                 });
 

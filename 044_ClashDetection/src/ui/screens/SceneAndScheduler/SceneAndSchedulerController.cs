@@ -88,7 +88,7 @@ namespace ui.screens.SceneAndScheduler
             this.searchController.OnFilteringEnded += SearchFieldFilteringEndedHandler;
             this.searchController.OnScrollToSelectedPresenterRequested += this.SearchController_OnScrollToSelectedPresenterRequested;
 
-            this.scrollOnBorder = new ScrollOnBorder(this.viewer.addScroll, this.viewer.columnBuilder.viewport);
+            this.scrollOnBorder = new ScrollOnBorder(this.viewer.addScroll, this.viewer.columnBuilder.viewport, ScrollOnBorder.DefaultAreaPercent, true, false);
             this.viewer.listBuilder.LinkList(this.ScenePresenters);
 
             // The blocker takes a callback, so the InputWindow instance is looked up only when
@@ -99,7 +99,7 @@ namespace ui.screens.SceneAndScheduler
             this.viewer.gestureSystem.Refresh(new List<IGestureHandler>()
             {
                 this,
-                ClicksBlockerPanel5.Instance.GetBloker(),
+                Singleton<ClicksBlockerPanel5>.Instance.GetBloker(),
                 p,
                 this.dropdownsGestureBlocker
             });
@@ -417,12 +417,12 @@ namespace ui.screens.SceneAndScheduler
                     this.viewer.WindowTitle.text = UserText.SceneAndSchedulerV5_Title_SceneAndScheduler;
                     this.canEditSelectedHeads.SetIsActive(true);
                     break;
-                case SceneAndSchedulerHelper.WindowState.LoadUnloadLinksButton:
+                case SceneAndSchedulerHelper.WindowState.LoadUnloadLinksByUser:
                     this.EnableLoadUnloadToolbar();
                     this.EnableLoadUnloadBottomLayer();
                     this.viewer.WindowTitle.text = UserText.SceneAndSchedulerV5_Title_LoadUnloadLinks;
                     break;
-                case SceneAndSchedulerHelper.WindowState.LoadUnloadProperty:
+                case SceneAndSchedulerHelper.WindowState.LoadUnloadLinksBefore3D:
                     this.EnableLoadUnloadToolbar();
                     this.EnableLoadUnloadBeforeLoad3DBottomLayer();
                     this.viewer.WindowTitle.text = UserText.SceneAndSchedulerV5_Title_LoadUnloadLinks;
@@ -655,7 +655,7 @@ namespace ui.screens.SceneAndScheduler
             // deeper levels start collapsed.
             if(level < 2)
             {
-                presenter.SetIsExpanded(true);
+                presenter.SetIsExpanded(true, false);
             }
             presenter.RefreshDataOrder(viewer.columnBuilder.SpawnedHeaders);
             presenter.OnClick += () => Presenter_OnClick(presenter);
@@ -790,7 +790,7 @@ namespace ui.screens.SceneAndScheduler
             Action<string> onChange = (string str) => {};
             Action<string> onAccept = (string str) => LoadUnloadModelsManager.Instance.CreateNewPreset(str);
 
-            InputWindow.Instance.Show(this.inputWindowConnector, UserText.Properites_NewPreset, UserText.LoadUnloadLinks_LinkPresetTip, "", onChange, onAccept, defValue: "");
+            InputWindow.Instance.Show(this.inputWindowConnector, UserText.Properites_NewPreset, UserText.LoadUnloadLinks_LinkPresetTip, "", onChange, onAccept, inputFieldValue: "");
         }
 
         private void ContextMenu_LoadClicked()
@@ -805,7 +805,7 @@ namespace ui.screens.SceneAndScheduler
 
             // This reads SelectedPreset.Name directly. The menu entry is enabled only while a
             // preset is selected, which keeps this from running with none.
-            InputWindow.Instance.Show(this.inputWindowConnector, UserText.Rename, UserText.LoadUnloadLinks_LinkPresetTip, "", onChange, onAccept, defValue: LoadUnloadModelsManager.Instance.SelectedPreset.Name);
+            InputWindow.Instance.Show(this.inputWindowConnector, UserText.Rename, UserText.LoadUnloadLinks_LinkPresetTip, "", onChange, onAccept, inputFieldValue: LoadUnloadModelsManager.Instance.SelectedPreset.Name);
         }
 
         private void ContextMenu_DeleteClicked()
