@@ -38,7 +38,7 @@ public static class MarkersHelper
     public static async Task MarkerDoubleClickedInGUIAsync(MarkerComponent component)
     {
         if (await SwitchbackHelper.CheckIssueDoubleClickSwitchbackWithMessage())
-            SwitchbackHelper.SwitchbackIssue(component.selectedData);
+            SwitchbackHelper.SwitchbackIssue(component.selectedData, null, true, true);
 
         if (OnMarkerDoubleClickedInGUI != null)
             OnMarkerDoubleClickedInGUI(component);
@@ -52,7 +52,7 @@ public static class MarkersHelper
             if (await SwitchbackHelper.CheckIssueDoubleClickSwitchbackWithMessage())
             {
                 var  transform = MarkersHelperShared.RaycastAndGetVimCameraTransform();
-                SwitchbackHelper.SwitchbackIssue(component.selectedData, clashId, cameraTransform: transform);
+                SwitchbackHelper.SwitchbackIssue(component.selectedData, clashId, true, true, transform);
             }
         });
     }
@@ -76,7 +76,7 @@ public static class MarkersHelper
                 if (issueModes.current == eToggleIssueMode.Mode3D)
                     return defaultChoise;
 
-                return new ApplyIssueView(IssueCameraOptions.FLY, IssueViewOptions.APPLY_ALL, false, reselectIssue: false);
+                return new ApplyIssueView(IssueCameraOptions.FLY, IssueViewOptions.APPLY_ALL, false);
             }
 
             //always apply fly to issue in markup data, without changing user 2d choise
@@ -374,8 +374,8 @@ public static class MarkersHelper
         var issue3dPos = MarkersHelperShared.TryGetIssue3dPos(clickData.issue.data);
         if (issue3dPos.HasValue)
         {
-            var local = SceneBuilder.Instance?.project?.bind3D?.ConvertViewerToWorld(issue3dPos.Value.ToVimVector3())
-                .ToBCF() ?? issue3dPos.Value.ToVimVector3().ToBCF();
+            var local = vim.BcfAxesExtensions.ToBCF(SceneBuilder.Instance?.project?.bind3D?.ConvertViewerToWorld(aux.TypeHelperShared.ToVimVector3(issue3dPos.Value))
+                ?? aux.TypeHelperShared.ToVimVector3(issue3dPos.Value));
             // local is in feet per the log label; 0.3048 converts feet to meters, so 10 ft logs as
             // 3.048 m.
             var meters = local * 0.3048;
@@ -451,7 +451,7 @@ public static class MarkersHelper
 
             // If the scene did not load, the tracker reopens on the selected issue or an empty
             // view.
-            IssueTrackerScreen.Instance.OpenOnSelectedIssueOrEmptyView(selectIfNotOpen:true);
+            IssueTrackerScreen.Instance.OpenOnSelectedIssueOrEmptyView();
         }, true);
     }
 
@@ -519,7 +519,7 @@ public static class MarkersHelper
                     }
                     else
                     {
-                        IssueTrackerScreen.Instance.OpenOnSelectedIssueOrEmptyView(selectIfNotOpen:true);
+                        IssueTrackerScreen.Instance.OpenOnSelectedIssueOrEmptyView();
                     }
                 }
                 LoadUICallback().HandleExceptions();
@@ -535,7 +535,7 @@ public static class MarkersHelper
         if (marker == null || !MarkersHelperShared.IsMarkerCreatedOnSheet(marker))
             return;
 
-        var (state, result) = await Scene3DHelper.LoadTheSceneIfNotLoadedAsync(token);
+        var (state, result) = await Scene3DHelper.LoadTheSceneIfNotLoadedAsync(token, null);
         // A user cancel returns silently; any other load failure is logged as an error.
         if (result.IsUserCancel)
             return;
@@ -624,7 +624,7 @@ public static class MarkersHelper
         {
             if (LoadedProject.Instance == null)
                 return;
-            if (cdeLinksData.IsNullOrEmpty())
+            if (aux.ListUtil.IsNullOrEmpty(cdeLinksData))
                 return;
             if (issue?.data == null)
                 return;

@@ -561,7 +561,7 @@ public class Markers2 : MonoBehaviour
 		var creationData = new IssueCreateData
 		{
 			templateDataNN = template,
-			issueScreenshot = new SnapshotAndPreview(issueScreenshot, isIssueView: true),
+			issueScreenshot = new SnapshotAndPreview(issueScreenshot),
 			applyIssueView = true,
 			externalCadData = externalCadData,
 			textureBackground = textureBackground,
@@ -575,7 +575,7 @@ public class Markers2 : MonoBehaviour
 
 		if (SceneLoader.IsLoaded && SceneBuilder.Instance != null && externalCadData.VisualOperations != null)
 		{
-			var visOPIsolate = externalCadData.VisualOperations.Find(t => t.op == vim.Marker.VisualOperationStorage.DefaultOps.Isolate)?.selection;
+			var visOPIsolate = externalCadData.VisualOperations.Find(t => t.op == (int)SceneBuilder.VisualOperationEnum.Isolate)?.selection;
 			if (visOPIsolate != null)
 			{
 				// note: select smartselection
@@ -767,7 +767,7 @@ public class Markers2 : MonoBehaviour
 		if (textureBackground.HasValue)
 		{
 			var background = textureBackground.Value;
-			var sap = new SnapshotAndPreview(background.texture, isIssueView: false, isSnapshot: true);
+			var sap = new SnapshotAndPreview(background.texture, false, true);
 			Debug.Log($"bytes screenshot: {sap.Snapshot.Length / 1024} KB");
 			var stream = new MemoryStream(sap.Snapshot);
 			var streamPrev = new MemoryStream(sap.Preview);
@@ -954,12 +954,12 @@ public class Markers2 : MonoBehaviour
 		// though the issue was already created.
 		if (creationData.applyIssueView)
 		{
-			var opts = new issue.ApplyIssueView(issue.IssueCameraOptions.IMMEDIATELY, issue.IssueViewOptions.APPLY_ONLY_SELECTION, applyZoomToPointBinding: true, isApplyingCopy: false);
+			var opts = new issue.ApplyIssueView(issue.IssueCameraOptions.IMMEDIATELY, issue.IssueViewOptions.APPLY_ONLY_SELECTION);
 			var viewSetData = new issue.SetViewFromMarkerData()
 			{
 				viewOptions = opts
 			};
-			var resultInfo = await MarkersHelperShared.SetViewFromMarkerAsync(cancelToken, viewSetData, result, clashPair: null, setCameraMetricsCallback: null, isSelectionSectionNames: true);
+			var resultInfo = await MarkersHelperShared.SetViewFromMarkerAsync(cancelToken, viewSetData, result);
 			return (resultInfo, result);
 		}
 
@@ -991,15 +991,13 @@ public class Markers2 : MonoBehaviour
 
 		var viewOptions = new issue.ApplyIssueView(
 			issue.IssueCameraOptions.IMMEDIATELY,
-			issue.IssueViewOptions.APPLY_ONLY_SELECTION,
-			applyZoomToPointBinding: true,
-			isApplyingCopy: false
+			issue.IssueViewOptions.APPLY_ONLY_SELECTION
 		);
 		var viewSetData = new issue.SetViewFromMarkerData()
 		{
 			viewOptions = viewOptions
 		};
-		await MarkersHelperShared.SetViewFromMarkerAsync(cancelToken, viewSetData, issueComponent, clashPair: null, setCameraMetricsCallback: null, isSelectionSectionNames: true);
+		await MarkersHelperShared.SetViewFromMarkerAsync(cancelToken, viewSetData, issueComponent);
 	}
 
 	public async Task UserFinished2DMarkerUpdate(CancellationToken cancelToken, MarkerComponent issue, aux.MarkupHelper.IIssuePinUpdateData pinData, SheetMarkerData? sheetData, SheetCompare.AllData? compareDataP, List<Markup> markups, issue.TextureInfo? newIssueBackground, SnapshotAndPreview snapshot, Action openModeOnFinish)
@@ -1056,7 +1054,7 @@ public class Markers2 : MonoBehaviour
 			{
 				// Pin data is applied before the compare sheet is set, so the compare sheet chosen
 				// here overrides the one pin data may carry.
-				pinData.ApplyTo(markerData, includeCompareSheet: true);
+				pinData.ApplyTo(markerData, true);
 			}
 
 			vim.Marker.CompareSheet cmp = null;
@@ -1081,7 +1079,7 @@ public class Markers2 : MonoBehaviour
 
 			// The location prop is replaced only when a new lookup ran. Otherwise the stored prop
 			// is kept.
-			markerData.Set(changeBinding ? binding : markerData.bind3d, changeCamera ? sceneCameraTransform : markerData.Camera, markerData.Sectioncuts, changeSheetPass ? sheetPass : markerData.sheet, keep2dPos: true, hasNewMarkerPos ? markerProp : markerData.prop);
+			markerData.Set(changeBinding ? binding : markerData.bind3d, changeCamera ? sceneCameraTransform : markerData.Camera, markerData.Sectioncuts, changeSheetPass ? sheetPass : markerData.sheet, true, hasNewMarkerPos ? markerProp : markerData.prop);
 			DisableScreenshot.Call();
 			MarkersHelperShared.SendMarkup(markerData, markups, newIssueBackground, snapshot);
 
@@ -1089,15 +1087,13 @@ public class Markers2 : MonoBehaviour
 
 			var viewOptions = new global::issue.ApplyIssueView(
 				global::issue.IssueCameraOptions.IMMEDIATELY,
-				global::issue.IssueViewOptions.APPLY_ONLY_SELECTION,
-				applyZoomToPointBinding: true,
-				isApplyingCopy: false
+				global::issue.IssueViewOptions.APPLY_ONLY_SELECTION
 			);
 			var viewSetData = new global::issue.SetViewFromMarkerData()
 			{
 				viewOptions = viewOptions
 			};
-			await MarkersHelperShared.SetViewFromMarkerAsync(cancelToken, viewSetData, issue, clashPair: null, setCameraMetricsCallback: null, isSelectionSectionNames: true);
+			await MarkersHelperShared.SetViewFromMarkerAsync(cancelToken, viewSetData, issue);
 		}
 	}
 
@@ -1127,9 +1123,9 @@ public class Markers2 : MonoBehaviour
 			);
 		}
 		// Clash isolation is requested only when the clash isolation setting is not None.
-		var isolateVisOpClash = isClash && ClashSettings.Isolation != MarkersHelperShared.ClashIsolationSetting.None; // [MARKER-1674] Don't isolate when isolation is disabled
+		var isolateVisOpClash = isClash && Evvirel.Clashes.ClashSettings.Isolation != Evvirel.Clashes.ClashSettings.Visual.AS_IS; // [MARKER-1674] Don't isolate when isolation is disabled
 
-		var (visualOperations, visualOperationsResult) = await MarkersHelperShared.GetCurrentVisualOperations(cancelToken, returnVisOpForClash: isolateVisOpClash, overridePullAllowed: false);
+		var (visualOperations, visualOperationsResult) = await MarkersHelperShared.GetCurrentVisualOperationsForIssueSave(cancelToken, false, ralveto.Project.Props5.EntityID.Empty, isolateVisOpClash);
 		// Any non-OK visual operation result, error or cancel, leaves the marker unchanged.
 		if (!visualOperationsResult.IsOk)
 			return;                       // error or user cancel
@@ -1217,8 +1213,8 @@ public class Markers2 : MonoBehaviour
 			hasNewMarkerPos = true;
 		}
 
-		markerData.Set(binding, changeCamera ? sceneCameraTransform : markerCamera, changeCutSections ? cut_planes : markerData.Sectioncuts, changeSheetPass ? sheetPass : markerData.sheet, keep2dPos: true, hasNewMarkerPos ? markerProp : markerData.prop);
-		var snapshot2 = new SnapshotAndPreview(snapshot, isIssueView: true);
+		markerData.Set(binding, changeCamera ? sceneCameraTransform : markerCamera, changeCutSections ? cut_planes : markerData.Sectioncuts, changeSheetPass ? sheetPass : markerData.sheet, true, hasNewMarkerPos ? markerProp : markerData.prop);
+		var snapshot2 = new SnapshotAndPreview(snapshot);
 		MarkersHelperShared.SendMarkup(markerData, markups, newIssueBackground, snapshot2);
 
 		vim.Marker.api.Change(markerData, vim.SMarkerOperation.Src.Regular); //need to confirm that operation was succeeded
@@ -1226,15 +1222,13 @@ public class Markers2 : MonoBehaviour
 
 		var viewOptions = new global::issue.ApplyIssueView(
 			global::issue.IssueCameraOptions.IMMEDIATELY,
-			global::issue.IssueViewOptions.APPLY_ONLY_SELECTION,
-			applyZoomToPointBinding: true,
-			isApplyingCopy: false
+			global::issue.IssueViewOptions.APPLY_ONLY_SELECTION
 		);
 		var viewSetData = new global::issue.SetViewFromMarkerData()
 		{
 			viewOptions = viewOptions
 		};
-		await MarkersHelperShared.SetViewFromMarkerAsync(cancelToken, viewSetData, issue, clashPair: null, setCameraMetricsCallback: null, isSelectionSectionNames: true);
+		await MarkersHelperShared.SetViewFromMarkerAsync(cancelToken, viewSetData, issue);
 
 		}
 	}
@@ -1249,7 +1243,7 @@ public class Markers2 : MonoBehaviour
 		var markerData = issue.data;
 		var vimCameraOriginal = issue.selectedData.Camera;
 		var camera = new vim.Marker.CameraTransform(
-			vim.Marker.CameraTransform.CameraType.Pinpoint,
+			vim.Marker.CameraTransform.CameraType.Perspective,
 			vimCameraOriginal.Position,
 			vimCameraOriginal.Forward,
 			vimCameraOriginal.Up,
@@ -1264,7 +1258,7 @@ public class Markers2 : MonoBehaviour
 		}
 
 		// If no binding is found by ray, the existing binding is kept.
-		markerData.Set(bind3d ?? markerData.bind3d, camera, markerData.Sectioncuts, markerData.sheet, keep2dPos: true, null);
+		markerData.Set(bind3d ?? markerData.bind3d, camera, markerData.Sectioncuts, markerData.sheet, true, null);
 	}
 
 	/// <summary>
@@ -1282,7 +1276,7 @@ public class Markers2 : MonoBehaviour
 			ssheetData.name, ssheetData.number, ssheetData.id, ssheetData.guid, //name, number, id, guid,
 			Vector2.zero.ToMrkrV2(), 0f, Vector2.zero.ToMrkrV2(),
 			sheet3d.sheetPort.Id, // port id - not used when Is3d
-			pos3d: sheet3d.GetSheetContainer().position.ToMrkrV3(),
+			position3d: sheet3d.GetSheetContainer().position.ToMrkrV3(),
 			isOnSheet, size.x / size.y,
 			// port by UUID
 			sheet3d.currentSheetDoc.UUID
@@ -1496,9 +1490,9 @@ public class Markers2 : MonoBehaviour
 					viewScale,
 					viewMarker: viewMarker.ToMrkrV2(),
 					portId: portId, // port id - not used when Is3d
-					pos3d: position3d.ToMrkrV3(),
+					position3d: position3d.ToMrkrV3(),
 					is3d: is3d,
-					aspectRatioPdf: aspect, // aspect
+					aspect: aspect, // aspect
 					revision: revision
 				);
 		}
@@ -1511,9 +1505,9 @@ public class Markers2 : MonoBehaviour
 					viewScale: viewScale,
 					viewMarker: viewMarker.ToMrkrV2(),
 					portId: portId, // port id - not used when Is3d
-					pos3d: position3d.ToMrkrV3(),
+					position3d: position3d.ToMrkrV3(),
 					is3d: is3d,
-					aspectRatioPdf: aspect, // aspect
+					aspect: aspect, // aspect
 					uuid2);
 		}
 	}
@@ -1682,7 +1676,7 @@ public class Markers2 : MonoBehaviour
 		if (changes != vim.Marker.Field.None && OnMarkersChanged != null)
 		{
 			var changedIssues = new List<IssueChange> { new IssueChange(issue, changes,
-				isPositionChanged: true, isReplacement: true) };
+				true, true) };
 			OnMarkersChanged(changedIssues, allIssuesPositionChanged: false);
 		}
 	}

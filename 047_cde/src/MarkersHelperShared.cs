@@ -1008,7 +1008,7 @@ public static partial class MarkersHelperShared
 		}
 		else if (data?.rclash?.Items?.Count > 0)
 		{
-			result = TypeHelperShared.ToV3(data.rclash.GetCenter(LoadedProject.Instance));
+			result = data.rclash.GetCenter(LoadedProject.Instance).toUnity2();
 		}
 		else if (data?.clash?.Items?.Count > 0)
 		{
@@ -2501,7 +2501,7 @@ public static partial class MarkersHelperShared
 		var newClashItem = marker.GetNewClashItem(clashId);
 		if (newClashItem != null)
 		{
-			return TypeHelperShared.ToV3(newClashItem.GetCenter(LoadedProject.Instance));
+			return newClashItem.GetCenter(LoadedProject.Instance).toUnity2();
 		}
 		var oldClashItem = marker.GetOldClashItem(clashId);
 		if (oldClashItem != null)
@@ -2553,7 +2553,7 @@ public static partial class MarkersHelperShared
 			return null;
 		}
 
-		return contacts.Select(x => TypeHelperShared.ToV3(x)).ToList();
+		return contacts.Select(x => x.toUnity2()).ToList();
 	}
 
 	public static Vector3? RayCastColliders(vim.Marker.CameraTransform camera, List<SceneBuilder.Obj> colliders)
