@@ -185,7 +185,7 @@ public abstract class DocumentViewBase : IDocumentView
    /// </summary>
    public Vector2 Position { get; private set; }
 
-   public void SetPosition(Vector2 value, bool finalizeBoundsCheck)
+   public void SetPosition(Vector2 value, bool finalizeBoundsCheck = false)
    {
       if (ChangePosition(value, finalizeBoundsCheck))
       {
@@ -194,7 +194,7 @@ public abstract class DocumentViewBase : IDocumentView
       }
    }
 
-   public void AddDeltaPosition(Vector2 value, bool finalizeBoundsCheck)
+   public void AddDeltaPosition(Vector2 value, bool finalizeBoundsCheck = false)
    {
       SetPositionDelta(value, finalizeBoundsCheck);
    }
@@ -249,13 +249,13 @@ public abstract class DocumentViewBase : IDocumentView
       return MinZoom * GetZoomToFit(new Vector2(minViewportDimension, minViewportDimension), extents);
    }
 
-   public void SetRelativeZoomAdjustedByMargins(float value, RectOffset margins, bool finalizeBoundsCheck)
+   public void SetRelativeZoomAdjustedByMargins(float value, RectOffset margins, bool finalizeBoundsCheck = false)
    {
       var vectorInViewport = Viewport.size - new Vector2(margins.horizontal, margins.vertical);
       InnerSetRelativeZoom(value, vectorInViewport, finalizeBoundsCheck);
    }
 
-   public void SetRelativeZoom(float value, bool finalizeBoundsCheck)
+   public void SetRelativeZoom(float value, bool finalizeBoundsCheck = false)
    {
       InnerSetRelativeZoom(value, Viewport.size, finalizeBoundsCheck);
    }
@@ -300,7 +300,7 @@ public abstract class DocumentViewBase : IDocumentView
    }
 
 
-   public void ChangeZoom(float dzoom, Vector2 mouseOffsetFromUiViewportCenter, bool finalizeBoundsCheck)
+   public void ChangeZoom(float dzoom, Vector2 mouseOffsetFromUiViewportCenter, bool finalizeBoundsCheck = false)
    {
       // The factor is clamped through the absolute zoom: at zoom 60 with max 70, a factor of 2
       // becomes 70/60. The position then moves by (mouse - Position)*(1 - factor), which keeps the
@@ -368,7 +368,7 @@ public abstract class DocumentViewBase : IDocumentView
       return extents * ratio;
    }
 
-   public void Fit(Rect fitRect, bool finalizeBoundsCheck)
+   public void Fit(Rect fitRect, bool finalizeBoundsCheck = false)
    {
       var newZoom = GetZoomToFit(fitRect.size);
       // Position is measured from the centered layout, so the rect center is taken relative to the

@@ -761,7 +761,7 @@ public static partial class MarkersHelperShared
 					}
 					else
 					{
-						var result = await HelperV5.ApplyLastUsedAppearanceAsync(cancelTokenParam);
+						var result = await HelperV5.ApplyLastUsedAppearanceAsync(cancelTokenParam, false);
 						if (result != TreeModelResult.OK)
 						{
 							return HelperV5.TreeModelResult2amazonLibResult(result);
@@ -1721,7 +1721,7 @@ public static partial class MarkersHelperShared
 
 		bool CanChangeType(MarkerComponent issue)
 		{
-			return new IssueTypeAccessChecker(issue.data).HasAccess();
+			return ((IAccessChecker)new IssueTypeAccessChecker(issue.data)).HasAccess();
 		}
 
 		foreach (var issue in filteredIssues)

@@ -708,7 +708,7 @@ public class PDVFSheetView5 : MonoBehaviour, ISheetView, IBasicSheetView, IGestu
 
 			if (settings.single != null)
 			{
-				var mode = settings.single.Value == SheetCompare.ModeSettings.CompareMode.OnlyFirst
+				var mode = settings.single.Value == SheetCompare.MODE_SINGLE.FIRST_SHEET
 					? COMPARE_MODE_ONLY_FIRST
 					: COMPARE_MODE_ONLY_SECOND;
 				compareMaterial.SetInt(ModeID, mode);

@@ -50,7 +50,7 @@ static public class SheetsHelper {
 	public static Color SheetBackgroundColor = aux.TypeHelperShared.RGBAToColor(-437918209);
 
 	public static bool IsSheetEvaluatedForPreciseViewports( this SSheet ssheet ) {
-		return ssheet.cad_creator != CAD_Creator.Revit && ssheet.cad_creator != CAD_Creator.Sketchup;
+		return ssheet.cad_creator != (int)HostApp.Id.Revit && ssheet.cad_creator != (int)HostApp.Id.Sketchup;
 	}
 
 	#region spacial size and udt
@@ -344,7 +344,7 @@ static public class SheetsHelper {
 	/// Returns date in UTC format for last synced body with CDE.
 	/// </summary>
 	public static DateTime? GetLastBodySynDate_UTC( this Project.Sheet sheet ) {
-		var bodyRevs        = sheet?.Revisions( DocumentContentType.Body );
+		var bodyRevs        = sheet?.Revisions( DocumentContentType.body );
 		// Sorts the returned list in place by creation date, so FindLast picks the newest cloud
 		// body revision.
 		bodyRevs?.Sort( ( ProjectRev a, ProjectRev b ) => a.created.CompareTo( b.created ) );
@@ -845,7 +845,7 @@ static public class SheetsHelper {
 		var upVector = - plane.normal;
 
 		//Find vector parralel to the sheet across cameras left/right side. 
-		var direction = ProjectOnPlane( in plane, in cameraTransform.right ).normalized;
+		var direction = ProjectOnPlane( in plane, cameraTransform.right ).normalized;
 		
 		//Fix direction for vertical sheets - simply preventing rotation of view.
 		if( Mathf.Abs(direction.y) < 1e-06f && Mathf.Abs(upVector.y) > 0.9999f ) {
@@ -955,7 +955,7 @@ static public class SheetsHelper {
 		var boxMax = new Vector3(portUV.xMax, portUV.yMax, 0);
 
 		port = new SViewPort();
-		port.creationType = SViewPort.CreationType.UserMarker;
+		port.creationType = SViewPort.CreationType.Manual;
 		port.Id = Guid.NewGuid().ToString("N");
 
 		//Scale multiplier: when scale equals 1000, it actually means: "display real size". (1000 == 1:1)
@@ -1526,7 +1526,7 @@ static public class SheetsHelper {
 	public static bool IsExistBody(Project.Sheet sheet) {
 		// Check empty body. It can be cde link
 		var body  = sheet.Body;
-		int bodyIndex = body.GetIndexBySubtype(Project.ContentSubtype.CAD);
+		int bodyIndex = body.GetIndexBySubtype(Project.ContentSubtype.Sheet);
 
 		if(!body.IsEmpty(bodyIndex))
 			return true;
@@ -1549,7 +1549,7 @@ static public class SheetsHelper {
     }
 
     public static Project.CDELink GetCdeLink(Project.Sheet doc) {
-		return doc?.Body?.GetCDELink(Project.ContentSubtype.CAD);
+		return doc?.Body?.GetCDELink(Project.ContentSubtype.Sheet);
 	}
 
 	public static bool IsConnectedToSheet(CdeFileLink link) {
@@ -1599,12 +1599,12 @@ static public class SheetsHelper {
     public static DocumentContentSubType ContentSubType( this VectorDocumentProcessor.DocumentType docType ) {
 		switch ( docType ) {
 			case VectorDocumentProcessor.DocumentType.PDF:
-				return DocumentContentSubType.PDF;
-			case VectorDocumentProcessor.DocumentType.DWG:
-			case VectorDocumentProcessor.DocumentType.DGN:
+				return DocumentContentSubType.sheet_pdf;
+			case VectorDocumentProcessor.DocumentType.DWF:
+			case VectorDocumentProcessor.DocumentType.DWFx:
 				return DocumentContentSubType.CAD;
 			default:
-				return DocumentContentSubType.Other;
+				return DocumentContentSubType._default;
 		}
 	}
 	public static void ShowConfirmationCreateUnsyncedIssueMessageOrAct( Project.Sheet sheet, Action act ) {
@@ -1700,7 +1700,7 @@ static public class SheetsHelper {
 
 			List<Project.Sheet> sheets_with_cde_file = new List<Project.Sheet>(sheets.Count);
 			foreach (Project.Sheet sheet in sheets) {
-                if (sheet.Body.IsCDELink(Project.ContentSubtype.CAD))
+                if (sheet.Body.IsCDELink(Project.ContentSubtype.Sheet))
                     sheets_with_cde_file.Add(sheet);
 			}
 
@@ -1718,7 +1718,7 @@ static public class SheetsHelper {
 				var contents = new List<Project.IContent>(sheets_with_cde_file.Count);
 				foreach (var sheet in sheets_with_cde_file)
 					contents.Add(sheet.Body);
-				var res = await amazon.lib.RevisionControl.RequestContentAsync(ctx, pr?.CreateChild(loadProgressInv), contents, Project.ContentSubtype.CAD);
+				var res = await amazon.lib.RevisionControl.RequestContentAsync(ctx, pr?.CreateChild(loadProgressInv), contents, Project.ContentSubtype.Sheet);
 				if(!res.IsOk) {
 					task_res.resInfo = res;
 					return task_res;
@@ -1741,7 +1741,7 @@ static public class SheetsHelper {
 				}
 
 				var content = sheet.Body;
-				ralveto.Project.CDELink cde_link = content.GetCDELink(Project.ContentSubtype.CAD);
+				ralveto.Project.CDELink cde_link = content.GetCDELink(Project.ContentSubtype.Sheet);
 				Project cache_project = content.project;
 				// A parent project, when given, overrides the content's own project as the source
 				// of the cache path.
@@ -1792,7 +1792,7 @@ static public class SheetsHelper {
 				// Same retry protocol as the preview. Here Stop clears the error so the sheet
 				// counts as done, while Fail keeps the error and ends the task below.
 				while (true) {
-					resInfo = sheet.UpdateRegular(preview_path, content_filename, metaPath, sheet.BodyType,
+					resInfo = sheet.UpdateRegular(preview_path, content_filename, metaPath, (DocumentContentSubType)sheet.BodyType,
 						sheet.PageNumber, sheet.Rotation, sheet.sheet, sheet.sheet != null ? sheet.sheet.GetRevision() : string.Empty, false, false);
 
 					if (resInfo.IsOk)

@@ -157,7 +157,7 @@ namespace documents
             // applied view is cleared, even though the camera and cut were applied.
             if (resInfo.IsOk && applyViewParams.applyVisualOperations)
             {
-                var homeAppearanceRes = await HelperV5.ApplyHomeAppearanceAsync(ctx.CancellationToken);
+                var homeAppearanceRes = await HelperV5.ApplyHomeAppearanceAsync(ctx.CancellationToken, false);
                 resInfo = new ResultInfo(HelperV5.TreeModelResult2amazonLibResult(homeAppearanceRes));
 
                 if (!resInfo.IsOk)
@@ -513,7 +513,7 @@ namespace documents
                 return null;
             }
 
-            if (item.SubType != Folder.SubTypeEnum.Viewpoint)
+            if (item.SubType != Folder.SubTypeEnum.View)
             {
                 return null;
             }
@@ -567,7 +567,7 @@ namespace documents
             {
                 return false;
             }
-            if (item.SubType != Folder.SubTypeEnum.Viewpoint)
+            if (item.SubType != Folder.SubTypeEnum.View)
             {
                 return false;
             }
@@ -603,7 +603,7 @@ namespace documents
             {
                 return null;
             }
-            if (item.SubType != Folder.SubTypeEnum.Viewpoint)
+            if (item.SubType != Folder.SubTypeEnum.View)
             {
                 return null;
             }
@@ -1004,12 +1004,12 @@ namespace documents
                 {
                     var ops = SceneBuilder.Instance.TreeModel.GetVisualOperations();
                     //filtr
-                    ops = SceneBuilder.Instance.TreeModel.RemoveIgnoredVisualOperations(ops); // hack: при выгрузке несохраненного 3д вида возникает рассинхронизация стэка применения визуальных операций с исходными данными.
+                    ops = SceneBuilder.Instance.TreeModel.RemoveIgnoredVisualOperations(ops, false); // hack: при выгрузке несохраненного 3д вида возникает рассинхронизация стэка применения визуальных операций с исходными данными.
 
                     // Если last был SceneReset, то его не бросаем, так как он имеет собственную семантику сохранения, которую здесь переносить нельзя, ибо Owner:(FireApplyDefaultAppearance или SetVisualOperations)
                     for (int n = ops.Count - 1; n >= 0; --n)
                     {
-                        if (ops[n].Op == VisualOperation.OpKind.SceneReset)
+                        if (ops[n].Op == SceneBuilder.VisualOperationEnum.VisualReset)
                         {
                             ops.RemoveAt(n);
                             break;
@@ -1187,7 +1187,7 @@ namespace documents
                     return result;
                 }
                 node.RawData5 = data.viewSViewPoint5;
-                Debug.LogFormat("data of '{0}' was updated, {1}", node.Id, data.viewSViewPoint5.ToString2());
+                Debug.LogFormat("data of '{0}' was updated, {1}", node.Id, data.viewSViewPoint5);
                 return result.IsOk ? ResultInfo.Ok : result;
             }
             catch (Exception e)
@@ -1604,7 +1604,7 @@ namespace documents
                     cad_id = data.cad_id,
                     instance_cad_part_id = data.instance_cad_part_id,
                 };
-                if (SceneBuilder.Instance.project.bind3D.Find(persistentId, out SSceneSourceEntityID sceneEntityID))
+                if (SceneBuilder.Instance.project.bind3D.Find(persistentId, out ralveto.Project.Props5.EntityID sceneEntityID))
                 {
                     if (SceneBuilder.Instance.TreeModel.GetInstanceCadPartTransform(sceneEntityID, out Transform_d realToAbsoluteInstanceTrans))
                     {
@@ -1781,8 +1781,7 @@ namespace documents
                      -attanchedOffsets[nos[3]],
                      -attanchedNormals[nos[4]],
                      -attanchedOffsets[nos[4]],
-                     -attanchedOffsets[nos[5]],
-                     isLocalSpace: false);
+                     -attanchedOffsets[nos[5]]);
                 }
                 else
                 {
@@ -1932,7 +1931,7 @@ namespace documents
 
             // The folder is created in the project before its node, so the fake node always has a
             // document behind it.
-            var folder = project.AddFolder(fullPath, Folder.SubTypeEnum.Viewpoint);
+            var folder = project.AddFolder(fullPath, Folder.SubTypeEnum.View);
 
             return Build(DocumentNodeTypeEnum.FakeCatalog, folder) as FakeCatalogNode;
         }
