@@ -742,7 +742,7 @@ public partial class GUIMarkersList6 : MonoBehaviour, input2.IToggleConsumer
 			{
 				IssueChange c = changes.Find(ch => ch.issue.data.GUID == guid);
 				
-				if (c != null && (c.fields & Marker.DataField.CreatedBecauseOfClash) != 0)
+				if (c != null && (c.fields & Marker.Field.RClash) != 0)
 				{
 					SelectMarkerInternal(selectedIssueElem, isClashGroupMode, selectedClashId,
 						forceRefreshClashList: true, markersListChanged: needsToUpdateElementsOrder);
@@ -1253,6 +1253,32 @@ public partial class GUIMarkersList6 : MonoBehaviour, input2.IToggleConsumer
 		ClearSelectedMarker();
 	}
 
+	/// <summary>
+	/// A row for the issue, its clicks wired to the list: area clicks select or open it, the
+	/// selected-items button opens its clash group or selected names, its checkbox toggles it in a
+	/// checkbox mode.
+	/// </summary>
+	private MarkerElement6 CreateMarker(MarkerComponent m)
+	{
+		var markerElem = new MarkerElement6(m, markerElementPrefab);
+		markerElem.onAreaClicked += OnMarkerAreaClicked;
+		markerElem.onAreaDoubleClicked += HandleonAreaDoubleClicked;
+		markerElem.onAreaSelectShiftClicked += HandleAreaSelectShiftClicked;
+		markerElem.OnSelectedItemClicked += () => PresenterSelectedItemClickHandler(markerElem);
+		markerElem.OnHeightChanged += viewBuilder.SetDirty;
+		markerElem.OnCheckboxClicked += () =>
+		{
+			markerElem.ToggleSelect(currentMode, !markerElem.isSelected);
+			lastMarkerToggled = markerElem;
+			RefreshIssuesCountTextAndMainCheckboxState();
+			if (IsInMultiSelectMode())
+			{
+				OnMultiSelectedMarkersChanged?.Invoke();
+			}
+		};
+		return markerElem;
+	}
+
 	public void AddNewMarkers(List<MarkerComponent> markerComps)
 	{
 		foreach (MarkerComponent m in markerComps)
@@ -1487,7 +1513,7 @@ public partial class GUIMarkersList6 : MonoBehaviour, input2.IToggleConsumer
 				lastScrollposWhenOpenClashGroup = 0f;
 			}
 			viewBuilder.FocusOnElem(selectedIssueElem,
-				npFocusTimeSec: needSmoothFocus ? 0.2f : 0f, doNotSwitchScrollToInstant: false, smoothlyScrollFocus: selectedIssueByArrow);
+				needSmoothFocus ? 0.2f : 0f);
 			// The arrow flag is one-shot: HandleArrow sets it just before MarkerClicked, and it
 			// must be cleared here so the next mouse selection focuses normally.
 			selectedIssueByArrow = false;
@@ -1650,7 +1676,7 @@ public partial class GUIMarkersList6 : MonoBehaviour, input2.IToggleConsumer
 		{
 			if (!m.isFiltered && m.canSelect)
 			{
-				m.ToggleSelect(currentMode, newState: newCheckboxState);
+				m.ToggleSelect(currentMode, newCheckboxState);
 			}
 		}
 

@@ -622,7 +622,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
 
     // Pins are rebuilt with the current mode's pin mode before SetMode runs, so they may show the
     // previous mode's pin layout until the mode handler refreshes them.
-    View.issuePins.Refresh(SheetDocument, reloadSheet, isCompareIssuePinsMode: false, currentMode.IssuesShieldsMode.Value);
+    View.issuePins.Refresh(SheetDocument, reloadSheet, false, currentMode.IssuesShieldsMode.Value);
     if (sheetChanged)
     {
       // Keeps the global compare state when switching sheets; ApplyCompareSettings at the end of
@@ -662,7 +662,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
 
         RefreshHistoryBackForwardButtons();
 
-        var handler = new loader.SheetSuccessHandler(focusCommand, () =>
+        loader.ISheetSuccessHandler handler = new loader.SheetSuccessHandler(focusCommand, () =>
         {
           // Margins are read lazily through the mode as it is when the load completes, not as it
           // is now.
@@ -767,7 +767,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
 
     var page = SheetsHelper.GetPage(sheetRevision.evvirelRevSheet.nn);
     var data = new SheetLoadInPresenterData2(presenter as IVectorLoader, UseMulipagedViewer,
-      page, tryLoadFirstPage: false, halftone2dMode: false, tryLoadSecondPage: true,
+      page, tryLoadFirstPage: false, tryUseLoadedFilePath: false, tryLoadCdeVersionLabelOnFileLoad: true,
       successHandler, viewType, markupsFilterMode, halftone);
 
     var viewportRect = shared.vectorDocumentViewportUiSizeProp.Value;
@@ -780,7 +780,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
     {
       data.presenter.Load(new loader.SheetLoadInputG<ralveto.Project.Sheet>(sheetRevision.evvirelRevSheet.nn,
           data.useMulipagedViewer, data.page, data.tryLoadFirstPage, data.handler, viewType,
-          data.markupsFilterMode, data.halftoneOn),
+          data.pyre2dMode, data.isHalftone),
           viewportRect);
     }
   }
@@ -1470,7 +1470,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
         CreateNewIssue(externalCadData: externalCadData);
       });
     };
-    var openData = new SheetOpenData(sheetUUID)
+    var openData = new SheetOpenData(sheetUUID, SheetOpenData.Mode.ISSUE_TRACKER)
     {
       whenSheetLoadedArg = whenSheetLoaded,
       focusCommand = AnySheetPresenter.FocusCommand.Fit()
@@ -1492,7 +1492,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
         var port = sheet?.sheet?.GetViewPort(portId);
         if (port != null)
         {
-          var portRect = sheet.sheet.GetPortRectUV(port);
+          var portRect = SheetsHelper.GetPortRectUV(sheet.sheet, port);
           // Zoom is the port height divided by the view scale; for example, height 0.4 and scale 2
           // give a 0.2 by 0.2 rect placed at the marker's relative spot in the port.
           var zoom = portRect.height / viewScale;
@@ -1535,7 +1535,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
       var issueCreateData = new Markers2.IssueCreateData
       {
         templateDataNN = issueData,
-        issueScreenshot = new SnapshotAndPreview(returnData.screenShotTexture, refPreviewOwnership: true),
+        issueScreenshot = new SnapshotAndPreview(returnData.screenShotTexture, true),
         applyIssueView = false,
         issuePos = issuePos3D,
         externalCadData = externalCadData,
@@ -1669,7 +1669,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
             var texture2D = texture as Texture2D;
             if (texture2D != null)
             {
-              var bgType = backgroundType.ConvertToSnapshotBackgroundType();
+              var bgType = MarkersHelperShared.ConvertToSnapshotBackgroundType(backgroundType);
               var info = new TextureInfo(new CacheTexture(texture2D), bgType);
 
               OpenEditGui(info, backgroundName);
@@ -1677,11 +1677,11 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
           };
 
           aux.ProjectHelperShared.RequestToDownloadImage(
-            path, saveInTempFolder: false, FilterMode.Point, onTextureDownloaded);
+            path, false, FilterMode.Point, onTextureDownloaded);
         }
       });
 
-      MarkersHelperShared.RequestSnapshot(issue, lastSelectedComment, createNew: false, callback);
+      MarkersHelperShared.RequestSnapshot(issue, lastSelectedComment, false, callback);
     }
     else
     {
@@ -2000,7 +2000,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
   {
     if (IsVisible && SheetDocument != null)
     {
-      if (changes.Exists(change => (change.fields & IssueChange.Fields.ShouldShowPin) != 0))
+      if (changes.Exists(IssueChange.IsMarkupsChanged))
         RefreshToggleIssuesButton(SheetDocument);
       View.issuePins.HandleMarkersChanged(changes, allIssuesPositionChanged);
 
@@ -2243,7 +2243,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
     CurrentSheetGlobalContext.Instance.HandleSheetCompareStarted(sheetRevisionToCompare, viewProps);
 
     // When realignment is forced, align mode is entered only after the compare sheet has loaded.
-    var handler = new loader.SheetSuccessHandler(null, null);
+    loader.ISheetSuccessHandler handler = new loader.SheetSuccessHandler(null, null);
     if (forceReAlign)
       handler.AddSuccessHandler((_) =>
       {
@@ -2436,7 +2436,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
         {
           hasCompareData = true;
           var viewerMode = MarkersHelperShared.ConvertCompareDataVimToViewer(vimCompareData.Mode, vimCompareData.modeParam1);
-          Compare(sheetRev, new SheetCompare.Settings(viewerMode, vimCompareData.offset.ToV2()), forceReAlign);
+          Compare(sheetRev, new SheetCompare.Settings(viewerMode, TypeHelperShared.ToV2(vimCompareData.offset)), forceReAlign);
         }
       }
       if (!hasCompareData)

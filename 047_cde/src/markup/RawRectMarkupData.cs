@@ -52,8 +52,8 @@ namespace markup
             // object makes the new shape take its text style and margins.
             return new RectMarkupData(
                 type, 
-                vimRect.center.ToV2(), 
-                vimRect.size.ToV2(), 
+                TypeHelperShared.ToV2(vimRect.center), 
+                TypeHelperShared.ToV2(vimRect.size), 
                 vimRect.rotation, 
                 0f, 
                 this);
