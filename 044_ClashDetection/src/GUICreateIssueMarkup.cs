@@ -339,10 +339,10 @@ public class GUICreateIssueMarkup : MonoBehaviour,
         StampBubbleData? data = null;
         // Bubble data is built only for a 3D stamp marker. Otherwise null is passed, including for
         // a null wrapper.
-        if (marker is not null && IsStamp3D(marker)) {
+        if (marker is not null && marker.IsStamp3D()) {
             data = new StampBubbleData {
-                ABR = GetABR(marker),
-                color = GetStampColor(marker)
+                ABR = marker.GetABR(),
+                color = marker.GetStampColor()
             };
         }
 
@@ -519,11 +519,11 @@ public class GUICreateIssueMarkup : MonoBehaviour,
                 var tmp = new List<markup.create.MarkupsHistory.IHistoryElem>();
 
                 if (deletedSheetMarkupsHistoryElem != null) {
-                    tmp.AddRange(deletedSheetMarkupsHistoryElem.Convert<markup.create.MarkupsHistory.MarkupDeleted, markup.create.MarkupsHistory.IHistoryElem>());
+                    tmp.AddRange(ListUtil.Convert<markup.create.MarkupsHistory.MarkupDeleted, markup.create.MarkupsHistory.IHistoryElem>(deletedSheetMarkupsHistoryElem));
                 }
 
                 if (deletedImageMarkupsHistoryElem != null) {
-                    tmp.AddRange(deletedImageMarkupsHistoryElem.Convert<markup.create.MarkupsHistory.MarkupDeleted, markup.create.MarkupsHistory.IHistoryElem>());
+                    tmp.AddRange(ListUtil.Convert<markup.create.MarkupsHistory.MarkupDeleted, markup.create.MarkupsHistory.IHistoryElem>(deletedImageMarkupsHistoryElem));
                 }
 
                 if (textureHistoryElem != null) {
@@ -543,7 +543,7 @@ public class GUICreateIssueMarkup : MonoBehaviour,
                 var tmp = new List<markup.create.MarkupsHistory.IHistoryElem>();
 
                 if (deletedSheetMarkupsHistoryElem != null) {
-                    tmp.AddRange(deletedSheetMarkupsHistoryElem.Convert<markup.create.MarkupsHistory.MarkupDeleted, markup.create.MarkupsHistory.IHistoryElem>());
+                    tmp.AddRange(ListUtil.Convert<markup.create.MarkupsHistory.MarkupDeleted, markup.create.MarkupsHistory.IHistoryElem>(deletedSheetMarkupsHistoryElem));
                 }
 
                 // Each deleted image markup gets a matching "created" entry, in reverse order, so
@@ -560,7 +560,7 @@ public class GUICreateIssueMarkup : MonoBehaviour,
                     // Order inside the step is sheet deletions, image deletions, texture change,
                     // position change, then re-creation. Undo reverses this, so the texture is
                     // restored before the old markups are deleted again.
-                    tmp.AddRange(deletedImageMarkupsHistoryElem.Convert<markup.create.MarkupsHistory.MarkupDeleted, markup.create.MarkupsHistory.IHistoryElem>());
+                    tmp.AddRange(ListUtil.Convert<markup.create.MarkupsHistory.MarkupDeleted, markup.create.MarkupsHistory.IHistoryElem>(deletedImageMarkupsHistoryElem));
                 }
 
                 if (textureHistoryElem != null) {
@@ -572,7 +572,7 @@ public class GUICreateIssueMarkup : MonoBehaviour,
                 }
 
                 if (createdOldImageMarkupsHistoryElem != null) {
-                    tmp.AddRange(createdOldImageMarkupsHistoryElem.Convert<markup.create.MarkupsHistory.MarkupCreated, markup.create.MarkupsHistory.IHistoryElem>());
+                    tmp.AddRange(ListUtil.Convert<markup.create.MarkupsHistory.MarkupCreated, markup.create.MarkupsHistory.IHistoryElem>(createdOldImageMarkupsHistoryElem));
                 }
 
                 if (tmp.Any()) {
@@ -589,7 +589,7 @@ public class GUICreateIssueMarkup : MonoBehaviour,
                 // brings them back on the new image without reverting the texture.
                 List<markup.create.MarkupsHistory.IHistoryElem> tmpForSetTexture = new List<markup.create.MarkupsHistory.IHistoryElem>();
                 if (deletedImageMarkupsHistoryElem != null) {
-                    tmpForSetTexture.AddRange(deletedImageMarkupsHistoryElem.Convert<markup.create.MarkupsHistory.MarkupDeleted, markup.create.MarkupsHistory.IHistoryElem>());
+                    tmpForSetTexture.AddRange(ListUtil.Convert<markup.create.MarkupsHistory.MarkupDeleted, markup.create.MarkupsHistory.IHistoryElem>(deletedImageMarkupsHistoryElem));
                 }
 
                 if (tmpForSetTexture.Any()) {

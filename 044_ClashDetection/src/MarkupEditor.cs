@@ -396,7 +396,7 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler2, markup.cre
             context.Refresh3DBubble_ForEditMode(openData.issueWrapper);
         }
         else {
-            context.Refresh3DBubble();
+            context.Refresh3DBubble(null);
         }
         context.SetTemplate(null);
 
@@ -409,7 +409,7 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler2, markup.cre
         // data stays null when there is no issue wrapper. The BCF check below then reads as false.
         vim.Marker data = openData.issueWrapper?.GetData();
         if (openData.issueWrapper != null) {
-            Vector3? issue3dPos = data.TryGetIssue3dPos();
+            Vector3? issue3dPos = MarkersHelperShared.TryGetIssue3dPos(data);
             if (issue3dPos.HasValue) {
                 pos3DStart = new DataWithChange<Vector3> {
                     changed = false,
@@ -1210,9 +1210,9 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler2, markup.cre
 
         context.history.Clear();
 
-        vim.Marker.CustomType customType;
+        vim.Marker.CustomType? customType;
         if (stampData != null && CustomStatusHelper.TryGetCustomTypeFromStamp(stampData.TryGetStamp(), out customType)) {
-            selectedCustomType.Value = customType;
+            selectedCustomType.Value = customType.Value;
         }
     }
 
@@ -1641,14 +1641,14 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler2, markup.cre
         return MarkupEditorHelperShared.CheckHasChangesStartegy(
                         screenshotChanged,
                         context.currentLayer != null,
-                        hasChangesToScreenshot: () => {
+                        checkForDifferentTextures: () => {
                             if (context.imageLayer == null || openData == null || openData.texture == null) return false;
                             // comparing a captured screenshot ref against original one is easier
                             var data = openData.texture.Value;
                             UnityEngine.Texture2D screenshot = data.texture;
                             return context.imageLayer.textureInfo.texture != screenshot;
                         },
-                        hasCropedArea: () => {
+                        isCropped: () => {
                             return context.currentLayer.markups.GetCropArea() != null;
                         },
                         hasMarkups: () => {
@@ -1760,7 +1760,7 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler2, markup.cre
 
     private void HandleAttachClick() {
         if (AttachInteractableFlags.Value) {
-            AttachPictureWindow.Instance.BeginInvoke(AddAttachment);
+            AttachPictureWindow.Instance.BeginInvoke(AddAttachment, AttachPictureWindow.FilterMode.PICTURE);
         }
     }
 
@@ -1773,7 +1773,7 @@ public class MarkupEditor : ISheetPositionReciever, IGestureHandler2, markup.cre
             if (result && !string.IsNullOrEmpty(path)) {
                 Statistics.AddStat(StatActionType.Markup_Image_Attach, context.GetMarkupModeStatisticsData());
 
-                Texture2D screenshot = TextureOperations.LoadTexture(path);
+                Texture2D screenshot = TextureOperations.LoadTexture(path, true);
                 if (screenshot.height == 0 || screenshot.width == 0) {
                     TextureHelper.DestroyTexture(screenshot);
                 } else {

@@ -82,7 +82,7 @@ public static class MetatagIssues
                             true,
                             result.prop);
 
-                    vim.Marker.api.Change(markerData, vim.SMarkerOperation.Src.Command, false, false);
+                    vim.Marker.api.Change(markerData, vim.SMarkerOperation.Src.Regular, false, false);
                 }
 
             }

@@ -460,8 +460,8 @@ public static class DiffCommentExtension
 
     static string VisibilityToString(vim.Marker.VisibilityEnum visibility)
     {
-        // Every value other than Public reads as private.
-        return visibility != vim.Marker.VisibilityEnum.Public
+        // Every value other than All reads as private.
+        return visibility != vim.Marker.VisibilityEnum.All
             ? aux.UserText.Private
             : aux.UserText.Public;
     }

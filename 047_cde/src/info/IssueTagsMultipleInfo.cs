@@ -111,7 +111,7 @@ namespace info
         {
             // New tags are created in the project before the issue references them.
             Singleton<Markers2>.Instance.CreateTagsInProjectIfAnyNew(addedValues);
-            issue.data.ChangeTags(addedValues, removedValues, applyImmediately);        
+            MarkersHelperShared.ChangeTags(issue.data, addedValues, removedValues, applyImmediately);        
         }
 
         protected override InfoFieldsApplyOrder GetApplyOrder()

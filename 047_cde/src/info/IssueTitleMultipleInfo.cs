@@ -87,7 +87,7 @@ namespace info
 
         protected override void InnerApply(MarkerComponent issue)
         {
-	        issue.data.ChangeTitle(changedValue, applyImmediately);
+	        MarkersHelperShared.ChangeTitle(issue.data, changedValue, applyImmediately);
         }
 
         #endregion

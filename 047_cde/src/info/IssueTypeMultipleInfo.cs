@@ -147,12 +147,12 @@ namespace info
                     // A stored null status falls back to a plain type change.
                     if (newCustomStatus != null)
                     {
-                        issue.data.ChangeTypeAndStatus(changedValue, newCustomStatus, applyImmediately);
+                        MarkersHelperShared.ChangeTypeAndStatus(issue.data, changedValue, newCustomStatus, applyImmediately);
                         return;
                     }
                 }
 
-                issue.data.ChangeType(changedValue, applyImmediately);
+                MarkersHelperShared.ChangeType(issue.data, changedValue, applyImmediately);
             }
         }
 

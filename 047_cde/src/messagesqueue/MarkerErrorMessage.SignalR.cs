@@ -39,22 +39,22 @@ namespace messagesqueue
             string labelText;
             switch (op.code)
             {
-                case SMarkerOperation.Code.create_marker:
+                case SMarkerOperation.Code.Add:
                     {
                         labelText = GetFailOnIssueCreationText(op);
                         break;
                     }
-                case SMarkerOperation.Code.save_changes:
+                case SMarkerOperation.Code.Change:
                     {
                         labelText = GetFailedChangesString(op);
                         break;
                     }
-                case SMarkerOperation.Code.add_comments:
+                case SMarkerOperation.Code.AddComments:
                     {
                         labelText = GetFailedCommentString(op);
                         break;
                     }
-                case SMarkerOperation.Code.remove_marker:
+                case SMarkerOperation.Code.Delete:
                     {
                         labelText = GetFailedDeleteString(op);
                         break;

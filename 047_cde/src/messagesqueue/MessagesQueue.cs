@@ -224,7 +224,7 @@ namespace messagesqueue
         {
             var operation = rawData.operation;
 
-            if (operation == null || operation.code != SMarkerOperation.Code.CHANGE || operation.in_marker == null)
+            if (operation == null || operation.code != SMarkerOperation.Code.Change || operation.in_marker == null)
                 return false;
 
             // The operation counts as Procore only when bit 26 of the uploaded-field mask is set;

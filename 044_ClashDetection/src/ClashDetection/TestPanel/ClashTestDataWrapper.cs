@@ -787,8 +787,8 @@ namespace ClashDetection.TestPanel
                     }
                 }
             }
-            // With no automation, or a simple one without a priority, the field holds NoPriority.
-            return new MultipleValuesField<Marker.PriorityEnum>(Marker.PriorityEnum.NoPriority);
+            // With no automation, or a simple one without a priority, the field holds None.
+            return new MultipleValuesField<Marker.PriorityEnum>(Marker.PriorityEnum.None);
         }
 
         /// <summary>

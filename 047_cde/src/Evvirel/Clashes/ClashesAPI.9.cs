@@ -261,9 +261,9 @@ namespace Evvirel.Clashes
 
 					if (getParams3dResult.markupsComment != null)
 						Marker.api.Add(marker, getParams3dResult.markupsComment,
-							SMarkerOperation.Src.internal_automation);
+							SMarkerOperation.Src.ClashImport);
 					else
-						Marker.api.Add(marker, SMarkerOperation.Src.internal_automation);
+						Marker.api.Add(marker, SMarkerOperation.Src.ClashImport);
 
 					// Schedule with newly assigned GUID.
 					Singleton<Markers2>.Instance.CreateInnerIssue(marker, /* blocking */ true);

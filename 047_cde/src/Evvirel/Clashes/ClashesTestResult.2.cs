@@ -433,13 +433,13 @@ namespace Evvirel.Clashes
                             {
                                 // Snapshot
                                 await AsyncUtil.SynchronizationContextUI;
-                                vim.Marker.api.ChangeSnapshot(issue, p3d.snapshot.Data_original, p3d.snapshot.Data_small, p3d.snapshot.sub_markups_type, SMarkerOperation.Src.RClash);
+                                vim.Marker.api.ChangeSnapshot(issue, p3d.snapshot.Data_original, p3d.snapshot.Data_small, p3d.snapshot.sub_markups_type, SMarkerOperation.Src.RClashImport);
                             
                                 p3d.markupsComment.sub_markups = issue.snapshot.Filename;
                                 p3d.markupsComment.SetIsRClashSync();
                                 var list = new List<vim.Marker.Comment> { p3d.markupsComment };
                                 vim.Marker.api.UpdateCreatedTime(list);
-                                vim.Marker.api.AddComments(issue, list, operationSource: SMarkerOperation.Src.RClash);
+                                vim.Marker.api.AddComments(issue, list, SMarkerOperation.Src.RClashImport);
                                 // Adding the snapshot and comment is treated as a change already
                                 // saved, so no separate Change call follows. This also cancels any
                                 // needChange set earlier in the method.
@@ -451,7 +451,7 @@ namespace Evvirel.Clashes
                     if (needChange)
                     {
                         await AsyncUtil.SynchronizationContextUI;
-                        vim.Marker.api.Change(issue, SMarkerOperation.Src.RClash);
+                        vim.Marker.api.Change(issue, SMarkerOperation.Src.RClashImport);
                     }
 
                     return action == IssueActionEnum.Remove;

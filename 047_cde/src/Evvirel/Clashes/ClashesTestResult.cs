@@ -769,7 +769,7 @@ namespace Evvirel.Clashes
                 }
 
                 m.CustomStatusExtend = new Marker.CustomStatusExt(specialStatus1Id, true);
-                Marker.api.Change(m, SMarkerOperation.Src.ClashClosing, false, true);
+                Marker.api.Change(m, SMarkerOperation.Src.RClashImport, false, true);
 
                 changed = true;
                 progress.stats.closedIssuesCount++;
