@@ -464,7 +464,7 @@ public class SheetIssueTrackerMode : SheetModeBase, ITHandler
             }
             else if (mode == eToggleIssueMode.INFO) // click on info while on info
             {
-                MarkersHelper.OpenMarkerSheet(marker, markersList.selectedClashId);
+                MarkersHelper.OpenMarkerSheet(marker, markersList.selectedClashId, true);
                 tryOpenIssueOnSheet = true;
             }
         }

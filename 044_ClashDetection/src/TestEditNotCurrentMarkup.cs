@@ -26,7 +26,7 @@ public class TestEditNotCurrentMarkup : TestBase
 
 	protected override IEnumerator InnerRun()
 	{
-		yield return OpenSheetWithTimer(sheetUUID, null, Vector2.zero);
+		yield return OpenSheetWithTimer(sheetUUID, null, Vector2.zero, SheetOpenData.Mode.ISSUE_TRACKER);
 		yield return ShowAllIssuessAndWaitToApply();
 
 		// 2D filter mode is set before markups are read, so the sheet is expected to hold only

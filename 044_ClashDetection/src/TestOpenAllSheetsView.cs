@@ -22,7 +22,7 @@ public class TestOpenAllSheetsView : TestBase
 			    foreach (var sheet in sheets)
 			    {
 				    var sheetOpened = false;
-				    Debug.Log("open sheet " + sheet.GetFullName());
+				    Debug.Log("open sheet " + ralveto.DocumentExtensions.GetFullName(sheet));
 				    var so = new SheetOpenData(sheet.UUID) {
 					    forceReload = true,
 					    whenSheetLoadedArg = () => { sheetOpened = true; }
@@ -45,12 +45,12 @@ public class TestOpenAllSheetsView : TestBase
 				    if (!sheetOpened)
 				    {
 					    brokenSheets.Add(sheet);
-					    Debug.LogError("sheet load failed: " + sheet.GetFullName());
+					    Debug.LogError("sheet load failed: " + ralveto.DocumentExtensions.GetFullName(sheet));
 					    yield return null;
 				    }
 				    else
 				    {
-					    Debug.Log("sheet opened" + sheet.GetFullName());
+					    Debug.Log("sheet opened" + ralveto.DocumentExtensions.GetFullName(sheet));
 					    yield return null;
 				    }
 			    }

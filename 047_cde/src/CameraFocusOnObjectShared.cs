@@ -249,7 +249,7 @@ public static class CameraFocusOnObjectShared
     {
         // The visual operations are only applied when the isolate entry was added; otherwise
         // nothing is sent and OK is returned.
-        if (MarkersHelperShared.TryAddIsolateSelectionInTransparency(vops))
+        if (MarkersHelperShared.TryAddIsolateSelectionInTransparency(vops, true))
         {
             var res = await HelperV5.SetVisualOperationsAsync(true, token, vops, true);
             return (true, res);

@@ -62,7 +62,7 @@ public class MarkupsOnSheetViewLogic
                 // An empty input leaves the bounds at +inf/-inf with negative size, so this check
                 // skips focusing; a single point of zero size is also skipped.
                 if (bounds.size.x > 0 || bounds.size.y > 0)
-                    currentSheetView.FocusOnRect(bounds);
+                    currentSheetView.FocusOnRect(bounds, 0.9f);
             }
 
             Rect documentRect = currentSheetView.GetDocumentRect();

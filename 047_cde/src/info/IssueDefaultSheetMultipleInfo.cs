@@ -95,7 +95,7 @@ namespace info
                 {
                     // The first issue seeds the candidate set and each later issue narrows it to
                     // the sheets they share; for example {A,B,C} then {B,C,D} leaves {B,C}.
-                    List<IssueSheetCache.Sheet> possibleSheets = Markers2.Instance.GetPossibleIssueSheets(issue);
+                    List<IssueSheetCache.Sheet> possibleSheets = Markers2.Instance.GetPossibleIssueSheets(issue, null);
                     if (firstMarker)
                     {
                         firstMarker = false;

@@ -73,7 +73,7 @@ namespace info
 		{
 			using (SheetsHelper.GetSheetsPooled(out var sheets))
 			{
-				var listOfPossibleSheets = Singleton<Markers2>.Instance.GetPossibleIssueSheets(issue);
+				var listOfPossibleSheets = Singleton<Markers2>.Instance.GetPossibleIssueSheets(issue, null);
 				IssueInfoData.DefaultSheetEdit.SheetWrapper WrapSheet(Sheet item)
 				{
 					foreach (var possibleSheet in listOfPossibleSheets)

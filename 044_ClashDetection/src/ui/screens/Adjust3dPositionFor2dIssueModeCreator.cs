@@ -159,7 +159,7 @@ namespace ui.screens
                     }
                     //otherwise, open the 2d issue tracker
                     else {
-                        MarkersHelper.OpenIssue(issueComponent);
+                        MarkersHelper.OpenIssue(issueComponent, null);
                     }
                     
                     //restore the selected toggle

@@ -121,7 +121,7 @@ namespace ui.screens
                 }
                 else
                 {
-                    var openData = new OpenData(OpenData.Mode.Edit, returnData =>
+                    var openData = new OpenData(OpenData.Mode.eEDIT, returnData =>
                         {
                             // The marker's markup is written back before OnDone so listeners see
                             // the updated issue.

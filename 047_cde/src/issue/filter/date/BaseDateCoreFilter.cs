@@ -11,7 +11,7 @@ namespace issue.filter.date
     /// <summary>
     /// Holds at most one date rule, stored as a single JSON string in the rule ids.
     /// </summary>
-    public abstract class BaseDateCoreFilter : IRuleBasedCoreFilter, IDateFilterDataAccessor
+    public abstract class BaseDateCoreFilter : IRuleBasedCoreFilter, IDateFilterDataAccessor, IDateFilterDataProvider
     {
         public IDateFilterRule SelectedRule { get; private set; }
 

@@ -117,7 +117,7 @@ namespace issue.filter.sheet
 
         public void SetFilterByCurrentSheet()
         {
-            ToggleItemState(CURRENT_SHEET_ID, true, true);
+            ToggleItemState(CURRENT_SHEET_ID, true, true, IssueFilterMode.OR);
         }
 
         public override bool MatchFilter(vim.Marker data)
