@@ -347,7 +347,7 @@ namespace documents.v2
             popupsContainer.Register(view.OperationResultsPopup, view.OperationResultsPopup.VisibleProp, () => view.OperationResultsPopup.Close());
             // The detach popup may not exist yet. It is registered whenever it becomes available.
             // It has no owner object, so the key passed is null.
-            DetachSheetsFromDocsPopup.GetOrWait(detachPopup =>
+            Singleton<DetachSheetsFromDocsPopup>.GetOrWait(detachPopup =>
             {
                 popupsContainer.Register(null, detachPopup.VisibilityProp, () => detachPopup.CloseWithCancel());
             });
@@ -394,7 +394,7 @@ namespace documents.v2
 
             // The comparer starts with no conditions. The stored sorting rules are applied later,
             // in ResortDocuments, when a project loads.
-            hierarchyController = new HierarchyController(new Gallery2DCustomSorting(null), view.NodeViewPrefab);
+            hierarchyController = new HierarchyController(new global::Gallery2DCustomSorting(null), view.NodeViewPrefab);
             hierarchyController.OnHierarchyChanged += HierarchyChangedHandler;
             hierarchyController.OnOpenContextMenuRequested += OpenRightClickContextMenu;
             hierarchyController.OnFolderClicked += tablePresenter.NodeClickedHandler;
@@ -705,7 +705,7 @@ namespace documents.v2
             needEnableMultipleOverlays.Value = false;
             // Disposing the registration on exit stops a late cancel from calling SetResult on an
             // already completed source.
-            await using var tokenRegistration = cancellationToken.Register(SetFailCustomClickHandlerTask);
+            using var tokenRegistration = cancellationToken.Register(SetFailCustomClickHandlerTask);
             var result = await customClickHandlerTask.Task;
             customClickHandlerTask = null;
             needEnableMultipleOverlays.Value = true;
@@ -1595,7 +1595,7 @@ namespace documents.v2
             OpenSheetIn3DStrategy.LoadSceneIfNotLoaderAndOpenSheetIn3D(
                 node.Sheet,
                 viewPort,
-                context: this,
+                coroutineHolder: this,
                 SheetStatistics.SectionCutOverSheetStatisticEvent.Source.FromGallery
             );
         }
@@ -1818,7 +1818,7 @@ namespace documents.v2
         private void ResortDocuments()
         {
             var conditions = GetSortingConditionsFromVim();
-            hierarchyController.SetNodeComparer(new Gallery2DCustomSorting(conditions));
+            hierarchyController.SetNodeComparer(new global::Gallery2DCustomSorting(conditions));
         }
 
         private List<Gallery2DSortingCondition> GetSortingConditionsFromVim()
@@ -2639,7 +2639,7 @@ namespace documents.v2
                 Model = tableViewModel;
 
                 tableView.Init();
-                scrollOnBorder = new SelInspector.ScrollOnBorder(listBuilder.scrollView, viewContainer, 0.1f);
+                scrollOnBorder = new SelInspector.ScrollOnBorder(listBuilder.scrollView, viewContainer, 0.1f, false, true);
 
                 InitHotkeys(listBuilder);
                 tableView.Initialize(tableViewModel, needEnableMultipleOverlays);
@@ -2662,7 +2662,7 @@ namespace documents.v2
                 var items = tableView.GetPresenters();
                 // Walks the displayed order and skips folders. It returns null if the sheet is not
                 // in the table or no file lies in that direction.
-                var currentIdx = items.FindIndex(p => p.Sheet == sheet);
+                var currentIdx = TypeHelperShared.FindIndex(items, p => p.Sheet == sheet);
                 if (currentIdx == -1)
                     return null;
 
@@ -3254,7 +3254,7 @@ namespace documents.v2
                         break;
 
                     if (!deepLoop.IsExpanded)
-                        treeView.SetIsPresenterExpanded(deepLoop, isExpanded: true);
+                        treeView.SetIsPresenterExpanded(deepLoop, true);
 
                     var pathNode = path[i];
                     deepLoop = deepLoop?.Children?.FirstOrDefault(p => p.Folder == pathNode);
@@ -3266,12 +3266,12 @@ namespace documents.v2
                 treeView.SelectItem(deepLoop, TreeViewActionSource.Auto);
 
                 if (expandNode)
-                    treeView.SetIsPresenterExpanded(deepLoop, isExpanded: true);
+                    treeView.SetIsPresenterExpanded(deepLoop, true);
             }
 
             public void ExpandRootFolder()
             {
-                treeView.SetIsPresenterExpanded(rootFolderPresenter, isExpanded: true);
+                treeView.SetIsPresenterExpanded(rootFolderPresenter, true);
             }
 
             private void CreateRootFolderPresenter()
@@ -3296,7 +3296,7 @@ namespace documents.v2
                 presenter.OnExpandedStateChanged += () => folder.IsExpandedInTreeView = presenter.IsExpanded;
 
                 presenter.SetParent(parent);
-                parent.AddChild(presenter, refreshView: false);
+                parent.AddChild(presenter);
 
                 if (folder.Children != null)
                 {

@@ -267,7 +267,7 @@ namespace issue.status
 					_ => null);
 
 			// If the foreground operation did not succeed, the result is null, as on cancel.
-			return result.success ? result.result : null;
+			return result.started ? result.result : null;
 		}
 
 		/// <summary>
@@ -283,7 +283,7 @@ namespace issue.status
 			{
 				var decisionWaiter = new TaskCompletionSource<IReadOnlyList<IPlatformSpecific.IssueTypeWithMappedStatus>>();
 				// wait warranted disposing
-				await using var _ = context.CancellationToken.Register(() => decisionWaiter.SetCanceled());
+				using var _ = context.CancellationToken.Register(() => decisionWaiter.SetCanceled());
 
 				// The task completes only through Hide: OK passes the mapped list, and Cancel,
 				// Escape or a feature-state change pass null.

@@ -133,7 +133,7 @@ namespace issue.filter
                 }
             
                 if (itemsList != null)
-                    itemsList.Remove(_cachedPresentersToRemove, dontRefreshList: false);
+                    itemsList.Remove(_cachedPresentersToRemove, instantRefresh: true);
                 anyRemoved = _cachedPresentersToRemove.Count != 0;
             }
 
@@ -145,7 +145,7 @@ namespace issue.filter
             // Counted before Clear, since the list is empty afterwards.
             var anyRemoved = presenters.Count != 0;
             presenters.Clear();
-            itemsList?.FullRefresh(presenters, dontRefreshList: false);
+            itemsList?.FullRefresh(presenters, instantRefresh: true);
             return anyRemoved;
         }
 
@@ -415,10 +415,10 @@ namespace issue.filter
 
             if (anythingChanged)
             {
-                itemsList.RefreshOrderOrGroups(refreshList: true, refreshGroups: itemsList.HasAnyGroups);
+                itemsList.RefreshOrderOrGroups(order: true, delimeters: itemsList.HasAnyGroups);
                 // After the visible set changes, focus and passive selection move to the first
                 // visible item so keyboard selection stays on a shown row.
-                itemsList.FocusOnFirstVisibleElem();
+                itemsList.FocusOnFirstVisibleElem(0f, false, false, false);
                 itemsList.SelectFirstPresenterPassive();
             }
         }
@@ -446,11 +446,10 @@ namespace issue.filter
             // "Item 10".
             var transitionsComparer = aux.NaturalOrderComparer.Instance;
             itemsList = new GroupsListGeneric<IListFilterItemPresenter<SPECIFIC_DATA>>(
-                listProxy: listBuilderProxy,
-                delimeterFactory: CreateDelimiter,
-                comparer: transitionsComparer,
+                listBuilderProxy,
+                CreateDelimiter,
                 groupsComparer: transitionsComparer,
-                shouldShowDelimiterInGroup: false
+                orderInGroupComparer: transitionsComparer
             );
 
             var groups = GetGroups();
@@ -463,9 +462,9 @@ namespace issue.filter
             }
 
             itemsList.ToggleMultiOpertaions(true);
-            // dontRefreshList is true because no list builder is attached yet at construction
+            // instantRefresh is false because no list builder is attached yet at construction
             // time.
-            itemsList.FullRefresh(presenters, dontRefreshList: true);
+            itemsList.FullRefresh(presenters, instantRefresh: false);
             itemsList.OnItemsSelectedByEnter += ItemsList_OnSelectedByEnter;
         }
 

@@ -294,11 +294,11 @@ namespace documents.v2.filtering
         {
             IDelimeterInGroup DelimeterBuilder() => new SceneScreen5DelimiterPresenter(null, _ => true);
 
-            var result = new GroupsListGeneric<Presenter>(listBuilder, DelimeterBuilder, createGroupsIfNeed: true);
+            var result = new GroupsListGeneric<Presenter>(listBuilder, DelimeterBuilder);
             result.OnItemsSelectedByEnter += ToggleStateChangedHandler;
             // All items share one group keyed "0", matching the group id each Presenter passes to
             // its base.
-            result.SetGroup("COMMON", new Group("0"), isSelected: false, refresh: false);
+            result.SetGroup("COMMON", new Group("0"), false, false);
             result.ReOrder();
 
             return result;

@@ -194,8 +194,8 @@ namespace documents.v2.infoPanel
                 var r = revItem.nn.TryGetCorrespondingEvvirelRevision();
                 var f = revItem.nn.TryCreateCdeFile();
                 var o = CdeHelper.GetSheetViewerCaller(s.Value, new embedded_viewer.RevisionItemStruct(r, f), SheetViewType.Exact);
-                var c = new embedded_viewer.SingleItemContainer(o.nn);                
-                aux.LSingleton<embedded_viewer.Controller>.Instance.Show(c);
+                var c = new embedded_viewer.SingleItemContainer(o.nn, false);                
+                aux.LSingleton<embedded_viewer.Controller>.Instance.Show(c, null);
             }
             else
             {
@@ -850,7 +850,7 @@ namespace documents.v2.infoPanel
                 // Both permissions feed the same redraw so the view's edit and remove buttons
                 // always reflect the latest pair of values.
                 canEditTags.OnChanged += (_) => CanEditStateChangedHandler();
-                canRemoveTags = new CanRemoveTags(canEditTags);
+                canRemoveTags = new CanRemoveTags(canEditTags, true);
                 canRemoveTags.OnChanged += (_) => CanEditStateChangedHandler();
                 CanEditStateChangedHandler();
 

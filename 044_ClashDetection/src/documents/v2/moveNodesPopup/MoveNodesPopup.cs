@@ -234,7 +234,7 @@ namespace documents.v2.moveNodesPopup
                 // path reads from the root down and leaves out the selected folder.
                 for (var folder = selectedNode.Value.Parent; folder != null; folder = folder.Parent)
                 {
-                    list.Add(new ui6.pathView.ElementPresenter(folder.Name, ui6.pathView.ElementPresenter.DefaultIconType.Folder));
+                    list.Add(new ui6.pathView.ElementPresenter(folder.Name, ui6.pathView.ElementPresenter.DefaultIconType.Folder, null));
                 }
                 list.Reverse();
             }

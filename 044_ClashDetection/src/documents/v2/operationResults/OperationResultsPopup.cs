@@ -37,7 +37,7 @@ namespace documents.v2.operationResults
             failGroupPresenter = new GroupPresenter(view.FailGroupView);
             failGroupPresenter.OnClicked += () => SetIsGroupExpanded(failGroupPresenter, !failGroupPresenter.IsExpanded);
 
-            VisibleProp.SetHandlerAndCall(value => view.ListBuilder.IsActive = value);
+            aux.TypeHelperShared.SetHandlerAndCall(VisibleProp, value => view.ListBuilder.IsActive = value);
             view.ListBuilder.LinkList(new ElementsHolderCustom<IDrawableCustomHeight>(presenters));
         }
 

@@ -309,7 +309,7 @@ namespace documents.v2.infoPanel.multiEditTags
                 {
                     if (_itemsList == null)
                     {
-                        _itemsList = new GroupsListGeneric<Presenter>(dropdown.ListBuilder, DelimeterBuilder, passiveSortingComparer: null);
+                        _itemsList = new GroupsListGeneric<Presenter>(dropdown.ListBuilder, DelimeterBuilder);
                         _itemsList.OnItemsSelectedByEnter += HandleItemsSelectedByEnter;
                         _itemsList.SetGroup(COMMON_GROUP_ID, new Group(COMMON_GROUP_ORDER), false, false);
                         _itemsList.ReOrder();
@@ -500,10 +500,10 @@ namespace documents.v2.infoPanel.multiEditTags
             {
                 var presenter = CreatePresenter(newTagPresenter.data, isToggled: true);
                 presenters.Add(presenter);
-                itemsList.Add(presenter, reOrder: false);
+                itemsList.Add(presenter);
                 ClearNewTag();
                 itemsList.ReOrder();
-                itemsList.FocusOnElem(presenter, isAnimated: false, withHighlight: true);
+                itemsList.FocusOnElem(presenter, 0f, false, false, false);
             }
 
             private void ClearNewTag()
@@ -547,7 +547,7 @@ namespace documents.v2.infoPanel.multiEditTags
                 lastSearchValue = checkInput(searchStr);
                 newTagPresenter.SetTag(lastSearchValue);
                 RefreshOtherList();
-                itemsList.FocusOnFirstVisibleElem(isAnimated: true, withHighlight: false);
+                itemsList.FocusOnFirstVisibleElem(0.2f, false, false, false);
                 itemsList.SelectFirstPresenterPassive();
             }
 
@@ -556,7 +556,7 @@ namespace documents.v2.infoPanel.multiEditTags
                 dropdown.SetSearchValue(lastSearchValue, true);
                 FilterItems();
                 itemsList.ClearAllPassiveSelected();
-                itemsList.RefreshOrderOrGroups();
+                itemsList.RefreshOrderOrGroups(true, true);
                 RefreshEmptyView();
             }
 

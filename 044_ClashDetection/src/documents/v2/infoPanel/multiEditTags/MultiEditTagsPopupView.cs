@@ -170,7 +170,7 @@ namespace documents.v2.infoPanel.multiEditTags
             /// </summary>
             public void Refresh(IEnumerable<string> tags)
             {
-                Content.text = ListUtil.FormString(tags);
+                Content.text = aux.ListUtil.FormString(tags);
                 ContentContainer.SetActive(!string.IsNullOrEmpty(Content.text));
             }
         }
