@@ -58,7 +58,7 @@ public class CreateSheetPortManager : MarkupsShapeDrawer5WithUI<IEditableMarkup>
 	public void Init(MarkupsViewDecorator.TextureType textureType, CreateSheetPortUI ui)
 	{
 		base.Init(textureType);
-		SetMarkupsType(MarkupLayerType.Custom);
+		SetMarkupsType(MarkupLayerType.SHEET);
 		this.ui = ui;
 
 		ui.ButtonDone.onClick.AddListener(Done_clickCallback);

@@ -136,7 +136,7 @@ public class MarkerSnapshotPreview5 : MonoBehaviour {
             Debug.LogError("viewIn360 btn is not specified");
         }
 
-        markupsDrawer.Init(MarkupsViewDecorator.TextureType.full);
+        markupsDrawer.Init(MarkupsViewDecorator.TextureType.Default);
 
         if (container == null)
             Debug.LogError("container == null:" + UnityHelpersShared.FullName(gameObject.transform));

@@ -82,15 +82,15 @@ public class SheetMeasurement : MonoBehaviour, IGestureHandler2, input2.IToggleC
 
     void Awake()
     {
-        markupsShapeDrawer.Init();
-        markupsShapeDrawer.SetMarkupsType();
+        markupsShapeDrawer.Init(MarkupsViewDecorator.TextureType.Default);
+        markupsShapeDrawer.SetMarkupsType(markup.MarkupLayerType.SHEET);
         modesToolbar.OnButtonClicked += ModesToolbar_OnButtonClicked;
         var selectStrategy = new markup.SelectedClickStrategy();
         clickStrategy = new markup.Measurement2DClickStrategy<markup.IEditableMarkup>(selectStrategy);
         dragComponent = new MarkupDragComponent<MeasurementMarkupShapeDrawer, markup.IEditableMarkup>(
             markupsShapeDrawer, selectStrategy);
         hoverComponent = new HoverCursorComponent<MeasurementMarkupShapeDrawer, markup.IEditableMarkup>(
-            markupsShapeDrawer, clickStrategy);
+            markupsShapeDrawer, clickStrategy, false);
         EnterDefaultMode();
         lastModeSetupByApp = true;
         toolbarDefaultMode.OnButtonBackClicked += ButtonBack_ClickHandler;

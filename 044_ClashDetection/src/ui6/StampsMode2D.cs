@@ -174,8 +174,8 @@ namespace ui6
 			// on them do not reach the drawing underneath.
 			this.guiBlockers.runtimeblockContainers.Add(this.bottomToolbar.GestureBlockerElement);
 			this.guiBlockers.runtimeblockContainers.Add(this.bottomToolbar.presetsDropDown.GestureBlockerElement);
-			this.markupsManager.Init(MarkupsViewDecorator.TextureType.RENDER);
-			this.markupsManager.SetMarkupsType(MarkupLayerType.Stamps);
+			this.markupsManager.Init(MarkupsViewDecorator.TextureType.SheetMarkupsRT);
+			this.markupsManager.SetMarkupsType(MarkupLayerType.SHEET);
 			// Markups start hidden even though they are initialised here. Showing them is left to
 			// whoever drives the select and create modes.
 			this.markupsManager.Visible = false;

@@ -131,10 +131,10 @@ public class IssueFilterPresetView : BaseView5, IIssueFilterPresetView
   private void RefreshShareIconVisibility(IssueFilterPresetPresenter model)
   {
     // Only extern presets show the share icon. It takes the right slot in normal and reorder modes
-    // and the left slot in remove modes, where the select toggle is also present.
+    // and the left slot in delete and share modes, where the select toggle is also present.
     var isShareStuffVisible = model.type == issue.PresetCore.pType.SHARED &&
                               (model.CurrentState == IssueFilterPresetPresenter.State.DELETE ||
-                              model.CurrentState == IssueFilterPresetPresenter.State.REMOVE_SHARED_MODE ||
+                              model.CurrentState == IssueFilterPresetPresenter.State.SHARE ||
                               model.CurrentState == IssueFilterPresetPresenter.State.NORMAL ||
                               model.CurrentState == IssueFilterPresetPresenter.State.REORDER);
     var shouldUseRightSlot = model.CurrentState == IssueFilterPresetPresenter.State.NORMAL || 
@@ -146,10 +146,10 @@ public class IssueFilterPresetView : BaseView5, IIssueFilterPresetView
   private void RefreshToggleSelectButton(IssueFilterPresetPresenter model)
   {
     // In remove mode the select toggle appears only if this preset may be removed. The default
-    // viewpoint preset never gets the toggle in remove-shared or update mode.
+    // viewpoint preset never gets the toggle in share or export mode.
     var isVisible = (model.CurrentState == IssueFilterPresetPresenter.State.DELETE && IssueFilterPresetPresenter.CanRemovePreset(model, model.hasRightsToDeleteShared))
-                    || (model.CurrentState == IssueFilterPresetPresenter.State.REMOVE_SHARED_MODE && model.type != issue.PresetCore.pType.HARDCODED)
-                    || (model.CurrentState == IssueFilterPresetPresenter.State.UPDATE_MODE && model.type != issue.PresetCore.pType.HARDCODED);
+                    || (model.CurrentState == IssueFilterPresetPresenter.State.SHARE && model.type != issue.PresetCore.pType.HARDCODED)
+                    || (model.CurrentState == IssueFilterPresetPresenter.State.EXPORT && model.type != issue.PresetCore.pType.HARDCODED);
 
     toggleSelect.gameObject.SetActive(isVisible);
     if (isVisible)

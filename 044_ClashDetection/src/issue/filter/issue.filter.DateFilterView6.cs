@@ -48,7 +48,7 @@ namespace issue.filter
             mainView.OnRuleSelected -= MainView_OnRuleSelected;
             mainView.OnInvalidRuleSelected -= MainView_OnInvalidRuleSelected;
             // Clears the selection on the way out so the next Activate starts empty.
-            mainView.Clear(refreshSelectionUI:true);
+            mainView.Clear(true);
             container.SetActive(false);
         }
 

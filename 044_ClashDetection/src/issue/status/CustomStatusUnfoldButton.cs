@@ -42,7 +42,7 @@ namespace issue.status
       // Unlike the type button, the view is refreshed only when a status exists.
       if (hasStatus)
       {
-        statusView.Refresh(ref status, withQM: false);
+        statusView.Refresh(status);
       }
       unfoldButton.SetState(isUnfolded);
     }

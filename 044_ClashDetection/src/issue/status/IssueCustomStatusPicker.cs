@@ -111,7 +111,7 @@ namespace issue.status
   {
     public const int VIEW_HEIGHT = 32;
 
-    public IssueStatusPresenter(CustomStatusDropdownItem prefab, string data) : base(prefab, data, height: VIEW_HEIGHT)
+    public IssueStatusPresenter(CustomStatusDropdownItem prefab, string data) : base(prefab, data, data, VIEW_HEIGHT)
     {
     }
 
@@ -130,7 +130,7 @@ namespace issue.status
         var status = CustomStatusHelper.GetStatusByName(data);
         // Both the raw name and the localized name are passed. Both are null when the status
         // cannot be resolved.
-        View.Refresh(status?.Name, status?.GetNameLocalizedIfNeeded(), selected: IsSelected);
+        View.Refresh(status?.Name, status?.GetNameLocalizedIfNeeded(), IsSelected, false);
       }
     }
   }

@@ -116,7 +116,7 @@ namespace issue.type
   {
     public const int VIEW_HEIGHT = 32;
 
-    public IssueTypePresenter(IssueTypeDropdownItem prefab, string data) : base(prefab, data, height: VIEW_HEIGHT)
+    public IssueTypePresenter(IssueTypeDropdownItem prefab, string data) : base(prefab, data, data, VIEW_HEIGHT)
     {
     }
 

@@ -46,7 +46,7 @@ namespace markup.create
             hoverBuffer = new HoverBuffer(UpdateHoveringCursor);
 
             dragComponent = new MarkupDragComponent<IContext, IEditableMarkup>(context, context.clickStrategy.selectedClickStrategy);
-            hoverCursorComponent = new HoverCursorComponent<IContext, IEditableMarkup>(context, context.clickStrategy);
+            hoverCursorComponent = new HoverCursorComponent<IContext, IEditableMarkup>(context, context.clickStrategy, false);
 
             ToggleCropAreaState(cropArea, true);
         }

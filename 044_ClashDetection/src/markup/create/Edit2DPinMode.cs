@@ -42,7 +42,7 @@ namespace markup.create
             dragComponent = new DragComponentWithHistory<IContext>(context, context.clickStrategy.selectedClickStrategy);
             // Layer self-handling is turned off here. In this mode the cursor comes only from the
             // pin under the pointer.
-            hoverCursorComponent = new HoverCursorComponent<IManagerEditMode<IEditableMarkup>, IEditableMarkup>(context, context.clickStrategy, subscribeForLayersSelfHandler: false);
+            hoverCursorComponent = new HoverCursorComponent<IManagerEditMode<IEditableMarkup>, IEditableMarkup>(context, context.clickStrategy, false);
             hoverBuffer = new HoverBuffer(UpdateHoveringCursor);
 
             context.toolbar.SelectToggleBtn(context.toolbar.setPositionMode);
@@ -55,7 +55,7 @@ namespace markup.create
             pin.ToggleHandlesVisible(true);
             // The close button in the inspector is only reported through OnInspectorClose.
             // Reacting to it is left to subscribers.
-            pin.CallInspector(context, isReadOnly: false, new InspectorOpenData() { HandleCloseClick = HandeInspectorCloseClick });
+            pin.CallInspector(context, false, new InspectorOpenData() { HandleCloseClick = HandeInspectorCloseClick });
 
             selectionAreaGesture = new SelectionAreaGesture(selectedMarkups, context);
         }
