@@ -333,7 +333,7 @@ public class RulerWindow : Screen5, IToggleConsumer, IConsumer
 	/// </summary>
 	private static async Task CreateVRIssue(System.Threading.CancellationToken cancelToken, ITextureObject texture2Markup, vim.Marker.CameraTransform camPos)
 	{
-		var visNameContainer = await MarkersHelperShared.GetCurrentVisualOpsAndSelectionData(cancelToken);
+		var visNameContainer = await MarkersHelperShared.GetCurrentVisualOpsAndSelectionData(cancelToken, false, ralveto.Project.Props5.EntityID.Empty, false);
 
 		if (visNameContainer.HasValue)
 		{

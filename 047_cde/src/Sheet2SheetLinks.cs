@@ -152,14 +152,14 @@ public class Sheet2SheetLinks: MarkupShapeDrawer5Base<SingleShapeData>
                         // A callout is drawn as one markup made of all its line segments.
                         case SheetLink.SymbolType.kCallout:
                         {
-                            Edge[] edges = new Edge[link.lines.Count];
+                            markup.create.Edge[] edges = new markup.create.Edge[link.lines.Count];
                             for (int i = 0; i < link.lines.Count; i++)
                             {
                                 var line = link.lines[i];
                                 Vector2 pos0 = MapPortUVToSheet(line.end0.toUnity2(), port_Vmin, port_Vmax, portRect, aspect);
                                 Vector2 pos1 = MapPortUVToSheet(line.end1.toUnity2(), port_Vmin, port_Vmax, portRect, aspect);
                           
-                                edges[i] = new Edge(pos0, pos1);
+                                edges[i] = new markup.create.Edge(pos0, pos1);
                             }
     
                             var mup = new LinkMarkupData(BubbleSize, edges, widthPoints);

@@ -476,8 +476,8 @@ public static class StampsHelperShared
                 pinShape, 
                 pinPosition, 
                 scale, 
-                isUsingShaders: true, 
-                opacity: markup.OpacityTypeEnum.Opacity80, 
+                true, 
+                markup.OpacityTypeEnum.Opacity80, 
                 statusColor, 
                 out hyperlinkArea);
             
@@ -490,8 +490,8 @@ public static class StampsHelperShared
                 iconShape,
                 iconPosition,
                 scale,
-                isUsingShaders: false,
-                opacity: markup.OpacityTypeEnum.Opacity80,
+                false,
+                markup.OpacityTypeEnum.Opacity80,
                 ColorsDef.ConvertToColor(vim.ColorTypeEnum.CT_NONE),
                 out Rect _);
         
@@ -538,8 +538,8 @@ public static class StampsHelperShared
             iconBackgroundShape,
             iconPosition2,
             scale,
-            isUsingShaders: false,
-            opacity: markup.OpacityTypeEnum.Opacity80,
+            false,
+            markup.OpacityTypeEnum.Opacity80,
             ColorsDef.ConvertToColor(vim.ColorTypeEnum.CT_NONE),
             out Rect _);
         
@@ -986,8 +986,8 @@ public static class StampsHelperShared
             IsInherited: out isInherited);
         if (totalValuePreset != null)
         {
-            totalValueStamp = new RefNullable<vim.ColorTypeEnum>(MarkupHelper.Convert2ColorEnum(value: totalValuePreset.Value,
-                defaultColor: vim.ColorTypeEnum.Blue));
+            totalValueStamp = new RefNullable<vim.ColorTypeEnum>(MarkupHelper.Convert2ColorEnum(totalValuePreset.Value,
+                vim.ColorTypeEnum.Blue));
         }
         else
         {

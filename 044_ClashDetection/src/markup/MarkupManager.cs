@@ -218,7 +218,7 @@ namespace markup
                     continue;
 
                 IRawData copy = mp.Convert2Raw();
-                deletedMarkupsCopy.Add(new MarkupsHistory.MarkupDeleted(mp.GetViewType(layerType), i, copy));
+                deletedMarkupsCopy.Add(new MarkupsHistory.MarkupDeleted(aux.MarkupHelper.GetViewType(mp, layerType), i, copy));
                 RemoveMarkupAt(i);
             }
             return deletedMarkupsCopy;

@@ -340,7 +340,7 @@ namespace markup
         /// </summary>
         public virtual IRawData Convert2Raw()
         {
-            var raw = Convert2Vim().CreateRaw();
+            var raw = aux.MarkupHelper.CreateRaw(Convert2Vim());
             raw.textEditable = CanEditText;
             raw.lineMoveable = Movable;
             return raw;

@@ -51,7 +51,7 @@ namespace markup.create
             else
                 imgGestures.Fit();
 
-            markups.Refresh(new List<IRawData>(), null, GetRect(), PointsWidth);
+            markups.Refresh(new List<IRawData>(), null, GetRect(), PointsWidth, null);
         }
 
         /// <summary>
@@ -87,7 +87,7 @@ namespace markup.create
 
         public void SetMarkups(List<IRawData> rawMarkups)
         {
-            markups.Refresh(rawMarkups, null, GetRect(), PointsWidth);
+            markups.Refresh(rawMarkups, null, GetRect(), PointsWidth, null);
         }
 
         public IUIData GetAuxData()

@@ -85,7 +85,7 @@ namespace markup.create
 	        lastDirNormalized = delta.normalized;
 
 	        shape.CallInspector(context, false,
-				new core.InspectorOpenData { HandleCloseClick = HandeInspectorCloseClick, HandleDeleteClick = HandleInspectorDeleteClick });
+				new InspectorOpenData { HandleCloseClick = HandeInspectorCloseClick, HandleDeleteClick = HandleInspectorDeleteClick });
 	        CursorManager.SetCursor(CursorManager.CURSOR.PENCIL_MOVE_END);
         }
 

@@ -114,7 +114,7 @@ namespace markup.create
             context.AddMarkup(shape);
 
             shape.CallInspector(context, false,
-                new core.InspectorOpenData { HandleCloseClick = HandeInspectorCloseClick, HandleDeleteClick = HandleInspectorDeleteClick });
+                new InspectorOpenData { HandleCloseClick = HandeInspectorCloseClick, HandleDeleteClick = HandleInspectorDeleteClick });
 
             lastMouse = mouseClick;
         }

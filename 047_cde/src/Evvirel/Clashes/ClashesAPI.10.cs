@@ -215,7 +215,7 @@ namespace Evvirel.Clashes {
 						var snapshot = new Snapshot("snapshot.jpg", new MemoryStream(snapshotAndPreview.Snapshot), new MemoryStream(snapshotAndPreview.Preview), 24);
 
 						resultData.snapshot = snapshot;
-						resultData.markupsComment = MarkersHelperShared.CreateMarkupComment(snapshotAndPreview, null, filename: snapshot?.Filename, sub_markups_type: snapshot?.sub_markups_type ?? 0);
+						resultData.markupsComment = MarkersHelperShared.CreateMarkupComment(snapshotAndPreview, null, snapshot?.Filename, snapshot?.sub_markups_type ?? 0);
 						resultData.markupsComment.SetIsRClashSync();
 					}
 	            }

@@ -435,7 +435,7 @@ namespace Evvirel.Clashes
                                 await AsyncUtil.SynchronizationContextUI;
                                 vim.Marker.api.ChangeSnapshot(issue, p3d.snapshot.Data_original, p3d.snapshot.Data_small, p3d.snapshot.sub_markups_type, SMarkerOperation.Src.RClashImport);
                             
-                                p3d.markupsComment.sub_markups = issue.snapshot.Filename;
+                                p3d.markupsComment.set_sub_markups(issue.snapshot.Filename);
                                 p3d.markupsComment.SetIsRClashSync();
                                 var list = new List<vim.Marker.Comment> { p3d.markupsComment };
                                 vim.Marker.api.UpdateCreatedTime(list);

@@ -40,7 +40,7 @@ namespace markup.create
                 {
                     datas.Add(s.GetChangePositionData());
                 }
-                manager.SaveChangePositionMarkupsHistory(shapes, datas);
+                MarkupHelper.SaveChangePositionMarkupsHistory(manager, shapes, datas);
             }
         }
     }
