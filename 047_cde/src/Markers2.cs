@@ -618,13 +618,6 @@ public class Markers2 : MonoBehaviour
 		COPY,
 		MULTI_STAMP,
 		EVVIREL_CLASH,
-		// stamps placed by hand, from an organisation's or a project's category, from 3D (Unigine) or Sketchfab models
-		Manual,
-		OrgStamp,
-		ProjectStamp,
-		Stamps3D,
-		Sketchfab,
-		MultiStamp = MULTI_STAMP, // the multi-stamp tool's name
 	}
 
 	public struct IssueCreateData
