@@ -105,7 +105,7 @@ public static class StampsHelper
 					{
 						using (var stream = entry.Open())
 						{
-							result = Marker.Presets.Import(stream, out presets);
+							result = Marker.api.Presets.Import(stream, out presets);
 						}
 					}
 					else
@@ -139,7 +139,7 @@ public static class StampsHelper
 			{
 				templateFilesBasePath = Path.Combine(templateFilesBasePath, fileName);
 				Debug.LogWarning("add default stamp templates: " + templateFilesBasePath);
-				result = Marker.Presets.Import(templateFilesBasePath, out presets);
+				result = Marker.api.Presets.Import(templateFilesBasePath, out presets);
 			}
 			else
 			{

@@ -47,7 +47,7 @@ public class IssueTemplateData
         float finalStampSize = stampSize ?? SettingsServiceBase.Instance.CurrentSettings.StampSize;
         // Without a preset colour the pin is blue.
         SetPinData(new MarkupHelper.StampIssueApplyData
-            (finalStampSize, StampsHelperShared.GetColor(mainData, parentData) ?? ColorTypeEnum.Blue, mainData.StampAbbr, true));
+            (finalStampSize, StampsHelperShared.GetColor(mainData, parentData)?.Value ?? ColorTypeEnum.Blue, mainData.StampAbbr, true, 0));
 
         Assignee = StampsHelperShared.GetTotalClassSingleValue(Marker.Field.Assigned, p => p.Assigned, mainData, parentData);
         Priority = StampsHelperShared.GetTotalStructSingleValue(Marker.Field.Priority, p => p.Priority, mainData, parentData);
@@ -107,9 +107,9 @@ public class IssueTemplateData
         if (stamp == null)
             return;
 
-        ColorTypeEnum color = StampsHelperShared.GetColor(stamp.vimStampData, stamp.vimCategoryData) ?? ColorTypeEnum.Blue;
+        ColorTypeEnum color = StampsHelperShared.GetColor(stamp.vimStampData, stamp.vimCategoryData)?.Value ?? ColorTypeEnum.Blue;
         float stampSize = SettingsServiceBase.Instance.CurrentSettings.StampSize;
-        SetPinData(new MarkupHelper.StampIssueApplyData(stampSize, color, stamp.ABR, true));
+        SetPinData(new MarkupHelper.StampIssueApplyData(stampSize, color, stamp.ABR, true, 0));
     }
 
     /// <summary>

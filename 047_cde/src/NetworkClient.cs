@@ -1550,7 +1550,7 @@ public class NetworkClient : NetworkBaseClient
                 {
                     clash = clash,
                     t_clash = DateTime.UtcNow
-                });
+                }, false);
                 // clashIndex > 0 selects single-clash display using the first entry; -1 (and 0)
                 // apply all clashes.
                 if (shareClashes.clashIndex > 0)

@@ -1108,10 +1108,10 @@ public static class StampsHelperShared
         Func<MarkerPreset, List<string>> getter,
         MarkerPreset mainPreset,
         MarkerPreset parentPreset,
-        IEqualityComparer<string> equalityComparer)
+        IEqualityComparer<string> equalityComparer = null)
     {
-        // Merges main and parent values with duplicates removed using the given comparer. The
-        // result order follows HashSet enumeration, not the input order.
+        // Merges main and parent values with duplicates removed using the given comparer (the default
+        // string comparer without one). The result order follows HashSet enumeration, not the input order.
         var hashSet = new HashSet<string>(equalityComparer);
 
         List<string> mainValue = null;

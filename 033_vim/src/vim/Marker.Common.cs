@@ -486,6 +486,8 @@ namespace vim
                 Ver45,
                 Ver48
             }
+            // the newest clash format (the viewer reads Navisworks statuses by table from it on)
+            public const Version CURRENT_CLASH_VERSION = Version.Ver48;
 
             public string Name { get; private set; }
             public string Test { get; private set; }
