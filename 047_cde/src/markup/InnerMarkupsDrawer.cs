@@ -361,6 +361,17 @@ namespace markup
     }
     
     /// <summary>
+    /// A text markup's box follows its text: the view measures the text part and hands the extents
+    /// back to the markup (which only grows).
+    /// </summary>
+    private void UpdateMarkupTextExtents(MP markup)
+    {
+      var part = markup.TextExtentsPart_ToUpdate();
+      if (part != null)
+      { mupView.GetTextExtents(part, markup.RefreshWithTextExtents); }
+    }
+
+    /// <summary>
     /// Layer order accumulates partsCount, so a markup drawn with three parts takes three
     /// consecutive layer slots.
     /// </summary>

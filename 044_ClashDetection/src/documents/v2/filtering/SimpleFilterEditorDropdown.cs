@@ -459,9 +459,9 @@ namespace documents.v2.filtering
 
             private void RefreshView()
             {
-                buttonAll.SetIsToggled(SelectedMode == FilterModeEnum.All, animate: true);
-                buttonAny.SetIsToggled(SelectedMode == FilterModeEnum.Any, animate: true);
-                buttonNoneOf.SetIsToggled(SelectedMode == FilterModeEnum.NoneOf, animate: true);
+                buttonAll.SetIsToggled(SelectedMode == FilterModeEnum.All);
+                buttonAny.SetIsToggled(SelectedMode == FilterModeEnum.Any);
+                buttonNoneOf.SetIsToggled(SelectedMode == FilterModeEnum.NoneOf);
             }
         }
 

@@ -90,7 +90,7 @@ namespace documents.v2.operationResults
             UnityEngine.UI.LayoutRebuilder.ForceRebuildLayoutImmediate(element.thisContainer);
             cachedNameWidth = element.nameCaption.rectTransform.rect.width;
             cachedErrorWidth = element.errorCaption.rectTransform.rect.width;
-            element.Release();
+            element.Recycle();
         }
     }
 }
