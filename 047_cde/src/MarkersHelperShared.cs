@@ -2643,6 +2643,27 @@ public static partial class MarkersHelperShared
 		return new DateTime(deadlineDay.Year, deadlineDay.Month, deadlineDay.Day, 12, 0, 0, DateTimeKind.Local);
     }
 
+	/// <summary>
+	/// A field's name in a failed-change message, as the issue info panel captions it; a field the
+	/// panel shows no caption for has none (null).
+	/// </summary>
+	public static string change2string(this Marker.Field field) => field switch
+	{
+		Marker.Field.Reporter => UserText.Reporter,
+		Marker.Field.Status or Marker.Field.CustomStatus => UserText.Status,
+		Marker.Field.Assigned => UserText.Assignee,
+		Marker.Field.Watchers => UserText.Watchers,
+		Marker.Field.Visibility => UserText.Visibility,
+		Marker.Field.Tags => UserText.Tags,
+		Marker.Field.Deadline => UserText.Deadline,
+		Marker.Field.Snapshot => UserText.Snapshot,
+		Marker.Field.Sheet => UserText.Sheet,
+		Marker.Field.Priority => UserText.Priority,
+		Marker.Field.StampColor => UserText.Color,
+		Marker.Field.StampAbbr => UserText.Abbreviation,
+		_ => null,
+	};
+
 	public static string GetIdString(this Marker marker)
 	{
 		if (marker.Id == 0) return null;
