@@ -154,7 +154,7 @@ namespace documents {
 
         public void Fill(Input2Log log)
         {
-            log.Fill(hotkeysData);
+            UIHelperShared.Fill(log, hotkeysData);
         }
 
         private void InitHotkeys()

@@ -239,7 +239,7 @@ namespace embedded_viewer
 
         private IMode Image360ModeGetter(MarkupConfig input, AuxData auxData, bool wasRevisionsOpened)
         {
-            IImageViewerItem item = new MarkupViewerItem(input);
+            IImageViewerItem item = new ImageViewer.MarkupViewerItem(input);
             return Create360ImageMode(auxData, wasRevisionsOpened, item);
         }
 

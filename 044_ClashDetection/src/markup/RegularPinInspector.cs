@@ -76,7 +76,7 @@ namespace markup
         void IConsumer.Fill(Input2Log log)
         {
             log.Add("Regular Pin");
-            log.Fill(triggers);
+            UIHelperShared.Fill(log, triggers);
         }
 
         private void InitHotkeys()

@@ -67,7 +67,7 @@ namespace markup
         void IConsumer.Fill(Input2Log log)
         {
             log.Add("Stamp pin inspector");
-            log.Fill(triggers);
+            UIHelperShared.Fill(log, triggers);
         }
 
         private void InitHotkeys()

@@ -484,7 +484,7 @@ namespace documents.v2
             // Ahead of the gui handler in the list: blocks gestures while any popup is visible.
             // The gesture system is given handlers in this order, which this code treats as a
             // priority order.
-            popupsGesturesBlocker = new BoolGestureBlocker(() => iGUIHelper.hasVisiblePopup());
+            popupsGesturesBlocker = new BoolGestureBlocker(iGUIHelper.hasVisiblePopup);
             {
                 var gestureHandlers = new List<IGestureHandler2>();
                 gestureHandlers.Add(new HoverNoneHandler());
@@ -1715,7 +1715,7 @@ namespace documents.v2
                     stats.Cancel();
                 }
 
-                disposer.Dispose();
+                ((IDisposable)disposer).Dispose();
             }, targetFileName, filter, "xlsx");
         }
 

@@ -113,7 +113,7 @@ namespace documents.v2 {
             });
 
             InitializeHotkeys();
-            RegisterUI5Msg(VisibleProp);
+            iGUIHelper.RegisterUI5Msg(VisibleProp);
         }
 
         public void OpenToCreateFolder(string name, FolderCallback callback)
@@ -231,7 +231,7 @@ namespace documents.v2 {
         void IConsumer.Fill(Input2Log log)
         {
             log.Add(aux.UnityHelpersShared.FullName(this));
-            log.Fill(hotkeys);
+            UIHelperShared.Fill(log, hotkeys);
         }
 
         /// <summary>
