@@ -638,7 +638,7 @@ namespace QR
 				currentY += 4;
 				
 				Vector2 positionPoints = new Vector2(545.2756f - scale * pathObject.width, currentY);
-				VectorDocumentProcessor.MarkupData logoData = aux.MarkupHelper.GetArbitraryShapeVector(svg, pdfSpace.TransformToMarkupCoordinatePoints(positionPoints, heightPoints), scale);
+				VectorDocumentProcessor.MarkupData logoData = aux.MarkupHelper.GetArbitraryShapeVector(svg, pdfSpace.TransformToMarkupCoordinatePoints(positionPoints, heightPoints), scale, false, OpacityTypeEnum.Opacity100, default, out _);
 				markups.Add(logoData);
 				
 				currentY += heightPoints + 4;

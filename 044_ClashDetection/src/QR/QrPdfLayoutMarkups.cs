@@ -93,7 +93,7 @@ namespace QR
 				}
 			}
 			
-			VectorDocumentProcessor.MarkupData iconMarkup = aux.MarkupHelper.GetArbitraryShapeVector(icon, pdfSpace.TransformToMarkupCoordinatePoints(iconRect.position, iconRect.size.y), iconAdtScale);
+			VectorDocumentProcessor.MarkupData iconMarkup = aux.MarkupHelper.GetArbitraryShapeVector(icon, pdfSpace.TransformToMarkupCoordinatePoints(iconRect.position, iconRect.size.y), iconAdtScale, false, OpacityTypeEnum.Opacity100, default, out _);
 			markups.Add(iconMarkup);
 
 			return markups;
