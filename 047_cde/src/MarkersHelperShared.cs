@@ -761,7 +761,7 @@ public static partial class MarkersHelperShared
 					}
 					else
 					{
-						var result = await HelperV5.ApplyLastUsedAppearanceAsync(cancelTokenParam);
+						var result = await HelperV5.ApplyLastUsedAppearanceAsync(cancelTokenParam, false);
 						if (result != TreeModelResult.OK)
 						{
 							return HelperV5.TreeModelResult2amazonLibResult(result);
@@ -1008,7 +1008,7 @@ public static partial class MarkersHelperShared
 		}
 		else if (data?.rclash?.Items?.Count > 0)
 		{
-			result = TypeHelperShared.ToV3(data.rclash.GetCenter(LoadedProject.Instance));
+			result = data.rclash.GetCenter(LoadedProject.Instance).toUnity2();
 		}
 		else if (data?.clash?.Items?.Count > 0)
 		{
@@ -1721,7 +1721,7 @@ public static partial class MarkersHelperShared
 
 		bool CanChangeType(MarkerComponent issue)
 		{
-			return new IssueTypeAccessChecker(issue.data).HasAccess();
+			return ((IAccessChecker)new IssueTypeAccessChecker(issue.data)).HasAccess();
 		}
 
 		foreach (var issue in filteredIssues)
@@ -2501,7 +2501,7 @@ public static partial class MarkersHelperShared
 		var newClashItem = marker.GetNewClashItem(clashId);
 		if (newClashItem != null)
 		{
-			return TypeHelperShared.ToV3(newClashItem.GetCenter(LoadedProject.Instance));
+			return newClashItem.GetCenter(LoadedProject.Instance).toUnity2();
 		}
 		var oldClashItem = marker.GetOldClashItem(clashId);
 		if (oldClashItem != null)
@@ -2553,7 +2553,7 @@ public static partial class MarkersHelperShared
 			return null;
 		}
 
-		return contacts.Select(x => TypeHelperShared.ToV3(x)).ToList();
+		return contacts.Select(x => x.toUnity2()).ToList();
 	}
 
 	public static Vector3? RayCastColliders(vim.Marker.CameraTransform camera, List<SceneBuilder.Obj> colliders)
@@ -2642,6 +2642,27 @@ public static partial class MarkersHelperShared
 		// Noon local time keeps the calendar day the same after UTC conversion in most time zones.
 		return new DateTime(deadlineDay.Year, deadlineDay.Month, deadlineDay.Day, 12, 0, 0, DateTimeKind.Local);
     }
+
+	/// <summary>
+	/// A field's name in a failed-change message, as the issue info panel captions it; a field the
+	/// panel shows no caption for has none (null).
+	/// </summary>
+	public static string change2string(this Marker.Field field) => field switch
+	{
+		Marker.Field.Reporter => UserText.Reporter,
+		Marker.Field.Status or Marker.Field.CustomStatus => UserText.Status,
+		Marker.Field.Assigned => UserText.Assignee,
+		Marker.Field.Watchers => UserText.Watchers,
+		Marker.Field.Visibility => UserText.Visibility,
+		Marker.Field.Tags => UserText.Tags,
+		Marker.Field.Deadline => UserText.Deadline,
+		Marker.Field.Snapshot => UserText.Snapshot,
+		Marker.Field.Sheet => UserText.Sheet,
+		Marker.Field.Priority => UserText.Priority,
+		Marker.Field.StampColor => UserText.Color,
+		Marker.Field.StampAbbr => UserText.Abbreviation,
+		_ => null,
+	};
 
 	public static string GetIdString(this Marker marker)
 	{
