@@ -15,6 +15,7 @@ using ShareClashes = Notifier.protocol.ShareClashes;
 using SheetPort = Notifier.protocol.SheetPort;
 
 using aux;
+using Utils = ralveto.Utils;
 using ShareSelection = Notifier.protocol.ShareSelection;
 
 /// <summary>
@@ -170,8 +171,8 @@ public class NetworkClient : NetworkBaseClient
                 }
                 var up = cameraRupdate * Vector3.up;
                 var forward = cameraRupdate * Vector3.forward;
-                // silent: true keeps this motion from being reported as a local camera change.
-                SingletonShared<IPlatformSpecific>.Instance.SetCameraTransformation(cameraVupdate, forward, up, silent: true);
+                // A camera received from the share keeps this motion from being reported as a local camera change.
+                SingletonShared<IPlatformSpecific>.Instance.SetCameraTransformation(cameraVupdate, forward, up, true, false);
             }
         }
     }
@@ -1212,7 +1213,7 @@ public class NetworkClient : NetworkBaseClient
                 var storage = selection.storage;
                 if (selection.format == 1)
                 {
-                    storage = Utils.Decompress(new MemoryStream(storage));
+                    storage = Utils.Decompress(new MemoryStream(storage)).ToArray();
                 }
                 selection.smartSelectionCondition = SmartSelectionCondition.Deserialize(storage);
             }
@@ -1387,7 +1388,7 @@ public class NetworkClient : NetworkBaseClient
                     // Format 3 is decompressed back to format 2 so taskRClashes can read it.
                     if (clashes.storage != null && clashes.format == 3)
                     {
-                        clashes.storage = Utils.Decompress(new MemoryStream(clashes.storage));
+                        clashes.storage = Utils.Decompress(new MemoryStream(clashes.storage)).ToArray();
                         clashes.format = 2;
                     }
 
@@ -1870,18 +1871,18 @@ public class NetworkClient : NetworkBaseClient
                         clippingBox.planes[0].n, clippingBox.planes[0].d1, clippingBox.planes[0].d2,
                         clippingBox.planes[1].n, clippingBox.planes[1].d1, clippingBox.planes[1].d2,
                         clippingBox.planes[2].n, clippingBox.planes[2].d1, clippingBox.planes[2].d2,
-                        silent: false
+                        silently: false
                     );
                 }
                 else
                 {
-                    SceneBuilder.Instance.SetClippingPlane(clippingPlane.normal, clippingPlane.distance, silent: false);
+                    SceneBuilder.Instance.SetClippingPlane(clippingPlane.normal, clippingPlane.distance, silently: false);
                     Singleton<SectionPlaneModel>.Instance.ChangeCutGizmoPosition(clippingPoint);
                 }
             }
             else
             {
-                SceneBuilder.Instance.DisableClipping(silent: false);
+                SceneBuilder.Instance.DisableClipping(silently: false);
             }
             Singleton<SceneSheet>.Instance.SetSheetFromCameraShare(sheetPort.SheetId, sheetPort.PortId, sheetPortPosition);
         }
@@ -1956,13 +1957,13 @@ public class NetworkClient : NetworkBaseClient
                 break;
             case (int)ProjectOperationCode.USER_REMOVED:
                 vim.Marker.api.PermissionUpdate();
-                project.settings.ProjectTeamManager.RequestUpdateIfActive(users: true, licenses: false);
+                project.settings.ProjectTeamManager.RequestUpdateIfActive(updateUsers: true, updateRights: false);
                 break;
             case (int)ProjectOperationCode.USER_LICENSE_MIGRATED:
                 if(LoadedProject.Instance is { Params: { } } && LoadedProject.Instance.Params.license_id == op.oldLicense)
                 {
                     LoadedProject.Instance.Params.license_id = op.newLicense;
-                    project.settings.ProjectTeamManager.RequestUpdateIfActive(users: true, licenses: true);
+                    project.settings.ProjectTeamManager.RequestUpdateIfActive(updateUsers: true, updateRights: true);
                 }
                 break;
             default: break;
@@ -1974,7 +1975,7 @@ public class NetworkClient : NetworkBaseClient
         switch (op.code)
         {
             case (int)LicenseOperationCode.INVITE_APPROVED:
-                project.settings.ProjectTeamManager.RequestUpdateIfActive(users: false, licenses: true);
+                project.settings.ProjectTeamManager.RequestUpdateIfActive(updateUsers: false, updateRights: true);
                 break;
             case (int)LicenseOperationCode.USER_LANDED:
             case (int)LicenseOperationCode.USER_INVITED:
@@ -1982,7 +1983,7 @@ public class NetworkClient : NetworkBaseClient
                 {
                     vim.Marker.api.PermissionUpdate();
                 }
-                project.settings.ProjectTeamManager.RequestUpdateIfActive(users: false, licenses: true);
+                project.settings.ProjectTeamManager.RequestUpdateIfActive(updateUsers: false, updateRights: true);
                 break;
             case (int)LicenseOperationCode.LICENSE_REMOVED:
                 SingletonShared<IPlatformSpecific>.Instance.RebuildProjectScreenIfVisible();

@@ -24,7 +24,6 @@ public sealed partial class ProjectOpener : MonoBehaviour
         public bool IsSuspended;
     }
 
-#if REPEAT_OF_PROJECTOPENER_2 // repeat of ProjectOpener.2.cs OpenLocalProcess (the fuller copy, the one the open flow calls)
     private async Task<ResultInfo> OpenLocalProcess(vim.AppOp.Context ctx, IInteractableProgressReporter pr, string projectTitle,
         ProjectReference reference)
     {
@@ -115,7 +114,6 @@ public sealed partial class ProjectOpener : MonoBehaviour
         return ResultInfo.Ok;
     }
 
-#endif
 #if REPEAT_OF_PROJECTOPENER_3 // repeat of ProjectOpener.3.cs SyncLoadedProject (the fuller copy: local projects go to upload)
     /// <summary>
     /// Returns void, so callers cannot await the sync or observe its result.

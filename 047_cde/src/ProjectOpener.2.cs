@@ -379,6 +379,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 
     async Task<ResultInfo> makeCurrentOp(ProjectReference reference, string title, int revision)
     {
+#if REPEAT_OF_PROJECTOPENER_7 // older copy of makeCurrentAsync in ProjectOpener.7.cs (the one built)
         async Task<ResultInfo> makeCurrentOpImpl(Context ctx, IInteractableProgressReporter pr)
         {
             var pi = SingletonShared<IPlatformSpecific>.Instance;
@@ -455,8 +456,9 @@ public sealed partial class ProjectOpener : MonoBehaviour
 
             return resInfo;
         }
+#endif
 
-        var (_, result) = await ProgressHelperShared.RunProjectOperationInteractable(ResourceGuard.App, "MakeCurrent", makeCurrentOpImpl);
+        var (_, result) = await ProgressHelperShared.RunProjectOperationInteractable(ResourceGuard.App, "MakeCurrent", (ctx, pr) => makeCurrentAsync(title, reference, revision, ctx, pr));
         return result;
     } 
 
@@ -469,16 +471,17 @@ public sealed partial class ProjectOpener : MonoBehaviour
                 ResourceGuard.App, 
                 externalToken ?? CancellationToken.None,
                 funcTitle, 
-                (ctx, pr) => OpenCloudAsyncImpl(ctx, pr, projectOpenerArgs), 
+                (ctx, pr) => Open(ctx, pr, projectOpenerArgs), 
                 silentReporter)
             : await ProgressHelperShared.RunProjectOperationInteractable(
-                ResourceGuard.App, funcTitle, (ctx, pr) => OpenCloudAsyncImpl(ctx, pr, projectOpenerArgs));
+                ResourceGuard.App, funcTitle, (ctx, pr) => Open(ctx, pr, projectOpenerArgs));
 
         UnityEngine.Debug.Log($"OpenCloud answer - started: {result.Item1} result: {result.Item2}");
 
         return result;
     }
 
+#if REPEAT_OF_PROJECTOPENER_9 // older copy of Open in ProjectOpener.9.cs (the one built, same arguments)
     async Task<ResultInfo> OpenCloudAsyncImpl(Context ctx, IInteractableProgressReporter pr, ProjectOpenerArgs args)
     {
         // Free cache space is checked first, so a full device stops the open before anything is
@@ -582,6 +585,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 
         return resInfo;
     }
+#endif
     
     /// <summary>
     /// Returns -1 when nothing needs choosing. It returns the cached revision number only when the
@@ -731,6 +735,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
         return result;
     }
 
+#if REPEAT_OF_PROJECTCONTROL // older copy of OpenLocalProcess in ProjectControl.cs (the one built: it opens through OpenProject, SelectRevisonAndLock and openScene as the rest of the open flow does)
     public async Task<ResultInfo> OpenLocalProcess(Context ctx, IInteractableProgressReporter pr, string projectTitle, ProjectReference reference)
     {
         ResultInfo resInfo;
@@ -812,6 +817,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 
         return resInfo;
     }
+#endif
 
     
     #endregion

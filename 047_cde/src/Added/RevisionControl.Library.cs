@@ -80,4 +80,85 @@ public static partial class RevisionControl
 
     public static bool DeleteCaches(ralveto.ProjectReference projectReference)
         => amazon.lib.RevisionControl.DeleteCaches(projectReference);
+
+    public static Task<(ResultInfo, List<vim.LinkPreset>)> GetLinkPresetsAsync(Context ctx, string prj_uuid)
+        => amazon.lib.RevisionControl.GetLinkPresetsAsync(ctx, prj_uuid);
+
+    public static amazon.lib.RevisionControl.ICloudProjectClient CloudProjectClient
+        => amazon.lib.RevisionControl.CloudProjectClient;
+
+    public static void TryUpdateProjectProps(ralveto.Project project, ClouderProjectInfo info)
+        => amazon.lib.RevisionControl.TryUpdateProjectProps(project, info);
+
+    public static Task<(ResultInfo, amazon.lib.RevisionControl.Sessions)> RequestSessionsAsync(Context ctx)
+        => amazon.lib.RevisionControl.RequestSessionsAsync(ctx);
+
+    public static Task<ResultInfo> RequestLoginFinishAsync(Context ctx)
+        => amazon.lib.RevisionControl.RequestLoginFinishAsync(ctx);
+
+    public static Task<ResultInfo> Request2faResendAsync(Context ctx, string key)
+        => amazon.lib.RevisionControl.Request2faResendAsync(ctx, key);
+
+    public static Task<ResultInfo> LicenseUpdateAsync(Context ctx, int licenseId)
+        => amazon.lib.RevisionControl.LicenseUpdateAsync(ctx, licenseId);
+
+    public static void Request_ProjectTeamRoleInvite(ralveto.ProjectReference projectReference, IList<string> emails, int role_id, Action<ResultInfo, amazon.lib.RevisionControl.ProjectTeamRoleInviteResult> answer)
+        => amazon.lib.RevisionControl.Request_ProjectTeamRoleInvite(projectReference, emails, role_id, answer);
+
+    public static void Request_ProjectTeamRoleEdit(ralveto.ProjectReference projectReference, string uid, int role_id, Action<ResultInfo> answer)
+        => amazon.lib.RevisionControl.Request_ProjectTeamRoleEdit(projectReference, uid, role_id, answer);
+
+    public static void Request_ProjectTeamRoleDelete(ralveto.ProjectReference projectReference, string uid, Action<ResultInfo> answer)
+        => amazon.lib.RevisionControl.Request_ProjectTeamRoleDelete(projectReference, uid, answer);
+
+    public static void Request_ProjectChangeOwner(ralveto.ProjectReference projectReference, string uid, int role_id, Action<ResultInfo> answer)
+        => amazon.lib.RevisionControl.Request_ProjectChangeOwner(projectReference, uid, role_id, answer);
+
+    public static (ResultInfo, bool) RightChangesCheck(ralveto.Project project)
+        => amazon.lib.RevisionControl.RightChangesCheck(project);
+
+    public static Task<ResultInfo> RightChangesRollbackAsync(Context ctx, ralveto.Project project)
+        => amazon.lib.RevisionControl.RightChangesRollbackAsync(ctx, project);
+
+    public static Task<ResultInfo> ExportToEXEAsync(Context ctx, IProgressReporter pr, ralveto.ProjectReference projectReference, string zipPath, bool forOSX)
+        => amazon.lib.RevisionControl.ExportToEXEAsync(ctx, pr, projectReference, zipPath, forOSX);
+
+    public static Task<ResultInfo> RequestSceneAsync(Context ctx, IProgressReporter pr, ralveto.Project prj, List<ralveto.Project.CadPart> selectedCadParts, bool textures_hires)
+        => amazon.lib.RevisionControl.RequestSceneAsync(ctx, pr, prj, selectedCadParts, textures_hires);
+
+    public static void OpProjectListProjectCreated(ralveto.Project project)
+        => amazon.lib.RevisionControl.OpProjectListProjectCreated(project);
+
+    public static ResultInfo Try(Func<ResultInfo> func, string methodId = null, int numAttemps = -1)
+        => amazon.lib.RevisionControl.Try(func, methodId, numAttemps);
+
+    public static Task<(ResultInfo, string)> RequestSsoLicenseInitAsync(Context ctx, vim.UserInfo.License? license)
+        => amazon.lib.RevisionControl.RequestSsoLicenseInitAsync(ctx, license);
+
+    public static Task<(ResultInfo, string)> RequestSsoInitAsync(Context ctx, vim.ServerNode region)
+        => amazon.lib.RevisionControl.RequestSsoInitAsync(ctx, region);
+
+    public static Task<ResultInfo> RequestSsoLicenseCheckAsync(Context ctx)
+        => amazon.lib.RevisionControl.RequestSsoLicenseCheckAsync(ctx);
+
+    public static Task<ResultInfo> RequestSsoCheckAsync(Context ctx)
+        => amazon.lib.RevisionControl.RequestSsoCheckAsync(ctx);
+
+    public static Result StatsSessionStart()
+        => amazon.lib.v2.RevisionControl.StatsSessionStart();
+
+    public static ResultInfo ProjectEditTitle(ralveto.Project project, string new_title)
+        => amazon.lib.RevisionControl.ProjectEditTitle(project, new_title);
+
+    public static ResultInfo EditThumbnail(System.IO.MemoryStream screenshotStream, string contentType, ralveto.Project project)
+        => amazon.lib.RevisionControl.EditThumbnail(screenshotStream, contentType, project);
+
+    public static Task<ResultInfo> RemoveProjectAsync(Context ctx, ralveto.ProjectReference reference)
+        => amazon.lib.RevisionControl.RemoveProjectAsync(ctx, reference);
+
+    public static amazon.lib.RevisionControl.ClearCacheResults ClearCaches(ralveto.ProjectReference projectReference, ClearCacheOptions options)
+        => amazon.lib.RevisionControl.ClearCaches(projectReference, options);
+
+    public static ralveto.Project OpenProject(ralveto.ProjectReference projectRef, bool readOnly = false)
+        => amazon.lib.RevisionControl.OpenProject(projectRef, readOnly);
 }
