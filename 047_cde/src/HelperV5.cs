@@ -1320,7 +1320,7 @@ public static class HelperV5
         SaveLoadedLinks(tempAlreadyLoadedLinks);
         PrepareAllHeadsToBeLoaded();
 
-        var res = await aux.Singleton<ProjectOpener>.Instance.LoadSceneAsync(ctx, isNewProject: false, pr.CreateInteractableChild(1.0f), save_state: false);
+        var res = await aux.Singleton<ProjectOpener>.Instance.LoadSceneAsync(ctx, false, pr.CreateInteractableChild(1.0f), saveHeadsLoadStateForProject: false);
         // The check reads the app-wide cancel token, not a per-call one. On cancel it returns
         // UserCancel and skips the DispatchReloadedLinks notification.
         if (vim.AppOp.ResourceGuard.App.Token.IsCancellationRequested)
@@ -1346,7 +1346,7 @@ public static class HelperV5
         ProgressHelperShared.ReportOperation(pr, $"{operationName} {operationThinking}");
         SetHeadsToLoad(loadedLinks);
 
-        var res = await aux.Singleton<ProjectOpener>.Instance.LoadSceneAsync(ctx, isNewProject: false, pr.CreateInteractableChild(1.0f), save_state: false);
+        var res = await aux.Singleton<ProjectOpener>.Instance.LoadSceneAsync(ctx, false, pr.CreateInteractableChild(1.0f), saveHeadsLoadStateForProject: false);
         if (vim.AppOp.ResourceGuard.App.Token.IsCancellationRequested)
         {
             return amazon.lib.ResultInfo.UserCancel;

@@ -53,8 +53,8 @@ public sealed partial class ProjectOpener : MonoBehaviour
         catch (Exception ex)
         {
             Debug.LogException(ex);
-            await Error(pr, NetworkHelper.ToMessage(Result.NetworkError, ex.Message));
-            return new ResultInfo(Result.NetworkError);
+            await Error(pr, NetworkHelper.ToMessage(Result.NetError, ex.Message));
+            return new ResultInfo(Result.NetError);
         }
 
         await SelectRevisonAndLock(ctx, project);
@@ -87,7 +87,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
         // NeedUpdateOperation means the marker data must be upgraded first. A read-only project
         // cannot be upgraded, so opening it fails. Otherwise the result of the upgrade falls
         // through to the IsOk check below.
-        if (openRes.res == Result.NeedUpdateOperation)
+        if (openRes.res == Result.NeedsUpdate)
         {
             if (projectOpenCmd.is_read_only)
             {
@@ -219,7 +219,7 @@ public static class UnloadAllLinksAndLoadBackProcess
         var loadedLinks = new HashSet<Project.Props5.EntityID>();
         HelperV5.SaveLoadedLinks(loadedLinks);
         HelperV5.PrepareAllHeadsToBeUnloaded();
-        var result = await Singleton<ProjectOpener>.Instance.LoadSceneAsync(ctx, false, pr.CreateInteractableChild(0.5f));
+        var result = await Singleton<ProjectOpener>.Instance.LoadSceneAsync(ctx, false, pr.CreateInteractableChild(0.5f), false);
         if (ResourceGuard.App.Token.IsCancellationRequested)
             return ResultInfo.UserCancel;
 
@@ -230,7 +230,7 @@ public static class UnloadAllLinksAndLoadBackProcess
             return result;
 
         HelperV5.SetHeadsToLoad(loadedLinks);
-        result = await Singleton<ProjectOpener>.Instance.LoadSceneAsync(ctx, false, pr.CreateInteractableChild(0.5f));
+        result = await Singleton<ProjectOpener>.Instance.LoadSceneAsync(ctx, false, pr.CreateInteractableChild(0.5f), false);
         if (ResourceGuard.App.Token.IsCancellationRequested)
             return ResultInfo.UserCancel;
 

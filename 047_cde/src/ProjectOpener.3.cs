@@ -187,7 +187,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 
     #region OpProjectSelectRevisonAndLockLoadedProject
 
-    private static async Task SelectRevisonAndLock(Context ctx, Project project, int revision, bool isArchivedOrSuspended)
+    private static async Task SelectRevisonAndLock(Context ctx, Project project, int revision = -1, bool isArchivedOrSuspended = false)
     {
         // Read-only unless this is the latest revision of a project that is neither archived nor
         // suspended; the lock below can only tighten this further.

@@ -11,7 +11,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 {
     public async Task<ResultInfo> OpenAsync(string title, ProjectReference reference, int revision)
     {
-        var (result, resultInfo) = await AppOp.Exec.AppForeground(CreateMiddleProgress, "MakeCurrent", (ctx, pr) => OpenCloudAsyncImpl(ctx, pr, new(title, reference, revision, false)), RevisionControl.ProcessAsyncExceptionInfo);
+        var (result, resultInfo) = await AppOp.Exec.AppForeground(CreateMiddleProgress, "MakeCurrent", (ctx, pr) => Open(ctx, pr, new() { Title = title, Reference = reference, Revision = revision }), RevisionControl.ProcessAsyncExceptionInfo);
         // A cancelled app token returns UserCancel before logging or the loading-finished call, so
         // a cancelled open neither logs nor signals completion.
         if (ResourceGuard.App.Token.IsCancellationRequested) return ResultInfo.UserCancel;

@@ -26,7 +26,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 
 	#region Download
 
-	public static ProjectDescriptor lastDescriptor = null;
+	public static ProjectDescriptor lastDescriptor;
 
 	/// <param name="project">По которому определяется откуда грузить пкжи</param>
 	public Task<ResultInfo> RequestSceneAsync(Context ctx, IProgressReporter pr, ralveto.Project project, List<ralveto.Project.CadPart> cadParts)
@@ -327,7 +327,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 				return resInfo;
 			}
 
-			var simpleProgress = new SimpleProgress();
+			var simpleProgress = new SimpleProgress(1);
 			await FtsManager.Instance.GenerateFtsDataForCachedBoxSheets(project, simpleProgress);
 
 			resInfo = await DownloadMarkers(ctx, pr.CreateChild(0.5f), project, true);

@@ -161,4 +161,29 @@ public static partial class RevisionControl
 
     public static ralveto.Project OpenProject(ralveto.ProjectReference projectRef, bool readOnly = false)
         => amazon.lib.RevisionControl.OpenProject(projectRef, readOnly);
+
+    // The project's search sets and appearance sets download their storages one by one; a storage
+    // that fails is skipped, tried again or ends the download as the reporter's skip question is
+    // answered (a reporter that asks nothing ends it), and cancelling the context cancels it.
+    public static Task<ResultInfo> MarkerAPI_SearchSets_DownloadAllStoragesAsync(Context ctx, IProgressReporter pr)
+        => vim.Marker.api.SearchSets.DownloadAllStoragesAsync(askSkip(pr), cancelWith(ctx));
+
+    public static Task<ResultInfo> MarkerAPI_AppearSets_DownloadAllStoragesAsync(Context ctx, IProgressReporter pr)
+        => vim.Marker.api.AppearSets.DownloadAllStoragesAsync(askSkip(pr), cancelWith(ctx));
+
+    static Action<vim.MarkerAPI, ResultInfo, Action<bool?>> askSkip(IProgressReporter pr)
+        => async (api, resInfo, answer) =>
+        {
+            var skip = pr is vim.MarkerAPI.ISkipContentProgressReporter asker
+                ? await asker.RequestSkipContentAsync(api, resInfo)
+                : SkipEnum.Cancel;
+            answer(skip == SkipEnum.Skip ? true : skip == SkipEnum.Retry ? null : false);
+        };
+
+    static ralveto.ProgressAsyncInterface cancelWith(Context ctx)
+    {
+        var progress = new ralveto.ProgressAsync(null, false);
+        ctx.CancellationToken.Register(progress.CancelRequest);
+        return progress;
+    }
 }

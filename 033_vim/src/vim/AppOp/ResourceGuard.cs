@@ -121,6 +121,50 @@ namespace vim.AppOp
 			App = new ResourceGuard(null, old.Name, old.closeTimeout);
 		}
 
+		/// <summary>
+		/// Ties this resource to another one while an operation needs both (the viewer's project
+		/// duplication under the loaded project): holds one subscription on it and closes this one
+		/// when it closes, as a parent would; disposing the link lets the other go again.
+		/// </summary>
+		public IDisposable Link(ResourceGuard other)
+		{
+			var (otherCanceled, subscription) = other.Subscribe(new Context(Name));
+			if (subscription == null)
+			{
+				Close().ConfigureAwait(false);
+				return new Subscription(null, 0); // the other is closing: nothing to hold
+			}
+			var registration = otherCanceled.Register(() => Close().ConfigureAwait(false));
+			return new Links(registration, subscription);
+		}
+
+		/// <summary>The process is ending: the resource's operations are cancelled, none is waited for.</summary>
+		public void Terminate()
+		{
+			CancellationTokenSource cts;
+			lock (mutex)
+				cts = cancellationTokenSource;
+			cts?.Cancel();
+		}
+
+		private class Links : IDisposable
+		{
+			private CancellationTokenRegistration registration;
+			private readonly IDisposable subscription;
+
+			public Links(CancellationTokenRegistration registration, IDisposable subscription)
+			{
+				this.registration = registration;
+				this.subscription = subscription;
+			}
+
+			public void Dispose()
+			{
+				registration.Dispose();
+				subscription.Dispose();
+			}
+		}
+
 		private void Unsubscribe(int subscriberId)
 		{
 			lock (mutex)

@@ -165,6 +165,17 @@ namespace vim.AppOp
     public static IInteractableProgressReporter CreateInteractableChild(this IInteractableProgressReporter pr, float scale = 1f)
       => pr.CreateChild(scale) as IInteractableProgressReporter;
 
+    /// <summary>A share of the progress that is reported done when the block using it ends.</summary>
+    public static System.IDisposable CreateFling(this IInteractableProgressReporter pr, float scale)
+      => new Fling(pr.CreateChild(scale));
+
+    sealed class Fling : System.IDisposable
+    {
+      readonly IProgressReporter child;
+      public Fling(IProgressReporter child) => this.child = child;
+      public void Dispose() => child?.Report(new ProgressReporterCmd().SetProgress(1));
+    }
+
     public static Task<@async.UserDecisionEnum> RequestUserDecision(this IInteractableProgressReporter pr, string message, @async.InterruptionViewParams viewParams, @async.SilentModeParameters silentParameters = default)
       => com.evvirel.shared.Runtime.TaskProgressMiddle.RequestUserDecision(pr, message, viewParams, silentParameters);
   }
