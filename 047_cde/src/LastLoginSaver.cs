@@ -107,7 +107,7 @@ public sealed class LastLoginSaver
             {
                 LogAfterAppStarts.Log("Restored ticket: " + email);
             }
-            else if (result.res == amazon.lib.ResultInfo.ECode.NotLoggedIn)
+            else if (result.res == amazon.lib.Result.NotLoggedIn)
             {
                 LogAfterAppStarts.Log("failed ticket restoration. erase saved auth...");
                 SaveLastToken(null, region);

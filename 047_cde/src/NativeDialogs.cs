@@ -50,7 +50,7 @@ public static class NativeDialogs
 
     #region PC
 
-#if UNITY_EDITOR_WIN || UNITY_STANDALONE_WIN
+#if UNITY_EDITOR_WIN || UNITY_STANDALONE_WIN || UNITY_SA // UNITY_SA: the desktop standalone build this project makes
 
     [DllImport("PCNativeDialogs", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode,
         EntryPoint = "SetLogCallback")]

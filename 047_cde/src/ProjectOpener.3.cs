@@ -647,7 +647,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
             UnloadAllLinksAndLoadBackProcess.OperationName,
             async (context, pr) =>
             {
-                await LoadedProject.Instance.foundation.UnloadAllLinksAndLoadBack(context, pr);
+                await UnloadAllLinksAndLoadBackProcess.Run(context, pr);
                 return ResultInfo.Ok;
             },
             amazon.lib.RevisionControl.ProcessAsyncExceptionInfo);
@@ -703,7 +703,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
         }
         else
         {
-            syncOnTheCloudAsync(commit);
+            _ = SyncLoadedOp(commit, false);
         }
     }
 

@@ -45,7 +45,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 
         if (string.IsNullOrEmpty(viewConnectMessage) == false)
         {
-            var decision = await Confirmation(pr, viewConnectMessage, UserText.OpenInViewonlyMode, string.Empty, silentModeParameters: new SilentModeParameters() { Decision = UserDecisionEnum.Other });
+            var decision = await Confirmation(pr, viewConnectMessage, UserText.OpenInViewonlyMode, string.Empty, silentParameters: new SilentModeParameters() { Decision = UserDecisionEnum.Other });
             if (decision == UserDecisionEnum.Other) // Cancel
             {
                 return ResultInfo.UserCancel;
@@ -99,7 +99,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
             var isCheckExistence = args.CheckExistence;
             if (isCheckExistence)
             {
-                if (await amazon.lib.RevisionControl.GetProjectItemBySchemaReferenceAsync(ProjectReferenceSchema.cloud, args.Reference.BucketName) == null)
+                if (await amazon.lib.RevisionControl.GetProjectItemBySchemaReferenceAsync(ProjectReferenceSchema.Cloud, args.Reference.BucketName) == null)
                 {
                     return new ResultInfo(Result.FILE_NOT_FOUND);
                 }
@@ -237,7 +237,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
                                     {
                                         openLocal = false;
                                         var rev = prj.ParamAsInt(ProjectParamType._COMMIT_SETTINGS_REVISION);
-                                        var lastRev = prj.Prj4_QueryLastRevisionNumber();
+                                        var lastRev = prj.Prj4_QueryLastRevisionNumber(ProjectBranchType.Main);
                                         // The smaller of the commit-settings revision and the last
                                         // stored revision is compared with the cloud revision, so
                                         // either one lagging counts as outdated. For example,
@@ -257,7 +257,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
                                         // the local copy opens without a warning.
                                         if (info != null && minRev < info.revision.number)
                                         {
-                                            var warningDecision = await Warning(pr, UserText.GetLocalizedString("The project on this iPad is outdated. It is recommended that you download the latest version of the project from the shared location through the PC app."), silentModeParameters: new SilentModeParameters() { Decision = UserDecisionEnum.Other });
+                                            var warningDecision = await Warning(pr, UserText.GetLocalizedString("The project on this iPad is outdated. It is recommended that you download the latest version of the project from the shared location through the PC app."), silentParameters: new SilentModeParameters() { Decision = UserDecisionEnum.Other });
                                             if (warningDecision == UserDecisionEnum.Other)
                                             {
                                                 prj.Dispose();

@@ -764,7 +764,7 @@ public sealed partial class SceneBuilder
 				}
             }
             // OK is returned even when the map is empty.
-            return (ResultInfo.OK, map);
+            return (ResultInfo.Ok, map);
         }
 
 		private Task<ResultInfo> FillRoomOrAreaDataWith(SceneBuilder.TreeModelScene.SpatialType type, List<EntityID> entityIds)

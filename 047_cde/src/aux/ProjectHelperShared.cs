@@ -670,7 +670,7 @@ namespace aux
             return IsUri(path) ? path : string.Format("file://{0}", path);
         }
 
-        public static string ToACanonicalForm(string uri)
+        public static string ToACanonicalForm(this string uri)
         {
             return Regex.Replace(uri, @"file://", string.Empty);
         }

@@ -181,7 +181,7 @@ namespace integration.sharepoint
 
             // The missing-login case is checked before the general failure case, so it offers
             // sign-in instead of a plain retry.
-            if (result.res.IsNoLoginResult())
+            if (loader.Helper.IsNoLoginResult(result.res))
             {
                 ShowLocalError(SharepointHelper.NotLoggedInText ?? "", TryToLogin, UserText.LogIn);
                 return;
