@@ -63,10 +63,10 @@ public sealed class EntryPoint : AppEntryPointBase {
 	// We have these startup settings, if user has no database settings in the device
 	var dbSets = SettingsService.Instance.CurrentSettings;
 	// Command-line scale is applied only when the stored setting is None, unless force2x is given,
-	// which always overrides the stored value. For example, uiScale=1 gives Normal and any other
-	// value gives Small.
+	// which always overrides the stored value. For example, uiScale=1 gives Standard and any other
+	// value gives Auto.
 	if ((UIScaleEnum)dbSets.UIScale == UIScaleEnum.None || config.StartupSettings.IsRetinaForciblyActivated) {
-	    dbSets.UIScale.Value = config.StartupSettings.IsRetinaForciblyActivated ? UIScaleEnum.Super : Mathf.Approximately (config.StartupSettings.UIScale, 1.0f) ? UIScaleEnum.Normal : UIScaleEnum.Small;
+	    dbSets.UIScale.Value = config.StartupSettings.IsRetinaForciblyActivated ? UIScaleEnum.Large : Mathf.Approximately (config.StartupSettings.UIScale, 1.0f) ? UIScaleEnum.Standard : UIScaleEnum.Auto;
 	}
     }
 

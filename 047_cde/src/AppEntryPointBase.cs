@@ -241,7 +241,7 @@ public abstract class AppEntryPointBase : MonoBehaviour
         RevisionHolder.revisionHash = config.StartupSettings.RevisionHash;
 
         var runtime = PlatformHelperShared.Runtime;
-        HostApp.Id product = HostApp.Id.Evvirel;
+        HostApp.Id product = HostApp.Id.Viewer;
         HostApp.set(runtime, product);
         GlobalConfig.IsBinaryConsolidated = config.StartupSettings.IsBinaryConsolidated;
         // Must run before any of the CachePath assignments below. It also depends on

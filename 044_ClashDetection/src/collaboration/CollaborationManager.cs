@@ -79,7 +79,7 @@ namespace collaboration
             // The notification below is still added for every non-null user.
             if (user.CameraShare_SwapRequest && isCloseToControl)
             {
-                iGUICollaborationAdminPanelWindow.Instance.SetRequestControlStatus(true);
+                Singleton<iGUICollaborationAdminPanelWindow>.Instance.SetRequestControlStatus(true);
             }
 
             var requestControlNotification = NotificationBuilder.Instance.BuildRequestControlNotification(user);
@@ -155,7 +155,7 @@ namespace collaboration
                     {
                         if (LoadedProject.Instance != null && LoadedProject.Instance.IsExistScene())
                         {
-                            Scene3DHelper.LoadTheSceneIfNotLoaded(OnDone: (state) =>
+                            Scene3DHelper.LoadTheSceneIfNotLoaded(externalAction: (state) =>
                             {
                                 if (state == SceneLoader.StateEnum.Loaded)
                                 {
@@ -197,17 +197,17 @@ namespace collaboration
                     // instead of entering the observer screen.
                     if (NetworkControl.Instance.Client.LocalUser.CameraShare_Master is null)
                     {
-                        BottomPanel.Instance.Child = null;
+                        Singleton<BottomPanel>.Instance.Child = null;
                     }
                     else
                     {
-                        BottomPanel.Instance.Child = iGUICollaborationUserPanelWindow.Instance;
+                        Singleton<BottomPanel>.Instance.Child = Singleton<iGUICollaborationUserPanelWindow>.Instance;
                         FeaturesController.Instance.CurrentState = ScreensEnum.OBSERVER_SCREEN;
                     }
 
                     break;
                 default:
-                    BottomPanel.Instance.Child = null;
+                    Singleton<BottomPanel>.Instance.Child = null;
                     break;
             }
 
@@ -272,8 +272,8 @@ namespace collaboration
             if (!user.IsLocal)
                 return;
 
-            iGUICollaborationAdminPanelWindow.Instance.Visible = false;
-            iGUICollaborationUserPanelWindow.Instance.Visible = false;
+            Singleton<iGUICollaborationAdminPanelWindow>.Instance.Visible = false;
+            Singleton<iGUICollaborationUserPanelWindow>.Instance.Visible = false;
         }
 
         void UpdateMainToolbarAccessibility(bool accessible)
@@ -291,7 +291,7 @@ namespace collaboration
             if (!FeaturesController.Instance.ChangeCurrentState(ScreensEnum.OBSERVER_SCREEN))
                 return false;
 
-            BottomPanel.Instance.Child = iGUICollaborationUserPanelWindow.Instance;
+            Singleton<BottomPanel>.Instance.Child = Singleton<iGUICollaborationUserPanelWindow>.Instance;
 
             return true;
         }
@@ -373,11 +373,11 @@ namespace collaboration
                 {
                     if (!hasVisiblePopup && !doesCurrentScreenBelongTo2D)
                     {
-                        BottomPanel.Instance.Child = iGUICollaborationAdminPanelWindow.Instance;
+                        Singleton<BottomPanel>.Instance.Child = Singleton<iGUICollaborationAdminPanelWindow>.Instance;
                     }
                     else
                     {
-                        BottomPanel.Instance.Child = null;
+                        Singleton<BottomPanel>.Instance.Child = null;
                     }
                 }
             }

@@ -274,7 +274,7 @@ namespace collaboration
             SetUserName(info);
             if (info != null && !string.IsNullOrEmpty(info.AvatarUrl))
             {
-                aux.ProjectHelperShared.RequestToDownloadImage(info.AvatarUrl, setBorder: true, FilterMode.Bilinear, (Texture texture) =>
+                aux.ProjectHelperShared.RequestToDownloadImage(info.AvatarUrl, makeNoLongerReadable: true, FilterMode.Bilinear, (Texture texture) =>
                 {
                     // The previous texture is overwritten without UnUse, while Dispose releases
                     // only the last one.

@@ -134,7 +134,7 @@ namespace collaboration
             if (FeaturesController.Instance.CurrentState != ScreensEnum.SCENE_SCREEN)
                 return;
 
-            SceneScreenLogic.Instance.OpenCameraShare();
+            LSingleton<SceneScreenLogic>.Instance.OpenCameraShare();
         }
 
         /// <summary>

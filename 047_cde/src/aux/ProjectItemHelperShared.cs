@@ -46,7 +46,7 @@ namespace aux
         /// Returns null when there is no preview link, when the token is cancelled, or when the
         /// item's Id changed before the download finished.
         /// </summary>
-        public static async Task<Texture> RequestPreviewAsync(ProjectItem item, CancellationToken token)
+        public static async Task<Texture> RequestPreviewAsync(this ProjectItem item, CancellationToken token)
         {
             var previewUrl = item?.SmallPreviewLink;
             if (string.IsNullOrEmpty(previewUrl))
@@ -98,7 +98,7 @@ namespace aux
             }
         }
 
-        public static StorageTypeEnum? GetStorageTypeForProject(ProjectItem item)
+        public static StorageTypeEnum? GetStorageTypeForProject(this ProjectItem item)
         {
             // A cloud project whose reference points to local storage counts as Shared. A null
             // reference is treated as not local, which gives Cloud.
@@ -108,7 +108,7 @@ namespace aux
             return type;
         }
 
-        public static CloudStatusEnum? GetCloudStatusForProject(ProjectItem item)
+        public static CloudStatusEnum? GetCloudStatusForProject(this ProjectItem item)
         {
            
             // Checks run in priority order: Offline first, then Archived (suspended also reports
@@ -130,7 +130,7 @@ namespace aux
         }
 
 
-        public static DateTime? GetProjectLastModificationDate(ProjectItem item)
+        public static DateTime? GetProjectLastModificationDate(this ProjectItem item)
         {
             if (item != null)
             {
@@ -160,7 +160,7 @@ namespace aux
             return date;
         }
 
-        public static DateTime? GetProjectCreationDate(ProjectItem item)
+        public static DateTime? GetProjectCreationDate(this ProjectItem item)
         {
             // Cloud projects use the cloud creation time, local ones the cache creation time, and
             // a null item gives null.
@@ -172,7 +172,7 @@ namespace aux
             return date;
         }
 
-        public static string GetProjectOwner(ProjectItem item)
+        public static string GetProjectOwner(this ProjectItem item)
         {
             // A null item gives null, while a cloud project with no owner name gives an empty
             // string. Local projects are attributed to the current user.
@@ -184,7 +184,7 @@ namespace aux
             return owner;
         }
 
-        public static string GetProjectLicenseTitle(ProjectItem item)
+        public static string GetProjectLicenseTitle(this ProjectItem item)
         {
             var title = item != null && item.IsCloud
                 ? licenses.LicensesHelper.LicenseName(item.CloudLicenseId)
@@ -201,13 +201,13 @@ namespace aux
                    project.CloudRevizion != project.CacheRevizion;
         }
 
-        public static bool IsProjectLoaded(ProjectItem project)
+        public static bool IsProjectLoaded(this ProjectItem project)
         {
             // Unlike the other checks, this dereferences project without a null check.
             return ProjectHelperShared.Match(LoadedProject.Instance, project.Id, true);
         }
 
-        public static bool CanUnsubscribeFromProject(ProjectItem project)
+        public static bool CanUnsubscribeFromProject(this ProjectItem project)
         {
             // Projects with LocalContent access cannot be unsubscribed; they may be archived
             // instead.
@@ -217,7 +217,7 @@ namespace aux
                    project.IsValidCloud;
         }
 
-        public static bool CanArchiveProject(ProjectItem project)
+        public static bool CanArchiveProject(this ProjectItem project)
         {
             return project != null &&
                    project.IsCloud &&
@@ -233,12 +233,12 @@ namespace aux
             return project != null && project.IsCloud && project.IsValidCloud;
         }
 
-        public static bool CanClearCache(ProjectItem project)
+        public static bool CanClearCache(this ProjectItem project)
         {
             return project != null && project.IsCloud && project.HasCache;
         }
 
-        public static bool CanDeleteLocalData(ProjectItem project)
+        public static bool CanDeleteLocalData(this ProjectItem project)
         {
             // A null project yields a null flag, and a null flag counts as "cannot delete".
             var hasBlockers = project is null ? null : (bool?)ProjectInfoHelperShared.IsBlockerLaunched(project.Reference);

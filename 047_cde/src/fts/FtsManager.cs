@@ -57,7 +57,7 @@ namespace fts
 			if ( openedProject == null )
 				return;
 
-			FtsWrapper = FtsWrapper.Create( openedProject );
+			FtsWrapper = FtsWrapper.Create( openedProject, true );
 			List<ralveto.Project.Sheet> sheets = openedProject.GetListSheets( true );
 			// Being async void, exceptions from indexing are not observed by the event raiser.
 			await FtsWrapper.ProcessSheetsOnProjectLoadAsync( sheets );
@@ -115,7 +115,7 @@ namespace fts
 			SingletonShared<IPlatformSpecific>.Instance.RunProgress_GenerateFtsDataForAllEvvirelSheets( msgScanning, btnTxt, fn(), null, proc =>
 			{
 				project.DocumentActionsWakeup( false );
-			});
+			}, false );
 		}
 
 		/// <summary>
@@ -130,7 +130,7 @@ namespace fts
 			}
 
 			IReadOnlyList<Box.File> boxSheets = Box.GetCachedMaoFilesSuitableForFts( project );
-			IReadOnlyList<ICDEItem> cdeSheets = SharePoint.Instance.GetCachedMaoFilesSuitableForFts( project );
+			IReadOnlyList<CDEBase.ICDEItem> cdeSheets = SharePoint.Instance.GetCachedMaoFilesSuitableForFts( project );
 			var allCachedSheets = boxSheets.Concat( cdeSheets ).ToList();
 			FtsWrapper ftsWrapper = FtsWrapper.Create( project, false );
 			await ftsWrapper.ProcessCdeFilesAsync( project, allCachedSheets, maoFtsUpdateProgress );

@@ -91,6 +91,18 @@ namespace fts
 				// subtract 87 (so 'a' becomes 10). Uppercase letters are not handled.
 				return (byte)(c - (c < ':' ? 48 : 87));
 			}
+
+			/// <summary>
+			/// The lowercase hex SHA-1 read into its 20 bytes; the first eight, as a long, are the
+			/// fingerprint, so a new file version reindexes the file.
+			/// </summary>
+			private static unsafe long HashFromSha1(string sha1)
+			{
+				Sha1Bytes bytes = default;
+				for (int i = 0; i < 20 && 2 * i + 1 < sha1.Length; i++)
+					bytes.value[i] = (byte)((HexDigitValue(sha1[2 * i]) << 4) | HexDigitValue(sha1[2 * i + 1]));
+				return *(long*)bytes.value;
+			}
 		}
 
 		private class FtsDocumentUuidComparer : IEqualityComparer<IFtsDocumentFingerprint>
@@ -157,7 +169,7 @@ namespace fts
 			{
 				get
 				{
-					string text = Document.Body.FullLocalPath(ralveto.Project.ContentSubtype.FTS);
+					string text = Document.Body.FullLocalPath(ralveto.Project.ContentSubtype.Meta);
 					// No FTS location at all counts as valid meta. ReadMetaContent then produces
 					// empty content for such a sheet.
 					if (text == null)
@@ -168,7 +180,7 @@ namespace fts
 				}
 			}
 
-			private string MetaFilePath => Document.Body.FullLocalPath(ralveto.Project.ContentSubtype.FTS);
+			private string MetaFilePath => Document.Body.FullLocalPath(ralveto.Project.ContentSubtype.Meta);
 
 			public string MetaFileName => Path.GetFileName(MetaFilePath);
 
@@ -178,7 +190,7 @@ namespace fts
 				Uuid = Document.UUID;
 				// The FTS content hash is the fingerprint, so the sheet is reindexed only when its
 				// FTS file changes.
-				Fingerprint = (long)Document.Body.GetLocation(ralveto.Project.ContentSubtype.FTS).hash;
+				Fingerprint = (long)Document.Body.GetLocation(ralveto.Project.ContentSubtype.Meta).hash;
 			}
 
 			public void LoadContent()
@@ -349,10 +361,10 @@ namespace fts
 			// content present.
 			if (sheet.IsVector() && sheet.CdeProvider == null && body.location.fts)
 			{
-				int indexBySubtype = body.GetIndexBySubtype(ralveto.Project.ContentSubtype.DATA);
+				int indexBySubtype = body.GetIndexBySubtype(ralveto.Project.ContentSubtype.Sheet);
 				if (!body.IsEmpty(indexBySubtype))
 				{
-					indexBySubtype = body.GetIndexBySubtype(ralveto.Project.ContentSubtype.FTS);
+					indexBySubtype = body.GetIndexBySubtype(ralveto.Project.ContentSubtype.Meta);
 					return !body.IsEmpty(indexBySubtype);
 				}
 				return false;
@@ -367,7 +379,7 @@ namespace fts
 			// but without the fts flag, which are the ones that still need meta generated.
 			if (sheet.IsVector() && sheet.CdeProvider == null && !body.location.fts)
 			{
-				int indexBySubtype = body.GetIndexBySubtype(ralveto.Project.ContentSubtype.DATA);
+				int indexBySubtype = body.GetIndexBySubtype(ralveto.Project.ContentSubtype.Sheet);
 				return !body.IsEmpty(indexBySubtype);
 			}
 			return false;
@@ -490,7 +502,7 @@ namespace fts
 		private static byte[] ReadMetaContent(ralveto.Project.IDocument sheet)
 		{
 			string uUID = sheet.UUID;
-			string text = sheet.Body.FullLocalPath(ralveto.Project.ContentSubtype.FTS);
+			string text = sheet.Body.FullLocalPath(ralveto.Project.ContentSubtype.Meta);
 			if (text == null)
 			{
 				Log.Write("No Meta for sheet " + uUID);
@@ -715,7 +727,7 @@ namespace fts
 			{
 				return;
 			}
-			List<ralveto.Project.Sheet> downloadedSheets = allPlainVectorSheets.Where((ralveto.Project.Sheet sheet) => sheet.Body.IsLocalExist(ralveto.Project.ContentSubtype.DATA)).ToList();
+			List<ralveto.Project.Sheet> downloadedSheets = allPlainVectorSheets.Where((ralveto.Project.Sheet sheet) => sheet.Body.IsLocalExist(ralveto.Project.ContentSubtype.Sheet)).ToList();
 			List<ralveto.Project.Sheet> sheetsToDownload = allPlainVectorSheets.Except(downloadedSheets).ToList();
 			int downloadsTotal = sheetsToDownload.Count;
 			int downloadsFinished = 0;
