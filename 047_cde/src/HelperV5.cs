@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using aux;
+using vim.AppOp;
 using SSet;
 using UnityEngine;
 using VOP_op = SceneBuilder.VisualOperationEnum;

@@ -19,7 +19,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
         Debug.Log($"MakeCurrent started: {result} result: {resultInfo}");
         // Loading-finished is reported on every non-cancelled outcome, passing resultInfo.res, so
         // listeners hear of failures too.
-        await LoadingHasFinishedAsync(ProjectHelperShared.ProjectOrAppCancellationToken, resultInfo.res);
+        await LoadingHasFinishedAsync(ProjectHelperShared.ProjectOrAppCancellationToken, resultInfo.res, null);
         return resultInfo;
     }
 }

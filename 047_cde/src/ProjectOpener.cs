@@ -29,7 +29,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 	public static ProjectDescriptor lastDescriptor;
 
 	/// <param name="project">По которому определяется откуда грузить пкжи</param>
-	public Task<ResultInfo> RequestSceneAsync(Context ctx, IProgressReporter pr, ralveto.Project project, List<ralveto.Project.CadPart> cadParts)
+	public Task<ResultInfo> RequestSceneAsync(Context ctx, IProgressReporter pr, ralveto.Project project, List<ralveto.Project.CadPart> cadParts = null)
 	{
 		// Separate CAD parts are only used on Android and iOS, and only when the device supports
 		// textures of at least 8192 pixels; every other platform gets false.
@@ -620,7 +620,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 			// The content download result is ignored, so the IFC export runs even if the download
 			// was partial.
 			await DownloadProjectContent(ctx, pr, LoadedProject.Instance);
-			return await vim.tools.IFC.ExportIFCAsync(path, ifc_type, ctx, pr?.CreateChild(), isFederated);
+			return await ExportToIFC(ctx, pr?.CreateInteractableChild(), path, ifc_type, isFederated);
 		}
 	}
 

@@ -185,7 +185,7 @@ namespace Evvirel
                 return;
 
             var title = item.Title;
-            var result = await ProjectOpener.Instance.DownloadCloudProjectAsync(title, item.Reference, cancellationToken: ProjectHelperShared.ApplicationCancellationToken);
+            var result = await ProjectOpener.Instance.ReopenSceneAndMarkersAsync(title, item.Reference, externalToken: ProjectHelperShared.ApplicationCancellationToken);
             var syncResultText = result switch
             {
                 Result.SUCCEESS => "SUCCESSFUL",
