@@ -25,29 +25,29 @@ namespace DorviLin
                 switch (visual)
                 {
                     // Any other clash visual mode makes no visual change.
-                    case ClashSettings.Visual.All: return vim.Switchback.VisualOperation.VISUAL_ISOLATE;
-                    case ClashSettings.Visual.View2D: return vim.Switchback.VisualOperation.VISUAL_CLASHES_ISOLATE;
-                    default: return vim.Switchback.VisualOperation.VISUAL_NOOP;
+                    case ClashSettings.Visual.All: return vim.Switchback.VisualOperation.Isolate;
+                    case ClashSettings.Visual.View2D: return vim.Switchback.VisualOperation.IsolateSelection;
+                    default: return vim.Switchback.VisualOperation.None;
                 }
             }
 
             internal static vim.Switchback.VisualOperation VisualOperationType(SceneBuilder.VisualOperationEnum? visualOperationType)
             {
                 if (visualOperationType == null)
-                    return vim.Switchback.VisualOperation.VISUAL_NOOP;
+                    return vim.Switchback.VisualOperation.None;
 
                 switch (visualOperationType)
                 {
                     case SceneBuilder.VisualOperationEnum.VISUAL_NOOP: break;
 
-                    case SceneBuilder.VisualOperationEnum.VISUAL_CANCEL_OVERRIDES: return vim.Switchback.VisualOperation.VISUAL_CANCEL_OVERRIDES;
-                    case SceneBuilder.VisualOperationEnum.VISUAL_ISOLATE: return vim.Switchback.VisualOperation.VISUAL_ISOLATE;
-                    case SceneBuilder.VisualOperationEnum.VISUAL_ISOLATE_CLASHES: return vim.Switchback.VisualOperation.VISUAL_CLASHES_ISOLATE;
-                    case SceneBuilder.VisualOperationEnum.VISUAL_HIGHLIGHT: return vim.Switchback.VisualOperation.VISUAL_HIGHLIGHT;
+                    case SceneBuilder.VisualOperationEnum.VISUAL_CANCEL_OVERRIDES: return vim.Switchback.VisualOperation.VisualOperationUnisolate;
+                    case SceneBuilder.VisualOperationEnum.VISUAL_ISOLATE: return vim.Switchback.VisualOperation.Isolate;
+                    case SceneBuilder.VisualOperationEnum.VISUAL_ISOLATE_CLASHES: return vim.Switchback.VisualOperation.IsolateSelection;
+                    case SceneBuilder.VisualOperationEnum.VISUAL_HIGHLIGHT: return vim.Switchback.VisualOperation.Highlight;
 
                     // Hide and force-off both map to hiding in the host.
                     case SceneBuilder.VisualOperationEnum.VISUAL_HIDE:
-                    case SceneBuilder.VisualOperationEnum.VISUAL_FORCE_OFF: return vim.Switchback.VisualOperation.VISUAL_HIDE;
+                    case SceneBuilder.VisualOperationEnum.VISUAL_FORCE_OFF: return vim.Switchback.VisualOperation.Hide;
 
                     // All-on and force-on both map to showing.
                     case SceneBuilder.VisualOperationEnum.VISUAL_ALL_ON:
@@ -55,7 +55,7 @@ namespace DorviLin
 
                 }
 
-                return vim.Switchback.VisualOperation.VISUAL_NOOP;
+                return vim.Switchback.VisualOperation.None;
             }
             
 
