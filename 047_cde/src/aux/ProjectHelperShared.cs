@@ -78,9 +78,9 @@ namespace aux
                 // (Reference_View).
                 ArgsExportIFC.IFCType ifcType = index switch
                 {
-                    0 => ArgsExportIFC.IFCType.Coordination_View_Federated,
-                    1 => ArgsExportIFC.IFCType.Reference_View,
-                    _ => ArgsExportIFC.IFCType.Coordination_View
+                    0 => ArgsExportIFC.IFCType.IFC2x3, // Coordination View, federated
+                    1 => ArgsExportIFC.IFCType.IFC4, // Reference View
+                    _ => ArgsExportIFC.IFCType.IFC2x3 // Coordination View
                 };
 
                 Singleton<ProjectOpener>.Instance.ExportToIFCAsync(path, ifcType, isFederated);

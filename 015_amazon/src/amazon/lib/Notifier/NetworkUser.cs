@@ -65,7 +65,7 @@ namespace amazon.lib.Notifier
         /// Every camera share field starts at its default, so a new user is in the Free state with
         /// no master, slaves or requests.
         /// </summary>
-        public NetworkUser(string userId, string firstName, string lastName, string avatarUrl, string eMail)
+        public NetworkUser(string userId, string firstName, string lastName, string avatarUrl = null, string eMail = null)
         {
             UserId = userId;
             FirstName = firstName;
