@@ -39,7 +39,7 @@ public static partial class RevisionControl
     public static Task<(ResultInfo res, ServerNode region, string forge_path, string forge_token)> LoginAsync(string login, string password, ServerNode region)
     {
         return Exec.App("Login operation",
-            context => amazon.lib.RevisionControl.RequestLogin2faAsync(context, login, password?.ToCharArray(), region),
+            context => amazon.lib.RevisionControl.LoginCommonAsync(context, login, password?.ToCharArray(), region, true),
             ex => (amazon.lib.RevisionControl.ProcessAsyncExceptionInfo(ex), null, string.Empty, string.Empty));
     }
 

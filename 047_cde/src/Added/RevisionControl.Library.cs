@@ -186,4 +186,10 @@ public static partial class RevisionControl
         ctx.CancellationToken.Register(progress.CancelRequest);
         return progress;
     }
+
+    public static Task<ResultInfo> Request2faAsync(Context ctx, string login, vim.ServerNode region, bool rememberMe, string key, string code, string method)
+        => amazon.lib.RevisionControl.Login2fa(login, region, rememberMe, key, code, method, ctx);
+
+    public static Task<(ResultInfo, string)> Request2faOneTimeAsync(Context ctx, string login, char[] password, string method)
+        => amazon.lib.RevisionControl.Login2faOneTime(login, ctx, password, method);
 }

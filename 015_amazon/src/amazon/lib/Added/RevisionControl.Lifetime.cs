@@ -10,6 +10,9 @@ namespace amazon.lib
         /// <summary>The build number of the running app, as its start set it (null until then).</summary>
         public static string BuildNumber;
 
+        /// <summary>The source revision hash of the running build, as the viewer's start sets it.</summary>
+        public static string BuildHash;
+
         /// <summary>
         /// The process is ending: the periodic connection checks stop reporting, so no check
         /// result reaches handlers of an app that has gone.
