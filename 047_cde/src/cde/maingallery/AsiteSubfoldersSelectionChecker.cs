@@ -1,5 +1,6 @@
 using cde.multioperations;
 using cde.util;
+using Folder = amazon.lib.CDE.Asite.Folder;
 using static ralveto.CDE.Asite;
 
 namespace cde.maingallery

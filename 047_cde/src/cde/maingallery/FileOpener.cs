@@ -45,7 +45,7 @@ namespace cde.maingallery {
                     var sheetDocNN = GeneralHelper.CreateNN(i.sheetDoc);
                     SheetViewType type = projectRevF == null ? SheetViewType.ForMainGallery : SheetViewType.ForMainGalleryHistory;
                     if(sheetDocNN != null) {
-                        viewerCaller = CdeHelper.GetSheetViewerCaller(sheetDocNN.Value, new embedded_viewer.RevisionItemStruct(projRev: projectRevF, cdeFile: cdeFileNN), type).nn;
+                        viewerCaller = CdeHelper.GetSheetViewerCaller(sheetDocNN.Value, new embedded_viewer.RevisionItemStruct(projRev: projectRevF, cdefile: cdeFileNN), type).nn;
                     } else {
                         var supported = IsEmbeddedFileOpenSupported(i);
                         var cdeFile = cdeFileNN ?? i.CreateCdeFile();
@@ -65,8 +65,8 @@ namespace cde.maingallery {
             // Count >= 0 always holds, so a target index alone decides whether the viewer opens;
             // otherwise a file falls back to the loading popup.
             if(targetInd != null && targetInd >= 0 && viewerCallers.Count >= 0) {
-                var container = new embedded_viewer.StaticViewerItemsContainer (viewerCallers, targetInd.Value);
-                aux.SingletonShared<IPlatformSpecific>.Instance.ShowEmbeddedViewer(container);
+                var container = new embedded_viewer.StaticViewerItemsContainer (viewerCallers, targetInd.Value, false);
+                aux.SingletonShared<IPlatformSpecific>.Instance.ShowEmbeddedViewer(container, null);
             } else if(!targetModel.IsFolder) {
                 var cdeFile = target.revision.cdeFile ?? targetModel.CreateCdeFile();
                 aux.SingletonShared<IPlatformSpecific>.Instance.CDE_LoadingPopup_Load(cdeFile);

@@ -1,5 +1,6 @@
 using cde.multioperations;
 using cde.util;
+using FolderInfo = amazon.lib.Forge.FolderInfo;
 
 namespace cde.maingallery
 {

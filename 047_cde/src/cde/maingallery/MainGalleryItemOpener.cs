@@ -86,7 +86,7 @@ namespace cde.maingallery {
         public void Open(ForgeFolderModel forgeFolderModel) {
             var pathSource = this.pathSourceProvider?
                 .GetPathSourceForItem(forgeFolderModel)?
-                .CloneAppendedWith(new PathSource.ForgeElement(forgeFolderModel.Folder, isLeaf: false));
+                .CloneAppendedWith(new PathSource.ForgeElement(forgeFolderModel.Folder, isShortcut: false));
             if (pathSource == null) {
                 Debug.LogWarningFormat("CDE Gallery: Failed to determine pathSource for {0}", forgeFolderModel.Name);
             }

@@ -329,11 +329,11 @@ namespace cde.maingallery
 				{
 					IsLoading = true;
 
-					(ralveto.Project project, ResultInfo result, AnswerFolders answerFolders) folders
+					(ralveto.Project project, ResultInfo result, amazon.lib.CDE.Asite.AnswerFolders answerFolders) folders
 						= await AsiteFolderLoader.Instance.GetRootFolders(false);
 
 					ralveto.Project project = folders.project;
-					AnswerFolders answerFolders = folders.answerFolders;
+					amazon.lib.CDE.Asite.AnswerFolders answerFolders = folders.answerFolders;
 
 					// IsLoading is reset before any element is dispatched, so refreshes triggered
 					// by those elements no longer show the loading indicator.
@@ -348,7 +348,7 @@ namespace cde.maingallery
 					else
 					{
 						AsiteFoldersTreeInfoProvider asiteFoldersTreeInfoProvider = new AsiteFoldersTreeInfoProvider(answerFolders);
-						List<amazon.lib.CDE.Asite.Folder> folderPath = asiteFoldersTreeInfoProvider.GetFolderPath(_folderId);
+						LinkedList<amazon.lib.CDE.Asite.Folder> folderPath = asiteFoldersTreeInfoProvider.GetFolderPath(_folderId);
 						// Elements are dispatched in the order GetFolderPath returns them. The
 						// receiver inserts each one at the front.
 						foreach (amazon.lib.CDE.Asite.Folder folder in folderPath)

@@ -1,5 +1,6 @@
 using cde.multioperations;
 using cde.util;
+using Folder = amazon.lib.Procore.Folder;
 
 namespace cde.maingallery
 {

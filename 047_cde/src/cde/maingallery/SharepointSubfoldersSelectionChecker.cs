@@ -1,6 +1,7 @@
 using cde.multioperations;
 using cde.multioperations.Sharepoint;
 using cde.util;
+using SPFolder = amazon.lib.CDE.SharePoint.SPFolder;
 
 namespace cde.maingallery
 {

@@ -148,7 +148,7 @@ namespace cde.maingallery
 
         public void Open(ForgeRootElement forgeRootElement)
         {
-            PathSource.ForgeElement newElement = new PathSource.ForgeElement(null, isRoot: true);
+            PathSource.ForgeElement newElement = new PathSource.ForgeElement(null, isShortcut: true);
             ForgeOpenData openData = ForgeOpenData.GetForShortcut(GetGalleryItemToSelect(newElement));
             aux.SingletonShared<IPlatformSpecific>.Instance.CDEGallery_ShowMainGallery(openData);
         }
@@ -163,7 +163,7 @@ namespace cde.maingallery
             }
             else
             {
-                PathSource.ForgeElement newElement = new PathSource.ForgeElement(element.Folder, isRoot: false);
+                PathSource.ForgeElement newElement = new PathSource.ForgeElement(element.Folder, isShortcut: false);
                 mainGalleryItemId = GetGalleryItemToSelect(newElement) as IMainGalleryItemId;
                 if (pathSource.ContainsLoadedElement(newElement))
                 {
@@ -180,7 +180,7 @@ namespace cde.maingallery
 
         public void Open(SharepointRootElement element)
         {
-            PathSource.SharepointElement newElement = new PathSource.SharepointElement(null, isRoot: true);
+            PathSource.SharepointElement newElement = new PathSource.SharepointElement(null, isShortcut: true);
             SharepointOpenData openData = SharepointOpenData.GetForShortcut(GetGalleryItemToSelect(newElement));
             aux.SingletonShared<IPlatformSpecific>.Instance.CDEGallery_ShowMainGallery(openData);
         }
@@ -262,7 +262,7 @@ namespace cde.maingallery
             {
                 return nextLoadedElement.TryGetId<IMainGalleryItemId>(mainGalleryIdProvider);
             }
-            return selectedItem?.GetId();
+            return selectedItem?.GetId().nn;
         }
 
         /// <summary>
