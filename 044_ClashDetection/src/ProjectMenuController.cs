@@ -146,7 +146,7 @@ public sealed class ProjectMenuController
             // loaded.
             if (!shouldSynk) return;
 
-            await ProjectOpener.Instance.SyncLoadedOp(true);
+            await ProjectOpener.Instance.SyncLoadedOp(true, true);
 
             // An app-wide cancellation during upload also stops the close, so unsynced changes are
             // not dropped by resetting.

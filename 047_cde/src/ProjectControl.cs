@@ -24,7 +24,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
         public bool IsSuspended;
     }
 
-    private async Task<ResultInfo> OpenLocalProcess(vim.AppOp.Context ctx, IInteractableProgressReporter pr, string projectTitle,
+    public async Task<ResultInfo> OpenLocalProcess(vim.AppOp.Context ctx, IInteractableProgressReporter pr, string projectTitle,
         ProjectReference reference)
     {
         using var projectStopwatch = Utils.LogStopwatch.New("project.OpenLocal");

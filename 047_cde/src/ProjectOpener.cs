@@ -479,7 +479,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 	}
 
 	#region Open
-	public async void Dublicate(string newTitle, string zipPath, bool forOSX = false, bool exportIssues = true)
+	public async void Dublicate(string newTitle, string zipPath = null, bool forOSX = false, bool exportIssues = true)
 	{
 		if (LoadedProject.Instance == null)
 		{
