@@ -539,13 +539,13 @@ public static class LoadedProject
         // Any earlier subscription is dropped first, so only one pending reset exists at a time.
         WhitelistStateBase.Instance.Unsubscribe(_resetIfLoadedWhitelistToken);
         _resetIfLoadedWhitelistToken = WhitelistStateBase.Instance.Subscribe(
-            onValid: async () =>
+            act: async () =>
             {
                 await ResetIfLoaded();
                 SingletonShared<IPlatformSpecific>.Instance.ShowProjectsGalleryScreen();
             },
-            isValidClb: () => IsCurrentProject(Instance),
-            isLockClb: () => IsNotCurrentProject(Instance));
+            additionalStateCondition: () => IsCurrentProject(Instance),
+            unsubscribeCondition: () => IsNotCurrentProject(Instance));
     }
     
     public static void UpdateUserProperties()

@@ -192,4 +192,7 @@ public static partial class RevisionControl
 
     public static Task<(ResultInfo, string)> Request2faOneTimeAsync(Context ctx, string login, char[] password, string method)
         => amazon.lib.RevisionControl.Login2faOneTime(login, ctx, password, method);
+
+    public static Task<(ResultInfo result, ralveto.ProjectReference)> DublicateProjectAsync(Context ctx, IProgressReporter pr, ralveto.ProjectReference srcRef, int revision, bool exportIssues, string newTitle, amazon.lib.RevisionControl.ITaskSheetsUnlinkFromCDE taskSheetsUnlinkFromCDE)
+        => amazon.lib.RevisionControl.TaskDublicate(srcRef, taskSheetsUnlinkFromCDE, exportIssues, ctx, pr, newTitle, revision);
 }
