@@ -454,7 +454,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 
     #endregion startup project
 
-    private async Task<(ResultInfo, Project, bool)> Sync(Context ctx, IProgressReporter pr, Project project, ProjectReference _reference, int revision, bool commit, bool fixRemovedViewpointsAndFolders = true)
+    private async Task<(ResultInfo result, Project project, bool)> Sync(Context ctx, IProgressReporter pr, Project project, ProjectReference _reference, int revision, bool commit, bool fixRemovedViewpointsAndFolders = true)
     {
         using var sw = new LogStopwatch("Sync", null, true, true, 10);
 

@@ -155,7 +155,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 
         var (resInfo, resProject, _) =
             await Sync(ctx, pr?.CreateChild(progressSync), LoadedProject.Instance, LoadedProject.Instance.GetProjectReference(),
-                localVersionId: -1, updateAllLinks: commit && LoadedProject.Instance.is_viewer_branch_changed(), saveToCache: true);
+                -1, commit && LoadedProject.Instance.is_viewer_branch_changed(), true);
 
 
         // Runs even when the sync failed, so the scene is never left out of step with the project.

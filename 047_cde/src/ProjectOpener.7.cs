@@ -21,7 +21,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 
         // The first sync pins the requested revision without creating a project and backs up the
         // database file, so a failed open does not lose local data.
-        var (result, project_, isOfflineOpen) = await Sync(ctx, pr.CreateChild(0.1f), null, reference, revision, createProjectIfNeed: false, backupDatabaseFile: true);
+        var (result, project_, isOfflineOpen) = await Sync(ctx, pr.CreateChild(0.1f), null, reference, revision, false, true);
         if (!result.IsOk)
         {
             await showOperationResult(pr, result, title, reference);
@@ -68,7 +68,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
             return result;
         }
 
-        (result, project_, isOfflineOpen) = await Sync(ctx, pr.CreateChild(0.2f), project, reference, revision: -1, createProjectIfNeed: true, backupDatabaseFile: false);
+        (result, project_, isOfflineOpen) = await Sync(ctx, pr.CreateChild(0.2f), project, reference, -1, true, false);
         if (!result.IsOk)
         {
             project.UserProps.Reset();

@@ -151,7 +151,7 @@ using System.Linq;
                     while (true)
                     {
                         pr.Report(new vim.AppOp.ProgressReporterCmd().SetProgress(0));
-                        var res_project = await opener.Sync(ctx, pr.CreateChild(0.5f), null, reference, loadedProjectRev);
+                        var res_project = await opener.Sync(ctx, pr.CreateChild(0.5f), null, reference, loadedProjectRev, false);
                         UnityEngine.Debug.Log($"Sync project result: {res_project.result}");
                         if (res_project.result.IsUserCancel)
                             return res_project.result;
