@@ -536,7 +536,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
                     var sheet = prj.GetSheetByContent(sheetContent);
                     // Sheets linked to a CDE go through the CDE login path instead of the plain
                     // skip dialog.
-                    if (sheet.Body.IsCDELink(ralveto.Project.ContentSubtype.SheetSheetCDE))
+                    if (sheet.Body.IsCDELink(ralveto.Project.ContentSubtype.Sheet))
                     {
                         return RequestSkipSheetCDELoadAsync(prj, sheet, resInfo);
                     }

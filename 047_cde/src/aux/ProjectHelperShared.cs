@@ -416,7 +416,7 @@ namespace aux
             try
             {
                 var (result, url) = await Exec.Project<(ResultInfo, string)>("CreateImage",
-                                                                             ctx => amazon.lib.RevisionControl.RequestContentAsync(ctx, null, content, small ? Project.ContentSubtype.SMALL_PREVIEW : Project.ContentSubtype.LARGE_THUMBNAIL),
+                                                                             ctx => amazon.lib.RevisionControl.RequestContentAsync(ctx, null, content, Project.ContentSubtype.Preview), // a content keeps one preview; small picks its filtering
                                                                              ex => (amazon.lib.RevisionControl.ProcessAsyncExceptionInfo(ex), (string)null));
                 if (result.IsUserCancel)
                     return;
@@ -442,7 +442,7 @@ namespace aux
                 return null;
             try
             {
-                var contentType = small ? Project.ContentSubtype.SMALL_PREVIEW : Project.ContentSubtype.LARGE_THUMBNAIL;
+                var contentType = Project.ContentSubtype.Preview; // a content keeps one preview; small picks its filtering
                 var (result, url) = await Exec.Project<(ResultInfo, string)>("CreateImage",
                                                                              ctx => amazon.lib.RevisionControl.RequestContentAsync(ctx, null, content, contentType),
                                                                              ex => (amazon.lib.RevisionControl.ProcessAsyncExceptionInfo(ex), (string)null));
