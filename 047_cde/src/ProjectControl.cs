@@ -24,8 +24,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
         public bool IsSuspended;
     }
 
-#if REPEAT_OF_PROJECTOPENER_2 // repeat of ProjectOpener.2.cs OpenLocalProcess (the fuller copy, the one the open flow calls)
-    private async Task<ResultInfo> OpenLocalProcess(vim.AppOp.Context ctx, IInteractableProgressReporter pr, string projectTitle,
+    public async Task<ResultInfo> OpenLocalProcess(vim.AppOp.Context ctx, IInteractableProgressReporter pr, string projectTitle,
         ProjectReference reference)
     {
         using var projectStopwatch = Utils.LogStopwatch.New("project.OpenLocal");
@@ -54,8 +53,8 @@ public sealed partial class ProjectOpener : MonoBehaviour
         catch (Exception ex)
         {
             Debug.LogException(ex);
-            await Error(pr, NetworkHelper.ToMessage(Result.NetworkError, ex.Message));
-            return new ResultInfo(Result.NetworkError);
+            await Error(pr, NetworkHelper.ToMessage(Result.NetError, ex.Message));
+            return new ResultInfo(Result.NetError);
         }
 
         await SelectRevisonAndLock(ctx, project);
@@ -88,7 +87,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
         // NeedUpdateOperation means the marker data must be upgraded first. A read-only project
         // cannot be upgraded, so opening it fails. Otherwise the result of the upgrade falls
         // through to the IsOk check below.
-        if (openRes.res == Result.NeedUpdateOperation)
+        if (openRes.res == Result.NeedsUpdate)
         {
             if (projectOpenCmd.is_read_only)
             {
@@ -115,7 +114,6 @@ public sealed partial class ProjectOpener : MonoBehaviour
         return ResultInfo.Ok;
     }
 
-#endif
 #if REPEAT_OF_PROJECTOPENER_3 // repeat of ProjectOpener.3.cs SyncLoadedProject (the fuller copy: local projects go to upload)
     /// <summary>
     /// Returns void, so callers cannot await the sync or observe its result.
@@ -221,7 +219,7 @@ public static class UnloadAllLinksAndLoadBackProcess
         var loadedLinks = new HashSet<Project.Props5.EntityID>();
         HelperV5.SaveLoadedLinks(loadedLinks);
         HelperV5.PrepareAllHeadsToBeUnloaded();
-        var result = await Singleton<ProjectOpener>.Instance.LoadSceneAsync(ctx, false, pr.CreateInteractableChild(0.5f));
+        var result = await Singleton<ProjectOpener>.Instance.LoadSceneAsync(ctx, false, pr.CreateInteractableChild(0.5f), false);
         if (ResourceGuard.App.Token.IsCancellationRequested)
             return ResultInfo.UserCancel;
 
@@ -232,7 +230,7 @@ public static class UnloadAllLinksAndLoadBackProcess
             return result;
 
         HelperV5.SetHeadsToLoad(loadedLinks);
-        result = await Singleton<ProjectOpener>.Instance.LoadSceneAsync(ctx, false, pr.CreateInteractableChild(0.5f));
+        result = await Singleton<ProjectOpener>.Instance.LoadSceneAsync(ctx, false, pr.CreateInteractableChild(0.5f), false);
         if (ResourceGuard.App.Token.IsCancellationRequested)
             return ResultInfo.UserCancel;
 

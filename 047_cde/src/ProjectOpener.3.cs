@@ -187,7 +187,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 
     #region OpProjectSelectRevisonAndLockLoadedProject
 
-    private static async Task SelectRevisonAndLock(Context ctx, Project project, int revision, bool isArchivedOrSuspended)
+    private static async Task SelectRevisonAndLock(Context ctx, Project project, int revision = -1, bool isArchivedOrSuspended = false)
     {
         // Read-only unless this is the latest revision of a project that is neither archived nor
         // suspended; the lock below can only tighten this further.
@@ -454,7 +454,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 
     #endregion startup project
 
-    private async Task<(ResultInfo, Project, bool)> Sync(Context ctx, IProgressReporter pr, Project project, ProjectReference _reference, int revision, bool commit, bool fixRemovedViewpointsAndFolders = true)
+    private async Task<(ResultInfo result, Project project, bool)> Sync(Context ctx, IProgressReporter pr, Project project, ProjectReference _reference, int revision, bool commit, bool fixRemovedViewpointsAndFolders = true)
     {
         using var sw = new LogStopwatch("Sync", null, true, true, 10);
 
@@ -647,7 +647,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
             UnloadAllLinksAndLoadBackProcess.OperationName,
             async (context, pr) =>
             {
-                await LoadedProject.Instance.foundation.UnloadAllLinksAndLoadBack(context, pr);
+                await UnloadAllLinksAndLoadBackProcess.Run(context, pr);
                 return ResultInfo.Ok;
             },
             amazon.lib.RevisionControl.ProcessAsyncExceptionInfo);
@@ -703,7 +703,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
         }
         else
         {
-            syncOnTheCloudAsync(commit);
+            _ = SyncLoadedOp(commit, false);
         }
     }
 

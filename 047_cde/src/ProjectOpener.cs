@@ -26,10 +26,10 @@ public sealed partial class ProjectOpener : MonoBehaviour
 
 	#region Download
 
-	public static ProjectDescriptor lastDescriptor = null;
+	public static ProjectDescriptor lastDescriptor;
 
 	/// <param name="project">По которому определяется откуда грузить пкжи</param>
-	public Task<ResultInfo> RequestSceneAsync(Context ctx, IProgressReporter pr, ralveto.Project project, List<ralveto.Project.CadPart> cadParts)
+	public Task<ResultInfo> RequestSceneAsync(Context ctx, IProgressReporter pr, ralveto.Project project, List<ralveto.Project.CadPart> cadParts = null)
 	{
 		// Separate CAD parts are only used on Android and iOS, and only when the device supports
 		// textures of at least 8192 pixels; every other platform gets false.
@@ -327,7 +327,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 				return resInfo;
 			}
 
-			var simpleProgress = new SimpleProgress();
+			var simpleProgress = new SimpleProgress(1);
 			await FtsManager.Instance.GenerateFtsDataForCachedBoxSheets(project, simpleProgress);
 
 			resInfo = await DownloadMarkers(ctx, pr.CreateChild(0.5f), project, true);
@@ -479,7 +479,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 	}
 
 	#region Open
-	public async void Dublicate(string newTitle, string zipPath, bool forOSX = false, bool exportIssues = true)
+	public async void Dublicate(string newTitle, string zipPath = null, bool forOSX = false, bool exportIssues = true)
 	{
 		if (LoadedProject.Instance == null)
 		{
@@ -620,7 +620,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 			// The content download result is ignored, so the IFC export runs even if the download
 			// was partial.
 			await DownloadProjectContent(ctx, pr, LoadedProject.Instance);
-			return await vim.tools.IFC.ExportIFCAsync(path, ifc_type, ctx, pr?.CreateChild(), isFederated);
+			return await ExportToIFC(ctx, pr?.CreateInteractableChild(), path, ifc_type, isFederated);
 		}
 	}
 

@@ -155,7 +155,7 @@ namespace collaboration
                     {
                         if (LoadedProject.Instance != null && LoadedProject.Instance.IsExistScene())
                         {
-                            Scene3DHelper.LoadTheSceneIfNotLoaded(OnDone: (state) =>
+                            Scene3DHelper.LoadTheSceneIfNotLoaded(externalAction: (state) =>
                             {
                                 if (state == SceneLoader.StateEnum.Loaded)
                                 {
@@ -197,17 +197,17 @@ namespace collaboration
                     // instead of entering the observer screen.
                     if (NetworkControl.Instance.Client.LocalUser.CameraShare_Master is null)
                     {
-                        BottomPanel.Instance.Child = null;
+                        Singleton<BottomPanel>.Instance.Child = null;
                     }
                     else
                     {
-                        BottomPanel.Instance.Child = Singleton<iGUICollaborationUserPanelWindow>.Instance;
+                        Singleton<BottomPanel>.Instance.Child = Singleton<iGUICollaborationUserPanelWindow>.Instance;
                         FeaturesController.Instance.CurrentState = ScreensEnum.OBSERVER_SCREEN;
                     }
 
                     break;
                 default:
-                    BottomPanel.Instance.Child = null;
+                    Singleton<BottomPanel>.Instance.Child = null;
                     break;
             }
 
@@ -291,7 +291,7 @@ namespace collaboration
             if (!FeaturesController.Instance.ChangeCurrentState(ScreensEnum.OBSERVER_SCREEN))
                 return false;
 
-            BottomPanel.Instance.Child = Singleton<iGUICollaborationUserPanelWindow>.Instance;
+            Singleton<BottomPanel>.Instance.Child = Singleton<iGUICollaborationUserPanelWindow>.Instance;
 
             return true;
         }
@@ -373,11 +373,11 @@ namespace collaboration
                 {
                     if (!hasVisiblePopup && !doesCurrentScreenBelongTo2D)
                     {
-                        BottomPanel.Instance.Child = Singleton<iGUICollaborationAdminPanelWindow>.Instance;
+                        Singleton<BottomPanel>.Instance.Child = Singleton<iGUICollaborationAdminPanelWindow>.Instance;
                     }
                     else
                     {
-                        BottomPanel.Instance.Child = null;
+                        Singleton<BottomPanel>.Instance.Child = null;
                     }
                 }
             }

@@ -78,9 +78,9 @@ namespace aux
                 // (Reference_View).
                 ArgsExportIFC.IFCType ifcType = index switch
                 {
-                    0 => ArgsExportIFC.IFCType.Coordination_View_Federated,
-                    1 => ArgsExportIFC.IFCType.Reference_View,
-                    _ => ArgsExportIFC.IFCType.Coordination_View
+                    0 => ArgsExportIFC.IFCType.IFC2x3, // Coordination View, federated
+                    1 => ArgsExportIFC.IFCType.IFC4, // Reference View
+                    _ => ArgsExportIFC.IFCType.IFC2x3 // Coordination View
                 };
 
                 Singleton<ProjectOpener>.Instance.ExportToIFCAsync(path, ifcType, isFederated);
@@ -416,7 +416,7 @@ namespace aux
             try
             {
                 var (result, url) = await Exec.Project<(ResultInfo, string)>("CreateImage",
-                                                                             ctx => amazon.lib.RevisionControl.RequestContentAsync(ctx, null, content, small ? Project.ContentSubtype.SMALL_PREVIEW : Project.ContentSubtype.LARGE_THUMBNAIL),
+                                                                             ctx => amazon.lib.RevisionControl.RequestContentAsync(ctx, null, content, Project.ContentSubtype.Preview), // a content keeps one preview; small picks its filtering
                                                                              ex => (amazon.lib.RevisionControl.ProcessAsyncExceptionInfo(ex), (string)null));
                 if (result.IsUserCancel)
                     return;
@@ -442,7 +442,7 @@ namespace aux
                 return null;
             try
             {
-                var contentType = small ? Project.ContentSubtype.SMALL_PREVIEW : Project.ContentSubtype.LARGE_THUMBNAIL;
+                var contentType = Project.ContentSubtype.Preview; // a content keeps one preview; small picks its filtering
                 var (result, url) = await Exec.Project<(ResultInfo, string)>("CreateImage",
                                                                              ctx => amazon.lib.RevisionControl.RequestContentAsync(ctx, null, content, contentType),
                                                                              ex => (amazon.lib.RevisionControl.ProcessAsyncExceptionInfo(ex), (string)null));
@@ -670,7 +670,7 @@ namespace aux
             return IsUri(path) ? path : string.Format("file://{0}", path);
         }
 
-        public static string ToACanonicalForm(string uri)
+        public static string ToACanonicalForm(this string uri)
         {
             return Regex.Replace(uri, @"file://", string.Empty);
         }
