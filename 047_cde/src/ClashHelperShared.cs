@@ -895,7 +895,7 @@ public static class ClashHelperShared
                     HelperV5.IsCurrentVisualsAreIssueVisuals,
                     cancelTokenParam,
                     data.visual_operations,
-                    dbg_info: false).ConfigureAwait(continueOnCapturedContext: true);
+                    preserveCurrentSelection: false).ConfigureAwait(continueOnCapturedContext: true);
 
                 List<ralveto.Project.Props5.EntityID> resolvedClashes = new List<ralveto.Project.Props5.EntityID>();
                 foreach (var highClash in highClashes.Enumeration())
@@ -928,9 +928,9 @@ public static class ClashHelperShared
                             HelperV5.IsCurrentVisualsAreIssueVisuals,
                             cancelTokenParam,
                             savedVops,
-                            dbg_info: false).ConfigureAwait(continueOnCapturedContext: true);
+                            preserveCurrentSelection: false).ConfigureAwait(continueOnCapturedContext: true);
 
-                        if (changeVopBackResult == Result.OK)
+                        if (changeVopBackResult == TreeModelResult.OK)
                         {
                             foreach (var clash in highClashes.Enumeration())
                             {
@@ -1449,7 +1449,7 @@ public static class ClashHelperShared
             return amazon.lib.Result.E_MARKER_NOT_FOUND;
         }
 
-        issue.IssueViewOptions issueViewOption = SingletonShared<IPlatformSpecific>.Instance.IsIssuesAppearanceLocked() ? issue.IssueViewOptions.LOCK : issue.IssueViewOptions.NO_LOCK_NO_RESET;
+        issue.IssueViewOptions issueViewOption = SingletonShared<IPlatformSpecific>.Instance.IsIssuesAppearanceLocked() ? issue.IssueViewOptions.APPLY_LAST_APPEARANCE_AND_SELECTION : issue.IssueViewOptions.APPLY_ALL;
         var setViewData = new issue.SetViewFromMarkerData()
         {
             viewOptions = new issue.ApplyIssueView(issue.IssueCameraOptions.DONT_MOVE, 

@@ -533,7 +533,7 @@ public static class UIHelperShared
 		return generator.lineCount;
 	}
 
-	public static float GetPreferredHeight(Text label, in Vector2 extents, string text = null)
+	public static float GetPreferredHeight(this Text label, in Vector2 extents, string text = null)
 	{
 		if (text == null)
 			text = label.text;

@@ -226,12 +226,11 @@ namespace Evvirel.Clashes {
 	            return (result, resultData);
             }
 
-#if REPEAT_OF_COMPUTEGROUPNAME // repeat of computeGroupName in ClashesAPI.ClashesTestResult.cs (the fuller copy, with the run's MetadataContext, is built)
             /// <summary>
             /// Builds the name from the first clash only; an empty list throws. Each format item
             /// adds one piece, and empty pieces are dropped.
             /// </summary>
-            static async Task<(ResultInfo, string)> BuildGroupName(List<Clash> clashes, SClashesTestGrouping grouping) {
+            static async Task<(ResultInfo, string)> BuildGroupName(MetadataContext context, List<Clash> clashes, SClashesTestGrouping grouping) {
                 var clash = clashes[0];
                 var nameFormat = grouping.NameFormat;
                 var name = new StringBuilder();
@@ -365,7 +364,6 @@ namespace Evvirel.Clashes {
 
                 return (ResultInfo.Ok, groupName);
             }
-#endif
         }
     }
 }

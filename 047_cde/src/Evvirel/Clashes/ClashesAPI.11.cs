@@ -10,10 +10,12 @@ using ralveto.db;
 using static ralveto.Utils;
 using SQLite;
 using static SceneBuilder;
+using AttribValueType = ralveto.db.AttribBase.ValueType;
 namespace Evvirel.Clashes {
     public partial class ClashesAPI
     {
         public sealed partial class ClashesTestResult : IClashesTestResult {
+#if REPEAT_OF_RUN // repeat of ClashesTestResult.Run in ClashesTestResult.cs (the run ClashesAPI calls)
             /// <summary>
             /// Runs the clash test and matches each found pair against the existing clashes,
             /// updating or creating them. Existing clashes not matched in this run end up with
@@ -310,12 +312,13 @@ namespace Evvirel.Clashes {
                 return op;
             }
 
+#endif
             /// <summary>
             /// Splits lst into groups by the value of attrib on the selected object of each clash
             /// and appends them to result. Clashes without a value are collected into one last
             /// group.
             /// </summary>
-            private static async Task<ResultInfo> groupClashesByAttribValue(List<Clash> lst, SClashesTestGrouping.Item groupingItem, Attrib attrib, List<List<Clash>> result) {
+            private static async Task<ResultInfo> groupClashesByAttribValue(MetadataContext context, List<Clash> lst, SClashesTestGrouping.Item groupingItem, Attrib attrib, List<List<Clash>> result) {
                 var values = new Dictionary<EntityID, Value>();
                 // entities stays index-aligned with lst. A clash with no object gets
                 // EntityID.Invalid so the indexes still line up.
@@ -324,13 +327,13 @@ namespace Evvirel.Clashes {
                 foreach (var clash in lst) {
                     ids.Clear();
                     switch (groupingItem.Property.Select) {
-                        case SClashesTestGrouping.ObjectSelect.FirstObjectB:
+                        case (int)SGroupingByProperty.SelectionEnum.ElementB:
                             clash.FirstObject(true, ids);
                             break;
-                        case SClashesTestGrouping.ObjectSelect.GeometryA:
+                        case (int)SGroupingByProperty.SelectionEnum.GeometryA:
                             clash.Geometry(false, ids);
                             break;
-                        case SClashesTestGrouping.ObjectSelect.GeometryB:
+                        case (int)SGroupingByProperty.SelectionEnum.GeometryB:
                             clash.Geometry(true, ids);
                             break;
                         default:
@@ -359,7 +362,7 @@ namespace Evvirel.Clashes {
                         values.Add(item.EntityID, item.Props[0].Value);
                 }
                 int count = lst.Count;
-                switch (attrib.value_type) {
+                switch (attrib.value_type_enum) {
                     case AttribValueType.Integer:
                     case AttribValueType.Boolean:
                     case AttribValueType.Enum:

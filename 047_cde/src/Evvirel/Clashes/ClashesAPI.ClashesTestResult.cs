@@ -732,6 +732,7 @@ public partial class ClashesAPI
             return name.ToString();
         }
 
+#if REPEAT_OF_BUILDGROUPNAME // written for a name-format model with scripts and union items the tree does not hold; BuildGroupName (ClashesAPI.10.cs) names groups from SClashesTestGrouping's NameFormatKeys
         /// <summary>
         /// Builds a group's display name from its name format, using clashes as sample data. The
         /// first clash is taken only when a script or selection item first needs one. An empty list
@@ -882,6 +883,7 @@ public partial class ClashesAPI
             return (ResultInfo.Ok, name.ToString());
         }
 
+#endif
         /// <summary>
         /// Turns on collection of every location field that grouping needs, from both the name
         /// format and the grouping items. Nothing is enabled when there are no grouping items, even
@@ -1029,12 +1031,12 @@ public partial class ClashesAPI
         }
 
         /// <summary>
-        /// Only MetadataSelection items resolve to an entity. Every other type, or a selection that
+        /// Only Selection items resolve to an entity. Every other type, or a selection that
         /// finds nothing, gives EntityID.Invalid.
         /// </summary>
         EntityID getClashEntityId(MetadataContext context, ref SClashesTestGrouping.Item groupingItem, Clash clash)
         {
-            if (groupingItem.Type == SClashesTestGrouping.TypeEnum.MetadataSelection)
+            if (groupingItem.Type == (int)SClashesTestGrouping.TypeEnum.Selection)
             {
                 var entityIDs = new List<EntityID>();
                 switch (groupingItem.Selection.Select)

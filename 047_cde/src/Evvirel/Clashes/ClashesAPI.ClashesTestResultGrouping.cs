@@ -47,6 +47,7 @@ namespace Evvirel.Clashes
                 }
                 context.groupsByString.Clear();
             }
+#if REPEAT_OF_GROUPCLASHESBYATTRIBVALUE // reads a head-model database the tree does not write; groupClashesByAttribValue (ClashesAPI.11.cs) groups by the scene's attribute values
             /// <summary>
             /// Groups by a database attribute through the head model. A non-success result is
             /// returned unchanged and nothing is added to result.
@@ -77,6 +78,7 @@ namespace Evvirel.Clashes
             }
 
 
+#endif
             /// <summary>
             /// Rebuilds the automatic groups. Order matters: stale automatic groups are removed
             /// first, then only ungrouped, unissued, unreviewed clashes are regrouped, each rule
@@ -207,7 +209,7 @@ namespace Evvirel.Clashes
                                             var attrib = item.Property.Condition.GetAttrib();
                                             foreach (var allitem in all)
                                             {
-                                                var res = await groupindByPropertyKeyAsync(context, item, attrib, allitem, new_all);
+                                                var res = await groupClashesByAttribValue(context, allitem, item, attrib, new_all);
                                                 // A failure aborts the whole grouping after old
                                                 // groups were already removed and before any new
                                                 // groups are created.
@@ -231,7 +233,7 @@ namespace Evvirel.Clashes
                     {
                         if (lst?.Count > 0)
                         {
-                            var computeNameRes = await computeGroupName(context, grouping, lst);
+                            var computeNameRes = await BuildGroupName(context, lst, grouping);
                             ResultInfo res = computeNameRes.Item1;
                             string name = computeNameRes.Item2;
                             if (!res.IsOk)

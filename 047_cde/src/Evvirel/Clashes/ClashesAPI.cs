@@ -76,27 +76,21 @@ namespace Evvirel.Clashes
             string userEmailSync = null;
             var Token = cancellationToken;
             // This read-only pass runs in a transaction that is rolled back, so it only snapshots
-            // local state. Without a stored head for the project, stampSync stays null and
-            // updateTests stays empty, so the server is asked for a full list.
+            // local state. Without a stored sync stamp in the cache's Param table, stampSync stays
+            // null and updateTests stays empty, so the server is asked for a full list.
             var resTransactionCacheGet = cache.try_transaction_rollback((dbc) =>
             {
-                userEmailSync = Auth.GetUserEmail_s();
-                HeadResult head_curProject = dbc.HeadGet(session.value.project_id);
-                if (head_curProject != null)
+                userEmailSync = services.AccountController.UserEmail;
+                var head_curProject = dbc.Find<Cache.ParamAsString>((int)Cache.ParamType.StampSync);
+                if (head_curProject?.value != null)
                 {
-                    var flt = new ClashesSearchFilter();
-                    // A null isRemoved takes removed tests as well, so a test already known
+                    // The tests the cache holds, removed ones included, so a test already known
                     // locally is not fetched again as new.
-                    flt.isRemoved = null;
-                    flt.excludeBodySearch = true;
-                    List<ClashesTest> tests = dbc.GetTestsWithRevision(session.value.project_id, flt);
-                    foreach (var test in tests)
+                    foreach (var test in mapClashesTests.Values)
                     {
-                        // Add throws on a duplicate key, so this relies on GetTestsWithRevision
-                        // returning each GUID once.
                         updateTests.Add(test.GUID, test);
                     }
-                    stampSync = head_curProject.StampSync;
+                    stampSync = head_curProject.value;
                 }
                 return ResultInfo.Ok;
             }, false);

@@ -180,8 +180,7 @@ namespace ClashDetection.IssueAutomation.Advanced
         {
             var freeSpace = searchSetsLabelSpaceEstimator.GetEstimateFreeSpace(availableWidth, searchSetEditBtn.gameObject.activeSelf, searchSetWarningHolder.activeSelf);
             var fullHeight = searchSetsLabel.GetPreferredHeight(ref freeSpace);
-            // GetPreferredHeight fills freeSpace by reference, so freeSpace.y here is the space
-            // left over and not the width passed in.
+            // freeSpace.y is the height the estimator leaves the label.
             return fullHeight > freeSpace.y;
         }
 
