@@ -11,13 +11,13 @@ namespace ClashDetection
     {
         /// <summary>
         /// Base refresh runs for every mode; the stamp swatch and label are filled only in
-        /// read-only mode.
+        /// normal mode (one value shown).
         /// </summary>
         public void Refresh(StampEditableInfo.RefreshData refreshData)
         {
             base.Refresh(refreshData.baseData, refreshData.mode, refreshData.isInherited);
             var mode = refreshData.mode;
-            if (mode == info.IssueInfoData.ViewMode.eReadOnly)
+            if (mode == info.IssueInfoData.ViewMode.NORMAL)
             {
                 var stampRef = refreshData.stampRef;
                 var stampTypeData = IssueAutomationHelperShared.FindStamp(stampRef);
