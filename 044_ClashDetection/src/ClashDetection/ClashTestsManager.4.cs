@@ -246,7 +246,6 @@ namespace ClashDetection
             return outResult;
         }
 
-#if REQUEST_LOCK_WITH_FAILURE_LIST // nothing calls it; written for a lock answer with per-test failures the tree does not hold (LockClashTestsAndCheckManualRemovedClosedReopenedIssues locks through LockTestsAsync)
         /// <summary>
         /// Locks the non-local tests. When breakOnAnyError is false, partial failures are tolerated
         /// as long as each failed test is still locked by the current user. The full input list is
@@ -286,8 +285,6 @@ namespace ClashDetection
 
             return (Result.OK, string.Empty, clashTests.ToList());
         }
-
-#endif
 
         #region Set Clash Test Values
 
