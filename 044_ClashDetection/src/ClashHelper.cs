@@ -125,13 +125,13 @@ public static class ClashHelper
     // Dimming is on for any setting other than OtherClashesColor.NONE.
     var dim = rtSettings.othersColor != ClashHelperShared.OtherClashesColor.NONE;
     if (at == ClashSettings.Visual.AS_IS){
-      // Hide mode merges the clash selection into the existing operations and removes
-      // intersections. Every other isolation mode puts its own isolation operation first in the
+      // Hide mode merges the clash selection into the existing operations (as the markers'
+      // AS_IS visual does). Every other isolation mode puts its own isolation operation first in the
       // list.
       SceneBuilder.SmartSelection selection = ClashHelperShared.GetSelectionFromClashes(presentersList, dim);
 
       await HelperV5.MergeSelectionWithIsolateOperation(visual_operations, selection,
-        HelperV5.VisualOperationMergeStrategy.RemoveIntersections, cancelTokenParam);
+        HelperV5.VisualOperationMergeStrategy.Add, cancelTokenParam);
     }else{
       var isolationOperation = ClashHelperShared.GetClashIsolationOperation(presentersList, dim, at);
       HelperV5.RemoveIsolationAndPlaceAsFirst(isolationOperation, visual_operations);

@@ -124,7 +124,7 @@ public abstract class DocumentNodeView : TreeNodeView
     {
         titleBackgroundElement.gameObject.SetActive(ViewMode == ViewModeEnum.Rename);
         // In normal mode clicks go to the row; in rename mode they go to the text field instead.
-        clickArea.targetGraphic.raycastTarget = ViewMode == ViewModeEnum.Normal;
+        clickArea.GetComponent<Graphic>().raycastTarget = ViewMode == ViewModeEnum.Normal;
         titleElement.textComponent.raycastTarget = ViewMode == ViewModeEnum.Rename;
     }
 

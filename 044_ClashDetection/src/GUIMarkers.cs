@@ -50,7 +50,7 @@ public class GUIMarkers : MonoBehaviour, IToggleConsumer, IConsumer
     public event Action<vim.Marker.MarkupsComment> OnMarkupsImageCommentClicked = (a) => { };
     public event Action<int> OnOpenedPanelsCountChanged;
     public event Action<ChangeData> OnListStateChanged;
-    private CustomClashFilterRequest customClashFilter = new CustomClashFilterRequest(ClashTypeEnum.Hard);
+    private CustomClashFilterRequest customClashFilter = new CustomClashFilterRequest((int)Evvirel.Clashes.TestTypeEnum.Hard);
     public LateInitializationProps chatIsVisibleOnScreen = new LateInitializationProps();
     
     private EventedProperty<bool> chatPanelVisible = new EventedProperty<bool>();

@@ -91,14 +91,14 @@ public class ImportSheetPreview5 : MonoBehaviour
 
 	public void SetSheet(NN<string> path, int pageIndex, int rotation, ICde cdeObj, Vector2 viewportUiSize)
 	{
-		SheetLoadInputG<NN<string>> input = new SheetLoadInputG<NN<string>>(path, isKey: false, new Page(pageIndex, rotation), highResFile: false, new SheetSuccessHandler(null, GetMargins), SheetViewType.LowMarkups, MarkupsFilterMode.NoFilter, false);
+		SheetLoadInputG<NN<string>> input = new SheetLoadInputG<NN<string>>(path, useMulipagedViewer: false, new Page(pageIndex, rotation), tryLoadFirstPage: false, new SheetSuccessHandler(null, GetMargins), SheetViewType.LowMarkups, MarkupsFilterMode.NoFilter, false);
 		presenter.LoadVectorFromCachedFilePath(input, cdeObj, viewportUiSize);
 	}
 
 	public void SetSheet(string uuid, Vector2 viewportUiSize)
 	{
 		SheetSuccessHandler sheetSuccessHandler = new SheetSuccessHandler(null, GetMargins);
-		presenter.Load(new SheetUUID(uuid), dontLoadFullRes: false, MarkupsEnabled: false, sheetSuccessHandler, SheetViewType.LowMarkups, MarkupsFilterMode.NoFilter, buildContentGapTiling: false, viewportUiSize);
+		presenter.Load(new SheetUUID(uuid), useMulipagedViewer: false, tryLoadFirstPage: false, sheetSuccessHandler, SheetViewType.LowMarkups, MarkupsFilterMode.NoFilter, isHalftone: false, viewportUiSize);
 	}
 
 	private void HandleLoadedChanged(bool loaded)
@@ -134,8 +134,7 @@ public class ImportSheetPreview5 : MonoBehaviour
 
 	private void ClearCurrentSheetView()
 	{
-		// Not disposing keeps the presenter reusable for the next SetSheet.
-		presenter.AbortLoadingAndClear(dispose: false);
+		presenter.AbortLoadingAndClear(showUI: false);
 	}
 
 	private void OnZoomIn()

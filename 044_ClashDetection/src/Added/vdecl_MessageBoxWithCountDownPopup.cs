@@ -19,19 +19,8 @@ public sealed class MessageBoxWithCountDownPopup : IMessageBoxWithCountDown
     {
         using var countDown = CancellationTokenSource.CreateLinkedTokenSource(context.CancellationToken);
         countDown.CancelAfter(TimeSpan.FromSeconds(seconds));
-        var boxParams = new @async.InterruptionViewParams
-        {
-            iconType = ToIcon(viewParams.iconType),
-            WindowTitle = viewParams.WindowTitle,
-            DecisionTitle1 = viewParams.DecisionTitle1,
-            DecisionHotkey1 = ToKeyCode(viewParams.DecisionHotkey1),
-            DecisionTitle2 = viewParams.DecisionTitle2,
-            DecisionHotkey2 = ToKeyCode(viewParams.DecisionHotkey2),
-            DecisionTitle3 = viewParams.DecisionTitle3,
-            DecisionHotkey3 = ToKeyCode(viewParams.DecisionHotkey3),
-        };
         var text = $"{message}\n\n{countDownTitle} {TimeSpan.FromSeconds(seconds):m\\:ss}";
-        var (decision, _) = await Singleton<MessageBoxPopup>.Instance.ShowMessageAsync(text, boxParams, RememberChoiceParams.DontShow, new Context(context.AppOpName, countDown.Token));
+        var (decision, _) = await Singleton<MessageBoxPopup>.Instance.ShowMessageAsync(text, viewParams, RememberChoiceParams.DontShow, new Context(context.AppOpName, countDown.Token));
         if (decision == @async.UserDecisionEnum.USER_DECISION_1)
             return IMessageBoxWithCountDown.Decision.Continue;
         // Closed by the countdown, not by the caller's cancellation.
@@ -52,22 +41,4 @@ public sealed class MessageBoxWithCountDownPopup : IMessageBoxWithCountDown
         });
         Debug.Log($"Count down test message: {decision}");
     }
-
-    static @async.IconTypeEnum ToIcon(vim.AppOp.IconTypeEnum icon) => icon switch
-    {
-        vim.AppOp.IconTypeEnum.Information => @async.IconTypeEnum.Information,
-        vim.AppOp.IconTypeEnum.Error => @async.IconTypeEnum.Error,
-        vim.AppOp.IconTypeEnum.Warning => @async.IconTypeEnum.Warning,
-        vim.AppOp.IconTypeEnum.Confirmation => @async.IconTypeEnum.Confirmation,
-        vim.AppOp.IconTypeEnum.Success => @async.IconTypeEnum.Success,
-        _ => @async.IconTypeEnum.None,
-    };
-
-    static KeyCode ToKeyCode(KeyCodeEnum key) => key switch
-    {
-        KeyCodeEnum.Return => KeyCode.Return,
-        KeyCodeEnum.Escape => KeyCode.Escape,
-        KeyCodeEnum.Space => KeyCode.Space,
-        _ => KeyCode.None,
-    };
 }

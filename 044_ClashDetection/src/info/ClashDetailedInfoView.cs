@@ -99,7 +99,7 @@ namespace info {
 
             distanceContainer.SetActive(true);
             // Distance is shown as its absolute value.
-            distanceLb.text = UnitsConverter.FormatLengthToString(Mathf.Abs(clash.Distance), round: true);
+            distanceLb.text = UnitsConverter.FormatLengthToString(Mathf.Abs(clash.Distance));
 
             var redIds = comp.DetermineClashRedIds();
             ClashDetailedItemInfoView greenItem, redItem;

@@ -73,7 +73,7 @@ namespace licenses
             if(Model != null && Model.IsValid)
             {
                 licensePicker.Refresh(Model.Licenses);
-                licensePicker.Select(Model.CurrentLicense, forced: true);
+                licensePicker.Select(Model.CurrentLicense, silent: true);
             }
             else
             {

@@ -312,7 +312,7 @@ namespace integration.asite
 		{
 			FeaturesController controller = Singleton<FeaturesController>.Instance;
 			while (IsAsiteScreenState(controller.CurrentState))
-				controller.RevertState(isSetScreenWithoutHistoryMemories: true);
+				controller.RevertState(true);
 
 			OnCloseByInternalUserActions?.Invoke();
 		}

@@ -417,12 +417,12 @@ namespace ui.screens.SceneAndScheduler
                     this.viewer.WindowTitle.text = UserText.SceneAndSchedulerV5_Title_SceneAndScheduler;
                     this.canEditSelectedHeads.SetIsActive(true);
                     break;
-                case SceneAndSchedulerHelper.WindowState.LoadUnloadLinksButton:
+                case SceneAndSchedulerHelper.WindowState.LoadUnloadLinksByUser:
                     this.EnableLoadUnloadToolbar();
                     this.EnableLoadUnloadBottomLayer();
                     this.viewer.WindowTitle.text = UserText.SceneAndSchedulerV5_Title_LoadUnloadLinks;
                     break;
-                case SceneAndSchedulerHelper.WindowState.LoadUnloadProperty:
+                case SceneAndSchedulerHelper.WindowState.LoadUnloadLinksBefore3D:
                     this.EnableLoadUnloadToolbar();
                     this.EnableLoadUnloadBeforeLoad3DBottomLayer();
                     this.viewer.WindowTitle.text = UserText.SceneAndSchedulerV5_Title_LoadUnloadLinks;
