@@ -450,5 +450,8 @@ namespace vim
         ww_makepresetactive,
         ww_makepresetactive_click,
         Application, // 042's scheduler task details: the errors the task shows (FRAppStat.Application)
+        // 044's bottom toolbar (BottomToolbar_ui7): its isolate buttons and clash visual toggles
+        bottom_toolbar_isolate_click, bottom_toolbar_isolate_in_transparency_click,
+        bottom_toolbar_clash_show_click, bottom_toolbar_clash_isolate_click, bottom_toolbar_clash_isolate_in_transparency_click,
     }
 }
