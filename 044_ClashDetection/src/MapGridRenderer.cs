@@ -15,6 +15,7 @@ public sealed class MapGridRenderer : GridRenderer
     private Rect areaRectBorders;
 
     private readonly float MinZoom = Singleton<MapGrid3d>.Instance.settings.MinZoomIn2d;
+    private readonly int LabelFontSize = Singleton<MapGrid3d>.Instance.settings.prefabFontSize;
 
     private const float xOffset = 10f;
     private const float yOffset = 15f;
@@ -102,7 +103,7 @@ public sealed class MapGridRenderer : GridRenderer
 
             if (inRect1 && inRect2)
             {
-                DrawLineLabels(newPos1, newPos2, false, false, gridIndex, MapGridConfigurator.GridLabelFontSizeDefault);
+                DrawLineLabels(newPos1, newPos2, false, false, gridIndex, LabelFontSize);
             }
             else
             {
@@ -137,18 +138,18 @@ public sealed class MapGridRenderer : GridRenderer
                     {
                         if (!inRect1)
                         {
-                            DrawLineLabels(intersections[0], newPos2, true, false, gridIndex, MapGridConfigurator.GridLabelFontSizeDefault);
+                            DrawLineLabels(intersections[0], newPos2, true, false, gridIndex, LabelFontSize);
                         }
                         else
                         {
-                            DrawLineLabels(newPos1, intersections[0], false, true, gridIndex, MapGridConfigurator.GridLabelFontSizeDefault);
+                            DrawLineLabels(newPos1, intersections[0], false, true, gridIndex, LabelFontSize);
                         }
                     }
                     else if (intersections.Count == 2 && !inRect1 && !inRect2)
                     {
                         anyHit = true;
 
-                        DrawLineLabels(intersections[0], intersections[1], true, true, gridIndex, MapGridConfigurator.GridLabelFontSizeDefault);
+                        DrawLineLabels(intersections[0], intersections[1], true, true, gridIndex, LabelFontSize);
                     }
                 }
             }

@@ -217,23 +217,23 @@ public class iGUIButtonExtended : iGUICustomElement
                     // following MouseUp is ignored.
                     if (ProccessCkickOnMouseDown)
                     {
-                        aux.Singleton<ui.common.FocusManager>.Instance.HotControl = 0;
+                        FocusManager.Instance.HotControl = 0;
                         ProcessClick();
                     }
                     else
                     {
-                        aux.Singleton<ui.common.FocusManager>.Instance.HotControl = this.id;
+                        FocusManager.Instance.HotControl = this.id;
                     }
                 }
                 break;
 
             case EventType.MouseUp:
                 // При отпускании кнопки проверяем что событие попало в Rect кнопки.
-                if (aux.Singleton<ui.common.FocusManager>.Instance.HotControl != this.id)
+                if (FocusManager.Instance.HotControl != this.id)
                 {
                     break;
                 }
-                aux.Singleton<ui.common.FocusManager>.Instance.HotControl = 0;
+                FocusManager.Instance.HotControl = 0;
                 if (Active == true && rect.Contains(position))
                 {
                     ProcessClick();

@@ -27,7 +27,7 @@ namespace async
             int count = ServiceClient.Singleton.Count(app => {
                 AppType type = app.config.type;
 
-                if (type == AppType.serv || type == AppType.launcher || type == AppType.uploader)
+                if (type == AppType.Share || type == AppType.Updater || type == AppType.ShareGUI)
                 {
                     return false;
                 }

@@ -116,7 +116,7 @@ namespace integration.sharepoint
             applyAction = ConnectProject;
             // FirstOrDefault gives null when no login matches hostName, and reading ResourceTitle
             // then throws. A caller must already be logged in to this host.
-            siteNameLabel.text = SharePoint.Instance.UserLogins.FirstOrDefault(x => x.HostName == hostName).ResourceTitle;
+            siteNameLabel.text = amazon.lib.CDE.SharePoint.Instance.UserLogins.FirstOrDefault(x => x.HostName == hostName).ResourceTitle;
             EnterInternal();
         }
 

@@ -145,7 +145,7 @@ namespace integration.sharepoint
           case Mode.LogIn:
             // In login mode the session is checked first, so an existing login for this host is
             // not repeated.
-            CDE.SharePoint.Instance.RequestCheckLoggedInCompany(formedHostName, OnLoginChecked);
+            amazon.lib.CDE.SharePoint.Instance.RequestCheckLoggedInCompany(formedHostName, OnLoginChecked);
             break;
           case Mode.ConnectProject:
             // The last argument differs from the call in OnLoginChecked, which passes true.
