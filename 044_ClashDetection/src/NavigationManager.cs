@@ -159,7 +159,7 @@ public sealed class NavigationManager : MonoBehaviour
         // follows the centre of the selection's bounds.
         if (stateChange.Selection)
         {
-            SettingsQ settingsQ = SettingsService.Instance.CurrentSettings;
+            ApplicationOptions settingsQ = SettingsService.Instance.CurrentSettings;
             if (settingsQ.NavigationMode != NavigationModeEnum.SketchUp)
                 return;
 

@@ -142,14 +142,14 @@ public sealed class OldGUIResolveWindow : StampsConflictResolveWindow, IToggleCo
     private void ApplyButtonHandler()
     {
         // Only the skip toggle is read; anything other than skip on counts as Rename.
-        var resolveResult = _skipButton.IsOn ? ConflictResolveResult.Skip : ConflictResolveResult.Rename;
+        var resolveResult = _skipButton.IsOn ? ui6.ConflictResolve.ConflictResolveResult.Skip : ui6.ConflictResolve.ConflictResolveResult.Rename;
         CloseWithResult(resolveResult);
     }
 
-    private void CloseWithCanceledResult() => CloseWithResult(ConflictResolveResult.Canceled);
+    private void CloseWithCanceledResult() => CloseWithResult(ui6.ConflictResolve.ConflictResolveResult.Canceled);
 
 
-    private void CloseWithResult(ConflictResolveResult conflictResolveResult)
+    private void CloseWithResult(ui6.ConflictResolve.ConflictResolveResult conflictResolveResult)
     {
         WindowEnable = false;
         // The apply-to-all flag is reported even for Canceled and even when its container is

@@ -279,7 +279,7 @@ public class Panels3D : IConsumer, RoomsInScene5.IConnection
 
 	public void AddKeyConsumer(IInteractableConsumer consumer) {queuePanels.Register(consumer);}
 
-	public void AddGestureBlocker(IGestureHandler handler, GestureHandlersBuilder.Priority priority, bool callOnChanged = true)
+	public void AddGestureBlocker(IGestureHandler handler, GestureHandlersBuilder.Priority priority = GestureHandlersBuilder.Priority.Default, bool callOnChanged = true)
 	{
 		gestureHandlersBuilder.TryAddHandler(handler, priority, callOnChanged);
 	}

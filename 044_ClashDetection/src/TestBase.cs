@@ -105,7 +105,7 @@ public abstract class TestBase : ITest
     /// Waits about five seconds of frame time for the sheet to load and fails the test otherwise.
     /// The caller should stop once the test has failed.
     /// </summary>
-    protected IEnumerator OpenSheetWithTimer(string uuid, vim.Marker marker, Vector2 pos, SheetOpenData.Mode mode)
+    protected IEnumerator OpenSheetWithTimer(string uuid, vim.Marker marker, Vector2 pos, SheetOpenData.Mode mode = SheetOpenData.Mode.NORMAL)
     {
         bool sheetOpened = false;
         var data = new SheetOpenData(uuid, mode);

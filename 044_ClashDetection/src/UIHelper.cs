@@ -154,7 +154,7 @@ public static class UIHelper
     }
 
     // Behaviour that blocks all other UI inputs while the canvas displays 3d
-    public static void InitializeGestureSystemOnPanel3d(Canvas holder)
+    public static void InitializeGestureSystemOnPanel3d(this Canvas holder)
     {
         if (holder == null)
         {

@@ -114,7 +114,7 @@ public class AttachPictureWindow
     /// This overload stores the callback in a field, so a second call replaces the callback of a
     /// dialog that is still open.
     /// </summary>
-    public void BeginInvoke(Action<bool, string> onFinish, FilterMode filtermode)
+    public void BeginInvoke(Action<bool, string> onFinish, FilterMode filtermode = FilterMode.PICTURE)
     {
         currentFilters = GetFilters(filtermode);
         onFinishAction = onFinish;

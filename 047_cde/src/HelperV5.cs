@@ -726,7 +726,7 @@ public static class HelperV5
         return SceneBuilder.TreeModelResult.OK;
     }
 
-    public static async Task<SceneBuilder.TreeModelResult> ReapplyCurrentVisualOperationsAsync_WithBlockerUI(bool isIssue, bool preserveCurrentSelection)
+    public static async Task<SceneBuilder.TreeModelResult> ReapplyCurrentVisualOperationsAsync_WithBlockerUI(bool isIssue = false, bool preserveCurrentSelection = true)
     {
         if (treeModel == null)
             return SceneBuilder.TreeModelResult.OK; // Too early
@@ -809,7 +809,7 @@ public static class HelperV5
         return tokens;
     }
 
-    public static async Task<SceneBuilder.TreeModelResult> SetVisualOperationsAsync_WithBlockerUI(bool isIssue, List<VOP> vops, bool preserveCurrentSelection)
+    public static async Task<SceneBuilder.TreeModelResult> SetVisualOperationsAsync_WithBlockerUI(bool isIssue, List<VOP> vops, bool preserveCurrentSelection = true)
     {
         return await SceneOperationsQueue.Instance.EnqueueThreadingOperation(
                 "SetVisualOperationsAsync_WithBlockerUI",
@@ -1736,7 +1736,7 @@ public static class HelperV5
         gameObject.SetActive(true);
     }
 
-    public static void HackRefreshCanvasPixelPerfect(Canvas canvas)
+    public static void HackRefreshCanvasPixelPerfect(this Canvas canvas)
     {
         HackRefreshCanvasPixelPerfect(canvas.gameObject);
     }

@@ -110,7 +110,7 @@ public class SectionBoxModel : MonoBehaviour
         SetMode(Mode.MOVE_ONE_FACE);
     }
 
-    public void CutObjectsByBoxOrCreateNewIfNoCut(MinMax? minmax, bool useLastClickToRotate)
+    public void CutObjectsByBoxOrCreateNewIfNoCut(MinMax? minmax = null, bool useLastClickToRotate = false)
     {
         if (minmax != null)
         {
@@ -122,7 +122,7 @@ public class SectionBoxModel : MonoBehaviour
         }
     }
 
-    public void CreateNewBoxAtScreenCenter(bool useLastClickToRotate)
+    public void CreateNewBoxAtScreenCenter(bool useLastClickToRotate = false)
     {
         Clear();
         PositionBoxAtScreenCenter();

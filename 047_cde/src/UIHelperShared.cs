@@ -853,7 +853,7 @@ public static class UIHelperShared
 		return name;
 	}
 
-	public static TriggerData TryGenerateWithTooltip(Button btn, params HotKeyConfig[] keyAndModifiersParams)
+	public static TriggerData TryGenerateWithTooltip(this Button btn, params HotKeyConfig[] keyAndModifiersParams)
 	{
 		return GenerateWithTooltip(btn, btn.GetComponent<StaticTooltip>(), keyAndModifiersParams);
 	}
@@ -935,7 +935,7 @@ public static class UIHelperShared
 		return downKey.ToString();
 	}
 
-	public static string LocalizeModifier(KeyCode modifier)
+	public static string LocalizeModifier(this KeyCode modifier)
 	{
 		if (modifier == KeyCode.LeftControl) return "UserInput.Keyboard.Ctrl".LocalizeString();
 		if (modifier == KeyCode.LeftShift) return "Shift";

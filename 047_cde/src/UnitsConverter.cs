@@ -111,7 +111,7 @@ public static class UnitsConverter
     /// <summary>
     /// Like FormatValueToString, but without unit captions, for editable fields.
     /// </summary>
-    public static string FormatValueToInputString(Value value)
+    public static string FormatValueToInputString(this Value value)
     {
         string result = string.Empty;
         var type = value.Type;

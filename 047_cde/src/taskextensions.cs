@@ -9,12 +9,12 @@ public static class TaskExtensions
     /// </summary>
     private static readonly Action<Task> finishedTaskHandler = HandleFinishedTask;
     
-    public static void HandleExceptions(this Task task)
+    public static Task HandleExceptions(this Task task)
     {
         
         // Only faulted tasks are logged; cancelled tasks and the continuation's own task are
         // ignored.
-        task.ContinueWith(finishedTaskHandler);
+        return task.ContinueWith(finishedTaskHandler);
     }
 
     private static void HandleFinishedTask(Task task)

@@ -661,8 +661,8 @@ namespace UnityEngine
         public int yMax => Math.Max(y, y + height);
         public Vector2Int position => new Vector2Int(x, y);
         public Vector2Int size => new Vector2Int(width, height);
-        public Vector2Int min => new Vector2Int(xMin, yMin);
-        public Vector2Int max => new Vector2Int(xMax, yMax);
+        public Vector2Int min { get => new Vector2Int(xMin, yMin); set { int xm = xMax, ym = yMax; x = value.x; y = value.y; width = xm - x; height = ym - y; } }
+        public Vector2Int max { get => new Vector2Int(xMax, yMax); set { width = value.x - x; height = value.y - y; } }
         public bool Contains(Vector2Int p) => p.x >= xMin && p.y >= yMin && p.x < xMax && p.y < yMax;
         public bool Overlaps(RectInt o) => o.xMin < xMax && o.xMax > xMin && o.yMin < yMax && o.yMax > yMin;
     }

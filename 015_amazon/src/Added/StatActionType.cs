@@ -249,6 +249,7 @@ namespace vim
         ObjectTreeFind,
         OpenAttachment,
         OpenFromMessenger,
+        OptionsForGeneratingQr,
         PDFModeRedo,
         PDFModeUndo,
         PLUGIN_EXCEPTION,

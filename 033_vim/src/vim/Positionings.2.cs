@@ -27,6 +27,12 @@ namespace vim
 		Custom_2 = 13,
 		// 042's name for no positioning chosen.
 		None = -1,
+		// The viewer's names: a named positioning of the user's own (its name in positioning_name),
+		// the project base point, the CAD's GIS location, and the model's internal origin.
+		UserDefined = Custom, custom = Custom,
+		ProjectBasePoint = ProjectBase,
+		CadGis = GeoLocation,
+		InternalOrigin = 14,
 	}
 
 	public interface IPositioningsSupporter

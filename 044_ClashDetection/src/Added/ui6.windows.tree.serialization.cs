@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace ui6.windows.tree.serialization
 {
-    public class NodeData
+    public struct NodeData
     {
         public NodeLayout layout;
         public List<NodeData> children;

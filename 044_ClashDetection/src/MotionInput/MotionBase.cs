@@ -38,7 +38,7 @@ namespace MotionInput
 
 	public sealed class RayRef : EventArgs
 	{
-		public readonly Ray ray;
+		public Ray ray;
 
 		public RayRef(Ray ray)
 		{

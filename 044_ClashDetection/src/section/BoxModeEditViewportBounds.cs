@@ -34,7 +34,7 @@ namespace section
 			this.view = context.view;
 			// The center is computed once, and every bound reading is taken relative to it.
 			this.sheetCenter = SheetsHelper.GetSheetCenter(inputData.sheetDoc, viewport);
-			box.SetMode(SectionBoxModel.Mode.Z);
+			box.SetMode(SectionBoxModel.Mode.MOVE_ONE_FACE);
 
 			view.Show();
 			Subscribe();

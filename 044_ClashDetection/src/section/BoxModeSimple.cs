@@ -33,7 +33,7 @@ namespace section
 			// Order matters: the box is made interactable and set to Z mode before the handlers
 			// are attached, so the first Refresh call comes through the handlers.
 			box.ToggleInteractable(true);
-			SetMode(SectionBoxModel.Mode.Z);
+			SetMode(SectionBoxModel.Mode.MOVE_ONE_FACE);
 			// Subscribe is virtual and runs before the derived constructor bodies, so overrides
 			// must not depend on fields that those constructors set.
 			Subscribe();
@@ -92,9 +92,9 @@ namespace section
 		{
 			// Toggles between the normal and backface move modes; any other move mode is left as
 			// it is, and the view is refreshed either way.
-			if (box.CurrentMoveMode == SectionBoxModel.MoveMode.Normal)
+			if (box.CurrentMoveMode == SectionBoxModel.MoveMode.NORMAL)
 				box.ActivateBackfaceMoveMode(false);
-			else if (box.CurrentMoveMode == SectionBoxModel.MoveMode.Backface)
+			else if (box.CurrentMoveMode == SectionBoxModel.MoveMode.BACKFACES)
 				box.ActivateNormalMoveMode(false);
 			
 			view.Refresh(box.CurrentMode, box.CurrentMoveMode);

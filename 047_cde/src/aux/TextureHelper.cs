@@ -94,13 +94,13 @@ namespace aux
 			factory.Destroy(texture);
 		}
 
-		public static void DestroyTextureImmediate(Texture2D texture, bool allowDestroyAssets)
+		public static void DestroyTextureImmediate(Texture2D texture, bool allowDestroyAssets = false)
 		{
 			tracker.Untrack(texture);
 			factory.DestroyImmediate(texture, allowDestroyAssets);
 		}
 		
-		public static Sprite CreateSprite(Texture2D texture) {
+		public static Sprite CreateSprite(this Texture2D texture) {
 			if (texture != null) {
 				var rect = new Rect {
 					width = texture.width,

@@ -148,7 +148,7 @@ namespace aux
             }
         }
 
-        public static Texture2D Scale2FitIfLargerForIssue(Texture2D srcTexture)
+        public static Texture2D Scale2FitIfLargerForIssue(this Texture2D srcTexture)
         {
             return Scale2FitIfLarger(srcTexture, IssueImgMaxWidth, IssueImgMaxHeight);
         }

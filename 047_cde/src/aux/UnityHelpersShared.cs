@@ -709,7 +709,7 @@ namespace aux
 		}
 
 		//Возвращает размер всего экрана из общего размера (5.0 координаты) за вычетом отступов от краёв
-		public static Rect GetScreenWithMarginsApplied(RectOffset margins)
+		public static Rect GetScreenWithMarginsApplied(this RectOffset margins)
 		{
 			if (margins == null)
 			{
@@ -992,7 +992,7 @@ namespace aux
 			return new Color32(r, g, b, a);
 		}
 
-		public static Color32 argb2color(int color) => argb2color((uint)color);
+		public static Color32 argb2color(this int color) => argb2color((uint)color);
 
 		public static Color32 argb2color(uint color)
 		{
