@@ -1520,7 +1520,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 				var opResult = await SceneOperationsQueue.Instance.EnqueueThreadingOperation("Export search set", cancel => vim.Marker.api.SearchSets.ExportAsync(path, setsBuffer, ProjectHelperShared.ProjectOrAppCancellationToken));
 				if (opResult.IsOk)
 				{
-					TypeHelper.TryShowPathInExplorer(path);
+					TypeHelperShared.TryShowPathInExplorer(path);
 				}
 				else
 				{

@@ -579,7 +579,7 @@ public class SearchSetPicker : MonoBehaviour, input2.IInteractableConsumer
                 if (targetPresenter != null)
                 {
                     targetPresenter.SetName(set.Name);
-                    targetPresenter.SetIsBroken(set.Status != MarkerSearchSetUpdateStatus.SUCCESS_REFERENCE_VALUES);
+                    targetPresenter.SetIsBroken(set.Status != MarkerSearchSet.SearchSetStatus.OK);
                     targetPresenter.SetIsShared(set.IsShared());
 
                     // A shared set becomes locked when the user lacks edit rights, unless the

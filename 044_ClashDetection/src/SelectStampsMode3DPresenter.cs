@@ -174,7 +174,7 @@ public class SelectStampsMode3DPresenter : EmptyGestureHandler2, IStampsMode3DPr
     /// selection and hands the hit to the ordinary 3D click handling.
     /// </summary>
     private void HandleClick(Hit3D hitData) {
-        if (hitData != null && hitData.hitType == Hit3DType.InScene_Issue) {
+        if (hitData != null && hitData.hitType == Hit3DType.ISSUE) {
             var issue = hitData.issueObj?.issue;
             SelectIssue(issue, true, ApplyIssueView.ViewByLockAndCameraFly());
         } else {
@@ -193,7 +193,7 @@ public class SelectStampsMode3DPresenter : EmptyGestureHandler2, IStampsMode3DPr
     /// objects are selected.
     /// </summary>
     private void SecondClick(Hit3D hitData) {
-        if (hitData == null || hitData.hitType != Hit3DType.InScene_Issue) {
+        if (hitData == null || hitData.hitType != Hit3DType.ISSUE) {
             if (SceneBuilder.Instance.TreeModel.CountSelected > 0)
                 OnRequestOpenProperties?.Invoke();
         }

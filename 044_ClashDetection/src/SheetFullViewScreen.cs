@@ -593,7 +593,7 @@ public class SheetFullViewScreen : MonoBehaviour, ISheetViewTest, Split.ICompare
         ftsTextMarkups.SetImageRect(rect);
         // Passed by reference from an in parameter; the container receives the same rect that the
         // overlays got above.
-        commonSheetContainer.SetSheetImageRect(ref rect);
+        commonSheetContainer.SetSheetImageRect(in rect);
     }
 
     public Vector2 GetImageSize()

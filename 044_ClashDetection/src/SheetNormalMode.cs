@@ -203,11 +203,11 @@ public class SheetNormalMode : SheetModeBase
         var revision = GetHistoryId(revisionToSelect);
 
         view.selectSheetAndRevisionUI.Open(
-            currentSheet: currentSheet,
-            historyId: revision,
-            forbidAlreadySelectedObject: firstSelectionNeeded,
-            callOnOk: HandleRevisionCompareSelected,
-            callOnCancel: HandleRevisionCompareSelectCancel);
+            current: currentSheet,
+            histroyID: revision,
+            clearPreviousSearch: firstSelectionNeeded,
+            OnRevisionSelected: HandleRevisionCompareSelected,
+            OnCancel: HandleRevisionCompareSelectCancel);
     }
     
     /// <summary>
@@ -245,8 +245,8 @@ public class SheetNormalMode : SheetModeBase
             var sheetCdeRevision = CdeHelper.TryCreateSheetCdeRevision(cdeFile);
             var sheet = new SheetRevision(
                 sheet: selectedSheet.Value, 
-                revision: selectedRev.Value,
-                sheetCdeRevision: sheetCdeRevision);
+                dbRevision: selectedRev.Value,
+                cdeRev: sheetCdeRevision);
 
             OnCompareSheetSelected(sheet);
         }

@@ -618,6 +618,9 @@ public class Markers2 : MonoBehaviour
 		COPY,
 		MULTI_STAMP,
 		EVVIREL_CLASH,
+		// The stamp modes' names: a plain placement, the 3D, Sketchfab, organisation and project stamps.
+		Manual = NONE, MultiStamp = MULTI_STAMP,
+		Stamps3D, Sketchfab, OrgStamp, ProjectStamp,
 	}
 
 	public struct IssueCreateData

@@ -124,7 +124,7 @@ public static class Statistics
         AddStat(type, "OP", op.ToString());
     }
 
-    public static void AddSheetStat(StatActionType actionType, SheetStatistics.SheetStatSource source)
+    public static void AddSheetStat(StatActionType actionType, SheetStatistics.SheetStatSource source = SheetStatistics.SheetStatSource.Regular)
     {
         AddStat(actionType, "Source", SheetStatistics.SheetStatSourceExtension.Serialize(source));
     }

@@ -868,7 +868,7 @@ public static class UIHelperShared
 		return inputTrigger;
 	}
 
-	public static void Fill(Input2Log log, IEnumerable<TriggerData> triggers, bool logTabs = true)
+	public static void Fill(this Input2Log log, IEnumerable<TriggerData> triggers, bool logTabs = true)
 	{
 		if (triggers == null)
 			return;

@@ -20,6 +20,7 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider { get; set; }
         public Transform transform => collider?.transform;
+        public int colliderInstanceID => collider != null ? collider.GetInstanceID() : 0;
         public Rigidbody rigidbody => collider?.attachedRigidbody;
         public int triangleIndex { get; set; }
         public Vector3 barycentricCoordinate { get; set; }

@@ -323,6 +323,7 @@ namespace UnityEngine
         public void SetColors(List<Color32> inColors) => colors32 = inColors.ToArray();
         public void SetColors(Color[] inColors) => colors = inColors;
         public void SetColors(Color32[] inColors) => colors32 = inColors;
+        public void SetColors(Color32[] inColors, int start, int length) => colors32 = inColors.Skip(start).Take(length).ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) { var a = uvs.ToArray(); if (channel == 0) uv = a; else if (channel == 1) uv2 = a; else if (channel == 2) uv3 = a; else uv4 = a; }
         public void SetUVs(int channel, Vector2[] uvs) { if (channel == 0) uv = uvs; else if (channel == 1) uv2 = uvs; else if (channel == 2) uv3 = uvs; else uv4 = uvs; }
         public void SetUVs(int channel, List<Vector3> uvs) { }

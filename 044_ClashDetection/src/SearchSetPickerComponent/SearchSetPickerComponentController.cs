@@ -358,7 +358,7 @@ namespace SearchSetPickerComponent
             SearchSetPresenter p = new SearchSetPresenter(set, presenterNameSettings);
             // A custom checker, when set, fully replaces the default rule, which treats any status
             // other than OK as broken.
-            p.SetIsBroken(IsBrokenSetChecker?.Invoke(p) ?? (set.Status != Project.ResourceStatus.OK));
+            p.SetIsBroken(IsBrokenSetChecker?.Invoke(p) ?? (set.Status != vim.MarkerSearchSet.SearchSetStatus.OK));
             p.SetIsInteractable(currentMode == eMode.Default);
 
             p.OnExpandClicked   += () => Presenter_OnExpandClickHandler(p);

@@ -77,7 +77,7 @@ namespace SearchSetPickerComponent
 		public float Width { get; private set; }
 		public bool IsSelected { get; private set; }
 
-		public SearchSetPresenter(MarkerSearchSet data, TextGenerationSettings txtGenSettings, bool isSelectable, bool enabledToggle)
+		public SearchSetPresenter(MarkerSearchSet data, TextGenerationSettings txtGenSettings, bool isSelectable = true, bool enabledToggle = true)
 		{
 			this.enableToggle = enabledToggle;
 			IsShared = data.IsShared();

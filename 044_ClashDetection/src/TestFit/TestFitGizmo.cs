@@ -46,7 +46,7 @@ namespace TestFit
 
         private void Awake()
         {
-            using var temp = aux.Pools.ListPool<Renderer>.Get(out var renderers);
+            using var temp = UnityEngine.Pool.ListPool<Renderer>.Get(out var renderers);
             GetComponentsInChildren(true, renderers);
 
             foreach (var renderer in renderers)
@@ -207,7 +207,7 @@ namespace TestFit
 
             foreach (var control in controls)
             {
-                var color = 
+                Color32 color = 
                     !isAnyActive ? control.LinkedAxis.Color :
                     control.IsActive ? activeAxisColor :
                     nonActiveAxisColor;
@@ -282,7 +282,7 @@ namespace TestFit
                 var vertCont = mesh.vertexCount;
                 var colors =  colorsArrayPool.Rent(vertCont);
 
-                System.Array.Fill(colors, color, 0, vertCont);
+                for (var i = 0; i < vertCont; i++) colors[i] = color;
 
                 mesh.SetColors(colors, 0, vertCont);
 

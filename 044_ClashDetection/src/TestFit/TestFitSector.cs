@@ -46,7 +46,7 @@ namespace TestFit
             // The serialized alpha always overrides the alpha of the incoming colour, so callers
             // only choose the hue.
             color.a = alpha;
-            System.Array.Fill(colors, color);
+            for (var i = 0; i < colors.Length; i++) colors[i] = color;
             mesh.SetColors(colors);
         }
 

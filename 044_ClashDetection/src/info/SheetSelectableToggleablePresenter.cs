@@ -9,7 +9,7 @@ using Color = UnityEngine.Color;
 
 namespace info {
     public class SheetSelectableToggleablePresenter : SelectableToggleablePresenter<ToggleDocumentElementView5, Sheet>, IToggleablePresenterInGroup,
-        ICommonPresenterInGroup
+        ICommonPresenterInGroup, IFilterableByString
     {
         /// <summary>
         /// Caption and group order both default to the sheet's full name, so items sort by the text

@@ -57,7 +57,7 @@ namespace aux
         /// <summary>
         /// Perspective cameras use the straight-line distance from the camera to the position.
         /// </summary>
-        public static float CalculateGizmoFloatScale(in Vector3 position, Camera camera, float gizmoSize, bool linearScale)
+        public static float CalculateGizmoFloatScale(in Vector3 position, Camera camera, float gizmoSize, bool linearScale = false)
         {
             float magnitude = camera.orthographic
                 ? OrthoSizeToMagnitude * camera.orthographicSize

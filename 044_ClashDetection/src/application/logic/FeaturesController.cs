@@ -203,7 +203,7 @@ namespace application.logic
 		/// operation running, loads the 3D scene; otherwise reverts, and falls back to the issue
 		/// tracker if reverting fails.
 		/// </summary>
-		public static void OpenPreviousStateOrDefault(bool tryLoad3D, SViewPoint5 savedView = null)
+		public static void OpenPreviousStateOrDefault(bool tryLoad3D = false, SViewPoint5 savedView = null)
 		{
 			bool willProcess3DSceneOrAuthorization = false;
 

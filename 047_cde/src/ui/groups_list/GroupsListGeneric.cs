@@ -50,7 +50,7 @@ namespace ui.groups_list
 		/// <param name="needScrollToElement">Don't set with true! Now it's reserved by stupid tests!</param>
 		/// <param name="forceFocusOnTop">Don't set with true! Now it's reserved by stupid tests!</param>
 		/// <param name="tryExecuteThisFrame">Don't set with false! Now it's reserved by stupid tests!</param>
-		public void FocusOnFirstVisibleElem(float time, bool forceFocusOnTop, bool tryExecuteThisFrame, bool centerOnElement)
+		public void FocusOnFirstVisibleElem(float time, bool forceFocusOnTop, bool tryExecuteThisFrame, bool centerOnElement = false)
 		{
 			int? next;
 			var first = FindConsecutiveVisibleElement(0, true, out next);
@@ -60,7 +60,7 @@ namespace ui.groups_list
 			}
 		}
 
-		public void FocusOnElem(PRESENTER elem, float time, bool forceFocusOnTop, bool tryExecuteThisFrame, bool centerOnElement)
+		public void FocusOnElem(PRESENTER elem, float time = 0, bool forceFocusOnTop = false, bool tryExecuteThisFrame = true, bool centerOnElement = false)
 		{
 			if (FindWrapper(elem) is PresenterWrapper<PRESENTER> wrapper)
 			{
