@@ -113,7 +113,7 @@ public class SearchSetListBuilder
         // refresh values & view        
         if (p)
         {
-            if (!row.IsViewExist) row.Create();
+            if (!row.IsViewExist) row.Create(linkedScrolls.mainScroll.content);
 
             row.SetPosition(0, cy);
         }

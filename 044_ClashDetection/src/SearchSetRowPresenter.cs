@@ -151,7 +151,7 @@ public class SearchSetRowPresenter : IDrawableCustomHeight, ISearchSetSortingDat
     /// Does nothing if the views already exist. State is applied after spawning because the setters
     /// called while the row had no views only stored their values.
     /// </summary>
-    public void Create()
+    public void Create(Transform parent)
     {
         if (IsViewExist == false)
         {

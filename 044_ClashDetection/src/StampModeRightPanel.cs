@@ -56,7 +56,7 @@ public class StampModeRightPanel : MonoBehaviour, IToggleConsumer
 
         // The chat panel counts as shown only while the whole panel is visible and the chat tab is
         // the current one; both flags must be true.
-        chatTotalVisibleFlags = new(new()
+        chatTotalVisibleFlags = new(new List<IGetEventedProperty<bool>>()
         {
             IsVisible,
             chatVisibleLocal

@@ -1099,8 +1099,8 @@ public class TransformController : input2.IToggleConsumer, input2.IConsumer
     class InputFieldElement : IMenuElement
     {
         InputField field;
-        public bool IsSelected => field.isFocused;
-        public bool IsActive => field.gameObject.activeSelf;
+        public bool IsSelected => this.field.isFocused;
+        public bool IsActive => this.field.gameObject.activeSelf;
 
         public InputFieldElement(InputField field)
         {

@@ -98,7 +98,7 @@ public abstract class BaseSheetIssuePins : MonoBehaviour
         RefreshInternal(currentSheet, sheetContainer.CurrentRect, delayClusterisationResults);
     }
 
-    public void Refresh(bool delayClusterisationResults)
+    public void Refresh(bool delayClusterisationResults = false)
     {
         RefreshInternal(currentSheet, sheetContainer.CurrentRect, delayClusterisationResults);
     }

@@ -161,7 +161,7 @@ public static class Scene3DHelperShared
 		LSingleton<FlyCameraShared>.Instance.FlyCamera(position, forward, up, immediately);
 	}
 
-	public static void PositionUserIn3DAfterJumpFrom2D(Vector3 sheetPos, Vector3 portNormal, Vector3 portUp, bool immediately)
+	public static void PositionUserIn3DAfterJumpFrom2D(Vector3 sheetPos, Vector3 portNormal, Vector3 portUp, bool immediately = false)
 	{
 		PositionUserIn3DAfterJumpFrom2D(sheetPos, portNormal, portUp, immediately, lookAtSheetOverlay: false, out var _);
 	}

@@ -134,6 +134,7 @@ namespace UnityEngine
     {
         public int x, y;
         public Vector2Int(int x, int y) { this.x = x; this.y = y; }
+        public void Set(int newX, int newY) { x = newX; y = newY; }
         public static Vector2Int zero => new Vector2Int(0, 0);
         public static Vector2Int one => new Vector2Int(1, 1);
         public float magnitude => (float)Math.Sqrt(x * x + y * y);

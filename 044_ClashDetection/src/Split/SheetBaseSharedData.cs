@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using aux;
 
 namespace Split
 {

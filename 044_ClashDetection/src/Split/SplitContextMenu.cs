@@ -16,7 +16,7 @@ namespace Split
     /// Dropdown of display options for the split view; its canvas and list are active only while
     /// expanded.
     /// </summary>
-    public class SplitContextMenu : ui6.Dropdown, IDropdownWithRectBlocker, IToggleConsumer
+    public class SplitContextMenu : ui6.Dropdown, IDropdownWithRectBlocker, IInteractableConsumer
     {
         public event Action OnInteracted;
         

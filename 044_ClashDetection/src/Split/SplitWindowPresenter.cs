@@ -387,7 +387,7 @@ namespace Split
         /// </summary>
         void GoToIssueTracker(ui.screens.eToggleIssueMode? issueMode)
         {
-            MarkerComponent selectedIssue = ui.screens.IssueTrackerScreen.markersList.selectedIssue;
+            MarkerComponent selectedIssue = IssueTrackerScreen.markersList.selectedIssue;
             if (issueMode.HasValue)
             {
                 switch (issueMode)
@@ -396,7 +396,7 @@ namespace Split
                         GoTo2DIssueTracker(selectedIssue);
                         return;
                     case ui.screens.eToggleIssueMode.scene3D:
-                        MarkersHelper.OpenIn3D(selectedIssue, ui.screens.IssueTrackerScreen.markersList.selectedClashId);
+                        MarkersHelper.OpenIn3D(selectedIssue, IssueTrackerScreen.markersList.selectedClashId);
                         return;
                     case ui.screens.eToggleIssueMode.sheets2D:
                         MarkersHelper.OpenSelectedIssueMarkup();

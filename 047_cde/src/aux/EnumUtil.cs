@@ -24,7 +24,7 @@ namespace aux
             return FromInt<T>((int)id, defaultV);
         }
 
-        public static T FromInt<T>(this int id, T defaultV) where T : Enum
+        public static T FromInt<T>(this int id, T defaultV = default) where T : Enum
         {
             TryFromInt(id, defaultV, out T val);
             return val;

@@ -13,9 +13,7 @@ using input2;
 using input2.tools;
 using Color = UnityEngine.Color;
 using Rect = UnityEngine.Rect;
-using Statistics = global::Statistics;
 using KeyCode = UnityEngine.KeyCode;
-using Page = global::Page;
 using SheetStatSource = SheetStatistics.SheetStatSource;
 using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
@@ -600,7 +598,7 @@ namespace Split.SheetViewer
         {
             // The page comes from the revision's sheet; loading goes through the cde object when
             // the revision has one, otherwise straight to the presenter.
-            PyreCommon.Page page = SheetsHelper.GetPage(sheetRevision.evvirelRevSheet.nn);
+            Page page = SheetsHelper.GetPage(sheetRevision.evvirelRevSheet.nn);
             var data = new SheetLoadInPresenterData2(presenter, false, page, false, false, true, successHandler,
                 SheetViewType.PositionResolution, shared.Pyre2dModeProp.Value,
                 shared.SettingsHalftone2dModeProp.Value);
