@@ -453,7 +453,7 @@ public class ValuePickerDataLoader
             double doubleValue = lastSearchValue.Value.Double;
             // The new-item caption always uses this fixed accuracy rather than the decimal
             // precision setting.
-            MeterAccuracyEnum accuracy = MeterAccuracyEnum.METER_ACCURACY_6;
+            MeterAccuracyEnum accuracy = MeterAccuracyEnum.METER_0000001;
 
             switch (type)
             {

@@ -291,7 +291,12 @@ namespace UnityEngine
         public int channels { get; private set; } = 1;
         public int frequency { get; private set; } = 44100;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
-        public bool GetData(float[] d, int offsetSamples) { Array.Copy(data, offsetSamples * channels, d, 0, Math.Min(d.Length, data.Length - offsetSamples * channels)); return true; }
+        // A clip whose samples come from the caller: reading seeks through the position callback, then pulls through the reader.
+        public delegate void PCMReaderCallback(float[] data);
+        public delegate void PCMSetPositionCallback(int position);
+        PCMReaderCallback reader; PCMSetPositionCallback setPosition;
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback, PCMSetPositionCallback pcmsetpositioncallback = null) { var clip = Create(name, lengthSamples, channels, frequency, stream); clip.reader = pcmreadercallback; clip.setPosition = pcmsetpositioncallback; return clip; }
+        public bool GetData(float[] d, int offsetSamples) { if (reader != null) { setPosition?.Invoke(offsetSamples); reader(d); return true; } Array.Copy(data, offsetSamples * channels, d, 0, Math.Min(d.Length, data.Length - offsetSamples * channels)); return true; }
         public bool SetData(float[] d, int offsetSamples) { Array.Copy(d, 0, data, offsetSamples * channels, Math.Min(d.Length, data.Length - offsetSamples * channels)); return true; }
     }
     public class AudioSource : Behaviour
