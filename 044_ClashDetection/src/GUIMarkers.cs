@@ -269,7 +269,7 @@ public class GUIMarkers : MonoBehaviour, IToggleConsumer, IConsumer
 
     public string GetFiltersString() => MarkersHelperShared.GetNoMatchesFilterCaption(!string.IsNullOrEmpty(filterInput.Value));
 
-    public void OpenMarkersAndPanels(MarkerComponent comp, bool openChat, bool openInfo)
+    public void OpenMarkersAndPanels(MarkerComponent comp, bool openChat, bool openInfo = false)
     {
         markersList.SelectIssueAndPreserveCurrentClashModeIfTheSame(comp);
         // Opening both panels at once is reported as an error, and only chat is opened in that

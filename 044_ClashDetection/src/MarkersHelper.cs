@@ -157,7 +157,7 @@ public static class MarkersHelper
         SceneScreenLogic.Instance.OpenWithIssueTracker();
     }
 
-    public static void OpenMarkerSheet(MarkerComponent markerComp, ClashPair? clashId, bool forceOpenFirst)
+    public static void OpenMarkerSheet(MarkerComponent markerComp, ClashPair? clashId, bool forceOpenFirst = false)
     {
         var (sheets, defaultSheet) = Markers2.Instance.GetPossibleIssueSheetsWithDefault(markerComp, clashId, out var defaultIsAmbiguous);
         if (sheets.Count == 0)

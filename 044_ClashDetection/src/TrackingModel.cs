@@ -247,7 +247,7 @@ public class TrackingModelImplementation : TrackingModel, IDisposable
             }
 
             (result, tmpPath) = await Exec.Project("SetFramesAsync",
-                           (Context ctx) => RevisionControl.RequestContentAsync(ctx, null, presentTrack.Body, ContentSubtype.TrackVoice),
+                           (Context ctx) => RevisionControl.RequestContentAsync(ctx, null, presentTrack.Body, ContentSubtype.Sound),
                            (ex) => (RevisionControl.ProcessAsyncExceptionInfo(ex), default(string)));
             if (result.IsUserCancel)
             {
@@ -281,7 +281,7 @@ public class TrackingModelImplementation : TrackingModel, IDisposable
         }
         try
         {
-            using (Stream strm = presentTrack.Body.GetStream(ContentSubtype.TrackVoice))
+            using (Stream strm = presentTrack.Body.GetStream(ContentSubtype.Sound))
             {
                 // deserialize
                 using (var fileStream = File.OpenWrite(SoundFilePath))

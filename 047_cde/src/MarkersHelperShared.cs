@@ -416,7 +416,7 @@ public static partial class MarkersHelperShared
 	}
 
 	public static async Task<(vim.SMarker.VisualOperations visual_operations, vim.Marker.SelectionNames selectionNames)?> GetCurrentVisualOpsAndSelectionData(CancellationToken cancelToken,
-		bool isOverrideSelection, EntityID selectionOverrideId, bool addIsolateSelectionInTransparencyOperation, bool isolateFirst = true)
+		bool isOverrideSelection = false, EntityID selectionOverrideId = default, bool addIsolateSelectionInTransparencyOperation = false, bool isolateFirst = true)
 	{
 		// A null result means that either the visual operations or the selection names failed to
 		// prepare; callers cannot tell which.

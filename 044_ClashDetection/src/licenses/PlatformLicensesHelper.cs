@@ -16,7 +16,7 @@ namespace licenses
         /// License is nullable so the caller can pass Model?.CurrentLicense; the login screen
         /// receives it as given.
         /// </summary>
-        public static void ShowAuthWarning(string message, UserInfo.License? license)
+        public static void ShowAuthWarning(string message, UserInfo.License? license = null)
         {
             async.InterruptionViewParams Params = new async.InterruptionViewParams
             {

@@ -12,7 +12,7 @@ namespace aux
             return EnumUtilHelper<T>.Values;
         }
         /// <summary>  /// Returns an int to enum type  /// </summary>  /// <typeparam name="T"></typeparam>  /// <param name="id">Should always be int</param>  /// <param name="defaultV">Default value if not found</param>  /// <returns></returns>
-        public static T FromInt<T>(ulong id, T defaultV) where T : Enum
+        public static T FromInt<T>(ulong id, T defaultV = default) where T : Enum
         {
             // The cast keeps only the low 32 bits, so large values wrap and may hit an unrelated
             // member instead of the default.

@@ -18,7 +18,7 @@ namespace config
 
         public enum StartUpActionEnum { ShowWelcomeWindow, ShowProjectsWindow }
 
-        public enum InteractivityModeEnum { Interactable, Silent }
+        public enum InteractivityModeEnum { Interactable, Silent, ManualOnStart, AR }
 
         //-------------------------------------------------------------
         // Properties 

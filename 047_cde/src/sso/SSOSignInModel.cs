@@ -11,7 +11,8 @@ public sealed class SSOSignInModel: IDisposable {
 	public enum ViewStateEnum {
 		SignInPreparation,
 		StatusChecking,
-		Retry
+		Retry,
+		RegionSelectionPage
 	}
 	public readonly EventedProperty<ViewStateEnum> ViewState = new EventedProperty<ViewStateEnum>(ViewStateEnum.SignInPreparation);
 

@@ -235,7 +235,7 @@ namespace ui.screens
             CreateNewIssue(false, null, null, null, null);
         }
 
-        public void CreateNewIssue(bool applyIssueView, Action overrideOpenModeOnDone, Action finishHandler, Action overrideCancelHandler, TextureInfo? externalTexture)
+        public void CreateNewIssue(bool applyIssueView, Action overrideOpenModeOnDone, Action finishHandler, Action overrideCancelHandler, TextureInfo? externalTexture = null)
         {
             ChangeCurrentMode(() => ModeCreateIssue_Getter(applyIssueView, overrideOpenModeOnDone, finishHandler, overrideCancelHandler, externalTexture));
         }
