@@ -248,7 +248,7 @@ public class RecentColorController : MonoBehaviour
     {
         var str = PlayerPrefs.GetString(SaveRecentColorKey);
         // Empty or malformed stored text yields null, which leaves the list empty.
-        object data = JsonMapper.TryToObject<RecentColorSaveData>(str);
+        object data = JsonMapperTry.TryToObject<RecentColorSaveData>(str);
 
         if (data != null)
         {

@@ -15,6 +15,7 @@ using ralveto.db;
 using static ralveto.Project;
 using vim;
 using vim.AppOp;
+using visual.scene;
 using Plane = UnityEngine.Plane;
 using Vector3 = UnityEngine.Vector3;
 
