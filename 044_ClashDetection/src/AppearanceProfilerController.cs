@@ -1133,7 +1133,7 @@ public class AppearanceProfilerController : MonoBehaviour
             viewer.DropdownActionType,
             width,
             isPrune: isPrune,
-            isElementOnly: isElementOnly);
+            isElementsOnly: isElementOnly);
         operation.OnClickRemove += () => OperationPresenter_OnClickRemove(operation);
         operation.OnClickSettings += () => OperationPresenter_OnClickSettings(operation);
         operation.OnChangeOperationClicked += () => OperationPresenter_OnChangeOperationClicked(operation);
