@@ -196,7 +196,7 @@ public static class SwitchbackHelper {
                                                                                             ? null
                                                                                             : marker.Sectioncuts;
                                                                                         return SwitchbackCads.From3dClash(marker, clashId,
-                                                                                            ClashSettings.Isolation, cameraTransform,
+                                                                                            Evvirel.Clashes.ClashSettings.Isolation, cameraTransform,
                                                                                             sectioncuts, Settings,
                                                                                             HandleSwitchbackFinish, cancel,
                                                                                             focusCADWindow);
@@ -215,11 +215,11 @@ public static class SwitchbackHelper {
     private static void HandleSwitchbackFinish(vim.Switchback.Result result) {
         // Only the perspective-view refusal is reported to the user; other results apart from ok
         // pass silently.
-        if (result == vim.Switchback.Result.unavailable_for_revit_view_with_perspective) {
+        if (result == vim.Switchback.Result.IssueMode3dPerspective) {
             aux.Trace.Warning("This operation is not allowed when Perspective View is shown in Revit." +
                               "You must close or minimize current view.");
         }
-        else if (result == vim.Switchback.Result.ok) {
+        else if (result == vim.Switchback.Result.Ok) {
             Statistics.AddStat(StatActionType.SwitchbackToCAD, null);
         }
     }
