@@ -432,9 +432,9 @@ public class TransformController : input2.IToggleConsumer, input2.IConsumer
             vec = Vector3d.ZERO;
         }
 
-        viewer.OriginInputX.text = UnitsConverter.FormatLengthToString(vec.x, units, meterAccuracy, feetAccuracy);
-        viewer.OriginInputY.text = UnitsConverter.FormatLengthToString(vec.y, units, meterAccuracy, feetAccuracy);
-        viewer.OriginInputZ.text = UnitsConverter.FormatLengthToString(vec.z, units, meterAccuracy, feetAccuracy);
+        viewer.OriginInputX.text = UnitsConverter.FormatLengthToString(vec.x, units, meterAccuracy, feetAccuracy).main;
+        viewer.OriginInputY.text = UnitsConverter.FormatLengthToString(vec.y, units, meterAccuracy, feetAccuracy).main;
+        viewer.OriginInputZ.text = UnitsConverter.FormatLengthToString(vec.z, units, meterAccuracy, feetAccuracy).main;
     }
 
     /// <summary>

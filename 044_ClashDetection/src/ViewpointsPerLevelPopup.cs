@@ -448,7 +448,7 @@ public sealed class ViewpointsPerLevelPopup :
 		// are made.
 		Vector3 generalMin = default, generalMax = default;
 		var extendsModelAABB = SceneBuilder.Instance.TreeModel
-			.GetAABB(extendsModel, ref generalMin, ref generalMax, true);
+			.GetAABB(extendsModel, out generalMin, out generalMax, true);
 		if (extendsModelAABB == false)
 			return;
 

@@ -296,7 +296,7 @@ namespace QR
         {
             var centerLocalUnit = default(Vector3);
             var sizeLocalUnit = default(Vector3);
-            if (treeModel.GetAABB(targetID, ref centerLocalUnit, ref sizeLocalUnit, false))
+            if (treeModel.GetAABB(targetID, out centerLocalUnit, out sizeLocalUnit, false))
             {
                 // Position is half the sum of centre and size; e.g. centre (2,0,0) and size
                 // (4,2,2) give (3,1,1). The camera always looks along +X.

@@ -1020,7 +1020,7 @@ namespace TestFit
             foreach (var entity in entities)
                 entityIDs.Add(entity.EntityID);
 
-            if (SceneBuilder.Instance.TreeModel.GetAABB(entityIDs, ref min, ref max, moved))
+            if (SceneBuilder.Instance.TreeModel.GetAABB(entityIDs, out min, out max, moved))
             {
                 center = Vector3.Lerp(min, max, 0.5f);
                 return true;
@@ -1039,7 +1039,7 @@ namespace TestFit
         static bool TryGetAABBCenterFor(EntityID entityID, bool moved, out Vector3 center)
         {
             Vector3 min = default, max = default;
-            if (SceneBuilder.Instance.TreeModel.GetAABB(entityID, ref min, ref max, moved))
+            if (SceneBuilder.Instance.TreeModel.GetAABB(entityID, out min, out max, moved))
             {
                 center = Vector3.Lerp(min, max, 0.5f);
                 return true;

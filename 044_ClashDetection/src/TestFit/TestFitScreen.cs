@@ -694,7 +694,7 @@ namespace TestFit
         {
             var hit = Clicks3DHelperShared.GetHitByUIPos(positionUI);
 
-            if ((isWaitingForCustomAxis || Input.GetKey(CustomAxisHotkey)) && hit != null && hit.hitType == Hit3DType.Figure)
+            if ((isWaitingForCustomAxis || Input.GetKey(CustomAxisHotkey)) && hit != null && hit.hitType == Hit3DType.SCENE_OBJ)
             {
                 ApplyCustomAxis(hit.normal);
 

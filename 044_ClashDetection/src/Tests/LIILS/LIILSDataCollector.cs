@@ -62,7 +62,7 @@ namespace Tests.LIILS
                             SelectionStorageItemLIIL outItem = new();
                             foreach (var id in selection)
                             {
-                                if (SceneBuilder.Instance.TreeModel.GetSelectionStorageItemLIIL(id, ref outItem) == false)
+                                if (SceneBuilder.Instance.TreeModel.GetSelectionStorageItemLIIL(id, out outItem) == false)
                                 {
                                     sb.AppendLine($"-- Not found for {id.ToString()}");
                                     continue;
