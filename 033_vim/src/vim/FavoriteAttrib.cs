@@ -93,7 +93,7 @@ namespace vim {
 
 			public static byte[] SerializeToBytes(Attrib instance) { using (var ms = ProtocolParser.RecyclableMemoryStreamManager.GetStream()) { Serialize(ms, instance); return ms.ToArray(); } }
 		}
-		public enum ShareEnum { Personal=0, Everyone=1 }
+		public enum ShareEnum { Personal=0, Everyone=1, NONE=Personal, SHARED=Everyone } // the viewer's (047) names
 
 		public string guid { get; set; }
 		public string Name { get; set; }
