@@ -215,7 +215,7 @@ public class SheetNormalMode : SheetModeBase
     /// </summary>
     private static string GetHistoryId(SheetRevision sheetRevision)
     {
-        return sheetRevision.cdeIdProp.Value ?? sheetRevision.dbRevision.nn.GetRevisionID();
+        return sheetRevision.cdeIdProp.Value ?? CdeHelper.GetRevisionID(sheetRevision.dbRevision.nn);
     }
 
     private void HandleRevisionCompareSelectCancel()
