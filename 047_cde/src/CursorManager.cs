@@ -90,7 +90,7 @@ public class CursorManager : MonoBehaviour
     /// A cursor request made while the pointer is outside the window is turned into the default
     /// cursor.
     /// </summary>
-    public static void SetCursor(CURSOR cursor)
+    public static void SetCursor(CURSOR cursor = CURSOR.eNONE)
     {
         if (cursor != CURSOR.eNONE)
         {
