@@ -117,8 +117,8 @@ public static class ProgressHelperShared
         return result;
     }
 
-    public static Task<(bool, ResultInfo)> RunInteractable(
-        ResourceGuard guard,
+    public static Task<(bool, ResultInfo result)> RunInteractable(
+        this ResourceGuard guard,
         string opName,
         Func<Context, IInteractableProgressReporter, Task<ResultInfo>> task)
     {

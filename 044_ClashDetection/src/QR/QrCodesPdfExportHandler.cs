@@ -67,7 +67,7 @@ namespace QR
                 LogExport($"QR for {count} elements will be exported to {filePath}");
                 ProgressHelperShared.ReportOperation(pr, procName);
                 ProgressHelperShared.ReportProgress(pr, 0);
-                var pages = new List<Page>(count);
+                var pages = new List<QrPdfLayout.Page>(count);
                 IInteractableProgressReporter qrgenProgress = pr.CreateInteractableChild(0.75f);
                 while (true)
                 {
@@ -132,7 +132,7 @@ namespace QR
         }
         
         private static async Task<ResultInfo> GenerateQrPages<T>(IReadOnlyList<(T data, string url)> dataWithUrlList,
-            ILayout<T> layout, GetNameFor<T> nameExtractor, List<Page> pages, IProgressReporter reporter,
+            ILayout<T> layout, GetNameFor<T> nameExtractor, List<QrPdfLayout.Page> pages, IProgressReporter reporter,
             CancellationToken token)
         {
             string informationFormat = "Qr.Export.GeneratingQrFormat".LocalizeString();
@@ -149,7 +149,7 @@ namespace QR
                 try
                 {
                     var markups = await layout.GeneratePdfWithQr(data, url);
-                    pages.Add(new Page(markups));
+                    pages.Add(new QrPdfLayout.Page(markups));
                 }
                 catch (Exception exception)
                 { 
@@ -173,7 +173,7 @@ namespace QR
             return ResultInfo.Ok;
         }
 
-        private static async Task<ResultInfo> ExportResult(List<Page> pages, Vector2 pageExtentsPoints, string filePath, IProgressReporter reporter, CancellationToken token)
+        private static async Task<ResultInfo> ExportResult(List<QrPdfLayout.Page> pages, Vector2 pageExtentsPoints, string filePath, IProgressReporter reporter, CancellationToken token)
         {
             ProgressHelperShared.ReportInformation(reporter, "Qr.Export.ExportingToPdf".LocalizeString());
             ProgressHelperShared.ReportProgress(reporter, 0);
