@@ -122,7 +122,7 @@ namespace settings.transfer.export
                 return;
             }
 
-            ProjectWrapper currentProject = datas.Find(x => x.Uuid == RevisionControl.GetProjectsListItem(LoadedProject.Instance.GetProjectReference()).CloudUUID);
+            ProjectWrapper currentProject = datas.Find(x => x.Uuid == amazon.lib.RevisionControl.GetProjectsListItem(LoadedProject.Instance.GetProjectReference()).CloudUUID);
             // If the open project is not in the list, Find returns null and the source is set to
             // null.
             currentOptions.SetSourceProject(currentProject);
