@@ -203,11 +203,11 @@ public class SheetNormalMode : SheetModeBase
         var revision = GetHistoryId(revisionToSelect);
 
         view.selectSheetAndRevisionUI.Open(
-            currentSheet: currentSheet,
-            historyId: revision,
-            forbidAlreadySelectedObject: firstSelectionNeeded,
-            callOnOk: HandleRevisionCompareSelected,
-            callOnCancel: HandleRevisionCompareSelectCancel);
+            current: currentSheet,
+            histroyID: revision,
+            clearPreviousSearch: firstSelectionNeeded,
+            OnRevisionSelected: HandleRevisionCompareSelected,
+            OnCancel: HandleRevisionCompareSelectCancel);
     }
     
     /// <summary>
@@ -215,7 +215,7 @@ public class SheetNormalMode : SheetModeBase
     /// </summary>
     private static string GetHistoryId(SheetRevision sheetRevision)
     {
-        return sheetRevision.cdeIdProp.Value ?? sheetRevision.dbRevision.nn.GetRevisionID();
+        return sheetRevision.cdeIdProp.Value ?? CdeHelper.GetRevisionID(sheetRevision.dbRevision.nn);
     }
 
     private void HandleRevisionCompareSelectCancel()
@@ -245,8 +245,8 @@ public class SheetNormalMode : SheetModeBase
             var sheetCdeRevision = CdeHelper.TryCreateSheetCdeRevision(cdeFile);
             var sheet = new SheetRevision(
                 sheet: selectedSheet.Value, 
-                revision: selectedRev.Value,
-                sheetCdeRevision: sheetCdeRevision);
+                dbRevision: selectedRev.Value,
+                cdeRev: sheetCdeRevision);
 
             OnCompareSheetSelected(sheet);
         }

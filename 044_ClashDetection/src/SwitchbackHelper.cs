@@ -196,7 +196,7 @@ public static class SwitchbackHelper {
                                                                                             ? null
                                                                                             : marker.Sectioncuts;
                                                                                         return SwitchbackCads.From3dClash(marker, clashId,
-                                                                                            ClashSettings.Isolation, cameraTransform,
+                                                                                            Evvirel.Clashes.ClashSettings.Isolation, cameraTransform,
                                                                                             sectioncuts, Settings,
                                                                                             HandleSwitchbackFinish, cancel,
                                                                                             focusCADWindow);

@@ -432,9 +432,9 @@ public class TransformController : input2.IToggleConsumer, input2.IConsumer
             vec = Vector3d.ZERO;
         }
 
-        viewer.OriginInputX.text = UnitsConverter.FormatLengthToString(vec.x, units, meterAccuracy, feetAccuracy);
-        viewer.OriginInputY.text = UnitsConverter.FormatLengthToString(vec.y, units, meterAccuracy, feetAccuracy);
-        viewer.OriginInputZ.text = UnitsConverter.FormatLengthToString(vec.z, units, meterAccuracy, feetAccuracy);
+        viewer.OriginInputX.text = UnitsConverter.FormatLengthToString(vec.x, units, meterAccuracy, feetAccuracy).main;
+        viewer.OriginInputY.text = UnitsConverter.FormatLengthToString(vec.y, units, meterAccuracy, feetAccuracy).main;
+        viewer.OriginInputZ.text = UnitsConverter.FormatLengthToString(vec.z, units, meterAccuracy, feetAccuracy).main;
     }
 
     /// <summary>
@@ -1099,8 +1099,8 @@ public class TransformController : input2.IToggleConsumer, input2.IConsumer
     class InputFieldElement : IMenuElement
     {
         InputField field;
-        public bool IsSelected => field.isFocused;
-        public bool IsActive => field.gameObject.activeSelf;
+        public bool IsSelected => this.field.isFocused;
+        public bool IsActive => this.field.gameObject.activeSelf;
 
         public InputFieldElement(InputField field)
         {

@@ -15,6 +15,7 @@ using ralveto.db;
 using static ralveto.Project;
 using vim;
 using vim.AppOp;
+using visual.scene;
 using Plane = UnityEngine.Plane;
 using Vector3 = UnityEngine.Vector3;
 
@@ -447,7 +448,7 @@ public sealed class ViewpointsPerLevelPopup :
 		// are made.
 		Vector3 generalMin = default, generalMax = default;
 		var extendsModelAABB = SceneBuilder.Instance.TreeModel
-			.GetAABB(extendsModel, ref generalMin, ref generalMax, true);
+			.GetAABB(extendsModel, out generalMin, out generalMax, true);
 		if (extendsModelAABB == false)
 			return;
 

@@ -134,6 +134,7 @@ namespace UnityEngine
     {
         public int x, y;
         public Vector2Int(int x, int y) { this.x = x; this.y = y; }
+        public void Set(int newX, int newY) { x = newX; y = newY; }
         public static Vector2Int zero => new Vector2Int(0, 0);
         public static Vector2Int one => new Vector2Int(1, 1);
         public float magnitude => (float)Math.Sqrt(x * x + y * y);
@@ -661,8 +662,8 @@ namespace UnityEngine
         public int yMax => Math.Max(y, y + height);
         public Vector2Int position => new Vector2Int(x, y);
         public Vector2Int size => new Vector2Int(width, height);
-        public Vector2Int min => new Vector2Int(xMin, yMin);
-        public Vector2Int max => new Vector2Int(xMax, yMax);
+        public Vector2Int min { get => new Vector2Int(xMin, yMin); set { int xm = xMax, ym = yMax; x = value.x; y = value.y; width = xm - x; height = ym - y; } }
+        public Vector2Int max { get => new Vector2Int(xMax, yMax); set { width = value.x - x; height = value.y - y; } }
         public bool Contains(Vector2Int p) => p.x >= xMin && p.y >= yMin && p.x < xMax && p.y < yMax;
         public bool Overlaps(RectInt o) => o.xMin < xMax && o.xMax > xMin && o.yMin < yMax && o.yMax > yMin;
     }
