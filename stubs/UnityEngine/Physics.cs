@@ -21,7 +21,6 @@ namespace UnityEngine
         public Collider collider { get; set; }
         public int colliderInstanceID => collider != null ? collider.GetInstanceID() : 0;
         public Transform transform => collider?.transform;
-        public int colliderInstanceID => collider != null ? collider.GetInstanceID() : 0;
         public Rigidbody rigidbody => collider?.attachedRigidbody;
         public int triangleIndex { get; set; }
         public Vector3 barycentricCoordinate { get; set; }

@@ -917,7 +917,6 @@ namespace UnityEngine.UI
         public void ForceLabelUpdate() => UpdateLabel();
         public void MoveTextStart(bool shift) { m_CaretSelectPosition = 0; if (!shift) m_CaretPosition = 0; }
         public void MoveTextEnd(bool shift) { m_CaretSelectPosition = m_Text.Length; if (!shift) m_CaretPosition = m_Text.Length; }
-        protected void SelectAll() { m_CaretPosition = m_Text.Length; m_CaretSelectPosition = 0; }
         public virtual void OnUpdateSelected(BaseEventData eventData) { }
         public virtual void OnBeginDrag(PointerEventData eventData) { }
         public virtual void OnDrag(PointerEventData eventData) { }
