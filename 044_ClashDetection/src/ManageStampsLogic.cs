@@ -18,6 +18,7 @@ using ui6;
 using ui.screens;
 using ralveto;
 using vim;
+using AppOp = vim.AppOp;
 using Vector2 = UnityEngine.Vector2;
 
 public class ManageStampsLogic : IDragableController, IToggleConsumer, IConsumer

@@ -536,7 +536,7 @@ IMessageBoxPopup, IMessageBoxAsync, IMessageBoxWithRememberedChoiceAsync
             var decisionWaiter = new TaskCompletionSource<(UserDecisionEnum, bool)>();
             // Cancelling the token cancels the waiter, so the await below throws and the catch
             // turns that into the cancelled result instead of an exception for the caller.
-            await using var cancellation = context.CancellationToken.Register(() => decisionWaiter.SetCanceled());
+            using var cancellation = context.CancellationToken.Register(() => decisionWaiter.SetCanceled());
 
             bool hasTitle1 = !string.IsNullOrEmpty(viewParams.DecisionTitle1);
             bool hasTitle2 = !string.IsNullOrEmpty(viewParams.DecisionTitle2);

@@ -12,6 +12,7 @@ using ui;
 using ui.common;
 using ui5;
 using vim;
+using AppOp = vim.AppOp;
 using ralveto;
 using System.Collections.Generic;
 using Color = UnityEngine.Color;

@@ -8,6 +8,7 @@ using static SceneBuilder;
 using settings;
 using UnityEngine;
 using vim;
+using AppOp = vim.AppOp;
 using static ralveto.Project.Props5;
 using System.Text.Json.Nodes;
 using aux;

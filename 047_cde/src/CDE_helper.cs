@@ -107,7 +107,7 @@ public static class CdeHelper
     /// Sheet extensions are checked before image ones; the two lists don't overlap, so the order
     /// only matters if a shared extension is added. Returns null for anything else.
     /// </summary>
-    public static EmbeddedShowType? IsEmbeddedType( string filename )
+    public static EmbeddedShowType? IsEmbeddedType( this string filename )
     {
         if ( IsEmbeddedSheet( filename ) )
             return EmbeddedShowType.SHEET;

@@ -2717,7 +2717,10 @@ public static partial class MarkersHelperShared
 		return GetDateStringNoLocalConvert(date, shorterMonth, showTodayOrYesterday);
 	}
 
-	public static string GetDateStringNoLocalConvert(DateTime date, bool shorterMonth, bool showTodayOrYesterday)
+	// The date as written (no conversion to local time) with the short month name: "Jun 5, 2024".
+	public static string FormatShortDate(this DateTime date, bool showTodayOrYesterday) => GetDateStringNoLocalConvert(date, true, showTodayOrYesterday);
+
+	public static string GetDateStringNoLocalConvert(DateTime date, bool shorterMonth = false, bool showTodayOrYesterday = true)
     {
         var loc = Localization.LocalizationImpl.Instance;
         if (showTodayOrYesterday)

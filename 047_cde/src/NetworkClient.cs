@@ -8,6 +8,7 @@ using amazon.lib;
 using amazon.lib.Notifier;
 using vim.SearchProto;
 using vim.AppOp;
+using Utils = ralveto.Utils;
 
 using Obj = Notifier.protocol.Obj;
 using ObjFloats = Notifier.protocol.ObjFloats;
@@ -1212,7 +1213,7 @@ public class NetworkClient : NetworkBaseClient
                 var storage = selection.storage;
                 if (selection.format == 1)
                 {
-                    storage = Utils.Decompress(new MemoryStream(storage));
+                    storage = Utils.Decompress(new MemoryStream(storage)).ToArray();
                 }
                 selection.smartSelectionCondition = SmartSelectionCondition.Deserialize(storage);
             }
@@ -1387,7 +1388,7 @@ public class NetworkClient : NetworkBaseClient
                     // Format 3 is decompressed back to format 2 so taskRClashes can read it.
                     if (clashes.storage != null && clashes.format == 3)
                     {
-                        clashes.storage = Utils.Decompress(new MemoryStream(clashes.storage));
+                        clashes.storage = Utils.Decompress(new MemoryStream(clashes.storage)).ToArray();
                         clashes.format = 2;
                     }
 

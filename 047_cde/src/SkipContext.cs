@@ -21,7 +21,7 @@ public class ShowMessageBoxStrategy
         // Cancellation of the project or app resolves the dialog as Cancel. The registration is
         // disposed when this method returns, so a cancel arriving after the user has chosen does
         // not try to complete the task a second time.
-        await using var contextCancellationRegistration =
+        using var contextCancellationRegistration =
             ProjectHelperShared.ProjectOrAppCancellationToken.Register(() => task.SetResult(UserDialogResultEnum.Cancel));
         // Each present button keeps its own action and also completes the task with its result. A
         // button that is null stays null, so the popup shows only the buttons the caller supplied.

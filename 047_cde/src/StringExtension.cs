@@ -49,7 +49,7 @@ public static class StringExtension
         return separatorMatch.Success ? separatorMatch.Index + separatorMatch.Length : 0;
     }
 
-    public static int FindCurrentWordEnd(string text, int caretPosition)
+    public static int FindCurrentWordEnd(this string text, int caretPosition)
     {
         if (text == null)
             return 0;

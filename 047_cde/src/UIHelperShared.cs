@@ -848,7 +848,10 @@ public static class UIHelperShared
 		return Generate(btn, new HotKeyConfig(keyCode, Array.Empty<KeyCode>()));
 	}
 
-	public static string ProcessBtnName(string name)
+	// For callers that import this class statically and name the lookup without a receiver.
+	public static string LocalizeString(string key) => key.LocalizeString();
+
+	public static string ProcessBtnName(this string name)
 	{
 		return name;
 	}

@@ -125,7 +125,7 @@ public class ValueDataParser
 
 	private static bool TryParseDouble(string strValue, AttribBase.ValueType valueType, out ValueData resultValue, UnitsEnum linearUnits)
 	{
-		if (TryParseDouble(strValue, valueType, out var result, linearUnits))
+		if (TryParseDouble(strValue, valueType, out double result, linearUnits))
 		{
 			resultValue = new ValueData(result, valueType);
 			return true;

@@ -255,7 +255,7 @@ namespace Split
 
             // Project or app cancellation also cancels the gallery wait; the registration is
             // disposed when the method exits.
-            await using var cancelationRegistration = aux.ProjectHelperShared.ProjectOrAppCancellationToken.Register(cancelationSource.Cancel);
+            using var cancelationRegistration = aux.ProjectHelperShared.ProjectOrAppCancellationToken.Register(cancelationSource.Cancel);
 
             gallery.ActiveNotificationBar(StringExtensions.LocalizeString("Gallery2d.notificationBar.selectToSplit"));
             gallery.OpenRoot();

@@ -3,6 +3,7 @@ using aux;
 using System;
 using System.Collections.Generic;
 using vim;
+using AppOp = vim.AppOp;
 using vim.AppOp;
 
 namespace licenses

@@ -1,6 +1,7 @@
 using UnityEngine;
 using vim;
 using aux;
+using static aux.MarkupHelper;
 using markup;
 using Vector2 = UnityEngine.Vector2;
 using markup.create;

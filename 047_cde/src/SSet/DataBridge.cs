@@ -42,7 +42,7 @@ namespace SSet
             if (list != null)
             {
                 list.Clear();
-                Marker.api.SearchSets.GetAllLoaded(ref setBuffer);
+                Marker.api.SearchSets.GetAllLoaded(out setBuffer);
                 list.AddRange(setBuffer);
                 setBuffer.Clear();
             }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using UnityEngine;
 using static SceneBuilder;

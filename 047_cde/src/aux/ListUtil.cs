@@ -213,7 +213,7 @@ namespace aux
         /// not in the list, the search starts at the first element (next) or the last element
         /// (previous) when tryReturnLastOrFirst is set.
         /// </summary>
-        public static T FindConsecutiveElem<T>(List<T> list, T pivotItem = null, bool next = true, Predicate<T> IsSuitable = null, bool tryReturnLastOrFirst = true)
+        public static T FindConsecutiveElem<T>(this List<T> list, T pivotItem = null, bool next = true, Predicate<T> IsSuitable = null, bool tryReturnLastOrFirst = true)
             where T : class
         {
             var found = -1;
@@ -254,9 +254,9 @@ namespace aux
             return next ? index + 1 : index - 1;
         }
 
-        public static int? CheckIndexInRange<T>(List<T> list, int index) => 0 <= index && index < list.Count ? index : default(int?);
+        public static int? CheckIndexInRange<T>(this List<T> list, int index) => 0 <= index && index < list.Count ? index : default(int?);
 
-        public static bool IsIndexInRange<T>(List<T> list, int index) => 0 <= index && index < list.Count;
+        public static bool IsIndexInRange<T>(this List<T> list, int index) => 0 <= index && index < list.Count;
 
         /// <summary>
         /// With index 2, next = true and a list of 3 items, the step gives 3, which is out of
@@ -339,7 +339,7 @@ namespace aux
             return GetGenericShortCaption(captions, captions.Count, visibleNameCountSoftLimit);
         }
 
-        public static string GetGenericShortCaptionForEnumerable(IEnumerable<string> captions,
+        public static string GetGenericShortCaptionForEnumerable(this IEnumerable<string> captions,
             int visibleNameCountSoftLimit = 2)
         {
             if (captions == null)
@@ -380,6 +380,8 @@ namespace aux
         {
             return collection == null || collection.Count < 1;
         }
+
+        public static bool IsNotNullAndNotEmpty<T>(this ICollection<T> collection) => !collection.IsNullOrEmpty();
 
         public static bool IsNullOrEmptyRO<T>(this IReadOnlyCollection<T> collection)
         {

@@ -1080,6 +1080,8 @@ namespace aux
             public bool haveIntersection { get; private set; }
         }
 
+        public static bool ApproximatelySame(this Vector3 a, Vector3 b) => Math2d.ApproximatelySame(a, b);
+
         public static class Math2d
         {
             #region DOT PRODUCT AND COS/SIN

@@ -381,7 +381,7 @@ namespace aux
         /// Unlike AdaptForFileName, this always replaces characters with "_" rather than removing
         /// them, so segment lengths are preserved. A null argument throws on Replace.
         /// </summary>
-        public static string ReplaceInvalidCharsInFileOrFolderName(string fileOrFolderName)
+        public static string ReplaceInvalidCharsInFileOrFolderName(this string fileOrFolderName)
         {
             string result = fileOrFolderName;
             foreach (var c in Path.GetInvalidFileNameChars())
@@ -454,7 +454,7 @@ namespace aux
                 // SetResult throws if both the callback and cancel try to complete it. That second
                 // completion comes from outside this try block.
                 TaskCompletionSource<Texture> decisionWaiter = new();
-                await using var ctr = ProjectOrAppCancellationToken.Register(() => decisionWaiter.SetResult(null));
+                using var ctr = ProjectOrAppCancellationToken.Register(() => decisionWaiter.SetResult(null));
                 var filterMode = small ? FilterMode.Point : FilterMode.Trilinear;
                 RequestToDownloadImage(url, true, filterMode, texture => decisionWaiter.SetResult(texture));
 
@@ -658,19 +658,19 @@ namespace aux
             }
         }
 
-        public static bool IsUri(string path)
+        public static bool IsUri(this string path)
         {
             // Matches "http:", "https:" or "file:" anywhere in the string, not only at the start.
             const string UriPattern = @"(http|https|file):(\|/)*";
             return Regex.Match(path, UriPattern).Success;
         }
 
-        public static string ToUri(string path)
+        public static string ToUri(this string path)
         {
             return IsUri(path) ? path : string.Format("file://{0}", path);
         }
 
-        public static string ToACanonicalForm(string uri)
+        public static string ToACanonicalForm(this string uri)
         {
             return Regex.Replace(uri, @"file://", string.Empty);
         }

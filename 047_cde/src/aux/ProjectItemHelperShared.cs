@@ -35,7 +35,7 @@ namespace aux
             return item.Reference.FilePath.Substring(0, item.Reference.FilePath.Length - extension.Length);
         }
 
-        public static Task<long> RequestCacheSizeAsync(ProjectReference reference, CancellationToken token)
+        public static Task<long> RequestCacheSizeAsync(this ProjectReference reference, CancellationToken token)
         {
             // Any failure is mapped to INVALID_CACHE_SIZE (-1), so callers must check for -1
             // before using the size.
@@ -76,7 +76,7 @@ namespace aux
             });
 
             // if the token wile cancelled, emulate downloader's cancelation behaviour
-            await using var registration = token.Register(() =>
+            using var registration = token.Register(() =>
             {
                 //https://docs.microsoft.com/en-us/dotnet/api/system.threading.tasks.taskcompletionsource-1.setcanceled?view=net-6.0#remarks
                 previewWaiter.SetCanceled();
@@ -310,6 +310,8 @@ namespace aux
             }
             return error_message;
         }
+
+        public static string FormatDate(this DateTime dateTime) => FormatDate((DateTime?)dateTime);
 
         public static string FormatDate(DateTime? dateTime)
         {

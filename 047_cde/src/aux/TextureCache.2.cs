@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using amazon;
 using amazon.lib;
+using MindTouch.IO;
 using ralveto;
 using vim;
 using vim.AppOp;

@@ -64,7 +64,7 @@ namespace aux
             text != null && end != null && text.EndsWith(end, StringComparison.OrdinalIgnoreCase);
 
         /// <summary> A byte count as B, KB, MB, GB or TB with the given number of decimals. </summary>
-        public static string size2string(long size, int decimals = 0)
+        public static string size2string(this long size, int decimals = 0)
         {
             string[] units = { "B", "KB", "MB", "GB", "TB" };
             double value = size;

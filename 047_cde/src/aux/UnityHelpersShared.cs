@@ -826,7 +826,7 @@ namespace aux
 		/// Кроссплатформенная обертка для открытия URL
 		/// </summary>
 		/// <param name="url">Url.</param>
-		public static bool OpenURL(string url)
+		public static bool OpenURL(this string url)
 		{
 			try
 			{

@@ -8,6 +8,7 @@ using ui.screens;
 using UnityEngine;
 using ralveto;
 using vim;
+using AppOp = vim.AppOp;
 
 namespace application.logic
 {

@@ -705,7 +705,7 @@ namespace documents.v2
             needEnableMultipleOverlays.Value = false;
             // Disposing the registration on exit stops a late cancel from calling SetResult on an
             // already completed source.
-            await using var tokenRegistration = cancellationToken.Register(SetFailCustomClickHandlerTask);
+            using var tokenRegistration = cancellationToken.Register(SetFailCustomClickHandlerTask);
             var result = await customClickHandlerTask.Task;
             customClickHandlerTask = null;
             needEnableMultipleOverlays.Value = true;

@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using aux;
 using vim;
+using AppOp = vim.AppOp;
 
 namespace issue.chat
 {

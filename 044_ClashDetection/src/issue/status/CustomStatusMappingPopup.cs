@@ -283,7 +283,7 @@ namespace issue.status
 			{
 				var decisionWaiter = new TaskCompletionSource<IReadOnlyList<IPlatformSpecific.IssueTypeWithMappedStatus>>();
 				// wait warranted disposing
-				await using var _ = context.CancellationToken.Register(() => decisionWaiter.SetCanceled());
+				using var _ = context.CancellationToken.Register(() => decisionWaiter.SetCanceled());
 
 				// The task completes only through Hide: OK passes the mapped list, and Cancel,
 				// Escape or a feature-state change pass null.

@@ -157,7 +157,7 @@ namespace issue.status {
                 var decisionWaiter = new TaskCompletionSource<IReadOnlyList<IPlatformSpecific.MappedIssueType>>();
                 // If the context is cancelled while the popup waits, the task is cancelled and the
                 // catch below turns that into null, the same result as a cancel click.
-                await using var _ = context.CancellationToken.Register(() => decisionWaiter.SetCanceled());
+                using var _ = context.CancellationToken.Register(() => decisionWaiter.SetCanceled());
 
                 Show(mappingCollection, result => decisionWaiter.SetResult(result));
 

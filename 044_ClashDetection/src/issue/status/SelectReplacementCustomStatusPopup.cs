@@ -9,6 +9,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using vim;
+using AppOp = vim.AppOp;
 using vim.AppOp;
 using static vim.Marker;
 

@@ -176,7 +176,7 @@ namespace Evvirel.Clashes
 							// A test missing from "ok" is skipped silently and the overall result
 							// stays Ok, so callers must compare returned items against the request
 							// to find gaps.
-							if(!oks.TryGetValue(item.TestGUID.ToString(), out var content))
+							if(!oks.TryGetValue(item.TestGUID.ToString(), out JsonData content))
 							{
 								continue;
 							}
@@ -485,11 +485,11 @@ namespace Evvirel.Clashes
 
 				if(debugTotalRunElapsed != 0)
 				{
-					ret += "\ntime total: " + Utils.MillisecToString(debugTotalRunElapsed);
+					ret += "\ntime total: " + ralveto.Utils.MillisecToString(debugTotalRunElapsed);
 				}
 				if(debugClashingElapsed != 0)
 				{
-					ret += "\nClashing: " + Utils.MillisecToString(debugClashingElapsed);
+					ret += "\nClashing: " + ralveto.Utils.MillisecToString(debugClashingElapsed);
 				}
 				if(debugCheckManualRemovedClosedReopenedIssuesElaspsed != 0)
 				{

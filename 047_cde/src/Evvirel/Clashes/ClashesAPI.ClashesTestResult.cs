@@ -141,7 +141,7 @@ public partial class ClashesAPI
                 if (File.Exists(dbPath))
                     File.Delete(dbPath);
                 else
-                    Utils.EnsureDirectory(dbPath);
+                    ralveto.Utils.EnsureDirectory(dbPath);
                 sqlc = new SQLiteConnection(dbPath, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex, true);
                 // Lets a locked database wait up to 10 seconds before a call fails as busy.
                 sqlc.BusyTimeout = TimeSpan.FromSeconds(10);

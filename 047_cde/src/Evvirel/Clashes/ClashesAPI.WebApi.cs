@@ -306,7 +306,7 @@ namespace Evvirel.Clashes
                                 {
                                     using (FileStream source_reader = File.OpenRead(downloadPath))
                                     using (FileStream target_writer = File.Create(localPath))
-                                        Utils.Decompress2Stream(source_reader, target_writer);
+                                        ralveto.Utils.Decompress2Stream(source_reader, target_writer);
                                     break;
                                 }
                                 case 6:
@@ -430,7 +430,7 @@ namespace Evvirel.Clashes
                             {
                                 // The "ok" object is keyed by test GUID string, so if the same
                                 // test appears twice in items, both look up the same entry.
-                                if (jokOL.TryGetValue(item.TestGUID.ToString(), out var revisionJson))
+                                if (jokOL.TryGetValue(item.TestGUID.ToString(), out JsonData revisionJson))
                                 {
                                     RequestRevisionItemResult resItem = new RequestRevisionItemResult
                                     {
@@ -511,7 +511,7 @@ namespace Evvirel.Clashes
                         {
                             // Unlike the revisions request, there is no null check on "ok" here;
                             // if it is missing, the exception handler turns it into InternalError.
-                            if (jokOL.TryGetValue(item.TestGUID.ToString(), out var customJson))
+                            if (jokOL.TryGetValue(item.TestGUID.ToString(), out JsonData customJson))
                             {
                                 RequestCustomizationItemResult resItem = new RequestCustomizationItemResult
                                 {

@@ -21,7 +21,7 @@ namespace Evvirel.Clashes
         static DateTime DateTimeFromJson(JsonData json, string key)
         {
             DateTime result = DateTime.MinValue;
-            if (json.TryGetValue(key, out var v))
+            if (json.TryGetValue(key, out string v))
             {
                 try
                 {
@@ -44,7 +44,7 @@ namespace Evvirel.Clashes
         /// </summary>
         static string StringFromJson(JsonData json, string key)
         {
-            if (json.TryGetValue(key, out var v))
+            if (json.TryGetValue(key, out string v))
                 return v;
             return null;
         }
@@ -66,9 +66,9 @@ namespace Evvirel.Clashes
             testRevision.Created = DateTimeFromJson(json, "createdAt");
             // customization and result are read only when present, since ToJson omits them when
             // their GUID is empty.
-            if (json.TryGetValue("customization", out var _customization))
+            if (json.TryGetValue("customization", out JsonData _customization))
                 testRevision.Customization_GUID = Utils.fromJson((JsonData)_customization);
-            if (json.TryGetValue("result", out var _result))
+            if (json.TryGetValue("result", out JsonData _result))
                 testRevision.Result_GUID = Utils.fromJson((JsonData)_result);
 
             testRevision.CustomizationState_GUID = Utils.fromJson(((JsonData)json["customizationStateUUID"]));

@@ -43,7 +43,7 @@ namespace ViewerData.GUI_5.NavigationMode
             {
                 // Disposing the registration when the try block ends stops a late cancellation
                 // from touching a cleared context.
-                await using var registration = externalToken.Register(() =>
+                using var registration = externalToken.Register(() =>
                 {
                     this.context.TrySetCanceled();
                 });
