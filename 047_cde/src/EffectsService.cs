@@ -1,6 +1,7 @@
 using aux;
 using UnityEngine;
 using UnityStandardAssets.ImageEffects;
+using Evvirel;
 
 /// <summary>
 /// Manages visual effects and camera behaviors like FOV, SSAO, and dynamic updates based on area changes.

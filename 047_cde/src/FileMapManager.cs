@@ -106,7 +106,7 @@ public sealed partial class SceneBuilder
                             fileStream = File.Open(FullFileName, FileMode.Open,
                                 nameOfMappingObject != null ? FileAccess.ReadWrite : FileAccess.Read,
                                 FileShare.ReadWrite);
-                        }, "FileMap.Use").IsOk)
+                        }, "FileMap.Use", false).IsOk)
                         return false;
 
                     handle = fileStream.Handle;

@@ -63,7 +63,7 @@ public abstract class GestureInertiaLayer
     /// </summary>
     static float InertiaFunction(float percents01)
     {
-        return 2.0f * aux.UIHelperShared.easeInOutCubicInverse01_integral(percents01);
+        return 2.0f * UIHelperShared.easeInOutCubicInverse01_integral(percents01);
     }
 
     /// <summary>

@@ -18,7 +18,7 @@ public class GridsControllerBase
     public const string Hide = "Hidden";
     
     protected settings.ApplicationOptionsBase csettings => 
-        settings.SettingsServiceBase.Instance.CurrentSettings;
+        SettingsServiceBase.Instance.CurrentSettings;
     
     /// <summary>
     /// Hidden has no entry here; GetLocalisation uses it for null or any mode not in the table.
@@ -125,11 +125,11 @@ public class GridsControllerBase
         switch (state)
         {
             case aux.ModelStateHelper.LevelsState.NO_CONFIG:
-                aux.MessageBoxPopup.Instance.ShowInformation(aux.UserText.ProjectLevelsAreNotConfigured);
+                MessageBoxPopup.Instance.ShowInformation(aux.UserText.ProjectLevelsAreNotConfigured);
                 break;
             
             case aux.ModelStateHelper.LevelsState.MISSING:
-                aux.MessageBoxPopup.Instance.ShowWarning(
+                MessageBoxPopup.Instance.ShowWarning(
                     aux.ModelStateHelper.GetMsgMissingLevel(linkIdNamed));
                 break;
             

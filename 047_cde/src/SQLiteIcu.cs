@@ -19,8 +19,8 @@ public static class SQLiteIcu
     /// </summary>
     public static void Init(SQLiteConnection connection)
     {
-        sqlite3IcuInit(connection.Handle);
-        sqlite3CarrayInit(connection.Handle);
+        sqlite3IcuInit(connection.Handle.DangerousGetHandle());
+        sqlite3CarrayInit(connection.Handle.DangerousGetHandle());
         // The transliterator is handed to Search only once per process, while the extensions are
         // registered on each connection.
         if (!icuTransliteratorInited)

@@ -126,7 +126,7 @@ public sealed class SceneGrid3d : GridRenderer
         // A label is dropped past the lower of the absolute threshold and the user's visibility
         // distance.
         var finaleDistanceThreshold = 
-            System.Math.Min(AbsoluteDistanceThreshold, settings.SettingsServiceBase.Instance.CurrentSettings.VisibilityDistance);
+            System.Math.Min(AbsoluteDistanceThreshold, SettingsServiceBase.Instance.CurrentSettings.VisibilityDistance);
         
         // A depth of 100 only sets how far into the scene the corner points fall; the side planes
         // below depend on the direction to the corners, not on this depth.

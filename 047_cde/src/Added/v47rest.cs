@@ -19,6 +19,9 @@ namespace aux
         /// <summary> The index of the first item that matches, -1 if none does. </summary>
         public static int IndexOf<T>(this IReadOnlyList<T> list, Func<T, bool> match) => FindIndex(list, match);
 
+        /// <summary> The region as LastLoginSaver keeps it in the prefs (read back with JsonMapper.ToObject). </summary>
+        public static string ToJson(this vim.ServerNode node) => LitJson.JsonMapper.ToJson(node);
+
         public static Vector2 AddOnlyY(this Vector2 v, float y) => new Vector2(v.x, v.y + y);
 
         public static vim.Vector2d ToVimVector2d(this Vector2 v) => new vim.Vector2d { x = v.x, y = v.y };

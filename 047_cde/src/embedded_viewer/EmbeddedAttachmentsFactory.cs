@@ -24,7 +24,7 @@ namespace embedded_viewer
 
         public static bool CheckIsImage(AttachmentComment attach)
         {
-            return attach is not null && aux.SerializedDataHolder.SupportedImageFiles.Exists(sp => MarkersHelperShared.IsTypeOf(attach, sp.mimeType));
+            return attach is not null && SerializedDataHolder.SupportedImageFiles.Exists(sp => MarkersHelperShared.IsTypeOf(attach, sp.mimeType));
         }
 
         public static bool CheckIsPdf(AttachmentComment attach)

@@ -559,6 +559,8 @@ namespace ralveto
             public bool BypassOnLocal { get; set; }
             public string UserName { get; set; }
             public string Password { get; set; }
+            /// <summary>When the setting was last saved (the viewer keeps it with the setting in its prefs).</summary>
+            public DateTime updated { get; set; }
             public bool IsValid => !IsOn || (!string.IsNullOrEmpty(host) && port > 0 && port < 65536);
         }
 
