@@ -106,7 +106,7 @@ public class CameraArea
         return SubtractMarginsFromRect_TopY0(width, height, multipliedMargins_UI);
     }
 
-    public RectInt GetCurrentRectInScreen_BottomY0(bool excludeMargins) // WARNING!!! If NATIVE_UI.
+    public RectInt GetCurrentRectInScreen_BottomY0(bool excludeMargins = true) // WARNING!!! If NATIVE_UI.
     {
         var width = UnityHelpersShared.NativeScreenWidth;
         var height = UnityHelpersShared.NativeScreenHeight;

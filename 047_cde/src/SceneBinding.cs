@@ -19,7 +19,7 @@ public class SceneBinding
 		if (entityID.IsEmpty || entityID.IsValid == false)
 			return null;
 
-		ralveto.Project.PermanentInstanceCadPartId instanceid;
+		ralveto.Project.PermanentInstanceCadPartId instanceid = default;
 		bool success = false;
 		if (SceneBuilder.Instance != null)
 			success = SceneBuilder.Instance.TreeModel.Find(entityID, out instanceid);

@@ -8,7 +8,7 @@ public static class SceneExtensions
     /// Yields each root first, then all of its descendants, before moving to the next root;
     /// inactive objects are included too, since GetRootGameObjects returns them.
     /// </summary>
-    public static IEnumerable<Transform> GetAllObjectsTransforms(this Scene scene)
+    public static IEnumerable<Transform> GetAllObjectsTransforms(this UnityEngine.SceneManagement.Scene scene)
     {
         var rootObjects = scene.GetRootGameObjects();
         for (var index = 0; index < rootObjects.Length; index++)

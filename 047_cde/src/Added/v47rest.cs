@@ -1,7 +1,7 @@
 // Written from its callers: the viewer's small conversions and checks on strings, vectors and
 // documents (rulers, section plane viewport, gallery tiles, login and 2FA fields, the about
-// screen, the updater), MathF for the float segment and clearance tests, and the by-reference
-// comparer the tile buffer pool keeps its buffers with.
+// screen, the updater), MathF for the float segment and clearance tests, the by-reference
+// comparer the tile buffer pool keeps its buffers with, and Array.Fill for the grid and 2D arrays.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -76,4 +76,17 @@ public sealed class ReferenceEqualityComparer<T> : IEqualityComparer<T> where T 
     public bool Equals(T x, T y) => ReferenceEquals(x, y);
 
     public int GetHashCode(T obj) => RuntimeHelpers.GetHashCode(obj);
+}
+
+public static class ArrayFillExtension
+{
+    extension(Array)
+    {
+        /// <summary> Array.Fill of newer frameworks: every element of the array set to value. </summary>
+        public static void Fill<T>(T[] array, T value)
+        {
+            for (int i = 0; i < array.Length; i++)
+                array[i] = value;
+        }
+    }
 }

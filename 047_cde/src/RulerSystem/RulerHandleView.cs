@@ -98,7 +98,7 @@ namespace RulerSystem
 
         public void RefreshGizmoSize(Camera cam)
         {
-            if (isVisible) root.localScale = CameraScaler.CalculateGizmoScale(in root.position, cam, gizmoSize, true);
+            if (isVisible) root.localScale = CameraScaler.CalculateGizmoScale(root.position, cam, gizmoSize, true);
         }
     }
 }

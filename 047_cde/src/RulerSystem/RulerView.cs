@@ -118,7 +118,7 @@ namespace RulerSystem
                 return true;
             }
 
-            handle = i == count - 1 ? RulerStrategy.HandleType.Second : RulerStrategy.HandleType.Mid;
+            handle = i == count - 1 ? RulerStrategy.HandleType.Last : RulerStrategy.HandleType.Middle;
             return true;
         }
 
@@ -457,7 +457,7 @@ namespace RulerSystem
             public float Distance => Delta.magnitude;
             public Vector3 Direction => Delta.normalized;
 
-            public Line(bool isDashed)
+            public Line(bool isDashed = false)
             {
                 this.IsDashed = isDashed;
             }

@@ -242,7 +242,7 @@ namespace RulerSystem
                 var hitData = sceneRaycastImprover.RaycastWithSnap(ray);
                 if (hitData == null)
                     return;
-                PositionPointAtPosition(firstPointMoved: !lastInteractedWithFirstEndpoint, in hitData.Value);
+                PositionPointAtPosition(firstPointMoved: !lastInteractedWithFirstEndpoint, hitData.Value);
                 HideHelper();
             }
 
@@ -285,7 +285,7 @@ namespace RulerSystem
                 var hitData = sceneRaycastImprover.RaycastWithSnap(ray);
                 if (hitData != null)
                 {
-                    PositionPointAtPosition(firstPointMoved: moveFirstPoint, in hitData.Value);
+                    PositionPointAtPosition(firstPointMoved: moveFirstPoint, hitData.Value);
                     return;
                 }
                 
@@ -372,7 +372,7 @@ namespace RulerSystem
                             var lineStartPoint = showDistanceFromFirst ? first : second;
                             mainLine.ShowPoints(in lineStartPoint, in result);
                             
-                            middleHandle1.Show(in result, forward: (lineStartPoint - result).normalized, true);
+                            middleHandle1.Show(in result, direction: (lineStartPoint - result).normalized, true);
                             middleHandle2.Hide();
                             
                             var lastPoint = showDistanceFromFirst ? second : first;
@@ -513,7 +513,7 @@ namespace RulerSystem
                     }
                     else
                     {
-                        ShowHelper(in hit.result, null, RulerView.HelperType.Point);
+                        ShowHelper(hit.result, null, RulerView.HelperType.Point);
                     }
                     SetSnappedGrid(snapData);
                 }
@@ -521,7 +521,7 @@ namespace RulerSystem
                 {
                     if (hit.normal is {} normal)
                     {
-                        ShowHelper(in hit.result, normal, RulerView.HelperType.Plane);
+                        ShowHelper(hit.result, normal, RulerView.HelperType.Plane);
                     }
                     else
                     {

@@ -73,7 +73,7 @@ namespace RulerSystem
         {
             var stringToCopy = "X: " + xAxisValue + "; Y: " + yAxisValue + "; Z: " + zAxisValue + ";";
             var rect = ((RectTransform) button.transform).ExtractWorldRect();
-            ClipboardHelper.CopyTextToClipboard(stringToCopy, showConfirmation: true, rect);
+            ClipboardHelper.CopyTextToClipboard(stringToCopy, notification: true, rect);
         }
     }
 }

@@ -329,7 +329,7 @@ namespace SelectBox {
                 ["direction"] = leftToRight ? "left_to_right" : "right_to_left",
                 ["count"] = objectsCount
             };
-            Statistics.AddStat(action_type, action_details: action_details);
+            Statistics.AddStat(action_type, jsonParams: action_details);
         }
         #endregion
 

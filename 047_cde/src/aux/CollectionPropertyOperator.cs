@@ -52,6 +52,16 @@ namespace aux
         {
             UpdateValue();
         }
+
+        // A new snapshot of the sources' values in source order, announced to the listeners.
+        private void UpdateValue()
+        {
+            var value = new TData[_sources.Length];
+            for (int i = 0; i < _sources.Length; i++)
+                value[i] = _sources[i].Value;
+            Value = value;
+            OnChanged?.Invoke(Value);
+        }
         
         protected override void OnDispose()
         {

@@ -86,7 +86,7 @@ namespace aux
         private IGetEventedProperty<T> source;
         private IEventedProperty<T> dest;
 
-        public LinkedProps(IGetEventedProperty<T> source, IEventedProperty<T> dest, T noSourceValue)
+        public LinkedProps(IGetEventedProperty<T> source, IEventedProperty<T> dest, T noSourceValue = default)
         {
             this.noSourceValue = noSourceValue;
             this.source = source;

@@ -24,7 +24,7 @@ namespace cde
         /// <summary>
         /// Whitelisted only when no multi-operation is running and the current mode allows it.
         /// </summary>
-        public bool IsWhitelistState => multiOperations.CurrentOperationType == multioperations.MultiOperationsController.OperationType.None && currentMode.IsWhitelistState;
+        public bool IsWhitelistState => multiOperations.CurrentOperationType == multioperations.MultiOperationType.None && currentMode.IsWhitelistState;
 
         public GalleryModesController(navhistory.INavHistory navHistory)
         {

@@ -67,12 +67,12 @@ namespace messagesqueue
 
             // None and ALL both mean no severity filter, so an empty flag set still shows
             // everything.
-            if (severityFlags == Severity.None || severityFlags == Severity.ALL)
+            if (severityFlags == Severity.NONE || severityFlags == Severity.ALL)
             {
                 return true;
             }
 
-            return (data.Severity & severityFlags) != Severity.None;
+            return (data.Severity & severityFlags) != Severity.NONE;
         }
         public void TriggerDismissCommand()
         {
