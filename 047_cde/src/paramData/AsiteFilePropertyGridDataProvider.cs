@@ -1,6 +1,7 @@
 using System;
 using aux;
 using static ralveto.CDE.Asite;
+using static amazon.lib.CDE.Asite;
 
 namespace paramData
 {

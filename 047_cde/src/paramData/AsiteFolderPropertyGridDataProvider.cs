@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using aux;
 using static ralveto.CDE.Asite;
+using static amazon.lib.CDE.Asite;
 
 namespace paramData
 {
@@ -9,6 +10,16 @@ namespace paramData
     public sealed class AsiteFolderPropertyGridDataProvider : PropertyGridDataProviderBase
     {
         ralveto.CDE.Asite.Id folderId;
+
+        /// <summary> The folder's name at once; its file count and size come with the download. </summary>
+        public AsiteFolderPropertyGridDataProvider(cde.maingallery.AsiteFolderModel model) : base(model?.Folder?.id?.CDELinkId)
+        {
+            if (model != null)
+            {
+                paramDatas.Add(new ParamDataName(model.Name));
+                folderId = model.Folder?.id;
+            }
+        }
         
         public override void DownloadExtraParamDatas()
         {

@@ -7,6 +7,10 @@ namespace paramData
 {
     public sealed class ProcoreFilePropertyGridDataProvider : PropertyGridDataProviderBase
     {
+        public ProcoreFilePropertyGridDataProvider(cde.maingallery.ProcoreFileModel model) : base(model?.File?.id?.ToString())
+        {
+        }
+
         /// <summary>
         /// No fields are added, so the grid gets an empty list and completion is reported at once.
         /// </summary>

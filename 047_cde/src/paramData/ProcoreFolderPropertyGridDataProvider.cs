@@ -7,6 +7,10 @@ namespace paramData
 {
     public sealed class ProcoreFolderPropertyGridDataProvider : PropertyGridDataProviderBase
     {
+        public ProcoreFolderPropertyGridDataProvider(cde.maingallery.ProcoreFolderModel model) : base(model?.Folder?.id?.ToString())
+        {
+        }
+
         /// <summary>
         /// No fields are added, so the list stays empty and completion is reported at once.
         /// </summary>
