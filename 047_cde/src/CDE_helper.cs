@@ -434,7 +434,7 @@ public static class CdeHelper
             _isMAO.Value = GetMaoState();
 
             if ( _isMAO.Value )
-                vim.Statistics.AddStat( StatActionType.ALTERNATIVES_ALLOWED );
+                Statistics.AddStat( StatActionType.ALTERNATIVES_ALLOWED );
         }
 
         string ICdeFile.Name => name;
@@ -587,7 +587,7 @@ public static class CdeHelper
         public void ShowInCdeGallery()
         {
             InnerShowInCdeGallery();
-            vim.Statistics.AddStat( StatActionType.OPEN_IN_CDE );
+            Statistics.AddStat( StatActionType.OPEN_IN_CDE );
         }
 
         abstract public void InnerShowInCdeGallery();

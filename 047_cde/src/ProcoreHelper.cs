@@ -23,7 +23,7 @@ using Project = amazon.lib.Procore.Project;
 public static class ProcoreHelper
 {
     private static ICde cdeObj = null;
-    private static NN<ICde> cdeObjNN = null;
+    private static NN<ICde> cdeObjNN;
 
     public static ProcoreIssueAttachHelper IssueAttachHelper { get; private set; }
 

@@ -21,9 +21,9 @@ public class SheetCdeRevizion : ISheetCdeRevision
         this.cdeFile = cdeFile;
 
         embedded_viewer.IExportModule exportModule = new embedded_viewer.ExportIsCopyModule(
-            mainIsCopyProp: TypeHelperShared.TRUE_PROP,
-            filePath: cdeFile.FilePath,
-            name: new EventedProperty<string>(cdeFile.Name));
+            TypeHelperShared.TRUE_PROP,
+            cdeFile.FilePath,
+            new EventedProperty<string>(cdeFile.Name));
 
         exportModule.SetStat(vim.StatActionType.CdeVectorSheets_copy);
         this.exportConnection = exportModule.conection;

@@ -1335,6 +1335,7 @@ namespace vim
             CollabSchedulerService = PC, // the scheduler service (020 ServiceWrapper): a desktop process
             Console = Cmd, // the command line (026)
             DLL = PC, // the Rhino plug-in (051): a .NET plug-in DLL in the desktop host
+            STAND_ALONE = Unity, MAC = Mac, UEFN = Linux, // the viewer's (047 PlatformHelperShared) names of its desktop players
         }
 
         /// <summary>Host app ids as the issue requests carry them (ToIssue_Request.CadHostAppId).</summary>

@@ -309,7 +309,7 @@ namespace embedded_viewer
 			{
 				this.input = input;
 
-				IExportModule exportModule = new ExportIsCopyModule(isCopyProp: TypeHelperShared.TRUE_PROP, ownFilePathProp: loadedFilePathProp, nameProp);
+				IExportModule exportModule = new ExportIsCopyModule(TypeHelperShared.TRUE_PROP, loadedFilePathProp, nameProp);
 				exportConnection = exportModule.conection;
 			}
 
