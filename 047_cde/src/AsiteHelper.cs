@@ -276,7 +276,7 @@ public static class AsiteHelper
             AsiteHelper.asite.RequestFileDownload(
                 proj,
                 fileID,
-                versionID: null,
+                version_id: null,
                 (Project resProj, ResultInfo resInfo, string resPath, ralveto.CDE.Asite.Id file, amazon.lib.CDE.Asite.FileVersionShort version, Project.CDEsCache.FileExt fileExt) =>
                 {
                     string versionIdString = AsiteHelper.GetVersionId(version);

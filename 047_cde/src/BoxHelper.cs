@@ -63,7 +63,7 @@ public static class BoxHelper
         var fileCdeLink = CreateCdeLink(item);
         if (fileCdeLink.HasValue)
         {
-            return new issue.VimCdeLinkData(item.name, fileCdeLink.Value);
+            return new issue.VimCdeLinkData(item.name, fileCdeLink.Value, null);
         }
         else
         {

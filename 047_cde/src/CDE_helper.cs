@@ -745,7 +745,7 @@ public static class CdeHelper
                                 loadingHandler.ShowLoadingState();
                                 // force: false lets the provider reuse an existing session rather
                                 // than always prompting.
-                                cdeTypeP.Value.nn.Login( onLoginDone, force: false );
+                                cdeTypeP.Value.nn.Login( onLoginDone, forceReLogin: false );
                             } );
                         showLoginView = () => loadingHandler.HandleNoLogin( cdeTypeP.Value, login, loadResP, resultHandler );
                         showLoginView();

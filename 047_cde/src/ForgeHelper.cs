@@ -180,7 +180,7 @@ public static class ForgeHelper
 
         if(fileCdeLink.HasValue)
         {
-            return new VimCdeLinkData(item.GetName(), fileCdeLink.Value);
+            return new VimCdeLinkData(item.GetName(), fileCdeLink.Value, null);
         }
         else
         {
