@@ -41,14 +41,14 @@ public static class ClashCameraHelper
         // Zoom is clamped to 0..1 before use by every strategy.
         float zoomFactor = Mathf.Clamp01(viewSettings.DefaultZoomFactor);
 
-        if (SectionBoxFitAroundAsEnum(viewSettings) == SectionBoxFitAround.Clash &&
-            CameraAngleAsEnum(viewSettings) == CameraAngle.Automatic)
+        if (viewSettings.SectionBoxFitAroundAsEnum() == SectionBoxFitAround.Clash &&
+            viewSettings.CameraAngleAsEnum() == CameraAngle.Automatic)
         {
             cameraPos = GetAutomaticCameraPosition<HC, LC>(highClash, sectionBox, zoomFactor);
         }
         else
         {
-            CameraAngle cameraAngle = CameraAngleAsEnum(viewSettings);
+            CameraAngle cameraAngle = viewSettings.CameraAngleAsEnum();
 
             // whatever, overwrite automatic for now
             if (cameraAngle == CameraAngle.Automatic)

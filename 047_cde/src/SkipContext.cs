@@ -196,7 +196,7 @@ public abstract class SkipContextBase
     
     public static string GetServiceNameUI(ralveto.Project.Sheet? sheet)
     {
-        var serviceName = sheet?.body?.GetCDELink(ralveto.Project.ContentSubtype.SHEET)?.Provider;
+        var serviceName = sheet?.body?.GetCDELink(ralveto.Project.ContentSubtype.Sheet)?.Provider;
         return GetServiceNameUI(serviceName);
     }
     

@@ -1,9 +1,9 @@
-// Written from its callers: a request to render one tile of a sheet page.
+// Written from its callers: a request to render one tile of a sheet page, answered with its texture (TilesTextureCache).
 using System;
 using UnityEngine;
 using aux;
 
-    public interface ITileTextureRequest
+    public interface ITileTextureRequest : IRequestWithCallback<ITextureObject>
     {
         string TileId { get; }
         Rect RenderRect { get; }
