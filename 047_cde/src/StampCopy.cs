@@ -40,7 +40,7 @@ public class StampCopy : IStampDataForList, IStampDataForCreation {
     /// <summary>
     /// lastSize is ignored; the template built in the constructor is always returned.
     /// </summary>
-    public NN<IssueTemplateData> CreateIssueTemplate(float? lastSize) {
+    public NN<IssueTemplateData> CreateIssueTemplate(float? lastSize = null) {
         return template;
     }
 }

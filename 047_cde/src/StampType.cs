@@ -86,7 +86,7 @@ public class StampType : IStampDataForList, IStampDataForCreation
         return this;
     }
 
-    public NN<IssueTemplateData> CreateIssueTemplate(float? lastSize)
+    public NN<IssueTemplateData> CreateIssueTemplate(float? lastSize = null)
     {
         IssueTemplateData issueTemplate = new(vimStampData.Title);
         issueTemplate.FillStampIssueData(vimStampData, vimCategoryData, lastSize);

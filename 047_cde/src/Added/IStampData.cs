@@ -15,5 +15,5 @@ public interface IStampDataForCreation
     string ABR { get; }
     string desc { get; }
     StampMarkupsSaveData markups { get; }
-    NN<IssueTemplateData> CreateIssueTemplate(float? lastSize);
+    NN<IssueTemplateData> CreateIssueTemplate(float? lastSize = null);
 }

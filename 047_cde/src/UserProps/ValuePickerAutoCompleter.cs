@@ -106,7 +106,7 @@ namespace UserProps
                 UnityEngine.Debug.LogWarningFormat("A lot of User property values loaded for autocomplete: {0}", accessor.ValuesCount);
 
             existingValues.Clear();
-            accessor.Get(existingValues);
+            accessor.Get(existingValues, 0, accessor.ValuesCount);
 
             // The type comes from the first value. With no values it is Unknown, so the next
             // Refresh loads again.
