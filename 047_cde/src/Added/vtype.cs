@@ -77,7 +77,7 @@ namespace aux
 
         public static bool IsEquals(ref Color32 a, ref Color32 b) => a.r == b.r && a.g == b.g && a.b == b.b && a.a == b.a;
 
-        public static int FindIndex<T>(IReadOnlyList<T> list, Func<T, bool> match)
+        public static int FindIndex<T>(this IReadOnlyList<T> list, Func<T, bool> match)
         {
             for (int i = 0; i < list.Count; i++)
                 if (match(list[i]))

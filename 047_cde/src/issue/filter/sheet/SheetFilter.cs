@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using aux;
+using aux.Extensions;
 
 namespace issue.filter.sheet
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using aux;
 using vim;
 using ralveto;
+using ralveto.Utility;
 using amazon.lib;
 using LinkPresetsAPI = vim.MarkerAPI.LinkPresetsAPI;
 
