@@ -341,7 +341,7 @@ public static class LoadedProject
     
     static void setLoadedProject(Project value)
     {
-        using (LogStopwatch.New("setLoadedProject", log:true))
+        using (LogStopwatch.New("setLoadedProject", true))
         {
             // The field is assigned before any event fires, so handlers that read Instance already
             // see the new value; wasProject carries the old one for OnProjectWasChanged.
@@ -388,7 +388,7 @@ public static class LoadedProject
         if (Instance == null)
             return;
 
-        using (LogStopwatch.New("closing project", log: true))
+        using (LogStopwatch.New("closing project", true))
         {
             try
             {

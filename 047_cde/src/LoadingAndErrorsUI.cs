@@ -114,7 +114,7 @@ public class LoadingAndErrorsUI : LoadingAndErrorsUIBase
     public override void ShowUnexpectedError(string extraReason = null)
     {
         ToggleContainers(true);
-        ShowUpdateMessage(MessageComponent.MessageType.Error, Helper.DownloadFileError_Unexpected(extraReason: extraReason));
+        ShowUpdateMessage(MessageComponent.MessageType.Error, Helper.DownloadFileError_Unexpected(optionalExtraReason: extraReason));
     }
 
     public override void ShowLogin(NN<ICde> cde, Action login, Action openCache = null)

@@ -3411,8 +3411,8 @@ public sealed class VectorDocumentProcessor
             BufferForRTL = new byte[dataBytesLen];
         Marshal.Copy(pSrcBytes, BufferForRTL, 0, dataBytesLen);
         var tmpStr = System.Text.Encoding.UTF32.GetString(BufferForRTL, 0, dataBytesLen);
-        tmpStr = RTL_2.RTLService.Convert(tmpStr, RTL_2.NumberFormat.Western);
-        bool tmpIsRTL = RTL_2.RTLService.isRTL;
+        tmpStr = RTL.RTLService.Convert(tmpStr, RTL.NumberFormat.Western);
+        bool tmpIsRTL = RTL.RTLService.isRTL;
         // The UTF-32 maximum allows one extra character. For example, 5 characters reserve 24
         // bytes.
         int byteCnt = System.Text.Encoding.UTF32.GetMaxByteCount(tmpStr.Length);

@@ -394,7 +394,7 @@ namespace aux
             return newTexture;
         }
 
-        public static void FillZero(Texture2D tex)
+        public static void FillZero(this Texture2D tex)
         {
             // The raw data is read as 4-byte Color32, so this only fits 4-byte-per-pixel formats.
             // The change reaches the GPU only after the caller calls Apply.
