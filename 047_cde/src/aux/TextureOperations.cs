@@ -3,6 +3,7 @@ using System.IO;
 using UnityEngine;
 using Unity.Collections;
 using amazon.lib;
+using ExifLib;
 
 namespace aux
 {
