@@ -802,7 +802,7 @@ namespace aux {
 		public static string GetMsgUsingLevels(EntityIdNamed model, string color) {
 			return FormatByColor(UserText.UsingLevelsFromModel, model.Name, color);
 		}
-		public static string GetMsgMissingLevel(EntityIdNamed model, string color) {
+		public static string GetMsgMissingLevel(EntityIdNamed model, [CanBeNull] string color = null) {
 			// A nameless model gets the text without a name and without colour.
 			if (string.IsNullOrEmpty(model.Name))
 				return UserText.LevelsModelIsMissing_NoName;
