@@ -107,7 +107,7 @@ public static class CdeHelper
     /// Sheet extensions are checked before image ones; the two lists don't overlap, so the order
     /// only matters if a shared extension is added. Returns null for anything else.
     /// </summary>
-    public static EmbeddedShowType? IsEmbeddedType( string filename )
+    public static EmbeddedShowType? IsEmbeddedType( this string filename )
     {
         if ( IsEmbeddedSheet( filename ) )
             return EmbeddedShowType.SHEET;
@@ -434,7 +434,7 @@ public static class CdeHelper
             _isMAO.Value = GetMaoState();
 
             if ( _isMAO.Value )
-                vim.Statistics.AddStat( StatActionType.ALTERNATIVES_ALLOWED );
+                Statistics.AddStat( StatActionType.ALTERNATIVES_ALLOWED );
         }
 
         string ICdeFile.Name => name;
@@ -587,7 +587,7 @@ public static class CdeHelper
         public void ShowInCdeGallery()
         {
             InnerShowInCdeGallery();
-            vim.Statistics.AddStat( StatActionType.OPEN_IN_CDE );
+            Statistics.AddStat( StatActionType.OPEN_IN_CDE );
         }
 
         abstract public void InnerShowInCdeGallery();
@@ -745,7 +745,7 @@ public static class CdeHelper
                                 loadingHandler.ShowLoadingState();
                                 // force: false lets the provider reuse an existing session rather
                                 // than always prompting.
-                                cdeTypeP.Value.nn.Login( onLoginDone, force: false );
+                                cdeTypeP.Value.nn.Login( onLoginDone, forceReLogin: false );
                             } );
                         showLoginView = () => loadingHandler.HandleNoLogin( cdeTypeP.Value, login, loadResP, resultHandler );
                         showLoginView();

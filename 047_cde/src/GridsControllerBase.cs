@@ -125,11 +125,11 @@ public class GridsControllerBase
         switch (state)
         {
             case aux.ModelStateHelper.LevelsState.NO_CONFIG:
-                aux.MessageBoxPopup.Instance.ShowInformation(aux.UserText.ProjectLevelsAreNotConfigured);
+                MessageBoxPopup.Instance.ShowInformation(aux.UserText.ProjectLevelsAreNotConfigured);
                 break;
             
             case aux.ModelStateHelper.LevelsState.MISSING:
-                aux.MessageBoxPopup.Instance.ShowWarning(
+                MessageBoxPopup.Instance.ShowWarning(
                     aux.ModelStateHelper.GetMsgMissingLevel(linkIdNamed));
                 break;
             

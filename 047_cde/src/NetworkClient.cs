@@ -8,6 +8,7 @@ using amazon.lib;
 using amazon.lib.Notifier;
 using vim.SearchProto;
 using vim.AppOp;
+using Utils = ralveto.Utils;
 
 using Obj = Notifier.protocol.Obj;
 using ObjFloats = Notifier.protocol.ObjFloats;

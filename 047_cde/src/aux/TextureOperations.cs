@@ -3,6 +3,7 @@ using System.IO;
 using UnityEngine;
 using Unity.Collections;
 using amazon.lib;
+using ExifLib;
 
 namespace aux
 {
@@ -394,7 +395,7 @@ namespace aux
             return newTexture;
         }
 
-        public static void FillZero(Texture2D tex)
+        public static void FillZero(this Texture2D tex)
         {
             // The raw data is read as 4-byte Color32, so this only fits 4-byte-per-pixel formats.
             // The change reaches the GPU only after the caller calls Apply.
