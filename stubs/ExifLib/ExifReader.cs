@@ -1,9 +1,13 @@
 // Stand-in for ExifLib (the EXIF reader the viewer's TextureOperations.LoadTexture asks for a JPEG photo's
-// orientation): ReadJpeg reads the Orientation tag (0x0112) of every IFD in the file's EXIF APP1 segments,
-// in either byte order; a file that is no JPEG, or has no EXIF, gives no orientations.
+// orientation): ReadJpeg hands on to MetadataExtractor and gives the Orientation tag of each EXIF directory;
+// a file that is no JPEG, or has no EXIF, gives no orientations.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using MetadataExtractor;
+using MetadataExtractor.Formats.Exif;
+using MetadataExtractor.Formats.Jpeg;
 
 namespace ExifLib
 {
@@ -26,47 +30,17 @@ namespace ExifLib
 
     public static class ExifReader
     {
+        /// <summary>The Orientation tag of every EXIF directory of the file, read by MetadataExtractor.</summary>
         public static JpegInfo ReadJpeg(FileInfo file)
         {
             var info = new JpegInfo();
-            var d = File.ReadAllBytes(file.FullName);
-            if (d.Length < 4 || d[0] != 0xFF || d[1] != 0xD8)
-                return info;
-            int p = 2;
-            while (p + 4 <= d.Length && d[p] == 0xFF)
-            {
-                int marker = d[p + 1], len = d[p + 2] << 8 | d[p + 3];
-                if (marker == 0xDA || marker == 0xD9 || len < 2)
-                    break;
-                int seg = p + 4, end = Math.Min(p + 2 + len, d.Length);
-                if (marker == 0xE1 && end - seg > 14 && d[seg] == 'E' && d[seg + 1] == 'x' && d[seg + 2] == 'i' && d[seg + 3] == 'f')
-                    ReadTiff(d, seg + 6, end, info.Orientations);
-                p += 2 + len;
-            }
+            IReadOnlyList<MetadataExtractor.Directory> dirs;
+            try { dirs = JpegMetadataReader.ReadMetadata(file.FullName); }
+            catch (JpegProcessingException) { return info; }
+            foreach (var dir in dirs.OfType<ExifDirectoryBase>())
+                if (dir.TryGetInt32(ExifDirectoryBase.TagOrientation, out var value))
+                    info.Orientations.Add((ExifOrientation)value);
             return info;
-        }
-
-        // The TIFF block at t: byte order, 42, then the chain of IFDs (offsets from t).
-        static void ReadTiff(byte[] d, int t, int end, List<ExifOrientation> found)
-        {
-            bool le = d[t] == 'I';
-            int U16(int at) => le ? d[at] | d[at + 1] << 8 : d[at] << 8 | d[at + 1];
-            int U32(int at) => le ? U16(at) | U16(at + 2) << 16 : U16(at) << 16 | U16(at + 2);
-            if (U16(t + 2) != 42)
-                return;
-            int ifd = U32(t + 4);
-            for (int guard = 0; ifd > 0 && t + ifd + 2 <= end && guard < 8; guard++)
-            {
-                int at = t + ifd, count = U16(at);
-                for (int i = 0; i < count && at + 2 + 12 * i + 12 <= end; i++)
-                {
-                    int e = at + 2 + 12 * i;
-                    if (U16(e) == 0x0112)
-                        found.Add((ExifOrientation)U16(e + 8));
-                }
-                int next = at + 2 + 12 * count;
-                ifd = next + 4 <= end ? U32(next) : 0;
-            }
         }
     }
 }
