@@ -8,6 +8,7 @@ using UnityEngine.UI;
 /// </summary>
 public class ClicksBlockerPanel5 : MonoBehaviour
 {
+    public static ClicksBlockerPanel5 Instance => Singleton<ClicksBlockerPanel5>.Instance;
     [SerializeField] Image img;
     [SerializeField] GUIGesturesHandler5 gestureHandler;
 

@@ -1133,7 +1133,7 @@ public partial class GUIMarkersList6 : MonoBehaviour, input2.IToggleConsumer
 		
 		Scene3DHelper.LoadTheSceneIfNotLoaded((SceneLoader.StateEnum state) =>
 		{
-			if (state == SceneLoader.StateEnum.LOAD_FINISHED)
+			if (state == SceneLoader.StateEnum.Loaded)
 			{
 				if (HelperV5.IsAllModelsLoaded())
 				{

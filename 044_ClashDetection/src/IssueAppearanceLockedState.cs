@@ -6,6 +6,7 @@ using System;
 /// This lock allows to keep the viewpoint/snapshot/markups while the user is seeing the pinned issue, and refresh it after.
 /// </summary>
 public class IssueAppearanceLockedState : IGetEventedProperty<bool> {
+    public static IssueAppearanceLockedState Instance => LSingleton<IssueAppearanceLockedState>.Instance;
     public bool Value { get; private set; }
     public event Action<bool> OnChanged;
 

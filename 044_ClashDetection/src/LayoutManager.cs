@@ -10,6 +10,7 @@ using ui.common;
 [RequireComponent(typeof(iGUIRoot))]
 public sealed class LayoutManager : MonoBehaviour
 {
+	public static LayoutManager Instance => Singleton<LayoutManager>.Instance;
 	private sealed class ClickAreaComparer : IComparer<Area>
 	{
 		public int Compare(Area x, Area y)

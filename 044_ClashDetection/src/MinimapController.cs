@@ -16,6 +16,7 @@ using Color = UnityEngine.Color;
 
 public class MinimapController : MonoBehaviour, IToggleConsumer
 {
+    public static MinimapController Instance => Singleton<MinimapController>.Instance;
     [SerializeField]
     private Transform InteractiveCamera;
     [SerializeField]

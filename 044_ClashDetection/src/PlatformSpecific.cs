@@ -253,7 +253,7 @@ public class PlatformSpecific : IPlatformSpecific {
     public void ChangeStateAfterReload3dSceneIsDone() {
       // A null SceneLoader counts the same as a scene that is not loaded, and the previous screen
       // is restored instead of opening the scene.
-      if (SceneLoader.Instance?.SceneState != SceneLoader.StateEnum.SCENE_LOADED) {
+      if (SceneLoader.Instance?.SceneState != SceneLoader.StateEnum.Loaded) {
         Singleton<FeaturesController>.Instance.RevertState(true);
         return;
       }

@@ -13,6 +13,7 @@ using ui;
 /// </summary>
 public class ProjectSaveAsMessage : MonoBehaviour, input2.IToggleConsumer
 {
+    public static ProjectSaveAsMessage Instance => Singleton<ProjectSaveAsMessage>.Instance;
     [SerializeField]
     public iGUI.iGUIElement container = default;
 

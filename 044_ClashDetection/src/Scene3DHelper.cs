@@ -31,7 +31,7 @@ public static class Scene3DHelper
         // and other states open nothing.
         if (loaderState == SceneLoader.StateEnum.Loaded)
             LSingleton<ui.screens.SceneScreenLogic>.Instance.Open3dIfLoaded_OrIssueTracker();
-        else if (loaderState == SceneLoader.StateEnum.NoScene)
+        else if (loaderState == SceneLoader.StateEnum.NotLoaded)
             Singleton<IssueTrackerScreen>.Instance.OpenOnSelectedIssueOrEmptyView(true);
 
         return result;
@@ -85,7 +85,7 @@ public static class Scene3DHelper
     /// </summary>
     static async Task<ResultInfo> SelectLinksAndRunSceneLoading(CancellationToken externalToken, SilentReporter silentReporter, SViewPoint5 savedView)
     {
-        if (SceneLoader.State != SceneLoader.StateEnum.NoScene)
+        if (SceneLoader.State != SceneLoader.StateEnum.NotLoaded)
             return ResultInfo.Ok;
 
         var project = LoadedProject.Instance;
@@ -131,13 +131,13 @@ public static class Scene3DHelper
             return (SceneLoader.State, resultInfo);
 
         var state = SceneLoader.State;
-        // After a successful load the scene must be Loaded or NoScene; Pending here is logged but
+        // After a successful load the scene must be Loaded or NotLoaded; Loading here is logged but
         // still returned.
-        if (state == SceneLoader.StateEnum.Pending)
+        if (state == SceneLoader.StateEnum.Loading)
             UnityEngine.Debug.LogError($"Non consistent scene state: {state}");
 
         // Navigation setup is skipped when the project has no scene.
-        if (state != SceneLoader.StateEnum.NoScene && showNavigationIfNeeded)
+        if (state != SceneLoader.StateEnum.NotLoaded && showNavigationIfNeeded)
             await LSingleton<NavigationModeScreenController>.Instance.ShowIfNeededAsync(externalToken);
 
         return (state, resultInfo);

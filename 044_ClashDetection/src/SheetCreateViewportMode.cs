@@ -42,7 +42,7 @@ public class SheetCreateViewportMode : SheetModeBase
         OnCancel?.Invoke(); //LEAVE MODE
         Scene3DHelper.LoadTheSceneIfNotLoaded((state) =>
         {
-            if (state == SceneLoader.StateEnum.Ready)
+            if (state == SceneLoader.StateEnum.Loaded)
                 aux.LSingleton<section.SectionCutManager>.Instance.PlaceThisSheetIn3D(new section.SheetEditInput(sheetDocument, sheetSize, portsUV));
         });
     }

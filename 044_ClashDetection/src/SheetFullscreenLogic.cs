@@ -1278,7 +1278,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
     var up = Scene3DHelperShared.CalculateUp(forward);
     Scene3DHelper.LoadTheSceneIfNotLoaded((state) =>
     {
-      if (state == SceneLoader.StateEnum.COMPLETE)
+      if (state == SceneLoader.StateEnum.Loaded)
       {
         aux.LSingleton<SceneScreenLogic>.Instance.Open3dIfLoaded_OrIssueTracker();
         aux.LSingleton<FlyCameraShared>.Instance.FlyCamera(data.scenePos, forward, up, true, null);
@@ -1294,7 +1294,7 @@ public class SheetFullscreenLogic : IZoomButtonsHandler, ISheetPositionReciever,
     var sheetDoc = SheetDocument;
     Scene3DHelper.LoadTheSceneIfNotLoaded(state =>
     {
-      if (state == SceneLoader.StateEnum.COMPLETE)
+      if (state == SceneLoader.StateEnum.Loaded)
       {
         aux.LSingleton<SceneScreenLogic>.Instance.Open3dIfLoaded_OrIssueTracker();
         OpenSheetIn3d(sheetDoc, data);

@@ -8,6 +8,7 @@ using UnityEngine.UI;
 /// </summary>
 public class VR_UI5Transform : MonoBehaviour
 {
+    public static VR_UI5Transform Instance => aux.Singleton<VR_UI5Transform>.Instance;
     [SerializeField]
     private Canvas rootCanvas;
 

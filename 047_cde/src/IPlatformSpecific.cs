@@ -26,6 +26,7 @@ using com.evvirel.shared.Runtime;
 /// </summary>
 public interface IPlatformSpecific
 {
+    public static IPlatformSpecific Instance => aux.SingletonShared<IPlatformSpecific>.Instance;
     bool IsInProgress();
 
     bool CanSendStatistic();

@@ -17,6 +17,7 @@ using Color = UnityEngine.Color;
 /// </summary>
 public class MapGrid3d : MonoBehaviour
 {
+    public static MapGrid3d Instance => Singleton<MapGrid3d>.Instance;
     const int defaultPoolSize = 10;
 
     private Transform gridContainerBelow;

@@ -499,7 +499,7 @@ public class NetworkClient : NetworkBaseClient
                 {
                     for (int i = VOs.Count - 1; i >= 0; i--)
                     {
-                        if (VOs[i].Op != SceneBuilder.VisualOperation.Operation.Selection)
+                        if (VOs[i].Op != SceneBuilder.VisualOperationEnum.Selection)
                         {
                             VOs.RemoveAt(i);
                         }
@@ -509,7 +509,7 @@ public class NetworkClient : NetworkBaseClient
                 {
                     for (int i = VOs.Count - 1; i >= 0; i--)
                     {
-                        if (VOs[i].Op != SceneBuilder.VisualOperation.Operation.Selection)
+                        if (VOs[i].Op != SceneBuilder.VisualOperationEnum.Selection)
                         {
                             continue;
                         }
@@ -528,7 +528,7 @@ public class NetworkClient : NetworkBaseClient
                     vops = new Notifier.protocol.ShareVisualOperations() { items = new List<Notifier.protocol.ShareVisualOperation>() };
                     foreach (var vo in VOs)
                     {
-                        if (vo.Op == SceneBuilder.VisualOperation.Operation.Selection) continue;
+                        if (vo.Op == SceneBuilder.VisualOperationEnum.Selection) continue;
                         var svo = new Notifier.protocol.ShareVisualOperation()
                         {
                             op = (int)vo.Op,
@@ -552,7 +552,7 @@ public class NetworkClient : NetworkBaseClient
                 {
                     foreach (var vo in VOs)
                     {
-                        if (vo.Op != SceneBuilder.VisualOperation.Operation.Selection) continue;
+                        if (vo.Op != SceneBuilder.VisualOperationEnum.Selection) continue;
                         if (vo.Selection == null) continue;
                         selection = new Notifier.protocol.ShareSelection() { smartSelectionCondition = vo.Selection.create(false) };
                         break;

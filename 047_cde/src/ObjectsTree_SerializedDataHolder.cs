@@ -28,11 +28,11 @@ public class ObjectsTree_SerializedDataHolder : MonoBehaviour
     {
         switch (nodeType)
         {
-            case HierarchyNodeType.Default:
+            case HierarchyNodeType.Unknown:
                 {
                     return defaultSprite;
                 }
-            case HierarchyNodeType.Head:
+            case HierarchyNodeType.Model:
                 {
                     return GetHeadsLevelsSprite(entityId, allowUnloadedLinkIcon);
                 }
@@ -44,15 +44,15 @@ public class ObjectsTree_SerializedDataHolder : MonoBehaviour
                 {
                     return collectionSprite;
                 }
-            case HierarchyNodeType.InsertGroup:
+            case HierarchyNodeType.Insert:
                 {
                     return insertGroupSprite;
                 }
-            case HierarchyNodeType.GroupObject:
+            case HierarchyNodeType.Group:
                 {
                     return groupObjectSprite;
                 }
-            case HierarchyNodeType.CompositeObject:
+            case HierarchyNodeType.Composite:
                 {
                     return compositeObjectSprite;
                 }

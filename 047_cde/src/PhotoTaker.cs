@@ -10,6 +10,7 @@ using aux;
 /// </summary>
 public class PhotoTaker : MonoBehaviour
 {
+    public static PhotoTaker Instance => Singleton<PhotoTaker>.Instance;
     /// <summary>
     /// Owns one memory reservation for the length of a photo; Dispose releases it once and nulls
     /// it, so a second Dispose or the finalizer after an explicit Dispose does nothing.

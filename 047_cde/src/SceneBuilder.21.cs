@@ -194,7 +194,7 @@ public sealed partial class SceneBuilder
       if (EntitiesFactoryId != entity.FactoryId)
         return 0;
 
-      return HierarchyNodeType.Item;
+      return HierarchyNodeType.ITEM;
     }
 
     /// <summary>

@@ -453,7 +453,7 @@ public sealed partial class SceneBuilder
         var has_refs = new HashSet<Guid>();
         foreach (var visual in visualOperations)
         {
-            if (visual.Op == VisualOperation.Operation.SHOW)
+            if (visual.Op == VisualOperationEnum.SHOW)
                 continue;
             var selection = visual.Selection;
             if (!selection.IsLink)
@@ -649,7 +649,7 @@ public sealed partial class SceneBuilder
 
                         var visual = new vim.SearchProto.VisualOperation
                         {
-                            op = vim.SearchProto.VisualOperation.Operation.SHOW,
+                            op = (int)VisualOperationEnum.SHOW,
                             selection = new SmartSelectionCondition 
                             { 
                                 mode = SmartSelectionCondition.Mode.UNION, 

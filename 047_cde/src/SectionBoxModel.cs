@@ -14,6 +14,7 @@ using Camera = UnityEngine.Camera;
 
 public class SectionBoxModel : MonoBehaviour
 {
+    public static SectionBoxModel Instance => Singleton<SectionBoxModel>.Instance;
     public enum Mode
     {
         MOVE_ONE_FACE,

@@ -14,6 +14,7 @@ using Plane = UnityEngine.Plane;
 
 public class SectionPlaneModel : MonoBehaviour
 {
+    public static SectionPlaneModel Instance => Singleton<SectionPlaneModel>.Instance;
     private struct BeforeDragState
     {
         public Vector3 moveBaseObjectParentForward;

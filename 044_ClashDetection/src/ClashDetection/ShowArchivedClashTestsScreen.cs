@@ -11,6 +11,7 @@ namespace ClashDetection
     /// </summary>
     public class ShowArchivedClashTestsScreen
     {
+        public static ShowArchivedClashTestsScreen Instance => LSingleton<ShowArchivedClashTestsScreen>.Instance;
         private ArchivedClashTestsScreen controller => Singleton<ArchivedClashTestsScreen>.Instance;
 
         ScreensEnum thisState = ScreensEnum.CLASH_TEST_ARCHIVED;

@@ -11,6 +11,7 @@ namespace ClashDetection
     /// </summary>
     public class ShowMultiClashTestRevision
     {
+        public static ShowMultiClashTestRevision Instance => aux.LSingleton<ShowMultiClashTestRevision>.Instance;
         private List<ClashDetection.TestPanel.ClashTestDataWrapper> clashTest;
 
         private ClashTestsRevisionsMultiController controller => aux.Singleton<ClashTestsRevisionsMultiController>.Instance;

@@ -11,6 +11,7 @@ namespace ClashDetection
     /// </summary>
     public class ShowSingleClashTestRevision
     {
+        public static ShowSingleClashTestRevision Instance => LSingleton<ShowSingleClashTestRevision>.Instance;
         ClashTestRevisionSingleController controller => Singleton<ClashTestRevisionSingleController>.Instance;
         ScreensEnum thisState = ScreensEnum.CLASH_TEST_REVISION_SINGLE;
 

@@ -13,6 +13,7 @@ namespace DynamicDropdown
     /// </summary>
     public class DynamicElementPresenterFactory : MonoBehaviour
     {
+        public static DynamicElementPresenterFactory Instance => Singleton<DynamicElementPresenterFactory>.Instance;
         [SerializeField] private SearchView searchView;
         [SerializeField] private UserView userView;
         [SerializeField] private GenericListScrollView genericListScrollView;

@@ -18,6 +18,7 @@ namespace collaboration
     /// </summary>
     public class iGUICollaborationAdminPanelWindow : PanelChild
     {
+        public static iGUICollaborationAdminPanelWindow Instance => Singleton<iGUICollaborationAdminPanelWindow>.Instance;
         public const int PanelHeight = 48;
 
         [SerializeField]

@@ -21,6 +21,7 @@ namespace collaboration
     [RequireComponent(typeof(iGUIElement))]
     public class iGUICollaborationUserPanelWindow : PanelChild
     {
+        public static iGUICollaborationUserPanelWindow Instance => Singleton<iGUICollaborationUserPanelWindow>.Instance;
         private const int panelHeight = 48;
         private int lastMagor = -1;
         private int lastMinor = -1;

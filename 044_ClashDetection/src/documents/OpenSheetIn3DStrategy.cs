@@ -15,7 +15,7 @@ namespace documents {
         {
             Scene3DHelper.LoadTheSceneIfNotLoaded(state =>
             {
-                if (state == SceneLoader.StateEnum.LOADED)
+                if (state == SceneLoader.StateEnum.Loaded)
                 {
                     coroutineHolder.StartCoroutine(OpenSheetIn3d(sheet, port, source));
                 }

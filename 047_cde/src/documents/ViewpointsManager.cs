@@ -1004,12 +1004,12 @@ namespace documents
                 {
                     var ops = SceneBuilder.Instance.TreeModel.GetVisualOperations();
                     //filtr
-                    ops = SceneBuilder.Instance.TreeModel.RemoveIgnoredVisualOperations(ops); // hack: при выгрузке несохраненного 3д вида возникает рассинхронизация стэка применения визуальных операций с исходными данными.
+                    ops = SceneBuilder.Instance.TreeModel.RemoveIgnoredVisualOperations(ops, false); // hack: при выгрузке несохраненного 3д вида возникает рассинхронизация стэка применения визуальных операций с исходными данными.
 
                     // Если last был SceneReset, то его не бросаем, так как он имеет собственную семантику сохранения, которую здесь переносить нельзя, ибо Owner:(FireApplyDefaultAppearance или SetVisualOperations)
                     for (int n = ops.Count - 1; n >= 0; --n)
                     {
-                        if (ops[n].Op == VisualOperation.OpKind.SceneReset)
+                        if (ops[n].Op == SceneBuilder.VisualOperationEnum.VisualReset)
                         {
                             ops.RemoveAt(n);
                             break;

@@ -6,6 +6,7 @@ namespace view360
 {
 	public class View360GyroControl
 	{
+		public static View360GyroControl Instance => LSingleton<View360GyroControl>.Instance;
 		private View360Controller view360Controller;
 
 		public bool IsActive { get; private set; }

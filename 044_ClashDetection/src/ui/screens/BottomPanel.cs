@@ -3,6 +3,7 @@ using UnityEngine;
 
 namespace ui.screens {
 	public sealed class BottomPanel : ChildHolderPanel {
+		public static BottomPanel Instance => aux.Singleton<BottomPanel>.Instance;
 		[SerializeField]
 		private iGUIElement ui3LayoutRoot;
 

@@ -62,6 +62,7 @@ namespace ui.screens
 {
     public class SceneScreenLogic : IToggleConsumer, IConsumer
     {
+        public static SceneScreenLogic Instance => LSingleton<SceneScreenLogic>.Instance;
         private const ScreensEnum THIS_STATE = ScreensEnum.SCENE_SCREEN;
 
         private SceneScreenLogic.ReturnState lastState = SceneScreenLogic.ReturnState.OTHER;

@@ -192,7 +192,7 @@ namespace Evvirel.Clashes {
 	            // Streaming must finish before the capture, or the screenshot may show a partly
 	            // loaded scene.
 	            if (fillSnapshotAndMarkup) {
-					var rendererModelWasWaitingMs = await SceneBuilder.Instance.WaitForSceneStreamingEnd(cancellationToken);
+					var rendererModelWasWaitingMs = await SceneBuilder.Instance.WaitForSceneStreamingEnd(cancellationToken, int.MaxValue);
 					// Either the app-wide token or this call's token stops the capture; the view
 					// settings already applied stay in place.
 					if (ResourceGuard.App.Token.IsCancellationRequested || cancellationToken.IsCancellationRequested) {

@@ -15,6 +15,7 @@ namespace ui.screens.SceneAndScheduler
 
     public class SceneAndSchedulerController : ISceneAndSchedulerController, IAdvancedGestureHandler, input2.IToggleConsumer
     {
+        public static SceneAndSchedulerController Instance => LSingleton<SceneAndSchedulerController>.Instance;
         public const int DEFAULT_COLUMN_WIDTH = 162;
         public const int MIN_COLUMN_WIDTH = 70;
 
