@@ -81,17 +81,17 @@ public sealed partial class SceneBuilder
                     var dbc = TryGetFactory(entityID) as DBConnection;
                     if (dbc == null)
                     {
-                        errorCodes[(int)RoomDataErrorCode.NoFactory]++;
+                        errorCodes[(int)RoomDataErrorCode.DBConnectionIsNull]++;
                         return null;
                     }
 
                     // Only regular CAD parts that can be drawn are accepted; point clouds and
-                    // parts that cannot be drawn are counted as NotDrawn and skipped, so every
+                    // parts that cannot be drawn are counted as InstanceCadPartRegularIsNotReachable and skipped, so every
                     // RoomData built here has render objects in a drawable part.
                     if (dbc.ownerObject is not InstanceCadPartRegular instanceCadPart ||
                         !instanceCadPart.AccessibleDraw)
                     {
-                        errorCodes[(int)RoomDataErrorCode.NotDrawn]++;
+                        errorCodes[(int)RoomDataErrorCode.InstanceCadPartRegularIsNotReachable]++;
                         return null;
                     }
 
@@ -112,13 +112,13 @@ public sealed partial class SceneBuilder
 
                     // Spaces are kept without a level: for them LevelMem stays null, so they never
                     // appear in levelToTargetsMap. Rooms and areas whose level id cannot be
-                    // resolved are dropped as NoLevel.
+                    // resolved are dropped as LevelNotFound.
                     if (type != SpatialType.Spaces)
                     {
                         levelMem = THIS.levelById(entityFactoryParent, levelId);
                         if (levelMem == null)
                         {
-                            errorCodes[(int)RoomDataErrorCode.NoLevel]++;
+                            errorCodes[(int)RoomDataErrorCode.LevelNotFound]++;
                             return null;
                         }
                     }
@@ -139,14 +139,14 @@ public sealed partial class SceneBuilder
                     }
                     catch (Exception)
                     {
-                        errorCodes[(int)RoomDataErrorCode.Exept]++;
+                        errorCodes[(int)RoomDataErrorCode.RoomNumberError]++;
                         return null;
                     }
 
                     var objIndices = dbc.GetAllObjectsEntityId(entityID);
                     if (objIndices == null || objIndices.Count == 0)
                     {
-                        errorCodes[(int)RoomDataErrorCode.NoObjects]++;
+                        errorCodes[(int)RoomDataErrorCode.ObjectsNotFound]++;
                         return null;
                     }
 

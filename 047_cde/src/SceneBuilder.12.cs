@@ -64,7 +64,7 @@ public sealed partial class SceneBuilder
             // The counter only grows when every group succeeded. An early failure return leaves
             // groups already written in place and the counter unchanged, so readers keyed on it do
             // not see that partial write.
-            this.UserPropValuesModifyCounter += 1UL;
+            this.UserPropValuesModifyCounter += 1;
             return ResultInfo.Ok;
         }
 
@@ -97,7 +97,7 @@ public sealed partial class SceneBuilder
 
             // As in InsertOrReplace, a failed group returns early, so earlier deletes stay applied
             // but the counter is not bumped.
-            this.UserPropValuesModifyCounter += 1UL;
+            this.UserPropValuesModifyCounter += 1;
             return ResultInfo.Ok;
         }
 
@@ -160,7 +160,7 @@ public sealed partial class SceneBuilder
             vim.UnitTransform t = default;
             if (dbc != null)
             {
-                Project.Cad.TryReadUnitTransform(dbc, entity, ref t);
+                Project.Cad.TryReadUnitTransform(dbc, entity, out t);
                 return t;
             }
 
@@ -184,7 +184,8 @@ public sealed partial class SceneBuilder
 
             // The pivot is taken relative to the model origin, so the translate, rotate and
             // translate-back sequence turns around that pivot and not around the origin itself.
-            var (x, y, z) = ut.rotationPoint - ut.Origin;
+            var rotationOffset = ut.rotationPoint - ut.Origin;
+            var (x, y, z) = (rotationOffset.x, rotationOffset.y, rotationOffset.z);
             vim.Transform_d mrt = vim.Transform_d.CreateTranslation(x, y, z);
             vim.Transform_d mbackrt = vim.Transform_d.CreateTranslation(-x, -y, -z);
 

@@ -769,7 +769,7 @@ public sealed partial class SceneBuilder {
 					TreeModelResult res = TreeModelResult.UnexpectedError;
 					try {
 						unSelectedAll();
-						res = await search(condition);
+						res = await ChangeSelection(condition);
 						if (res == TreeModelResult.Ok) {
 							if (condition is ralveto.Project.Props5.Search.SmartSelectionCondition SmartSelectionCondition) {
 								smartSelection.internalSet(SmartSelectionCondition, internalInvoke: true);

@@ -50,7 +50,7 @@ public sealed partial class SceneBuilder {
             cur_markerSearchSetStateRevision = vim.Marker.api.SearchSets.StateRevision;
             cur_revision_combined = THIS.env.revision_combined;
             cur_UserPropsModifyCounter = THIS.project.UserProps.ModifyCounter;
-            cur_UserPropValuesModifyCounter = SceneBuilder.UserPropValuesModifyCounter;
+            cur_UserPropValuesModifyCounter = UserPropValuesModifyCounter;
         }
 
         // True - нужно вызвать addVisualOperation на сохраненные ранее, а не на входные OPs
@@ -349,7 +349,7 @@ public sealed partial class SceneBuilder {
                 // clears the selection and stops at that op, leaving earlier ops applied.
                 vop.Selection.ExecLinkFoundStatus = vop.Selection.CurrentLinkFoundStatus;
                 if (vop.Selection.ExecLinkFoundStatus == Search.LinkFoundStatusEnum.Ok) {
-                    var res = await search(vop.Selection);
+                    var res = await ChangeSelection(vop.Selection);
                     if (res != TreeModelResult.OK) {
                         unSelectedAll();
                         return res;

@@ -291,7 +291,7 @@ public sealed partial class SceneBuilder
                 // The search replaces the current selection, so the earlier state is saved for
                 // Finish to restore.
                 model.SaveIsSelectedStates();
-                var result = await model.search(selection);
+                var result = await model.ChangeSelection(selection);
                 switch (result)
                 {
                     case TreeModelResult.UserCancel:
@@ -342,7 +342,7 @@ public sealed partial class SceneBuilder
             private async Task<(amazon.lib.ResultInfo, BCF21.Component[])> fillComponets21(SmartSelection selection, vim.Marker marker, string info)
             {
                 model.SaveIsSelectedStates();
-                var result = await model.search(selection);
+                var result = await model.ChangeSelection(selection);
                 switch (result)
                 {
                     case TreeModelResult.UserCancel:

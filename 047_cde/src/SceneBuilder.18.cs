@@ -33,7 +33,7 @@ public sealed partial class SceneBuilder
                         // Only the collected list carries the result.
                         SaveIsSelectedStates();
 
-                        res = await search( condition );
+                        res = await ChangeSelection( condition );
 
                         // The cached selection count is marked stale even when the search fails,
                         // because the selection states may have been changed partway through.

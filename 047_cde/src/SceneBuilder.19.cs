@@ -137,7 +137,7 @@ public sealed partial class SceneBuilder
                             {
                                 if (!getIsSelected(headEntityID, true))
                                 {
-                                    setIsSelected(headEntityID, true, doNotify:true);
+                                    setIsSelected(headEntityID, true, skipWaitingMainThread: true);
                                 }
                             }
                            
@@ -155,7 +155,7 @@ public sealed partial class SceneBuilder
                             {
                                 if (!getIsSelected(headEntityID, true))
                                 {
-                                   setIsSelected(headEntityID, true, doNotify:true);
+                                   setIsSelected(headEntityID, true, skipWaitingMainThread: true);
                                 }
                             }
 
@@ -174,7 +174,7 @@ public sealed partial class SceneBuilder
                                     // Only entities that are currently selected are unselected, so
                                     // no notification goes out for heads that were already clear.
                                     if (getIsSelected(entityId, true))
-                                        setIsSelected(entityId, false, doNotify:true);
+                                        setIsSelected(entityId, false, skipWaitingMainThread: true);
                                 }
                                 
                             }

@@ -647,7 +647,7 @@ public sealed partial class SceneBuilder {
         var offset = DoOffsetProject(treeModelSceneImpl);
         bind3DAfterMoved(offset);
         ++env.revision_combined;
-        renderDisableScreenshotRequest(better: false);
+        renderDisableScreenshotRequest(false);
     }
 
     static float memMB(long l) => l / (1024f * 1024f);

@@ -915,7 +915,7 @@ public sealed partial class SceneBuilder
             if (asError)
             {
                 Log.Write(String.Format("SceneBuilder Skip load big texture: {0} Mb (format:{1})", memMB(def.storage.lenght), (vim.Storage3Def.Format)def.storage.format));
-                LSingleton<messagesqueue.MessagesQueue>.Instance.AddSceneTextureLoadSkipMessage(memMB(def.storage.lenght), (vim.Storage3Def.Format)def.storage.format);
+                aux.LSingleton<messagesqueue.MessagesQueue>.Instance.AddSceneTextureLoadSkipMessage(memMB(def.storage.lenght), (vim.Storage3Def.Format)def.storage.format);
                 error = true;
             }
         }

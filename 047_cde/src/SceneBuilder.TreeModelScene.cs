@@ -244,7 +244,7 @@ public sealed partial class SceneBuilder
         /// </summary>
         private async Task<TreeModelResult> excludeSelected4ClashesTest(Search.Condition condition, bool A = true, bool B = true)
         {
-            var result = await search(condition);
+            var result = await ChangeSelection(condition);
             if (result != TreeModelResult.OK)
                 return result;
 
@@ -319,7 +319,7 @@ public sealed partial class SceneBuilder
             if (result != TreeModelResult.OK)
                 return result;
             
-            result = await search(condition);
+            result = await ChangeSelection(condition);
             if (result != TreeModelResult.OK)
                 return result;
             // Each fill must run right after its own search, because the next search replaces the
@@ -330,7 +330,7 @@ public sealed partial class SceneBuilder
             if (result != TreeModelResult.OK)
                 return result;
             
-            result = await search(condition);
+            result = await ChangeSelection(condition);
             if (result != TreeModelResult.OK)
                 return result;
             fillSelected4ClashesTest(1);
@@ -431,7 +431,7 @@ public sealed partial class SceneBuilder
             if (result != TreeModelResult.OK)
                 return result;
             
-            result = await search(condition);
+            result = await ChangeSelection(condition);
             if (result != TreeModelResult.OK)
                 return result;
             InvalidSelectedStatesInInHierarchy();

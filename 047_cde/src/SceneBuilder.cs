@@ -297,6 +297,41 @@ public sealed partial class SceneBuilder {
         return result;
     }
 
+    /// <summary>
+    /// The search state of restoreClashEntity: fcq is called for each BVH leaf overlapping the
+    /// stored center and keeps the object of this side whose box matches the stored one within
+    /// epsilon on every axis and whose mesh hash is the stored one; of several, the closest box.
+    /// </summary>
+    private sealed class wc {
+        public InstanceCadPartRegular instRegular;
+        public QuantizedBvh bvh;
+        public Vector3 min, max, epsilon;
+        public int mesh_hash;
+        public int objIndx;
+        public float objIndxDelta;
+        public ralveto.Project.Props5.ArrayStates states;
+
+        public void fcq(int nodeIndex, ref QuantizedBvh.Node node, int subPart, int triangleIndex) {
+            if (!states.IsSet(nodeIndex))
+                return;
+            // A leaf packs the object index as subPart in the high bits and triangleIndex in the low 16 bits.
+            var indxObj = (subPart << 16) | triangleIndex;
+            if (indxObj < 0 || indxObj >= instRegular.objConsts.Length || instRegular.objConsts[indxObj].mesh_hash != mesh_hash)
+                return;
+            var dMin = bvh.unQuantize(ref node.aabbMin) - min;
+            var dMax = bvh.unQuantize(ref node.aabbMax) - max;
+            for (int i = 0; i < 3; i++) {
+                if (Math.Abs(dMin[i]) > epsilon[i] || Math.Abs(dMax[i]) > epsilon[i])
+                    return;
+            }
+            var delta = dMin.sqrMagnitude + dMax.sqrMagnitude;
+            if (objIndx == -1 || delta < objIndxDelta) {
+                objIndx = indxObj;
+                objIndxDelta = delta;
+            }
+        }
+    }
+
     private bool restoreClashEntity(Clash clash, bool B, InstanceCadPartRegular instRegular, bool restoreModel, ulong sceneBindUniqueId, float clearance) {
         wc context = new()
         {
@@ -308,7 +343,7 @@ public sealed partial class SceneBuilder {
         context.bvh = context.instRegular.cadPart.tree;
         // The AABB is stored in scene coordinates and is made relative to the instance's scene
         // center to match the BVH.
-        Vector3 center = (aabb.center - context.instRegular.sceneCenterD).ToV3();
+        Vector3 center = (aabb.center - context.instRegular.sceneCenterD).toUnity2();
         Vector3 size = aabb.size.ToV3();
 
         var half_size = size * 0.5f;
@@ -340,7 +375,7 @@ public sealed partial class SceneBuilder {
                 backup = clash.internal_body.sceneBindUniqueIdA;
                 clash.internal_body.sceneBindUniqueIdA = sceneBindUniqueId;
             }
-            if (clash.Geometry(B, null) == 1) {
+            if (clash.Geometry(B, (List<ralveto.Project.Props5.EntityID>)null) == 1) {
                 return true;
             }
             clash.ClearEntitySlots();

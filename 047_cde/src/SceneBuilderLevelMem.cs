@@ -115,5 +115,11 @@ public sealed partial class SceneBuilder
             this.resInfo = resInfo;
             this.visual_operations = visual_operations;
         }
+
+        public void Deconstruct(out amazon.lib.ResultInfo resInfo, out System.Collections.Generic.List<VisualOperation> visual_operations)
+        {
+            resInfo = this.resInfo;
+            visual_operations = this.visual_operations;
+        }
     }
 }

@@ -135,10 +135,8 @@ public sealed partial class SceneBuilder
 
     }
 
-#if UNITY_ANDROID
     public void OnAndroidBeforePause()
     {
         OnApplicationPause(true);
     }
-#endif
 }

@@ -33,11 +33,10 @@ public sealed partial class SceneBuilder
     private static bool strategy_cyclebuf_inited;
     private static long allowedMemoryConsumptionMin;
     private static long allowedMemoryConsumptionMax;
-    public static int UserPropValuesModifyCounter;
 
     // Model content loaded from the project.
     private List<Cad> cads = new List<Cad>();
-    private readonly List<InstanceCadPart> instanceCadParts = new List<InstanceCadPart>();
+    private List<InstanceCadPart> instanceCadParts = new List<InstanceCadPart>();
     private readonly List<LevelMem> levels = new List<LevelMem>();
     private readonly List<GridMem> grids = new List<GridMem>();
     private readonly Dictionary<EntityID, ReadOnlyCollection<LevelMem>> linkToLevelsMap = new Dictionary<EntityID, ReadOnlyCollection<LevelMem>>();

@@ -1,0 +1,180 @@
+// Written from its callers: the per-object geometry queries of the select-box tool and the measurement
+// helpers (world box, world triangles, the object's drawing matrix).
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using UnityEngine;
+using EntityID = ralveto.Project.Props5.EntityID;
+
+public sealed partial class SceneBuilder
+{
+    // makePlanesForShadows' reused buffers: the kept planes, the six frustum planes reordered, and which of them face the sun.
+    private readonly List<Plane> makePlanes_res = new List<Plane>();
+    private readonly Plane[] makePlanes_frustum = new Plane[6];
+    private readonly bool[] makePlanes_change = new bool[6];
+
+    /// <summary> The matrix the object is drawn with: its instance's matrix times the object's own. </summary>
+    public Matrix4x4 Obj_GetInstanceMatrix(Obj obj)
+    {
+        if (obj is not ObjRender objRender || !GetObjRegularAccess(objRender.ObjId, out var access))
+            return Matrix4x4.identity;
+        return access.instanceCadPart.matrix * access.instanceCadPart.cadPart.getObject(access.indxObj).matrix;
+    }
+
+    /// <summary> The object's BVH box taken to world space; false for an object without a tree node. </summary>
+    public bool TryGetObjAABB(Obj obj, out Vector3 min, out Vector3 max)
+    {
+        min = max = default;
+        if (obj is not ObjRender objRender || !GetObjRegularAccess(objRender.ObjId, out var access))
+            return false;
+        var cadPart = access.instanceCadPart.cadPart;
+        var treeIndex = cadPart.getObject(access.indxObj).tree_index;
+        if (treeIndex < 0)
+            return false;
+        var node = cadPart.tree.m_quantizedContiguousNodes[treeIndex];
+        var box = EntitiesFactoryCad.TransformMinMax(cadPart.tree.unQuantize(ref node.aabbMin), cadPart.tree.unQuantize(ref node.aabbMax), access.instanceCadPart.matrix);
+        min = box.min;
+        max = box.max;
+        return true;
+    }
+
+    /// <summary> The object's triangles in world space (see Obj_GetMeshTrianglesLocalCoordinates); false when it has none. </summary>
+    public bool TryGetObjMeshTriangles(Obj obj, out Vector3[] vertices, out int[] indexes)
+    {
+        if (!Obj_GetMeshTrianglesLocalCoordinates(obj, out vertices, out indexes) || vertices == null)
+            return false;
+        var matrix = Obj_GetInstanceMatrix(obj);
+        for (int i = 0; i < vertices.Length; i++)
+            vertices[i] = matrix.MultiplyPoint3x4(vertices[i]);
+        return true;
+    }
+
+    /// <summary> The world box of every drawable instance part of the scene (regular parts by their BVH, point clouds by their tree); zero when there is none. </summary>
+    public void GetAaBbObjects(out Vector3 aabbMin, out Vector3 aabbMax)
+    {
+        aabbMin = aabbMax = default;
+        bool first = true;
+        foreach (var instanceCadPart in instanceCadParts)
+        {
+            if (instanceCadPart is null || !instanceCadPart.AccessibleDraw)
+                continue;
+            Bounds box;
+            if (instanceCadPart is InstanceCadPartRegular regular)
+                box = EntitiesFactoryCad.TransformMinMax(regular.cadPart.tree.m_bvhAabbMin, regular.cadPart.tree.m_bvhAabbMax, regular.matrix);
+            else if (instanceCadPart is InstanceCadPartPointCloud pcloud)
+                box = EntitiesFactoryCad.TransformMinMax(pcloud.cadPart.tree.m_AabbMin, pcloud.cadPart.tree.m_AabbMax, pcloud.matrix);
+            else
+                continue;
+            aabbMin = first ? box.min : Vector3.Min(aabbMin, box.min);
+            aabbMax = first ? box.max : Vector3.Max(aabbMax, box.max);
+            first = false;
+        }
+    }
+
+    // The world triangles (three vertices each) beginCollectTriangles gathered around a moving capsule, read by
+    // NearestPointInTrianglesCollected and RaycastCollected until endCollectTriangles.
+    private readonly List<Vector3> collectedTriangles = new List<Vector3>();
+
+    /// <summary>
+    /// Gathers the triangles of the drawn regular parts whose objects' tree boxes meet the box around the segment
+    /// p1-p2 of the given radius and the same segment moved by motion. The scene's objects carry no layers, so
+    /// layerMask selects nothing out.
+    /// </summary>
+    public bool beginCollectTriangles(Vector3 p1, Vector3 p2, float radius, Vector3 motion, int layerMask)
+    {
+        collectedTriangles.Clear();
+        var box = new Bounds(p1, Vector3.zero);
+        box.Encapsulate(p2);
+        box.Encapsulate(p1 + motion);
+        box.Encapsulate(p2 + motion);
+        box.Expand(2f * radius);
+        var objs = new HashSet<int>();
+        foreach (var instanceCadPart in instanceCadParts)
+        {
+            if (instanceCadPart is not InstanceCadPartRegular regular || !regular.AccessibleDraw)
+                continue;
+            objs.Clear();
+            var local = EntitiesFactoryCad.TransformMinMax(box.min, box.max, regular.matrix_inverse);
+            // A leaf packs the object index as subPart in the high bits and triangleIndex in the low 16 bits.
+            regular.cadPart.tree.reportAabbOverlappingNodex((subPart, triangleIndex) => objs.Add((subPart << 16) | triangleIndex), local.min, local.max);
+            foreach (var indxObj in objs)
+            {
+                var obj = new ObjRender(new ObjID(regular.index, indxObj));
+                if (!Obj_GetMeshTrianglesLocalCoordinates(obj, out var vertices, out var indexes) || vertices == null)
+                    continue;
+                var matrix = Obj_GetInstanceMatrix(obj);
+                for (int i = 0; i + 2 < indexes.Length; i += 3)
+                {
+                    collectedTriangles.Add(matrix.MultiplyPoint3x4(vertices[indexes[i]]));
+                    collectedTriangles.Add(matrix.MultiplyPoint3x4(vertices[indexes[i + 1]]));
+                    collectedTriangles.Add(matrix.MultiplyPoint3x4(vertices[indexes[i + 2]]));
+                }
+            }
+        }
+        return true;
+    }
+
+    public void endCollectTriangles()
+    {
+        collectedTriangles.Clear();
+    }
+
+    /// <summary>
+    /// The collected triangles' point nearest to the vertical capsule of the given radius and height around center,
+    /// when one lies within the radius of its axis.
+    /// </summary>
+    public bool NearestPointInTrianglesCollected(Vector3 center, float radius, float height, out Vector3 point)
+    {
+        point = default;
+        var half = Mathf.Max(0f, height * 0.5f - radius);
+        var axis = new Segment3(center - new Vector3(0, half, 0), center + new Vector3(0, half, 0));
+        var best = radius * radius;
+        bool found = false;
+        for (int i = 0; i + 2 < collectedTriangles.Count; i += 3)
+        {
+            var triangle = new TriangleVertices(collectedTriangles[i], collectedTriangles[i + 1], collectedTriangles[i + 2]);
+            if (Vector3.Cross(triangle.v1 - triangle.v0, triangle.v2 - triangle.v0).sqrMagnitude <= Mathf.Epsilon)
+                continue;
+            var onTriangle = nearestSegment3Triangle3_NO_STATIC_PARAMS(in axis, in triangle, out var onAxis);
+            var d = (onTriangle - onAxis).sqrMagnitude;
+            if (d < best)
+            {
+                best = d;
+                point = onTriangle;
+                found = true;
+            }
+        }
+        return found;
+    }
+
+    /// <summary> The nearest collected triangle the ray meets within distance. </summary>
+    public bool RaycastCollected(Ray ray, out RaycastHitObj hit, float distance)
+    {
+        hit = default;
+        hit.distance = distance;
+        bool found = false;
+        for (int i = 0; i + 2 < collectedTriangles.Count; i += 3)
+        {
+            Vector3 v0 = collectedTriangles[i], v1 = collectedTriangles[i + 1], v2 = collectedTriangles[i + 2];
+            float t = 0f;
+            bool backface = false;
+            if (intersectRayTriangle(ref ray, ref v0, ref v1, ref v2, ref t, ref backface) && t <= hit.distance)
+            {
+                hit.distance = t;
+                hit.point = ray.GetPoint(t);
+                hit.normal = Vector3.Cross(v1 - v0, v2 - v0).normalized;
+                hit.backface = backface;
+                found = true;
+            }
+        }
+        return found;
+    }
+
+    partial class TreeModelScene
+    {
+        /// <summary> The tree model's search (selection left as it was, hits returned); Internal inside a request the caller holds. </summary>
+        private Task<(TreeModelResult, List<EntityID>)> SafeSearchAsync(ralveto.Project.Props5.Search.Condition condition, bool Internal = false, bool doPruneBelow = false)
+        {
+            return ((ITreeModel)this).Search(condition, doPruneBelow, Internal);
+        }
+    }
+}
