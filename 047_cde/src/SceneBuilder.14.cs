@@ -481,7 +481,7 @@ public sealed partial class SceneBuilder {
 		public void DeselectPostSelectedInSelected() {
 			List<EntityID> list = new List<EntityID>();
 			GetPostSelected(list, 0, CountPostSelected);
-			using (var _changedVisualState = new CollectChangedVisualState(OnGui: false)) {
+			using (var _changedVisualState = new CollectChangedVisualState(false)) {
 				list.ForEach(delegate (EntityID x) {
 					SetIsSelected(x, value: false);
 				});
@@ -772,7 +772,7 @@ public sealed partial class SceneBuilder {
 						res = await ChangeSelection(condition);
 						if (res == TreeModelResult.Ok) {
 							if (condition is ralveto.Project.Props5.Search.SmartSelectionCondition SmartSelectionCondition) {
-								smartSelection.internalSet(SmartSelectionCondition, internalInvoke: true);
+								smartSelection.internalSet(SmartSelectionCondition, true);
 							} else {
 								smartSelection.Items.Add(condition);
 							}

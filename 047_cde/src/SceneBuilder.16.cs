@@ -726,7 +726,7 @@ public sealed partial class SceneBuilder
                         }
                     }
 
-                    mergeVO.cur.Cur.Selection.internalSet(mergeVO.prev.Cur.Selection);
+                    mergeVO.cur.Cur.Selection.internalSet(mergeVO.prev.Cur.Selection, false);
                 }
                 else
                 {

@@ -606,7 +606,7 @@ public sealed partial class SceneBuilder
 					cadPart.UnUse();
 				return;
 			}
-			var err = ralveto.Project.Props5.DBConnection.Open(cadPart.prj_cad_part, SQLiteIcu.ActionInit, false, ref dbc);
+			var err = ralveto.Project.Props5.DBConnection.Open(cadPart.prj_cad_part, SQLiteIcu.ActionInit, false, out dbc);
 			if (err.IsOk && dbc!=null)
 			{
 				dbc.ownerObject = this;

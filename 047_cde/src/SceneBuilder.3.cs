@@ -381,7 +381,7 @@ public sealed partial class SceneBuilder {
       var tex = TextureHelper.CreateEmpty("Screenshot image texture", bigScreenshotWidth, bigScreenshotHeight, TextureFormat.RGB24, false, false, false);
       tex.filterMode = FilterMode.Point;
       var camera = Singleton<ScreenshotMaker>.Instance.TargetCamera();
-      RenderTexture rt = TextureHelper.GetRenderTexture("Big Render Texture", doDepth: true, bigScreenshotWidth, bigScreenshotHeight);
+      RenderTexture rt = TextureHelper.GetRenderTexture("Big Render Texture", true, bigScreenshotWidth, bigScreenshotHeight);
 
       Rect cameraRect = camera.rect;
       // The full viewport is used for the big screenshot, then the camera rect is restored.
@@ -401,7 +401,7 @@ public sealed partial class SceneBuilder {
 
     if (screenShot.backupTexture == null)
     {
-      screenShot.backupTexture = TextureHelper.GetRenderTexture("SceneBuilder screenshot backup", doDepth: true,
+      screenShot.backupTexture = TextureHelper.GetRenderTexture("SceneBuilder screenshot backup", true,
         UnityHelpersShared.Width3d, UnityHelpersShared.Height3d, 
         antiAliasing: Math.Max(1, QualitySettings.antiAliasing));
     }

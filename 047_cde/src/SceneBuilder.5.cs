@@ -291,13 +291,13 @@ public sealed partial class SceneBuilder
     /// Distinct CAD parts of the given heads, in first-seen order. Heads without a part are
     /// skipped.
     /// </summary>
-    public List<CadPart> CadParts(List<EntityID> heads)
+    public List<ralveto.Project.CadPart> CadParts(List<EntityID> heads)
     {
-        var cadParts = new List<CadPart>();
+        var cadParts = new List<ralveto.Project.CadPart>();
 
         if (heads.Count > 0)
         {
-            var cadPartsAdded = new HashSet<CadPart>();
+            var cadPartsAdded = new HashSet<ralveto.Project.CadPart>();
             foreach (var headId in heads)
             {
                 var cadPartBase = treeModelSceneImpl.GetInstanceCadPart(headId)?.CadPartBase?.prj_cad_part;
@@ -415,7 +415,7 @@ public sealed partial class SceneBuilder
                 else
                 {
                     // After a failed reload, visuals are cleared instead of reapplied.
-                    await HelperV5.SetVisualOperationsAsync(setIssueVisuals: false, new List<VisualOperation>());
+                    await HelperV5.SetVisualOperationsAsync(false, new List<VisualOperation>());
                 }
 
                 // return home screenshot for new levels... 

@@ -53,7 +53,7 @@ using EntityID = ralveto.Project.Props5.EntityID;
                     {
                         cadPart.Load(false);
                         foreach (var fragment in cadPart.fragments)
-                            fragment.Load(cadPart, immediately: true);
+                            fragment.Load(cadPart, true);
                     }
                 }
 

@@ -584,7 +584,7 @@ public sealed partial class SceneBuilder
             {
                 // Slot bscan is either an existing partition or a new, empty one. At most 10
                 // partitions are tried; after that the box is not recorded at all.
-                var (bb, place_holder) = (bscan < boxes.Count) ? boxes[bscan] : new (vim.BoundingBoxXYZ, List<IFarScene>)(new BoundingBoxXYZ(), new List<IFarScene>());
+                var (bb, place_holder) = (bscan < boxes.Count) ? boxes[bscan] : (new BoundingBoxXYZ(), new List<IFarScene>());
                 box_tmp.Set(bb);
                 bb.Union(singular);
                 // The merge is rejected when the merged diagonal goes beyond maxDist plus half of

@@ -1,5 +1,7 @@
-// Written from its callers: the per-object geometry queries of the select-box tool and the measurement
-// helpers (world box, world triangles, the object's drawing matrix).
+// Written from their callers: SceneBuilder's members the scene files and the viewer call that no file declares
+// (object geometry queries, clash sides' entities, the walking controller's collected triangles, the search
+// and raycast closures' state, reused buffers).
+using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using UnityEngine;
@@ -167,6 +169,109 @@ public sealed partial class SceneBuilder
             }
         }
         return found;
+    }
+
+    /// <summary>
+    /// The scene entities of one clash side: the element evvirel_id under the head bound as sceneBindUniqueId. The
+    /// first call looks them up and keeps their factory in factoryId and their ids in entities_cache at slot; later
+    /// calls read them from there (ClashEntitySlots.Reset empties them). Returns their count; result may be null.
+    /// </summary>
+    public int Get(ulong sceneBindUniqueId, ulong evvirel_id, ref int factoryId, ref Evvirel.Clashes.ClashEntitySlots.Slot slot, List<int> entities_cache, List<EntityID> result)
+    {
+        if (slot.count == 0)
+        {
+            var found = treeModelSceneImpl.HeadEntityIdByEvvirelId((long)sceneBindUniqueId, (long)evvirel_id);
+            if (found.Count == 0)
+                return 0;
+            factoryId = found[0].FactoryId;
+            slot.offset = entities_cache.Count;
+            foreach (var entity in found)
+            {
+                if (entity.FactoryId == factoryId)
+                    entities_cache.Add(entity.IdInFactory);
+            }
+            slot.count = entities_cache.Count - slot.offset;
+        }
+        for (int i = 0; result != null && i < slot.count; i++)
+            result.Add(new EntityID(factoryId, entities_cache[slot.offset + i], 0));
+        return slot.count;
+    }
+
+    /// <summary> Get, each entity as a clash item with the clash's center and contacts. </summary>
+    public int Get(ulong sceneBindUniqueId, ulong evvirel_id, ref int factoryId, ref Evvirel.Clashes.ClashEntitySlots.Slot slot, List<int> entities_cache, Vector3 center, List<Vector3> contacts, List<ClashV70Item> result)
+    {
+        var entities = new List<EntityID>();
+        var count = Get(sceneBindUniqueId, evvirel_id, ref factoryId, ref slot, entities_cache, entities);
+        foreach (var entity in entities)
+            result?.Add(new ClashV70Item { Entity = entity, Center = center, sceneBindUniqueId = sceneBindUniqueId, evvirelId = evvirel_id, Contacts = contacts });
+        return count;
+    }
+
+    /// <summary>
+    /// raycastObjects' walk state: ffm is called for each tree leaf of the current regular part the ray's box meets,
+    /// tests the ray (taken to that part's space once per part) against the objects access lets through and hands
+    /// accum each hit object with its distance along the ray.
+    /// </summary>
+    private sealed class wv
+    {
+        public Func<ObjID, bool> access;
+        public SceneBuilder ffl;
+        public Action<ObjID, float> accum;
+        public Vector3 raySource, rayTarget;
+        public InstanceCadPartRegular curInstanceCadPartRegular;
+        public Vector3 curSource, curTarget;
+        public InstanceCadPartRegular curInstanceSource;
+
+        public void ffm(int subPart, int triangleIndex)
+        {
+            var objId = new ObjID(curInstanceCadPartRegular.index, (subPart << 16) | triangleIndex);
+            if (!access(objId) || !ffl.GetObjRegularAccess(objId, out var obj))
+                return;
+            if (curInstanceSource != curInstanceCadPartRegular)
+            {
+                curInstanceSource = curInstanceCadPartRegular;
+                curSource = curInstanceSource.matrix_inverse.MultiplyPoint3x4(raySource);
+                curTarget = curInstanceSource.matrix_inverse.MultiplyPoint3x4(rayTarget);
+            }
+            ffl.rayCast.data.raySource = curSource;
+            ffl.rayCast.data.rayTarget = curTarget;
+            var hit = ffl.rayCast.intersect(obj);
+            if (hit >= 0f)
+                accum(objId, hit * (rayTarget - raySource).magnitude);
+        }
+    }
+
+    /// <summary> findEntityByPoint's state: the entities of objToEntityMap hit below the point (with their nearest distance) and above it. </summary>
+    private sealed class ww
+    {
+        public Dictionary<ObjID, EntityID> objToEntityMap;
+        public HashSet<EntityID> entitiesAbove;
+        public Dictionary<EntityID, float> entitesBelow;
+
+        public bool ffn(ObjID objId) => objToEntityMap.ContainsKey(objId);
+
+        public void ffp(ObjID objId, float distance)
+        {
+            var entity = objToEntityMap[objId];
+            entitesBelow ??= new Dictionary<EntityID, float>();
+            if (!entitesBelow.TryGetValue(entity, out var nearest) || distance < nearest)
+                entitesBelow[entity] = distance;
+        }
+
+        public void ffo(ObjID objId, float distance)
+        {
+            (entitiesAbove ??= new HashSet<EntityID>()).Add(objToEntityMap[objId]);
+        }
+    }
+
+    /// <summary> Keeps in entity the candidate nearest below the point so far, its distance in H. </summary>
+    private static void bwu(in KeyValuePair<EntityID, float> candidate, ref float? H, ref EntityID entity)
+    {
+        if (H == null || candidate.Value < H.Value)
+        {
+            H = candidate.Value;
+            entity = candidate.Key;
+        }
     }
 
     partial class TreeModelScene

@@ -490,7 +490,7 @@ namespace Evvirel.Clashes {
                 /// shared and is overwritten by the next call, so a caller must copy it before
                 /// taking another shot.
                 /// </summary>
-                Texture2D? TakeScreenShot(Camera? camera)
+                Texture2D? TakeScreenShot(UnityEngine.Camera? camera)
                 {
                     var cameraRect = CameraArea.Instance.GetCurrentRectInScreen_TopY0();
 

@@ -540,7 +540,7 @@ using Vector3 = UnityEngine.Vector3;
 
         private class CadPartCacheItem
         {
-            public CadPart cadPart;
+            public ralveto.Project.CadPart cadPart;
             public FolderStorage3 storage;
         }
 
