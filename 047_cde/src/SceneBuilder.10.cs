@@ -740,8 +740,7 @@ public sealed partial class SceneBuilder
 
             foreach (var entityId in entityIds)
             {
-                var factory = this.TryGetFactory(entityId) as EntitiesFactoryCad;
-                input_list.Add(Task.Run(()=> factory.GetQuickAttribValuesAsync(component, new List<EntityID>(), new List<AttribBase> { attrib }, cached, flags, true, Internal: Internal)));
+                input_list.Add(Task.Run(()=> GetQuickAttribValuesAsync(new List<EntityID> { entityId }, new List<AttribBase> { attrib }, cached, flags, Internal: Internal)));
             }
 
 
@@ -753,9 +752,9 @@ public sealed partial class SceneBuilder
                 var r = results[i];
                 // Only the first state item is read. Entities with no items, or with a null or
                 // empty selected value, are left out of the map.
-                if (r.stateTML != null && r.stateItems != null && r.stateItems.Count > 0)
+                if (r.Result == TreeModelResult.OK && r.Items != null && r.Items.Count > 0)
 				{
-                    var item = r.stateItems[0];
+                    var item = r.Items[0];
                     var value = elementSelector(item);
 					if (!String.IsNullOrEmpty(value))
 					{
@@ -764,7 +763,7 @@ public sealed partial class SceneBuilder
 				}
             }
             // OK is returned even when the map is empty.
-            return (ResultInfo.OK, map);
+            return (ResultInfo.Ok, map);
         }
 
 		private Task<ResultInfo> FillRoomOrAreaDataWith(SceneBuilder.TreeModelScene.SpatialType type, List<EntityID> entityIds)

@@ -271,7 +271,7 @@ public sealed partial class SceneBuilder
             DBConnection dbc = null;
             // Only the factory key is sorted. OrderBy is stable, so ids within a factory keep
             // their input order.
-            foreach (var entityId in entities.OrderBy(ior => ior.FactoryIntId))
+            foreach (var entityId in entities.OrderBy(ior => ior.FactoryId))
             {
                 if (lastFactoryId != entityId.FactoryId)
                 {

@@ -683,7 +683,7 @@ public sealed partial class SceneBuilder
                     // box is built.
                     if (node.roots.All(root => factory.EntityGetIsHidden(root)))
                         continue;
-                    var sel = new AABBSelected(ipr.matrix, ipr.cadPart.tree, factory.objectToEntityMap, factory.IsHiddenStatesInHierarchy);
+                    var sel = new AABBSelected(ipr.matrix, ipr.cadPart.tree, factory.objectToEntityMap, factory.IsHiddenStatesInHierarchy, false);
 
                     if(sel.Compute(out var count, out var mini, out var maxi))
                     {

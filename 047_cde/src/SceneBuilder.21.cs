@@ -38,7 +38,7 @@ public sealed partial class SceneBuilder
       var db = cad.dbc;
       // Propagates selection down the hierarchy first, so a part counts as selected when any of
       // its ancestors is selected.
-      db.MakeBelow(db.IsSelectedStates);
+      db.MakeBelow(db.IsSelectedStates, false);
 
       // Indices 0 and 1 are skipped; index 0 always holds the factory head node created in Init.
       for (int i = 2; i < nodes.Length; i++)
@@ -93,7 +93,7 @@ public sealed partial class SceneBuilder
           {
             // Expands the inner selection to descendants so objects whose parent entity is
             // selected are included too.
-            selectedMem.MakeBelow(selectedMem.IsSelectedStates);
+            selectedMem.MakeBelow(selectedMem.IsSelectedStates, false);
 
             Vector3 smin = default;
             Vector3 smax = default;
@@ -932,7 +932,7 @@ public sealed partial class SceneBuilder
 
       // The node array is indexed by entity id, so its size is the number of entity states.
       nodes = new NodeModel[cad.dbc.IsSelectedStates.Count];
-      IsSelectedHeadStates = new ArrayStates(cad.dbc.IsSelectedStates.Count);
+      IsSelectedHeadStates = new ralveto.Project.Props5.ArrayStates(cad.dbc.IsSelectedStates.Count);
 
       var ret = cad.dbc.try_transaction(sqlc =>
       {

@@ -13,7 +13,7 @@ public sealed partial class SceneBuilder
         /// Without a query proxy one is created from the connection. The walk starts at root node 1
         /// with an identity transform.
         /// </summary>
-        internal void UpdateNodesTransfrom(SQLite.SQLiteConnection sqlc, SQLite.QueryProxy<ralveto.db.ValueBlob> requestItemSceneData)
+        internal void UpdateNodesTransfrom(SQLite.SQLiteConnection sqlc, SQLite.QueryProxy<ralveto.db.ValueBlob> requestItemSceneData = null)
         {
             requestItemSceneData = requestItemSceneData ?? GetSceneDataQueryProxy(sqlc);
             traverseNode(requestItemSceneData, new ralveto.Project.Props5.EntityID(EntitiesFactoryId, 1, 0), Transform_d.CreateIdentity());

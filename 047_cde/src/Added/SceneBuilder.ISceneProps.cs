@@ -18,6 +18,7 @@ public sealed partial class SceneBuilder
         vim.UnitTransform GetUnitTransform(EntityID entity);
         bool GetCadModelMatrix(EntityID instId, out vim.Transform_d transform);
         bool Find(EntityID entityId, out ralveto.Project.PermanentInstanceCadPartId permanentId);
+        bool Find(ralveto.Project.PermanentInstanceCadPartId permanentId, out EntityID entityId);
         IEnumerable<EntityID> GetChildren(EntityID entityID);
         EntityIdNamed GetEntityIdNamed(EntityID entityId);
         string GetEvvirelName(EntityID entityID, string unknownName = "Unknown");

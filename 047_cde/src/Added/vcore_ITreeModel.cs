@@ -31,7 +31,6 @@ public sealed partial class SceneBuilder
         void DeselectPostSelectedInSelected();
         Task<TreeModelResult> DoVisualOperation(VisualOperationEnum op, Color32 color, TreeModelCancelToken? token = null, double timeout_sec = 0.0);
         EntityID EntityIDbyObj(Obj obj, SelectionResolver.SelectionResolutionType selectionType);
-        bool Find(PermanentInstanceCadPartId permanentId, out EntityID entityId);
         bool GetAABB(EntityID entityId, out Vector3 aabbMin, out Vector3 aabbMax, bool includeTestFit = true);
         bool GetAABB(IReadOnlyList<EntityID> entities, out Vector3 aabbMin, out Vector3 aabbMax, bool includeTestFit = true);
         bool GetAABB(ClashV70Item clashV70Item, out Vector3 aabbMin, out Vector3 aabbMax);

@@ -274,6 +274,12 @@ public sealed partial class SceneBuilder
         }
     }
 
+    private partial class EntitiesFactoryCad
+    {
+        /// <summary> A head node of the factory's tree: slot 0 and the nodes without a parent. </summary>
+        internal class EntitiesFactoryHeadNode : NodeModel { }
+    }
+
     partial class TreeModelScene
     {
         /// <summary> The tree model's search (selection left as it was, hits returned); Internal inside a request the caller holds. </summary>

@@ -583,7 +583,7 @@ namespace Evvirel.Clashes
         Geometry(true,  list);
         foreach (EntityID e in list)
           model.SetIsSelected(e, true);
-        await model.DoVisualOperation(SceneBuilder.VisualOperationEnum.Isolate);
+        await model.DoVisualOperation(SceneBuilder.VisualOperationEnum.Isolate, default);
 
         // Selection is cleared again so the isolate step leaves no selection behind.
         model.UnSelectedAll();

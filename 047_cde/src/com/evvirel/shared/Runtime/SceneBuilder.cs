@@ -471,7 +471,7 @@ using ArrayStates = ralveto.Project.Props5.ArrayStates;
 
 
                     bool isReverseAxisX = false;
-                    cad.model_matrix_d = CoordinateSystem.BuildTransform(cad.prj_cad.link.coordinate_system, ref cad.north_rotation, ref isReverseAxisX);
+                    cad.model_matrix_d = CoordinateSystem.BuildTransform(cad.prj_cad.link.coordinate_system, out cad.north_rotation, out isReverseAxisX);
 
                     factory.UpdateNodesTransfrom(sqlc, ProxySceneData);
 
