@@ -31,8 +31,7 @@ public class ClashDetectionClashOperation
 
             this.sectionBox = sectionBox;
 
-            // The progress callback is left empty.
-            TreeModelResult result = await tm.ApplyClashesAsync(clashColors, cancelToken, (f) => { });
+            TreeModelResult result = await tm.AddClashesAsync(clashColors, cancelToken, 0);
             return result;
         }
 

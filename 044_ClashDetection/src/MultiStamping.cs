@@ -284,7 +284,7 @@ public static class Multistamping
     static StoredContext PrepareForScreenshot(SceneBuilder.ITreeModel treeModel)
     {
         List<EntityID> ids = new();
-        treeModel.GetSelected(ids);
+        treeModel.GetAllSelected(ids);
 
         settings.ApplicationOptions settings = Singleton<SettingsService>.Instance.CurrentSettings;
 

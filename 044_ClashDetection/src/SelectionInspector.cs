@@ -630,7 +630,7 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
 			// Only the first 20 post-selected objects are sampled to prefill filter values. Values
 			// are deduplicated by Hash, and an object with no value for the attribute is skipped.
 			treeModel.GetPostSelected(items, 0, 20);
-			var results = await treeModel.GetQuickAttribValuesAsync(items, new List<AttribBase>() { column.attrib }, false);
+			var results = await treeModel.GetQuickAttribValuesAsync(items, new List<AttribBase>() { column.attrib }, false, 0);
 			results.Items.ForEach(item => {
 				if(item.Props.Count > 0) {
 					Value value = item.Props[0].Value;

@@ -42,7 +42,7 @@ public class IssueTrackerClashOperation
 		SetCurrentData(marker, clashIndex);
 		var treeModel = SceneBuilder.Instance?.TreeModel;
 		if (treeModel != null)
-			return await treeModel.ApplyClashesAsync(clashColors, cancelToken);
+			return await treeModel.AddClashesAsync(clashColors, cancelToken, 0);
 
 		return TreeModelResult.OK;
 	}

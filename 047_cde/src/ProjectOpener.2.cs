@@ -194,7 +194,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
             // The many-models message is shown only when the builder also reports that its
             // resource estimate is not ok. A plain TooManyItems result goes through the generic
             // result dialog instead.
-            if (resInfo.res == Result.TooManyItems && resState != SceneBuilder.AproximateUseResources.StateEnum.ok)
+            if (resInfo.res == Result.TooManyItems && resState != SceneBuilder.AproximateUseResources.StateEnum.Ok)
             {
                 await Error(pr, UserText.reduceNumberSelectedLinks, UserText.OK); //Many-models-in-silent-ui
                 manyModelsErrorHandler?.Invoke();

@@ -360,7 +360,7 @@ namespace QR
 				using var _ = ListPool<Project.Props5.EntityID>.Get(out List<Project.Props5.EntityID> entityIDs);
 				entityIDs.Add(data);
 
-				SceneBuilder.TreeModelResultQuickAttribValues attribResult = await SceneBuilder.Instance.TreeModel.GetQuickAttribValuesAsync(entityIDs, attributes, true);
+				SceneBuilder.TreeModelResultQuickAttribValues attribResult = await SceneBuilder.Instance.TreeModel.GetQuickAttribValuesAsync(entityIDs, attributes, true, 0);
 				if (attribResult.Result != SceneBuilder.TreeModelResult.Ok)
 				{
 					return null;

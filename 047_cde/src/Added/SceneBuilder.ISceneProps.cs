@@ -31,6 +31,7 @@ public sealed partial class SceneBuilder
         void RequestAttribs(ralveto.Project.Props5.Search.PropertyCondition.NameType category, Action<TreeModelResultAttribs> answer, TreeModelCancelToken token = null, double timeout_sec = 0);
         Task<TreeModelResultQuickAttribValues> GetQuickAttribValuesAsync(List<EntityID> entities, List<AttribBase> attribs, bool cached, AttribBase.FlagsEnum flags, TreeModelCancelToken token = null, double timeout_sec = 0, bool Internal = false);
         Task<TreeModelResultQuickAttribValues> GetQuickAttribValuesAsync(List<EntityID> entities, List<AttribBase> attribs, TreeModelCancelToken token = null, double timeout_sec = 0);
+        Task<TreeModelResult> PrepareForSaveAsync(vim.MarkerSearchSet mss, ralveto.Project.Props5.Search.Set set, TreeModelCancelToken token = null, double timeout_sec = 0);
         void RequestQuickAttribValues(List<EntityID> entities, List<AttribBase> attribs, Action<TreeModelResultQuickAttribValues> answer, TreeModelCancelToken token = null, double timeout_sec = 0);
         void RequestQuickAttribValues(List<EntityID> entities, List<AttribBase> attribs, bool cached, AttribBase.FlagsEnum flags, Action<TreeModelResultQuickAttribValues> answer, TreeModelCancelToken token = null, double timeout_sec = 0);
     }

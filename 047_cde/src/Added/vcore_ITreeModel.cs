@@ -23,6 +23,7 @@ public sealed partial class SceneBuilder
         Task<TreeModelResult> ApplyClashAllAsync(vim.Marker marker, List<ClashV50> ui_clashes, bool redIsOpaque, TreeModelCancelToken token = null, double timeout_sec = 0);
         Task<TreeModelResult> ApplyClashOneAsync(vim.Marker marker, ClashSingleV50 ui_clash, bool redIsOpaque, TreeModelCancelToken token = null, double timeout_sec = 0);
         Task<TreeModelResult> ApplyClashesAsync(List<ClashV60> itemsV60, TreeModelCancelToken token = null, double timeout_sec = 0);
+        Task<TreeModelResult> AddClashesAsync(List<ClashV70> clashesV70, TreeModelCancelToken token, double timeout_sec);
         Task<TreeModelResult> ApplyShareClashesAsync(List<Notifier.protocol.ShareClashes.ClashV70> sclashesV70, TreeModelCancelToken token = null, double timeout_sec = 0);
         void ClearSelectedHeads();
         IEnvBCFImpl CreateEnvBCFImpl(vim.AppOp.Context ctx);
@@ -76,7 +77,6 @@ public sealed partial class SceneBuilder
         vim.LinkPreset LinkPreset_CreateFromCurrent(string name);
         List<EntityID> LinkPreset_GetHeadLoaded(vim.LinkPreset linkPreset);
         bool LinkPreset_IsAllHeadsLoaded(vim.LinkPreset linkPreset);
-        Task<TreeModelResult> PrepareForSaveAsync(vim.MarkerSearchSet mss, ralveto.Project.Props5.Search.Set set, TreeModelCancelToken token = null, double timeout_sec = 0);
         Task<TreeModelResult> PrepareForSaveAsync(List<VisualOperation> vops, bool asAppearSet = false, TreeModelCancelToken token = null, double timeout_sec = 0);
         IEnumerable<EntityID> PruneBelowWithoutHeads(IEnumerable<EntityID> entities);
         List<SceneBuilder.VisualOperation> RemoveIgnoredVisualOperations(List<VisualOperation> vops, bool forAppearSet);
