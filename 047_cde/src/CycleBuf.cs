@@ -350,6 +350,21 @@ public sealed partial class SceneBuilder
             array[indx] = item;
         }
 
+        /// <summary>
+        /// Takes every item equal to item out, keeping the order of the rest (there are no holes here).
+        /// </summary>
+        public void Remove(T item)
+        {
+            int kept = 0;
+            for (int i = 0; i < count; i++)
+            {
+                T value = array[(first + i) % array.Length];
+                if (!object.Equals(item, value))
+                    array[(first + kept++) % array.Length] = value;
+            }
+            count = kept;
+        }
+
         public int Count => count;
         public int Capacity => array.Length;
 

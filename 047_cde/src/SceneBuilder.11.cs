@@ -50,7 +50,7 @@ public sealed partial class SceneBuilder
             // 2. read level/floor id
             var (attribResult2, levelIdMap) = await GetAttribMapAsync("Rooms",
                 entityIds, EntityAttributes.NwLayerAttrib,
-                false, AttribBase.FlagsEnum.Compare | AttribBase.FlagsEnum.Displayable,
+                false, AttribBase.FlagsEnum.None,
                 item =>
                 {
                     if (item.Props is { Count: > 0 } && item.Props[0]?.Value.String != null)

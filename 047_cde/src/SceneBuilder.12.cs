@@ -279,7 +279,7 @@ public sealed partial class SceneBuilder
             // path as user edits. That means it is saved per entity and counted by
             // UserPropValuesModifyCounter.
             var updt = vim.UnitTransform.SerializeToBytes(unitTransform);
-            var value = new Value((AttribBase.ValueType)vim.Reviz.Props.Expressions.ValueType.Bytes, updt);
+            var value = new Value(AttribBase.ValueType.Binary, updt);
 
             var ret_ok = InsertOrReplace(entities, EntityAttributes.EvvirelUnitsAndTrasformAttrib, value);
             if (ret_ok.IsOk)
@@ -386,7 +386,7 @@ public sealed partial class SceneBuilder
                 // Ids 1..Count match the placeholder at slot 0 of entitiesFactories.
                 for (int i = 1; i <= items.Count; i++)
                 {
-                    yield return new EntityID(i);
+                    yield return new EntityID(i, EntitiesFactoryCad.CadIdInFactory);
                 }
             }
         }

@@ -448,7 +448,7 @@ public sealed partial class SceneBuilder
                         if (factory is not DBConnection dbConnection)
                             continue;
                             
-                        List<AttribValue> commons = dbConnection.GetCommonAttribValuesForSelected();
+                        AttribValue[] commons = dbConnection.GetCommonAttribValuesForSelected();
                         if (commons is not null)
                             all_commons.AddRange(commons);
                     }

@@ -127,7 +127,7 @@ public sealed partial class SceneBuilder {
 							return;
 						}
 						var entityId = dbc.objectToEntityMap[mapIndx];
-						states.Set(entityId);
+						states.Set(entityId, true);
 					}, planes);
 					SelectionResolver.GroupResolveSelection(states, dbc);
 				}

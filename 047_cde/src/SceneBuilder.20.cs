@@ -250,7 +250,7 @@ public sealed partial class SceneBuilder
 
         public DateTime HeadLastExpotred(ralveto.Project.Props5.EntityID entity)
         {
-            var attr = cad.dbc.GetValue(entity, ralveto.db.EntityAttributes.EvvirelExportTimeStampAttrib, ralveto.db.AttribBase.FlagsEnum.DataOrDefault);
+            var attr = cad.dbc.GetValue(entity, ralveto.db.EntityAttributes.EvvirelExportTimeStampAttrib, ralveto.db.AttribBase.FlagsEnum.None);
             if (attr is null || attr.Type != ralveto.db.AttribBase.ValueType.Datetime)
                 return DateTime.MinValue;
             // The stored long is read as ticks in UTC; a missing or non-datetime value gives
@@ -259,7 +259,7 @@ public sealed partial class SceneBuilder
         }
         public string HeadLastExpotredBy(ralveto.Project.Props5.EntityID entity)
         {
-            var attr = cad.dbc.GetValue(entity, ralveto.db.EntityAttributes.EvvirelExportAuthorAttrib, ralveto.db.AttribBase.FlagsEnum.DataOrDefault);
+            var attr = cad.dbc.GetValue(entity, ralveto.db.EntityAttributes.EvvirelExportAuthorAttrib, ralveto.db.AttribBase.FlagsEnum.None);
             if (attr is null || attr.Type != ralveto.db.AttribBase.ValueType.String)
                 return String.Empty;
             return attr.String;

@@ -742,9 +742,9 @@ public sealed partial class SceneBuilder
             if (units == settings.UnitsEnum.Millimeters)
                 units = settings.UnitsEnum.Meters;
             return string.Format("({0}; {1}; {2}) {3}",
-                UnitsConverter.FormatLengthToString(vec.x, units, (settings.MeterAccuracyEnum)appSet.DecimalPrecision, (settings.FeetAccuracyEnum)appSet.FractionPrecision2, isTechnicalDWG: false),
-                UnitsConverter.FormatLengthToString(vec.y, units, (settings.MeterAccuracyEnum)appSet.DecimalPrecision, (settings.FeetAccuracyEnum)appSet.FractionPrecision2, isTechnicalDWG: false),
-                UnitsConverter.FormatLengthToString(vec.z, units, (settings.MeterAccuracyEnum)appSet.DecimalPrecision, (settings.FeetAccuracyEnum)appSet.FractionPrecision2, isTechnicalDWG: false),
+                UnitsConverter.FormatLengthToString(vec.x, units, (settings.MeterAccuracyEnum)appSet.DecimalPrecision, (settings.FeetAccuracyEnum)appSet.FractionPrecision2, false),
+                UnitsConverter.FormatLengthToString(vec.y, units, (settings.MeterAccuracyEnum)appSet.DecimalPrecision, (settings.FeetAccuracyEnum)appSet.FractionPrecision2, false),
+                UnitsConverter.FormatLengthToString(vec.z, units, (settings.MeterAccuracyEnum)appSet.DecimalPrecision, (settings.FeetAccuracyEnum)appSet.FractionPrecision2, false),
                 UnitsConverter.GetCurrentUnitsSuffix(ralveto.db.AttribBase.ValueType.Vector3, units));
         }
     }

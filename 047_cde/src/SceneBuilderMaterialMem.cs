@@ -374,7 +374,7 @@ public sealed partial class SceneBuilder
                                                                 : (def.flags & 1) == 1 ? ralveto.ShaderType.Specular
                                                                 : (def.flags & 2) == 2 ? ralveto.ShaderType.AlphaTest
                                                                 : bumpTextureIndx >= 0 ? ralveto.ShaderType.BumpedSpecular
-                                                                : ralveto.ShaderType.Diffuse;
+                                                                : ralveto.ShaderType.Default;
 
             if (def.emission > 1) { shaderType = ralveto.ShaderType.SelfIluminated; }
 
@@ -426,7 +426,7 @@ public sealed partial class SceneBuilder
                         mat.SetFloat(SceneBuilder.BumpAmountPropertyId, def.bumpAmount);
                     }
 
-                    if (shaderType == ralveto.ShaderType.BumpedSpecular || shaderType == ralveto.ShaderType.Specular || shaderType == ralveto.ShaderType.Diffuse)
+                    if (shaderType == ralveto.ShaderType.BumpedSpecular || shaderType == ralveto.ShaderType.Specular || shaderType == ralveto.ShaderType.Default)
                     {
                         mat.SetFloat(SceneBuilder.ZBiasPropertyId, ZBias);
                     }

@@ -14,6 +14,9 @@ public sealed partial class SceneBuilder
     private readonly Plane[] makePlanes_frustum = new Plane[6];
     private readonly bool[] makePlanes_change = new bool[6];
 
+    // Materials of equal definition and texture colour (by MaterialMem.def_hash), shared by the parts that use them.
+    private readonly Dictionary<ulong, MaterialMem> materialsMerged = new Dictionary<ulong, MaterialMem>();
+
     /// <summary> The matrix the object is drawn with: its instance's matrix times the object's own. </summary>
     public Matrix4x4 Obj_GetInstanceMatrix(Obj obj)
     {

@@ -130,7 +130,7 @@ using ArrayStates = ralveto.Project.Props5.ArrayStates;
                     // Aliases are loaded only when the project defines the user name attribute.
                     // Otherwise the dictionary stays empty and the stored names are used.
                     if (lastday is not null) dbc.GetAllRows(lastday, 0, aliasEvvirelNames);
-                    var flags = ralveto.db.AttribBase.FlagsEnum.IsValid | ralveto.db.AttribBase.FlagsEnum.IsVisible | ralveto.db.AttribBase.FlagsEnum.IsSortable;
+                    var flags = ralveto.db.AttribBase.FlagsEnum.None;
                     dbc.GetAllRows(EntityAttributes.EvvirelNameAttrib, flags, evvirelNames);
                     dbc.GetAllRows(EntityAttributes.EvvirelExportTimeStampAttrib, flags, lastExpotreds);
                     dbc.GetAllRows(EntityAttributes.EvvirelExportAuthorAttrib, flags, lastExpotredsBy);
