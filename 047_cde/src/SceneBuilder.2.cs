@@ -259,7 +259,7 @@ public sealed partial class SceneBuilder {
 
             // force edge detect effect temporary disabling
             if (edgeEffect == null && UnityHelpersShared.Camera3d != null)
-                edgeEffect = UnityHelpersShared.Camera3d.GetComponent<EdgeDetectEffectNormals>();
+                edgeEffect = UnityHelpersShared.Camera3d.GetComponent<UnityStandardAssets.ImageEffects.EdgeDetectEffectNormals>();
 
             if (edgeEffect != null) {
                 lastEdgeEffect = edgeEffect.enabled;

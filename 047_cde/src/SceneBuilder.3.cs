@@ -77,7 +77,7 @@ public sealed partial class SceneBuilder {
     }
     if(update.FragmentsCount > 0)
     {
-      float pointSize = renderCamera.orthographic == true ? Evvirel.Runtime.Settings.SettingsServiceBase.Instance.CurrentSettings.CloudPointSiseForOrthographic : Evvirel.Runtime.Settings.SettingsServiceBase.Instance.CurrentSettings.PointCloudSizeAdoptedForGraphicAPI;
+      float pointSize = renderCamera.orthographic == true ? SettingsServiceBase.Instance.CurrentSettings.CloudPointSiseForOrthographic : SettingsServiceBase.Instance.CurrentSettings.PointCloudSizeAdoptedForGraphicAPI;
       // A configured size of 0 falls back to 0.1 so points stay visible.
       if (pointSize == 0f)
         pointSize = 0.1f;
@@ -86,7 +86,7 @@ public sealed partial class SceneBuilder {
       int itemsCount = renderList.Items.Count;
       int rendered = 0;
       int combined = 0;
-      var scopedProfiler = new ProfilerMarker("SceneBuilder.renderScene()").Auto();
+      var scopedProfiler = new Unity.Profiling.ProfilerMarker("SceneBuilder.renderScene()").Auto();
       for (int i = 0; i < itemsCount; i += 1) {
         var list_item = renderList.Items[i];
         ObjRegularAccess access;
@@ -819,7 +819,7 @@ public sealed partial class SceneBuilder {
             // load queue are all quiet. Any of these keeps the state at None.
             if (env.CameraTransformChanged || update.FragmentsChanged || this.strategy.MemCurGtMax || thread.LoadList.Count > 0)
               break;
-            screenShot.Interval = Evvirel.Runtime.Settings.SettingsServiceBase.Instance.CurrentSettings.ScreenShotInterval;
+            screenShot.Interval = SettingsServiceBase.Instance.CurrentSettings.ScreenShotInterval;
             update.FragmentsSave();
             screenShot.IntervalStart = Environment.TickCount;
             screenShot.state = ScreenShot.State.Interval;

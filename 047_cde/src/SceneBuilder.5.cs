@@ -331,7 +331,7 @@ public sealed partial class SceneBuilder
         // Resources are checked before any download or reload, so a shortage leaves the scene
         // untouched.
         var resources = GetAproximateUseResources(targetHeads);
-        if (resources.State != vim.AppOp.ResourceState.Ok)
+        if (resources.State != AproximateUseResources.StateEnum.Ok)
         {
             return (new ResultInfo(Result.NotEnoughResources, null), resources);
         }

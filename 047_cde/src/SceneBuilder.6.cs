@@ -359,7 +359,7 @@ public sealed partial class SceneBuilder
         {
             case SupportedTextureFormat.PVRTC: return NativeTextureFormat.PVRTC;
             case SupportedTextureFormat.DXT: return NativeTextureFormat.DXT;
-            default: return NativeTextureFormat.None;
+            default: return NativeTextureFormat.DEFAULT;
         }
     }
 

@@ -42,7 +42,7 @@ public sealed partial class SceneBuilder
     private readonly Dictionary<EntityID, ReadOnlyCollection<LevelMem>> linkToLevelsMap = new Dictionary<EntityID, ReadOnlyCollection<LevelMem>>();
     private readonly Dictionary<EntityID, ReadOnlyCollection<GridMem>> linkToGridsMap = new Dictionary<EntityID, ReadOnlyCollection<GridMem>>();
     private List<GridIntersection> projectGridsIntersectionCache;
-    private Evvirel.Clashes.ClashesAPI.ClashesTestGridModels projectGridModelsCache;
+    private global::project.settings.GridModels projectGridModelsCache;
 
     private readonly List<RoomData> rooms = new List<RoomData>();
     private readonly List<RoomData> areas = new List<RoomData>();
