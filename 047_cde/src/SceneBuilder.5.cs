@@ -637,7 +637,7 @@ public sealed partial class SceneBuilder
                         var storageBytes = SelectionStorageItemsLIILS.SerializeToBytes(storageLIILS);
                         var condition = new SelectionCondition 
                         { 
-                            operaion = vim.SearchProto.SelectionCondition.Operaion.OR, 
+                            operaion = vim.SearchProto.SelectionCondition.Operation.Add, 
                             storage_slot = new SelectionStorageSlot 
                             { 
                                 count = storageLIILS.items.Count, 
