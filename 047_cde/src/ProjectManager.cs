@@ -71,7 +71,7 @@ public sealed class ProjectManager : MonoBehaviour
         if (SceneProps.Instance == null)
             return;
 
-        List<ralveto.Project.Props5.EntityID> links = SceneProps.Instance.GetAllLinks();
+        List<ralveto.Project.Props5.EntityID> links = SceneProps.Instance.GetAllLinks(null);
         IList<EntityIdNamed> container = null;
         links?.ForEach(x => CreateAndAdd(ref container, x));
 

@@ -49,12 +49,12 @@ public static class SelectionResolver
         {
             EntityID item = path[i];
             HierarchyNodeType nodeType = dbc.EntityNodeType(item);
-            if (nodeType == HierarchyNodeType.CompositeObject)
+            if (nodeType == HierarchyNodeType.Composite)
             {
                 return item;
             }
             if (nodeType == HierarchyNodeType.Collection || nodeType == HierarchyNodeType.Layer
-                || nodeType == HierarchyNodeType.Head)
+                || nodeType == HierarchyNodeType.Model)
             {
                 break;
             }
@@ -79,7 +79,7 @@ public static class SelectionResolver
             // LastObject walk.
             HierarchyNodeType nodeType = SceneProps.Instance.GetNodeType(item);
             if (nodeType == HierarchyNodeType.Collection || nodeType == HierarchyNodeType.Layer
-                || nodeType == HierarchyNodeType.Head)
+                || nodeType == HierarchyNodeType.Model)
             {
                 // If the entity itself is such a node, previousEntity is still the entity, so it
                 // is returned unchanged.
@@ -107,7 +107,7 @@ public static class SelectionResolver
             {
                 return item;
             }
-            if (nodeType == HierarchyNodeType.Head)
+            if (nodeType == HierarchyNodeType.Model)
             {
                 return previousEntity;
             }
@@ -127,7 +127,7 @@ public static class SelectionResolver
         for (int i = path.Count - 1; i >= 0; i--)
         {
             EntityID item = path[i];
-            if (SceneProps.Instance.GetNodeType(item) == HierarchyNodeType.Head)
+            if (SceneProps.Instance.GetNodeType(item) == HierarchyNodeType.Model)
             {
                 return item;
             }

@@ -95,9 +95,9 @@ public sealed partial class SceneBuilder
 
     // Screenshots made at a requested size, numbered in the working folder.
     private bool doMakeBigScreenshot;
-    private int bigScreenshotWidth = 3840;
-    private int bigScreenshotHeight = 2160;
-    private int bigScreenshotCounter;
+    internal static int bigScreenshotWidth = 3840;
+    internal static int bigScreenshotHeight = 2160;
+    internal static int bigScreenshotCounter;
 
     // Free lists of fragment buffers and combine slots, each under its own lock.
     private readonly object fragmentBufLock = new object();

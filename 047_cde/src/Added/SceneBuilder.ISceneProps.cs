@@ -19,6 +19,7 @@ public sealed partial class SceneBuilder
         bool GetCadModelMatrix(EntityID instId, out vim.Transform_d transform);
         bool Find(EntityID entityId, out ralveto.Project.PermanentInstanceCadPartId permanentId);
         bool Find(ralveto.Project.PermanentInstanceCadPartId permanentId, out EntityID entityId);
+        ResultInfo InsertOrReplace(List<EntityID> entities, ralveto.db.UserAttrib userAttrib, ralveto.Project.Props5.Value value);
         IEnumerable<EntityID> GetChildren(EntityID entityID);
         EntityIdNamed GetEntityIdNamed(EntityID entityId);
         string GetEvvirelName(EntityID entityID, string unknownName = "Unknown");

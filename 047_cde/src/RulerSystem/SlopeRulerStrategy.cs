@@ -351,8 +351,8 @@ namespace RulerSystem
             {
                 if (nearbyHit.obj is SceneBuilder.Obj next)
                 {
-                    ralveto.Project.Props5.EntityID? prevEntityID = SceneBuilder.Instance?.TreeModel.EntityIDbyObj(prev);
-                    ralveto.Project.Props5.EntityID? nextEntityID = SceneBuilder.Instance?.TreeModel.EntityIDbyObj(next);
+                    ralveto.Project.Props5.EntityID? prevEntityID = SceneBuilder.Instance?.TreeModel.EntityIDbyObj(prev, SelectionResolver.SelectionResolutionType.Geometry);
+                    ralveto.Project.Props5.EntityID? nextEntityID = SceneBuilder.Instance?.TreeModel.EntityIDbyObj(next, SelectionResolver.SelectionResolutionType.Geometry);
 
                     if (!prevEntityID.HasValue) return false;
 
