@@ -68,7 +68,7 @@ public sealed class MapRoomsPresenter: MonoBehaviour
         float roomSize = default;
         foreach (var room in rooms)
         {
-            SceneBuilder.Instance.Obj_ComputeFootprintPosAndRadius(room.ObjectsLink, ref roomPosition, ref roomSize);
+            SceneBuilder.Instance.Obj_ComputeFootprintPosAndRadius(room.ObjectsLink, out roomPosition, out roomSize);
             
             // проверяем высоту комнаты, не рисуем за пределами выбранного уровня
             float modelElevation = model.SelectedLevel.Value != null ? model.SelectedLevel.Value.elevation : model.CurrentLevel.elevation;

@@ -2809,7 +2809,7 @@ public static partial class MarkersHelperShared
 	{
 		if (HelperV5.HasEvvirelPlusClashAutomation())
 		{
-			return await SceneBuilder.Instance.FillMarkerProp(cancellationToken, pos);
+			return await SceneBuilder.Instance.GetLocationPropAsync(cancellationToken, pos);
 		}
 		return (new ResultInfo(amazon.lib.Result.Ok), null);
 	}

@@ -463,7 +463,7 @@ public sealed partial class SceneBuilder
     #region accept objects from raycast
     /// <summary>
     /// The ray's world AABB is transformed into each regular part's local space, and every tree
-    /// node that overlaps it is reported through w.ffm. Point-cloud parts are skipped.
+    /// node that overlaps it is reported through w.OnTriangle. Point-cloud parts are skipped.
     /// </summary>
     private void raycastObjects(
         Ray ray,
@@ -471,10 +471,10 @@ public sealed partial class SceneBuilder
         Func<ObjID, bool> access,
         Action<ObjID, float> accum)
     {
-        var w = new wv
+        var w = new RaySegmentHits
         {
             access = access,
-            ffl = this,
+            sceneBuilder = this,
             accum = accum,
 
             raySource = ray.origin,
@@ -506,7 +506,7 @@ public sealed partial class SceneBuilder
                                 instPart.matrix_inverse);
 
                         instRegPart.cadPart.tree.reportAabbOverlappingNodex(
-                            w.ffm,
+                            w.OnTriangle,
                             tbb.min,
                             tbb.max);
                     }
@@ -519,11 +519,11 @@ public sealed partial class SceneBuilder
     /// A downward ray whose length equals the model's full height collects candidates below the
     /// point. With none below, the result is null. An upward ray then prefers candidates hit in
     /// both directions, which means they enclose the point. If none enclose it, every candidate
-    /// below is considered. bwu keeps the running best in H across both loops.
+    /// below is considered. UpdateNearestSegmentWithNormalizedDistance keeps the running best in H across both loops.
     /// </summary>
     private EntityID? findEntityByPoint(in Vector3 center, Dictionary<ObjID, EntityID> objToEntityMap)
     {
-        var w = new ww
+        var w = new AboveBelowEntities
         {
             objToEntityMap = objToEntityMap,
         };
@@ -536,7 +536,7 @@ public sealed partial class SceneBuilder
         w.entitesBelow = null;
 
         var ray = new Ray(center, new Vector3(0f, -1f, 0f));
-        raycastObjects(ray, height, w.ffn, w.ffp);
+        raycastObjects(ray, height, w.IsMapped, w.AddBelow);
 
         if (w.entitesBelow == null || w.entitesBelow.Count == 0)
         {
@@ -544,7 +544,7 @@ public sealed partial class SceneBuilder
         }
 
         ray = new Ray(center, new Vector3(0f, 1f, 0f));
-        raycastObjects(ray, height, w.ffn, w.ffo);
+        raycastObjects(ray, height, w.IsMapped, w.AddAbove);
 
         float? H = null;
 
@@ -557,7 +557,7 @@ public sealed partial class SceneBuilder
             {
                 if (w.entitiesAbove.Contains(kvp.Key))
                 {
-                    bwu(in kvp, ref H, ref entity);
+                    UpdateNearestSegmentWithNormalizedDistance(in kvp, ref H, ref entity);
                 }
             }
 
@@ -567,12 +567,12 @@ public sealed partial class SceneBuilder
             }
         }
 
-        // Reached when nothing encloses the point. This can still return EntityID.Empty if bwu
+        // Reached when nothing encloses the point. This can still return EntityID.Empty if UpdateNearestSegmentWithNormalizedDistance
         // selects nothing.
         EntityID entity2 = EntityID.Empty;
         foreach (var kvp in w.entitesBelow)
         {
-            bwu(in kvp, ref H, ref entity2);
+            UpdateNearestSegmentWithNormalizedDistance(in kvp, ref H, ref entity2);
         }
 
         return entity2;

@@ -381,7 +381,7 @@ namespace QR
 					return null;
 				}
 				Vector3 location = Vector3.Lerp(AABBMin, AABBMax, 0.5f);
-				var res = await sceneBuilder.FillMarkerProp(CancellationToken.None, location);
+				var res = await sceneBuilder.GetLocationPropAsync(CancellationToken.None, location);
 				if (res.Item1.IsOk)
 				{
 					return res.Item2; 

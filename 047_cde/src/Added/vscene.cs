@@ -1,6 +1,6 @@
 // Written from their callers: SceneBuilder's members the scene files and the viewer call that no file declares
 // (object geometry queries, clash sides' entities, the walking controller's collected triangles, the search
-// and raycast closures' state, reused buffers).
+// and restore closures' state, reused buffers).
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -40,6 +40,26 @@ public sealed partial class SceneBuilder
         min = box.min;
         max = box.max;
         return true;
+    }
+
+    /// <summary>
+    /// Where the objects stand (rooms, a picked element): the centre of their joint world box at its bottom, and half
+    /// the box's horizontal diagonal; zero when none of them has a box.
+    /// </summary>
+    public void Obj_ComputeFootprintPosAndRadius(List<ObjID> objIds, out Vector3 pos, out float radius)
+    {
+        bool first = true;
+        Vector3 min = default, max = default;
+        foreach (var objId in objIds)
+        {
+            if (!TryGetObjAABB(new ObjRender(objId), out var objMin, out var objMax))
+                continue;
+            min = first ? objMin : Vector3.Min(min, objMin);
+            max = first ? objMax : Vector3.Max(max, objMax);
+            first = false;
+        }
+        pos = new Vector3((min.x + max.x) * 0.5f, min.y, (min.z + max.z) * 0.5f);
+        radius = new Vector2(max.x - min.x, max.z - min.z).magnitude * 0.5f;
     }
 
     /// <summary> The object's triangles in world space (see Obj_GetMeshTrianglesLocalCoordinates); false when it has none. </summary>
@@ -208,73 +228,6 @@ public sealed partial class SceneBuilder
         foreach (var entity in entities)
             result?.Add(new ClashV70Item { Entity = entity, Center = center, sceneBindUniqueId = sceneBindUniqueId, evvirelId = evvirel_id, Contacts = contacts });
         return count;
-    }
-
-    /// <summary>
-    /// raycastObjects' walk state: ffm is called for each tree leaf of the current regular part the ray's box meets,
-    /// tests the ray (taken to that part's space once per part) against the objects access lets through and hands
-    /// accum each hit object with its distance along the ray.
-    /// </summary>
-    private sealed class wv
-    {
-        public Func<ObjID, bool> access;
-        public SceneBuilder ffl;
-        public Action<ObjID, float> accum;
-        public Vector3 raySource, rayTarget;
-        public InstanceCadPartRegular curInstanceCadPartRegular;
-        public Vector3 curSource, curTarget;
-        public InstanceCadPartRegular curInstanceSource;
-
-        public void ffm(int subPart, int triangleIndex)
-        {
-            var objId = new ObjID(curInstanceCadPartRegular.index, (subPart << 16) | triangleIndex);
-            if (!access(objId) || !ffl.GetObjRegularAccess(objId, out var obj))
-                return;
-            if (curInstanceSource != curInstanceCadPartRegular)
-            {
-                curInstanceSource = curInstanceCadPartRegular;
-                curSource = curInstanceSource.matrix_inverse.MultiplyPoint3x4(raySource);
-                curTarget = curInstanceSource.matrix_inverse.MultiplyPoint3x4(rayTarget);
-            }
-            ffl.rayCast.data.raySource = curSource;
-            ffl.rayCast.data.rayTarget = curTarget;
-            var hit = ffl.rayCast.intersect(obj);
-            if (hit >= 0f)
-                accum(objId, hit * (rayTarget - raySource).magnitude);
-        }
-    }
-
-    /// <summary> findEntityByPoint's state: the entities of objToEntityMap hit below the point (with their nearest distance) and above it. </summary>
-    private sealed class ww
-    {
-        public Dictionary<ObjID, EntityID> objToEntityMap;
-        public HashSet<EntityID> entitiesAbove;
-        public Dictionary<EntityID, float> entitesBelow;
-
-        public bool ffn(ObjID objId) => objToEntityMap.ContainsKey(objId);
-
-        public void ffp(ObjID objId, float distance)
-        {
-            var entity = objToEntityMap[objId];
-            entitesBelow ??= new Dictionary<EntityID, float>();
-            if (!entitesBelow.TryGetValue(entity, out var nearest) || distance < nearest)
-                entitesBelow[entity] = distance;
-        }
-
-        public void ffo(ObjID objId, float distance)
-        {
-            (entitiesAbove ??= new HashSet<EntityID>()).Add(objToEntityMap[objId]);
-        }
-    }
-
-    /// <summary> Keeps in entity the candidate nearest below the point so far, its distance in H. </summary>
-    private static void bwu(in KeyValuePair<EntityID, float> candidate, ref float? H, ref EntityID entity)
-    {
-        if (H == null || candidate.Value < H.Value)
-        {
-            H = candidate.Value;
-            entity = candidate.Key;
-        }
     }
 
     private partial class EntitiesFactoryCad
