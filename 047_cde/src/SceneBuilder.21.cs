@@ -952,7 +952,7 @@ public sealed partial class SceneBuilder
           }
           else
           {
-            var itemSceneData = sceneIdProxy.With(n.id).FirstOrDefault();
+            var itemSceneData = itemSceneDataQuery.With(n.id).FirstOrDefault();
 
             if (itemSceneData?.value == null)
             {
