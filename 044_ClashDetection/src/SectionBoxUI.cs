@@ -34,10 +34,10 @@ public class SectionBoxUI : MonoBehaviour
     {
         btn2mode = new Dictionary<ButtonToggle5, SectionBoxModel.Mode>
         {
-            {moveOneFaceBtn, SectionBoxModel.Mode.MoveOneFace},
-            {moveBtn, SectionBoxModel.Mode.Move},
-            {scalebtn, SectionBoxModel.Mode.Scale},
-            {rotateBtn, SectionBoxModel.Mode.Rotate},
+            {moveOneFaceBtn, SectionBoxModel.Mode.MOVE_ONE_FACE},
+            {moveBtn, SectionBoxModel.Mode.MOVE},
+            {scalebtn, SectionBoxModel.Mode.SCALE},
+            {rotateBtn, SectionBoxModel.Mode.ROTATE},
         };
 
         foreach (KeyValuePair<ButtonToggle5, SectionBoxModel.Mode> kv in btn2mode)
@@ -66,7 +66,7 @@ public class SectionBoxUI : MonoBehaviour
         }
 
         // The backface hint only shows in one-face mode when the move mode is not plain Face.
-        ctrlToDragBackface.gameObject.SetActive(mode == SectionBoxModel.Mode.MoveOneFace && moveMode != SectionBoxModel.MoveMode.Face);
+        ctrlToDragBackface.gameObject.SetActive(mode == SectionBoxModel.Mode.MOVE_ONE_FACE && moveMode != SectionBoxModel.MoveMode.Face);
         ctrlToDragBackface.State = moveMode == SectionBoxModel.MoveMode.FaceWithModifier ? 1 : 0;
     }
 

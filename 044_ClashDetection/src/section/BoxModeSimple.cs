@@ -92,9 +92,9 @@ namespace section
 		{
 			// Toggles between the normal and backface move modes; any other move mode is left as
 			// it is, and the view is refreshed either way.
-			if (box.CurrentMoveMode == SectionBoxModel.MoveMode.Normal)
+			if (box.CurrentMoveMode == SectionBoxModel.MoveMode.NORMAL)
 				box.ActivateBackfaceMoveMode(false);
-			else if (box.CurrentMoveMode == SectionBoxModel.MoveMode.Backface)
+			else if (box.CurrentMoveMode == SectionBoxModel.MoveMode.BACKFACES)
 				box.ActivateNormalMoveMode(false);
 			
 			view.Refresh(box.CurrentMode, box.CurrentMoveMode);
