@@ -142,8 +142,8 @@ public class GridsControllerBase
             {
                 
                 var ln = MapGrid3d.Instance.GetLevelsForGrids();
-                var so = ln.sorted_levels_objects; 
-                var ind = ln.active_index;
+                var so = ln.levels; 
+                var ind = ln.indOfFixed;
                 
                 if(so?.Count > 0)
                 {

@@ -268,7 +268,7 @@ public class MapGrid3d : MonoBehaviour
         }
     }
 
-    public GridSnapData? SnapToGrids(Ray ray, Vector3? v1, Vector3? v2, Vector3? v3) {
+    public GridSnapData? SnapToGrids(Ray ray, Vector3? v1 = null, Vector3? v2 = null, Vector3? v3 = null) {
         TriangleVertices? t = default;
         if (v1 is { } pV1 && v2 is { } pV2 && v3 is { } pV3) {
             t = new TriangleVertices { v0 = pV1, v1 = pV2, v2 = pV3 };
