@@ -1,7 +1,6 @@
 // Written from their callers: SceneBuilder's members the scene files and the viewer call that no file declares
-// (object geometry queries, clash sides' entities, the walking controller's collected triangles, the search
-// and restore closures' state, reused buffers).
-using System;
+// (object geometry queries, clash sides' entities, the walking controller's collected triangles, the tree
+// model's search, a factory's head nodes, reused buffers and tables).
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using UnityEngine;
