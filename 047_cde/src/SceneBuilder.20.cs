@@ -555,7 +555,7 @@ public sealed partial class SceneBuilder
             {
                 // An empty table is turned into a non-ok result, so IsOk means at least one row
                 // exists.
-                return _.Table<ralveto.db.LevelGridData>().Any() ? ResultInfo.Ok : new(CommonResult.EmptyResult);
+                return _.Table<ralveto.db.LevelGridData>().Any() ? ResultInfo.Ok : new(amazon.lib.Result.NoData);
             }, false).IsOk;
         }
 
