@@ -501,7 +501,7 @@ public class NetworkClient : NetworkBaseClient
                 {
                     for (int i = VOs.Count - 1; i >= 0; i--)
                     {
-                        if (VOs[i].Op != SceneBuilder.VisualOperation.Operation.Selection)
+                        if (VOs[i].Op != SceneBuilder.VisualOperationEnum.Selection)
                         {
                             VOs.RemoveAt(i);
                         }
@@ -511,7 +511,7 @@ public class NetworkClient : NetworkBaseClient
                 {
                     for (int i = VOs.Count - 1; i >= 0; i--)
                     {
-                        if (VOs[i].Op != SceneBuilder.VisualOperation.Operation.Selection)
+                        if (VOs[i].Op != SceneBuilder.VisualOperationEnum.Selection)
                         {
                             continue;
                         }
@@ -530,7 +530,7 @@ public class NetworkClient : NetworkBaseClient
                     vops = new Notifier.protocol.ShareVisualOperations() { items = new List<Notifier.protocol.ShareVisualOperation>() };
                     foreach (var vo in VOs)
                     {
-                        if (vo.Op == SceneBuilder.VisualOperation.Operation.Selection) continue;
+                        if (vo.Op == SceneBuilder.VisualOperationEnum.Selection) continue;
                         var svo = new Notifier.protocol.ShareVisualOperation()
                         {
                             op = (int)vo.Op,
@@ -554,7 +554,7 @@ public class NetworkClient : NetworkBaseClient
                 {
                     foreach (var vo in VOs)
                     {
-                        if (vo.Op != SceneBuilder.VisualOperation.Operation.Selection) continue;
+                        if (vo.Op != SceneBuilder.VisualOperationEnum.Selection) continue;
                         if (vo.Selection == null) continue;
                         selection = new Notifier.protocol.ShareSelection() { smartSelectionCondition = vo.Selection.create(false) };
                         break;

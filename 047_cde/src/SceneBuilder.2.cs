@@ -259,7 +259,7 @@ public sealed partial class SceneBuilder {
 
             // force edge detect effect temporary disabling
             if (edgeEffect == null && UnityHelpersShared.Camera3d != null)
-                edgeEffect = UnityHelpersShared.Camera3d.GetComponent<EdgeDetectEffectNormals>();
+                edgeEffect = UnityHelpersShared.Camera3d.GetComponent<UnityStandardAssets.ImageEffects.EdgeDetectEffectNormals>();
 
             if (edgeEffect != null) {
                 lastEdgeEffect = edgeEffect.enabled;
@@ -647,7 +647,7 @@ public sealed partial class SceneBuilder {
         var offset = DoOffsetProject(treeModelSceneImpl);
         bind3DAfterMoved(offset);
         ++env.revision_combined;
-        renderDisableScreenshotRequest(better: false);
+        renderDisableScreenshotRequest(false);
     }
 
     static float memMB(long l) => l / (1024f * 1024f);

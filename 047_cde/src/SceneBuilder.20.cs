@@ -250,7 +250,7 @@ public sealed partial class SceneBuilder
 
         public DateTime HeadLastExpotred(ralveto.Project.Props5.EntityID entity)
         {
-            var attr = cad.dbc.GetValue(entity, ralveto.db.EntityAttributes.EvvirelExportTimeStampAttrib, ralveto.db.AttribBase.FlagsEnum.DataOrDefault);
+            var attr = cad.dbc.GetValue(entity, ralveto.db.EntityAttributes.EvvirelExportTimeStampAttrib, ralveto.db.AttribBase.FlagsEnum.None);
             if (attr is null || attr.Type != ralveto.db.AttribBase.ValueType.Datetime)
                 return DateTime.MinValue;
             // The stored long is read as ticks in UTC; a missing or non-datetime value gives
@@ -259,7 +259,7 @@ public sealed partial class SceneBuilder
         }
         public string HeadLastExpotredBy(ralveto.Project.Props5.EntityID entity)
         {
-            var attr = cad.dbc.GetValue(entity, ralveto.db.EntityAttributes.EvvirelExportAuthorAttrib, ralveto.db.AttribBase.FlagsEnum.DataOrDefault);
+            var attr = cad.dbc.GetValue(entity, ralveto.db.EntityAttributes.EvvirelExportAuthorAttrib, ralveto.db.AttribBase.FlagsEnum.None);
             if (attr is null || attr.Type != ralveto.db.AttribBase.ValueType.String)
                 return String.Empty;
             return attr.String;
@@ -555,7 +555,7 @@ public sealed partial class SceneBuilder
             {
                 // An empty table is turned into a non-ok result, so IsOk means at least one row
                 // exists.
-                return _.Table<ralveto.db.LevelGridData>().Any() ? ResultInfo.Ok : new(CommonResult.EmptyResult);
+                return _.Table<ralveto.db.LevelGridData>().Any() ? ResultInfo.Ok : new(amazon.lib.Result.NoData);
             }, false).IsOk;
         }
 
@@ -683,7 +683,7 @@ public sealed partial class SceneBuilder
                     // box is built.
                     if (node.roots.All(root => factory.EntityGetIsHidden(root)))
                         continue;
-                    var sel = new AABBSelected(ipr.matrix, ipr.cadPart.tree, factory.objectToEntityMap, factory.IsHiddenStatesInHierarchy);
+                    var sel = new AABBSelected(ipr.matrix, ipr.cadPart.tree, factory.objectToEntityMap, factory.IsHiddenStatesInHierarchy, false);
 
                     if(sel.Compute(out var count, out var mini, out var maxi))
                     {

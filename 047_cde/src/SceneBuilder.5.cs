@@ -291,13 +291,13 @@ public sealed partial class SceneBuilder
     /// Distinct CAD parts of the given heads, in first-seen order. Heads without a part are
     /// skipped.
     /// </summary>
-    public List<CadPart> CadParts(List<EntityID> heads)
+    public List<ralveto.Project.CadPart> CadParts(List<EntityID> heads)
     {
-        var cadParts = new List<CadPart>();
+        var cadParts = new List<ralveto.Project.CadPart>();
 
         if (heads.Count > 0)
         {
-            var cadPartsAdded = new HashSet<CadPart>();
+            var cadPartsAdded = new HashSet<ralveto.Project.CadPart>();
             foreach (var headId in heads)
             {
                 var cadPartBase = treeModelSceneImpl.GetInstanceCadPart(headId)?.CadPartBase?.prj_cad_part;
@@ -331,7 +331,7 @@ public sealed partial class SceneBuilder
         // Resources are checked before any download or reload, so a shortage leaves the scene
         // untouched.
         var resources = GetAproximateUseResources(targetHeads);
-        if (resources.State != vim.AppOp.ResourceState.Ok)
+        if (resources.State != AproximateUseResources.StateEnum.Ok)
         {
             return (new ResultInfo(Result.NotEnoughResources, null), resources);
         }
@@ -415,7 +415,7 @@ public sealed partial class SceneBuilder
                 else
                 {
                     // After a failed reload, visuals are cleared instead of reapplied.
-                    await HelperV5.SetVisualOperationsAsync(setIssueVisuals: false, new List<VisualOperation>());
+                    await HelperV5.SetVisualOperationsAsync(false, new List<VisualOperation>());
                 }
 
                 // return home screenshot for new levels... 
@@ -453,7 +453,7 @@ public sealed partial class SceneBuilder
         var has_refs = new HashSet<Guid>();
         foreach (var visual in visualOperations)
         {
-            if (visual.Op == VisualOperation.Operation.SHOW)
+            if (visual.Op == VisualOperationEnum.SHOW)
                 continue;
             var selection = visual.Selection;
             if (!selection.IsLink)
@@ -637,7 +637,7 @@ public sealed partial class SceneBuilder
                         var storageBytes = SelectionStorageItemsLIILS.SerializeToBytes(storageLIILS);
                         var condition = new SelectionCondition 
                         { 
-                            operaion = vim.SearchProto.SelectionCondition.Operaion.OR, 
+                            operaion = vim.SearchProto.SelectionCondition.Operation.Add, 
                             storage_slot = new SelectionStorageSlot 
                             { 
                                 count = storageLIILS.items.Count, 
@@ -649,7 +649,7 @@ public sealed partial class SceneBuilder
 
                         var visual = new vim.SearchProto.VisualOperation
                         {
-                            op = vim.SearchProto.VisualOperation.Operation.SHOW,
+                            op = (int)VisualOperationEnum.SHOW,
                             selection = new SmartSelectionCondition 
                             { 
                                 mode = SmartSelectionCondition.Mode.UNION, 

@@ -360,7 +360,7 @@ namespace QR
 				using var _ = ListPool<Project.Props5.EntityID>.Get(out List<Project.Props5.EntityID> entityIDs);
 				entityIDs.Add(data);
 
-				SceneBuilder.TreeModelResultQuickAttribValues attribResult = await SceneBuilder.Instance.TreeModel.GetQuickAttribValuesAsync(entityIDs, attributes, true);
+				SceneBuilder.TreeModelResultQuickAttribValues attribResult = await SceneBuilder.Instance.TreeModel.GetQuickAttribValuesAsync(entityIDs, attributes, true, 0);
 				if (attribResult.Result != SceneBuilder.TreeModelResult.Ok)
 				{
 					return null;
@@ -381,7 +381,7 @@ namespace QR
 					return null;
 				}
 				Vector3 location = Vector3.Lerp(AABBMin, AABBMax, 0.5f);
-				var res = await sceneBuilder.FillMarkerProp(CancellationToken.None, location);
+				var res = await sceneBuilder.GetLocationPropAsync(CancellationToken.None, location);
 				if (res.Item1.IsOk)
 				{
 					return res.Item2; 

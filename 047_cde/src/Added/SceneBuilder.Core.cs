@@ -33,17 +33,16 @@ public sealed partial class SceneBuilder
     private static bool strategy_cyclebuf_inited;
     private static long allowedMemoryConsumptionMin;
     private static long allowedMemoryConsumptionMax;
-    public static int UserPropValuesModifyCounter;
 
     // Model content loaded from the project.
     private List<Cad> cads = new List<Cad>();
-    private readonly List<InstanceCadPart> instanceCadParts = new List<InstanceCadPart>();
+    private List<InstanceCadPart> instanceCadParts = new List<InstanceCadPart>();
     private readonly List<LevelMem> levels = new List<LevelMem>();
     private readonly List<GridMem> grids = new List<GridMem>();
     private readonly Dictionary<EntityID, ReadOnlyCollection<LevelMem>> linkToLevelsMap = new Dictionary<EntityID, ReadOnlyCollection<LevelMem>>();
     private readonly Dictionary<EntityID, ReadOnlyCollection<GridMem>> linkToGridsMap = new Dictionary<EntityID, ReadOnlyCollection<GridMem>>();
     private List<GridIntersection> projectGridsIntersectionCache;
-    private Evvirel.Clashes.ClashesAPI.ClashesTestGridModels projectGridModelsCache;
+    private global::project.settings.GridModels projectGridModelsCache;
 
     private readonly List<RoomData> rooms = new List<RoomData>();
     private readonly List<RoomData> areas = new List<RoomData>();
@@ -96,9 +95,9 @@ public sealed partial class SceneBuilder
 
     // Screenshots made at a requested size, numbered in the working folder.
     private bool doMakeBigScreenshot;
-    private int bigScreenshotWidth = 3840;
-    private int bigScreenshotHeight = 2160;
-    private int bigScreenshotCounter;
+    internal static int bigScreenshotWidth = 3840;
+    internal static int bigScreenshotHeight = 2160;
+    internal static int bigScreenshotCounter;
 
     // Free lists of fragment buffers and combine slots, each under its own lock.
     private readonly object fragmentBufLock = new object();

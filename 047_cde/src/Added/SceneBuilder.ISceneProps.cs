@@ -18,6 +18,8 @@ public sealed partial class SceneBuilder
         vim.UnitTransform GetUnitTransform(EntityID entity);
         bool GetCadModelMatrix(EntityID instId, out vim.Transform_d transform);
         bool Find(EntityID entityId, out ralveto.Project.PermanentInstanceCadPartId permanentId);
+        bool Find(ralveto.Project.PermanentInstanceCadPartId permanentId, out EntityID entityId);
+        ResultInfo InsertOrReplace(List<EntityID> entities, ralveto.db.UserAttrib userAttrib, ralveto.Project.Props5.Value value);
         IEnumerable<EntityID> GetChildren(EntityID entityID);
         EntityIdNamed GetEntityIdNamed(EntityID entityId);
         string GetEvvirelName(EntityID entityID, string unknownName = "Unknown");
@@ -30,6 +32,7 @@ public sealed partial class SceneBuilder
         void RequestAttribs(ralveto.Project.Props5.Search.PropertyCondition.NameType category, Action<TreeModelResultAttribs> answer, TreeModelCancelToken token = null, double timeout_sec = 0);
         Task<TreeModelResultQuickAttribValues> GetQuickAttribValuesAsync(List<EntityID> entities, List<AttribBase> attribs, bool cached, AttribBase.FlagsEnum flags, TreeModelCancelToken token = null, double timeout_sec = 0, bool Internal = false);
         Task<TreeModelResultQuickAttribValues> GetQuickAttribValuesAsync(List<EntityID> entities, List<AttribBase> attribs, TreeModelCancelToken token = null, double timeout_sec = 0);
+        Task<TreeModelResult> PrepareForSaveAsync(vim.MarkerSearchSet mss, ralveto.Project.Props5.Search.Set set, TreeModelCancelToken token = null, double timeout_sec = 0);
         void RequestQuickAttribValues(List<EntityID> entities, List<AttribBase> attribs, Action<TreeModelResultQuickAttribValues> answer, TreeModelCancelToken token = null, double timeout_sec = 0);
         void RequestQuickAttribValues(List<EntityID> entities, List<AttribBase> attribs, bool cached, AttribBase.FlagsEnum flags, Action<TreeModelResultQuickAttribValues> answer, TreeModelCancelToken token = null, double timeout_sec = 0);
     }
