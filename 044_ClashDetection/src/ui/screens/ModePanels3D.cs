@@ -121,7 +121,7 @@ namespace ui.screens {
             return ContextMenuHelper.Get3DMenuActions(hit, 
                 showPropertiesAction: () => { panels3d.Open_Properties(); },
                 openMultiselectModeAction: () => { OnRequestOpenMultiselectMode?.Invoke(); }, 
-                mostCommonActions: true);
+                showTestFit: true);
         }
 
 
