@@ -731,8 +731,8 @@ namespace ui.screens
                     if (opResult == SceneBuilder.TreeModelResult.OK)
                     {
                         this.OpenSelectedByIssueMode(issue);
-                        bool hasPositionMatchTheIssue = issue.IsRepositionedOnThisIssue();
-                        bool checkLastIssueViewApplied = issue.IsLastIssueViewApplied();
+                        bool hasPositionMatchTheIssue = MarkersHelperShared.IsRepositionedOnThisIssue(issue);
+                        bool checkLastIssueViewApplied = MarkersHelperShared.IsLastIssueViewApplied(issue);
                         if (issueChange || !sceneWasLoaded || !hasPositionMatchTheIssue || !checkLastIssueViewApplied)
                         {
                             ApplyIssueView view;

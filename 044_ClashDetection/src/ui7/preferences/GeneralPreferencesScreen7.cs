@@ -263,9 +263,9 @@ namespace ui7.preferences
         {
             return startupMode switch
             {
-                ProjectOpener.StartupMode.IssueTracker => "Issue tracker".LocalizeString(),
-                ProjectOpener.StartupMode.ThreeDimensional_Or_TwoDimensional => "2D".LocalizeString(),
-                ProjectOpener.StartupMode.ThreeDimensional => "3D".LocalizeString(),
+                ProjectOpener.StartupMode.Default => "Issue tracker".LocalizeString(),
+                ProjectOpener.StartupMode.Mode2d => "2D".LocalizeString(),
+                ProjectOpener.StartupMode.Mode3d => "3D".LocalizeString(),
                 _ => startupMode.GetInvalidEnumVariantErrorMessage()
             };
         }

@@ -190,32 +190,32 @@ namespace ui7.preferences
         {
             var currentSettings = Singleton<SettingsService>.Instance.CurrentSettings;
             var value = currentSettings.RenderResolution.Value;
-            // When the value is None or Auto (checkbox off), a fixed resolution for the current
-            // quality is chosen. If that lookup also gives Auto, HdResolution is forced so the
-            // checkbox really becomes checked. Any other value returns to Auto.
-            if (value is RenderResolutionEnum.None or RenderResolutionEnum.Auto)
+            // When the value is None or Native (checkbox off), a fixed resolution for the current
+            // quality is chosen. If that lookup also gives Native, DownScale2x is forced so the
+            // checkbox really becomes checked. Any other value returns to Native.
+            if (value is RenderResolutionEnum.None or RenderResolutionEnum.Native)
             {
                 var renderResolution = ApplicationOptionsBase.FindOffRenderResolution(
                     Singleton<SettingsService>.Instance.CurrentSettings.OverallQuality);
-                if (renderResolution is RenderResolutionEnum.Auto)
+                if (renderResolution is RenderResolutionEnum.Native)
                 {
-                    renderResolution = RenderResolutionEnum.HdResolution;
+                    renderResolution = RenderResolutionEnum.DownScale2x;
                 }
 
                 Singleton<SettingsService>.Instance.CurrentSettings.RenderResolution.Value = renderResolution;
             }
             else
             {
-                Singleton<SettingsService>.Instance.CurrentSettings.RenderResolution.Value = RenderResolutionEnum.Auto;
+                Singleton<SettingsService>.Instance.CurrentSettings.RenderResolution.Value = RenderResolutionEnum.Native;
             }
         }
 
         /// <summary>
-        /// The checkbox counts as checked for every resolution except Auto, and that includes None.
+        /// The checkbox counts as checked for every resolution except Native, and that includes None.
         /// </summary>
         [Pure]
         private static bool GetDownscaleCheckboxState()
-            => SettingsService.Instance.CurrentSettings.RenderResolution != RenderResolutionEnum.Auto;
+            => SettingsService.Instance.CurrentSettings.RenderResolution != RenderResolutionEnum.Native;
 
         private static string GetRealtimeShadowsWarning()
         {
