@@ -134,6 +134,7 @@ namespace UnityEngine
     {
         public int x, y;
         public Vector2Int(int x, int y) { this.x = x; this.y = y; }
+        public void Set(int newX, int newY) { x = newX; y = newY; }
         public static Vector2Int zero => new Vector2Int(0, 0);
         public static Vector2Int one => new Vector2Int(1, 1);
         public float magnitude => (float)Math.Sqrt(x * x + y * y);
@@ -655,14 +656,15 @@ namespace UnityEngine
     {
         public int x, y, width, height;
         public RectInt(int x, int y, int width, int height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public int xMin => Math.Min(x, x + width);
-        public int yMin => Math.Min(y, y + height);
-        public int xMax => Math.Max(x, x + width);
-        public int yMax => Math.Max(y, y + height);
+        public RectInt(Vector2Int position, Vector2Int size) : this(position.x, position.y, size.x, size.y) { }
+        public int xMin { get => Math.Min(x, x + width); set { var oldMax = xMax; x = value; width = oldMax - x; } }
+        public int yMin { get => Math.Min(y, y + height); set { var oldMax = yMax; y = value; height = oldMax - y; } }
+        public int xMax { get => Math.Max(x, x + width); set => width = value - x; }
+        public int yMax { get => Math.Max(y, y + height); set => height = value - y; }
         public Vector2Int position => new Vector2Int(x, y);
         public Vector2Int size => new Vector2Int(width, height);
-        public Vector2Int min => new Vector2Int(xMin, yMin);
-        public Vector2Int max => new Vector2Int(xMax, yMax);
+        public Vector2Int min { get => new Vector2Int(xMin, yMin); set { xMin = value.x; yMin = value.y; } }
+        public Vector2Int max { get => new Vector2Int(xMax, yMax); set { xMax = value.x; yMax = value.y; } }
         public bool Contains(Vector2Int p) => p.x >= xMin && p.y >= yMin && p.x < xMax && p.y < yMax;
         public bool Overlaps(RectInt o) => o.xMin < xMax && o.xMax > xMin && o.yMin < yMax && o.yMax > yMin;
     }
