@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's IMGUI (GUI, GUILayout, GUIStyle, GUIContent, GUISkin, TextEditor), audio,
+// Stand-in for UnityEngine's IMGUI (GUI, GUILayout, GUIStyle, GUIContent, GUISkin, TextEditor), editor gizmos, audio,
 // video, animation, web-camera and touch-keyboard types: they hold their values and draw/play nothing;
 // the Android Java bridge (no Java VM here).
 using System;
@@ -157,6 +157,11 @@ namespace UnityEngine
         public static void FocusWindow(int windowID) { }
     }
     public class GUILayoutOption { }
+    public static class Gizmos
+    {
+        public static Color color { get; set; } = Color.white;
+        public static void DrawWireSphere(Vector3 center, float radius) { }
+    }
     public static class GUILayout
     {
         public static GUILayoutOption Width(float width) => new GUILayoutOption();
