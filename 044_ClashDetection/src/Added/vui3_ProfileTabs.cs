@@ -132,12 +132,13 @@ namespace ui.screens
         private async Task SaveAsync()
         {
             string oldPassword = oldPasswordElement.Value, newPassword = newPasswordElement.Value;
-            ErrorMessage = string.IsNullOrEmpty(oldPassword) ? UserText.pleaseEnterYourOldPassword
+            var error = string.IsNullOrEmpty(oldPassword) ? UserText.pleaseEnterYourOldPassword
                 : string.IsNullOrEmpty(newPassword) ? UserText.pleaseEnterYourNewPassword
                 : newPassword.Length < 6 ? UserText.thePasswordMustBeAtLeast6CharactersLong
                 : newPassword != confirmPasswordElement.Value ? UserText.newPasswordAndPasswordConfirmationDontMatch
                 : string.Empty;
-            if (ErrorMessage.Length > 0)
+            ErrorMessage = error;
+            if (error.Length > 0)
                 return;
             var (started, (info, errors)) = await Exec.AppForeground<(ResultInfo, Dictionary<string, string>)>("Change password",
                 ctx => amazon.lib.RevisionControl.UserEdit(ctx, null, oldPassword, newPassword, null, null, null),
