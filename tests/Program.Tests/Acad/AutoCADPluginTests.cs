@@ -106,7 +106,8 @@ namespace Program.Tests.Acad
             progress.CancelRequest();
             var reply = Export(prj.ExportArgs(), progress);
             Assert.Equal(4, reply.res);
-            Assert.Null(Plugin.exportProgress);
+            // the bar answers first, then its owner lets it go
+            Assert.True(SpinWait.SpinUntil(() => Plugin.exportProgress == null, TimeSpan.FromSeconds(10)));
         }
 
         [Fact]
