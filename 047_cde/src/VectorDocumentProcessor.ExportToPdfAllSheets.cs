@@ -18,7 +18,8 @@ public class ExportToPdfOptions
    {
       NONE,
       CURRENT,
-      BY_PRESET
+      BY_PRESET,
+      ALL //<! every issue of the sheet (an unfiltered core)
    }
 
    public enum IssuesFormat
@@ -30,7 +31,8 @@ public class ExportToPdfOptions
    public enum PDFFormat
    {
       MULTIPLE_PDFS,
-      MULTIPLE_PAGE
+      MULTIPLE_PAGE,
+      A0 = MULTIPLE_PAGE //<! one sheet to one file, as the single-sheet export always writes it
    }
 
    public IssuesIncluded issuesIncluded;

@@ -1043,13 +1043,16 @@ namespace vim
             CustomStatus = 68719476736L,
             CustomType = 137438953472L,
             DeletedAt = 274877906944L,
+            LockAuthorID = 549755813888L, WORKFLOW_COUNT = 1099511627776L, // the viewer's lock author and workflow counters
             all = ulong.MaxValue, // every field; callers walking the members skip it
             // the viewer's (047) names of the same fields
             Viewpoint = Camera, Position3d = Bind3d, Colors = ColorSelect, Step = PhaseSelect, Section = Sectioncuts, Selection = Selections,
             VisibilityStyle = VisSelect, VisibilityRule = VisSelect, ClashIdList = Clash, Color = StampColor, CustomStatusList = CustomStatus,
             CustomTypeList = CustomType, Deleted = DeletedAt, cde_links = CDELinks, OverallStatus = Status, PriorityInfo = Priority,
-            AssigneeID = Assigned, deadline = Deadline,
+            AssigneeID = Assigned, deadline = Deadline, Stamp = StampAbbr | StampColor, // a stamp as the clash automation sets it
         }
+        /// <summary>The viewer's stamp-hidden bit, next above Field's own.</summary>
+        public const long FieldStampHiddenInt = 2199023255552L;
 
         /// <summary>
         /// Auto layout lets the runtime order the fields. The struct is private, so its layout is

@@ -109,6 +109,7 @@ public partial class Marker {
         Author = 1,
         Assigned = 2,
         User = 4,
+        editProject = User, // project rights are checked for the user role (Project.IsEnable)
     };
 
     public enum PriorityEnum {

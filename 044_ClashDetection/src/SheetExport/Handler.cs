@@ -93,6 +93,10 @@ namespace SheetExport
 					// filter.
 					filteringCore = LSingleton<IssueFilteringHost>.Instance.GetFilteringCoreClone();
 					break;
+
+				case ExportToPdfOptions.IssuesIncluded.ALL:
+					filteringCore = new IssueFilteringCore();
+					break;
 			}
 
 			List<VectorDocumentExportItem> exportItems = CreateVectorData(sheetDocuments, options, filteringCore, nameFromFileDialog, isFolderName);
@@ -268,6 +272,7 @@ namespace SheetExport
 					break;
 
 				case ExportToPdfOptions.IssuesIncluded.CURRENT:
+				case ExportToPdfOptions.IssuesIncluded.ALL:
 					AddIssuesCreatedOnSheetWithFilter(item, options.issuesFormat, sheetDoc, filteringCore, options.issuePinSize);
 					break;
 			}

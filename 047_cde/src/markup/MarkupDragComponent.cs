@@ -25,6 +25,11 @@ public partial class MarkupDragComponent<PROVIDER, MP> where PROVIDER : IMarkupM
     private List<IPositionData> markupsInitialPositions;
     private SelectedClickStrategy selectedClickStrategy;
     private int draggedHandleIndex;
+    /// <summary>
+    /// Screen offset between the pointer and the dragged handle, taken when a drag anchors the
+    /// handle under the pointer (raised by the finger offset on touch screens).
+    /// </summary>
+    private Vector2 dragOffset;
     public bool isDragging => draggingMarkups.Count > 0;
     public bool controlHandlesVisible = true;
     public MarkupDragComponent(PROVIDER manager, SelectedClickStrategy selectedClickStrategy)
@@ -149,6 +154,36 @@ public partial class MarkupDragComponent<PROVIDER, MP> where PROVIDER : IMarkupM
       {
         Drag(markup, mouse, delta, addFingerOffset);
       }
+    }
+
+    private void Drag(MP markup, Vector2 mouse, Vector2 delta, bool addFingerOffset)
+    {
+      if (currentHandle == null) { return; }
+      HandleIndex index = currentHandle.Value.index;
+      Vector2 from = mouse;
+      if (addFingerOffset)
+      { from += dragOffset; }
+      else
+      { dragOffset = index.isNormal && InputHelper.IsCurrentFingerTouch ? InputHelper.fingerOffsetV2 : Vector2.zero; }
+      Vector2 p1 = manager.TransformPointToLocal(from);
+      Vector2 p2 = manager.TransformPointToLocal(mouse + delta + dragOffset);
+      if (index.isNormal)
+      { markup.DragHandle(p1, p2, index.val); }
+      else
+      { markup.Move(p2 - p1); }
+    }
+
+    /// <summary>
+    /// The handle of the markup under the (local) mouse; handleOffset is the screen distance from
+    /// a grabbed corner handle to the mouse, so the first drag brings the handle under the pointer.
+    /// </summary>
+    private HandleData? HasHandleUnderMouse(MP markup, Vector2 mouseTransformed, out Vector2 handleOffset)
+    {
+      handleOffset = Vector2.zero;
+      HandleData? h = selectedClickStrategy.GetHandleData(markup, mouseTransformed);
+      if (h != null && h.Value.index.isNormal)
+      { handleOffset = manager.TransformLocalDeltaToScreen(mouseTransformed - h.Value.pos); }
+      return h;
     }
 
     private void StartDragInternal(MP markup, HandleData handle, Vector2 delta)

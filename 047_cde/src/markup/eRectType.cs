@@ -7,6 +7,7 @@ namespace markup
         /// </summary>
         RECT,
         TEXT,
-        ELLIPSE
+        ELLIPSE,
+        CENTER_TOP // a sheet viewport's frame (ViewportMarkupData)
     }
 }
