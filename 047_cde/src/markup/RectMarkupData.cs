@@ -16,7 +16,8 @@ namespace markup
     {
         RECT,
         ELLIPSE,
-        TEXT
+        TEXT,
+        CENTER_TOP // a sheet viewport's frame (ViewportMarkupData)
     }
 
     /// <summary>

@@ -7,7 +7,6 @@ namespace markup
         /// </summary>
         RECT,
         TEXT,
-        ELLIPSE,
-        CENTER_TOP // a sheet viewport's frame (ViewportMarkupData)
+        ELLIPSE
     }
 }
