@@ -77,7 +77,7 @@ public sealed class DocumentView : DocumentViewBase
         VectorDocumentProcessor.Instance.AsyncGetPage(DocumentPath, pageIdx, (VectorDocumentPageDesc pd) =>
         {
             OpenResultCode result = OnPageOpened(pd);
-            if (OpenResultCode.Ok == result) {
+            if (OpenResultCode.Success == result) {
                 SetPageDesc(pd, rotation);
                 InvalidateRender();
             }

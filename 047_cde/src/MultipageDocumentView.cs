@@ -203,7 +203,7 @@ public sealed class MultipageDocumentView : DocumentViewBase
         VectorDocumentProcessor.Instance.AsyncGetPage(DocumentPath, pageIdx, (VectorDocumentPageDesc pd) =>
         {
             var result = OnPageOpened(pd);
-            if (OpenResultCode.Ok == result) {
+            if (OpenResultCode.Success == result) {
                 Page = pageIdx;
                 InvalidateRender();
             }

@@ -15,6 +15,7 @@ namespace vim
             Export = 1,
             Manual = 2,
             MANUAL_UPDATE = 3,
+            Cut = Manual, // the viewer's (047) name: a viewport the viewer cuts from the model (SheetsHelper.SetPortFromTransform)
         }
 
         /// <summary>

@@ -243,6 +243,9 @@ namespace vim {
 			RectangleArea = 2,
 			Level = 3,
 			Elevation = ElevationMarker, Section = 4, // the Revit plug-in's (037) names
+			// the viewer's (047) names, by the lines each draws: a callout's outline, a section's one line
+			// with a head at each end, an elevation marker's or a level's head at each line's first end
+			kCallout = Callout, kDetail = Section, kTag = ElevationMarker, kOther = Level,
 		}
 
 	} //END SheetLink

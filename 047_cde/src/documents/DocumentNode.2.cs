@@ -15,6 +15,8 @@ public enum DocumentNodeTypeEnum
     Catalog,
     FakeCatalog,
     Item,
+    // the viewpoints tree's names (ViewpointsManager builds a named catalog, folders from data, viewpoint items)
+    CatalogAllViewpoints = Catalog, CatalogUserViewpoints = FakeCatalog, Viewpoint = Item,
 }
 
 /// <summary>

@@ -90,6 +90,7 @@ namespace markup.create
         {
             Mode2D = 0,
             Mode3D = 1,
+            MovingAndRotating = Mode2D, // the sheet modes' name: the pin moved and turned on the sheet
         }
 
         public PositionMode? enabledPositioning = null;
