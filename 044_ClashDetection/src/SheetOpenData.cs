@@ -34,7 +34,7 @@ public class SheetOpenData
     /// </summary>
     public bool pushToNavigationHistory = true;
 
-    public SheetOpenData(string sheetUUID, Mode mode)
+    public SheetOpenData(string sheetUUID, Mode mode = Mode.NORMAL)
     {
         this.sheetUUID = sheetUUID;
         this.mode = mode;

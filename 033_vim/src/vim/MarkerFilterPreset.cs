@@ -954,7 +954,8 @@ namespace vim
 		public enum ShareEnum
 		{
 			Personal = 0,
-			Everyone = 1
+			Everyone = 1,
+			OPEN = Everyone, // the viewer's (047) name for a preset shared with everyone
 		}
 	}
 

@@ -317,6 +317,8 @@ namespace vim {
         Status      = 4, FILE_DATA, SNAPSHOT, 
         // 042's issue export (UploaderService) names
         ORIGINAL_MARKUP = Markups, MARKER_CHANGE = Differences, USER_COMMENT = Text, FILE = Attachment, USER_FILE = FILE_DATA, UNKNOWN = -1,
+        // the viewer's (047) names: a text, a captured image attached, markups drawn over a view
+        text = Text, capture = Attachment, view = Markups,
       }
     }
 
