@@ -91,18 +91,18 @@ public class StampBrokenHelper {
                     if (!missingsSet.Contains(preset.Assigned)) {
                         continue;
                     }
-                    StampsHelperShared.ChangeNullableAssignee(preset, null, processStampsNow: false);
+                    StampsHelperShared.ChangeNullableAssignee(preset, null, applyImmediately: false);
                     break;
                 case MissingType.Watchers:
-                    StampsHelperShared.ChangeWatchers(preset, preset.Watchers.FindAll(watcher => !missingsSet.Contains(watcher)), processStampsNow: false);
+                    StampsHelperShared.ChangeWatchers(preset, preset.Watchers.FindAll(watcher => !missingsSet.Contains(watcher)), applyImmediately: false);
                     break;
                 case MissingType.Tags:
-                    StampsHelperShared.ChangeTags(preset, preset.Tags.FindAll(tag => !missingsSet.Contains(tag)), processStampsNow: false);
+                    StampsHelperShared.ChangeTags(preset, preset.Tags.FindAll(tag => !missingsSet.Contains(tag)), applyImmediately: false);
                     break;
                 // This clears the type without checking it against the set, unlike the assignee
                 // branch.
                 case MissingType.CustomType:
-                    StampsHelperShared.ChangeNullableCustomType(preset, null, processStampsNow: false);
+                    StampsHelperShared.ChangeNullableCustomType(preset, null, applyImmediately: false);
                     break;
                 default:
                     break;

@@ -39,11 +39,11 @@ public abstract class StampsCategory : ICategoryDataForList<StampType>, IGotName
     /// <summary>
     /// Pass false when adding many stamps, then call SortStamps once at the end.
     /// </summary>
-    public void AddStamp(StampType stamp, bool reSort)
+    public void AddStamp(StampType stamp, bool sort = true)
     {
         stamps.Add(stamp);
 
-        if (reSort)
+        if (sort)
         {
             SortStamps();
         }
