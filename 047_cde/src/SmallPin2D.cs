@@ -35,7 +35,7 @@ public class SmallPin2D : Issue2DBase
         }
     }
 
-    public void Refresh(Color statusColor, bool isSelected, int issuesCount)
+    public void Refresh(Color statusColor, bool isSelected, int issuesCount = 0)
     {
         // Set icon color
         if (isSelected) this.icon.color = ColorsDef.base_blue;

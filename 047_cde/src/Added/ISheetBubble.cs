@@ -4,6 +4,7 @@ using UnityEngine;
 public interface ISheetBubble
 {
     bool IsSmall { get; }
+    Transform containerTransform { get; }
     void SetScale(float scale);
     void SetIsIDVisible(bool value);
     void SetPosition2D(Vector2 pos);
