@@ -151,7 +151,7 @@ namespace cde
             foreach (var change in changes)
             {
                 // Only changes that touch the cde_link field are processed.
-                if ((change.fields & ChangeFlags.Cde_link) == 0) continue;
+                if ((change.fields & vim.Marker.Field.CDELinks) == 0) continue;
 
                 var issue = change.issue;
                 if (issue?.data?.cde_links?.items == null) continue;
