@@ -13,7 +13,7 @@ namespace aux
         /// Tries up to 20 names, "name", then "name 1" to "name 19", until the temporary store
         /// accepts one, and previews only the first accepted copy.
         /// </summary>
-        public static void TryOpenFileViaCDETmp(string path, string filename, string mimeType)
+        public static void TryOpenFileViaCDETmp(string path, string filename, string mimeType = null)
         {
             // The temporary store is cleaned first, before any copy is added.
             vim.CDETmp.Clean();
