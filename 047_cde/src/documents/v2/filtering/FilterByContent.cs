@@ -165,7 +165,7 @@ namespace documents.v2.filtering
             // index.
             switch (sheet.CdeProvider)
             {
-                case Document.CdeProviders.BOX:
+                case CDELink.ProviderBox:
                     var fileId = sheet.CdeFileId;
                     if (!IsBoxCdeAvailable) // check if stored fts has this entry
                     {
@@ -185,7 +185,7 @@ namespace documents.v2.filtering
                     }
                     return BoxIdsSet.Contains(fileId);
 
-                case Document.CdeProviders.SHAREPOINT:
+                case CDELink.ProviderSharePoint:
                     fileId = sheet.CdeFileId;
 
                     if (!IsSharepointCdeAvailable) // check if stored fts has this entry
