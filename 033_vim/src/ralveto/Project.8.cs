@@ -84,13 +84,13 @@ namespace ralveto
         return (long)0;
       }
 
-      public virtual bool GetTransform(Project.Props5.EntityID instanceCadPartEntityId, out Transform_d transformWorldToViewer, bool virt)
+      public virtual bool GetTransform(Project.Props5.EntityID instanceCadPartEntityId, out Transform_d transformWorldToViewer, bool virt = false)
       {
         transformWorldToViewer = null;
         return false;
       }
 
-      public virtual bool GetTransform(PermanentInstanceCadPartId permanentId, out Transform_d transformLocalToWorld, bool virt)
+      public virtual bool GetTransform(PermanentInstanceCadPartId permanentId, out Transform_d transformLocalToWorld, bool virt = false)
       {
         transformLocalToWorld = null;
         return false;

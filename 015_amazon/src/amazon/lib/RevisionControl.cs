@@ -43,6 +43,19 @@ namespace amazon.lib
         static bool isSPCoreAvalable;
         static bool isSPCoreAvalableChecked;
 
+        /// <summary>
+        /// Whether the scene processor (SPCore) is with the hub; asked once, then the answer is kept.
+        /// </summary>
+        public static bool IsSPCoreAvalable()
+        {
+            if (!isSPCoreAvalableChecked)
+            {
+                isSPCoreAvalable = ServiceClient.Singleton?.FindApp((x) => x.config.appname == "SceneProcessor") != null;
+                isSPCoreAvalableChecked = true;
+            }
+            return isSPCoreAvalable;
+        }
+
         public static async Task ProjectLocalToCloudAsync(vim.AppOp.Context ctx, ralveto.Project project)
         {
             var projectReference = project.GetProjectReference();
