@@ -154,7 +154,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
         var setVisualCancelToken = new SceneBuilder.TreeModelCancelToken();
         // When the context is cancelled, the tree model is told to cancel this visual operation.
         // The registration is disposed once the call finishes.
-        await using (ctx.CancellationToken.Register(() => ((SceneBuilder.ISceneProps)SceneBuilder.Instance.TreeModel).Cancel(setVisualCancelToken)))
+        using (ctx.CancellationToken.Register(() => ((SceneBuilder.ISceneProps)SceneBuilder.Instance.TreeModel).Cancel(setVisualCancelToken)))
         {
             await HelperV5.SetVisualOperationsAsync(false, visualOperations, setVisualCancelToken, 0d);
         }

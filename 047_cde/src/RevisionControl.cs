@@ -32,9 +32,9 @@ public static partial class RevisionControl
         LogAfterAppStarts.Log("Initialize revision control...");
         amazon.lib.RevisionControl.BuildNumber = RevisionHolder.revisionN;
         amazon.lib.RevisionControl.BuildHash = RevisionHolder.revisionHash;
-        TaskDownloadFilesMAO.GettingInfoMsg = UserText.GettingFileInfoMsg;
+        Procore.TaskDownloadFilesMAO.GettingInfoMsg = UserText.GettingFileInfoMsg;
         // Milliseconds: 15 seconds.
-        TaskDownloadFilesMAO.TimeoutForMessage = 15 * 1000;
+        Procore.TaskDownloadFilesMAO.TimeoutForMessage = 15 * 1000;
     }
     public static Task<(ResultInfo res, ServerNode region, string forge_path, string forge_token)> LoginAsync(string login, string password, ServerNode region)
     {

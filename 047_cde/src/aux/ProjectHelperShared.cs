@@ -454,7 +454,7 @@ namespace aux
                 // SetResult throws if both the callback and cancel try to complete it. That second
                 // completion comes from outside this try block.
                 TaskCompletionSource<Texture> decisionWaiter = new();
-                await using var ctr = ProjectOrAppCancellationToken.Register(() => decisionWaiter.SetResult(null));
+                using var ctr = ProjectOrAppCancellationToken.Register(() => decisionWaiter.SetResult(null));
                 var filterMode = small ? FilterMode.Point : FilterMode.Trilinear;
                 RequestToDownloadImage(url, true, filterMode, texture => decisionWaiter.SetResult(texture));
 
@@ -568,7 +568,7 @@ namespace aux
         {
             var state = ModelStateHelper.GetModelState(linkedModel);
             return state != ModelStateHelper.ModelIdState.ID_EMPTY &&
-                   state != ModelStateHelper.ModelIdState.NOT_INTIALIZED;
+                   state != ModelStateHelper.ModelIdState.NOT_SET;
         }
 
         public static bool IsLinkedModelLoaded(Project.Props5.EntityIdNamed linkedModel)

@@ -855,6 +855,9 @@ namespace ralveto
             /// <summary>forceInitialMsg: the "> name" line is written when the watch starts (024).</summary>
             public static LogStopwatch New(string name, bool forceInitialMsg)
                 => new LogStopwatch(name, null, !forceInitialMsg, false, 0, false);
+            /// <summary>log: whether the scope is logged at all (the viewer's LoadedProject).</summary>
+            public static LogStopwatch New(string name, bool log, Action onDispose = null)
+                => new LogStopwatch(name, onDispose, disabled: !log);
 
             public void Dispose()
             {

@@ -37,6 +37,8 @@ namespace vim
 
         /// <summary>Fingerprint of the file's bytes; 0 for an empty or unreadable file.</summary>
         public static ulong file(string fileSystemFullName, ulong seed = 0) => HashV4.file(seed, fileSystemFullName);
+        /// <summary>Fingerprint of the file's first len bytes (all of them when len is -1).</summary>
+        public static ulong file(string fileSystemFullName, long len) => HashV4.file(0, fileSystemFullName, len);
 
         public static State64 Reset(ulong seed = 0) => new State64(seed);
         public static State32 Reset32(uint seed = 0) => new State32(seed);

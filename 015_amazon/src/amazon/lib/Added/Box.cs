@@ -76,7 +76,7 @@ namespace amazon.lib
 			public string name { get; set; }
 			public string etag { get; set; }
 			public string sequence_id { get; set; }
-			public long? size { get; set; }
+			public long size { get; set; }
 			public string description { get; set; }
 			public string created_at { get; set; }
 			public string modified_at { get; set; }
