@@ -418,7 +418,7 @@ public static class Scene3DHelperShared
 	/// async void, so callers cannot await it; finishCallback marks completion. The accumulator
 	/// groups undo changes until it is disposed.
 	/// </summary>
-	public static async void Reload3dScene(bool addToUndoRedo, Action finishCallback = null)
+	public static async void Reload3dScene(bool addToUndoRedo = true, Action finishCallback = null)
 	{
 		V50.UndoRedo3D.Accumulator undoRedo3DAccumulator = V50.UndoRedo3D.Instance.AccumulateChanges();
 		if (addToUndoRedo)
