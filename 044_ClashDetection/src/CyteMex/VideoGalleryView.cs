@@ -118,7 +118,7 @@ namespace CyteMex
         {
             // Sorting order -1 and resize offset -10 position the dropdown list relative to the
             // toggle.
-            var dropDown = new Dropdown7WithResizableList<VideoGalleryController.SortingTypeEnum, DropdownList7ItemPresenterWithPreferredWidth<VideoGalleryController.SortingTypeEnum>>(sortByToggleButton, commonDropdownList, null, verticalSortingOrder: -1, verticalResizeOffset: -10);
+            var dropDown = new Dropdown7WithResizableList<VideoGalleryController.SortingTypeEnum, DropdownList7ItemPresenterWithPreferredWidth<VideoGalleryController.SortingTypeEnum>>(sortByToggleButton, commonDropdownList, null, -1, -10);
             dropDown.Submitted += value => OnSortByChanged?.Invoke(value);
 
             var values = new List<VideoGalleryController.SortingTypeEnum>() {
@@ -194,8 +194,8 @@ namespace CyteMex
             // Rows keep 8 units of padding at the edges and may place items with no gap between
             // them.
             var spaceCalculator = new EquidistantChunkSpaceCalculator(
-                chunkSpace: GRID_HORIZONTAL_PADDING,
-                minInternalChunkSpace: GRID_MIN_HORIZONTAL_ITEM_SPACE);
+                GRID_HORIZONTAL_PADDING,
+                GRID_MIN_HORIZONTAL_ITEM_SPACE);
             elementHolder = new ui6.RowHolder<IGalleryItemPresenter<Track>>(itemPresenters, spaceCalculator);
             listBuilder.LinkList(elementHolder);
         }

@@ -158,6 +158,10 @@ namespace vim.SearchProto
         }
         public static byte[] SerializeToBytes(SmartSelectionCondition instance) => Wire2.ToBytes(instance, Serialize);
         public static SmartSelectionCondition Deserialize(Stream stream) => Read(stream, -1, new SmartSelectionCondition());
+        public static SmartSelectionCondition Deserialize(byte[] buffer)
+        {
+            using (var ms = new MemoryStream(buffer)) return Deserialize(ms);
+        }
         public static SmartSelectionCondition DeserializeLengthDelimited(Stream stream) => DeserializeLengthDelimited(stream, new SmartSelectionCondition());
         public static SmartSelectionCondition DeserializeLengthDelimited(Stream stream, SmartSelectionCondition instance) =>
             Read(stream, Wire2.Limit(stream), instance ?? new SmartSelectionCondition());
