@@ -450,6 +450,7 @@ namespace UnityEngine
         public AndroidJavaObject(string className, params object[] args) => throw new PlatformNotSupportedException("AndroidJavaObject " + className + ": no Java VM (not on Android)");
         public T GetStatic<T>(string fieldName) => throw new PlatformNotSupportedException(fieldName);
         public void Call(string methodName, params object[] args) => throw new PlatformNotSupportedException(methodName);
+        public T Call<T>(string methodName, params object[] args) => throw new PlatformNotSupportedException(methodName);
         public void Dispose() { }
     }
 
