@@ -18,6 +18,9 @@ public static partial class RevisionControl
     public static Result ProcessAsyncException(Exception exception)
         => amazon.lib.RevisionControl.ProcessAsyncException(exception);
 
+    public static bool IsSPCoreAvalable()
+        => amazon.lib.RevisionControl.IsSPCoreAvalable();
+
     public static event Action OnCurrentUserLogin
     {
         add => amazon.lib.RevisionControl.OnCurrentUserLogin += value;
