@@ -568,7 +568,7 @@ namespace aux
         {
             var state = ModelStateHelper.GetModelState(linkedModel);
             return state != ModelStateHelper.ModelIdState.ID_EMPTY &&
-                   state != ModelStateHelper.ModelIdState.NOT_INTIALIZED;
+                   state != ModelStateHelper.ModelIdState.NOT_SET;
         }
 
         public static bool IsLinkedModelLoaded(Project.Props5.EntityIdNamed linkedModel)
