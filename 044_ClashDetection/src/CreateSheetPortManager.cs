@@ -104,12 +104,12 @@ public class CreateSheetPortManager : MarkupsShapeDrawer5WithUI<IEditableMarkup>
 			SetPortByUV(currentPortBounds, viewUVRect);
 			currentPortBounds.eOpacity = OpacityTypeEnum.Opacity20;
 			currentPortBounds.eStrokeType = LineTypeEnum.None;
-			currentPortBounds.eFillColor = ColorTypeEnum.CM3_5;
+			currentPortBounds.eFillColor = ColorTypeEnum.LightBlue;
 
 			MPRect sheet = new MPRect(new RectMarkupData(eRectType.RECT, sheetRect.center, sheetRect.size), GetAuxData());
 			sheet.eOpacity = OpacityTypeEnum.None;
 			sheet.eStrokeType = LineTypeEnum.Type1;
-			sheet.eStrokeColor = ColorTypeEnum.CM8_5;
+			sheet.eStrokeColor = ColorTypeEnum.Black;
 			// Four pixels of the sheet width, expressed in the width-normalised space.
 			sheet.strokeThickness = 4f / sheetSize.x;
 			AddMarkup(sheet);
@@ -257,20 +257,20 @@ public class CreateSheetPortManager : MarkupsShapeDrawer5WithUI<IEditableMarkup>
 		if (intersection)
 		{
 			shape.eOpacity = OpacityTypeEnum.Opacity50;
-			shape.eFillColor = ColorTypeEnum.CM8_0;
+			shape.eFillColor = ColorTypeEnum.Red;
 			shape.eStrokeType = LineTypeEnum.Type1;
 			// The stroke is one point wide, converted into sheet space using widthPoints.
 			shape.strokeThickness = 1f / widthPoints;
-			shape.eStrokeColor = ColorTypeEnum.CM8_0;
+			shape.eStrokeColor = ColorTypeEnum.Red;
 		}
 		else
 		{
 			shape.eOpacity = OpacityTypeEnum.Opacity20;
-			shape.eFillColor = ColorTypeEnum.CM3_5;
+			shape.eFillColor = ColorTypeEnum.LightBlue;
 			shape.eStrokeType = LineTypeEnum.None;
 			shape.eStrokeType = LineTypeEnum.Type1;
 			shape.strokeThickness = 1f / widthPoints;
-			shape.eStrokeColor = ColorTypeEnum.CM3_5;
+			shape.eStrokeColor = ColorTypeEnum.LightBlue;
 		}
 	}
 

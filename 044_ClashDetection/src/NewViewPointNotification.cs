@@ -60,7 +60,7 @@ public class NewViewPointNotification : BaseNotification
     private void HandleClickCallback()
     {
         ViewpointTreeView.Instance.Controller.ResetController();
-        Scene.vimRoot.ViewpointsManager.SceneChangeTypeFilter = SceneChangeTypeEnum.BIM360;
+        Scene.vimRoot.ViewpointsManager.SceneChangeTypeFilter = SceneChangeTypeEnum.None;
         LSingleton<SceneScreenLogic>.Instance.OpenViewpoints();
         ViewpointTreeView.Instance.Controller.ExpandTreeToNode(Node);
         actionClicked();

@@ -395,13 +395,13 @@ public class SheetMeasurement : MonoBehaviour, IGestureHandler2, input2.IToggleC
     void SetColor(markup.create.MPRect shape)
     {
         shape.eOpacity = markup.OpacityTypeEnum.Opacity20;
-        shape.eFillColor = vim.ColorTypeEnum.COLOR_4;
+        shape.eFillColor = vim.ColorTypeEnum.LightGreen;
         shape.eStrokeType = markup.LineTypeEnum.Type1;
         shape.eStrokeType = markup.LineTypeEnum.Type2;
         // Stroke thickness is divided by the page width in points so the outline stays about one
         // point wide in unit-width sheet coordinates; widthPoints must not be zero.
         shape.strokeThickness = 1.0f / widthPoints; 
-        shape.eStrokeColor = vim.ColorTypeEnum.COLOR_5;
+        shape.eStrokeColor = vim.ColorTypeEnum.Green;
     }
 
     void UnitsDropdowns_OnRebuildLabelsRequestedHandler()

@@ -46,11 +46,11 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
     [NonSerialized]
     private Selectable createNewFolderElementBlocker;
     [NonSerialized]
-    private Selectable setHomeElementBlocker;
+    private Area5 setHomeElementBlocker;
     [NonSerialized]
-    private Selectable deleteElementBlocker;
+    private Area5 deleteElementBlocker;
     [NonSerialized]
-    private Selectable createPerLevelElementBlocker;
+    private Area5 createPerLevelElementBlocker;
 
     // search
 
@@ -477,7 +477,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
         createNewFolderElementBlocker.interactable = isCanWorkWithEvvirelWeb;
         createNewViewpointElementBlocker.interactable = isCanWorkWithEvvirelWeb;
         // Set home is only possible for exactly one selected viewpoint.
-        setHomeElementBlocker.interactable = SelectedNodes.Count == 1 && FirstSelectedNode != null && FirstSelectedNode.NodeType == DocumentNodeTypeEnum.Viewpoint && !isFirstSelectedItemIsHome && LoadedProject.IsProjectOperationEnabled(Marker.OP.SetHomeViewpoint);
+        setHomeElementBlocker.interactable = SelectedNodes.Count == 1 && FirstSelectedNode != null && FirstSelectedNode.NodeType == DocumentNodeTypeEnum.Item && !isFirstSelectedItemIsHome && LoadedProject.IsProjectOperationEnabled(Marker.OP.SetHomeViewpoint);
         deleteElementBlocker.interactable = FirstSelectedNode != null && !isFirstSelectedItemIsHome && isCanWorkWithEvvirelWeb;
         createPerLevelElementBlocker.interactable = isCanWorkWithEvvirelWeb;
 
@@ -1816,7 +1816,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
             return;
         }
 
-        if (documentNode.NodeType == DocumentNodeTypeEnum.Viewpoint)
+        if (documentNode.NodeType == DocumentNodeTypeEnum.Item)
         {
             await ApplyViewPointAsync(documentNode as ViewpointNode);
         }

@@ -954,15 +954,15 @@ public static class ProcoreHelper
     {
         if (issueIntegration && cdeIntegration)
         {
-            return EnableConnectionsEnum.Both;
+            return EnableConnectionsEnum.CoordinationIssuesAndDocuments;
         }
         else if (issueIntegration)
         {
-            return EnableConnectionsEnum.IssueOnly;
+            return EnableConnectionsEnum.CoordinationIssues;
         }
         else if (cdeIntegration)
         {
-            return EnableConnectionsEnum.CDEOnly;
+            return EnableConnectionsEnum.Documents;
         }
         else
         {

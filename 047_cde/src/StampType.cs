@@ -16,7 +16,7 @@ public class StampType : IStampDataForList, IStampDataForCreation
     public string desc => vimStampData.Title;
     public string CustomTypeName => vimStampData.CustomType;
     /// <summary>
-    /// Null means no colour was resolved; creation then falls back to ColorTypeEnum.Text.
+    /// Null means no colour was resolved; creation then falls back to ColorTypeEnum.Black.
     /// </summary>
     private RefNullable<ColorTypeEnum> colorEnum { get; set; }
 
@@ -25,7 +25,7 @@ public class StampType : IStampDataForList, IStampDataForCreation
     public StampsCategory category { get; private set; }
 
     string IStampDataForCreation.id => guidString;
-    ColorTypeEnum IStampDataForCreation.colorEnum => colorEnum != null ? colorEnum.Value : ColorTypeEnum.Text;
+    ColorTypeEnum IStampDataForCreation.colorEnum => colorEnum != null ? colorEnum.Value : ColorTypeEnum.Black;
 
     private string guidString;
     public MarkerPreset vimStampData { get; private set; }

@@ -587,7 +587,7 @@ public static class StampsHelperShared
             case vim.Marker.StatusEnum.Closed:
                 return vim.ColorTypeEnum.Red;
             case vim.Marker.StatusEnum.CHECKED:
-                return vim.ColorTypeEnum.BROWN;
+                return vim.ColorTypeEnum.Orange;
             default:
                 return vim.ColorTypeEnum.Blue;
         }

@@ -117,8 +117,8 @@ namespace Measurements2D
                     null),
                     _measurementContext.ShapeDrawer.GetAuxData());
 
-            creatingMP.eStrokeColor = ColorTypeEnum.user5;
-            creatingMP.eFillColor = ColorTypeEnum.user5;
+            creatingMP.eStrokeColor = ColorTypeEnum.Green;
+            creatingMP.eFillColor = ColorTypeEnum.Green;
             creatingMP.eOpacity = OpacityTypeEnum.Opacity30;
             _measurementContext.ShapeDrawer.AddMarkup(creatingMP, -1);
             toolbar.SetCanBeDone(true);

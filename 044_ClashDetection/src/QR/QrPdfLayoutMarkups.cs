@@ -147,7 +147,7 @@ namespace QR
 			TextBoxZeroMarginsData textLayout = new TextBoxZeroMarginsData(positionUnits, rectUnits)
 			{
 				eOpacity = OpacityTypeEnum.None,
-				eFillColor = ColorTypeEnum.null0,
+				eFillColor = ColorTypeEnum.White,
 				eTextColor = ColorTypeEnum.Black,
 				eStrokeType = LineTypeEnum.Type1,
 				textAlignment = textAlignment,

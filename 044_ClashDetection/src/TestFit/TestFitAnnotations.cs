@@ -190,7 +190,7 @@ namespace TestFit
                 }
 
                 rulerView.Connect(handles, lines);
-                rulerView.SetCustomInnerColor(ColorsDef.ConvertToColor(ColorTypeEnum.Grey));
+                rulerView.SetCustomInnerColor(Color.grey);
             }
 
             public void Show(TestFitAxes axes, in Vector3 startPosition, in Vector3 movementDelta, Color32 groupColor, bool isSelected, bool useAxisColor, bool moveDraggingLabel)

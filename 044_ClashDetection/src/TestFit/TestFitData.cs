@@ -687,7 +687,7 @@ namespace TestFit
                 ColorsDef.ConvertToColor(ColorTypeEnum.Orange),
                 ColorsDef.ConvertToColor(ColorTypeEnum.Green),
                 ColorsDef.ConvertToColor(ColorTypeEnum.Blue),
-                ColorsDef.ConvertToColor(ColorTypeEnum.YellowDark),
+                ColorsDef.warningYellow,
                 ColorsDef.ConvertToColor(ColorTypeEnum.Yellow),
                 ColorsDef.ConvertToColor(ColorTypeEnum.Purple),
                 ColorsDef.ConvertToColor(ColorTypeEnum.Pink),

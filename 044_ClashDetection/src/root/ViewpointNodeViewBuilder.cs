@@ -22,10 +22,10 @@ namespace root
         {
             switch (EnumUtil.FromInt<DocumentNodeTypeEnum>(viewId))
             {
-                case DocumentNodeTypeEnum.CatalogAllViewpoints:
-                case DocumentNodeTypeEnum.CatalogUserViewpoints:
+                case DocumentNodeTypeEnum.FakeCatalog:
+                case DocumentNodeTypeEnum.Catalog:
                     return catalogPrefab.Spawn();
-                case DocumentNodeTypeEnum.Viewpoint:
+                case DocumentNodeTypeEnum.Item:
                     return leafPrefab.Spawn();
             }
 

@@ -30,9 +30,9 @@ namespace root
             expandElement.Area.transform as RectTransform
         };
 
-        public Selectable setHomeElementBlocker => setHomeElement;
-        public Selectable deleteElementBlocker => deleteElement;
-        public Selectable createPerLevelElementBlocker => createPerLevelElement;
+        public Area5 setHomeElementBlocker => setHomeElement;
+        public Area5 deleteElementBlocker => deleteElement;
+        public Area5 createPerLevelElementBlocker => createPerLevelElement;
 
         public bool IsExpanded
         {

@@ -53,8 +53,8 @@ namespace root
                 };
             }
 
-            // Each scene load clears the filter to NotAssigned, so no change type stays selected.
-            SceneLoader.Instance.SceneLoaded += () => Scene.vimRoot.ViewpointsManager.SceneChangeTypeFilter = SceneChangeTypeEnum.NotAssigned;
+            // Each scene load clears the filter to None, so no change type stays selected.
+            SceneLoader.Instance.SceneLoaded += () => Scene.vimRoot.ViewpointsManager.SceneChangeTypeFilter = SceneChangeTypeEnum.None;
         }
 
         public void Refresh()
@@ -72,8 +72,8 @@ namespace root
             foreach (var item in sceneChangeTypeGroup)
             {
                 // Item ids that do not map to a valid type fall back to every flag except
-                // NotAssigned.
-                var typeEnum = EnumUtil.FromInt<SceneChangeTypeEnum>(item.Id, ~SceneChangeTypeEnum.NotAssigned);
+                // None.
+                var typeEnum = EnumUtil.FromInt<SceneChangeTypeEnum>(item.Id, ~SceneChangeTypeEnum.None);
                 item.IsSelected.Value = sceneChangeTypeFilter.HasInt(typeEnum);
             }
         }

@@ -43,5 +43,13 @@ namespace ui5
             if (IsInteractable())
                 onPointerUpWasOccurred?.Invoke(eventData);
         }
+
+        public void ResetEvents()
+        {
+            onPointerClickWasOccurred = null;
+            onPointerDoubleClickWasOccurred = null;
+            onPointerDownWasOccurred = null;
+            onPointerUpWasOccurred = null;
+        }
     }
 }
