@@ -148,7 +148,7 @@ public sealed class CreateNewRFIPopup : MonoBehaviour, IToggleConsumer, IConsume
     private void Start()
     {
         VisibleProp.Value = IsVisible;
-        iGUIHelper.RegisterIGUIMsg(VisibleProp, silent: true, consumer: this);
+        iGUIHelper.RegisterIGUIMsg(VisibleProp, hotkeysComponent: this);
 
         // An empty click handler, kept as shown.
         holder.clickCallback += () => { };

@@ -133,7 +133,7 @@ public sealed class LevelsForClashPopup : UIBehaviour, IToggleConsumer, ClashDet
 		// Custom levels can always be configured. Project levels can be configured only when the
 		// loaded project has the sections option enabled, and otherwise the warning replaces the
 		// configure button.
-		bool isConfigurationAllowed = Model?.WayOfLevelSpesialization.Value == PopupModel.WayOfLevelSpesializtionEnum.CustomLevel || LoadedProject.Instance?.IsEnable(OP.SECTIONS, inherit:true) == true;
+		bool isConfigurationAllowed = Model?.WayOfLevelSpesialization.Value == PopupModel.WayOfLevelSpesializtionEnum.CustomLevel || LoadedProject.Instance?.IsEnable(OP.SECTIONS) == true;
 		configureElement.gameObject.SetActive(isConfigurationAllowed);
 		warningElement.gameObject.SetActive(!isConfigurationAllowed);
 		

@@ -328,7 +328,7 @@ public class MarkerSnapshotPreview5 : MonoBehaviour {
                     markupsDrawer.Visible = true;
                     markupsDrawer.Refresh(() => {
                         ddr(markupsUnpacked);
-                    }, viewRect: imageGestures.GetRect());
+                    }, null, imageGestures.GetRect(), null);
 
                     CheckForBetterHorisontalPosition(marginRight);
                     isSuccessfullyParsed = true;

@@ -71,7 +71,7 @@ public static class Multistamping
                 if (thereIsVolumeChanges)
                 {
                     thereIsVolumeChanges = false;
-                    var res = await HelperV5.SetVisualOperationsAsync(closeEditorIfNeeded: true, ctx.CancellationToken, visualOperations);
+                    var res = await HelperV5.SetVisualOperationsAsync(true, ctx.CancellationToken, visualOperations, true);
                     CancellationToken appTokenForCancel = App.Token;
                     if (appTokenForCancel.IsCancellationRequested)
                     {
@@ -200,7 +200,7 @@ public static class Multistamping
             {
                 // This texture is allocated at full native screen size because the camera rect is
                 // cut from a full-screen render.
-                syncRenderTexture = TextureHelper.GetRenderTexture("MulltiStamp render texture", enableRandomWrite: true, UnityHelpersShared.NativeScreenWidth, UnityHelpersShared.NativeScreenHeight, 24, graphicsFormat: default);
+                syncRenderTexture = TextureHelper.GetRenderTexture("MulltiStamp render texture", false, UnityHelpersShared.NativeScreenWidth, UnityHelpersShared.NativeScreenHeight, 24);
             }
 
             // The read-back texture is recreated only when the camera rect size changes. Otherwise

@@ -527,7 +527,7 @@ public class SearchSetController : MonoBehaviour, IAdvancedGestureHandler
 		if (multiselection)
 		{
 			// Caption row showing the selection count, placed at the end of the menu.
-			contextMenuOptions.Add(new DropdownOptions(string.Format(UserText.Properties_ItemsSelectedMessage, SelectionData.SelectedCount), dropDownBtnPf: viewer.countSelectedDropdownElement, warningsCount: MaxWarningsInCaption));
+			contextMenuOptions.Add(new DropdownOptions(string.Format(UserText.Properties_ItemsSelectedMessage, SelectionData.SelectedCount), dropDownBtnPf: viewer.countSelectedDropdownElement));
 		}
 	}
 

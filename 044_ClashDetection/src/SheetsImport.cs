@@ -1279,7 +1279,7 @@ public class SheetsImport : MonoBehaviour
             Singleton<FeaturesController>.Instance.CurrentState = ScreensEnum.SHEETS_GALLERY_SCREEN;
             Singleton<documents.v2.DocumentsGallery2>.Instance.HandleSheetsImport(changedSheets, targetFolderPath);
 
-            proj?.DocumentActionsWakeup();
+            proj?.DocumentActionsWakeup(false);
         }
 
         if (proj != null)
@@ -1445,14 +1445,14 @@ public class SheetsImport : MonoBehaviour
 
         void andFinallyHandler(@async.IEnumerableProcess proc)
         {
-            if (proc.ExecutionState == @async.ExecutionStateEnum.ERROR)
+            if (proc.ExecutionState == @async.ExecutionStateEnum.Terminated)
             {
                 // An error is handled like a cancel, so background processing stops.
                 errorHandler(@async.UserDecisionEnum.CANCEL);
             }
         }
 
-        ui.screens.ProgressScreen.Run(progress, errorHandler, andFinallyHandler, ignoreFinnalyIfError: true);
+        ui.screens.ProgressScreen.Run(progress, errorHandler, andFinallyHandler);
     }
 
     private static bool HasEditRightsOnDocument(ralveto.Project.Sheet sheet)

@@ -146,7 +146,7 @@ public static class SwitchbackHelper {
                    .ShowMessageAsync(
                         "Switchback.IssueDoubleClickConfirmationPopup.Message".LocalizeString(),
                         new AppOp.InterruptionViewParams {
-                            iconType = AppOp.IconTypeEnum.QuestionMark,
+                            iconType = AppOp.IconTypeEnum.Question,
                             DecisionTitle1 = "Switchback.IssueDoubleClickConfirmationPopup.Buttons.Switchback.Title".LocalizeString(),
                             DecisionHotkey1 = AppOp.KeyCodeEnum.key_code_enter_key,
                             DecisionTitle2 = "Switchback.IssueDoubleClickConfirmationPopup.Buttons.Cancel.Title".LocalizeString(),

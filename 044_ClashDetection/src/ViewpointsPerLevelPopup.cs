@@ -408,7 +408,7 @@ public sealed class ViewpointsPerLevelPopup :
 		var modelToUseFrom = project.settings.VisualTabModelImpl.Instance.Level.LinkIdNamed;
 		// The current level's model is preselected only when it loaded natively; otherwise the
 		// user must pick one.
-		if (ModelStateHelper.GetModelState(modelToUseFrom) != ModelStateHelper.ModelIdState.LoadNativeSuccess)
+		if (ModelStateHelper.GetModelState(modelToUseFrom) != ModelStateHelper.ModelIdState.EXISTS_LOADED)
 			modelToUseFrom = Props5.EntityIdNamed.Empty;
 
 		Show(orderedLinkedModels, modelToUseFrom);

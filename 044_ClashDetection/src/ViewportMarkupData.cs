@@ -8,7 +8,7 @@ using UnityEngine;
 public class ViewportMarkupData : RectMarkupData
 {
     public ViewportMarkupData(Vector2 center, Vector2 size) 
-        : base(eRectType.CENTER_TOP, center, size, 0, 0)
+        : base(eRectType.RECT, center, size, 0, 0)
     {
     }
 

@@ -6,5 +6,6 @@ public enum ColorSchemeEnum: int
     None,
     OnWhite,
     OnGray,
-    OnBlack
+    OnBlack,
+    red, // SchemeChanger's scheme whose light font it turns regular
 }

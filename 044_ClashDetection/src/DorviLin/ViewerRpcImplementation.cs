@@ -148,12 +148,9 @@ namespace DorviLin
                 var silentProgressReporter = progressReporter?.CreateChild(OPEN_PROJECT_CHUNK_DURATION);
                 var openProjectResult = await global::ProjectOpener.Instance.OpenAsync(input.ProjectDescriptor.title,
                     global::RPCHelper.ConvertToProjectReference(input.ProjectDescriptor),
-                    localRevisionId: -1,
-                    warningIfTestingConfig: false,
-                    noteIfProjectModified: false,
-                    startUpWithWelcomePanel: false,
-                    new SilentReporter(logger, silentProgressReporter),
-                    context.CancellationToken);
+                    revision: -1,
+                    silentReporter: new SilentReporter(logger, silentProgressReporter),
+                    externalToken: context.CancellationToken);
                 // An empty information message is sent after opening, so the text left over from
                 // the last open stage is not shown while later steps run.
                 ProgressHelperShared.ReportInformation(silentProgressReporter, string.Empty);

@@ -121,8 +121,8 @@ namespace QR
                     // Only the retry decision continues; any other answer returns the failed
                     // result unchanged.
                     var decision = await pr.RequestUserDecision(message,
-                        new InterruptionViewParams { DecisionTitle1 = UserText.Retry });
-                    return decision == UserDecisionEnum.Decision1;
+                        new @async.InterruptionViewParams { DecisionTitle1 = UserText.Retry });
+                    return decision == @async.UserDecisionEnum.Decision1;
                 }
             })).result;
             // Runs after the guarded operation whatever its outcome, but not when leaving early on

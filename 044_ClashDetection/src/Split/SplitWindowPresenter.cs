@@ -250,10 +250,10 @@ namespace Split
                 return false;
 
             bool viewportBelongsToSheet = SheetsHelper.CheckViewportBelongsToSheet(sheetDoc.sheet, lastUsedViewport);
-            // forceUseThisViewportOnly stops the transform from falling back to another viewport,
-            // so the result concerns lastUsedViewport only.
+            // The one-viewport form tries no other viewport, so the result concerns lastUsedViewport
+            // only.
             bool cameraIsInsideOfViewport = SheetsHelper.TransformScenePosition2Sheet(sheetDoc, 
-                ref camPos, lastUsedViewport, out sheetPos, out var _, forceUseThisViewportOnly: true);
+                in camPos, lastUsedViewport, out sheetPos, out var _);
             if (viewportBelongsToSheet && cameraIsInsideOfViewport)
             {
                 resultViewPort = lastUsedViewport;

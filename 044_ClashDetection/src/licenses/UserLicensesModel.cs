@@ -69,9 +69,9 @@ namespace licenses
             var waitCacheOrUserWasChanged = UserInfo.CurrentUser;
             WasRequestSent = true;
 
-            ResultInfo licensesRes = await AppOp.Exec.App(Name: "Request licenses",
-                f: RevisionControl.UpdateUserLicensesAsync,
-                onExceptionF: RevisionControl.ProcessAsyncExceptionInfo);
+            ResultInfo licensesRes = await AppOp.Exec.App(appOpName: "Request licenses",
+                appOp: RevisionControl.UpdateUserLicensesAsync,
+                defResultFunc: RevisionControl.ProcessAsyncExceptionInfo);
 
             // The rest runs on the UI thread because the property setters raise events that the
             // view handles.

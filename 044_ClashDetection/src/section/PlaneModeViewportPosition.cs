@@ -178,7 +178,7 @@ namespace section
 			// The offset is added in world space, so the crop origin goes from sheet space to
 			// world space and back again.
 			var cropBoxOrig = sheetDoc.transform.TransformPoint(viewport.cropBox.transform.Orig);
-			cropBoxOrig = (cropBoxOrig.ToVector3() + offset).ToVimVector3d();
+			cropBoxOrig = (cropBoxOrig.toUnity2() + offset).ToVimVector3d();
 			viewport.cropBox.transform.Orig = sheetDoc.transform.TransformPointInv(cropBoxOrig);
 
 			var handle = new SceneBinding(sheetDoc, viewport);

@@ -375,7 +375,7 @@ namespace ui5
 
         private async void ProcessProjectAsync()
         {
-            var sw = new LogStopwatch("New cloud project", logElapsedTimeAfterDispose: true, warningThreshold: 10, silentMode: true);
+            var sw = new LogStopwatch("New cloud project", skip_log_name_and_parent_group_name: true, min_total_time_ms_to_log: 10);
             try
             {
                 // Form state is captured before any await, because the model can change or be
@@ -408,7 +408,7 @@ namespace ui5
                 operationName = string.Format(operationName, ProjectName);
                 // A false result means the progress state could not be entered, and nothing is
                 // started.
-                if (!await SingletonShared<IPlatformSpecific>.Instance.OpenProgressStateAsync(operationName, string.Empty, delay: 0f))
+                if (!await SingletonShared<IPlatformSpecific>.Instance.OpenProgressStateAsync(operationName, string.Empty))
                     return;
 
                 // Runs the whole create or upload flow as one foreground operation. The lambda
@@ -687,7 +687,7 @@ namespace ui5
                             {
                                 // Pulls the pending update so the settings waited on above are
                                 // loaded into the open project.
-                                ri = await ProjectOpener.Instance.SyncLoadedImpl(ctx, pr.CreateInteractableChild(bufferProgress * 0.5f), sync: true);
+                                ri = await ProjectOpener.Instance.SyncLoadedImpl(ctx, pr.CreateInteractableChild(bufferProgress * 0.5f), commit: false, closing: false);
                             }
                         }
                     }
@@ -719,14 +719,14 @@ namespace ui5
                     }
                     else
                     {
-                        await global::ProjectOpener.Instance.LoadingHasFinishedAsync(ProjectHelperShared.ProjectOrAppCancellationToken, resInfo.res);
+                        await global::ProjectOpener.Instance.LoadingHasFinishedAsync(ProjectHelperShared.ProjectOrAppCancellationToken, resInfo.res, null);
                     }
                 }
                 else if (started && projectCreated)
                 {
                     if (LoadedProject.Instance != null)
                     {
-                        await global::ProjectOpener.Instance.LoadingHasFinishedAsync(ProjectHelperShared.ProjectOrAppCancellationToken, resInfo.res);
+                        await global::ProjectOpener.Instance.LoadingHasFinishedAsync(ProjectHelperShared.ProjectOrAppCancellationToken, resInfo.res, null);
                     }
                     else
                     {
@@ -775,8 +775,8 @@ namespace ui5
             Project project = null;
             try
             {
-                project = amazon.lib.RevisionControl.OpenProject(reference, doUpdate: false);
-                var revision = project.Prj4_QueryLastRevision(ralveto.db.ProjectBranchType.Public);
+                project = amazon.lib.RevisionControl.OpenProject(reference);
+                var revision = project.Prj4_QueryLastRevision(ralveto.db.ProjectBranchType.main);
                 if (revision != 0)
                 {
                     project.Prj4_SelectRevisonById(revision);

@@ -130,7 +130,7 @@ namespace ui5 {
 				return true;
 			}, _ => {
 				return false;
-			}, progressEnable: false);
+			});
 				
 			// The job counts as started only if the foreground switch succeeded and the presenter
 			// was installed.

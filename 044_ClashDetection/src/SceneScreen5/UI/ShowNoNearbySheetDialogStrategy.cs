@@ -26,7 +26,7 @@ namespace SceneScreen5.UI
         {
             var context = new MessageBoxContext
             {
-                HeaderContext = new MessageBoxHeader(eMessageBoxHeaderType.IconOnly),
+                HeaderContext = new MessageBoxHeader(eMessageBoxHeaderType.Info),
                 Button1 = new MessageBoxButton("Dialog.NoSheetsIn3Dproximity.ChooseFromGallery.Button".LocalizeString(), Action),
                 Button2 = new MessageBoxButton(UserText.OK)
             };

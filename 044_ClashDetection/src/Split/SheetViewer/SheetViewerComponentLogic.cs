@@ -353,7 +353,7 @@ namespace Split.SheetViewer
 
         private void InitHotkeys()
         {
-            queue = new ConsumersQueueAll("SheetViewerComponentLogic", canBeFiltered: true);
+            queue = new ConsumersQueueAll("SheetViewerComponentLogic");
             queue.Register(GenerateCurrentModeConsumer());
 
             triggers = new List<TriggerData>();

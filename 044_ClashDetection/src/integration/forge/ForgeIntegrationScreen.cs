@@ -187,7 +187,7 @@ namespace integration.forge
                 hub.errorLabel.text = UserText.FailedForgeHubLoading;
                 hub.SetError();
 
-                if (loadResult.Result.res == amazon.lib.Res.ERR_EXPIRE_BEARER)
+                if (loadResult.Result.res == amazon.lib.Result.Unauthorized)
                 {
                     // An expired token triggers a new sign-in and reloads the hubs only if it
                     // succeeds; the submit action is cleared meanwhile.

@@ -569,7 +569,7 @@ namespace ui.screens
         /// <param name="openModeOnDone">Backward to the scene/stamp/properties</param>
         private async Task CreateIssue_Done(CancellationToken cancelToken, ReturnData returnData, vim.Marker.CameraTransform camPos, bool applyIssueView, Action openModeOnDone, Action finishHandler)
         {
-            var selectionData = await MarkersHelperShared.GetCurrentVisualOpsAndSelectionData(cancelToken, createImposterOnError: false);
+            var selectionData = await MarkersHelperShared.GetCurrentVisualOpsAndSelectionData(cancelToken);
 
             if (openModeOnDone != null)
             {

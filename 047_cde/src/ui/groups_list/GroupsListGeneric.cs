@@ -108,6 +108,7 @@ namespace ui.groups_list
 		private IComparer<PresenterWrapper<PRESENTER>> wrappersComparerInstance;
 
 		private System.Func<IDelimeterInGroup> delimeterBuilder;
+		private bool canShowDelimeter;
 		private List<TriggerData> triggers;
 
 		public event Action<List<ToggleDataStruct<PRESENTER>>> OnItemsSelectedByEnter;
@@ -118,9 +119,10 @@ namespace ui.groups_list
 		public GroupsListGeneric(ui6.IListBuilder listBuilder,
 			System.Func<IDelimeterInGroup> delimeterBuilder = null,
 			IComparer<string> groupsComparer = null, IComparer<string> orderInGroupComparer = null,
-			bool moveSelectorOnEnter = false)
+			bool moveSelectorOnEnter = false, bool canShowDelimeter = true)
 		{
 			this.listBuilder = listBuilder;
+			this.canShowDelimeter = canShowDelimeter;
 			this.delimeterBuilder = delimeterBuilder;
 			this.groupsComparer = groupsComparer ?? Comparer<string>.Default;
 			this.orderInGroupComparer = orderInGroupComparer ?? Comparer<string>.Default;
@@ -671,7 +673,7 @@ namespace ui.groups_list
 				{
 					if (prev != null && !prev.isFiltered)
 					{
-						if (!IsSameGroup(presenter, prev))//insert delimeter for last element in group above
+						if (canShowDelimeter && !IsSameGroup(presenter, prev))//insert delimeter for last element in group above
 						{
 							var prevGroup = GetItemGroup(prev);
 							GetDelimeterAndUseAt(i + 1, prevGroup);

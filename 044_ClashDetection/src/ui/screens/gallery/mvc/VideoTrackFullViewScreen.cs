@@ -508,7 +508,7 @@ namespace ui.screens.gallery.mvc
                 playbackTime = value;
                 if (this.playbackTimer != null)
                 {
-                    this.playbackTimer.label.text = TypeHelperShared.FormatDuration(playbackTime);
+                    this.playbackTimer.label.text = TypeHelperShared.FormatDuration((float)playbackTime);
                 }
 
                 if (this.slider != null)
@@ -527,7 +527,7 @@ namespace ui.screens.gallery.mvc
                 remainTime = value;
                 if (this.remainTimer != null)
                 {
-                    this.remainTimer.label.text = TypeHelperShared.FormatDuration(remainTime);
+                    this.remainTimer.label.text = TypeHelperShared.FormatDuration((float)remainTime);
                 }
 
                 if (this.slider != null)
