@@ -3,7 +3,7 @@ global using IProp = Properties.IProp;
 
 namespace Properties
 {
-    public interface IProp : ui6.IDrawableCustomHeight
+    public partial interface IProp : ui6.IDrawableCustomHeight
     {
         bool ConsumeHover(UnityEngine.Vector2 mouse);
         bool ConsumeDragStart(UnityEngine.Vector2 mouse, UnityEngine.Vector2 delta);

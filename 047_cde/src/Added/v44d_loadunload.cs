@@ -172,3 +172,4 @@ namespace ui.screens.SceneAndScheduler
         }
     }
 }
+
