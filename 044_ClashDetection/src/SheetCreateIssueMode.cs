@@ -33,7 +33,7 @@ public class SheetCreateIssueMode : SheetModeBase
         var data = new markup.create.OpenData(markup.create.OpenData.Mode.eCREATION, OnMarkupCreated, OnMarkupCanceled)
         {
             enterSetPositionMode = true,
-            enabledPositioning = markup.create.OpenData.PositionMode.MovingAndRotating,
+            enabledPositioning = markup.create.OpenData.PositionMode.Mode2D,
             CustomVectorDocumentViewportUIRect = shared.CustomVectorDocumentViewportUIRect,
         };
 

@@ -63,8 +63,8 @@ public class SheetCreateViewportMode : SheetModeBase
     private static void DropSheetMetaData(ralveto.Project.Sheet sheetDocument)
     {
         SheetsHelper.Nullify3dViewports(sheetDocument.sheet);
-        // Saved as New_dropped_old, not Updated.
-        sheetDocument.UpdateSSheet(sheetDocument.sheet, ralveto.Project.SheetBodyChange.ChangeType.New_dropped_old);
+        // Saved as a viewport change, so the sheet's cached tiles are dropped.
+        sheetDocument.UpdateSSheet(sheetDocument.sheet, ralveto.Project.SheetBodyChange.ChangeType.Viewport);
     }
 
     public override void SetImageRect(Rect rect) => view.createSheetPortManager.SetImageRect(rect);

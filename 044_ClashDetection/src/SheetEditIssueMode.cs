@@ -52,7 +52,7 @@ public class SheetEditIssueMode : SheetModeBase
         {
             data.SetTexturePart(input.texInfo.Value, input.selectedMarkups.markupsOverTexture, input.screenshotProps, false);
         }
-        data.enabledPositioning = markup.create.OpenData.PositionMode.MovingAndRotating;
+        data.enabledPositioning = markup.create.OpenData.PositionMode.Mode2D;
         data.SetSheetPart(sheetView, sheetDocument, sheetView, input.zoomHandler, input.selectedMarkups.markupsOverSheet);
         LSingleton<MarkupEditor>.Instance.Open(data);
         RefreshHalftoneAvailability();

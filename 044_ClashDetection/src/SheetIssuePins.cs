@@ -12,7 +12,8 @@ public sealed class SheetIssuePins : BaseSheetIssuePins, IGestureHandler2
     public enum Mode
     {
         SHOW_ALL,
-        SHOW_ONLY_SELECTED
+        SHOW_ONLY_SELECTED,
+        ONLY_NON_OVERDAW, // issue bubbles are drawn on the sheet (the 2D setting), so the pins do not show them again
     }
 
     private Mode currentMode = Mode.SHOW_ALL;

@@ -78,7 +78,7 @@ public class SheetMeasurementMode : SheetModeBase
         // Set before UpdateSSheet so the change raised by this save is already flagged when it is
         // handled.
         overrideNextChangeBehaviour = true;
-        sheetDocument.UpdateSSheet(sheet, ralveto.Project.SheetBodyChange.ChangeType.Updated);
+        sheetDocument.UpdateSSheet(sheet, ralveto.Project.SheetBodyChange.ChangeType.Meta);
     }
     private void Measurement_CancelHandler()
     {

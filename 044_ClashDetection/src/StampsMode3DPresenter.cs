@@ -327,7 +327,7 @@ public class StampsMode3DPresenter : IGestureHandler2, IGestureHandlerBase, inpu
 			MarkersHelper.OpenIssueChat(pasteData.marker, inputData, chatMode);
 		};
 		issue.TextureInfo texturePart = new issue.TextureInfo(pasteData.texture, issue.BackgroundType.White);
-		markup.create.OpenData openData = new markup.create.OpenData(markup.create.OpenData.Mode.EditingTexture, onFinish, onCancel);
+		markup.create.OpenData openData = new markup.create.OpenData(markup.create.OpenData.Mode.eEDIT, onFinish, onCancel);
 		openData.SetTexturePart(texturePart, null, null, true);
 		openData.DeleteAttachOnCancel = inputData.DeleteAttachOnCancel;
 		aux.LSingleton<MarkupEditor>.Instance.Open(openData);

@@ -94,7 +94,7 @@ namespace section
 			if (sheetDoc.sheet == null)
 			{
 				var ssheet = SSheet.Create(sheetDoc.Name(), sheetDoc.UUID);
-				sheetDoc.UpdateSSheet(ssheet, SheetBodyChange.ChangeType.SheetCreated);
+				sheetDoc.UpdateSSheet(ssheet, SheetBodyChange.ChangeType.Viewport);
 			}
 
 			// A missing outline defaults to the normalized sheet rectangle starting at the origin.

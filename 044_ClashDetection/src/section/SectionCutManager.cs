@@ -325,7 +325,7 @@ namespace section
             newViewport.userViewRange = userViewRange;
             sheet.sheet.viewPorts.Add(newViewport);
 
-            sheet.UpdateSSheet(sheet.sheet, Project.SheetBodyChange.ChangeType.ViewPort_Created);
+            sheet.UpdateSSheet(sheet.sheet, Project.SheetBodyChange.ChangeType.Viewport);
             // An empty binding leaves the sheet's existing binding unchanged.
             if (!bind.IsEmpty) sheet.SetBinding(bind);
 

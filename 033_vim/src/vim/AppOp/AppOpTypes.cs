@@ -124,6 +124,7 @@ namespace vim.AppOp
 		// the viewer's (047/044) names
 		noIcon = None, INFO = Information, Info = Information, ICON_INFO = Information, Warn = Warning, QUESTION = Confirmation, Question = Confirmation,
 		ICON_INFORMATION = Information, ICON_WARNING = Warning, ICON_ERROR = Error, ICON_CONFIRMATION = Confirmation, ICON_NONE = None,
+		Download = Information, // the chat attachment edit notice (an information header)
 	}
 
 	public enum KeyCodeEnum
