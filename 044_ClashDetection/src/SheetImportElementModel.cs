@@ -78,7 +78,7 @@ public class SheetImportElementModel : ViewModelBase<SheetImportElementView>
     #endregion
 
     /// <summary>
-    /// Pages whose document has no pages, or whose subtype is neither vector nor raster, become
+    /// Pages whose document has no pages, or whose subtype is neither PDF nor CAD (DWF), become
     /// failed stubs whose name fields and previewDesc stay null, so callers must check
     /// isFailedDocumentStub before using them.
     /// </summary>
@@ -91,8 +91,8 @@ public class SheetImportElementModel : ViewModelBase<SheetImportElementView>
 
         if (docDesc.pagesCount > 0)
         {
-            if (subtype == DocumentContentSubType.Vector ||
-                subtype == DocumentContentSubType.Raster)
+            if (subtype == DocumentContentSubType.sheet_pdf ||
+                subtype == DocumentContentSubType.CAD)
             {
                 string filenameFromPath = System.IO.Path.GetFileName(filePath);
                 // pageIndx must be within previewDescs, otherwise this throws.
