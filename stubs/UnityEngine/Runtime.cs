@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's runtime services (Application, Screen, Input, PlayerPrefs, SystemInfo,
+// Stand-in for UnityEngine's runtime services (Application, Screen, Display, Input, PlayerPrefs, SystemInfo,
 // Resources, Cursor, JsonUtility) and the script attributes: values are held in memory; the command
 // line comes from the host process; PlayerPrefs are kept in a dictionary.
 using System;
@@ -132,6 +132,16 @@ namespace UnityEngine
         public static Resolution[] resolutions => new[] { currentResolution };
         public static void SetResolution(int w, int h, bool fullscreen) { width = w; height = h; fullScreen = fullscreen; }
         public static void SetResolution(int w, int h, FullScreenMode mode) { width = w; height = h; fullScreenMode = mode; }
+    }
+    /// <summary>The monitors the host reports (it may set displays); by default one, rendering at the screen's size.</summary>
+    public class Display
+    {
+        public static Display[] displays { get; set; } = { new Display() };
+        public static Display main => displays[0];
+        public int systemWidth { get; set; } = Screen.width;
+        public int systemHeight { get; set; } = Screen.height;
+        public int renderingWidth => this == main ? Screen.width : systemWidth;
+        public int renderingHeight => this == main ? Screen.height : systemHeight;
     }
     public static class SleepTimeout { public const int NeverSleep = -1; public const int SystemSetting = -2; }
 
