@@ -24,7 +24,7 @@ namespace vim
 		Purple,
 		Pink,
 		Black,
-		CT_NONE = -1, CT_YELLOW = Yellow, // the clash test picker's (034) names: no colour of its own (inherit), and the default stamp colour
+		CT_NONE = -1, // the clash test picker's (034) name: no colour of its own (inherit)
 	}
 
 	public enum ComponentType

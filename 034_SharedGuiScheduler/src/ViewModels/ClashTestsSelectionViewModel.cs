@@ -63,7 +63,7 @@ public class ClashTestsSelectionItem : BaseViewModel
     {
         var preset = cache?.presets.GetByAbbr(stamp);
         if (preset == null)
-            return ColorTypeEnum.CT_YELLOW;
+            return ColorTypeEnum.Yellow;
         // CT_NONE means "inherit", so the parent preset's colour is tried next.
         if ((ColorTypeEnum)preset.StampColor != ColorTypeEnum.CT_NONE)
             return (ColorTypeEnum)preset.StampColor;
@@ -72,7 +72,7 @@ public class ClashTestsSelectionItem : BaseViewModel
         if (parentPreset == null
             || (ColorTypeEnum)parentPreset.StampColor == ColorTypeEnum.CT_NONE)
         {
-            return ColorTypeEnum.CT_YELLOW;
+            return ColorTypeEnum.Yellow;
         }
 
         return (ColorTypeEnum)parentPreset.StampColor;
