@@ -945,7 +945,7 @@ public partial class GUIMarkersList6 : MonoBehaviour, input2.IToggleConsumer
 		{
 			string msg = string.Format(UserText.DeleteIssues, markersToDelete.Count.ToString());
 
-			IMessageBoxPopup.Instance.ShowConfirmation(msg, (Action<bool>)delegate (bool ok)
+			aux.SingletonShared<IMessageBoxPopup>.Instance.ShowConfirmation(msg, (Action<bool>)delegate (bool ok)
 			{
 				if (ok)
 				{
@@ -1064,11 +1064,11 @@ public partial class GUIMarkersList6 : MonoBehaviour, input2.IToggleConsumer
 				message += " " + UserText.WillLoad3D;
 			}
 
-			IMessageBoxPopup.Instance.ShowConfirmation(message, async ok =>
+			aux.SingletonShared<IMessageBoxPopup>.Instance.ShowConfirmation(message, async ok =>
 			{
 				if (ok)
 				{
-					if (!await (IPlatformSpecific.Instance.OpenProgressStateAsync(
+					if (!await (aux.SingletonShared<IPlatformSpecific>.Instance.OpenProgressStateAsync(
 						    UserText.GetLocalizedString("Tagging issues with location."),
 						    "", 0, true)))
 					{
@@ -1141,7 +1141,7 @@ public partial class GUIMarkersList6 : MonoBehaviour, input2.IToggleConsumer
 				}
 				else
 				{
-					IMessageBoxPopup.Instance.ShowConfirmation(UserText.SelectObjects_ModelsNotLoaded, SelectObjecstStep2UIOnce);
+					aux.SingletonShared<IMessageBoxPopup>.Instance.ShowConfirmation(UserText.SelectObjects_ModelsNotLoaded, SelectObjecstStep2UIOnce);
 				}
 			}
 			// OnSelectObjectsDone fires on every scene loader callback, right after the async step
@@ -1156,7 +1156,7 @@ public partial class GUIMarkersList6 : MonoBehaviour, input2.IToggleConsumer
 				return;
 			}
 
-			if (!(await IPlatformSpecific.Instance.OpenProgressStateAsync(UserText.SelectObjects_GettingObjects, "", 0f, true)))
+			if (!(await aux.SingletonShared<IPlatformSpecific>.Instance.OpenProgressStateAsync(UserText.SelectObjects_GettingObjects, "", 0f, true)))
 			{
 				return;
 			}
@@ -1183,7 +1183,7 @@ public partial class GUIMarkersList6 : MonoBehaviour, input2.IToggleConsumer
 				{
 					int count = model.CountSelected;
 					string msg = count >0 ? string.Format(UserText.SelectObjects_ResultFormat, count.ToString()) : UserText.SelectObjects_NothingSelected;
-					IMessageBoxPopup.Instance.ShowInformation(msg);
+					aux.SingletonShared<IMessageBoxPopup>.Instance.ShowInformation(msg);
 				}
 			}
 			else

@@ -665,10 +665,10 @@ public static class CdeHelper
             ?? SheetsHelper.GetRevisionNN( sheet );
 
         var cdeRev = TryCreateSheetCdeRevision( data.cdeFile );
-        var sheetRevNN = GeneralHelper.CreateNN( new SheetRevision( sheet: sheet, projRev: revNN, sheetCdeRevOptional: cdeRev ) );
-        var sheetViewerData = GeneralHelper.CreateNN( new Sheet2dViewerCaller( sheetRevNN.nn, viewType ) );
+        var sheetRevNN = GeneralHelper.CreateNN( new SheetRevision( sheet: sheet, dbRevision: revNN, cdeRev: cdeRev ) );
+        var sheetViewerData = GeneralHelper.CreateNN( new Sheet2dViewerCaller( sheetRevNN.Value.nn, viewType ) );
 
-        return sheetViewerData.nn;
+        return sheetViewerData.Value.nn;
     }
 
     /// <summary>

@@ -26,7 +26,6 @@ using com.evvirel.shared.Runtime;
 /// </summary>
 public interface IPlatformSpecific
 {
-    public static IPlatformSpecific Instance => aux.SingletonShared<IPlatformSpecific>.Instance;
     bool IsInProgress();
 
     bool CanSendStatistic();
@@ -67,7 +66,7 @@ public interface IPlatformSpecific
     /// The camera is optional. Null means the implementation chooses the view, for example from the
     /// marker.
     /// </summary>
-    void SwitchbackIssue(Marker marker, ClashPair? clashId, bool focusCADWindow, bool moveCamera, Marker.CameraTransform camera = null);
+    void SwitchbackIssue(Marker marker, ClashPair? clashId, bool focusCADWindow = true, bool moveCamera = true, Marker.CameraTransform camera = null);
 
     MarkerComponent MarkersList_GetSelectedIssue();
     ClashPair? MarkersList_GetSelectedClashID();

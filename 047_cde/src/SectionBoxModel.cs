@@ -1303,7 +1303,7 @@ public class SectionBoxModel : MonoBehaviour
         return new SectionPlane(basePlane, meshRenderer, meshRenderer1);
     }
 
-    public void CutObjectsByBox(Vector3 min, Vector3 max, bool useLastClickToRotate)
+    public void CutObjectsByBox(Vector3 min, Vector3 max, bool useLastClickToRotate = false)
     {
         PositionBoxByMinMax(min, max, useLastClickToRotate);
         CutByBox();

@@ -705,7 +705,7 @@ public class SectionPlaneModel : MonoBehaviour
         DisableScreenshot.Call();
     }
 
-    public static void RecalculateSize(Vector3 camPos, Transform obj, float sizeKoeff)
+    public static void RecalculateSize(Vector3 camPos, Transform obj, float sizeKoeff = 15f)
     {
         Vector3 dist = obj.position - camPos;
 

@@ -141,7 +141,7 @@ public class SheetRevision
 
     public static NN<SheetRevision> GenerateLastVersion(NN<Sheet> sheet)
     {
-        return new SheetRevision(sheet, sheet.GetRevisionNN(), null).CreateNN().Value;
+        return new SheetRevision(sheet, SheetsHelper.GetRevisionNN(sheet), null).CreateNN().Value;
     }
 }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using JsonFx.Json;
 using UnityEngine;
 
 public static class Json

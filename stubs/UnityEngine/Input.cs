@@ -27,7 +27,7 @@ namespace UnityEngine
         public float altitudeAngle { get; set; }
         public float azimuthAngle { get; set; }
     }
-    public class Gyroscope { public bool enabled { get; set; } public Quaternion attitude => Quaternion.identity; public Vector3 rotationRate => Vector3.zero; public Vector3 gravity => new Vector3(0, -1, 0); public Vector3 userAcceleration => Vector3.zero; }
+    public class Gyroscope { public bool enabled { get; set; } public Quaternion attitude => Quaternion.identity; public Vector3 rotationRate => Vector3.zero; public Vector3 rotationRateUnbiased => Vector3.zero; public Vector3 gravity => new Vector3(0, -1, 0); public Vector3 userAcceleration => Vector3.zero; }
     public class LocationService { public bool isEnabledByUser => false; public void Start() { } public void Stop() { } }
     public class Compass { public bool enabled { get; set; } public float trueHeading => 0; public float magneticHeading => 0; }
 

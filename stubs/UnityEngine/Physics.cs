@@ -95,6 +95,7 @@ namespace UnityEngine
         public float angularDrag { get; set; }
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
+        public bool freezeRotation { get; set; }
         public bool detectCollisions { get; set; } = true;
         public RigidbodyInterpolation interpolation { get; set; }
         public RigidbodyConstraints constraints { get; set; }

@@ -53,6 +53,7 @@ namespace vim
         CONTEXT_MENU_UNSELECT_ALL,
         CONTEXT_MENU_VISUAL_OP,
         COPY_STAMP,
+        CUT_BOX,
         CadSceneNew,
         CadSceneOld,
         CamBookChanged,

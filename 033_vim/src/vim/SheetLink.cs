@@ -243,6 +243,9 @@ namespace vim {
 			RectangleArea = 2,
 			Level = 3,
 			Elevation = ElevationMarker, Section = 4, // the Revit plug-in's (037) names
+			// the viewer's names (Sheet2SheetLinks): a callout is drawn as its segments, a detail (section) line has
+			// bubbles past both ends, tags and other marks one bubble per line
+			kCallout = Callout, kDetail = Section, kTag = ElevationMarker, kOther = Level,
 		}
 
 	} //END SheetLink

@@ -36,6 +36,13 @@ public static class DropdownHelper
 
     public static int Float2Int(float value) => Mathf.RoundToInt(value);
 
+    /// <summary>The cursor shift VRManager applies to a dropdown opened at the mouse (none outside VR).</summary>
+    public static Vector2Int mouseOffset => VRManagerShared.Instance.mouseOffset;
+
+    /// <summary>The mouse position on screen as an empty rect, the point a context dropdown opens from.</summary>
+    public static RectInt GetMousePositionRect() =>
+        new RectInt(Float2Int(Input.mousePosition.x), Float2Int(Input.mousePosition.y), 0, 0);
+
     public static RectInt GetScreenSafeArea()
     {
         Rect safe = Screen.safeArea;

@@ -5,7 +5,6 @@ using RememberChoiceParams = IMessageBoxWithRememberedChoiceAsync.RememberChoice
 
 public interface IMessageBoxPopup
 {
-    public static IMessageBoxPopup Instance => aux.SingletonShared<IMessageBoxPopup>.Instance;
     void ShowConfirmation(string message, Action<bool> _callback);
     void ShowConfirmation(string message, string titleOk, string titleCancel, Action<bool> _callback);
     void ShowError(Action<bool> _callback, string message, params object[] args);

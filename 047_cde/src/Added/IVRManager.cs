@@ -10,4 +10,5 @@ public interface IVRManager
     bool RectangleContainsScreenPoint(RectTransform rtr, Vector2 screenPoint);
     bool ScreenPointToLocalPointInRectangle(RectTransform rtr, Vector2 screenPoint, out Vector2 localPoint);
     bool VRForced { get; }
+    Vector2Int mouseOffset { get; }
 }

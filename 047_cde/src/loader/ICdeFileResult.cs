@@ -3,7 +3,7 @@ namespace loader
     /// <summary>
     /// Unified structure of CDE file loading results
     /// </summary>
-    public interface ICdeFileResult
+    public interface ICdeFileResult : IHasDataOrCdeResult<FileLoadResult?>
     { }
 #if REPEAT_OF_LoaderInterfaces // repeat of loader.ICdeFileWithVersionResult in LoaderInterfaces.cs (the fuller copy)
     /// <summary>
