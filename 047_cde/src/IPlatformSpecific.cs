@@ -167,7 +167,7 @@ public interface IPlatformSpecific
 
     void LoadTheSceneIfNotLoaded(SViewPoint5 savedView);
 
-    Task<ResultInfo> OpenScene3DAsync(CancellationToken externalToken, SilentReporter silentReporter);
+    Task<ResultInfo> OpenScene3DAsync(CancellationToken externalToken, SilentReporter silentReporter = null);
 
     Task<ResultInfo> ShowSheetsGalleryAfterProjectLoadAsync(CancellationToken externalToken, SilentReporter silentReporter);
 
@@ -209,7 +209,7 @@ public interface IPlatformSpecific
     /// </summary>
     void CDE_ShowSimpleWaitingUI<DATA>(loader.ILoader<DATA> process,
                                  Action<DATA> handler,
-                                 Action onCanceled);
+                                 Action onCanceled = null);
 
     void CDE_DetachBoxCDEShortcut(ProjectExternalLinks.Shortcut shortcut);
 

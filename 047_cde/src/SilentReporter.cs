@@ -8,7 +8,7 @@ public sealed class SilentReporter
     public ILogger Logger { get; }
     public IProgressReporter ProgressReporter { get; }
 
-    public SilentReporter(ILogger logger,IProgressReporter progressReporter)
+    public SilentReporter(ILogger logger,IProgressReporter progressReporter = null)
     {
         Logger = logger;
         ProgressReporter = progressReporter;

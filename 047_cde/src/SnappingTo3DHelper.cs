@@ -82,8 +82,10 @@ public static class SnappingTo3DHelper
     return e1 + edgeDirNormalized * projL;
   }
 
-  public static SnapData? SnapToEdge(Vector3 hitPoint, float hitDistance, Vector3 v1, Vector3 v2, bool snapToEdgeToo = true)
+  public static SnapData? SnapToEdge(Vector3 hitPoint, float hitDistance, Vector3 v1, Vector3 v2, bool snapToEdgeToo = true, bool preferCloserToLineEnds = true)
   {
+    // Without the preference for the line ends the segment is snapped to as a line only.
+    if (preferCloserToLineEnds)
     {
       var snapDist = hitDistance * snapPointK;
       var vz = new TempVariables

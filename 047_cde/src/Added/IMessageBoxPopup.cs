@@ -20,6 +20,6 @@ public interface IMessageBoxPopup
     void ShowWarning(Action<bool> _callback, string message, params object[] args);
     void ShowWarning(string message, params object[] args);
     void ShowWarning(string message, string buttonTitle, Action reaction);
-    void ShowWarning(string title, string message, string reactionButtonTitle, Action reaction, string cancelButtonTitle, Action cancel);
+    void ShowWarning(string header, string text, string button, Action onOk, string cancel, Action cancelCallback);
     void ApplyDecision(@async.UserDecisionEnum decision);
 }

@@ -158,8 +158,8 @@ namespace RulerSystem {
       var rays = SceneBinding.EnumerateRaysInCone(
         hitPoint - rayDirection.normalized,
         rayDirection,
-        nRays: 1,
-        stepDeg: 8f,
+        raysCount: 1,
+        apexAngleDeg: 8f,
         phaseAngleDeg: phaseAngleDeg);
 
       // With nRays set to 1 the loop body returns on the first ray; the final return is reached

@@ -47,6 +47,13 @@ namespace aux
         public static Color32 RGBAToColor(int rgba) =>
             new Color32((byte)(rgba >> 24 & 0xff), (byte)(rgba >> 16 & 0xff), (byte)(rgba >> 8 & 0xff), (byte)(rgba & 0xff));
 
+        /// <summary> The colour as RGBAToColor reads it back: red in the high byte, alpha in the low one. </summary>
+        public static int ToIntRGBA(this Color color)
+        {
+            Color32 c = color;
+            return c.r << 24 | c.g << 16 | c.b << 8 | c.a;
+        }
+
         /// <summary> Dates stored without a kind are UTC: marks them so, leaving other kinds as they are. </summary>
         public static DateTime ConvertUnspecifiedUtc_To_Utc(this DateTime date) =>
             date.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(date, DateTimeKind.Utc) : date;

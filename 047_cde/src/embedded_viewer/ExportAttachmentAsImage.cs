@@ -31,7 +31,7 @@ namespace embedded_viewer
                     TypeHelperShared.TryShowPathInExplorer(fullPath);
                 };
                 System.Action<@async.UserDecisionEnum> handlerCancelled = (decision) => { };
-                SingletonShared<IPlatformSpecific>.Instance.RunProgress_ExportAttachmentAsImage(title, desc, exportingIE, handlerCancelled, onFinished, progress: true);
+                SingletonShared<IPlatformSpecific>.Instance.RunProgress_ExportAttachmentAsImage(title, desc, exportingIE, handlerCancelled, onFinished, isCloseButtonEnabled: true);
             };
 
             string filter = string.Empty;

@@ -201,7 +201,7 @@ namespace embedded_viewer
 			currentPageIndexProp.Value = index;
 			loader.ISheetSuccessHandler handler = new loader.SheetSuccessHandler(null, marginsGetter);
 			handler.AddSuccessHandler(HandleSheetLoaded);
-			item.LoadIn(new(presenter, useMulipagedViewer, currentPageIndexProp.Value, tryLoadFirstPage, tryUseLoadedFilePath, setPageProviderCache: false, handler, viewType, pyre2dMode, isHalftone), viewportUiSize);
+			item.LoadIn(new(presenter, useMulipagedViewer, currentPageIndexProp.Value, tryLoadFirstPage, tryUseLoadedFilePath, tryLoadCdeVersionLabelOnFileLoad: false, handler, viewType, pyre2dMode, isHalftone), viewportUiSize);
 		}
 
 		private void HandleSheetLoaded(loader.SheetFileLoadResult data)

@@ -100,7 +100,7 @@ namespace embedded_viewer
 
         private IViewerCaller GetConsecutive(bool next)
         {
-            return items.FindConsecutiveElem(current, next, checkIndex: false);
+            return items.FindConsecutiveElem(current, next, tryReturnLastOrFirst: false);
         }
 
         bool IItemsContainer.IsIssueItems()
