@@ -488,7 +488,7 @@ public class AnySheetPresenter :
         {
             // An invalid-data failure is reported with a fixed code. Any other PageError is
             // reported by its enum name.
-            string reason = (PageError.InvalidData == pageResult.res) ? "x50982" : pageResult.res.ToString();
+            string reason = (VectorDocumentProcessor.OpenResultCode.ErrorWhileProcessing == pageResult.res) ? "x50982" : pageResult.res.ToString();
             loadingHandler.ShowUnexpectedError(reason);
             OnMessageShown?.Invoke();
         }

@@ -744,7 +744,7 @@ public static class ClashCameraHelper
         bool isFirst = false;
         // The resolution type decides which entity a raycast hit resolves to. It follows the
         // clash's first-object flag.
-        var resolutionType = clash.IsCollideAsFirstObject ? SelectionResolver.SelectionResolutionType.ClashFirstObject : SelectionResolver.SelectionResolutionType.ClashSecondObject;
+        var resolutionType = clash.IsCollideAsFirstObject ? SelectionResolver.SelectionResolutionType.FirstObject : SelectionResolver.SelectionResolutionType.Geometry;
 
         GetFirstEnities(auxList, clash, out ClashV70Item? enA, out ClashV70Item? enB);
         if (enA is {} freeBindA)

@@ -84,7 +84,7 @@ public static class Clicks3DHelperShared
     /// <summary>
     /// Flips the normal for backface hits so it always points toward the ray origin.
     /// </summary>
-    public static RaycastHit Convert(SceneBuilder.RaycastHitObj hitObj)
+    public static RaycastHit Convert(this SceneBuilder.RaycastHitObj hitObj)
     {
         return new RaycastHit
         {

@@ -42,7 +42,7 @@ public class SceneBinding
 		{
 			ralveto.Project.PermanentInstanceCadPartId idInstance = new ralveto.Project.PermanentInstanceCadPartId()
 			{
-				sceneBindUniqueId = doc.sheet.sceneBindUniqueId,
+				sceneBindUniqueId = (long)doc.sheet.sceneBindUniqueId,
 				cad_id = doc.sheet.cad_id,
 				instance_cad_part_id = doc.sheet.instance_cad_part_id
 			};

@@ -17,6 +17,9 @@ public abstract class ZHypertextBase : Text
 
     protected readonly List<ClickableEntry> clickableEntries = new List<ClickableEntry>();
 
+    /// <summary>Raised on a click anywhere on the text (UrlTextComponent hands it on as its OnClicked).</summary>
+    public readonly UnityEngine.Events.UnityEvent onClicked = new UnityEngine.Events.UnityEvent();
+
     protected abstract void AddListeners();
 
     public virtual void RemoveListeners()

@@ -19,3 +19,22 @@ namespace amazon.lib
         protected void CleanCache() => cache.Clear();
     }
 }
+
+/// <summary>
+/// Written from its caller, TiledDocumentRenderer: the tile zoom level for a relative zoom (the power of two that
+/// covers it) and the distance that orders tiles by closeness to the viewport centre.
+/// </summary>
+public static class MathHelpersShared
+{
+    /// <summary> The smallest k with 2^k >= value (0 for 0 and 1). </summary>
+    public static uint CeilLog2(ulong value)
+    {
+        uint k = 0;
+        while (k < 64 && (1UL << (int)k) < value)
+            k++;
+        return k;
+    }
+
+    public static float GetManhattanDistance(UnityEngine.Vector2 a, UnityEngine.Vector2 b) =>
+        UnityEngine.Mathf.Abs(a.x - b.x) + UnityEngine.Mathf.Abs(a.y - b.y);
+}

@@ -96,7 +96,7 @@ namespace Measurements2D
             {
                 // Cut viewports are tried before the precise calculator, so their manual area
                 // takes priority when both kinds match.
-                if (holder.viewPort.creationType == SViewPort.CreationType.Cut)
+                if (holder.viewPort.creationType == SViewPort.CreationType.Manual)
                 {
                     cutHolders.Add(holder);
                 }
@@ -285,7 +285,7 @@ namespace Measurements2D
 
             foreach (var holder in vertsHolders)
             {
-                if (holder.viewPort.creationType == SViewPort.CreationType.Cut)
+                if (holder.viewPort.creationType == SViewPort.CreationType.Manual)
                 {
                     cutHolders.Add(holder);
                 }

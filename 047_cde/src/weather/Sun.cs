@@ -240,7 +240,7 @@ namespace weather
 
             // After this the texture is no longer CPU-readable. That is why calcSkyBox creates a
             // fresh finalTex before every pass.
-            sT.finalTex.Apply(mipChain: true, makeNoLongerReadable:true);
+            sT.finalTex.Apply(updateMipmaps: true, makeNoLongerReadable:true);
         }
 
         /// <summary>

@@ -16,6 +16,9 @@ namespace ralveto
         /// <summary>True when the rotation part was stored transposed (basis vectors as rows).</summary>
         public bool rotRowMajor { get; set; }
 
+        /// <summary>True when the position was last set in the fourth row (SetPosition's rowMajor).</summary>
+        public bool posRowMajor { get; set; }
+
         public Matrix4() : this(false) { }
 
         /// <summary>Starts as the identity (callers fill in a translation or basis, e.g. 012's base-point matrices);
@@ -34,6 +37,7 @@ namespace ralveto
             _31 = other._31; _32 = other._32; _33 = other._33; _34 = other._34;
             _41 = other._41; _42 = other._42; _43 = other._43; _44 = other._44;
             rotRowMajor = other.rotRowMajor;
+            posRowMajor = other.posRowMajor;
         }
 
         public static Matrix4 CreateIdentity() => new Matrix4(false);
@@ -102,6 +106,7 @@ namespace ralveto
         {
             if (rowMajor) { _41 = p.x; _42 = p.y; _43 = p.z; }
             else { _14 = p.x; _24 = p.y; _34 = p.z; }
+            posRowMajor = rowMajor;
         }
         public void SetPosition(Vector3d p) => SetPosition(p, false);
         public Vector3d GetPosition(bool rowMajor) => rowMajor ? new Vector3d(_41, _42, _43) : new Vector3d(_14, _24, _34);
@@ -218,6 +223,8 @@ namespace ralveto
                 if (Math.Abs(this[i / 4, i % 4] - other[i / 4, i % 4]) > eps) return false;
             return true;
         }
+
+        public static bool AlmostEqual(Matrix4 a, Matrix4 b, double eps) => a is null ? b is null : a.AlmostEqual(b, eps);
 
         public static Matrix4 operator *(Matrix4 a, Matrix4 b)
         {
