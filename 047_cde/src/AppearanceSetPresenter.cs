@@ -34,9 +34,9 @@ public class AppearanceSetPresenter : Presenter<IAppearanceSetElement>, IDrawabl
     public void RefreshData(AppearSet data)
     {
         SetName(data.Name);
-        SetIsShared(data.share == AppearSet.ShareEnum.Public);
+        SetIsShared(data.share == AppearSet.ShareEnum.Everyone);
         // Any link status other than Found, not just a missing link, marks the entry as broken.
-        SetIsBroken(data.LinkFoundStatus != AppearSet.LinkStatusEnum.Found);
+        SetIsBroken(data.LinkFoundStatus != ralveto.Project.Props5.Search.LinkFoundStatusEnum.Ok);
         Data = data;
     }
 

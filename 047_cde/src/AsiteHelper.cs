@@ -1016,7 +1016,7 @@ public static class AsiteHelper
         // folders first.
         if (fromCache)
         {
-            return await asite.RequestFolderContentAsync(LoadedProject.Instance, folderId, true);
+            return await asite.RequestFolderContentAsync(LoadedProject.Instance, folderId, true, default);
         }
         else
         {
@@ -1029,7 +1029,7 @@ public static class AsiteHelper
                 // This uses the project returned by the root request, not LoadedProject.Instance.
                 // Both requests therefore run against the same project even if the loaded one
                 // changes in between.
-                return await asite.RequestFolderContentAsync(project, folderId, false);
+                return await asite.RequestFolderContentAsync(project, folderId, false, default);
             }
             else
             {

@@ -341,6 +341,7 @@ namespace UnityEngine
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds) => SetTriangles(indices, submesh);
         public void SetIndices(List<int> indices, MeshTopology topology, int submesh) => SetTriangles(indices.ToArray(), submesh);
         public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds) => SetTriangles(indices.ToArray(), submesh);
+        public void SetIndices(int[] indices, int indicesStart, int indicesLength, MeshTopology topology, int submesh, bool calculateBounds) => SetTriangles(indices.Skip(indicesStart).Take(indicesLength).ToArray(), submesh);
         public int[] GetTriangles(int submesh) => (int[])m_Tris[submesh].Clone();
         public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(m_Tris[submesh]); }
         public int[] GetIndices(int submesh) => GetTriangles(submesh);

@@ -38,3 +38,18 @@ public static class MathHelpersShared
     public static float GetManhattanDistance(UnityEngine.Vector2 a, UnityEngine.Vector2 b) =>
         UnityEngine.Mathf.Abs(a.x - b.x) + UnityEngine.Mathf.Abs(a.y - b.y);
 }
+
+/// <summary>
+/// Written from its caller, SceneBuilder.Fragment.Buf.load (Fragment.2.cs): the argument block handed (pinned) to the
+/// native point-cloud fragment reader, which fills vertices and colors from the mapped file; the node's box minimum,
+/// the tree's scale and the point attributes say how the stored integers turn into positions and colours.
+/// </summary>
+public class Load_PC_FragmentArgs
+{
+    public UnityEngine.Vector3[] vertices;
+    public UnityEngine.Color32[] colors;
+    public int vertices_count;
+    public float aabb_min_x, aabb_min_y, aabb_min_z;
+    public double scale;
+    public byte[] attribs;
+}

@@ -766,7 +766,7 @@ namespace aux {
 			if (LoadedProject.Instance != null && !LoadedProject.Instance.IsLocal) {
 				if (at == null)
 					return false; // the nothing isn't shared
-				return at.share == AppearSet.ShareEnum.Private;
+				return at.share == AppearSet.ShareEnum.Personal;
 			}
 			return false;
 		}

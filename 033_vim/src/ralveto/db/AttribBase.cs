@@ -241,6 +241,7 @@ namespace ralveto.db
             vt_Angle = DoubleAngle, vt_Boolean = Bool, vt_CubicFeets = DoubleVolume, vt_SquareFeets = DoubleArea, vt_Feets = DoubleLength,
             vt_DateTime = DateTime, vt_Double = Double, vt_Int64 = Int64, vt_String = String,
             Int = 100, Short, Byte, Explicit, AutoIndex, Geometry, Secret, GeoDimension, vt_MultilineString,
+            Enum = IdentifierString, // the clash grouping (047 ClashesAPI.11): an identifier-set value, keyed by its number like integers
         }
     }
 }
