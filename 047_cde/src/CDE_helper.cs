@@ -666,9 +666,9 @@ public static class CdeHelper
 
         var cdeRev = TryCreateSheetCdeRevision( data.cdeFile );
         var sheetRevNN = GeneralHelper.CreateNN( new SheetRevision( sheet: sheet, dbRevision: revNN, cdeRev: cdeRev ) );
-        var sheetViewerData = GeneralHelper.CreateNN( new Sheet2dViewerCaller( sheetRevNN.Value.nn, viewType ) );
+        var sheetViewerData = GeneralHelper.CreateNN( new Sheet2dViewerCaller( sheetRevNN.Value, viewType ) );
 
-        return sheetViewerData.Value.nn;
+        return sheetViewerData.Value;
     }
 
     /// <summary>

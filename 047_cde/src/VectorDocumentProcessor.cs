@@ -1605,7 +1605,7 @@ public sealed class VectorDocumentProcessor
                                 markups);
                         };
 
-                    var progress = ((ralveto.Project.Document)sheet).Body.IsLocalExist(ralveto.Project.ContentSubtype.attachment) ? null
+                    var progress = ((ralveto.Project.Document)sheet).Body.IsLocalExist(ralveto.Project.ContentSubtype.Sheet) ? null
                         : new ralveto.ProgressAsync();
                     if (progress != null)
                     {

@@ -64,7 +64,7 @@ namespace loader
                 {
                     var (result, path) = await RevisionControl.RequestContentAsync(ctx,
                         pb.CreateReporter(), sheetDocument.Body,
-                                ralveto.Project.ContentSubtype.ContentSubtype_Standard);
+                                ralveto.Project.ContentSubtype.Sheet);
                     // The sync date is read after the content request so that it matches the cache
                     // file that request may have just refreshed.
                     var cdeSyncDate = CdeHelper.GetSyncDate(sheetDocument.GetBodyCDELinkCacheFileExt());
