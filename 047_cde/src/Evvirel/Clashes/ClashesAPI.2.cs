@@ -867,6 +867,65 @@ namespace Evvirel.Clashes
 			}
 		}
 
+		// Written from its caller, ClashTestsManager.RequestLockClashTests (044): a lock of several tests that may leave
+		// some out. With breakOnAnyError a single bad test locks none (LockTestsAsync above); without it the tests the
+		// user may lock are locked and each other one is listed with why (the caller then accepts those it already holds).
+		public sealed class LockTestsResult
+		{
+			public readonly ResultInfo result;
+			public readonly List<LockFailureInfo> FailureInfoList;
+
+			public LockTestsResult(ResultInfo result, List<LockFailureInfo> failures)
+			{
+				this.result = result;
+				FailureInfoList = failures;
+			}
+
+			public bool IsUserCancel => result.IsUserCancel;
+			public bool IsAllOk => result.IsOk && FailureInfoList.Count == 0;
+		}
+
+		public sealed class LockFailureInfo
+		{
+			public Guid sFailedTestGUID;
+			public IssueFailedInfo issueFailedInfo;
+		}
+
+		/// <summary> Why a test was not locked; issueList holds the test's issues the failure concerns (none for a test-level failure). </summary>
+		public sealed class IssueFailedInfo
+		{
+			public string sError;
+			public List<Guid> issueList = new List<Guid>();
+		}
+
+		public async Task<LockTestsResult> LockTestsAsync(CancellationToken cancellationToken, List<IClashesTest> iTests, bool breakOnAnyError)
+		{
+			var failures = new List<LockFailureInfo>();
+			if (breakOnAnyError)
+				return new LockTestsResult(await LockTestsAsync(cancellationToken, iTests), failures);
+
+			void fail(Guid guid, string error) =>
+				failures.Add(new LockFailureInfo { sFailedTestGUID = guid, issueFailedInfo = new IssueFailedInfo { sError = error } });
+
+			var lockable = new List<IClashesTest>();
+			foreach (var i in iTests)
+			{
+				if (GetRights(i.GUID) == RightsEnum.None)
+					fail(i.GUID, UserText.ClashDetection_ResultsPanel_Checkout_NotBlockedHasntRights);
+				else if (i.Revision?.Version is > 2)
+					fail(i.GUID, "This clash test has been modified in a newer Evvirel version");
+				else
+					lockable.Add(i);
+			}
+
+			var res = await LockTestsAsync(cancellationToken, lockable);
+			// A refused lock leaves every test it asked for unlocked.
+			if (!res.IsOk && !res.IsUserCancel)
+				foreach (var i in lockable)
+					fail(i.GUID, res.ToString());
+			return new LockTestsResult(res, failures);
+		}
+
 		public async Task<ResultInfo> UnLockTestsAsync(CancellationToken cancellationToken, List<IClashesTest> iTests)
 		{
 			if (!IsOpen())
