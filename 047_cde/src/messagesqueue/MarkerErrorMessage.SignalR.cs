@@ -148,15 +148,15 @@ namespace messagesqueue
 
                 // Comment types not listed here are not counted, so a failure made only of such
                 // comments gives empty text.
-                if (commentFromOp.type == SMarker.Comment.CommentType.text)
+                if (commentFromOp.type == SMarker.Comment.CommentType.Text)
                 {
                     countOfComments++;
                 }
-                else if (commentFromOp.type == SMarker.Comment.CommentType.capture)
+                else if (commentFromOp.type == SMarker.Comment.CommentType.SNAPSHOT)
                 {
                     countOfCaptures++;
                 }
-                else if (commentFromOp.type == SMarker.Comment.CommentType.view)
+                else if (commentFromOp.type == SMarker.Comment.CommentType.Markups)
                 {
                     countOfChangedMarkups++;
                 }
