@@ -47,6 +47,7 @@ public sealed partial class SceneBuilder
             };
         }
     }
+    public bool Raycast(Ray ray, out RaycastHitObj hit) { return Raycast(ray, RaycastDefaultArgs, out hit); }
     public bool Raycast(Ray ray, out RaycastHitObj hit, bool ignoreTransparency) { var args = RaycastDefaultArgs; args.ignoreTransparency = ignoreTransparency; return Raycast(ray, args, out hit); }
     public bool Raycast_noCheckForTransparency(Ray ray, out RaycastHitObj hit, float distance, int layerMask) { var args = RaycastDefaultArgs; args.Distance = distance; args.LayerMask = layerMask; args.ignoreTransparency = true; return Raycast(ray, args, out hit); }
     /// <summary>

@@ -1098,6 +1098,8 @@ namespace vim
             /// </summary>
             public Evvirel.Clashes.ClashEntitySlots slots = new ClashEntitySlots(0);
             SMarker.RClashItem s;
+            /// <summary>READ-ONLY. The stored item (a copy): both sides' scene bind and object ids.</summary>
+            public SMarker.RClashItem Item => s;
             
             /// <summary>READ-ONLY. Do not modify this object. Always use the 'new' method to pass structure to modified object.</summary>
             public Guid GUID => s.GUID;

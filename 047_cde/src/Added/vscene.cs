@@ -229,6 +229,30 @@ public sealed partial class SceneBuilder
         return count;
     }
 
+    /// <summary> A clash item's side (second: B) through its first object, as the clash's Get; kept in the item's slots. </summary>
+    public int FirstObject(vim.Marker.RClashItem item, bool second, List<EntityID> result) => rclashSide(item, second, true, result, null);
+    public int FirstObject(vim.Marker.RClashItem item, bool second, List<ClashV70Item> result) => rclashSide(item, second, true, null, result);
+    /// <summary> A clash item's side through its geometry. </summary>
+    public int Geometry(vim.Marker.RClashItem item, bool second, List<EntityID> result) => rclashSide(item, second, false, result, null);
+    public int Geometry(vim.Marker.RClashItem item, bool second, List<ClashV70Item> result) => rclashSide(item, second, false, null, result);
+
+    private int rclashSide(vim.Marker.RClashItem item, bool second, bool firstObject, List<EntityID> entities, List<ClashV70Item> items)
+    {
+        var s = item.Item;
+        var sceneBindUniqueId = second ? s.sceneBindUniqueIdB : s.sceneBindUniqueIdA;
+        var evvirelId = second ? (firstObject ? s.firstObjectB_evvirel_id : s.geometryB_evvirel_id)
+                               : (firstObject ? s.firstObjectA_evvirel_id : s.geometryA_evvirel_id);
+        ref var slots = ref item.slots;
+        ref var factoryId = ref second ? ref slots.factoryIdB : ref slots.factoryIdA;
+        ref var slot = ref second ? ref (firstObject ? ref slots.firstObjectSlotB : ref slots.geometrySlotB)
+                                  : ref (firstObject ? ref slots.firstObjectSlotA : ref slots.geometrySlotA);
+        if (items == null)
+            return Get(sceneBindUniqueId, evvirelId, ref factoryId, ref slot, slots.entities_cache, entities);
+        var project = LoadedProject.Instance;
+        return Get(sceneBindUniqueId, evvirelId, ref factoryId, ref slot, slots.entities_cache, item.GetCenter(project).toUnity2(),
+            item.GetContacts(project)?.ConvertAll(c => c.toUnity2()), items);
+    }
+
     private partial class EntitiesFactoryCad
     {
         /// <summary> A head node of the factory's tree: slot 0 and the nodes without a parent. </summary>

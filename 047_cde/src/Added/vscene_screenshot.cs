@@ -41,6 +41,25 @@ public class ScreenshotMaker : MonoBehaviour
         return true;
     }
 
+    /// <summary> The loaded project's preview from the 3D view, stored as its thumbnail (JPEG). </summary>
+    public void UpdatePreview()
+    {
+        var project = LoadedProject.Instance;
+        var texture = project == null ? null : ReadPixels();
+        if (texture == null)
+            return;
+        try
+        {
+            var result = project.Prj4_UpdateTrumb(new System.IO.MemoryStream(texture.EncodeToJPG()), "image/jpeg");
+            if (!result.IsOk)
+                Debug.LogError($"project preview: {result.res}");
+        }
+        finally
+        {
+            TextureHelper.DestroyTexture(texture);
+        }
+    }
+
     /// <summary> The 3D view's area of the screen in a new texture; null without a camera. </summary>
     public Texture2D ReadPixels() => ReadPixels(false);
 
@@ -78,5 +97,30 @@ public class ScreenshotMaker : MonoBehaviour
             TextureHelper.ReleaseRenderTexture(rt);
         }
         return texture;
+    }
+}
+
+// Written from its callers (the issue screens, the ruler toolbar, markup and stamp shots): the picture an issue starts from,
+// taken at the end of the frame and handed to the callback.
+public class ScreenBaker : MonoBehaviour
+{
+    /// <summary> The 3D view's area; makeCameraFullscreen renders the camera over the whole screen. </summary>
+    public void CreateScreenShot(bool makeCameraFullscreen, Action<Texture2D> callback) =>
+        ScreenshotMaker.Instance.ReadPixelsAsync(makeCameraFullscreen, callback);
+
+    /// <summary> The 3D view's area as it stands on screen. </summary>
+    public void CreateScreenOfCurrentCameraArea(Action<Texture2D> callback) =>
+        ScreenshotMaker.Instance.ReadPixelsAsync(false, callback);
+
+    /// <summary> The whole screen with its UI; skipFrame waits a frame more, so UI hidden just before is gone. </summary>
+    public void CreateGUIScreenShot(bool skipFrame, Action<Texture2D> callback) =>
+        StartCoroutine(captureScreen(skipFrame, callback));
+
+    private IEnumerator captureScreen(bool skipFrame, Action<Texture2D> callback)
+    {
+        if (skipFrame)
+            yield return null;
+        yield return new WaitForEndOfFrame();
+        callback?.Invoke(ScreenCapture.CaptureScreenshotAsTexture());
     }
 }

@@ -743,7 +743,7 @@ namespace aux
 		/// <param name="hitPoint"></param>
 		/// <param name="distance"></param>
 		/// <param name="layerMask"></param>
-		public static bool Raycast (Ray ray, out Vector3 hitPoint, float distance, int layerMask, bool ignoreTransparent, bool ignoreClipping = false)
+		public static bool Raycast (Ray ray, out Vector3 hitPoint, float distance, int layerMask, bool ignoreTransparent = true, bool ignoreClipping = false)
 		{
 			return Raycast (ray, out hitPoint, out _, out _, distance, layerMask, ignoreTransparent, ignoreClipping);
 		}

@@ -24,6 +24,8 @@ namespace ralveto
         PointCloudClashOpaque,
         PointCloudClashOpaque_select,
         PointCloudClashTransparent,
-        PointCloudClashTransparent_select
+        PointCloudClashTransparent_select,
+        Marker,
+        Eraser
     }
 }

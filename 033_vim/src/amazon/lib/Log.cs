@@ -532,6 +532,9 @@ namespace amazon.lib
 		public enum Lvl { Info, UserInfo, Warning }
 		public static bool WriteOnce(Lvl level, string format, params object[] prms) => WriteWarningOnce(level == Lvl.Warning, 10, format, prms);
 		public static bool WarningOnce(Lvl level, string text) => WarningOnce(10, text);
+		/// <summary>Warnings the viewer's scene writes once by name, with WarningOnce's default limit.</summary>
+		public enum WarningOnceId { SceneBuilder_Raycast_unexpected_nearest_type }
+		public static bool WarningOnce(WarningOnceId id, string text) => WarningOnce(10, text);
 
 		/// <summary>
 		/// Logs the first 10 uses of a format string. The 10th gets a " .... " marker and later
