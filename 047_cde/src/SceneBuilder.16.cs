@@ -646,9 +646,6 @@ public sealed partial class SceneBuilder
             // Compares the VO sequences pairwise: the one before and the current one. The merge is
             // allowed only when both have the same length, type, colour and selection, and when
             // the counters that the selection depends on have not changed.
-            if (mergeVO == null)
-                mergeVO = new TreeModelScene.MergeVO(THIS);
-
             var res = true;
 
             mergeVO.prev.Reset(VOs);

@@ -391,7 +391,7 @@ public sealed partial class SceneBuilder
             using (new ralveto.Utils.LogStopwatch($"{nameof(SceneBuilder)}.ReLoad "))
             {
                 // On reload, 0.1 of the progress is kept back for reapplying visual operations.
-                resInfo = await linksReloadAsync(ctx, pr?.CreateChild(sceneLoaded ? (progressPr - 0.1F) : progressPr), !sceneLoaded, unloadHeads, loadHeads);
+                resInfo = await LoadUnloadAsync(pr?.CreateChild(sceneLoaded ? (progressPr - 0.1F) : progressPr), ctx, unloadHeads, loadHeads, !sceneLoaded);
 
             }
 

@@ -61,6 +61,7 @@ public sealed partial class SceneBuilder
       }
     }
 
+#if PHASE7_UPDATEZONES // repeat of UpdateZonesAsync in SceneBuilder.16.cs (the one the scene and the zones tab call)
     public async Task<amazon.lib.ResultInfo> UpdateZonesAsync(
       bool Internal = false,
       CancellationToken cancellationToken = default (CancellationToken))
@@ -99,6 +100,7 @@ public sealed partial class SceneBuilder
         logger?.Dispose();
       }
     }
+#endif
 
     public async Task<TreeModelResult> AddClashesAsync(
       List<SceneBuilder.ClashV70> clashesV70,
