@@ -734,6 +734,7 @@ public sealed partial class SceneBuilder {
 			return factory?.EntityGetIsHiddenInHierarchy(entityID) ?? false;
 		}
 
+#if SCENEBUILDER14_HIDDEN_STATES // repeat of GetAllHiddenAndUnloadedStates in SceneBuilder.Phase7.cs (per factory, with the zones)
 		/// <summary>
 		/// Stops at the first factory that returns null, so factories after it are not listed.
 		/// </summary>
@@ -746,6 +747,7 @@ public sealed partial class SceneBuilder {
 				yield return f;
 			}
 		}
+#endif
 
 		public bool GetIsRequired(EntityID entityID) {
 			var factory = TryGetFactory(entityID);
@@ -800,6 +802,7 @@ public sealed partial class SceneBuilder {
 			tryCatchAnswer(answer, res);
 		}
 		
+#if SCENEBUILDER14_CLASH_ELEMENTS // repeat of the clash selection run by ClashGroupSelection (SceneBuilder.Phase7.cs), which the method below starts
 		/// <summary>
 		/// Selects both entities of every clash in either group. The clash chosen by clashIndex is
 		/// not selected; its points instead go into the animation info. Positive indexes count into
@@ -871,6 +874,27 @@ public sealed partial class SceneBuilder {
 						request_end();
 					}
 				});
+				THIS.sendChangedVisualState(new ChangedVisualState { Selection = true });
+				return result;
+			}
+		}
+
+#endif
+
+		/// <summary>
+		/// Selects the entities of the marker's clashes (only the one at clashIndex when given), as
+		/// ClashGroupSelection does; a marker without clashes gives UnexpectedError.
+		/// </summary>
+		public async Task<TreeModelResult> SetIsSelectedClashAsync(vim.Marker marker, int? clashIndex) {
+			var selection = new ClashGroupSelection { scene = this, clash_group = marker.clash, rclash_group = marker.rclash, clashIndex = clashIndex };
+			selection.valid_clash_group = selection.clash_group?.Items?.Count > 0;
+			selection.valid_rclash_group = selection.rclash_group?.Items?.Count > 0;
+			if (!selection.valid_clash_group && !selection.valid_rclash_group) {
+				return TreeModelResult.UnexpectedError;
+			}
+			request_start();
+			using (var batch = new BatchModeGuard(this)) {
+				var result = await Task.Run(selection.execute);
 				THIS.sendChangedVisualState(new ChangedVisualState { Selection = true });
 				return result;
 			}

@@ -187,6 +187,8 @@ public sealed partial class SceneBuilder
     }
 
     public int EntitiesFactoryId => cad.dbc.EntitiesFactoryId;
+    /// <summary> The factory's own entity: the model (CadIdInFactory). </summary>
+    public EntityID EntitiesFactoryEntityID => new EntityID(EntitiesFactoryId, CadIdInFactory);
 
     public HierarchyNodeType EntityNodeType(EntityID entity)
     {

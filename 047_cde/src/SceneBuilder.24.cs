@@ -596,7 +596,7 @@ public sealed partial class SceneBuilder
 				}
 			}
 
-            protected (bool, ExecResult) narrowPhaseExec(ref ClashesPairEx pair)
+            protected (bool intersect, ExecResult result) narrowPhaseExec(ref ClashesPairEx pair)
 			{
 				// The rules' tolerance is used here and not the scaled tolerance field computed in
 				// the constructor.

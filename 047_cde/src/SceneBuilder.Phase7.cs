@@ -14,7 +14,7 @@ public sealed partial class SceneBuilder
 {
   private partial class TreeModelScene : SceneBuilder.ITreeModel, SceneBuilder.ISceneProps, SceneBuilder.IHeads, SceneBuilder.ITreeModelSwitchback
   {
-    public IEnumerable<KeyValuePair<int, ArrayStates>> EnumerateHiddenStates()
+    public IEnumerable<KeyValuePair<int, ArrayStates>> GetAllHiddenAndUnloadedStates()
     {
       foreach (IEntitiesFactory entitiesFactory1 in this.entitiesFactories)
       {

@@ -471,7 +471,7 @@ sealed public partial class SceneBuilder
 						}
 						else
 						{
-							var len = pairs[0].AppendPair(local_pair, filter: checkPair);
+							var len = pairs[0].AppendPair(local_pair, contactFilterFunc: checkPair);
 							if (len > 0)
 							{
 								skipped_num_contacts = local_pair.NumContacts - len;
@@ -651,7 +651,7 @@ sealed public partial class SceneBuilder
 					// as_non_clashed marks pairs the item resolves as not clashing, which are
 					// distinct from pairs that still need the further check.
 					var intersect = narrowPhaseItem.ExecPointCloud(duplicatesOpt, ref pair, out as_non_clashed);
-					return (intersect, as_non_clashed ? ExecResult.non_clashed : ExecResult.F_check);
+					return (intersect, as_non_clashed ? ExecResult.Duplicate : ExecResult.None);
 				}
 			}
 		}

@@ -156,6 +156,8 @@ using ArrayStates = ralveto.Project.Props5.ArrayStates;
                 public int id;
                 public int right_id;
                 public int parent_id;
+                /// <summary> The nodes of this node's subtree, itself included (ids id..right_id). </summary>
+                public int count => right_id - id + 1;
 
                 public InstanceCadPart instanceCadPart;
                 public List<EntityID> roots = new();
