@@ -261,6 +261,24 @@ public sealed partial class SceneBuilder
 
     partial class TreeModelScene
     {
+        /// <summary> The clash run's progress step (written from RunClashesTestAsync): its four Index values and the share reported. </summary>
+        internal sealed class ProgressData
+        {
+            public List<int> Index;
+            public double reportProgress;
+        }
+
+        // The clash run's pair metrics, set back to 0 when its pairs are done.
+        private int _clashTestIntMetricsCollector;
+
+        /// <summary> A step of the running request: OK to go on, UserCancel once the request was cancelled. </summary>
+        private Task<TreeModelResult> request_perform(ProgressData progressData) =>
+            Task.FromResult(userCancelState.request ? TreeModelResult.UserCancel : TreeModelResult.OK);
+
+        // The verbose clash log's counts: instance parts and models of the scene.
+        private string GetStatInstanceCadPart() => THIS.instanceCadParts.Count.ToString();
+        private string GetStatInstanceCad() => items.Count.ToString();
+
         /// <summary> The tree model's search (selection left as it was, hits returned); Internal inside a request the caller holds. </summary>
         private Task<(TreeModelResult, List<EntityID>)> SafeSearchAsync(ralveto.Project.Props5.Search.Condition condition, bool Internal = false, bool doPruneBelow = false)
         {

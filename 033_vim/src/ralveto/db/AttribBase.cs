@@ -240,6 +240,7 @@ namespace ralveto.db
             VALUE_TYPE_VOLUME = DoubleVolume, VALUE_TYPE_BOOLEAN = Bool, VALUE_TYPE_DATE = DateTime, VALUE_TYPE_DOUBLE = Double,
             vt_Angle = DoubleAngle, vt_Boolean = Bool, vt_CubicFeets = DoubleVolume, vt_SquareFeets = DoubleArea, vt_Feets = DoubleLength,
             vt_DateTime = DateTime, vt_Double = Double, vt_Int64 = Int64, vt_String = String,
+            Enum = IdentifierString, // the viewer's clash grouping (a value from the attribute's enum)
             Int = 100, Short, Byte, Explicit, AutoIndex, Geometry, Secret, GeoDimension, vt_MultilineString,
         }
     }

@@ -43,5 +43,7 @@ namespace vim.Switchback
         // the Revit plug-in's (037 SwitchbackHelper) names
         VisualOperationUnspecified = Pass, VisualOperationUnchanged = Hide, VisualOperationIsolate = Select, // its switch hides on the first and selects on the second
         VisualOperationUnisolate = 11, VisualOperationIsolateInTransparency = 12, VisualOperationIsolateInHalfTransparent = 13,
+        // the viewer's (044 SwitchbackCads) name for showing everything again
+        VISUAL_SHOW = VisualOperationUnisolate,
     }
 }
