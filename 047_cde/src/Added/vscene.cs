@@ -253,6 +253,12 @@ public sealed partial class SceneBuilder
             item.GetContacts(project)?.ConvertAll(c => c.toUnity2()), items);
     }
 
+    public partial class InstanceCadPartRegular
+    {
+        /// <summary> The model the part belongs to (its cad part's). </summary>
+        public Cad instanceCad => cadPart.cad;
+    }
+
     private partial class EntitiesFactoryCad
     {
         /// <summary> A head node of the factory's tree: slot 0 and the nodes without a parent. </summary>

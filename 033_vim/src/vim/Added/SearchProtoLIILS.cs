@@ -16,6 +16,10 @@ namespace vim.SearchProto
         public long sceneBindUniqueId { get; set; }
         public string authoring_tool_id { get; set; }
 
+        /// <summary> The item without its authoring tool id. </summary>
+        public SelectionStorageItemLIIL ToLIIL() => new SelectionStorageItemLIIL
+            { cad_id = cad_id, instance_cad_part_id = instance_cad_part_id, entity_id = entity_id, sceneBindUniqueId = sceneBindUniqueId };
+
         public static void Serialize(Stream stream, SelectionStorageItemLIILS instance)
         {
             stream.WriteByte(8);
