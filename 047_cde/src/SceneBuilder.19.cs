@@ -302,6 +302,7 @@ public sealed partial class SceneBuilder
             }
         }
         
+#if SCENEBUILDER19_SELECTED_STATE // nothing calls it; written for factory and render-state types the tree does not hold
         /// <summary>
         /// Fills the given state per factory as a side effect. It yields nothing, so the caller
         /// must enumerate it for any of this work to run.
@@ -351,5 +352,6 @@ public sealed partial class SceneBuilder
             }
             yield break;
         }
+#endif
     }
 }
