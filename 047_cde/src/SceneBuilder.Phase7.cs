@@ -14,7 +14,7 @@ public sealed partial class SceneBuilder
 {
   private partial class TreeModelScene : SceneBuilder.ITreeModel, SceneBuilder.ISceneProps, SceneBuilder.IHeads, SceneBuilder.ITreeModelSwitchback
   {
-    public IEnumerable<KeyValuePair<int, ArrayStates>> EnumerateHiddenStates()
+    public IEnumerable<KeyValuePair<int, ArrayStates>> GetAllHiddenAndUnloadedStates()
     {
       foreach (IEntitiesFactory entitiesFactory1 in this.entitiesFactories)
       {
@@ -61,6 +61,7 @@ public sealed partial class SceneBuilder
       }
     }
 
+#if PHASE7_UPDATEZONES // repeat of UpdateZonesAsync in SceneBuilder.16.cs (the one the scene and the zones tab call)
     public async Task<amazon.lib.ResultInfo> UpdateZonesAsync(
       bool Internal = false,
       CancellationToken cancellationToken = default (CancellationToken))
@@ -99,6 +100,7 @@ public sealed partial class SceneBuilder
         logger?.Dispose();
       }
     }
+#endif
 
     public async Task<TreeModelResult> AddClashesAsync(
       List<SceneBuilder.ClashV70> clashesV70,
