@@ -242,7 +242,6 @@ namespace ralveto.db
             vt_DateTime = DateTime, vt_Double = Double, vt_Int64 = Int64, vt_String = String,
             Enum = IdentifierString, // the viewer's clash grouping (a value from the attribute's enum)
             Int = 100, Short, Byte, Explicit, AutoIndex, Geometry, Secret, GeoDimension, vt_MultilineString,
-            Enum = IdentifierString, // the clash grouping (047 ClashesAPI.11): an identifier-set value, keyed by its number like integers
         }
     }
 }
