@@ -202,6 +202,48 @@ public sealed class ProjectInfoView : UIBehaviour, IToggleConsumer
         contentScroll.SetTopOffset(0);
     }
 
+    // Written from its caller (ProjectInfoController.RefreshView) and the grid item's Refresh: each group
+    // shows its value and is hidden without one.
+    public void Repaint(RefreshData data)
+    {
+        projectTitleLabel.text = data.projectTitle;
+        previewView.Refresh(!data.isPreviewRequestActive, data.preview.CreateSprite());
+
+        cloudStatusGroup.SetActive(data.cloudStatus.HasValue);
+        cloudStatusImage.color = ProjectItemViewHelper.GetCloudStatusColor(data.cloudStatus);
+        cloudStatusLabel.text = ProjectItemViewHelper.GetCloudStatusTitle(data.cloudStatus);
+        storageTypeImage.sprite = ProjectItemViewHelper.GetStorageTypeSprite(data.storageType);
+        storageTypeTooltip.Text = ProjectItemViewHelper.GetStorageTypeTooltip(data.storageType);
+
+        publishedGroup.SetActive(data.creationDate.HasValue);
+        publishedLabel.text = data.creationDate?.GetDateString_ToLocal();
+        syncGroup.SetActive(data.modificationDate.HasValue);
+        syncedLabel.text = data.modificationDate?.GetDateString_ToLocal();
+        ownerLGroup.SetActive(!string.IsNullOrEmpty(data.ownerFullName));
+        ownerLabel.text = data.ownerFullName;
+        licenseGroup.SetActive(!string.IsNullOrEmpty(data.licenseTitle));
+        licenseLabel.text = data.licenseTitle;
+
+        var fieldAlert = ProjectItemViewHelper.GetFieldAlertForProject(data.cloudStatus, data.lastCacheCompletenessDate);
+        fieldAlertController.gameObject.SetActive(fieldAlert.HasValue);
+        if (fieldAlert.HasValue)
+        {
+            fieldAlertController.SetStyle(fieldAlert.Value.style);
+            fieldAlertController.SetCaption(fieldAlert.Value.message);
+        }
+        RepaintLinkPresetsGroup(data.isLinkPresetsRequestActive, data.linkPresets, data.selectedLinkPreset);
+
+        cacheInfoGroup.SetActive(data.hasCache);
+        sizeLoadingAnimation.SetActive(data.isCacheSizeRequestActive);
+        sizeLabel.gameObject.SetActive(!data.isCacheSizeRequestActive);
+        sizeLabel.text = ralveto.Extensions2.ToSizeString(data.cacheSize);
+        deleteDataButton.gameObject.SetActive(data.canDeleteLocalData);
+        unsubscribeButton.gameObject.SetActive(data.canUnsubscribeFrpmProject);
+        actionsGroup.SetActive(data.canDeleteLocalData || data.canUnsubscribeFrpmProject);
+
+        UpdatePopupSize();
+    }
+
     private void RepaintLinkPresetsGroup(bool isLinkPresetsRequestActive,
         List<ProjectSelectedLinksPreset> presets,
         ProjectSelectedLinksPreset selectedPreset

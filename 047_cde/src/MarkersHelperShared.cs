@@ -2732,9 +2732,15 @@ public static partial class MarkersHelperShared
 		return date.ToShortTimeString();
 	}
 
-	public static string GetDateString_ToLocal(this DateTime date, bool shorterMonth = false, bool showTodayOrYesterday = true)
+	// removeUnixTimeZone: the date is a unix time (UTC) whatever kind it carries (LastSyncDateConnection's sync date);
+	// withSeconds: the time with seconds follows the date, as the sheet info panel shows a CDE modification time (SheetsState).
+	public static string GetDateString_ToLocal(this DateTime date, bool shorterMonth = false, bool showTodayOrYesterday = true, bool removeUnixTimeZone = false, bool withDate = true, bool withSeconds = false)
     {
+		if (removeUnixTimeZone)
+			date = DateTime.SpecifyKind(date, DateTimeKind.Utc);
 		date = date.ToLocalTime();
+		if (withSeconds)
+			return withDate ? $"{GetDateStringNoLocalConvert(date, shorterMonth, showTodayOrYesterday)} {date.ToLongTimeString()}" : date.ToLongTimeString();
 		return GetDateStringNoLocalConvert(date, shorterMonth, showTodayOrYesterday);
 	}
 

@@ -16,7 +16,6 @@ using ShareClashes = Notifier.protocol.ShareClashes;
 using SheetPort = Notifier.protocol.SheetPort;
 
 using aux;
-using Utils = ralveto.Utils;
 using ShareSelection = Notifier.protocol.ShareSelection;
 
 /// <summary>

@@ -289,7 +289,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 					var sheets = vim.Marker.api.GetAllCompareSheetsContent(WorkingFolderDB.ReadLoadFullCahceAndGCSettings().LoadClosedIssuesContent);
 					if (sheets != null)
 					{
-						resInfo = await RevisionControl.RequestContentAsync(ctx, pr.CreateChild(0), sheets, ContentSubtype.Matrix);
+						resInfo = await RevisionControl.RequestContentAsync(ctx, pr.CreateChild(0), sheets, ralveto.Project.ContentSubtype.Sheet);
 						if (!resInfo.IsOk) return resInfo;
 					}
 				}
@@ -703,4 +703,17 @@ public sealed partial class ProjectOpener : MonoBehaviour
 		}
 	}
 	#endregion
+}
+
+// Written from its caller (loadFullCacheOp above, which reads LoadedProject.Instance right after): a cloud
+// project brought up to its last revision (-1, as RevisionControl.UpdateAsync takes it) and made the loaded project.
+public static class ProjectReferenceLoadExtensions
+{
+    public static async Task<(ResultInfo, ralveto.Project)> LoadCloudProjectAsync(this ProjectReference reference, Context ctx, IProgressReporter pr)
+    {
+        var (resInfo, project, _) = await amazon.lib.RevisionControl.UpdateAsync(ctx, pr, null, reference, -1);
+        if (resInfo.IsOk)
+            LoadedProject.SetLoaded(project);
+        return (resInfo, project);
+    }
 }

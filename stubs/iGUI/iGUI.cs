@@ -201,7 +201,7 @@ namespace iGUI
     {
         public T value, newValue, min, max, allowedMin, allowedMax;
         public bool restrictValue;
-        [NonSerialized] public iGUIEventCallback dragEndCallback;
+        [NonSerialized] public iGUIEventCallback dragStartCallback, dragEndCallback;
         public void setValue(T v)
         {
             if (restrictValue) { if (v.CompareTo(allowedMin) < 0) v = allowedMin; if (v.CompareTo(allowedMax) > 0) v = allowedMax; }

@@ -1294,6 +1294,7 @@ namespace vim
             // hosts the share GUI's (042) night and import tabs name; no plug-in of theirs is in this tree
             spm = Point + 1, pds, civil, accaCmd, allplan, UeUnreal, ovipsurek, ovipkondor,
             REVIT_MASSING_ADSK, // a Revit model of the massing kind; its night launch takes Revit's licence switches
+            RIVETPRO, // a linked host the viewer's switchback makes no automatic section box for, as Navisworks (044 SwitchbackCads)
 
             Undefined = -1, // no host app stored
         }

@@ -25,8 +25,8 @@ namespace DorviLin
                 switch (visual)
                 {
                     // Any other clash visual mode makes no visual change.
-                    case ClashSettings.Visual.All: return vim.Switchback.VisualOperation.Isolate;
-                    case ClashSettings.Visual.View2D: return vim.Switchback.VisualOperation.IsolateSelection;
+                    case ClashSettings.Visual.ISOLATE: return vim.Switchback.VisualOperation.Isolate;
+                    case ClashSettings.Visual.ISOLATE_IN_TRASPARENCY: return vim.Switchback.VisualOperation.IsolateSelection;
                     default: return vim.Switchback.VisualOperation.None;
                 }
             }
@@ -51,7 +51,7 @@ namespace DorviLin
 
                     // All-on and force-on both map to showing.
                     case SceneBuilder.VisualOperationEnum.VISUAL_ALL_ON:
-                    case SceneBuilder.VisualOperationEnum.VISUAL_FORCE_ON: return vim.Switchback.VisualOperation.VISUAL_SHOW;
+                    case SceneBuilder.VisualOperationEnum.VISUAL_FORCE_ON: return vim.Switchback.VisualOperation.VisualOperationUnisolate;
 
                 }
 
@@ -215,7 +215,7 @@ namespace DorviLin
                     marker?.visual_operations == null)
                     return null;
 
-                if (marker.visual_operations.storage_format == visib.Markers.VisualOperations.Format.Json)
+                if (marker.visual_operations.storage_format == 0) // the one format GetVisualOpsFromMarker reads
                 {
                     var result = await SceneBuilder.Instance.GetVisualOpsFromMarker(marker, cancelToken);
                     if (result.resInfo.IsOk)

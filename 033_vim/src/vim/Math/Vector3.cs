@@ -55,6 +55,7 @@ namespace vim
         public Vector3 ToVector3() => this;
 
         public bool AlmostEqual(Vector3 v, float eps) => IsEquals(this, v, eps);
+        public bool AlmostEqual(Vector3 v) => IsEquals(this, v);
         public bool Equals(Vector3 v, double eps) => IsEquals(this, v, (float)eps);
 
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;

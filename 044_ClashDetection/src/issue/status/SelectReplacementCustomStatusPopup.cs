@@ -173,10 +173,10 @@ namespace issue.status
                     // result.
                     return null;
                 }
-            }, handlerError: (_) =>
+            }, (_) =>
             {
                 return default;
-            }, waitScreenContainment: true, correlationId: 0);
+            });
             // If the operation did not complete, the result is null. Callers can therefore get
             // null (failed or cancelled operation), an empty string (user cancel) or a status id.
             return completed ? result : null;

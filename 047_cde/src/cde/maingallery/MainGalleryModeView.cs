@@ -1028,9 +1028,9 @@ namespace cde.maingallery
             {
                 new TriggerData(
                     name: "Enter - On Gallery Search Field",
-                    activate: HandleEnterHotkeyOnSearchField,
-                    skipCheck: () => UIHelperShared.IsSomeInputFieldFocusedLastTwoFrames,
-                    config: new HotKeyConfig(KeyCode.Return)
+                    callback: HandleEnterHotkeyOnSearchField,
+                    additionalConditions: () => !UIHelperShared.IsSomeInputFieldFocusedLastTwoFrames,
+                    key: new HotKeyConfig(KeyCode.Return)
                 ),
             };
         }

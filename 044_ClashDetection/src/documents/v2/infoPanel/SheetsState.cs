@@ -371,7 +371,7 @@ namespace documents.v2.infoPanel
                 string value = null;
                 if (info.dateCdeModified != null)
                 {
-                    value = GetDateString_ToLocal(info.dateCdeModified.Value, withDate: true, withSeconds: true);
+                    value = MarkersHelperShared.GetDateString_ToLocal(info.dateCdeModified.Value, withDate: true, withSeconds: true);
                 }
                 else
                 {
