@@ -314,9 +314,13 @@ public sealed partial class ProjectOpener : MonoBehaviour
         {
         }
 
+        // The last report shown, read by the reporter's skip prompts (the operation the failure came from).
+        ProgressMiddleBase.State CurrentReportState;
+
         protected override void GuiProgressReport(IProgressPresenter progressGui, ProgressMiddleBase.State report)
         {
             report = SimplifyReport(report);
+            CurrentReportState = report;
 
             PassSimplifiedReportToUI(progressGui, report);
         }
@@ -467,6 +471,9 @@ public sealed partial class ProjectOpener : MonoBehaviour
             /// </summary>
             readonly Dictionary<ICde, bool> reloginSucceed = new Dictionary<ICde, bool>();
 
+            // Between the sheet's name and the operation in a skip prompt.
+            const string NameSeparator = ": ";
+
             public ReporterImpl(TaskProgressMiddle THIS, float scale)
                 : base(THIS, scale)
             {
@@ -610,7 +617,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
                     // If user info cannot be updated, the error is shown and the load cancelled.
                     if (!await EFSSHelper.UpdateUserInfo(ssCde.Cde))
                     {
-                        await Error(prj, string.Format(UserText.cantConfigSheetCDE, sheet.Name), $"{amazon.lib.ResultInfo.UserCancel}");
+                        await Error(prj, string.Format(UserText.cantConfigSheetCDE, sheet.Name()), $"{amazon.lib.ResultInfo.UserCancel}");
                         return SkipEnum.Cancel;
                     }
 
@@ -664,7 +671,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
                 await AsyncUtil.SynchronizationContextUI;
 
                 // The message names the sheet and then the current operation.
-                var mes = $"{CommonSkipContext.NameString(sheet)}{NameSeparator}{this.ProgressMiddle.CurrentReportState.operationName}";
+                var mes = $"{CommonSkipContext.NameString(sheet)}{NameSeparator}{(this.ProgressMiddle as ProgressMiddle).CurrentReportState.operationName}";
                 return await requestUserDecision(mes, false, new SilentModeParameters { Decision = UserDecisionEnum.Skip });
             }
         }

@@ -666,6 +666,9 @@ public sealed class CommonSkipContext : SkipContextBase
         ShowConfirmation(msg, answer);
     }
     
+    /// <summary>The sheet as skip prompts name it: its name and description (ProjectOpener's sheet CDE convert).</summary>
+    public static string NameString(ralveto.Project.Sheet sheet) => ralveto.DocumentExtensions.GetFullName(sheet);
+
     public static string SkipUnlinkFromCDEMessage(ralveto.Project.Sheet? sheet, ResultInfo resInfo)
     {
         var reason = GetReason(resInfo.res, GetServiceNameUI(sheet));

@@ -193,6 +193,15 @@ namespace documents
             return await ApplyViewPointAsync(ctx, document as ViewpointNode, applyParams);
         }
 
+        // Written from its caller (ProjectOpener.ApplyHomeTemplateWithFallback, one operation at a time): the
+        // operation is added to the scene as a template's operations are (AppearanceTemplatesManager).
+        public async Task ExecuteVisualOperation(vim.AppOp.Context ctx, VisualOperation op)
+        {
+            if (ctx.CancellationToken.IsCancellationRequested)
+                return;
+            await HelperV5.AddVisualOperationsAsync(new List<VisualOperation> { op }, true);
+        }
+
         public event Action<ViewpointNode> OnViewpointWasApplied;
 
         private void FireOnViewpointWasApplied(ViewpointNode node)

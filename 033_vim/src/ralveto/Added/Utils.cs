@@ -368,6 +368,9 @@ namespace ralveto
 
             /// <summary>The point cloud extensions as a list for the log (048 with no file argument).</summary>
             public static string GetTypes() => string.Join(", ", Exts);
+
+            /// <summary>The point cloud extensions as a file dialog pattern ("*.rcp;*.rcs;..."), as the viewer's import dialog joins it.</summary>
+            public static string GetFilterString() => string.Join(";", Array.ConvertAll(Exts, e => "*" + e));
         }
 
         /// <summary>Makes the folder that the file path goes into.</summary>
@@ -377,7 +380,9 @@ namespace ralveto
             if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
         }
 
-        public static string GetTempFileName() => Path.GetTempFileName();
+        /// <summary>The viewer's cache folder (AppEntryPointBase sets it); temporary files go there once it is set.</summary>
+        public static string temporaryCachePath;
+        public static string GetTempFileName() => string.IsNullOrEmpty(temporaryCachePath) ? Path.GetTempFileName() : Path.Combine(temporaryCachePath, Path.GetRandomFileName());
         public static bool IsFilePresent(string path) => !string.IsNullOrEmpty(path) && File.Exists(path);
 
         /// <summary>The exception says the disk is full (ERROR_DISK_FULL / ERROR_HANDLE_DISK_FULL).</summary>

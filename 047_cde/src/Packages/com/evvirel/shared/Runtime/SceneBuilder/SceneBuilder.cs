@@ -741,7 +741,7 @@ using Vector3 = UnityEngine.Vector3;
                 if (currentCamera == null)
                     return;
 
-                var tm = currentCamera.GetComponent<ToneMapping>();
+                var tm = currentCamera.GetComponent<UnityStandardAssets.ImageEffects.ToneMapping>();
                 if (tm && tm.enabled)
                 {
                     // Eye adaptation is frozen while a screenshot exists or is in an interval, so
