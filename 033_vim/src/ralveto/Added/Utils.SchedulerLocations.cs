@@ -9,7 +9,12 @@ namespace ralveto
     public static partial class Utils
     {
         /// <summary>True when the product settings say the scheduler worker must not run (DWORD "DoNotRunSchedulerWorker" not 0).</summary>
-        public static bool DoNotRunSchedulerWorker => (RegGetDword("Scheduler", "DoNotRunSchedulerWorker") ?? 0) != 0;
+        public static bool DoNotRunSchedulerWorker
+        {
+            get => (RegGetDword("Scheduler", "DoNotRunSchedulerWorker") ?? 0) != 0;
+            // 044's working folder change holds the worker off while it copies, then puts the old value back.
+            set => RegSetDword("Scheduler", "DoNotRunSchedulerWorker", value ? 1 : 0);
+        }
 
         /// <summary>The scheduler service executable: the "ServiceLocation" setting, else the service next to
         /// this program; null when neither is there.</summary>

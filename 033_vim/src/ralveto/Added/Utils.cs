@@ -366,6 +366,19 @@ namespace ralveto
                 }
             }
 
+            /// <summary>The name of a point cloud reader type (GetType's numbers) for the transform window's localized
+            /// "TransformWindow.PointCloudType.{key}"; "Unknown" for anything else.</summary>
+            public static string GetKey(int type)
+            {
+                switch (type)
+                {
+                    case 0: return "Recap";
+                    case 1: return "Faro";
+                    case 2: return "Las";
+                    default: return "Unknown";
+                }
+            }
+
             /// <summary>The point cloud extensions as a list for the log (048 with no file argument).</summary>
             public static string GetTypes() => string.Join(", ", Exts);
 
@@ -618,6 +631,15 @@ namespace ralveto
                 public ClashDetectFlags CD_Flags { get; set; }
                 /// <summary>Vertex limit of a point cloud node in the viewer's narrow phase (its modulus); negative: no multithreaded point cloud test.</summary>
                 public int CD_MaxPCNodeVerts { get; set; }
+                // The viewer's clash run (047 SceneBuilder), written from its reads: point cloud contacts collected per pair
+                // (0: only the first object is tested), sub-clashes per cloud (0 or less: no limit), skipped nodes counted as one contact.
+                public int CD_MaxCollectCloudContacts { get; set; }
+                public int CD_MaxPointCloudSubClashes { get; set; }
+                public bool CD_ContinueWithSkippedNodes { get; set; }
+                /// <summary>Half range of the random z-bias the viewer gives a document's materials; 0: none (047 SceneBuilderMaterialMem).</summary>
+                public float ZBiasRange { get; set; }
+                /// <summary>Units can be changed in the transform window whatever the model's source (044 TransformData).</summary>
+                public bool ForceShowUnits { get; set; }
                 public int UpdatePagesTaskLimit { get; set; } = 4;
                 /// <summary>Transparency of room and space bodies (0 opaque .. 1 clear), read by the exporters and the IFC import.</summary>
                 public float RevitRoomTransparency { get; set; } = 0.7f;
@@ -712,6 +734,8 @@ namespace ralveto
             public static LogFlag LogFlags { get; set; }
             public static bool HasLogFlags(LogFlag flags) => (LogFlags & flags) != 0;
             public static void ResetLogFlags() => LogFlags = LogFlag.None;
+            /// <summary>Verbosity of the viewer's clash run log (1: set sizes, 2: selection counts too); written from its reads.</summary>
+            public static int logClashTest { get; set; }
             /// <summary>A crash report's text (042's App): the report followed by the settings it ran with (deployment mode, log flags).</summary>
             public static string Response(string report) => $"{report}{Environment.NewLine}settings mode: {SettingsMode}, log flags: {LogFlags}";
 
