@@ -35,7 +35,7 @@ public sealed partial class SceneBuilder
         internal List<ClashesBothPropertyIgnoreRule> pendingPropertyIgnoreRules;
 
         /// <summary> Finds this part's pairs with instB under the rule (and the ignore rules handed over) and
-        /// gives them to accum; pairs found inside go to accumInside when given. A fresh cancel state and
+        /// gives them to accum; with accumInside, the pairs it holds at the end (all parts tested) go to it too. A fresh cancel state and
         /// progress stand for those not given; uiProgressData is the scene's progress step, kept as given. </summary>
         internal Task<TreeModelResult> RunClash(InstanceCadPartRegular instB, ClashesPairRules rule, TreeModelCancelToken token,
             Func<ClashesPair, bool> accum, ralveto.Project.Props5.DBConnection.UserCancelState cancelState, ClashesAPI.ProgressData progress,
@@ -48,9 +48,9 @@ public sealed partial class SceneBuilder
             rule.BothPropertyIgnoreRules = pendingPropertyIgnoreRules;
             var (_, insidePairs) = clashesData.FindPairs(instB, rule, cancelState ?? new ralveto.Project.Props5.DBConnection.UserCancelState(), accum,
                 progress ?? new ClashesAPI.ProgressData(Name));
-            if (insidePairs != null)
+            if (accumInside != null && insidePairs != null)
                 foreach (var pair in insidePairs)
-                    (accumInside ?? accum)(pair);
+                    accumInside(pair);
             return Task.FromResult(TreeModelResult.OK);
         }
 
@@ -60,11 +60,8 @@ public sealed partial class SceneBuilder
         {
             if (clashesData == null)
                 return;
-            lock (clashesData)
-            {
-                clashesData.bothAttribIgnore ??= new List<ralveto.Project.Props5.DBConnection.CachedAttrib>();
-                clashesData.bothAttribIgnore.Add(dbc?.GetCachedAttrib(attrib, (ralveto.db.AttribBase.FlagsEnum)flags));
-            }
+            clashesData.bothAttribIgnore ??= new List<ralveto.Project.Props5.DBConnection.CachedAttrib>();
+            clashesData.bothAttribIgnore.Add(dbc?.GetCachedAttrib(attrib, (ralveto.db.AttribBase.FlagsEnum)flags));
         }
     }
 
