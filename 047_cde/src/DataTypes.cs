@@ -152,7 +152,7 @@ public class Attach
         //new attach creation
         if (type == issue.eAttachType.FILE)
         {
-            var attachment = new vim.Marker.AttachmentComment(author: author, mime_type: mimeType, data_original_size: attach.Length, 
+            var attachment = new vim.Marker.AttachmentComment(reporter: author, mime_type: mimeType, size: attach.Length, 
                 filename: name, data_original: attach, data_small: null, is360: false);
             return new Attach(attachment,type);
         }
@@ -161,7 +161,7 @@ public class Attach
             int smallAttachLength = stream.ReadInt();
             var smallAttach = new System.IO.MemoryStream(stream.GetBytes(smallAttachLength));
             bool is360 = stream.ReadBool();
-            var attachment = new vim.Marker.AttachmentComment(author: author, mime_type: mimeType, data_original_size: attach.Length, 
+            var attachment = new vim.Marker.AttachmentComment(reporter: author, mime_type: mimeType, size: attach.Length, 
                 filename: name, data_original: attach, data_small: smallAttach, is360: is360);
             return new Attach(attachment, type);
         }

@@ -196,8 +196,8 @@ public static class DeepLinksManager
 				projectId, 
 				projectRef, 
 				silent: true,
-				token: token,
-				reporter: new SilentReporter(new UnityLogger())
+				externalToken: token,
+				silentReporter: new SilentReporter(new UnityLogger())
 			);
 			
 			if (openResult == Result.Unknown)

@@ -91,7 +91,7 @@ public class NotificationTip5 : MonoBehaviour, input2.IToggleConsumer
     void input2.IConsumer.Fill(Input2Log log)
     {
         log.Add("Notification Tooltip");
-        UIHelperShared.Fill(log, triggers, active: true);
+        UIHelperShared.Fill(log, triggers, true);
     }
 
     void InitHotkeys()

@@ -880,7 +880,8 @@ public sealed partial class ProjectOpener : MonoBehaviour
         bool isSuspended = false,
         bool checkExistence = false,
         SilentReporter silentReporter = null,
-        CancellationToken? externalToken = null)
+        CancellationToken? externalToken = null,
+        bool silent = false) // silent: written from DeepLinksManager's call, an update without asking
     {
         if (reference != null)
         {
@@ -891,7 +892,8 @@ public sealed partial class ProjectOpener : MonoBehaviour
                 Title = title,
                 IsArchived = isArchived,
                 IsSuspended = isSuspended,
-                CheckExistence = checkExistence
+                CheckExistence = checkExistence,
+                IsSilenceUpdate = silent
             }, silentReporter, externalToken);
         }
 

@@ -50,7 +50,7 @@ public class SheetsEventDispatcher
         // Field.All matches a change with any field flag set, while the others need the matching
         // flag; one change can fire several events.
         CallEventWithChanges(OnChangedSheets, changes, DocumentChange.Field.All);
-        CallEventWithChanges(OnChangedSheetsPath, changes, DocumentChange.Field.File);
+        CallEventWithChanges(OnChangedSheetsPath, changes, DocumentChange.Field.Path);
         CallEventWithChanges(OnChangedSheetsBody, changes, DocumentChange.Field.Body);
         // Same Body filter as above, but handlers get the DocumentChange entries instead of just
         // the sheets.

@@ -353,6 +353,7 @@ namespace ralveto
                 /// </summary>
                 Path = 0x01,
                 Body = 0x02,
+                All = Path | Body, // written from SheetsEventDispatcher: any field
             };
         }
 

@@ -16,6 +16,8 @@ namespace ralveto
         Tiles   = 1,
         PDF     = 2,
         DWF     = 3,
+        Drafting = 4, // written from SheetRevision.IsVector: vector sheet bodies
+        Legacy2D = 5,
       }
 
       /// <summary>
