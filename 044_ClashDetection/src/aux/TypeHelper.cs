@@ -67,7 +67,7 @@ namespace aux
         /// In Auto mode the language follows the current keyboard layout. Otherwise it comes from
         /// the chosen setting.
         /// </summary>
-        public static string SpellCheckerLanguageCode => SettingsService.Instance.CurrentSettings.SpellCheckerLanguage.Value == Language.Auto ?
+        public static string SpellCheckerLanguageCode => SettingsService.Instance.CurrentSettings.SpellCheckerLanguage.Value == Evvirel.Languages.SpellCheckerDisabled.LanguageId ?
             TypeHelperShared.layout2supported_language(PlatformHelper.KeyboardLayout) :
             TypeHelperShared.language2stringSpellChecker(SettingsService.Instance.CurrentSettings.SpellCheckerLanguage.Value);
         

@@ -102,6 +102,9 @@ public static partial class RevisionControl
     public static Task<ResultInfo> Request2faResendAsync(Context ctx, string key)
         => amazon.lib.RevisionControl.Request2faResendAsync(ctx, key);
 
+    public static Task<ResultInfo> SetRegularIssuesCreationDisabledAsync(Context ctx, ralveto.Project project, bool disabled)
+        => amazon.lib.RevisionControl.RequestProjectChangeRegularIssuesCreationDisabledAsync(ctx, project, disabled);
+
     public static Task<ResultInfo> LicenseUpdateAsync(Context ctx, int licenseId)
         => amazon.lib.RevisionControl.LicenseUpdateAsync(ctx, licenseId);
 
