@@ -122,7 +122,7 @@ public class ManageStampsLogic : IDragableController, IToggleConsumer, IConsumer
         {
             var currentState = LoadedProject.Instance.Params.RegularIssuesCreationDisabled;
             ui.disableRegularIssuesCheckbox.SetIsLoadMode(true);
-            ResultInfo result = await AppOp.Exec.Project($"Set regular issues disabled: {!currentState}", (context) => RevisionControl.RequestProjectChangeRegularIssuesCreationDisabledAsync(context, LoadedProject.Instance, !currentState), RevisionControl.ProcessAsyncExceptionInfo);
+            ResultInfo result = await AppOp.Exec.Project($"Set regular issues disabled: {!currentState}", (context) => RevisionControl.SetRegularIssuesCreationDisabledAsync(context, LoadedProject.Instance, !currentState), RevisionControl.ProcessAsyncExceptionInfo);
             ui.disableRegularIssuesCheckbox.SetIsLoadMode(false);
 
             // User cancellation is not reported; other failures are only logged as a warning.

@@ -617,7 +617,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
                     // If user info cannot be updated, the error is shown and the load cancelled.
                     if (!await EFSSHelper.UpdateUserInfo(ssCde.Cde))
                     {
-                        await Error(prj, string.Format(UserText.cantConfigSheetCDE, ralveto.DocumentExtensions.Name(sheet)), $"{amazon.lib.ResultInfo.UserCancel}");
+                        await Error(this, string.Format(UserText.cantConfigSheetCDE, ralveto.DocumentExtensions.Name(sheet)), $"{amazon.lib.ResultInfo.UserCancel}");
                         return SkipEnum.Cancel;
                     }
 
