@@ -227,7 +227,7 @@ public static class HelperV5
 
         treeModel.GetAllSelectedAndNotPostSelected(entitiesBuffer);
 
-        return treeModel.GetCurrentSelection().Copy(entitiesBuffer: entitiesBuffer);
+        return treeModel.GetCurrentSelection().Copy(addSelected: null, addUnSelected: entitiesBuffer);
     }
     
     /// <summary>

@@ -115,8 +115,9 @@ public static partial class MarkersHelperShared
 	/// <summary>
 	/// A missing tree model is reported as success with null operations, so callers must handle a
 	/// null list without treating it as an error.
+	/// bypassArchtextureCheck is written from the clash screenshot's call: no arch-texture check runs here to bypass.
 	/// </summary>
-	public static async Task<(vim.SMarker.VisualOperations visual_operations, ResultInfo error)> GetCurrentVisualOperations(CancellationToken cancelToken, bool removeIsolation, bool removeSelection)
+	public static async Task<(vim.SMarker.VisualOperations visual_operations, ResultInfo error)> GetCurrentVisualOperations(CancellationToken cancelToken, bool removeIsolation = false, bool removeSelection = false, bool bypassArchtextureCheck = false)
 	{
 		var model = SceneBuilder.Instance?.TreeModel;
 		if (model == null)

@@ -23,7 +23,7 @@ public sealed partial class SceneBuilder
             // the same time, which is why the map is a ConcurrentDictionary.
             Action<object> syncAction = (obj) => {
                 var vdb = obj as DBConnection;
-                vdb.findAPI.BCFComponentsBySelected(componetsMap, userCancelState);
+                vdb.FillBCFComponetsBySelection(componetsMap);
             };
 
             List<Task> taskList = new List<Task>();
@@ -73,7 +73,7 @@ public sealed partial class SceneBuilder
             // step when changing either.
             Action<object> syncAction = (obj) => {
                 var vdb = obj as DBConnection;
-                vdb.findAPI.BCF21ComponentsBySelected(componetsMap, userCancelState);
+                vdb.FillBCF21ComponetsBySelection(componetsMap);
             };
 
             List<Task> taskList = new List<Task>();
@@ -135,7 +135,7 @@ public sealed partial class SceneBuilder
             // the tasks run in parallel and List is not thread-safe.
             Action<object> syncAction = (obj) => {
                 var vdb = obj as DBConnection;
-                var list = vdb.findAPI.EntitiesByBCFComponents(componets, userCancelState);
+                var list = vdb.EntitiesByBCFComponets(componets);
                 if (list != null && list.Count > 0)
                 {
                     lock (list_entities) {

@@ -134,6 +134,7 @@ public sealed partial class SceneBuilder {
 			}
 		}
 
+#if REPEAT_OF_SCENEBUILDER_19 // older copy of setSelectionAsyncInternal in SceneBuilder.19.cs (the one built, through SetSelectionAsync in Added/vfa.cs: a selector per drawable part)
 		/// <summary>
 		/// Selects by selection box across all factories on a worker thread. It stops at the first
 		/// factory that does not report Ok, so later factories are left untouched.
@@ -170,6 +171,7 @@ public sealed partial class SceneBuilder {
 				return result;
 			}
 		}
+#endif
 
 		/// <summary>
 		/// Snapshots the selection flags of each factory and of each part with accessible props.

@@ -243,7 +243,7 @@ public sealed partial class SceneBuilder
                                         {
                                             if (coloring == null) { coloring = new List<BCF21.ComponentColoringColor>(); }
                                             var color = Color2BCFColor(op.Color);
-                                            var bcf30color = new BCF21.ComponentColoringColor() { Color = color, Components = components };
+                                            var bcf30color = new BCF21.ComponentColoringColor() { Color = color, Component = components };
                                             coloring.Add(bcf30color);
                                         }
                                     }

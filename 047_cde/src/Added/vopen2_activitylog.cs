@@ -27,6 +27,7 @@ public abstract class HistoryWSManagerBase {
 
 public class Survey {
     public class Screenshot {
+        public vim.CameraTransform Camera;
         public Screenshot Clone() {
             return (Screenshot)MemberwiseClone();
         }

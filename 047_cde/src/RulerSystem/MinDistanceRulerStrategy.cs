@@ -88,7 +88,7 @@ namespace RulerSystem
         /// </summary>
         private static void CleanSelection()
         {
-            using (new SceneBuilder.CollectChangedVisualState(makeFinalUpdate: false))
+            using (new SceneBuilder.CollectChangedVisualState(onlyBlockUpdateAndEvents: true))
             {
                 var sceneBuilder = SceneBuilder.Instance;
                 if (sceneBuilder == null)
@@ -250,7 +250,7 @@ namespace RulerSystem
             private bool StartCalculating(in Ray ray)
             {
                 bool result;
-                using (new SceneBuilder.CollectChangedVisualState(makeFinalUpdate: false))
+                using (new SceneBuilder.CollectChangedVisualState(onlyBlockUpdateAndEvents: true))
                 {
                     var measureObject = GetGeometryEntityByRay(in ray);
                     result = measureObject != null;

@@ -324,7 +324,7 @@ namespace bcf30
             }
             Coloring = c.Coloring?.Select(x => new ComponentColoringColor
             {
-                Color = x.Color == null ? null : BitConverter.ToString(x.Color).Replace("-", ""),
+                Color = x.Color,
                 Components = x.Component?.Select(y => new Component(y)).ToArray(),
             }).ToArray();
         }

@@ -175,8 +175,8 @@ namespace bcf21
         public Component[] Component { get; set; }
 
         /// <summary>ARGB or RGB colour in hex, e.g. "FF0000".</summary>
-        [XmlAttribute(DataType = "hexBinary")]
-        public byte[] Color { get; set; }
+        [XmlAttribute]
+        public string Color { get; set; }
     }
 
     public class Components
@@ -190,6 +190,15 @@ namespace bcf21
 
         [XmlArrayItem("Color", IsNullable = false)]
         public ComponentColoringColor[] Coloring { get; set; }
+
+        /// <summary>Nothing selected or coloured, everything visible, spaces shown (as the BCF 2.1 GetEnvFromMarker starts).</summary>
+        public static Components Default => new Components
+        {
+            ViewSetupHints = new ViewSetupHints { SpacesVisible = true, SpacesVisibleSpecified = true, SpaceBoundariesVisibleSpecified = true, OpeningsVisibleSpecified = true },
+            Selection = new Component[0],
+            Visibility = new ComponentVisibility { DefaultVisibility = true, DefaultVisibilitySpecified = true, Exceptions = new Component[0] },
+            Coloring = new ComponentColoringColor[0],
+        };
     }
 
     public class VisualizationInfoBitmap

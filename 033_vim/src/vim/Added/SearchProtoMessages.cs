@@ -147,6 +147,8 @@ namespace vim.SearchProto
     {
         public int mode { get; set; }
         public List<Condition> items { get; set; } = new List<Condition>();
+        // The mode values callers name (written from SceneBuilder's search-set visual operation: UNION, the default 0).
+        public static class Mode { public const int UNION = 0; }
 
         public static void Serialize(Stream stream, SmartSelectionCondition instance)
         {

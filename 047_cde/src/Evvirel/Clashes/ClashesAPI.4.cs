@@ -299,7 +299,7 @@ namespace Evvirel.Clashes {
         /// RestoreFromScreenshots can put them back.
         /// </summary>
         public static StoredContext PrepareForScreenshot(ClashesTest currentTest) {
-            using (new SceneBuilder.CollectChangedVisualState(collect: false)) {
+            using (new SceneBuilder.CollectChangedVisualState(false)) {
                 SceneBuilder.Instance?.TreeModel?.UnSelectedAll();
             }
             var app = SettingsServiceBase.Instance.CurrentSettings;
