@@ -53,6 +53,8 @@ public sealed class SceneLoader
     {
         OnZonesUpdated?.Invoke();
     }
+    // A cancelled zones update is forgotten, so the next try runs it again (as the update's other copy, SceneBuilder.Phase7.cs, does on cancel).
+    public void ResetZonesDebouce() => SceneBuilder.Instance?.ResetZonesError();
     #endregion
 
     private StateEnum _sceneState = StateEnum.NotLoaded;

@@ -8,6 +8,8 @@ public sealed partial class SceneBuilder
     // Written from setMatrices_d: off, the scene-center translation goes before the node transform.
     const bool cad_3d_optimize = false;
 
+    internal void ResetZonesError() => zonesSearchSetRefEror = null;
+
     // The activity log puts the camera where the survey screenshot was taken.
     public void SetCamera(Survey.Screenshot screenshot) => aux.UnityHelpersShared.SetCameraTransformation(screenshot?.Camera);
 

@@ -264,7 +264,8 @@ namespace amazon.lib
         : Project.TryOpen(projectRef.FilePath, projectRef.BucketName, readOnly, silent);
     }
 
-    public static Project OpenProject(ProjectReference projectRef, bool readOnly = false)
+    // cc is written from the scene deserializer's call; nothing in the open path reads it.
+    public static Project OpenProject(ProjectReference projectRef, bool readOnly = false, bool cc = false)
     {
       return projectRef.IsCloudProject()
         ? ClouderProject.Open(projectRef.FilePath, projectRef.BucketName, readOnly)
