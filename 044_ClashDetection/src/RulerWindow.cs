@@ -311,18 +311,13 @@ public class RulerWindow : Screen5, IToggleConsumer, IConsumer
 		}
 		else
 		{
+			// The screen's issue creation has no failure path: a cancel restores the toolbar.
 			LSingleton<ui.screens.SceneScreenLogic>.Instance.CreateNewIssue(
-				isSecured: false,
-				onIssueCreationSuccess: null,
-				onIssueCreationCancel: RestoreAfterScreenshot,
-				onFailedToCreateIssue: () =>
-				{
-					RestoreAfterScreenshot();
-					// On failure the ruler screen is made current again, because issue creation
-					// may have switched screens.
-					FeaturesController.Instance.CurrentState = ScreensEnum.RULER_SCREEN;
-				},
-				textureBackground: new issue.TextureInfo(texture2Markup, issue.BackgroundType.MeasurementMarkup));
+				applyIssueView: false,
+				overrideOpenModeOnDone: null,
+				finishHandler: null,
+				overrideCancelHandler: RestoreAfterScreenshot,
+				externalTexture: new issue.TextureInfo(texture2Markup, issue.BackgroundType.MeasurementMarkup));
 		}
 	}
 	

@@ -607,30 +607,30 @@ public sealed partial class ProjectOpener : MonoBehaviour
 
                 async Task<SkipEnum> Async()
                 {
-                    var ssCde = vim.MarkerAPI.Sheets.Helpers.GetSheetCDEById(sheet.Body.SheetCDECompany);
+                    var cde = sheet.GetCdeType();
                     // A sheet whose CDE is not found is skipped.
-                    if (ssCde == null)
+                    if (cde == null)
                     {
                         return SkipEnum.Skip;
                     }
 
                     // If user info cannot be updated, the error is shown and the load cancelled.
-                    if (!await EFSSHelper.UpdateUserInfo(ssCde.Cde))
+                    if (!await EFSSHelper.UpdateUserInfo(cde))
                     {
                         await Error(this, string.Format(UserText.cantConfigSheetCDE, ralveto.DocumentExtensions.Name(sheet)), $"{amazon.lib.ResultInfo.UserCancel}");
                         return SkipEnum.Cancel;
                     }
 
-                    if (!reloginSucceed.TryGetValue(ssCde.Cde, out var v))
+                    if (!reloginSucceed.TryGetValue(cde, out var v))
                     {
                         // A forced relogin is tried only once per CDE; the result is cached before
                         // the user is asked.
-                        var logined = await cdeLogin(prj, ssCde.Cde, forceReLogin: true);
-                        reloginSucceed[ssCde.Cde] = v = logined;
+                        var logined = await cdeLogin(prj, cde, forceReLogin: true);
+                        reloginSucceed[cde] = v = logined;
 
                         if (!logined)
                         {
-                            var mes = ssCde.Cde.ToString();
+                            var mes = cde.ToString();
                             // After a failed login, only Retry goes on; Cancel or any other answer
                             // cancels the load.
                             if (await requestUserDecision(mes, new InterruptionViewParams

@@ -743,6 +743,22 @@ namespace ClashDetection
             });
         }
 
+        /// <summary>
+        /// A test whose local changes were cleared is opened again so its panels show the stored
+        /// state; one that can't load leaves the result view closed.
+        /// </summary>
+        private async Task OpenFirstClashTestOrResetView(ClashTestDataWrapper clashTest)
+        {
+            var load = await TryToLoadClashTestAsync(clashTest.Data, CancellationToken.None);
+            if (load.IsOk)
+            {
+                NotifyListenersOfClashTestChange(clashTest, eClashTestChangedField.Other, eChangeFieldSource.Local);
+                return;
+            }
+            Debug.LogError(load.ErrorCaption);
+            CloseCurrentClashTest();
+        }
+
         public void RequestDiscardLocalChangesInCurrentTest(Action callback)
         {
             SceneOperationsQueue.Instance.EnqueueThreadingOperation("Discard local changes for the current test", token => DiscardLocalChangesInCurrentTestAsync(token, callback));

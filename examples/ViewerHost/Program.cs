@@ -1,0 +1,28 @@
+// Example host for the viewer: Unity's part only. It creates the scene root's GameObject with the
+// viewer's EntryPoint and Initializer (AddComponent runs Awake), then runs frames (Start, then
+// Update and LateUpdate each frame). The viewer reads its options from this process's command line:
+//   mono ViewerHost.exe fileToOpenUrl=/path/project navigationMode=Orbit uiScale=2
+using System;
+using UnityEngine;
+
+namespace ViewerHost
+{
+    public static class Program
+    {
+        const int Frames = 30;
+
+        public static int Main(string[] args)
+        {
+            var root = new GameObject("Root");
+            root.AddComponent<EntryPoint>();
+            root.AddComponent<Initializer>();
+            for (int i = 0; i < Frames; i++)
+                EngineLoop.Tick(1f / 30);
+
+            Console.WriteLine($"ProjectToOpen: {config.StartupSettings.ProjectToOpen}");
+            Console.WriteLine($"NavigationMode: {config.StartupSettings.NavigationMode}");
+            Console.WriteLine($"UIScale: {config.StartupSettings.UIScale}");
+            return 0;
+        }
+    }
+}
