@@ -714,6 +714,8 @@ public abstract class AppEntryPointBase : MonoBehaviour
             LogHelper.Cleanup(10485760/*10M*/, () => PlayerPrefs.GetString(lastLogCleanupDateKey, string.Empty),
                 (s) => PlayerPrefs.SetString(lastLogCleanupDateKey, s), true);
         }
+        // the served sqlite-net reaches the native library through a provider (e_sqlite3), set before its first call
+        SQLitePCL.raw.SetProvider(new SQLitePCL.SQLite3Provider_e_sqlite3());
         Log.Write("SQLite3 Version: {0}", SQLite.SQLite3.LibVersionNumber());
     }
 

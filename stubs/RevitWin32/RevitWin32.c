@@ -2,7 +2,9 @@
  * during a scheduled export (WindowInterceptor: a WH_CALLWNDPROCRET hook on Revit's UI thread) and to close Revit
  * (SendMessage WM_CLOSE to its main window). Mapped for the plug-in's assembly only (Evvirel.Revit.dll.config).
  * Off Windows there are no Win32 windows: the hook is installed and never fires, window searches find nothing,
- * messages to windows are not delivered. */
+ * messages to windows are not delivered.
+ * The viewer (047, Viewer.dll.config) maps its own user32/kernel32/opengl32 calls here too: the process id, key states
+ * (no key is down), window enumeration and titles (there are none), short paths (none on this file system), GL caps. */
 #define _GNU_SOURCE
 #include <errno.h>
 #include <stdint.h>
@@ -51,3 +53,25 @@ intptr_t SendMessage(intptr_t hWnd, unsigned msg, intptr_t wParam, intptr_t lPar
     (void)hWnd; (void)msg; (void)wParam; (void)lParam;
     return 0;
 }
+
+/* The viewer's calls (047: PlatformHelperShared, InputHelper, Input2Tools). */
+unsigned GetCurrentProcessId(void) { return (unsigned)getpid(); }
+
+int GetShortPathName(const char *path, char *shortPath, int len) { (void)path; (void)shortPath; (void)len; return 0; }
+
+typedef int (*EnumWindowsProc)(intptr_t hWnd, intptr_t lParam);
+int EnumWindows(EnumWindowsProc proc, intptr_t lParam) { (void)proc; (void)lParam; return 1; }
+
+int GetWindowTextLength(intptr_t hWnd) { (void)hWnd; return 0; }
+
+int SetWindowText(intptr_t hWnd, const uint16_t *text) { (void)hWnd; (void)text; return 0; }
+
+unsigned GetWindowThreadProcessId(intptr_t hWnd, unsigned *pid) { (void)hWnd; if (pid) *pid = 0; return 0; }
+
+short GetKeyState(int key) { (void)key; return 0; }
+
+short GetAsyncKeyState(unsigned char key) { (void)key; return 0; }
+
+int GetKeyboardState(unsigned char *state) { for (int i = 0; state && i < 256; i++) state[i] = 0; return 1; }
+
+void glEnable(unsigned cap) { (void)cap; }

@@ -125,3 +125,6 @@ float SceneBuilder_GetFragmentTriangle(IntersectFragmentArgs *a)
     put_vertices(a, v);
     return 0;
 }
+
+/* The compressed texture format the device's GPU takes: a desktop takes DXT (SupportedTextureFormat.DXT = 0). */
+int32_t SceneBuilder_GetSupportedTextureFormat(void) { return 0; }

@@ -316,6 +316,7 @@ namespace UnityEngine
         internal static void Added(Component c)
         {
             if (!(c is Behaviour b)) return;
+            if (b is MonoBehaviour) SceneDefaults.Fill(b);
             behaviours.Add(b);
             if (b.gameObject.activeInHierarchy) { Call(b, "Awake", null); if (b.enabled && !b.destroyed) Call(b, "OnEnable", null); }
             else awaitingAwake.Add(b);
