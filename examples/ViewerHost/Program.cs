@@ -1,4 +1,4 @@
-// Example host for the viewer: Unity's part only. It creates the scene root's GameObject with the
+// Example host for the viewer: Unity's part only. It creates the scene's main camera and the root GameObject with the
 // viewer's EntryPoint and Initializer (AddComponent runs Awake), then runs frames (Start, then
 // Update and LateUpdate each frame). The viewer reads its options from this process's command line:
 //   mono ViewerHost.exe fileToOpenUrl=/path/project navigationMode=Orbit uiScale=2
@@ -13,6 +13,9 @@ namespace ViewerHost
 
         public static int Main(string[] args)
         {
+            // the scene: its 3D camera, then the root holding the viewer's entry point
+            var camera = new GameObject("MainCamera") { tag = "MainCamera" };
+            camera.AddComponent<Camera>();
             var root = new GameObject("Root");
             root.AddComponent<EntryPoint>();
             root.AddComponent<Initializer>();

@@ -143,3 +143,53 @@ int Lib_CloseDocument(void *handle)
     free(doc);
     return 0;
 }
+
+/* The render-thread callback the engine would call for GL.IssuePluginEvent: there is no GPU renderer here. */
+void *GetRenderEventFunc(void) { return NULL; }
+
+/* A markup page: the layer of markups drawn over a document page of the given width/height ratio. */
+typedef struct { float ratio; } MarkupPage;
+
+int Lib_CreateMarkupPage(float ratio, void **page)
+{
+    MarkupPage *p = calloc(1, sizeof(MarkupPage));
+    if (!p) return -1;
+    p->ratio = ratio;
+    *page = p;
+    return 0;
+}
+
+int Lib_DestroyMarkupPage(void *page) { if (!page) return -1; free(page); return 0; }
+
+/* A render buffer: the RGBA pixels a page or its markups are drawn into. Nothing is drawn here (no renderer):
+   a render sizes the buffer to the region asked for, clears it and is done at once. */
+typedef struct { unsigned char *pixels; size_t size; } RenderBuffer;
+
+static int acquire_buffer(void **handle)
+{
+    RenderBuffer *b = calloc(1, sizeof(RenderBuffer));
+    if (!b) return -1;
+    *handle = b;
+    return 0;
+}
+
+int Lib_AcquireMarkupsRenderBuffer(void **handle) { return acquire_buffer(handle); }
+
+int Lib_AcquireDocRenderBuffer(void **handle) { return acquire_buffer(handle); }
+
+void *Lib_GetRenderBufferPixelsPtr(void *handle) { return handle ? ((RenderBuffer *)handle)->pixels : NULL; }
+
+typedef struct { void *pageHandle; int left, top, width, height, rotation, flags; } ImageBufferParams;
+
+static int render_into(RenderBuffer *b, const ImageBufferParams *p)
+{
+    if (!b || !p || p->width < 0 || p->height < 0) return -1;
+    size_t size = (size_t)p->width * (size_t)p->height * 4;
+    if (size > b->size) { unsigned char *px = realloc(b->pixels, size); if (!px) return -1; b->pixels = px; b->size = size; }
+    if (b->pixels) memset(b->pixels, 0, b->size);
+    return 0;
+}
+
+int Lib_Render(void *handle, ImageBufferParams *p, int *done) { int r = render_into(handle, p); if (done) *done = r == 0; return r; }
+
+int Lib_RenderMarkups(void *handle, ImageBufferParams *p) { return render_into(handle, p); }

@@ -76,6 +76,8 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         bool m_Active = true;
+        /// <summary>Made by SceneDefaults for a serialized reference: held like a prefab asset, its copies are live.</summary>
+        internal bool placeholder;
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) { this.name = name; AddComponentInternal(typeof(Transform) , true); }
         public GameObject(string name, params Type[] components) : this(name) { foreach (var t in components) AddComponent(t); }
@@ -144,6 +146,7 @@ namespace UnityEngine
         {
             var res = new List<Component>();
             for (var t = transform; t != null; t = t.parent) if (includeInactive || t.gameObject.activeInHierarchy) res.AddRange(t.gameObject.GetComponents(type));
+            if (res.Count == 0 && type == typeof(Canvas)) res.Add(SceneDefaults.SceneCanvas);
             return res.ToArray();
         }
         public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
@@ -175,7 +178,8 @@ namespace UnityEngine
             var t = g.transform; t.children = new List<Transform>(); t.m_Parent = null;
             foreach (var ch in transform.children) ch.gameObject.CloneTree(t);
             if (parent != null) t.SetParent(parent, false);
-            foreach (var c in g.components) if (c is Behaviour b) EngineLoop.Added(b);
+            if (placeholder) { g.placeholder = false; g.m_Active = true; }
+            foreach (var c in g.components) if (c is Behaviour b) EngineLoop.Added(b, true);
             return g;
         }
     }
@@ -307,19 +311,41 @@ namespace UnityEngine
                 if (m == null) continue;
                 var ps = m.GetParameters();
                 if (ps.Length > 1) continue;
-                var r = m.Invoke(target, ps.Length == 0 ? null : new[] { arg });
+                object r;
+                // As in the engine, an exception thrown by a message (Awake, Start, Update, ...) is logged and the
+                // frame goes on.
+                try { r = m.Invoke(target, ps.Length == 0 ? null : new[] { arg }); }
+                catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException); return true; }
                 if (r is IEnumerator e && target is MonoBehaviour mb) StartCoroutine(mb, e);
                 return true;
             }
             return false;
         }
-        internal static void Added(Component c)
+        internal static void Added(Component c, bool instantiated = false)
         {
             if (!(c is Behaviour b)) return;
             if (b is MonoBehaviour) SceneDefaults.Fill(b);
             behaviours.Add(b);
-            if (b.gameObject.activeInHierarchy) { Call(b, "Awake", null); if (b.enabled && !b.destroyed) Call(b, "OnEnable", null); }
-            else awaitingAwake.Add(b);
+            if (!b.gameObject.activeInHierarchy) { awaitingAwake.Add(b); return; }
+            // A behaviour made while another one wakes stands for an object of the same loading scene: like the
+            // engine's scene load, it is found not yet awake, and wakes after the one waking now.
+            // A copy made by Instantiate wakes at once, as the engine's does.
+            if (waking > 0 && !instantiated) { wakeQueue.Enqueue(b); return; }
+            waking++;
+            try
+            {
+                Wake(b);
+                while (wakeQueue.Count > 0) Wake(wakeQueue.Dequeue());
+            }
+            finally { waking--; }
+        }
+        static int waking;
+        static readonly Queue<Behaviour> wakeQueue = new Queue<Behaviour>();
+        static void Wake(Behaviour b)
+        {
+            if (b.destroyed) return;
+            Call(b, "Awake", null);
+            if (b.enabled && !b.destroyed) Call(b, "OnEnable", null);
         }
         static readonly HashSet<Behaviour> awaitingAwake = new HashSet<Behaviour>();
         internal static void Removed(Behaviour b)

@@ -585,7 +585,7 @@ namespace UnityEngine
         public static void SetQualityLevel(int index, bool applyExpensiveChanges) { level = index; }
     }
 
-    public sealed class Canvas : Behaviour
+    [RequireComponent(typeof(RectTransform))] public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
         public Camera worldCamera { get; set; }
@@ -648,7 +648,7 @@ namespace UnityEngine
         public bool GetCharacterInfo(char ch, out CharacterInfo info, int size, FontStyle style) { info = new CharacterInfo { index = ch, advance = (int)Math.Ceiling((size == 0 ? fontSize : size) * 0.55f), size = size }; return true; }
     }
     public struct CharacterInfo { public int index; public int size; public FontStyle style; public int advance { get; set; } public int glyphWidth { get; set; } public int glyphHeight { get; set; } public int minX { get; set; } public int maxX { get; set; } public int minY { get; set; } public int maxY { get; set; } }
-    public sealed class TextMesh : Component
+    [RequireComponent(typeof(MeshRenderer))] public sealed class TextMesh : Component
     {
         public string text { get; set; } public Font font { get; set; } public int fontSize { get; set; } public float characterSize { get; set; } = 1; public FontStyle fontStyle { get; set; }
         public TextAnchor anchor { get; set; } public TextAlignment alignment { get; set; } public Color color { get; set; } = Color.white; public float lineSpacing { get; set; } = 1; public float offsetZ { get; set; } public bool richText { get; set; } = true; public float tabSize { get; set; } = 4;

@@ -1,8 +1,12 @@
 // Stand-in for what loading a scene gives a behaviour before its Awake: the engine deserializes every
 // serialized field (public, or marked SerializeField). The scenes themselves are not part of this tree, so each
-// reference a scene would have set and that is still null gets a plain object of the field's type: a child
-// GameObject holding the component (its own fields filled the same way), a GameObject, an empty string, an empty
-// array or list, or a new instance of a [Serializable] class. Nothing is drawn or configured beyond that.
+// reference a scene would have set and that is still null (for the engine's own UI components, their reference
+// properties) gets a plain object of the field's type (GameObjects here carry a RectTransform, as a scene's UI
+// objects do; it is a Transform to 3D code): a child
+// GameObject holding the component (of an abstract type, its first concrete kind; its own fields filled the same way), a GameObject, an empty string, an empty
+// array or list, a blank asset (material, texture, sprite: missing art), or a new instance of a [Serializable] class. Nothing is drawn or configured beyond that. The
+// GameObjects made so start inactive, as a prefab asset is and as a scene's hidden panels are: their behaviours wake
+// when the code shows them; a copy the code instantiates from one is live, as a prefab's copy is.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,15 +16,24 @@ namespace UnityEngine
 {
     static class SceneDefaults
     {
-        const int MaxDepth = 4;
+        const int MaxDepth = 10;
         [ThreadStatic] static int depth;
+        /// <summary>The project's types being filled now: a reference back to one of them (a cycle) is left null.</summary>
+        [ThreadStatic] static HashSet<Type> filling;
 
         internal static void Fill(Component owner)
         {
-            if (depth >= MaxDepth) return;
+            filling ??= new HashSet<Type>();
+            if (!(owner.transform is RectTransform)) owner.gameObject.AddComponent<RectTransform>();
+            bool engineType = owner.GetType().Assembly == typeof(SceneDefaults).Assembly;
+            if (depth >= MaxDepth || (!filling.Add(owner.GetType()) && !engineType)) return;
             depth++;
-            try { FillFields(owner, owner.gameObject, typeof(MonoBehaviour)); }
-            finally { depth--; }
+            try
+            {
+                FillFields(owner, owner.gameObject, typeof(MonoBehaviour));
+                FillEngineReferences(owner);
+            }
+            finally { depth--; if (!engineType) filling.Remove(owner.GetType()); }
         }
 
         static void FillFields(object target, GameObject holder, Type stopAt)
@@ -37,6 +50,21 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>
+        /// The engine's own UI components (and the project's kinds of them) keep their serialized references (a
+        /// scroll view's content and viewport, a toggle's graphic, ...) behind properties here.
+        /// </summary>
+        static void FillEngineReferences(Component owner)
+        {
+            foreach (var p in owner.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public))
+            {
+                if (p.DeclaringType.Assembly != typeof(SceneDefaults).Assembly || !p.CanRead || !p.CanWrite || p.GetIndexParameters().Length > 0 || !typeof(Component).IsAssignableFrom(p.PropertyType)) continue;
+                if (p.GetValue(owner) != null) continue;
+                var value = Create(p.PropertyType, p.Name, owner.gameObject);
+                if (value != null) p.SetValue(owner, value);
+            }
+        }
+
         static object Create(Type type, string name, GameObject holder)
         {
             if (type == typeof(string)) return string.Empty;
@@ -45,10 +73,16 @@ namespace UnityEngine
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(type);
             if (typeof(Component).IsAssignableFrom(type))
             {
-                if (type.IsAbstract || type.ContainsGenericParameters) return null;
+                if (type.IsAbstract) type = Concrete(type);
+                if (type == null || type.ContainsGenericParameters || type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) == null || (filling.Contains(type) && type.Assembly != typeof(SceneDefaults).Assembly)) return null;
                 var child = Child(name, holder);
                 return typeof(Transform).IsAssignableFrom(type) ? child.AddComponent(type) ?? child.transform : child.AddComponent(type);
             }
+            // the scene's assets, blank: a material on an unnamed shader, a 1x1 texture, a sprite over one
+            if (type == typeof(Shader)) return Shader.Find(name);
+            if (type == typeof(Material)) return new Material(Shader.Find(name)) { name = name };
+            if (type == typeof(Texture2D) || type == typeof(Texture)) return new Texture2D(1, 1) { name = name };
+            if (type == typeof(Sprite)) return Sprite.Create(new Texture2D(1, 1) { name = name }, new Rect(0, 0, 1, 1), new Vector2(0.5f, 0.5f));
             if (typeof(Object).IsAssignableFrom(type) || type.IsAbstract || type.IsInterface || type.IsValueType || typeof(Delegate).IsAssignableFrom(type)) return null;
             if (!type.IsSerializable || type.GetConstructor(Type.EmptyTypes) == null || depth >= MaxDepth) return null;
             var value = Activator.CreateInstance(type);
@@ -58,9 +92,30 @@ namespace UnityEngine
             return value;
         }
 
+        static readonly Dictionary<Type, Type> concrete = new Dictionary<Type, Type>();
+        /// <summary>A reference typed by an abstract component holds one of its concrete kinds (the first by name).</summary>
+        static Type Concrete(Type abstractType)
+        {
+            if (concrete.TryGetValue(abstractType, out var found)) return found;
+            Type[] types;
+            try { types = abstractType.Assembly.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types; }
+            found = null;
+            foreach (var t in types)
+                if (t != null && !t.IsAbstract && !t.ContainsGenericParameters && abstractType.IsAssignableFrom(t) && t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+                    && (found == null || string.CompareOrdinal(t.FullName, found.FullName) < 0)) found = t;
+            return concrete[abstractType] = found;
+        }
+
+        static Canvas sceneCanvas;
+        /// <summary>The scene's UI hangs under its canvas: the one a UI object made here finds above itself.</summary>
+        internal static Canvas SceneCanvas => sceneCanvas != null ? sceneCanvas : sceneCanvas = Object.FindObjectOfType<Canvas>() ?? new GameObject("Canvas").AddComponent<Canvas>();
+
         static GameObject Child(string name, GameObject holder)
         {
             var go = new GameObject(name);
+            go.SetActive(false);
+            go.placeholder = true;
+            go.AddComponent<RectTransform>();
             go.transform.SetParent(holder.transform, false);
             return go;
         }
