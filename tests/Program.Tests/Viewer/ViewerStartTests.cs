@@ -17,11 +17,21 @@ namespace Program.Tests.Viewer
     {
         public StartedViewer()
         {
+            // one process holds every test: the core's HostApp is set once per app (other tests set theirs), and the
+            // viewer's web requests go through the hub's uploader (ViewerMaster), which this process has no hub for:
+            // the process keeps its own request factories, so the viewer reaches the cloud stand-in directly
+            vim.HostApp.Restart();
+            var simple = ralveto.WebRequestSimpleFactory.External;
+            var wrap = amazon.lib.WebRequestWrapFactory.External;
+            var socket = amazon.lib.WebSocketWrap.WebSocketWrapFactory.External;
             var camera = new GameObject("MainCamera") { tag = "MainCamera" };
             camera.AddComponent<Camera>();
             var root = new GameObject("Root");
             root.AddComponent<viewer::EntryPoint>();
             root.AddComponent<viewer::Initializer>();
+            ralveto.WebRequestSimpleFactory.External = simple;
+            amazon.lib.WebRequestWrapFactory.External = wrap;
+            amazon.lib.WebSocketWrap.WebSocketWrapFactory.External = socket;
             Frames(30);
         }
 
