@@ -31,7 +31,7 @@ namespace CloudServer
 			var now = DateTime.UtcNow.ToString("o");
 			var session = list.FirstOrDefault(x => (string)x["deviceId"] == deviceId);
 			if (session == null)
-				list.Add(new JObject { ["deviceId"] = deviceId, ["uuid"] = Guid.NewGuid().ToString(), ["createdAt"] = now, ["updatedAt"] = now, ["source"] = "viewer" });
+				list.Add(new JObject { ["deviceId"] = deviceId, ["uuid"] = Guid.NewGuid().ToString(), ["createdAt"] = now, ["updatedAt"] = now, ["source"] = "app" });
 			else
 				session["updatedAt"] = now;
 		}

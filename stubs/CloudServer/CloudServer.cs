@@ -1,7 +1,7 @@
 // Stand-in for the product's cloud server: a loopback HTTP listener that answers the web API v5 routes
 // amazon.lib.Web calls (see Web.methodDict) and relays notifier websocket messages between clients.
 // Everything the clients send is kept in memory and answers are built from what was stored.
-// Sign-in is plain (login + password, no SSO/2FA); every licence request is refused.
+// Sign-in is plain (login + password; a second factor for users who have one set, no SSO); every licence request is refused.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -223,6 +223,25 @@ namespace CloudServer
 			}
 		}
 
+		/// <summary>A signed-in user's ticket (auth/issue's answer), the device's session recorded.</summary>
+		JObject issue(User u, string deviceId)
+		{
+			var token = Guid.NewGuid().ToString("N");
+			tickets[token] = u;
+			addSession(u.login, deviceId);
+			var expires = DateTime.UtcNow.AddDays(1).ToString("o");
+			return ok(new JObject
+			{
+				["expiration"] = expires,
+				["token"] = new JObject
+				{
+					["expires"] = expires,
+					["key"] = token,
+					["user"] = new JObject { ["id"] = u.id.ToString(), ["uuid"] = u.uuid, ["email"] = u.login, ["fullname"] = u.fullname, ["role"] = "user" },
+				},
+			});
+		}
+
 		JObject project(string id) => projects.FirstOrDefault(p => (string)p["id"] == id || (string)p["uuid"] == id);
 
 		/// <summary>Answers one API route (without the version prefix); runs under the store lock.</summary>
@@ -266,21 +285,10 @@ namespace CloudServer
 					var login = prms["login"];
 					if (login == null || !users.TryGetValue(login, out var u)) return fail(USER_NOT_EXISTS, "user not found");
 					if (u.password != prms["password"]) return fail(SECURITY_ERROR, "wrong password");
-					var token = Guid.NewGuid().ToString("N");
-					tickets[token] = u;
-					addSession(u.login, prms["device_id"]);
-					var expires = DateTime.UtcNow.AddDays(1).ToString("o");
-					return ok(new JObject
-					{
-						["expiration"] = expires,
-						["token"] = new JObject
-						{
-							["expires"] = expires,
-							["key"] = token,
-							["user"] = new JObject { ["id"] = u.id.ToString(), ["uuid"] = u.uuid, ["email"] = u.login, ["fullname"] = u.fullname, ["role"] = "user" },
-						},
-					});
+					return secondFactors.ContainsKey(u.login) ? askSecondFactor(u, prms["device_id"]) : issue(u, prms["device_id"]);
 				}
+				case "auth/2fa":
+					return checkSecondFactor(prms["key"], prms["code"]);
 				case "auth/withdraw":
 				{
 					var u = signedIn(prms, headers);

@@ -163,8 +163,9 @@ namespace UnityEngine
         {
             if (destroyed) return;
             foreach (var ch in transform.children.ToArray()) ch.gameObject.OnDestroyInternal();
-            foreach (var c in components.ToArray()) c.OnDestroyInternal();
-            transform.SetParent(null); base.OnDestroyInternal();
+            // the transform goes last: the behaviours' OnDisable/OnDestroy still reach the object through it
+            foreach (var c in components.Skip(1).ToArray()) c.OnDestroyInternal();
+            transform.SetParent(null); components[0].OnDestroyInternal(); base.OnDestroyInternal();
         }
         internal GameObject CloneTree(Transform parent)
         {

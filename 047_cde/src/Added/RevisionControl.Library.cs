@@ -52,7 +52,7 @@ public static partial class RevisionControl
     }
 
     public static Task<ResultInfo> UpdateUserLicensesAsync(Context ctx)
-        => amazon.lib.RevisionControl.UpdateUserLicensesAsync(ctx);
+        => amazon.lib.RevisionControl.UpdateUserLicenses(ctx); // the copy that fills the user's licences (UserInfo.GetLicenses), which the viewer's licence checks read
 
     public static Task<ResultInfo> RequestSessionDeleteAsync(Context ctx, string deviceID)
         => amazon.lib.RevisionControl.RequestSessionDeleteAsync(ctx, deviceID);
@@ -94,7 +94,7 @@ public static partial class RevisionControl
         => amazon.lib.RevisionControl.TryUpdateProjectProps(project, info);
 
     public static Task<(ResultInfo, amazon.lib.RevisionControl.Sessions)> RequestSessionsAsync(Context ctx)
-        => amazon.lib.RevisionControl.RequestSessionsAsync(ctx);
+        => amazon.lib.RevisionControl.CurrentSessions(ctx);
 
     public static Task<ResultInfo> RequestLoginFinishAsync(Context ctx)
         => amazon.lib.RevisionControl.RequestLoginFinishAsync(ctx);

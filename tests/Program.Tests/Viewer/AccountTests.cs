@@ -1,15 +1,22 @@
-// Issue 19, job 7 (accounts): the viewer's login screen signs in through RevisionControl.LoginCommonAsync
-// (plain sign-in stand-in); its device-limit screen lists the user's signed-in devices against the app's
-// limit and signs one of them out (RevisionControl.CurrentSessions / RequestSessionDeleteAsync). The
-// refused licence is Cloud/CloudJobsTests.LicenceRequestIsRefused. (The viewer's screen models do not compile yet, so the test makes
-// the calls they make.)
+// Issue 19, job 7 (accounts), against the cloud server stand-in: the viewer's login screen (044's LoginScreen, as
+// the scene holds it) signs in with what is typed and its sign-in button, the two-factor panel takes the code; the
+// device-limit screen's model lists the user's devices against the app's limit and signs one out; the licence the
+// server refuses leaves LicensesHelper with no valid licence.
+extern alias viewer;
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using amazon.lib;
+using UnityEngine;
 using vim;
 using Xunit;
+using DeviceLimitScreenModel = viewer::login.DeviceLimitScreenModel;
+using LicensesHelper = viewer::licenses.LicensesHelper;
+using LoginScreen = viewer::ui.screens.LoginScreen;
+using TextControl = viewer::ui.text.TextControl;
 
 namespace Program.Tests.Viewer
 {
@@ -17,12 +24,13 @@ namespace Program.Tests.Viewer
     public class AccountTests : IDisposable
     {
         const string User = "account-user@example.com", Password = "secret";
+        const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
         readonly CloudServer.CloudServer server = new CloudServer.CloudServer().Start();
         readonly ServerNode region;
 
         public AccountTests()
         {
-            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+            var flags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
             typeof(amazon.lib.WebStorage.Client.Settings).GetProperty("UseSSL", flags).GetSetMethod(true).Invoke(amazon.lib.WebStorage.Client.settings, new object[] { false });
             if (Web.IsConnected != true)
                 typeof(Web).GetProperty("IsConnected", flags).GetSetMethod(true).Invoke(null, new object[] { (bool?)true });
@@ -41,6 +49,153 @@ namespace Program.Tests.Viewer
 
         static vim.AppOp.Context Ctx() => new vim.AppOp.Context("AccountTests");
 
+        static T Get<T>(object owner, string field) => (T)owner.GetType().GetField(field, Fields).GetValue(owner);
+
+        static bool Frames(Func<bool> until)
+        {
+            for (int i = 0; i < 500 && !until(); i++)
+            {
+                Thread.Sleep(10);
+                EngineLoop.Tick(0.02f);
+            }
+            return until();
+        }
+
+        /// <summary>
+        /// The login screen as the scene holds it: its UI root, event system and settings service, the screen's
+        /// controller created as Initializer creates it, the fields the scene sets (text fields, animations) given
+        /// the scene's kinds of component before the screen wakes. Made once: the screen is a singleton.
+        /// </summary>
+        static readonly Lazy<LoginScreen> screen = new Lazy<LoginScreen>(() =>
+        {
+            if (iGUI.iGUIRoot.instance == null)
+                new GameObject("iGUIRoot").AddComponent<iGUI.iGUIRoot>().guiSkin = ScriptableObject.CreateInstance<GUISkin>();
+            if (UnityEngine.EventSystems.EventSystem.current == null)
+                new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
+            if (viewer::aux.SingletonShared<viewer::SettingsServiceBase>.Instance == null)
+                viewer::aux.SingletonShared<viewer::SettingsServiceBase>.SetInstance(viewer::SettingsService.Instance);
+            if (viewer::aux.SingletonShared<viewer::IPlatformSpecific>.Instance == null)
+                viewer::aux.SingletonShared<viewer::IPlatformSpecific>.SetInstance(viewer::aux.LSingleton<viewer::PlatformSpecific>.Instance);
+            viewer::aux.LSingleton<LoginScreen.Controller>.CreateInstance();
+            var go = new GameObject("LoginScreen");
+            go.SetActive(false);
+            var login = go.AddComponent<LoginScreen>();
+            for (int pass = 0; pass < 3; pass++)
+                foreach (var mb in go.GetComponentsInChildren<MonoBehaviour>(true))
+                    SceneFields(mb, go);
+            go.SetActive(true);
+            Assert.Same(login, viewer::aux.Singleton<LoginScreen>.Instance);
+            viewer::aux.Singleton<LicensesHelper>.CreateInstance();
+            EngineLoop.Tick(0.02f);
+            return login;
+        });
+
+        static void SceneFields(object owner, GameObject root)
+        {
+            foreach (var f in owner.GetType().GetFields(Fields))
+            {
+                var value = f.GetValue(owner);
+                if (value != null && f.FieldType.IsClass && f.FieldType.IsSerializable && f.FieldType.Assembly.GetName().Name == "Viewer")
+                    SceneFields(value, root);
+                if (value != null) continue;
+                if (f.FieldType == typeof(GUIStyle)) { f.SetValue(owner, new GUIStyle()); continue; }
+                var kind = f.FieldType == typeof(TextControl) ? typeof(viewer::ui.text.OnelineField)
+                    : f.FieldType == typeof(viewer::ui.common.Animatable) ? typeof(viewer::ui.common.TransparencyAnimation) : null;
+                if (kind == null) continue;
+                var child = new GameObject(f.Name);
+                child.transform.SetParent(root.transform, false);
+                f.SetValue(owner, child.AddComponent(kind));
+            }
+        }
+
+        /// <summary>The sign-in panel shown, the credentials typed and its sign-in button clicked.</summary>
+        LoginScreen SignInOnScreen(string login, string password)
+        {
+            var s = screen.Value;
+            // opened afresh (an earlier test may have left it open on another server's regions)
+            s.Minimized = true;
+            Frames(() => s.VisibilityState == LoginScreen.InternalVisibilityState.None);
+            s.Show(LoginScreen.InternalVisibilityState.SignIn);
+            // the panel shown, the region list read again (this server's)
+            Assert.True(Frames(() => Get<viewer::RegionsDropdown>(s, "regions").SelectedItem?.apiUrl.host == server.Host));
+            Get<TextControl>(s, "login").Title = login;
+            Get<TextControl>(s, "password").Title = password;
+            Get<viewer::ui.common.Element>(s, "signUp").FireOnClick();
+            return s;
+        }
+
+        static bool Busy(LoginScreen s) => Get<bool>(s, "_isBackgroundProcessActive");
+
+        [Fact]
+        public void Login_screen_signs_in_and_the_app_reads_the_signed_in_user()
+        {
+            var s = SignInOnScreen(User, Password);
+
+            Assert.True(Frames(() => UserInfo.IsLogin && s.Minimized), s.ErrorMessage);
+            Assert.Equal(User, UserInfo.CurrentUserEMail);
+            Assert.False(viewer::RevisionControl.NeedAuthorization);
+            Assert.Equal(User, viewer::services.AccountController.UserEmail);
+            Assert.True(viewer::services.AccountController.IsSelf(User.ToUpperInvariant()));
+            Assert.Equal(User, viewer::LastLoginSaver.Instance.LastEmail.Value);
+            Assert.False(Busy(s));
+        }
+
+        [Fact]
+        public void A_wrong_password_leaves_the_user_signed_out_on_the_sign_in_panel()
+        {
+            var s = SignInOnScreen(User, "not-the-password");
+
+            Assert.True(Frames(() => !Busy(s) && server.Requests.Any(r => r.Route.EndsWith("auth/issue"))));
+            Assert.False(UserInfo.IsLogin);
+            Assert.True(viewer::RevisionControl.NeedAuthorization);
+            Assert.False(s.Minimized);
+            Assert.Equal(LoginScreen.InternalVisibilityState.SignIn, s.VisibilityState);
+        }
+
+        [Fact]
+        public void Two_factor_sign_in_asks_for_the_code_refuses_a_wrong_one_and_signs_in_with_the_right_one()
+        {
+            server.SetSecondFactor(User, "email");
+            var s = SignInOnScreen(User, Password);
+
+            Assert.True(Frames(() => s.VisibilityState == LoginScreen.InternalVisibilityState.TFA), s.ErrorMessage);
+            Assert.False(UserInfo.IsLogin);
+            var tfa = Get<object>(s, "tfaController");
+            var model = Get<viewer::tfa.TwoFactorAuthentificationController>(s, "tfaController").Model;
+            Assert.Equal("email", model.AuthentificationMethod.Value);
+            Assert.True(model.ResendCodeBlockerTimer.Value > 0);
+            var code = server.SecondFactorCode(User);
+            Assert.NotNull(code);
+            var input = Get<TextControl>(tfa, "codeInputElemenet");
+            var next = Get<viewer::ui.common.Area>(tfa, "nextElement");
+
+            input.Title = code == "000000" ? "111111" : "000000";
+            next.FireOnClick();
+            Assert.True(Frames(() => !model.IsAnyProcessActive && !string.IsNullOrEmpty(model.ErrorMessage.Value)));
+            Assert.Equal("", model.Code.Value);
+            Assert.False(UserInfo.IsLogin);
+            Assert.Equal(LoginScreen.InternalVisibilityState.TFA, s.VisibilityState);
+
+            input.Title = code;
+            next.FireOnClick();
+            Assert.True(Frames(() => UserInfo.IsLogin && s.Minimized), model.ErrorMessage.Value);
+            Assert.Equal(User, UserInfo.CurrentUserEMail);
+            Assert.False(viewer::RevisionControl.NeedAuthorization);
+        }
+
+        [Fact]
+        public void The_licence_the_server_refuses_leaves_the_signed_in_user_without_a_valid_licence()
+        {
+            var s = SignInOnScreen(User, Password);
+            var licences = LicensesHelper.Instance;
+
+            Assert.True(Frames(() => UserInfo.IsLogin && server.Requests.Any(r => r.Route.EndsWith("user/licenses"))
+                && licences.LicenseState == LicensesHelper.LicenseStateEnum.Invalid), licences.LicenseState.ToString());
+            Assert.False(licences.DoesUserHaveAValidLicense);
+            Assert.NotEqual(Result.OK, licences.LastRequestResult);
+            Assert.Empty(UserInfo.CurrentUser.GetLicenses());
+        }
+
         async Task SignIn()
         {
             var (ok, _, _, _) = await RevisionControl.LoginCommonAsync(Ctx(), User, Password.ToCharArray(), region, false);
@@ -48,40 +203,57 @@ namespace Program.Tests.Viewer
             Assert.Equal(User, UserInfo.CurrentUserEMail);
         }
 
+        static DeviceLimitScreenModel Devices(Func<DeviceLimitScreenModel, bool> until, DeviceLimitScreenModel model = null)
+        {
+            if (model == null)
+            {
+                model = new DeviceLimitScreenModel();
+                model.RequestDevicesAsync();
+            }
+            Assert.True(Frames(() => until(model) && model.IsInteractable), model.ErrorMessage.Value);
+            return model;
+        }
+
         [Fact]
-        public async Task Device_limit_screen_lists_the_devices_and_signs_one_out()
+        public async Task Device_limit_screen_lists_the_devices_against_the_limit_and_signs_one_out()
         {
             server.SetDeviceLimit(User, 2);
             server.AddSession(User, "office-pc");
             await SignIn();
 
-            var (listed, sessions) = await RevisionControl.CurrentSessions(Ctx());
-            Assert.True(listed.IsOk, listed.ToString());
-            Assert.Equal(2, sessions.AppLimit);
-            Assert.Equal(2, sessions.Lst.Count);
-            Assert.Contains(sessions.Lst, s => s.DeviceID == Web.DeviceId);
+            var model = Devices(m => m.Devices != null);
+            Assert.Equal(2, model.DeviceLimit);
+            Assert.True(model.IsLimitReached);
+            Assert.Contains(model.Devices, d => d.DeviceId == Web.DeviceId);
 
-            var removed = await RevisionControl.RequestSessionDeleteAsync(Ctx(), "office-pc");
-            Assert.True(removed.IsOk, removed.ToString());
-            var (_, after) = await RevisionControl.CurrentSessions(Ctx());
-            Assert.Equal(new[] { Web.DeviceId }, after.Lst.Select(s => s.DeviceID));
+            model.RequestDeleteDeviceAsync(model.Devices.Single(d => d.DeviceId == "office-pc"));
+            Devices(m => m.Devices.Count == 1, model);
+            Assert.Equal(new[] { Web.DeviceId }, model.Devices.Select(d => d.DeviceId));
+            Assert.False(model.IsLimitReached);
+            Assert.Equal("", model.ErrorMessage.Value);
         }
 
         [Fact]
-        public async Task Signing_out_an_unknown_device_is_refused()
+        public async Task A_device_already_signed_out_elsewhere_stays_listed_with_the_error()
         {
+            server.AddSession(User, "office-pc");
             await SignIn();
-            var res = await RevisionControl.RequestSessionDeleteAsync(Ctx(), "no-such-device");
-            Assert.False(res.IsOk);
+            var model = Devices(m => m.Devices != null);
+            Assert.True((await RevisionControl.RequestSessionDeleteAsync(Ctx(), "office-pc")).IsOk);
+
+            model.RequestDeleteDeviceAsync(model.Devices.Single(d => d.DeviceId == "office-pc"));
+            Devices(m => !string.IsNullOrEmpty(m.ErrorMessage.Value), model);
+            Assert.Contains(model.Devices, d => d.DeviceId == "office-pc");
+            Assert.All(model.Devices, d => Assert.True(d.Interactable));
         }
 
         [Fact]
-        public async Task Signed_out_the_device_list_is_not_asked_for()
+        public void Signed_out_the_device_list_is_not_loaded_and_retry_is_offered()
         {
-            var (res, sessions) = await RevisionControl.CurrentSessions(Ctx());
-            Assert.Equal(Result.NotLoggedIn, res.res);
-            Assert.Empty(sessions.Lst);
-            Assert.Equal(Result.NotFound, (await RevisionControl.RequestSessionDeleteAsync(Ctx(), "office-pc")).res);
+            var model = Devices(m => !string.IsNullOrEmpty(m.ErrorMessage.Value));
+            Assert.Null(model.Devices);
+            Assert.True(model.IsLimitReached);
+            Assert.True(model.IsRetryVisible);
         }
     }
 }
