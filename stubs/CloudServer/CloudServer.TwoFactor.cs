@@ -1,6 +1,7 @@
 // The second factor of sign-in for users who have one set: auth/issue answers "second factor required" with a key and
 // the method ("email": a code sent by mail, "google": the authenticator app's code); auth/2fa takes the key with the
-// code and issues the ticket. The code the user would receive is read with SecondFactorCode.
+// code and issues the ticket; auth/2fa/one_time sends a code by another method. The code the user would receive is
+// read with SecondFactorCode.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,12 +32,23 @@ namespace CloudServer
 			lock (sync) return pendingSignIns.Values.LastOrDefault(p => p.user.login.Equals(login, StringComparison.OrdinalIgnoreCase))?.code;
 		}
 
-		JObject askSecondFactor(User u, string deviceId)
+		/// <summary>A sign-in waiting for its code: the key the client sends the code with.</summary>
+		string sendCode(User u, string deviceId)
 		{
 			var key = Guid.NewGuid().ToString("N");
 			pendingSignIns[key] = new PendingSignIn { user = u, deviceId = deviceId, code = codes.Next(0, 1000000).ToString("D6") };
-			return new JObject { ["result"] = TWO_FACTOR_REQUIRED, ["message"] = "second factor required",
-				["data"] = new JObject { ["key"] = key, ["twoFactorMethod"] = secondFactors[u.login] } };
+			return key;
+		}
+
+		JObject askSecondFactor(User u, string deviceId) =>
+			new JObject { ["result"] = TWO_FACTOR_REQUIRED, ["message"] = "second factor required",
+				["data"] = new JObject { ["key"] = sendCode(u, deviceId), ["twoFactorMethod"] = secondFactors[u.login] } };
+
+		/// <summary>auth/2fa/one_time: a code by the method asked (the user's credentials again), under a new key.</summary>
+		JObject oneTimeCode(string login, string password, string deviceId)
+		{
+			if (login == null || !users.TryGetValue(login, out var u) || u.password != password) return fail(SECURITY_ERROR, "wrong password");
+			return ok(new JObject { ["key"] = sendCode(u, deviceId) });
 		}
 
 		JObject checkSecondFactor(string key, string code)

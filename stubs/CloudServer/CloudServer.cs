@@ -289,6 +289,8 @@ namespace CloudServer
 				}
 				case "auth/2fa":
 					return checkSecondFactor(prms["key"], prms["code"]);
+				case "auth/2fa/one_time":
+					return oneTimeCode(prms["login"], prms["password"], prms["device_id"]);
 				case "auth/withdraw":
 				{
 					var u = signedIn(prms, headers);

@@ -184,6 +184,28 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
+        public void Without_the_authenticator_app_the_code_comes_by_email_under_a_new_key()
+        {
+            server.SetSecondFactor(User, "google");
+            var s = SignInOnScreen(User, Password);
+            Assert.True(Frames(() => s.VisibilityState == LoginScreen.InternalVisibilityState.TFA), s.ErrorMessage);
+            var tfa = Get<object>(s, "tfaController");
+            var model = Get<viewer::tfa.TwoFactorAuthentificationController>(s, "tfaController").Model;
+            var appKey = model.AuthentificationKey.Value;
+            Assert.Equal("google", model.AuthentificationMethod.Value);
+            Assert.Equal(0f, model.ResendCodeBlockerTimer.Value);
+
+            Get<viewer::ui.common.Element>(tfa, "supportElement").FireOnClick();
+            Assert.True(Frames(() => model.AuthentificationMethod.Value == "email" && !model.IsAnyProcessActive), model.ErrorMessage.Value);
+            Assert.NotEqual(appKey, model.AuthentificationKey.Value);
+            Assert.True(model.ResendCodeBlockerTimer.Value > 0);
+
+            Get<TextControl>(tfa, "codeInputElemenet").Title = server.SecondFactorCode(User);
+            Get<viewer::ui.common.Area>(tfa, "nextElement").FireOnClick();
+            Assert.True(Frames(() => UserInfo.IsLogin && s.Minimized), model.ErrorMessage.Value);
+        }
+
+        [Fact]
         public void The_licence_the_server_refuses_leaves_the_signed_in_user_without_a_valid_licence()
         {
             var s = SignInOnScreen(User, Password);
