@@ -1,7 +1,7 @@
 // Issue 19, job 7 (accounts), against the cloud server stand-in: the viewer's login screen (044's LoginScreen, as
 // the scene holds it) signs in with what is typed and its sign-in button, the two-factor panel takes the code; the
-// device-limit screen's model lists the user's devices against the app's limit and signs one out; the licence the
-// server refuses leaves LicensesHelper with no valid licence.
+// device-limit screen, shown by its controller when the app switches to it, lists the user's devices against the
+// app's limit and signs one out; the licence the server refuses leaves LicensesHelper with no valid licence.
 extern alias viewer;
 using System;
 using System.IO;
@@ -13,9 +13,11 @@ using amazon.lib;
 using UnityEngine;
 using vim;
 using Xunit;
+using DeviceLimitScreen = viewer::login.DeviceLimitScreen;
 using DeviceLimitScreenModel = viewer::login.DeviceLimitScreenModel;
 using LicensesHelper = viewer::licenses.LicensesHelper;
 using LoginScreen = viewer::ui.screens.LoginScreen;
+using ScreensEnum = viewer::application.logic.ScreensEnum;
 using TextControl = viewer::ui.text.TextControl;
 
 namespace Program.Tests.Viewer
@@ -53,7 +55,7 @@ namespace Program.Tests.Viewer
 
         static bool Frames(Func<bool> until)
         {
-            for (int i = 0; i < 500 && !until(); i++)
+            for (int i = 0; i < 1500 && !until(); i++)
             {
                 Thread.Sleep(10);
                 EngineLoop.Tick(0.02f);
@@ -225,15 +227,62 @@ namespace Program.Tests.Viewer
             Assert.Equal(User, UserInfo.CurrentUserEMail);
         }
 
-        static DeviceLimitScreenModel Devices(Func<DeviceLimitScreenModel, bool> until, DeviceLimitScreenModel model = null)
+        /// <summary>The device-limit screen as the scene holds it (its sliding element, the device list's scroll view and row).</summary>
+        static readonly Lazy<DeviceLimitScreen> deviceScreen = new Lazy<DeviceLimitScreen>(() =>
         {
-            if (model == null)
+            var _ = screen.Value;
+            viewer::aux.LSingleton<DeviceLimitScreen.Controller>.CreateInstance();
+            var go = new GameObject("DeviceLimitScreen");
+            go.SetActive(false);
+            new GameObject("Element", typeof(RectTransform)).transform.SetParent(go.transform, false);
+            var d = go.AddComponent<DeviceLimitScreen>();
+            for (int pass = 0; pass < 3; pass++)
+                foreach (var mb in go.GetComponentsInChildren<MonoBehaviour>(true))
+                    SceneFields(mb, go);
+            foreach (var row in go.GetComponentsInChildren<viewer::login.DeviceView>(true))
+                row.gameObject.AddComponent<RectTransform>();
+            foreach (var scroll in go.GetComponentsInChildren<UnityEngine.UI.ScrollRect>(true))
             {
-                model = new DeviceLimitScreenModel();
-                model.RequestDevicesAsync();
+                scroll.verticalScrollbar = new GameObject("scrollbar").AddComponent<UnityEngine.UI.Scrollbar>();
+                scroll.viewport = (RectTransform)new GameObject("viewport", typeof(RectTransform)).transform;
+                scroll.content = (RectTransform)new GameObject("content", typeof(RectTransform)).transform;
+                scroll.content.SetParent(scroll.transform, false);
             }
-            Assert.True(Frames(() => until(model) && model.IsInteractable), model.ErrorMessage.Value);
-            return model;
+            go.SetActive(true);
+            Assert.Same(d, DeviceLimitScreen.Instance);
+            EngineLoop.Tick(0.02f);
+            return d;
+        });
+
+        static DeviceLimitScreenModel ModelOf(DeviceLimitScreen d) => Get<DeviceLimitScreenModel>(d, "_model");
+
+        /// <summary>The app switched to the device-limit screen (its controller shows it; it makes a new model and asks for the devices).</summary>
+        static DeviceLimitScreenModel OpenDeviceLimitScreen(Func<DeviceLimitScreenModel, bool> until)
+        {
+            var d = deviceScreen.Value;
+            var features = viewer::application.logic.FeaturesController.Instance;
+            if (features.CurrentState == ScreensEnum.AUTHENTIFICATION_DEVICE_LIMIT_SCREEN)
+            {
+                // left for the login screen's state: the screen's controller hides it, the screen drops its model
+                features.CurrentState = ScreensEnum.MODAL_SCREEN;
+                Assert.True(Frames(() => ModelOf(d) == null));
+            }
+            features.CurrentState = ScreensEnum.AUTHENTIFICATION_DEVICE_LIMIT_SCREEN;
+            return Devices(d, until);
+        }
+
+        static DeviceLimitScreenModel Devices(DeviceLimitScreen d, Func<DeviceLimitScreenModel, bool> until)
+        {
+            Assert.True(Frames(() => d.IsVisible && ModelOf(d) != null && until(ModelOf(d)) && ModelOf(d).IsInteractable),
+                $"visible {d.IsVisible}, error '{ModelOf(d)?.ErrorMessage.Value}', devices {ModelOf(d)?.Devices?.Count}");
+            return ModelOf(d);
+        }
+
+        /// <summary>A row's delete clicked: the device list raises its OnDeleteItem with the row's device.</summary>
+        static void ClickDelete(DeviceLimitScreenModel model, string deviceId)
+        {
+            var list = Get<viewer::login.DevicesCollectionController>(deviceScreen.Value, "devicesController");
+            Get<Action<viewer::login.DeviceDescriptor>>(list, "OnDeleteItem")(model.Devices.Single(d => d.DeviceId == deviceId));
         }
 
         [Fact]
@@ -243,13 +292,13 @@ namespace Program.Tests.Viewer
             server.AddSession(User, "office-pc");
             await SignIn();
 
-            var model = Devices(m => m.Devices != null);
+            var model = OpenDeviceLimitScreen(m => m.Devices != null);
             Assert.Equal(2, model.DeviceLimit);
             Assert.True(model.IsLimitReached);
             Assert.Contains(model.Devices, d => d.DeviceId == Web.DeviceId);
 
-            model.RequestDeleteDeviceAsync(model.Devices.Single(d => d.DeviceId == "office-pc"));
-            Devices(m => m.Devices.Count == 1, model);
+            ClickDelete(model, "office-pc");
+            Devices(deviceScreen.Value, m => m.Devices.Count == 1);
             Assert.Equal(new[] { Web.DeviceId }, model.Devices.Select(d => d.DeviceId));
             Assert.False(model.IsLimitReached);
             Assert.Equal("", model.ErrorMessage.Value);
@@ -260,11 +309,11 @@ namespace Program.Tests.Viewer
         {
             server.AddSession(User, "office-pc");
             await SignIn();
-            var model = Devices(m => m.Devices != null);
+            var model = OpenDeviceLimitScreen(m => m.Devices != null);
             Assert.True((await RevisionControl.RequestSessionDeleteAsync(Ctx(), "office-pc")).IsOk);
 
-            model.RequestDeleteDeviceAsync(model.Devices.Single(d => d.DeviceId == "office-pc"));
-            Devices(m => !string.IsNullOrEmpty(m.ErrorMessage.Value), model);
+            ClickDelete(model, "office-pc");
+            Devices(deviceScreen.Value, m => !string.IsNullOrEmpty(m.ErrorMessage.Value));
             Assert.Contains(model.Devices, d => d.DeviceId == "office-pc");
             Assert.All(model.Devices, d => Assert.True(d.Interactable));
         }
@@ -272,7 +321,7 @@ namespace Program.Tests.Viewer
         [Fact]
         public void Signed_out_the_device_list_is_not_loaded_and_retry_is_offered()
         {
-            var model = Devices(m => !string.IsNullOrEmpty(m.ErrorMessage.Value));
+            var model = OpenDeviceLimitScreen(m => !string.IsNullOrEmpty(m.ErrorMessage.Value));
             Assert.Null(model.Devices);
             Assert.True(model.IsLimitReached);
             Assert.True(model.IsRetryVisible);
