@@ -172,15 +172,27 @@ namespace UnityEngine
         }
         internal GameObject CloneTree(Transform parent)
         {
+            var map = new Dictionary<Object, Object>();
+            var g = CloneTree(parent, map);
+            if (placeholder) { g.placeholder = false; g.m_Active = true; }
+            // as the engine does, the copies' references into the copied tree point at the copies
+            foreach (var c in map.Values)
+                if (c is MonoBehaviour)
+                    for (var ty = c.GetType(); ty != typeof(MonoBehaviour) && ty != null; ty = ty.BaseType)
+                        foreach (var f in ty.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                            if (typeof(Object).IsAssignableFrom(f.FieldType) && f.GetValue(c) is Object o && map.TryGetValue(o, out var copy)) f.SetValue(c, copy);
+            foreach (var c in map.Values) if (c is Behaviour b) EngineLoop.Added(b, true);
+            return g;
+        }
+        GameObject CloneTree(Transform parent, Dictionary<Object, Object> map)
+        {
             var g = (GameObject)MemberwiseCloneInternal();
+            map[this] = g;
             typeof(GameObject).GetField("components", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(g, new List<Component>());
-            var map = new Dictionary<Component, Component>();
             foreach (var c in components) { var cc = (Component)c.MemberwiseCloneInternal(); cc.m_GameObject = g; g.components.Add(cc); map[c] = cc; }
             var t = g.transform; t.children = new List<Transform>(); t.m_Parent = null;
-            foreach (var ch in transform.children) ch.gameObject.CloneTree(t);
+            foreach (var ch in transform.children) ch.gameObject.CloneTree(t, map);
             if (parent != null) t.SetParent(parent, false);
-            if (placeholder) { g.placeholder = false; g.m_Active = true; }
-            foreach (var c in g.components) if (c is Behaviour b) EngineLoop.Added(b, true);
             return g;
         }
     }
