@@ -163,8 +163,9 @@ namespace UnityEngine
         {
             if (destroyed) return;
             foreach (var ch in transform.children.ToArray()) ch.gameObject.OnDestroyInternal();
+            transform.SetParent(null);
             foreach (var c in components.ToArray()) c.OnDestroyInternal();
-            transform.SetParent(null); base.OnDestroyInternal();
+            base.OnDestroyInternal();
         }
         internal GameObject CloneTree(Transform parent)
         {

@@ -267,7 +267,8 @@ namespace ralveto {
             Sound = 3,
             Sheet = 4,
             Meta = 5,
-            NumElems = 6, Blob, FullBodyHierarchyFilter, Index2D, Main, 
+            NumElems = 6, Blob, Index2D = 9, Main,
+            FullBodyHierarchyFilter = Meta, // RequestSheetsMetaAsync: the sheet bodies' meta (their page text)
             SHEET3D = Sheet, // the Revit plug-in's (037) name
         }
 

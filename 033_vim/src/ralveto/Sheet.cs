@@ -16,8 +16,8 @@ namespace ralveto
         Tiles   = 1,
         PDF     = 2,
         DWF     = 3,
-        Drafting = 4, // written from SheetRevision.IsVector: vector sheet bodies
-        Legacy2D = 5,
+        Drafting = PDF, // the viewer's names (SheetRevision.IsVector) for the vector sheet bodies
+        Legacy2D = DWF,
       }
 
       /// <summary>

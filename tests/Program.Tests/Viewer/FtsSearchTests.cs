@@ -1,13 +1,21 @@
-// Issue 17, job 3 (full-text search), its 032 half: the FTS store the viewer's FtsManager fills with
-// element property text finds an element by a property value. (047's FtsManager itself does not
-// compile yet, so the test goes through FtsConnectionFactory as FtsManager does.)
+// Issue 17, job 3 (full-text search). The 032 half: the FTS store finds a document by a word of its text
+// (FtsConnectionFactory as FtsWrapper opens it). The viewer's half (FtsManagerSearchTests): FtsManager
+// indexes the text of the loaded project's vector sheets (the page text the sheet import stores as the
+// sheet's meta) into that store, and the document gallery's content filter (FilterByContent) finds a sheet
+// by a word on its page.
+extern alias viewer;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using FTS.Core;
+using ralveto;
 using Xunit;
+using FilterByContent = viewer::documents.v2.filtering.FilterByContent;
+using FtsManager = viewer::fts.FtsManager;
+using LoadedProject = viewer::LoadedProject;
 
 namespace Program.Tests.Viewer
 {
@@ -51,6 +59,141 @@ namespace Program.Tests.Viewer
             Assert.Equal(new[] { "wall-1" }, (await fts.GetKeysByContentAsync("Brick")).ToArray());
             var fingerprint = (await fts.GetAllFingerprintsAsync()).Single();
             Assert.Equal(("wall-1", 2L), (fingerprint.Uuid, fingerprint.Fingerprint));
+        }
+    }
+
+    /// <summary>
+    /// A local project on its viewer revision (as ProjectOpener.selectRevison makes it) with PDF sheets imported
+    /// as SheetsImport imports them, opened in the viewer (LoadedProject.SetLoaded, where the open ends).
+    /// </summary>
+    [Collection("Viewer")]
+    public class FtsManagerSearchTests : IDisposable
+    {
+        readonly string folder = "P_" + Guid.NewGuid().ToString("N").Substring(0, 12);
+        readonly string files = Path.Combine(Path.GetTempPath(), "fts_sheets_" + Guid.NewGuid().ToString("N"));
+        readonly UnityEngine.GameObject root = new UnityEngine.GameObject("Root");
+        readonly Project project;
+        readonly (vim.HostApp.Runtime runtime, vim.HostApp.Id id) host = (vim.HostApp.runtime, vim.HostApp.id);
+        static readonly System.Reflection.FieldInfo connected = typeof(amazon.lib.Web).GetField("_IsConnected", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+        readonly object wasConnected = connected.GetValue(null);
+
+        public FtsManagerSearchTests()
+        {
+            // The viewer's runtime (AppEntryPointBase.Initialize), offline (no network check has answered yet).
+            vim.HostApp.Restart();
+            vim.HostApp.set(viewer::aux.PlatformHelperShared.Runtime, vim.HostApp.Id.Viewer);
+            connected.SetValue(null, null);
+            using (var created = Project.OpenOrCreate(ProjectReference.MakeFilePath(folder), null))
+            {
+                var rev = created.initProjectV4("Sheets " + folder, null, default);
+                created.SelectRevisonById(rev.id, false);
+                created.GetRevisionParamsLocal(null);
+            }
+            project = amazon.lib.RevisionControl.OpenProject(new ProjectReference(ProjectReference.MakeFilePath(folder)));
+            Assert.True(project.Prj4_CreateViewerRevision());
+            Directory.CreateDirectory(files);
+
+            // What the viewer's start sets up before a project opens: the master getter (EntryPoint) and the
+            // cache paths (AppEntryPointBase.Initialize) the FTS store lives under; the rest of the start is not run.
+            viewer::DorviLin.ViewerMasterShared.SetInstanceGetter(() => viewer::DorviLin.ViewerMaster.Instance);
+            root.SetActive(false);
+            var entryPoint = root.AddComponent<viewer::EntryPoint>();
+            typeof(viewer::AppEntryPointBase).GetMethod("InitializeCache", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(entryPoint, null);
+            Assert.NotNull(FtsManager.Instance);
+        }
+
+        public void Dispose()
+        {
+            var db = Path.Combine(viewer::AppEntryPointBase.Instance.CachePath, ".cache", vim.Hash.Long(project.Title) + ".db");
+            LoadedProject.ResetIfLoaded().Wait(10000);
+            UnityEngine.Object.Destroy(root);
+            var path = ProjectReference.MakeFilePath(folder);
+            foreach (var dir in new[] { files, Path.Combine(Path.GetDirectoryName(path), folder) })
+                try { Directory.Delete(dir, true); } catch (IOException) { }
+            try { File.Delete(path); File.Delete(db); } catch (IOException) { }
+            connected.SetValue(null, wasConnected);
+            vim.HostApp.Restart();
+            vim.HostApp.set(host.runtime, host.id);
+        }
+
+        /// <summary>A PDF sheet with its page text stored as the import's preview stores it (SheetText).</summary>
+        Project.Sheet Import(string number, string pageText)
+        {
+            var pdf = Path.Combine(files, number + ".pdf");
+            File.WriteAllText(pdf, "%PDF-1.4\n1 0 obj << /Type /Page /MediaBox [0 0 842 595] >> endobj\n%%EOF\n" + number);
+            var thumb = Path.Combine(files, number + ".png");
+            File.WriteAllText(thumb, number);
+            var meta = Path.Combine(files, number + "M.tmp");
+            vim.SheetText.StoreToFile(meta, Encoding.UTF8.GetBytes(pageText));
+            var sheet = project.AddSheet(new List<string> { "Plans", number }, thumb, pdf, meta, ralveto.db.DocumentContentSubType.sheet_pdf, 0, 0, null, false);
+            Assert.NotNull(sheet);
+            return sheet;
+        }
+
+        /// <summary>The sheets the gallery's filter lets through for the typed text, content search on or off.</summary>
+        static async Task<string[]> Filter(string typed, bool byContent, params Project.Sheet[] sheets)
+        {
+            var filter = new FilterByContent();
+            filter.SetFilterByContentEnabled(byContent);
+            var changed = new TaskCompletionSource<bool>();
+            filter.OnFilterEventChanged += () => changed.TrySetResult(true);
+            filter.StringRequest = typed;
+            Assert.Same(changed.Task, await Task.WhenAny(changed.Task, Task.Delay(10000)));
+            return sheets.Where(s => filter.PassFilter(s, null)).Select(s => s.Name()).ToArray();
+        }
+
+        /// <summary>Opens the project in the viewer and waits until its sheets' text answers a search.</summary>
+        async Task Open(string indexedWord)
+        {
+            LoadedProject.SetLoaded(project);
+            for (int i = 0; i < 200; i++, await Task.Delay(50))
+                if (FtsManager.Instance.FtsWrapper != null && (await FtsManager.Instance.FtsWrapper.GetDocIdsByTextAsync(indexedWord)).Any())
+                    return;
+            Assert.Fail("the opened project's sheets were not indexed");
+        }
+
+        [Fact]
+        public async Task Opened_projects_sheet_is_found_by_a_word_on_its_page()
+        {
+            var doors = Import("A101", "Door schedule Oak veneer");
+            var walls = Import("A102", "Wall types Concrete C30");
+            await Open("Oak");
+
+            Assert.Equal(new[] { "A101" }, await Filter("oak veneer", true, doors, walls));
+            Assert.Equal(new[] { "A102" }, await Filter("Concrete", true, doors, walls));
+            // The typed text is searched as one phrase, not as separate words.
+            Assert.Empty(await Filter("veneer oak", true, doors, walls));
+        }
+
+        [Fact]
+        public async Task Without_content_search_only_the_sheet_name_matches()
+        {
+            var doors = Import("A101", "Door schedule Oak veneer");
+            var walls = Import("A102", "Wall types Concrete C30");
+            await Open("Oak");
+
+            Assert.Empty(await Filter("Oak", false, doors, walls));
+            Assert.Equal(new[] { "A102" }, await Filter("A1*2", false, doors, walls));
+        }
+
+        [Fact]
+        public async Task Sheets_imported_or_deleted_while_open_change_what_is_found()
+        {
+            var doors = Import("A101", "Door schedule Oak veneer");
+            await Open("Oak");
+            var updates = 0;
+            FtsManager.Instance.FtsWrapper.FtsUpdated += () => updates++;
+
+            // The project's document events reach the sheet events on the viewer's frames (NetworkControl.Update).
+            var walls = Import("A102", "Wall types Concrete C30");
+            for (int i = 0; i < 200 && updates == 0; i++, await Task.Delay(50)) vim.WorkersQueue.update();
+            Assert.Equal(new[] { "A102" }, await Filter("Concrete", true, doors, walls));
+            // The step the index takes first for a changed sheet: its meta is fetched (here it is already local).
+            Assert.True((await amazon.lib.RevisionControl.RequestSheetsMetaAsync(new vim.AppOp.Context("FtsManagerSearchTests"), null, project, new[] { walls })).IsOk);
+
+            Assert.True(doors.Remove());
+            for (int i = 0; i < 200 && updates < 2; i++, await Task.Delay(50)) vim.WorkersQueue.update();
+            Assert.Empty(await Filter("Oak", true, doors, walls));
         }
     }
 }
