@@ -63,7 +63,7 @@ namespace Program.Tests.Viewer
     }
 
     /// <summary>
-    /// A local project on its viewer revision (as ProjectOpener.selectRevison makes it) with PDF sheets imported
+    /// A local project on its viewer revision (as ProjectOpener.selectRevison picks it) with PDF sheets imported
     /// as SheetsImport imports them, opened in the viewer (LoadedProject.SetLoaded, where the open ends).
     /// </summary>
     [Collection("Viewer")]
@@ -72,7 +72,7 @@ namespace Program.Tests.Viewer
         readonly string folder = "P_" + Guid.NewGuid().ToString("N").Substring(0, 12);
         readonly string files = Path.Combine(Path.GetTempPath(), "fts_sheets_" + Guid.NewGuid().ToString("N"));
         readonly UnityEngine.GameObject root = new UnityEngine.GameObject("Root");
-        readonly Project project;
+        Project project;
         readonly (vim.HostApp.Runtime runtime, vim.HostApp.Id id) host = (vim.HostApp.runtime, vim.HostApp.id);
         static readonly System.Reflection.FieldInfo connected = typeof(amazon.lib.Web).GetField("_IsConnected", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
         readonly object wasConnected = connected.GetValue(null);
@@ -88,9 +88,9 @@ namespace Program.Tests.Viewer
                 var rev = created.initProjectV4("Sheets " + folder, null, default);
                 created.SelectRevisonById(rev.id, false);
                 created.GetRevisionParamsLocal(null);
+                Assert.True(created.Prj4_CreateViewerRevision());
             }
-            project = amazon.lib.RevisionControl.OpenProject(new ProjectReference(ProjectReference.MakeFilePath(folder)));
-            Assert.True(project.Prj4_CreateViewerRevision());
+            project = OpenOnViewerRevision();
             Directory.CreateDirectory(files);
 
             // What the viewer's start sets up before a project opens: the master getter (EntryPoint) and the
@@ -105,6 +105,8 @@ namespace Program.Tests.Viewer
         public void Dispose()
         {
             var db = Path.Combine(viewer::AppEntryPointBase.Instance.CachePath, ".cache", vim.Hash.Long(project.Title) + ".db");
+            if (LoadedProject.Instance != project)
+                project.Dispose();
             LoadedProject.ResetIfLoaded().Wait(10000);
             UnityEngine.Object.Destroy(root);
             var path = ProjectReference.MakeFilePath(folder);
@@ -114,6 +116,14 @@ namespace Program.Tests.Viewer
             connected.SetValue(null, wasConnected);
             vim.HostApp.Restart();
             vim.HostApp.set(host.runtime, host.id);
+        }
+
+        /// <summary>The project opened on its viewer revision (ProjectOpener's local open and selectRevison).</summary>
+        Project OpenOnViewerRevision()
+        {
+            var opened = amazon.lib.RevisionControl.OpenProject(new ProjectReference(ProjectReference.MakeFilePath(folder)));
+            opened.Prj4_SelectRevisonById(opened.Prj4_QueryLastRevision(ralveto.db.ProjectBranchType.Viewer), true);
+            return opened;
         }
 
         /// <summary>A PDF sheet with its page text stored as the import's preview stores it (SheetText).</summary>
@@ -194,6 +204,24 @@ namespace Program.Tests.Viewer
             Assert.True(doors.Remove());
             for (int i = 0; i < 200 && updates < 2; i++, await Task.Delay(50)) vim.WorkersQueue.update();
             Assert.Empty(await Filter("Oak", true, doors, walls));
+        }
+
+        [Fact]
+        public async Task Reopened_project_forgets_the_text_of_a_sheet_deleted_meanwhile()
+        {
+            var doors = Import("A101", "Door schedule Oak veneer");
+            Import("A102", "Wall types Concrete C30");
+            await Open("Oak");
+            await LoadedProject.ResetIfLoaded();
+
+            // The project's store keeps its index between opens; the next open drops what no sheet holds any more.
+            project = OpenOnViewerRevision();
+            Assert.True(project.GetListSheets(true).Single(s => s.UUID == doors.UUID).Remove());
+            await Open("Concrete");
+            var found = await FtsManager.Instance.FtsWrapper.GetDocIdsByTextAsync("Oak");
+            for (int i = 0; i < 200 && found.Any(); i++, await Task.Delay(50))
+                found = await FtsManager.Instance.FtsWrapper.GetDocIdsByTextAsync("Oak");
+            Assert.Empty(found);
         }
     }
 }
