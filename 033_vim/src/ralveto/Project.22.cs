@@ -62,10 +62,13 @@ namespace ralveto {
                         value.items[1].file_name = Path.GetFileName( relativeSourcePath );
                     } else {
                         Utils.UpdateItemLocation( value.items[1], relativeSourcePath, project.CurrentBranchFolderPath( null ), false, true );
+                        // Sheet items hold bare names: SheetContent.commonPath puts them under .sheets (and its .meta, .thumbnails).
+                        value.items[1].file_name = Path.GetFileName( value.items[1].file_name );
 
                         if( hasMeta ) {
                             string relativeMetaPath = Utils.SafeMakeRelativePath( project.CurrentBranchFolderPath( null ), metaPath );
                             value.items[2] = Utils.LocalItemLocation( relativeMetaPath, project.CurrentBranchFolderPath( null ), null, true );
+                            value.items[2].file_name = Path.GetFileName( value.items[2].file_name );
                             // Clearing cloud_flags marks each item as local only, so the item is
                             // not yet known to be in the cloud.
                             value.items[2].cloud_flags = 0;
@@ -78,6 +81,7 @@ namespace ralveto {
                     // Runs for both tiles and normal sheets whenever a source path is given, so
                     // thumbPath is expected to be set in that case.
                     value.items[0] = Utils.LocalItemLocation( relativeThumbPath, project.CurrentBranchFolderPath( null ), null, true );
+                    value.items[0].file_name = Path.GetFileName( value.items[0].file_name );
                     value.items[0].cloud_flags = 0;
                 } else {
                     // With no source file, both slots keep empty names, and no meta slot exists

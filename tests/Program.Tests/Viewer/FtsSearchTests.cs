@@ -1,8 +1,8 @@
 // Issue 17, job 3 (full-text search). The 032 half: the FTS store finds a document by a word of its text
 // (FtsConnectionFactory as FtsWrapper opens it). The viewer's half (FtsManagerSearchTests): FtsManager
-// indexes the text of the loaded project's vector sheets (the page text the sheet import stores as the
-// sheet's meta) into that store, and the document gallery's content filter (FilterByContent) finds a sheet
-// by a word on its page.
+// indexes the text of the loaded project's vector sheets (the page text stored as each sheet's meta by a CAD
+// export through 002 or the viewer's sheet import) into that store, and the document gallery's content
+// filter (FilterByContent) finds a sheet by a word on its page.
 extern alias viewer;
 using System;
 using System.Collections.Generic;
@@ -126,6 +126,48 @@ namespace Program.Tests.Viewer
             return opened;
         }
 
+        sealed class Plans : ralveto.PlansExporter
+        {
+            public Plans(vimexp.Project prj) : base(prj) { }
+            public override string SheetCategoryName => "Sheets";
+            public override string SheetExt { get; protected set; } = ".pdf";
+        }
+
+        /// <summary>A CAD's PDF sheets exported through 002, each with the thumbnail and page text the preview generator
+        /// writes beside it (AppCadMasterClient's paths), then moved to the viewer revision as the share GUI moves an export.</summary>
+        void ExportCadSheets(params (string number, string pageText)[] sheets)
+        {
+            project.Dispose();
+            var path = ProjectReference.MakeFilePath(folder);
+            int importRev, cadId;
+            using (var p = Project.OpenOrCreate(path, null))
+            {
+                Assert.True(p.CreateRevisionBranch(ralveto.db.ProjectBranchType.import, true, true));
+                (importRev, cadId) = (p.currentProjectRev.id, p.Prj4_AddCad(new List<string> { "plans.dwg" }, "plans").id);
+            }
+            var args = new vim.ExportArgs { project_folder_name = folder, project_revision_id = importRev, document_cad_id = cadId, export_params = new vim.ExportParams { sheets = true } };
+            var export = vimexp.Project.OpenProject(new vimexp.Project.ExportContext { CadModelName = "plans", CadModelFilePath = "plans.dwg", AuthoringToolName = "test", ExportArgs = args }, null);
+            var plans = new Plans(export);
+            foreach (var (number, pageText) in sheets)
+            {
+                var sheet = new vim.SSheetImport { guid = Guid.NewGuid().ToString("N"), number = number, name = number };
+                var name = Path.GetFileName(plans.MakeSheetFilePath(sheet));
+                File.WriteAllText(sheet.TempFilePath, "%PDF-1.4\n1 0 obj << /Type /Page /MediaBox [0 0 842 595] >> endobj\n%%EOF\n" + number);
+                File.WriteAllText(Path.Combine(plans.ImageOptionsFilePath, Project.SheetContent.GetThumbnailFileName(name)), number);
+                vim.SheetText.StoreToFile(Path.Combine(plans.ImageOptionsFilePath, Project.SheetContent.GetMetaFileName(name)), Encoding.UTF8.GetBytes(pageText));
+                plans.Add(sheet);
+            }
+            export.planesExp = plans;
+            Assert.True(export.Close().IsOk);
+            using (var p = Project.OpenOrCreate(path, null))
+            {
+                p.SelectRevisonById(importRev, false);
+                var moved = p.MoveImportToViewer(new vim.MoveImportToViewerArgs { import_revision_id = importRev, imported_cad_id = cadId }, false);
+                Assert.True(moved.IsOk, moved.ToString());
+            }
+            project = OpenOnViewerRevision();
+        }
+
         /// <summary>A PDF sheet with its page text stored as the import's preview stores it (SheetText).</summary>
         Project.Sheet Import(string number, string pageText)
         {
@@ -163,16 +205,16 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
-        public async Task Opened_projects_sheet_is_found_by_a_word_on_its_page()
+        public async Task Exported_sheet_is_found_by_a_word_on_its_page()
         {
-            var doors = Import("A101", "Door schedule Oak veneer");
-            var walls = Import("A102", "Wall types Concrete C30");
+            ExportCadSheets(("A101", "Door schedule Oak veneer"), ("A102", "Wall types Concrete C30"));
             await Open("Oak");
+            var sheets = project.GetListSheets(true).ToArray();
 
-            Assert.Equal(new[] { "A101" }, await Filter("oak veneer", true, doors, walls));
-            Assert.Equal(new[] { "A102" }, await Filter("Concrete", true, doors, walls));
+            Assert.Equal(new[] { "A101" }, await Filter("oak veneer", true, sheets));
+            Assert.Equal(new[] { "A102" }, await Filter("Concrete", true, sheets));
             // The typed text is searched as one phrase, not as separate words.
-            Assert.Empty(await Filter("veneer oak", true, doors, walls));
+            Assert.Empty(await Filter("veneer oak", true, sheets));
         }
 
         [Fact]
