@@ -80,8 +80,7 @@ namespace Program.Tests.Viewer
         public FtsManagerSearchTests()
         {
             // The viewer's runtime (AppEntryPointBase.Initialize), offline (no network check has answered yet).
-            vim.HostApp.Restart();
-            vim.HostApp.set(viewer::aux.PlatformHelperShared.Runtime, vim.HostApp.Id.Viewer);
+            SetHost((viewer::aux.PlatformHelperShared.Runtime, vim.HostApp.Id.Viewer));
             connected.SetValue(null, null);
             using (var created = Project.OpenOrCreate(ProjectReference.MakeFilePath(folder), null))
             {
@@ -106,7 +105,7 @@ namespace Program.Tests.Viewer
         {
             var db = Path.Combine(viewer::AppEntryPointBase.Instance.CachePath, ".cache", vim.Hash.Long(project.Title) + ".db");
             if (LoadedProject.Instance != project)
-                project.Dispose();
+                Close(project);
             LoadedProject.ResetIfLoaded().Wait(10000);
             UnityEngine.Object.Destroy(root);
             var path = ProjectReference.MakeFilePath(folder);
@@ -114,8 +113,20 @@ namespace Program.Tests.Viewer
                 try { Directory.Delete(dir, true); } catch (IOException) { }
             try { File.Delete(path); File.Delete(db); } catch (IOException) { }
             connected.SetValue(null, wasConnected);
+            SetHost(host);
+        }
+
+        static void SetHost((vim.HostApp.Runtime runtime, vim.HostApp.Id id) app)
+        {
             vim.HostApp.Restart();
-            vim.HostApp.set(host.runtime, host.id);
+            vim.HostApp.set(app.runtime, app.id);
+        }
+
+        /// <summary>A project the viewer opened but never loaded is closed as LoadedProject.CloseIfErrOpenScene closes it.</summary>
+        static void Close(Project opened)
+        {
+            opened.Prj4_DocumentCacheBeforeCloseProject();
+            opened.Dispose();
         }
 
         /// <summary>The project opened on its viewer revision (ProjectOpener's local open and selectRevison).</summary>
@@ -137,7 +148,9 @@ namespace Program.Tests.Viewer
         /// writes beside it (AppCadMasterClient's paths), then moved to the viewer revision as the share GUI moves an export.</summary>
         void ExportCadSheets(params (string number, string pageText)[] sheets)
         {
-            project.Dispose();
+            Close(project);
+            var viewerHost = (vim.HostApp.runtime, vim.HostApp.id);
+            SetHost(host); // the plug-in's and the share GUI's process
             var path = ProjectReference.MakeFilePath(folder);
             int importRev, cadId;
             using (var p = Project.OpenOrCreate(path, null))
@@ -165,18 +178,25 @@ namespace Program.Tests.Viewer
                 var moved = p.MoveImportToViewer(new vim.MoveImportToViewerArgs { import_revision_id = importRev, imported_cad_id = cadId }, false);
                 Assert.True(moved.IsOk, moved.ToString());
             }
+            SetHost(viewerHost);
             project = OpenOnViewerRevision();
         }
 
-        /// <summary>A PDF sheet with its page text stored as the import's preview stores it (SheetText).</summary>
+        /// <summary>A PDF page's files as the sheet import's preview leaves them: thumbnail, and page text stored as SheetText.</summary>
+        (string thumb, string pdf, string meta) PageFiles(string name, string pageText)
+        {
+            var pdf = Path.Combine(files, name + ".pdf");
+            File.WriteAllText(pdf, "%PDF-1.4\n1 0 obj << /Type /Page /MediaBox [0 0 842 595] >> endobj\n%%EOF\n" + name);
+            var thumb = Path.Combine(files, name + ".png");
+            File.WriteAllText(thumb, name);
+            var meta = Path.Combine(files, name + "M.tmp");
+            vim.SheetText.StoreToFile(meta, Encoding.UTF8.GetBytes(pageText));
+            return (thumb, pdf, meta);
+        }
+
         Project.Sheet Import(string number, string pageText)
         {
-            var pdf = Path.Combine(files, number + ".pdf");
-            File.WriteAllText(pdf, "%PDF-1.4\n1 0 obj << /Type /Page /MediaBox [0 0 842 595] >> endobj\n%%EOF\n" + number);
-            var thumb = Path.Combine(files, number + ".png");
-            File.WriteAllText(thumb, number);
-            var meta = Path.Combine(files, number + "M.tmp");
-            vim.SheetText.StoreToFile(meta, Encoding.UTF8.GetBytes(pageText));
+            var (thumb, pdf, meta) = PageFiles(number, pageText);
             var sheet = project.AddSheet(new List<string> { "Plans", number }, thumb, pdf, meta, ralveto.db.DocumentContentSubType.sheet_pdf, 0, 0, null, false);
             Assert.NotNull(sheet);
             return sheet;
@@ -229,7 +249,7 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
-        public async Task Sheets_imported_or_deleted_while_open_change_what_is_found()
+        public async Task Sheets_imported_reimported_or_deleted_while_open_change_what_is_found()
         {
             var doors = Import("A101", "Door schedule Oak veneer");
             await Open("Oak");
@@ -243,8 +263,15 @@ namespace Program.Tests.Viewer
             // The step the index takes first for a changed sheet: its meta is fetched (here it is already local).
             Assert.True((await amazon.lib.RevisionControl.RequestSheetsMetaAsync(new vim.AppOp.Context("FtsManagerSearchTests"), null, project, new[] { walls })).IsOk);
 
-            Assert.True(doors.Remove());
+            // A new revision of the sheet's file replaces its text (SheetsImport's update of an existing sheet).
+            var (thumb, pdf, meta) = PageFiles("A102-rev2", "Wall types Brick");
+            Assert.True(walls.Update(thumb, pdf, meta, ralveto.db.DocumentContentSubType.sheet_pdf, 0, 0, walls.sheet, "2", false));
             for (int i = 0; i < 200 && updates < 2; i++, await Task.Delay(50)) vim.WorkersQueue.update();
+            Assert.Equal(new[] { "A102" }, await Filter("Brick", true, doors, walls));
+            Assert.Empty(await Filter("Concrete", true, doors, walls));
+
+            Assert.True(doors.Remove());
+            for (int i = 0; i < 200 && updates < 3; i++, await Task.Delay(50)) vim.WorkersQueue.update();
             Assert.Empty(await Filter("Oak", true, doors, walls));
         }
 
