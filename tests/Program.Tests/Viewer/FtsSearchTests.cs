@@ -74,14 +74,12 @@ namespace Program.Tests.Viewer
         readonly UnityEngine.GameObject root = new UnityEngine.GameObject("Root");
         Project project;
         readonly (vim.HostApp.Runtime runtime, vim.HostApp.Id id) host = (vim.HostApp.runtime, vim.HostApp.id);
-        static readonly System.Reflection.FieldInfo connected = typeof(amazon.lib.Web).GetField("_IsConnected", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
-        readonly object wasConnected = connected.GetValue(null);
+        readonly viewer::IRuntimePropertiesShared runtimeProperties = viewer::aux.SingletonShared<viewer::IRuntimePropertiesShared>.Instance;
 
         public FtsManagerSearchTests()
         {
-            // The viewer's runtime (AppEntryPointBase.Initialize), offline (no network check has answered yet).
+            // The viewer's runtime (AppEntryPointBase.Initialize).
             SetHost((viewer::aux.PlatformHelperShared.Runtime, vim.HostApp.Id.Viewer));
-            connected.SetValue(null, null);
             using (var created = Project.OpenOrCreate(ProjectReference.MakeFilePath(folder), null))
             {
                 var rev = created.initProjectV4("Sheets " + folder, null, default);
@@ -92,12 +90,14 @@ namespace Program.Tests.Viewer
             project = OpenOnViewerRevision();
             Directory.CreateDirectory(files);
 
-            // What the viewer's start sets up before a project opens: the master getter (EntryPoint) and the
-            // cache paths (AppEntryPointBase.Initialize) the FTS store lives under; the rest of the start is not run.
+            // What the viewer's start sets up before a project opens: the master getter (EntryPoint), the cache
+            // paths the FTS store lives under (AppEntryPointBase.Initialize) and the runtime properties the gallery's
+            // filter asks about the CDE integrations (SharedSingletonsInitialisation); the rest of the start is not run.
             viewer::DorviLin.ViewerMasterShared.SetInstanceGetter(() => viewer::DorviLin.ViewerMaster.Instance);
             root.SetActive(false);
             var entryPoint = root.AddComponent<viewer::EntryPoint>();
             typeof(viewer::AppEntryPointBase).GetMethod("InitializeCache", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(entryPoint, null);
+            viewer::aux.SingletonShared<viewer::IRuntimePropertiesShared>.SetInstance(root.AddComponent<viewer::RuntimeProperties>());
             Assert.NotNull(FtsManager.Instance);
         }
 
@@ -112,7 +112,7 @@ namespace Program.Tests.Viewer
             foreach (var dir in new[] { files, Path.Combine(Path.GetDirectoryName(path), folder) })
                 try { Directory.Delete(dir, true); } catch (IOException) { }
             try { File.Delete(path); File.Delete(db); } catch (IOException) { }
-            connected.SetValue(null, wasConnected);
+            viewer::aux.SingletonShared<viewer::IRuntimePropertiesShared>.SetInstance(runtimeProperties);
             SetHost(host);
         }
 
