@@ -63,8 +63,9 @@ namespace Program.Tests.Viewer
     }
 
     /// <summary>
-    /// A local project on its viewer revision (as ProjectOpener.selectRevison picks it) with PDF sheets imported
-    /// as SheetsImport imports them, opened in the viewer (LoadedProject.SetLoaded, where the open ends).
+    /// A local project on its viewer revision (as ProjectOpener.selectRevison picks it) with PDF sheets (a CAD's,
+    /// exported through 002, or imported in the viewer as SheetsImport imports them), opened in the viewer
+    /// (LoadedProject.SetLoaded, where the open ends).
     /// </summary>
     [Collection("Viewer")]
     public class FtsManagerSearchTests : IDisposable
