@@ -331,9 +331,8 @@ static public class SheetsHelper {
 			return null;
 		}
 
-		// A null revision counts as a cloud revision, so created is dereferenced on null here.
 		var rev = sheet.Revision();
-		if( IsCloudRevision( rev ) ) {
+		if( rev != null && IsCloudRevision( rev ) ) {
 			return rev.created.ConvertUnspecifiedUtc_To_Utc();
 		}
 

@@ -64,29 +64,21 @@ namespace Program.Tests.Viewer
         }
 
         /// <summary>
-        /// The login screen as the scene holds it: its UI root, event system and settings service, the screen's
-        /// controller created as Initializer creates it, the fields the scene sets (text fields, animations) given
-        /// the scene's kinds of component before the screen wakes. Made once: the screen is a singleton.
+        /// The login screen of the started viewer: its UI root and event system, and the fields the scene sets (text
+        /// fields, animations) given the scene's kinds of component. Made once: the screen is a singleton.
         /// </summary>
         static readonly Lazy<LoginScreen> screen = new Lazy<LoginScreen>(() =>
         {
+            StartedViewer.Instance.Frames(1);
             if (iGUI.iGUIRoot.instance == null)
                 new GameObject("iGUIRoot").AddComponent<iGUI.iGUIRoot>().guiSkin = ScriptableObject.CreateInstance<GUISkin>();
             if (UnityEngine.EventSystems.EventSystem.current == null)
                 new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
-            if (viewer::aux.SingletonShared<viewer::SettingsServiceBase>.Instance == null)
-                viewer::aux.SingletonShared<viewer::SettingsServiceBase>.SetInstance(viewer::SettingsService.Instance);
-            if (viewer::aux.SingletonShared<viewer::IPlatformSpecific>.Instance == null)
-                viewer::aux.SingletonShared<viewer::IPlatformSpecific>.SetInstance(viewer::aux.LSingleton<viewer::PlatformSpecific>.Instance);
-            viewer::aux.LSingleton<LoginScreen.Controller>.CreateInstance();
-            var go = new GameObject("LoginScreen");
-            go.SetActive(false);
-            var login = go.AddComponent<LoginScreen>();
+            var login = viewer::aux.Singleton<LoginScreen>.Instance;
+            var go = login.gameObject;
             for (int pass = 0; pass < 3; pass++)
                 foreach (var mb in go.GetComponentsInChildren<MonoBehaviour>(true))
                     SceneFields(mb, go);
-            go.SetActive(true);
-            Assert.Same(login, viewer::aux.Singleton<LoginScreen>.Instance);
             viewer::aux.Singleton<LicensesHelper>.CreateInstance();
             EngineLoop.Tick(0.02f);
             return login;

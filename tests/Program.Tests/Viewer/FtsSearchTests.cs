@@ -72,12 +72,10 @@ namespace Program.Tests.Viewer
     {
         readonly string folder = "P_" + Guid.NewGuid().ToString("N").Substring(0, 12);
         readonly string files = Path.Combine(Path.GetTempPath(), "fts_sheets_" + Guid.NewGuid().ToString("N"));
-        readonly UnityEngine.GameObject root = new UnityEngine.GameObject("Root");
         Project project;
         readonly (vim.HostApp.Runtime runtime, vim.HostApp.Id id) host = (vim.HostApp.runtime, vim.HostApp.id);
-        readonly viewer::IRuntimePropertiesShared runtimeProperties = viewer::aux.SingletonShared<viewer::IRuntimePropertiesShared>.Instance;
 
-        public FtsManagerSearchTests()
+        public FtsManagerSearchTests(StartedViewer viewer)
         {
             // The viewer's runtime (AppEntryPointBase.Initialize).
             SetHost((viewer::aux.PlatformHelperShared.Runtime, vim.HostApp.Id.Viewer));
@@ -91,15 +89,10 @@ namespace Program.Tests.Viewer
             project = OpenOnViewerRevision();
             Directory.CreateDirectory(files);
 
-            // What the viewer's start sets up before a project opens: the master getter (EntryPoint), the cache
-            // paths the FTS store lives under (AppEntryPointBase.Initialize) and the runtime properties the gallery's
-            // filter asks about the CDE integrations (SharedSingletonsInitialisation); the rest of the start is not run.
-            viewer::DorviLin.ViewerMasterShared.SetInstanceGetter(() => viewer::DorviLin.ViewerMaster.Instance);
-            root.SetActive(false);
-            var entryPoint = root.AddComponent<viewer::EntryPoint>();
-            typeof(viewer::AppEntryPointBase).GetMethod("InitializeCache", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(entryPoint, null);
-            viewer::aux.SingletonShared<viewer::IRuntimePropertiesShared>.SetInstance(root.AddComponent<viewer::RuntimeProperties>());
+            // the started viewer (StartedViewer) made the FTS manager; the project is the desktop build's own (no hub
+            // keeps its branch in sync), as Core/IssuesTests runs it
             Assert.NotNull(FtsManager.Instance);
+            viewer::config.StartupSettings.IsBinaryConsolidated = true;
         }
 
         public void Dispose()
@@ -108,13 +101,12 @@ namespace Program.Tests.Viewer
             if (LoadedProject.Instance != project)
                 Close(project);
             LoadedProject.ResetIfLoaded().Wait(10000);
-            UnityEngine.Object.Destroy(root);
             var path = ProjectReference.MakeFilePath(folder);
             foreach (var dir in new[] { files, Path.Combine(Path.GetDirectoryName(path), folder) })
                 try { Directory.Delete(dir, true); } catch (IOException) { }
             try { File.Delete(path); File.Delete(db); } catch (IOException) { }
-            viewer::aux.SingletonShared<viewer::IRuntimePropertiesShared>.SetInstance(runtimeProperties);
             SetHost(host);
+            viewer::config.StartupSettings.IsBinaryConsolidated = false;
         }
 
         static void SetHost((vim.HostApp.Runtime runtime, vim.HostApp.Id id) app)

@@ -12,10 +12,16 @@ using V = viewer::aux;
 
 namespace Program.Tests.Viewer
 {
-    /// <summary>The viewer started in this process as examples/ViewerHost starts it (no options).</summary>
+    /// <summary>The viewer started in this process as examples/ViewerHost starts it (no options), once.</summary>
     public sealed class StartedViewer
     {
-        public StartedViewer()
+        static readonly Lazy<StartedViewer> started = new Lazy<StartedViewer>(() => new StartedViewer(0));
+        /// <summary>The started viewer, for tests of other collections too.</summary>
+        public static StartedViewer Instance => started.Value;
+
+        public StartedViewer() => _ = Instance;
+
+        StartedViewer(int _)
         {
             // one process holds every test: the core's HostApp is set once per app (other tests set theirs), and the
             // viewer's web requests go through the hub's uploader (ViewerMaster), which this process has no hub for:
