@@ -4,7 +4,8 @@
 // properties) gets a plain object of the field's type (GameObjects here carry a RectTransform, as a scene's UI
 // objects do; it is a Transform to 3D code): a child
 // GameObject holding the component (of an abstract type, its first concrete kind; its own fields filled the same way), a GameObject, an empty string, an empty
-// array or list, a blank asset (material, texture, sprite: missing art), or a new instance of a [Serializable] class. Nothing is drawn or configured beyond that. The
+// array or list, a blank asset (material, texture, sprite: missing art), or a new instance of a [Serializable] class (a
+// [Serializable] struct's references are filled in place). Nothing is drawn or configured beyond that. The
 // GameObjects made so start inactive, as a prefab asset is and as a scene's hidden panels are: their behaviours wake
 // when the code shows them; a copy the code instantiates from one is live, as a prefab's copy is.
 using System;
@@ -43,7 +44,16 @@ namespace UnityEngine
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (f.IsInitOnly || f.IsNotSerialized || (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null)) continue;
-                    if (f.GetValue(target) != null) continue;
+                    var current = f.GetValue(target);
+                    if (current != null && f.FieldType.IsValueType && f.FieldType.IsSerializable && !f.FieldType.IsPrimitive && !f.FieldType.IsEnum && depth < MaxDepth)
+                    {
+                        // a [Serializable] struct's own references are filled as a class's are
+                        depth++;
+                        try { FillFields(current, holder, typeof(object)); }
+                        finally { depth--; }
+                        f.SetValue(target, current);
+                    }
+                    if (current != null) continue;
                     var value = Create(f.FieldType, f.Name, holder);
                     if (value != null) f.SetValue(target, value);
                 }

@@ -1,0 +1,242 @@
+// Issue 19, job 1 (issue tracker), on the started viewer ("Viewer" collection):
+//  - project: a local project opened as ProjectControl opens it (Marker.api.OpenProject with events, then
+//    UpdateAndOpenProject for a fresh cache, then LoadedProject.SetLoaded, which hands the markers to
+//    Markers2.OpenedProject and the stamps to Stamps). Markers need a signed-in user or the consolidated build
+//    (MarkerAPI.IsEnable); these tests run as the consolidated build does, as Core/IssuesTests do.
+//  - create: the create mode's result as SceneScreenLogic.CreateIssue_Done hands it to
+//    Markers2.UserFinishedMarkerCreation (the stamp's template, the markups over the screenshot, the camera at
+//    the object).
+//  - filter and sort: the list's IssueFilteringHost (Markers2 refilters on its change) and its MarkerComparerBase.
+//  - edit: the issue card's fields (IssueTitleSingleInfo, IssuePrioritySingleEditableInfo) with an editor that
+//    answers as the user does.
+//  - export: IssuesExporter.Export to the viewer's own issue file.
+//  - RFI: the create-RFI dialog's model (CreateNewRFIModel) refuses an empty subject or question.
+extern alias viewer;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using amazon.lib;
+using ralveto;
+using vim;
+using Xunit;
+using V = viewer::aux;
+using Markers2 = viewer::Markers2;
+using MarkerComponent = viewer::MarkerComponent;
+using Filtering = viewer::issue.filter.IssueFilteringHost;
+using RuleType = viewer::issue.filter.IssueFilterRuleType;
+using SortingType = viewer::issue.sorting.SortingType;
+
+namespace Program.Tests.Viewer
+{
+    [Collection("Viewer")]
+    public class IssueTrackerTests : IAsyncLifetime
+    {
+        readonly StartedViewer viewer;
+        readonly string tmp = Path.Combine(Path.GetTempPath(), "issue-tracker-" + Guid.NewGuid().ToString("N"));
+        Project project;
+
+        public IssueTrackerTests(StartedViewer viewer) => this.viewer = viewer;
+
+        static vim.AppOp.Context Ctx() => new vim.AppOp.Context("IssueTrackerTests");
+
+        public async Task InitializeAsync()
+        {
+            Directory.CreateDirectory(tmp);
+            ralveto.Utils.GlobalConfig.IsBinaryConsolidated = true;
+            project = Project.OpenOrCreate(ProjectReference.MakeFilePath("P_" + Guid.NewGuid().ToString("N").Substring(0, 12)), null);
+            var rev = project.initProjectV4("Tower", null, default);
+            project.Prj4_SelectRevisonById(rev.id, false); // as the viewer's open selects it (the project is the user's open one)
+            project.GetRevisionParamsLocal(null);
+            var args = new MarkerAPI.OpenProjectArgs { project = project, enable_events = true };
+            var res = Marker.api.OpenProject(args);
+            if (res.res == Result.NeedsUpdate)
+                res = await Marker.api.UpdateAndOpenProject(Ctx(), args);
+            Assert.True(res.IsOk, res.ToString());
+            Assert.True(Marker.api.Presets.Add(new List<MarkerPreset> { new MarkerPreset(MarkerPreset.NodeRole.Node, "Fire stop missing") { StampAbbr = "FS" } }));
+            // the issue tracker's panels are live in the scene, hidden by their canvases (the list refreshes them,
+            // shown or not, when markers load)
+            Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
+            // and the scene's data holder has its priority assets, one per priority
+            var priorities = viewer::SerializedDataHolder.priorities;
+            foreach (vim.Marker.PriorityEnum p in Enum.GetValues(typeof(vim.Marker.PriorityEnum)))
+                if (!priorities.Exists(d => d.priority == p))
+                {
+                    var data = UnityEngine.ScriptableObject.CreateInstance<viewer::IssuePriorityData>();
+                    data.priority = p;
+                    data.localizationKey = p.ToString();
+                    priorities.Add(data);
+                }
+            Live(UnityEngine.Object.FindObjectOfType<viewer::IssueTrackerScreen>().transform);
+            viewer::LoadedProject.SetLoaded(project);
+        }
+
+        public async Task DisposeAsync()
+        {
+            await viewer::LoadedProject.ResetIfLoaded();
+            Marker.api.CloseProject();
+            var dir = Path.Combine(Path.GetDirectoryName(project.ProjectPath), Path.GetFileNameWithoutExtension(project.ProjectPath));
+            project.Dispose();
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            if (File.Exists(project.ProjectPath)) File.Delete(project.ProjectPath);
+            Directory.Delete(tmp, true);
+            ralveto.Utils.GlobalConfig.IsBinaryConsolidated = false;
+        }
+
+        static void Live(UnityEngine.Transform t)
+        {
+            t.gameObject.SetActive(true);
+            for (int i = 0; i < t.childCount; i++)
+                Live(t.GetChild(i));
+        }
+
+        static Task<(Result, MarkerComponent)> Create(viewer::IssueTemplateData template, UnityEngine.Vector3 at, params vim.Marker.Markup[] markups)
+        {
+            var camera = new vim.Marker.CameraTransform(vim.Marker.CameraTransform.CameraType.Perspective,
+                new vim.Vector3(at.x, at.y, at.z - 8), new vim.Vector3(0, 0, 1), new vim.Vector3(0, 1, 0), 60, 3);
+            return Markers2.Instance.UserFinishedMarkerCreation(CancellationToken.None, new Markers2.IssueCreateData
+            {
+                templateDataNN = viewer::GeneralHelper.CreateNN(template).Value,
+                issueScreenshot = new V.SnapshotAndPreview(new V.LocalTexture(new UnityEngine.Texture2D(64, 48))),
+                issuePos = at,
+                markups = V.MarkupHelper.ConvertMarkupsForIssueSave(markups.Select(m => (viewer::markup.IRawData)new viewer::markup.RawArrowMarkupData(m)).ToList()),
+                sceneCameraTransform = camera,
+            });
+        }
+
+        static vim.Marker.Markup Arrow() => new vim.Marker.Markup(vim.Marker.MarkupType.Arrow, null, null, new vim.Marker.MarkupStroke(0xff0000, 2, 0), null,
+            new vim.Marker.MarkupArrow(new vim.Marker.Vector2(new vim.Vector2(0.2f, 0.2f)), new vim.Marker.Vector2(new vim.Vector2(0.5f, 0.6f)), 1, 0, 1), null);
+
+        /// <summary>The card's field editor: it takes what the field hands it; the user answers later.</summary>
+        sealed class Editor<T> : viewer::info.IFieldEditorController<T>
+        {
+            public T Data;
+            public bool IsOpen { get; private set; }
+            public void Hide() => IsOpen = false;
+            public void OpenEdit(string title, T data, UnityEngine.RectTransform sourceTransform) { Data = data; IsOpen = true; }
+        }
+
+        static Editor<TEdit> Edit<TView, TEdit, TResult>(viewer::info.SingleIssueEditInfoField<TView, TEdit, TResult> field) where TView : viewer::info.IssueInfoData.IHasBaseView
+        {
+            var editor = new Editor<TEdit>();
+            field.AttachEditor(editor);
+            field.GetData().baseData.EditHandler(null); // the field's edit button
+            Assert.True(editor.IsOpen);
+            return editor;
+        }
+
+        static MarkerComponent[] Sorted(Filtering host) => Markers2.Instance.issues.OrderBy(i => i, host.markerComparer).ToArray();
+
+        [Fact]
+        public async Task An_issue_created_with_a_stamp_and_a_markup_is_stored_and_listed()
+        {
+            var template = V.LSingleton<viewer::Stamps>.Instance.GetStampByABR("FS").CreateIssueTemplate().nn;
+            var (res, issue) = await Create(template, new UnityEngine.Vector3(4, 1, 2), Arrow());
+
+            Assert.Equal(Result.OK, res);
+            Assert.Contains(issue, Markers2.Instance.issues);
+            Assert.True(issue.IsPassedFilter.Value);
+            var stored = Marker.api.GetLoaded(issue.data.GUID);
+            Assert.Equal("Fire stop missing", stored.Title);
+            Assert.Equal("FS", stored.StampAbbr);
+            Assert.Equal(vim.Marker.MarkupType.Arrow, Assert.Single(stored.Markups).type);
+            Assert.Contains(stored.Reporter, stored.Watchers);
+        }
+
+        [Fact]
+        public async Task The_list_is_filtered_by_status_type_and_date_and_sorted_by_title_and_status()
+        {
+            foreach (var title in new[] { "Leak 10", "Crack", "Leak 2" })
+                await Create(new viewer::IssueTemplateData(title), UnityEngine.Vector3.zero);
+            var crack = Markers2.Instance.issues.Single(i => i.data.Title == "Crack");
+            var statuses = viewer::CustomStatusHelper.GetCustomStatuses((vim.Marker.CustomWorkflow?)viewer::CustomStatusHelper.GetStandardCustomWorkflow()).Select(st => st.Name).ToList();
+            var host = Filtering.Instance;
+            try
+            {
+                // the list opens on the current (not done) issues: a closed one leaves it
+                Assert.Equal(3, Markers2.Instance.CountIssuesPassedFilter());
+                var leak = Markers2.Instance.issues.Single(i => i.data.Title == "Leak 2");
+                viewer::MarkersHelperShared.ChangeStatus(leak.data, statuses.Last());
+                viewer.Frames(2);
+                Assert.False(leak.IsPassedFilter.Value);
+                viewer::MarkersHelperShared.ChangeStatus(crack.data, statuses[1]);
+                host.ToggleListFilterSingleElement(RuleType.ByCustomStatus, statuses[1]);
+                Assert.Equal(new[] { crack }, Markers2.Instance.issues.Where(i => i.IsPassedFilter.Value));
+                host.ClearFilter(RuleType.ByCustomStatus);
+                Assert.Equal(2, Markers2.Instance.CountIssuesPassedFilter());
+
+                host.ToggleListFilterSingleElement(RuleType.ByCustomType, viewer::CustomStatusHelper.StandardCustomType.Name);
+                Assert.Equal(2, Markers2.Instance.CountIssuesPassedFilter());
+                host.ClearFilter(RuleType.ByCustomType);
+
+                // created after today: none; on or before today: all
+                host.SetFilterByDate(RuleType.ByCreatedDate, new viewer::Date.Filter.MoreCustomRule(new viewer::Date.AbsoluteDateData(DateTime.Today)));
+                Assert.Equal(0, Markers2.Instance.CountIssuesPassedFilter());
+                host.SetFilterByDate(RuleType.ByCreatedDate, new viewer::Date.Filter.LessOrEqualCustomRule(new viewer::Date.AbsoluteDateData(DateTime.Today)));
+                Assert.Equal(2, Markers2.Instance.CountIssuesPassedFilter());
+                host.ClearFilter(RuleType.ByCreatedDate);
+
+                host.SetPrimarySortingType(SortingType.Title);
+                host.SetPrimarySortingAscending(true);
+                Assert.Equal(new[] { "Crack", "Leak 2", "Leak 10" }, Sorted(host).Select(i => i.data.Title));
+                host.SetPrimarySortingType(SortingType.Status);
+                host.SetPrimarySortingAscending(false);
+                Assert.Equal(new[] { "Leak 2", "Crack", "Leak 10" }, Sorted(host).Select(i => i.data.Title));
+            }
+            finally
+            {
+                host.ResetToALLIssues();
+            }
+        }
+
+        [Fact]
+        public async Task The_cards_fields_change_the_stored_issue()
+        {
+            var (_, issue) = await Create(new viewer::IssueTemplateData("Leak"), UnityEngine.Vector3.zero);
+
+            Edit(new viewer::info.IssueTitleSingleInfo(issue)).Data.OnReturn("Leak at riser 3");
+            Edit(new viewer::info.IssuePrioritySingleEditableInfo(issue)).Data.OnReturn(new viewer::RefNullable<vim.Marker.PriorityEnum>(vim.Marker.PriorityEnum.Critical));
+            var status = Edit(new viewer::info.IssueStatusSingleInfo(issue));
+            var closing = status.Data.availableStatuses.Last().Name;
+            status.Data.OnReturn(closing);
+            // a cancelled edit changes nothing
+            Edit(new viewer::info.IssuePrioritySingleEditableInfo(issue)).Data.OnCancel();
+
+            var stored = Marker.api.GetLoaded(issue.data.GUID);
+            Assert.Equal("Leak at riser 3", stored.Title);
+            Assert.Equal(vim.Marker.PriorityEnum.Critical, stored.Priority);
+            Assert.Equal(closing, stored.CustomStatusName);
+        }
+
+        [Fact]
+        public async Task The_list_is_exported_to_the_viewers_issue_file()
+        {
+            await Create(new viewer::IssueTemplateData("Leak"), UnityEngine.Vector3.zero);
+            await Create(new viewer::IssueTemplateData("Crack"), UnityEngine.Vector3.zero);
+            var file = Path.Combine(tmp, "issues." + viewer::IssuesExporter.EvvirelExt);
+
+            await viewer::IssuesExporter.Export(file, Markers2.Instance.issues.Select(i => i.data).ToList(), false);
+
+            using (var back = MarkerAPI.vimmrk.Open(file))
+                Assert.Equal(new[] { "Crack", "Leak" }, back.Load().Select(m => m.title).OrderBy(t => t));
+        }
+
+        [Fact]
+        public async Task An_RFI_without_a_subject_or_question_is_refused_and_nothing_is_sent()
+        {
+            var (_, issue) = await Create(new viewer::IssueTemplateData("Leak"), UnityEngine.Vector3.zero);
+            var model = new viewer::CreateNewRFIModel(new List<vim.Marker> { issue.data });
+            var done = false;
+
+            model.SendCreationRequest("", "Which sleeve?", () => done = true);
+            Assert.True(model.IsAnErrorOccured.Value);
+            Assert.Contains("subject", model.Message.Value);
+            model.SendCreationRequest("Sleeve at riser 3", null, () => done = true);
+            Assert.Contains("question", model.Message.Value);
+            Assert.False(model.IsCreationRequestActive.Value);
+            Assert.False(done);
+        }
+    }
+}
