@@ -211,16 +211,44 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
-        public async Task The_list_is_exported_to_the_viewers_issue_file()
+        public async Task The_list_is_exported_to_the_viewers_issue_file_and_to_BCF()
         {
             await Create(new viewer::IssueTemplateData("Leak"), UnityEngine.Vector3.zero);
             await Create(new viewer::IssueTemplateData("Crack"), UnityEngine.Vector3.zero);
+            var markers = Markers2.Instance.issues.Select(i => i.data).ToList();
             var file = Path.Combine(tmp, "issues." + viewer::IssuesExporter.EvvirelExt);
+            var bcf = Path.Combine(tmp, "issues." + viewer::IssuesExporter.Bcf21Ext);
 
-            await viewer::IssuesExporter.Export(file, Markers2.Instance.issues.Select(i => i.data).ToList(), false);
+            await viewer::IssuesExporter.Export(file, markers, false);
+            // a project without a 3D scene writes BCF without asking to load one
+            await viewer::IssuesExporter.Export(bcf, markers, false);
 
             using (var back = MarkerAPI.vimmrk.Open(file))
                 Assert.Equal(new[] { "Crack", "Leak" }, back.Load().Select(m => m.title).OrderBy(t => t));
+            using (var zip = System.IO.Compression.ZipFile.OpenRead(bcf))
+                Assert.Equal(2, zip.Entries.Count(e => e.Name == "markup.bcf"));
+        }
+
+        [Fact]
+        public async Task Issues_without_a_deadline_sort_after_dated_ones_and_first_when_descending()
+        {
+            foreach (var title in new[] { "Leak", "Crack", "Gap" })
+                await Create(new viewer::IssueTemplateData(title), UnityEngine.Vector3.zero);
+            viewer::MarkersHelperShared.ChangeDeadline(Markers2.Instance.issues.Single(i => i.data.Title == "Crack").data, DateTime.UtcNow.Date.AddDays(9));
+            viewer::MarkersHelperShared.ChangeDeadline(Markers2.Instance.issues.Single(i => i.data.Title == "Gap").data, DateTime.UtcNow.Date.AddDays(2));
+            var host = Filtering.Instance;
+            try
+            {
+                host.SetPrimarySortingType(SortingType.Deadline);
+                host.SetPrimarySortingAscending(true);
+                Assert.Equal(new[] { "Gap", "Crack", "Leak" }, Sorted(host).Select(i => i.data.Title));
+                host.SetPrimarySortingAscending(false);
+                Assert.Equal(new[] { "Leak", "Crack", "Gap" }, Sorted(host).Select(i => i.data.Title));
+            }
+            finally
+            {
+                host.ResetToALLIssues();
+            }
         }
 
         [Fact]
@@ -236,6 +264,43 @@ namespace Program.Tests.Viewer
             model.SendCreationRequest("Sleeve at riser 3", null, () => done = true);
             Assert.Contains("question", model.Message.Value);
             Assert.False(model.IsCreationRequestActive.Value);
+            Assert.False(done);
+        }
+
+        async Task Settle(viewer::IGetEventedProperty<bool> busy)
+        {
+            for (int i = 0; i < 300 && busy.Value; i++)
+            {
+                viewer.Frames(1);
+                await Task.Delay(50);
+            }
+            Assert.False(busy.Value);
+        }
+
+        [Fact]
+        public async Task Without_the_cloud_the_RFI_dialogs_get_no_rights_and_creating_one_fails()
+        {
+            var (_, issue) = await Create(new viewer::IssueTemplateData("Leak"), UnityEngine.Vector3.zero);
+            var issues = new List<vim.Marker> { issue.data };
+            var create = new viewer::CreateNewRFIModel(issues);
+            var elevate = new viewer::ElevateToRFIModel(issues, null);
+
+            create.SendRightRequest();
+            elevate.SendRightRequest();
+            await Settle(create.IsBackgroundProcessActive);
+            await Settle(elevate.IsBackgroundProcessActive);
+            Assert.False(create.IsAccessAllowed.Value);
+            Assert.False(elevate.IsAccessAllowed.Value);
+            Assert.StartsWith("Failed to retreive Procore rights", create.Message.Value);
+            Assert.StartsWith("Failed to retreive Procore rights", elevate.Message.Value);
+            Assert.Null(create.Managers.Value);
+
+            // a filled request of a local project's issue is answered with the failure, and the dialog stays open
+            var done = false;
+            create.SendCreationRequest("Sleeve at riser 3", "Which sleeve size?", () => done = true);
+            await Settle(create.IsCreationRequestActive);
+            Assert.True(create.IsAnErrorOccured.Value);
+            Assert.StartsWith("Failed to create RFI", create.Message.Value);
             Assert.False(done);
         }
     }
