@@ -4,13 +4,15 @@
 //    Markers2.OpenedProject and the stamps to Stamps). Markers need a signed-in user or the consolidated build
 //    (MarkerAPI.IsEnable); these tests run as the consolidated build does, as Core/IssuesTests do.
 //  - create: the create mode's result as SceneScreenLogic.CreateIssue_Done hands it to
-//    Markers2.UserFinishedMarkerCreation (the stamp's template, the markups over the screenshot, the camera at
-//    the object).
+//    Markers2.UserFinishedMarkerCreation (the stamp's template, the markups over the screenshot, the camera and
+//    place). Its 3D place and bound object are taken only with a 3D scene loaded (SceneBuilder.Instance), which
+//    a project without a scene has not.
 //  - filter and sort: the list's IssueFilteringHost (Markers2 refilters on its change) and its MarkerComparerBase.
-//  - edit: the issue card's fields (IssueTitleSingleInfo, IssuePrioritySingleEditableInfo) with an editor that
-//    answers as the user does.
-//  - export: IssuesExporter.Export to the viewer's own issue file.
-//  - RFI: the create-RFI dialog's model (CreateNewRFIModel) refuses an empty subject or question.
+//  - edit: the issue card's fields (IssueTitleSingleInfo, IssuePrioritySingleEditableInfo, IssueStatusSingleInfo)
+//    with an editor that answers as the user does.
+//  - export: IssuesExporter.Export to the viewer's own issue file and to BCF.
+//  - RFI: the create-RFI dialog's model (CreateNewRFIModel) refuses an empty subject or question; off line the
+//    RFI dialogs get no rights. (Elevating on the server needs a cloud project's issues uploaded there.)
 extern alias viewer;
 using System;
 using System.Collections.Generic;
@@ -37,6 +39,7 @@ namespace Program.Tests.Viewer
         readonly StartedViewer viewer;
         readonly string tmp = Path.Combine(Path.GetTempPath(), "issue-tracker-" + Guid.NewGuid().ToString("N"));
         Project project;
+        bool consolidated;
 
         public IssueTrackerTests(StartedViewer viewer) => this.viewer = viewer;
 
@@ -45,6 +48,7 @@ namespace Program.Tests.Viewer
         public async Task InitializeAsync()
         {
             Directory.CreateDirectory(tmp);
+            consolidated = ralveto.Utils.GlobalConfig.IsBinaryConsolidated;
             ralveto.Utils.GlobalConfig.IsBinaryConsolidated = true;
             project = Project.OpenOrCreate(ProjectReference.MakeFilePath("P_" + Guid.NewGuid().ToString("N").Substring(0, 12)), null);
             var rev = project.initProjectV4("Tower", null, default);
@@ -59,6 +63,7 @@ namespace Program.Tests.Viewer
             // the issue tracker's panels are live in the scene, hidden by their canvases (the list refreshes them,
             // shown or not, when markers load)
             Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
+            Live(UnityEngine.Object.FindObjectOfType<viewer::IssueTrackerScreen>().transform);
             // and the scene's data holder has its priority assets, one per priority
             var priorities = viewer::SerializedDataHolder.priorities;
             foreach (vim.Marker.PriorityEnum p in Enum.GetValues(typeof(vim.Marker.PriorityEnum)))
@@ -69,7 +74,6 @@ namespace Program.Tests.Viewer
                     data.localizationKey = p.ToString();
                     priorities.Add(data);
                 }
-            Live(UnityEngine.Object.FindObjectOfType<viewer::IssueTrackerScreen>().transform);
             viewer::LoadedProject.SetLoaded(project);
         }
 
@@ -82,7 +86,7 @@ namespace Program.Tests.Viewer
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
             if (File.Exists(project.ProjectPath)) File.Delete(project.ProjectPath);
             Directory.Delete(tmp, true);
-            ralveto.Utils.GlobalConfig.IsBinaryConsolidated = false;
+            ralveto.Utils.GlobalConfig.IsBinaryConsolidated = consolidated;
         }
 
         static void Live(UnityEngine.Transform t)
