@@ -142,6 +142,7 @@ namespace Program.Tests.Viewer
             Assert.Equal(Result.OK, res);
             Assert.Contains(issue, Markers2.Instance.issues);
             Assert.True(issue.IsPassedFilter.Value);
+            Assert.Same(issue, UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().markersList.selectedIssue); // the list opens it
             var stored = Marker.api.GetLoaded(issue.data.GUID);
             Assert.Equal("Fire stop missing", stored.Title);
             Assert.Equal("FS", stored.StampAbbr);
