@@ -9,7 +9,8 @@
 //    a project without a scene has not.
 //  - filter and sort: the list's IssueFilteringHost (Markers2 refilters on its change) and its MarkerComparerBase.
 //  - edit: the issue card's fields (IssueTitleSingleInfo, IssuePrioritySingleEditableInfo, IssueStatusSingleInfo)
-//    with an editor that answers as the user does.
+//    with an editor that answers as the user does; a stamp's abbreviation (StampTemplateAbrSingleEditableInfo)
+//    is required and unique.
 //  - export: IssuesExporter.Export to the viewer's own issue file and to BCF.
 //  - RFI: the create-RFI dialog's model (CreateNewRFIModel) refuses an empty subject or question; off line the
 //    RFI dialogs get no rights. (Elevating on the server needs a cloud project's issues uploaded there.)
@@ -59,7 +60,8 @@ namespace Program.Tests.Viewer
             if (res.res == Result.NeedsUpdate)
                 res = await Marker.api.UpdateAndOpenProject(Ctx(), args);
             Assert.True(res.IsOk, res.ToString());
-            Assert.True(Marker.api.Presets.Add(new List<MarkerPreset> { new MarkerPreset(MarkerPreset.NodeRole.Node, "Fire stop missing") { StampAbbr = "FS" } }));
+            Assert.True(Marker.api.Presets.Add(new List<MarkerPreset> { new MarkerPreset(MarkerPreset.NodeRole.Node, "Fire stop missing") { StampAbbr = "FS" },
+                new MarkerPreset(MarkerPreset.NodeRole.Node, "Wall damaged") { StampAbbr = "WD" } }));
             // the issue tracker's panels are live in the scene, hidden by their canvases (the list refreshes them,
             // shown or not, when markers load)
             Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
@@ -122,7 +124,7 @@ namespace Program.Tests.Viewer
             public void OpenEdit(string title, T data, UnityEngine.RectTransform sourceTransform) { Data = data; IsOpen = true; }
         }
 
-        static Editor<TEdit> Edit<TView, TEdit, TResult>(viewer::info.SingleIssueEditInfoField<TView, TEdit, TResult> field) where TView : viewer::info.IssueInfoData.IHasBaseView
+        static Editor<TEdit> Edit<TView, TEdit, TResult>(viewer::info.BaseEditInfoField<TView, TEdit, TResult> field) where TView : viewer::info.IssueInfoData.IHasBaseView
         {
             var editor = new Editor<TEdit>();
             field.AttachEditor(editor);
@@ -148,6 +150,20 @@ namespace Program.Tests.Viewer
             Assert.Equal("FS", stored.StampAbbr);
             Assert.Equal(vim.Marker.MarkupType.Arrow, Assert.Single(stored.Markups).type);
             Assert.Contains(stored.Reporter, stored.Watchers);
+        }
+
+        [Fact]
+        public void A_stamps_abbreviation_must_be_filled_and_free_and_is_kept_upper_case()
+        {
+            var stamps = V.LSingleton<viewer::Stamps>.Instance;
+            var stamp = stamps.GetStampByABR("FS").vimStampData;
+            var field = new viewer::info.StampTemplateAbrSingleEditableInfo(stamp, null, stamps);
+
+            Edit(field).Data.OnReturn(" : "); // nothing left once trimmed
+            Edit(field).Data.OnReturn("wd"); // another stamp's
+            Assert.Equal("FS", Marker.api.Presets.GetLoaded(stamp.GUID).StampAbbr);
+            Edit(field).Data.OnReturn(" fsm:");
+            Assert.Equal("FSM", Marker.api.Presets.GetLoaded(stamp.GUID).StampAbbr);
         }
 
         [Fact]
