@@ -303,26 +303,37 @@ namespace Program.Tests.Viewer
         {
             var (_, issue) = await Create(new viewer::IssueTemplateData("Leak"), UnityEngine.Vector3.zero);
             var issues = new List<vim.Marker> { issue.data };
-            var create = new viewer::CreateNewRFIModel(issues);
-            var elevate = new viewer::ElevateToRFIModel(issues, null);
+            // off line: the viewer's last connection check failed
+            var connected = typeof(amazon.lib.Web).GetProperty("IsConnected").GetSetMethod(true);
+            var was = amazon.lib.Web.IsConnected;
+            connected.Invoke(null, new object[] { (bool?)false });
+            try
+            {
+                var create = new viewer::CreateNewRFIModel(issues);
+                var elevate = new viewer::ElevateToRFIModel(issues, null);
 
-            create.SendRightRequest();
-            elevate.SendRightRequest();
-            await Settle(create.IsBackgroundProcessActive);
-            await Settle(elevate.IsBackgroundProcessActive);
-            Assert.False(create.IsAccessAllowed.Value);
-            Assert.False(elevate.IsAccessAllowed.Value);
-            Assert.StartsWith("Failed to retreive Procore rights", create.Message.Value);
-            Assert.StartsWith("Failed to retreive Procore rights", elevate.Message.Value);
-            Assert.Null(create.Managers.Value);
+                create.SendRightRequest();
+                elevate.SendRightRequest();
+                await Settle(create.IsBackgroundProcessActive);
+                await Settle(elevate.IsBackgroundProcessActive);
+                Assert.False(create.IsAccessAllowed.Value);
+                Assert.False(elevate.IsAccessAllowed.Value);
+                Assert.StartsWith("Failed to retreive Procore rights", create.Message.Value);
+                Assert.StartsWith("Failed to retreive Procore rights", elevate.Message.Value);
+                Assert.Null(create.Managers.Value);
 
-            // a filled request of a local project's issue is answered with the failure, and the dialog stays open
-            var done = false;
-            create.SendCreationRequest("Sleeve at riser 3", "Which sleeve size?", () => done = true);
-            await Settle(create.IsCreationRequestActive);
-            Assert.True(create.IsAnErrorOccured.Value);
-            Assert.StartsWith("Failed to create RFI", create.Message.Value);
-            Assert.False(done);
+                // a filled request of a local project's issue is answered with the failure, and the dialog stays open
+                var done = false;
+                create.SendCreationRequest("Sleeve at riser 3", "Which sleeve size?", () => done = true);
+                await Settle(create.IsCreationRequestActive);
+                Assert.True(create.IsAnErrorOccured.Value);
+                Assert.StartsWith("Failed to create RFI", create.Message.Value);
+                Assert.False(done);
+            }
+            finally
+            {
+                connected.Invoke(null, new object[] { was });
+            }
         }
     }
 }
