@@ -128,3 +128,17 @@ float SceneBuilder_GetFragmentTriangle(IntersectFragmentArgs *a)
 
 /* The compressed texture format the device's GPU takes: a desktop takes DXT (SupportedTextureFormat.DXT = 0). */
 int32_t SceneBuilder_GetSupportedTextureFormat(void) { return 0; }
+
+/* The cycle buffer (CycleBuf.cs): the native side hands out the fragments' and textures' managed arrays carved
+   from the pinned byte buffer CycleBuf.Init gives it. The stand-in carves none: it keeps no arrays, so its
+   counters stay empty and an allocation is refused (the fragment is then not built into a mesh). */
+static int cycle_used, cycle_count;
+
+void SceneBuilder_CycleBuf_Init(void *args) { (void)args; cycle_used = cycle_count = 0; }
+
+void SceneBuilder_CycleBuf_Reset(void) { cycle_used = cycle_count = 0; }
+
+void SceneBuilder_CycleBuf_Info(int *all_used, int *count_used, int *all_free, int *max_free)
+{
+    *all_used = cycle_used; *count_used = cycle_count; *all_free = 0; *max_free = 0;
+}

@@ -101,6 +101,7 @@ namespace UnityEngine
         }
         public bool CompareTag(string tag) => this.tag == tag;
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+        readonly HashSet<Type> requiring = new HashSet<Type>();
         public Component AddComponent(Type componentType)
         {
             if (typeof(Transform).IsAssignableFrom(componentType) && components.Count > 0)
@@ -108,8 +109,11 @@ namespace UnityEngine
                 if (componentType == typeof(RectTransform) && !(components[0] is RectTransform)) { var old = (Transform)components[0]; var rt = new RectTransform(); rt.m_GameObject = this; rt.CopyFrom(old); components[0] = rt; return rt; }
                 return components[0];
             }
+            // components that require each other are added once each (requiring holds those being added)
+            requiring.Add(componentType);
             foreach (RequireComponent rc in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var rt in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 }) if (rt != null && !rt.IsAbstract && GetComponent(rt) == null) AddComponent(rt);
+                foreach (var rt in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 }) if (rt != null && !rt.IsAbstract && GetComponent(rt) == null && !requiring.Contains(rt)) AddComponent(rt);
+            requiring.Remove(componentType);
             var c = AddComponentInternal(componentType, false);
             EngineLoop.Added(c);
             return c;
