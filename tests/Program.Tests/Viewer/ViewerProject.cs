@@ -1,8 +1,10 @@
 // Issue 17, job 2 (shared helper): a local project written through 002 (048's OBJ import, then the scene
 // processor's output as Ifc/SceneProcessorOutput writes it into the viewer revision), opened in the started
 // viewer through its own open flow (ProjectOpener.OpenAsync: a local reference goes to OpenLocalProcess) and
-// its 3D scene loaded as the scene screen loads it (ProjectOpener.LoadSceneAsync). The whole open (Open) stops
-// for now where LoadedProject.SetLoaded refreshes the issue info panel (GUIMarkers); OpenScene runs its scene step.
+// its 3D scene loaded as the scene screen loads it (ProjectOpener.LoadSceneAsync). For now the whole open (Open)
+// stops where LoadedProject.SetLoaded refreshes the issue info panel (GUIMarkers' markerInfo never woke), and the
+// 3D load where SceneBuilder.applyEnvironment places the camera (the start makes no camera rig); OpenScene runs the
+// open's scene step.
 extern alias viewer;
 using System;
 using System.Collections.Concurrent;
