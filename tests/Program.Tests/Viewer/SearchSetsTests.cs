@@ -1,12 +1,24 @@
-// Issue 19, job 4 (search sets), the part that compiles: sets converted from the previous file
-// format (no hierarchy) are put under their folders by 044's EvvirelSetSorter, as SearchSetController
-// does on import, and the folder/shared rules the set list uses.
+// Issue 19, job 4 (search sets): sets converted from the previous file format (no hierarchy) are put under
+// their folders by 044's EvvirelSetSorter, as SearchSetController does on import, and the folder/shared rules the
+// set list uses. In the started viewer, on a local project's markers (opened as IssuesTests opens them): a set
+// found by a property condition is saved as SearchSetController.TryToSaveSearchSet saves it (the tree model's
+// PrepareForSave gives it its proto set, then SSet.DataBridge.AddSearchSets) and read back as the find and
+// appearance screens read it (DataBridge.LoadAllSetsAndBuildSetCondition).
 extern alias viewer;
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using amazon.lib;
+using ralveto;
+using ralveto.db;
 using vim;
 using vim.SearchProto;
 using Xunit;
+using Bridge = viewer::SSet.DataBridge;
+using Search = ralveto.Project.Props5.Search;
 using Sets = viewer::SSet.MarkerSearchSetExtensions;
 
 namespace Program.Tests.Viewer
@@ -65,6 +77,133 @@ namespace Program.Tests.Viewer
             Assert.True(Sets.IsShared(set));
             Assert.True(Sets.IsSharedFolder(folder));
             Assert.False(Sets.IsSharedFolder(set));
+        }
+    }
+
+    [Collection("Viewer")]
+    public class SavedSearchSetsTests : IAsyncLifetime
+    {
+        Project project;
+        string path;
+
+        public SavedSearchSetsTests(StartedViewer viewer) { }
+
+        public async Task InitializeAsync()
+        {
+            ralveto.Utils.GlobalConfig.IsBinaryConsolidated = true; // markers open with nobody signed in (IssuesTests)
+            MarkerAPI.Cache.FolderStorage.SetWorkingFolder(ralveto.Utils.GlobalConfig.GetWorkingFolder());
+            path = ProjectReference.MakeFilePath("P_" + Guid.NewGuid().ToString("N").Substring(0, 12));
+            project = Project.OpenOrCreate(path, null);
+            var rev = project.initProjectV4("Search sets", null, default);
+            project.SelectRevisonById(rev.id, false);
+            project.GetRevisionParamsLocal(null);
+            await OpenMarkers();
+        }
+
+        public Task DisposeAsync()
+        {
+            Marker.api.CloseProject();
+            project.Dispose();
+            var dir = Path.Combine(Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path));
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            if (File.Exists(path)) File.Delete(path);
+            ralveto.Utils.GlobalConfig.IsBinaryConsolidated = false;
+            return Task.CompletedTask;
+        }
+
+        async Task OpenMarkers()
+        {
+            var args = new MarkerAPI.OpenProjectArgs { project = project, enable_events = true };
+            var res = Marker.api.OpenProject(args);
+            if (res.res == Result.NeedsUpdate) // a fresh cache has no workflow yet
+                res = await Marker.api.UpdateAndOpenProject(new vim.AppOp.Context("SearchSets"), args);
+            Assert.True(res.IsOk, res.ToString());
+        }
+
+        // Evvirel > Evvirel Name equals "wall", case ignored: the condition the find screen builds from the properties panel
+        static Search.PropertyCondition NameIs(string name) => new Search.PropertyCondition(Search.PropertyCondition.FlagsEnum.IgnoreStringValueCase,
+            new Search.PropertyCondition.NameType("evvirel", "Evvirel"), new Search.PropertyCondition.NameType("evvirel_name", "Evvirel Name"),
+            new Search.PropertyCondition.DataType(Search.PropertyCondition.DataType.TypeEnum.DisplayString,
+                new List<ralveto.Project.Props5.Value> { new ralveto.Project.Props5.Value(AttribBase.ValueType.DisplayString, name) }),
+            Search.PropertyCondition.TestEnum.equals);
+
+        // what SearchSetController.TryToSaveSearchSet saves: a Query set the tree model's PrepareForSave gave its proto set
+        static MarkerSearchSet Saved(string name, Guid parent, params Search.Condition[] conditions)
+        {
+            var tokens = new List<Search.Set.Token>();
+            foreach (var c in conditions)
+            {
+                if (tokens.Count > 0) tokens.Add(new Search.Set.Token(Search.Set.TokenEnum.OR));
+                tokens.Add(new Search.Set.Token(Search.Set.TokenEnum.Condition, c));
+            }
+            return new MarkerSearchSet(MarkerSearchSet.NodeRole.Query, name) { ParentGUID = parent,
+                proto_set = viewer::HelperV5.GetSearchSetFromTokens(tokens, false, Search.Set.ResolutionEnum.Any).create(true) };
+        }
+
+        static Search.SetCondition RefTo(MarkerSearchSet set) => new Search.SetCondition(Marker.api.SearchSets.GetSetRef(set), null);
+
+        [Fact]
+        public async Task A_set_found_by_a_property_is_saved_in_its_folder_and_read_back_after_reopening()
+        {
+            var folder = new MarkerSearchSet(MarkerSearchSet.NodeRole.Folder, "Walls");
+            var walls = Saved("Walls by name", folder.GUID, NameIs("wall"));
+            var added = new List<MarkerSearchSet>();
+            Action<List<MarkerSearchSet>> onAdded = list => added.AddRange(list);
+            Marker.api.SearchSets.OnAdded += onAdded;
+            try { Assert.True(Bridge.AddSearchSets(new List<MarkerSearchSet> { folder, walls }).IsOk); }
+            finally { Marker.api.SearchSets.OnAdded -= onAdded; }
+            Assert.Equal(new[] { "Walls", "Walls by name" }, added.Select(s => s.Name));
+
+            Marker.api.CloseProject();
+            await OpenMarkers();
+            var sets = new List<MarkerSearchSet>();
+            Bridge.LoadSearchSets(sets);
+            var stored = sets.Single(s => s.Name == "Walls by name");
+            Assert.Equal(folder.GUID, stored.ParentGUID);
+
+            var built = await Bridge.LoadAllSetsAndBuildSetCondition(new List<MarkerSearchSet> { stored }, CancellationToken.None, Search.Set.ResolutionEnum.Any);
+            Assert.Empty(built.Errors);
+            Assert.Equal(walls.GUID, built.Condition.Ref.GUID);
+            var condition = Assert.IsType<Search.PropertyCondition>(Assert.Single(built.Condition.set.Expression).condition);
+            Assert.Equal(Search.PropertyCondition.TestEnum.equals, condition.Test);
+            Assert.Equal("Evvirel Name", condition.Property.Value);
+            Assert.Equal("wall", Assert.Single(condition.Value.Values).String);
+        }
+
+        [Fact]
+        public async Task A_set_whose_linked_set_is_gone_or_loops_is_left_out_with_its_name_and_the_others_still_build()
+        {
+            var walls = Saved("Walls", Guid.Empty, NameIs("wall"));
+            var gone = Saved("Gone", Guid.Empty, NameIs("slab"));
+            Assert.True(Bridge.AddSearchSets(new List<MarkerSearchSet> { walls, gone }).IsOk);
+            var broken = Saved("Walls or gone", Guid.Empty, RefTo(walls), RefTo(gone));
+            var a = Saved("Loop A", Guid.Empty, NameIs("a"));
+            var b = Saved("Loop B", Guid.Empty, RefTo(a));
+            Assert.True(Bridge.AddSearchSets(new List<MarkerSearchSet> { broken, a, b }).IsOk);
+            a.proto_set = Saved("Loop A", Guid.Empty, RefTo(b)).proto_set;
+            Assert.True(Bridge.UpdateSearchSets(new List<MarkerSearchSet> { a }).IsOk);
+            Bridge.RemoveSearchSets(new List<MarkerSearchSet> { gone });
+
+            var built = await Bridge.LoadAllSetsAndBuildSetCondition(new List<MarkerSearchSet> { walls, broken, b }, CancellationToken.None, Search.Set.ResolutionEnum.Any);
+            Assert.Equal(2, built.Errors.Count);
+            Assert.Contains("Walls or gone", built.Errors[0]);
+            Assert.Contains("Loop B", built.Errors[1]);
+            // the set that loaded is the whole condition
+            Assert.Equal(walls.GUID, built.Condition.Ref.GUID);
+        }
+
+        [Fact]
+        public void On_a_local_project_a_folder_shared_with_everyone_is_not_saved()
+        {
+            var folder = new MarkerSearchSet(MarkerSearchSet.NodeRole.Folder, "Walls");
+            var walls = Saved("Walls", folder.GUID, NameIs("wall"));
+            Assert.True(Bridge.AddSearchSets(new List<MarkerSearchSet> { folder, walls }).IsOk);
+
+            // SearchSetController.SetIsFolderShared marks the folder's sets shared, then updates them
+            walls.share = MarkerSearchSet.ShareEnum.Workset;
+            folder.share = MarkerSearchSet.ShareEnum.Workset;
+            Assert.Equal(Result.AccessDenied, Bridge.UpdateSearchSets(new List<MarkerSearchSet> { folder, walls }).res);
+            Assert.Equal(Result.AccessDenied, Bridge.AddSearchSets(new List<MarkerSearchSet> { Saved("Doors", folder.GUID, NameIs("door")) }).res);
         }
     }
 }
