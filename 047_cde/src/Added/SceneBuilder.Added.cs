@@ -1,21 +1,22 @@
 // Written from its callers: SceneBuilder's nested types they name.
 public sealed partial class SceneBuilder
 {
+    // the callers' names for one result stand for one value; a finished request is 0 (SceneBuilder.16 returns 0)
     public enum TreeModelResult
     {
-        Cancelled,
+        OK,
+        Ok = OK,
+        SUCCESS = OK,
+        Succes = OK,
+        Success = OK,
+        UserCancel,
+        UserCanceled = UserCancel,
+        Cancelled = UserCancel,
+        INTERRUPTED = UserCancel,
         CommandFailed,
         Failed,
-        INTERRUPTED,
-        OK,
-        Ok,
-        SUCCESS,
-        Succes,
-        Success,
         UnexpectedError,
         UnknownTestType,
-        UserCancel,
-        UserCanceled,
     }
 
     public enum SelectionTypeEnum
