@@ -1,9 +1,9 @@
-// Issue 19, job 5 (appearance templates), in the started viewer running as its consolidated build runs (no hub:
-// config.StartupSettings.IsBinaryConsolidated), on a local project written through 002 (ViewerProject's
-// elements): the scene opened as ProjectOpener.openScene opens it and the project's markers as IssuesTests opens
-// them. A rule colouring the objects whose Evvirel Name is "wall" is saved as a template the way
-// AppearanceProfilerController.AddCurrentOperationsToAppSet saves it (the scene's
-// VisualOperationsPrepareForSaveToAppearSet, then AppearSets.Add), and read back after reopening the way
+// Issue 19, job 5 (appearance templates), in the started viewer on a local project written through 002
+// (IfcProgramTests.ProjectWithElements: Wall and Slab): the scene opened as ProjectOpener.openScene opens it and the project's markers as
+// IssuesTests opens them. config.StartupSettings.IsBinaryConsolidated keeps the scene's open from asking the hub's
+// viewer master, which the in-process viewer has not started. A rule colouring the objects whose Evvirel Name is
+// "wall" is saved as a template the way AppearanceProfilerController.AddCurrentOperationsToAppSet saves it (the
+// scene's VisualOperationsPrepareForSaveToAppearSet, then AppearSets.Add), and read back after reopening the way
 // AppearanceTemplatesManager.ApplyAppearanceSet reads it (the scene's GetVisualOpsFromAppearSet).
 extern alias viewer;
 using System;
