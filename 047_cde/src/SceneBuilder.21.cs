@@ -936,7 +936,10 @@ public sealed partial class SceneBuilder
       nodes = new NodeModel[cad.dbc.IsSelectedStates.Count];
       IsSelectedHeadStates = new ralveto.Project.Props5.ArrayStates(cad.dbc.IsSelectedStates.Count);
 
-      var ret = cad.dbc.try_transaction(sqlc =>
+      // the nodes (and the cad parts of their scenes) are read by NodesLoader (com/evvirel/shared/Runtime/SceneBuilder.cs)
+      var ret = cad.dbc.try_transaction(sqlc => new NodesLoader { factory = this, cad = cad, THIS = THIS, treeModel = treeModel }.Load(sqlc), false);
+#if NODES_READ_HERE // an earlier loop that deserialized the nodes' scene data without keeping them
+      ret = cad.dbc.try_transaction(sqlc =>
       {
         var sceneIdProxy = GetSceneUidQueryProxy(sqlc);
         var itemSceneDataQuery = GetSceneDataQueryProxy(sqlc);
@@ -968,8 +971,8 @@ public sealed partial class SceneBuilder
 
         return ResultInfo.Ok;
       }, false);
+#endif
 
-      // A node may still be null at this point, and accessing its uniqueId would then throw.
       if (ret.IsOk)
       {
         // Build mapping mapSceneBindUniqueId2Head
