@@ -3,7 +3,8 @@
 // set list uses. In the started viewer, on a local project's markers (opened as IssuesTests opens them): a set
 // found by a property condition is saved as SearchSetController.TryToSaveSearchSet saves it (the tree model's
 // PrepareForSave gives it its proto set, then SSet.DataBridge.AddSearchSets) and read back as the find and
-// appearance screens read it (DataBridge.LoadAllSetsAndBuildSetCondition).
+// appearance screens read it (DataBridge.LoadAllSetsAndBuildSetCondition). On a project opened with its scene
+// (ViewerProject.OpenScene), the scene's tree model finds by a property condition and again by the saved set.
 extern alias viewer;
 using System;
 using System.Collections.Generic;
@@ -121,14 +122,14 @@ namespace Program.Tests.Viewer
         }
 
         // Evvirel > Evvirel Name equals "wall", case ignored: the condition the find screen builds from the properties panel
-        static Search.PropertyCondition NameIs(string name) => new Search.PropertyCondition(Search.PropertyCondition.FlagsEnum.IgnoreStringValueCase,
+        internal static Search.PropertyCondition NameIs(string name) => new Search.PropertyCondition(Search.PropertyCondition.FlagsEnum.IgnoreStringValueCase,
             new Search.PropertyCondition.NameType("evvirel", "Evvirel"), new Search.PropertyCondition.NameType("evvirel_name", "Evvirel Name"),
             new Search.PropertyCondition.DataType(Search.PropertyCondition.DataType.TypeEnum.DisplayString,
                 new List<ralveto.Project.Props5.Value> { new ralveto.Project.Props5.Value(AttribBase.ValueType.DisplayString, name) }),
             Search.PropertyCondition.TestEnum.equals);
 
         // what SearchSetController.TryToSaveSearchSet saves: a Query set the tree model's PrepareForSave gave its proto set
-        static MarkerSearchSet Saved(string name, Guid parent, params Search.Condition[] conditions)
+        internal static MarkerSearchSet Saved(string name, Guid parent, params Search.Condition[] conditions)
         {
             var tokens = new List<Search.Set.Token>();
             foreach (var c in conditions)
@@ -204,6 +205,64 @@ namespace Program.Tests.Viewer
             folder.share = MarkerSearchSet.ShareEnum.Workset;
             Assert.Equal(Result.AccessDenied, Bridge.UpdateSearchSets(new List<MarkerSearchSet> { folder, walls }).res);
             Assert.Equal(Result.AccessDenied, Bridge.AddSearchSets(new List<MarkerSearchSet> { Saved("Doors", folder.GUID, NameIs("door")) }).res);
+        }
+    }
+
+    [Collection("Viewer")]
+    public class FindBySearchSetTests
+    {
+        readonly StartedViewer viewer;
+        public FindBySearchSetTests(StartedViewer viewer) => this.viewer = viewer;
+
+        // Evvirel > Evvirel Name matches a wildcard, case ignored
+        static Search.PropertyCondition NameLike(string pattern) => new Search.PropertyCondition(Search.PropertyCondition.FlagsEnum.IgnoreStringValueCase,
+            new Search.PropertyCondition.NameType("evvirel", "Evvirel"), new Search.PropertyCondition.NameType("evvirel_name", "Evvirel Name"),
+            new Search.PropertyCondition.DataType(Search.PropertyCondition.DataType.TypeEnum.DisplayString,
+                new List<ralveto.Project.Props5.Value> { new ralveto.Project.Props5.Value(AttribBase.ValueType.DisplayString, pattern) }),
+            Search.PropertyCondition.TestEnum.wildcard);
+
+        List<string> Selected(viewer::SceneBuilder.ITreeModel tree)
+        {
+            var found = new List<ralveto.Project.Props5.EntityID>();
+            tree.GetAllSelected(found);
+            return found.Select(e => viewer::SceneProps.Instance.GetEvvirelName(e)).ToList();
+        }
+
+        // The scene as ViewerProject.OpenScene opens it holds the cad's own entities (its head, named by its model
+        // file); its parts' elements are searched once the scene's load has loaded them.
+        [Fact]
+        public async Task The_scene_finds_the_model_by_its_name_and_again_by_the_set_saved_from_that_search()
+        {
+            using var prj = ViewerProject.Write();
+            var res = ViewerProject.OpenScene(prj.Project.GetProjectReference().FilePath, out var project);
+            try
+            {
+                Assert.True(res.IsOk, res.ToString());
+                Assert.True(Marker.api.OpenProject(new MarkerAPI.OpenProjectArgs { project = project, enable_events = true }).IsOk);
+                var tree = viewer::SceneBuilder.Handle.TreeModel;
+
+                // the find screen's search (HelperV5.ApplySearchToScene: the tree model selects what the condition finds)
+                Assert.Equal(viewer::SceneBuilder.TreeModelResult.OK, await tree.SetIsSelectedAsync(NameLike("VIEWER_*.OBJ")));
+                // the cad's head and the node of its scene part, both named by the model file
+                var models = Selected(tree);
+                Assert.Equal(2, models.Count);
+                Assert.All(models, m => Assert.Matches("^viewer_[0-9a-f]{32}\\.obj$", m));
+                Assert.Equal(viewer::SceneBuilder.TreeModelResult.OK, await tree.SetIsSelectedAsync(NameLike("viewer_?.obj")));
+                Assert.Empty(Selected(tree));
+
+                // saved as a set, then found through it as the search sets panel's Find All does
+                var set = SavedSearchSetsTests.Saved("Models", Guid.Empty, NameLike("VIEWER_*.OBJ"));
+                Assert.True(Bridge.AddSearchSets(new List<MarkerSearchSet> { set }).IsOk);
+                var built = await Bridge.LoadAllSetsAndBuildSetCondition(new List<MarkerSearchSet> { set }, CancellationToken.None, Search.Set.ResolutionEnum.Any);
+                Assert.Equal(viewer::SceneBuilder.TreeModelResult.OK, await tree.SetIsSelectedAsync(built.Condition));
+                Assert.Equal(models, Selected(tree));
+            }
+            finally
+            {
+                Marker.api.CloseProject();
+                viewer::SceneBuilder.Handle?.Close();
+                project.Dispose();
+            }
         }
     }
 }
