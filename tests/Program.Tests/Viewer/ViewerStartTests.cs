@@ -32,7 +32,10 @@ namespace Program.Tests.Viewer
             var socket = amazon.lib.WebSocketWrap.WebSocketWrapFactory.External;
             var camera = new GameObject("MainCamera") { tag = "MainCamera" };
             camera.AddComponent<Camera>();
+            // the scene's startup settings manager with no StreamingAssets/viewer.config: the desktop build's defaults
+            // (no hub; the process-wide connection check is the hub-run viewer's)
             var root = new GameObject("Root");
+            root.AddComponent<viewer::config.StartupSettingsManager>();
             root.AddComponent<viewer::EntryPoint>();
             root.AddComponent<viewer::Initializer>();
             ralveto.WebRequestSimpleFactory.External = simple;
