@@ -465,7 +465,7 @@ namespace ClashDetection
                                         return ExportClashesToExcel(clashTests, path,
                                             new ProgressWithMessage(progress, LoadingScreen.Singleton));
                                     default:
-                                        string filename = clashTests[0].Name + '.' + extension;
+                                        string filename = clashTests[0].Name + extension;
                                         return ExportClashTest(saveDialogResult.FullPath(filename));
                                 }
                             },
