@@ -77,7 +77,7 @@ namespace Program.Tests.Viewer
             return project;
         }
 
-        [Fact(Skip = "the started viewer's web requests (WebRequestWrapUploader.RequestAsync) fail, so the user can't sign in and the clash API stays read-only")]
+        [Fact(Skip = "the started viewer sends its web requests through the hub's uploader (WebRequestWrapUploader over its master), which has no hub here: no sign-in, so the clash API stays read-only")]
         public void Exported_tests_import_into_another_project_with_their_rules()
         {
             OpenProject("first");
