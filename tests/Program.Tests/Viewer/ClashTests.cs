@@ -3,7 +3,7 @@
 // import runs after the open dialog); a file of another format version is refused as Import checks it. The
 // projects are cloud projects' local caches (ClouderProject.OpenOrCreate, as BoxDocumentsTests opens them); the
 // clash licence and the rights the server syncs into a project are set on it as the sync leaves them (the test
-// starts behind those checks).
+// starts behind those checks). ClashesAPI.Instance now gives the API (it read a field nothing set).
 extern alias viewer;
 using System;
 using System.Collections.Generic;
@@ -47,6 +47,10 @@ namespace Program.Tests.Viewer
             server.AddUser(User, Password, "Clash User");
             Directory.CreateDirectory(ralveto.Utils.GlobalConfig.WorkingFolder);
             server.WriteRegionsFile(ralveto.Utils.GlobalConfig.WorkingFolder);
+        }
+
+        void SignIn()
+        {
             var region = ServerNodes.FromJson(server.RegionsJson()).GetServerInfoById(CloudServer.CloudServer.RegionId);
             var (ok, _, _, _) = Frames(RevisionControl.LoginCommonAsync(new vim.AppOp.Context("ClashTests"), User, Password.ToCharArray(), region, false));
             Assert.True(ok.IsOk, ok.ToString());
@@ -57,19 +61,27 @@ namespace Program.Tests.Viewer
         {
             Api.Instance.CloseProject();
             projects.ForEach(p => p.Dispose());
-            Frames(RevisionControl.RequestLogoutAsync(new vim.AppOp.Context("ClashTests")));
+            if (UserInfo.IsLogin)
+                Frames(RevisionControl.RequestLogoutAsync(new vim.AppOp.Context("ClashTests")));
             server.Dispose();
             try { Directory.Delete(folder, true); } catch (IOException) { }
         }
 
-        /// <summary>A cloud project's cache with the clash licence and the user's rights as the server syncs them.</summary>
-        ralveto.Project OpenProject(string name)
+        ralveto.Project CloudProject(string name)
         {
             Directory.CreateDirectory(Path.Combine(folder, name));
             var clouder = typeof(RevisionControl).Assembly.GetType("amazon.lib.ClouderProject");
             var open = clouder.GetMethod("OpenOrCreate", new[] { typeof(string), typeof(string) });
             var project = (ralveto.Project)open.Invoke(null, new object[] { Path.Combine(folder, name, "project.db"), null });
+            Assert.NotNull(project);
             projects.Add(project);
+            return project;
+        }
+
+        /// <summary>A cloud project's cache with the clash licence and the user's rights as the server syncs them.</summary>
+        ralveto.Project OpenProject(string name)
+        {
+            var project = CloudProject(name);
             project.Params.clashAutomation = true;
             project.Params.Permissions = new SPermissions { ops = Enumerable.Range(0, 91).Select(_ => new SPermission { user = true }).ToList() };
             var res = Api.Instance.OpenProject(project);
@@ -80,6 +92,7 @@ namespace Program.Tests.Viewer
         [Fact(Skip = "the started viewer sends its web requests through the hub's uploader (WebRequestWrapUploader over its master), which has no hub here: no sign-in, so the clash API stays read-only")]
         public void Exported_tests_import_into_another_project_with_their_rules()
         {
+            SignIn();
             OpenProject("first");
             var manager = (viewer::ClashDetection.ClashTestsManager)V.SingletonShared<viewer::ClashDetection.IClashTestsManager>.Instance;
             var res = Api.Instance.CreateTest("Pipes vs walls", Api.TestTypeCategoryEnum.OldType, out var test);
@@ -101,6 +114,24 @@ namespace Program.Tests.Viewer
             Assert.Equal((int)TestTypeEnum.Clearance, copy.Revision.Customization.Rule.TestType);
             Assert.Equal(0.1f, copy.Revision.Customization.Rule.Tolerance.y);
             Assert.Contains(Api.Instance.ClashesTests, t => t.GUID == copy.GUID);
+        }
+
+        [Fact]
+        public void Clash_tests_open_only_on_a_licensed_cloud_project_and_signed_out_no_clash_store_is_made()
+        {
+            var unlicensed = CloudProject("unlicensed");
+            Assert.Equal(Result.ClashAPINoRights, Api.Instance.OpenProject(unlicensed).res);
+            Assert.False(Api.Instance.IsOpen());
+
+            // signed out, the clash store is read-only: one the project has never had is not made, nothing is open
+            Assert.False(UserInfo.IsLogin);
+            var project = CloudProject("signed-out");
+            project.Params.clashAutomation = true;
+            var res = Api.Instance.OpenProject(project);
+            Assert.False(res.IsOk);
+            Assert.Contains("clashes.db' not found", res.ToString());
+            Assert.False(Api.Instance.IsOpen());
+            Assert.Equal(Result.ClashAPINotOpen, Api.Instance.CreateTest("Pipes vs walls", Api.TestTypeCategoryEnum.OldType, out _).res);
         }
     }
 }

@@ -20,7 +20,7 @@ using System.Collections.Immutable;
 
 namespace Evvirel.Clashes {
     public partial class ClashesAPI {
-        public static ClashesAPI Instance => instance;
+        public static ClashesAPI Instance => instance ??= SingletonFT<ClashesAPI>.Instance;
 
         #region event tracking
         object actionsLock = new object();
