@@ -3,7 +3,7 @@
 // import runs after the open dialog); a file of another format version is refused as Import checks it. The
 // projects are cloud projects' local caches (ClouderProject.OpenOrCreate, as BoxDocumentsTests opens them); the
 // clash licence and the rights the server syncs into a project are set on it as the sync leaves them (the test
-// starts behind those checks). ClashesAPI.Instance now gives the API (it read a field nothing set).
+// starts behind those checks); signed in, the viewer's requests go out through the core's web client (no hub here).
 extern alias viewer;
 using System;
 using System.Collections.Generic;
@@ -26,6 +26,7 @@ namespace Program.Tests.Viewer
         readonly CloudServer.CloudServer server = new CloudServer.CloudServer().Start();
         readonly string folder = Path.Combine(Path.GetTempPath(), "clash_" + Guid.NewGuid().ToString("N"));
         readonly List<ralveto.Project> projects = new List<ralveto.Project>();
+        readonly List<string> files = new List<string>();
         readonly StartedViewer viewer;
 
         /// <summary>Runs the viewer's frames (its main-thread actions) until the task ends.</summary>
@@ -40,6 +41,7 @@ namespace Program.Tests.Viewer
         public ClashTests(StartedViewer viewer)
         {
             this.viewer = viewer;
+            Directory.CreateDirectory(folder);
             var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
             typeof(amazon.lib.WebStorage.Client.Settings).GetProperty("UseSSL", flags).GetSetMethod(true).Invoke(amazon.lib.WebStorage.Client.settings, new object[] { false });
             if (Web.IsConnected != true)
@@ -49,8 +51,19 @@ namespace Program.Tests.Viewer
             server.WriteRegionsFile(ralveto.Utils.GlobalConfig.WorkingFolder);
         }
 
+        Func<string, IWebRequestWrap> viewerRequests;
+        Func<ralveto.IWebRequestSimpleWrap> viewerSimpleRequests;
+
+        /// <summary>
+        /// Signed in as the viewer signs in. The viewer hands its web requests to the hub's uploader service (another
+        /// app, WebWrap.Configure); with no hub here the core's own web client sends the same requests straight.
+        /// </summary>
         void SignIn()
         {
+            viewerRequests = WebRequestWrapFactory.External;
+            viewerSimpleRequests = ralveto.WebRequestSimpleFactory.External;
+            WebRequestWrapFactory.External = null;
+            ralveto.WebRequestSimpleFactory.External = null;
             var region = ServerNodes.FromJson(server.RegionsJson()).GetServerInfoById(CloudServer.CloudServer.RegionId);
             var (ok, _, _, _) = Frames(RevisionControl.LoginCommonAsync(new vim.AppOp.Context("ClashTests"), User, Password.ToCharArray(), region, false));
             Assert.True(ok.IsOk, ok.ToString());
@@ -62,17 +75,27 @@ namespace Program.Tests.Viewer
             Api.Instance.CloseProject();
             projects.ForEach(p => p.Dispose());
             if (UserInfo.IsLogin)
-                Frames(RevisionControl.RequestLogoutAsync(new vim.AppOp.Context("ClashTests")));
+                RevisionControl.RequestLogoutAsync(new vim.AppOp.Context("ClashTests")).Wait(5000);
+            if (viewerRequests != null)
+            {
+                WebRequestWrapFactory.External = viewerRequests;
+                ralveto.WebRequestSimpleFactory.External = viewerSimpleRequests;
+            }
             server.Dispose();
             try { Directory.Delete(folder, true); } catch (IOException) { }
+            foreach (var file in files)
+                try { File.Delete(file); Directory.Delete(Path.ChangeExtension(file, null), true); } catch (IOException) { }
         }
 
+        /// <summary>A cloud project's cache where the viewer keeps it: &lt;working folder&gt;/&lt;name&gt;.vimproj beside its folder.</summary>
         ralveto.Project CloudProject(string name)
         {
-            Directory.CreateDirectory(Path.Combine(folder, name));
+            var file = ralveto.ProjectReference.MakeFilePath(name + "_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.ChangeExtension(file, null));
+            files.Add(file);
             var clouder = typeof(RevisionControl).Assembly.GetType("amazon.lib.ClouderProject");
             var open = clouder.GetMethod("OpenOrCreate", new[] { typeof(string), typeof(string) });
-            var project = (ralveto.Project)open.Invoke(null, new object[] { Path.Combine(folder, name, "project.db"), null });
+            var project = (ralveto.Project)open.Invoke(null, new object[] { file, null });
             Assert.NotNull(project);
             projects.Add(project);
             return project;
@@ -89,7 +112,7 @@ namespace Program.Tests.Viewer
             return project;
         }
 
-        [Fact(Skip = "the started viewer sends its web requests through the hub's uploader (WebRequestWrapUploader over its master), which has no hub here: no sign-in, so the clash API stays read-only")]
+        [Fact]
         public void Exported_tests_import_into_another_project_with_their_rules()
         {
             SignIn();
@@ -114,6 +137,17 @@ namespace Program.Tests.Viewer
             Assert.Equal((int)TestTypeEnum.Clearance, copy.Revision.Customization.Rule.TestType);
             Assert.Equal(0.1f, copy.Revision.Customization.Rule.Tolerance.y);
             Assert.Contains(Api.Instance.ClashesTests, t => t.GUID == copy.GUID);
+
+            // a file of an older format is refused whole
+            var old = Path.Combine(folder, "old.vimctst");
+            using (var stream = File.Create(old))
+                SClashesTestsFile.Serialize(stream, new SClashesTestsFile { Ident = Api.FileIdend, VersionMajor = 0, VersionMinor = 9,
+                    Tests = new List<SClashesTest>(), Revisions = new List<SClashesTestRevision>(), Customizations = new List<SClashesTestCustomization>() });
+            res = Api.Instance.Import(old, out var none);
+            Assert.False(res.IsOk);
+            Assert.Contains("Unknown File Version: 0.9", res.ToString());
+            Assert.Empty(none);
+            Assert.Single(Api.Instance.ClashesTests);
         }
 
         [Fact]
