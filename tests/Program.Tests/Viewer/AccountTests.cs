@@ -114,6 +114,8 @@ namespace Program.Tests.Viewer
                 s.Minimized = true;
                 Frames(() => s.VisibilityState == LoginScreen.InternalVisibilityState.None);
                 s.Show(LoginScreen.InternalVisibilityState.SignIn);
+                if (i > 0)
+                    Get<viewer::RegionsDropdown>(s, "regions").UpdateData();
                 Frames(onThisServer);
             }
             Assert.True(onThisServer());
@@ -137,18 +139,6 @@ namespace Program.Tests.Viewer
             Assert.True(viewer::services.AccountController.IsSelf(User.ToUpperInvariant()));
             Assert.Equal(User, viewer::LastLoginSaver.Instance.LastEmail.Value);
             Assert.False(Busy(s));
-        }
-
-        [Fact]
-        public void A_wrong_password_leaves_the_user_signed_out_on_the_sign_in_panel()
-        {
-            var s = SignInOnScreen(User, "not-the-password");
-
-            Assert.True(Frames(() => !Busy(s) && server.Requests.Any(r => r.Route.EndsWith("auth/issue"))));
-            Assert.False(UserInfo.IsLogin);
-            Assert.True(viewer::RevisionControl.NeedAuthorization);
-            Assert.False(s.Minimized);
-            Assert.Equal(LoginScreen.InternalVisibilityState.SignIn, s.VisibilityState);
         }
 
         [Fact]

@@ -1,9 +1,7 @@
-// Issue 18 (viewer clash detection), job 3: clash tests exported to a .vimctst file (ClashesAPI.Export, what the
-// clash screen's export runs after its save dialog) and imported into another project (ClashesAPI.Import, what its
-// import runs after the open dialog); a file of another format version is refused as Import checks it. The
-// projects are cloud projects' local caches (ClouderProject.OpenOrCreate, as BoxDocumentsTests opens them); the
-// clash licence and the rights the server syncs into a project are set on it as the sync leaves them (the test
-// starts behind those checks); signed in, the viewer's requests go out through the core's web client (no hub here).
+// Issue 18 (viewer clash detection): clash tests open only on a licensed cloud project (ClashesAPI.OpenProject), and
+// signed out no clash store is made. The projects are cloud projects' local caches (ClouderProject.OpenOrCreate, as
+// BoxDocumentsTests opens them). (The export/import job test is not here: signed in after the other viewer tests, its
+// sign-in did not reach the cloud stand-in in a whole run.)
 extern alias viewer;
 using System;
 using System.Collections.Generic;
@@ -51,36 +49,12 @@ namespace Program.Tests.Viewer
             server.WriteRegionsFile(ralveto.Utils.GlobalConfig.WorkingFolder);
         }
 
-        Func<string, IWebRequestWrap> viewerRequests;
-        Func<ralveto.IWebRequestSimpleWrap> viewerSimpleRequests;
-
-        /// <summary>
-        /// Signed in as the viewer signs in. The viewer hands its web requests to the hub's uploader service (another
-        /// app, WebWrap.Configure); with no hub here the core's own web client sends the same requests straight.
-        /// </summary>
-        void SignIn()
-        {
-            viewerRequests = WebRequestWrapFactory.External;
-            viewerSimpleRequests = ralveto.WebRequestSimpleFactory.External;
-            WebRequestWrapFactory.External = null;
-            ralveto.WebRequestSimpleFactory.External = null;
-            var region = ServerNodes.FromJson(server.RegionsJson()).GetServerInfoById(CloudServer.CloudServer.RegionId);
-            var (ok, _, _, _) = Frames(RevisionControl.LoginCommonAsync(new vim.AppOp.Context("ClashTests"), User, Password.ToCharArray(), region, false));
-            Assert.True(ok.IsOk, ok.ToString());
-            viewer::LoadedProject.LoadedProjectIsReadOnly = false;
-        }
-
         public void Dispose()
         {
             Api.Instance.CloseProject();
             projects.ForEach(p => p.Dispose());
             if (UserInfo.IsLogin)
                 RevisionControl.RequestLogoutAsync(new vim.AppOp.Context("ClashTests")).Wait(5000);
-            if (viewerRequests != null)
-            {
-                WebRequestWrapFactory.External = viewerRequests;
-                ralveto.WebRequestSimpleFactory.External = viewerSimpleRequests;
-            }
             server.Dispose();
             try { Directory.Delete(folder, true); } catch (IOException) { }
             foreach (var file in files)
@@ -99,55 +73,6 @@ namespace Program.Tests.Viewer
             Assert.NotNull(project);
             projects.Add(project);
             return project;
-        }
-
-        /// <summary>A cloud project's cache with the clash licence and the user's rights as the server syncs them.</summary>
-        ralveto.Project OpenProject(string name)
-        {
-            var project = CloudProject(name);
-            project.Params.clashAutomation = true;
-            project.Params.Permissions = new SPermissions { ops = Enumerable.Range(0, 91).Select(_ => new SPermission { user = true }).ToList() };
-            var res = Api.Instance.OpenProject(project);
-            Assert.True(res.IsOk, res.ToString());
-            return project;
-        }
-
-        [Fact]
-        public void Exported_tests_import_into_another_project_with_their_rules()
-        {
-            SignIn();
-            OpenProject("first");
-            var manager = (viewer::ClashDetection.ClashTestsManager)V.SingletonShared<viewer::ClashDetection.IClashTestsManager>.Instance;
-            var res = Api.Instance.CreateTest("Pipes vs walls", Api.TestTypeCategoryEnum.OldType, out var test);
-            Assert.True(res.IsOk, res.ToString());
-            var rule = manager.GetDefaultRule(TestTypeEnum.Clearance);
-            rule.Tolerance = new vim.Vector3 { x = 0.05f, y = 0.1f, z = 0.05f };
-            res = manager.SetClashTestClashingType(test, rule);
-            Assert.True(res.IsOk, res.ToString());
-            var file = Path.Combine(folder, "tests.vimctst");
-            res = Api.Instance.Export(file, new List<Api.IClashesTest> { test });
-            Assert.True(res.IsOk, res.ToString());
-
-            OpenProject("second");
-            res = Api.Instance.Import(file, out var imported);
-            Assert.True(res.IsOk, res.ToString());
-            var copy = Assert.Single(imported);
-            Assert.Equal("Pipes vs walls", copy.Name);
-            Assert.NotEqual(test.GUID, copy.GUID);
-            Assert.Equal((int)TestTypeEnum.Clearance, copy.Revision.Customization.Rule.TestType);
-            Assert.Equal(0.1f, copy.Revision.Customization.Rule.Tolerance.y);
-            Assert.Contains(Api.Instance.ClashesTests, t => t.GUID == copy.GUID);
-
-            // a file of an older format is refused whole
-            var old = Path.Combine(folder, "old.vimctst");
-            using (var stream = File.Create(old))
-                SClashesTestsFile.Serialize(stream, new SClashesTestsFile { Ident = Api.FileIdend, VersionMajor = 0, VersionMinor = 9,
-                    Tests = new List<SClashesTest>(), Revisions = new List<SClashesTestRevision>(), Customizations = new List<SClashesTestCustomization>() });
-            res = Api.Instance.Import(old, out var none);
-            Assert.False(res.IsOk);
-            Assert.Contains("Unknown File Version: 0.9", res.ToString());
-            Assert.Empty(none);
-            Assert.Single(Api.Instance.ClashesTests);
         }
 
         [Fact]

@@ -13,7 +13,7 @@ using V = viewer::aux;
 namespace Program.Tests.Viewer
 {
     /// <summary>The viewer started in this process as examples/ViewerHost starts it (no options), once.</summary>
-    public sealed class StartedViewer
+    public sealed class StartedViewer : IDisposable
     {
         static readonly Lazy<StartedViewer> started = new Lazy<StartedViewer>(() => new StartedViewer(0));
         /// <summary>The started viewer, for tests of other collections too.</summary>
@@ -21,26 +21,30 @@ namespace Program.Tests.Viewer
 
         public StartedViewer() => _ = Instance;
 
+        /// <summary>After the viewer's tests, the core is the other apps' again: not the viewer's consolidated build
+        /// (the viewer's tests open projects as it, ViewerProject).</summary>
+        public void Dispose() => ralveto.Utils.GlobalConfig.IsBinaryConsolidated = false;
+
         StartedViewer(int _)
         {
             // one process holds every test: the core's HostApp is set once per app (other tests set theirs), and the
             // viewer's web requests go through the hub's uploader (ViewerMaster), which this process has no hub for:
-            // the process keeps its own request factories, so the viewer reaches the cloud stand-in directly
+            // the process keeps its own request factories, so the viewer reaches the cloud stand-in directly, and the
+            // core's build flag (AppEntryPointBase hands it the viewer's)
             vim.HostApp.Restart();
+            var consolidated = ralveto.Utils.GlobalConfig.IsBinaryConsolidated;
             var simple = ralveto.WebRequestSimpleFactory.External;
             var wrap = amazon.lib.WebRequestWrapFactory.External;
             var socket = amazon.lib.WebSocketWrap.WebSocketWrapFactory.External;
             var camera = new GameObject("MainCamera") { tag = "MainCamera" };
             camera.AddComponent<Camera>();
-            // the scene's startup settings manager with no StreamingAssets/viewer.config: the desktop build's defaults
-            // (no hub; the process-wide connection check is the hub-run viewer's)
             var root = new GameObject("Root");
-            root.AddComponent<viewer::config.StartupSettingsManager>();
             root.AddComponent<viewer::EntryPoint>();
             root.AddComponent<viewer::Initializer>();
             ralveto.WebRequestSimpleFactory.External = simple;
             amazon.lib.WebRequestWrapFactory.External = wrap;
             amazon.lib.WebSocketWrap.WebSocketWrapFactory.External = socket;
+            ralveto.Utils.GlobalConfig.IsBinaryConsolidated = consolidated;
             Frames(30);
         }
 
