@@ -22,7 +22,7 @@ using TextControl = viewer::ui.text.TextControl;
 
 namespace Program.Tests.Viewer
 {
-    [Collection(Program.Tests.Core.SignedInUserCollection.Name)]
+    [Collection("Viewer")]
     public class AccountTests : IDisposable
     {
         const string User = "account-user@example.com", Password = "secret";
