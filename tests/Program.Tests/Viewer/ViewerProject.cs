@@ -1,10 +1,7 @@
 // Issue 17, job 2 (shared helper): a local project written through 002 (048's OBJ import, then the scene
-// processor's output as Ifc/SceneProcessorOutput writes it into the viewer revision), opened in the started
-// viewer through its own open flow (ProjectOpener.OpenAsync: a local reference goes to OpenLocalProcess) and
-// its 3D scene loaded as the scene screen loads it (ProjectOpener.LoadSceneAsync). For now the whole open (Open)
-// stops where LoadedProject.SetLoaded refreshes the issue info panel (GUIMarkers' markerInfo never woke), and the
-// 3D load where SceneBuilder.applyEnvironment places the camera (the start makes no camera rig); OpenScene runs the
-// open's scene step.
+// processor's output as Ifc/SceneProcessorOutput writes it into the viewer revision), and the open's scene step
+// (OpenScene). The whole open flow (ProjectOpener.OpenAsync) stops where LoadedProject.SetLoaded refreshes the issue
+// info panel, and the 3D load where SceneBuilder.applyEnvironment places the camera (the start makes no camera rig).
 extern alias viewer;
 using System;
 using System.Collections.Concurrent;
@@ -112,51 +109,6 @@ namespace Program.Tests.Viewer
         {
             viewer::config.StartupSettings.IsBinaryConsolidated = true;
             ralveto.Utils.GlobalConfig.IsBinaryConsolidated = true;
-        }
-
-        /// <summary>Runs a viewer operation to its end on this thread as the engine's main thread: its continuations
-        /// come back here (as Unity's synchronization context brings them back) between the engine's frames.</summary>
-        public static T Run<T>(StartedViewer viewer, Func<Task<T>> operation, int seconds = 120)
-        {
-            var previous = SynchronizationContext.Current;
-            var main = new MainThread();
-            SynchronizationContext.SetSynchronizationContext(main);
-            try
-            {
-                var task = operation();
-                var until = DateTime.UtcNow.AddSeconds(seconds);
-                while (!task.IsCompleted && DateTime.UtcNow < until)
-                {
-                    main.RunPending();
-                    viewer.Frames(1);
-                }
-                Assert.True(task.IsCompleted, "the viewer's operation did not end");
-                return task.Result;
-            }
-            finally { SynchronizationContext.SetSynchronizationContext(previous); }
-        }
-
-        sealed class MainThread : SynchronizationContext
-        {
-            readonly BlockingCollection<(SendOrPostCallback, object)> queue = new BlockingCollection<(SendOrPostCallback, object)>();
-            public override void Post(SendOrPostCallback d, object state) => queue.Add((d, state));
-            public void RunPending()
-            {
-                while (queue.TryTake(out var item, 1))
-                    item.Item1(item.Item2);
-            }
-        }
-
-        /// <summary>Opens the project in the viewer and loads its scene; the open's result.</summary>
-        public static amazon.lib.Result Open(StartedViewer viewer, string title, string path)
-        {
-            Consolidated();
-            var opener = viewer::ProjectOpener.Instance;
-            var opened = Run(viewer, () => opener.OpenAsync(title, new ralveto.ProjectReference(path)));
-            if (opened != amazon.lib.Result.OK || viewer::SceneBuilder.Handle == null)
-                return opened;
-            var loaded = Run(viewer, () => opener.LoadSceneAsync(new vim.AppOp.Context("LoadScene"), true, null, false));
-            return loaded.res;
         }
     }
 }
