@@ -319,6 +319,10 @@ namespace UnityEngine
         class Pending { public MonoBehaviour owner; public string method; public float at, repeat; }
         static readonly List<Pending> invokes = new List<Pending>();
         static readonly Dictionary<Coroutine, float> waits = new Dictionary<Coroutine, float>();
+        // The engine resumes awaits on its main thread; off it (a test's thread pool) a behaviour, coroutine or invoke can
+        // be added while a frame runs: the lists change and are copied under this lock.
+        static readonly object loop = new object();
+        static T[] Copy<T>(List<T> list) { lock (loop) return list.ToArray(); }
         public static int FrameCount { get; private set; }
         internal static bool Call(object target, string method, object arg)
         {
@@ -342,8 +346,8 @@ namespace UnityEngine
         {
             if (!(c is Behaviour b)) return;
             if (b is MonoBehaviour) SceneDefaults.Fill(b);
-            behaviours.Add(b);
-            if (!b.gameObject.activeInHierarchy) { awaitingAwake.Add(b); return; }
+            lock (loop) behaviours.Add(b);
+            if (!b.gameObject.activeInHierarchy) { lock (loop) awaitingAwake.Add(b); return; }
             // A behaviour made while another one wakes stands for an object of the same loading scene: like the
             // engine's scene load, it is found not yet awake, and wakes after the one waking now.
             // A copy made by Instantiate wakes at once, as the engine's does.
@@ -369,7 +373,7 @@ namespace UnityEngine
         {
             if (b.isActiveAndEnabled) Call(b, "OnDisable", null);
             if (!awaitingAwake.Contains(b)) Call(b, "OnDestroy", null);
-            behaviours.Remove(b); started.Remove(b); awaitingAwake.Remove(b);
+            lock (loop) { behaviours.Remove(b); started.Remove(b); awaitingAwake.Remove(b); }
             if (b is MonoBehaviour mb) { StopAllCoroutines(mb); CancelInvoke(mb, null); }
         }
         internal static void ActiveChanged(GameObject g, bool active)
@@ -385,21 +389,21 @@ namespace UnityEngine
         public static void Tick(float deltaTime)
         {
             Time.Advance(deltaTime); FrameCount++;
-            foreach (var b in behaviours.ToArray()) if (!b.destroyed && b.isActiveAndEnabled && started.Add(b)) Call(b, "Start", null);
-            foreach (var b in behaviours.ToArray()) if (!b.destroyed && b.isActiveAndEnabled) Call(b, "Update", null);
-            foreach (var p in invokes.ToArray())
-                if (p.at <= Time.time) { if (p.repeat >= 0) p.at += Math.Max(p.repeat, 1e-4f); else invokes.Remove(p); Call(p.owner, p.method, null); }
-            foreach (var c in coroutines.ToArray()) Step(c);
-            foreach (var b in behaviours.ToArray()) if (!b.destroyed && b.isActiveAndEnabled) Call(b, "LateUpdate", null);
+            foreach (var b in Copy(behaviours)) if (!b.destroyed && b.isActiveAndEnabled) { bool first; lock (loop) first = started.Add(b); if (first) Call(b, "Start", null); }
+            foreach (var b in Copy(behaviours)) if (!b.destroyed && b.isActiveAndEnabled) Call(b, "Update", null);
+            foreach (var p in Copy(invokes))
+                if (p.at <= Time.time) { if (p.repeat >= 0) p.at += Math.Max(p.repeat, 1e-4f); else lock (loop) invokes.Remove(p); Call(p.owner, p.method, null); }
+            foreach (var c in Copy(coroutines)) Step(c);
+            foreach (var b in Copy(behaviours)) if (!b.destroyed && b.isActiveAndEnabled) Call(b, "LateUpdate", null);
         }
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
-            var c = new Coroutine { owner = owner, root = routine }; c.stack.Push(routine); coroutines.Add(c); Step(c); return c;
+            var c = new Coroutine { owner = owner, root = routine }; c.stack.Push(routine); lock (loop) coroutines.Add(c); Step(c); return c;
         }
         static void Step(Coroutine c)
         {
             if (c.done) return;
-            if (waits.TryGetValue(c, out var until)) { if (Time.time < until) return; waits.Remove(c); }
+            lock (loop) if (waits.TryGetValue(c, out var until)) { if (Time.time < until) return; waits.Remove(c); }
             while (c.stack.Count > 0)
             {
                 var top = c.stack.Peek();
@@ -410,18 +414,18 @@ namespace UnityEngine
                 var cur = top.Current;
                 if (cur is IEnumerator inner) { c.stack.Push(inner); continue; }
                 if (cur is Coroutine other) { if (!other.done) { c.stack.Push(Wait(other)); } return; }
-                if (cur is WaitForSeconds w) { waits[c] = Time.time + w.seconds; }
+                if (cur is WaitForSeconds w) lock (loop) waits[c] = Time.time + w.seconds;
                 return;
             }
-            c.done = true; coroutines.Remove(c);
+            c.done = true; lock (loop) coroutines.Remove(c);
         }
         static IEnumerator Wait(Coroutine other) { while (!other.done) yield return null; }
-        internal static void StopCoroutine(Coroutine c) { if (c == null) return; c.done = true; coroutines.Remove(c); }
-        internal static void StopCoroutine(MonoBehaviour owner, IEnumerator e) { foreach (var c in coroutines.Where(x => x.owner == owner && x.root == e).ToArray()) StopCoroutine(c); }
-        internal static void StopAllCoroutines(MonoBehaviour owner) { foreach (var c in coroutines.Where(x => x.owner == owner).ToArray()) StopCoroutine(c); }
-        internal static void Invoke(MonoBehaviour owner, string method, float time, float repeat) => invokes.Add(new Pending { owner = owner, method = method, at = Time.time + time, repeat = repeat });
-        internal static void CancelInvoke(MonoBehaviour owner, string method) => invokes.RemoveAll(p => p.owner == owner && (method == null || p.method == method));
-        internal static bool IsInvoking(MonoBehaviour owner, string method) => invokes.Any(p => p.owner == owner && (method == null || p.method == method));
+        internal static void StopCoroutine(Coroutine c) { if (c == null) return; c.done = true; lock (loop) coroutines.Remove(c); }
+        internal static void StopCoroutine(MonoBehaviour owner, IEnumerator e) { foreach (var c in Copy(coroutines).Where(x => x.owner == owner && x.root == e)) StopCoroutine(c); }
+        internal static void StopAllCoroutines(MonoBehaviour owner) { foreach (var c in Copy(coroutines).Where(x => x.owner == owner)) StopCoroutine(c); }
+        internal static void Invoke(MonoBehaviour owner, string method, float time, float repeat) { lock (loop) invokes.Add(new Pending { owner = owner, method = method, at = Time.time + time, repeat = repeat }); }
+        internal static void CancelInvoke(MonoBehaviour owner, string method) { lock (loop) invokes.RemoveAll(p => p.owner == owner && (method == null || p.method == method)); }
+        internal static bool IsInvoking(MonoBehaviour owner, string method) => Copy(invokes).Any(p => p.owner == owner && (method == null || p.method == method));
     }
 
     public static class Time

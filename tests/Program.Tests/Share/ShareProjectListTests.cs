@@ -29,6 +29,8 @@ namespace Program.Tests.Share
         const string User = "lister@example.com", Password = "secret";
         readonly CloudServer.CloudServer server = new CloudServer.CloudServer().Start();
         static vim.AppOp.Context Ctx() => new vim.AppOp.Context("ShareProjectListTests");
+        volatile bool ticking = true;
+        Thread ticker;
 
         public Task InitializeAsync()
         {
@@ -44,8 +46,10 @@ namespace Program.Tests.Share
             server.WriteRegionsFile(ralveto.Utils.GlobalConfig.WorkingFolder);
             // as App.HostStartup sets it before any window opens
             RevisionControl.cloudProjectsPath = ralveto.Utils.GlobalConfig.GetWorkingFolder();
-            // the list's loading works through the workers queue, which the host's tick runs
-            new Thread(() => { while (true) { vim.WorkersQueue.update(); Thread.Sleep(20); } }) { IsBackground = true }.Start();
+            // the list's loading works through the workers queue, which the host's tick runs (until the test ends: the
+            // queue is the process's, and a later app's main thread is the one to run it)
+            ticker = new Thread(() => { while (ticking) { vim.WorkersQueue.update(); Thread.Sleep(20); } }) { IsBackground = true };
+            ticker.Start();
             return Task.CompletedTask;
         }
 
@@ -53,6 +57,8 @@ namespace Program.Tests.Share
         {
             await RevisionControl.RequestLogoutAsync(Ctx());
             server.Dispose();
+            ticking = false;
+            ticker.Join();
             vim.HostApp.Restart();
         }
 

@@ -142,6 +142,18 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
+        public void A_wrong_password_leaves_the_user_signed_out_on_the_sign_in_panel()
+        {
+            var s = SignInOnScreen(User, "not-the-password");
+
+            Assert.True(Frames(() => !Busy(s) && server.Requests.Any(r => r.Route.EndsWith("auth/issue"))));
+            Assert.False(UserInfo.IsLogin);
+            Assert.True(viewer::RevisionControl.NeedAuthorization);
+            Assert.False(s.Minimized);
+            Assert.Equal(LoginScreen.InternalVisibilityState.SignIn, s.VisibilityState);
+        }
+
+        [Fact]
         public void Two_factor_sign_in_asks_for_the_code_refuses_a_wrong_one_and_signs_in_with_the_right_one()
         {
             server.SetSecondFactor(User, "email");

@@ -276,9 +276,12 @@ namespace Program.Tests.Viewer
             await Open("Oak");
             await LoadedProject.ResetIfLoaded();
 
-            // The project's store keeps its index between opens; the next open drops what no sheet holds any more.
+            // The project's store keeps its index between opens; the next open drops what no sheet holds any more (one
+            // deleted while the viewer had the project closed).
+            var closed = OpenOnViewerRevision();
+            Assert.True(closed.GetListSheets(true).Single(s => s.UUID == doors.UUID).Remove());
+            Close(closed);
             project = OpenOnViewerRevision();
-            Assert.True(project.GetListSheets(true).Single(s => s.UUID == doors.UUID).Remove());
             await Open("Concrete");
             var found = await FtsManager.Instance.FtsWrapper.GetDocIdsByTextAsync("Oak");
             for (int i = 0; i < 200 && found.Any(); i++, await Task.Delay(50))

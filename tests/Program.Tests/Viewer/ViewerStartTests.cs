@@ -55,6 +55,12 @@ namespace Program.Tests.Viewer
         }
     }
 
+    // The "Viewer" collection's tests share this process and its started viewer. A test leaves what it changed as it
+    // found it: the project it loaded closed (LoadedProject.ResetIfLoaded), the user signed out, the core's HostApp,
+    // request factories and flags (GlobalConfig, StartupSettings) set back. The core's main-thread queue
+    // (vim.WorkersQueue) is the viewer's frames' alone (EngineLoop.Tick, NetworkControl.Update): a test of any collection
+    // that runs it on a thread of its own stops that thread before it ends, or the viewer's main-thread work
+    // (connection checks, a project's document events) runs there, off the frames and amid a test.
     [CollectionDefinition("Viewer", DisableParallelization = true)]
     public class ViewerCollection : ICollectionFixture<StartedViewer> { }
 
