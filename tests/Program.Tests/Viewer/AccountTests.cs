@@ -106,19 +106,12 @@ namespace Program.Tests.Viewer
         LoginScreen SignInOnScreen(string login, string password)
         {
             var s = screen.Value;
-            bool onThisServer() => Get<viewer::RegionsDropdown>(s, "regions").SelectedItem?.apiUrl.host == server.Host;
-            // opened afresh (an earlier test may have left it open on another server's regions; the start's screen
-            // may not have been shown yet), the region list read again (this server's)
-            for (int i = 0; i < 2 && (i == 0 || !onThisServer()); i++)
-            {
-                s.Minimized = true;
-                Frames(() => s.VisibilityState == LoginScreen.InternalVisibilityState.None);
-                s.Show(LoginScreen.InternalVisibilityState.SignIn);
-                if (i > 0)
-                    Get<viewer::RegionsDropdown>(s, "regions").UpdateData();
-                Frames(onThisServer);
-            }
-            Assert.True(onThisServer());
+            // opened afresh (an earlier test may have left it open on another server's regions)
+            s.Minimized = true;
+            Frames(() => s.VisibilityState == LoginScreen.InternalVisibilityState.None);
+            s.Show(LoginScreen.InternalVisibilityState.SignIn);
+            // the panel shown, the region list read again (this server's)
+            Assert.True(Frames(() => Get<viewer::RegionsDropdown>(s, "regions").SelectedItem?.apiUrl.host == server.Host));
             Get<TextControl>(s, "login").Title = login;
             Get<TextControl>(s, "password").Title = password;
             Get<viewer::ui.common.Element>(s, "signUp").FireOnClick();
