@@ -1,7 +1,11 @@
-// Issue 18 (viewer clash detection): clash tests open only on a licensed cloud project (ClashesAPI.OpenProject), and
-// signed out no clash store is made. The projects are cloud projects' local caches (ClouderProject.OpenOrCreate, as
-// BoxDocumentsTests opens them). (The export/import job test is not here: signed in after the other viewer tests, its
-// sign-in did not reach the cloud stand-in in a whole run.)
+// Issue 18 (viewer clash detection), job 3: clash tests exported to a .vimctst file (ClashesAPI.Export, what the
+// clash screen's export runs after its save dialog) and imported into another project (ClashesAPI.Import, what its
+// import runs after the open dialog); a file of another format version is refused as Import checks it. The
+// projects are cloud projects' local caches (ClouderProject.OpenOrCreate, as BoxDocumentsTests opens them); the
+// clash licence and the rights the server syncs into a project are set on it as the sync leaves them (the test
+// starts behind those checks); signed in, the viewer's requests go out through the core's web client (no hub here),
+// to this test's own server (the viewer is the hub-run one while signed in: not consolidated). Each test leaves the
+// flags, the sign-in and the clash store as it found them.
 extern alias viewer;
 using System;
 using System.Collections.Generic;
@@ -26,6 +30,8 @@ namespace Program.Tests.Viewer
         readonly List<ralveto.Project> projects = new List<ralveto.Project>();
         readonly List<string> files = new List<string>();
         readonly StartedViewer viewer;
+        readonly bool consolidated = ralveto.Utils.GlobalConfig.IsBinaryConsolidated, viewerConsolidated = viewer::config.StartupSettings.IsBinaryConsolidated,
+            readOnly = viewer::LoadedProject.LoadedProjectIsReadOnly;
 
         /// <summary>Runs the viewer's frames (its main-thread actions) until the task ends.</summary>
         T Frames<T>(Task<T> task)
@@ -49,6 +55,20 @@ namespace Program.Tests.Viewer
             server.WriteRegionsFile(ralveto.Utils.GlobalConfig.WorkingFolder);
         }
 
+        /// <summary>
+        /// Signed in as the viewer signs in. The viewer hands its web requests to the hub's uploader service (another
+        /// app, WebWrap.Configure); with no hub here the core's own web client sends the same requests straight.
+        /// </summary>
+        void SignIn()
+        {
+            // the hub-run viewer: a consolidated one (as the project tests open projects) keeps the server it had
+            ralveto.Utils.GlobalConfig.IsBinaryConsolidated = viewer::config.StartupSettings.IsBinaryConsolidated = false;
+            var region = ServerNodes.FromJson(server.RegionsJson()).GetServerInfoById(CloudServer.CloudServer.RegionId);
+            var (ok, _, _, _) = Frames(RevisionControl.LoginCommonAsync(new vim.AppOp.Context("ClashTests"), User, Password.ToCharArray(), region, false));
+            Assert.True(ok.IsOk, ok.ToString());
+            viewer::LoadedProject.LoadedProjectIsReadOnly = false;
+        }
+
         public void Dispose()
         {
             Api.Instance.CloseProject();
@@ -56,6 +76,9 @@ namespace Program.Tests.Viewer
             if (UserInfo.IsLogin)
                 RevisionControl.RequestLogoutAsync(new vim.AppOp.Context("ClashTests")).Wait(5000);
             server.Dispose();
+            ralveto.Utils.GlobalConfig.IsBinaryConsolidated = consolidated;
+            viewer::config.StartupSettings.IsBinaryConsolidated = viewerConsolidated;
+            viewer::LoadedProject.LoadedProjectIsReadOnly = readOnly;
             try { Directory.Delete(folder, true); } catch (IOException) { }
             foreach (var file in files)
                 try { File.Delete(file); Directory.Delete(Path.ChangeExtension(file, null), true); } catch (IOException) { }
@@ -73,6 +96,55 @@ namespace Program.Tests.Viewer
             Assert.NotNull(project);
             projects.Add(project);
             return project;
+        }
+
+        /// <summary>A cloud project's cache with the clash licence and the user's rights as the server syncs them.</summary>
+        ralveto.Project OpenProject(string name)
+        {
+            var project = CloudProject(name);
+            project.Params.clashAutomation = true;
+            project.Params.Permissions = new SPermissions { ops = Enumerable.Range(0, 91).Select(_ => new SPermission { user = true }).ToList() };
+            var res = Api.Instance.OpenProject(project);
+            Assert.True(res.IsOk, res.ToString());
+            return project;
+        }
+
+        [Fact]
+        public void Exported_tests_import_into_another_project_with_their_rules()
+        {
+            SignIn();
+            OpenProject("first");
+            var manager = (viewer::ClashDetection.ClashTestsManager)V.SingletonShared<viewer::ClashDetection.IClashTestsManager>.Instance;
+            var res = Api.Instance.CreateTest("Pipes vs walls", Api.TestTypeCategoryEnum.OldType, out var test);
+            Assert.True(res.IsOk, res.ToString());
+            var rule = manager.GetDefaultRule(TestTypeEnum.Clearance);
+            rule.Tolerance = new vim.Vector3 { x = 0.05f, y = 0.1f, z = 0.05f };
+            res = manager.SetClashTestClashingType(test, rule);
+            Assert.True(res.IsOk, res.ToString());
+            var file = Path.Combine(folder, "tests.vimctst");
+            res = Api.Instance.Export(file, new List<Api.IClashesTest> { test });
+            Assert.True(res.IsOk, res.ToString());
+
+            OpenProject("second");
+            res = Api.Instance.Import(file, out var imported);
+            Assert.True(res.IsOk, res.ToString());
+            var copy = Assert.Single(imported);
+            Assert.Equal("Pipes vs walls", copy.Name);
+            Assert.NotEqual(test.GUID, copy.GUID);
+            Assert.Equal((int)TestTypeEnum.Clearance, copy.Revision.Customization.Rule.TestType);
+            Assert.Equal(0.1f, copy.Revision.Customization.Rule.Tolerance.y);
+            Assert.Contains(Api.Instance.ClashesTests, t => t.GUID == copy.GUID);
+
+            // a file of an older format is refused whole
+            var old = Path.Combine(folder, "old.vimctst");
+            using (var stream = File.Create(old))
+                SClashesTestsFile.Serialize(stream, new SClashesTestsFile { Ident = Api.FileIdend, VersionMajor = 0, VersionMinor = 9,
+                    Tests = new List<SClashesTest>(), Revisions = new List<SClashesTestRevision>(), Customizations = new List<SClashesTestCustomization>() });
+            res = Api.Instance.Import(old, out var none);
+            Assert.False(res.IsOk);
+            Assert.Contains("Unknown File Version: 0.9", res.ToString());
+            Assert.Empty(none);
+            Assert.Single(Api.Instance.ClashesTests);
         }
 
         [Fact]
