@@ -17,6 +17,8 @@ using Evvirel.Clashes;
 using vim;
 using Xunit;
 using Api = viewer::Evvirel.Clashes.ClashesAPI;
+using Ignore = viewer::ClashDetection.IgnoreClashes;
+using SetRef = ralveto.Project.Props5.Search.SetRef;
 using V = viewer::aux;
 
 namespace Program.Tests.Viewer
@@ -73,8 +75,9 @@ namespace Program.Tests.Viewer
         {
             Api.Instance.CloseProject();
             projects.ForEach(p => p.Dispose());
+            // signed out here, with the viewer's frames run, so no sign-out is left pending for a later test
             if (UserInfo.IsLogin)
-                RevisionControl.RequestLogoutAsync(new vim.AppOp.Context("ClashTests")).Wait(5000);
+                Frames(RevisionControl.RequestLogoutAsync(new vim.AppOp.Context("ClashTests")));
             server.Dispose();
             ralveto.Utils.GlobalConfig.IsBinaryConsolidated = consolidated;
             viewer::config.StartupSettings.IsBinaryConsolidated = viewerConsolidated;
@@ -121,6 +124,12 @@ namespace Program.Tests.Viewer
             rule.Tolerance = new vim.Vector3 { x = 0.05f, y = 0.1f, z = 0.05f };
             res = manager.SetClashTestClashingType(test, rule);
             Assert.True(res.IsOk, res.ToString());
+            // the ignore window's apply: objects of one model and pairs within one search set are not clashes
+            var set = new SetRef(new vim.SearchProto.SetRef { guid = Guid.NewGuid().ToString(), path = new List<string> { "public", "Walls" } });
+            var ignore = new Ignore.IgnoreClashesData(test) { IgnoreBothObjectsInSameModel = true };
+            ignore.Rules.Add(new Ignore.IgnoreClashesRuleData { Type = Ignore.eRuleType.SameSet, SearchSets = new[] { set } });
+            res = manager.SetClashTestIgnoreClashesData(test, ignore);
+            Assert.True(res.IsOk, res.ToString());
             var file = Path.Combine(folder, "tests.vimctst");
             res = Api.Instance.Export(file, new List<Api.IClashesTest> { test });
             Assert.True(res.IsOk, res.ToString());
@@ -134,6 +143,14 @@ namespace Program.Tests.Viewer
             Assert.Equal((int)TestTypeEnum.Clearance, copy.Revision.Customization.Rule.TestType);
             Assert.Equal(0.1f, copy.Revision.Customization.Rule.Tolerance.y);
             Assert.Contains(Api.Instance.ClashesTests, t => t.GUID == copy.GUID);
+            // its ignore rules as the ignore window reads them
+            var copied = new Ignore.IgnoreClashesData(copy);
+            Assert.True(copied.IgnoreBothObjectsInSameModel);
+            Assert.False(copied.IgnoreRooms);
+            var same = Assert.Single(copied.Rules);
+            Assert.Equal(Ignore.eRuleType.SameSet, same.Type);
+            Assert.Equal(set.GUID, Assert.Single(same.SearchSets).GUID);
+            Assert.Equal(new[] { "public", "Walls" }, same.SearchSets[0].Path);
 
             // a file of an older format is refused whole
             var old = Path.Combine(folder, "old.vimctst");
