@@ -52,10 +52,16 @@ static int page_type(const char *p)
     return p[5] == 's' ? 2 : 1;
 }
 
-static Document *parse(const char *path)
+/* The viewer's open codes (VectorDocumentProcessor.OpenResultCode) and document types (its DocumentType). */
+enum { OPEN_SUCCESS = 0, OPEN_ERROR_WHILE_OPEN_FILE = 2, OPEN_UNKNOWN_FILE_TYPE = 5 };
+enum { DOC_PDF = 1 };
+
+static Document *parse(const char *path, int *code)
 {
     FILE *f = fopen(path, "rb");
+    *code = OPEN_ERROR_WHILE_OPEN_FILE;
     if (!f) return NULL;
+    *code = OPEN_UNKNOWN_FILE_TYPE;
     fseek(f, 0, SEEK_END);
     long size = ftell(f);
     fseek(f, 0, SEEK_SET);
@@ -82,13 +88,15 @@ static Document *parse(const char *path)
     }
     free(text);
     if (doc->count == 0) { free(doc); return NULL; }
+    *code = OPEN_SUCCESS;
     return doc;
 }
 
 /* 0 and the document's handle and page count; -1 when the file is missing or not a PDF with pages. */
 int Lib_Parse_CStr(const char *path, void **handle, int *pagesCount, int *docType)
 {
-    Document *doc = path ? parse(path) : NULL;
+    int code;
+    Document *doc = path ? parse(path, &code) : NULL;
     if (!doc) { log_text(1, "Lib_Parse: not a readable PDF"); return -1; }
     *handle = doc;
     if (pagesCount) *pagesCount = doc->count;
@@ -96,9 +104,32 @@ int Lib_Parse_CStr(const char *path, void **handle, int *pagesCount, int *docTyp
     return 0;
 }
 
-int Lib_Parse(const char *path, void **handle, int *pagesCount, int *docType)
+/* The viewer hands its strings as a pinned struct holding the managed byte array (VectorDocumentProcessor.PinnedArray,
+   UTF-8 without a terminator): the array's length and bytes lie where Mono keeps them (64-bit: length at 24, data at
+   32). A copy ending in 0, or NULL for no array; the caller frees it. */
+static char *managed_string(const void *pinned)
 {
-    return Lib_Parse_CStr(path, handle, pagesCount, docType);
+    const unsigned char *array = pinned ? *(const unsigned char *const *)pinned : NULL;
+    if (!array) return NULL;
+    size_t length = *(const size_t *)(array + 3 * sizeof(void *));
+    char *text = malloc(length + 1);
+    memcpy(text, array + 4 * sizeof(void *), length);
+    text[length] = 0;
+    return text;
+}
+
+/* The viewer's open: its OpenResultCode, the handle, page count and DocumentType. */
+int Lib_Parse(const void *pathArg, void **handle, int *pagesCount, int *docType)
+{
+    char *path = managed_string(pathArg);
+    int code = OPEN_ERROR_WHILE_OPEN_FILE;
+    Document *doc = path ? parse(path, &code) : NULL;
+    free(path);
+    if (!doc) { log_text(1, "Lib_Parse: not a readable PDF"); return code; }
+    *handle = doc;
+    if (pagesCount) *pagesCount = doc->count;
+    if (docType) *docType = DOC_PDF;
+    return OPEN_SUCCESS;
 }
 
 int Lib_OpenPage(void *handle, int pageNumber, void **pageHandle)

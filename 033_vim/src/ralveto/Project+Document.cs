@@ -154,14 +154,14 @@ namespace ralveto {
                 ProjectRev max = null;
                 var revMap = project.revisionsMap;
                 if (revMap != null)
-                    lst.ForEach((id)=>{ if(revMap.TryGetValue(id, out var rev) && rev.number > (max?.number ?? 0))  max = rev; });
+                    lst.ForEach((id)=>{ if(revMap.TryGetValue(id, out var rev) && (max == null || rev.number > max.number))  max = rev; });
                 else
                     project.try_transaction_rollback(dbc =>
                     {
                         lst.ForEach((id) =>
                         {
                             var revision = dbc.Query<ProjectRev>("SELECT * FROM ProjectRev WHERE id=? LIMIT 1", id).FirstOrDefault();
-                            if (revision != null && revision.number > (max?.number ?? 0))
+                            if (revision != null && (max == null || revision.number > max.number))
                                 max = revision;
                         });
                         return ResultInfo.Ok;

@@ -1,0 +1,203 @@
+// Issue 19, job 2 (sheets, 2D), on the started viewer ("Viewer" collection): a local project on its viewer revision
+// with a PDF sheet (842 x 595 points) whose plan viewport (as SheetsHelper.SetPortFromTransform cuts one) shows the
+// scene at 0.01 m a point, opened in the viewer (LoadedProject.SetLoaded, its issues as IssueTrackerTests opens them).
+//  - load: the sheet viewer's chain, SheetDocFileLoader (the sheet's file) then PdfPageLoader on the sheet view
+//    (PDVFSheetView5), through VectorDocumentProcessor and the PDFRenderPlugin stand-in.
+//  - calibrate and measure: the calibration mode's result applied to a whole-page viewport and saved with the sheet
+//    (SheetMeasurement's save), the measure tool's calculator built as SheetMeasurement.SetupDistanceCalculator builds it.
+//  - issue: SheetFullscreenLogic.HandleIssueCreated's data (SheetsHelper.GetSheetData) to Markers2.
+//  - jump to 3D: SheetJump3DMode's point (SheetsHelper.TransformSheetPosition2Scene).
+extern alias viewer;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using amazon.lib;
+using ralveto;
+using UnityEngine;
+using vim;
+using Xunit;
+using Edge = viewer::markup.create.Edge;
+using M2D = viewer::Measurements2D;
+using Markers2 = viewer::Markers2;
+using SheetsHelper = viewer::SheetsHelper;
+using V = viewer::aux;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
+
+namespace Program.Tests.Viewer
+{
+    [Collection("Viewer")]
+    public class SheetsTests : IAsyncLifetime
+    {
+        readonly StartedViewer viewer;
+        readonly string files = Path.Combine(Path.GetTempPath(), "sheets_" + Guid.NewGuid().ToString("N"));
+        Project project;
+        Project.Sheet sheet;
+        bool consolidated, viewerConsolidated;
+        GameObject canvas;
+
+        public SheetsTests(StartedViewer viewer) => this.viewer = viewer;
+
+        public async Task InitializeAsync()
+        {
+            Directory.CreateDirectory(files);
+            consolidated = ralveto.Utils.GlobalConfig.IsBinaryConsolidated;
+            ralveto.Utils.GlobalConfig.IsBinaryConsolidated = true;
+            // the desktop build's own project (no hub keeps its viewer branch in sync), as FtsManagerSearchTests runs it
+            viewerConsolidated = viewer::config.StartupSettings.IsBinaryConsolidated;
+            viewer::config.StartupSettings.IsBinaryConsolidated = true;
+            project = Project.OpenOrCreate(ProjectReference.MakeFilePath("P_" + Guid.NewGuid().ToString("N").Substring(0, 12)), null);
+            var rev = project.initProjectV4("Sheets", null, default);
+            project.Prj4_SelectRevisonById(rev.id, false);
+            project.GetRevisionParamsLocal(null);
+            Assert.True(project.Prj4_CreateViewerRevision());
+            project.Prj4_SelectRevisonById(project.Prj4_QueryLastRevision(ralveto.db.ProjectBranchType.Viewer), true);
+            var args = new MarkerAPI.OpenProjectArgs { project = project, enable_events = true };
+            var res = Marker.api.OpenProject(args);
+            if (res.res == Result.NeedsUpdate)
+                res = await Marker.api.UpdateAndOpenProject(new vim.AppOp.Context("SheetsTests"), args);
+            Assert.True(res.IsOk, res.ToString());
+
+            var pdf = Path.Combine(files, "A101.pdf");
+            File.WriteAllText(pdf, "%PDF-1.4\n1 0 obj << /Type /Page /MediaBox [0 0 842 595] >> endobj\n%%EOF\n");
+            var thumb = Path.Combine(files, "A101.png");
+            File.WriteAllText(thumb, "A101");
+            sheet = project.AddSheet(new List<string> { "Plans", "A101" }, thumb, pdf, Path.Combine(files, "A101M.tmp"), ralveto.db.DocumentContentSubType.sheet_pdf, 0, 0, null, false);
+            Assert.NotNull(sheet);
+            // the plan's viewport: the sheet's left-bottom corner at the origin, x to the east, up the sheet to the north
+            var body = SSheet.Create("A101", sheet.UUID);
+            body.outline = new BoundingBox2 { minPt = new Vector2d { x = 0, y = 0 }, maxPt = new Vector2d { x = 842, y = 595 } };
+            SheetsHelper.SetPortFromTransform(sheet, Vector3.zero, Vector3.right, Vector3.down, Vector3.forward, 0.01f, out var port,
+                new Rect(0, 0, 842, 595), new Rect(0, 0, 1, 1));
+            body.viewPorts = new List<SViewPort> { port };
+            Assert.True(sheet.UpdateSSheet(body, Project.SheetBodyChange.ChangeType.Viewport));
+            // the issue tracker's panels are live in the scene (the list refreshes them when markers load), and the
+            // scene's data holder has a priority asset for each priority (as IssueTrackerTests sets them up)
+            Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
+            Live(UnityEngine.Object.FindObjectOfType<viewer::IssueTrackerScreen>().transform);
+            foreach (Marker.PriorityEnum p in Enum.GetValues(typeof(Marker.PriorityEnum)))
+                if (!viewer::SerializedDataHolder.priorities.Exists(d => d.priority == p))
+                {
+                    var data = ScriptableObject.CreateInstance<viewer::IssuePriorityData>();
+                    (data.priority, data.localizationKey) = (p, p.ToString());
+                    viewer::SerializedDataHolder.priorities.Add(data);
+                }
+            viewer::LoadedProject.SetLoaded(project);
+        }
+
+        static void Live(Transform t)
+        {
+            t.gameObject.SetActive(true);
+            for (int i = 0; i < t.childCount; i++)
+                Live(t.GetChild(i));
+        }
+
+        public async Task DisposeAsync()
+        {
+            if (canvas != null)
+            {
+                canvas.GetComponentInChildren<viewer::PDVFSheetView5>().Clear();
+                UnityEngine.Object.Destroy(canvas);
+            }
+            await viewer::LoadedProject.ResetIfLoaded();
+            Marker.api.CloseProject();
+            var dir = Path.Combine(Path.GetDirectoryName(project.ProjectPath), Path.GetFileNameWithoutExtension(project.ProjectPath));
+            project.Dispose();
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            if (File.Exists(project.ProjectPath)) File.Delete(project.ProjectPath);
+            Directory.Delete(files, true);
+            ralveto.Utils.GlobalConfig.IsBinaryConsolidated = consolidated;
+            viewer::config.StartupSettings.IsBinaryConsolidated = viewerConsolidated;
+        }
+
+        /// <summary>Runs the viewer's frames until the loader answers.</summary>
+        T Load<T>(viewer::loader.ILoader<T> loader)
+        {
+            var answer = new TaskCompletionSource<T>();
+            loader.Load(r => answer.TrySetResult(r));
+            for (int i = 0; i < 300 && !answer.Task.IsCompleted; i++)
+            {
+                viewer.Frames(1);
+                Thread.Sleep(10);
+            }
+            Assert.True(answer.Task.IsCompleted, "the loader did not answer");
+            return answer.Task.Result;
+        }
+
+        /// <summary>The sheet view of the viewer's sheet screen, on a canvas as in the scene (dropped after the test).</summary>
+        viewer::PDVFSheetView5 SheetView()
+        {
+            canvas = new GameObject("SheetCanvas");
+            canvas.AddComponent<Canvas>();
+            var go = new GameObject("PDVFSheetView5");
+            go.transform.SetParent(canvas.transform);
+            var view = go.AddComponent<viewer::PDVFSheetView5>();
+            view.Init(false, false);
+            return view;
+        }
+
+        static Edge[] Line(params Vector2[] points) => points.Zip(points.Skip(1), (a, b) => new Edge(a, b)).ToArray();
+
+        /// <summary>The measure tool's calculator over the sheet as saved (SheetMeasurement.Show).</summary>
+        M2D.CommonSheetDistanceCalculator Calculator(Vector2 size)
+        {
+            var ports = (sheet.sheet.userViewports ?? new List<SUserViewPort>()).Select(p => new M2D.CustomViewport(p)).ToList();
+            return new M2D.CommonSheetDistanceCalculator(sheet, null, new M2D.CustomViewportDistanceCalculator(size, ports), size);
+        }
+
+        [Fact]
+        public async Task A_sheet_loads_is_calibrated_and_measured_gets_an_issue_and_jumps_to_3D()
+        {
+            // load
+            var file = Load<viewer::loader.ICdeFileResult>(new viewer::loader.SheetDocFileLoader(sheet));
+            Assert.Equal(viewer::loader.CdeResult.SUCCESS, file.GetResult(out var loaded));
+            var view = SheetView();
+            var page = Load(new viewer::loader.PdfPageLoader(view, loaded.Value.path.nn, sheet.UUID, 0, false, new viewer::Page(0), true, new Vector2(800, 600)));
+            Assert.Equal(viewer::VectorDocumentProcessor.OpenResultCode.Success, page.res);
+            Assert.Equal(0, page.page);
+            Assert.Equal(new Vector2(842, 595), view.SheetExtents);
+
+            // measured in the plan's viewport: 421 points across is 4.21 m
+            Assert.True(Calculator(view.SheetExtents).TryCalculate(Line(new Vector2(0.25f, 0.5f), new Vector2(0.75f, 0.5f)), out var planDistances));
+            Assert.Equal(4.21f, planDistances.Single(), 3);
+
+            // calibrated: the whole page at 1 in = 1 ft (a paper foot is 12 ft); the calibration comes first
+            var whole = new M2D.CustomViewport { Name = "Page", IsWholePage = true };
+            whole.ApplyCalibrationData(new M2D.CalibrationData { Done = true, CustomScale = new M2D.CustomScale
+                { PageValue = 1, PageUnits = viewer::ePageUnits.Inches, SceneValue = 1, SceneUnits = viewer::eSceneUnits.DecimalFeet } });
+            var body = sheet.sheet;
+            body.userViewports = new List<SUserViewPort> { whole.Convert2VimUserViewport() };
+            Assert.True(sheet.UpdateSSheet(body, Project.SheetBodyChange.ChangeType.Meta));
+            var calculator = Calculator(view.SheetExtents);
+            // 72 points across is one inch of paper: 1 ft
+            Assert.True(calculator.TryCalculate(Line(new Vector2(0, 0.5f), new Vector2(72f / 842, 0.5f)), out var distances));
+            Assert.Equal(1f, distances.Single(), 3);
+            // a square of 72 x 72 points: 1 sq ft
+            Assert.True(calculator.TryGetArea(new[] { new Vector2(0.1f, 0.1f), new Vector2(0.1f + 72f / 842, 0.1f),
+                new Vector2(0.1f + 72f / 842, 0.1f + 72f / 595), new Vector2(0.1f, 0.1f + 72f / 595) }, out var area));
+            Assert.Equal(1f, area, 3);
+
+            // an issue at the sheet's middle: pinned on the sheet, mapped into the plan
+            var at = new Vector2(0.5f, 0.5f);
+            var (res, issue) = await Markers2.Instance.UserFinishedMarkerCreation(CancellationToken.None, new Markers2.IssueCreateData
+            {
+                templateDataNN = viewer::GeneralHelper.CreateNN(new viewer::IssueTemplateData("Door missing")).Value,
+                issueScreenshot = new V.SnapshotAndPreview(new V.LocalTexture(new Texture2D(64, 48))),
+                sheetData = SheetsHelper.GetSheetData(sheet, SheetsHelper.GetRevisionVimData(viewer::SheetRevision.GenerateLastVersion(viewer::GeneralHelper.CreateNN(sheet).Value).nn), at),
+            });
+            Assert.Equal(Result.OK, res);
+            Assert.True(viewer::MarkersHelperShared.IsMarkerCreatedOnSheet(issue.selectedData, sheet.UUID));
+            var stored = Marker.api.GetLoaded(issue.data.GUID);
+            Assert.Equal(sheet.UUID, stored.sheet.UUID);
+
+            // jump to 3D from the same point: 4.21 m east, 2.975 m north of the origin
+            Assert.True(SheetsHelper.TransformSheetPosition2Scene(sheet, at, out var jump));
+            Assert.Equal(4.21f, jump.scenePos.x, 3);
+            Assert.Equal(2.975f, jump.scenePos.z, 3);
+            Assert.Equal(Vector3.down, jump.portNormal);
+        }
+    }
+}
