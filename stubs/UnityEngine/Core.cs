@@ -78,6 +78,9 @@ namespace UnityEngine
         bool m_Active = true;
         /// <summary>Made by SceneDefaults for a serialized reference: held like a prefab asset, its copies are live.</summary>
         internal bool placeholder;
+        /// <summary>Made by SceneDefaults (or copied from one): stands for the scene's art, so asked for a mesh renderer it
+        /// has none of, it gives a blank one (missing art).</summary>
+        internal bool art;
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) { this.name = name; AddComponentInternal(typeof(Transform) , true); }
         public GameObject(string name, params Type[] components) : this(name) { foreach (var t in components) AddComponent(t); }
@@ -119,7 +122,7 @@ namespace UnityEngine
             return c;
         }
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
-        public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed);
+        public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed) ?? (art && type == typeof(MeshRenderer) ? AddComponent(type) : null);
         public Component GetComponent(string type) => components.FirstOrDefault(c => c.GetType().Name == type);
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
@@ -138,7 +141,9 @@ namespace UnityEngine
         {
             var res = new List<Component>();
             void Walk(GameObject g) { if (!includeInactive && !g.activeInHierarchy) return; res.AddRange(g.GetComponents(type)); foreach (var ch in g.transform.children) Walk(ch.gameObject); }
-            Walk(this); return res.ToArray();
+            Walk(this);
+            if (res.Count == 0 && art && type == typeof(MeshRenderer)) res.Add(AddComponent(type));
+            return res.ToArray();
         }
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();

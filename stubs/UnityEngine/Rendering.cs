@@ -375,8 +375,9 @@ namespace UnityEngine
         Material[] m_Materials = new Material[0];
         public bool enabled { get; set; } = true;
         public bool isVisible => enabled && gameObject.activeInHierarchy;
-        public Material material { get => m_Materials.Length > 0 ? m_Materials[0] : null; set => m_Materials = new[] { value }; }
-        public Material sharedMaterial { get => material; set => material = value; }
+        // a renderer given no material hands out an instance of the engine's default material
+        public Material material { get { if (m_Materials.Length == 0) m_Materials = new[] { new Material(Shader.Find("Default-Material")) }; return m_Materials[0]; } set => m_Materials = new[] { value }; }
+        public Material sharedMaterial { get => m_Materials.Length > 0 ? m_Materials[0] : null; set => material = value; }
         public Material[] materials { get => (Material[])m_Materials.Clone(); set => m_Materials = (Material[])value.Clone(); }
         public Bounds bounds { get { var mf = GetComponent<MeshFilter>(); if (mf?.sharedMesh == null) return new Bounds(transform.position, Vector3.zero); var lb = mf.sharedMesh.bounds; var m = transform.localToWorldMatrix; var b = new Bounds(m.MultiplyPoint3x4(lb.center), Vector3.zero); var e = lb.extents; for (int i = 0; i < 8; i++) b.Encapsulate(m.MultiplyPoint3x4(lb.center + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z))); return b; } }
         public Bounds localBounds { get; set; }

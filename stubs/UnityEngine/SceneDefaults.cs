@@ -4,7 +4,8 @@
 // properties) gets a plain object of the field's type (GameObjects here carry a RectTransform, as a scene's UI
 // objects do; it is a Transform to 3D code): a child
 // GameObject holding the component (of an abstract type, its first concrete kind; its own fields filled the same way), a GameObject, an empty string, an empty
-// array or list, a blank asset (material, texture, sprite: missing art), or a new instance of a [Serializable] class (a
+// array or list, a blank asset (material, texture, sprite: missing art; a GameObject made so gives a blank mesh renderer
+// when asked for one), a settings asset (ScriptableObject) with its declared values, or a new instance of a [Serializable] class (a
 // [Serializable] struct's references are filled in place). Nothing is drawn or configured beyond that. The
 // GameObjects made so start inactive, as a prefab asset is and as a scene's hidden panels are: their behaviours wake
 // when the code shows them; a copy the code instantiates from one is live, as a prefab's copy is.
@@ -93,6 +94,15 @@ namespace UnityEngine
             if (type == typeof(Material)) return new Material(Shader.Find(name)) { name = name };
             if (type == typeof(Texture2D) || type == typeof(Texture)) return new Texture2D(1, 1) { name = name };
             if (type == typeof(Sprite)) return Sprite.Create(new Texture2D(1, 1) { name = name }, new Rect(0, 0, 1, 1), new Vector2(0.5f, 0.5f));
+            // a settings asset of the project's (a ScriptableObject): the values its class declares, its references filled
+            if (typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract && depth < MaxDepth)
+            {
+                var asset = ScriptableObject.CreateInstance(type);
+                depth++;
+                try { FillFields(asset, holder, typeof(ScriptableObject)); }
+                finally { depth--; }
+                return asset;
+            }
             if (typeof(Object).IsAssignableFrom(type) || type.IsAbstract || type.IsInterface || type.IsValueType || typeof(Delegate).IsAssignableFrom(type)) return null;
             if (!type.IsSerializable || type.GetConstructor(Type.EmptyTypes) == null || depth >= MaxDepth) return null;
             var value = Activator.CreateInstance(type);
@@ -125,6 +135,7 @@ namespace UnityEngine
             var go = new GameObject(name);
             go.SetActive(false);
             go.placeholder = true;
+            go.art = true;
             go.AddComponent<RectTransform>();
             go.transform.SetParent(holder.transform, false);
             return go;
