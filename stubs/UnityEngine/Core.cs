@@ -342,7 +342,7 @@ namespace UnityEngine
         {
             if (!(c is Behaviour b)) return;
             if (b is MonoBehaviour) SceneDefaults.Fill(b);
-            behaviours.Add(b);
+            lock (behaviours) behaviours.Add(b);
             if (!b.gameObject.activeInHierarchy) { awaitingAwake.Add(b); return; }
             // A behaviour made while another one wakes stands for an object of the same loading scene: like the
             // engine's scene load, it is found not yet awake, and wakes after the one waking now.
@@ -369,7 +369,8 @@ namespace UnityEngine
         {
             if (b.isActiveAndEnabled) Call(b, "OnDisable", null);
             if (!awaitingAwake.Contains(b)) Call(b, "OnDestroy", null);
-            behaviours.Remove(b); started.Remove(b); awaitingAwake.Remove(b);
+            lock (behaviours) behaviours.Remove(b);
+            started.Remove(b); awaitingAwake.Remove(b);
             if (b is MonoBehaviour mb) { StopAllCoroutines(mb); CancelInvoke(mb, null); }
         }
         internal static void ActiveChanged(GameObject g, bool active)
@@ -381,16 +382,20 @@ namespace UnityEngine
                 if (!active && b is MonoBehaviour mb) StopAllCoroutines(mb);
             }
         }
+        /// <summary>The behaviours as they stand: a copy, taken while none is added or removed (an awaited sign-in may go on
+        /// on another thread of the test host and make its objects there while the frame runs).</summary>
+        static Behaviour[] Behaviours() { lock (behaviours) return behaviours.ToArray(); }
+
         /// <summary>One frame: Start for new behaviours, Update, coroutines, LateUpdate.</summary>
         public static void Tick(float deltaTime)
         {
             Time.Advance(deltaTime); FrameCount++;
-            foreach (var b in behaviours.ToArray()) if (!b.destroyed && b.isActiveAndEnabled && started.Add(b)) Call(b, "Start", null);
-            foreach (var b in behaviours.ToArray()) if (!b.destroyed && b.isActiveAndEnabled) Call(b, "Update", null);
+            foreach (var b in Behaviours()) if (!b.destroyed && b.isActiveAndEnabled && started.Add(b)) Call(b, "Start", null);
+            foreach (var b in Behaviours()) if (!b.destroyed && b.isActiveAndEnabled) Call(b, "Update", null);
             foreach (var p in invokes.ToArray())
                 if (p.at <= Time.time) { if (p.repeat >= 0) p.at += Math.Max(p.repeat, 1e-4f); else invokes.Remove(p); Call(p.owner, p.method, null); }
             foreach (var c in coroutines.ToArray()) Step(c);
-            foreach (var b in behaviours.ToArray()) if (!b.destroyed && b.isActiveAndEnabled) Call(b, "LateUpdate", null);
+            foreach (var b in Behaviours()) if (!b.destroyed && b.isActiveAndEnabled) Call(b, "LateUpdate", null);
         }
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {

@@ -29,27 +29,20 @@ using Vector3 = UnityEngine.Vector3;
 
 namespace Program.Tests.Viewer
 {
-    [Collection("Viewer")]
-    public class SheetsTests : IAsyncLifetime
+    /// <summary>A new local project on its viewer revision opened in the viewer as ProjectControl opens it (its issues
+    /// with events, LoadedProject.SetLoaded), as the desktop build's own (no hub keeps its branch in sync); closed and
+    /// deleted again with the flags it set put back.</summary>
+    sealed class LoadedLocalProject
     {
-        readonly StartedViewer viewer;
-        readonly string files = Path.Combine(Path.GetTempPath(), "sheets_" + Guid.NewGuid().ToString("N"));
-        Project project;
-        Project.Sheet sheet;
+        public Project Project { get; private set; }
         bool consolidated, viewerConsolidated;
-        GameObject canvas;
 
-        public SheetsTests(StartedViewer viewer) => this.viewer = viewer;
-
-        public async Task InitializeAsync()
+        public static async Task<LoadedLocalProject> OpenAsync(Action<Project> beforeLoad = null)
         {
-            Directory.CreateDirectory(files);
-            consolidated = ralveto.Utils.GlobalConfig.IsBinaryConsolidated;
+            var opened = new LoadedLocalProject { consolidated = ralveto.Utils.GlobalConfig.IsBinaryConsolidated, viewerConsolidated = viewer::config.StartupSettings.IsBinaryConsolidated };
             ralveto.Utils.GlobalConfig.IsBinaryConsolidated = true;
-            // the desktop build's own project (no hub keeps its viewer branch in sync), as FtsManagerSearchTests runs it
-            viewerConsolidated = viewer::config.StartupSettings.IsBinaryConsolidated;
             viewer::config.StartupSettings.IsBinaryConsolidated = true;
-            project = Project.OpenOrCreate(ProjectReference.MakeFilePath("P_" + Guid.NewGuid().ToString("N").Substring(0, 12)), null);
+            var project = opened.Project = Project.OpenOrCreate(ProjectReference.MakeFilePath("P_" + Guid.NewGuid().ToString("N").Substring(0, 12)), null);
             var rev = project.initProjectV4("Sheets", null, default);
             project.Prj4_SelectRevisonById(rev.id, false);
             project.GetRevisionParamsLocal(null);
@@ -58,22 +51,9 @@ namespace Program.Tests.Viewer
             var args = new MarkerAPI.OpenProjectArgs { project = project, enable_events = true };
             var res = Marker.api.OpenProject(args);
             if (res.res == Result.NeedsUpdate)
-                res = await Marker.api.UpdateAndOpenProject(new vim.AppOp.Context("SheetsTests"), args);
+                res = await Marker.api.UpdateAndOpenProject(new vim.AppOp.Context("LoadedLocalProject"), args);
             Assert.True(res.IsOk, res.ToString());
-
-            var pdf = Path.Combine(files, "A101.pdf");
-            File.WriteAllText(pdf, "%PDF-1.4\n1 0 obj << /Type /Page /MediaBox [0 0 842 595] >> endobj\n%%EOF\n");
-            var thumb = Path.Combine(files, "A101.png");
-            File.WriteAllText(thumb, "A101");
-            sheet = project.AddSheet(new List<string> { "Plans", "A101" }, thumb, pdf, Path.Combine(files, "A101M.tmp"), ralveto.db.DocumentContentSubType.sheet_pdf, 0, 0, null, false);
-            Assert.NotNull(sheet);
-            // the plan's viewport: the sheet's left-bottom corner at the origin, x to the east, up the sheet to the north
-            var body = SSheet.Create("A101", sheet.UUID);
-            body.outline = new BoundingBox2 { minPt = new Vector2d { x = 0, y = 0 }, maxPt = new Vector2d { x = 842, y = 595 } };
-            SheetsHelper.SetPortFromTransform(sheet, Vector3.zero, Vector3.right, Vector3.down, Vector3.forward, 0.01f, out var port,
-                new Rect(0, 0, 842, 595), new Rect(0, 0, 1, 1));
-            body.viewPorts = new List<SViewPort> { port };
-            Assert.True(sheet.UpdateSSheet(body, Project.SheetBodyChange.ChangeType.Viewport));
+            beforeLoad?.Invoke(project);
             // the issue tracker's panels are live in the scene (the list refreshes them when markers load), and the
             // scene's data holder has a priority asset for each priority (as IssueTrackerTests sets them up)
             Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
@@ -86,6 +66,19 @@ namespace Program.Tests.Viewer
                     viewer::SerializedDataHolder.priorities.Add(data);
                 }
             viewer::LoadedProject.SetLoaded(project);
+            return opened;
+        }
+
+        public async Task CloseAsync()
+        {
+            await viewer::LoadedProject.ResetIfLoaded();
+            Marker.api.CloseProject();
+            var dir = Path.Combine(Path.GetDirectoryName(Project.ProjectPath), Path.GetFileNameWithoutExtension(Project.ProjectPath));
+            Project.Dispose();
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            if (File.Exists(Project.ProjectPath)) File.Delete(Project.ProjectPath);
+            ralveto.Utils.GlobalConfig.IsBinaryConsolidated = consolidated;
+            viewer::config.StartupSettings.IsBinaryConsolidated = viewerConsolidated;
         }
 
         static void Live(Transform t)
@@ -93,6 +86,39 @@ namespace Program.Tests.Viewer
             t.gameObject.SetActive(true);
             for (int i = 0; i < t.childCount; i++)
                 Live(t.GetChild(i));
+        }
+    }
+
+    [Collection("Viewer")]
+    public class SheetsTests : IAsyncLifetime
+    {
+        readonly StartedViewer viewer;
+        readonly string files = Path.Combine(Path.GetTempPath(), "sheets_" + Guid.NewGuid().ToString("N"));
+        LoadedLocalProject opened;
+        Project.Sheet sheet;
+        GameObject canvas;
+
+        public SheetsTests(StartedViewer viewer) => this.viewer = viewer;
+
+        public async Task InitializeAsync()
+        {
+            Directory.CreateDirectory(files);
+            opened = await LoadedLocalProject.OpenAsync(project =>
+            {
+                var pdf = Path.Combine(files, "A101.pdf");
+                File.WriteAllText(pdf, "%PDF-1.4\n1 0 obj << /Type /Page /MediaBox [0 0 842 595] >> endobj\n%%EOF\n");
+                var thumb = Path.Combine(files, "A101.png");
+                File.WriteAllText(thumb, "A101");
+                sheet = project.AddSheet(new List<string> { "Plans", "A101" }, thumb, pdf, Path.Combine(files, "A101M.tmp"), ralveto.db.DocumentContentSubType.sheet_pdf, 0, 0, null, false);
+                Assert.NotNull(sheet);
+                // the plan's viewport: the sheet's left-bottom corner at the origin, x to the east, up the sheet to the north
+                var body = SSheet.Create("A101", sheet.UUID);
+                body.outline = new BoundingBox2 { minPt = new Vector2d { x = 0, y = 0 }, maxPt = new Vector2d { x = 842, y = 595 } };
+                SheetsHelper.SetPortFromTransform(sheet, Vector3.zero, Vector3.right, Vector3.down, Vector3.forward, 0.01f, out var port,
+                    new Rect(0, 0, 842, 595), new Rect(0, 0, 1, 1));
+                body.viewPorts = new List<SViewPort> { port };
+                Assert.True(sheet.UpdateSSheet(body, Project.SheetBodyChange.ChangeType.Viewport));
+            });
         }
 
         public async Task DisposeAsync()
@@ -102,15 +128,8 @@ namespace Program.Tests.Viewer
                 canvas.GetComponentInChildren<viewer::PDVFSheetView5>().Clear();
                 UnityEngine.Object.Destroy(canvas);
             }
-            await viewer::LoadedProject.ResetIfLoaded();
-            Marker.api.CloseProject();
-            var dir = Path.Combine(Path.GetDirectoryName(project.ProjectPath), Path.GetFileNameWithoutExtension(project.ProjectPath));
-            project.Dispose();
-            if (Directory.Exists(dir)) Directory.Delete(dir, true);
-            if (File.Exists(project.ProjectPath)) File.Delete(project.ProjectPath);
+            await opened.CloseAsync();
             Directory.Delete(files, true);
-            ralveto.Utils.GlobalConfig.IsBinaryConsolidated = consolidated;
-            viewer::config.StartupSettings.IsBinaryConsolidated = viewerConsolidated;
         }
 
         /// <summary>Runs the viewer's frames until the loader answers.</summary>
@@ -198,6 +217,69 @@ namespace Program.Tests.Viewer
             Assert.Equal(4.21f, jump.scenePos.x, 3);
             Assert.Equal(2.975f, jump.scenePos.z, 3);
             Assert.Equal(Vector3.down, jump.portNormal);
+        }
+
+        [Fact]
+        public void A_stale_page_index_opens_the_first_page_and_a_file_that_is_no_PDF_is_refused_with_its_code()
+        {
+            var file = Load<viewer::loader.ICdeFileResult>(new viewer::loader.SheetDocFileLoader(sheet));
+            Assert.Equal(viewer::loader.CdeResult.SUCCESS, file.GetResult(out var loaded));
+            var view = SheetView();
+            var size = new Vector2(800, 600);
+            // the sheet's page 3 of a one-page file: asked for the count first, the loader falls back to page 0
+            var page = Load(new viewer::loader.PdfPageLoader(view, loaded.Value.path.nn, sheet.UUID, 0, false, new viewer::Page(3), true, size));
+            Assert.Equal((0, viewer::VectorDocumentProcessor.OpenResultCode.Success), (page.page.Value, page.res));
+            // asked as it is, the page is out of range
+            page = Load(new viewer::loader.PdfPageLoader(view, loaded.Value.path.nn, sheet.UUID, 0, false, new viewer::Page(3), false, size));
+            Assert.Equal((null, viewer::VectorDocumentProcessor.OpenResultCode.PageIndexOutOfRange), (page.page, page.res));
+
+            var text = Path.Combine(files, "notes.pdf");
+            File.WriteAllText(text, "not a PDF");
+            page = Load(new viewer::loader.PdfPageLoader(view, text, sheet.UUID, 0, false, new viewer::Page(0), false, size));
+            Assert.Equal((null, viewer::VectorDocumentProcessor.OpenResultCode.UnknownFileType), (page.page, page.res));
+            page = Load(new viewer::loader.PdfPageLoader(view, Path.Combine(files, "gone.pdf"), sheet.UUID, 0, false, new viewer::Page(0), false, size));
+            Assert.Equal(viewer::VectorDocumentProcessor.OpenResultCode.ErrorWhileOpenFile, page.res);
+        }
+
+        [Fact]
+        public void A_calibrated_viewport_is_measured_by_its_scale_and_the_plan_measures_the_rest()
+        {
+            var size = new Vector2(842, 595);
+            // the left half calibrated at a preset scale
+            var left = new M2D.CustomViewport { Name = "Left", UV = new Rect(0, 0, 0.5f, 1) };
+            left.ApplyCalibrationData(new M2D.CalibrationData { Done = true, UsePreset = true, PresetScale = viewer::ePresetScale.OneTo10, CustomScale = new M2D.CustomScale() });
+            var body = sheet.sheet;
+            body.userViewports = new List<SUserViewPort> { left.Convert2VimUserViewport() };
+            Assert.True(sheet.UpdateSSheet(body, Project.SheetBodyChange.ChangeType.Meta));
+            var calculator = Calculator(size);
+
+            var inLeft = Line(new Vector2(0.1f, 0.5f), new Vector2(0.1f + 72f / 842, 0.5f));
+            Assert.True(calculator.TryCalculate(inLeft, out var scaled));
+            Assert.Equal(M2D.CustomViewportExtensions.ScaleValue(viewer::ePresetScale.OneTo10, 1 / 12.0), scaled.Single(), 4); // an inch of paper, in feet, at the preset
+            // a line crossing into the right half is the plan's: 0.01 m a point
+            Assert.True(calculator.TryCalculate(Line(new Vector2(0.4f, 0.5f), new Vector2(0.6f, 0.5f)), out var plan));
+            Assert.Equal(0.2f * 842 * 0.01f, plan.Single(), 3);
+            // the plan's area of a 100 x 100 point square: 1 sq m
+            Assert.True(calculator.TryGetArea(new[] { new Vector2(0.6f, 0.2f), new Vector2(0.6f + 100f / 842, 0.2f),
+                new Vector2(0.6f + 100f / 842, 0.2f + 100f / 595), new Vector2(0.6f, 0.2f + 100f / 595) }, out var area));
+            Assert.Equal(1f, area, 3);
+        }
+
+        [Fact]
+        public void Off_the_plan_a_point_neither_jumps_to_3D_nor_is_measured_and_its_issue_stays_on_the_sheet()
+        {
+            var body = sheet.sheet;
+            var port = body.viewPorts.Single();
+            // the plan's viewport shrunk to the sheet's left half
+            port.boxMax = new vim.Vector3 { x = 421, y = 595, z = 0 };
+            Assert.True(sheet.UpdateSSheet(body, Project.SheetBodyChange.ChangeType.Viewport));
+            var off = new Vector2(0.75f, 0.5f);
+
+            Assert.False(SheetsHelper.TransformSheetPosition2Scene(sheet, off, out _));
+            Assert.False(Calculator(new Vector2(842, 595)).TryCalculate(Line(off, new Vector2(0.9f, 0.5f)), out _));
+            var data = SheetsHelper.GetSheetData(sheet, null, off);
+            Assert.Null(data.mappingData);
+            Assert.NotNull(SheetsHelper.GetSheetData(sheet, null, new Vector2(0.25f, 0.5f)).mappingData);
         }
     }
 }
