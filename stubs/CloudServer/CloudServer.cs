@@ -400,6 +400,9 @@ namespace CloudServer
 					case "edit":
 						foreach (var kv in paramsObject(prms, json)) proj[kv.Key] = kv.Value;
 						return ok(proj);
+					case "transfer/settings/show":
+					case "transfer/settings/request":
+						return transfer(proj, parts[4], prms, headers);
 				}
 				return fail(OBJECT_NOT_EXISTS, "unknown route " + route);
 			}

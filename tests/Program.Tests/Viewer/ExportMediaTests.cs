@@ -3,12 +3,31 @@
 //  - screenshot: the issue screens' picture (ScreenBaker.CreateScreenShot, at the end of the frame) and the project's
 //    preview from the 3D view (ScreenshotMaker.UpdatePreview, as the viewpoints tree's home view sets it), rendered
 //    from the scene's main camera (the engine stand-in draws nothing: the pictures have the view's size).
+//  - project settings (SettingsExportImportTests, signed in to the cloud stand-in, no started viewer needed): the
+//    transfer screens' steps, the targets' rights loaded for the source (OptionRightsLoader's TransferSettings.Show)
+//    and matched to them by uuid (OptionsPicker.ApplyRightsData), then one request per target built from the checked
+//    options (TransferRequestHandler.GetRequestsForTargets) sent for the source (TransferSettings.Request, which
+//    TransferRequestHandler sends); the export picks the opened project as the source, the import as the target.
 extern alias viewer;
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Threading.Tasks;
+using amazon.lib;
+using Newtonsoft.Json.Linq;
+using vim;
 using UnityEngine;
 using Xunit;
 using V = viewer::aux;
+using Options = viewer::settings.transfer.Options;
+using OptionType = viewer::settings.transfer.OptionType;
+using ProjectWrapper = viewer::settings.transfer.ProjectWrapper;
+using TransferRequestHandler = viewer::settings.transfer.TransferRequestHandler;
 
 namespace Program.Tests.Viewer
 {
@@ -63,6 +82,118 @@ namespace Program.Tests.Viewer
                 Assert.Equal(new Rect(0.5f, 0, 0.5f, 1), camera.rect);
             }
             finally { camera.rect = rect; }
+        }
+    }
+
+    [Collection(Program.Tests.Core.SignedInUserCollection.Name)]
+    public class SettingsExportImportTests : IDisposable
+    {
+        const string User = "settings-user@example.com", Password = "secret";
+        readonly CloudServer.CloudServer server = new CloudServer.CloudServer().Start();
+        readonly ServerNode region;
+
+        public SettingsExportImportTests()
+        {
+            var flags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+            typeof(amazon.lib.WebStorage.Client.Settings).GetProperty("UseSSL", flags).GetSetMethod(true).Invoke(amazon.lib.WebStorage.Client.settings, new object[] { false });
+            if (Web.IsConnected != true)
+                typeof(Web).GetProperty("IsConnected", flags).GetSetMethod(true).Invoke(null, new object[] { (bool?)true });
+            server.AddUser(User, Password, "Settings User");
+            server.AddUser("other@example.com", Password, "Other User");
+            Directory.CreateDirectory(ralveto.Utils.GlobalConfig.WorkingFolder);
+            server.WriteRegionsFile(ralveto.Utils.GlobalConfig.WorkingFolder);
+            region = ServerNodes.FromJson(server.RegionsJson()).GetServerInfoById(CloudServer.CloudServer.RegionId);
+        }
+
+        public void Dispose()
+        {
+            RevisionControl.RequestLogoutAsync(Ctx()).Wait(5000);
+            server.Dispose();
+        }
+
+        static vim.AppOp.Context Ctx() => new vim.AppOp.Context("SettingsExportImportTests");
+
+        /// <summary>A cloud project the user made, as the project list gives it to the screens (CloudProjectsLoader).</summary>
+        ProjectWrapper CloudProject(string title, string owner = User)
+        {
+            using (var web = new WebClient())
+            {
+                JToken Post(string route, NameValueCollection form) =>
+                    JObject.Parse(System.Text.Encoding.UTF8.GetString(web.UploadValues(server.BaseUrl + CloudServer.CloudServer.ApiPrefix + route, form)))["data"];
+                var ticket = (string)Post("auth/issue", new NameValueCollection { ["login"] = owner, ["password"] = Password })["token"]["key"];
+                var uuid = (string)Post("project/create", new NameValueCollection { ["title"] = title, ["ticket"] = ticket })["uuid"];
+                var item = (RevisionControl.ProjectItem)FormatterServices.GetUninitializedObject(typeof(RevisionControl.ProjectItem));
+                foreach (var (name, value) in new (string, object)[] { ("Title", title), ("CloudUUID", uuid), ("Reference", new ralveto.ProjectReference(uuid, null)) })
+                    typeof(RevisionControl.ProjectItem).GetProperty(name).SetValue(item, value);
+                return new ProjectWrapper(item);
+            }
+        }
+
+        /// <summary>The transfer screen's run: rights loaded for the targets, then the checked options sent.</summary>
+        static async Task<(ResultInfo, List<TransferSettings.Responce>)> Transfer(ProjectWrapper source, ProjectWrapper[] targets, bool replace, params OptionType[] checkedOptions)
+        {
+            var options = new Options(false) { replaceExistingValuesInGeneralConflicts = replace };
+            foreach (var option in checkedOptions)
+                options.SetOption(option, true);
+            options.SetSourceProject(source);
+            options.SetTargetProjects(targets.ToList());
+            var (shown, rights) = await TransferSettings.ShowAsync(Ctx(), source.Reference, options.targetProjects.ConvertAll(x => x.Uuid));
+            Assert.True(shown.IsOk, shown.ToString());
+            foreach (var target in options.targetProjects)
+                target.Rights = rights.FirstOrDefault(r => r.UUID == target.Uuid) ?? target.Rights;
+            return await TransferSettings.RequestAsync(Ctx(), source.Reference, TransferRequestHandler.GetRequestsForTargets(options));
+        }
+
+        [Fact]
+        public async Task Project_settings_are_exported_to_another_project_and_imported_back()
+        {
+            var (signedIn, _, _, _) = await RevisionControl.LoginCommonAsync(Ctx(), User, Password.ToCharArray(), region, false);
+            Assert.True(signedIn.IsOk, signedIn.ToString());
+            ProjectWrapper tower = CloudProject("Tower"), hall = CloudProject("Hall");
+            server.SetProjectSettings(tower.Uuid, "tags", "Fire", "Leak");
+            server.SetProjectSettings(tower.Uuid, "stampsTemplates", "FS");
+            server.SetProjectSettings(tower.Uuid, "viewpoints", "Entrance");
+            server.SetProjectSettings(hall.Uuid, "tags", "Crack");
+
+            // export from the opened Tower: its tags and stamps, kept beside the Hall's own
+            var (exported, answers) = await Transfer(tower, new[] { hall }, false, OptionType.Tags, OptionType.StampTemplates);
+            Assert.True(exported.IsOk, exported.ToString());
+            Assert.Equal(hall.Uuid, answers.Single().UUID);
+            Assert.Equal(new[] { "Crack", "Fire", "Leak" }, server.ProjectSettings(hall.Uuid, "tags"));
+            Assert.Equal(new[] { "FS" }, server.ProjectSettings(hall.Uuid, "stampsTemplates"));
+            Assert.Empty(server.ProjectSettings(hall.Uuid, "viewpoints")); // not checked
+
+            // import into the opened Tower from the Hall, existing values replaced: its viewpoints replace the Tower's,
+            // tags (no conflict setting) join them
+            server.SetProjectSettings(hall.Uuid, "viewpoints", "Lobby");
+            var (imported, _) = await Transfer(hall, new[] { tower }, true, OptionType.Tags, OptionType.Viewpoints);
+            Assert.True(imported.IsOk, imported.ToString());
+            Assert.Equal(new[] { "Lobby" }, server.ProjectSettings(tower.Uuid, "viewpoints"));
+            Assert.Equal(new[] { "Fire", "Leak", "Crack" }, server.ProjectSettings(tower.Uuid, "tags"));
+        }
+
+        [Fact]
+        public async Task A_project_the_user_may_not_change_gets_nothing()
+        {
+            var (signedIn, _, _, _) = await RevisionControl.LoginCommonAsync(Ctx(), User, Password.ToCharArray(), region, false);
+            Assert.True(signedIn.IsOk, signedIn.ToString());
+            ProjectWrapper tower = CloudProject("Tower"), others = CloudProject("Others'", "other@example.com");
+            server.SetProjectSettings(tower.Uuid, "tags", "Fire");
+
+            var (res, answers) = await Transfer(tower, new[] { others }, false, OptionType.Tags);
+
+            Assert.True(res.IsOk, res.ToString());
+            Assert.Equal(TransferSettings.Responce.Right.DENY, answers.Single().Tags);
+            Assert.Equal(TransferSettings.Request.Act.NONE, TransferRequestHandler.GetRequestsForTargets(OptionsFor(tower, others)).Single().Tags);
+            Assert.Empty(server.ProjectSettings(others.Uuid, "tags"));
+        }
+
+        static Options OptionsFor(ProjectWrapper source, ProjectWrapper target)
+        {
+            var options = new Options(true);
+            options.SetSourceProject(source);
+            options.SetTargetProjects(new List<ProjectWrapper> { target });
+            return options;
         }
     }
 }
