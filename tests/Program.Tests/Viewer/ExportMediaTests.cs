@@ -3,6 +3,8 @@
 //  - screenshot: the issue screens' picture (ScreenBaker.CreateScreenShot, at the end of the frame) and the project's
 //    preview from the 3D view (ScreenshotMaker.UpdatePreview, as the viewpoints tree's home view sets it), rendered
 //    from the scene's main camera (the engine stand-in draws nothing: the pictures have the view's size).
+//  - QR export (QrCodesPdfExportHandler): its guards only; the export itself needs a cloud project loaded, the native
+//    save dialog and the PDF renderer's text, SVG and page writing, which the stand-ins do not have yet.
 //  - project settings (SettingsExportImportTests, signed in to the cloud stand-in, no started viewer needed): the
 //    transfer screens' steps, the targets' rights loaded for the source (OptionRightsLoader's TransferSettings.Show)
 //    and matched to them by uuid (OptionsPicker.ApplyRightsData), then one request per target built from the checked
@@ -82,6 +84,16 @@ namespace Program.Tests.Viewer
                 Assert.Equal(new Rect(0.5f, 0, 0.5f, 1), camera.rect);
             }
             finally { camera.rect = rect; }
+        }
+
+        [Fact]
+        public async Task A_QR_export_of_nothing_asks_for_no_file_and_a_local_project_gets_no_codes()
+        {
+            var res = await viewer::QR.QrCodesPdfExportHandler.Export(new List<(Marker, string)>(), viewer::QR.QrPdfLayout.IssueA4);
+            Assert.True(res.IsOk, res.ToString());
+            // codes link to the cloud project's pages: a local one has none
+            Assert.False(viewer::QR.QrCodesHelper.IsQrCodesAvailable);
+            Assert.Null(viewer::QR.QrCodesHelper.GenerateBitsForUrl("https://example.com/issue/1"));
         }
     }
 
