@@ -155,6 +155,11 @@ namespace CloudServer
 					lock (sync) boxApi(ctx, route.Substring(BoxApiPrefix.Length).TrimEnd('/'), prms, body);
 					return;
 				}
+				if (route.StartsWith(ProcorePrefix))
+				{
+					lock (sync) procoreApi(ctx, route.Substring(ProcorePrefix.Length).TrimEnd('/'), prms);
+					return;
+				}
 				if (!route.StartsWith(ApiPrefix))
 					answer = fail(OBJECT_NOT_EXISTS, "unknown route " + route);
 				else
@@ -269,6 +274,8 @@ namespace CloudServer
 					return sessionDelete(signedIn(prms, headers), prms["deviceIdToRemove"]);
 				case "box/token/information":
 					return boxToken(signedIn(prms, headers));
+				case "procore/token/information":
+					return procoreToken(signedIn(prms, headers));
 				case "check-connect":
 					return new JObject { ["result"] = OK, ["data"] = new JObject { ["environment"] = "production" }, ["message"] = "Success" };
 				case "region/services":

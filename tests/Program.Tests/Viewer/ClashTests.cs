@@ -1,6 +1,6 @@
 // Issue 18 (viewer clash detection): clash tests open only on a licensed cloud project (ClashesAPI.OpenProject), and
 // signed out no clash store is made. The projects are cloud projects' local caches (ClouderProject.OpenOrCreate, as
-// BoxDocumentsTests opens them). (The export/import job test is not here: signed in after the other viewer tests, its
+// DocumentGalleryTests opens them). (The export/import job test is not here: signed in after the other viewer tests, its
 // sign-in did not reach the cloud stand-in in a whole run.)
 extern alias viewer;
 using System;

@@ -1,0 +1,216 @@
+// Issue 19, job 3 (document gallery), against the cloud server stand-in's Box and Procore routes, on the started
+// viewer ("Viewer" collection) with a cloud project's cache loaded (LoadedProject.SetLoaded): the gallery lists a
+// folder with its items loader (BoxItemsLoader / ProcoreItemsLoader, as MainGalleryMode loads its open data), opens a
+// file through the item model's CDE file and its loader (as the loading popup loads it), an earlier version through
+// the item's revisions holder (as the revisions panel opens one), and makes a file available offline as the
+// gallery's single-item toggle does (MAOStateChanger).
+extern alias viewer;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using amazon.lib;
+using vim;
+using Xunit;
+using Gallery = viewer::cde.maingallery;
+using IItemModel = viewer::cde.maingallery.IMainGalleryItemModel;
+using ICdeFile = viewer::ICdeFile;
+using CdeResult = viewer::loader.CdeResult;
+using LoadedProject = viewer::LoadedProject;
+
+namespace Program.Tests.Viewer
+{
+    [Collection("Viewer")]
+    public class DocumentGalleryTests : IDisposable
+    {
+        const string User = "gallery-user@example.com", Password = "secret";
+        const long Company = 41, ProcoreProject = 77;
+        const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+        readonly CloudServer.CloudServer server = new CloudServer.CloudServer().Start();
+        readonly ServerNode region;
+        readonly StartedViewer viewer;
+        readonly string file = ralveto.ProjectReference.MakeFilePath("gallery_" + Guid.NewGuid().ToString("N"));
+        readonly string boxUrl = Box.URL;
+        readonly FieldInfo procoreUrl = typeof(Procore).GetField("_URL", All);
+        readonly object procoreUrlWas;
+        readonly bool consolidated = viewer::config.StartupSettings.IsBinaryConsolidated, coreConsolidated = ralveto.Utils.GlobalConfig.IsBinaryConsolidated;
+        ralveto.Project project;
+
+        public DocumentGalleryTests(StartedViewer viewer)
+        {
+            this.viewer = viewer;
+            // the core reaches the cloud (an earlier viewer test may have left it the consolidated build's, which has no web)
+            ralveto.Utils.GlobalConfig.IsBinaryConsolidated = false;
+            typeof(amazon.lib.WebStorage.Client.Settings).GetProperty("UseSSL", All).GetSetMethod(true).Invoke(amazon.lib.WebStorage.Client.settings, new object[] { false });
+            if (Web.IsConnected != true)
+                typeof(Web).GetProperty("IsConnected", All).GetSetMethod(true).Invoke(null, new object[] { (bool?)true });
+            server.AddUser(User, Password, "Gallery User");
+            Directory.CreateDirectory(ralveto.Utils.GlobalConfig.WorkingFolder);
+            server.WriteRegionsFile(ralveto.Utils.GlobalConfig.WorkingFolder);
+            region = ServerNodes.FromJson(server.RegionsJson()).GetServerInfoById(CloudServer.CloudServer.RegionId);
+            Box.URL = server.BoxApiUrl;
+            procoreUrlWas = procoreUrl.GetValue(null);
+            procoreUrl.SetValue(null, server.ProcoreUrl);
+        }
+
+        public void Dispose()
+        {
+            Frames(LoadedProject.ResetIfLoaded().ContinueWith(_ => true));
+            project?.Dispose();
+            viewer::config.StartupSettings.IsBinaryConsolidated = consolidated;
+            ralveto.Utils.GlobalConfig.IsBinaryConsolidated = coreConsolidated;
+            SetProcoreLogin(false);
+            if (UserInfo.IsLogin)
+                RevisionControl.RequestLogoutAsync(new vim.AppOp.Context("DocumentGalleryTests")).Wait(5000);
+            Box.URL = boxUrl;
+            procoreUrl.SetValue(null, procoreUrlWas);
+            server.Dispose();
+            try { File.Delete(file); Directory.Delete(Path.ChangeExtension(file, null), true); } catch (IOException) { }
+        }
+
+        /// <summary>Runs the viewer's frames (its main-thread actions) until the task ends.</summary>
+        T Frames<T>(Task<T> task)
+        {
+            for (int i = 0; i < 3000 && !task.IsCompleted; i++, Thread.Sleep(5))
+                viewer.Frames(1);
+            Assert.True(task.IsCompleted, "the viewer did not finish the call");
+            return task.Result;
+        }
+
+        static void Live(UnityEngine.Transform t)
+        {
+            t.gameObject.SetActive(true);
+            for (int i = 0; i < t.childCount; i++)
+                Live(t.GetChild(i));
+        }
+
+        /// <summary>Signs in and loads a cloud project's cache (ClouderProject.OpenOrCreate) in the viewer, as the desktop
+        /// build without the hub (no update checks); the issue tracker's panels, which a project change refreshes, are
+        /// live in the scene.</summary>
+        ralveto.Project SignInAndLoad()
+        {
+            viewer::config.StartupSettings.IsBinaryConsolidated = true;
+            Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
+            Live(UnityEngine.Object.FindObjectOfType<viewer::IssueTrackerScreen>().transform);
+            var (ok, _, _, _) = Frames(RevisionControl.LoginCommonAsync(new vim.AppOp.Context("DocumentGalleryTests"), User, Password.ToCharArray(), region, false));
+            Assert.True(ok.IsOk, ok.ToString());
+            Directory.CreateDirectory(Path.ChangeExtension(file, null));
+            var open = typeof(RevisionControl).Assembly.GetType("amazon.lib.ClouderProject").GetMethod("OpenOrCreate", new[] { typeof(string), typeof(string) });
+            project = (ralveto.Project)open.Invoke(null, new object[] { file, null });
+            LoadedProject.SetLoaded(project);
+            return project;
+        }
+
+        /// <summary>The Procore login as AccountManager sets it from the server's list of the user's connections.</summary>
+        static void SetProcoreLogin(bool on) =>
+            typeof(Procore).GetMethod("setLogged", All).Invoke(null, new object[] { on, on ? "Gallery User" : null, on ? User : null });
+
+        /// <summary>The gallery's listing of a folder: the items context its loader answers with, or its error context.</summary>
+        List<IItemModel> List(Gallery.IItemsLoader loader, out object error)
+        {
+            var answer = new TaskCompletionSource<object>();
+            loader.OnSuccess += c => answer.TrySetResult(c);
+            loader.OnError += e => answer.TrySetResult(e);
+            loader.Load();
+            var context = Frames(answer.Task);
+            error = context as Gallery.BaseErrorContext;
+            if (error != null) return null;
+            for (var t = context.GetType(); t != null; t = t.BaseType)
+                if (t.GetField("items", All) is FieldInfo items)
+                    return ((System.Collections.IEnumerable)items.GetValue(context)).Cast<IItemModel>().ToList();
+            throw new InvalidOperationException("no items in " + context);
+        }
+
+        /// <summary>Loads a CDE file as the gallery's loading popup does; its result and local path.</summary>
+        (CdeResult result, string path) Open(ICdeFile cdeFile)
+        {
+            var answer = new TaskCompletionSource<viewer::loader.ICdeFileWithVersionResult>();
+            cdeFile.GetNewLoader().Load(r => answer.TrySetResult(r));
+            var result = Frames(answer.Task).GetResult(out var loaded);
+            return (result, loaded?.path.nn);
+        }
+
+        [Fact]
+        public void Box_gallery_lists_a_folder_opens_a_file_and_its_earlier_version_and_keeps_it_offline()
+        {
+            server.ConnectBox(User);
+            var drawings = server.AddBoxFolder("Drawings");
+            var plan = server.AddBoxFile("Plan.pdf", drawings, Encoding.UTF8.GetBytes("plan v1"));
+            server.AddBoxFileVersion(plan, Encoding.UTF8.GetBytes("plan v2"));
+            SignInAndLoad();
+
+            var root = List(new Gallery.BoxItemsLoader(null, Gallery.BoxOpenData.GetForFolder("0")), out _);
+            var folder = Assert.Single(root);
+            Assert.Equal(("Drawings", true), (folder.Name, folder.IsFolder));
+            var item = Assert.Single(List(new Gallery.BoxItemsLoader(drawings, Gallery.BoxOpenData.GetForFolder(drawings)), out _));
+            Assert.Equal(("Plan.pdf", "pdf"), (item.Name, item.FileExtension));
+
+            var (result, path) = Open(item.CreateCdeFile());
+            Assert.Equal(CdeResult.SUCCESS, result);
+            Assert.Equal("plan v2", File.ReadAllText(path));
+
+            // the revisions panel: the current version first, then the earlier one, which opens as its own file
+            var revisions = item.GetRevisionHolder();
+            var loaded = new TaskCompletionSource<bool>();
+            revisions.OnChanged += done => loaded.TrySetResult(done);
+            revisions.LoadOnce();
+            Frames(loaded.Task);
+            Assert.Equal(new[] { "2", "1" }, revisions.GetRevisions().Select(r => r.GetData().versionLabel));
+            var (oldResult, oldPath) = Open(revisions.GetRevisions().Last().GetRevisionItem().nn.TryCreateCdeFile());
+            Assert.Equal(CdeResult.SUCCESS, oldResult);
+            Assert.Equal("plan v1", File.ReadAllText(oldPath));
+
+            // available offline, as the item's toggle sets it; the item's flags show it
+            var changed = new viewer::cde.multioperations.MAOStateChanger(
+                new HashSet<viewer::cde.multioperations.BaseMultiOperationItem> { item.Convert(new Gallery.MultiOperationItemConverter()) }, null, true);
+            changed.Apply();
+            item.SetItemFlagsDirty();
+            Assert.True(item.ItemFlags.HasFlag(viewer::cde.util.CDEItemFlags.AvailableOffline));
+        }
+
+        [Fact]
+        public void Procore_gallery_lists_the_project_documents_and_opens_a_file()
+        {
+            var rootId = server.ConnectProcore(User, Company, ProcoreProject);
+            var specs = server.AddProcoreFolder("Specifications", rootId);
+            server.AddProcoreFile("Doors.pdf", specs, Encoding.UTF8.GetBytes("door spec"));
+            var prj = SignInAndLoad();
+            prj.onExternalLinksChanged(new ProjectExternalLinks { procore = new ProjectExternalLinks.Procore { externalCompanyId = Company, relatedId = ProcoreProject } });
+            SetProcoreLogin(true);
+
+            var root = List(new Gallery.ProcoreItemsLoader(null, Gallery.ProcoreOpenData.GetForFolder((long?)null)), out _);
+            var folder = Assert.Single(root);
+            Assert.Equal(("Specifications", true), (folder.Name, folder.IsFolder));
+            var item = Assert.Single(List(new Gallery.ProcoreItemsLoader(specs, Gallery.ProcoreOpenData.GetForFolder((long?)specs)), out _));
+            Assert.Equal("Doors.pdf", item.Name);
+
+            var (result, path) = Open(item.CreateCdeFile());
+            Assert.Equal(CdeResult.SUCCESS, result);
+            Assert.Equal("door spec", File.ReadAllText(path));
+        }
+
+        [Fact]
+        public void A_missing_document_does_not_open_and_without_a_connected_account_the_listing_is_refused()
+        {
+            SignInAndLoad();
+            // Box: the user's Box account is not connected, so the server gives no Box token
+            Assert.Null(List(new Gallery.BoxItemsLoader(null, Gallery.BoxOpenData.GetForFolder("0")), out var error));
+            Assert.NotNull(error);
+            server.ConnectBox(User);
+            Assert.Empty(List(new Gallery.BoxItemsLoader(null, Gallery.BoxOpenData.GetForFolder("0")), out _));
+            var (result, path) = Open(viewer::BoxHelper.CdeFile.TryCreate("Gone.pdf", "424242"));
+            Assert.Equal(CdeResult.UNKNOWN_ERROR, result);
+            Assert.Null(path);
+
+            // Procore: the project is linked, the user signed out of Procore
+            project.onExternalLinksChanged(new ProjectExternalLinks { procore = new ProjectExternalLinks.Procore { externalCompanyId = Company, relatedId = ProcoreProject } });
+            Assert.Null(List(new Gallery.ProcoreItemsLoader(null, Gallery.ProcoreOpenData.GetForFolder((long?)null)), out error));
+            Assert.NotNull(error);
+            Assert.DoesNotContain(server.Requests, r => r.Route.StartsWith(CloudServer.CloudServer.ProcorePrefix));
+        }
+    }
+}
