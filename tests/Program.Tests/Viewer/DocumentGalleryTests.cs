@@ -3,7 +3,8 @@
 // folder with its items loader (BoxItemsLoader / ProcoreItemsLoader, as MainGalleryMode loads its open data), opens a
 // file through the item model's CDE file and its loader (as the loading popup loads it), an earlier version through
 // the item's revisions holder (as the revisions panel opens one), and makes a file available offline as the
-// gallery's single-item toggle does (MAOStateChanger).
+// gallery's single-item toggle does (MAOStateChanger). Off line a folder listed before is listed from the project's
+// CDE cache.
 extern alias viewer;
 using System;
 using System.Collections.Generic;
@@ -211,6 +212,26 @@ namespace Program.Tests.Viewer
             Assert.Null(List(new Gallery.ProcoreItemsLoader(null, Gallery.ProcoreOpenData.GetForFolder((long?)null)), out error));
             Assert.NotNull(error);
             Assert.DoesNotContain(server.Requests, r => r.Route.StartsWith(CloudServer.CloudServer.ProcorePrefix));
+        }
+
+        [Fact]
+        public void Offline_the_gallery_lists_a_folder_from_the_cache_and_not_one_never_listed()
+        {
+            server.ConnectBox(User);
+            server.AddBoxFile("Spec.pdf", "0", Encoding.UTF8.GetBytes("spec"));
+            var other = server.AddBoxFolder("Other");
+            SignInAndLoad();
+            Assert.Equal(new[] { "Other", "Spec.pdf" }, List(new Gallery.BoxItemsLoader(null, Gallery.BoxOpenData.GetForFolder("0")), out _).Select(i => i.Name));
+
+            var isConnected = typeof(Web).GetProperty("IsConnected", All).GetSetMethod(true);
+            isConnected.Invoke(null, new object[] { (bool?)false });
+            try
+            {
+                Assert.Equal(new[] { "Other", "Spec.pdf" }, List(new Gallery.BoxItemsLoader(null, Gallery.BoxOpenData.GetForFolder("0")), out _).Select(i => i.Name));
+                Assert.Null(List(new Gallery.BoxItemsLoader(other, Gallery.BoxOpenData.GetForFolder(other)), out var error));
+                Assert.NotNull(error);
+            }
+            finally { isConnected.Invoke(null, new object[] { (bool?)true }); }
         }
     }
 }
