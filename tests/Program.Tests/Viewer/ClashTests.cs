@@ -1,7 +1,7 @@
 // Issue 18 (viewer clash detection), job 3: clash tests exported to a .vimctst file (ClashesAPI.Export, what the
 // clash screen's export runs after its save dialog) and imported into another project (ClashesAPI.Import, what its
 // import runs after the open dialog); a file of another format version is refused as Import checks it. The
-// projects are cloud projects' local caches (ClouderProject.OpenOrCreate, as BoxDocumentsTests opens them); the
+// projects are cloud projects' local caches (ClouderProject.OpenOrCreate, as DocumentGalleryTests opens them); the
 // clash licence and the rights the server syncs into a project are set on it as the sync leaves them (the test
 // starts behind those checks); signed in, the viewer's requests go out through the core's web client (no hub here),
 // to this test's own server (the viewer is the hub-run one while signed in: not consolidated). Each test leaves the
