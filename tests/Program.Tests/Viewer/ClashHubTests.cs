@@ -1,0 +1,372 @@
+// Issue 18, jobs 4-5, through the hub: the viewer started as ViewerHost starts it, in an AppDomain of its own (its own
+// engine, singletons and ServiceClient), joined to the test hub as EntryPoint joins it with the hub on
+// (ViewerMaster.Initialize, the connection check mirrored from the hub), signed in through the hub. Another app asks
+// it over the hub's RPC as the scheduler asks it (020 ClashDetectionTaskRunner, 034's task editor: the viewer's
+// ViewerRpcImplementation) and sends it clashes as the share GUI's clash import sends them (ClashImportState:
+// ViewerMasterClashesImplementation). The project is a cloud project's cache with the clash licence and the user's
+// rights as the server syncs them (the test starts behind those checks); its clash test is made as the clash
+// screen's wizard makes it. (A run stops at the 3D load: the cache holds no scene to load.)
+extern alias viewer;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using DorviLin;
+using Evvirel.Clashes;
+using Program.Tests.Hub;
+using Xunit;
+using Master = viewer::DorviLin.ViewerMaster;
+
+namespace Program.Tests.Viewer
+{
+    /// <summary>The viewer with the hub, in its own AppDomain.</summary>
+    public class HubViewer : MarshalByRefObject
+    {
+        public override object InitializeLifetimeService() => null;
+        StartedViewer viewer;
+        string file;
+        readonly MainThread main = new MainThread();
+
+        /// <summary>The engine's main thread context (Unity's): what is posted to it runs between frames.</summary>
+        sealed class MainThread : SynchronizationContext
+        {
+            readonly ConcurrentQueue<(SendOrPostCallback, object)> queue = new ConcurrentQueue<(SendOrPostCallback, object)>();
+            public override void Post(SendOrPostCallback d, object state) => queue.Enqueue((d, state));
+            /// <summary>What was posted before this frame (what it posts runs in the next one).</summary>
+            public void RunPending()
+            {
+                for (int n = queue.Count; n > 0 && queue.TryDequeue(out var item); n--)
+                    item.Item1(item.Item2);
+            }
+        }
+
+        public void Frames(int count) => OnMain(() =>
+        {
+            for (int i = 0; i < count; i++)
+            {
+                main.RunPending();
+                viewer.Frames(1);
+            }
+            return 0;
+        });
+
+        T Run<T>(Task<T> task)
+        {
+            for (int i = 0; i < 3000 && !task.IsCompleted; i++, Thread.Sleep(5))
+                Frames(1);
+            return task.IsCompleted ? task.Result : throw new TimeoutException();
+        }
+
+        /// <summary>Starts the viewer with the hub on; whether it is on line through the hub.</summary>
+        public bool Start()
+        {
+            ralveto.Utils.GlobalConfig.SettingsMode = ralveto.Utils.GlobalConfig.Mode.Stage;
+            // a build that is not consolidated, with the hub on (the settings viewer.config gives it)
+            viewer::config.StartupSettings.RunDorviLin = true;
+            viewer = OnMain(() => StartedViewer.Instance);
+            for (int i = 0; i < 1500 && amazon.lib.Web.IsConnected != true; i++, Thread.Sleep(10))
+                Frames(1);
+            return amazon.lib.Web.IsConnected == true;
+        }
+
+        /// <summary>Signs in through the hub; the signed-in user.</summary>
+        public string SignIn(string user, string password, string regionsJson)
+        {
+            var region = vim.ServerNodes.FromJson(regionsJson).GetServerInfoById(CloudServer.CloudServer.RegionId);
+            var (ok, _, _, _) = OnMain(() => Run(amazon.lib.RevisionControl.LoginCommonAsync(new vim.AppOp.Context("LogIn"), user, password.ToCharArray(), region, true)));
+            return ok.IsOk ? vim.UserInfo.CurrentUserEMail : ok.ToString();
+        }
+
+        /// <summary>Closes the project and signs out through the hub (the hub's session is every app's).</summary>
+        public void Close() => OnMain(() =>
+        {
+            Run(viewer::LoadedProject.ResetIfLoaded().ContinueWith(_ => 0));
+            if (vim.UserInfo.IsLogin)
+                Run(amazon.lib.RevisionControl.LogoutAsync(new vim.AppOp.Context("LogOut")));
+            if (file != null)
+                try { File.Delete(file); Directory.Delete(Path.ChangeExtension(file, null), true); } catch (IOException) { }
+            return 0;
+        });
+
+        /// <summary>Leaves the hub as the viewer's quit does.</summary>
+        public void Quit() => Master.OnAppQuit();
+
+        static void Live(UnityEngine.Transform t)
+        {
+            t.gameObject.SetActive(true);
+            for (int i = 0; i < t.childCount; i++)
+                Live(t.GetChild(i));
+        }
+
+        /// <summary>A cloud project's cache loaded as the open leaves it (the clash licence and the user's rights as the
+        /// server syncs them), with a clash test; the test's id.</summary>
+        public string OpenProjectWithTest(string testName) => OnMain(() =>
+        {
+            file = ralveto.ProjectReference.MakeFilePath("hub_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.ChangeExtension(file, null));
+            var clouder = typeof(amazon.lib.RevisionControl).Assembly.GetType("amazon.lib.ClouderProject");
+            var project = (ralveto.Project)clouder.GetMethod("OpenOrCreate", new[] { typeof(string), typeof(string) }).Invoke(null, new object[] { file, null });
+            var rev = project.initProjectV4("Tower", null, default);
+            project.Prj4_SelectRevisonById(rev.id, false); // as the viewer's open selects it
+            project.GetRevisionParamsLocal(null);
+            project.Params.clashAutomation = true;
+            project.Params.Permissions = new vim.SPermissions { ops = Enumerable.Range(0, 91).Select(_ => new vim.SPermission { user = true }).ToList() };
+            // the open takes the project's lock at the hub and opens its issues (ProjectOpener)
+            if (!Run(Master.Instance.LoadedProjectLockAsync(new vim.AppOp.Context("Open"), project.GetProjectReference())))
+                return "not locked";
+            var args = new vim.MarkerAPI.OpenProjectArgs { project = project, enable_events = true };
+            var opened = vim.Marker.api.OpenProject(args);
+            if (opened.res == amazon.lib.Result.NeedsUpdate)
+                opened = Run(vim.Marker.api.UpdateAndOpenProject(new vim.AppOp.Context("UpdateAndOpenProject"), args));
+            if (!opened.IsOk) return opened.ToString();
+            // the issue tracker's panels and the top toolbar's menus live in the scene, as IssueTrackerTests has them
+            Live(UnityEngine.Object.FindObjectOfType<viewer::SuperTopToolbar>().transform);
+            Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
+            Live(UnityEngine.Object.FindObjectOfType<viewer::IssueTrackerScreen>().transform);
+            viewer::LoadedProject.SetLoaded(project);
+            viewer::LoadedProject.LoadedProjectIsReadOnly = false;
+            Run(viewer::ClashDetection.ClashTestsManager.Instance.InitializeAPIAndLoadClashTestsAsync(CancellationToken.None).ContinueWith(_ => 0));
+            // created as the clash screen's wizard creates it
+            var created = new TaskCompletionSource<viewer::ClashDetection.TestPanel.ClashTestDataWrapper>();
+            viewer::ClashDetection.ClashTestsManager.Instance.CreateClashTest(testName, TestTypeEnum.Hard, created.SetResult);
+            return Run(created.Task)?.GUID.ToString() ?? "not created";
+        });
+
+        /// <summary>The issue the viewer's issue tracker has under that title: its reporter and clash's test.</summary>
+        public string Issue(string title) => OnMain(() =>
+        {
+            vim.Marker.api.GetAllLoaded(out List<vim.Marker> issues);
+            var issue = issues.FirstOrDefault(m => m.Title == title);
+            var listed = viewer::Markers2.Instance.issues.Any(i => i.data.GUID == issue?.GUID);
+            return issue == null ? "none" : $"{issue.Reporter} {issue.rclash?.TestName} listed={listed}";
+        });
+
+        T OnMain<T>(Func<T> action)
+        {
+            var previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(main);
+            try { return action(); }
+            finally { SynchronizationContext.SetSynchronizationContext(previous); }
+        }
+    }
+
+    /// <summary>Another app of the hub (the scheduler service's place) in its own AppDomain; it keeps the task
+    /// messages the viewer reports to the scheduler.</summary>
+    public class HubScheduler : MarshalByRefObject
+    {
+        public override object InitializeLifetimeService() => null;
+        static readonly ConcurrentQueue<string> messages = new ConcurrentQueue<string>();
+        Task<string> pending;
+
+        public bool Start()
+        {
+            var master = new TestMaster(new AppConfig("Scheduler") { type = AppType.SchedulerService });
+            ServiceClient.Singleton.Init(master);
+            RPC.RegisterActionBroadcastService(16283918732042635649ul, (from, data) =>
+            {
+                var m = global::Scheduler.Proto.TaskRunMessage.Deserialize(data);
+                messages.Enqueue($"{(m.Level == ralveto.MessageLevel.Error ? "Error" : m.Level.ToString())} {m.Message}");
+            });
+            var done = new ManualResetEventSlim();
+            bool ok = false;
+            ServiceClient.Singleton.Begin(10, tryStartService: false, onConnectedCallback: r => { ok = r; done.Set(); });
+            return done.Wait(15000) && ok;
+        }
+
+        AppMirrorClient Viewer()
+        {
+            for (int i = 0; i < 500; i++, Thread.Sleep(20))
+            {
+                var app = ServiceClient.Singleton.FindApp<AppMirrorClient>(a => a.config.type == AppType.Viewer);
+                if (app != null) return app;
+            }
+            return null;
+        }
+
+        public void ListTests() => pending = Task.Run(async () =>
+        {
+            var viewer = Viewer();
+            var (res, tests) = await RPC.GetClient<amazon.lib.IViewer>().RequestClashDetectionTests(viewer, viewer, new vim.AppOp.Context("List"), new amazon.lib.Void());
+            return Name(res) + ": " + string.Join(", ", tests?.Tests.Select(t => t.TestName) ?? new string[0]);
+        });
+
+        public void RunTests(ClashDetectionOperation operation, string testGuid) => pending = Task.Run(async () =>
+        {
+            var viewer = Viewer();
+            var args = new ClashDetectionRunArgs
+            {
+                TaskRunUuid = "run-1",
+                Settings = new ClashDetectionTaskSettings { OperationType = operation, Labels = new List<string>(),
+                    Tests = new List<ShortClashTestDescription> { new ShortClashTestDescription { Guid = testGuid } } },
+            };
+            var (res, response) = await RPC.GetClient<amazon.lib.IViewer>().RequestRunClashDetection(viewer, viewer, new vim.AppOp.Context("Run"), new vim.AppOp.ProgressMiddleBase(null, false).CreateReporter(), args);
+            return Name(res) + ": " + response?.Status + " " + response?.Message;
+        });
+
+        // RPC.Result has aliases (Ok/OK/R_SUCCESS), so Ok is named here rather than through ToString
+        static string Name(RPC.Result res) => res == RPC.Result.Ok ? "Ok" : res.ToString();
+        static string Info(amazon.lib.ResultInfo info) => info.IsOk ? "ok" : info.ToString();
+
+        /// <summary>Sends a clash as an issue to the viewer's open project as the share GUI's clash import sends its
+        /// operations (ClashImportState.SendClashesToViewerAsync), within the viewer's marker close lock.</summary>
+        public void ImportClash(string title, string testName, string reporter, bool locked) => pending = Task.Run(async () =>
+        {
+            var viewer = Viewer();
+            var client = RPC.GetClient<IViewerClashes>();
+            var ctx = new vim.AppOp.Context("ImportClashes");
+            var guid = Guid.NewGuid();
+            var issue = new vim.SMarker { GUID = guid, guid = guid.ToString(), title = title, reporter = reporter, created = DateTime.UtcNow,
+                // a clash's issue type and its workflow's first status, as a new clash issue has them (Marker's constructor)
+                custom_type_GUID = vim.MarkerAPI.CustomAPI.TypeNavisworksClashGUID, custom_status_GUID = vim.MarkerAPI.CustomAPI.StatusStandardOpenGUID,
+                rclash = new vim.SMarker.RClash { Name = title, test = testName, GUID = Guid.NewGuid(), testGUID = Guid.NewGuid(), items = new List<vim.SMarker.RClashItem>() } };
+            var op = new vim.SMarkerOperation { code = vim.SMarkerOperation.Code.Add, in_marker = issue };
+            var steps = new List<string>();
+            if (locked)
+            {
+                var (r1, lockInfo) = await client.MarkerApiCloseLockAsync(viewer, viewer, ctx, null);
+                steps.Add(Name(r1) + " " + Info(lockInfo));
+                if (!lockInfo.IsOk) return string.Join(", ", steps);
+            }
+            var (r2, imported) = await client.ImportClashesAsync(viewer, viewer, ctx, new vim.SMarkerOperations { operations = new List<vim.SMarkerOperation> { op } });
+            steps.Add(Name(r2) + " " + Info(imported));
+            if (!locked) return string.Join(", ", steps);
+            var (r3, unlocked) = await client.MarkerApiCloseUnLockAsync(viewer, viewer, ctx, null);
+            steps.Add(Name(r3) + " " + Info(unlocked));
+            return string.Join(", ", steps);
+        });
+
+        public string Answer => pending.IsCompleted ? pending.Result : null;
+        public string[] Messages => messages.ToArray();
+        public void ClearMessages() { while (messages.TryDequeue(out _)) { } }
+        public void Stop() => ServiceClient.Singleton.End();
+    }
+
+    /// <summary>The viewer and the other app for the tests below, joined to the hub. The viewer's AppDomain stays loaded
+    /// when they end (it leaves the hub): with a viewer's domain unloaded, the next viewer's in this process crashed
+    /// Mono's collector.</summary>
+    public sealed class HubApps : IDisposable
+    {
+        AppDomain schedulerDomain;
+        public readonly HubViewer Viewer;
+        public readonly HubScheduler Scheduler;
+
+        static T In<T>(string name, out AppDomain domain) where T : MarshalByRefObject
+        {
+            domain = AppDomain.CreateDomain(name + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
+            return (T)domain.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName);
+        }
+
+        public HubApps()
+        {
+            Viewer = In<HubViewer>("Viewer", out _);
+            Assert.True(Viewer.Start(), "the viewer is not on line through the hub");
+            Scheduler = In<HubScheduler>("Scheduler", out schedulerDomain);
+            Assert.True(Scheduler.Start(), "the other app did not join the hub");
+        }
+
+        public void Dispose()
+        {
+            Viewer.Quit();
+            Scheduler.Stop();
+            AppDomain.Unload(schedulerDomain);
+        }
+    }
+
+    [Collection("Hub")]
+    public class ClashHubTests : IClassFixture<HubApps>
+    {
+        const string Test = "Pipes vs walls";
+        readonly HubFixture hub;
+        readonly HubViewer viewer;
+        readonly HubScheduler scheduler;
+
+        public ClashHubTests(HubFixture hub, HubApps apps)
+        {
+            this.hub = hub;
+            viewer = apps.Viewer;
+            scheduler = apps.Scheduler;
+            scheduler.ClearMessages();
+        }
+
+        /// <summary>The test with the viewer signed in (when a user is given); then its project is closed and the
+        /// user signed out.</summary>
+        void As(string user, Action test)
+        {
+            try
+            {
+                if (user != null)
+                {
+                    var signedIn = viewer.SignIn(user, HubFixture.Password, hub.Server.RegionsJson());
+                    Assert.True(signedIn == user, signedIn);
+                }
+                test();
+            }
+            finally { viewer.Close(); }
+        }
+
+        /// <summary>The other app's answer, the viewer's frames running meanwhile.</summary>
+        string Answer()
+        {
+            for (int i = 0; i < 3000; i++)
+            {
+                var answer = scheduler.Answer;
+                if (answer != null) return answer;
+                viewer.Frames(1);
+                Thread.Sleep(5);
+            }
+            return "no answer";
+        }
+
+        [Fact]
+        public void Another_app_lists_the_viewers_clash_tests_and_its_silent_run_is_answered_with_the_runs_report() => As(HubFixture.User, () =>
+        {
+            var guid = viewer.OpenProjectWithTest(Test);
+            Assert.True(Guid.TryParse(guid, out _), guid);
+
+            scheduler.ListTests();
+            Assert.Equal("Ok: " + Test, Answer());
+
+            // the run opens the test's project's 3D scene first: this cache has none, its load ends aborted, which the
+            // run reports as cancelled; the scheduler gets the run's report as it goes
+            scheduler.RunTests(ClashDetectionOperation.ClashDetection, guid);
+            Assert.Equal("Ok: Cancelled ", Answer());
+            Assert.Equal("Info Loaded project", scheduler.Messages.First());
+            Assert.Equal("Info Finish the scene loading", scheduler.Messages.Last());
+        });
+
+        [Fact]
+        public void A_clash_sent_through_the_hub_becomes_an_issue_of_the_viewers_open_project_only_within_its_lock() => As(HubFixture.User, () =>
+        {
+            viewer.OpenProjectWithTest(Test);
+
+            // without the viewer's marker close lock the clashes are refused
+            scheduler.ImportClash("Duct A-12 vs beam B-3", Test, HubFixture.User, locked: false);
+            Assert.Equal("Ok res=RPC_ERROR, msg='Viewer: MarkerApiClose not locked'", Answer());
+            Assert.Equal("none", viewer.Issue("Duct A-12 vs beam B-3"));
+
+            scheduler.ImportClash("Duct A-12 vs beam B-3", Test, HubFixture.User, locked: true);
+            Assert.Equal("Ok ok, Ok ok, Ok ok", Answer());
+            Assert.Equal(HubFixture.User + " " + Test + " listed=True", viewer.Issue("Duct A-12 vs beam B-3"));
+        });
+
+        [Fact]
+        public void With_no_project_open_the_viewer_lists_no_tests_and_refuses_runs_and_clashes() => As(null, () =>
+        {
+            scheduler.ListTests();
+            Assert.Equal("Ok: ", Answer());
+
+            // an operation the viewer does not run is refused before anything loads
+            scheduler.RunTests(ClashDetectionOperation.Regroup, Guid.NewGuid().ToString());
+            Assert.Equal("Ok: Failure Unsupported CD Operation Type: Regroup", Answer());
+            scheduler.RunTests(ClashDetectionOperation.ClashDetection, Guid.NewGuid().ToString());
+            Assert.Equal("Ok: Failure ", Answer());
+            Assert.Contains("Error ClashDetection.Notification.Scheduler.Errors.CantLoad3dScene.Title", scheduler.Messages);
+
+            scheduler.ImportClash("Duct A-12 vs beam B-3", Test, HubFixture.User, locked: true);
+            Assert.StartsWith("Ok res=RPC_ERROR, msg='Viewer: Project not opened'", Answer());
+        });
+    }
+}
