@@ -320,6 +320,15 @@ namespace Program.Tests.Viewer
             return "no answer";
         }
 
+        /// <summary>The task messages the other app has got once this one is among them (broadcasts, they may come
+        /// after the answer).</summary>
+        string[] MessagesWith(string message)
+        {
+            for (int i = 0; i < 500 && !scheduler.Messages.Contains(message); i++)
+                Thread.Sleep(10);
+            return scheduler.Messages;
+        }
+
         [Fact]
         public void Another_app_lists_the_viewers_clash_tests_and_its_silent_run_is_answered_with_the_runs_report() => As(HubFixture.User, () =>
         {
@@ -333,8 +342,9 @@ namespace Program.Tests.Viewer
             // run reports as cancelled; the scheduler gets the run's report as it goes
             scheduler.RunTests(ClashDetectionOperation.ClashDetection, guid);
             Assert.Equal("Ok: Cancelled ", Answer());
-            Assert.Equal("Info Loaded project", scheduler.Messages.First());
-            Assert.Equal("Info Finish the scene loading", scheduler.Messages.Last());
+            var report = MessagesWith("Info Finish the scene loading");
+            Assert.Equal("Info Loaded project", report.First());
+            Assert.Equal("Info Finish the scene loading", report.Last());
         });
 
         [Fact]
@@ -361,9 +371,10 @@ namespace Program.Tests.Viewer
             // an operation the viewer does not run is refused before anything loads
             scheduler.RunTests(ClashDetectionOperation.Regroup, Guid.NewGuid().ToString());
             Assert.Equal("Ok: Failure Unsupported CD Operation Type: Regroup", Answer());
+            // a run with no project has no 3D scene to load: it fails, and the scheduler is told why
             scheduler.RunTests(ClashDetectionOperation.ClashDetection, Guid.NewGuid().ToString());
             Assert.Equal("Ok: Failure ", Answer());
-            Assert.Contains("Error ClashDetection.Notification.Scheduler.Errors.CantLoad3dScene.Title", scheduler.Messages);
+            Assert.Contains("Error ClashDetection.Notification.Scheduler.Errors.CantLoad3dScene.Title", MessagesWith("Error ClashDetection.Notification.Scheduler.Errors.CantLoad3dScene.Title"));
 
             scheduler.ImportClash("Duct A-12 vs beam B-3", Test, HubFixture.User, locked: true);
             Assert.StartsWith("Ok res=RPC_ERROR, msg='Viewer: Project not opened'", Answer());
