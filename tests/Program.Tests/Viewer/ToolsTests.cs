@@ -1,0 +1,219 @@
+// Issue 19, job 6 (3D tools), on a project opened and loaded in the started viewer (ViewerProject.OpenFully: Wall, a
+// unit square at x 0..1, y 0..1 on the plane z = 0, and Slab, the same at x 2..3). What the tools do is seen through
+// the scene's pick (SceneBuilder.Raycast, as clicks, the ruler and the cut gizmos pick): a cut keeps what it keeps
+// pickable and hides the rest.
+//  - section box / plane: SectionBoxModel.CutObjectsByBox (the box mode's cut around an extent) and
+//    SectionPlaneModel.CutAt (the plane mode's cut at a picked point and its surface's normal).
+//  - ruler: the standard ruler as RulerEditor activates it; a double click (RulerStrategyMotion) moves the end not
+//    moved last to the point picked.
+//  - viewpoints: ViewpointsManager.SaveCurrentView / RestoreView (the camera, the cut).
+extern alias viewer;
+using System;
+using UnityEngine;
+using Xunit;
+using V = viewer::aux;
+using Builder = viewer::SceneBuilder;
+using RulerView = viewer::RulerSystem.RulerView;
+using StandardRuler = viewer::RulerSystem.StandardRulerStrategy;
+
+namespace Program.Tests.Viewer
+{
+    [Collection("Viewer")]
+    public class ToolsTests : IDisposable
+    {
+        readonly StartedViewer viewer;
+        readonly Program.Tests.Importers.ImporterProject prj;
+        readonly Vector3 cameraPosition;
+        readonly Quaternion cameraRotation;
+
+        public ToolsTests(StartedViewer viewer)
+        {
+            this.viewer = viewer;
+            prj = ViewerProject.Write();
+            var res = ViewerProject.OpenFully(viewer, prj.Project.GetProjectReference().FilePath);
+            if (!res.IsOk)
+            {
+                ViewerProject.CloseFully(viewer);
+                prj.Dispose();
+                Assert.True(res.IsOk, res.ToString());
+            }
+            var camera = Camera.main.transform;
+            cameraPosition = camera.position;
+            cameraRotation = camera.rotation;
+        }
+
+        public void Dispose()
+        {
+            Builder.ClearSectionCut();
+            var camera = Camera.main.transform;
+            camera.position = cameraPosition;
+            camera.rotation = cameraRotation;
+            ViewerProject.CloseFully(viewer);
+            prj.Dispose();
+        }
+
+        /// <summary>The scene's pick along z through (x, 0.5): the point picked, null for none.</summary>
+        static Vector3? Pick(float x)
+        {
+            var ray = new Ray(new Vector3(x, 0.5f, -10), Vector3.forward);
+            return Builder.Instance.Raycast(ray, out var hit, 100, viewer::Clicks3DHelperShared.maskOnlyScene, false, true) ? hit.point : (Vector3?)null;
+        }
+
+        static void AssertNear(Vector3 expected, Vector3? actual)
+        {
+            Assert.True(actual.HasValue, "nothing picked");
+            Assert.True(Vector3.Distance(expected, actual.Value) < 1e-3f, $"{expected} != {actual}");
+        }
+
+        static viewer::SectionBoxModel Box => V.Singleton<viewer::SectionBoxModel>.Instance;
+        static viewer::SectionPlaneModel Plane => V.Singleton<viewer::SectionPlaneModel>.Instance;
+        static void CutAroundWall() => Box.CutObjectsByBox(new Vector3(-0.5f, -0.5f, -0.5f), new Vector3(1.5f, 1.5f, 0.5f));
+
+        [Fact]
+        public void A_section_box_keeps_what_lies_inside_it_and_hides_the_rest_until_cleared()
+        {
+            AssertNear(new Vector3(2.5f, 0.5f, 0), Pick(2.5f));
+            CutAroundWall();
+            Assert.True(Builder.IsBoxCutPresentProp.Value);
+            AssertNear(new Vector3(0.5f, 0.5f, 0), Pick(0.5f));
+            Assert.Null(Pick(2.5f));
+
+            Box.Clear();
+            Assert.False(Builder.IsBoxCutPresentProp.Value);
+            AssertNear(new Vector3(2.5f, 0.5f, 0), Pick(2.5f));
+        }
+
+        [Fact]
+        public void A_plane_cut_hides_the_side_its_normal_points_to()
+        {
+            Plane.CutAt(new Vector3(1.5f, 0.5f, 0), Vector3.right);
+            Assert.True(Builder.IsPlaneCutPresentProp.Value);
+            Assert.False(Builder.IsBoxCutPresentProp.Value);
+            AssertNear(new Vector3(0.5f, 0.5f, 0), Pick(0.5f));
+            Assert.Null(Pick(2.5f));
+
+            // turned round at the same place, it keeps the other side
+            Plane.CutAt(new Vector3(1.5f, 0.5f, 0), Vector3.left);
+            Assert.Null(Pick(0.5f));
+            AssertNear(new Vector3(2.5f, 0.5f, 0), Pick(2.5f));
+        }
+
+        /// <summary>The standard ruler activated as RulerEditor activates it (its view the scene's prefab).</summary>
+        static StandardRuler.Instance Ruler(out RulerView view)
+        {
+            var strategy = ScriptableObject.CreateInstance<StandardRuler>();
+            strategy.OverrideViewPrefab(view = new GameObject("RulerView").AddComponent<RulerView>());
+            var ruler = strategy.GetSpecificInstance();
+            ruler.Activate();
+            return ruler;
+        }
+
+        static void DoubleClick(StandardRuler.Instance ruler, float x) => ruler.HandleDoubleClick(new Ray(new Vector3(x, 0.5f, -10), Vector3.forward), null);
+
+        [Fact]
+        public void The_ruler_measures_between_the_two_points_picked()
+        {
+            var ruler = Ruler(out var view);
+            try
+            {
+                DoubleClick(ruler, 0.5f);
+                DoubleClick(ruler, 2.5f);
+                // the end picked last comes first (RulerEditor hands it on to the next ruler); the text is at it
+                var ends = ruler.LastPosition.Value;
+                AssertNear(new Vector3(2.5f, 0.5f, 0), ends.First);
+                AssertNear(new Vector3(0.5f, 0.5f, 0), ends.Last);
+                Assert.True(ruler.TryGetTextResult(out var at, out var text));
+                Assert.Equal(viewer::UnitsConverter.FormatLengthToString(2.0, true), text);
+                AssertNear(ends.First, at);
+
+                // the ends are moved in turn: a third pick moves the first one
+                DoubleClick(ruler, 0.25f);
+                AssertNear(new Vector3(0.25f, 0.5f, 0), ruler.LastPosition.Value.First);
+                AssertNear(new Vector3(2.5f, 0.5f, 0), ruler.LastPosition.Value.Last);
+            }
+            finally
+            {
+                ruler.Deactivate();
+                UnityEngine.Object.Destroy(view.gameObject);
+            }
+        }
+
+        [Fact]
+        public void The_ruler_picks_only_what_the_cut_keeps_and_nothing_in_empty_space()
+        {
+            var ruler = Ruler(out var view);
+            try
+            {
+                DoubleClick(ruler, 0.5f);
+                var before = ruler.LastPosition.Value;
+                CutAroundWall();
+                DoubleClick(ruler, 2.5f);
+                DoubleClick(ruler, 5f);
+                Assert.Equal(before.First, ruler.LastPosition.Value.First);
+                Assert.Equal(before.Last, ruler.LastPosition.Value.Last);
+            }
+            finally
+            {
+                ruler.Deactivate();
+                UnityEngine.Object.Destroy(view.gameObject);
+            }
+        }
+
+        static viewer::documents.ViewpointsManager Viewpoints => viewer::Scene.vimRoot.ViewpointsManager;
+
+        [Fact]
+        public void A_saved_view_restores_the_camera_and_the_cut()
+        {
+            var camera = Camera.main.transform;
+            camera.position = new Vector3(1, 2, -5);
+            camera.rotation = Quaternion.LookRotation(Vector3.forward);
+            CutAroundWall();
+            var (saved, view) = ViewerProject.Run(viewer, () => Viewpoints.SaveCurrentView(new vim.AppOp.Context("ToolsTests")));
+            Assert.True(saved.IsOk, saved.ToString());
+
+            camera.position = new Vector3(9, 9, 9);
+            camera.rotation = Quaternion.LookRotation(Vector3.down);
+            Builder.ClearSectionCut();
+            Assert.NotNull(Pick(2.5f));
+
+            // RestoreView places the camera at once, before the rest of the view is applied
+            Vector3 placed = default, facing = default;
+            var restored = ViewerProject.Run(viewer, () =>
+            {
+                var restoring = Viewpoints.RestoreView(new vim.AppOp.Context("ToolsTests"), view);
+                placed = camera.position;
+                facing = camera.forward;
+                return restoring;
+            });
+            Assert.True(restored.IsOk, restored.ToString());
+            AssertNear(new Vector3(1, 2, -5), placed);
+            AssertNear(Vector3.forward, facing);
+            Assert.True(Builder.IsBoxCutPresentProp.Value);
+            AssertNear(new Vector3(0.5f, 0.5f, 0), Pick(0.5f));
+            Assert.Null(Pick(2.5f));
+        }
+
+        [Fact]
+        public void A_view_without_a_cut_clears_the_cut_and_one_whose_planes_make_no_box_sets_none()
+        {
+            var (_, view) = ViewerProject.Run(viewer, () => Viewpoints.SaveCurrentView(new vim.AppOp.Context("ToolsTests")));
+            Assert.Null(view.sections);
+            CutAroundWall();
+            Assert.True(ViewerProject.Run(viewer, () => Viewpoints.RestoreView(new vim.AppOp.Context("ToolsTests"), view)).IsOk);
+            Assert.False(Builder.IsBoxCutPresentProp.Value);
+            Assert.NotNull(Pick(2.5f));
+
+            // six planes, no two of them opposite: not a box
+            CutAroundWall();
+            var (_, boxed) = ViewerProject.Run(viewer, () => Viewpoints.SaveCurrentView(new vim.AppOp.Context("ToolsTests")));
+            Builder.ClearSectionCut();
+            const float d = 0.7071f;
+            var normals = new[] { new vim.Vector3(1, 0, 0), new vim.Vector3(0, 1, 0), new vim.Vector3(0, 0, 1), new vim.Vector3(d, d, 0), new vim.Vector3(0, d, d), new vim.Vector3(d, 0, d) };
+            for (int i = 0; i < 6; i++)
+                boxed.sections[i] = new vim.SPlane5 { normal = normals[i], dist = boxed.sections[i].dist };
+            Assert.True(ViewerProject.Run(viewer, () => Viewpoints.RestoreView(new vim.AppOp.Context("ToolsTests"), boxed)).IsOk);
+            Assert.False(Builder.IsBoxCutPresentProp.Value);
+            Assert.NotNull(Pick(2.5f));
+        }
+    }
+}
