@@ -6,7 +6,8 @@
 //    SectionPlaneModel.CutAt (the plane mode's cut at a picked point and its surface's normal).
 //  - ruler: the standard ruler as RulerEditor activates it; a double click (RulerStrategyMotion) moves the end not
 //    moved last to the point picked.
-//  - viewpoints: ViewpointsManager.SaveCurrentView / RestoreView (the camera, the cut).
+//  - viewpoints: ViewpointsManager.CreateNewViewpointAsync (the current view into the project's store) and
+//    ApplyViewPointAsync (the camera, the cut); RestoreView applies a view's cut by the same rules.
 extern alias viewer;
 using System;
 using UnityEngine;
@@ -162,30 +163,34 @@ namespace Program.Tests.Viewer
         static viewer::documents.ViewpointsManager Viewpoints => viewer::Scene.vimRoot.ViewpointsManager;
 
         [Fact]
-        public void A_saved_view_restores_the_camera_and_the_cut()
+        public void A_viewpoint_made_of_the_current_view_gives_back_the_camera_and_the_cut()
         {
             var camera = Camera.main.transform;
             camera.position = new Vector3(1, 2, -5);
             camera.rotation = Quaternion.LookRotation(Vector3.forward);
             CutAroundWall();
-            var (saved, view) = ViewerProject.Run(viewer, () => Viewpoints.SaveCurrentView(new vim.AppOp.Context("ToolsTests")));
-            Assert.True(saved.IsOk, saved.ToString());
+            // the toolbar's new viewpoint with the viewpoint tree closed (DocumentHelper.CreateNewViewpoint): under the root
+            var root = (viewer::documents.ViewpointCatalogNode)Viewpoints.Root;
+            var made = ViewerProject.Run(viewer, () => Viewpoints.CreateNewViewpointAsync(new vim.AppOp.Context("ToolsTests"), root, root.ChildrenCount));
+            Assert.True(made.resInfo.IsOk, made.resInfo.ToString());
+            var node = Assert.IsType<viewer::documents.ViewpointNode>(made.document);
+            Assert.Same(node, Viewpoints.AppliedViewPoint);
 
             camera.position = new Vector3(9, 9, 9);
             camera.rotation = Quaternion.LookRotation(Vector3.down);
             Builder.ClearSectionCut();
             Assert.NotNull(Pick(2.5f));
 
-            // RestoreView places the camera at once, before the rest of the view is applied
+            // applied from the store with its camera placed at once, before the rest of the view
             Vector3 placed = default, facing = default;
-            var restored = ViewerProject.Run(viewer, () =>
+            var applied = ViewerProject.Run(viewer, () =>
             {
-                var restoring = Viewpoints.RestoreView(new vim.AppOp.Context("ToolsTests"), view);
+                var applying = Viewpoints.ApplyViewPointAsync(new vim.AppOp.Context("ToolsTests"), node, viewer::documents.ViewpointsManager.ApplyViewParams.ApplyAll(true));
                 placed = camera.position;
                 facing = camera.forward;
-                return restoring;
+                return applying;
             });
-            Assert.True(restored.IsOk, restored.ToString());
+            Assert.True(applied.IsOk, applied.ToString());
             AssertNear(new Vector3(1, 2, -5), placed);
             AssertNear(Vector3.forward, facing);
             Assert.True(Builder.IsBoxCutPresentProp.Value);
