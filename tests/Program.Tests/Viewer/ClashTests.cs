@@ -165,6 +165,29 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
+        public void A_loaded_test_runs_only_on_a_loaded_3d_scene_and_a_second_test_is_not_loaded_over_it()
+        {
+            SignIn();
+            OpenProject("run");
+            Assert.Null(viewer::SceneBuilder.Instance);
+            Assert.True(Api.Instance.CreateTest("Walls vs slabs", Api.TestTypeCategoryEnum.OldType, out var test).IsOk);
+            Assert.True(Api.Instance.CreateTest("Pipes vs slabs", Api.TestTypeCategoryEnum.OldType, out var other).IsOk);
+            var (res, _) = Frames(Api.Instance.RunTestAsync(default, false));
+            Assert.Contains("CurrentTest not open", res.ToString());
+
+            res = Frames(Api.Instance.LoadTestAsync(default, test));
+            Assert.True(res.IsOk, res.ToString());
+            Assert.Same(test, Api.Instance.CurrentTest);
+            Assert.Empty(test.Revision.Result.Clashes);
+            Assert.Contains("is opened", Frames(Api.Instance.LoadTestAsync(default, other)).ToString());
+            (res, _) = Frames(Api.Instance.RunTestAsync(default, false));
+            Assert.Equal(Result.ClashAPINotOpen, res.res);
+            Assert.Contains("Scene not loaded", res.ToString());
+            Api.Instance.CloseTest();
+            Assert.Null(Api.Instance.CurrentTest);
+        }
+
+        [Fact]
         public void Clash_tests_open_only_on_a_licensed_cloud_project_and_signed_out_no_clash_store_is_made()
         {
             var unlicensed = CloudProject("unlicensed");
