@@ -33,7 +33,9 @@ namespace Program.Tests.Viewer
         readonly List<string> files = new List<string>();
         readonly StartedViewer viewer;
         readonly bool consolidated = ralveto.Utils.GlobalConfig.IsBinaryConsolidated, viewerConsolidated = viewer::config.StartupSettings.IsBinaryConsolidated,
-            readOnly = viewer::LoadedProject.LoadedProjectIsReadOnly;
+            readOnly = viewer::LoadedProject.LoadedProjectIsReadOnly, ssl = amazon.lib.WebStorage.Client.settings.UseSSL;
+        readonly bool? connected = Web.IsConnected;
+        const System.Reflection.BindingFlags Flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
 
         /// <summary>Runs the viewer's frames (its main-thread actions) until the task ends.</summary>
         T Frames<T>(Task<T> task)
@@ -48,10 +50,7 @@ namespace Program.Tests.Viewer
         {
             this.viewer = viewer;
             Directory.CreateDirectory(folder);
-            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
-            typeof(amazon.lib.WebStorage.Client.Settings).GetProperty("UseSSL", flags).GetSetMethod(true).Invoke(amazon.lib.WebStorage.Client.settings, new object[] { false });
-            if (Web.IsConnected != true)
-                typeof(Web).GetProperty("IsConnected", flags).GetSetMethod(true).Invoke(null, new object[] { (bool?)true });
+            Connection(false, true);
             server.AddUser(User, Password, "Clash User");
             Directory.CreateDirectory(ralveto.Utils.GlobalConfig.WorkingFolder);
             server.WriteRegionsFile(ralveto.Utils.GlobalConfig.WorkingFolder);
@@ -82,9 +81,17 @@ namespace Program.Tests.Viewer
             ralveto.Utils.GlobalConfig.IsBinaryConsolidated = consolidated;
             viewer::config.StartupSettings.IsBinaryConsolidated = viewerConsolidated;
             viewer::LoadedProject.LoadedProjectIsReadOnly = readOnly;
+            Connection(ssl, connected);
             try { Directory.Delete(folder, true); } catch (IOException) { }
             foreach (var file in files)
                 try { File.Delete(file); Directory.Delete(Path.ChangeExtension(file, null), true); } catch (IOException) { }
+        }
+
+        /// <summary>The web client's scheme (the stand-in serves plain http) and the connection state.</summary>
+        static void Connection(bool ssl, bool? connected)
+        {
+            typeof(amazon.lib.WebStorage.Client.Settings).GetProperty("UseSSL", Flags).GetSetMethod(true).Invoke(amazon.lib.WebStorage.Client.settings, new object[] { ssl });
+            typeof(Web).GetProperty("IsConnected", Flags).GetSetMethod(true).Invoke(null, new object[] { connected });
         }
 
         /// <summary>A cloud project's cache where the viewer keeps it: &lt;working folder&gt;/&lt;name&gt;.vimproj beside its folder.</summary>
