@@ -172,6 +172,33 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
+        public void A_test_of_a_type_this_version_does_not_know_is_left_out_of_the_import_and_the_rest_come_in()
+        {
+            SignIn();
+            OpenProject("types");
+            Assert.True(Api.Instance.CreateTest("Walls vs slabs", Api.TestTypeCategoryEnum.OldType, out var known).IsOk);
+            Assert.True(Api.Instance.CreateTest("From a newer viewer", Api.TestTypeCategoryEnum.OldType, out var unknown).IsOk);
+            var file = Path.Combine(folder, "types.vimctst");
+            Assert.True(Api.Instance.Export(file, new List<Api.IClashesTest> { known, unknown }).IsOk);
+            // the second test's rule given a test type this version has no category for
+            SClashesTestsFile tests;
+            using (var stream = File.OpenRead(file))
+                tests = SClashesTestsFile.Deserialize(stream);
+            var at = tests.Customizations.FindIndex(c => c.GUID == tests.Revisions.Single(r => r.Test_GUID == unknown.GUID).Customization_GUID);
+            var custom = tests.Customizations[at];
+            custom.Rule.TestType = 99;
+            tests.Customizations[at] = custom;
+            using (var stream = File.Create(file))
+                SClashesTestsFile.Serialize(stream, tests);
+
+            OpenProject("types-into");
+            var res = Api.Instance.Import(file, out var imported);
+            Assert.True(res.IsOk, res.ToString());
+            Assert.Equal("Walls vs slabs", Assert.Single(imported).Name);
+            Assert.Equal(imported, Api.Instance.ClashesTests);
+        }
+
+        [Fact]
         public void A_loaded_test_runs_only_on_a_loaded_3d_scene_and_a_second_test_is_not_loaded_over_it()
         {
             SignIn();
