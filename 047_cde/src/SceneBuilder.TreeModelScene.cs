@@ -759,6 +759,7 @@ public sealed partial class SceneBuilder
 
                 return result;
             });
+            request_end();
             // The pop is paired with the push above and is skipped when the run stopped before the
             // scale was pushed.
             if (progressPushed)

@@ -44,7 +44,7 @@ namespace Evvirel.Clashes
 
         static ClashesAPI instance = null;
         const int WAIT_FOR_SCREENSHOT_IN_SEC = 2;
-        static EventedProperty<RectOffsetStruct> cameraConnection;
+        static EventedProperty<RectOffsetStruct> cameraConnection = new EventedProperty<RectOffsetStruct>(new RectOffsetStruct(0, 0, 0, 0));
         const int screenshotWidth = 1536;
         const int screenshotHeight = 1152;
         public const int MAX_SUPPORTED_VERSION = 2;
