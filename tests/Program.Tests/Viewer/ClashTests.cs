@@ -33,7 +33,9 @@ namespace Program.Tests.Viewer
         readonly List<string> files = new List<string>();
         readonly StartedViewer viewer;
         readonly bool consolidated = ralveto.Utils.GlobalConfig.IsBinaryConsolidated, viewerConsolidated = viewer::config.StartupSettings.IsBinaryConsolidated,
-            readOnly = viewer::LoadedProject.LoadedProjectIsReadOnly;
+            readOnly = viewer::LoadedProject.LoadedProjectIsReadOnly, ssl = amazon.lib.WebStorage.Client.settings.UseSSL;
+        readonly bool? connected = Web.IsConnected;
+        const System.Reflection.BindingFlags Flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
 
         /// <summary>Runs the viewer's frames (its main-thread actions) until the task ends.</summary>
         T Frames<T>(Task<T> task)
@@ -48,10 +50,7 @@ namespace Program.Tests.Viewer
         {
             this.viewer = viewer;
             Directory.CreateDirectory(folder);
-            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
-            typeof(amazon.lib.WebStorage.Client.Settings).GetProperty("UseSSL", flags).GetSetMethod(true).Invoke(amazon.lib.WebStorage.Client.settings, new object[] { false });
-            if (Web.IsConnected != true)
-                typeof(Web).GetProperty("IsConnected", flags).GetSetMethod(true).Invoke(null, new object[] { (bool?)true });
+            Connection(false, true);
             server.AddUser(User, Password, "Clash User");
             Directory.CreateDirectory(ralveto.Utils.GlobalConfig.WorkingFolder);
             server.WriteRegionsFile(ralveto.Utils.GlobalConfig.WorkingFolder);
@@ -82,9 +81,17 @@ namespace Program.Tests.Viewer
             ralveto.Utils.GlobalConfig.IsBinaryConsolidated = consolidated;
             viewer::config.StartupSettings.IsBinaryConsolidated = viewerConsolidated;
             viewer::LoadedProject.LoadedProjectIsReadOnly = readOnly;
+            Connection(ssl, connected);
             try { Directory.Delete(folder, true); } catch (IOException) { }
             foreach (var file in files)
                 try { File.Delete(file); Directory.Delete(Path.ChangeExtension(file, null), true); } catch (IOException) { }
+        }
+
+        /// <summary>The web client's scheme (the stand-in serves plain http) and the connection state.</summary>
+        static void Connection(bool ssl, bool? connected)
+        {
+            typeof(amazon.lib.WebStorage.Client.Settings).GetProperty("UseSSL", Flags).GetSetMethod(true).Invoke(amazon.lib.WebStorage.Client.settings, new object[] { ssl });
+            typeof(Web).GetProperty("IsConnected", Flags).GetSetMethod(true).Invoke(null, new object[] { connected });
         }
 
         /// <summary>A cloud project's cache where the viewer keeps it: &lt;working folder&gt;/&lt;name&gt;.vimproj beside its folder.</summary>
@@ -162,6 +169,56 @@ namespace Program.Tests.Viewer
             Assert.Contains("Unknown File Version: 0.9", res.ToString());
             Assert.Empty(none);
             Assert.Single(Api.Instance.ClashesTests);
+        }
+
+        [Fact]
+        public void A_test_of_a_type_this_version_does_not_know_is_left_out_of_the_import_and_the_rest_come_in()
+        {
+            SignIn();
+            OpenProject("types");
+            Assert.True(Api.Instance.CreateTest("Walls vs slabs", Api.TestTypeCategoryEnum.OldType, out var known).IsOk);
+            Assert.True(Api.Instance.CreateTest("From a newer viewer", Api.TestTypeCategoryEnum.OldType, out var unknown).IsOk);
+            var file = Path.Combine(folder, "types.vimctst");
+            Assert.True(Api.Instance.Export(file, new List<Api.IClashesTest> { known, unknown }).IsOk);
+            // the second test's rule given a test type this version has no category for
+            SClashesTestsFile tests;
+            using (var stream = File.OpenRead(file))
+                tests = SClashesTestsFile.Deserialize(stream);
+            var at = tests.Customizations.FindIndex(c => c.GUID == tests.Revisions.Single(r => r.Test_GUID == unknown.GUID).Customization_GUID);
+            var custom = tests.Customizations[at];
+            custom.Rule.TestType = 99;
+            tests.Customizations[at] = custom;
+            using (var stream = File.Create(file))
+                SClashesTestsFile.Serialize(stream, tests);
+
+            OpenProject("types-into");
+            var res = Api.Instance.Import(file, out var imported);
+            Assert.True(res.IsOk, res.ToString());
+            Assert.Equal("Walls vs slabs", Assert.Single(imported).Name);
+            Assert.Equal(imported, Api.Instance.ClashesTests);
+        }
+
+        [Fact]
+        public void A_loaded_test_runs_only_on_a_loaded_3d_scene_and_a_second_test_is_not_loaded_over_it()
+        {
+            SignIn();
+            OpenProject("run");
+            Assert.Null(viewer::SceneBuilder.Instance);
+            Assert.True(Api.Instance.CreateTest("Walls vs slabs", Api.TestTypeCategoryEnum.OldType, out var test).IsOk);
+            Assert.True(Api.Instance.CreateTest("Pipes vs slabs", Api.TestTypeCategoryEnum.OldType, out var other).IsOk);
+            var (res, _) = Frames(Api.Instance.RunTestAsync(default, false));
+            Assert.Contains("CurrentTest not open", res.ToString());
+
+            res = Frames(Api.Instance.LoadTestAsync(default, test));
+            Assert.True(res.IsOk, res.ToString());
+            Assert.Same(test, Api.Instance.CurrentTest);
+            Assert.Empty(test.Revision.Result.Clashes);
+            Assert.Contains("is opened", Frames(Api.Instance.LoadTestAsync(default, other)).ToString());
+            (res, _) = Frames(Api.Instance.RunTestAsync(default, false));
+            Assert.Equal(Result.ClashAPINotOpen, res.res);
+            Assert.Contains("Scene not loaded", res.ToString());
+            Api.Instance.CloseTest();
+            Assert.Null(Api.Instance.CurrentTest);
         }
 
         [Fact]
