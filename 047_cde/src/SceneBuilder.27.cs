@@ -320,6 +320,8 @@ public sealed partial class SceneBuilder
         {
             if(inited) return;
 
+            lock_mem = new object();
+
             Log.Write(String.Format("SceneBuilder: materials: {0}/{1}", MaterialMem.globalUniqueIndex, MaterialMem.globalCount));
 
             if (SceneBuilder.allowedMemoryConsumption < 0)

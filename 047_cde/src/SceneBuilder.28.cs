@@ -414,6 +414,29 @@ public sealed partial class SceneBuilder
 
 
         /// <summary>
+        /// The events, lists and queues the step and load loops work on, made before threadStart starts them; the
+        /// loops run unpaused.
+        /// </summary>
+        public void init(SceneBuilder builder)
+        {
+            threadEvent = new AutoResetEvent(false);
+            threadNotPausedEvent = new ManualResetEvent(true);
+            LoadListEvent = new AutoResetEvent(false);
+            LoadList = new CycleListStruct<FragmentLoad>();
+            LoadingList = new CycleListStruct<FragmentLoad>();
+            PreLoadingList = new CycleListStruct<FragmentLoad>();
+            NativeTexturesWorkList = new CycleList<FragmentLoad>();
+            combineMap = new Dictionary<long, ThreadCombineSlot>();
+            priorityStackFB = new PriorityQueueFB();
+            walkerRoot = new WalkerRoot();
+            priorityStackGC = new PriorityQueueGC();
+            FrustumPlanesClip1 = new Plane[7];
+            FrustumPlanesClip6 = new Plane[12];
+            BvhFProcessObject = builder.threadBvhFuncObject;
+            PointCloudTreeFProcessObject = builder.threadPointCloudTreeFProcessObject;
+        }
+
+        /// <summary>
         /// Drops references only; the thread and the events are left as they are.
         /// </summary>
         public void clear()

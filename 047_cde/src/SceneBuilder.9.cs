@@ -669,6 +669,18 @@ public sealed partial class SceneBuilder
 
         private void threadStart()
         {
+            // what Update hands the loops under env.Lock: the camera, and a section's clipping planes (one plane or a box)
+            env.Lock = new object();
+            env.FrustumPlanesClip1 = new Plane[1];
+            env.FrustumPlanesClip6 = new Plane[6];
+            thread.init(this);
+            worksList = new CycleList<FragmentLoad>();
+            // the draw list the loop publishes and Update takes (RenderList.ThreadToBuf / MainFromBuf)
+            renderList.BufLock = new object();
+            renderList.Items = new List<RenderList.Item>();
+            renderList.Buf = new List<RenderList.Item>();
+            renderList.ThreadItems = new List<RenderList.Item>();
+            renderList.ThreadWorkItems = new List<RenderList.Item>();
             thread.thread = new Thread(threadLoop);
             // Guard is raised before the thread starts, so the new loop counts itself and waits
             // only while another registered loop remains.

@@ -142,3 +142,13 @@ void SceneBuilder_CycleBuf_Info(int *all_used, int *count_used, int *all_free, i
 {
     *all_used = cycle_used; *count_used = cycle_count; *all_free = 0; *max_free = 0;
 }
+
+/* Cancels the native texture work queued for the scene's textures (threadStop, before they are deleted). The stand-in
+   queues no texture work, so there is none to cancel. */
+void SceneBuilder_CancelTextures(void) { }
+
+/* A fragment's and a texture's arrays given back to the cycle buffer (Fragment.Buf.clear, TextureMem): the stand-in
+   carved none (an allocation is refused), so there is nothing to give back. */
+void SceneBuilder_CycleBuf_FreeFragmentBuf(void *args) { (void)args; }
+
+void SceneBuilder_CycleBuf_FreeTextureBuf(void *args) { (void)args; }

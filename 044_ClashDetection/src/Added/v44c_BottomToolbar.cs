@@ -70,7 +70,7 @@ public partial class BottomToolbar_ui7
 
             ButtonHome.onClick.AddListener(Scene3DHelperShared.Go2HomeViewPoint);
             LinkToggleWithDropdown(ToggleFitCamera, DropdownFitCamera, d => d.Open(), d => d.Close());
-            DropdownFitCamera.Init(new TriggerData("Home", Scene3DHelperShared.Go2HomeViewPoint, () => SceneBuilder.Instance != null));
+            DropdownFitCamera.Init(new TriggerData("Home", Scene3DHelperShared.Go2HomeViewPoint, () => SceneBuilder.Instance != null, KeyCode.Home));
             DropdownFitCamera.OnHomeClicked += Scene3DHelperShared.Go2HomeViewPoint;
             DropdownFitCamera.OnGoToCenterClicked += MoveCameraToCenter;
             DropdownFitCamera.OnZoomToFitClicked += Fit2Screen;

@@ -1,7 +1,8 @@
 // Issue 17, job 2 (shared helper): a local project written through 002 (048's OBJ import, then the scene
-// processor's output as Ifc/SceneProcessorOutput writes it into the viewer revision), and the open's scene step
-// (OpenScene). The whole open flow (ProjectOpener.OpenAsync) stops where LoadedProject.SetLoaded refreshes the issue
-// info panel, and the 3D load where SceneBuilder.applyEnvironment places the camera (the start makes no camera rig).
+// processor's output as Ifc/SceneProcessorOutput writes it into the viewer revision), the open's scene step
+// (OpenScene), and the whole open with its 3D load (OpenFully, closed by CloseFully). The loaded scene's fragments
+// are not built into meshes (the StreamVIM stand-in's cycle buffer carves no arrays); ray picks read the file's
+// triangles.
 extern alias viewer;
 using System;
 using System.Collections.Concurrent;
@@ -109,6 +110,87 @@ namespace Program.Tests.Viewer
         {
             viewer::config.StartupSettings.IsBinaryConsolidated = true;
             ralveto.Utils.GlobalConfig.IsBinaryConsolidated = true;
+        }
+
+        /// <summary>Runs a viewer operation to its end on this thread as the engine's main thread: its continuations
+        /// come back here (as Unity's synchronization context brings them back) between the engine's frames.</summary>
+        public static T Run<T>(StartedViewer viewer, Func<Task<T>> operation, int seconds = 120)
+        {
+            var previous = SynchronizationContext.Current;
+            var main = Main;
+            SynchronizationContext.SetSynchronizationContext(main);
+            try
+            {
+                var task = operation();
+                var until = DateTime.UtcNow.AddSeconds(seconds);
+                while (!task.IsCompleted && DateTime.UtcNow < until)
+                {
+                    main.RunPending();
+                    viewer.Frames(1);
+                }
+                Assert.True(task.IsCompleted, "the viewer's operation did not end ");
+                return task.Result;
+            }
+            finally { SynchronizationContext.SetSynchronizationContext(previous); }
+        }
+
+        static void Live(Transform t)
+        {
+            t.gameObject.SetActive(true);
+            for (int i = 0; i < t.childCount; i++)
+                Live(t.GetChild(i));
+        }
+
+        /// <summary>One main thread for every run: a continuation posted during one run (a task the viewer left going)
+        /// runs in the next.</summary>
+        static readonly MainThread Main = new MainThread();
+
+        sealed class MainThread : SynchronizationContext
+        {
+            readonly BlockingCollection<(SendOrPostCallback, object)> queue = new BlockingCollection<(SendOrPostCallback, object)>();
+            public override void Post(SendOrPostCallback d, object state) => queue.Add((d, state));
+            /// <summary>One frame's continuations, as the engine runs them: those posted before it (what they post runs
+            /// in the next frame, after the objects made meanwhile have started).</summary>
+            public void RunPending()
+            {
+                for (int n = queue.Count; n > 0 && queue.TryTake(out var item); n--)
+                    item.Item1(item.Item2);
+            }
+        }
+
+        /// <summary>Opens the project as the open flow's local step does (ProjectOpener.OpenLocalAsync runs OpenLocalProcess
+        /// as a project operation: the scene, the markers, LoadedProject.SetLoaded), then loads its 3D scene as the
+        /// scene screen's loading does (Scene3DHelper: LoadSceneAsync under the project's guard); the first failing
+        /// result.</summary>
+        public static amazon.lib.ResultInfo OpenFully(StartedViewer viewer, string path)
+        {
+            Consolidated();
+            // the issue tracker's panels are live in the scene, hidden by their canvases (SetLoaded refreshes them)
+            Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
+            Live(UnityEngine.Object.FindObjectOfType<viewer::IssueTrackerScreen>().transform);
+            // and the properties inspector's first header is the scene's main column (kept, not pooled, when the
+            // columns are rebuilt for another project)
+            viewer::aux.Singleton<viewer::SelectionInspectorViewer>.Instance.ColumnBuilder.mainColumn.MainColumn = true;
+            var opener = viewer::ProjectOpener.Instance;
+            var reference = new ralveto.ProjectReference(path);
+            var opened = InProgress(viewer, "OpenLocal", vim.AppOp.ResourceGuard.App,
+                (ctx, pr) => opener.OpenLocalProcess(ctx, pr, Path.GetFileNameWithoutExtension(path), reference));
+            return opened.IsOk ? InProgress(viewer, "OpeningScene", vim.UserInfo.Project.Guard, (ctx, pr) => opener.LoadSceneAsync(ctx, false, pr, true)) : opened;
+        }
+
+        /// <summary>Closes the project OpenFully opened, as the viewer closes the loaded project (its scene, markers and
+        /// files).</summary>
+        public static void CloseFully(StartedViewer viewer) =>
+            Run(viewer, async () => { await viewer::LoadedProject.ResetIfLoaded(); return true; });
+
+        /// <summary>A project operation on the progress screen, as the open and the scene screen run theirs: the
+        /// progress state opened, the operation run, the screen before it restored.</summary>
+        static amazon.lib.ResultInfo InProgress(StartedViewer viewer, string name, vim.AppOp.ResourceGuard guard,
+            Func<vim.AppOp.Context, vim.AppOp.IInteractableProgressReporter, Task<amazon.lib.ResultInfo>> operation)
+        {
+            Assert.True(Run(viewer, () => viewer::aux.SingletonShared<viewer::IPlatformSpecific>.Instance.OpenProgressStateAsync(name)));
+            try { return Run(viewer, () => viewer::ProgressHelperShared.RunProjectOperationInteractable(guard, name, operation)).Item2; }
+            finally { viewer::application.logic.FeaturesController.Instance.RevertState(true); }
         }
     }
 }

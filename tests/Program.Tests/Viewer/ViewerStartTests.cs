@@ -36,11 +36,22 @@ namespace Program.Tests.Viewer
             var simple = ralveto.WebRequestSimpleFactory.External;
             var wrap = amazon.lib.WebRequestWrapFactory.External;
             var socket = amazon.lib.WebSocketWrap.WebSocketWrapFactory.External;
+            // the scene's camera rig: the navigation pivot, its head, the 3D camera under it
+            var pivot = new GameObject("CameraPivot");
+            var head = new GameObject("CameraHead");
+            head.transform.SetParent(pivot.transform, false);
             var camera = new GameObject("MainCamera") { tag = "MainCamera" };
+            camera.transform.SetParent(head.transform, false);
             camera.AddComponent<Camera>();
+            // the build's resources: the sky's source faces
+            var skybox = new Material(Shader.Find("Skybox/6 Sided"));
+            foreach (var face in new[] { "_FrontTex", "_BackTex", "_LeftTex", "_RightTex", "_UpTex", "_DownTex" })
+                skybox.SetTexture(face, new Texture2D(4, 4) { name = face });
+            Resources.Register("InitialSkybox", skybox);
             var root = new GameObject("Root");
             root.AddComponent<viewer::EntryPoint>();
             root.AddComponent<viewer::Initializer>();
+            pivot.AddComponent<viewer::AdvancedCamera>();
             ralveto.WebRequestSimpleFactory.External = simple;
             amazon.lib.WebRequestWrapFactory.External = wrap;
             amazon.lib.WebSocketWrap.WebSocketWrapFactory.External = socket;
