@@ -9,6 +9,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -114,7 +115,7 @@ namespace Program.Tests.Viewer
 
         /// <summary>Runs a viewer operation to its end on this thread as the engine's main thread: its continuations
         /// come back here (as Unity's synchronization context brings them back) between the engine's frames.</summary>
-        public static T Run<T>(StartedViewer viewer, Func<Task<T>> operation, int seconds = 120)
+        public static T Run<T>(StartedViewer viewer, Func<Task<T>> operation, int seconds = 120, Action eachFrame = null)
         {
             var previous = SynchronizationContext.Current;
             var main = Main;
@@ -126,6 +127,7 @@ namespace Program.Tests.Viewer
                 while (!task.IsCompleted && DateTime.UtcNow < until)
                 {
                     main.RunPending();
+                    eachFrame?.Invoke();
                     viewer.Frames(1);
                 }
                 Assert.True(task.IsCompleted, "the viewer's operation did not end ");
@@ -162,7 +164,9 @@ namespace Program.Tests.Viewer
         /// as a project operation: the scene, the markers, LoadedProject.SetLoaded), then loads its 3D scene as the
         /// scene screen's loading does (Scene3DHelper: LoadSceneAsync under the project's guard); the first failing
         /// result.</summary>
-        public static amazon.lib.ResultInfo OpenFully(StartedViewer viewer, string path)
+        /// <param name="answer">the messages the open shows the user on its progress screen, each answered with its
+        /// first button (none expected when null)</param>
+        public static amazon.lib.ResultInfo OpenFully(StartedViewer viewer, string path, Action<string> answer = null)
         {
             Consolidated();
             // the issue tracker's panels are live in the scene, hidden by their canvases (SetLoaded refreshes them)
@@ -174,8 +178,8 @@ namespace Program.Tests.Viewer
             var opener = viewer::ProjectOpener.Instance;
             var reference = new ralveto.ProjectReference(path);
             var opened = InProgress(viewer, "OpenLocal", vim.AppOp.ResourceGuard.App,
-                (ctx, pr) => opener.OpenLocalProcess(ctx, pr, Path.GetFileNameWithoutExtension(path), reference));
-            return opened.IsOk ? InProgress(viewer, "OpeningScene", vim.UserInfo.Project.Guard, (ctx, pr) => opener.LoadSceneAsync(ctx, false, pr, true)) : opened;
+                (ctx, pr) => opener.OpenLocalProcess(ctx, pr, Path.GetFileNameWithoutExtension(path), reference), answer);
+            return opened.IsOk ? InProgress(viewer, "OpeningScene", vim.UserInfo.Project.Guard, (ctx, pr) => opener.LoadSceneAsync(ctx, false, pr, true), answer) : opened;
         }
 
         /// <summary>Closes the project OpenFully opened, as the viewer closes the loaded project (its scene, markers and
@@ -186,10 +190,22 @@ namespace Program.Tests.Viewer
         /// <summary>A project operation on the progress screen, as the open and the scene screen run theirs: the
         /// progress state opened, the operation run, the screen before it restored.</summary>
         static amazon.lib.ResultInfo InProgress(StartedViewer viewer, string name, vim.AppOp.ResourceGuard guard,
-            Func<vim.AppOp.Context, vim.AppOp.IInteractableProgressReporter, Task<amazon.lib.ResultInfo>> operation)
+            Func<vim.AppOp.Context, vim.AppOp.IInteractableProgressReporter, Task<amazon.lib.ResultInfo>> operation, Action<string> answer)
         {
+            // the progress screen's prompt (its interaction controller), answered as the user presses its first button
+            const BindingFlags field = BindingFlags.NonPublic | BindingFlags.Instance;
+            var controller = (viewer::ui.common.UserInteractionController)typeof(viewer::ui.ui3TaskProgressController)
+                .GetField("interactionController", field).GetValue(viewer::ui.ui3TaskProgressController.Instance);
+            T part<T>(string name) => (T)typeof(viewer::ui.common.UserInteractionController).GetField(name, field).GetValue(controller);
+            void prompt()
+            {
+                if (answer == null || controller.InterruptionType.Value == null)
+                    return;
+                answer(part<string>("message"));
+                part<viewer::ui.common.Element>("decision1Element").FireOnClick();
+            }
             Assert.True(Run(viewer, () => viewer::aux.SingletonShared<viewer::IPlatformSpecific>.Instance.OpenProgressStateAsync(name)));
-            try { return Run(viewer, () => viewer::ProgressHelperShared.RunProjectOperationInteractable(guard, name, operation)).Item2; }
+            try { return Run(viewer, () => viewer::ProgressHelperShared.RunProjectOperationInteractable(guard, name, operation), eachFrame: prompt).Item2; }
             finally { viewer::application.logic.FeaturesController.Instance.RevertState(true); }
         }
     }
