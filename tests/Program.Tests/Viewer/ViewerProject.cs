@@ -130,7 +130,7 @@ namespace Program.Tests.Viewer
                     eachFrame?.Invoke();
                     viewer.Frames(1);
                 }
-                Assert.True(task.IsCompleted, "the viewer's operation did not end ");
+                Assert.True(task.IsCompleted, "the viewer's operation did not end");
                 return task.Result;
             }
             finally { SynchronizationContext.SetSynchronizationContext(previous); }
