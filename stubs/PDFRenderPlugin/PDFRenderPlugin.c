@@ -1,7 +1,10 @@
 /* Stand-in for PDFRenderPlugin.dll, the native PDF/DWF renderer the Tekla plug-in (012, Sheets.cs) asks for the
- * page size of a printed sheet, and the viewer (047) renders with. Only the document part is here: a PDF is read
+ * page size of a printed sheet, and the viewer (047) renders with. The document part is here: a PDF is read
  * (uncompressed page objects, as the DPMPrinterCommand stand-in writes them), its pages' MediaBox sizes in points
- * are given back; pages have no viewports; nothing is rendered. */
+ * are given back; pages have no viewports; nothing is rendered. And the export part (VectorDocumentToPdfExporter):
+ * text measured by the standard Helvetica metrics, SVG paths (M/L/H/V/C/Z) read into shapes, a new PDF of blank
+ * pages that the viewer's markups (filled rects, text, SVG shapes) are drawn on, saved uncompressed. */
+#include <stdarg.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -224,3 +227,394 @@ static int render_into(RenderBuffer *b, const ImageBufferParams *p)
 int Lib_Render(void *handle, ImageBufferParams *p, int *done) { int r = render_into(handle, p); if (done) *done = r == 0; return r; }
 
 int Lib_RenderMarkups(void *handle, ImageBufferParams *p) { return render_into(handle, p); }
+
+/* ---- Export: text metrics, SVG shapes, new documents written as PDF ---- */
+
+/* Widths (1/1000 em) of the printable ASCII characters in Helvetica and Helvetica-Bold, the fonts the written PDF
+   names for the viewer's Regular and CondensedBold styles; other characters take 556. */
+static const short helvetica[2][95] = {
+    {278,278,355,556,556,889,667,191,333,333,389,584,278,333,278,278,556,556,556,556,556,556,556,556,556,556,278,278,
+     584,584,584,556,1015,667,667,722,722,667,611,778,722,278,500,667,556,833,722,778,667,778,722,667,611,722,667,944,
+     667,667,611,278,278,278,469,556,333,556,556,500,556,556,278,556,556,222,222,500,222,833,556,556,556,556,333,500,
+     278,556,500,722,500,500,500,334,260,334,584},
+    {278,333,474,556,556,889,722,238,333,333,389,584,278,333,278,278,556,556,556,556,556,556,556,556,556,556,333,333,
+     584,584,584,611,975,722,722,722,722,667,611,778,722,278,556,722,611,833,722,778,667,778,722,667,611,722,667,944,
+     667,667,611,333,278,333,584,556,333,556,611,556,611,556,333,611,611,278,278,556,278,889,611,611,611,611,389,556,
+     333,611,556,778,556,556,500,389,280,389,584}};
+#define LINE_HEIGHT 1.15f
+#define ASCENT 0.9f
+
+/* UTF-8 to the single-byte WinAnsi text the PDF's fonts take (Latin-1 kept, the rest '?'). */
+static char *to_latin1(const char *s)
+{
+    char *out = malloc(strlen(s) + 1), *o = out;
+    for (const unsigned char *p = (const unsigned char *)s; *p; p++)
+    {
+        if (*p < 0x80) *o++ = (char)*p;
+        else if ((*p & 0xE0) == 0xC0 && p[1]) { int c = ((*p & 0x1F) << 6) | (p[1] & 0x3F); *o++ = c < 256 ? (char)c : '?'; p++; }
+        else { *o++ = '?'; while ((p[1] & 0xC0) == 0x80) p++; }
+    }
+    *o = 0;
+    return out;
+}
+
+static float text_width(const char *s, int n, float size, int style)
+{
+    float w = 0;
+    for (int i = 0; i < n; i++)
+    {
+        unsigned char c = (unsigned char)s[i];
+        w += c >= 32 && c < 127 ? helvetica[style ? 1 : 0][c - 32] : 556;
+    }
+    return w * size / 1000;
+}
+
+typedef struct { int start, length; } Line;
+
+/* Breaks latin-1 text into lines: at new lines, and at spaces (or anywhere in a word too long) to fit maxWidth when
+   wrapping; an unwrapped line that does not fit is cut with "..." when trimming. At most maxLines (0: any). */
+static int layout_lines(const char *s, float size, int style, int wrap, float maxWidth, int maxLines, Line *lines, int cap)
+{
+    int count = 0, len = (int)strlen(s), pos = 0;
+    while (pos <= len && count < cap && (!maxLines || count < maxLines))
+    {
+        int end = pos;
+        while (end < len && s[end] != '\n') end++;
+        int start = pos;
+        do
+        {
+            int cut = end;
+            if (wrap && maxWidth > 0 && text_width(s + start, end - start, size, style) > maxWidth)
+            {
+                cut = start + 1;
+                while (cut < end && text_width(s + start, cut + 1 - start, size, style) <= maxWidth) cut++;
+                int space = cut;
+                while (space > start && s[space] != ' ') space--;
+                if (space > start && cut < end) cut = space;
+            }
+            lines[count].start = start;
+            lines[count++].length = cut - start;
+            start = cut;
+            while (start < end && s[start] == ' ' && cut < end) start++;
+        } while (start < end && count < cap && (!maxLines || count < maxLines));
+        pos = end + 1;
+    }
+    return count;
+}
+
+/* The viewer's text measure: in, the wrap width and height allowed (0: none); out, the widest line and the lines'
+   height. With trimming a line is measured as cut. */
+int Lib_GetTextLineExtents(const void *textArg, float fontSize, int style, int wrapMode, int trimMode, float *width, float *height)
+{
+    char *utf8 = managed_string(textArg);
+    if (!utf8) return -1;
+    char *text = to_latin1(utf8);
+    free(utf8);
+    Line lines[256];
+    int maxLines = wrapMode == 1 && *height > 0 ? (int)(*height / (fontSize * LINE_HEIGHT)) : 0;
+    int n = layout_lines(text, fontSize, style, wrapMode != 0, *width, maxLines > 0 ? maxLines : 0, lines, 256);
+    float w = 0;
+    for (int i = 0; i < n; i++)
+    {
+        float lw = text_width(text + lines[i].start, lines[i].length, fontSize, style);
+        if (trimMode && *width > 0 && lw > *width) lw = *width;
+        if (lw > w) w = lw;
+    }
+    *width = w;
+    *height = n * fontSize * LINE_HEIGHT;
+    free(text);
+    return 0;
+}
+
+/* A shape read from an SVG document: its paths in SVG units (y down) as PDF path operators, drawn later at a place
+   and scale. The viewer's PathObject describes it. */
+typedef struct { char *ops; size_t length; float height; } Shape;
+typedef struct { Shape *handle; int fillColor, fillRule, strokeColor; float strokeWidth, width, height; } PathObject;
+
+typedef struct { char *data; size_t length, capacity; } Buffer;
+
+static void put(Buffer *b, const char *format, ...)
+{
+    va_list args;
+    for (;;)
+    {
+        va_start(args, format);
+        int n = vsnprintf(b->data ? b->data + b->length : NULL, b->data ? b->capacity - b->length : 0, format, args);
+        va_end(args);
+        if (b->data && b->length + (size_t)n < b->capacity) { b->length += (size_t)n; return; }
+        b->capacity = (b->capacity + (size_t)n + 1) * 2;
+        b->data = realloc(b->data, b->capacity);
+    }
+}
+
+static float attr_float(const char *tag, const char *name, float fallback)
+{
+    char key[32];
+    snprintf(key, sizeof key, " %s=\"", name);
+    const char *p = strstr(tag, key);
+    return p ? strtof(p + strlen(key), NULL) : fallback;
+}
+
+static int color_of(const char *value)
+{
+    if (!strncmp(value, "black", 5)) return (int)0xFF000000;
+    if (!strncmp(value, "white", 5)) return (int)0xFFFFFFFF;
+    if (*value == '#') return (int)(0xFF000000 | strtoul(value + 1, NULL, 16));
+    return 0; /* none */
+}
+
+/* The path data's commands (absolute and relative M, L, H, V, C, Z) as PDF operators "x y m", "x y l", "... c", "h". */
+static void path_ops(const char *d, Buffer *out)
+{
+    float x = 0, y = 0, sx = 0, sy = 0, v[6];
+    char command = 0;
+    const char *p = d;
+    for (;;)
+    {
+        while (*p == ' ' || *p == ',' || *p == '\n' || *p == '\t' || *p == '\r') p++;
+        if (!*p || *p == '"') return;
+        if ((*p >= 'A' && *p <= 'Z') || (*p >= 'a' && *p <= 'z')) command = *p++;
+        int relative = command >= 'a', count = 0;
+        switch (command | 0x20)
+        {
+        case 'z': put(out, "h\n"); x = sx; y = sy; continue;
+        case 'h': case 'v': count = 1; break;
+        case 'm': case 'l': count = 2; break;
+        case 'c': count = 6; break;
+        default: return;
+        }
+        for (int i = 0; i < count; i++)
+        {
+            while (*p == ' ' || *p == ',' || *p == '\n') p++;
+            char *end;
+            v[i] = strtof(p, &end);
+            if (end == p) return;
+            p = end;
+        }
+        switch (command | 0x20)
+        {
+        case 'h': x = relative ? x + v[0] : v[0]; put(out, "%g %g l\n", x, y); break;
+        case 'v': y = relative ? y + v[0] : v[0]; put(out, "%g %g l\n", x, y); break;
+        case 'm': case 'l':
+            x = relative ? x + v[0] : v[0]; y = relative ? y + v[1] : v[1];
+            put(out, "%g %g %c\n", x, y, (command | 0x20) == 'm' ? 'm' : 'l');
+            if ((command | 0x20) == 'm') { sx = x; sy = y; command = relative ? 'l' : 'L'; }
+            break;
+        case 'c':
+            for (int i = 0; relative && i < 6; i += 2) { v[i] += x; v[i + 1] += y; }
+            put(out, "%g %g %g %g %g %g c\n", v[0], v[1], v[2], v[3], v[4], v[5]);
+            x = v[4]; y = v[5];
+            break;
+        }
+    }
+}
+
+/* An SVG document's size and its <path> elements as one shape, filled with the first path's colour and rule. */
+int Lib_CreatePDFPathFromSVG(const void *contentArg, PathObject *object)
+{
+    char *svg = managed_string(contentArg);
+    if (!svg) return -1;
+    const char *root = strstr(svg, "<svg");
+    if (!root) { free(svg); return -1; }
+    Buffer ops = {0};
+    memset(object, 0, sizeof *object);
+    object->width = attr_float(root, "width", 0);
+    object->height = attr_float(root, "height", 0);
+    int first = 1;
+    for (const char *tag = strstr(root, "<path"); tag; tag = strstr(tag + 5, "<path"))
+    {
+        const char *end = strchr(tag, '>'), *fill = strstr(tag, " fill=\""), *d = strstr(tag, " d=\"");
+        if (first && fill && fill < end) object->fillColor = color_of(fill + 7);
+        if (first && strstr(tag, "fill-rule=\"evenodd\"") && strstr(tag, "fill-rule=\"evenodd\"") < end) object->fillRule = 1;
+        if (d && d < end) path_ops(d + 4, &ops);
+        first = 0;
+    }
+    free(svg);
+    Shape *shape = malloc(sizeof(Shape));
+    shape->ops = ops.data;
+    shape->length = ops.length;
+    shape->height = object->height;
+    object->handle = shape;
+    return 0;
+}
+
+int Lib_DestroyPDFPath(void *handle)
+{
+    Shape *shape = handle;
+    if (!shape) return -1;
+    free(shape->ops);
+    free(shape);
+    return 0;
+}
+
+/* A new document: pages of a size in points, each with its content stream. */
+typedef struct { float width, height; Buffer content; } ExportPage;
+typedef struct { int count; ExportPage **pages; } ExportDocument;
+
+int Lib_CreateDocument(void **handle)
+{
+    *handle = calloc(1, sizeof(ExportDocument));
+    return *handle ? 0 : -1;
+}
+
+int Lib_CreatePage(void *handle, int idx, float width, float height, void **pageHandle)
+{
+    ExportDocument *doc = handle;
+    if (!doc || idx < 0 || idx > doc->count) return -1;
+    doc->pages = realloc(doc->pages, (size_t)(doc->count + 1) * sizeof(ExportPage *));
+    memmove(doc->pages + idx + 1, doc->pages + idx, (size_t)(doc->count - idx) * sizeof(ExportPage *));
+    ExportPage *page = calloc(1, sizeof(ExportPage));
+    page->width = width;
+    page->height = height;
+    doc->pages[idx] = page;
+    doc->count++;
+    *pageHandle = page;
+    return 0;
+}
+
+int Lib_CloseExportPage(void *pageHandle) { return pageHandle ? 0 : -1; }
+
+/* VectorDocumentProcessor.MarkupData as Mono lays out the managed struct (fields in order). */
+typedef struct
+{
+    void *textString, *points, *handle;
+    int markupType;
+    float left, top, width, height, rotation;
+    int fillColor, fillRule;
+    float strokeThickness;
+    int strokeColor, strokeType, startType, endType;
+    float arrowSize, startX, startY, endX, endY, calloutX, calloutY;
+    unsigned char calloutHasBorder;
+    int textColor, textAlignment;
+    float textSize, textMargins;
+    int textStyle, textWrap, textTrim;
+    float rounding;
+} MarkupData;
+
+enum { MARKUP_RECT = 2, MARKUP_TEXT = 6, MARKUP_PDF_PATH = 9 };
+
+static void set_fill(Buffer *b, int argb)
+{
+    put(b, "%.3f %.3f %.3f rg\n", ((argb >> 16) & 0xFF) / 255.0, ((argb >> 8) & 0xFF) / 255.0, (argb & 0xFF) / 255.0);
+}
+
+static int visible(int argb) { return ((unsigned)argb >> 24) != 0; }
+
+static char *array_string(void *array)
+{
+    if (!array) return NULL;
+    void *pinned = &array;
+    return managed_string(pinned);
+}
+
+/* A text markup: its lines from the box's top, aligned in it, in the style's font; a line too long cut with "..."
+   when trimming. */
+static void draw_text(Buffer *b, const MarkupData *m, float scale)
+{
+    char *utf8 = array_string(m->textString);
+    if (!utf8) return;
+    char *text = to_latin1(utf8);
+    free(utf8);
+    float size = m->textSize * scale, margin = m->textMargins * scale;
+    float left = m->left * scale + margin, boxWidth = m->width * scale - 2 * margin, top = (m->top + m->height) * scale - margin;
+    Line lines[256];
+    /* wrapping within the box's height keeps the lines that fit in it, as measured */
+    int maxLines = m->textWrap == 1 ? (int)(m->height * scale / (size * LINE_HEIGHT) + 0.01f) : 0;
+    int n = layout_lines(text, size, m->textStyle, m->textWrap != 0, boxWidth, maxLines > 0 ? maxLines : 0, lines, 256);
+    set_fill(b, m->textColor);
+    for (int i = 0; i < n; i++)
+    {
+        int length = lines[i].length, ellipsis = 0;
+        float lw = text_width(text + lines[i].start, length, size, m->textStyle);
+        if (m->textTrim && lw > boxWidth)
+        {
+            ellipsis = 1;
+            while (length > 0 && text_width(text + lines[i].start, length, size, m->textStyle) + text_width("...", 3, size, m->textStyle) > boxWidth) length--;
+            lw = text_width(text + lines[i].start, length, size, m->textStyle) + text_width("...", 3, size, m->textStyle);
+        }
+        float x = m->textAlignment == 1 ? left + (boxWidth - lw) / 2 : m->textAlignment == 2 ? left + boxWidth - lw : left;
+        put(b, "BT /F%d %g Tf %g %g Td (", m->textStyle ? 2 : 1, size, x, top - size * ASCENT - i * size * LINE_HEIGHT);
+        for (int c = lines[i].start; c < lines[i].start + length; c++)
+            put(b, text[c] == '(' || text[c] == ')' || text[c] == '\\' ? "\\%c" : "%c", text[c]);
+        put(b, "%s) Tj ET\n", ellipsis ? "..." : "");
+    }
+    free(text);
+}
+
+/* Draws the viewer's markups on a page: positions in parts of the page width from its bottom left (SVG shapes: in
+   points, the scale in width). */
+int Lib_ImportMarkups(void *handle, int pageIdx, float aspect, const void *markupsArg)
+{
+    ExportDocument *doc = handle;
+    const unsigned char *array = markupsArg ? *(const unsigned char *const *)markupsArg : NULL;
+    if (!doc || pageIdx < 0 || pageIdx >= doc->count || !array || aspect <= 0) return -1;
+    ExportPage *page = doc->pages[pageIdx];
+    Buffer *b = &page->content;
+    size_t count = *(const size_t *)(array + 3 * sizeof(void *));
+    const MarkupData *markups = (const MarkupData *)(array + 4 * sizeof(void *));
+    float scale = page->width;
+    for (size_t i = 0; i < count; i++)
+    {
+        const MarkupData *m = &markups[i];
+        if (m->markupType == MARKUP_RECT && visible(m->fillColor))
+        {
+            set_fill(b, m->fillColor);
+            put(b, "%g %g %g %g re f\n", m->left * scale, m->top * scale, m->width * scale, m->height * scale);
+        }
+        else if (m->markupType == MARKUP_TEXT)
+            draw_text(b, m, scale);
+        else if (m->markupType == MARKUP_PDF_PATH && m->handle && visible(m->fillColor))
+        {
+            Shape *shape = m->handle;
+            /* placed by its bottom left; SVG's y runs down */
+            set_fill(b, m->fillColor);
+            put(b, "q %g 0 0 %g %g %g cm\n", m->width, -m->height, m->left, m->top + shape->height * m->height);
+            b->data = realloc(b->data, b->length + shape->length + 1);
+            b->capacity = b->length + shape->length + 1;
+            memcpy(b->data + b->length, shape->ops, shape->length);
+            b->length += shape->length;
+            put(b, "%s Q\n", m->fillRule ? "f*" : "f");
+        }
+    }
+    return 0;
+}
+
+/* Writes the document as an uncompressed PDF: catalog, page tree, each page with its content, the two fonts. */
+int Lib_SaveDocument(void *handle, const void *fileNameArg)
+{
+    ExportDocument *doc = handle;
+    char *path = managed_string(fileNameArg);
+    FILE *f = doc && path ? fopen(path, "wb") : NULL;
+    free(path);
+    if (!f) return -1;
+    int objects = 4 + 2 * doc->count;
+    long *offsets = calloc((size_t)objects + 1, sizeof(long));
+    fprintf(f, "%%PDF-1.4\n");
+    offsets[1] = ftell(f);
+    fprintf(f, "1 0 obj\n<< /Type /Catalog /Pages 2 0 R >>\nendobj\n");
+    offsets[2] = ftell(f);
+    fprintf(f, "2 0 obj\n<< /Type /Pages /Count %d /Kids [", doc->count);
+    for (int i = 0; i < doc->count; i++) fprintf(f, " %d 0 R", 5 + 2 * i);
+    fprintf(f, " ] >>\nendobj\n");
+    offsets[3] = ftell(f);
+    fprintf(f, "3 0 obj\n<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>\nendobj\n");
+    offsets[4] = ftell(f);
+    fprintf(f, "4 0 obj\n<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding /WinAnsiEncoding >>\nendobj\n");
+    for (int i = 0; i < doc->count; i++)
+    {
+        ExportPage *page = doc->pages[i];
+        offsets[5 + 2 * i] = ftell(f);
+        fprintf(f, "%d 0 obj\n<< /Type /Page /Parent 2 0 R /MediaBox [0 0 %g %g] /Resources << /Font << /F1 3 0 R /F2 4 0 R >> >> /Contents %d 0 R >>\nendobj\n",
+                5 + 2 * i, page->width, page->height, 6 + 2 * i);
+        offsets[6 + 2 * i] = ftell(f);
+        fprintf(f, "%d 0 obj\n<< /Length %zu >>\nstream\n", 6 + 2 * i, page->content.length);
+        if (page->content.length) fwrite(page->content.data, 1, page->content.length, f);
+        fprintf(f, "\nendstream\nendobj\n");
+    }
+    long xref = ftell(f);
+    fprintf(f, "xref\n0 %d\n0000000000 65535 f \n", objects + 1);
+    for (int i = 1; i <= objects; i++) fprintf(f, "%010ld 00000 n \n", offsets[i]);
+    fprintf(f, "trailer\n<< /Size %d /Root 1 0 R >>\nstartxref\n%ld\n%%%%EOF\n", objects + 1, xref);
+    free(offsets);
+    return fclose(f) == 0 ? 0 : -1;
+}

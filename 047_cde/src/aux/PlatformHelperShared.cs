@@ -119,8 +119,9 @@ namespace aux
         public static string FixWindowsLongFilePath(string filePath)
         {
             // A path that already carries the extended-length prefix is returned unchanged, so
-            // calling this twice never adds a second prefix.
-            if (filePath.StartsWith(@"\\?\"))
+            // calling this twice never adds a second prefix. The prefix is Win32's: off Windows
+            // (the viewer under Mono) the path stays as it is.
+            if (filePath.StartsWith(@"\\?\") || Path.DirectorySeparatorChar != '\\')
                 return filePath;
 
             using var stringBuilder = new SharedStringBuilder(out var sb);

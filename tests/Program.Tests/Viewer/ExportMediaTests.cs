@@ -3,8 +3,10 @@
 //  - screenshot: the issue screens' picture (ScreenBaker.CreateScreenShot, at the end of the frame) and the project's
 //    preview from the 3D view (ScreenshotMaker.UpdatePreview, as the viewpoints tree's home view sets it), rendered
 //    from the scene's main camera (the engine stand-in draws nothing: the pictures have the view's size).
-//  - QR export (QrCodesPdfExportHandler): its guards only; the export itself needs a cloud project loaded, the native
-//    save dialog and the PDF renderer's text, SVG and page writing, which the stand-ins do not have yet.
+//  - QR export (QrExportTests, a cloud project's cache loaded: codes link to its pages): the QR popup's export of issues
+//    (QrCodesPdfExportHandler.Export with the links it makes) asks the native save dialog (its stand-in answers with the
+//    folder the test gives) and writes a PDF through the PDFRenderPlugin stand-in: a page per issue, its title, id and
+//    QR code drawn; a cancelled dialog writes nothing.
 //  - project settings (SettingsExportImportTests, signed in to the cloud stand-in, no started viewer needed): the
 //    transfer screens' steps, the targets' rights loaded for the source (OptionRightsLoader's TransferSettings.Show)
 //    and matched to them by uuid (OptionsPicker.ApplyRightsData), then one request per target built from the checked
@@ -85,15 +87,138 @@ namespace Program.Tests.Viewer
             }
             finally { camera.rect = rect; }
         }
+    }
+
+    [Collection("Viewer")]
+    public class QrExportTests : IAsyncLifetime
+    {
+        const string SaveFolder = "PCNATIVEDIALOGS_SAVE_FOLDER";
+        readonly StartedViewer viewer;
+        readonly string folder = Path.Combine(Path.GetTempPath(), "qr_" + Guid.NewGuid().ToString("N"));
+        LoadedLocalProject opened;
+
+        public QrExportTests(StartedViewer viewer) => this.viewer = viewer;
+
+        /// <summary>A cloud project's local cache (ClouderProject.OpenOrCreate, internal to the core) opened in the viewer.</summary>
+        public async Task InitializeAsync()
+        {
+            var open = typeof(RevisionControl).Assembly.GetType("amazon.lib.ClouderProject").GetMethod("OpenOrCreate", new[] { typeof(string), typeof(string) });
+            opened = await LoadedLocalProject.OpenAsync(openOrCreate: path => (ralveto.Project)open.Invoke(null, new object[] { path, null }));
+            Directory.CreateDirectory(folder);
+            // the scene's event system and iGUI root, whose input a native dialog blocks while it is open (as AccountTests
+            // adds them)
+            if (iGUI.iGUIRoot.instance == null)
+                new GameObject("iGUIRoot").AddComponent<iGUI.iGUIRoot>().guiSkin = ScriptableObject.CreateInstance<GUISkin>();
+            if (UnityEngine.EventSystems.EventSystem.current == null)
+                new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
+        }
+
+        public async Task DisposeAsync()
+        {
+            Environment.SetEnvironmentVariable(SaveFolder, null);
+            await opened.CloseAsync();
+            Directory.Delete(folder, true);
+        }
+
+        T Frames<T>(Task<T> task)
+        {
+            for (int i = 0; i < 3000 && !task.IsCompleted; i++, System.Threading.Thread.Sleep(5))
+                viewer.Frames(1);
+            Assert.True(task.IsCompleted, "the viewer did not finish the export");
+            return task.Result;
+        }
+
+        /// <summary>Issues as the create mode hands them to the tracker, numbered as the sync leaves them (a cloud
+        /// project's issue has no number before), with the links the QR popup makes for them.</summary>
+        async Task<List<(Marker, string)>> Issues(params string[] titles)
+        {
+            var issues = new List<(Marker, string)>();
+            foreach (var title in titles)
+            {
+                var (res, issue) = await viewer::Markers2.Instance.UserFinishedMarkerCreation(System.Threading.CancellationToken.None, new viewer::Markers2.IssueCreateData
+                {
+                    templateDataNN = viewer::GeneralHelper.CreateNN(new viewer::IssueTemplateData(title)).Value,
+                    issueScreenshot = new V.SnapshotAndPreview(new V.LocalTexture(new Texture2D(64, 48))),
+                    issuePos = new UnityEngine.Vector3(0, 0, 0),
+                });
+                Assert.Equal(Result.OK, res);
+                var marker = Marker.api.GetLoaded(issue.data.GUID);
+                marker.from(new SMarker { id = 101 + issues.Count }, true); // the number the server gives it when it syncs
+                issues.Add((marker, viewer::DeepLinksManager.IssueTracker.BuildLinkToIssue(marker, viewer::DeepLinksManager.LinkType.QrA4)));
+            }
+            return issues;
+        }
+
+        /// <summary>The pages' content streams of a written PDF.</summary>
+        static List<string> Pages(string file)
+        {
+            var pdf = File.ReadAllText(file, System.Text.Encoding.GetEncoding(28591));
+            Assert.StartsWith("%PDF-", pdf);
+            var count = int.Parse(System.Text.RegularExpressions.Regex.Match(pdf, @"/Type /Pages /Count (\d+)").Groups[1].Value);
+            var pages = System.Text.RegularExpressions.Regex.Matches(pdf, @"stream\n(.*?)\nendstream", System.Text.RegularExpressions.RegexOptions.Singleline)
+                .Cast<System.Text.RegularExpressions.Match>().Select(m => m.Groups[1].Value).ToList();
+            Assert.Equal(count, pages.Count);
+            return pages;
+        }
+
+        /// <summary>The QR's modules as a page draws them (its black rects of one module's height), against the code
+        /// QRCoder makes for the link: equal outside the icon in its middle.</summary>
+        static void AssertCode(string page, string url)
+        {
+            var rects = System.Text.RegularExpressions.Regex.Matches(page, @"([-\d.]+) ([-\d.]+) ([-\d.]+) ([-\d.]+) re f")
+                .Cast<System.Text.RegularExpressions.Match>().Select(m => Enumerable.Range(1, 4).Select(i => float.Parse(m.Groups[i].Value, System.Globalization.CultureInfo.InvariantCulture)).ToArray()).ToList();
+            var matrix = QRCoder.QRCodeGenerator.GenerateQrCode(new QRCoder.PayloadGenerator.Url(url), QRCoder.QRCodeGenerator.ECCLevel.M).ModuleMatrix;
+            int n = matrix.Count - 8;
+            var module = rects.GroupBy(r => Math.Round(r[3], 2)).OrderByDescending(g => g.Count()).First().ToList();
+            float left = module.Min(r => r[0]), bottom = module.Min(r => r[1]), size = (module.Max(r => r[0] + r[2]) - left) / n;
+            Assert.Equal(size, module[0][3], 2);
+            for (int y = 0; y < n; y++)
+                for (int x = 0; x < n; x++)
+                {
+                    if (Math.Abs(x - (n - 1) / 2f) * size < 26 + size && Math.Abs(y - (n - 1) / 2f) * size < 26 + size)
+                        continue; // the icon
+                    float cx = left + (x + 0.5f) * size, cy = bottom + (n - y - 0.5f) * size;
+                    Assert.True(matrix[y + 4][x + 4] == module.Any(r => cx > r[0] && cx < r[0] + r[2] && cy > r[1] && cy < r[1] + r[3]), $"module {x},{y}");
+                }
+        }
 
         [Fact]
-        public async Task A_QR_export_of_nothing_asks_for_no_file_and_a_local_project_gets_no_codes()
+        public async Task Issues_exported_as_QR_codes_get_a_page_each_with_their_title_id_and_code()
         {
-            var res = await viewer::QR.QrCodesPdfExportHandler.Export(new List<(Marker, string)>(), viewer::QR.QrPdfLayout.IssueA4);
+            Assert.True(viewer::QR.QrCodesHelper.IsQrCodesAvailable);
+            var issues = await Issues("Door missing", "Leak (roof)");
+            Environment.SetEnvironmentVariable(SaveFolder, folder);
+
+            var res = Frames(viewer::QR.QrCodesPdfExportHandler.Export(issues, viewer::QR.QrPdfLayout.IssueA4));
+
             Assert.True(res.IsOk, res.ToString());
-            // codes link to the cloud project's pages: a local one has none
-            Assert.False(viewer::QR.QrCodesHelper.IsQrCodesAvailable);
-            Assert.Null(viewer::QR.QrCodesHelper.GenerateBitsForUrl("https://example.com/issue/1"));
+            var file = Assert.Single(Directory.GetFiles(folder));
+            Assert.StartsWith("A4_QR_", Path.GetFileName(file)); // several issues: the layout and the time
+            var pages = Pages(file);
+            Assert.Equal(2, pages.Count);
+            for (int i = 0; i < 2; i++)
+            {
+                var (issue, url) = issues[i];
+                Assert.Contains("(" + issue.Title.Replace("(", "\\(").Replace(")", "\\)") + ") Tj", pages[i]);
+                Assert.Matches(@"\( +" + issue.Id + @"\) Tj", pages[i]); // its field's value, spaced past the name
+                AssertCode(pages[i], url);
+            }
+        }
+
+        [Fact]
+        public async Task A_cancelled_save_dialog_writes_nothing_and_an_empty_export_asks_for_no_file()
+        {
+            var issues = await Issues("Crack");
+            Environment.SetEnvironmentVariable(SaveFolder, null); // the user closes the dialog
+
+            var res = Frames(viewer::QR.QrCodesPdfExportHandler.Export(issues, viewer::QR.QrPdfLayout.IssueA4));
+
+            Assert.True(res.IsUserCancel, res.ToString());
+            Assert.Empty(Directory.GetFiles(folder));
+            Environment.SetEnvironmentVariable(SaveFolder, folder);
+            res = Frames(viewer::QR.QrCodesPdfExportHandler.Export(new List<(Marker, string)>(), viewer::QR.QrPdfLayout.IssueA4));
+            Assert.True(res.IsOk, res.ToString());
+            Assert.Empty(Directory.GetFiles(folder));
         }
     }
 

@@ -37,12 +37,13 @@ namespace Program.Tests.Viewer
         public Project Project { get; private set; }
         bool consolidated, viewerConsolidated;
 
-        public static async Task<LoadedLocalProject> OpenAsync(Action<Project> beforeLoad = null)
+        /// <summary>openOrCreate: the project's kind (a local one unless told; ExportMediaTests opens a cloud project's cache).</summary>
+        public static async Task<LoadedLocalProject> OpenAsync(Action<Project> beforeLoad = null, Func<string, Project> openOrCreate = null)
         {
             var opened = new LoadedLocalProject { consolidated = ralveto.Utils.GlobalConfig.IsBinaryConsolidated, viewerConsolidated = viewer::config.StartupSettings.IsBinaryConsolidated };
             ralveto.Utils.GlobalConfig.IsBinaryConsolidated = true;
             viewer::config.StartupSettings.IsBinaryConsolidated = true;
-            var project = opened.Project = Project.OpenOrCreate(ProjectReference.MakeFilePath("P_" + Guid.NewGuid().ToString("N").Substring(0, 12)), null);
+            var project = opened.Project = (openOrCreate ?? (path => Project.OpenOrCreate(path, null)))(ProjectReference.MakeFilePath("P_" + Guid.NewGuid().ToString("N").Substring(0, 12)));
             var rev = project.initProjectV4("Sheets", null, default);
             project.Prj4_SelectRevisonById(rev.id, false);
             project.GetRevisionParamsLocal(null);
