@@ -6,7 +6,7 @@
 //  - QR export (QrExportTests, a cloud project's cache loaded: codes link to its pages): the QR popup's export of issues
 //    (QrCodesPdfExportHandler.Export with the links it makes) asks the native save dialog (its stand-in answers with the
 //    folder the test gives) and writes a PDF through the PDFRenderPlugin stand-in: a page per issue, its title, id and
-//    QR code drawn; a cancelled dialog writes nothing.
+//    QR code drawn; one issue's sticker is a square page in a file named after it; a cancelled dialog writes nothing.
 //  - project settings (SettingsExportImportTests, signed in to the cloud stand-in, no started viewer needed): the
 //    transfer screens' steps, the targets' rights loaded for the source (OptionRightsLoader's TransferSettings.Show)
 //    and matched to them by uuid (OptionsPicker.ApplyRightsData), then one request per target built from the checked
@@ -203,6 +203,23 @@ namespace Program.Tests.Viewer
                 Assert.Matches(@"\( +" + issue.Id + @"\) Tj", pages[i]); // its field's value, spaced past the name
                 AssertCode(pages[i], url);
             }
+        }
+
+        [Fact]
+        public async Task A_single_issues_sticker_is_named_after_it_with_its_number_over_its_code_on_a_square_page()
+        {
+            var issues = await Issues("Door/frame missing");
+            Environment.SetEnvironmentVariable(SaveFolder, folder);
+
+            var res = Frames(viewer::QR.QrCodesPdfExportHandler.Export(issues, viewer::QR.QrPdfLayout.IssueSticker));
+
+            Assert.True(res.IsOk, res.ToString());
+            var file = Assert.Single(Directory.GetFiles(folder));
+            Assert.Equal("Door_frame missing_sticker_QR.pdf", Path.GetFileName(file)); // the name made fit for a file
+            Assert.Contains("/MediaBox [0 0 595.276 595.276]", File.ReadAllText(file));
+            var page = Assert.Single(Pages(file));
+            Assert.Matches(@"\(\S* " + issues[0].Item1.Id + @"\) Tj", page);
+            AssertCode(page, issues[0].Item2);
         }
 
         [Fact]
