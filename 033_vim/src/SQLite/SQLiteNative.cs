@@ -161,7 +161,8 @@ namespace SQLite
 
         public static int Update<T>(this SQLiteConnection conn, T obj) => conn.Update(obj, typeof(T));
 
-        static string Quote(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
+        // a table in an attached database ("edit.RV1") is quoted part by part
+        static string Quote(string name) => string.Join(".", name.Split('.').Select(n => "\"" + n.Replace("\"", "\"\"") + "\""));
 
         /// <summary>Finds the row of T with this primary key in the table named tableName.</summary>
         public static T Find<T>(this SQLiteConnection conn, object pk, string tableName) where T : new()
