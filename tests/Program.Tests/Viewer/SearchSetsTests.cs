@@ -5,6 +5,10 @@
 // PrepareForSave gives it its proto set, then SSet.DataBridge.AddSearchSets) and read back as the find and
 // appearance screens read it (DataBridge.LoadAllSetsAndBuildSetCondition). On a project opened with its scene
 // (ViewerProject.OpenScene), the scene's tree model finds by a property condition and again by the saved set.
+// Shared: on a cloud project's cache (its issue store opened signed in, the workflow from the cloud stand-in, the
+// user's rights as the project sync hands them over), the share mode's Apply shares a folder with its sets and they
+// stay shared after reopening; without the right to manage sets nothing is shared, changed or unshared under a shared
+// folder. (Sending the shared sets to the server waits for the notifier's project room, which the tests don't join.)
 extern alias viewer;
 using System;
 using System.Collections.Generic;
@@ -263,6 +267,144 @@ namespace Program.Tests.Viewer
                 viewer::SceneBuilder.Handle?.Close();
                 project.Dispose();
             }
+        }
+    }
+
+    [Collection("Viewer")]
+    public class SharedSearchSetsTests : IAsyncLifetime
+    {
+        const string User = "sets-user@example.com", Password = "secret";
+        readonly CloudServer.CloudServer server = new CloudServer.CloudServer().Start();
+        readonly StartedViewer viewer;
+        readonly bool consolidated = ralveto.Utils.GlobalConfig.IsBinaryConsolidated, viewerConsolidated = viewer::config.StartupSettings.IsBinaryConsolidated;
+        ralveto.Project project;
+        string file;
+
+        public SharedSearchSetsTests(StartedViewer viewer) => this.viewer = viewer;
+
+        /// <summary>Runs the viewer's frames (its main-thread actions) until the task ends.</summary>
+        T Frames<T>(Task<T> task)
+        {
+            for (int i = 0; i < 3000 && !task.IsCompleted; i++, Thread.Sleep(5))
+                viewer.Frames(1);
+            Assert.True(task.IsCompleted, "the viewer did not finish the call");
+            return task.Result;
+        }
+
+        // signed in as ClashTests signs in; a cloud project made on the server, its cache where the viewer keeps it
+        public Task InitializeAsync()
+        {
+            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+            typeof(amazon.lib.WebStorage.Client.Settings).GetProperty("UseSSL", flags).GetSetMethod(true).Invoke(amazon.lib.WebStorage.Client.settings, new object[] { false });
+            if (amazon.lib.Web.IsConnected != true)
+                typeof(amazon.lib.Web).GetProperty("IsConnected", flags).GetSetMethod(true).Invoke(null, new object[] { (bool?)true });
+            server.AddUser(User, Password, "Sets User");
+            Directory.CreateDirectory(ralveto.Utils.GlobalConfig.WorkingFolder);
+            server.WriteRegionsFile(ralveto.Utils.GlobalConfig.WorkingFolder);
+            // the core signs in to this server (not consolidated); the viewer's screens stay as a consolidated viewer's
+            // (its toolbar sends nobody signed in to the project gallery)
+            ralveto.Utils.GlobalConfig.IsBinaryConsolidated = false;
+            viewer::config.StartupSettings.IsBinaryConsolidated = true;
+            var region = ServerNodes.FromJson(server.RegionsJson()).GetServerInfoById(CloudServer.CloudServer.RegionId);
+            var (ok, _, _, _) = Frames(RevisionControl.LoginCommonAsync(new vim.AppOp.Context("SharedSets"), User, Password.ToCharArray(), region, false));
+            Assert.True(ok.IsOk, ok.ToString());
+            string uuid;
+            using (var web = new System.Net.WebClient())
+            {
+                Newtonsoft.Json.Linq.JToken Post(string route, System.Collections.Specialized.NameValueCollection form) => Newtonsoft.Json.Linq.JObject.Parse(
+                    System.Text.Encoding.UTF8.GetString(web.UploadValues(server.BaseUrl + CloudServer.CloudServer.ApiPrefix + route, form)))["data"];
+                var ticket = (string)Post("auth/issue", new System.Collections.Specialized.NameValueCollection { ["login"] = User, ["password"] = Password })["token"]["key"];
+                uuid = (string)Post("project/create", new System.Collections.Specialized.NameValueCollection { ["title"] = "Sets", ["ticket"] = ticket })["uuid"];
+            }
+            MarkerAPI.Cache.FolderStorage.SetWorkingFolder(ralveto.Utils.GlobalConfig.GetWorkingFolder());
+            file = ralveto.ProjectReference.MakeFilePath("shared_sets_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.ChangeExtension(file, null));
+            var clouder = typeof(RevisionControl).Assembly.GetType("amazon.lib.ClouderProject");
+            project = (ralveto.Project)clouder.GetMethod("OpenOrCreate", new[] { typeof(string), typeof(string) }).Invoke(null, new object[] { file, uuid });
+            project.Params.uuid = uuid;
+            Open();
+            return Task.CompletedTask;
+        }
+
+        void Open()
+        {
+            var args = new MarkerAPI.OpenProjectArgs { project = project, enable_events = true };
+            var res = Marker.api.OpenProject(args);
+            if (res.res == Result.NeedsUpdate)
+                res = Frames(Marker.api.UpdateAndOpenProject(new vim.AppOp.Context("SharedSets"), args));
+            Assert.True(res.IsOk, res.ToString());
+        }
+
+        public Task DisposeAsync()
+        {
+            Marker.api.CloseProject();
+            project?.Dispose();
+            if (UserInfo.IsLogin)
+                Frames(RevisionControl.RequestLogoutAsync(new vim.AppOp.Context("SharedSets")));
+            server.Dispose();
+            ralveto.Utils.GlobalConfig.IsBinaryConsolidated = consolidated;
+            viewer::config.StartupSettings.IsBinaryConsolidated = viewerConsolidated;
+            try { File.Delete(file); Directory.Delete(Path.ChangeExtension(file, null), true); } catch (IOException) { }
+            return Task.CompletedTask;
+        }
+
+        /// <summary>The user's rights as the project sync hands them to the open issue store (RevisionControl's
+        /// project params refresh: MarkerAPI.SetPermissions).</summary>
+        void Rights(bool manageSearchSets)
+        {
+            var rights = new SPermissions { ops = Enumerable.Range(0, 91).Select(op => new SPermission { user = manageSearchSets || op != (int)Marker.OP.ManageSearchSets }).ToList() };
+            Marker.api.SetPermissions(project.GetProjectReference(), rights, false);
+        }
+
+        // the share mode's Apply (SearchSetController.SetIsFolderShared, then DataBridge.UpdateSearchSets): the folder
+        // and every set under it
+        static ResultInfo Share(bool share, params MarkerSearchSet[] folderAndSets)
+        {
+            foreach (var s in folderAndSets)
+                s.share = share ? MarkerSearchSet.ShareEnum.Workset : MarkerSearchSet.ShareEnum.None;
+            return Bridge.UpdateSearchSets(folderAndSets.ToList());
+        }
+
+        [Fact]
+        public void A_folder_shared_by_a_user_who_manages_sets_stays_shared_after_reopening()
+        {
+            Rights(true);
+            var folder = new MarkerSearchSet(MarkerSearchSet.NodeRole.Folder, "Walls");
+            var walls = SavedSearchSetsTests.Saved("Walls", folder.GUID, SavedSearchSetsTests.NameIs("wall"));
+            var added = Bridge.AddSearchSets(new List<MarkerSearchSet> { folder, walls });
+            Assert.True(added.IsOk, added.ToString());
+            var shared = Share(true, folder, walls);
+            Assert.True(shared.IsOk, shared.ToString());
+
+            Marker.api.CloseProject();
+            Open();
+            var sets = new List<MarkerSearchSet>();
+            Bridge.LoadSearchSets(sets);
+            Assert.True(Sets.IsSharedFolder(sets.Single(s => s.GUID == folder.GUID)));
+            Assert.True(Sets.IsShared(sets.Single(s => s.GUID == walls.GUID)));
+        }
+
+        [Fact]
+        public void Without_the_right_to_manage_sets_a_shared_folder_is_neither_shared_nor_changed_nor_unshared()
+        {
+            Rights(true);
+            var folder = new MarkerSearchSet(MarkerSearchSet.NodeRole.Folder, "Walls");
+            var walls = SavedSearchSetsTests.Saved("Walls", folder.GUID, SavedSearchSetsTests.NameIs("wall"));
+            var mine = new MarkerSearchSet(MarkerSearchSet.NodeRole.Folder, "Mine");
+            var added = Bridge.AddSearchSets(new List<MarkerSearchSet> { folder, walls, mine });
+            Assert.True(added.IsOk, added.ToString());
+            var shared = Share(true, folder, walls);
+            Assert.True(shared.IsOk, shared.ToString());
+
+            Rights(false);
+            // a personal folder stays the user's own
+            mine.Name = "My walls";
+            Assert.True(Bridge.UpdateSearchSets(new List<MarkerSearchSet> { mine }).IsOk);
+            Assert.Equal(Result.AccessDenied, Share(true, mine).res);
+            walls.Name = "Concrete walls";
+            Assert.Equal(Result.AccessDenied, Bridge.UpdateSearchSets(new List<MarkerSearchSet> { walls }).res);
+            // switching the folder to personal first does not open it: its stored share is checked
+            Assert.Equal(Result.AccessDenied, Share(false, folder, walls).res);
         }
     }
 }
