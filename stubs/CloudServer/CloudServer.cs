@@ -104,11 +104,17 @@ namespace CloudServer
 		/// </summary>
 		public string RegionsJson()
 		{
-			JObject service(string protocol) => new JObject { ["host"] = protocol == "ws" ? "localhost:" + NotifierPort : Host, ["port"] = protocol == "ws" ? NotifierPort : Port, ["id"] = RegionId, ["protocol"] = protocol,
+			JObject service(string protocol) => new JObject { ["host"] = protocol == "ws" ? "ws://localhost" : Host, ["port"] = protocol == "ws" ? NotifierPort : Port, ["id"] = RegionId, ["protocol"] = protocol,
 				["buckets"] = new JArray(new JObject { ["id"] = "projects", ["name"] = "projects" }) };
 			JObject node(string id, string name) => new JObject { ["id"] = id, ["name"] = name,
 				["services"] = new JObject { ["api"] = service("http"), ["notifier"] = service("ws"), ["ntp"] = service("http"), ["storage"] = service("http") } };
 			return new JArray(node("auto", "Auto-detect"), node(RegionId, "Local")).ToString();
+		}
+
+		/// <summary>Sets a project's issue statuses, workflows and types (JSON arrays as the client writes them).</summary>
+		public void SetIssueWorkflows(string projectUuid, string statuses, string workflows, string types)
+		{
+			lock (sync) project(projectUuid)["issueWorkflows"] = new JObject { ["statuses"] = JArray.Parse(statuses), ["workflows"] = JArray.Parse(workflows), ["types"] = JArray.Parse(types) };
 		}
 
 		public string WriteRegionsFile(string folder)
@@ -139,7 +145,9 @@ namespace CloudServer
 				var route = ctx.Request.Url.AbsolutePath.TrimStart('/');
 				var prms = HttpUtility.ParseQueryString(ctx.Request.Url.Query);
 				bool isJson = (ctx.Request.ContentType ?? "").StartsWith("application/json", StringComparison.OrdinalIgnoreCase);
-				if (!isJson && body.Length > 0)
+				if ((ctx.Request.ContentType ?? "").StartsWith("multipart/form-data", StringComparison.OrdinalIgnoreCase))
+					prms.Add(formFields(body, ctx.Request.ContentType));
+				else if (!isJson && body.Length > 0)
 					prms.Add(HttpUtility.ParseQueryString(body));
 				var rec = new ReceivedRequest { HttpMethod = ctx.Request.HttpMethod, Route = route, Params = prms, Body = body };
 				lock (sync) requests.Add(rec);
@@ -168,6 +176,24 @@ namespace CloudServer
 			{
 				try { write(ctx, 500, fail(INVALID_PARAMS, e.Message).ToString()); } catch { }
 			}
+		}
+
+		/// <summary>The text fields of a multipart form (file parts, such as an issue's preview, are not kept).</summary>
+		static NameValueCollection formFields(string body, string contentType)
+		{
+			var fields = new NameValueCollection();
+			var boundary = "--" + contentType.Substring(contentType.IndexOf("boundary=", StringComparison.OrdinalIgnoreCase) + 9).Trim('"');
+			foreach (var part in body.Split(new[] { boundary }, StringSplitOptions.None))
+			{
+				var split = part.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+				if (split < 0) continue;
+				var head = part.Substring(0, split);
+				var name = System.Text.RegularExpressions.Regex.Match(head, "name=\"?([^\";\r\n]+)");
+				if (!name.Success || head.Contains("filename=")) continue;
+				var value = part.Substring(split + 4);
+				fields.Add(name.Groups[1].Value, value.EndsWith("\r\n") ? value.Substring(0, value.Length - 2) : value);
+			}
+			return fields;
 		}
 
 		static JToken parse(string body)
@@ -341,15 +367,25 @@ namespace CloudServer
 					var i = paramsObject(prms, json);
 					var pid = (string)i["project_id"] ?? (string)i["projectId"];
 					if (pid != null && project(pid) == null) return fail(PROJECT_NOT_EXISTS, "project not found");
+					// the issue's fields as the client writes them ({"title": {"value": ...}, ...}) are kept as its own
+					if (i["fields"]?.Type == JTokenType.String && parse((string)i["fields"]) is JObject issueFields)
+					{
+						i.Remove("fields");
+						foreach (var kv in issueFields) i[kv.Key] = kv.Value;
+					}
+					var reporter = signedIn(prms, headers);
+					if (reporter != null) i["author"] = new JObject { ["id"] = reporter.id, ["email"] = reporter.login, ["fullname"] = reporter.fullname };
 					i["id"] = nextId++;
 					i["uuid"] = (string)i["uuid"] ?? Guid.NewGuid().ToString();
-					i["created"] = DateTime.UtcNow.ToString("o");
+					if (i["created"] == null) i["created"] = new JObject { ["value"] = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss") };
 					issues.Add(i);
 					return ok(i);
 				}
 			}
 
 			// routes with ids
+			if (route.StartsWith("procore/project/") && parts.Length == 4)
+				return procoreProject(project(parts[2]), parts[3], prms, headers);
 			if (parts[0] == "project" && parts.Length >= 2)
 			{
 				if (parts.Length == 4 && parts[1] == "revision" && (parts[3] == "commit" || parts[3] == "commit_and_transfer"))
@@ -400,6 +436,11 @@ namespace CloudServer
 					case "edit":
 						foreach (var kv in paramsObject(prms, json)) proj[kv.Key] = kv.Value;
 						return ok(proj);
+					case "issue-workflow/settings":
+						// the project's issue statuses, workflows and types (SetIssueWorkflows), none until set
+						return ok(proj["issueWorkflows"] ?? new JObject { ["statuses"] = new JArray(), ["workflows"] = new JArray(), ["types"] = new JArray() });
+					case "issues/procore/create":
+						return createRfi(proj, prms, headers);
 					case "transfer/settings/show":
 					case "transfer/settings/request":
 						return transfer(proj, parts[4], prms, headers);
@@ -461,6 +502,8 @@ namespace CloudServer
 					if (data == null) break;
 					if (data.Length == 0)
 						conn.Send(data);
+					else if (operation(data) is byte[] answer)
+						conn.Send(answer);
 					else
 					{
 						lock (sync) relayed.Add(data);

@@ -13,7 +13,7 @@
 //    is required and unique.
 //  - export: IssuesExporter.Export to the viewer's own issue file and to BCF.
 //  - RFI: the create-RFI dialog's model (CreateNewRFIModel) refuses an empty subject or question; off line the
-//    RFI dialogs get no rights. (Elevating on the server needs a cloud project's issues uploaded there.)
+//    RFI dialogs get no rights. (On a cloud project connected to Procore: IssueRfiTests.)
 extern alias viewer;
 using System;
 using System.Collections.Generic;

@@ -76,15 +76,15 @@ namespace Notifier.protocol
 		OK = 0,
 		Error = 1,
 	}
-	/// <summary>Keys of the CustomProperties a client sets on its own player.</summary>
+	/// <summary>Keys of the CustomProperties a client sets on its own player (the keys EvvirelPlayer seeds and reads).</summary>
 	public enum PlayerProperty
 	{
 		Login = 1,
-		ClientVersion = 2,
-		FirstName = 3,
-		LastName = 4,
-		AvatarUrl = 5,
-		EMail = 6,
+		ClientVersion = 4,
+		FirstName = 12,
+		LastName = 13,
+		AvatarUrl = 20,
+		EMail = 21,
 	}
 	/// <summary>Actor flags, tested bit by bit.</summary>
 	[System.Flags]
