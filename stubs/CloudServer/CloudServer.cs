@@ -381,6 +381,17 @@ namespace CloudServer
 					issues.Add(i);
 					return ok(i);
 				}
+				case "comment/add":
+				{
+					// an issue's comments (as the client writes them), kept with it; each answered with itself
+					var commented = issues.FirstOrDefault(i => (string)i["uuid"] == prms["issue_uuid"]);
+					if (commented == null) return fail(MARKER_NOT_EXISTS, "issue not found");
+					if (!(parse(prms["comments"] ?? "") is JArray added)) return fail(INVALID_PARAMS, "comments expected");
+					var kept = commented["commentList"] as JArray ?? new JArray();
+					foreach (var c in added) kept.Add(c);
+					commented["commentList"] = kept;
+					return ok(new JArray(added.Select(c => new JObject { ["result"] = OK, ["data"] = c })));
+				}
 			}
 
 			// routes with ids

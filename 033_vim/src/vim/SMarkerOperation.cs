@@ -39,7 +39,9 @@ namespace vim
 			AddTypes = 15,
 			DeleteDefaultType = 16,
 			// Codes MarkerAPI.Cache.OperationComplete (Cache.cs) handles; not sent by this build.
-			Hide = 17, Unhide = 18, File_Delete_Image = 19, File_Delete_Marker = 20, File_Delete_LCF = 21, LIB_SAVE_FILE, MARKER_ADD, MARKER_ADD_COMMENT, MARKER_CUSTOM_ADD_STATUS, MARKER_CUSTOM_ADD_TYPE, MARKER_CUSTOM_ADD_WORKFLOW, MARKER_CUSTOM_DELETE_TYPE, MARKER_DELETE, MARKER_GET, MARKER_GET_ALL_CHANGES, MARKER_GET_COMMENTS, MARKER_READ, MARKER_READ_COMMENTS, MARKER_SYNC, PROJECT_ADD_MARKER_TAGS, PROJECT_DEL_MARKER_TAGS, PROJECT_EDIT_MARKER_TAGS
+			Hide = 17, Unhide = 18, File_Delete_Image = 19, File_Delete_Marker = 20, File_Delete_LCF = 21,
+			// The web client's (MarkerWebAPI's) names of the codes above, for the operations MarkerAPI sends it.
+			LIB_SAVE_FILE = FileUpload, MARKER_ADD = Add, MARKER_ADD_COMMENT = AddComments, MARKER_CUSTOM_ADD_STATUS = AddStatuses, MARKER_CUSTOM_ADD_TYPE = AddTypes, MARKER_CUSTOM_ADD_WORKFLOW = AddWorkflow, MARKER_CUSTOM_DELETE_TYPE = DeleteDefaultType, MARKER_DELETE = Delete, MARKER_GET = Get, MARKER_GET_ALL_CHANGES = GetChanges, MARKER_GET_COMMENTS = GetComments, MARKER_READ = Readed, MARKER_READ_COMMENTS = ReadedComments, MARKER_SYNC = Change, PROJECT_ADD_MARKER_TAGS = AddTags, PROJECT_DEL_MARKER_TAGS = DelTags, PROJECT_EDIT_MARKER_TAGS = EditTags
 		}
 
 		/// <summary>

@@ -1,9 +1,9 @@
 // Issue 19, job 1's RFI, on a cloud project: the create-RFI dialog's model (CreateNewRFIModel, as CreateNewRFIPopup
-// shows it for an issue) asks the Procore rights, then the RFI managers. The project is a cloud project's local cache
-// (ClouderProject.OpenOrCreate) on this test's own server, connected to Procore there (or not); signed in as
-// ClashTests signs in, its issue workflows synced from the server, the viewer's notifier joined to the project's room
-// (online), an issue made in it as the create mode makes one. (The creation itself waits until the issue is uploaded:
-// its issue/add does not reach the server yet.) Each test leaves the sign-in, flags and project as it found them.
+// shows it for an issue) asks the Procore rights, then the RFI managers, then creates the RFI once the issue is
+// uploaded (issue/add). The project is a cloud project's local cache (ClouderProject.OpenOrCreate) on this test's own
+// server, connected to Procore there (or not); signed in as ClashTests signs in, its issue workflows synced from the
+// server, the viewer's notifier joined to the project's room (online), an issue made in it as the create mode makes
+// one. Each test leaves the sign-in, flags and project as it found them.
 extern alias viewer;
 using System;
 using System.Collections.Generic;
@@ -160,12 +160,13 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
-        public void The_RFI_dialog_gets_the_owners_Procore_rights_and_the_projects_RFI_managers()
+        public void An_issue_is_elevated_to_an_RFI_with_the_projects_default_manager_once_it_is_uploaded()
         {
             var uuid = SignInWithProject(User);
             server.ConnectProcore(uuid, true, User);
             Open(uuid);
-            var model = new viewer::CreateNewRFIModel(new List<vim.Marker> { CreateIssue("Sleeve missing") });
+            var issue = CreateIssue("Sleeve missing");
+            var model = new viewer::CreateNewRFIModel(new List<vim.Marker> { issue });
 
             model.SendRightRequest();
             Until(() => model.Managers.Value != null, "the RFI managers were not loaded");
@@ -175,6 +176,16 @@ namespace Program.Tests.Viewer
             Assert.Equal("", model.Message.Value);
             Assert.Equal("Rfi User", Assert.Single(model.Managers.Value).name);
             Assert.Null(model.SelectedManager.Value); // the project's default manager unless one is picked
+
+            var done = false;
+            model.SendCreationRequest("Sleeve at riser 3", "Which sleeve size?", () => done = true);
+            Until(() => done || model.IsAnErrorOccured.Value, "the RFI was not created");
+
+            Assert.True(done, model.Message.Value);
+            Assert.Contains(issue.GUID.ToString(), server.Issues(uuid));
+            var rfi = Assert.Single(server.Rfis(uuid));
+            Assert.Equal("Sleeve at riser 3", (string)rfi["subject"]);
+            Assert.Equal(new[] { issue.GUID.ToString() }, rfi["issueUuids"].Select(t => (string)t));
         }
 
         [Fact]
