@@ -462,9 +462,6 @@ namespace CloudServer
 					case "transfer/settings/show":
 					case "transfer/settings/request":
 						return transfer(proj, parts[4], prms, headers);
-					case "issue-workflow/settings":
-						// the project's issue statuses, workflows and types (a new project has none of its own)
-						return ok(proj["issue_workflow"] ?? new JObject { ["statuses"] = new JArray(), ["workflows"] = new JArray(), ["types"] = new JArray() });
 				}
 				return fail(OBJECT_NOT_EXISTS, "unknown route " + route);
 			}
