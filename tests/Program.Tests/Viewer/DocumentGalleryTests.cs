@@ -233,5 +233,16 @@ namespace Program.Tests.Viewer
             }
             finally { isConnected.Invoke(null, new object[] { (bool?)true }); }
         }
+
+        [Fact]
+        public void The_cloud_libraries_results_become_the_gallery_states()
+        {
+            Assert.Equal(CdeResult.NO_ACCESS, viewer::loader.Helper.Convert2CdeResult(Result.Forbidden));
+            Assert.Equal(CdeResult.NO_ACCESS, viewer::loader.Helper.Convert2CdeResult(Result.NotFound));
+            Assert.Equal(CdeResult.OFFLINE, viewer::loader.Helper.Convert2CdeResult(Result.Offline));
+            Assert.Equal(CdeResult.OFFLINE, viewer::loader.Helper.Convert2CdeResult(Result.NoConnections));
+            Assert.Equal(CdeResult.SERVER_ERROR, viewer::loader.Helper.Convert2CdeResult(Result.ServerError));
+            Assert.Equal(CdeResult.UNKNOWN_ERROR, viewer::loader.Helper.Convert2CdeResult(Result.Ok, false));
+        }
     }
 }
