@@ -425,6 +425,8 @@ namespace CloudServer
 				if (proj == null) return fail(PROJECT_NOT_EXISTS, "project not found");
 				var revs = revisions[(int)proj["id"]];
 				var rest = string.Join("/", parts.Skip(2));
+				if (parts.Length >= 4 && parts[2] == "search-sets")
+					return searchSets(proj, parts, prms, headers);
 				switch (rest)
 				{
 					case "": return ok(proj);

@@ -8,7 +8,8 @@
 // Shared: on a cloud project's cache (its issue store opened signed in, the workflow from the cloud stand-in, the
 // user's rights as the project sync hands them over), the share mode's Apply shares a folder with its sets and they
 // stay shared after reopening; without the right to manage sets nothing is shared, changed or unshared under a shared
-// folder. (Sending the shared sets to the server waits for the notifier's project room, which the tests don't join.)
+// folder. Online (the project loaded in the viewer, its notifier in the project's room) the saved and shared sets are
+// uploaded to the project on the cloud stand-in as the issue store sends its logged operations (search-sets/add, edit).
 extern alias viewer;
 using System;
 using System.Collections.Generic;
@@ -337,6 +338,7 @@ namespace Program.Tests.Viewer
 
         public Task DisposeAsync()
         {
+            Frames(viewer::LoadedProject.ResetIfLoaded().ContinueWith(_ => true));
             Marker.api.CloseProject();
             project?.Dispose();
             if (UserInfo.IsLogin)
@@ -346,6 +348,20 @@ namespace Program.Tests.Viewer
             viewer::config.StartupSettings.IsBinaryConsolidated = viewerConsolidated;
             try { File.Delete(file); Directory.Delete(Path.ChangeExtension(file, null), true); } catch (IOException) { }
             return Task.CompletedTask;
+        }
+
+        static void Live(UnityEngine.Transform t)
+        {
+            t.gameObject.SetActive(true);
+            for (int i = 0; i < t.childCount; i++)
+                Live(t.GetChild(i));
+        }
+
+        void Until(Func<bool> done, string what)
+        {
+            for (int i = 0; i < 600 && !done(); i++, Thread.Sleep(20))
+                viewer.Frames(1);
+            Assert.True(done(), what);
         }
 
         /// <summary>The user's rights as the project sync hands them to the open issue store (RevisionControl's
@@ -382,6 +398,32 @@ namespace Program.Tests.Viewer
             Bridge.LoadSearchSets(sets);
             Assert.True(Sets.IsSharedFolder(sets.Single(s => s.GUID == folder.GUID)));
             Assert.True(Sets.IsShared(sets.Single(s => s.GUID == walls.GUID)));
+        }
+
+        [Fact]
+        public void Online_a_saved_set_and_its_folder_shared_by_a_user_who_manages_sets_are_uploaded_to_the_project()
+        {
+            Rights(true);
+            // the project loaded in the viewer (the issue tracker's panels, which a project change refreshes, live in the
+            // scene): its notifier joins the project's room, so set operations are sent as made
+            Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
+            Live(UnityEngine.Object.FindObjectOfType<viewer::IssueTrackerScreen>().transform);
+            project.Prj4_SelectRevisonById(project.initProjectV4("Sets", null, default).id, false);
+            viewer::LoadedProject.SetLoaded(project);
+            Until(() => amazon.lib.Notifier.NetworkBaseClient.Instance?.IsReady == true, "the project's room was not joined");
+            var folder = new MarkerSearchSet(MarkerSearchSet.NodeRole.Folder, "Walls");
+            var walls = SavedSearchSetsTests.Saved("Walls", folder.GUID, SavedSearchSetsTests.NameIs("wall"));
+            Assert.True(Bridge.AddSearchSets(new List<MarkerSearchSet> { folder, walls }).IsOk);
+            Assert.True(Share(true, folder, walls).IsOk);
+
+            MarkerSearchSet Uploaded(MarkerSearchSet set) => server.SearchSets(project.Params.uuid).Select(j => MarkerSearchSet.FromJsonString(j.ToString()))
+                .FirstOrDefault(s => s.GUID == set.GUID && s.share == MarkerSearchSet.ShareEnum.Everyone);
+            Until(() => Uploaded(folder) != null && Uploaded(walls) != null && !Marker.api.SearchSets.IsUploading(), "the shared sets were not uploaded");
+            Assert.Equal(MarkerSearchSet.NodeRole.Folder, Uploaded(folder).Role);
+            var set = Uploaded(walls);
+            Assert.Equal(("Walls", folder.GUID), (set.Name, set.ParentGUID));
+            var condition = Assert.IsType<Search.PropertyCondition>(Assert.Single(new Search.Set(set.proto_set).Expression).condition);
+            Assert.Equal("wall", Assert.Single(condition.Value.Values).String);
         }
 
         [Fact]
