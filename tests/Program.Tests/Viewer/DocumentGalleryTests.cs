@@ -4,7 +4,9 @@
 // file through the item model's CDE file and its loader (as the loading popup loads it), an earlier version through
 // the item's revisions holder (as the revisions panel opens one), and makes a file available offline as the
 // gallery's single-item toggle does (MAOStateChanger). Off line a folder listed before is listed from the project's
-// CDE cache.
+// CDE cache. The project's own documents (its sheets, in the sheet gallery DocumentsGallery2) are moved and tagged
+// as its popups do it: the move popup's folder goes to MoveNodesOperation, whose results popup is answered, then to
+// the gallery's hierarchy (the sheets' paths saved); the tags popup's Apply adds and removes tags on the sheets.
 extern alias viewer;
 using System;
 using System.Collections.Generic;
@@ -22,6 +24,7 @@ using IItemModel = viewer::cde.maingallery.IMainGalleryItemModel;
 using ICdeFile = viewer::ICdeFile;
 using CdeResult = viewer::loader.CdeResult;
 using LoadedProject = viewer::LoadedProject;
+using Gallery2 = viewer::documents.v2;
 
 namespace Program.Tests.Viewer
 {
@@ -232,6 +235,124 @@ namespace Program.Tests.Viewer
                 Assert.NotNull(error);
             }
             finally { isConnected.Invoke(null, new object[] { (bool?)true }); }
+        }
+    }
+
+    [Collection("Viewer")]
+    public class DocumentGalleryMoveAndTagTests : IAsyncLifetime
+    {
+        const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+        readonly StartedViewer viewer;
+        readonly string files = Path.Combine(Path.GetTempPath(), "gallery_docs_" + Guid.NewGuid().ToString("N"));
+        LoadedLocalProject opened;
+        ralveto.Project.Sheet a101, a102;
+        Gallery2.DocumentNodeView nodeView;
+
+        public DocumentGalleryMoveAndTagTests(StartedViewer viewer) => this.viewer = viewer;
+
+        // two sheets, in the folders Plans and Archive
+        public async Task InitializeAsync()
+        {
+            Directory.CreateDirectory(files);
+            ralveto.Project.Sheet Add(ralveto.Project project, string folder, string name)
+            {
+                var pdf = Path.Combine(files, name + ".pdf");
+                File.WriteAllText(pdf, "%PDF-1.4\n1 0 obj << /Type /Page /MediaBox [0 0 842 595] >> endobj\n%%EOF\n");
+                return project.AddSheet(new List<string> { folder, name }, pdf, pdf, Path.Combine(files, name + ".tmp"), ralveto.db.DocumentContentSubType.sheet_pdf, 0, 0, null, false);
+            }
+            opened = await LoadedLocalProject.OpenAsync(project => { a101 = Add(project, "Plans", "A101"); a102 = Add(project, "Archive", "A102"); });
+        }
+
+        public async Task DisposeAsync()
+        {
+            if (nodeView != null) UnityEngine.Object.Destroy(nodeView.gameObject);
+            await opened.CloseAsync();
+            Directory.Delete(files, true);
+        }
+
+        /// <summary>The sheet as the project holds it now.</summary>
+        ralveto.Project.Sheet Stored(ralveto.Project.Sheet sheet) => opened.Project.GetListSheets(false).Single(s => s.UUID == sheet.UUID);
+
+        /// <summary>A popup (or view) of the gallery, awake as in the scene; pressing a popup's OK or Cancel button.</summary>
+        static T Popup<T>() where T : UnityEngine.MonoBehaviour => new UnityEngine.GameObject(typeof(T).Name).AddComponent<T>();
+        static void Press(object popup, bool ok)
+        {
+            var view = (viewer::ClashDetection.GroupingPopupComponents.PopupBaseView)popup.GetType().GetProperty("baseView", All).GetValue(popup);
+            (ok ? view.ButtonOk : view.ButtonCancel).onClick.Invoke();
+        }
+
+        /// <summary>The gallery's hierarchy of the project's sheets (DocumentsGallery2's HierarchyController, with its view's
+        /// node prefab).</summary>
+        (object hierarchy, Gallery2.DocumentFolderNode root) Hierarchy()
+        {
+            var type = typeof(Gallery2.DocumentsGallery2).GetNestedType("HierarchyController", All);
+            nodeView = Popup<Gallery2.DocumentNodeView>();
+            var hierarchy = Activator.CreateInstance(type, new viewer::Gallery2DCustomSorting(null), nodeView);
+            type.GetMethod("AddDocuments").Invoke(hierarchy, new object[] { opened.Project.GetListSheets(false), false });
+            return (hierarchy, (Gallery2.DocumentFolderNode)type.GetProperty("RootFolder").GetValue(hierarchy));
+        }
+
+        static Gallery2.DocumentNode Child(Gallery2.DocumentNode folder, string name) => folder.Children.Single(n => n.Name == name);
+
+        /// <summary>The move popup's choice handed on as the gallery does (MoveNodesToFolder), its results popup answered;
+        /// whether that popup offered to move.</summary>
+        bool Move(object hierarchy, Gallery2.DocumentNode node, Gallery2.DocumentFolderNode folder, bool apply)
+        {
+            var results = Popup<viewer::documents.v2.operationResults.OperationResultsPopup>();
+            var moveTo = (Action<List<Gallery2.DocumentNode>, Gallery2.DocumentFolderNode>)Delegate.CreateDelegate(
+                typeof(Action<List<Gallery2.DocumentNode>, Gallery2.DocumentFolderNode>), hierarchy, "MoveNodes");
+            new viewer::documents.v2.operations.MoveNodesOperation(new[] { node }, folder, results, moveTo,
+                Gallery2.StatisticController.StatsMoveBuilder.CreateFromPopup(Gallery2.StatisticController.EnterPoint.Toolbar)).Run();
+            Assert.True(results.IsActive);
+            var view = (viewer::ClashDetection.GroupingPopupComponents.PopupBaseView)results.GetType().GetProperty("baseView", All).GetValue(results);
+            var offered = view.ButtonOk.gameObject.activeSelf;
+            Press(results, apply);
+            viewer.Frames(2);
+            UnityEngine.Object.Destroy(results.gameObject);
+            return offered;
+        }
+
+        [Fact]
+        public void A_sheet_moved_to_another_folder_is_saved_there_and_its_tags_are_added_and_removed()
+        {
+            var (hierarchy, root) = Hierarchy();
+            var archive = (Gallery2.DocumentFolderNode)Child(root, "Archive");
+            Assert.True(Move(hierarchy, Child(Child(root, "Plans"), "A101"), archive, true));
+            Assert.Equal(new[] { "Archive", "A101" }, Stored(a101).path);
+            Assert.Equal(new[] { "A101", "A102" }, archive.Children.Select(n => n.Name).OrderBy(n => n));
+
+            // the tags popup: "Issued" added to both sheets, then "Draft" removed from one
+            var tags = Popup<viewer::documents.v2.infoPanel.multiEditTags.MultiEditTagsPopup>();
+            void Apply(List<ralveto.Project.Sheet> sheets, string field, string tag)
+            {
+                var done = new List<bool>();
+                tags.Open(sheets, done.Add);
+                ((List<string>)tags.GetType().GetField(field, All).GetValue(tags)).Add(tag); // as the tags dropdown hands its pick
+                Press(tags, true);
+                Assert.Equal(new[] { false, true }, done); // Apply closes (false), then answers changed (true)
+            }
+            try
+            {
+                Apply(new List<ralveto.Project.Sheet> { a101, a102 }, "tagsToAdd", "Draft");
+                Apply(new List<ralveto.Project.Sheet> { a101, a102 }, "tagsToAdd", "Issued");
+                Apply(new List<ralveto.Project.Sheet> { a102 }, "tagsToRemove", "Draft");
+            }
+            finally { UnityEngine.Object.Destroy(tags.gameObject); }
+            Assert.Equal(new[] { "Draft", "Issued" }, Stored(a101).tags);
+            Assert.Equal(new[] { "Issued" }, Stored(a102).tags);
+        }
+
+        [Fact]
+        public void A_sheet_already_in_the_folder_or_a_cancelled_move_stays_where_it_was()
+        {
+            var (hierarchy, root) = Hierarchy();
+            var plans = (Gallery2.DocumentFolderNode)Child(root, "Plans");
+            // refused: already there (the results popup offers only OK, which cancels)
+            Assert.False(Move(hierarchy, Child(plans, "A101"), plans, false));
+            // cancelled in the results popup
+            Assert.True(Move(hierarchy, Child(plans, "A101"), (Gallery2.DocumentFolderNode)Child(root, "Archive"), false));
+            Assert.Equal(new[] { "Plans", "A101" }, Stored(a101).path);
+            Assert.Equal("A101", Assert.Single(plans.Children).Name);
         }
     }
 }
