@@ -2,13 +2,15 @@
    047_cde/src/Added/SceneBuilder.Core.cs, FileMapManager.cs, Fragment.2.cs). It maps the project's blob files
    (on the file descriptors the managed FileStreams hand over), copies from the mapping, and tests rays against
    and reads triangles of the fragments stored there in the standard mesh format (float xyz vertices, then 16-bit
-   indices, after the fragment's tree block; see 033's CadPartRegular). Built by Directory.Build.targets with gcc. */
+   indices, after the fragment's tree block; see 033's CadPartRegular); hands out the fragments' arrays and reads
+   their vertex data into them (the cycle buffer, below). Built by Directory.Build.targets with gcc. */
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
 #include <math.h>
 #include <sys/mman.h>
 #include <unistd.h>
+#include <dlfcn.h>
 
 typedef struct { void *base; size_t len; } FileMap;
 
@@ -129,26 +131,167 @@ float SceneBuilder_GetFragmentTriangle(IntersectFragmentArgs *a)
 /* The compressed texture format the device's GPU takes: a desktop takes DXT (SupportedTextureFormat.DXT = 0). */
 int32_t SceneBuilder_GetSupportedTextureFormat(void) { return 0; }
 
-/* The cycle buffer (CycleBuf.cs): the native side hands out the fragments' and textures' managed arrays carved
-   from the pinned byte buffer CycleBuf.Init gives it. The stand-in carves none: it keeps no arrays, so its
-   counters stay empty and an allocation is refused (the fragment is then not built into a mesh). */
-static int cycle_used, cycle_count;
+/* The cycle buffer (CycleBuf.cs): the native side hands out a fragment's managed arrays (sized for its counts and
+   the streams its exist bits name) within the budget of the byte buffer CycleBuf.Init gives it, and takes them back.
+   The stand-in makes the arrays with the running Mono's embedding API (the arguments come as GC handles) rather
+   than carving them out of the buffer, and keeps the buffer's accounts: bytes and arrays sets in use, what is free. */
+static struct {
+    void *(*target)(uint32_t);
+    void *(*class_of)(void *);
+    void *(*field)(void *, const char *);
+    void *(*field_type)(void *);
+    void *(*class_of_type)(void *);
+    void *(*element)(void *);
+    void *(*domain)(void);
+    void *(*array_new)(void *, void *, uintptr_t);
+    void (*set)(void *, void *, void *);
+    void (*get)(void *, void *, void *);
+    char *(*at)(void *, int, uintptr_t);
+    uintptr_t (*length)(void *);
+    void *(*enter)(void **);
+    void (*leave)(void *, void **);
+} mono;
 
-void SceneBuilder_CycleBuf_Init(void *args) { (void)args; cycle_used = cycle_count = 0; }
+static int mono_bound(void)
+{
+    if (mono.target) return 1;
+    void **f = (void **)&mono;
+    static const char *names[] = { "mono_gchandle_get_target", "mono_object_get_class", "mono_class_get_field_from_name",
+        "mono_field_get_type", "mono_class_from_mono_type", "mono_class_get_element_class", "mono_domain_get",
+        "mono_array_new", "mono_field_set_value", "mono_field_get_value", "mono_array_addr_with_size", "mono_array_length",
+        "mono_threads_enter_gc_unsafe_region", "mono_threads_exit_gc_unsafe_region" };
+    for (int i = (int)(sizeof names / sizeof *names) - 1; i >= 0; i--)
+        if (!(f[i] = dlsym(RTLD_DEFAULT, names[i]))) return 0;
+    return 1;
+}
+
+/* The object behind a GCHandle.ToIntPtr value, and its field by name (a reference is read into *out). */
+static void *field_of(void *obj, const char *name) { return mono.field(mono.class_of(obj), name); }
+static void *array_field(void *obj, const char *name) { void *a = NULL; mono.get(obj, field_of(obj, name), &a); return a; }
+static int int_field(void *obj, const char *name) { int v = 0; mono.get(obj, field_of(obj, name), &v); return v; }
+
+/* The fragment's streams: LoadFragmentArgs' array fields, each element's size and Fragment3Def.Exist bit (-1 always). */
+static const struct { const char *name; int size, exist; } streams[] = {
+    { "vertices", 12, -1 }, { "indexes", 4, 0 }, { "colors", 4, 2 }, { "uvs1", 8, 4 }, { "uvs2", 8, 8 }, { "normals", 12, 1 }, { "tangents", 16, 16 } };
+enum { VERTICES, INDEXES, COLORS, UVS1, UVS2, NORMALS, TANGENTS, STREAMS };
+
+static int64_t cycle_size, cycle_used, cycle_count;
+
+void SceneBuilder_CycleBuf_Init(intptr_t args)
+{
+    cycle_used = cycle_count = cycle_size = 0;
+    if (!mono_bound()) return;
+    void *sp, *cookie = mono.enter(&sp);
+    void *buffer = array_field(mono.target((uint32_t)args), "buffer");
+    cycle_size = buffer ? (int64_t)mono.length(buffer) : 0;
+    mono.leave(cookie, &sp);
+}
 
 void SceneBuilder_CycleBuf_Reset(void) { cycle_used = cycle_count = 0; }
 
 void SceneBuilder_CycleBuf_Info(int *all_used, int *count_used, int *all_free, int *max_free)
 {
-    *all_used = cycle_used; *count_used = cycle_count; *all_free = 0; *max_free = 0;
+    *all_used = (int)cycle_used; *count_used = (int)cycle_count; *all_free = *max_free = (int)(cycle_size - cycle_used);
+}
+
+/* A fragment's arrays (CycleBuf_AllocFragmentArgs: vertex and index counts, exist bits) into LoadFragmentArgs; false
+   when they do not fit in what is left of the buffer. */
+int SceneBuilder_CycleBuf_AllocFragmentBuf(intptr_t setSizeArgs, intptr_t selectArgs)
+{
+    if (!mono_bound() || !cycle_size) return 0;
+    void *sp, *cookie = mono.enter(&sp);
+    void *size = mono.target((uint32_t)setSizeArgs), *select = mono.target((uint32_t)selectArgs);
+    int vertices = int_field(size, "verticesCount"), indexes = int_field(size, "indexesCount"), exist = int_field(size, "exist");
+    int64_t bytes = 0;
+    for (int s = 0; s < STREAMS; s++)
+        if (streams[s].exist <= 0 || (exist & streams[s].exist)) bytes += (int64_t)streams[s].size * (s == INDEXES ? indexes : vertices);
+    int ok = vertices >= 0 && indexes >= 0 && cycle_used + bytes <= cycle_size;
+    for (int s = 0; ok && s < STREAMS; s++) {
+        if (streams[s].exist > 0 && !(exist & streams[s].exist)) continue;
+        void *field = field_of(select, streams[s].name);
+        void *array = mono.array_new(mono.domain(), mono.element(mono.class_of_type(mono.field_type(field))),
+                                     (uintptr_t)(s == INDEXES ? indexes : vertices));
+        mono.set(select, field, array);
+    }
+    if (ok) { cycle_used += bytes; cycle_count++; }
+    mono.leave(cookie, &sp);
+    return ok;
+}
+
+/* A fragment's arrays given back (LoadFragmentArgs, Fragment.Buf.clear). */
+void SceneBuilder_CycleBuf_FreeFragmentBuf(intptr_t args)
+{
+    if (!mono_bound()) return;
+    void *sp, *cookie = mono.enter(&sp);
+    void *free_args = mono.target((uint32_t)args);
+    int64_t bytes = 0;
+    for (int s = 0; s < STREAMS; s++) {
+        void *array = array_field(free_args, streams[s].name);
+        if (array) bytes += (int64_t)streams[s].size * (int64_t)mono.length(array);
+    }
+    mono.leave(cookie, &sp);
+    if (bytes && cycle_count) { cycle_used = bytes < cycle_used ? cycle_used - bytes : 0; cycle_count--; }
+}
+
+/* The stand-in hands out no texture arrays (no texture is made), so there is none to give back. */
+void SceneBuilder_CycleBuf_FreeTextureBuf(void *args) { (void)args; }
+
+/* A fragment's vertex data at basePtr + offset (lenght bytes; format 1 float positions, 2 positions quantized to 16
+   bits) into the arrays of LoadFragmentArgs from vertices_offset / indexes_offset, as Fragment.Buf.load reads it
+   without a mapping: positions, indices (moved by vertices_offset), then colors, uv1, uv2, normals and tangents,
+   each stored when its array was given. False when it does not fit either side. */
+static float angle_sin(int i) { return (float)sin(i * 2 * M_PI / 256); }
+static float angle_cos(int i) { return (float)cos(i * 2 * M_PI / 256); }
+
+int SceneBuilder_LoadFragment(const uint8_t *basePtr, int64_t offset, int lenght, intptr_t args, int format)
+{
+    if (!mono_bound() || (format != 1 && format != 2)) return 0;
+    void *sp, *cookie = mono.enter(&sp);
+    void *a = mono.target((uint32_t)args), *arrays[STREAMS];
+    int vo = int_field(a, "vertices_offset"), n = int_field(a, "vertices_count"), io = int_field(a, "indexes_offset"),
+        ni = int_field(a, "indexes_count"), ok = vo >= 0 && io >= 0 && n >= 0 && ni >= 0;
+    int64_t need = format == 1 ? 12LL * n : 24 + 6LL * n;
+    need += 2LL * ni;
+    for (int s = 0; s < STREAMS; s++) {
+        arrays[s] = array_field(a, streams[s].name);
+        if (s != INDEXES && s != VERTICES && arrays[s])
+            need += (int64_t)n * (s == COLORS ? 3 : s == UVS1 ? 8 : s == UVS2 ? (format == 1 ? 8 : 4) : 2);
+        if ((s == VERTICES || s == INDEXES) && !arrays[s]) ok = 0;
+        else if (arrays[s] && (int64_t)mono.length(arrays[s]) < (s == INDEXES ? (int64_t)io + ni : (int64_t)vo + n)) ok = 0;
+    }
+    if (ok && need <= lenght) {
+        const uint8_t *p = basePtr + offset;
+        float *v = (float *)mono.at(arrays[VERTICES], 12, (uintptr_t)vo), scale[3], origin[3];
+        if (format == 1) { memcpy(v, p, 12 * (size_t)n); p += 12 * (size_t)n; }
+        else {
+            memcpy(scale, p, 12); memcpy(origin, p + 12, 12); p += 24;
+            for (int i = 0; i < 3 * n; i++, p += 2) v[i] = origin[i % 3] + scale[i % 3] * (float)(p[0] | p[1] << 8);
+        }
+        int32_t *ix = (int32_t *)mono.at(arrays[INDEXES], 4, (uintptr_t)io);
+        for (int i = 0; i < ni; i++, p += 2) ix[i] = vo + (p[0] | p[1] << 8);
+        for (int s = COLORS; s < STREAMS; s++) {
+            if (!arrays[s]) continue;
+            uint8_t *c = (uint8_t *)mono.at(arrays[s], streams[s].size, (uintptr_t)vo);
+            float *f = (float *)c;
+            for (int i = 0; i < n; i++) {
+                int q = p[0] | p[1] << 8, b1 = q & 255, b2 = (q >> 8) & 255;
+                if (s == COLORS) { memcpy(c + 4 * i, p, 3); c[4 * i + 3] = 255; p += 3; }
+                else if (s == UVS2 && format == 2) { f[2 * i] = (p[0] | p[1] << 8) / 4095.0f; f[2 * i + 1] = (p[2] | p[3] << 8) / 4095.0f; p += 4; }
+                else if (s == UVS1 || s == UVS2) { memcpy(f + 2 * i, p, 8); p += 8; }
+                else if (s == NORMALS) {
+                    f[3 * i] = angle_sin(b1) * angle_cos(b2); f[3 * i + 1] = angle_sin(b1) * angle_sin(b2); f[3 * i + 2] = angle_cos(b1); p += 2;
+                } else {
+                    b2 = 2 * (b2 & 127);
+                    f[4 * i] = angle_sin(b1) * angle_cos(b2); f[4 * i + 1] = angle_sin(b1) * angle_sin(b2); f[4 * i + 2] = angle_cos(b1);
+                    f[4 * i + 3] = (q & 32768) ? -1 : 1; p += 2;
+                }
+            }
+        }
+    } else ok = 0;
+    mono.leave(cookie, &sp);
+    return ok;
 }
 
 /* Cancels the native texture work queued for the scene's textures (threadStop, before they are deleted). The stand-in
    queues no texture work, so there is none to cancel. */
 void SceneBuilder_CancelTextures(void) { }
-
-/* A fragment's and a texture's arrays given back to the cycle buffer (Fragment.Buf.clear, TextureMem): the stand-in
-   carved none (an allocation is refused), so there is nothing to give back. */
-void SceneBuilder_CycleBuf_FreeFragmentBuf(void *args) { (void)args; }
-
-void SceneBuilder_CycleBuf_FreeTextureBuf(void *args) { (void)args; }

@@ -1,8 +1,7 @@
 // Issue 17, job 2 (shared helper): a local project written through 002 (048's OBJ import, then the scene
 // processor's output as Ifc/SceneProcessorOutput writes it into the viewer revision, and two levels as 002 stores
 // an exporter's levels), the open's scene step
-// (OpenScene), and the whole open with its 3D load (OpenFully, closed by CloseFully). The loaded scene's fragments
-// are not built into meshes (the StreamVIM stand-in's cycle buffer carves no arrays); ray picks read the file's
+// (OpenScene), and the whole open with its 3D load (OpenFully, closed by CloseFully). Ray picks read the file's
 // triangles.
 extern alias viewer;
 using System;
