@@ -423,6 +423,8 @@ namespace CloudServer
 				}
 				var proj = project(parts[1]);
 				if (proj == null) return fail(PROJECT_NOT_EXISTS, "project not found");
+				if (parts.Length > 3 && parts[2] == "clash-test")
+					return clashTestsApi(proj, parts.Skip(3).ToArray(), prms, headers);
 				var revs = revisions[(int)proj["id"]];
 				var rest = string.Join("/", parts.Skip(2));
 				switch (rest)

@@ -545,7 +545,7 @@ namespace Evvirel.Clashes
                     {
                         values.Add(items[i]);
                     }
-                    resTasks.Add(RequestResultAsync(cancellationToken, values, semaphoreLimit));
+                    resTasks.Add(RequestResult(values, semaphoreLimit, cancellationToken));
                 }
 
                 {

@@ -536,6 +536,7 @@ namespace Evvirel.Clashes
                 return result;
             }
 
+#if false // a repeat of RequestResult (ClashesAPI.6.cs), the copy that reads the results: the paged request calls that one
             async Task<RequestResultResult> RequestResultAsync(CancellationToken cancellationToken, List<RequestResultItemArg> items, SemaphoreSlim semaphoreLimit)
             {
                 RequestResultResult result = new RequestResultResult
@@ -579,6 +580,7 @@ namespace Evvirel.Clashes
                 result.resInfo = resInfo;
                 return result;
             }
+#endif
         }
     }
 }

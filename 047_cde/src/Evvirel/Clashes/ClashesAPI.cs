@@ -117,6 +117,13 @@ namespace Evvirel.Clashes
                         var test = new ClashesTest(resultUpdateTest.Test);
                         updateTests.Add(resultUpdateTest.Test.GUID, test);
                         mapClashesTests.TryGetValue(resultUpdateTest.Test.GUID, out ClashesTest map_test);
+                        if (map_test != null)
+                        {
+                            // the server's header over the cache's row of the test and its revisions
+                            test.internal_body.db_id = map_test.internal_body.db_id;
+                            test.internal_body.cloud_rev_id = map_test.internal_body.cloud_rev_id;
+                            test.internal_body.local_rev_id = map_test.internal_body.local_rev_id;
+                        }
                         var map_testRevGUID = map_test?.cloud_revision?.GUID;
                         // A revision is requested only when the in-memory copy points at a
                         // different cloud revision. A test missing from mapClashesTests gives a
@@ -126,6 +133,12 @@ namespace Evvirel.Clashes
                             {
                                 revisionArg.Add(new WebApi.RequestRevisionItemArg() { TestGUID = resultUpdateTest.Test.GUID, RevisionGUID = resultUpdateTest.RevisionGUID });
                             }
+                        }
+                        else
+                        {
+                            // an unchanged revision: the test keeps what it holds (only its header is new)
+                            test.setCloudRevision(map_test.cloud_revision);
+                            test.setLocalRevision(map_test.local_revision);
                         }
                     }
                 }
@@ -151,6 +164,11 @@ namespace Evvirel.Clashes
                             cur_custom = cur_test.cloud_revision?.customization;
                             cur_result = cur_test.cloud_revision?.result;
                         }
+                        // parts the test already holds are not downloaded again: the new revision takes them over
+                        if (cur_custom != null && cur_custom.GUID == test_revision.Revision.Customization_GUID)
+                            revision.setCustomization(cur_custom);
+                        if (cur_result != null && cur_result.GUID == test_revision.Revision.Result_GUID)
+                            revision.setResult(cur_result);
                         var cur_customGUID = cur_custom?.GUID;
                         // Guid.Empty means the revision has no customization, so nothing is
                         // requested for it. A GUID equal to the in-memory one is skipped because
@@ -231,6 +249,10 @@ namespace Evvirel.Clashes
                 foreach (var update_test in updateTests)
                 {
                     ClashesTest upd_test = update_test.Value;
+                    // locked by this user with nothing local yet: an editable copy of its cloud revision to work on,
+                    // as a restore leaves one
+                    if (upd_test.IsLockedByMe && upd_test.local_revision == null && upd_test.cloud_revision?.result != null)
+                        upd_test.setLocalRevision(cache.CloneForEdit(upd_test.cloud_revision));
                     if (mapClashesTests.TryGetValue(upd_test.GUID, out ClashesTest map_test))
                     {
                         map_test.setBody(upd_test.body);

@@ -1,0 +1,169 @@
+// Issue 18 (viewer clash detection), job 2: a clash test's results regrouped and a result's status changed; the test
+// committed as the clash screen's relinquish commits it, its history (ClashTestsManager.GetHistoryTestAsync, the
+// history panel's request) lists the revision and a revert (RevertRevision, the panel's revert) restores the one
+// before. The project is a cloud project's cache made on this test's server, whose storage is a local folder (the
+// result files go there); the clash licence and the user's rights are set on it as the sync leaves them (the test
+// starts behind those checks). Signed in as ClashTests signs in. Each test closes the clash store and signs out.
+extern alias viewer;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using amazon.lib;
+using Evvirel.Clashes;
+using vim;
+using Xunit;
+using Api = viewer::Evvirel.Clashes.ClashesAPI;
+using Manager = viewer::ClashDetection.ClashTestsManager;
+using Wrapper = viewer::ClashDetection.TestPanel.ClashTestDataWrapper;
+
+namespace Program.Tests.Viewer
+{
+    [Collection("Viewer")]
+    public class ClashResultsTests : IDisposable
+    {
+        const string User = "results-user@example.com", Other = "other-user@example.com", Password = "secret";
+        readonly CloudServer.CloudServer server = new CloudServer.CloudServer().Start();
+        readonly string folder = Path.Combine(Path.GetTempPath(), "clashresults_" + Guid.NewGuid().ToString("N"));
+        readonly StartedViewer viewer;
+        readonly bool consolidated = ralveto.Utils.GlobalConfig.IsBinaryConsolidated, viewerConsolidated = viewer::config.StartupSettings.IsBinaryConsolidated,
+            readOnly = viewer::LoadedProject.LoadedProjectIsReadOnly, ssl = amazon.lib.WebStorage.Client.settings.UseSSL;
+        readonly bool? connected = Web.IsConnected;
+        ralveto.Project project;
+        string file, uuid;
+        const System.Reflection.BindingFlags Flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+
+        public ClashResultsTests(StartedViewer viewer)
+        {
+            this.viewer = viewer;
+            Directory.CreateDirectory(folder);
+            Connection(false, true);
+            server.AddUser(User, Password, "Results User");
+            server.AddUser(Other, Password, "Other User");
+            Directory.CreateDirectory(ralveto.Utils.GlobalConfig.WorkingFolder);
+            server.WriteRegionsFile(ralveto.Utils.GlobalConfig.WorkingFolder);
+        }
+
+        public void Dispose()
+        {
+            Api.Instance.CloseTest();
+            Api.Instance.CloseProject();
+            Run(async () => { await viewer::LoadedProject.ResetIfLoaded(); return true; });
+            project?.Dispose();
+            if (UserInfo.IsLogin)
+                Run(() => RevisionControl.RequestLogoutAsync(new vim.AppOp.Context("ClashResultsTests")));
+            server.Dispose();
+            ralveto.Utils.GlobalConfig.IsBinaryConsolidated = consolidated;
+            viewer::config.StartupSettings.IsBinaryConsolidated = viewerConsolidated;
+            viewer::LoadedProject.LoadedProjectIsReadOnly = readOnly;
+            Connection(ssl, connected);
+            foreach (var path in new[] { folder, file == null ? null : Path.ChangeExtension(file, null) })
+                try { if (path != null) Directory.Delete(path, true); } catch (IOException) { }
+            try { if (file != null) File.Delete(file); } catch (IOException) { }
+        }
+
+        static void Connection(bool ssl, bool? connected)
+        {
+            typeof(amazon.lib.WebStorage.Client.Settings).GetProperty("UseSSL", Flags).GetSetMethod(true).Invoke(amazon.lib.WebStorage.Client.settings, new object[] { ssl });
+            typeof(Web).GetProperty("IsConnected", Flags).GetSetMethod(true).Invoke(null, new object[] { connected });
+        }
+
+        T Run<T>(Func<Task<T>> operation) => ViewerProject.Run(viewer, operation);
+
+        /// <summary>A manager call that answers through its callback, run to its answer.</summary>
+        T Answer<T>(Action<Action<T>> call)
+        {
+            var answered = new TaskCompletionSource<T>();
+            return Run(() => { call(answered.SetResult); return answered.Task; });
+        }
+
+        /// <summary>Signed in as the hub-run viewer (ClashTests.SignIn); a project made on the server by this user, its
+        /// cache opened with the clash licence and the rights the sync leaves, its storage a local folder; the clash store open.</summary>
+        void SignInAndOpen()
+        {
+            // signed in as the hub-run viewer: a consolidated one keeps the server it had
+            ralveto.Utils.GlobalConfig.IsBinaryConsolidated = viewer::config.StartupSettings.IsBinaryConsolidated = false;
+            var region = ServerNodes.FromJson(server.RegionsJson()).GetServerInfoById(CloudServer.CloudServer.RegionId);
+            var (ok, _, _, _) = Run(() => RevisionControl.LoginCommonAsync(new vim.AppOp.Context("ClashResultsTests"), User, Password.ToCharArray(), region, false));
+            Assert.True(ok.IsOk, ok.ToString());
+            // the project loaded with no hub holding its databases, as IssueRfiTests has it
+            ralveto.Utils.GlobalConfig.IsBinaryConsolidated = viewer::config.StartupSettings.IsBinaryConsolidated = true;
+            viewer::LoadedProject.LoadedProjectIsReadOnly = false;
+            var (created, data) = Run(() => Web.RequestTryAsync(new vim.AppOp.Context("ClashResultsTests"), Web.Methods.projectCreate, "title", "Tower", "madeby", "0"));
+            Assert.True(created.IsOk, created.ToString());
+            using (data) uuid = data.Data.GetProperty("uuid").GetString();
+            file = ralveto.ProjectReference.MakeFilePath("results_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.ChangeExtension(file, null));
+            var clouder = typeof(RevisionControl).Assembly.GetType("amazon.lib.ClouderProject");
+            project = (ralveto.Project)clouder.GetMethod("OpenOrCreate", new[] { typeof(string), typeof(string) }).Invoke(null, new object[] { file, uuid });
+            // loaded as the open leaves it, its issues open (the clash screen's operations run on the loaded project), as
+            // ClashHubTests loads it
+            var rev = project.initProjectV4("Tower", null, default);
+            project.Prj4_SelectRevisonById(rev.id, false);
+            project.GetRevisionParamsLocal(null);
+            project.Params.uuid = uuid;
+            project.Params.bucketName = uuid;
+            project.Params.cloudStorage = new ralveto.ProjectParams.CloudStorage { localDir = folder };
+            project.Params.clashAutomation = true;
+            project.Params.Permissions = new SPermissions { ops = Enumerable.Range(0, 91).Select(_ => new SPermission { user = true }).ToList() };
+            var args = new MarkerAPI.OpenProjectArgs { project = project, enable_events = true };
+            var opened = Marker.api.OpenProject(args);
+            if (opened.res == Result.NeedsUpdate)
+                opened = Run(() => Marker.api.UpdateAndOpenProject(new vim.AppOp.Context("UpdateAndOpenProject"), args));
+            Assert.True(opened.IsOk, opened.ToString());
+            Live(UnityEngine.Object.FindObjectOfType<viewer::SuperTopToolbar>().transform);
+            Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
+            Live(UnityEngine.Object.FindObjectOfType<viewer::IssueTrackerScreen>().transform);
+            viewer::LoadedProject.SetLoaded(project);
+            // the clash store opened by the hub-run viewer (ClashTests): a consolidated one keeps it read-only
+            ralveto.Utils.GlobalConfig.IsBinaryConsolidated = viewer::config.StartupSettings.IsBinaryConsolidated = false;
+            var res = Api.Instance.OpenProject(project);
+            Assert.True(res.IsOk, res.ToString());
+        }
+
+        static void Live(UnityEngine.Transform t)
+        {
+            t.gameObject.SetActive(true);
+            for (int i = 0; i < t.childCount; i++)
+                Live(t.GetChild(i));
+        }
+
+        /// <summary>The test made as the clash screen's wizard makes it, then committed as its relinquish commits it.</summary>
+        Wrapper CreateAndCommit(string name)
+        {
+            var manager = Manager.Instance;
+            var test = Answer<Wrapper>(done => manager.CreateClashTest(name, TestTypeEnum.Hard, done));
+            Assert.NotNull(test);
+            var committed = Assert.Single(Answer<ResultInfo[]>(done => manager.RelinquishClashTests(new List<Wrapper> { test }, done)));
+            Assert.True(committed.IsOk, committed.ToString());
+            return manager.GetClashTest(test.GUID);
+        }
+
+        [Fact]
+        public void A_committed_change_is_in_the_history_and_a_revert_restores_the_revision_before()
+        {
+            SignInAndOpen();
+            var manager = Manager.Instance;
+            var test = CreateAndCommit("Walls vs pipes");
+            Assert.False(test.Data.IsLocal);
+            var first = Assert.Single(server.ClashTests(uuid));
+
+            Assert.True(Run(() => Api.Instance.LockTestsAsync(default, new List<Api.IClashesTest> { test.Data })).IsOk);
+            var rule = manager.GetDefaultRule(TestTypeEnum.Clearance);
+            Assert.True(manager.SetClashTestClashingType(test.Data, rule).IsOk);
+            var committed = Assert.Single(Answer<ResultInfo[]>(done => manager.RelinquishClashTests(new List<Wrapper> { test }, done)));
+            Assert.True(committed.IsOk, committed.ToString());
+            Assert.Equal(2, ((Newtonsoft.Json.Linq.JArray)server.ClashTests(uuid)[0]["revisions"]).Count);
+
+            var history = Run(() => manager.GetHistoryTestAsync(CancellationToken.None, new List<Wrapper> { test }, ""));
+            Assert.True(history.ResultInfo.IsOk, history.ResultInfo.ToString());
+            Assert.Equal(new[] { 2, 1 }, history.ListOfRevisions.Select(r => r.Number));
+
+            var reverted = Answer<ResultInfo>(done => manager.RevertRevision(test, history.ListOfRevisions[1], done));
+            Assert.True(reverted.IsOk, reverted.ToString());
+            Assert.Equal((int)TestTypeEnum.Hard, test.Data.Revision.Customization.Rule.TestType);
+        }
+    }
+}
