@@ -250,8 +250,11 @@ namespace Program.Tests.Viewer
 
         public DocumentGalleryMoveAndTagTests(StartedViewer viewer) => this.viewer = viewer;
 
-        // two sheets, in the folders Plans and Archive
-        public async Task InitializeAsync()
+        public Task InitializeAsync() => Task.CompletedTask;
+
+        /// <summary>A project loaded with two sheets, in the folders Plans and Archive (a local one unless told; the user's
+        /// rights in it as the project sync sets them).</summary>
+        async Task Open(Func<string, ralveto.Project> openOrCreate = null, SPermissions rights = null)
         {
             Directory.CreateDirectory(files);
             ralveto.Project.Sheet Add(ralveto.Project project, string folder, string name)
@@ -260,14 +263,19 @@ namespace Program.Tests.Viewer
                 File.WriteAllText(pdf, "%PDF-1.4\n1 0 obj << /Type /Page /MediaBox [0 0 842 595] >> endobj\n%%EOF\n");
                 return project.AddSheet(new List<string> { folder, name }, pdf, pdf, Path.Combine(files, name + ".tmp"), ralveto.db.DocumentContentSubType.sheet_pdf, 0, 0, null, false);
             }
-            opened = await LoadedLocalProject.OpenAsync(project => { a101 = Add(project, "Plans", "A101"); a102 = Add(project, "Archive", "A102"); });
+            opened = await LoadedLocalProject.OpenAsync(project =>
+            {
+                if (rights != null) project.Params.Permissions = rights;
+                a101 = Add(project, "Plans", "A101");
+                a102 = Add(project, "Archive", "A102");
+            }, openOrCreate);
         }
 
         public async Task DisposeAsync()
         {
             if (nodeView != null) UnityEngine.Object.Destroy(nodeView.gameObject);
-            await opened.CloseAsync();
-            Directory.Delete(files, true);
+            if (opened != null) await opened.CloseAsync();
+            if (Directory.Exists(files)) Directory.Delete(files, true);
         }
 
         /// <summary>The sheet as the project holds it now.</summary>
@@ -313,8 +321,9 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
-        public void A_sheet_moved_to_another_folder_is_saved_there_and_its_tags_are_added_and_removed()
+        public async Task A_sheet_moved_to_another_folder_is_saved_there_and_its_tags_are_added_and_removed()
         {
+            await Open();
             var (hierarchy, root) = Hierarchy();
             var archive = (Gallery2.DocumentFolderNode)Child(root, "Archive");
             Assert.True(Move(hierarchy, Child(Child(root, "Plans"), "A101"), archive, true));
@@ -343,8 +352,9 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
-        public void A_sheet_already_in_the_folder_or_a_cancelled_move_stays_where_it_was()
+        public async Task A_sheet_already_in_the_folder_or_a_cancelled_move_stays_where_it_was()
         {
+            await Open();
             var (hierarchy, root) = Hierarchy();
             var plans = (Gallery2.DocumentFolderNode)Child(root, "Plans");
             // refused: already there (the results popup offers only OK, which cancels)
@@ -353,6 +363,21 @@ namespace Program.Tests.Viewer
             Assert.True(Move(hierarchy, Child(plans, "A101"), (Gallery2.DocumentFolderNode)Child(root, "Archive"), false));
             Assert.Equal(new[] { "Plans", "A101" }, Stored(a101).path);
             Assert.Equal("A101", Assert.Single(plans.Children).Name);
+        }
+
+        [Fact]
+        public async Task On_a_cloud_project_without_the_right_to_edit_sheets_neither_a_sheet_nor_its_folder_is_offered_to_move()
+        {
+            var open = typeof(RevisionControl).Assembly.GetType("amazon.lib.ClouderProject").GetMethod("OpenOrCreate", new[] { typeof(string), typeof(string) });
+            await Open(path => (ralveto.Project)open.Invoke(null, new object[] { path, null }), new SPermissions { ops = Enumerable.Range(0, 91)
+                .Select(op => new SPermission { user = op != (int)Marker.OP.Edit2d && op != (int)Marker.OP.Append2d }).ToList() });
+            var (hierarchy, root) = Hierarchy();
+            var plans = (Gallery2.DocumentFolderNode)Child(root, "Plans");
+            var archive = (Gallery2.DocumentFolderNode)Child(root, "Archive");
+            Assert.False(Move(hierarchy, Child(plans, "A101"), archive, true));
+            Assert.False(Move(hierarchy, plans, archive, true));
+            Assert.Equal(new[] { "Plans", "A101" }, Stored(a101).path);
+            Assert.Equal(new[] { "Archive", "Plans" }, root.Children.Select(n => n.Name).OrderBy(n => n));
         }
     }
 }

@@ -9,7 +9,9 @@
 // user's rights as the project sync hands them over), the share mode's Apply shares a folder with its sets and they
 // stay shared after reopening; without the right to manage sets nothing is shared, changed or unshared under a shared
 // folder. Online (the project loaded in the viewer, its notifier in the project's room) the saved and shared sets are
-// uploaded to the project on the cloud stand-in as the issue store sends its logged operations (search-sets/add, edit).
+// uploaded to the project on the cloud stand-in as the issue store sends its logged operations (search-sets/add, edit);
+// sets shared before the room is joined wait in the log, then the sync the offline open asked for brings down the sets
+// others shared (search-sets/list) and sends them.
 extern alias viewer;
 using System;
 using System.Collections.Generic;
@@ -274,7 +276,7 @@ namespace Program.Tests.Viewer
     [Collection("Viewer")]
     public class SharedSearchSetsTests : IAsyncLifetime
     {
-        const string User = "sets-user@example.com", Password = "secret";
+        const string User = "sets-user@example.com", Other = "sets-other@example.com", Password = "secret";
         readonly CloudServer.CloudServer server = new CloudServer.CloudServer().Start();
         readonly StartedViewer viewer;
         readonly bool consolidated = ralveto.Utils.GlobalConfig.IsBinaryConsolidated, viewerConsolidated = viewer::config.StartupSettings.IsBinaryConsolidated;
@@ -309,14 +311,7 @@ namespace Program.Tests.Viewer
             var region = ServerNodes.FromJson(server.RegionsJson()).GetServerInfoById(CloudServer.CloudServer.RegionId);
             var (ok, _, _, _) = Frames(RevisionControl.LoginCommonAsync(new vim.AppOp.Context("SharedSets"), User, Password.ToCharArray(), region, false));
             Assert.True(ok.IsOk, ok.ToString());
-            string uuid;
-            using (var web = new System.Net.WebClient())
-            {
-                Newtonsoft.Json.Linq.JToken Post(string route, System.Collections.Specialized.NameValueCollection form) => Newtonsoft.Json.Linq.JObject.Parse(
-                    System.Text.Encoding.UTF8.GetString(web.UploadValues(server.BaseUrl + CloudServer.CloudServer.ApiPrefix + route, form)))["data"];
-                var ticket = (string)Post("auth/issue", new System.Collections.Specialized.NameValueCollection { ["login"] = User, ["password"] = Password })["token"]["key"];
-                uuid = (string)Post("project/create", new System.Collections.Specialized.NameValueCollection { ["title"] = "Sets", ["ticket"] = ticket })["uuid"];
-            }
+            var uuid = (string)Post("project/create", new System.Collections.Specialized.NameValueCollection { ["title"] = "Sets", ["ticket"] = Ticket(User) })["uuid"];
             MarkerAPI.Cache.FolderStorage.SetWorkingFolder(ralveto.Utils.GlobalConfig.GetWorkingFolder());
             file = ralveto.ProjectReference.MakeFilePath("shared_sets_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.ChangeExtension(file, null));
@@ -326,6 +321,15 @@ namespace Program.Tests.Viewer
             Open();
             return Task.CompletedTask;
         }
+
+        /// <summary>A form posted to the server's API (as another client would), the answer's data.</summary>
+        Newtonsoft.Json.Linq.JToken Post(string route, System.Collections.Specialized.NameValueCollection form)
+        {
+            using (var web = new System.Net.WebClient())
+                return Newtonsoft.Json.Linq.JObject.Parse(System.Text.Encoding.UTF8.GetString(web.UploadValues(server.BaseUrl + CloudServer.CloudServer.ApiPrefix + route, form)))["data"];
+        }
+
+        string Ticket(string login) => (string)Post("auth/issue", new System.Collections.Specialized.NameValueCollection { ["login"] = login, ["password"] = Password })["token"]["key"];
 
         void Open()
         {
@@ -400,30 +404,62 @@ namespace Program.Tests.Viewer
             Assert.True(Sets.IsShared(sets.Single(s => s.GUID == walls.GUID)));
         }
 
-        [Fact]
-        public void Online_a_saved_set_and_its_folder_shared_by_a_user_who_manages_sets_are_uploaded_to_the_project()
+        /// <summary>The project loaded in the viewer (the issue tracker's panels, which a project change refreshes, live in
+        /// the scene): its notifier joins the project's room, so set operations are sent as made.</summary>
+        void Online()
         {
-            Rights(true);
-            // the project loaded in the viewer (the issue tracker's panels, which a project change refreshes, live in the
-            // scene): its notifier joins the project's room, so set operations are sent as made
             Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
             Live(UnityEngine.Object.FindObjectOfType<viewer::IssueTrackerScreen>().transform);
             project.Prj4_SelectRevisonById(project.initProjectV4("Sets", null, default).id, false);
             viewer::LoadedProject.SetLoaded(project);
             Until(() => amazon.lib.Notifier.NetworkBaseClient.Instance?.IsReady == true, "the project's room was not joined");
+        }
+
+        MarkerSearchSet Uploaded(MarkerSearchSet set) => server.SearchSets(project.Params.uuid).Select(j => MarkerSearchSet.FromJsonString(j.ToString()))
+            .FirstOrDefault(s => s.GUID == set.GUID && s.share == MarkerSearchSet.ShareEnum.Everyone);
+
+        [Fact]
+        public void Online_a_saved_set_and_its_folder_shared_by_a_user_who_manages_sets_are_uploaded_to_the_project()
+        {
+            Rights(true);
+            Online();
             var folder = new MarkerSearchSet(MarkerSearchSet.NodeRole.Folder, "Walls");
             var walls = SavedSearchSetsTests.Saved("Walls", folder.GUID, SavedSearchSetsTests.NameIs("wall"));
             Assert.True(Bridge.AddSearchSets(new List<MarkerSearchSet> { folder, walls }).IsOk);
             Assert.True(Share(true, folder, walls).IsOk);
 
-            MarkerSearchSet Uploaded(MarkerSearchSet set) => server.SearchSets(project.Params.uuid).Select(j => MarkerSearchSet.FromJsonString(j.ToString()))
-                .FirstOrDefault(s => s.GUID == set.GUID && s.share == MarkerSearchSet.ShareEnum.Everyone);
             Until(() => Uploaded(folder) != null && Uploaded(walls) != null && !Marker.api.SearchSets.IsUploading(), "the shared sets were not uploaded");
             Assert.Equal(MarkerSearchSet.NodeRole.Folder, Uploaded(folder).Role);
             var set = Uploaded(walls);
             Assert.Equal(("Walls", folder.GUID), (set.Name, set.ParentGUID));
             var condition = Assert.IsType<Search.PropertyCondition>(Assert.Single(new Search.Set(set.proto_set).Expression).condition);
             Assert.Equal("wall", Assert.Single(condition.Value.Values).String);
+        }
+
+        [Fact]
+        public void Sets_shared_offline_stay_local_until_the_room_is_joined_then_the_sync_brings_the_servers_sets_and_sends_them()
+        {
+            Rights(true);
+            // opened offline: the lists are marked to sync once online (ProjectOpener's offline open)
+            Marker.api.SearchSets.SetFlagIsSyncListRequestExecutе();
+            var folder = new MarkerSearchSet(MarkerSearchSet.NodeRole.Folder, "Walls");
+            var walls = SavedSearchSetsTests.Saved("Walls", folder.GUID, SavedSearchSetsTests.NameIs("wall"));
+            Assert.True(Bridge.AddSearchSets(new List<MarkerSearchSet> { folder, walls }).IsOk);
+            Assert.True(Share(true, folder, walls).IsOk);
+            // another user has shared a set of the project meanwhile
+            var doors = SavedSearchSetsTests.Saved("Doors", Guid.Empty, SavedSearchSetsTests.NameIs("door"));
+            doors.share = MarkerSearchSet.ShareEnum.Everyone;
+            server.AddUser(Other, Password, "Other User");
+            Post("project/" + project.Params.uuid + "/search-sets/add", new System.Collections.Specialized.NameValueCollection
+                { ["entities"] = MarkerSearchSet.ListToJson(new List<MarkerSearchSet> { doors }), ["ticket"] = Ticket(Other) });
+            Assert.Null(Uploaded(walls));
+
+            Online();
+            Until(() => Uploaded(folder) != null && Uploaded(walls) != null && !Marker.api.SearchSets.IsUploading(), "the shared sets were not uploaded");
+            Assert.Equal("Doors", Marker.api.SearchSets.GetLoaded(doors.GUID)?.Name);
+            // the sets made offline were not taken for sets deleted on the server
+            Assert.NotNull(Marker.api.SearchSets.GetLoaded(walls.GUID));
+            Assert.Equal(3, server.SearchSets(project.Params.uuid).Length);
         }
 
         [Fact]
