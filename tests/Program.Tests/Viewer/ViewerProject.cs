@@ -83,7 +83,8 @@ namespace Program.Tests.Viewer
                         .Select(at => new Vector3(BitConverter.ToSingle(blob, at), BitConverter.ToSingle(blob, at + 4), BitConverter.ToSingle(blob, at + 8)))).ToList();
                     return (min: points.Aggregate(Vector3.Min), max: points.Aggregate(Vector3.Max));
                 }).ToList();
-                var tree = new viewer::SceneBuilder.QuantizedBvh();
+                // a leaf per object (no packed leaves): the renderer's front-to-back walks read one object a leaf
+                var tree = new viewer::SceneBuilder.QuantizedBvh { useExNode = false };
                 tree.setQuantizationValues(boxes.Select(b => b.min).Aggregate(Vector3.Min), boxes.Select(b => b.max).Aggregate(Vector3.Max));
                 tree.quantizedLeafNodes = new viewer::SceneBuilder.QuantizedBvh.Node[boxes.Count];
                 for (int i = 0; i < boxes.Count; i++)
