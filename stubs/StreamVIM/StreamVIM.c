@@ -134,7 +134,7 @@ int32_t SceneBuilder_GetSupportedTextureFormat(void) { return 0; }
 /* The cycle buffer (CycleBuf.cs): the native side hands out a fragment's managed arrays (sized for its counts and
    the streams its exist bits name) within the budget of the byte buffer CycleBuf.Init gives it, and takes them back.
    The stand-in makes the arrays with the running Mono's embedding API (the arguments come as GC handles) rather
-   than carving them out of the buffer, and keeps the buffer's accounts: bytes and arrays sets in use, what is free. */
+   than carving them out of the buffer, and keeps the buffer's accounts: the bytes and fragments in use, what is free. */
 static struct {
     void *(*target)(uint32_t);
     void *(*class_of)(void *);
@@ -165,12 +165,13 @@ static int mono_bound(void)
     return 1;
 }
 
-/* The object behind a GCHandle.ToIntPtr value, and its field by name (a reference is read into *out). */
+/* A managed object's field by name, and the array reference or int it holds. */
 static void *field_of(void *obj, const char *name) { return mono.field(mono.class_of(obj), name); }
 static void *array_field(void *obj, const char *name) { void *a = NULL; mono.get(obj, field_of(obj, name), &a); return a; }
 static int int_field(void *obj, const char *name) { int v = 0; mono.get(obj, field_of(obj, name), &v); return v; }
 
-/* The fragment's streams: LoadFragmentArgs' array fields, each element's size and Fragment3Def.Exist bit (-1 always). */
+/* The fragment's streams: LoadFragmentArgs' array fields, each element's size and Fragment3Def.Exist bit
+   (0 or less: always given). */
 static const struct { const char *name; int size, exist; } streams[] = {
     { "vertices", 12, -1 }, { "indexes", 4, 0 }, { "colors", 4, 2 }, { "uvs1", 8, 4 }, { "uvs2", 8, 8 }, { "normals", 12, 1 }, { "tangents", 16, 16 } };
 enum { VERTICES, INDEXES, COLORS, UVS1, UVS2, NORMALS, TANGENTS, STREAMS };
