@@ -7,6 +7,8 @@
 //    (QrCodesPdfExportHandler.Export with the links it makes) asks the native save dialog (its stand-in answers with the
 //    folder the test gives) and writes a PDF through the PDFRenderPlugin stand-in: a page per issue, its title, id and
 //    QR code drawn; one issue's sticker is a square page in a file named after it; a cancelled dialog writes nothing.
+//    Objects (QrExportOfObjectsTests, a project with its scene opened as a cloud project's cache): the QR popup opened
+//    for an object and its save pressed: a page with the object's name, the project, its attributes and code.
 //  - project settings (SettingsExportImportTests, signed in to the cloud stand-in, no started viewer needed): the
 //    transfer screens' steps, the targets' rights loaded for the source (OptionRightsLoader's TransferSettings.Show)
 //    and matched to them by uuid (OptionsPicker.ApplyRightsData), then one request per target built from the checked
@@ -150,7 +152,7 @@ namespace Program.Tests.Viewer
         }
 
         /// <summary>The pages' content streams of a written PDF.</summary>
-        static List<string> Pages(string file)
+        internal static List<string> Pages(string file)
         {
             var pdf = File.ReadAllText(file, System.Text.Encoding.GetEncoding(28591));
             Assert.StartsWith("%PDF-", pdf);
@@ -163,7 +165,7 @@ namespace Program.Tests.Viewer
 
         /// <summary>The QR's modules as a page draws them (its black rects of one module's height), against the code
         /// QRCoder makes for the link: equal outside the icon in its middle.</summary>
-        static void AssertCode(string page, string url)
+        internal static void AssertCode(string page, string url)
         {
             var rects = System.Text.RegularExpressions.Regex.Matches(page, @"([-\d.]+) ([-\d.]+) ([-\d.]+) ([-\d.]+) re f")
                 .Cast<System.Text.RegularExpressions.Match>().Select(m => Enumerable.Range(1, 4).Select(i => float.Parse(m.Groups[i].Value, System.Globalization.CultureInfo.InvariantCulture)).ToArray()).ToList();
@@ -236,6 +238,90 @@ namespace Program.Tests.Viewer
             res = Frames(viewer::QR.QrCodesPdfExportHandler.Export(new List<(Marker, string)>(), viewer::QR.QrPdfLayout.IssueA4));
             Assert.True(res.IsOk, res.ToString());
             Assert.Empty(Directory.GetFiles(folder));
+        }
+    }
+
+    [Collection("Viewer")]
+    public class QrExportOfObjectsTests : IDisposable
+    {
+        const string SaveFolder = "PCNATIVEDIALOGS_SAVE_FOLDER";
+        readonly StartedViewer viewer;
+        readonly string folder = Path.Combine(Path.GetTempPath(), "qr_" + Guid.NewGuid().ToString("N"));
+        readonly Program.Tests.Importers.ImporterProject prj;
+
+        /// <summary>A project with its scene (ViewerProject.OpenFully: Wall at x 0..1, Slab at x 2..3) opened as a cloud
+        /// project's cache (QR codes link to a cloud project's pages).</summary>
+        public QrExportOfObjectsTests(StartedViewer viewer)
+        {
+            this.viewer = viewer;
+            prj = ViewerProject.Write();
+            var res = ViewerProject.OpenFully(viewer, prj.Project.GetProjectReference().FilePath, bucket: "qr-objects");
+            if (!res.IsOk)
+            {
+                ViewerProject.CloseFully(viewer);
+                prj.Dispose();
+                Assert.True(res.IsOk, res.ToString());
+            }
+            Directory.CreateDirectory(folder);
+            if (iGUI.iGUIRoot.instance == null)
+                new GameObject("iGUIRoot").AddComponent<iGUI.iGUIRoot>().guiSkin = ScriptableObject.CreateInstance<GUISkin>();
+            if (UnityEngine.EventSystems.EventSystem.current == null)
+                new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable(SaveFolder, null);
+            ViewerProject.CloseFully(viewer);
+            prj.Dispose();
+            Directory.Delete(folder, true);
+        }
+
+        static ralveto.Project.Props5.EntityID Picked(float x)
+        {
+            Assert.True(viewer::Clicks3DHelperShared.GetHitByRay(new Ray(new UnityEngine.Vector3(x, 0.5f, -5), UnityEngine.Vector3.forward), out var hit));
+            return viewer::SceneBuilder.Instance.TreeModel.EntityIDbyObj((viewer::SceneBuilder.Obj)hit.sceneObj, viewer::SelectionResolver.SelectionResolutionType.LastObject);
+        }
+
+        [Fact]
+        public void Objects_exported_as_QR_codes_get_a_page_each_with_their_name_the_project_and_their_code()
+        {
+            var wall = Picked(0.5f);
+            var camera = V.UnityHelpersShared.CameraTransform;
+            // the link the popup makes for one object seen from the current view (its default then)
+            var link = viewer::DeepLinksManager.Object.BuildLinkToEntity(wall, new viewer::DeepLinksManager.ObjectCommand.LinkData(viewer::DeepLinksManager.LinkType.QrA4,
+                viewer::DeepLinksManager.ObjectCommand.CameraType.CurrentView, true, false, new viewer::DeepLinksManager.ObjectCommand.CameraData(viewer::SceneBuilder.Handle.project, camera)));
+            Environment.SetEnvironmentVariable(SaveFolder, folder);
+
+            // the objects' context menu opens the QR popup (its view has a toggle per camera option, as the scene's);
+            // its save button exports (A4 is its default)
+            var popup = viewer::QR.LinkToObjectPopup.Instance;
+            var view = (viewer::QR.LinkToObjectPopupView)typeof(viewer::QR.LinkToObjectPopup).GetField("view", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(popup);
+            var options = view.objectViewOptions;
+            view.objectViewOptions = ((viewer::DeepLinksManager.ObjectCommand.CameraType[])Enum.GetValues(typeof(viewer::DeepLinksManager.ObjectCommand.CameraType)))
+                .Select(type => new viewer::QR.LinkToObjectPopupView.ObjectViewOption { type = type, toggle = new GameObject(type.ToString()).AddComponent<viewer::ui6.ToggleButton6>() }).ToArray();
+            try
+            {
+                popup.Open(new List<ralveto.Project.Props5.EntityID> { wall });
+                view.ButtonOk.onClick.Invoke();
+                // until the file is written whole, and the export's last steps after it
+                for (int i = 0; i < 3000 && !Directory.GetFiles(folder).Any(f => File.ReadAllText(f).EndsWith("%%EOF\n")); i++, System.Threading.Thread.Sleep(5))
+                    viewer.Frames(1);
+                viewer.Frames(10);
+            }
+            finally
+            {
+                foreach (var option in view.objectViewOptions)
+                    UnityEngine.Object.Destroy(option.toggle.gameObject);
+                view.objectViewOptions = options;
+            }
+
+            var file = Assert.Single(Directory.GetFiles(folder));
+            Assert.Equal("Wall_A4_QR.pdf", Path.GetFileName(file));
+            var page = Assert.Single(QrExportTests.Pages(file));
+            Assert.Contains("(Wall) Tj", page);
+            Assert.Matches(@"\( +" + viewer::LoadedProject.Instance.Title + @"\) Tj", page); // its field's value, spaced past the name
+            QrExportTests.AssertCode(page, link);
         }
     }
 

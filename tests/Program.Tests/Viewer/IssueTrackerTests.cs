@@ -6,7 +6,8 @@
 //  - create: the create mode's result as SceneScreenLogic.CreateIssue_Done hands it to
 //    Markers2.UserFinishedMarkerCreation (the stamp's template, the markups over the screenshot, the camera and
 //    place). Its 3D place and bound object are taken only with a 3D scene loaded (SceneBuilder.Instance), which
-//    a project without a scene has not.
+//    a project without a scene has not; IssueTrackerSceneTests makes one at an object of a fully opened project
+//    (ViewerProject.OpenFully), the object clicked and the pin placed as the create mode places it.
 //  - filter and sort: the list's IssueFilteringHost (Markers2 refilters on its change) and its MarkerComparerBase.
 //  - edit: the issue card's fields (IssueTitleSingleInfo, IssuePrioritySingleEditableInfo, IssueStatusSingleInfo)
 //    with an editor that answers as the user does; a stamp's abbreviation (StampTemplateAbrSingleEditableInfo)
@@ -66,7 +67,13 @@ namespace Program.Tests.Viewer
             // shown or not, when markers load)
             Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
             Live(UnityEngine.Object.FindObjectOfType<viewer::IssueTrackerScreen>().transform);
-            // and the scene's data holder has its priority assets, one per priority
+            PriorityAssets();
+            viewer::LoadedProject.SetLoaded(project);
+        }
+
+        /// <summary>The scene's data holder has its priority assets, one per priority.</summary>
+        internal static void PriorityAssets()
+        {
             var priorities = viewer::SerializedDataHolder.priorities;
             foreach (vim.Marker.PriorityEnum p in Enum.GetValues(typeof(vim.Marker.PriorityEnum)))
                 if (!priorities.Exists(d => d.priority == p))
@@ -76,7 +83,6 @@ namespace Program.Tests.Viewer
                     data.localizationKey = p.ToString();
                     priorities.Add(data);
                 }
-            viewer::LoadedProject.SetLoaded(project);
         }
 
         public async Task DisposeAsync()
@@ -112,7 +118,7 @@ namespace Program.Tests.Viewer
             });
         }
 
-        static vim.Marker.Markup Arrow() => new vim.Marker.Markup(vim.Marker.MarkupType.Arrow, null, null, new vim.Marker.MarkupStroke(0xff0000, 2, 0), null,
+        internal static vim.Marker.Markup Arrow() => new vim.Marker.Markup(vim.Marker.MarkupType.Arrow, null, null, new vim.Marker.MarkupStroke(0xff0000, 2, 0), null,
             new vim.Marker.MarkupArrow(new vim.Marker.Vector2(new vim.Vector2(0.2f, 0.2f)), new vim.Marker.Vector2(new vim.Vector2(0.5f, 0.6f)), 1, 0, 1), null);
 
         /// <summary>The card's field editor: it takes what the field hands it; the user answers later.</summary>
@@ -334,6 +340,119 @@ namespace Program.Tests.Viewer
             {
                 connected.Invoke(null, new object[] { was });
             }
+        }
+    }
+}
+
+namespace Program.Tests.Viewer
+{
+    [Collection("Viewer")]
+    public class IssueTrackerSceneTests : IDisposable
+    {
+        readonly StartedViewer viewer;
+        readonly Program.Tests.Importers.ImporterProject prj;
+        readonly UnityEngine.Vector3 cameraPosition;
+        readonly UnityEngine.Quaternion cameraRotation;
+
+        public IssueTrackerSceneTests(StartedViewer viewer)
+        {
+            this.viewer = viewer;
+            prj = ViewerProject.Write();
+            var res = ViewerProject.OpenFully(viewer, prj.Project.GetProjectReference().FilePath);
+            if (!res.IsOk)
+            {
+                ViewerProject.CloseFully(viewer);
+                prj.Dispose();
+                Assert.True(res.IsOk, res.ToString());
+            }
+            var camera = UnityEngine.Camera.main.transform;
+            cameraPosition = camera.position;
+            cameraRotation = camera.rotation;
+            // the scene's pin containers are live (the issues' and the stamps')
+            var field = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            T part<T>(object owner, string name) => (T)owner.GetType().GetField(name, field).GetValue(owner);
+            var stamps = part<viewer::SceneStamps>(Markers2.Instance, "stampsContainer");
+            containers = new[] { part<UnityEngine.Transform>(Markers2.Instance, "issuesContainer"), stamps.transform, part<UnityEngine.Transform>(stamps, "stampContainerTransform") }
+                .Where(c => !c.gameObject.activeSelf).ToArray();
+            foreach (var c in containers)
+                c.gameObject.SetActive(true);
+            IssueTrackerTests.PriorityAssets();
+            Assert.True(Marker.api.Presets.Add(new List<MarkerPreset> { new MarkerPreset(MarkerPreset.NodeRole.Node, "Fire stop missing") { StampAbbr = "FS" } }));
+        }
+        readonly UnityEngine.Transform[] containers;
+
+        public void Dispose()
+        {
+            foreach (var c in containers)
+                c.gameObject.SetActive(false);
+            var camera = UnityEngine.Camera.main.transform;
+            camera.position = cameraPosition;
+            camera.rotation = cameraRotation;
+            ViewerProject.CloseFully(viewer);
+            prj.Dispose();
+        }
+
+        static void AssertNear(UnityEngine.Vector3 expected, UnityEngine.Vector3 actual) =>
+            Assert.True(UnityEngine.Vector3.Distance(expected, actual) < 1e-3f, $"{expected} != {actual}");
+        static void AssertNear(UnityEngine.Vector3 expected, vim.Vector3 actual) => AssertNear(expected, new UnityEngine.Vector3(actual.x, actual.y, actual.z));
+
+        [Fact]
+        public void An_issue_made_at_a_picked_object_holds_its_element_and_the_view_with_its_stamp_and_markup()
+        {
+            var camera = UnityEngine.Camera.main.transform;
+            camera.position = new UnityEngine.Vector3(0.5f, 0.5f, -5);
+            camera.rotation = UnityEngine.Quaternion.LookRotation(UnityEngine.Vector3.forward);
+            var model = viewer::SceneBuilder.Instance.TreeModel;
+            // the user clicks the Wall, then opens the create mode: its camera taken as it opens, the pin placed where
+            // the view's centre meets the object (Position3DIssueMode), off its face towards the camera
+            Assert.True(viewer::Clicks3DHelperShared.GetHitByRay(new UnityEngine.Ray(camera.position, camera.forward), out var hit));
+            var wall = model.EntityIDbyObj((viewer::SceneBuilder.Obj)hit.sceneObj, viewer::SelectionResolver.SelectionResolutionType.LastObject);
+            viewer::Clicks3DHelper.Click(hit);
+            var view = viewer::MarkersHelperShared.RaycastAndGetVimCameraTransform();
+            var pin = viewer::MarkersHelperShared.GetIssuePositionByRay(V.UnityHelpersShared.GetCameraForwardRay().Value, 10);
+            var template = V.LSingleton<viewer::Stamps>.Instance.GetStampByABR("FS").CreateIssueTemplate().nn;
+
+            // done, as CreateIssue_Done hands it to the tracker: with the scene's selection and visual state
+            var (res, issue) = ViewerProject.Run(viewer, async () =>
+            {
+                var selection = (await viewer::MarkersHelperShared.GetCurrentVisualOpsAndSelectionData(CancellationToken.None)).Value;
+                return await Markers2.Instance.UserFinishedMarkerCreation(CancellationToken.None, new Markers2.IssueCreateData
+                {
+                    templateDataNN = viewer::GeneralHelper.CreateNN(template).Value,
+                    issueScreenshot = new V.SnapshotAndPreview(new V.LocalTexture(new UnityEngine.Texture2D(64, 48))),
+                    issuePos = pin,
+                    markups = V.MarkupHelper.ConvertMarkupsForIssueSave(new List<viewer::markup.IRawData> { new viewer::markup.RawArrowMarkupData(IssueTrackerTests.Arrow()) }),
+                    sceneCameraTransform = view,
+                    visual_operations = selection.Item1,
+                    selectionNames = selection.Item2,
+                });
+            });
+
+            Assert.Equal(Result.OK, res);
+            var stored = Marker.api.GetLoaded(issue.data.GUID);
+            Assert.Equal("FS", stored.StampAbbr);
+            Assert.Equal(vim.Marker.MarkupType.Arrow, Assert.Single(stored.Markups).type);
+            var element = Assert.Single(stored.selectionNames.Items);
+            Assert.Equal("Wall", element.Name);
+            Assert.Equal(new[] { wall }, element.Entities);
+            Assert.NotNull(stored.bind3d); // the model part it lies in
+            AssertNear(new UnityEngine.Vector3(0.5f, 0.5f, -5), stored.Camera.Position);
+            AssertNear(new UnityEngine.Vector3(0.5f, 0.5f, -0.7f), stored.Camera.Target);
+
+            // opened later from another place with nothing selected: the issue's camera (placed at once, before the
+            // engine's frames go on from there) and its object come back
+            var far = new UnityEngine.Vector3(9, 9, 9);
+            camera.position = far;
+            viewer::Clicks3DHelperShared.ClickObjectOrUnselectAll(null);
+            Assert.Equal(0, model.CountSelected);
+            UnityEngine.Vector3? placed = null;
+            var applied = ViewerProject.Run(viewer, () => viewer::MarkersHelperShared.SetViewFromMarkerAsync(CancellationToken.None, new viewer::issue.SetViewFromMarkerData
+            {
+                viewOptions = new viewer::issue.ApplyIssueView(viewer::issue.IssueCameraOptions.IMMEDIATELY, viewer::issue.IssueViewOptions.APPLY_ONLY_SELECTION),
+            }, issue), eachFrame: () => placed ??= camera.position == far ? (UnityEngine.Vector3?)null : camera.position);
+            Assert.Equal(Result.Ok, applied);
+            AssertNear(new UnityEngine.Vector3(0.5f, 0.5f, -5), placed ?? camera.position);
+            Assert.True(model.GetIsSelected(wall));
         }
     }
 }

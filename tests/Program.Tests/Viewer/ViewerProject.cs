@@ -166,7 +166,8 @@ namespace Program.Tests.Viewer
         /// result.</summary>
         /// <param name="answer">the messages the open shows the user on its progress screen, each answered with its
         /// first button (none expected when null)</param>
-        public static amazon.lib.ResultInfo OpenFully(StartedViewer viewer, string path, Action<string> answer = null)
+        /// <param name="bucket">a cloud project's bucket: the project is opened as that project's local cache</param>
+        public static amazon.lib.ResultInfo OpenFully(StartedViewer viewer, string path, Action<string> answer = null, string bucket = null)
         {
             Consolidated();
             // the issue tracker's panels are live in the scene, hidden by their canvases (SetLoaded refreshes them)
@@ -176,7 +177,7 @@ namespace Program.Tests.Viewer
             // columns are rebuilt for another project)
             viewer::aux.Singleton<viewer::SelectionInspectorViewer>.Instance.ColumnBuilder.mainColumn.MainColumn = true;
             var opener = viewer::ProjectOpener.Instance;
-            var reference = new ralveto.ProjectReference(path);
+            var reference = bucket == null ? new ralveto.ProjectReference(path) : new ralveto.ProjectReference(bucket, path);
             var opened = InProgress(viewer, "OpenLocal", vim.AppOp.ResourceGuard.App,
                 (ctx, pr) => opener.OpenLocalProcess(ctx, pr, Path.GetFileNameWithoutExtension(path), reference), answer);
             return opened.IsOk ? InProgress(viewer, "OpeningScene", vim.UserInfo.Project.Guard, (ctx, pr) => opener.LoadSceneAsync(ctx, false, pr, true), answer) : opened;
