@@ -283,6 +283,35 @@ namespace Program.Tests.Viewer
             return viewer::SceneBuilder.Instance.TreeModel.EntityIDbyObj((viewer::SceneBuilder.Obj)hit.sceneObj, viewer::SelectionResolver.SelectionResolutionType.LastObject);
         }
 
+        /// <summary>The objects' context menu opens the QR popup for them (its view has a toggle per camera option, as
+        /// the scene's); its save button exports (A4 is its default); the popup after it.</summary>
+        bool SaveFromPopup(params ralveto.Project.Props5.EntityID[] objects)
+        {
+            var popup = viewer::QR.LinkToObjectPopup.Instance;
+            var view = (viewer::QR.LinkToObjectPopupView)typeof(viewer::QR.LinkToObjectPopup).GetField("view", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(popup);
+            var options = view.objectViewOptions;
+            view.objectViewOptions = ((viewer::DeepLinksManager.ObjectCommand.CameraType[])Enum.GetValues(typeof(viewer::DeepLinksManager.ObjectCommand.CameraType)))
+                .Select(type => new viewer::QR.LinkToObjectPopupView.ObjectViewOption { type = type, toggle = new GameObject(type.ToString()).AddComponent<viewer::ui6.ToggleButton6>() }).ToArray();
+            try
+            {
+                popup.Open(objects.ToList());
+                if (!popup.IsActive)
+                    return false;
+                view.ButtonOk.onClick.Invoke();
+                // until the file is written whole, and the export's last steps after it
+                for (int i = 0; i < 3000 && !Directory.GetFiles(folder).Any(f => File.ReadAllText(f).EndsWith("%%EOF\n")); i++, System.Threading.Thread.Sleep(5))
+                    viewer.Frames(1);
+                viewer.Frames(10);
+                return true;
+            }
+            finally
+            {
+                foreach (var option in view.objectViewOptions)
+                    UnityEngine.Object.Destroy(option.toggle.gameObject);
+                view.objectViewOptions = options;
+            }
+        }
+
         [Fact]
         public void Objects_exported_as_QR_codes_get_a_page_each_with_their_name_the_project_and_their_code()
         {
@@ -293,28 +322,7 @@ namespace Program.Tests.Viewer
                 viewer::DeepLinksManager.ObjectCommand.CameraType.CurrentView, true, false, new viewer::DeepLinksManager.ObjectCommand.CameraData(viewer::SceneBuilder.Handle.project, camera)));
             Environment.SetEnvironmentVariable(SaveFolder, folder);
 
-            // the objects' context menu opens the QR popup (its view has a toggle per camera option, as the scene's);
-            // its save button exports (A4 is its default)
-            var popup = viewer::QR.LinkToObjectPopup.Instance;
-            var view = (viewer::QR.LinkToObjectPopupView)typeof(viewer::QR.LinkToObjectPopup).GetField("view", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(popup);
-            var options = view.objectViewOptions;
-            view.objectViewOptions = ((viewer::DeepLinksManager.ObjectCommand.CameraType[])Enum.GetValues(typeof(viewer::DeepLinksManager.ObjectCommand.CameraType)))
-                .Select(type => new viewer::QR.LinkToObjectPopupView.ObjectViewOption { type = type, toggle = new GameObject(type.ToString()).AddComponent<viewer::ui6.ToggleButton6>() }).ToArray();
-            try
-            {
-                popup.Open(new List<ralveto.Project.Props5.EntityID> { wall });
-                view.ButtonOk.onClick.Invoke();
-                // until the file is written whole, and the export's last steps after it
-                for (int i = 0; i < 3000 && !Directory.GetFiles(folder).Any(f => File.ReadAllText(f).EndsWith("%%EOF\n")); i++, System.Threading.Thread.Sleep(5))
-                    viewer.Frames(1);
-                viewer.Frames(10);
-            }
-            finally
-            {
-                foreach (var option in view.objectViewOptions)
-                    UnityEngine.Object.Destroy(option.toggle.gameObject);
-                view.objectViewOptions = options;
-            }
+            Assert.True(SaveFromPopup(wall));
 
             var file = Assert.Single(Directory.GetFiles(folder));
             Assert.Equal("Wall_A4_QR.pdf", Path.GetFileName(file));
@@ -322,6 +330,47 @@ namespace Program.Tests.Viewer
             Assert.Contains("(Wall) Tj", page);
             Assert.Matches(@"\( +" + viewer::LoadedProject.Instance.Title + @"\) Tj", page); // its field's value, spaced past the name
             QrExportTests.AssertCode(page, link);
+        }
+
+        [Fact]
+        public void Several_objects_get_a_page_each_linked_to_a_view_focused_on_each_and_too_many_are_refused()
+        {
+            var objects = new[] { Picked(0.5f), Picked(2.5f) };
+            var model = viewer::SceneBuilder.Instance.TreeModel;
+            // several objects: each link shows its object focused (the popup's default for several)
+            var links = objects.Select(o =>
+            {
+                var focused = viewer::CameraFocusOnObjectShared.GetBestCameraPosition(model, o);
+                return viewer::DeepLinksManager.Object.BuildLinkToEntity(o, new viewer::DeepLinksManager.ObjectCommand.LinkData(viewer::DeepLinksManager.LinkType.QrA4,
+                    viewer::DeepLinksManager.ObjectCommand.CameraType.FocusOnObject, true, false, new viewer::DeepLinksManager.ObjectCommand.CameraData(viewer::SceneBuilder.Handle.project, focused.cameraPos, focused.cameraDir)));
+            }).ToList();
+            Environment.SetEnvironmentVariable(SaveFolder, folder);
+
+            Assert.True(SaveFromPopup(objects));
+
+            var file = Assert.Single(Directory.GetFiles(folder));
+            Assert.StartsWith("A4_QR_", Path.GetFileName(file)); // the layout and the time
+            var pages = QrExportTests.Pages(file);
+            Assert.Equal(2, pages.Count);
+            Assert.Contains("(Wall) Tj", pages[0]);
+            Assert.Contains("(Slab) Tj", pages[1]);
+            for (int i = 0; i < 2; i++)
+                QrExportTests.AssertCode(pages[i], links[i]);
+
+            // more than the popup takes: it does not open, the user is told the limit, nothing is written
+            File.Delete(file);
+            var features = viewer::application.logic.FeaturesController.Instance;
+            var state = features.CurrentState;
+            Assert.False(SaveFromPopup(Enumerable.Repeat(objects[0], 1001).ToArray()));
+            var box = V.SingletonShared<viewer::IMessageBoxPopup>.Instance;
+            try
+            {
+                Assert.Equal(viewer::application.logic.ScreensEnum.MEASSAGE_BOX, features.CurrentState);
+                Assert.Contains("TooMuchObjects", ((viewer::EventedProperty<string>)box.GetType().GetField("Message", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box)).Value);
+            }
+            finally { box.ApplyDecision(viewer::@async.UserDecisionEnum.USER_DECISION_1); } // its OK
+            Assert.Equal(state, features.CurrentState);
+            Assert.Empty(Directory.GetFiles(folder));
         }
     }
 

@@ -396,24 +396,15 @@ namespace Program.Tests.Viewer
             Assert.True(UnityEngine.Vector3.Distance(expected, actual) < 1e-3f, $"{expected} != {actual}");
         static void AssertNear(UnityEngine.Vector3 expected, vim.Vector3 actual) => AssertNear(expected, new UnityEngine.Vector3(actual.x, actual.y, actual.z));
 
-        [Fact]
-        public void An_issue_made_at_a_picked_object_holds_its_element_and_the_view_with_its_stamp_and_markup()
+        /// <summary>The create mode on the current view: its camera taken as it opens, the pin placed where the view's
+        /// centre meets the scene (Position3DIssueMode), off the face met towards the camera; then done, as
+        /// CreateIssue_Done hands it to the tracker, with the scene's selection and visual state.</summary>
+        (Result, MarkerComponent) CreateInView()
         {
-            var camera = UnityEngine.Camera.main.transform;
-            camera.position = new UnityEngine.Vector3(0.5f, 0.5f, -5);
-            camera.rotation = UnityEngine.Quaternion.LookRotation(UnityEngine.Vector3.forward);
-            var model = viewer::SceneBuilder.Instance.TreeModel;
-            // the user clicks the Wall, then opens the create mode: its camera taken as it opens, the pin placed where
-            // the view's centre meets the object (Position3DIssueMode), off its face towards the camera
-            Assert.True(viewer::Clicks3DHelperShared.GetHitByRay(new UnityEngine.Ray(camera.position, camera.forward), out var hit));
-            var wall = model.EntityIDbyObj((viewer::SceneBuilder.Obj)hit.sceneObj, viewer::SelectionResolver.SelectionResolutionType.LastObject);
-            viewer::Clicks3DHelper.Click(hit);
             var view = viewer::MarkersHelperShared.RaycastAndGetVimCameraTransform();
             var pin = viewer::MarkersHelperShared.GetIssuePositionByRay(V.UnityHelpersShared.GetCameraForwardRay().Value, 10);
             var template = V.LSingleton<viewer::Stamps>.Instance.GetStampByABR("FS").CreateIssueTemplate().nn;
-
-            // done, as CreateIssue_Done hands it to the tracker: with the scene's selection and visual state
-            var (res, issue) = ViewerProject.Run(viewer, async () =>
+            return ViewerProject.Run(viewer, async () =>
             {
                 var selection = (await viewer::MarkersHelperShared.GetCurrentVisualOpsAndSelectionData(CancellationToken.None)).Value;
                 return await Markers2.Instance.UserFinishedMarkerCreation(CancellationToken.None, new Markers2.IssueCreateData
@@ -427,7 +418,20 @@ namespace Program.Tests.Viewer
                     selectionNames = selection.Item2,
                 });
             });
+        }
 
+        [Fact]
+        public void An_issue_made_at_a_picked_object_holds_its_element_and_the_view_with_its_stamp_and_markup()
+        {
+            var camera = UnityEngine.Camera.main.transform;
+            camera.position = new UnityEngine.Vector3(0.5f, 0.5f, -5);
+            camera.rotation = UnityEngine.Quaternion.LookRotation(UnityEngine.Vector3.forward);
+            var model = viewer::SceneBuilder.Instance.TreeModel;
+            // the user clicks the Wall, then makes an issue where the view's centre meets it
+            Assert.True(viewer::Clicks3DHelperShared.GetHitByRay(new UnityEngine.Ray(camera.position, camera.forward), out var hit));
+            var wall = model.EntityIDbyObj((viewer::SceneBuilder.Obj)hit.sceneObj, viewer::SelectionResolver.SelectionResolutionType.LastObject);
+            viewer::Clicks3DHelper.Click(hit);
+            var (res, issue) = CreateInView();
             Assert.Equal(Result.OK, res);
             var stored = Marker.api.GetLoaded(issue.data.GUID);
             Assert.Equal("FS", stored.StampAbbr);
@@ -453,6 +457,23 @@ namespace Program.Tests.Viewer
             Assert.Equal(Result.Ok, applied);
             AssertNear(new UnityEngine.Vector3(0.5f, 0.5f, -5), placed ?? camera.position);
             Assert.True(model.GetIsSelected(wall));
+        }
+
+        [Fact]
+        public void An_issue_made_where_the_view_meets_nothing_and_nothing_is_selected_holds_no_element()
+        {
+            var camera = UnityEngine.Camera.main.transform;
+            camera.position = new UnityEngine.Vector3(0.5f, 5, -5); // above both objects
+            camera.rotation = UnityEngine.Quaternion.LookRotation(UnityEngine.Vector3.forward);
+
+            var (res, issue) = CreateInView();
+
+            Assert.Equal(Result.OK, res);
+            var stored = Marker.api.GetLoaded(issue.data.GUID);
+            Assert.Null(stored.bind3d); // no object around its pin nor in the camera's cone
+            Assert.Empty(stored.selectionNames.Items);
+            // its pin where the create mode puts it in empty space: 10 along the view
+            AssertNear(new UnityEngine.Vector3(0.5f, 5, 5), stored.Camera.Target);
         }
     }
 }
