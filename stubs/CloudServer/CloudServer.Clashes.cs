@@ -25,6 +25,18 @@ namespace CloudServer
 			lock (sync) return (project(projectUuid)?["clashTests"] as JArray ?? new JArray()).Cast<JObject>().Select(t => (JObject)t.DeepClone()).ToArray();
 		}
 
+		/// <summary>Locks a project's clash test as that user (another client's lock).</summary>
+		public void LockClashTest(string projectUuid, string testUuid, string login)
+		{
+			lock (sync)
+			{
+				var test = ((JArray)project(projectUuid)["clashTests"]).Cast<JObject>().First(t => (string)t["uuid"] == testUuid);
+				test["lockedByUserEmail"] = users[login].login;
+				test["lockedAt"] = clashTime();
+				test["stamp"] = ++clashStamp;
+			}
+		}
+
 		static string clashTime() => DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fffffff");
 
 		/// <summary>The test as the client reads it (SClashesTestExtensions.FromJson), for the asking user.</summary>

@@ -1,9 +1,10 @@
-// Issue 18 (viewer clash detection), job 2: a clash test's results regrouped and a result's status changed; the test
-// committed as the clash screen's relinquish commits it, its history (ClashTestsManager.GetHistoryTestAsync, the
-// history panel's request) lists the revision and a revert (RevertRevision, the panel's revert) restores the one
-// before. The project is a cloud project's cache made on this test's server, whose storage is a local folder (the
-// result files go there); the clash licence and the user's rights are set on it as the sync leaves them (the test
-// starts behind those checks). Signed in as ClashTests signs in. Each test closes the clash store and signs out.
+// Issue 18 (viewer clash detection), job 2, its history and revert: a clash test made as the clash screen's wizard
+// makes it and committed as its relinquish commits it, changed under its lock and committed again; its history
+// (ClashTestsManager.GetHistoryTestAsync, the history panel's request) lists both revisions and a revert
+// (RevertRevision, the panel's revert) restores the one before; a test another user holds is not reverted. The project
+// is a cloud project's cache made on this test's server, whose storage is a local folder (the result files go there);
+// the clash licence and the user's rights are set on it as the sync leaves them (the test starts behind those checks).
+// Signed in as ClashTests signs in. Each test closes the clash store and the project and signs out.
 extern alias viewer;
 using System;
 using System.Collections.Generic;
@@ -80,7 +81,8 @@ namespace Program.Tests.Viewer
         }
 
         /// <summary>Signed in as the hub-run viewer (ClashTests.SignIn); a project made on the server by this user, its
-        /// cache opened with the clash licence and the rights the sync leaves, its storage a local folder; the clash store open.</summary>
+        /// cache with the clash licence and the rights the sync leaves, its storage a local folder, loaded; the clash store
+        /// open on it.</summary>
         void SignInAndOpen()
         {
             // signed in as the hub-run viewer: a consolidated one keeps the server it had
@@ -88,8 +90,6 @@ namespace Program.Tests.Viewer
             var region = ServerNodes.FromJson(server.RegionsJson()).GetServerInfoById(CloudServer.CloudServer.RegionId);
             var (ok, _, _, _) = Run(() => RevisionControl.LoginCommonAsync(new vim.AppOp.Context("ClashResultsTests"), User, Password.ToCharArray(), region, false));
             Assert.True(ok.IsOk, ok.ToString());
-            // the project loaded with no hub holding its databases, as IssueRfiTests has it
-            ralveto.Utils.GlobalConfig.IsBinaryConsolidated = viewer::config.StartupSettings.IsBinaryConsolidated = true;
             viewer::LoadedProject.LoadedProjectIsReadOnly = false;
             var (created, data) = Run(() => Web.RequestTryAsync(new vim.AppOp.Context("ClashResultsTests"), Web.Methods.projectCreate, "title", "Tower", "madeby", "0"));
             Assert.True(created.IsOk, created.ToString());
@@ -98,8 +98,6 @@ namespace Program.Tests.Viewer
             Directory.CreateDirectory(Path.ChangeExtension(file, null));
             var clouder = typeof(RevisionControl).Assembly.GetType("amazon.lib.ClouderProject");
             project = (ralveto.Project)clouder.GetMethod("OpenOrCreate", new[] { typeof(string), typeof(string) }).Invoke(null, new object[] { file, uuid });
-            // loaded as the open leaves it, its issues open (the clash screen's operations run on the loaded project), as
-            // ClashHubTests loads it
             var rev = project.initProjectV4("Tower", null, default);
             project.Prj4_SelectRevisonById(rev.id, false);
             project.GetRevisionParamsLocal(null);
@@ -108,6 +106,9 @@ namespace Program.Tests.Viewer
             project.Params.cloudStorage = new ralveto.ProjectParams.CloudStorage { localDir = folder };
             project.Params.clashAutomation = true;
             project.Params.Permissions = new SPermissions { ops = Enumerable.Range(0, 91).Select(_ => new SPermission { user = true }).ToList() };
+            // loaded as the open leaves it, its issues open (the clash screen's operations run on the loaded project), as
+            // ClashHubTests loads it, with no hub holding its databases (IssueRfiTests)
+            ralveto.Utils.GlobalConfig.IsBinaryConsolidated = viewer::config.StartupSettings.IsBinaryConsolidated = true;
             var args = new MarkerAPI.OpenProjectArgs { project = project, enable_events = true };
             var opened = Marker.api.OpenProject(args);
             if (opened.res == Result.NeedsUpdate)
@@ -117,8 +118,8 @@ namespace Program.Tests.Viewer
             Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
             Live(UnityEngine.Object.FindObjectOfType<viewer::IssueTrackerScreen>().transform);
             viewer::LoadedProject.SetLoaded(project);
-            // the clash store opened by the hub-run viewer (ClashTests): a consolidated one keeps it read-only
             ralveto.Utils.GlobalConfig.IsBinaryConsolidated = viewer::config.StartupSettings.IsBinaryConsolidated = false;
+            // the clash store opened by the hub-run viewer (ClashTests): a consolidated one keeps it read-only
             var res = Api.Instance.OpenProject(project);
             Assert.True(res.IsOk, res.ToString());
         }
@@ -164,6 +165,25 @@ namespace Program.Tests.Viewer
             var reverted = Answer<ResultInfo>(done => manager.RevertRevision(test, history.ListOfRevisions[1], done));
             Assert.True(reverted.IsOk, reverted.ToString());
             Assert.Equal((int)TestTypeEnum.Hard, test.Data.Revision.Customization.Rule.TestType);
+        }
+
+        [Fact]
+        public void A_test_another_user_holds_is_not_reverted()
+        {
+            SignInAndOpen();
+            var manager = Manager.Instance;
+            var test = CreateAndCommit("Walls vs pipes");
+            var history = Run(() => manager.GetHistoryTestAsync(CancellationToken.None, new List<Wrapper> { test }, ""));
+            var first = Assert.Single(history.ListOfRevisions);
+            server.LockClashTest(uuid, test.GUID.ToString(), Other);
+
+            // the revert takes the test's lock first: the server refuses it, nothing is restored
+            var reverted = Answer<ResultInfo>(done => manager.RevertRevision(test, first, done));
+            Assert.Equal(Result.NotAllowed, reverted.res);
+            Assert.False(test.Data.IsLockedByMe);
+            var kept = Assert.Single(server.ClashTests(uuid));
+            Assert.Equal(Other, (string)kept["lockedByUserEmail"]);
+            Assert.Single((Newtonsoft.Json.Linq.JArray)kept["revisions"]);
         }
     }
 }
