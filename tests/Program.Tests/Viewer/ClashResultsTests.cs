@@ -1,10 +1,11 @@
-// Issue 18 (viewer clash detection), job 2, its history and revert: a clash test made as the clash screen's wizard
-// makes it and committed as its relinquish commits it, changed under its lock and committed again; its history
-// (ClashTestsManager.GetHistoryTestAsync, the history panel's request) lists both revisions and a revert
-// (RevertRevision, the panel's revert) restores the one before; a test another user holds is not reverted. The project
-// is a cloud project's cache made on this test's server, whose storage is a local folder (the result files go there);
-// the clash licence and the user's rights are set on it as the sync leaves them (the test starts behind those checks).
-// Signed in as ClashTests signs in. Each test closes the clash store and the project and signs out.
+// Issue 18 (viewer clash detection), job 2: a clash test run on the four-object project (ClashTests' run), its results
+// regrouped (ClashTestsManager.RegroupClashTests) and committed as the clash screen's relinquish commits it; under its
+// lock the results panel changes the clash's status and the test is committed again; its history
+// (GetHistoryTestAsync, the history panel's request) lists both revisions and a revert (RevertRevision, the panel's
+// revert) restores the status of the one before; a test another user holds is not reverted. The clash store is a cloud
+// project's cache made on this test's server, whose storage is a local folder (the result files go there); the clash
+// licence and the user's rights are set on it as the sync leaves them (the test starts behind those checks). Signed in
+// as ClashTests signs in. Each test closes the clash store and the project and signs out.
 extern alias viewer;
 using System;
 using System.Collections.Generic;
@@ -81,9 +82,9 @@ namespace Program.Tests.Viewer
         }
 
         /// <summary>Signed in as the hub-run viewer (ClashTests.SignIn); a project made on the server by this user, its
-        /// cache with the clash licence and the rights the sync leaves, its storage a local folder, loaded; the clash store
-        /// open on it.</summary>
-        void SignInAndOpen()
+        /// cache with the clash licence and the rights the sync leaves, its storage a local folder, loaded (unless a project
+        /// is loaded already, whose scene the tests run on); the clash store open on it.</summary>
+        void SignInAndOpen(bool load = true)
         {
             // signed in as the hub-run viewer: a consolidated one keeps the server it had
             ralveto.Utils.GlobalConfig.IsBinaryConsolidated = viewer::config.StartupSettings.IsBinaryConsolidated = false;
@@ -106,6 +107,15 @@ namespace Program.Tests.Viewer
             project.Params.cloudStorage = new ralveto.ProjectParams.CloudStorage { localDir = folder };
             project.Params.clashAutomation = true;
             project.Params.Permissions = new SPermissions { ops = Enumerable.Range(0, 91).Select(_ => new SPermission { user = true }).ToList() };
+            if (load)
+                Load();
+            // the clash store opened by the hub-run viewer (ClashTests): a consolidated one keeps it read-only
+            var res = Api.Instance.OpenProject(project);
+            Assert.True(res.IsOk, res.ToString());
+        }
+
+        void Load()
+        {
             // loaded as the open leaves it, its issues open (the clash screen's operations run on the loaded project), as
             // ClashHubTests loads it, with no hub holding its databases (IssueRfiTests)
             ralveto.Utils.GlobalConfig.IsBinaryConsolidated = viewer::config.StartupSettings.IsBinaryConsolidated = true;
@@ -119,9 +129,6 @@ namespace Program.Tests.Viewer
             Live(UnityEngine.Object.FindObjectOfType<viewer::IssueTrackerScreen>().transform);
             viewer::LoadedProject.SetLoaded(project);
             ralveto.Utils.GlobalConfig.IsBinaryConsolidated = viewer::config.StartupSettings.IsBinaryConsolidated = false;
-            // the clash store opened by the hub-run viewer (ClashTests): a consolidated one keeps it read-only
-            var res = Api.Instance.OpenProject(project);
-            Assert.True(res.IsOk, res.ToString());
         }
 
         static void Live(UnityEngine.Transform t)
@@ -142,29 +149,81 @@ namespace Program.Tests.Viewer
             return manager.GetClashTest(test.GUID);
         }
 
-        [Fact]
-        public void A_committed_change_is_in_the_history_and_a_revert_restores_the_revision_before()
+        /// <summary>A test's detection as ClashDetectionProcess runs each test (ClashTests.Run): within the run's undo step,
+        /// the selection marked as changing, the test loaded, run (no issue sync), closed.</summary>
+        void Detect(Api.IClashesTest test)
         {
-            SignInAndOpen();
+            var undo = viewer::V50.UndoRedo3D.AccumulateChangesS();
+            viewer::ClashHelper.SetIsChangingSelectionState(true);
+            try
+            {
+                var res = Run(() => Api.Instance.LoadTestAsync(default, test));
+                Assert.True(res.IsOk, res.ToString());
+                (res, _) = Run(() => Api.Instance.RunTestAsync(default, false));
+                Assert.True(res.IsOk, res.ToString());
+            }
+            finally
+            {
+                Api.Instance.CloseTest();
+                viewer::ClashHelper.SetIsChangingSelectionState(false);
+                undo.Dispose();
+            }
+        }
+
+        /// <summary>The test's results as the results panel lists them (the test loaded): the single clash's review status.</summary>
+        viewer::eReviewStatus Shown(Wrapper test)
+        {
             var manager = Manager.Instance;
-            var test = CreateAndCommit("Walls vs pipes");
-            Assert.False(test.Data.IsLocal);
-            var first = Assert.Single(server.ClashTests(uuid));
+            var res = Run(() => manager.RequestGetClashTestResults(CancellationToken.None, test));
+            Assert.True(res.IsOk, res.ToString());
+            return Assert.Single(manager.Clashes).ReviewStatus;
+        }
 
-            Assert.True(Run(() => Api.Instance.LockTestsAsync(default, new List<Api.IClashesTest> { test.Data })).IsOk);
-            var rule = manager.GetDefaultRule(TestTypeEnum.Clearance);
-            Assert.True(manager.SetClashTestClashingType(test.Data, rule).IsOk);
-            var committed = Assert.Single(Answer<ResultInfo[]>(done => manager.RelinquishClashTests(new List<Wrapper> { test }, done)));
-            Assert.True(committed.IsOk, committed.ToString());
-            Assert.Equal(2, ((Newtonsoft.Json.Linq.JArray)server.ClashTests(uuid)[0]["revisions"]).Count);
+        [Fact]
+        public void Results_regrouped_a_status_change_is_in_the_history_and_a_revert_restores_it()
+        {
+            using var prj = ViewerProject.WriteFour(new[] { SavedSearchSetsTests.Saved("Walls", Guid.Empty, SavedSearchSetsTests.NameIs("Wall1"), SavedSearchSetsTests.NameIs("Wall2")),
+                SavedSearchSetsTests.Saved("Pipes", Guid.Empty, SavedSearchSetsTests.NameIs("Pipe1"), SavedSearchSetsTests.NameIs("Pipe2")) }, out var sets);
+            try
+            {
+                var opened = ViewerProject.OpenFully(viewer, prj.Project.GetProjectReference().FilePath);
+                Assert.True(opened.IsOk, opened.ToString());
+                SignInAndOpen(load: false);
+                var manager = Manager.Instance;
+                var test = Answer<Wrapper>(done => manager.CreateClashTest("Walls vs pipes", TestTypeEnum.Hard, done));
+                Assert.True(manager.SetClashTestCustomization(test.Data, new viewer::ClashDetection.ClashTestCustomization(
+                    new List<ralveto.Project.Props5.Search.SetRef> { sets[0] }, new List<ralveto.Project.Props5.Search.SetRef> { sets[1] })).IsOk);
+                Detect(test.Data);
+                Run(async () => { await manager.RegroupClashTests(new List<Api.IClashesTest> { test.Data }); return true; });
+                Assert.Equal(viewer::eReviewStatus.NotReviewed, Shown(test));
+                manager.CloseCurrentClashTest();
+                var committed = Assert.Single(Answer<ResultInfo[]>(done => manager.RelinquishClashTests(new List<Wrapper> { test }, done)));
+                Assert.True(committed.IsOk, committed.ToString());
 
-            var history = Run(() => manager.GetHistoryTestAsync(CancellationToken.None, new List<Wrapper> { test }, ""));
-            Assert.True(history.ResultInfo.IsOk, history.ResultInfo.ToString());
-            Assert.Equal(new[] { 2, 1 }, history.ListOfRevisions.Select(r => r.Number));
+                // the results panel's status change on the locked test, committed
+                Assert.True(Run(() => Api.Instance.LockTestsAsync(default, new List<Api.IClashesTest> { test.Data })).IsOk);
+                Shown(test);
+                manager.Clashes[0].SetReviewStatus(viewer::eReviewStatus.Reviewed);
+                manager.CurrentTest_FlushChanges();
+                manager.CloseCurrentClashTest();
+                committed = Assert.Single(Answer<ResultInfo[]>(done => manager.RelinquishClashTests(new List<Wrapper> { test }, done)));
+                Assert.True(committed.IsOk, committed.ToString());
+                Assert.Equal(viewer::eReviewStatus.Reviewed, Shown(test));
+                manager.CloseCurrentClashTest();
 
-            var reverted = Answer<ResultInfo>(done => manager.RevertRevision(test, history.ListOfRevisions[1], done));
-            Assert.True(reverted.IsOk, reverted.ToString());
-            Assert.Equal((int)TestTypeEnum.Hard, test.Data.Revision.Customization.Rule.TestType);
+                var history = Run(() => manager.GetHistoryTestAsync(CancellationToken.None, new List<Wrapper> { test }, ""));
+                Assert.True(history.ResultInfo.IsOk, history.ResultInfo.ToString());
+                Assert.Equal(new[] { 2, 1 }, history.ListOfRevisions.Select(r => r.Number));
+                var reverted = Answer<ResultInfo>(done => manager.RevertRevision(test, history.ListOfRevisions[1], done));
+                Assert.True(reverted.IsOk, reverted.ToString());
+                Assert.Equal(viewer::eReviewStatus.NotReviewed, Shown(test));
+            }
+            finally
+            {
+                Manager.Instance.CloseCurrentClashTest();
+                Api.Instance.CloseProject();
+                ViewerProject.CloseFully(viewer);
+            }
         }
 
         [Fact]
