@@ -35,7 +35,8 @@ public sealed partial class SceneBuilder
         internal List<ClashesBothPropertyIgnoreRule> pendingPropertyIgnoreRules;
 
         /// <summary> Finds this part's pairs with instB under the rule (and the ignore rules handed over) and
-        /// gives them to accum; with accumInside, the pairs it holds at the end (all parts tested) go to it too. A fresh cancel state and
+        /// gives them to accum; where the rule tests all parts (CheckInside, RequireAllPartsTest) the search keeps its
+        /// pairs to the end, and those go to accumInside, or to accum when none is given. A fresh cancel state and
         /// progress stand for those not given; uiProgressData is the scene's progress step, kept as given. </summary>
         internal Task<TreeModelResult> RunClash(InstanceCadPartRegular instB, ClashesPairRules rule, TreeModelCancelToken token,
             Func<ClashesPair, bool> accum, ralveto.Project.Props5.DBConnection.UserCancelState cancelState, ClashesAPI.ProgressData progress,
@@ -48,9 +49,9 @@ public sealed partial class SceneBuilder
             rule.BothPropertyIgnoreRules = pendingPropertyIgnoreRules;
             var (_, insidePairs) = clashesData.FindPairs(instB, rule, cancelState ?? new ralveto.Project.Props5.DBConnection.UserCancelState(), accum,
                 progress ?? new ClashesAPI.ProgressData(Name));
-            if (accumInside != null && insidePairs != null)
+            if ((rule.CheckInside || rule.RequireAllPartsTest) && insidePairs != null)
                 foreach (var pair in insidePairs)
-                    accumInside(pair);
+                    (accumInside ?? accum)(pair);
             return Task.FromResult(TreeModelResult.OK);
         }
 
@@ -74,11 +75,16 @@ public sealed partial class SceneBuilder
     partial class TreeModelScene
     {
         /// <summary> Marks, for each part's tree, the nodes holding objects of set A and of set B, so the broad
-        /// phase walks only those (sizeHint: the sets' average size, unused by the marking itself). </summary>
+        /// phase walks only those (sizeHint: the sets' average size, unused by the marking itself); and makes each
+        /// part's first objects, which the broad phase reads for every pair, where no search has made them yet. </summary>
         private void ClashesPrepareTreeStatesForBroadPhase(int sizeHint)
         {
             foreach (var instance in GetInstancesCadPartRegular())
+            {
                 instance.clashesData?.FillTreeStates();
+                if (instance.clashesData != null && instance.dbc != null)
+                    Search.MakeFirstObjectStates(instance.dbc);
+            }
         }
 
         /// <summary> Readies a pair for RunClash: with withIgnoreRules, A takes the run's ignore rules (the rule

@@ -221,6 +221,69 @@ namespace Program.Tests.Viewer
             Assert.Null(Api.Instance.CurrentTest);
         }
 
+        /// <summary>A set as the search set screen saves it: the objects named so.</summary>
+        static MarkerSearchSet Named(string name, params string[] objects) =>
+            SavedSearchSetsTests.Saved(name, Guid.Empty, objects.Select(o => (ralveto.Project.Props5.Search.Condition)SavedSearchSetsTests.NameIs(o)).ToArray());
+
+        /// <summary>A test's detection as ClashDetectionProcess runs each test: within the run's undo step (CaptureResources holds
+        /// one open, so the selection the detection changes is recorded once it has ended), the selection marked as changing,
+        /// the test loaded, run (no issue sync), its clashes as the results screen lists them while it is loaded, closed.</summary>
+        List<Api.IClash> Run(Api.IClashesTest test)
+        {
+            var undo = viewer::V50.UndoRedo3D.AccumulateChangesS();
+            viewer::ClashHelper.SetIsChangingSelectionState(true);
+            try
+            {
+                var res = ViewerProject.Run(viewer, () => Api.Instance.LoadTestAsync(default, test));
+                Assert.True(res.IsOk, res.ToString());
+                (res, _) = ViewerProject.Run(viewer, () => Api.Instance.RunTestAsync(default, false));
+                Assert.True(res.IsOk, res.ToString());
+                return Api.Instance.CurrentResult.Clashes.ToList();
+            }
+            finally
+            {
+                Api.Instance.CloseTest();
+                viewer::ClashHelper.SetIsChangingSelectionState(false);
+                undo.Dispose();
+            }
+        }
+
+        [Fact]
+        public void A_run_finds_the_overlapping_pair_only_and_an_ignore_rule_removes_its_clash()
+        {
+            using var prj = ViewerProject.WriteFour(new[] { Named("Walls", "Wall1", "Wall2"), Named("Pipes", "Pipe1", "Pipe2"),
+                Named("Wall1 and Pipe1", "Wall1", "Pipe1") }, out var sets);
+            try
+            {
+                var res = ViewerProject.OpenFully(viewer, prj.Project.GetProjectReference().FilePath);
+                Assert.True(res.IsOk, res.ToString());
+                SignIn();
+                OpenProject("run-four");
+                // the wizard: a hard test, then its sets A and B
+                var manager = viewer::ClashDetection.ClashTestsManager.Instance;
+                var created = new TaskCompletionSource<viewer::ClashDetection.TestPanel.ClashTestDataWrapper>();
+                manager.CreateClashTest("Walls vs pipes", TestTypeEnum.Hard, created.SetResult);
+                var test = ViewerProject.Run(viewer, () => created.Task).Data;
+                res = manager.SetClashTestCustomization(test, new viewer::ClashDetection.ClashTestCustomization(new List<SetRef> { sets[0] }, new List<SetRef> { sets[1] }));
+                Assert.True(res.IsOk, res.ToString());
+
+                var clash = Assert.Single(Run(test));
+                // the overlapping pair, named by the clash name the run gives it; the apart pairs are none
+                Assert.Equal("Wall1 vs Pipe1", clash.Name);
+
+                // the ignore window's apply: pairs within one search set are not clashes
+                var ignore = new Ignore.IgnoreClashesData(test);
+                ignore.Rules.Add(new Ignore.IgnoreClashesRuleData { Type = Ignore.eRuleType.SameSet, SearchSets = new[] { sets[2] } });
+                Assert.True(manager.SetClashTestIgnoreClashesData(test, ignore).IsOk);
+                Assert.Empty(Run(test));
+            }
+            finally
+            {
+                Api.Instance.CloseProject();
+                try { ViewerProject.CloseFully(viewer); } catch (Exception e) { Console.Error.WriteLine("CLOSE " + e); }
+            }
+        }
+
         [Fact]
         public void Clash_tests_open_only_on_a_licensed_cloud_project_and_signed_out_no_clash_store_is_made()
         {

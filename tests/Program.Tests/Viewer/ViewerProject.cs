@@ -53,6 +53,51 @@ namespace Program.Tests.Viewer
             finally { File.Delete(file); }
         }
 
+        /// <summary>Four objects in a new local project, written as Write writes two: Wall1 (a unit box at the origin),
+        /// Pipe1 (moved from x = 2 to x = 0.5, through Wall1), Wall2 (at x = 4) and Pipe2 (at x = 6, apart from it); the
+        /// sets given saved in its issue store as the search set screen saves them (their references).</summary>
+        public static ImporterProject WriteFour(vim.MarkerSearchSet[] sets, out ralveto.Project.Props5.Search.SetRef[] refs)
+        {
+            var file = Path.Combine(Path.GetTempPath(), "viewer_" + Guid.NewGuid().ToString("N") + ".obj");
+            try
+            {
+                File.WriteAllText(file, string.Concat(new[] { "Wall1", "Pipe1", "Wall2", "Pipe2" }.Select((name, i) =>
+                    $"o {name}\nv {2 * i} 0 0\nv {2 * i + 1} 0 0\nv {2 * i + 1} 1 0\nv {2 * i} 1 0\nf {4 * i + 1} {4 * i + 2} {4 * i + 3} {4 * i + 4}\n")));
+                var prj = new ImporterProject(file);
+                var (result, _, _) = ImportObjTests.Export(file, prj);
+                Assert.True(result.IsOk, result.ToString());
+                Assert.Equal(4, Program.Tests.Ifc.SceneProcessorOutput.Write(prj.Project, prj.Cad.id));
+                var projectPath = prj.Project.GetProjectReference().FilePath;
+                var folder = Path.Combine(Path.GetDirectoryName(projectPath), Path.GetFileNameWithoutExtension(projectPath));
+                foreach (var scene3 in Directory.GetFiles(folder, "scene3", SearchOption.AllDirectories))
+                {
+                    var scene = vim.Scene3Def.Deserialize(new MemoryStream(File.ReadAllBytes(scene3)));
+                    var blobPath = Path.Combine(Path.GetDirectoryName(scene3), scene.blobs[0].path);
+                    var blob = File.ReadAllBytes(blobPath);
+                    var pipe = Records<vim.Fragment3Def>(blob, scene.fragments[0])[1];
+                    for (int v = 0; v < pipe.verticesCount; v++)
+                    {
+                        var at = (int)pipe.storage.offset + v * 12;
+                        BitConverter.GetBytes(BitConverter.ToSingle(blob, at) - 1.5f).CopyTo(blob, at);
+                    }
+                    File.WriteAllBytes(blobPath, blob);
+                }
+                AddTrees(folder, false);
+                Consolidated();
+                var args = new vim.MarkerAPI.OpenProjectArgs { project = prj.Project };
+                var res = vim.Marker.api.OpenProject(args);
+                if (res.res == amazon.lib.Result.NeedsUpdate)
+                    res = vim.Marker.api.UpdateAndOpenProject(new vim.AppOp.Context("UpdateAndOpenProject"), args).Result;
+                Assert.True(res.IsOk, res.ToString());
+                res = viewer::SSet.DataBridge.AddSearchSets(sets.ToList());
+                Assert.True(res.IsOk, res.ToString());
+                refs = sets.Select(vim.Marker.api.SearchSets.GetSetRef).ToArray();
+                vim.Marker.api.CloseProject();
+                return prj;
+            }
+            finally { File.Delete(file); }
+        }
+
         static T[] Records<T>(byte[] blob, vim.Storage3Def storage) where T : struct
         {
             var size = Marshal.SizeOf(typeof(T));
@@ -66,8 +111,9 @@ namespace Program.Tests.Viewer
         }
 
         /// <summary>The rest of the scene processor's output: each part scene's search tree (scene3's trees record),
-        /// the viewer's QuantizedBvh over its objects' boxes (a leaf per object; the objects' matrices are identity).</summary>
-        static void AddTrees(string projectFolder)
+        /// the viewer's QuantizedBvh over its objects' boxes (a leaf per object; the objects' matrices are identity);
+        /// unless exLeaves, no leaf packs several objects (the clash run's broad phase reads one object a leaf).</summary>
+        static void AddTrees(string projectFolder, bool exLeaves = true)
         {
             foreach (var file in Directory.GetFiles(projectFolder, "scene3", SearchOption.AllDirectories))
             {
@@ -82,7 +128,7 @@ namespace Program.Tests.Viewer
                         .Select(at => new Vector3(BitConverter.ToSingle(blob, at), BitConverter.ToSingle(blob, at + 4), BitConverter.ToSingle(blob, at + 8)))).ToList();
                     return (min: points.Aggregate(Vector3.Min), max: points.Aggregate(Vector3.Max));
                 }).ToList();
-                var tree = new viewer::SceneBuilder.QuantizedBvh();
+                var tree = new viewer::SceneBuilder.QuantizedBvh { useExNode = exLeaves };
                 tree.setQuantizationValues(boxes.Select(b => b.min).Aggregate(Vector3.Min), boxes.Select(b => b.max).Aggregate(Vector3.Max));
                 tree.quantizedLeafNodes = new viewer::SceneBuilder.QuantizedBvh.Node[boxes.Count];
                 for (int i = 0; i < boxes.Count; i++)
