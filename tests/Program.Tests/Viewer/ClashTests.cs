@@ -1,4 +1,5 @@
-// Issue 18 (viewer clash detection), job 3: clash tests exported to a .vimctst file (ClashesAPI.Export, what the
+// Issue 18 (viewer clash detection), job 1: a test made as the clash screen's wizard makes it, with its sets A and B, run
+// over a 002 project's 3D scene as ClashDetectionProcess runs each test (its rules, its ignore rules). Job 3: clash tests exported to a .vimctst file (ClashesAPI.Export, what the
 // clash screen's export runs after its save dialog) and imported into another project (ClashesAPI.Import, what its
 // import runs after the open dialog); a file of another format version is refused as Import checks it. The
 // projects are cloud projects' local caches (ClouderProject.OpenOrCreate, as DocumentGalleryTests opens them); the
@@ -228,7 +229,7 @@ namespace Program.Tests.Viewer
         /// <summary>A test's detection as ClashDetectionProcess runs each test: within the run's undo step (CaptureResources holds
         /// one open, so the selection the detection changes is recorded once it has ended), the selection marked as changing,
         /// the test loaded, run (no issue sync), its clashes as the results screen lists them while it is loaded, closed.</summary>
-        List<Api.IClash> Run(Api.IClashesTest test)
+        (ResultInfo res, List<Api.IClash> clashes) Detect(Api.IClashesTest test)
         {
             var undo = viewer::V50.UndoRedo3D.AccumulateChangesS();
             viewer::ClashHelper.SetIsChangingSelectionState(true);
@@ -237,8 +238,7 @@ namespace Program.Tests.Viewer
                 var res = ViewerProject.Run(viewer, () => Api.Instance.LoadTestAsync(default, test));
                 Assert.True(res.IsOk, res.ToString());
                 (res, _) = ViewerProject.Run(viewer, () => Api.Instance.RunTestAsync(default, false));
-                Assert.True(res.IsOk, res.ToString());
-                return Api.Instance.CurrentResult.Clashes.ToList();
+                return (res, Api.Instance.CurrentResult.Clashes.ToList());
             }
             finally
             {
@@ -248,8 +248,16 @@ namespace Program.Tests.Viewer
             }
         }
 
-        [Fact]
-        public void A_run_finds_the_overlapping_pair_only_and_an_ignore_rule_removes_its_clash()
+        List<Api.IClash> Run(Api.IClashesTest test)
+        {
+            var (res, clashes) = Detect(test);
+            Assert.True(res.IsOk, res.ToString());
+            return clashes;
+        }
+
+        /// <summary>The four objects' project opened with its 3D scene, its clash store open (a licensed cloud project's, signed
+        /// in), a hard test made as the clash screen's wizard makes it; then the test, the store and the project closed.</summary>
+        void WithHardTest(Action<Api.IClashesTest, SetRef[]> test)
         {
             using var prj = ViewerProject.WriteFour(new[] { Named("Walls", "Wall1", "Wall2"), Named("Pipes", "Pipe1", "Pipe2"),
                 Named("Wall1 and Pipe1", "Wall1", "Pipe1") }, out var sets);
@@ -259,30 +267,54 @@ namespace Program.Tests.Viewer
                 Assert.True(res.IsOk, res.ToString());
                 SignIn();
                 OpenProject("run-four");
-                // the wizard: a hard test, then its sets A and B
-                var manager = viewer::ClashDetection.ClashTestsManager.Instance;
                 var created = new TaskCompletionSource<viewer::ClashDetection.TestPanel.ClashTestDataWrapper>();
-                manager.CreateClashTest("Walls vs pipes", TestTypeEnum.Hard, created.SetResult);
-                var test = ViewerProject.Run(viewer, () => created.Task).Data;
-                res = manager.SetClashTestCustomization(test, new viewer::ClashDetection.ClashTestCustomization(new List<SetRef> { sets[0] }, new List<SetRef> { sets[1] }));
-                Assert.True(res.IsOk, res.ToString());
-
-                var clash = Assert.Single(Run(test));
-                // the overlapping pair, named by the clash name the run gives it; the apart pairs are none
-                Assert.Equal("Wall1 vs Pipe1", clash.Name);
-
-                // the ignore window's apply: pairs within one search set are not clashes
-                var ignore = new Ignore.IgnoreClashesData(test);
-                ignore.Rules.Add(new Ignore.IgnoreClashesRuleData { Type = Ignore.eRuleType.SameSet, SearchSets = new[] { sets[2] } });
-                Assert.True(manager.SetClashTestIgnoreClashesData(test, ignore).IsOk);
-                Assert.Empty(Run(test));
+                viewer::ClashDetection.ClashTestsManager.Instance.CreateClashTest("Walls vs pipes", TestTypeEnum.Hard, created.SetResult);
+                test(ViewerProject.Run(viewer, () => created.Task).Data, sets);
             }
             finally
             {
                 Api.Instance.CloseProject();
-                try { ViewerProject.CloseFully(viewer); } catch (Exception e) { Console.Error.WriteLine("CLOSE " + e); }
+                ViewerProject.CloseFully(viewer);
             }
         }
+
+        [Fact]
+        public void A_run_finds_the_overlapping_pair_only_and_an_ignore_rule_removes_its_clash() => WithHardTest((test, sets) =>
+        {
+            // the wizard's sets A and B
+            var manager = viewer::ClashDetection.ClashTestsManager.Instance;
+            var res = manager.SetClashTestCustomization(test, new viewer::ClashDetection.ClashTestCustomization(new List<SetRef> { sets[0] }, new List<SetRef> { sets[1] }));
+            Assert.True(res.IsOk, res.ToString());
+
+            var clash = Assert.Single(Run(test));
+            // the overlapping pair, named by the clash name the run gives it; the apart pairs are none
+            Assert.Equal("Wall1 vs Pipe1", clash.Name);
+
+            // the ignore window's apply: pairs within one search set are not clashes
+            var ignore = new Ignore.IgnoreClashesData(test);
+            ignore.Rules.Add(new Ignore.IgnoreClashesRuleData { Type = Ignore.eRuleType.SameSet, SearchSets = new[] { sets[2] } });
+            Assert.True(manager.SetClashTestIgnoreClashesData(test, ignore).IsOk);
+            Assert.Empty(Run(test));
+        });
+
+        [Fact]
+        public void A_test_without_sets_does_not_run_and_a_second_run_finds_the_same_clash_again_not_as_new() => WithHardTest((test, sets) =>
+        {
+            // a test the wizard has given no sets: its selection cannot be made, nothing is found
+            var (res, none) = Detect(test);
+            Assert.Equal(Result.UnexpectedError, res.res);
+            Assert.Empty(none);
+
+            Assert.True(viewer::ClashDetection.ClashTestsManager.Instance.SetClashTestCustomization(test,
+                new viewer::ClashDetection.ClashTestCustomization(new List<SetRef> { sets[0] }, new List<SetRef> { sets[1] })).IsOk);
+            // the stored clash is matched by its objects on the next run: the same clash, still clashing, no longer new
+            var first = Assert.Single(Run(test));
+            Assert.True(first.IsNew);
+            var again = Assert.Single(Run(test));
+            Assert.Equal(first.GUID, again.GUID);
+            Assert.False(again.IsNew);
+            Assert.True(again.IsClashing);
+        });
 
         [Fact]
         public void Clash_tests_open_only_on_a_licensed_cloud_project_and_signed_out_no_clash_store_is_made()
