@@ -317,6 +317,19 @@ namespace Program.Tests.Viewer
         });
 
         [Fact]
+        public void A_clearance_test_also_finds_the_apart_pair_within_its_clearance() => WithHardTest((test, sets) =>
+        {
+            var manager = viewer::ClashDetection.ClashTestsManager.Instance;
+            Assert.True(manager.SetClashTestCustomization(test,
+                new viewer::ClashDetection.ClashTestCustomization(new List<SetRef> { sets[0] }, new List<SetRef> { sets[1] })).IsOk);
+            // the clashing type popup's clearance: Wall2 and Pipe2 lie 1 apart, Pipe1 and Wall2 2.5
+            var rule = manager.GetDefaultRule(TestTypeEnum.Clearance);
+            rule.Tolerance = new vim.Vector3 { x = 1.5f, y = 1.5f, z = 1.5f };
+            Assert.True(manager.SetClashTestClashingType(test, rule).IsOk);
+            Assert.Equal(new[] { "Wall1 vs Pipe1", "Wall2 vs Pipe2" }, Run(test).Select(c => c.Name).OrderBy(n => n));
+        });
+
+        [Fact]
         public void Clash_tests_open_only_on_a_licensed_cloud_project_and_signed_out_no_clash_store_is_made()
         {
             var unlicensed = CloudProject("unlicensed");
