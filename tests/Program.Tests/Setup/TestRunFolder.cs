@@ -1,7 +1,8 @@
 // Each test run has a working folder of its own (ralveto.Utils.GlobalConfig's VIM_WORKING_FOLDER): the hub's pipe
 // name and the local projects follow it, so test runs of other checkouts on the same machine neither reach this
-// run's hub nor share its projects. Set once per process, before any test reads it; the application domains the
-// tests make and the programs the hub starts inherit it.
+// run's hub nor share its projects; the viewer's data too (the Unity stand-in's VIEWER_DATA: the viewer's cache, where
+// a test's cloud server writes its region list, custom-regions.json, for the viewer to sign in to). Set once per
+// process, before any test reads it; the application domains the tests make and the programs the hub starts inherit it.
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
@@ -21,6 +22,8 @@ namespace Program.Tests
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")))
                 Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH",
                     Path.Combine(Environment.GetEnvironmentVariable("VIM_WORKING_FOLDER"), "registry"));
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("VIEWER_DATA")))
+                Environment.SetEnvironmentVariable("VIEWER_DATA", Path.Combine(Environment.GetEnvironmentVariable("VIM_WORKING_FOLDER"), "viewer"));
         }
     }
 }
