@@ -570,6 +570,12 @@ namespace amazon.lib.Notifier
 
 		protected void onSocketClose()
 		{
+			// What the closed connection sent and was not handled yet (a Leave's answer) is none of the
+			// next connection's state.
+			lock (socket_input)
+			{
+				socket_input.Clear();
+			}
 			State = ClientState.Disconnected;
 		}
 		private void onSocketMessage(Msg msg)
