@@ -1,5 +1,6 @@
 // Issue 17, job 2 (shared helper): a local project written through 002 (048's OBJ import, then the scene
-// processor's output as Ifc/SceneProcessorOutput writes it into the viewer revision), the open's scene step
+// processor's output as Ifc/SceneProcessorOutput writes it into the viewer revision, and two levels as 002 stores
+// an exporter's levels), the open's scene step
 // (OpenScene), and the whole open with its 3D load (OpenFully, closed by CloseFully). The loaded scene's fragments
 // are not built into meshes (the StreamVIM stand-in's cycle buffer carves no arrays); ray picks read the file's
 // triangles.
@@ -42,6 +43,7 @@ namespace Program.Tests.Viewer
                 AddTrees(Path.Combine(Path.GetDirectoryName(projectPath), Path.GetFileNameWithoutExtension(projectPath)));
                 // its issue store given the local workflow, as the command line's open does (026 ProjectManager)
                 Consolidated();
+                AddLevels(projectPath);
                 var args = new vim.MarkerAPI.OpenProjectArgs { project = prj.Project };
                 var res = vim.Marker.api.OpenProject(args);
                 if (res.res == amazon.lib.Result.NeedsUpdate)
@@ -102,6 +104,24 @@ namespace Program.Tests.Viewer
                 File.WriteAllBytes(blobPath, output.ToArray());
                 File.WriteAllBytes(file, vim.Scene3Def.SerializeToBytes(scene));
             }
+        }
+
+        /// <summary>The levels the test project's scene parts hold (given highest first, as an exporter may hand them).</summary>
+        public static readonly vim.LevelDef[] Levels =
+        {
+            new vim.LevelDef { id = "L2", name = "Level 2", elevation = 3 },
+            new vim.LevelDef { id = "L1", name = "Level 1", elevation = 0 },
+        };
+
+        /// <summary>The levels of each scene part of the viewer revision as an exporter hands them to 002
+        /// (Scene.Add -> EntityStorage.AddLevelsGrids: one LevelGridData row in the part's property database).</summary>
+        static void AddLevels(string path)
+        {
+            using var project = amazon.lib.RevisionControl.OpenProject(new ralveto.ProjectReference(path));
+            project.Prj4_SelectRevisonById(project.Prj4_QueryLastRevision(ralveto.db.ProjectBranchType.Viewer), true);
+            foreach (var part in project.Prj5_GetCadParts())
+                using (var db = new SQLite.SQLiteConnection(part.scene_props.FullLocalPathByIndex(0)))
+                    db.Insert(new ralveto.db.LevelGridData { grid_system_name = "Grid", levels = new vim.LevelDefCollection { levels = Levels.ToList() } });
         }
 
         /// <summary>The viewer without the hub, as StartupSettingsManager leaves it with no viewer.config: a
