@@ -400,6 +400,10 @@ namespace UnityEngine
                 if (p.at <= Time.time) { if (p.repeat >= 0) p.at += Math.Max(p.repeat, 1e-4f); else lock (loop) invokes.Remove(p); Call(p.owner, p.method, null); }
             foreach (var c in Copy(coroutines)) Step(c);
             foreach (var b in Copy(behaviours)) if (!b.destroyed && b.isActiveAndEnabled) Call(b, "LateUpdate", null);
+            // then each enabled camera renders: the scripts on its object get OnPreCull (what they draw is kept for the frame)
+            Graphics.Drawn.Clear();
+            foreach (var c in Copy(behaviours).OfType<Camera>()) if (!c.destroyed && c.isActiveAndEnabled)
+                foreach (var b in c.GetComponents<MonoBehaviour>()) if (b.isActiveAndEnabled) Call(b, "OnPreCull", null);
         }
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {

@@ -9,7 +9,7 @@ namespace UnityEngine
     public enum ImagePosition { ImageLeft, ImageAbove, ImageOnly, TextOnly }
     public enum TextClipping { Overflow, Clip }
     public class GUIStyleState { public Color textColor { get; set; } = Color.black; public Texture2D background { get; set; } public Texture2D[] scaledBackgrounds { get; set; } }
-    public sealed class GUIStyle
+    [Serializable] public sealed class GUIStyle
     {
         public GUIStyle() { }
         public GUIStyle(GUIStyle other) { if (other == null) return; name = other.name; font = other.font; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment; wordWrap = other.wordWrap; richText = other.richText; clipping = other.clipping; padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom); margin = new RectOffset(other.margin.left, other.margin.right, other.margin.top, other.margin.bottom); border = new RectOffset(other.border.left, other.border.right, other.border.top, other.border.bottom); normal = other.normal; hover = other.hover; active = other.active; focused = other.focused; fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight; stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight; contentOffset = other.contentOffset; imagePosition = other.imagePosition; }

@@ -1,7 +1,7 @@
 // Stand-in for what loading a scene gives a behaviour before its Awake: the engine deserializes every
 // serialized field (public, or marked SerializeField). The scenes themselves are not part of this tree, so each
 // reference a scene would have set and that is still null (for the engine's own UI components, their reference
-// properties) gets a plain object of the field's type (GameObjects here carry a RectTransform, as a scene's UI
+// properties) gets a plain object of the field's type (a component the behaviour requires: the one on its own object) (GameObjects here carry a RectTransform, as a scene's UI
 // objects do; it is a Transform to 3D code): a child
 // GameObject holding the component (of an abstract type, its first concrete kind; its own fields filled the same way), a GameObject, an empty string, an empty
 // array or list, a blank asset (material, texture, sprite: missing art; a GameObject made so gives a blank mesh renderer
@@ -55,10 +55,19 @@ namespace UnityEngine
                         f.SetValue(target, current);
                     }
                     if (current != null) continue;
+                    // a reference to a component the behaviour requires is the one on its own object, as the editor wires it
+                    if (target is Component owner && Requires(owner.GetType(), f.FieldType) && owner.GetComponent(f.FieldType) is Component own) { f.SetValue(target, own); continue; }
                     var value = Create(f.FieldType, f.Name, holder);
                     if (value != null) f.SetValue(target, value);
                 }
             }
+        }
+
+        static bool Requires(Type owner, Type field)
+        {
+            foreach (RequireComponent rc in owner.GetCustomAttributes(typeof(RequireComponent), true))
+                foreach (var t in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 }) if (t != null && field.IsAssignableFrom(t)) return true;
+            return false;
         }
 
         /// <summary>

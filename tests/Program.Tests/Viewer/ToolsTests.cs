@@ -8,8 +8,13 @@
 //    moved last to the point picked.
 //  - viewpoints: ViewpointsManager.CreateNewViewpointAsync (the current view into the project's store) and
 //    ApplyViewPointAsync (the camera, the cut); RestoreView applies a view's cut by the same rules.
+//  - minimap: the map screen entered as the 3D panel's map button enters it (FeaturesController, MAP_SCREEN) and
+//    closed by its hotkey; MinimapController turns the scene's camera rig to the map and back, MapUserPositionRenderer
+//    draws the camera's marker each frame (what the frame drew: Graphics.Drawn).
 extern alias viewer;
 using System;
+using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 using V = viewer::aux;
@@ -24,8 +29,8 @@ namespace Program.Tests.Viewer
     {
         readonly StartedViewer viewer;
         readonly Program.Tests.Importers.ImporterProject prj;
-        readonly Vector3 cameraPosition;
-        readonly Quaternion cameraRotation;
+        readonly Vector3 cameraPosition, pivotPosition, headPosition;
+        readonly Quaternion cameraRotation, pivotRotation, headRotation;
 
         public ToolsTests(StartedViewer viewer)
         {
@@ -39,6 +44,8 @@ namespace Program.Tests.Viewer
                 Assert.True(res.IsOk, res.ToString());
             }
             var camera = Camera.main.transform;
+            (pivotPosition, pivotRotation) = (camera.parent.parent.position, camera.parent.parent.rotation);
+            (headPosition, headRotation) = (camera.parent.localPosition, camera.parent.localRotation);
             cameraPosition = camera.position;
             cameraRotation = camera.rotation;
         }
@@ -47,6 +54,8 @@ namespace Program.Tests.Viewer
         {
             Builder.ClearSectionCut();
             var camera = Camera.main.transform;
+            (camera.parent.parent.position, camera.parent.parent.rotation) = (pivotPosition, pivotRotation);
+            (camera.parent.localPosition, camera.parent.localRotation) = (headPosition, headRotation);
             camera.position = cameraPosition;
             camera.rotation = cameraRotation;
             ViewerProject.CloseFully(viewer);
@@ -219,6 +228,105 @@ namespace Program.Tests.Viewer
             Assert.True(ViewerProject.Run(viewer, () => Viewpoints.RestoreView(new vim.AppOp.Context("ToolsTests"), boxed)).IsOk);
             Assert.False(Builder.IsBoxCutPresentProp.Value);
             Assert.NotNull(Pick(2.5f));
+        }
+
+        static viewer::application.logic.FeaturesController Screens => viewer::application.logic.FeaturesController.Instance;
+
+        static void Serialized(object behaviour, string field, object value) =>
+            behaviour.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(behaviour, value);
+
+        /// <summary>The scene's map, once: its controller with the camera rig (pivot, head, camera), the marker's renderer
+        /// on the camera, the UI's event system and iGUI root, and the top toolbar shown (its buttons and menus live, as the scene's
+        /// toolbar is).</summary>
+        static readonly Lazy<viewer::MinimapController> Map = new Lazy<viewer::MinimapController>(() =>
+        {
+            if (UnityEngine.EventSystems.EventSystem.current == null)
+                new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
+            if (iGUI.iGUIRoot.instance == null)
+                new GameObject("iGUIRoot").AddComponent<iGUI.iGUIRoot>();
+            foreach (var element in V.Singleton<viewer::SuperTopToolbar>.Instance.GetComponentsInChildren<Transform>(true))
+                element.gameObject.SetActive(true);
+            var camera = Camera.main;
+            var head = camera.transform.parent;
+            var pivot = head.parent;
+            var holder = new GameObject("Minimap");
+            holder.SetActive(false);
+            var map = holder.AddComponent<viewer::MinimapController>();
+            Serialized(map, "InteractiveCamera", pivot);
+            Serialized(map, "headCamera", head);
+            Serialized(map, "MainCamera", camera);
+            Serialized(map, "advancedCamera", pivot.GetComponent<viewer::AdvancedCamera>());
+            holder.SetActive(true);
+            camera.gameObject.SetActive(false);
+            var marker = camera.gameObject.AddComponent<viewer::MapUserPositionRenderer>();
+            Serialized(marker, "minimapCamera", camera);
+            Serialized(marker, "interactiveCamera", pivot);
+            camera.gameObject.SetActive(true);
+            return map;
+        });
+
+        /// <summary>Where the last frame drew the camera's marker on the map, seen straight down the map's view at the
+        /// given height.</summary>
+        static Vector3 MarkerAt(float height)
+        {
+            var camera = Camera.main;
+            var marker = Assert.Single(Graphics.Drawn, d => d.camera == camera).matrix.MultiplyPoint(Vector3.zero);
+            var forward = camera.transform.forward;
+            return marker + (height - marker.y) / forward.y * forward;
+        }
+
+        [Fact]
+        public void The_map_shows_the_camera_from_above_with_its_marker_under_it_and_gives_the_3D_view_back()
+        {
+            _ = Map.Value;
+            viewer.Frames(1);
+            var camera = Camera.main;
+            var pivot = camera.transform.parent.parent;
+            // the scene's 3D view laid out as the screen under its top bars (the 3D panels give the camera that area)
+            var view3d = (UnityEngine.UI.LayoutElement)typeof(viewer::ui6.windows.tree.WindowsNode).GetField("layoutElement", BindingFlags.Instance | BindingFlags.NonPublic)
+                .GetValue(UnityEngine.Object.FindObjectOfType<viewer::ui6.windows.tree.WindowsTree>(true).view3dNode);
+            var (size, screen) = ((view3d.preferredWidth, view3d.preferredHeight), Screens.CurrentState);
+            var history = (System.Collections.Generic.Stack<viewer::application.logic.ScreensEnum>)typeof(viewer::application.logic.FeaturesController)
+                .GetField("history", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Screens);
+            var screens = history.ToArray();
+            (view3d.preferredWidth, view3d.preferredHeight) = (Screen.width, Screen.height - 81);
+            try
+            {
+                Screens.CurrentState = viewer::application.logic.ScreensEnum.SCENE_SCREEN;
+                foreach (var at in new[] { new Vector3(0.5f, 1.7f, 0.5f), new Vector3(2.5f, 1.7f, -4f) })
+                {
+                    pivot.SetPositionAndRotation(at, Quaternion.Euler(0, 30, 0));
+                    // the 3D panel's map button
+                    Screens.CurrentState = viewer::application.logic.ScreensEnum.MAP_SCREEN;
+                    viewer.Frames(1);
+                    Assert.True(camera.orthographic);
+                    Assert.True(pivot.position.y > 700, pivot.position.ToString());
+                    // the plan is cut at the camera's eye height; the marker stands over where the camera stood
+                    Assert.Equal(1.72f, Builder.Instance.MapClippingLevel, 3);
+                    AssertNear(at, MarkerAt(at.y));
+
+                    // closed by its hotkey (M): the 3D view again, at the eye height it had, looking as it looked (over the
+                    // map's centre: where that is on the screen depends on the scene's layout)
+                    Assert.Single(viewer::ui5.MapScreen.Instance.Hotkeys, t => t.name == "Close M").callback();
+                    Assert.Equal(viewer::application.logic.ScreensEnum.SCENE_SCREEN, Screens.CurrentState);
+                    viewer.Frames(1);
+                    Assert.False(camera.orthographic);
+                    Assert.Equal(at.y, pivot.position.y, 3);
+                    Assert.True(Quaternion.Angle(Quaternion.Euler(0, 30, 0), pivot.rotation) < 0.01f);
+                    Assert.DoesNotContain(Graphics.Drawn, d => d.camera == camera);
+                }
+            }
+            finally
+            {
+                // the screen the map was opened from (the progress screen the open leaves holds an operation)
+                if (screen == viewer::application.logic.ScreensEnum.TASK_PROGRESS_SCREEN)
+                    Assert.True(ViewerProject.Run(viewer, () => V.SingletonShared<viewer::IPlatformSpecific>.Instance.OpenProgressStateAsync("ToolsTests")));
+                // and the screens to go back to as they were
+                history.Clear();
+                foreach (var s in Enumerable.Reverse(screens))
+                    history.Push(s);
+                (view3d.preferredWidth, view3d.preferredHeight) = size;
+            }
         }
     }
 }
