@@ -11,6 +11,8 @@
 //  - minimap: the map screen entered as the 3D panel's map button enters it (FeaturesController, MAP_SCREEN) and
 //    closed by its hotkey; MinimapController turns the scene's camera rig to the map and back, MapUserPositionRenderer
 //    draws the camera's marker each frame (what the frame drew: Graphics.Drawn).
+//  - levels/grids: the project's levels applied (DBScenesManager); MapGrid3d puts the grids' planes each frame on the
+//    levels above and below the camera.
 extern alias viewer;
 using System;
 using System.Linq;
@@ -327,6 +329,35 @@ namespace Program.Tests.Viewer
                     history.Push(s);
                 (view3d.preferredWidth, view3d.preferredHeight) = size;
             }
+        }
+
+        /// <summary>The heights of the planes the 3D grids are drawn on (MapGrid3d's containers above and below the camera).</summary>
+        static (float above, float below) GridPlanes() =>
+            (GameObject.Find("Grid container above").transform.position.y, GameObject.Find("Grid container below").transform.position.y);
+
+        [Fact]
+        public void The_grids_planes_follow_the_camera_to_the_levels_above_and_below_it()
+        {
+            // the project's levels taken from its scene part, as the project's visual settings apply them (Level 2 at 3,
+            // Level 1 at 0); the grids shown above and below the camera (the settings' default)
+            var levels = viewer::Scene.vimRoot.DBScenesManager;
+            levels.LevelsLinkedModelDescriptor = new ralveto.Project.Props5.EntityIdNamed(Assert.Single(Builder.Instance.LinkToLevelsMap.Keys), "Wall");
+            Assert.Equal(new[] { "Level 2", "Level 1" }, levels.OrderedAppliedLevels.Select(l => l.name));
+            Assert.True(viewer::SettingsServiceBase.Instance.CurrentSettings.ShowGridsIn3D.Value);
+            Assert.Equal(viewer::settings.GridsIn3DMode.AboveBelow, viewer::SettingsServiceBase.Instance.CurrentSettings.GridsIn3DMode.Value);
+
+            var pivot = Camera.main.transform.parent.parent;
+            pivot.position = new Vector3(0.5f, 1.7f, 0.5f);
+            viewer.Frames(2);
+            Assert.Equal((3f, 0f), GridPlanes());
+            // above both levels the nearer one is below
+            pivot.position = new Vector3(0.5f, 4f, 0.5f);
+            viewer.Frames(2);
+            Assert.Equal(3f, GridPlanes().below);
+            // under both the nearer one is above
+            pivot.position = new Vector3(0.5f, -1f, 0.5f);
+            viewer.Frames(2);
+            Assert.Equal(0f, GridPlanes().above);
         }
     }
 }
