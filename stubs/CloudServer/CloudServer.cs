@@ -168,6 +168,11 @@ namespace CloudServer
 					lock (sync) procoreApi(ctx, route.Substring(ProcorePrefix.Length).TrimEnd('/'), prms);
 					return;
 				}
+				if (route.StartsWith(ForgePrefix))
+				{
+					lock (sync) forgeApi(ctx, route.Substring(ForgePrefix.Length).TrimEnd('/'));
+					return;
+				}
 				if (!route.StartsWith(ApiPrefix))
 					answer = fail(OBJECT_NOT_EXISTS, "unknown route " + route);
 				else
@@ -302,6 +307,8 @@ namespace CloudServer
 					return boxToken(signedIn(prms, headers));
 				case "procore/token/information":
 					return procoreToken(signedIn(prms, headers));
+				case "forge/token/information":
+					return forgeToken(signedIn(prms, headers));
 				case "check-connect":
 					return new JObject { ["result"] = OK, ["data"] = new JObject { ["environment"] = "production" }, ["message"] = "Success" };
 				case "region/services":

@@ -41,6 +41,7 @@ namespace Program.Tests.Viewer
         readonly string boxUrl = Box.URL;
         readonly FieldInfo procoreUrl = typeof(Procore).GetField("_URL", All);
         readonly object procoreUrlWas;
+        readonly string forgeUrl = Forge.URL;
         readonly bool consolidated = viewer::config.StartupSettings.IsBinaryConsolidated, coreConsolidated = ralveto.Utils.GlobalConfig.IsBinaryConsolidated;
         ralveto.Project project;
 
@@ -59,6 +60,7 @@ namespace Program.Tests.Viewer
             Box.URL = server.BoxApiUrl;
             procoreUrlWas = procoreUrl.GetValue(null);
             procoreUrl.SetValue(null, server.ProcoreUrl);
+            Forge.URL = server.ForgeUrl;
         }
 
         public void Dispose()
@@ -68,10 +70,12 @@ namespace Program.Tests.Viewer
             viewer::config.StartupSettings.IsBinaryConsolidated = consolidated;
             ralveto.Utils.GlobalConfig.IsBinaryConsolidated = coreConsolidated;
             SetProcoreLogin(false);
+            SetForgeLogin(false);
             if (UserInfo.IsLogin)
                 RevisionControl.RequestLogoutAsync(new vim.AppOp.Context("DocumentGalleryTests")).Wait(5000);
             Box.URL = boxUrl;
             procoreUrl.SetValue(null, procoreUrlWas);
+            Forge.URL = forgeUrl;
             server.Dispose();
             try { File.Delete(file); Directory.Delete(Path.ChangeExtension(file, null), true); } catch (IOException) { }
         }
@@ -112,6 +116,10 @@ namespace Program.Tests.Viewer
         /// <summary>The Procore login as AccountManager sets it from the server's list of the user's connections.</summary>
         static void SetProcoreLogin(bool on) =>
             typeof(Procore).GetMethod("setLogged", All).Invoke(null, new object[] { on, on ? "Gallery User" : null, on ? User : null });
+
+        /// <summary>The Forge login as AccountManager sets it from the server's list of the user's connections.</summary>
+        static void SetForgeLogin(bool on) =>
+            typeof(Forge).GetMethod("setLogged", All).Invoke(null, new object[] { on, on ? "Gallery User" : null, on ? User : null });
 
         /// <summary>The gallery's listing of a folder: the items context its loader answers with, or its error context.</summary>
         List<IItemModel> List(Gallery.IItemsLoader loader, out object error)
@@ -195,6 +203,30 @@ namespace Program.Tests.Viewer
             var (result, path) = Open(item.CreateCdeFile());
             Assert.Equal(CdeResult.SUCCESS, result);
             Assert.Equal("door spec", File.ReadAllText(path));
+        }
+
+        [Fact]
+        public void Forge_gallery_lists_the_project_top_folders_and_a_folder_and_opens_a_file()
+        {
+            var top = server.ConnectForge(User, "b.hub", "b.project");
+            var models = server.AddForgeFolder("Models", top);
+            server.AddForgeFile("Tower.nwd", models, Encoding.UTF8.GetBytes("tower v1"));
+            server.AddForgeFile("Tower.nwd", models, Encoding.UTF8.GetBytes("tower v2"));
+            var prj = SignInAndLoad();
+            prj.onExternalLinksChanged(new ProjectExternalLinks { forge = new ProjectExternalLinks.Forge { externalCompanyIdString = "b.hub", relatedIdString = "b.project" } });
+            SetForgeLogin(true);
+
+            // the shortcut root lists the project's top folders, a folder its contents (as MainGalleryContextController loads them)
+            var open = Gallery.ForgeOpenData.GetForShortcut();
+            Assert.Equal("Project Files", Assert.Single(List(new Gallery.ForgeItemsLoader(open.FolderId, open.FolderTitle, open), out _)).Name);
+            var folder = Assert.Single(List(new Gallery.ForgeItemsLoader(top, null, Gallery.ForgeOpenData.GetForFolder(top)), out _));
+            Assert.Equal(("Models", true), (folder.Name, folder.IsFolder));
+            var item = Assert.Single(List(new Gallery.ForgeItemsLoader(models, "Models", Gallery.ForgeOpenData.GetForFolder(models, "Models")), out _));
+            Assert.Equal(("Tower.nwd", false), (item.Name, item.IsFolder));
+
+            var (result, path) = Open(item.CreateCdeFile());
+            Assert.Equal(CdeResult.SUCCESS, result);
+            Assert.Equal("tower v2", File.ReadAllText(path));
         }
 
         [Fact]

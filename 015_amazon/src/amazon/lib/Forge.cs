@@ -22,7 +22,7 @@ namespace amazon.lib
     /// <summary>
     /// Base URL for Autodesk Forge API.
     /// </summary>
-    public static string URL { get { return "https://developer.api.autodesk.com/"; } }
+    public static string URL { get; set; } = "https://developer.api.autodesk.com/";
     public static bool IsLoggedIn { get; private set; }
 
     static string Token;
