@@ -230,6 +230,24 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
+        public void Forge_gallery_is_refused_without_the_project_link_or_the_Forge_login_and_asks_Forge_nothing()
+        {
+            server.ConnectForge(User, "b.hub", "b.project");
+            var prj = SignInAndLoad();
+            var open = Gallery.ForgeOpenData.GetForShortcut();
+            // signed in to Forge, the project linked to no Forge project
+            SetForgeLogin(true);
+            Assert.Null(List(new Gallery.ForgeItemsLoader(open.FolderId, open.FolderTitle, open), out var error));
+            Assert.NotNull(error);
+            // linked, the user signed out of Forge
+            prj.onExternalLinksChanged(new ProjectExternalLinks { forge = new ProjectExternalLinks.Forge { externalCompanyIdString = "b.hub", relatedIdString = "b.project" } });
+            SetForgeLogin(false);
+            Assert.Null(List(new Gallery.ForgeItemsLoader(open.FolderId, open.FolderTitle, open), out error));
+            Assert.NotNull(error);
+            Assert.DoesNotContain(server.Requests, r => r.Route.StartsWith(CloudServer.CloudServer.ForgePrefix));
+        }
+
+        [Fact]
         public void A_missing_document_does_not_open_and_without_a_connected_account_the_listing_is_refused()
         {
             SignInAndLoad();
