@@ -529,12 +529,12 @@ public partial class BottomToolbar_ui7
                 }
                 else
                 {
-                    LSingleton<GridsControllerBase>.Instance.UserSelectedOption(mode.Value);
+                    LSingleton<GridsController>.Instance.UserSelectedOption(mode.Value);
                 }
             }
             else
             {
-                LSingleton<GridsControllerBase>.Instance.UserToggledGridsOff();
+                LSingleton<GridsController>.Instance.UserToggledGridsOff();
             }
         }
 

@@ -60,7 +60,7 @@ public partial class BottomToolbar_ui7
 
             LinkToggleWithDropdown(ToggleGridsVisible, DropdownGrids, d => d.Open(), d => d.Close());
             DropdownGrids.OnGridsSelected += OnGridSelectedHandler;
-            DropdownLevels.OnLevelClicked += LSingleton<GridsControllerBase>.Instance.UserSelectedLevel;
+            DropdownLevels.OnLevelClicked += LSingleton<GridsController>.Instance.UserSelectedLevel;
             ToggleIssueBubbles3D.AttachTo(currentSettings.ShowIssueBubblesIn3D);
 
             var appearances = AppearanceTemplatesManager.Instance;

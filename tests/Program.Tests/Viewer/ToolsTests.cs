@@ -306,6 +306,11 @@ namespace Program.Tests.Viewer
                     // the plan is cut at the camera's eye height; the marker stands over where the camera stood
                     Assert.Equal(1.72f, Builder.Instance.MapClippingLevel, 3);
                     AssertNear(at, MarkerAt(at.y));
+                    // a grids option picked at the bottom toolbar on the map leaves the 3D grids hidden (the map draws its own)
+                    var layout = typeof(viewer::BottomToolbar_ui7).GetField("container3DLayout", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(viewer::aux.Singleton<viewer::BottomToolbar_ui7>.Instance);
+                    layout.GetType().GetMethod("OnGridSelectedHandler", BindingFlags.Instance | BindingFlags.NonPublic)
+                        .Invoke(layout, new object[] { (viewer::settings.GridsIn3DMode?)viewer::settings.GridsIn3DMode.Above });
+                    Assert.Null(GameObject.Find("Grid container above"));
 
                     // closed by its hotkey (M): the 3D view again, at the eye height it had, looking as it looked (over the
                     // map's centre: where that is on the screen depends on the scene's layout)
@@ -328,6 +333,7 @@ namespace Program.Tests.Viewer
                 foreach (var s in Enumerable.Reverse(screens))
                     history.Push(s);
                 (view3d.preferredWidth, view3d.preferredHeight) = size;
+                viewer::SettingsServiceBase.Instance.CurrentSettings.GridsIn3DMode.Value = viewer::settings.GridsIn3DMode.AboveBelow;
             }
         }
 
