@@ -1,7 +1,6 @@
 /* Stand-in for the native Spaceware plugin the viewer (044, InputSpaceWare.cs) calls for a six-axis 3D mouse: a
  * device, not rebuilt. No 3D mouse is attached here: it does not exist, has no events, and its motion reads as zero;
  * the log callbacks are kept and told so on Init. */
-#include <string.h>
 
 typedef void (*LogCallback)(const char *message);
 static LogCallback log_callback;
