@@ -1,7 +1,8 @@
 // Stand-in for what loading a scene gives a behaviour before its Awake: the engine deserializes every
 // serialized field (public, or marked SerializeField). The scenes themselves are not part of this tree, so each
 // reference a scene would have set and that is still null (for the engine's own UI components, their reference
-// properties) gets a plain object of the field's type (a component the behaviour requires: the one on its own object) (GameObjects here carry a RectTransform, as a scene's UI
+// properties) gets a plain object of the field's type (a component the behaviour requires: the one on its own object;
+// one its component requires of an abstract type: its first concrete kind) (GameObjects here carry a RectTransform, as a scene's UI
 // objects do; it is a Transform to 3D code): a child
 // GameObject holding the component (of an abstract type, its first concrete kind; its own fields filled the same way), a GameObject, an empty string, an empty
 // array or list, a blank asset (material, texture, sprite: missing art; a GameObject made so gives a blank mesh renderer
@@ -96,6 +97,10 @@ namespace UnityEngine
                 if (type.IsAbstract) type = Concrete(type);
                 if (type == null || type.ContainsGenericParameters || type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) == null || (filling.Contains(type) && type.Assembly != typeof(SceneDefaults).Assembly)) return null;
                 var child = Child(name, holder);
+                // a component it requires of an abstract type is, on a scene's object, one of its concrete kinds
+                foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
+                    foreach (var rt in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
+                        if (rt != null && rt.IsAbstract && child.GetComponent(rt) == null && Concrete(rt) is Type kind) child.AddComponent(kind);
                 return typeof(Transform).IsAssignableFrom(type) ? child.AddComponent(type) ?? child.transform : child.AddComponent(type);
             }
             // the scene's assets, blank: a material on an unnamed shader, a 1x1 texture, a sprite over one

@@ -1,0 +1,196 @@
+// Issue 19, job 1 (issue tracker): an issue made through the scene screen's create mode, as the screen drives it
+// (SceneScreenLogic.CreateNewIssue: ModeCreateIssue opens the markup editor in its 3D pin mode; the stamp picked in
+// the editor's picker, the arrow tool's screenshot and drag, Done: the editor's result handed to CreateIssue_Done and
+// stored by Markers2), on a project opened fully with its scene (ViewerProject.OpenFully, two boxes).
+extern alias viewer;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using vim;
+using Xunit;
+using V = viewer::aux;
+using Markers2 = viewer::Markers2;
+using Screens = viewer::application.logic.FeaturesController;
+using ScreensEnum = viewer::application.logic.ScreensEnum;
+
+namespace Program.Tests.Viewer
+{
+    [Collection("Viewer")]
+    public class IssueCreateModeTests : IDisposable
+    {
+        readonly StartedViewer viewer;
+        readonly Program.Tests.Importers.ImporterProject prj;
+        readonly UnityEngine.Transform[] containers;
+        readonly (UnityEngine.Vector3, UnityEngine.Quaternion) cameraWas;
+        readonly (ScreensEnum, ScreensEnum[]) screensWas;
+        readonly viewer::ui.screens.eToggleIssueMode toggleWas = viewer::ToggleIssueModes.Instance.current;
+        readonly bool pinOnShotWas = viewer::SettingsServiceBase.Instance.CurrentSettings.IsRegularIssuePin3DVisibleOnScreenshot;
+        readonly viewer::ui.screens.SceneScreenLogic screen = viewer::ui.screens.SceneScreenLogic.Instance;
+        readonly viewer::MarkupEditor editor = V.LSingleton<viewer::MarkupEditor>.Instance;
+        readonly viewer::GUICreateIssueMarkup gui = V.Singleton<viewer::GUICreateIssueMarkup>.Instance;
+
+        static T Part<T>(object owner, string name) =>
+            (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+
+        static Stack<ScreensEnum> History => Part<Stack<ScreensEnum>>(Screens.Instance, "history");
+
+        public IssueCreateModeTests(StartedViewer viewer)
+        {
+            this.viewer = viewer;
+            var camera = UnityEngine.Camera.main.transform;
+            cameraWas = (camera.position, camera.rotation);
+            screensWas = (Screens.Instance.CurrentState, History.ToArray());
+            prj = ViewerProject.Write();
+            var res = ViewerProject.OpenFully(viewer, prj.Project.GetProjectReference().FilePath);
+            if (!res.IsOk)
+            {
+                ViewerProject.CloseFully(viewer);
+                prj.Dispose();
+                Assert.True(res.IsOk, res.ToString());
+            }
+            IssueTrackerTests.PriorityAssets();
+            Assert.True(Marker.api.Presets.Add(new List<MarkerPreset> { new MarkerPreset(MarkerPreset.NodeRole.Node, "Fire stop missing") { StampAbbr = "FS" } }));
+            // the scene's pin containers (the issues' and the stamps'), as IssueTrackerSceneTests has them
+            var stamps = Part<viewer::SceneStamps>(Markers2.Instance, "stampsContainer");
+            containers = new[] { Part<UnityEngine.Transform>(Markers2.Instance, "issuesContainer"), stamps.transform, Part<UnityEngine.Transform>(stamps, "stampContainerTransform") }
+                .Where(c => !c.gameObject.activeSelf).ToArray();
+            foreach (var c in containers)
+                c.gameObject.SetActive(true);
+            // the top toolbar and the markup editor live in the scene (the editor hidden by its container); the editor's
+            // pin prefabs stay assets; its image sits in its container and is the one its gestures pan; the UI's
+            // event system and iGUI root
+            Live(V.Singleton<viewer::SuperTopToolbar>.Instance.transform);
+            Live(gui.transform);
+            foreach (var prefab in new[] { "markerPrefab", "stampPrefab" })
+                Part<UnityEngine.Component>(gui.bubbleHolder, prefab).gameObject.SetActive(false);
+            var image = Part<iGUI.iGUIImage>(gui, "guiImg");
+            image.transform.SetParent(gui.container.transform, false);
+            var gestures = Part<viewer::ImageGestureHandler>(gui, "imgGestures");
+            gestures.GetType().GetField("image", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(gestures, image);
+            if (UnityEngine.EventSystems.EventSystem.current == null)
+                new UnityEngine.GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
+            if (iGUI.iGUIRoot.instance == null)
+                new UnityEngine.GameObject("iGUIRoot").AddComponent<iGUI.iGUIRoot>();
+            // the scene screen in 3D, as the loaded scene opens it, looking at the Wall
+            camera.position = new UnityEngine.Vector3(0.5f, 0.5f, -5);
+            camera.rotation = UnityEngine.Quaternion.LookRotation(UnityEngine.Vector3.forward);
+            screen.Open3dIfLoaded_OrIssueTracker();
+            viewer.Frames(1);
+        }
+
+        public void Dispose()
+        {
+            foreach (var c in containers)
+                c.gameObject.SetActive(false);
+            ViewerProject.CloseFully(viewer);
+            prj.Dispose();
+            var camera = UnityEngine.Camera.main.transform;
+            (camera.position, camera.rotation) = cameraWas;
+            viewer::ToggleIssueModes.Instance.ToggleOn(toggleWas);
+            viewer::SettingsServiceBase.Instance.CurrentSettings.IsRegularIssuePin3DVisibleOnScreenshot = pinOnShotWas;
+            // the screen the open left (its progress screen holds an operation) and the screens to go back to
+            if (screensWas.Item1 == ScreensEnum.TASK_PROGRESS_SCREEN)
+                Assert.True(ViewerProject.Run(viewer, () => V.SingletonShared<viewer::IPlatformSpecific>.Instance.OpenProgressStateAsync("IssueCreateModeTests")));
+            History.Clear();
+            foreach (var s in Enumerable.Reverse(screensWas.Item2))
+                History.Push(s);
+        }
+
+        static void Live(UnityEngine.Transform t)
+        {
+            t.gameObject.SetActive(true);
+            for (int i = 0; i < t.childCount; i++)
+                Live(t.GetChild(i));
+        }
+
+        static object Mode(object owner) => Part<object>(owner, "currentMode");
+
+        /// <summary>Runs the engine's frames (and the main thread's continuations) until the condition holds.</summary>
+        void Until(Func<bool> condition) =>
+            Assert.True(ViewerProject.Run(viewer, async () => { for (int i = 0; i < 200 && !condition(); i++) await Task.Delay(25); return condition(); }));
+
+        [Fact]
+        public void An_issue_made_in_the_create_mode_at_a_clicked_object_is_stored_and_listed_with_its_stamp_markup_element_and_view()
+        {
+            var camera = UnityEngine.Camera.main.transform;
+            var model = viewer::SceneBuilder.Instance.TreeModel;
+            Assert.True(viewer::Clicks3DHelperShared.GetHitByRay(new UnityEngine.Ray(camera.position, camera.forward), out var hit));
+            var wall = model.EntityIDbyObj((viewer::SceneBuilder.Obj)hit.sceneObj, viewer::SelectionResolver.SelectionResolutionType.LastObject);
+            viewer::Clicks3DHelper.Click(hit);
+            var before = Markers2.Instance.issues.ToList();
+
+            // the 3D panel's new-issue button: the editor opens placing the pin where the view's centre meets the Wall
+            screen.CreateNewIssue();
+            Assert.True(editor.Visible);
+            Assert.IsType<viewer::markup.create.Position3DIssueMode>(Mode(editor));
+            // the pin's stamp picked in the editor's picker
+            gui.changePinTypeClickArea.FireOnClick();
+            viewer.Frames(1);
+            var fs = Part<System.Collections.IList>(gui.selectStampUI, "presenters").Cast<viewer::StampSelectableToggleablePresenter>().Single(p => p.creationData.ABR == "FS");
+            Part<UnityEngine.UI.Button>(fs.View, "btn").onClick.Invoke();
+            Assert.Equal("Fire stop missing", gui.enterTitleContainer.GetTitle());
+            // the arrow tool: the view's screenshot becomes the image the arrow is dragged on
+            gui.toolbar.arrow.FireOnClick();
+            var drawing = (viewer::IGestureHandler2)editor;
+            var from = new UnityEngine.Vector2(400, 300);
+            Assert.True(drawing.DragStart(from, new UnityEngine.Vector2(5, 5)));
+            drawing.Drag(from, new UnityEngine.Vector2(120, 80));
+            drawing.FinishDrag(false);
+            // Done: the tracker stores it and opens the list on it
+            gui.doneCreatingMode.FireOnClick();
+            Until(() => Markers2.Instance.issues.Count > before.Count);
+
+            var issue = Assert.Single(Markers2.Instance.issues.Except(before));
+            Assert.False(editor.Visible);
+            Assert.IsType<viewer::ui.screens.SceneIssueTrackerMode>(Mode(screen));
+            Assert.True(issue.IsPassedFilter.Value);
+            var stored = Marker.api.GetLoaded(issue.data.GUID);
+            Assert.Equal("Fire stop missing", stored.Title);
+            Assert.Equal("FS", stored.StampAbbr);
+            Assert.Equal(vim.Marker.MarkupType.Arrow, Assert.Single(stored.Markups).type);
+            var element = Assert.Single(stored.selectionNames.Items);
+            Assert.Equal("Wall", element.Name);
+            Assert.Equal(new[] { wall }, element.Entities);
+            Assert.NotNull(stored.bind3d);
+            Assert.Equal((0.5f, 0.5f, -5f), (stored.Camera.Position.x, stored.Camera.Position.y, stored.Camera.Position.z));
+            // its pin off the Wall's face towards the camera, where the view's centre met it
+            var pin = issue.issuePos.Value;
+            Assert.True(UnityEngine.Vector3.Distance(new UnityEngine.Vector3(0.5f, 0.5f, -0.7f), pin) < 1e-3f, pin.ToString());
+        }
+
+        static int Stored()
+        {
+            Marker.api.GetAllLoaded(out var all);
+            return all.Count;
+        }
+
+        [Fact]
+        public void Leaving_the_create_mode_asks_first_and_once_discarded_stores_nothing()
+        {
+            var before = Stored();
+            screen.CreateNewIssue();
+            gui.toolbar.arrow.FireOnClick();
+            var drawing = (viewer::IGestureHandler2)editor;
+            Assert.True(drawing.DragStart(new UnityEngine.Vector2(400, 300), new UnityEngine.Vector2(5, 5)));
+            drawing.FinishDrag(false);
+            var box = V.SingletonShared<viewer::IMessageBoxPopup>.Instance;
+
+            // the editor's close button asks to discard; kept, the editor stays on its drawing
+            gui.cancelEditMode.FireOnClick();
+            Assert.Equal(ScreensEnum.MEASSAGE_BOX, Screens.Instance.CurrentState);
+            box.ApplyDecision(viewer::@async.UserDecisionEnum.USER_DECISION_2);
+            Assert.True(editor.Visible);
+            Assert.IsType<viewer::ui.screens.ModeCreateIssue>(Mode(screen));
+            // discarded: the scene's 3D again, and no issue
+            gui.cancelEditMode.FireOnClick();
+            box.ApplyDecision(viewer::@async.UserDecisionEnum.USER_DECISION_1);
+            viewer.Frames(2);
+
+            Assert.False(editor.Visible);
+            Assert.IsType<viewer::ui.screens.ModePanels3D>(Mode(screen));
+            Assert.Equal(before, Stored());
+        }
+    }
+}
