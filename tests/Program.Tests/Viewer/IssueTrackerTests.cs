@@ -194,9 +194,14 @@ namespace Program.Tests.Viewer
                 host.ClearFilter(RuleType.ByCustomStatus);
                 Assert.Equal(2, Markers2.Instance.CountIssuesPassedFilter());
 
+                // by the workflow's issue type: Crack made a clash, the standard issues' filter leaves it out
+                viewer::MarkersHelperShared.ChangeType(crack.data, Marker.api.Custom.TypeNavisworksClash.Name);
                 host.ToggleListFilterSingleElement(RuleType.ByCustomType, viewer::CustomStatusHelper.StandardCustomType.Name);
+                Assert.Equal(new[] { "Leak 10" }, Markers2.Instance.issues.Where(i => i.IsPassedFilter.Value).Select(i => i.data.Title));
+                host.ToggleListFilterSingleElement(RuleType.ByCustomType, Marker.api.Custom.TypeNavisworksClash.Name);
                 Assert.Equal(2, Markers2.Instance.CountIssuesPassedFilter());
                 host.ClearFilter(RuleType.ByCustomType);
+                viewer::MarkersHelperShared.ChangeType(crack.data, viewer::CustomStatusHelper.StandardCustomType.Name);
 
                 // created after today: none; on or before today: all
                 host.SetFilterByDate(RuleType.ByCreatedDate, new viewer::Date.Filter.MoreCustomRule(new viewer::Date.AbsoluteDateData(DateTime.Today)));
