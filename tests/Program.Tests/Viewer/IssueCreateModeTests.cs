@@ -1,7 +1,10 @@
 // Issue 19, job 1 (issue tracker): an issue made through the scene screen's create mode, as the screen drives it
 // (SceneScreenLogic.CreateNewIssue: ModeCreateIssue opens the markup editor in its 3D pin mode; the stamp picked in
 // the editor's picker, the arrow tool's screenshot and drag, Done: the editor's result handed to CreateIssue_Done and
-// stored by Markers2), on a project opened fully with its scene (ViewerProject.OpenFully, two boxes).
+// stored by Markers2), on a project opened fully with its scene (ViewerProject.OpenFully, two boxes); and the list
+// filtered by an issue's location field (the level its pin lies on, taken from the scene as it is stored), as the
+// card's location link filters it. (The tracker's filter has no rule on user-defined custom fields: the core's five
+// CUSTOM properties have no rule type; its custom type and status rules: IssueTrackerTests.)
 extern alias viewer;
 using System;
 using System.Collections.Generic;
@@ -191,6 +194,33 @@ namespace Program.Tests.Viewer
             Assert.False(editor.Visible);
             Assert.IsType<viewer::ui.screens.ModePanels3D>(Mode(screen));
             Assert.Equal(before, Stored());
+        }
+
+        [Fact]
+        public void The_list_is_filtered_by_the_level_an_issue_lies_on_as_its_cards_location_link_filters_it()
+        {
+            // the project's levels taken from its scene part, as the project's visual settings apply them (Level 1 at 0,
+            // Level 2 at 3)
+            var levels = viewer::Scene.vimRoot.DBScenesManager;
+            var linkWas = levels.LevelsLinkedModelDescriptor;
+            levels.LevelsLinkedModelDescriptor = new ralveto.Project.Props5.EntityIdNamed(Assert.Single(viewer::SceneBuilder.Instance.LinkToLevelsMap.Keys), "Wall");
+            var low = ViewerProject.Run(viewer, () => IssueTrackerTests.Create(new viewer::IssueTemplateData("Low"), new UnityEngine.Vector3(0.5f, 0.5f, -0.7f))).Item2;
+            var high = ViewerProject.Run(viewer, () => IssueTrackerTests.Create(new viewer::IssueTemplateData("High"), new UnityEngine.Vector3(0.5f, 4, -0.7f))).Item2;
+            Assert.Equal("Level 1", Marker.api.GetLoaded(low.data.GUID).prop.Level);
+            Assert.Equal("Level 2", Marker.api.GetLoaded(high.data.GUID).prop.Level);
+            var host = viewer::issue.filter.IssueFilteringHost.Instance;
+            try
+            {
+                host.SetFilterByIssueLocation(viewer::info.IssueLocationPropType.Level, "Level 2");
+                Assert.Equal(new[] { high }, Markers2.Instance.issues.Where(i => i.IsPassedFilter.Value));
+                host.SetFilterByIssueLocation(viewer::info.IssueLocationPropType.Level, "Level 1");
+                Assert.Equal(new[] { low }, Markers2.Instance.issues.Where(i => i.IsPassedFilter.Value));
+            }
+            finally
+            {
+                host.ResetToALLIssues();
+                levels.LevelsLinkedModelDescriptor = linkWas;
+            }
         }
     }
 }

@@ -104,7 +104,7 @@ namespace Program.Tests.Viewer
                 Live(t.GetChild(i));
         }
 
-        static Task<(Result, MarkerComponent)> Create(viewer::IssueTemplateData template, UnityEngine.Vector3 at, params vim.Marker.Markup[] markups)
+        internal static Task<(Result, MarkerComponent)> Create(viewer::IssueTemplateData template, UnityEngine.Vector3 at, params vim.Marker.Markup[] markups)
         {
             var camera = new vim.Marker.CameraTransform(vim.Marker.CameraTransform.CameraType.Perspective,
                 new vim.Vector3(at.x, at.y, at.z - 8), new vim.Vector3(0, 0, 1), new vim.Vector3(0, 1, 0), 60, 3);
