@@ -17,7 +17,6 @@ namespace amazon.lib.CDE
 {
     public partial class SharePoint : CDEBase
     {
-#if SHAREPOINT_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
         private void RequestLibraries(Project project, string hostName, Action<ResultInfo, AnswerLibraries> answer, bool answerToMainThread = true, bool force_from_cache = false)
         {
             Log.Write(GlobalConfig.LogFlag.SharepointUpload, "Sharepoint.RequestLibraries");
@@ -56,7 +55,7 @@ namespace amazon.lib.CDE
             // 500, the requests use $skip=0, then 500, then 1000, until next is false.
             step = (answerAcc, startRow) =>
             {
-                requestApi(hostName, url, (args) =>
+                requestApi(hostName, project, (args) =>
                 {
                     args.requestString = string.Format("{0}/_api/web/lists?$top={1}&$skip={2}&$filter=IsCatalog eq false and BaseTemplate eq 101 and BaseType eq 1&$select=Title,Id,Created,LastItemModifiedDate,ItemCount,RootFolder",
                         url, rowLimit, startRow);
@@ -74,20 +73,16 @@ namespace amazon.lib.CDE
 
                     try
                     {
-                        bool next;
-                        // The offset passed here is the start of the following page;
-                        // parseLibraries sets next when another page remains.
-                        var answer_libraries = parseLibraries(response, new NextPageProcessor(null), startRow + rowLimit, out next);
+                        // The answer tells whether another page remains.
+                        var answer_libraries = new AnswerLibraries(response);
+                        bool next = answer_libraries.HasMoreData;
 
                         // The first page becomes the accumulator, and every later page is appended
-                        // to its Folders and Files.
+                        // to it.
                         if (answerAcc == null)
                             answerAcc = answer_libraries;
                         else
-                        {
-                            answerAcc.Folders.AddRange(answer_libraries.Folders);
-                            answerAcc.Files.AddRange(answer_libraries.Files);
-                        }
+                            answerAcc.Append(answer_libraries);
 
                         if (!next)
                         {
@@ -133,12 +128,6 @@ namespace amazon.lib.CDE
 
             step(null, 0);
         }
-#else
-        private void RequestLibraries(Project project, string hostName, Action<ResultInfo, AnswerLibraries> answer, bool answerToMainThread = true, bool force_from_cache = false)
-        {
-            answer(new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null);
-        }
-#endif
 
         public Task<ResultInfo> RequestAttachCurrentProjectAsync(string hostName, ICollection<SPLibrary> libraries)
         {

@@ -227,6 +227,8 @@ namespace amazon.lib.CDE
             public int MinorVersion { get; set; }
             public int UIVersion { get; set; }
             public string UIVersionLabel { get; set; }
+            /// <summary>The file's own download address, when the answer gave one.</summary>
+            public string ReadDownloadURL { get; set; }
 
             public SPFile(string id)
             {
@@ -256,6 +258,8 @@ namespace amazon.lib.CDE
             public string WelcomePage { get; set; }
 
             public override string id { get => UniqueId; }
+            /// <summary>The folder's absolute address: its server-relative URL on the host its answer came from.</summary>
+            public string Path { get => __metadata?.uri == null || ServerRelativeUrl == null ? null : new Uri(new Uri(__metadata.uri), ServerRelativeUrl).AbsoluteUri; }
             /// <summary>
             /// Three states: null when the URL is unknown, true when no parent folder id was set,
             /// false otherwise. A folder read without its parent id therefore reports itself as
@@ -672,6 +676,8 @@ namespace amazon.lib.CDE
                     return;
 				}
 
+                // OData gives the next page's address while one remains.
+                HasMoreData = d["__next"] != null;
                 JToken results = d["results"];
                 if (results == null)
                 {

@@ -22,7 +22,6 @@ namespace amazon.lib.CDE
 {
     public partial class SharePoint : CDEBase
     {
-#if SHAREPOINT_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
 		public void RequestFileList(
 			Project                                                   project,
             string                                                    hostName,
@@ -107,18 +106,6 @@ namespace amazon.lib.CDE
                 }
             );
         }
-#else
-		public void RequestFileList(
-			Project                                                   project,
-            string                                                    hostName,
-            string                                                    site,
-            string                                                    folder_id,
-			Action<Project, ResultInfo, AnswerFolderInfo?>?           answer          = null
-		)
-		{
-		    answer?.Invoke(project, new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null);
-		}
-#endif
 
 
         public void RequestFileDownloadByVersion(
@@ -307,7 +294,6 @@ namespace amazon.lib.CDE
             });
         }
 
-#if SHAREPOINT_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
         void RequestFileDownloadGraphInt(
             Project project,
             string hostName,
@@ -331,10 +317,10 @@ namespace amazon.lib.CDE
 
             string file_id = file.id;
 
-			// A null set of arguments means no download source could be built for this version,
+			// Arguments without an address mean no download source could be built for this version,
 			// and it is reported as NotFound before any token is requested.
 			var args = createSendAsyncRequestDownloadArgsWithCache(project, version.ID, file_id, file.ReadDownloadURL);
-            if (args == null)
+            if (args.requestString == null)
             {
                 answer?.Invoke(project, new ResultInfo(Result.NotFound), null, null);
                 return;
@@ -426,25 +412,6 @@ namespace amazon.lib.CDE
                 }
             });
         }
-#else
-        void RequestFileDownloadGraphInt(
-            Project project,
-            string hostName,
-            string site,
-            SPFile file,
-            FileVersionShort? version,
-            Action<Project, ResultInfo, string?, FileExt?>? answer,
-            FileDownloadSrc src,
-            bool answerToMainThread = true,
-            int timeout = 0,
-            ProgressAsyncInterface? progress = null,
-            int numAttemps = 1,
-            int priority = 0
-            )
-        {
-            answer?.Invoke(project, new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null, null);
-        }
-#endif
 
         public static void GarbageCollect(
             Project                          project,

@@ -183,7 +183,6 @@ namespace amazon.lib.CDE
         }
 
         ///<summary>Search in absolute folder path</summary>
-#if SHAREPOINT_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
         public async Task<(Project project, ResultInfo, IReadOnlyCollection<Item>)> RequestSearchAsync(Project project, SPFolder folder, string filter, bool wholeWord, CancellationToken cancellationToken = new CancellationToken()) {
             // Completed from the paged response callbacks, so the awaited result arrives only
             // after the last page or the first error.
@@ -326,12 +325,6 @@ namespace amazon.lib.CDE
             step(null, 0);
             return await taskCs.Task;
         }
-#else
-        public async Task<(Project project, ResultInfo, IReadOnlyCollection<Item>)> RequestSearchAsync(Project project, SPFolder folder, string filter, bool wholeWord, CancellationToken cancellationToken = new CancellationToken())
-        {
-            return (project, new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), Array.Empty<Item>());
-        }
-#endif
         #endregion
     }
 

@@ -179,7 +179,6 @@ namespace amazon.lib.CDE
                                 timeout, progress, numAttemps, priority, max_size);
         }
 
-#if SHAREPOINT_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
         public void RequestFileDownload(ralveto.Project project, string hostName, string site,
                                         string file_id, int? version_id,
                                         Action<ralveto.Project, ResultInfo, string, string, FileVersionShort, ralveto.Project.CDEsCache.FileExt> answer,
@@ -267,6 +266,7 @@ namespace amazon.lib.CDE
                         return;
                     }
 
+                    args.metadata.Add("Authorization", $"Bearer {sense}");
                     _requestFileDownload(result => {
                         if (result.IsOk) {
                             doAnswer(ResultInfo.Ok, download_path, file_id, version, null);
@@ -301,24 +301,13 @@ namespace amazon.lib.CDE
                             }
                         },
                         progressCallback: (received_bytes, total_bytes, percents) => {
-#if !DISABLE_DORVILIN // win32 ver
+#if !DISABLE_DORVILIN && CLOUD_CACHE_PROGRESS_L2 // win32 ver; the hub's cache progress (vim.Project.CloudCacheRequestProgressL2) is not in the tree
 							vim.Project.CloudCacheRequestProgressL2.progress(FormatPercentProgress("SharePoint.", received_bytes, total_bytes, percents));
 #endif
 						});
                 }
             }
         }
-#else
-        public void RequestFileDownload(ralveto.Project project, string hostName, string site,
-                                        string file_id, int? version_id,
-                                        Action<ralveto.Project, ResultInfo, string, string, FileVersionShort, ralveto.Project.CDEsCache.FileExt> answer,
-                                        ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.Normal,
-                                        bool answerToMainThread = true, 
-                                        int timeout=0, ralveto.ProgressAsyncInterface progress=null, int numAttemps=-1, int priority=1, long max_size = -1)
-        {
-            answer(project, new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null, null, null, null);
-        }
-#endif
 
         public override string GetCachedFilePath(ralveto.Project.CDEsCache cdesCache, ralveto.Project.CDELink link) {
             string path = null;
@@ -353,7 +342,6 @@ namespace amazon.lib.CDE
             );
         }
 
-#if SHAREPOINT_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
         public void RequestFileDownloadInt(ralveto.Project project, string hostName, string site,
                                            SPFile item, FileVersionShort version, 
                                            Action<ralveto.Project, ResultInfo, string, ralveto.Project.CDEsCache.FileExt> answer, ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.Normal,
@@ -423,6 +411,7 @@ namespace amazon.lib.CDE
                     return;
                 }
 
+                args.metadata.Add("Authorization", $"Bearer {sense}");
                 _requestFileDownload(result => {
                     doAnswer(result, download_path, null);
                 });
@@ -451,24 +440,13 @@ namespace amazon.lib.CDE
                             }
                         },
                         progressCallback: (received_bytes, total_bytes, percents) => {
-#if !DISABLE_DORVILIN // win32 ver
+#if !DISABLE_DORVILIN && CLOUD_CACHE_PROGRESS_L2 // win32 ver; the hub's cache progress (vim.Project.CloudCacheRequestProgressL2) is not in the tree
                             vim.Project.CloudCacheRequestProgressL2.progress(FormatPercentProgress("SharePoint", received_bytes, total_bytes, percents));
 #endif
                         });
                 }
             });
         }
-#else
-        public void RequestFileDownloadInt(ralveto.Project project, string hostName, string site,
-                                           SPFile item, FileVersionShort version, 
-                                           Action<ralveto.Project, ResultInfo, string, ralveto.Project.CDEsCache.FileExt> answer, ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.Normal,
-                                           bool answerToMainThread = true,
-                                            int timeout=0, ralveto.ProgressAsyncInterface progress=null, int numAttemps=-1, int priority=1
-                                            )
-        {
-            answer(project, new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null, null);
-        }
-#endif
 
         public override void RequestLinkDownload(ralveto.Project project, vim.Marker.CDELink link, Action<ralveto.Project, ResultInfo, string, string, CDEBase.IVersionInfo, ralveto.Project.CDEsCache.FileExt> answer,
             ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.Normal, bool answerToMainThread = true, int timeout = 0, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1, long max_size = -1) {
@@ -728,7 +706,7 @@ namespace amazon.lib.CDE
                 string site = chechHostCompany.site;
                 ResultInfo resultReasons = chechHostCompany.projectResult;
                 if (resultReasons.IsOk) {
-                    RequestLibraries(project, hostName, answer, answerToMainThread);
+                    RequestLibraries(project, hostName, answer, answerToMainThread, force_from_cache);
                 } else {
                     answer(resultReasons, null);
                 }

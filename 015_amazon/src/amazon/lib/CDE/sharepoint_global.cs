@@ -125,7 +125,7 @@ namespace amazon.lib.CDE
         /// Removes SharePoint cache data the project no longer needs. Errors are logged and
         /// swallowed, so the caller always gets the list, possibly empty.
         /// </summary>
-#if SHAREPOINT_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
+#if SHAREPOINT_GC_STEPS // out of the build: the steps SharePoint.GarbageCollect (SharePoint.5.cs) takes in full, which the #else body runs
         public static IReadOnlyList<Project.GCLastOpenFile> GC(Project project, MarkerAPI marker_api, LoadFullCahceAndGCSettings settings, IEnumerable<Project.IContent> all_content)
         {
             const string logPrefix = "SharePoint.CG";
@@ -797,7 +797,7 @@ namespace amazon.lib.CDE
                     string sp_method = spMethod; //"SP.Folder" "SP.Web.GetFolderById" "SP.ResourcePath"
                     // folder_id is inserted into the quotes without escaping; an id containing a
                     // quote changes the request.
-                    args.requestString = productUrl + "_api/web/GetFolderById('" + folder_id + "')?$expand=" + sp_method;
+                    args.requestString = productUrl + "_api/web/GetFolderById('" + folder_id + "')?$expand=Files,Folders," + sp_method;
 
                     return args;
                 }, delegate (ResultInfo resInfo, string response)
