@@ -173,6 +173,11 @@ namespace CloudServer
 					lock (sync) forgeApi(ctx, route.Substring(ForgePrefix.Length).TrimEnd('/'));
 					return;
 				}
+				if (route.StartsWith(SharePointPrefix))
+				{
+					lock (sync) sharePointApi(ctx, route.Substring(SharePointPrefix.Length).TrimEnd('/'), prms);
+					return;
+				}
 				if (!route.StartsWith(ApiPrefix))
 					answer = fail(OBJECT_NOT_EXISTS, "unknown route " + route);
 				else
@@ -309,6 +314,8 @@ namespace CloudServer
 					return procoreToken(signedIn(prms, headers));
 				case "forge/token/information":
 					return forgeToken(signedIn(prms, headers));
+				case "sharepoint/token/information":
+					return sharePointToken(signedIn(prms, headers), prms["resourceIdentifier"]);
 				case "check-connect":
 					return new JObject { ["result"] = OK, ["data"] = new JObject { ["environment"] = "production" }, ["message"] = "Success" };
 				case "region/services":
