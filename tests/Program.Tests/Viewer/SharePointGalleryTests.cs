@@ -3,7 +3,8 @@
 // libraries as shortcuts) and a user signed in to it (as AccountManager sets the login): the gallery lists the site's
 // libraries, a library and a folder with its loader (SharepointItemsLoader, as MainGalleryMode loads its open data),
 // opens a file through the item model's CDE file and its loader (as the loading popup loads it) and an earlier version
-// through the item's revisions holder (as the revisions panel opens one); off line the libraries listed before come
+// through the item's revisions holder (as the revisions panel opens one), and makes a file available offline as the
+// gallery's single-item toggle does (MAOStateChanger); off line the libraries listed before come
 // from the project's CDE cache. The client reaches a site at https://<host>/...; the shared HTTP handler maps that host
 // to the stand-in here.
 extern alias viewer;
@@ -175,6 +176,12 @@ namespace Program.Tests.Viewer
             var (oldResult, oldPath) = Open(revisions.GetRevisions().Last().GetRevisionItem().nn.TryCreateCdeFile());
             Assert.Equal(CdeResult.SUCCESS, oldResult);
             Assert.Equal("plan v1", File.ReadAllText(oldPath));
+
+            // available offline, as the item's toggle sets it; the item's flags show it
+            new viewer::cde.multioperations.MAOStateChanger(
+                new HashSet<viewer::cde.multioperations.BaseMultiOperationItem> { item.Convert(new Gallery.MultiOperationItemConverter()) }, null, true).Apply();
+            item.SetItemFlagsDirty();
+            Assert.True(item.ItemFlags.HasFlag(viewer::cde.util.CDEItemFlags.AvailableOffline));
         }
 
         [Fact]

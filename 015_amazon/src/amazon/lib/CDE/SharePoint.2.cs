@@ -312,6 +312,113 @@ namespace amazon.lib.CDE
             return id?.Trim(new[] { '{', '}' })?.ToLower();
         }
 
+#if SHAREPOINT_SEARCH_BY_PATH // out of the build: a repeat of RequestSearchAsync in SharePoint.6.cs (the site's search in the folder), the copy RequestSearch runs
+        public async Task<(ralveto.Project project, ResultInfo result, IReadOnlyCollection<Item> items)> RequestSearchAsync(ralveto.Project project, SPFolder folder, string filter, bool wholeWord = false, CancellationToken ct = default)
+        {
+            var taskCs = new TaskCompletionSource<(ralveto.Project project, ResultInfo result, IReadOnlyCollection<Item> items)>();
+
+            if (!IsProjectOk(project, out var resInfo))
+            {
+                taskCs.SetResult(new(project, resInfo, null));
+                return await taskCs.Task;
+            }
+
+            if (folder == null)
+            {
+                taskCs.SetResult(new(project, new(Result.ErrConvertAnswer, "Folder must not be null"), null));
+                return await taskCs.Task;
+            }
+
+            var (hostName, site, resInfo2) = CheckProjectHostNameAndSite(project);
+            if (!resInfo2.IsOk)
+            {
+                taskCs.SetResult(new(project, resInfo2, null));
+                return await taskCs.Task;
+            }
+
+            var folderPath = folder.ServerRelativeUrl;
+
+            // A folder with no server-relative URL is looked up by id first, which costs an extra
+            // request.
+            if (folderPath == null)
+            {
+                var result = await RequestFolderInfoAsync(project, folder.id, false, true);
+                if (!result.Item2.IsOk)
+                {
+                    taskCs.SetResult(new(project, result.Item2, null));
+                    return await taskCs.Task;
+                }
+
+                folderPath = result.Item3.folder.ServerRelativeUrl;
+            }
+
+            var hostUrl = EnsureHasSchema(hostName);
+            var folderUri = new Uri(new Uri(hostUrl), folderPath);
+
+            var folderPath2 = folderUri.AbsoluteUri;
+
+            // Without wholeWord the filter becomes a prefix match. Example: "plan" becomes
+            // "plan*". An empty filter, or one already ending in "*", stays as it is.
+            if (!wholeWord && !string.IsNullOrEmpty(filter) && !filter.EndsWith("*"))
+                filter += "*";
+
+            int rowLimit = 500;
+
+            Action<List<Item>, long> step = null;
+            step = (collection, startRow) =>
+            {
+                requestApi(hostName, null, (args) =>
+                {
+                    var selectProperties = Uri.EscapeDataString("'UniqueId,Title,Path,Author,LastModifiedTime,IsDocument,DefaultEncodingURL'");
+
+                    Log.Write("filter = " + filter);
+
+                    // The querytext matches on Path. refinementFilters is built but does not go
+                    // into this request, so the results are not restricted to PDFs.
+                    var filterEsc = Uri.EscapeDataString("'Path:" + filter + "'");
+                    var refinementFilters = Uri.EscapeDataString("'fileExtension:equals(\"pdf\")'");
+
+                    args.requestString = $"{hostUrl}/_api/search/query?querytext={filterEsc}&selectproperties={selectProperties}&rowlimit={rowLimit}&startrow={startRow}";
+
+                    return args;
+
+                }, (resInfo, response) =>
+                {
+                    if (resInfo.IsOk)
+                    {
+                        try
+                        {
+                            var items_next = ParseTableData(response, (cells) => parseSearchResult2(cells), 0, out bool next);
+                            if (collection == null)
+                                collection = items_next;
+                            else
+                                collection.AddRange(items_next);
+
+                            if (!next)
+                                taskCs.SetResult(new(project, ResultInfo.Ok, collection));
+                            else
+                            {
+                                step(collection, startRow + rowLimit);
+                            }
+                        }
+                        catch (Exception e)
+                        {
+                            Log.Write("Sharepont.RequestSearch.Error: " + e.Message + " parse response: " + response);
+                            taskCs.SetResult(new(project, new ResultInfo(Result.ErrConvertAnswer, "Sharepont.RequestSearch.Error parse response", e), null));
+                        }
+                    }
+                    else
+                        taskCs.SetResult(new(project, resInfo, null));
+
+                });
+            };
+
+            step(null, 0);
+
+            return await taskCs.Task;
+        }
+#endif
+
 
         internal static SPFile parseSearchResult(SPSite.Cells cells)
         {

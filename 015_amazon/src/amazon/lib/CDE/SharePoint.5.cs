@@ -758,6 +758,75 @@ namespace amazon.lib.CDE
 
     public partial class SharePoint
     {
+#if SHAREPOINT_LIBRARIES_CACHE_STEP // out of the build: a repeat of RequestLibraries in SharePoint.2.cs, the copy that requests the pages (its cache step is doAnswer_all, src/amazon/lib/Added/SharePoint.Requests.cs)
+        public void RequestLibraries(
+            Project project,
+            string hostName,
+            Action<ResultInfo, AnswerLibraries?> answer,
+            bool force_from_cache = false,
+            bool answerToMainThread = true
+        )
+        {
+            var url = "";
+
+            void doAnswer(ResultInfo resInfo, AnswerLibraries? ansLibs)
+            {
+                // With force_from_cache set, nothing is written to the cache or read from it here,
+                // and the result is passed on unchanged.
+                if (CDEBase.IsProjectOk(project) && !force_from_cache)
+                {
+                    if (resInfo.IsOk)
+                    {
+						var cache = project.cdesCache;
+                        cache.try_transaction_commit(dbc =>
+                        {
+                            var body = ansLibs!.ToJson();
+
+							var dbLib = dbc.Table<sharePointLibraries>().Where(row => row.url == url).FirstOrDefault();
+                            if (dbLib != null)
+                            {
+                                dbLib.body = body;
+                                dbLib.updated_at = DateTime.UtcNow;
+                                dbc.Update(dbLib);
+                            }
+                            else
+                            {
+                                dbLib = new sharePointLibraries
+                                {
+                                    url = url,
+                                    body = body,
+                                    updated_at = DateTime.UtcNow
+                                };
+                                dbc.Insert(dbLib);
+                            }
+
+                            return ResultInfo.Ok;
+                        });
+                    }
+                    else if (useCache(resInfo))
+                    {
+                        var (ansLits, ansLibsRes) = loadFromLibraries();
+                        ansLibs = ansLits;
+                        // A cache read that fails replaces the network error. Otherwise the
+                        // original error is kept alongside the cached libraries, so the caller
+                        // knows the data is stale.
+                        resInfo = ansLibsRes.IsOk ? resInfo : ansLibsRes;
+                    }
+                }
+
+                if (answerToMainThread)
+                {
+                    MainThreadActions.Add(
+                        () => answer(resInfo, ansLibs)
+                    );
+                }
+                else
+                {
+                    answer(resInfo, ansLibs);
+                }
+            }
+        }
+#endif
     }
 
 }
