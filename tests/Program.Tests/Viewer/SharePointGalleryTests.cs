@@ -185,6 +185,19 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
+        public void A_library_past_the_first_page_of_the_site_lists_is_listed()
+        {
+            server.ConnectSharePoint(User, Host);
+            string last = null;
+            for (int i = 0; i <= 500; i++) // the client asks for 500 libraries a page
+                last = server.AddSharePointLibrary("Library " + i.ToString("000"));
+            SignInAndLoad(last);
+            SetLogin(true);
+            Assert.Equal("Library 500", Assert.Single(List(new Gallery.SharepointItemsLoader(null, Gallery.SharepointOpenData.GetForShortcut()), out _)).Name);
+            Assert.Equal(2, server.Requests.Count(r => r.Route.EndsWith("/_api/web/lists")));
+        }
+
+        [Fact]
         public void Offline_the_SharePoint_gallery_lists_the_libraries_read_before_from_the_cache()
         {
             server.ConnectSharePoint(User, Host);
