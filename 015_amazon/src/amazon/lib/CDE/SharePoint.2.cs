@@ -17,7 +17,6 @@ namespace amazon.lib.CDE
 {
     public partial class SharePoint : CDEBase
     {
-#if SHAREPOINT_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
         private void RequestLibraries(Project project, string hostName, Action<ResultInfo, AnswerLibraries> answer, bool answerToMainThread = true, bool force_from_cache = false)
         {
             Log.Write(GlobalConfig.LogFlag.SharepointUpload, "Sharepoint.RequestLibraries");
@@ -56,7 +55,7 @@ namespace amazon.lib.CDE
             // 500, the requests use $skip=0, then 500, then 1000, until next is false.
             step = (answerAcc, startRow) =>
             {
-                requestApi(hostName, url, (args) =>
+                requestApi(hostName, project, (args) =>
                 {
                     args.requestString = string.Format("{0}/_api/web/lists?$top={1}&$skip={2}&$filter=IsCatalog eq false and BaseTemplate eq 101 and BaseType eq 1&$select=Title,Id,Created,LastItemModifiedDate,ItemCount,RootFolder",
                         url, rowLimit, startRow);
@@ -74,20 +73,16 @@ namespace amazon.lib.CDE
 
                     try
                     {
-                        bool next;
-                        // The offset passed here is the start of the following page;
-                        // parseLibraries sets next when another page remains.
-                        var answer_libraries = parseLibraries(response, new NextPageProcessor(null), startRow + rowLimit, out next);
+                        // The answer tells whether another page remains.
+                        var answer_libraries = new AnswerLibraries(response);
+                        bool next = answer_libraries.HasMoreData;
 
                         // The first page becomes the accumulator, and every later page is appended
-                        // to its Folders and Files.
+                        // to it.
                         if (answerAcc == null)
                             answerAcc = answer_libraries;
                         else
-                        {
-                            answerAcc.Folders.AddRange(answer_libraries.Folders);
-                            answerAcc.Files.AddRange(answer_libraries.Files);
-                        }
+                            answerAcc.Append(answer_libraries);
 
                         if (!next)
                         {
@@ -133,12 +128,6 @@ namespace amazon.lib.CDE
 
             step(null, 0);
         }
-#else
-        private void RequestLibraries(Project project, string hostName, Action<ResultInfo, AnswerLibraries> answer, bool answerToMainThread = true, bool force_from_cache = false)
-        {
-            answer(new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null);
-        }
-#endif
 
         public Task<ResultInfo> RequestAttachCurrentProjectAsync(string hostName, ICollection<SPLibrary> libraries)
         {
@@ -322,6 +311,113 @@ namespace amazon.lib.CDE
             // be compared with ids from other sources. Example: "{AB-12}" becomes "ab-12".
             return id?.Trim(new[] { '{', '}' })?.ToLower();
         }
+
+#if SHAREPOINT_SEARCH_BY_PATH // out of the build: a repeat of RequestSearchAsync in SharePoint.6.cs (the site's search in the folder), the copy RequestSearch runs
+        public async Task<(ralveto.Project project, ResultInfo result, IReadOnlyCollection<Item> items)> RequestSearchAsync(ralveto.Project project, SPFolder folder, string filter, bool wholeWord = false, CancellationToken ct = default)
+        {
+            var taskCs = new TaskCompletionSource<(ralveto.Project project, ResultInfo result, IReadOnlyCollection<Item> items)>();
+
+            if (!IsProjectOk(project, out var resInfo))
+            {
+                taskCs.SetResult(new(project, resInfo, null));
+                return await taskCs.Task;
+            }
+
+            if (folder == null)
+            {
+                taskCs.SetResult(new(project, new(Result.ErrConvertAnswer, "Folder must not be null"), null));
+                return await taskCs.Task;
+            }
+
+            var (hostName, site, resInfo2) = CheckProjectHostNameAndSite(project);
+            if (!resInfo2.IsOk)
+            {
+                taskCs.SetResult(new(project, resInfo2, null));
+                return await taskCs.Task;
+            }
+
+            var folderPath = folder.ServerRelativeUrl;
+
+            // A folder with no server-relative URL is looked up by id first, which costs an extra
+            // request.
+            if (folderPath == null)
+            {
+                var result = await RequestFolderInfoAsync(project, folder.id, false, true);
+                if (!result.Item2.IsOk)
+                {
+                    taskCs.SetResult(new(project, result.Item2, null));
+                    return await taskCs.Task;
+                }
+
+                folderPath = result.Item3.folder.ServerRelativeUrl;
+            }
+
+            var hostUrl = EnsureHasSchema(hostName);
+            var folderUri = new Uri(new Uri(hostUrl), folderPath);
+
+            var folderPath2 = folderUri.AbsoluteUri;
+
+            // Without wholeWord the filter becomes a prefix match. Example: "plan" becomes
+            // "plan*". An empty filter, or one already ending in "*", stays as it is.
+            if (!wholeWord && !string.IsNullOrEmpty(filter) && !filter.EndsWith("*"))
+                filter += "*";
+
+            int rowLimit = 500;
+
+            Action<List<Item>, long> step = null;
+            step = (collection, startRow) =>
+            {
+                requestApi(hostName, null, (args) =>
+                {
+                    var selectProperties = Uri.EscapeDataString("'UniqueId,Title,Path,Author,LastModifiedTime,IsDocument,DefaultEncodingURL'");
+
+                    Log.Write("filter = " + filter);
+
+                    // The querytext matches on Path. refinementFilters is built but does not go
+                    // into this request, so the results are not restricted to PDFs.
+                    var filterEsc = Uri.EscapeDataString("'Path:" + filter + "'");
+                    var refinementFilters = Uri.EscapeDataString("'fileExtension:equals(\"pdf\")'");
+
+                    args.requestString = $"{hostUrl}/_api/search/query?querytext={filterEsc}&selectproperties={selectProperties}&rowlimit={rowLimit}&startrow={startRow}";
+
+                    return args;
+
+                }, (resInfo, response) =>
+                {
+                    if (resInfo.IsOk)
+                    {
+                        try
+                        {
+                            var items_next = ParseTableData(response, (cells) => parseSearchResult2(cells), 0, out bool next);
+                            if (collection == null)
+                                collection = items_next;
+                            else
+                                collection.AddRange(items_next);
+
+                            if (!next)
+                                taskCs.SetResult(new(project, ResultInfo.Ok, collection));
+                            else
+                            {
+                                step(collection, startRow + rowLimit);
+                            }
+                        }
+                        catch (Exception e)
+                        {
+                            Log.Write("Sharepont.RequestSearch.Error: " + e.Message + " parse response: " + response);
+                            taskCs.SetResult(new(project, new ResultInfo(Result.ErrConvertAnswer, "Sharepont.RequestSearch.Error parse response", e), null));
+                        }
+                    }
+                    else
+                        taskCs.SetResult(new(project, resInfo, null));
+
+                });
+            };
+
+            step(null, 0);
+
+            return await taskCs.Task;
+        }
+#endif
 
 
         internal static SPFile parseSearchResult(SPSite.Cells cells)

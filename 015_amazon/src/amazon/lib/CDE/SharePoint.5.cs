@@ -22,7 +22,6 @@ namespace amazon.lib.CDE
 {
     public partial class SharePoint : CDEBase
     {
-#if SHAREPOINT_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
 		public void RequestFileList(
 			Project                                                   project,
             string                                                    hostName,
@@ -107,18 +106,6 @@ namespace amazon.lib.CDE
                 }
             );
         }
-#else
-		public void RequestFileList(
-			Project                                                   project,
-            string                                                    hostName,
-            string                                                    site,
-            string                                                    folder_id,
-			Action<Project, ResultInfo, AnswerFolderInfo?>?           answer          = null
-		)
-		{
-		    answer?.Invoke(project, new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null);
-		}
-#endif
 
 
         public void RequestFileDownloadByVersion(
@@ -307,7 +294,6 @@ namespace amazon.lib.CDE
             });
         }
 
-#if SHAREPOINT_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
         void RequestFileDownloadGraphInt(
             Project project,
             string hostName,
@@ -331,10 +317,10 @@ namespace amazon.lib.CDE
 
             string file_id = file.id;
 
-			// A null set of arguments means no download source could be built for this version,
+			// Arguments without an address mean no download source could be built for this version,
 			// and it is reported as NotFound before any token is requested.
 			var args = createSendAsyncRequestDownloadArgsWithCache(project, version.ID, file_id, file.ReadDownloadURL);
-            if (args == null)
+            if (args.requestString == null)
             {
                 answer?.Invoke(project, new ResultInfo(Result.NotFound), null, null);
                 return;
@@ -426,25 +412,6 @@ namespace amazon.lib.CDE
                 }
             });
         }
-#else
-        void RequestFileDownloadGraphInt(
-            Project project,
-            string hostName,
-            string site,
-            SPFile file,
-            FileVersionShort? version,
-            Action<Project, ResultInfo, string?, FileExt?>? answer,
-            FileDownloadSrc src,
-            bool answerToMainThread = true,
-            int timeout = 0,
-            ProgressAsyncInterface? progress = null,
-            int numAttemps = 1,
-            int priority = 0
-            )
-        {
-            answer?.Invoke(project, new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null, null);
-        }
-#endif
 
         public static void GarbageCollect(
             Project                          project,
@@ -791,6 +758,75 @@ namespace amazon.lib.CDE
 
     public partial class SharePoint
     {
+#if SHAREPOINT_LIBRARIES_CACHE_STEP // out of the build: a repeat of RequestLibraries in SharePoint.2.cs, the copy that requests the pages (its cache step is doAnswer_all, src/amazon/lib/Added/SharePoint.Requests.cs)
+        public void RequestLibraries(
+            Project project,
+            string hostName,
+            Action<ResultInfo, AnswerLibraries?> answer,
+            bool force_from_cache = false,
+            bool answerToMainThread = true
+        )
+        {
+            var url = "";
+
+            void doAnswer(ResultInfo resInfo, AnswerLibraries? ansLibs)
+            {
+                // With force_from_cache set, nothing is written to the cache or read from it here,
+                // and the result is passed on unchanged.
+                if (CDEBase.IsProjectOk(project) && !force_from_cache)
+                {
+                    if (resInfo.IsOk)
+                    {
+						var cache = project.cdesCache;
+                        cache.try_transaction_commit(dbc =>
+                        {
+                            var body = ansLibs!.ToJson();
+
+							var dbLib = dbc.Table<sharePointLibraries>().Where(row => row.url == url).FirstOrDefault();
+                            if (dbLib != null)
+                            {
+                                dbLib.body = body;
+                                dbLib.updated_at = DateTime.UtcNow;
+                                dbc.Update(dbLib);
+                            }
+                            else
+                            {
+                                dbLib = new sharePointLibraries
+                                {
+                                    url = url,
+                                    body = body,
+                                    updated_at = DateTime.UtcNow
+                                };
+                                dbc.Insert(dbLib);
+                            }
+
+                            return ResultInfo.Ok;
+                        });
+                    }
+                    else if (useCache(resInfo))
+                    {
+                        var (ansLits, ansLibsRes) = loadFromLibraries();
+                        ansLibs = ansLits;
+                        // A cache read that fails replaces the network error. Otherwise the
+                        // original error is kept alongside the cached libraries, so the caller
+                        // knows the data is stale.
+                        resInfo = ansLibsRes.IsOk ? resInfo : ansLibsRes;
+                    }
+                }
+
+                if (answerToMainThread)
+                {
+                    MainThreadActions.Add(
+                        () => answer(resInfo, ansLibs)
+                    );
+                }
+                else
+                {
+                    answer(resInfo, ansLibs);
+                }
+            }
+        }
+#endif
     }
 
 }
