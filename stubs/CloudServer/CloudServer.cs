@@ -168,6 +168,11 @@ namespace CloudServer
 					lock (sync) procoreApi(ctx, route.Substring(ProcorePrefix.Length).TrimEnd('/'), prms);
 					return;
 				}
+				if (route.StartsWith(AsitePrefix) && route.IndexOf('/', AsitePrefix.Length) is int host && host > 0)
+				{
+					lock (sync) asiteApi(ctx, route.Substring(host + 1).TrimEnd('/'));
+					return;
+				}
 				if (route.StartsWith(ForgePrefix))
 				{
 					lock (sync) forgeApi(ctx, route.Substring(ForgePrefix.Length).TrimEnd('/'));
@@ -309,6 +314,8 @@ namespace CloudServer
 					return procoreToken(signedIn(prms, headers));
 				case "forge/token/information":
 					return forgeToken(signedIn(prms, headers));
+				case "asite/token/information":
+					return asiteToken(signedIn(prms, headers));
 				case "check-connect":
 					return new JObject { ["result"] = OK, ["data"] = new JObject { ["environment"] = "production" }, ["message"] = "Success" };
 				case "region/services":

@@ -1,4 +1,4 @@
-// Issue 19, job 3 (document gallery), against the cloud server stand-in's Box and Procore routes, on the started
+// Issue 19, job 3 (document gallery), against the cloud server stand-in's Box, Procore, Forge and Asite routes, on the started
 // viewer ("Viewer" collection) with a cloud project's cache loaded (LoadedProject.SetLoaded): the gallery lists a
 // folder with its items loader (BoxItemsLoader / ProcoreItemsLoader, as MainGalleryMode loads its open data), opens a
 // file through the item model's CDE file and its loader (as the loading popup loads it), an earlier version through
@@ -42,6 +42,7 @@ namespace Program.Tests.Viewer
         readonly FieldInfo procoreUrl = typeof(Procore).GetField("_URL", All);
         readonly object procoreUrlWas;
         readonly string forgeUrl = Forge.URL;
+        readonly string asiteUrl = amazon.lib.CDE.Asite.URL;
         readonly bool consolidated = viewer::config.StartupSettings.IsBinaryConsolidated, coreConsolidated = ralveto.Utils.GlobalConfig.IsBinaryConsolidated;
         ralveto.Project project;
 
@@ -61,6 +62,7 @@ namespace Program.Tests.Viewer
             procoreUrlWas = procoreUrl.GetValue(null);
             procoreUrl.SetValue(null, server.ProcoreUrl);
             Forge.URL = server.ForgeUrl;
+            amazon.lib.CDE.Asite.URL = server.AsiteUrl;
         }
 
         public void Dispose()
@@ -71,11 +73,14 @@ namespace Program.Tests.Viewer
             ralveto.Utils.GlobalConfig.IsBinaryConsolidated = coreConsolidated;
             SetProcoreLogin(false);
             SetForgeLogin(false);
+            typeof(amazon.lib.CDE.CDEBase).GetMethod("ResetAllLogins", All).Invoke(amazon.lib.CDE.Asite.Instance, null);
+            typeof(amazon.lib.CDE.Asite).GetMethod("ResetCache", All).Invoke(amazon.lib.CDE.Asite.Instance, null);
             if (UserInfo.IsLogin)
                 RevisionControl.RequestLogoutAsync(new vim.AppOp.Context("DocumentGalleryTests")).Wait(5000);
             Box.URL = boxUrl;
             procoreUrl.SetValue(null, procoreUrlWas);
             Forge.URL = forgeUrl;
+            amazon.lib.CDE.Asite.URL = asiteUrl;
             server.Dispose();
             try { File.Delete(file); Directory.Delete(Path.ChangeExtension(file, null), true); } catch (IOException) { }
         }
@@ -120,6 +125,11 @@ namespace Program.Tests.Viewer
         /// <summary>The Forge login as AccountManager sets it from the server's list of the user's connections.</summary>
         static void SetForgeLogin(bool on) =>
             typeof(Forge).GetMethod("setLogged", All).Invoke(null, new object[] { on, on ? "Gallery User" : null, on ? User : null });
+
+        /// <summary>The Asite login at the region's host as AccountManager sets it from the server's list of the user's connections.</summary>
+        static void SetAsiteLogin(string host) =>
+            typeof(amazon.lib.CDE.CDEBase).GetMethod("setLogged", All).Invoke(amazon.lib.CDE.Asite.Instance,
+                new object[] { Notifier.protocol.ExternalServiceOperation.Status.ACTIVE, "Gallery User", User, host, "Asite " + host });
 
         /// <summary>The gallery's listing of a folder: the items context its loader answers with, or its error context.</summary>
         List<IItemModel> List(Gallery.IItemsLoader loader, out object error)
@@ -245,6 +255,47 @@ namespace Program.Tests.Viewer
             Assert.Null(List(new Gallery.ForgeItemsLoader(open.FolderId, open.FolderTitle, open), out error));
             Assert.NotNull(error);
             Assert.DoesNotContain(server.Requests, r => r.Route.StartsWith(CloudServer.CloudServer.ForgePrefix));
+        }
+
+        [Fact]
+        public void Asite_gallery_lists_the_workspace_folders_and_a_folder_and_opens_a_document_at_its_latest_revision()
+        {
+            var workspace = server.ConnectAsite(User, "Tower");
+            var drawings = server.AddAsiteFolder("Drawings");
+            server.AddAsiteDocument("Plan.pdf", drawings, Encoding.UTF8.GetBytes("plan r1"));
+            server.AddAsiteDocument("Plan.pdf", drawings, Encoding.UTF8.GetBytes("plan r2"));
+            var prj = SignInAndLoad();
+            prj.onExternalLinksChanged(new ProjectExternalLinks { asite = new ProjectExternalLinks.Asite { HostName = "ak", WorkspaceIdString = workspace } });
+            SetAsiteLogin("ak");
+
+            var folder = Assert.Single(List(new Gallery.AsiteItemsLoader(null, Gallery.AsiteOpenData.GetForShortcut()), out _));
+            Assert.Equal(("Drawings", true), (folder.Name, folder.IsFolder));
+            var id = new ralveto.CDE.Asite.Id(drawings);
+            var item = Assert.Single(List(new Gallery.AsiteItemsLoader(id, Gallery.AsiteOpenData.GetForFolder(id)), out _));
+            Assert.Equal(("Plan.pdf", false), (item.Name, item.IsFolder));
+
+            var (result, path) = Open(item.CreateCdeFile());
+            Assert.Equal(CdeResult.SUCCESS, result);
+            Assert.Equal("plan r2", File.ReadAllText(path));
+        }
+
+        [Fact]
+        public void Asite_gallery_does_not_open_a_missing_document_and_without_the_Asite_login_asks_Asite_nothing()
+        {
+            var workspace = server.ConnectAsite(User, "Tower");
+            var drawings = server.AddAsiteFolder("Drawings");
+            var prj = SignInAndLoad();
+            prj.onExternalLinksChanged(new ProjectExternalLinks { asite = new ProjectExternalLinks.Asite { HostName = "ak", WorkspaceIdString = workspace } });
+            // signed out of Asite: the listing is refused before any request
+            Assert.Null(List(new Gallery.AsiteItemsLoader(null, Gallery.AsiteOpenData.GetForShortcut()), out var error));
+            Assert.NotNull(error);
+            Assert.DoesNotContain(server.Requests, r => r.Route.StartsWith(CloudServer.CloudServer.AsitePrefix));
+
+            SetAsiteLogin("ak");
+            Assert.Empty(List(new Gallery.AsiteItemsLoader(new ralveto.CDE.Asite.Id(drawings), Gallery.AsiteOpenData.GetForFolder(new ralveto.CDE.Asite.Id(drawings))), out _));
+            var (result, path) = Open(viewer::AsiteHelper.CdeFile.TryCreate("Gone.pdf", new ralveto.CDE.Asite.Id(ralveto.CDE.Asite.ComposeFileIdStr(drawings, "4242$$gone"))));
+            Assert.NotEqual(CdeResult.SUCCESS, result);
+            Assert.Null(path);
         }
 
         [Fact]

@@ -16,12 +16,15 @@ namespace amazon.lib.CDE
 {
     public partial class Asite : CDEBase
     {
+        /// <summary>The regions' API root, the host name in place of {0} (settable as Box's and Forge's roots are).</summary>
+        public static string URL { get; set; } = "dms{0}.asite.com";
+
         static string GetUrl(string hostName)
         {
             // The host name is placed between "dms" and the service domain, and a scheme is added
             // if the result lacks one.
-            var url = "dms" + hostName + ".asite.com";
-            return EnsureHasSchema(url);
+            var url = string.Format(URL, hostName);
+            return url.Contains("://") ? url : EnsureHasSchema(url);
         }
 
         /// <summary>
@@ -204,31 +207,17 @@ namespace amazon.lib.CDE
                 }
             }
 
-            // target version
+            var request = new FileDownloadRequest { answer = answer, answerToMainThread = answerToMainThread, project = project, max_size = max_size, owner = this, hostName = hostName, workspace = workspace,
+                src = src, timeout = timeout, progress = progress, numAttemps = numAttemps, priority = priority, file_id = file_id, version_id = version_id };
+
+            // target version (none: the file's current one)
             if (version_id == null)
             {
-                return_error();
+                request.RequestVersionInfo(null, null);
                 return;
             }
 
-            RequestFileVersions(project, hostName, workspace, file_id, false, (a_project, a_resInfo, a_versions) => { // wait for versions from network
-                if (!a_resInfo.IsOk)
-                {
-                    answer(project, a_resInfo, null, null, null, null);
-                    return;
-                }
-            }, answerToMainThread: false, from_cache: false);
-
-            // **************
-
-            void return_error(ResultInfo? resInfo = null)
-            {
-                if (resInfo == null || resInfo.Value.IsOk)
-                    resInfo = new ResultInfo(Result.Bad_arguments, "Asite.RequestFileDownload.version == null");
-
-                answer(project, resInfo.Value, null, null, null, null);
-            }
-
+            RequestFileVersions(project, hostName, workspace, file_id, false, request.OnVersions, answerToMainThread: false, from_cache: false);
         }
 
 
@@ -255,7 +244,6 @@ namespace amazon.lib.CDE
             return path;
         }
 
-#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
         public void RequestFileDownloadInt(Project project, string hostName, ShortId workspace, File item, FileVersionShort version, Action<Project, ResultInfo, string, Project.CDEsCache.FileExt> answer, Project.CDELink.FileDownloadSrc src = Project.CDELink.FileDownloadSrc.log, bool answerToMainThread = true, int timeout = 0, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1)
         {
             var itemId = item.id;
@@ -342,6 +330,7 @@ namespace amazon.lib.CDE
             {
                 Log.Write(LogFlag.CDE, $"Asite.RequestFileDownloadInt: item '{item.Name ?? (string)item.id}' download");
 
+#if ASITE_DOWNLOAD_V2 // repeat of FileDownloadState.Download/OnDownloaded/Answer (Asite.7.cs), written for a web layer the tree does not hold
                 var getFileRequestOptions = builder.BuildFileRequest(item.id, version.RevisionId);
                 var headers = builder.BuildHeaders();
                 Web.Instance.DownloadFileASync(getFileRequestOptions, download_path,
@@ -369,6 +358,12 @@ namespace amazon.lib.CDE
                     },
                     progress: progress, 
                     headers: headers, description: "GetAsiteFileVersion() " + item.DocumentId);
+#else
+                // the token, the revision's download and the answer as FileDownloadState (Asite.7.cs) runs them
+                new FileDownloadState { project = project, item = item, hostName = hostName, workspace = workspace, version = version, src = src, answer = answer,
+                    answerToMainThread = answerToMainThread, owner = this, progress = progress, numAttemps = numAttemps, priority = priority, download_path = download_path }
+                    .OnDocumentIdRefreshed(ResultInfo.Ok, builder);
+#endif
             }
 
             // **************
@@ -390,12 +385,6 @@ namespace amazon.lib.CDE
             }
             // ***************************
         }
-#else
-        public void RequestFileDownloadInt(Project project, string hostName, ShortId workspace, File item, FileVersionShort version, Action<Project, ResultInfo, string, Project.CDEsCache.FileExt> answer, Project.CDELink.FileDownloadSrc src = Project.CDELink.FileDownloadSrc.log, bool answerToMainThread = true, int timeout = 0, ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1)
-        {
-            answer(project, new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null, null);
-        }
-#endif
 
         public void RequestLinkDownload2(Project project, vim.Marker.CDELink link, Action<Project, ResultInfo, string, string, FileVersionShort, Project.CDEsCache.FileExt> answer,
                                         Project.CDELink.FileDownloadSrc src = Project.CDELink.FileDownloadSrc.log, 
@@ -506,7 +495,6 @@ namespace amazon.lib.CDE
         //                  Requests
         // ***********************************************
 
-#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
         public async Task<(ResultInfo resInfo, AnswerWorkspaces projectsCache)> RequestWorkspacesAsync(string hostName)
         {
             Log.Write(LogFlag.CDE, "Asite.RequestWorkspaces");
@@ -557,18 +545,9 @@ namespace amazon.lib.CDE
 
             var (resInfo, response) = await RequestApiAsync(hostName,  null, builder =>
                 {
-                    var getFileRequestOptions = builder.BuildWorkspaceListRequest();
-                    var headers = builder.BuildHeaders();
-                    return new Web.SendRequestAsyncArgs()
-                    {
-                        options = getFileRequestOptions,
-                        method = Web.Request.APIMethods.GET,
-                        headers = headers,
-                        json = null,
-                        multipartForm = null,
-                        responseHeaders = null,
-                    };
-                }, context: current.context)
+                    builder.requestString = GetUrl(hostName) + "/api/workspace/workspacelist";
+                    return builder;
+                }, current.context)
                 .ConfigureAwait(false);
 
             var (_resInfo, _answer) = resInfo.IsOk
@@ -596,12 +575,6 @@ namespace amazon.lib.CDE
 
             return (_resInfo, _answer);
         }
-#else
-        public async Task<(ResultInfo resInfo, AnswerWorkspaces projectsCache)> RequestWorkspacesAsync(string hostName)
-        {
-            return (new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null);
-        }
-#endif
 
         public void RequestWorkspaces(string hostName, Action<ResultInfo, AnswerWorkspaces> answer, bool answerToMainThread = true)
         {

@@ -183,7 +183,7 @@ namespace amazon.lib.CDE
 			}
 		}
 
-		private class UrlBuilder
+		private partial class UrlBuilder
 		{
 			public string WorkspaceFullId
 			{

@@ -22,7 +22,7 @@ namespace amazon.lib.CDE
 
 		internal async Task RequestRootFolders2Async(ralveto.Project project, [CanBeNull] Action<ralveto.Project, ResultInfo, AnswerFolderInfo> answer, bool answerToMainThread = false, bool from_cache = false)
 		{
-			(ralveto.Project _, ResultInfo resInfo, AnswerFolderInfo folderInfo) = await RequestFolderAsync(project, from_cache).ConfigureAwait(false);
+			(ralveto.Project _, ResultInfo resInfo, AnswerFolderInfo folderInfo) = await RequestRootFolders2Async(project, null, null, from_cache).ConfigureAwait(false);
 			if (answer != null)
 			{
 				// Only the callback runs on the UI context; the request itself continues without
@@ -35,7 +35,7 @@ namespace amazon.lib.CDE
 			}
 		}
 
-#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
+#if ASITE_REST_V1 // repeat of RequestRootFolders2Async in Asite.cs (the root listing the gallery and the MAO task call, kept as this keeps it): written for a REST builder and project members the tree does not hold
 		async Task<(ralveto.Project project, ResultInfo resInfo, AnswerFolderInfo folderInfo)> RequestFolderAsync(ralveto.Project project, bool from_cache = false)
 		{
 			ShortId builder_workspace = new ShortId(project.asite_workspace);
@@ -105,11 +105,6 @@ namespace amazon.lib.CDE
 			_foldersCache.Set(builder_workspace, folderInfo, 60000L);
 
 			return (project, resInfo, folderInfo);
-		}
-#else
-		async Task<(ralveto.Project project, ResultInfo resInfo, AnswerFolderInfo folderInfo)> RequestFolderAsync(ralveto.Project project, bool from_cache = false)
-		{
-		    return (project, new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null);
 		}
 #endif
 

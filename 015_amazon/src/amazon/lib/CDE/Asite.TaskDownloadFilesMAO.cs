@@ -26,7 +26,6 @@ namespace amazon.lib.CDE
          /// Returns task_res on every path. Most early exits report through doAnswer first. Exit
          /// from check and a false checkProgress return without calling it here.
          /// </summary>
-#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
          public async Task<TaskDownloadFilesMAO.Res> Task(
             Project project,
             Action<Project, Asite.Item, Asite.FileVersionShort, ResultInfo, Action<bool?>> _requestSkip = null,
@@ -357,15 +356,6 @@ namespace amazon.lib.CDE
             }
             return task_res;
          }
-#else
-         public async Task<TaskDownloadFilesMAO.Res> Task(
-            Project project,
-            Action<Project, Asite.Item, Asite.FileVersionShort, ResultInfo, Action<bool?>> _requestSkip = null,
-            ralveto.ProgressAsyncInterface _progress = null)
-         {
-             return new TaskDownloadFilesMAO.Res { project = project, resInfo = new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build") };
-         }
-#endif
 
          public struct Res
          {

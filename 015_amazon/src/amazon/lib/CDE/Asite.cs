@@ -473,7 +473,6 @@ namespace amazon.lib.CDE
 
 			// The first page is requested with "*". Each response may name the next page, and a
 			// null or empty name ends the recursion with the files collected so far.
-#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
 			async Task<(Project modifiedProject, ResultInfo res, IReadOnlyCollection<Asite.File> fileItems)> Parse(List<Asite.File> ret_files, string uri = "*")
 			{
 				if (string.IsNullOrEmpty(uri))
@@ -523,12 +522,6 @@ namespace amazon.lib.CDE
 					return (project, res, null);
 				}
 			}
-#else
-			async Task<(Project modifiedProject, ResultInfo res, IReadOnlyCollection<Asite.File> fileItems)> Parse(List<Asite.File> ret_files, string uri = "*")
-			{
-			    return (default, new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null);
-			}
-#endif
 		}
 
 		/// <summary>
@@ -902,6 +895,9 @@ namespace amazon.lib.CDE
 				try
 				{
 					AnswerFolderInfo answer = new(response);
+					// the root's folder tree kept for the workspace and the listing for the cache, as RequestFolderAsync (Asite.6.cs) keeps them
+					_foldersCache.Set(workspaceId, answer);
+					FolderItem.StorageFolderInfo(answer, RootFolderID, RootFolderID, builder, project, false);
 					return (project, resInfo, answer);
 				}
 				catch (AsiteResponceException e)
@@ -1020,7 +1016,6 @@ namespace amazon.lib.CDE
 
 			return await RequestFileAsync(null).ConfigureAwait(false);
 
-#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
 			async Task<(Project modifiedProject, ResultInfo resultInfo, AnswerFolderInfo answerFolderInfo)> RequestFileAsync(AnswerFolderInfo answer)
 			{
 				if (uris.TryDequeue(out string uri))
@@ -1068,12 +1063,6 @@ namespace amazon.lib.CDE
 					return (project, ResultInfo.Ok, answer);
 				}
 			}
-#else
-			async Task<(Project modifiedProject, ResultInfo resultInfo, AnswerFolderInfo answerFolderInfo)> RequestFileAsync(AnswerFolderInfo answer)
-			{
-			    return (default, new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null);
-			}
-#endif
 		}
 	}
 }
