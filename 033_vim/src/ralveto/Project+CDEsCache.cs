@@ -229,15 +229,14 @@ namespace ralveto
             }
 
             /// <summary>
-            /// Declares extra [PrimaryKey] columns alongside the inherited folder_id key. Check how
-            /// sqlite-net handles more than one primary key before relying on these columns as part
-            /// of the key.
+            /// The inherited folder_id is the key (sqlite-net makes one primary key column); host and
+            /// site are looked up by their indexes.
             /// </summary>
             public class sharePointFolderInfo : boxFolderInfo
             {
-                [PrimaryKey]
+                [Indexed]
                 public string host_name { get; set; }
-                [PrimaryKey]
+                [Indexed]
                 public string site { get; set; }
             }
 
@@ -251,9 +250,9 @@ namespace ralveto
 
             public class sharePointFileVersions : boxFileVersions
             {
-                [PrimaryKey]
+                [Indexed]
                 public string host_name { get; set; }
-                [PrimaryKey]
+                [Indexed]
                 public string site { get; set; }
             }
 
@@ -263,17 +262,17 @@ namespace ralveto
             /// </summary>
             public class sharePointFileInfo : boxFileInfo
             {
-                [PrimaryKey]
+                [Indexed]
                 public string host_name { get; set; }
-                [PrimaryKey]
+                [Indexed]
                 public string site { get; set; }
             }
 
             public class asiteFolderInfo : boxFolderInfo
             {
-                [PrimaryKey]
+                [Indexed]
                 public string host_name { get; set; }
-                [PrimaryKey]
+                [Indexed]
                 public string workspace { get; set; }
             }
 
@@ -297,9 +296,9 @@ namespace ralveto
 
             public class asiteFileVersions : boxFileVersions
             {
-                [PrimaryKey]
+                [Indexed]
                 public string host_name { get; set; }
-                [PrimaryKey]
+                [Indexed]
                 public string workspace { get; set; }
             }
 
@@ -309,9 +308,9 @@ namespace ralveto
             /// </summary>
             public class asiteFileInfo : boxFileInfo
             {
-                [PrimaryKey]
+                [Indexed]
                 public string host_name { get; set; }
-                [PrimaryKey]
+                [Indexed]
                 public string workspace { get; set; }
                 public string fullFileId { get; set; }
             }

@@ -258,7 +258,7 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
-        public void Asite_gallery_lists_the_workspace_folders_and_a_folder_and_opens_a_document_at_its_latest_revision()
+        public void Asite_gallery_lists_the_workspace_folders_and_a_folder_opens_a_document_at_its_latest_revision_and_keeps_it_offline()
         {
             var workspace = server.ConnectAsite(User, "Tower");
             var drawings = server.AddAsiteFolder("Drawings");
@@ -276,6 +276,16 @@ namespace Program.Tests.Viewer
 
             var (result, path) = Open(item.CreateCdeFile());
             Assert.Equal(CdeResult.SUCCESS, result);
+            Assert.Equal("plan r2", File.ReadAllText(path));
+
+            // available offline, as the item's toggle sets it: the make-available-offline task downloads it again into the cache
+            new viewer::cde.multioperations.MAOStateChanger(
+                new HashSet<viewer::cde.multioperations.BaseMultiOperationItem> { item.Convert(new Gallery.MultiOperationItemConverter()) }, null, true).Apply();
+            item.SetItemFlagsDirty();
+            Assert.True(item.ItemFlags.HasFlag(viewer::cde.util.CDEItemFlags.AvailableOffline));
+            File.Delete(path);
+            var mao = Frames(amazon.lib.CDE.Asite.RequestDownloadFilesMAOAsync(prj));
+            Assert.True(mao.resInfo.IsOk, mao.resInfo.ToString());
             Assert.Equal("plan r2", File.ReadAllText(path));
         }
 
