@@ -290,6 +290,30 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
+        public void Asite_cache_GC_removes_a_cached_revision_the_document_no_longer_has_and_keeps_its_current_one()
+        {
+            var workspace = server.ConnectAsite(User, "Tower");
+            var drawings = server.AddAsiteFolder("Drawings");
+            server.AddAsiteDocument("Plan.pdf", drawings, Encoding.UTF8.GetBytes("plan r1"));
+            var doc = server.AddAsiteDocument("Plan.pdf", drawings, Encoding.UTF8.GetBytes("plan r2"));
+            var prj = SignInAndLoad();
+            prj.onExternalLinksChanged(new ProjectExternalLinks { asite = new ProjectExternalLinks.Asite { HostName = "ak", WorkspaceIdString = workspace } });
+            SetAsiteLogin("ak");
+            var id = new ralveto.CDE.Asite.Id(ralveto.CDE.Asite.ComposeFileIdStr(drawings, doc));
+            var (result, path) = Open(viewer::AsiteHelper.CdeFile.TryCreate("Plan.pdf", id));
+            Assert.Equal(CdeResult.SUCCESS, result);
+            var outdated = amazon.lib.CDE.Asite.GetCachedFilePath(prj, id, "1");
+            File.WriteAllText(outdated, "plan r1");
+
+            var settings = new vim.LoadFullCahceAndGCSettings();
+            settings.SetDefaults();
+            settings.cde.EnableRemoveDocsByLastOpeningDate = settings.cde.EnableRemoveDocsByLastSyncDate = false; // the revision rule alone
+            amazon.lib.CDE.Asite.GC(prj, null, settings, null);
+            Assert.False(File.Exists(outdated));
+            Assert.Equal("plan r2", File.ReadAllText(path));
+        }
+
+        [Fact]
         public void Asite_gallery_does_not_open_a_missing_document_and_without_the_Asite_login_asks_Asite_nothing()
         {
             var workspace = server.ConnectAsite(User, "Tower");

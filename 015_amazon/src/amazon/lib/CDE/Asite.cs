@@ -71,7 +71,7 @@ namespace amazon.lib.CDE
 		/// cache directory, remove entries still referenced by content, clear marks for loaded
 		/// markers, then remove entries still recorded in the database.
 		/// </summary>
-#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
+#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README); the GC below runs CacheGarbageCollector's passes (Asite.5.cs)
 		public static IReadOnlyList<Project.GCLastOpenFile> GC(Project project, MarkerAPI marker_api, LoadFullCahceAndGCSettings settings, IEnumerable<Project.IContent> all_content)
 		{
 			var res = new List<Project.GCLastOpenFile>();
@@ -401,9 +401,42 @@ namespace amazon.lib.CDE
 			}
 		}
 #else
+		// the GC's passes as CacheGarbageCollector (Asite.5.cs) runs them on the cache the tree holds: folders whose parent
+		// is gone leave the cache; of the workspace's cached files, those its content, its loaded markers and its offline
+		// marks keep are left, the others are removed when outdated
 		public static IReadOnlyList<Project.GCLastOpenFile> GC(Project project, MarkerAPI marker_api, LoadFullCahceAndGCSettings settings, IEnumerable<Project.IContent> all_content)
 		{
-		    return new List<Project.GCLastOpenFile>();
+			var res = new List<Project.GCLastOpenFile>();
+			Instance.ResetCache();
+			(string projectHostName, ShortId projectWorkspaceId, ResultInfo result) = CheckProjectHostNameAndWorkspace(project);
+			if (!checkProjectNullOrValid(project).IsOk || !result.IsOk)
+				return res;
+			var gc = new CacheGarbageCollector { settings = settings, all_content = all_content ?? Enumerable.Empty<Project.IContent>(), res = res, projectHostName = projectHostName,
+				projectWorkspaceId = projectWorkspaceId, alreadyCheckedFolderIds = new HashSet<ShortId>(), fileMap = new Dictionary<string, GCItem>() };
+			var cdesCache = project.cdesCache;
+			cdesCache.try_transaction_commit(gc.RemoveOrphanFolders);
+
+			var cacheFolder = new DirectoryInfo(Path.Combine(cdesCache.Folder, ExternalServiceName));
+			foreach (var file in cacheFolder.Exists ? cacheFolder.GetFiles() : new FileInfo[0])
+			{
+				if (ParseCachedFileName(file.Name, out string hostName, out string soft_workspace, out string soft_file_id, out int soft_file_version_id))
+					gc.fileMap.Add(file.Name, new GCItem() { file = file, host_name_id = hostName, workspace_id = soft_workspace, file_id = soft_file_id, version_id = soft_file_version_id });
+				else
+					try { file.Delete(); } catch (Exception e) { Log.Write(e.ToString()); }
+			}
+			List<Marker> markers = null;
+			if (marker_api != null && marker_api.IsOpen())
+				marker_api.GetAllLoaded(out markers);
+			cdesCache.try_transaction_rollback(dbc =>
+			{
+				gc.KeepContentFiles(dbc);
+				if (markers != null)
+					gc.KeepMarkerFiles(dbc, markers);
+				gc.KeepMaoFolderFiles(dbc);
+				gc.KeepMaoFiles(dbc);
+				return gc.RemoveOutdatedFiles(dbc);
+			});
+			return res;
 		}
 #endif
 
