@@ -71,7 +71,7 @@ namespace amazon.lib.CDE
 		/// cache directory, remove entries still referenced by content, clear marks for loaded
 		/// markers, then remove entries still recorded in the database.
 		/// </summary>
-#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
+#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README); the GC below runs CacheGarbageCollector's passes (Asite.5.cs)
 		public static IReadOnlyList<Project.GCLastOpenFile> GC(Project project, MarkerAPI marker_api, LoadFullCahceAndGCSettings settings, IEnumerable<Project.IContent> all_content)
 		{
 			var res = new List<Project.GCLastOpenFile>();
@@ -401,9 +401,42 @@ namespace amazon.lib.CDE
 			}
 		}
 #else
+		// the GC's passes as CacheGarbageCollector (Asite.5.cs) runs them on the cache the tree holds: folders whose parent
+		// is gone leave the cache; of the workspace's cached files, those its content, its loaded markers and its offline
+		// marks keep are left, the others are removed when outdated
 		public static IReadOnlyList<Project.GCLastOpenFile> GC(Project project, MarkerAPI marker_api, LoadFullCahceAndGCSettings settings, IEnumerable<Project.IContent> all_content)
 		{
-		    return new List<Project.GCLastOpenFile>();
+			var res = new List<Project.GCLastOpenFile>();
+			Instance.ResetCache();
+			(string projectHostName, ShortId projectWorkspaceId, ResultInfo result) = CheckProjectHostNameAndWorkspace(project);
+			if (!checkProjectNullOrValid(project).IsOk || !result.IsOk)
+				return res;
+			var gc = new CacheGarbageCollector { settings = settings, all_content = all_content ?? Enumerable.Empty<Project.IContent>(), res = res, projectHostName = projectHostName,
+				projectWorkspaceId = projectWorkspaceId, alreadyCheckedFolderIds = new HashSet<ShortId>(), fileMap = new Dictionary<string, GCItem>() };
+			var cdesCache = project.cdesCache;
+			cdesCache.try_transaction_commit(gc.RemoveOrphanFolders);
+
+			var cacheFolder = new DirectoryInfo(Path.Combine(cdesCache.Folder, ExternalServiceName));
+			foreach (var file in cacheFolder.Exists ? cacheFolder.GetFiles() : new FileInfo[0])
+			{
+				if (ParseCachedFileName(file.Name, out string hostName, out string soft_workspace, out string soft_file_id, out int soft_file_version_id))
+					gc.fileMap.Add(file.Name, new GCItem() { file = file, host_name_id = hostName, workspace_id = soft_workspace, file_id = soft_file_id, version_id = soft_file_version_id });
+				else
+					try { file.Delete(); } catch (Exception e) { Log.Write(e.ToString()); }
+			}
+			List<Marker> markers = null;
+			if (marker_api != null && marker_api.IsOpen())
+				marker_api.GetAllLoaded(out markers);
+			cdesCache.try_transaction_rollback(dbc =>
+			{
+				gc.KeepContentFiles(dbc);
+				if (markers != null)
+					gc.KeepMarkerFiles(dbc, markers);
+				gc.KeepMaoFolderFiles(dbc);
+				gc.KeepMaoFiles(dbc);
+				return gc.RemoveOutdatedFiles(dbc);
+			});
+			return res;
 		}
 #endif
 
@@ -473,7 +506,6 @@ namespace amazon.lib.CDE
 
 			// The first page is requested with "*". Each response may name the next page, and a
 			// null or empty name ends the recursion with the files collected so far.
-#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
 			async Task<(Project modifiedProject, ResultInfo res, IReadOnlyCollection<Asite.File> fileItems)> Parse(List<Asite.File> ret_files, string uri = "*")
 			{
 				if (string.IsNullOrEmpty(uri))
@@ -523,12 +555,6 @@ namespace amazon.lib.CDE
 					return (project, res, null);
 				}
 			}
-#else
-			async Task<(Project modifiedProject, ResultInfo res, IReadOnlyCollection<Asite.File> fileItems)> Parse(List<Asite.File> ret_files, string uri = "*")
-			{
-			    return (default, new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null);
-			}
-#endif
 		}
 
 		/// <summary>
@@ -902,6 +928,9 @@ namespace amazon.lib.CDE
 				try
 				{
 					AnswerFolderInfo answer = new(response);
+					// the root's folder tree kept for the workspace and the listing for the cache, as RequestFolderAsync (Asite.6.cs) keeps them
+					_foldersCache.Set(workspaceId, answer);
+					FolderItem.StorageFolderInfo(answer, RootFolderID, RootFolderID, builder, project, false);
 					return (project, resInfo, answer);
 				}
 				catch (AsiteResponceException e)
@@ -1020,7 +1049,6 @@ namespace amazon.lib.CDE
 
 			return await RequestFileAsync(null).ConfigureAwait(false);
 
-#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README)
 			async Task<(Project modifiedProject, ResultInfo resultInfo, AnswerFolderInfo answerFolderInfo)> RequestFileAsync(AnswerFolderInfo answer)
 			{
 				if (uris.TryDequeue(out string uri))
@@ -1068,12 +1096,6 @@ namespace amazon.lib.CDE
 					return (project, ResultInfo.Ok, answer);
 				}
 			}
-#else
-			async Task<(Project modifiedProject, ResultInfo resultInfo, AnswerFolderInfo answerFolderInfo)> RequestFileAsync(AnswerFolderInfo answer)
-			{
-			    return (default, new ResultInfo(Result.Error_CDE_NotSupported, "not available in this build"), null);
-			}
-#endif
 		}
 	}
 }
