@@ -320,9 +320,9 @@ namespace Program.Tests.Viewer
             var drawings = server.AddAsiteFolder("Drawings");
             var prj = SignInAndLoad();
             prj.onExternalLinksChanged(new ProjectExternalLinks { asite = new ProjectExternalLinks.Asite { HostName = "ak", WorkspaceIdString = workspace } });
-            // signed out of Asite: the listing is refused before any request
+            // signed out of Asite: the listing is refused before any request, with the Asite sign-in
             Assert.Null(List(new Gallery.AsiteItemsLoader(null, Gallery.AsiteOpenData.GetForShortcut()), out var error));
-            Assert.NotNull(error);
+            Assert.IsType<Gallery.LoggedOutErrorContext>(error);
             Assert.DoesNotContain(server.Requests, r => r.Route.StartsWith(CloudServer.CloudServer.AsitePrefix));
 
             SetAsiteLogin("ak");

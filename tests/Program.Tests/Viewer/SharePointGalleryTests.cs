@@ -225,9 +225,9 @@ namespace Program.Tests.Viewer
             var documents = server.AddSharePointLibrary("Documents");
             SignInAndLoad(documents);
 
-            // signed out of SharePoint: the loader answers the logged-out state, the site is not asked
+            // signed out of SharePoint: the loader answers the logged-out state with the SharePoint sign-in, the site is not asked
             Assert.Null(List(new Gallery.SharepointItemsLoader(documents, Gallery.SharepointOpenData.GetForFolder(documents)), out var error));
-            Assert.NotNull(error);
+            Assert.IsType<Gallery.LoggedOutErrorContext>(error);
             Assert.DoesNotContain(server.Requests, r => r.Route.StartsWith(CloudServer.CloudServer.SharePointPrefix));
 
             SetLogin(true);

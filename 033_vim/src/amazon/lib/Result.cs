@@ -363,7 +363,8 @@ namespace amazon.lib
 		io_error = IOError, kIOError = IOError, kLocalStoragePathIsWrong = WrongLocalStoragePath, kNoLocalStorageDiskSpace = DiskFull, kNoRemoteProjectFile = NoRemoteProject, kOffline = Offline,
 		kOk = Ok, kStorageMismatch = StorageMismatch, modification_expired = ModificationExpired, modification_ignored = ModificationIgnored, success = Ok,
 		// the viewer's own outcomes (each its own value: switches list them beside one another; the non-error ones positive)
-		AMAZON_ERROR_AUTHORIZATION = -4001, API_USER_HAS_NOT_ACTUAL_LICENSE = -4002, AUTH_310 = -4003, AWS_EXCODE = -4004, AWS_NO_BOX_OBJECT = -4005, AccessToProjectDenied = -4006,
+		AMAZON_ERROR_AUTHORIZATION = LoggedOut, // a CDE host the user is not signed in to (CDEBase.checkLogin)
+		API_USER_HAS_NOT_ACTUAL_LICENSE = -4002, AUTH_310 = -4003, AWS_EXCODE = -4004, AWS_NO_BOX_OBJECT = -4005, AccessToProjectDenied = -4006,
 		AccountConfigurationChanged = -4007, ApiAccessForbidden = -4008, ApiFileAccessForbidden = -4009, ApiFileIsNotFound = -4010, ApiInsufficientRights = -4011, ApiOutOfMemory = -4012,
 		AttachAttemptWithoutConnections = -4013, AuthAccountExpiry = -4014, AuthorizationFailed = -4015, BadPath = -4016, BadRequest = -4017, BadValidationFormat = -4018,
 		BadVersion = -4019, BeckendError_MaxBackgroundJobsReached = -4020, CacheReadOnly = -4021, CallFailed = -4022, CancelRequestedException = -4023, CantDiscardLocalChanges = -4024,
