@@ -482,7 +482,8 @@ namespace vim
         public enum UserState
         {
             Creating,
-            Created, Confirmed, LoggedIn, Offline, Ready, 
+            Created, Confirmed, Offline,
+            LoggedIn = Creating, Ready = Created, // the cloud client's (015) names: signed in before the server's caps, and with them
         }
 
         #endregion
