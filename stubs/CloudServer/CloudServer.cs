@@ -44,7 +44,7 @@ namespace CloudServer
 		readonly Dictionary<string, User> tickets = new Dictionary<string, User>();
 		readonly List<JObject> projects = new List<JObject>();
 		readonly Dictionary<int, List<JObject>> revisions = new Dictionary<int, List<JObject>>();
-		readonly List<JObject> issues = new List<JObject>();
+		readonly List<JObject> issues = new List<JObject>(), deletedIssues = new List<JObject>();
 		readonly List<ReceivedRequest> requests = new List<ReceivedRequest>();
 		readonly List<JObject> events = new List<JObject>();
 		readonly ConcurrentDictionary<NotifierConnection, byte> sockets = new ConcurrentDictionary<NotifierConnection, byte>();
@@ -434,6 +434,8 @@ namespace CloudServer
 					return clashTestsApi(proj, parts.Skip(3).ToArray(), prms, headers);
 				var revs = revisions[(int)proj["id"]];
 				var rest = string.Join("/", parts.Skip(2));
+				bool ofProject(JObject i) => (string)i["project_id"] == (string)proj["id"] || (string)i["project_id"] == (string)proj["uuid"]
+					|| (string)i["projectId"] == (string)proj["id"];
 				if (parts.Length >= 4 && parts[2] == "search-sets")
 					return searchSets(proj, parts, prms, headers);
 				switch (rest)
@@ -460,8 +462,13 @@ namespace CloudServer
 							["data"] = new JArray(range.Skip(page * limit).Take(limit)) });
 					}
 					case "issues":
-						return ok(new JArray(issues.Where(i => (string)i["project_id"] == (string)proj["id"] || (string)i["project_id"] == (string)proj["uuid"]
-							|| (string)i["projectId"] == (string)proj["id"])));
+						return ok(new JArray(issues.Where(ofProject)));
+					case "issue-filter/filter_all":
+					case "issue-filter/filter_all_deleted":
+						// the issue list's sync (MarkerWebAPI.SyncList): the ids of the project's issues, or of those deleted
+						// (each time all of them: the store keeps no change times)
+						return ok(new JObject { ["synchronized"] = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"), ["entities"] = new JArray(
+							(rest.EndsWith("deleted") ? deletedIssues : issues).Where(ofProject).Select(i => new JObject { ["id"] = i["id"], ["uuid"] = i["uuid"] })) });
 					case "edit":
 						foreach (var kv in paramsObject(prms, json)) proj[kv.Key] = kv.Value;
 						return ok(proj);
@@ -490,6 +497,7 @@ namespace CloudServer
 						return ok(issue);
 					case "delete":
 						issues.Remove(issue);
+						deletedIssues.Add(issue);
 						return ok(issue);
 				}
 			}
