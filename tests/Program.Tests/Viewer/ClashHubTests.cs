@@ -5,7 +5,8 @@
 // ViewerRpcImplementation) and sends it clashes as the share GUI's clash import sends them (ClashImportState:
 // ViewerMasterClashesImplementation). The project is a cloud project's cache with the clash licence and the user's
 // rights as the server syncs them (the test starts behind those checks); its clash test is made as the clash
-// screen's wizard makes it. (A run stops at the 3D load: the cache holds no scene to load.)
+// screen's wizard makes it. A run loads the project's 3D scene first: on a cache that holds none it stops there; on the
+// four objects' project (ViewerProject.WriteFour, a cache kept in a local folder) it runs the test and commits its results.
 extern alias viewer;
 using System;
 using System.Collections.Concurrent;
@@ -28,6 +29,7 @@ namespace Program.Tests.Viewer
         public override object InitializeLifetimeService() => null;
         StartedViewer viewer;
         string file;
+        Program.Tests.Importers.ImporterProject four;
         readonly MainThread main = new MainThread();
 
         /// <summary>The engine's main thread context (Unity's): what is posted to it runs between frames.</summary>
@@ -88,6 +90,8 @@ namespace Program.Tests.Viewer
                 Run(amazon.lib.RevisionControl.LogoutAsync(new vim.AppOp.Context("LogOut")));
             if (file != null)
                 try { File.Delete(file); Directory.Delete(Path.ChangeExtension(file, null), true); } catch (IOException) { }
+            four?.Dispose();
+            four = null;
             return 0;
         });
 
@@ -133,6 +137,77 @@ namespace Program.Tests.Viewer
             var created = new TaskCompletionSource<viewer::ClashDetection.TestPanel.ClashTestDataWrapper>();
             viewer::ClashDetection.ClashTestsManager.Instance.CreateClashTest(testName, TestTypeEnum.Hard, created.SetResult);
             return Run(created.Task)?.GUID.ToString() ?? "not created";
+        });
+
+        /// <summary>The four objects' project (ViewerProject.WriteFour) opened as a cloud project's cache by the hub-run
+        /// viewer (its 3D scene left for the run to load), with the clash licence and the user's rights as the server
+        /// syncs them, and a hard test of its walls against its pipes made as the clash screen's wizard makes it; the
+        /// test's id.</summary>
+        public string OpenFourWithTest(string testName) => OnMain(() =>
+        {
+            // WriteFour writes as the consolidated viewer: this one stays the hub-run one
+            var consolidated = ralveto.Utils.GlobalConfig.IsBinaryConsolidated;
+            four = ViewerProject.WriteFour(new[] { SavedSearchSetsTests.Saved("Walls", Guid.Empty, SavedSearchSetsTests.NameIs("Wall1"), SavedSearchSetsTests.NameIs("Wall2")),
+                SavedSearchSetsTests.Saved("Pipes", Guid.Empty, SavedSearchSetsTests.NameIs("Pipe1"), SavedSearchSetsTests.NameIs("Pipe2")) }, out var sets);
+            ralveto.Utils.GlobalConfig.IsBinaryConsolidated = viewer::config.StartupSettings.IsBinaryConsolidated = consolidated;
+            var (made, data) = Run(amazon.lib.Web.RequestTryAsync(new vim.AppOp.Context("Create"), amazon.lib.Web.Methods.projectCreate, "title", "Tower", "madeby", "0"));
+            if (!made.IsOk) return made.ToString();
+            string uuid;
+            using (data) uuid = data.Data.GetProperty("uuid").GetString();
+            // the cache's params as the server's sync leaves them: its bucket and id, its storage (a project kept in a local
+            // folder), the clash licence, the user's rights
+            var folder = Path.ChangeExtension(four.Project.GetProjectReference().FilePath, null);
+            using (var db = new SQLite.SQLiteConnection(Path.Combine(folder, ".db5")))
+            {
+                db.Update(new ralveto.db.ProjectParamAsString { id = ralveto.db.ProjectParamType.bucket_name, value = uuid });
+                db.Update(new ralveto.db.ProjectParamAsString { id = ralveto.db.ProjectParamType.cloud_storage_local_dir, value = Path.Combine(folder, "storage") });
+                db.Update(new ralveto.db.ProjectParamAsString { id = ralveto.db.ProjectParamType.uuid, value = uuid });
+                db.Update(new ralveto.db.ProjectParamAsBool { id = ralveto.db.ProjectParamType.clashAutomation, value = true });
+                db.Update(new ralveto.db.ProjectParamAsBlob { id = ralveto.db.ProjectParamType.permissions, value = vim.SPermissions.SerializeToBytes(
+                    new vim.SPermissions { email = vim.UserInfo.CurrentUserEMail, ops = Enumerable.Range(0, 91).Select(_ => new vim.SPermission { user = true }).ToList() }) });
+            }
+            // the top toolbar's menus live in the scene, as OpenProjectWithTest has them
+            Live(UnityEngine.Object.FindObjectOfType<viewer::SuperTopToolbar>().transform);
+            var manager = viewer::ClashDetection.ClashTestsManager.Instance;
+            // opened, and its test made, on ViewerProject's main thread: the viewer's UI continuations go there meanwhile
+            var ui = vim.AppOp.AsyncUtil.SynchronizationContextUI;
+            vim.AppOp.AsyncUtil.SynchronizationContextUI = (SynchronizationContext)typeof(ViewerProject).GetField("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            viewer::ClashDetection.TestPanel.ClashTestDataWrapper test;
+            try
+            {
+                var opened = ViewerProject.OpenFully(viewer, four.Project.GetProjectReference().FilePath, bucket: uuid, hubRun: true);
+                if (!opened.IsOk) return opened.ToString();
+                // online: the viewer's notifier has joined the project's room (the run syncs the project's issues first)
+                for (int i = 0; i < 500 && amazon.lib.Notifier.NetworkBaseClient.Instance?.IsReady != true; i++)
+                    ViewerProject.Run(viewer, () => Task.Delay(10).ContinueWith(_ => 0));
+                // its sets shared with the project's team as the share popup shares them (a cloud project's run takes shared sets)
+                vim.Marker.api.SearchSets.GetAllLoaded(out List<vim.MarkerSearchSet> loaded);
+                loaded.ForEach(set => set.share = vim.MarkerSearchSet.ShareEnum.Shared);
+                var shared = viewer::SSet.DataBridge.UpdateSearchSets(loaded);
+                if (!shared.IsOk) return shared.ToString();
+                ViewerProject.Run(viewer, () => manager.InitializeAPIAndLoadClashTestsAsync(CancellationToken.None).ContinueWith(_ => 0));
+                var created = new TaskCompletionSource<viewer::ClashDetection.TestPanel.ClashTestDataWrapper>();
+                test = ViewerProject.Run(viewer, () =>
+                {
+                    manager.CreateClashTest(testName, TestTypeEnum.Hard, created.SetResult);
+                    return created.Task;
+                });
+            }
+            finally { vim.AppOp.AsyncUtil.SynchronizationContextUI = ui; }
+            if (test == null) return "not created";
+            var set = manager.SetClashTestCustomization(test.Data, new viewer::ClashDetection.ClashTestCustomization(
+                new List<ralveto.Project.Props5.Search.SetRef> { sets[0] }, new List<ralveto.Project.Props5.Search.SetRef> { sets[1] }));
+            return set.IsOk ? test.GUID.ToString() : set.ToString();
+        });
+
+        /// <summary>The clashes of the test's last run, as its results list them.</summary>
+        public string Clashes(string testGuid) => OnMain(() =>
+        {
+            var api = viewer::Evvirel.Clashes.ClashesAPI.Instance;
+            var test = viewer::ClashDetection.ClashTestsManager.Instance.ClashTests.First(t => t.GUID.ToString() == testGuid);
+            var loaded = Run(api.LoadTestAsync(default, test.Data));
+            try { return loaded.IsOk ? string.Join(", ", api.CurrentResult.Clashes.Select(c => c.Name)) : loaded.ToString(); }
+            finally { api.CloseTest(); }
         });
 
         /// <summary>The issue the viewer's issue tracker has under that title: its reporter and clash's test.</summary>
@@ -345,6 +420,18 @@ namespace Program.Tests.Viewer
             var report = MessagesWith("Info Finish the scene loading");
             Assert.Equal("Info Loaded project", report.First());
             Assert.Equal("Info Finish the scene loading", report.Last());
+        });
+
+        [Fact]
+        public void Another_apps_silent_run_on_the_viewers_open_project_finds_its_overlapping_pair_only_and_reports_its_success() => As(HubFixture.User, () =>
+        {
+            var guid = viewer.OpenFourWithTest(Test);
+            Assert.True(Guid.TryParse(guid, out _), guid);
+
+            scheduler.RunTests(ClashDetectionOperation.ClashDetection, guid);
+            Assert.Equal("Ok: Success ", Answer());
+            Assert.Contains("Info ClashDetection.Notification.Scheduler.SuccessReport.Title", MessagesWith("Info ClashDetection.Notification.Scheduler.SuccessReport.Title"));
+            Assert.Equal("Wall1 vs Pipe1", viewer.Clashes(guid));
         });
 
         [Fact]

@@ -232,9 +232,12 @@ namespace Program.Tests.Viewer
         /// <param name="answer">the messages the open shows the user on its progress screen, each answered with its
         /// first button (none expected when null)</param>
         /// <param name="bucket">a cloud project's bucket: the project is opened as that project's local cache</param>
-        public static amazon.lib.ResultInfo OpenFully(StartedViewer viewer, string path, Action<string> answer = null, string bucket = null)
+        /// <param name="hubRun">the hub-run viewer's open (not consolidated: it waits for the hub and takes the project's
+        /// lock there), its 3D scene left for its caller to load</param>
+        public static amazon.lib.ResultInfo OpenFully(StartedViewer viewer, string path, Action<string> answer = null, string bucket = null, bool hubRun = false)
         {
-            Consolidated();
+            if (!hubRun)
+                Consolidated();
             // the issue tracker's panels are live in the scene, hidden by their canvases (SetLoaded refreshes them)
             Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
             Live(UnityEngine.Object.FindObjectOfType<viewer::IssueTrackerScreen>().transform);
@@ -245,7 +248,7 @@ namespace Program.Tests.Viewer
             var reference = bucket == null ? new ralveto.ProjectReference(path) : new ralveto.ProjectReference(bucket, path);
             var opened = InProgress(viewer, "OpenLocal", vim.AppOp.ResourceGuard.App,
                 (ctx, pr) => opener.OpenLocalProcess(ctx, pr, Path.GetFileNameWithoutExtension(path), reference), answer);
-            return opened.IsOk ? InProgress(viewer, "OpeningScene", vim.UserInfo.Project.Guard, (ctx, pr) => opener.LoadSceneAsync(ctx, false, pr, true), answer) : opened;
+            return opened.IsOk && !hubRun ? InProgress(viewer, "OpeningScene", vim.UserInfo.Project.Guard, (ctx, pr) => opener.LoadSceneAsync(ctx, false, pr, true), answer) : opened;
         }
 
         /// <summary>Closes the project OpenFully opened, as the viewer closes the loaded project (its scene, markers and
