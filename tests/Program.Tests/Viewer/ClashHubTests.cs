@@ -143,7 +143,8 @@ namespace Program.Tests.Viewer
         /// viewer (its 3D scene left for the run to load), with the clash licence and the user's rights as the server
         /// syncs them, and a hard test of its walls against its pipes made as the clash screen's wizard makes it; the
         /// test's id.</summary>
-        public string OpenFourWithTest(string testName) => OnMain(() =>
+        /// <param name="share">whether its sets are shared with the project's team (else they stay the user's own)</param>
+        public string OpenFourWithTest(string testName, bool share = true) => OnMain(() =>
         {
             // WriteFour writes as the consolidated viewer: this one stays the hub-run one
             var consolidated = ralveto.Utils.GlobalConfig.IsBinaryConsolidated;
@@ -182,9 +183,12 @@ namespace Program.Tests.Viewer
                     ViewerProject.Run(viewer, () => Task.Delay(10).ContinueWith(_ => 0));
                 // its sets shared with the project's team as the share popup shares them (a cloud project's run takes shared sets)
                 vim.Marker.api.SearchSets.GetAllLoaded(out List<vim.MarkerSearchSet> loaded);
-                loaded.ForEach(set => set.share = vim.MarkerSearchSet.ShareEnum.Shared);
-                var shared = viewer::SSet.DataBridge.UpdateSearchSets(loaded);
-                if (!shared.IsOk) return shared.ToString();
+                if (share)
+                {
+                    loaded.ForEach(set => set.share = vim.MarkerSearchSet.ShareEnum.Shared);
+                    var shared = viewer::SSet.DataBridge.UpdateSearchSets(loaded);
+                    if (!shared.IsOk) return shared.ToString();
+                }
                 ViewerProject.Run(viewer, () => manager.InitializeAPIAndLoadClashTestsAsync(CancellationToken.None).ContinueWith(_ => 0));
                 var created = new TaskCompletionSource<viewer::ClashDetection.TestPanel.ClashTestDataWrapper>();
                 test = ViewerProject.Run(viewer, () =>
@@ -432,6 +436,19 @@ namespace Program.Tests.Viewer
             Assert.Equal("Ok: Success ", Answer());
             Assert.Contains("Info ClashDetection.Notification.Scheduler.SuccessReport.Title", MessagesWith("Info ClashDetection.Notification.Scheduler.SuccessReport.Title"));
             Assert.Equal("Wall1 vs Pipe1", viewer.Clashes(guid));
+        });
+
+        [Fact]
+        public void A_silent_run_of_a_test_with_the_users_own_sets_on_a_cloud_project_is_refused_and_finds_nothing() => As(HubFixture.User, () =>
+        {
+            var guid = viewer.OpenFourWithTest(Test, share: false);
+            Assert.True(Guid.TryParse(guid, out _), guid);
+
+            // the team's run takes shared sets only: the test is left out with the sets problem, nothing runs
+            scheduler.RunTests(ClashDetectionOperation.ClashDetection, guid);
+            Assert.Equal("Ok: Failure ", Answer());
+            Assert.Contains("Error ClashDetection.Notification.Scheduler.Errors.ErrorsAndWarnings.Title", MessagesWith("Error ClashDetection.Notification.Scheduler.FailedReport.Title"));
+            Assert.Equal("", viewer.Clashes(guid));
         });
 
         [Fact]
