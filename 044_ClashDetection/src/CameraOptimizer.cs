@@ -69,9 +69,14 @@ using Object = UnityEngine.Object;
         #endregion private
 
         #region Unity events
-        void Start()
+        // the camera is taken on Awake: made on demand (Singleton), the optimizer keeps it on for a progress screen before its Start
+        void Awake()
         {
             targetCamera = Singleton<AdvancedCameraShared>.Instance;
+        }
+
+        void Start()
+        {
             Singleton<VideoTrackExporter>.Instance.OnStartExportMovie += OnStartMovieExport;
             Singleton<VideoTrackExporter>.Instance.OnEndExportMovie += OnEndMoviewExport;
             Singleton<ui5.VisualSettingsScreen>.OnInstantiated += () =>
