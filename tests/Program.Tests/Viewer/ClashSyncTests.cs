@@ -1,9 +1,10 @@
-// Issue 18 (viewer clash detection), the rules job 4 and the clash screen's run button rest on: the four objects' project
+// Issue 18 (viewer clash detection), job 4 and the clash screen's run button: the four objects' project
 // (ViewerProject.WriteFour) opened with its 3D scene as a cloud project's cache (the issue sync's notifier joins a
 // room only for a cloud project), signed in, the clash licence and the user's rights set on it as the server's sync
 // leaves them (the test starts behind those checks), its clash store opened by the clash screen's manager and a hard
-// test of walls vs pipes made as its wizard makes it. The run button (ClashTestsManager.RunClashTests) and the run and
-// sync button (RunClashTestsAndSyncWithIT) check the tests first (CollectErrorsAndWarnings) and run none that is blocked.
+// test of walls vs pipes made as its wizard makes it. The run button runs ClashTestsManager.RunClashTests; the run and
+// sync button RunClashTestsAndSyncWithIT, whose clashes become issues of the viewer's issue tracker. Both check the tests
+// first (CollectErrorsAndWarnings) and run none that is blocked.
 extern alias viewer;
 using System;
 using System.Collections.Generic;
@@ -91,15 +92,25 @@ namespace Program.Tests.Viewer
                         db.InsertOrReplace(new ralveto.db.ProjectParamAsString { id = param, value = bucket });
                 var res = ViewerProject.OpenFully(viewer, path, bucket: bucket);
                 Assert.True(res.IsOk, res.ToString());
-                // the scene's issue pin container is live (a clash's issue gets its pin there), as IssueTrackerSceneTests has it
-                Live((UnityEngine.Transform)typeof(viewer::Markers2).GetField("issuesContainer", Flags).GetValue(viewer::Markers2.Instance), lived);
-                // the hub-run viewer signed in as the viewer signs in (no hub here: the core's web client sends)
+                // signed in as the viewer signs in (no hub here: the core's web client sends)
                 ralveto.Utils.GlobalConfig.IsBinaryConsolidated = viewer::config.StartupSettings.IsBinaryConsolidated = false;
                 var region = ServerNodes.FromJson(server.RegionsJson()).GetServerInfoById(CloudServer.CloudServer.RegionId);
                 var (ok, _, _, _) = ViewerProject.Run(viewer, () => RevisionControl.LoginCommonAsync(new vim.AppOp.Context("ClashSyncTests"), User, Password.ToCharArray(), region, false));
                 Assert.True(ok.IsOk, ok.ToString());
-                viewer::LoadedProject.LoadedProjectIsReadOnly = false;
                 var project = viewer::LoadedProject.Instance;
+                // its project on the server, made by the user, its id and storage (a local folder) as the server's sync
+                // leaves them in the cache (as ClashResultsTests has them)
+                var (made, data) = ViewerProject.Run(viewer, () => Web.RequestTryAsync(new vim.AppOp.Context("ClashSyncTests"), Web.Methods.projectCreate, "title", "Tower", "madeby", "0"));
+                Assert.True(made.IsOk, made.ToString());
+                using (data) project.Params.uuid = project.Params.bucketName = data.Data.GetProperty("uuid").GetString();
+                // its issue workflows on the server: the standard ones (as IssueRfiTests has them)
+                var standard = SMarker.SCustomStandard();
+                server.SetIssueWorkflows(project.Params.uuid, SMarker.SerializeListJStatus(standard.statuses, false), SMarker.SerializeListJWorkflow(standard.workflows, false),
+                    SMarker.SerializeListJType(standard.types, false));
+                project.Params.cloudStorage = new ralveto.ProjectParams.CloudStorage { localDir = System.IO.Path.Combine(System.IO.Path.ChangeExtension(path, null), "storage") };
+                // the scene's issue pin container is live (a clash's issue gets its pin there), as IssueTrackerSceneTests has it
+                Live((UnityEngine.Transform)typeof(viewer::Markers2).GetField("issuesContainer", Flags).GetValue(viewer::Markers2.Instance), lived);
+                viewer::LoadedProject.LoadedProjectIsReadOnly = false;
                 // not read-only, as the open leaves a project whose lock the hub gave (the consolidated open here takes none):
                 // its issues opened writable as the open opens them (OpenAndSyncMarkers), the clash licence and the user's
                 // rights as the server's sync leaves them
@@ -152,6 +163,67 @@ namespace Program.Tests.Viewer
             for (int i = 0; i < t.childCount; i++)
                 Live(t.GetChild(i), lived);
         }
+
+        /// <summary>The test's clashes as the results screen lists them while it is loaded.</summary>
+        List<Api.IClash> Clashes(Api.IClashesTest test)
+        {
+            var res = ViewerProject.Run(viewer, () => Api.Instance.LoadTestAsync(default, test));
+            Assert.True(res.IsOk, res.ToString());
+            try { return Api.Instance.CurrentResult.Clashes.ToList(); }
+            finally { Api.Instance.CloseTest(); }
+        }
+
+        /// <summary>The test's clash groups as the results screen lists them while it is loaded.</summary>
+        List<Api.IClashGroup> Groups(Api.IClashesTest test)
+        {
+            var res = ViewerProject.Run(viewer, () => Api.Instance.LoadTestAsync(default, test));
+            Assert.True(res.IsOk, res.ToString());
+            try { return Api.Instance.CurrentResult.Groups.ToList(); }
+            finally { Api.Instance.CloseTest(); }
+        }
+
+        /// <summary>The issues of the viewer's issue tracker made from a clash.</summary>
+        static List<Marker> ClashIssues()
+        {
+            Marker.api.GetAllLoaded(out List<Marker> issues);
+            return issues.Where(i => i.rclash != null).ToList();
+        }
+
+        /// <summary>A run of the clash screen's button to its end; its finish message shown and closed with its OK, as the
+        /// user closes it.</summary>
+        void RunAndClose(Func<Task> run)
+        {
+            ViewerProject.Run(viewer, () => run().ContinueWith(_ => 0));
+            var features = viewer::application.logic.FeaturesController.Instance;
+            Assert.Equal(viewer::application.logic.ScreensEnum.MEASSAGE_BOX, features.CurrentState);
+            viewer::aux.SingletonShared<viewer::IMessageBoxPopup>.Instance.ApplyDecision(viewer::@async.UserDecisionEnum.USER_DECISION_1);
+            Assert.NotEqual(viewer::application.logic.ScreensEnum.MEASSAGE_BOX, features.CurrentState);
+        }
+
+        [Fact]
+        public void The_run_button_finds_the_overlapping_pair_and_makes_no_issue() => WithTest(test =>
+        {
+            RunAndClose(() => Manager.Instance.RunClashTests(new List<Api.IClashesTest> { test.Data }));
+            Assert.Equal("Wall1 vs Pipe1", Assert.Single(Clashes(test.Data)).Name);
+            Assert.Empty(ClashIssues());
+        });
+
+        [Fact]
+        public void Run_and_sync_makes_the_clash_an_issue_and_a_second_sync_keeps_that_one() => WithTest(test =>
+        {
+            // the issue automation popup's "sync all clashes" (no preview to confirm)
+            Assert.True(viewer::ClashDetection.IssueAutomation.IssueAutomationHelper.SetAutomationIsSyncAllClashes(test, true).IsOk);
+            RunAndClose(() => Manager.Instance.RunClashTestsAndSyncWithIT(new List<Api.IClashesTest> { test.Data }));
+            var issue = Assert.Single(ClashIssues());
+            Assert.Equal("Walls vs pipes", issue.rclash.TestName);
+            // the test's default grouping: the clash's group holds the issue
+            var clash = Assert.Single(Clashes(test.Data));
+            Assert.Equal(issue.GUID, Assert.Single(Groups(test.Data), g => g.GUID == clash.GroupGUID).IssueGUID);
+            Assert.Contains(viewer::Markers2.Instance.issues, i => i.data.GUID == issue.GUID);
+
+            RunAndClose(() => Manager.Instance.RunClashTestsAndSyncWithIT(new List<Api.IClashesTest> { test.Data }));
+            Assert.Equal(issue.GUID, Assert.Single(ClashIssues()).GUID);
+        });
 
         [Fact]
         public void A_personal_search_set_on_the_cloud_project_blocks_the_run_and_the_sync() => WithTest(test =>
