@@ -61,6 +61,10 @@ namespace Program.Tests.Viewer
 
         public void Frames(int count)
         {
+            // the engine's frames run on its main thread, the one its UI context names (the thread that waits on the
+            // main-thread queue moves it, WorkersQueueWorkerJoin): whichever thread this test runs on is that thread now
+            if (vim.AppOp.AsyncUtil.SynchronizationContextManagedThreadId != System.Threading.Thread.CurrentThread.ManagedThreadId)
+                vim.AppOp.AsyncUtil.SynchronizationContextUI = vim.AppOp.AsyncUtil.SynchronizationContextUI;
             for (int i = 0; i < count; i++)
                 EngineLoop.Tick(1f / 30);
         }
