@@ -57,6 +57,9 @@ namespace Program.Tests.Hub
         {
             run = false;
             ServiceServer.Singleton.router?.Stop();
+            // as the hub's exit (App.OnExit): its periodic connection checks stop, so a later test's tick of the
+            // process's main-thread queue sends no ping past the loopback server to the fixed host
+            amazon.lib.RevisionControl.Terminate();
             ralveto.WebRequestSimpleFactory.External = null;
             Server.Dispose();
             ralveto.Utils.GlobalConfig.SettingsMode = ralveto.Utils.GlobalConfig.Mode.Prod;
