@@ -33,7 +33,10 @@ namespace Program.Tests.Cloud
         public void Dispose()
         {
             // the session is process-wide: sign out so later tests (the hub's) start signed out
-            RevisionControl.RequestLogoutAsync(NewContext()).Wait(5000);
+            // only a signed-in user: signed out, the request goes to the last server the core used (a dead one), and its
+            // retries outlive the wait and sign out a later test's user
+            if (UserInfo.IsLogin)
+                RevisionControl.RequestLogoutAsync(NewContext()).Wait(5000);
             server.Dispose();
         }
 

@@ -45,7 +45,10 @@ namespace Program.Tests.Viewer
 
         public void Dispose()
         {
-            RevisionControl.RequestLogoutAsync(Ctx()).Wait(5000);
+            // only a signed-in user: signed out, the request goes to the last server the core used (a dead one), and its
+            // retries outlive the wait and sign out a later test's user
+            if (UserInfo.IsLogin)
+                RevisionControl.RequestLogoutAsync(Ctx()).Wait(5000);
             server.Dispose();
         }
 
