@@ -13,6 +13,13 @@ namespace Program.Tests.Gui
         }
 
         [Fact]
+        public void UnderscoreKeyKeepsAllItsWords()
+        {
+            // the iPad link's message box when the device service is missing (it showed "Found")
+            Assert.Equal("Apple mobile device service not found", PellaTia.Resources.AppleMobileDeviceService_not_found);
+        }
+
+        [Fact]
         public void FormattedKeyShowsItsArgument()
         {
             var text = string.Format(PellaTia.Resources.Filter_AllSheetsWithoutIgnored, 12);
