@@ -25,6 +25,8 @@ namespace RevitHost
             var dir = AppDomain.CurrentDomain.BaseDirectory;
             var manifest = args.Length > 0 ? args[0] : Path.Combine(dir, "Evvirel.addin");
             var modelPath = args.Length > 1 ? args[1] : Path.Combine(Path.GetTempPath(), "Sample.rvt");
+            if (!File.Exists(manifest)) { Console.Error.WriteLine($"No add-in manifest {manifest}"); return 1; }
+            if (args.Length > 1 && !File.Exists(modelPath)) { Console.Error.WriteLine($"No model {modelPath}"); return 1; }
 
             var addIn = XDocument.Load(manifest).Root.Element("AddIn");
             var assembly = Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(manifest)), addIn.Element("Assembly").Value));

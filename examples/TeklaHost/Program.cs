@@ -41,8 +41,9 @@ namespace TeklaHost
                 {
                     var form = Application.OpenForms.OfType<Form>().FirstOrDefault();
                     var button = form?.Controls.OfType<Control>().SelectMany(c => c.Controls.OfType<Button>()).FirstOrDefault(b => b.Tag?.ToString() == action);
-                    if (button == null) return;
+                    if (form == null) return;
                     Application.Idle -= ClickWhenShown;
+                    if (button == null) { Console.Error.WriteLine($"Unknown action {action}: the plug-in's form has no button for it"); Environment.Exit(2); }
                     button.PerformClick();
                 }
                 var input = instance.DefineInput();
