@@ -3,6 +3,8 @@
 // Interop.Imaging.CreateBitmapSourceFromHBitmap for the Revit plug-in's ribbon images (examples/RevitHost).
 // The element base classes (Visual, UIElement), FontWeight, Duration, an animation and a blur effect (held,
 // never run) at the end, under the PresentationFramework stand-in's windows (the shared modal dialog).
+// Last, the assembly attribute a WPF program's build puts on its exe for each content file (042's BribeRo.exe), so
+// that exe's attributes can be read (xunit reads them to name a theory's enum data).
 namespace System.Windows
 {
     public enum Visibility : byte
@@ -170,5 +172,15 @@ namespace System.Windows.Media.Effects
     public sealed class BlurEffect : Effect
     {
         public double Radius { get; set; } = 5.0;
+    }
+}
+
+namespace System.Windows.Resources
+{
+    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
+    public sealed class AssemblyAssociatedContentFileAttribute : Attribute
+    {
+        public AssemblyAssociatedContentFileAttribute(string relativeContentFilePath) { RelativeContentFilePath = relativeContentFilePath; }
+        public string RelativeContentFilePath { get; }
     }
 }
