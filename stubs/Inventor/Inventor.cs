@@ -490,14 +490,26 @@ namespace Inventor
         public ObjectCollection CreateObjectCollection() => new ObjectCollection();
     }
     public class ApplicationAddIn { public string ClassIdString { get; set; } public bool Activated { get; set; } = true; }
-    /// <summary>A translator writes the document to Medium.FileName (here: a small file naming the sheets exported).</summary>
+    /// <summary>A translator writes the document to Medium.FileName (here, a drawing: a PDF with a blank page of each
+    /// printed sheet's size (cm) in the options' sheet range, all sheets without one).</summary>
     public class TranslatorAddIn : ApplicationAddIn
     {
         public readonly List<string> Written = new List<string>();
         public bool get_HasSaveCopyAsOptions(object SourceObject, TranslationContext Context, NameValueMap Options) => true;
         public void SaveCopyAs(object SourceObject, TranslationContext Context, NameValueMap Options, DataMedium TargetData)
         {
-            System.IO.File.WriteAllText(TargetData.FileName, "%PDF-1.4\n% " + ((SourceObject as Document)?.DisplayName ?? "") + "\n");
+            var pages = new List<Sheet>();
+            if (SourceObject is DrawingDocument drawing)
+                for (int i = 1; i <= drawing.Sheets.Count; i++)
+                    if (!(Options?["Custom_Begin_Sheet"] is int first && Options["Custom_End_Sheet"] is int last) || (i >= first && i <= last))
+                        pages.Add(drawing.Sheets[i]);
+            var pdf = new System.Text.StringBuilder("%PDF-1.4\n% " + ((SourceObject as Document)?.DisplayName ?? "") + "\n");
+            pdf.Append("1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj\n2 0 obj << /Type /Pages /Kids [" +
+                string.Join(" ", pages.Select((_, i) => (i + 3) + " 0 R")) + "] /Count " + pages.Count + " >> endobj\n");
+            for (int i = 0; i < pages.Count; i++)
+                pdf.Append(string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} 0 obj << /Type /Page /Parent 2 0 R /MediaBox [0 0 {1:0.##} {2:0.##}] >> endobj\n",
+                    i + 3, pages[i].Width / 2.54 * 72, pages[i].Height / 2.54 * 72));
+            System.IO.File.WriteAllText(TargetData.FileName, pdf.Append("trailer << /Root 1 0 R >>\n%%EOF\n").ToString());
             Written.Add(TargetData.FileName);
         }
     }

@@ -3,7 +3,10 @@
  * (uncompressed page objects, as the DPMPrinterCommand stand-in writes them), its pages' MediaBox sizes in points
  * are given back; pages have no viewports; nothing is rendered. And the export part (VectorDocumentToPdfExporter):
  * text measured by the standard Helvetica metrics, SVG paths (M/L/H/V/C/Z) read into shapes, a new PDF of blank
- * pages that the viewer's markups (filled rects, text, SVG shapes) are drawn on, saved uncompressed. */
+ * pages that the viewer's markups (filled rects, text, SVG shapes) are drawn on, saved uncompressed. And the share GUI's
+ * (042, VectorSheetPreviewGenerator) sheet thumbnail: a blank white PNG of the first page's shape within the preview
+ * size given to Lib_Init; fonts are only checked to exist; plot_lib7.dll's page text (built from this file as
+ * libplot_lib7.so too): pages have none. */
 #include <stdarg.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -20,9 +23,12 @@ static LogFunc log_func;
 
 static void log_text(int error, const char *text) { if (log_func) log_func(error, text); }
 
+static int preview_width = 224, preview_height = 175;
+
 int Lib_Init(int previewWidth, int previewHeight, GetClockTick clock, ConvertRTL rtl, LogFunc log)
 {
-    (void)previewWidth; (void)previewHeight; (void)clock; (void)rtl;
+    (void)clock; (void)rtl;
+    if (previewWidth > 0 && previewHeight > 0) { preview_width = previewWidth; preview_height = previewHeight; }
     log_func = log;
     return 0;
 }
@@ -144,6 +150,94 @@ int Lib_OpenPage(void *handle, int pageNumber, void **pageHandle)
 }
 
 int Lib_ClosePage(void *pageHandle) { return pageHandle ? 0 : -1; }
+
+static unsigned long crc_table[256];
+
+static unsigned long crc(unsigned long c, const unsigned char *p, size_t n)
+{
+    if (!crc_table[1])
+        for (unsigned long i = 0; i < 256; i++) {
+            unsigned long k = i;
+            for (int j = 0; j < 8; j++) k = k & 1 ? 0xedb88320UL ^ (k >> 1) : k >> 1;
+            crc_table[i] = k;
+        }
+    c ^= 0xffffffffUL;
+    while (n--) c = crc_table[(c ^ *p++) & 0xff] ^ (c >> 8);
+    return c ^ 0xffffffffUL;
+}
+
+static void put32(unsigned char *p, unsigned long v) { p[0] = v >> 24; p[1] = v >> 16; p[2] = v >> 8; p[3] = v; }
+
+static void chunk(FILE *f, const char *type, const unsigned char *data, size_t n)
+{
+    unsigned char head[8], tail[4];
+    put32(head, n);
+    memcpy(head + 4, type, 4);
+    fwrite(head, 1, 8, f);
+    fwrite(data, 1, n, f);
+    put32(tail, crc(crc(0, head + 4, 4), data, n));
+    fwrite(tail, 1, 4, f);
+}
+
+/* The page's thumbnail: white, RGB, the page's width/height ratio fitted in the preview size; zlib stored blocks. */
+int Lib_RenderPreview_CStr(void *pageHandle, const char *path)
+{
+    Page *page = pageHandle;
+    if (!page || !path || page->width <= 0 || page->height <= 0) return -1;
+    int w = preview_width, h = (int)(preview_width * page->height / page->width + 0.5f);
+    if (h > preview_height) { h = preview_height; w = (int)(preview_height * page->width / page->height + 0.5f); }
+    if (w < 1) w = 1;
+    if (h < 1) h = 1;
+    size_t row = 1 + 3 * (size_t)w, raw = row * h, blocks = raw / 65535 + 1;
+    unsigned char *pixels = malloc(raw), *z = malloc(2 + raw + 5 * blocks + 4);
+    memset(pixels, 0xff, raw);
+    for (int y = 0; y < h; y++) pixels[y * row] = 0; /* filter: none */
+    size_t at = 0, done = 0;
+    z[at++] = 0x78; z[at++] = 0x01;
+    do {
+        size_t n = raw - done > 65535 ? 65535 : raw - done;
+        z[at++] = done + n == raw;
+        z[at++] = n & 0xff; z[at++] = n >> 8; z[at++] = ~n & 0xff; z[at++] = (~n >> 8) & 0xff;
+        memcpy(z + at, pixels + done, n);
+        at += n; done += n;
+    } while (done < raw);
+    unsigned long a = 1, b = 0;
+    for (size_t i = 0; i < raw; i++) { a = (a + pixels[i]) % 65521; b = (b + a) % 65521; }
+    put32(z + at, (b << 16) | a);
+    at += 4;
+    FILE *f = fopen(path, "wb");
+    if (f) {
+        unsigned char ihdr[13] = { 0 };
+        put32(ihdr, w); put32(ihdr + 4, h);
+        ihdr[8] = 8; ihdr[9] = 2; /* 8-bit RGB */
+        fwrite("\x89PNG\r\n\x1a\n", 1, 8, f);
+        chunk(f, "IHDR", ihdr, 13);
+        chunk(f, "IDAT", z, at);
+        chunk(f, "IEND", NULL, 0);
+        fclose(f);
+    }
+    free(pixels);
+    free(z);
+    if (!f) { log_text(1, "Lib_RenderPreview: cannot write the preview"); return -1; }
+    return 0;
+}
+
+/* A font for the rendered text: there is none to render, the file only has to be there. */
+int Lib_LoadFontFromFile_CStr(const char *path)
+{
+    FILE *f = path ? fopen(path, "rb") : NULL;
+    if (!f) return -1;
+    fclose(f);
+    return 0;
+}
+
+/* plot_lib7.dll: a page's text as UTF-8 (with its terminator; the length asked with no buffer): pages here have none. */
+int PLOT_GetPageTextUTF8(void *pageHandle, char *text, int bufSize)
+{
+    (void)pageHandle;
+    if (text && bufSize > 0) text[0] = 0;
+    return 0;
+}
 
 int Lib_GetPageExtents(void *pageHandle, float *width, float *height)
 {

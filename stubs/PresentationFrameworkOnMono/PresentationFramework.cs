@@ -3,6 +3,7 @@
 // System.Windows.Application (below) and the Microsoft.Win32 file dialogs at the end.
 using System;
 using System.Globalization;
+using System.Linq;
 
 namespace System.Windows.Data
 {
@@ -64,7 +65,8 @@ namespace System.Windows.Data
 
 // The application class the windowless WPF importers (031's App) derive from, so their App type loads under
 // Mono in the tests (031's import reads App.parent_transform): the start/exit hooks and shutdown; MainWindow,
-// Windows and Resources for the windows below.
+// Windows and Resources for the windows below; Run, so a WPF program (042's BribeRo.exe, the share GUI the hub
+// starts) starts next to the stand-ins.
 namespace System.Windows
 {
     public enum ShutdownMode { OnLastWindowClose, OnMainWindowClose, OnExplicitShutdown }
@@ -81,7 +83,12 @@ namespace System.Windows
 
     public class Application : System.Windows.Threading.DispatcherObject
     {
-        public Application() { if (Current == null) Current = this; }
+        public Application()
+        {
+            if (Current == null) Current = this;
+            // as WPF's DispatcherObject: the thread's dispatcher is made with the object (Mono's only looks it up)
+            _ = System.Windows.Threading.Dispatcher.CurrentDispatcher;
+        }
         public static Application Current { get; private set; }
         public ShutdownMode ShutdownMode { get; set; }
         public Window MainWindow { get; set; }
@@ -107,8 +114,47 @@ namespace System.Windows
         }
         protected virtual void OnStartup(StartupEventArgs e) { }
         protected virtual void OnExit(ExitEventArgs e) { }
-        public void Shutdown(int exitCode) => OnExit(new ExitEventArgs { ApplicationExitCode = exitCode });
+        public void Shutdown(int exitCode)
+        {
+            OnExit(new ExitEventArgs { ApplicationExitCode = exitCode });
+            this.exitCode = exitCode;
+            if (running != null) running.Continue = false;
+        }
         public void Shutdown() => Shutdown(0);
+
+        System.Windows.Threading.DispatcherFrame running;
+        int exitCode;
+
+        /// <summary>
+        /// The program's start (a WPF program's generated Main): on this thread's dispatcher, with its posts going
+        /// there (WPF's dispatcher context, which Mono's WindowsBase lacks), OnStartup gets the command line's arguments,
+        /// then the dispatcher runs until Shutdown, whose exit code it returns.
+        /// </summary>
+        public int Run()
+        {
+            System.Threading.SynchronizationContext.SetSynchronizationContext(new DispatcherContext(Dispatcher));
+            var args = Environment.GetCommandLineArgs();
+            var startup = new StartupEventArgs { Args = args.Length > 1 ? args.Skip(1).ToArray() : new string[0] };
+            Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send, (Action)(() => OnStartup(startup)));
+            running = new System.Windows.Threading.DispatcherFrame();
+            System.Windows.Threading.Dispatcher.PushFrame(running);
+            return exitCode;
+        }
+
+        sealed class DispatcherContext : System.Threading.SynchronizationContext
+        {
+            readonly System.Windows.Threading.Dispatcher dispatcher;
+            public DispatcherContext(System.Windows.Threading.Dispatcher dispatcher) { this.dispatcher = dispatcher; }
+            public override void Post(System.Threading.SendOrPostCallback d, object state) => dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, (Action)(() => d(state)));
+            public override void Send(System.Threading.SendOrPostCallback d, object state)
+            {
+                if (dispatcher.CheckAccess()) { d(state); return; }
+                using var done = new System.Threading.ManualResetEventSlim();
+                dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send, (Action)(() => { try { d(state); } finally { done.Set(); } }));
+                done.Wait();
+            }
+            public override System.Threading.SynchronizationContext CreateCopy() => this;
+        }
     }
 }
 

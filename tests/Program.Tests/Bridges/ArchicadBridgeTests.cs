@@ -52,7 +52,7 @@ namespace Program.Tests.Bridges
                     // the add-on prints each asked-for sheet to a PDF in the sheets folder, then hands it in
                     var request = LitJson.JsonMapper.ToObject(jArgs);
                     var pdf = Path.Combine((string)request["sheets_location"], "A01_Ground.pdf");
-                    PreviewGenerator.WritePdf(pdf);
+                    ExportedProject.WritePdf(pdf);
                     bridge.CreateSheet("{\"name\":\"Ground\",\"number\":\"A01\",\"guid\":\"S-1\",\"pfd_path\":" + System.Text.Json.JsonSerializer.Serialize(pdf) +
                         ",\"revision\":\"B\",\"bb_min\":[0.0,0.0],\"bb_max\":[420.0,297.0],\"ports\":[]}");
                 }
@@ -93,7 +93,7 @@ namespace Program.Tests.Bridges
                 Assert.Equal(0, answer.res);
                 Assert.Contains("\"is3dExport\":true", exportRequests.Single());
                 ImporterProject.AssertSceneWritten(prj);
-                Assert.True(PreviewGenerator.HasViewPoint(prj, "VP-1"), "the view is not the project's viewpoint");
+                Assert.True(ExportedProject.HasViewPoint(prj, "VP-1"), "the view is not the project's viewpoint");
             }
 
             public void AllSheetsAreAskedForAndExported()
@@ -117,7 +117,7 @@ namespace Program.Tests.Bridges
                 Assert.Contains("S-1", string.Join(",", sheets) + LitJson.JsonMapper.ToJson(request["sheets"]));
                 Assert.Equal(true, (bool)request["isSheetExport"]);
                 // the sheet's thumbnail came from the preview generator the hub started, so the project kept it
-                PreviewGenerator.AssertSheetKept(prj, "S-1");
+                ExportedProject.AssertSheetKept(prj, "S-1");
             }
 
             public void SecondExportIsAConflict()
@@ -149,7 +149,7 @@ namespace Program.Tests.Bridges
         [Fact]
         public void AllSheetsOfTheHostsTreeAreAskedForAndExportedWithTheirThumbnails()
         {
-            using (PreviewGenerator.Installed())
+            using (ShareGui.Installed())
                 InHost(nameof(ArchicadHost.AllSheetsAreAskedForAndExported));
         }
 

@@ -96,7 +96,7 @@ namespace Program.Tests.Bridges
                 Assert.Contains(pdfs, f => File.ReadAllText(f).Contains("Plan.idw"));
                 // each printed sheet's thumbnail came from the preview generator the hub started, so the project kept it
                 byte[] key = plan.Sheets[1].Key;
-                PreviewGenerator.AssertSheetKept(prj, house.ReferenceKeyManager.KeyToString(ref key));
+                ExportedProject.AssertSheetKept(prj, house.ReferenceKeyManager.KeyToString(ref key));
             }
 
             public void SecondExportIsRefused()
@@ -132,7 +132,7 @@ namespace Program.Tests.Bridges
         [Fact]
         public void DrawingSheetIsExportedAsPdfWithItsThumbnail()
         {
-            using (PreviewGenerator.Installed())
+            using (ShareGui.Installed())
                 InHost(nameof(InventorHost.SheetIsExported));
         }
 

@@ -63,7 +63,7 @@ namespace Program.Tests.Bridges
                 ImporterProject.AssertSceneWritten(prj);
                 Assert.Null(RhinoToBeldelin.Instance.exportProgress);
                 // each Rhino view is the project's viewpoint
-                Assert.True(PreviewGenerator.HasViewPoint(prj, doc.Views.ActiveView.ActiveViewport.Id.ToString()));
+                Assert.True(ExportedProject.HasViewPoint(prj, doc.Views.ActiveView.ActiveViewport.Id.ToString()));
             }
 
             public void SecondExportIsRefused()

@@ -61,7 +61,7 @@ namespace Program.Tests.Bridges
                 Assert.Equal(0, answer.res);
                 ImporterProject.AssertSceneWritten(prj);
                 // the model's scene (page) is the project's viewpoint
-                Assert.True(PreviewGenerator.HasViewPoint(prj, "Scene 1"));
+                Assert.True(ExportedProject.HasViewPoint(prj, "Scene 1"));
             }
 
             public void NewIssueCarriesTheView()

@@ -49,7 +49,7 @@ namespace Program.Tests.Bridges
                     // the plug-in prints the first asked-for sheet to a PDF in the sheets folder, then hands it in
                     var request = System.Text.Json.JsonDocument.Parse(json).RootElement;
                     var pdf = Path.Combine(request.GetProperty("PDF_PATH").GetString(), "A-101.pdf");
-                    PreviewGenerator.WritePdf(pdf);
+                    ExportedProject.WritePdf(pdf);
                     bridge.OnSheets("{\"SHEETS\":[{\"NAME\":\"Ground Floor\",\"NUMBER\":\"A-101\",\"ID\":\"VW-SHEET-1\",\"PATH\":" +
                         System.Text.Json.JsonSerializer.Serialize(pdf) + ",\"WIDTH\":420.0,\"HEIGTH\":297.0,\"IsSheetBindingOnly\":false,\"PORTS\":[]}," +
                         // the second sheet's print failed: no PDF
@@ -91,7 +91,7 @@ namespace Program.Tests.Bridges
                 Assert.Contains("\"IS3DEXPORT\":true", exportRequests.Single());
                 ImporterProject.AssertSceneWritten(prj);
                 // the plug-in's saved view is the project's viewpoint
-                Assert.True(PreviewGenerator.HasViewPoint(prj, "Top/Plan"));
+                Assert.True(ExportedProject.HasViewPoint(prj, "Top/Plan"));
             }
 
             public void SheetsAndViewsAreListedAndExported()
@@ -110,9 +110,9 @@ namespace Program.Tests.Bridges
                 Assert.Equal(new[] { "A-101", "A-102" }, request.GetProperty("SHEETS").EnumerateArray().Select(e => e.GetString()));
                 Assert.True(request.GetProperty("IS_SHEETS_EXPORT").GetBoolean());
                 // the sheet's thumbnail came from the preview generator the hub started, so the project kept it
-                PreviewGenerator.AssertSheetKept(prj, "VW-SHEET-1");
+                ExportedProject.AssertSheetKept(prj, "VW-SHEET-1");
                 // a sheet without its printed file is left out
-                Assert.False(PreviewGenerator.HasSheet(prj, "VW-SHEET-2"));
+                Assert.False(ExportedProject.HasSheet(prj, "VW-SHEET-2"));
             }
 
             public void SecondExportIsAConflict()
@@ -147,7 +147,7 @@ namespace Program.Tests.Bridges
         [Fact]
         public void SheetsAndViewsOfThePlugInAreListedToTheHubAndTheSheetsExported()
         {
-            using (PreviewGenerator.Installed())
+            using (ShareGui.Installed())
                 InHost(nameof(VectorworksHost.SheetsAndViewsAreListedAndExported));
         }
 
