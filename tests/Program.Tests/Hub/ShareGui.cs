@@ -5,6 +5,7 @@
 // leaves as its App leaves: inactive after 30 s, or when the CAD it serves leaves or closes it.
 using System;
 using System.IO;
+using System.Linq;
 using Microsoft.Win32;
 
 namespace Program.Tests.Hub
@@ -12,6 +13,12 @@ namespace Program.Tests.Hub
     static class ShareGui
     {
         const string Service = @"Software\Evvirel SA\Beldelin\Service";
+        static string Exe => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BribeRo.exe");
+
+        /// <summary>The hub's record of each start of the share GUI whose program then joined it (its launch counter
+        /// matched), as the hub logs it.</summary>
+        public static string[] Joined() =>
+            amazon.lib.Log.GetLog().Where(l => l.Contains("Launched " + Exe + ", counter: ")).ToArray();
 
         /// <summary>Installs 042's BribeRo.exe as the share GUI the hub starts (under the machine's key, which each test
         /// run has of its own: Setup/TestRunFolder.cs) until disposed, when the earlier value comes back.</summary>
@@ -21,7 +28,7 @@ namespace Program.Tests.Hub
             using (var service = Registry.LocalMachine.CreateSubKey(Service))
             {
                 previous = service.GetValue("LocationGUI") as string;
-                service.SetValue("LocationGUI", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BribeRo.exe"));
+                service.SetValue("LocationGUI", Exe);
             }
             return new Restore(previous);
         }

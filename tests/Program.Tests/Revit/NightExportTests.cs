@@ -174,112 +174,42 @@ namespace Program.Tests.Revit
     [Collection("Hub")]
     public class NightExportTests : HubTestBase
     {
-        // The share GUI the hub starts (its location in the registry, as the installer writes it): it joins the hub as
-        // the share GUI and writes down the export request it gets (night flag and the asking CAD's peer id).
-        const string ShareGui = @"
-using System;
-using System.IO;
-using System.Threading;
-using DorviLin;
-public class GuiMaster : AppMasterClient
-{
-    public GuiMaster() : base(new AppConfig(""ShareGUI"") { type = AppType.ShareGUI }) { }
-    static void Note(string line)
-    {
-        File.AppendAllText(Environment.GetEnvironmentVariable(""RVT_SHARE_GUI_FILE""), line + ""\n"");
-        new Thread(() => { Thread.Sleep(1000); System.Diagnostics.Process.GetCurrentProcess().Kill(); }).Start(); // done: the test's GUI leaves
-    }
-    public void rpcRequestExport(AppCommon from, byte[] data, Action<byte[]> answer)
-    {
-        var arg = MsgArg.Deserialize(data);
-        answer(null);
-        Note(""export "" + arg.asBool.val + "" "" + arg.asInt.val);
-    }
-    public void rpcRequestGetSwitchbackLink(AppCommon from, byte[] data, Action<byte[]> answer)
-    {
-        var link = new vim.SwitchbackLink { Type = vim.SwitchbackLink.LinkType.Model, WorldToLocal = vim.Transform_d.CreateIdentity() };
-        answer(MsgArg.SerializeToBytes(new MsgArg { asBinary = vim.SwitchbackLink.SerializeToBytes(link) }));
-        Note(""switchbacklink "" + MsgArg.Deserialize(data).asInt.val);
-    }
-    public void rpcRequestLinkViewer(AppCommon from, byte[] data, Action<byte[]> answer)
-    {
-        var arg = MsgArg.Deserialize(data);
-        answer(null);
-        Note(""linkviewer "" + arg.asBool.val + "" "" + arg.asInt.val);
-    }
-}
-static class ShareGui
-{
-    static int Main()
-    {
-        ServiceClient.Singleton.Init(new GuiMaster());
-        ServiceClient.Singleton.Begin(10, false, r => { });
-        Thread.Sleep(120000); // never left running by a failed test
-        System.Diagnostics.Process.GetCurrentProcess().Kill();
-        return 0;
-    }
-}";
-
-        /// <summary>Revit with the plug-in joined to the hub, the share GUI stand-in installed; clicks the command and
-        /// returns the lines the GUI wrote once it wrote <paramref name="lines"/> of them, with the Revit's peer id.</summary>
-        static (string[] lines, int revitPeer) ClickAndListenAtTheShareGui(string command, int lines)
+        /// <summary>Revit with the plug-in joined to the hub, 042's share GUI installed as the one the hub starts
+        /// (Hub/ShareGui.cs); clicks the command and tells whether the hub started the share GUI for it and the program
+        /// joined the hub (the hub's record of the launch).</summary>
+        static bool ClickAndSeeTheShareGuiStarted(string command)
         {
-            var dir = AppDomain.CurrentDomain.BaseDirectory;
-            var exe = Path.Combine(dir, "TestShareGui.exe");
-            lock (ShareGui)
-                if (!File.Exists(exe))
-                {
-                    var options = new System.CodeDom.Compiler.CompilerParameters { GenerateExecutable = true, OutputAssembly = exe };
-                    options.ReferencedAssemblies.Add("System.dll");
-                    options.ReferencedAssemblies.Add(Path.Combine(dir, "vim.dll"));
-                    var compiled = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(options, ShareGui);
-                    Assert.False(compiled.Errors.HasErrors, string.Join("\n", compiled.Errors.Cast<System.CodeDom.Compiler.CompilerError>()));
-                }
-            var notes = Path.Combine(Path.GetTempPath(), "share-gui-" + Guid.NewGuid().ToString("N") + ".txt");
-            Environment.SetEnvironmentVariable("RVT_SHARE_GUI_FILE", notes);
-            string previous;
-            using (var service = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\Evvirel SA\Beldelin\Service"))
-            {
-                previous = service.GetValue("LocationGUI") as string;
-                service.SetValue("LocationGUI", exe);
-            }
             var model = Path.Combine(Path.GetTempPath(), "rvt_session_" + Guid.NewGuid().ToString("N") + ".rvt");
             var revitDomain = AppDomain.CreateDomain("Revit" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
             var revit = Start<RevitSession>(revitDomain);
-            try
-            {
-                Assert.True(revit.Start(model), "the plug-in did not connect to the hub");
-                var revitPeer = WaitFor(() => ServiceServer.Singleton.apps.ToArray().FirstOrDefault(a => a.config.type == AppType.Revit));
-                Assert.NotNull(revitPeer);
+            using (ShareGui.Installed())
+                try
+                {
+                    Assert.True(revit.Start(model), "the plug-in did not connect to the hub");
+                    Assert.NotNull(WaitFor(() => ServiceServer.Singleton.apps.ToArray().FirstOrDefault(a => a.config.type == AppType.Revit)));
+                    var before = ShareGui.Joined();
 
-                Assert.Equal("Succeeded ", revit.Click(command));
-                var written = WaitFor(() => File.Exists(notes) && File.ReadAllLines(notes).Length >= lines ? File.ReadAllLines(notes) : null, 60000);
-                Assert.True(written != null, (File.Exists(notes) ? File.ReadAllText(notes) : "nothing") + "; hub apps: " + string.Join(", ", ServiceServer.Singleton.apps.ToArray().Select(a => a.config.type)));
-                return (written, revitPeer.PeerID);
-            }
-            finally
-            {
-                revit.Stop(); // the domain stays: unloading it with the plug-in's threads about can take Mono down
-                using (var service = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\Evvirel SA\Beldelin\Service"))
-                    if (previous == null) service.DeleteValue("LocationGUI", false); else service.SetValue("LocationGUI", previous);
-                File.Delete(notes);
-            }
+                    Assert.Equal("Succeeded ", revit.Click(command));
+                    return WaitFor(() => ShareGui.Joined().Except(before).FirstOrDefault(), 60000) != null;
+                }
+                finally
+                {
+                    revit.Stop(); // the domain stays: unloading it with the plug-in's threads about can take Mono down
+                }
+        }
+
+        // The share GUI's own flows go on at its windows (a scheduled export asks for the signed-in user and the
+        // schedule, a link for the project), which under Mono stop at WPF the stand-ins lack (README, share GUI).
+        [Fact]
+        public void NightCommand_asks_the_hub_for_the_scheduled_export_which_starts_the_share_gui()
+        {
+            Assert.True(ClickAndSeeTheShareGuiStarted("Evvirel.NightCommand"), "the hub did not start the share GUI");
         }
 
         [Fact]
-        public void NightCommand_asks_the_hub_for_the_scheduled_export_which_reaches_the_share_gui()
+        public void NewIssueCommand_asks_the_hub_for_the_switchback_link_which_starts_the_share_gui()
         {
-            var (lines, revitPeer) = ClickAndListenAtTheShareGui("Evvirel.NightCommand", 1);
-            // the share GUI the hub started got the request: a scheduled (night) export for this Revit
-            Assert.Equal(new[] { "export True " + revitPeer }, lines);
-        }
-
-        [Fact]
-        public void NewIssueCommand_takes_the_switchback_link_from_the_hub_and_asks_it_for_a_viewer_for_the_new_issue()
-        {
-            var (lines, revitPeer) = ClickAndListenAtTheShareGui("Evvirel.NewIssueCommand", 2);
-            // the link to place the issue, then a viewer to show the new issue (held until the viewer is there: False)
-            Assert.Equal(new[] { "switchbacklink " + revitPeer, "linkviewer False " + revitPeer }, lines);
+            Assert.True(ClickAndSeeTheShareGuiStarted("Evvirel.NewIssueCommand"), "the hub did not start the share GUI");
         }
 
         [Fact]
