@@ -450,6 +450,14 @@ namespace ralveto
                         case DocumentContentType.property:
                         case DocumentContentType.user_property:
                         case DocumentContentType.body: // body
+                        // the scene processor's files (a part's viewer scene), CadPartContent as the part reads them
+                        case DocumentContentType.cad_part_scene_definition:
+                        case DocumentContentType.cad_part_scene_items:
+                        case DocumentContentType.cad_part_scene_texs:
+                        case DocumentContentType.cad_part_scene_texs_dxt:
+                        case DocumentContentType.cad_part_scene_texs_pvrtc:
+                        case DocumentContentType.cad_part_scene_texs_hires:
+                        case DocumentContentType.cad_part_scene_texs_dxt_hires:
                             return new CadPartContent(this, dbDocumentPartContent);
                     }
                     break;

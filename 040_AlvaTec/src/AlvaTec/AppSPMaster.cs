@@ -25,8 +25,9 @@ namespace AlvaTec
 
         /// <summary>
         /// Opens the project named by the args (a folder name or a project path), selects the export's revision
-        /// when given, and loads the document's imported scene hierarchy. The answer carries res/error_message
-        /// as the callers read them (RES_OK, or the Result code of the failure).
+        /// when given, loads the document's imported scene hierarchy and makes the viewer's scene of each of its
+        /// parts (SceneProcessor). The answer carries res/error_message as the callers read them (RES_OK, or the
+        /// Result code of the failure).
         /// </summary>
         public ExportArgs Import(ExportArgs exportArgs)
         {
@@ -40,7 +41,7 @@ namespace AlvaTec
                 return Fail(answer, Result.ProjectNotFound, $"project '{answer.project_folder_name}' not found");
             try
             {
-                using (var project = Project.Open(path))
+                using (var project = SceneProcessor.Open(path))
                 {
                     if (answer.project_revision_id > 0)
                         project.SelectRevisonById(answer.project_revision_id, false);
@@ -48,7 +49,10 @@ namespace AlvaTec
                     if (cad == null)
                         return Fail(answer, Result.ItemNotFound, $"document {answer.document_cad_id} not found");
                     cad.LoadSceneHierarchyImportOnly();
-                    Log.Write($"SceneProcessor: imported document {cad.id} of '{answer.project_folder_name}'");
+                    var processed = project.Process(cad, out var objects);
+                    if (!processed.IsOk)
+                        return Fail(answer, processed.res, processed.ToString());
+                    Log.Write($"SceneProcessor: imported document {cad.id} of '{answer.project_folder_name}': {objects} objects");
                 }
             }
             catch (OutOfMemoryException e)
