@@ -233,14 +233,14 @@ namespace AlvaTec
                 var m = mesh.start_material_index + s;
                 var material = skin != null && m < skin.Count && materialIndex.TryGetValue(skin[m], out var found) ? found : 0;
                 var (first, count) = surfaces[s];
-                Dictionary<uint, int> map = null;
+                Dictionary<(double, double, double), int> map = null;
                 List<Vector3d> vertices = null;
                 List<int> fragmentIndices = null;
                 for (var f = first; f < first + count && (f + 1) * corners <= indices.Length; f++)
                 {
                     if (map == null || map.Count + corners > ushort.MaxValue)
                     {
-                        map = new Dictionary<uint, int>();
+                        map = new Dictionary<(double, double, double), int>();
                         vertices = new List<Vector3d>();
                         fragmentIndices = new List<int>();
                         obj.fragments.Add((material, (int)topology, vertices, fragmentIndices));
@@ -250,10 +250,12 @@ namespace AlvaTec
                         var index = indices[f * corners + c];
                         if (index >= positions.Length)
                             continue;
-                        if (!map.TryGetValue(index, out var v))
+                        // corners at one place are one vertex (the fragment keeps no normals)
+                        var p = positions[index];
+                        if (!map.TryGetValue((p.x, p.y, p.z), out var v))
                         {
-                            map[index] = v = vertices.Count;
-                            vertices.Add(positions[index]);
+                            map[(p.x, p.y, p.z)] = v = vertices.Count;
+                            vertices.Add(p);
                         }
                         fragmentIndices.Add(v);
                     }
@@ -299,7 +301,9 @@ namespace AlvaTec
             var scene = FolderStorage3.Create(Path.Combine(folder, vim.Storage.Scene3FileName), false).scene3Def;
             scene.blobs.Add(new Blob3Def { path = BlobName });
             scene.scene_box = new List<double> { 0, 0, 0, Math.Max(-min.x, max.x), Math.Max(-min.y, max.y), Math.Max(-min.z, max.z) };
-            scene.materials.Add(Records(blob, materials));
+            // the materials the fragments use, in the order they are first used
+            var used = objects.SelectMany(o => o.fragments.Select(f => f.material)).Distinct().DefaultIfEmpty(0).ToList();
+            scene.materials.Add(Records(blob, used.Select(m => materials[m]).ToList()));
 
             var fragmentCount = objects.Sum(o => o.fragments.Count);
             var fragmentsAt = blob.Position;
@@ -335,7 +339,7 @@ namespace AlvaTec
                         storage = new Storage3Def { blob_index = 0, offset = at, lenght = blob.Position - at, format = 1 },
                         verticesCount = vertices.Count,
                         indicesCount = indices.Count,
-                        material_index = material,
+                        material_index = used.IndexOf(material),
                         topology = topology,
                     });
                 }
