@@ -2,11 +2,12 @@
 // <from> <to> [--ifc 2x3|4] ...) and its RPC handler (Program.OnExport, what AppExportIFCMaster.rpcExport runs
 // on the main thread for an export request from the hub) answering the request.
 // The project is made as the scheduler makes it: 048's OBJ import writes two named objects through 002 into
-// an import branch, the scene processor's output (stand-in SceneProcessorOutput) gives them their viewer
-// scene, and the import is moved to the viewer revision the export reads.
+// an import branch, the scene processor (040) gives them their viewer scene, and the import is moved to the
+// viewer revision the export reads.
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using ExportToIFC.Common.Mapping;
 using Program.Tests.Importers;
@@ -17,22 +18,33 @@ namespace Program.Tests.Ifc
     [Collection(ImportersCollection.Name)]
     public class IfcProgramTests
     {
-        const string Model = "o Wall\nv 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nf 1 2 3 4\no Slab\nv 0 0 1\nv 1 0 1\nv 1 1 1\nv 0 1 1\nf 5 6 7 8\n";
+        /// <summary>An OBJ box: its eight corners (after the file's first vertices) and six faces.</summary>
+        internal static string Box(string name, int firstVertex, (double x, double y, double z) min, (double x, double y, double z) max) =>
+            $"o {name}\n" + string.Concat(new[] { (0, 0, 0), (1, 0, 0), (1, 1, 0), (0, 1, 0), (0, 0, 1), (1, 0, 1), (1, 1, 1), (0, 1, 1) }.Select(c =>
+                string.Format(System.Globalization.CultureInfo.InvariantCulture, "v {0} {1} {2}\n", c.Item1 == 0 ? min.x : max.x, c.Item2 == 0 ? min.y : max.y, c.Item3 == 0 ? min.z : max.z))) +
+            string.Concat(new[] { "1 4 3 2", "5 6 7 8", "1 2 6 5", "2 3 7 6", "3 4 8 7", "4 1 5 8" }.Select(f => "f " + string.Join(" ", f.Split(' ').Select(i => int.Parse(i) + firstVertex)) + "\n"));
 
-        /// <summary>A local project holding the imported Wall and Slab objects in its viewer revision.</summary>
+        /// <summary>Wall, a unit box at the viewer's origin, and Slab, one at x = 2 (the viewer's axes are the model's
+        /// x mirrored, z up as y, y as -z).</summary>
+        static readonly string Model = Box("Wall", 0, (-1, -1, 0), (0, 0, 1)) + Box("Slab", 8, (-3, -1, 0), (-2, 0, 1));
+
+        /// <summary>A local project holding the imported Wall and Slab objects (of a red material) in its viewer revision.</summary>
         internal static ImporterProject ProjectWithElements(string file)
         {
-            File.WriteAllText(file, Model);
+            var materials = Path.ChangeExtension(file, ".mtl");
+            File.WriteAllText(materials, "newmtl red\nKd 0.8 0.2 0.2\n");
+            File.WriteAllText(file, "mtllib " + Path.GetFileName(materials) + "\n" + Model);
             var prj = new ImporterProject(file);
             var (result, _, _) = ImportObjTests.Export(file, prj);
+            File.Delete(materials);
             Assert.True(result.IsOk, result.ToString());
-            Assert.Equal(2, SceneProcessorOutput.Write(prj.Project, prj.Cad.id));
+            prj.ProcessAndMoveToViewer();
             return prj;
         }
 
         static (int code, string output) Run(params string[] args) => RunIn(null, args);
 
-        static (int code, string output) RunIn(string workingFolder, params string[] args)
+        internal static (int code, string output) RunIn(string workingFolder, params string[] args)
         {
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExportToIFC.exe");
             var start = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args))

@@ -1,6 +1,7 @@
 // Importers (issue 9): the project an importer writes into, set up the way the scheduler does it before it
 // sends rpcExport (020 Step10_CreateNewImportBranchStep, Step15_OpenSceneStep, Step35_DoExportStep): a local
-// project, a new import branch, a cad document for the model, and the ExportArgs built from them.
+// project, a new import branch, a cad document for the model, and the ExportArgs built from them; after the export,
+// the scene processor's import and the move to the viewer revision (Step45, Step50).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -38,6 +39,19 @@ namespace Program.Tests.Importers
             export_params = new vim.ExportParams { model3d = true, render_appearance = true },
             branch_folder = Project.CurrentBranchFolderPath(),
         };
+
+        /// <summary>The scheduler's steps after the export: the scene processor's import (040's master answering the
+        /// rpcImport that Step45_DoImportStep sends with the export's ExportArgs), then the import moved to the viewer
+        /// revision (Step50_MoveImportToViewerStep's local move).</summary>
+        public void ProcessAndMoveToViewer()
+        {
+            var answer = new AlvaTec.AppSPMaster(new string[0]).Import(ExportArgs());
+            Xunit.Assert.True(answer.res == vim.ExportArgs.RES_OK, answer.error_message);
+            // (no viewer to tell of its changed scene: a loaded viewer in this process is another test's)
+            var moved = Project.MoveImportToViewerAsync(vim.AppOp.ResourceGuard.App.NewContext("MoveImportToViewer"), null,
+                new vim.MoveImportToViewerArgs { import_revision_id = Project.currentProjectRev.id, imported_cad_id = Cad.id }, updateScene: false).Result;
+            Xunit.Assert.True(moved.IsOk, moved.ToString());
+        }
 
         /// <summary>The export wrote the scene's geometry (.vimexp) and its entities into the scene's property
         /// database (the scene folder's .db) in the import branch.</summary>

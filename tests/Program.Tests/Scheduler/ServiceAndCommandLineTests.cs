@@ -113,6 +113,45 @@ namespace Program.Tests.Scheduler
         public void Stop() => ServiceClient.Singleton.End();
     }
 
+    /// <summary>The scene processor (040) in an AppDomain of its own (its own ServiceClient), started as WPF's
+    /// Application.Run starts its App (OnStartup on a dispatcher thread; Application doesn't run under Mono), with the
+    /// BELDELIN_CLIENT value of the hub's launch so that the hub takes it for the editor it launched.</summary>
+    public class SceneProcessorApp : MarshalByRefObject
+    {
+        public string Start(string client)
+        {
+            Environment.SetEnvironmentVariable("BELDELIN_CLIENT", client);
+            var started = new ManualResetEventSlim();
+            string error = null;
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    SynchronizationContext.SetSynchronizationContext(new Revit.DispatcherContext(System.Windows.Threading.Dispatcher.CurrentDispatcher));
+                    var app = new AlvaTec.App();
+                    typeof(AlvaTec.App).GetMethod("OnStartup", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                        .Invoke(app, new object[] { new System.Windows.StartupEventArgs() });
+                }
+                catch (Exception e) { error = e.ToString(); }
+                started.Set();
+                if (error == null) System.Windows.Threading.Dispatcher.Run();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            if (!started.Wait(15000)) return "not started";
+            if (error != null) return error;
+            for (int i = 0; i < 750 && !ServiceClient.Singleton.IsConnected; i++) Thread.Sleep(20);
+            Environment.SetEnvironmentVariable("BELDELIN_CLIENT", null);
+            return ServiceClient.Singleton.IsConnected ? "connected" : "not connected";
+        }
+
+        /// <summary>Whether its master was handed an import (AppSPMaster.Active, set by rpcImport's Import).</summary>
+        public bool Imported => AlvaTec.App.AppSP?.Active == true;
+
+        /// <summary>It leaves the hub, as its process end would (its domain stays loaded: see the supervisor's).</summary>
+        public void Leave() => ServiceClient.Singleton.End();
+    }
+
     [Collection("Hub")]
     public class ServiceAndCommandLineTests : HubTestBase, IDisposable
     {
@@ -236,9 +275,8 @@ namespace Program.Tests.Scheduler
         }
 
         // The CAD the service has the hub start for an export task (its location recorded under the CAD's id, as the
-        // installer writes it), which is also the scene processor the hub starts for the import (the editor's
-        // location): it joins the hub, as the CAD it opens the model the hub started it with and announces it, and
-        // answers the export (rpcExport), as the scene processor the import (rpcImport); it notes what it was asked.
+        // installer writes it): it joins the hub, opens the model the hub started it with and announces it, and
+        // answers the export (rpcExport); it notes what it was asked.
         const string TestCad = @"
 using System;
 using System.IO;
@@ -247,17 +285,16 @@ using DorviLin;
 public class CadMaster : AppMasterClient
 {
     readonly string model;
-    public CadMaster(string model) : base(new AppConfig(model != null ? ""TestCad"" : ""TestSceneProcessor"") { type = model != null ? AppType.Revit : AppType.Editor }) { this.model = model; }
+    public CadMaster(string model) : base(new AppConfig(""TestCad"") { type = AppType.Revit }) { this.model = model; }
     static void Note(string line) { lock (typeof(CadMaster)) File.AppendAllText(Environment.GetEnvironmentVariable(""SCHED_TEST_CAD_FILE""), line + ""\n""); }
     public override void OnConnected(AppClient app)
     {
         base.OnConnected(app);
-        if (app == this && model != null)
+        if (app == this)
             PostBroadcast(vim.SMarkerApi.SerializeToBytes(new vim.SMarkerApi { code = vim.SMarkerApi.Code.OnDocumentOpened, file_name = model, model_name = Path.GetFileNameWithoutExtension(model) }), 0);
     }
     public void rpcRequestGetMergeData(AppCommon from, byte[] data, Action<byte[]> answer) { answer(null); }
     public void rpcExport(AppCommon from, byte[] data, Action<byte[]> answer, ralveto.ProgressAsyncInterface progress) { Answer(""export"", data, answer); }
-    public void rpcImport(AppCommon from, byte[] data, Action<byte[]> answer, ralveto.ProgressAsyncInterface progress) { Answer(""import"", data, answer); }
     void Answer(string what, byte[] data, Action<byte[]> answer)
     {
         var args = vim.ExportArgs.Deserialize(new MemoryStream(data));
@@ -270,7 +307,7 @@ static class TestCadProgram
 {
     static int Main(string[] args)
     {
-        ServiceClient.Singleton.Init(new CadMaster(args.Length > 0 ? args[0] : null));
+        ServiceClient.Singleton.Init(new CadMaster(args[0]));
         ServiceClient.Singleton.Begin(10, false, r => { });
         Thread.Sleep(180000); // never left running by a failed test
         System.Diagnostics.Process.GetCurrentProcess().Kill();
@@ -329,8 +366,13 @@ static class TestCadProgram
                 db.InsertOrReplace(new ralveto.db.ProjectParamAsBool { id = ralveto.db.ProjectParamType.ProjectPublished, value = true });
             project.Project.Dispose();
 
-            // the CAD installed under an id of its own (the registry is machine-wide), the scene processor as the editor
+            // the CAD installed under an id of its own (the registry is machine-wide); the editor's location a launcher that
+            // notes the launch (its BELDELIN_CLIENT and process) for the test, which starts 040's App as that process would
             var exe = CompileTestCad();
+            var launched = Path.Combine(Path.GetTempPath(), "sched-sp-" + Guid.NewGuid().ToString("N") + ".txt");
+            var launcher = Path.Combine(Path.GetTempPath(), "sched-sp-" + Guid.NewGuid().ToString("N") + ".sh");
+            File.WriteAllText(launcher, "#!/bin/sh\necho \"$BELDELIN_CLIENT $$\" > '" + launched + "'\nexec sleep 180\n");
+            Process.Start("chmod", "+x '" + launcher + "'").WaitForExit();
             var cadId = "Revit2024_" + Guid.NewGuid().ToString("N").Substring(0, 8);
             var notes = Path.Combine(Path.GetTempPath(), "sched-cad-" + Guid.NewGuid().ToString("N") + ".txt");
             Environment.SetEnvironmentVariable("SCHED_TEST_CAD_FILE", notes);
@@ -342,9 +384,21 @@ static class TestCadProgram
             using (var editorKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Evvirel SA\Beldelin\Editor"))
             {
                 previousEditor = editorKey.GetValue("Location") as string;
-                editorKey.SetValue("Location", exe);
+                editorKey.SetValue("Location", launcher);
             }
             UseNewScheduler();
+            AppDomain spDomain = null;
+            SceneProcessorApp sp = null;
+            string spStarted = null;
+            var spLauncher = new Thread(() =>
+            {
+                var line = WaitFor(() => File.Exists(launched) && File.ReadAllText(launched).Contains(" ") ? File.ReadAllText(launched).Trim() : null, 180000);
+                if (line == null) return;
+                spDomain = AppDomain.CreateDomain("SceneProcessor" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
+                sp = (SceneProcessorApp)spDomain.CreateInstanceAndUnwrap(typeof(SceneProcessorApp).Assembly.FullName, typeof(SceneProcessorApp).FullName);
+                spStarted = sp.Start(line.Split(' ')[0]);
+            }) { IsBackground = true };
+            spLauncher.Start();
             try
             {
                 StartService();
@@ -371,12 +425,19 @@ static class TestCadProgram
                 var asked = File.Exists(notes) ? File.ReadAllText(notes) : "";
                 Assert.True(ran != null && ran.StartsWith("Success"), ran + "\n" + asked + "\n" + Log());
                 Assert.Contains("export " + folder, asked);
-                Assert.Contains("import " + folder, asked);
+                // the editor the hub launched for the import is 040's scene processor, and its master did the import
+                Assert.True(spStarted == "connected", spStarted);
+                Assert.True(sp.Imported);
                 // the CAD the other task names was never installed: the code's error, the run recorded as failed
                 Assert.True(failed != null && failed.StartsWith("Failure") && failed.Contains("Could not find cad in registry: " + missing.ExportData.Models[0].CadFullId), failed + "\n" + Log());
             }
             finally
             {
+                sp?.Leave();
+                if (File.Exists(launched) && int.TryParse(File.ReadAllText(launched).Trim().Split(' ').Last(), out var pid))
+                    try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { } catch (InvalidOperationException) { }
+                File.Delete(launched);
+                File.Delete(launcher);
                 Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\Evvirel SA\Beldelin\CADs\" + cadId, false);
                 using (var editorKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Evvirel SA\Beldelin\Editor"))
                     if (previousEditor == null) editorKey.DeleteValue("Location", false); else editorKey.SetValue("Location", previousEditor);

@@ -1,5 +1,5 @@
 // Issue 19, job 6 (3D tools), on a project opened and loaded in the started viewer (ViewerProject.OpenFully: Wall, a
-// unit square at x 0..1, y 0..1 on the plane z = 0, and Slab, the same at x 2..3). What the tools do is seen through
+// unit box at x 0..1, y 0..1, z 0..1, and Slab, the same at x 2..3). What the tools do is seen through
 // the scene's pick (SceneBuilder.Raycast, as clicks, the ruler and the cut gizmos pick): a cut keeps what it keeps
 // pickable and hides the rest.
 //  - section box / plane: SectionBoxModel.CutObjectsByBox (the box mode's cut around an extent) and

@@ -1,5 +1,5 @@
 // Issue 17, job 2 (shared helper): a local project written through 002 (048's OBJ import, then the scene
-// processor's output as Ifc/SceneProcessorOutput writes it into the viewer revision, and two levels as 002 stores
+// processor 040 and the move to the viewer revision as the scheduler runs them, and two levels as 002 stores
 // an exporter's levels), the open's scene step
 // (OpenScene), and the whole open with its 3D load (OpenFully, closed by CloseFully). Ray picks read the file's
 // triangles.
@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Program.Tests.Importers;
@@ -38,117 +37,54 @@ namespace Program.Tests.Viewer
             try
             {
                 var prj = Program.Tests.Ifc.IfcProgramTests.ProjectWithElements(file);
-                var projectPath = prj.Project.GetProjectReference().FilePath;
-                AddTrees(Path.Combine(Path.GetDirectoryName(projectPath), Path.GetFileNameWithoutExtension(projectPath)));
-                // its issue store given the local workflow, as the command line's open does (026 ProjectManager)
                 Consolidated();
-                AddLevels(projectPath);
-                var args = new vim.MarkerAPI.OpenProjectArgs { project = prj.Project };
-                var res = vim.Marker.api.OpenProject(args);
-                if (res.res == amazon.lib.Result.NeedsUpdate)
-                    res = vim.Marker.api.UpdateAndOpenProject(new vim.AppOp.Context("UpdateAndOpenProject"), args).Result;
-                Assert.True(res.IsOk, res.ToString());
-                vim.Marker.api.CloseProject();
+                AddLevels(prj.Project.GetProjectReference().FilePath);
+                WithIssueStore(prj);
                 return prj;
             }
             finally { File.Delete(file); }
         }
 
-        /// <summary>Four objects in a new local project, written as Write writes two: Wall1 (a unit box at the origin),
-        /// Pipe1 (moved from x = 2 to x = 0.5, through Wall1), Wall2 (at x = 4) and Pipe2 (at x = 6, apart from it); the
-        /// sets given saved in its issue store as the search set screen saves them (their references).</summary>
+        /// <summary>Four unit boxes in a new local project, written as Write writes two: Wall1 at the viewer's origin, Pipe1
+        /// at x = 0.5 (through Wall1), Wall2 at x = 4 and Pipe2 at x = 6 (apart from it); the sets given saved in its issue
+        /// store as the search set screen saves them (their references).</summary>
         public static ImporterProject WriteFour(vim.MarkerSearchSet[] sets, out ralveto.Project.Props5.Search.SetRef[] refs)
         {
             var file = Path.Combine(Path.GetTempPath(), "viewer_" + Guid.NewGuid().ToString("N") + ".obj");
             try
             {
-                File.WriteAllText(file, string.Concat(new[] { "Wall1", "Pipe1", "Wall2", "Pipe2" }.Select((name, i) =>
-                    $"o {name}\nv {2 * i} 0 0\nv {2 * i + 1} 0 0\nv {2 * i + 1} 1 0\nv {2 * i} 1 0\nf {4 * i + 1} {4 * i + 2} {4 * i + 3} {4 * i + 4}\n")));
+                // the viewer's x is the model's mirrored, its z the model's -y
+                File.WriteAllText(file, string.Concat(new[] { ("Wall1", 0.0), ("Pipe1", 0.5), ("Wall2", 4.0), ("Pipe2", 6.0) }.Select((o, i) =>
+                    Program.Tests.Ifc.IfcProgramTests.Box(o.Item1, 8 * i, (-o.Item2 - 1, -1, 0), (-o.Item2, 0, 1)))));
                 var prj = new ImporterProject(file);
                 var (result, _, _) = ImportObjTests.Export(file, prj);
                 Assert.True(result.IsOk, result.ToString());
-                Assert.Equal(4, Program.Tests.Ifc.SceneProcessorOutput.Write(prj.Project, prj.Cad.id));
-                var projectPath = prj.Project.GetProjectReference().FilePath;
-                var folder = Path.Combine(Path.GetDirectoryName(projectPath), Path.GetFileNameWithoutExtension(projectPath));
-                foreach (var scene3 in Directory.GetFiles(folder, "scene3", SearchOption.AllDirectories))
+                prj.ProcessAndMoveToViewer();
+                ralveto.Project.Props5.Search.SetRef[] saved = null;
+                WithIssueStore(prj, () =>
                 {
-                    var scene = vim.Scene3Def.Deserialize(new MemoryStream(File.ReadAllBytes(scene3)));
-                    var blobPath = Path.Combine(Path.GetDirectoryName(scene3), scene.blobs[0].path);
-                    var blob = File.ReadAllBytes(blobPath);
-                    var pipe = Records<vim.Fragment3Def>(blob, scene.fragments[0])[1];
-                    for (int v = 0; v < pipe.verticesCount; v++)
-                    {
-                        var at = (int)pipe.storage.offset + v * 12;
-                        BitConverter.GetBytes(BitConverter.ToSingle(blob, at) - 1.5f).CopyTo(blob, at);
-                    }
-                    File.WriteAllBytes(blobPath, blob);
-                }
-                AddTrees(folder);
-                Consolidated();
-                var args = new vim.MarkerAPI.OpenProjectArgs { project = prj.Project };
-                var res = vim.Marker.api.OpenProject(args);
-                if (res.res == amazon.lib.Result.NeedsUpdate)
-                    res = vim.Marker.api.UpdateAndOpenProject(new vim.AppOp.Context("UpdateAndOpenProject"), args).Result;
-                Assert.True(res.IsOk, res.ToString());
-                res = viewer::SSet.DataBridge.AddSearchSets(sets.ToList());
-                Assert.True(res.IsOk, res.ToString());
-                refs = sets.Select(vim.Marker.api.SearchSets.GetSetRef).ToArray();
-                vim.Marker.api.CloseProject();
+                    var added = viewer::SSet.DataBridge.AddSearchSets(sets.ToList());
+                    Assert.True(added.IsOk, added.ToString());
+                    saved = sets.Select(vim.Marker.api.SearchSets.GetSetRef).ToArray();
+                });
+                refs = saved;
                 return prj;
             }
             finally { File.Delete(file); }
         }
 
-        static T[] Records<T>(byte[] blob, vim.Storage3Def storage) where T : struct
+        /// <summary>The project's issue store given the local workflow, as the command line's open does (026
+        /// ProjectManager), for the viewer without the hub; what is given is done while it is open.</summary>
+        internal static void WithIssueStore(ImporterProject prj, Action opened = null)
         {
-            var size = Marshal.SizeOf(typeof(T));
-            var handle = GCHandle.Alloc(blob, GCHandleType.Pinned);
-            try
-            {
-                return Enumerable.Range(0, storage.items_count).Select(i =>
-                    Marshal.PtrToStructure<T>(handle.AddrOfPinnedObject() + (int)storage.offset + i * size)).ToArray();
-            }
-            finally { handle.Free(); }
-        }
-
-        /// <summary>The rest of the scene processor's output: each part scene's search tree (scene3's trees record),
-        /// the viewer's QuantizedBvh over its objects' boxes (a leaf per object; the objects' matrices are identity).</summary>
-        static void AddTrees(string projectFolder)
-        {
-            foreach (var file in Directory.GetFiles(projectFolder, "scene3", SearchOption.AllDirectories))
-            {
-                var scene = vim.Scene3Def.Deserialize(new MemoryStream(File.ReadAllBytes(file)));
-                var blobPath = Path.Combine(Path.GetDirectoryName(file), scene.blobs[0].path);
-                var blob = File.ReadAllBytes(blobPath);
-                var fragments = Records<vim.Fragment3Def>(blob, scene.fragments[0]);
-                var boxes = Records<vim.Object3Def>(blob, scene.objs[0]).Select(o =>
-                {
-                    var points = Enumerable.Range(o.fragment_index, o.fragment_count).SelectMany(f => Enumerable.Range(0, fragments[f].verticesCount)
-                        .Select(v => (int)fragments[f].storage.offset + v * 12)
-                        .Select(at => new Vector3(BitConverter.ToSingle(blob, at), BitConverter.ToSingle(blob, at + 4), BitConverter.ToSingle(blob, at + 8)))).ToList();
-                    return (min: points.Aggregate(Vector3.Min), max: points.Aggregate(Vector3.Max));
-                }).ToList();
-                // a leaf per object (no packed leaves): the renderer's front-to-back walks and the clash run's broad phase read one object a leaf
-                var tree = new viewer::SceneBuilder.QuantizedBvh { useExNode = false };
-                tree.setQuantizationValues(boxes.Select(b => b.min).Aggregate(Vector3.Min), boxes.Select(b => b.max).Aggregate(Vector3.Max));
-                tree.quantizedLeafNodes = new viewer::SceneBuilder.QuantizedBvh.Node[boxes.Count];
-                for (int i = 0; i < boxes.Count; i++)
-                {
-                    var (min, max) = boxes[i];
-                    tree.quantizedLeafNodes[i].m_escapeIndexOrTriangleIndex = i;
-                    tree.quantize(ref tree.quantizedLeafNodes[i].aabbMin, ref min, false);
-                    tree.quantize(ref tree.quantizedLeafNodes[i].aabbMax, ref max, true);
-                }
-                tree.buildInternal();
-                var output = new MemoryStream();
-                output.Write(blob, 0, blob.Length);
-                var writer = new BinaryWriter(output);
-                tree.Serialize(writer);
-                writer.Flush();
-                scene.trees = new List<vim.Storage3Def> { new vim.Storage3Def { blob_index = 0, offset = blob.Length, lenght = output.Length - blob.Length } };
-                File.WriteAllBytes(blobPath, output.ToArray());
-                File.WriteAllBytes(file, vim.Scene3Def.SerializeToBytes(scene));
-            }
+            Consolidated();
+            var args = new vim.MarkerAPI.OpenProjectArgs { project = prj.Project };
+            var res = vim.Marker.api.OpenProject(args);
+            if (res.res == amazon.lib.Result.NeedsUpdate)
+                res = vim.Marker.api.UpdateAndOpenProject(new vim.AppOp.Context("UpdateAndOpenProject"), args).Result;
+            Assert.True(res.IsOk, res.ToString());
+            opened?.Invoke();
+            vim.Marker.api.CloseProject();
         }
 
         /// <summary>The levels the test project's scene parts hold (given highest first, as an exporter may hand them).</summary>
