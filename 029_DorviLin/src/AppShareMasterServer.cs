@@ -487,7 +487,8 @@ namespace DorviLin
 		{
 			// Quoted so that a path containing spaces arrives as one argument.
 			if (!string.IsNullOrEmpty(arg)) arg = "\"" + arg + "\"";
-			launch(getEditorLocation(), arg, null, false, result);
+			// Kept, so that its requester's close request (the scheduler's, once the import is done) ends it.
+			launch(getEditorLocation(), arg, null, true, result);
 		}
 		public void LaunchViewer(string arguments, Action<AppServer> finalizer)
 		{

@@ -113,45 +113,6 @@ namespace Program.Tests.Scheduler
         public void Stop() => ServiceClient.Singleton.End();
     }
 
-    /// <summary>The scene processor (040) in an AppDomain of its own (its own ServiceClient), started as WPF's
-    /// Application.Run starts its App (OnStartup on a dispatcher thread; Application doesn't run under Mono), with the
-    /// BELDELIN_CLIENT value of the hub's launch so that the hub takes it for the editor it launched.</summary>
-    public class SceneProcessorApp : MarshalByRefObject
-    {
-        public string Start(string client)
-        {
-            Environment.SetEnvironmentVariable("BELDELIN_CLIENT", client);
-            var started = new ManualResetEventSlim();
-            string error = null;
-            var thread = new Thread(() =>
-            {
-                try
-                {
-                    SynchronizationContext.SetSynchronizationContext(new Revit.DispatcherContext(System.Windows.Threading.Dispatcher.CurrentDispatcher));
-                    var app = new AlvaTec.App();
-                    typeof(AlvaTec.App).GetMethod("OnStartup", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                        .Invoke(app, new object[] { new System.Windows.StartupEventArgs() });
-                }
-                catch (Exception e) { error = e.ToString(); }
-                started.Set();
-                if (error == null) System.Windows.Threading.Dispatcher.Run();
-            }) { IsBackground = true };
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            if (!started.Wait(15000)) return "not started";
-            if (error != null) return error;
-            for (int i = 0; i < 750 && !ServiceClient.Singleton.IsConnected; i++) Thread.Sleep(20);
-            Environment.SetEnvironmentVariable("BELDELIN_CLIENT", null);
-            return ServiceClient.Singleton.IsConnected ? "connected" : "not connected";
-        }
-
-        /// <summary>Whether its master was handed an import (AppSPMaster.Active, set by rpcImport's Import).</summary>
-        public bool Imported => AlvaTec.App.AppSP?.Active == true;
-
-        /// <summary>It leaves the hub, as its process end would (its domain stays loaded: see the supervisor's).</summary>
-        public void Leave() => ServiceClient.Singleton.End();
-    }
-
     [Collection("Hub")]
     public class ServiceAndCommandLineTests : HubTestBase, IDisposable
     {
@@ -366,13 +327,10 @@ static class TestCadProgram
                 db.InsertOrReplace(new ralveto.db.ProjectParamAsBool { id = ralveto.db.ProjectParamType.ProjectPublished, value = true });
             project.Project.Dispose();
 
-            // the CAD installed under an id of its own (the registry is machine-wide); the editor's location a launcher that
-            // notes the launch (its BELDELIN_CLIENT and process) for the test, which starts 040's App as that process would
+            // the CAD installed under an id of its own (the registry is machine-wide); the editor the hub starts for the
+            // import is 040's AlvaTec.exe, the copy next to the tests, which runs on the WPF stand-ins there
             var exe = CompileTestCad();
-            var launched = Path.Combine(Path.GetTempPath(), "sched-sp-" + Guid.NewGuid().ToString("N") + ".txt");
-            var launcher = Path.Combine(Path.GetTempPath(), "sched-sp-" + Guid.NewGuid().ToString("N") + ".sh");
-            File.WriteAllText(launcher, "#!/bin/sh\necho \"$BELDELIN_CLIENT $$\" > '" + launched + "'\nexec sleep 180\n");
-            Process.Start("chmod", "+x '" + launcher + "'").WaitForExit();
+            var sceneProcessor = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AlvaTec.exe");
             var cadId = "Revit2024_" + Guid.NewGuid().ToString("N").Substring(0, 8);
             var notes = Path.Combine(Path.GetTempPath(), "sched-cad-" + Guid.NewGuid().ToString("N") + ".txt");
             Environment.SetEnvironmentVariable("SCHED_TEST_CAD_FILE", notes);
@@ -384,21 +342,20 @@ static class TestCadProgram
             using (var editorKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Evvirel SA\Beldelin\Editor"))
             {
                 previousEditor = editorKey.GetValue("Location") as string;
-                editorKey.SetValue("Location", launcher);
+                editorKey.SetValue("Location", sceneProcessor);
             }
             UseNewScheduler();
-            AppDomain spDomain = null;
-            SceneProcessorApp sp = null;
-            string spStarted = null;
-            var spLauncher = new Thread(() =>
+            // the hub's record of each start of the scene processor whose program joined it (its launch counter matched)
+            string[] Joined() => amazon.lib.Log.GetLog().Where(l => l.Contains("Launched " + sceneProcessor + ", counter: ")).ToArray();
+            var joinedBefore = Joined();
+            // the process the hub started for its last launch, as it logged it
+            string Started()
             {
-                var line = WaitFor(() => File.Exists(launched) && File.ReadAllText(launched).Contains(" ") ? File.ReadAllText(launched).Trim() : null, 180000);
-                if (line == null) return;
-                spDomain = AppDomain.CreateDomain("SceneProcessor" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
-                sp = (SceneProcessorApp)spDomain.CreateInstanceAndUnwrap(typeof(SceneProcessorApp).Assembly.FullName, typeof(SceneProcessorApp).FullName);
-                spStarted = sp.Start(line.Split(' ')[0]);
-            }) { IsBackground = true };
-            spLauncher.Start();
+                var hubLog = amazon.lib.Log.GetLog();
+                var launch = hubLog.FindLastIndex(l => l.Contains("Launch " + sceneProcessor + ", counter: "));
+                return launch < 0 ? null : hubLog.Skip(launch).Select(l => System.Text.RegularExpressions.Regex.Match(l, @"process '.*' #(\d+) started"))
+                    .FirstOrDefault(m => m.Success)?.Groups[1].Value;
+            }
             try
             {
                 StartService();
@@ -425,19 +382,18 @@ static class TestCadProgram
                 var asked = File.Exists(notes) ? File.ReadAllText(notes) : "";
                 Assert.True(ran != null && ran.StartsWith("Success"), ran + "\n" + asked + "\n" + Log());
                 Assert.Contains("export " + folder, asked);
-                // the editor the hub launched for the import is 040's scene processor, and its master did the import
-                Assert.True(spStarted == "connected", spStarted);
-                Assert.True(sp.Imported);
+                // the editor the hub launched for the import is 040's program, which joined it and answered the import
+                // (the run's success: Step45 fails it on any other answer)
+                Assert.True(Joined().Except(joinedBefore).Any(), string.Join("\n", amazon.lib.Log.GetLog().Where(l => l.Contains("AlvaTec"))));
+                // the scheduler then has the hub close it
+                Assert.NotNull(WaitFor(() => amazon.lib.Log.GetLog().FirstOrDefault(l => l.Contains(" #" + Started() + " exited with code")), 60000));
                 // the CAD the other task names was never installed: the code's error, the run recorded as failed
                 Assert.True(failed != null && failed.StartsWith("Failure") && failed.Contains("Could not find cad in registry: " + missing.ExportData.Models[0].CadFullId), failed + "\n" + Log());
             }
             finally
             {
-                sp?.Leave();
-                if (File.Exists(launched) && int.TryParse(File.ReadAllText(launched).Trim().Split(' ').Last(), out var pid))
+                if (int.TryParse(Started(), out var pid))
                     try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { } catch (InvalidOperationException) { }
-                File.Delete(launched);
-                File.Delete(launcher);
                 Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\Evvirel SA\Beldelin\CADs\" + cadId, false);
                 using (var editorKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Evvirel SA\Beldelin\Editor"))
                     if (previousEditor == null) editorKey.DeleteValue("Location", false); else editorKey.SetValue("Location", previousEditor);
