@@ -65,8 +65,8 @@ namespace System.Windows.Data
 
 // The application class the windowless WPF importers (031's App) derive from, so their App type loads under
 // Mono in the tests (031's import reads App.parent_transform): the start/exit hooks and shutdown; MainWindow,
-// Windows and Resources for the windows below; Run, so a WPF program (042's BribeRo.exe, the share GUI the hub
-// starts) starts next to the stand-ins.
+// Windows and Resources for the windows below; Run, so a WPF program the hub starts (042's BribeRo.exe, the share
+// GUI; 040's AlvaTec.exe, the scene processor) starts next to the stand-ins.
 namespace System.Windows
 {
     public enum ShutdownMode { OnLastWindowClose, OnMainWindowClose, OnExplicitShutdown }
