@@ -414,7 +414,8 @@ public class AppearanceProfilerController : MonoBehaviour
 
             viewer.PhasesBar.SetActive(AppProfiler.PhaseLoader.HasPhases);
         }
-        toggleableGestureHandler.IsActive = value;
+        // the handler is made on first use (a panel is closed as it is set up, before its handlers are asked for)
+        ((ToggleableGestureHandler)GestureHandler).IsActive = value;
     }
     
     private void HandleChangeFilterType(AppProfiler.FilterEnum value)

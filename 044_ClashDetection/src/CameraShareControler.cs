@@ -407,28 +407,38 @@ public class CameraShareControler : MonoBehaviour
     private void SubscribeToEvents()
     {
         Web.OnConnectionChanged += WebConnectionChanged;
-        Singleton<NetworkControl>.Instance.Client.NetworkUser_Joined += UserAddedHandler;
-        Singleton<NetworkControl>.Instance.Client.NetworkUser_Leaved += UserRemovedHandler;
+        // the network client is missing while the viewer runs without one (NetworkControl.Client: callers use ?.)
+        var client = Singleton<NetworkControl>.Instance.Client;
+        if (client != null)
+        {
+            client.NetworkUser_Joined += UserAddedHandler;
+            client.NetworkUser_Leaved += UserRemovedHandler;
 
-        Singleton<NetworkControl>.Instance.Client.NetworkUser_SyncStates += UserSyncStateChangedHandler;
-        Singleton<NetworkControl>.Instance.Client.CameraShare_AnswerJoin_Cancel += UserChangedHandler;
-        Singleton<NetworkControl>.Instance.Client.CameraShare_RequestSwap += UserChangedHandler;
-        Singleton<NetworkControl>.Instance.Client.CameraShare_RequestSwap_Cancel += UserChangedHandler;
-        Singleton<NetworkControl>.Instance.Client.OnRoomReadyEstablished += RoomReadyEstablishedHandler;
+            client.NetworkUser_SyncStates += UserSyncStateChangedHandler;
+            client.CameraShare_AnswerJoin_Cancel += UserChangedHandler;
+            client.CameraShare_RequestSwap += UserChangedHandler;
+            client.CameraShare_RequestSwap_Cancel += UserChangedHandler;
+            client.OnRoomReadyEstablished += RoomReadyEstablishedHandler;
+        }
         ProjectManager.Instance.Prj4_ChangedViewerScene += ChangedViewerSceneHandler;
     }
 
     private void UnsubscribeFromEvents()
     {
         Web.OnConnectionChanged -= WebConnectionChanged;
-        Singleton<NetworkControl>.Instance.Client.NetworkUser_Joined -= UserAddedHandler;
-        Singleton<NetworkControl>.Instance.Client.NetworkUser_Leaved -= UserRemovedHandler;
+        // the network client is missing while the viewer runs without one (NetworkControl.Client: callers use ?.)
+        var client = Singleton<NetworkControl>.Instance.Client;
+        if (client != null)
+        {
+            client.NetworkUser_Joined -= UserAddedHandler;
+            client.NetworkUser_Leaved -= UserRemovedHandler;
 
-        Singleton<NetworkControl>.Instance.Client.NetworkUser_SyncStates -= UserSyncStateChangedHandler;
-        Singleton<NetworkControl>.Instance.Client.CameraShare_AnswerJoin_Cancel -= UserChangedHandler;
-        Singleton<NetworkControl>.Instance.Client.CameraShare_RequestSwap -= UserChangedHandler;
-        Singleton<NetworkControl>.Instance.Client.CameraShare_RequestSwap_Cancel -= UserChangedHandler;
-        Singleton<NetworkControl>.Instance.Client.OnRoomReadyEstablished -= RoomReadyEstablishedHandler;
+            client.NetworkUser_SyncStates -= UserSyncStateChangedHandler;
+            client.CameraShare_AnswerJoin_Cancel -= UserChangedHandler;
+            client.CameraShare_RequestSwap -= UserChangedHandler;
+            client.CameraShare_RequestSwap_Cancel -= UserChangedHandler;
+            client.OnRoomReadyEstablished -= RoomReadyEstablishedHandler;
+        }
         ProjectManager.Instance.Prj4_ChangedViewerScene -= ChangedViewerSceneHandler;
     }
 

@@ -1,34 +1,92 @@
-// Example host for the viewer: Unity's part only. It creates the scene's main camera and the root GameObject with the
-// viewer's startup settings manager, EntryPoint and Initializer (AddComponent runs Awake), then runs frames (Start, then
-// Update and LateUpdate each frame). The viewer reads its options from this process's command line:
-//   mono ViewerHost.exe fileToOpenUrl=/path/project navigationMode=Revit uiScale=2
+// Example host for the viewer: Unity's part only. It registers the build's resources, creates the scene's camera rig
+// and the root GameObject with the viewer's startup settings manager, EntryPoint and Initializer (AddComponent runs
+// Awake), then runs frames (Start, then Update, the main thread's posted work and LateUpdate each frame, paced as the
+// player paces them). The viewer reads its startup settings from StreamingAssets/viewer.config (here a consolidated
+// build, as the suite's export writes it: the project it opens is ${CachePath}/Project.vimproj, the folder
+// StreamingAssets/Project) and its options from this process's command line:
+//   mono ViewerHost.exe navigationMode=Revit uiScale=2
+// After the frames it prints the startup settings, the opened project's objects, their bounds and what a ray along
+// them picks.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace ViewerHost
 {
     public static class Program
     {
-        const int Frames = 30;
+        const int Frames = 600;
 
         public static int Main(string[] args)
         {
-            // the scene: its 3D camera, then the root holding the viewer's entry point
-            var camera = new GameObject("MainCamera") { tag = "MainCamera" };
-            camera.AddComponent<Camera>();
             // the player's streaming assets beside it (its startup settings: StreamingAssets/viewer.config)
-            Application.streamingAssetsPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StreamingAssets");
-            var root = new GameObject("Root");
-            root.AddComponent<config.StartupSettingsManager>();
-            root.AddComponent<EntryPoint>();
-            root.AddComponent<Initializer>();
+            Start(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StreamingAssets"));
             for (int i = 0; i < Frames; i++)
+            {
                 EngineLoop.Tick(1f / 30);
+                System.Threading.Thread.Sleep(10);
+            }
 
             Console.WriteLine($"ProjectToOpen: {config.StartupSettings.ProjectToOpen}");
             Console.WriteLine($"NavigationMode: {config.StartupSettings.NavigationMode}");
             Console.WriteLine($"UIScale: {config.StartupSettings.UIScale}");
+            PrintProject();
             return 0;
+        }
+
+        /// <summary>The engine's part of the player's start: the build's resources and the scene (its camera rig, the root
+        /// holding the viewer's startup settings manager, entry point and initializer, the rig's navigation) loaded with
+        /// these streaming assets.</summary>
+        public static void Start(string streamingAssetsPath)
+        {
+            // the scene's camera rig: the navigation pivot, its head, the 3D camera under it
+            var pivot = new GameObject("CameraPivot");
+            var head = new GameObject("CameraHead");
+            head.transform.SetParent(pivot.transform, false);
+            var camera = new GameObject("MainCamera") { tag = "MainCamera" };
+            camera.transform.SetParent(head.transform, false);
+            camera.AddComponent<Camera>();
+            // the build's resources: the sky's source faces
+            var skybox = new Material(Shader.Find("Skybox/6 Sided"));
+            foreach (var face in new[] { "_FrontTex", "_BackTex", "_LeftTex", "_RightTex", "_UpTex", "_DownTex" })
+                skybox.SetTexture(face, new Texture2D(4, 4) { name = face });
+            Resources.Register("InitialSkybox", skybox);
+            Application.streamingAssetsPath = streamingAssetsPath;
+            var root = new GameObject("Root");
+            root.AddComponent<config.StartupSettingsManager>();
+            root.AddComponent<EntryPoint>();
+            root.AddComponent<Initializer>();
+            pivot.AddComponent<AdvancedCamera>();
+        }
+
+        /// <summary>The loaded project's objects (its tree's leaves) and their bounds, as the viewer's scene holds them.</summary>
+        static void PrintProject()
+        {
+            var project = LoadedProject.Instance;
+            Console.WriteLine($"Project: {project?.Title ?? "none"} ({SceneLoader.State})");
+            if (project == null || !SceneLoader.IsLoaded)
+                return;
+            var tree = SceneBuilder.Instance.TreeModel;
+            tree.GetUnloadLoadHeads(out _, out _, out var heads);
+            var objects = new List<ralveto.Project.Props5.EntityID>();
+            void walk(ralveto.Project.Props5.EntityID entity)
+            {
+                var children = SceneProps.Instance.GetChildren(entity).ToList();
+                if (children.Count == 0 && !objects.Contains(entity))
+                    objects.Add(entity);
+                children.ForEach(walk);
+            }
+            heads.ForEach(walk);
+            Console.WriteLine($"Objects: {objects.Count} ({string.Join(", ", objects.Select(o => SceneProps.Instance.GetEvvirelName(o)))})");
+            if (!tree.GetNotHiddenAABB(out var min, out var max))
+                return;
+            Console.WriteLine($"Bounds: {min} - {max}");
+            // what a click along the bounds' length through their middle picks (Clicks3DHelperShared.GetHitByRay)
+            var middle = (min + max) / 2;
+            var ray = new Ray(new Vector3(min.x - 1, middle.y, middle.z), Vector3.right);
+            if (Clicks3DHelperShared.GetHitByRay(ray, out var hit) && hit.sceneObj is SceneBuilder.Obj obj)
+                Console.WriteLine($"Picked from {ray.origin} along x: {SceneProps.Instance.GetEvvirelName(tree.EntityIDbyObj(obj, SelectionResolver.SelectionResolutionType.LastObject))}");
         }
     }
 }

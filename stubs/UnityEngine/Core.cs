@@ -6,6 +6,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 
 namespace UnityEngine
 {
@@ -130,9 +131,9 @@ namespace UnityEngine
         public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
         public Component[] GetComponents(Type type) => components.Where(c => type.IsInstanceOfType(c) && !c.destroyed).ToArray();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+        public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
         public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-        public Component GetComponentInChildren(Type type, bool includeInactive) => GetComponentsInChildren(type, includeInactive).FirstOrDefault();
+        public Component GetComponentInChildren(Type type, bool includeInactive) => GetComponentsInChildren(type, includeInactive).FirstOrDefault() ?? SceneDefaults.SceneChild(this, type);
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => GetComponentsInChildren(typeof(T), includeInactive).Cast<T>().ToArray();
         public void GetComponentsInChildren<T>(List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(false)); }
@@ -329,6 +330,29 @@ namespace UnityEngine
         static readonly object loop = new object();
         static T[] Copy<T>(List<T> list) { lock (loop) return list.ToArray(); }
         public static int FrameCount { get; private set; }
+        /// <summary>The engine's main-thread context (Unity's UnitySynchronizationContext): the thread that loads the scene
+        /// takes it when it has none of its own; what is posted to it runs in a frame, after Update and the coroutines
+        /// (what that posts, in the next frame).</summary>
+        sealed class MainThreadContext : SynchronizationContext
+        {
+            readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object)> posted = new System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object)>();
+            public override void Post(SendOrPostCallback d, object state) => posted.Enqueue((d, state));
+            public override void Send(SendOrPostCallback d, object state)
+            {
+                if (Current == this) { d(state); return; }
+                using var done = new ManualResetEventSlim();
+                Post(s => { try { d(s); } finally { done.Set(); } }, state);
+                done.Wait();
+            }
+            public override SynchronizationContext CreateCopy() => this;
+            internal void Run()
+            {
+                for (int n = posted.Count; n > 0 && posted.TryDequeue(out var item); n--)
+                    try { item.Item1(item.Item2); } catch (Exception e) { Debug.LogException(e); }
+            }
+        }
+        static readonly MainThreadContext mainContext = new MainThreadContext();
+        static bool contextGiven;
         internal static bool Call(object target, string method, object arg)
         {
             for (var t = target.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
@@ -350,6 +374,7 @@ namespace UnityEngine
         internal static void Added(Component c, bool instantiated = false)
         {
             if (!(c is Behaviour b)) return;
+            if (!contextGiven) { contextGiven = true; if (SynchronizationContext.Current == null) SynchronizationContext.SetSynchronizationContext(mainContext); }
             if (b is MonoBehaviour) SceneDefaults.Fill(b);
             lock (loop) behaviours.Add(b);
             if (!b.gameObject.activeInHierarchy) { lock (loop) awaitingAwake.Add(b); return; }
@@ -399,6 +424,7 @@ namespace UnityEngine
             foreach (var p in Copy(invokes))
                 if (p.at <= Time.time) { if (p.repeat >= 0) p.at += Math.Max(p.repeat, 1e-4f); else lock (loop) invokes.Remove(p); Call(p.owner, p.method, null); }
             foreach (var c in Copy(coroutines)) Step(c);
+            mainContext.Run();
             foreach (var b in Copy(behaviours)) if (!b.destroyed && b.isActiveAndEnabled) Call(b, "LateUpdate", null);
             // then each enabled camera renders: the scripts on its object get OnPreCull (what they draw is kept for the frame)
             Graphics.Drawn.Clear();

@@ -231,7 +231,17 @@ namespace UnityEngine.EventSystems
     public class EventSystem : UIBehaviour
     {
         static readonly List<EventSystem> systems = new List<EventSystem>();
-        public static EventSystem current { get => systems.Count > 0 ? systems[0] : null; set { if (value != null) { systems.Remove(value); systems.Insert(0, value); } } }
+        static EventSystem sceneSystem;
+        /// <summary>The scene's event system (a scene's object: made when first asked for), or the one made current.</summary>
+        public static EventSystem current
+        {
+            get
+            {
+                if (sceneSystem == null && systems.Count == 0) { sceneSystem = new GameObject("EventSystem").AddComponent<EventSystem>(); if (!systems.Contains(sceneSystem)) systems.Add(sceneSystem); }
+                return systems.Count > 0 ? systems[0] : null;
+            }
+            set { if (value != null) { systems.Remove(value); systems.Insert(0, value); } }
+        }
         public bool sendNavigationEvents { get; set; } = true;
         public int pixelDragThreshold { get; set; } = 10;
         public GameObject firstSelectedGameObject { get; set; }
@@ -245,7 +255,7 @@ namespace UnityEngine.EventSystems
         public bool IsInputFieldFocused => currentSelectedGameObject != null && currentSelectedGameObject.GetComponent<UnityEngine.UI.InputField>() is UnityEngine.UI.InputField f && f.isFocused
             || (IsExternalInputFieldFocusedCallback?.GetInvocationList().Any(d => ((Func<bool>)d)()) ?? false);
         public BaseInputModule currentInputModule => GetComponent<BaseInputModule>();
-        protected override void OnEnable() { base.OnEnable(); systems.Add(this); }
+        protected override void OnEnable() { base.OnEnable(); if (!systems.Contains(this)) systems.Add(this); }
         protected override void OnDisable() { systems.Remove(this); base.OnDisable(); }
         public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData(this));
         public void SetSelectedGameObject(GameObject selected, BaseEventData pointer)

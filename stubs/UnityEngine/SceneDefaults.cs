@@ -6,10 +6,14 @@
 // objects do; it is a Transform to 3D code): a child
 // GameObject holding the component (of an abstract type, its first concrete kind; its own fields filled the same way), a GameObject, an empty string, an empty
 // array or list, a blank asset (material, texture, sprite: missing art; a GameObject made so gives a blank mesh renderer
-// when asked for one), a settings asset (ScriptableObject) with its declared values, or a new instance of a [Serializable] class (a
+// when asked for one), a settings asset (ScriptableObject) with its declared values, or a new instance of a [Serializable] class (made
+// without a constructor when the project's class has no plain one, as the engine makes it; a
 // [Serializable] struct's references are filled in place). Nothing is drawn or configured beyond that. The
 // GameObjects made so start inactive, as a prefab asset is and as a scene's hidden panels are: their behaviours wake
-// when the code shows them; a copy the code instantiates from one is live, as a prefab's copy is.
+// when the code shows them; a copy the code instantiates from one is live, as a prefab's copy is. The panels of an
+// object the code makes (a screen's singleton) are the scene's: one made for its reference to a behaviour of the
+// project starts active, as the scene loads them (hidden by their canvases), but for the prefabs and templates named
+// so; an object made here holds below it the project's behaviour its code looks for in its children.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -97,6 +101,10 @@ namespace UnityEngine
                 if (type.IsAbstract) type = Concrete(type);
                 if (type == null || type.ContainsGenericParameters || type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) == null || (filling.Contains(type) && type.Assembly != typeof(SceneDefaults).Assembly)) return null;
                 var child = Child(name, holder);
+                // a screen's panel of the project's is live; its prefabs, the engine's parts and what the panels hold wait to be shown
+                var lower = name.ToLowerInvariant();
+                if (!holder.placeholder && type.Assembly != typeof(SceneDefaults).Assembly && typeof(MonoBehaviour).IsAssignableFrom(type) && !lower.Contains("prefab") && !lower.Contains("template"))
+                    child.SetActive(true);
                 // a component it requires of an abstract type is, on a scene's object, one of its concrete kinds
                 foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
                     foreach (var rt in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
@@ -118,8 +126,10 @@ namespace UnityEngine
                 return asset;
             }
             if (typeof(Object).IsAssignableFrom(type) || type.IsAbstract || type.IsInterface || type.IsValueType || typeof(Delegate).IsAssignableFrom(type)) return null;
-            if (!type.IsSerializable || type.GetConstructor(Type.EmptyTypes) == null || depth >= MaxDepth) return null;
-            var value = Activator.CreateInstance(type);
+            // the engine makes a serialized class of the project's without calling a constructor when it has no plain one
+            bool plain = type.GetConstructor(Type.EmptyTypes) != null;
+            if (!type.IsSerializable || depth >= MaxDepth || !plain && (type.Assembly == typeof(object).Assembly || (type.Namespace ?? "").StartsWith("System"))) return null;
+            var value = plain ? Activator.CreateInstance(type) : System.Runtime.Serialization.FormatterServices.GetUninitializedObject(type);
             depth++;
             try { FillFields(value, holder, typeof(object)); }
             finally { depth--; }
@@ -138,6 +148,16 @@ namespace UnityEngine
                 if (t != null && !t.IsAbstract && !t.ContainsGenericParameters && abstractType.IsAssignableFrom(t) && t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
                     && (found == null || string.CompareOrdinal(t.FullName, found.FullName) < 0)) found = t;
             return concrete[abstractType] = found;
+        }
+
+        /// <summary>A scene's object made here holds, below it, the project's behaviour its code looks for there (a
+        /// child the scene gives it, live as its panels are); null for any other object or kind.</summary>
+        internal static Component SceneChild(GameObject holder, Type type)
+        {
+            if (!holder.placeholder || type.IsAbstract || !typeof(MonoBehaviour).IsAssignableFrom(type) || type.Assembly == typeof(SceneDefaults).Assembly) return null;
+            var child = Child(type.Name, holder);
+            child.SetActive(true);
+            return child.AddComponent(type);
         }
 
         static Canvas sceneCanvas;

@@ -165,7 +165,13 @@ namespace iGUI
     }
     public class iGUIRoot : iGUIContainer
     {
-        public static iGUIRoot instance;
+        static iGUIRoot root;
+        /// <summary>The root that woke first: the scene's (made when first asked for, as the scene holds one).</summary>
+        public static iGUIRoot instance
+        {
+            get { if (root == null) root = new GameObject("iGUIRoot").AddComponent<iGUIRoot>(); return root; }
+            set => root = value;
+        }
         public static iGUIElement mouseOverElement;
         /// <summary>The pointer in GUI coordinates, as the elements test it for hover and clicks.</summary>
         public static Vector2 mousePositionGUI2D;
@@ -176,7 +182,7 @@ namespace iGUI
         public GUIStyle tipStyle = new GUIStyle();
         public float tooltipAppearTime = 0.5f;
         [NonSerialized] public iGUIEventCallback afterDrawCallback;
-        protected virtual void Awake() { if (instance == null) instance = this; }
+        protected virtual void Awake() { if (root == null) root = this; }
     }
     public class iGUILayoutRoot : iGUIContainer { }
     public class iGUILabel : iGUIElement { }

@@ -1,6 +1,7 @@
-// Issue 17, job 1: the viewer's start. examples/ViewerHost does the engine's part (the scene's camera, the root
-// with EntryPoint and Initializer, the frames); the options are read from its command line by
-// EntryPoint.AnalizeSpecificStartupSettings. In this process, StartedViewer does the same engine part once for every
+// Issue 17, job 1: the viewer's start. examples/ViewerHost does the engine's part (the build's resources, the scene's
+// camera rig, the root with the startup settings manager, EntryPoint and Initializer, the frames); the options are read
+// from its command line by EntryPoint.AnalizeSpecificStartupSettings. Issue 32, job 3: as the consolidated build its
+// viewer.config makes it, the project kept beside it opens from that start (the example run from a copy of its build). In this process, StartedViewer does the same engine part once for every
 // test of the "Viewer" collection.
 extern alias viewer;
 using System;
@@ -85,9 +86,12 @@ namespace Program.Tests.Viewer
         readonly StartedViewer viewer;
         public ViewerStartTests(StartedViewer viewer) => this.viewer = viewer;
 
-        static string RunHost(params string[] options)
+        static readonly string Host = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../examples/ViewerHost/bin/Debug/net48/ViewerHost.exe"));
+
+        static string RunHost(params string[] options) => RunBuild(Host, options);
+
+        static string RunBuild(string exe, params string[] options)
         {
-            var exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../examples/ViewerHost/bin/Debug/net48/ViewerHost.exe"));
             Assert.True(File.Exists(exe), exe);
             var psi = new ProcessStartInfo("mono", $"\"{exe}\" {string.Join(" ", options)}")
             {
@@ -105,12 +109,17 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
-        public void The_host_starts_the_viewer_with_its_options_in_the_startup_settings()
+        public void The_host_starts_the_viewer_with_its_options_in_the_startup_settings_and_a_missing_project_is_reported()
         {
+            // the consolidated build takes its project from viewer.config, not the command line; the example's
+            // StreamingAssets hold no project: the open reports it as the code does (its database is not found) and
+            // the viewer goes on to the end of its frames
             var output = RunHost("fileToOpenUrl=/tmp/project.vim", "navigationMode=revit", "uiScale=2");
-            Assert.Contains("ProjectToOpen: /tmp/project.vim", output);
+            Assert.Matches("ProjectToOpen: file://.*/StreamingAssets/Project\\.vimproj", output);
             Assert.Contains("NavigationMode: Revit", output);
             Assert.Contains("UIScale: 2", output);
+            Assert.Contains("receive message for user: 'Error: NetError'", output);
+            Assert.Contains("Project: none (NotLoaded)", output);
         }
 
         [Fact]
@@ -118,11 +127,41 @@ namespace Program.Tests.Viewer
         {
             // an unknown navigation mode is logged (Enum.Parse throws) and leaves the setting as it was; an
             // unparsable uiScale falls back to 1
-            var output = RunHost("navigationMode=Sideways", "uiScale=big", "fileToOpenUrl=/tmp/other.vim");
+            var output = RunHost("navigationMode=Sideways", "uiScale=big");
             Assert.Contains("Requested value 'Sideways' was not found", output);
             Assert.DoesNotContain("NavigationMode: Sideways", output);
             Assert.Contains("UIScale: 1", output);
-            Assert.Contains("ProjectToOpen: /tmp/other.vim", output);
+        }
+
+        [Fact]
+        public void The_consolidated_builds_project_opens_from_the_start_its_objects_in_the_scene_and_a_ray_picks_one()
+        {
+            // the example's build with the project written through 002 (ViewerProject) kept beside it as the export
+            // keeps it (StreamingAssets/Project), its viewer.config naming ${CachePath}/Project.vimproj
+            using var prj = ViewerProject.Write();
+            var path = prj.Project.GetProjectReference().FilePath;
+            var build = Path.Combine(Path.GetTempPath(), "viewer_build_" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                Copy(Path.GetDirectoryName(Host), build);
+                Copy(Path.Combine(Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path)), Path.Combine(build, "StreamingAssets", "Project"));
+                var output = RunBuild(Path.Combine(build, "ViewerHost.exe"));
+                // opened and its 3D scene loaded: its two objects, their bounds, and the Wall first along them
+                Assert.Contains("Project: Importers (Loaded)", output);
+                Assert.Contains("Objects: 2 (Wall, Slab)", output);
+                Assert.Contains("Bounds: (0.00, 0.00, 0.00) - (3.00, 1.00, 1.00)", output);
+                Assert.Contains("Picked from (-1.00, 0.50, 0.50) along x: Wall", output);
+            }
+            finally { try { Directory.Delete(build, true); } catch (IOException) { } }
+        }
+
+        static void Copy(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (var file in Directory.GetFiles(from))
+                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            foreach (var dir in Directory.GetDirectories(from))
+                Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
         }
 
         [Fact]
