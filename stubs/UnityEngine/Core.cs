@@ -330,9 +330,10 @@ namespace UnityEngine
         static readonly object loop = new object();
         static T[] Copy<T>(List<T> list) { lock (loop) return list.ToArray(); }
         public static int FrameCount { get; private set; }
-        /// <summary>The engine's main-thread context (Unity's UnitySynchronizationContext): the thread that loads the scene
-        /// takes it when it has none of its own; what is posted to it runs in a frame, after Update and the coroutines
-        /// (what that posts, in the next frame).</summary>
+        /// <summary>The engine's main-thread context (Unity's UnitySynchronizationContext), which the host sets on the
+        /// player's main thread: what is posted to it runs in a frame, after Update and the coroutines (what that posts,
+        /// in the next frame).</summary>
+        public static SynchronizationContext MainThread => mainContext;
         sealed class MainThreadContext : SynchronizationContext
         {
             readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object)> posted = new System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object)>();
@@ -352,7 +353,6 @@ namespace UnityEngine
             }
         }
         static readonly MainThreadContext mainContext = new MainThreadContext();
-        static bool contextGiven;
         internal static bool Call(object target, string method, object arg)
         {
             for (var t = target.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
@@ -374,7 +374,6 @@ namespace UnityEngine
         internal static void Added(Component c, bool instantiated = false)
         {
             if (!(c is Behaviour b)) return;
-            if (!contextGiven) { contextGiven = true; if (SynchronizationContext.Current == null) SynchronizationContext.SetSynchronizationContext(mainContext); }
             if (b is MonoBehaviour) SceneDefaults.Fill(b);
             lock (loop) behaviours.Add(b);
             if (!b.gameObject.activeInHierarchy) { lock (loop) awaitingAwake.Add(b); return; }

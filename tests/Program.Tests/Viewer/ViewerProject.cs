@@ -248,12 +248,7 @@ namespace Program.Tests.Viewer
             var reference = bucket == null ? new ralveto.ProjectReference(path) : new ralveto.ProjectReference(bucket, path);
             var opened = InProgress(viewer, "OpenLocal", vim.AppOp.ResourceGuard.App,
                 (ctx, pr) => opener.OpenLocalProcess(ctx, pr, Path.GetFileNameWithoutExtension(path), reference), answer);
-            if (!opened.IsOk || hubRun)
-                return opened;
-            var loaded = InProgress(viewer, "OpeningScene", vim.UserInfo.Project.Guard, (ctx, pr) => opener.LoadSceneAsync(ctx, false, pr, true), answer);
-            // what the load posted to the engine's main thread (the view it sets) runs in the next frames
-            viewer.Frames(10);
-            return loaded;
+            return opened.IsOk && !hubRun ? InProgress(viewer, "OpeningScene", vim.UserInfo.Project.Guard, (ctx, pr) => opener.LoadSceneAsync(ctx, false, pr, true), answer) : opened;
         }
 
         /// <summary>Closes the project OpenFully opened, as the viewer closes the loaded project (its scene, markers and
