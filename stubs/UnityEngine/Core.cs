@@ -110,7 +110,7 @@ namespace UnityEngine
         {
             if (typeof(Transform).IsAssignableFrom(componentType) && components.Count > 0)
             {
-                if (componentType == typeof(RectTransform) && !(components[0] is RectTransform)) { var old = (Transform)components[0]; var rt = new RectTransform(); rt.m_GameObject = this; rt.CopyFrom(old); components[0] = rt; return rt; }
+                if (componentType == typeof(RectTransform) && !(components[0] is RectTransform)) { var old = (Transform)components[0]; var rt = new RectTransform(); rt.m_GameObject = this; rt.CopyFrom(old); components[0] = rt; old.OnDestroyInternal(); return rt; }
                 return components[0];
             }
             // components that require each other are added once each (requiring holds those being added)
