@@ -20,6 +20,8 @@ namespace ViewerHost
 
         public static int Main(string[] args)
         {
+            // the player's main thread: the engine's context, which brings awaited work back to the frames
+            System.Threading.SynchronizationContext.SetSynchronizationContext(EngineLoop.MainThread);
             // the player's streaming assets beside it (its startup settings: StreamingAssets/viewer.config)
             Start(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StreamingAssets"));
             for (int i = 0; i < Frames; i++)
@@ -35,13 +37,11 @@ namespace ViewerHost
             return 0;
         }
 
-        /// <summary>The engine's part of the player's start: its main thread's context, the build's resources and the scene (its camera rig, the root
+        /// <summary>The engine's part of the player's start: the build's resources and the scene (its camera rig, the root
         /// holding the viewer's startup settings manager, entry point and initializer, the rig's navigation) loaded with
         /// these streaming assets.</summary>
         public static void Start(string streamingAssetsPath)
         {
-            // the player's main thread: the engine's context, which brings awaited work back to the frames
-            System.Threading.SynchronizationContext.SetSynchronizationContext(EngineLoop.MainThread);
             // the scene's camera rig: the navigation pivot, its head, the 3D camera under it
             var pivot = new GameObject("CameraPivot");
             var head = new GameObject("CameraHead");

@@ -66,8 +66,7 @@ namespace Program.Tests.Viewer
         public bool Start()
         {
             ralveto.Utils.GlobalConfig.SettingsMode = ralveto.Utils.GlobalConfig.Mode.Stage;
-            // a build that is not consolidated, with the hub on (the settings viewer.config gives it)
-            viewer::config.StartupSettings.RunDorviLin = true;
+            // a build that is not consolidated, with the hub on (StartedViewer.Settings: the installer's viewer.config)
             viewer = OnMain(() => StartedViewer.Instance);
             for (int i = 0; i < 1500 && amazon.lib.Web.IsConnected != true; i++, Thread.Sleep(10))
                 Frames(1);

@@ -1,7 +1,8 @@
 // Issue 17, job 1: the viewer's start. examples/ViewerHost does the engine's part (the build's resources, the scene's
 // camera rig, the root with the startup settings manager, EntryPoint and Initializer, the frames); the options are read
 // from its command line by EntryPoint.AnalizeSpecificStartupSettings. Issue 32, job 3: as the consolidated build its
-// viewer.config makes it, the project kept beside it opens from that start (the example run from a copy of its build). In this process, StartedViewer does the same engine part once for every
+// viewer.config makes it, the project kept beside it opens from that start (the example run from a copy of its build).
+// Issue 32, job 4: in this process, StartedViewer runs the example's own start (ViewerHost.Program.Start) once for every
 // test of the "Viewer" collection.
 extern alias viewer;
 using System;
@@ -13,7 +14,7 @@ using V = viewer::aux;
 
 namespace Program.Tests.Viewer
 {
-    /// <summary>The viewer started in this process as examples/ViewerHost starts it (no options), once.</summary>
+    /// <summary>The viewer started in this process by examples/ViewerHost's start (no options), once.</summary>
     public sealed class StartedViewer : IDisposable
     {
         static readonly Lazy<StartedViewer> started = new Lazy<StartedViewer>(() => new StartedViewer(0));
@@ -21,6 +22,10 @@ namespace Program.Tests.Viewer
         public static StartedViewer Instance => started.Value;
 
         public StartedViewer() => _ = Instance;
+
+        /// <summary>The startup settings (viewer.config) the start in this AppDomain reads: the installer's (not a
+        /// consolidated build, with the hub).</summary>
+        public const string Settings = "<settings><parameter name=\"IsBinaryConsolidated\">false</parameter><parameter name=\"RunDorviLin\">true</parameter></settings>";
 
         /// <summary>After the viewer's tests, the core is the other apps' again: not the viewer's consolidated build
         /// (the viewer's tests open projects as it, ViewerProject).</summary>
@@ -37,22 +42,12 @@ namespace Program.Tests.Viewer
             var simple = ralveto.WebRequestSimpleFactory.External;
             var wrap = amazon.lib.WebRequestWrapFactory.External;
             var socket = amazon.lib.WebSocketWrap.WebSocketWrapFactory.External;
-            // the scene's camera rig: the navigation pivot, its head, the 3D camera under it
-            var pivot = new GameObject("CameraPivot");
-            var head = new GameObject("CameraHead");
-            head.transform.SetParent(pivot.transform, false);
-            var camera = new GameObject("MainCamera") { tag = "MainCamera" };
-            camera.transform.SetParent(head.transform, false);
-            camera.AddComponent<Camera>();
-            // the build's resources: the sky's source faces
-            var skybox = new Material(Shader.Find("Skybox/6 Sided"));
-            foreach (var face in new[] { "_FrontTex", "_BackTex", "_LeftTex", "_RightTex", "_UpTex", "_DownTex" })
-                skybox.SetTexture(face, new Texture2D(4, 4) { name = face });
-            Resources.Register("InitialSkybox", skybox);
-            var root = new GameObject("Root");
-            root.AddComponent<viewer::EntryPoint>();
-            root.AddComponent<viewer::Initializer>();
-            pivot.AddComponent<viewer::AdvancedCamera>();
+            // the example's own start (its engine part: resources, camera rig, root), over streaming assets of its own
+            // holding the installer's viewer.config
+            var assets = Path.Combine(Path.GetTempPath(), "viewer_assets_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(assets);
+            File.WriteAllText(Path.Combine(assets, "viewer.config"), Settings);
+            System.Reflection.Assembly.LoadFrom(ViewerStartTests.Host).GetType("ViewerHost.Program").GetMethod("Start").Invoke(null, new object[] { assets });
             ralveto.WebRequestSimpleFactory.External = simple;
             amazon.lib.WebRequestWrapFactory.External = wrap;
             amazon.lib.WebSocketWrap.WebSocketWrapFactory.External = socket;
@@ -86,7 +81,7 @@ namespace Program.Tests.Viewer
         readonly StartedViewer viewer;
         public ViewerStartTests(StartedViewer viewer) => this.viewer = viewer;
 
-        static readonly string Host = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../examples/ViewerHost/bin/Debug/net48/ViewerHost.exe"));
+        internal static readonly string Host = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../examples/ViewerHost/bin/Debug/net48/ViewerHost.exe"));
 
         static string RunHost(params string[] options) => RunBuild(Host, options);
 
