@@ -8,6 +8,7 @@ using ui5;
 using UnityEngine;
 
 
+[RequireComponent(typeof(Area))]
 public sealed class SuggesionContextMenu : MonoBehaviour
 {
     /// <summary>

@@ -191,6 +191,12 @@ namespace UnityEngine
                     for (var ty = c.GetType(); ty != typeof(MonoBehaviour) && ty != null; ty = ty.BaseType)
                         foreach (var f in ty.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                             if (typeof(Object).IsAssignableFrom(f.FieldType) && f.GetValue(c) is Object o && map.TryGetValue(o, out var copy)) f.SetValue(c, copy);
+            // and the copies' events are their own: the engine copies an event's serialized calls only, the listeners
+            // added at run time stay with the original's
+            foreach (var c in map.Values.OfType<Component>())
+                for (var ty = c.GetType(); ty != typeof(Component); ty = ty.BaseType)
+                    foreach (var f in ty.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        if (f.GetValue(c) is Events.UnityEventBase e) f.SetValue(c, Activator.CreateInstance(e.GetType(), true));
             foreach (var c in map.Values) if (c is Behaviour b) EngineLoop.Added(b, true);
             return g;
         }

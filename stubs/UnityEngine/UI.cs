@@ -890,7 +890,7 @@ namespace UnityEngine.UI
             m_Text = value; m_CaretPosition = Math.Min(m_CaretPosition, m_Text.Length); m_CaretSelectPosition = Math.Min(m_CaretSelectPosition, m_Text.Length);
             UpdateLabel(); if (sendCallback) SendOnValueChanged();
         }
-        protected virtual void UpdateLabel() { if (textComponent != null) textComponent.text = inputType == InputType.Password ? new string(asteriskChar, m_Text.Length) : m_Text; if (placeholder != null) placeholder.enabled = string.IsNullOrEmpty(m_Text); }
+        protected virtual void UpdateLabel() { if (textComponent != null) textComponent.text = inputType == InputType.Password ? new string(asteriskChar, m_Text.Length) : SpellCheckedLabel(); if (placeholder != null) placeholder.enabled = string.IsNullOrEmpty(m_Text); }
         protected void SendOnValueChanged() => onValueChanged?.Invoke(m_Text);
         protected void SendOnEndEdit() => onEndEdit?.Invoke(m_Text);
         protected void SendOnSubmit() => onSubmit?.Invoke(m_Text);
@@ -921,7 +921,7 @@ namespace UnityEngine.UI
         public virtual void OnBeginDrag(PointerEventData eventData) { }
         public virtual void OnDrag(PointerEventData eventData) { }
         public virtual void OnEndDrag(PointerEventData eventData) { }
-        public virtual void OnPointerClick(PointerEventData eventData) { ActivateInputField(); }
+        public virtual void OnPointerClick(PointerEventData eventData) { ActivateInputField(); if (eventData.button == PointerEventData.InputButton.Right) ShowSpellingMenu(eventData); }
         public virtual void OnSubmit(BaseEventData eventData) { if (!IsActive() || !IsInteractable()) return; if (!isFocused) ActivateInputField(); }
         public override void OnSelect(BaseEventData eventData) { base.OnSelect(eventData); if (shouldActivateOnSelect) ActivateInputField(); }
         public override void OnDeselect(BaseEventData eventData) { DeactivateInputField(); base.OnDeselect(eventData); }
@@ -949,6 +949,41 @@ namespace UnityEngine.UI
         public virtual float flexibleHeight => -1;
         public virtual int layoutPriority => 1;
         Transform ICanvasElement.transform => transform;
+        // The fork's spell checking, while the app's hooks say it is on: the label shows the text with the words the
+        // app's determiner flags marked by its highlighter (asked again each frame the field has focus: the determiner
+        // decides when to check anew); a right click opens the app's menu for the word at the caret (the stand-in lays
+        // out no glyphs, so a click does not move the caret), the word selected in the colour the menu gives, and the
+        // menu's answer (a word, or null for none) replaces it and has the text checked anew.
+        ParamsOfEditedText m_SpellCheckedParams;
+        ICollection<RangeInt> m_IncorrectWords;
+        bool IsSpellChecking => inputType != InputType.Password && IncorrectedWordDeterminer != null && IncorrectWordsHighlighter != null && SpellCheckerAviabilityDeterminer?.Invoke() == true;
+        string SpellCheckedLabel()
+        {
+            if (!IsSpellChecking) return m_Text;
+            m_IncorrectWords = IncorrectedWordDeterminer(new ParamsOfEditedText { text = m_Text, caretPosition = caretPosition, modificationTime = Time.realtimeSinceStartup }, ref m_SpellCheckedParams, m_IncorrectWords);
+            return IncorrectWordsHighlighter(m_Text, 0, m_IncorrectWords);
+        }
+        protected virtual void LateUpdate() { if (isFocused && IsSpellChecking) UpdateLabel(); }
+        void ShowSpellingMenu(PointerEventData eventData)
+        {
+            if (!IsSpellChecking || SpellCheckerMenuVisualizer == null) return;
+            bool inWord(int i) => i >= 0 && i < m_Text.Length && (char.IsLetterOrDigit(m_Text[i]) || m_Text[i] == '\'' || m_Text[i] == '`');
+            int start = caretPosition, end = caretPosition;
+            while (inWord(start - 1)) start--;
+            while (inWord(end)) end++;
+            if (start == end) return;
+            var asked = m_Text;
+            var colorBefore = selectionColor;
+            selectionAnchorPosition = start;
+            selectionFocusPosition = end;
+            selectionColor = SpellCheckerMenuVisualizer(eventData.position, textComponent != null ? textComponent.fontSize : 0, m_Text.Substring(start, end - start), answer =>
+            {
+                if (answer != null && m_Text == asked) { text = m_Text.Substring(0, start) + answer + m_Text.Substring(end); caretPosition = start + answer.Length; }
+                selectionColor = colorBefore;
+                m_SpellCheckedParams.Reset();
+                m_IncorrectWords = null;
+            });
+        }
     }
 
     public class Dropdown : Selectable, IPointerClickHandler, ISubmitHandler, ICancelHandler

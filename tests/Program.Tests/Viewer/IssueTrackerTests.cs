@@ -36,7 +36,7 @@ using SortingType = viewer::issue.sorting.SortingType;
 namespace Program.Tests.Viewer
 {
     [Collection("Viewer")]
-    public class IssueTrackerTests : IAsyncLifetime
+    public partial class IssueTrackerTests : IAsyncLifetime
     {
         readonly StartedViewer viewer;
         readonly string tmp = Path.Combine(Path.GetTempPath(), "issue-tracker-" + Guid.NewGuid().ToString("N"));

@@ -42,10 +42,11 @@ namespace Program.Tests.Viewer
             var simple = ralveto.WebRequestSimpleFactory.External;
             var wrap = amazon.lib.WebRequestWrapFactory.External;
             var socket = amazon.lib.WebSocketWrap.WebSocketWrapFactory.External;
-            // the example's own start (its engine part: resources, camera rig, root), over streaming assets of its own
-            // holding the installer's viewer.config
+            // the example's own start (its engine part: resources, camera rig, root), over a copy of the streaming
+            // assets its build ships (the spell checker's languages, the default stamps' templates) holding the
+            // installer's viewer.config
             var assets = Path.Combine(Path.GetTempPath(), "viewer_assets_" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(assets);
+            ViewerStartTests.Copy(Path.Combine(Path.GetDirectoryName(ViewerStartTests.Host), "StreamingAssets"), assets);
             File.WriteAllText(Path.Combine(assets, "viewer.config"), Settings);
             System.Reflection.Assembly.LoadFrom(ViewerStartTests.Host).GetType("ViewerHost.Program").GetMethod("Start").Invoke(null, new object[] { assets });
             ralveto.WebRequestSimpleFactory.External = simple;
@@ -115,6 +116,8 @@ namespace Program.Tests.Viewer
             Assert.Contains("UIScale: 2", output);
             Assert.Contains("receive message for user: 'Error: NetError'", output);
             Assert.Contains("Project: none (NotLoaded)", output);
+            // the spell checker's languages are shipped with it (StreamingAssets/spell.checker.config)
+            Assert.DoesNotContain("spell.checker.config", output);
         }
 
         [Fact]
@@ -150,7 +153,7 @@ namespace Program.Tests.Viewer
             finally { try { Directory.Delete(build, true); } catch (IOException) { } }
         }
 
-        static void Copy(string from, string to)
+        internal static void Copy(string from, string to)
         {
             Directory.CreateDirectory(to);
             foreach (var file in Directory.GetFiles(from))
