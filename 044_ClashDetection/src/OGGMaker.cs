@@ -170,10 +170,10 @@ public class OGGMaker {
 
     private AudioClip CreateClip(string name, Stream stream) {
         try {
-            // The stream length is halved for the sample count, with 1 channel at 16000 Hz,
-            // streamed through the read and position callbacks.
+            // The sample count is the stream length at 4 bytes per sample, with 1 channel at
+            // 16000 Hz, streamed through the read and position callbacks.
             var audioClip = AudioClip.Create(name,
-            (int)stream.Length / 2,
+            (int)stream.Length / 4,
             1,
             16000,
             true,

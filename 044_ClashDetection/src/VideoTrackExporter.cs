@@ -273,7 +273,7 @@ public class VideoTrackExporter : MonoBehaviour
                         if(!result) {
                             Debug.LogErrorFormat("Unable to add a frame ({0}) into the movie file", timer);
                         }
-                        errorInExporing |= result;
+                        errorInExporing |= !result;
                     }
                     catch(Exception e)
                     {

@@ -44,3 +44,21 @@ void _openSaveFileDialog(ItemSaveSelected callback, const uint16_t *tempName, co
     callback(1, path);
     free(path);
 }
+
+/* The video save dialog (NativeDialogs.ShowSaveVideoDialog): the path answered as the save dialog's above (the
+ * extension asked added), with the quality proposed (quality[selectedQualityID]) kept; cancelled with neither. */
+typedef void (*VideoSelected)(int state, const uint16_t *path, const uint16_t *quality);
+static VideoSelected videoSelected;
+static const uint16_t *videoQuality;
+
+static void video_path_selected(int state, const uint16_t *path) { videoSelected(state, path, state ? videoQuality : NULL); }
+
+void _openSaveVideoDialog(VideoSelected callback, const uint16_t *tempName, const uint16_t *filter, int selectedQualityID,
+                          void *parentWindow, const uint16_t *selectedExtension, const uint16_t **quality,
+                          int qualityCount, const uint16_t **localizations)
+{
+    (void)localizations;
+    videoSelected = callback;
+    videoQuality = selectedQualityID >= 0 && selectedQualityID < qualityCount ? quality[selectedQualityID] : NULL;
+    _openSaveFileDialog(video_path_selected, tempName, filter, selectedExtension, parentWindow);
+}
