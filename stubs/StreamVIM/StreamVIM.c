@@ -3,7 +3,8 @@
    (on the file descriptors the managed FileStreams hand over), copies from the mapping, and tests rays against
    and reads triangles of the fragments stored there in the standard mesh format (float xyz vertices, then 16-bit
    indices, after the fragment's tree block; see 033's CadPartRegular); hands out the fragments' arrays and reads
-   their vertex data into them (the cycle buffer, below). Built by Directory.Build.targets with gcc. */
+   their vertex data into them (the cycle buffer, below), and a texture's bytes (at the end).
+   Built by Directory.Build.targets with gcc. */
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
@@ -234,9 +235,6 @@ void SceneBuilder_CycleBuf_FreeFragmentBuf(intptr_t args)
     if (bytes && cycle_count) { cycle_used = bytes < cycle_used ? cycle_used - bytes : 0; cycle_count--; }
 }
 
-/* The stand-in hands out no texture arrays (no texture is made), so there is none to give back. */
-void SceneBuilder_CycleBuf_FreeTextureBuf(void *args) { (void)args; }
-
 /* A fragment's vertex data at basePtr + offset (lenght bytes; format 1 float positions, 2 positions quantized to 16
    bits) into the arrays of LoadFragmentArgs from vertices_offset / indexes_offset, as Fragment.Buf.load reads it
    without a mapping: positions, indices (moved by vertices_offset), then colors, uv1, uv2, normals and tangents,
@@ -293,6 +291,97 @@ int SceneBuilder_LoadFragment(const uint8_t *basePtr, int64_t offset, int lenght
     return ok;
 }
 
-/* Cancels the native texture work queued for the scene's textures (threadStop, before they are deleted). The stand-in
-   queues no texture work, so there is none to cancel. */
-void SceneBuilder_CancelTextures(void) { }
+/* Textures (TextureMem in SceneBuilder.27.cs, CycleBuf.cs, SceneBuilder.7.cs). A texture's stored bytes get a byte
+   array of the cycle buffer (LoadTextureArgs.buf, within its budget as a fragment's arrays) and are read into it from
+   the blob file's descriptor. A compressed (native) format is made into a renderer texture on the renderer's side:
+   RequestTexture queues its bytes, GetAnsferTexture hands each queued one back (its index and the native texture: the
+   stand-in keeps a copy of the bytes, nothing is uploaded), DeleteTexture frees it. */
+#include <pthread.h>
+
+int SceneBuilder_CycleBuf_AllocTextureBuf(int size, intptr_t selectArgs)
+{
+    if (!mono_bound() || !cycle_size || size < 0 || cycle_used + size > cycle_size) return 0;
+    void *sp, *cookie = mono.enter(&sp);
+    void *select = mono.target((uint32_t)selectArgs), *field = field_of(select, "buf");
+    mono.set(select, field, mono.array_new(mono.domain(), mono.element(mono.class_of_type(mono.field_type(field))), (uintptr_t)size));
+    mono.leave(cookie, &sp);
+    cycle_used += size; cycle_count++;
+    return 1;
+}
+
+/* A texture's array given back (LoadTextureArgs). */
+void SceneBuilder_CycleBuf_FreeTextureBuf(intptr_t args)
+{
+    if (!mono_bound()) return;
+    void *sp, *cookie = mono.enter(&sp);
+    void *buf = array_field(mono.target((uint32_t)args), "buf");
+    int64_t bytes = buf ? (int64_t)mono.length(buf) : 0;
+    mono.leave(cookie, &sp);
+    if (buf && cycle_count) { cycle_used = bytes < cycle_used ? cycle_used - bytes : 0; cycle_count--; }
+}
+
+/* lenght bytes at offset of the file into LoadTextureArgs.buf; false when the array is short or the read is. */
+int SceneBuilder_LoadTexture(intptr_t fd, int64_t offset, int lenght, intptr_t args)
+{
+    uint8_t *bytes = lenght > 0 ? malloc((size_t)lenght) : NULL;
+    int ok = bytes && mono_bound();
+    for (int64_t done = 0; ok && done < lenght; ) {
+        ssize_t n = pread((int)fd, bytes + done, (size_t)(lenght - done), (off_t)(offset + done));
+        if (n <= 0) ok = 0; else done += n;
+    }
+    if (ok) {
+        void *sp, *cookie = mono.enter(&sp);
+        void *buf = array_field(mono.target((uint32_t)args), "buf");
+        ok = buf && (int64_t)mono.length(buf) >= lenght;
+        if (ok) memcpy(mono.at(buf, 1, 0), bytes, (size_t)lenght);
+        mono.leave(cookie, &sp);
+    }
+    free(bytes);
+    return ok;
+}
+
+static pthread_mutex_t textures_lock = PTHREAD_MUTEX_INITIALIZER;
+static struct Answer { int index, error; void *native; struct Answer *next; } *answers, **answers_end = &answers;
+
+/* CreateTextureArgs.buf for the texture nativeIndex. */
+void SceneBuilder_RequestTexture(int nativeIndex, intptr_t args)
+{
+    struct Answer *a = calloc(1, sizeof *a);
+    if (!a || !mono_bound()) { free(a); return; }
+    a->index = nativeIndex;
+    void *sp, *cookie = mono.enter(&sp);
+    void *buf = array_field(mono.target((uint32_t)args), "buf");
+    size_t len = buf ? (size_t)mono.length(buf) : 0;
+    if (len && (a->native = malloc(len))) memcpy(a->native, mono.at(buf, 1, 0), len);
+    mono.leave(cookie, &sp);
+    a->error = a->native ? 0 : 1;
+    pthread_mutex_lock(&textures_lock);
+    *answers_end = a; answers_end = &a->next;
+    pthread_mutex_unlock(&textures_lock);
+}
+
+/* AnsferNativeTexture: EMPTY (0) when nothing is queued, else OK (1) with the next texture's index, native texture
+   and error code. */
+int SceneBuilder_GetAnsferTexture(int *index, void **native, int *errorCode)
+{
+    pthread_mutex_lock(&textures_lock);
+    struct Answer *a = answers;
+    if (a && !(answers = a->next)) answers_end = &answers;
+    pthread_mutex_unlock(&textures_lock);
+    if (!a) return 0;
+    *index = a->index; *native = a->native; *errorCode = a->error;
+    free(a);
+    return 1;
+}
+
+void SceneBuilder_DeleteTexture(void *native) { free(native); }
+
+/* Cancels the texture work queued for the scene's textures (threadStop, before they are deleted): the queued ones
+   are dropped with their native textures. */
+void SceneBuilder_CancelTextures(void)
+{
+    pthread_mutex_lock(&textures_lock);
+    while (answers) { struct Answer *a = answers; answers = a->next; free(a->native); free(a); }
+    answers_end = &answers;
+    pthread_mutex_unlock(&textures_lock);
+}

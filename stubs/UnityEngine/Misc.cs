@@ -392,7 +392,8 @@ namespace UnityEngine
     }
     public static class ImageConversion
     {
-        // Encodes the pixels as an uncompressed TGA: there is no PNG/JPG codec in this stand-in.
+        // Encodes the pixels as an uncompressed TGA: there is no PNG/JPG encoder in this stand-in. LoadImage reads that TGA
+        // back and decodes PNG and JPEG (and the other formats Unity reads) through StbImageSharp.
         static byte[] Tga(Texture2D tex)
         {
             var px = tex.GetPixels32(); var b = new byte[18 + px.Length * 4]; b[2] = 2; b[12] = (byte)tex.width; b[13] = (byte)(tex.width >> 8); b[14] = (byte)tex.height; b[15] = (byte)(tex.height >> 8); b[16] = 32; b[17] = 8;
@@ -405,9 +406,21 @@ namespace UnityEngine
         public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
         {
-            if (data == null || data.Length < 18 || data[2] != 2) return false;
-            int w = data[12] | data[13] << 8, h = data[14] | data[15] << 8; if (data.Length < 18 + w * h * 4) return false;
-            tex.Reinitialize(w, h); var px = new Color32[w * h]; for (int i = 0; i < px.Length; i++) px[i] = new Color32(data[20 + i * 4], data[19 + i * 4], data[18 + i * 4], data[21 + i * 4]); tex.SetPixels32(px); return true;
+            if (data == null) return false;
+            if (data.Length >= 18 && data[2] == 2)
+            {
+                int w = data[12] | data[13] << 8, h = data[14] | data[15] << 8; if (data.Length < 18 + w * h * 4) return false;
+                tex.Reinitialize(w, h); var px = new Color32[w * h]; for (int i = 0; i < px.Length; i++) px[i] = new Color32(data[20 + i * 4], data[19 + i * 4], data[18 + i * 4], data[21 + i * 4]); tex.SetPixels32(px); return true;
+            }
+            StbImageSharp.ImageResult image;
+            try { image = StbImageSharp.ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha); }
+            catch (Exception) { return false; }
+            // the decoder's rows run top down, a texture's bottom up
+            var pixels = new Color32[image.Width * image.Height];
+            for (int y = 0, i = 0; y < image.Height; y++)
+                for (int x = 0; x < image.Width; x++, i += 4)
+                    pixels[(image.Height - 1 - y) * image.Width + x] = new Color32(image.Data[i], image.Data[i + 1], image.Data[i + 2], image.Data[i + 3]);
+            tex.Reinitialize(image.Width, image.Height); tex.SetPixels32(pixels); return true;
         }
     }
 }

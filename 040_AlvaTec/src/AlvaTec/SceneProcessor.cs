@@ -2,11 +2,11 @@
 // left, for the document, its link and node-tree contents (LinkLocation, LinkVimeds) and, in each scene part's folder,
 // the property database (.db: node tree, properties), the node data (.db_vimexp: NodeData with their mesh instances,
 // skins and transforms, NodeInstance per entity, NodeMeshInstance) and the meshes (.vimexp: indices and positions of
-// each mesh, its surfaces, the materials and the material linkers). From them it writes what the viewer and the IFC
-// export read (033's CadPart, 047's SceneBuilder): the cad's link and property contents, and per part the scene
-// definition (scene3) with its blob (materials, fragments with the exported geometry, objects, the objects' tree), the
-// entity -> object rows (EntityObject) and the part's scene definition and items contents. The scheduler's move to the
-// viewer revision carries them there (MoveImportToViewer).
+// each mesh, its surfaces, the materials, the material linkers and the materials' texture images). From them it writes
+// what the viewer and the IFC export read (033's CadPart, 047's SceneBuilder): the cad's link and property contents,
+// and per part the scene definition (scene3) with its blob (materials, fragments with the exported geometry, objects,
+// the objects' tree) and its textures' blob, the entity -> object rows (EntityObject) and the part's scene definition,
+// items and textures contents. The scheduler's move to the viewer revision carries them there (MoveImportToViewer).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -82,6 +82,9 @@ namespace AlvaTec
                         CadPartLocation.SerializeToBytes(Items(vim.Storage.Scene3FileName)));
                     Replace(dbc, new DocumentPartContent { document_part_id = part.part_id, type = DocumentContentType.cad_part_scene_items, project_revision_id = revision },
                         CadPartLocation.SerializeToBytes(Items(PartScene.BlobName)));
+                    if (scene.TexturesWritten)
+                        Replace(dbc, new DocumentPartContent { document_part_id = part.part_id, type = DocumentContentType.cad_part_scene_texs, project_revision_id = revision },
+                            CadPartLocation.SerializeToBytes(Items(PartScene.TexturesBlobName)));
                     return ResultInfo.Ok;
                 });
                 if (!res.IsOk)
@@ -107,12 +110,17 @@ namespace AlvaTec
     sealed class PartScene
     {
         public const string BlobName = "scene3.bin";
+        /// <summary>The standard textures' blob (the scene's second): the images, then their Texture3Def records.</summary>
+        public const string TexturesBlobName = "scene3_texs.bin";
 
         /// <summary>The model's axes to the scene's (the link's coordinate system, as CadPartRegular reads it back).</summary>
         readonly Transform_d toScene;
         readonly bool rightHanded;
 
         readonly List<Material3Def> materials = new List<Material3Def>();
+        /// <summary>The images 002 kept for the materials (the files' bytes) with their sizes and mean colours.</summary>
+        readonly List<(byte[] image, int width, int height, Color color)> textures = new List<(byte[], int, int, Color)>();
+        public bool TexturesWritten { get; private set; }
         /// <summary>Per entity (in id order) its objects; each object its fragments.</summary>
         readonly SortedDictionary<int, List<SceneObject>> entities = new SortedDictionary<int, List<SceneObject>>();
 
@@ -142,6 +150,24 @@ namespace AlvaTec
             var meshes = Items(stream, reader, def.mesh_blobs, vimexp.MeshDesc.Deserialize);
             var skins = Items(stream, reader, def.component_blobs, vimexp.Component.Deserialize);
 
+            // each texture: its length, then the file's bytes; an image the decoder can't read is left out
+            var textureIndex = new Dictionary<vimexp.Guid, int>();
+            foreach (var t in def.textures ?? new List<vimexp.TextureDesc>())
+            {
+                stream.Position = t.storage.offset;
+                var image = reader.ReadBytes((int)reader.ReadInt64());
+                StbImageSharp.ImageResult pixels;
+                try { pixels = StbImageSharp.ImageResult.FromMemory(image, StbImageSharp.ColorComponents.RedGreenBlueAlpha); }
+                catch (Exception e) { Log.Write($"SceneProcessor: texture {t.file_name} not read: {e.Message}"); continue; }
+                var sum = new double[4];
+                for (var i = 0; i < pixels.Data.Length; i++)
+                    sum[i % 4] += pixels.Data[i];
+                var count = Math.Max(1, pixels.Width * pixels.Height) * 255.0;
+                textureIndex[t.id] = textures.Count;
+                textures.Add((image, pixels.Width, pixels.Height, new Color((float)(sum[0] / count), (float)(sum[1] / count), (float)(sum[2] / count), (float)(sum[3] / count))));
+            }
+            int Texture(vimexp.Guid id) => textureIndex.TryGetValue(id, out var index) ? index : -1;
+
             var materialIndex = new Dictionary<vimexp.Guid, int>();
             foreach (var m in def.materials ?? new List<vimexp.MaterialDesc>())
             {
@@ -153,8 +179,11 @@ namespace AlvaTec
                     diffuse = new Color(c.x * scale, c.y * scale, c.z * scale, 1 - m.transparency),
                     transparency = m.transparency,
                     glossness = m.glossness,
-                    diffuseMap_index = -1,
-                    normalMap_index = -1,
+                    diffuseMap_index = Texture(m.diffuse_map_id),
+                    normalMap_index = Texture(m.bump_map_id),
+                    angle = m.angle,
+                    offset = new Vector2f { x = m.offset.x, y = m.offset.y },
+                    scale = new Vector2f { x = m.scale.x, y = m.scale.y },
                 });
             }
             if (materials.Count == 0)
@@ -278,9 +307,9 @@ namespace AlvaTec
             return buffer;
         }
 
-        static Storage3Def Records<T>(Stream blob, IList<T> items) where T : struct
+        static Storage3Def Records<T>(Stream blob, IList<T> items, int blobIndex = 0) where T : struct
         {
-            var storage = new Storage3Def { blob_index = 0, offset = blob.Position, items_count = items.Count };
+            var storage = new Storage3Def { blob_index = blobIndex, offset = blob.Position, items_count = items.Count };
             foreach (var item in items) { var b = Bytes(item); blob.Write(b, 0, b.Length); }
             storage.lenght = blob.Position - storage.offset;
             return storage;
@@ -303,7 +332,38 @@ namespace AlvaTec
             scene.scene_box = new List<double> { 0, 0, 0, Math.Max(-min.x, max.x), Math.Max(-min.y, max.y), Math.Max(-min.z, max.z) };
             // the materials the fragments use, in the order they are first used
             var used = objects.SelectMany(o => o.fragments.Select(f => f.material)).Distinct().DefaultIfEmpty(0).ToList();
-            scene.materials.Add(Records(blob, used.Select(m => materials[m]).ToList()));
+            var usedMaterials = used.Select(m => materials[m]).ToList();
+            // the textures those materials name, in the order they are first named, as the viewer loads the standard
+            // ones: SF_TextureRaw, the image file's bytes (TextureMem.Update hands them to LoadImage)
+            var usedTextures = usedMaterials.SelectMany(m => new[] { m.diffuseMap_index, m.normalMap_index }).Where(t => t >= 0).Distinct().ToList();
+            for (var i = 0; i < usedMaterials.Count; i++)
+            {
+                var m = usedMaterials[i];
+                m.diffuseMap_index = usedTextures.IndexOf(m.diffuseMap_index);
+                m.normalMap_index = usedTextures.IndexOf(m.normalMap_index);
+                usedMaterials[i] = m;
+            }
+            scene.materials.Add(Records(blob, usedMaterials));
+            TexturesWritten = usedTextures.Count > 0;
+            if (TexturesWritten)
+            {
+                var texs = new MemoryStream();
+                var defs = new List<Texture3Def>();
+                foreach (var (image, width, height, color) in usedTextures.Select(t => textures[t]))
+                {
+                    defs.Add(new Texture3Def
+                    {
+                        storage = new Storage3Def { blob_index = 1, offset = texs.Position, lenght = image.Length, format = (int)Storage3Def.Format.SF_TextureRaw },
+                        width = width,
+                        height = height,
+                        color = color,
+                    });
+                    texs.Write(image, 0, image.Length);
+                }
+                scene.blobs.Add(new Blob3Def { path = TexturesBlobName });
+                scene.textures.Add(Records(texs, defs, 1));
+                File.WriteAllBytes(Path.Combine(folder, TexturesBlobName), texs.ToArray());
+            }
 
             var fragmentCount = objects.Sum(o => o.fragments.Count);
             var fragmentsAt = blob.Position;

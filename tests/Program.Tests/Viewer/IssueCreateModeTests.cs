@@ -3,8 +3,9 @@
 // the editor's picker, the arrow tool's screenshot and drag, Done: the editor's result handed to CreateIssue_Done and
 // stored by Markers2), on a project opened fully with its scene (ViewerProject.OpenFully, two boxes); and the list
 // filtered by an issue's location field (the level its pin lies on, taken from the scene as it is stored), as the
-// card's location link filters it. (The tracker's filter has no rule on user-defined custom fields: the core's five
-// CUSTOM properties have no rule type; its custom type and status rules: IssueTrackerTests.)
+// card's location link filters it; issue 38, job 1: pictures attached in the create mode. (The tracker's filter has
+// no rule on user-defined custom fields: the core's five CUSTOM properties have no rule type; its custom type and
+// status rules: IssueTrackerTests.)
 extern alias viewer;
 using System;
 using System.Collections.Generic;
@@ -194,6 +195,49 @@ namespace Program.Tests.Viewer
             Assert.False(editor.Visible);
             Assert.IsType<viewer::ui.screens.ModePanels3D>(Mode(screen));
             Assert.Equal(before, Stored());
+        }
+
+        /// <summary>Issue 38, job 1: pictures picked in the editor's attach dialog (the file AttachPictureWindow hands to
+        /// MarkupEditor.AddAttachment), each loaded (TextureOperations.LoadTexture), scaled to fit and shown as the issue's
+        /// image; the one shown last is stored with the issue.</summary>
+        [Fact]
+        public void Pictures_attached_in_the_create_mode_are_scaled_to_fit_and_stored_and_a_file_that_is_no_picture_is_refused()
+        {
+            var tmp = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "attach_" + Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(tmp);
+            try
+            {
+                var wide = ViewerPicturesTests.Picture(System.IO.Path.Combine(tmp, "wide.png"), 5000, 100);
+                var photo = ViewerPicturesTests.Picture(System.IO.Path.Combine(tmp, "photo.jpg"), 640, 480);
+                var notes = System.IO.Path.Combine(tmp, "notes.png");
+                System.IO.File.WriteAllText(notes, "not a picture");
+                var before = Markers2.Instance.issues.ToList();
+                screen.CreateNewIssue();
+                void Attach(string file) => typeof(viewer::MarkupEditor).GetMethod("AddAttachment", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(editor, new object[] { true, file });
+                (int, int) Shown()
+                {
+                    viewer.Frames(1);
+                    var shown = gui.imageLayer.textureInfo.texture;
+                    return (shown.width, shown.height);
+                }
+
+                // wider than a texture may be: brought to 4096 wide, its aspect kept
+                Attach(wide);
+                Assert.Equal((4096, 82), Shown());
+                Attach(photo);
+                Assert.Equal((640, 480), Shown());
+                // not decoded: nothing attached, the photo stays
+                Attach(notes);
+                Assert.Equal((640, 480), Shown());
+                gui.doneCreatingMode.FireOnClick();
+                Until(() => Markers2.Instance.issues.Count > before.Count);
+
+                var issue = Assert.Single(Markers2.Instance.issues.Except(before));
+                var (res, stored, _, _) = Marker.api.SnapshotDownloadAsync(new vim.AppOp.Context("IssueCreateModeTests"), null, Marker.api.GetLoaded(issue.data.GUID), false).Result;
+                Assert.True(res.IsOk, res.ToString());
+                Assert.Equal((640, 480), ViewerPicturesTests.Size(System.IO.File.ReadAllBytes(stored)));
+            }
+            finally { System.IO.Directory.Delete(tmp, true); }
         }
 
         [Fact]
