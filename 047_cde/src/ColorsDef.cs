@@ -120,6 +120,7 @@ public static class ColorsDef
         { ColorType.Purple, markupPickerViolet },
         { ColorType.Pink, markupPickerPink },
         { ColorType.Black, Color.black },
+        { ColorType.CT_NONE, Color.clear }, // no colour: the stamps' text boxes have no fill (StampsHelperShared)
     };
 
     /// <summary>

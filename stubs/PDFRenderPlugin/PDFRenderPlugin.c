@@ -1,18 +1,24 @@
 /* Stand-in for PDFRenderPlugin.dll, the native PDF/DWF renderer the Tekla plug-in (012, Sheets.cs) asks for the
  * page size of a printed sheet, and the viewer (047) renders with. The document part is here: a PDF is read
  * (uncompressed page objects, as the DPMPrinterCommand stand-in writes them), its pages' MediaBox sizes in points
- * are given back; pages have no viewports; nothing is rendered. And the export part (VectorDocumentToPdfExporter):
+ * are given back, with each page's label (the catalog's /PageLabels) and text (the strings its uncompressed content
+ * stream shows with Tj/TJ, placed by Td/Tm and sized by Tf); pages have no viewports and no segments; nothing is
+ * rendered: pictures are white, at the sizes asked (PNG: 8-bit RGB in stored deflate blocks). Markup pages keep their
+ * markups' handles in layer order. And the export part (VectorDocumentToPdfExporter):
  * text measured by the standard Helvetica metrics, SVG paths (M/L/H/V/C/Z) read into shapes, a new PDF of blank
- * pages that the viewer's markups (filled rects, text, SVG shapes) are drawn on, saved uncompressed. And the share GUI's
+ * pages (or pages imported at a read page's size) that the viewer's markups (filled rects, text, SVG shapes) are
+ * drawn on, saved uncompressed; images inserted into a page are not drawn. And the share GUI's
  * (042, VectorSheetPreviewGenerator) sheet thumbnail: a blank white PNG of the first page's shape within the preview
  * size given to Lib_Init; fonts are only checked to exist; plot_lib7.dll's page text (built from this file as
- * libplot_lib7.so too): pages have none. */
+ * libplot_lib7.so too): the text read from the page. */
 #include <stdarg.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 
-typedef struct { float width, height; } Page;
+/* A text the page shows, placed in points from the page's bottom left (the viewer's TextBlockInternal). */
+typedef struct { char *text; float left, top, right, bottom; } TextBlock;
+typedef struct { float width, height; char *label; int blockCount; TextBlock *blocks; } Page;
 typedef struct { int count; Page *pages; } Document;
 
 typedef int (*GetClockTick)(void);
@@ -61,6 +67,9 @@ static int page_type(const char *p)
     return p[5] == 's' ? 2 : 1;
 }
 
+static void read_page_text(const char *text, const char *from, const char *to, Page *page);
+static void read_labels(const char *text, Page *pages, int count);
+
 /* The viewer's open codes (VectorDocumentProcessor.OpenResultCode) and document types (its DocumentType). */
 enum { OPEN_SUCCESS = 0, OPEN_ERROR_WHILE_OPEN_FILE = 2, OPEN_UNKNOWN_FILE_TYPE = 5 };
 enum { DOC_PDF = 1 };
@@ -81,7 +90,7 @@ static Document *parse(const char *path, int *code)
     for (size_t i = 0; i < got; i++) if (!text[i]) text[i] = ' ';
     if (strncmp(text, "%PDF-", 5) != 0) { free(text); return NULL; }
 
-    Page inherited = { 612, 792 };  /* a Pages node's MediaBox, else US Letter */
+    Page inherited = { 612, 792, NULL, 0, NULL };  /* a Pages node's MediaBox, else US Letter */
     Document *doc = calloc(1, sizeof(Document));
     for (const char *p = text; (p = strstr(p, "/Type")); p += 5) {
         const char *start = p, *end = strstr(p, "endobj");
@@ -92,9 +101,11 @@ static Document *parse(const char *path, int *code)
         if (type != 1) continue;
         Page page = inherited;
         media_box(start, end, &page);
+        read_page_text(text, start, end, &page);
         doc->pages = realloc(doc->pages, sizeof(Page) * (doc->count + 1));
         doc->pages[doc->count++] = page;
     }
+    read_labels(text, doc->pages, doc->count);
     free(text);
     if (doc->count == 0) { free(doc); return NULL; }
     *code = OPEN_SUCCESS;
@@ -168,30 +179,35 @@ static unsigned long crc(unsigned long c, const unsigned char *p, size_t n)
 
 static void put32(unsigned char *p, unsigned long v) { p[0] = v >> 24; p[1] = v >> 16; p[2] = v >> 8; p[3] = v; }
 
-static void chunk(FILE *f, const char *type, const unsigned char *data, size_t n)
+static void chunk(unsigned char **at, const char *type, const unsigned char *data, size_t n)
 {
-    unsigned char head[8], tail[4];
-    put32(head, n);
-    memcpy(head + 4, type, 4);
-    fwrite(head, 1, 8, f);
-    fwrite(data, 1, n, f);
-    put32(tail, crc(crc(0, head + 4, 4), data, n));
-    fwrite(tail, 1, 4, f);
+    unsigned char *p = *at;
+    put32(p, n);
+    memcpy(p + 4, type, 4);
+    if (n) memcpy(p + 8, data, n);
+    put32(p + 8 + n, crc(0, p + 4, 4 + n));
+    *at = p + 12 + n;
 }
 
-/* The page's thumbnail: white, RGB, the page's width/height ratio fitted in the preview size; zlib stored blocks. */
-int Lib_RenderPreview_CStr(void *pageHandle, const char *path)
+/* A PNG (8-bit RGB, zlib stored blocks) of w x h pixels sampled from the BGRA picture src of srcW x srcH (nearest
+   pixel; NULL: white): a new buffer and its length. */
+static unsigned char *png_from_bgra(const unsigned char *src, int srcW, int srcH, int w, int h, size_t *length)
 {
-    Page *page = pageHandle;
-    if (!page || !path || page->width <= 0 || page->height <= 0) return -1;
-    int w = preview_width, h = (int)(preview_width * page->height / page->width + 0.5f);
-    if (h > preview_height) { h = preview_height; w = (int)(preview_height * page->width / page->height + 0.5f); }
-    if (w < 1) w = 1;
-    if (h < 1) h = 1;
     size_t row = 1 + 3 * (size_t)w, raw = row * h, blocks = raw / 65535 + 1;
     unsigned char *pixels = malloc(raw), *z = malloc(2 + raw + 5 * blocks + 4);
+    unsigned char *png = malloc(8 + 25 + 12 + 2 + raw + 5 * blocks + 4 + 12);
+    if (!pixels || !z || !png) { free(pixels); free(z); free(png); return NULL; }
     memset(pixels, 0xff, raw);
-    for (int y = 0; y < h; y++) pixels[y * row] = 0; /* filter: none */
+    for (int y = 0; y < h; y++)
+    {
+        unsigned char *out = pixels + y * row;
+        *out++ = 0; /* filter: none */
+        for (int x = 0; src && x < w; x++, out += 3)
+        {
+            const unsigned char *in = src + 4 * ((size_t)(y * (size_t)srcH / h) * srcW + (size_t)x * srcW / w);
+            out[0] = in[2]; out[1] = in[1]; out[2] = in[0];
+        }
+    }
     size_t at = 0, done = 0;
     z[at++] = 0x78; z[at++] = 0x01;
     do {
@@ -205,20 +221,35 @@ int Lib_RenderPreview_CStr(void *pageHandle, const char *path)
     for (size_t i = 0; i < raw; i++) { a = (a + pixels[i]) % 65521; b = (b + a) % 65521; }
     put32(z + at, (b << 16) | a);
     at += 4;
-    FILE *f = fopen(path, "wb");
-    if (f) {
-        unsigned char ihdr[13] = { 0 };
-        put32(ihdr, w); put32(ihdr + 4, h);
-        ihdr[8] = 8; ihdr[9] = 2; /* 8-bit RGB */
-        fwrite("\x89PNG\r\n\x1a\n", 1, 8, f);
-        chunk(f, "IHDR", ihdr, 13);
-        chunk(f, "IDAT", z, at);
-        chunk(f, "IEND", NULL, 0);
-        fclose(f);
-    }
+    unsigned char ihdr[13] = { 0 }, *end = png + 8;
+    put32(ihdr, w); put32(ihdr + 4, h);
+    ihdr[8] = 8; ihdr[9] = 2; /* 8-bit RGB */
+    memcpy(png, "\x89PNG\r\n\x1a\n", 8);
+    chunk(&end, "IHDR", ihdr, 13);
+    chunk(&end, "IDAT", z, at);
+    chunk(&end, "IEND", NULL, 0);
     free(pixels);
     free(z);
-    if (!f) { log_text(1, "Lib_RenderPreview: cannot write the preview"); return -1; }
+    *length = (size_t)(end - png);
+    return png;
+}
+
+/* The page's thumbnail: white, the page's width/height ratio fitted in the preview size. */
+int Lib_RenderPreview_CStr(void *pageHandle, const char *path)
+{
+    Page *page = pageHandle;
+    if (!page || !path || page->width <= 0 || page->height <= 0) return -1;
+    int w = preview_width, h = (int)(preview_width * page->height / page->width + 0.5f);
+    if (h > preview_height) { h = preview_height; w = (int)(preview_height * page->width / page->height + 0.5f); }
+    if (w < 1) w = 1;
+    if (h < 1) h = 1;
+    size_t length;
+    unsigned char *png = png_from_bgra(NULL, 0, 0, w, h, &length);
+    FILE *f = png ? fopen(path, "wb") : NULL;
+    int written = f && fwrite(png, 1, length, f) == length;
+    if (f && fclose(f) != 0) written = 0;
+    free(png);
+    if (!written) { log_text(1, "Lib_RenderPreview: cannot write the preview"); return -1; }
     return 0;
 }
 
@@ -231,12 +262,21 @@ int Lib_LoadFontFromFile_CStr(const char *path)
     return 0;
 }
 
-/* plot_lib7.dll: a page's text as UTF-8 (with its terminator; the length asked with no buffer): pages here have none. */
+static char *page_text(const Page *page);
+
+/* plot_lib7.dll: a page's text as UTF-8 (with its terminator; the length asked with no buffer). */
 int PLOT_GetPageTextUTF8(void *pageHandle, char *text, int bufSize)
 {
-    (void)pageHandle;
-    if (text && bufSize > 0) text[0] = 0;
-    return 0;
+    char *all = pageHandle ? page_text(pageHandle) : NULL;
+    int length = all ? (int)strlen(all) + 1 : 0;
+    if (text && bufSize > 0)
+    {
+        int n = length < bufSize ? length : bufSize;
+        if (n) memcpy(text, all, n - 1);
+        text[n ? n - 1 : 0] = 0;
+    }
+    free(all);
+    return length;
 }
 
 int Lib_GetPageExtents(void *pageHandle, float *width, float *height)
@@ -267,6 +307,12 @@ int Lib_CloseDocument(void *handle)
 {
     Document *doc = handle;
     if (!doc) return -1;
+    for (int i = 0; i < doc->count; i++)
+    {
+        free(doc->pages[i].label);
+        for (int j = 0; j < doc->pages[i].blockCount; j++) free(doc->pages[i].blocks[j].text);
+        free(doc->pages[i].blocks);
+    }
     free(doc->pages);
     free(doc);
     return 0;
@@ -275,8 +321,9 @@ int Lib_CloseDocument(void *handle)
 /* The render-thread callback the engine would call for GL.IssuePluginEvent: there is no GPU renderer here. */
 void *GetRenderEventFunc(void) { return NULL; }
 
-/* A markup page: the layer of markups drawn over a document page of the given width/height ratio. */
-typedef struct { float ratio; } MarkupPage;
+/* A markup page: the layer of markups drawn over a document page of the given width/height ratio, its markups'
+   handles in layer order (first: the back). */
+typedef struct { float ratio; int count; int **markups; } MarkupPage;
 
 int Lib_CreateMarkupPage(float ratio, void **page)
 {
@@ -287,7 +334,15 @@ int Lib_CreateMarkupPage(float ratio, void **page)
     return 0;
 }
 
-int Lib_DestroyMarkupPage(void *page) { if (!page) return -1; free(page); return 0; }
+int Lib_DestroyMarkupPage(void *page)
+{
+    MarkupPage *p = page;
+    if (!p) return -1;
+    for (int i = 0; i < p->count; i++) free(p->markups[i]);
+    free(p->markups);
+    free(p);
+    return 0;
+}
 
 /* A render buffer: the RGBA pixels a page or its markups are drawn into. Nothing is drawn here (no renderer):
    a render sizes the buffer to the region asked for, clears it and is done at once. */
@@ -674,12 +729,9 @@ int Lib_ImportMarkups(void *handle, int pageIdx, float aspect, const void *marku
 }
 
 /* Writes the document as an uncompressed PDF: catalog, page tree, each page with its content, the two fonts. */
-int Lib_SaveDocument(void *handle, const void *fileNameArg)
+static int save_document(ExportDocument *doc, const char *path)
 {
-    ExportDocument *doc = handle;
-    char *path = managed_string(fileNameArg);
     FILE *f = doc && path ? fopen(path, "wb") : NULL;
-    free(path);
     if (!f) return -1;
     int objects = 4 + 2 * doc->count;
     long *offsets = calloc((size_t)objects + 1, sizeof(long));
@@ -711,4 +763,446 @@ int Lib_SaveDocument(void *handle, const void *fileNameArg)
     fprintf(f, "trailer\n<< /Size %d /Root 1 0 R >>\nstartxref\n%ld\n%%%%EOF\n", objects + 1, xref);
     free(offsets);
     return fclose(f) == 0 ? 0 : -1;
+}
+
+int Lib_SaveDocument(void *handle, const void *fileNameArg)
+{
+    char *path = managed_string(fileNameArg);
+    int result = save_document(handle, path);
+    free(path);
+    return result;
+}
+
+/* ---- Issue 37: the viewer's fonts, markups, pictures, page import, page label and text; the share GUI's PDF ---- */
+
+/* A managed array as Mono lays it out (64-bit: length at 24, data at 32): its data and length, or NULL. */
+static unsigned char *array_bytes(void *array, size_t *length)
+{
+    if (!array) { *length = 0; return NULL; }
+    *length = *(const size_t *)((unsigned char *)array + 3 * sizeof(void *));
+    return (unsigned char *)array + 4 * sizeof(void *);
+}
+
+/* The array a pinned VectorDocumentProcessor.PinnedArray holds. */
+static unsigned char *pinned_bytes(const void *pinned, size_t *length)
+{
+    return array_bytes(pinned ? *(void *const *)pinned : NULL, length);
+}
+
+/* Fonts: there is no text to render; the font's bytes, or its file, only have to be there. */
+int Lib_LoadFont(int style, const void *dataArg)
+{
+    size_t length;
+    (void)style;
+    return pinned_bytes(dataArg, &length) && length > 0 ? 0 : -1;
+}
+
+int Lib_LoadFontFromFile(int style, const void *fileNameArg)
+{
+    char *path = managed_string(fileNameArg);
+    int result = Lib_LoadFontFromFile_CStr(path);
+    (void)style;
+    free(path);
+    return result;
+}
+
+/* Markups on a markup page: a handle each, in the page's layer order. */
+static int markup_index(MarkupPage *page, void *handle)
+{
+    for (int i = 0; page && i < page->count; i++)
+        if (page->markups[i] == handle) return i;
+    return -1;
+}
+
+int Lib_CreateMarkup(void *page, int markupType, void **handle)
+{
+    MarkupPage *p = page;
+    int *markup = p ? malloc(sizeof(int)) : NULL;
+    if (!markup) return -1;
+    *markup = markupType;
+    p->markups = realloc(p->markups, (size_t)(p->count + 1) * sizeof(int *));
+    p->markups[p->count++] = markup;
+    *handle = markup;
+    return 0;
+}
+
+int Lib_UpdateMarkup(void *page, void *handle, const MarkupData *data)
+{
+    return data && markup_index(page, handle) >= 0 ? 0 : -1;
+}
+
+/* The markup moves to layer pos (beyond the last: the front). */
+int Lib_ChangeMarkupOrder(void *page, void *handle, int pos)
+{
+    MarkupPage *p = page;
+    int at = markup_index(p, handle);
+    if (at < 0 || pos < 0) return -1;
+    if (pos >= p->count) pos = p->count - 1;
+    int *markup = p->markups[at];
+    if (pos > at) memmove(p->markups + at, p->markups + at + 1, (size_t)(pos - at) * sizeof(int *));
+    else memmove(p->markups + pos + 1, p->markups + pos, (size_t)(at - pos) * sizeof(int *));
+    p->markups[pos] = markup;
+    return 0;
+}
+
+int Lib_ClearMarkup(void *page, void *handle)
+{
+    MarkupPage *p = page;
+    int at = markup_index(p, handle);
+    if (at < 0) return -1;
+    free(p->markups[at]);
+    memmove(p->markups + at, p->markups + at + 1, (size_t)(p->count - at - 1) * sizeof(int *));
+    p->count--;
+    return 0;
+}
+
+/* The box a text markup's text needs: its lines as drawn (wrapped at the box's width less the margins), with the
+   margins around them. */
+int Lib_GetTextExtents(void *page, const MarkupData *m, float *width, float *height)
+{
+    char *utf8 = m ? array_string(m->textString) : NULL;
+    (void)page;
+    if (!utf8) return -1;
+    char *text = to_latin1(utf8);
+    free(utf8);
+    float size = m->textSize, margin = m->textMargins, boxWidth = m->width - 2 * margin;
+    Line lines[256];
+    int maxLines = m->textWrap == 1 ? (int)(m->height / (size * LINE_HEIGHT) + 0.01f) : 0;
+    int n = layout_lines(text, size, m->textStyle, m->textWrap != 0, boxWidth, maxLines > 0 ? maxLines : 0, lines, 256);
+    float w = 0;
+    for (int i = 0; i < n; i++)
+    {
+        float lw = text_width(text + lines[i].start, lines[i].length, size, m->textStyle);
+        if (m->textTrim && lw > boxWidth) lw = boxWidth;
+        if (lw > w) w = lw;
+    }
+    *width = w + 2 * margin;
+    *height = n * size * LINE_HEIGHT + 2 * margin;
+    free(text);
+    return 0;
+}
+
+/* VectorDocumentProcessor.RenderToPngParams (sequential): the page, the view, the markups, the picture's and its
+   preview's sizes, and the arrays the PNGs are written into. */
+typedef struct
+{
+    void *page;
+    int x, y;
+    float zoom;
+    int rotation;
+    void *markups;
+    int imageWidth, imageHeight, previewWidth, previewHeight;
+    void *buffer, *previewBuffer;
+} RenderToPngParams;
+
+/* The PNG of w x h pixels sampled from src (see png_from_bgra) written into the managed array: 0 and its length, or
+   -1 (length 0) when it does not fit. */
+static int encode_into(void *array, const unsigned char *src, int srcW, int srcH, int w, int h, int *length)
+{
+    size_t capacity, n = 0;
+    unsigned char *out = array_bytes(array, &capacity);
+    unsigned char *png = w > 0 && h > 0 ? png_from_bgra(src, srcW, srcH, w, h, &n) : NULL;
+    int fits = out && png && n <= capacity;
+    if (fits) memcpy(out, png, n);
+    free(png);
+    *length = fits ? (int)n : 0;
+    return fits ? 0 : -1;
+}
+
+/* A sheet's picture (the sheet stamps mode's screenshot) and its preview: white, nothing drawn. */
+int Lib_RenderToPngWithPreview(RenderToPngParams *p, int *resultLength, int *resultPreviewLength)
+{
+    if (!p || !p->page) return -1;
+    int image = encode_into(p->buffer, NULL, 0, 0, p->imageWidth, p->imageHeight, resultLength);
+    int preview = encode_into(p->previewBuffer, NULL, 0, 0, p->previewWidth, p->previewHeight, resultPreviewLength);
+    return image || preview ? -1 : 0;
+}
+
+/* The markups drawn over a picture of a legacy sheet's tiles (none drawn here); its RGBA pixels turned to BGRA when
+   asked. */
+int Lib_RenderMarkupsToBuffer(RenderToPngParams *p, float pageWidth, float pageHeight, int convertRGBA2BGRA)
+{
+    size_t length;
+    unsigned char *pixels = p ? array_bytes(p->buffer, &length) : NULL;
+    (void)pageWidth; (void)pageHeight;
+    if (!pixels) return -1;
+    size_t count = (size_t)p->imageWidth * p->imageHeight;
+    for (size_t i = 0; convertRGBA2BGRA && i < count && 4 * i + 3 < length; i++)
+    {
+        unsigned char r = pixels[4 * i];
+        pixels[4 * i] = pixels[4 * i + 2];
+        pixels[4 * i + 2] = r;
+    }
+    return 0;
+}
+
+/* The picture's BGRA pixels in the buffer encoded there as PNG, and its preview (the picture scaled to the preview
+   size) into the preview buffer. */
+int Lib_MakePreviewAndEncodeToPNG(RenderToPngParams *p, int *resultLength, int *resultPreviewLength)
+{
+    size_t length;
+    unsigned char *pixels = p ? array_bytes(p->buffer, &length) : NULL;
+    if (!pixels || length < (size_t)p->imageWidth * p->imageHeight * 4) return -1;
+    int preview = encode_into(p->previewBuffer, pixels, p->imageWidth, p->imageHeight, p->previewWidth, p->previewHeight, resultPreviewLength);
+    int image = encode_into(p->buffer, pixels, p->imageWidth, p->imageHeight, p->imageWidth, p->imageHeight, resultLength);
+    return image || preview ? -1 : 0;
+}
+
+/* A page's thumbnail and its preview for OCR, as Lib_RenderPreview_CStr's thumbnail of the page turned by rotation
+   (quarter turns); 2 when a PNG cannot be written. */
+int Lib_RenderPreviewAndOCR(void *pageHandle, int rotation, const void *thumbPathArg, const void *previewPathArg, const void *sheetNameArg)
+{
+    Page *page = pageHandle;
+    (void)sheetNameArg;
+    if (!page) return -1;
+    Page turned = *page;
+    if (rotation & 1) { turned.width = page->height; turned.height = page->width; }
+    char *thumb = managed_string(thumbPathArg), *preview = managed_string(previewPathArg);
+    int result = (thumb && Lib_RenderPreview_CStr(&turned, thumb) != 0) || (preview && Lib_RenderPreview_CStr(&turned, preview) != 0) ? 2 : 0;
+    free(thumb);
+    free(preview);
+    return result;
+}
+
+/* A read page (its handle, else the document's page) imported into a new document at dstPageIdx: a page of its size
+   (turned by rotation), nothing drawn on it. */
+int Lib_ImportPage(void *handleDst, int dstPageIdx, void *handleSrcDoc, void *handleSrcPage, const void *srcPath, int srcPageIdx, int rotation, int *pageIdx)
+{
+    Document *src = handleSrcDoc;
+    Page *page = handleSrcPage ? handleSrcPage : src && srcPageIdx >= 0 && srcPageIdx < src->count ? &src->pages[srcPageIdx] : NULL;
+    void *created;
+    (void)srcPath;
+    if (!page || Lib_CreatePage(handleDst, dstPageIdx, rotation & 1 ? page->height : page->width,
+                                rotation & 1 ? page->width : page->height, &created) != 0) return -1;
+    *pageIdx = dstPageIdx;
+    return 0;
+}
+
+/* The share GUI's forms: the paths as C strings. */
+int Lib_ImportPage_CStr(void *handleDst, int dstPageIdx, void *handleSrcDoc, void *handleSrcPage, const char *srcPath, int srcPageIdx, int rotation, int *pageIdx)
+{
+    return Lib_ImportPage(handleDst, dstPageIdx, handleSrcDoc, handleSrcPage, srcPath, srcPageIdx, rotation, pageIdx);
+}
+
+int Lib_SaveDocument_CStr(void *handle, const char *fileName) { return save_document(handle, fileName); }
+
+/* A tile's image placed on a legacy sheet's page: not drawn; the page and the image's bytes have to be there. */
+int Lib_InsertImageIntoPage(void *pageHandle, float left, float top, float width, float height, const void *dataArg)
+{
+    size_t length;
+    (void)left; (void)top; (void)width; (void)height;
+    return pageHandle && pinned_bytes(dataArg, &length) && length > 0 ? 0 : -1;
+}
+
+/* The page's label into the pinned array (UTF-8 ending in 0; "" when the document labels none). */
+int Lib_GetPageLabel(void *pageHandle, const void *labelArg)
+{
+    Page *page = pageHandle;
+    size_t capacity;
+    unsigned char *out = pinned_bytes(labelArg, &capacity);
+    if (!page || !out || capacity == 0) return -1;
+    size_t n = page->label ? strlen(page->label) : 0;
+    if (n >= capacity) n = capacity - 1;
+    memcpy(out, page->label ? page->label : "", n);
+    out[n] = 0;
+    return 0;
+}
+
+/* The page's text blocks joined by spaces, UTF-8. */
+static char *page_text(const Page *page)
+{
+    Buffer b = {0};
+    put(&b, "%s", "");
+    for (int i = 0; i < page->blockCount; i++) put(&b, i ? " %s" : "%s", page->blocks[i].text);
+    return b.data;
+}
+
+/* The page's text with its terminator into the pinned array; with none, the size it needs. */
+int Lib_GetPageTextUtf8(void *pageHandle, const void *textArg, int *bufSize)
+{
+    if (!pageHandle) return -1;
+    char *text = page_text(pageHandle);
+    size_t length = strlen(text) + 1, capacity;
+    unsigned char *out = pinned_bytes(textArg, &capacity);
+    if (out)
+    {
+        size_t n = length < capacity ? length : capacity;
+        if ((size_t)*bufSize < n) n = *bufSize;
+        memcpy(out, text, n);
+    }
+    else
+        *bufSize = (int)length;
+    free(text);
+    return 0;
+}
+
+typedef void (*TextBlockCallback)(TextBlock *block, void *ctx);
+
+int EnumeratePageTextBlocks(void *pageHandle, TextBlockCallback callback, void *ctx)
+{
+    Page *page = pageHandle;
+    if (!page || !callback) return -1;
+    for (int i = 0; i < page->blockCount; i++) callback(&page->blocks[i], ctx);
+    return 0;
+}
+
+/* The page's line segments: none are read. */
+int Lib_DumpPageSegments(void *pageHandle, void *points, int *count)
+{
+    (void)points;
+    if (!pageHandle) return -1;
+    *count = 0;
+    return 0;
+}
+
+/* A PDF string "(...)" from just past its "(": its bytes (escapes read) appended to out; where it ends. */
+static const char *read_string(const char *s, const char *end, Buffer *out)
+{
+    for (int depth = 0; s < end; s++)
+    {
+        char c = *s;
+        if (c == ')' && depth-- == 0) return s + 1;
+        if (c == '(') depth++;
+        if (c == '\\' && s + 1 < end)
+        {
+            c = *++s;
+            if (c >= '0' && c <= '7')
+            {
+                int v = 0;
+                for (int k = 0; k < 3 && s < end && *s >= '0' && *s <= '7'; k++) v = v * 8 + *s++ - '0';
+                s--;
+                c = (char)v;
+            }
+            else if (c == 'n') c = '\n';
+            else if (c == 'r') c = '\r';
+            else if (c == 't') c = '\t';
+            else if (c == '\n' || c == '\r') continue;
+        }
+        put(out, "%c", c);
+    }
+    return end;
+}
+
+/* Latin-1 (the WinAnsi text of the standard fonts) as UTF-8. */
+static char *latin1_to_utf8(const char *s, size_t n)
+{
+    char *out = malloc(2 * n + 1), *o = out;
+    for (size_t i = 0; i < n; i++)
+    {
+        unsigned char c = (unsigned char)s[i];
+        if (c < 0x80) *o++ = (char)c;
+        else { *o++ = (char)(0xC0 | c >> 6); *o++ = (char)(0x80 | (c & 0x3F)); }
+    }
+    *o = 0;
+    return out;
+}
+
+/* The texts the page object [from, to) shows in its content stream (one "/Contents n 0 R", uncompressed): each string
+   of Tj, TJ, ' and " where the text position (BT, Td, TD, T*, Tm) puts it, its height the font size (Tf). */
+static void read_page_text(const char *text, const char *from, const char *to, Page *page)
+{
+    const char *p = strstr(from, "/Contents");
+    int number;
+    if (!p || p >= to || sscanf(p + 9, " %d 0 R", &number) != 1) return;
+    char key[32];
+    int keyLength = snprintf(key, sizeof key, "%d 0 obj", number);
+    const char *obj = text;
+    while ((obj = strstr(obj, key)) && obj > text && obj[-1] != '\n' && obj[-1] != '\r' && obj[-1] != ' ') obj += keyLength;
+    const char *s = obj ? strstr(obj, "stream") : NULL, *end = s ? strstr(s, "endstream") : NULL;
+    if (!end) return;
+    s += 6;
+    float num[6] = {0}, size = 12, x = 0, y = 0, lineX = 0, lineY = 0;
+    Buffer shown = {0};
+    while (s < end)
+    {
+        char c = *s;
+        if (c == '(') { s = read_string(s + 1, end, &shown); continue; }
+        if ((c >= '0' && c <= '9') || c == '-' || c == '+' || c == '.')
+        {
+            char *after;
+            float v = strtof(s, &after);
+            if (after == s) { s++; continue; }
+            memmove(num, num + 1, 5 * sizeof(float));
+            num[5] = v;
+            s = after;
+            continue;
+        }
+        if (c == '/') { for (s++; s < end && !strchr(" \t\r\n/[]()<>{}%", *s); s++); continue; }
+        if (c == '%') { while (s < end && *s != '\n' && *s != '\r') s++; continue; }
+        if (!((c >= 'A' && c <= 'Z') || (c >= 'a' && c <= 'z') || c == '\'' || c == '"')) { s++; continue; }
+        const char *op = s;
+        while (s < end && ((*s >= 'A' && *s <= 'Z') || (*s >= 'a' && *s <= 'z') || *s == '*' || *s == '\'' || *s == '"')) s++;
+        size_t n = (size_t)(s - op);
+        if (n == 2 && !strncmp(op, "BT", 2)) x = y = lineX = lineY = 0;
+        else if (n == 2 && !strncmp(op, "Tf", 2)) size = num[5];
+        else if (n == 2 && (!strncmp(op, "Td", 2) || !strncmp(op, "TD", 2))) { x = lineX += num[4]; y = lineY += num[5]; }
+        else if (n == 2 && !strncmp(op, "Tm", 2)) { x = lineX = num[4]; y = lineY = num[5]; }
+        else if ((n == 2 && !strncmp(op, "T*", 2)) || *op == '\'' || *op == '"') { x = lineX; y = lineY -= size * LINE_HEIGHT; }
+        if (shown.length && ((n == 2 && (!strncmp(op, "Tj", 2) || !strncmp(op, "TJ", 2))) || *op == '\'' || *op == '"'))
+        {
+            float width = text_width(shown.data, (int)shown.length, size, 0);
+            page->blocks = realloc(page->blocks, (size_t)(page->blockCount + 1) * sizeof(TextBlock));
+            page->blocks[page->blockCount++] = (TextBlock){ latin1_to_utf8(shown.data, shown.length), x, y + size, x + width, y };
+            x += width;
+        }
+        shown.length = 0;
+    }
+    free(shown.data);
+}
+
+/* A dictionary's value for the key name in [d, end): just past the name, or NULL. */
+static const char *dict_value(const char *d, const char *end, const char *name)
+{
+    size_t n = strlen(name);
+    for (const char *p = d; (p = strchr(p, '/')) && p < end; p++)
+        if (!strncmp(p + 1, name, n) && !((p[1 + n] >= 'A' && p[1 + n] <= 'Z') || (p[1 + n] >= 'a' && p[1 + n] <= 'z')))
+        {
+            p += 1 + n;
+            while (*p == ' ' || *p == '\r' || *p == '\n') p++;
+            return p;
+        }
+    return NULL;
+}
+
+/* The pages' labels from the catalog's /PageLabels number tree (one /Nums array of direct dictionaries): from each
+   range's first page, its prefix /P and its number in the style /S (D decimal, R/r roman, A/a letters) from /St. */
+static void read_labels(const char *text, Page *pages, int count)
+{
+    const char *p = strstr(text, "/PageLabels"), *nums = p ? strstr(p, "/Nums") : NULL;
+    const char *s = nums ? strchr(nums, '[') : NULL, *close = s ? strchr(s, ']') : NULL;
+    while (s && close && ++s < close)
+    {
+        char *after;
+        long first = strtol(s, &after, 10);
+        const char *d = strstr(after, "<<"), *e = d ? strstr(d, ">>") : NULL, *v;
+        if (after == s || !e || e > close) return;
+        Buffer prefix = {0};
+        put(&prefix, "%s", "");
+        if ((v = dict_value(d, e, "P")) && *v == '(') read_string(v + 1, e, &prefix);
+        char style = (v = dict_value(d, e, "S")) && *v == '/' ? v[1] : 0;
+        long start = (v = dict_value(d, e, "St")) ? strtol(v, NULL, 10) : 1;
+        for (long i = first; i >= 0 && i < count; i++)
+        {
+            Buffer label = {0};
+            long number = start + i - first;
+            put(&label, "%s", prefix.data);
+            if (style == 'D') put(&label, "%ld", number);
+            else if ((style == 'R' || style == 'r') && number > 0 && number < 4000)
+            {
+                static const char *const roman[] = { "M", "CM", "D", "CD", "C", "XC", "L", "XL", "X", "IX", "V", "IV", "I" };
+                static const int values[] = { 1000, 900, 500, 400, 100, 90, 50, 40, 10, 9, 5, 4, 1 };
+                size_t from = label.length;
+                for (int k = 0; k < 13; k++)
+                    for (; number >= values[k]; number -= values[k]) put(&label, "%s", roman[k]);
+                for (size_t k = from; style == 'r' && k < label.length; k++) label.data[k] += 'a' - 'A';
+            }
+            else if ((style == 'A' || style == 'a') && number > 0)
+                for (long k = 0; k <= (number - 1) / 26; k++) put(&label, "%c", style + (int)((number - 1) % 26));
+            free(pages[i].label);
+            pages[i].label = latin1_to_utf8(label.data, label.length);
+            free(label.data);
+        }
+        free(prefix.data);
+        s = e + 1;
+    }
 }

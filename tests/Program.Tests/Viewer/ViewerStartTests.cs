@@ -115,6 +115,8 @@ namespace Program.Tests.Viewer
             Assert.Contains("UIScale: 2", output);
             Assert.Contains("receive message for user: 'Error: NetError'", output);
             Assert.Contains("Project: none (NotLoaded)", output);
+            // every call of the start into a native stand-in has its entry (issue 37: the PDF renderer's fonts)
+            Assert.DoesNotContain("EntryPointNotFoundException", output);
         }
 
         [Fact]
