@@ -91,10 +91,11 @@ namespace Program.Tests.Revit
             return done.Wait(15000) && ok;
         }
 
-        public byte[] Export(byte[] handlerArgs, int timeoutMs)
+        /// <param name="to">the app the export goes to: the supervisor, or the CAD as the export step sends it its ExportArgs (020 Step35_DoExportStep)</param>
+        public byte[] Export(byte[] handlerArgs, int timeoutMs, AppType to = AppType.WelraRio)
         {
             AppMirrorClient handler = null;
-            for (int i = 0; i < 500 && (handler = ServiceClient.Singleton.FindApp<AppMirrorClient>(a => a.config.type == AppType.WelraRio)) == null; i++)
+            for (int i = 0; i < 500 && (handler = ServiceClient.Singleton.FindApp<AppMirrorClient>(a => a.config.type == to)) == null; i++)
                 Thread.Sleep(20);
             if (handler == null) return null;
             var t = Task.Run(async () => await handler.rpc.taskAsync("rpcExport", handlerArgs, new ralveto.ProgressAsyncBase()));
@@ -252,7 +253,7 @@ namespace Program.Tests.Revit
             WaitFor(() => ServiceServer.Singleton.apps.ToArray().Any(a => a.config.type == AppType.WelraRio) ? null : "gone", 15000);
         }
 
-        static T Start<T>(AppDomain domain) where T : MarshalByRefObject =>
+        internal static T Start<T>(AppDomain domain) where T : MarshalByRefObject =>
             (T)domain.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName);
 
         [Fact]

@@ -135,7 +135,7 @@ namespace Program.Tests.Revit
             Assert.False(string.IsNullOrEmpty(args.error_message));
             Assert.Equal(Result.Succeeded, app.OnShutdown(controlled));
         }
-            static (string folder, int revId, int docId) NewProject(string model)
+        internal static (string folder, int revId, int docId) NewProject(string model)
         {
             var folder = "R_" + Guid.NewGuid().ToString("N").Substring(0, 12);
             using (var p = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath(folder), null))

@@ -67,6 +67,7 @@ namespace Program.Tests.Viewer
         {
             ralveto.Utils.GlobalConfig.SettingsMode = ralveto.Utils.GlobalConfig.Mode.Stage;
             // a build that is not consolidated, with the hub on (StartedViewer.Settings: the installer's viewer.config)
+            StartedViewer.Hub = true;
             viewer = OnMain(() => StartedViewer.Instance);
             for (int i = 0; i < 1500 && amazon.lib.Web.IsConnected != true; i++, Thread.Sleep(10))
                 Frames(1);

@@ -7,7 +7,8 @@
 //    markup manager (as the editor's order and delete commands do); Done: the kept text saved with the sheet's issue
 //    as SheetFullscreenLogic.HandleIssueCreated saves it.
 //  - export: both sheets, with the issues' markups, exported to one PDF as the viewer's export runs it
-//    (SheetExport.Handler.Export, the native save dialog answered with a folder): a page per sheet, each of its size.
+//    (SheetExport.Handler.Export, the native save dialog answered with a folder, the export run on the progress screen
+//    to its message): a page per sheet, each of its size.
 //  - stamp picture: the sheet stamps mode's screenshot of the sheet (StampsHelperShared.GetScreenshotParams, then
 //    VectorDocumentProcessor.AsyncCreateScreenshot), a PNG of the size asked, with its preview.
 extern alias viewer;
@@ -235,22 +236,20 @@ namespace Program.Tests.Viewer
             }
             var export = Path.Combine(files, "export");
             Directory.CreateDirectory(export);
-            // the sheets list's export of both sheets into one file, its issues as markups: the export's items as its
-            // handler makes them (SheetExport.Handler.InnerExport), run by the renderer's export as the handler's
-            // progress runs it
-            var handler = new viewer::SheetExport.Handler();
-            var items = (List<viewer::VectorDocumentExportItem>)handler.GetType().GetMethod("CreateVectorData", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(handler, new object[] { new List<Project.Sheet> { a101, a102 }, new viewer::ExportToPdfOptions
+            // the sheets list's export of both sheets into one file, its issues as markups; the save dialog answered with
+            // the folder (its stand-in), the export run on the progress screen to its message
+            Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_SAVE_FOLDER", export);
+            try
+            {
+                new viewer::SheetExport.Handler().Export(new List<Project.Sheet> { a101, a102 }, new viewer::ExportToPdfOptions
                 {
                     pdfFormat = viewer::ExportToPdfOptions.PDFFormat.MULTIPLE_PAGE,
                     issuesIncluded = viewer::ExportToPdfOptions.IssuesIncluded.ALL,
                     issuesFormat = viewer::ExportToPdfOptions.IssuesFormat.MARKUPS,
-                }, new viewer::issue.filter.IssueFilteringCore(), Path.Combine(export, "Plans.pdf"), false });
-            List<viewer::SheetExport.ResultData> failed = null;
-            var run = viewer::VectorDocumentProcessor.Instance.AsyncExportToPDF(new viewer::VectorDocumentProcessor.ExportToPdfData { items = items, issuePinSize = 24 },
-                r => failed = r, () => false).GetEnumerator();
-            Until(() => !run.MoveNext());
-            Assert.Empty(failed);
+                });
+                Until(() => { lock (logged) return logged.Any(l => l.StartsWith("Export to pdf:  success")); });
+            }
+            finally { Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_SAVE_FOLDER", null); }
 
             Assert.True(Directory.GetFiles(export).Length == 1, string.Join("\n", logged));
             var pdf = File.ReadAllText(Assert.Single(Directory.GetFiles(export)), System.Text.Encoding.GetEncoding(28591));

@@ -23,8 +23,13 @@ namespace Program.Tests.Viewer
 
         public StartedViewer() => _ = Instance;
 
-        /// <summary>The startup settings (viewer.config) the start in this AppDomain reads: the installer's (not a
-        /// consolidated build, with the hub).</summary>
+        /// <summary>Whether the start in this AppDomain reads the installer's viewer.config (Settings), as the hub tests'
+        /// viewer does (HubViewer, whose AppDomain has the test hub to join). Else its streaming assets hold none: this
+        /// process has no hub, and a start with the hub on stops at its hub check (its error box up, the app not
+        /// initialized, no progress screen opening after it).</summary>
+        public static bool Hub;
+
+        /// <summary>The installer's startup settings (viewer.config): not a consolidated build, with the hub.</summary>
         public const string Settings = "<settings><parameter name=\"IsBinaryConsolidated\">false</parameter><parameter name=\"RunDorviLin\">true</parameter></settings>";
 
         /// <summary>After the viewer's tests, the core is the other apps' again: not the viewer's consolidated build
@@ -43,10 +48,11 @@ namespace Program.Tests.Viewer
             var wrap = amazon.lib.WebRequestWrapFactory.External;
             var socket = amazon.lib.WebSocketWrap.WebSocketWrapFactory.External;
             // the example's own start (its engine part: resources, camera rig, root), over streaming assets of its own
-            // holding the installer's viewer.config
+            // (holding the installer's viewer.config where the hub is)
             var assets = Path.Combine(Path.GetTempPath(), "viewer_assets_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(assets);
-            File.WriteAllText(Path.Combine(assets, "viewer.config"), Settings);
+            if (Hub)
+                File.WriteAllText(Path.Combine(assets, "viewer.config"), Settings);
             System.Reflection.Assembly.LoadFrom(ViewerStartTests.Host).GetType("ViewerHost.Program").GetMethod("Start").Invoke(null, new object[] { assets });
             ralveto.WebRequestSimpleFactory.External = simple;
             amazon.lib.WebRequestWrapFactory.External = wrap;
