@@ -23,8 +23,13 @@ namespace Program.Tests.Viewer
 
         public StartedViewer() => _ = Instance;
 
-        /// <summary>The startup settings (viewer.config) the start in this AppDomain reads: the installer's (not a
-        /// consolidated build, with the hub).</summary>
+        /// <summary>Whether the start in this AppDomain reads the installer's viewer.config (Settings), as the hub tests'
+        /// viewer does (HubViewer, whose AppDomain has the test hub to join). Else its streaming assets hold none: this
+        /// process has no hub, and a start with the hub on stops at its hub check (its error box up, the app not
+        /// initialized, no progress screen opening after it).</summary>
+        public static bool Hub;
+
+        /// <summary>The installer's startup settings (viewer.config): not a consolidated build, with the hub.</summary>
         public const string Settings = "<settings><parameter name=\"IsBinaryConsolidated\">false</parameter><parameter name=\"RunDorviLin\">true</parameter></settings>";
 
         /// <summary>After the viewer's tests, the core is the other apps' again: not the viewer's consolidated build
@@ -43,11 +48,13 @@ namespace Program.Tests.Viewer
             var wrap = amazon.lib.WebRequestWrapFactory.External;
             var socket = amazon.lib.WebSocketWrap.WebSocketWrapFactory.External;
             // the example's own start (its engine part: resources, camera rig, root), over a copy of the streaming
-            // assets its build ships (the spell checker's languages, the default stamps' templates) holding the
-            // installer's viewer.config
+            // assets its build ships (the spell checker's languages, the default stamps' templates), holding the
+            // installer's viewer.config where the hub is and none elsewhere
             var assets = Path.Combine(Path.GetTempPath(), "viewer_assets_" + Guid.NewGuid().ToString("N"));
             ViewerStartTests.Copy(Path.Combine(Path.GetDirectoryName(ViewerStartTests.Host), "StreamingAssets"), assets);
-            File.WriteAllText(Path.Combine(assets, "viewer.config"), Settings);
+            File.Delete(Path.Combine(assets, "viewer.config"));
+            if (Hub)
+                File.WriteAllText(Path.Combine(assets, "viewer.config"), Settings);
             System.Reflection.Assembly.LoadFrom(ViewerStartTests.Host).GetType("ViewerHost.Program").GetMethod("Start").Invoke(null, new object[] { assets });
             ralveto.WebRequestSimpleFactory.External = simple;
             amazon.lib.WebRequestWrapFactory.External = wrap;
@@ -118,6 +125,8 @@ namespace Program.Tests.Viewer
             Assert.Contains("Project: none (NotLoaded)", output);
             // the spell checker's languages are shipped with it (StreamingAssets/spell.checker.config)
             Assert.DoesNotContain("spell.checker.config", output);
+            // every call of the start into a native stand-in has its entry (issue 37: the PDF renderer's fonts)
+            Assert.DoesNotContain("EntryPointNotFoundException", output);
         }
 
         [Fact]
