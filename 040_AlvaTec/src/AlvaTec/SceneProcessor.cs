@@ -1,7 +1,7 @@
 // Written for 040: the scene processor's work on an import (AppSPMaster.Import). In the import revision 002's writer
 // left, for the document, its link and node-tree contents (LinkLocation, LinkVimeds) and, in each scene part's folder,
 // the property database (.db: node tree, properties), the node data (.db_vimexp: NodeData with their mesh instances,
-// skins and transforms, NodeInstance per entity, NodeMeshInstance) and the meshes (.vimexp: indices and positions of
+// skins and transforms, NodeInstance per entity, NodeMeshInstance) and the meshes (.vimexp: indices, positions and UVs of
 // each mesh, its surfaces, the materials, the material linkers and the materials' texture images). From them it writes
 // what the viewer and the IFC export read (033's CadPart, 047's SceneBuilder): the cad's link and property contents,
 // and per part the scene definition (scene3) with its blob (materials, fragments with the exported geometry, objects,
@@ -128,7 +128,8 @@ namespace AlvaTec
 
         sealed class SceneObject
         {
-            public readonly List<(int material, int topology, List<Vector3d> vertices, List<int> indices)> fragments = new List<(int, int, List<Vector3d>, List<int>)>();
+            /// <summary>uvs: the vertices' UV0 and UV1 (null where the mesh has none), the fragment's uv1 and uv2.</summary>
+            public readonly List<(int material, int topology, List<Vector3d> vertices, List<int> indices, List<(float, float)>[] uvs)> fragments = new List<(int, int, List<Vector3d>, List<int>, List<(float, float)>[])>();
         }
 
         public PartScene(CoordinateSystem coordinateSystem)
@@ -253,6 +254,11 @@ namespace AlvaTec
                 positions[i] = place.TransformPoint(new Vector3d(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle()));
             if (indices.Length == 0 || positions.Length == 0)
                 return null;
+            // after the positions: the colours, then UV0 and UV1 (kept where they are two floats a point)
+            float[] Floats() => Enumerable.Range(0, reader.ReadInt32()).Select(_ => reader.ReadSingle()).ToArray();
+            Floats();
+            var uvs = new[] { Floats(), Floats() }.Select(f => f.Length == positions.Length * 2 ? f : null).ToArray();
+            (float, float) Uv(int u, uint index) => uvs[u] == null ? default : (uvs[u][2 * index], uvs[u][2 * index + 1]);
             var obj = new SceneObject();
 
             var surfaces = mesh.surfaces is { Count: > 0 } ? mesh.surfaces.Select(s => (s.first_face, s.face_count)).ToList()
@@ -262,29 +268,34 @@ namespace AlvaTec
                 var m = mesh.start_material_index + s;
                 var material = skin != null && m < skin.Count && materialIndex.TryGetValue(skin[m], out var found) ? found : 0;
                 var (first, count) = surfaces[s];
-                Dictionary<(double, double, double), int> map = null;
+                Dictionary<(double, double, double, (float, float), (float, float)), int> map = null;
                 List<Vector3d> vertices = null;
                 List<int> fragmentIndices = null;
+                List<(float, float)>[] fragmentUvs = null;
                 for (var f = first; f < first + count && (f + 1) * corners <= indices.Length; f++)
                 {
                     if (map == null || map.Count + corners > ushort.MaxValue)
                     {
-                        map = new Dictionary<(double, double, double), int>();
+                        map = new Dictionary<(double, double, double, (float, float), (float, float)), int>();
                         vertices = new List<Vector3d>();
                         fragmentIndices = new List<int>();
-                        obj.fragments.Add((material, (int)topology, vertices, fragmentIndices));
+                        fragmentUvs = uvs.Select(u => u == null ? null : new List<(float, float)>()).ToArray();
+                        obj.fragments.Add((material, (int)topology, vertices, fragmentIndices, fragmentUvs));
                     }
                     for (var c = 0; c < corners; c++)
                     {
                         var index = indices[f * corners + c];
                         if (index >= positions.Length)
                             continue;
-                        // corners at one place are one vertex (the fragment keeps no normals)
+                        // corners at one place with the same UVs are one vertex (the fragment keeps no normals)
                         var p = positions[index];
-                        if (!map.TryGetValue((p.x, p.y, p.z), out var v))
+                        var key = (p.x, p.y, p.z, Uv(0, index), Uv(1, index));
+                        if (!map.TryGetValue(key, out var v))
                         {
-                            map[(p.x, p.y, p.z)] = v = vertices.Count;
+                            map[key] = v = vertices.Count;
                             vertices.Add(p);
+                            for (var u = 0; u < 2; u++)
+                                fragmentUvs[u]?.Add(Uv(u, index));
                         }
                         fragmentIndices.Add(v);
                     }
@@ -381,7 +392,7 @@ namespace AlvaTec
                     fragment_count = obj.fragments.Count,
                 });
                 var placed = new List<Vector3d>();
-                foreach (var (material, topology, vertices, indices) in obj.fragments)
+                foreach (var (material, topology, vertices, indices, uvs) in obj.fragments)
                 {
                     var at = blob.Position;
                     foreach (var v in vertices)
@@ -393,6 +404,11 @@ namespace AlvaTec
                     // CadPartRegular reads a right-handed scene's triangles with their last two corners swapped
                     for (var i = 0; i < indices.Count; i++)
                         writer.Write((ushort)indices[rightHanded && topology == (int)Scene3Fragment3Def.Topology.Triangles && i % 3 != 0 ? i - i % 3 + 3 - i % 3 : i]);
+                    // then the uv1 and uv2 streams the exist bits name (format 1: two floats a vertex)
+                    foreach (var (u, v) in uvs.Where(l => l != null).SelectMany(l => l))
+                    {
+                        writer.Write(u); writer.Write(v);
+                    }
                     writer.Flush();
                     fragments.Add(new Fragment3Def
                     {
@@ -401,6 +417,7 @@ namespace AlvaTec
                         indicesCount = indices.Count,
                         material_index = used.IndexOf(material),
                         topology = topology,
+                        exist = (uvs[0] != null ? (int)Fragment3Def.Exist.Uv1 : 0) | (uvs[1] != null ? (int)Fragment3Def.Exist.Uv2 : 0),
                     });
                 }
                 var lo = placed.Aggregate(Min);

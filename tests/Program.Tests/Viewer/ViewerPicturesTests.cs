@@ -5,7 +5,8 @@
 //    issue exported to BCF 2.1 (as IssuesExporter exports it) carries the snapshot as a PNG of the picture (ConvertToPng);
 //  - job 3: an OBJ whose material's map is a PNG, imported by 048 as the hub asks it, processed by 040 and moved to the
 //    viewer revision (ImporterProject), opens fully (ViewerProject.OpenFully) with the PNG loaded as its material's
-//    texture (the scene's textures read by the renderer's texture calls, decoded as the engine decodes them).
+//    texture (the scene's textures read by the renderer's texture calls, decoded as the engine decodes them) and the
+//    file's texture points as its mesh's uv.
 // (Job 1, the create mode's attached pictures: IssueCreateModeTests.)
 extern alias viewer;
 using System;
@@ -116,7 +117,11 @@ namespace Program.Tests.Viewer
             var file = Path.Combine(tmp, "textured.obj");
             Picture(Path.Combine(tmp, "brick.png"), 48, 32);
             File.WriteAllText(Path.Combine(tmp, "textured.mtl"), "newmtl brick\nKd 1 1 1\nmap_Kd brick.png\n");
-            File.WriteAllText(file, "mtllib textured.mtl\nusemtl brick\n" + Program.Tests.Ifc.IfcProgramTests.Box("Wall", 0, (-1, -1, 0), (0, 0, 1)));
+            // a texture point per corner of the box (048 gives a polygon's corner the vt of its v's number)
+            var corners = new[] { (0, 0, 0), (1, 0, 0), (1, 1, 0), (0, 1, 0), (0, 0, 1), (1, 0, 1), (1, 1, 1), (0, 1, 1) };
+            var vt = corners.Select((c, i) => new UnityEngine.Vector2(0.0625f + 0.125f * i, 1 - 0.125f * i)).ToArray();
+            File.WriteAllText(file, "mtllib textured.mtl\nusemtl brick\n" + string.Concat(vt.Select(t => FormattableString.Invariant($"vt {t.x} {t.y}\n"))) +
+                Program.Tests.Ifc.IfcProgramTests.Box("Wall", 0, (-1, -1, 0), (0, 0, 1)));
             var prj = new ImporterProject(file);
             try
             {
@@ -136,6 +141,11 @@ namespace Program.Tests.Viewer
                     Assert.Equal((48, 32), (texture.Instance.width, texture.Instance.height));
                     var material = Assert.Single(part.materials);
                     Assert.Same(texture.Instance, material.Instance(default).mainTexture);
+                    // the wall's mesh (the viewer's axes: the model's x mirrored, z as y, y as -z) has each corner's vt as
+                    // the file has it
+                    var (mesh, _) = ProjectOpenTests.Drawn(viewer, new UnityEngine.Vector3(0.5f, 0.5f, 5), UnityEngine.Vector3.back, 8);
+                    Assert.Equal(corners.Select((c, i) => (new UnityEngine.Vector3(1 - c.Item1, c.Item3, 1 - c.Item2), vt[i])).OrderBy(p => p.Item2.x),
+                        mesh.vertices.Zip(mesh.uv, (p, t) => (p, t)).OrderBy(p => p.t.x));
                 }
                 finally { ViewerProject.CloseFully(viewer); }
             }
