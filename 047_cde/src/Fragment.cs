@@ -241,7 +241,7 @@ public sealed partial class SceneBuilder
                 vim.Fragment3Def fragment3Def = new Fragment3Def()
                 {
                     verticesCount = def.verticesCount,
-                    exist = 1
+                    exist = (int)Fragment3Def.Exist.Colors
                 };
 
                 bool ret = CycleBuf.AllocFragmentBuf(this, fragment3Def);

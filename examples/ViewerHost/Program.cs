@@ -1,9 +1,9 @@
 // Example host for the viewer: Unity's part only. It registers the build's resources, creates the scene's camera rig
 // and the root GameObject with the viewer's startup settings manager, EntryPoint and Initializer (AddComponent runs
 // Awake), then runs frames (Start, then Update, the main thread's posted work and LateUpdate each frame, paced as the
-// player paces them). The viewer reads its startup settings from StreamingAssets/viewer.config (here a consolidated
-// build, as the suite's export writes it: the project it opens is ${CachePath}/Project.vimproj, the folder
-// StreamingAssets/Project) and its options from this process's command line:
+// player paces them). The viewer reads its startup settings from the player's Beldelin_Data/StreamingAssets/viewer.config
+// (here a consolidated build, as the suite's export writes it: the project it opens is ${CachePath}/Project.vimproj,
+// the folder Beldelin_Data/StreamingAssets/Project) and its options from this process's command line:
 //   mono ViewerHost.exe navigationMode=Revit uiScale=2
 // After the frames it prints the startup settings, the opened project's objects, their bounds and what a ray along
 // them picks.
@@ -22,8 +22,8 @@ namespace ViewerHost
         {
             // the player's main thread: the engine's context, which brings awaited work back to the frames
             System.Threading.SynchronizationContext.SetSynchronizationContext(EngineLoop.MainThread);
-            // the player's streaming assets beside it (its startup settings: StreamingAssets/viewer.config)
-            Start(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StreamingAssets"));
+            // the player's streaming assets in its data folder beside it (its startup settings: StreamingAssets/viewer.config)
+            Start(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Beldelin_Data", "StreamingAssets"));
             for (int i = 0; i < Frames; i++)
             {
                 EngineLoop.Tick(1f / 30);

@@ -296,3 +296,180 @@ int SceneBuilder_LoadFragment(const uint8_t *basePtr, int64_t offset, int lenght
 /* Cancels the native texture work queued for the scene's textures (threadStop, before they are deleted). The stand-in
    queues no texture work, so there is none to cancel. */
 void SceneBuilder_CancelTextures(void) { }
+
+/* Point clouds (SceneBuilder.Fragment.Buf.load, FragmentPointCloud.Intersect): a fragment's points follow its tree
+   block, each the attributes of point_cloud_js in their order: a position as three 32-bit steps of the tree's scale
+   from its node's box minimum, a packed colour (RGBA), an intensity (16 bits). */
+enum { POSITION_CARTESIAN = 0, COLOR_PACKED = 1, INTENSITY = 2 };
+
+/* The points at basePtr + offset into Load_PC_FragmentArgs' vertices (scale * steps + the node's minimum) and colours
+   (when given; an intensity as grey, 0..4095 over 0..255, as 033's CadPartPointCloud reads it); false for an attribute
+   it does not know or arrays too short. */
+int SceneBuilder_LoadPointCloudFragment(const uint8_t *basePtr, int64_t offset, intptr_t args)
+{
+    if (!mono_bound()) return 0;
+    void *sp, *cookie = mono.enter(&sp);
+    void *a = mono.target((uint32_t)args);
+    void *vertices = array_field(a, "vertices"), *colors = array_field(a, "colors"), *attribs = array_field(a, "attribs");
+    int n = int_field(a, "vertices_count"), ok = vertices && attribs && n >= 0 && (int64_t)mono.length(vertices) >= n
+        && (!colors || (int64_t)mono.length(colors) >= n);
+    float min[3] = { 0, 0, 0 };
+    double scale = 0;
+    mono.get(a, field_of(a, "aabb_min_x"), &min[0]);
+    mono.get(a, field_of(a, "aabb_min_y"), &min[1]);
+    mono.get(a, field_of(a, "aabb_min_z"), &min[2]);
+    mono.get(a, field_of(a, "scale"), &scale);
+    int count = ok ? (int)mono.length(attribs) : 0;
+    const uint8_t *kinds = ok ? (const uint8_t *)mono.at(attribs, 1, 0) : NULL, *p = basePtr + offset;
+    for (int k = 0; k < count; k++)
+        if (kinds[k] > INTENSITY) ok = 0;
+    for (int i = 0; ok && i < n; i++)
+        for (int k = 0; k < count; k++) {
+            if (kinds[k] == POSITION_CARTESIAN) {
+                float *v = (float *)mono.at(vertices, 12, (uintptr_t)i);
+                for (int c = 0; c < 3; c++, p += 4) { int32_t s; memcpy(&s, p, 4); v[c] = (float)scale * (float)s + min[c]; }
+            } else if (kinds[k] == COLOR_PACKED) {
+                if (colors) memcpy(mono.at(colors, 4, (uintptr_t)i), p, 4);
+                p += 4;
+            } else {
+                uint8_t grey = (uint8_t)((p[0] | p[1] << 8) * 256 / 4096), *c = colors ? (uint8_t *)mono.at(colors, 4, (uintptr_t)i) : NULL;
+                if (c) { c[0] = c[1] = c[2] = grey; c[3] = 255; }
+                p += 2;
+            }
+        }
+    mono.leave(cookie, &sp);
+    return ok;
+}
+
+/* The ray from f0..f2 to f3..f5 (in the node's box space) against the fragment's points (the position first in each
+   point of indicesCount bytes), each a ball of radius f6 around scale (f7) * steps: the nearest met, as the fraction of
+   the ray where it passes the point (0..1), the point to f0..f2; -1 when none. */
+float SceneBuilder_IntersectPointCloudFragment(IntersectFragmentArgs *a)
+{
+    if (a->format != 1 || a->indicesCount < 12) return -1;
+    const uint8_t *p = a->mem + a->offset + a->tree_len;
+    double o[3] = { a->f[0], a->f[1], a->f[2] }, d[3] = { a->f[3] - o[0], a->f[4] - o[1], a->f[5] - o[2] };
+    double dd = d[0] * d[0] + d[1] * d[1] + d[2] * d[2], r2 = (double)a->f[6] * a->f[6], best = -1, hit[3] = { 0, 0, 0 };
+    if (dd <= 0) return -1;
+    for (int i = 0; i < a->verticesCount; i++, p += a->indicesCount) {
+        double q[3], w[3], t = 0;
+        for (int c = 0; c < 3; c++) { int32_t s; memcpy(&s, p + 4 * c, 4); q[c] = (double)a->f[7] * s; w[c] = q[c] - o[c]; t += w[c] * d[c]; }
+        t /= dd;
+        if (t < 0 || t > 1 || (best >= 0 && t >= best)) continue;
+        double e = 0;
+        for (int c = 0; c < 3; c++) e += (w[c] - t * d[c]) * (w[c] - t * d[c]);
+        if (e > r2) continue;
+        best = t; memcpy(hit, q, sizeof hit);
+    }
+    if (best < 0) return -1;
+    for (int c = 0; c < 3; c++) a->f[c] = (float)hit[c];
+    return (float)best;
+}
+
+/* Closest points (Ericson, Real-Time Collision Detection 5.1.2 and 5.1.5): of triangle abc to point p; of segments
+   p1q1 and p2q2 (c1 on the first, c2 on the second). */
+static double dot3(const double *u, const double *v) { return u[0] * v[0] + u[1] * v[1] + u[2] * v[2]; }
+static void sub3(double *r, const double *u, const double *v) { for (int c = 0; c < 3; c++) r[c] = u[c] - v[c]; }
+static void mad3(double *r, const double *u, double s, const double *v) { for (int c = 0; c < 3; c++) r[c] = u[c] + s * v[c]; }
+static double clamp01(double x) { return x < 0 ? 0 : x > 1 ? 1 : x; }
+
+static void point_triangle(double *r, const double *p, const double *a, const double *b, const double *c)
+{
+    double ab[3], ac[3], ap[3], bp[3], cp[3];
+    sub3(ab, b, a); sub3(ac, c, a); sub3(ap, p, a);
+    double d1 = dot3(ab, ap), d2 = dot3(ac, ap);
+    if (d1 <= 0 && d2 <= 0) { memcpy(r, a, 24); return; }
+    sub3(bp, p, b);
+    double d3 = dot3(ab, bp), d4 = dot3(ac, bp);
+    if (d3 >= 0 && d4 <= d3) { memcpy(r, b, 24); return; }
+    double vc = d1 * d4 - d3 * d2;
+    if (vc <= 0 && d1 >= 0 && d3 <= 0) { mad3(r, a, d1 / (d1 - d3), ab); return; }
+    sub3(cp, p, c);
+    double d5 = dot3(ab, cp), d6 = dot3(ac, cp);
+    if (d6 >= 0 && d5 <= d6) { memcpy(r, c, 24); return; }
+    double vb = d5 * d2 - d1 * d6;
+    if (vb <= 0 && d2 >= 0 && d6 <= 0) { mad3(r, a, d2 / (d2 - d6), ac); return; }
+    double va = d3 * d6 - d5 * d4;
+    if (va <= 0 && d4 - d3 >= 0 && d5 - d6 >= 0) {
+        double bc[3]; sub3(bc, c, b); mad3(r, b, (d4 - d3) / ((d4 - d3) + (d5 - d6)), bc); return;
+    }
+    double denom = 1 / (va + vb + vc), v = vb * denom, w = vc * denom;
+    for (int k = 0; k < 3; k++) r[k] = a[k] + ab[k] * v + ac[k] * w;
+}
+
+static void segment_segment(double *c1, double *c2, const double *p1, const double *q1, const double *p2, const double *q2)
+{
+    double d1[3], d2[3], r[3], s, t;
+    sub3(d1, q1, p1); sub3(d2, q2, p2); sub3(r, p1, p2);
+    double a = dot3(d1, d1), e = dot3(d2, d2), f = dot3(d2, r);
+    if (a <= 1e-12 && e <= 1e-12) s = t = 0;
+    else if (a <= 1e-12) { s = 0; t = clamp01(f / e); }
+    else {
+        double c = dot3(d1, r);
+        if (e <= 1e-12) { t = 0; s = clamp01(-c / a); }
+        else {
+            double b = dot3(d1, d2), denom = a * e - b * b;
+            s = denom != 0 ? clamp01((b * f - c * e) / denom) : 0;
+            t = (b * s + f) / e;
+            if (t < 0) { t = 0; s = clamp01(-c / a); } else if (t > 1) { t = 1; s = clamp01((b - c) / a); }
+        }
+    }
+    mad3(c1, p1, s, d1); mad3(c2, p2, t, d2);
+}
+
+/* Where the segment from o along d (0..1) crosses triangle t, to at; 0 when it does not. */
+static int segment_crosses(const double *o, const double *d, double t[3][3], double *at)
+{
+    double e1[3], e2[3], pv[3], tv[3], qv[3];
+    sub3(e1, t[1], t[0]); sub3(e2, t[2], t[0]);
+    pv[0] = d[1] * e2[2] - d[2] * e2[1]; pv[1] = d[2] * e2[0] - d[0] * e2[2]; pv[2] = d[0] * e2[1] - d[1] * e2[0];
+    double det = dot3(e1, pv);
+    if (fabs(det) < 1e-12) return 0;
+    sub3(tv, o, t[0]);
+    qv[0] = tv[1] * e1[2] - tv[2] * e1[1]; qv[1] = tv[2] * e1[0] - tv[0] * e1[2]; qv[2] = tv[0] * e1[1] - tv[1] * e1[0];
+    double u = dot3(tv, pv) / det, w = dot3(d, qv) / det, s = dot3(e2, qv) / det;
+    if (u < 0 || w < 0 || u + w > 1 || s < 0 || s > 1) return 0;
+    mad3(at, o, s, d);
+    return 1;
+}
+
+/* The fragment's triangles against the segment from f0..f2 (up) to f3..f5 (down): the point of the triangles nearest
+   the segment to f0..f2 and the segment's point closest to it to f3..f5 (where the segment crosses a triangle, that
+   point both times); true when they lie within f6 of each other. */
+int SceneBuilder_NearestFragment(IntersectFragmentArgs *a)
+{
+    if (a->format != StandardMesh || a->topology != Triangles) return 0;
+    const float *vs = vertices(a);
+    double up[3] = { a->f[0], a->f[1], a->f[2] }, down[3] = { a->f[3], a->f[4], a->f[5] }, dir[3];
+    double best = -1, near[3] = { 0, 0, 0 }, close[3] = { 0, 0, 0 };
+    sub3(dir, down, up);
+    int n = triangle_count(a);
+    for (int t = 0; t < n && best != 0; t++) {
+        int v[3];
+        if (!triangle(a, t, v)) continue;
+        double tri[3][3], pairs[5][2][3], at[3]; /* each pair: on the triangle, on the segment */
+        for (int k = 0; k < 3; k++) for (int c = 0; c < 3; c++) tri[k][c] = vs[3 * v[k] + c];
+        if (segment_crosses(up, dir, tri, at)) { best = 0; memcpy(near, at, 24); memcpy(close, at, 24); break; }
+        point_triangle(pairs[0][0], up, tri[0], tri[1], tri[2]); memcpy(pairs[0][1], up, 24);
+        point_triangle(pairs[1][0], down, tri[0], tri[1], tri[2]); memcpy(pairs[1][1], down, 24);
+        for (int k = 0; k < 3; k++) segment_segment(pairs[2 + k][1], pairs[2 + k][0], up, down, tri[k], tri[(k + 1) % 3]);
+        for (int k = 0; k < 5; k++) {
+            double e[3];
+            sub3(e, pairs[k][0], pairs[k][1]);
+            if (best < 0 || dot3(e, e) < best) { best = dot3(e, e); memcpy(near, pairs[k][0], 24); memcpy(close, pairs[k][1], 24); }
+        }
+    }
+    if (best < 0 || best > (double)a->f[6] * a->f[6]) return 0;
+    for (int c = 0; c < 3; c++) { a->f[c] = (float)near[c]; a->f[3 + c] = (float)close[c]; }
+    return 1;
+}
+
+/* The occlusion test of a box (min x, y, z, max x, y, z) against the depth the renderer rasterised of the occluders
+   drawn before it: the plain renderer rasterises none, so no box is hidden (0). */
+int SceneBuilder_MOC_TestAABB(const void *args) { (void)args; return 0; }
+
+/* The render thread's callback that GL.IssuePluginEvent hands each frame's event to: the plain renderer draws the scene
+   through the engine's meshes and has no native drawing to do. */
+static void render_event(int eventId) { (void)eventId; }
+
+void *SceneBuilder_GetRenderEventFunc(void) { return (void *)render_event; }

@@ -963,11 +963,31 @@ namespace ralveto {
             return;
 
          List<IContent> allContent = AllContent(false);
+         // A local project's documents (its cads and their parts' scenes) are its own files, not a cache.
+         allContent?.AddRange(allDocumentContent());
          // The .markers and .clashes folders are kept whatever their case.
          HashSet<string> excludeDirs = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
          excludeDirs.Add(".markers");
          excludeDirs.Add(".clashes");
          gc_folders(allContent, excludeDirs);
+      }
+
+      /// <summary>The contents of every document and document part, of every revision.</summary>
+      List<IContent> allDocumentContent()
+      {
+         var contents = new List<IContent>();
+         try_transaction_rollback((dbc) =>
+         {
+            foreach (var row in dbc.Table<DocumentContent>().ToList())
+               if (dbc.Find<db.Document>(row.document_id) is db.Document doc)
+                  contents.Add(createDocumentContent(row, doc.type, ReadLocation(dbc, row)));
+            foreach (var row in dbc.Table<DocumentPartContent>().ToList())
+               if (dbc.Find<db.DocumentPart>(row.document_part_id) is db.DocumentPart part)
+                  contents.Add(createDocumentPartContent(row, part.type, ReadLocation(dbc, row)));
+            return ResultInfo.Ok;
+         });
+         contents.RemoveAll(c => c == null);
+         return contents;
       }
       static bool locationIsEmpty(byte[] location)
       {

@@ -65,7 +65,8 @@ namespace AlvaTec
                     continue;
                 var scene = new PartScene(coordinateSystem);
                 scene.Read(meshesFile, nodesFile);
-                scene.Write(folder, propsPath);
+                if (!WritePointCloud(scene, coordinateSystem, folder))
+                    scene.Write(folder, propsPath);
                 objects += scene.ObjectsCount;
 
                 CadPartLocation Items(string file)
@@ -88,6 +89,18 @@ namespace AlvaTec
                     return res;
             }
             return ResultInfo.Ok;
+        }
+
+        /// <summary>A part of point clouds alone written as the viewer's point cloud scene; false for any other part.</summary>
+        static bool WritePointCloud(PartScene scene, CoordinateSystem coordinateSystem, string folder)
+        {
+            if (scene.ObjectsCount > 0 || scene.PointClouds.Count == 0)
+                return false;
+            var cloud = new PointCloudScene(coordinateSystem, scene.PointClouds);
+            if (cloud.Count == 0)
+                return false;
+            cloud.Write(folder);
+            return true;
         }
 
         /// <summary>The content in place of one this revision already holds of its type (a repeated import).</summary>
@@ -117,6 +130,9 @@ namespace AlvaTec
         readonly SortedDictionary<int, List<SceneObject>> entities = new SortedDictionary<int, List<SceneObject>>();
 
         public int ObjectsCount => entities.Values.Sum(o => o.Count);
+
+        /// <summary>The meshes of points standing for a scan file (048's point clouds), with their places.</summary>
+        public readonly List<(vimexp.MeshDesc mesh, Transform_d place)> PointClouds = new List<(vimexp.MeshDesc, Transform_d)>();
 
         sealed class SceneObject
         {
@@ -183,6 +199,8 @@ namespace AlvaTec
                     if (!meshOfInstance.TryGetValue(node.mesh_id.Value + k, out var meshIndex) || meshIndex < 0 || meshIndex >= meshes.Count)
                         continue;
                     var obj = Place(stream, reader, meshes[meshIndex], place, skin, materialIndex);
+                    if (obj == null && meshes[meshIndex].topology == vimexp.MeshDesc.TopologyType.Points && meshes[meshIndex].sourceFile != null)
+                        PointClouds.Add((meshes[meshIndex], place));
                     if (obj == null)
                         continue;
                     if (!entities.TryGetValue(instance.entity_id, out var list))
@@ -278,7 +296,7 @@ namespace AlvaTec
             return buffer;
         }
 
-        static Storage3Def Records<T>(Stream blob, IList<T> items) where T : struct
+        internal static Storage3Def Records<T>(Stream blob, IList<T> items) where T : struct
         {
             var storage = new Storage3Def { blob_index = 0, offset = blob.Position, items_count = items.Count };
             foreach (var item in items) { var b = Bytes(item); blob.Write(b, 0, b.Length); }

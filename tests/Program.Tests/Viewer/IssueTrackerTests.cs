@@ -97,7 +97,7 @@ namespace Program.Tests.Viewer
             ralveto.Utils.GlobalConfig.IsBinaryConsolidated = consolidated;
         }
 
-        static void Live(UnityEngine.Transform t)
+        internal static void Live(UnityEngine.Transform t)
         {
             t.gameObject.SetActive(true);
             for (int i = 0; i < t.childCount; i++)

@@ -85,7 +85,7 @@ namespace Program.Tests.Viewer
 
         static string RunHost(params string[] options) => RunBuild(Host, options);
 
-        static string RunBuild(string exe, params string[] options)
+        internal static string RunBuild(string exe, params string[] options)
         {
             Assert.True(File.Exists(exe), exe);
             var psi = new ProcessStartInfo("mono", $"\"{exe}\" {string.Join(" ", options)}")
@@ -132,14 +132,14 @@ namespace Program.Tests.Viewer
         public void The_consolidated_builds_project_opens_from_the_start_its_objects_in_the_scene_and_a_ray_picks_one()
         {
             // the example's build with the project written through 002 (ViewerProject) kept beside it as the export
-            // keeps it (StreamingAssets/Project), its viewer.config naming ${CachePath}/Project.vimproj
+            // keeps it (Beldelin_Data/StreamingAssets/Project), its viewer.config naming ${CachePath}/Project.vimproj
             using var prj = ViewerProject.Write();
             var path = prj.Project.GetProjectReference().FilePath;
             var build = Path.Combine(Path.GetTempPath(), "viewer_build_" + Guid.NewGuid().ToString("N"));
             try
             {
                 Copy(Path.GetDirectoryName(Host), build);
-                Copy(Path.Combine(Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path)), Path.Combine(build, "StreamingAssets", "Project"));
+                Copy(Path.Combine(Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path)), Path.Combine(build, "Beldelin_Data", "StreamingAssets", "Project"));
                 var output = RunBuild(Path.Combine(build, "ViewerHost.exe"));
                 // opened and its 3D scene loaded: its two objects, their bounds, and the Wall first along them
                 Assert.Contains("Project: Importers (Loaded)", output);

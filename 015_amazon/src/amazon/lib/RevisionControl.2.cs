@@ -409,7 +409,7 @@ namespace amazon.lib
                     {
                         // A scene project bundled with the viewer template is removed so it cannot
                         // be opened in place of the exported project. A missing path is ignored.
-                        Directory.Delete(Path.Combine(rt, @"Beldelin_Data\StreamingAssets\scene.vimproj"), true);
+                        Directory.Delete(Path.Combine(rt, "Beldelin_Data", "StreamingAssets", "scene.vimproj"), true);
                     }
                     catch { }
                     // These runtime DLLs are copied next to the viewer at the staging root, so the
@@ -418,7 +418,7 @@ namespace amazon.lib
                     File.Copy(Path.Combine(pathLocationBin, "msvcp140.dll"), Path.Combine(pathTemp, "msvcp140.dll"));
                     File.Copy(Path.Combine(pathLocationBin, "vcruntime140.dll"), Path.Combine(pathTemp, "vcruntime140.dll"));
                     File.Copy(Path.Combine(pathLocationBin, "vcruntime140_1.dll"), Path.Combine(pathTemp, "vcruntime140_1.dll"));
-                    pathAssets = Path.Combine(rt, @"Beldelin_data\StreamingAssets");
+                    pathAssets = Path.Combine(rt, "Beldelin_Data", "StreamingAssets");
                 }
                 pr?.Report(new ProgressReporterCmd().SetProgress(0.1f));
 
@@ -455,7 +455,7 @@ namespace amazon.lib
                 }
                 else
                 {
-                    pathConifg = Path.Combine(rt, @"Beldelin_data\StreamingAssets\viewer.config");
+                    pathConifg = Path.Combine(rt, "Beldelin_Data", "StreamingAssets", "viewer.config");
                 }
 
                 string fileContent = string.Empty;
