@@ -3,6 +3,10 @@
 //  - the issue list's standard export (IssuesExporter.StandardExportAsync, GUIMarkers' export button): the export dialog
 //    answers with the folder the process is given and the BCF type picked; the project's issues go to that file; with
 //    no folder given the dialog is cancelled and nothing is written.
+//  - a file attached to an issue: the issue's chat panel (GUIMarkers.OpenChatPanel), its attachments menu's Files entry
+//    (ChatMessageController6.GetAttachment: AttachPictureWindow's select-file dialog answers with the file the process is
+//    given): the message the issue's chat sends holds the file. (Its send button sends only on the issue tracker's screen,
+//    which the scene screen's issue tracker mode shows.)
 extern alias viewer;
 using System;
 using System.Collections.Generic;
@@ -20,7 +24,7 @@ namespace Program.Tests.Viewer
     [Collection("Viewer")]
     public class IssueDialogsTests : IAsyncLifetime
     {
-        const string SaveFolder = "PCNATIVEDIALOGS_SAVE_FOLDER", SaveType = "PCNATIVEDIALOGS_SAVE_TYPE";
+        const string SaveFolder = "PCNATIVEDIALOGS_SAVE_FOLDER", SaveType = "PCNATIVEDIALOGS_SAVE_TYPE", OpenFiles = "PCNATIVEDIALOGS_OPEN_FILES";
         readonly StartedViewer viewer;
         readonly string tmp = Path.Combine(Path.GetTempPath(), "issue-dialogs-" + Guid.NewGuid().ToString("N"));
         Project project;
@@ -52,6 +56,7 @@ namespace Program.Tests.Viewer
         {
             Environment.SetEnvironmentVariable(SaveFolder, null);
             Environment.SetEnvironmentVariable(SaveType, null);
+            Environment.SetEnvironmentVariable(OpenFiles, null);
             await viewer::LoadedProject.ResetIfLoaded();
             Marker.api.CloseProject();
             var dir = Path.Combine(Path.GetDirectoryName(project.ProjectPath), Path.GetFileNameWithoutExtension(project.ProjectPath));
@@ -83,5 +88,36 @@ namespace Program.Tests.Viewer
             using (var zip = System.IO.Compression.ZipFile.OpenRead(bcf))
                 Assert.Equal(2, zip.Entries.Count(e => e.Name == "markup.bcf"));
         }
+
+        [Fact]
+        public async Task A_file_picked_in_the_select_file_dialog_is_attached_to_the_issues_message()
+        {
+            await IssueTrackerTests.Create(new viewer::IssueTemplateData("Leak"), UnityEngine.Vector3.zero);
+            // the scene's data holder knows the file type (as its PDF asset)
+            if (!viewer::SerializedDataHolder.SupportedFiles.Exists(f => f.ext == ".pdf"))
+            {
+                var pdf = UnityEngine.ScriptableObject.CreateInstance<viewer::SupportedFileExtensionData>();
+                pdf.ext = ".pdf";
+                viewer::SerializedDataHolder.SupportedFiles.Add(pdf);
+            }
+            var file = Path.Combine(tmp, "report.pdf");
+            File.WriteAllText(file, "%PDF-1.4 report");
+            Environment.SetEnvironmentVariable(OpenFiles, file);
+
+            // the list opened the new issue; its chat panel, the Files entry of its attachments menu
+            viewer::GUIMarkers.Instance.OpenChatPanel();
+            var chat = UnityEngine.Object.FindObjectOfType<viewer::GUIMarkerChat>();
+            var input = (viewer::ChatMessageController6)typeof(viewer::GUIMarkerChat).GetField("messageController", All).GetValue(chat);
+            typeof(viewer::ChatMessageController6).GetMethod("GetAttachment", All).Invoke(input, null);
+
+            var attached = Assert.Single(input.GetCurrentData().attaches);
+            Assert.Equal(viewer::issue.eAttachType.FILE, attached.type);
+            Assert.Equal("report.pdf", attached.attach.Filename);
+            Assert.Equal(new FileInfo(file).Length, attached.attach.Size);
+            Assert.False(viewer::NativeDialogs.IsNativeDialogVisible);
+            input.Clear(true);
+        }
+
+        const System.Reflection.BindingFlags All = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
     }
 }
