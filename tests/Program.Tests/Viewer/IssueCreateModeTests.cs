@@ -197,8 +197,8 @@ namespace Program.Tests.Viewer
             Assert.Equal(before, Stored());
         }
 
-        /// <summary>Issue 38, job 1: pictures picked in the editor's attach dialog (the file AttachPictureWindow hands to
-        /// MarkupEditor.AddAttachment), each loaded (TextureOperations.LoadTexture), scaled to fit and shown as the issue's
+        /// <summary>Issue 38, job 1: pictures picked in the editor's attach dialog (the attach button's select-file dialog,
+        /// whose file AttachPictureWindow hands to MarkupEditor.AddAttachment), each loaded (TextureOperations.LoadTexture), scaled to fit and shown as the issue's
         /// image; the one shown last is stored with the issue.</summary>
         [Fact]
         public void Pictures_attached_in_the_create_mode_are_scaled_to_fit_and_stored_and_a_file_that_is_no_picture_is_refused()
@@ -213,7 +213,13 @@ namespace Program.Tests.Viewer
                 System.IO.File.WriteAllText(notes, "not a picture");
                 var before = Markers2.Instance.issues.ToList();
                 screen.CreateNewIssue();
-                void Attach(string file) => typeof(viewer::MarkupEditor).GetMethod("AddAttachment", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(editor, new object[] { true, file });
+                // the editor's attach button: AttachPictureWindow's select-file dialog answers with the file given
+                void Attach(string file)
+                {
+                    Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_OPEN_FILES", file);
+                    try { gui.attachButton.FireOnClick(); }
+                    finally { Environment.SetEnvironmentVariable("PCNATIVEDIALOGS_OPEN_FILES", null); }
+                }
                 (int, int) Shown()
                 {
                     viewer.Frames(1);
