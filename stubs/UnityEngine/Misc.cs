@@ -97,12 +97,16 @@ namespace UnityEngine
         public static int GetControlID(int hint, FocusType focus) => nextId++;
         public static int GetControlID(FocusType focus, Rect position) => nextId++;
         public static int GetControlID(int hint, FocusType focus, Rect position) => nextId++;
-        public static object GetStateObject(Type t, int controlID) => Activator.CreateInstance(t);
+        static readonly System.Collections.Concurrent.ConcurrentDictionary<(Type, int), object> states = new System.Collections.Concurrent.ConcurrentDictionary<(Type, int), object>();
+        /// <summary>The control's state of that type (a text field's editor: its text, cursor, selection), kept under its id.</summary>
+        public static object GetStateObject(Type t, int controlID) => states.GetOrAdd((t, controlID), k => Activator.CreateInstance(k.Item1));
     }
     public enum FocusType { Native, Keyboard, Passive }
     public static class GUI
     {
         public static GUISkin skin { get; set; } = ScriptableObject.CreateInstance<GUISkin>();
+        /// <summary>The engine's default skin draws in its built-in font.</summary>
+        static GUI() { skin.font = new Font("Arial"); }
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;

@@ -49,7 +49,8 @@ namespace iGUI
         /// <summary>A copy of the named style of the skin.</summary>
         public static GUIStyle getCopyStyle(string name) => new GUIStyle(styles.TryGetValue(name, out var s) ? s : new GUIStyle { name = name });
 
-        public iGUIContainer container => transform.parent != null ? transform.parent.GetComponent<iGUIContainer>() : null;
+        /// <summary>The container holding the element: its parent's, else (a top element) the root, which covers the screen; none for the root.</summary>
+        public iGUIContainer container => transform.parent != null && transform.parent.GetComponent<iGUIContainer>() is iGUIContainer c ? c : this is iGUIRoot ? null : iGUIRoot.instance;
 
         Rect? assignedRect;
         /// <summary>The element's rectangle in pixels inside its container (as last laid out, else from positionAndSize).</summary>
@@ -182,6 +183,7 @@ namespace iGUI
         public GUIStyle tipStyle = new GUIStyle();
         public float tooltipAppearTime = 0.5f;
         [NonSerialized] public iGUIEventCallback afterDrawCallback;
+        public iGUIRoot() { positionAndSize = new Rect(0, 0, 1, 1); }
         protected virtual void Awake() { if (root == null) root = this; }
     }
     public class iGUILayoutRoot : iGUIContainer { }

@@ -183,15 +183,16 @@ namespace Program.Tests.Viewer
                 // a line, then a text box too small for its text
                 Drag(gui.toolbar.line, new Vector2(100, 100), new Vector2(200, 50));
                 var line = layer.GetShape(layer.GetMarkupsCount() - 1);
-                // the text tool's box (TextMarkupCreationMode's shape, added to the sheet layer as its drag does), its
-                // text as its edit ends
-                var text = viewer::markup.create.MPRect.CreateDummy(viewer::markup.eRectType.TEXT, layer.GetAuxData());
-                text.LoadProps(); // the stored text props (MarkupCreationMode.ConstuctorWithProps)
-                text.SetPosition(layer.TransformPointToLocal(rect.position + new Vector2(300, 300)), new Vector2(0.15f, 0.005f), 0);
-                layer.AddMarkup(text);
-                text.UpdateRenderShape = true; // drawn from now on, as its creation's end sets it
+                Drag(gui.toolbar.text, new Vector2(300, 300), new Vector2(150, 5));
+                var text = (viewer::markup.create.MPRect)layer.GetShape(layer.GetMarkupsCount() - 1);
                 var small = text.size;
-                text.text = "Door 12 is missing its fire stop";
+                var edit = gui.guiEditText;
+                Assert.True(edit.Visible);
+                var field = Part<viewer::ui.text.MultilineField>(edit, "textField");
+                foreach (var c in "Door 12 is missing its fire stop")
+                    field.ProcessEvent(new viewer::ui.common.EventWrapper(new Event { type = EventType.KeyDown, character = c }));
+                Part<viewer::ui.common.Element>(edit, "confirm").FireOnClick();
+                Assert.Equal("Door 12 is missing its fire stop", text.text);
                 // measured by the renderer, the box grows to the lines its text wraps into at its width
                 Until(() => text.size.y > small.y);
                 Assert.Equal(small.x, text.size.x);
