@@ -50,6 +50,7 @@ namespace Program.Tests.Viewer
 
         public void Dispose()
         {
+            ViewerProject.ClashSyncEnded(viewer);
             Api.Instance.CloseTest();
             Api.Instance.CloseProject();
             Run(async () => { await viewer::LoadedProject.ResetIfLoaded(); return true; });
@@ -221,6 +222,7 @@ namespace Program.Tests.Viewer
             finally
             {
                 Manager.Instance.CloseCurrentClashTest();
+                ViewerProject.ClashSyncEnded(viewer);
                 Api.Instance.CloseProject();
                 ViewerProject.CloseFully(viewer);
             }

@@ -148,6 +148,7 @@ namespace Program.Tests.Viewer
             }
             finally
             {
+                ViewerProject.ClashSyncEnded(viewer);
                 ViewerProject.CloseFully(viewer);
                 lived.ForEach(t => t.gameObject.SetActive(false));
                 lived.Clear();

@@ -73,6 +73,7 @@ namespace Program.Tests.Viewer
 
         public void Dispose()
         {
+            ViewerProject.ClashSyncEnded(viewer);
             Api.Instance.CloseProject();
             projects.ForEach(p => p.Dispose());
             // signed out here, with the viewer's frames run, so no sign-out is left pending for a later test
@@ -273,6 +274,7 @@ namespace Program.Tests.Viewer
             }
             finally
             {
+                ViewerProject.ClashSyncEnded(viewer);
                 Api.Instance.CloseProject();
                 ViewerProject.CloseFully(viewer);
             }

@@ -131,7 +131,7 @@ namespace Program.Tests.Viewer
                     eachFrame?.Invoke();
                     viewer.Frames(1);
                 }
-                Assert.True(task.IsCompleted, "the viewer's operation did not end");
+                Assert.True(task.IsCompleted, "the viewer's operation did not end" + ClashSync(out _));
                 return task.Result;
             }
             finally { SynchronizationContext.SetSynchronizationContext(previous); }
@@ -185,6 +185,32 @@ namespace Program.Tests.Viewer
             var opened = InProgress(viewer, "OpenLocal", vim.AppOp.ResourceGuard.App,
                 (ctx, pr) => opener.OpenLocalProcess(ctx, pr, Path.GetFileNameWithoutExtension(path), reference), answer);
             return opened.IsOk && !hubRun ? InProgress(viewer, "OpeningScene", vim.UserInfo.Project.Guard, (ctx, pr) => opener.LoadSceneAsync(ctx, false, pr, true), answer) : opened;
+        }
+
+        /// <summary>The clash store's background sync (ClashesAPI's update, which holds its web semaphore and ends on the
+        /// main thread) ends in the viewer's frames, also one cut off by a project opened over it; its semaphore is left
+        /// free (else every later clash operation waits on it).</summary>
+        public static void ClashSyncEnded(StartedViewer viewer)
+        {
+            var busy = Run(viewer, async () =>
+            {
+                var until = DateTime.UtcNow.AddSeconds(30);
+                while (ClashSync(out var running) != null && running && DateTime.UtcNow < until)
+                    await Task.Delay(10);
+                return ClashSync(out var left) != null && left;
+            });
+            Assert.False(busy, "the clash sync did not end" + ClashSync(out _));
+        }
+
+        /// <summary>The clash store's sync state, said as a failure's message ends.</summary>
+        static string ClashSync(out bool busy)
+        {
+            const BindingFlags field = BindingFlags.NonPublic | BindingFlags.Instance;
+            var api = viewer::Evvirel.Clashes.ClashesAPI.Instance;
+            var running = typeof(viewer::Evvirel.Clashes.ClashesAPI).GetField("UpdateCancellation", field).GetValue(api) != null;
+            var free = ((SemaphoreSlim)typeof(viewer::Evvirel.Clashes.ClashesAPI).GetField("semaphoreWeb", field).GetValue(api)).CurrentCount > 0;
+            busy = running || !free;
+            return $" (clash sync running: {running}, its web semaphore free: {free})";
         }
 
         /// <summary>Closes the project OpenFully opened, as the viewer closes the loaded project (its scene, markers and

@@ -18,10 +18,17 @@ namespace Evvirel.Clashes
 		/// <summary>
 		/// Runs when a background update finishes. If it succeeded and another update was requested
 		/// meanwhile, a new one starts and semaphoreWeb stays held, so it is released only once,
-		/// when the last update in the chain ends.
+		/// when the last update in the chain ends. An update that CloseProject cut off only releases
+		/// semaphoreWeb: the update state it finds is a later one's.
 		/// </summary>
-		void endUpdate(ResultInfo resUpdate)
+		void endUpdate(ResultInfo resUpdate, CancellationTokenSource cancellation)
 		{
+			if (cancellation != UpdateCancellation)
+			{
+				cancellation.Dispose();
+				semaphoreWeb.Release();
+				return;
+			}
 			if (resUpdate.IsOk)
 			{
 				if (updateRequered)

@@ -945,10 +945,11 @@ namespace Evvirel.Clashes
         /// </summary>
         private async void beginUpdate()
         {
-            ResultInfo resUpdate = await doUpdateAsync(UpdateCancellation.Token);
+            var cancellation = UpdateCancellation;
+            ResultInfo resUpdate = await doUpdateAsync(cancellation.Token);
             MainThreadActions.Add(() =>
             {
-                endUpdate(resUpdate);
+                endUpdate(resUpdate, cancellation);
             });
         }
         #endregion runtime
