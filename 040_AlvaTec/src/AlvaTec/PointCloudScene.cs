@@ -136,9 +136,9 @@ namespace AlvaTec
             writer.Flush();
             scene.trees.Add(new Storage3Def { blob_index = 0, offset = treeAt, lenght = blob.Position - treeAt });
             var bytes = blob.ToArray();
-            ulong hash = 14695981039346656037;
+            var hash = new ralveto.Hash.Fnv1AHash32();
             foreach (var b in bytes)
-                hash = (hash ^ b) * 1099511628211;
+                hash.Add(b);
             scene.point_cloud_js = new PointCloudJS
             {
                 version = "1.7",
@@ -147,7 +147,7 @@ namespace AlvaTec
                 scale = Step,
                 hierarchyStepSize = MaxLevel + 1,
                 numAccepted = points.Count,
-                content_hash = hash,
+                content_hash = (uint)hash.Get(),
             };
             File.WriteAllBytes(Path.Combine(folder, PartScene.BlobName), bytes);
             File.WriteAllBytes(Path.Combine(folder, vim.Storage.Scene3FileName), Scene3Def.SerializeToBytes(scene));
