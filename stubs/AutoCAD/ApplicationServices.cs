@@ -184,7 +184,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
                 string dir = string.IsNullOrEmpty(dsdData.DestinationName) ? Path.GetTempPath() : (Path.HasExtension(dsdData.DestinationName) ? Path.GetDirectoryName(dsdData.DestinationName) : dsdData.DestinationName);
                 string file = dsdData.SheetType == SheetType.SinglePdf || dsdData.SheetType == SheetType.SingleDwf ? dsdData.DestinationName
                     : Path.Combine(dir, Path.GetFileNameWithoutExtension(e.DwgName) + "-" + e.Layout + (plotConfig?.DefaultFileExtension ?? ".dwf"));
-                PlotOutput.Write(file, e.DwgName, e.Layout);
+                var layouts = (DBDictionary)HostApplicationServices.WorkingDatabase.LayoutDictionaryId.GetObject(OpenMode.ForRead);
+                PlotOutput.Write(file, e.DwgName, e.Layout, layouts.Contains(e.Layout) ? (Layout)layouts.GetAt(e.Layout).GetObject(OpenMode.ForRead) : null);
                 Published.Add(file);
             }
             EndPublish?.Invoke(this, EventArgs.Empty);
@@ -218,7 +219,8 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         public static void SetSystemVariable(string name, object value)
         {
             if (string.Equals(name, "CTAB", StringComparison.OrdinalIgnoreCase)) { LayoutManager.Current.CurrentLayout = (string)value; return; }
-            s_vars[name] = value;
+            // a variable keeps its type, as AutoCAD takes an int for a short one
+            s_vars[name] = s_vars.TryGetValue(name, out var old) ? Convert.ChangeType(value, old.GetType()) : value;
             SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name, true));
         }
         public static void UpdateScreen() { }

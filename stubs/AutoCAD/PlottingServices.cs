@@ -1,10 +1,13 @@
 // Stand-in for Autodesk.AutoCAD.PlottingServices (AutoCAD .NET API): plot info/validation, the publish
-// engine and DSD batch data. Plotting writes one output file per document: the plotted layout's name,
-// source drawing and device as a small record (PNG devices write a PNG image).
+// engine and DSD batch data. Plotting writes one output file per document: a PDF or DWF of one page, the plot
+// paper's size (the media name's) with the layout's name as its text (PNG/JPG/BMP devices write an image; other
+// files a small record of the layout's name and source drawing).
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.DatabaseServices;
 
 namespace Autodesk.AutoCAD.PlottingServices
@@ -16,8 +19,9 @@ namespace Autodesk.AutoCAD.PlottingServices
 
     internal static class PlotOutput
     {
-        /// <summary>Writes the plotted sheet: an image for raster devices, else a text record.</summary>
-        public static void Write(string file, string drawing, string layout)
+        /// <summary>Writes the plotted sheet: an image for raster devices, a page of the paper's size (the canonical media
+        /// name's "(W_x_H_MM)" or "_Inches)"; ISO A3 when it names none) for PDF and DWF, else a text record.</summary>
+        public static void Write(string file, string drawing, string layout, PlotSettings paper)
         {
             var dir = Path.GetDirectoryName(Path.GetFullPath(file));
             if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
@@ -31,7 +35,10 @@ namespace Autodesk.AutoCAD.PlottingServices
                 }
                 return;
             }
-            File.WriteAllText(file, "PLOT\nDrawing=" + drawing + "\nLayout=" + layout + "\n");
+            var media = Regex.Match(paper?.CanonicalMediaName ?? "", @"([\d.]+)_x_([\d.]+)_(MM|Inches)");
+            double Size(int i) => double.Parse(media.Groups[i].Value, CultureInfo.InvariantCulture) * (media.Groups[3].Value == "Inches" ? 25.4 : 1);
+            if (ext == ".pdf" || ext == ".dwf") StandIn.SheetFiles.Write(file, new[] { (layout, media.Success ? Size(1) : 420, media.Success ? Size(2) : 297) });
+            else File.WriteAllText(file, "PLOT\nDrawing=" + drawing + "\nLayout=" + layout + "\n");
         }
     }
 
@@ -86,6 +93,7 @@ namespace Autodesk.AutoCAD.PlottingServices
     public sealed class PlotEngine : IDisposable
     {
         private string m_file, m_drawing, m_layout;
+        private PlotSettings m_paper;
         private bool m_inPlot;
         public bool IsBackgroundPackaging => false;
         public void BeginPlot(PlotProgressDialog dialog, object parameters)
@@ -98,6 +106,7 @@ namespace Autodesk.AutoCAD.PlottingServices
             if (!plotInfo.IsValidated) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "plot info not validated");
             m_drawing = documentName; m_file = plotToFile ? fileName : null;
             m_layout = ((Layout)plotInfo.Layout.GetObject(OpenMode.ForRead)).LayoutName;
+            m_paper = plotInfo.ValidatedSettings;
         }
         public void BeginPage(PlotPageInfo pageInfo, PlotInfo plotInfo, bool lastPage, object parameters) { }
         public void BeginGenerateGraphics(object parameters) { }
@@ -105,7 +114,7 @@ namespace Autodesk.AutoCAD.PlottingServices
         public void EndPage(object parameters) { }
         public void EndDocument(object parameters)
         {
-            if (m_file != null) { PlotOutput.Write(m_file, m_drawing, m_layout); PlotFactory.Plotted.Add(m_file); }
+            if (m_file != null) { PlotOutput.Write(m_file, m_drawing, m_layout, m_paper); PlotFactory.Plotted.Add(m_file); }
         }
         public void EndPlot(object parameters) { m_inPlot = false; PlotFactory.ProcessPlotState = ProcessPlotState.NotPlotting; }
         public void Dispose() { if (m_inPlot) EndPlot(null); }

@@ -2,7 +2,10 @@
  * page size of a printed sheet, and the viewer (047) renders with. The document part is here: a PDF is read
  * (uncompressed page objects, as the DPMPrinterCommand stand-in writes them), its pages' MediaBox sizes in points
  * are given back, with each page's label (the catalog's /PageLabels) and text (the strings its uncompressed content
- * stream shows with Tj/TJ, placed by Td/Tm and sized by Tf); pages have no viewports and no segments; nothing is
+ * stream shows with Tj/TJ, placed by Td/Tm and sized by Tf); a DWF 6 package (its zip unpacked with zlib) gives a
+ * page per ePlot section of its manifest, the size of its descriptor's paper, with the text of its W2D stream's Text
+ * opcodes; a DWFx (XPS) package a page per FixedPage of its fixed document sequence, its Width and Height, with its
+ * Glyphs' text; the document's type is the viewer's DocumentType; pages have no viewports and no segments; nothing is
  * rendered: pictures are white, at the sizes asked (PNG: 8-bit RGB in stored deflate blocks). Markup pages keep their
  * markups' handles in layer order. And the export part (VectorDocumentToPdfExporter):
  * text measured by the standard Helvetica metrics, SVG paths (M/L/H/V/C/Z) read into shapes, a new PDF of blank
@@ -15,11 +18,12 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <zlib.h>
 
 /* A text the page shows, placed in points from the page's bottom left (the viewer's TextBlockInternal). */
 typedef struct { char *text; float left, top, right, bottom; } TextBlock;
 typedef struct { float width, height; char *label; int blockCount; TextBlock *blocks; } Page;
-typedef struct { int count; Page *pages; } Document;
+typedef struct { int count; Page *pages; int type; } Document;
 
 typedef int (*GetClockTick)(void);
 typedef int (*ConvertRTL)(void *src, int *len);
@@ -69,10 +73,11 @@ static int page_type(const char *p)
 
 static void read_page_text(const char *text, const char *from, const char *to, Page *page);
 static void read_labels(const char *text, Page *pages, int count);
+static Document *read_package(char *file, size_t size, int *code);
 
 /* The viewer's open codes (VectorDocumentProcessor.OpenResultCode) and document types (its DocumentType). */
 enum { OPEN_SUCCESS = 0, OPEN_ERROR_WHILE_OPEN_FILE = 2, OPEN_UNKNOWN_FILE_TYPE = 5 };
-enum { DOC_PDF = 1 };
+enum { DOC_PDF = 1, DOC_DWF = 2, DOC_DWFX = 3 };
 
 static Document *parse(const char *path, int *code)
 {
@@ -87,11 +92,13 @@ static Document *parse(const char *path, int *code)
     size_t got = fread(text, 1, size, f);
     fclose(f);
     text[got] = 0;
+    if (!strncmp(text, "(DWF V06.00)", 12) || !strncmp(text, "PK\3\4", 4)) return read_package(text, got, code);
     for (size_t i = 0; i < got; i++) if (!text[i]) text[i] = ' ';
     if (strncmp(text, "%PDF-", 5) != 0) { free(text); return NULL; }
 
     Page inherited = { 612, 792, NULL, 0, NULL };  /* a Pages node's MediaBox, else US Letter */
     Document *doc = calloc(1, sizeof(Document));
+    doc->type = DOC_PDF;
     for (const char *p = text; (p = strstr(p, "/Type")); p += 5) {
         const char *start = p, *end = strstr(p, "endobj");
         if (!end) end = text + got;
@@ -112,15 +119,16 @@ static Document *parse(const char *path, int *code)
     return doc;
 }
 
-/* 0 and the document's handle and page count; -1 when the file is missing or not a PDF with pages. */
+/* 0 and the document's handle, page count and type; -1 when the file is missing or not a PDF, DWF or DWFx with
+   pages. */
 int Lib_Parse_CStr(const char *path, void **handle, int *pagesCount, int *docType)
 {
     int code;
     Document *doc = path ? parse(path, &code) : NULL;
-    if (!doc) { log_text(1, "Lib_Parse: not a readable PDF"); return -1; }
+    if (!doc) { log_text(1, "Lib_Parse: not a readable PDF, DWF or DWFx"); return -1; }
     *handle = doc;
     if (pagesCount) *pagesCount = doc->count;
-    if (docType) *docType = 0; /* PDF */
+    if (docType) *docType = doc->type;
     return 0;
 }
 
@@ -145,10 +153,10 @@ int Lib_Parse(const void *pathArg, void **handle, int *pagesCount, int *docType)
     int code = OPEN_ERROR_WHILE_OPEN_FILE;
     Document *doc = path ? parse(path, &code) : NULL;
     free(path);
-    if (!doc) { log_text(1, "Lib_Parse: not a readable PDF"); return code; }
+    if (!doc) { log_text(1, "Lib_Parse: not a readable PDF, DWF or DWFx"); return code; }
     *handle = doc;
     if (pagesCount) *pagesCount = doc->count;
-    if (docType) *docType = DOC_PDF;
+    if (docType) *docType = doc->type;
     return OPEN_SUCCESS;
 }
 
@@ -1205,4 +1213,184 @@ static void read_labels(const char *text, Page *pages, int count)
         free(prefix.data);
         s = e + 1;
     }
+}
+
+/* ---- DWF 6 and DWFx: the pages of their zip packages ---- */
+
+static unsigned long le(const unsigned char *p, int n)
+{
+    unsigned long v = 0;
+    while (n--) v = v << 8 | p[n];
+    return v;
+}
+
+/* The zip entry named name ('\\' taken as '/'), stored or deflated, its offsets counted from the file's start (as the
+   DWF 6 package counts them past its header): its bytes ending in 0 (a new buffer), or NULL. */
+static char *zip_entry(const unsigned char *file, size_t size, const char *name)
+{
+    const unsigned char *end = NULL, *p;
+    for (size_t i = size < 22 ? 0 : size - 21; !end && i-- > 0;) if (le(file + i, 4) == 0x06054b50) end = file + i;
+    if (!end || le(end + 16, 4) > size) return NULL;
+    p = file + le(end + 16, 4);
+    for (unsigned long n = le(end + 10, 2); n-- && p + 46 <= end && le(p, 4) == 0x02014b50; p += 46 + le(p + 28, 2) + le(p + 30, 2) + le(p + 32, 2))
+    {
+        size_t length = le(p + 28, 2), i = 0;
+        for (; i < length && name[i] && (p[46 + i] == '\\' ? '/' : p[46 + i]) == (name[i] == '\\' ? '/' : name[i]); i++);
+        if (i != length || name[i]) continue;
+        const unsigned char *local = file + le(p + 42, 4), *data = local + 30 + le(local + 26, 2) + le(local + 28, 2);
+        unsigned long packed = le(p + 20, 4), unpacked = le(p + 24, 4), method = le(p + 10, 2);
+        if (data + packed > file + size) return NULL;
+        char *out = malloc(unpacked + 1);
+        z_stream z = {0};
+        z.next_in = (Bytef *)data; z.avail_in = packed;
+        z.next_out = (Bytef *)out; z.avail_out = unpacked;
+        int read = method == 0 && packed == unpacked ? (memcpy(out, data, unpacked), 1)
+            : method == 8 && inflateInit2(&z, -MAX_WBITS) == Z_OK && inflate(&z, Z_FINISH) == Z_STREAM_END;
+        inflateEnd(&z);
+        if (!read) { free(out); return NULL; }
+        out[unpacked] = 0;
+        return out;
+    }
+    return NULL;
+}
+
+/* Where the value of the tag's attribute name starts (within the tag), or NULL. */
+static const char *xml_attr(const char *tag, const char *name)
+{
+    const char *end = strchr(tag, '>');
+    size_t n = strlen(name);
+    for (const char *p = tag; (p = strstr(p + 1, name)) && p < end; )
+        if (strchr(" \t\r\n", p[-1]) && p[n] == '=' && (p[n + 1] == '"' || p[n + 1] == '\'')) return p + n + 2;
+    return NULL;
+}
+
+/* The attribute's text with XML's five entities read (a new string), or NULL. */
+static char *xml_text(const char *tag, const char *name)
+{
+    static const char *const entities[][2] = { { "&amp;", "&" }, { "&lt;", "<" }, { "&gt;", ">" }, { "&quot;", "\"" }, { "&apos;", "'" } };
+    const char *v = xml_attr(tag, name);
+    if (!v) return NULL;
+    Buffer b = {0};
+    put(&b, "%s", "");
+    for (char quote = v[-1]; *v && *v != quote; v++)
+    {
+        int k = 0;
+        while (k < 5 && strncmp(v, entities[k][0], strlen(entities[k][0]))) k++;
+        put(&b, "%s", k < 5 ? entities[k][1] : (char[]){ *v, 0 });
+        if (k < 5) v += strlen(entities[k][0]) - 1;
+    }
+    return b.data;
+}
+
+/* A text the page shows (UTF-8, a new string kept by the page), its baseline's left at x, y in points. */
+static void add_text(Page *page, char *text, float x, float y, float size)
+{
+    float width = text_width(text, (int)strlen(text), size, 0);
+    page->blocks = realloc(page->blocks, (size_t)(page->blockCount + 1) * sizeof(TextBlock));
+    page->blocks[page->blockCount++] = (TextBlock){ text, x, y + size, x + width, y };
+}
+
+static void add_page(Document *doc, Page page)
+{
+    doc->pages = realloc(doc->pages, sizeof(Page) * (doc->count + 1));
+    doc->pages[doc->count++] = page;
+}
+
+/* The part a reference names from the part base: absolute ("/..."), or from base's folder. */
+static char *part_name(const char *base, const char *ref)
+{
+    const char *slash = *ref == '/' ? NULL : strrchr(base, '/');
+    size_t n = slash ? (size_t)(slash - base + 1) : 0;
+    char *name = malloc(n + strlen(ref) + 1);
+    memcpy(name, base, n);
+    strcpy(name + n, ref + (*ref == '/'));
+    return name;
+}
+
+/* Each part that the attribute of an element tag (e.g. "<PageContent") in xml names (from the part base) read by
+   read. */
+static void each_part(const unsigned char *file, size_t size, const char *xml, const char *base, const char *tag, const char *attr,
+                      void (*read)(const unsigned char *, size_t, const char *, const char *, Document *), Document *doc)
+{
+    for (const char *t = xml; t && (t = strstr(t, tag)); t++)
+    {
+        char *ref = xml_text(t, attr), *name = ref ? part_name(base, ref) : NULL, *part = name ? zip_entry(file, size, name) : NULL;
+        if (part) read(file, size, name, part, doc);
+        free(ref);
+        free(name);
+        free(part);
+    }
+}
+
+/* A FixedPage: its size (1/96 inch) in points, each Glyphs' UnicodeString at its origin (y down from the top). */
+static void read_fixed_page(const unsigned char *file, size_t size, const char *name, const char *xml, Document *doc)
+{
+    const char *fixed = strstr(xml, "<FixedPage"), *v;
+    (void)file; (void)size; (void)name;
+    if (!fixed) return;
+    Page page = { (v = xml_attr(fixed, "Width")) ? strtof(v, NULL) * 0.75f : 0, (v = xml_attr(fixed, "Height")) ? strtof(v, NULL) * 0.75f : 0, NULL, 0, NULL };
+    for (const char *g = fixed; (g = strstr(g + 1, "<Glyphs")); )
+    {
+        char *text = xml_text(g, "UnicodeString");
+        float x = (v = xml_attr(g, "OriginX")) ? strtof(v, NULL) : 0, y = (v = xml_attr(g, "OriginY")) ? strtof(v, NULL) : 0;
+        float em = (v = xml_attr(g, "FontRenderingEmSize")) ? strtof(v, NULL) : 16;
+        if (text) add_text(&page, text, x * 0.75f, page.height - y * 0.75f, em * 0.75f);
+    }
+    add_page(doc, page);
+}
+
+static void read_fixed_document(const unsigned char *file, size_t size, const char *name, const char *xml, Document *doc)
+{
+    each_part(file, size, xml, name, "<PageContent", "Source", read_fixed_page, doc);
+}
+
+/* A part the package's relationships name: its pages when it is the fixed document sequence. */
+static void read_fixed_sequence(const unsigned char *file, size_t size, const char *name, const char *xml, Document *doc)
+{
+    if (strstr(xml, "<FixedDocumentSequence")) each_part(file, size, xml, name, "<DocumentReference", "Source", read_fixed_document, doc);
+}
+
+/* A resource the DWF manifest names: a page when it is an ePlot section's descriptor, its paper's size (mm or in) in
+   points, with the texts of its W2D stream's Text opcodes, "(Text x,y 'text')", placed by the stream's transform to
+   the paper's units (size 12). */
+static void read_eplot_page(const unsigned char *file, size_t size, const char *name, const char *xml, Document *doc)
+{
+    const char *paper = strstr(xml, "<ePlot:Paper"), *v, *graphics = strstr(xml, "<ePlot:GraphicResource");
+    (void)name;
+    if (!paper) return;
+    float k = (v = xml_attr(paper, "units")) && !strncmp(v, "in", 2) ? 72 : 72 / 25.4f;
+    Page page = { (v = xml_attr(paper, "width")) ? strtof(v, NULL) * k : 0, (v = xml_attr(paper, "height")) ? strtof(v, NULL) * k : 0, NULL, 0, NULL };
+    char *href = graphics ? xml_text(graphics, "href") : NULL, *w2d = href ? zip_entry(file, size, href) : NULL;
+    float scale = graphics && (v = xml_attr(graphics, "transform")) ? strtof(v, NULL) * k : 1;
+    for (const char *t = w2d; t && !strncmp(w2d, "(W2D V", 6) && (t = strstr(t, "(Text ")); t++)
+    {
+        float x, y;
+        const char *q = strpbrk(t + 6, "'\""), *end = q ? strchr(q + 1, *q) : NULL;
+        if (sscanf(t + 6, "%f,%f", &x, &y) != 2 || !end) continue;
+        char *text = malloc((size_t)(end - q));
+        memcpy(text, q + 1, (size_t)(end - q - 1));
+        text[end - q - 1] = 0;
+        add_text(&page, text, x * scale, y * scale, 12);
+    }
+    free(href);
+    free(w2d);
+    add_page(doc, page);
+}
+
+/* A DWF 6 package (the resources its manifest names) or a DWFx one (the parts its relationships name); takes the
+   file's bytes. */
+static Document *read_package(char *file, size_t size, int *code)
+{
+    const unsigned char *bytes = (const unsigned char *)file;
+    Document *doc = calloc(1, sizeof(Document));
+    doc->type = *file == '(' ? DOC_DWF : DOC_DWFX;
+    char *xml = zip_entry(bytes, size, doc->type == DOC_DWF ? "manifest.xml" : "_rels/.rels");
+    if (doc->type == DOC_DWF) each_part(bytes, size, xml, "", "<dwf:Resource ", "href", read_eplot_page, doc);
+    else each_part(bytes, size, xml, "", "<Relationship ", "Target", read_fixed_sequence, doc);
+    free(xml);
+    free(file);
+    *code = OPEN_UNKNOWN_FILE_TYPE;
+    if (doc->count == 0) { free(doc); return NULL; }
+    *code = OPEN_SUCCESS;
+    return doc;
 }

@@ -371,12 +371,20 @@ namespace Autodesk.Revit.DB
                 File.WriteAllText(Path.ChangeExtension(path + (view != null ? " - " + view.Name : ""), ".jpg"), "image of " + view?.Name);
             }
         }
-        /// <summary>Writes one file per export naming the views it holds (the in-memory model has nothing to draw).</summary>
+        /// <summary>Writes one file per export, a page per view at its title block's sheet size (ISO A3 without one) with
+        /// its number and name (the in-memory model has nothing to draw); a DWG names the views it holds.</summary>
         bool ExportSheetFile(string folder, string name, ViewSet views, string ext)
         {
             Directory.CreateDirectory(folder);
             var path = Path.Combine(folder, name + (name.EndsWith(ext, StringComparison.OrdinalIgnoreCase) ? "" : ext));
-            File.WriteAllLines(path, views.Cast<View>().Select(v => v is ViewSheet s ? s.SheetNumber + " - " + s.Name : v.Name));
+            var pages = views.Cast<View>().Select(v =>
+            {
+                var titleBlock = new FilteredElementCollector(this, v.Id).OfCategory(BuiltInCategory.OST_TitleBlocks).FirstElement();
+                return (v is ViewSheet s ? s.SheetNumber + " - " + s.Name : v.Name,
+                    titleBlock?.get_Parameter(BuiltInParameter.SHEET_WIDTH)?.AsDouble() * 304.8 ?? 420, titleBlock?.get_Parameter(BuiltInParameter.SHEET_HEIGHT)?.AsDouble() * 304.8 ?? 297);
+            }).ToList();
+            if (ext == ".dwg") File.WriteAllLines(path, pages.Select(p => p.Item1));
+            else StandIn.SheetFiles.Write(path, pages);
             return true;
         }
         public IList<Element> GetChangedElements() => new List<Element>();

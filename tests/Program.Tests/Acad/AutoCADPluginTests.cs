@@ -166,7 +166,7 @@ namespace Program.Tests.Acad
             Assert.True(reply.res == 0, reply.error_message);
             var plotted = Directory.GetFiles(prj.Project.CurrentBranchFolderPath(), "*.pdf", SearchOption.AllDirectories);
             var plot = Assert.Single(plotted);
-            Assert.Contains("Layout=Sheet1", File.ReadAllText(plot));
+            Assert.Contains("(Sheet1) Tj", File.ReadAllText(plot));
         }
 
         static (ObjectId id, string handle) PumpReference()
