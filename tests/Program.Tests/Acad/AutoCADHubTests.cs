@@ -2,12 +2,18 @@
 // AutoCAD starts it (Initialize), in an AppDomain of its own (ServiceClient and HostApp are one per process);
 // the commands that go to the hub (EvvirelExport5, NightSchedule5) get their answer, and the hub's export
 // request (rpcExport, as the share app sends it to the CAD) writes the drawing through 002.
+// Issue 44: with the sheets, each layout is plotted to PDF (041 SheetsExport.DWF_Plot, "DWG To PDF.pc3") at its plot
+// paper's size; its preview comes from the share GUI the hub starts (Previews_Request, 042's AddToQueueMakePreview),
+// so the export keeps it as the project's sheet, which the viewer opens on its sheet view at that size.
 extern alias acad;
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading;
+using Autodesk.AutoCAD.DatabaseServices;
 using DorviLin;
 using Program.Tests.Hub;
+using Program.Tests.Viewer;
 using Xunit;
 using AutocadToBeldelin = acad::Evvirel.AutocadToBeldelin;
 
@@ -31,12 +37,25 @@ namespace Program.Tests.Acad
 
         public bool CommandBusy => ((acad::DorviLin.AppCadMasterClient)AutocadToBeldelin.Instance.appMaster).isCmdBusy;
 
+        /// <summary>The layout's paper picked as AutoCAD's page setup picks it (the device's media).</summary>
+        public void SetPaper(string layout, string media) => AcadSession.OnUi(() =>
+        {
+            var db = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
+            using var tr = db.TransactionManager.StartTransaction();
+            var layouts = (DBDictionary)tr.GetObject(db.LayoutDictionaryId, OpenMode.ForRead);
+            PlotSettingsValidator.Current.SetPlotConfigurationName((Layout)tr.GetObject(layouts.GetAt(layout), OpenMode.ForWrite), "DWG To PDF.pc3", media);
+            tr.Commit();
+        });
+
         public void Stop() => ServiceClient.Singleton.End();
     }
 
     [Collection("Hub")]
     public class AutoCADHubTests
     {
+        readonly HubFixture hub;
+        public AutoCADHubTests(HubFixture hub) => this.hub = hub;
+
         static AppServer WaitForAutoCAD()
         {
             for (int i = 0; i < 500; i++)
@@ -85,6 +104,54 @@ namespace Program.Tests.Acad
                 // unloading a domain while it does crashed Mono (the whole test run aborted).
                 GC.KeepAlive(domain);
             }
+        }
+
+        [Fact]
+        public void Job5_LayoutsPlottedToPdfGetTheirPreviewsAndOpenInTheViewersSheetViewAtTheirPaperSize()
+        {
+            var domain = AppDomain.CreateDomain("AutoCAD" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
+            using (ShareGui.Installed())
+            {
+                var acadApp = (AcadInDomain)domain.CreateInstanceAndUnwrap(typeof(AcadInDomain).Assembly.FullName, typeof(AcadInDomain).FullName);
+                Assert.True(acadApp.Start(), "the plug-in did not join the hub");
+                var cad = WaitForAutoCAD();
+                Assert.NotNull(cad);
+                // Sheet1 on A2 landscape; Layout1 keeps its ISO A3 (420 x 297 mm)
+                acadApp.SetPaper("Sheet1", "ISO_full_bleed_A2_(594.00_x_420.00_MM)");
+
+                using var prj = new Program.Tests.Importers.ImporterProject(acadApp.Dwg);
+                var args = prj.ExportArgs();
+                args.export_params.sheets = true;
+                args.export_params.all_sheets = true;
+                var reply = new TaskCompletionSourceLike();
+                cad.rpc.task("rpcExport", vim.ExportArgs.SerializeToBytes(args), (res, data) => reply.Set(res, data), new ralveto.ProgressAsyncBase());
+                Assert.True(reply.Wait(180000), "no answer to the hub's export");
+                var answer = vim.ExportArgs.Deserialize(reply.Data);
+                Assert.True(answer.res == 0, answer.error_message);
+                acadApp.Stop();
+                // each layout's PDF has the preview the share GUI made
+                var pdfs = Directory.GetFiles(prj.Project.CurrentBranchFolderPath(), "*.pdf", SearchOption.AllDirectories);
+                Assert.Equal(2, pdfs.Length);
+                Assert.All(pdfs, pdf => Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(pdf), ".thumbnails", Path.GetFileNameWithoutExtension(pdf) + ".png")), "no preview of " + pdf));
+
+                // the scheduler's steps after the export, then the viewer's open: each sheet at its paper's size
+                prj.ProcessAndMoveToViewer();
+                var viewer = (HubViewer)AppDomain.CreateDomain("Viewer" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation)
+                    .CreateInstanceAndUnwrap(typeof(HubViewer).Assembly.FullName, typeof(HubViewer).FullName);
+                Assert.True(viewer.Start(machineCache: true), "the viewer is not on line through the hub");
+                try
+                {
+                    Assert.Equal(HubFixture.User, viewer.SignIn(HubFixture.User, HubFixture.Password, hub.Server.RegionsJson()));
+                    Assert.Equal(new[] { "1190.55 x 841.89", "1683.78 x 1190.55" }, viewer.SheetSizes(prj.Project.GetProjectReference().FilePath).OrderBy(s => s));
+                }
+                finally
+                {
+                    viewer.Close();
+                    viewer.Quit();
+                }
+            }
+            // the domains stay (see Job4)
+            GC.KeepAlive(domain);
         }
 
         sealed class TaskCompletionSourceLike

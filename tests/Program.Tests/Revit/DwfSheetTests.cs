@@ -1,13 +1,17 @@
-// Issue 37, job 5: the Revit plug-in's plans export with its sheets as PDF via DWF (ExportParams.export_dwf_to_pdf), as
-// the scheduler's export step sends it to the CAD through the hub: the Revit stand-in's DWF export writes each sheet's
-// file (its text), the plug-in asks the hub for its PDF (ConvertDwfToPdf_Request: rpcRequestPreviewGenerator, then
-// rpcConvertToPdfAndMakePreview to the share GUI the hub starts, 042's VectorSheetPreviewGenerator.AddToQueueConvertToPdf)
-// and waits for it. The PDF renderer's stand-in reads PDF only: Lib_Parse_CStr gives -1, so the share GUI logs
-// "Error -1 during load '<the .dwf>'" (on its console) and writes neither PDF nor thumbnail; the export goes on without
-// those sheets.
+// Issue 37, job 5, and issue 44: the Revit plug-in's plans export of its sheets, as the scheduler's export step sends it
+// to the CAD through the hub; the Revit stand-in's exports write each sheet (a page of its title block's A1 size,
+// 841 x 594 mm, its number and name its text), which the share GUI the hub starts reads through the PDF renderer's
+// stand-in.
+//  - as PDF via DWF (ExportParams.export_dwf_to_pdf): each sheet's DWF, the plug-in asks the hub for its PDF
+//    (ConvertDwfToPdf_Request: rpcRequestPreviewGenerator, then rpcConvertToPdfAndMakePreview to the share GUI, 042's
+//    VectorSheetPreviewGenerator.AddToQueueConvertToPdf), which writes the PDF of the DWF's page, its thumbnail and its
+//    text.
+//  - as DWFx (the default): each sheet's DWFx, whose preview the plug-in asks for (Previews_Request: rpcMakePreview,
+//    042's AddToQueueMakePreview).
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using DorviLin;
 using Program.Tests.Hub;
 using Xunit;
@@ -17,8 +21,9 @@ namespace Program.Tests.Revit
     [Collection("Hub")]
     public class DwfSheetTests : HubTestBase
     {
-        [Fact]
-        public void DWF_sheets_sent_to_the_share_GUI_for_their_PDF_get_none_from_its_reader_and_the_export_goes_on_without_them()
+        /// <summary>The plug-in's export of the model's two sheets with the given flags; the files the project then holds
+        /// that match a mask.</summary>
+        static Func<string, string[]> ExportSheets(bool viaDwf)
         {
             var model = Path.Combine(Path.GetTempPath(), "rvt_dwf_" + Guid.NewGuid().ToString("N") + ".rvt");
             var revit = NightExportTests.Start<RevitSession>(AppDomain.CreateDomain("Revit" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation));
@@ -35,7 +40,7 @@ namespace Program.Tests.Revit
                     var args = new vim.ExportArgs
                     {
                         project_folder_name = target.folder, project_revision_id = target.revId, document_cad_id = target.docId,
-                        export_params = new vim.ExportParams { sheets = true, all_sheets = true, export_dwf_to_pdf = true, int_sheets = new System.Collections.Generic.List<int>() },
+                        export_params = new vim.ExportParams { sheets = true, all_sheets = true, export_dwf_to_pdf = viaDwf, int_sheets = new System.Collections.Generic.List<int>() },
                     };
                     var answer = scheduler.Export(vim.ExportArgs.SerializeToBytes(args), 180000, AppType.Revit);
                     Assert.NotNull(answer);
@@ -44,18 +49,46 @@ namespace Program.Tests.Revit
 
                     // the hub started the share GUI as the plug-in's preview generator
                     Assert.NotEmpty(ShareGui.Joined().Except(before));
-                    // each sheet's DWF was written, and no PDF (nor thumbnail) came of it: the project keeps none of them
-                    string[] Files(string mask) => Directory.GetFiles(Path.GetDirectoryName(ralveto.ProjectReference.MakeFilePath(target.folder)), mask, SearchOption.AllDirectories)
+                    return mask => Directory.GetFiles(Path.GetDirectoryName(ralveto.ProjectReference.MakeFilePath(target.folder)), mask, SearchOption.AllDirectories)
                         .Where(f => f.Contains(target.folder)).ToArray();
-                    Assert.Equal(2, Files("*.dwf").Length);
-                    Assert.Empty(Files("*.pdf"));
-                    Assert.Empty(Files("*.png"));
                 }
                 finally
                 {
                     AppDomain.Unload(schedulerDomain);
                     revit.Stop(); // its domain stays (see NightExportTests)
                 }
+        }
+
+        static string Thumbnail(string sheet) => Path.Combine(Path.GetDirectoryName(sheet), ".thumbnails", Path.GetFileNameWithoutExtension(sheet) + ".png");
+
+        /// <summary>The sheet's text as the share GUI stored it (its meta file, as the viewer's search reads it).</summary>
+        static string Text(string sheet)
+        {
+            vim.SheetText.LoadFromFile(Path.Combine(Path.GetDirectoryName(sheet), ".meta", Path.GetFileNameWithoutExtension(sheet) + ".bin"), out var text);
+            return text == null ? null : System.Text.Encoding.UTF8.GetString(text).Trim();
+        }
+
+        [Fact]
+        public void DWF_sheets_sent_to_the_share_GUI_get_a_PDF_of_their_size_and_a_thumbnail_each()
+        {
+            var files = ExportSheets(viaDwf: true);
+            Assert.Equal(2, files("*.dwf").Length);
+            var pdfs = files("*.pdf");
+            Assert.Equal(files("*.dwf").Select(Path.GetFileNameWithoutExtension).OrderBy(n => n), pdfs.Select(Path.GetFileNameWithoutExtension).OrderBy(n => n));
+            // each a page of its sheet's size in points (the renderer's stand-in writes it uncompressed), with its thumbnail
+            Assert.All(pdfs, pdf => Assert.Equal("[0 0 2383.94 1683.78]", Regex.Match(File.ReadAllText(pdf), @"/MediaBox (\[[^\]]*\])").Groups[1].Value));
+            Assert.All(pdfs, pdf => Assert.True(File.Exists(Thumbnail(pdf)), "no thumbnail of " + pdf));
+            // and the text read from its DWF: the sheet's number and name
+            Assert.Equal(new[] { "A101 - Ground Floor", "A102 - First Floor" }, pdfs.Select(Text).OrderBy(t => t));
+        }
+
+        [Fact]
+        public void DWFx_sheets_get_their_preview_from_the_share_GUI()
+        {
+            var files = ExportSheets(viaDwf: false);
+            var dwfx = files("*.dwfx");
+            Assert.Equal(2, dwfx.Length);
+            Assert.All(dwfx, f => Assert.True(File.Exists(Thumbnail(f)), "no preview of " + f));
         }
     }
 }

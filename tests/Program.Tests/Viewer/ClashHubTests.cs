@@ -63,8 +63,13 @@ namespace Program.Tests.Viewer
         }
 
         /// <summary>Starts the viewer with the hub on; whether it is on line through the hub.</summary>
-        public bool Start()
+        /// <param name="machineCache">whether its cache is the machine's working folder, where the plug-ins' exports write
+        /// their local projects, as the installed Windows viewer's is (AppEntryPointBase.InitializeCache; on Linux the
+        /// engine's persistent data folder)</param>
+        public bool Start(bool machineCache = false)
         {
+            if (machineCache)
+                UnityEngine.Application.persistentDataPath = ralveto.Utils.GlobalConfig.WindowsWorkingFolder();
             ralveto.Utils.GlobalConfig.SettingsMode = ralveto.Utils.GlobalConfig.Mode.Stage;
             // a build that is not consolidated, with the hub on (StartedViewer.Settings: the installer's viewer.config)
             StartedViewer.Hub = true;
@@ -202,6 +207,47 @@ namespace Program.Tests.Viewer
             var set = manager.SetClashTestCustomization(test.Data, new viewer::ClashDetection.ClashTestCustomization(
                 new List<ralveto.Project.Props5.Search.SetRef> { sets[0] }, new List<ralveto.Project.Props5.Search.SetRef> { sets[1] }));
             return set.IsOk ? test.GUID.ToString() : set.ToString();
+        });
+
+        /// <summary>A local project (one of this machine's working folder, as a plug-in's export writes it) opened by the
+        /// hub-run viewer (its 3D scene not loaded), each of its sheets loaded on the sheet view as SheetsTests loads one:
+        /// their sizes in points (or why the open failed).</summary>
+        public string[] SheetSizes(string path) => OnMain(() =>
+        {
+            // opened and read on ViewerProject's main thread, as OpenFourWithTest opens its project
+            var ui = vim.AppOp.AsyncUtil.SynchronizationContextUI;
+            vim.AppOp.AsyncUtil.SynchronizationContextUI = (SynchronizationContext)typeof(ViewerProject).GetField("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            var canvas = new UnityEngine.GameObject("SheetCanvas");
+            try
+            {
+                var opened = ViewerProject.OpenFully(viewer, path, hubRun: true);
+                if (!opened.IsOk) return new[] { opened.ToString() };
+                T Load<T>(viewer::loader.ILoader<T> loader) => ViewerProject.Run(viewer, () =>
+                {
+                    var answer = new TaskCompletionSource<T>();
+                    loader.Load(r => answer.TrySetResult(r));
+                    return answer.Task;
+                });
+                canvas.AddComponent<UnityEngine.Canvas>();
+                var go = new UnityEngine.GameObject("PDVFSheetView5");
+                go.transform.SetParent(canvas.transform);
+                var view = go.AddComponent<viewer::PDVFSheetView5>();
+                view.Init(false, false);
+                var sizes = viewer::LoadedProject.Instance.GetListSheets(true).Select(sheet =>
+                {
+                    var loaded = Load(new viewer::loader.SheetDocFileLoader(sheet)).GetResult(out var file);
+                    if (loaded != viewer::loader.CdeResult.SUCCESS) return loaded.ToString();
+                    var page = Load(new viewer::loader.PdfPageLoader(view, file.Value.path.nn, sheet.UUID, 0, false, new viewer::Page(0), true, new UnityEngine.Vector2(800, 600)));
+                    return page.res != viewer::VectorDocumentProcessor.OpenResultCode.Success ? page.res.ToString() : $"{view.SheetExtents.x:0.##} x {view.SheetExtents.y:0.##}";
+                }).ToArray();
+                view.Clear();
+                return sizes;
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(canvas);
+                vim.AppOp.AsyncUtil.SynchronizationContextUI = ui;
+            }
         });
 
         /// <summary>The clashes of the test's last run, as its results list them.</summary>
