@@ -1,9 +1,10 @@
-// Example host for the viewer: Unity's part only. It registers the build's resources, creates the scene's camera rig
-// and the root GameObject with the viewer's startup settings manager, EntryPoint and Initializer (AddComponent runs
-// Awake), then runs frames (Start, then Update, the main thread's posted work and LateUpdate each frame, paced as the
-// player paces them). The viewer reads its startup settings from the player's Beldelin_Data/StreamingAssets/viewer.config
-// (here a consolidated build, as the suite's export writes it: the project it opens is ${CachePath}/Project.vimproj,
-// the folder Beldelin_Data/StreamingAssets/Project) and its options from this process's command line:
+// Example host for the viewer: Unity's part only. It registers the build's resources, creates the scene's camera rig,
+// its message box and clash window, and the root GameObject with the viewer's startup settings manager, EntryPoint and
+// Initializer (AddComponent runs Awake), then runs frames (Start, then Update, the main thread's posted work and
+// LateUpdate each frame, paced as the player paces them). The viewer reads its startup settings from the player's
+// Beldelin_Data/StreamingAssets/viewer.config (here a consolidated build, as the suite's export writes it: the project
+// it opens is ${CachePath}/Project.vimproj, the folder Beldelin_Data/StreamingAssets/Project) and its options from
+// this process's command line:
 //   mono ViewerHost.exe navigationMode=Revit uiScale=2
 // After the frames it prints the startup settings, the opened project's objects, their bounds and what a ray along
 // them picks.
@@ -37,9 +38,9 @@ namespace ViewerHost
             return 0;
         }
 
-        /// <summary>The engine's part of the player's start: the build's resources and the scene (its camera rig, the root
-        /// holding the viewer's startup settings manager, entry point and initializer, the rig's navigation) loaded with
-        /// these streaming assets.</summary>
+        /// <summary>The engine's part of the player's start: the build's resources and the scene (its camera rig, its
+        /// message box and clash window, the root holding the viewer's startup settings manager, entry point and
+        /// initializer, the rig's navigation) loaded with these streaming assets.</summary>
         public static void Start(string streamingAssetsPath)
         {
             // the scene's camera rig: the navigation pivot, its head, the 3D camera under it
@@ -55,6 +56,15 @@ namespace ViewerHost
                 skybox.SetTexture(face, new Texture2D(4, 4) { name = face });
             Resources.Register("InitialSkybox", skybox);
             Application.streamingAssetsPath = streamingAssetsPath;
+            // the scene's message box (its singleton finds it) on the Area it lives on, the backdrop taking its clicks
+            var box = new GameObject("MessageBoxPopup");
+            box.AddComponent<ui.common.Area>();
+            box.AddComponent<MessageBoxPopup>();
+            // the scene's clash window: the panel its "no Evvirel+" mode shows is hidden until then, as its modes' tabs are
+            var clash = new GameObject("ClashDetectionWindow");
+            clash.SetActive(false);
+            clash.AddComponent<ClashDetectionWindow>().NoEvvirelPlusPanel.gameObject.SetActive(false);
+            clash.SetActive(true);
             var root = new GameObject("Root");
             root.AddComponent<config.StartupSettingsManager>();
             root.AddComponent<EntryPoint>();

@@ -413,9 +413,10 @@ namespace UnityEngine
         }
         internal static void ActiveChanged(GameObject g, bool active)
         {
+            // as in the engine, what stays hidden under a child still inactive does not wake
             foreach (var b in g.GetComponentsInChildren<Behaviour>(true).ToArray())
             {
-                if (active && awaitingAwake.Remove(b)) Call(b, "Awake", null);
+                if (active && b.gameObject.activeInHierarchy && awaitingAwake.Remove(b)) Call(b, "Awake", null);
                 if (b.enabled && b.gameObject.activeInHierarchy == active) Call(b, active ? "OnEnable" : "OnDisable", null);
                 if (!active && b is MonoBehaviour mb) StopAllCoroutines(mb);
             }

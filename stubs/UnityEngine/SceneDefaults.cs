@@ -13,7 +13,9 @@
 // when the code shows them; a copy the code instantiates from one is live, as a prefab's copy is. The panels of an
 // object the code makes (a screen's singleton) are the scene's: one made for its reference to a behaviour of the
 // project starts active, as the scene loads them (hidden by their canvases), but for the prefabs and templates named
-// so; an object made here holds below it the project's behaviour its code looks for in its children.
+// so, and so do such a panel's own parts of the project (its buttons, groups, menus: awake when the panel is) and
+// theirs, and the containers (Transforms) they hold, so what the code puts there is live; an object made here holds
+// below it the project's behaviour its code looks for in its children.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -23,7 +25,8 @@ namespace UnityEngine
 {
     static class SceneDefaults
     {
-        const int MaxDepth = 10;
+        // deep enough for what a live panel's parts hold (a date picker's day items' font styles)
+        const int MaxDepth = 12;
         [ThreadStatic] static int depth;
         /// <summary>The project's types being filled now: a reference back to one of them (a cycle) is left null.</summary>
         [ThreadStatic] static HashSet<Type> filling;
@@ -101,9 +104,10 @@ namespace UnityEngine
                 if (type.IsAbstract) type = Concrete(type);
                 if (type == null || type.ContainsGenericParameters || type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) == null || (filling.Contains(type) && type.Assembly != typeof(SceneDefaults).Assembly)) return null;
                 var child = Child(name, holder);
-                // a screen's panel of the project's is live; its prefabs, the engine's parts and what the panels hold wait to be shown
+                // a screen's panel of the project's is live, and so are a live panel's parts and containers; prefabs and the
+                // engine's other parts wait to be shown
                 var lower = name.ToLowerInvariant();
-                if (!holder.placeholder && type.Assembly != typeof(SceneDefaults).Assembly && typeof(MonoBehaviour).IsAssignableFrom(type) && !lower.Contains("prefab") && !lower.Contains("template"))
+                if ((!holder.placeholder || holder.activeSelf) && (type.Assembly != typeof(SceneDefaults).Assembly && typeof(MonoBehaviour).IsAssignableFrom(type) || typeof(Transform).IsAssignableFrom(type)) && !lower.Contains("prefab") && !lower.Contains("template"))
                     child.SetActive(true);
                 // a component it requires of an abstract type is, on a scene's object, one of its concrete kinds
                 foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))

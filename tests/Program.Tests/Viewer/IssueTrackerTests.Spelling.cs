@@ -18,11 +18,13 @@ namespace Program.Tests.Viewer
             await Create(new viewer::IssueTemplateData("Leak near the rooof"), UnityEngine.Vector3.zero);
             const BindingFlags field = BindingFlags.NonPublic | BindingFlags.Instance;
             object part(object owner, System.Type type, string name) => type.GetField(name, field).GetValue(owner);
-            // the card shows the issue the list opened; its title's edit button opens the title editor
-            var card = UnityEngine.Object.FindObjectOfType<viewer::info.InfoElements6>();
+            // the issue tracker's card (the other screens' info panels hold cards of their own) shows the issue the list
+            // opened; its title's edit button opens the title editor
+            var info = part(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>(), typeof(viewer::GUIMarkers), "markerInfo");
+            var card = (viewer::info.InfoElements6)part(info, typeof(viewer::info.InfoControllerBase6<viewer::info.IControllableInfo>), "ge");
             var title = part(card, typeof(viewer::info.InfoElements6), "title");
             ((viewer::ui6.ToggleButton6)part(title, typeof(viewer::info.BaseEditableInfoView), "editBtn")).OnClick.Invoke();
-            var editor = UnityEngine.Object.FindObjectOfType<viewer::info.GUIMarkerEditTitle6>();
+            var editor = (viewer::info.GUIMarkerEditTitle6)part(card, typeof(viewer::info.InfoElements6), "editTitle");
             var input = (UnityEngine.UI.InputField)part(editor, editor.GetType(), "input");
             try
             {

@@ -3,7 +3,8 @@
 // from its command line by EntryPoint.AnalizeSpecificStartupSettings. Issue 32, job 3: as the consolidated build its
 // viewer.config makes it, the project kept beside it opens from that start (the example run from a copy of its build).
 // Issue 32, job 4: in this process, StartedViewer runs the example's own start (ViewerHost.Program.Start) once for every
-// test of the "Viewer" collection.
+// test of the "Viewer" collection. Issue 44: the example's start on a project logs no exception of a scene part the
+// scene holds awake (or hidden) but the stand-in's scene left asleep (or awake).
 extern alias viewer;
 using System;
 using System.Diagnostics;
@@ -158,6 +159,13 @@ namespace Program.Tests.Viewer
                 Assert.Contains("Objects: 2 (Wall, Slab)", output);
                 Assert.Contains("Bounds: (0.00, 0.00, 0.00) - (3.00, 1.00, 1.00)", output);
                 Assert.Contains("Picked from (-1.00, 0.50, 0.50) along x: Wall", output);
+                // issue 44: the scene's parts are awake as the scene holds them (the viewpoints panel's "more" button,
+                // the combo boxes' item groups), the message box on its Area, the clash window's "no Evvirel+" panel
+                // hidden until its mode shows it: none of them logs an exception in the start or the frames
+                Assert.DoesNotContain("ViewpointsContextMenuController.get_ClickRects", output);
+                Assert.DoesNotContain("MessageBoxPopup.Awake", output);
+                Assert.DoesNotContain("ui.common.ComboBox.Start", output);
+                Assert.DoesNotContain("NoEvvirelPlusPanelController.RefreshCaption", output);
             }
             finally { try { Directory.Delete(build, true); } catch (IOException) { } }
         }
