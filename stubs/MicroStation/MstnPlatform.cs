@@ -256,28 +256,11 @@ namespace Bentley.MstnPlatformNET.Print
         }
         public void Close() { }
 
+        /// <summary>A page per title at the form's size in points (the Revit stand-in's sheet files).</summary>
         static void WritePdf(string path, double w, double h, List<string> titles)
         {
             Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(path)));
-            var objs = new List<string>();
-            int pages = titles.Count;
-            objs.Add("<< /Type /Catalog /Pages 2 0 R >>");
-            objs.Add("<< /Type /Pages /Kids [" + string.Join(" ", Enumerable.Range(0, pages).Select(i => $"{4 + i * 2} 0 R")) + $"] /Count {pages} >>");
-            objs.Add("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>");
-            foreach (var t in titles)
-            {
-                string text = $"BT /F1 18 Tf 36 {h - 54:0} Td ({(t ?? "").Replace("(", "").Replace(")", "")}) Tj ET";
-                objs.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {w:0} {h:0}] /Resources << /Font << /F1 3 0 R >> >> /Contents {objs.Count + 2} 0 R >>");
-                objs.Add($"<< /Length {text.Length} >>\nstream\n{text}\nendstream");
-            }
-            var sb = new StringBuilder("%PDF-1.4\n");
-            var offsets = new List<int>();
-            for (int i = 0; i < objs.Count; i++) { offsets.Add(sb.Length); sb.Append($"{i + 1} 0 obj\n{objs[i]}\nendobj\n"); }
-            int xref = sb.Length;
-            sb.Append($"xref\n0 {objs.Count + 1}\n0000000000 65535 f \n");
-            foreach (var o in offsets) sb.Append($"{o:0000000000} 00000 n \n");
-            sb.Append($"trailer\n<< /Size {objs.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-            File.WriteAllText(path, sb.ToString(), Encoding.ASCII);
+            StandIn.SheetFiles.Write(path, titles.Select(t => (t ?? "", w * 25.4 / 72, h * 25.4 / 72)).ToList());
         }
     }
 

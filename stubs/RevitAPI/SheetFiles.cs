@@ -1,8 +1,9 @@
-// Part of the Revit API and AutoCAD stand-ins (linked into stubs/AutoCAD): the sheet files their exports and plots
-// write, one page per sheet at its paper size (millimetres) with its text, in the plainest form of the format the
-// file's extension names: PDF (uncompressed), DWFx (the XPS package: content types, relationships, fixed document
-// sequence, fixed document, a FixedPage per sheet with its text as Glyphs; no font part) or DWF 6 (its header, then
-// the zip of its manifest and each sheet's section: the descriptor stating the paper, the W2D stream of its text).
+// Part of the Revit API, AutoCAD and MicroStation stand-ins (linked into stubs/AutoCAD and stubs/MicroStation): the
+// sheet files their exports, plots and publishes write, one page per sheet at its paper size (millimetres) with its
+// text, in the plainest form of the format the file's extension names: PDF (uncompressed), DWFx (the XPS package:
+// content types, relationships, fixed document sequence, fixed document, a FixedPage per sheet with its text as
+// Glyphs; no font part) or DWF 6 (its header, then the zip of its manifest and each sheet's section: the descriptor
+// stating the paper, the W2D stream of its text).
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
