@@ -1,5 +1,5 @@
 // Example host for the viewer: Unity's part only. It registers the build's resources, creates the scene's camera rig,
-// its message box and clash window, and the root GameObject with the viewer's startup settings manager, EntryPoint and
+// its message box, clash window and data holder, and the root GameObject with the viewer's startup settings manager, EntryPoint and
 // Initializer (AddComponent runs Awake), then runs frames (Start, then Update, the main thread's posted work and
 // LateUpdate each frame, paced as the player paces them). The viewer reads its startup settings from the player's
 // Beldelin_Data/StreamingAssets/viewer.config (here a consolidated build, as the suite's export writes it: the project
@@ -7,11 +7,12 @@
 // this process's command line:
 //   mono ViewerHost.exe navigationMode=Revit uiScale=2
 // After the frames it prints the startup settings, the opened project's objects, their bounds and what a ray along
-// them picks.
+// them picks, and the issue list's rows.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using Mime = vim.Marker.BaseAttachmentComment.MimeEnum;
 
 namespace ViewerHost
 {
@@ -39,7 +40,7 @@ namespace ViewerHost
         }
 
         /// <summary>The engine's part of the player's start: the build's resources and the scene (its camera rig, its
-        /// message box and clash window, the root holding the viewer's startup settings manager, entry point and
+        /// message box, clash window and data holder, the root holding the viewer's startup settings manager, entry point and
         /// initializer, the rig's navigation) loaded with these streaming assets.</summary>
         public static void Start(string streamingAssetsPath)
         {
@@ -65,6 +66,21 @@ namespace ViewerHost
             clash.SetActive(false);
             clash.AddComponent<ClashDetectionWindow>().NoEvvirelPlusPanel.gameObject.SetActive(false);
             clash.SetActive(true);
+            // the scene's data holder (its singleton finds it) with its assets, their art blank: one per priority and per
+            // markup colour, keyed by its name (the key the code falls back to without one: GetLocalizedPriorityName,
+            // DiffCommentExtension.ColorToString); the images and sheets CDE_helper embeds and the documents FilesColors
+            // colours, each with its attachment's MimeEnum kind (a DWFx has none)
+            new GameObject("SerializedDataHolder").AddComponent<SerializedDataHolder>();
+            T asset<T>(Action<T> set) where T : ScriptableObject { var a = ScriptableObject.CreateInstance<T>(); set(a); return a; }
+            foreach (vim.Marker.PriorityEnum p in Enum.GetValues(typeof(vim.Marker.PriorityEnum)))
+                SerializedDataHolder.priorities.Add(asset<IssuePriorityData>(a => { a.priority = p; a.localizationKey = p.ToString(); }));
+            foreach (vim.ColorTypeEnum c in Enum.GetValues(typeof(vim.ColorTypeEnum)))
+                SerializedDataHolder.MarkupColorLocalization.Add(asset<MarkupColorLocalizationKeyData>(a => { a.color = c; a.localizationKey = c.ToString(); }));
+            foreach (var (ext, mime) in new[] { (".jpg", Mime.Jpeg), (".jpeg", Mime.Jpeg), (".png", Mime.Png) })
+                SerializedDataHolder.SupportedImageFiles.Add(asset<SupportedImageExtensionData>(a => { a.ext = ext; a.mimeType = mime; }));
+            foreach (var (ext, mime) in new[] { (".pdf", Mime.Pdf), (".dwfx", Mime.Other), (".txt", Mime.Txt), (".csv", Mime.Csv),
+                (".xls", Mime.Xls), (".xlsx", Mime.Xlsx), (".doc", Mime.Doc), (".docx", Mime.Docx) })
+                SerializedDataHolder.SupportedFiles.Add(asset<SupportedFileExtensionData>(a => { a.ext = ext; a.mimeType = mime; }));
             var root = new GameObject("Root");
             root.AddComponent<config.StartupSettingsManager>();
             root.AddComponent<EntryPoint>();
@@ -72,7 +88,8 @@ namespace ViewerHost
             pivot.AddComponent<AdvancedCamera>();
         }
 
-        /// <summary>The loaded project's objects (its tree's leaves) and their bounds, as the viewer's scene holds them.</summary>
+        /// <summary>The loaded project's objects (its tree's leaves), its issue list's rows and the objects' bounds, as the
+        /// viewer's scene holds them.</summary>
         static void PrintProject()
         {
             var project = LoadedProject.Instance;
@@ -91,6 +108,9 @@ namespace ViewerHost
             }
             heads.ForEach(walk);
             Console.WriteLine($"Objects: {objects.Count} ({string.Join(", ", objects.Select(o => SceneProps.Instance.GetEvvirelName(o)))})");
+            // the issue list's rows whose view is built (their priority badges), each priority named as the issue's card names it
+            var rows = IssueTrackerScreen.guiMarkers.markersList.MarkersList.Where(r => r.IsViewExist).Select(r => r.markerComponent.data);
+            Console.WriteLine($"Issues: {string.Join(", ", rows.Select(i => $"{i.Title} ({i.Priority.GetLocalizedPriorityName()})"))}");
             if (!tree.GetNotHiddenAABB(out var min, out var max))
                 return;
             Console.WriteLine($"Bounds: {min} - {max}");

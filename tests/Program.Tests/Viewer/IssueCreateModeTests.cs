@@ -54,7 +54,6 @@ namespace Program.Tests.Viewer
                 prj.Dispose();
                 Assert.True(res.IsOk, res.ToString());
             }
-            IssueTrackerTests.PriorityAssets();
             Assert.True(Marker.api.Presets.Add(new List<MarkerPreset> { new MarkerPreset(MarkerPreset.NodeRole.Node, "Fire stop missing") { StampAbbr = "FS" } }));
             // the scene's pin containers (the issues' and the stamps'), as IssueTrackerSceneTests has them
             var stamps = Part<viewer::SceneStamps>(Markers2.Instance, "stampsContainer");

@@ -99,20 +99,11 @@ namespace Program.Tests.Viewer
             if (res.res == Result.NeedsUpdate)
                 res = Frames(Marker.api.UpdateAndOpenProject(Ctx(), args));
             Assert.True(res.IsOk, res.ToString());
-            // the issue tracker's panels live in the scene, its priorities one asset each (as IssueTrackerTests has them)
+            // the issue tracker's panels live in the scene
             Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
             Live(UnityEngine.Object.FindObjectOfType<viewer::IssueTrackerScreen>().transform);
             // and the top toolbar shown over a cloud project: its project menu's items
             Live(UnityEngine.Object.FindObjectOfType<viewer::SuperTopToolbar>().transform);
-            var priorities = viewer::SerializedDataHolder.priorities;
-            foreach (vim.Marker.PriorityEnum p in Enum.GetValues(typeof(vim.Marker.PriorityEnum)))
-                if (!priorities.Exists(d => d.priority == p))
-                {
-                    var data = UnityEngine.ScriptableObject.CreateInstance<viewer::IssuePriorityData>();
-                    data.priority = p;
-                    data.localizationKey = p.ToString();
-                    priorities.Add(data);
-                }
             viewer::LoadedProject.SetLoaded(project);
             // online: the viewer's notifier has joined the project's room, so issues upload as they are made
             Until(() => amazon.lib.Notifier.NetworkBaseClient.Instance.IsReady, "the project's room was not joined");

@@ -67,22 +67,7 @@ namespace Program.Tests.Viewer
             // shown or not, when markers load)
             Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
             Live(UnityEngine.Object.FindObjectOfType<viewer::IssueTrackerScreen>().transform);
-            PriorityAssets();
             viewer::LoadedProject.SetLoaded(project);
-        }
-
-        /// <summary>The scene's data holder has its priority assets, one per priority.</summary>
-        internal static void PriorityAssets()
-        {
-            var priorities = viewer::SerializedDataHolder.priorities;
-            foreach (vim.Marker.PriorityEnum p in Enum.GetValues(typeof(vim.Marker.PriorityEnum)))
-                if (!priorities.Exists(d => d.priority == p))
-                {
-                    var data = UnityEngine.ScriptableObject.CreateInstance<viewer::IssuePriorityData>();
-                    data.priority = p;
-                    data.localizationKey = p.ToString();
-                    priorities.Add(data);
-                }
         }
 
         public async Task DisposeAsync()
@@ -381,7 +366,6 @@ namespace Program.Tests.Viewer
                 .Where(c => !c.gameObject.activeSelf).ToArray();
             foreach (var c in containers)
                 c.gameObject.SetActive(true);
-            IssueTrackerTests.PriorityAssets();
             Assert.True(Marker.api.Presets.Add(new List<MarkerPreset> { new MarkerPreset(MarkerPreset.NodeRole.Node, "Fire stop missing") { StampAbbr = "FS" } }));
         }
         readonly UnityEngine.Transform[] containers;

@@ -48,7 +48,6 @@ namespace Program.Tests.Viewer
             Assert.True(res.IsOk, res.ToString());
             IssueTrackerTests.Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
             IssueTrackerTests.Live(UnityEngine.Object.FindObjectOfType<viewer::IssueTrackerScreen>().transform);
-            IssueTrackerTests.PriorityAssets();
             viewer::LoadedProject.SetLoaded(project);
         }
 
@@ -93,13 +92,6 @@ namespace Program.Tests.Viewer
         public async Task A_file_picked_in_the_select_file_dialog_is_attached_to_the_issues_message()
         {
             await IssueTrackerTests.Create(new viewer::IssueTemplateData("Leak"), UnityEngine.Vector3.zero);
-            // the scene's data holder knows the file type (as its PDF asset)
-            if (!viewer::SerializedDataHolder.SupportedFiles.Exists(f => f.ext == ".pdf"))
-            {
-                var pdf = UnityEngine.ScriptableObject.CreateInstance<viewer::SupportedFileExtensionData>();
-                pdf.ext = ".pdf";
-                viewer::SerializedDataHolder.SupportedFiles.Add(pdf);
-            }
             var file = Path.Combine(tmp, "report.pdf");
             File.WriteAllText(file, "%PDF-1.4 report");
             Environment.SetEnvironmentVariable(OpenFiles, file);

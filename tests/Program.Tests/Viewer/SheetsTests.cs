@@ -55,17 +55,9 @@ namespace Program.Tests.Viewer
                 res = await Marker.api.UpdateAndOpenProject(new vim.AppOp.Context("LoadedLocalProject"), args);
             Assert.True(res.IsOk, res.ToString());
             beforeLoad?.Invoke(project);
-            // the issue tracker's panels are live in the scene (the list refreshes them when markers load), and the
-            // scene's data holder has a priority asset for each priority (as IssueTrackerTests sets them up)
+            // the issue tracker's panels are live in the scene (the list refreshes them when markers load)
             Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
             Live(UnityEngine.Object.FindObjectOfType<viewer::IssueTrackerScreen>().transform);
-            foreach (Marker.PriorityEnum p in Enum.GetValues(typeof(Marker.PriorityEnum)))
-                if (!viewer::SerializedDataHolder.priorities.Exists(d => d.priority == p))
-                {
-                    var data = ScriptableObject.CreateInstance<viewer::IssuePriorityData>();
-                    (data.priority, data.localizationKey) = (p, p.ToString());
-                    viewer::SerializedDataHolder.priorities.Add(data);
-                }
             viewer::LoadedProject.SetLoaded(project);
             return opened;
         }

@@ -4,7 +4,8 @@
 // viewer.config makes it, the project kept beside it opens from that start (the example run from a copy of its build).
 // Issue 32, job 4: in this process, StartedViewer runs the example's own start (ViewerHost.Program.Start) once for every
 // test of the "Viewer" collection. Issue 44: the example's start on a project logs no exception of a scene part the
-// scene holds awake (or hidden) but the stand-in's scene left asleep (or awake).
+// scene holds awake (or hidden) but the stand-in's scene left asleep (or awake). Issue 47: the project with two issues
+// in its store; the start's data holder has their priorities, so its issue list's rows are built.
 extern alias viewer;
 using System;
 using System.Diagnostics;
@@ -147,6 +148,12 @@ namespace Program.Tests.Viewer
             // the example's build with the project written through 002 (ViewerProject) kept beside it as the export
             // keeps it (Beldelin_Data/StreamingAssets/Project), its viewer.config naming ${CachePath}/Project.vimproj
             using var prj = ViewerProject.Write();
+            // two issues kept in its store as the viewer stores a user's (Markers2: Marker.api.Add)
+            ViewerProject.WithIssueStore(prj, () =>
+            {
+                foreach (var (title, priority) in new[] { ("Leak", vim.Marker.PriorityEnum.Major), ("Crack", vim.Marker.PriorityEnum.None) })
+                    vim.Marker.api.Add(new vim.Marker(new vim.Marker.NewArgs { title = title, reporter = vim.UserInfo.CurrentUserEMail }) { Priority = priority });
+            });
             var path = prj.Project.GetProjectReference().FilePath;
             var build = Path.Combine(Path.GetTempPath(), "viewer_build_" + Guid.NewGuid().ToString("N"));
             try
@@ -159,13 +166,11 @@ namespace Program.Tests.Viewer
                 Assert.Contains("Objects: 2 (Wall, Slab)", output);
                 Assert.Contains("Bounds: (0.00, 0.00, 0.00) - (3.00, 1.00, 1.00)", output);
                 Assert.Contains("Picked from (-1.00, 0.50, 0.50) along x: Wall", output);
-                // issue 44: the scene's parts are awake as the scene holds them (the viewpoints panel's "more" button,
-                // the combo boxes' item groups), the message box on its Area, the clash window's "no Evvirel+" panel
-                // hidden until its mode shows it: none of them logs an exception in the start or the frames
-                Assert.DoesNotContain("ViewpointsContextMenuController.get_ClickRects", output);
-                Assert.DoesNotContain("MessageBoxPopup.Awake", output);
-                Assert.DoesNotContain("ui.common.ComboBox.Start", output);
-                Assert.DoesNotContain("NoEvvirelPlusPanelController.RefreshCaption", output);
+                // issue 47: its issue list's rows are built, each with its priority (the scene's data holder has them)
+                Assert.Matches(@"Issues: (Leak \(Major\), Crack \(None\)|Crack \(None\), Leak \(Major\))\r?\n", output);
+                // issues 44 and 47: the start and the frames log no exception (only the threads the viewer leaves
+                // running are aborted as the process ends, after them)
+                Assert.DoesNotMatch("(?<!ThreadAbort)Exception", output);
             }
             finally { try { Directory.Delete(build, true); } catch (IOException) { } }
         }
