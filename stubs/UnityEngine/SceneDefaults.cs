@@ -1,7 +1,9 @@
 // Stand-in for what loading a scene gives a behaviour before its Awake: the engine deserializes every
 // serialized field (public, or marked SerializeField). The scenes themselves are not part of this tree, so each
 // reference a scene would have set and that is still null (for the engine's own UI components, their reference
-// properties) gets a plain object of the field's type (a component the behaviour requires: the one on its own object;
+// properties) gets a plain object of the field's type, or of the kind the project's code casts it to (`as T`, `(T)`)
+// where that is one of the type's kinds (a combo box's expand button, an Area its code takes as a ToggleButton; a scroll
+// view's scrollbar, a MyScrollbar) (a component the behaviour requires: the one on its own object, if of that kind;
 // one its component requires of an abstract type: its first concrete kind) (GameObjects here carry a RectTransform, as a scene's UI
 // objects do; it is a Transform to 3D code): a child
 // GameObject holding the component (of an abstract type, its first concrete kind; its own fields filled the same way), a GameObject, an empty string, an empty
@@ -20,6 +22,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Reflection.Emit;
 
 namespace UnityEngine
 {
@@ -63,9 +66,10 @@ namespace UnityEngine
                         f.SetValue(target, current);
                     }
                     if (current != null) continue;
-                    // a reference to a component the behaviour requires is the one on its own object, as the editor wires it
-                    if (target is Component owner && Requires(owner.GetType(), f.FieldType) && owner.GetComponent(f.FieldType) is Component own) { f.SetValue(target, own); continue; }
-                    var value = Create(f.FieldType, f.Name, holder);
+                    // a reference to a component the behaviour requires is the one on its own object, as the editor wires it (if of its kind)
+                    var kind = Kind(f, f.FieldType, target.GetType());
+                    if (target is Component owner && Requires(owner.GetType(), f.FieldType) && owner.GetComponent(kind) is Component own) { f.SetValue(target, own); continue; }
+                    var value = Create(kind, f.Name, holder);
                     if (value != null) f.SetValue(target, value);
                 }
             }
@@ -88,7 +92,7 @@ namespace UnityEngine
             {
                 if (p.DeclaringType.Assembly != typeof(SceneDefaults).Assembly || !p.CanRead || !p.CanWrite || p.GetIndexParameters().Length > 0 || !typeof(Component).IsAssignableFrom(p.PropertyType)) continue;
                 if (p.GetValue(owner) != null) continue;
-                var value = Create(p.PropertyType, p.Name, owner.gameObject);
+                var value = Create(Kind(p.GetGetMethod(), p.PropertyType, owner.GetType()), p.Name, owner.gameObject);
                 if (value != null) p.SetValue(owner, value);
             }
         }
@@ -138,6 +142,65 @@ namespace UnityEngine
             try { FillFields(value, holder, typeof(object)); }
             finally { depth--; }
             return value;
+        }
+
+        static readonly HashSet<Assembly> read = new HashSet<Assembly>();
+        static readonly Dictionary<(Module, int), List<(Type code, Type kind)>> casts = new Dictionary<(Module, int), List<(Type, Type)>>();
+        static readonly Dictionary<short, OpCode> opCodes = new Dictionary<short, OpCode>();
+        /// <summary>The kind the project's code casts a member's reference to (`field as T`, `(T)obj.Property`), where that is
+        /// a kind of its declared type: the scene holds that kind there (the most derived one; a cast in a subclass of the
+        /// member's class holds for that subclass's objects only). Each assembly of the project's (one that uses the engine)
+        /// is read once, from its methods' IL: a field's load or a property's getter directly followed by isinst or castclass.</summary>
+        static Type Kind(MemberInfo member, Type declared, Type owner)
+        {
+            lock (casts)
+            {
+                if (opCodes.Count == 0)
+                    foreach (var f in typeof(OpCodes).GetFields(BindingFlags.Public | BindingFlags.Static)) { var op = (OpCode)f.GetValue(null); opCodes[op.Value] = op; }
+                var loaded = AppDomain.CurrentDomain.GetAssemblies();
+                if (loaded.Length != read.Count)
+                    foreach (var a in loaded)
+                        if (read.Add(a) && !a.IsDynamic && Array.Exists(a.GetReferencedAssemblies(), r => r.Name == typeof(SceneDefaults).Assembly.GetName().Name)) ReadCasts(a);
+                if (casts.TryGetValue((member.Module, member.MetadataToken), out var found))
+                    foreach (var (code, kind) in found)
+                        if (kind.IsSubclassOf(declared) && (code.IsAssignableFrom(owner) || !member.DeclaringType.IsAssignableFrom(code))) declared = kind;
+                return declared;
+            }
+        }
+
+        static void ReadCasts(Assembly assembly)
+        {
+            const BindingFlags all = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+            Type[] types;
+            try { types = assembly.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types; }
+            foreach (var t in types)
+                foreach (var m in t?.GetMethods(all) ?? new MethodInfo[0])
+                {
+                    var il = m.GetMethodBody()?.GetILAsByteArray();
+                    for (int i = 0, last = 0, lastToken = 0; il != null && i < il.Length;)
+                    {
+                        var op = opCodes[il[i] == 0xFE ? (short)(0xFE00 | il[i + 1]) : il[i]];
+                        var ot = op.OperandType;
+                        int size = ot == OperandType.InlineNone ? 0 : ot == OperandType.ShortInlineBrTarget || ot == OperandType.ShortInlineI || ot == OperandType.ShortInlineVar ? 1
+                            : ot == OperandType.InlineVar ? 2 : ot == OperandType.InlineI8 || ot == OperandType.InlineR ? 8 : 4;
+                        int token = size == 4 ? BitConverter.ToInt32(il, i + op.Size) : 0;
+                        i += op.Size + size + (ot == OperandType.InlineSwitch ? 4 * token : 0);
+                        if ((op == OpCodes.Isinst || op == OpCodes.Castclass) && (last == OpCodes.Ldfld.Value || last == OpCodes.Call.Value || last == OpCodes.Callvirt.Value))
+                            try
+                            {
+                                Type[] args = t.IsGenericType ? t.GetGenericArguments() : null, margs = m.IsGenericMethod ? m.GetGenericArguments() : null;
+                                var member = last == OpCodes.Ldfld.Value ? m.Module.ResolveField(lastToken, args, margs) : (MemberInfo)m.Module.ResolveMethod(lastToken, args, margs);
+                                // the code is its outermost class's (a lambda's or an iterator's class is nested in it)
+                                var code = t;
+                                while (code.DeclaringType != null) code = code.DeclaringType;
+                                var key = (member.Module, member.MetadataToken);
+                                if (!casts.ContainsKey(key)) casts[key] = new List<(Type, Type)>();
+                                casts[key].Add((code, m.Module.ResolveType(token, args, margs)));
+                            }
+                            catch (Exception) { }
+                        last = op.Value; lastToken = token;
+                    }
+                }
         }
 
         static readonly Dictionary<Type, Type> concrete = new Dictionary<Type, Type>();
