@@ -109,7 +109,7 @@ namespace ViewerHost
             heads.ForEach(walk);
             Console.WriteLine($"Objects: {objects.Count} ({string.Join(", ", objects.Select(o => SceneProps.Instance.GetEvvirelName(o)))})");
             // the issue list's rows whose view is built (their priority badges), each priority named as the issue's card names it
-            var rows = IssueTrackerScreen.guiMarkers.markersList.MarkersList.Where(r => r.IsViewExist).Select(r => r.markerComponent.data);
+            var rows = IssueTrackerScreen.markersList.MarkersList.Where(r => r.IsViewExist).Select(r => r.markerComponent.data);
             Console.WriteLine($"Issues: {string.Join(", ", rows.Select(i => $"{i.Title} ({i.Priority.GetLocalizedPriorityName()})"))}");
             if (!tree.GetNotHiddenAABB(out var min, out var max))
                 return;

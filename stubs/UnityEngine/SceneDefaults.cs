@@ -33,12 +33,16 @@ namespace UnityEngine
         [ThreadStatic] static int depth;
         /// <summary>The project's types being filled now: a reference back to one of them (a cycle) is left null.</summary>
         [ThreadStatic] static HashSet<Type> filling;
+        /// <summary>The project's behaviours made by their code on a new object of their name (as a singleton makes its
+        /// instance, the scene having none yet): the scene holds one, which the references to its kind are.</summary>
+        static readonly Dictionary<Type, Component> singletons = new Dictionary<Type, Component>();
 
         internal static void Fill(Component owner)
         {
             filling ??= new HashSet<Type>();
             if (!(owner.transform is RectTransform)) owner.gameObject.AddComponent<RectTransform>();
             bool engineType = owner.GetType().Assembly == typeof(SceneDefaults).Assembly;
+            if (!engineType && owner.transform.parent == null && owner.name == owner.GetType().Name) lock (singletons) singletons[owner.GetType()] = owner;
             if (depth >= MaxDepth || (!filling.Add(owner.GetType()) && !engineType)) return;
             depth++;
             try
@@ -107,6 +111,9 @@ namespace UnityEngine
             {
                 if (type.IsAbstract) type = Concrete(type);
                 if (type == null || type.ContainsGenericParameters || type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) == null || (filling.Contains(type) && type.Assembly != typeof(SceneDefaults).Assembly)) return null;
+                // a scene holds one object of a behaviour its code finds as a singleton, and its references to that kind are
+                // that one: once the code made it (finding none yet here), a reference filled after is that object
+                lock (singletons) if (singletons.TryGetValue(type, out var one) && one != null) return one;
                 var child = Child(name, holder);
                 // a screen's panel of the project's is live, and so are a live panel's parts and containers; prefabs and the
                 // engine's other parts wait to be shown
