@@ -116,14 +116,14 @@ namespace UnityEngine
             // components that require each other are added once each (requiring holds those being added)
             requiring.Add(componentType);
             foreach (RequireComponent rc in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var rt in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 }) if (rt != null && !rt.IsAbstract && GetComponent(rt) == null && !requiring.Contains(rt)) AddComponent(rt);
+                foreach (var rt in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 }) if (rt != null && !rt.IsAbstract && GetComponents(rt).Length == 0 && !requiring.Contains(rt)) AddComponent(rt);
             requiring.Remove(componentType);
             var c = AddComponentInternal(componentType, false);
             EngineLoop.Added(c);
             return c;
         }
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
-        public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed) ?? (art && type == typeof(MeshRenderer) ? AddComponent(type) : null);
+        public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed) ?? (art && type == typeof(MeshRenderer) ? AddComponent(type) : SceneDefaults.SceneComponent(this, type));
         public Component GetComponent(string type) => components.FirstOrDefault(c => c.GetType().Name == type);
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
@@ -425,17 +425,26 @@ namespace UnityEngine
         public static void Tick(float deltaTime)
         {
             Time.Advance(deltaTime); FrameCount++;
-            foreach (var b in Copy(behaviours)) if (!b.destroyed && b.isActiveAndEnabled) { bool first; lock (loop) first = started.Add(b); if (first) Call(b, "Start", null); }
-            foreach (var b in Copy(behaviours)) if (!b.destroyed && b.isActiveAndEnabled) Call(b, "Update", null);
+            foreach (var b in Copy(behaviours)) Message(b, null);
+            foreach (var b in Copy(behaviours)) Message(b, "Update");
             foreach (var p in Copy(invokes))
                 if (p.at <= Time.time) { if (p.repeat >= 0) p.at += Math.Max(p.repeat, 1e-4f); else lock (loop) invokes.Remove(p); Call(p.owner, p.method, null); }
             foreach (var c in Copy(coroutines)) Step(c);
             mainContext.Run();
-            foreach (var b in Copy(behaviours)) if (!b.destroyed && b.isActiveAndEnabled) Call(b, "LateUpdate", null);
+            foreach (var b in Copy(behaviours)) Message(b, "LateUpdate");
             // then each enabled camera renders: the scripts on its object get OnPreCull (what they draw is kept for the frame)
             Graphics.Drawn.Clear();
             foreach (var c in Copy(behaviours).OfType<Camera>()) if (!c.destroyed && c.isActiveAndEnabled)
                 foreach (var b in c.GetComponents<MonoBehaviour>()) if (b.isActiveAndEnabled) Call(b, "OnPreCull", null);
+        }
+        /// <summary>A frame's message to a live behaviour; as in the engine, its Start runs before its first Update or
+        /// LateUpdate (one made or shown amid the frame starts before the frame's LateUpdate reaches it).</summary>
+        static void Message(Behaviour b, string message)
+        {
+            if (b.destroyed || !b.isActiveAndEnabled) return;
+            bool first; lock (loop) first = started.Add(b);
+            if (first) Call(b, "Start", null);
+            if (message != null && !b.destroyed && b.isActiveAndEnabled) Call(b, message, null);
         }
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {

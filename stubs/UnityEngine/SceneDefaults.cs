@@ -15,7 +15,7 @@
 // project starts active, as the scene loads them (hidden by their canvases), but for the prefabs and templates named
 // so, and so do such a panel's own parts of the project (its buttons, groups, menus: awake when the panel is) and
 // theirs, and the containers (Transforms) they hold, so what the code puts there is live; an object made here holds
-// below it the project's behaviour its code looks for in its children.
+// the project's behaviour its code looks for on it, and below it the one its code looks for in its children.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -158,11 +158,18 @@ namespace UnityEngine
         /// child the scene gives it, live as its panels are); null for any other object or kind.</summary>
         internal static Component SceneChild(GameObject holder, Type type)
         {
-            if (!holder.placeholder || type.IsAbstract || !typeof(MonoBehaviour).IsAssignableFrom(type) || type.Assembly == typeof(SceneDefaults).Assembly) return null;
+            if (!SceneBehaviour(holder, type)) return null;
             var child = Child(type.Name, holder);
             child.SetActive(true);
             return child.AddComponent(type);
         }
+
+        /// <summary>And on itself, the project's behaviour its code looks for there (a toolbar toggle's tooltip); null for
+        /// any other object or kind.</summary>
+        internal static Component SceneComponent(GameObject holder, Type type) => SceneBehaviour(holder, type) ? holder.AddComponent(type) : null;
+
+        static bool SceneBehaviour(GameObject holder, Type type) =>
+            holder.placeholder && !type.IsAbstract && typeof(MonoBehaviour).IsAssignableFrom(type) && type.Assembly != typeof(SceneDefaults).Assembly;
 
         static Canvas sceneCanvas;
         /// <summary>The scene's UI hangs under its canvas: the one a UI object made here finds above itself.</summary>

@@ -13,6 +13,7 @@
 //    draws the camera's marker each frame (what the frame drew: Graphics.Drawn).
 //  - levels/grids: the project's levels applied (DBScenesManager); MapGrid3d puts the grids' planes each frame on the
 //    levels above and below the camera.
+//  - bottom toolbar: its hotkeys (Ctrl+P, the issue bubbles in 3D) act on the keys read into the input's data.
 extern alias viewer;
 using System;
 using System.Linq;
@@ -275,6 +276,43 @@ namespace Program.Tests.Viewer
             var marker = Assert.Single(Graphics.Drawn, d => d.camera == camera).matrix.MultiplyPoint(Vector3.zero);
             var forward = camera.transform.forward;
             return marker + (height - marker.y) / forward.y * forward;
+        }
+
+        /// <summary>The bottom toolbar's hotkey on the scene screen: Ctrl+P shows or hides the issue bubbles in 3D.</summary>
+        [Fact]
+        public void Ctrl_P_at_the_bottom_toolbar_toggles_the_issue_bubbles_in_3D()
+        {
+            var bubbles = viewer::SettingsServiceBase.Instance.CurrentSettings.ShowIssueBubblesIn3D;
+            var shown = bubbles.Value;
+            var screen = Screens.CurrentState;
+            var history = (System.Collections.Generic.Stack<viewer::application.logic.ScreensEnum>)typeof(viewer::application.logic.FeaturesController)
+                .GetField("history", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Screens);
+            var screens = history.ToArray();
+            try
+            {
+                Screens.CurrentState = viewer::application.logic.ScreensEnum.SCENE_SCREEN;
+                viewer.Frames(1);
+                // the keys as the engine gives them in a frame, read into the input's data (Input2's) and handed to the
+                // toolbar: its hotkeys, which its Start registers (issue 47: its 2D bubbles toggle holds its tooltip)
+                Input.SetKey(KeyCode.LeftControl, true);
+                Input.SetKey(KeyCode.P, true);
+                var data = new viewer::input2.ReusableData();
+                ((viewer::input2.IEditableReusableData)data).Refresh();
+                viewer::input2.Input2.Consume(data, viewer::BottomToolbar_ui7.Instance);
+                Assert.Equal(!shown, bubbles.Value);
+            }
+            finally
+            {
+                Input.SetKey(KeyCode.P, false);
+                Input.SetKey(KeyCode.LeftControl, false);
+                Input.EndFrame();
+                bubbles.Value = shown;
+                if (screen == viewer::application.logic.ScreensEnum.TASK_PROGRESS_SCREEN)
+                    Assert.True(ViewerProject.Run(viewer, () => V.SingletonShared<viewer::IPlatformSpecific>.Instance.OpenProgressStateAsync("ToolsTests")));
+                history.Clear();
+                foreach (var s in Enumerable.Reverse(screens))
+                    history.Push(s);
+            }
         }
 
         [Fact]
