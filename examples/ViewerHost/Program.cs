@@ -60,6 +60,11 @@ namespace ViewerHost
             var box = new GameObject("MessageBoxPopup");
             box.AddComponent<ui.common.Area>();
             box.AddComponent<MessageBoxPopup>();
+            // the scene holds its pop-ups hidden (iGUI's enabled off) until the code shows them: the box's holder, and the
+            // stamps screen's broken-stamp message when that screen is made; each reads its element as shown, and a shown
+            // one takes all input
+            box.transform.Find("holder").GetComponent<iGUI.iGUIElement>().enabled = false;
+            aux.Singleton<ManageStampsUI>.GetOrWait(stamps => stamps.brokenStampMessage.GetComponent<iGUI.iGUIElement>().enabled = false);
             // the scene's clash window: the panel its "no Evvirel+" mode shows is hidden until then, as its modes' tabs are
             var clash = new GameObject("ClashDetectionWindow");
             clash.SetActive(false);

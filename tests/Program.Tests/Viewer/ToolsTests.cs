@@ -13,7 +13,7 @@
 //    draws the camera's marker each frame (what the frame drew: Graphics.Drawn).
 //  - levels/grids: the project's levels applied (DBScenesManager); MapGrid3d puts the grids' planes each frame on the
 //    levels above and below the camera.
-//  - bottom toolbar: its hotkeys (Ctrl+P, the issue bubbles in 3D) act on the keys read into the input's data.
+//  - bottom toolbar: its hotkeys (Ctrl+P, the issue bubbles in 3D) act on the keys pressed, through the input's queue (Input2).
 extern alias viewer;
 using System;
 using System.Linq;
@@ -292,13 +292,11 @@ namespace Program.Tests.Viewer
             {
                 Screens.CurrentState = viewer::application.logic.ScreensEnum.SCENE_SCREEN;
                 viewer.Frames(1);
-                // the keys as the engine gives them in a frame, read into the input's data (Input2's) and handed to the
-                // toolbar: its hotkeys, which its Start registers (issue 47: its 2D bubbles toggle holds its tooltip)
+                // the keys pressed as the engine reads them in a frame: the input's queue hands them past the scene's
+                // pop-ups (hidden) to the toolbar's hotkeys, which its Start registers (issue 47)
                 Input.SetKey(KeyCode.LeftControl, true);
                 Input.SetKey(KeyCode.P, true);
-                var data = new viewer::input2.ReusableData();
-                ((viewer::input2.IEditableReusableData)data).Refresh();
-                viewer::input2.Input2.Consume(data, viewer::BottomToolbar_ui7.Instance);
+                viewer.Frames(1);
                 Assert.Equal(!shown, bubbles.Value);
             }
             finally
