@@ -61,7 +61,7 @@ namespace Program.Tests.Viewer
             for (int i = 0; i < 1500 && !until(); i++)
             {
                 Thread.Sleep(10);
-                EngineLoop.Tick(0.02f);
+                StartedViewer.Instance.Frames(1); // on the engine's main thread (this test's), as its UI context names it
             }
             return until();
         }
