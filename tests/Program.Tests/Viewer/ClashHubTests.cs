@@ -103,13 +103,6 @@ namespace Program.Tests.Viewer
         /// <summary>Leaves the hub as the viewer's quit does.</summary>
         public void Quit() => Master.OnAppQuit();
 
-        static void Live(UnityEngine.Transform t)
-        {
-            t.gameObject.SetActive(true);
-            for (int i = 0; i < t.childCount; i++)
-                Live(t.GetChild(i));
-        }
-
         /// <summary>A cloud project's cache loaded as the open leaves it (the clash licence and the user's rights as the
         /// server syncs them), with a clash test; the test's id.</summary>
         public string OpenProjectWithTest(string testName) => OnMain(() =>
@@ -131,10 +124,6 @@ namespace Program.Tests.Viewer
             if (opened.res == amazon.lib.Result.NeedsUpdate)
                 opened = Run(vim.Marker.api.UpdateAndOpenProject(new vim.AppOp.Context("UpdateAndOpenProject"), args));
             if (!opened.IsOk) return opened.ToString();
-            // the issue tracker's panels and the top toolbar's menus live in the scene, as IssueTrackerTests has them
-            Live(UnityEngine.Object.FindObjectOfType<viewer::SuperTopToolbar>().transform);
-            Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
-            Live(UnityEngine.Object.FindObjectOfType<viewer::IssueTrackerScreen>().transform);
             viewer::LoadedProject.SetLoaded(project);
             viewer::LoadedProject.LoadedProjectIsReadOnly = false;
             Run(viewer::ClashDetection.ClashTestsManager.Instance.InitializeAPIAndLoadClashTestsAsync(CancellationToken.None).ContinueWith(_ => 0));
@@ -172,8 +161,6 @@ namespace Program.Tests.Viewer
                 db.Update(new ralveto.db.ProjectParamAsBlob { id = ralveto.db.ProjectParamType.permissions, value = vim.SPermissions.SerializeToBytes(
                     new vim.SPermissions { email = vim.UserInfo.CurrentUserEMail, ops = Enumerable.Range(0, 91).Select(_ => new vim.SPermission { user = true }).ToList() }) });
             }
-            // the top toolbar's menus live in the scene, as OpenProjectWithTest has them
-            Live(UnityEngine.Object.FindObjectOfType<viewer::SuperTopToolbar>().transform);
             var manager = viewer::ClashDetection.ClashTestsManager.Instance;
             // opened, and its test made, on ViewerProject's main thread: the viewer's UI continuations go there meanwhile
             var ui = vim.AppOp.AsyncUtil.SynchronizationContextUI;

@@ -125,18 +125,8 @@ namespace Program.Tests.Viewer
             if (opened.res == Result.NeedsUpdate)
                 opened = Run(() => Marker.api.UpdateAndOpenProject(new vim.AppOp.Context("UpdateAndOpenProject"), args));
             Assert.True(opened.IsOk, opened.ToString());
-            Live(UnityEngine.Object.FindObjectOfType<viewer::SuperTopToolbar>().transform);
-            Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
-            Live(UnityEngine.Object.FindObjectOfType<viewer::IssueTrackerScreen>().transform);
             viewer::LoadedProject.SetLoaded(project);
             ralveto.Utils.GlobalConfig.IsBinaryConsolidated = viewer::config.StartupSettings.IsBinaryConsolidated = false;
-        }
-
-        static void Live(UnityEngine.Transform t)
-        {
-            t.gameObject.SetActive(true);
-            for (int i = 0; i < t.childCount; i++)
-                Live(t.GetChild(i));
         }
 
         /// <summary>The test made as the clash screen's wizard makes it, then committed as its relinquish commits it.</summary>

@@ -67,7 +67,6 @@ namespace Program.Tests.Viewer
             return set;
         }
 
-        readonly List<UnityEngine.Transform> lived = new List<UnityEngine.Transform>();
         SetRef[] personal;
 
         /// <summary>The project opened, signed in, its clash store open on it with a test of walls vs pipes; then closed and
@@ -77,8 +76,6 @@ namespace Program.Tests.Viewer
             using var prj = ViewerProject.WriteFour(new[] { Named("My walls", false, "Wall1", "Wall2") }, out personal);
             try
             {
-                // the top toolbar's menus live in the scene (a signed-in cloud project's refresh reaches them), as ClashHubTests has them
-                Live(UnityEngine.Object.FindObjectOfType<viewer::SuperTopToolbar>().transform, lived);
                 // the scene's event system and GUI root, which the progress screen's input block switches (as QrExportOfObjectsTests has them)
                 if (iGUI.iGUIRoot.instance == null)
                     new UnityEngine.GameObject("iGUIRoot").AddComponent<iGUI.iGUIRoot>().guiSkin = UnityEngine.ScriptableObject.CreateInstance<UnityEngine.GUISkin>();
@@ -108,8 +105,6 @@ namespace Program.Tests.Viewer
                 server.SetIssueWorkflows(project.Params.uuid, SMarker.SerializeListJStatus(standard.statuses, false), SMarker.SerializeListJWorkflow(standard.workflows, false),
                     SMarker.SerializeListJType(standard.types, false));
                 project.Params.cloudStorage = new ralveto.ProjectParams.CloudStorage { localDir = System.IO.Path.Combine(System.IO.Path.ChangeExtension(path, null), "storage") };
-                // the scene's issue pin container is live (a clash's issue gets its pin there), as IssueTrackerSceneTests has it
-                Live((UnityEngine.Transform)typeof(viewer::Markers2).GetField("issuesContainer", Flags).GetValue(viewer::Markers2.Instance), lived);
                 viewer::LoadedProject.LoadedProjectIsReadOnly = false;
                 // not read-only, as the open leaves a project whose lock the hub gave (the consolidated open here takes none):
                 // its issues opened writable as the open opens them (OpenAndSyncMarkers), the clash licence and the user's
@@ -150,19 +145,7 @@ namespace Program.Tests.Viewer
             {
                 ViewerProject.ClashSyncEnded(viewer);
                 ViewerProject.CloseFully(viewer);
-                lived.ForEach(t => t.gameObject.SetActive(false));
-                lived.Clear();
             }
-        }
-
-        /// <summary>The object and all under it active; those that were not are listed, to be put back after the test.</summary>
-        static void Live(UnityEngine.Transform t, List<UnityEngine.Transform> lived)
-        {
-            if (!t.gameObject.activeSelf)
-                lived.Add(t);
-            t.gameObject.SetActive(true);
-            for (int i = 0; i < t.childCount; i++)
-                Live(t.GetChild(i), lived);
         }
 
         /// <summary>The test's clashes as the results screen lists them while it is loaded.</summary>

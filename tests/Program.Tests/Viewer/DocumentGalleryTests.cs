@@ -94,21 +94,11 @@ namespace Program.Tests.Viewer
             return task.Result;
         }
 
-        static void Live(UnityEngine.Transform t)
-        {
-            t.gameObject.SetActive(true);
-            for (int i = 0; i < t.childCount; i++)
-                Live(t.GetChild(i));
-        }
-
         /// <summary>Signs in and loads a cloud project's cache (ClouderProject.OpenOrCreate) in the viewer, as the desktop
-        /// build without the hub (no update checks); the issue tracker's panels, which a project change refreshes, are
-        /// live in the scene.</summary>
+        /// build without the hub (no update checks).</summary>
         ralveto.Project SignInAndLoad()
         {
             viewer::config.StartupSettings.IsBinaryConsolidated = true;
-            Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
-            Live(UnityEngine.Object.FindObjectOfType<viewer::IssueTrackerScreen>().transform);
             var (ok, _, _, _) = Frames(RevisionControl.LoginCommonAsync(new vim.AppOp.Context("DocumentGalleryTests"), User, Password.ToCharArray(), region, false));
             Assert.True(ok.IsOk, ok.ToString());
             Directory.CreateDirectory(Path.ChangeExtension(file, null));

@@ -61,10 +61,9 @@ namespace Program.Tests.Viewer
                 .Where(c => !c.gameObject.activeSelf).ToArray();
             foreach (var c in containers)
                 c.gameObject.SetActive(true);
-            // the top toolbar and the markup editor live in the scene (the editor hidden by its container); the editor's
+            // the markup editor lives in the scene (the editor hidden by its container); the editor's
             // pin prefabs stay assets; its image sits in its container and is the one its gestures pan; the UI's
             // event system and iGUI root
-            Live(V.Singleton<viewer::SuperTopToolbar>.Instance.transform);
             Live(gui.transform);
             foreach (var prefab in new[] { "markerPrefab", "stampPrefab" })
                 Part<UnityEngine.Component>(gui.bubbleHolder, prefab).gameObject.SetActive(false);

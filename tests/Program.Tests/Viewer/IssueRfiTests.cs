@@ -99,21 +99,9 @@ namespace Program.Tests.Viewer
             if (res.res == Result.NeedsUpdate)
                 res = Frames(Marker.api.UpdateAndOpenProject(Ctx(), args));
             Assert.True(res.IsOk, res.ToString());
-            // the issue tracker's panels live in the scene
-            Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
-            Live(UnityEngine.Object.FindObjectOfType<viewer::IssueTrackerScreen>().transform);
-            // and the top toolbar shown over a cloud project: its project menu's items
-            Live(UnityEngine.Object.FindObjectOfType<viewer::SuperTopToolbar>().transform);
             viewer::LoadedProject.SetLoaded(project);
             // online: the viewer's notifier has joined the project's room, so issues upload as they are made
             Until(() => amazon.lib.Notifier.NetworkBaseClient.Instance.IsReady, "the project's room was not joined");
-        }
-
-        static void Live(UnityEngine.Transform t)
-        {
-            t.gameObject.SetActive(true);
-            for (int i = 0; i < t.childCount; i++)
-                Live(t.GetChild(i));
         }
 
         public void Dispose()

@@ -63,10 +63,9 @@ namespace Program.Tests.Viewer
             Assert.True(res.IsOk, res.ToString());
             Assert.True(Marker.api.Presets.Add(new List<MarkerPreset> { new MarkerPreset(MarkerPreset.NodeRole.Node, "Fire stop missing") { StampAbbr = "FS" },
                 new MarkerPreset(MarkerPreset.NodeRole.Node, "Wall damaged") { StampAbbr = "WD" } }));
-            // the issue tracker's panels are live in the scene, hidden by their canvases (the list refreshes them,
-            // shown or not, when markers load)
+            // the issue tracker's panels are live in the scene, hidden by their canvases: the start leaves the card's
+            // title editor's InputField (an engine part, not the project's) inactive, so its spell check never reruns
             Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
-            Live(UnityEngine.Object.FindObjectOfType<viewer::IssueTrackerScreen>().transform);
             viewer::LoadedProject.SetLoaded(project);
         }
 
@@ -82,7 +81,7 @@ namespace Program.Tests.Viewer
             ralveto.Utils.GlobalConfig.IsBinaryConsolidated = consolidated;
         }
 
-        internal static void Live(UnityEngine.Transform t)
+        static void Live(UnityEngine.Transform t)
         {
             t.gameObject.SetActive(true);
             for (int i = 0; i < t.childCount; i++)

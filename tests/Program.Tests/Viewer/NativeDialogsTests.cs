@@ -46,8 +46,6 @@ namespace Program.Tests.Viewer
             if (res.res == Result.NeedsUpdate)
                 res = await Marker.api.UpdateAndOpenProject(new vim.AppOp.Context("IssueDialogsTests"), args);
             Assert.True(res.IsOk, res.ToString());
-            IssueTrackerTests.Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
-            IssueTrackerTests.Live(UnityEngine.Object.FindObjectOfType<viewer::IssueTrackerScreen>().transform);
             viewer::LoadedProject.SetLoaded(project);
         }
 

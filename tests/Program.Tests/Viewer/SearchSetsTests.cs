@@ -354,13 +354,6 @@ namespace Program.Tests.Viewer
             return Task.CompletedTask;
         }
 
-        static void Live(UnityEngine.Transform t)
-        {
-            t.gameObject.SetActive(true);
-            for (int i = 0; i < t.childCount; i++)
-                Live(t.GetChild(i));
-        }
-
         void Until(Func<bool> done, string what)
         {
             for (int i = 0; i < 600 && !done(); i++, Thread.Sleep(20))
@@ -404,12 +397,9 @@ namespace Program.Tests.Viewer
             Assert.True(Sets.IsShared(sets.Single(s => s.GUID == walls.GUID)));
         }
 
-        /// <summary>The project loaded in the viewer (the issue tracker's panels, which a project change refreshes, live in
-        /// the scene): its notifier joins the project's room, so set operations are sent as made.</summary>
+        /// <summary>The project loaded in the viewer: its notifier joins the project's room, so set operations are sent as made.</summary>
         void Online()
         {
-            Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
-            Live(UnityEngine.Object.FindObjectOfType<viewer::IssueTrackerScreen>().transform);
             project.Prj4_SelectRevisonById(project.initProjectV4("Sets", null, default).id, false);
             viewer::LoadedProject.SetLoaded(project);
             Until(() => amazon.lib.Notifier.NetworkBaseClient.Instance?.IsReady == true, "the project's room was not joined");

@@ -93,20 +93,10 @@ namespace Program.Tests.Viewer
         static void SetLogin(bool on) => typeof(CDEBase).GetMethod("setLogged", All).Invoke(SharePoint.Instance, new object[] {
             on ? Notifier.protocol.ExternalServiceOperation.Status.ACTIVE : Notifier.protocol.ExternalServiceOperation.Status.DEACTIVATED, "SP User", User, Site, "Projects" });
 
-        static void Live(UnityEngine.Transform t)
-        {
-            t.gameObject.SetActive(true);
-            for (int i = 0; i < t.childCount; i++)
-                Live(t.GetChild(i));
-        }
-
-        /// <summary>Signs in, opens a cloud project's cache linked to the site with the library as its shortcut (the issue
-        /// tracker's panels, which a project change refreshes, live in the scene).</summary>
+        /// <summary>Signs in, opens a cloud project's cache linked to the site with the library as its shortcut.</summary>
         void SignInAndLoad(string library)
         {
             viewer::config.StartupSettings.IsBinaryConsolidated = true;
-            Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
-            Live(UnityEngine.Object.FindObjectOfType<viewer::IssueTrackerScreen>().transform);
             var region = ServerNodes.FromJson(server.RegionsJson()).GetServerInfoById(CloudServer.CloudServer.RegionId);
             var (ok, _, _, _) = Frames(RevisionControl.LoginCommonAsync(new vim.AppOp.Context("SharePointGalleryTests"), User, Password.ToCharArray(), region, false));
             Assert.True(ok.IsOk, ok.ToString());

@@ -119,13 +119,6 @@ namespace Program.Tests.Viewer
         static T Part<T>(object owner, string name) =>
             (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public).GetValue(owner);
 
-        static void Live(Transform t)
-        {
-            t.gameObject.SetActive(true);
-            for (int i = 0; i < t.childCount; i++)
-                Live(t.GetChild(i));
-        }
-
         /// <summary>An issue on the sheet's middle with the given markups, as SheetFullscreenLogic.HandleIssueCreated
         /// creates one from the editor's result.</summary>
         static async Task<Marker> CreateIssue(Project.Sheet sheet, viewer::markup.create.ReturnData returned)
@@ -151,10 +144,7 @@ namespace Program.Tests.Viewer
         {
             var editor = V.LSingleton<viewer::MarkupEditor>.Instance;
             var gui = V.Singleton<viewer::GUICreateIssueMarkup>.Instance;
-            // the editor and its UI live in the scene; the UI's event system and iGUI root (as IssueCreateModeTests has them)
-            Live(gui.transform);
-            foreach (var prefab in new[] { "markerPrefab", "stampPrefab" })
-                Part<Component>(gui.bubbleHolder, prefab).gameObject.SetActive(false);
+            // the UI's event system and iGUI root (as IssueCreateModeTests has them)
             if (UnityEngine.EventSystems.EventSystem.current == null)
                 new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
             if (iGUI.iGUIRoot.instance == null)

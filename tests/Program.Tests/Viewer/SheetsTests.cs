@@ -55,9 +55,6 @@ namespace Program.Tests.Viewer
                 res = await Marker.api.UpdateAndOpenProject(new vim.AppOp.Context("LoadedLocalProject"), args);
             Assert.True(res.IsOk, res.ToString());
             beforeLoad?.Invoke(project);
-            // the issue tracker's panels are live in the scene (the list refreshes them when markers load)
-            Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
-            Live(UnityEngine.Object.FindObjectOfType<viewer::IssueTrackerScreen>().transform);
             viewer::LoadedProject.SetLoaded(project);
             return opened;
         }
@@ -74,12 +71,6 @@ namespace Program.Tests.Viewer
             viewer::config.StartupSettings.IsBinaryConsolidated = viewerConsolidated;
         }
 
-        static void Live(Transform t)
-        {
-            t.gameObject.SetActive(true);
-            for (int i = 0; i < t.childCount; i++)
-                Live(t.GetChild(i));
-        }
     }
 
     [Collection("Viewer")]

@@ -137,13 +137,6 @@ namespace Program.Tests.Viewer
             finally { SynchronizationContext.SetSynchronizationContext(previous); }
         }
 
-        static void Live(Transform t)
-        {
-            t.gameObject.SetActive(true);
-            for (int i = 0; i < t.childCount; i++)
-                Live(t.GetChild(i));
-        }
-
         /// <summary>One main thread for every run: a continuation posted during one run (a task the viewer left going)
         /// runs in the next.</summary>
         static readonly MainThread Main = new MainThread();
@@ -174,10 +167,7 @@ namespace Program.Tests.Viewer
         {
             if (!hubRun)
                 Consolidated();
-            // the issue tracker's panels are live in the scene, hidden by their canvases (SetLoaded refreshes them)
-            Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
-            Live(UnityEngine.Object.FindObjectOfType<viewer::IssueTrackerScreen>().transform);
-            // and the properties inspector's first header is the scene's main column (kept, not pooled, when the
+            // the properties inspector's first header is the scene's main column (kept, not pooled, when the
             // columns are rebuilt for another project)
             viewer::aux.Singleton<viewer::SelectionInspectorViewer>.Instance.ColumnBuilder.mainColumn.MainColumn = true;
             var opener = viewer::ProjectOpener.Instance;
