@@ -108,6 +108,9 @@ namespace Program.Tests.Viewer
         /// <summary>The sign-in panel shown, the credentials typed and its sign-in button clicked.</summary>
         LoginScreen SignInOnScreen(string login, string password)
         {
+            // clicked on the engine's main thread: what the screen's handlers await comes back to the frames (the
+            // engine's context), not to the pool, as in the player
+            SynchronizationContext.SetSynchronizationContext(EngineLoop.MainThread);
             var s = screen.Value;
             // opened afresh (an earlier test may have left it open on another server's regions)
             s.Minimized = true;
