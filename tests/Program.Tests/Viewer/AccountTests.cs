@@ -112,6 +112,9 @@ namespace Program.Tests.Viewer
             // engine's context), not to the pool, as in the player
             SynchronizationContext.SetSynchronizationContext(EngineLoop.MainThread);
             var s = screen.Value;
+            // a frame first: this thread is the engine's main thread (the project gallery its sign-out reverts to joins
+            // the main-thread queue's work on it)
+            StartedViewer.Instance.Frames(1);
             // opened afresh (an earlier test may have left it open on another server's regions)
             s.Minimized = true;
             Frames(() => s.VisibilityState == LoginScreen.InternalVisibilityState.None);
