@@ -421,7 +421,7 @@ namespace UnityEngine
                 if (!active && b is MonoBehaviour mb) StopAllCoroutines(mb);
             }
         }
-        /// <summary>One frame: Start for new behaviours, Update, coroutines, LateUpdate.</summary>
+        /// <summary>One frame: Start for new behaviours, Update, coroutines, LateUpdate, the cameras' render, the end of its input.</summary>
         public static void Tick(float deltaTime)
         {
             Time.Advance(deltaTime); FrameCount++;
@@ -436,6 +436,8 @@ namespace UnityEngine
             Graphics.Drawn.Clear();
             foreach (var c in Copy(behaviours).OfType<Camera>()) if (!c.destroyed && c.isActiveAndEnabled)
                 foreach (var b in c.GetComponents<MonoBehaviour>()) if (b.isActiveAndEnabled) Call(b, "OnPreCull", null);
+            // and the frame's input ends: a key is down (or up) in the frame it was pressed (or released) only
+            Input.EndFrame();
         }
         /// <summary>A frame's message to a live behaviour; as in the engine, its Start runs before its first Update or
         /// LateUpdate (one made or shown amid the frame starts before the frame's LateUpdate reaches it).</summary>

@@ -80,7 +80,7 @@ namespace UnityEngine
         public static void SetKey(KeyCode key, bool pressed) { if (pressed) { if (held.Add(key)) down.Add(key); } else if (held.Remove(key)) up.Add(key); }
         public static void SetAxis(string axisName, float value) { axes[axisName] = value; }
         public static void SetTouches(params Touch[] t) { touches.Clear(); touches.AddRange(t); }
-        /// <summary>Ends the frame: key-down and key-up states last one frame.</summary>
+        /// <summary>Ends the frame (the last step of EngineLoop.Tick): key-down and key-up states last one frame.</summary>
         public static void EndFrame() { down.Clear(); up.Clear(); mouseScrollDelta = Vector2.zero; }
     }
 

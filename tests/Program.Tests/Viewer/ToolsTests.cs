@@ -303,7 +303,6 @@ namespace Program.Tests.Viewer
             {
                 Input.SetKey(KeyCode.P, false);
                 Input.SetKey(KeyCode.LeftControl, false);
-                Input.EndFrame();
                 bubbles.Value = shown;
                 if (screen == viewer::application.logic.ScreensEnum.TASK_PROGRESS_SCREEN)
                     Assert.True(ViewerProject.Run(viewer, () => V.SingletonShared<viewer::IPlatformSpecific>.Instance.OpenProgressStateAsync("ToolsTests")));
