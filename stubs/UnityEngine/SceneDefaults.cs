@@ -10,14 +10,15 @@
 // array or list, a blank asset (material, texture, sprite: missing art; a GameObject made so gives a blank mesh renderer
 // when asked for one), a settings asset (ScriptableObject) with its declared values, or a new instance of a [Serializable] class (made
 // without a constructor when the project's class has no plain one, as the engine makes it; a
-// [Serializable] struct's references are filled in place). Nothing is drawn or configured beyond that. The
-// GameObjects made so start inactive, as a prefab asset is and as a scene's hidden panels are: their behaviours wake
-// when the code shows them; a copy the code instantiates from one is live, as a prefab's copy is. The panels of an
-// object the code makes (a screen's singleton) are the scene's: one made for its reference to a behaviour of the
-// project starts active, as the scene loads them (hidden by their canvases), but for the prefabs and templates named
-// so, and so do such a panel's own parts of the project (its buttons, groups, menus: awake when the panel is) and
-// theirs, and the containers (Transforms) they hold, so what the code puts there is live; an object made here holds
-// the project's behaviour its code looks for on it, and below it the one its code looks for in its children.
+// [Serializable] struct's references are filled in place). Nothing is drawn or configured beyond that. A GameObject
+// made for a GameObject reference starts inactive, as a scene's hidden panels are, and so does one made for a reference
+// named as a prefab or template, as a prefab asset is, and one holding the scene's art or physics (a renderer, a
+// collider): what they hold wakes when the code shows them; a copy the code instantiates from one is live, as a
+// prefab's copy is. The rest are an object's own parts and are active in it, as the scene loads them: its behaviours
+// (the project's, a screen's panels hidden by their canvases, and the engine's, a screen's controls: its buttons, input
+// fields) and its containers (Transforms, so what the code puts there is live); they wake when their object does (a
+// prefab's, in each copy of it); an object made here holds the project's behaviour its code looks for on it, and below
+// it the one its code looks for in its children.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -115,10 +116,11 @@ namespace UnityEngine
                 // that one: once the code made it (finding none yet here), a reference filled after is that object
                 lock (singletons) if (singletons.TryGetValue(type, out var one) && one != null) return one;
                 var child = Child(name, holder);
-                // a screen's panel of the project's is live, and so are a live panel's parts and containers; prefabs and the
-                // engine's other parts wait to be shown
+                // an object's own behaviours and containers are live in it (a screen's panels and controls, the engine's
+                // ones too, a live panel's parts, a prefab's parts: awake when it is shown or copied); the prefabs and
+                // templates named so, and the scene's art and physics (renderers, colliders), wait to be shown
                 var lower = name.ToLowerInvariant();
-                if ((!holder.placeholder || holder.activeSelf) && (type.Assembly != typeof(SceneDefaults).Assembly && typeof(MonoBehaviour).IsAssignableFrom(type) || typeof(Transform).IsAssignableFrom(type)) && !lower.Contains("prefab") && !lower.Contains("template"))
+                if ((typeof(Behaviour).IsAssignableFrom(type) || typeof(Transform).IsAssignableFrom(type)) && !lower.Contains("prefab") && !lower.Contains("template"))
                     child.SetActive(true);
                 // a component it requires of an abstract type is, on a scene's object, one of its concrete kinds
                 foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))

@@ -61,12 +61,8 @@ namespace Program.Tests.Viewer
                 .Where(c => !c.gameObject.activeSelf).ToArray();
             foreach (var c in containers)
                 c.gameObject.SetActive(true);
-            // the markup editor lives in the scene (the editor hidden by its container); the editor's
-            // pin prefabs stay assets; its image sits in its container and is the one its gestures pan; the UI's
-            // event system and iGUI root
-            Live(gui.transform);
-            foreach (var prefab in new[] { "markerPrefab", "stampPrefab" })
-                Part<UnityEngine.Component>(gui.bubbleHolder, prefab).gameObject.SetActive(false);
+            // the markup editor's image sits in its container and is the one its gestures pan; the UI's event system and
+            // iGUI root
             var image = Part<iGUI.iGUIImage>(gui, "guiImg");
             image.transform.SetParent(gui.container.transform, false);
             var gestures = Part<viewer::ImageGestureHandler>(gui, "imgGestures");
@@ -98,13 +94,6 @@ namespace Program.Tests.Viewer
             History.Clear();
             foreach (var s in Enumerable.Reverse(screensWas.Item2))
                 History.Push(s);
-        }
-
-        static void Live(UnityEngine.Transform t)
-        {
-            t.gameObject.SetActive(true);
-            for (int i = 0; i < t.childCount; i++)
-                Live(t.GetChild(i));
         }
 
         static object Mode(object owner) => Part<object>(owner, "currentMode");

@@ -63,9 +63,6 @@ namespace Program.Tests.Viewer
             Assert.True(res.IsOk, res.ToString());
             Assert.True(Marker.api.Presets.Add(new List<MarkerPreset> { new MarkerPreset(MarkerPreset.NodeRole.Node, "Fire stop missing") { StampAbbr = "FS" },
                 new MarkerPreset(MarkerPreset.NodeRole.Node, "Wall damaged") { StampAbbr = "WD" } }));
-            // the issue tracker's panels are live in the scene, hidden by their canvases: the start leaves the card's
-            // title editor's InputField (an engine part, not the project's) inactive, so its spell check never reruns
-            Live(UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>().transform);
             viewer::LoadedProject.SetLoaded(project);
         }
 
@@ -79,13 +76,6 @@ namespace Program.Tests.Viewer
             if (File.Exists(project.ProjectPath)) File.Delete(project.ProjectPath);
             Directory.Delete(tmp, true);
             ralveto.Utils.GlobalConfig.IsBinaryConsolidated = consolidated;
-        }
-
-        static void Live(UnityEngine.Transform t)
-        {
-            t.gameObject.SetActive(true);
-            for (int i = 0; i < t.childCount; i++)
-                Live(t.GetChild(i));
         }
 
         internal static Task<(Result, MarkerComponent)> Create(viewer::IssueTemplateData template, UnityEngine.Vector3 at, params vim.Marker.Markup[] markups)
