@@ -200,7 +200,14 @@ namespace Program.Tests.Viewer
                 gui.doneCreatingMode.FireOnClick();
                 Until(() => returned != null);
             }
-            finally { editor.Close(); }
+            finally
+            {
+                editor.Close();
+                // the text box's field left without the focus its typing took: the stand-in's scene holds it beside its
+                // box, not in it, so the box hidden leaves the field shown and focused (it would take the next tests'
+                // hotkeys)
+                viewer::FocusManager.Instance.FocusedControl = null;
+            }
 
             var stored = await CreateIssue(a101, returned);
             var markup = Assert.Single(stored.Markups);

@@ -1,0 +1,80 @@
+// Issue 50, items 1 and 2: the navigation-mode chooser on the started viewer, shown as the scene's load ends on the
+// scene screen (Scene3DHelper.LoadTheSceneIfNotLoadedAsync: NavigationModeScreenController.ShowIfNeededAsync) while no
+// mode has been chosen yet, and left by its keys as the engine reads them in its frames: Down picks the next mode (its
+// buttons' order: hybrid, the default, then game), Return clicks its Next button, which saves the mode picked.
+extern alias viewer;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using UnityEngine;
+using Xunit;
+using V = viewer::aux;
+using Screens = viewer::application.logic.FeaturesController;
+using ScreensEnum = viewer::application.logic.ScreensEnum;
+
+namespace Program.Tests.Viewer
+{
+    [Collection("Viewer")]
+    public class NavigationModeTests
+    {
+        readonly StartedViewer viewer;
+        public NavigationModeTests(StartedViewer viewer) => this.viewer = viewer;
+
+        [Fact]
+        public void On_a_fresh_start_the_chooser_shows_and_Down_then_Return_leave_it_with_the_mode_picked_saved()
+        {
+            var settings = viewer::SettingsServiceBase.Instance.CurrentSettings;
+            var (mode, screen) = (settings.NavigationMode, Screens.Instance.CurrentState);
+            var history = (Stack<ScreensEnum>)typeof(Screens).GetField("history", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Screens.Instance);
+            var screens = history.ToArray();
+            Assert.True(settings.ShowNavigationModeOn3D);
+            try
+            {
+                Screens.Instance.CurrentState = ScreensEnum.SCENE_SCREEN;
+                var left = ViewerProject.Run(viewer, async () =>
+                {
+                    using var cancel = new CancellationTokenSource();
+                    var choosing = V.LSingleton<viewer::ViewerData.GUI_5.NavigationMode.NavigationModeScreenController>.Instance.ShowIfNeededAsync(cancel.Token);
+                    try
+                    {
+                        Assert.Equal(ScreensEnum.SELECT_NAVIGATION_MODE_SCREEN, Screens.Instance.CurrentState);
+                        // each key pressed for one frame
+                        Input.SetKey(KeyCode.DownArrow, true);
+                        viewer.Frames(1);
+                        Input.SetKey(KeyCode.DownArrow, false);
+                        Input.SetKey(KeyCode.Return, true);
+                        viewer.Frames(1);
+                        Input.SetKey(KeyCode.Return, false);
+                        for (int i = 0; i < 5 && !choosing.IsCompleted; i++)
+                            await Task.Yield();
+                        return choosing.IsCompleted;
+                    }
+                    finally
+                    {
+                        // a chooser left open is closed
+                        cancel.Cancel();
+                        await choosing;
+                    }
+                });
+                Assert.True(left);
+                Assert.Equal(ScreensEnum.SCENE_SCREEN, Screens.Instance.CurrentState);
+                Assert.Equal(viewer::settings.NavigationModeEnum.Game, settings.NavigationMode);
+                Assert.False(settings.ShowNavigationModeOn3D);
+            }
+            finally
+            {
+                settings.NavigationMode = mode;
+                settings.ShowNavigationModeOn3D = true;
+                // the screen the chooser was shown from (the progress screen the open leaves holds an operation) and the
+                // screens to go back to, as they were
+                if (screen == ScreensEnum.TASK_PROGRESS_SCREEN)
+                    Assert.True(ViewerProject.Run(viewer, () => V.SingletonShared<viewer::IPlatformSpecific>.Instance.OpenProgressStateAsync("NavigationModeTests")));
+                history.Clear();
+                foreach (var s in Enumerable.Reverse(screens))
+                    history.Push(s);
+            }
+        }
+    }
+}
