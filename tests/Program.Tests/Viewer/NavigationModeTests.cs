@@ -71,6 +71,8 @@ namespace Program.Tests.Viewer
                 // screens to go back to, as they were
                 if (screen == ScreensEnum.TASK_PROGRESS_SCREEN)
                     Assert.True(ViewerProject.Run(viewer, () => V.SingletonShared<viewer::IPlatformSpecific>.Instance.OpenProgressStateAsync("NavigationModeTests")));
+                else
+                    typeof(Screens).GetProperty("CurrentStateWithoutBackup", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Screens.Instance, screen);
                 history.Clear();
                 foreach (var s in Enumerable.Reverse(screens))
                     history.Push(s);
