@@ -1,6 +1,6 @@
-// Example host for the viewer: Unity's part only. It registers the build's resources, creates the scene's camera rig,
-// its message box, clash window and data holder, and the root GameObject with the viewer's startup settings manager, EntryPoint and
-// Initializer (AddComponent runs Awake), then runs frames (Start, then Update, the main thread's posted work and
+// Example host for the viewer: Unity's part only. It registers the build's resources, creates the scene's camera rig
+// (its navigation and map), its message box, clash window and data holder, and the root GameObject with the viewer's
+// startup settings manager, EntryPoint and Initializer (AddComponent runs Awake), then runs frames (Start, then Update, the main thread's posted work and
 // LateUpdate each frame, paced as the player paces them). The viewer reads its startup settings from the player's
 // Beldelin_Data/StreamingAssets/viewer.config (here a consolidated build, as the suite's export writes it: the project
 // it opens is ${CachePath}/Project.vimproj, the folder Beldelin_Data/StreamingAssets/Project) and its options from
@@ -41,7 +41,7 @@ namespace ViewerHost
 
         /// <summary>The engine's part of the player's start: the build's resources and the scene (its camera rig, its
         /// message box, clash window and data holder, the root holding the viewer's startup settings manager, entry point and
-        /// initializer, the rig's navigation) loaded with these streaming assets.</summary>
+        /// initializer, the rig's navigation and map) loaded with these streaming assets.</summary>
         public static void Start(string streamingAssetsPath)
         {
             // the scene's camera rig: the navigation pivot, its head, the 3D camera under it
@@ -90,7 +90,41 @@ namespace ViewerHost
             root.AddComponent<config.StartupSettingsManager>();
             root.AddComponent<EntryPoint>();
             root.AddComponent<Initializer>();
-            pivot.AddComponent<AdvancedCamera>();
+            // the rig's navigation and map, as the scene holds them: the pivot moves (through the kinematic controller
+            // its camera requires) and yaws, the head pitches; the desktop's input system (InputmodeSelector makes it),
+            // the keys, mouse and wheel handed to the camera, the navigation mode the camera reads; the map turning the
+            // rig to the plan and back, and the camera drawing its marker there. Each reference is wired to the rig's part
+            // it names (the stand-in's scene, which gave it a part of its own, drops that one); all wake together, as a
+            // loaded scene's objects do, once each is there
+            pivot.SetActive(false);
+            var navigation = pivot.AddComponent<AdvancedCamera>();
+            wire(navigation, "lookX", pivot.AddComponent<MouseLookX>());
+            wire(navigation, "lookY", head.AddComponent<MouseLookY>());
+            wire(navigation, "_characterController2", pivot.GetComponent<KinematicController>());
+            pivot.AddComponent<InputmodeSelector>();
+            pivot.AddComponent<KeyboardMouseInput>();
+            pivot.AddComponent<NavigationManager>();
+            var map = pivot.AddComponent<MinimapController>();
+            wire(map, "InteractiveCamera", pivot.transform);
+            wire(map, "headCamera", head.transform);
+            wire(map, "MainCamera", camera.GetComponent<Camera>());
+            wire(map, "advancedCamera", navigation);
+            var marker = camera.AddComponent<MapUserPositionRenderer>();
+            wire(marker, "minimapCamera", camera.GetComponent<Camera>());
+            wire(marker, "interactiveCamera", pivot.transform);
+            pivot.SetActive(true);
+        }
+
+        /// <summary>A serialized reference of a scene's behaviour set to the scene's object it names, as the editor wires
+        /// it; the part the stand-in's scene made for it (a child of the behaviour's object named as the field) goes.</summary>
+        static void wire(Component behaviour, string field, UnityEngine.Object value)
+        {
+            System.Reflection.FieldInfo f = null;
+            for (var t = behaviour.GetType(); f == null; t = t.BaseType)
+                f = t.GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+            if (f.GetValue(behaviour) is Component made && made.transform.parent == behaviour.transform && made.name == field)
+                UnityEngine.Object.Destroy(made.gameObject);
+            f.SetValue(behaviour, value);
         }
 
         /// <summary>The loaded project's objects (its tree's leaves), its issue list's rows and the objects' bounds, as the

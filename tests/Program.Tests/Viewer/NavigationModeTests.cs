@@ -2,6 +2,7 @@
 // scene screen (Scene3DHelper.LoadTheSceneIfNotLoadedAsync: NavigationModeScreenController.ShowIfNeededAsync) while no
 // mode has been chosen yet, and left by its keys as the engine reads them in its frames: Down picks the next mode (its
 // buttons' order: hybrid, the default, then game), Return clicks its Next button, which saves the mode picked.
+// Issue 53, item 3: in that mode, the keys move the camera through the start's camera rig.
 extern alias viewer;
 using System.Collections.Generic;
 using System.Linq;
@@ -69,6 +70,55 @@ namespace Program.Tests.Viewer
                 settings.ShowNavigationModeOn3D = true;
                 // the screen the chooser was shown from (the progress screen the open leaves holds an operation) and the
                 // screens to go back to, as they were
+                if (screen == ScreensEnum.TASK_PROGRESS_SCREEN)
+                    Assert.True(ViewerProject.Run(viewer, () => V.SingletonShared<viewer::IPlatformSpecific>.Instance.OpenProgressStateAsync("NavigationModeTests")));
+                else
+                    typeof(Screens).GetProperty("CurrentStateWithoutBackup", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Screens.Instance, screen);
+                history.Clear();
+                foreach (var s in Enumerable.Reverse(screens))
+                    history.Push(s);
+            }
+        }
+
+        /// <summary>Issue 53, item 3: with a project loaded, on the scene screen, in the mode the chooser's Down then
+        /// Return pick (Game), W held over the 3D view moves the camera forward: the start's rig reads the key
+        /// (InputmodeSelector's input system), NavigationManager gives the game sub-mode, KeyboardMouseInput hands the move
+        /// to AdvancedCamera, which moves the rig.</summary>
+        [Fact]
+        public void In_the_game_mode_W_held_moves_the_camera_forward()
+        {
+            using var prj = ViewerProject.Write();
+            var settings = viewer::SettingsServiceBase.Instance.CurrentSettings;
+            var (mode, screen, pointer) = (settings.NavigationMode, Screens.Instance.CurrentState, Input.mousePosition);
+            var history = (Stack<ScreensEnum>)typeof(Screens).GetField("history", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Screens.Instance);
+            var screens = history.ToArray();
+            var camera = Camera.main.transform;
+            var pivot = camera.parent.parent;
+            var (position, rotation, look) = (pivot.position, pivot.rotation, camera.parent.localRotation);
+            try
+            {
+                var res = ViewerProject.OpenFully(viewer, prj.Project.GetProjectReference().FilePath);
+                Assert.True(res.IsOk, res.ToString());
+                settings.NavigationMode = viewer::settings.NavigationModeEnum.Game;
+                Screens.Instance.CurrentState = ScreensEnum.SCENE_SCREEN;
+                Input.mousePosition = new Vector3(Screen.width / 2, Screen.height / 2);
+                viewer.Frames(1);
+                var (from, forward) = (camera.position, camera.forward);
+                Input.SetKey(KeyCode.W, true);
+                viewer.Frames(30);
+                Input.SetKey(KeyCode.W, false);
+                viewer.Frames(1);
+                var moved = camera.position - from;
+                Assert.True(Vector3.Dot(moved, forward) > 1, moved.ToString());
+                Assert.True(Vector3.Cross(moved, forward).magnitude < 1e-3f, $"{moved} along {forward}");
+            }
+            finally
+            {
+                Input.SetKey(KeyCode.W, false);
+                settings.NavigationMode = mode;
+                Input.mousePosition = pointer;
+                (pivot.position, pivot.rotation, camera.parent.localRotation) = (position, rotation, look);
+                ViewerProject.CloseFully(viewer);
                 if (screen == ScreensEnum.TASK_PROGRESS_SCREEN)
                     Assert.True(ViewerProject.Run(viewer, () => V.SingletonShared<viewer::IPlatformSpecific>.Instance.OpenProgressStateAsync("NavigationModeTests")));
                 else

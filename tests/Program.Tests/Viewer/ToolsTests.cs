@@ -8,9 +8,9 @@
 //    moved last to the point picked.
 //  - viewpoints: ViewpointsManager.CreateNewViewpointAsync (the current view into the project's store) and
 //    ApplyViewPointAsync (the camera, the cut); RestoreView applies a view's cut by the same rules.
-//  - minimap: the map screen entered as the 3D panel's map button enters it (FeaturesController, MAP_SCREEN) and
-//    closed by its hotkey; MinimapController turns the scene's camera rig to the map and back, MapUserPositionRenderer
-//    draws the camera's marker each frame (what the frame drew: Graphics.Drawn).
+//  - minimap: the map screen entered by the 3D panel's map button (FeaturesController, MAP_SCREEN) and closed by its
+//    hotkey (M); the start's MinimapController, on the camera rig, turns the rig to the map and back, and its
+//    MapUserPositionRenderer, on the camera, draws the camera's marker each frame (what the frame drew: Graphics.Drawn).
 //  - levels/grids: the project's levels applied (DBScenesManager); MapGrid3d puts the grids' planes each frame on the
 //    levels above and below the camera.
 //  - bottom toolbar: its hotkeys (Ctrl+P, the issue bubbles in 3D) act on the keys pressed, through the input's queue (Input2).
@@ -235,39 +235,6 @@ namespace Program.Tests.Viewer
 
         static viewer::application.logic.FeaturesController Screens => viewer::application.logic.FeaturesController.Instance;
 
-        static void Serialized(object behaviour, string field, object value) =>
-            behaviour.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(behaviour, value);
-
-        /// <summary>The scene's map, once: its controller with the camera rig (pivot, head, camera), the marker's renderer
-        /// on the camera, the UI's event system and iGUI root, and the top toolbar shown (its buttons and menus live, as the scene's
-        /// toolbar is).</summary>
-        static readonly Lazy<viewer::MinimapController> Map = new Lazy<viewer::MinimapController>(() =>
-        {
-            if (UnityEngine.EventSystems.EventSystem.current == null)
-                new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
-            if (iGUI.iGUIRoot.instance == null)
-                new GameObject("iGUIRoot").AddComponent<iGUI.iGUIRoot>();
-            foreach (var element in V.Singleton<viewer::SuperTopToolbar>.Instance.GetComponentsInChildren<Transform>(true))
-                element.gameObject.SetActive(true);
-            var camera = Camera.main;
-            var head = camera.transform.parent;
-            var pivot = head.parent;
-            var holder = new GameObject("Minimap");
-            holder.SetActive(false);
-            var map = holder.AddComponent<viewer::MinimapController>();
-            Serialized(map, "InteractiveCamera", pivot);
-            Serialized(map, "headCamera", head);
-            Serialized(map, "MainCamera", camera);
-            Serialized(map, "advancedCamera", pivot.GetComponent<viewer::AdvancedCamera>());
-            holder.SetActive(true);
-            camera.gameObject.SetActive(false);
-            var marker = camera.gameObject.AddComponent<viewer::MapUserPositionRenderer>();
-            Serialized(marker, "minimapCamera", camera);
-            Serialized(marker, "interactiveCamera", pivot);
-            camera.gameObject.SetActive(true);
-            return map;
-        });
-
         /// <summary>Where the last frame drew the camera's marker on the map, seen straight down the map's view at the
         /// given height.</summary>
         static Vector3 MarkerAt(float height)
@@ -315,7 +282,6 @@ namespace Program.Tests.Viewer
         [Fact]
         public void The_map_shows_the_camera_from_above_with_its_marker_under_it_and_gives_the_3D_view_back()
         {
-            _ = Map.Value;
             viewer.Frames(1);
             var camera = Camera.main;
             var pivot = camera.transform.parent.parent;
@@ -333,8 +299,9 @@ namespace Program.Tests.Viewer
                 foreach (var at in new[] { new Vector3(0.5f, 1.7f, 0.5f), new Vector3(2.5f, 1.7f, -4f) })
                 {
                     pivot.SetPositionAndRotation(at, Quaternion.Euler(0, 30, 0));
-                    // the 3D panel's map button
-                    Screens.CurrentState = viewer::application.logic.ScreensEnum.MAP_SCREEN;
+                    // the 3D panel's map button: the start's map (on the camera rig) turns the rig to the plan
+                    V.Singleton<viewer::Panels3D_UI>.Instance.mapMode.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
+                    Assert.Equal(viewer::application.logic.ScreensEnum.MAP_SCREEN, Screens.CurrentState);
                     viewer.Frames(1);
                     Assert.True(camera.orthographic);
                     Assert.True(pivot.position.y > 700, pivot.position.ToString());
@@ -347,9 +314,11 @@ namespace Program.Tests.Viewer
                         .Invoke(layout, new object[] { (viewer::settings.GridsIn3DMode?)viewer::settings.GridsIn3DMode.Above });
                     Assert.Null(GameObject.Find("Grid container above"));
 
-                    // closed by its hotkey (M): the 3D view again, at the eye height it had, looking as it looked (over the
-                    // map's centre: where that is on the screen depends on the scene's layout)
-                    Assert.Single(viewer::ui5.MapScreen.Instance.Hotkeys, t => t.name == "Close M").callback();
+                    // closed by its hotkey, M pressed in a frame: the 3D view again, at the eye height it had, looking as it
+                    // looked (over the map's centre: where that is on the screen depends on the scene's layout)
+                    Input.SetKey(KeyCode.M, true);
+                    viewer.Frames(1);
+                    Input.SetKey(KeyCode.M, false);
                     Assert.Equal(viewer::application.logic.ScreensEnum.SCENE_SCREEN, Screens.CurrentState);
                     viewer.Frames(1);
                     Assert.False(camera.orthographic);
