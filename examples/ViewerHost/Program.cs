@@ -98,26 +98,26 @@ namespace ViewerHost
             // loaded scene's objects do, once each is there
             pivot.SetActive(false);
             var navigation = pivot.AddComponent<AdvancedCamera>();
-            wire(navigation, "lookX", pivot.AddComponent<MouseLookX>());
-            wire(navigation, "lookY", head.AddComponent<MouseLookY>());
-            wire(navigation, "_characterController2", pivot.GetComponent<KinematicController>());
+            Wire(navigation, "lookX", pivot.AddComponent<MouseLookX>());
+            Wire(navigation, "lookY", head.AddComponent<MouseLookY>());
+            Wire(navigation, "_characterController2", pivot.GetComponent<KinematicController>());
             pivot.AddComponent<InputmodeSelector>();
             pivot.AddComponent<KeyboardMouseInput>();
             pivot.AddComponent<NavigationManager>();
             var map = pivot.AddComponent<MinimapController>();
-            wire(map, "InteractiveCamera", pivot.transform);
-            wire(map, "headCamera", head.transform);
-            wire(map, "MainCamera", camera.GetComponent<Camera>());
-            wire(map, "advancedCamera", navigation);
+            Wire(map, "InteractiveCamera", pivot.transform);
+            Wire(map, "headCamera", head.transform);
+            Wire(map, "MainCamera", camera.GetComponent<Camera>());
+            Wire(map, "advancedCamera", navigation);
             var marker = camera.AddComponent<MapUserPositionRenderer>();
-            wire(marker, "minimapCamera", camera.GetComponent<Camera>());
-            wire(marker, "interactiveCamera", pivot.transform);
+            Wire(marker, "minimapCamera", camera.GetComponent<Camera>());
+            Wire(marker, "interactiveCamera", pivot.transform);
             pivot.SetActive(true);
         }
 
         /// <summary>A serialized reference of a scene's behaviour set to the scene's object it names, as the editor wires
         /// it; the part the stand-in's scene made for it (a child of the behaviour's object named as the field) goes.</summary>
-        static void wire(Component behaviour, string field, UnityEngine.Object value)
+        static void Wire(Component behaviour, string field, UnityEngine.Object value)
         {
             System.Reflection.FieldInfo f = null;
             for (var t = behaviour.GetType(); f == null; t = t.BaseType)

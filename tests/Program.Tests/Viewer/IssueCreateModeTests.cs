@@ -145,7 +145,9 @@ namespace Program.Tests.Viewer
             Assert.Equal("Wall", element.Name);
             Assert.Equal(new[] { wall }, element.Entities);
             Assert.NotNull(stored.bind3d);
-            Assert.Equal((0.5f, 0.5f, -5f), (stored.Camera.Position.x, stored.Camera.Position.y, stored.Camera.Position.z));
+            // where the camera stood (to the float precision of the camera rig's turned pivot and head it is placed through)
+            var at = new UnityEngine.Vector3(stored.Camera.Position.x, stored.Camera.Position.y, stored.Camera.Position.z);
+            Assert.True(UnityEngine.Vector3.Distance(new UnityEngine.Vector3(0.5f, 0.5f, -5f), at) < 1e-4f, at.ToString());
             // its pin off the Wall's face towards the camera, where the view's centre met it
             var pin = issue.issuePos.Value;
             Assert.True(UnityEngine.Vector3.Distance(new UnityEngine.Vector3(0.5f, 0.5f, -0.7f), pin) < 1e-3f, pin.ToString());
