@@ -83,7 +83,7 @@ namespace Program.Tests.Viewer
         /// <summary>Issue 53, item 3: with a project loaded, on the scene screen, in the mode the chooser's Down then
         /// Return pick (Game), W held over the 3D view moves the camera forward: the start's rig reads the key
         /// (InputmodeSelector's input system), NavigationManager gives the game sub-mode, KeyboardMouseInput hands the move
-        /// to AdvancedCamera, which moves the rig.</summary>
+        /// to AdvancedCamera, which moves the rig; no exception logged.</summary>
         [Fact]
         public void In_the_game_mode_W_held_moves_the_camera_forward()
         {
@@ -95,6 +95,9 @@ namespace Program.Tests.Viewer
             var camera = Camera.main.transform;
             var pivot = camera.parent.parent;
             var (position, rotation, look) = (pivot.position, pivot.rotation, camera.parent.localRotation);
+            var errors = new List<string>();
+            Application.LogCallback log = (message, stack, type) => { if (type == LogType.Exception || message.Contains("Exception")) errors.Add(message); };
+            Application.logMessageReceived += log;
             try
             {
                 var res = ViewerProject.OpenFully(viewer, prj.Project.GetProjectReference().FilePath);
@@ -111,9 +114,11 @@ namespace Program.Tests.Viewer
                 var moved = camera.position - from;
                 Assert.True(Vector3.Dot(moved, forward) > 1, moved.ToString());
                 Assert.True(Vector3.Cross(moved, forward).magnitude < 1e-3f, $"{moved} along {forward}");
+                Assert.Empty(errors);
             }
             finally
             {
+                Application.logMessageReceived -= log;
                 Input.SetKey(KeyCode.W, false);
                 settings.NavigationMode = mode;
                 Input.mousePosition = pointer;

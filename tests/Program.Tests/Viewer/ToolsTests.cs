@@ -293,6 +293,9 @@ namespace Program.Tests.Viewer
                 .GetField("history", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Screens);
             var screens = history.ToArray();
             (view3d.preferredWidth, view3d.preferredHeight) = (Screen.width, Screen.height - 81);
+            var errors = new System.Collections.Generic.List<string>();
+            Application.LogCallback log = (message, stack, type) => { if (type == LogType.Exception || message.Contains("Exception")) errors.Add(message); };
+            Application.logMessageReceived += log;
             try
             {
                 Screens.CurrentState = viewer::application.logic.ScreensEnum.SCENE_SCREEN;
@@ -326,9 +329,11 @@ namespace Program.Tests.Viewer
                     Assert.True(Quaternion.Angle(Quaternion.Euler(0, 30, 0), pivot.rotation) < 0.01f);
                     Assert.DoesNotContain(Graphics.Drawn, d => d.camera == camera);
                 }
+                Assert.Empty(errors);
             }
             finally
             {
+                Application.logMessageReceived -= log;
                 // the screen the map was opened from (the progress screen the open leaves holds an operation)
                 if (screen == viewer::application.logic.ScreensEnum.TASK_PROGRESS_SCREEN)
                     Assert.True(ViewerProject.Run(viewer, () => V.SingletonShared<viewer::IPlatformSpecific>.Instance.OpenProgressStateAsync("ToolsTests")));
