@@ -90,6 +90,8 @@ namespace ViewerHost
             root.AddComponent<config.StartupSettingsManager>();
             root.AddComponent<EntryPoint>();
             root.AddComponent<Initializer>();
+            // the scene's stamps pop-up (found by the 3D panels' gestures, whose blocker it adds as it wakes)
+            new GameObject("ProjectHasNoStampsPopup").AddComponent<ProjectHasNoStampsPopup>();
             pivot.AddComponent<AdvancedCamera>();
         }
 

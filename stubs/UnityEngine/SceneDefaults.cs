@@ -43,7 +43,7 @@ namespace UnityEngine
             filling ??= new HashSet<Type>();
             if (!(owner.transform is RectTransform)) owner.gameObject.AddComponent<RectTransform>();
             bool engineType = owner.GetType().Assembly == typeof(SceneDefaults).Assembly;
-            if (!engineType && owner.transform.parent == null && owner.name == owner.GetType().Name) lock (singletons) singletons[owner.GetType()] = owner;
+            if (!engineType && owner.transform.parent == null && owner.name == owner.GetType().Name) { lock (singletons) singletons[owner.GetType()] = owner; Stretch((RectTransform)owner.transform); }
             if (depth >= MaxDepth || (!filling.Add(owner.GetType()) && !engineType)) return;
             depth++;
             try
@@ -247,13 +247,19 @@ namespace UnityEngine
         /// <summary>The scene's UI hangs under its canvas: the one a UI object made here finds above itself.</summary>
         internal static Canvas SceneCanvas => sceneCanvas != null ? sceneCanvas : sceneCanvas = Object.FindObjectOfType<Canvas>() ?? new GameObject("Canvas").AddComponent<Canvas>();
 
+        static void Stretch(RectTransform rect) { rect.anchorMin = Vector2.zero; rect.anchorMax = Vector2.one; rect.sizeDelta = Vector2.zero; }
+
         static GameObject Child(string name, GameObject holder)
         {
             var go = new GameObject(name);
             go.SetActive(false);
             go.placeholder = true;
             go.art = true;
-            go.AddComponent<RectTransform>();
+            var rect = go.AddComponent<RectTransform>();
+            // the scene's UI stretches over its parent (a layout's root over the screen's canvas); a prefab's or a template's
+            // parts keep their own size
+            var lower = name.ToLowerInvariant();
+            if (!lower.Contains("prefab") && !lower.Contains("template")) Stretch(rect);
             go.transform.SetParent(holder.transform, false);
             return go;
         }
