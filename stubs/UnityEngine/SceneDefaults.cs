@@ -18,7 +18,9 @@
 // (the project's, a screen's panels hidden by their canvases, and the engine's, a screen's controls: its buttons, input
 // fields) and its containers (Transforms, so what the code puts there is live); they wake when their object does (a
 // prefab's, in each copy of it); an object made here holds the project's behaviour its code looks for on it, and below
-// it the one its code looks for in its children.
+// it the one its code looks for in its children. The scene's UI objects stretch over their parents, a behaviour's root
+// object (one its singleton makes) over the screen, as the scene's canvas is the screen; a prefab's or template's parts
+// and a scroll view's content keep their own size.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -257,9 +259,9 @@ namespace UnityEngine
             go.art = true;
             var rect = go.AddComponent<RectTransform>();
             // the scene's UI stretches over its parent (a layout's root over the screen's canvas); a prefab's or a template's
-            // parts keep their own size
+            // parts and a scroll view's content (sized by what it holds) keep their own size
             var lower = name.ToLowerInvariant();
-            if (!lower.Contains("prefab") && !lower.Contains("template")) Stretch(rect);
+            if (!lower.Contains("prefab") && !lower.Contains("template") && lower != "content") Stretch(rect);
             go.transform.SetParent(holder.transform, false);
             return go;
         }

@@ -18,12 +18,12 @@ namespace Program.Tests.Viewer
         readonly StartedViewer viewer;
         public IssueTrackerModesTests(StartedViewer viewer) => this.viewer = viewer;
 
-        static T Part<T>(object owner, string name) =>
+        internal static T Part<T>(object owner, string name) =>
             (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
 
-        static UnityEngine.EventSystems.PointerEventData LeftClick => new UnityEngine.EventSystems.PointerEventData(null) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left };
+        internal static UnityEngine.EventSystems.PointerEventData LeftClick => new UnityEngine.EventSystems.PointerEventData(null) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left };
 
-        static void Click(Component toggle) => Part<UnityEngine.UI.Button>(toggle, "button").OnPointerClick(LeftClick);
+        internal static void Click(Component toggle) => Part<UnityEngine.UI.Button>(toggle, "button").OnPointerClick(LeftClick);
 
         [Fact]
         public void The_toolbar_button_opens_the_tracker_and_its_3D_and_image_toggles_switch_an_issues_view()

@@ -312,6 +312,47 @@ namespace Program.Tests.Viewer
             }
         }
 
+        /// <summary>Issue 53: the 3D view has the screen's room (the 3D panels' layout gives the camera its area): after Ctrl+F
+        /// fits the view, a click where the screen shows Slab selects it (the mouse's clicks in 3D, MouseClicks3D).</summary>
+        [Fact]
+        public void After_Ctrl_F_a_click_on_a_box_on_the_screen_selects_that_box()
+        {
+            var screen = Screens.CurrentState;
+            var history = (System.Collections.Generic.Stack<viewer::application.logic.ScreensEnum>)typeof(viewer::application.logic.FeaturesController)
+                .GetField("history", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Screens);
+            var screens = history.ToArray();
+            var tree = Builder.Instance.TreeModel;
+            try
+            {
+                Screens.CurrentState = viewer::application.logic.ScreensEnum.SCENE_SCREEN;
+                viewer.Frames(2);
+                Input.SetKey(KeyCode.LeftControl, true);
+                Input.SetKey(KeyCode.F, true);
+                viewer.Frames(1);
+                Input.SetKey(KeyCode.F, false);
+                Input.SetKey(KeyCode.LeftControl, false);
+                viewer.Frames(30);
+                // a click on Slab (x 2..3) where the screen shows its middle
+                Input.mousePosition = V.UnityHelpersShared.Camera3d.WorldToScreenPoint(new Vector3(2.5f, 0.5f, 0.5f));
+                Input.SetKey(KeyCode.Mouse0, true);
+                viewer.Frames(1);
+                Input.SetKey(KeyCode.Mouse0, false);
+                viewer.Frames(2);
+                Assert.Equal(1, ((Builder.ISceneProps)tree).CountSelected);
+                Assert.True(tree.GetIsSelectedAABB(out var min, out var max));
+                AssertNear(new Vector3(2, 0, 0), min);
+            }
+            finally
+            {
+                tree.UnSelectedAll();
+                if (screen == viewer::application.logic.ScreensEnum.TASK_PROGRESS_SCREEN)
+                    Assert.True(ViewerProject.Run(viewer, () => V.SingletonShared<viewer::IPlatformSpecific>.Instance.OpenProgressStateAsync("ToolsTests")));
+                history.Clear();
+                foreach (var s in Enumerable.Reverse(screens))
+                    history.Push(s);
+            }
+        }
+
         [Fact]
         public void The_map_shows_the_camera_from_above_with_its_marker_under_it_and_gives_the_3D_view_back()
         {
