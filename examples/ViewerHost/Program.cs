@@ -90,6 +90,8 @@ namespace ViewerHost
             root.AddComponent<config.StartupSettingsManager>();
             root.AddComponent<EntryPoint>();
             root.AddComponent<Initializer>();
+            // the scene's stamps pop-up (found by the 3D panels' gestures, whose blocker it adds as it wakes)
+            new GameObject("ProjectHasNoStampsPopup").AddComponent<ProjectHasNoStampsPopup>();
             // the rig's navigation and map, as the scene holds them: the pivot moves (through the kinematic controller
             // its camera requires) and yaws, the head pitches; the desktop's input system (InputmodeSelector makes it),
             // the keys, mouse and wheel handed to the camera, the navigation mode the camera reads; the map turning the
