@@ -292,6 +292,9 @@ namespace Program.Tests.Viewer
             try
             {
                 Screens.CurrentState = viewer::application.logic.ScreensEnum.SCENE_SCREEN;
+                // the camera turned to look along z, where the two boxes show side by side (the project's load turns the
+                // camera rig to look along x, Slab behind Wall)
+                Camera.main.transform.parent.parent.rotation = Quaternion.identity;
                 viewer.Frames(2);
                 Input.SetKey(KeyCode.LeftControl, true);
                 Input.SetKey(KeyCode.F, true);
@@ -326,14 +329,10 @@ namespace Program.Tests.Viewer
             viewer.Frames(1);
             var camera = Camera.main;
             var pivot = camera.transform.parent.parent;
-            // the scene's 3D view laid out as the screen under its top bars (the 3D panels give the camera that area)
-            var view3d = (UnityEngine.UI.LayoutElement)typeof(viewer::ui6.windows.tree.WindowsNode).GetField("layoutElement", BindingFlags.Instance | BindingFlags.NonPublic)
-                .GetValue(UnityEngine.Object.FindObjectOfType<viewer::ui6.windows.tree.WindowsTree>(true).view3dNode);
-            var (size, screen) = ((view3d.preferredWidth, view3d.preferredHeight), Screens.CurrentState);
+            var screen = Screens.CurrentState;
             var history = (System.Collections.Generic.Stack<viewer::application.logic.ScreensEnum>)typeof(viewer::application.logic.FeaturesController)
                 .GetField("history", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Screens);
             var screens = history.ToArray();
-            (view3d.preferredWidth, view3d.preferredHeight) = (Screen.width, Screen.height - 81);
             var errors = new System.Collections.Generic.List<string>();
             Application.LogCallback log = (message, stack, type) => { if (type == LogType.Exception || message.Contains("Exception")) errors.Add(message); };
             Application.logMessageReceived += log;
@@ -382,7 +381,6 @@ namespace Program.Tests.Viewer
                 history.Clear();
                 foreach (var s in Enumerable.Reverse(screens))
                     history.Push(s);
-                (view3d.preferredWidth, view3d.preferredHeight) = size;
                 viewer::SettingsServiceBase.Instance.CurrentSettings.GridsIn3DMode.Value = viewer::settings.GridsIn3DMode.AboveBelow;
             }
         }
