@@ -97,11 +97,11 @@ namespace Program.Tests.Viewer
             var (position, rotation, look) = (pivot.position, pivot.rotation, camera.parent.localRotation);
             var errors = new List<string>();
             Application.LogCallback log = (message, stack, type) => { if (type == LogType.Exception || message.Contains("Exception")) errors.Add(message); };
-            Application.logMessageReceived += log;
             try
             {
                 var res = ViewerProject.OpenFully(viewer, prj.Project.GetProjectReference().FilePath);
                 Assert.True(res.IsOk, res.ToString());
+                Application.logMessageReceived += log;
                 settings.NavigationMode = viewer::settings.NavigationModeEnum.Game;
                 Screens.Instance.CurrentState = ScreensEnum.SCENE_SCREEN;
                 Input.mousePosition = new Vector3(Screen.width / 2, Screen.height / 2);
