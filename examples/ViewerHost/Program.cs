@@ -1,6 +1,6 @@
 // Example host for the viewer: Unity's part only. It registers the build's resources, creates the scene's camera rig,
 // its message box, clash window and data holder, and the root GameObject with the viewer's startup settings manager, EntryPoint and
-// Initializer (AddComponent runs Awake), then runs frames (Start, then Update, the main thread's posted work and
+// Initializer (AddComponent runs Awake), and its sheet gallery and sheet screen, then runs frames (Start, then Update, the main thread's posted work and
 // LateUpdate each frame, paced as the player paces them). The viewer reads its startup settings from the player's
 // Beldelin_Data/StreamingAssets/viewer.config (here a consolidated build, as the suite's export writes it: the project
 // it opens is ${CachePath}/Project.vimproj, the folder Beldelin_Data/StreamingAssets/Project) and its options from
@@ -41,7 +41,7 @@ namespace ViewerHost
 
         /// <summary>The engine's part of the player's start: the build's resources and the scene (its camera rig, its
         /// message box, clash window and data holder, the root holding the viewer's startup settings manager, entry point and
-        /// initializer, the rig's navigation) loaded with these streaming assets.</summary>
+        /// initializer, the rig's navigation, the sheet gallery and the sheet screen) loaded with these streaming assets.</summary>
         public static void Start(string streamingAssetsPath)
         {
             // the scene's camera rig: the navigation pivot, its head, the 3D camera under it
@@ -91,6 +91,27 @@ namespace ViewerHost
             root.AddComponent<EntryPoint>();
             root.AddComponent<Initializer>();
             pivot.AddComponent<AdvancedCamera>();
+            // the scene's sheet gallery (its singleton finds it; it shows itself for the sheets gallery screen), its tree
+            // panel sized by the layout element the scene's panel has
+            var gallery = new GameObject("DocumentsGallery2");
+            gallery.SetActive(false);
+            gallery.AddComponent<documents.v2.DocumentsGallery2>().GetComponentInChildren<documents.v2.DocumentsGallery2View>(true)
+                .TreeViewContainer.Container.gameObject.AddComponent<UnityEngine.UI.LayoutElement>();
+            gallery.SetActive(true);
+            // the scene's sheet screen (its singleton finds it), its measure tool's toolbar holding a mode button (its
+            // toggle and tooltip) for each mode the tool's toolbar click enters (SheetMeasurement.ModesToolbar_OnButtonClicked)
+            var sheetScreen = new GameObject("SheetFullViewScreen");
+            sheetScreen.SetActive(false);
+            var modesToolbar = sheetScreen.AddComponent<SheetFullViewScreen>().sheetMeasurement.GetComponentInChildren<Measurements2D.ModesToolbar>(true);
+            var modeButtons = new[] { eMeasurementsMode.DEFAULT, eMeasurementsMode.RULER, eMeasurementsMode.AREA, eMeasurementsMode.POLYLINE,
+                eMeasurementsMode.ANGLE, eMeasurementsMode.CALIBRATION }.Select(mode =>
+            {
+                var button = new GameObject(mode.ToString());
+                button.transform.SetParent(modesToolbar.transform, false);
+                return new Measurements2D.ModesToolbar.ModeButton { Type = mode, Toggle = button.AddComponent<ui6.ToggleButton6>(), ToolTip = button.AddComponent<StaticTooltip>() };
+            }).ToArray();
+            typeof(Measurements2D.ModesToolbar).GetField("buttons", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(modesToolbar, modeButtons);
+            sheetScreen.SetActive(true);
         }
 
         /// <summary>The loaded project's objects (its tree's leaves), its issue list's rows and the objects' bounds, as the

@@ -73,6 +73,32 @@ namespace Program.Tests.Viewer
             finally { File.Delete(file); }
         }
 
+        /// <summary>PDF sheets of the given sizes (in points) added to the project's viewer revision under Plans, as
+        /// SheetRenderTests adds them (Project.AddSheet), written as another app writes them (no document events of the
+        /// viewer's); their UUIDs by name.</summary>
+        public static Dictionary<string, string> AddSheets(string path, params (string name, int width, int height)[] sheets)
+        {
+            var files = Path.Combine(Path.GetTempPath(), "sheets_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(files);
+            try
+            {
+                using var project = amazon.lib.RevisionControl.OpenProject(new ralveto.ProjectReference(path));
+                project.DisableDocumentCache();
+                project.Prj4_SelectRevisonById(project.Prj4_QueryLastRevision(ralveto.db.ProjectBranchType.Viewer), true);
+                return sheets.ToDictionary(s => s.name, s =>
+                {
+                    var pdf = Path.Combine(files, s.name + ".pdf");
+                    File.WriteAllText(pdf, $"%PDF-1.4\n1 0 obj << /Type /Page /MediaBox [0 0 {s.width} {s.height}] >> endobj\n%%EOF\n");
+                    var thumb = Path.Combine(files, s.name + ".png");
+                    File.WriteAllText(thumb, s.name);
+                    var sheet = project.AddSheet(new List<string> { "Plans", s.name }, thumb, pdf, Path.Combine(files, s.name + "M.tmp"), ralveto.db.DocumentContentSubType.sheet_pdf, 0, 0, null, false);
+                    Assert.NotNull(sheet);
+                    return sheet.UUID;
+                });
+            }
+            finally { Directory.Delete(files, true); }
+        }
+
         /// <summary>The project's issue store given the local workflow, as the command line's open does (026
         /// ProjectManager), for the viewer without the hub; what is given is done while it is open.</summary>
         internal static void WithIssueStore(ImporterProject prj, Action opened = null)
