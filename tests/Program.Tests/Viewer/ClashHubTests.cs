@@ -204,7 +204,6 @@ namespace Program.Tests.Viewer
             // opened and read on ViewerProject's main thread, as OpenFourWithTest opens its project
             var ui = vim.AppOp.AsyncUtil.SynchronizationContextUI;
             vim.AppOp.AsyncUtil.SynchronizationContextUI = (SynchronizationContext)typeof(ViewerProject).GetField("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
-            var canvas = new UnityEngine.GameObject("SheetCanvas");
             try
             {
                 var opened = ViewerProject.OpenFully(viewer, path, hubRun: true);
@@ -215,11 +214,7 @@ namespace Program.Tests.Viewer
                     loader.Load(r => answer.TrySetResult(r));
                     return answer.Task;
                 });
-                canvas.AddComponent<UnityEngine.Canvas>();
-                var go = new UnityEngine.GameObject("PDVFSheetView5");
-                go.transform.SetParent(canvas.transform);
-                var view = go.AddComponent<viewer::PDVFSheetView5>();
-                view.Init(false, false);
+                var view = ViewerProject.SheetView;
                 var sizes = viewer::LoadedProject.Instance.GetListSheets(true).Select(sheet =>
                 {
                     var loaded = Load(new viewer::loader.SheetDocFileLoader(sheet)).GetResult(out var file);
@@ -230,11 +225,7 @@ namespace Program.Tests.Viewer
                 view.Clear();
                 return sizes;
             }
-            finally
-            {
-                UnityEngine.Object.Destroy(canvas);
-                vim.AppOp.AsyncUtil.SynchronizationContextUI = ui;
-            }
+            finally { vim.AppOp.AsyncUtil.SynchronizationContextUI = ui; }
         });
 
         /// <summary>The clashes of the test's last run, as its results list them.</summary>

@@ -66,7 +66,7 @@ namespace Program.Tests.Viewer
                 Part<viewer::ui.common.Element>(UnityEngine.Object.FindObjectOfType<viewer::SuperTopToolbar>(), "mode2d").FireOnClick();
                 viewer.Frames(2);
                 Assert.Equal(Screens.SHEETS_GALLERY_SCREEN, screens.CurrentState);
-                Assert.True(viewer::aux.Singleton<viewer::documents.v2.DocumentsGallery2>.Instance.IsVisible);
+                Assert.True(UnityEngine.Object.FindObjectOfType<viewer::documents.v2.DocumentsGallery2>().IsVisible);
                 Open("Plans");
                 viewer.Frames(2);
                 Assert.Equal(new[] { "A101", "A102" }, Rows().Select(r => r.NameField.Caption).OrderBy(n => n));

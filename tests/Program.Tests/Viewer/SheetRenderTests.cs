@@ -38,7 +38,6 @@ namespace Program.Tests.Viewer
         readonly List<string> logged = new List<string>();
         LoadedLocalProject opened;
         Project.Sheet a101, a102;
-        GameObject canvas;
         viewer::PDVFSheetView5 view;
 
         public SheetRenderTests(StartedViewer viewer) => this.viewer = viewer;
@@ -68,15 +67,10 @@ namespace Program.Tests.Viewer
                 a102 = AddSheet(project, "A102", 595, 842);
             });
             Application.logMessageReceivedThreaded += Log;
-            // A101 on the sheet view of the viewer's sheet screen, on a canvas as in the scene
+            // A101 on the sheet view of the viewer's sheet screen
             var file = Load<viewer::loader.ICdeFileResult>(new viewer::loader.SheetDocFileLoader(a101));
             Assert.Equal(viewer::loader.CdeResult.SUCCESS, file.GetResult(out var loaded));
-            canvas = new GameObject("SheetCanvas");
-            canvas.AddComponent<Canvas>();
-            var go = new GameObject("PDVFSheetView5");
-            go.transform.SetParent(canvas.transform);
-            view = go.AddComponent<viewer::PDVFSheetView5>();
-            view.Init(false, false);
+            view = ViewerProject.SheetView;
             var page = Load(new viewer::loader.PdfPageLoader(view, loaded.Value.path.nn, a101.UUID, 0, false, new viewer::Page(0), true, new Vector2(800, 600)));
             Assert.Equal(viewer::VectorDocumentProcessor.OpenResultCode.Success, page.res);
         }
@@ -85,7 +79,6 @@ namespace Program.Tests.Viewer
         {
             Application.logMessageReceivedThreaded -= Log;
             view.Clear();
-            UnityEngine.Object.Destroy(canvas);
             await opened.CloseAsync();
             Directory.Delete(files, true);
         }

@@ -1,8 +1,8 @@
 // Issue 19, job 2 (sheets, 2D), on the started viewer ("Viewer" collection): a local project on its viewer revision
 // with a PDF sheet (842 x 595 points) whose plan viewport (as SheetsHelper.SetPortFromTransform cuts one) shows the
 // scene at 0.01 m a point, opened in the viewer (LoadedProject.SetLoaded, its issues as IssueTrackerTests opens them).
-//  - load: the sheet viewer's chain, SheetDocFileLoader (the sheet's file) then PdfPageLoader on the sheet view
-//    (PDVFSheetView5), through VectorDocumentProcessor and the PDFRenderPlugin stand-in.
+//  - load: the sheet viewer's chain, SheetDocFileLoader (the sheet's file) then PdfPageLoader on the sheet screen's
+//    view (its PDVFSheetView5, as the start's scene holds it), through VectorDocumentProcessor and the PDFRenderPlugin stand-in.
 //  - calibrate and measure: the calibration mode's result applied to a whole-page viewport and saved with the sheet
 //    (SheetMeasurement's save), the measure tool's calculator built as SheetMeasurement.SetupDistanceCalculator builds it.
 //  - issue: SheetFullscreenLogic.HandleIssueCreated's data (SheetsHelper.GetSheetData) to Markers2.
@@ -80,7 +80,6 @@ namespace Program.Tests.Viewer
         readonly string files = Path.Combine(Path.GetTempPath(), "sheets_" + Guid.NewGuid().ToString("N"));
         LoadedLocalProject opened;
         Project.Sheet sheet;
-        GameObject canvas;
 
         public SheetsTests(StartedViewer viewer) => this.viewer = viewer;
 
@@ -107,11 +106,7 @@ namespace Program.Tests.Viewer
 
         public async Task DisposeAsync()
         {
-            if (canvas != null)
-            {
-                canvas.GetComponentInChildren<viewer::PDVFSheetView5>().Clear();
-                UnityEngine.Object.Destroy(canvas);
-            }
+            ViewerProject.SheetView.Clear();
             await opened.CloseAsync();
             Directory.Delete(files, true);
         }
@@ -130,17 +125,8 @@ namespace Program.Tests.Viewer
             return answer.Task.Result;
         }
 
-        /// <summary>The sheet view of the viewer's sheet screen, on a canvas as in the scene (dropped after the test).</summary>
-        viewer::PDVFSheetView5 SheetView()
-        {
-            canvas = new GameObject("SheetCanvas");
-            canvas.AddComponent<Canvas>();
-            var go = new GameObject("PDVFSheetView5");
-            go.transform.SetParent(canvas.transform);
-            var view = go.AddComponent<viewer::PDVFSheetView5>();
-            view.Init(false, false);
-            return view;
-        }
+        /// <summary>The sheet view of the viewer's sheet screen (cleared after the test).</summary>
+        static viewer::PDVFSheetView5 SheetView() => ViewerProject.SheetView;
 
         static Edge[] Line(params Vector2[] points) => points.Zip(points.Skip(1), (a, b) => new Edge(a, b)).ToArray();
 

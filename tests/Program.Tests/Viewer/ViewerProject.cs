@@ -73,6 +73,11 @@ namespace Program.Tests.Viewer
             finally { File.Delete(file); }
         }
 
+        /// <summary>The sheet screen's own view (its presenter's vector view), as the start's scene holds it.</summary>
+        public static viewer::PDVFSheetView5 SheetView =>
+            ((viewer::AnySheetPresenterUI)typeof(viewer::SheetFullViewScreen).GetField("presenterView", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(viewer::aux.Singleton<viewer::SheetFullViewScreen>.Instance)).pdvfView;
+
         /// <summary>PDF sheets of the given sizes (in points) added to the project's viewer revision under Plans, as
         /// SheetRenderTests adds them (Project.AddSheet), written as another app writes them (no document events of the
         /// viewer's); their UUIDs by name.</summary>
