@@ -4,9 +4,10 @@
 // file through the item model's CDE file and its loader (as the loading popup loads it), an earlier version through
 // the item's revisions holder (as the revisions panel opens one), and makes a file available offline as the
 // gallery's single-item toggle does (MAOStateChanger). Off line a folder listed before is listed from the project's
-// CDE cache. The project's own documents (its sheets, in the sheet gallery DocumentsGallery2) are moved and tagged
-// as its popups do it: the move popup's folder goes to MoveNodesOperation, whose results popup is answered, then to
-// the gallery's hierarchy (the sheets' paths saved); the tags popup's Apply adds and removes tags on the sheets.
+// CDE cache. The project's own documents (its sheets, in the start's sheet gallery DocumentsGallery2) are moved and
+// tagged as its popups do it: the move popup's folder goes to the gallery's MoveNodesOperation, whose results popup is
+// answered, then to the gallery's hierarchy (the sheets' paths saved); the tags popup's Apply adds and removes tags on
+// the sheets.
 extern alias viewer;
 using System;
 using System.Collections.Generic;
@@ -382,7 +383,6 @@ namespace Program.Tests.Viewer
         readonly string files = Path.Combine(Path.GetTempPath(), "gallery_docs_" + Guid.NewGuid().ToString("N"));
         LoadedLocalProject opened;
         ralveto.Project.Sheet a101, a102;
-        Gallery2.DocumentNodeView nodeView;
 
         public DocumentGalleryMoveAndTagTests(StartedViewer viewer) => this.viewer = viewer;
 
@@ -409,7 +409,6 @@ namespace Program.Tests.Viewer
 
         public async Task DisposeAsync()
         {
-            if (nodeView != null) UnityEngine.Object.Destroy(nodeView.gameObject);
             if (opened != null) await opened.CloseAsync();
             if (Directory.Exists(files)) Directory.Delete(files, true);
         }
@@ -417,42 +416,41 @@ namespace Program.Tests.Viewer
         /// <summary>The sheet as the project holds it now.</summary>
         ralveto.Project.Sheet Stored(ralveto.Project.Sheet sheet) => opened.Project.GetListSheets(false).Single(s => s.UUID == sheet.UUID);
 
-        /// <summary>A popup (or view) of the gallery, awake as in the scene; pressing a popup's OK or Cancel button.</summary>
-        static T Popup<T>() where T : UnityEngine.MonoBehaviour => new UnityEngine.GameObject(typeof(T).Name).AddComponent<T>();
+        /// <summary>Pressing a popup's OK or Cancel button.</summary>
         static void Press(object popup, bool ok)
         {
             var view = (viewer::ClashDetection.GroupingPopupComponents.PopupBaseView)popup.GetType().GetProperty("baseView", All).GetValue(popup);
             (ok ? view.ButtonOk : view.ButtonCancel).onClick.Invoke();
         }
 
-        /// <summary>The gallery's hierarchy of the project's sheets (DocumentsGallery2's HierarchyController, with its view's
-        /// node prefab).</summary>
-        (object hierarchy, Gallery2.DocumentFolderNode root) Hierarchy()
+        /// <summary>The scene's sheet gallery (DocumentsGallery2, as the start holds it) and its view.</summary>
+        static Gallery2.DocumentsGallery2 Gallery => UnityEngine.Object.FindObjectOfType<Gallery2.DocumentsGallery2>();
+        static Gallery2.DocumentsGallery2View View => (Gallery2.DocumentsGallery2View)typeof(Gallery2.DocumentsGallery2).GetField("view", All).GetValue(Gallery);
+
+        /// <summary>The gallery's hierarchy of the project's sheets (its HierarchyController), once it holds them.</summary>
+        Gallery2.DocumentFolderNode Hierarchy()
         {
-            var type = typeof(Gallery2.DocumentsGallery2).GetNestedType("HierarchyController", All);
-            nodeView = Popup<Gallery2.DocumentNodeView>();
-            var hierarchy = Activator.CreateInstance(type, new viewer::Gallery2DCustomSorting(null), nodeView);
-            type.GetMethod("AddDocuments").Invoke(hierarchy, new object[] { opened.Project.GetListSheets(false), false });
-            return (hierarchy, (Gallery2.DocumentFolderNode)type.GetProperty("RootFolder").GetValue(hierarchy));
+            var hierarchy = typeof(Gallery2.DocumentsGallery2).GetField("hierarchyController", All).GetValue(Gallery);
+            var root = (Gallery2.DocumentFolderNode)hierarchy.GetType().GetProperty("RootFolder").GetValue(hierarchy);
+            for (int i = 0; i < 100 && (root.Children?.Count ?? 0) < 2; i++)
+                viewer.Frames(1);
+            return root;
         }
 
         static Gallery2.DocumentNode Child(Gallery2.DocumentNode folder, string name) => folder.Children.Single(n => n.Name == name);
 
         /// <summary>The move popup's choice handed on as the gallery does (MoveNodesToFolder), its results popup answered;
         /// whether that popup offered to move.</summary>
-        bool Move(object hierarchy, Gallery2.DocumentNode node, Gallery2.DocumentFolderNode folder, bool apply)
+        bool Move(Gallery2.DocumentNode node, Gallery2.DocumentFolderNode folder, bool apply)
         {
-            var results = Popup<viewer::documents.v2.operationResults.OperationResultsPopup>();
-            var moveTo = (Action<List<Gallery2.DocumentNode>, Gallery2.DocumentFolderNode>)Delegate.CreateDelegate(
-                typeof(Action<List<Gallery2.DocumentNode>, Gallery2.DocumentFolderNode>), hierarchy, "MoveNodes");
-            new viewer::documents.v2.operations.MoveNodesOperation(new[] { node }, folder, results, moveTo,
-                Gallery2.StatisticController.StatsMoveBuilder.CreateFromPopup(Gallery2.StatisticController.EnterPoint.Toolbar)).Run();
+            var results = View.OperationResultsPopup;
+            typeof(Gallery2.DocumentsGallery2).GetMethod("MoveNodesToFolder", All).Invoke(Gallery, new object[] { new[] { node }, folder,
+                Gallery2.StatisticController.StatsMoveBuilder.CreateFromPopup(Gallery2.StatisticController.EnterPoint.Toolbar) });
             Assert.True(results.IsActive);
             var view = (viewer::ClashDetection.GroupingPopupComponents.PopupBaseView)results.GetType().GetProperty("baseView", All).GetValue(results);
             var offered = view.ButtonOk.gameObject.activeSelf;
             Press(results, apply);
             viewer.Frames(2);
-            UnityEngine.Object.Destroy(results.gameObject);
             return offered;
         }
 
@@ -460,14 +458,14 @@ namespace Program.Tests.Viewer
         public async Task A_sheet_moved_to_another_folder_is_saved_there_and_its_tags_are_added_and_removed()
         {
             await Open();
-            var (hierarchy, root) = Hierarchy();
+            var root = Hierarchy();
             var archive = (Gallery2.DocumentFolderNode)Child(root, "Archive");
-            Assert.True(Move(hierarchy, Child(Child(root, "Plans"), "A101"), archive, true));
+            Assert.True(Move(Child(Child(root, "Plans"), "A101"), archive, true));
             Assert.Equal(new[] { "Archive", "A101" }, Stored(a101).path);
             Assert.Equal(new[] { "A101", "A102" }, archive.Children.Select(n => n.Name).OrderBy(n => n));
 
             // the tags popup: "Issued" added to both sheets, then "Draft" removed from one
-            var tags = Popup<viewer::documents.v2.infoPanel.multiEditTags.MultiEditTagsPopup>();
+            var tags = View.EditTagsPopup;
             void Apply(List<ralveto.Project.Sheet> sheets, string field, string tag)
             {
                 var done = new List<bool>();
@@ -476,13 +474,9 @@ namespace Program.Tests.Viewer
                 Press(tags, true);
                 Assert.Equal(new[] { false, true }, done); // Apply closes (false), then answers changed (true)
             }
-            try
-            {
-                Apply(new List<ralveto.Project.Sheet> { a101, a102 }, "tagsToAdd", "Draft");
-                Apply(new List<ralveto.Project.Sheet> { a101, a102 }, "tagsToAdd", "Issued");
-                Apply(new List<ralveto.Project.Sheet> { a102 }, "tagsToRemove", "Draft");
-            }
-            finally { UnityEngine.Object.Destroy(tags.gameObject); }
+            Apply(new List<ralveto.Project.Sheet> { a101, a102 }, "tagsToAdd", "Draft");
+            Apply(new List<ralveto.Project.Sheet> { a101, a102 }, "tagsToAdd", "Issued");
+            Apply(new List<ralveto.Project.Sheet> { a102 }, "tagsToRemove", "Draft");
             Assert.Equal(new[] { "Draft", "Issued" }, Stored(a101).tags);
             Assert.Equal(new[] { "Issued" }, Stored(a102).tags);
         }
@@ -491,12 +485,12 @@ namespace Program.Tests.Viewer
         public async Task A_sheet_already_in_the_folder_or_a_cancelled_move_stays_where_it_was()
         {
             await Open();
-            var (hierarchy, root) = Hierarchy();
+            var root = Hierarchy();
             var plans = (Gallery2.DocumentFolderNode)Child(root, "Plans");
             // refused: already there (the results popup offers only OK, which cancels)
-            Assert.False(Move(hierarchy, Child(plans, "A101"), plans, false));
+            Assert.False(Move(Child(plans, "A101"), plans, false));
             // cancelled in the results popup
-            Assert.True(Move(hierarchy, Child(plans, "A101"), (Gallery2.DocumentFolderNode)Child(root, "Archive"), false));
+            Assert.True(Move(Child(plans, "A101"), (Gallery2.DocumentFolderNode)Child(root, "Archive"), false));
             Assert.Equal(new[] { "Plans", "A101" }, Stored(a101).path);
             Assert.Equal("A101", Assert.Single(plans.Children).Name);
         }
@@ -507,11 +501,11 @@ namespace Program.Tests.Viewer
             var open = typeof(RevisionControl).Assembly.GetType("amazon.lib.ClouderProject").GetMethod("OpenOrCreate", new[] { typeof(string), typeof(string) });
             await Open(path => (ralveto.Project)open.Invoke(null, new object[] { path, null }), new SPermissions { ops = Enumerable.Range(0, 91)
                 .Select(op => new SPermission { user = op != (int)Marker.OP.Edit2d && op != (int)Marker.OP.Append2d }).ToList() });
-            var (hierarchy, root) = Hierarchy();
+            var root = Hierarchy();
             var plans = (Gallery2.DocumentFolderNode)Child(root, "Plans");
             var archive = (Gallery2.DocumentFolderNode)Child(root, "Archive");
-            Assert.False(Move(hierarchy, Child(plans, "A101"), archive, true));
-            Assert.False(Move(hierarchy, plans, archive, true));
+            Assert.False(Move(Child(plans, "A101"), archive, true));
+            Assert.False(Move(plans, archive, true));
             Assert.Equal(new[] { "Plans", "A101" }, Stored(a101).path);
             Assert.Equal(new[] { "Archive", "Plans" }, root.Children.Select(n => n.Name).OrderBy(n => n));
         }
