@@ -66,6 +66,9 @@ namespace ViewerHost
             // one takes all input
             box.transform.Find("holder").GetComponent<iGUI.iGUIElement>().enabled = false;
             aux.Singleton<ManageStampsUI>.GetOrWait(stamps => stamps.brokenStampMessage.GetComponent<iGUI.iGUIElement>().enabled = false);
+            // the scene's viewpoints panel is on its own canvas (it shows and hides by it, taken in its Start), given when the
+            // panel is made
+            aux.Singleton<ViewpointTreeView>.GetOrWait(viewpoints => viewpoints.gameObject.AddComponent<Canvas>());
             // the scene's clash window: the panel its "no Evvirel+" mode shows is hidden until then, as its modes' tabs are
             var clash = new GameObject("ClashDetectionWindow");
             clash.SetActive(false);

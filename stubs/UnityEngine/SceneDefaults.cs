@@ -1,7 +1,8 @@
 // Stand-in for what loading a scene gives a behaviour before its Awake: the engine deserializes every
 // serialized field (public, or marked SerializeField). The scenes themselves are not part of this tree, so each
-// reference a scene would have set and that is still null (for the engine's own UI components, their reference
-// properties) gets a plain object of the field's type, or of the kind the project's code casts it to (`as T`, `(T)`)
+// reference a scene would have set and that is still null, or holds a component its code made with new (one on no
+// object: the scene's is loaded over it) (for the engine's own UI components, their reference properties) gets
+// a plain object of the field's type, or of the kind the project's code casts it to (`as T`, `(T)`)
 // where that is one of the type's kinds (a combo box's expand button, an Area its code takes as a ToggleButton; a scroll
 // view's scrollbar, a MyScrollbar) (a component the behaviour requires: the one on its own object, if of that kind;
 // one its component requires of an abstract type: its first concrete kind) (GameObjects here carry a RectTransform, as a scene's UI
@@ -62,6 +63,8 @@ namespace UnityEngine
                 {
                     if (f.IsInitOnly || f.IsNotSerialized || (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null)) continue;
                     var current = f.GetValue(target);
+                    // a component its code made with new has no object (the engine makes none so): the scene's is loaded over it
+                    if (current is Component made && made.gameObject == null) current = null;
                     if (current != null && f.FieldType.IsValueType && f.FieldType.IsSerializable && !f.FieldType.IsPrimitive && !f.FieldType.IsEnum && depth < MaxDepth)
                     {
                         // a [Serializable] struct's own references are filled as a class's are

@@ -30,8 +30,35 @@ namespace Properties
             DISABLED = 3,
         }
 
-        // the scene screen's facade (PropertiesFacadeSceneScreen) extends the start-up; the base has nothing to set up
-        protected virtual void Awake() { }
+        /// <summary>
+        /// The panel's parts are made from its view: the row factory, the search over the rows with
+        /// its highlights, the row selection, the width observer and the value picker. The rows are
+        /// handed to the view's list, and the panel joins the controller, which fills it at once.
+        /// The scene screen's facade (PropertiesFacadeSceneScreen) extends this.
+        /// </summary>
+        protected virtual void Awake()
+        {
+            factory = new PropertiesFactory(Viewer);
+            factory.OnCreateNewCategory += OnCreateNewCategory;
+            factory.OnCreateNewProperty += OnCreateNewProperties;
+            var context = PropertiesFinder.Context.Create(Viewer.listBuilder.SetDirty, FocusOnProperty);
+            context.ListBuilderScrollViewContent = Viewer.listBuilder.scrollView.content;
+            context.FilterView = Viewer.SimpleFilterView;
+            context.FindLayer = Viewer.FindLayer;
+            context.SelectPrevFinded = Viewer.FindedSelectPrevBtn;
+            context.SelectNextFinded = Viewer.FindedSelectNextBtn;
+            context.FindedObjectsCountLabel = Viewer.FindedObjectCountLabel;
+            searchComponent = new PropertiesFinder(categories, context);
+            searchComponent.RebuildIntervalRequested += Finder_RebuildIntervalRequested;
+            intervalHightlight = new PropertiesAdapterIntervalsHighlight(categories, Viewer.intervalHighlight, Viewer.listBuilder.scrollView.content);
+            selection = new PropertiesSelection(categories);
+            selection.OnSelectionChanged += Selection_OnSelectionChangeHandler;
+            windowWidthChangeObserver = new WidthChangeObserver(Viewer.RectTransform);
+            windowWidthChangeObserver.OnChanged += OnWindowWidthChangeHandler;
+            valuePickerDropdownController = new ValuePickerDropdownController(valuePickerDropdown, valueDropdownItem);
+            Viewer.listBuilder.LinkList(new ElementsHolderCustom<IDrawableCustomHeight>(drawedElements));
+            LSingleton<PropertiesController>.Instance.ApplyFacade(this);
+        }
 
         public event Action OnClose;
         public event Action OnExitCommonPropsBtnClicked;
