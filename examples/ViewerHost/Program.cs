@@ -1,6 +1,6 @@
 // Example host for the viewer: Unity's part only. It registers the build's resources, creates the scene's camera rig,
 // its message box, clash window and data holder, and the root GameObject with the viewer's startup settings manager, EntryPoint and
-// Initializer (AddComponent runs Awake), then runs frames (Start, then Update, the main thread's posted work and
+// Initializer (AddComponent runs Awake), then its properties panel's view, then runs frames (Start, then Update, the main thread's posted work and
 // LateUpdate each frame, paced as the player paces them). The viewer reads its startup settings from the player's
 // Beldelin_Data/StreamingAssets/viewer.config (here a consolidated build, as the suite's export writes it: the project
 // it opens is ${CachePath}/Project.vimproj, the folder Beldelin_Data/StreamingAssets/Project) and its options from
@@ -41,7 +41,7 @@ namespace ViewerHost
 
         /// <summary>The engine's part of the player's start: the build's resources and the scene (its camera rig, its
         /// message box, clash window and data holder, the root holding the viewer's startup settings manager, entry point and
-        /// initializer, the rig's navigation) loaded with these streaming assets.</summary>
+        /// initializer, the properties panel's view, the rig's navigation) loaded with these streaming assets.</summary>
         public static void Start(string streamingAssetsPath)
         {
             // the scene's camera rig: the navigation pivot, its head, the 3D camera under it
@@ -93,6 +93,9 @@ namespace ViewerHost
             root.AddComponent<config.StartupSettingsManager>();
             root.AddComponent<EntryPoint>();
             root.AddComponent<Initializer>();
+            // the scene's properties panel: one view, which the 3D panels' view opens and the properties facade fills (the
+            // scene holds one of its kind; made before the 3D panels' view, after the entry point has set the viewer up)
+            new GameObject("PropertiesViewer").AddComponent<PropertiesViewer>();
             pivot.AddComponent<AdvancedCamera>();
         }
 
