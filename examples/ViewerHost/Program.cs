@@ -96,6 +96,8 @@ namespace ViewerHost
             // the scene's properties panel: one view, which the 3D panels' view opens and the properties facade fills (the
             // scene holds one of its kind; made before the 3D panels' view, after the entry point has set the viewer up)
             new GameObject("PropertiesViewer").AddComponent<PropertiesViewer>();
+            // the scene's stamps pop-up (found by the 3D panels' gestures, whose blocker it adds as it wakes)
+            new GameObject("ProjectHasNoStampsPopup").AddComponent<ProjectHasNoStampsPopup>();
             pivot.AddComponent<AdvancedCamera>();
         }
 
