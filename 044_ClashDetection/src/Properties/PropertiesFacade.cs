@@ -32,8 +32,9 @@ namespace Properties
 
         /// <summary>
         /// The panel's parts are made from its view: the row factory, the search over the rows with
-        /// its highlights, the row selection, the width observer and the value picker. The rows are
-        /// handed to the view's list, and the panel joins the controller, which fills it at once.
+        /// its highlights, the row selection and the width observer; the value picker from its own
+        /// dropdown. The rows are handed to the view's list, and the panel joins the controller,
+        /// which fills it at once.
         /// The scene screen's facade (PropertiesFacadeSceneScreen) extends this.
         /// </summary>
         protected virtual void Awake()
