@@ -41,7 +41,7 @@ namespace ViewerHost
 
         /// <summary>The engine's part of the player's start: the build's resources and the scene (its camera rig, its
         /// message box, clash window and data holder, the root holding the viewer's startup settings manager, entry point and
-        /// initializer, the rig's navigation) loaded with these streaming assets.</summary>
+        /// initializer, the rig's navigation, the parts that answer a screen state) loaded with these streaming assets.</summary>
         public static void Start(string streamingAssetsPath)
         {
             // the scene's camera rig: the navigation pivot, its head, the 3D camera under it
@@ -91,7 +91,41 @@ namespace ViewerHost
             root.AddComponent<EntryPoint>();
             root.AddComponent<Initializer>();
             pivot.AddComponent<AdvancedCamera>();
+            // the scene's parts that answer a screen state or an input event from their own Start: the code finds them
+            // there before a state comes (a singleton made on demand misses it, or starts shown). Each is on its own
+            // object, named as its singleton names it: the 3D cursor of each navigation mode, the windows' focus after a
+            // message box, an attachment's loading popup on its Area (hidden, as the scene holds it: a shown one takes all
+            // input), and the preferences screen (below)
+            foreach (var type in new[] { typeof(CameraCursorController), typeof(WindowFocusController) })
+                new GameObject(type.Name).AddComponent(type);
+            var loading = new GameObject(nameof(LoadingPopupController));
+            loading.AddComponent<ui.common.Area>().enabled = false;
+            loading.AddComponent<LoadingPopupController>();
+            // the preferences screen (its canvas hidden by its Start until the preferences state) with its tabs, one per
+            // page, each toggle linked to its tab group
+            var preferences = new GameObject(nameof(ui7.preferences.PreferencesController7));
+            preferences.SetActive(false);
+            var controller = preferences.AddComponent<ui7.preferences.PreferencesController7>();
+            var tabs = Enum.GetValues(typeof(PreferencesScreenEnum)).Cast<PreferencesScreenEnum>().Select(page =>
+            {
+                var tab = new GameObject(page + "Tab");
+                tab.transform.SetParent(preferences.transform, false);
+                var view = tab.AddComponent<ui7.preferences.PreferencesTabView7>();
+                Serialized(view, "<ScreenType>k__BackingField", page);
+                Serialized(view.toggle, "linkedToGroup", Serialized<ui7.ToggleButton7Group>(controller, "tabsGroup"));
+                return view;
+            }).ToArray();
+            Serialized(controller, "tabs", tabs);
+            preferences.SetActive(true);
+            // the track recorder's window, hidden until the recorder's state shows it
+            new GameObject(nameof(TrackingViewRecorderImpl2)).AddComponent<TrackingViewRecorderImpl2>().GetComponent<iGUI.iGUIElement>().enabled = false;
         }
+
+        /// <summary>A serialized field of a scene's object, as the scene's data sets it.</summary>
+        static void Serialized(object owner, string field, object value) => Field(owner, field).SetValue(owner, value);
+        static T Serialized<T>(object owner, string field) => (T)Field(owner, field).GetValue(owner);
+        static System.Reflection.FieldInfo Field(object owner, string field) =>
+            owner.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
 
         /// <summary>The loaded project's objects (its tree's leaves), its issue list's rows and the objects' bounds, as the
         /// viewer's scene holds them.</summary>

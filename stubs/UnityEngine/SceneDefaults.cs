@@ -3,7 +3,8 @@
 // reference a scene would have set and that is still null (for the engine's own UI components, their reference
 // properties) gets a plain object of the field's type, or of the kind the project's code casts it to (`as T`, `(T)`)
 // where that is one of the type's kinds (a combo box's expand button, an Area its code takes as a ToggleButton; a scroll
-// view's scrollbar, a MyScrollbar) (a component the behaviour requires: the one on its own object, if of that kind;
+// view's scrollbar, a MyScrollbar) (a component the behaviour requires, its one reference of that type: the one on its
+// own object, if of that kind; several of that type are parts of their own, as a window's panel and preview;
 // one its component requires of an abstract type: its first concrete kind) (GameObjects here carry a RectTransform, as a scene's UI
 // objects do; it is a Transform to 3D code): a child
 // GameObject holding the component (of an abstract type, its first concrete kind; its own fields filled the same way), a GameObject, an empty string, an empty
@@ -71,13 +72,25 @@ namespace UnityEngine
                         f.SetValue(target, current);
                     }
                     if (current != null) continue;
-                    // a reference to a component the behaviour requires is the one on its own object, as the editor wires it (if of its kind)
+                    // a behaviour's one reference to a component it requires is the one on its own object, as the editor wires it
+                    // (if of its kind); several references of that type are as many parts of it (a window's panel and its
+                    // preview), each an object of its own
                     var kind = Kind(f, f.FieldType, target.GetType());
-                    if (target is Component owner && Requires(owner.GetType(), f.FieldType) && owner.GetComponent(kind) is Component own) { f.SetValue(target, own); continue; }
+                    if (target is Component owner && Requires(owner.GetType(), f.FieldType) && References(owner.GetType(), f.FieldType) == 1 && owner.GetComponent(kind) is Component own) { f.SetValue(target, own); continue; }
                     var value = Create(kind, f.Name, holder);
                     if (value != null) f.SetValue(target, value);
                 }
             }
+        }
+
+        /// <summary>How many serialized fields of this type the behaviour has (its own and its project's base classes').</summary>
+        static int References(Type owner, Type field)
+        {
+            int n = 0;
+            for (var t = owner; t != null && t != typeof(MonoBehaviour) && t != typeof(object); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (f.FieldType == field && !f.IsInitOnly && !f.IsNotSerialized && (f.IsPublic || f.GetCustomAttribute<SerializeField>() != null)) n++;
+            return n;
         }
 
         static bool Requires(Type owner, Type field)
