@@ -1,7 +1,7 @@
 // Example host for the viewer: Unity's part only. It registers the build's resources, creates the scene's camera rig
 // (its navigation and map), its message box, clash window and data holder, and the root GameObject with the viewer's
-// startup settings manager, EntryPoint and Initializer (AddComponent runs Awake), and its sheet gallery and sheet screen,
-// then runs frames (Start, then Update, the main thread's posted work and
+// startup settings manager, EntryPoint and Initializer (AddComponent runs Awake), then its properties panel's view, and
+// its sheet gallery and sheet screen, then runs frames (Start, then Update, the main thread's posted work and
 // LateUpdate each frame, paced as the player paces them). The viewer reads its startup settings from the player's
 // Beldelin_Data/StreamingAssets/viewer.config (here a consolidated build, as the suite's export writes it: the project
 // it opens is ${CachePath}/Project.vimproj, the folder Beldelin_Data/StreamingAssets/Project) and its options from
@@ -42,7 +42,8 @@ namespace ViewerHost
 
         /// <summary>The engine's part of the player's start: the build's resources and the scene (its camera rig, its
         /// message box, clash window and data holder, the root holding the viewer's startup settings manager, entry point and
-        /// initializer, the rig's navigation and map, the sheet gallery and the sheet screen) loaded with these streaming assets.</summary>
+        /// initializer, the properties panel's view, the rig's navigation and map, the sheet gallery and the sheet screen, the
+        /// parts that answer a screen state) loaded with these streaming assets.</summary>
         public static void Start(string streamingAssetsPath)
         {
             // the scene's camera rig: the navigation pivot, its head, the 3D camera under it
@@ -67,6 +68,9 @@ namespace ViewerHost
             // one takes all input
             box.transform.Find("holder").GetComponent<iGUI.iGUIElement>().enabled = false;
             aux.Singleton<ManageStampsUI>.GetOrWait(stamps => stamps.brokenStampMessage.GetComponent<iGUI.iGUIElement>().enabled = false);
+            // the scene's viewpoints panel is on its own canvas (it shows and hides by it, taken in its Start), given when the
+            // panel is made
+            aux.Singleton<ViewpointTreeView>.GetOrWait(viewpoints => viewpoints.gameObject.AddComponent<Canvas>());
             // the scene's clash window: the panel its "no Evvirel+" mode shows is hidden until then, as its modes' tabs are
             var clash = new GameObject("ClashDetectionWindow");
             clash.SetActive(false);
@@ -91,6 +95,9 @@ namespace ViewerHost
             root.AddComponent<config.StartupSettingsManager>();
             root.AddComponent<EntryPoint>();
             root.AddComponent<Initializer>();
+            // the scene's properties panel: one view, which the 3D panels' view opens and the properties facade fills (the
+            // scene holds one of its kind; made before the 3D panels' view, after the entry point has set the viewer up)
+            new GameObject("PropertiesViewer").AddComponent<PropertiesViewer>();
             // the scene's stamps pop-up (found by the 3D panels' gestures, whose blocker it adds as it wakes)
             new GameObject("ProjectHasNoStampsPopup").AddComponent<ProjectHasNoStampsPopup>();
             // the rig's navigation and map, as the scene holds them: the pivot moves (through the kinematic controller
@@ -135,8 +142,36 @@ namespace ViewerHost
                 button.transform.SetParent(modesToolbar.transform, false);
                 return new Measurements2D.ModesToolbar.ModeButton { Type = mode, Toggle = button.AddComponent<ui6.ToggleButton6>(), ToolTip = button.AddComponent<StaticTooltip>() };
             }).ToArray();
-            typeof(Measurements2D.ModesToolbar).GetField("buttons", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(modesToolbar, modeButtons);
+            Serialized(modesToolbar, "buttons", modeButtons);
             sheetScreen.SetActive(true);
+            // the scene's parts that answer a screen state or an input event from their own Start: the code finds them
+            // there before a state comes (a singleton made on demand misses it, or starts shown). Each is on its own
+            // object, named as its singleton names it: the 3D cursor of each navigation mode, the windows' focus after a
+            // message box, an attachment's loading popup on its Area (hidden, as the scene holds it: a shown one takes all
+            // input), and the preferences screen (below)
+            foreach (var type in new[] { typeof(CameraCursorController), typeof(WindowFocusController) })
+                new GameObject(type.Name).AddComponent(type);
+            var loading = new GameObject(nameof(LoadingPopupController));
+            loading.AddComponent<ui.common.Area>().enabled = false;
+            loading.AddComponent<LoadingPopupController>();
+            // the preferences screen (its canvas hidden by its Start until the preferences state) with its tabs, one per
+            // page, each toggle linked to its tab group
+            var preferences = new GameObject(nameof(ui7.preferences.PreferencesController7));
+            preferences.SetActive(false);
+            var controller = preferences.AddComponent<ui7.preferences.PreferencesController7>();
+            var tabs = Enum.GetValues(typeof(PreferencesScreenEnum)).Cast<PreferencesScreenEnum>().Select(page =>
+            {
+                var tab = new GameObject(page + "Tab");
+                tab.transform.SetParent(preferences.transform, false);
+                var view = tab.AddComponent<ui7.preferences.PreferencesTabView7>();
+                Serialized(view, "<ScreenType>k__BackingField", page);
+                Serialized(view.toggle, "linkedToGroup", Serialized<ui7.ToggleButton7Group>(controller, "tabsGroup"));
+                return view;
+            }).ToArray();
+            Serialized(controller, "tabs", tabs);
+            preferences.SetActive(true);
+            // the track recorder's window, hidden until the recorder's state shows it
+            new GameObject(nameof(TrackingViewRecorderImpl2)).AddComponent<TrackingViewRecorderImpl2>().GetComponent<iGUI.iGUIElement>().enabled = false;
         }
 
         /// <summary>A serialized reference of a scene's behaviour set to the scene's object it names, as the editor wires
@@ -150,6 +185,12 @@ namespace ViewerHost
                 UnityEngine.Object.Destroy(made.gameObject);
             f.SetValue(behaviour, value);
         }
+
+        /// <summary>A serialized field of a scene's object, as the scene's data sets it.</summary>
+        static void Serialized(object owner, string field, object value) => Field(owner, field).SetValue(owner, value);
+        static T Serialized<T>(object owner, string field) => (T)Field(owner, field).GetValue(owner);
+        static System.Reflection.FieldInfo Field(object owner, string field) =>
+            owner.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
 
         /// <summary>The loaded project's objects (its tree's leaves), its issue list's rows and the objects' bounds, as the
         /// viewer's scene holds them.</summary>
