@@ -64,7 +64,10 @@ namespace Program.Tests.Viewer
                 viewer.Frames(2);
                 Assert.True(View.propertiesFacade.IsActive);
 
-                // the view fitted (Ctrl+F), Box3 clicked where the screen shows its middle
+                // the view fitted (Ctrl+F), Box3 clicked where the screen shows its middle (the camera turned first to look
+                // along z, where the boxes show side by side: the project's load turns the camera rig to look along x, the
+                // boxes' row)
+                camera.parent.parent.rotation = Quaternion.identity;
                 Input.SetKey(KeyCode.LeftControl, true);
                 Input.SetKey(KeyCode.F, true);
                 viewer.Frames(1);
