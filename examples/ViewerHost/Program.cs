@@ -1,5 +1,5 @@
 // Example host for the viewer: Unity's part only. It registers the build's resources, creates the scene's camera rig,
-// its message box, clash window and data holder, and the root GameObject with the viewer's startup settings manager, EntryPoint and
+// its message box, clash window, data holder and ruler window, and the root GameObject with the viewer's startup settings manager, EntryPoint and
 // Initializer (AddComponent runs Awake), then runs frames (Start, then Update, the main thread's posted work and
 // LateUpdate each frame, paced as the player paces them). The viewer reads its startup settings from the player's
 // Beldelin_Data/StreamingAssets/viewer.config (here a consolidated build, as the suite's export writes it: the project
@@ -11,6 +11,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Mime = vim.Marker.BaseAttachmentComment.MimeEnum;
 
@@ -40,7 +41,7 @@ namespace ViewerHost
         }
 
         /// <summary>The engine's part of the player's start: the build's resources and the scene (its camera rig, its
-        /// message box, clash window and data holder, the root holding the viewer's startup settings manager, entry point and
+        /// message box, clash window, data holder and ruler window, the root holding the viewer's startup settings manager, entry point and
         /// initializer, the rig's navigation) loaded with these streaming assets.</summary>
         public static void Start(string streamingAssetsPath)
         {
@@ -86,6 +87,25 @@ namespace ViewerHost
             foreach (var (ext, mime) in new[] { (".pdf", Mime.Pdf), (".dwfx", Mime.Other), (".txt", Mime.Txt), (".csv", Mime.Csv),
                 (".xls", Mime.Xls), (".xlsx", Mime.Xlsx), (".doc", Mime.Doc), (".docx", Mime.Docx) })
                 SerializedDataHolder.SupportedFiles.Add(asset<SupportedFileExtensionData>(a => { a.ext = ext; a.mimeType = mime; }));
+            // the scene's ruler window (its screen answers the ruler's state, its Escape leaves it) on its canvas, which its
+            // standard (desktop) data shows, and the references of its editor the scene's file sets, by their names: the
+            // ruler it starts with, the build's standard one (an asset whose view is the scene's prefab, hidden as a prefab
+            // is: each ruler's copy is live), and the double click it takes, two of the mouse's clicks
+            object serialized(object owner, string field) => owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+            void serialize(object owner, string field, object value) => owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(owner, value);
+            var ruler = new GameObject("RulerWindow");
+            ruler.SetActive(false);
+            var rulerCanvas = ruler.AddComponent<Canvas>();
+            var rulerData = (RulerWindowData)serialized(ruler.AddComponent<RulerWindow>(), "_standardData");
+            serialize(rulerData, "_canvas", rulerCanvas);
+            var standard = ScriptableObject.CreateInstance<RulerSystem.StandardRulerStrategy>();
+            var rulerView = new GameObject("RulerView");
+            rulerView.SetActive(false);
+            standard.OverrideViewPrefab(rulerView.AddComponent<RulerSystem.RulerView>());
+            serialize(rulerData.RulerEditor, "lastStrategy", standard);
+            var motion = (Component)serialized(rulerData.RulerEditor, "strategyMotion");
+            serialize(motion, "doubleClickMotion", motion.gameObject.AddComponent<MotionInput.MultipleClickMotion>());
+            ruler.SetActive(true);
             var root = new GameObject("Root");
             root.AddComponent<config.StartupSettingsManager>();
             root.AddComponent<EntryPoint>();

@@ -80,7 +80,8 @@ namespace UnityEngine
         /// <summary>Made by SceneDefaults for a serialized reference: held like a prefab asset, its copies are live.</summary>
         internal bool placeholder;
         /// <summary>Made by SceneDefaults (or copied from one): stands for the scene's art, so asked for a mesh renderer it
-        /// has none of, it gives a blank one (missing art).</summary>
+        /// has none of, it gives a blank one (missing art), and so does GetComponent for a mesh filter (a renderer's art
+        /// holds its mesh).</summary>
         internal bool art;
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) { this.name = name; AddComponentInternal(typeof(Transform) , true); }
@@ -123,7 +124,7 @@ namespace UnityEngine
             return c;
         }
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
-        public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed) ?? (art && type == typeof(MeshRenderer) ? AddComponent(type) : SceneDefaults.SceneComponent(this, type));
+        public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed) ?? (art && (type == typeof(MeshRenderer) || type == typeof(MeshFilter)) ? AddComponent(type) : SceneDefaults.SceneComponent(this, type));
         public Component GetComponent(string type) => components.FirstOrDefault(c => c.GetType().Name == type);
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }

@@ -754,7 +754,7 @@ namespace UnityEngine
         public override string ToString() => $"(normal:{m_Normal}, distance:{m_Distance:F2})";
     }
 
-    public sealed class RectOffset
+    [Serializable] public sealed class RectOffset
     {
         public int left, right, top, bottom;
         public RectOffset() { }

@@ -50,7 +50,7 @@ namespace UnityEngine
         public void DrawCursor(Rect position, GUIContent content, int controlID, int character) { }
         public static implicit operator GUIStyle(string str) => new GUIStyle { name = str };
     }
-    public class GUIContent
+    [Serializable] public class GUIContent
     {
         public GUIContent() { }
         public GUIContent(string text) { this.text = text; }

@@ -6,9 +6,11 @@
 // view's scrollbar, a MyScrollbar) (a component the behaviour requires: the one on its own object, if of that kind;
 // one its component requires of an abstract type: its first concrete kind) (GameObjects here carry a RectTransform, as a scene's UI
 // objects do; it is a Transform to 3D code): a child
-// GameObject holding the component (of an abstract type, its first concrete kind; its own fields filled the same way), a GameObject, an empty string, an empty
+// GameObject holding the component (of an abstract type, its first concrete kind, one wrapping none of that type where
+// there is one; its own fields filled the same way), a GameObject, an empty string, an empty
 // array or list, a blank asset (material, texture, sprite: missing art; a GameObject made so gives a blank mesh renderer
-// when asked for one), a settings asset (ScriptableObject) with its declared values, or a new instance of a [Serializable] class (made
+// when asked for one, or mesh filter), a settings asset (ScriptableObject) with its declared values, or a new instance of a [Serializable] class (the
+// project's, or the engine's: a RectOffset, an AnimationCurve, a GUIContent) (made
 // without a constructor when the project's class has no plain one, as the engine makes it; a
 // [Serializable] struct's references are filled in place). Nothing is drawn or configured beyond that. A GameObject
 // made for a GameObject reference starts inactive, as a scene's hidden panels are, and so does one made for a reference
@@ -213,17 +215,32 @@ namespace UnityEngine
         }
 
         static readonly Dictionary<Type, Type> concrete = new Dictionary<Type, Type>();
-        /// <summary>A reference typed by an abstract component holds one of its concrete kinds (the first by name).</summary>
+        /// <summary>A reference typed by an abstract component holds one of its concrete kinds (the first by name), one that
+        /// stands alone where there is one: not a kind wrapping another of that kind (a serialized reference to one: a
+        /// motion input's UI blocker or its double click, which in a scene wrap a plain input, as the mouse's click).</summary>
         static Type Concrete(Type abstractType)
         {
             if (concrete.TryGetValue(abstractType, out var found)) return found;
             Type[] types;
             try { types = abstractType.Assembly.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types; }
             found = null;
+            bool foundWraps = false;
             foreach (var t in types)
-                if (t != null && !t.IsAbstract && !t.ContainsGenericParameters && abstractType.IsAssignableFrom(t) && t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
-                    && (found == null || string.CompareOrdinal(t.FullName, found.FullName) < 0)) found = t;
+                if (t != null && !t.IsAbstract && !t.ContainsGenericParameters && abstractType.IsAssignableFrom(t) && t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
+                {
+                    bool wraps = Wraps(t, abstractType);
+                    if (found == null || foundWraps && !wraps || foundWraps == wraps && string.CompareOrdinal(t.FullName, found.FullName) < 0) (found, foundWraps) = (t, wraps);
+                }
             return concrete[abstractType] = found;
+        }
+
+        /// <summary>Whether a kind holds a serialized reference to another of the given kind.</summary>
+        static bool Wraps(Type type, Type kind)
+        {
+            for (var t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(object); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (!f.IsNotSerialized && (f.IsPublic || f.GetCustomAttribute<SerializeField>() != null) && kind.IsAssignableFrom(f.FieldType)) return true;
+            return false;
         }
 
         /// <summary>A scene's object made here holds, below it, the project's behaviour its code looks for there (a

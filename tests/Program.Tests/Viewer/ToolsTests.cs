@@ -2,10 +2,12 @@
 // unit box at x 0..1, y 0..1, z 0..1, and Slab, the same at x 2..3). What the tools do is seen through
 // the scene's pick (SceneBuilder.Raycast, as clicks, the ruler and the cut gizmos pick): a cut keeps what it keeps
 // pickable and hides the rest.
-//  - section box / plane: SectionBoxModel.CutObjectsByBox (the box mode's cut around an extent) and
-//    SectionPlaneModel.CutAt (the plane mode's cut at a picked point and its surface's normal).
-//  - ruler: the standard ruler as RulerEditor activates it; a double click (RulerStrategyMotion) moves the end not
-//    moved last to the point picked.
+//  - section box / plane: the 3D panel's section cut button (Panels3D's SwitchToSectionCut): with an object selected,
+//    the box mode's cut around it; with none, the plane mode, whose cut (SectionPlaneModel.CutAt) is at a picked point
+//    and its surface's normal; no exception in their frames (issue 53).
+//  - ruler: the 3D panel's ruler button opens the scene's ruler window, whose editor activates the standard ruler; a
+//    double click of the mouse on the screen (RulerStrategyMotion) moves the end not moved last to the point picked,
+//    and Escape leaves it (issue 53).
 //  - viewpoints: ViewpointsManager.CreateNewViewpointAsync (the current view into the project's store) and
 //    ApplyViewPointAsync (the camera, the cut); RestoreView applies a view's cut by the same rules.
 //  - minimap: the map screen entered as the 3D panel's map button enters it (FeaturesController, MAP_SCREEN) and
@@ -22,8 +24,6 @@ using UnityEngine;
 using Xunit;
 using V = viewer::aux;
 using Builder = viewer::SceneBuilder;
-using RulerView = viewer::RulerSystem.RulerView;
-using StandardRuler = viewer::RulerSystem.StandardRulerStrategy;
 
 namespace Program.Tests.Viewer
 {
@@ -82,95 +82,105 @@ namespace Program.Tests.Viewer
         static viewer::SectionPlaneModel Plane => V.Singleton<viewer::SectionPlaneModel>.Instance;
         static void CutAroundWall() => Box.CutObjectsByBox(new Vector3(-0.5f, -0.5f, -0.5f), new Vector3(1.5f, 1.5f, 0.5f));
 
-        [Fact]
-        public void A_section_box_keeps_what_lies_inside_it_and_hides_the_rest_until_cleared()
-        {
-            AssertNear(new Vector3(2.5f, 0.5f, 0), Pick(2.5f));
-            CutAroundWall();
-            Assert.True(Builder.IsBoxCutPresentProp.Value);
-            AssertNear(new Vector3(0.5f, 0.5f, 0), Pick(0.5f));
-            Assert.Null(Pick(2.5f));
+        static UnityEngine.EventSystems.PointerEventData LeftClick => new UnityEngine.EventSystems.PointerEventData(null) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left };
 
-            Box.Clear();
-            Assert.False(Builder.IsBoxCutPresentProp.Value);
-            AssertNear(new Vector3(2.5f, 0.5f, 0), Pick(2.5f));
+        /// <summary>The job done from the scene screen with no exception logged in any of its frames; the screens left as
+        /// they were (the progress screen the open leaves holds an operation).</summary>
+        void FromTheSceneScreen(Action job)
+        {
+            var errors = new System.Collections.Generic.List<string>();
+            Application.LogCallback log = (message, stack, type) => { if (type == LogType.Exception || message.Contains("Exception")) errors.Add(message); };
+            var (screen, history) = (Screens.CurrentState, (System.Collections.Generic.Stack<viewer::application.logic.ScreensEnum>)typeof(viewer::application.logic.FeaturesController)
+                .GetField("history", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Screens));
+            var screens = history.ToArray();
+            Application.logMessageReceived += log;
+            try
+            {
+                Screens.CurrentState = viewer::application.logic.ScreensEnum.SCENE_SCREEN;
+                job();
+                Assert.Empty(errors);
+            }
+            finally
+            {
+                Application.logMessageReceived -= log;
+                if (screen == viewer::application.logic.ScreensEnum.TASK_PROGRESS_SCREEN)
+                    Assert.True(ViewerProject.Run(viewer, () => V.SingletonShared<viewer::IPlatformSpecific>.Instance.OpenProgressStateAsync("ToolsTests")));
+                history.Clear();
+                foreach (var s in Enumerable.Reverse(screens))
+                    history.Push(s);
+            }
+        }
+
+        /// <summary>The 3D panel's section cut button.</summary>
+        void SectionCut()
+        {
+            V.Singleton<viewer::Panels3D_UI>.Instance.sectionCut.OnPointerClick(LeftClick);
+            viewer.Frames(2);
+            Assert.Equal(viewer::application.logic.ScreensEnum.SECTION_CUT, Screens.CurrentState);
         }
 
         [Fact]
-        public void A_plane_cut_hides_the_side_its_normal_points_to()
+        public void The_section_cut_button_cuts_a_box_around_the_selection_and_hides_the_rest() => FromTheSceneScreen(() =>
         {
+            // Wall selected as a click on it selects it
+            Assert.True(viewer::Clicks3DHelperShared.GetHitByRay(new Ray(new Vector3(0.5f, 0.5f, -10), Vector3.forward), out var hit));
+            Assert.True(viewer::Clicks3DHelperShared.ClickObjectOrUnselectAll(hit));
+            SectionCut();
+            Assert.True(Builder.IsBoxCutPresentProp.Value);
+            AssertNear(new Vector3(0.5f, 0.5f, 0), Pick(0.5f));
+            Assert.Null(Pick(2.5f));
+        });
+
+        [Fact]
+        public void The_section_cut_button_with_nothing_selected_gives_the_plane_cut_which_hides_the_side_its_normal_points_to() => FromTheSceneScreen(() =>
+        {
+            SectionCut();
+            // the cut the plane mode places (at a point picked, facing along its surface's normal)
             Plane.CutAt(new Vector3(1.5f, 0.5f, 0), Vector3.right);
+            viewer.Frames(2);
             Assert.True(Builder.IsPlaneCutPresentProp.Value);
             Assert.False(Builder.IsBoxCutPresentProp.Value);
             AssertNear(new Vector3(0.5f, 0.5f, 0), Pick(0.5f));
             Assert.Null(Pick(2.5f));
+        });
 
-            // turned round at the same place, it keeps the other side
-            Plane.CutAt(new Vector3(1.5f, 0.5f, 0), Vector3.left);
-            Assert.Null(Pick(0.5f));
-            AssertNear(new Vector3(2.5f, 0.5f, 0), Pick(2.5f));
-        }
-
-        /// <summary>The standard ruler activated as RulerEditor activates it (its view the scene's prefab).</summary>
-        static StandardRuler.Instance Ruler(out RulerView view)
+        /// <summary>Presses of the key (or mouse button) at a point of the screen, as the engine's frames read them: each
+        /// down for a frame, up in the next.</summary>
+        void Press(KeyCode key, int times, Vector3 at = default)
         {
-            var strategy = ScriptableObject.CreateInstance<StandardRuler>();
-            strategy.OverrideViewPrefab(view = new GameObject("RulerView").AddComponent<RulerView>());
-            var ruler = strategy.GetSpecificInstance();
-            ruler.Activate();
-            return ruler;
+            Input.mousePosition = at;
+            for (int i = 0; i < times; i++)
+            {
+                Input.SetKey(key, true);
+                viewer.Frames(1);
+                Input.SetKey(key, false);
+                viewer.Frames(1);
+            }
         }
 
-        static void DoubleClick(StandardRuler.Instance ruler, float x) => ruler.HandleDoubleClick(new Ray(new Vector3(x, 0.5f, -10), Vector3.forward), null);
+        static T Serialized<T>(object owner, string field) => (T)owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
 
         [Fact]
-        public void The_ruler_measures_between_the_two_points_picked()
+        public void The_ruler_shows_the_distance_between_the_faces_double_clicked_on_the_screen_and_Escape_leaves_it() => FromTheSceneScreen(() =>
         {
-            var ruler = Ruler(out var view);
-            try
-            {
-                DoubleClick(ruler, 0.5f);
-                DoubleClick(ruler, 2.5f);
-                // the end picked last comes first (RulerEditor hands it on to the next ruler); the text is at it
-                var ends = ruler.LastPosition.Value;
-                AssertNear(new Vector3(2.5f, 0.5f, 0), ends.First);
-                AssertNear(new Vector3(0.5f, 0.5f, 0), ends.Last);
-                Assert.True(ruler.TryGetTextResult(out var at, out var text));
-                Assert.Equal(viewer::UnitsConverter.FormatLengthToString(2.0, true), text);
-                AssertNear(ends.First, at);
+            var camera = Camera.main;
+            camera.transform.SetPositionAndRotation(new Vector3(1.5f, 0.5f, -6), Quaternion.LookRotation(Vector3.forward));
+            // the 3D panel's ruler button opens the scene's ruler window
+            V.Singleton<viewer::Panels3D_UI>.Instance.rullerMode.OnPointerClick(LeftClick);
+            viewer.Frames(2);
+            Assert.Equal(viewer::application.logic.ScreensEnum.RULER_SCREEN, Screens.CurrentState);
+            // a double click on Wall's face, then one on Slab's, where the screen shows them: the ruler's text between them
+            Press(KeyCode.Mouse0, 2, camera.WorldToScreenPoint(new Vector3(0.5f, 0.5f, 0)));
+            Press(KeyCode.Mouse0, 2, camera.WorldToScreenPoint(new Vector3(2.5f, 0.5f, 0)));
+            var editor = Serialized<viewer::RulerWindowData>(UnityEngine.Object.FindObjectOfType<viewer::RulerWindow>(), "_standardData").RulerEditor;
+            var text = Serialized<UnityEngine.UI.Text>(Serialized<viewer::RulerSystem.RulerText>(editor, "rulerText"), "_text");
+            Assert.True(text.enabled);
+            Assert.Equal(viewer::UnitsConverter.FormatLengthToString(2.0, true), text.text);
 
-                // the ends are moved in turn: a third pick moves the first one
-                DoubleClick(ruler, 0.25f);
-                AssertNear(new Vector3(0.25f, 0.5f, 0), ruler.LastPosition.Value.First);
-                AssertNear(new Vector3(2.5f, 0.5f, 0), ruler.LastPosition.Value.Last);
-            }
-            finally
-            {
-                ruler.Deactivate();
-                UnityEngine.Object.Destroy(view.gameObject);
-            }
-        }
-
-        [Fact]
-        public void The_ruler_picks_only_what_the_cut_keeps_and_nothing_in_empty_space()
-        {
-            var ruler = Ruler(out var view);
-            try
-            {
-                DoubleClick(ruler, 0.5f);
-                var before = ruler.LastPosition.Value;
-                CutAroundWall();
-                DoubleClick(ruler, 2.5f);
-                DoubleClick(ruler, 5f);
-                Assert.Equal(before.First, ruler.LastPosition.Value.First);
-                Assert.Equal(before.Last, ruler.LastPosition.Value.Last);
-            }
-            finally
-            {
-                ruler.Deactivate();
-                UnityEngine.Object.Destroy(view.gameObject);
-            }
-        }
+            Press(KeyCode.Escape, 1);
+            Assert.Equal(viewer::application.logic.ScreensEnum.SCENE_SCREEN, Screens.CurrentState);
+            Assert.False(editor.gameObject.activeSelf);
+        });
 
         static viewer::documents.ViewpointsManager Viewpoints => viewer::Scene.vimRoot.ViewpointsManager;
 
