@@ -87,17 +87,26 @@ namespace ViewerHost
             foreach (var (ext, mime) in new[] { (".pdf", Mime.Pdf), (".dwfx", Mime.Other), (".txt", Mime.Txt), (".csv", Mime.Csv),
                 (".xls", Mime.Xls), (".xlsx", Mime.Xlsx), (".doc", Mime.Doc), (".docx", Mime.Docx) })
                 SerializedDataHolder.SupportedFiles.Add(asset<SupportedFileExtensionData>(a => { a.ext = ext; a.mimeType = mime; }));
-            // the scene's ruler window (its screen answers the ruler's state, its Escape leaves it) on its canvas, which its
-            // standard (desktop) data shows, and the references of its editor the scene's file sets, by their names: the
-            // ruler it starts with, the build's standard one (an asset whose view is the scene's prefab, hidden as a prefab
-            // is: each ruler's copy is live), and the double click it takes, two of the mouse's clicks
+            var root = new GameObject("Root");
+            root.AddComponent<config.StartupSettingsManager>();
+            root.AddComponent<EntryPoint>();
+            root.AddComponent<Initializer>();
+            // the scene's ruler window, awake once the app is (its settings, its input): its screen answers the ruler's
+            // state and its Escape leaves it, on its canvas, which its standard (desktop) data shows; the references of its
+            // editor the scene's file sets, by their names: the ruler it starts with, the build's standard one (an asset
+            // whose view is the scene's prefab, hidden as a prefab is: each ruler's copy is live), and the double click it
+            // takes, two of the mouse's clicks; its editors' progress panels (the desktop's and the VR's) hidden by their
+            // canvases until a measure shows them (a shown one takes all input)
             object serialized(object owner, string field) => owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
             void serialize(object owner, string field, object value) => owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(owner, value);
             var ruler = new GameObject("RulerWindow");
             ruler.SetActive(false);
             var rulerCanvas = ruler.AddComponent<Canvas>();
-            var rulerData = (RulerWindowData)serialized(ruler.AddComponent<RulerWindow>(), "_standardData");
+            var rulerWindow = ruler.AddComponent<RulerWindow>();
+            var rulerData = (RulerWindowData)serialized(rulerWindow, "_standardData");
             serialize(rulerData, "_canvas", rulerCanvas);
+            foreach (var data in new[] { rulerData, (RulerWindowData)serialized(rulerWindow, "_vrData") })
+                ((Canvas)serialized(serialized(data.RulerEditor, "progressGUI"), "canvas")).enabled = false;
             var standard = ScriptableObject.CreateInstance<RulerSystem.StandardRulerStrategy>();
             var rulerView = new GameObject("RulerView");
             rulerView.SetActive(false);
@@ -106,10 +115,6 @@ namespace ViewerHost
             var motion = (Component)serialized(rulerData.RulerEditor, "strategyMotion");
             serialize(motion, "doubleClickMotion", motion.gameObject.AddComponent<MotionInput.MultipleClickMotion>());
             ruler.SetActive(true);
-            var root = new GameObject("Root");
-            root.AddComponent<config.StartupSettingsManager>();
-            root.AddComponent<EntryPoint>();
-            root.AddComponent<Initializer>();
             pivot.AddComponent<AdvancedCamera>();
         }
 
