@@ -170,12 +170,13 @@ namespace Program.Tests.Viewer
             viewer.Frames(2);
             Assert.Equal(viewer::application.logic.ScreensEnum.RULER_SCREEN, Screens.CurrentState);
             // a double click on Wall's face, then one on Slab's, where the screen shows them: the ruler's text between them
-            Press(KeyCode.Mouse0, 2, camera.WorldToScreenPoint(new Vector3(0.5f, 0.5f, 0)));
-            Press(KeyCode.Mouse0, 2, camera.WorldToScreenPoint(new Vector3(2.5f, 0.5f, 0)));
+            // (a new ruler's ends are 2 apart)
+            Press(KeyCode.Mouse0, 2, camera.WorldToScreenPoint(new Vector3(0.25f, 0.5f, 0)));
+            Press(KeyCode.Mouse0, 2, camera.WorldToScreenPoint(new Vector3(2.75f, 0.5f, 0)));
             var editor = Serialized<viewer::RulerWindowData>(UnityEngine.Object.FindObjectOfType<viewer::RulerWindow>(), "_standardData").RulerEditor;
             var text = Serialized<UnityEngine.UI.Text>(Serialized<viewer::RulerSystem.RulerText>(editor, "rulerText"), "_text");
             Assert.True(text.enabled);
-            Assert.Equal(viewer::UnitsConverter.FormatLengthToString(2.0, true), text.text);
+            Assert.Equal(viewer::UnitsConverter.FormatLengthToString(2.5, true), text.text);
 
             Press(KeyCode.Escape, 1);
             Assert.Equal(viewer::application.logic.ScreensEnum.SCENE_SCREEN, Screens.CurrentState);
