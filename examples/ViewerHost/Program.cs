@@ -91,6 +91,8 @@ namespace ViewerHost
             root.AddComponent<config.StartupSettingsManager>();
             root.AddComponent<EntryPoint>();
             root.AddComponent<Initializer>();
+            // the scene's stamps pop-up (found by the 3D panels' gestures, whose blocker it adds as it wakes)
+            new GameObject("ProjectHasNoStampsPopup").AddComponent<ProjectHasNoStampsPopup>();
             // the scene's ruler window, awake once the app is (its settings, its input): its screen answers the ruler's
             // state and its Escape leaves it, on its canvas, which its standard (desktop) data shows; the references of its
             // editor the scene's file sets, by their names: the ruler it starts with, the build's standard one (an asset

@@ -20,7 +20,9 @@
 // (the project's, a screen's panels hidden by their canvases, and the engine's, a screen's controls: its buttons, input
 // fields) and its containers (Transforms, so what the code puts there is live); they wake when their object does (a
 // prefab's, in each copy of it); an object made here holds the project's behaviour its code looks for on it, and below
-// it the one its code looks for in its children.
+// it the one its code looks for in its children. The scene's UI objects stretch over their parents, a behaviour's root
+// object (one its singleton makes) over the screen, as the scene's canvas is the screen; a prefab's or template's parts
+// and a scroll view's content keep their own size.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -45,7 +47,7 @@ namespace UnityEngine
             filling ??= new HashSet<Type>();
             if (!(owner.transform is RectTransform)) owner.gameObject.AddComponent<RectTransform>();
             bool engineType = owner.GetType().Assembly == typeof(SceneDefaults).Assembly;
-            if (!engineType && owner.transform.parent == null && owner.name == owner.GetType().Name) lock (singletons) singletons[owner.GetType()] = owner;
+            if (!engineType && owner.transform.parent == null && owner.name == owner.GetType().Name) { lock (singletons) singletons[owner.GetType()] = owner; Stretch((RectTransform)owner.transform); }
             if (depth >= MaxDepth || (!filling.Add(owner.GetType()) && !engineType)) return;
             depth++;
             try
@@ -264,13 +266,19 @@ namespace UnityEngine
         /// <summary>The scene's UI hangs under its canvas: the one a UI object made here finds above itself.</summary>
         internal static Canvas SceneCanvas => sceneCanvas != null ? sceneCanvas : sceneCanvas = Object.FindObjectOfType<Canvas>() ?? new GameObject("Canvas").AddComponent<Canvas>();
 
+        static void Stretch(RectTransform rect) { rect.anchorMin = Vector2.zero; rect.anchorMax = Vector2.one; rect.sizeDelta = Vector2.zero; }
+
         static GameObject Child(string name, GameObject holder)
         {
             var go = new GameObject(name);
             go.SetActive(false);
             go.placeholder = true;
             go.art = true;
-            go.AddComponent<RectTransform>();
+            var rect = go.AddComponent<RectTransform>();
+            // the scene's UI stretches over its parent (a layout's root over the screen's canvas); a prefab's or a template's
+            // parts and a scroll view's content (sized by what it holds) keep their own size
+            var lower = name.ToLowerInvariant();
+            if (!lower.Contains("prefab") && !lower.Contains("template") && lower != "content") Stretch(rect);
             go.transform.SetParent(holder.transform, false);
             return go;
         }

@@ -111,6 +111,14 @@ namespace Program.Tests.Viewer
             }
         }
 
+        /// <summary>The 3D camera 6 in front of Wall and Slab, looking at them.</summary>
+        static Camera FacingTheBoxes()
+        {
+            var camera = Camera.main;
+            camera.transform.SetPositionAndRotation(new Vector3(1.5f, 0.5f, -6), Quaternion.LookRotation(Vector3.forward));
+            return camera;
+        }
+
         /// <summary>The 3D panel's section cut button.</summary>
         void SectionCut()
         {
@@ -122,9 +130,10 @@ namespace Program.Tests.Viewer
         [Fact]
         public void The_section_cut_button_cuts_a_box_around_the_selection_and_hides_the_rest() => FromTheSceneScreen(() =>
         {
-            // Wall selected as a click on it selects it
-            Assert.True(viewer::Clicks3DHelperShared.GetHitByRay(new Ray(new Vector3(0.5f, 0.5f, -10), Vector3.forward), out var hit));
-            Assert.True(viewer::Clicks3DHelperShared.ClickObjectOrUnselectAll(hit));
+            // Wall selected by a click where the screen shows it
+            var camera = FacingTheBoxes();
+            Press(KeyCode.Mouse0, 1, camera.WorldToScreenPoint(new Vector3(0.5f, 0.5f, 0)));
+            Assert.Equal(1, ((Builder.ISceneProps)Builder.Instance.TreeModel).CountSelected);
             SectionCut();
             Assert.True(Builder.IsBoxCutPresentProp.Value);
             AssertNear(new Vector3(0.5f, 0.5f, 0), Pick(0.5f));
@@ -163,8 +172,7 @@ namespace Program.Tests.Viewer
         [Fact]
         public void The_ruler_shows_the_distance_between_the_faces_double_clicked_on_the_screen_and_Escape_leaves_it() => FromTheSceneScreen(() =>
         {
-            var camera = Camera.main;
-            camera.transform.SetPositionAndRotation(new Vector3(1.5f, 0.5f, -6), Quaternion.LookRotation(Vector3.forward));
+            var camera = FacingTheBoxes();
             // the 3D panel's ruler button opens the scene's ruler window
             V.Singleton<viewer::Panels3D_UI>.Instance.rullerMode.OnPointerClick(LeftClick);
             viewer.Frames(2);
@@ -315,6 +323,47 @@ namespace Program.Tests.Viewer
                 Input.SetKey(KeyCode.P, false);
                 Input.SetKey(KeyCode.LeftControl, false);
                 bubbles.Value = shown;
+                if (screen == viewer::application.logic.ScreensEnum.TASK_PROGRESS_SCREEN)
+                    Assert.True(ViewerProject.Run(viewer, () => V.SingletonShared<viewer::IPlatformSpecific>.Instance.OpenProgressStateAsync("ToolsTests")));
+                history.Clear();
+                foreach (var s in Enumerable.Reverse(screens))
+                    history.Push(s);
+            }
+        }
+
+        /// <summary>Issue 53: the 3D view has the screen's room (the 3D panels' layout gives the camera its area): after Ctrl+F
+        /// fits the view, a click where the screen shows Slab selects it (the mouse's clicks in 3D, MouseClicks3D).</summary>
+        [Fact]
+        public void After_Ctrl_F_a_click_on_a_box_on_the_screen_selects_that_box()
+        {
+            var screen = Screens.CurrentState;
+            var history = (System.Collections.Generic.Stack<viewer::application.logic.ScreensEnum>)typeof(viewer::application.logic.FeaturesController)
+                .GetField("history", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Screens);
+            var screens = history.ToArray();
+            var tree = Builder.Instance.TreeModel;
+            try
+            {
+                Screens.CurrentState = viewer::application.logic.ScreensEnum.SCENE_SCREEN;
+                viewer.Frames(2);
+                Input.SetKey(KeyCode.LeftControl, true);
+                Input.SetKey(KeyCode.F, true);
+                viewer.Frames(1);
+                Input.SetKey(KeyCode.F, false);
+                Input.SetKey(KeyCode.LeftControl, false);
+                viewer.Frames(30);
+                // a click on Slab (x 2..3) where the screen shows its middle
+                Input.mousePosition = V.UnityHelpersShared.Camera3d.WorldToScreenPoint(new Vector3(2.5f, 0.5f, 0.5f));
+                Input.SetKey(KeyCode.Mouse0, true);
+                viewer.Frames(1);
+                Input.SetKey(KeyCode.Mouse0, false);
+                viewer.Frames(2);
+                Assert.Equal(1, ((Builder.ISceneProps)tree).CountSelected);
+                Assert.True(tree.GetIsSelectedAABB(out var min, out var max));
+                AssertNear(new Vector3(2, 0, 0), min);
+            }
+            finally
+            {
+                tree.UnSelectedAll();
                 if (screen == viewer::application.logic.ScreensEnum.TASK_PROGRESS_SCREEN)
                     Assert.True(ViewerProject.Run(viewer, () => V.SingletonShared<viewer::IPlatformSpecific>.Instance.OpenProgressStateAsync("ToolsTests")));
                 history.Clear();
