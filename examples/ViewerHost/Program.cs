@@ -1,7 +1,7 @@
 // Example host for the viewer: Unity's part only. It registers the build's resources, creates the scene's camera rig
-// (its navigation and map), its message box, clash window and data holder, and the root GameObject with the viewer's
-// startup settings manager, EntryPoint and Initializer (AddComponent runs Awake), then its properties panel's view, and
-// its sheet gallery and sheet screen, then runs frames (Start, then Update, the main thread's posted work and
+// (its navigation and map), its message box, clash window, data holder and ruler window, and the root GameObject with
+// the viewer's startup settings manager, EntryPoint and Initializer (AddComponent runs Awake), then its properties
+// panel's view, and its sheet gallery and sheet screen, then runs frames (Start, then Update, the main thread's posted work and
 // LateUpdate each frame, paced as the player paces them). The viewer reads its startup settings from the player's
 // Beldelin_Data/StreamingAssets/viewer.config (here a consolidated build, as the suite's export writes it: the project
 // it opens is ${CachePath}/Project.vimproj, the folder Beldelin_Data/StreamingAssets/Project) and its options from
@@ -41,9 +41,9 @@ namespace ViewerHost
         }
 
         /// <summary>The engine's part of the player's start: the build's resources and the scene (its camera rig, its
-        /// message box, clash window and data holder, the root holding the viewer's startup settings manager, entry point and
-        /// initializer, the properties panel's view, the rig's navigation and map, the sheet gallery and the sheet screen, the
-        /// parts that answer a screen state) loaded with these streaming assets.</summary>
+        /// message box, clash window, data holder and ruler window, the root holding the viewer's startup settings manager,
+        /// entry point and initializer, the properties panel's view, the rig's navigation and map, the sheet gallery and the
+        /// sheet screen, the parts that answer a screen state) loaded with these streaming assets.</summary>
         public static void Start(string streamingAssetsPath)
         {
             // the scene's camera rig: the navigation pivot, its head, the 3D camera under it
@@ -100,6 +100,28 @@ namespace ViewerHost
             new GameObject("PropertiesViewer").AddComponent<PropertiesViewer>();
             // the scene's stamps pop-up (found by the 3D panels' gestures, whose blocker it adds as it wakes)
             new GameObject("ProjectHasNoStampsPopup").AddComponent<ProjectHasNoStampsPopup>();
+            // the scene's ruler window, awake once the app is (its settings, its input): its screen answers the ruler's
+            // state and its Escape leaves it, on its canvas, which its standard (desktop) data shows; the references of its
+            // editor the scene's file sets, by their names: the ruler it starts with, the build's standard one (an asset
+            // whose view is the scene's prefab, hidden as a prefab is: each ruler's copy is live), and the double click it
+            // takes, two of the mouse's clicks; its editors' progress panels (the desktop's and the VR's) hidden by their
+            // canvases until a measure shows them (a shown one takes all input)
+            var ruler = new GameObject("RulerWindow");
+            ruler.SetActive(false);
+            var rulerCanvas = ruler.AddComponent<Canvas>();
+            var rulerWindow = ruler.AddComponent<RulerWindow>();
+            var rulerData = Serialized<RulerWindowData>(rulerWindow, "_standardData");
+            Serialized(rulerData, "_canvas", rulerCanvas);
+            foreach (var data in new[] { rulerData, Serialized<RulerWindowData>(rulerWindow, "_vrData") })
+                Serialized<Canvas>(Serialized<RulerProgressGUI>(data.RulerEditor, "progressGUI"), "canvas").enabled = false;
+            var standard = ScriptableObject.CreateInstance<RulerSystem.StandardRulerStrategy>();
+            var rulerView = new GameObject("RulerView");
+            rulerView.SetActive(false);
+            standard.OverrideViewPrefab(rulerView.AddComponent<RulerSystem.RulerView>());
+            Serialized(rulerData.RulerEditor, "lastStrategy", standard);
+            var motion = Serialized<RulerSystem.RulerStrategyMotion>(rulerData.RulerEditor, "strategyMotion");
+            Serialized(motion, "doubleClickMotion", motion.gameObject.AddComponent<MotionInput.MultipleClickMotion>());
+            ruler.SetActive(true);
             // the rig's navigation and map, as the scene holds them: the pivot moves (through the kinematic controller
             // its camera requires) and yaws, the head pitches; the desktop's input system (InputmodeSelector makes it),
             // the keys, mouse and wheel handed to the camera, the navigation mode the camera reads; the map turning the
