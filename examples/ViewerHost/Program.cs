@@ -1,5 +1,5 @@
-// Example host for the viewer: Unity's part only. It registers the build's resources, creates the scene's camera rig
-// (its navigation and map), its message box, clash window, data holder and ruler window, and the root GameObject with
+// Example host for the viewer: Unity's part only. It registers the build's resources, lays the 3D panels out under the
+// top bars, creates the scene's camera rig (its navigation and map), its message box, clash window, data holder and ruler window, and the root GameObject with
 // the viewer's startup settings manager, EntryPoint and Initializer (AddComponent runs Awake), then its properties
 // panel's view, and its sheet gallery and sheet screen, then runs frames (Start, then Update, the main thread's posted work and
 // LateUpdate each frame, paced as the player paces them). The viewer reads its startup settings from the player's
@@ -71,6 +71,9 @@ namespace ViewerHost
             // the scene's viewpoints panel is on its own canvas (it shows and hides by it, taken in its Start), given when the
             // panel is made
             aux.Singleton<ViewpointTreeView>.GetOrWait(viewpoints => viewpoints.gameObject.AddComponent<Canvas>());
+            // the scene's 3D panels lay out under its top bars (81 px high, which the 3D view's area counts from the top:
+            // Panels3D.GetCameraArea), given when their view is made
+            aux.Singleton<Panels3D_UI>.GetOrWait(panels => Serialized<RectTransform>(panels.tree, "rootHolder").offsetMax = new Vector2(0, -81));
             // the scene's clash window: the panel its "no Evvirel+" mode shows is hidden until then, as its modes' tabs are
             var clash = new GameObject("ClashDetectionWindow");
             clash.SetActive(false);

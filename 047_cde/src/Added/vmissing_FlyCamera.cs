@@ -2,7 +2,8 @@ using System;
 using UnityEngine;
 
 // Flies the main camera to a position and view direction: at once, or over a short flight
-// advanced each frame by Tick (called from the camera's Update).
+// advanced each frame by Tick (called from the camera's Update). A camera on a rig is moved the way
+// the navigation holds it: the rig's root carries the position, its looks the direction.
 public class FlyCameraShared
 {
     public static FlyCameraShared Instance => aux.LSingleton<FlyCameraShared>.Instance;
@@ -25,8 +26,7 @@ public class FlyCameraShared
         _toRot = Quaternion.LookRotation(forward, up);
         if (quick)
         {
-            cam.transform.position = _toPos;
-            cam.transform.rotation = _toRot;
+            Place(cam, _toPos, _toRot);
             callback?.Invoke();
             return;
         }
@@ -47,13 +47,26 @@ public class FlyCameraShared
         if (cam == null) { StopCameraFlyRoutine(); return; }
         _elapsed += Time.deltaTime;
         float t = Mathf.Clamp01(_elapsed / FlightSeconds);
-        cam.transform.position = Vector3.Lerp(_fromPos, _toPos, t);
-        cam.transform.rotation = Quaternion.Slerp(_fromRot, _toRot, t);
+        Place(cam, Vector3.Lerp(_fromPos, _toPos, t), Quaternion.Slerp(_fromRot, _toRot, t));
         if (t < 1f) return;
         IsFlyCoroutineRunning = false;
         var callback = _callback;
         _callback = null;
         callback?.Invoke();
+    }
+
+    /// <summary>The camera put at the pose: through the rig it hangs under (yaw and pitch by its SetCameraRotation, then
+    /// its root moved by what the camera still lacks, the head's offset kept), else the camera itself.</summary>
+    static void Place(Camera cam, Vector3 position, Quaternion rotation)
+    {
+        var rig = cam.GetComponentInParent<AdvancedCameraShared>();
+        if (rig == null)
+        {
+            cam.transform.SetPositionAndRotation(position, rotation);
+            return;
+        }
+        rig.SetCameraRotation(rotation * Vector3.forward, rotation * Vector3.up);
+        rig.transform.position += position - cam.transform.position;
     }
 
     public void StopCameraFlyRoutine()

@@ -27,7 +27,7 @@ namespace Program.Tests.Viewer
         readonly StartedViewer viewer;
         readonly Program.Tests.Importers.ImporterProject prj;
         readonly UnityEngine.Transform[] containers;
-        readonly (UnityEngine.Vector3, UnityEngine.Quaternion) cameraWas;
+        readonly Action cameraWas = ViewerProject.CameraRig();
         readonly (ScreensEnum, ScreensEnum[]) screensWas;
         readonly viewer::ui.screens.eToggleIssueMode toggleWas = viewer::ToggleIssueModes.Instance.current;
         readonly bool pinOnShotWas = viewer::SettingsServiceBase.Instance.CurrentSettings.IsRegularIssuePin3DVisibleOnScreenshot;
@@ -43,8 +43,6 @@ namespace Program.Tests.Viewer
         public IssueCreateModeTests(StartedViewer viewer)
         {
             this.viewer = viewer;
-            var camera = UnityEngine.Camera.main.transform;
-            cameraWas = (camera.position, camera.rotation);
             screensWas = (Screens.Instance.CurrentState, History.ToArray());
             prj = ViewerProject.Write();
             var res = ViewerProject.OpenFully(viewer, prj.Project.GetProjectReference().FilePath);
@@ -72,8 +70,7 @@ namespace Program.Tests.Viewer
             if (iGUI.iGUIRoot.instance == null)
                 new UnityEngine.GameObject("iGUIRoot").AddComponent<iGUI.iGUIRoot>();
             // the scene screen in 3D, as the loaded scene opens it, looking at the Wall
-            camera.position = new UnityEngine.Vector3(0.5f, 0.5f, -5);
-            camera.rotation = UnityEngine.Quaternion.LookRotation(UnityEngine.Vector3.forward);
+            ViewerProject.PlaceCamera(new UnityEngine.Vector3(0.5f, 0.5f, -5), UnityEngine.Vector3.forward, UnityEngine.Vector3.up);
             screen.Open3dIfLoaded_OrIssueTracker();
             viewer.Frames(1);
         }
@@ -84,8 +81,7 @@ namespace Program.Tests.Viewer
                 c.gameObject.SetActive(false);
             ViewerProject.CloseFully(viewer);
             prj.Dispose();
-            var camera = UnityEngine.Camera.main.transform;
-            (camera.position, camera.rotation) = cameraWas;
+            cameraWas();
             viewer::ToggleIssueModes.Instance.ToggleOn(toggleWas);
             viewer::SettingsServiceBase.Instance.CurrentSettings.IsRegularIssuePin3DVisibleOnScreenshot = pinOnShotWas;
             // the screen the open left (its progress screen holds an operation) and the screens to go back to

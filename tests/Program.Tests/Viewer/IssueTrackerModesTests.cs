@@ -39,9 +39,9 @@ namespace Program.Tests.Viewer
             });
             // a user who has chosen a navigation mode before (the chooser: NavigationModeTests)
             var settings = viewer::SettingsServiceBase.Instance.CurrentSettings;
-            // what the test leaves as it found it: the camera, the screen and the screens to go back to
+            // what the test leaves as it found it: the camera on its rig (pivot, head), the screen and the screens to go back to
             var camera = Camera.main.transform;
-            var cameraWas = (camera.position, camera.rotation);
+            var (placeOnRig, cameraWas) = (camera.localPosition, ViewerProject.CameraRig());
             var screens = viewer::application.logic.FeaturesController.Instance;
             var history = Part<Stack<viewer::application.logic.ScreensEnum>>(screens, "history");
             var screensWas = (screens.CurrentState, history.ToArray());
@@ -71,7 +71,10 @@ namespace Program.Tests.Viewer
                 Click(Part<viewer::ui6.ToggleButton6>(modes, "toggle3D"));
                 viewer.Frames(30);
                 Assert.Equal(Mode.Mode3D, modes.current);
-                Assert.True(Vector3.Distance(new Vector3(0, 0, -8), Camera.main.transform.position) < 1e-3f, Camera.main.transform.position.ToString());
+                Assert.True(Vector3.Distance(new Vector3(0, 0, -8), camera.position) < 1e-3f, camera.position.ToString());
+                Assert.True(Vector3.Angle(Vector3.forward, camera.forward) < 0.01f, camera.forward.ToString());
+                // issue 56: flown on its rig, the camera's place under its head kept
+                Assert.True(Vector3.Distance(placeOnRig, camera.localPosition) < 1e-4f, camera.localPosition.ToString());
                 Click(Part<viewer::ui6.ToggleButton6>(modes, "toggleImg"));
                 viewer.Frames(2);
                 Assert.Equal(Mode.image, modes.current);
@@ -85,7 +88,7 @@ namespace Program.Tests.Viewer
                 viewer::IssueTrackerScreen.Instance.CallCloseOnHandler();
                 viewer.Frames(1);
                 ViewerProject.CloseFully(viewer);
-                (camera.position, camera.rotation) = cameraWas;
+                cameraWas();
                 if (screensWas.Item1 == viewer::application.logic.ScreensEnum.TASK_PROGRESS_SCREEN)
                     Assert.True(ViewerProject.Run(viewer, () => viewer::aux.SingletonShared<viewer::IPlatformSpecific>.Instance.OpenProgressStateAsync("IssueTrackerModesTests")));
                 else

@@ -330,8 +330,7 @@ namespace Program.Tests.Viewer
     {
         readonly StartedViewer viewer;
         readonly Program.Tests.Importers.ImporterProject prj;
-        readonly UnityEngine.Vector3 cameraPosition;
-        readonly UnityEngine.Quaternion cameraRotation;
+        readonly Action cameraWas;
 
         public IssueTrackerSceneTests(StartedViewer viewer)
         {
@@ -344,9 +343,7 @@ namespace Program.Tests.Viewer
                 prj.Dispose();
                 Assert.True(res.IsOk, res.ToString());
             }
-            var camera = UnityEngine.Camera.main.transform;
-            cameraPosition = camera.position;
-            cameraRotation = camera.rotation;
+            cameraWas = ViewerProject.CameraRig();
             // the scene's pin containers are live (the issues' and the stamps')
             var field = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
             T part<T>(object owner, string name) => (T)owner.GetType().GetField(name, field).GetValue(owner);
@@ -363,9 +360,7 @@ namespace Program.Tests.Viewer
         {
             foreach (var c in containers)
                 c.gameObject.SetActive(false);
-            var camera = UnityEngine.Camera.main.transform;
-            camera.position = cameraPosition;
-            camera.rotation = cameraRotation;
+            cameraWas();
             ViewerProject.CloseFully(viewer);
             prj.Dispose();
         }
@@ -402,8 +397,7 @@ namespace Program.Tests.Viewer
         public void An_issue_made_at_a_picked_object_holds_its_element_and_the_view_with_its_stamp_and_markup()
         {
             var camera = UnityEngine.Camera.main.transform;
-            camera.position = new UnityEngine.Vector3(0.5f, 0.5f, -5);
-            camera.rotation = UnityEngine.Quaternion.LookRotation(UnityEngine.Vector3.forward);
+            ViewerProject.PlaceCamera(new UnityEngine.Vector3(0.5f, 0.5f, -5), UnityEngine.Vector3.forward, UnityEngine.Vector3.up);
             var model = viewer::SceneBuilder.Instance.TreeModel;
             // the user clicks the Wall, then makes an issue where the view's centre meets it
             Assert.True(viewer::Clicks3DHelperShared.GetHitByRay(new UnityEngine.Ray(camera.position, camera.forward), out var hit));
@@ -424,7 +418,7 @@ namespace Program.Tests.Viewer
             // opened later from another place with nothing selected: the issue's camera (placed at once, before the
             // engine's frames go on from there) and its object come back
             var far = new UnityEngine.Vector3(9, 9, 9);
-            camera.position = far;
+            ViewerProject.PlaceCamera(far, camera.forward, camera.up);
             viewer::Clicks3DHelperShared.ClickObjectOrUnselectAll(null);
             Assert.Equal(0, model.CountSelected);
             UnityEngine.Vector3? placed = null;
@@ -440,9 +434,7 @@ namespace Program.Tests.Viewer
         [Fact]
         public void An_issue_made_where_the_view_meets_nothing_and_nothing_is_selected_holds_no_element()
         {
-            var camera = UnityEngine.Camera.main.transform;
-            camera.position = new UnityEngine.Vector3(0.5f, 5, -5); // above both objects
-            camera.rotation = UnityEngine.Quaternion.LookRotation(UnityEngine.Vector3.forward);
+            ViewerProject.PlaceCamera(new UnityEngine.Vector3(0.5f, 5, -5), UnityEngine.Vector3.forward, UnityEngine.Vector3.up); // above both objects
 
             var (res, issue) = CreateInView();
 

@@ -12,7 +12,8 @@
 //    ApplyViewPointAsync (the camera, the cut); RestoreView applies a view's cut by the same rules.
 //  - minimap: the map screen entered by the 3D panel's map button (FeaturesController, MAP_SCREEN) and closed by its
 //    hotkey (M); the start's MinimapController, on the camera rig, turns the rig to the map and back, and its
-//    MapUserPositionRenderer, on the camera, draws the camera's marker each frame (what the frame drew: Graphics.Drawn).
+//    MapUserPositionRenderer, on the camera, draws the camera's marker each frame (what the frame drew: Graphics.Drawn);
+//    after Ctrl+F, whose flight moves the rig (issue 56).
 //  - levels/grids: the project's levels applied (DBScenesManager); MapGrid3d puts the grids' planes each frame on the
 //    levels above and below the camera.
 //  - bottom toolbar: its hotkeys (Ctrl+P, the issue bubbles in 3D) act on the keys pressed, through the input's queue (Input2).
@@ -32,8 +33,7 @@ namespace Program.Tests.Viewer
     {
         readonly StartedViewer viewer;
         readonly Program.Tests.Importers.ImporterProject prj;
-        readonly Vector3 cameraPosition, pivotPosition, headPosition;
-        readonly Quaternion cameraRotation, pivotRotation, headRotation;
+        readonly Action cameraWas;
 
         public ToolsTests(StartedViewer viewer)
         {
@@ -46,21 +46,13 @@ namespace Program.Tests.Viewer
                 prj.Dispose();
                 Assert.True(res.IsOk, res.ToString());
             }
-            var camera = Camera.main.transform;
-            (pivotPosition, pivotRotation) = (camera.parent.parent.position, camera.parent.parent.rotation);
-            (headPosition, headRotation) = (camera.parent.localPosition, camera.parent.localRotation);
-            cameraPosition = camera.position;
-            cameraRotation = camera.rotation;
+            cameraWas = ViewerProject.CameraRig();
         }
 
         public void Dispose()
         {
             Builder.ClearSectionCut();
-            var camera = Camera.main.transform;
-            (camera.parent.parent.position, camera.parent.parent.rotation) = (pivotPosition, pivotRotation);
-            (camera.parent.localPosition, camera.parent.localRotation) = (headPosition, headRotation);
-            camera.position = cameraPosition;
-            camera.rotation = cameraRotation;
+            cameraWas();
             ViewerProject.CloseFully(viewer);
             prj.Dispose();
         }
@@ -114,9 +106,8 @@ namespace Program.Tests.Viewer
         /// <summary>The 3D camera 6 in front of Wall and Slab, looking at them.</summary>
         static Camera FacingTheBoxes()
         {
-            var camera = Camera.main;
-            camera.transform.SetPositionAndRotation(new Vector3(1.5f, 0.5f, -6), Quaternion.LookRotation(Vector3.forward));
-            return camera;
+            ViewerProject.PlaceCamera(new Vector3(1.5f, 0.5f, -6), Vector3.forward, Vector3.up);
+            return Camera.main;
         }
 
         /// <summary>The 3D panel's section cut button.</summary>
@@ -197,8 +188,7 @@ namespace Program.Tests.Viewer
         public void A_viewpoint_made_of_the_current_view_gives_back_the_camera_and_the_cut()
         {
             var camera = Camera.main.transform;
-            camera.position = new Vector3(1, 2, -5);
-            camera.rotation = Quaternion.LookRotation(Vector3.forward);
+            ViewerProject.PlaceCamera(new Vector3(1, 2, -5), Vector3.forward, Vector3.up);
             CutAroundWall();
             // the toolbar's new viewpoint with the viewpoint tree closed (DocumentHelper.CreateNewViewpoint): under the root
             var root = (viewer::documents.ViewpointCatalogNode)Viewpoints.Root;
@@ -207,8 +197,7 @@ namespace Program.Tests.Viewer
             var node = Assert.IsType<viewer::documents.ViewpointNode>(made.document);
             Assert.Same(node, Viewpoints.AppliedViewPoint);
 
-            camera.position = new Vector3(9, 9, 9);
-            camera.rotation = Quaternion.LookRotation(Vector3.down);
+            ViewerProject.PlaceCamera(new Vector3(9, 9, 9), Vector3.down, Vector3.forward);
             Builder.ClearSectionCut();
             Assert.NotNull(Pick(2.5f));
 
@@ -315,12 +304,13 @@ namespace Program.Tests.Viewer
                 // camera rig to look along x, Slab behind Wall)
                 Camera.main.transform.parent.parent.rotation = Quaternion.identity;
                 viewer.Frames(2);
-                Input.SetKey(KeyCode.LeftControl, true);
-                Input.SetKey(KeyCode.F, true);
-                viewer.Frames(1);
-                Input.SetKey(KeyCode.F, false);
-                Input.SetKey(KeyCode.LeftControl, false);
-                viewer.Frames(30);
+                var camera = V.UnityHelpersShared.Camera3d;
+                var placeOnRig = (camera.transform.localPosition, camera.transform.localRotation);
+                CtrlF();
+                // issue 56: the fit moved the camera's rig, not the camera on it; its area is the screen under the top bars
+                Assert.True(Vector3.Distance(placeOnRig.localPosition, camera.transform.localPosition) < 1e-4f, camera.transform.localPosition.ToString());
+                Assert.True(Quaternion.Angle(placeOnRig.localRotation, camera.transform.localRotation) < 0.01f);
+                Assert.Equal(new Rect(0, 0, Screen.width, Screen.height - 81), camera.pixelRect);
                 // a click on Slab (x 2..3) where the screen shows its middle
                 Input.mousePosition = V.UnityHelpersShared.Camera3d.WorldToScreenPoint(new Vector3(2.5f, 0.5f, 0.5f));
                 Input.SetKey(KeyCode.Mouse0, true);
@@ -342,6 +332,17 @@ namespace Program.Tests.Viewer
             }
         }
 
+        /// <summary>Ctrl+F pressed in a frame on the scene screen: the view fitted (the camera flown to the objects).</summary>
+        void CtrlF()
+        {
+            Input.SetKey(KeyCode.LeftControl, true);
+            Input.SetKey(KeyCode.F, true);
+            viewer.Frames(1);
+            Input.SetKey(KeyCode.F, false);
+            Input.SetKey(KeyCode.LeftControl, false);
+            viewer.Frames(30);
+        }
+
         [Fact]
         public void The_map_shows_the_camera_from_above_with_its_marker_under_it_and_gives_the_3D_view_back()
         {
@@ -358,36 +359,39 @@ namespace Program.Tests.Viewer
             try
             {
                 Screens.CurrentState = viewer::application.logic.ScreensEnum.SCENE_SCREEN;
-                foreach (var at in new[] { new Vector3(0.5f, 1.7f, 0.5f), new Vector3(2.5f, 1.7f, -4f) })
-                {
-                    pivot.SetPositionAndRotation(at, Quaternion.Euler(0, 30, 0));
-                    // the 3D panel's map button: the start's map (on the camera rig) turns the rig to the plan
-                    V.Singleton<viewer::Panels3D_UI>.Instance.mapMode.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
-                    Assert.Equal(viewer::application.logic.ScreensEnum.MAP_SCREEN, Screens.CurrentState);
-                    viewer.Frames(1);
-                    Assert.True(camera.orthographic);
-                    Assert.True(pivot.position.y > 700, pivot.position.ToString());
-                    // the plan is cut at the camera's eye height; the marker stands over where the camera stood
-                    Assert.Equal(1.72f, Builder.Instance.MapClippingLevel, 3);
-                    AssertNear(at, MarkerAt(at.y));
-                    // a grids option picked at the bottom toolbar on the map leaves the 3D grids hidden (the map draws its own)
-                    var layout = typeof(viewer::BottomToolbar_ui7).GetField("container3DLayout", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(viewer::aux.Singleton<viewer::BottomToolbar_ui7>.Instance);
-                    layout.GetType().GetMethod("OnGridSelectedHandler", BindingFlags.Instance | BindingFlags.NonPublic)
-                        .Invoke(layout, new object[] { (viewer::settings.GridsIn3DMode?)viewer::settings.GridsIn3DMode.Above });
-                    Assert.Null(GameObject.Find("Grid container above"));
+                // issue 56: the view fitted by Ctrl+F (a flight of the camera, which moves its rig), looking along z
+                pivot.rotation = Quaternion.identity;
+                viewer.Frames(2);
+                CtrlF();
+                var (at, facing) = (camera.transform.position, camera.transform.rotation);
+                // the 3D panel's map button: the start's map (on the camera rig) turns the rig to the plan
+                V.Singleton<viewer::Panels3D_UI>.Instance.mapMode.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
+                Assert.Equal(viewer::application.logic.ScreensEnum.MAP_SCREEN, Screens.CurrentState);
+                viewer.Frames(1);
+                Assert.True(camera.orthographic);
+                Assert.True(pivot.position.y > 700, pivot.position.ToString());
+                // the plan is cut at the camera's eye (lifted by the map's 0.02); the marker stands where the camera stood
+                Assert.Equal(at.y + 0.02f, Builder.Instance.MapClippingLevel, 3);
+                AssertNear(at, MarkerAt(at.y));
+                // a grids option picked at the bottom toolbar on the map leaves the 3D grids hidden (the map draws its own)
+                var layout = typeof(viewer::BottomToolbar_ui7).GetField("container3DLayout", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(viewer::aux.Singleton<viewer::BottomToolbar_ui7>.Instance);
+                layout.GetType().GetMethod("OnGridSelectedHandler", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(layout, new object[] { (viewer::settings.GridsIn3DMode?)viewer::settings.GridsIn3DMode.Above });
+                Assert.Null(GameObject.Find("Grid container above"));
 
-                    // closed by its hotkey, M pressed in a frame: the 3D view again, at the eye height it had, looking as it
-                    // looked (over the map's centre: where that is on the screen depends on the scene's layout)
-                    Input.SetKey(KeyCode.M, true);
-                    viewer.Frames(1);
-                    Input.SetKey(KeyCode.M, false);
-                    Assert.Equal(viewer::application.logic.ScreensEnum.SCENE_SCREEN, Screens.CurrentState);
-                    viewer.Frames(1);
-                    Assert.False(camera.orthographic);
-                    Assert.Equal(at.y, pivot.position.y, 3);
-                    Assert.True(Quaternion.Angle(Quaternion.Euler(0, 30, 0), pivot.rotation) < 0.01f);
-                    Assert.DoesNotContain(Graphics.Drawn, d => d.camera == camera);
-                }
+                // closed by its hotkey, M pressed in a frame: the 3D view again, at the eye height it had, facing as it
+                // faced, over the map's centre (the code's projection of the screen's centre, not quite the 3D area's)
+                Input.SetKey(KeyCode.M, true);
+                viewer.Frames(1);
+                Input.SetKey(KeyCode.M, false);
+                Assert.Equal(viewer::application.logic.ScreensEnum.SCENE_SCREEN, Screens.CurrentState);
+                viewer.Frames(1);
+                Assert.False(camera.orthographic);
+                var back = camera.transform.position;
+                Assert.Equal(at.y, back.y, 3);
+                Assert.True(Quaternion.Angle(facing, camera.transform.rotation) < 0.01f);
+                Assert.True(Vector2.Distance(new Vector2(at.x, at.z), new Vector2(back.x, back.z)) < 9, $"{at} -> {back}");
+                Assert.DoesNotContain(Graphics.Drawn, d => d.camera == camera);
                 Assert.Empty(errors);
             }
             finally

@@ -234,6 +234,19 @@ namespace Program.Tests.Viewer
             return $" (clash sync running: {running}, its web semaphore free: {free})";
         }
 
+        /// <summary>The camera's rig as it stands (the pivot, the head, the camera on it); the action puts it back.</summary>
+        internal static Action CameraRig()
+        {
+            var camera = Camera.main.transform;
+            var (head, pivot) = (camera.parent, camera.parent.parent);
+            var was = (pivot.position, pivot.rotation, head.localPosition, head.localRotation, camera.localPosition, camera.localRotation);
+            return () => (pivot.position, pivot.rotation, head.localPosition, head.localRotation, camera.localPosition, camera.localRotation) = was;
+        }
+
+        /// <summary>The camera put at a point looking along forward, flown there at once as the code flies it (its rig moved).</summary>
+        internal static void PlaceCamera(Vector3 position, Vector3 forward, Vector3 up) =>
+            viewer::FlyCameraShared.Instance.FlyCamera(position, forward, up, true);
+
         /// <summary>Closes the project OpenFully opened, as the viewer closes the loaded project (its scene, markers and
         /// files).</summary>
         public static void CloseFully(StartedViewer viewer) =>
