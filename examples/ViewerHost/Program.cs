@@ -1,5 +1,5 @@
-// Example host for the viewer: Unity's part only. It registers the build's resources, lays the 3D panels out under the
-// top bars, creates the scene's camera rig (its navigation and map), its message box, clash window, data holder and ruler window, and the root GameObject with
+// Example host for the viewer: Unity's part only. It registers the build's resources, creates the scene's camera rig
+// (its navigation and map), its message box, clash window, data holder and ruler window, and the root GameObject with
 // the viewer's startup settings manager, EntryPoint and Initializer (AddComponent runs Awake), then its properties
 // panel's view, and its sheet gallery and sheet screen, then runs frames (Start, then Update, the main thread's posted work and
 // LateUpdate each frame, paced as the player paces them). The viewer reads its startup settings from the player's
