@@ -3,7 +3,7 @@ using UnityEngine;
 
 // Flies the main camera to a position and view direction: at once, or over a short flight
 // advanced each frame by Tick (called from the camera's Update). A camera on a rig is moved the way
-// the navigation holds it: the rig's root carries the position, its looks the direction.
+// the navigation holds it: the rig's pivot carries the position, its looks the direction.
 public class FlyCameraShared
 {
     public static FlyCameraShared Instance => aux.LSingleton<FlyCameraShared>.Instance;
@@ -55,18 +55,14 @@ public class FlyCameraShared
         callback?.Invoke();
     }
 
-    /// <summary>The camera put at the pose: through the rig it hangs under (yaw and pitch by its SetCameraRotation, then
-    /// its root moved by what the camera still lacks, the head's offset kept), else the camera itself.</summary>
+    /// <summary>The camera put at the pose: on a rig, as the viewer places it (UnityHelpersShared.SetCameraTransformation:
+    /// the rig's SetCameraRotation, then its pivot with the head's offset kept), else the camera itself.</summary>
     static void Place(Camera cam, Vector3 position, Quaternion rotation)
     {
-        var rig = cam.GetComponentInParent<AdvancedCameraShared>();
-        if (rig == null)
-        {
+        if (cam.GetComponentInParent<AdvancedCameraShared>() == null)
             cam.transform.SetPositionAndRotation(position, rotation);
-            return;
-        }
-        rig.SetCameraRotation(rotation * Vector3.forward, rotation * Vector3.up);
-        rig.transform.position += position - cam.transform.position;
+        else
+            aux.UnityHelpersShared.SetCameraTransformation(position, rotation);
     }
 
     public void StopCameraFlyRoutine()

@@ -93,8 +93,7 @@ namespace Program.Tests.Viewer
             var history = (Stack<ScreensEnum>)typeof(Screens).GetField("history", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Screens.Instance);
             var screens = history.ToArray();
             var camera = Camera.main.transform;
-            var pivot = camera.parent.parent;
-            var (position, rotation, look) = (pivot.position, pivot.rotation, camera.parent.localRotation);
+            var rig = ViewerProject.CameraRig();
             var errors = new List<string>();
             Application.LogCallback log = (message, stack, type) => { if (type == LogType.Exception || message.Contains("Exception")) errors.Add(message); };
             try
@@ -122,7 +121,7 @@ namespace Program.Tests.Viewer
                 Input.SetKey(KeyCode.W, false);
                 settings.NavigationMode = mode;
                 Input.mousePosition = pointer;
-                (pivot.position, pivot.rotation, camera.parent.localRotation) = (position, rotation, look);
+                rig();
                 ViewerProject.CloseFully(viewer);
                 if (screen == ScreensEnum.TASK_PROGRESS_SCREEN)
                     Assert.True(ViewerProject.Run(viewer, () => V.SingletonShared<viewer::IPlatformSpecific>.Instance.OpenProgressStateAsync("NavigationModeTests")));

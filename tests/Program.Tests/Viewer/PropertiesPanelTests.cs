@@ -48,7 +48,7 @@ namespace Program.Tests.Viewer
             ViewerProject.WithIssueStore(prj);
             // the camera rig, the pointer, the screen and the screens to go back to, left as they were
             var camera = Camera.main.transform;
-            var rig = new[] { camera, camera.parent, camera.parent.parent }.Select(t => (t, t.localPosition, t.localRotation)).ToList();
+            var rig = ViewerProject.CameraRig();
             var pointer = Input.mousePosition;
             var screen = Screens.Instance.CurrentState;
             var history = Part<Stack<ScreensEnum>>(Screens.Instance, "history");
@@ -108,8 +108,7 @@ namespace Program.Tests.Viewer
                 if (View.propertiesFacade.IsActive)
                     Click(View.propertiesToggleBtn);
                 ViewerProject.CloseFully(viewer);
-                foreach (var (t, position, rotation) in rig)
-                    (t.localPosition, t.localRotation) = (position, rotation);
+                rig();
                 Input.mousePosition = pointer;
                 if (screen == ScreensEnum.TASK_PROGRESS_SCREEN)
                     Assert.True(ViewerProject.Run(viewer, () => viewer::aux.SingletonShared<viewer::IPlatformSpecific>.Instance.OpenProgressStateAsync("PropertiesPanelTests")));

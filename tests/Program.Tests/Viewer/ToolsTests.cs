@@ -290,29 +290,20 @@ namespace Program.Tests.Viewer
         /// <summary>Issue 53: the 3D view has the screen's room (the 3D panels' layout gives the camera its area): after Ctrl+F
         /// fits the view, a click where the screen shows Slab selects it (the mouse's clicks in 3D, MouseClicks3D).</summary>
         [Fact]
-        public void After_Ctrl_F_a_click_on_a_box_on_the_screen_selects_that_box()
+        public void After_Ctrl_F_a_click_on_a_box_on_the_screen_selects_that_box() => FromTheSceneScreen(() =>
         {
-            var screen = Screens.CurrentState;
-            var history = (System.Collections.Generic.Stack<viewer::application.logic.ScreensEnum>)typeof(viewer::application.logic.FeaturesController)
-                .GetField("history", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Screens);
-            var screens = history.ToArray();
             var tree = Builder.Instance.TreeModel;
+            var camera = V.UnityHelpersShared.Camera3d;
+            var placeOnRig = (camera.transform.localPosition, camera.transform.localRotation);
             try
             {
-                Screens.CurrentState = viewer::application.logic.ScreensEnum.SCENE_SCREEN;
-                // the camera turned to look along z, where the two boxes show side by side (the project's load turns the
-                // camera rig to look along x, Slab behind Wall)
-                Camera.main.transform.parent.parent.rotation = Quaternion.identity;
-                viewer.Frames(2);
-                var camera = V.UnityHelpersShared.Camera3d;
-                var placeOnRig = (camera.transform.localPosition, camera.transform.localRotation);
                 CtrlF();
                 // issue 56: the fit moved the camera's rig, not the camera on it; its area is the screen under the top bars
                 Assert.True(Vector3.Distance(placeOnRig.localPosition, camera.transform.localPosition) < 1e-4f, camera.transform.localPosition.ToString());
                 Assert.True(Quaternion.Angle(placeOnRig.localRotation, camera.transform.localRotation) < 0.01f);
                 Assert.Equal(new Rect(0, 0, Screen.width, Screen.height - 81), camera.pixelRect);
                 // a click on Slab (x 2..3) where the screen shows its middle
-                Input.mousePosition = V.UnityHelpersShared.Camera3d.WorldToScreenPoint(new Vector3(2.5f, 0.5f, 0.5f));
+                Input.mousePosition = camera.WorldToScreenPoint(new Vector3(2.5f, 0.5f, 0.5f));
                 Input.SetKey(KeyCode.Mouse0, true);
                 viewer.Frames(1);
                 Input.SetKey(KeyCode.Mouse0, false);
@@ -324,17 +315,16 @@ namespace Program.Tests.Viewer
             finally
             {
                 tree.UnSelectedAll();
-                if (screen == viewer::application.logic.ScreensEnum.TASK_PROGRESS_SCREEN)
-                    Assert.True(ViewerProject.Run(viewer, () => V.SingletonShared<viewer::IPlatformSpecific>.Instance.OpenProgressStateAsync("ToolsTests")));
-                history.Clear();
-                foreach (var s in Enumerable.Reverse(screens))
-                    history.Push(s);
             }
-        }
+        });
 
-        /// <summary>Ctrl+F pressed in a frame on the scene screen: the view fitted (the camera flown to the objects).</summary>
+        /// <summary>Ctrl+F pressed in a frame on the scene screen, the camera turned first to look along z, where the two
+        /// boxes show side by side (the project's load turns the camera rig to look along x, Slab behind Wall): the view
+        /// fitted (the camera flown to the objects).</summary>
         void CtrlF()
         {
+            Camera.main.transform.parent.parent.rotation = Quaternion.identity;
+            viewer.Frames(2);
             Input.SetKey(KeyCode.LeftControl, true);
             Input.SetKey(KeyCode.F, true);
             viewer.Frames(1);
@@ -344,28 +334,17 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
-        public void The_map_shows_the_camera_from_above_with_its_marker_under_it_and_gives_the_3D_view_back()
+        public void The_map_shows_the_camera_from_above_with_its_marker_under_it_and_gives_the_3D_view_back() => FromTheSceneScreen(() =>
         {
-            viewer.Frames(1);
             var camera = Camera.main;
             var pivot = camera.transform.parent.parent;
-            var screen = Screens.CurrentState;
-            var history = (System.Collections.Generic.Stack<viewer::application.logic.ScreensEnum>)typeof(viewer::application.logic.FeaturesController)
-                .GetField("history", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Screens);
-            var screens = history.ToArray();
-            var errors = new System.Collections.Generic.List<string>();
-            Application.LogCallback log = (message, stack, type) => { if (type == LogType.Exception || message.Contains("Exception")) errors.Add(message); };
-            Application.logMessageReceived += log;
             try
             {
-                Screens.CurrentState = viewer::application.logic.ScreensEnum.SCENE_SCREEN;
-                // issue 56: the view fitted by Ctrl+F (a flight of the camera, which moves its rig), looking along z
-                pivot.rotation = Quaternion.identity;
-                viewer.Frames(2);
+                // issue 56: the view fitted by Ctrl+F (a flight of the camera, which moves its rig)
                 CtrlF();
                 var (at, facing) = (camera.transform.position, camera.transform.rotation);
                 // the 3D panel's map button: the start's map (on the camera rig) turns the rig to the plan
-                V.Singleton<viewer::Panels3D_UI>.Instance.mapMode.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
+                V.Singleton<viewer::Panels3D_UI>.Instance.mapMode.OnPointerClick(LeftClick);
                 Assert.Equal(viewer::application.logic.ScreensEnum.MAP_SCREEN, Screens.CurrentState);
                 viewer.Frames(1);
                 Assert.True(camera.orthographic);
@@ -392,21 +371,12 @@ namespace Program.Tests.Viewer
                 Assert.True(Quaternion.Angle(facing, camera.transform.rotation) < 0.01f);
                 Assert.True(Vector2.Distance(new Vector2(at.x, at.z), new Vector2(back.x, back.z)) < 9, $"{at} -> {back}");
                 Assert.DoesNotContain(Graphics.Drawn, d => d.camera == camera);
-                Assert.Empty(errors);
             }
             finally
             {
-                Application.logMessageReceived -= log;
-                // the screen the map was opened from (the progress screen the open leaves holds an operation)
-                if (screen == viewer::application.logic.ScreensEnum.TASK_PROGRESS_SCREEN)
-                    Assert.True(ViewerProject.Run(viewer, () => V.SingletonShared<viewer::IPlatformSpecific>.Instance.OpenProgressStateAsync("ToolsTests")));
-                // and the screens to go back to as they were
-                history.Clear();
-                foreach (var s in Enumerable.Reverse(screens))
-                    history.Push(s);
                 viewer::SettingsServiceBase.Instance.CurrentSettings.GridsIn3DMode.Value = viewer::settings.GridsIn3DMode.AboveBelow;
             }
-        }
+        });
 
         /// <summary>The heights of the planes the 3D grids are drawn on (MapGrid3d's containers above and below the camera).</summary>
         static (float above, float below) GridPlanes() =>
