@@ -68,7 +68,7 @@ namespace vim.Vimexp2 {
                 Func<string,bool> setProgressMsg) where T : vMesh, new() {
 
             int start_poly = 0;
-            int num_polys = maxFacesPerMesh;
+            int num_polys = Math.Min(maxFacesPerMesh, total_polys);
    
             // For example, 250 faces with a limit of 100 gives 3 parts (100, 100, 50). An exact
             // multiple such as 200 reports 3 in the log, but only 2 parts are made.
