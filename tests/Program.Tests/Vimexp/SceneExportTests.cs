@@ -177,6 +177,29 @@ namespace Program.Tests.Vimexp
             sc.NodeDataStorage.Dispose(false);
         }
 
+        [Fact]
+        public void ACancelledSceneLeavesNoSceneFileBehind()
+        {
+            Directory.CreateDirectory(dir);
+            var sc = new vimexp.Project.SceneStorageDesc(dir, "scene-3", "model.ifc");
+            sc.SetNodeData(new VimedTreeNode { worldTransform = Transform_d.CreateIdentity() }, 1, "scene-3");
+            var scene = new TestScene(sc, new TestUnitInfo(), new TestEntityExport(sc.EntityStorage));
+            var mat = scene.CreateMaterial("Concrete", 0f, null);
+            var mesh = MeshFromTriangles(new[] { (new Vector3d(0, 0, 0), new Vector3d(1, 0, 0), new Vector3d(0, 1, 0)) });
+            scene.StartNode("Slab", "Element", null, out int entityId);
+            scene.Add(mesh);
+            scene.StoreMeshData(mesh, new List<vimexp.Guid> { mat.Id }, out int meshId, out int skinId);
+            scene.AddNodeData(0, entityId, new vimexp.NodeData { meshId = meshId, skinId = skinId, meshCount = 1 });
+            scene.DoneEntity();
+
+            // The user cancelled: the scene file, written without its definition, is removed.
+            Assert.True(scene.Close(true).IsOk);
+            Assert.False(sc.MeshStorage.Close(true).IsOk);
+            Assert.False(File.Exists(sc.MeshStorage.FilePath));
+            sc.EntityStorage.DisposeAsync(CancellationToken.None).GetAwaiter().GetResult();
+            sc.NodeDataStorage.Dispose(true);
+        }
+
         class PropRow
         {
             public int entity_id { get; set; }

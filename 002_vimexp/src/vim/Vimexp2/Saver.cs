@@ -215,6 +215,8 @@ namespace vim.Vimexp2 {
                                 file.Write(m_writer);
                                 file.WriteStatistic(m_writer.BaseStream.Position);
                                 m_writer.Flush();
+                            } else {
+                                m_result_operation = new ResultInfo(Result.CANCEL);
                             }
                         } else {
                             m_result_operation = new ResultInfo(Result.Undefined);
@@ -227,6 +229,10 @@ namespace vim.Vimexp2 {
                     } catch(Exception ex) {
                         m_result_operation = ralveto.Utils.parseException(ex, "ThreadSaver.Close");
                     } finally {
+                        try {
+                            m_writer.Close();
+                        } catch {
+                        }
                         if(!m_result_operation.IsOk) {
                             Log.Write("vimexp.close : {0}, file will be deleted.", m_result_operation);
                             ralveto.Utils.TryDeleteFile(m_path_vimexp);
