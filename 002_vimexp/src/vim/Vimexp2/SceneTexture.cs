@@ -84,7 +84,10 @@ namespace vim.Vimexp2
 
                     // The descriptor is registered even if reading fails, though its data may be
                     // partial.
-                    sceneDef.textures.Add(data);
+                    if (!sceneDef.textures.Contains(data))
+                    {
+                        sceneDef.textures.Add(data);
+                    }
                 }
             }
             catch (Exception e)
