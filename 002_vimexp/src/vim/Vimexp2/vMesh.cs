@@ -600,9 +600,9 @@ namespace vim.Vimexp2
                 vv2 = other.GetTinnedPositions();
             }
             if (vv2 == null) return false;
-            // Steps through the point count in sampling strides. Full lists advance by the stride,
-            // while sampled lists advance by one.
-            for (int i = 0, j = 0, ii = 0; i < this.NumPoints; i += tinnedStep)
+            // Steps through the point count in sampling strides, or one by one for small meshes.
+            // Full lists advance by the stride, while sampled lists advance by one.
+            for (int i = 0, j = 0, ii = 0; i < this.NumPoints; i += this.UseTinned ? tinnedStep : 1)
             {
                 if (!vv1[j].AlmostEqual(vv2[ii], ACCURACY))
                 {
