@@ -65,7 +65,7 @@ namespace vimexp
         {
             // Null is treated as false before conversion.
             var boolValue = value ?? false;
-            var convertedValue = _boolConverter?.ConvertTo(boolValue, typeof(bool));
+            var convertedValue = _boolConverter?.ConvertTo(boolValue, _property.PropertyType);
             var container = OptionsContainerGetter(exportParams);
             if (container != null)
             {
