@@ -37,7 +37,8 @@ namespace vimexp
                     if (numAttvalues == 0)
                     {
                         Log.Write($"EntityAttribValue table is empty");
-                        // This return leaves the transaction open without a commit or rollback.
+                        // Nothing has been written yet, so the transaction is rolled back.
+                        _storage.dbc.Rollback();
                         return;
                     }
 
