@@ -569,7 +569,9 @@ namespace vimexp
 
                 // Null entries are hidden, failed or cancelled parts; the link locations and all
                 // part records are saved inside one transaction.
-                SaveDocumentAndPartContents(cadPartDescs.Where(item => item != null));
+                ResultInfo saveRes = SaveDocumentAndPartContents(cadPartDescs.Where(item => item != null));
+                if (!saveRes.IsOk)
+                    return saveRes;
 
                 OnProgress?.Invoke(progressSettings.tm_commit, null);
             }
