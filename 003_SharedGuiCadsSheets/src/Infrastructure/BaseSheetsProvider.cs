@@ -161,10 +161,8 @@ namespace SharedGui.Cads.Sheets.Infrastructure
 					CheckRecursive(node.Children, prevSelected);
 				}
 
-				// Nodes are matched by display text, so the first sheet with that name anywhere in
-				// the container wins when names repeat; folder names that equal a sheet name also
-				// match.
-				var sheet = node != null ? GetSheetByName(SheetContainer, node.Text) : null;
+				// Nodes are matched by the sheet they hold; folder nodes hold no sheet.
+				var sheet = node?.SSheet;
 
 				if (sheet != null)
 				{

@@ -74,6 +74,22 @@ namespace Program.Tests.Gui
         }
 
         [Fact]
+        public void EarlierSelectionOfASheetNamedLikeAnotherIsRestoredOnThatSheet()
+        {
+            var root = new SheetContainer("Drawing");
+            var level1 = new SheetContainer("Level 1");
+            level1.Add(new SSheet("Plan", 301) { guid = "g301" });
+            var level2 = new SheetContainer("Level 2");
+            level2.Add(new SSheet("Plan", 302) { guid = "g302" });
+            root.Add(level1);
+            root.Add(level2);
+            var provider = new HostSheets(root, new ExportParams { string_sheets = new List<string> { "g302" } });
+
+            bool isAll = true;
+            Assert.Equal(new[] { 302 }, provider.GetSelectedSheets(ref isAll).Select(s => s.id));
+        }
+
+        [Fact]
         public void UncheckingAFolderUnchecksItsSheets()
         {
             var provider = new HostSheets(Drawing(), new ExportParams());
