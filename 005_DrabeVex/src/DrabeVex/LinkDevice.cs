@@ -211,7 +211,6 @@ namespace DrabeVex
 
                     handle.Dispose();
                     handle = null;
-                    udid = null;
                 }
             }
         }
