@@ -153,9 +153,10 @@ public class ServiceClient {
 
     // returns null if app not found
     public AppMirrorClient? GetApp(int peer_id) {
-        // Reads appMap without taking _locker.
-        appMap.TryGetValue(peer_id, out AppMirrorClient? app);
-        return app;
+        lock (_locker) {
+            appMap.TryGetValue(peer_id, out AppMirrorClient? app);
+            return app;
+        }
     }
 
     /// <summary>
@@ -259,6 +260,7 @@ public class ServiceClient {
             wait_connect = false;
             disconnected_apps = new List<AppClient>(apps);
             apps.Clear();
+            apps.Add(appMaster);
             appMap.Clear();
         }
         try {

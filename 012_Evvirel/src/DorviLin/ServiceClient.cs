@@ -169,10 +169,9 @@ namespace DorviLin
         }
 
         /// <summary>
-        /// Reads appMap without taking _locker, so callers off the router thread may race with
-        /// connect and disconnect messages.
+        /// Reads appMap under _locker, like the other lookups.
         /// </summary>
-        public AppMirrorClient GetApp(int peer_id) { appMap.TryGetValue(peer_id, out AppMirrorClient app); return app; }
+        public AppMirrorClient GetApp(int peer_id) { lock (_locker) { appMap.TryGetValue(peer_id, out AppMirrorClient app); return app; } }
 
         /// <summary>
         /// NoInlining keeps GetCallingAssembly pointing at the real caller, so RPC services are

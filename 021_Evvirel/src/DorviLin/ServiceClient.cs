@@ -173,13 +173,15 @@ namespace DorviLin
 		}
 
 		/// <summary>
-		/// Reads appMap without the lock, so a concurrent connect or disconnect message can race
-		/// with this lookup.
+		/// Reads appMap under _locker, like the other lookups.
 		/// </summary>
 		public AppMirrorClient GetApp(int peer_id)
 		{
-			appMap.TryGetValue(peer_id, out AppMirrorClient app);
-			return app;
+			lock (_locker)
+			{
+				appMap.TryGetValue(peer_id, out AppMirrorClient app);
+				return app;
+			}
 		}
 
 		/// <summary>

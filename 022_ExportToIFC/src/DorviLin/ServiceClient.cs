@@ -165,13 +165,15 @@ namespace DorviLin
         }
 
         /// <summary>
-        /// Reads appMap without the lock, so it can race with connect and disconnect messages on
-        /// the router thread.
+        /// Reads appMap under _locker, like the other lookups.
         /// </summary>
         public AppMirrorClient GetApp(int peer_id)
         {
-            appMap.TryGetValue(peer_id, out var res);
-            return res;
+            lock (_locker)
+            {
+                appMap.TryGetValue(peer_id, out var res);
+                return res;
+            }
         }
 
         /// <summary>

@@ -234,12 +234,15 @@ namespace DorviLin
 
 
         /// <summary>
-        /// Reads appMap without the lock, unlike the other lookups here.
+        /// Reads appMap under _locker, like the other lookups.
         /// </summary>
         public AppMirrorClient GetApp(int peer_id)
         {
-            appMap.TryGetValue(peer_id, out var app);
-            return app;
+            lock (_locker)
+            {
+                appMap.TryGetValue(peer_id, out var app);
+                return app;
+            }
         }
 
 

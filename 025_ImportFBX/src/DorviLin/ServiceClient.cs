@@ -150,9 +150,11 @@ namespace DorviLin
         }
 
         public AppMirrorClient GetApp(int peer_id) {
-            // Reads appMap without taking _locker, unlike the other lookups.
-            appMap.TryGetValue(peer_id, out var app);
-            return app;
+            lock (_locker)
+            {
+                appMap.TryGetValue(peer_id, out var app);
+                return app;
+            }
         }
 
         #region PRIVATE_DATA

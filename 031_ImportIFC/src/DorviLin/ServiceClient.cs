@@ -197,12 +197,12 @@ namespace DorviLin
         }
 
         /// <summary>
-        /// Reads appMap without taking _locker, while the receive path changes the map under the
-        /// lock.
+        /// Reads appMap under _locker, like the other lookups.
         /// </summary>
         public AppMirrorClient GetApp(int peer_id)
         {
             AppMirrorClient app;
+            lock (_locker)
             {
                 appMap.TryGetValue(peer_id, out app);
             }

@@ -187,9 +187,11 @@ namespace DorviLin
 
 		public AppMirrorClient GetApp(int peer_id)
 		{
-			// This read takes no _locker, unlike the other lookups.
-			appMap.TryGetValue(peer_id, out var value);
-			return value;
+			lock (_locker)
+			{
+				appMap.TryGetValue(peer_id, out var value);
+				return value;
+			}
 		}
 
 		/// <summary>

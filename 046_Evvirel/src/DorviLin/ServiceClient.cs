@@ -201,8 +201,11 @@ namespace DorviLin
         /// </summary>
         public AppMirrorClient GetApp(int peer_id)
         {
-            this.appMap.TryGetValue(peer_id, out AppMirrorClient v);
-            return v;
+            lock (_locker)
+            {
+                this.appMap.TryGetValue(peer_id, out AppMirrorClient v);
+                return v;
+            }
         }
 
         /// <summary>

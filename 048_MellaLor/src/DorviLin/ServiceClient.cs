@@ -180,8 +180,11 @@ namespace DorviLin
 
 		public AppMirrorClient GetApp(int peer_id)
 		{
-			appMap.TryGetValue(peer_id, out AppMirrorClient app);
-			return app;
+			lock (_locker)
+			{
+				appMap.TryGetValue(peer_id, out AppMirrorClient app);
+				return app;
+			}
 		}
 
 		/// <summary>

@@ -152,8 +152,11 @@ namespace DorviLin
 
         public AppMirrorClient GetApp(int peer_id)
         {
-            appMap.TryGetValue(peer_id, out var app);
-            return app;
+            lock (_locker)
+            {
+                appMap.TryGetValue(peer_id, out var app);
+                return app;
+            }
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -179,12 +179,15 @@ namespace DorviLin
         }
 
         /// <summary>
-        /// Reads appMap without taking _locker, while router callbacks change it under the lock.
+        /// Reads appMap under _locker, like the other lookups.
         /// </summary>
         public AppMirrorClient GetApp(int peer_id)
         {
-            appMap.TryGetValue(peer_id, out var app);
-            return app;
+            lock (_locker)
+            {
+                appMap.TryGetValue(peer_id, out var app);
+                return app;
+            }
         }
 
         /// <summary>
