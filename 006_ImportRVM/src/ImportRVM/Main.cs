@@ -366,6 +366,8 @@ class Export {
         try {
             if (CurrentScenePart.Close(isCanceled).IsOk)
                 result = ResultInfo.Ok;
+            else
+                result = new ResultInfo(Result.Error, "Scene close failed");
         }
         catch (Exception ex) {
             result = new ResultInfo(Result.Error, ex.Message);
