@@ -32,6 +32,10 @@ namespace ImportRVM
                 m_LineMesh.m_linesMaterials.Add(material);
                 AddLines(lines);
             }
+
+            // The material stays only when this part added its own triangle surface.
+            if (data.surfaces.Count == 0)
+                _skinMaterials.RemoveAt(_skinMaterials.Count - 1);
         }
 
         /// <summary>
@@ -63,6 +67,7 @@ namespace ImportRVM
         {
             var material = new Material(colors);
             _skinMaterials.Add(material);
+            int surfaceCount = data.surfaces.Count;
 
             // Indexes.Count/3 is the next free face; for example, 12 indexes so far means the new
             // part starts at face 4.
@@ -73,6 +78,10 @@ namespace ImportRVM
                 m_LineMesh.m_linesMaterials.Add(material);
                 AddLines(lines);
             }
+
+            // The material stays only when this part added its own triangle surface.
+            if (data.surfaces.Count == surfaceCount)
+                _skinMaterials.RemoveAt(_skinMaterials.Count - 1);
         }
 
         public void CloseMesh(double maxFarSceneDistSq)
