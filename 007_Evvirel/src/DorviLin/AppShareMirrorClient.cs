@@ -56,8 +56,8 @@ namespace DorviLin
                 if (!mapLockHost.TryGetValue(lockHostId, out map))
                     return -1;
 
-                // Lookups are lowercased, but stored keys are kept as received, so a lock stored
-                // with capitals is never found here.
+                // Lookups are lowercased, and stored keys are kept as received but compared
+                // ignoring case, so a lock stored with capitals is still found here.
                 folder = folder.ToLowerInvariant();
 
                 int peer_id;
@@ -87,7 +87,7 @@ namespace DorviLin
                 Dictionary<string, int> map;
                 if (!mapLockHost.TryGetValue(lockHostId, out map))
                 {
-                    map = new Dictionary<string, int>();
+                    map = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
                     // An empty inner map is left behind after its last folder is released.
                     mapLockHost.Add(lockHostId, map);
                 }
