@@ -152,8 +152,8 @@ namespace DorviLin
                 msg.buf = new byte[8];
                 if (!_readFile(msg.buf))
                     return false;
-                // The header buffer is reused as the body, so an empty body leaves the 8 header
-                // bytes in buf.
+                // The header buffer is replaced by the body, so an empty body leaves an empty
+                // buf.
                 msg.type = msg.buf[0];
                 msg.peer_id = (int)msg.buf[1] & 0xff;
                 msg.src_peer_id = (int)msg.buf[2] & 0xff;
@@ -163,9 +163,9 @@ namespace DorviLin
                 len |= (int)((((uint)msg.buf[6]) << 16) & 0xff0000);
                 len |= (int)((((uint)msg.buf[7]) << 24) & 0x7f000000);
 
+                msg.buf = new byte[len];
                 if (len != 0)
                 {
-                    msg.buf = new byte[len];
                     if (!_readFile(msg.buf))
                         return false;
                 }
@@ -304,8 +304,9 @@ namespace DorviLin
                 {
                     return false;
                 }
-                // The handshake handle is dropped from the field here but not closed.
+                // The handshake handle is closed and dropped from the field here.
                 pipe_in = IntPtr.Zero;
+                Utils.CloseHandle(hPipeIn);
                 name = @"\\.\pipe\" + PIPE_NAME + "in" + pipe_name;
                 hPipeIn = Utils.CreateFile(name, GENERIC_WRITE, 0, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero);
                 if (hPipeIn.ToInt32() == -1)
