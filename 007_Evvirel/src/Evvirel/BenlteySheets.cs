@@ -547,11 +547,11 @@ namespace Evvirel
 
 		/// <summary>
 		/// Computes each displayed attachment's crop box, placement and scale relative to the sheet
-		/// origin. The passed model is replaced by the active model.
+		/// origin. The active model is used only when no model is passed.
 		/// </summary>
 		private void InsertViewportsToSheet(SSheet sheet, IPrinterForm printerForm, DgnModel model_sheet)
 		{
-			model_sheet = Session.Instance.GetActiveDgnModel();
+			model_sheet = model_sheet ?? Session.Instance.GetActiveDgnModel();
 			UnitDefinition storage_unit = model_sheet.GetModelInfo().GetStorageUnit();
 			DPoint3d sheet_origin = (DPoint3d)model_sheet.GetModelInfo().GetSheetDefinition().Origin;
 			double annotation_scale = model_sheet.GetDgnModel().GetModelInfo().AnnotationScaleFactor;
