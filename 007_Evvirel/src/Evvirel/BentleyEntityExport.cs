@@ -20,12 +20,13 @@ namespace Evvirel
 {
     /// <summary>
     /// Writes element, level, point-cloud and file properties into the shared entity storage. Cell
-    /// instances with the same ElementId are exported once and then copied.
+    /// instances with the same ElementId in the same model are exported once and then copied.
     /// </summary>
     public class BentleyEntityExport : EntityExport
     {
         private readonly EvvirelIdGenerator _evvirelIdGenerator;
         private Dictionary<ElementId, int> _cellsAttributes = new Dictionary<ElementId, int>();
+        private Dictionary<int, string> _cellsRootModels = new Dictionary<int, string>();
         private const string lineStyleParams = "LineStyleParams";
         private const string materialProjectionParameters = "MaterialProjectionParameters";
         private readonly double sqPerMaster;
@@ -406,11 +407,13 @@ namespace Evvirel
             // Things like properties should be copies only once
             if (element is CellHeaderElement || element is ParametricCellElement)
             {
-                // Cell instances are cached by ElementId for the lifetime of this object. The
+                // Cell instances are cached by ElementId and model for the lifetime of this object. The
                 // first occurrence becomes the root whose properties later ones copy.
                 var cellId = element.ElementId;
+                var cellModel = element.DgnModel.GetDgnFile().GetFileName() + "|" + element.DgnModel.ModelName;
 
-                if (_cellsAttributes.TryGetValue(cellId, out var rootId))
+                if (_cellsAttributes.TryGetValue(cellId, out var rootId) &&
+                    _cellsRootModels.TryGetValue(rootId, out var rootModel) && rootModel == cellModel)
                 {
                     // Repeats copy the root's stored properties instead of reading the host again.
                     // They still get their own path item.
@@ -421,7 +424,11 @@ namespace Evvirel
 
                 // The root is registered before its attributes are written, so an exception during
                 // the export still leaves it cached.
-                _cellsAttributes.Add(cellId, id);
+                if (!_cellsAttributes.ContainsKey(cellId))
+                {
+                    _cellsAttributes.Add(cellId, id);
+                    _cellsRootModels.Add(id, cellModel);
+                }
             }
 
             ExportEntityAttributes(id, element);
