@@ -118,14 +118,14 @@ namespace Evvirel
 
         /// <summary>
         /// For each level, every collected object is checked against it and the level node is
-        /// created lazily. Returns false on cancel and also when it finishes.
+        /// created lazily. Returns true on cancel and false when it finishes.
         /// </summary>
         public bool DistributionObjectsByLayers(LevelCache levelCache)
         {
             foreach (var level in levelCache.GetHandles())
             {
                 pb.SetInfo("Export Level " + level.DisplayName, false);
-                if (pb.isCanceled) return false;
+                if (pb.isCanceled) return true;
                 lhandle = level;
                 isLayerCreated = false;
                 if (LayerCreatingEvent == null)
