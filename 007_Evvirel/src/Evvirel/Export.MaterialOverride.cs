@@ -192,11 +192,11 @@ namespace Evvirel {
             byte[] bytes = BitConverter.GetBytes(displayParams.LineColorTBGR);
             if (displayParams.IsLineColorTBGR) {
                 // T - transparency; B - Blue; G - Green; R - Red
-                data.transparency = bytes[0] / 255.0f;
+                data.transparency = bytes[3] / 255.0f;
                 data.diffuse_color = new vim.Vector3() {
-                    x = bytes[3] / 255.0f,
-                    y = bytes[2] / 255.0f,
-                    z = bytes[1] / 255.0f
+                    x = bytes[0] / 255.0f,
+                    y = bytes[1] / 255.0f,
+                    z = bytes[2] / 255.0f
                 };
             } else {
                 data.diffuse_color = new vim.Vector3() {
