@@ -160,6 +160,10 @@ namespace Evvirel {
                             }
                         }
                     } else {
+						// A point cloud node has no children of its own.
+						if (dgn_pair.pq != null)
+							yield break;
+						
 						// Attachments must be loaded before point clouds and nested attachments
 						// can be listed.
 						dgn_pair.model.ReadAndLoadDgnAttachments(new DgnAttachmentLoadOptions(true, false, false));
