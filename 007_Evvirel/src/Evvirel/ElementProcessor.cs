@@ -78,7 +78,7 @@ namespace Evvirel
             lineMesh.data.topology = vimexp.MeshDesc.TopologyType.Lines;
             m_mat = new MaterialDesc();
             isElementLineType = Utils.IsLineType(element);
-            var displayStyle = Export.m_view_info.GetDisplayStyle();
+            var displayStyle = Export.m_view_info?.GetDisplayStyle();
 
             using (var ECInstances = DgnECManager.Manager.GetElementProperties(m_element, ECQueryProcessFlags.SearchAllExtrinsic))
             {

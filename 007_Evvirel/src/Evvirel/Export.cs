@@ -484,7 +484,7 @@ namespace Evvirel
 
                 if (isModelFilled && exportArgs.export_params.model3d && exp_link_code == ExpLinkCode.EXPORT)
                 {
-                    view_info.EnsureLevelMaskCoverage();
+                    view_info?.EnsureLevelMaskCoverage();
 
                     CurrentScenePart.ExportElements(model.GetDgnModel(), model.GetLevelCache());
                 }
@@ -549,6 +549,7 @@ namespace Evvirel
 
                         var sceneId = project.CreateScenePart(mainSceneId, scenePartName, CurrentScenePart?.Node, xform, scenePartName, mergeData, new DefaultModelAttributesExporter(nodeId => nodesEntities.ExportEntityAttributesPQ(nodeId, pq.DgnModel, pq)));
                         project.nodesEntities.DoneEntity();
+                        _currentItemPath.Pop();
                         return;
                     }
 

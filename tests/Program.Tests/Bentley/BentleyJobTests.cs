@@ -112,6 +112,14 @@ namespace Program.Tests.Bentley
             Assert.Equal(0, result.res);
             Assert.Equal(new[] { "C-1", "S-1" }, Marks(target.folder, target.revId, target.docId).OrderBy(m => m));
         }
+        public void Job1_ExportWithNoViewFound_StillWritesTheModelsElements()
+        {
+            var target = NewProject();
+            var result = Export(target, new ExportParams { model3d = true, views = true, view = "No such group:1" });
+
+            Assert.Equal(0, result.res);
+            Assert.Equal(new[] { "C-1", "S-1" }, Marks(target.folder, target.revId, target.docId).OrderBy(m => m));
+        }
         public void Job1_ASecondExportWhileOneRuns_IsRefusedAsAProtocolConflict()
         {
             var running = new Evvirel.ProgressBar(plugin.Value, _ => { }, new ProgressAsyncBase());
@@ -190,6 +198,7 @@ namespace Program.Tests.Bentley
         }
 
         [Fact] public void Job1_ExportThroughOnExport_WritesTheModelsElementsIntoTheProject() => Run(nameof(BentleyJobs.Job1_ExportThroughOnExport_WritesTheModelsElementsIntoTheProject));
+        [Fact] public void Job1_ExportWithNoViewFound_StillWritesTheModelsElements() => Run(nameof(BentleyJobs.Job1_ExportWithNoViewFound_StillWritesTheModelsElements));
         [Fact] public void Job1_ASecondExportWhileOneRuns_IsRefusedAsAProtocolConflict() => Run(nameof(BentleyJobs.Job1_ASecondExportWhileOneRuns_IsRefusedAsAProtocolConflict));
         [Fact] public void Job2_ViewsAndSheetsAreListed_AndASheetIsExportedAsPdf() => Run(nameof(BentleyJobs.Job2_ViewsAndSheetsAreListed_AndASheetIsExportedAsPdf));
         [Fact] public void Job3_FromIssue_SelectsTheNamedElement_AndIsolatesIt() => Run(nameof(BentleyJobs.Job3_FromIssue_SelectsTheNamedElement_AndIsolatesIt));
