@@ -102,10 +102,14 @@ namespace Evvirel
             if (m_current_surface.topology == TopologyType.Triangles)
             {
                 m_current_surface.face_count = Indexes.Count / 3 - m_current_surface.first_face;
-                // An empty triangle surface is dropped, but the material added for it in
-                // InitSurface stays in the list.
+                // An empty triangle surface is dropped, along with the material added for it in
+                // InitSurface.
                 if (m_current_surface.face_count == 0)
+                {
+                    if (isNewSurface)
+                        _skinMaterials.RemoveAt(_skinMaterials.Count - 1);
                     return;
+                }
 
                 if (isNewSurface)
                     data.surfaces.Add(m_current_surface);
