@@ -83,7 +83,7 @@ namespace Evvirel
                         Hash = (int)Hash.Int(sheetValue.TempFilePath + "|" + sheetValue.name, 0),
                         IsExpanded = true
                     };
-                    tempNode.Parent.Add(tempNode);
+                    newNode.Parent.Add(tempNode);
                     tempNode.Children.Add(newNode);
                 }
                 else
