@@ -98,19 +98,19 @@ namespace Evvirel
         /// <param name="storageUnit"> Юнит в модели </param>
         public static double UnitsToScale(UnitDefinition storageUnit)
         {
-            // The value is a factor per storage unit; for example millimetres give 0.3048 and rods
-            // give 12. Any unit not listed gives 1.
-            double scale = 1; //Кол-во метров в 1 uor (Фут = 0.3048)
+            // The value is a factor per storage unit that callers divide by to get metres; for
+            // example millimetres give 1000 and rods give 12. Any unit not listed gives 1.
+            double scale = 1;
             switch (storageUnit.IsStandardUnit)
             {
                 case StandardUnit.MetricMillimeters:
-                    scale = 0.3048;
+                    scale = 1000;
                     break;
                 case StandardUnit.MetricCentimeters:
-                    scale = 30.48;
+                    scale = 100;
                     break;
                 case StandardUnit.MetricDecimeters:
-                    scale = 304.8;
+                    scale = 10;
                     break;
                 case StandardUnit.EnglishRods:
                     scale = 12;
