@@ -607,7 +607,7 @@ namespace Evvirel
 				// native call returns, so the box never has zero volume.
 				if (Math.Abs(range.ZSize) < num)
 				{
-					range.Low = new DPoint3d(range.Low.X, range.Low.Y, range.Low.Z + num2);
+					range.Low = new DPoint3d(range.Low.X, range.Low.Y, range.Low.Z - num2);
 				}
 				if (Math.Abs(range.XSize) < num)
 				{
