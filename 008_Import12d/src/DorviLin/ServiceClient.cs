@@ -215,9 +215,12 @@ public class ServiceClient
 
     public AppMirrorClient GetApp(int peer_id)
     {
-        // This read does not take _locker, unlike the rest of the class.
-        appMap.TryGetValue(peer_id, out var app);
-        return app;
+        // This read takes _locker, like the rest of the class.
+        lock (_locker)
+        {
+            appMap.TryGetValue(peer_id, out var app);
+            return app;
+        }
     }
 
     /// <summary>
