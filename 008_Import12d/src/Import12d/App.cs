@@ -18,6 +18,7 @@ public class App : System.Windows.Application
     protected override void OnStartup(System.Windows.StartupEventArgs e)
     {
         ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
+        DispatcherUnhandledException += Dispatcher_UnhandledException;
 
         Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("en-US");
         Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.CreateSpecificCulture("en-US");

@@ -35,6 +35,7 @@ namespace ImportFBX
 
             // The app closes only through DoExit, because no window exists to end it.
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            DispatcherUnhandledException += Dispatcher_UnhandledException;
 
             // A fixed culture keeps number and date formatting independent of the machine.
             var culture = new System.Globalization.CultureInfo("en-US");
