@@ -157,6 +157,10 @@ internal class Export
 				{
 					result = ResultInfo.Ok;
 				}
+				else
+				{
+					result = ResultInfo.UnexpectedError;
+				}
 			}
 			catch (Exception ex)
 			{
