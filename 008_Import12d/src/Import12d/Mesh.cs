@@ -491,12 +491,12 @@ namespace Import12d
 							z = HexStringtoDouble(points[2])
 						};
 					} else {
-						// Decimal values use double.Parse with the current culture, unlike the
-						// invariant parsing used for weight and z. The text "null" becomes 0.
+						// Decimal values use double.Parse with the invariant culture, like the
+						// parsing used for weight and z. The text "null" becomes 0.
 						return new Vector3d {
-							x = points[0] == "null" ? 0 : double.Parse (points [0]),
-							y = points[1] == "null" ? 0 : double.Parse (points [1]),
-							z = points[2] == "null" ? 0 : double.Parse (points [2])
+							x = points[0] == "null" ? 0 : double.Parse (points [0], CultureInfo.InvariantCulture),
+							y = points[1] == "null" ? 0 : double.Parse (points [1], CultureInfo.InvariantCulture),
+							z = points[2] == "null" ? 0 : double.Parse (points [2], CultureInfo.InvariantCulture)
 						};
 					}
 				}
@@ -519,8 +519,8 @@ namespace Import12d
 						};
 					} else {
 						return new Vector3d {
-							x = points[0] == "null" ? 0 : double.Parse(points[0]),
-							y = points[1] == "null" ? 0 : double.Parse(points[1]),
+							x = points[0] == "null" ? 0 : double.Parse(points[0], CultureInfo.InvariantCulture),
+							y = points[1] == "null" ? 0 : double.Parse(points[1], CultureInfo.InvariantCulture),
 							z = z
 						};
 					}
