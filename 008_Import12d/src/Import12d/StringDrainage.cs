@@ -51,17 +51,17 @@ namespace Import12d
 			foreach (var pitData in pitDatas)
 			{
 				// If any pit has no name and both inverts are non-zero, both ends come from the
-				// 1-based pit indexes and the loop ends. This path does not check the indexes
-				// against the list size.
-				if (string.IsNullOrEmpty(pitData.PitName) && invert_ds != 0.0 && invert_us != 0.0)
+				// 1-based pit indexes and the loop ends, provided both indexes fall within the list.
+				if (string.IsNullOrEmpty(pitData.PitName) && invert_ds != 0.0 && invert_us != 0.0
+					&& us_pit_index >= 1 && pitDatas.Count >= us_pit_index && ds_pit_index >= 1 && pitDatas.Count >= ds_pit_index)
 				{
 					Us_point = new vim.Vector3d(pitDatas[us_pit_index - 1].x, pitDatas[us_pit_index - 1].y, invert_us + Diameter / 2.0);
 					Ds_point = new vim.Vector3d(pitDatas[ds_pit_index - 1].x, pitDatas[ds_pit_index - 1].y, invert_ds + Diameter / 2.0);
 					return;
 				}
 				// With no upstream name, both ends come from the 1-based indexes once both fit
-				// within the list. An index left at -1 here gives position -2 and throws.
-				if (null == calculated_us_pit_name && invert_ds != 0.0 && invert_us != 0.0 && pitDatas.Count >= us_pit_index && pitDatas.Count >= ds_pit_index)
+				// within the list.
+				if (null == calculated_us_pit_name && invert_ds != 0.0 && invert_us != 0.0 && us_pit_index >= 1 && ds_pit_index >= 1 && pitDatas.Count >= us_pit_index && pitDatas.Count >= ds_pit_index)
 				{
 					Us_point = new vim.Vector3d(pitDatas[us_pit_index - 1].x, pitDatas[us_pit_index - 1].y, invert_us + Diameter / 2.0);
 					Ds_point = new vim.Vector3d(pitDatas[ds_pit_index - 1].x, pitDatas[ds_pit_index - 1].y, invert_ds + Diameter / 2.0);
