@@ -15,7 +15,7 @@ namespace DorviLin
     /// <summary>
     /// Tracks the connection to the coordination service and every peer app it reports. The apps
     /// list and appMap are only read or changed under _locker, and appMaster is always the first
-    /// entry of apps until a disconnect clears it.
+    /// entry of apps, also after a disconnect.
     /// </summary>
     public class ServiceClient
     {
@@ -249,12 +249,15 @@ namespace DorviLin
         }
 
         /// <summary>
-        /// This read takes no lock, unlike the other lookups.
+        /// This read takes the lock, like the other lookups.
         /// </summary>
         public AppMirrorClient GetApp(int peer_id)
         {
-            appMap.TryGetValue(peer_id, out AppMirrorClient app_mirror);
-            return app_mirror;
+            lock (_locker)
+            {
+                appMap.TryGetValue(peer_id, out AppMirrorClient app_mirror);
+                return app_mirror;
+            }
         }
         /// <summary>
         /// Initializes the client.
@@ -380,6 +383,7 @@ namespace DorviLin
                 wait_connect = false;
                 new_apps = new List<AppClient>(apps);
                 apps.Clear();
+                apps.Add(appMaster); // keep master node in collection
                 appMap.Clear();
             }
             try
