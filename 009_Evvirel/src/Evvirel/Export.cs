@@ -95,6 +95,10 @@ namespace Evvirel
 						{
                             result = ResultInfo.Ok;
 						}
+                        else
+                        {
+                            result = new ResultInfo(Result.Exception, null);
+                        }
                     }
                     catch (Exception ex)
                     {
@@ -115,6 +119,7 @@ namespace Evvirel
                 catch (Exception ex)
                 {
                     SLog.Write("Exception occured during export closing: {0}", ex.ToString());
+                    result = new ResultInfo((Result)BaseResult.Exception, ex.Message);
                 }
                 if (exportProgress != null)
                 {
@@ -293,8 +298,8 @@ namespace Evvirel
                     vim.SMarker.Sheet sheet = new vim.SMarker.Sheet();
                     sheet.name = json.RootElement.GetProperty("SHEET_NAME").GetString();
                     sheet.number = json.RootElement.GetProperty("SHEET_NUMBER").GetString();
-                    // The id is the hash of the JsonElement, not of the GUID text.
-                    sheet.id = json.RootElement.GetProperty("SHEET_GUID").GetHashCode();
+                    // The id is the hash of the GUID text, as VSHEETS.AddSheet gives the exported sheet.
+                    sheet.id = json.RootElement.GetProperty("SHEET_GUID").GetString().GetHashCode();
                     sheet.guid = json.RootElement.GetProperty("SHEET_GUID").GetString();
                     sheet.viewScale = (float)json.RootElement.GetProperty("SHEET_ZOOM").GetDouble();
 
