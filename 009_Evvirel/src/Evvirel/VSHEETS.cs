@@ -36,6 +36,8 @@ namespace Evvirel
 
         const string PDFRenderPlugin = "PDFRenderPlugin.dll";
         delegate void LogFuncDelegate(bool error, IntPtr pStr);
+        static readonly LogFuncDelegate logFuncDelegate = Log;
+        static readonly GetClockTickDelegate clockTickDelegate = Dummy;
 
         /// <summary>
         /// Candidate paper sizes in millimetres, stored landscape (x &gt;= y): three groups of six
@@ -291,7 +293,7 @@ namespace Evvirel
 
                     int pagesCount = 0, test = 0;
 
-                    Lib_Init(224, 175, Dummy, null, Log);
+                    Lib_Init(224, 175, clockTickDelegate, null, logFuncDelegate);
                     int retVal = Lib_Parse_CStr(MarshalStringToNative(sheetPath, pStr), ref DocHandle, ref pagesCount, ref test);
 
                     if (retVal == 0)
