@@ -431,6 +431,7 @@ namespace Evvirel {
 
             // Creating the progress bar marks the export as running until ProgressBar.End clears
             // it.
+            try {
             exportProgress = new ProgressBar(this, answer, progress);
             m_export = new Export(export_args, exportProgress);
             m_export.Init();
@@ -472,7 +473,7 @@ namespace Evvirel {
             // empty list, or no sheet export at all, sends the single entry "none".
             if (export_args.export_params.all_sheets && export_args.export_params.sheets) {
 
-                if (m_sheets_list.Count == 0) {
+                if (m_sheets_list == null || m_sheets_list.Count == 0) {
                     sheets.Add("none");
                 } else {
                     foreach (var sh in m_sheets_list) {
@@ -496,6 +497,15 @@ namespace Evvirel {
             // Handing the JSON to the host starts the export. The host then calls the OnStories,
             // OnMesh, OnSheets and OnFinish handlers.
             m_exportCallback(jsonObject.ToJsonString());
+            } catch (Exception e) {
+                string errorMessage = e.ToString();
+                SLog.Write(errorMessage);
+                exportProgress = null;
+                answer(ExportArgs.SerializeToBytes(new ExportArgs() {
+                    res = -3,
+                    error_message = errorMessage
+                }));
+            }
         }
 
         public void OnGetViews(AppCommon from, byte[] data, Action<byte[]> answer) {
@@ -536,7 +546,7 @@ namespace Evvirel {
                     return;
 
                 // With no sheets the parameters are returned unchanged and no dialog is shown.
-                if (m_sheets_list.Count == 0) {
+                if (m_sheets_list == null || m_sheets_list.Count == 0) {
                     var ldata = new vim.ExportSheetsDialog() {export_params = exportParams, is_cancel = false, is_prev = false};
                     answer(vim.ExportSheetsDialog.SerializeToBytes(ldata));
                     return;

@@ -27,12 +27,13 @@ namespace Program.Tests.Bridges
             Bridge bridge;
             bool streamModel = true, streamSheets;
 
-            void Start()
+            void Start(bool listViews = true)
             {
                 bridge = new Bridge();
                 bridge.OnStartUp5("Vectorworks Architect", "2024 SP2");
                 bridge.OnDocumentChanged(file);
-                bridge.OnGetListOfViews("{\"VIEW\":[\"Top/Plan\"],\"SHEETS\":[\"A-101\",\"A-102\"],\"PLANS2D\":[]}");
+                if (listViews)
+                    bridge.OnGetListOfViews("{\"VIEW\":[\"Top/Plan\"],\"SHEETS\":[\"A-101\",\"A-102\"],\"PLANS2D\":[]}");
                 // What ShowExportDialog5 stores before it asks the hub to start an export (the hub then sends OnExport).
                 Bridge.m_exportCallback = OnExport;
                 Bridge.m_OnMarkerViewCallback = (json, show) => shownMarkers.Add(json);
@@ -127,6 +128,30 @@ namespace Program.Tests.Bridges
                 Assert.Empty(exportRequests);
             }
 
+            public void AllSheetsAskedBeforeTheViewsAreListed()
+            {
+                Start(listViews: false);
+                Assert.True(LinkedToHub(), "Vectorworks did not link to the hub");
+                using var prj = new ImporterProject(file);
+                Assert.Equal(0, Export(prj, p => { p.sheets = true; p.all_sheets = true; }).res);
+                var request = System.Text.Json.JsonDocument.Parse(exportRequests.Single()).RootElement;
+                Assert.Equal(new[] { "none" }, request.GetProperty("SHEETS").EnumerateArray().Select(e => e.GetString()));
+            }
+
+            public void AFailedExportStartDoesNotBlockTheNext()
+            {
+                Start();
+                Assert.True(LinkedToHub(), "Vectorworks did not link to the hub");
+                using var prj = new ImporterProject(file);
+                // the hub asks before the plug-in's export dialog handed its callback over
+                Bridge.m_exportCallback = null;
+                vim.ExportArgs first = null;
+                bridge.OnExport(null, vim.ExportArgs.SerializeToBytes(prj.ExportArgs()), b => first = vim.ExportArgs.Deserialize(b), new ralveto.ProgressAsyncBase());
+                Assert.NotEqual(0, first.res);
+                Bridge.m_exportCallback = OnExport;
+                Assert.Equal(0, Export(prj).res);
+            }
+
             public void SwitchbackShowsTheObject()
             {
                 Start();
@@ -153,6 +178,12 @@ namespace Program.Tests.Bridges
 
         [Fact]
         public void SecondExportWhileOneRunsIsAProtocolConflict() => InHost(nameof(VectorworksHost.SecondExportIsAConflict));
+
+        [Fact]
+        public void AllSheetsAskedBeforeThePlugInListedItsViewsAskForNone() => InHost(nameof(VectorworksHost.AllSheetsAskedBeforeTheViewsAreListed));
+
+        [Fact]
+        public void AnExportThatFailedToStartDoesNotRefuseTheNext() => InHost(nameof(VectorworksHost.AFailedExportStartDoesNotBlockTheNext));
 
         [Fact]
         public void SwitchbackShowsTheNamedObjectInVectorworks() => InHost(nameof(VectorworksHost.SwitchbackShowsTheObject));
