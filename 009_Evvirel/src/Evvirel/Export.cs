@@ -271,12 +271,12 @@ namespace Evvirel
                             };
                             var top = new vim.SPlane()
                             {
-                                distBind = -(posNew.z + depth),
+                                distBind = -(posNew.z - depth),
                                 normalBind = new vim.Vector3(0, 0, -1)
                             };
                             var bottom = new vim.SPlane()
                             {
-                                distBind = posNew.z - depth,
+                                distBind = posNew.z + depth,
                                 normalBind = new vim.Vector3(0, 0, 1)
                             };
                             // A non-positive width leaves SectionCuts as an empty list, not null.

@@ -75,8 +75,8 @@ namespace Evvirel
                 SPlane5 xCMinP = new SPlane5() { dist = xCMaxP.dist + xCMin, normal = new Vector3() { x = 0, y = -1, z = 0 } };
                 SPlane5 yCMaxP = new SPlane5() { dist = tmp.x + xCMax, normal = new Vector3() { x = 1, y = 0, z = 0 } };
                 SPlane5 yCMinP = new SPlane5() { dist = -(tmp.x - xCMax), normal = new Vector3() { x = -1, y = 0, z = 0 } };
-                SPlane5 zCMinP = new SPlane5() { dist = -(tmp.z + yCMax), normal = new Vector3() { x = 0, y = 0, z = -1 } };
-                SPlane5 zCMaxP = new SPlane5() { dist = tmp.z - yCMax, normal = new Vector3() { x = 0, y = 0, z = 1 } };
+                SPlane5 zCMinP = new SPlane5() { dist = -(tmp.z - yCMax), normal = new Vector3() { x = 0, y = 0, z = -1 } };
+                SPlane5 zCMaxP = new SPlane5() { dist = tmp.z + yCMax, normal = new Vector3() { x = 0, y = 0, z = 1 } };
 
                 // Section planes are added only when CLIP[7] is positive. Otherwise the clip box
                 // is ignored.
