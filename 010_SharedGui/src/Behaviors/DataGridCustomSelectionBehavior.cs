@@ -119,7 +119,7 @@ public class DataGridCustomSelectionBehavior : Behavior<DataGrid>
                 // clicking the same row twice gives a range of one.
                 if (LastClickedItem != null)
                 {
-                    var lastIndex = AssociatedObject.Items.IndexOf(LastClickedItem);
+                    var lastIndex = AssociatedObject.Items.IndexOf(LastClickedItem) is var found and >= 0 ? found : currentIndex;
                     var start     = Math.Min(lastIndex, currentIndex);
                     var end       = Math.Max(lastIndex, currentIndex);
                     for (var index = start; index <= end; index++)
