@@ -38,6 +38,7 @@ public sealed class NestedScrollViewerBehavior : Behavior<ScrollViewer>
                     AssociatedObject.RaiseEvent(eventArg);
                 }
 
+                e.Handled = true;
                 return;
             }
         }
