@@ -26,7 +26,7 @@ namespace BribeRo
                 return;
             }
 
-            // Only a null value clears the block. A non-null value is appended after the inlines
+            // A null value clears the block. A non-null value replaces the inlines
             // already present.
             if (e.NewValue == null)
             {
@@ -34,6 +34,7 @@ namespace BribeRo
                 return;
             }
 
+            textBlock.Inlines.Clear();
             textBlock.Inlines.Add((Inline)e.NewValue);
         }
     }
