@@ -49,7 +49,8 @@ namespace SharedGui.Controls
 
         public Task<PopupWithTimeoutStatus> DelayAsync(TimeSpan timeout, CancellationToken cancellationToken)
         {
-            _completionSource = new TaskCompletionSource<PopupWithTimeoutStatus>();
+            var completionSource = new TaskCompletionSource<PopupWithTimeoutStatus>();
+            _completionSource = completionSource;
 
             Timeout = timeout;
 
@@ -67,7 +68,7 @@ namespace SharedGui.Controls
 
                     // Stops ticking once another path has completed the task, leaving Timeout at
                     // its current value.
-                    if (_completionSource.Task.IsCompleted)
+                    if (completionSource.Task.IsCompleted)
                     {
                         return;
                     }
@@ -76,7 +77,7 @@ namespace SharedGui.Controls
                     await AddSecondsAsync(-1);
                 }
 
-                _completionSource.TrySetResult(PopupWithTimeoutStatus.Timeout);
+                completionSource.TrySetResult(PopupWithTimeoutStatus.Timeout);
             }, cancellationToken);
 
             return _completionSource.Task;
