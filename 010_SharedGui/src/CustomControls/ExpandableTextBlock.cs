@@ -20,6 +20,8 @@ namespace SharedGui.CustomControls
         public event EventHandler Expanded;
         public event EventHandler Collapsed;
 
+        private TextBlock collapsedText;
+
         public bool IsExpanded => (bool) GetValue(IsExpandedProperty);
         public bool IsTrimmed => (bool) GetValue(IsTrimmedProperty);
 
@@ -50,6 +52,7 @@ namespace SharedGui.CustomControls
             if (!(GetTemplateChild("PART_CollapseButton") is Button collapseButton))
                 return;
 
+            collapsedText = collapsedTextBlock;
             collapsedTextBlock.SizeChanged += CollapsedTextBlock_SizeChanged;
             expandButton.Click += ExpandButton_OnClick;
             collapseButton.Click += CollapseButton_OnClick;
@@ -92,6 +95,14 @@ namespace SharedGui.CustomControls
 
             bool isTrimmed = IsTextTrimmed(collapsedTextBlock);
             SetValue(IsTrimmedProperty, isTrimmed);
+        }
+
+        protected override void OnTextChanged(TextChangedEventArgs e)
+        {
+            base.OnTextChanged(e);
+
+            if (collapsedText != null)
+                SetValue(IsTrimmedProperty, IsTextTrimmed(collapsedText));
         }
 
         private void ExpandButton_OnClick(object sender, RoutedEventArgs e)
