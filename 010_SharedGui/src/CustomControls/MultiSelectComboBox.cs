@@ -19,6 +19,7 @@ namespace SharedGui.CustomControls
   public class MultiSelectComboBox : ComboBox
   {
     private Popup _dropDown;
+    private double _initialHorizontalOffset;
     private TextBlock _labelTextBlock;
     private ContentPresenter _contentPresenter;
     private SearchBox _searchBox;
@@ -245,6 +246,7 @@ namespace SharedGui.CustomControls
           && GetTemplateChild("PART_Label") is TextBlock labelTextBlock)
       {
         _dropDown = dropDown;
+        _initialHorizontalOffset = dropDown.HorizontalOffset;
         _labelTextBlock = labelTextBlock;
       }
     }
@@ -299,10 +301,10 @@ namespace SharedGui.CustomControls
           _selectAllCheckBox.IsChecked = null;
         // For example, 3 of 10 selected shows the resource format filled with 3.
         _contentPresenter.Content = string.Format(PellaTia.Resources.MultiSelect_NItemsSelected, items.Count);
-
-        // Forward the event
-        base.OnSelectionChanged(e);
       }
+
+      // Forward the event
+      base.OnSelectionChanged(e);
     }
 
     /// <summary>
@@ -352,9 +354,9 @@ namespace SharedGui.CustomControls
       if (_dropDown == null || _labelTextBlock == null)
         return;
 
-      // Adds to the existing offset rather than replacing it, so each call shifts the popup
-      // further; it is called only from Loaded.
-      var initialHorizontalOffset = _dropDown.HorizontalOffset;
+      // Adds to the offset the popup had when the template was applied, so repeated calls give
+      // the same result; it is called only from Loaded.
+      var initialHorizontalOffset = _initialHorizontalOffset;
       // For example, a visible label 40 wide with margins 4 and 6 moves the popup 50 to the right.
       var addOnOffset = _labelTextBlock.IsVisible
         ? _labelTextBlock.ActualWidth + _labelTextBlock.Margin.Left + _labelTextBlock.Margin.Right
