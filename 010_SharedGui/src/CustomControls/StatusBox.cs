@@ -95,19 +95,19 @@ public class StatusBox : Label
     #region DependencyPropertyChangedHandling
 
     /// <summary>
-    /// Assigning a command makes the box removable, and clearing it to null hides the icon again.
+    /// Assigning a command makes the box removable unless it is read-only, and clearing it to null hides the icon again.
     /// </summary>
     private static void RemoveCommandChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
         if (d is not StatusBox box) return;
 
         // This sets a local value, which replaces any binding placed on IsRemovable.
-        box.IsRemovable = e.NewValue is ICommand;
+        box.IsRemovable = e.NewValue is ICommand && !box.IsReadOnly;
     }
 
     /// <summary>
-    /// IsRemovable is overwritten from the read-only flag alone, so whichever of RemoveCommand or
-    /// IsReadOnly changed last decides it.
+    /// IsRemovable is overwritten from the read-only flag alone; a later RemoveCommand change
+    /// cannot make a read-only box removable.
     /// </summary>
     private static void IsReadOnlyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
