@@ -187,7 +187,7 @@ public class TimePicker : Control
     public TimePicker()
     {
         // The short time pattern containing 'H' means a 24-hour clock.
-        _is24HoursFormat = CultureInfo.DefaultThreadCurrentCulture.DateTimeFormat.ShortTimePattern.Contains('H');
+        _is24HoursFormat = (CultureInfo.DefaultThreadCurrentCulture ?? CultureInfo.CurrentCulture).DateTimeFormat.ShortTimePattern.Contains('H');
         HoursItemsSource = GetHoursItemsSource(_is24HoursFormat);
         MinutesItemsSource = GetMinutesItemsSource();
 
