@@ -132,6 +132,12 @@ public class TreeViewItem : System.Windows.Controls.TreeViewItem
             {
                 if (ItemContainerType == TreeViewItemType.Wide || SelectionEnabled)
                 {
+                    if (ReferenceEquals(_indentedElement, _toggleButton))
+                    {
+                        return;
+                    }
+
+                    _indentedElement = _toggleButton;
                     // Expandable items shift the expander by 16 per level; at depth 2 that adds 32
                     // to the left margin.
                     _toggleButton.Margin = new Thickness(
@@ -146,8 +152,10 @@ public class TreeViewItem : System.Windows.Controls.TreeViewItem
 
             if (ItemContainerType == TreeViewItemType.Wide || SelectionEnabled)
             {
-                if (GetTemplateChild("PART_ContentHeaderBorder") is Border header)
+                if (GetTemplateChild("PART_ContentHeaderBorder") is Border header &&
+                    !ReferenceEquals(_indentedElement, header))
                 {
+                    _indentedElement = header;
                     // Childless items indent one level further than a parent's expander plus 4; at
                     // depth 2: 16*3+4 = 52.
                     header.Margin = new Thickness(
@@ -284,4 +292,5 @@ public class TreeViewItem : System.Windows.Controls.TreeViewItem
 
     private ToggleButton? _toggleButton;
     private CheckBox? _checkBox;
+    private FrameworkElement? _indentedElement;
 }
