@@ -63,10 +63,10 @@ public class Window : System.Windows.Window
     }
 
     /// <summary>
-    /// The null default can't be unboxed to bool, so reading CanMinimize before it is set throws.
+    /// Defaults to true, so the minimize button is shown unless CanMinimize is set to false.
     /// </summary>
     public static readonly DependencyProperty CanMinimizeProperty =
-        DependencyProperty.Register(nameof(CanMinimize), typeof(bool), typeof(Window), new PropertyMetadata(null));
+        DependencyProperty.Register(nameof(CanMinimize), typeof(bool), typeof(Window), new PropertyMetadata(true));
 
     /// <summary>
     ///     Set to whether to show the minimize button or not.
@@ -79,11 +79,11 @@ public class Window : System.Windows.Window
 
 
     /// <summary>
-    /// The null default can't be unboxed to bool, so CanClose must be set before the window is
-    /// activated.
+    /// Defaults to true, so the close button and system menu are kept unless CanClose is set to
+    /// false.
     /// </summary>
     public static readonly DependencyProperty CanCloseProperty =
-        DependencyProperty.Register(nameof(CanClose), typeof(bool), typeof(Window), new PropertyMetadata(null));
+        DependencyProperty.Register(nameof(CanClose), typeof(bool), typeof(Window), new PropertyMetadata(true));
 
     /// <summary>
     ///     Set to whether to show the close button or not.
