@@ -18,10 +18,13 @@ namespace SharedGui.Extensions
             if ((peer.GetPattern(PatternInterface.ExpandCollapse) is not IExpandCollapseProvider provider))
                 return;
 
-            // Whichever event fires first resizes, closes the drop-down and detaches from both
-            // events, even if Resize returned early.
+            // The first event that finds the drop-down open with its containers generated resizes,
+            // closes the drop-down and detaches from both events.
             void Action(object sender, EventArgs e)
             {
+                if (!comboBox.IsDropDownOpen ||
+                    comboBox.ItemContainerGenerator.Status != GeneratorStatus.ContainersGenerated)
+                    return;
                 comboBox.Resize();
                 provider.Collapse();
                 comboBox.ItemContainerGenerator.StatusChanged -= Action;
@@ -43,8 +46,9 @@ namespace SharedGui.Extensions
                 return;
             }
 
-            // Counts only items that are ComboBoxItem instances. If there are none, Max() throws.
-            var width = comboBox.Items
+            // Measures the generated container of each item. If there are none, Max() throws.
+            var width = comboBox.Items.Cast<object>()
+                .Select(item => comboBox.ItemContainerGenerator.ContainerFromItem(item))
                 .OfType<ComboBoxItem>().Select(i =>
             {
                 // apply the same size constraints as on drop down list
