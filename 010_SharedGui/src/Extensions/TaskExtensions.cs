@@ -57,10 +57,11 @@ namespace SharedGui.Extensions
         public static async Task RunWithLoader(this Task task, string loaderText, TimeSpan timeOut)
         {
             var delayTask = Task.Delay(timeOut);
-            // If the task wins the race it is not awaited here, so its exception does not reach
+            // If the task wins the race it is awaited here, so its exception reaches
             // this caller.
             if (await Task.WhenAny(task, delayTask) != delayTask)
             {
+                await task;
                 return;
             }
 
@@ -92,6 +93,7 @@ namespace SharedGui.Extensions
             var delayTask = Task.Delay(delay);
             if (await Task.WhenAny(task, delayTask) != delayTask)
             {
+                await task;
                 return;
             }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using SharedGui.Commands.Async;
+using SharedGui.Extensions;
 using Xunit;
 
 namespace Program.Tests.Gui
@@ -54,6 +55,14 @@ namespace Program.Tests.Gui
 
             Assert.True(command.Execution.IsFaulted);
             Assert.Equal("no service", command.Execution.ErrorMessage);
+        }
+
+        [Fact]
+        public async Task WorkThatFailsBeforeTheLoaderShowsStillFailsForTheCaller()
+        {
+            var work = Task.FromException(new InvalidOperationException("no service"));
+
+            await Assert.ThrowsAsync<InvalidOperationException>(() => work.RunWithLoader("Loading"));
         }
 
         [Fact]
