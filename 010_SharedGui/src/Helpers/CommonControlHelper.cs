@@ -1,3 +1,5 @@
+using System;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Shapes;
 using ralveto;
@@ -117,7 +119,7 @@ namespace SharedGui.Helpers
 
         public static void SetInputHeight(DependencyObject obj, string value)
         {
-            obj.SetValue(InputHeightProperty, value);
+            obj.SetValue(InputHeightProperty, Convert.ToDouble(value, CultureInfo.InvariantCulture));
         }
 
         #endregion
