@@ -118,9 +118,10 @@ namespace SharedGui.Helpers
             token = string.Empty;
             endIndex = -1;
             startIndex = value.IndexOf("<", StringComparison.OrdinalIgnoreCase);
-            var si = value.IndexOf(">", StringComparison.OrdinalIgnoreCase);
 
             if (startIndex < 0) {return false;}
+
+            var si = value.IndexOf(">", startIndex, StringComparison.OrdinalIgnoreCase);
 
             if (si < 0) {return false;}
 

@@ -75,6 +75,14 @@ namespace Program.Tests.Gui
         }
 
         [Fact]
+        public void AComparisonBeforeATagIsShownAsText()
+        {
+            var dialog = new ModalDialog(null) { InnerContent = "Files > 2 GB are skipped. <bold>Continue?</bold>" };
+
+            Assert.Equal("Files > 2 GB are skipped. Continue?", ((TextBlock)dialog.InnerContent).Text);
+        }
+
+        [Fact]
         public void MessageDialogsReturnTrueOnlyForTheirButton()
         {
             WhenShown(d => d.ProceedCommand.Execute(null));
