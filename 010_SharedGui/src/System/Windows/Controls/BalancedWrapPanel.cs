@@ -226,19 +226,22 @@ namespace System.Windows.Controls
 
 				if ((lineSize.Direct + childMeasuredSize.Direct).IsGreaterThan(measureSize.Direct))
 				{
-					this.ArrangeLine(lineStart, index, directDelta, measureSize.Direct, u, lineSize.Indirect, ref directSlackSlice);
+					if (index > lineStart)
+					{
+						this.ArrangeLine(lineStart, index, directDelta, measureSize.Direct, u, lineSize.Indirect, ref directSlackSlice);
+					}
 					u += lineSize.Indirect;
 					lineSize = childMeasuredSize;
+					lineStart = index;
 
 					if (childMeasuredSize.Direct.IsGreaterThan(measureSize.Direct))
 					{
 						//instead of double espacing before and after the item, attach the space at the end, to ensure alignment
-						this.ArrangeLine(index, ++index, directDelta, measureSize.Direct, u, childMeasuredSize.Indirect, ref directSlackSlice);
+						this.ArrangeLine(index, index + 1, directDelta, measureSize.Direct, u, childMeasuredSize.Indirect, ref directSlackSlice);
 						u += lineSize.Indirect;
 						lineSize = new OrientedSize(orientation);
+						lineStart = index + 1;
 					}
-
-					lineStart = index;
 				}
 				else
 				{
