@@ -92,9 +92,9 @@ namespace Evvirel
                     mesh.AddPoint(t.X, t.Y, t.Z, true);
 
                 int vertex_cnt = mesh.Positions.Count / (3 * 1);
-                // This loop covers all vertices in the mesh, not only the ones just added, so the
-                // number of indices grows with every colour group.
-                for (int k = 0; k < vertex_cnt; k++)
+                // This loop covers only the vertices just added, so each colour group adds one
+                // index per new vertex.
+                for (int k = (int)surf_def.first_face; k < vertex_cnt; k++)
                     mesh.Indexes.Add((uint)mesh.Indexes.Count); // just redirect
 
                 surf_def.face_count = (mesh.Positions.Count / (3 * 1)) - surf_def.first_face;
