@@ -294,9 +294,11 @@ namespace Evvirel
                 surface = InitSurface(Vim.MeshDesc.TopologyType.lines);
 
                 // Nine samples, i = 0..8, so the end angle is included in the line strip.
+                var rotMatrix = Matrix3d.PlaneToWorld(arc.Normal);
                 for (int i = 0; i <= 8; i++)
                 {
                     vector = new Vector3d(Math.Cos(arc.StartAngle + i * DeltaAngle), Math.Sin(arc.StartAngle + i * DeltaAngle), 0) * arc.Radius;
+                    vector = vector.TransformBy(rotMatrix);
                     var point = arc.Center.Add(vector);
                     point = point.TransformBy(transform);
                     m_LineMesh.m_points.Add(point);
@@ -305,17 +307,18 @@ namespace Evvirel
             else
             {
                 var polylinePoints = new List<vim.Vector3d>(8);
-                // The angles are measured in the arc's own plane, so each offset is rotated by a
-                // matrix built from the arc normal before it is added to the center.
-                var rotMatrix = Utils.GetMatrixByNormal(arc.Normal);
+                // The angles are measured in the arc's own plane (its OCS, from the arbitrary axis
+                // algorithm), so each offset is rotated into it before it is added to the center.
+                var rotMatrix = Matrix3d.PlaneToWorld(arc.Normal);
                 surface = InitSurface();
-                // Eight samples, i = 0..7, so this branch stops one step short of the end angle.
-                for (int i = 0; i < 8; i++)
+                // Nine samples, i = 0..8, so the end angle is included in the polyline.
+                for (int i = 0; i <= 8; i++)
                 {
                     vector = new Vector3d(Math.Cos(arc.StartAngle + i * DeltaAngle), Math.Sin(arc.StartAngle + i * DeltaAngle), 0) * arc.Radius;
                     vector = vector.TransformBy(rotMatrix);
 
                     var point = arc.Center.Add(vector);
+                    point = point.TransformBy(transform);
                     polylinePoints.Add(new vim.Vector3d(point.X, point.Y, point.Z));
                 }
 
@@ -629,7 +632,8 @@ namespace Evvirel
                 }
 
                 // If fewer than two vertices exist, surface is still null at this point.
-                CloseSurface(surface);
+                if (surface != null)
+                    CloseSurface(surface);
             }
         }
 
@@ -685,12 +689,12 @@ namespace Evvirel
                             var point1 = circle.Center.Add(vector);
                             // Each rim point is paired with a copy moved along the normal by the
                             // thickness. The two rims bound one band quad per segment.
-                            var point11 = point1 + circle.Normal * circle.Thickness;
+                            var point11 = point1 + circle.Normal * thickness;
 
                             var vector1 = new Vector3d(Math.Cos((i + 1) * Math.PI / (num / 2)), Math.Sin((i + 1) * Math.PI / (num / 2)), 0) * circle.Radius;
                             vector1 = vector1.TransformBy(rotMatrix);
                             var point2 = circle.Center.Add(vector1);
-                            var point22 = point2 + circle.Normal * circle.Thickness;
+                            var point22 = point2 + circle.Normal * thickness;
 
                             point1 = point1.TransformBy(transform);
                             point11 = point11.TransformBy(transform);
@@ -942,7 +946,7 @@ namespace Evvirel
 
         /// <summary>
         /// faces is a sequence of records, each a count followed by that many point indices.
-        /// Polygons with more than three points are triangulated without UVs, triangles are copied
+        /// Polygons with more than three points are triangulated with zero UVs, triangles are copied
         /// directly, and a negative count skips the absolute number of indices that follow.
         /// </summary>
         public void AddSurface(Point3dCollection points, IntegerCollection faces, VertexData vertexData, Entity ent)
@@ -995,6 +999,11 @@ namespace Evvirel
                         foreach (var str in result)
                         {
                             AddPoint(str.X, str.Y, str.Z);
+                            if (texCoords != null)
+                            {
+                                UV0.Add(0);
+                                UV0.Add(0);
+                            }
                         }
                     }
                 }
@@ -1007,8 +1016,8 @@ namespace Evvirel
                     AddPoint(point2.X, point2.Y, point2.Z);
                     AddPoint(point3.X, point3.Y, point3.Z);
 
-                    // UVs are added only for triangles, so mixing polygons with triangles leaves
-                    // UV0 shorter than the positions.
+                    // Triangles take their UVs from the mapping; polygon points get zero UVs, so
+                    // UV0 stays aligned with the positions.
                     if (texCoords != null)
                     {
                         var texPoint1 = texCoords[faces[i + 1]];
@@ -1297,6 +1306,11 @@ namespace Evvirel
             while (i < faces.Count)
             {
                 facesCnt = faces[i];
+                if (facesCnt < 0)
+                {
+                    i += -facesCnt + 1;
+                    continue;
+                }
                 var point0 = transform * points[faces[i + 1]];
                 var point1 = transform * points[faces[i + 2]];
                 var point2 = transform * points[faces[i + 3]];
