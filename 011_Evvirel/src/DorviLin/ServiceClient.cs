@@ -198,13 +198,16 @@ namespace DorviLin
 
 
         /// <summary>
-        /// Reads appMap without taking _locker.
+        /// Reads appMap under _locker, like the other lookups.
         /// </summary>
         public AppMirrorClient GetApp(int peer_id)
         {
-            AppMirrorClient app;
-            appMap.TryGetValue(peer_id, out app);
-            return app;
+            lock (_locker)
+            {
+                AppMirrorClient app;
+                appMap.TryGetValue(peer_id, out app);
+                return app;
+            }
         }
 
         /// <summary>
@@ -346,6 +349,7 @@ namespace DorviLin
                 wait_connect = false;
                 allApps = new List<AppClient>(apps);
                 apps.Clear();
+                apps.Add(appMaster); // keep master node in collection
                 appMap.Clear();
             }
 
