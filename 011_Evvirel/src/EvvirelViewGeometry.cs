@@ -85,15 +85,17 @@ namespace Evvirel
         }
 
         /// <summary>
-        /// Unlike Circle, arcs are added whatever the lines setting is. This path does not check
-        /// m_mesh for null.
+        /// Like Circle, arcs are added only when the export enables lines and a mesh is present.
         /// </summary>
         public override bool CircularArc(Point3d center, double radius, Vector3d normal, Vector3d startVector, double sweepAngle, ArcType arcType)
         {
 
-            MaterialDesc entityParam = new MaterialDesc(null, blockRef_color);
-            m_mesh.AddMaterial(entityParam, MeshDesc.TopologyType.Lines);
-            m_mesh.AddCircularArc(center, radius, normal, startVector, sweepAngle, arcType);
+            if (Export.exportArgs.export_params.lines && m_mesh != null)
+            {
+                MaterialDesc entityParam = new MaterialDesc(null, blockRef_color);
+                m_mesh.AddMaterial(entityParam, MeshDesc.TopologyType.Lines);
+                m_mesh.AddCircularArc(center, radius, normal, startVector, sweepAngle, arcType);
+            }
             return true;
         }
 
@@ -269,7 +271,7 @@ namespace Evvirel
 
         /// <summary>
         /// Pushes and pops go to a shared TransformStack, so every push needs a matching pop. The
-        /// Vector3d push does not push anything.
+        /// Vector3d push pushes the plane-to-world transform of the normal.
         /// </summary>
         public override bool PopModelTransform()
         {
@@ -285,6 +287,7 @@ namespace Evvirel
 
         public override bool PushModelTransform(Vector3d normal)
         {
+            TransformStack.PushTransform(Matrix3d.PlaneToWorld(normal));
             return true;
         }
 
