@@ -430,8 +430,8 @@ namespace Evvirel
         }
 
         /// <summary>
-        /// Must stay paired with PushModelTransform(Matrix3d); the normal-only overload pushes
-        /// nothing, so a pop following it would remove an unrelated entry.
+        /// Must stay paired with a PushModelTransform call; each overload pushes exactly one
+        /// entry, so a pop removes the entry of its matching push.
         /// </summary>
         public override bool PopModelTransform()
         {
@@ -446,6 +446,7 @@ namespace Evvirel
 
         public override bool PushModelTransform(Vector3d normal)
         {
+            TransformStack.PushTransform(Matrix3d.PlaneToWorld(normal));
             return true;
         }
 
