@@ -145,10 +145,10 @@ namespace Evvirel
                 {
                     using (var tr_pc = m_db.TransactionManager.StartTransaction())
                     {
-                        // The two factors convert in opposite directions on purpose: the origin is
-                        // divided by the drawing-to-feet factor inverted, while the basis vectors
-                        // are divided by the metres-to-drawing factor.
-                        double vim_to_mm = 1 / UnitsConverter.GetConversionFactor(m_db.Insunits, UnitsValue.Feet);
+                        // Both factors convert to metres: the origin is divided by the
+                        // drawing-to-metres factor inverted, and the basis vectors are divided by
+                        // the metres-to-drawing factor.
+                        double vim_to_mm = 1 / UnitsConverter.GetConversionFactor(m_db.Insunits, UnitsValue.Meters);
                         var mm_to_vim = UnitsConverter.GetConversionFactor(UnitsValue.Meters, m_db.Insunits);
                         var pcDef = tr_pc.GetObject(pcex.PointCloudDefExId, OpenMode.ForRead) as PointCloudDefEx;
                         isSupportedType = ralveto.Utils.PointCloud.IsPointCloudExt(pcex.ActiveFileName);
