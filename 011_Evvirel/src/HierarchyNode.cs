@@ -173,7 +173,7 @@ namespace Evvirel
 					hidden = false,
 					cadModelId = null
 				};
-				if (father != null)
+				if (father != null && father.father != null)
 				{
 					father.AddMergePath(dataToReturn.path);
 				}
