@@ -389,13 +389,13 @@ namespace Evvirel
             {
                 data.angle = 0.0f;
             }
-            else if (Math.Abs(tMat[2, 0]) < sigma && Math.Abs(tMat[0, 0]) < sigma)
+            else if (Math.Abs(tMat[1, 0]) < sigma && Math.Abs(tMat[0, 0]) < sigma)
             {
                 data.angle = (float)(0.5 * Math.PI);
             }
             else
             {
-                data.angle = -(float)Math.Atan2(tMat[2, 0], tMat[0, 0]);
+                data.angle = -(float)Math.Atan2(tMat[1, 0], tMat[0, 0]);
             }
         }
 

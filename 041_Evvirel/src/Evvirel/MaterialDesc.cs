@@ -269,13 +269,13 @@ namespace Evvirel
                 data.angle = 0f;
                 return;
             }
-            if (Math.Abs(tMat[2, 0]) < sigma && Math.Abs(tMat[0, 0]) < sigma)
+            if (Math.Abs(tMat[1, 0]) < sigma && Math.Abs(tMat[0, 0]) < sigma)
             {
                 data.angle = (float)(Math.PI / 2);
                 return;
             }
-            // For example, [2,0] = 1 and [0,0] = 0 would give -π/2.
-            data.angle = -(float)Math.Atan2(tMat[2, 0], tMat[0, 0]);
+            // For example, [1,0] = 1 and [0,0] = 0 would give -π/2.
+            data.angle = -(float)Math.Atan2(tMat[1, 0], tMat[0, 0]);
         }
 
         /// <summary>
