@@ -156,18 +156,28 @@ namespace Evvirel
                 ae = null;
 
             var entityId = _entityExport.StartEntity(ent);
-            var mesh = new Cmesh(ent, ae);
-            ent.ViewportDraw(new EvvirelViewportDraw(br_color, entityId, ent, UnitInfo.Scale, mesh));
-            // When viewport drawing yields no points, the mesh is rebuilt straight from the TIN
-            // surface with the entity's material, including the render material when appearance
-            // export is on.
-            if (mesh.NumPoints == 0)
+            Cmesh mesh;
+            try
             {
-                MaterialDesc material = new MaterialDesc(ent, br_color);
-                if (Export.exportArgs.export_params.render_appearance 
-                    && ent.MaterialId != ObjectId.Null)
-                    material.UpdateByExtendedMaterial(ent.MaterialId, Matrix3d.Identity);
-                mesh = new Cmesh(surface, ent, material);
+                mesh = new Cmesh(ent, ae);
+                ent.ViewportDraw(new EvvirelViewportDraw(br_color, entityId, ent, UnitInfo.Scale, mesh));
+                // When viewport drawing yields no points, the mesh is rebuilt straight from the TIN
+                // surface with the entity's material, including the render material when appearance
+                // export is on.
+                if (mesh.NumPoints == 0)
+                {
+                    MaterialDesc material = new MaterialDesc(ent, br_color);
+                    if (Export.exportArgs.export_params.render_appearance 
+                        && ent.MaterialId != ObjectId.Null)
+                        material.UpdateByExtendedMaterial(ent.MaterialId, Matrix3d.Identity);
+                    mesh = new Cmesh(surface, ent, material);
+                }
+            }
+            catch
+            {
+                // The entity started above is closed before the caller logs the exception.
+                _entityExport.DoneEntity();
+                throw;
             }
             ExportRutine(mesh, entityId);
             return true;
@@ -245,6 +255,7 @@ namespace Evvirel
         public bool ExportAutoCADEntity(Entity entity)
         {
             int brEntityId = 0;
+            bool entityStarted = false;
             // Civil 3D profile views are swapped for their parts before the system-entity check.
             if (Export.CadFamily == CadFamily.Civil3D)
                 entity = CivilProfileVieweInto_Part(entity);
@@ -265,6 +276,7 @@ namespace Evvirel
                         {
                             //we need to export Solid3d by WorldDraw
                             brEntityId = _entityExport.StartEntity(entity);
+                            entityStarted = true;
                             entity.WorldDraw(new EvvirelWorldDraw(br_color, brEntityId, entity, false, mesh, UnitInfo.Scale));
                             ExportRutine(mesh, brEntityId);
                         }
@@ -279,6 +291,7 @@ namespace Evvirel
                             if (Export.ExporBlock_as_Link(br) == false)
                             {
                                 brEntityId = _entityExport.StartEntity(entity);
+                                entityStarted = true;
                                 entity.WorldDraw(new EvvirelWorldDraw(br_color, brEntityId, entity, false, mesh, UnitInfo.Scale));
                                 ExportRutine(mesh, brEntityId);
                             }
@@ -292,6 +305,7 @@ namespace Evvirel
                                 if (ExportEntityAsTinSurface(entity, br_color))
                                     return true;
                             brEntityId = _entityExport.StartEntity(entity);
+                            entityStarted = true;
                             mesh = ExportCurve(curve, brEntityId, br_color, mesh);
 
                             ExportRutine(mesh, brEntityId);
@@ -300,6 +314,7 @@ namespace Evvirel
                     case RasterImage image:
                         {
                             brEntityId = _entityExport.StartEntity(entity);
+                            entityStarted = true;
 
                             MaterialDesc br = new MaterialDesc(image);
                             mesh.AddMaterial(br, vimexp.MeshDesc.TopologyType.Triangles);
@@ -311,6 +326,7 @@ namespace Evvirel
                     case PointCloudEx pcex:
                         {
                             brEntityId = _entityExport.StartEntity(entity);
+                            entityStarted = true;
                             Export.m_point_clouds.Add(pcex);
                             ExportRutine(mesh, brEntityId);
                         }
@@ -318,6 +334,7 @@ namespace Evvirel
                     default:
                         {
                             brEntityId = _entityExport.StartEntity(entity);
+                            entityStarted = true;
 
                             entity.ViewportDraw(new EvvirelViewportDraw(br_color, brEntityId, entity, UnitInfo.Scale, mesh));
 
@@ -334,6 +351,8 @@ namespace Evvirel
             catch (Exception e)
             {
                 amazon.lib.Log.Write("During ExportAutoCADEntity exception occured {0}", e.ToString());
+                if (entityStarted)
+                    _entityExport.DoneEntity();
             }
 
             // Progress advances for every entity that is not a system entity, even after a caught

@@ -43,18 +43,28 @@ namespace Evvirel
 
             // export points
             int surfaceEntityId = _entityExport.StartEntity(ent);
-            Cmesh geom = new Cmesh(ent, analyticsElevation);
-            var mdv = new EvvirelViewportDraw(br_color, surfaceEntityId, ent, UnitInfo.Scale, geom);
-            ent.ViewportDraw(mdv);
-
-            // When viewport drawing produces no points, the surface is rebuilt directly from the
-            // TIN with its own material.
-            if (geom.NumPoints == 0)
+            Cmesh geom;
+            try
             {
-                var material = new MaterialDesc(ent, br_color);
-                if (Export.exportArgs.export_params.render_appearance && ent.MaterialId != ObjectId.Null)
-                    material.UpdateByExtendedMaterial(ent.MaterialId, Matrix3d.Identity, 0);
-                geom = new Cmesh(tinSurface, ent, material);
+                geom = new Cmesh(ent, analyticsElevation);
+                var mdv = new EvvirelViewportDraw(br_color, surfaceEntityId, ent, UnitInfo.Scale, geom);
+                ent.ViewportDraw(mdv);
+
+                // When viewport drawing produces no points, the surface is rebuilt directly from the
+                // TIN with its own material.
+                if (geom.NumPoints == 0)
+                {
+                    var material = new MaterialDesc(ent, br_color);
+                    if (Export.exportArgs.export_params.render_appearance && ent.MaterialId != ObjectId.Null)
+                        material.UpdateByExtendedMaterial(ent.MaterialId, Matrix3d.Identity, 0);
+                    geom = new Cmesh(tinSurface, ent, material);
+                }
+            }
+            catch
+            {
+                // The entity started above is closed before the caller logs the exception.
+                _entityExport.DoneEntity();
+                throw;
             }
 
             ExportRutine(geom, surfaceEntityId);
@@ -139,6 +149,7 @@ namespace Evvirel
         public bool ExportAutoCADEntity(Entity entity)
         {
             int entityId = 0;
+            bool entityStarted = false;
             if (Export.CadFamily == CadFamily.Civil3D)
             {
                 // In Civil 3D the entity may be swapped for another before any checks, so every
@@ -165,6 +176,7 @@ namespace Evvirel
                     if (mesh.Positions.Count > 0)
                     {
                         entityId = _entityExport.StartEntity(entity);
+                        entityStarted = true;
                         ExportRutine(mesh, entityId);
                         Export.exportProgress.PerformStep(entity.ObjectId.ObjectClass.DxfName);
                         return true;
@@ -179,6 +191,7 @@ namespace Evvirel
                 {
                     case Solid3d s:
                         entityId = _entityExport.StartEntity(entity);
+                        entityStarted = true;
                         entity.WorldDraw(new EvvirelWorldDraw(br_color, entityId, entity, false, mesh, UnitInfo.Scale));
                         ExportRutine(mesh, entityId);
                         break;
@@ -191,6 +204,7 @@ namespace Evvirel
                             else if (Export.ExporBlock_as_Link(br))
                                 break;
                             entityId = _entityExport.StartEntity(entity);
+                            entityStarted = true;
                             entity.WorldDraw(new EvvirelWorldDraw(br_color, entityId, entity, false, mesh, UnitInfo.Scale));
                             ExportRutine(mesh, entityId);
                         }
@@ -207,6 +221,7 @@ namespace Evvirel
                             }
 
                             entityId = _entityExport.StartEntity(entity);
+                            entityStarted = true;
                             mesh = ExportCurve(c, entityId, br_color, mesh);
                             ExportRutine(mesh, entityId); 
                         }
@@ -214,6 +229,7 @@ namespace Evvirel
                     case RasterImage img:
                         {
                             entityId = _entityExport.StartEntity(entity);
+                            entityStarted = true;
                             var material = new MaterialDesc(img);
                             mesh.AddMaterial(material, MeshDesc.TopologyType.Faces);
                             mesh.UpdateAsRasterImage(img);
@@ -224,12 +240,14 @@ namespace Evvirel
                     case PointCloudEx pc:
                         {
                             entityId = _entityExport.StartEntity(entity);
+                            entityStarted = true;
                             Export.m_point_clouds.Add(pc);
                             ExportRutine(mesh, entityId);
                         }
                         break;
                     default:
                         entityId = _entityExport.StartEntity(entity);
+                        entityStarted = true;
                         entity.ViewportDraw(new EvvirelViewportDraw(br_color, entityId, entity, UnitInfo.Scale, mesh));
                         // WorldDraw runs only when ViewportDraw produced no positions, so geometry
                         // is not emitted twice.
@@ -244,6 +262,8 @@ namespace Evvirel
             catch (System.Exception ex)
             {
                 amazon.lib.Log.Write("During ExportAutoCADEntity exception occured {0}", ex.ToString());
+                if (entityStarted)
+                    _entityExport.DoneEntity();
             }
             Export.exportProgress.PerformStep(entity is BlockReference ? (entity as BlockReference).Name : entity.ObjectId.ObjectClass.DxfName);
             return true;
