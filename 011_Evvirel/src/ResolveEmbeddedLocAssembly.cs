@@ -54,6 +54,7 @@ namespace Evvirel
 
                 using (Stream s = assem.GetManifestResourceStream(rname))
                 {
+                    if (s == null) return null;
                     byte[] block = new byte[s.Length];
                     // A single Read call is assumed to fill the whole buffer.
                     s.Read(block, 0, block.Length);

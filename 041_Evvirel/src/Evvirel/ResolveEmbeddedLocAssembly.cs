@@ -51,6 +51,7 @@ namespace Evvirel
 					}
 				}
 				using Stream stream = executingAssembly.GetManifestResourceStream(resourceName);
+				if (stream == null) return null;
 				byte[] buffer = new byte[stream.Length];
 				// A single Read call is assumed to fill the whole buffer.
 				stream.Read(buffer, 0, buffer.Length);
