@@ -23,8 +23,7 @@ namespace Evvirel
                 return;
             }
             
-            // If the last surface is not a ColorSurface, nothing is set and this one is never
-            // added.
+            // If the last surface is not a ColorSurface, this one starts a new surface.
             var previousSurface = mesh.data.surfaces.Last() as ColorSurface;
 
             if (previousSurface != null)
@@ -46,6 +45,14 @@ namespace Evvirel
                     this.startPointIndex = mesh.Positions.Count / 3;
                     mesh.data.surfaces.Add(this);
                 }
+            }
+            else
+            {
+                m_color = color;
+                var mat = new MaterialDesc(color);
+                mesh.AddMaterial(mat, MeshDesc.TopologyType.Polygon);
+                this.startPointIndex = mesh.Positions.Count / 3;
+                mesh.data.surfaces.Add(this);
             }
         }
 
