@@ -450,7 +450,7 @@ namespace Evvirel
             var cs = mat.CoordinateSystem3d;
             var res = new vim.Transform_d
             {
-                BasisX = new vim.Vector3d(cs.Xaxis.X, cs.Xaxis.Z, cs.Xaxis.Y),
+                BasisX = new vim.Vector3d(cs.Xaxis.X, -cs.Xaxis.Z, cs.Xaxis.Y),
                 BasisY = new vim.Vector3d(-cs.Zaxis.X, cs.Zaxis.Z, -cs.Zaxis.Y),
                 BasisZ = new vim.Vector3d(cs.Yaxis.X, -cs.Yaxis.Z, cs.Yaxis.Y),
                 Orig = new vim.Vector3d(-cs.Origin.X*scale, cs.Origin.Z*scale, -cs.Origin.Y*scale)
@@ -531,7 +531,7 @@ namespace Evvirel
 
             // The order of this cross product sets which way Y points, so that X, Y and dir form
             // the frame stored in the matrix.
-            var yAxis = xAxis.CrossProduct(dir);
+            var yAxis = dir.CrossProduct(xAxis);
 
             yAxis = yAxis.GetNormal();
 
