@@ -71,7 +71,7 @@ namespace Evvirel
                         pos2 = planeToWorld * pos2;
 
                         pos = pos2.GetAsVector();
-                        up = new Vector3d(0, 0, -1);
+                        up = new Vector3d(0, 1, 0).TransformBy(planeToWorld);
                     }
                 }
                 else
@@ -87,7 +87,7 @@ namespace Evvirel
                     var d = (vmid - xmaxymin).GetNormal();
                     var distance = (xmaxymin - vmid).Length;
                     pos = vmid - d * distance;
-                    forward = d * -1;
+                    forward = d;
 
                     up = new Vector3d(0, 1, 0);
                 }
