@@ -295,6 +295,7 @@ namespace DorviLin
                 wait_connect = false;
                 apps = new List<AppClient>(this.apps);
                 this.apps.Clear();
+                this.apps.Add(appMaster);
                 appMap.Clear();
             }
             try
