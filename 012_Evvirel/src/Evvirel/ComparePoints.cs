@@ -17,7 +17,7 @@ namespace Evvirel
 
         public int GetHashCode(Point p)
         {
-            return p.GetHashCode();
+            return 0;
         }
     }
 }
