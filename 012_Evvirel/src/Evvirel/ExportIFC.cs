@@ -158,18 +158,24 @@ namespace Evvirel
                     addPath.Add(externalPsPath);
                 }
 
+                bool exported;
                 if (!exportSelectedObjects) {
-                    Operation.CreateIFC4ExportFromAll(pathInTmpDir, Operation.IFCExportViewTypeEnum.DESIGN_TRANSFER_VIEW,
+                    exported = Operation.CreateIFC4ExportFromAll(pathInTmpDir, Operation.IFCExportViewTypeEnum.DESIGN_TRANSFER_VIEW,
                         addPath, Operation.ExportBasePoint.MODEL_ORIGIN, "Name", "standart", flags, "");
                 }
                 else {
-                    Operation.CreateIFC4ExportFromSelected(pathInTmpDir, Operation.IFCExportViewTypeEnum.DESIGN_TRANSFER_VIEW,
+                    exported = Operation.CreateIFC4ExportFromSelected(pathInTmpDir, Operation.IFCExportViewTypeEnum.DESIGN_TRANSFER_VIEW,
                         addPath, Operation.ExportBasePoint.MODEL_ORIGIN, "Name", "standart", flags, "");
                 }
 
-                Export.GetIFCModels().Add(pathInTmpDir);
-                Export.ExportProgress.Begin("Export the IFC4-Model finished");
-                Log.Write("Export the IFC4-Model finished: {0}", pathInTmpDir + ".ifc");
+                if (!exported) {
+                    Log.Write("IFC4 export operation failed");
+                }
+                else {
+                    Export.GetIFCModels().Add(pathInTmpDir);
+                    Export.ExportProgress.Begin("Export the IFC4-Model finished");
+                    Log.Write("Export the IFC4-Model finished: {0}", pathInTmpDir + ".ifc");
+                }
             }
             catch (System.Exception exc) {
                 Log.Write(" Exception occurred during: Insert IFC4 export component {0}", exc.ToString());
