@@ -510,7 +510,7 @@ namespace Evvirel
                 var sheetsWindow = new SheetsWindow(sheetsProvider as IProvider);
                 sheetsWindow.UpdateAvatar(args.avatarUrl);
                 sheetsWindow.UpdateOnlineStatus(args.is_online);
-                sheetsWindow.ShowDialog();
+                bool? dialogResult = sheetsWindow.ShowDialog();
 
                 bool allSheets = true;
                 List<SSheet> selSheets = sheetsProvider.GetSelectedSheets(ref allSheets);
@@ -538,7 +538,7 @@ namespace Evvirel
                 var res = new ExportSheetsDialog()
                 {
                     export_params = exportParams,
-                    is_cancel = false,
+                    is_cancel = dialogResult != true,
                     is_prev = model.Prev
                 };
 
