@@ -42,6 +42,8 @@ namespace Evvirel
         private delegate void LogFuncDelegate(bool error, IntPtr pStr); 
         private delegate int ConvertRTLDelegate(IntPtr pSrcBytes, [In, Out] ref int dataBytesLen); 
         const string PDFRenderPlugin = "PDFRenderPlugin.dll";
+        private static readonly GetClockTickDelegate s_clockTickFunc = Dummy;
+        private static readonly LogFuncDelegate s_logFunc = Log;
 
         [DllImport(PDFRenderPlugin, CallingConvention = CallingConvention.Winapi, CharSet = CharSet.Ansi, EntryPoint = "Lib_Init")]
         private static extern int Lib_Init( int previewWidth, int previewHeight, 
@@ -855,7 +857,7 @@ namespace Evvirel
 
                     // The preview size 224 x 175 is passed through unchanged; the clock callback
                     // returns 0 and log messages are discarded.
-                    int result = Lib_Init(224, 175, Dummy, null, Log);
+                    int result = Lib_Init(224, 175, s_clockTickFunc, null, s_logFunc);
                     result = Lib_Parse_CStr(MarshalStringToNative(sheetPath, HandleString), ref handle, ref awidth, ref aheight);
                     if (result == 0)
                     {
