@@ -389,11 +389,12 @@ namespace Autodesk.ProcessPower.ProjectManager
 
             // Find if there is already an acquisition definition for this property. If so, remove it.
             PnPTrigger existingTrigger = null;
+            PnPRule existingAcqRule = null;
             // Any existing definition is removed first, so a property has at most one acquisition
             // rule and one trigger. The trigger object is kept and reused below.
             if (FindTrigger(property.ClassName, property.PropertyName, out existingTrigger))
             {
-                PnPRule existingAcqRule = Project.Rules[existingTrigger.RuleName];
+                existingAcqRule = Project.Rules[existingTrigger.RuleName];
                 Project.Rules.Remove(existingAcqRule);
                 Project.Triggers.Remove(existingTrigger);
                 existingTrigger.RuleName = null;
@@ -408,12 +409,24 @@ namespace Autodesk.ProcessPower.ProjectManager
             }
 
             // The loop check runs only after the old definition has been removed. A rejected
-            // source therefore leaves the property with no acquisition definition at all.
+            // source gets the old definition back.
             if (IsAcquisitionLooping(property, sourceProperty))
+            {
+                if (existingAcqRule != null)
+                {
+                    existingTrigger.RuleName = existingAcqRule.Name;
+                    Project.Rules.Add(existingAcqRule);
+                    Project.Triggers.Add(existingTrigger);
+                    this.RuleManager.SortTriggers();
+                }
                 return false;
+            }
 
             if (existingTrigger == null)
+            {
+                ClearTriggerDerivedCache(property.ClassName, property.PropertyName);
                 existingTrigger = new PnPTrigger();
+            }
 
             // Now create a new one.
             PnPPropertyAcquisitionRule acqRule = new PnPPropertyAcquisitionRule();
@@ -1231,11 +1244,10 @@ namespace Autodesk.ProcessPower.ProjectManager
         private bool FindTrigger(string className, string propertyName, out PnPTrigger trigger)
         {
             // FindTrigger and both FindTriggerDerived overloads share triggerDerivedCache under
-            // the same "Class_Property" key. Whichever of them resolves a key first decides what
-            // the others return for it; for example, a derived trigger cached here is what
-            // FindTrigger returns later.
+            // the same "Class_Property" key. FindTrigger only takes a cached trigger whose rule
+            // belongs to the class itself.
             string key = className + "_" + propertyName;
-            if (triggerDerivedCache.ContainsKey(key))
+            if (triggerDerivedCache.ContainsKey(key) && IsTriggerOfClass(triggerDerivedCache[key], className))
             {
                 trigger = triggerDerivedCache[key];
                 return true;
@@ -1249,6 +1261,13 @@ namespace Autodesk.ProcessPower.ProjectManager
             }
 
             return trigger != null;
+        }
+        private bool IsTriggerOfClass(PnPTrigger trigger, string className)
+        {
+            if (trigger == null || string.IsNullOrEmpty(trigger.RuleName) || !Project.Rules.Contains(trigger.RuleName))
+                return false;
+            PnPPropertyAcquisitionRule rule = Project.Rules[trigger.RuleName] as PnPPropertyAcquisitionRule;
+            return rule != null && string.Equals(rule.Classname, className, StringComparison.OrdinalIgnoreCase);
         }
         private bool FindTriggerDerived(string className, string propertyName, out PnPTrigger trigger)
         {
