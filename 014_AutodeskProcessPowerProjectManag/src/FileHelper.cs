@@ -343,14 +343,15 @@ namespace Autodesk.ProcessPower.ProjectManager
                 bool pathResolved = false;
 
                 var area = CommonFileArea.Area;
-                // The cache lookup reuses strFullRelative and bRelativePath as out values, which
-                // overwrites the full path built from relname.
-                if ((area != null) && area.ResolvedPath(path, out strFullRelative, out bRelativePath))
+                // The cache lookup writes into its own local, so the full path built from relname
+                // is kept.
+                string cachedPath;
+                if ((area != null) && area.ResolvedPath(path, out cachedPath, out bRelativePath))
                 {
                     pathResolved = true;
                     if (bRelativePath)
                     {
-                        return strFullRelative;
+                        return cachedPath;
                     }
                 }
                 if (!pathResolved)
@@ -378,12 +379,13 @@ namespace Autodesk.ProcessPower.ProjectManager
                 bool pathResolved = false;
 
                 var area = CommonFileArea.Area;
-                if ((area != null) && area.ResolvedPath(path, out strFullRelative, out bRelativePath))
+                string cachedPath;
+                if ((area != null) && area.ResolvedPath(path, out cachedPath, out bRelativePath))
                 {
                     pathResolved = true;
                     if (bRelativePath)
                     {
-                        return strFullRelative;
+                        return cachedPath;
                     }
                 }
                 if (!pathResolved)
