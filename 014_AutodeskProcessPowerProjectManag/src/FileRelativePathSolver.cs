@@ -181,6 +181,7 @@ namespace Autodesk.ProcessPower.ProjectManager
 					break;
 				}
 				
+				bMatched = true;
 				// Jump to the next element
 				currRelTokensIdx--;	
 				currAbsTokensIdx--;
