@@ -234,7 +234,7 @@ namespace Autodesk.ProcessPower.ProjectManager
         /// </summary>
         public virtual void Clear()
         {
-            foreach (PnPPicklistItem item in this)
+            foreach (PnPPicklistItem item in new List<PnPPicklistItem>(this))
             {
                 Remove(item);
             }

@@ -212,7 +212,7 @@ public class PnPPicklistCollection : PnPGenericNamedCollection<PnPPicklist>
     /// </summary>
     public override void Clear()
     {
-        foreach (PnPPicklist item in this)
+        foreach (PnPPicklist item in new System.Collections.Generic.List<PnPPicklist>(this))
         {
             Remove(item);
         }
