@@ -207,7 +207,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                         // The source row is consulted only when the current row already holds a
                         // value in the rule's target column. That value must equal the source
                         // row's value for the source row to win.
-                        if (objValue != null)
+                        if (objValue != null && !Convert.IsDBNull(objValue))
                         {
                             PnPRow sourceRow = SourceRow;
                             object valueFromSourceRow = null;
