@@ -115,7 +115,8 @@ namespace Autodesk.ProcessPower.ProjectManager
             }
             catch
             {
-                row.EndEdit();
+                row.CancelEdit();
+                throw;
             }
         }
 
@@ -204,8 +205,8 @@ namespace Autodesk.ProcessPower.ProjectManager
 
         /// <summary>
         /// Counts items under the given row ids, descending into every folder. Folders at this
-        /// level are counted only when bCountFolders is true. The recursive call passes true, so
-        /// folders nested two or more levels down are always counted. Rows not found in PnPDrawings
+        /// level are counted only when bCountFolders is true. The recursive call passes bCountFolders
+        /// on, so folders at every depth follow the same rule. Rows not found in PnPDrawings
         /// read as empty type and are counted as files.
         /// </summary>
         internal int CountChildrenRecursive(PnPRowIdArray rids, Boolean bCountFolders)
@@ -231,7 +232,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                     PnPRowIdArray childids = m_project.DataLinksManager.GetChildrenItemIds(guid);
                     // Children of a folder are added whether or not the folder itself was counted,
                     // so file totals include every depth.
-                    count += CountChildrenRecursive(childids, true);
+                    count += CountChildrenRecursive(childids, bCountFolders);
                 }
             }
 
@@ -848,7 +849,7 @@ namespace Autodesk.ProcessPower.ProjectManager
             m_projParts.Add(strName, item);
             if (n != null)
             {
-                m_projPartPath.Add(strName, n);
+                m_projPartPath[strName] = n;
             }
         }
         /// <summary>
