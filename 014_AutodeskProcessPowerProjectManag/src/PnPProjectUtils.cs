@@ -638,7 +638,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                         sProject = sPnpXml;
                     }
 
-                    return (!string.IsNullOrEmpty(sPlantXml) || !string.IsNullOrEmpty(sPlantXml)) ? true : false;
+                    return (!string.IsNullOrEmpty(sPlantXml) || !string.IsNullOrEmpty(sPnpXml)) ? true : false;
                 }
             }
             return false;
