@@ -281,11 +281,11 @@ namespace Autodesk.ProcessPower.ProjectManager
                 return m_cases;
             }
             // Used by the XML reader and other setters. Duplicate keys throw IDS_ERR_CASE_EXISTS.
-            // The old dictionary is not cleared, so reassigning CaseItems with keys that were
-            // already present throws.
+            // The old dictionary is replaced along with the list.
             set
             {
                 m_cases = new List<PnPCase>();
+                m_casemap = new Dictionary<object, PnPOperator>();
                 foreach (PnPCase ci in value)
                 {
                     AddCase(ci);
