@@ -50,8 +50,8 @@ namespace Autodesk.ProcessPower.ProjectManager
         public void ToXmlStreamWriter(StreamWriter writer)
         {
             // s_extraRuleType stays null until EnlistRuleForSerialization has been called at least
-            // once. Until then this line throws NullReferenceException.
-            Type[] extra = s_extraRuleType.ToArray();
+            // once. Until then no extra types are passed.
+            Type[] extra = s_extraRuleType == null ? new Type[0] : s_extraRuleType.ToArray();
             XmlSerializer serializer = new XmlSerializer(typeof(PnPRulesCollection), extra);
             serializer.Serialize(writer, this);
         }
@@ -98,7 +98,7 @@ namespace Autodesk.ProcessPower.ProjectManager
         {
             // Must receive the same extra types that were used when saving, or elements for
             // enlisted subclasses fail to deserialize.
-            Type[] extra = s_extraRuleType.ToArray();
+            Type[] extra = s_extraRuleType == null ? new Type[0] : s_extraRuleType.ToArray();
             XmlSerializer serializer = new XmlSerializer(typeof(PnPRulesCollection), extra);
             // Returns null when the root element deserializes to a type other than
             // PnPRulesCollection.
