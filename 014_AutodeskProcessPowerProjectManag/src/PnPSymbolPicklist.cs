@@ -91,13 +91,15 @@ public class PnPSymbolPicklist : PnPRegularPicklist
             throw new Exception(LocalResources.IDS_ERR_COLLECTION_ADD);
         }
 
+        bool bAdded = false;
         try
         {
             // The value is stored and listed by the regular Add first. The rule case is added
             // after that.
             base.Add(item);
-            // The rule is found by this picklist's name. When no such rule exists, the value stays
-            // stored and listed, but the call still ends in the throw below.
+            bAdded = true;
+            // The rule is found by this picklist's name. When no such rule exists, the stored value
+            // is removed again and the call ends in the throw below.
             if (Project.Rules.Contains(Name))
             {
                 ((PnPSwitch)((PnPClassRule)Project.Rules[Name]).Operator).AddCase(new PnPCase(symbolItem.Value,
@@ -111,6 +113,17 @@ public class PnPSymbolPicklist : PnPRegularPicklist
         }
         catch
         {
+        }
+
+        if (bAdded)
+        {
+            try
+            {
+                base.Remove(item);
+            }
+            catch
+            {
+            }
         }
 
         throw new Exception(LocalResources.IDS_ERR_COLLECTION_ADD);
