@@ -145,7 +145,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                     if (!diffs.IgnoreDeleted)
                     {
                         // Items present only in the target become Remove children. The target item
-                        // is stored as SourceObject, not TargetObject, in this conflict.
+                        // is stored as both SourceObject and TargetObject in this conflict.
                         foreach (PnPPicklistItem picki in destPick)
                         {
                             if (!sourcePick.Contains(picki.Value))
@@ -154,6 +154,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                                 {
                                     Name = picki.Value,
                                     SourceObject = picki,
+                                    TargetObject = picki,
                                     Type = ConflictType.Remove,
                                     Category = ConflictCategory.PicklistItem
                                 };
@@ -363,9 +364,8 @@ namespace Autodesk.ProcessPower.ProjectManager
                                 continue;
                             }
 
-                            // For Remove children the compare step put the target item in
-                            // SourceObject and left TargetObject empty. So destItem is null, the
-                            // Remove case falls through, and the child stays unfixed.
+                            // For Remove children the compare step put the target item in both
+                            // SourceObject and TargetObject, so destItem is the item to remove.
                             PnPPicklistItem sourceItem = childConflict.SourceObject as PnPPicklistItem;
                             PnPPicklistItem destItem = childConflict.TargetObject as PnPPicklistItem;
 
