@@ -705,13 +705,14 @@ namespace Autodesk.ProcessPower.ProjectManager
                                         using (var tr = xId.Database.TransactionManager.StartOpenCloseTransaction())
                                         {
                                             Db.BlockTableRecord x = tr.GetObject(xId, Db.OpenMode.ForWrite) as Db.BlockTableRecord;
-                                            // Erasing the block does not set PSSChanged, so a
-                                            // merge that only removes blocks does not save the
-                                            // style drawing on commit.
+                                            // Erasing the block sets PSSChanged, so a merge that
+                                            // only removes blocks still saves the style drawing
+                                            // on commit.
                                             x.Erase();
                                             tr.Commit();
 
                                             conflict.Fixed = true;
+                                            diffs.PSSChanged = true;
                                         }
                                     }
                                     catch { }
