@@ -110,11 +110,11 @@ namespace Autodesk.ProcessPower.ProjectManager
             }
             // DateTime.MinValue acts as "not set", so an entry built without a start date leaves
             // the stored value untouched.
-            if (dh.StartDate.ToUniversalTime() != DateTime.MinValue)
+            if (dh.StartDate != DateTime.MinValue)
             {
                 dr[WH_COL_STARTDATE] = dh.StartDate.ToUniversalTime().Ticks.ToString();
             }
-            if (dh.EndDate.ToUniversalTime() != DateTime.MinValue)
+            if (dh.EndDate != DateTime.MinValue)
             {
                 dr[WH_COL_ENDDATE] = dh.EndDate.ToUniversalTime().Ticks.ToString();
             }
@@ -792,10 +792,12 @@ namespace Autodesk.ProcessPower.ProjectManager
                 dr[PICKLISTTYPECOLUMN] = strType;
                 dr[PICKLISTDISPLAYNAMECOLUMN] = strDisplayName;
 
-                // This writes the read-only column without checking that it exists; on older
-                // tables the write fails and is swallowed, returning the row id if the row was
-                // already added, or -1 otherwise.
-                dr[PICKLIST_ISREADONLY_COLUMN] = bReadOnly;
+                // The read-only column is only written when present, since older databases may
+                // lack it.
+                if (dt.Columns.Contains(PICKLIST_ISREADONLY_COLUMN))
+                {
+                    dr[PICKLIST_ISREADONLY_COLUMN] = bReadOnly;
+                }
 
                 dt.Rows.Add(dr);
                 // The row id is read after the add, so it refers to the inserted row.
