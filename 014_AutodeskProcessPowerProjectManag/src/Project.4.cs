@@ -561,9 +561,8 @@ namespace Autodesk.ProcessPower.ProjectManager
                         xmlNode = CreateElement("GeneralSettings");
                         docElem.AppendChild(xmlNode);
                     }
-                    // The value is only written when the attribute already exists. On a newly
-                    // created GeneralSettings node the assignment has no effect.
-                    if (xmlNode != null && xmlNode.HasAttribute("annotationOffsetDistance"))
+                    // The value is written whether or not the attribute already exists.
+                    if (xmlNode != null)
                     {
                         xmlNode.SetAttribute("annotationOffsetDistance", value.ToString());
                     }
@@ -971,7 +970,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                         // Since we can have a plant project having multiple disciplines, we search
                         // all the project parts in the project to resolve the right xref path
 
-                        foreach (Project part in OwnerPlantProject.ProjectParts)
+                        foreach (Project part in (OwnerPlantProject != null ? (System.Collections.IEnumerable)OwnerPlantProject.ProjectParts : new Project[] { this }))
                         {
                             string xrefResolvedPath = part.GetXrefLocalResolvedPath(fpath, xref.Item1);
 
@@ -1120,12 +1119,14 @@ namespace Autodesk.ProcessPower.ProjectManager
                     Autodesk.AutoCAD.DatabaseServices.Database db = null;
                     try
                     {
-                        // This database is only disposed when reading fails.
+                        // This database is disposed once the references are collected, or when reading fails.
                         db = new Autodesk.AutoCAD.DatabaseServices.Database(false, true);
                         db.ReadDwgFile(fpath, System.IO.FileShare.Read, true, null);
 
                         // Collect a list of non-DWG type attached references
                         xrefs = CollectNonDwgXrefsForDatabase(fpath, db);
+                        db.Dispose();
+                        db = null;
                     }
                     catch (Exception)
                     {
