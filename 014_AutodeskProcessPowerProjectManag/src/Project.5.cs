@@ -966,7 +966,7 @@ namespace Autodesk.ProcessPower.ProjectManager
             string sFName = Path.GetFileName(name);
             // When the file was saved under a new name, every stored form of the path is
             // rewritten: absolute, relative to the project XML folder, and UNC.
-            if (String.Compare(pnpdwg.Name, sFName, StringComparison.OrdinalIgnoreCase) != 0)
+            if (pnpdwg != null && String.Compare(pnpdwg.Name, sFName, StringComparison.OrdinalIgnoreCase) != 0)
             {
                 string dir = Path.GetDirectoryName(this.m_strProjectXML);
                 pnpdwg.Name = sFName;
