@@ -64,14 +64,13 @@ namespace Autodesk.ProcessPower.ProjectManager
                         // unchanged by Path.Combine.
                         sPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(db.Filename), btr.PathName));
 
-                        // A missing file or a path already on the visited list stops the scan of
-                        // this whole block table with a pass result, not just this xref, so later
-                        // xrefs in the same drawing are not examined.
+                        // A missing file or a path already on the visited list skips only this
+                        // xref; later xrefs in the same drawing are still examined.
                         if (String.IsNullOrEmpty(sPath) || !System.IO.File.Exists(sPath) || xrefPath.Contains(sPath.ToLower()))
                         {
                             bRet = true;
                             //nothing to see here, or it was already checked
-                            break;
+                            continue;
                         }
 
                         // Paths are stored lower-cased so the visited check is case-insensitive;
@@ -602,8 +601,10 @@ namespace Autodesk.ProcessPower.ProjectManager
                     return GetDwgFile(guid);
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                ProjectErrorOccurredEventArgs args = new ProjectErrorOccurredEventArgs(this, e.Message, e);
+                FireErrorOccurred(args);
             }
             // Any failure, including one after the removal succeeded, ends here with null.
             return null;
