@@ -807,10 +807,11 @@ namespace Autodesk.ProcessPower.ProjectManager
             }
 
             // Existing and new rows are committed together in one AcceptChanges call over the
-            // collected row ids. The cached m_projvars is not cleared here, unlike in
+            // collected row ids. The cached m_projvars is then cleared, as in
             // SetProjectVariable.
             if (ids.Count > 0)
                 db.AcceptChanges(ids);
+            m_projvars = null;
         }
 
         internal PnPRow[] GetProjectVariablesRows(string filter)
