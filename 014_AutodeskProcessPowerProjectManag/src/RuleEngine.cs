@@ -642,7 +642,13 @@ namespace Autodesk.ProcessPower.ProjectManager
                     
                     // No relationship is passed for a modification, so RelatedRow triggers scan
                     // the row's stored relationships.
-                    ProcessTriggers(row, default, null);
+                    if (Application.DocumentManager.MdiActiveDocument == null)
+                        return;
+                    int dwgId = RuleManager.DataLinksManager.GetDrawingId(
+                      Application.DocumentManager.MdiActiveDocument.Database);
+                    if (dwgId == -1)
+                        return;
+                    ProcessTriggers(row, null, dwgId, null, null);
                 }
                 else if (e.Action == DataLinkAction.Connecting)
                 {
