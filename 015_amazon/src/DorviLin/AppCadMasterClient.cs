@@ -269,6 +269,7 @@ public partial class AppCadMasterClient : AppMasterClient
             else
             {
                 linkedViewer = null;
+                linkedViewerWaitLoading = true;
 
                 System.Diagnostics.Process currentProcess = System.Diagnostics.Process.GetCurrentProcess();
                 ServiceClient.Singleton.appMaster.rpc.request(ServiceClient.Singleton.appMaster.appShare,
@@ -340,6 +341,8 @@ public partial class AppCadMasterClient : AppMasterClient
                             else if (marker != null)
                                 PostMarker(marker, linkedWaitConvertToWorld);
                         }
+                        else
+                            linkedViewerWaitLoading = false;
                     });
             }
         }

@@ -226,6 +226,7 @@ namespace DorviLin
                 else
                 {
                     linkedViewer = null;
+                    linkedViewerWaitLoading = true;
 
                     var proc = Process.GetCurrentProcess();
                     ServiceClient.Singleton.appMaster.rpc.request(
@@ -301,6 +302,10 @@ namespace DorviLin
                                         {
                                             PostMarker(waitMarker, linkedWaitConvertToWorld);
                                         }
+                                    }
+                                    else
+                                    {
+                                        linkedViewerWaitLoading = false;
                                     }
                                 }
                                 else
