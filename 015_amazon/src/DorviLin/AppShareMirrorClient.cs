@@ -57,8 +57,8 @@ namespace DorviLin
             {
                 Dictionary<string/*project*/, Int32/*pid*/> map;
                 if (!mapLockHost.TryGetValue(lockHostId, out map)) return -1;
-                // Lookups lower-case the folder, but rpcActionLockHost stores the key as received,
-                // so only lower-case keys stored there are found.
+                // Lookups lower-case the folder, matching the lower-case keys stored by
+                // rpcActionLockHost.
                 folder = folder.ToLowerInvariant();
                 Int32 pid;
                 if (!map.TryGetValue(folder, out pid)) return -1;
@@ -91,14 +91,15 @@ namespace DorviLin
                 }
                 // A pid of zero or more sets or replaces the holder; a negative pid removes the
                 // entry.
+                string key = folder.ToLowerInvariant();
                 if (pid >= 0)
                 {
-                    if (map.ContainsKey(folder)) map[folder] = pid;
-                    else map.Add(folder, pid);
+                    if (map.ContainsKey(key)) map[key] = pid;
+                    else map.Add(key, pid);
                 }
                 else
                 {
-                    if (map.ContainsKey(folder)) map.Remove(folder);
+                    if (map.ContainsKey(key)) map.Remove(key);
                 }
             }
             // Raised outside the lock so handlers may call GetLockHost without deadlock.

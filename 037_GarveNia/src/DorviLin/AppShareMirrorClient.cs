@@ -70,15 +70,15 @@ namespace DorviLin
 			// Payload layout: int peer id, then strings [lock id, folder].
 			int lockHostPeerId = arg.asInt.val;
 			string lockHostId = arg.asStrings.list[ 0 ];        // UUID
-			// Stored exactly as received, so the sender must lower-case it for GetLockHost to find
-			// it.
+			// Stored as received; the folder map ignores case, so GetLockHost's lower-cased
+			// lookup still finds it.
 			string folder = arg.asStrings.list[ 1 ];			// lower
 
 			lock( mapLockHost )
 			{
 				if( !mapLockHost.TryGetValue( lockHostId, out var map ) )
 				{
-					map = new Dictionary<string, int>();
+					map = new Dictionary<string, int>( System.StringComparer.OrdinalIgnoreCase );
 					mapLockHost.Add( lockHostId, map );
 				}
 
