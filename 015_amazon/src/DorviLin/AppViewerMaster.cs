@@ -500,7 +500,17 @@ namespace DorviLin {
             null
           ).ConfigureAwait(false);
 
-          // The finalize status is not checked before data is deserialized.
+          // The finalize status and data are checked before data is deserialized.
+          if (finalizeResData.status != RPC.Result.ok) {
+            var msg = string.Format("DorviLin rpc.error {0}", finalizeResData.status);
+            answer(new ResultInfo(Result.FailedApp, msg));
+            return;
+          }
+          if (finalizeResData.data == null) {
+            const string msg = "FinalizeExport returned no data";
+            answer(new ResultInfo(Result.FailedApp, msg));
+            return;
+          }
           var finalizeRes = SimpleResponse.Deserialize(finalizeResData.data);
           var result = new ResultInfo(finalizeRes.Result, finalizeRes.ErrorMessage);
           answer(result);
