@@ -509,6 +509,7 @@ namespace QuavoBex
 				MsgRPC answer = makeMsgRPC();
 				answer.result = (short)Result.Dublicate;
 				link.Post(id, MsgRPC.SerializeToBytes(answer));
+				return;
 			}
 
 			Action<byte[]> answerDelg = (byte[] data) =>
