@@ -124,7 +124,7 @@ namespace amazon.lib {
                                                 // "hostname" takes priority; "resourceIdentifier" is
                                                 // used only when hostname is missing or empty.
                                                 if(string.IsNullOrEmpty(hostname) && boxData.TryGetValue("resourceIdentifier", out string resourceIdentifier)) {
-                                                    if(provider.IsResourceIdentifierUrl && Uri.TryCreate(resourceIdentifier, UriKind.RelativeOrAbsolute, out Uri resourceUri)) {
+                                                    if(provider.IsResourceIdentifierUrl && Uri.TryCreate(resourceIdentifier, UriKind.RelativeOrAbsolute, out Uri resourceUri) && resourceUri.IsAbsoluteUri) {
                                                         hostname = resourceUri.Host + (resourceUri.LocalPath == "/" ? "" : resourceUri.LocalPath);
                                                         // A broken connection does not turn on site login.
                                                         if(Status != (int)protocol.ExternalServiceOperation.Status.BROKEN) {
