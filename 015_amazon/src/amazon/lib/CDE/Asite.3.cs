@@ -339,9 +339,13 @@ namespace amazon.lib.CDE
 					}
 					else
 					{
-						// The result of this call is not checked, so a failed revision lookup
-						// still returns Ok with RevisionFullId left null.
-						await urlBuilder.RefreshRevisionIdAsync(revisionId).ConfigureAwait(false);
+						// A failed revision lookup is logged and returned as the result.
+						ResultInfo item23 = await urlBuilder.RefreshRevisionIdAsync(revisionId).ConfigureAwait(false);
+						if (!item23.IsOk)
+						{
+							Log.Write(string.Format("Asite:UrlBuilder: failed to RefreshRevisionIdAsync: {0}", item23));
+							return new ValueTuple<ResultInfo, Asite.UrlBuilder>(item23, null);
+						}
 					}
 				}
 				return new ValueTuple<ResultInfo, Asite.UrlBuilder>(ResultInfo.Ok, urlBuilder);
@@ -419,7 +423,7 @@ namespace amazon.lib.CDE
 			internal async Task<ResultInfo> RefreshRevisionIdAsync(string revisionId = null)
 			{
 				Log.Write(GlobalConfig.LogFlag.LF_CDE_Debug, "Asite.RefreshRevisionIdAsync");
-				if (this.RefreshedPerformed)
+				if (this._prevRevisionFullId != null && this._prevRevisionFullId == this.RevisionFullId)
 				{
 					return new ResultInfo(Result.Error_CDE_RequestError, "RefreshRevisionId: skipped repeated call to prevent recursion", null);
 				}
@@ -442,11 +446,15 @@ namespace amazon.lib.CDE
 					return item2;
 				}
 				ralveto.CDE.Asite.ShortId shortId = (ralveto.CDE.Asite.ShortId)revisionId;
-				// FirstOrDefault followed by .RevisionId assumes the short revision id is in the
-				// version list.
-				var revisionId1 = (from ver in item3.Versions
+				// A short revision id that is not in the version list is returned as an error.
+				var version1 = (from ver in item3.Versions
 				where (ralveto.CDE.Asite.ShortId)ver.RevisionId == shortId
-				select ver).FirstOrDefault<Asite.FileVersionShort>().RevisionId;
+				select ver).FirstOrDefault<Asite.FileVersionShort>();
+				if (version1 == null)
+				{
+					return new ResultInfo(Result.Error_CDE_BadArgument, "RefreshRevisionId: revisionId not found in versions", null);
+				}
+				var revisionId1 = version1.RevisionId;
 				this._prevRevisionFullId = this.RevisionFullId = revisionId1;
 				return ResultInfo.Ok;
 			}
@@ -645,7 +653,7 @@ namespace amazon.lib.CDE
 					// cancel also stops the request that is in progress. A listener is added on
 					// every retry.
 					CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
-					this.progress.AddCancelRequestListener(() => cancellationTokenSource.Cancel());
+					this.progress?.AddCancelRequestListener(() => cancellationTokenSource.Cancel());
 					valueTuple = await Asite.Instance.RequestFolderFilesAsync(this.project, hostName, workspace, mao_folder.id, this.processed_folders.Contains((ralveto.CDE.Asite.ShortId)mao_folder.id), cancellationTokenSource.Token);
 					TaskDownloadFilesMAO.ResCheck resCheck1 = await this.checkAndRegister(mao_folder, new ValueTuple<Project, ResultInfo, Asite.AnswerFolderInfo>(valueTuple.Item1, valueTuple.Item2, valueTuple.Item3));
 					resCheck = resCheck1;
