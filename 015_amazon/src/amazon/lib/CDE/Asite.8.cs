@@ -438,7 +438,8 @@ namespace amazon.lib.CDE
 		/// <remarks/>
 		public string Document_Title
 		{
-			// Write-only alias that fills Title.
+			// Alias that fills Title.
+			get => Title;
 			set
 			{
 				Title = value;
@@ -512,12 +513,14 @@ namespace amazon.lib.CDE
 		[XmlElement("Revision_Number")]
 		public System.Xml.XmlNode[] Revision_Number
 		{
-			// Write-only: the serializer only sets this. Each numeric Revision_Number node
+			// The getter returns null: the serializer only sets this, with null when the answer has
+			// no Revision_Number. Each numeric Revision_Number node
 			// overwrites RevNumber, so the last parseable one wins, and it also overrides a value
 			// set earlier by Revision_Counter.
+			get { return null; }
 			set
 			{
-				foreach(var v in value)
+				foreach(var v in value ?? new System.Xml.XmlNode[0])
 				{
 					if(int.TryParse(v?.InnerText, out var n))
 					{
