@@ -386,6 +386,19 @@ namespace amazon.lib.CDE
 							fileMap.Remove(FolderItem.GetCachedFile(fileInfo, true));
 							fileMap.Remove("t_" + fileInfo.fullFileId);
 						}
+
+						// Entries left in fileMap are referenced by nothing and are deleted.
+						foreach (GCItem item in fileMap.Values)
+						{
+							try
+							{
+								item.file.Delete();
+							}
+							catch (Exception e)
+							{
+								Log.Write(e.ToString());
+							}
+						}
 						return ResultInfo.Ok;
 					}
 
