@@ -515,7 +515,9 @@ namespace amazon.lib
             Action<string> request = null;
             // Sends one request and, on a 401 reply, calls itself once more with the token that
             // failed. requestToken then fetches a fresh token, and if the server hands back the
-            // same one it reports NotAuthorized, which ends the retry loop.
+            // same one it reports NotAuthorized, which ends the retry loop; the retries are
+            // limited too, as in CDEBase.
+            int refreshTokenRetryCounter = 0;
             request = (string prev_token) =>
             {
                 requestToken(prev_token, (ResultInfo resInfo, string token) =>
@@ -555,7 +557,8 @@ namespace amazon.lib
                         {
                             // Only an HTTP 401 from a WebException leads to a retry with a fresh
                             // token. Every other failure goes straight to the caller.
-                            if ((wrap.Error == WebRequestWrapErrorEnum.WebException) && (wrap.ResponseStatusCode == HttpStatusCode.Unauthorized))
+                            if ((wrap.Error == WebRequestWrapErrorEnum.WebException) && (wrap.ResponseStatusCode == HttpStatusCode.Unauthorized)
+                                && refreshTokenRetryCounter++ < CDE.CDEBase.RefreshTokenRetryLimit)
                             {
                                 Log.Write("Procore.ReTry : {0} {1}ms", url, elapsed);
                                 request(token);

@@ -781,8 +781,8 @@ namespace amazon.lib.CDE {
             }
             var requestTokenParams = CreateTokenParams(hostName);
             // In this callback version the 429 counter is shared by every retry of one call. 401
-            // retries have no limit here, unlike RequestApiAsync.
-            int retryCounter = 0;
+            // retries are limited too, as in RequestApiAsync.
+            int retryCounter = 0, refreshTokenRetryCounter = 0;
             Action<string> request = null;
             request = (prev_token) => {
                 requestToken(requestTokenParams, prev_token, (resInfo, token) => {
@@ -824,7 +824,8 @@ namespace amazon.lib.CDE {
                         if (ex != null) {
                             // A 401 asks again with the rejected token, which forces requestToken
                             // to skip the cache and fetch or refresh a token.
-                            if (wrap.Error == WebRequestWrapErrorEnum.WebException && wrap.ResponseStatusCode == HttpStatusCode.Unauthorized) {
+                            if (wrap.Error == WebRequestWrapErrorEnum.WebException && wrap.ResponseStatusCode == HttpStatusCode.Unauthorized
+                                && refreshTokenRetryCounter++ < RefreshTokenRetryLimit) {
                                 Log.Write($"{@params.externalServiceName}.ReTry : {args.requestString} {elapsed}ms");
                                 request(token);
                             } else if (wrap.Error == WebRequestWrapErrorEnum.WebException && wrap.ResponseStatusCode == (HttpStatusCode)429
