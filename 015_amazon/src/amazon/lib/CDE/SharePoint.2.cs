@@ -296,13 +296,9 @@ namespace amazon.lib.CDE
             if (answer is null)
                 return;
 
-            // The search result is thrown away and answer is never called, so this method only
-            // starts the search; it does not deliver results.
-            _ = Task.Run(async () =>
-            {
-                await RequestSearchAsync(project, folder, filter, wholeWord);
-            });
-
+            // The search runs in the background, and answer receives the folders and files it
+            // found.
+            RequestSearch(project, folder, filter, wholeWord, answer, answerToMainThread);
         }
 
         private static string UndecorateUniqueId(string id)
@@ -369,13 +365,14 @@ namespace amazon.lib.CDE
             {
                 requestApi(hostName, null, (args) =>
                 {
-                    var selectProperties = Uri.EscapeDataString("'UniqueId,Title,Path,Author,LastModifiedTime,IsDocument,DefaultEncodingURL'");
+                    var selectProperties = Uri.EscapeDataString("'UniqueId,Title,Path,Author,LastModifiedTime,IsDocument,DefaultEncodingURL,IsContainer,contentclass,Filename,parentid,Size,Created,OriginalPath,authorowsuser,editorowsuser'");
 
                     Log.Write("filter = " + filter);
 
-                    // The querytext matches on Path. refinementFilters is built but does not go
-                    // into this request, so the results are not restricted to PDFs.
-                    var filterEsc = Uri.EscapeDataString("'Path:" + filter + "'");
+                    // The querytext matches the filter within the folder's Path. refinementFilters
+                    // is built but does not go into this request, so the results are not restricted
+                    // to PDFs.
+                    var filterEsc = Uri.EscapeDataString("'" + filter + " Path:\"" + folderPath2 + "\"'");
                     var refinementFilters = Uri.EscapeDataString("'fileExtension:equals(\"pdf\")'");
 
                     args.requestString = $"{hostUrl}/_api/search/query?querytext={filterEsc}&selectproperties={selectProperties}&rowlimit={rowLimit}&startrow={startRow}";
