@@ -223,6 +223,11 @@ namespace amazon.lib.CDE
 
                             // This fallback needs a concrete version_id, because the cached path
                             // is keyed by the version number.
+                            if (version_id == null)
+                            {
+                                doAnswer(resInfo, null, null, null, null);
+                                return;
+                            }
                             int cached_id = version_id.Value;
                             string check_path = GetCachedFilePath(project.cdesCache, hostName, site, file_id, cached_id.ToString());
 
