@@ -188,14 +188,14 @@ namespace amazon.lib.CDE
             // after the last page or the first error.
             var taskCs = new TaskCompletionSource<(Project project, ResultInfo, IReadOnlyCollection<Item>)>();
 
-            Match match = Regex.Match(folder.Path, @"^(?'server'https?:\/\/.*)(?'site'\/[^\/]+\/[^\/]+)\/(?'path'.*)$");
+            Match match = Regex.Match(folder.Path, @"^(?'server'https?:\/\/[^\/]+)(?'site'\/[^\/]+\/[^\/]+)\/(?'path'.*)$");
             if(!match.Success) {
                 return (project, new ResultInfo(Result.Failure, $"Sharepont.RequestSearchAsync. Failed parse SharePoint folder.Path '{folder.Path}', path: '{match.Groups["path"].Value}'", null), null);
             }
             var hostName = match.Groups["server"].Value;
             var site = match.Groups["site"].Value;
             var hostUrl = hostName + site;
-            var spFileDir = Path.GetDirectoryName(folder.Path);
+            var spFileDir = folder.Path;
             // Slashes are encoded as %2F inside the query template's path and ParentLink filters.
             var folderPath = spFileDir.Replace("/", "%2F");
             int rowLimit = 200;
