@@ -326,7 +326,7 @@ namespace amazon.lib.CDE
             {
                 Task<TaskDownloadFilesMAO.Res> t = new TaskDownloadFilesMAO().DoAsync(project, requestSkip, progress);
                 // The continuation runs regardless of the task's outcome; t.Result rethrows a
-                // failure, which is logged, and then answer is never called.
+                // failure, which is logged and then passed to answer as an error.
                 t.ContinueWith((t) =>
                 {
                     // answer to in other thread, otherwise deadlock can occure(because not only shell always runs in the main thread)
@@ -338,6 +338,8 @@ namespace amazon.lib.CDE
                     catch (Exception e)
                     {
                         Log.Write(e.ToString());
+                        if (t.IsFaulted || t.IsCanceled)
+                            answer.Invoke(project, new ResultInfo(Result.SPMsg, e.Message, e));
                     }
                 });
             });
