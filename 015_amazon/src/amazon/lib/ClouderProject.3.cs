@@ -652,9 +652,8 @@ namespace amazon.lib
                     var result = await updateStepsV6Async(ctx, null, fromRevisionNum, to);
                     if (!result.IsOk) return result;
                     // Steps run in a fixed order: revisions, contents, documents, document
-                    // contents, parts, part contents. Each step is awaited, and only a cancel
-                    // stops the chain; any other failing step result is overwritten by the next
-                    // step.
+                    // contents, parts, part contents. Each step is awaited, and any failing
+                    // step stops the chain.
                     fromRevisionNum = to + 1;
                 }
             }
@@ -699,7 +698,7 @@ namespace amazon.lib
 
                             return ResultInfo.Ok;
                         }, () => ResultInfo.Ok, 1000, 100).ConfigureAwait(false);
-            if (res.IsCancel()) return res;
+            if (!res.IsOk) return res;
 
             res = await updateStepV6Async(ctx, pr?.CreateChild(0.1f), Params.bucketName, Web.Methods.projectGetContents, from, to, root =>
                         {
@@ -727,7 +726,7 @@ namespace amazon.lib
 
                             return ResultInfo.Ok;
                         }, () => ResultInfo.Ok, 1000, 100).ConfigureAwait(false);
-            if (res.IsCancel()) return res;
+            if (!res.IsOk) return res;
 
             res = await updateStepV6Async(ctx, pr?.CreateChild(0.1f), Params.bucketName, Web.Methods.projectGetDocuments, from, to, root =>
                         {
@@ -747,7 +746,7 @@ namespace amazon.lib
 
                             return ResultInfo.Ok;
                         }, () => ResultInfo.Ok, 1000, 1000).ConfigureAwait(false);
-            if (res.IsCancel()) return res;
+            if (!res.IsOk) return res;
 
             res = await updateStepV6Async(ctx, pr?.CreateChild(0.3f), Params.bucketName, Web.Methods.projectGetDocumentContents, from, to, root =>
                         {
@@ -774,7 +773,7 @@ namespace amazon.lib
 
                             return ResultInfo.Ok;
                         }, () => ResultInfo.Ok, 1000, 1000).ConfigureAwait(false);
-            if (res.IsCancel()) return res;
+            if (!res.IsOk) return res;
 
             res = await updateStepV6Async(ctx, pr?.CreateChild(0.1f), Params.bucketName, Web.Methods.projectGetDocumentParts, from, to, root =>
                         {
@@ -801,7 +800,7 @@ namespace amazon.lib
 
                             return ResultInfo.Ok;
                         }, () => ResultInfo.Ok, 1000, 1000).ConfigureAwait(false);
-            if (res.IsCancel()) return res;
+            if (!res.IsOk) return res;
 
             res = await updateStepV6Async(ctx, pr?.CreateChild(0.3f), Params.bucketName, Web.Methods.projectGetDocumentPartContents, from, to, root =>
                         {
@@ -828,12 +827,12 @@ namespace amazon.lib
 
                             return ResultInfo.Ok;
                         }, () => ResultInfo.Ok, 1000, 1000).ConfigureAwait(false);
-            if (res.IsCancel()) return res;
+            if (!res.IsOk) return res;
 
             // если все прошло
             res = try_transaction_commit(dbc =>
             {
-                // This runs only after every download step returns without a cancel. Here the last
+                // This runs only after every download step returns successfully. Here the last
                 // main revision number is recorded and the cover thumbnail is written.
                 var result = updateProjectParamLastRevision();
                 if (!result.IsOk) return result;
