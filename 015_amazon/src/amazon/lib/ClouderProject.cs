@@ -61,7 +61,7 @@ internal partial class ClouderProject
 
         last_gcs.Sort(delegate (ralveto.Project.GCLastOpenFile f0,ralveto.Project.GCLastOpenFile f1)
         {
-          long d = (f0.last_open - f1.last_open).Ticks;
+          long d = (f1.last_open - f0.last_open).Ticks;
           return d<0 ? -1 : (d>0 ? 1 : 0);
         });
         long sz = 0;
@@ -425,7 +425,11 @@ internal partial class ClouderProject
       // download user props between revisions
       ResultInfo res = await RevisionControl.requestUserPropsAsync(ctx,pr,this,lastMainRevision).ConfigureAwait(false);
       if (!res.IsOk)
+      {
+        if (!openned)
+          UserProps.Close();
         return res;
+      }
     }
 
     var tmp=UserPropsCommitBegin(lastMainRevision);
