@@ -106,6 +106,31 @@ namespace Program.Tests.Cloud
         }
 
         [Fact]
+        public async Task ProjectInfo_OfAProjectWithoutTheUsersRole_IsRead()
+        {
+            var ctx = NewContext();
+            var project = await SignInWithProject(ctx, "Tower F");
+            var rev = Guid.NewGuid().ToString();
+            var (added, r) = await Web.RequestTryAsync(ctx, Web.Methods.projectAddRevision, Web.PROJECT_ID_TAG, project,
+                "uuid", rev, "notes", "", "description", "", "project_version", "7");
+            r?.Dispose();
+            Assert.True(added.IsOk, added.ToString());
+            var (committed, c) = await Web.RequestTryAsync(ctx, Web.Methods.projectCommitRevision, Web.PROJECT_ID_TAG, rev, "home_viewpoint_uuid", "");
+            c?.Dispose();
+            Assert.True(committed.IsOk, committed.ToString());
+            // the project's record as the server sends it for a user without a role of their own in it
+            using (var web = new System.Net.WebClient())
+            {
+                web.Headers[System.Net.HttpRequestHeader.ContentType] = "application/json";
+                web.UploadString(server.BaseUrl + CloudServer.CloudServer.ApiPrefix + "project/" + project + "/edit", "{\"role\":null}");
+            }
+
+            var (read, info) = await RevisionControl.CloudProjectClient.GetProjectInfoAsync(ctx, new ralveto.ProjectReference(project, null), true);
+            Assert.True(read.IsOk, read.ToString());
+            Assert.Equal(("Tower F", 1), (info.Name, info.revision.number));
+        }
+
+        [Fact]
         public async Task RevisionFile_UploadedToStorage_DownloadsUnchanged()
         {
             var ctx = NewContext();

@@ -83,8 +83,11 @@ public class ClouderProjectHelper
         projectInfo.ownerFullName = projRev.owner?.fullname;
         projectInfo.suspended = projRev.frozen;
         projectInfo.archived = projRev.archived;
-        // Assumes the payload always carries a role object; a missing one throws here.
-        projectInfo.role = projRev.role.Class;
+        // A missing role object leaves the role at its default.
+        if (projRev.role != null)
+        {
+            projectInfo.role = projRev.role.Class;
+        }
 
         // Each optional section is read only when it has the expected JSON kind; otherwise the
         // field keeps its default.
