@@ -440,11 +440,11 @@ namespace amazon.lib
          */
         static public void RequestFolderSearchNameContains(ralveto.Project project, string folder_id, string substring, Action<ralveto.Project, ResultInfo, AnswerFolderContents> answer, bool answerToMainThread = true)
         {
-            // The substring is inserted into the query exactly as given. type=items,versions makes
+            // The substring is escaped before it is inserted into the query. type=items,versions makes
             // the search return both kinds of entries.
             List<string> filters = new List<string>();
             // https://forge.autodesk.com/en/docs/data/v2/reference/http/projects-project_id-folders-folder_id-search-GET/#filtersattributesdisplayname
-            filters.Add($"filter[attributes.displayName]-contains={substring}");
+            filters.Add($"filter[attributes.displayName]-contains={Uri.EscapeDataString(substring ?? string.Empty)}");
             filters.Add($"filter[type]=items,versions");
             RequestFolderSearch(project, folder_id, filters, answer, answerToMainThread);
         }
