@@ -346,16 +346,20 @@ namespace amazon.lib
         .DoAsync(project, requestSkip, progress)
         .ContinueWith(t =>
         {
+          var answered = false;
           try
           {
-            // If the task faults, t.Result throws, the error is only logged and answer never runs,
-            // so a TaskCompletionSource waiting on it never completes.
+            // If the task faults, t.Result throws, the error is logged and answer runs with a
+            // failed result, so a TaskCompletionSource waiting on it still completes.
             var result = t.Result;
+            answered = true;
             answer(result.project, result.resInfo);
           }
           catch (Exception ex)
           {
             Log.Write(ex.ToString());
+            if (!answered)
+              answer(project, new ResultInfo(Result.ReceiveDataNOK, ex.Message));
           }
         });
       });
