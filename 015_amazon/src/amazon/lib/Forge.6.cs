@@ -48,6 +48,7 @@ namespace amazon.lib {
 		// async request with auto token and TooManyRequests(429) (re)try
 		static void requestWithToken(ralveto.Project project, Func<Web.SendRequestAsyncArgs, Web.SendRequestAsyncArgs> makeArgs, Action<ResultInfo, string> answer) {
 			var retryCounter = 0;
+			var tokenRefreshed = false;
 			Action<string> request = null;
 
 			request = prev_token => {
@@ -82,11 +83,12 @@ namespace amazon.lib {
 						}
 
 						if (ex != null) {
-							if (wrap.Error == WebRequestWrapErrorEnum.WebException && wrap.ResponseStatusCode == HttpStatusCode.Unauthorized) {
+							if (wrap.Error == WebRequestWrapErrorEnum.WebException && wrap.ResponseStatusCode == HttpStatusCode.Unauthorized && !tokenRefreshed) {
 								Log.Write("Forge.ReTry : {0} {1}ms", args.requestString, elapsed);
 								// On 401 the rejected token is passed back so requestToken can
 								// obtain a new one instead of returning the same token. This path
-								// does not touch retryCounter.
+								// does not touch retryCounter and is taken only once.
+								tokenRefreshed = true;
 								request(token);
 								return;
 							}
