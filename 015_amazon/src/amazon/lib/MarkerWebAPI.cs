@@ -744,6 +744,13 @@ public class MarkerWebAPI:vim.MarkerAPI.Web {
                 }, Web.PROJECT_ID_TAG, op.projectReference.BucketName,
                 Web.MARKER_ID_TAG, op.in_marker.guid);
         }
+        else {
+            procoreOpExecEned();
+
+            if (answer != null) {
+                MainThreadActions.Add(() => { answer(op); });
+            }
+        }
     }
 
     private void procoreOpExec(SMarkerOperation op, Action<SMarkerOperation> answer) {
@@ -802,8 +809,9 @@ public class MarkerWebAPI:vim.MarkerAPI.Web {
             switch (op.code) {
             case Code.MARKER_CUSTOM_ADD_STATUS:
             case Code.MARKER_CUSTOM_ADD_WORKFLOW:
-            case Code.MARKER_CUSTOM_ADD_TYPE: {
-                // The custom add codes run on a task that is not awaited. Their answer is
+            case Code.MARKER_CUSTOM_ADD_TYPE:
+            case Code.MARKER_CUSTOM_DELETE_TYPE: {
+                // The custom codes run on a task that is not awaited. Their answer is
                 // delivered from doCustomAsync on the UI context.
                 _ = doCustomAsync(ctx, op, answer);
                 break;
@@ -2363,6 +2371,8 @@ public class MarkerWebAPI:vim.MarkerAPI.Web {
             if (answer != null) {
                 answer(new ResultInfo(Result.ERR_Connection_Failure), projectReference, new List<Project.TeamUser>());
             }
+
+            return;
         }
 
         RevisionControl.Request_ProjectTeam(projectReference, false, answer);
@@ -2374,6 +2384,8 @@ public class MarkerWebAPI:vim.MarkerAPI.Web {
             if (answer != null) {
                 answer(new ResultInfo(Result.ERR_Connection_Failure), projectReference, null);
             }
+
+            return;
         }
 
         var permissions = SPermissions.Default;
@@ -2404,6 +2416,8 @@ public class MarkerWebAPI:vim.MarkerAPI.Web {
             if (answer != null) {
                 answer(new ResultInfo(Result.ERR_Connection_Failure), projectReference, null);
             }
+
+            return;
         }
 
         Web.RequestTry(Web.Methods.projectListMarkerTags, (resInfo, data, CompletedSynchronously) => {
