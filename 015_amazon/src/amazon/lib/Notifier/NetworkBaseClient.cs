@@ -380,8 +380,9 @@ namespace amazon.lib.Notifier
 		}
 
 		/// <summary>
-		/// This only asks the socket to close. The state reaches Disconnected only through
-		/// socket_OnClose, and that then lets updateState reconnect after intervalConnect.
+		/// This only asks the socket to close. The state reaches Disconnected through
+		/// socket_OnClose, or directly when the close call fails, and that then lets updateState
+		/// reconnect after intervalConnect.
 		/// </summary>
 		private void opDisconnect()
 		{
@@ -398,6 +399,7 @@ namespace amazon.lib.Notifier
                     // Clearing the remembered address means a failed close does not count as
                     // having used the current server.
                     prevServerAdderss = "";
+					State = ClientState.Disconnected;
 				}
 			}
 		}
