@@ -135,6 +135,8 @@ namespace amazon.lib
           case PageRequestTaskResult.Ok:
             break;
           case PageRequestTaskResult.Retried:
+            if(result.RequestResult.res != Result.Ok && (resultTotal.res == Result.Ok || !result.RequestResult.IsOkOrCancel))
+              resultTotal                      = result.RequestResult;
             break;
           default:
             resultTotal                        = result.RequestResult;
