@@ -207,6 +207,14 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
+        public void Procore_offline_download_of_a_project_not_linked_to_Procore_ends_Ok()
+        {
+            var prj = SignInAndLoad();
+            var res = Frames(Procore.DownloadFilesMAOAsync(new vim.AppOp.Context("DocumentGalleryTests"), null, prj));
+            Assert.True(res.IsOk, res.ToString());
+        }
+
+        [Fact]
         public void Forge_gallery_lists_the_project_top_folders_and_a_folder_and_opens_a_file()
         {
             var top = server.ConnectForge(User, "b.hub", "b.project");

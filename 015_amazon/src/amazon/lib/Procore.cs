@@ -1431,6 +1431,8 @@ namespace amazon.lib
                     catch (Exception ex)
                     {
                         Log.Write(ex.ToString());
+                        if (t.IsFaulted || t.IsCanceled)
+                            answer(project, RevisionControl.ProcessAsyncExceptionInfo(ex));
                     }
                 });
             });
@@ -2083,7 +2085,7 @@ namespace amazon.lib
                     doAnswer(new ResultInfo(Result.BadArgument, "Project disposed"));
                     return task_res;
                 }
-                if (project.Params.ExternalLinks.procore == null || !project.Params.ExternalLinks.procore.EnableDocuments)
+                if (project.Params.ExternalLinks?.procore == null || !project.Params.ExternalLinks.procore.EnableDocuments)
                 {
                     progress?.set(1);
                     doAnswer(new ResultInfo(Result.Ok));
