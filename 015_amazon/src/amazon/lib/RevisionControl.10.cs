@@ -758,19 +758,19 @@ namespace amazon.lib {
 
         /// <summary>
         /// The task completes from the worker's OnEnded, and the handler removes itself so it fires
-        /// only once. When IsNotWorking is false at subscription, the handler is removed and the
-        /// task ends at once with null.
+        /// only once. When IsNotWorking is true at subscription, the handler is removed and the
+        /// task ends at once with the lookup result.
         /// </summary>
         private static Task<ProjectItem> GetProjectItemBySchemaReferenceAsync(ProjectReferenceSchema schema, string referenceValue) {
             TaskCompletionSource<ProjectItem> tcs = new TaskCompletionSource<ProjectItem>();
             void worker_OnEnded(Worker w) {
-                tcs.SetResult(GetProjectItemBySchemaReference(schema, referenceValue));
+                tcs.TrySetResult(GetProjectItemBySchemaReference(schema, referenceValue));
                 projectsList_worker.OnEnded -= worker_OnEnded;
             };
             projectsList_worker.OnEnded += worker_OnEnded;
-            if (!projectsList_worker.IsNotWorking) {
+            if (projectsList_worker.IsNotWorking) {
                 projectsList_worker.OnEnded -= worker_OnEnded;
-                tcs.TrySetResult(null);
+                tcs.TrySetResult(GetProjectItemBySchemaReference(schema, referenceValue));
             }
             return tcs.Task;
         }
