@@ -40,7 +40,7 @@ namespace amazon.lib
                 // Resumes on the UI synchronization context so the callback can touch UI state;
                 // every step after this await runs on the UI thread, not the pool thread.
                 await AsyncUtil.SynchronizationContextUI; 
-                answer(r);
+                answer?.Invoke(r);
             });
         }
         
@@ -68,7 +68,7 @@ namespace amazon.lib
                 ResultInfo r = await RequestSheetsMetaAsync(pb.ctx, pb.CreateReporter(null, 1f), prj, sheets).ConfigureAwait(false);
                 pb.Dispose();
                 await AsyncUtil.SynchronizationContextUI; 
-                answer(r);
+                answer?.Invoke(r);
             });
         }
 #endif
