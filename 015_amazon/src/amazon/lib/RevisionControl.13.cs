@@ -39,7 +39,7 @@ namespace amazon.lib
 
                 // Offline users skip both applying and retrying, so the state stays set and later
                 // calls are throttled until waitSecs has passed.
-                if (UserInfo.CurrentUser.State != UserInfo.UserState.Offline)
+                if (UserInfo.CurrentUser?.State != UserInfo.UserState.Offline)
                 {
                     lock (requestUpdateUserCapsInfoLock)
                     {
@@ -53,7 +53,7 @@ namespace amazon.lib
                         requestUpdateUserCapsInfoState = null;
                         // The user changed or logged out while the request was in flight; applying
                         // these capabilities would give them to the wrong account.
-                        if (state.userId != UserInfo.CurrentUser?.UserId)
+                        if (state.userId != UserInfo.CurrentUser?.UserId || UserInfo.CurrentUser is null)
                         {
                             res.resJson?.Dispose();
                             return;
