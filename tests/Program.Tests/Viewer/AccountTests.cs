@@ -187,6 +187,20 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
+        public async Task A_wrong_second_factor_code_is_refused_with_the_servers_result()
+        {
+            server.SetSecondFactor(User, "email");
+            Web.init(region);
+            var (sent, key) = await RevisionControl.Login2faOneTime(User, Ctx(), Password.ToCharArray(), "test");
+            Assert.True(sent.IsOk, sent.ToString());
+            var code = server.SecondFactorCode(User);
+
+            var res = await RevisionControl.Login2fa(User, region, false, key, code == "000000" ? "111111" : "000000", "email", Ctx());
+            Assert.Equal(Result.TwoFactorInvalid, res.res);
+            Assert.False(UserInfo.IsLogin);
+        }
+
+        [Fact]
         public void Without_the_authenticator_app_the_code_comes_by_email_under_a_new_key()
         {
             server.SetSecondFactor(User, "google");

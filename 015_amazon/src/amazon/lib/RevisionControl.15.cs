@@ -79,11 +79,11 @@ namespace amazon.lib
                     tkt = parseAnswerAuthRequest(resProjectJson.Data, region, ref resInfo);
             }
 
-            // Any reply that yields no ticket is reported as an internal error, even when the
-            // server sent a more specific result code.
+            // A reply that yields no ticket keeps the server's result code when it reports a
+            // failure; otherwise it is reported as an internal error.
             if (tkt == null)
             {
-                return new ResultInfo(UNKNOWN_INTERNAL_ERROR);
+                return resInfo.IsOk ? new ResultInfo(UNKNOWN_INTERNAL_ERROR) : resInfo;
             }
 
             // The login events are raised only after switching to the UI synchronization context.
