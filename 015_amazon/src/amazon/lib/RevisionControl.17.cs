@@ -339,6 +339,9 @@ namespace amazon.lib
                     await AsyncUtil.SynchronizationContextUI;
                     onProjectPropsChanged(project);
                 }
+
+                if (!err.IsOk)
+                    return err;
             }
 
             return ResultInfo.Ok;
