@@ -149,8 +149,7 @@ namespace amazon.lib
       // A missing header or revision passes null as the upper bound to the paged fetch.
       var rev_number = info?.revision?.number;
       var list = new List<Prj4_Revision>();
-      // The result of the paged fetch is not checked; on failure the method still returns Ok with
-      // whatever revisions were collected.
+      // A failed paged fetch returns its result and no list.
       var res3 = await ClouderProject.updateStepV6Async(
         ctx, pr, bucketName, Methods.projectGetRevisions, 0, rev_number,
         (json) =>
@@ -167,6 +166,10 @@ namespace amazon.lib
         },
         () => { return ResultInfo.Ok; },
         1000, 100).ConfigureAwait(false);
+      if (!res3.IsOk)
+      {
+        return (res3, null);
+      }
 
       // Sorts by ascending revision number, e.g. revisions 3, 1, 2 come back as 1, 2, 3;
       // subtraction is fine because revision numbers are small non-negative integers.
@@ -502,15 +505,18 @@ namespace amazon.lib
 
       var tcs = new TaskCompletionSource<ProjectItem>();
       // The handler is attached only while the worker is active or starting; if the worker ends
-      // between the IsLoadingProjectsList check and this line, the event may never fire and the
-      // returned task waits until the token is cancelled.
+      // before it is attached, the state is checked again right after.
       projectsList_worker.OnEnded += (s) =>
       {
         var result = GetProjectItemBySchemaReference(schema, referenceValue);
-        // SetResult runs on the worker's ended event; a cancellation that already completed the
-        // task would make this call throw, unlike the TrySetCanceled below.
-        tcs.SetResult(result);
+        // TrySetResult runs on the worker's ended event; it does nothing if a cancellation
+        // already completed the task.
+        tcs.TrySetResult(result);
       };
+      if (!IsLoadingProjectsList)
+      {
+        tcs.TrySetResult(GetProjectItemBySchemaReference(schema, referenceValue));
+      }
 
       // With the default token nothing is registered, so the caller depends entirely on the
       // worker's ended event to finish.
