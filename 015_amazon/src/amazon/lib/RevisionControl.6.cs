@@ -285,9 +285,9 @@ namespace amazon.lib
                     changed = true;
                 }
 
-                // The title is taken from the other item only when this item has a cloud revision.
+                // The title is taken from the other item only when this item has no cloud revision.
                 // The cache_title block below can still set it from cache_title or cloud_title.
-                if (CloudRevizion != null && !Object.Equals(Title, other.Title))
+                if (CloudRevizion == null && !Object.Equals(Title, other.Title))
                 {
                     Title = other.Title;
                     changed = true;
@@ -758,7 +758,7 @@ namespace amazon.lib
                 return new ProjectReferenceV2
                 {
                     Schema = ProjectReferenceSchema.BucketName,
-                    Value = CloudUUID, 
+                    Value = BucketName, 
                 };
             }
 
