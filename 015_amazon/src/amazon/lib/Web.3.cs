@@ -143,10 +143,14 @@ namespace amazon.lib
                             // The flag is cleared under the lock in finally, so an exception
                             // inside the loop cannot leave it stuck at true and stop later
                             // enqueues from starting a task.
+                            bool pending;
                             lock (sendRequestInvokeQueue)
                             {
                                 sendRequestInvokeWorker = false;
+                                pending = sendRequestInvokeQueue.Count > 0 && sendRequestConnectionCount < sendRequestConnectionLimit;
                             }
+                            if (pending)
+                                sendRequestInvoke();
                         }
                     });
                 }
