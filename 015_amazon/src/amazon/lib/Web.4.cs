@@ -524,9 +524,13 @@ namespace amazon.lib
                         checkConnectDo();
                         return;
                     }
-                    // Goes through callback so a stopped or superseded check does not start a new
-                    // request.
-                    callback(() => { checkConnectDo(); });
+                    // Goes through callback so a stopped or superseded check does not change the
+                    // state; the ticker pings again once the timeout has passed.
+                    callback(() =>
+                    {
+                        IsConnected = false;
+                        checkConnectLastCheck = DateTime.Now;
+                    });
                 });
             });
         }
