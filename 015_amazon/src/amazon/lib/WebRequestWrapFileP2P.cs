@@ -95,9 +95,10 @@ namespace amazon.lib
                             {
                                 Error = WebRequestWrapErrorEnum.IOException;
                                 answer();
-                                // Progress is dereferenced without a null check here and in
-                                // doException, so these transfers need a progress object.
-                                Progress.CancelRequest();
+                                // Progress may be null, since RequestAsync allows a transfer
+                                // without a progress object.
+                                if (Progress != null)
+                                    Progress.CancelRequest();
                             }
                         }
                     }
@@ -193,6 +194,11 @@ namespace amazon.lib
                             fileStream.Close();
                             fileStream = null;
                         }
+                        else
+                        {
+                            ralveto.Utils.EnsureDirectory(ResponseFilePath);
+                            File.Create(ResponseFilePath).Close();
+                        }
                         var finger = vim.Hash.file(ResponseFilePath);
                         pipe.PutControl(MsgArg.SerializeToBytes(
                         new MsgArg()
@@ -266,17 +272,22 @@ namespace amazon.lib
             answer();
             // The answer runs before the cancel, so callers see the error state before
             // cancellation reaches the transfer.
-            Progress.CancelRequest();
+            if (Progress != null)
+                Progress.CancelRequest();
         }
+
+        private bool syncRequest;
 
         // Synchronous request
         public IWebRequestWrap RequestSync()
         {
             var e = new AutoResetEvent(false);
+            syncRequest = true;
             RequestAsync(delegate (IWebRequestWrap _this)
             {
                 e.Set();
             });
+            syncRequest = false;
             e.WaitOne();
             return this;
         }
@@ -319,8 +330,14 @@ namespace amazon.lib
             // Answer which calls in the main thread
             Action doAnswerMainThread = () =>
             {
-                // Early failures are answered through the main-thread queue, so the answer is
-                // never called before RequestAsync returns.
+                // Early failures of asynchronous requests are answered through the main-thread
+                // queue, so the answer is never called before RequestAsync returns. A synchronous
+                // request is answered at once, since its caller may be the main thread.
+                if (syncRequest)
+                {
+                    doAnswerThreadPool();
+                    return;
+                }
                 vim.MainThreadActions.Add(new Action(delegate ()
                 {
                     doAnswerThreadPool();
