@@ -345,11 +345,12 @@ namespace amazon.lib {
 									}
 
 									using var responseStream = await content.ReadAsStreamAsync().ConfigureAwait( false );
+									using var timeoutRegistration = cts.Token.Register( () => responseStream.Dispose() );
 									if( ResponseStream != null ) {
-										await CopyAsync( pb.ctx, pr, responseStream, ResponseStream ).ConfigureAwait( false );
+										await CopyAsync( pb.ctx, pr, responseStream, ResponseStream, cts, timeout ).ConfigureAwait( false );
 									} else if( !string.IsNullOrEmpty( ResponseFilePath ) ) {
 										using var file = File.Create( ResponseFilePath );
-										await CopyAsync( pb.ctx, pr, responseStream, file ).ConfigureAwait( false );
+										await CopyAsync( pb.ctx, pr, responseStream, file, cts, timeout ).ConfigureAwait( false );
 									}
 									if( contentLength == 0 ) {
 										pr.Report( new ProgressReporterCmd().SetTotal( pr.CompleteBytes ) );
@@ -428,7 +429,7 @@ namespace amazon.lib {
 			}
 		}
 
-		private static async Task CopyAsync( Context ctx, IProgressReporter pr, Stream source, Stream destination ) {
+		private static async Task CopyAsync( Context ctx, IProgressReporter pr, Stream source, Stream destination, CancellationTokenSource stall, int stallMs ) {
 			int bufferSize = 81920;
 			if( pr.TotalBytes > 0 ) {
 				// The buffer is capped at the expected total, so a 100-byte download requests 100
@@ -444,6 +445,8 @@ namespace amazon.lib {
 				while( ( bytesRead = await source.ReadAsync( buffer, 0, buffer.Length, ctx.CancellationToken ).ConfigureAwait( false ) ) != 0 ) {
 					await destination.WriteAsync( buffer, 0, bytesRead, ctx.CancellationToken ).ConfigureAwait( false );
 					pr.Report( new ProgressReporterCmd().IncComplete( bytesRead ) );
+					// Each chunk received restarts the timeout, so only a stalled body times out, not a long one.
+					stall.CancelAfter( stallMs );
 				}
 			} finally {
 				// The buffer goes back to the pool even when the copy is cancelled or fails.
