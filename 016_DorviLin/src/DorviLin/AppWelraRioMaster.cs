@@ -229,10 +229,9 @@ namespace DorviLin
 					string waitingString = "Unknown";
 					if( this.timer_export_params_state.initial_model && !this.lastState.model3d && !changedModel )
 					{
-						// Unlike the other branches this value is in minutes already multiplied by
-						// 60, so a stalled 3D export gets 7200 minutes before it counts as
-						// expired, while views and sheets get 60.
-						expire_minute = EXPIRE_MINUTE*2 * 60;
+						// A stalled 3D export gets 120 minutes before it counts as expired,
+						// while views and sheets get 60.
+						expire_minute = EXPIRE_MINUTE*2;
 						waitingString = "3D";
 					}
 					else if( this.timer_export_params_state.initial_views && !changedViews )

@@ -1,5 +1,5 @@
 // Issue 11 job 4, the hang restart: the export supervisor (016's AppWelraRioMaster) decides a Revit hangs on its
-// one-second tick, when the export's state file has shown no step for the limit (60 min for views and sheets, 120 h
+// one-second tick, when the export's state file has shown no step for the limit (60 min for views and sheets, 120 min
 // for the 3D model, constants) and the Revit's memory has not moved for half of it. With a step written since the
 // export started it closes Revit and starts it again (the new one goes on from the state file); without any, it gives
 // up with an error. The "Revit" here stops answering; the test sets the supervisor's last-step and last-memory-change
@@ -190,8 +190,8 @@ public class FakeRevit : AppCadMasterClient, ICadExporter
         [Fact]
         public void Supervisor_gives_up_on_a_Revit_that_hangs_without_any_step()
         {
-            // no step at all for over the 3D model's 120 hours
-            var (result, exports) = ExportToAHangingRevit(views: false, minutes: 120 * 60 + 1);
+            // no step at all for over the 3D model's 120 minutes
+            var (result, exports) = ExportToAHangingRevit(views: false, minutes: 120 + 1);
             Assert.Equal((int)amazon.lib.Result.ERR_OTHER, result.res);
             Assert.Contains("not responding", result.error_message);
             Assert.Equal(new[] { "export True False" }, exports);
