@@ -203,13 +203,13 @@ namespace DorviLin
             return IsConnected;
         }
 
-        /// <summary>
-        /// Reads appMap without taking _locker.
-        /// </summary>
         public AppMirrorClient GetApp(int peer_id)
         {
-            appMap.TryGetValue(peer_id, out var app);
-            return app;
+            lock (_locker)
+            {
+                appMap.TryGetValue(peer_id, out var app);
+                return app;
+            }
         }
 
         /// <summary>
@@ -389,6 +389,8 @@ namespace DorviLin
                 wait_connect = false;
                 _apps = new List<AppClient>(apps);
                 apps.Clear();
+                if (appMaster != null)
+                    apps.Add(appMaster);
                 appMap.Clear();
             }
 
