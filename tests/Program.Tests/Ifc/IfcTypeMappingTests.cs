@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using ExportToIFC.Common.Mapping;
+using ExportToIFC.Evvirel.Extensions;
 using ExportToIFC.IFC.TypeDeducing;
 using ralveto;
 using ralveto.db;
@@ -24,6 +25,17 @@ namespace Program.Tests.Ifc
             foreach (var (name, value) in properties)
                 list.Add(new AttribValue(new AttribBase { display_name = name, category_display_name = "Identity" }, new Value(AttribBase.ValueType.DisplayString, value)));
             return new RegularObject(new Hierarhy { id = 2, right = 2 }, parent, list, new List<ralveto.ProjectExtensions.Meshes.RegularMesh>(), new ModelScale { X = 1, Y = 1, Z = 1 });
+        }
+
+        // A negated condition holds for the objects whose value differs.
+        [Fact]
+        public void NegatedConditionMapsTheObjectsWithOtherValues()
+        {
+            var mapping = new IfcTypeMappingFile { AssignTypes = true };
+            mapping.TypeMappings.Add(new TypeMapping { IfcType = "IfcCovering", Conditions = new() { new PropertyCondition { Property = "Category", Value = "Walls", Negate = true } } });
+            Assert.True(mapping.TryGetTypeFor(Object(null, ("Category", "Floors")), out var type));
+            Assert.Equal("IfcCovering", type);
+            Assert.False(mapping.TryGetTypeFor(Object(null, ("Category", "Walls")), out _));
         }
 
         [Fact]
