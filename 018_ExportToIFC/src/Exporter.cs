@@ -116,6 +116,9 @@ namespace ExportToIFC
             // no further models start.
             foreach (var model in models.TakeWhile(model => !tokenSource.IsCancellationRequested))
             {
+                if (model is PointCloudModel && !_settings.ExportPointClouds)
+                    continue;
+
                 // Each model gets its own wrapper so that the cancel listener is registered per
                 // task.
                 var progress = new ProgressWrapper(1.0 / models.Count, progressAsync);
@@ -133,16 +136,30 @@ namespace ExportToIFC
 
                 if (tasksCount >= MaxTasks)
                 {
-                    // WaitAll rethrows any task's exception as an AggregateException, which ends
-                    // the whole loop.
-                    Task.WaitAll(tasks.ToArray());
+                    // WaitAll rethrows any task's exception as an AggregateException, which is
+                    // logged so the loop moves on to the next models.
+                    try
+                    {
+                        Task.WaitAll(tasks.ToArray());
+                    }
+                    catch (AggregateException e)
+                    {
+                        Log.WriteException("ExportModelsMt failed", e);
+                    }
 
                     tasks.Clear();
                     tasksCount = 0;
                 }
             }
 
-            Task.WaitAll(tasks.ToArray());
+            try
+            {
+                Task.WaitAll(tasks.ToArray());
+            }
+            catch (AggregateException e)
+            {
+                Log.WriteException("ExportModelsMt failed", e);
+            }
             tasks.Clear();
         }
 
