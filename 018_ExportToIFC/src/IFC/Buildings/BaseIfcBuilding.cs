@@ -298,9 +298,11 @@ namespace ExportToIFC.IFC.Buildings
                 var isEndPointDisconnected =
                     nextLine == null || !nextLine.start.AlmostEqual(line.end, 0.001f) && !nextLine.end.AlmostEqual(line.end, 0.001f);
 
-                // Once a segment joins its neighbour by its start point, the order flips and stays
-                // flipped for the rest of the polyline.
+                // A segment that joins its next neighbour by its start point flips the order; the
+                // last segment's order follows how it joins the previous segment.
                 if (isEndPointDisconnected && !isStartPointDisconnected) uninterrupted = false;
+                if (nextLine == null)
+                    uninterrupted = index == 0 || !polyGrid[index - 1].start.AlmostEqual(line.end, 0.001f) && !polyGrid[index - 1].end.AlmostEqual(line.end, 0.001f);
 
                 // Before the flip the start point goes before the end point; after it the start
                 // point goes last.
