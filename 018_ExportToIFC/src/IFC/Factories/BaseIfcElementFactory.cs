@@ -140,6 +140,8 @@ public abstract class BaseIfcElementFactory<TObject, TMesh, TFragment> : IIfcEle
 		foreach (var group in propertyGroups)
 		{
 			var relPropDefInstance = Building.FileFactory.CreateInstance("IfcRelDefinesByProperties");
+			sdaiPutAttrBN(relPropDefInstance, "GlobalId", sdaiUNICODE,
+				Encoding.Unicode.GetBytes(CompressedGuidFactory.Build()));
 			sdaiAppend(sdaiCreateAggrBN(relPropDefInstance, "RelatedObjects"), sdaiINSTANCE, element);
 			sdaiPutAttrBN(relPropDefInstance, "RelatingPropertyDefinition", sdaiINSTANCE, group.Value.GroupInstance);
 		}
@@ -415,10 +417,9 @@ public abstract class BaseIfcElementFactory<TObject, TMesh, TFragment> : IIfcEle
 				}
 				else
 				{
-					// Non-IFC4 schemas store time as ticks since 1970-01-01 in local DateTime
-					// terms, still in 100 ns units, not seconds; a value equal to that epoch
-					// writes 0.
-					var timestamp = property.Value.Long - new DateTime(1970, 1, 1).Ticks;
+					// Non-IFC4 schemas store time as seconds since 1970-01-01 in local DateTime
+					// terms; a value equal to that epoch writes 0.
+					var timestamp = (property.Value.Long - new DateTime(1970, 1, 1).Ticks) / TimeSpan.TicksPerSecond;
 					var timestampDataAdb = sdaiCreateADB(sdaiINTEGER, ref timestamp);
 					sdaiPutADBTypePath(timestampDataAdb, 1, "IFCTIMESTAMP");
 					sdaiPutAttrBN(propertyInstance, "NominalValue", sdaiADB,
