@@ -116,7 +116,7 @@ namespace ExportToIFC.IFC.TypeDeducing
             // The substring checks run in order and the first hit wins, so more specific words
             // must be tested before shorter ones they contain, e.g. "standard beam" must hit the
             // StandardCase branch before the plain "beam" rule below.
-            if (ifcType == IFCType.IFC2x3)
+            if (ifcType != IFCType.IFC2x3)
             {
                 if (typeLowerInvariant.Contains("standard"))
                 {
@@ -254,9 +254,9 @@ namespace ExportToIFC.IFC.TypeDeducing
         /// </summary>
         protected static string GetExactIfcTypeFromTypeString(IFCType ifcVersion, string typeString)
         {
-            // These names are accepted only when exporting to IFC2x3; for other versions they fall
+            // These names are accepted only when not exporting to IFC2x3; for IFC2x3 they fall
             // to the default.
-            if (ifcVersion == IFCType.IFC2x3)
+            if (ifcVersion != IFCType.IFC2x3)
             {
                 switch (typeString)
                 {
