@@ -95,6 +95,7 @@ namespace ExportToIFC
             catch (Exception e)
             {
                 Log.WriteException("Failed to create new threads for models", e);
+                throw;
             }
         }
 
@@ -286,8 +287,8 @@ namespace ExportToIFC
                 
                 Export(progress, args, settings);
                 var ret = new ArgsExportIFC();
-                // ACCEPTED is sent even when Export returned early or logged a failure internally;
-                // only exceptions that escape it report an error.
+                // ACCEPTED is sent even when Export returned early; only exceptions that escape it
+                // report an error.
                 ret.res = (int)amazon.lib.Result.ACCEPTED;
                 answer(ArgsExportIFC.SerializeToBytes(ret));
 
