@@ -171,6 +171,8 @@ public class CacheMasterWorker :
 		{
 			Log.Write("Waiting for master cache to be ready");
 			await WaitHelper.WaitUntil(() => Task.FromResult(IsReady || token.IsCancellationRequested), timeout);
+			if (!IsReady)
+				return false;
 			Log.Write("Master cache is ready");
 			return true;
 		}
