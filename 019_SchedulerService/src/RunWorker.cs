@@ -57,9 +57,15 @@ namespace Scheduler.Service
             // processed immediately.
             _cacheMaster.RunTaskNowRequested += (() =>
                                                 {
-                                                    if (!_delayTcs.IsCancellationRequested)
+                                                    try
                                                     {
-                                                        _delayTcs.Cancel();
+                                                        if (!_delayTcs.IsCancellationRequested)
+                                                        {
+                                                            _delayTcs.Cancel();
+                                                        }
+                                                    }
+                                                    catch (ObjectDisposedException)
+                                                    {
                                                     }
                                                 });
         }
@@ -108,7 +114,9 @@ namespace Scheduler.Service
 
                     // A fresh linked source each pass, because a source cancelled by a run-now
                     // request stays cancelled; it is also cancelled when the service stops.
+                    var previousDelayTcs = _delayTcs;
                     _delayTcs = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
+                    previousDelayTcs.Dispose();
                     
                     if (vim.UserInfo.IsLogin && _stateController.RefreshState().UseNewScheduler)
                     {
