@@ -787,13 +787,8 @@ namespace Scheduler.Library.Cache
 
         protected static List<TaskDefinitionEventArgs> GetTaskDefinitionEvents(SQLite.SQLiteConnection dbc)
         {
-            return dbc.Table<TaskDefinitionEventBody>().ToList().Select(eventBody =>
-                      {
-                          var ev = new TaskDefinitionEventArgs();
-                          eventBody.Get(ref ev);
-
-                          return ev;
-                      })
+            return dbc.Table<TaskDefinitionEvent>().ToList()
+                      .Select(eventHeader => GetTaskDefinitionEvent(dbc, eventHeader.Id))
                       .ToList();
         }
 
@@ -912,11 +907,12 @@ namespace Scheduler.Library.Cache
         {
             List<Scheduler.Proto.TaskRun> runningTaskRuns = null;
 
-            // Reads every run regardless of state or region. If the transaction fails, the result
-            // is an empty list, never null.
+            // Reads runs in any region and keeps only those in the Running state. If the
+            // transaction fails, the result is an empty list, never null.
             DB.TryTransactionRollback(dbc =>
             {
-                runningTaskRuns = dbc.Table<Tables.TaskRun>().ToList().Select(r => GetTaskRun(dbc, r.Id)).ToList();
+                runningTaskRuns = dbc.Table<Tables.TaskRun>().ToList().Select(r => GetTaskRun(dbc, r.Id))
+                                     .Where(t => t.State.State == TaskRunStateEnum.Running).ToList();
 
                 return ResultInfo.Ok;
             }, isThrow: false);
