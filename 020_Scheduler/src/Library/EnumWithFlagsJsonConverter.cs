@@ -126,7 +126,7 @@ public class
 			{
 				// HasFlag is true for a zero member against any value; it is written only when the
 				// value itself is zero.
-				if (Convert.ToInt32(item) == 0 && value.Equals(item) == false)
+				if (item.Equals(default(TEnum)) && value.Equals(item) == false)
 					continue;
 				writer.WriteStringValue(_enumToString[item]);
 			}
