@@ -120,8 +120,8 @@ public static class GlobalSettingsHelper
         // means the members are taken from the other side's type.
         foreach (var fieldOrProp in props)
         {
-            var defaultValue = valueGetter(fieldOrProp, defaultSettings);
-            var actualValue = valueGetter(fieldOrProp, actualSettings);
+            var defaultValue = defaultSettings == null ? null : valueGetter(fieldOrProp, defaultSettings);
+            var actualValue = actualSettings == null ? null : valueGetter(fieldOrProp, actualSettings);
             // Both sides null counts as equal; one null side still reaches the checks below.
             if (defaultValue == null && actualValue == null)
             {
@@ -248,10 +248,11 @@ public static class GlobalSettingsHelper
                 yield break;
             }
 
-            foreach (var item in (IEnumerable)value)
-            {
-                yield return item;
-            }
+        }
+
+        foreach (var item in (IEnumerable)value)
+        {
+            yield return item;
         }
     }
 }
