@@ -114,11 +114,13 @@ public class OldTasksBackupDb : AbstractSqliteDb, IOldTasksBackup, IReadOnlyOldT
     public void AddTasks(IEnumerable<OldTask> tasks)
     {
         // All rows go in one transaction, so an error while enumerating commits none of them.
-        TryTransactionCommit(sqlc =>
+        var addResult = TryTransactionCommit(sqlc =>
         {
             foreach (var task in tasks)
                 sqlc.Insert(task);
             return ResultInfo.Ok;
         });
+        if (!addResult.IsOk)
+            throw new Exception(addResult.info);
     }
 }
