@@ -38,8 +38,8 @@ internal static class CadAdvancedSettingsBuilder
         ExportParams exportParams)
     {
         PersistentExportOptions options = exportParams.persistent_options;
-        // Revit returns early when the persistent options are missing, while the other tools read
-        // them without this check.
+        // Revit returns early when the persistent options are missing, while the other tools skip
+        // only the flags read from them.
         if (options == null)
             return;
 
@@ -93,7 +93,7 @@ internal static class CadAdvancedSettingsBuilder
             builder.WithNoChanges(exportParams.force_export_ignore_skip_link);
         }
 
-        if (options.nw_alternative_evvirelid_for_ifc)
+        if (options != null && options.nw_alternative_evvirelid_for_ifc)
         {
             builder.WithIfcGuid(options.nw_alternative_evvirelid_for_ifc);
         }
@@ -106,7 +106,7 @@ internal static class CadAdvancedSettingsBuilder
         ExportParams exportParams)
     {
         var options = exportParams.persistent_options;
-        if (options.write_submeshes_as_nodes)
+        if (options != null && options.write_submeshes_as_nodes)
         {
             builder.WithBlockReference(options.write_submeshes_as_nodes);
         }
@@ -118,7 +118,7 @@ internal static class CadAdvancedSettingsBuilder
         var options = exportParams.persistent_options;
         // The ArchiCAD user-properties flag is reported through the same block-reference field
         // used for AutoCAD.
-        if (options.archicad_export_user_properties_only)
+        if (options != null && options.archicad_export_user_properties_only)
         {
             builder.WithBlockReference(options.archicad_export_user_properties_only);
         }
@@ -128,7 +128,7 @@ internal static class CadAdvancedSettingsBuilder
         ExportParams exportParams)
     {
         var options = exportParams.persistent_options;
-        if (options.write_submeshes_as_nodes)
+        if (options != null && options.write_submeshes_as_nodes)
         {
             builder.WithObjectParts(options.write_submeshes_as_nodes);
         }
