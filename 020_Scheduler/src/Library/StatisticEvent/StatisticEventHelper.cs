@@ -350,14 +350,15 @@ public static class StatisticEventHelper
             return builder;
         }
 
-        // Only the first trigger is described. The switch has no default arm, so a missing trigger
-        // or any other trigger type throws SwitchExpressionException.
+        // Only the first trigger is described. A missing trigger or any other trigger type is
+        // recorded by its type name, or null when there is no trigger.
         var trigger = schedule.Triggers.FirstOrDefault();
         var scheduleType = trigger?.Type switch
         {
             TriggerType.OneTime => "CustomDates",
             TriggerType.Weekly => "EveryWeek",
             TriggerType.BiWeekly => "EveryTwoWeeks",
+            _ => trigger?.Type.ToString(),
         };
 
         builder.WithProperty("scheduleType", scheduleType);
