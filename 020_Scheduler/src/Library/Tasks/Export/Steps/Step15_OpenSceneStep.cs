@@ -46,7 +46,7 @@ namespace Scheduler.Library.Tasks.Export.Steps
 				FindMergeDataForImportedModel(runSettings.LinksMergeData, model) : runSettings.LinksMergeData;
 
 			if (vim.HostApp.IsPluginSupportSkipUnchangedModels(cad.GetHostAppId())
-			    && !runSettings.ExportParams.force_export_ignore_skip_link)
+			    && !(runSettings.ExportParams?.force_export_ignore_skip_link ?? false))
 			{
 				var (models, _) = cad.GetModelsPersistentDataImportOnly(true);
 				var model_to_export = models.FirstOrDefault();
