@@ -75,9 +75,9 @@ namespace Scheduler.Library.Tasks.Export.Steps
 			if (cadType == HostApp.Id.Point)
 			{
 				var ext = Path.GetExtension(model.FilePath);
-				// Path.GetExtension includes the leading dot, so this compares against "obj"
-				// without it.
-				if (!string.Equals(ext, "obj", StringComparison.OrdinalIgnoreCase))
+				// Path.GetExtension includes the leading dot, so this compares against ".obj"
+				// with it.
+				if (!string.Equals(ext, ".obj", StringComparison.OrdinalIgnoreCase))
 				{
 					_ = ralveto.Utils.PointCloud.GetType(ext);
 				}
