@@ -104,7 +104,7 @@ public static class TasksExporter
 		if (newFileFullPathLength > maxPathLength)
 		{
 			int diff = newFileFullPathLength - maxPathLength;
-			newFileName = newFileName[..^diff];
+			newFileName = newFileName[..^Math.Min(diff, newFileName.Length)];
 		}
 
 		return newFileName + '_' + Constants.SortableTimestamp;
