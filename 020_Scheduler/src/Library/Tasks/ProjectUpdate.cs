@@ -100,7 +100,10 @@ namespace Scheduler.Library.Tasks
                         return new(RpcResult.ok, ResultInfo.Ok, lockProgress, project);
                     }
 
-                    return new(RpcResult.ok, new ResultInfo(Result.ERROR_UNKNOWN_FORMAT, "Not supported project version: " + project.Params.version), lockProgress, project);
+                    var unsupported = new ResultInfo(Result.ERROR_UNKNOWN_FORMAT, "Not supported project version: " + project.Params.version);
+                    // No guard will own the refused project, so it is closed here.
+                    project.Dispose();
+                    return new(RpcResult.ok, unsupported, lockProgress, null);
                 }
 
                 // The offline fallback applies only when the caller forces it, the connection
