@@ -91,9 +91,8 @@ public class TaskDiff
         {
             ModifiedFields |= TaskDefinitionFields.Header;
             var header = modified.Header;
-            // _taskDefinition starts as default here, so this condition always holds and every
-            // changed header is stamped with CreatedAt = now.
-            if (_taskDefinition.Header.CreatedAt == default)
+            // A changed header is stamped with CreatedAt = now only when it has no creation time yet.
+            if (header.CreatedAt == default)
             {
                 header.CreatedAt = now;
             }
@@ -212,7 +211,7 @@ public class TaskDiff
         }
 
         // The rebuilt dictionary contains only keys present in modified. A key that exists only in
-        // the original is dropped without being flagged as a change.
+        // the original is dropped and flagged as a change.
         _taskDefinition.AdditionalProperties = new Dictionary<string, TaskProperty>();
         foreach (var kvp in modified.AdditionalProperties)
         {
@@ -231,6 +230,12 @@ public class TaskDiff
             {
                 _taskDefinition.AdditionalProperties[kvp.Key] = original.AdditionalProperties[kvp.Key];
             }
+        }
+
+        if (original is not null &&
+            original.AdditionalProperties.Keys.Any(key => !modified.AdditionalProperties.ContainsKey(key)))
+        {
+            ModifiedFields |= TaskDefinitionFields.AdditionalProperties;
         }
 
         if (original is null || !modified.CustomActions.Value.IsSameAs(original.CustomActions.Value))
