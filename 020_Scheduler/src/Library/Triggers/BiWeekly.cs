@@ -126,7 +126,7 @@ public class BiWeekly : BaseTaskTrigger
         {
             // First rather than the smallest later time, so the result depends on the stored order
             // of Times.
-            return dateTime + TriggerData.Times.First(t => t > dateTime.TimeOfDay);
+            return dateTime.Date + TriggerData.Times.First(t => t > dateTime.TimeOfDay);
         }
         return GetClosestDateTime(dateTime, supportedDaysOfWeek);
     }

@@ -55,6 +55,15 @@ namespace Program.Tests.Scheduler
                 schedule.GetNextTimes(new DateTime(2026, 3, 3), new DateTime(2026, 5, 1)));
         }
 
+        // Wednesday 4 March is the reference date: Tuesday's 19:00 is before it, so the next run is
+        // Wednesday's first time, 01:00.
+        [Fact]
+        public void BiWeeklyRunsAtTheFirstTimeOfTheDayAfterARejectedDay()
+        {
+            var biWeekly = new BiWeekly(new DateTime(2026, 3, 4), new[] { TimeSpan.FromHours(1), TimeSpan.FromHours(19) }, DaysOfTheWeek.Tuesday | DaysOfTheWeek.Wednesday);
+            Assert.Equal(new DateTime(2026, 3, 4, 1, 0, 0), biWeekly.GetNextTime(new DateTime(2026, 3, 3, 8, 0, 0)));
+        }
+
         [Fact]
         public void WeeklyWithoutTimesNeverRuns()
         {
