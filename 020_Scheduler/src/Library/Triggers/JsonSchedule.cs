@@ -56,6 +56,11 @@ public record JsonTaskSchedule
         {
             Triggers.BiWeekly ??= w;
         }
+        foreach (var n in schedule.Triggers.OfType<Triggers.NWeekly>().Select(t => t.TriggerData))
+        {
+            Triggers.NWeekly ??= [];
+            Triggers.NWeekly.Add(n);
+        }
     }
 
     /// <summary>

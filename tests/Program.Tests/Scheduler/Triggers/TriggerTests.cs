@@ -65,6 +65,14 @@ namespace Program.Tests.Scheduler
         }
 
         [Fact]
+        public void StoredNWeeklyScheduleKeepsItsTrigger()
+        {
+            var stored = Stored(new NWeekly(new DateTime(2026, 10, 14, 18, 0, 0), 4, DaysOfTheWeek.Wednesday));
+            var nWeekly = Assert.IsType<NWeekly>(Assert.Single(stored.Triggers));
+            Assert.Equal(new DateTime(2026, 11, 11, 18, 0, 0), nWeekly.GetNextTime(new DateTime(2026, 10, 15)));
+        }
+
+        [Fact]
         public void WeeklyWithoutTimesNeverRuns()
         {
             var weekly = new Weekly(new DateTime(2026, 3, 1), Array.Empty<TimeSpan>(), Constants.AllDays);
