@@ -51,7 +51,7 @@ public class NWeekly : BaseTaskTrigger
             // Whole weeks since the reference week's start decide whether this day's week is
             // active; with every 2 weeks, days 14..20 after the start qualify and days 7..13 do
             // not.
-            if ((nextDay - referenceWeekStartDate).Days / 7 % TriggerData.RecurEveryNWeeks != 0)
+            if ((int)Math.Floor((nextDay - referenceWeekStartDate).Days / 7.0) % TriggerData.RecurEveryNWeeks != 0)
                 continue;
 
             var nextTime = nextDay + referenceTimeOnly;
