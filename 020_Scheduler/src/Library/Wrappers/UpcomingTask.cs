@@ -21,8 +21,7 @@ public record UpcomingTask(DateTime ScheduledTime, ISchedulerTask Task)
     }
 
     /// <summary>
-    /// The hash uses the task object itself while Equals uses its Uuid, so two entries equal by
-    /// Uuid may still hash differently.
+    /// The hash uses the task's Uuid and scheduled time, the same members that Equals compares.
     /// </summary>
-    public override int GetHashCode() => HashCode.Combine(ScheduledTime, Task);
+    public override int GetHashCode() => HashCode.Combine(ScheduledTime, Task.Uuid);
 }
