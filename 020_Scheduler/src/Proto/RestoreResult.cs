@@ -73,8 +73,8 @@ namespace Scheduler.Proto
                 ProjectPath = oldTask.ProjectPath;
                 ProjectTitle = oldTask.ProjectTitle;
                 ProjectBucketId = oldTask.BucketId;
-                // Stores the revision after the old task's one, e.g. OriginalRevision 4 gives 5.
-                OriginalRevisionNumber = oldTask.OriginalRevision + 1;
+                // Stores the old task's revision as is, e.g. OriginalRevision 4 gives 4.
+                OriginalRevisionNumber = oldTask.OriginalRevision;
                 SceneExternalUuid = oldTask.SceneExternalUuid;
                 SceneOriginalName = oldTask.SceneOriginalName;
             }
