@@ -56,10 +56,13 @@ namespace Scheduler.Proto
                         result.Task.SkipCondition = this.Task.SkipCondition;
                     if ((this.ModifiedFields & TaskDefinitionFields.Settings) != 0)
                         result.Task.Settings = this.Task.Settings;
-                    // The AdditionalProperties flag carries SyncProject, not the
-                    // AdditionalProperties dictionary, which stays unset in the result.
+                    // The AdditionalProperties flag carries SyncProject and the
+                    // AdditionalProperties dictionary.
                     if ((this.ModifiedFields & TaskDefinitionFields.AdditionalProperties) != 0)
+                    {
                         result.Task.SyncProject = this.Task.SyncProject;
+                        result.Task.AdditionalProperties = this.Task.AdditionalProperties;
+                    }
                     if ((this.ModifiedFields & TaskDefinitionFields.CustomActions) != 0)
                         result.Task.CustomActions = this.Task.CustomActions;
                     if ((this.ModifiedFields & TaskDefinitionFields.UsersNotify) != 0)
