@@ -792,10 +792,11 @@ namespace Evvirel
             catch (System.Exception e)
             {
                 amazon.lib.Log.Write("During OpMarkerNew exception ocurred: ", e.ToString());
+                return false;
             }
             
-            // Always reports success, even when parsing failed; the request may then be null and
-            // is still sent on.
+            // Reports success when no exception occurred; a null marker still leaves the request
+            // null and it is sent on.
             return true;
         }
 
