@@ -511,6 +511,8 @@ namespace Beldelin
                 catch (System.Exception ex)
                 {
                     SLog.Write("Exception occured during export closing: {0}", ex.ToString());
+                    if (ri.IsOk)
+                        ri = new ResultInfo(Result.FailException, ex.Message);
                 }
                 // Progress is always ended with the final result, even when closing threw.
                 if (exportProgress != null)

@@ -141,6 +141,10 @@ namespace Evvirel
 				catch (Exception ex)
 				{
 					SLog.Write("Exception occured during export closing: {0}", ex.ToString());
+					if (result.IsOk)
+					{
+						result = new ResultInfo(Result.Exception, ex.Message, null);
+					}
 				}
 				// Runs even after a logged exception, with whatever result was reached.
 				if (exportProgress != null)
