@@ -144,7 +144,7 @@ namespace Evvirel
                 norm = new Vector3d(pln.normal.x, pln.normal.y, pln.normal.z);
                 if (norm.Dot(norm2) > 0 && (1 - norm.Dot(norm2) < 0.01))
                 {
-                    dist2 = pln.dist;
+                    dist2 = -pln.dist;
                     return;
                 }
             }
@@ -223,7 +223,7 @@ namespace Evvirel
                     if (horizontals.Count == 0) //add missing planes (top and bottom)
                     {
                         vim.SPlane5 pln;
-                        pln = new vim.SPlane5(new vim.Vector3 { x = 0, y = 1, z = 0 }, min.y);
+                        pln = new vim.SPlane5(new vim.Vector3 { x = 0, y = 1, z = 0 }, -min.y);
                         horizontals.Add(pln);
                         pln = new vim.SPlane5(new vim.Vector3 { x = 0, y = -1, z = 0 }, max.y);
                         horizontals.Add(pln);
@@ -235,7 +235,7 @@ namespace Evvirel
                         // min.y, and vice versa.
                         if (horizontals[0].normal.y < 0)
                         {
-                            pln = new vim.SPlane5(new vim.Vector3 { x = 0, y = 1, z = 0 }, min.y);
+                            pln = new vim.SPlane5(new vim.Vector3 { x = 0, y = 1, z = 0 }, -min.y);
                         }
                         else
                         {
@@ -301,7 +301,7 @@ namespace Evvirel
                         {
                             GetSuitablePlane(verticals, selected_vector, max.x, min.x, max.z, min.z, out double dist2);
 
-                            pln1 = new vim.SPlane5(new vim.Vector3 { x = (float)selected_vector.x, y = (float)selected_vector.y, z = (float)selected_vector.z }, dist2);
+                            pln1 = new vim.SPlane5(new vim.Vector3 { x = (float)selected_vector.x, y = (float)selected_vector.y, z = (float)selected_vector.z }, -dist2);
                             primaryPlanes.Add(pln1);
 
 
@@ -312,8 +312,8 @@ namespace Evvirel
                             selected_vector = new Vector3d() { x = multipliedVectors.X, y = multipliedVectors.Y, z = multipliedVectors.Z };
                             GetSuitablePlane(verticals, selected_vector, max.x, min.x, max.z, min.z, out dist2);
 
-                            // Secondary distances are negated, unlike the primary ones, so the
-                            // sign convention differs between the two pairs.
+                            // Distances from GetSuitablePlane are negated to match the stored
+                            // plane convention, as for the primary pair.
                             pln1 = new vim.SPlane5(new vim.Vector3 { x = (float)selected_vector.x, y = (float)selected_vector.y, z = (float)selected_vector.z }, -dist2);
                             secondaryPlanes.Add(pln1);
 
