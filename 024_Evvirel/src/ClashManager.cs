@@ -493,7 +493,7 @@ namespace Evvirel
         private static void PrepareForTest()
         {
             // create path for images
-            m_clashPictPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "EvvirelClashes", m_prefix);
+            m_clashPictPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "EvvirelClashes", m_prefix) + "\\";
             // The folder name uses a prefix that is fixed for the whole process, so leftovers from
             // an earlier export are deleted before the folder is created again.
             if (System.IO.Directory.Exists(m_clashPictPath))
