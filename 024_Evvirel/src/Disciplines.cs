@@ -113,7 +113,7 @@ namespace Evvirel
             "Duct Terminals"};
         static string[] electrical = new string[]{
             "Areas",
-            "Cable Tray Fitings",
+            "Cable Tray Fittings",
             "Communication Devices",
             "Conduit Fittings",
             "Conduits",
