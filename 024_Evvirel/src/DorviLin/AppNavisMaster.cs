@@ -37,10 +37,13 @@ namespace DorviLin
 
                     from.rpc.request("rpcAnswerClashes", vim.SMarkerApi.SerializeToBytes(res1), (RPC.Result rpcRes, byte[] data) =>
                     {
-                        // On any non-Ok result the chain stops and answer is never called, so the
-                        // RPC stays active.
+                        // On any non-Ok result the chain stops and answer is called with null, so the
+                        // RPC is released.
                         if (rpcRes != RPC.Result.Ok)
+                        {
+                            answer(null);
                             return;
+                        }
                         post();
                     });
                     return;
