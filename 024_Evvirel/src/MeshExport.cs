@@ -344,7 +344,7 @@ namespace Evvirel
         {
             foreach (var mesh in _meshes)
             {
-                if (mesh == null)
+                if (mesh == null || mesh.NumPoints == 0)
                 {
                     continue;
                 }
