@@ -27,6 +27,7 @@ namespace Evvirel
 					GetOverrideItems(templatePoint, out visibilityOverrides, out appearanceOverrides);
 
                     var exportHandler = new ExportHandler(exportArgs, clippingPlanes, appearanceOverrides, visibilityOverrides, exportProgress);
+                    bool completed = false;
                     try
                     {
                         exportHandler.Init();
@@ -60,6 +61,7 @@ namespace Evvirel
                                 }
                             }
                         }
+                        completed = true;
                     }
                     finally
                     {
@@ -67,7 +69,7 @@ namespace Evvirel
                         {
                             // Close always runs, even after an exception. It is told whether the
                             // export ended unsuccessfully.
-                            amazon.lib.ResultInfo closeRes = await exportHandler.CloseAsync(!res.IsOk).ConfigureAwait(false);
+                            amazon.lib.ResultInfo closeRes = await exportHandler.CloseAsync(!completed || !res.IsOk).ConfigureAwait(false);
                             // The first failure or cancellation is kept; a close error only
                             // replaces a successful result.
                             if (res.IsOk && !closeRes.IsOk)
