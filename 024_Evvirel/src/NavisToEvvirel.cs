@@ -451,11 +451,10 @@ namespace Evvirel
                         {
                             try
                             {
-                                // A group without a camera axis is skipped entirely via continue.
-                                // It gets no snapshot or items and is never added to smsg.markers
-                                // or dicMarkers.
-                                if (group.m_cam_axis == null)
-                                    continue;
+                                // A group without a camera axis gets no camera or section box,
+                                // but its snapshot, items and comments are still exported.
+                                if (group.m_cam_axis != null)
+                                {
                                 Vector3D forward, up;
                                 Evvirel.Geometry.GetCameraVectors(new Rotation3D(new UnitVector3D(group.m_cam_axis.X, group.m_cam_axis.Y, group.m_cam_axis.Z), group.m_cam_angle), out forward, out up);
 
@@ -493,6 +492,7 @@ namespace Evvirel
                                 // so a null there throws earlier and is caught below.
                                 if (group.bb_min != null && group.bb_max != null)
                                     NavisworksApiWrapper.addSectionBox(marker, group.bb_min, group.bb_max, unitScale);
+                                }
                             }
                             catch (Exception ex)
                             {
