@@ -170,11 +170,11 @@ namespace Evvirel.Navisworks
                     // The first non-empty name wins. Later matches do not overwrite it.
                     if (string.IsNullOrEmpty(name) && IsNameProperty(pc.Name, dp.Name))
                     {
-                        name = dp.Value.ToString();
+                        name = dp.Value.ToDisplayString();
                     }
                     else if (string.IsNullOrEmpty(type) && IsTypeProperty(pc.Name, dp.Name))
                     {
-                        type = dp.Value.ToString();
+                        type = dp.Value.ToDisplayString();
                     }
                 }
             }
