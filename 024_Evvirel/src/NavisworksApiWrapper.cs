@@ -439,9 +439,9 @@ namespace Evvirel
                     break;
                 case vim.Switchback.VisualOperation.Highlight:
                     Autodesk.Navisworks.Api.Application.ActiveDocument.CurrentSelection.Clear();
-                    // In the Highlight case the found items themselves get transparency 1, after
+                    // In the Highlight case the found items themselves are coloured red, after
                     // the selection is cleared.
-                    Autodesk.Navisworks.Api.Application.ActiveDocument.Models.OverrideTemporaryTransparency(itemsToApply, 1);
+                    Autodesk.Navisworks.Api.Application.ActiveDocument.Models.OverrideTemporaryColor(itemsToApply, Autodesk.Navisworks.Api.Color.Red);
                     break;
                 default:
                     // Other operations apply nothing but still report true.
@@ -569,7 +569,7 @@ namespace Evvirel
                     if (cancellationToken.IsCancellationRequested)
                         return;
                     // Kept items are removed last, so an item is never both kept and hidden.
-                    toHide.Remove(s);
+                    while (toHide.Remove(s)) { }
                 }
 
                 if (visualOperationType == vim.Switchback.VisualOperation.Hide)
