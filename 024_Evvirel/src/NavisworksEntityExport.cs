@@ -399,9 +399,8 @@ namespace Evvirel
 			_materialStorage?.StartEntity();
 
 			int hashCode = modelItem.InstanceHashCode;
-			// _evvirelIdGenerator is used without a null check here, even though other calls use
-			// ?. on it.
-			var nodeType = _evvirelIdGenerator.ResolveNodeType(modelItem);
+			// Without an id generator the node is treated as a plain item.
+			var nodeType = _evvirelIdGenerator?.ResolveNodeType(modelItem) ?? HierarchyNodeType.ITEM;
 			// A BODY starts a new scope: instances are only shared inside one body.
 			if (nodeType == HierarchyNodeType.BODY)
 			{
