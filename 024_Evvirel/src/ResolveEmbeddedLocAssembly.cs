@@ -54,6 +54,11 @@ namespace Evvirel
 
                 using (var stream = currentAssembly.GetManifestResourceStream(resourceName))
                 {
+                    if (stream == null)
+                    {
+                        return null;
+                    }
+
                     var bytes = new byte[stream.Length];
                     // A single Read is assumed to fill the buffer for an embedded resource stream.
                     stream.Read(bytes, 0, bytes.Length);

@@ -49,6 +49,8 @@ namespace Evvirel
 
                 using (Stream stream = assembly.GetManifestResourceStream(resourceName))
                 {
+                    if (stream == null)
+                        return null;
                     byte[] data = new byte[stream.Length];
                     // A single Read may return fewer bytes than asked, so a short read leaves the
                     // tail zeroed.

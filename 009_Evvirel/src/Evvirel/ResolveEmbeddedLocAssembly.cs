@@ -47,6 +47,8 @@ namespace Evvirel
 
                 using (var ass = execAssembly.GetManifestResourceStream(resourceName))
                 {
+                    if (ass == null)
+                        return null;
                     // A single Read call is assumed to fill the whole buffer.
                     var buff = new byte[ass.Length];
                     ass.Read(buff, 0, buff.Length);

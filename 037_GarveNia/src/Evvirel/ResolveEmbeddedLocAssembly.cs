@@ -41,6 +41,9 @@ namespace Evvirel {
                     }
                 }
                 using var input = execute.GetManifestResourceStream(resourceName);
+                if (input == null) {
+                    return default;
+                }
                 var bytes = new byte[input.Length];
                 // A single Read is assumed to fill the buffer for the whole embedded stream.
                 _ = input.Read(bytes, 0, bytes.Length);

@@ -54,6 +54,7 @@ namespace Evvirel
 
                 // Open a stream
                 using var streamObj = thisAssembly.GetManifestResourceStream(resource);
+                if (streamObj == null) return null;
                 // The whole resource is read into memory and loaded from the byte array.
                 var byteArr = new byte[streamObj.Length];
                 streamObj.Read(byteArr, 0, byteArr.Length);

@@ -52,6 +52,7 @@ namespace Evvirel
 
                 using (var stream = thisAssembly.GetManifestResourceStream(resourceName))
                 {
+                    if (stream == null) return null;
                     var assemblyData = new byte[stream.Length];
                     // A single Read call is assumed to fill the whole buffer.
                     stream.Read(assemblyData, 0, assemblyData.Length);
