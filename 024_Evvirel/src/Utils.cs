@@ -293,7 +293,7 @@ namespace Evvirel
             a._21 = r10; a._22 = r11; a._23 = r12; a._24 = r13;
             // The product is written back into a in place; r03 to r33 are a's fourth column, since
             // the Transform3D's last column is (0,0,0,1).
-            a._31 = r20; a._32 = r21; a._33 = r22; a._44 = r23;
+            a._31 = r20; a._32 = r21; a._33 = r22; a._34 = r23;
             a._41 = r30; a._42 = r31; a._43 = r32; a._44 = r33;
         }
 
