@@ -197,8 +197,8 @@ namespace Evvirel
 				{
 					// With no Y-facing plane, both caps come from the model's Z extent, so the box
 					// encloses the whole model height.
-					var svp1 = new SPlane5 { dist = -maxZ, normal = new Vector3 { x = 0, y = 1, z = 0 } };
-					var svp2 = new SPlane5 { dist = minZ, normal = new Vector3 { x = 0, y = -1, z = 0 } };
+					var svp1 = new SPlane5 { dist = -minZ, normal = new Vector3 { x = 0, y = 1, z = 0 } };
+					var svp2 = new SPlane5 { dist = maxZ, normal = new Vector3 { x = 0, y = -1, z = 0 } };
 					verticals.Add(svp1);
 					verticals.Add(svp2);
 				}

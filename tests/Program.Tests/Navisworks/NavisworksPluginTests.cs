@@ -119,6 +119,24 @@ namespace Program.Tests.Navisworks
         }
 
         [Fact]
+        public void Job3_IssueSectionPlanesAreClosedToABoxAroundTheModel()
+        {
+            // The view is cut by two planes across X just outside the model; no plane faces up or down.
+            var box = doc.GetBoundingBox(false);
+            Assert.True(doc.ActiveView.TrySetClippingPlanes(string.Format(System.Globalization.CultureInfo.InvariantCulture,
+                "{{\"Type\":\"ClipPlaneSet\",\"Version\":1,\"Enabled\":true,\"Linked\":false,\"Planes\":[" +
+                "{{\"Type\":\"ClipPlane\",\"Version\":1,\"Normal\":[1,0,0],\"Distance\":{0},\"Enabled\":true}}," +
+                "{{\"Type\":\"ClipPlane\",\"Version\":1,\"Normal\":[-1,0,0],\"Distance\":{1},\"Enabled\":true}}]}}",
+                box.Min.X - 1, -(box.Max.X + 1))));
+            var planes = navis::Evvirel.Utils.GetSectionsForIssue(1.0);
+            Assert.Equal(6, planes.Count);
+            // The model's centre, in the plug-in's axes (x -> -x, y -> z, z -> -y), is on the kept side of every plane.
+            var c = box.Center;
+            Assert.All(planes, p => Assert.True(-p.normal.x * c.X + p.normal.y * c.Z - p.normal.z * c.Y + p.dist >= 0,
+                $"the model's centre is cut off by the plane ({p.normal.x}, {p.normal.y}, {p.normal.z}) {p.dist}"));
+        }
+
+        [Fact]
         public void Job3_FromIssueAndFromClashSelectTheNamedItems()
         {
             var duct = doc.Models.RootItemDescendantsAndSelf.Single(i => i.DisplayName == "Duct 400x300");
