@@ -18,6 +18,7 @@ namespace ImportFBX
             // Light grey is the default. A texture that resolves switches the colour to white so
             // it shows unmodulated.
             data.diffuse_color = new Vector3() { x = 0.8f, y = 0.8f, z = 0.8f };
+            bool diffuseTextureFound = false;
             if (!string.IsNullOrEmpty(fmat.DiffuseTexture))
             {
                 var tex = new TextureDesc(fmat.DiffuseTexture);
@@ -28,9 +29,10 @@ namespace ImportFBX
                     data.scale = new Vector2() { x = (float)fmat.Scale.X, y = (float)fmat.Scale.Y };
                     scene.Add(tex);
                     data.diffuse_color = new Vector3() { x = 1, y = 1, z = 1 };
+                    diffuseTextureFound = true;
                 }
             }
-            else {
+            if (!diffuseTextureFound) {
                 if (!string.IsNullOrEmpty(fmat.DiffuseTexture))
                     Log.WriteOnce(5, "Can't find diffuse texture file: '{0}'", fmat.DiffuseTexture);
                 data.diffuse_color = new Vector3() { x = (float)fmat.Diffuse.X, y = (float)fmat.Diffuse.Y, z = (float)fmat.Diffuse.Z };

@@ -101,6 +101,40 @@ Connections:  {
         }
 
         [Fact]
+        public void MaterialWhoseDiffuseTextureIsMissingKeepsItsOwnColour()
+        {
+            // the quad's red material names a diffuse texture file that isn't there
+            var textured = Quad
+                .Replace("\tMaterial: 3001", "\tTexture: 4001, \"Texture::Bricks\", \"\" {\n\t\tRelativeFilename: \"bricks_missing.png\"\n\t}\n\tMaterial: 3001")
+                .Replace("\tC: \"OO\",3001,2001", "\tC: \"OO\",3001,2001\n\tC: \"OP\",4001,3001, \"DiffuseColor\"");
+            var file = Path.Combine(Path.GetTempPath(), "bricks_" + Guid.NewGuid().ToString("N") + ".fbx");
+            File.WriteAllText(file, textured);
+            try
+            {
+                using var prj = new ImporterProject(file);
+                var (result, _, _) = Export(file, prj);
+                Assert.True(result.IsOk, result.ToString());
+                // the scene file: the last 8 bytes point at the header, then the version table and the scene definition
+                var geometry = Directory.GetFiles(prj.Project.CurrentBranchFolderPath(), "*.vimexp", SearchOption.AllDirectories)[0];
+                using var r = new BinaryReader(File.OpenRead(geometry));
+                r.BaseStream.Seek(-8, SeekOrigin.End);
+                r.BaseStream.Seek(r.ReadInt64(), SeekOrigin.Begin);
+                Assert.Equal("VXP2", new string(r.ReadChars(4)));
+                r.ReadInt32();
+                r.BaseStream.Seek(r.ReadInt32() * 4, SeekOrigin.Current);
+                var red = Assert.Single(vimexp.SceneDef.Deserialize(r.ReadBytes(r.ReadInt32())).materials, m => m.name == "Red");
+                Assert.Equal((1f, 0f, 0f), (red.diffuse_color.x, red.diffuse_color.y, red.diffuse_color.z));
+            }
+            finally
+            {
+                File.Delete(file);
+                // the loader keeps its closed scene and project in statics, which a later load that fails to parse closes again
+                Loader.GetField("m_scene").SetValue(null, null);
+                Loader.GetField("m_vib_project", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+            }
+        }
+
+        [Fact]
         public void BinaryFbxAnswersWithTheParseError()
         {
             var file = Path.Combine(Path.GetTempPath(), "bin_" + Guid.NewGuid().ToString("N") + ".fbx");
