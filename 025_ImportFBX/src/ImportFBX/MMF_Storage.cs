@@ -24,7 +24,7 @@ namespace ImportFBX
             var buffer = new byte[buffer_size];
             try
             {
-                using (var mmf = MemoryMappedFile.CreateFromFile(filePath, FileMode.Open, MapName, length))
+                using (var mmf = MemoryMappedFile.CreateFromFile(filePath, FileMode.Open, MapName, offset + length))
                 {
                     using (var offset_acc = mmf.CreateViewAccessor(offset, length)) 
                     {
@@ -51,6 +51,7 @@ namespace ImportFBX
             catch (Exception e)
             {
                 Log.WriteError("MMF_Storage.WriteData", e);
+                throw;
             }
         }
     }
