@@ -47,7 +47,7 @@ public class AppMirrorServer : AppServer //представление удале
         foreach (var argument in launchArgs.Args)
             processStartInfo.AddArgument(argument);
         foreach (EnvVariablePair envVariable in launchArgs.EnvVariables)
-            processStartInfo.EnvironmentVariables.Add(envVariable.Key, envVariable.Value);
+            processStartInfo.EnvironmentVariables[envVariable.Key] = envVariable.Value;
         if (launchArgs.UseConsole)
         {
             processStartInfo.CreateNoWindow = true;

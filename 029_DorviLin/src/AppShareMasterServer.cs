@@ -368,7 +368,7 @@ namespace DorviLin
 			if (string.IsNullOrEmpty(envVariable))
 				todo.Arguments = args;
 			else
-				todo.EnvironmentVariables.Add(envVariable, args);
+				todo.EnvironmentVariables[envVariable] = args;
 			launch(todo, keepProcessPointer, onLaunchEnd);
 		}
 
