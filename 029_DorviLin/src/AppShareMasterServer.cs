@@ -206,13 +206,25 @@ namespace DorviLin
 			if (online_requesting) { var e = Web.ShareOnlineGetMsg(); e.res = 3; answer(MsgOnline.SerializeToBytes(e)); return; }
 			online_requesting = true;
 			Task.Run(async () => {
-				// This path has no try/catch. If RequestLogoutAsync throws, online_requesting
-				// stays true and no answer is sent.
-				var res = await online_usr.RequestLogoutAsync().ConfigureAwait(false);
-				var msg = Web.ShareOnlineGetMsg(); lock (ServiceServer.Singleton) online_requesting = false;
-				msg.res = (int)res.res;
-				msg.res_info = res.info;
-				answer(MsgOnline.SerializeToBytes(msg));
+				// If RequestLogoutAsync throws, online_requesting is cleared and res = -3 is sent.
+				try
+				{
+					var res = await online_usr.RequestLogoutAsync().ConfigureAwait(false);
+					var msg = Web.ShareOnlineGetMsg(); lock (ServiceServer.Singleton) online_requesting = false;
+					msg.res = (int)res.res;
+					msg.res_info = res.info;
+					answer(MsgOnline.SerializeToBytes(msg));
+				}
+				catch (Exception e)
+				{
+					lock (ServiceServer.Singleton)
+						online_requesting = false;
+					SLog.Write(e.ToString());
+					var msg = Web.ShareOnlineGetMsg();
+					msg.res = -3;
+					msg.res_info = e.ToString();
+					answer(MsgOnline.SerializeToBytes(msg));
+				}
 			});
 		}
 		public void rpcRequestOnlineSSO(AppCommon from, byte[] data, Action<byte[]> answer)
@@ -249,13 +261,25 @@ namespace DorviLin
 			if (Web.IsConnected != true) { var e = Web.ShareOnlineGetMsg(); e.res = -21; answer(MsgOnline.SerializeToBytes(e)); return; }
 			online_requesting = true;
 			Task.Run(async () => {
-				// Like logout, an exception here leaves the busy flag set and the caller
-				// unanswered.
-				var res = await online_usr.RequestLoginFinishAsync().ConfigureAwait(false);
-				var msg = Web.ShareOnlineGetMsg(); lock (ServiceServer.Singleton) online_requesting = false;
-				msg.res = (int)res.res;
-				msg.res_info = res.info;
-				answer(MsgOnline.SerializeToBytes(msg));
+				// Like logout, an exception here clears the busy flag and answers res = -3.
+				try
+				{
+					var res = await online_usr.RequestLoginFinishAsync().ConfigureAwait(false);
+					var msg = Web.ShareOnlineGetMsg(); lock (ServiceServer.Singleton) online_requesting = false;
+					msg.res = (int)res.res;
+					msg.res_info = res.info;
+					answer(MsgOnline.SerializeToBytes(msg));
+				}
+				catch (Exception e)
+				{
+					lock (ServiceServer.Singleton)
+						online_requesting = false;
+					SLog.Write(e.ToString());
+					var msg = Web.ShareOnlineGetMsg();
+					msg.res = -3;
+					msg.res_info = e.ToString();
+					answer(MsgOnline.SerializeToBytes(msg));
+				}
 			});
 		}
 
