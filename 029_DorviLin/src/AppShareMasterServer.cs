@@ -510,7 +510,7 @@ namespace DorviLin
 		public void LaunchEditor(string arg, Action<AppServer> result)
 		{
 			// Quoted so that a path containing spaces arrives as one argument.
-			if (!string.IsNullOrEmpty(arg)) arg = "\"" + arg + "\"";
+			if (!string.IsNullOrEmpty(arg)) arg = ProcessArguments.Quote(arg);
 			// Kept, so that its requester's close request (the scheduler's, once the import is done) ends it.
 			launch(getEditorLocation(), arg, null, true, result);
 		}

@@ -215,7 +215,7 @@ namespace DorviLin
                 });
                 return;
             }
-            ServiceServer.Singleton.appShare.LaunchCad(filePath, $"\"{importFilePath}\"", null, false, (appCad) =>
+            ServiceServer.Singleton.appShare.LaunchCad(filePath, ProcessArguments.Quote(importFilePath), null, false, (appCad) =>
             {
                 if (appCad == null)
                 {
@@ -351,7 +351,7 @@ namespace DorviLin
 
             int countWait = 0;
 
-            ServiceServer.Singleton.appShare.LaunchCad(filePath, $"\"{importFilePath}\"", null, false, (appCad) =>
+            ServiceServer.Singleton.appShare.LaunchCad(filePath, ProcessArguments.Quote(importFilePath), null, false, (appCad) =>
             {
                 if (appCad == null)
                 {
