@@ -1,7 +1,8 @@
 // Added for Mono: pipe ACLs (the PipeSecurity constructor) and WindowsIdentity.User are Windows-only;
 // Mono throws PlatformNotSupportedException / NotImplementedException on them. On Windows the
-// router keeps its Authenticated-Users ACL and SID check; elsewhere pipes get no ACL and the
-// same-user check compares user names. WaitForPipeDrain, which Mono lacks, runs on Windows only.
+// router keeps its ACLs (Authenticated Users on the main pipe, the service's own user on each
+// client's pipes) and SID check; elsewhere pipes get no ACL and the same-user check compares
+// user names. WaitForPipeDrain, which Mono lacks, runs on Windows only.
 using System;
 using System.IO.Pipes;
 using System.Security.Principal;

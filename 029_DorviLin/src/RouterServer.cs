@@ -200,6 +200,7 @@ namespace DorviLin
             THIS.inputMsg(this, msg);
           }
         }
+        catch (Exception ex) { SLog.Error("{0}", ex.ToString()); }
         finally
         {
           lock (this)
@@ -214,7 +215,9 @@ namespace DorviLin
       public virtual void start()
       {
         var SA = new PipeSecurity();
-        SA.SetAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+        // The service's own user only; WindowsIdentity.User is Windows-only, and elsewhere the pipes get no ACL.
+        if (PipePlatform.IsWindows)
+          SA.SetAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.ReadWrite, AccessControlType.Allow));
         // Per-client pipes are named by pipe_id and allow a single instance, so each client gets
         // its own pair.
         pipe_in = new NamedPipeServerStream($"{PIPE_NAME}in{pipe_id}", PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 102400, 102400, PipePlatform.Acl(SA));
@@ -317,6 +320,8 @@ namespace DorviLin
           pipe_next_client = new NamedPipeServerStream(PIPE_NAME, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, System.IO.Pipes.PipeOptions.Asynchronous, 102400, 102400, PipePlatform.Acl(SA));
           while (true)
           {
+            try
+            {
             pipe_next_client.WaitForConnection();
             // The client must send one byte first; RunAsClient needs data read from the pipe
             // before it can impersonate the client.
@@ -330,13 +335,16 @@ namespace DorviLin
             // others are dropped.
             if (string.Equals(host_user, user) && enable_connect)
             {
-              nextClient(counter);
+              // The pipe_id is taken before the answer, so a client gone before it does not leave the
+              // next client the id of a pipe pair its peer still holds.
+              int pipe_id = counter++;
+              nextClient(pipe_id);
               using (var ms = new MemoryStream())
               {
                 var sw = new StreamWriter(ms, Encoding.ASCII);
                 // The reply is the pipe_id as ASCII text; the client uses it to open the matching
                 // in/out pipes.
-                sw.Write($"{counter}");
+                sw.Write($"{pipe_id}");
                 sw.Flush();
                 Msg msg = new Msg();
                 msg.buf = ms.ToArray();
@@ -346,10 +354,15 @@ namespace DorviLin
               // lost.
               PipePlatform.WaitForPipeDrain(pipe_next_client);
               pipe_next_client.Disconnect();
-              counter++;
             }
             else
               pipe_next_client.Disconnect();
+            }
+            catch (Exception ex) when (thread == Thread.CurrentThread)
+            {
+              SLog.Error("{0}", ex.ToString());
+              try { pipe_next_client.Disconnect(); } catch { }
+            }
           }
         }
         catch (Exception ex)
@@ -358,16 +371,22 @@ namespace DorviLin
         }
         finally
         {
-          thread = null;
-          if (pipe_next_client != null)
+          lock (this)
           {
-            try
+            if (thread == Thread.CurrentThread)
             {
-              var p = pipe_next_client;
-              pipe_next_client = null;
-              p.Close();
+              thread = null;
+              if (pipe_next_client != null)
+              {
+                try
+                {
+                  var p = pipe_next_client;
+                  pipe_next_client = null;
+                  p.Close();
+                }
+                catch { }
+              }
             }
-            catch { }
           }
         }
       });

@@ -337,6 +337,27 @@ namespace Program.Tests.Hub
                 StopApps();
             }
         }
+
+        [Fact]
+        public void AnAppThatLeavesWhileJoiningDoesNotStopTheNextOneJoining()
+        {
+            // A client that sends its first byte and goes before the hub's answer (a process killed while it joins).
+            using (var gone = new System.IO.Pipes.NamedPipeClientStream(".", Router.PIPE_NAME, System.IO.Pipes.PipeDirection.InOut))
+            {
+                gone.Connect(5000);
+                gone.WriteByte(0);
+            }
+            Thread.Sleep(500);
+            StartApp("Editor", AppType.Editor);
+            try
+            {
+                Assert.NotNull(WaitFor(() => ServiceServer.Singleton.apps.ToArray().FirstOrDefault(a => a is AppEditorMirrorServer)));
+            }
+            finally
+            {
+                StopApps();
+            }
+        }
     }
 
     [Collection("Hub")]
