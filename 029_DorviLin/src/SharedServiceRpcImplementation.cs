@@ -37,7 +37,7 @@ public class SharedServiceRpcImplementation : RpcService,
             processStartInfo.AddArgument(arg);
         
         foreach (var pair in launchArgs.EnvVariables)
-            processStartInfo.EnvironmentVariables.Add(pair.Key, pair.Value);
+            processStartInfo.EnvironmentVariables[pair.Key] = pair.Value;
 
         if (launchArgs.UseConsole)
         {

@@ -230,7 +230,7 @@ namespace Program.Tests.Hub
         public void ReleaseLock() => locker.Dispose();
 
         // Launching through the hub's shared service.
-        public int Launch(string exe, string[] args)
+        public int Launch(string exe, string[] args, string envKey = null, string envValue = null)
         {
             var share = ServiceClient.Singleton.appMaster.appShare;
             var launchArgs = new LaunchArgs
@@ -239,6 +239,8 @@ namespace Program.Tests.Hub
                 EnvVariables = new System.Collections.Generic.List<EnvVariablePair>(),
                 UseConsole = true, KeepProcessPointer = true, TimeoutInMinutes = 1,
             };
+            if (envKey != null)
+                launchArgs.EnvVariables.Add(new EnvVariablePair { Key = envKey, Value = envValue });
             var t = RPC.GetClient<ISharedService>().LaunchCad(share, share, new vim.AppOp.Context("Launch"), null, launchArgs);
             if (!t.Wait(60000)) return -2;
             return t.Result.Item1 == RPC.Result.Ok ? t.Result.Item2.val : -3;
@@ -469,6 +471,26 @@ static class TinyApp
                 Assert.True(editor.Close(peer), "the hub did not close the app");
                 Assert.Equal("gone", WaitFor(() => ServiceServer.Singleton.apps.ToArray().Any(a => a.PeerID == peer) ? null : "gone"));
                 Assert.False(editor.Close(peer), "an app no longer running can't be closed again");
+            }
+            finally
+            {
+                StopApps();
+                System.IO.File.Delete(argsFile);
+            }
+        }
+
+        [Fact]
+        public void HubStartsTheAppWithAnEnvironmentVariableTheHubAlreadyHas()
+        {
+            var exe = BuildTinyApp();
+            var argsFile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "hub-launch-" + Guid.NewGuid().ToString("N") + ".txt");
+            var editor = StartApp("Editor", AppType.Editor);
+            try
+            {
+                // PATH is in the hub's own environment, which the started app's environment starts from.
+                int peer = editor.Launch("mono", new[] { exe, argsFile }, "PATH", Environment.GetEnvironmentVariable("PATH"));
+                Assert.True(peer > 0, "launch answered " + peer);
+                Assert.True(editor.Close(peer), "the hub did not close the app");
             }
             finally
             {
