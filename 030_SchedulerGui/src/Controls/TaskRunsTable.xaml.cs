@@ -136,6 +136,7 @@ namespace Scheduler.Gui.Controls
 				// dependency property descriptor.
 				var descriptor = DependencyPropertyDescriptor.FromProperty(DataGridColumn.WidthProperty,
 					typeof(DataGridColumn));
+				descriptor?.RemoveValueChanged(column, DataGridColumn_OnWidthChanged);
 				descriptor?.AddValueChanged(column, DataGridColumn_OnWidthChanged);
 			}
 		}

@@ -578,6 +578,7 @@ public partial class TasksTable
                 DataGridColumn.WidthProperty,
                 typeof(DataGridColumn));
 
+            propertyDescriptor?.RemoveValueChanged(column, DataGridColumn_OnWidthChanged);
             propertyDescriptor?.AddValueChanged(column, DataGridColumn_OnWidthChanged);
         }
     }

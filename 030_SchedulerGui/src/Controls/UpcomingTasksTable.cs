@@ -269,12 +269,13 @@ public partial class UpcomingTasksTable : UserControl
         }
 
         // Width change listeners are attached for every column each time Loaded fires. If the grid
-        // loads again, the listeners are attached again.
+        // loads again, the earlier listener is removed first, so each column keeps one.
         foreach (var column in grid.Columns)
         {
-            DependencyPropertyDescriptor
-                .FromProperty(DataGridColumn.WidthProperty, typeof(DataGridColumn))
-                ?.AddValueChanged(column, DataGridColumn_OnWidthChanged);
+            var descriptor = DependencyPropertyDescriptor
+                .FromProperty(DataGridColumn.WidthProperty, typeof(DataGridColumn));
+            descriptor?.RemoveValueChanged(column, DataGridColumn_OnWidthChanged);
+            descriptor?.AddValueChanged(column, DataGridColumn_OnWidthChanged);
         }
     }
 
