@@ -163,7 +163,7 @@ public partial class UpcomingTasksTable : UserControl
         void OnLayoutUpdated(object? sender, EventArgs eventArgs)
         {
             dataGrid.LayoutUpdated -= OnLayoutUpdated;
-            var rows = dataGrid.GetAllRows().Where(r => r.IsSelected);
+            var rows = dataGrid.GetAllRows();
             foreach (var row in rows)
             {
                 if (row.DataContext is UpcomingTaskViewModel vm)
