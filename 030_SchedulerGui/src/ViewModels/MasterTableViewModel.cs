@@ -120,7 +120,8 @@ public class MasterTableViewModel : BaseViewModel
 
             await AsyncUtil.SynchronizationContextUI;
 
-            TaskDetailsVm.UseNewScheduler = stateController.UseNewScheduler;
+            if (TaskDetailsVm is not null)
+                TaskDetailsVm.UseNewScheduler = stateController.UseNewScheduler;
         };
         
         FilterVm = new FilterViewModel(TabType.MasterTable, FilterSettings.MasterTable);
@@ -451,10 +452,10 @@ public class MasterTableViewModel : BaseViewModel
             if (res.IsOk)
             {
                 TaskDetailsVm = null;
-            }
             
-            // If added new need to remove old
-            await _cacheClientWorker.OnTaskDefinitionEventAsync(appContext, taskDiff.GetDeleteEvent());
+                // If added new need to remove old
+                await _cacheClientWorker.OnTaskDefinitionEventAsync(appContext, taskDiff.GetDeleteEvent());
+            }
         }
         else
         {
