@@ -137,8 +137,8 @@ namespace Scheduler.Gui.ViewModels
         }
 
         /// <summary>
-        /// Returns true only when an update event resolves to a readable task run, which is when
-        /// one statistic is written.
+        /// Returns true only when an update event resolves to a readable task run that has a
+        /// duration, which is when one statistic is written.
         /// </summary>
         private async Task<bool> AddCancelStatistic(TaskRunEventArgs args, Stopwatch cancelTaskStopwatch)
         {
@@ -148,7 +148,7 @@ namespace Scheduler.Gui.ViewModels
             }
             
             var (resultInfo, taskRun) = await _cacheClientWorker.GetTaskRunAsync(new Context(nameof(AddCancelStatistic)), args.TaskRunUuid);
-            if (!resultInfo.IsOk || taskRun is null)
+            if (!resultInfo.IsOk || taskRun is null || taskRun.Duration is null)
             {
                 return false;
             }
