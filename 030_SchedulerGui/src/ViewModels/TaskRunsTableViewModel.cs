@@ -176,7 +176,7 @@ public class TaskRunsTableViewModel : BaseViewModel
             // so that today's runs so far are included.
             var until = Until.Date == DateTime.Today
                 ? DateTime.Now
-                : Until;
+                : Until.Date.AddDays(1).AddTicks(-1);
 
             (ResultInfo resultTaskRuns, List<TaskRun> taskRuns) =
                 await cacheClientWorker.GetTaskRunsAsync(new Context("ClientCache"), Since, until);
