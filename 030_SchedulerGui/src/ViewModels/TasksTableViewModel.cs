@@ -446,6 +446,7 @@ namespace Scheduler.Gui.ViewModels
         private async Task OnNotifiedAsync(ErrorsHandlerArgs e)
         {
             await _semaphore.WaitAsync();
+            await AsyncUtil.SynchronizationContextUI;
             try
             {
                 var taskUuid = e.Type == ErrorsHandlerArgs.TypeEnum.Definition
@@ -470,7 +471,7 @@ namespace Scheduler.Gui.ViewModels
                 if (!wasAdded) return;
 
                 var task = SchedulerTasks.FirstOrDefault(t => t.Task.Uuid == taskUuid);
-                // Added off the UI thread with no context switch. A task not yet loaded gets the
+                // Added on the UI context. A task not yet loaded gets the
                 // message later from FillLoadedTasks.
                 task?.Messages.Add(msg);
             }
