@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -78,8 +79,8 @@ public static class EntityStorageExtensions
                 return;
 
             tempAttrib.value_type_enum = AttribBase.ValueType.DoubleLength;
-            // Values that do not parse are skipped silently. Parsing uses the current culture.
-            if (!double.TryParse(attrValue, out double value))
+            // Values that do not parse are skipped silently. Parsing uses the invariant culture.
+            if (!double.TryParse(attrValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double value))
                 return;
 
             // Example: with Scale 1000, a raw value of 2500 is stored as 2.5.
@@ -247,7 +248,7 @@ public static class EntityStorageExtensions
     private static void AddQuantityLengthProperty(EntityStorage storage, AttribBase attrib, nint propertyPtr, int itemId)
     {
         Engine.sdaiGetAttrBN(propertyPtr, Encoding.Unicode.GetBytes("LengthValue"), Engine.sdaiUNICODE, out IntPtr id);
-        if (!double.TryParse(Marshal.PtrToStringUni(id), out double value))
+        if (!double.TryParse(Marshal.PtrToStringUni(id), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double value))
             return;
 
         // Lengths, areas and volumes are divided by their matching scene scale; count, weight and
@@ -260,7 +261,7 @@ public static class EntityStorageExtensions
     private static void AddQuantityAreaProperty(EntityStorage storage, AttribBase attrib, nint propertyPtr, int itemId)
     {
         Engine.sdaiGetAttrBN(propertyPtr, Encoding.Unicode.GetBytes("AreaValue"), Engine.sdaiUNICODE, out IntPtr id);
-        if (!double.TryParse(Marshal.PtrToStringUni(id), out double value))
+        if (!double.TryParse(Marshal.PtrToStringUni(id), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double value))
             return;
 
         value /= Export.GetScene().UnitInfo.AreaScale;
@@ -271,7 +272,7 @@ public static class EntityStorageExtensions
     private static void AddQuantityVolumeProperty(EntityStorage storage, AttribBase attrib, nint propertyPtr, int itemId)
     {
         Engine.sdaiGetAttrBN(propertyPtr, Encoding.Unicode.GetBytes("VolumeValue"), Engine.sdaiUNICODE, out IntPtr id);
-        if (!double.TryParse(Marshal.PtrToStringUni(id), out double value))
+        if (!double.TryParse(Marshal.PtrToStringUni(id), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double value))
             return;
 
         value /= Export.GetScene().UnitInfo.VolumeScale;
@@ -282,7 +283,7 @@ public static class EntityStorageExtensions
     private static void AddQuantityCountProperty(EntityStorage storage, AttribBase attrib, nint propertyPtr, int itemId)
     {
         Engine.sdaiGetAttrBN(propertyPtr, Encoding.Unicode.GetBytes("CountValue"), Engine.sdaiUNICODE, out IntPtr id);
-        if (!double.TryParse(Marshal.PtrToStringUni(id), out double value))
+        if (!double.TryParse(Marshal.PtrToStringUni(id), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double value))
             return;
 
         attrib.value_type_enum = AttribBase.ValueType.Double;
@@ -292,7 +293,7 @@ public static class EntityStorageExtensions
     private static void AddQuantityWeightProperty(EntityStorage storage, AttribBase attrib, nint propertyPtr, int itemId)
     {
         Engine.sdaiGetAttrBN(propertyPtr, Encoding.Unicode.GetBytes("WeightValue"), Engine.sdaiUNICODE, out IntPtr id);
-        if (!double.TryParse(Marshal.PtrToStringUni(id), out double value))
+        if (!double.TryParse(Marshal.PtrToStringUni(id), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double value))
             return;
 
         attrib.value_type_enum = AttribBase.ValueType.Double;
@@ -302,7 +303,7 @@ public static class EntityStorageExtensions
     private static void AddQuantityTimeProperty(EntityStorage storage, AttribBase attrib, nint propertyPtr, int itemId)
     {
         Engine.sdaiGetAttrBN(propertyPtr, Encoding.Unicode.GetBytes("TimeValue"), Engine.sdaiUNICODE, out IntPtr id);
-        if (!double.TryParse(Marshal.PtrToStringUni(id), out double value))
+        if (!double.TryParse(Marshal.PtrToStringUni(id), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double value))
             return;
 
         attrib.value_type_enum = AttribBase.ValueType.Double;

@@ -3,6 +3,7 @@
 // stand-in (stubs/IfcEngine) reading the file with the schema file next to the program.
 using System;
 using System.IO;
+using System.Linq;
 using amazon.lib;
 using Program.Tests.Importers;
 using Xunit;
@@ -110,6 +111,47 @@ END-ISO-10303-21;
                 Assert.Equal("SQUARE METRE", collection["AREAUNIT"].Name);
             }
             finally { File.Delete(file); }
+        }
+
+        // The engine hands quantities over as text with a dot; a machine whose culture writes a decimal comma
+        // (German) reads them the same: the wall's 2000.5 mm length is 2.0005 m, its area 6.25 m².
+        [Fact]
+        public void QuantitiesAreReadTheSameUnderADecimalCommaCulture()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "wall_" + Guid.NewGuid().ToString("N") + ".ifc");
+            File.WriteAllText(file, Wall.Replace("ENDSEC;\nEND-ISO", @"#34=IFCQUANTITYLENGTH('Length',$,$,2000.5,$);
+#35=IFCQUANTITYAREA('GrossSideArea',$,$,6.25,$);
+#36=IFCELEMENTQUANTITY('4a1b2c3d4e5f6g7h8i9j0k',#5,'Qto_WallBaseQuantities',$,$,(#34,#35));
+#37=IFCRELDEFINESBYPROPERTIES('5a1b2c3d4e5f6g7h8i9j0k',#5,$,$,(#28),#36);
+ENDSEC;
+END-ISO"));
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                using var prj = new ImporterProject(file);
+                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                var (result, _, _) = Import(file, prj);
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+                Assert.True(result.IsOk, result.ToString());
+                var geometry = Directory.GetFiles(prj.Project.CurrentBranchFolderPath(), "*.vimexp", SearchOption.AllDirectories);
+                var props = Directory.GetFiles(Path.GetDirectoryName(geometry[0]), "*.db");
+                using var db = new SQLite.SQLiteConnection(props[0], SQLite.SQLiteOpenFlags.ReadOnly);
+                double Value(string name)
+                {
+                    var attrib = db.Table<ralveto.db.Attrib>().Single(a => a.display_name == name);
+                    // A double is kept in value_id itself, its bits read as a long.
+                    return BitConverter.Int64BitsToDouble(db.ExecuteScalar<long>(
+                        $"SELECT value_id FROM EntityAttribValue{attrib.table_num} WHERE attrib_id = ?", attrib.id));
+                }
+                // (the database keeps lengths in feet)
+                Assert.Equal(2.0005 / 0.3048, Value("Length"), 6);
+                Assert.Equal(6.25 / (0.3048 * 0.3048), Value("GrossSideArea"), 6);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+                File.Delete(file);
+            }
         }
 
         [Fact]
