@@ -105,8 +105,7 @@ internal class Export
 
         try
         {
-            if (CurrentScenePart.Close(isCanceled).IsOk)
-                closingResult = ResultInfo.Ok;
+            closingResult = CurrentScenePart.Close(isCanceled);
         }
         catch (Exception? ex)
         {
