@@ -60,8 +60,8 @@ namespace ImportIFC
                 LoadUserCollisionGroups();
             }
 
-            // ReImport is static and only set while reading the file header, so this check sees
-            // whatever the last exported header left behind, not necessarily this file's.
+            // ReImport is static and set while reading the file header, which runs before the scene
+            // part's exporter is made, so this check sees this file's header there.
             if (ReImport == null)
             {
                 return;
@@ -117,11 +117,12 @@ namespace ImportIFC
             AddAttributeValue(EntityAttributes.IfcFilePreprocessorVersionAttrib, preprocessorVersion, itemId);
 
             // A header whose preprocessor string is exactly "Evvirel Hierarchic" switches the
-            // exporter into re-import mode; the comparison is ordinal and case-sensitive. ReImport
-            // is never reset to null in this code, so once set it stays set for later files.
-            if (preprocessorVersion == "Evvirel Hierarchic")
+            // exporter into re-import mode; the comparison is ordinal and case-sensitive. Any other
+            // header clears re-import mode.
+            ReImport = preprocessorVersion == "Evvirel Hierarchic" ? new ReImport() : null;
+            if (ReImport != null)
             {
-                ReImport = new ReImport();
+                storage.NeedGenerateCommonProperties = false;
             }
 
             /* add originating system */

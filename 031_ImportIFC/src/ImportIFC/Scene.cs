@@ -423,7 +423,7 @@ namespace ImportIFC
                         _entityExport.DoneEntity();
                 }
 
-                if (spaces.Count > 0 && ReImport.Instance is null)
+                if (spaces.Count > 0 && IfcEntityExport.ReImport is null)
                 {
                     _entityExport.StartEntity("Related Spaces");
                     PushEntity();

@@ -113,6 +113,34 @@ END-ISO-10303-21;
             finally { File.Delete(file); }
         }
 
+        // A file whose header names the preprocessor "Evvirel Hierarchic" is a re-import: its project, site and
+        // building get no nodes. The next, ordinary file imported in the same process gets them again.
+        [Fact]
+        public void OrdinaryFileAfterAReImportKeepsItsSiteAndBuilding()
+        {
+            int Nodes(string text)
+            {
+                var file = Path.Combine(Path.GetTempPath(), "wall_" + Guid.NewGuid().ToString("N") + ".ifc");
+                File.WriteAllText(file, text);
+                try
+                {
+                    using var prj = new ImporterProject(file);
+                    var (result, _, _) = Import(file, prj);
+                    Assert.True(result.IsOk, result.ToString());
+                    var geometry = Directory.GetFiles(prj.Project.CurrentBranchFolderPath(), "*.vimexp", SearchOption.AllDirectories);
+                    var props = Directory.GetFiles(Path.GetDirectoryName(geometry[0]), "*.db");
+                    using var db = new SQLite.SQLiteConnection(props[0], SQLite.SQLiteOpenFlags.ReadOnly);
+                    return db.ExecuteScalar<int>("select count(*) from Hierarhy");
+                }
+                finally { File.Delete(file); }
+            }
+
+            var ordinary = Nodes(Wall);
+            var reImport = Nodes(Wall.Replace("('ACME'),'Evvirel',", "('ACME'),'Evvirel Hierarchic',"));
+            Assert.True(reImport < ordinary, $"re-import {reImport} nodes, ordinary {ordinary}");
+            Assert.Equal(ordinary, Nodes(Wall));
+        }
+
         // The engine hands quantities over as text with a dot; a machine whose culture writes a decimal comma
         // (German) reads them the same: the wall's 2000.5 mm length is 2.0005 m, its area 6.25 m².
         [Fact]
