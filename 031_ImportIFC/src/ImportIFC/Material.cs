@@ -39,7 +39,7 @@ internal class Material : SceneMaterial
     //*If desired transparency is not already set, set it to the IFC transparency level
     if (data.transparency == 0)
     {
-      data.transparency = (float) (1 - ifcMaterial.Ambient.A);
+      data.transparency = (float) (1 - (ifcMaterial.AmbientColor > 0 ? ifcMaterial.Ambient.A : ifcMaterial.Diffuse.A));
     }
 
     if (ifcMaterial.SpecularColor > 0)
