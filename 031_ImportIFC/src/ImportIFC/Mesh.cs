@@ -278,8 +278,8 @@ public class Mesh : vim.Vimexp2.vMesh
   private void AddLine(IfcItem ifcItem, Materials materials, VertexSource vertexSource)
   {
     var ic = Indexes.Count / 3;
-    // Only half of PrimitivesForLinesCount is walked, stepping two indices each time.
-    for (long i = 0; i < materials.PrimitivesForLinesCount / 2; ++i)
+    // All of PrimitivesForLinesCount is walked, stepping two indices each time.
+    for (long i = 0; i < materials.PrimitivesForLinesCount; ++i)
     {
       var oldNumPoints = NumPoints;
       AddLine(
