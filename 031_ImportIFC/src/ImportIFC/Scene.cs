@@ -384,9 +384,9 @@ namespace ImportIFC
                             case "IfcSpace":
                                 {
                                     var entityId = _entityExport.StartEntity(instance, IfcModel, false);
-                                    PushEntity();
+                                    if (entityId != -1) PushEntity();
                                     ParseMeshes(instance, entityId, progress);
-                                    _entityExport.DoneEntity();
+                                    if (entityId != -1) _entityExport.DoneEntity();
                                     spaces.Add(instance);
 
                                     continue;
