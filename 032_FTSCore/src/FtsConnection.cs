@@ -39,7 +39,7 @@ namespace FTS.Core
         /// Cancels pending work and waits for queued operations to drain before releasing the
         /// prepared statements and the connection.
         /// </summary>
-        public async void Dispose()
+        public void Dispose()
         {
             if (_disposed) 
                 return;
@@ -50,7 +50,9 @@ namespace FTS.Core
             // run.
             _internalCts.Cancel();
 
-            await _asyncQueue.WaitAsync().ConfigureAwait(false);
+            // The last queued operation may have failed or been cancelled above; its error is its caller's,
+            // so the wait only waits for it and the release below still runs.
+            try { _asyncQueue.WaitAsync().GetAwaiter().GetResult(); } catch (Exception) { }
 
 						_queryKeysByContentProxy?.Dispose();
 						_removeContentByKeyProxy?.Dispose();
