@@ -56,16 +56,27 @@ namespace Evvirel.Clashes
                 return false;
             var map = new Dictionary<string, int>(isIgnoreCase ? StringComparer.InvariantCultureIgnoreCase : StringComparer.Ordinal);
             // If an email appears twice in l0, only its first permission is kept.
+            int? nullPermission = null;
             foreach (var e in l0)
             {
-                if (!map.ContainsKey(e.Email))
+                if (e.Email == null)
+                {
+                    if (nullPermission == null)
+                        nullPermission = e.Permission;
+                }
+                else if (!map.ContainsKey(e.Email))
                 {
                     map.Add(e.Email, e.Permission);
                 }
             }
             foreach (var e1 in l1)
             {
-                if (map.TryGetValue(e1.Email, out int permission))
+                if (e1.Email == null)
+                {
+                    if (nullPermission != e1.Permission)
+                        return false;
+                }
+                else if (map.TryGetValue(e1.Email, out int permission))
                 {
                     if (e1.Permission != permission)
                         return false;
