@@ -94,11 +94,10 @@ namespace amazon.lib
 			}
 		}
 		/// <summary>
-		/// startLine is not passed to IterateOverLocked, so the sequence always starts at the first
-		/// header line.
+		/// startLine counts from the first header line, across _logHeader and _log together.
 		/// </summary>
 		public static IEnumerable<string> EnumerateAllLogLines( int startLine = 0 ) =>
-			IterateOverLocked(_logHeader) .Concat(IterateOverLocked(_log));
+			IterateOverLocked(_logHeader) .Concat(IterateOverLocked(_log)).Skip(startLine);
 
 		/// <summary>
 		/// Adds one indent level for the lifetime of a using block. The _disposed flag keeps a
