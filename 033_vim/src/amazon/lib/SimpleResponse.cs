@@ -42,9 +42,9 @@ namespace amazon.lib
 		}
 		public static SimpleResponse Deserialize(System.IO.Stream stream, ref SimpleResponse instance)
 		{
-			// Result starts as RevisionIsAlreadyCommited because proto3 leaves field 1 out when it
-			// holds 0. A missing field therefore decodes to this value, not to default(Result).
-			instance.Result = Result.RevisionIsAlreadyCommited;
+			// Result starts as default(Result) because proto3 leaves field 1 out when it
+			// holds 0. A missing field therefore decodes to the zero value.
+			instance.Result = default(Result);
 			while (true)
 			{
 				// Reads tags until the end of the stream. A stream that has ended is a valid,
@@ -79,7 +79,7 @@ namespace amazon.lib
 		
 		public static SimpleResponse DeserializeLengthDelimited(System.IO.Stream stream, ref SimpleResponse instance)
 		{
-			instance.Result = Result.RevisionIsAlreadyCommited;
+			instance.Result = default(Result);
 			// A varint length prefix comes first. Reading stops at that byte count, not at the end
 			// of the stream.
 			long limit = SilentOrbit.ProtocolBuffers.ProtocolParser.ReadUInt32(stream);
@@ -119,7 +119,7 @@ namespace amazon.lib
 		}
 		public static SimpleResponse DeserializeLength(System.IO.Stream stream, int length, ref SimpleResponse instance)
 		{
-			instance.Result = Result.RevisionIsAlreadyCommited;
+			instance.Result = default(Result);
 			// Same as the prefixed form, but the caller gives the byte count.
 			long limit = stream.Position + length;
 			while (true)
