@@ -42,11 +42,11 @@ namespace bcf
 
                     // The markup is parsed into an XDocument first so that elements holding no
                     // text can be dropped before deserializing. An element goes if it is
-                    // self-closing or if no text exists anywhere beneath it, so an element
-                    // carrying only attributes is removed with them.
+                    // self-closing or if no text exists anywhere beneath it, unless it or an
+                    // element beneath it carries attributes.
                     XDocument xmlDoc = XDocument.Parse(sFile1);
                     //remove empty 
-                    xmlDoc.Descendants().Where(e => e.IsEmpty || String.IsNullOrWhiteSpace(e.Value)).Remove();
+                    xmlDoc.Descendants().Where(e => (e.IsEmpty || String.IsNullOrWhiteSpace(e.Value)) && !e.DescendantsAndSelf().Any(d => d.HasAttributes)).Remove();
 
                     // The cleaned tree is written back to a string and read again with
                     // IgnoreWhitespace, so the serializer only sees the elements that are left.
@@ -130,7 +130,7 @@ namespace bcf
 
                     XDocument xmlDoc = XDocument.Parse(sFile1);
                     //remove empty 
-                    xmlDoc.Descendants().Where(e => e.IsEmpty || String.IsNullOrWhiteSpace(e.Value)).Remove();
+                    xmlDoc.Descendants().Where(e => (e.IsEmpty || String.IsNullOrWhiteSpace(e.Value)) && !e.DescendantsAndSelf().Any(d => d.HasAttributes)).Remove();
 
                     using (var strreader = new StringReader(xmlDoc.ToString()))
                     {
