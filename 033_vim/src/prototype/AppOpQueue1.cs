@@ -60,7 +60,12 @@ namespace prototype
         // waiter that is gone.
         lock(mutex)
         {
+          bool wasHead = queue.First.Value.AppOpLocalId == item.AppOpLocalId;
           queue.Remove(item);
+          if (wasHead && queue.Count > 0)
+          {
+            queue.First.Value.Semaphore.Release();
+          }
         }
         item.Semaphore.Dispose();
         return null;
