@@ -162,7 +162,11 @@ namespace prototype {
                 // A caller that cancels while waiting removes its own entry, so End never releases
                 // a waiter that is gone.
                 lock(mutex) {
+                    bool wasHead = queue.First?.Value == _event;
                     queue.Remove(_event);
+                    if (wasHead && queue.Count > 0) {
+                        queue.First.Value.Release();
+                    }
                 }
                 _event.Dispose();
                 // Returns an already-cancelled token with no progress. The caller must check for
