@@ -65,7 +65,7 @@ namespace ralveto.CDE
                 return Equals(this, otherId);
             }
 
-            public override int GetHashCode() => _id.GetHashCode();
+            public override int GetHashCode() => StringComparer.OrdinalIgnoreCase.GetHashCode(ShortIdStr ?? string.Empty);
 
             public static bool operator ==(Id a, Id b) => Equals(a, b);
 
@@ -111,7 +111,7 @@ namespace ralveto.CDE
                 return Asite.ShortId.Equals(this, otherId);
             }
 
-            public override int GetHashCode() => _id.GetHashCode();
+            public override int GetHashCode() => StringComparer.OrdinalIgnoreCase.GetHashCode(_id ?? string.Empty);
 
             public static bool operator ==(ShortId a, ShortId b) => ShortId.Equals(a, b);
 
