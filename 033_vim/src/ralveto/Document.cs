@@ -133,7 +133,7 @@ namespace ralveto
                 if (project.CurrentProjectRevIsMain())
                     return result;
 
-                project.try_transaction_commit((dbc) =>
+                ResultInfo commitRes = project.try_transaction_commit((dbc) =>
                 {
                     //NOTE: при этом обновления DocumentPart не проиходит!
                     var existLocation = project.queryDocumentPartExistLocation(part_id, content_type, null);
@@ -166,6 +166,8 @@ namespace ralveto
                     return ResultInfo.Ok;
                 });
 
+                if (!commitRes.IsOk)
+                    return null;
                 return result;
             }
             public override bool SaveChanges()

@@ -110,6 +110,8 @@ namespace ralveto {
                     return ResultInfo.Ok;
                 });
 
+                if (!res2.IsOk)
+                    return null;
                 return result;
             }
 
