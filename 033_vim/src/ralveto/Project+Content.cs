@@ -310,7 +310,7 @@ namespace ralveto
                 if (indx != 0)
                     return true;
 
-                return string.IsNullOrEmpty(location.file_name);
+                return string.IsNullOrEmpty(location?.file_name);
             }
 
             /// <summary>
@@ -357,7 +357,7 @@ namespace ralveto
             /// </summary>
             public override string CloudPathByIndex(int indx)
             {
-                return LocalPathByIndex(indx);
+                return LocalPathByIndex(indx, string.Empty);
             }
 
             public override ItemLocation GetLocation(int indx)

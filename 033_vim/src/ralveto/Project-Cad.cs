@@ -53,7 +53,7 @@ namespace ralveto {
 			public override string CloudPathByIndex(int indx) {
 				// The cloud path is the local path without a branch folder. It is null when the
 				// index is out of range, despite the ! operator.
-				return LocalPathByIndex(indx)!;
+				return LocalPathByIndex(indx, string.Empty)!;
 			}
 
 			public override int Pathes() {

@@ -1258,7 +1258,7 @@ namespace ralveto
 			{
 				// Cloud paths are the same relative paths as local ones, including the sub-folder,
 				// with no branch folder.
-				return LocalPathByIndex(indx);
+				return LocalPathByIndex(indx, string.Empty);
 			}
 
 			public override ItemLocation GetLocation(int indx)

@@ -245,7 +245,7 @@ namespace ralveto
             {
                 // The cloud path is the same relative path as the local one, without a branch
                 // folder.
-                return LocalPathByIndex(indx);
+                return LocalPathByIndex(indx, string.Empty);
             }
 
             public override vim.ItemLocation GetLocation(int indx)

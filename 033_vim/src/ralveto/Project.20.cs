@@ -631,7 +631,7 @@ namespace ralveto
 			public override string CloudPathByIndex(int indx)
 			{
 				// path = "root/items/cad_part_scene_items/BD5B80F7_753347BE_50F57620_4AC5E25F_B95219F0_00000002.data"
-				return LocalPathByIndex(indx);
+				return LocalPathByIndex(indx, string.Empty);
 			}
 
 			public override ItemLocation GetLocation(int indx)

@@ -92,7 +92,7 @@ namespace ralveto
       {
         // The cloud path is the local relative path under the .view subfolder, resolved without a
         // branch folder.
-        return LocalPathByIndex(indx);
+        return LocalPathByIndex(indx, string.Empty);
       }
 
       public override ItemLocation GetLocation(int indx)

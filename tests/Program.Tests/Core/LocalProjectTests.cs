@@ -142,6 +142,35 @@ namespace Program.Tests.Core
         }
 
         [Fact]
+        public void SettingsSavedOnTheViewerRevisionAreSeenFromItsImportBranch()
+        {
+            var project = NewLocalProject("Tower E");
+            Assert.True(project.Prj5_UpdateEditorSceneSettings(new ralveto.JsonSerializable.EditorSettings()));
+            // an import branch made while the viewer revision stays current, then read as of that branch
+            Assert.True(project.CreateRevisionBranch(ProjectBranchType.import, false, true));
+            Assert.Equal(ProjectBranchType.viewer, project.currentProjectRev.branch_type);
+            var import = project.GetRevision(ProjectBranchType.import, project.currentProjectRev.number);
+            Assert.NotNull(import);
+            Assert.NotNull(project.GetContent(ContentType.e_settings, import));
+        }
+
+        [Fact]
+        public void SettingsSavedOnABranchHaveNoBranchFolderInTheirCloudPath()
+        {
+            var project = NewLocalProject("Tower F");
+            Assert.True(project.CreateRevisionBranch(ProjectBranchType.import, true, true));
+            var import = project.currentProjectRev;
+            Assert.False(string.IsNullOrEmpty(import.branch_folder));
+            Assert.True(project.Prj5_UpdateEditorSceneSettings(new ralveto.JsonSerializable.EditorSettings()));
+            // the file is kept in the branch folder, but its cloud path is the project-relative one
+            var settings = project.GetContent(ContentType.e_settings);
+            Assert.True(settings.IsLocalExistByIndex(0));
+            var cloudPath = settings.CloudPathByIndex(0);
+            Assert.StartsWith(".project/", cloudPath);
+            Assert.DoesNotContain(import.branch_folder, cloudPath);
+        }
+
+        [Fact]
         public void AMissingLocalProjectDoesNotOpen()
         {
             var path = ProjectReference.MakeFilePath("P_missing_" + Guid.NewGuid().ToString("N").Substring(0, 8));
