@@ -100,7 +100,7 @@ namespace ralveto
             /// assigned this CAD's link object. In that case contents are updated in place rather
             /// than inserted.
             /// </summary>
-            public bool IsUpdateContent => (linkLoc == currentCad.link);
+            public bool IsUpdateContent => (currentCad != null && linkLoc == currentCad.link);
 
             /// <summary>
             /// documentId is stored even when no CAD is found, and then currentCad is null.
