@@ -255,8 +255,8 @@ namespace ralveto {
 
 			/// <summary>
 			/// Moves the files of the queued contents from the import branch folder to the viewer
-			/// branch folder. The first failure stops the loop, and afterwards the import branch
-			/// folder is deleted.
+			/// branch folder. The first failure stops the loop. After a successful move the import
+			/// branch folder is deleted.
 			/// </summary>
 			private ResultInfo MoveContentFiles() {
 				ResultInfo result = ResultInfo.Ok;
@@ -369,11 +369,11 @@ namespace ralveto {
 						Log.Write(string.Format("  '{0}' : {1}", item.Key, item.Value));
 					}
 				}
-				// This runs even after a failed move, so files that were not moved are deleted
-				// with the folder. A delete error is logged but does not change the result.
+				// The folder is deleted only after a successful move, so files that were not moved
+				// are kept. A delete error is logged but does not change the result.
 				try {
 					var branchFolder = Path.Combine(project.Prj4_FolderPath(), from_branch_folder);
-					if (Directory.Exists(branchFolder))
+					if (result.IsOk && Directory.Exists(branchFolder))
 						Directory.Delete(branchFolder, recursive: true);
 				} catch (Exception e) {
 					Log.Write($"ERROR deleting branch folder : [{e}]");
