@@ -406,13 +406,14 @@ namespace ralveto
                         finalNodeType = (HierarchyNodeType)quickAttribItemNodeType.GetLong(item.id);
                         var items_count = sqlc.ExecuteScalar<int>($"SELECT COUNT(*) FROM Hierarhy WHERE parent == {entity.IdInFactory}");
                         var entityAttribValue = entityAttribValueTableName(quickAttribItemNodeType.attrib, out var islarge);
+                        long node_type_value_id = (long)finalNodeType;
                         string sql_node_type_count = null;
                         if (islarge)
-                            sql_node_type_count = $"SELECT COUNT(*) FROM Hierarhy h INNER JOIN {entityAttribValue} eav ON h.id == eav.entity_id WHERE h.parent == {entity.IdInFactory} AND eav.value_id == {finalNodeType}";
+                            sql_node_type_count = $"SELECT COUNT(*) FROM Hierarhy h INNER JOIN {entityAttribValue} eav ON h.id == eav.entity_id WHERE h.parent == {entity.IdInFactory} AND eav.value_id == ?";
                         else
-                            sql_node_type_count = $"SELECT COUNT(*) FROM Hierarhy h INNER JOIN {entityAttribValue} eav ON h.id == eav.entity_id WHERE h.parent == {entity.IdInFactory} AND eav.value_id == {finalNodeType} AND eav.attrib_id == {quickAttribItemNodeType.attrib.id}";
+                            sql_node_type_count = $"SELECT COUNT(*) FROM Hierarhy h INNER JOIN {entityAttribValue} eav ON h.id == eav.entity_id WHERE h.parent == {entity.IdInFactory} AND eav.value_id == ? AND eav.attrib_id == {quickAttribItemNodeType.attrib.id}";
 
-                        result = items_count == sqlc.ExecuteScalar<int>(sql_node_type_count);
+                        result = items_count == sqlc.ExecuteScalar<int>(sql_node_type_count, node_type_value_id);
                         break;
                     }
                     return ResultInfo.Ok;
@@ -440,7 +441,7 @@ namespace ralveto
             public IEnumerable<EntityID> EntityChildrenParent(EntityID entity)
             {
                 foreach (var child in sqlc.Table<Hierarhy>().Where(row => row.parent == entity.IdInFactory))
-                    yield return new EntityID(entity.IdInFactory, child.id, child.right);
+                    yield return new EntityID(entities_factory_id, child.id, child.right);
             }
             /// <summary>
             /// Subtree ranges: the entity has children exactly when its right bound lies past its
