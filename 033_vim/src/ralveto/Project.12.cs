@@ -385,7 +385,7 @@ namespace ralveto
 							{
 								// Only object-like node types are raised; the cast yields null
 								// when no node-type attribute exists, and no type then matches.
-								var type = (db.HierarchyNodeType)quickAttribItemNodeType?.GetLong(parent);
+								var type = (db.HierarchyNodeType?)quickAttribItemNodeType?.GetLong(parent);
 								if (type == db.HierarchyNodeType.Geometry ||
 									type == db.HierarchyNodeType.Composite ||
 									type == db.HierarchyNodeType.Group ||
