@@ -695,6 +695,7 @@ namespace ralveto
                             return ResultInfo.Ok;
                         }
                         );
+                        if (r.IsOk)
                         try
                         {
                             // close comes before the delete because the file cannot be deleted
