@@ -141,10 +141,11 @@ namespace ralveto {
 														// differs, but the value is still written either way
 														// so the edit table holds the target value for every
 														// shared element.
-														if (core_v.Hash != to_v.Hash) {
+														if (to_v != null && (core_v == null || core_v.Hash != to_v.Hash)) {
 															addLog(sqlc, ua, 0, evvirel_ids, to_v);
 														}
-														insertOrReplace(sqlc, evvirel_ids, ua, to_v);
+														if (to_v != null)
+															insertOrReplace(sqlc, evvirel_ids, ua, to_v);
 													}
 													else {
 														// Op 1 marks an element whose value exists now but
@@ -163,9 +164,11 @@ namespace ralveto {
 													var core_rvValue = sqlc.Find<UserValue>(to_rvValue.evvirel_id, inRv);
 													if (core_rvValue == null) {
 														var to_v = getValue(sqlc, ua, to_rvValue, toValue);
-														List<long> evvirel_ids = new List<long>() { to_rvValue.evvirel_id };
-														addLog(sqlc, ua, 0, evvirel_ids, to_v);
-														insertOrReplace(sqlc, evvirel_ids, ua, to_v);
+														if (to_v != null) {
+															List<long> evvirel_ids = new List<long>() { to_rvValue.evvirel_id };
+															addLog(sqlc, ua, 0, evvirel_ids, to_v);
+															insertOrReplace(sqlc, evvirel_ids, ua, to_v);
+														}
 													}
 												}
 
