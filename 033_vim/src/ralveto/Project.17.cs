@@ -757,7 +757,7 @@ namespace ralveto
 						{
 							// The first item may be null after a partial update; that case, and an
 							// empty name, give no path.
-							var file_name = location?.items[0].file_name;
+							var file_name = location?.items[0]?.file_name;
 							if (string.IsNullOrEmpty(file_name))
 							{
 								return null;
