@@ -475,9 +475,13 @@ namespace ralveto {
                     }
 
                 var r = try_transaction_commit(sqlc => {
-                    // No DELETE log entry is written here, so a later refresh from main content
-                    // that applies the log restores a row deleted this way.
+                    // A DELETE log entry is written for non-local projects, so a later refresh
+                    // from main content that applies the log removes the row again.
                     sqlc.Delete(userAttrib);
+                    if(!project.IsLocal) {
+                        addLog(sqlc, userAttrib, DbProjectLog.OP.DELETE);
+                        sqlc.InsertOrReplace(new DbStorageProp { id = DbStorageProp.CONTENT_ID });
+                    }
                     return ResultInfo.Ok;
                 });
                 if(r.IsOk) project.doUserPropsDeleted();
