@@ -138,9 +138,9 @@ namespace ralveto
                             var fields = DocumentChange.Field.None;
                             if (!Utils.IsEquals(r.location, responce.location)) {
                                 fields |= DocumentChange.Field.Path;
-                                // Keeps the part flag on the old response before replacing it with
-                                // the row that was read.
-                                responce.isPart = IsPart;
+                                // Keeps the part flag on the row that was read before replacing
+                                // the old response with it.
+                                r.isPart = IsPart;
                                 responce = r;
                             }
 
@@ -472,9 +472,8 @@ namespace ralveto
             protected override string commonPath(ContentSubtype subtype)
             {
                 var idx = GetIndexBySubtype(subtype);
-                // Checks only the upper bound; an idx of -1 from an unmapped subtype passes this
-                // test and then throws on items[-1].
-                if (_location?.items is null || idx >= _location.items.Count) {
+                // An idx of -1 from an unmapped subtype gives null, as does an index past the end.
+                if (_location?.items is null || idx < 0 || idx >= _location.items.Count) {
                     return null;
                 }
 
@@ -664,12 +663,11 @@ namespace ralveto
             public override IContent Body => body;
 
             /// <summary>
-            /// A null body gives null, but a null location for the Sheet index throws when
-            /// cde_provider is read.
+            /// A null body or a null location for the Sheet index gives null.
             /// </summary>
-            public string CdeProvider => body?.GetLocation(body.GetIndexBySubtype(ContentSubtype.Sheet)).cde_provider;
+            public string CdeProvider => body?.GetLocation(body.GetIndexBySubtype(ContentSubtype.Sheet))?.cde_provider;
             
-            public string CdeFileId => body?.GetLocation(body.GetIndexBySubtype(ContentSubtype.Sheet)).cde_file_id;
+            public string CdeFileId => body?.GetLocation(body.GetIndexBySubtype(ContentSubtype.Sheet))?.cde_file_id;
             
             /// <summary>
             /// Editable sheet number.

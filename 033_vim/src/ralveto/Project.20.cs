@@ -317,7 +317,7 @@ namespace ralveto
 							if (!Utils.IsEquals(r.location, responce.location))
 							{
 								changed |= DocumentChange.Field.Path;
-								responce.isPart = IsPart;
+								r.isPart = IsPart;
 								responce = r;
 							}
 
