@@ -126,7 +126,7 @@ namespace ralveto
                             if (mainResponce != null)
                             {
                                 originalResponce = this.project.queryContent((db.ContentType)index, null);
-                                if (mainResponce.project_revision_id != originalResponce.project_revision_id)
+                                if (originalResponce == null || mainResponce.project_revision_id != originalResponce.project_revision_id)
                                 {
                                     db.Content content = new db.Content();
                                     content.project_revision_id = this.cur.id;
@@ -159,7 +159,7 @@ namespace ralveto
                     else
                     {
                         //main - content есть, перезапишем если его нет или изменен
-                        if (originalResponce.project_revision_id != mainResponce.project_revision_id)
+                        if (originalResponce == null || originalResponce.project_revision_id != mainResponce.project_revision_id)
                         {
                             db.Content content = new db.Content();
                             content.project_revision_id = this.cur.id;
