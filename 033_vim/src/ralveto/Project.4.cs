@@ -78,14 +78,13 @@ public partial class Project : IDisposable {
 
     private ProjectBranchType query_branch_type(ProjectRev projectRev) {
       // Branch filter used by the "as of a revision" queries. Main maps to main. Otherwise the
-      // result is the current revision's branch_type minus one, not projectRev's, so passing a
-      // non-current branch revision still filters by the current branch. The queries then accept
+      // result is projectRev's branch_type minus one. The queries then accept
       // rows whose branch_type is at or below this value, plus projectRev's own row by id.
       if (projectRev.branch_type == ProjectBranchType.main) return ProjectBranchType.main;
       // Arithmetic on the enum, so the branch types must be consecutive integers for "minus one"
-      // to reach the parent level. Example: with a current branch_type of 2, this returns 1, and
+      // to reach the parent level. Example: with a branch_type of 2, this returns 1, and
       // rows of types 0 and 1 qualify.
-      return currentProjectRev.branch_type - 1;
+      return projectRev.branch_type - 1;
     }
 
     /// <summary>
