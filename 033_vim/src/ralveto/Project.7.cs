@@ -566,9 +566,9 @@ namespace ralveto
                 }
                 catch (Exception e)
                 {
-                    // A write failure is only logged. The content row below is still recorded and
-                    // may point at a file that was never written.
+                    // A write failure is logged and no content row is recorded.
                     Log.Write("ERROR at Prj5_UpdateEditorSceneSettings : [" + e.Message + "]");
+                    return false;
                 }
  
                 ItemLocation itemLocation = Utils.LocalItemLocation(subPath, folderPath, null);
