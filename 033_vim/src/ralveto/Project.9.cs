@@ -628,9 +628,9 @@ namespace ralveto
           return true;
         }
 
-        // Transform data is written before the null check below, so a null importLocalLocation
-        // with a set property fails on export_params before false can be returned.
-        if (property != null)
+        // Transform data is written before the null check below; a null importLocalLocation
+        // skips it and then returns false.
+        if (property != null && importLocalLocation != null)
         {
           var data = TransformData.FromExportParams(importLocalLocation.export_params);
 
