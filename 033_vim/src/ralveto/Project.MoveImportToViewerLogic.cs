@@ -212,11 +212,16 @@ namespace ralveto
                         Cad.importLocalUpdate(project, dbc, moveImportToViewerArgs.imported_cad_id, moveImportToViewerArgs.import_local);
                         Cad.importLocalClearTmp(dbc);
                     }
-                    // The lambda always returns Ok, and the method returns Ok even when the commit
-                    // result is not checked.
+                    // The lambda always returns Ok; the commit result is checked after the
+                    // transaction.
                     return ResultInfo.Ok;
 
                 });
+
+                project.documents_cache_enabled = last_cache_enabled;
+
+                if (!result.IsOk)
+                    return result;
 
                 if (needUpdatePositioning)
                 {
