@@ -379,9 +379,9 @@ namespace ralveto
                     /// <summary>
                     /// Items already in the list are reported back, not added. Duplicates inside
                     /// entityIds are caught as well, since each one is entered into hasItems as it
-                    /// goes. Elements are added to the current list first and copied afterwards, so
-                    /// on the first change the list that existed before this call also gets the new
-                    /// elements. Returns true if anything was added, which is false for an empty
+                    /// goes. On the first change the list is copied before any element is added, so
+                    /// the list that existed before this call stays as it was. Returns true if
+                    /// anything was added, which is false for an empty
                     /// input.
                     /// </summary>
                     public bool TryAddRange(List<EntityID> entityIds, out List<EntityID> alreadyExistsEntityIds)
@@ -399,7 +399,14 @@ namespace ralveto
                             }
 
                             storage_slot = null;
-                            items.Add(entityId);
+                            if (!Changed)
+                            {
+                                Items = new List<EntityID>(Items);
+                                setItems = null;
+                                Changed = true;
+                            }
+                            Items.Add(entityId);
+                            if (setItems != null) setItems.Add(entityId);
                         }
                         // Any add leaves alreadyExists shorter than the input, and that counts as
                         // a change.
@@ -430,7 +437,14 @@ namespace ralveto
                             }
 
                             storage_slot = null;
-                            items.Remove(entityId);
+                            if (!Changed)
+                            {
+                                Items = new List<EntityID>(Items);
+                                setItems = null;
+                                Changed = true;
+                            }
+                            Items.Remove(entityId);
+                            if (setItems != null) setItems.Remove(entityId);
                         }
                         if (notFoundEntityIds.Count < entityIds.Count && !Changed)
                         {
