@@ -111,7 +111,16 @@ namespace ralveto
 
           AttribBase.FlagsEnum flags = (AttribBase.FlagsEnum) iflags;
 
+          // If all four name flags are ignored the query would not be limited by name, so null is
+          // returned instead of running it, as in the overload below.
+          const AttribBase.FlagsEnum allNames = AttribBase.FlagsEnum.IgnoreCategoryUserName | AttribBase.FlagsEnum.IgnoreCategoryInternalName
+            | AttribBase.FlagsEnum.IgnorePropertyUserName | AttribBase.FlagsEnum.IgnorePropertyInternalName;
+          if ((flags & allNames) == allNames)
+            return null;
+
           List<object> values = new List<object>();
+
+          sb.Append(" 1 ");
 
           if ((flags & AttribBase.FlagsEnum.IgnoreCategoryInternalName) == 0)
           {
@@ -119,13 +128,12 @@ namespace ralveto
             // database is never matched.
             if (string.IsNullOrEmpty(att.category_name))
             {
-              // This first clause has no AND; if the category name flag is ignored, the WHERE
-              // starts with AND and the query is invalid.
-              sb.Append(" at.category_name IS NULL ");
+              // The WHERE starts with a constant true term, so every clause is joined with AND.
+              sb.Append(" AND at.category_name IS NULL ");
             }
             else
             {
-              sb.Append(" at.category_name == ? ");
+              sb.Append(" AND at.category_name == ? ");
               values.Add(att.category_name);
             }
           }

@@ -120,6 +120,35 @@ namespace Program.Tests.Vimexp
         }
 
         [Fact]
+        public void ExportedPropertyIsFoundWhenTheCategoryInternalNameIsIgnored()
+        {
+            var target = NewImportProject();
+            var prj = Open(target);
+            var scene = ExportOneMesh(prj);
+            Assert.True(scene.Close(false).IsOk);
+            Assert.True(prj.Close().IsOk);
+
+            using (var p = ralveto.Project.OpenOrCreate(ProjectReference.MakeFilePath(target.folder), null))
+            {
+                p.SelectRevisonById(target.revId, false);
+                var part = p.Prj5_GetCadPartsByDocId(target.docId).Single();
+                var item = part.scene_props.Location.items.Single();
+                var dbFile = Directory.GetFiles(p.CurrentBranchFolderPath(), item.file_name, SearchOption.AllDirectories).Single();
+                Attrib stored;
+                using (var db = new SQLite.SQLiteConnection(dbFile))
+                    stored = db.Table<Attrib>().ToList().First(a => a.name == "evvirel_node_type");
+
+                // As a clash rule's both-property ignore looks the attribute up (047 vfb): by category user name only.
+                Assert.True(ralveto.Project.Props5.DBConnection.Open(part, null, false, out var dbc).IsOk);
+                using (dbc)
+                {
+                    var query = new Attrib { category_name = "other", category_display_name = stored.category_display_name, name = stored.name, display_name = stored.display_name };
+                    Assert.NotNull(dbc.GetCachedAttrib(query, AttribBase.FlagsEnum.IgnoreCategoryInternalName));
+                }
+            }
+        }
+
+        [Fact]
         public void ExportCancelledThroughItsProgressStopsAndCommitsNothing()
         {
             var target = NewImportProject();
