@@ -25,7 +25,7 @@ namespace ralveto
         /// Revision the cached count was computed for; set to Revision - 1 on every change so the
         /// next CachedCountSetted read recounts.
         /// </summary>
-        int countSettedRevision;
+        int countSettedRevision = -1;
 
         /// <summary>
         /// Call after any change to bits or size. Past int.MaxValue the revision wraps to 0 instead
