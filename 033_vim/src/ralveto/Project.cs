@@ -338,9 +338,9 @@ namespace ralveto {
           branch_folder = folderName,
           author = UserInfo.CurrentUserEMail,
           created = DateTime.Now.ToUniversalTime(),
-          project_version = previousRevision == null ? ProjectParams.ClassVersion : currentProjectRev.project_version,
-          home_viewpoint_uuid = previousRevision == null ? null : currentProjectRev.home_viewpoint_uuid, //наследуем домашний вид
-          number = previousRevision == null ? 0 : currentProjectRev.number
+          project_version = previousRevision == null ? ProjectParams.ClassVersion : previousRevision.project_version,
+          home_viewpoint_uuid = previousRevision == null ? null : previousRevision.home_viewpoint_uuid, //наследуем домашний вид
+          number = previousRevision == null ? 0 : previousRevision.number
         };
         _ = dbc.Insert(projectRev);
         // Only main and viewer branches get a workspace slice. Other branch types keep their data
