@@ -122,18 +122,19 @@ namespace ralveto {
         }
 
         /// <summary>
-        /// The hash is case-sensitive while Equals ignores case, and an empty bucket name hashes
-        /// differently from a null one. References that are equal can therefore hash differently.
+        /// Like Equals, the hash ignores case and treats an empty bucket name or file path the same
+        /// as a null one, so references that are equal hash the same.
         /// </summary>
         public override int GetHashCode() {
-            if( FilePath != null && BucketName != null ) {
-                return BucketName.GetHashCode() + FilePath.GetHashCode();
-            } else if( BucketName != null ) {
-                return BucketName.GetHashCode();
-            } else if( FilePath != null ) {
-                return FilePath.GetHashCode();
+            var comparer = StringComparer.InvariantCultureIgnoreCase;
+            if( !string.IsNullOrEmpty( FilePath ) && !string.IsNullOrEmpty( BucketName ) ) {
+                return comparer.GetHashCode( BucketName ) + comparer.GetHashCode( FilePath );
+            } else if( !string.IsNullOrEmpty( BucketName ) ) {
+                return comparer.GetHashCode( BucketName );
+            } else if( !string.IsNullOrEmpty( FilePath ) ) {
+                return comparer.GetHashCode( FilePath );
             } else {
-                return base.GetHashCode();
+                return 0;
             }
         }
 
