@@ -1082,6 +1082,7 @@ namespace ralveto
 					if (responcePath == null)
 					{
 						res = false;
+						project.revisionSliceDrop(dbc, revision);
 						return ResultInfo.Ok;
 					}
 
@@ -1089,6 +1090,7 @@ namespace ralveto
 					if (responceBody == null)
 					{
 						res = false;
+						project.revisionSliceDrop(dbc, revision);
 						return ResultInfo.Ok;
 					}
 

@@ -48,6 +48,7 @@ namespace ralveto
           if (path_responce == null)
           {
             res = false;
+            project.revisionSliceDrop(dbc, revision);
             return ResultInfo.Ok;
           }
 
@@ -55,6 +56,7 @@ namespace ralveto
           if (body_responce == null)
           {
             res = false;
+            project.revisionSliceDrop(dbc, revision);
             return ResultInfo.Ok;
           }
 
