@@ -153,7 +153,7 @@ namespace ralveto
                 // When the synced uuid equals the uuid of the last update revision's content,
                 // local UserAttrib already is that content with the log applied, so it is copied
                 // as is. If both are null, the strings are equal and the cache path is taken.
-                var useCache = string.Equals(cacheUpdateUUID, lastUpdateContentUUID); 
+                var useCache = lastUpdateContent == null || string.Equals(cacheUpdateUUID, lastUpdateContentUUID); 
 
                 try {
                     // The content alias is attached only when the cache is not used. The
@@ -748,6 +748,7 @@ namespace ralveto
 
                         } catch (Exception ex) {
                             Log.Write (ex.ToString ());
+                            _sqlc?.Dispose ();
                             _sqlc = null;
                             // An open failure also deletes the file. Any local attribute changes
                             // in it are lost.
