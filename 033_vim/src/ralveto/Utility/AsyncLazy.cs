@@ -37,7 +37,7 @@ namespace ralveto.Utility
                 return _value;
             }
 
-            await _locker.WaitAsync();
+            await _locker.WaitAsync().ConfigureAwait(false);
             try
             {
                 if (!_memorized)
