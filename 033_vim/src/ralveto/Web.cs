@@ -38,20 +38,23 @@ namespace ralveto
                 return SharedHttpClientHandler;
             }
 
-            if (sharedHttpClientHandlers.TryGetValue(certPath, out var handler))
+            lock (sharedHttpClientHandlers)
             {
+                if (sharedHttpClientHandlers.TryGetValue(certPath, out var handler))
+                {
+                    return handler;
+                }
+
+                // Each new path builds a handler pinned to TLS 1.2 with its certificate supplied
+                // manually rather than chosen by the platform.
+                handler = new HttpClientHandler();
+                handler.ClientCertificateOptions = ClientCertificateOption.Manual;
+                handler.SslProtocols = SslProtocols.Tls12;
+                handler.ClientCertificates.Add(new X509Certificate2(certPath));
+                sharedHttpClientHandlers.Add(certPath, handler);
+
                 return handler;
             }
-            
-            // Each new path builds a handler pinned to TLS 1.2 with its certificate supplied
-            // manually rather than chosen by the platform.
-            handler = new HttpClientHandler();
-            handler.ClientCertificateOptions = ClientCertificateOption.Manual;
-            handler.SslProtocols = SslProtocols.Tls12;
-            handler.ClientCertificates.Add(new X509Certificate2(certPath));
-            sharedHttpClientHandlers.Add(certPath, handler);
-            
-            return handler;
         }
     }
 }
