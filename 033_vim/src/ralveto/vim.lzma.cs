@@ -220,13 +220,14 @@ namespace ralveto
 				return 0;
 			}
 			private void cancelRequestListener(){
-				// Returns when the flag is already set, which is the case whenever the listener is
+				// Acts only when the flag is set, which is the case whenever the listener is
 				// invoked through CancelRequest, since it sets the flag before raising the event.
-				if(progress.isCancelRequest()) return;
+				if(!progress.isCancelRequest()) return;
 				lock(complessTasks){
 					// Claiming compressProgress under the lock keeps doTryNext from starting this
-					// task afterwards; a running task is left to stop through its callback.
-					if(compressProgress != null) return;
+					// task afterwards; a running task, or one not in the queue, is left to stop
+					// through its callback.
+					if(compressProgress != null || !complessTasks.Contains(this)) return;
 					compressProgress = new CompressProgress(compressProgressEvent);
 					System.Threading.ThreadPool.QueueUserWorkItem(_state => end(new ResultInfo(Result.UserCancel)));
 				}
