@@ -53,6 +53,7 @@ namespace ralveto
 		/// base.value is already clamped, e.g. start 0.5, end 1 and set(0.4) give the parent 0.7.
 		/// </summary>
 		override public void set(float value) { base.set(value); if(parent != null) parent.set(start + base.value * scale); }
+		override public void inc(float inc_value) { base.inc(inc_value); if(parent != null) parent.set(start + base.value * scale); }
 		override public void setOperation(int operation, long complete, long total) { base.setOperation(operation, complete, total); if(parent != null) parent.setOperation(operation, complete, total); }
 
 		public ProgressAsyncChildSet(System.Action<ProgressAsyncInterface> update = null, bool isMainThreadUpdate = true) : base(update, isMainThreadUpdate) {}
@@ -60,6 +61,7 @@ namespace ralveto
 
 	public class ProgressAsyncCancelListener : ProgressAsyncChildSet
 	{	override public void set(float value) {}
+		override public void inc(float inc_value) {}
 
 		public ProgressAsyncCancelListener(System.Action<ProgressAsyncInterface> update = null, bool isMainThreadUpdate = true) : base(update, isMainThreadUpdate) {}
 	}
