@@ -75,6 +75,8 @@ namespace vim.AppOp
                         Semaphore = new SemaphoreSlim(1),
                     };
                     var node = _queue.AddLast(item);
+                    _executing++;
+                    IsBlocked = true;
                     return new AppOpEnded(this, node);
                 }
                 else
@@ -197,12 +199,13 @@ namespace vim.AppOp
             catch (Exception)
             {
                 // Any failure of the wait, including cancellation, undoes the enqueue so the entry
-                // neither holds a slot nor blocks promotion.
+                // neither holds a slot nor blocks promotion; a slot it was given goes to the next entry.
                 lock (_mutex)
                 {
-                    if (item.executing)
-                        _executing--;
-                    _queue.Remove(node);
+                    if (node.Value.executing)
+                        End(node, false);
+                    else
+                        _queue.Remove(node);
                 }
                 item.Semaphore.Dispose();
                 return null;
@@ -211,7 +214,7 @@ namespace vim.AppOp
             return new AppOpEnded(this, node);
         }
 
-        private void End(LinkedListNode<Item> node)
+        private void End(LinkedListNode<Item> node, bool ran = true)
         {
             lock (_mutex)
             {
@@ -219,7 +222,8 @@ namespace vim.AppOp
                 _queue.Remove(node);
                 if (node.Value.executing)
                 {
-                    _allExecuted++;
+                    if (ran)
+                        _allExecuted++;
                     _executing--;
 
                     if (node.Value.Priority == PriorityBlock)
