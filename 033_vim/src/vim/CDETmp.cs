@@ -78,9 +78,8 @@ namespace vim
                     bool b_replace = true;
                     FileInfo file = new FileInfo(from_full_path);
                     FileInfo file2 = new FileInfo(to_full_path);
-                    // Equal length alone counts as identical, so a changed file of the same size
-                    // is not recopied.
-                    if(file.Length == file2.Length)
+                    // Equal length and equal last write time count as identical.
+                    if(file.Length == file2.Length && file.LastWriteTimeUtc == file2.LastWriteTimeUtc)
                     {
                         b_replace = false;//Файлы идентичны
                     }
