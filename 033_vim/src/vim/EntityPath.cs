@@ -24,9 +24,15 @@ namespace vim
 		{
 			get
 			{
-				// Computed on first read and cached afterwards; nothing resets the cache when path
-				// is changed later.
-				return _hashCache ?? (_hashCache = HashState.Get()).Value;
+				// Computed from the current path items on every read, so later changes to path are
+				// reflected.
+				Hash.State64 state = vim.Hash.Reset(0UL);
+				if (path != null) {
+					foreach (string _path in path) {
+						state.Update(_path);
+					}
+				}
+				return (_hashCache = state.Get()).Value;
 			}
 		}
 
