@@ -160,13 +160,13 @@ namespace vim {
 			}
 
 			/// <summary>
-			/// Throws if key or value is null, even though Equals accepts nulls.
+			/// A null key or value hashes as zero, matching how Equals accepts nulls.
 			/// </summary>
 			public int GetHashCode(EntryStringString value) {
 				// Keep this consistent with Equals: hash only key and value.
 				var hash = new ralveto.Hash.Fnv1AHash32();
-				hash.Add(value.key.GetHashCode());
-				hash.Add(value.value.GetHashCode());
+				hash.Add(value.key?.GetHashCode() ?? 0);
+				hash.Add(value.value?.GetHashCode() ?? 0);
 				return hash.Get();
 			}
 		}
