@@ -313,7 +313,7 @@ public partial class ClashStorage
         if (suffix.Length > 0 && char.IsDigit(suffix[0]))
         {
           int number;
-          if (int.TryParse(suffix, out number) && number > 0)
+          if (int.TryParse(suffix, out number) && number > 0 && number.ToString() == suffix)
             return -number;
         }
       }
