@@ -373,6 +373,8 @@ namespace vim
             {
                 if (tagsSet?.Contains(tag) == false)
                 {
+                    if (tags == null)
+                        tags = new List<string>();
                     tags.Add(tag);
                     added = true;
                 }
