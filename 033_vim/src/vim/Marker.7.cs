@@ -927,9 +927,9 @@ namespace vim
                     }
                 }
 
-                // This runs even when bind data already existed, so each call applies the inverse
-                // toWorld transform again. Calling makeBind twice transforms the bind plane twice.
-                if (bind.toLocal != null)
+                // This runs only when the bind data was just filled, so the inverse toWorld
+                // transform is applied once.
+                if (!IsExistBind && bind.toLocal != null)
                 {
                     Plane3d res_ = res ?? new Plane3d { normal = normalBind.ToVector3d(), dist = distBind };
                     res_ = bind.toWorld.TransformPlaneInv(res_);

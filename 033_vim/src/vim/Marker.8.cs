@@ -598,8 +598,8 @@ namespace vim
             /// <summary>
             /// Records the current position as the bound position and sets IsExistBind. A sheet
             /// that is already bound keeps its Position3dBind, so repeated calls do not pick up
-            /// later edits to Position3d. The toWorld inverse step below still runs on every call
-            /// whenever toLocal is set.
+            /// later edits to Position3d. The toWorld inverse step below runs only when the bound
+            /// position is first recorded and toLocal is set.
             /// </summary>
             protected internal void makeBind(MarkerAPI.BindTransform bind)
             {
@@ -618,9 +618,9 @@ namespace vim
                     }
                 }
 
-                // This step runs even when the sheet was already bound, so each call applies the
-                // toWorld inverse again to the existing Position3dBind.
-                if (bind.toLocal != null)
+                // This step runs only when the bound position is first recorded, so the toWorld
+                // inverse is applied once.
+                if (IsExistBind == false && bind.toLocal != null)
                 {
                     Position3dBind = bind.toWorld.TransformPointInv(Position3dBind);
                 }

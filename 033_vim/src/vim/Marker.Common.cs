@@ -227,9 +227,8 @@ namespace vim
 
             /// <summary>
             /// Fills the bind fields once from the current values, through offset only in a local
-            /// coordinate system. Then, whenever toLocal is set, it applies the inverse of toWorld.
-            /// That last step runs even when a bind already existed, so each call moves existing
-            /// bind values again.
+            /// coordinate system. Then, when toLocal is set, it applies the inverse of toWorld to
+            /// those new bind values only; a bind that already existed is kept as it is.
             /// </summary>
             protected internal void makeBind(MarkerAPI.BindTransform bind)
             {
@@ -250,9 +249,9 @@ namespace vim
                         if (this.IsExistTarget) TargetBind = Target.ToVector3d();
                     }
                 }
-                // This step is outside the IsExistBind check, so it also runs for bind values read
-                // from storage.
-                if (bind.toLocal != null)
+                // This step runs only when the bind values were just filled, so the toWorld inverse
+                // is applied once.
+                if (!this.IsExistBind && bind.toLocal != null)
                 {
                     PositionBind = bind.toWorld.TransformPointInv(PositionBind);
                     ForwardBind = bind.toWorld.TransformNormalInv(ForwardBind);
