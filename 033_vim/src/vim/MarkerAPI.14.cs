@@ -817,7 +817,7 @@ namespace vim
                     progress.@set(0f);
                 }
                 var result = ResultInfo.Ok;
-                foreach (var set in list)
+                foreach (var set in list.ToList())
                 {
                     // Retries a failed download while the prompt answers null; true skips the set,
                     // false stops with that error. With no prompt the first error stops the run.
