@@ -263,7 +263,7 @@ namespace vim
 			}
 			if (!string.Equals(s.assigned ?? "", topic.ModifiedAuthor ?? ""))
 			{
-				await marker.SetModifiedAuthor(topic.AssignedTo);
+				await marker.SetModifiedAuthor(topic.ModifiedAuthor);
 			}
 		}
 
@@ -354,11 +354,11 @@ namespace vim
 				string bim_schema_type = (MarkerAPI.IsIFC(projectReference) ? "IfcGUID" : "RevitUniqueID");
 				foreach (var c in viewpoint.Components.Selection)
 				{
-					if (c.AuthoringToolId != null)
+					if (c.AuthoringToolId != null || c.IfcGuid != null)
 					{
 						if (c.IfcGuid != null && MarkerAPI.IsIFC(projectReference))
 							l.Add(c.IfcGuid);
-						else if (bim_schema_type == c.OriginatingSystem)
+						else if (c.AuthoringToolId != null && bim_schema_type == c.OriginatingSystem)
 							l.Add(c.AuthoringToolId);
 					}
 				}
