@@ -222,6 +222,7 @@ namespace vim {
                     using (entry_stream) {
                         entry_stream.CopyTo(stream);
                     }
+                    stream.Seek(0, System.IO.SeekOrigin.Begin);
                     return stream;
                 }
 
