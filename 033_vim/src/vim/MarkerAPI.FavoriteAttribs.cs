@@ -187,7 +187,7 @@ namespace vim
 				THIS.web.FavoriteAttribsOperationExec(op, (ResultInfo res, FavoriteAttribOperation op) => {
 					// The answer belongs to a project that has since been closed or switched, so
 					// it must not touch current state.
-					if (!THIS.projectReference.Equals(op.projectReference))
+					if (THIS.projectReference == null || !THIS.projectReference.Equals(op.projectReference))
 						return;
 					THIS.cache.favoriteattribs.execute_request_id = 0;
 					upload_op = null;
@@ -266,7 +266,7 @@ namespace vim
 
 				Dictionary<Guid, FavoriteAttrib> existMap = null;
 				THIS.web.FavoriteAttribsOperationExec(op, (ResultInfo res, FavoriteAttribOperation op) => {
-					if (!THIS.projectReference.Equals(op.projectReference))
+					if (THIS.projectReference == null || !THIS.projectReference.Equals(op.projectReference))
 						return;
 					syncList_executing = false;
 					if (res.IsOk) {
