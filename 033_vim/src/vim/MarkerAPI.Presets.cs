@@ -83,7 +83,7 @@ public partial class MarkerAPI
                     // A Node whose StampAbbr clashes with another loaded Node, or with one already
                     // accepted in this call, is rejected. Its abbreviation is reset from the cache
                     // instead.
-                    if(list.Find(pr => (object) preset != (object) pr && pr.Role == MarkerPreset.NodeRole.Node && pr.StampAbbr == preset.StampAbbr) != null) {
+                    if(list.Find(pr => pr.GUID != preset.GUID && pr.Role == MarkerPreset.NodeRole.Node && pr.StampAbbr == preset.StampAbbr) != null) {
                         refresh_names.Add(preset);
                         continue;
                     }
