@@ -12,23 +12,24 @@ namespace vim
 			{
 				public List<List<MarkerSearchSet>> ToMarkerSearchSetTree()
 				{
-					// Returns null for missing input or an empty item list. Each top-level item
+					// Returns null for missing input or an empty item list. Each nesting depth
 					// becomes one entry in the outer list.
 					if (exchange?.Items == null)
 						return null;
 					result = new List<List<MarkerSearchSet>>();
 					foreach (object item in exchange.Items) {
 						IEnumerable<MarkerSearchSet> sets = null;
-						// An item that is neither type leaves sets null, so the ToList call
-						// throws.
+						// An item that is neither type leaves sets null and is skipped.
 						if (item is NwExchange.findspec findspec)
 							sets = ProcessFindspec(findspec, null, null);
 						else if (item is NwExchange.selectionsets selectionSets)
 							sets = ProcessSelectionSets(selectionSets, null);
+						if (sets == null)
+							continue;
 						// ToList runs the lazy iterators. The fills of result and depth through
-						// AddToResult happen only during this enumeration, so the entry added here
-						// comes after those depth-level lists.
-						result.Add(sets.ToList());
+						// AddToResult happen only during this enumeration, which files each set
+						// in its depth-level list.
+						sets.ToList();
 					}
 					return result.Count > 0 ? result : null;
 				}

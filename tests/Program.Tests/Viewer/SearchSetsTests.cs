@@ -213,6 +213,40 @@ namespace Program.Tests.Viewer
             Assert.Equal(Result.AccessDenied, Bridge.UpdateSearchSets(new List<MarkerSearchSet> { folder, walls }).res);
             Assert.Equal(Result.AccessDenied, Bridge.AddSearchSets(new List<MarkerSearchSet> { Saved("Doors", folder.GUID, NameIs("door")) }).res);
         }
+
+        [Fact]
+        public async Task A_Navisworks_search_set_file_with_its_viewpoints_imports_each_set_once_under_its_folder()
+        {
+            // a search sets file saved by Navisworks (SearchSetController imports it): a folder with a set, and the viewpoints beside them
+            var file = Path.Combine(Path.GetTempPath(), "sets-" + Guid.NewGuid().ToString("N") + ".xml");
+            File.WriteAllText(file, @"<?xml version=""1.0"" encoding=""UTF-8""?>
+<exchange filename=""tower.nwd"">
+  <selectionsets>
+    <viewfolder name=""Walls"">
+      <selectionset name=""Concrete walls"">
+        <findspec mode=""all"" disjoint=""0"">
+          <conditions>
+            <condition test=""equals"" flags=""10"">
+              <category><name internal=""LcOaNode"">Item</name></category>
+              <property><name internal=""LcOaSceneBaseUserName"">Name</name></property>
+              <value><data type=""wstring"">Concrete wall</data></value>
+            </condition>
+          </conditions>
+        </findspec>
+      </selectionset>
+    </viewfolder>
+  </selectionsets>
+  <viewpoints />
+</exchange>");
+            try
+            {
+                var imported = await Marker.api.SearchSets.ImportNwExchange(new[] { file });
+                Assert.NotNull(imported);
+                Assert.Equal(new[] { "Walls", "Concrete walls" }, imported.Select(s => s.Name));
+                Assert.Equal(imported[0].GUID, imported[1].ParentGUID);
+            }
+            finally { File.Delete(file); }
+        }
     }
 
     [Collection("Viewer")]
