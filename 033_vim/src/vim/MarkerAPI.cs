@@ -435,7 +435,7 @@ namespace vim
                     {
                         foreach (var viewpoint in viewpoints)
                         {
-                            for (int i = 0; i < prev_folder.markup.Viewpoints.Length;i++)
+                            for (int i = 0; prev_folder.markup.Viewpoints != null && i < prev_folder.markup.Viewpoints.Length;i++)
                             {
                                 var prev_viewpoint = prev_folder.markup.Viewpoints[i];
                                 if (viewpoint.Guid == prev_viewpoint.Guid)
@@ -698,7 +698,7 @@ namespace vim
                 EnvBCF21ExportResult res = await env.Export21VisualAsync(state_m);
                 if (!res.Result.IsOk)
                 {
-                    return (ResultInfo.Ok, null);
+                    return (res.Result, null);
                 }
                 viewpoint.Components = res.Components;
             }
