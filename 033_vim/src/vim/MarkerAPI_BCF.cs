@@ -94,7 +94,7 @@ namespace vim {
                 // reader. Any other version below 3 is refused, and a missing version is reported
                 // as "1.0".
                 if (!prev_bcf.VersionIs3) {
-                    if (prev_bcf.VersionId.Equals("2.1")) {
+                    if (string.Equals(prev_bcf.VersionId, "2.1")) {
                         bcfVersionIndex = BcfVersionIndex.Bcf21;
                         prev_bcf21 = new bcf21.BCFFile();
                         if ((!prev_bcf21.Load(file_name, out int rejected21)))
@@ -292,7 +292,7 @@ namespace vim {
                                     if (sc.InternalPropertyTryGet("BcfGuid", out bcfGuid)) {
                                         comment.Guid = bcfGuid.ToString();
                                     }
-                                    if (sc.InternalPropertyTryGet("BcfViewGuid", out bcfGuid)) {
+                                    if (comment.Viewpoint != null && sc.InternalPropertyTryGet("BcfViewGuid", out bcfGuid)) {
                                         comment.Viewpoint.Guid = bcfGuid.ToString();
                                     }
                                     comments.Add(comment);
@@ -344,7 +344,7 @@ namespace vim {
                     // applies to snapshots.
                     if (prev_folders.TryGetValue(folder.Name, out bcf.Folder prev_folder)) {
                         foreach (bcf30.ViewPoint viewpoint in viewpoints) {
-                            for (int i = 0; i < prev_folder.markup.Topic.Viewpoints.Length; i++) {
+                            for (int i = 0; i < (prev_folder.markup.Topic.Viewpoints?.Length ?? 0); i++) {
                                 bcf30.ViewPoint prev_viewpoint = prev_folder.markup.Topic.Viewpoints[i];
                                 if (viewpoint.Guid == prev_viewpoint.Guid) {
                                     if (!string.IsNullOrEmpty(viewpoint.Viewpoint) && viewpoint.Viewpoint == prev_viewpoint.Viewpoint) {
@@ -398,8 +398,8 @@ namespace vim {
 
                         bcf30.ViewPoint viewpoint = new bcf30.ViewPoint() {
                             Guid = viewpoint_guid,
-                            Viewpoint = "viewpoint.bcfv",
-                            Snapshot = "snapshot.png",
+                            Viewpoint = viewpoints.Count == 0 ? "viewpoint.bcfv" : viewpoint_guid + ".bcfv",
+                            Snapshot = viewpoints.Count == 0 ? "snapshot.png" : viewpoint_guid + ".png",
                         };
                         viewpoints.Add(viewpoint);
 

@@ -253,5 +253,67 @@ namespace Program.Tests.Core
             Assert.Equal(2, stats.Created);
             Assert.Equal(1, stats.Rejected);
         }
+
+        [Fact]
+        public void CommentsWhoseStatusOrTypeIsSetForTheFirstTimeAreRead()
+        {
+            // the comment list MarkerWebAPI reads from the server: a status or type set for the first time has no old value
+            var status = Guid.NewGuid();
+            var type = Guid.NewGuid();
+            var json = LitJson.JsonMapper.ToObject("[{\"type\":\"diff\",\"diff\":{\"customStatus\":{\"old\":\"\",\"new\":\"" + status + "\"}}}," +
+                "{\"type\":\"diff\",\"diff\":{\"customType\":{\"old\":\"\",\"new\":\"" + type + "\"}}}]");
+            var comments = SMarker.CommentsFromJson(json);
+            Assert.Equal(2, comments.Count);
+            Assert.Equal(status, comments[0].new_marker.custom_status_GUID);
+            Assert.Equal(Guid.Empty, comments[0].prev_marker.custom_status_GUID);
+            Assert.Equal(type, comments[1].new_marker.custom_type_GUID);
+        }
+
+        [Fact]
+        public void AMarkersSnapshotLinksSurviveItsJson()
+        {
+            var m = new SMarker { title = "Leak", snapshot = new SMarker.Snapshot() };
+            m.snapshot.links.original = "https://example.com/original.png";
+            var first = SMarker.ToJson(m, true, true, false);
+            var second = SMarker.ToJson(m, false, true, false); // the sync after the add writes the same marker again
+            Assert.Contains("original.png", first);
+            Assert.Contains("original.png", second);
+            Assert.Equal("https://example.com/original.png", m.snapshot.links.original);
+        }
+
+        [Fact]
+        public void AClearedCustomStatusStaysClearedAfterReload()
+        {
+            var m = new SMarker { title = "Leak", custom_status_GUID = Guid.NewGuid(), custom_type_GUID = Guid.NewGuid() };
+            var stored = SMarker.Deserialize(SMarker.SerializeToBytes(m));
+            stored.custom_status_GUID = Guid.Empty; // as a merge from a marker without one leaves it
+            stored.custom_type_GUID = Guid.Empty;
+            var reloaded = SMarker.Deserialize(SMarker.SerializeToBytes(stored));
+            Assert.Equal(Guid.Empty, reloaded.custom_status_GUID);
+            Assert.Equal(Guid.Empty, reloaded.custom_type_GUID);
+        }
+
+        [Fact]
+        public async Task AnIssueGivenAViewAfterItsBcf30ExportUpdatesThatFile()
+        {
+            await OpenMarkers(NewLocalProject("Source"));
+            var issue = NewIssue("Door clashes with duct", Marker.PriorityEnum.Critical);
+            Marker.api.Add(issue);
+            Marker.api.GetAllLoaded(out var markers);
+            var file = Path.Combine(tmp, "update.bcf");
+            var (exported, _) = await Marker.api.NewTaskExportFile().DoAsync(Ctx(), null, markers, new MarkerAPI.EnvBCFEmpty(), false,
+                path: file, bcfVersionIndex: BcfVersionIndex.Bcf30);
+            Assert.True(exported.IsOk, exported.ToString());
+
+            // the viewer's "update view" (047 Markers2) gives the issue a camera; the file exported before has no viewpoint for it
+            issue.Set(null, new Marker.CameraTransform(new Vector3(1f, 2f, 3f), new Vector3(0f, 0f, 1f), new Vector3(0f, 1f, 0f), 60f), null, null);
+            Marker.api.Change(issue);
+            Marker.api.GetAllLoaded(out markers);
+            var (updated, _) = await Marker.api.NewTaskExportFile().DoAsync(Ctx(), null, markers, new MarkerAPI.EnvBCFEmpty(), true,
+                path: file, bcfVersionIndex: BcfVersionIndex.Bcf30);
+            Assert.True(updated.IsOk, updated.ToString());
+            using (var zip = new ZipArchive(File.OpenRead(file)))
+                Assert.Contains(zip.Entries, e => e.Name.EndsWith(".bcfv"));
+        }
     }
 }
