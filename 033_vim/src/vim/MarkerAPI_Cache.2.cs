@@ -438,6 +438,7 @@ public partial class MarkerAPI {
             // Deferred streams the rows, so the table is not loaded into memory all at once while
             // rows are being updated.
             foreach (var mc in dbc.Table<dbMarker>().Deferred()) {
+                if (mc.marker == null) continue;
                 var marker = SMarker.Deserialize(mc.marker);
                 if (action(marker)) {
                     mc.marker = SMarker.SerializeToBytes(marker);
@@ -449,8 +450,8 @@ public partial class MarkerAPI {
             if (OnlyMem) return;
             foreach (var op in dbc.Table<dbMarkerLogBody>().Deferred()) {
                 var operation = SMarkerOperation.Deserialize(op.operation);
-                // This assumes every queued operation carries in_marker, because the action uses
-                // it without a null check.
+                // Queued operations without in_marker have nothing to rename and are skipped.
+                if (operation.in_marker == null) continue;
                 if (action(operation.in_marker)) {
                     op.operation = SMarkerOperation.SerializeToBytes(operation);
                     dbc.Update(op);
