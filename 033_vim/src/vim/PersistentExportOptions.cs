@@ -291,6 +291,7 @@ namespace vim
 			write_submeshes_as_nodes = other.write_submeshes_as_nodes;
 			rvt_double_props_version = other.rvt_double_props_version;
 			rvt_no_nested_link_instancing = other.rvt_no_nested_link_instancing;
+			archicad_export_user_properties_only = other.archicad_export_user_properties_only;
 		}
 
 		public bool Equals(PersistentExportOptions other)
@@ -301,7 +302,8 @@ namespace vim
 				this.nw_alternative_evvirelid_for_ifc == other.nw_alternative_evvirelid_for_ifc &&
 				this.write_submeshes_as_nodes == other.write_submeshes_as_nodes &&
 				this.rvt_double_props_version == other.rvt_double_props_version &&
-				this.rvt_no_nested_link_instancing == other.rvt_no_nested_link_instancing;
+				this.rvt_no_nested_link_instancing == other.rvt_no_nested_link_instancing &&
+				this.archicad_export_user_properties_only == other.archicad_export_user_properties_only;
 		}
 	}
 }
