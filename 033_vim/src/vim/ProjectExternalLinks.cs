@@ -1682,7 +1682,7 @@ namespace vim
 
 				// Copies through the alias properties, which write to the same underlying fields
 				// as the stored names.
-				return new ProjectExternalLinks.Asite{WorkspaceId = _this.WorkspaceId, WorkspaceIdString = _this.WorkspaceIdString, WorkspaceName = _this.WorkspaceName, externalCompanyName = _this.externalCompanyName, HostName = _this.HostName};
+				return new ProjectExternalLinks.Asite{WorkspaceId = _this.WorkspaceId, WorkspaceIdString = _this.WorkspaceIdString, WorkspaceName = _this.WorkspaceName, externalCompanyName = _this.externalCompanyName, HostName = _this.HostName, externalCompanyId = _this.externalCompanyId};
 			}
 
 			public static ProjectExternalLinks.Asite Deserialize(System.IO.Stream stream)
@@ -2054,6 +2054,7 @@ namespace vim
 				return null;
 
 			var instance = new ProjectExternalLinks();
+			instance.email = _this.email;
 			instance.procore = ProjectExternalLinks.Procore.Clone(_this.procore);
 			instance.box = ProjectExternalLinks.Box.Clone(_this.box);
 			instance.forge = ProjectExternalLinks.Forge.Clone(_this.forge);
