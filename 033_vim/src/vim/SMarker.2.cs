@@ -620,9 +620,10 @@ namespace vim
                     continue;
                 }
 
-                // TryGetInt32 fails for strings, booleans, fractions and numbers outside the Int32
-                // range. For example, 1.5 or "1" leave that operation at its default.
-                if (!child.Value.TryGetInt32(out var value))
+                // Strings, booleans and nulls are not numbers, and TryGetInt32 fails for fractions
+                // and numbers outside the Int32 range. For example, 1.5 or "1" leave that operation
+                // at its default.
+                if (child.Value.ValueKind != System.Text.Json.JsonValueKind.Number || !child.Value.TryGetInt32(out var value))
                 {
                     amazon.lib.Log.Write($"ParsePermission: {child.Name} not supported kind: {child.Value.ValueKind}");
                     continue;
