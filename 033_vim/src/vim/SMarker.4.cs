@@ -22,14 +22,14 @@ namespace vim
         }
 
         /// <summary>
-        /// Copies each Guid into its string field only when the Guid is not Empty. An Empty Guid
-        /// therefore leaves the old string untouched instead of clearing it.
+        /// Copies each Guid into its string field. For the marker and markup Guids an Empty Guid
+        /// leaves the old string untouched; an Empty custom status or type Guid clears its string.
         /// </summary>
         public void update_guid()
         {
             if (GUID != System.Guid.Empty) guid = GUID.ToString();
-            if (custom_status_GUID != System.Guid.Empty) custom_status_guid = custom_status_GUID.ToString();
-            if (custom_type_GUID != System.Guid.Empty) custom_type_guid = custom_type_GUID.ToString();
+            custom_status_guid = custom_status_GUID != System.Guid.Empty ? custom_status_GUID.ToString() : null;
+            custom_type_guid = custom_type_GUID != System.Guid.Empty ? custom_type_GUID.ToString() : null;
             update_markup_guid();
         }
         /// <summary>
