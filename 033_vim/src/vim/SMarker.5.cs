@@ -167,12 +167,9 @@ namespace vim
                     amazon.lib.Log.Write("  campos after transform:[{0}]", (object)LitJson.JsonMapper.ToJson(camera.position_bind));
 
                     // target pos
-                    if (fromWorld)
+                    if (camera.exist_target)
                     {
-                        if (camera.exist_target)
-                        {
-                            camera.target_bind = pl.PointConvert(camera.target_bind, true);
-                        }
+                        camera.target_bind = pl.PointConvert(camera.target_bind, fromWorld);
                     }
                 }
 
