@@ -690,7 +690,7 @@ namespace vim
                 }
 
                 // The links are moved out of the snapshot before it is written, so they are not
-                // nested inside it. On return, m.snapshot.links holds the default value.
+                // nested inside it. They are put back once the snapshot has been written.
                 if (m.snapshot != null)
                 {
                     var value = m.snapshot.links;
@@ -698,6 +698,8 @@ namespace vim
                     m.snapshot.links = default;
 
                     toJson("snapshot", m.snapshot, m.t_snapshot, w, online, debug);
+
+                    m.snapshot.links = value;
 
                     // Links are written as a separate top-level property, and only when an
                     // original link is present.
