@@ -8,8 +8,7 @@ namespace vim {
 		/// <summary>
 		/// Builds one Comment from a server JSON object. Every key is optional, and a missing key
 		/// leaves the Comment's default in place. Most malformed nested payloads are swallowed, so
-		/// a single bad field never aborts the whole comment. The parse fails only where the code
-		/// has no guard, for example Guid.Parse on customStatus or customType.
+		/// a single bad field never aborts the whole comment.
 		/// </summary>
 		public static Comment CommentFromJson(LitJson.JsonData json)
 		{
@@ -140,10 +139,11 @@ namespace vim {
 					}
 					if (pers.TryGetValue("customStatus", out change) && change != null) {
 						el.differences |= Marker.Field.CustomStatus;
-						if (change.TryGetValue("old", out str))
-							el.prev_marker.custom_status_GUID = Guid.Parse(str);
-						if (change.TryGetValue("new", out str))
-							el.new_marker.custom_status_GUID = Guid.Parse(str);
+						Guid statusGuid;
+						if (change.TryGetValue("old", out str) && Guid.TryParse(str, out statusGuid))
+							el.prev_marker.custom_status_GUID = statusGuid;
+						if (change.TryGetValue("new", out str) && Guid.TryParse(str, out statusGuid))
+							el.new_marker.custom_status_GUID = statusGuid;
 						// statusAuto is read only inside a customStatus or status change, so a
 						// statusAuto entry on its own sets no difference bit. If both customStatus
 						// and status are present, the second block reads the same values again and
@@ -172,10 +172,11 @@ namespace vim {
 					}
 					if (pers.TryGetValue("customType", out change) && change != null) {
 						el.differences |= Marker.Field.CustomType;
-						if (change.TryGetValue("old", out str))
-							el.prev_marker.custom_type_GUID = Guid.Parse(str);
-						if (change.TryGetValue("new", out str))
-							el.new_marker.custom_type_GUID = Guid.Parse(str);
+						Guid typeGuid;
+						if (change.TryGetValue("old", out str) && Guid.TryParse(str, out typeGuid))
+							el.prev_marker.custom_type_GUID = typeGuid;
+						if (change.TryGetValue("new", out str) && Guid.TryParse(str, out typeGuid))
+							el.new_marker.custom_type_GUID = typeGuid;
 					}
 					if (pers.TryGetValue("deletedAt", out change) && change != null) {
 						el.differences |= Marker.Field.DeletedAt;
