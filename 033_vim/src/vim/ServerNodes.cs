@@ -47,7 +47,7 @@ namespace vim
             if (auto is null) return null;
 
             // Checks urls but returns apiUrl.host, so null urls gives null instead of a lookup.
-            return auto.urls is not null ? auto.apiUrl.host : null;
+            return auto.urls is not null ? auto.apiUrl?.host : null;
         }
         // get server info w/ full info by id
         public ServerNode GetServerInfoById(string id)
