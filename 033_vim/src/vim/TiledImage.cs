@@ -682,7 +682,8 @@ namespace vim
       // Drops the cache entry so the next Open reloads the archive instead of returning this
       // closed image.
       if (!string.IsNullOrEmpty(Name))
-        openedEntities.Remove(Name);
+        lock (openedEntities)
+          openedEntities.Remove(Name);
     }
 
     /// <summary>
@@ -733,10 +734,14 @@ namespace vim
     /// </summary>
     public static TiledImage Open(string name)
     {
-      if (openedEntities.TryGetValue(name, out var weakReference) && weakReference.TryGetTarget(out var handler))
+      TiledImage handler = null;
+      lock (openedEntities)
       {
-        ++handler.RefValue;
-        return handler;
+        if (openedEntities.TryGetValue(name, out var weakReference) && weakReference.TryGetTarget(out handler))
+        {
+          ++handler.RefValue;
+          return handler;
+        }
       }
 
       System.IO.Compression.ZipArchive container = null;
@@ -751,7 +756,8 @@ namespace vim
         handler.Name = name;
         // Add, not assignment: if a collected entry is still under this name, this throws and the
         // catch returns null.
-        openedEntities.Add(name, new System.WeakReference<TiledImage>(handler));
+        lock (openedEntities)
+          openedEntities.Add(name, new System.WeakReference<TiledImage>(handler));
         return handler;
       }
       catch (System.Exception exception)
