@@ -255,7 +255,7 @@ namespace vim
 			// equals 1 + 2cos(angle). Example: the identity has trace 3, so cos=1 and the angle is
 			// 0.
 			double fTrace = m[0][0] + m[1][1] + m[2][2];
-			double fCos = 0.5 * (fTrace - 1.0);
+			double fCos = Math.Max(-1.0, Math.Min(1.0, 0.5 * (fTrace - 1.0)));
 			rfRadians = Math.Acos(fCos);
 			if (rfRadians > 0.0)
 			{
