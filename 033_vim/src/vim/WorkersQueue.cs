@@ -23,7 +23,7 @@ namespace vim
             {
                 // When update returns false the work is finished: it is marked Ready and cleared
                 // before end so callbacks can start new work.
-                if (!current.update())
+                if (!current.update() && current != null)
                 {
                     current.state = Worker.State.Ready;
                     Worker ant = current;
@@ -424,6 +424,7 @@ namespace vim
                     return; // не exception
             }
 
+            worker.requestCancel = true;
             worker.doCancel();
             worker.state = Worker.State.Canceled;
             worker.end();
