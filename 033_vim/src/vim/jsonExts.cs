@@ -87,7 +87,10 @@ namespace vim
             {
                 // Fails for non-numbers, fractions and values outside Int32. For example,
                 // 3000000000 returns false.
-                return intElement.TryGetInt32(out value);
+                if (intElement.ValueKind == JsonValueKind.Number)
+                    return intElement.TryGetInt32(out value);
+                value = 0;
+                return false;
             }
             else
             {
@@ -100,7 +103,10 @@ namespace vim
 
             if (TryGetValue(JsonElement, property, out JsonElement intElement))
             {
-                return intElement.TryGetInt64(out value);
+                if (intElement.ValueKind == JsonValueKind.Number)
+                    return intElement.TryGetInt64(out value);
+                value = 0;
+                return false;
             }
             else
             {
@@ -136,7 +142,10 @@ namespace vim
 
             if (TryGetValue(JsonElement, property, out JsonElement intElement))
             {
-                return intElement.TryGetSingle(out value);
+                if (intElement.ValueKind == JsonValueKind.Number)
+                    return intElement.TryGetSingle(out value);
+                value = 0;
+                return false;
             }
             else
             {
