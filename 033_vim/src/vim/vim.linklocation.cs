@@ -35,7 +35,7 @@ namespace vim {
 		}
 
 		public void traverseNodes(Action<VimedTreeNode> action, int max_depth = 99999) {
-			traverseNodes((node) => { action(node); return true;}, 99999, 0);
+			traverseNodes((node) => { action(node); return true;}, max_depth, 0);
 		}
 		/// <summary>
 		/// Walks each entry of roots in order and stops at the first node where the callback
