@@ -55,12 +55,10 @@ namespace vim
       if (items0 == null && items1 == null) return true;
       if (items0.items == null && items1.items != null) return false;
       if (items0.items != null && items1.items == null) return false;
-      // When both item lists are null the method returns true before page, rotation and sheet are
-      // compared, so records that differ only in those fields count as equal.
-      if (items0.items == null && items1.items == null) return true;
-
-      if (items0.items.Count != items1.items.Count) return false;
-      int lenth = items0.items.Count;
+      // When both item lists are null there are no items to compare; page, rotation and sheet
+      // still are.
+      if (items0.items != null && items0.items.Count != items1.items.Count) return false;
+      int lenth = items0.items?.Count ?? 0;
       for (int i = 0; i < lenth; i++)
       {
         if (!ItemLocation.IsLocalEquals(items0.items[i], items1.items[i]))

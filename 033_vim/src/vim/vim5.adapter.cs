@@ -334,7 +334,7 @@ namespace vim
             else if (items0.items != null && items1.items == null)
                 return false;
             else if (items0.items == null && items1.items == null)
-                return true;
+                return ralveto.Utils.IsEquals(items0.storage, items1.storage);
             else if (!(items0.items.Count == items1.items.Count))
                 return false;
 
