@@ -391,9 +391,10 @@ namespace vim {
                             root = item;
                         } else {
                             // The index key follows the current mode: true keys by test_guid,
-                            // false by test_name. A null key here makes the dictionary throw, so
-                            // entries must carry the field the mode uses.
+                            // false by test_name. Entries lacking the field the mode uses stay in
+                            // items unindexed.
                             var key = keyAsGuid == true ? item.test_guid : item.test_name;
+                            if (string.IsNullOrEmpty(key)) continue;
                             // Later duplicates are dropped from items in place and the first
                             // occurrence wins; i and count step back together so the element
                             // shifted into slot i is still visited.
@@ -419,9 +420,9 @@ namespace vim {
             } else {
                 SyncClashesPreset preset = null;
                 // Lookup uses the same key rule as the index; with keyAsGuid null or false the
-                // name is used, and a null key throws from TryGetValue.
+                // name is used, and a test lacking that field has no keyed preset.
                 var key = keyAsGuid == true ? test_guid : test_name;
-                map.TryGetValue(key, out preset);
+                if (!string.IsNullOrEmpty(key)) map.TryGetValue(key, out preset);
                 // A clone is returned so callers cannot alter the stored entry without going
                 // through SetPreset, which keeps Changed accurate.
                 return preset?.clone();
@@ -484,11 +485,13 @@ namespace vim {
             }
         }
         /// <summary>
-        /// Replaces the list with an empty one but leaves root, map and keyAsGuid as they were;
+        /// Replaces the list with an empty one and clears root and map, leaving keyAsGuid as it was;
         /// setting KeyAsGuid to a new value afterwards rebuilds the index from the empty list.
         /// </summary>
         public void SetDefault() {
             items = new List<SyncClashesPreset>();
+            root = null;
+            map.Clear();
         }
     }
 }
