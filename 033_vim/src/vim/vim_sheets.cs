@@ -142,7 +142,7 @@ namespace vim {
               keyBuilder.Append(e.group);
               keyBuilder.Append('.');
               keyBuilder.Append(e.key0);
-              descMap.Add(keyBuilder.ToString(), e.value);
+              descMap[keyBuilder.ToString()] = e.value;
             }
           }
         }
