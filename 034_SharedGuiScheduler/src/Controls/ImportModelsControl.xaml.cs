@@ -69,14 +69,31 @@ public partial class ImportModelsControl
             return;
         }
         
-        // Only direct children are checked, and each child's visibility is rewritten as a side
-        // effect of filtering.
+        // Each child is judged by the leaves beneath it, and each descendant's visibility is
+        // rewritten as a side effect of filtering.
         foreach (var node in fileTreeNode.Children.OfType<FileTreeNodeViewModel>())
         {
-            node.IsVisible = node.DisplayName.Contains(FileTreeView.SearchText ?? string.Empty, StringComparison.OrdinalIgnoreCase);
+            node.IsVisible = MatchesSearch(node, FileTreeView.SearchText ?? string.Empty);
         }
 
         // A parent stays in the view only while at least one child matches.
         e.Accepted = fileTreeNode.Children.OfType<FileTreeNodeViewModel>().Any(n => n.IsVisible);
+    }
+
+    private static bool MatchesSearch(FileTreeNodeViewModel node, string searchText)
+    {
+        if (!node.Children.Any())
+        {
+            return node.DisplayName.Contains(searchText, StringComparison.OrdinalIgnoreCase);
+        }
+
+        var anyVisible = false;
+        foreach (var child in node.Children.OfType<FileTreeNodeViewModel>())
+        {
+            child.IsVisible = MatchesSearch(child, searchText);
+            anyVisible |= child.IsVisible;
+        }
+
+        return anyVisible;
     }
 }
