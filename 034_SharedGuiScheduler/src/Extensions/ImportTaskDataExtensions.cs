@@ -67,7 +67,11 @@ public static class ImportTaskDataExtensions
 			return new ImportTaskLinkData(ImportTasksLinkType.LinkedToThisModelAndOtherModels, matchedModels, otherModels);
 		}
 
-		// Reached only when nothing matched; First() throws if the task has no saved models.
+		// Reached only when nothing matched; a task with no saved models links to nothing.
+		if (!exportDataModels.Any())
+		{
+			return new ImportTaskLinkData(ImportTasksLinkType.NothingSelected, new List<Model>(), models);
+		}
 		var cadId = exportDataModels.First().CadId;
 		if (!models.All(model => model.CadId == cadId))
 		{
