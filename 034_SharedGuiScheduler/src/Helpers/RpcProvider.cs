@@ -277,9 +277,19 @@ namespace SharedGui.Scheduler.Helpers
                     return;
                 }
 
-                var answerResult = ExportSheetsDialog.Deserialize(response.data);
-                var export_params = answerResult.export_params;
-                if (export_params == null || answerResult == null || answerResult.is_cancel || answerResult.is_prev)
+                ExportSheetsDialog answerResult;
+                try
+                {
+                    answerResult = ExportSheetsDialog.Deserialize(response.data);
+                }
+                catch (Exception e)
+                {
+                    Log.WriteException("rpcRequestSheets callback", e);
+                    tcs.TrySetResult(null);
+                    return;
+                }
+                var export_params = answerResult?.export_params;
+                if (export_params == null || answerResult.is_cancel || answerResult.is_prev)
                 {
                     tcs.TrySetResult(null);
                     return;
