@@ -26,7 +26,7 @@ internal class TreeNodeComparer : IEqualityComparer<ITreeNode>
 
 	public int GetHashCode(ITreeNode obj)
 	{
-		// The hash includes Parent and Children by reference, which Equals does not compare.
-		return System.HashCode.Combine((int)obj.NodeType, obj.DisplayName, obj.NodeId, obj.Parent, obj.Children);
+		// The hash uses only the properties that Equals always compares.
+		return System.HashCode.Combine((int)obj.NodeType, obj.DisplayName, obj.NodeId);
 	}
 }
