@@ -349,9 +349,11 @@ public sealed class ScenesMergeResolver : IScenesMergeResolverForNewModels, ISce
 			var path = model.FilePath;
 			if (existingPathsSet.Contains(path))
 			{
-				// _scenesMapping is indexed directly, so every old model path is expected to have
-				// an entry; a missing one throws KeyNotFoundException.
-				newScenesMapping[path] = _scenesMapping[path];
+				// An old model path with no entry in _scenesMapping gets no entry here either.
+				if (_scenesMapping.TryGetValue(path, out var sceneUuid))
+				{
+					newScenesMapping[path] = sceneUuid;
+				}
 				if (linksMergeDataToPathsMap.TryGetValue(path, out var cadModelMergeData))
 				{
 					linksMergeData.Add(cadModelMergeData);
@@ -364,7 +366,7 @@ public sealed class ScenesMergeResolver : IScenesMergeResolverForNewModels, ISce
 		// hands them out in their original order; two old "A" entries go to the first and second
 		// new "A" models in turn.
 		var freeItemsList =
-			_models.Reverse().Where(item => !newScenesMapping.ContainsKey(item.FilePath)).GroupBy(item => item.ModelName)
+			_models.Reverse().Where(item => !newScenesMapping.ContainsKey(item.FilePath) && _scenesMapping.ContainsKey(item.FilePath)).GroupBy(item => item.ModelName)
 				.ToDictionary(item => item.Key, item => item.ToList());
 		foreach (var model in models)
 		{

@@ -45,6 +45,30 @@ namespace Program.Tests.Gui
             Assert.Empty(vm.GetSelectedModels());
         }
 
+        /// <summary>
+        /// The import editor's model list (ImportModelsViewModel): a saved task whose second model never got a
+        /// scene; the user removes the first model, then repaths the one without a scene. Models that have a
+        /// scene keep it, and the one without stays without.
+        /// </summary>
+        [Fact]
+        public void ModelsAreRemovedAndRepathedWhenOneHasNoScene()
+        {
+            var a = new ralveto.DataModels.Model { FilePath = "/models/a.ifc", ModelName = "A" };
+            var b = new ralveto.DataModels.Model { FilePath = "/models/b.ifc", ModelName = "B" };
+            var c = new ralveto.DataModels.Model { FilePath = "/models/c.ifc", ModelName = "C" };
+            var moved = new ralveto.DataModels.Model { FilePath = "/moved/b.ifc", ModelName = "B" };
+            var resolver = SharedGui.Scheduler.ScenesMergeResolver.CreateImport(
+                new Dictionary<string, string> { [a.FilePath] = "scene-a", [c.FilePath] = "scene-c" },
+                new List<CadModelMergeData>(), new[] { a, b, c },
+                new amazon.lib.RevisionControl.ProjectItemProvider((amazon.lib.RevisionControl.ProjectItem)null));
+
+            resolver.UpdateWithDeletedOrRepathedModels(new[] { b, c });
+            Assert.Equal(new[] { c.FilePath + " scene-c" }, resolver.GetScenesMapping().Select(m => m.Key + " " + m.Value));
+
+            resolver.UpdateWithDeletedOrRepathedModels(new[] { c, moved });
+            Assert.Equal(new[] { c.FilePath + " scene-c" }, resolver.GetScenesMapping().Select(m => m.Key + " " + m.Value));
+        }
+
         /// <summary>Job 3 (rule under the notification centre): a repeat of the same text and level is recognised, yet stays its own item.</summary>
         [Fact]
         public void RepeatedNotificationIsRecognisedButStaysDistinct()
