@@ -342,14 +342,15 @@ public class ClashDetectionViewModel : BaseViewModel, INotifyDataErrorInfo
             bool labelsNotFound     = SelectedTestsType == ClashDetectionTestsType.ByLabels
                                       && (tests is null
                                           || !tests.Any(x => x.Tags.Any()));
-            // A missing viewer, a null result and empty lists are all shown as an information "not
-            // found" message. Only other non-success results, such as a wrong project, reach the
-            // failure branch.
-            if (labelsNotFound
-                || result is null
+            // A missing viewer, a null result and empty lists of a successful load are all shown as
+            // an information "not found" message. Only other non-success results, such as a wrong
+            // project, reach the failure branch.
+            if (result is null
                 || result.GetValueOrDefault() == Result.FAILURE_RESULT_NO_VIEWER_INSTANCE
-                || tests is null
-                || !tests.Any())
+                || (result == Result.SUCCESS_RESULT
+                    && (labelsNotFound
+                        || tests is null
+                        || !tests.Any())))
             {
                 await AsyncUtil.SynchronizationContextUI;
 
