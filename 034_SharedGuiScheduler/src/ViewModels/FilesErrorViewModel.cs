@@ -141,8 +141,8 @@ namespace SharedGui.Scheduler.ViewModels
                 // checks the folder just chosen.
                 var foundFiles = _filenames
                     .Where(f => File.Exists(Path.Combine(_newPath, f)));
-                // Each success appends without clearing, so choosing a folder again without Undo
-                // adds the found names a second time.
+                // Each success replaces the previously found names with those in the chosen folder.
+                _resolvedFiles.Clear();
                 _resolvedFiles.AddRange(foundFiles);
                 FilesStatusString = string.Format(Resources.Scheduler_FilesErrors_FoundCount, _resolvedFiles.Count);
                 FilesList = GetDisplayFilesList(_resolvedFiles);
@@ -177,8 +177,8 @@ namespace SharedGui.Scheduler.ViewModels
         {
             ResolveType = FilesErrorsResolveType.DeleteAll;
             ResolveStatus = Resources.Scheduler_FilesErrors_RemovedFromTaskMessage;
-            // The whole group is marked for removal, whatever it held before, unless Undo ran
-            // first.
+            // The whole group is marked for removal, whatever it held before.
+            _resolvedFiles.Clear();
             _resolvedFiles.AddRange(_filenames);
             FilesStatusString = string.Format(Resources.Scheduler_FilesErrors_DeletedCount, _resolvedFiles.Count);
         }
