@@ -191,6 +191,10 @@ public class ScheduleViewModel : BaseViewModel, INotifyDataErrorInfo
         {
             EndDate = _endDate;
         }
+        else
+        {
+            _errorsVm.ClearErrors(nameof(EndDate));
+        }
 
         // The child is validated before HasErrors is read, so the result includes errors added
         // during this call.

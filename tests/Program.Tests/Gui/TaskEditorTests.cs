@@ -69,6 +69,29 @@ namespace Program.Tests.Gui
             Assert.Equal(new[] { c.FilePath + " scene-c" }, resolver.GetScenesMapping().Select(m => m.Key + " " + m.Value));
         }
 
+        /// <summary>
+        /// The task editor's schedule (ScheduleViewModel): the end date is switched on under a weekly schedule
+        /// and left empty, then the user takes custom dates, which have no end date, picks a date and saves.
+        /// </summary>
+        [Fact]
+        public void CustomDatesScheduleIsSavedAfterAnEmptyEndDateOfAWeeklyOne()
+        {
+            var schedule = new ScheduleViewModel
+            {
+                RunAutomatically = true,
+                SelectedScheduleType = global::Scheduler.Proto.TriggerType.WeeklyByDaysOfTheWeek,
+                EndDateEnabled = true,
+            };
+            Assert.False(schedule.IsValid());
+            Assert.Contains(PellaTia.Resources.Scheduler_Schedule_EnterEndDateErrorMessage,
+                schedule.GetErrors(nameof(ScheduleViewModel.EndDate)).Cast<string>());
+
+            schedule.SelectedScheduleType = global::Scheduler.Proto.TriggerType.CustomDates;
+            schedule.CustomDatesVm.Schedule[0].ReferenceDate = System.DateTime.Today.AddDays(7);
+
+            Assert.True(schedule.IsValid());
+        }
+
         /// <summary>Job 3 (rule under the notification centre): a repeat of the same text and level is recognised, yet stays its own item.</summary>
         [Fact]
         public void RepeatedNotificationIsRecognisedButStaysDistinct()
