@@ -324,7 +324,7 @@ namespace SharedGui.Scheduler.ViewModels
 			// Uses the run UUID from the event; a failed lookup keeps the handler subscribed for
 			// the next event.
 			var (resultInfo, taskRun) = await _cacheClientWorker.GetTaskRunAsync(new Context(nameof(AddCancelStatistic)), args.TaskRunUuid);
-			if (!resultInfo.IsOk || taskRun == null)
+			if (!resultInfo.IsOk || taskRun == null || taskRun.Duration == null)
 			{
 				return false;
 			}
