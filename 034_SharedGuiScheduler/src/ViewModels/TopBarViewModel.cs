@@ -113,8 +113,8 @@ namespace SharedGui.Scheduler.ViewModels
                 }
             };
 
-            // Without a state controller both commands stay null. OpenGlobalSettings still
-            // subscribes to _stateController, so it needs one to have been passed in.
+            // Without a state controller both commands stay null. OpenGlobalSettings subscribes
+            // to _stateController only when one has been passed in.
             if (stateController is not null)
             {
                 _stateController = stateController;
@@ -243,7 +243,10 @@ namespace SharedGui.Scheduler.ViewModels
             // The handler is detached after the modal dialog returns, so the settings view model
             // stops following state changes once the dialog is closed.
             Action<SchedulerState> onStateChanged = obj => settingsViewModel.UseNewScheduler = _stateController.UseNewScheduler;
-            _stateController.StateChanged += onStateChanged;
+            if (_stateController is not null)
+            {
+                _stateController.StateChanged += onStateChanged;
+            }
 
             // Saving runs on the thread pool. The command stays disabled while the settings view
             // model reports validation errors.
@@ -285,7 +288,10 @@ namespace SharedGui.Scheduler.ViewModels
             }
 
             settingsDialog.ShowDialogWithOverlay();
-            _stateController.StateChanged -= onStateChanged;
+            if (_stateController is not null)
+            {
+                _stateController.StateChanged -= onStateChanged;
+            }
         }
 
         private async Task<bool> MigrateTasksAsync(CacheClientWorker cacheClientWorker)
@@ -614,7 +620,7 @@ namespace SharedGui.Scheduler.ViewModels
             }
 
             // Check if there are backupable tasks to backup
-            if ((await _cacheClientWorker.GetTaskDefinitionsAsync(
+            if (_cacheClientWorker is not null && (await _cacheClientWorker.GetTaskDefinitionsAsync(
                     new Context(nameof(StartBackingUpNewTasksAsync), cts.Token))).Item2.Count == 0)
             {
                 return true;
@@ -1027,16 +1033,17 @@ namespace SharedGui.Scheduler.ViewModels
 
         public async Task LoadDevice()
         {
-            // The local device and the offline flag are reset on every call. The server lookup
-            // runs only until one call has registered the device successfully.
+            // The server lookup runs only until one call has registered the device successfully.
+            // Until then the local device and the offline flag are reset on every call.
+            if (_deviceInitialized)
+            {
+                IsOnline = Web.LastConnected;
+                return;
+            }
+
             var deviceId = GlobalConfig.DeviceId;
             Device = GetDeviceByLocale(deviceId);
             IsOnline = false;
-
-            if (_deviceInitialized)
-            {
-                return;
-            }
 
             var (resultInfo, locations) =
                 await RevisionControl.RequestDevicesListAsync(ResourceGuard.App.NewContext(nameof(LoadDevice)));
