@@ -18,7 +18,7 @@ namespace ralveto
             All,
             Selected,
             ExceptSelected,
-            NoneOpen, AllOpen = All, CurrentOpen = Selected, CurrentClosed = ExceptSelected, // the worksets window's (034) names
+            NoneOpen = Previously, AllOpen = All, CurrentOpen = Selected, CurrentClosed = ExceptSelected, // the worksets window's (034) names
         }
     }
 }

@@ -89,9 +89,9 @@ namespace SharedGui.Scheduler.Windows
       switch (WorksetsLoadType)
       {
         case LoadedWorksetsType.AllOpen:
-          // The stored type is swapped with NoneOpen here and in the next case, and the swapped
-          // value picks the combo box index below.
-          WorksetsLoadType = LoadedWorksetsType.NoneOpen;
+          // The stored type is kept here and in the next case, and it picks the combo box index
+          // below.
+          WorksetsLoadType = LoadedWorksetsType.AllOpen;
           foreach (var w in _worksetsFromCad.Where(w => !from_revit.ContainsKey(w.uuid)))
           {
             from_revit.Add(w.uuid, w);
@@ -101,7 +101,7 @@ namespace SharedGui.Scheduler.Windows
           break;
 
         case LoadedWorksetsType.NoneOpen:
-          WorksetsLoadType = LoadedWorksetsType.AllOpen;
+          WorksetsLoadType = LoadedWorksetsType.NoneOpen;
 
           foreach (var w in _worksetsFromCad.Where(w => !from_revit.ContainsKey(w.uuid)))
           {
@@ -256,6 +256,7 @@ namespace SharedGui.Scheduler.Windows
     }
     private void TextFilter_TextChanged(object sender, TextChangedEventArgs e)
     {
+      _lastSelectedIndex = -1;
       VisibilityFilterUpdate();
       // Recomputes select-all against the newly visible rows only.
       HandleCheck(null, null);
