@@ -6,7 +6,7 @@ namespace Autodesk.ProcessPower.PnP3dObjects
     /// <summary cref="PnP3dObjects.BoltSetSubPart">
     /// A bolt set object subpart class.
     /// </summary>
-    [Wrapper("AcPpDb3dBlockSubPart")]
+    [Wrapper("AcPpDb3dBoltSetSubPart")]
     public class BoltSetSubPart : SubPart
     {
 #if _DEBUG
