@@ -7,7 +7,7 @@ namespace Autodesk.ProcessPower.PnP3dObjects
     /// <summary cref="PnP3dObjects.IsoSphereSymbol">
     /// This class represents an iso drawing sphere symbol.
     /// </summary>
-    [Wrapper("AcPpDb3dIsoArrowSymbol")]
+    [Wrapper("AcPpDb3dIsoSphereSymbol")]
     public class IsoSphereSymbol : IsoSymbol
     {
 #if _DEBUG
