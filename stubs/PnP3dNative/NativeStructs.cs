@@ -40,6 +40,7 @@ internal struct AcPp3dPair
     [DllImport(NativeModule.Lib, EntryPoint = "AcPp3dPair_getPort")] public static extern unsafe AcPp3dPort* getPort(AcPp3dPair* self);
     [DllImport(NativeModule.Lib, EntryPoint = "AcPp3dPair_setPort")] public static extern unsafe void setPort(AcPp3dPair* self, AcPp3dPort* port);
     [DllImport(NativeModule.Lib, EntryPoint = "AcPp3dPair_isUnresolved")][return: MarshalAs(UnmanagedType.U1)] public static extern unsafe bool isUnresolved(AcPp3dPair* self);
+    [DllImport(NativeModule.Lib, EntryPoint = "AcPp3dPair_isDrawingOnly")][return: MarshalAs(UnmanagedType.U1)] public static extern unsafe bool isDrawingOnly(AcPp3dPair* self);
     [DllImport(NativeModule.Lib, EntryPoint = "AcPp3dPair_clear")] public static extern unsafe void clear(AcPp3dPair* self);
 }
 

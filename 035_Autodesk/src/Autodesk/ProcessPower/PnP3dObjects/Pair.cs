@@ -103,9 +103,9 @@ public class Pair : DisposableWrapper
 		[return: MarshalAs(UnmanagedType.U1)]
 		get
 		{
-			bool isUnresolved = AcPp3dPair.isUnresolved(GetImpObj());
+			bool isDrawingOnly = AcPp3dPair.isDrawingOnly(GetImpObj());
 			GC.KeepAlive(this);
-			return isUnresolved;
+			return isDrawingOnly;
 		}
 	}
 
