@@ -141,7 +141,7 @@ namespace Evvirel
                 if (Evvirel.Export.CadFamily == CadFamily.Plant3D)
                 {
                     SheetContainer ccan = TryOpenPlant3DProject(vsheets, sheets, is_all_sheets);
-                    if (!ccan.isEmpty())
+                    if (ccan != null && !ccan.isEmpty())
                     {
                         sheet_cont.Add(ccan);
                     }

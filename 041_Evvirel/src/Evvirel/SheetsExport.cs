@@ -122,7 +122,7 @@ namespace Evvirel
                 if (Export.CadFamily == CadFamily.Plant3D)
                 {
                     var viewModel = TryOpenPlant3DProject(vsheets, sheets, is_all_sheets);
-                    if (!viewModel.isEmpty())
+                    if (viewModel != null && !viewModel.isEmpty())
                         sheetsCont.Add(viewModel);
                 }
 
