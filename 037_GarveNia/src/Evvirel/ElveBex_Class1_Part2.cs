@@ -556,6 +556,20 @@ namespace Evvirel
         private static void StartThread(ThreadStart process) =>
             new Thread(() => { WrapThread(process); }).Start();
 
+        private static void StartThread(ThreadStart process, Action<amazon.lib.Result, string> answer) =>
+            StartThread(() =>
+            {
+                try
+                {
+                    process();
+                }
+                catch (Exception e)
+                {
+                    V.Write("{0}", e.ToString());
+                    answer(amazon.lib.Result.Error, "PartialExport: " + e.Message);
+                }
+            });
+
         private static void WrapThread(ThreadStart process)
         {
             try
@@ -612,6 +626,8 @@ namespace Evvirel
 
                 if (sheet.ParametersMap.Contains(categoryName))
                     return GarveNia.SheetWindow.Extension.GetSheetCategoryValue(sheet.ParametersMap[categoryName]).Value != sheetGroup.name;
+
+                return true;
             }
 
             // Below a filter node, the node's name is the parameter name that its leaves compare
@@ -1721,7 +1737,7 @@ namespace Evvirel
                     PartialExportTaskThread(exportRpcResult, exportData, appCad, importerLocation, ifcFile,
                         progressAsync, answer);
                 }, progressAsync);
-            });
+            }, answer);
         }
 
         private static void PartialExportTaskThread(RPC.Result exportRpcResult, byte[] exportData, AppCadMirrorClient appCad,
@@ -1769,7 +1785,7 @@ namespace Evvirel
                     V.Write("PartialExport: export error {0} '{1}' '{2}'", errCode, exportPartResult.error_message, exportPartResult.user_message);
                     answer(errCode, exportPartResult.error_message);
                 }
-            });
+            }, answer);
         }
 
         private void ExportReferenceModels(ExportArgs exportArgs)
