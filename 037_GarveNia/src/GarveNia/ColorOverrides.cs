@@ -169,9 +169,9 @@ namespace GarveNia
 					CategoryNameMap categories = linkOverrides.ExportView.Document.Settings.Categories;
 					foreach (Category item in categories)
 					{
-						// Category overrides are read from the host export view even when
-						// collecting for a linked view's categories.
-						OverrideGraphicSettings categoryOverrides = _exportView.GetCategoryOverrides(item.Id);
+						// Category overrides are read from the view that this entry was collected
+						// for.
+						OverrideGraphicSettings categoryOverrides = linkOverrides.ExportView.GetCategoryOverrides(item.Id);
 						if (categoryOverrides != null && (categoryOverrides.Transparency > 0 || (categoryOverrides.IsSurfaceForegroundPatternVisible && categoryOverrides.SurfaceForegroundPatternColor.IsValid)))
 						{
 							MaterialDesc item2 = new MaterialDesc(categoryOverrides, item.Name, null);
