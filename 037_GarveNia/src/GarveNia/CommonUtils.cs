@@ -798,9 +798,9 @@ namespace GarveNia
 			}
 
 			var docId = GetLinkInstanceFileName(linkInstance);
-			// BinarySearch on an unsorted split array, with the result compared > 0, so a match at
+			// Linear search of the split name parts, with the result compared > 0, so a match at
 			// index 0 does not count as nested.
-			return Array.BinarySearch(linkInstance.Name.Split(new[] { _linkNameDelimiter }, StringSplitOptions.RemoveEmptyEntries), docId) > 0;
+			return Array.IndexOf(linkInstance.Name.Split(new[] { _linkNameDelimiter }, StringSplitOptions.RemoveEmptyEntries), docId) > 0;
 		}
 
 		public static string GetDocId(Document document)
@@ -1207,7 +1207,7 @@ namespace GarveNia
 					var linkedDoc = linkInstance.GetLinkDocument();
 					if (linkedDoc != null)
 					{
-						if (!TraverseLinkDocs(linkedDoc, linkInstance.GetTotalTransform(), action))
+						if (!TraverseLinkDocs(linkedDoc, tr != null ? tr * linkInstance.GetTotalTransform() : linkInstance.GetTotalTransform(), action))
 							return false;
 					}
 				}
