@@ -48,6 +48,7 @@ namespace GarveNia
         private static CultureInfo CultureInfo { get; } = CultureInfo.InvariantCulture;
         private readonly Stack<ElementInfo> _elementStack = new Stack<ElementInfo>();
         private readonly HashSet<Type> _dbgElemTypes = new HashSet<Type>();
+        private readonly HashSet<ElementInfo> _multiNoMeshParents = new HashSet<ElementInfo>();
         private static readonly BuiltInParameter[] BinLevels =
             {
                                                 BuiltInParameter.SCHEDULE_LEVEL_PARAM,
@@ -644,6 +645,7 @@ namespace GarveNia
                 // OnElementBegin returned Skip, so the stack stays balanced only because every
                 // begin pushes.
                 curElemInfo = _elementStack.Pop();
+                _multiNoMeshParents.Remove(curElemInfo);
                 Scene scene = DocumentStack.GetCurrentScene();
                 if (!curElemInfo.Proceeded)
                 {
@@ -819,11 +821,12 @@ namespace GarveNia
                     // seen. A second one sets it back to null, so a non-null value means "the only
                     // instance without a mesh".
                     if (instInfo.MeshData.mesh == null)
-                        if(pInfo.NoMeshInstanceId==null)
+                        if(pInfo.NoMeshInstanceId==null && !_multiNoMeshParents.Contains(pInfo))
                             pInfo.NoMeshInstanceId = instSymbolId;
                         else
                         {
                             pInfo.NoMeshInstanceId = null;
+                            _multiNoMeshParents.Add(pInfo);
 
                         }
                 }

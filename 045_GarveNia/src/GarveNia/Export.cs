@@ -28,6 +28,7 @@ namespace GarveNia
         /// </summary>
         private const int MaxUvCount = 134_217_728;
         private readonly Stack<ElementInfo> _elementStack = new();
+        private readonly HashSet<ElementInfo> _multiNoMeshParents = new();
         private readonly HashSet<Type> _dbgElemTypes = new();
         private readonly Dictionary<BuiltInParameter, int> _binLevelsMap = BinLevels.ToDictionary(k => k, s => 0);
         private readonly HashSet<ElementId> _selection = null;
@@ -618,6 +619,7 @@ namespace GarveNia
                 // The stack is popped first, so an exception later in this method cannot unbalance
                 // later begin and end pairs.
                 curElemInfo = _elementStack.Pop();
+                _multiNoMeshParents.Remove(curElemInfo);
                 var scene = DocumentStack.GetCurrentScene();
                 // Elements that returned Skip in OnElementBegin end here. No lines, meshes or
                 // parameters are written for them.
@@ -773,12 +775,15 @@ namespace GarveNia
                     if (curElemInfo.MeshData.mesh is null)
                     {
                         // The first mesh-less instance under an element records its symbol id, and
-                        // the next one clears it. The id therefore survives only when an odd
-                        // number of mesh-less instances has been seen.
-                        if (parentElemInfo.NoMeshInstanceId is null)
+                        // the next one clears it for good. The id therefore survives only when
+                        // exactly one mesh-less instance has been seen.
+                        if (parentElemInfo.NoMeshInstanceId is null && !_multiNoMeshParents.Contains(parentElemInfo))
                             parentElemInfo.NoMeshInstanceId = simbId;
                         else
+                        {
                             parentElemInfo.NoMeshInstanceId = null;
+                            _multiNoMeshParents.Add(parentElemInfo);
+                        }
                     }
                 }
                 TryGetLines(simbId, curElemInfo);
