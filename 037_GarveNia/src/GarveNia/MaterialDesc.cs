@@ -361,7 +361,7 @@ namespace GarveNia
 	        // The loop counts down, so when a class contains more than one type name, the one with
 	        // the higher enum value wins.
 	        for (vim.Vimexp2.MaterialType type = vim.Vimexp2.MaterialType.Fabric; type >= 0; --type)
-                if (materialClass.Contains(type.ToString()))
+                if (materialClass.Contains(type.ToString().ToUpper()))
                 {
                     data.material_type = (int) type;
                     if (data.material_type == 0)
@@ -369,7 +369,7 @@ namespace GarveNia
                     return;
                 }
             for (vim.Vimexp2.MaterialType type = vim.Vimexp2.MaterialType.Fabric; type >= 0; --type)
-                if (assetName.Contains(type.ToString()))
+                if (assetName.Contains(type.ToString().ToUpper()))
                 {
                     data.material_type = (int) type;
                     return;
