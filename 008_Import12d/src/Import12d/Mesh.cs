@@ -259,7 +259,7 @@ namespace Import12d
 				min_x = 0,
 				max_x = height,
 				two_sided = false,
-				mat_index = data.surfaces.Count - 1,
+				mat_index = data.surfaces.Count,
 				divider = 1,
 				orientation_matches_surface_orientation = true,
 				origin = p1,

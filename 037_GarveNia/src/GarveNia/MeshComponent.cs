@@ -87,7 +87,7 @@ namespace GarveNia
                 min_x = bounds.Min.V,
                 max_x = bounds.Max.V,
                 two_sided = node.IsTwoSided,
-                mat_index = data.surfaces.Count - 1,
+                mat_index = data.surfaces.Count,
                 divider = divider,
                 orientation_matches_surface_orientation = node.OrientationMatchesSurfaceOrientation
             };
@@ -624,6 +624,7 @@ namespace GarveNia
                 Indexes = new List<uint>(Indexes),
                 Positions = new List<Vector3d>(Positions),
                 Colors = new List<double>(Colors),
+                UV0 = new List<double>(UV0),
                 data = MeshDesc.Deserialize(MeshDesc.SerializeToBytes(data)),
             };
             return newMesh;
