@@ -79,7 +79,7 @@ namespace GarveNia
                             return Sheets.PhaseFilterEnum.PreviousAndDemolished;
                         else if (phaseFilterStr.Contains("previous + new"))
                             return Sheets.PhaseFilterEnum.PreviousAndNew;
-                        else if (phaseFilterStr.Contains("previous + phase"))
+                        else if (phaseFilterStr.Contains("previous phase"))
                             return Sheets.PhaseFilterEnum.Previous;
                         else if (phaseFilterStr.Contains("show new"))
                             return Sheets.PhaseFilterEnum.New;
