@@ -210,9 +210,9 @@ namespace GarveNia
         {
             // The divisor is the cell size, DeltaX / Cx. Example: a box 20 wide gives cells 5
             // wide, and X = MinX + 12 falls in column 2. A point exactly on Max.X gives index Cx,
-            // which steps into the next row or past the end of the map.
-            int indX = (int)((p->X - MinX) / PointsPerFeetX);
-            int indY = (int)((p->Y - MinY) / PointsPerFeetY);
+            // which is clamped to the last column.
+            int indX = Math.Min((int)((p->X - MinX) / PointsPerFeetX), Cx - 1);
+            int indY = Math.Min((int)((p->Y - MinY) / PointsPerFeetY), Cy - 1);
             int index = indX + indY * Cx;
             List<Autodesk.Revit.DB.PointClouds.CloudPoint> pointMap = PointMap[index];
             if (pointMap == null)
@@ -265,18 +265,20 @@ namespace GarveNia
                 bool hasColor = pcInstance.HasColor();
                 vim.Vector3d[] mc_Positions = null;
                 double[] colors = null;
+                int kept = 0;
                 Action<Range> actAddPoints = new Action<Range>((rr) =>
                 {                    
                     for (int i = rr.Start; i < rr.End; i++)
                     {
                         CloudPoint *p = pointBuffer + i;
+                        int ci = i;
                         if (SmallObjects)
                         {
-                            // Returning here ends the rest of the range, not only this point, so
-                            // every point after the first duplicate is dropped.
+                            // A duplicate skips only this point; the rest of the range is kept.
                             if (!AddPoint(p))
-                                return; //Need to decimate big PCs, AddPoint fails only for SmallObjects model                            
+                                continue; //Need to decimate big PCs, AddPoint fails only for SmallObjects model                            
                             mc.AddPoint(p->X, p->Y, p->Z);
+                            ci = kept++;
                         }
                         else
                         {
@@ -285,9 +287,9 @@ namespace GarveNia
                         if (hasColor)
                         {
                             System.Drawing.Color color = ColorTranslator.FromWin32(p->Color);
-                            colors[i * 3 + 0] = ColorFactor * color.R;
-                            colors[i * 3 + 1] = ColorFactor * color.G;
-                            colors[i * 3 + 2] = ColorFactor * color.B;
+                            colors[ci * 3 + 0] = ColorFactor * color.R;
+                            colors[ci * 3 + 1] = ColorFactor * color.G;
+                            colors[ci * 3 + 2] = ColorFactor * color.B;
                         }
                     }
                 });
@@ -350,7 +352,7 @@ namespace GarveNia
                     if (mc.NumPoints < 3)
                         return 0; //continue subdivision
                     if (hasColor)
-                        mc.Colors = new List<double>(colors);
+                        mc.Colors = new List<double>(colors.Take(kept * 3));
                 }
                 else
                 {
