@@ -19,7 +19,7 @@ namespace GarveNia
         readonly RevitEntityExport _revitEntityExport;
         readonly Dictionary<ElementId, List<MeshSource>> _noMeshInstances = new Dictionary<ElementId, List<MeshSource>>();
         readonly Dictionary<int, LevelInfo> _levelInfos = new Dictionary<int, LevelInfo>();
-        readonly LevelInfo _defaultLevelInfo;
+        readonly LevelInfo _defaultLevelInfo = new LevelInfo();
         public bool IsLinkedIfcModel { get; private set; }
         readonly HashSet<Type> _dbgGeomTypes;
         internal Dictionary<ElementId, System.Guid> _elementLastIFCSeed = new Dictionary<ElementId, System.Guid>();
@@ -592,7 +592,7 @@ namespace GarveNia
                     }
                 }
             }
-            surface.face_count = (mesh.Indexes.Count - surface.first_face) / 3;
+            surface.face_count = mesh.Indexes.Count / 3 - surface.first_face;
             // When the mesh data has no materials, a half-transparent default material is
             // registered.
             if (!meshData.HasMaterials)
@@ -602,6 +602,8 @@ namespace GarveNia
                 materialLinker.data.materials.Add(mate.Id);
                 materialLinker.CalculateGuid();
                 Add(materialLinker);
+                var mateId = mate.Id;
+                meshData.AddMaterial(ref mateId);
             }
         }
 

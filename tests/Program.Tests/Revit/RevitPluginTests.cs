@@ -203,6 +203,42 @@ namespace Program.Tests.Revit
             Assert.Equal(Result.Succeeded, app.OnShutdown(controlled));
         }
 
+        // The model tree set (RevitTreeFlags) to group elements by category and family but not by level: each
+        // element's category goes under the default level, and the walls with their materials are exported.
+        [Fact]
+        public void Export_grouped_by_category_without_levels_writes_the_elements()
+        {
+            var model = Path.Combine(Path.GetTempPath(), "rvt_cat_" + Guid.NewGuid().ToString("N") + ".rvt");
+            var (app, ui, controlled) = Start(model);
+            var target = NewProject(model);
+            var settings = ralveto.Utils.GlobalConfig.SettingsInstance;
+            var treeFlags = settings.RevitTreeFlags;
+            settings.RevitTreeFlags = 6; // Category | Family
+            try
+            {
+                var result = Export(app, ui, target, new ralveto.ProgressAsyncBase());
+                Assert.True(result.res == 0, result.res + " " + result.error_message);
+            }
+            finally { settings.RevitTreeFlags = treeFlags; }
+            var materials = new System.Collections.Generic.List<string>();
+            using (var p = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath(target.folder), null))
+            {
+                p.SelectRevisonById(target.revId, false);
+                foreach (var sceneFile in Directory.GetFiles(p.CurrentBranchFolderPath(), "*.vimexp", SearchOption.AllDirectories))
+                    using (var r = new BinaryReader(File.OpenRead(sceneFile)))
+                    {
+                        r.BaseStream.Seek(-8, SeekOrigin.End);
+                        r.BaseStream.Seek(r.ReadInt64(), SeekOrigin.Begin);
+                        Assert.Equal("VXP2", new string(r.ReadChars(4)));
+                        r.ReadInt32();
+                        r.BaseStream.Seek(r.ReadInt32() * 4, SeekOrigin.Current);
+                        materials.AddRange(vimexp.SceneDef.Deserialize(r.ReadBytes(r.ReadInt32())).materials.Select(m => m.name));
+                    }
+            }
+            Assert.Contains("Concrete", materials);
+            Assert.Equal(Result.Succeeded, app.OnShutdown(controlled));
+        }
+
         [Fact]
         public void Sheet_export_writes_the_sheets_file_into_the_project()
         {
