@@ -47,6 +47,11 @@ public readonly struct SheetCategoryValue : IComparable<SheetCategoryValue>, IEq
             return other._type == EType.None ? 0 : 1;
         }
 
+        if (other._type == EType.None)
+        {
+            return -1;
+        }
+
         // Integers compare by number only against other integers. Mixed kinds fall back to ordinal
         // text, so 10 sorts before 9 there.
         if (_type == other._type && _type == EType.Integer)
