@@ -16,14 +16,22 @@ namespace GarveNia.Sheets.Printers
 
         public bool Exists => Directory.Exists(_folder);
 
+        private byte[] _previousConfig;
+        private bool _suppressed;
+
         /// <summary>
         /// Replaces any existing global.ini with one that hides every dialog and fixes the output
-        /// file; it is later deleted by RemoveBullZipPdfGlobal rather than restored.
+        /// file; it is later deleted by RemoveBullZipPdfGlobal, which puts back any previous one.
         /// </summary>
         public void SuppressBullZipPdf(string printToFileName)
         {
             if (!Exists) return;
             string configFileName = Path.Combine(_folder, "global.ini");
+            if (!_suppressed)
+            {
+                _previousConfig = File.Exists(configFileName) ? File.ReadAllBytes(configFileName) : null;
+                _suppressed = true;
+            }
             if (File.Exists(configFileName)) File.Delete(configFileName);
             using (var settingFileCreator = File.CreateText(configFileName))
             {
@@ -41,6 +49,12 @@ namespace GarveNia.Sheets.Printers
             if (!Exists) return;
             string configFileName = Path.Combine(_folder, "global.ini");
             if (File.Exists(configFileName)) File.Delete(configFileName);
+            if (_suppressed)
+            {
+                if (_previousConfig != null) File.WriteAllBytes(configFileName, _previousConfig);
+                _previousConfig = null;
+                _suppressed = false;
+            }
         }
     }
 }

@@ -13,6 +13,9 @@ namespace GarveNia.Sheets.Printers
 
         public bool Exists => Directory.Exists(_folder);
 
+        private byte[] _previousConfig;
+        private bool _suppressed;
+
         // Перенаправление выходного пдф файла. чтобы каждый раз не приходилось выбирать путь
         public void SuppressBullZipPdf(string printToFileName)
         {
@@ -22,6 +25,11 @@ namespace GarveNia.Sheets.Printers
             }
 
             var globalIniFilePath = Path.Combine(_folder, "global.ini");
+            if (!_suppressed)
+            {
+                _previousConfig = File.Exists(globalIniFilePath) ? File.ReadAllBytes(globalIniFilePath) : null;
+                _suppressed = true;
+            }
             if (File.Exists(globalIniFilePath))
             {
                 // Deleted first so that File.CreateText writes a fresh file without keeping any
@@ -43,8 +51,8 @@ namespace GarveNia.Sheets.Printers
         }
 
         /// <summary>
-        /// Deleting global.ini is the whole restore step; earlier contents of that file are not
-        /// kept.
+        /// Deletes global.ini and puts back the one that was there before SuppressBullZipPdf, if
+        /// any.
         /// </summary>
         public void RemoveBullZipPdfGlobal()
         {
@@ -57,6 +65,12 @@ namespace GarveNia.Sheets.Printers
             if (File.Exists(globalIniFilePath))
             {
                 File.Delete(globalIniFilePath);
+            }
+            if (_suppressed)
+            {
+                if (_previousConfig != null) File.WriteAllBytes(globalIniFilePath, _previousConfig);
+                _previousConfig = null;
+                _suppressed = false;
             }
         }
     }
