@@ -40,11 +40,12 @@ namespace GarveNia.Sheets.Printers
                 }
             }
 
-            // Only the first key path is written; when it is absent it is created even if only the
-            // second one exists.
+            // When the first key path is absent, the second one is written if it exists;
+            // otherwise the first one is created.
             if (settingsKey == null)
             {
-                settingsKey = Registry.CurrentUser.CreateSubKey(RegistryKeyPath);
+                settingsKey = Registry.CurrentUser.OpenSubKey(RegistryKeyPath_v4, true)
+                    ?? Registry.CurrentUser.CreateSubKey(RegistryKeyPath);
             }
 
             settingsKey?.SetValue("BypassSaveAs", "1");

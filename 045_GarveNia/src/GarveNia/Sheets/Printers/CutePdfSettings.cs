@@ -11,8 +11,8 @@ namespace GarveNia.Sheets.Printers
         public CutePdfSettings()
         {
             RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
-            // Either the old key or the v4 key counts as installed, but the suppress method writes
-            // only to the old path.
+            // Either the old key or the v4 key counts as installed, and the suppress method writes
+            // to the one that exists.
             var registryKey = Registry.CurrentUser.OpenSubKey(RegistryKeyPath, true);
             var registryKey_v4 = Registry.CurrentUser.OpenSubKey(RegistryKeyPath_v4, true);
             Exists = (registryKey != null) || (registryKey_v4 != null);
@@ -43,9 +43,10 @@ namespace GarveNia.Sheets.Printers
             }
             if (registryKey == null)
             {
-                // When the key is absent it is created, so settings get written even if Exists was
-                // false.
-                registryKey = Registry.CurrentUser.CreateSubKey(RegistryKeyPath);
+                // When the old key is absent the v4 key is written if it exists; otherwise the old
+                // key is created, so settings get written even if Exists was false.
+                registryKey = Registry.CurrentUser.OpenSubKey(RegistryKeyPath_v4, true)
+                    ?? Registry.CurrentUser.CreateSubKey(RegistryKeyPath);
             }
             registryKey?.SetValue("BypassSaveAs", "1");
             registryKey?.SetValue("OutputFile", destFileName);
