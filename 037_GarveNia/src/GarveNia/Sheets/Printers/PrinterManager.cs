@@ -49,6 +49,7 @@ namespace GarveNia.Sheets.Printers
                     printManager.SelectNewPrintDriver(_printerName);
                     printManager.Apply();
                     printManager.PrintRange = PrintRange.Select;
+                    viewSheetSetting?.Delete();
                     viewSheetSetting = printManager.ViewSheetSetting;
 
                     var viewSetTmp = new ViewSet();
@@ -107,6 +108,7 @@ namespace GarveNia.Sheets.Printers
                     {
                         bullZippdfSettings.SuppressBullZipPdf(printManager.PrintToFileName);
                     }
+                    if (File.Exists(printManager.PrintToFileName)) File.Delete(printManager.PrintToFileName);
                     printManager.SubmitPrint();
 
                     WaitForPrinted(printManager.PrintToFileName);

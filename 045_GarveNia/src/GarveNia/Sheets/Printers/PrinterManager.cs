@@ -64,6 +64,7 @@ namespace GarveNia.Sheets.Printers
                     pm.SelectNewPrintDriver(_printerName);
                     pm.Apply();
                     pm.PrintRange = PrintRange.Select;
+                    viewSheetSetting?.Delete();
                     viewSheetSetting = pm.ViewSheetSetting;
                     var s = new ViewSet();
                     s.Insert(viewSheet);
@@ -72,8 +73,8 @@ namespace GarveNia.Sheets.Printers
                     
                     
                     
-                    // SaveAs stores the one-sheet selection under a fixed name; finally deletes it
-                    // so it does not stay in the document.
+                    // SaveAs stores the one-sheet selection under a fixed name; the next pass and
+                    // finally delete it so it does not stay in the document.
                     viewSheetSetting.SaveAs(viewSetName);
 
 
