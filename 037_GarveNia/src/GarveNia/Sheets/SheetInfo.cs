@@ -186,8 +186,8 @@ namespace GarveNia.Sheets
                     return DocNameHash < other.DocNameHash;
 
                 // 3. isExactMatch
-                if (ExactMatch && !other.ExactMatch)
-                    return true;
+                if (ExactMatch != other.ExactMatch)
+                    return ExactMatch;
 
                 amazon.lib.Log.WarningOnce(3, "PriorityData are unexpectedly same. Possible document hash collision");
                 return true;
