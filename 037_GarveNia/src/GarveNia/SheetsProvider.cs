@@ -92,8 +92,9 @@ namespace GarveNia
                 if (cancellationToken.IsCancellationRequested)
                     return -1;
                 var tempValue = await CollectUiSheetsAsync(TreeSelection, progress, cancellationToken);
-                if (tempValue != null)
-                    Categories = tempValue;
+                if (tempValue == null)
+                    return -1;
+                Categories = tempValue;
             }
             catch (OperationCanceledException)
             {
@@ -187,9 +188,9 @@ namespace GarveNia
 
             using (new LogStopwatch("sheetsDlg.makeResult", null))
             {
-                UpdateSelectedNodesAndImageIds(TreeSelection);
                 if (TreeSelection == null)
                     return;
+                UpdateSelectedNodesAndImageIds(TreeSelection);
                 foreach (var item in TreeSelection)
                 {
                     UiSheet uiSheet = GetSheetById(item.Id, item.DocName);

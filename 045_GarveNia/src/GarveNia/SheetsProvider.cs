@@ -129,8 +129,9 @@ namespace GarveNia
                     return -1;
 
                 var categories = await CollectUiSheetsAsync(TreeSelection, progress, cancellationToken);
-                if (categories != null)
-                    Categories = categories;
+                if (categories == null)
+                    return -1;
+                Categories = categories;
             }
             catch (OperationCanceledException)
             {
@@ -359,9 +360,9 @@ namespace GarveNia
 
             using (new LogStopwatch("sheetsDlg.makeResult"))
             {
+                if (TreeSelection == null) return;
                 UpdateSelectedNodesAndImageIds(TreeSelection);
 
-                if (TreeSelection == null) return;
                 foreach (var sheetInfo in TreeSelection)
                 {
                     var uiSheet = GetSheetById(sheetInfo.id, sheetInfo.DocName);
