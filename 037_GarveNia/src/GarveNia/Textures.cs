@@ -41,7 +41,7 @@ public static class Textures
     /// Checks the 64-bit Program Files folder first. If the shared materials folder is not there,
     /// the x86 folder is used, even when it is missing too.
     /// </summary>
-    private static string ProgramFolder => Directory.Exists(Path.Combine(ProgramFilesPath, PartAutodeskMaterialPath))
+    private static string ProgramFolder => Directory.Exists(Path.Combine(ProgramFilesPath, PartAutodeskMaterialPath.TrimStart('\\')))
         ? ProgramFilesPath
         : ProgramFilesPath86;
 
