@@ -213,17 +213,18 @@ public class HookManager : IDisposable
                             break;
                         }
 
+                        ihwnd = strMsg.hwnd.ToInt32();
                         var text = pair.Value;
                         bool result;
                         if (string.IsNullOrEmpty(pair.Value))
                         {
                             text = "OK";
-                            result = PressButton(ihwnd, text);
+                            result = PressButton(ihwnd, text, false);
                             Log.Write("Suppress dialog press button '{0}' , result = {1}", text, result.ToString());
                             if (!result)
                             {
                                 text = "&Close";
-                                result = PressButton(ihwnd, text);
+                                result = PressButton(ihwnd, text, false);
                                 Log.Write("Suppress dialog press button '{0}' , result = {1}", text,
                                     result.ToString());
                             }
@@ -234,12 +235,12 @@ public class HookManager : IDisposable
                             }
 
                             text = "&Yes";
-                            result = PressButton(ihwnd, text);
+                            result = PressButton(ihwnd, text, false);
                             Log.Write("Suppress dialog press button '{0}' , result = {1}", text, result.ToString());
                             break;
                         }
 
-                        var b = PressButton(ihwnd, text);
+                        var b = PressButton(ihwnd, text, false);
                         Log.Write("Suppress dialog press button '{0}' , result = {1}", text, b.ToString());
 
                         break;
@@ -293,8 +294,9 @@ public class HookManager : IDisposable
 
     /// <summary>
     /// Depth-first search for a button by its exact caption, including any &amp; accelerator.
+    /// Without siblings only ihwnd's own descendants are searched, not the windows after it.
     /// </summary>
-    private bool PressButton(int ihwnd, string button)
+    private bool PressButton(int ihwnd, string button, bool siblings = true)
     {
         if (ihwnd != 0)
         {
@@ -318,6 +320,9 @@ public class HookManager : IDisposable
             {
                 return true;
             }
+
+            if (!siblings)
+                break;
 
             ihwnd = GetWindow(new IntPtr(ihwnd), GW_HWNDNEXT);
 
