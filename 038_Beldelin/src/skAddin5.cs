@@ -472,21 +472,20 @@ namespace Beldelin
         {
             // Viewpoint sheets must be attached before the project closes so they are written with
             // it.
-            project.planesExp = vsheets;
             using (new ralveto.Utils.LogStopwatch(cancel ? "Project.Cleanup" : "Project.Close"))
             {
                 ResultInfo ri = new ResultInfo(Result.Fail);
                 try
                 {
+                    project.planesExp = vsheets;
                     if (CurrentScenePart == null)
                         return ri;
 
-                    ri = new ResultInfo(Result.OK);
+                    ri = new ResultInfo(Result.Fail);
                     CurrentScenePart.Done();
                     try
                     {
-                        // A failed scene close leaves ri as OK only when this throws; a plain
-                        // failed result does not set ri to Ok, but ri is already OK from above.
+                        // ri stays failed unless the scene close returns an OK result.
                         if (CurrentScenePart.Close(cancel).IsOk)
                             ri = ResultInfo.Ok;
                     }

@@ -112,7 +112,7 @@ namespace Evvirel
 					{
 						return result;
 					}
-					result = new ResultInfo(Result.Ok, null, null);
+					result = new ResultInfo(Result.Fail, null, null);
 					CurrentScenePart.Done();
 					try
 					{

@@ -150,7 +150,6 @@ namespace Evvirel
 				{
 					return result;
 				}
-				result = ResultInfo.Ok;
 				var scene = GetScene();
 				scene.Done();
 				try
