@@ -134,6 +134,14 @@ namespace Aliyun.OSS
 		public string ETag { get; internal set; }
 	}
 
+	public class AbortMultipartUploadRequest
+	{
+		public AbortMultipartUploadRequest(string bucketName, string key, string uploadId) { BucketName = bucketName; Key = key; UploadId = uploadId; }
+		public string BucketName { get; }
+		public string Key { get; }
+		public string UploadId { get; }
+	}
+
 	public class OssClient
 	{
 		// endpoint/bucket/key -> bytes, shared by every client of the process
@@ -209,6 +217,12 @@ namespace Aliyun.OSS
 		public UploadPartResult EndUploadPart(IAsyncResult asyncResult)
 		{
 			return ((System.Threading.Tasks.Task<UploadPartResult>)asyncResult).GetAwaiter().GetResult();
+		}
+
+		public void AbortMultipartUpload(AbortMultipartUploadRequest request)
+		{
+			if (!uploads.TryRemove(request.UploadId, out _))
+				throw new OssException("NoSuchUpload: " + request.UploadId);
 		}
 
 		public CompleteMultipartUploadResult CompleteMultipartUpload(CompleteMultipartUploadRequest request)

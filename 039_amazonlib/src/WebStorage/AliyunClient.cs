@@ -440,6 +440,14 @@ namespace amazon.lib.WebStorage
                 // retry.
                 if (pr != null)
                     pr.Report(new ProgressReporterCmd().SetComplete(0).SetTotal(0));
+                try
+                {
+                    ossClient.AbortMultipartUpload(new AbortMultipartUploadRequest(config.ProjectsBucket, key, initResult.UploadId));
+                }
+                catch (Exception abortEx)
+                {
+                    Log.Write(abortEx.ToString());
+                }
                 throw firstException;
             }
 
