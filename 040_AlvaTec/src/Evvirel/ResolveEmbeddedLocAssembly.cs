@@ -39,6 +39,8 @@ namespace Evvirel {
                     }
                 }
                 using(var stream = thisAssembly.GetManifestResourceStream(resName)) {
+                    if(stream == null)
+                        return null;
                     byte[] assemblyData = new byte[stream.Length];
                     // A single Read call fills the buffer only if the stream returns everything at
                     // once.
