@@ -603,8 +603,8 @@ public partial class AppCadMasterClient : AppMasterClient
     }
 
     /// <summary>
-    /// A null reply or negative peer id leaves previewGenIsLoading true, so no new generator
-    /// request is made and the queue waits.
+    /// A null reply or negative peer id clears previewGenIsLoading, so a later request starts the
+    /// generator again, and answers a deferred wait.
     /// </summary>
     private void ActivatePreviewGenerator()
     {
@@ -623,10 +623,20 @@ public partial class AppCadMasterClient : AppMasterClient
                                 linkedPreviewGen = linkedPreviewGenLocal;
                                 previewGenIsLoading = false;
                                 ContinueRequestPreview();
+                                return;
                             }
 
                     }
                 }
+
+                Action? waitCallback;
+                lock (previewLock)
+                {
+                    previewGenIsLoading = false;
+                    waitCallback = callbackAfterWait;
+                    callbackAfterWait = null;
+                }
+                waitCallback?.Invoke();
             });
     }
 
@@ -697,13 +707,18 @@ public partial class AppCadMasterClient : AppMasterClient
         {
             if (linkedPreviewGen != null && linkedPreviewGen.IsConnected)
             {
+                // Remembered until the wait reply comes, so that the wait is re-issued after later
+                // queued jobs.
+                callbackAfterWait = answer;
                 linkedPreviewGen.rpc.request("rpcWaitPreview", null, (res, data) =>
                 {
+                    lock (previewLock)
+                    {
+                        if (callbackAfterWait == answer)
+                            callbackAfterWait = null;
+                    }
                     answer();
                 });
-                // Remembered so that the wait is re-issued after later queued jobs, and answer may
-                // then be called more than once.
-                callbackAfterWait = answer;
             }
             else if (previewGenIsLoading)
             {

@@ -600,9 +600,19 @@ namespace DorviLin
 
                                     ContinueRequestPreview();
                                 }
+                                return;
                             }
                         }
                     }
+
+                    Action waitCallback;
+                    lock (previewLock)
+                    {
+                        previewGenIsLoading = false;
+                        waitCallback = callbackAfterWait;
+                        callbackAfterWait = null;
+                    }
+                    waitCallback?.Invoke();
                 });
         }
 
@@ -676,13 +686,18 @@ namespace DorviLin
             {
                 if ((linkedPreviewGen != null) && linkedPreviewGen.IsConnected)
                 {
+                    // this should prevent call answer by not active connection
+                    callbackAfterWait = answer;
                     linkedPreviewGen.rpc.request("rpcWaitPreview", null,
                         (result, data) =>
                         {
+                            lock (previewLock)
+                            {
+                                if (callbackAfterWait == answer)
+                                    callbackAfterWait = null;
+                            }
                             answer.Invoke();
                         });
-                    // this should prevent call answer by not active connection
-                    callbackAfterWait = answer;
                 }
                 else
                 {
