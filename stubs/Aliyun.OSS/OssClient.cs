@@ -136,9 +136,7 @@ namespace Aliyun.OSS
 
 	public class AbortMultipartUploadRequest
 	{
-		public AbortMultipartUploadRequest(string bucketName, string key, string uploadId) { BucketName = bucketName; Key = key; UploadId = uploadId; }
-		public string BucketName { get; }
-		public string Key { get; }
+		public AbortMultipartUploadRequest(string bucketName, string key, string uploadId) { UploadId = uploadId; }
 		public string UploadId { get; }
 	}
 
