@@ -421,18 +421,20 @@ namespace Evvirel
         }
         
         /// <summary>
-        /// Start takes the extents maximum and end the minimum; these are bounding-box corners, not
-        /// alignment stations.
+        /// Start and end are located at the alignment's starting and ending stations.
         /// </summary>
         private void AddSomeAlignmentProps(Alignment alignment, string group, int itemId)
         {
-            AddGroupProperty("Pipe Start Easting", alignment.GeometricExtents.MaxPoint.X.ToString(),
+            double startEasting = 0, startNorthing = 0, endEasting = 0, endNorthing = 0;
+            alignment.PointLocation(alignment.StartingStation, 0, ref startEasting, ref startNorthing);
+            alignment.PointLocation(alignment.EndingStation, 0, ref endEasting, ref endNorthing);
+            AddGroupProperty("Pipe Start Easting", startEasting.ToString(),
                 group, itemId);
-            AddGroupProperty("Pipe Start Northing", alignment.GeometricExtents.MaxPoint.Y.ToString(),
+            AddGroupProperty("Pipe Start Northing", startNorthing.ToString(),
                 group, itemId);
-            AddGroupProperty("Pipe End Easting", alignment.GeometricExtents.MinPoint.X.ToString(),
+            AddGroupProperty("Pipe End Easting", endEasting.ToString(),
                 group, itemId);
-            AddGroupProperty("Pipe End Northing", alignment.GeometricExtents.MinPoint.Y.ToString(),
+            AddGroupProperty("Pipe End Northing", endNorthing.ToString(),
                 group, itemId);
         }
 

@@ -126,7 +126,23 @@ namespace Autodesk.Civil.DatabaseServices
     {
         public Point3dCollection Points { get; } = new Point3dCollection();
         public double Length { get; set; }
+        public double StartingStation => 0;
+        public double EndingStation => Length;
         protected override IEnumerable<Point3d> ExtentPoints() => Points;
+
+        /// <summary>Easting and northing at a station measured along the points; the offset is not used.</summary>
+        public void PointLocation(double station, double offset, ref double easting, ref double northing)
+        {
+            Point3d p = Points.Count > 0 ? Points[0] : Point3d.Origin;
+            for (int i = 1; i < Points.Count && station > 0; i++)
+            {
+                double d = Points[i - 1].DistanceTo(Points[i]);
+                p = Points[i - 1] + (Points[i] - Points[i - 1]) * (d == 0 ? 1 : Math.Min(station, d) / d);
+                station -= d;
+            }
+            easting = p.X;
+            northing = p.Y;
+        }
     }
 
     public enum PartType { Undefined = 0, Pipe = 1, Structure = 2 }

@@ -288,8 +288,8 @@ namespace Evvirel
                 var sGroup = "Material";
                 base.AddGroupProperty("Material", ase.Material, sGroup, item_id);
                 base.AddGroupProperty("Material Description", ase.MaterialDescription, sGroup, item_id);
-                base.AddGroupProperty("Coating Description", ase.Coating, sGroup, item_id);
-                base.AddGroupProperty("Coating", ase.CoatingDescription, sGroup, item_id);
+                base.AddGroupProperty("Coating", ase.Coating, sGroup, item_id);
+                base.AddGroupProperty("Coating Description", ase.CoatingDescription, sGroup, item_id);
 
                 sGroup = "Part";
                 // Assembly is written with a null group, unlike the other part-number fields.
@@ -352,11 +352,11 @@ namespace Evvirel
                     base.AddGroupProperty("Heat Number", plate.HeatNumber, sGroup, item_id);
                     base.AddGroupProperty("Delivery Date", plate.DeliveryDate, sGroup, item_id);
                     this.AddAreaProperty("Area", plate.GetArea(), sGroup, item_id);
-                    this.AddDoubleProperty("Circumference", plate.GetCircumference(), sGroup, item_id);
+                    this.AddLengthProperty("Circumference", plate.GetCircumference(), sGroup, item_id);
                     this.AddDoubleProperty("Weight", plate.GetWeight(), sGroup, item_id);
                     base.AddGroupProperty("Joint Transfer ID", plate.JointTransferID, sGroup, item_id);
-                    this.AddAreaProperty("Length", plate.Length, sGroup, item_id);
-                    this.AddAreaProperty("Length Increment", plate.LengthIncrement, sGroup, item_id);
+                    this.AddLengthProperty("Length", plate.Length, sGroup, item_id);
+                    this.AddLengthProperty("Length Increment", plate.LengthIncrement, sGroup, item_id);
                     base.AddGroupProperty("Main Part Number", plate.MainPartNumber, sGroup, item_id);
                     base.AddGroupProperty("PO Number", plate.PONumber, sGroup, item_id);
                     this.AddDoubleProperty("Portioning", plate.Portioning, sGroup, item_id);
@@ -608,12 +608,15 @@ namespace Evvirel
         {
             if (alignment != null)
             {
-                // Start coordinates come from the extents' maximum point and end coordinates from
-                // the minimum point. They are written as unformatted strings with no unit scaling.
-                this.AddGroupProperty("Pipe Start Easting", alignment.GeometricExtents.MaxPoint.X.ToString(), group, itemId);
-                this.AddGroupProperty("Pipe Start Northing", alignment.GeometricExtents.MaxPoint.Y.ToString(), group, itemId);
-                this.AddGroupProperty("Pipe End Easting", alignment.GeometricExtents.MinPoint.X.ToString(), group, itemId);
-                this.AddGroupProperty("Pipe End Northing", alignment.GeometricExtents.MinPoint.Y.ToString(), group, itemId);
+                // Start and end coordinates are located at the alignment's starting and ending
+                // stations. They are written as unformatted strings with no unit scaling.
+                double startEasting = 0, startNorthing = 0, endEasting = 0, endNorthing = 0;
+                alignment.PointLocation(alignment.StartingStation, 0, ref startEasting, ref startNorthing);
+                alignment.PointLocation(alignment.EndingStation, 0, ref endEasting, ref endNorthing);
+                this.AddGroupProperty("Pipe Start Easting", startEasting.ToString(), group, itemId);
+                this.AddGroupProperty("Pipe Start Northing", startNorthing.ToString(), group, itemId);
+                this.AddGroupProperty("Pipe End Easting", endEasting.ToString(), group, itemId);
+                this.AddGroupProperty("Pipe End Northing", endNorthing.ToString(), group, itemId);
             }
         }
 
