@@ -178,7 +178,7 @@ namespace Evvirel
                         {
                             // The match is by file name only, so drawings with the same name in
                             // different parts resolve to the first one found.
-                            if (name == d.Name)
+                            if (name == vib.Utils.EnsureLineHasEnding(d.Name, ".dwg"))
                             {
                                 lastWriteTime = p.GetDwgLastWriteTime(d.Guid);
 

@@ -85,7 +85,7 @@ namespace Evvirel
                     {
                         foreach (PnPProjectFile pnpfile in project.GetPnPDrawingFiles())
                         {
-                            if (name == pnpfile.Name)
+                            if (name == ralveto.Utils.EnsureLineHasEnding(pnpfile.Name, ".dwg"))
                             {
                                 lastWriteTime = project.GetDwgLastWriteTime(pnpfile.Guid);
                                 return;
