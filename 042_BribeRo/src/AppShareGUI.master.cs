@@ -257,9 +257,10 @@ public partial class AppShareGUIMaster : AppMasterClient, IDirectImportSupporter
 							// switchbackLinkLocal stays null.
 							if (sqlc.GetTableInfo<ralveto.db.SwitchbackLinkLocal>().Count > 0)
 							{
+								var linkedCadPath = dbProjectLinkRec?.cad_file_path;
 								switchbackLinkLocal = sqlc.Table<
 									ralveto.db.SwitchbackLinkLocal>()
-									.FirstOrDefault(x => x.CadFilePath == dbProjectLinkRec.cad_file_path)
+									.FirstOrDefault(x => x.CadFilePath == linkedCadPath)
 									;
 							}
 							return ResultInfo.Ok;
