@@ -192,6 +192,14 @@ public partial class AppShareGUIMaster : AppMasterClient, IDirectImportSupporter
     private async Task updateProject(ProjectReference projectReference, bool skipRevisionUpdate, bool isClashesOrMarkers,
         Action<Result, ResultInfo, ProgressAsyncInterface, Project> answer)
     {
+        int answered = 0;
+        var answerFirst = answer;
+        answer = (r, info, progress, prj) =>
+        {
+            if (Interlocked.Exchange(ref answered, 1) == 0)
+                answerFirst(r, info, progress, prj);
+        };
+
         // This refreshes an open viewer to the latest revision, or updates the viewer branch
         // directly when no viewer is open. A failed refresh over RPC is logged and then handled by
         // the direct update.
@@ -352,8 +360,8 @@ public partial class AppShareGUIMaster : AppMasterClient, IDirectImportSupporter
                     }
 
                     // The wait callback answers Ok with a null project. If the wait is dismissed,
-                    // the caller can get a first answer before the worker below sends its own, so
-                    // answer may be called twice.
+                    // the caller can get a first answer before the worker below sends its own; only
+                    // the first answer is passed on.
                     App.THIS.markersWindow?.show_wait(() => answer(Result.Ok, ResultInfo.Ok, lockProgress, null),
                         MarkersWindow.WaitMessageId.UpdateProject, true);
 
