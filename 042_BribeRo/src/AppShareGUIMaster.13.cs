@@ -325,9 +325,9 @@ namespace BribeRo
                         await LockerController.Instance.GetLockerAny(eProcessExportClashes);
                     using (locker)
                     {
-                        // An app is reused only when the locker reports Ok_NoApp; otherwise appId
+                        // An app is reused only when the locker reports Ok; otherwise appId
                         // stays -1 and the project is opened below.
-                        if (res_ == RPC.Result.Ok_NoApp)
+                        if (res_ == RPC.Result.Ok)
                         {
                             appId = appId_;
                             appCad = (AppCadMirrorClient)ServiceClient.Singleton.GetApp(appId_);
