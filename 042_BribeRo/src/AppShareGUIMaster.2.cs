@@ -319,9 +319,9 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
             };
 
             string lowDiskSpaceMessage = string.Empty;
-            // The disk check runs only when isDisabled reports true for esimate_disable. A needed
+            // The disk check runs unless isDisabled reports true for esimate_disable. A needed
             // size of 0 (for example, no 3D model) skips it.
-            bool esimateDiskSpace = (ralveto.Utils.Options.isDisabled(ralveto.Utils.Options.EsimateDiskDisabledFlags, ralveto.Utils.Options.EDisableFlags.esimate_disable));
+            bool esimateDiskSpace = !(ralveto.Utils.Options.isDisabled(ralveto.Utils.Options.EsimateDiskDisabledFlags, ralveto.Utils.Options.EDisableFlags.esimate_disable));
 
             if (esimateDiskSpace) {
                 if (neededDiskSpace > 0) {
