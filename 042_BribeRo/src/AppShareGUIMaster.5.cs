@@ -647,11 +647,12 @@ namespace BribeRo
                                     switchbackLinkLocalRecord != null)
                                 {
                                     // This block handles updating the positioning.
-                                    if (switchbackLinkLocalRecord.Positioning != resShowLink.selectedPositioningTypeIndex)
+                                    var selectedPositioning = (int)HostApp.PluginPositioningEnum(cadHostId).ElementAt(resShowLink.selectedPositioningTypeIndex);
+                                    if (switchbackLinkLocalRecord.Positioning != selectedPositioning)
                                     {
-                                        Log.Write($"Update positioning in SwitchbackLink: {this.switchbackLinkLocalRecord.Positioning} -> {resShowLink.selectedPositioningTypeIndex}");
+                                        Log.Write($"Update positioning in SwitchbackLink: {this.switchbackLinkLocalRecord.Positioning} -> {selectedPositioning}");
 
-                                        this.switchbackLinkLocalRecord.SetPositioning(resShowLink.selectedPositioningTypeIndex);
+                                        this.switchbackLinkLocalRecord.SetPositioning(selectedPositioning);
 
                                         this.switchbackLinkLocal!.SwitchbackLinkLocalRecord = SwitchbackLinkLocalRecord.SerializeToBytes(switchbackLinkLocalRecord);
                                         // The result of this write is not checked, unlike in
