@@ -45,6 +45,7 @@ namespace BribeRo
                     if (!keepBranch)
                         this.THIS.doDeleteBranch(project);
                     project.Dispose();
+                    project = null;
                 }
 
                 if (lockDBProgress != null)
