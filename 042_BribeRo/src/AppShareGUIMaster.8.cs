@@ -127,12 +127,13 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
                                                                 importProjectReference);
 
             // Tasks are reloaded on every activation, so returning to the window shows changes
-            // made elsewhere. These handlers are never detached, so each call to this method adds
-            // another pair.
-            App.THIS.markersWindow.Activated += async (_, _) => await viewModel.LoadTasksAsync(cancellationToken);
+            // made elsewhere. These handlers are detached when this method finishes, so they do not
+            // pile up across calls.
+            System.EventHandler onActivated = async (_, _) => await viewModel.LoadTasksAsync(cancellationToken);
+            App.THIS.markersWindow.Activated += onActivated;
             // Closing is cancelled only when a task details view exists and the user declines to
             // discard its changes. With no details view open, the window closes without asking.
-            App.THIS.markersWindow.Closing += async (_, e) =>
+            System.ComponentModel.CancelEventHandler onClosing = async (_, e) =>
             {
                 if (viewModel.SchedulerTaskDetailsVm is null)
                     return;
@@ -140,13 +141,19 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
                 if (!await viewModel.SchedulerTaskDetailsVm.RequestToDiscardChangesAsync())
                     e.Cancel = true;
             };
+            App.THIS.markersWindow.Closing += onClosing;
 
             var importPublishToEvvirel = App.THIS.markersWindow.ImportPublishToEvvirel;
             importPublishToEvvirel.DataContext = viewModel;
 
             await viewModel.LoadTasksAsync(cancellationToken);
             if (cancellationToken.IsCancellationRequested)
+            {
+                App.THIS.markersWindow.PreviewKeyDown -= MarkersWindow_OnPreviewKeyDown;
+                App.THIS.markersWindow.Activated -= onActivated;
+                App.THIS.markersWindow.Closing -= onClosing;
                 return;
+            }
 
             // The task completes only when the tab-closed callback runs, so this method stays
             // suspended for as long as the publish tab is open.
@@ -165,9 +172,11 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 
             if (App.THIS.markersWindow is not null)
             {
-                // Only the key handler is detached here; it is a static method, so detaching it
-                // removes exactly one earlier subscription.
+                // The key handler is a static method, so detaching it removes exactly one earlier
+                // subscription; the activation and closing handlers of this call are detached too.
                 App.THIS.markersWindow.PreviewKeyDown -= MarkersWindow_OnPreviewKeyDown;
+                App.THIS.markersWindow.Activated -= onActivated;
+                App.THIS.markersWindow.Closing -= onClosing;
             }
         }
 
@@ -665,7 +674,7 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
                                     }
                                     else
                                     {
-                                        answer(CheckRes.Cancel, false);
+                                        answer(CheckRes.Continue, saveParams);
                                     }
                                 });
                             break;
