@@ -226,7 +226,7 @@ namespace BribeRo
                                 // Export params that differ from the first file are replaced with
                                 // host defaults built for the current file. Later comparisons are
                                 // then made against those defaults, not against the first file.
-                                if (commonParams is not null && !imported_file.export_params.SameAsForMultiimport(commonParams))
+                                if (commonParams is not null && (imported_file.export_params is null || !imported_file.export_params.SameAsForMultiimport(commonParams)))
                                 {
                                     commonParams = DefaultExportParams.Create((HostApp.Id)HostAppId, Project, kvp.Value.external_uuid, false);
                                 }
