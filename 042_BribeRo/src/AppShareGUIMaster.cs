@@ -442,7 +442,14 @@ namespace BribeRo
                 // received is set only after a successful lock, so the completion callback
                 // finishes the progress itself instead of answering when no lock was taken.
                 bool? received = null;
-                appShare?.rpc.requestLock("rpcLockPulledProject", Project.ServerFolderNameFromFilePath(title), (res) =>
+                var share = appShare;
+                if (share == null)
+                {
+                    Log.Write("BribeRo: inOpenUrl lock error: not connected");
+                    answer(RPC.Result.Disconnected, ResultInfo.Error, null, null);
+                    return;
+                }
+                share.rpc.requestLock("rpcLockPulledProject", Project.ServerFolderNameFromFilePath(title), (res) =>
                 {
                     if (res != Result.OK)
                     {
