@@ -4748,13 +4748,12 @@ namespace BribeRo
                         }
                     }
 
-                    // Each matched test is scored on its own task, and WaitAll blocks the UI
-                    // thread until all finish. Tests write to disjoint issues through
-                    // new_uiclash_linked. They share only the single-flag error log.
+                    // Each matched test is scored in turn on the UI thread. Linking reads UI
+                    // controls, and tests can share candidate issues through new_uiclash_linked.
                     Task[] tasks = new Task[pairedList.Count];
                     for (int p = 0; p < pairedList.Count; ++p)
                     {
-                        tasks[p] = Task.Factory.StartNew((oTT) =>
+                        tasks[p] = new Task((oTT) =>
                         {
                             var tt = oTT as MatchTests;
 
@@ -4872,6 +4871,7 @@ namespace BribeRo
                             }
 
                         }, pairedList[p]);
+                        tasks[p].RunSynchronously();
                     }
 
                     Task.WaitAll(tasks);
