@@ -386,6 +386,11 @@ namespace BribeRo
                 appCad.rpc.request("rpcRequestGetFileDesc", null,
                     (rpcResult, data) =>
                     {
+                        if (rpcResult != default(RPC.Result) || data == null)
+                        {
+                            answer(false, false);
+                            return;
+                        }
                         var cadFileDescr = new MsgArgCadFileDesc(data);
                         string cadPath = moveImportToViewerArgs.import_local.cad_file_path;
                         AppType appType = DorviLin.App.appTypeByCadFile(cadPath);
