@@ -48,7 +48,7 @@ public partial class MultiImportSceneLinkingWindow
         CancellationToken cancellationToken)
     {
         _tcs = new TaskCompletionSource<List<ImportFileMappingItem>>();
-        cancellationToken.Register(Close);
+        cancellationToken.Register(() => Dispatcher.BeginInvoke(new Action(Close)));
 
         SignButton.updateProperties();
 
