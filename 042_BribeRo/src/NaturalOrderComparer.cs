@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Numerics;
 
 namespace BribeRo;
 
@@ -45,7 +46,7 @@ public class NaturalOrderComparer : IComparer<string>
             {
                 // Get all the consecutive digits from each string 
                 // and treat it as a number when comparing
-                int leftNumber = 0;
+                BigInteger leftNumber = 0;
                 while (leftIndex < leftLength)
                 {
                     leftChar = left[leftIndex];
@@ -59,7 +60,7 @@ public class NaturalOrderComparer : IComparer<string>
                     leftNumber += (int)(leftChar - '0');
                     leftIndex++;
                 }
-                int rightNumber = 0;
+                BigInteger rightNumber = 0;
                 while (rightIndex < rightLength)
                 {
                     rightChar = right[rightIndex];

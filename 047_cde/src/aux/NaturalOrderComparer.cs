@@ -1,6 +1,7 @@
 namespace aux
 {
     using System.Collections.Generic;
+    using System.Numerics;
     
     /// <summary>
     /// Orders runs of digits by their numeric value and all other characters by lowercased code, so
@@ -49,7 +50,7 @@ namespace aux
                 if (char.IsDigit(leftChar) && char.IsDigit(rightChar))
                 {
                     // Left has a digit section, right has a digit section
-                    var leftNumber = 0;
+                    BigInteger leftNumber = 0;
 
                     for (; leftPos < leftLength; leftPos++)
                     {
@@ -59,13 +60,11 @@ namespace aux
                             break;
                         }
 
-                        // Digit runs build up in an int, so runs longer than int can hold overflow
-                        // and compare wrongly.
                         leftNumber *= 10;
                         leftNumber += leftChar - '0';
                     }
 
-                    var rightNumber = 0;
+                    BigInteger rightNumber = 0;
 
                     for (; rightPos < rightLength; rightPos++)
                     {
@@ -163,7 +162,7 @@ namespace aux
                 if (leftHasDigits && rightHasDigits)
                 {
                     // Left has a digit section, right has a digit section
-                    var leftNumber = 0;
+                    BigInteger leftNumber = 0;
 
                     for (; leftPos < leftLength; leftPos++)
                     {
@@ -177,7 +176,7 @@ namespace aux
                         leftNumber += leftChar - '0';
                     }
 
-                    var rightNumber = 0;
+                    BigInteger rightNumber = 0;
 
                     for (; rightPos < rightLength; rightPos++)
                     {

@@ -31,6 +31,12 @@ namespace Program.Tests.Share
         }
 
         [Fact]
+        public void AssigneesWithTenDigitRunsSortByTheirNumber()
+        {
+            Assert.True(new NaturalOrderComparer().Compare("scan 2000000000", "scan 3000000000") < 0);
+        }
+
+        [Fact]
         public void ClashesListNamesStatusesAndFiltersByThem()
         {
             Assert.Equal(R.New, ClashesWindow.UIClash.StatusStr(Status.NEW));

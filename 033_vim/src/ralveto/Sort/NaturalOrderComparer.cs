@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Numerics;
 
 
 namespace ralveto.Sort
@@ -40,7 +41,7 @@ namespace ralveto.Sort
                     // If these are digits then we need to get the full number portion to act
                     // on as a whole as opposed to on an individual char basis.
 
-                    var leftCharNumericValue = 0;
+                    BigInteger leftCharNumericValue = 0;
                     for (; leftPos < leftLength; leftPos++)
                     {
                         leftChar = left[leftPos];
@@ -49,15 +50,13 @@ namespace ralveto.Sort
                             break;
                         }
 
-                        // Digit runs are parsed into an int, so runs longer than about nine digits
-                        // overflow and compare unpredictably.
                         leftCharNumericValue *= 10; // base 10
                         // char.IsDigit also accepts non-ASCII digits, for which subtracting '0'
                         // does not give their numeric value.
                         leftCharNumericValue += (leftChar - '0');
                     }
 
-                    var rightCharNumericValue = 0;
+                    BigInteger rightCharNumericValue = 0;
                     for (; rightPos < rightLength; rightPos++)
                     {
                         rightChar = right[rightPos];
