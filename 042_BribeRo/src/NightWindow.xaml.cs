@@ -1055,6 +1055,8 @@ namespace BribeRo
                 return;
             Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
             {
+                if (this.progressa == null)
+                    return;
                 var progress = progressa.Get(out string m);
                 if (progress < 0)
                     progress = 0;
