@@ -430,7 +430,7 @@ namespace BribeRo.Tabs
                 return;
             // Text that does not parse becomes 0, and the box is rewritten in the current UI
             // culture format.
-            double.TryParse(textBox.Text, out double val);
+            double.TryParse(textBox.Text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentUICulture, out double val);
             textBox.Text = val.ToString(CultureInfo.CurrentUICulture);
         }
         private void DevelopementOptionsButton_Click(object sender, RoutedEventArgs e)
