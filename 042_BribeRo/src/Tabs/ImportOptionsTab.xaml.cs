@@ -321,7 +321,7 @@ public partial class ImportOptionsTab
 
         // Text that cannot be parsed becomes 0, so the box always shows a number once focus leaves
         // it.
-        double.TryParse(box.Text, out var parsedValue);
+        double.TryParse(box.Text, NumberStyles.Number, CultureInfo.CurrentUICulture, out var parsedValue);
         box.Text = parsedValue.ToString(CultureInfo.CurrentUICulture);
     }
 
