@@ -181,7 +181,8 @@ namespace BribeRo.Tabs
                     {
                         // Nodes with neither a user name nor a display name are skipped, so every
                         // listed link has a non-empty Name.
-                        if (string.IsNullOrEmpty(node.UserName ?? node.DisplayName))
+                        string name = string.IsNullOrEmpty(node.UserName) ? node.DisplayName : node.UserName;
+                        if (string.IsNullOrEmpty(name))
                             return;
 
                         ulong uniqueIdLower = node.unique_id;
@@ -200,7 +201,7 @@ namespace BribeRo.Tabs
                                 instance_cad_part_id = (int)lower,
                                 sceneBindUniqueId = (long)uniqueIdLower
                             },
-                            Name = node.UserName ?? node.DisplayName
+                            Name = name
                         };
 
                         linksList.Add(link);
