@@ -36,6 +36,9 @@ namespace BribeRo
 		private delegate int ConvertRTLDelegate(IntPtr pSrcBytes, [In, Out] ref int dataBytesLen);
 		private delegate void LogFuncDelegate(bool error, IntPtr pStr);
 
+		private static readonly GetClockTickDelegate dummyDelegate = Dummy;
+		private static readonly LogFuncDelegate logDelegate = Log;
+
 		static int previewWidth = 224;
 		static int previewHeight = 175;
 		private static int bufSize = 32000;
@@ -348,9 +351,9 @@ namespace BribeRo
 		{
 			try
 			{
-				// The delegates passed here are temporary objects with no lasting reference, so
-				// they can only be relied on during the call.
-				if (Lib_Init(previewWidth, previewHeight, Dummy, null, Log) != 0)
+				// The delegates passed here are held in static fields, so they stay valid after
+				// the call.
+				if (Lib_Init(previewWidth, previewHeight, dummyDelegate, null, logDelegate) != 0)
 				{
 					throw new Exception("Error during init");
 				}
@@ -402,15 +405,24 @@ namespace BribeRo
 				{
 					// The event is an AutoResetEvent, so one Set wakes the loop once. A wake with
 					// no queued task still runs any pending WaitUntilFinished callback.
-					threadNewTaskEvent.WaitOne();
-					// Exchange takes the callback and clears it in one step, so each callback is
-					// dispatched at most once.
-					var callbackAfter = Interlocked.Exchange(ref callbackAfterWait, null);
+					Action callbackAfter = null;
+					bool hasTask;
+					lock (tasksList)
+					{
+						hasTask = tasksList.Count > 0;
+						// Exchange takes the callback and clears it in one step, so each callback is
+						// dispatched at most once.
+						if (!hasTask) callbackAfter = Interlocked.Exchange(ref callbackAfterWait, null);
+					}
 					if (callbackAfter != null)
 					{
 						// The callback runs on the WPF dispatcher thread, not on this worker
 						// thread.
 						Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, callbackAfter);
+					}
+					else if (!hasTask)
+					{
+						threadNewTaskEvent.WaitOne();
 					}
 				}
 			}
@@ -421,7 +433,14 @@ namespace BribeRo
 			// The library is initialised and fonts are loaded for every task, and deinitialised in
 			// the finally block. This means no library state carries over from one task to the
 			// next.
-			InitLib();
+			try
+			{
+				InitLib();
+			}
+			catch (Exception)
+			{
+				return;
+			}
 
 			try
 			{

@@ -2487,9 +2487,13 @@ public sealed class VectorDocumentProcessor
         }
     }
 
+    private static readonly GetClockTickDelegate getClockTickDelegate = GetClockTick;
+    private static readonly ConvertRTLDelegate convertRTLDelegate = ConvertRTL;
+    private static readonly LogFuncDelegate logDelegate = Log;
+
     private void Init()
     {
-        Lib_Init(SheetThumbWidth, SheetThumbHeight, GetClockTick, ConvertRTL, Log);
+        Lib_Init(SheetThumbWidth, SheetThumbHeight, getClockTickDelegate, convertRTLDelegate, logDelegate);
     }
 
     private void Cleanup()
