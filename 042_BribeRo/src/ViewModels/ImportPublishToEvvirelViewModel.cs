@@ -261,7 +261,7 @@ namespace BribeRo.ViewModels
 		{
 			await AsyncCommandResultsParser.ParseAsync(
 				Resources.Scheduler_LinkTaskToCurrentModelFromPlugin_ErrorDialogTitle,
-				new Exception(), ResultInfo.Ok);
+				e.Exception, ResultInfo.Ok);
 		}
 
 		private static TaskDefinitionEventArgs? GetModifyDefinitionEventArgs(TaskDiff taskDiff)
@@ -304,13 +304,14 @@ namespace BribeRo.ViewModels
 			{
 				// The handler is declared as null first so the lambda can refer to itself. It
 				// unsubscribes before matching so it runs at most once per call.
+				var detailsVm = SchedulerTaskDetailsVm;
 				EventHandler<ProjectItem> reset = null;
 				reset = async (sender, item) =>
 				{
 					_projectItemProvider.Loaded -= reset;
 					
-					// Reads the property when Loaded fires, not when the handler was attached.
-					await SchedulerTaskDetailsVm.ImportModelsVm.MatchScenes(paths);
+					// Uses the editor that was current when the handler was attached.
+					await detailsVm.ImportModelsVm.MatchScenes(paths);
 				};
 				_projectItemProvider.Loaded += reset;
 			}
@@ -457,7 +458,7 @@ namespace BribeRo.ViewModels
 			};
 
 			bool? dialogResult = dlg.ShowDialogWithOverlay(false, true);
-			if (dialogResult ?? false)
+			if (!(dialogResult ?? false))
 			{
 				return ResultInfo.UserCancel;
 			}
@@ -503,11 +504,12 @@ namespace BribeRo.ViewModels
 				{
 					// Same one-shot deferral as in CreateTask: the handler removes itself before
 					// matching scenes.
+					var detailsVm = SchedulerTaskDetailsVm;
 					EventHandler<ProjectItem> reset = null;
 					reset = async (sender, item) =>
 					{
 						_projectItemProvider.Loaded -= reset;
-						await SchedulerTaskDetailsVm.ImportModelsVm.MatchScenes(paths);
+						await detailsVm.ImportModelsVm.MatchScenes(paths);
 					};
 					_projectItemProvider.Loaded += reset;
 				}
