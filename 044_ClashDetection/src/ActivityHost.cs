@@ -32,10 +32,12 @@ public class ActivityHost : MonoBehaviour
 
             Debug.Log($"Processing currentRoutingSlip ");
             // A slip that is already completed never calls the callback, so currentRoutingSlip is
-            // never cleared and the queue stalls.
+            // cleared here directly to let the queue move on.
             if (currentRoutingSlip.IsCompleted == false)
                 StartCoroutine(currentRoutingSlip.Process(this,
                     OnRoutingSlipFinishExecution));
+            else
+                currentRoutingSlip = null;
         }
     }
 
