@@ -674,7 +674,7 @@ public class AdvancedCamera : AdvancedCameraShared
 			if (this._collisionPlane.GetSide(this._transform.position) != this._collisionSide)
 			{
 				Vector3 directionVector = this._collisionSide ? this._collisionPlane.normal : -this._collisionPlane.normal;
-				this.Move(directionVector * this._collisionPlane.GetDistanceToPoint(this._transform.position));
+				this.Move(directionVector * Mathf.Abs(this._collisionPlane.GetDistanceToPoint(this._transform.position)));
 			}
 		}
 	}
