@@ -21,6 +21,14 @@ public class AllLabelsLocalizier : MonoBehaviour {
         started = true;
     }
 
+    void OnDestroy()
+    {
+        if( started )
+        {
+            Localization.LocalizationImpl.Instance.OnLanguageWasChanged -= LocalizeAlliGUILabels;
+        }
+    }
+
     public void AddLabelsBelowTransform( Transform transform )
     {
         AddLabelsBelowTransform( transform, started );
