@@ -230,9 +230,9 @@ public class AppearanceSetPicker : MonoBehaviour, IInteractableConsumer, IToggle
 	public void Consume(IReusableData inputData)
 	{
 		Strategy.Consume(inputData, triggers);
-		// currentMode is set on the first Open, so input that arrives before any Open reaches a
-		// null mode.
-		currentMode.Consume(inputData);
+		// currentMode is set on the first Open, so input that arrives before any Open is not
+		// passed to a mode.
+		currentMode?.Consume(inputData);
 	}
 	public void Fill(Input2Log log)
 	{
