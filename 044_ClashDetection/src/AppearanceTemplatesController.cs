@@ -295,8 +295,8 @@ public class AppearanceTemplatesController : IAdvancedGestureHandler
     /// </summary>
     private void ApplyingAppearanceSetHandler(vim.AppearSet set)
     {
-        this.ClearSelection(false);
         var presenter = FindPresenterBySet(set);
+        this.ClearSelection(presenter == null);
         if(presenter!=null)
         {
             this.ToggleIsSelected(presenter, true, true);
