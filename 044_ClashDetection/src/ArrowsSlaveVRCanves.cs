@@ -36,6 +36,12 @@ public class ArrowsSlaveVRCanves : MonoBehaviour
         NetworkControl.Instance.Client.CameraShare_LocalUser_State += HandleCameraShareStateChange;
     }
 
+    private void OnDestroy()
+    {
+        if (NetworkControl.Instance != null && NetworkControl.Instance.Client != null)
+            NetworkControl.Instance.Client.CameraShare_LocalUser_State -= HandleCameraShareStateChange;
+    }
+
     private void HandleCameraShareStateChange(NetworkUser.CameraShareState state)
     {
         ToggleActiveForCameraShare(state == NetworkUser.CameraShareState.OWNER);
