@@ -622,7 +622,8 @@ public abstract class BaseInputDropdownPicker<DATA> : MonoBehaviour, IInteractab
             
             if (newItemPresenterByIndex == null)
             {
-                if (isDown)
+                if (isDown &&
+                    newItemHolder.gameObject.activeSelf)
                 {
                     targetElement = newItemPresenter;
                 }
