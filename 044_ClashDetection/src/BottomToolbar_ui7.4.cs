@@ -162,6 +162,7 @@ public partial class BottomToolbar_ui7
                     // While offline the progress circle is hidden, and the tooltip lists pending
                     // offline changes or a plain offline text.
                     Refresh(1);
+                    Tooltip.enabled = true;
                     RefreshAsOffline();
                 }
             }
