@@ -66,6 +66,7 @@ using Object = UnityEngine.Object;
         AdvancedCameraShared targetCamera;
         bool _isCameraEnabled;
         System.Collections.IEnumerator disableEnumerator;
+        bool _isExportingMovie;
         #endregion private
 
         #region Unity events
@@ -209,7 +210,8 @@ using Object = UnityEngine.Object;
         IEnumerator DisableCamera()
         {
             yield return new WaitForSeconds(0.5f);
-            IsCameraEnabled = false;
+            if (!_isExportingMovie)
+                IsCameraEnabled = false;
             disableEnumerator = null;
         }
 
@@ -219,12 +221,15 @@ using Object = UnityEngine.Object;
         /// </summary>
         void OnStartMovieExport()
         {
+            _isExportingMovie = true;
+            StopCoroutine();
             if (!IsCameraEnabled)
                 IsCameraEnabled = true;
         }
 
         void OnEndMoviewExport(bool result, int exportCount, int errorCount)
         {
+            _isExportingMovie = false;
             if (IsCameraEnabled)
                 IsCameraEnabled = false;
         }
