@@ -362,7 +362,7 @@ public class CameraShareControler : MonoBehaviour
     {
         if (!RuntimeProperties.Instance.IsChangeOperationsEnabled.Value)
             return UserText.CameraShare_ViewOnlyMode;
-        if (!Singleton<NetworkControl>.Instance.Client.IsReady)
+        if (Singleton<NetworkControl>.Instance.Client == null || !Singleton<NetworkControl>.Instance.Client.IsReady)
             return UserText.noConnectionToServiceMessage;
         vim.Marker.api.GetTeam(out List<ralveto.Project.TeamUser> team);
         if (team == null)
