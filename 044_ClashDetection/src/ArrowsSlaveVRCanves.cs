@@ -44,7 +44,7 @@ public class ArrowsSlaveVRCanves : MonoBehaviour
 
     private void HandleCameraShareStateChange(NetworkUser.CameraShareState state)
     {
-        ToggleActiveForCameraShare(state == NetworkUser.CameraShareState.OWNER);
+        ToggleActiveForCameraShare(state == NetworkUser.CameraShareState.SLAVE);
     }
     void ToggleActiveForCameraShare(bool active)
     {

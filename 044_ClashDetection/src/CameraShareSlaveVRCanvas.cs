@@ -8,6 +8,7 @@ public class CameraShareSlaveVRCanvas : MonoBehaviour
 
   float reticleDist = 10;
   private Transform trns;
+  private bool subscribed;
 
   private void Awake()
   {
@@ -20,13 +21,23 @@ public class CameraShareSlaveVRCanvas : MonoBehaviour
 
     // Subscribing to state changes
     NetworkControl.Instance.Client.CameraShare_LocalUser_State += HandleCameraShareStateChange;
+    subscribed = true;
 
     trns = gameObject.transform;
   }
 
+  private void OnDestroy()
+  {
+    if (subscribed)
+    {
+      NetworkControl.Instance.Client.CameraShare_LocalUser_State -= HandleCameraShareStateChange;
+      subscribed = false;
+    }
+  }
+
   private void HandleCameraShareStateChange(NetworkUser.CameraShareState state)
   {
-    ToggleActiveForCameraShare(state == NetworkUser.CameraShareState.OWNER);
+    ToggleActiveForCameraShare(state == NetworkUser.CameraShareState.SLAVE);
   }
 
   void ToggleActiveForCameraShare(bool active)
