@@ -36,4 +36,9 @@ public sealed class CapsLockIndicator : MonoBehaviour
         InputHelper.Instance.OnCapscLockStateWasChanged += Refresh;
     }
 
+    void OnDestroy()
+    {
+        InputHelper.Instance.OnCapscLockStateWasChanged -= Refresh;
+    }
+
 }
