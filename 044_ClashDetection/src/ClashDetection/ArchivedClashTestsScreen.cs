@@ -290,6 +290,7 @@ namespace ClashDetection
             if (InputHelper.IsAnyShiftPressed)
             {
                 ShiftSelection(presenter);
+                RefreshSelection();
             }
             else
             {
