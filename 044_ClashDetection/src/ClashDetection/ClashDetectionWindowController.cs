@@ -163,12 +163,16 @@ namespace ClashDetection
 
 		private void ClashTestsManager_ClashTestAddedHandler(ClashTestDataWrapper clashTest)
 		{
-			// A default struct has an empty Guid, which stands for "not waiting". The added test
-			// is used without comparing its GUID to the one being waited for.
+			// A default struct has an empty Guid, which stands for "not waiting". The wait ends
+			// only once the awaited GUID can be found among the loaded tests.
 			if (waitingForClashTestData.TestGUID.Equals(Guid.Empty) == false)
 			{
-				EnterClashResultModeAndSelectClash(clashTest, waitingForClashTestData.ClashNumber);
-				EndWaitingForClashTest();
+				ClashTestDataWrapper awaitedTest = ClashTestsManager.Instance.GetClashTest(waitingForClashTestData.TestGUID);
+				if (awaitedTest is not null)
+				{
+					EnterClashResultModeAndSelectClash(awaitedTest, waitingForClashTestData.ClashNumber);
+					EndWaitingForClashTest();
+				}
 			}
 		}
 		public void EnterClashTestMode()
