@@ -52,6 +52,7 @@ namespace ClashDetection.ClashIssueViewSettings
         {
             items = buttons;
             InitButtons();
+            selectedItem = -1;
             SelectSilently(0);
         }
 
