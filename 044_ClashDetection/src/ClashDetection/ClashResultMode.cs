@@ -717,8 +717,14 @@ namespace ClashDetection
 				// results are reloaded afterwards.
 				ClashTestsManager.Instance.CloseCurrentClashTestWithoutClearing();
 				blockSendClashDataChangedToFilter = true;
-				await ClashTestsManager.Instance.SyncTestsWithIT(new() {currentTest.Data}, overrideClashIssueGeneration);
-				blockSendClashDataChangedToFilter = false;
+				try
+				{
+					await ClashTestsManager.Instance.SyncTestsWithIT(new() {currentTest.Data}, overrideClashIssueGeneration);
+				}
+				finally
+				{
+					blockSendClashDataChangedToFilter = false;
+				}
 
 				LoadClashesForCurrentTest(true).HandleExceptions();
 
@@ -1668,12 +1674,16 @@ namespace ClashDetection
 
 			Statistics.AddStat(StatActionType.ClashSortGroups);
 
-			await ClashTestsManager.Instance.RegroupClashTests(new() { currentTest.Data });
-			// The reload is started but not awaited, so the loading screen is hidden before it
-			// finishes.
-			LoadClashesForCurrentTest(true).HandleExceptions();
-
-			SetIsLoadingScreenEnabled(false);
+			try
+			{
+				await ClashTestsManager.Instance.RegroupClashTests(new() { currentTest.Data });
+				// The reload is awaited, so the loading screen is hidden after it finishes.
+				await LoadClashesForCurrentTest(true);
+			}
+			finally
+			{
+				SetIsLoadingScreenEnabled(false);
+			}
 		}
 
 		private async Task RunClashTestClickedHandlerAsync()
@@ -1691,8 +1701,7 @@ namespace ClashDetection
 
 		/// <summary>
 		/// Set while a sync or run-and-sync is awaited so that intermediate clash data changes do
-		/// not reach the filters; cleared after the await, so an exception in the awaited call
-		/// leaves it set and filter updates stay suppressed.
+		/// not reach the filters; cleared when the awaited call ends, whether or not it throws.
 		/// </summary>
 		private bool blockSendClashDataChangedToFilter;
 		/// <summary>
@@ -1708,8 +1717,14 @@ namespace ClashDetection
 
 			ClashTestsManager.Instance.CloseCurrentClashTestWithoutClearing();
 			blockSendClashDataChangedToFilter = true;
-			await ClashTestsManager.Instance.RunClashTestsAndSyncWithIT(new() { currentTest.Data });
-			blockSendClashDataChangedToFilter = false;
+			try
+			{
+				await ClashTestsManager.Instance.RunClashTestsAndSyncWithIT(new() { currentTest.Data });
+			}
+			finally
+			{
+				blockSendClashDataChangedToFilter = false;
+			}
 			Guid currentResultGuid = currentTest.Data.Revision?.ResultState ?? Guid.Empty;
 
 			// Reload only when the result state changed, for example Guid.Empty before and a new
