@@ -48,6 +48,8 @@ namespace ClashDetection
         ClashTestDataWrapper currentTest;
 
         string lastStampSync;
+
+        int loadRequestId;
         
         WidthChangeObserver addScrollViewportWidthObs;
 
@@ -216,6 +218,7 @@ namespace ClashDetection
             presenters.Clear();
             selectedPresenter.Value = null;
             lastStampSync = null;
+            loadRequestId++;
         }
 
         /// <summary>
@@ -225,9 +228,13 @@ namespace ClashDetection
         void StartLoadingRevisions(string stampSync)
         {
             view.LoadMoreComponent.SetLoadingState();
+            var requestId = loadRequestId;
             ClashTestsManager.Instance.RequestGetHistoryTests(
                 new List<ClashTestDataWrapper>{currentTest}, stampSync, historyData =>
             {
+                if (requestId != loadRequestId)
+                    return;
+
                 if (historyData.ResultInfo.IsOk)
                 {
                     // Stored for the next "load more" request. It is written only on success, so a
@@ -236,9 +243,9 @@ namespace ClashDetection
 
                     // The synthetic local-changes row is built from the test's current stats and
                     // spawned before the server revisions, so it sits at the top.
-                    // HasTestLocalChanges is checked again on every page, so a later "load more"
-                    // can add this row a second time.
-                    if (ClashTestsManager.HasTestLocalChanges(currentTest.Data))
+                    // It is added only with the first page, so a later "load more" does not add
+                    // it again.
+                    if (stampSync == null && ClashTestsManager.HasTestLocalChanges(currentTest.Data))
                     {
                         var test = currentTest.Data.Revision;
                         var data = new RevisionData
