@@ -386,14 +386,13 @@ namespace ClashDetection
                 Debug.LogError("User hasn't admin rights");
             }
 
-            // The admin check does not stop the restore loop by itself; only cancellation skips
-            // the loop, so a rights error is overwritten by the first restore's result.
+            // A rights error or cancellation skips the restore loop, so no test is restored.
             if (token.IsCancellationRequested)
             {
                 Debug.LogError("Canceled by user");
                 resInfo = new ResultInfo(Result.CancelRequestedException);
             }
-            else
+            else if (resInfo.IsOk)
             {
                 foreach (ClashesAPI.IClashesTest test in tests)
                 {
@@ -511,7 +510,8 @@ namespace ClashDetection
             CancellationToken ct = default;
             // A single test whose result is already open is read as it stands; otherwise every
             // test is loaded and closed in turn, which leaves no test open after the export.
-            bool loadTests = api.CurrentResult == null || clashTests.Count != 1;
+            bool loadTests = api.CurrentResult == null || clashTests.Count != 1 ||
+                             api.CurrentTest == null || !api.CurrentTest.GUID.Equals(clashTests[0].GUID);
             float currentProgress = 0;
             // Each test gets two equal progress steps out of a shared 0.8 budget; with 4 tests
             // each step is 0.8 / 4 / 2 = 0.1, so the loop ends at 0.8 and the file write takes the
