@@ -261,6 +261,15 @@ namespace ClashDetection
             if (lockInfo.IsUserCancel)
                 return (Result.USER_CANCEL, string.Empty, clashTests.ToList());
 
+            if (breakOnAnyError && !lockInfo.IsAllOk)
+            {
+                string errorText = clashTests.Count == 1 ?
+                    string.Format(UserText.ClashDetection_CantCheckoutTest, clashTests.First().Name, lockInfo.result.UserInfo) :
+                    string.Format(UserText.ClashDetection_CantCheckoutTests, clashTests.Count, lockInfo.result.UserInfo);
+
+                return (Result.UNHANDLED_EXCEPTION, errorText, clashTests.ToList());
+            }
+
             if (!breakOnAnyError && !lockInfo.IsAllOk)
             {
                 foreach(var item in lockInfo.FailureInfoList)

@@ -236,5 +236,18 @@ namespace Program.Tests.Viewer
             Assert.Equal(Other, (string)kept["lockedByUserEmail"]);
             Assert.Single((Newtonsoft.Json.Linq.JArray)kept["revisions"]);
         }
+
+        [Fact]
+        public void A_lock_that_breaks_on_any_error_fails_on_a_test_another_user_holds()
+        {
+            SignInAndOpen();
+            var test = CreateAndCommit("Walls vs pipes");
+            server.LockClashTest(uuid, test.GUID.ToString(), Other);
+
+            // the clash automation's lock (ClashAutomationProcessBase.LockClashTests): the server refuses it
+            var (res, _, _) = Run(() => Manager.Instance.RequestLockClashTests(CancellationToken.None, new List<Api.IClashesTest> { test.Data }, true));
+            Assert.NotEqual(Result.OK, res);
+            Assert.False(test.Data.IsLockedByMe);
+        }
     }
 }
