@@ -237,7 +237,7 @@ namespace ClashDetection
 			// revisions of the page.
 			foreach (ClashTestDataWrapper test in currentTests)
 			{
-				if (ClashTestsManager.HasTestLocalChanges(test.Data))
+				if (ClashTestsManager.HasTestLocalChanges(test.Data) && !presenters.Any(p => p.IsLocalChanges && p.Data.TestGUID.Equals(test.GUID)))
 				{
 					ClashTestRevision.RevisionData localData = ClashTestRevision.RevisionData.CreateLocalChanges(test.Name, test.Data, creator);
 					SpawnPresenter(localData);
@@ -410,6 +410,12 @@ namespace ClashDetection
 			if (token.IsCancellationRequested)
 			{
 				Debug.LogError("Canceled by user");
+				return;
+			}
+
+			if (listOfClosestRevisions == null)
+			{
+				SingletonShared<IMessageBoxPopup>.Instance.ShowError(string.Format(UserText.ClashTestsRevisions_CouldNotCompleteOperation, closestRevisionsResult.Result.ToString()));
 				return;
 			}
 
