@@ -365,7 +365,7 @@ namespace ClashDetection
 
                     try
                     {
-                        this.OpenForRunAndSync(clashTests, decisionWaiter.SetResult);
+                        this.OpenForRunAndSync(clashTests, r => decisionWaiter.TrySetResult(r));
                         result = await decisionWaiter.Task;
                     }
                     catch (Exception ex)
@@ -404,7 +404,7 @@ namespace ClashDetection
 
                     try
                     {
-                        this.Open(stats, decisionWaiter.SetResult);
+                        this.Open(stats, r => decisionWaiter.TrySetResult(r));
                         result = await decisionWaiter.Task;
                     }
                     catch (Exception ex)
