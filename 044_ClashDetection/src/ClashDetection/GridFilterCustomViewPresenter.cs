@@ -222,6 +222,7 @@ namespace ClashDetection
 
                 // Lists are detached and deactivated before the view is recycled so they stop
                 // using it.
+                view.filterView.OnFilterValueChanged -= FilterView_OnFilterValueChanged;
                 view.Recycle();
                 view = null;
             }
