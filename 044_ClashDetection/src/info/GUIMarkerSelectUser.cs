@@ -208,10 +208,9 @@ namespace info
         private void Presenter_AssigneeToMeHandler()
         {
             var currentUserMail = UserInfo.CurrentUser.EMail;
-            isApplyCurrentResult = true;
-            // The result is null when the current user is not in the collection, and it is still
-            // reported as Apply.
+            // Null if the current user is not in the collection.
             currentResult = usersCollection.Find(u => u.Email == currentUserMail);
+            isApplyCurrentResult = currentResult != null;
             Statistics.AddStat(StatActionType.IssueAndViewpointAssigneeButton);
             dropdown.Hide();
         }

@@ -158,10 +158,10 @@ namespace ClashDetection.IssueAutomation
 
         void EditPresenter_AssigneeToMeHandler()
         {
-            isApplyCurrentResult = true;
             var currentUserMail = UserInfo.CurrentUser.EMail;
             // Null if the current user is not among the selectable assignees.
             currentResult = userCollection.Find(u => u.Email == currentUserMail);
+            isApplyCurrentResult = currentResult != null;
             Statistics.AddStat(StatActionType.IAAssignToMeClicked);
             localDropdown.Hide();
         }
