@@ -60,9 +60,11 @@ namespace ClashDetection.IssueAutomation
 
         void ApplyAndFold(bool isApplyCurrentResult, string resultCustomStatusName)
         {
-            // The callback runs before folding, so the fold-triggered close finds it set and calls
-            // it again with false unless cleared; callers should expect that order.
-            callback?.Invoke(isApplyCurrentResult, resultCustomStatusName);
+            // The callback is cleared before it runs and before folding, so the fold-triggered
+            // close finds nothing to call and the caller hears only once.
+            var pendingCallback = callback;
+            Clear();
+            pendingCallback?.Invoke(isApplyCurrentResult, resultCustomStatusName);
             ToggleVisible(false);
             Clear();
         }
