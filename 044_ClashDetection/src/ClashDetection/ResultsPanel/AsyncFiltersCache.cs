@@ -74,8 +74,7 @@ namespace ClashDetection.ResultsPanel
     public class RuleFilterCache : BaseAsyncFilterCache<SAdvancedAutomationCondition>
     {
         /// <summary>
-        /// Uses Equals, so value-equal conditions reuse the cache; this throws if the stored key is
-        /// still null.
+        /// Uses Equals, so value-equal conditions reuse the cache.
         /// </summary>
         public override bool IsForSameData(SAdvancedAutomationCondition key)
         {
@@ -95,13 +94,13 @@ namespace ClashDetection.ResultsPanel
             = new RuleFilterCache();
 
         /// <summary>
-        /// Only the selection and search set caches are cleared here; the rule cache keeps its
-        /// entries.
+        /// Clears the selection, search set and rule caches.
         /// </summary>
         public void Reset()
         {
             SelectionFilterCache.Reset();
             SearchSetFilterCache.Reset();
+            AdvancesAutomationRulesFilterCache.Reset();
         }
     }
 }
