@@ -444,11 +444,14 @@ namespace ClashDetection.ResultsPanel
         public void LoadMarker(Guid guid)
         {
             TargetMarkerGUID = guid;
-            // The callback may run later than this call returns. It overwrites TargetMarker and
-            // MarkerState whenever it fires, so a result for an older GUID can still land after
-            // LoadMarker was called again with a new one.
+            // The callback may run later than this call returns. A result is ignored when
+            // LoadMarker was called again with a different GUID in the meantime.
             ClashDetectionDataHelper.TryLoadMarker(guid, new Action<ClashDetectionDataHelper.LoadMarkerResult>((ClashDetectionDataHelper.LoadMarkerResult result) =>
             {
+                if (TargetMarkerGUID != guid)
+                {
+                    return;
+                }
                 TargetMarker = result.Marker;
                 SetMarkerState(result.State);
                 // SetMarkerState already refreshes the Status column, so this second refresh
@@ -553,11 +556,10 @@ namespace ClashDetection.ResultsPanel
         /// </summary>
 		public void RemoveLinkedIssue()
         {
-            SetMarkerState(eMarkerState.None);
-            // The marker state is set to None first; its refresh can run while TargetMarker still
-            // holds the old marker, but None renders the review status, which does not read the
-            // marker.
+            // TargetMarker is cleared first, so the refresh run by the marker state change shows
+            // no data from the old marker.
             TargetMarker = null;
+            SetMarkerState(eMarkerState.None);
             TargetMarkerGUID = Guid.Empty;
             ClashBaseData.IssueGUID = Guid.Empty;
         }
@@ -1192,8 +1194,8 @@ namespace ClashDetection.ResultsPanel
                             addView.StatusColumn.EnableIssueStatusMode(TargetMarker.Id.ToString(), prevStatus.Value, TargetMarker.CustomStatusIsAuto);
                             return;
                         }
-                        // A loaded marker without a custom status breaks out without updating the
-                        // column, so the column keeps whatever it showed before.
+                        // A loaded marker without a custom status shows the review status.
+                        RefreshReviewStatucColumn();
                         break;
 
                     case eMarkerState.None:
