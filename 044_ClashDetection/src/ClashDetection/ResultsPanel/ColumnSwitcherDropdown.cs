@@ -64,8 +64,13 @@ namespace ClashDetection.ResultsPanel
             actionList = new SmartHoverActionList();
             BuildButtonList();
             isWidthDirty = true;
-            // This subscription has no matching unsubscribe in this class.
+            // This subscription is removed in OnDestroy.
             LocalizationImpl.Instance.OnLanguageWasChanged += LanguageChangedHandler;
+        }
+
+        private void OnDestroy()
+        {
+            LocalizationImpl.Instance.OnLanguageWasChanged -= LanguageChangedHandler;
         }
 
         public void SetIsColumnEnabled(eHeaderType type, bool value)

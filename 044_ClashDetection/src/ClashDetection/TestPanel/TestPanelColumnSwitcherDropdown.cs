@@ -61,6 +61,11 @@ namespace ClashDetection.TestPanel
       LocalizationImpl.Instance.OnLanguageWasChanged += LanguageChangedHandler;
     }
 
+    private void OnDestroy()
+    {
+      LocalizationImpl.Instance.OnLanguageWasChanged -= LanguageChangedHandler;
+    }
+
     public void SetIsColumnEnabled(eHeaderType type, bool value)
     {
       // The header type value doubles as the button index; values outside the array are ignored.
