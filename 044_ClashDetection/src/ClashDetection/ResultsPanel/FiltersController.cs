@@ -459,13 +459,19 @@ namespace ClashDetection.ResultsPanel
 
         private async System.Threading.Tasks.Task RunFiltersWithCurrentCache(System.Threading.CancellationToken cancelToken)
         {
-            // If ProcessFilter throws or is cancelled, the flag stays true and OnEndFiltering is
-            // not raised.
+            // If ProcessFilter throws or is cancelled, the flag is still cleared and OnEndFiltering
+            // is still raised.
             areFiltersRunningProp.Value = true;
+            try
+            {
                 await core.ProcessFilter(cancelToken, clashDatas, cache);
-            areFiltersRunningProp.Value = false;
+            }
+            finally
+            {
+                areFiltersRunningProp.Value = false;
 
-            OnEndFiltering?.Invoke();
+                OnEndFiltering?.Invoke();
+            }
         }
 
         /// <summary>
