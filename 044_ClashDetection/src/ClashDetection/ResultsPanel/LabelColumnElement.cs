@@ -26,7 +26,17 @@ namespace ClashDetection.ResultsPanel
 			rightClickArea.onRightClick += FireRightClickEvent;
 			doubleClickButton.onDoubleClick.AddListener(FireDoubleClickEvent);
 			multipleCaption.text = UserText.multiple;
-			LocalizationImpl.Instance.OnLanguageWasChanged += () => multipleCaption.text = UserText.multiple;
+			LocalizationImpl.Instance.OnLanguageWasChanged += OnLanguageWasChanged;
+		}
+
+		private void OnDestroy()
+		{
+			LocalizationImpl.Instance.OnLanguageWasChanged -= OnLanguageWasChanged;
+		}
+
+		private void OnLanguageWasChanged()
+		{
+			multipleCaption.text = UserText.multiple;
 		}
 
 		public void Refresh(string caption, bool isMultiple = false)
