@@ -18,10 +18,16 @@ namespace ClashDetection.ResultsPanel
 
 		private void Awake()
 		{
-			void refreshMultipleCaption() => multipleCaption.text = UserText.multiple;
 			refreshMultipleCaption();
 			LocalizationImpl.Instance.OnLanguageWasChanged += refreshMultipleCaption;
 		}
+
+		private void OnDestroy()
+		{
+			LocalizationImpl.Instance.OnLanguageWasChanged -= refreshMultipleCaption;
+		}
+
+		private void refreshMultipleCaption() => multipleCaption.text = UserText.multiple;
 
 		public void Refresh(string caption, Color color, string tooltipCaption)
 		{
