@@ -9,16 +9,21 @@ namespace ClashDetection.ResultsPanel {
         [SerializeField] private IssuePriorityView priorityView;
         [SerializeField] private StaticTooltip tooltip;
         [SerializeField] private Text multipleCaption;
+        private Action refreshMultipleCaption;
 
         // ============ Unity events
         private void Awake() {
             // The caption is set once here and again on each language change, so it follows the
             // current localization without a rebuild.
-            Action refreshMultipleCaption = () => {
+            refreshMultipleCaption = () => {
                 multipleCaption.text = aux.UserText.multiple;
             };
             refreshMultipleCaption();
             Localization.LocalizationImpl.Instance.OnLanguageWasChanged += refreshMultipleCaption;
+        }
+
+        private void OnDestroy() {
+            Localization.LocalizationImpl.Instance.OnLanguageWasChanged -= refreshMultipleCaption;
         }
 
         // ============ Functions
