@@ -72,9 +72,10 @@ namespace ClashDetection.ResultsPanel
 
 		public void ProcessFilter(IClashData clashData)
 		{
-			// Only a missing marker or a null tag list maps to the placeholder. An empty tag list
-			// stays empty, so the placeholder will not match it.
-			var tagIdsInClash = clashData.TargetMarker?.Tags?.ToList() ?? new List<string>() {"_No_Tag_Key_"};
+			// A missing marker, a null tag list or an empty tag list maps to the placeholder.
+			var tagIdsInClash = clashData.TargetMarker?.Tags?.ToList() ?? new List<string>();
+			if (tagIdsInClash.Count == 0)
+				tagIdsInClash.Add("_No_Tag_Key_");
 
 			bool needToFilter;
 			if (Mode == ListFilterMode.All)
