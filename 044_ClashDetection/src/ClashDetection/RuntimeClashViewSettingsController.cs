@@ -481,6 +481,13 @@ namespace ClashDetection
                 // the current colouring unchanged.
                 SelectPropertyPopup.Instance.Show(prop =>
                 {                
+                    if (SelectedClashColor == SelectedClashColor.BY_PROPERTY && selectedProperty != prop)
+                    {
+                        selectedProperty = prop;
+                        SetIsProprtyColorsCacheValid(false);
+                        RefreshClashView();
+                        return;
+                    }
                     selectedProperty = prop;
                     SetSelectedClashColor(SelectedClashColor.BY_PROPERTY, null);
                 });
