@@ -90,7 +90,7 @@ namespace ClashDetection
             {
                 //selected set in root folder, we don't have to update any parent folder
                 if (searchSet.ParentGUID == Guid.Empty)
-                    return;
+                    continue;
                 
                 //some parent folder may be personal, it means we have to update it
                 var parent = GetHighestParentFolder(searchSet);
@@ -312,7 +312,7 @@ namespace ClashDetection
             if (!resultUpdate.IsOk)
             {
                 Debug.LogError($"Can't update affected sets. Error: {resultUpdate}");
-                return true;
+                return false;
             }
             return true;
         }
@@ -455,7 +455,7 @@ namespace ClashDetection
             if (!result.IsOk)
             {
                 Debug.LogError($"Can't share folder. Error: {result}");
-                return true;
+                return false;
             }
             
             //move selected sets inside crated folder
@@ -469,7 +469,7 @@ namespace ClashDetection
             if (!result.IsOk)
             {
                 Debug.LogError($"Can't move selected sets to folder. Error: {result}");
-                return true;
+                return false;
             }
             return true;
         }
