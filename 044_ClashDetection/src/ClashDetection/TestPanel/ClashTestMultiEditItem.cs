@@ -31,8 +31,8 @@ namespace ClashDetection.TestPanel
             // Fields are refreshed, bound and released in the order they are added here.
             AddField(new SelectedTestsFieldController(clashTests.Count));
             AddField(new CheckoutTestsFieldController(clashTests, CheckHasEditAccessToAllTests));
-            // A null checker makes the field treat access as granted.
-            AddField(new AccessRightsMultiFieldController(clashTests, null));
+            // Editing access rights needs admin access to every selected test.
+            AddField(new AccessRightsMultiFieldController(clashTests, CheckHasAdminAccessToAllTests));
             AddField(new ImportSettingsFieldController(clashTests, CheckAllTestsHasAccessAndIsCheckedOutAndCanOpenImportPopup));
             AddField(new IssueAutomationMultipleActionsFieldController(clashTests, CheckHasAdminAccessAndIsCheckedOutAllTests));
             AddField(new MultiSelectPermissionFieldController(clashTests, CheckHasAdminAccessToAllTests));
