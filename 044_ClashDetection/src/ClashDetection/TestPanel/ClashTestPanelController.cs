@@ -1094,13 +1094,13 @@ namespace ClashDetection.TestPanel
 
         private void OpenSelectedClashTest()
         {
-            // Enter opens only when exactly one row is selected. It opens the pivot row, which may
-            // not be the selected one if selection changed without moving the pivot.
-            if (countSelected == 1 && pivotIndex >= 0 && pivotIndex < TestsPresenters.Count)
+            // Enter opens only when exactly one row is selected. It opens that selected visible row.
+            if (countSelected == 1)
             {
-                if (!TestsPresenters[pivotIndex].isFiltered)
+                var selected = GetEnumerationOfAllSelectedAndVisiblePresenters().FirstOrDefault();
+                if (selected != null)
                 {
-                    OnOpenClashTestRequested?.Invoke(TestsPresenters[pivotIndex]);
+                    OnOpenClashTestRequested?.Invoke(selected);
                 }
             }
         }
