@@ -75,7 +75,9 @@ namespace ClashDetection.TestPanel.Info
 
         protected override string? GetWarningCaption()
         {
-            return ModelStateHelper.GetIgnoreClashesSearchSetWarningCaption(clashTest.Data.Revision.Customization.IgnoreRules, true);
+            return clashTest.Data.Revision?.Customization?.IgnoreRules is { } ignoreRules
+                ? ModelStateHelper.GetIgnoreClashesSearchSetWarningCaption(ignoreRules, true)
+                : null;
         }
 
         protected override void TryOpenEditView(bool hasAccess)
