@@ -61,8 +61,8 @@ public class ClashDetectionProcess : ClashAutomationProcessBase
 
 		ProgressHelperShared.ReportProgress(pr, 0);
 
-		// Unlike run-and-sync, the selection-changing flag is cleared only inside this branch, so
-		// it stays set if reloading the links fails.
+		// The selection-changing flag is cleared in both branches, including when reloading the
+		// links fails.
 		if (!anyError)
 		{
 			(result, clashTests) = await LockClashTests(ctx, pr, clashTests, lockTestsPrc);
@@ -98,6 +98,11 @@ public class ClashDetectionProcess : ClashAutomationProcessBase
 			{
 				ProgressHelperShared.ReportProgress(pr, 1);
 			}
+		}
+		else
+		{
+			await RestoreTreeModelSelection();
+			ClashHelper.SetIsChangingSelectionState(false);
 		}
 
 		return result;
