@@ -50,7 +50,7 @@ public sealed class ColorPickerController : MonoBehaviour
                 // Near black the hue cannot be recovered and dividing would blow up, so the base
                 // color falls back to white at zero brightness.
                 if (_brightness > 0.001f)
-                    _baseColor = value / _brightness;
+                    _baseColor = new Color(value.r / _brightness, value.g / _brightness, value.b / _brightness, value.a);
                 else
                 {
                     _brightness = 0;

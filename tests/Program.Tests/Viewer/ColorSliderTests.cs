@@ -7,6 +7,7 @@ using UnityEngine.EventSystems;
 using Xunit;
 using ColorSliderController = viewer::ui5.ColorSliderController;
 using ColorPropertyController = viewer::ui5.ColorPropertyController;
+using ColorPickerController = viewer::ColorPickerController;
 using GetColorInRect = viewer::uCP.GetColorInRect;
 using GradationRect = viewer::uCP.GradationRect;
 using GradationUI = viewer::uCP.GradationUI;
@@ -37,6 +38,26 @@ namespace Program.Tests.Viewer
             Assert.Equal(0f, slider.Color.g, 3);
             Assert.Equal(0.75f, slider.Brightness, 3);
             Assert.Equal(1f, slider.BaseColor.r, 3);
+        }
+
+        [Fact]
+        public void A_half_bright_opaque_colour_set_on_the_wheel_keeps_its_alpha()
+        {
+            var go = new GameObject("wheel", typeof(RectTransform));
+            ((RectTransform)go.transform).sizeDelta = new Vector2(100, 100);
+            var picker = go.AddComponent<ColorPickerController>();
+            typeof(ColorPickerController).GetField("colorElement", BindingFlags.Instance | BindingFlags.NonPublic)
+                .SetValue(picker, new GameObject("swatch", typeof(RectTransform)).AddComponent<UnityEngine.UI.Image>());
+            typeof(ColorPickerController).GetField("pickerElement", BindingFlags.Instance | BindingFlags.NonPublic)
+                .SetValue(picker, new GameObject("marker", typeof(RectTransform)).transform);
+
+            picker.Color = new Color(0.5f, 0.25f, 0f, 1f);
+
+            // split into brightness 0.5 and base colour (1, 0.5, 0); the alpha stays 1
+            Assert.Equal(0.5f, picker.Brightness, 3);
+            Assert.Equal(1f, picker.BaseColor.a, 3);
+            Assert.Equal(1f, picker.Color.a, 3);
+            Assert.Equal(0.25f, picker.Color.g, 3);
         }
     }
 }
