@@ -150,6 +150,7 @@ public class CreateStampsMode3DPresenter : EmptyGestureHandler2, IStampsMode3DPr
     public override void FinishDrag(bool cancel)
     {
         clickWasMade = true;
+        isDraggedOn3d = false;
 
         if (cancel)
             OnCancel.Invoke(selectOnCancel);
