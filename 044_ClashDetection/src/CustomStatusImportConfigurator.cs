@@ -354,10 +354,7 @@ public sealed class CustomStatusImportConfigurator : MarkerAPI.ITypeAndStatusMap
             // groups its answers under workflow type names; this is why types must be resolved
             // before statuses.
             string typeToFind = item.mappedTypeId;
-            // importedStatus is set for every row built by ConvertToPlaneCollectionForBcf, but
-            // ConvertDictionaryToPlaneCollection leaves it null when the status name is absent
-            // from StatusByName, so rows from that path can reach this dereference with no status.
-            string statusToMap = item.importedStatus!.Value.Name!;
+            string statusToMap = item.importedStatus?.Name ?? string.Empty;
             item.mappedStatusId = mappedStatuses.TryGetValue(typeToFind, out var statusDict) && statusDict.TryGetValue(statusToMap, out var mappedId) 
                 ? mappedId : statusToMap;
             
@@ -380,7 +377,7 @@ public sealed class CustomStatusImportConfigurator : MarkerAPI.ITypeAndStatusMap
             IEnumerable<string> currentStatuses = CustomStatusHelper.GetCustomStatuses(currentType == null ? null : CustomStatusHelper.GetCustomWorkflow(currentType.Value))
                 .Select(s => s.Name!);
             
-            string? importedStatusName = item.importedStatus!.Value.Name!;
+            string? importedStatusName = item.importedStatus?.Name ?? string.Empty;
             // Statuses already present in the target workflow need no mapping.
             if (currentStatuses.Contains(importedStatusName))
                 continue;
@@ -462,7 +459,7 @@ public sealed class CustomStatusImportConfigurator : MarkerAPI.ITypeAndStatusMap
             }
 
             var newStatus = new MarkerAPI.TypeStatus(item.mappedTypeId!, item.mappedStatusId!);
-            string statusToAdd = item.importedStatus!.Value.Name!;
+            string statusToAdd = item.importedStatus?.Name ?? string.Empty;
             // Indexer assignment lets a repeated imported pair overwrite rather than throw.
             statusDict[statusToAdd] = newStatus;
         }
@@ -540,7 +537,7 @@ public sealed class CustomStatusImportConfigurator : MarkerAPI.ITypeAndStatusMap
                 typeStatusDict.Add(typeToAdd, statusDict);
             }
 
-            string statusToAdd = item.currentStatus.Value.Name!;
+            string statusToAdd = item.currentStatus?.Name ?? string.Empty;
             // Add throws if the popup returns the same status twice for one type.
             statusDict.Add(statusToAdd, item.newStatusId);
         }
