@@ -85,9 +85,9 @@ namespace CyteMex
                 }
                 else
                 {
-                    // Nothing guards this call, so hiding the window before SetPresenters has ever
-                    // run reaches a null holder.
-                    elementHolder.Dispose();
+                    // Hiding the window before SetPresenters has ever run finds no holder to
+                    // dispose.
+                    elementHolder?.Dispose();
                 }
             }
         }

@@ -85,7 +85,7 @@ namespace CyteMex
                 }
                 else
                 {
-                    elementHolder.Dispose();
+                    elementHolder?.Dispose();
                 }
             }
         }
