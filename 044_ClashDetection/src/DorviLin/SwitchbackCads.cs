@@ -693,7 +693,7 @@ namespace DorviLin
                 }
             }
 
-            Log.Write($"SB7/7: Camera position after fallback transform {commonArgs.Camera.Position}");
+            Log.Write($"SB7/7: Camera position after fallback transform {commonArgs.Camera?.Position}");
 
             var request = new vim.Switchback.From3d_Request
             {
