@@ -275,7 +275,7 @@ namespace DorviLin
             // The remaining 80% of the run is one child reporter. The scene load gets a quarter of
             // it (0.8 × 0.25 = 20% of the whole run) and the tests get the rest (0.8 × 0.75 =
             // 60%). Together with the 20% reported above, a finished run adds up to 100%.
-            IProgressReporter chunk1 = progressReporter.CreateChild(0.80f);
+            IProgressReporter chunk1 = progressReporter?.CreateChild(0.80f);
             try
             {
                 // 2: Load 3D (20%)
@@ -296,7 +296,7 @@ namespace DorviLin
                 // RequestClashDetectionTests call, and GetAllClashTests depends on the loaded
                 // tests.
                 await ClashDetection.ClashTestsManager.Instance.InitializeAPIAndLoadClashTestsAsync(context.CancellationToken);
-                var (sceneState, load3dResult) = await global::Scene3DHelper.Load3dAsync(context.CancellationToken, new SilentReporter(logger, chunk1.CreateChild(0.25f)));
+                var (sceneState, load3dResult) = await global::Scene3DHelper.Load3dAsync(context.CancellationToken, new SilentReporter(logger, chunk1?.CreateChild(0.25f)));
                 
                 logger.Report(MessageLevel.Info, "Finish the scene loading", $"Result: {load3dResult}, Scene state: {sceneState}");
                 
@@ -320,7 +320,7 @@ namespace DorviLin
                 var tests = GetAllClashTests(settings);
                 // ReviewedOnly is passed through as given. The test list may be null when there
                 // are no visible tests.
-                var runCDStatus = await ClashHelper.RunCDOperationInSilentModeAsync(clashTestsManagerOperation.Value, input.Settings.ReviewedOnly, tests, new SilentReporter(logger, chunk1.CreateChild(0.75f)), context.CancellationToken);
+                var runCDStatus = await ClashHelper.RunCDOperationInSilentModeAsync(clashTestsManagerOperation.Value, input.Settings.ReviewedOnly, tests, new SilentReporter(logger, chunk1?.CreateChild(0.75f)), context.CancellationToken);
 
                 // The chunk is set to 1 at the end, so the progress reaches 100% even if the run
                 // reported less.
