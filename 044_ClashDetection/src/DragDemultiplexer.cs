@@ -227,5 +227,9 @@ public sealed class DragDemultiplexer : UIBehaviour,
 	public void OnPointerUp(PointerEventData eventData)
 	{
 		IsPointerHolded = false;
+		if (!eventData.dragging)
+		{
+			Output = OutputEnum.None;
+		}
 	}
 }
