@@ -212,20 +212,25 @@ namespace DropDownList
             {
                 return;
             }
+            // Title is captured before the build, since ClearList resets it to the placeholder.
+            string selectId = Title;
+            bool finished = false;
             Action<bool> action = (result) =>
             {
                 if (result)
                 {
-                    // Title is captured after the build, when ClearList has already reset it, so
-                    // it holds the placeholder text unless something set it during the build.
-                    string selectId = Title;
                     Select(selectId);
                 }
+                finished = true;
                 coroutine = null;
             };
 
             var buildListEnumerator = BuildList(action);
-            coroutine = StartCoroutine(buildListEnumerator);
+            Coroutine started = StartCoroutine(buildListEnumerator);
+            if (!finished)
+            {
+                coroutine = started;
+            }
         }
 
         private void AddItem2Gallery(iGUIListItem item)
