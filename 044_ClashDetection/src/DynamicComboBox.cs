@@ -128,7 +128,8 @@ public sealed class DynamicComboBox : MonoBehaviour
     {
         this._isExpanded = false;
         expandElement.CurrentState = 0;
-        itemsGroupElement.enabled = false;
+        itemsGroupElement.Holder.setEnabled(false);
+        FireRepaintRequest();
     }
 
     //Unity events
