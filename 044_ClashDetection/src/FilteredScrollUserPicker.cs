@@ -144,6 +144,10 @@ public sealed class FilteredScrollUserPicker : FilteredScroll<PickUserListBuilde
 				SelectedUser = newitem;
 			}
 		}
+		if (SelectedUser != null && !items.Contains(SelectedUser))
+		{
+			SelectedUser = null;
+		}
 		FireRequestToRefresh();
 	}
 
