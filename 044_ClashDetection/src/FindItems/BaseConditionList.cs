@@ -315,6 +315,13 @@ namespace FindItems
         public void ResetToDefaultState()
         {
             ReleaseChildren();
+            foreach (IItemPresenter presenter in allPresenters)
+            {
+                if (presenter is IConditionLikeItemPresenter conditionLike)
+                    consumersQueue.Unregister(conditionLike);
+                else if (presenter is AddTokenPresenter addToken)
+                    consumersQueue.Unregister(addToken);
+            }
             
             searchWithinPresenter.Clear();
             allPresenters.Clear();
