@@ -41,13 +41,13 @@ namespace FindItems
         {
             foreach (var item in itemPresenters)
             {
-                if (!CheckConditionValidityIgnoreBatched(item))
+                if (CheckConditionValidityIgnoreBatched(item))
                 {
-                    return false;
+                    return true;
                 }
             }
 
-            return true;
+            return false;
         }
 
         /// <summary>
@@ -60,7 +60,7 @@ namespace FindItems
             {
                 // skip checking validity for batched presenter, since we want it to change not only validating
                 // condition, but a whole search set
-                return true;
+                return false;
             }
             
             if (itemPresenter is IConditionLikeItemPresenter singleCondition)
