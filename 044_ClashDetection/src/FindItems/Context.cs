@@ -96,14 +96,15 @@ namespace FindItems
 		public void AddPropertyConditions(List<AttribValue> attribValues, PropertyCondition.FlagsEnum flags)
 		{
 			var conditions = HelperV5.Convert(attribValues, flags);
-			// Unlike the other add paths, this one leaves the flags dropdown as it is.
+			// Like the other add paths, this one refreshes the flags dropdown from the list.
 			conditionList.TryAddConditions(null, conditions);
+			RefreshFlagsStateFromList();
 		}
 
 		public void RefreshByPropertyConditions(List<AttribValue> attribValues, PropertyCondition.FlagsEnum flags)
 		{
-			// Reset before adding sets the dropdown to ALL, matching the flags of the conditions
-			// just added only if they agree.
+			// Reset before adding clears the list; the dropdown then follows the flags of the
+			// conditions just added.
 			ResetToDefaultState();
 			AddPropertyConditions(attribValues, flags);
 		}
