@@ -237,7 +237,7 @@ public class GUIMarkerChat : MonoBehaviour, iMarkerPanel, IChatItemsClickHandler
 	{
 		if (!IsVisibleOnSceen.Value)
 		{
-			markerComponent = null;
+			Clear();
 			changeAccumulator.FullRefresh = true;
 			changeAccumulator.Marker = comp;
 			return;
