@@ -864,8 +864,8 @@ public partial class GUIMarkersList6 : MonoBehaviour, input2.IToggleConsumer
 	}
 
 	/// <summary>
-	/// commonMultiSelectBar gets new listeners each time a mode shows it, so its listeners are
-	/// cleared here to stop handlers from piling up. The other bars are wired once in Awake and
+	/// commonMultiSelectBar and generateQrCodesSelectBar get new listeners each time a mode shows
+	/// them, so their listeners are cleared here to stop handlers from piling up. The other bars are wired once in Awake and
 	/// keep theirs.
 	/// </summary>
 	public void HideCurrentMode()
@@ -881,7 +881,7 @@ public partial class GUIMarkersList6 : MonoBehaviour, input2.IToggleConsumer
 		metatagSelectBar.Hide();
 		deleteSelectBar.Hide();
 		multiSelectBar.Hide();
-		generateQrCodesSelectBar.Hide();
+		generateQrCodesSelectBar.Hide(clearAllListeners: true);
 		commonMultiSelectBar.Hide(clearAllListeners: true);
 
 		SetIsSearchBarVisible(true);
@@ -1204,8 +1204,8 @@ public partial class GUIMarkersList6 : MonoBehaviour, input2.IToggleConsumer
 	}
 
 	/// <summary>
-	/// GENERATE_QR_CODES listeners are added every time this runs, and Hide does not remove them,
-	/// so repeated openings add duplicate handlers to this bar.
+	/// GENERATE_QR_CODES listeners are added every time this runs, and HideCurrentMode removes them
+	/// when the mode closes.
 	/// </summary>
 	public void ShowGenerateQrCodesView()
 	{

@@ -236,6 +236,37 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
+        public void Generating_QR_codes_opened_a_second_time_ends_once_on_Done()
+        {
+            var issues = UnityEngine.Object.FindObjectOfType<viewer::GUIMarkers>();
+            var list = issues.markersList;
+            var panels = IssueTrackerModesTests.Part<UnityEngine.Component>(issues, "panelsToolbar").gameObject;
+            var panelsWas = panels.activeSelf;
+            var bar = IssueTrackerModesTests.Part<object>(list, "generateQrCodesSelectBar");
+            UnityEngine.UI.Button Button(string name) => (UnityEngine.UI.Button)bar.GetType().GetField(name).GetValue(bar);
+            // the toolbar's Generate QR codes entry, as GUIMarkers handles it
+            void Open() => typeof(viewer::GUIMarkers).GetMethod("ShowGenerateQrCodesView", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(issues, null);
+            int done = 0;
+            Action count = () => done++;
+            list.OnGenerateQrCodesDone += count;
+            try
+            {
+                Open();
+                Button("cancelButton").onClick.Invoke();
+                Open();
+                Button("doneButton").onClick.Invoke();
+                Assert.Equal(2, done); // once for Cancel, once for Done
+                Assert.False(list.IsInGenerateQrCodesMode());
+            }
+            finally
+            {
+                list.OnGenerateQrCodesDone -= count;
+                list.HideCurrentMode();
+                panels.SetActive(panelsWas);
+            }
+        }
+
+        [Fact]
         public async Task Issues_without_a_deadline_sort_after_dated_ones_and_first_when_descending()
         {
             foreach (var title in new[] { "Leak", "Crack", "Gap" })
