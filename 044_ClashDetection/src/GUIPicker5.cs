@@ -50,8 +50,8 @@ public class GUIPicker5<T, G> : MonoBehaviour where G : AdvancedToggle5<T> {
             var item = elemObject.GetComponent<G>();
             item.SetData(datas[i]);
             item.SetState(false);
-            // Copies the loop variable so each click handler keeps its own index.
-            var index = i;
+            // Captures this toggle's position in the list so each click handler keeps its own index.
+            var index = toggles.Count;
             item.clickCallback += () => OnElemClick(item, index);
             toggles.Add(item);
         }
