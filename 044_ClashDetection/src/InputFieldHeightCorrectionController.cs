@@ -10,7 +10,16 @@ public class InputFieldHeightCorrectionController : MonoBehaviour {
 
     void Awake() {
         RefreshCorrectionHeight();
-        Singleton<collaboration.iGUICollaborationAdminPanelWindow>.Instance.onVisibilityChanged += (isVisible) => RefreshCorrectionHeight();
+        Singleton<collaboration.iGUICollaborationAdminPanelWindow>.Instance.onVisibilityChanged += OnAdminPanelVisibilityChanged;
+    }
+
+    void OnDestroy() {
+        if (Singleton<collaboration.iGUICollaborationAdminPanelWindow>.IsInstantiated())
+            Singleton<collaboration.iGUICollaborationAdminPanelWindow>.Instance.onVisibilityChanged -= OnAdminPanelVisibilityChanged;
+    }
+
+    private void OnAdminPanelVisibilityChanged(bool isVisible) {
+        RefreshCorrectionHeight();
     }
 
     private void RefreshCorrectionHeight() {
