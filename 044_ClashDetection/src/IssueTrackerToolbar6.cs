@@ -191,8 +191,9 @@ public class IssueTrackerToolbar6 : MonoBehaviour, IToggleConsumer, IConsumer
 		moreToggle.OnClick.AddListener(BuildMoreContextMenuAndOpenIt);
 
 		// Clash group mode of the shared markers list disables the common, import and export
-		// actions through notClashGroupMode. It updates only when the list raises a state change.
+		// actions through notClashGroupMode. It is read from the list here and then updated on each state change.
 		GUIMarkersList6.Instance.OnStateChanged += HandleListStateChanged;
+		notClashGroupMode.Value = !GUIMarkersList6.Instance.isClashGroupMode;
 	}
 
 	public void RefreshRulerButton(IconButtonConnection connection)
