@@ -100,6 +100,8 @@ public static class IssuesExporter
 
         used = true;
 
+        try {
+
         // The BCF path is taken for updates and for ".bcf" files only; the "bcfzip" extension is
         // not matched here.
         if (IsUpdateBCF || path.GetFileExtensionNoDot().ToLower() == IssuesExporter.Bcf21Ext) {
@@ -128,6 +130,10 @@ public static class IssuesExporter
             }
         } else {
             await exportLoginCheckBcf(selectedMarkers);
+        }
+        } catch {
+            used = false;
+            throw;
         }
 
         async Task exportLoginCheckBcf(List<vim.Marker> markers) {
