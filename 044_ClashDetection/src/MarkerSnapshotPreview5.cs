@@ -64,6 +64,8 @@ public class MarkerSnapshotPreview5 : MonoBehaviour {
 
     private bool viewportDirty;
 
+    private int imageRequestId;
+
     private int marginRight;
 
     public event System.Action<Vector2> doubleClick;
@@ -260,6 +262,7 @@ public class MarkerSnapshotPreview5 : MonoBehaviour {
     }
 
     public void Clear() {
+        imageRequestId++;
         gestureEnableFlags.Set((int)eGestureEnableFlags.ImgLoaded, false);
         SetPreview(null);
         markupsDrawer.Visible = false;
@@ -278,7 +281,13 @@ public class MarkerSnapshotPreview5 : MonoBehaviour {
         }
         // The indicator stays on through the second step, downloading the image itself.
         ToggleIndicator(true);
-        aux.ProjectHelperShared.RequestToDownloadImage(path, true, FilterMode.Point, OnRequestComplete);
+        var requestId = imageRequestId;
+        aux.ProjectHelperShared.RequestToDownloadImage(path, true, FilterMode.Point, (texture) => {
+            // A download that finishes after the preview was cleared or changed is dropped.
+            if (requestId != imageRequestId)
+                return;
+            OnRequestComplete(texture);
+        });
     }
 
     private void ToggleBackgrounds(bool showImage) {
