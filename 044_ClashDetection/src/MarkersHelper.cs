@@ -228,8 +228,10 @@ public static class MarkersHelper
                 selectedIndex = openedIndex;
         }
 
-        // refreshData[selectedIndex] throws if no issue sheet matched a project sheet, because the
-        // list is then empty.
+        // Nothing is offered if no issue sheet matched a project sheet, because the list is then
+        // empty.
+        if (issueSheets.Count == 0)
+            return;
         var refreshData = issueSheets.ConvertAll(s => new IssueTrackerSelectDocumentPanel6.RefreshData(s, defaultSheet?.UUID == s.UUID));
         IssueTrackerScreen.Instance.selectDocumentPanel.Open(markerComp.data, refreshData, refreshData[selectedIndex], selected =>
         {
