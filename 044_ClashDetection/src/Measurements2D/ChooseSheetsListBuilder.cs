@@ -120,10 +120,7 @@ namespace Measurements2D
 
 			if (presenter.isFiltered)
 			{
-				if (presenter.IsViewExist)
-				{
-					presenter.RunActionRecursive(item => item.Release());
-				}
+				presenter.RunActionRecursive(item => item.Release());
 				return y;
 			}
 
