@@ -35,6 +35,8 @@ IMessageBoxPopup, IMessageBoxAsync, IMessageBoxWithRememberedChoiceAsync
     private bool _doesNeedRepaint;
     private MessageBoxContext viewContext;
     private RememberChoiceParams rememberChoiceParams;
+    private int shownCount;
+    private Action onReplaced;
     private readonly EventedProperty<bool> VisibleProp = new EventedProperty<bool>();
     private readonly EventedProperty<string> Message = new EventedProperty<string>(string.Empty);
     private readonly EventedProperty<bool> RememberChoice = new EventedProperty<bool>(false);
@@ -355,6 +357,9 @@ IMessageBoxPopup, IMessageBoxAsync, IMessageBoxWithRememberedChoiceAsync
         // the new message and buttons replace the old ones.
         if (FeaturesController.Instance.ChangeCurrentState(ScreensEnum.MEASSAGE_BOX) || FeaturesController.Instance.CurrentState == ScreensEnum.MEASSAGE_BOX)
         {
+            shownCount++;
+            var replaced = onReplaced;
+            onReplaced = null;
             Message.Value = message;
             this.viewContext = viewContext;
             this.rememberChoiceParams = rememberChoiceParams;
@@ -362,6 +367,7 @@ IMessageBoxPopup, IMessageBoxAsync, IMessageBoxWithRememberedChoiceAsync
             // answer does not carry over.
             RememberChoice.Value = rememberChoiceParams.RememberChoiceDefaultState;
             IsVisible = true;
+            replaced?.Invoke();
         }
     }
 
@@ -560,9 +566,13 @@ IMessageBoxPopup, IMessageBoxAsync, IMessageBoxWithRememberedChoiceAsync
                 DecisionHotkey3 = hasTitle3 ? EnumUtil.FromInt<KeyCode>((int)viewParams.DecisionHotkey3, KeyCode.None) : KeyCode.None,
             };
 
-            // The waiter completes only from a button reaction or from cancellation; the toggle
-            // state is read at click time, not when the box opens.
+            // The waiter completes only from a button reaction, from cancellation or when a newer
+            // message replaces the box; the toggle state is read at click time, not when the box opens.
+            var shownBefore = shownCount;
             ShowMessage(message, viewParams2, rememberChoiceParams);
+            if (shownCount == shownBefore)
+                return canceledResult;
+            onReplaced = () => decisionWaiter.TrySetCanceled();
             return await decisionWaiter.Task;
         }
         catch

@@ -208,5 +208,33 @@ namespace Program.Tests.Viewer
             Assert.NotNull(V.SingletonShared<viewer::ClashDetection.IClashTestsManager>.Instance);
             viewer.Frames(2);
         }
+
+        /// <summary>Issue 63: an awaited message box (IMessageBoxAsync) that a newer message replaces answers cancelled,
+        /// so its caller goes on; the newer one closes with its OK.</summary>
+        [Fact]
+        public void An_awaited_message_box_that_a_newer_message_replaces_answers_cancelled()
+        {
+            var box = V.SingletonShared<viewer::IMessageBoxPopup>.Instance;
+            var features = viewer::application.logic.FeaturesController.Instance;
+            var state = features.CurrentState;
+            var first = ((viewer::IMessageBoxAsync)box).ShowInformation("First", "OK");
+            for (int i = 0; i < 200 && features.CurrentState != viewer::application.logic.ScreensEnum.MEASSAGE_BOX; i++, System.Threading.Thread.Sleep(5))
+                viewer.Frames(1);
+            try
+            {
+                Assert.Equal(viewer::application.logic.ScreensEnum.MEASSAGE_BOX, features.CurrentState);
+                box.ShowInformation("Second", "OK", (Action)null);
+                for (int i = 0; i < 200 && !first.IsCompleted; i++, System.Threading.Thread.Sleep(5))
+                    viewer.Frames(1);
+                Assert.True(first.IsCompleted, "the replaced box's caller still waits");
+                Assert.Equal(viewer::@async.UserDecisionEnum.USER_DECISION_CANCELED, first.Result);
+            }
+            finally
+            {
+                box.ApplyDecision(viewer::@async.UserDecisionEnum.USER_DECISION_1);
+                viewer.Frames(2);
+            }
+            Assert.Equal(state, features.CurrentState);
+        }
     }
 }
