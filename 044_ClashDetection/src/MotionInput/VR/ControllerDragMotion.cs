@@ -29,7 +29,7 @@ namespace MotionInput.VR
 				RaiseMotionStartEvent(this, CalculateData());
 			}
 
-			if (CheckUp())
+			if (CheckUp() && _inDrag)
 			{
 				_inDrag = false;
 				RaiseMotionStopEvent(this, CalculateData());
