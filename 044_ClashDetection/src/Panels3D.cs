@@ -1135,9 +1135,9 @@ public class Panels3D : IConsumer, RoomsInScene5.IConnection
 	
 	private void Toggle(IWindowPresenter3D panel)
 	{
-		// Any state other than CLOSED, including deactivated or not initialized, counts as open
+		// Any state other than CLOSED or not initialized, including deactivated, counts as open
 		// and is closed by a toggle.
-		if (panel.state != WindowState.CLOSED)
+		if (panel.state != WindowState.CLOSED && panel.state != WindowState.NOT_INITIALIZED)
 		{
 			SetClosed(panel);
 		}
