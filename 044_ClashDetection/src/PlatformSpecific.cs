@@ -342,10 +342,12 @@ public class PlatformSpecific : IPlatformSpecific {
       return Singleton<BottomToolbar_ui7>.Instance.GetClusterRadiusLogic();
     }
 
+    private bool bottomToolbarWasActive;
+
     /// <summary>
     /// Called with false before the capture and with true after it. Overlays (crosshair, markers,
-    /// toasts, toolbars) are hidden for the capture. Markers and the top toolbar are restored
-    /// afterwards, but the bottom toolbar and the hidden toast are not turned back on here.
+    /// toasts, toolbars) are hidden for the capture. Markers, the top toolbar and a bottom toolbar
+    /// that was shown are restored afterwards, but the hidden toast is not turned back on here.
     /// </summary>
     public void ToggleViewOnScreenshot(bool finishedScreenshot) {
       ViewerIglooControllerBridge igloo = Singleton<ViewerIglooControllerBridge>.Instance;
@@ -357,7 +359,10 @@ public class PlatformSpecific : IPlatformSpecific {
       Singleton<Markers2>.Instance.ToggleMarkersForScreenShot(!finishedScreenshot);
       if (!finishedScreenshot) {
         Notifications.ToastNotificationManager.Instance.HideCurrent();
+        bottomToolbarWasActive = BottomToolbar_ui7.Instance.IsActive;
         BottomToolbar_ui7.Instance.IsActive = false;
+      } else if (bottomToolbarWasActive) {
+        BottomToolbar_ui7.Instance.IsActive = true;
       }
 
       Singleton<SuperTopToolbar>.Instance.forceHideOnScreenShot = !finishedScreenshot;
