@@ -45,13 +45,13 @@ public sealed class PreferencesLayoutController : MonoBehaviour
 
     private void Awake()
     {
-        // The handler runs once straight away with the starting width, and after that only when
-        // the centred/not-centred flag changes.
+        // The handler runs once straight away with the starting width, and after that whenever
+        // the width changes.
         var initialWidth = Mathf.FloorToInt(RectTransform.rect.width);
         _currentWidth = new EventedProperty<int>(initialWidth);
         _currentWidth.
-            Map(width => width >= widthAtWhichContentIsCentered).
-            SetHandlerAndCall(CenterContent);
+            Map(width => width).
+            SetHandlerAndCall(width => CenterContent(width >= widthAtWhichContentIsCentered));
     }
 
     private void OnRectTransformDimensionsChange()
