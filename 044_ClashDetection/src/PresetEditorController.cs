@@ -560,10 +560,10 @@ public class PresetEditorController : MonoBehaviour, IGestureHandler, IInteracta
 
     public void SelectPreset(PropertiesPresetData preset)
     {
-        // SelectPreset reads preset.GUID, so a null preset will fail on the lookup that follows.
+        // A null preset only clears the selection, because the lookup that follows is skipped.
         Selection.ClearSelection(preset == null);
 
-        var presenter = presetList.list.Find(p => p.preset.GUID == preset.GUID);
+        var presenter = preset == null ? null : presetList.list.Find(p => p.preset.GUID == preset.GUID);
         if (presenter != null)
             Selection.ToggleIsSelected(presenter, true, true);
     }
