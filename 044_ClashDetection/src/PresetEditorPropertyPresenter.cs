@@ -130,9 +130,9 @@ public class PresetEditorPropertyPresenter : Presenter<PresetEditorElementProper
         else
         {
             bool isTop = false;
-            // The dividing line is GetPositionY, the bottom edge of the drop area. For example,
-            // with center y = 300 and height 84 the line is 258, so any pointer in the area lies
-            // above it.
+            // The dividing line is GetPositionY, the middle of the drop area. For example, with
+            // center y = 300 and height 84 the line is 300, so the upper half shows the top border
+            // and the lower half the bottom border.
             if (UnityHelpersShared.AdoptUIToScreen(mouse).y > GetPositionY())
             {
                 isTop = true;
@@ -170,13 +170,13 @@ public class PresetEditorPropertyPresenter : Presenter<PresetEditorElementProper
     }
 
     /// <summary>
-    /// Gives the drop area's bottom edge in world space, or 0 without a view.
+    /// Gives the drop area's middle in world space, or 0 without a view.
     /// </summary>
     public float GetPositionY()
     {
         if (IsViewExist)
         {
-            return View.dropArea.position.y - View.dropArea.rect.height / 2f;
+            return View.dropArea.position.y;
         }
         return 0f;
     }
