@@ -143,7 +143,7 @@ public class ProjectOptimizationTab : TabScreen
 
     /// <summary>
     /// Unsubscribing here stops events from reaching a hidden tab; any changes not applied are
-    /// reverted once the tab has disappeared.
+    /// reverted as the tab disappears.
     /// </summary>
     public override void ViewWillDisappear()
     {
@@ -152,6 +152,7 @@ public class ProjectOptimizationTab : TabScreen
         if (Model != null)
         {
             UnSubscribe(Model);
+            Model.Revert();
             Model = null;
         }
     }
