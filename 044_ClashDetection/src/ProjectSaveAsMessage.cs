@@ -133,6 +133,7 @@ public class ProjectSaveAsMessage : MonoBehaviour, input2.IToggleConsumer
 
     private void Start()
     {
+        StartCoroutine(CheckIfKeyboardIsOut());
     }
 
     public void Show(string str, Action<string> onFinish, Action onCancel)
