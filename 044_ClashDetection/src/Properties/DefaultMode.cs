@@ -39,11 +39,12 @@ namespace Properties
 				return;
 			}
 			
-			// Zero selected shows the empty state without stopping a running loader; two or more
+			// Zero selected stops a running loader and shows the empty state; two or more
 			// show the multi-entity view.
 			var countSelected = model.CountSelected;
 			if (countSelected == 0)
 			{
+				StopLoader();
 				context.SetIsNoItemsSelectedEnabled();
 				return;
 			}
