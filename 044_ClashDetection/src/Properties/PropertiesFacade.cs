@@ -1267,6 +1267,7 @@ namespace Properties
             var modelNodeId = SceneBuilder.Instance?.TreeModel?.LastInteracted;
             if (modelNodeId.HasValue)
             {
+                entityListBuffer.Clear();
                 entityListBuffer.Add(modelNodeId.Value);
                 Action<bool> onComplete = delegate(bool hasChanges)
                 {
