@@ -105,12 +105,15 @@ public class PropertyConditionLayout : MonoBehaviour
         {
             posX = RefreshChildSizeAndPos(categoryDropdown, catWidth, catHeight, posX, posY);
             posY -= categoryDropdown.Height + spacing.y;
+            posX = padding.left;
 
             posX = RefreshChildSizeAndPos(propertyDropdown, propWidth, propHeight, posX, posY);
             posY -= propertyDropdown.Height + spacing.y;
+            posX = padding.left;
 
             posX = RefreshChildSizeAndPos(operationDropdown, opWidth, opHeight, posX, posY);
             posY -= operationDropdown.Height + spacing.y;
+            posX = padding.left;
 
             posX = RefreshChildSizeAndPos(valueDropdown, valWidth, valHeight, posX, posY);
         }
