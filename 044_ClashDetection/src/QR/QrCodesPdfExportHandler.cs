@@ -71,9 +71,9 @@ namespace QR
                 IInteractableProgressReporter qrgenProgress = pr.CreateInteractableChild(0.75f);
                 while (true)
                 {
-                    // Each retry runs generation again from the first item while pages keeps what
-                    // earlier attempts added, so a retry after a partial failure can end with more
-                    // pages than items.
+                    // Each retry runs generation again from the first item, so pages is cleared
+                    // first to drop what earlier attempts added.
+                    pages.Clear();
                     var resultQr = await GenerateQrPages(dataWithUrlList, layout, nameExtractor, pages, qrgenProgress,
                         ctx.CancellationToken);
                     if (resultQr.IsOk)
