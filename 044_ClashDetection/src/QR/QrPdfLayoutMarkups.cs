@@ -132,11 +132,8 @@ namespace QR
 			(float textWidthUnits, float textHeightUnits) = VectorDocumentProcessor.GetTextExtents(text, fontSizeUnits, vectorStyle, wrapMode, trimMode, rectUnits.x, rectUnits.y);
 			
 			// The box is shrunk to the measured text height, so the drawn box fits the text rather
-			// than the requested rect.
-			float heightResizeUnits = rectUnits.y - textHeightUnits;
-			
+			// than the requested rect. Its top stays at the requested position.
 			rectUnits.y = textHeightUnits;
-			rectPoints.position = new Vector2(rectPoints.position.x, rectPoints.position.y - heightResizeUnits);
 			
 			Vector2 positionUnits = pdfCoords.TransformToMarkupsCoordinateUnits(rectPoints.position);
 			

@@ -224,6 +224,25 @@ namespace Program.Tests.Viewer
             AssertCode(page, issues[0].Item2);
         }
 
+        /// <summary>Issue 63: a field's name and its value, each drawn in a box shrunk to its text, keep the top they
+        /// were given: both on the field's line.</summary>
+        [Fact]
+        public async Task A_fields_name_and_value_are_drawn_on_one_line()
+        {
+            var issues = await Issues("Gap");
+            Environment.SetEnvironmentVariable(SaveFolder, folder);
+
+            var res = Frames(viewer::QR.QrCodesPdfExportHandler.Export(issues, viewer::QR.QrPdfLayout.IssueA4));
+
+            Assert.True(res.IsOk, res.ToString());
+            var page = Assert.Single(Pages(Assert.Single(Directory.GetFiles(folder))));
+            var texts = System.Text.RegularExpressions.Regex.Matches(page, @"([-\d.]+) Td \((.*?)\) Tj")
+                .Cast<System.Text.RegularExpressions.Match>().ToList();
+            int value = texts.FindIndex(m => System.Text.RegularExpressions.Regex.IsMatch(m.Groups[2].Value, @"^ +" + issues[0].Item1.Id + "$"));
+            Assert.True(value > 0, page);
+            Assert.Equal(texts[value - 1].Groups[1].Value, texts[value].Groups[1].Value); // the id's name before it
+        }
+
         [Fact]
         public async Task A_cancelled_save_dialog_writes_nothing_and_an_empty_export_asks_for_no_file()
         {
