@@ -54,9 +54,9 @@ public sealed partial class ResolutionFixer : MonoBehaviour //   in this class a
     void SetMaxSizeInFullScreenMode()
     {
         var (w, h) = DisplayResolution;
-        // The request is skipped when the screen already matches the display size, which avoids a
-        // redundant mode change and save.
-        if (Screen.width == w && Screen.height == h)
+        // The request is skipped when the screen already matches the display size and mode, which
+        // avoids a redundant mode change and save.
+        if (Screen.width == w && Screen.height == h && PlatformHelper.WindowStateMode == FullScreenMode.FullScreenWindow)
         {
             LogAfterAppStarts.Log($"___ set up FULLSCREEN mode was skipped");
             return;
@@ -73,7 +73,7 @@ public sealed partial class ResolutionFixer : MonoBehaviour //   in this class a
     void SetMaxSizeInMaximizedScreenMode()
     {
         var (w, h) = DisplayResolution;
-        if (Screen.width == w && Screen.height == h)
+        if (Screen.width == w && Screen.height == h && PlatformHelper.WindowStateMode == FullScreenMode.MaximizedWindow)
         {
             LogAfterAppStarts.Log($"___ set up MAXIMIZED mode was skipped");
             return;
