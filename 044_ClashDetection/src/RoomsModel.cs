@@ -308,9 +308,10 @@ public sealed class RoomsModel
             return -1;
 
         // Starts at 1 because node 0 is the current level; each earlier level adds one node for
-        // itself plus one per room. This counts every room in the level's list, including ones
-        // FormDataCaches skipped as duplicates.
+        // itself plus one per room. A room already counted under an earlier level is not counted
+        // again, matching FormDataCaches.
         int res = 1;
+        var countedRooms = new HashSet<EntityID>();
         foreach (var level in OrderedLevels)
         {
             if (lvl == level)
@@ -318,7 +319,7 @@ public sealed class RoomsModel
 
             var rooms = GetRoomsForLevel(level);
             if (rooms != null)
-                res += rooms.Count;
+                res += rooms.Count(r => countedRooms.Add(r.EntityId));
             res++;
         }
         return res;
@@ -371,7 +372,7 @@ public sealed class RoomsModel
         if (level == CurrentLevel)
         {
             List<SceneBuilder.RoomData> list = new();
-            foreach (var room in OrderedRooms)
+            foreach (var room in OrderedRooms ?? Enumerable.Empty<SceneBuilder.RoomData>())
             {
                 if (room.LevelMem?.elevation is { } roomLevel &&
                     SceneHelper.IsObjectMatchHeight(roomLevel, CurrentLevel.elevation))
@@ -553,8 +554,7 @@ public sealed class RoomsModel
                 {
                     var room = rooms[index];
                     // A room that spans several levels is listed under each of them but gets a
-                    // node only under the first level, so node ids stop matching
-                    // GetNodeIdForLevel's count for the levels after it.
+                    // node only under the first level.
                     if (entityId2nodeId.ContainsKey(room.EntityId))
                         continue;
                     nodeId++;
