@@ -42,6 +42,11 @@ namespace RulerSystem
             UnitsChangedEvent += UnitsChangedHandler;
         }
 
+        private void OnDestroy()
+        {
+            CurrentSettings.SlopeUnitsChanged -= UnitsChanged;
+        }
+
         private void UnitsChanged(SlopeUnitsEnum newUnits)
         {
             // Echoes from the setting do not write back, because UnitsChange ignores a value that
