@@ -41,6 +41,11 @@ namespace RulerSystem
             UnitsChangedEvent += UnitsChangedHandler;
         }
 
+        private void OnDestroy()
+        {
+            CurrentSettings.LinearUnits.OnChanged -= UnitsChanged;
+        }
+
         private void UnitsChanged(UnitsEnum newUnits)
         {
             CurrentValue = newUnits;
