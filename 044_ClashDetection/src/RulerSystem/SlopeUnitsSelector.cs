@@ -42,9 +42,10 @@ namespace RulerSystem
             UnitsChangedEvent += UnitsChangedHandler;
         }
 
-        private void OnDestroy()
+        protected override void OnDestroy()
         {
             CurrentSettings.SlopeUnitsChanged -= UnitsChanged;
+            base.OnDestroy();
         }
 
         private void UnitsChanged(SlopeUnitsEnum newUnits)

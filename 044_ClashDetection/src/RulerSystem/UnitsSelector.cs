@@ -41,9 +41,10 @@ namespace RulerSystem
             UnitsChangedEvent += UnitsChangedHandler;
         }
 
-        private void OnDestroy()
+        protected override void OnDestroy()
         {
             CurrentSettings.LinearUnits.OnChanged -= UnitsChanged;
+            base.OnDestroy();
         }
 
         private void UnitsChanged(UnitsEnum newUnits)

@@ -21,6 +21,7 @@ namespace RulerSystem
 
         private TUnitsEnum _currentUnitsValue;
         private UnitsDataBase _currentDataBase;
+        private bool _isValueSet;
 
         protected List<UnitsDataBase> DataBasesByUnits;
 
@@ -37,6 +38,11 @@ namespace RulerSystem
 
             Localize();
             Localization.LocalizationImpl.Instance.OnLanguageWasChanged += Localize;
+        }
+
+        protected virtual void OnDestroy()
+        {
+            Localization.LocalizationImpl.Instance.OnLanguageWasChanged -= Localize;
         }
 
         private void Localize()
@@ -76,7 +82,7 @@ namespace RulerSystem
         /// </summary>
         private void UnitsChange(TUnitsEnum units)
         {
-            if (!units.Equals(_currentUnitsValue))
+            if (!_isValueSet || !units.Equals(_currentUnitsValue))
             {
                 // A value with no button still becomes current; only the toggles are skipped.
                 var unitData = DataBasesByUnits.Find(x => x.UnitsType.Equals(units));
@@ -90,6 +96,7 @@ namespace RulerSystem
 
                 _currentDataBase = unitData;
                 _currentUnitsValue = units;
+                _isValueSet = true;
                 _selectedUnitsButton.text = GetLocalization(units);
 
                 UnitsChangedEvent.Invoke(units);

@@ -182,6 +182,17 @@ namespace Program.Tests.Viewer
             Assert.False(editor.gameObject.activeSelf);
         });
 
+        [Fact]
+        public void A_destroyed_units_selector_of_the_ruler_no_longer_follows_the_language()
+        {
+            var selector = new GameObject("UnitsSelector").AddComponent<viewer::RulerSystem.UnitsSelector>();
+            viewer.Frames(1);
+            UnityEngine.Object.Destroy(selector.gameObject);
+            var languageChanged = (Action)typeof(viewer::Localization.LocalizationImpl).GetField("OnLanguageWasChanged", BindingFlags.Instance | BindingFlags.NonPublic)
+                .GetValue(viewer::Localization.LocalizationImpl.Instance);
+            Assert.DoesNotContain(languageChanged?.GetInvocationList() ?? new Delegate[0], d => ReferenceEquals(d.Target, selector));
+        }
+
         static viewer::documents.ViewpointsManager Viewpoints => viewer::Scene.vimRoot.ViewpointsManager;
 
         [Fact]
