@@ -130,10 +130,11 @@ namespace SSet
             DataBridge.LoadSearchSets(allSearchSets);
             var folderGuidString = data.selectedFolderGuid.ToString();
 
-            // ToDictionary throws if two entries in the folder have the same name.
+            // When two entries in the folder have the same name, the first one is used.
             var existingNamesInFolder = allSearchSets
                 .Where(marker => marker.parent_guid == folderGuidString)
-                .ToDictionary(m => m.name, m => m.GUID);
+                .GroupBy(m => m.name)
+                .ToDictionary(g => g.Key, g => g.First().GUID);
 
             // When a new folder is made the name map is emptied, so every set goes into the new
             // folder as new.
