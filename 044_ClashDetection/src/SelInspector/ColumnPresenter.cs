@@ -34,13 +34,13 @@ namespace SelInspector
 		}
 
 		public void SetWidth(float width) {
-			// The stored width is clamped to the minimum of 70, but the view gets the raw value;
-			// e.g. 50 keeps Width at 70 while the view receives 50.
+			// The stored width is clamped to the minimum of 70, and the view gets the same value;
+			// e.g. 50 keeps Width at 70 and the view receives 70.
 			Width = Mathf.Max(MinWidth, width);
 			OnWidthChanged?.Invoke();
 			if (View != null)
 			{
-				View.Width = width;
+				View.Width = Width;
 			}
 		}
 
