@@ -96,8 +96,8 @@ namespace SelInspector
 				treeModel?.SetLastInteracted(row.GetEntity());
 				ToggleIsSelected(row, true);
 			}
-			// The clicked row becomes the anchor for later shift selection.
-			pivot = row.ID;
+			// A click without shift makes the clicked row the anchor for later shift selection.
+			if (!shift) pivot = row.ID;
 		}
 		
 		private void UnselectAll_ClickHandler()
