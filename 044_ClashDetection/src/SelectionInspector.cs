@@ -273,7 +273,8 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
 		bool canManageCurrentPreset = presetController.CanManageCurrentPreset;
 		// The new order is always remembered per preset GUID. It is written into the preset itself
 		// only when the user may manage it.
-		orderBuilder.ApplyColumnsOrderPreset(currentPreset, columns, canManageCurrentPreset);
+		var orderPreset = isPresetOverridedByDefault && !canManageCurrentPreset ? presetController.DefaultPreset : currentPreset;
+		orderBuilder.ApplyColumnsOrderPreset(orderPreset, columns, canManageCurrentPreset);
 		// If the preset cannot be edited, it is re-read with runInInactive false. RebuildOrder
 		// then applies the remembered order, and the call is deferred while the panel is hidden.
 		if (!canManageCurrentPreset) {
@@ -1169,9 +1170,10 @@ public class SelectionInspector : BaseWindowPresenter<SelectionInspectorViewer>,
 	}
 
 	private bool HasValueForRefresh() {
-		// Checks currentPreset, not the default preset applied in its place.
-		if (currentPreset != null) {
-			foreach (var attrib in currentPreset.attribs) {
+		// Checks the preset whose columns are shown, which may be the default preset.
+		var shownPreset = isPresetOverridedByDefault ? presetController.DefaultPreset : currentPreset;
+		if (shownPreset != null) {
+			foreach (var attrib in shownPreset.attribs) {
 				if (UnitsConverter.IsDouble(attrib.Get().ValueTypeAsDataTypeEnum)) {
 					return true;
 				}
