@@ -227,9 +227,9 @@ public class SheetImportElementView : MonoBehaviour, IView5
             startEditBtn.gameObject.SetActive(!model.isExcluded);
             rotateBtn.gameObject.SetActive(!model.isExcluded);
             disconnectBtn.gameObject.SetActive(!model.isExcluded);
-            // The change-connection button appears only for excluded rows, the reverse of the
+            // The change-connection button appears only for rows that are not excluded, like the
             // other actions.
-            changeConnectionBtn.gameObject.SetActive(model.isExcluded);
+            changeConnectionBtn.gameObject.SetActive(!model.isExcluded);
             // Connecting needs existing sheets in the project to pick from.
             connectBtn.gameObject.SetActive(HelperV5.IsProjectHasSheets() && !model.isExcluded);
         }
