@@ -291,16 +291,17 @@ public class SheetIssueTrackerMode : SheetModeBase, ITHandler
     private void CurrentVersionRequest_OnDone(CompareVersionRequest token, Sheet doc, MarkerComponent issue, SheetRevision sheetRevision)
     {
         // The result is applied only if this is still the latest request, the same issue is still
-        // selected and the same sheet is open. Otherwise the result is ignored and the progress
-        // indicator is left to the newer request or to Exit.
-        if (token == currentVersionRequest &&
-            markersList.selectedIssue == issue &&
-            doc.UUID == shared.SheetData?.sheetDoc.nn.UUID)
+        // selected and the same sheet is open. A reply to the latest request always clears it and
+        // the progress indicator; an older reply is ignored and leaves the indicator to the newer
+        // request or to Exit.
+        if (token == currentVersionRequest)
         {
             currentVersionRequest = null;
             ToggleCompareProgress(false);
 
-            if (sheetRevision != null)
+            if (sheetRevision != null &&
+                markersList.selectedIssue == issue &&
+                doc.UUID == shared.SheetData?.sheetDoc.nn.UUID)
             {
                 OnCompareIssue?.Invoke(sheetRevision);
             }
@@ -378,7 +379,7 @@ public class SheetIssueTrackerMode : SheetModeBase, ITHandler
 
         if (change.previousIssueWasNull && change.issue != null)
         {
-            if (MarkersHelperShared.IsMarkerCreatedOnSheet(change.issue.markerComponent.selectedData, sheetDocument.UUID))
+            if (sheetDocument != null && MarkersHelperShared.IsMarkerCreatedOnSheet(change.issue.markerComponent.selectedData, sheetDocument.UUID))
             {
                 issueModes.ToggleOn(eToggleIssueMode.Markup);
             }
