@@ -88,6 +88,11 @@ public class SheetNamingPicker : MonoBehaviour
         Localization.LocalizationImpl.Instance.OnLanguageWasChanged += LanguageChangedHandler;
     }
 
+    private void OnDestroy()
+    {
+        Localization.LocalizationImpl.Instance.OnLanguageWasChanged -= LanguageChangedHandler;
+    }
+
     /// <summary>
     /// Used to apply a mode for this dialog without changing the remembered user choice.
     /// </summary>
