@@ -76,7 +76,7 @@ public class ShowAllUnisolateLogic
 	}
 	private BtnState? TryGetUnisolateState()
 	{
-		List<SceneBuilder.VisualOperation>? visualOperations = SceneBuilder.Instance?.TreeModel.GetVisualOperations();
+		List<SceneBuilder.VisualOperation>? visualOperations = SceneBuilder.Instance?.TreeModel?.GetVisualOperations();
 		if (visualOperations != null)
 		{
 			// The first Isolate or Transparent operation decides the state: 1 for Isolate, 2 for
