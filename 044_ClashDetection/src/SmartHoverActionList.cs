@@ -46,6 +46,13 @@ public class SmartHoverActionList : IConsumer
 			onClick?.Invoke();
 		}
 
+		public void Detach()
+		{
+			button.OnClick -= Button_OnClick;
+			button.OnBeginHover -= Button_OnBeginHover;
+			button.OnEndHover -= Button_OnEndHover;
+		}
+
 		private void Button_OnClick()
 		{
 			onClick?.Invoke();
@@ -146,6 +153,7 @@ public class SmartHoverActionList : IConsumer
 		for(ButtonWrapper item = firstItem, nextItem; item != null; item = nextItem)
 		{
 			nextItem = item.Next;
+			item.Detach();
 			item.Prev = item.Next = null;
 		}
 		firstItem = lastItem = null;
