@@ -332,14 +332,25 @@ public sealed class SpellChecker : IDisposable
     }
 
     /// <summary>
-    /// An empty collection writes nothing and leaves any older file in place, so clearing a list
-    /// completely is not saved.
+    /// An empty collection writes nothing and deletes any older file, so a cleared list loads back
+    /// as empty.
     /// </summary>
     private void SaveWords(ICollection<string> collection, string path)
     {
         var count = collection.Count;
         if (count <= 0)
         {
+            try
+            {
+                if (File.Exists(path))
+                {
+                    File.Delete(path);
+                }
+            }
+            catch (Exception ex)
+            {
+                Debug.LogException(ex);
+            }
             return;
         }
 
