@@ -522,8 +522,8 @@ namespace Split.SheetViewer
 
         private void ProcessSheetOpen(SheetViewerOpenData openData, bool reloadSheet)
         {
-            // SetMode with no splitOpenData calls Close(true), which sets the current sheet back
-            // to null before the load below runs.
+            // SetMode with no splitOpenData switches to minimized mode, keeping the current sheet
+            // for the load below.
             SetMode(openData);
             // This runs either after the file loads (reload path) or at once with a null result
             // (focus-only path); offline state is updated only when a load result exists.
@@ -620,7 +620,7 @@ namespace Split.SheetViewer
                 SetSplitMode(openData.splitOpenData.Value);
             }
             else {
-                Close(true);
+                SetMinimizedMode();
             }
         }
 
