@@ -50,6 +50,7 @@ namespace Split.SheetViewer {
 		public override bool DragStart(Vector2 mouseFrom, Vector2 delta) {
 			if (IsMouseOverMarker(mouseFrom)) {
 				IsDraggingUserMarker = true;
+				unsmoothedCameraPos = UnityHelpersShared.Camera3d.transform.position;
 				
 				var viewerInstance = view.GetView();
 				// The marker's world position is divided by the UI scale so it is in the same
