@@ -54,12 +54,19 @@ public class StampsModeBottomToolbar : MonoBehaviour
         // reaching the toolbar.
         blocker.clickCallback += () => { };
 
-        observerUI5PopupsVisibility.OnChanged += anyPopupVisible =>
-        {
-            blocker.setEnabled(anyPopupVisible);
-            // The container rect is refreshed after the blocker changes so its layout picks up the
-            // change.
-            container.refreshRect();
-        };
+        observerUI5PopupsVisibility.OnChanged += OnUI5PopupsVisibilityChanged;
+    }
+
+    private void OnUI5PopupsVisibilityChanged(bool anyPopupVisible)
+    {
+        blocker.setEnabled(anyPopupVisible);
+        // The container rect is refreshed after the blocker changes so its layout picks up the
+        // change.
+        container.refreshRect();
+    }
+
+    private void OnDestroy()
+    {
+        observerUI5PopupsVisibility.OnChanged -= OnUI5PopupsVisibilityChanged;
     }
 }
