@@ -273,7 +273,7 @@ namespace TestFit
                 {
                     var hasActiveGroup = activeGroups.Contains(entity.Group);
                     var hasActiveParent = entity.HasAnyParentIn(selectedEntities);
-                    if(hasActiveGroup == false && hasActiveParent)
+                    if(hasActiveGroup == false && hasActiveParent && entity.Group != null)
                     {
                         // Reached only when hasActiveParent is true, which means the entity has a
                         // parent. Its Group is not null only if the entity was grouped earlier,
