@@ -216,16 +216,16 @@ public class TextContextMenuFull : MonoBehaviour, ITextContextMenuView
             UnityHelpersShared.ui3ScreenHeight - MainBottomToolbarExpanderer.Instance.BottomiPadOffsetHeight -
             screenBorderPadding;
 
-        // Prefers opening below the anchor, above the bottom toolbar offset. Otherwise it uses the
-        // anchor's top edge if that lies inside the top padding. As a last resort it clamps around
+        // Prefers opening below the anchor, above the bottom toolbar offset. Otherwise it opens
+        // above the anchor's top edge if that fits inside the top padding. As a last resort it clamps around
         // the mouse.
         if (yMax + currentHeight < properBottomBoundary)
         {
             finalY = yMax;
         }
-        else if (yMin - screenBorderPadding > 0f)
+        else if (yMin - currentHeight - screenBorderPadding > 0f)
         {
-            finalY = yMin;
+            finalY = yMin - currentHeight;
         }
         else
         {
