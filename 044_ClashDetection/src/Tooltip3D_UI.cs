@@ -145,6 +145,7 @@ public sealed class Tooltip3D_UI : MonoBehaviour, ITooltip3DView
     {
         this.initialPosition = position;
         this.IsVisible = true;
+        FireRepaintRequest();
     }
 
     Vector2 initialPosition;
@@ -209,7 +210,7 @@ public sealed class Tooltip3D_UI : MonoBehaviour, ITooltip3DView
             // The name/value share is clamped to 1:3 … 3:1 when the content is too wide.
             float @ratio = maxNameWidth / maxValueWidth;
             ratio = Mathf.Clamp(ratio, 1.0f / 3.0f, 3f);
-            nameWidth = Mathf.Min(width * ratio, nameWidth);
+            nameWidth = Mathf.Min((width - 2 * 9) * ratio / (1f + ratio), nameWidth);
         }
         else if (cell > 250f)
         {
