@@ -119,7 +119,7 @@ public class TooltipManager : MonoBehaviour
             }
 
             // Only the inner text is kept, dropping the color tags around it.
-            return match.Result(textCapture.Value);
+            return textCapture.Value;
         }
 
         if (string.IsNullOrEmpty(input))
