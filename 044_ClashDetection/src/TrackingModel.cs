@@ -284,7 +284,7 @@ public class TrackingModelImplementation : TrackingModel, IDisposable
             using (Stream strm = presentTrack.Body.GetStream(ContentSubtype.Sound))
             {
                 // deserialize
-                using (var fileStream = File.OpenWrite(SoundFilePath))
+                using (var fileStream = File.Create(SoundFilePath))
                 {
                     strm.CopyTo(fileStream);
                 }

@@ -5,7 +5,9 @@
 //     (nothing in the viewer hands the dialog's path to the exporter: the track screen's export button is disabled);
 //  2. a track's voice recorded (OGGMaker, handed the microphone's samples as TrackingPresenter hands them) and decoded
 //     for playback (TrackingPresenter.ConnectSound): the clip has the samples recorded;
-//  3. a cancelled video save dialog writes nothing.
+//  3. a cancelled video save dialog writes nothing;
+//  4. a track's voice opened from the project (TrackingModel.SetFramesAsync, as the video screen opens it) over a
+//     longer file of its name in the cache is the voice saved (issue 63).
 extern alias viewer;
 using System;
 using System.Diagnostics;
@@ -138,6 +140,39 @@ namespace Program.Tests.Viewer
             var played = new float[1600];
             clip.GetData(played, 0);
             Assert.InRange(played.Max(), 0.45f, 0.55f); // the tone as loud as recorded
+        }
+
+        [Fact]
+        public void A_tracks_voice_opened_over_a_longer_file_of_its_name_is_the_voice_saved()
+        {
+            using var prj = ViewerProject.Write();
+            var res = ViewerProject.OpenFully(viewer, prj.Project.GetProjectReference().FilePath);
+            try
+            {
+                Assert.True(res.IsOk, res.ToString());
+                // a track with its voice saved to the project as TrackingPresenter saves it (its frames, a preview, the voice)
+                using var model = Track(0, 1);
+                Record(model, 16000, 5000);
+                var sound = File.ReadAllBytes(model.SoundFilePath);
+                var preview = new MemoryStream();
+                new StbImageWriteSharp.ImageWriter().WriteJpg(new byte[4 * 4 * 3], 4, 4, StbImageWriteSharp.ColorComponents.RedGreenBlue, preview, 90);
+                var project = viewer::LoadedProject.Instance;
+                Assert.True(project.Prj4_AddTrack(model.Name, new MemoryStream(System.Text.Encoding.Default.GetBytes(model.GetFramesAsJSON(model.SoundFilePath))), preview, new MemoryStream(sound)));
+                // an earlier, longer take of its name left in the cache
+                File.WriteAllBytes(model.SoundFilePath, sound.Concat(sound).ToArray());
+
+                // opened as the video screen opens it
+                using var opened = new viewer::TrackingModelImplementation();
+                var done = false;
+                opened.SetFramesAsync(Assert.Single(project.GetTracks(), t => t.path.Last() == model.Name), () => done = true);
+                for (int i = 0; i < 300 && !done; i++)
+                    viewer.Frames(1);
+
+                Assert.True(opened.isLoaded);
+                Assert.Equal(model.SoundFilePath, opened.SoundFilePath);
+                Assert.Equal(sound, File.ReadAllBytes(opened.SoundFilePath));
+            }
+            finally { ViewerProject.CloseFully(viewer); }
         }
 
         [Fact]
