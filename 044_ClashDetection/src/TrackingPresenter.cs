@@ -419,6 +419,7 @@ public class TrackingPresenter : MonoBehaviour
 			else
 			{
 				Model.SoundFileName = string.Empty;
+				GetComponent<AudioSource>().clip = null;
 			}
 		}
 		nextTimer = 0.0;
@@ -591,7 +592,7 @@ public class TrackingPresenter : MonoBehaviour
 	{
 		// Writes only after the one-second microphone clip has stopped, i.e. a full second has
 		// been captured.
-		if ((oggMaker != null && !oggMaker.b_LoadDllSucsess) || !soundEnabled || Microphone.IsRecording(selectedDevice))
+		if ((oggMaker != null && !oggMaker.b_LoadDllSucsess) || !soundEnabled || Microphone.IsRecording(selectedDevice) || GetComponent<AudioSource>().clip == null)
 		{
 			return;
 		}
