@@ -167,7 +167,10 @@ public class TrackingViewRecorderImpl2 : MonoBehaviour , ITrackingViewRecorder
     private void DisposeResources()
     {
         if (preview.styleData.normalBackground != null)
+        {
             preview.styleData.normalBackground.UnUse();
+            preview.styleData.normalBackground = null;
+        }
     }
 
     /// <summary>
