@@ -267,14 +267,14 @@ public class TransformController : input2.IToggleConsumer, input2.IConsumer
     }
 
     /// <summary>
-    /// In meters the origin fields accept any text, presumably so unit suffixes can be typed. For
-    /// other units only decimal numbers are allowed.
+    /// The origin fields accept any text in every unit, so unit suffixes and feet-and-inch
+    /// lengths can be typed.
     /// </summary>
     void RefreshInputFieldsContentType()
     {
         static void RefreshOriginInputFieldsContentType(InputField origin, UnitsEnum units)
         {
-            origin.contentType = units == UnitsEnum.Meter ? InputField.ContentType.Standard : InputField.ContentType.DecimalNumber;
+            origin.contentType = InputField.ContentType.Standard;
         }
 
         RefreshOriginInputFieldsContentType(viewer.OriginInputX, linearUnits);
