@@ -107,8 +107,8 @@ namespace TransformWindow
                         UnityEngine.Debug.LogError(string.Format("Can't get HostApp ID. {0}", result));
                         return;
                     }
-                    // Only the first item's props are checked; later items are assumed to carry at
-                    // least one prop.
+                    // Only the first item's props are checked here; later items without props are
+                    // skipped in the loop.
                     if (result.Items.Count == 0 || result.Items[0].Props.Count == 0)
                     {
                         UnityEngine.Debug.LogError("Still can't get HostAppId property");
@@ -117,6 +117,11 @@ namespace TransformWindow
 
                     foreach (var item in result.Items)
                     {
+                        if (item.Props.Count == 0)
+                        {
+                            UnityEngine.Debug.LogError(string.Format("Can't get HostAppId property for entity: {0}", item.EntityID));
+                            continue;
+                        }
                         var hostappIdLong = item.Props[0].Value.Long;
                         var targetTransformData = transformDatas.Find(d => d.CurrentEntity.Equals(item.EntityID));
                         if (targetTransformData == null)
