@@ -12,6 +12,8 @@ public class UIDocumentPreview : MonoBehaviour
 	[SerializeField]
 	RawImageAnimation indicator;
 
+	int loadId;
+
 	/// <summary>
 	/// Any sprite from an earlier call is released first, so switching documents leaves no stale
 	/// image on screen.
@@ -20,7 +22,17 @@ public class UIDocumentPreview : MonoBehaviour
 	{
 		Clear();
 		if(indicator != null) indicator.Play();
-		ProjectHelperShared.CreateImage(document.Body, true, OnTextureLoaded);
+		int id = ++loadId;
+		ProjectHelperShared.CreateImage(document.Body, true, t =>
+		{
+			if (id == loadId)
+			{
+				OnTextureLoaded(t);
+				return;
+			}
+			Texture2D stale = t as Texture2D;
+			if (stale != null) stale.UnUse();
+		});
 	}
 
 	public void Clear()
@@ -29,7 +41,7 @@ public class UIDocumentPreview : MonoBehaviour
 	}
 
 	/// <summary>
-	/// A callback from an earlier Refresh can still arrive; Unload here drops whatever sprite is
+	/// Only the callback of the latest Refresh arrives here; Unload here drops whatever sprite is
 	/// already set before the new one is applied. A result that is not a Texture2D leaves the image
 	/// empty.
 	/// </summary>

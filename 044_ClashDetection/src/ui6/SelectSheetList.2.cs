@@ -121,6 +121,8 @@ namespace ui6
 			}
 		}
 
+		private int loadId;
+
 		private void ShowPreview(Document document)
 		{
 			// The previous preview texture is released before the next load starts.
@@ -129,7 +131,15 @@ namespace ui6
 			{
 				progressIndicator.SetActive(true);
 			}
-			ProjectHelperShared.CreateImage(document.Body, true, OnTextureLoaded);
+			// Only the latest load is shown; an earlier one that arrives late is released.
+			int id = ++loadId;
+			ProjectHelperShared.CreateImage(document.Body, true, t =>
+			{
+				if (id == loadId)
+					OnTextureLoaded(t);
+				else if (t != null)
+					t.UnUse();
+			});
 		}
 
 		private void OnTextureLoaded(Texture t)

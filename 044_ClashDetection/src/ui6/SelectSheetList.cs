@@ -133,6 +133,8 @@ namespace ui6
 			this.listBuilder.IsActive = value;
 		}
 
+		int loadId;
+
 		void ShowPreview(Project.Document document)
 		{
 			// The previous texture is released before loading a new one so cached textures are not
@@ -142,7 +144,15 @@ namespace ui6
 			{
 				this.progressIndicator.SetActive(true);
 			}
-			ProjectHelperShared.CreateImage(document.Body, true, this.OnTextureLoaded);
+			// Only the latest load is shown; an earlier one that arrives late is released.
+			int id = ++this.loadId;
+			ProjectHelperShared.CreateImage(document.Body, true, t =>
+			{
+				if (id == this.loadId)
+					this.OnTextureLoaded(t);
+				else if (t != null)
+					t.UnUse();
+			});
 		}
 
 		void OnTextureLoaded(Texture t)

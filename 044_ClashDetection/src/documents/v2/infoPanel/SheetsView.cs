@@ -27,6 +27,9 @@ namespace documents.v2.infoPanel
             public Image Image;
             public GameObject LoadAnimationView;
             public global::DoubleClickButton DoubleClickButton;
+            // Held in an array so the copies of this struct that the load callbacks keep see the
+            // latest load.
+            private int[] loadId;
 
             /// <summary>
             /// Clears the current sprite first so a stale preview never stays visible while the new
@@ -37,7 +40,17 @@ namespace documents.v2.infoPanel
                 Clear();
                 LoadAnimationView.SetActive(true);
 
-                ProjectHelperShared.CreateImage(document.Body, true, OnTextureLoaded);
+                // Only the latest load is shown; an earlier one that arrives late is released.
+                var ids = loadId ??= new int[1];
+                int id = ++ids[0];
+                var preview = this;
+                ProjectHelperShared.CreateImage(document.Body, true, t =>
+                {
+                    if (id == ids[0])
+                        preview.OnTextureLoaded(t);
+                    else if (t != null)
+                        t.UnUse();
+                });
             }
 
             public void Clear()
