@@ -269,7 +269,7 @@ namespace UnityEngine.UI
                     pos = Mathf.Min (pos, size[1]);
                     SetChildAlongAxis (item, 1, currntPanelYPosition, pos);
                 }
-                currntPanelYPosition += row.Height + spacing[1];
+                currntPanelYPosition += row.Height + row.FlexibleSize[1] * itemFlexibleMultiplier + spacing[1];
             }
         }
 
