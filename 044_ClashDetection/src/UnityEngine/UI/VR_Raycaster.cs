@@ -231,9 +231,10 @@ namespace UnityEngine.UI
                 if (blockingObjects == BlockingObjects.ThreeD || blockingObjects == BlockingObjects.All)
                 {
                     var hits = Physics.RaycastAll(ray, eventDistance, m_BlockingMask);
-                    if (hits.Length > 0 && hits[0].distance < hitDistance)
+                    for (int i = 0; i < hits.Length; i++)
                     {
-                        hitDistance = hits[0].distance;
+                        if (hits[i].distance < hitDistance)
+                            hitDistance = hits[i].distance;
                     }
                 }
 
