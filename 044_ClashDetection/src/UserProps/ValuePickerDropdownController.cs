@@ -162,10 +162,12 @@ namespace UserProps
 
         private void ChangeEntitiesProperty(List<EntityID> entities, PropertyData property, ValueData item)
         {
-            // On failure the lock stays set, so the callback does not fire here.
+            // On failure the lock is released and the current hasChanges is reported.
             if (!DataUtil.TrySetPropertyValueForItems(entities, property, item, out string errorCaption))
             {
                 editView.SetError("Can't Set Property Value: " + errorCaption);
+                lockChangesCallback = false;
+                TryToFireChangesCallback();
                 return;
             }
 
