@@ -309,10 +309,9 @@ namespace V50
         {
             yield return this;
 
-            if (children != null)
+            if (children != null || infoElement != null || loaderChildrenElement != null)
             {
-                // Checking children first means a node with only intermediate rows yields just
-                // itself.
+                // A node with only intermediate rows still yields those rows after itself.
                 foreach (ObjectsTreeNode child in GetRecursiveEnumerationAllWithoutSelf())
                 {
                     yield return child;
