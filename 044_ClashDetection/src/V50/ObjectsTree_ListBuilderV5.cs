@@ -366,7 +366,7 @@ namespace V50
 					}
 
 					index++;
-					if (watch.ElapsedMilliseconds > MILLISECONDS_PER_FRAME_FOR_SELECTION_UPDATE)
+					if (index > startIndex && watch.ElapsedMilliseconds > MILLISECONDS_PER_FRAME_FOR_SELECTION_UPDATE)
 					{
 						cutCalculation = true;
 						break;
