@@ -194,8 +194,10 @@ namespace Evvirel
                 //layer
                 case ColorMethod.ByLayer:
                     // Unlike the other ByLayer paths there is no parent fallback, so a failed
-                    // layer lookup throws here.
+                    // layer lookup keeps the current colour.
                     var layerColor = GetColorByLayer(ent, overrideLayerId);
+                    if (layerColor == null)
+                        break;
                     data.diffuse_color = new vim.Vector3()
                     {
                         x = layerColor.m_Color.ColorValue.R / 255.0f,

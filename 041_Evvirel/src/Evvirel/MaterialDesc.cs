@@ -152,7 +152,9 @@ namespace Evvirel
                 case ColorMethod.ByLayer:
                     TColor layerColor = GetColorByLayer(ent, overrideLayerId);
                     // GetColorByLayer can return null here, and there is no parent colour to fall
-                    // back on in this branch.
+                    // back on in this branch, so the current colour is kept.
+                    if (layerColor == null)
+                        break;
                     data.diffuse_color = ToVector3(layerColor.m_Color.ColorValue);
                     data.transparency = layerColor.m_Transparency;
                     break;

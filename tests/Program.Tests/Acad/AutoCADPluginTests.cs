@@ -237,6 +237,19 @@ namespace Program.Tests.Acad
         }
 
         [Fact]
+        public void Job1_AByLayerTrueColourWhoseLayerCannotBeReadKeepsTheColour()
+        {
+            // The world draw's material of a line: true colour ByLayer, its layer record cannot be read (the line is in
+            // no drawing, the override id is not a layer), so the block reference's colour stays.
+            var line = new Line(new Autodesk.AutoCAD.Geometry.Point3d(0, 0, 0), new Autodesk.AutoCAD.Geometry.Point3d(1, 0, 0));
+            var parent = new acad::Evvirel.TColor(Autodesk.AutoCAD.Colors.Color.FromRgb(51, 102, 153));
+            var material = new acad::Evvirel.MaterialDesc(line, parent,
+                new Autodesk.AutoCAD.Colors.EntityColor(Autodesk.AutoCAD.Colors.ColorMethod.ByLayer, 256),
+                HostApplicationServices.WorkingDatabase.BlockTableId);
+            Assert.Equal(0.4f, material.data.diffuse_color.y, 3);
+        }
+
+        [Fact]
         public void Job4_TheCommandsRunFromTheExample()
         {
             foreach (var command in new[] { "ProjectLink5", "CreateIssue5", "SHOWISSUESTRACKER5", "UNDOISOLATE5" })
