@@ -1124,7 +1124,8 @@ namespace Evvirel
                 else if (typeName == "AcSmSheet")
                 {
                     AcSmSheet sheet = (AcSmSheet)comp;
-                    FileInfo loadFile = new FileInfo(sheet.GetLayout().GetFileName());
+                    string layoutFile = sheet.GetLayout()?.GetFileName();
+                    FileInfo loadFile = string.IsNullOrEmpty(layoutFile) ? null : new FileInfo(layoutFile);
 
                     // Only file names without extension are compared, so drawings of the same name
                     // in different folders are treated as the same.
@@ -1264,9 +1265,9 @@ namespace Evvirel
                 else if (typeName == "AcSmSheet")
                 {
                     AcSmSheet sheet = (AcSmSheet)comp;
-                    FileInfo loadFile = new FileInfo(sheet.GetLayout().GetFileName());
                     if (sheet.GetName() == mar.name && sheet.GetNumber() == mar.number )
                     {
+                        FileInfo loadFile = new FileInfo(sheet.GetLayout().GetFileName());
                         if (loadFile.FullName != Application.DocumentManager.MdiActiveDocument.Name)
                         {
                             Application.DocumentManager.Open(loadFile.FullName, true);

@@ -1163,7 +1163,8 @@ namespace Evvirel
                     case "AcSmSheet":
                         {
                             var sheet = (AcSmSheet)component;
-                            FileInfo fileInfo = new System.IO.FileInfo(sheet.GetLayout().GetFileName());
+                            string layoutFile = sheet.GetLayout()?.GetFileName();
+                            FileInfo fileInfo = string.IsNullOrEmpty(layoutFile) ? null : new System.IO.FileInfo(layoutFile);
 
                             // The match uses file name without extension and the layout name, so
                             // drawings with the same name in different folders cannot be told
@@ -1317,10 +1318,9 @@ namespace Evvirel
                     case "AcSmSheet":
                         {
                             var sheet = (AcSmSheet)component;
-                            FileInfo fileInfo = new System.IO.FileInfo(sheet.GetLayout().GetFileName());
-
                             if (sheet.GetName() == mar.name && sheet.GetNumber() == mar.number)
                             {
+                                FileInfo fileInfo = new System.IO.FileInfo(sheet.GetLayout().GetFileName());
                                 // After Open the new drawing becomes the active document. The lock
                                 // below is taken on it before the layout is changed.
                                 if (fileInfo.FullName != Application.DocumentManager.MdiActiveDocument.Name)
