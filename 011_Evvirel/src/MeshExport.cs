@@ -256,6 +256,7 @@ namespace Evvirel
         {
             int brEntityId = 0;
             bool entityStarted = false;
+            bool exported = true;
             // Civil 3D profile views are swapped for their parts before the system-entity check.
             if (Export.CadFamily == CadFamily.Civil3D)
                 entity = CivilProfileVieweInto_Part(entity);
@@ -353,13 +354,14 @@ namespace Evvirel
                 amazon.lib.Log.Write("During ExportAutoCADEntity exception occured {0}", e.ToString());
                 if (entityStarted)
                     _entityExport.DoneEntity();
+                exported = false;
             }
 
             // Progress advances for every entity that is not a system entity, even after a caught
             // exception, so the count stays in step with the entity list.
             Export.exportProgress.PerformStep(entity is BlockReference ? (entity as BlockReference).Name
                                               : entity.ObjectId.ObjectClass.DxfName);
-            return true;
+            return exported;
         }
 
         public void ExportPartOfPointCloud(PointCloudEx pcex)

@@ -150,6 +150,7 @@ namespace Evvirel
         {
             int entityId = 0;
             bool entityStarted = false;
+            bool exported = true;
             if (Export.CadFamily == CadFamily.Civil3D)
             {
                 // In Civil 3D the entity may be swapped for another before any checks, so every
@@ -264,9 +265,10 @@ namespace Evvirel
                 amazon.lib.Log.Write("During ExportAutoCADEntity exception occured {0}", ex.ToString());
                 if (entityStarted)
                     _entityExport.DoneEntity();
+                exported = false;
             }
             Export.exportProgress.PerformStep(entity is BlockReference ? (entity as BlockReference).Name : entity.ObjectId.ObjectClass.DxfName);
-            return true;
+            return exported;
         }
 
         public void ExportPartOfPointCloud(PointCloudEx pcex)
