@@ -109,7 +109,8 @@ public class ValuePicker : MonoBehaviour, input2.IInteractableConsumer, input2.I
             {
                 // Radio item 0 stands for true and item 1 for false; HandleRadioItemClicked uses
                 // the same mapping.
-                radioGroup.SelectedItem = Value.Value.Long == 0 ? 1UL : 0;
+                if (Value != null)
+                    radioGroup.SelectedItem = Value.Value.Long == 0 ? 1UL : 0;
             }
             else
             {
