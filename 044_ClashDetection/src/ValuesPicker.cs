@@ -314,7 +314,7 @@ public class ValuesPicker : MonoBehaviour, IInteractableConsumer
 
 		// The new-item row is hidden whenever an existing value equals the filter, so the same
 		// value cannot be offered twice.
-		newItemPresenter.isFiltered = hasAnyExactMatch;
+		newItemPresenter.isFiltered = hasAnyExactMatch || filterValue == null;
 		newItemPresenter.ModifyData(filterValue, newItemCaption);
 		dropdown.SetError(null);
 		dropdown.SetLoading(false);
