@@ -17,7 +17,7 @@ namespace ViewerData.GUI_5.Common.DragNDrop
             if (areaRT is {} && UnityHelpersShared.ScreenPointToLocalPointInRectangle(areaRT, screenPoint, UnityHelpersShared.UICamera, out var localPoint))
             {
                 gameObject.SetActive(true);
-                rt.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, dropAreaScreenRect.width);
+                rt.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, dropAreaScreenRect.width / UnityHelpersShared.ui3Scale);
                 // To mark above the target, the marker moves up by the area's height, divided by
                 // ui3Scale to convert screen units to local units.
                 rt.localPosition = isBelowArea ? localPoint : new Vector2(localPoint.x, localPoint.y + dropAreaScreenRect.height / UnityHelpersShared.ui3Scale);
