@@ -544,7 +544,7 @@ public sealed class ViewpointsPerLevelPopup :
 				planeInfo = new Plane(-forward, generalMin);
 				cutPlanes.Add(planeInfo);
 
-				var top = Vector3.Cross(left, forward).normalized;
+				var top = Vector3.Cross(forward, left).normalized;
 				planeInfo = new Plane(top, generalMax);
 				cutPlanes.Add(planeInfo);
 
