@@ -1334,6 +1334,10 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
 
 
         var nodeIndex = SearchResult.IndexOf(node);
+        if (nodeIndex < 0 && !isFoward)
+        {
+            return null;
+        }
         do
         {
             if (isFoward)
@@ -2467,7 +2471,7 @@ public sealed class ViewpointsTreeController : TreeController, IDragableControll
         // Drag mode is set before the platform check, so touch drags also enter it.
         isDraggingMode = true;
 
-        if (UnityHelpersShared.TouchablePlatform || Input.mousePresent == false)
+        if (UnityHelpersShared.TouchablePlatform && Input.mousePresent == false)
         {
             return;
         }
