@@ -167,6 +167,19 @@ public class WebCameraPhotoTaker : MonoBehaviour, input2.IToggleConsumer
         wct = new WebCamTexture(name);
         wct.Play();
         SetTexureAndFit(wct);
+        pendingFit = true;
+    }
+    /// <summary>
+    /// The real texture size is known only once the first frame has arrived, so the image is
+    /// fitted again then.
+    /// </summary>
+    private void Update()
+    {
+        if (pendingFit && wct != null && wct.didUpdateThisFrame)
+        {
+            pendingFit = false;
+            SetTexureAndFit(wct);
+        }
     }
     private void OnUserClosed()
     {
@@ -274,6 +287,7 @@ public class WebCameraPhotoTaker : MonoBehaviour, input2.IToggleConsumer
     }
 
     WebCamTexture wct = null;
+    private bool pendingFit = false;
 
     private Action<bool, Texture2D> onFinish;
 

@@ -379,6 +379,7 @@ namespace UnityEngine
         public int requestedHeight { get; set; }
         public float requestedFPS { get; set; }
         public bool isPlaying { get; private set; }
+        public bool didUpdateThisFrame => false;
         public void Play() { isPlaying = false; }
         public void Pause() { isPlaying = false; }
         public void Stop() { isPlaying = false; }
