@@ -85,8 +85,11 @@ internal class WebSocketWrapUploader : IWebSocketWrap
     {
         // Each connect makes a new pipe; callbacks compare against it so a late answer from an
         // older connect cannot close a newer one.
-        var task = new TaskPipeClient { OnGet = _data => OnGet(_data), OnGetControl = _data => OnGetControl(_data) };
+        var task = new TaskPipeClient();
+        task.OnGet = _data => OnGet(_data);
+        task.OnGetControl = _data => { if (task == taskPipeClient) OnGetControl(_data); };
         taskPipeClient = task;
+        if (ReadyState == WebSocketWrapState.Closed) ReadyState = WebSocketWrapState.Connecting;
         progress = new ProgressAsyncBase(null);
         msgConnect.code = MsgWebSocket.Code.Open;
         log(WebSocketWrapLogLevel.Debug, "ConnectAsync 0");
