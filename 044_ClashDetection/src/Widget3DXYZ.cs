@@ -130,7 +130,17 @@ public class Widget3DXYZ : MonoBehaviour, IWidget3DXYZ
         this.yAxis.RefreshMaterial();
         this.zAxis.RefreshMaterial();
         this.SetIsEnabled(false);
-        SettingsService.Instance.CurrentSettings.widget3dXYZ.OnChanged += _ => RefreshIsVisible();
+        SettingsService.Instance.CurrentSettings.widget3dXYZ.OnChanged += this.OnWidgetSettingChanged;
+    }
+
+    private void OnDestroy()
+    {
+        SettingsService.Instance.CurrentSettings.widget3dXYZ.OnChanged -= this.OnWidgetSettingChanged;
+    }
+
+    private void OnWidgetSettingChanged(bool _)
+    {
+        this.RefreshIsVisible();
     }
 
     /// <summary>
