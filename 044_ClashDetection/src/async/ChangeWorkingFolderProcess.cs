@@ -232,6 +232,8 @@ namespace async
                 {
                     Debug.LogFormat("ChangeWorkingFolder, error: {0}", aux.UserText.EvvirelComponetsActive);
                     await ProjectOpener.Error(pr, aux.UserText.EvvirelComponetsActive, aux.UserText.OK);
+                    await appStateSwitcherW.Restore();
+                    await appStateSwitcher.Restore();
                     return false;
                 }
 
