@@ -118,8 +118,10 @@ namespace collaboration
             {
                 FireClosed();
 
-                if (NetworkControl.Instance != null)
-                    NetworkControl.Instance.Client.OpCameraShare_BreakMaster();
+                if (NetworkControl.Instance == null)
+                    return;
+
+                NetworkControl.Instance.Client.OpCameraShare_BreakMaster();
 
                 TimeSpan t = (NetworkControl.Instance.Client.LocalUser.CameraShare_SessionStartup - DateTime.UtcNow).Duration();
 
