@@ -504,6 +504,17 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
+        public async Task A_sheet_import_that_changed_no_sheet_into_a_folder_no_longer_there_opens_nothing()
+        {
+            await Open();
+            Hierarchy();
+            var folder = Gallery.GetCurrentFolder();
+            // the import's target folder (Gone/Sub) was removed meanwhile
+            Gallery.HandleSheetsImport(new List<ralveto.Project.Sheet>(), new List<string> { "Gone", "Sub" });
+            Assert.Same(folder, Gallery.GetCurrentFolder());
+        }
+
+        [Fact]
         public async Task On_a_cloud_project_without_the_right_to_edit_sheets_neither_a_sheet_nor_its_folder_is_offered_to_move()
         {
             var open = typeof(RevisionControl).Assembly.GetType("amazon.lib.ClouderProject").GetMethod("OpenOrCreate", new[] { typeof(string), typeof(string) });

@@ -2264,7 +2264,7 @@ namespace documents.v2
                 var currentNode = RootFolder as DocumentNode;
                 for (var i = 0; i < path.Count; i++)
                 {
-                    if (currentNode.Children == null)
+                    if (currentNode?.Children == null)
                         return null;
 
                     currentNode = currentNode.Children.Find(n => n.Name == path[i]);
