@@ -122,6 +122,7 @@ namespace documents.v2.filtering
             // collapsed.
             if (connection == null)
             {
+                if (Expanded) Expanded = false;
                 return;
             }
 
