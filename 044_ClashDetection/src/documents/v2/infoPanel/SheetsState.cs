@@ -176,6 +176,7 @@ namespace documents.v2.infoPanel
             {
                 var projectRev = rev.nn.GetProjectRev();
                 SheetsHelper.MakeCurrent(currentNode.Sheet, projectRev.nn);
+                isStoryTableDataValid = false;
                 RefreshBySheet(currentNode);
             }
         }
@@ -1009,6 +1010,7 @@ namespace documents.v2.infoPanel
                 cachedAllTags.Clear();
                 if (fieldView.TagsEditor.IsFocused.Value)
                 {
+                    allTagsCacheDirty = true;
                     RefreshViewTags();
                 }
                 else
@@ -1071,11 +1073,15 @@ namespace documents.v2.infoPanel
 
             /// <summary>
             /// Compares tag sets ignoring order; duplicates inside the first sheet's list collapse
-            /// in the set, so the count check can reject a list that holds a repeated tag. Callers
-            /// always pass two or more nodes, so nodes[0] exists.
+            /// in the set, so the count check can reject a list that holds a repeated tag. An empty
+            /// selection counts as not sharing tags.
             /// </summary>
             static bool SameTags(IReadOnlyList<DocumentNode> nodes)
             {
+                if (nodes.Count == 0)
+                {
+                    return false;
+                }
                 using var _ = CollectionPool<HashSet<string>, string>.Get(out HashSet<string> tagsA);
 
                 if (nodes[0].Sheet.tags != null)
