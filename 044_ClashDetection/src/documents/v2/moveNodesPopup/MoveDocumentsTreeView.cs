@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using aux;
 using documents.v2.common;
 using ui6;
@@ -113,8 +114,8 @@ namespace documents.v2.moveNodesPopup
         }
         
         /// <summary>
-        /// Adds a freshly created folder under parent, placed at the same index it has in the
-        /// parent folder's Children list.
+        /// Adds a freshly created folder under parent, placed among its sibling folders in the
+        /// order of the parent folder's Children list.
         /// </summary>
         public Presenter AddNode(DocumentFolderNode node, Presenter parent)
         {
@@ -124,6 +125,7 @@ namespace documents.v2.moveNodesPopup
             int index = parent.Folder.Children.IndexOf(node);
             if (index > -1)
             {
+                index = parent.Folder.Children.Take(index).Count(child => child.IsFolder);
                 parent.Children.Remove(presenter);
                 parent.Children.Insert(index, presenter);
             }
