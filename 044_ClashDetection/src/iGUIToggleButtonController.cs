@@ -54,7 +54,10 @@ using iGUI;
             RefreshAppearence();
             // Clicking the area does not flip the state; listeners must call Toggle or SetState
             // themselves.
-            area.clickCallback += OnClickAction;
+            if (area != null)
+            {
+                area.clickCallback += OnClickAction;
+            }
         }
 
         public int CurrentState {
