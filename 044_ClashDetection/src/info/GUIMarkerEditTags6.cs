@@ -419,6 +419,7 @@ namespace info
                 CanAddFlag.OnChanged += RefreshAddAbility;
 
                 newTag = CreateNewTagPresenter();
+                FilterItem(newTag);
             }
             
             public void Refresh(IssueInfoData.TagsEdit data, string newTagCaption)

@@ -147,6 +147,16 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
+        public void The_tags_editor_offers_no_new_tag_row_to_a_user_without_the_right_to_add()
+        {
+            var tags = new viewer::info.GUIMarkerEditTags6.Model(null);
+            tags.Refresh(new viewer::info.IssueInfoData.TagsEdit { allTags = new[] { "Roof" }, selected = new string[0] }, "New");
+
+            Assert.False(tags.IsNewTagVisible);
+            Assert.Equal(1, tags.VisiblePresenterCount);
+        }
+
+        [Fact]
         public async Task The_list_is_filtered_by_status_type_and_date_and_sorted_by_title_and_status()
         {
             foreach (var title in new[] { "Leak 10", "Crack", "Leak 2" })
