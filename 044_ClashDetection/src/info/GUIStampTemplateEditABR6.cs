@@ -241,11 +241,14 @@ namespace info
         }
 
         /// <summary>
-        /// Enter applies even when the Apply button is disabled for an error.
+        /// Enter applies only when the Apply button is enabled.
         /// </summary>
         private void HandleEnterHotkey()
         {
-            this.OnApplyClicked();
+            if (this.applyBtn.interactable)
+            {
+                this.OnApplyClicked();
+            }
         }
         
         public void Consume(IReusableData inputData)
