@@ -16,6 +16,10 @@ namespace info {
 			LocalizationImpl.Instance.OnLanguageWasChanged += HandleOnLanguageWasChanged;
 		}
 
+		private void OnDestroy() {
+			LocalizationImpl.Instance.OnLanguageWasChanged -= HandleOnLanguageWasChanged;
+		}
+
 		public void Refresh(IssueInfoData.Status data) {
 			var customStatusName =  data.customStatusName;
 			// A null custom name means no custom status; this drives the base refresh and blocks

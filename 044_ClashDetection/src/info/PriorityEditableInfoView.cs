@@ -18,9 +18,13 @@ namespace info
         {
             base.Awake();
 
-            // Relabels the last priority on a language switch. This class never removes the
-            // subscription.
+            // Relabels the last priority on a language switch.
             LocalizationImpl.Instance.OnLanguageWasChanged += RefreshLocale;
+        }
+
+        private void OnDestroy()
+        {
+            LocalizationImpl.Instance.OnLanguageWasChanged -= RefreshLocale;
         }
 
         public void Refresh(IssueInfoData.Priority refreshData)
