@@ -14,6 +14,10 @@ namespace info {
 			base.Awake();
 			LocalizationImpl.Instance.OnLanguageWasChanged += HandleOnLanguageWasChanged;
 		}
+
+		private void OnDestroy() {
+			LocalizationImpl.Instance.OnLanguageWasChanged -= HandleOnLanguageWasChanged;
+		}
 		
 		public void Refresh(IssueInfoData.CustomType data) {
 			var customStatusName =  data.customTypeName;
