@@ -114,11 +114,14 @@ namespace info
                 AddPresenterFor(item);
             }
 
-            RefreshEmptyView();
-            RefreshLayout();
+            if (dropdown != null)
+            {
+                RefreshEmptyView();
+                RefreshLayout();
+            }
             
-            // With no view attached, only the presenter list is rebuilt. RefreshEmptyView and
-            // RefreshLayout above still use dropdown, so a view must be set before this is called.
+            // With no view attached, only the presenter list is rebuilt. SetView refreshes the
+            // empty view and layout once a view is attached.
             itemsList?.FullRefresh(allPresenters, instantRefresh);
         }
         
