@@ -129,9 +129,9 @@ namespace info
             addBtn.SetInteractable(!refreshData.isAddBlocked);
             removeBtn.SetInteractable(!refreshData.isRemoveBlocked);
 
-            // This overwrites the selection colour set in ConsumeBaseData, so the diff state alone
-            // picks the final background.
-            var bgColor = anyDiffElements ? ColorsDef.lightBlueInfo : Color.white;
+            // This keeps the selection colour set in ConsumeBaseData and also highlights the
+            // background when there is any diff.
+            var bgColor = (anyDiffElements || refreshData.baseData.showSelectionBackground) ? ColorsDef.lightBlueInfo : Color.white;
             bg.color = bgColor;
 
             OnExpandClick = refreshData.OnExpandClick;
