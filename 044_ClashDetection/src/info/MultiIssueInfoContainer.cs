@@ -647,7 +647,7 @@ namespace info
             IEnumerable<string> statusNames;
             if (selectedCustomType == null)
             {
-                statusNames = GetSelectedMarkersList().SelectMany(m => m.GetCustomType()?.GetCustomWorkflow().GetCustomStatuses()).Select(s => s.Name);
+                statusNames = GetSelectedMarkersList().Select(m => m.GetCustomType()).Where(t => t != null).SelectMany(t => t.Value.GetCustomWorkflow().GetCustomStatuses()).Select(s => s.Name);
             }
             else
             {
