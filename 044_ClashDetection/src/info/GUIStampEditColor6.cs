@@ -78,13 +78,20 @@ namespace info
             InitHotkeys();
             // Captions are localized colour names, so every row must re-read its caption when the
             // language changes.
-            LocalizationImpl.Instance.OnLanguageWasChanged += () =>
+            LocalizationImpl.Instance.OnLanguageWasChanged += RefreshLocale;
+        }
+
+        private void OnDestroy()
+        {
+            LocalizationImpl.Instance.OnLanguageWasChanged -= RefreshLocale;
+        }
+
+        private void RefreshLocale()
+        {
+            foreach (StampColorInfoSelectablePresenter presenter in presenters)
             {
-                foreach (StampColorInfoSelectablePresenter presenter in presenters)
-                {
-                    presenter.RefreshLocale();
-                }
-            };
+                presenter.RefreshLocale();
+            }
         }
 
         public void ToggleVisible(bool visible)

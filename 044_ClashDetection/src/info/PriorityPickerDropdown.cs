@@ -63,6 +63,11 @@ namespace info
 
             InitHotkeys();
         }
+
+        private void OnDestroy()
+        {
+            LocalizationImpl.Instance.OnLanguageWasChanged -= RefreshLocale;
+        }
         
         public void RefreshSelection(RefNullable<Marker.PriorityEnum> priority)
         {

@@ -86,6 +86,11 @@ namespace info
             InitHotkeys();
         }
 
+        private void OnDestroy()
+        {
+            LocalizationImpl.Instance.OnLanguageWasChanged -= RefreshUnitsCaption;
+        }
+
         public void Refresh(DerivativeDateData dateData, bool isMultiple = false, bool isRestoreAvailable = false)
         {
             if (isMultiple)
@@ -215,7 +220,8 @@ namespace info
 
         private void RestoreBtn_OnClick()
         {
-            // The result is left as it is, so closing reports the current result with null data.
+            // The result is set to Apply, so closing reports Apply with null data.
+            currentResult = eUserSelectionResult.Apply;
             currentOffset = null;
             
             Expanded = false;
