@@ -183,7 +183,7 @@ namespace input2
         }
 		static void UnselectAll()
 		{
-			if (HasSelected())
+			if (SceneBuilder.Instance != null && HasSelected())
 			{
 				Statistics.AddStat(vim.StatActionType.UNSELECT_ALL);
 				SceneBuilder.Instance.TreeModel.UnSelectedAll();
@@ -195,7 +195,7 @@ namespace input2
 			SceneBuilder s = SceneBuilder.Instance;
 
 			// With no scene builder this reports true, so the Escape trigger stays available;
-			// UnselectAll then runs on that path and reaches TreeModel through a null Instance.
+			// UnselectAll then runs on that path and does nothing.
 			if ( s == null )
 				return true;
 
