@@ -221,17 +221,14 @@ namespace integration.forge
 
             this.hub.comboBox.Refresh(viewData);
             this.hub.SetIdle();
+            currentRequestHandler = null;
+            this.hub.comboBox.OnUserSelectedItem += HandleHubSelected;
             // With a single hub it is already selected by Refresh, so the projects load at once
             // without waiting for user input.
             if (viewData.Count == 1)
             {
                 HandleHubSelected();
             }
-            else
-            {
-                this.hub.comboBox.OnUserSelectedItem += HandleHubSelected;
-            }
-            currentRequestHandler = null;
         }
 
         private void HandleHubSelected()

@@ -240,12 +240,11 @@ namespace integration.procore
                 organization.comboBox.Refresh( list );
                 organization.SetIdle();
 
-                // With exactly one organization, projects load at once. The handler is not
-                // subscribed in that case, so there is no later selection event to handle.
+                // With exactly one organization, projects load at once. The handler is subscribed
+                // in that case too, so reselecting it after a deselect loads the projects again.
+                organization.comboBox.OnUserSelectedItem += HandleOrganizationSelected;
                 if ( list.Count == 1 )
                     HandleOrganizationSelected();
-                else
-                    organization.comboBox.OnUserSelectedItem += HandleOrganizationSelected;
             }
 
             // Cleared on every path so Deactivate does not cancel a request that has already
