@@ -114,6 +114,9 @@ namespace integration.procore
             modes.coordinationIssueCheck.clickCallback -= HandleCoordinationIssueCheckClick;
             modes.documentsCheck.clickCallback         -= HandleDocumentsCheckClick;
 
+            organization.comboBox.OnUserSelectedItem -= HandleOrganizationSelected;
+            project.comboBox.OnUserSelectedItem      -= HandleProjectSelected;
+
             LocalizationImpl.Instance.OnLanguageWasChanged -= RefreshLocale;
             // Drops every subscriber, including the screen's own. A mode instance is not reused
             // after Deactivate.
@@ -205,6 +208,10 @@ namespace integration.procore
 
         private void HandleOrganizationsLoadDone( LoadResult<List<Company>> loadResult )
         {
+            // Cleared on every path so Deactivate does not cancel a request that has already
+            // finished.
+            currentRequestHandler = null;
+
             if ( loadResult.Result.IsOk == false )
             {
                 organization.errorLabel.text = UserText.FailedProcoreOrganizationLoading;
@@ -246,10 +253,6 @@ namespace integration.procore
                 if ( list.Count == 1 )
                     HandleOrganizationSelected();
             }
-
-            // Cleared on every path so Deactivate does not cancel a request that has already
-            // finished.
-            currentRequestHandler = null;
         }
 
         private void HandleOrganizationSelected()
