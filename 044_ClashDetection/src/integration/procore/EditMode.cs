@@ -178,7 +178,7 @@ namespace integration.procore
         private void HandleRetryBtnClick()
         {
             // After an authorization failure, Retry signs in again first. A cancelled login
-            // returns from HandleConfirmDone without sending anything.
+            // restores the error state without sending anything.
             if ( lastTryResult == Result.AuthorizationFailed )
             {
                 modes.SetPassive();
@@ -186,6 +186,13 @@ namespace integration.procore
 
                 IntegrationLoginWindow.Instance.LoginToProcore( isLoggedIn =>
                 {
+                    if ( isLoggedIn == false )
+                    {
+                        modes.SetIdle();
+                        connect.SetError();
+                        return;
+                    }
+
                     HandleConfirmDone( isLoggedIn );
                 }, true );
 
