@@ -151,6 +151,7 @@ namespace integration.sharepoint
             // A fresh token source is made on every entry, so a request started before Exit sees
             // the old, cancelled source and is dropped.
             cancellationTokenSource = new CancellationTokenSource();
+            isLoading = false;
             TryRefreshFolders();
         }
 
@@ -170,12 +171,14 @@ namespace integration.sharepoint
                 return;
             ClearFolders();
             ShowLoading(UserText.LoadingLibraries);
+            var requestTokenSource = cancellationTokenSource;
             var (result, answer) = await SharepointHelper.RequestLibrariesAsync(hostName);
             // Exit may have happened during the await. In that case the reply is discarded and the
-            // screen is only reset to the common state.
-            if (cancellationTokenSource.IsCancellationRequested)
+            // screen is only reset to the common state, unless it has been entered again since.
+            if (requestTokenSource.IsCancellationRequested)
             {
-                ShowCommonState();
+                if (requestTokenSource == cancellationTokenSource)
+                    ShowCommonState();
                 return;
             }
 
