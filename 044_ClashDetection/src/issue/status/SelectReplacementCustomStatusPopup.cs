@@ -57,7 +57,6 @@ namespace issue.status
 
         private void RepaintButtons()
         {
-            customStatusMappingItemPresenter.Create(null);
             // OK is enabled only when a non-empty status id is selected. This means Return cannot
             // confirm until a status is picked.
             this.okButton.interactable = !string.IsNullOrEmpty(customStatusMappingItemPresenter.SelectedStatusId.Value);
@@ -148,13 +147,13 @@ namespace issue.status
                     var decisionWaiter = new TaskCompletionSource<string>();
                     // Cancelling the operation token cancels the waiter. The await then throws and
                     // the outer catch turns that into a null result.
-                    var registration = ctx.CancellationToken.Register(() => decisionWaiter.SetCanceled());
+                    var registration = ctx.CancellationToken.Register(() => decisionWaiter.TrySetCanceled());
 
                     try
                     {
                         Show(issueType, currentStatus, statuses, selectedStatus =>
                         {
-                            decisionWaiter.SetResult(selectedStatus);
+                            decisionWaiter.TrySetResult(selectedStatus);
                         });
                         // Completes when HideWithResult invokes the handler set in Show.
                         var status = await decisionWaiter.Task;
@@ -162,8 +161,9 @@ namespace issue.status
                     }
                     finally
                     {
-                        // The registration is disposed whether the await ends with a result or a
-                        // cancellation.
+                        // The popup is hidden and the registration is disposed whether the await
+                        // ends with a result or a cancellation.
+                        HideWithResult(string.Empty);
                         await registration.DisposeAsync();
                     }
                 }
