@@ -129,19 +129,19 @@ namespace markup {
 			if (!holder.IsVisible())
 				return;
 
-			this.arrowSection.setEnabled(!this.ModelInternal.isLine);
+			this.arrowSection.setEnabled(this.ModelInternal == null || !this.ModelInternal.isLine);
 			this.lineColorComboBox.Items.SelectedItem = this.ModelInternal == null ? 0 : (long)this.ModelInternal.LineColor;
 			// ValueSilent updates the inputs without raising their change events, so a refresh
 			// does not write back to the model.
 			this.lineWeightInput.ValueSilent = this.ModelInternal == null ? 0 : (int)this.ModelInternal.LineWeight;
 			this.lineTypeComboBox.Items.SelectedItem = this.ModelInternal == null ? 0 : (long)this.ModelInternal.LineType;
-			if (!this.ModelInternal.isLine) {
+			if (this.ModelInternal == null || !this.ModelInternal.isLine) {
 				this.startArrowheadTypeComboBox.Items.SelectedItem = this.ModelInternal == null ? 0 : (long)this.ModelInternal.StartArrowheadType;
 				this.endArrowheadTypeComboBox.Items.SelectedItem = this.ModelInternal == null ? 0 : (long)this.ModelInternal.EndArrowheadType;
 				// Arrowhead size is rounded up for display, so 2.1 shows as 3.
 				this.arrowheadSizeInput.ValueSilent = this.ModelInternal == null ? 0 : Mathf.CeilToInt((float)this.ModelInternal.ArrowheadSize);
 			}
-			this.panelTitle.label = new GUIContent(this.ModelInternal.isLine ? aux.UserText.MarkupEditor_LineInspector_Title : aux.UserText.MarkupEditor_ArrowInspector_Title);
+			this.panelTitle.label = new GUIContent(this.ModelInternal != null && this.ModelInternal.isLine ? aux.UserText.MarkupEditor_LineInspector_Title : aux.UserText.MarkupEditor_ArrowInspector_Title);
 		}
 
 		private void BlockElementsExeptLineColor(bool isBlocked) {
