@@ -222,9 +222,10 @@ namespace markup.create
 
         public bool Click(Vector2 mouse)
         {
+            // The check runs before the point is added, so the count excludes the new point.
+            var closeToFirst = IsPointCloseToFirstAndCanComplete(mouse);
             SetLastPointToThisAndCreateAnother(mouse);
-            // The check runs after the point is added, so the count includes the new point.
-            if (IsPointCloseToFirstAndCanComplete(mouse))
+            if (closeToFirst)
             {
                 Complete(true);
             }
@@ -308,8 +309,9 @@ namespace markup.create
 
             // delete last "pseudo" point
             var pos = lastMouse;
+            var closeToFirst = IsPointCloseToFirstAndCanComplete(pos);
             SetLastPointToThisAndCreateAnother(pos);
-            if (IsPointCloseToFirstAndCanComplete(pos))
+            if (closeToFirst)
             {
                 Complete(true);
             }
