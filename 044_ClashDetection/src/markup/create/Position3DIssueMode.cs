@@ -360,6 +360,8 @@ namespace markup.create
         {
             if (canceled) {
                 this.SetBubblePosition(this.dragStartPos, this.dragStartWasChanged);
+                result.posTo = this.dragStartPos;
+                result.IsChangedPos = this.dragStartWasChanged;
             }
             draggingBubble = false;
             if (this.bubble != null)
