@@ -71,6 +71,7 @@ namespace markup.create
             // RefreshInspector is closed last.
             dragComponent.FinishDrag(true);
             hoverCursorComponent.Close();
+            selectedMarkups.OnSelectionChanged -= RefreshInspector;
             selectedMarkups.Clear(true);
             context.CloseInspector();
         }
@@ -263,14 +264,17 @@ namespace markup.create
             // The drag is finished but not cancelled, so a move in progress is committed before
             // the delete.
             FinishDrag(false);
-            var markup = GetSelectedMarkup();
-            if (markup != null)
+            var markups = selectedMarkups.Markups.ToList();
+            if (markups.Count > 0)
             {
                 // The selection is cleared before removal so that no removed markup stays
                 // selected; the history entry is saved while the markup is still in the context.
                 selectedMarkups.Clear(true);
-                MarkupHelper.SaveDeletingMarkupHistory(context, markup);
-                context.RemoveMarkup(markup);
+                MarkupHelper.SaveDeletingMarkupsHistory(context, markups);
+                foreach (var markup in markups)
+                {
+                    context.RemoveMarkup(markup);
+                }
             }
         }
     }
