@@ -179,6 +179,7 @@ namespace messagesqueue
             if (presenter != null)
             {
                 severityFiltersView.HandlePresenterAdded(presenter);
+                presenter.isFiltered = !presenter.MatchFilter(TypeHelperShared.WildcardToRegex(filterView.TextField.Value ?? string.Empty, RegexOptions.IgnoreCase), severityFiltersView.SeverityFlags);
                 presenters.Add(presenter);
             }
             RefreshEmptyLabel();
