@@ -52,8 +52,6 @@ namespace section
 
 	        context.box.ToggleFacesTransparent(false);
             BottomToolbar_ui7.Instance.ConnectHandler(context.toolbarConnection);
-            // Leaving minimized mode always switches fly mode on.
-            RuntimePropertiesShared.Instance.flyAndCollisions.FlyMode = true;
         }
         
         public void ClearCut()

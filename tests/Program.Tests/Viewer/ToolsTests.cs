@@ -144,6 +144,20 @@ namespace Program.Tests.Viewer
             Assert.Null(Pick(2.5f));
         });
 
+        [Fact]
+        public void The_section_cut_button_leaves_the_walk_mode_the_user_set() => FromTheSceneScreen(() =>
+        {
+            var fly = viewer::RuntimePropertiesShared.Instance.flyAndCollisions;
+            var was = fly.FlyMode;
+            try
+            {
+                fly.FlyMode = false;
+                SectionCut();
+                Assert.False(fly.FlyMode);
+            }
+            finally { fly.FlyMode = was; }
+        });
+
         /// <summary>Presses of the key (or mouse button) at a point of the screen, as the engine's frames read them: each
         /// down for a frame, up in the next.</summary>
         void Press(KeyCode key, int times, Vector3 at = default)
