@@ -297,11 +297,11 @@ namespace settings.transfer.import
 		}
 
 		/// <summary>
-		/// OptionsRights is dereferenced without a null check, so this may run only once rights
-		/// have been set.
+		/// Leaves the row as it is until rights have been set.
 		/// </summary>
 		private void Repaint(OptionView view, OptionType type)
 		{
+			if (OptionsRights == null) return;
 			Func<bool> isOptionBlocked = () =>
 			{
 				// Search sets lock while appearance templates are picked; nothing else locks
@@ -439,17 +439,19 @@ namespace settings.transfer.import
 			if (string.IsNullOrEmpty(license_uuid)) return;
 			VisualState = VisualStateEnum.LoadingOptions;
 
-			tokenSrc = new CancellationTokenSource();
-			(ResultInfo info, TransferSettings.Responce rights) = await vim.AppOp.Exec.App(tokenSrc.Token, "TransferSettings", 
+			var src = new CancellationTokenSource();
+			tokenSrc = src;
+			(ResultInfo info, TransferSettings.Responce rights) = await vim.AppOp.Exec.App(src.Token, "TransferSettings", 
 				async (context) => { return await TransferSettings.NewProjectAsync(context, Options.sourceProject.Reference, license_uuid); },
 				(exception) => { return (RevisionControl.ProcessAsyncExceptionInfo(exception), null);}
 			);
 
-			tokenSrc?.Dispose();
-			tokenSrc = null;
+			var is_superseded = src.IsCancellationRequested;
+			src.Dispose();
+			if (tokenSrc == src) tokenSrc = null;
 
-			// Results arriving after the app-wide token is cancelled are dropped.
-			if (vim.AppOp.ResourceGuard.App.Token.IsCancellationRequested) return;
+			// Results arriving after this request or the app-wide token is cancelled are dropped.
+			if (is_superseded || vim.AppOp.ResourceGuard.App.Token.IsCancellationRequested) return;
 			if(rights != null)
 			{
 				OptionsError = string.Empty;
@@ -458,7 +460,7 @@ namespace settings.transfer.import
 				return;
 			}
 
-			// Any failure, including a cancelled request, ends here with the rights error message.
+			// Any failure ends here with the rights error message.
 			OptionsError = aux.UserText.SettingsTransferFailedToLoadRights;
 		}
 
