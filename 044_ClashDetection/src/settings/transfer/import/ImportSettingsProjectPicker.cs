@@ -66,6 +66,11 @@ namespace settings.transfer.import
 			// The current project becomes the target and is taken out of the list, so it can never
 			// be picked as its own source.
 			var selected_project = datas.Find((x) => x.Uuid == amazon.lib.RevisionControl.GetProjectsListItem(LoadedProject.Instance.GetProjectReference()).CloudUUID);
+			if (selected_project == null)
+			{
+				loaderView.ShowError(aux.UserText.SettingsTransferFailedToLoadProjectList, true, null);
+				return;
+			}
 			CurrentOptions.SetTargetProjects(new List<ProjectWrapper>() { selected_project });
 			datas.Remove(selected_project);
 
