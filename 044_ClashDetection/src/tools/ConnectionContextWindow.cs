@@ -68,7 +68,7 @@ namespace tools
         public bool Visible { get { return holder.enabled; } set { value &= InputSpaceWare.Exist; if (value)
         {
             // CursorPosition reads Event.current, which is only set during GUI event processing;
-            // outside it this access fails.
+            // outside it the position comes from the input system instead.
             Position = CursorPosition;
         } if (Visible == value)
         {
@@ -172,7 +172,7 @@ namespace tools
 
         //-------------------------------------------------------------
 
-        private Vector2 CursorPosition { get { return UnityEngine.Event.current.mousePosition; } }
+        private Vector2 CursorPosition { get { return UnityEngine.Event.current != null ? UnityEngine.Event.current.mousePosition : new Vector2(UnityEngine.Input.mousePosition.x, UnityEngine.Screen.height - UnityEngine.Input.mousePosition.y); } }
 
         //-------------------------------------------------------------
 
