@@ -28,8 +28,9 @@ namespace uCP
 
         public void OnGUI()
         {
-            if (isClicked)
+            if (isClicked && Event.current.type == EventType.Repaint)
             {
+                isClicked = false;
                 // The 1x1 RGB24 texture has no alpha channel, so the reported colour is always
                 // opaque.
                 texture.ReadPixels(new Rect(ClickedPosition.x, ClickedPosition.y, 1, 1), 0, 0);
