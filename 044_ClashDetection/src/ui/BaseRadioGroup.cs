@@ -29,7 +29,7 @@ namespace ui
 
         public bool Passive
         {
-            get => Holder.Active;
+            get => !Holder.Interactable;
             set => Holder.Passive = value;
         }
 
