@@ -33,9 +33,9 @@ namespace ui
             {
                 return;
             }
-            // Picks a frame by time; Repeat over Length - 1 means the last texture is never
-            // reached, and Convert rounds to the nearest index.
-            int nextIndex = System.Convert.ToInt32(Mathf.Repeat(Time.time * framesPerSecond, textures.Length - 1));
+            // Picks a frame by time; Repeat over Length cycles through every texture,
+            // and the value is floored to get the index.
+            int nextIndex = Mathf.FloorToInt(Mathf.Repeat(Time.time * framesPerSecond, textures.Length));
             if (currentIndex != nextIndex)
             {
                 currentIndex = nextIndex;
