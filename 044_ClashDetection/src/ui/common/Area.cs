@@ -95,13 +95,13 @@ namespace ui.common {
         }
 
         protected virtual void Awake() {
-            // Pushes this Area's Active state down to child Areas as their Blocked flag. All stops
-            // at the first item that is not an Area, so later items are skipped.
+            // Pushes this Area's Active state down to child Areas as their Blocked flag. Items
+            // that are not Areas are skipped and the walk goes on to the later items.
             changeAccessibilityCallback += active => {
                 items.All(element => {
                     var asArea = element as Area;
                     if (asArea == null) {
-                        return false;
+                        return true;
                     }
 
                     asArea.Blocked = !Active;
