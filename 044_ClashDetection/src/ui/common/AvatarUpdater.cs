@@ -32,7 +32,7 @@ namespace ui.common
 			if (onlineIndicator!= null)
 				HandleOnConnectionChanged(Web.LastConnected);
 			RevisionControl.OnCurrentUserLogin += HandleOnUserChanged;
-			RevisionControl.OnCurrentUserLogout += (errorHappend) => { HandleOnUserChanged(); };
+			RevisionControl.OnCurrentUserLogout += HandleOnUserLogout;
 			// Sets the tooltip for the user already logged in before the login events were hooked.
 			HandleOnUserChanged();
 		}
@@ -48,6 +48,8 @@ namespace ui.common
 				avatar.Tooltip = UserInfo.CurrentUser.FullName;
 			}
 		}
+
+		private void HandleOnUserLogout(bool errorHappend) => HandleOnUserChanged();
 
 		private void HandleOnConnectionChanged(bool online)
 		{
@@ -65,6 +67,13 @@ namespace ui.common
 		{
 			if (Singleton<AccountController>.Instance != null)
 				Singleton<AccountController>.Instance.AvatarWasChanged -= UpdateAvatar;
+		}
+
+		void OnDestroy()
+		{
+			Web.OnConnectionChanged -= HandleOnConnectionChanged;
+			RevisionControl.OnCurrentUserLogin -= HandleOnUserChanged;
+			RevisionControl.OnCurrentUserLogout -= HandleOnUserLogout;
 		}
 
 		void UpdateAvatar(Texture image)
