@@ -162,6 +162,8 @@ namespace ui.common
         /// </summary>
         public virtual void LocalizeVisibleText()
         {
+            this._localizedText = null;
+            this._visibleText = null;
             this.LocalazedText = this.Title;
             this.VisibleTooltip = ComputeVisibleTooltip(Tooltip);
         }
