@@ -57,6 +57,11 @@ namespace ui5
 		}
 
 		// Unity
+		private void OnDestroy()
+		{
+			LocalizationImpl.Instance.OnLanguageWasChanged -= this.FireRepaintRequest;
+		}
+
 		private void Update()
 		{
 			if (!UIHelper.IsVisible(this.expandButton)) return;

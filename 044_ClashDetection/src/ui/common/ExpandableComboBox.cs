@@ -34,6 +34,11 @@ namespace ui.common
             FireRefreshRequest();
         }
 
+        void OnDestroy()
+        {
+            LocalizationImpl.Instance.OnLanguageWasChanged -= UpdateExpandButton;
+        }
+
         Func<string> noneSelectedStringProvider;
         public void SetNoneSelectedStringProvider(Func<string> provider)
         {
