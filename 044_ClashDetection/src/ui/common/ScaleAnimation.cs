@@ -65,12 +65,12 @@ namespace ui.common
 
         protected override void SetFrom()
         {
-            Holder.setScale(FromScale);
+            Holder.setScale((float)From);
         }
 
         protected override void SetTarget()
         {
-            Holder.setScale(TargetScale);
+            Holder.setScale((float)Target);
         }
 
         protected override void ProcessStateChanging(ScreensEnum from, ScreensEnum to)
