@@ -81,13 +81,12 @@ namespace ui.common
 		{
 			get
 			{
-				// Example: 5 textures at 24 fps after 0.5 s repeats 12 over 4, giving 0. The value
-				// is rounded to nearest, so frame 0 and the last frame each get half a step; a
-				// single texture repeats over zero.
-				int index = Convert.ToInt32(
+				// Example: 5 textures at 24 fps after 0.5 s repeats 12 over 5, giving 2. The value
+				// is floored, so every frame, the first and the last too, gets a whole step.
+				int index = Mathf.FloorToInt(
 					Mathf.Repeat(
 						Time.time * framesPerSecond,
-						textures.Length - 1
+						textures.Length
 					)
 				);
 
