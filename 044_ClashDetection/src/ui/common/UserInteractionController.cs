@@ -123,26 +123,28 @@ namespace ui.common
 		}
 
 		/// <summary>
-		/// Runs the chosen reaction first, then clears the prompt; a reaction that shows a new
-		/// prompt will have it wiped by the reset that follows.
+		/// Clears the prompt first, then runs the chosen reaction, so a reaction that shows a new
+		/// prompt keeps it visible.
 		/// </summary>
 		void ApplyUserDecision(UserDecisionEnum decision)
 		{
+			Action reaction = null;
 			switch (decision)
 			{
 				case UserDecisionEnum.DECISION1:
-					viewParameters.DecisionReaction1?.Invoke();
+					reaction = viewParameters.DecisionReaction1;
 					break;
 				case UserDecisionEnum.DECISION2:
-					viewParameters.DecisionReaction2?.Invoke();
+					reaction = viewParameters.DecisionReaction2;
 					break;
 				case UserDecisionEnum.DECISION3:
-					viewParameters.DecisionReaction3?.Invoke();
+					reaction = viewParameters.DecisionReaction3;
 					break;
 			}
 			message = string.Empty;
 			InterruptionType.Value = null;
 			viewParameters.Reset();
+			reaction?.Invoke();
 		}
 
 		public void Subscribe()
