@@ -42,7 +42,12 @@ namespace ui.common
             }
             
             //нет места для отображения fitters отображаются на минимально возможном размере 
-            SetMaxSizeForAll(availableWidth, flexibleFitters, fixedFitters);
+            float contentWidth = freeWidth;
+            foreach (ui3ContentSizeFitter fixedFitter in fixedFitters)
+            {
+                contentWidth += fixedFitter.PreferredSize.x;
+            }
+            SetMaxSizeForAll(contentWidth, flexibleFitters, fixedFitters);
         }
         
         private static void SetMaxSizeForFlexible(float availableWidth, IReadOnlyList<ui3ContentSizeFitter> flexibleFitters)
