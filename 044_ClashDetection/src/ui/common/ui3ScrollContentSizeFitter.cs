@@ -57,8 +57,8 @@ namespace ui.common
         private void ResetView()
         {
             // Zeroing the area makes the first Refresh see a change and apply the content size.
-            holder.areaWidth = 0.0f;
-            holder.areaHeight = 0.0f;
+            if (fitByX) holder.areaWidth = 0.0f;
+            if (fitByY) holder.areaHeight = 0.0f;
             FireRepaintRequest();
         }
 
