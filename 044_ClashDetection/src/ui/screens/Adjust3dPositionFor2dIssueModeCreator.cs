@@ -67,14 +67,19 @@ namespace ui.screens
         
                 var issueTrackerFullscreenScreen = IssueTrackerScreen.Instance;
                 if (issueTrackerFullscreenScreen.Visible) {
-                    // This switch has no default arm, so any toggle other than IssueTracker or
-                    // Markup throws SwitchExpressionException here.
+                    // Scene is the toggle the apply path leaves set; any other toggle maps to Unknown.
                     return issueType switch {
                         eToggleIssueMode.IssueTracker => new Initial3dPositioningUIState {
                             stateId = Initial3dPositioningUIState.StateId.IssueTrackerIn2d,
                         },
                         eToggleIssueMode.Markup => new Initial3dPositioningUIState {
                             stateId = Initial3dPositioningUIState.StateId.IssueTrackerIn2dMarkup,
+                        },
+                        eToggleIssueMode.Scene => new Initial3dPositioningUIState {
+                            stateId = Initial3dPositioningUIState.StateId.IssueTrackerIn3d,
+                        },
+                        _ => new Initial3dPositioningUIState {
+                            stateId = Initial3dPositioningUIState.StateId.Unknown,
                         },
                     };
                 }
