@@ -71,8 +71,7 @@ namespace ui.screens
         private bool needToBeRepainted;
         private string _errorMessage;
         /// <summary>
-        /// Once set, it stays set until another confirmation replaces it, so later plain errors
-        /// also show the OK and Cancel buttons.
+        /// Set by a confirmation; cleared once the user answers it or a plain error replaces it.
         /// </summary>
         private Action<bool> confirmationAction;
         
@@ -619,47 +618,49 @@ namespace ui.screens
         {
             IsBackgroundProcessActive = true;
             string message = string.Empty;
-
-            username = TypeHelperShared.ValidateFinalCredentialInput( username );
-            password = TypeHelperShared.ValidateFinalCredentialInput( password );
-            // The region is read before the await, so changing the dropdown during the login does
-            // not affect it.
-            var ( result, serverNode, token, tfaToken ) = await LoginHelper.LoginAsync( username, password, region );
-
-            if ( result == Result.SUCCESS )
+            try
             {
-                Minimized = true;
+                username = TypeHelperShared.ValidateFinalCredentialInput( username );
+                password = TypeHelperShared.ValidateFinalCredentialInput( password );
+                // The region is read before the await, so changing the dropdown during the login does
+                // not affect it.
+                var ( result, serverNode, token, tfaToken ) = await LoginHelper.LoginAsync( username, password, region );
+
+                if ( result == Result.SUCCESS )
+                {
+                    Minimized = true;
+                }
+                else
+                {
+                    string loginProcessMessage = LoginHelper.ProcessResult( result );
+
+                    if ( string.IsNullOrEmpty( loginProcessMessage ) == false )
+                    {
+                        message = loginProcessMessage;
+                    }
+
+                    if ( result == Result.ERROR_USER_REQUIRE_SECOND_FACTOR_AUTH )
+                    {
+                        // The password goes to the two-factor model as a char array. A null model
+                        // means the second factor type is not supported.
+                        var tfaModel = TwoFactorAuthenticationModel.Create( tfaToken, token, username, password.ToCharArray(), serverNode, true );
+                        tfaController.Model = tfaModel;
+                        if ( tfaModel == null )
+                        {
+                            string fallbackErrorMessage = UserText.GetLocalizedString("Your account's second factor of authenticaton is not supported by this Evvirel version. Please update Evvirel or disable two-factor authentication for your account on Evvirel website.");
+                            message                     = fallbackErrorMessage;
+                        }
+                        else
+                        {
+                            VisibilityState = InternalVisibilityState.TFA;
+                        }
+                    }
+                }
             }
-            else
+            finally
             {
-                string loginProcessMessage = LoginHelper.ProcessResult( result );
-
-                if ( string.IsNullOrEmpty( loginProcessMessage ) == false )
-                {
-                    message = loginProcessMessage;
-                }
-
-                if ( result == Result.ERROR_USER_REQUIRE_SECOND_FACTOR_AUTH )
-                {
-                    // The password goes to the two-factor model as a char array. A null model
-                    // means the second factor type is not supported.
-                    var tfaModel = TwoFactorAuthenticationModel.Create( tfaToken, token, username, password.ToCharArray(), serverNode, true );
-                    tfaController.Model = tfaModel;
-                    if ( tfaModel == null )
-                    {
-                        string fallbackErrorMessage = UserText.GetLocalizedString("Your account's second factor of authenticaton is not supported by this Evvirel version. Please update Evvirel or disable two-factor authentication for your account on Evvirel website.");
-                        message                     = fallbackErrorMessage;
-                    }
-                    else
-                    {
-                        VisibilityState = InternalVisibilityState.TFA;
-                    }
-                }
+                IsBackgroundProcessActive = false;
             }
-            
-            // This is not in a finally block, so an exception from LoginAsync leaves the screen
-            // blocked.
-            IsBackgroundProcessActive = false;
             return message;
         }
 
@@ -688,6 +689,7 @@ namespace ui.screens
         private void ReceiveError(string message, string title)
         {
             ErrorMessage = message;
+            confirmationAction = null;
         }
 
         /// <summary>
@@ -708,12 +710,14 @@ namespace ui.screens
         }
 
         /// <summary>
-        /// The message is cleared first, and the stored action is kept for later presses.
+        /// The message is cleared first, and the stored action is cleared before it runs.
         /// </summary>
         private void UserDecisionHandler( bool decision )
         {
             ErrorMessage = string.Empty;
-            confirmationAction?.Invoke(decision);
+            var action = confirmationAction;
+            confirmationAction = null;
+            action?.Invoke(decision);
         }
          #endregion
 
