@@ -193,6 +193,11 @@ namespace ui.screens
             {
                 void onScreenshotTaken(UnityEngine.Texture2D texture)
                 {
+                    if (closed)
+                    {
+                        return;
+                    }
+
                     texture = TextureOperations.Scale2FitIfLargerForIssue(texture);
                     var textureInfo = new TextureInfo(new LocalTexture(texture), BackgroundType.EVVIREL_SCENE_3D_NO_ISSUE_PIN);
                     openData.SetTexturePart(textureInfo);
