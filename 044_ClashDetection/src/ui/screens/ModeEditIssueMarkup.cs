@@ -147,7 +147,7 @@ namespace ui.screens
                     {
                         void onDownloaded(Texture texture)
                         {
-                            if (texture != null)
+                            if (texture != null && !closed)
                             {
                                 var tex2D = texture as Texture2D;
                                 if (tex2D != null)
