@@ -80,9 +80,9 @@ namespace ui.screens {
 
 			Project p = LoadedProject.Instance;
 			bool canMakeCurrent = p != null && p.IsEnable(Marker.OP.VIEW_OPEN_PROJECT, true);
-			// p can be null here, since the null check above only clears canMakeCurrent and
-			// GetProjectReference is still called on p.
-			if (ViewerMaster.Instance.IsLockHostDBProject(p.GetProjectReference()))
+			// p can be null here, so it is checked again before GetProjectReference is called on
+			// p.
+			if (p != null && ViewerMaster.Instance.IsLockHostDBProject(p.GetProjectReference()))
 				canMakeCurrent = false;
 			if (!canMakeCurrent)
 				return;
@@ -126,8 +126,10 @@ namespace ui.screens {
 					return -1;
 
 				try {
-					if (!long.TryParse(projects.revision, out _loadedProjectRevision))
+					if (!long.TryParse(projects.revision, out _loadedProjectRevision)) {
+						_loadedProjectRevision = long.MinValue;
 						return -1;
+					}
 				}
 				catch (Exception exception) {
 					Debug.LogException(exception);
