@@ -140,7 +140,8 @@ namespace ui.screens.SceneAndScheduler
         /// </summary>
         public bool MouseOnRightOfIt(Vector2 mouse)
         {
-            return mouse.x >= UnityHelpersShared.AdoptScreenToUI(transform.position).x + rectTransform.rect.width / 2;
+            Vector2 screenPos = RectTransformUtility.WorldToScreenPoint(UnityHelpersShared.UICamera, transform.position);
+            return mouse.x >= UnityHelpersShared.AdoptScreenToUI(screenPos).x + rectTransform.rect.width / 2;
         }
 
         public bool ConsumeDrop(Vector2 mouse)
