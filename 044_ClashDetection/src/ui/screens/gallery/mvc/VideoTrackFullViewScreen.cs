@@ -300,7 +300,10 @@ namespace ui.screens.gallery.mvc
                     index = tracks.Count - 1;
                 }
 
-                VisualizedModelId = (0 <= index && index < tracks.Count) ? tracks[index].UUID : String.Empty;
+                if (track.UUID == VisualizedModelId)
+                {
+                    VisualizedModelId = (0 <= index && index < tracks.Count) ? tracks[index].UUID : String.Empty;
+                }
 
                 return result;
             }
