@@ -97,6 +97,12 @@ namespace ui.text
         [SerializeField]
         private bool enabledSpellChecker;
         private bool IsSpellCheckerEnabled => enabledSpellChecker && SettingsService.Instance.CurrentSettings.IsSpellCheckerActive.Value;
+        [NonSerialized] private bool spellCheckerSubscribed;
+
+        private void OnSpellCheckerActiveChanged(bool value)
+        {
+            style.richText = IsSpellCheckerEnabled;
+        }
 
         private StringBuilder buffer = new StringBuilder(1024);
 
@@ -431,16 +437,14 @@ namespace ui.text
             if (IsSpellCheckerEnabled)
             {
                 // Highlighting adds markup, so the style must render rich text while the spell
-                // checker is on; the handler below keeps this in step with the setting.
+                // checker is on; the change handler keeps this in step with the setting.
                 style.richText = true;
             }
 
             if (Application.isPlaying)
             {
-                SettingsService.Instance.CurrentSettings.IsSpellCheckerActive.OnChanged += value =>
-                {
-                    style.richText = IsSpellCheckerEnabled;
-                };
+                SettingsService.Instance.CurrentSettings.IsSpellCheckerActive.OnChanged += OnSpellCheckerActiveChanged;
+                spellCheckerSubscribed = true;
             }
 
             if (iGUIRoot.instance != null)
@@ -470,6 +474,14 @@ namespace ui.text
             {
                 FocusManager.Instance.OnFocusedControlChanged += OnFocusedControlChanged;
             }
+            if (spellCheckerSubscribed)
+            {
+                SettingsService.Instance.CurrentSettings.IsSpellCheckerActive.OnChanged += OnSpellCheckerActiveChanged;
+                if (IsSpellCheckerEnabled)
+                {
+                    style.richText = true;
+                }
+            }
         }
 
         protected virtual void OnDisable()
@@ -477,6 +489,10 @@ namespace ui.text
             if (FocusManager.Instance != null)
             {
                 FocusManager.Instance.OnFocusedControlChanged -= OnFocusedControlChanged;
+            }
+            if (spellCheckerSubscribed)
+            {
+                SettingsService.Instance.CurrentSettings.IsSpellCheckerActive.OnChanged -= OnSpellCheckerActiveChanged;
             }
         }
 
