@@ -68,6 +68,7 @@ namespace ui.text {
                 }
                 break;
             case EventType.KeyDown:
+                if (FocusManager.Instance.KeyboardControl != id) break;
                 if (textEditor.HandleKeyEvent(current)) {
                     used = true;
                 }
