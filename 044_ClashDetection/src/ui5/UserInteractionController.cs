@@ -193,22 +193,22 @@ namespace ui5
         }
 
         /// <summary>
-        /// Runs the reaction of the chosen slot, then clears the prompt. The reaction runs first,
-        /// so a reaction that shows a new message has it overwritten straight away by the clear
-        /// below.
+        /// Clears the prompt, then runs the reaction of the chosen slot. The clear runs first,
+        /// so a reaction that shows a new message keeps it.
         /// </summary>
         private void ApplyUserDecision(UserDecisionEnum decision)
         {
+            System.Action reaction = null;
             switch (decision)
             {
                 case UserDecisionEnum.Decision1:
-                    viewParameters.DecisionReaction1?.Invoke();
+                    reaction = viewParameters.DecisionReaction1;
                     break;
                 case UserDecisionEnum.Decision2:
-                    viewParameters.DecisionReaction2?.Invoke();
+                    reaction = viewParameters.DecisionReaction2;
                     break;
                 case UserDecisionEnum.Decision3:
-                    viewParameters.DecisionReaction3?.Invoke();
+                    reaction = viewParameters.DecisionReaction3;
                     break;
                 default:
                     break;
@@ -216,6 +216,7 @@ namespace ui5
             message = string.Empty;
             InterruptionType.Value = default(IconTypeEnum?);
             viewParameters.Reset();
+            reaction?.Invoke();
         }
 
         public void Subscribe()
