@@ -53,6 +53,11 @@ namespace ui6.Date.Filter
             LocalizationImpl.Instance.OnLanguageWasChanged += RefreshUnitsLabels;
         }
 
+        private void OnDestroy()
+        {
+            LocalizationImpl.Instance.OnLanguageWasChanged -= RefreshUnitsLabels;
+        }
+
         public void SetDefaultPositive(bool isRelativePositiveByDefault)
         {
             isPositiveByDefault = isRelativePositiveByDefault;
