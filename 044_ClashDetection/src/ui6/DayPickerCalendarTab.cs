@@ -95,6 +95,11 @@ namespace ui6
 			}
 		}
 
+		private void OnDestroy()
+		{
+			Localization.LocalizationImpl.Instance.OnLanguageWasChanged -= HandleOnLanguageWasChanged;
+		}
+
 		private void InitDayItems()
 		{
 			itemPrefab.CreatePool(6 * 7);

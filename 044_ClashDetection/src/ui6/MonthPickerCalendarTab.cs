@@ -82,6 +82,11 @@ namespace ui6
 			}
 		}
 
+		private void OnDestroy()
+		{
+			Localization.LocalizationImpl.Instance.OnLanguageWasChanged -= HandleOnLanguageWasChanged;
+		}
+
 		public void Refresh(DateTime viewDate)
 		{
 			isSelected = false;
