@@ -193,6 +193,10 @@ public class OperationPicker : MonoBehaviour, IInteractableConsumer, IToggleCons
     {
         ToggleDataStruct<OpPresenter> toggledItem = toggledItems.FirstOrDefault(x => x.IsToggled);
         OpPresenter presenter = toggledItem.data;
+        if (presenter == null)
+        {
+            return;
+        }
         SetSelection(presenter);
         DispatchUserSelection(presenter);
     }

@@ -137,6 +137,10 @@ namespace Measurements2D
             var presenter = toggledItems.FirstOrDefault(x => x.IsToggled);
 
             var presenterData = presenter.data;
+            if (presenterData == null)
+            {
+                return;
+            }
             SetSelection(presenterData);
             DispatchUserSelection(presenterData);
         }

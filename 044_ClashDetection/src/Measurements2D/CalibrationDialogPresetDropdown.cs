@@ -269,6 +269,10 @@ namespace Measurements2D
         {
             var toggledItem = toggledItems.FirstOrDefault(x => x.IsToggled);
             PresetPresenter presenter = toggledItem.data;
+            if (presenter == null)
+            {
+                return;
+            }
             SetSelectionByUserAction(presenter.data);
         }
 

@@ -126,9 +126,13 @@ namespace ui6
         private void HandleItemsSelectedByEnter(List<ToggleDataStruct<ItemPresenter>> toggledItems)
         {
             // If nothing is toggled, FirstOrDefault yields the default struct whose data is null,
-            // and DispatchUserSelection then reads presenter.data from null.
+            // and there is nothing to select.
             var toggledItem = toggledItems.FirstOrDefault(x => x.IsToggled);
             var selectedPresenter = toggledItem.data;
+            if (selectedPresenter == null)
+            {
+                return;
+            }
             SetSelection(selectedPresenter);
             DispatchUserSelection(selectedPresenter);
         }
