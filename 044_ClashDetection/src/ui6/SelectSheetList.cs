@@ -191,7 +191,7 @@ namespace ui6
 			public void Toggle(bool state)
 			{
 				this.highlighted = state;
-				base.RefreshView();
+				this.RefreshView();
 			}
 
 			public void CallRefreshView()
