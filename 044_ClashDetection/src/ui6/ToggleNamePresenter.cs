@@ -41,8 +41,8 @@ namespace ui6
 		{
 			if (this.IsViewExist)
 			{
-				// Unlike name, this dereferences data without a null check.
-				this.View.SetName(data.nameStr);
+				// Like name, this shows null data as an empty string.
+				this.View.SetName(this.name);
 				this.View.Toggle(highlighted);
 			}
 		}
