@@ -215,6 +215,13 @@ namespace ui6.pathView
             {
                 RecalcItemsLayout();
             }
+            else
+            {
+                foreach (Item item in items)
+                {
+                    item.SetCurrentWidth(item.PrefWidth);
+                }
+            }
 
             // Hovering only opens earlier crumbs, which exist only with three or more items, so
             // the animation stays off otherwise.
@@ -278,7 +285,7 @@ namespace ui6.pathView
                 if (items[i].PrefWidth < itemWidth)
                 {
                     restItemsCount--;
-                    sumWidth += itemWidth - items[i].PrefWidth;
+                    sumWidth -= items[i].PrefWidth;
                     itemWidth = sumWidth / restItemsCount;
                 }
                 else
@@ -458,7 +465,7 @@ namespace ui6.pathView
                 
                 if (value)
                 {
-                    if (elementIndex != selectedItem)
+                    if (enabled && elementIndex != selectedItem)
                     {
                         selectedItem = elementIndex;
                         RunSelectAnimation(); 
