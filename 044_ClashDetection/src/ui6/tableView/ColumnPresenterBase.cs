@@ -99,9 +99,9 @@ public abstract class ColumnPresenterBase : IDragNDropItem
     {
         MaxWidth = width;
 
-        // A non-zero maximum below the current width shrinks the column at once and raises
-        // OnWidthChanged. A maximum of 0 resizes nothing.
-        if(!Mathf.Approximately(MaxWidth, 0) && CurrentWidth > MaxWidth)
+        // A positive maximum below the current width shrinks the column at once and raises
+        // OnWidthChanged. A maximum of 0 or less resizes nothing.
+        if(HasMaxWidth() && CurrentWidth > MaxWidth)
         {
             SetWidth(MaxWidth, false);
         }
