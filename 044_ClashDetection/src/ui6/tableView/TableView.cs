@@ -121,6 +121,11 @@ namespace ui6.tableView
             SaveColumnsState();
         }
 
+        private void OnDestroy()
+        {
+            LocalizationImpl.Instance.OnLanguageWasChanged -= LocalizationChangedHandler;
+        }
+
         protected void Update()
         {
             if (!IsActive)
@@ -597,6 +602,11 @@ namespace ui6.tableView
                 {
                     newWidth = Mathf.Max(column.CurrentWidth * ratio, column.MinWidth);
                     column.SetWidth(newWidth, true);
+                }
+
+                if (!column.IsActive)
+                {
+                    continue;
                 }
 
                 if (column.ColumnPosition == ColumnPresenterBase.ColumnPositions.LeftStatic)
