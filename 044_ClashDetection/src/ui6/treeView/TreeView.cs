@@ -357,10 +357,6 @@ namespace ui6.treeView
 
         private PRESENTER GetPrevPresenter(PRESENTER presenter)
         {
-            // A root item never moves up, even when a selectable item lies above it.
-            if (presenter.Parent == null)
-                return null;
-            
             var idx = Presenters.IndexOf(presenter);
             if (idx == -1)
                 return null;
