@@ -32,7 +32,7 @@ namespace ui6.windows.tree {
                 var data=JsonConvert.DeserializeObject<LayoutData>(jsonString,serializerSettings);
                 // Only a root that is a split with at least one child counts as usable. Anything
                 // else falls back to null.
-                if(data.version==LayoutVersion&&CheckIsValidLayout(data.rootNodeData)) {
+                if(data!=null&&data.version==LayoutVersion&&CheckIsValidLayout(data.rootNodeData)) {
                     return data.rootNodeData;
                 }
             }
