@@ -35,6 +35,7 @@ namespace ui7
 
         private void Awake()
         {
+            State = isChecked ? CheckboxStatesEnum.Checked : CheckboxStatesEnum.None;
             button.onClick.AddListener(OnClick);
         }
 
@@ -120,12 +121,14 @@ namespace ui7
         }
 
         /// <summary>
-        /// Shows the serialized flag in the editor. It rarely changes anything, because isChecked
-        /// already matches.
+        /// Shows the serialized flag in the editor by bringing State in line with isChecked.
         /// </summary>
         private void OnValidate()
         {
-            SetIsChecked(this.isChecked);
+            if (this.isChecked != (State == CheckboxStatesEnum.Checked))
+            {
+                SetState(this.isChecked ? CheckboxStatesEnum.Checked : CheckboxStatesEnum.None);
+            }
         }
     }
 }
