@@ -57,13 +57,13 @@ namespace ui7
 		}
 
 		/// <summary>
-		/// Becoming non-interactable only clears the flag. It does not hide the canvas or raise
+		/// Becoming non-interactable collapses the list, hiding the canvas and raising
 		/// ExpandedChanged.
 		/// </summary>
 		protected void OnInteractableChange (bool isInteractable)
 		{
 			if (!isInteractable)
-				IsExpanded = false;
+				SetExpanded(false);
 		}
 
 		// Prevents toggling the list within a single frame.
