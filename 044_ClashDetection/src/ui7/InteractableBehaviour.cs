@@ -37,9 +37,11 @@ namespace ui7
 
         private void OnValidate()
         {
-            // Because of the change guard, an inspector edit of the bool does not reach the
-            // Selectables. The field already holds the new value when this runs.
-            SetInteractable(isInteractable);
+            // The field already holds the new value when this runs, so it is flipped back
+            // first to let the change guard pass the inspector edit to the Selectables.
+            var value = isInteractable;
+            isInteractable = !value;
+            SetInteractable(value);
         }
     }
 }
