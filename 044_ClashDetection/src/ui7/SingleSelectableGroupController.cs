@@ -84,7 +84,7 @@ namespace ui7
             // clamps to -1.
             var newSelectedItemIndex = currentlySelectedIndex < 0 && !down
                 ? selectables.Count - 1
-                : Math.Clamp(currentlySelectedIndex + (down ? 1 : -1), 0, selectables.Count - 1);
+                : Math.Min(Math.Max(currentlySelectedIndex + (down ? 1 : -1), 0), selectables.Count - 1);
             Select(newSelectedItemIndex);
         }
 
