@@ -164,9 +164,8 @@ namespace ui7
                 // Floors to the step below, for example 6 with minValue 0 and stepValue 2.5 gives
                 // step 2, so the value is 5.
                 currentStep = Mathf.FloorToInt((value - minValue) / stepValue);
-                // The stored value is currentStep * stepValue with no minValue added, so it only
-                // matches the step start when minValue is 0.
-                this.value = ConvertValueByCurrentType(currentStep * stepValue);
+                // The stored value is minValue plus currentStep * stepValue, the start of the step.
+                this.value = ConvertValueByCurrentType(minValue + currentStep * stepValue);
                 if (slider.value != currentStep)
                 {
                     slider.value = currentStep;
@@ -245,8 +244,8 @@ namespace ui7
             else
             {
                 // Converts a step index back to user units, for example step 3 at 2.5 per step
-                // gives 7.5.
-                Value = value * stepValue;
+                // from a minimum of 0 gives 7.5.
+                Value = minValue + value * stepValue;
             }
         }
 
