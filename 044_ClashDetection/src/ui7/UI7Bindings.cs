@@ -32,17 +32,16 @@ namespace ui7
 
         public static IDisposable Bind(this InputField7 inputField, IEventedProperty<int> property, InputField.ContentType contentType)
         {
-            // An empty field maps to 0 rather than failing, but any other non-numeric text makes
-            // int.Parse throw, so this overload relies on the content type restricting input to
-            // digits.
-            return Bind(inputField, property, contentType, (val)=> val.ToString(), text => string.IsNullOrEmpty(text) ? 0 : int.Parse(text));
+            // An empty field maps to 0 rather than failing, and any other text that is not a
+            // valid int (such as a lone minus sign or too many digits) keeps the current value.
+            return Bind(inputField, property, contentType, (val)=> val.ToString(), text => string.IsNullOrEmpty(text) ? 0 : int.TryParse(text, out var parsed) ? parsed : property.Value);
         }
 
         public static IDisposable Bind(this InputField7 inputField, IEventedProperty<int> property, InputFieldCustomSettings settings)
         {
-            // Same text-to-int rule as the content-type overload: empty text becomes 0, and other
-            // text int.Parse cannot read throws.
-            return Bind(inputField, property, settings, (val) => val.ToString(), text => string.IsNullOrEmpty(text) ? 0 : int.Parse(text));
+            // Same text-to-int rule as the content-type overload: empty text becomes 0, and text
+            // that is not a valid int keeps the current value.
+            return Bind(inputField, property, settings, (val) => val.ToString(), text => string.IsNullOrEmpty(text) ? 0 : int.TryParse(text, out var parsed) ? parsed : property.Value);
         }
 
         public static IDisposable Bind<T>(this InputField7 inputField, IEventedProperty<T> property, InputField.ContentType contentType, Func<T, string> parseToText, Func<string, T> parseFromText)
