@@ -61,7 +61,7 @@ namespace ui7
 			}
 			else
 			{
-				SetInteractable(isInteractable);
+				SetInteractableRecursively(isInteractable, transform);
 			}
 		}
 	}
