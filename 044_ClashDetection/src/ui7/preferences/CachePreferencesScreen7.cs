@@ -57,8 +57,8 @@ namespace ui7.preferences
         private void Start()
         {
             CachePreferencesModel model = CachePreferencesModel.Instance;
-            // Subscribed so the dropdown title can be re-localized; this handler is never removed
-            // in the shown code.
+            // Subscribed so the dropdown title can be re-localized; the handler is removed in
+            // OnDestroy.
             SettingsServiceBase.Instance.CurrentSettings.CurrentLanguage.OnChanged += OnLanguageChanged;
             UI7Bindings.Bind(downloadContents, model.DownloadContents);
 
@@ -105,6 +105,11 @@ namespace ui7.preferences
         private void OnLanguageChanged(LanguageId arg)
         {
             _issuesTypeDropdown.UpdateToggleButtonTitle();
+        }
+
+        private void OnDestroy()
+        {
+            SettingsServiceBase.Instance.CurrentSettings.CurrentLanguage.OnChanged -= OnLanguageChanged;
         }
 
         /// <summary>

@@ -135,6 +135,11 @@ namespace ui7.preferences
             _selectionResolutionDropdown.UpdateToggleButtonTitle();
         }
 
+        private void OnDestroy()
+        {
+            SettingsServiceBase.Instance.CurrentSettings.CurrentLanguage.OnChanged -= OnLanguageChanged;
+        }
+
         /// <summary>
         /// Each type is shown under its own name, spaced ("Last Object", "First Object").
         /// </summary>

@@ -92,6 +92,11 @@ namespace ui7.preferences
             _fractionalPrecisionDropdown.UpdateToggleButtonTitle();
         }
 
+        private void OnDestroy()
+        {
+            SettingsServiceBase.Instance.CurrentSettings.CurrentLanguage.OnChanged -= OnLanguageChanged;
+        }
+
         static string GetAngularUnitsName(AngularUnitsEnum angularUnitType)
         {
             return angularUnitType switch

@@ -224,6 +224,11 @@ namespace ui7.preferences
             _uiScaleDropdown.UpdateToggleButtonTitle();
             _defaultScreenDropdown.UpdateToggleButtonTitle();
         }
+
+        private void OnDestroy()
+        {
+            SettingsServiceBase.Instance.CurrentSettings.CurrentLanguage.OnChanged -= OnLanguageChanged;
+        }
         
         /// <summary>
         /// Returns false, and never throws, for null, empty or missing directories. Any exception

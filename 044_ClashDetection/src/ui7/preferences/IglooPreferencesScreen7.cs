@@ -72,6 +72,11 @@ namespace ui7.preferences
             _currentControllerDropdown.UpdateToggleButtonTitle();
         }
 
+        private void OnDestroy()
+        {
+            SettingsServiceBase.Instance.CurrentSettings.CurrentLanguage.OnChanged -= OnLanguageChanged;
+        }
+
         /// <summary>
         /// Changes reach settings only through the bridge, which then echoes back through
         /// OnIglooControlsChanged.

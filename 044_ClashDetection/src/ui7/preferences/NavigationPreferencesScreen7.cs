@@ -186,5 +186,10 @@ namespace ui7.preferences
             var currentMode = settings.NavigationMode;
             this.dropdown.SetCurrentValueText(GetNavigationModeCaption(currentMode));
         }
+
+        private void OnDestroy()
+        {
+            SettingsServiceBase.Instance.CurrentSettings.CurrentLanguage.OnChanged -= OnLanguageChanged;
+        }
     }
 }
