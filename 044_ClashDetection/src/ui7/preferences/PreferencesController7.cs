@@ -68,6 +68,7 @@ namespace ui7.preferences
             InitCurrentScreen();
             
             _hasProject.Value = LoadedProject.Instance != null;
+            _is3dLoaded.Value = SceneLoader.IsLoaded;
             
             _isVisible.SetHandlerAndCall(OnVisibilityChanged);
             // The preview camera is needed only when all four hold: the selected page wants a
