@@ -1245,7 +1245,7 @@ namespace GarveNia
                 if (container != null)
                 {
                     // A selected link expands to every non-type element of its linked document.
-                    if (expandLinks){
+                    if (expandLinks && container.GetLinkDocument() != null){
                         FilteredElementCollector linkElements = 
                             new FilteredElementCollector(((RevitLinkInstance) container).GetLinkDocument()).WhereElementIsNotElementType();
                         addLink.AddRange(linkElements.ToElementIds());}

@@ -130,7 +130,10 @@ namespace GarveNia
                 {
                     if (!expandLinks)
                         continue;
-                    var fec = new FilteredElementCollector(((RevitLinkInstance)element).GetLinkDocument()).WhereElementIsNotElementType();
+                    var linkDoc = ((RevitLinkInstance)element).GetLinkDocument();
+                    if (linkDoc is null)
+                        continue;
+                    var fec = new FilteredElementCollector(linkDoc).WhereElementIsNotElementType();
                     hasInserts.AddRange(fec.ToElementIds());
                 }
                 else if (element is AssemblyInstance inst)

@@ -111,6 +111,20 @@ namespace Program.Tests.Revit
         }
 
         [Fact]
+        public void Selection_with_an_unloaded_link_keeps_the_selected_wall()
+        {
+            var model = Path.Combine(Path.GetTempPath(), "rvt_link_" + Guid.NewGuid().ToString("N") + ".rvt");
+            var (app, ui, controlled) = Start(model);
+            var document = ui.ActiveUIDocument.Document;
+            var wall = new Autodesk.Revit.DB.FilteredElementCollector(document).OfClass(typeof(Autodesk.Revit.DB.Wall)).First();
+            var link = new Autodesk.Revit.DB.RevitLinkInstance(document, new Autodesk.Revit.DB.RevitLinkType(document, "Unloaded.rvt", null));
+            ui.ActiveUIDocument.Selection.SetElementIds(new[] { wall.Id, link.Id });
+            var selection = revit::GarveNia.Export.GetSelection(document, ui.ActiveUIDocument);
+            Assert.Contains(wall.Id, selection);
+            Assert.Equal(Result.Succeeded, app.OnShutdown(controlled));
+        }
+
+        [Fact]
         public void FromIssue_without_an_open_document_is_refused()
         {
             var revit = new RevitApplication();
