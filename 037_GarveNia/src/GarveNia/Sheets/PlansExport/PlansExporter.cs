@@ -548,6 +548,7 @@ namespace GarveNia.Sheets.PlansExport
                     catch ( Exception ex )
                     {
                         Log.WriteError( "GetListOfPlans2D_0", ex );
+                        result = progress.isCanceled ? resultCancelled : ResultInfo.FromException( ex, "GetListOfPlans2D" );
                     }
                     finally
                     {

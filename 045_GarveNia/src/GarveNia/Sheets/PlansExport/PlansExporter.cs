@@ -584,6 +584,7 @@ namespace GarveNia.Sheets.PlansExport
                         catch (Exception innerException)
                         {
                             Log.WriteError("GetListOfPlans2D_0", innerException);
+                            result = progress.isCanceled ? cancelledResult : ResultInfo.FromException(innerException, "GetListOfPlans2D");
                         }
                     }
                     finally
