@@ -99,6 +99,7 @@ namespace Evvirel
 		/// </summary>
 		void Init()
 		{
+			CurrentScenePart = null;
 			string model_name = (string.IsNullOrEmpty(m_appSite.Application.ActiveDocument.FullFileName) ? m_appSite.Application.ActiveDocument.DisplayName : System.IO.Path.GetFileName(m_appSite.Application.ActiveDocument.FullFileName));
 			
 			vimexp.Project.ExportContext export_context = new vimexp.Project.ExportContext()
@@ -402,7 +403,8 @@ namespace Evvirel
 		{
 			try
 			{
-				foreach (Inventor.Attribute attrib in attributes)
+				foreach (Inventor.AttributeSet attribSet in attributes)
+				foreach (Inventor.Attribute attrib in attribSet)
 				{
 					string grp_name = "Attributes";
 					switch (attrib.ValueType)

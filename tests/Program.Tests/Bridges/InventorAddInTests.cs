@@ -79,6 +79,20 @@ namespace Program.Tests.Bridges
                 ImporterProject.AssertSceneWritten(prj);
             }
 
+            public void BodyAttributeIsExported()
+            {
+                Start();
+                var fire = new AttributeSet { Name = "Fire" };
+                fire.AddItem(new Inventor.Attribute { Name = "FireRating", Value = "2h", ValueType = ValueTypeEnum.kStringType });
+                wall.SurfaceBodies[1].AttributeSets = new AttributeSets();
+                wall.SurfaceBodies[1].AttributeSets.AddItem(fire);
+                using var prj = new ImporterProject(house.FullFileName);
+                Assert.Equal(0, Export(prj).res);
+                var geometry = Directory.GetFiles(prj.Project.CurrentBranchFolderPath(), "*.vimexp", SearchOption.AllDirectories);
+                using var db = new SQLite.SQLiteConnection(Directory.GetFiles(System.IO.Path.GetDirectoryName(geometry[0]), "*.db")[0], SQLite.SQLiteOpenFlags.ReadOnly);
+                Assert.Equal(1, db.ExecuteScalar<int>("select count(*) from Attrib where display_name = 'FireRating'"));
+            }
+
             public void SheetIsExported()
             {
                 Start();
@@ -128,6 +142,9 @@ namespace Program.Tests.Bridges
 
         [Fact]
         public void AssemblyIsExportedAnsweringTheHubsOnExport() => InHost(nameof(InventorHost.AssemblyIsExported));
+
+        [Fact]
+        public void BodyAttributeIsExportedAsAProperty() => InHost(nameof(InventorHost.BodyAttributeIsExported));
 
         [Fact]
         public void DrawingSheetIsExportedAsPdfWithItsThumbnail()
