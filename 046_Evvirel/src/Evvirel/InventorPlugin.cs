@@ -140,11 +140,14 @@ namespace Evvirel
 			try
 			{
 				if (m_appSite.Application.ActiveDocument == null)
+				{
+					answer(ExportNightViewsAndWorksets.SerializeToBytes(res));
 					return;
+				}
 
 				res.views = new List<ExportWorkset>();
 				// With fewer than two views, a single "Current View" entry is returned. With no
-				// active document, no answer is sent.
+				// active document, an answer with no views is sent.
 				if (m_appSite.Application.ActiveDocument.Views.Count < 2)
 				{
 					res.views.Add(new ExportWorkset() { name = "Current View" });
@@ -184,7 +187,7 @@ namespace Evvirel
 			{
 				// The path is recorded before the timing check, so it is updated on both the
 				// before and after events. This is skipped while a 2D issue is active.
-				previous_document_path = Instance.m_appSite.Application.ActiveDocument.FullFileName;
+				previous_document_path = Instance.m_appSite.Application.ActiveDocument?.FullFileName;
 			}
 			if (beforeOrAfter == EventTimingEnum.kAfter && doc.DisplayName != null)
 			{
