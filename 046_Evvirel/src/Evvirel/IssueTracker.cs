@@ -87,6 +87,7 @@ namespace Evvirel
             catch (Exception e)
             {
                 Write("Taking screenshot exception: {0}", e.ToString());
+                return false;
             }
 
 #if DEBUG
@@ -361,6 +362,7 @@ namespace Evvirel
             }
             catch (Exception e)
             {
+                InventorPlugin.is2DIssueActive = false;
                 Write("Taking On2DRequest exception: {0}", e.ToString());
             }            
         }

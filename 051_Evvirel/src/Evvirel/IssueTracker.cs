@@ -191,8 +191,8 @@ namespace Evvirel
 		}
 
 		/// <summary>
-		/// Always returns true once an active document exists. If building the request fails
-		/// partway, result may be null or incomplete, and the exception is only logged.
+		/// Returns true once an active document exists and the request is built; if building it
+		/// fails, the exception is logged and false is returned.
 		/// </summary>
 		static public bool TryCreateNewIssueRequest (SwitchbackLink switchbackLink, out ToIssue_Request result)
 		{
@@ -219,6 +219,7 @@ namespace Evvirel
 			catch (Exception ex)
 			{
 				DorviLin.SLog.Write("During creating Issue exception occurred: {0}", ex.ToString());
+				return false;
 			}
 			return true;
 		}
