@@ -194,7 +194,8 @@ namespace Evvirel
             Position.GetDefaultInventorCoordinateSystem(appSite, UnitInfo);
             Position.GetDefaultInventorCoordinateSystemInventor(appSite, UnitInfo);
 
-            foreach (Inventor.ComponentDefinition itemDef in drawDoc.AutoCADBlockDefinitions) {
+            foreach (object item in drawDoc.AutoCADBlockDefinitions) {
+                if (!(item is Inventor.ComponentDefinition itemDef)) { continue; }
                 foreach (Inventor.ComponentOccurrence co in itemDef.Occurrences) {
                     if (!ExportComponentOccurrence(co)) {
                         return ResultInfo.Ok;
