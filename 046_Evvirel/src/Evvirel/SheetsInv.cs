@@ -82,10 +82,17 @@ namespace Evvirel
             Log.Write("Printing file: {0}, sheet: {1} ", file_name, sheet_name);
             var path = Path.GetDirectoryName(((Inventor.Document)m_appSite.Application.ActiveDocument).FullFileName);
             Inventor.DrawingDocument draw_doc = null;
+            bool wasOpen = false;
             try {
                 // Relative file names are resolved against the active document's folder; an
                 // absolute name is kept unchanged by Path.Combine.
                 file_name = Path.Combine(path, file_name);
+                foreach (Inventor.Document openDoc in m_appSite.Application.Documents) {
+                    if (string.Equals(openDoc.FullFileName, file_name, StringComparison.OrdinalIgnoreCase)) {
+                        wasOpen = true;
+                        break;
+                    }
+                }
                 draw_doc = m_appSite.Application.Documents.Open(file_name, false) as Inventor.DrawingDocument;
                 var pdfAdn = m_appSite.Application.ApplicationAddIns.ItemById["{0AC6FD96-2F4D-42CE-8BE0-8AEA580399E4}"] as Inventor.TranslatorAddIn;  // PDF addin
                 if (pdfAdn != null) {
@@ -153,8 +160,10 @@ namespace Evvirel
                 Log.Write("During ExportSingleSheet exception occurred: ", ex.ToString());
             }
             finally {
-                // Closes the drawing without saving on every path, including after a failure.
-                draw_doc?.Close(false);
+                // Closes a drawing opened here without saving on every path, including after a failure.
+                if (!wasOpen) {
+                    draw_doc?.Close(false);
+                }
             }
         }
 

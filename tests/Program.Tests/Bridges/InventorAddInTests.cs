@@ -113,6 +113,22 @@ namespace Program.Tests.Bridges
                 ExportedProject.AssertSheetKept(prj, house.ReferenceKeyManager.KeyToString(ref key));
             }
 
+            public void OpenDrawingStaysOpen()
+            {
+                Start();
+                Assert.True(LinkedToHub(), "Inventor did not link to the hub");
+                using var prj = new ImporterProject(house.FullFileName);
+                var answer = Export(prj, p =>
+                {
+                    p.model3d = false;
+                    p.sheets = true;
+                    p.string_sheets = new System.Collections.Generic.List<string> { plan.FullFileName + "|Sheet:1" };
+                });
+                Assert.Equal(0, answer.res);
+                // the drawing was open before the export, so the sheet export leaves it open
+                Assert.False(plan.Closed);
+            }
+
             public void SecondExportIsRefused()
             {
                 Start();
@@ -151,6 +167,13 @@ namespace Program.Tests.Bridges
         {
             using (ShareGui.Installed())
                 InHost(nameof(InventorHost.SheetIsExported));
+        }
+
+        [Fact]
+        public void ExportingASheetOfAnOpenDrawingLeavesItOpen()
+        {
+            using (ShareGui.Installed())
+                InHost(nameof(InventorHost.OpenDrawingStaysOpen));
         }
 
         [Fact]
