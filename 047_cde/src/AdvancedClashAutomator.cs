@@ -27,9 +27,10 @@ public class AdvancedClashAutomator
 
     public async Task Run(IEnumerable<IAutomatedClash> clashes, SClashesTestIssueAutomation automationSettings)
     {
-        // Run does not clear clash2LocationFilters, so entries from an earlier run stay for
+        // Run also clears clash2LocationFilters, so no entry from an earlier run stays for
         // clashes that are missing from this run or that have no ItemsLocations.
         clash2Rule.Clear();
+        clash2LocationFilters.Clear();
         var auxList = new List<V5.EntityID>();
 
         foreach (var clash in clashes)
