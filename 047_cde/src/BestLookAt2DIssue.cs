@@ -98,9 +98,9 @@ public class BestLookAt2DIssue
             }
 			else
 			{				
-				// On a miss the position is optimalDist along the ray; the distance still comes
-				// from inter as the raycast left it.
-				list.Add(new ViewPosData(ray.origin + optimalDist * ray.direction, (ray.origin - inter).magnitude));
+				// On a miss the position is optimalDist along the ray and the distance is
+				// optimalDist.
+				list.Add(new ViewPosData(ray.origin + optimalDist * ray.direction, optimalDist));
 			}
 		};
 
