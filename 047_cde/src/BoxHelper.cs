@@ -729,7 +729,7 @@ public static class BoxHelper
             data = new RevisionStory.SheetRowData()
             {
                 guid = GetRevisionID(fileInfo),
-                author = fileInfo.created_by.name,
+                author = fileInfo.modified_by.name,
                 cdeLink = GetCde().nn,
                 dateTimeUtc = aux.TypeHelperShared.ConvertUnspecifiedUtc_To_Utc(fileInfo.ModifiedAt.Value),
                 versionLabel = versionUILabel.HasValue ? (versionUILabel.Value).ToString() : "-",
