@@ -181,7 +181,7 @@ public static class CameraFocusOnObjectShared
                 return;
             }
         }
-        else if (width > 0.5f * tolerance * depth && height > 0.5f * tolerance * depth) // Height is too low - top view no longer
+        else if (width > 0.5f * tolerance * height && depth > 0.5f * tolerance * height) // Height is too low - top view no longer
         {
             //<!> No Second View
             float maxDim = Mathf.Max(width, height);
