@@ -297,6 +297,11 @@ public static class CameraHelper
     /// </summary>
     public static bool GetVisibleAndSelectedObjectsAABB(out Vector3 min, out Vector3 max)
     {
+        if (SceneBuilder.Instance?.TreeModel == null)
+        {
+            return GetVisibleObjectsAABB(out min, out max);
+        }
+
         SceneBuilder.Instance.TreeModel.GetIsSelectedAABB(out var selectedMin, out var selectedMax);
 
         var hasBounds = GetVisibleObjectsAABB(out var visibleMin, out var visibleMax);
@@ -451,7 +456,7 @@ public static class CameraHelper
 
 		// Distance at which an extent fills the view: extent / (2·tan(fov/2)). Example: 10 m at
 		// 90° gives 5 m.
-		float dist_horizontal = (max.x - min.x) / (2 * Mathf.Tan(camera_horisontalFOV * 0.5f));
+		float dist_horizontal = (max.z - min.z) / (2 * Mathf.Tan(camera_horisontalFOV * 0.5f));
 		float dist_vertical = (max.y - min.y) / (2 * Mathf.Tan(camera_verticalFOV * 0.5f));
 		// The larger of the two distances fits both extents; it is capped so the far side of the
 		// object stays within the far clip plane, and never goes below zero.
@@ -485,8 +490,8 @@ public static class CameraHelper
 		float camera_verticalFOV_RAD = UnityHelpersShared.Camera3d.fieldOfView * Mathf.Deg2Rad;
 		float camera_horisontalFOV_RAD = GetCameraHorisontalFOV_RAD(camera);
 
-		// The horizontal view here spans the z extent, since the camera looks along -z.
-		float distance_horizontal = (max.z - min.z) / (2f * Mathf.Tan(camera_horisontalFOV_RAD * .5f));
+		// The horizontal view here spans the x extent, since the camera looks along -z.
+		float distance_horizontal = (max.x - min.x) / (2f * Mathf.Tan(camera_horisontalFOV_RAD * .5f));
 		float distance_vertical = (max.y - min.y) / (2f * Mathf.Tan(camera_verticalFOV_RAD * .5f));
 		float dist = Mathf.Min(Mathf.Max(distance_horizontal, distance_vertical), Mathf.Max(0, camera.farClipPlane - objectMaxSize_m));
 
