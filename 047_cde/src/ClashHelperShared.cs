@@ -281,7 +281,6 @@ public static class ClashHelperShared
     public static async Task<(amazon.lib.Result, VisualOperation)> GetClashIsolationOperationButChangeSelection(vim.Marker data, ClashPair? clashId, ClashSettings.Visual clashOP)
     {
         VisualOperation clashIsolationOP = null;
-        clashId = null;
         ITreeModel model = Instance?.TreeModel;
         if (model == null)
             return (amazon.lib.Result.OK, clashIsolationOP);
@@ -979,6 +978,11 @@ public static class ClashHelperShared
                     }
                     else
                     {
+                        await HelperV5.SetVisualOperationsAsync(
+                            HelperV5.IsCurrentVisualsAreIssueVisuals,
+                            CancellationToken.None,
+                            savedVops,
+                            preserveCurrentSelection: false).ConfigureAwait(continueOnCapturedContext: true);
                         return (colorsDict, clashcount);
                     }
                 }
