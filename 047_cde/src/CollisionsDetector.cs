@@ -2,7 +2,7 @@ using UnityEngine;
 
 internal class CollisionsDetector
 {
-    private bool enabled;
+    private bool enabled = true;
 
     public bool Enabled
     {

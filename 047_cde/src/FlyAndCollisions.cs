@@ -14,6 +14,7 @@ public class FlyAndCollisions
 
     public void Init()
     {
+        collisionsDetector.Enabled = !FlyMode;
         // Closing a scene always returns to fly mode.
         SceneLoader.Instance.SceneClosed += () => { FlyMode = true; };
         SceneLoader.Instance.SceneLoaded += OnSceneLoaded;
