@@ -37,6 +37,8 @@ public class ConnectionStatusMonitor : MonoBehaviour
             net.Client.OnConnectEstablished += Refresh;
             net.Client.OnConnectLost += Refresh;
         }
+
+        RefreshValues();
     }
 
     /// <summary>
