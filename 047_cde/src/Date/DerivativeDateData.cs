@@ -39,9 +39,9 @@ namespace Date
             {
                 case DateDataUnits.Weeks:
                     // DayOfWeek counts Sunday as 0, so Wednesday moves back 2 days while Sunday
-                    // moves forward 1 to the next Monday.
+                    // moves back 6 to the Monday of its own week.
                     dt = dt
-                        .AddDays(1-(int)dt.DayOfWeek)//convert the current date in the monday if it isn't already one
+                        .AddDays(-(((int)dt.DayOfWeek + 6) % 7))//convert the current date in the monday if it isn't already one
                         .Date
                         .AddDays(7 * amount);
                     break;

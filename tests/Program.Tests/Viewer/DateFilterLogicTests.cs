@@ -4,6 +4,8 @@ extern alias viewer;
 using System;
 using Xunit;
 using DateFilterLogic = viewer::Date.Filter.DateFilterLogic;
+using DateDataUnits = viewer::DateDataUnits;
+using DerivativeDateData = viewer::Date.DerivativeDateData;
 
 namespace Program.Tests.Viewer
 {
@@ -36,6 +38,13 @@ namespace Program.Tests.Viewer
             Assert.True(DateFilterLogic.MatchFilter(March5, March5, March5));
             Assert.False(DateFilterLogic.MatchFilter(March5.AddHours(1), March5, March5));
             Assert.True(DateFilterLogic.MatchFilter(March5.AddYears(5), March5, null));
+        }
+
+        [Fact]
+        public void A_relative_week_starts_on_the_Monday_of_the_days_own_week()
+        {
+            var sunday10 = March5.AddDays(5);
+            Assert.Equal(March5.AddDays(-1), DerivativeDateData.CalculateValue(sunday10, DateDataUnits.Weeks, 0));
         }
     }
 }
