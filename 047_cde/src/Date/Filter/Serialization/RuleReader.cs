@@ -97,7 +97,7 @@ namespace Date.Filter.Serialization
         /// </summary>
         private static IDateData ReadDateData(JToken token, JsonSerializer serializer, string key)
         {
-            return token[key].ToObject<IDateData>(serializer);
+            return token[key]?.ToObject<IDateData>(serializer);
         }
     }
 }
