@@ -18,7 +18,7 @@ public class DoubleParser
 	public static bool TryParse(string strValue, out double doubleValue)
 	{
 		var culture = CultureInfo.CurrentCulture;
-		const NumberStyles numberStyles = NumberStyles.AllowDecimalPoint | NumberStyles.AllowThousands | NumberStyles.AllowLeadingSign;
+		const NumberStyles numberStyles = NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign;
 
 		var res = double.TryParse(strValue, numberStyles, culture, out doubleValue);
 
@@ -39,6 +39,12 @@ public class DoubleParser
 			}
 
 			res = double.TryParse(newStr, numberStyles, culture, out doubleValue);
+		}
+
+		// Thousands marks are taken only when both tries above failed, as in "1,234.5".
+		if (!res)
+		{
+			res = double.TryParse(strValue, numberStyles | NumberStyles.AllowThousands, culture, out doubleValue);
 		}
 
 		return res;

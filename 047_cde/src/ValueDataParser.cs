@@ -170,7 +170,7 @@ public class ValueDataParser
 	private static bool TryParseDouble(string strValue, AttribBase.ValueType valueType, out double resultValue, UnitsEnum linearUnits)
 	{
 		var culture = CultureInfo.CurrentCulture;
-		const NumberStyles numberStyles = NumberStyles.AllowDecimalPoint | NumberStyles.AllowThousands | NumberStyles.AllowLeadingSign;
+		const NumberStyles numberStyles = NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign;
 
 		var res = double.TryParse(strValue, numberStyles, culture, out var doubleValue);
 
@@ -189,6 +189,12 @@ public class ValueDataParser
 			}
 
 			res = double.TryParse(newStr, numberStyles, culture, out doubleValue);
+		}
+
+		// Thousands marks are taken only when both tries above failed, as in "1,234.5".
+		if (!res)
+		{
+			res = double.TryParse(strValue, numberStyles | NumberStyles.AllowThousands, culture, out doubleValue);
 		}
 
 		if (res)
