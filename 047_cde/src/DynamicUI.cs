@@ -100,7 +100,10 @@ public class DynamicUI : MonoBehaviour
         script.name = placeHolder.name;
         // Destroy is deferred to the end of the frame, so the placeholder still exists during this
         // call.
-        Destroy(placeHolder);
+        if (Application.isPlaying)
+            Destroy(placeHolder);
+        else
+            DestroyImmediate(placeHolder);
         script.transform.SetSiblingIndex(placeholderSiblingIndex);
 
         if (Application.isPlaying)
