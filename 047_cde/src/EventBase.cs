@@ -66,7 +66,7 @@ public class EventBase<T> : EventBaseParent where T : EventBase<T>
             catch (System.Reflection.TargetInvocationException e)
             {
                 Debug.Log("EventSystem. Exception \"" + e.InnerException.Message + "\" occurs in invocation event \""
-                    + ev[i].Method.Name + "\" for \"" + ev[i].Target.GetType().Name
+                    + ev[i].Method.Name + "\" for \"" + (ev[i].Target != null ? ev[i].Target.GetType().Name : ev[i].Method.DeclaringType.Name)
                     + "\". Exception occurs in function \"" + e.InnerException.TargetSite.Name
                     + "\" in \"" + e.InnerException.TargetSite.DeclaringType + "\".");
             }
