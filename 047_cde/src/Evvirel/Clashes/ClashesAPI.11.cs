@@ -142,8 +142,11 @@ namespace Evvirel.Clashes {
                             firstObjectB_evvirel_id = (ulong)firstObjectEvvirelIdB,
                             aabbs = pair.GetAABBs(),
                         });
-                        lock (dbc)
+                        lock (dbc) {
+                            if (mapByEvvirelId.ContainsKey(key))
+                                return false;
                             mapByEvvirelId.Add(key, newclash);
+                        }
                     }
                     lock (dbc) {
                         progress.progressClashesFound++;

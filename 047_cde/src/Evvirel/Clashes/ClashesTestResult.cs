@@ -170,6 +170,10 @@ namespace Evvirel.Clashes
                                 });
                                 lock (dbc)
                                 {
+                                    if (mapByEvvirelId.ContainsKey(key))
+                                    {
+                                        return false;
+                                    }
                                     mapByEvvirelId.Add(key, clash);
                                 }
                             }
