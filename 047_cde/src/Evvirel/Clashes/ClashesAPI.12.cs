@@ -173,9 +173,10 @@ namespace Evvirel.Clashes
 									var clash = clashPair.Value;
 									if (0 == clash.internal_body.Number)
 									{
-										// Inside a new group, FoundAt is not set here. That clash
+										// Inside a new group, FoundAt is set here. That clash
 										// already has a number when the loop over all clashes
 										// reaches it, so that loop skips it.
+										clash.internal_body.FoundAt = foundAt;
 										clash.internal_body.Number = ++lastClashNumber;
 										++addedClashesCount;
 									}
