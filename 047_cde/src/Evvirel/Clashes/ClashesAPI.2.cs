@@ -307,9 +307,26 @@ namespace Evvirel.Clashes
 			}
 
 			if (token.IsCancellationRequested)
+			{
+				CloseProject();
 				return ResultInfo.UserCancel;
+			}
 
 			res = InitializeClashTestMapFromCache();
+
+			if (!res.IsOk)
+			{
+				CloseProject();
+				return res;
+			}
+
+			// Subscription happens once per instance, not once per opened project.
+			if (!inited)
+			{
+				inited = true;
+				subscribe();
+			}
+
 			// onOpen
 			opProjectOpen();
 
@@ -320,7 +337,10 @@ namespace Evvirel.Clashes
 				await Task.Yield();
 
 			if (token.IsCancellationRequested)
+			{
+				CloseProject();
 				return ResultInfo.UserCancel;
+			}
 			if (!res.IsOk)
 			{
 				CloseProject();
@@ -490,6 +510,13 @@ namespace Evvirel.Clashes
 					if (local_revision != null)
 					{
 						test.setLocalRevision(local_revision);
+					}
+					else if (dbTest.local_rev_id != 0)
+					{
+						Log.Write($"ClashesAPI: Ignored ClashTest {internal_body.Name}: guid {internal_body.GUID} empty local revision -> remove test");
+						dbc.Delete<Cache.dbClashesTest>(dbTest.id);
+						changesMade = true;
+						continue;
 					}
 
 					map.TryAdd(test.GUID, test);
