@@ -109,13 +109,12 @@ namespace Evvirel.Clashes
             {
                 if (!resultUpdateTest.IsRemoved)
                 {
-                    // Only tests not already in the local snapshot are created here and queued for
-                    // a revision request. Tests already held locally keep their stored revision in
-                    // this pass.
-                    if (!updateTests.ContainsKey(resultUpdateTest.Test.GUID))
+                    // Every test the server reports is created here from the server's header. A test
+                    // already held locally is replaced by it in updateTests, so a changed test gets
+                    // its new revision requested like a new one.
                     {
                         var test = new ClashesTest(resultUpdateTest.Test);
-                        updateTests.Add(resultUpdateTest.Test.GUID, test);
+                        updateTests[resultUpdateTest.Test.GUID] = test;
                         mapClashesTests.TryGetValue(resultUpdateTest.Test.GUID, out ClashesTest map_test);
                         if (map_test != null)
                         {
