@@ -260,8 +260,8 @@ namespace Evvirel.Clashes
         foreach ( var value in items.OrderByDescending((key) => key.Value ))
         {
           s.sceneBindUniqueId = (long)value.Key;
-          // Each failed candidate leaves linkEntityId Invalid, which blocks the next lookup; only
-          // the first candidate is really searched.
+          // Each candidate starts from an empty cached entity so findLinkEntityId searches it.
+          linkEntityId = default;
           if (findLinkEntityId())
             break;
         }
