@@ -71,6 +71,7 @@ namespace Evvirel
 			CancelExtraDataRequests();
 			CancelResetExtraDataWithDelayRequest();
 			InitializeExtraDataRequests();
+			var source = extraDataCancelationSource;
 
 			RefreshView();
 
@@ -85,12 +86,13 @@ namespace Evvirel
 			catch (TaskCanceledException)
 			{
 				// A cancelled load is not an error; the finally block still releases the source
-				// and redraws.
+				// if it is still this load's, and redraws.
 				return;
 			}
 			finally
 			{
-				ReleaseExtraDataRequests();
+				if (extraDataCancelationSource == source)
+					ReleaseExtraDataRequests();
 				RefreshView();
 			}
 		}
