@@ -42,7 +42,7 @@ namespace Evvirel
         /// </summary>
         public readonly IEventedProperty<SortingTypeEnum> SortingType = new EventedProperty<SortingTypeEnum>(SortingTypeEnum.Default);
 
-        private readonly CancellationTokenSource rebuildCanceletionSource = new CancellationTokenSource();
+        private CancellationTokenSource rebuildCanceletionSource = new CancellationTokenSource();
 
         protected ProjectGalleryControllerBase([NotNull] SimpleFilterViewImpl6 searchView)
         {
@@ -108,6 +108,8 @@ namespace Evvirel
 
         public void Show()
         {
+            if (rebuildCanceletionSource.IsCancellationRequested)
+                rebuildCanceletionSource = new CancellationTokenSource();
             RunProjectsBuilderWorker();
 
             IsViewVisible = true;
@@ -117,8 +119,8 @@ namespace Evvirel
         public void Hide()
         {
             IsViewVisible = false;
-            // The token source is shared and never recreated, so after one Hide the background
-            // request started by a later Show gets an already cancelled token.
+            // Show replaces the cancelled token source, so the background request started by a
+            // later Show gets a fresh token.
             rebuildCanceletionSource?.Cancel();
         }
 
@@ -338,8 +340,15 @@ namespace Evvirel
             }
 
             node.Data = project;
+            var oldIndex = nodes.IndexOf(node);
+            nodes.RemoveAt(oldIndex);
+            var newIndex = nodes.BinarySearch(node, CurrentNodeComparer);
+            if (newIndex < 0) {
+                newIndex = ~newIndex;
+            }
+            nodes.Insert(newIndex, node);
             var currentFilterStatus = IsNodeFiltered(node);
-            var needRebuild = !(currentFilterStatus == node.isFiltered);
+            var needRebuild = !(currentFilterStatus == node.isFiltered) || oldIndex != newIndex;
             node.isFiltered = currentFilterStatus;
             return needRebuild;
 
