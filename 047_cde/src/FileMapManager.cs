@@ -295,6 +295,8 @@ public sealed partial class SceneBuilder
                     fileMapNode = list.First;
                 }
                 map.Clear();
+                openFiles = 0;
+                lenght = 0;
             }
         }
 
