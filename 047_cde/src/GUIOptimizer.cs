@@ -34,7 +34,7 @@ internal class GUIOptimizer : UnityEngine.MonoBehaviour
         const int heapRealocationCriteria = 100;
         // Runs only after the heap has moved by 100 MB or more since the last collection.
         if (Math.Abs(prevHeapUsed - totalMemory) >= heapRealocationCriteria &&
-            UnityEngine.Camera.current != null)
+            UnityEngine.Camera.main != null)
         {
             if (cameraTransform != null)
             {
@@ -52,7 +52,7 @@ internal class GUIOptimizer : UnityEngine.MonoBehaviour
                 cameraLastRotation = cameraTransform.rotation;
             }
             else
-                cameraTransform = UnityEngine.Camera.current.transform;
+                cameraTransform = UnityEngine.Camera.main.transform;
         }
     }
 
