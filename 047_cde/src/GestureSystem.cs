@@ -231,6 +231,8 @@ public class GestureSystem : MonoBehaviour
                 waitingForDoubleClickUp = false;
                 if (!drag && Time.time - firstClickTime < doubleClickInterval)
                     ConsumeGesture(h => h.DoubleClick(mouse));
+                else
+                    ConsumeGesture(h => h.Click(lastMouseDownPos));
             }
             else if(!waitingForDoubleClick && !drag)
             {
