@@ -299,15 +299,23 @@ public class GestureSystem2 : MonoBehaviour
             if (waitingForDoubleClickUp) // if we are in the middle of double click
             {
                 waitingForDoubleClickUp = false;
+                var doubleClickFed = false;
                 if (!dragging && !panning)
                 {
                     // Measured from the first press. Example: first press at t=2.00 and second
                     // release at t=2.30 gives 0.30 < 0.35, which counts as a double click.
                     if (Time.time - firstPrimaryClickTime < 0.35f)  // yep, double click detected
                     {
+                        doubleClickFed = true;
                         FeedGesture("Double click",
                                 h => inertiaLayer.DoubleClick(h, mouse));
                     }
+                }
+                if (!doubleClickFed)
+                {
+                    // the pending first click still counts as a click
+                    FeedGesture("Click",
+                            h => inertiaLayer.Click(h, lastMouseDownPos));
                 }
             }
             else if (!waitingForDoubleClick && !dragging && !panning)   // active primary click
