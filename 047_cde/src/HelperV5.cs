@@ -489,7 +489,7 @@ public static class HelperV5
         // Operation must not be null.
         if (data.Property != null && (!data.Operation.SupportsValue || data.Values != null && data.Values.Count > 0))
         {
-            var values = data.Values.Select(x => x.Value).ToList();
+            var values = data.Values?.Select(x => x.Value).ToList();
             var dataType = new ralveto.Project.Props5.Search.PropertyCondition.DataType(GetDataType(data.Property.ValueType), values);
             return new ralveto.Project.Props5.Search.PropertyCondition(flags, category, property, dataType, test);
         }

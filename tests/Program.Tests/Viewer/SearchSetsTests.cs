@@ -86,6 +86,20 @@ namespace Program.Tests.Viewer
             Assert.True(Sets.IsSharedFolder(folder));
             Assert.False(Sets.IsSharedFolder(set));
         }
+
+        // the find screen's condition row (PropertyConditionPresenter): a property picked with its "defined" operation,
+        // which takes no value, so no value list was ever filled in
+        [Fact]
+        public void A_property_condition_whose_operation_takes_no_value_is_made_without_values()
+        {
+            var property = new viewer::PropertyData(new Attrib { category_name = "evvirel", category_display_name = "Evvirel",
+                name = "evvirel_name", display_name = "Evvirel Name", value_type = (int)AttribBase.ValueType.DisplayString });
+            var defined = viewer::OpData.SupportedOperations[viewer::OpSet.String].First(op => !op.SupportsValue);
+            var condition = viewer::HelperV5.CreatePropertyCondition(new viewer::PropertyConditionData { Category = property.Category, Property = property, Operation = defined },
+                Search.PropertyCondition.FlagsEnum.IgnoreStringValueCase);
+            Assert.Equal("evvirel_name", condition.Property.Internal);
+            Assert.Equal(defined.Test, condition.Test);
+        }
     }
 
     [Collection("Viewer")]
