@@ -110,8 +110,10 @@ public class InputFieldV2 : InputField
     private char ValidateInputField(string text, int charIndex, char addedChar)
     {
         // Remove all new lines for single line input field
-        return multiLine
+        var validatedChar = multiLine
             ? addedChar
             : HelperV5.InputFieldValidator_RemoveNewLine(text, charIndex, addedChar);
+        // Apply the field's own character validation, which is skipped when onValidateInput is set
+        return validatedChar == '\0' ? validatedChar : Validate(text, charIndex, validatedChar);
     }
 }
