@@ -161,7 +161,10 @@ public sealed class InputHelper : MonoBehaviour
         if (Event.current == null || Event.current.type == EventType.Used)
             return;
         
-		CapscLockState = IsCapsLockNativeActive ? CapsLockStateEnum.On : CapsLockStateEnum.Off;
+		bool isWindows = Application.platform == RuntimePlatform.WindowsPlayer ||
+			Application.platform == RuntimePlatform.WindowsEditor;
+		bool capsOn = isWindows ? IsCapsLockNativeActive : Event.current.capsLock;
+		CapscLockState = capsOn ? CapsLockStateEnum.On : CapsLockStateEnum.Off;
 		KeyboardModifiers = Event.current.modifiers;
     }
 
