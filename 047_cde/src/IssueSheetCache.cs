@@ -557,6 +557,7 @@ public class IssueSheetCache
             }
 
             marker2Sheets.Remove(comp.data.GUID);
+            issue2clash2Sheets.Remove(comp.data.GUID);
         }
     }
 }
