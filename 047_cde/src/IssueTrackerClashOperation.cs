@@ -21,16 +21,16 @@ public class IssueTrackerClashOperation
 
 	public async Task<TreeModelResult> ApplyClashAllAsync(Marker marker, List<ClashV50> clashes, bool redClashOpaque, TreeModelCancelToken cancelToken)
 	{
-		// With no tree model the awaited task is null, which throws before the current marker is
+		// With no tree model there is nothing to apply, so OK is returned once the current marker is
 		// recorded.
-		var res = await model?.ApplyClashAllAsync(marker, clashes, redClashOpaque, cancelToken);
+		var res = model is { } treeModel ? await treeModel.ApplyClashAllAsync(marker, clashes, redClashOpaque, cancelToken) : TreeModelResult.OK;
 		SetCurrentData(marker);
 		return res;
 	}
 
 	public async Task<TreeModelResult> ApplyClashOneAsync(Marker marker, ClashSingleV50 clashData, bool redClashOpaque, TreeModelCancelToken cancelToken)
 	{
-		var res = await model?.ApplyClashOneAsync(marker, clashData, redClashOpaque, cancelToken);
+		var res = model is { } treeModel ? await treeModel.ApplyClashOneAsync(marker, clashData, redClashOpaque, cancelToken) : TreeModelResult.OK;
 		SetCurrentData(marker, clashData.index);
 		return res;
 	}
