@@ -95,9 +95,9 @@ public class KinematicController:MonoBehaviour
 		// through thin walls. Example: motion 2.5, radius 0.4, skin 0.1 gives N = 6.
 		int N = (int)(motionMag / (radius + skinWidth)) + 1;
 		Vector3 startPos = transform.position;
-		// The whole sweep works on the capsule centre; center is subtracted here and added back
+		// The whole sweep works on the capsule centre; center is added here and subtracted back
 		// after the loop.
-		Vector3 pos = startPos - center;
+		Vector3 pos = startPos + center;
 		float h = height;
 		// A capsule shorter than its diameter is treated as a sphere of height 2 * radius.
 		if (h < 2f * radius)
@@ -149,7 +149,7 @@ public class KinematicController:MonoBehaviour
 			SceneBuilder.Instance.endCollectTriangles();
 		}
 
-		pos += center;
+		pos -= center;
 
 		transform.position = pos;
 
