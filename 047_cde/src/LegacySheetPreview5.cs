@@ -191,6 +191,8 @@ public class LegacySheetPreview5 : MonoBehaviour, IBasicSheetView, IGestureHandl
                 desc = null;
             }
 
+            ClearTiles();
+
             // The sheet is always reset to UV (0,0) at zoom 1 after the viewport and margins are
             // set. Those values feed the margin adjustment and the mip choice.
             desc = vim.TiledImage.Open(sheetPath);
