@@ -84,6 +84,8 @@ public class LegacySheetTile5
     {
         if (view != null)
         {
+            if (this.texture != null && this.texture != texture)
+                this.texture.Dispose();
             this.texture = texture;
             view.overrideSprite = TextureHelper.CreateSprite(this.texture.texture);
         }
