@@ -46,7 +46,7 @@ public class LegacySheetView5 : LegacySheetPreview5, ISheetView, IHaveInertia
         Vector3 sheetParams = GetSheetParams();
 
         float uvWidth = 1 / sheetParams.z;
-        float uvHeight = uvWidth * ((float)UnityHelpersShared.NativeScreenWidth / UnityHelpersShared.NativeScreenHeight) * (extents.y / extents.x);
+        float uvHeight = uvWidth * ((float)UnityHelpersShared.NativeScreenHeight / UnityHelpersShared.NativeScreenWidth) * (extents.x / extents.y);
 
         float posX = sheetParams.x - uvWidth * 0.5f;
         float posY = sheetParams.y - uvHeight * 0.5f;
