@@ -79,6 +79,7 @@ namespace Localization
                 // Matches by locale code; if no available locale has ViewerLocale as its code,
                 // null is assigned.
                 LocalizationSettings.SelectedLocale = LocalizationSettings.AvailableLocales.Locales.FirstOrDefault(item =>
+                    _languages.ContainsKey(_currentLanguageId) &&
                     item.Identifier.Code == _languages[_currentLanguageId].ViewerLocale);
                 
                 if (_languages.ContainsKey(_currentLanguageId))
