@@ -188,9 +188,9 @@ public class MPMeasurement : EditableMarkupShapeBase<MeasurementShape>
         if (drawSnap && vertices.Length != 0)
         {
             Vector2[] snaps = innerData.GetHelpersPosition();
-            // The snap array is sized once per display; if the helper count changes while shown,
-            // the loop below would index past it. RecycleSnap resets it to null when snapping
-            // turns off.
+            // The snap array is resized whenever the helper count changes while shown. RecycleSnap
+            // resets it to null when snapping turns off.
+            if (spawnedSnap != null && spawnedSnap.Length != snaps.Length) { RecycleSnap(); }
             if (spawnedSnap == null)
             {
                 spawnedSnap = new ISnap[snaps.Length];
