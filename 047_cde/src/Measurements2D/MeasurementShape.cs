@@ -190,6 +190,9 @@ namespace Measurements2D
                 }
 
                 bool success = calculator.TryCalculate(edgesCopy, out var distances);
+                // A failed calculation shows no lengths: zero distances give empty labels.
+                if (!success)
+                    distances = new float[edges.Length];
                 // With only two vertices there is a single segment, so a total would repeat that
                 // one length.
                 bool quitLastLengthPrint = vertices.Length > 2;
