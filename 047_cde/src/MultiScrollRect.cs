@@ -25,7 +25,7 @@ public class MultiScrollRect : MonoBehaviour, IScrollHandler, IBeginDragHandler,
         /// Inactive containers count as zero scroll range so hidden sections take no share of the
         /// bar.
         /// </summary>
-        public float ScrollHeight => Container.activeSelf ? Mathf.Max(0, Scroll.content.rect.height - Scroll.viewport.rect.height) : 0;
+        public float ScrollHeight => (Container == null || Container.activeSelf) ? Mathf.Max(0, Scroll.content.rect.height - Scroll.viewport.rect.height) : 0;
 
         [NonSerialized]
         public float NormalizedSize;
