@@ -20,12 +20,16 @@ public class NativeBackListenersStack
 
     /// <summary>
     /// The most recently registered listener handles back. With no listeners the index is -1 and
-    /// the indexer throws.
+    /// nothing is done.
     /// </summary>
     public void GoBack()
     {
         var listeners = _listeners;
         var index = listeners.Count - 1;
+        if (index < 0)
+        {
+            return;
+        }
         var topListener = listeners[index];
 
         topListener.HandleAndroidNativeBack();
