@@ -1519,12 +1519,15 @@ public class NetworkClient : NetworkBaseClient
                                 }
                         }
                         // A null task (unknown clash format, or a deserialisation failure in
-                        // taskClashes/taskRClashes) has no continuation, so doPostApplayVisualOps
-                        // is not called for it and updateVisualOps stays set.
+                        // taskClashes/taskRClashes) is replaced by a completed task whose
+                        // continuation releases the slot and pulls the next queued item.
                         if (opTask == null)
                         {
                             opTask = Task.FromResult(SceneBuilder.TreeModelResult.OK);
-
+                            opTask.ContinueWith((t) =>
+                            {
+                                doPostApplayVisualOps();
+                            });
                         }
                         else
                         {
@@ -1552,9 +1555,9 @@ public class NetworkClient : NetworkBaseClient
                     clash = clash,
                     t_clash = DateTime.UtcNow
                 }, false);
-                // clashIndex > 0 selects single-clash display using the first entry; -1 (and 0)
-                // apply all clashes.
-                if (shareClashes.clashIndex > 0)
+                // clashIndex >= 0 selects single-clash display using the first entry; -1
+                // applies all clashes.
+                if (shareClashes.clashIndex >= 0)
                 {
                     var clash1 = shareClashes.clashesV50[0];
                     var ui_clash = new SceneBuilder.ClashSingleV50()
