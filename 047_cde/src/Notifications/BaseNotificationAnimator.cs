@@ -52,6 +52,7 @@ namespace Notifications
         {
             animationIsHiding = false;
             animationInProgress = false;
+            animationTime = animationDuration;
             SetAnimationProgress(1f);
         }
 
