@@ -83,8 +83,9 @@ namespace Notifications
             // Hides without animation before recycling, so a pooled instance never comes back
             // halfway through an animation.
             current.HideImmediate();
-            // The current reference is not cleared here. SetCurrent overwrites it straight after.
+            // The current reference is cleared after recycling, so the instance is released only once.
             current.Recycle(true);
+            current = null;
         }
 
 
