@@ -204,6 +204,10 @@ namespace Overlay
                     // Checked again because requests may have been cancelled while rendering; the
                     // stored file record stays either way.
                     hasWorkingRequests = AnyValidRequests(requests);
+                    if (!allocated)
+                    {
+                        requests.Clear();
+                    }
                 }
 
                 if (hasWorkingRequests && allocated)
