@@ -229,7 +229,7 @@ public class PDVFSheetView5 : MonoBehaviour, ISheetView, IBasicSheetView, IGestu
 		}
 	}
 
-	protected Texture Texture => img.sprite.texture;
+	protected Texture Texture => img.sprite != null ? img.sprite.texture : null;
 
 	public string SheetPath => docView?.DocumentPath;
 
