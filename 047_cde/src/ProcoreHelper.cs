@@ -884,8 +884,7 @@ public static class ProcoreHelper
 
         CDEItemFlags flags = CDEItemFlags.NONE;
 
-        // file must not be null. cdeLink.Value below also throws when the last version has no
-        // file_id.
+        // file must not be null. A missing last version or file_id leaves the sheet flag unset.
         if (Procore.IsFileMAO(project, file.id))
         {
             flags |= CDEItemFlags.AvailableOffline;
@@ -893,7 +892,7 @@ public static class ProcoreHelper
 
         var version = file.LastVersion;
         var cdeLink = CreateCdeLink(version);
-        if (SheetsHelper.IsConnectedToSheet(cdeLink.Value))
+        if (cdeLink.HasValue && SheetsHelper.IsConnectedToSheet(cdeLink.Value))
         {
             flags |= CDEItemFlags.Has2DSheet;
         }
