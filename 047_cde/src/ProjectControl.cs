@@ -137,7 +137,10 @@ public sealed partial class ProjectOpener : MonoBehaviour
             var syncViewContext = new vim.AppOp.Context("SaveCurrentView") { CancellationToken = UserInfo.Project.Guard.Token };
             var (viewRes, _vp) = await Scene.vimRoot.ViewpointsManager.SaveCurrentView(syncViewContext);
             if (!viewRes.IsOk)
+            {
+                SingletonShared<IPlatformSpecific>.Instance.RevertScreen();
                 return;
+            }
             vp = _vp;
         }
 
