@@ -58,10 +58,11 @@ public sealed partial class ProjectOpener : MonoBehaviour
         catch (Exception e)
         {
             Debug.LogException(e);
+            result = Result.Fail;
         }
 
         // An app-wide cancellation skips both the screen switch and the failure report. Exceptions
-        // from InnerOpen are only logged and leave result as Ok.
+        // from InnerOpen are logged and set result to Fail.
         if (ResourceGuard.App.Token.IsCancellationRequested)
         {
             return Result.Cancel;
