@@ -215,10 +215,14 @@ public sealed partial class ProjectOpener : MonoBehaviour
         {
             //Sheets loaded lazy
             resInfo = await RevisionControl.RequestSheetsMetaAsync(ctx, pr?.CreateChild((1f - progressSync)*0.5f), LoadedProject.Instance, LoadedProject.Instance.GetListSheets(true));
-            // On cancel this returns without waking document actions. Other sheet errors do not
+            // On cancel this returns after waking document actions. Other sheet errors do not
             // stop the sync; the scene is still requested.
             if (resInfo.res == Result.Cancel)
             {
+                if (!closing)
+                {
+                    LoadedProject.Instance.DocumentActionsWakeup(rollback);
+                }
                 return resInfo;
             }
             else
@@ -233,6 +237,10 @@ public sealed partial class ProjectOpener : MonoBehaviour
                     }
                     catch (TaskCanceledException)
                     {
+                        if (!closing)
+                        {
+                            LoadedProject.Instance.DocumentActionsWakeup(rollback);
+                        }
                         return ResultInfo.UserCancel;
                     }
                 }
