@@ -169,6 +169,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
                             // Detaching turns the project into a plain local file reference. The
                             // remembered last reference is updated so later opens do not point
                             // back to the missing cloud copy.
+                            prj?.Dispose();
                             var detachResult = amazon.lib.RevisionControl.DetachFromCloud(args.Reference);
                             switch (detachResult)
                             {
