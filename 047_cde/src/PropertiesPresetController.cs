@@ -121,7 +121,10 @@ public class PropertiesPresetController
         preset.IsShared = isShared;
         SaveNewPreset(preset, true);
 
-        onCreateCallback?.Invoke(preset);
+        if (PresetList.Exists(p => p.GUID == preset.GUID))
+        {
+            onCreateCallback?.Invoke(preset);
+        }
     }
 
 
@@ -529,7 +532,10 @@ public class PropertiesPresetController
             // Depends on the OnAdded handler having already put the new set into PresetList during
             // AddFavAttribs.
             PropertiesPresetData newPreset = PresetList.Find(p => p.GUID == preset.GUID);
-            SelectPreset(newPreset, true);
+            if (newPreset != null)
+            {
+                SelectPreset(newPreset, true);
+            }
         }
 
         favAttribsBuffer.Clear();
