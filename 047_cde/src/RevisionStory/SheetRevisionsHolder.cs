@@ -106,7 +106,7 @@ namespace RevisionStory
                     revisionsList = spansManager.GetRevisions();
                     MainThreadActions.Add(() =>
                     {
-                        isLoading.Value = finished;
+                        isLoading.Value = !finished;
                         OnChanged?.Invoke(finished);
                     });
                 }

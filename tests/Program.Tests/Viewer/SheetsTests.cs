@@ -190,6 +190,26 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
+        public void The_sheets_revisions_show_loading_until_they_are_loaded()
+        {
+            // the revisions panel's holder (SheetViewer, the gallery's info panel): loading until it reports them all
+            var revisions = new viewer::RevisionStory.SheetRevisionsHolder(sheet);
+            var loaded = new TaskCompletionSource<bool>();
+            revisions.OnChanged += done => { if (done) loaded.TrySetResult(revisions.IsLoading.Value); };
+            revisions.LoadOnce();
+            Assert.True(revisions.IsLoading.Value);
+            for (int i = 0; i < 300 && !loaded.Task.IsCompleted; i++)
+            {
+                viewer.Frames(1);
+                Thread.Sleep(10);
+            }
+            revisions.Deactivate();
+            Assert.True(loaded.Task.IsCompleted, "the revisions were not loaded");
+            Assert.False(loaded.Task.Result);
+            Assert.NotEmpty(revisions.GetRevisions());
+        }
+
+        [Fact]
         public void A_stale_page_index_opens_the_first_page_and_a_file_that_is_no_PDF_is_refused_with_its_code()
         {
             var file = Load<viewer::loader.ICdeFileResult>(new viewer::loader.SheetDocFileLoader(sheet));
