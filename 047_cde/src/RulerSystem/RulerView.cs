@@ -386,9 +386,9 @@ namespace RulerSystem
 
             public void SetHandleStrategy(Strategy strategy)
             {
-                // Setting the same strategy again clears a pending change that has not yet been
+                // Setting the same strategy again keeps a pending change that has not yet been
                 // read.
-                this.isDirty = this.strategy != strategy;
+                this.isDirty |= this.strategy != strategy;
                 this.strategy = strategy;
             }
 

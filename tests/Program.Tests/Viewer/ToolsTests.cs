@@ -207,6 +207,20 @@ namespace Program.Tests.Viewer
             Assert.DoesNotContain(languageChanged?.GetInvocationList() ?? new Delegate[0], d => ReferenceEquals(d.Target, selector));
         }
 
+        [Fact]
+        public void A_ruler_handle_switched_to_a_new_strategy_and_set_to_it_again_still_gives_it_to_its_view()
+        {
+            var first = new viewer::RulerSystem.RulerView.Handle.Strategy();
+            var second = new viewer::RulerSystem.RulerView.Handle.Strategy();
+            var handle = first.CreateHandle();
+            Assert.True(handle.TryGetChangedStrategy(out _));
+            handle.SetHandleStrategy(second);
+            handle.SetHandleStrategy(second);
+            Assert.True(handle.TryGetChangedStrategy(out var changed));
+            Assert.Same(second, changed);
+            Assert.False(handle.TryGetChangedStrategy(out _));
+        }
+
         static viewer::documents.ViewpointsManager Viewpoints => viewer::Scene.vimRoot.ViewpointsManager;
 
         [Fact]
