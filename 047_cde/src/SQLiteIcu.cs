@@ -63,6 +63,24 @@ public sealed class IcuTransliterator : IIcuTransliterator
     }
     public static IcuTransliterator instance;
 
+    /// <summary>
+    /// Runs an in-place transform, growing the buffer until the output fits with room to spare.
+    /// </summary>
+    private static string TransformGrowing(string from, Action<IntPtr, int> transform)
+    {
+        var capacity = from.Length + 1;
+        while (true)
+        {
+            var gch = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(from.PadRight(capacity - 1, '\0'));
+            transform(gch, capacity);
+            var result = System.Runtime.InteropServices.Marshal.PtrToStringUni(gch);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(gch);
+            if (result.Length < capacity - 1)
+                return result;
+            capacity *= 2;
+        }
+    }
+
     public const string sqliteicu = "sqliteicu";
     [DllImport(sqliteicu, EntryPoint = "sqlite3IcuTransliteratorC", CallingConvention = CallingConvention.Cdecl)]
     private static extern void sqlite3IcuTransliteratorC(System.IntPtr str, int capacity);
@@ -101,11 +119,7 @@ public sealed class IcuTransliterator : IIcuTransliterator
     {
         lock (D_access)
         {
-            var gch = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(from);
-            sqlite3IcuTransliteratorD(gch, from.Length + 1);
-            var Result = System.Runtime.InteropServices.Marshal.PtrToStringUni(gch);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(gch);
-            return Result;
+            return TransformGrowing(from, sqlite3IcuTransliteratorD);
         }
     }
 
@@ -133,11 +147,7 @@ public sealed class IcuTransliterator : IIcuTransliterator
     {
         lock (CD_access)
         {
-            var gch = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(from);
-            sqlite3IcuTransliteratorCD(gch, from.Length + 1);
-            var result = System.Runtime.InteropServices.Marshal.PtrToStringUni(gch);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(gch);
-            return result;
+            return TransformGrowing(from, sqlite3IcuTransliteratorCD);
         }
     }
 
@@ -149,11 +159,7 @@ public sealed class IcuTransliterator : IIcuTransliterator
     {
         lock (CDW_access)
         {
-            var gch = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(from);
-            sqlite3IcuTransliteratorCDW(gch, from.Length + 1);
-            var result = System.Runtime.InteropServices.Marshal.PtrToStringUni(gch);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(gch);
-            return result;
+            return TransformGrowing(from, sqlite3IcuTransliteratorCDW);
         }
     }
 
@@ -182,11 +188,7 @@ public sealed class IcuTransliterator : IIcuTransliterator
     {
         lock (DW_access)
         {
-            var gch = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(from);
-            sqlite3IcuTransliteratorDW(gch, from.Length + 1);
-            var Result = System.Runtime.InteropServices.Marshal.PtrToStringUni(gch);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(gch);
-            return Result;
+            return TransformGrowing(from, sqlite3IcuTransliteratorDW);
         }
     }
 }
