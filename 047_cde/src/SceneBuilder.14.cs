@@ -155,6 +155,7 @@ public sealed partial class SceneBuilder {
 				TreeModelResult result;
 				List<SceneBuilderTool.SelectBoxObjectSelector> selectors = new List<SceneBuilderTool.SelectBoxObjectSelector>();
 				result = await Task.Run(() => {
+					try {
 					foreach (var factory in items) {
 						SceneBuilderTool.SelectBoxObjectSelector selector = factory.CreateSelectBoxObjectSelector(selectBox, selectionType, includeTransparent, partialSelection, selectionResolutionType);
 						selectors.Add(selector);
@@ -164,6 +165,9 @@ public sealed partial class SceneBuilder {
 						}
 					}
 					return TreeModelResult.Ok;
+					} finally {
+						request_end();
+					}
 				});
 				// Sent after the batch work but inside the guard, so listeners are told even when
 				// a factory failed partway through.
@@ -850,7 +854,7 @@ public sealed partial class SceneBuilder {
 							}
 						}
 						if (valid_rclash_group && rclash_count != 0) {
-							bool rclashAnim = clashIndex != null && clashIndex <= 0 && clashIndex >= rclash_count;
+							bool rclashAnim = clashIndex != null && clashIndex < 0 && clashIndex >= -rclash_count;
 							int j = 0;
 							for (; j < rclash_count; j++) {
 								vim.Marker.ClashElement rclash = rclash_group.Items[j];
