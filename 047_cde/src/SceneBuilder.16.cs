@@ -119,9 +119,9 @@ public sealed partial class SceneBuilder
             {
                 List<EntityID> list = null;
                 if (single.IsRedFirst == IsRed) list = clash_group.Items[single.index].cache0;
-                // If both sides match IsRed, the second side's cache replaces the first, so only
-                // cache1 is marked for that single clash.
-                if (single.IsRedSecond == IsRed) list = clash_group.Items[single.index].cache1;
+                // If both sides match IsRed, both cache0 and cache1 are marked for that single
+                // clash.
+                if (single.IsRedSecond == IsRed) list = list == null ? clash_group.Items[single.index].cache1 : list.Concat(clash_group.Items[single.index].cache1 ?? new List<EntityID>()).ToList();
 
                 if(list != null)
                 {
