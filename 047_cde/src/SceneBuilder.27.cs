@@ -1062,6 +1062,12 @@ public sealed partial class SceneBuilder
         /// </summary>
         public void delete(CadPart cadPart)
         {
+            if (buffer != null)
+            {
+                MemBufInc(false);
+                CycleBuf.FreeTextureBuf(this);
+                MemInc(false);
+            }
             buffer = null;
             useCounter = 0;
             RemoveUnUsed();
