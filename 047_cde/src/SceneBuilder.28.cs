@@ -15,11 +15,13 @@ public sealed partial class SceneBuilder
         public void UnselectRange(List<EntityID> entityIds)
         {
             if (Items.Count == 0) return;
+            for (int i = 0; i < Items.Count - 2; i++)
+                if (Items[i] is SelectionCondition earlier && earlier.Operation == SelectionCondition.OperationEnum.Add) earlier.TryRemoveRange(entityIds, out _);
             SelectionCondition select = null;
 
-            // Selection edits only merge into the last one or two conditions, so the list stays a
-            // short chain of alternating Or and Not blocks. For example [Or{a,b}] after
-            // UnselectRange{b,c} becomes [Or{a}, Not{c}].
+            // Selection edits merge into the last one or two conditions (earlier Ors only lose the
+            // ids), so the list stays a short chain of alternating Or and Not blocks. For example
+            // [Or{a,b}] after UnselectRange{b,c} becomes [Or{a}, Not{c}].
             if (Items[Items.Count - 1] as SelectionCondition is SelectionCondition prevSelect)
             {
                 if (prevSelect.Operation == SelectionCondition.OperationEnum.Remove)
@@ -113,6 +115,10 @@ public sealed partial class SceneBuilder
         public void Unselect(EntityID entityId)
         {
             if (Items.Count == 0) return;
+            // AND binds tighter than OR, so a Not narrows only the Or just before it; the Ors
+            // before the last two conditions drop the id themselves.
+            for (int i = 0; i < Items.Count - 2; i++)
+                if (Items[i] is SelectionCondition earlier && earlier.Operation == SelectionCondition.OperationEnum.Add) earlier.Remove(entityId);
 
             SelectionCondition select = null;
             if(Items[Items.Count - 1] as SelectionCondition is SelectionCondition prevSelect)

@@ -11,6 +11,8 @@ using System.Linq;
 using System.Reflection;
 using Program.Tests.Importers;
 using Xunit;
+using EntityID = ralveto.Project.Props5.EntityID;
+using SelectionCondition = ralveto.Project.Props5.Search.SelectionCondition;
 using Node = viewer::V50.ObjectsTreeNodeRegular;
 using Screens = viewer::application.logic.FeaturesController;
 using ScreensEnum = viewer::application.logic.ScreensEnum;
@@ -93,6 +95,22 @@ namespace Program.Tests.Viewer
                 foreach (var s in Enumerable.Reverse(screens))
                     history.Push(s);
             }
+        }
+
+        [Fact]
+        public void An_object_an_earlier_selection_also_holds_is_unselected()
+        {
+            var rw = typeof(viewer::SceneBuilder).GetNestedType("SmartSelectionRW", BindingFlags.NonPublic);
+            var selection = (viewer::SceneBuilder.SmartSelection)Activator.CreateInstance(rw);
+            void Call(string name, int id) => rw.GetMethod(name, new[] { typeof(EntityID) }).Invoke(selection, new object[] { new EntityID(1, id) });
+            // select 1, unselect 2, select 3 and 1 again: [Or{1}, Not{2}, Or{3, 1}]; then unselect 1
+            Call("Select", 1); Call("Unselect", 2); Call("Select", 3); Call("Select", 1); Call("Unselect", 1);
+            // read as the search reads it: each Or joined with OR, each Not with AND NOT, AND binding tighter
+            bool selected = false, term = false;
+            foreach (SelectionCondition c in selection.Items)
+                if (c.Operation == SelectionCondition.OperationEnum.Add) { selected |= term; term = c.Contains(new EntityID(1, 1)); }
+                else term &= !c.Contains(new EntityID(1, 1));
+            Assert.False(selected | term);
         }
     }
 }
