@@ -181,6 +181,8 @@ public sealed partial class SceneBuilder
                         }
                         else
                         {
+                            if (!sortedEntityObjects.SameEntity(geometryEntityA, geometryEntityB))
+                                sortedEntityObjects.Refresh(this, geometryEntityA, geometryEntityB, geometryObjIndA, geometryObjIndB);
                             GetIndexInEntity(geometryObjIndA, geometryEntityA, instA.dbc.objectToEntityMap, out var indexInEntityA);
                             GetIndexInEntity(geometryObjIndB, geometryEntityB, instB.dbc.objectToEntityMap, out var indexInEntityB);
                             if (indexInEntityA != indexInEntityB) return 0;   
@@ -344,7 +346,7 @@ public sealed partial class SceneBuilder
                             }
                             else if (rules.TestTypeEnum == TestTypeEnum.FindDublicates)
                             {
-                                needUpdatePairs = sortedPairGeometry.nonDublicatedObjects.Remove(geometryObjIndA);
+                                needUpdatePairs |= sortedPairGeometry.nonDublicatedObjects?.Remove(geometryObjIndA) == true;
                             }
                         }
                         else
@@ -788,8 +790,7 @@ public sealed partial class SceneBuilder
                         {
                             return true;
                         }
-                        // Positions come from the id lists, which Refresh never fills, so this
-                        // holds only in the single-object case.
+                        // Positions come from the id lists filled by Refresh.
                         return objAIds.IndexOf(idA) == objBIds.IndexOf(idB);
                     }
 
@@ -803,6 +804,11 @@ public sealed partial class SceneBuilder
 
                         var rangeA = CountEntityObjs(idA, entityA, THIS.instA.dbc.objectToEntityMap);
                         var rangeB = CountEntityObjs(idB, entityB, THIS.instB.dbc.objectToEntityMap);
+
+                        objAIds.Clear();
+                        objBIds.Clear();
+                        for (int i = rangeA.min; i <= rangeA.max; i++) objAIds.Add(i);
+                        for (int i = rangeB.min; i <= rangeB.max; i++) objBIds.Add(i);
 
                         var countA = rangeA.max - rangeA.min + 1;
                         var countB = rangeB.max - rangeB.min + 1;
