@@ -29,10 +29,13 @@ public sealed partial class SceneBuilder
             continue;
           }
           ArrayStates arrayStates = entitiesFactory2.poolArrayStates.Get();
-          // Every entity in the zone map is marked before MakeBelow, so zoned entities count as
-          // hidden for this factory.
+          // Every entity of this factory in the zone map is marked before MakeBelow, so zoned
+          // entities count as hidden for this factory.
           foreach (EntityID current in this.THIS.entityToZoneMap.Keys)
-            arrayStates.Set(current.IdInFactory, true);
+          {
+            if (this.TryGetFactory(current) == entitiesFactory1)
+              arrayStates.Set(current.IdInFactory, true);
+          }
           entitiesFactory2.MakeBelow(arrayStates, false);
           yield return new KeyValuePair<int, ArrayStates>(((IEnumerable<EntityID>) entitiesFactory2.entityFactoryPath).Last<EntityID>().IdInFactory, arrayStates);
           // The pooled array goes back to the pool once the consumer advances past this item.
