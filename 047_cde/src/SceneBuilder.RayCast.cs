@@ -588,9 +588,9 @@ public sealed partial class SceneBuilder
                 box_tmp.Set(bb);
                 bb.Union(singular);
                 // The merge is rejected when the merged diagonal goes beyond maxDist plus half of
-                // the two diagonals before the merge. A partition that is not yet valid counts as
-                // 0.
-                if (bb.GetExtent().Lengh() * 2 > maxDist + 0.5 * ((box_tmp.IsValid ? box_tmp.GetExtent().Lengh() : 0) + d))
+                // the two diagonals before the merge. A partition that is not yet valid always
+                // accepts the box.
+                if (box_tmp.IsValid && bb.GetExtent().Lengh() * 2 > maxDist + 0.5 * ((box_tmp.IsValid ? box_tmp.GetExtent().Lengh() : 0) + d))
                 {
                    bscan++;
                    // bb shares the stored instance, so a rejected union is undone before moving to
@@ -718,7 +718,7 @@ public sealed partial class SceneBuilder
                     sb.AppendLine();
                     first = false;
                 }
-                sb.AppendFormat("  scene '" + sceneModel.Name + "' has far models:");
+                sb.Append("  scene '" + sceneModel.Name + "' has far models:");
                 sb.AppendLine();
                 foreach (var modelData in sceneModel.FarModels)
                 {
