@@ -612,6 +612,7 @@ sealed public partial class SceneBuilder
 											}
 							);
 							total_num_contacts += total_num_contacts2;
+							if (total_num_contacts2 > 0) collidedObjects.Add(idxB);
 							// With a single contact allowed, descent stops on the first hit,
 							// either here or at the first child that yields contacts.
 							if (alreadyCollided) return total_num_contacts;
