@@ -549,7 +549,7 @@ public sealed partial class SceneBuilder
                 if (false == _MOC_AABB_HandleInited)
                 {
                     _MOC_AABB_Args.floats = _MOC_AABB_ArgsP;
-                    _MOC_AABB_Handle = GCHandle.Alloc(_MOC_AABB_Args, GCHandleType.Pinned);
+                    _MOC_AABB_Handle = GCHandle.Alloc(_MOC_AABB_ArgsP, GCHandleType.Pinned);
                     _MOC_AABB_HandleInited = true;
                 }
             }
