@@ -69,9 +69,9 @@ namespace SceneBuilderTool
 
                     int entityId = _dbc.objectToEntityMap[objId];
 
-                    // An entity can own many objects and triangles; only the first hit decides it,
-                    // later hits of the same entity are skipped.
-                    if (!alreadyCheckedEntities.Add(entityId))
+                    // An entity can own many objects and triangles; only the first visible hit
+                    // decides it, later hits of the same entity are skipped.
+                    if (alreadyCheckedEntities.Contains(entityId))
                         return;
 
                     var objRegularVisualProps = new SceneBuilder.ObjRegularVisualProps(_instanceCadPartRegular, objId);
@@ -81,6 +81,8 @@ namespace SceneBuilderTool
 
                     if (!_includeTransparent && SceneBuilder.VisibleColor.Transparent(objRegularVisualProps.VisibleColor))
                         return;
+
+                    alreadyCheckedEntities.Add(entityId);
 
                     var selectedEntity = new EntityID(_dbc.EntitiesFactoryId, entityId);
                     var selectedObjId = new SceneBuilder.ObjID(_instanceCadPartRegular.index, objId);
@@ -191,10 +193,16 @@ namespace SceneBuilderTool
 
 
                 if (SceneBuilder.VisibleColor.Hide(objRegularVisualProps.VisibleColor))
+                {
+                    ++countHided;
                     continue;
+                }
 
                 if (!_includeTransparent && SceneBuilder.VisibleColor.Transparent(objRegularVisualProps.VisibleColor))
+                {
+                    ++countHided;
                     continue;
+                }
 
                 if (obj.ObjId.IndxObj == objId.IndxObj)
                 {
