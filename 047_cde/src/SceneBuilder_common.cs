@@ -232,7 +232,7 @@ public sealed partial class SceneBuilder
                         regray.origin = ray.GetPoint(eps);
                         if (Physics.Raycast(regray, out rh, args.Distance - eps, args.LayerMask))
                         {
-                            if ((hit.obj == null || hit.distance >= rh.distance) && !"InteractiveCamera".Equals(rh.transform.gameObject.name))
+                            if ((hit.obj == null || hit.distance >= rh.distance + eps) && !"InteractiveCamera".Equals(rh.transform.gameObject.name))
                             {
                                 hit.obj = rh.transform.gameObject;
                                 hit.distance = rh.distance + eps;
