@@ -185,6 +185,17 @@ public abstract class SceneIssueBase : MonoBehaviour
                 }
                 lastVisibleOnMap = visibleOnMap;
             }
+            else if (!lastVisibleOnMap)
+            {
+                if (coroutine != null)
+                {
+                    DelayedCallHost.CancelCoroutine(coroutine);
+                    coroutine = null;
+                }
+
+                coroutine = DelayedCallHost.RunCoroutine(AnimateOrthoAppearance(true));
+                lastVisibleOnMap = true;
+            }
         }
         else
         {
