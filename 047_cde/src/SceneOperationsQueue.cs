@@ -209,10 +209,15 @@ public partial class SceneOperationsQueue
                 operation.SetInProgress(cancelSource);
                 currentOperation = operation;
                 
-                var result = await RunTaskTask;
-                currentOperation = null;
-                operation.SetFinished();
-                return result;
+                try
+                {
+                    return await RunTaskTask;
+                }
+                finally
+                {
+                    currentOperation = null;
+                    operation.SetFinished();
+                }
             }
             else
             {
@@ -234,10 +239,15 @@ public partial class SceneOperationsQueue
                 operation.SetInProgress(cancelSource);
                 currentOperation = operation;
                 
-                var result = await RunTaskTask;
-                currentOperation = null;
-                operation.SetFinished();
-                return result;
+                try
+                {
+                    return await RunTaskTask;
+                }
+                finally
+                {
+                    currentOperation = null;
+                    operation.SetFinished();
+                }
             }
             else
             {
@@ -327,10 +337,10 @@ public partial class SceneOperationsQueue
         }
         finally
         {
-            if (queue.Count > 0)
+            if (queue.Count > 0 && queue.Peek() == queueToken)
             {
-                // Removes the head token even if this call returned early. If Clear emptied the
-                // queue, nothing is removed.
+                // Removes this call's token from the head even if this call returned early. If
+                // Clear already removed it, nothing is removed.
                 queue.Dequeue();
             }
         }
