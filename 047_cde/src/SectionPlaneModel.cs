@@ -546,6 +546,10 @@ public class SectionPlaneModel : MonoBehaviour
 
         if (isCanceled)
         {
+            if (beforeDragState.isMoveAlongLineObjectAffected && IsSheetExists.Value && IsSheetLinked.Value)
+            {
+                sceneSheet.MoveSheet(beforeDragState.moveBaseObjectParentPosition - moveBaseObjectParentTransform.position);
+            }
             moveBaseObjectParentTransform.position = beforeDragState.moveBaseObjectParentPosition;
             moveBaseObjectParentTransform.forward = beforeDragState.moveBaseObjectParentForward;
             if (beforeDragState.isMoveAlongLineObjectAffected)
@@ -868,6 +872,8 @@ public class SectionPlaneModel : MonoBehaviour
 
     Vector2 minIntersection(float A, float B, float boxA, float boxB)
     {
+        if (A == 0 && B == 0)
+            return new Vector2(boxA, 0);
         Vector2 a = new Vector2(boxA, -A * boxA / B);
         Vector2 b = new Vector2(-B * boxB / A, boxB);
         // Divides by A or B; a zero normal component yields infinite or NaN components in one
