@@ -128,7 +128,9 @@ namespace SelectBox {
         }
 
         private bool DragStart(Vector2 mouseFrom) {
-            IsDragging = IsActiveAndInCameraRect(mouseFrom);
+            var isActive = IsActiveAndInCameraRect(mouseFrom);
+            if (!isActive) CompleteDragging();
+            IsDragging = isActive;
             if (IsDragging) {
                 // Statistics count the drag as a shortcut only when Ctrl alone enabled it.
                 wasActivatedByCtrl = IsCtrlActivated && !IsActiveOutside;
