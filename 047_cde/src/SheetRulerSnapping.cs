@@ -108,6 +108,14 @@ public class SheetRulerSnapping
             return false;
         }
 
+        List<int> commonIndexesInsideUV, horzIndexesInsideUV, vertIndexesInsideUV;
+        lock (edgeListsLock)
+        {
+            commonIndexesInsideUV = new List<int>(this.commonIndexesInsideUV);
+            horzIndexesInsideUV = new List<int>(this.horzIndexesInsideUV);
+            vertIndexesInsideUV = new List<int>(this.vertIndexesInsideUV);
+        }
+
         bool hasSnap = false;
 
         Vector2 normDir = dir.normalized;
@@ -190,6 +198,14 @@ public class SheetRulerSnapping
         nearCommonEdgeIndxs.Clear();
         nearHrzEdgeIndxs.Clear();
         nearVrtEdgeIndxs.Clear();
+
+        List<int> commonIndexesInsideUV, horzIndexesInsideUV, vertIndexesInsideUV;
+        lock (edgeListsLock)
+        {
+            commonIndexesInsideUV = new List<int>(this.commonIndexesInsideUV);
+            horzIndexesInsideUV = new List<int>(this.horzIndexesInsideUV);
+            vertIndexesInsideUV = new List<int>(this.vertIndexesInsideUV);
+        }
 
         var px = pos.x;
         var py = pos.y;
@@ -416,8 +432,8 @@ public class SheetRulerSnapping
     }
 
     /// <summary>
-    /// Only raises the flag; the worker checks it once per edge, so it may still add one more index
-    /// after this returns.
+    /// Only raises the flag; the worker checks it once per edge and again under the lock before
+    /// adding an index.
     /// </summary>
     private void StopCurrentThread()
     {
@@ -489,7 +505,8 @@ public class SheetRulerSnapping
             {
                 lock (edgeListsLock)
                 {
-                    horzIndexesInsideUV.Add(i);
+                    if (!threadDataObject.stop)
+                        horzIndexesInsideUV.Add(i);
                 }
             }
         }
@@ -521,7 +538,8 @@ public class SheetRulerSnapping
             {
                 lock (edgeListsLock)
                 {
-                    vertIndexesInsideUV.Add(i);
+                    if (!threadDataObject.stop)
+                        vertIndexesInsideUV.Add(i);
                 }
             }
         }
@@ -555,7 +573,8 @@ public class SheetRulerSnapping
             {
                 lock (edgeListsLock)
                 {
-                    commonIndexesInsideUV.Add(i);
+                    if (!threadDataObject.stop)
+                        commonIndexesInsideUV.Add(i);
                 }
             }
         }
