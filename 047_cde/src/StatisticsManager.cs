@@ -104,12 +104,18 @@ internal sealed class StatisticsManager : MonoBehaviour
 
         // The finish action resets the countdown and clears the handle even when the send fails or
         // is skipped.
+        bool finished = false;
         IEnumerator coroutine = SendStatistic(() =>
         {
             this.currentTime = this.autoSendInterval;
             this.coroutine = null;
+            finished = true;
         });
-        this.coroutine = StartCoroutine(coroutine);
+        Coroutine started = StartCoroutine(coroutine);
+        if(!finished)
+        {
+            this.coroutine = started;
+        }
     }
 
     /// <summary>
