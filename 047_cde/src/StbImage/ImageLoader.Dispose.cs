@@ -57,12 +57,11 @@ namespace StbImage
                 return null;
             }
 
-            // Any mismatch frees the native pixels right away, so a null result never leaves
-            // native memory behind.
-            if (loadedChannels != channels)
+            // When a channel count was requested, the decoder has already converted the pixels
+            // to it, so the buffer holds that many channels.
+            if (channels != 0 && loadedChannels != channels)
             {
-                StbImage.stbi_image_free(loadedPtr);
-                return null;
+                loadedChannels = channels;
             }
 
             return new ImageLoader(loadedPtr, new ImageInfo(width, height, loadedChannels));

@@ -155,5 +155,25 @@ namespace Program.Tests.Viewer
                 Directory.Delete(tmp, true);
             }
         }
+
+        /// <summary>A grey PNG wider than the engine's texture limit, loaded as a picture (TextureOperations.LoadImage):
+        /// decoded to RGBA and shrunk to the limit.</summary>
+        [Fact]
+        public void A_grey_picture_wider_than_the_texture_limit_loads_shrunk_to_it()
+        {
+            var path = Path.Combine(Path.GetTempPath(), "grey_" + Guid.NewGuid().ToString("N") + ".png");
+            try
+            {
+                var grey = Enumerable.Repeat((byte)200, 5000 * 10).ToArray();
+                using (var file = File.Create(path))
+                    new StbImageWriteSharp.ImageWriter().WritePng(grey, 5000, 10, StbImageWriteSharp.ColorComponents.Grey, file);
+                var texture = viewer::aux.TextureOperations.LoadImage(path, true);
+                Assert.NotNull(texture);
+                Assert.Equal((4096, 8), (texture.width, texture.height));
+                Assert.Equal(new UnityEngine.Color32(200, 200, 200, 255), texture.GetPixels32()[0]);
+                viewer::aux.TextureHelper.DestroyTexture(texture);
+            }
+            finally { File.Delete(path); }
+        }
     }
 }
