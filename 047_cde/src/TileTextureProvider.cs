@@ -136,7 +136,7 @@ public class TileTextureProvider
          // Copies exactly buffer.Length bytes from the native pixels, so pool buffers must match
          // the render buffer size.
          Marshal.Copy(VectorDocumentProcessor.GetRenderBufferPixels(renderBufferHandle), buffer, 0, buffer.Length);
-         return true;
+         return renderWasSuccessful;
       };
    }
 }
