@@ -365,7 +365,7 @@ public sealed class TiledDocumentRenderer : IDocumentRenderer
 
             if (visibleTilesCells == null)
             {
-                visibleTilesCells = GetTmpCellsArray(idxRegion.height, idxRegion.width);
+                visibleTilesCells = GetTmpCellsArray(idxRegion.width, idxRegion.height);
             }
 
             if (zoom < targetZoomLevel)
