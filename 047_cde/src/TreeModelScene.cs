@@ -78,7 +78,7 @@ using ralveto.db;
 
                         using (var checkSw = new LogStopwatch("CheckingAndRestoringObjectIDs"))
                         {
-                            CheckingAndRestoringObjectIDsAction();
+                            CheckingAndRestoringObjectIDsAction?.Invoke();
                             // Integer division truncates to whole seconds, so a 1999 ms check is
                             // recorded as 1.
                             runStat.CheckingAndRestoringObjectIDsElapsedSec = checkSw.ElapsedMilliseconds / 1000;
