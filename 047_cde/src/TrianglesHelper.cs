@@ -457,7 +457,7 @@ public static class TrianglesHelper
         {
             // The int cast is applied only after the remaining count has been capped by the
             // Math.Min comparison, so the result is at most trianglesPerFrame.
-            int countInIteration = Math.Min(trianglesPerFrame, (int)(totalCount - processed));
+            int countInIteration = (int)Math.Min(trianglesPerFrame, totalCount - processed);
             
             JobGetTrianglesBestDistance job = new()
             {
