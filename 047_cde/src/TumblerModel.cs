@@ -31,7 +31,7 @@ public class TumblerModel<T> : ITumblerValueAccessor<T>, ITumblerIndexAccessor
         {
             CurrentSelectedIndex = index;
             SelectedIndexChanged?.Invoke();
-            SelectedValueChanged?.Invoke(values[CurrentSelectedIndex]);
+            SelectedValueChanged?.Invoke(CurrentSelectedValue);
         }
     }
 
@@ -50,7 +50,7 @@ public class TumblerModel<T> : ITumblerValueAccessor<T>, ITumblerIndexAccessor
 
     public void Clear()
     {
-        values.Clear();
+        values = new();
         CurrentSelectedIndex = -1;
     }
 }
