@@ -23,8 +23,8 @@ public class UnityDispatcher : MonoBehaviour
     }
 
     /// <summary>
-    /// Blocks the caller until the action has run. Calling it from the main thread never returns,
-    /// and if the action throws, done stays false and the wait goes on.
+    /// Blocks the caller until the action has run. Calling it from the main thread never returns;
+    /// if the action throws, done is still set and the wait ends.
     /// </summary>
     public static void Invoke(Action action)
     {
@@ -32,8 +32,8 @@ public class UnityDispatcher : MonoBehaviour
         BeginInvoke(
             () =>
             {
-                action();
-                done = true;
+                try { action(); }
+                finally { done = true; }
             });
         // Sleep(0) yields the time slice while spin-waiting for the main thread.
         while (!done)
@@ -98,8 +98,13 @@ public class UnityDispatcher : MonoBehaviour
         var enumerator = action();
         BeginInvoke(enumerator);
         var done = false;
-        while (!ActionsInProgreess.TryGetValue(enumerator, out done) || !done)
+        while (true)
+        {
+            lock (coroutineLocker)
+                if (ActionsInProgreess.TryGetValue(enumerator, out done) && done)
+                    break;
             Thread.Sleep(0);
+        }
     }
 
     private static object coroutineLocker = new object();
@@ -113,11 +118,17 @@ public class UnityDispatcher : MonoBehaviour
             ActionsInProgreess[enumerator] = false;
         }
         // Advances one step each end of frame, whatever the enumerator yields.
-        while (enumerator.MoveNext())
-            yield return new WaitForEndOfFrame();
-        lock (coroutineLocker)
+        try
         {
-            ActionsInProgreess[enumerator] = true;
+            while (enumerator.MoveNext())
+                yield return new WaitForEndOfFrame();
+        }
+        finally
+        {
+            lock (coroutineLocker)
+            {
+                ActionsInProgreess[enumerator] = true;
+            }
         }
     }
 }
