@@ -72,9 +72,9 @@ public abstract class UserActivityMonitorBase : MonoBehaviour, IUserActivityMoni
         }
         else
         {
-            // Scaled delta time is used here, so a timeScale of zero freezes the countdown and the
-            // user never turns inactive.
-            applicationActivityCheckTime += Time.deltaTime;
+            // Unscaled delta time is used here, so the countdown keeps running when timeScale is
+            // zero.
+            applicationActivityCheckTime += Time.unscaledDeltaTime;
         }
 
         // Example: after 60 seconds of accumulated idle frames this becomes false; any activity
