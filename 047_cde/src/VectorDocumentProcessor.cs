@@ -1052,8 +1052,20 @@ public sealed class VectorDocumentProcessor
                 checkResult = false;
                 return;
             }
-            RenderPreviewAndOCR(handle, pageIdx, rotation, thumbPath, stampPath, metaPath);
-            DoCloseDocument(handle);
+            try
+            {
+                RenderPreviewAndOCR(handle, pageIdx, rotation, thumbPath, stampPath, metaPath);
+            }
+            catch (Exception e)
+            {
+                checkResult = false;
+                var msg = $"AsyncGetSheetPreview: {e}";
+                UnityDispatcher.BeginInvoke(() => Debug.Log(msg));
+            }
+            finally
+            {
+                DoCloseDocument(handle);
+            }
         }, () =>
         {
             callback(checkResult);
@@ -1273,7 +1285,18 @@ public sealed class VectorDocumentProcessor
                 }
                 else
                 {
-                    taskCompletionSrc.TrySetResult(ms.ToArray());
+                    try
+                    {
+                        docDesc.Release(false);
+                    }
+                    catch (Exception e)
+                    {
+                        amazon.lib.Log.Write($"Exception during GetDocumentTextsAsync: {e}");
+                    }
+                    finally
+                    {
+                        taskCompletionSrc.TrySetResult(ms.ToArray());
+                    }
                 }
             }
         });
@@ -1877,6 +1900,7 @@ public sealed class VectorDocumentProcessor
                         UnityDispatcher.BeginInvoke(() => Debug.Log("Export to PDF: Failed to save document"));
                     }
                 }
+                Lib_CloseDocument(handle);
             }, () =>
             {
                 // This runs after the worker task. Any sheet still left in the queue, for example
@@ -2909,9 +2933,16 @@ public sealed class VectorDocumentProcessor
     {
         var hpage = IntPtr.Zero;
         DoOpenPage(handle, pageIdx, ref hpage);
-        DoRenderPreviewAndOCR(hpage, rotation, thumbPath, previewOCRpath);
-        DoGetPageTextsUtf8(hpage, out var texts);
-        DoClosePage(hpage);
+        byte[] texts;
+        try
+        {
+            DoRenderPreviewAndOCR(hpage, rotation, thumbPath, previewOCRpath);
+            DoGetPageTextsUtf8(hpage, out texts);
+        }
+        finally
+        {
+            DoClosePage(hpage);
+        }
         // The meta file is written only when the page has text, and only after the page has been
         // closed.
         if (texts.Length > 0)
@@ -2973,7 +3004,7 @@ public sealed class VectorDocumentProcessor
 
         public TextBlocks Get()
         {
-            return new TextBlocks(new string(_chars), _textBlocksList);
+            return new TextBlocks(new string(_chars, 0, _charsPos), _textBlocksList);
         }
 
         /// <summary>

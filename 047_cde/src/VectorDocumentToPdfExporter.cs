@@ -63,6 +63,12 @@ public static class VectorDocumentToPdfExporter
         if (ct.IsCancellationRequested) return ResultInfo.UserCancel;
 
         if (!CreateDocument(out var hDstDoc)) return UnexpectedErrorResult;
+        try { return ExportDocument(item, hDstDoc, ct, progress); }
+        finally { VectorDocumentProcessor.Lib_CloseDocument(hDstDoc); }
+    }
+
+    private static ResultInfo ExportDocument(Item item, IntPtr hDstDoc, CancellationToken ct, IProgress<float> progress)
+    {
         LogExport("Document created");
         var pageMarkups = item.pages;
         var pageExtentsPoints = item.pageExtentsPoints;

@@ -77,7 +77,9 @@ static Document *read_package(char *file, size_t size, int *code);
 
 /* The viewer's open codes (VectorDocumentProcessor.OpenResultCode) and document types (its DocumentType). */
 enum { OPEN_SUCCESS = 0, OPEN_ERROR_WHILE_OPEN_FILE = 2, OPEN_UNKNOWN_FILE_TYPE = 5 };
-enum { DOC_PDF = 1, DOC_DWF = 2, DOC_DWFX = 3 };
+enum { DOC_PDF = 1, DOC_DWF = 2, DOC_DWFX = 3, DOC_EXPORT = -1 };
+
+static int close_export_document(void *handle);
 
 static Document *parse(const char *path, int *code)
 {
@@ -315,6 +317,7 @@ int Lib_CloseDocument(void *handle)
 {
     Document *doc = handle;
     if (!doc) return -1;
+    if (doc->type == DOC_EXPORT) return close_export_document(handle);
     for (int i = 0; i < doc->count; i++)
     {
         free(doc->pages[i].label);
@@ -606,12 +609,23 @@ int Lib_DestroyPDFPath(void *handle)
 
 /* A new document: pages of a size in points, each with its content stream. */
 typedef struct { float width, height; Buffer content; } ExportPage;
-typedef struct { int count; ExportPage **pages; } ExportDocument;
+typedef struct { int count; ExportPage **pages; int type; } ExportDocument; /* type as a Document's: DOC_EXPORT */
 
 int Lib_CreateDocument(void **handle)
 {
-    *handle = calloc(1, sizeof(ExportDocument));
-    return *handle ? 0 : -1;
+    ExportDocument *doc = calloc(1, sizeof(ExportDocument));
+    if (doc) doc->type = DOC_EXPORT;
+    *handle = doc;
+    return doc ? 0 : -1;
+}
+
+static int close_export_document(void *handle)
+{
+    ExportDocument *doc = handle;
+    for (int i = 0; i < doc->count; i++) { free(doc->pages[i]->content.data); free(doc->pages[i]); }
+    free(doc->pages);
+    free(doc);
+    return 0;
 }
 
 int Lib_CreatePage(void *handle, int idx, float width, float height, void **pageHandle)

@@ -272,5 +272,18 @@ namespace Program.Tests.Viewer
             Assert.Equal((600, 400), (parameters.ImageWidth, parameters.ImageHeight));
             Assert.Equal((parameters.SnapshotWidth, parameters.SnapshotHeight), Size(picture.Preview));
         }
+
+        /// <summary>A sheet's preview asked as SheetsHelper's CDE convert asks it (VectorDocumentProcessor.AsyncGetSheetPreview),
+        /// into a folder that is gone: the renderer cannot write it and answers false.</summary>
+        [Fact]
+        public void A_sheet_preview_that_cannot_be_written_is_answered_false()
+        {
+            bool? answer = null;
+            viewer::VectorDocumentProcessor.Instance.AsyncGetSheetPreview(view.SheetPath, 0, 0, Path.Combine(files, "gone", "A101.png"), null,
+                Path.Combine(files, "A101.meta"), () => true, r => answer = r);
+            Until(() => answer != null);
+            Assert.False(answer);
+            Assert.Empty(RendererFailures());
+        }
     }
 }
