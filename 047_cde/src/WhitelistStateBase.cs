@@ -23,14 +23,14 @@ public abstract class WhitelistStateBase : MonoBehaviour
         // thread.
         await AsyncUtil.GetAwaiter(AsyncUtil.SynchronizationContextUI);
         var waiter = new TaskCompletionSource<bool>();
-        var token = Subscribe(() => waiter.SetResult(true), additionalStateCondition);
+        var token = Subscribe(() => waiter.TrySetResult(true), additionalStateCondition);
         // Cancellation removes the entry and completes with false; disposing the registration
         // after the await stops a late cancel from completing the task again.
         using var registration = cancellationToken.Register(() =>
         {
             Unsubscribe(token);
-            waiter.SetResult(false);
-        });
+            waiter.TrySetResult(false);
+        }, true);
 
         return await waiter.Task;
     }
