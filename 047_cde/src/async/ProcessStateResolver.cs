@@ -48,7 +48,7 @@ namespace async
 			}
 
 			var routine = process.Activate();
-			while (routine.MoveNext())
+			while (null != routine && routine.MoveNext())
 			{
 				// Each step of the process waits until the end of a frame. A suspended process
 				// holds here until its state changes.
