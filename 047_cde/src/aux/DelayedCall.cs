@@ -85,11 +85,12 @@ namespace aux
         public DelayedCall Start(Action callback)
         {
             this.callback = callback;
+            state = State.Running;
             coroutine = host.StartCoroutine(GetRoutine());
-            // StartCoroutine returns null when the host is inactive, and the state then stays
+            // StartCoroutine returns null when the host is inactive, and the state then goes back to
             // ReadyToStart.
-            if (coroutine != null)
-                state = State.Running;
+            if (coroutine == null)
+                state = State.ReadyToStart;
             return this;
         }
 
