@@ -22,12 +22,12 @@ namespace aux
 
         /// <summary>
         /// Returns the widths of the itemsInRow + 1 spaces, from left to right, and the number of
-        /// items in the row. Example: rawWidth 500, padding 10, min space 20, item 100 gives 4
-        /// items and spaces [34,24,24,24,34].
+        /// items in the row. Example: rawWidth 500, padding 10, min space 20, item 100 gives 3
+        /// items and spaces [55,45,45,55].
         /// </summary>
         public (int[], int) CalculateSpacesAndNumberOfElementsInRow(int rawWidth, int itemWidth)
         {
-            var advWidth = rawWidth - padding * 2 + minHorizontalSpace;
+            var advWidth = rawWidth - padding * 2 - minHorizontalSpace;
             // A non-positive itemWidth makes one item fill the whole row, so only one fits.
             var advItemWidth = itemWidth > 0 ? itemWidth + minHorizontalSpace : advWidth;
             // At least one item is placed even when it is wider than the row.
