@@ -165,6 +165,8 @@ namespace aux
 			{
 				flags = new AllTrueProps(new List<IGetEventedProperty<bool>>() { prop1, prop2});
 				flags.OnChanged += Flags_OnChanged;
+				if (flags.Value)
+					OnChanged?.Invoke(true);
 			}
 		}
 
