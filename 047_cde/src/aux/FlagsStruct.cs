@@ -19,8 +19,7 @@ namespace aux
         public event Action<bool> OnChanged;
 
         /// <summary>
-        /// cachedValue is not initialised here and stays false, so a first Set can report a flip
-        /// that was already true; FlagsAllFalse with zero flags set is an example.
+        /// cachedValue is initialised from Value once every flag is set to false.
         /// </summary>
         protected Flags(int count)
         {
@@ -29,6 +28,7 @@ namespace aux
             {
                 internalFlags.Add(false);
             }
+            cachedValue = Value;
         }
         
         protected Flags(params bool[] list)
