@@ -64,13 +64,13 @@ namespace aux
             // request image asynchronously
             ProjectHelperShared.RequestToDownloadImage(previewUrl, true, FilterMode.Point, previewTexture =>
             {
-                // When this check fails, SetResult is never called and the await finishes only
+                // When this check fails, TrySetResult is never called and the await finishes only
                 // through cancellation, so a token that is never cancelled leaves the task
                 // waiting.
                 if (!token.IsCancellationRequested && cachedProjectId == cachedItem.Id)
                 {
                     // if there is a result, return it
-                    previewWaiter.SetResult(previewTexture);
+                    previewWaiter.TrySetResult(previewTexture);
                 }
                 
             });
@@ -79,7 +79,7 @@ namespace aux
             using var registration = token.Register(() =>
             {
                 //https://docs.microsoft.com/en-us/dotnet/api/system.threading.tasks.taskcompletionsource-1.setcanceled?view=net-6.0#remarks
-                previewWaiter.SetCanceled();
+                previewWaiter.TrySetCanceled();
             });
 
             // Cancellation through the registration surfaces here as TaskCanceledException and is
