@@ -57,6 +57,8 @@ namespace aux
 			private static object 			memLock =		// mem cache lock
                 new object();			
 			private static long 			memUsage;		// mem cache size
+			private static readonly object	cacheLock =		// cache stream lock
+                new object();
 
 			/// <summary>
 			/// The value -1 means no bytes are stored yet. getData and use() test for pos &gt;= 0.
@@ -137,6 +139,7 @@ namespace aux
 
 			private static Stream getCacheStream()
 			{
+				lock(cacheLock)
 				if(_cache == null)
 				{
 					string path = AppEntryPointBase.Instance.CachePath;
@@ -181,6 +184,7 @@ namespace aux
 
 			private static void deleteCacheFile()
 			{
+				lock(cacheLock)
 				if(_cache != null && !string.IsNullOrEmpty(cacheFileName))
 				{
 					try
@@ -204,6 +208,7 @@ namespace aux
 					if(permanentFileName != null)
 						return File.ReadAllBytes(permanentFileName);
 
+					lock(cacheLock)
 					if(pos >= 0)
 					{
 						Stream cache = getCacheStream();
@@ -312,6 +317,7 @@ namespace aux
 				try
 				{
 					Stream cache = getCacheStream();
+					lock(cacheLock)
 					if(cache != null)
 					{
 						// Blocks are only ever appended at the end of the stream. Old blocks are
