@@ -26,6 +26,9 @@ namespace aux
 				GetDownsizedTextureFromEncodedBytes(encodedBytes, stbInfo, mipmap) :
 				GetTextureFromEncodedBytes(encodedBytes, mipmap);
 
+			if (texture == null)
+				return null;
+
 			texture.filterMode = mode;
 			texture.wrapMode = wrapMode;
 
@@ -129,14 +132,14 @@ namespace aux
 				w = Convert.ToInt32(ratio * h);
 			}
 			
-			using (var stbTexture = StbImage.ImageLoader.FromCompressedBytes(encodedBytes, stbInfo.Channels)) {
+			using (var stbTexture = StbImage.ImageLoader.FromCompressedBytes(encodedBytes, stbInfo.Channels == 3 ? 3 : 4)) {
 				rawTextureData = StbImage.ImageResizer.ResizeFromSource(stbTexture, w, h);
 			}
 			
 			// Only 3 channels map to RGB24. Every other channel count is treated as four-byte
 			// RGBA32.
 			var texture = new Texture2D(w, h, stbInfo.Channels == 3 ? TextureFormat.RGB24 : TextureFormat.RGBA32, mipmap);
-			texture.LoadRawTextureData(rawTextureData);
+			texture.SetPixelData(rawTextureData, 0);
 			return texture;
 		}
 	}

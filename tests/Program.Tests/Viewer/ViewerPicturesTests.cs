@@ -156,24 +156,30 @@ namespace Program.Tests.Viewer
             }
         }
 
-        /// <summary>A grey PNG wider than the engine's texture limit, loaded as a picture (TextureOperations.LoadImage):
-        /// decoded to RGBA and shrunk to the limit.</summary>
+        /// <summary>A picture cut off after its header (a broken download), made a texture as the viewer's texture cache
+        /// makes one (TextureHelper.CreateFromBytes): no texture, and no exception.</summary>
         [Fact]
-        public void A_grey_picture_wider_than_the_texture_limit_loads_shrunk_to_it()
+        public void A_picture_cut_off_after_its_header_gives_no_texture()
         {
-            var path = Path.Combine(Path.GetTempPath(), "grey_" + Guid.NewGuid().ToString("N") + ".png");
+            var png = new MemoryStream();
+            new StbImageWriteSharp.ImageWriter().WritePng(new byte[16 * 16 * 3], 16, 16, StbImageWriteSharp.ColorComponents.RedGreenBlue, png);
+            Assert.Null(viewer::aux.TextureHelper.CreateFromBytes(png.ToArray().Take(40).ToArray()));
+        }
+
+        /// <summary>A grey picture wider than the engine's 4096 (a scanned sheet) is downsized to 4096 with its grey in
+        /// every pixel.</summary>
+        [Fact]
+        public void A_grey_picture_wider_than_4096_is_downsized_with_its_pixels()
+        {
+            var png = new MemoryStream();
+            new StbImageWriteSharp.ImageWriter().WritePng(Enumerable.Repeat((byte)200, 8200 * 8).ToArray(), 8200, 8, StbImageWriteSharp.ColorComponents.Grey, png);
+            var texture = viewer::aux.TextureHelper.CreateFromBytes(png.ToArray());
             try
             {
-                var grey = Enumerable.Repeat((byte)200, 5000 * 10).ToArray();
-                using (var file = File.Create(path))
-                    new StbImageWriteSharp.ImageWriter().WritePng(grey, 5000, 10, StbImageWriteSharp.ColorComponents.Grey, file);
-                var texture = viewer::aux.TextureOperations.LoadImage(path, true);
-                Assert.NotNull(texture);
-                Assert.Equal((4096, 8), (texture.width, texture.height));
-                Assert.Equal(new UnityEngine.Color32(200, 200, 200, 255), texture.GetPixels32()[0]);
-                viewer::aux.TextureHelper.DestroyTexture(texture);
+                Assert.Equal((4096, 4), (texture.width, texture.height));
+                Assert.All(texture.GetPixels32(), p => Assert.Equal((200, 200, 200, 255), (p.r, p.g, p.b, p.a)));
             }
-            finally { File.Delete(path); }
+            finally { viewer::aux.TextureHelper.DestroyTexture(texture); }
         }
     }
 }
