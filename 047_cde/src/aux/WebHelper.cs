@@ -34,9 +34,9 @@ namespace aux
             var wsUrl = userInfo.ServerRegion.GetWorkspaceUrl();
             // Only the target path is escaped, so its query characters stay inside next_path.
             var urlTarget = wsUrl + "/validateUser/" + uuid + "?next_path=" + Uri.EscapeDataString(targetUrl);
-            // urlTarget is appended unescaped, so its "?next_path=" sits raw inside the outer url
+            // urlTarget is escaped as a whole, so its "?next_path=" stays inside the outer url
             // parameter.
-            return userInfo.ServerRegion.GetApiUrl() + "/v5/region/redirect?url=" + urlTarget;
+            return userInfo.ServerRegion.GetApiUrl() + "/v5/region/redirect?url=" + Uri.EscapeDataString(urlTarget);
         }
     }
 }
