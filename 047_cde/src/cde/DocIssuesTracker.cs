@@ -35,7 +35,7 @@ namespace cde
             // A newly loaded project refills the map; a cleared project (to == null) empties it.
             LoadedProject.OnProjectWasChanged += ((from, to) =>
             {
-                if (to != null) Fill(); else Reset();
+                Reset(); if (to != null) Fill();
             });
             
             Singleton<Markers2>.Instance.OnMarkersAdded += IssuesWereAdded;
