@@ -144,6 +144,11 @@ namespace cde.maingallery
                 Unsubscribe();
                 this.view.ReleaseList();
                 presenters.Clear();
+                lastInteractedElement = null;
+                if (selection.Set(null))
+                {
+                    OnSelectedItemChanged?.Invoke();
+                }
                 this.view.SetListDirty();
             }
 
