@@ -74,6 +74,14 @@ namespace cde.maingallery
 			if (element.IsShortcut())
 			{
 				clone.loadedElements.Clear();
+
+				// A new root needs no ancestors, so the clone stops listening to the shared loadable.
+				if (clone.loadable != null)
+				{
+					clone.loadable.OnComplete -= clone.HandleLoadableComplete;
+					clone.loadable.OnReceivedElement -= clone.HandleLoadedElement;
+					clone.loadable = null;
+				}
 			}
 
 			clone.loadedElements.Add(element);
