@@ -77,12 +77,12 @@ namespace cde.maingallery
         }
         
         /// <summary>
-        /// Direct children, and a null item, use this view's location. Deeper items get the
+        /// Direct children, items without a parent id, and a null item, use this view's location. Deeper items get the
         /// location of their own parent.
         /// </summary>
         public override PathSource GetPathSourceForItem(IProcoreItemModel item)
         {
-            if (item == null || item.ParentId == currentFolder.id)
+            if (item == null || item.ParentId == null || item.ParentId == currentFolder.id)
             {
                 return GetOwnPathSource();
             }else
