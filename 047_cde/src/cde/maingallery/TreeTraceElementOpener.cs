@@ -253,11 +253,10 @@ namespace cde.maingallery
         /// </summary>
         private IMainGalleryItemId GetGalleryItemToSelect(PathSource.Element targetElement)
         {
-            // GetPathSource can return null. This dereference relies on callers having a path
-            // source; the root openers call it without checking.
+            // GetPathSource can return null, in which case no next element is loaded.
             PathSource ps = GetPathSource();
-            PathSource.Element nextLoadedElement;
-            bool loadedNext = ps.GetNextLoadedElement(targetElement, out nextLoadedElement);
+            PathSource.Element nextLoadedElement = null;
+            bool loadedNext = ps != null && ps.GetNextLoadedElement(targetElement, out nextLoadedElement);
             if (loadedNext)
             {
                 return nextLoadedElement.TryGetId<IMainGalleryItemId>(mainGalleryIdProvider);
@@ -266,12 +265,11 @@ namespace cde.maingallery
         }
 
         /// <summary>
-        /// Also dereferences the path source without a null check. The result is null when the
-        /// trail has no shortcut element.
+        /// The result is null when there is no path source or the trail has no shortcut element.
         /// </summary>
         IHomeFolderItemId GetHomeItemToSelect()
         {
-            var e = GetPathSource().TryGetShortcutElement();
+            var e = GetPathSource()?.TryGetShortcutElement();
             return e?.TryGetId<IHomeFolderItemId>(homeFolderIdProvider);
         }
     }
