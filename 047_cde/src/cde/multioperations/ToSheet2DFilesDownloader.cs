@@ -147,12 +147,14 @@ namespace cde.multioperations
             var cdeName = fileData.CdeLink?.cdeObj;
             if (cdeName != null)
             {
-                // The retry runs only after a successful login; a failed or cancelled login leaves
-                // the Interruption cleared and the item waiting.
+                // The retry runs only after a successful login; a failed or cancelled login sets
+                // the login Interruption again so the user can choose once more.
                 void onLoginAttemptDone(bool isLoggedIn)
                 {
                     if (isLoggedIn)
                         retry();
+                    else
+                        Loader_OnNoLogin(fileData, retry);
                 }
                 string message = Helper.DownloadFileError_NoLogin(cdeName.Value, fileData.Name);
                 SetReloginInterruption(message, () => cdeName.Value.nn.Login(onLoginAttemptDone, true));
