@@ -63,7 +63,7 @@ namespace com.evvirel.shared.Runtime
             rectTransform.pivot = msgRect.pivot;
 
             rectTransform.offsetMin = msgRect.offsetMin + new Vector2(0, -height);
-            rectTransform.offsetMax = msgRect.offsetMin + new Vector2(msgRect.rect.width, 0);
+            rectTransform.offsetMax = new Vector2(msgRect.offsetMax.x, msgRect.offsetMin.y);
         }
     }
 }
