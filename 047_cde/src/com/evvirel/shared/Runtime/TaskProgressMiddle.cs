@@ -102,13 +102,13 @@ namespace com.evvirel.shared.Runtime
         var decisionWaiter = new TaskCompletionSource<UserDecisionEnum>();
         // Cancelling the token cancels the pending decision, so the awaiting caller sees a
         // cancellation instead of a result.
-        cancellationToken.Register(() => decisionWaiter.SetCanceled());
+        cancellationToken.Register(() => decisionWaiter.TrySetCanceled());
 
-        // SetResult throws if the task is already finished, so only the first answer, or a
-        // cancellation, may complete it.
-        Action DecisionOption1 = () => decisionWaiter.SetResult(UserDecisionEnum.Option1);
-        Action DecisionOption2 = () => decisionWaiter.SetResult(UserDecisionEnum.Option2);
-        Action DecisionOption3 = () => decisionWaiter.SetResult(UserDecisionEnum.Option3);
+        // Only the first answer, or a cancellation, completes the task; later ones are
+        // ignored.
+        Action DecisionOption1 = () => decisionWaiter.TrySetResult(UserDecisionEnum.Option1);
+        Action DecisionOption2 = () => decisionWaiter.TrySetResult(UserDecisionEnum.Option2);
+        Action DecisionOption3 = () => decisionWaiter.TrySetResult(UserDecisionEnum.Option3);
 
         viewParams.Decision1ActionOption_set((_) => DecisionOption1());
         viewParams.Decision2ActionOption_set((_) => DecisionOption2());
