@@ -245,7 +245,7 @@ using System.Linq;
                     {
                         if (project != null && DorviLin.ViewerMasterShared.Instance?.IsEnableGC(reference) == true)
                             project?.CacheGC();
-                        DorviLin.ViewerMasterShared.Instance.LoadedProjectUnLock();
+                        DorviLin.ViewerMasterShared.Instance?.LoadedProjectUnLock();
                     }
                 }
 
