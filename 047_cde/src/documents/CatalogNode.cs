@@ -183,6 +183,11 @@ namespace documents
 
 			var removedNode_toReturn = new List<DocumentNode>() { child };
 			
+			if (child == FakeNode)
+			{
+				FakeNode = null;
+			}
+			else
 			if (child is CatalogNode)
 			{
 				var c = child as CatalogNode;
