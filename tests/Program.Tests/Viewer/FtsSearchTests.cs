@@ -242,6 +242,16 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
+        public void Before_anything_is_typed_every_sheet_and_folder_passes()
+        {
+            var doors = Import("A101", "Door schedule Oak veneer");
+            var filter = new FilterByContent();
+
+            Assert.True(filter.PassFilter(doors, null));
+            Assert.True(filter.PassFilterByName("Plans", null)); // a folder, as the gallery matches one
+        }
+
+        [Fact]
         public async Task Sheets_imported_reimported_or_deleted_while_open_change_what_is_found()
         {
             var doors = Import("A101", "Door schedule Oak veneer");

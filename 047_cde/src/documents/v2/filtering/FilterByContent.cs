@@ -231,8 +231,8 @@ namespace documents.v2.filtering
 
         public bool PassFilterByName(string name, string sheetDescription)
         {
-            // Compares with the empty string only; a null request reaches the regex.
-            if (StringRequest == string.Empty)
+            // An empty or unset request passes every name without reaching the regex.
+            if (string.IsNullOrEmpty(StringRequest))
             {
                 return true;
             }
