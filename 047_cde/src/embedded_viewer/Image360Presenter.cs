@@ -45,7 +45,10 @@ namespace embedded_viewer
                 var scaled = Singleton<View360TextureProcessor>.Instance.ProcessTexture(texture, 4096, 4096);
                 if (scaled != texture)
                 {
-                    texture.UnUse();
+                    if (!texture.UnUse())
+                    {
+                        TextureHelper.DestroyTexture(texture);
+                    }
                 }
                 SetSourceTexture(scaled);
                 
