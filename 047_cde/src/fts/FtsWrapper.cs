@@ -550,8 +550,10 @@ namespace fts
 		{
 			// The sheet event handlers are suppressed while the full reconciliation runs, so that
 			// events raised during load do not index the same sheets a second time. If the work
-			// inside throws, the flag is not reset.
+			// inside throws, the flag is still reset.
 			_ignoreAddedDocumentsEventHandler = true;
+			try
+			{
 			List<SheetFtsDocument> ftsDocInProject = sheetsInProject.Where(IsSuitableSheet).Select((ralveto.Project.Sheet sheet) => new SheetFtsDocument(sheet)).ToList();
 			await Task.Run(async delegate
 			{
@@ -600,7 +602,11 @@ namespace fts
 					}
 				}
 			});
-			_ignoreAddedDocumentsEventHandler = false;
+			}
+			finally
+			{
+				_ignoreAddedDocumentsEventHandler = false;
+			}
 		}
 
 		public async Task ProcessCdeFilesAsync(ralveto.Project project, IReadOnlyList<CDEBase.ICDEItem> cdeFiles, IProgress<float> progress)
