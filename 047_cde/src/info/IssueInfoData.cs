@@ -213,7 +213,7 @@ namespace info
                 this.baseData = baseData;
                 // The style follows showSelectionBackground on baseData; Red is never set by these
                 // constructors.
-                style = this.baseData.showSelectionBackground ? Style.Blue : Style.Normal;
+                style = baseData.showSelectionBackground ? Style.Blue : Style.Normal;
             }
 
             /// <summary>
