@@ -66,7 +66,7 @@ namespace info
 		/// <summary>
 		/// Choices depend on how many workflow types are visible. With several, the issue's
 		/// workflow is used, or the default type's if it has none, and done-category statuses are
-		/// hidden unless the user may close. With one, all of its statuses are offered, unfiltered.
+		/// hidden unless the user may close. With one, its statuses are offered, filtered the same way.
 		/// With none, the list is empty.
 		/// </summary>
 		private static IEnumerable<vim.Marker.CustomStatus> GetAvailableStatuses(vim.Marker marker, bool canClose)
@@ -84,7 +84,10 @@ namespace info
 			}
 			if (typesCount == 1)
 			{
-				return CustomStatusHelper.GetCustomStatuses(CustomStatusHelper.GetCustomWorkflow(visibleTypes.FirstOrDefault()));
+				IEnumerable<Marker.CustomStatus> statuses = CustomStatusHelper.GetCustomStatuses(CustomStatusHelper.GetCustomWorkflow(visibleTypes.FirstOrDefault()));
+				if (!canClose)
+					statuses = statuses.Where(s => !CustomStatusHelper.IsDoneCategory(s));
+				return statuses;
 			}
 			return Enumerable.Empty<vim.Marker.CustomStatus>();
 		}
