@@ -163,7 +163,7 @@ namespace info
             var tags = issue.data.Tags;
             foreach (var addedTag in addedValues)
             {
-                if (!tags.Contains(addedTag))
+                if (tags == null || !tags.Contains(addedTag))
                 {
                     return false;
                 }
@@ -171,7 +171,7 @@ namespace info
             
             foreach (var removedTag in removedValues)
             {
-                if (tags.Contains(removedTag))
+                if (tags != null && tags.Contains(removedTag))
                 {
                     return false;
                 }
