@@ -110,9 +110,9 @@ namespace info
         protected override string FormWarningMessageForNonEditableIssues(List<MarkerComponent> nonEditableIssues,
             List<MarkerComponent> totalIssues)
         {
-            // Without a preselected status the warning counts only the type replacements the
+            // With a preselected status the warning counts only the type replacements the
             // helper reports, not every non-editable issue.
-            if (string.IsNullOrEmpty(selectedStatusName))
+            if (!string.IsNullOrEmpty(selectedStatusName))
             {
                 MarkersHelperShared.CountTypeWarningsForTypeAndStatusChange(nonEditableIssues, 
                     changedValue, selectedStatusName, out var replaceTypesCount);
@@ -166,6 +166,7 @@ namespace info
                 .ToList();
             // Cleared so mappings from an earlier attempt cannot leak into this one.
             newStatusPerIssue.Clear();
+            issuesThatWillKeepOldType.Clear();
             
             // With no preselected status the user is asked only about issues whose current status
             // is absent from the new type's workflow.
