@@ -260,8 +260,8 @@ namespace info
                 return false;
             }
 
-            // Assumes Watchers is not null here, unlike the counting code, which checks for null.
-            List<string> watchers = issue.data.Watchers;
+            // A null Watchers list is treated as empty, as in the counting code.
+            List<string> watchers = issue.data.Watchers ?? new List<string>();
             foreach (UserSelectableData added in addedValues)
             {
                 if (!watchers.Any(w => AccountController.EmailEqualityComparer.Equals(w, added.Email)))
