@@ -16,31 +16,29 @@ namespace input2
         public long priority;
         public Action<IInteractableConsumer> onInteracted;
 
+        private readonly Action handler;
+
         public ConsumerInteracted(IInteractableConsumer consumer, long priority,
             Action<IInteractableConsumer> onInteracted)
         {
             this.consumer = consumer;
             this.priority = priority;
             this.onInteracted = onInteracted;
+            handler = () => onInteracted?.Invoke(consumer);
         }
 
         /// <summary>
-        /// The struct is copied by value, but the handler captures this copy's fields, so
-        /// Unsubscribe on any copy with the same fields removes it.
+        /// The struct is copied by value, but every copy shares the one handler made by the
+        /// constructor, so Unsubscribe on any copy removes it.
         /// </summary>
         public void Subscribe()
         {
-            consumer.OnInteracted += Consumer_OnInteracted;
+            consumer.OnInteracted += handler;
         }
 
         public void Unsubscribe()
         {
-            consumer.OnInteracted -= Consumer_OnInteracted;
-        }
-
-        private void Consumer_OnInteracted()
-        {
-            onInteracted?.Invoke(consumer);
+            consumer.OnInteracted -= handler;
         }
     }
 
