@@ -583,7 +583,10 @@ namespace input2
                     HotKeyConfig activatedKey = val.hotkeys[triggeredKeyIndex];
                     // The main key is removed even without consumeAllIfTriggered, so one key press
                     // fires only one trigger.
-                    inputData.ConsumeKey(activatedKey.downKey);
+                    bool viaKeypadEnter = activatedKey.downKey == KeyCode.Return &&
+                                          !activatedKey.config.continious &&
+                                          !inputData.IsKeyDown(KeyCode.Return);
+                    inputData.ConsumeKey(viaKeypadEnter ? KeyCode.KeypadEnter : activatedKey.downKey);
                     if (activatedKey.config.consumeAllIfTriggered)
                     {
                         inputData.ConsumeAllData();
