@@ -208,6 +208,17 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
+        public void A_saved_type_filter_migrates_to_the_issue_types_it_chose()
+        {
+            // a preset saved before the type filter split: its type rule (ByType2) in OR mode
+            static Dictionary<RuleType, viewer::issue.filter.FilteringRule> Migrate(params string[] ids) => viewer::issue.filter.IssueFiltersHelper.CreateLocalRulesFromApi(
+                new List<vim.MarkerFilterPreset.Rule> { new vim.MarkerFilterPreset.Rule { RuleType = (int)RuleType.ByType2, FilterSet = 1, Items = ids.ToList() } });
+
+            Assert.Equal(new[] { "Regular" }, Migrate("Regular", "Stamp")[RuleType.ByType3].ids);
+            Assert.False(Migrate().ContainsKey(RuleType.ByType3)); // an empty one keeps clashes listed
+        }
+
+        [Fact]
         public async Task The_cards_fields_change_the_stored_issue()
         {
             var (_, issue) = await Create(new viewer::IssueTemplateData("Leak"), UnityEngine.Vector3.zero);

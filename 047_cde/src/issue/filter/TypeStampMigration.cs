@@ -64,12 +64,12 @@ namespace issue.filter
                     bool hasClashes, hasRegulars;
 
                     // The old three-way type filter splits into a type rule without stamps plus a
-                    // stamp rule. With OR over {Regular, Stamp}, regulars are dropped from ByType3
+                    // stamp rule. With OR over {Regular, Stamp}, ByType3 keeps only regulars
                     // and the stamp rule becomes NOT with no stamp id, so it excludes nothing.
                     switch (type2Rule.filterMode)
                     {
                         case IssueFilterMode.OR:
-                            hasRegulars = !hasClash && !hasStamp;
+                            hasRegulars = hasRegular && !hasClash;
                             hasClashes = hasClash && !hasRegular;
                             if (hasRegular)
                             {
