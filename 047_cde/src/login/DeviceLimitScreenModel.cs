@@ -336,7 +336,8 @@ public sealed class DeviceLimitScreenModel: IDisposable {
 			successAction?.Invoke(info.res);
 		} else {
 			var retryAction = DetermineRetryAction(info);
-			retryAction?.Invoke();
+			_retryAction = retryAction;
+			OnChanged?.Invoke();
 		}
 	}
 
