@@ -417,8 +417,10 @@ namespace markup
       var refreshRect = false;
       for (int i = 0; i < markupsList.Count; i++)
       {
-        refreshRect |= markupsList[i].refreshRect;
-        markupsList[i].refreshRect = false;
+        var m = markupsList[i];
+        refreshRect |= m.refreshRect;
+        m.refreshRect = false;
+        markupsList[i] = m;
       }
       return refreshRect;
     }
