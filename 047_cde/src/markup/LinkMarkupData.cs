@@ -136,10 +136,12 @@ namespace markup
     }
 
     /// <summary>
-    /// Elevation markers have no polyline, so this applies to polyline links only.
+    /// Elevation markers have no polyline, so their bounds are the bubble circle's bounds.
     /// </summary>
     public override Rect GetBounds()
     {
+      if (isElevationMarker)
+      { return new Rect(bubblePosition.x - bubbleSize * 0.5f, bubblePosition.y - bubbleSize * 0.5f, bubbleSize, bubbleSize); }
       return polyline.AABB;
     }
   }
