@@ -272,6 +272,7 @@ public partial class MarkupDragComponent<PROVIDER, MP> where PROVIDER : IMarkupM
 
       draggingMarkups.Clear();
       markupsInitialPositions.Clear();
+      currentHandle = null;
     }
 
     private void RestoreMarkupsPosition()
