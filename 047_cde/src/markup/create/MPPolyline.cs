@@ -169,7 +169,7 @@ namespace markup.create
 
             // The snap marks the second-to-last vertex, so at least two vertices are needed. With
             // exactly one, index Length - 2 is -1 and throws.
-            if (drawSnap && vertices.Length != 0)
+            if (drawSnap && vertices.Length >= 2)
             {
                 spawnedSnap.SetPosition(relative2gui(vertices[vertices.Length - 2]));
             }
