@@ -216,8 +216,8 @@ namespace messagesqueue
 
             if (field == Marker.Field.cde_links)
             {
-                // in_marker is read here without a null check, unlike in GetIssueValuesInProject.
-                int inCount = op.in_marker.cde_links == null ? 0 : op.in_marker.cde_links.items.Count;
+                // in_marker may be null here, as handled in GetIssueValuesInProject.
+                int inCount = op.in_marker == null || op.in_marker.cde_links == null ? 0 : op.in_marker.cde_links.items.Count;
                 int outCount = op.out_marker == null || op.out_marker.cde_links == null ? 0 : op.out_marker.cde_links.items.Count;
                 // Counts the links that did not make it across. For example, 5 links in and 3 out
                 // gives 2.
