@@ -80,10 +80,13 @@ namespace messagesqueue
 
                 if (!markerMap.TryGetValue(id, out _))
                 {
-                    // Find can return null when the issue is no longer loaded, and the null is
-                    // still stored in the map.
+                    // Find can return null when the issue is no longer loaded, and such an issue
+                    // is left out of the map.
                     MarkerComponent marker = Singleton<Markers2>.Instance.issues.Find(x => x.data.GUID == id);
-                    markerMap.Add(id, marker);
+                    if (marker != null)
+                    {
+                        markerMap.Add(id, marker);
+                    }
                 }
             }
 

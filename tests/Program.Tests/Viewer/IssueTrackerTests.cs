@@ -372,6 +372,18 @@ namespace Program.Tests.Viewer
                 connected.Invoke(null, new object[] { was });
             }
         }
+
+        [Fact]
+        public async Task A_Procore_detach_error_lists_only_the_issues_still_loaded()
+        {
+            var (_, issue) = await Create(new viewer::IssueTemplateData("Leak"), UnityEngine.Vector3.zero);
+            MarkerError Error(Guid id) => new MarkerError(null, new ralveto.db.Notification { uuid = Guid.NewGuid().ToString() },
+                new SMarkerOperation { code = SMarkerOperation.Code.Change, in_marker = new SMarker { GUID = id } });
+            // the first error's issue is no longer loaded (deleted since)
+            var errors = new viewer::messagesqueue.ProcoreDetachErrorAggregate(Error(Guid.NewGuid()));
+            errors.AddError(Error(issue.data.GUID));
+            Assert.Equal(new List<int> { issue.data.Id }, errors.GetAffectedIssueIds());
+        }
     }
 }
 
