@@ -46,6 +46,7 @@ namespace project.settings
         void clean()
         {
             _areShadowsForciblyDisabled = _areShadowsForciblyDisabled0 = false;
+            _waterMarkPath = _waterMarkPath0 = null;
             _areDoubleSidedMaterialsForsiblyEnabled = _areDoubleSidedMaterialsForsiblyEnabled0 = false;
             // Both the live and baseline sizes reset to the minimum, not to defaultCloudPointSize,
             // so a cleaned model reports no pending change.
