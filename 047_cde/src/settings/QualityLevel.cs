@@ -5,11 +5,11 @@ namespace settings
         /// <summary>
         /// Mirrors Unity's QualityLevel values, so casts between the two enums keep the level.
         /// </summary>
-        Fastest = UnityEngine.QualityLevel.Fastest,
-        Fast = UnityEngine.QualityLevel.Fast,
-        Simple = UnityEngine.QualityLevel.Simple,
-        Good = UnityEngine.QualityLevel.Good,
-        Beautiful = UnityEngine.QualityLevel.Beautiful,
-        Fantastic = UnityEngine.QualityLevel.Fantastic,
+        Fastest = (int)UnityEngine.QualityLevel.Fastest,
+        Fast = (int)UnityEngine.QualityLevel.Fast,
+        Simple = (int)UnityEngine.QualityLevel.Simple,
+        Good = (int)UnityEngine.QualityLevel.Good,
+        Beautiful = (int)UnityEngine.QualityLevel.Beautiful,
+        Fantastic = (int)UnityEngine.QualityLevel.Fantastic,
     }
 }
