@@ -142,6 +142,9 @@ public sealed class SSOSignInModel: IDisposable {
 	}
 
 	public void RequestSignInUrl() {
+		if (IsAnyProcessActive) {
+			return;
+		}
 		_ = runOperationAsync(RequestSignInUrlAsync()).HandleExceptions();
 	}
 
@@ -183,6 +186,9 @@ public sealed class SSOSignInModel: IDisposable {
 	}
 
 	public void RequestSignInStatus(System.Action<Result> successAction) {
+		if (IsAnyProcessActive) {
+			return;
+		}
 		_ = runOperationAsync(RequestSignInStatusAsync(successAction)).HandleExceptions();
 	}
 
