@@ -77,11 +77,19 @@ namespace ui.screens.SceneAndScheduler
         /// </summary>
         void ReloadPresetsList()
         {
+            var previous = SelectedPreset;
             allPresets.Clear();
             var loadedPresets = api.GetAllLoaded();
 
             AddPresetsList(loadedPresets);
             isListLoaded = true;
+            if (previous != null)
+            {
+                var current = allPresets.Find(p => p.vimLinkPreset.GUID == previous.vimLinkPreset.GUID);
+                SelectPreset(current);
+                if (current != null && previous.IsChanged)
+                    SetIsSelectedPresetChanged(true);
+            }
         }
 
         void AddPresetsList(IReadOnlyList<LinkPreset> presets)
