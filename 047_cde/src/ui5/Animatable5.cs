@@ -40,13 +40,15 @@ namespace ui5
                 if (AnimationStateSilent == value)
                     return;
 
+                if (value == AnimationStateEnum.ReadyToStart)
+                    AbortAnimation();
+
                 var oldState = AnimationStateSilent;
                 AnimationStateSilent = value;
                 AnimationStateWasChanged?.Invoke(oldState, AnimationStateSilent);
 
                 if (AnimationStateSilent == AnimationStateEnum.ReadyToStart)
                 {
-                    AbortAnimation();
                     Animate();
                 }
             }
