@@ -23,11 +23,28 @@ namespace ui5
 			if (offLocalizedKey != null)
 			{
 				// Redraws whenever either localized string resolves or changes with the locale.
-				offLocalizedKey.StringChanged += (x) => RefreshView();
+				offLocalizedKey.StringChanged += OnLocalizedStringChanged;
 			}
 			if (onLocalizedKey != null)
 			{
-				onLocalizedKey.StringChanged += (x) => RefreshView();
+				onLocalizedKey.StringChanged += OnLocalizedStringChanged;
+			}
+		}
+
+		private void OnLocalizedStringChanged(string value)
+		{
+			RefreshView();
+		}
+
+		private void OnDestroy()
+		{
+			if (offLocalizedKey != null)
+			{
+				offLocalizedKey.StringChanged -= OnLocalizedStringChanged;
+			}
+			if (onLocalizedKey != null)
+			{
+				onLocalizedKey.StringChanged -= OnLocalizedStringChanged;
 			}
 		}
 		
