@@ -97,6 +97,8 @@ namespace ui6
 			lastInputValue = string.Empty;
 			isParseSuccess = true;
 			Value = null;
+			clearInputBtn.interactable = false;
+			errorStroke.enabled = false;
 
 			// OnValueChanged is raised before OnValueCleared.
 			OnValueChanged?.Invoke();
@@ -156,6 +158,8 @@ namespace ui6
 			
 			lastInputValue = value;
 			inputField.SetTextWithoutNotify(value);
+			if (isValidationEnabled)
+				inputField.caretPosition = value.Length;
 			clearInputBtn.interactable = !string.IsNullOrEmpty(value);
 			// Hidden while typing and shown again by HandleInputDone.
 			errorStroke.enabled = false;
