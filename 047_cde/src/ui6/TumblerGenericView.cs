@@ -34,6 +34,10 @@ namespace ui6 {
             Localization.LocalizationImpl.Instance.OnLanguageWasChanged += RefreshElementsLocale;
         }
 
+        private void OnDestroy() {
+            Localization.LocalizationImpl.Instance.OnLanguageWasChanged -= RefreshElementsLocale;
+        }
+
         /// <summary>
         /// Перерисовать все согласно массиву.
         /// </summary>
