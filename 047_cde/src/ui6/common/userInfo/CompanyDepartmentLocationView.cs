@@ -115,7 +115,7 @@ namespace ui6.common.userInfo
 
 			using (CollectionPool<List<CaptionElement>, CaptionElement>.Get(out var sortedList))
 			{
-				sortedList.AddRange(captions);
+				sortedList.AddRange(captions.Where(c => c.IsActive));
 				// Sorting by preferred width, narrowest first, lets short captions take only what
 				// they need. Their leftover space then raises the average for the wider captions
 				// that come later.
@@ -129,9 +129,8 @@ namespace ui6.common.userInfo
 					{
 						width -= item.PreferredWidth;
 						item.RefreshLayoutWithWidth(item.PreferredWidth);
-						// Inactive captions also sort to the front of the list, so count - 1 - i
-						// can undercount the captions still to place. When it reaches 0, the
-						// average is left as it was.
+						// Only active captions are in the list, so count - 1 - i is the number of
+						// captions still to place. When it reaches 0, the average is left as it was.
 						var restCount = count - 1 - i;
 						if (restCount > 0)
 						{
