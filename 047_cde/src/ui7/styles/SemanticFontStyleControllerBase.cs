@@ -22,6 +22,10 @@ namespace ui7.styles
             if (textComponent != null && fontLink != null)
             {
                 var (font, fontSize, lineHeight) = fontLink.GetTextStyle(textComponent);
+                if (font == null || fontSize < 0)
+                {
+                    return;
+                }
                 textComponent.font = font;
                 textComponent.fontSize = fontSize;
                 textComponent.lineSpacing = lineHeight;
