@@ -18,6 +18,7 @@ namespace view360
         private void Start() {
             // Seeds rotation from the current transform so the first delta does not snap the view.
             rotation = transform.localEulerAngles;
+            rotation.x = Mathf.DeltaAngle( 0f, rotation.x );
         }
 
         /// <summary>
