@@ -211,6 +211,8 @@ public class ServiceClient {
                         buf = MsgConnect.SerializeToBytes(_msgConnect),
                         type = MsgType.SystemConnect
                     };
+                    if (onConnectedCallback != null)
+                        appMaster.ActionOnConnected += onMasterConnected;
                     router.write(_msg);
                 } else {
                     wait_connect = false;
@@ -232,9 +234,7 @@ public class ServiceClient {
                 }
             }
             if (onConnectedCallback != null) {
-                if (connected_)
-                    appMaster.ActionOnConnected += onMasterConnected;
-                else
+                if (!connected_)
                     onConnectedCallback(false);
             }
         }

@@ -236,7 +236,7 @@ public class ServiceClient
         router.OnInputMsg += router_OnInputMsg;
         router.OnDisconnect += router_OnDisconnect;
 
-        // The master is always the first entry in apps until a disconnect clears the list.
+        // The master is always the first entry in apps, also after a disconnect.
         apps.Add(_appMaster);
 
         // Registers the RPC services of the assembly that called Init, not of this library.
@@ -289,6 +289,11 @@ public class ServiceClient
                         type = (UInt32)MsgTypes.connect
                     };
 
+                    // The callback waits until a share app connects; the handler is subscribed
+                    // before the request is written, and removes itself so it runs only once.
+                    if (onConnectedCallback != null)
+                        appMaster.ActionOnConnected += AppMasterOnActionOnConnected;
+
                     this.router.write(router_msg);
                 }
                 else
@@ -311,13 +316,7 @@ public class ServiceClient
 
             if (onConnectedCallback != null)
             {
-                if (connected)
-                {
-                    // After a successful connect, the callback waits until a share app connects;
-                    // the handler then removes itself so the callback runs only once.
-                    appMaster.ActionOnConnected += AppMasterOnActionOnConnected;
-                }
-                else
+                if (!connected)
                 {
                     onConnectedCallback(false);
                 }
@@ -359,6 +358,7 @@ public class ServiceClient
             // outside the lock.
             arc = apps.ToList();
             apps.Clear();
+            apps.Add(appMaster);
             appMap.Clear();
         }
 

@@ -314,6 +314,23 @@ namespace DorviLin
                             buf = MsgConnect.SerializeToBytes(msg),
                             type = (Byte)AppCommonMsgType.CONNECT,
                         };
+                        if (onConnectedCallback != null)
+                        {
+                            Action<AppClient> onMasterConnectedCallback = null;
+                            // The handler is subscribed before the request is written, so an
+                            // early Share connection is not missed. It removes itself on the
+                            // first Share connection, so the callback runs at most once even if
+                            // the share app reconnects.
+                            onMasterConnectedCallback = app =>
+                            {
+                                if (app.config.type == AppType.Share)
+                                {
+                                    appMaster.ActionOnConnected -= onMasterConnectedCallback;
+                                    onConnectedCallback?.Invoke(true);
+                                }
+                            };
+                            appMaster.ActionOnConnected += onMasterConnectedCallback;
+                        }
                         router.write(_m);
                     }
                     else
@@ -332,22 +349,7 @@ namespace DorviLin
                 }
                 if (onConnectedCallback != null)
                 {
-                    if (_ok)
-                    {
-                        Action<AppClient> onMasterConnectedCallback = null;
-                        // The handler removes itself on the first Share connection, so the
-                        // callback runs at most once even if the share app reconnects.
-                        onMasterConnectedCallback = app =>
-                        {
-                            if (app.config.type == AppType.Share)
-                            {
-                                appMaster.ActionOnConnected -= onMasterConnectedCallback;
-                                onConnectedCallback?.Invoke(true);
-                            }
-                        };
-                        appMaster.ActionOnConnected += onMasterConnectedCallback;
-                    }
-                    else
+                    if (!_ok)
                     {
                         onConnectedCallback(false);
                     }

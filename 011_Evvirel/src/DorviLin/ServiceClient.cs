@@ -280,6 +280,24 @@ namespace DorviLin
                                 type = ConnectMsgType
                             };
 
+                            if (onConnectedCallback != null)
+                            {
+                                // Success is reported only when the share app connects, not when
+                                // the router link comes up. The handler is subscribed before the
+                                // request is written and removes itself after the first SHARE app.
+                                appMaster.ActionOnConnected += AppMaster_ActionOnConnected;
+
+                                void AppMaster_ActionOnConnected(AppClient app)
+                                {
+                                    if (app.config.type == AppType.SHARE)
+                                    {
+                                        appMaster.ActionOnConnected -= AppMaster_ActionOnConnected;
+
+                                        onConnectedCallback?.Invoke(true);
+                                    }
+                                }
+                            }
+
                             router.write(wmsg);
                         }
                         else
@@ -299,24 +317,7 @@ namespace DorviLin
 
                     if (onConnectedCallback != null)
                     {
-                        if (connString)
-                        {
-                            // Success is reported only when the share app connects, not when the
-                            // router link comes up. The handler removes itself after the first
-                            // SHARE app.
-                            appMaster.ActionOnConnected += AppMaster_ActionOnConnected;
-
-                            void AppMaster_ActionOnConnected(AppClient app)
-                            {
-                                if (app.config.type == AppType.SHARE)
-                                {
-                                    appMaster.ActionOnConnected -= AppMaster_ActionOnConnected;
-
-                                    onConnectedCallback?.Invoke(true);
-                                }
-                            }
-                        }
-                        else
+                        if (!connString)
                         {
                             onConnectedCallback(false);
                         }

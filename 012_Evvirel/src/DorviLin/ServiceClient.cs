@@ -234,6 +234,23 @@ namespace DorviLin
                             MsgConnect msg = new() { config = appMaster.config, connect = true, master = true, environment = System.Environment.GetEnvironmentVariable("BELDELIN_CLIENT") };
                             Router.Msg m = new() { buf = MsgConnect.SerializeToBytes(msg), type = (int)RouterType.Connect };
 
+                            // Success is reported only once a Share app connects, not when the
+                            // socket connects. The handler is subscribed before the request is
+                            // written and unsubscribes itself so it fires once.
+                            if (onConnectedCallback is not null)
+                            {
+                                Action<AppClient> onShareConnected = null;
+                                onShareConnected = app =>
+                                {
+                                    if (app.config.type == AppType.Share)
+                                    {
+                                        appMaster.ActionOnConnected -= onShareConnected;
+                                        onConnectedCallback?.Invoke(true);
+                                    }
+                                };
+                                appMaster.ActionOnConnected += onShareConnected;
+                            }
+
                             router.write(m);
                         }
                         else
@@ -251,23 +268,8 @@ namespace DorviLin
                         }
                     }
 
-                    // Success is reported only once a Share app connects, not when the socket
-                    // connects. The handler unsubscribes itself so it fires once.
                     if (onConnectedCallback is not null)
-                        if (success)
-                        {
-                            Action<AppClient> onShareConnected = null;
-                            onShareConnected = app =>
-                            {
-                                if (app.config.type == AppType.Share)
-                                {
-                                    appMaster.ActionOnConnected -= onShareConnected;
-                                    onConnectedCallback?.Invoke(true);
-                                }
-                            };
-                            appMaster.ActionOnConnected += onShareConnected;
-                        }
-                        else onConnectedCallback?.Invoke(false);
+                        if (!success) onConnectedCallback?.Invoke(false);
                 });
         }
 

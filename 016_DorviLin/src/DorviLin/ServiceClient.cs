@@ -323,6 +323,8 @@ namespace DorviLin
                         // Announces this process as master; the service's reply with master set is
                         // what flips connected in router_OnInputMsg.
                         Router.Msg msg = new Router.Msg { buf = MsgConnect.SerializeToBytes(msgConnect), type = ConnectMsgType };
+                        if (onConnectedCallback != null)
+                            appMaster.ActionOnConnected += OnceWaitForServiceConnected;
                         router.write(msg);
                     }
                     else
@@ -353,11 +355,7 @@ namespace DorviLin
 
                 if (onConnectedCallback != null)
                 {
-                    if (connectedWithNewService)
-                    {
-                        appMaster.ActionOnConnected += OnceWaitForServiceConnected;
-                    }
-                    else
+                    if (!connectedWithNewService)
                     {
                         onConnectedCallback(false);
                     }

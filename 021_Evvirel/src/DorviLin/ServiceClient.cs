@@ -243,6 +243,23 @@ namespace DorviLin
 						// Type 63 marks connect and disconnect control messages; router_OnInputMsg
 						// uses the same value to tell them apart from app traffic.
 						var rmsg = new Router.Msg{buf = MsgConnect.SerializeToBytes(msg), type = 63};
+						if (onConnectedCallback != null)
+						{
+							// Fires once, on the first SHARE connect, then unsubscribes so the
+							// callback is not repeated on reconnects.
+							void OnConnected(AppClient app)
+							{
+								if (app.config.type == AppType.SHARE)
+								{
+									appMaster.ActionOnConnected -= OnConnected;
+									onConnectedCallback?.Invoke(true);
+								}
+							}
+
+							// Waiting for the main application (ShareApp) to connect; subscribed
+							// before the request is written, so an early connect is not missed
+							appMaster.ActionOnConnected += OnConnected;
+						}
 						router.write(rmsg);
 					}
 					else
@@ -262,23 +279,7 @@ namespace DorviLin
 
 				if (onConnectedCallback != null)
 				{
-					if (connected)
-					{
-						// Fires once, on the first SHARE connect, then unsubscribes so the
-						// callback is not repeated on reconnects.
-						void OnConnected(AppClient app)
-						{
-							if (app.config.type == AppType.SHARE)
-							{
-								appMaster.ActionOnConnected -= OnConnected;
-								onConnectedCallback?.Invoke(true);
-							}
-						}
-
-						// Waiting for the main application (ShareApp) to connect
-						appMaster.ActionOnConnected += OnConnected;
-					}
-					else
+					if (!connected)
 					{
 						onConnectedCallback(false);
 					}
@@ -333,6 +334,7 @@ namespace DorviLin
 				// it, so they cannot deadlock against other callers.
 				appLIst = new List<AppClient>(apps);
 				apps.Clear();
+				apps.Add(appMaster);
 				appMap.Clear();
 			}
 

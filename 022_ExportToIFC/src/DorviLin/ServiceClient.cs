@@ -239,6 +239,20 @@ namespace DorviLin
                             type = Router.Msg.Type.MsgConnect
                         };
 
+                        if (onConnectedCallback != null) {
+                            // Success is signalled only once a share app connects. The handler is
+                            // subscribed before the request is written and removes itself so the
+                            // callback fires once.
+                            void OnConnected(AppClient app)
+                            {
+                                if (app.config.type != AppType.Share) return;
+                                appMaster.ActionOnConnected -= OnConnected;
+                                onConnectedCallback?.Invoke(true);
+                            }
+
+                            appMaster.ActionOnConnected += OnConnected;
+                        }
+
                         router.write(responseMsg);
                     } else {
                         wait_connect = false;
@@ -254,18 +268,7 @@ namespace DorviLin
                 }
                        
                 if (onConnectedCallback != null) {
-                    if (ok) {
-                        // Success is signalled only once a share app connects, and the handler
-                        // removes itself so the callback fires once.
-                        void OnConnected(AppClient app)
-                        {
-                            if (app.config.type != AppType.Share) return;
-                            appMaster.ActionOnConnected -= OnConnected;
-                            onConnectedCallback?.Invoke(true);
-                        }
-
-                        appMaster.ActionOnConnected += OnConnected;
-                    } else
+                    if (!ok)
                         onConnectedCallback(false);
                 }
             });
@@ -294,6 +297,7 @@ namespace DorviLin
 
                 listClients = new List<AppClient>(apps);
                 apps.Clear();
+                apps.Add(appMaster);
                 appMap.Clear();
             }
             try

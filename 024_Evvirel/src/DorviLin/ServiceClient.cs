@@ -317,6 +317,23 @@ namespace DorviLin
                             type = Router.Msg.Type.MsgConnect
                         };
 
+                        if (onConnectedCallback != null)
+                        {
+                            // Success is reported only when a Share app connects later, not when
+                            // the router connects. The handler is subscribed before the request is
+                            // written and removes itself after the first Share.
+                            appMaster.ActionOnConnected += OnConnected;
+
+                            void OnConnected(AppClient app)
+                            {
+                                if (app.config.type == AppType.Share)
+                                {
+                                    appMaster.ActionOnConnected -= OnConnected;
+                                    onConnectedCallback?.Invoke(true);
+                                }
+                            }
+                        }
+
                         router.write(msg2);
                     }
                     else
@@ -336,23 +353,7 @@ namespace DorviLin
 
                 if (onConnectedCallback != null)
                 {
-                    if (connected)
-                    {
-                        // Success is reported only when a Share app connects later, not when the
-                        // router connects. The handler removes itself after the first Share.
-                        appMaster.ActionOnConnected += OnConnected;
-
-                        void OnConnected(AppClient app)
-                        {
-                            if (app.config.type == AppType.Share)
-                            {
-                                appMaster.ActionOnConnected -= OnConnected;
-                                onConnectedCallback?.Invoke(true);
-                            }
-                        }
-
-                    }
-                    else
+                    if (!connected)
                     {
                         onConnectedCallback.Invoke(false);
                     }
@@ -384,6 +385,7 @@ namespace DorviLin
 
                 list = new List<AppClient>(apps);
                 apps.Clear();
+                apps.Add(appMaster);
                 appMap.Clear();
             }
             try

@@ -219,6 +219,18 @@ namespace DorviLin
                             buf = MsgConnect.SerializeToBytes(msg_connect),
                             type = MsgType.MsgConnect
                         };
+                        if (onConnectedCallback != null) {
+                            // Success is reported only once the share app announces itself, not
+                            // when the router connects. The handler is subscribed before the
+                            // request is written and removes itself so it fires just once.
+                            void on_connected(AppClient app) {
+                                if (app.config.type == AppType.Share) {
+                                    appMaster.ActionOnConnected -= on_connected;
+                                    onConnectedCallback?.Invoke(true); // success
+                                }
+                            }
+                            appMaster.ActionOnConnected += on_connected;
+                        }
                         router.write(msg);
                     }
                     else {
@@ -235,18 +247,7 @@ namespace DorviLin
                 }
 
                 if (onConnectedCallback != null) {
-                    if (recconect_ok) {
-                        // Success is reported only once the share app announces itself, not when
-                        // the router connects. The handler removes itself so it fires just once.
-                        void on_connected(AppClient app) {
-                            if (app.config.type == AppType.Share) {
-                                appMaster.ActionOnConnected -= on_connected;
-                                onConnectedCallback?.Invoke(true); // success
-                            }
-                        }
-                        appMaster.ActionOnConnected += on_connected;
-                    }
-                    else
+                    if (!recconect_ok)
                         onConnectedCallback.Invoke(false); // not success
                 }
             });
@@ -271,6 +272,7 @@ namespace DorviLin
                 wait_connect = false;
                 old = new List<AppClient>(apps);
                 apps.Clear();
+                apps.Add(appMaster);
                 appMap.Clear();
             }
             try {

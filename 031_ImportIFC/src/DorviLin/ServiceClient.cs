@@ -222,8 +222,7 @@ namespace DorviLin
             router.OnInputMsg += router_OnInputMsg;
             router.OnDisconnect += router_OnDisconnect;
 
-            // The master is the first entry in apps. A disconnect clears the whole list, and the
-            // master is then gone too.
+            // The master is the first entry in apps, also after a disconnect.
             apps.Add(_appMaster);
 
             RPC.RegisterServices(Assembly.GetCallingAssembly());
@@ -280,6 +279,24 @@ namespace DorviLin
                                 type = MSG.Connect
                             };
 
+                            if (onConnectedCallback != null)
+                            {
+                                // A transport connection alone is not enough. Success is reported
+                                // only after the share peer connects; the handler is subscribed
+                                // before the request is written and removes itself after the
+                                // first such peer so the callback fires once.
+                                appMaster.ActionOnConnected += ConnectionResult_ActionOnConnected;
+
+                                void ConnectionResult_ActionOnConnected(AppClient app)
+                                {
+                                    if (app.config.type == AppType.Share)
+                                    {
+                                        appMaster.ActionOnConnected -= ConnectionResult_ActionOnConnected;
+                                        onConnectedCallback?.Invoke(true);
+                                    }
+                                }
+                            }
+
                             // The master's Connect message goes out. "connected" only becomes true
                             // when the router echoes it back with master set, in
                             // router_OnInputMsg.
@@ -302,23 +319,7 @@ namespace DorviLin
 
                     if (onConnectedCallback != null)
                     {
-                        // A transport connection alone is not enough. Success is reported only
-                        // after the share peer connects, and the handler removes itself after the
-                        // first such peer so the callback fires once.
-                        if (isConnected)
-                        {
-                            appMaster.ActionOnConnected += ConnectionResult_ActionOnConnected;
-
-                            void ConnectionResult_ActionOnConnected(AppClient app)
-                            {
-                                if (app.config.type == AppType.Share)
-                                {
-                                    appMaster.ActionOnConnected -= ConnectionResult_ActionOnConnected;
-                                    onConnectedCallback?.Invoke(true);
-                                }
-                            }
-                        }
-                        else
+                        if (!isConnected)
                         {
                             onConnectedCallback?.Invoke(false);
                         }
@@ -352,6 +353,7 @@ namespace DorviLin
                 wait_connect = false;
                 _apps = new List<AppClient>(apps);
                 apps.Clear();
+                apps.Add(appMaster);
                 appMap.Clear();
             }
 

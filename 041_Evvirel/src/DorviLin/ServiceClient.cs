@@ -247,6 +247,12 @@ namespace DorviLin
 							buf = MsgConnect.SerializeToBytes(obj),
 							type = 63
 						};
+						// The handler removes itself after the first Share connection, so the
+						// callback runs only once. It is subscribed before the request is written.
+						if (onConnectedCallback != null)
+						{
+							appMaster.ActionOnConnected += handler;
+						}
 						router.write(msg);
 					}
 					else
@@ -264,13 +270,7 @@ namespace DorviLin
 				}
 				if (onConnectedCallback != null)
 				{
-					if (connected)
-					{
-						// The handler removes itself after the first Share connection, so the
-						// callback runs only once.
-						appMaster.ActionOnConnected += handler;
-					}
-					else
+					if (!connected)
 					{
 						onConnectedCallback?.Invoke(obj: false);
 					}
@@ -307,6 +307,7 @@ namespace DorviLin
 				// it. Every app is told about every app's disconnection, itself included.
 				list = new List<AppClient>(apps);
 				apps.Clear();
+				apps.Add(appMaster);
 				appMap.Clear();
 			}
 			try

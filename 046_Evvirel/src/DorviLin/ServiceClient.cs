@@ -268,6 +268,10 @@ namespace DorviLin
                             buf = MsgConnect.SerializeToBytes(msgConnect),
                             type = (int)BuiltIn.CONNECT_MSG
                         };
+                        // Success is not reported here; it waits for the first Share app through
+                        // WaitInit, subscribed before the write so an early one is not missed.
+                        if (onConnectedCallback != null)
+                            this.appMaster.ActionOnConnected += WaitInit;
                         // connected turns true only when the router echoes this CONNECT back as
                         // master in router_OnInputMsg.
                         this.router.write(msg);
@@ -287,11 +291,7 @@ namespace DorviLin
                 }
                 if (onConnectedCallback != null)
                 {
-                    // Success is not reported here; it waits for the first Share app through
-                    // WaitInit.
-                    if (connected)
-                        this.appMaster.ActionOnConnected += WaitInit;
-                    else
+                    if (!connected)
                     {
                         onConnectedCallback(false);
                     }
@@ -333,6 +333,7 @@ namespace DorviLin
                 this.wait_connect = false;
                 listClients = new List<AppClient>(this.apps);
                 this.apps.Clear();
+                this.apps.Add(this.appMaster);
                 this.appMap.Clear();
             }
 

@@ -226,6 +226,18 @@ namespace DorviLin
 			router.StartConnectToDorviLinOrStartNew(timeout, tryStartService, result =>
 			{
 				bool success = result.Connected;
+				// Success is reported only when the master itself connects. The handler is
+				// subscribed before the request is sent and unsubscribes, so it fires once.
+				if (success && onConnectedCallback != null)
+					appMaster.ActionOnConnected += cb;
+				void cb(AppClient app)
+				{
+					if (app.config.type == AppType.APP_MASTER)
+					{
+						appMaster.ActionOnConnected -= cb;
+						onConnectedCallback?.Invoke(true);
+					}
+				}
 				lock (this)
 				{
 					if (success)
@@ -257,21 +269,7 @@ namespace DorviLin
 				}
 				if (onConnectedCallback != null)
 				{
-					if (success)
-					{
-						// Success is reported only when the master itself connects. The handler
-						// unsubscribes, so it fires once.
-						appMaster.ActionOnConnected += cb;
-						void cb(AppClient app)
-						{
-							if (app.config.type == AppType.APP_MASTER)
-							{
-								appMaster.ActionOnConnected -= cb;
-								onConnectedCallback?.Invoke(true);
-							}
-						}
-					}
-					else
+					if (!success)
 					{
 						onConnectedCallback(false);
 					}
@@ -301,6 +299,8 @@ namespace DorviLin
 				list = new List<AppClient>(apps);
 				apps.Clear();
 				appMap.Clear();
+				// The master stays in apps, so searches by type still find it after a reconnect.
+				apps.Add(appMaster);
 			}
 			try
 			{

@@ -218,6 +218,16 @@ namespace Program.Tests.Hub
         public bool WaitGone() => gone.Task.Wait(15000) && gone.Task.Result;
         public void Stop() => ServiceClient.Singleton.End();
 
+        // Leaves the hub and joins it again, then looks the app's own master up by its type.
+        public bool RejoinAndFindMaster()
+        {
+            ServiceClient.Singleton.End();
+            var done = new ManualResetEventSlim();
+            bool ok = false;
+            ServiceClient.Singleton.Begin(10, tryStartService: false, onConnectedCallback: r => { ok = r; done.Set(); });
+            return done.Wait(15000) && ok && ServiceClient.Singleton.FindApp<TestMaster>() == ServiceClient.Singleton.appMaster;
+        }
+
         // Project locks through the hub's share app.
         public void BeginLock(string key) => locker = ServiceClient.Singleton.appMaster.appShare.rpc.NewLocker("rpcLockHostProject", key);
 
@@ -308,6 +318,20 @@ namespace Program.Tests.Hub
 
                 scheduler.Stop();
                 Assert.True(editor.WaitGone(), "the editor was not told that the scheduler left");
+            }
+            finally
+            {
+                StopApps();
+            }
+        }
+
+        [Fact]
+        public void AnAppThatRejoinsTheHubStillFindsItsOwnMaster()
+        {
+            var editor = StartApp("Editor", AppType.Editor);
+            try
+            {
+                Assert.True(editor.RejoinAndFindMaster());
             }
             finally
             {
