@@ -117,7 +117,7 @@ namespace MellaLor
 
 			string extension = Path.GetExtension(ifc_file_path);
 
-			if (extension == ".obj" ||
+			if (string.Equals(extension, ".obj", StringComparison.OrdinalIgnoreCase) ||
 			    Utils.PointCloud.IsPointCloudExt(ifc_file_path))
 			{
 				res = ImportOBJ.LoadOBJ(exportArgs, ifc_file_path, pb);

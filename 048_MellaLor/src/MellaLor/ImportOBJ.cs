@@ -12,8 +12,8 @@ namespace MellaLor
     class ImportOBJ
     {
         /// <summary>
-        /// Entry point for one import. The extension selects the reader: exactly ".obj"
-        /// (case-sensitive) goes to the OBJ parser, and every other extension is routed to the
+        /// Entry point for one import. The extension selects the reader: ".obj" (in any
+        /// case) goes to the OBJ parser, and every other extension is routed to the
         /// point-cloud readers.
         /// </summary>
         public static ResultInfo LoadOBJ(ExportArgs exportArgs, string obj_file_path, Evvirel.ProgressBar pb)
@@ -64,7 +64,7 @@ namespace MellaLor
                 // scene.
                 doc.nodesEntities.DoneEntity();
                 var extension = Path.GetExtension(obj_file_path);
-                if (extension == ".obj")
+                if (string.Equals(extension, ".obj", StringComparison.OrdinalIgnoreCase))
                 {
                     ret = scene.Parse(pb, exportArgs.export_params.render_appearance);
                 }

@@ -24,5 +24,21 @@ namespace Program.Tests.Importers
             }
             finally { File.Delete(file); }
         }
+
+        [Fact]
+        public void ObjWithUpperCaseExtensionIsWrittenIntoTheProject()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "cube_" + Guid.NewGuid().ToString("N") + ".OBJ");
+            File.WriteAllText(file, Cube);
+            try
+            {
+                using var prj = new ImporterProject(file);
+                var (result, answer, _) = Export(file, prj);
+                Assert.True(result.IsOk, result.ToString());
+                Assert.Equal(0, answer.res);
+                ImporterProject.AssertSceneWritten(prj);
+            }
+            finally { File.Delete(file); }
+        }
     }
 }
