@@ -146,8 +146,9 @@ namespace MellaLor
 
 						scene.StoreMesh(m, matLinker, ref nodeData);
 
-						numPointsDone += maxPointsInChunk;
-						numPointsInChunk += maxPointsInChunk;
+						ulong pointsThisChunk = Math.Min(maxPointsInChunk, numPullPoints - numPointsInChunk);
+						numPointsDone += pointsThisChunk;
+						numPointsInChunk += pointsThisChunk;
 
 						chunkIndex++;
 
