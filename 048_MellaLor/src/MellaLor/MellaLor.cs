@@ -25,15 +25,15 @@ namespace MellaLor
             ulong partNum = 0;
             ulong pointCount = 0;
 
-            // The third and fourth arguments are passed here as (partNum, pointCount). Load passes
-            // them as (pointCount, partNum).
+            // The reader's fourth argument is the project size on disk, so it lands in pointCount
+            // here; partNum gets the point count.
             if (NativeMethods.getProjectInfo(path, center, ref partNum, ref pointCount) != 0)
             {
                 vCenter = new Vector3d();
                 return false;
             }
 
-            // sizeOnDisk is set to the point count, not to a byte size.
+            // sizeOnDisk is the project's byte size from the reader.
             sizeOnDisk = pointCount;
             vCenter = new Vector3d(center[0], center[1], center[2]);
             return true;
@@ -390,6 +390,7 @@ namespace MellaLor
                 if (count > 3)
                 {
                     var index2Vecs = new System.Collections.Generic.Dictionary<int, Vector3d>();
+                    var index2Uvs = new System.Collections.Generic.Dictionary<int, int>();
                     foreach (var ws in words)
                     {
                         var vinds = ws.Split('/');
@@ -398,6 +399,7 @@ namespace MellaLor
                         var vpos = cache_Positions[index];
                         if (!index2Vecs.ContainsKey(index))
                             index2Vecs.Add(index, new Vector3d(vpos.x, vpos.y, vpos.z));
+                        if (vinds.Length > 1 && Int32.TryParse(vinds[1], out var uvIndex) && !index2Uvs.ContainsKey(index)) index2Uvs.Add(index, uvIndex - 1);
                     }
                     // The count can never be negative. Faces with 1 or 2 distinct corners add
                     // nothing.
@@ -407,13 +409,13 @@ namespace MellaLor
                         foreach (var key in index2Vecs)
                         {
                             AddPoint(cache_Positions[key.Key], true);
-                            // For polygons, the UVs are looked up by the position index and not by
-                            // the vt index, so they match only when both lists share one
-                            // numbering.
+                            // For polygons, the UVs are looked up by the corner's vt index, or by
+                            // the position index when the corner has none.
                             if (cache_UVS.Count > 0)
                             {
-                                UV0.Add(cache_UVS[key.Key].x);
-                                UV0.Add(cache_UVS[key.Key].y);
+                                var uv = FaceUV(index2Uvs, key.Key);
+                                UV0.Add(uv.x);
+                                UV0.Add(uv.y);
                             }
                             Indexes.Add((uint)Indexes.Count);
                         }
@@ -431,8 +433,9 @@ namespace MellaLor
                                 AddPoint(cache_Positions[key], true);
                                 if (cache_UVS.Count > 0)
                                 {
-                                    UV0.Add(cache_UVS[key].x);
-                                    UV0.Add(cache_UVS[key].y);
+                                    var uv = FaceUV(index2Uvs, key);
+                                    UV0.Add(uv.x);
+                                    UV0.Add(uv.y);
                                 }
                                 Indexes.Add((uint)Indexes.Count);
                             }
@@ -616,6 +619,11 @@ namespace MellaLor
                 current_surface = new SurfaceDef();
                 current_surface.first_face = (Positions.Count / 3);
             }
+        }
+        private Vector2 FaceUV(System.Collections.Generic.Dictionary<int, int> uvs, int key)
+        {
+            int t = uvs.TryGetValue(key, out var v) ? v : key;
+            return t >= 0 && t < cache_UVS.Count ? cache_UVS[t] : new Vector2();
         }
         /// <summary>
         /// Projects a planar polygon into 2D, triangulates it with Poly2Tri, and maps each result
