@@ -187,7 +187,7 @@ namespace Evvirel
             }
             
             // The process exits after answering, so nothing after End should rely on this object.
-            _progressOwner.ExitApp(succeeded: res.IsOk);
+            _progressOwner.ExitApp(res.IsOk);
         }
 
         public string GetInfo() => _prevProgressInfo;
