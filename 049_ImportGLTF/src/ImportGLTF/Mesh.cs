@@ -149,6 +149,10 @@ namespace ImportGLTF
                     var tu = (accessor.componentType == ComponentType.FLOAT) ? binReader.ReadSingle() : (float)(binReader.ReadDouble());
                     var tv = (accessor.componentType == ComponentType.FLOAT) ? binReader.ReadSingle() : (float)(binReader.ReadDouble());
                     texCoord.Add(new Vector2() { x = tu, y = tv });
+                    //skip interleaved data that follows each UV in the buffer view
+                    int uvSize = (accessor.componentType == ComponentType.FLOAT) ? 8 : 16;
+                    if (bView.byteStride > uvSize)
+                        binReader.ReadBytes((int)bView.byteStride - uvSize);
                 }
                 foreach(uint n_index in row_indexes)
                 {
