@@ -227,6 +227,10 @@ namespace ImportGLTF
                     {
                         result = amazon.lib.ResultInfo.Ok;
                     }
+                    else
+                    {
+                        result = new amazon.lib.ResultInfo(amazon.lib.Result.FatalError);
+                    }
                 }
                 catch (Exception ex)
                 {
