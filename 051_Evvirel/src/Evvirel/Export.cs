@@ -47,8 +47,8 @@ namespace Evvirel
             // The scene id is the runtime serial number plus a hash of the name, so the same file
             // open in different Rhino sessions gets different ids.
             var nSceneId = (Rhino.RhinoDoc.ActiveDoc.RuntimeSerialNumber + vim.Hash.Int(fileNameNoPath, 0)).ToString();
-            // The previous scene's node is passed as the parent, so a later export nests under the
-            // earlier one.
+            // Close resets the scene, so a later export does not nest under the node of an
+            // already closed project.
             CurrentScenePart = new RhinoScene(project.CreateScenePart(nSceneId, filePath, CurrentScenePart?.Node, vim.Transform_d.CreateIdentity(),
                     fileNameNoPath, null, new vimexp.DefaultModelAttributesExporter(nodeId =>
                     {
@@ -125,6 +125,7 @@ namespace Evvirel
                 }
 
                 project.OnProgress -= pb.updateCommitSceneMsg;
+                CurrentScenePart = null;
 
                 return projectCloseResult;
             }
