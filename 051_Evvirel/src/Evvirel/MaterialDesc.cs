@@ -18,11 +18,11 @@ namespace Evvirel
 		public MaterialDesc(Rhino.DocObjects.Layer layer)
 		{
 			this.data.name = $"Color of layer {layer.Name}";
-			// A layer without a render material takes its colour from a default Material;
+			// A layer with a render material takes its colour from that Material;
 			// otherwise the layer colour is used.
-			if (layer.RenderMaterialIndex == -1)
+			if (layer.RenderMaterialIndex != -1)
 			{
-				Rhino.DocObjects.Material rhinoMaterial = new Rhino.DocObjects.Material();
+				Rhino.DocObjects.Material rhinoMaterial = RhinoDoc.ActiveDoc.Materials[layer.RenderMaterialIndex];
 				// Channels are scaled from 0–255 to 0–1, for example R = 128 gives 0.502.
 				this.data.diffuse_color = new vim.Vector3() { x = rhinoMaterial.DiffuseColor.R / 255.0f, y = rhinoMaterial.DiffuseColor.G / 255.0f, z = rhinoMaterial.DiffuseColor.B / 255.0f };
 			}
