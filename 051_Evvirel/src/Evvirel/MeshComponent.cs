@@ -40,10 +40,13 @@ namespace Evvirel
 						Brep_meshes++;
 
 						// If any face fails to mesh with the requested type, the whole Brep is
-						// meshed again with Render meshes. Positions already added by the failed
-						// attempt are kept.
+						// meshed again with Render meshes. What the failed attempt added is
+						// dropped first.
 						if (!AddFaces(((Rhino.Geometry.Brep)gb).Faces, positions, mesh_type))
 						{
+							positions.Clear();
+							Indexes.Clear();
+							UV0.Clear();
 							AddFaces(((Rhino.Geometry.Brep)gb).Faces, positions, MeshType.Render);
 						}
 					}
