@@ -212,6 +212,20 @@ namespace DorviLin
                             type = 63
                         };
 
+                        if (onConnectedCallback != null)
+                        {
+                            void my_Connected(AppClient app)
+                            {
+                                if (app.config.type == AppType.Share)
+                                {
+                                    appMaster.ActionOnConnected -= my_Connected;
+                                    onConnectedCallback?.Invoke(true);
+                                }
+                            }
+
+                            appMaster.ActionOnConnected += my_Connected;
+                        }
+
                         router.write(msg);
                     }
                     else
@@ -229,20 +243,7 @@ namespace DorviLin
 
                 if (onConnectedCallback != null)
                 {
-                    if (success)
-                    {
-                        void my_Connected(AppClient app)
-                        {
-                            if (app.config.type == AppType.Share)
-                            {
-                                appMaster.ActionOnConnected -= my_Connected;
-                                onConnectedCallback?.Invoke(true);
-                            }
-                        }
-
-                        appMaster.ActionOnConnected += my_Connected;
-                    }
-                    else
+                    if (!success)
                     {
                         onConnectedCallback?.Invoke(false);
                     }
@@ -271,6 +272,7 @@ namespace DorviLin
                 wait_connect = false;
                 _closed_apps = new List<AppClient>(apps);
                 apps.Clear();
+                apps.Add(appMaster);
                 appMap.Clear();
             }
             try
