@@ -255,6 +255,21 @@ namespace DorviLin
                             buf = MsgConnect.SerializeToBytes(msgConnect),
                             type = 63,
                         };
+                        if (onConnectedCallback != null)
+                        {
+                            // Success is reported only when a peer of type client connects. The
+                            // handler is subscribed before the request is written, so an early
+                            // connect is not missed, and removes itself so the callback fires once.
+                            void Self(AppClient app)
+                            {
+                                if (app.config.type == AppType.client)
+                                {
+                                    appMaster.ActionOnConnected -= Self;
+                                    onConnectedCallback?.Invoke(true);
+                                }
+                            }
+                            appMaster.ActionOnConnected += Self;
+                        }
                         // Only sends the connect request. connected becomes true later, when the
                         // router echoes a master type 63 message.
                         router.write(msg);
@@ -275,21 +290,7 @@ namespace DorviLin
 
                 if (onConnectedCallback != null)
                 {
-                    if (Connected)
-                    {
-                        // Success is reported only when a peer of type client connects. The
-                        // handler removes itself so the callback fires once.
-                        void Self(AppClient app)
-                        {
-                            if (app.config.type == AppType.client)
-                            {
-                                appMaster.ActionOnConnected -= Self;
-                                onConnectedCallback?.Invoke(true);
-                            }
-                        }
-                        appMaster.ActionOnConnected += Self;
-                    }
-                    else
+                    if (!Connected)
                     {
                         onConnectedCallback.Invoke(false);
                     }
@@ -315,11 +316,12 @@ namespace DorviLin
                 connected = false;
                 wait_connect = false;
 
-                // The list is copied and cleared under the lock, so the disconnect handlers run
-                // outside it on a stable snapshot.
+                // The list is copied and reset to the master alone under the lock, so the
+                // disconnect handlers run outside it on a stable snapshot.
                 Stopped = new(apps);
 
                 apps.Clear();
+                apps.Add(appMaster);
                 appMap.Clear();
             }
 
