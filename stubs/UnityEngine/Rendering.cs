@@ -77,7 +77,7 @@ namespace UnityEngine
         public byte[] GetRawTextureData() { var b = new byte[pixels.Length * 4]; for (int i = 0; i < pixels.Length; i++) { b[i * 4] = pixels[i].r; b[i * 4 + 1] = pixels[i].g; b[i * 4 + 2] = pixels[i].b; b[i * 4 + 3] = pixels[i].a; } return b; }
         public Unity.Collections.NativeArray<T> GetRawTextureData<T>() where T : struct => new Unity.Collections.NativeArray<T>(pixels.Length * 4 / System.Runtime.InteropServices.Marshal.SizeOf(typeof(T)), Unity.Collections.Allocator.None);
         public void LoadRawTextureData(byte[] data) { int bpp = format == TextureFormat.RGB24 ? 3 : format == TextureFormat.Alpha8 || format == TextureFormat.R8 ? 1 : 4; for (int i = 0; i < pixels.Length && (i + 1) * bpp <= data.Length; i++) pixels[i] = bpp == 1 ? new Color32(data[i], data[i], data[i], 255) : new Color32(data[i * bpp], data[i * bpp + 1], data[i * bpp + 2], bpp == 4 ? data[i * bpp + 3] : (byte)255); }
-        public void SetPixelData(byte[] data, int mipLevel, int sourceDataStartIndex = 0) { if (mipLevel == 0) LoadRawTextureData(data); }
+        public void SetPixelData(byte[] data, int mipLevel) { if (mipLevel == 0) LoadRawTextureData(data); }
         public void LoadRawTextureData(IntPtr data, int size) { var b = new byte[size]; System.Runtime.InteropServices.Marshal.Copy(data, b, 0, size); LoadRawTextureData(b); }
         public void LoadRawTextureData<T>(Unity.Collections.NativeArray<T> data) where T : struct { }
         public void Apply() { IncrementUpdateCount(); }
