@@ -28,12 +28,13 @@ namespace Program.Tests.Ifc
         /// x mirrored, z up as y, y as -z).</summary>
         static readonly string Model = Box("Wall", 0, (-1, -1, 0), (0, 0, 1)) + Box("Slab", 8, (-3, -1, 0), (-2, 0, 1));
 
-        /// <summary>A local project holding the imported Wall and Slab objects (of a red material) in its viewer revision.</summary>
-        internal static ImporterProject ProjectWithElements(string file)
+        /// <summary>A local project holding the imported Wall and Slab objects (of a red material), and any more objects given,
+        /// in its viewer revision.</summary>
+        internal static ImporterProject ProjectWithElements(string file, string more = "")
         {
             var materials = Path.ChangeExtension(file, ".mtl");
             File.WriteAllText(materials, "newmtl red\nKd 0.8 0.2 0.2\n");
-            File.WriteAllText(file, "mtllib " + Path.GetFileName(materials) + "\n" + Model);
+            File.WriteAllText(file, "mtllib " + Path.GetFileName(materials) + "\n" + Model + more);
             var prj = new ImporterProject(file);
             var (result, _, _) = ImportObjTests.Export(file, prj);
             File.Delete(materials);
@@ -75,7 +76,8 @@ namespace Program.Tests.Ifc
                 "{\"AssignTypes\": true, \"TypeMappings\": [{\"IfcType\": \"IfcCovering\", \"Conditions\": [{\"Property\": \"Evvirel > Evvirel Name\", \"Value\": \"Slab\"}]}]}");
             try
             {
-                using var prj = ProjectWithElements(file);
+                // Box matches no rule: its type falls to the default part (BaseIfcTypeDeducer.DefaultLeafObjectIfcEntityType)
+                using var prj = ProjectWithElements(file, Box("Box", 16, (-5, -1, 0), (-4, 0, 1)));
                 var projectPath = prj.Project.GetProjectReference().FilePath;
                 foreach (var (option, schema) in new[] { ("2x3", "IFC2X3"), ("4", "IFC4") })
                 {
@@ -86,8 +88,9 @@ namespace Program.Tests.Ifc
                     Assert.Contains("FILE_SCHEMA(('" + schema + "'));", ifc);
                     Assert.Matches(@"=IFCWALL\('[^']+',#\d+,'Wall'", ifc);
                     Assert.Matches(@"=IFCCOVERING\('[^']+',#\d+,'Slab'", ifc);
+                    Assert.Matches(@"=IFCBUILDINGELEMENTPART\('[^']+',#\d+,'Box'", ifc);
                     Assert.DoesNotContain("IFCSLAB(", ifc);
-                    Assert.Equal(2, Regex.Matches(ifc, "=IFCPRODUCTDEFINITIONSHAPE\\(").Count);
+                    Assert.Equal(3, Regex.Matches(ifc, "=IFCPRODUCTDEFINITIONSHAPE\\(").Count);
                     Assert.Contains("IFCPROPERTYSET(", ifc);
                     Assert.DoesNotContain("NaN", ifc);
                     Directory.Delete(output, true);
