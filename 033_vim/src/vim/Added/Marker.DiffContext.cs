@@ -1,4 +1,4 @@
-// Written for the build: the field-by-field merge helpers Marker.diff (marker.4.cs) calls for
+// Written for the build: the field-by-field merge helpers Marker.diff (Marker.Diff.cs) calls for
 // every field. CompareTimes / CompareTimesOnly set the context's gt / lt / eq from the local and
 // server times of one field; Differs accepts a changed value only when the times are equal (a
 // newer server time keeps the server's value); ResetChanges drops a rolled-back field from the
