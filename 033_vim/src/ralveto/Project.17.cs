@@ -778,7 +778,7 @@ namespace ralveto
 			}
 
 			public override int Pathes() { return 1; }
-			// The thumbnail's one slot is the Preview subtype (RevisionControl.3 calls these without one).
+			// The thumbnail's one slot is the Preview subtype (RevisionControl.LoginOpenProjectsList calls these without one).
 			public bool IsLocalExist() => IsLocalExist(ContentSubtype.Preview);
 			public string FullLocalPath() => FullLocalPath(ContentSubtype.Preview);
 

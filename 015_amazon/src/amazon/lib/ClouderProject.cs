@@ -562,7 +562,7 @@ internal partial class ClouderProject
     return resTransaction;
   }
 
-  // The rows created in this branch revision are exported by ClouderProject.6's ExportProject* helpers
+  // The rows created in this branch revision are exported by ClouderProject.ImportExport's ExportProject* helpers
   // (rows whose revision id is the branch's), the db models this tree has.
   private async ST.Task<ResultInfo> commitDb(vim.AppOp.Context ctx,vim.AppOp.IProgressReporter? pr,ralveto.db.ProjectRev branch)
   {

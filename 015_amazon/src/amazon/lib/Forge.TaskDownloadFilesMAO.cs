@@ -103,7 +103,7 @@ namespace amazon.lib
 				var res_transaction_rollback = cde_cache.try_transaction_rollback((SQLite.SQLiteConnection sql)=>
 				{
 					mao_folder_ids = new List<forgeFolderInfo>();
-					// The folders of the project flagged available offline (Forge.3's mao flag).
+					// The folders of the project flagged available offline (Forge.DownloadsAndMAO's mao flag).
 					var table_mao = sql.Table<forgeFolderInfo>();
 					var query = table_mao.Where(v => v.project_id == project_id && v.mao);
 					foreach(var v in query.ToList().Select(v => new forgeFolderInfo { folder_id = v.folder_id }))

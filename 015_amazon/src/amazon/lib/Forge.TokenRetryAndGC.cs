@@ -143,7 +143,7 @@ namespace amazon.lib {
 			public string version_id;
 			public bool thumbnail;
 		}
-#if FORGE_GC_V2 // out of the build: a second cache-GC design over a cache shape the tree does not hold (CDEsCache local dir/file ext/key, ConnOpenSQLite); nothing calls it, Forge.4's GC does this job
+#if FORGE_GC_V2 // out of the build: a second cache-GC design over a cache shape the tree does not hold (CDEsCache local dir/file ext/key, ConnOpenSQLite); nothing calls it, Forge.CacheGCAndAnswers's GC does this job
 		public List<ralveto.Project.GCLastOpenFile> GCAfterLoadAll(
 			LoadFullCahceAndGCSettings settings,
 			List<ralveto.Project.IContent> all_content,

@@ -293,7 +293,7 @@ namespace amazon.lib {
 		#endregion
 
 		#region device sessions
-#if SESSIONS_CALLBACK_COPY // out of the build: repeat of CurrentSessions (RevisionControl.16.cs), which reads a temporary ticket's sessions too; its Methods.sessions has no route
+#if SESSIONS_CALLBACK_COPY // out of the build: repeat of CurrentSessions (RevisionControl.LoginFinishSessions.cs), which reads a temporary ticket's sessions too; its Methods.sessions has no route
 		public static async Task<(ResultInfo, Sessions)> RequestSessionsAsync(Context ctx) {
 			Profiler.Start();
 			var (res, resultJson) = await Web.RequestTryAsync(ctx, Web.Methods.sessions).ConfigureAwait(false);

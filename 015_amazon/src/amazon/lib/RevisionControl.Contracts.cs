@@ -1,5 +1,6 @@
-// Project contracts written from their callers: RevisionControl (.cs, .2, .3, .6, .12, .13, .17),
-// ClouderProject.2, ClouderProjectInfo, 042 MarkersWindow/UploaderService, 044 ClearCacheOptionsModel,
+// Project contracts written from their callers: RevisionControl (.cs, .CreateExportAndTicket, .LoginOpenProjectsList, .ProjectItems,
+// .CallbacksIfcExportStats, .UserCapsTicketAvatar, .SsoRequests),
+// ClouderProject.OpenAndContent, ClouderProjectInfo, 042 MarkersWindow/UploaderService, 044 ClearCacheOptionsModel,
 // 047 ProjectItemHelperShared. Only the members the callers use.
 using System;
 

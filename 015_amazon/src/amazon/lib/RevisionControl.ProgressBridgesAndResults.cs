@@ -612,7 +612,7 @@ public static partial class RevisionControl {
         public ProjectTeamRoleInviteResult() { }
 
         /// <summary>
-        /// Reads an invite answer as ProjectTeamRoleInvite2 (RevisionControl.2.2) does: link, slots
+        /// Reads an invite answer as ProjectTeamRoleInvite2 (RevisionControl.LicenseInviteDevices) does: link, slots
         /// busy/total and the e-mails listed under invited, added, guests and changed, in that order.
         /// </summary>
         public ProjectTeamRoleInviteResult(System.Text.Json.JsonElement data)

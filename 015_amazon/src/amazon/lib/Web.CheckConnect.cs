@@ -1,12 +1,12 @@
-// Project code written from its caller, Web.7.cs checkConnect: the simple-request call it makes
+// Project code written from its caller, Web.StatEntryAndCheckConnect.cs checkConnect: the simple-request call it makes
 // (MakeRequestAsyncInternal with WebRequestWrapParams), the check-connect address (API.CheckConnect)
 // and the version it reports (AppVersion).
-// Project code written from its callers: Web.2.cs SendRequestFileTry (SendRequestAsync, one raw send of
-// a request whose answer is (exception, request, completedSynchronously), following redirects) and Web.3.cs UploadFileTry /
+// Project code written from its callers: Web.DownloadAndRequestTry.cs SendRequestFileTry (SendRequestAsync, one raw send of
+// a request whose answer is (exception, request, completedSynchronously), following redirects) and Web.SendUploadAndOnline.cs UploadFileTry /
 // UploadFileTryAsync (SendUploadFileTry, the upload of args.contentFilePath with retries). Both go through
 // the request queue (SendRequestInvoke -> WebRequestWrap.Async), which already does the HTTP work.
 // It also holds amazon.lib.SNTP.SNTPClient:
-// Project code written from its caller, Web.3.cs TryUpdateClockOffset: the NTP server of the signed-in
+// Project code written from its caller, Web.SendUploadAndOnline.cs TryUpdateClockOffset: the NTP server of the signed-in
 // user (GetSNTPInfo), one SNTP (RFC 4330) query that yields the local clock offset (UpdateClockOffset),
 // and the fallback that takes the offset from the product server's HTTP Date header (TryServerNowAsync).
 // An offset is in seconds: true time = DateTime.UtcNow + offset (ralveto.Utils.LocalClockOffset).

@@ -1,6 +1,6 @@
-// Project code written from its callers: Web.7.cs (the Amp.StatEntry methods FillAmplitudeProps and
-// AddEventProps), Web.6.cs (JStatEntry, the JSON context of List<Stats.Amp.StatEntry>),
-// RevisionControl.12 SendStats and v2.RevisionControl.StatsSessionStart2 (Web.Stats.TrackEvent).
+// Project code written from its callers: Web.StatEntryAndCheckConnect.cs (the Amp.StatEntry methods FillAmplitudeProps and
+// AddEventProps), Web.RequestTypes.cs (JStatEntry, the JSON context of List<Stats.Amp.StatEntry>),
+// RevisionControl.CallbacksIfcExportStats SendStats and v2.RevisionControl.StatsSessionStart2 (Web.Stats.TrackEvent).
 // Usage events (the Statistic list: id, offset, event_properties) become Amplitude-style events and
 // are posted through the product server, at the stats route of the current API.
 using System;

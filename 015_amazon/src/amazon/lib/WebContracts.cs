@@ -1,5 +1,5 @@
 // Project contracts written from their callers (Web.cs WebMethod and WebPaginatedRequestHandler,
-// Web.6.cs methodDict, Web.4.cs GetMethodRequestType, PaginatedRequestHelper).
+// Web.RequestTypes.cs methodDict, Web.ProxyConnectionRequestStrings.cs GetMethodRequestType, PaginatedRequestHelper).
 using System;
 using System.Threading.Tasks;
 
@@ -43,7 +43,7 @@ namespace amazon.lib
 
 namespace amazon.lib
 {
-	/// <summary>Helpers Web.2.cs calls on paths and on download failures.</summary>
+	/// <summary>Helpers Web.DownloadAndRequestTry.cs calls on paths and on download failures.</summary>
 	internal static class WebExtensions
 	{
 		/// <summary>The path with its extension replaced (Path.ChangeExtension).</summary>

@@ -468,7 +468,7 @@ namespace amazon.lib
         public Op op;
         public ResultInfo resInfo;
         public int indx = -1;
-        // set by DoAsync (Forge.5.cs): the reporting progress, and a finished download's path and cache row
+        // set by DoAsync (Forge.TaskDownloadFilesMAO.cs): the reporting progress, and a finished download's path and cache row
         public ralveto.ProgressAsyncInterface progress;
         public string url;
         public ralveto.Project.CDEsCache.FileExt file_ext;

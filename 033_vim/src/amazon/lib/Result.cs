@@ -169,7 +169,7 @@ namespace amazon.lib
 		ProjectDisposed = -84,
 		NotConnected = -85,
 		InternalError = -86,
-		UNKNOWN_INTERNAL_ERROR = InternalError, // 015 RevisionControl.15 (no ticket)
+		UNKNOWN_INTERNAL_ERROR = InternalError, // 015 RevisionControl.Login2fa (no ticket)
 		ErrCustomer = -87,
 		ErrConvertAnswer = -88,
 		EFileUnknown = -89,
@@ -216,7 +216,7 @@ namespace amazon.lib
 		ERROR_ISE = -1501,
 		ERROR_IAF = -1502,
 		ProtocolError = -1503,
-		INVALID_PROJECT_NAME = -1504, // 015 RevisionControl.2.2: the reference is not a cloud project's
+		INVALID_PROJECT_NAME = -1504, // 015 RevisionControl.LicenseInviteDevices: the reference is not a cloud project's
 		Error_WrongVersion = -125,
 		Error_CDE_RequestError = -126,
 		ErrNoViewerRevision = -127,
@@ -328,7 +328,7 @@ namespace amazon.lib
 		RpcFailed = -233, // a request to the hub (DorviLin) got no answer: 015's AppMasterClient
 		FailedApp = -234, FailedOpen = -235, FailedFilesystem = -236, ok = Ok, AlreadyCommited = RevisionIsAlreadyCommited, // 015 AppViewerMaster: the uploader app failed to start / open / write
 		ACCEPTED = Ok, ERROR_UNKNOWN = UnknownError, // 018's export answer (Invoker)
-		None = -237, // 015 Asite.2: no answer found yet (its "file not found" until the cache says otherwise)
+		None = -237, // 015 Asite.FileAndWorkspaceRequests: no answer found yet (its "file not found" until the cache says otherwise)
 		// Names the host bridges use (021 Archicad, 009 Vectorworks, 038 SketchUp).
 		PROTOCOL_ERROR = ProtocolError, STOPED = Failed, Skipped = Skip, Fail = Failed, FailException = Exception,
 		// the Revit plug-in's (037) export outcomes

@@ -466,7 +466,7 @@ namespace ralveto
             }
         }
 
-        /// <summary>DirectoryCopy as used by the project exports (RevisionControl.2 ExportToEXE, RevisionControl.14):
+        /// <summary>DirectoryCopy as used by the project exports (RevisionControl.CreateExportAndTicket ExportToEXE, RevisionControl.RolesPresetsTeamDuplicate):
         /// files and folders whose extension is in excludeExt (e.g. ".clashes", ".markers") and files whose name is
         /// in excludeFiles are left out; ctx cancels between files (UserCancel). pr gets no per-file steps.</summary>
         public static ResultInfo DirectoryCopy(vim.AppOp.Context ctx, vim.AppOp.IProgressReporter pr, string sourceDir, string destDir,

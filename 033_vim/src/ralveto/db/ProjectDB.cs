@@ -96,11 +96,11 @@ namespace ralveto.db
 	  /// stay above the last real member.
 	  /// </summary>
 	  SIZE = 64, BucketRegion, CL_PREVIEW_IMAGE, CL_TITLE, LicenseId, PPT_ActualTitle, PPT_LocalStoragePath, PPT_NeedSetHomeViewpoint, PPT_NeedSetTitle, PPT_PreviewSmallImageDataLink, PPT_RevisionNumber, PreviewLink, PreviewSmall, ProjectPublished, RegularIssuesCreationDisabled = regularIssuesCreationDisabled, Title = title, TitleCommited = title_changed, TitleLocked = title_changed, TrumbUrl = thumb_url, 
-	  // ClouderProject.4's names of the same parameters (its IsReadOnly has a slot of its own below SIZE)
+	  // ClouderProject.HeaderAndUpload's names of the same parameters (its IsReadOnly has a slot of its own below SIZE)
 	  cloud_bucket = bucket_name, cloud_project_uuid = uuid, cloud_license_id = license_id, projectRegularIssuesCreationDisabled = regularIssuesCreationDisabled, projectOwnerName = ownerFullName, projectLicenseClashAutomation = clashAutomation, projectLicenseClashBCFExport = allowClashBCFExport, projectLicenseWorkflowAutomation = isWorkflowEnabled, projectLicenseSeparatedProcoreStatuses = isSeparatedProcoreStatuses, serverRegion = region, projectName = title, cloudApi = cloud_storage_api, cloudLocalDir = cloud_storage_local_dir, lastRevID = last_revision_id, lastRevNumber = last_update_revision_number, myCloudPermissions = permissions, externalLinks = external_links, IsReadOnly = SIZE - 1,
-	  // RevisionControl.19's name: the revision number the local DB was last brought up to
+	  // RevisionControl.UpdateProjectDBAndTypes's name: the revision number the local DB was last brought up to
 	  CloudRevisionNumber = last_update_revision_number,
-	  // ClouderProject.5's pull: the highest revision number pulled so far, and the switch that keeps the
+	  // ClouderProject.PullContent's pull: the highest revision number pulled so far, and the switch that keeps the
 	  // home viewpoint when a newer revision arrives (values of their own)
 	  maximum_revision = 100, pull_do_skip_home_point_change = 101,
 	  // 015 AppViewerMaster: the bucket the uploader app gave the project on upload (stored as its bucket name)
@@ -281,9 +281,9 @@ namespace ralveto.db
 		cloud,
 		unstable, MAIN = main, Main = main, PRB_INFO = OnBranch, PRB_LOCAL = work, PRB_MAIN = main, Viewer = viewer,
 		Import = import, MASTER = main, // the scheduler's (020) names
-		// ClouderProject.4's local work revision, built from the last revision
+		// ClouderProject.HeaderAndUpload's local work revision, built from the last revision
 		work = unstable + 1,
-		// ClouderProject.5's pull states: the local head the viewer works on, the settled server
+		// ClouderProject.PullContent's pull states: the local head the viewer works on, the settled server
 		// revisions, and pulled rows not settled yet (a value of its own)
 		OnHead = viewer, Tail = main, OnBranch = 16,
 		// 020's scene matching and 026's revisions list: the local development head the viewer works on

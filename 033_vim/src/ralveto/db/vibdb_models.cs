@@ -80,7 +80,7 @@ namespace ralveto.db
         /// </summary>
         public string? home_viewpoint_uuid { get; set; }
 
-        // As the server's revision list sends them (ClouderProject.3 updates from them): the number of
+        // As the server's revision list sends them (ClouderProject.RightsAndUpdateV6 updates from them): the number of
         // viewpoints the revision changed and its cover images as base64 text.
         public int vp_count { get; set; }
         public string? large_image_base64 { get; set; }

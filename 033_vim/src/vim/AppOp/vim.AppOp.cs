@@ -721,7 +721,7 @@ namespace vim.AppOp
 	/// </summary>
 	public struct ProgressReporterCmd
 	{
-		/// <summary>An empty command (ClouderProject.6 builds its commands from it).</summary>
+		/// <summary>An empty command (ClouderProject.ImportExport builds its commands from it).</summary>
 		public static ProgressReporterCmd Create() => new ProgressReporterCmd();
 
 		/// <summary>
@@ -741,7 +741,7 @@ namespace vim.AppOp
 			IncComplete = 0b000_010_000_000,
 			SetTotal = 0b000_100_000_000,
 			IncTotal = 0b001_000_000_000,
-			// the names ClouderProject.4's upload masks use: the title is the operation name; the confirmation bits are their own
+			// the names ClouderProject.HeaderAndUpload's upload masks use: the title is the operation name; the confirmation bits are their own
 			SetTitle = OperationName,
 			SetConfirmationVisible = 0b010_000_000_000,
 			SetSetConfirmationForce = 0b100_000_000_000,

@@ -1,4 +1,4 @@
-// Written from its one caller, RevisionControl.12's ExportToIFC, which fills these besides
+// Written from its one caller, RevisionControl.CallbacksIfcExportStats's ExportToIFC, which fills these besides
 // project_path. The message (033's ArgsExportIFC.cs, fields 1 to 10) does not carry them: they are
 // not serialized, so the exporter helper sees only project_path and the other message fields.
 namespace vim

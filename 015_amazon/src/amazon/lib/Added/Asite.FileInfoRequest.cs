@@ -1,4 +1,4 @@
-// State of Asite.FileInfoRequest (CDE/Asite.7.cs): the request for one file's details and what
+// State of Asite.FileInfoRequest (CDE/Asite.InfoSearchDownloadRequests.cs): the request for one file's details and what
 // its answer is cached under.
 using System;
 

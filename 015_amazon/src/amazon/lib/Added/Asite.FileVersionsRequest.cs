@@ -1,4 +1,4 @@
-// State of Asite.FileVersionsRequest and Asite.CachedFileVersions (CDE/Asite.3.cs): the request for
+// State of Asite.FileVersionsRequest and Asite.CachedFileVersions (CDE/Asite.SearchUrlsAndMAOTask.cs): the request for
 // one file's versions, and the read of its versions from the project cache.
 using System.Threading.Tasks;
 using SQLite;

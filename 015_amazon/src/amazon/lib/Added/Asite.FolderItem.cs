@@ -1,6 +1,6 @@
-// What the Asite listing and search (CDE/Asite.cs, Asite.2.cs, Asite.TaskDownloadFilesMAO.cs) hand their answers to:
+// What the Asite listing and search (CDE/Asite.cs, Asite.FileAndWorkspaceRequests.cs, Asite.TaskDownloadFilesMAO.cs) hand their answers to:
 // a parsed body or the ParseError of a body the schema rejects; a listed folder kept in the project's CDE cache (its
-// first page's body, its pages' bodies) as the cached listing reads it back (Asite.6.cs); a search page's files; the
+// first page's body, its pages' bodies) as the cached listing reads it back (Asite.FolderRequests.cs); a search page's files; the
 // folders under the project's root folder.
 using System;
 using System.Collections.Generic;

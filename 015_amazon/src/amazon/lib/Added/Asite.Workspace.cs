@@ -1,5 +1,5 @@
-// Asite.Workspace as the XML workspace list (CDE/Asite.4.cs AnswerWorkspaces) and the attach/remap
-// code (CDE/Asite.2.cs) use it: the full workspace id and its name, read from the
+// Asite.Workspace as the XML workspace list (CDE/Asite.ItemsAndAnswers.cs AnswerWorkspaces) and the attach/remap
+// code (CDE/Asite.FileAndWorkspaceRequests.cs) use it: the full workspace id and its name, read from the
 // Workspace_Id / Workspace_Name child nodes.
 using System.Xml;
 

@@ -343,7 +343,7 @@ namespace amazon.lib
 			});
 		}
 
-		// ClouderProject.2 downloads a Box link like a Procore or Forge one: the link's version, or the current one.
+		// ClouderProject.OpenAndContent downloads a Box link like a Procore or Forge one: the link's version, or the current one.
 		public static void RequestLinkDownload(ralveto.Project project, Marker.CDELink link, Action<ralveto.Project, ResultInfo, string, File, FileVersion, ralveto.Project.CDEsCache.FileExt> answer, ralveto.Project.CDELink.FileDownloadSrc src = ralveto.Project.CDELink.FileDownloadSrc.OPEN, bool answerToMainThread = true, int timeout = 0, ralveto.ProgressAsyncInterface progress = null, int numAttemps = -1, int priority = 1, long max_size = -1)
 			=> RequestFileDownload(project, link?.FileId, string.IsNullOrEmpty(link?.VersionId) ? null : link.VersionId, answer, src, answerToMainThread, timeout, progress, numAttemps, priority, max_size);
 

@@ -1,4 +1,4 @@
-// Project.CDEsCache.FileExt as the CDE download answers pass it (CDE/SharePoint.cs, CDE/Asite.2.cs):
+// Project.CDEsCache.FileExt as the CDE download answers pass it (CDE/SharePoint.cs, CDE/Asite.FileAndWorkspaceRequests.cs):
 // besides the cached timestamps, a download answer tells how the cached file came about
 // (GetCachedFile flags) and whether it is a .dwg file.
 namespace ralveto

@@ -1,4 +1,4 @@
-// Project.CDEsCache.guarded_transaction_rollback as CDE/SharePoint.6.cs calls it: a read in a
+// Project.CDEsCache.guarded_transaction_rollback as CDE/SharePoint.LibrariesAndSearch.cs calls it: a read in a
 // rolled-back transaction (try_transaction_rollback) that hands back the value read, together with
 // the result of the transaction.
 using System;

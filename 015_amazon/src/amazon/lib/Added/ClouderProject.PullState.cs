@@ -1,4 +1,4 @@
-// Written from its caller: ClouderProject.5's pullGetContentAsync (one content fetch of a pull) reads
+// Written from its caller: ClouderProject.PullContent's pullGetContentAsync (one content fetch of a pull) reads
 // the state its pull shares between the fetches it runs at the same time; no file of the tree holds
 // it. The pull that runs the fetches sets these before starting them.
 using System.Threading;

@@ -1,7 +1,7 @@
-// Written from its callers: no file of the tree holds the rows layer of ClouderProject.3's
+// Written from its callers: no file of the tree holds the rows layer of ClouderProject.RightsAndUpdateV6's
 // updateStepsV6Async (Prj5_Deserialize*, Prj5_*AddDuplicates, Prj5_UpdateVPModifiedFromContent,
 // base64ContentToString, ProjectThumb). Each step gets one page of the server's "data" array (see
-// WebPaginatedRequestHandler), turns it into local rows and ClouderProject.3 writes them with
+// WebPaginatedRequestHandler), turns it into local rows and ClouderProject.RightsAndUpdateV6 writes them with
 // INSERT OR REPLACE. The server sends uuids, not local ids, so every row gets the local id of the
 // row with the same uuid (a repeated update replaces it) or a fresh id; the references between rows
 // (revision, document, document part) are looked up by uuid in the rows the earlier steps stored.
@@ -228,7 +228,7 @@ namespace amazon.lib
 
 namespace ralveto.db
 {
-    /// <summary>The cover images of a revision (ClouderProject.3 writes one row per revision).</summary>
+    /// <summary>The cover images of a revision (ClouderProject.RightsAndUpdateV6 writes one row per revision).</summary>
     public class ProjectThumb
     {
         [PrimaryKey]

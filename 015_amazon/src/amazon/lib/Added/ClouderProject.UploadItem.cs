@@ -1,7 +1,7 @@
-// Written for the build: the second half of ClouderProject.4's nested UploadContext.Item (its State, ContentPath,
-// constructor, Init, AddEquals, Compress, resInfo) and UploadContext.workLoop, which ClouderProject.4 calls and
-// the tree declares nowhere. Worked out from the callers in ClouderProject.4 (fillItems, initStates, DoAsync,
-// CommitUploaded, Item.Commit/StartUpload/StartCompress) and the download side in ClouderProject.6 (cloud_flags
+// Written for the build: the second half of ClouderProject.HeaderAndUpload's nested UploadContext.Item (its State, ContentPath,
+// constructor, Init, AddEquals, Compress, resInfo) and UploadContext.workLoop, which ClouderProject.HeaderAndUpload calls and
+// the tree declares nowhere. Worked out from the callers in ClouderProject.HeaderAndUpload (fillItems, initStates, DoAsync,
+// CommitUploaded, Item.Commit/StartUpload/StartCompress) and the download side in ClouderProject.ImportExport (cloud_flags
 // compression bits, cloud_hash of the stored bytes, CloudContent rows keyed by the lower-cased cloud path).
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 // Written for the build: the storage bits of ItemLocation.cloud_flags under the names ClouderProject's
-// download path (ClouderProject.6) tests them by; the values are those of vim.ItemLocation.Flags.
+// download path (ClouderProject.ImportExport) tests them by; the values are those of vim.ItemLocation.Flags.
 namespace amazon.lib
 {
     internal enum ContentCloudFlags : byte

@@ -1,4 +1,4 @@
-// Written from its one caller, RevisionControl.12's ExportToIFC, which launches the exporter helper
+// Written from its one caller, RevisionControl.CallbacksIfcExportStats's ExportToIFC, which launches the exporter helper
 // from the folder of the running process's CPU architecture. No file of the tree declares it.
 using System;
 using System.IO;

@@ -1,4 +1,4 @@
-// Base of Forge.TaskDownloadFilesMAO (Forge.6.cs). The task keeps all of its state and its own
+// Base of Forge.TaskDownloadFilesMAO (Forge.TokenRetryAndGC.cs). The task keeps all of its state and its own
 // Res in the derived class; nothing is called through the base.
 namespace amazon.lib
 {

@@ -1,4 +1,4 @@
-// Written for the build: Exception.dropIgnore(), which Web.4's connection check calls on an exception it
+// Written for the build: Exception.dropIgnore(), which Web.ProxyConnectionRequestStrings's connection check calls on an exception it
 // means to drop; no file of the tree declares it. The exception is only written to the log.
 using System;
 

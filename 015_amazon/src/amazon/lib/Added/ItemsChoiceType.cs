@@ -1,4 +1,4 @@
-// Element names of asiteDataListDocumentVO.Items (CDE/Asite.8.cs): the XmlChoiceIdentifier enum
+// Element names of asiteDataListDocumentVO.Items (CDE/Asite.XmlResponses.cs): the XmlChoiceIdentifier enum
 // named by its ItemsElementName member, one value per [XmlElement] name on Items.
 using System.Xml.Serialization;
 

@@ -1,6 +1,6 @@
-// Written for the build: the ref overloads of JsonElement.TryGetValue that RevisionControl.9/.17/.18 call
+// Written for the build: the ref overloads of JsonElement.TryGetValue that RevisionControl.ProgressBridgesAndResults/.SsoRequests/.OnlineSsoUserLicenses call
 // (declared nowhere in the tree). Unlike vim.JsonExtMethods' out overloads they leave the value as it was when
-// the key is missing or of another kind (see the comments at the callers in RevisionControl.9.cs).
+// the key is missing or of another kind (see the comments at the callers in RevisionControl.ProgressBridgesAndResults.cs).
 using System.Text.Json;
 
 namespace vim

@@ -1,4 +1,4 @@
-// Written for the build: the rest of RevisionControl.RevisionCloudProjectClient (RevisionControl.6.cs holds
+// Written for the build: the rest of RevisionControl.RevisionCloudProjectClient (RevisionControl.ProjectItems.cs holds
 // only GetProjectInfo(reference, out header)): the ICloudProjectClient members, each passed to the
 // ClouderProject header reads and RequestListProjectsAsync that do the work.
 using System.Collections.Generic;

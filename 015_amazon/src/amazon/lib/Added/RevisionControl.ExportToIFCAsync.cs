@@ -1,6 +1,6 @@
 // Written from its caller (the viewer's ProjectOpener.ExportToIFC): the IFC export the viewer asks for. It
 // launches the exporter helper through the hub and hands it the viewer's export arguments (rpcExport), as
-// ExportToIFC (RevisionControl.12) does for its own; the exporter's code comes back as the result.
+// ExportToIFC (RevisionControl.CallbacksIfcExportStats) does for its own; the exporter's code comes back as the result.
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;

@@ -1,5 +1,5 @@
-// Written for the build: the blocking form of RevisionControl.GetAvatarAsync (RevisionControl.13) that
-// Web.7's statistics entry calls to learn the signed-in user's uuid; no file of the tree declares it.
+// Written for the build: the blocking form of RevisionControl.GetAvatarAsync (RevisionControl.UserCapsTicketAvatar) that
+// Web.StatEntryAndCheckConnect's statistics entry calls to learn the signed-in user's uuid; no file of the tree declares it.
 namespace amazon.lib
 {
     public static partial class RevisionControl

@@ -1,4 +1,4 @@
-// Written from its callers: RevisionControl.12's RequestUserData and 044's ProfileScreen
+// Written from its callers: RevisionControl.CallbacksIfcExportStats's RequestUserData and 044's ProfileScreen
 // (Exec.AppForeground("Get user data", RevisionControl.GetUserDataAsync, ...)). No file of the tree
 // declares it. It reads the signed-in user's record through Web.Methods.userData ("user/data") and
 // fills UserDataInfo with its set(JsonElement), as the notifier does for a user-data change.

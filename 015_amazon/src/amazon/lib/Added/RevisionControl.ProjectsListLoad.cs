@@ -1,4 +1,4 @@
-// Written for the build: what RevisionControl.4's LoadProjectsListAsync/loadProjectsListPrivate call and
+// Written for the build: what RevisionControl.ProjectsListAndTeamRequests's LoadProjectsListAsync/loadProjectsListPrivate call and
 // no file of the tree declares: the lock that lets concurrent callers share one load
 // (ralveto.Utility.TaskRetryLockAsync), the Start/End pair that grants one list operation at a time, and
 // Worker.Join, which blocks until a WorkersQueue worker has left the queue.

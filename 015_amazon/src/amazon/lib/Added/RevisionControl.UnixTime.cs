@@ -1,5 +1,5 @@
 // Written for the build: RevisionControl.ConvertToUnixTimestamp, which RevisionControl.cs, v2/RevisionControl.cs
-// (the stats session id) and ClouderProject.2 (as an extension through `using static`) call; declared nowhere.
+// (the stats session id) and ClouderProject.OpenAndContent (as an extension through `using static`) call; declared nowhere.
 using System;
 
 namespace amazon.lib

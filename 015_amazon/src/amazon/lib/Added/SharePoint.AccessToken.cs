@@ -1,4 +1,4 @@
-// SharePoint.requestAccessTokenWithCache as CDE/SharePoint.5.cs calls it: the bearer token for the
+// SharePoint.requestAccessTokenWithCache as CDE/SharePoint.FilesAndGC.cs calls it: the bearer token for the
 // host, taken from the token cache (CDEBase.Token) when one is held, else asked for again
 // (CDEBase.requestToken).
 using System;

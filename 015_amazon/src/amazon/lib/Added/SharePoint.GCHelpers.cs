@@ -1,4 +1,4 @@
-// SharePoint.GetGCItems / GetProjectMarkers as SharePoint.GarbageCollect (CDE/SharePoint.5.cs) calls
+// SharePoint.GetGCItems / GetProjectMarkers as SharePoint.GarbageCollect (CDE/SharePoint.FilesAndGC.cs) calls
 // them: the cached SharePoint files found on disk (the same scan SharePoint.GC does) and the markers
 // loaded for the open project.
 using System;

@@ -1,4 +1,4 @@
-// Written for the build: the ralveto.Utils members the web client reads (Web.4/Web.7/Web.CheckConnect/
+// Written for the build: the ralveto.Utils members the web client reads (Web.ProxyConnectionRequestStrings/Web.StatEntryAndCheckConnect/Web.CheckConnect/
 // WebRequestWrapFactory): the product name and platform sent with usage events, the User-Agent of
 // every request, and the code page a text response is turned back into bytes with.
 using System;

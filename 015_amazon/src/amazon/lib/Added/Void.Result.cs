@@ -1,7 +1,7 @@
 namespace amazon.lib
 {
 	/// <summary>
-	/// RevisionControl.18's Project_RequestDownloadIndexes completes its Task&lt;Void&gt; with the
+	/// RevisionControl.OnlineSsoUserLicenses's Project_RequestDownloadIndexes completes its Task&lt;Void&gt; with the
 	/// outcome (Ok when the projects list worker ended, TASK_INTERRUPTED on cancellation); the value
 	/// is kept here. It is not part of the message: Serialize still writes nothing.
 	/// </summary>

@@ -1,4 +1,4 @@
-// Written for the build: the reply Web.4's checkConnectDo forwards from its ping request (Web.EvvirelDomainPing)
+// Written for the build: the reply Web.ProxyConnectionRequestStrings's checkConnectDo forwards from its ping request (Web.EvvirelDomainPing)
 // and the check of that reply; no file of the tree declares them.
 namespace amazon.lib
 {

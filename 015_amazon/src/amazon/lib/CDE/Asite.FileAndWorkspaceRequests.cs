@@ -330,7 +330,7 @@ namespace amazon.lib.CDE
             {
                 Log.Write(LogFlag.CDE, $"Asite.RequestFileDownloadInt: item '{item.Name ?? (string)item.id}' download");
 
-#if ASITE_DOWNLOAD_V2 // repeat of FileDownloadState.Download/OnDownloaded/Answer (Asite.7.cs), written for a web layer the tree does not hold
+#if ASITE_DOWNLOAD_V2 // repeat of FileDownloadState.Download/OnDownloaded/Answer (Asite.InfoSearchDownloadRequests.cs), written for a web layer the tree does not hold
                 var getFileRequestOptions = builder.BuildFileRequest(item.id, version.RevisionId);
                 var headers = builder.BuildHeaders();
                 Web.Instance.DownloadFileASync(getFileRequestOptions, download_path,
@@ -359,7 +359,7 @@ namespace amazon.lib.CDE
                     progress: progress, 
                     headers: headers, description: "GetAsiteFileVersion() " + item.DocumentId);
 #else
-                // the token, the revision's download and the answer as FileDownloadState (Asite.7.cs) runs them
+                // the token, the revision's download and the answer as FileDownloadState (Asite.InfoSearchDownloadRequests.cs) runs them
                 new FileDownloadState { project = project, item = item, hostName = hostName, workspace = workspace, version = version, src = src, answer = answer,
                     answerToMainThread = answerToMainThread, owner = this, progress = progress, numAttemps = numAttemps, priority = priority, download_path = download_path }
                     .OnDocumentIdRefreshed(ResultInfo.Ok, builder);

@@ -71,7 +71,7 @@ namespace amazon.lib.CDE
 		/// cache directory, remove entries still referenced by content, clear marks for loaded
 		/// markers, then remove entries still recorded in the database.
 		/// </summary>
-#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README); the GC below runs CacheGarbageCollector's passes (Asite.5.cs)
+#if ASITE_API_V2 // out of the build: written against a web/cache API the tree does not hold (see README); the GC below runs CacheGarbageCollector's passes (Asite.VersionsAndCacheGC.cs)
 		public static IReadOnlyList<Project.GCLastOpenFile> GC(Project project, MarkerAPI marker_api, LoadFullCahceAndGCSettings settings, IEnumerable<Project.IContent> all_content)
 		{
 			var res = new List<Project.GCLastOpenFile>();
@@ -414,7 +414,7 @@ namespace amazon.lib.CDE
 			}
 		}
 #else
-		// the GC's passes as CacheGarbageCollector (Asite.5.cs) runs them on the cache the tree holds: folders whose parent
+		// the GC's passes as CacheGarbageCollector (Asite.VersionsAndCacheGC.cs) runs them on the cache the tree holds: folders whose parent
 		// is gone leave the cache; of the workspace's cached files, those its content, its loaded markers and its offline
 		// marks keep are left, the others are removed when outdated
 		public static IReadOnlyList<Project.GCLastOpenFile> GC(Project project, MarkerAPI marker_api, LoadFullCahceAndGCSettings settings, IEnumerable<Project.IContent> all_content)
@@ -941,7 +941,7 @@ namespace amazon.lib.CDE
 				try
 				{
 					AnswerFolderInfo answer = new(response);
-					// the root's folder tree kept for the workspace and the listing for the cache, as RequestFolderAsync (Asite.6.cs) keeps them
+					// the root's folder tree kept for the workspace and the listing for the cache, as RequestFolderAsync (Asite.FolderRequests.cs) keeps them
 					_foldersCache.Set(workspaceId, answer);
 					FolderItem.StorageFolderInfo(answer, RootFolderID, RootFolderID, builder, project, false);
 					return (project, resInfo, answer);

@@ -308,7 +308,7 @@ namespace amazon.lib.CDE
             return id?.Trim(new[] { '{', '}' })?.ToLower();
         }
 
-#if SHAREPOINT_SEARCH_BY_PATH // out of the build: a repeat of RequestSearchAsync in SharePoint.6.cs (the site's search in the folder), the copy RequestSearch runs
+#if SHAREPOINT_SEARCH_BY_PATH // out of the build: a repeat of RequestSearchAsync in SharePoint.LibrariesAndSearch.cs (the site's search in the folder), the copy RequestSearch runs
         public async Task<(ralveto.Project project, ResultInfo result, IReadOnlyCollection<Item> items)> RequestSearchAsync(ralveto.Project project, SPFolder folder, string filter, bool wholeWord = false, CancellationToken ct = default)
         {
             var taskCs = new TaskCompletionSource<(ralveto.Project project, ResultInfo result, IReadOnlyCollection<Item> items)>();

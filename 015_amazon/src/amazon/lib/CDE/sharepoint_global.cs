@@ -125,7 +125,7 @@ namespace amazon.lib.CDE
         /// Removes SharePoint cache data the project no longer needs. Errors are logged and
         /// swallowed, so the caller always gets the list, possibly empty.
         /// </summary>
-#if SHAREPOINT_GC_STEPS // out of the build: the steps SharePoint.GarbageCollect (SharePoint.5.cs) takes in full, which the #else body runs
+#if SHAREPOINT_GC_STEPS // out of the build: the steps SharePoint.GarbageCollect (SharePoint.FilesAndGC.cs) takes in full, which the #else body runs
         public static IReadOnlyList<Project.GCLastOpenFile> GC(Project project, MarkerAPI marker_api, LoadFullCahceAndGCSettings settings, IEnumerable<Project.IContent> all_content)
         {
             const string logPrefix = "SharePoint.CG";

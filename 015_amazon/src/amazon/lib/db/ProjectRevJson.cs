@@ -1,5 +1,5 @@
-// Project code written from its callers (ListProjectRevJsonContext, ClouderProject.5 pull of
-// revisions, RevisionControl.3 ToRevision, RevisionControl.10): one revision as the server's
+// Project code written from its callers (ListProjectRevJsonContext, ClouderProject.PullContent pull of
+// revisions, RevisionControl.LoginOpenProjectsList ToRevision, RevisionControl.Rev6Requests): one revision as the server's
 // revisions list sends it, and its local ralveto.db.ProjectRev row.
 using System;
 using System.Text.Json.Serialization;
