@@ -39,7 +39,7 @@ namespace ralveto
                     //Удалён атрибут
                     Delete = 2
                 }
-                /// <summary>The Op values as the int the log rows store (Project.18 writes and replays them).</summary>
+                /// <summary>The Op values as the int the log rows store (Project.UserProperties.cs writes and replays them).</summary>
                 public static class OP { public const int INSERT = (int)Op.Add, UPDATE = (int)Op.Update, DELETE = (int)Op.Delete; }
             }
 

@@ -242,7 +242,7 @@ namespace vim
 		}
 		private async Task bcf_applyChangesAsync(bool adding, string file_name, Topic topic, Marker marker, SMarker s, List<Marker.Comment> comments, DateTime last_changes)
 		{
-			await Import(default, s, marker, topic, comments, last_changes, file_name, topic, adding); // stores the marker and replays its comments (MarkerAPI.16)
+			await Import(default, s, marker, topic, comments, last_changes, file_name, topic, adding); // stores the marker and replays its comments (MarkerAPI.UpdateAndOpenProject.cs)
 			//Title, Assigned, Status/Labels, Type manual update, //Priority, Stage automatic
 			if (topic.Title != s.title)
 			{
@@ -343,7 +343,7 @@ namespace vim
 			}
 			return ResultInfo.Ok;
 		}
-#if false // repeat of MarkerAPI.ImportBCFVisualInfoAsync (MarkerAPI.18.cs), which the call above uses
+#if false // repeat of MarkerAPI.ImportBCFVisualInfoAsync (MarkerAPI.BcfEnv.cs), which the call above uses
 		private async Task<ResultInfo> bcf_importViewpointAsync(IEnvBCF env, SMarker s, DateTime dateTime, VisualizationInfo viewpoint)
 		{
 			if (viewpoint.SelectionSpecified)

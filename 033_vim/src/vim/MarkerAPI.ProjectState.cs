@@ -518,7 +518,7 @@ namespace vim
 			lastAccessOpen(projectReference);
 			return ResultInfo.Ok;
 		}
-#if REPEAT_OF_MARKERAPI_16 // repeat of UpdateAndOpenProject in MarkerAPI.16.cs
+#if false // repeat of UpdateAndOpenProject in MarkerAPI.UpdateAndOpenProject.cs
 		public async Task<ResultInfo> UpdateAndOpenProject(AppOp.Context ctx, OpenProjectArgs args)
 		{
 			if (args.project == null) return new ResultInfo(Result.WrongParameters);

@@ -339,7 +339,7 @@ namespace vim
             return ResultInfo.Ok;
         }
 
-#if false // repeats of MarkerAPI.SyncComments(ctx, marker, answer) and MarkerAPI.SyncMarkersComments (MarkerAPI.4.cs), written for an operation dispatcher with potential child issues that the tree does not hold
+#if false // repeats of MarkerAPI.SyncComments(ctx, marker, answer) and MarkerAPI.SyncMarkersComments (MarkerAPI.Sync.cs), written for an operation dispatcher with potential child issues that the tree does not hold
         /// <param name="onReady">def = true</param>
         public void SyncComments(AppOp.Context ctx, Marker marker, Action<ResultInfo, int, Marker> answer, bool onReady = true)
         {

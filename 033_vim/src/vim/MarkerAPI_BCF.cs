@@ -371,7 +371,7 @@ namespace vim {
                     bcfFile.folders.Add(folder);
                     continue;
 
-#if false // repeat of MarkerAPI.pushBCFViewPointAsync (MarkerAPI.15.cs), which the calls above use
+#if false // repeat of MarkerAPI.pushBCFViewPointAsync (MarkerAPI.Vimmrk.cs), which the calls above use
                     // This local function appends to the enclosing marker's viewpoints and folder
                     // and reads the current viewpoint_guid. That value must be set before the
                     // call.

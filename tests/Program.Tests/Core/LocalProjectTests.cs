@@ -16,7 +16,7 @@
 //  - No sign-in or HostApp.set is needed: local projects skip the permission checks (project.IsLocal).
 //
 // Runtime gaps expected once the cluster compiles:
-//  - UserProperties/Project.18 still call sqlite-net members 033 adds (4-arg SQLiteConnection, Find(table, id),
+//  - UserProperties and Project.UserProperties.cs still call sqlite-net members 033 adds (4-arg SQLiteConnection, Find(table, id),
 //    Insert with table name ...) - helper c1's SQLite additions.
 //  - FolderStorage.Create / DB schema creation (Project+DB, ProjectSQLiteBase) have not run yet anywhere:
 //    initProjectV4 does Update on ProjectParam rows, which must exist after FolderStorage.Create.

@@ -1,5 +1,5 @@
 // Written for the build: the BCF 2.1 XML classes (buildingSMART BCF-XML 2.1, markup.xsd and
-// visinfo.xsd) that bcf21/BCF.cs, MarkerAPI and Project.12 use next to the ones in BCF.cs
+// visinfo.xsd) that bcf21/BCF.cs, MarkerAPI and Project.Props5.DBConnection.Hierarchy.cs use next to the ones in BCF.cs
 // (Markup, ViewPoint, Comment, Direction): header files, topic, visualization info with its
 // components, cameras and clipping planes. Only the members the callers use, with the schema's
 // element and attribute names, so XmlSerializer reads and writes real BCF 2.1 files.

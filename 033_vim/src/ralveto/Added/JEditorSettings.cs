@@ -1,5 +1,5 @@
 // Written for the build: the declaration of the JSON source-generator context JEditorSettings
-// (Project.7 reads and writes the editor settings through JEditorSettings.Instance); the generator
+// (Project.Settings.cs reads and writes the editor settings through JEditorSettings.Instance); the generator
 // fills it in the build, Instance uses the settings' own converters (EditorSettings.SerializerOptions).
 using System.Text.Json.Serialization;
 

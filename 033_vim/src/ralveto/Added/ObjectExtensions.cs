@@ -1,4 +1,4 @@
-// Written for the build: the Also scope helper Project.6 calls (run an action on a value, then use the value).
+// Written for the build: the Also scope helper Project.Slices.cs calls (run an action on a value, then use the value).
 using System;
 
 namespace ralveto

@@ -1,4 +1,4 @@
-// Written from the backup import in MarkerAPI.8.cs, their one caller: nothing in the tree held these.
+// Written from the backup import in MarkerAPI.Convert.cs, their one caller: nothing in the tree held these.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,5 @@
 // Written for the build: MarkerAPI.Cache.dbParmId, the ids of the Param rows of the local marker
-// cache under the names MarkerAPI_Cache.2.cs uses, tied to the stored ParamType numbers: the custom
+// cache under the names MarkerAPI_Cache.Custom.cs uses, tied to the stored ParamType numbers: the custom
 // workflow the cloud accepted (CustomAdded there, ParamType.Custom: load() and SaveCustom's base set),
 // the additions waiting for upload (CustomUploaded there, ParamType.CustomAdded: DBUpdateCustomAdded)
 // and the replacement type for deleted defaults (ReplacementCustomTypeUUID).
