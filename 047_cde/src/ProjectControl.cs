@@ -114,7 +114,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
         return ResultInfo.Ok;
     }
 
-#if REPEAT_OF_PROJECTOPENER_3 // repeat of ProjectOpener.3.cs SyncLoadedProject (the fuller copy: local projects go to upload)
+#if REPEAT_OF_SYNCLOADEDPROJECT // repeat of ProjectOpener.OpenAndSync.cs SyncLoadedProject (the fuller copy: local projects go to upload)
     /// <summary>
     /// Returns void, so callers cannot await the sync or observe its result.
     /// </summary>

@@ -379,7 +379,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
 
     async Task<ResultInfo> makeCurrentOp(ProjectReference reference, string title, int revision)
     {
-#if REPEAT_OF_PROJECTOPENER_7 // older copy of makeCurrentAsync in ProjectOpener.7.cs (the one built)
+#if REPEAT_OF_MAKECURRENTASYNC // older copy of makeCurrentAsync in ProjectOpener.MakeCurrentAsync.cs (the one built)
         async Task<ResultInfo> makeCurrentOpImpl(Context ctx, IInteractableProgressReporter pr)
         {
             var pi = SingletonShared<IPlatformSpecific>.Instance;
@@ -481,7 +481,7 @@ public sealed partial class ProjectOpener : MonoBehaviour
         return result;
     }
 
-#if REPEAT_OF_PROJECTOPENER_9 // older copy of Open in ProjectOpener.9.cs (the one built, same arguments)
+#if REPEAT_OF_OPENCLOUD // older copy of Open in ProjectOpener.OpenCloud.cs (the one built, same arguments)
     async Task<ResultInfo> OpenCloudAsyncImpl(Context ctx, IInteractableProgressReporter pr, ProjectOpenerArgs args)
     {
         // Free cache space is checked first, so a full device stops the open before anything is

@@ -64,7 +64,7 @@ public sealed partial class SceneBuilder
       }
     }
 
-#if PHASE7_UPDATEZONES // repeat of UpdateZonesAsync in SceneBuilder.16.cs (the one the scene and the zones tab call)
+#if PHASE7_UPDATEZONES // repeat of UpdateZonesAsync in SceneBuilder.TreeModelClashesAndZones.cs (the one the scene and the zones tab call)
     public async Task<amazon.lib.ResultInfo> UpdateZonesAsync(
       bool Internal = false,
       CancellationToken cancellationToken = default (CancellationToken))

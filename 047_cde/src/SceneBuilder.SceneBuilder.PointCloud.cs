@@ -849,7 +849,7 @@ sealed public partial class SceneBuilder
 
 		Flags flags;
 
-		// enum Flags: declared once, in SceneBuilder.24.cs
+		// enum Flags: declared once, in SceneBuilder.ClashesPairs.cs
 
 		public bool IsSkipped
 		{

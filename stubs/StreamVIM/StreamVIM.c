@@ -1,5 +1,5 @@
 /* Stand-in for the native StreamVIM library the viewer's SceneBuilder calls (DllImport "StreamVIM",
-   047_cde/src/Added/SceneBuilder.Core.cs, FileMapManager.cs, Fragment.2.cs). It maps the project's blob files
+   047_cde/src/Added/SceneBuilder.Core.cs, FileMapManager.cs, Fragment.CombineMemAndPointCloud.cs). It maps the project's blob files
    (on the file descriptors the managed FileStreams hand over), copies from the mapping, and tests rays against
    and reads triangles of the fragments stored there in the standard mesh format (float xyz vertices, then 16-bit
    indices, after the fragment's tree block; see 033's CadPartRegular); hands out the fragments' arrays and reads
@@ -291,7 +291,7 @@ int SceneBuilder_LoadFragment(const uint8_t *basePtr, int64_t offset, int lenght
     return ok;
 }
 
-/* Textures (TextureMem in SceneBuilder.27.cs, CycleBuf.cs, SceneBuilder.7.cs). A texture's stored bytes get a byte
+/* Textures (TextureMem in SceneBuilder.MemoryTexturesAndSelection.cs, CycleBuf.cs, SceneBuilder.EnvironmentAndLoadThread.cs). A texture's stored bytes get a byte
    array of the cycle buffer (LoadTextureArgs.buf, within its budget as a fragment's arrays) and are read into it from
    the blob file's descriptor. A compressed (native) format is made into a renderer texture on the renderer's side:
    RequestTexture queues its bytes, GetAnsferTexture hands each queued one back (its index and the native texture: the

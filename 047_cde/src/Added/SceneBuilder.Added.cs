@@ -1,7 +1,7 @@
 // Written from its callers: SceneBuilder's nested types they name.
 public sealed partial class SceneBuilder
 {
-    // the callers' names for one result stand for one value; a finished request is 0 (SceneBuilder.16 returns 0)
+    // the callers' names for one result stand for one value; a finished request is 0 (SceneBuilder.TreeModelClashesAndZones returns 0)
     public enum TreeModelResult
     {
         OK,

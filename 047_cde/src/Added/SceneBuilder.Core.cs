@@ -71,7 +71,7 @@ public sealed partial class SceneBuilder
     private ChangedVisualState changedVisualStateCache;
     private int changedVisualStateCacheLockCounter;
     private readonly Dictionary<ObjID, TestFitObject> testFitObjects = new Dictionary<ObjID, TestFitObject>();
-    // Test fit (SceneBuilder.6.cs): the moved entities' container and the show/exist flags.
+    // Test fit (SceneBuilder.TestFitAndPartStates.cs): the moved entities' container and the show/exist flags.
     private ITestFitData testFitData;
     private bool isShowTestFit = true;
     private bool isExistTestFit;

@@ -40,7 +40,7 @@ public static class MathHelpersShared
 }
 
 /// <summary>
-/// Written from its caller, SceneBuilder.Fragment.Buf.load (Fragment.2.cs): the argument block handed (pinned) to the
+/// Written from its caller, SceneBuilder.Fragment.Buf.load (Fragment.CombineMemAndPointCloud.cs): the argument block handed (pinned) to the
 /// native point-cloud fragment reader, which fills vertices and colors from the mapped file; the node's box minimum,
 /// the tree's scale and the point attributes say how the stored integers turn into positions and colours.
 /// </summary>

@@ -1,4 +1,4 @@
-// The tree model's members that its callers use, as TreeModelScene implements them (SceneBuilder.10-16, Phase7,
+// The tree model's members that its callers use, as TreeModelScene implements them (SceneBuilder.TreeModel*.cs, Phase7,
 // SceneBuilder.TreeModelScene.cs); out of the build with TreeModelScene's files until they compile.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Written from menuDublicateProject (ProjectOpener.6): the duplicate's title, target and progress shares, which
+// Written from menuDublicateProject (ProjectOpener.SheetSkipsAndSilentProgress): the duplicate's title, target and progress shares, which
 // Dublicate (ProjectOpener.cs) works out and hands to it.
 using System;
 

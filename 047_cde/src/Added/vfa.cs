@@ -15,7 +15,7 @@ public sealed partial class SceneBuilder
 
     partial class TreeModelScene
     {
-        // The tree model's box selection runs setSelectionAsyncInternal (SceneBuilder.19.cs).
+        // The tree model's box selection runs setSelectionAsyncInternal (SceneBuilder.TreeModelSetSelection.cs).
         public Task<TreeModelResult> SetSelectionAsync(SelectBox.SelectBoxContours selectBox, SelectionTypeEnum selectionType, bool includeTransparent = true, bool partialSelection = false, SelectionResolver.SelectionResolutionType selectionResolutionType = SelectionResolver.SelectionResolutionType.FirstObject, TreeModelCancelToken token = null, double timeoutInSec = 0)
             => setSelectionAsyncInternal(selectionType, selectionResolutionType, includeTransparent, partialSelection, selectBox, token, timeoutInSec);
     }

@@ -107,7 +107,7 @@ namespace ralveto.db
 	  uploadedBucketName = bucket_name,
 	  // the command line's (026) revisions list: whether the home viewpoint was changed
 	  HomeViewPointUuid = home_viewpoint_changed,
-	  // the viewer's update check (047 ProjectOpener.9): the revision the local DB was last brought up to
+	  // the viewer's update check (047 ProjectOpener.OpenCloud): the revision the local DB was last brought up to
 	  _COMMIT_SETTINGS_REVISION = last_update_revision_number,
 	}
 

@@ -1,4 +1,4 @@
-// Written for the build: the sync an issue's state asks of a clash test (ClashesAPI.8's
+// Written for the build: the sync an issue's state asks of a clash test (ClashesAPI.ClashesTestResultSync's
 // syncManualRemovedClosedReopenedIssues). A manually closed issue is a clash removed by hand: its
 // comments are fetched so the diff comment that closed it can approve the clash.
 namespace vim

@@ -1,5 +1,5 @@
 // Written for the build: what a clash or group does when the sync finds its issue removed by hand
-// (ClashesAPI.8's syncManualRemovedClosedReopenedIssues). The tree keeps no per-clash action
+// (ClashesAPI.ClashesTestResultSync's syncManualRemovedClosedReopenedIssues). The tree keeps no per-clash action
 // list, so the action is written to the log; the approval that follows comes from the issue's
 // closing comment in checkManualRemovedClosedReopenedIssues.
 using amazon.lib;

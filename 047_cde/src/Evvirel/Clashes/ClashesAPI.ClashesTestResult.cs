@@ -732,7 +732,7 @@ public partial class ClashesAPI
             return name.ToString();
         }
 
-#if REPEAT_OF_BUILDGROUPNAME // written for a name-format model with scripts and union items the tree does not hold; BuildGroupName (ClashesAPI.10.cs) names groups from SClashesTestGrouping's NameFormatKeys
+#if REPEAT_OF_BUILDGROUPNAME // written for a name-format model with scripts and union items the tree does not hold; BuildGroupName (ClashesAPI.ClashesTestResultManualIssues.cs) names groups from SClashesTestGrouping's NameFormatKeys
         /// <summary>
         /// Builds a group's display name from its name format, using clashes as sample data. The
         /// first clash is taken only when a script or selection item first needs one. An empty list

@@ -47,7 +47,7 @@ namespace Evvirel.Clashes
                 }
                 context.groupsByString.Clear();
             }
-#if REPEAT_OF_GROUPCLASHESBYATTRIBVALUE // reads a head-model database the tree does not write; groupClashesByAttribValue (ClashesAPI.11.cs) groups by the scene's attribute values
+#if REPEAT_OF_GROUPCLASHESBYATTRIBVALUE // reads a head-model database the tree does not write; groupClashesByAttribValue (ClashesAPI.ClashesTestResultRun.cs) groups by the scene's attribute values
             /// <summary>
             /// Groups by a database attribute through the head model. A non-success result is
             /// returned unchanged and nothing is added to result.

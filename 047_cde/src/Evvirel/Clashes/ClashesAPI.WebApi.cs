@@ -536,7 +536,7 @@ namespace Evvirel.Clashes
                 return result;
             }
 
-#if false // a repeat of RequestResult (ClashesAPI.6.cs), the copy that reads the results: the paged request calls that one
+#if false // a repeat of RequestResult (ClashesAPI.GroupingAndRequestTypes.cs), the copy that reads the results: the paged request calls that one
             async Task<RequestResultResult> RequestResultAsync(CancellationToken cancellationToken, List<RequestResultItemArg> items, SemaphoreSlim semaphoreLimit)
             {
                 RequestResultResult result = new RequestResultResult
