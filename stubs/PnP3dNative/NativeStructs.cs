@@ -234,8 +234,8 @@ internal static unsafe class Module1
     [DllImport(NativeModule.Lib, EntryPoint = "ako")][return: MarshalAs(UnmanagedType.U1)] public static extern bool ako(AcPp3dSpecPartReader* reader);
 }
 
-// Native members behind the members 035's copy lacks (Part.2.cs, PartSizeProperties.2.cs, Db3dXData.2.cs,
-// SpecManager.2.cs).
+// Native members behind the members 035's copy lacks (Part.SizeProperties.cs, PartSizeProperties.NamesAndValues.cs,
+// Db3dXData.OpenMode.cs, SpecManager.SelectPartsByFilter.cs).
 internal static unsafe class AcPpDb3dPartNative
 {
     [DllImport(NativeModule.Lib, EntryPoint = "AcPpDb3dPart_partSizeProperties")] public static extern AcPp3dPartSizeProperties* partSizeProperties(AcPpDb3dPart* part);

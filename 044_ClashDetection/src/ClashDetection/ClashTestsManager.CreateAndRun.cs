@@ -57,7 +57,7 @@ namespace ClashDetection
             var newTestDataWrapperTask =
                 await SceneOperationsQueue.Instance.EnqueueThreadingOperation<ClashTestDataWrapper>(
                     "Creating clash test",
-#if REPEAT_OF_DOADDCLASHTEST // an older creation sequence over an API the tree does not hold; DoAddClashTest in ClashTestsManager.7.cs creates through ClashesAPI.CreateTest
+#if REPEAT_OF_DOADDCLASHTEST // an older creation sequence over an API the tree does not hold; DoAddClashTest in ClashTestsManager.InternalActions.cs creates through ClashesAPI.CreateTest
                     async (token) =>
                     {
                         // The category result is not checked. Test creation goes ahead even if

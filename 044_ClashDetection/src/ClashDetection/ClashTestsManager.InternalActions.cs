@@ -67,7 +67,7 @@ public partial class ClashTestsManager : IClashTestsManager
         callback?.Invoke(result);
     }
 
-#if REPEAT_OF_CLASHTESTSMANAGER_2_EXPORTCLASHTESTS // repeat of ClashTestsManager.2.cs ExportClashTests (the fuller copy is built)
+#if REPEAT_OF_CLASHTESTSMANAGER_EXPORTCLASHTESTS // repeat of ClashTestsManager.HistoryArchiveAndExport.cs ExportClashTests (the fuller copy is built)
     public void ExportClashTests(List<ClashDetection.TestPanel.ClashTestDataWrapper> clashTests)
     {
         ui.screens.BrowserScreen.OpenExportClashTestsBrowser(delegate (bool confirm, string path)
@@ -110,7 +110,7 @@ public partial class ClashTestsManager : IClashTestsManager
     }
 #endif
 
-#if REPEAT_OF_CLASHTESTSMANAGER_2_IMPORTCLASHTESTS // repeat of ClashTestsManager.2.cs ImportClashTests (the file dialog the clash screen opens; it runs DoImportClashTestsOld below)
+#if REPEAT_OF_CLASHTESTSMANAGER_IMPORTCLASHTESTS // repeat of ClashTestsManager.HistoryArchiveAndExport.cs ImportClashTests (the file dialog the clash screen opens; it runs DoImportClashTestsOld below)
     public void ImportClashTestsOld(Action<List<ClashDetection.TestPanel.ClashTestDataWrapper>> callback)
     {
         ui.screens.BrowserScreen.OpenImportClashTestBrowser(delegate (bool success, string[] arrayOfFiles)
@@ -333,7 +333,7 @@ public partial class ClashTestsManager : IClashTestsManager
         }
     }
 
-#if OLDER_DIALOG_LAYER // nothing calls it; written for a dialog layer the tree does not hold (dialogManager, stats comparison dialogs); the clash screens sync through SyncTestsWithIT in ClashTestsManager.4.cs
+#if OLDER_DIALOG_LAYER // nothing calls it; written for a dialog layer the tree does not hold (dialogManager, stats comparison dialogs); the clash screens sync through SyncTestsWithIT in ClashTestsManager.TestSettings.cs
     async Task DoSynchronize(CancellationToken token)
     {
         StatsComparisonDialog = null;
