@@ -795,7 +795,7 @@ int Lib_SaveDocument(void *handle, const void *fileNameArg)
     return result;
 }
 
-/* ---- Issue 37: the viewer's fonts, markups, pictures, page import, page label and text; the share GUI's PDF ---- */
+/* ---- The viewer's fonts, markups, pictures, page import, page label and text; the share GUI's PDF ---- */
 
 /* A managed array as Mono lays it out (64-bit: length at 24, data at 32): its data and length, or NULL. */
 static unsigned char *array_bytes(void *array, size_t *length)

@@ -1,8 +1,8 @@
-// Issue 12 with the hub (HubFixture): the AutoCAD plug-in joins the hub through the core's ServiceClient as
+// With the hub (HubFixture): the AutoCAD plug-in joins the hub through the core's ServiceClient as
 // AutoCAD starts it (Initialize), in an AppDomain of its own (ServiceClient and HostApp are one per process);
 // the commands that go to the hub (EvvirelExport5, NightSchedule5) get their answer, and the hub's export
 // request (rpcExport, as the share app sends it to the CAD) writes the drawing through 002.
-// Issue 44: with the sheets, each layout is plotted to PDF (041 SheetsExport.DWF_Plot, "DWG To PDF.pc3") at its plot
+// With the sheets, each layout is plotted to PDF (041 SheetsExport.DWF_Plot, "DWG To PDF.pc3") at its plot
 // paper's size; its preview comes from the share GUI the hub starts (Previews_Request, 042's AddToQueueMakePreview),
 // so the export keeps it as the project's sheet, which the viewer opens on its sheet view at that size.
 extern alias acad;

@@ -1,4 +1,4 @@
-// Issue 12: the AutoCAD plug-in (011 + 036 + 041) over the AutoCAD stand-in, with examples/AutoCADHost's drawing.
+// The AutoCAD plug-in (011 + 036 + 041) over the AutoCAD stand-in, with examples/AutoCADHost's drawing.
 // The plug-in is loaded as AutoCAD loads it (IExtensionApplication.Initialize through the example's PluginHost) on
 // an AutoCAD UI thread of its own, whose WPF dispatcher runs (the plug-in queues its work there); the commands are
 // run by name on that thread, the hub's requests enter where the hub enters them: the plug-in's CAD master

@@ -1,4 +1,4 @@
-// Issue 12: the AutoCAD plug-in's selection provider (041 LIILS), as AutocadToBeldelin.CreateVisualOperations
+// The AutoCAD plug-in's selection provider (041 LIILS), as AutocadToBeldelin.CreateVisualOperations
 // joins it: ProviderFactory.From(link data, entity id).Get() for each picked entity of the drawing.
 extern alias acad;
 using Autodesk.AutoCAD.DatabaseServices;

@@ -1,4 +1,4 @@
-// Issue 14, the MicroStation plug-in's (007) jobs as MicroStation and the hub join it: BentleyToEvvirel,
+// The MicroStation plug-in's (007) jobs as MicroStation and the hub join it: BentleyToEvvirel,
 // constructed as the add-in's Run does, over a small design file in the MicroStation stand-in; the hub's
 // requests arrive as calls of its ICadExporter / ISwitchbackSupporter methods with the request bytes.
 using System;

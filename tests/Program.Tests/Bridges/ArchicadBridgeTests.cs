@@ -1,4 +1,4 @@
-// Issue 15, ARCHICAD bridge (021, BridgeVIM5): the Archicad add-on's calls made as the add-on makes them
+// ARCHICAD bridge (021, BridgeVIM5): the Archicad add-on's calls made as the add-on makes them
 // (OnStartUp, ShowExportDialog with its callbacks, the dll-side Export*/Create* calls from inside the export
 // callback) and the hub's OnExport / switchback requests made as the hub makes them. Each Archicad runs in its own
 // process (an AppDomain here) and links to the Hub fixture's hub at start-up.

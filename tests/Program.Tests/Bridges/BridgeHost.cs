@@ -1,4 +1,4 @@
-// Issue 15: each host (Archicad, Vectorworks, SketchUp, Inventor, Rhino) runs its bridge or plug-in in its own
+// Each host (Archicad, Vectorworks, SketchUp, Inventor, Rhino) runs its bridge or plug-in in its own
 // process, with one hub link (ServiceClient) per process: here each test's host runs in its own AppDomain, and the
 // hub of the Hub fixture is up, so the host's start-up (ServiceClient.Begin) links to it at once.
 using System;

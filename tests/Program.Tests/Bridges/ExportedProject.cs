@@ -1,4 +1,4 @@
-// Issue 15: what a bridge's export left in the project, read back as the viewer reads it (its sheets, whose thumbnails
+// What a bridge's export left in the project, read back as the viewer reads it (its sheets, whose thumbnails
 // the share GUI the hub starts makes, and its viewpoints), and the sheet PDF a CAD prints.
 using System;
 using System.IO;

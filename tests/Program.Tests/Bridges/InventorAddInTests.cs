@@ -1,4 +1,4 @@
-// Issue 15, Inventor add-in (046, CyteTra.StandardAddInServer): Inventor loads the add-in (Activate) over the
+// Inventor add-in (046, CyteTra.StandardAddInServer): Inventor loads the add-in (Activate) over the
 // Inventor stand-in with a small assembly (one wall occurrence) and a drawing; the hub's export (OnExport, the model
 // and a sheet), the sheet list and a switchback come as the hub sends them. Each Inventor runs in its own process
 // (an AppDomain here) and links to the Hub fixture's hub at start-up.

@@ -1,4 +1,4 @@
-// Issue 15, Rhino plug-in (051, EvvirelExport5 : PlugIn): Rhino loads the plug-in assembly (its PlugIn class and its
+// Rhino plug-in (051, EvvirelExport5 : PlugIn): Rhino loads the plug-in assembly (its PlugIn class and its
 // EvvirelExport5 command) over the RhinoCommon stand-in, with a small document (a layer holding a mesh wall and a
 // one-face brep slab, a perspective view); the hub's export (OnExport), the view list and a switchback come as the hub
 // sends them. Each Rhino runs in its own process (an AppDomain here) and links to the Hub fixture's hub at start-up.

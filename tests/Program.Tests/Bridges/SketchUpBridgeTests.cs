@@ -1,4 +1,4 @@
-// Issue 15, SketchUp add-in (038, skAddin5): SketchUp's calls made as the extension makes them (OnStartUp5,
+// SketchUp add-in (038, skAddin5): SketchUp's calls made as the extension makes them (OnStartUp5,
 // OnOpen5, its event handlers, the dll_* calls that stream the model) and the hub's export and switchback
 // requests as the hub makes them (through the add-in's SketchUPClient5). Each SketchUp runs in its own process
 // (an AppDomain here) and links to the Hub fixture's hub at start-up.

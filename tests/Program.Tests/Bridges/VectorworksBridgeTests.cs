@@ -1,4 +1,4 @@
-// Issue 15, Vectorworks bridge (009, VWBridge5): the Vectorworks plug-in's calls made as the plug-in makes
+// Vectorworks bridge (009, VWBridge5): the Vectorworks plug-in's calls made as the plug-in makes
 // them (OnStartUp5, the list of views, ShowExportDialog5 with its callbacks, OnStories/OnMesh/OnFinish from
 // inside the export callback) and the hub's OnExport / OnGetViews / switchback requests as the hub makes them.
 // Each Vectorworks runs in its own process (an AppDomain here) and links to the Hub fixture's hub at start-up.

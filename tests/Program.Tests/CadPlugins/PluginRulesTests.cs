@@ -1,4 +1,4 @@
-// Issue 14: rules of the MicroStation (007) and Tekla (012) plug-ins that run without the hub: the units a
+// Rules of the MicroStation (007) and Tekla (012) plug-ins that run without the hub: the units a
 // design file's storage unit gives the export, and how the Tekla export groups picked parts by assembly.
 using System.Collections.Generic;
 using Bentley.DgnPlatformNET;

@@ -10,7 +10,7 @@ using Xunit;
 namespace Program.Tests.Cloud
 {
     /// <summary>
-    /// The cloud client jobs (issue 4) against the loopback server stand-in. The client finds the
+    /// The cloud client jobs against the loopback server stand-in. The client finds the
     /// server through custom-regions.json in its working folder, the way a custom deployment is set.
     /// </summary>
     [Collection(Program.Tests.Core.SignedInUserCollection.Name)]

@@ -1,4 +1,4 @@
-// Issue 3, job 1: issues and markers, through 033's MarkerAPI the way the program joins it.
+// Issues and markers, through 033's MarkerAPI the way the program joins it.
 //
 // Setup the program does first (026 BelteRel Program.ConnectToService + ProjectManager, 047 ProjectOpener,
 // 044 IssuesExporter / IssuesImporterBCF, 015 RevisionControl.CreateProjectAsync):

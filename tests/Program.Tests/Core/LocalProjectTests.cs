@@ -1,4 +1,4 @@
-// Issue 3, job 2: the local project model (ralveto.Project), through 033's own calls.
+// The local project model (ralveto.Project), through 033's own calls.
 //
 // Setup the program does (015 RevisionControl.CreateProjectAsync local branch, 026 ProjectManager.
 // TryOpenLocalProject, 020 Step10_CreateNewImportBranchStep, 047 DataUtil / SceneBuilder for user properties):

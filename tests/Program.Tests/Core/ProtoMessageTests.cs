@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Program.Tests.Core
 {
-    /// <summary>Job 4: the search and scheduler protos serialise and parse back equal.</summary>
+    /// <summary>The search and scheduler protos serialise and parse back equal.</summary>
     public class ProtoMessageTests
     {
         [Fact]

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Program.Tests.Core
 {
-    /// <summary>Job 4: the RPC message types in the build serialise and parse back equal.</summary>
+    /// <summary>The RPC message types in the build serialise and parse back equal.</summary>
     public class RpcMessageTests
     {
         [Fact]

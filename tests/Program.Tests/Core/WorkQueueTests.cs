@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Program.Tests.Core
 {
-    /// <summary>Job 3: operations go through an AppOpQueue slot, report progress through a
+    /// <summary>Operations go through an AppOpQueue slot, report progress through a
     /// ProgressMiddleBase reporter, complete, and a cancelled wait gives up its place.</summary>
     public class WorkQueueTests
     {

@@ -10,7 +10,7 @@ using R = PellaTia.Resources;
 
 namespace Program.Tests.Gui
 {
-    /// <summary>Job 5: the converters the scheduler and export screens bind through give what the views show.</summary>
+    /// <summary>The converters the scheduler and export screens bind through give what the views show.</summary>
     public class ConvertersTests
     {
         private static readonly CultureInfo Culture = CultureInfo.InvariantCulture;

@@ -12,7 +12,7 @@ using Xunit;
 namespace Program.Tests.Gui
 {
     /// <summary>
-    /// Job 5: the shared modal dialog's result. The dialog is shown modally (stubs/PresentationFrameworkOnMono runs the
+    /// The shared modal dialog's result. The dialog is shown modally (stubs/PresentationFrameworkOnMono runs the
     /// thread's dispatcher until it closes); its buttons run ProceedCommand/CancelCommand, queued here on that dispatcher
     /// as a click would be.
     /// </summary>

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Program.Tests.Gui
 {
-    /// <summary>Job 3: the history tab's filter bar hands the table a new filter snapshot on each pick.</summary>
+    /// <summary>The history tab's filter bar hands the table a new filter snapshot on each pick.</summary>
     public class SchedulerFilterTests
     {
         [Fact]

@@ -11,7 +11,7 @@ using Xunit;
 namespace Program.Tests.Gui
 {
     /// <summary>
-    /// Job 3: a notification the service sends (ToastNotificationService's request, its args as on the wire) reaches the
+    /// A notification the service sends (ToastNotificationService's request, its args as on the wire) reaches the
     /// scheduler app's notification service, whose subscriber (the notification centre) lists it once per text and level.
     /// The centre itself is a WPF control: its listing rule (ShowSchedulerNotification) is followed here on its items.
     /// </summary>

@@ -19,7 +19,7 @@ using Model = ralveto.DataModels.Model;
 namespace Program.Tests.Gui
 {
     /// <summary>
-    /// Jobs 1 and 2: the task editor (034) on a new export task, the message its save sends to the scheduler
+    /// The task editor (034) on a new export task, the message its save sends to the scheduler
     /// service, and the task file its export/import buttons write and read (020's TasksExporter/TasksImporter,
     /// called by 034's helpers once their folder and file dialogs have answered).
     /// </summary>

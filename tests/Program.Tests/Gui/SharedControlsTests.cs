@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Program.Tests.Gui
 {
-    /// <summary>Job 5: the async command's states that the views bind to (buttons disabled while running, results, cancel).</summary>
+    /// <summary>The async command's states that the views bind to (buttons disabled while running, results, cancel).</summary>
     public class SharedControlsTests
     {
         [Fact]

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Program.Tests.Gui
 {
-    /// <summary>Job 4: the sheet picker's tree, built from what a host provider offers, gives back the picked sheets.</summary>
+    /// <summary>The sheet picker's tree, built from what a host provider offers, gives back the picked sheets.</summary>
     public class SheetPickerTests
     {
         /// <summary>A host provider as the plug-ins write it: the base tree, built at construction.</summary>

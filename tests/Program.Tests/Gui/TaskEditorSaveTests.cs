@@ -1,4 +1,4 @@
-// Job 1 end to end: the task the editor builds is saved through the scheduler GUI's cache worker and the scheduler
+// The task the editor builds is saved through the scheduler GUI's cache worker and the scheduler
 // service (019 exe) over the hub of the hub tests, and read back from the service's task list equal.
 using System;
 using System.Diagnostics;
@@ -59,7 +59,7 @@ namespace Program.Tests.Gui
             return t.Wait(30000) && t.Result.resultInfo.IsOk && t.Result.taskDefinition.HasValue ? TaskDefinition.SerializeToBytes(t.Result.taskDefinition.Value) : null;
         }
 
-        /// <summary>Job 3: the scheduler app's upcoming runs (UpcomingTasksTableViewModel) as loaded from the service's tasks.</summary>
+        /// <summary>The scheduler app's upcoming runs (UpcomingTasksTableViewModel) as loaded from the service's tasks.</summary>
         public string[] Upcoming(DateTime since, DateTime until)
         {
             var upcoming = new global::Scheduler.Gui.ViewModels.UpcomingTasksTableViewModel { Since = since, Until = until };
@@ -70,7 +70,7 @@ namespace Program.Tests.Gui
                 .Concat(upcoming.UpcomingTasks.Select(u => u.TaskName + " " + u.ScheduledDateTime.ToString("yyyy-MM-dd HH:mm") + " " + u.ProjectName).OrderBy(x => x)).ToArray();
         }
 
-        /// <summary>Job 3: a failed run of the task recorded by the service (a runner's TaskRunEvent Add), then the
+        /// <summary>A failed run of the task recorded by the service (a runner's TaskRunEvent Add), then the
         /// scheduler app's history tab (HistoryTableViewModel) loaded and its state filter picked.</summary>
         public string[] History(byte[] taskDefinition)
         {
@@ -159,7 +159,7 @@ namespace Program.Tests.Gui
             Assert.NotNull(stored);
             SchedulerTaskTests.AssertSameTask(task, TaskDefinition.Deserialize(stored).ParseProto());
 
-            // job 3: the scheduler app's upcoming runs list the service's enabled task on its weekdays (Monday and
+            // The scheduler app's upcoming runs list the service's enabled task on its weekdays (Monday and
             // Thursday at 02:30) within the dates picked, with the task's project
             Assert.Equal(new[] { "dates filter True", "Nightly tower 2027-01-04 02:30 Importers", "Nightly tower 2027-01-07 02:30 Importers" },
                 editor.Upcoming(new DateTime(2027, 1, 4), new DateTime(2027, 1, 10)));

@@ -8,7 +8,7 @@ using Xunit;
 namespace Program.Tests.Gui
 {
     /// <summary>
-    /// Job 1 (the part that builds now): the export task's "Select 3D models" step. The task editor hands the
+    /// The export task's "Select 3D models" step. The task editor hands the
     /// CAD's merge data and the task's stored link states to the view model and writes the picked models back.
     /// </summary>
     public class TaskEditorTests
@@ -92,7 +92,7 @@ namespace Program.Tests.Gui
             Assert.True(schedule.IsValid());
         }
 
-        /// <summary>Job 3 (rule under the notification centre): a repeat of the same text and level is recognised, yet stays its own item.</summary>
+        /// <summary>The rule under the notification centre: a repeat of the same text and level is recognised, yet stays its own item.</summary>
         [Fact]
         public void RepeatedNotificationIsRecognisedButStaysDistinct()
         {

@@ -1,4 +1,4 @@
-// Issue 6 jobs 1-4: the hub (029) started the way its App starts it, with apps joining it through the core's ServiceClient.
+// The hub (029) started the way its App starts it, with apps joining it through the core's ServiceClient.
 using System;
 using System.Collections.Concurrent;
 using System.Linq;

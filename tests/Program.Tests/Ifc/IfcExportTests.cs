@@ -1,4 +1,4 @@
-// Issue 10, job 1 (the writing half): 018's IfcProject, as Exporter.ExportModel opens it for a model, makes
+// The writing half: 018's IfcProject, as Exporter.ExportModel opens it for a model, makes
 // the IFC file through the IFC engine (stand-in in stubs/IfcEngine) with the header, owner history, units
 // and project of the context, and saves it as an IFC2x3 or IFC4 file.
 // Exporting a whole local project needs the models the scene processor leaves in it (cad link roots and

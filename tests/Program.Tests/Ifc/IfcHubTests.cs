@@ -1,4 +1,4 @@
-// Issue 10, job 2: the RPC mode through the hub. 018 is started by the hub's shared service with "--wait" (as
+// The RPC mode through the hub. 018 is started by the hub's shared service with "--wait" (as
 // RevisionControl's IFC launch starts its exporter), joins the hub as the ExportIFC app, and the export request
 // another app sends it through the hub as the task "rpcExport" is carried out and answered (ArgsExportIFC,
 // ACCEPTED). The hub's pipe is named after the working folder: runs at the same time on one machine share it.

@@ -1,4 +1,4 @@
-// Issue 9, job 2 (IFC, 031): the import as its rpcExport handler runs it (Importer.DoExport: IfcLoader.LoadIfc
+// IFC (031): the import as its rpcExport handler runs it (Importer.DoExport: IfcLoader.LoadIfc
 // with the ExportArgs the scheduler sent, then ProgressBar.End answers the request), through the IFC engine
 // stand-in (stubs/IfcEngine) reading the file with the schema file next to the program.
 using System;

@@ -1,4 +1,4 @@
-// Issue 10, jobs 1 and 2 through 018's program: its console mode started as README says (mono ExportToIFC.exe
+// Through 018's program: its console mode started as README says (mono ExportToIFC.exe
 // <from> <to> [--ifc 2x3|4] ...) and its RPC handler (Program.OnExport, what AppExportIFCMaster.rpcExport runs
 // on the main thread for an export request from the hub) answering the request.
 // The project is made as the scheduler makes it: 048's OBJ import writes two named objects through 002 into
@@ -99,7 +99,7 @@ namespace Program.Tests.Ifc
             finally { File.Delete(file); Directory.Delete(settings, true); }
         }
 
-        // Job 3 at the 018 end: the settings window saves the mapping file with "Assign types" unchecked
+        // The settings window saves the mapping file with "Assign types" unchecked
         // (MainWindow.SaveSettings: AssignTypes, then IfcTypeMappingFile.ToFile), and the export types nothing:
         // its mappings and its own deduction are skipped, the elements are written as proxies.
         [Fact]

@@ -10,7 +10,7 @@ namespace Program.Tests.Ifc
     [Collection("WorkingFolder")]
     public class IfcSettingsTests
     {
-        // Job 3: the options the settings window stores (registry flags under "ExportToIFC" and the
+        // The options the settings window stores (registry flags under "ExportToIFC" and the
         // type-mapping file in the working folder) are what the export settings read back.
         [Fact]
         public void SavedOptionsAndMappingFileAreReadBackByTheExportSettings()

@@ -1,4 +1,4 @@
-// Issue 10, job 3 (the 018 end): the type-mapping file the settings save in the working folder is what the
+// The 018 end: the type-mapping file the settings save in the working folder is what the
 // export's type deduction (018's BaseIfcTypeDeducer, read once when the first deducer is made) maps an
 // object's IFC entity type with: the first mapping whose conditions all hold wins.
 using System;

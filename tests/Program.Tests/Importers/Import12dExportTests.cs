@@ -1,4 +1,4 @@
-// Issue 9, job 2 (12d XML), the export itself: a trimesh in a 12d model is written into the import branch's scene
+// 12d XML, the export itself: a trimesh in a 12d model is written into the import branch's scene
 // (geometry and its property database). It needs 002's property database under the stock sqlite-net: the
 // core's LevelGridData maps its [SerializedToBytes] collections to blob columns for that.
 using System;

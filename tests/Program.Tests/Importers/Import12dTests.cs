@@ -1,4 +1,4 @@
-// Issue 9, job 2 (12d XML): the 12d importer's export, as its rpcExport handler runs it (008 Importer.DoExport:
+// 12d XML: the 12d importer's export, as its rpcExport handler runs it (008 Importer.DoExport:
 // Loader12d.Load12d with the ExportArgs the scheduler sent, then ProgressBar.End answers the request).
 using System;
 using System.IO;

@@ -1,4 +1,4 @@
-// Issue 9, job 2 (FBX): the FBX importer's export, as its rpcExport handler runs it (025 Importer.DoExport:
+// FBX: the FBX importer's export, as its rpcExport handler runs it (025 Importer.DoExport:
 // vizFBX_Loader.Load_FBX with the ExportArgs the scheduler sent, then ProgressBar.End answers the request).
 // The FBX SDK wrapper is the stand-in in stubs/FbxWrapper, which reads ASCII FBX.
 using System;

@@ -1,4 +1,4 @@
-// Issue 9, job 1 with the hub running: "mono ImportGLTF.exe model.gltf" (049's README command), started by the
+// With the hub running: "mono ImportGLTF.exe model.gltf" (049's README command), started by the
 // hub's shared service, joins the hub as the ImportGLTF app, and the export request the scheduler sends it through the hub as the task "rpcExport"
 // (with the ExportArgs of the project's import branch) writes the model into the project and is answered Ok;
 // the importer then ends.

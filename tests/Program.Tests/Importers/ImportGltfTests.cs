@@ -1,4 +1,4 @@
-// Issue 9, job 1 (glTF): the glTF importer's export as its rpcExport handler runs it (049 AppImportGLTFMaster.rpcExport
+// glTF: the glTF importer's export as its rpcExport handler runs it (049 AppImportGLTFMaster.rpcExport
 // queues Program.OnExport: the Parser reads the model named on the command line and writes it into the project the
 // ExportArgs name, then the answer carries the result code).
 extern alias gltf;

@@ -1,4 +1,4 @@
-// Issue 9, job 2 (OBJ), the import itself: a cube OBJ is written into the import branch's scene.
+// OBJ, the import itself: a cube OBJ is written into the import branch's scene.
 using System;
 using System.IO;
 using amazon.lib;

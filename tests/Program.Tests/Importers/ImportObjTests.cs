@@ -1,4 +1,4 @@
-// Issue 9, job 2 (OBJ and point clouds, 048): the import as its rpcExport handler runs it (048 App.DoExport:
+// OBJ and point clouds (048): the import as its rpcExport handler runs it (048 App.DoExport:
 // ImportOBJ.LoadOBJ with the ExportArgs the scheduler sent, then ProgressBar.End answers the request).
 using System;
 using System.IO;

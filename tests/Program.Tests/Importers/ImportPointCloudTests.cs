@@ -1,4 +1,4 @@
-// Issue 9, job 2 (LAS, ReCap and FARO point clouds): 048's export handler (Importer.DoExport -> ImportOBJ.LoadOBJ) on
+// LAS, ReCap and FARO point clouds: 048's export handler (Importer.DoExport -> ImportOBJ.LoadOBJ) on
 // a .las, .rcp or .fls file: the cloud is read through AlvaTecCore's getLASProjectInfo, RCPReader's or FaroReader's
 // getProjectInfo (stand-ins in stubs/PointCloudReaders) and written as point meshes under its scan nodes.
 using System;

@@ -1,4 +1,4 @@
-// Issue 9, job 2 (RVM): the RVM importer's export, as its rpcExport handler runs it (006 Importer.DoExport:
+// RVM: the RVM importer's export, as its rpcExport handler runs it (006 Importer.DoExport:
 // RVMLoader.LoadRVM with the ExportArgs the scheduler sent, then ProgressBar.End answers the request). The native
 // reader is the stand-in stubs/rvmparser (binary RVM: HEAD, MODL, CNTB/CNTE, PRIM boxes and facet groups).
 using System;

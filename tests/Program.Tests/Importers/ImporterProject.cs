@@ -1,4 +1,4 @@
-// Importers (issue 9): the project an importer writes into, set up the way the scheduler does it before it
+// Importers: the project an importer writes into, set up the way the scheduler does it before it
 // sends rpcExport (020 Step10_CreateNewImportBranchStep, Step15_OpenSceneStep, Step35_DoExportStep): a local
 // project, a new import branch, a cad document for the model, and the ExportArgs built from them; after the export,
 // the scene processor's import and the move to the viewer revision (Step45, Step50).

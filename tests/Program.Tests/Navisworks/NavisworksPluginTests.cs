@@ -1,4 +1,4 @@
-// Issue 13: the Navisworks plug-in (024) over the Navisworks stand-in, with the example model that
+// The Navisworks plug-in (024) over the Navisworks stand-in, with the example model that
 // examples/NavisworksHost opens. The plug-in is loaded as Navisworks loads it (OnLoaded), and each job is
 // entered where the hub enters it: OnExport (the hub's export request), AppNavisMaster.rpcRequestClashes
 // (the hub's clash requests), FromIssue/FromClash (switchback) and the issue request from the view.

@@ -1,4 +1,4 @@
-// Issue 13: rules of the Navisworks plug-in (024) that need no hub: saved selection sets, the scheduler's
+// Rules of the Navisworks plug-in (024) that need no hub: saved selection sets, the scheduler's
 // export view lookup and the clash box the plug-in sends, over the example model of examples/NavisworksHost.
 extern alias navis;
 using System;

@@ -1,4 +1,4 @@
-// Issue 37, job 5, and issue 44: the Revit plug-in's plans export of its sheets, as the scheduler's export step sends it
+// The Revit plug-in's plans export of its sheets, as the scheduler's export step sends it
 // to the CAD through the hub; the Revit stand-in's exports write each sheet (a page of its title block's A1 size,
 // 841 x 594 mm, its number and name its text), which the share GUI the hub starts reads through the PDF renderer's
 // stand-in.

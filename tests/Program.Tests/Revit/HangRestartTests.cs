@@ -1,4 +1,4 @@
-// Issue 11 job 4, the hang restart: the export supervisor (016's AppWelraRioMaster) decides a Revit hangs on its
+// The hang restart: the export supervisor (016's AppWelraRioMaster) decides a Revit hangs on its
 // one-second tick, when the export's state file has shown no step for the limit (60 min for views and sheets, 120 min
 // for the 3D model, constants) and the Revit's memory has not moved for half of it. With a step written since the
 // export started it closes Revit and starts it again (the new one goes on from the state file); without any, it gives

@@ -1,4 +1,4 @@
-// Issue 11 job 4, the scheduled (night) export: the scheduler hands the export to the export supervisor (016,
+// The scheduled (night) export: the scheduler hands the export to the export supervisor (016,
 // started as its App starts it) through the hub; the supervisor has the hub start "Revit" (examples/RevitHost with
 // the plug-in, the CAD location read from the registry as the installer writes it), waits for the plug-in to open
 // the model, sends it the export, sees it finish, closes Revit and answers the scheduler.

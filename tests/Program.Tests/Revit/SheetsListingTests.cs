@@ -1,4 +1,4 @@
-// Issue 11 job 2, the sheets listing: the plug-in's sheet provider (what OnSheets hands the sheets dialog) lists the
+// The sheets listing: the plug-in's sheet provider (what OnSheets hands the sheets dialog) lists the
 // document's sheets the way the dialog's view model asks it (InitCategory, then UpdateSheets).
 extern alias revit;
 using System;

@@ -1,4 +1,4 @@
-// Issue 7 jobs 1, 3 and 4: the scheduler service (019) and the command line (026) started from their README commands
+// The scheduler service (019) and the command line (026) started from their README commands
 // against the hub of the hub tests (HubFixture), with a session signed in through the hub.
 using System;
 using System.Diagnostics;

@@ -12,7 +12,7 @@ using GlobalConfig = ralveto.Utils.GlobalConfig;
 
 namespace Program.Tests.Scheduler
 {
-    // The service's task database (job 1: the service migrates it when it starts).
+    // The service's task database (the service migrates it when it starts).
     // with the hub tests: their scheduler service (process name the watchdog looks for) and the scheduler
     // settings in the machine-wide registry are never about while these run
     [Collection("Hub")]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Program.Tests.Share
 {
-    // Issue 16 job 7: 005's device link. A stand-in iPad is plugged in and LinkDevices finds it; the
+    // 005's device link. A stand-in iPad is plugged in and LinkDevices finds it; the
     // device's upload and download RPC tasks (FileP2P) write a file and read it back, checked by its
     // fingerprint as the device sends it. (LogP2P writes through App, a WPF Application: not loadable under Mono.)
     public class DeviceLinkTests

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Program.Tests.Share
 {
-    // Issue 16 job 4: the clash export of 042 — the plug-in side drives 042's IExportSupporter
+    // The clash export of 042 — the plug-in side drives 042's IExportSupporter
     // (StartToExcel, AppendData batches, FinalizeExport) and a workbook with the rows comes out.
     public class ExcelExportTests
     {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Program.Tests.Share
 {
-    // Issue 16 job 2 (the import side): an import record as the share master stores it after a
+    // The import side: an import record as the share master stores it after a
     // scheduled import (result = (int)resInfo.res, the four durations as ticks) becomes a row of the
     // import history: its status, icon and start time.
     public class ImportHistoryTests

@@ -13,7 +13,7 @@ using Web = amazon.lib.Web;
 
 namespace Program.Tests.Share
 {
-    // Issue 16 job 4 (issues): 042's uploader service (IUploader.ExportToExcelAsync, the request the viewer sends
+    // Issues: 042's uploader service (IUploader.ExportToExcelAsync, the request the viewer sends
     // it) writes the local project's issues into a workbook: a readable sheet, a raw-data sheet with a row per
     // issue, and the info sheet naming who exported it. Signed in at the cloud stand-in (the info sheet names
     // the user); the issues are made through Marker.api as in Core/IssuesTests.

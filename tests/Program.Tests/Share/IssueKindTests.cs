@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Program.Tests.Share
 {
-    // Issue 16 job 4 (issues): the kind column the issue workbook gets for each marker — clash
+    // Issues: the kind column the issue workbook gets for each marker — clash
     // first, then BCF, a 2D sheet (Plan), a camera, else Issue.
     public class IssueKindTests
     {

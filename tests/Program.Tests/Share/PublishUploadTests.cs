@@ -12,7 +12,7 @@ using Web = amazon.lib.Web;
 
 namespace Program.Tests.Share
 {
-    // Issue 16 job 2 (the uploader's half; the publish wizard in AppShareGUIMaster doesn't compile yet): 042's
+    // The uploader's half; the publish wizard in AppShareGUIMaster doesn't compile yet: 042's
     // uploader service (IUploader.UploadAsync, the request the viewer sends it) publishes a local project kept in a
     // shared location to the cloud under the chosen licence: the cloud stand-in gets the project (title, licence)
     // and its committed first revision, with no roll-back. Not signed in, the uploader refuses with its -9 code.

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Program.Tests.Share
 {
-    // Issue 16 job 6: 040's "-project <path> <task>" (App.OnStartup hands both to AppSP.dbgImport): the
+    // 040's "-project <path> <task>" (App.OnStartup hands both to AppSP.dbgImport): the
     // scene processor opens the local project and imports the document numbered task; the scheduler's
     // "rpcImport" runs the same import with the export's ExportArgs.
     public class SceneProcessorTests
@@ -44,7 +44,7 @@ namespace Program.Tests.Share
         }
     }
 
-    // Issue 30 job 3: an OBJ of two boxes at known places, imported by 048 (ImportOBJ.LoadOBJ, as its rpcExport runs it),
+    // An OBJ of two boxes at known places, imported by 048 (ImportOBJ.LoadOBJ, as its rpcExport runs it),
     // processed by 040's master (rpcImport's Import, with the export's ExportArgs) and moved to the viewer revision as
     // the scheduler does: the IFC export (018's console) writes each box's corners, and the viewer that opens the project
     // bounds each object by them (its object box, SceneBuilder.TryGetObjAABB: the model's x mirrored, z up as y, y as

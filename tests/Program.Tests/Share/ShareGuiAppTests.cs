@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Program.Tests.Share
 {
-    // Issue 16 job 5: the share GUI's command-line verbs as App.OnStartup reads them, and the clashes window's list
+    // The share GUI's command-line verbs as App.OnStartup reads them, and the clashes window's list
     // (status names and the status filter) under it.
     public class ShareGuiAppTests
     {

@@ -1,4 +1,4 @@
-// Issue 16 job 3 / issue 9 job 3: the share GUI (042's App started as OnStartup starts it, in its own AppDomain on a
+// The share GUI (042's App started as OnStartup starts it, in its own AppDomain on a
 // dispatcher thread) joins the hub; a plug-in's night-export request goes through the hub to its master's handler.
 using System;
 using System.Linq;

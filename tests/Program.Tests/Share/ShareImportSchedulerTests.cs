@@ -1,4 +1,4 @@
-// Issue 16 job 2 (an import task handed to the scheduler) and job 1 (the master's login state): the share GUI (042's
+// An import task handed to the scheduler, and the master's login state: the share GUI (042's
 // App, started as in ShareGuiMasterTests) is asked for its night import as the hub asks it
 // (AppShareMasterServer.launchImportSheduler: rpcRequestImportShedule); its ImportSheduler takes the hub's sign-in,
 // finds the scheduled scene of a local project through the scheduler library's state (an old task keeps the old

@@ -1,4 +1,4 @@
-// Issue 16 job 1 (the login state and the markers list from the hub): the share GUI's master takes the hub's sign-in
+// The login state and the markers list from the hub: the share GUI's master takes the hub's sign-in
 // once its host starts, and loses it with the hub's sign-out; the master (042's App, started as in
 // ShareGuiMasterTests, its host started as the markers and clashes flows start it) asks a CAD on the hub for its clash
 // markers (OpClashesGetPreview: rpcRequestClashes); the CAD pushes a part ahead (rpcAnswerClashes) and replies with

@@ -1,4 +1,4 @@
-// Issue 16 job 1 (the model list): the share GUI's master (042's App, its host started) asks a CAD on the hub that
+// The model list: the share GUI's master (042's App, its host started) asks a CAD on the hub that
 // merges links for its models (GetMergeData: rpcRequestGetMergeData) and gets the CAD's list. The models window
 // (ModelsWindow) that shows such a list doesn't load here (its XAML types are missing from Mono's WPF).
 using System;

@@ -1,4 +1,4 @@
-// Issue 16 job 1 (the project list): the share GUI's projects window (034's ProjectsWindow.Init) loads the list
+// The project list: the share GUI's projects window (034's ProjectsWindow.Init) loads the list
 // from the cloud (RevisionControl.LoadProjectsListAsync, its OnProjectsListAdded items), keeps the v5 projects
 // (IsV5Project) and shows each as a UiProjectItem with its kind. The window's type doesn't load here (its XAML
 // types are missing from Mono's WPF), so its list step is taken as it takes it, with the list's own v5

@@ -1,4 +1,4 @@
-// Issue 14, the Tekla plug-in's (012) jobs as Tekla and the hub join it: the plug-in's TeklaPlugin, made as
+// The Tekla plug-in's (012) jobs as Tekla and the hub join it: the plug-in's TeklaPlugin, made as
 // EvvirelPluginExport.Run makes it, over a small model in the Tekla stand-in; the hub's requests arrive as
 // calls of its ICadExporter / ISwitchbackSupporter methods with the request bytes.
 using System;

@@ -1,4 +1,4 @@
-// Issue 19, job 7 (accounts), against the cloud server stand-in: the viewer's login screen (044's LoginScreen, as
+// Accounts, against the cloud server stand-in: the viewer's login screen (044's LoginScreen, as
 // the scene holds it) signs in with what is typed and its sign-in button, the two-factor panel takes the code; the
 // device-limit screen, shown by its controller when the app switches to it, lists the user's devices against the
 // app's limit and signs one out; the licence the server refuses leaves LicensesHelper with no valid licence.

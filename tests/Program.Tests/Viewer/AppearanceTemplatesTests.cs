@@ -1,4 +1,4 @@
-// Issue 19, job 5 (appearance templates), in the started viewer on a local project written through 002
+// Appearance templates, in the started viewer on a local project written through 002
 // (IfcProgramTests.ProjectWithElements: Wall and Slab): the scene opened as ProjectOpener.openScene opens it and the project's markers as
 // IssuesTests opens them. config.StartupSettings.IsBinaryConsolidated keeps the scene's open from asking the hub's
 // viewer master, which the in-process viewer has not started. A rule colouring the objects whose Evvirel Name is

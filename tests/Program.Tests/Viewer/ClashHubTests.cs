@@ -1,4 +1,4 @@
-// Issue 18, jobs 4-5, through the hub: the viewer started as ViewerHost starts it, in an AppDomain of its own (its own
+// Through the hub: the viewer started as ViewerHost starts it, in an AppDomain of its own (its own
 // engine, singletons and ServiceClient), joined to the test hub as EntryPoint joins it with the hub on
 // (ViewerMaster.Initialize, the connection check mirrored from the hub), signed in through the hub. Another app asks
 // it over the hub's RPC as the scheduler asks it (020 ClashDetectionTaskRunner, 034's task editor: the viewer's

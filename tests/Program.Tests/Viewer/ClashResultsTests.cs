@@ -1,4 +1,4 @@
-// Issue 18 (viewer clash detection), job 2: a clash test run on the four-object project (ClashTests' run), its results
+// Viewer clash detection: a clash test run on the four-object project (ClashTests' run), its results
 // regrouped (ClashTestsManager.RegroupClashTests) and committed as the clash screen's relinquish commits it; under its
 // lock the results panel changes the clash's status and the test is committed again; its history
 // (GetHistoryTestAsync, the history panel's request) lists both revisions and a revert (RevertRevision, the panel's

@@ -1,4 +1,4 @@
-// Issue 18 (viewer clash detection), job 4 and the clash screen's run button: the four objects' project
+// Viewer clash detection, the sync with the issue tracker and the clash screen's run button: the four objects' project
 // (ViewerProject.WriteFour) opened with its 3D scene as a cloud project's cache (the issue sync's notifier joins a
 // room only for a cloud project), signed in, the clash licence and the user's rights set on it as the server's sync
 // leaves them (the test starts behind those checks), its clash store opened by the clash screen's manager and a hard

@@ -1,5 +1,5 @@
-// Issue 18 (viewer clash detection), job 1: a test made as the clash screen's wizard makes it, with its sets A and B, run
-// over a 002 project's 3D scene as ClashDetectionProcess runs each test (its rules, its ignore rules). Job 3: clash tests exported to a .vimctst file (ClashesAPI.Export, what the
+// Viewer clash detection: a test made as the clash screen's wizard makes it, with its sets A and B, run
+// over a 002 project's 3D scene as ClashDetectionProcess runs each test (its rules, its ignore rules). Clash tests exported to a .vimctst file (ClashesAPI.Export, what the
 // clash screen's export runs after its save dialog) and imported into another project (ClashesAPI.Import, what its
 // import runs after the open dialog); a file of another format version is refused as Import checks it. The
 // projects are cloud projects' local caches (ClouderProject.OpenOrCreate, as DocumentGalleryTests opens them); the

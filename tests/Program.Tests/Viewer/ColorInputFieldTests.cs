@@ -1,4 +1,4 @@
-// Issue 17, the viewer's colour picker screen (044 ui5): the hex field sets the colour model from the six hex
+// The viewer's colour picker screen (044 ui5): the hex field sets the colour model from the six hex
 // digits typed into it; text that isn't hex is replaced by the model's colour.
 extern alias viewer;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// Issue 17, the viewer's colour picker screen (044 ui5): pressing on a colour slider's gradation sets the
+// The viewer's colour picker screen (044 ui5): pressing on a colour slider's gradation sets the
 // slider's colour model to the colour under the pointer, split into base colour and brightness.
 extern alias viewer;
 using System.Reflection;

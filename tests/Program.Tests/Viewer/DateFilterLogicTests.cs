@@ -1,4 +1,4 @@
-// Issue 19, the viewer's date filters (047 Date.Filter.DateFilterLogic): a date matches a rule's days from its
+// The viewer's date filters (047 Date.Filter.DateFilterLogic): a date matches a rule's days from its
 // first day up to, not including, its last; dates stored without a kind are UTC and compared in local time.
 extern alias viewer;
 using System;

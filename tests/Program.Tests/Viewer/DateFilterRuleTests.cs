@@ -1,4 +1,4 @@
-// Issue 19, the viewer's date filter (044 ui6): the "within the last N days" row takes the day count typed
+// The viewer's date filter (044 ui6): the "within the last N days" row takes the day count typed
 // into it and gives the rule running from N days ago to the end of today.
 extern alias viewer;
 using System;

@@ -1,4 +1,4 @@
-// Issue 41, job 2: the default stamps (manage stamps' "add default stamps", StampsHelper.ImportStampsIntoProject_
+// The default stamps (manage stamps' "add default stamps", StampsHelper.ImportStampsIntoProject_
 // WithMessageAsync) read from the template files the viewer's build ships (StreamingAssets/stamp_templates, one stamp
 // each): the templates picked in the popup (SelectDefaultStampPopupView) are added to a project without stamps of its
 // own; a project that holds stamps is refused as the code refuses it. The popup reads the signed-in user's server

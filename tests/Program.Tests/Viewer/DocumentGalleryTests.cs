@@ -1,4 +1,4 @@
-// Issue 19, job 3 (document gallery), against the cloud server stand-in's Box, Procore, Forge and Asite routes, on the started
+// Document gallery, against the cloud server stand-in's Box, Procore, Forge and Asite routes, on the started
 // viewer ("Viewer" collection) with a cloud project's cache loaded (LoadedProject.SetLoaded): the gallery lists a
 // folder with its items loader (BoxItemsLoader / ProcoreItemsLoader, as MainGalleryMode loads its open data), opens a
 // file through the item model's CDE file and its loader (as the loading popup loads it), an earlier version through

@@ -1,4 +1,4 @@
-// Issue 17, the viewer's viewpoint catalog (044): a folder row's click area tells one click (select) from two
+// The viewer's viewpoint catalog (044): a folder row's click area tells one click (select) from two
 // (expand) by the pointer's click count, and reports every click it gets so the row can focus its list.
 extern alias viewer;
 using System.Collections.Generic;

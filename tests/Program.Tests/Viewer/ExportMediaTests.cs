@@ -1,4 +1,4 @@
-// Issue 19, job 8 (export and media), on the started viewer ("Viewer" collection) with a local project loaded
+// Export and media, on the started viewer ("Viewer" collection) with a local project loaded
 // (LoadedLocalProject, SheetsTests.cs):
 //  - screenshot: the issue screens' picture (ScreenBaker.CreateScreenShot, at the end of the frame) and the project's
 //    preview from the 3D view (ScreenshotMaker.UpdatePreview, as the viewpoints tree's home view sets it), rendered
@@ -224,7 +224,7 @@ namespace Program.Tests.Viewer
             AssertCode(page, issues[0].Item2);
         }
 
-        /// <summary>Issue 63: a field's name and its value, each drawn in a box shrunk to its text, keep the top they
+        /// <summary>A field's name and its value, each drawn in a box shrunk to its text, keep the top they
         /// were given: both on the field's line.</summary>
         [Fact]
         public async Task A_fields_name_and_value_are_drawn_on_one_line()

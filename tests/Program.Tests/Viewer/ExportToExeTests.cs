@@ -1,4 +1,4 @@
-// Issue 40, job 3 (a project exported as a standalone viewer), on the started viewer ("Viewer" collection): the opened
+// A project exported as a standalone viewer, on the started viewer ("Viewer" collection): the opened
 // project (ViewerProject.Write: Wall and Slab) exported through the export's dialog (ProjectHelperShared.ShowExportToExeDialog:
 // the folder the process is given, the title, ".zip"), as ProjectOpener.Dublicate runs it: a copy of the project, then
 // RevisionControl.ExportToEXE over the viewer's build the registry names (Viewer Location: the example's build) and the

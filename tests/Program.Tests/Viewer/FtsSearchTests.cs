@@ -1,4 +1,4 @@
-// Issue 17, job 3 (full-text search). The 032 half: the FTS store finds a document by a word of its text
+// Full-text search. The 032 half: the FTS store finds a document by a word of its text
 // (FtsConnectionFactory as FtsWrapper opens it). The viewer's half (FtsManagerSearchTests): FtsManager
 // indexes the text of the loaded project's vector sheets (the page text stored as each sheet's meta by a CAD
 // export through 002 or the viewer's sheet import) into that store, and the document gallery's content

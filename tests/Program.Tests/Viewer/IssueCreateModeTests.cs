@@ -1,9 +1,9 @@
-// Issue 19, job 1 (issue tracker): an issue made through the scene screen's create mode, as the screen drives it
+// Issue tracker: an issue made through the scene screen's create mode, as the screen drives it
 // (SceneScreenLogic.CreateNewIssue: ModeCreateIssue opens the markup editor in its 3D pin mode; the stamp picked in
 // the editor's picker, the arrow tool's screenshot and drag, Done: the editor's result handed to CreateIssue_Done and
 // stored by Markers2), on a project opened fully with its scene (ViewerProject.OpenFully, two boxes); and the list
 // filtered by an issue's location field (the level its pin lies on, taken from the scene as it is stored), as the
-// card's location link filters it; issue 38, job 1: pictures attached in the create mode. (The tracker's filter has
+// card's location link filters it; pictures attached in the create mode. (The tracker's filter has
 // no rule on user-defined custom fields: the core's five CUSTOM properties have no rule type; its custom type and
 // status rules: IssueTrackerTests.)
 extern alias viewer;
@@ -182,7 +182,7 @@ namespace Program.Tests.Viewer
             Assert.Equal(before, Stored());
         }
 
-        /// <summary>Issue 38, job 1: pictures picked in the editor's attach dialog (the attach button's select-file dialog,
+        /// <summary>Pictures picked in the editor's attach dialog (the attach button's select-file dialog,
         /// whose file AttachPictureWindow hands to MarkupEditor.AddAttachment), each loaded (TextureOperations.LoadTexture), scaled to fit and shown as the issue's
         /// image; the one shown last is stored with the issue.</summary>
         [Fact]

@@ -1,4 +1,4 @@
-// Issue 19, job 1's RFI, on a cloud project: the create-RFI dialog's model (CreateNewRFIModel, as CreateNewRFIPopup
+// The issue tracker's RFI, on a cloud project: the create-RFI dialog's model (CreateNewRFIModel, as CreateNewRFIPopup
 // shows it for an issue) asks the Procore rights, then the RFI managers, then creates the RFI once the issue is
 // uploaded (issue/add). The project is a cloud project's local cache (ClouderProject.OpenOrCreate) on this test's own
 // server, connected to Procore there (or not); signed in as ClashTests signs in, its issue workflows synced from the

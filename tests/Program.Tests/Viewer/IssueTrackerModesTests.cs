@@ -1,4 +1,4 @@
-// Issue 50: the started viewer's issue tracker on a fully opened project with two issues, one with a camera: the top
+// The started viewer's issue tracker on a fully opened project with two issues, one with a camera: the top
 // toolbar's issue tracker button opens it with an issue selected; on the issue with a camera, the modes toolbar's 3D
 // toggle flies the camera to the issue's view in the 3D mode, and its image toggle gives the image mode back.
 extern alias viewer;
@@ -73,7 +73,7 @@ namespace Program.Tests.Viewer
                 Assert.Equal(Mode.Mode3D, modes.current);
                 Assert.True(Vector3.Distance(new Vector3(0, 0, -8), camera.position) < 1e-3f, camera.position.ToString());
                 Assert.True(Vector3.Angle(Vector3.forward, camera.forward) < 0.01f, camera.forward.ToString());
-                // issue 56: flown on its rig, the camera's place under its head kept
+                // Flown on its rig, the camera's place under its head kept
                 Assert.True(Vector3.Distance(placeOnRig, camera.localPosition) < 1e-4f, camera.localPosition.ToString());
                 Click(Part<viewer::ui6.ToggleButton6>(modes, "toggleImg"));
                 viewer.Frames(2);

@@ -1,4 +1,4 @@
-// Issue 41, job 1: an issue's text is spell checked in the language the viewer's build ships
+// An issue's text is spell checked in the language the viewer's build ships
 // (StreamingAssets/spell.checker.config: English, Debian's hunspell-en-us), as EntryPoint joins the spell checker to
 // the text fields: the issue card's title editor (opened by its edit button) shows the misspelt word marked, and the
 // word added to the user's dictionary through the field's context menu (SuggesionContextMenu) is no longer marked.

@@ -1,4 +1,4 @@
-// Issue 19, job 1 (issue tracker), on the started viewer ("Viewer" collection):
+// Issue tracker, on the started viewer ("Viewer" collection):
 //  - project: a local project opened as ProjectControl opens it (Marker.api.OpenProject with events, then
 //    UpdateAndOpenProject for a fresh cache, then LoadedProject.SetLoaded, which hands the markers to
 //    Markers2.OpenedProject and the stamps to Stamps). Markers need a signed-in user or the consolidated build

@@ -1,4 +1,4 @@
-// Issue 17, the viewer's JSON helper (047 json.cs): a read builds Unity vectors and rotations through the helper's
+// The viewer's JSON helper (047 json.cs): a read builds Unity vectors and rotations through the helper's
 // own converters (named components, rotations as x, y, z, w rather than Euler angles).
 extern alias viewer;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Issue 40, job 1 (the viewer's native dialogs, stubs/PCNativeDialogs), on the started viewer ("Viewer" collection), a
+// The viewer's native dialogs, stubs/PCNativeDialogs, on the started viewer ("Viewer" collection), a
 // local project's issues opened as IssueTrackerTests opens them:
 //  - the issue list's standard export (IssuesExporter.StandardExportAsync, GUIMarkers' export button): the export dialog
 //    answers with the folder the process is given and the BCF type picked; the project's issues go to that file; with

@@ -1,8 +1,8 @@
-// Issue 50, items 1 and 2: the navigation-mode chooser on the started viewer, shown as the scene's load ends on the
+// The navigation-mode chooser on the started viewer, shown as the scene's load ends on the
 // scene screen (Scene3DHelper.LoadTheSceneIfNotLoadedAsync: NavigationModeScreenController.ShowIfNeededAsync) while no
 // mode has been chosen yet, and left by its keys as the engine reads them in its frames: Down picks the next mode (its
 // buttons' order: hybrid, the default, then game), Return clicks its Next button, which saves the mode picked.
-// Issue 53, item 3: in that mode, the keys move the camera through the start's camera rig.
+// In that mode, the keys move the camera through the start's camera rig.
 extern alias viewer;
 using System.Collections.Generic;
 using System.Linq;
@@ -80,7 +80,7 @@ namespace Program.Tests.Viewer
             }
         }
 
-        /// <summary>Issue 53, item 3: with a project loaded, on the scene screen, in the mode the chooser's Down then
+        /// <summary>With a project loaded, on the scene screen, in the mode the chooser's Down then
         /// Return pick (Game), W held over the 3D view moves the camera forward: the start's rig reads the key
         /// (InputmodeSelector's input system), NavigationManager gives the game sub-mode, KeyboardMouseInput hands the move
         /// to AdvancedCamera, which moves the rig; no exception logged.</summary>

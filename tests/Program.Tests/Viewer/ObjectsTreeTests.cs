@@ -1,6 +1,6 @@
-// Issue 47, job 4: the started viewer's objects tree (V50's ObjectsTreeV50_UI) hooks its list's scrolls (its MyScroll
+// The started viewer's objects tree (V50's ObjectsTreeV50_UI) hooks its list's scrolls (its MyScroll
 // columns' act and upd, its middle column's MyScrollbar, as the scene holds it): as the tree's scroll moves, its rows
-// are rebuilt for what then shows, and its checkbox column follows. Issue 53: on the scene screen one click on the 3D
+// are rebuilt for what then shows, and its checkbox column follows. On the scene screen one click on the 3D
 // panel's tree button opens the tree (its panels made once, each button toggling once), in the room the 3D panels'
 // layout gives it; a click on a row selects that object.
 extern alias viewer;

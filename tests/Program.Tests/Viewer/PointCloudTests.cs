@@ -1,4 +1,4 @@
-// Issue 40, job 2 (point clouds), on the started viewer ("Viewer" collection): a LAS scan imported by 048 as the hub's
+// Point clouds, on the started viewer ("Viewer" collection): a LAS scan imported by 048 as the hub's
 // export request runs it (ImportObjTests.Export), processed by the scene processor (040) and moved to the viewer revision
 // (ImporterProject.ProcessAndMoveToViewer) opens fully, its point cloud part loaded (the tree, the fragments' points
 // through StreamVIM), and a ray down onto the scan picks a point of the cloud.

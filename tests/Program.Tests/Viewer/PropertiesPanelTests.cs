@@ -1,4 +1,4 @@
-// Issue 53, items 8 and 9: the started viewer's properties and viewpoints panels, each opened and closed by its 3D-panel
+// The started viewer's properties and viewpoints panels, each opened and closed by its 3D-panel
 // button. On a project of twelve boxes opened fully, on the scene screen, a box clicked where the screen shows it: the
 // properties panel's rows show the box's categories (the favourite one first) and its name. The viewpoints panel shows
 // on its canvas. Nothing logs an exception.

@@ -1,4 +1,4 @@
-// Issue 19, the viewer's proxy settings (047 ProxySettingsManager): the web client writes and reads its proxy
+// The viewer's proxy settings (047 ProxySettingsManager): the web client writes and reads its proxy
 // through the viewer's prefs, the time it was saved included.
 extern alias viewer;
 using System;

@@ -1,4 +1,4 @@
-// Issue 19, job 4 (search sets): sets converted from the previous file format (no hierarchy) are put under
+// Search sets: sets converted from the previous file format (no hierarchy) are put under
 // their folders by 044's EvvirelSetSorter, as SearchSetController does on import, and the folder/shared rules the
 // set list uses. In the started viewer, on a local project's markers (opened as IssuesTests opens them): a set
 // found by a property condition is saved as SearchSetController.TryToSaveSearchSet saves it (the tree model's

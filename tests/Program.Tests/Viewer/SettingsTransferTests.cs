@@ -1,4 +1,4 @@
-// Issue 19 job 8, project settings transferred between projects (the viewer's settings/transfer logic over 015's
+// Project settings transferred between projects (the viewer's settings/transfer logic over 015's
 // TransferSettings): the rights the service reports for each target decide which targets an option can go to, and
 // the act sent back for an option is its right under the same number and the service's key.
 extern alias viewer;

@@ -1,4 +1,4 @@
-// Issue 19, job 3 (document gallery) for SharePoint, against the cloud server stand-in's SharePoint routes, on the
+// The document gallery for SharePoint, against the cloud server stand-in's SharePoint routes, on the
 // started viewer ("Viewer" collection) with a cloud project's cache loaded that is linked to a SharePoint site (its
 // libraries as shortcuts) and a user signed in to it (as AccountManager sets the login): the gallery lists the site's
 // libraries, a library and a folder with its loader (SharepointItemsLoader, as MainGalleryMode loads its open data),

@@ -1,4 +1,4 @@
-// Issue 53, item 7: the started viewer's sheets on a fully opened project of boxes with two PDF sheets, A101 (842 x 595
+// The started viewer's sheets on a fully opened project of boxes with two PDF sheets, A101 (842 x 595
 // points) and A102 (595 x 842), added as SheetRenderTests adds them: the top toolbar's 2D button shows the scene's sheet
 // gallery; its Plans folder and then A101 clicked, A101 opens in the sheet screen's own view (its presenter's vector
 // view) at its size; the screen's Next button goes to A102; its measure button opens the measure tool, whose toolbar

@@ -1,4 +1,4 @@
-// Issue 19, sheet ports and image crop (047 markup/create): a port or crop area is measured against the
+// Sheet ports and image crop (047 markup/create): a port or crop area is measured against the
 // sheet by CreateSheetPortHelper.ClampRect_A_by_B; the callers snap, clip or reset it by the result.
 extern alias viewer;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// Issue 37 (sheets, 2D), on the started viewer ("Viewer" collection): every call into the PDF renderer has its entry
+// Sheets, 2D, on the started viewer ("Viewer" collection): every call into the PDF renderer has its entry
 // (the PDFRenderPlugin stand-in, which draws nothing). Two PDF sheets, A101 (842 x 595 points) and A102 (595 x 842), in
 // a local project opened in the viewer, A101 loaded on the sheet view as SheetsTests loads it.
 //  - markups: the markup editor opened on the sheet as the sheet's create-issue mode opens it (SheetCreateIssueMode);

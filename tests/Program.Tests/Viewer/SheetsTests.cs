@@ -1,4 +1,4 @@
-// Issue 19, job 2 (sheets, 2D), on the started viewer ("Viewer" collection): a local project on its viewer revision
+// Sheets, 2D, on the started viewer ("Viewer" collection): a local project on its viewer revision
 // with a PDF sheet (842 x 595 points) whose plan viewport (as SheetsHelper.SetPortFromTransform cuts one) shows the
 // scene at 0.01 m a point, opened in the viewer (LoadedProject.SetLoaded, its issues as IssueTrackerTests opens them).
 //  - load: the sheet viewer's chain, SheetDocFileLoader (the sheet's file) then PdfPageLoader on the sheet screen's

@@ -1,4 +1,4 @@
-// Issue 53, item 10: screens the started viewer reaches by a screen state, each shown by its own behaviour, which the
+// Screens the started viewer reaches by a screen state, each shown by its own behaviour, which the
 // start's scene holds, on the 3D scene of a project opened on it: the preferences, from the top toolbar's preferences
 // button (one page shown; Escape leaves them), and the track recorder, from Alt+T (its window shown and connected to the
 // track's presenter, its record button refused in the consolidated build; its exit button leaves it).

@@ -1,4 +1,4 @@
-// Issue 17, the viewer's test fit (044 TestFit): clicking a model surface gives the gizmo custom axes,
+// The viewer's test fit (044 TestFit): clicking a model surface gives the gizmo custom axes,
 // the axis closest to the surface normal turned onto it with the others turned alike; resetting
 // brings back the default frame (up, and minus forward).
 extern alias viewer;

@@ -1,4 +1,4 @@
-// Issue 17, the viewer's UI scripts (044): TextReplacer swaps a label's Text for the viewer's ZText on
+// The viewer's UI scripts (044): TextReplacer swaps a label's Text for the viewer's ZText on
 // its first frame, carrying the label's settings over, and then removes itself.
 extern alias viewer;
 using UnityEngine;

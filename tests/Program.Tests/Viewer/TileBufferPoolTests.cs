@@ -1,4 +1,4 @@
-// Issue 19, the viewer's sheet tiles (047 TileRenderBuffersPool): render buffers are lent and taken back by
+// The viewer's sheet tiles (047 TileRenderBuffersPool): render buffers are lent and taken back by
 // reference; an array the pool did not lend, however alike, never joins it.
 extern alias viewer;
 using Xunit;

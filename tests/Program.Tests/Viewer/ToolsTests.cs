@@ -1,19 +1,19 @@
-// Issue 19, job 6 (3D tools), on a project opened and loaded in the started viewer (ViewerProject.OpenFully: Wall, a
+// 3D tools, on a project opened and loaded in the started viewer (ViewerProject.OpenFully: Wall, a
 // unit box at x 0..1, y 0..1, z 0..1, and Slab, the same at x 2..3). What the tools do is seen through
 // the scene's pick (SceneBuilder.Raycast, as clicks, the ruler and the cut gizmos pick): a cut keeps what it keeps
 // pickable and hides the rest.
 //  - section box / plane: the 3D panel's section cut button (Panels3D's SwitchToSectionCut): with an object selected,
 //    the box mode's cut around it; with none, the plane mode, whose cut (SectionPlaneModel.CutAt) is at a picked point
-//    and its surface's normal; no exception in their frames (issue 53).
+//    and its surface's normal; no exception in their frames.
 //  - ruler: the 3D panel's ruler button opens the scene's ruler window, whose editor activates the standard ruler; a
 //    double click of the mouse on the screen (RulerStrategyMotion) moves the end not moved last to the point picked,
-//    and Escape leaves it (issue 53).
+//    and Escape leaves it.
 //  - viewpoints: ViewpointsManager.CreateNewViewpointAsync (the current view into the project's store) and
 //    ApplyViewPointAsync (the camera, the cut); RestoreView applies a view's cut by the same rules.
 //  - minimap: the map screen entered by the 3D panel's map button (FeaturesController, MAP_SCREEN) and closed by its
 //    hotkey (M); the start's MinimapController, on the camera rig, turns the rig to the map and back, and its
 //    MapUserPositionRenderer, on the camera, draws the camera's marker each frame (what the frame drew: Graphics.Drawn);
-//    after Ctrl+F, whose flight moves the rig (issue 56).
+//    after Ctrl+F, whose flight moves the rig.
 //  - levels/grids: the project's levels applied (DBScenesManager); MapGrid3d puts the grids' planes each frame on the
 //    levels above and below the camera.
 //  - bottom toolbar: its hotkeys (Ctrl+P, the issue bubbles in 3D) act on the keys pressed, through the input's queue (Input2).
@@ -307,7 +307,7 @@ namespace Program.Tests.Viewer
                 Screens.CurrentState = viewer::application.logic.ScreensEnum.SCENE_SCREEN;
                 viewer.Frames(1);
                 // the keys pressed as the engine reads them in a frame: the input's queue hands them past the scene's
-                // pop-ups (hidden) to the toolbar's hotkeys, which its Start registers (issue 47)
+                // pop-ups (hidden) to the toolbar's hotkeys, which its Start registers
                 Input.SetKey(KeyCode.LeftControl, true);
                 Input.SetKey(KeyCode.P, true);
                 viewer.Frames(1);
@@ -326,7 +326,7 @@ namespace Program.Tests.Viewer
             }
         }
 
-        /// <summary>Issue 53: the 3D view has the screen's room (the 3D panels' layout gives the camera its area): after Ctrl+F
+        /// <summary>The 3D view has the screen's room (the 3D panels' layout gives the camera its area): after Ctrl+F
         /// fits the view, a click where the screen shows Slab selects it (the mouse's clicks in 3D, MouseClicks3D).</summary>
         [Fact]
         public void After_Ctrl_F_a_click_on_a_box_on_the_screen_selects_that_box() => FromTheSceneScreen(() =>
@@ -337,7 +337,7 @@ namespace Program.Tests.Viewer
             try
             {
                 CtrlF();
-                // issue 56: the fit moved the camera's rig, not the camera on it; its area is the screen under the top bars
+                // The fit moved the camera's rig, not the camera on it; its area is the screen under the top bars
                 Assert.True(Vector3.Distance(placeOnRig.localPosition, camera.transform.localPosition) < 1e-4f, camera.transform.localPosition.ToString());
                 Assert.True(Quaternion.Angle(placeOnRig.localRotation, camera.transform.localRotation) < 0.01f);
                 Assert.Equal(new Rect(0, 0, Screen.width, Screen.height - 81), camera.pixelRect);
@@ -379,7 +379,7 @@ namespace Program.Tests.Viewer
             var pivot = camera.transform.parent.parent;
             try
             {
-                // issue 56: the view fitted by Ctrl+F (a flight of the camera, which moves its rig)
+                // The view fitted by Ctrl+F (a flight of the camera, which moves its rig)
                 CtrlF();
                 var (at, facing) = (camera.transform.position, camera.transform.rotation);
                 // the 3D panel's map button: the start's map (on the camera rig) turns the rig to the plan

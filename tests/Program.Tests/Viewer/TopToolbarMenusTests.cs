@@ -1,4 +1,4 @@
-// Issue 47, job 2: the started viewer's top toolbar (SuperTopToolbar) initializes its project menus: their combo boxes'
+// The started viewer's top toolbar (SuperTopToolbar) initializes its project menus: their combo boxes'
 // expand buttons are the ToggleButtons the scene holds, so the edit and help menus' items get their click handlers.
 extern alias viewer;
 using System;

@@ -1,4 +1,4 @@
-// Issue 39 (the viewer's video and voice, through the codec stand-in over FFmpeg), on the started viewer ("Viewer"
+// The viewer's video and voice, through the codec stand-in over FFmpeg, on the started viewer ("Viewer"
 // collection):
 //  1. a camera track exported as a video (VideoTrackExporter, its path from the video save dialog, the track's voice
 //     beside the frames): FFmpeg's probe reads it back at the dialog's quality with a frame for each step of the track
@@ -7,7 +7,7 @@
 //     for playback (TrackingPresenter.ConnectSound): the clip has the samples recorded;
 //  3. a cancelled video save dialog writes nothing;
 //  4. a track's voice opened from the project (TrackingModel.SetFramesAsync, as the video screen opens it) over a
-//     longer file of its name in the cache is the voice saved (issue 63).
+//     longer file of its name in the cache is the voice saved.
 extern alias viewer;
 using System;
 using System.Diagnostics;

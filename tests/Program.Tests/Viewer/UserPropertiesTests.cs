@@ -1,4 +1,4 @@
-// Issue 19, job 4 (custom properties), on a project opened with its scene in the started viewer
+// Custom properties, on a project opened with its scene in the started viewer
 // (ViewerProject.OpenScene): the manage custom properties screen's calls (UserProps.DataUtil, on the open scene's
 // project, whose user properties the tree model opened) create a property in a new category and rename both; setting a model property's value is refused.
 // The value set on the model's head (the properties panel's value picker) goes to the edit database and is read back

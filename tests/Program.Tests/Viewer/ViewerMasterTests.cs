@@ -1,4 +1,4 @@
-// Issue 17 (viewer start, the hub link): the viewer's master (044's ViewerMaster) started as EntryPoint starts
+// Viewer start, the hub link: the viewer's master (044's ViewerMaster) started as EntryPoint starts
 // it (ViewerMaster.Initialize) joins the test hub, and the project lock it takes there is seen by a second viewer.
 extern alias viewer;
 using System;

@@ -1,13 +1,13 @@
-// Issue 38, on the started viewer ("Viewer" collection), whose start (AppEntryPointBase) hands the core its PNG coder
+// On the started viewer ("Viewer" collection), whose start (AppEntryPointBase) hands the core its PNG coder
 // (TextureOperations over the StbImage library):
-//  - job 2: the core's PNG workers: a BCF topic's JPEG snapshot imported (Marker.api.ImportFromBCFAsync, as the
+//  - the core's PNG workers: a BCF topic's JPEG snapshot imported (Marker.api.ImportFromBCFAsync, as the
 //    viewer's IssuesImporterBCF runs it) gets its thumbnail at the asked size (CropAndResizePng, 231 x 174), and the
 //    issue exported to BCF 2.1 (as IssuesExporter exports it) carries the snapshot as a PNG of the picture (ConvertToPng);
-//  - job 3: an OBJ whose material's map is a PNG, imported by 048 as the hub asks it, processed by 040 and moved to the
+//  - an OBJ whose material's map is a PNG, imported by 048 as the hub asks it, processed by 040 and moved to the
 //    viewer revision (ImporterProject), opens fully (ViewerProject.OpenFully) with the PNG loaded as its material's
 //    texture (the scene's textures read by the renderer's texture calls, decoded as the engine decodes them) and the
 //    file's texture points as its mesh's uv.
-// (Job 1, the create mode's attached pictures: IssueCreateModeTests.)
+// (The create mode's attached pictures: IssueCreateModeTests.)
 extern alias viewer;
 using System;
 using System.Collections.Generic;

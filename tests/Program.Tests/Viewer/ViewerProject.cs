@@ -1,4 +1,4 @@
-// Issue 17, job 2 (shared helper): a local project written through 002 (048's OBJ import, then the scene
+// Shared helper: a local project written through 002 (048's OBJ import, then the scene
 // processor 040 and the move to the viewer revision as the scheduler runs them, and two levels as 002 stores
 // an exporter's levels), the open's scene step
 // (OpenScene), and the whole open with its 3D load (OpenFully, closed by CloseFully). Ray picks read the file's

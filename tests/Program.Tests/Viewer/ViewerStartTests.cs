@@ -1,10 +1,10 @@
-// Issue 17, job 1: the viewer's start. examples/ViewerHost does the engine's part (the build's resources, the scene's
+// The viewer's start. examples/ViewerHost does the engine's part (the build's resources, the scene's
 // camera rig, the root with the startup settings manager, EntryPoint and Initializer, the frames); the options are read
-// from its command line by EntryPoint.AnalizeSpecificStartupSettings. Issue 32, job 3: as the consolidated build its
+// from its command line by EntryPoint.AnalizeSpecificStartupSettings. As the consolidated build its
 // viewer.config makes it, the project kept beside it opens from that start (the example run from a copy of its build).
-// Issue 32, job 4: in this process, StartedViewer runs the example's own start (ViewerHost.Program.Start) once for every
-// test of the "Viewer" collection. Issue 44: the example's start on a project logs no exception of a scene part the
-// scene holds awake (or hidden) but the stand-in's scene left asleep (or awake). Issue 47: the project with two issues
+// In this process, StartedViewer runs the example's own start (ViewerHost.Program.Start) once for every
+// test of the "Viewer" collection. The example's start on a project logs no exception of a scene part the
+// scene holds awake (or hidden) but the stand-in's scene left asleep (or awake). The project with two issues
 // in its store; the start's data holder has their priorities, so its issue list's rows are built.
 extern alias viewer;
 using System;
@@ -127,7 +127,7 @@ namespace Program.Tests.Viewer
             Assert.Contains("Project: none (NotLoaded)", output);
             // the spell checker's languages are shipped with it (StreamingAssets/spell.checker.config)
             Assert.DoesNotContain("spell.checker.config", output);
-            // every call of the start into a native stand-in has its entry (issue 37: the PDF renderer's fonts)
+            // every call of the start into a native stand-in has its entry (the PDF renderer's fonts)
             Assert.DoesNotContain("EntryPointNotFoundException", output);
         }
 
@@ -166,9 +166,9 @@ namespace Program.Tests.Viewer
                 Assert.Contains("Objects: 2 (Wall, Slab)", output);
                 Assert.Contains("Bounds: (0.00, 0.00, 0.00) - (3.00, 1.00, 1.00)", output);
                 Assert.Contains("Picked from (-1.00, 0.50, 0.50) along x: Wall", output);
-                // issue 47: its issue list's rows are built, each with its priority (the scene's data holder has them)
+                // Its issue list's rows are built, each with its priority (the scene's data holder has them)
                 Assert.Matches(@"Issues: (Leak \(Major\), Crack \(None\)|Crack \(None\), Leak \(Major\))\r?\n", output);
-                // issues 44 and 47: the start and the frames log no exception (only the threads the viewer leaves
+                // The start and the frames log no exception (only the threads the viewer leaves
                 // running are aborted as the process ends, after them)
                 Assert.DoesNotMatch("(?<!ThreadAbort)Exception", output);
             }
@@ -209,7 +209,7 @@ namespace Program.Tests.Viewer
             viewer.Frames(2);
         }
 
-        /// <summary>Issue 63: an awaited message box (IMessageBoxAsync) that a newer message replaces answers cancelled,
+        /// <summary>An awaited message box (IMessageBoxAsync) that a newer message replaces answers cancelled,
         /// so its caller goes on; the newer one closes with its OK.</summary>
         [Fact]
         public void An_awaited_message_box_that_a_newer_message_replaces_answers_cancelled()

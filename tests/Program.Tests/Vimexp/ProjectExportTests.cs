@@ -1,4 +1,4 @@
-// Issue 5, jobs 1 and 3 through vimexp.Project, as the plugins drive it (046 Export.Init/Close): a local
+// Through vimexp.Project, as the plugins drive it (046 Export.Init/Close): a local
 // project with an import revision and a CAD document (the scheduler's setup), Project.OpenProject ->
 // CreateScenePart -> the exporter's Scene -> Scene.Close -> Project.Close(progress).
 using System;

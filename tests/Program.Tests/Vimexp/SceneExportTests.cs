@@ -1,4 +1,4 @@
-// Issue 5, job 1: a small model exported through the calls an exporter makes below vimexp.Project
+// A small model exported through the calls an exporter makes below vimexp.Project
 // (Project.SceneStorageDesc -> its own vimexp.Scene with an EntityExport, as 046/048 do), then read back
 // through the scene file's layout (trailer -> header -> SceneDef) and the property database's tables.
 using System;
