@@ -68,7 +68,7 @@ namespace Program.Tests.Acad
         }
 
         [Fact]
-        public void Job4_ExportAndNightCommandsGoToTheHub_AndTheHubsExportWritesTheDrawing()
+        public void ExportAndNightCommandsGoToTheHub_AndTheHubsExportWritesTheDrawing()
         {
             var domain = AppDomain.CreateDomain("AutoCAD" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
             try
@@ -107,7 +107,7 @@ namespace Program.Tests.Acad
         }
 
         [Fact]
-        public void Job5_LayoutsPlottedToPdfGetTheirPreviewsAndOpenInTheViewersSheetViewAtTheirPaperSize()
+        public void LayoutsPlottedToPdfGetTheirPreviewsAndOpenInTheViewersSheetViewAtTheirPaperSize()
         {
             var domain = AppDomain.CreateDomain("AutoCAD" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
             using (ShareGui.Installed())

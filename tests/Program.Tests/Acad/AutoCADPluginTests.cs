@@ -89,7 +89,7 @@ namespace Program.Tests.Acad
         }
 
         [Fact]
-        public void Job1_TheHubsExportWritesTheDrawingThroughVimexp()
+        public void TheHubsExportWritesTheDrawingThroughVimexp()
         {
             using var prj = new Program.Tests.Importers.ImporterProject(AcadSession.Dwg);
             var reply = Export(prj.ExportArgs(), new ralveto.ProgressAsyncBase());
@@ -99,7 +99,7 @@ namespace Program.Tests.Acad
         }
 
         [Fact]
-        public void Job1_ACancelledExportStops()
+        public void ACancelledExportStops()
         {
             using var prj = new Program.Tests.Importers.ImporterProject(AcadSession.Dwg);
             var progress = new ralveto.ProgressAsyncBase();
@@ -111,7 +111,7 @@ namespace Program.Tests.Acad
         }
 
         [Fact]
-        public void Job1_ASecondExportWhileOneRunsIsRefused()
+        public void ASecondExportWhileOneRunsIsRefused()
         {
             Plugin.exportProgress = new acad::Evvirel.ProgressBar(Plugin, _ => { }, new ralveto.ProgressAsyncBase());
             try
@@ -125,7 +125,7 @@ namespace Program.Tests.Acad
         }
 
         [Fact]
-        public void Job1_TheMasterTakesOneHubRequestAtATime_AndTellsTheSchedulerWhichProduct()
+        public void TheMasterTakesOneHubRequestAtATime_AndTellsTheSchedulerWhichProduct()
         {
             var master = Plugin.appMaster;
             byte[] fileDesc = null;
@@ -145,7 +145,7 @@ namespace Program.Tests.Acad
         }
 
         [Fact]
-        public void Job2_SheetsAreListedAndThePickedOnesPlotted()
+        public void SheetsAreListedAndThePickedOnesPlotted()
         {
             // What the hub's sheet request (OnSheets) shows in the sheet picker: the drawing's sheets, as the
             // plug-in's SheetsProvider offers them; all are picked at first.
@@ -181,7 +181,7 @@ namespace Program.Tests.Acad
         }
 
         [Fact]
-        public void Job3_FromIssueAndFrom3dZoomToTheNamedEntity()
+        public void FromIssueAndFrom3dZoomToTheNamedEntity()
         {
             var (id, handle) = PumpReference();
             // The issue's camera in feet; the drawing is in metres: at (30, 5, 0) m looking along -X, 20 m from the pump.
@@ -214,7 +214,7 @@ namespace Program.Tests.Acad
         }
 
         [Fact]
-        public void Job3_AnIssueIsCreatedFromTheCurrentView()
+        public void AnIssueIsCreatedFromTheCurrentView()
         {
             var (id, handle) = PumpReference();
             var link = new vim.SwitchbackLink { Type = vim.SwitchbackLink.LinkType.Model };
@@ -237,7 +237,7 @@ namespace Program.Tests.Acad
         }
 
         [Fact]
-        public void Job1_AByLayerTrueColourWhoseLayerCannotBeReadKeepsTheColour()
+        public void AByLayerTrueColourWhoseLayerCannotBeReadKeepsTheColour()
         {
             // The world draw's material of a line: true colour ByLayer, its layer record cannot be read (the line is in
             // no drawing, the override id is not a layer), so the block reference's colour stays.
@@ -250,7 +250,7 @@ namespace Program.Tests.Acad
         }
 
         [Fact]
-        public void Job4_TheCommandsRunFromTheExample()
+        public void TheCommandsRunFromTheExample()
         {
             foreach (var command in new[] { "ProjectLink5", "CreateIssue5", "SHOWISSUESTRACKER5", "UNDOISOLATE5" })
                 AcadSession.OnUi(() => AcadSession.Host.Run(command));

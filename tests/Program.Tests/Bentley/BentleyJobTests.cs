@@ -104,7 +104,7 @@ namespace Program.Tests.Bentley
         }
 
         class StringRow { public string Value { get; set; } }
-        public void Job1_ExportThroughOnExport_WritesTheModelsElementsIntoTheProject()
+        public void ExportThroughOnExport_WritesTheModelsElementsIntoTheProject()
         {
             var target = NewProject();
             var result = Export(target, new ExportParams { model3d = true, view = "Views:1" });
@@ -112,7 +112,7 @@ namespace Program.Tests.Bentley
             Assert.Equal(0, result.res);
             Assert.Equal(new[] { "C-1", "S-1" }, Marks(target.folder, target.revId, target.docId).OrderBy(m => m));
         }
-        public void Job1_ExportWithNoViewFound_StillWritesTheModelsElements()
+        public void ExportWithNoViewFound_StillWritesTheModelsElements()
         {
             var target = NewProject();
             var result = Export(target, new ExportParams { model3d = true, views = true, view = "No such group:1" });
@@ -120,7 +120,7 @@ namespace Program.Tests.Bentley
             Assert.Equal(0, result.res);
             Assert.Equal(new[] { "C-1", "S-1" }, Marks(target.folder, target.revId, target.docId).OrderBy(m => m));
         }
-        public void Job1_ASecondExportWhileOneRuns_IsRefusedAsAProtocolConflict()
+        public void ASecondExportWhileOneRuns_IsRefusedAsAProtocolConflict()
         {
             var running = new Evvirel.ProgressBar(plugin.Value, _ => { }, new ProgressAsyncBase());
             plugin.Value.exportProgress = running;
@@ -132,7 +132,7 @@ namespace Program.Tests.Bentley
             }
             finally { plugin.Value.exportProgress = null; }
         }
-        public void Job2_ViewsAndSheetsAreListed_AndASheetIsExportedAsPdf()
+        public void ViewsAndSheetsAreListed_AndASheetIsExportedAsPdf()
         {
             byte[] reply = null;
             plugin.Value.OnGetViews(null, null, r => reply = r);
@@ -149,7 +149,7 @@ namespace Program.Tests.Bentley
                 Assert.NotEmpty(pdf);
             }
         }
-        public void Job3_FromIssue_SelectsTheNamedElement_AndIsolatesIt()
+        public void FromIssue_SelectsTheNamedElement_AndIsolatesIt()
         {
             var request = new vim.Switchback.From3d_Request
             {
@@ -167,7 +167,7 @@ namespace Program.Tests.Bentley
             Assert.Equal(column.ElementId, picked.ElementId);
             Assert.True(Session.Instance.IsIsolated);
         }
-        public void Job3_From3dWithNothingSelected_ClearsTheSelectionAndTheIsolation()
+        public void From3dWithNothingSelected_ClearsTheSelectionAndTheIsolation()
         {
             SelectionSetManager.AddElement(column, model);
             var response = plugin.Value.From3d(new vim.Switchback.From3d_Request { CommonArgs = new vim.Switchback.CommonArgs(), Selected = new List<vim.Switchback.Entity>() });
@@ -197,11 +197,11 @@ namespace Program.Tests.Bentley
             jobs.RunJob(job);
         }
 
-        [Fact] public void Job1_ExportThroughOnExport_WritesTheModelsElementsIntoTheProject() => Run(nameof(BentleyJobs.Job1_ExportThroughOnExport_WritesTheModelsElementsIntoTheProject));
-        [Fact] public void Job1_ExportWithNoViewFound_StillWritesTheModelsElements() => Run(nameof(BentleyJobs.Job1_ExportWithNoViewFound_StillWritesTheModelsElements));
-        [Fact] public void Job1_ASecondExportWhileOneRuns_IsRefusedAsAProtocolConflict() => Run(nameof(BentleyJobs.Job1_ASecondExportWhileOneRuns_IsRefusedAsAProtocolConflict));
-        [Fact] public void Job2_ViewsAndSheetsAreListed_AndASheetIsExportedAsPdf() => Run(nameof(BentleyJobs.Job2_ViewsAndSheetsAreListed_AndASheetIsExportedAsPdf));
-        [Fact] public void Job3_FromIssue_SelectsTheNamedElement_AndIsolatesIt() => Run(nameof(BentleyJobs.Job3_FromIssue_SelectsTheNamedElement_AndIsolatesIt));
-        [Fact] public void Job3_From3dWithNothingSelected_ClearsTheSelectionAndTheIsolation() => Run(nameof(BentleyJobs.Job3_From3dWithNothingSelected_ClearsTheSelectionAndTheIsolation));
+        [Fact] public void ExportThroughOnExport_WritesTheModelsElementsIntoTheProject() => Run(nameof(BentleyJobs.ExportThroughOnExport_WritesTheModelsElementsIntoTheProject));
+        [Fact] public void ExportWithNoViewFound_StillWritesTheModelsElements() => Run(nameof(BentleyJobs.ExportWithNoViewFound_StillWritesTheModelsElements));
+        [Fact] public void ASecondExportWhileOneRuns_IsRefusedAsAProtocolConflict() => Run(nameof(BentleyJobs.ASecondExportWhileOneRuns_IsRefusedAsAProtocolConflict));
+        [Fact] public void ViewsAndSheetsAreListed_AndASheetIsExportedAsPdf() => Run(nameof(BentleyJobs.ViewsAndSheetsAreListed_AndASheetIsExportedAsPdf));
+        [Fact] public void FromIssue_SelectsTheNamedElement_AndIsolatesIt() => Run(nameof(BentleyJobs.FromIssue_SelectsTheNamedElement_AndIsolatesIt));
+        [Fact] public void From3dWithNothingSelected_ClearsTheSelectionAndTheIsolation() => Run(nameof(BentleyJobs.From3dWithNothingSelected_ClearsTheSelectionAndTheIsolation));
     }
 }

@@ -37,7 +37,7 @@ namespace Program.Tests.Navisworks
         static ralveto.ProgressAsyncBase Progress() => new ralveto.ProgressAsyncBase();
 
         [Fact]
-        public void Job1_ExportWritesTheModelThroughVimexp()
+        public void ExportWritesTheModelThroughVimexp()
         {
             using var prj = new Program.Tests.Importers.ImporterProject(nwd);
             vim.ExportArgs reply = null;
@@ -52,7 +52,7 @@ namespace Program.Tests.Navisworks
         }
 
         [Fact]
-        public void Job1_CancelStopsTheExport()
+        public void CancelStopsTheExport()
         {
             using var prj = new Program.Tests.Importers.ImporterProject(nwd);
             var progress = Progress();
@@ -65,7 +65,7 @@ namespace Program.Tests.Navisworks
         }
 
         [Fact]
-        public void Job1_ASecondExportWhileOneRunsIsRefused()
+        public void ASecondExportWhileOneRunsIsRefused()
         {
             plugin.exportProgress = new navis::Evvirel.ProgressBar2(plugin, _ => { }, Progress());
             try
@@ -79,7 +79,7 @@ namespace Program.Tests.Navisworks
         }
 
         [Fact]
-        public void Job2_ClashesGoToTheHubAndAStatusChangeComesBack()
+        public void ClashesGoToTheHubAndAStatusChangeComesBack()
         {
             // The hub asks first for the clash list (RpcCheckClashes: the short pass), then for the clashes
             // with their cameras (RpcGetClashes: the full pass over the markers it got).
@@ -108,7 +108,7 @@ namespace Program.Tests.Navisworks
         }
 
         [Fact]
-        public void Job3_IssueCameraComesFromTheCurrentViewpoint()
+        public void IssueCameraComesFromTheCurrentViewpoint()
         {
             var camera = navis::Evvirel.Utils.GetCamera(1.0);
             var eye = doc.CurrentViewpoint.Value.Position;
@@ -119,7 +119,7 @@ namespace Program.Tests.Navisworks
         }
 
         [Fact]
-        public void Job3_IssueSectionPlanesAreClosedToABoxAroundTheModel()
+        public void IssueSectionPlanesAreClosedToABoxAroundTheModel()
         {
             // The view is cut by two planes across X just outside the model; no plane faces up or down.
             var box = doc.GetBoundingBox(false);
@@ -137,7 +137,7 @@ namespace Program.Tests.Navisworks
         }
 
         [Fact]
-        public void Job3_FromIssueAndFromClashSelectTheNamedItems()
+        public void FromIssueAndFromClashSelectTheNamedItems()
         {
             var duct = doc.Models.RootItemDescendantsAndSelf.Single(i => i.DisplayName == "Duct 400x300");
             // The issue's camera in the viewer's axes (x -> -x, z -> -y, y -> z) and in feet: at (4, -6, 2) ft looking along +Y.

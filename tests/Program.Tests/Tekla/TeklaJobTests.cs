@@ -88,7 +88,7 @@ namespace Program.Tests.TeklaJobs
         }
 
         class StringRow { public string Value { get; set; } }
-        public void Job1_ExportThroughOnExport_WritesThePartsIntoTheProject()
+        public void ExportThroughOnExport_WritesThePartsIntoTheProject()
         {
             var target = NewProject();
             var args = new ExportArgs { project_folder_name = target.folder, project_revision_id = target.revId, document_cad_id = target.docId,
@@ -101,7 +101,7 @@ namespace Program.Tests.TeklaJobs
             Assert.Equal(0, ExportArgs.Deserialize(reply).res);
             Assert.Equal(new[] { "S275", "S355" }, Values(target.folder, target.revId, target.docId, "Material").OrderBy(m => m));
         }
-        public void Job2_ViewsAndDrawingsAreListed()
+        public void ViewsAndDrawingsAreListed()
         {
             byte[] reply = null;
             plugin.Value.OnGetViews(null, null, r => reply = r);
@@ -136,7 +136,7 @@ namespace Program.Tests.TeklaJobs
                 File.WriteAllText(options, "<PdfPrintOptions />");
         }
 
-        public void Job2_ADrawingIsPrintedThroughTeklasPrinter_IntoTheProject()
+        public void ADrawingIsPrintedThroughTeklasPrinter_IntoTheProject()
         {
             InstallPrinter();
             var target = NewProject();
@@ -155,7 +155,7 @@ namespace Program.Tests.TeklaJobs
             // the printed drawing is closed again
             Assert.Null(new DrawingHandler().GetActiveDrawing());
         }
-        public void Job3_FromIssue_SelectsThePartNamedByItsIfcGuid_AndMovesTheCamera()
+        public void FromIssue_SelectsThePartNamedByItsIfcGuid_AndMovesTheCamera()
         {
             var ifcGuid = Evvirel.IfcGuidConversion.ConvertToIfcGuid(column.Identifier.GUID).value;
             var request = new vim.Switchback.From3d_Request
@@ -199,9 +199,9 @@ namespace Program.Tests.TeklaJobs
             jobs.RunJob(job);
         }
 
-        [Fact] public void Job1_ExportThroughOnExport_WritesThePartsIntoTheProject() => Run(nameof(TeklaJobs.Job1_ExportThroughOnExport_WritesThePartsIntoTheProject));
-        [Fact] public void Job2_ViewsAndDrawingsAreListed() => Run(nameof(TeklaJobs.Job2_ViewsAndDrawingsAreListed));
-        [Fact] public void Job2_ADrawingIsPrintedThroughTeklasPrinter_IntoTheProject() => Run(nameof(TeklaJobs.Job2_ADrawingIsPrintedThroughTeklasPrinter_IntoTheProject));
-        [Fact] public void Job3_FromIssue_SelectsThePartNamedByItsIfcGuid_AndMovesTheCamera() => Run(nameof(TeklaJobs.Job3_FromIssue_SelectsThePartNamedByItsIfcGuid_AndMovesTheCamera));
+        [Fact] public void ExportThroughOnExport_WritesThePartsIntoTheProject() => Run(nameof(TeklaJobs.ExportThroughOnExport_WritesThePartsIntoTheProject));
+        [Fact] public void ViewsAndDrawingsAreListed() => Run(nameof(TeklaJobs.ViewsAndDrawingsAreListed));
+        [Fact] public void ADrawingIsPrintedThroughTeklasPrinter_IntoTheProject() => Run(nameof(TeklaJobs.ADrawingIsPrintedThroughTeklasPrinter_IntoTheProject));
+        [Fact] public void FromIssue_SelectsThePartNamedByItsIfcGuid_AndMovesTheCamera() => Run(nameof(TeklaJobs.FromIssue_SelectsThePartNamedByItsIfcGuid_AndMovesTheCamera));
     }
 }
