@@ -150,7 +150,7 @@ namespace Program.Tests.Acad
                     viewer.Quit();
                 }
             }
-            // the domains stay (see Job4)
+            // the domains stay (see ExportAndNightCommandsGoToTheHub_AndTheHubsExportWritesTheDrawing)
             GC.KeepAlive(domain);
         }
 
