@@ -1,4 +1,4 @@
-// The constructor of Button, which the four ribbon buttons call; the first commit names it but does not hold it.
+// The constructor of Button, which the four ribbon buttons call; written from its callers, as its source is missing.
 using System.Drawing;
 using Inventor;
 

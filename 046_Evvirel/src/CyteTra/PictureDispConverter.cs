@@ -1,4 +1,4 @@
-// PictureDispConverter, which the add-in calls to hand its icons to Inventor; the first commit names it but does not hold it.
+// PictureDispConverter, which the add-in calls to hand its icons to Inventor; written from its callers, as its source is missing.
 using System.Drawing;
 
 namespace CyteTra

@@ -1,4 +1,4 @@
-// StandardAddInServer.Activate, which Inventor calls when it loads the add-in; the first commit names it but does not hold it
+// StandardAddInServer.Activate, which Inventor calls when it loads the add-in; written from its callers, as its source is missing
 // (nothing creates InventorPlugin without it).
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// The Inventor switchback provider IssueTracker creates (Evvirel.LIILS.INVENTOR.ProviderFactory); the first commit names it but does not hold it.
+// The Inventor switchback provider IssueTracker creates (Evvirel.LIILS.INVENTOR.ProviderFactory); written from its callers, as its source is missing.
 using vim.SearchProto;
 
 namespace Evvirel.LIILS.INVENTOR

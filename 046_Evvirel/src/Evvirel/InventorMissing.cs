@@ -1,4 +1,4 @@
-// Pieces of the Inventor add-in that the first commit names but does not hold, written from their callers.
+// Pieces of the Inventor add-in whose source is missing, written from their callers.
 using vim.SearchProto;
 
 namespace Evvirel
