@@ -1,4 +1,4 @@
-// Added for Mono: pipe ACLs (the PipeSecurity constructor) and WindowsIdentity.User are Windows-only;
+// Pipe ACLs (the PipeSecurity constructor) and WindowsIdentity.User are Windows-only;
 // Mono throws PlatformNotSupportedException / NotImplementedException on them. On Windows the
 // router keeps its ACLs (Authenticated Users on the main pipe, the service's own user on each
 // client's pipes) and SID check; elsewhere pipes get no ACL and the same-user check compares

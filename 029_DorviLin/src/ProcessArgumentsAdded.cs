@@ -1,4 +1,4 @@
-// Added for net48: stands in for .NET Core's ProcessStartInfo.ArgumentList, which net48 lacks.
+// Stands in for .NET Core's ProcessStartInfo.ArgumentList, which net48 lacks.
 // Each argument is quoted into ProcessStartInfo.Arguments with the rules that command-line parsing
 // on Windows (CommandLineToArgvW) and Mono's argument splitting both undo.
 using System.Diagnostics;
