@@ -278,8 +278,7 @@ namespace Inventor
         public bool CanBindKeyToObject(ref byte[] ReferenceKey, object KeyContext, out object Objects, out object MatchType)
         {
             MatchType = null;
-            bool ok = bound.TryGetValue(KeyToString(ref ReferenceKey), out Objects);
-            return ok;
+            return bound.TryGetValue(KeyToString(ref ReferenceKey), out Objects);
         }
         public void Register(byte[] key, object o) => bound[KeyToString(ref key)] = o;
     }

@@ -182,8 +182,7 @@ namespace Bentley.DgnPlatformNET.Elements
         }
         public static Element ToElement(DgnModel model, CurveVector curves, Element templateElement)
         {
-            var e = new ShapeElement(model, templateElement, curves.SelectMany(c => { var l = new List<DPoint3d>(); c.TryGetLineString(l); return l; }).ToArray());
-            return e;
+            return new ShapeElement(model, templateElement, curves.SelectMany(c => { var l = new List<DPoint3d>(); c.TryGetLineString(l); return l; }).ToArray());
         }
     }
 }
