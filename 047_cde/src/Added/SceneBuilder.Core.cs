@@ -117,7 +117,7 @@ public sealed partial class SceneBuilder
     private const double MAX_SCENE_RAD = 100000.0;
     // 16-bit index buffers of the combined meshes.
     private const int MaxCombineVertixesCount = 65535;
-    private const int MaxCombineIndexesCount = 65535 * 3;
+    private const int MaxCombineIndexesCount = MaxCombineVertixesCount * 3;
     // "All memory" request in MB; also the full 16-bit range the point cloud intensity maps from.
     private const int MEMORY_ALL = 65536;
     // Reserve kept free (MB, files) for a new issue.
