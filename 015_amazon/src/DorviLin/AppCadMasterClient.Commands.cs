@@ -1,5 +1,5 @@
 // The retry/cancel question of the CAD plug-ins' hub link, as 041's (AutoCAD) copy of AppCadMasterClient
-// has it (the Revit plug-in asks it when a disk write fails); the other commands are in Added/AppCadMasterClient.Commands.cs.
+// has it (the Revit plug-in asks it when a disk write fails); the other commands are in AppCadMasterClient.RibbonCommands.cs.
 using System.Threading;
 
 namespace DorviLin;

@@ -1,4 +1,4 @@
-// Written for the build: ralveto.Utils scheduler-state helpers (kept apart from Added/Utils.cs,
+// Written for the build: ralveto.Utils scheduler-state helpers (kept apart from Utils.Common.cs,
 // since SchedulerState builds with the cluster): the state is a DWORD "SchedulerState" in the
 // product settings, read through RegGetDword.
 using System;

@@ -763,7 +763,7 @@ namespace amazon.lib.CDE
 
     public partial class SharePoint
     {
-#if SHAREPOINT_LIBRARIES_CACHE_STEP // out of the build: a repeat of RequestLibraries in SharePoint.2.cs, the copy that requests the pages (its cache step is doAnswer_all, src/amazon/lib/Added/SharePoint.Requests.cs)
+#if SHAREPOINT_LIBRARIES_CACHE_STEP // out of the build: a repeat of RequestLibraries in SharePoint.2.cs, the copy that requests the pages (its cache step is doAnswer_all, src/amazon/lib/CDE/SharePoint.Requests.cs)
         public void RequestLibraries(
             Project project,
             string hostName,
