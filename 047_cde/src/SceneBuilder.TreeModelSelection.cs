@@ -134,7 +134,7 @@ public sealed partial class SceneBuilder {
 			}
 		}
 
-#if REPEAT_OF_SETSELECTIONASYNCINTERNAL // older copy of setSelectionAsyncInternal in SceneBuilder.TreeModelSetSelection.cs (the one built, through SetSelectionAsync in Added/vfa.cs: a selector per drawable part)
+#if REPEAT_OF_SETSELECTIONASYNCINTERNAL // older copy of setSelectionAsyncInternal in SceneBuilder.TreeModelSetSelection.cs (the one built, through SetSelectionAsync in SceneBuilder.Overloads.cs: a selector per drawable part)
 		/// <summary>
 		/// Selects by selection box across all factories on a worker thread. It stops at the first
 		/// factory that does not report Ok, so later factories are left untouched.

@@ -1,5 +1,5 @@
 /* Stand-in for the native StreamVIM library the viewer's SceneBuilder calls (DllImport "StreamVIM",
-   047_cde/src/Added/SceneBuilder.Core.cs, FileMapManager.cs, Fragment.CombineMemAndPointCloud.cs). It maps the project's blob files
+   047_cde/src/SceneBuilder.Core.cs, FileMapManager.cs, Fragment.CombineMemAndPointCloud.cs). It maps the project's blob files
    (on the file descriptors the managed FileStreams hand over), copies from the mapping, and tests rays against
    and reads triangles of the fragments stored there in the standard mesh format (float xyz vertices, then 16-bit
    indices, after the fragment's tree block; see 033's CadPartRegular); hands out the fragments' arrays and reads

@@ -138,7 +138,7 @@ namespace Program.Tests.Vimexp
                 using (var db = new SQLite.SQLiteConnection(dbFile))
                     stored = db.Table<Attrib>().ToList().First(a => a.name == "evvirel_node_type");
 
-                // As a clash rule's both-property ignore looks the attribute up (047 vfb): by category user name only.
+                // As a clash rule's both-property ignore looks the attribute up (047 SceneBuilder.ClashRunSteps.cs): by category user name only.
                 Assert.True(ralveto.Project.Props5.DBConnection.Open(part, null, false, out var dbc).IsOk);
                 using (dbc)
                 {
