@@ -325,20 +325,20 @@ namespace GarveNia
                     var vv = new vim.Vector3d();
 
                     vim.Vector3 c = CommonUtils.ToVector3(color);
-                    // AddLineSurface asks md for mesh data for the line material. md closes any
+                    // AddLineSurface asks LineMeshData for mesh data for the line material. LineMeshData closes any
                     // open triangle mesh first, so lines never share a mesh with faces.
-                    md(scene.CreateMaterial("line", 0, c)).AddLineSurface<MeshComponent, XYZ>(scene, curvePoints, ref c, p => CommonUtils.ToSVector3d(p, ref vv));
+                    LineMeshData(scene.CreateMaterial("line", 0, c)).AddLineSurface<MeshComponent, XYZ>(scene, curvePoints, ref c, p => CommonUtils.ToSVector3d(p, ref vv));
                 }
             }
             else
             {
                 var geoms = element.get_Geometry(_geomOption);
-                scene.ProcessGeomElement(geoms, elemInfo, md, true);
+                scene.ProcessGeomElement(geoms, elemInfo, LineMeshData, true);
             }
 
             scene.RevitStats.TmProcessLines += scene.stats._sw.ElapsedMilliseconds - sw;
 
-            vim.Vimexp2.MeshData md(vim.Vimexp2.SceneMaterial mat)
+            vim.Vimexp2.MeshData LineMeshData(vim.Vimexp2.SceneMaterial mat)
             {
                 // With submeshes written as nodes, the line material becomes the current material
                 // so the submesh node is named after it.
