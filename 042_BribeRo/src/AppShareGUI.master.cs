@@ -61,7 +61,7 @@ public partial class AppShareGUIMaster : AppMasterClient, IDirectImportSupporter
 			}
 		}
 
-#if false // repeat of ExportLink.ExecLink in AppShareGUIMaster.ExportLinkExec.cs (the state-machine copy the link handlers call)
+#if false // repeat of ExportLink.ExecLink in AppShareGUIMaster.5.cs (the state-machine copy the link handlers call)
 		internal async Task<ResultExport> ExportLinkAsync(bool collectSwitchbackLink)
 		{
 			Log.Write("Collect cad errors for \"" + requestCad + "\"");

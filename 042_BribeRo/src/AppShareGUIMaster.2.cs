@@ -534,7 +534,7 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
 
 #else
     // The hub hands a plug-in's requests over as MsgArg (asInt: the CAD's peer id, asBool: night, asStrings: the project);
-    // the handlers that read them are the do* ones of AppShareGUIMaster.AnswerExportRequests.cs.
+    // the handlers that read them are the do* ones of AppShareGUIMaster.13.cs.
     public void rpcRequestExport(AppCommon from, byte[] data, Action<byte[]> answer) => doExportRegularOrNight(data, answer);
 
     public void rpcRequestProjectLink(AppCommon from, byte[] data, Action<byte[]> answer) => doExportLinkAndOpenViewer(data, answer);

@@ -471,7 +471,7 @@ namespace BribeRo
         }
 
 #else
-        // The tree's update of a local or pulled project is AppShareGUIMaster.UpdateProject.cs's updateProject.
+        // The tree's update of a local or pulled project is AppShareGUIMaster.11.cs's updateProject.
         void tryUpdate(ProjectReference projectReference, bool isClashesOrMarkers, System.Action<RPC.Result, ResultInfo, ProgressAsyncInterface, Project> answer, bool skipRevisionUpdate = false)
             => _ = updateProject(projectReference, skipRevisionUpdate, isClashesOrMarkers, answer);
 #endif

@@ -214,7 +214,7 @@ namespace BribeRo
             }
 
 #pragma warning restore S3776
-#if false // written for another host's file description (MsgArgCadFileDesc, JBException codes, clash-code licences); the export options are asked in AppShareGUIMaster.ExportOptions.cs
+#if false // written for another host's file description (MsgArgCadFileDesc, JBException codes, clash-code licences); the export options are asked in share2.cs
             /// <summary>
             /// Asks the CAD host for its file description and deals with its read result;
             /// initParams false skips reapplying params on the recursive retries.
@@ -369,7 +369,7 @@ namespace BribeRo
                     });
             }
 #pragma warning restore S3776
-#if false // written for another host's file description (MsgArgCadFileDesc, JBException codes); the night options are asked in AppShareGUIMaster.ExportOptions.cs
+#if false // written for another host's file description (MsgArgCadFileDesc, JBException codes); the night options are asked in share2.cs
             /// <summary>
             /// Night export asks nothing of the user: the params are built up front, and only OK, a
             /// name mismatch or stats already sent count as success.

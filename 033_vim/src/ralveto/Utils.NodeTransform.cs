@@ -1,4 +1,4 @@
-// Written for the build: the ralveto.Utils helper the share GUI's far-scene check calls (042 AppShareGUIMaster.ExportBase.cs
+// Written for the build: the ralveto.Utils helper the share GUI's far-scene check calls (042 AppShareGUIMaster.4.cs
 // checkFarScene: a scene's root node placed at the scene centre, a node moved to its box origin).
 using vim;
 

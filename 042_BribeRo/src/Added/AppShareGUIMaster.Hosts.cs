@@ -1,6 +1,6 @@
 // Written for 042 (declared nowhere in the tree): the master's state for the helper modes the hub starts it in
 // (preview renderer, uploader, import scheduler, script commands), the exit codes of those modes, and the small
-// types AppShareGUIMaster.RpcRequests.cs uses. Members are the ones the master's files use.
+// types AppShareGUIMaster.2.cs uses. Members are the ones the master's files use.
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;

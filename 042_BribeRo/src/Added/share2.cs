@@ -1,5 +1,5 @@
 // Written for 042 (declared nowhere in the tree): the master's members its export handlers
-// (AppShareGUIMaster.AnswerExportRequests.cs) use, and the regular/night export's option steps (ExportRegularOrNight.cs
+// (AppShareGUIMaster.13.cs) use, and the regular/night export's option steps (ExportRegularOrNight.cs
 // holds another host's versions of them, out of the build) shown on the markers window's tabs.
 using System;
 using System.Runtime.InteropServices;
