@@ -598,7 +598,7 @@ public class GUIMarkerChat : MonoBehaviour, iMarkerPanel, IChatItemsClickHandler
 		listBuilder.SetDirty();
 	}
 	
-	private IEnumerator ScrollToBottomNextFrame()
+	private IEnumerator dcb() // delayed call back
 	{
 		yield return null;
 		scrollView.SetBottomOffset(0);
@@ -609,7 +609,7 @@ public class GUIMarkerChat : MonoBehaviour, iMarkerPanel, IChatItemsClickHandler
 	{
 		if (repositionCoroutine != null) 
 			return;
-		repositionCoroutine = coroutinesHolder.StartCoroutine(ScrollToBottomNextFrame());
+		repositionCoroutine = coroutinesHolder.StartCoroutine(dcb());
 	}
 
 	private void ScrollToBottom()

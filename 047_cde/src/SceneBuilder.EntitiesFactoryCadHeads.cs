@@ -24,11 +24,11 @@ public sealed partial class SceneBuilder
     {
 
         [StructLayout(LayoutKind.Auto)]
-        internal struct MergeContext
+        internal struct big
         {
             public List<SceneBuilder.VisualOperation> res;
             public List<SceneBuilder.VisualOperation> vops;
-            public TreeModelScene model;
+            public TreeModelScene khn;
         };
 
         private enum RoomDataErrorCode

@@ -49,28 +49,28 @@ public sealed partial class SceneBuilder
         public override string ToString()
         {
             StringBuilder sb = new StringBuilder();
-            Action<string> appendName = delegate (string str) {
+            Action<string> foo = delegate (string str) {
                 if (sb.Length > 0)
                     sb.Append(", ");
                 sb.Append(str);
             };
 
             if (Selection)
-                appendName("Selection");
+                foo("Selection");
             if (PostSelection)
-                appendName("PostSelection");
+                foo("PostSelection");
             if (Hidden)
-                appendName("Hidden");
+                foo("Hidden");
             if (Color)
-                appendName("Color");
+                foo("Color");
             if (Transparency)
-                appendName("Transparency");
+                foo("Transparency");
             if (Require)
-                appendName("Require");
+                foo("Require");
             if (LastInteracted)
-                appendName("LastInteracted");
+                foo("LastInteracted");
             if (SelectionHeads)
-                appendName("SelectionHeads");
+                foo("SelectionHeads");
 
             return sb.ToString();
         }

@@ -167,7 +167,7 @@ namespace vim {
                 }
             }
 
-            private void StoreFailedOperation(SMarkerOperation op)
+            private void dik(SMarkerOperation op)
             {
                 if (project == null || project.IsDisposed)
                     return;

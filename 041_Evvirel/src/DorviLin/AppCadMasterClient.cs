@@ -859,13 +859,13 @@ namespace DorviLin
             isCmdBusy = true; // set pre-busy for deal with connection sequenced timeout
             if (ServiceClient.Singleton.IsConnected)
             {
-                runCmd(true);
+                cd(true);
             }
             else
             {
-                ServiceClient.Singleton.Begin(60, true, runCmd);
+                ServiceClient.Singleton.Begin(60, true, cd);
             }
-            void runCmd(bool connected)
+            void cd(bool connected)
             {
                 try
                 {

@@ -12,7 +12,7 @@ namespace aux
 	{
 		private T _prop;
 
-		protected readonly IEqualityComparer<T> _comparer;
+		protected readonly IEqualityComparer<T> bxp;
 
 		public T Value
 		{
@@ -24,7 +24,7 @@ namespace aux
 
 				// Compares with the supplied comparer, so a custom comparer decides what counts as
 				// a change.
-				if (!_comparer.Equals(oldVal, _prop))
+				if (!bxp.Equals(oldVal, _prop))
 				{
 					OnChanged?.Invoke(_prop);
 				}
@@ -35,7 +35,7 @@ namespace aux
 
 		public EventedPropertyGet(T defaultVal = default(T), IEqualityComparer<T> comparer = null)
 		{
-			_comparer = comparer ?? EqualityComparer<T>.Default;
+			bxp = comparer ?? EqualityComparer<T>.Default;
 			_prop = defaultVal;
 		}
 

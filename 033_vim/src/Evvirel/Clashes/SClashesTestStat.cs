@@ -18,115 +18,115 @@ namespace Evvirel.Clashes
         /// inspecting a value.
         /// </summary>
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int clashesNew;
+        private int apn;
         public int ClashesNew
         {
-            get { return clashesNew; }
-            set { clashesNew = value; }
+            get { return apn; }
+            set { apn = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int clashesClashing;
+        private int apo;
         public int ClashesClashing
         {
-            get { return clashesClashing; }
-            set { clashesClashing = value; }
+            get { return apo; }
+            set { apo = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int clashesResolved;
+        private int app;
         public int ClashesResolved
         {
-            get { return clashesResolved; }
-            set { clashesResolved = value; }
+            get { return app; }
+            set { app = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int groupsNew;
+        private int apq;
         public int GroupsNew
         {
-            get { return groupsNew; }
-            set { groupsNew = value; }
+            get { return apq; }
+            set { apq = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int groupsClashing;
+        private int apr;
         public int GroupsClashing
         {
-            get { return groupsClashing; }
-            set { groupsClashing = value; }
+            get { return apr; }
+            set { apr = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int groupsResolved;
+        private int aps;
         public int GroupsResolved
         {
-            get { return groupsResolved; }
-            set { groupsResolved = value; }
+            get { return aps; }
+            set { aps = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int groupsReviewed;
+        private int apt;
         public int GroupsReviewed
         {
-            get { return groupsReviewed; }
-            set { groupsReviewed = value; }
+            get { return apt; }
+            set { apt = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int issue;
+        private int apu;
         public int Issue
         {
-            get { return issue; }
-            set { issue = value; }
+            get { return apu; }
+            set { apu = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int notIssue;
+        private int apv;
         public int NotIssue
         {
-            get { return notIssue; }
-            set { notIssue = value; }
+            get { return apv; }
+            set { apv = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int issueOpen;
+        private int apw;
         public int IssueOpen
         {
-            get { return issueOpen; }
-            set { issueOpen = value; }
+            get { return apw; }
+            set { apw = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int issueInprogress;
+        private int apx;
         public int IssueInprogress
         {
-            get { return issueInprogress; }
-            set { issueInprogress = value; }
+            get { return apx; }
+            set { apx = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int issueSolved;
+        private int apy;
         public int IssueSolved
         {
-            get { return issueSolved; }
-            set { issueSolved = value; }
+            get { return apy; }
+            set { apy = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int issueClosed;
+        private int apz;
         public int IssueClosed
         {
-            get { return issueClosed; }
-            set { issueClosed = value; }
+            get { return apz; }
+            set { apz = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int issueDeleted;
+        private int aqa;
         public int IssueDeleted
         {
-            get { return issueDeleted; }
-            set { issueDeleted = value; }
+            get { return aqa; }
+            set { aqa = value; }
         }
 
         /// <summary>
@@ -135,27 +135,27 @@ namespace Evvirel.Clashes
         /// </summary>
         public Guid ResultState;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int groupsNotReviewed;
+        private int aqb;
         public int GroupsNotReviewed
         {
-            get { return groupsNotReviewed; }
-            set { groupsNotReviewed = value; }
+            get { return aqb; }
+            set { aqb = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int groupsApproved;
+        private int aqc;
         public int GroupsApproved
         {
-            get { return groupsApproved; }
-            set { groupsApproved = value; }
+            get { return aqc; }
+            set { aqc = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int groupsOnHold;
+        private int aqd;
         public int GroupsOnHold
         {
-            get { return groupsOnHold; }
-            set { groupsOnHold = value; }
+            get { return aqd; }
+            set { aqd = value; }
         }
 
         /// <summary>
