@@ -56,11 +56,15 @@ namespace Program.Tests.Acad
         readonly HubFixture hub;
         public AutoCADHubTests(HubFixture hub) => this.hub = hub;
 
-        static AppServer WaitForAutoCAD()
+        static AppServer[] AutoCADApps() => ServiceServer.Singleton.apps.ToArray().Where(a => a.config?.type == AppType.Autocad).ToArray();
+
+        /// <summary>The AutoCAD that joined the hub after <paramref name="before"/> was taken (another test's, which
+        /// has left, may still be listed while the hub has not yet seen it go).</summary>
+        static AppServer WaitForAutoCAD(AppServer[] before)
         {
             for (int i = 0; i < 500; i++)
             {
-                var app = ServiceServer.Singleton.apps.ToArray().FirstOrDefault(a => a.config?.type == AppType.Autocad);
+                var app = AutoCADApps().FirstOrDefault(a => !before.Contains(a));
                 if (app != null) return app;
                 Thread.Sleep(20);
             }
@@ -74,8 +78,9 @@ namespace Program.Tests.Acad
             try
             {
                 var acadApp = (AcadInDomain)domain.CreateInstanceAndUnwrap(typeof(AcadInDomain).Assembly.FullName, typeof(AcadInDomain).FullName);
+                var before = AutoCADApps();
                 Assert.True(acadApp.Start(), "the plug-in did not join the hub");
-                var cad = WaitForAutoCAD();
+                var cad = WaitForAutoCAD(before);
                 Assert.NotNull(cad);
 
                 foreach (var command in new[] { "EvvirelExport5", "NightSchedule5" })
@@ -113,8 +118,9 @@ namespace Program.Tests.Acad
             using (ShareGui.Installed())
             {
                 var acadApp = (AcadInDomain)domain.CreateInstanceAndUnwrap(typeof(AcadInDomain).Assembly.FullName, typeof(AcadInDomain).FullName);
+                var before = AutoCADApps();
                 Assert.True(acadApp.Start(), "the plug-in did not join the hub");
-                var cad = WaitForAutoCAD();
+                var cad = WaitForAutoCAD(before);
                 Assert.NotNull(cad);
                 // Sheet1 on A2 landscape; Layout1 keeps its ISO A3 (420 x 297 mm)
                 acadApp.SetPaper("Sheet1", "ISO_full_bleed_A2_(594.00_x_420.00_MM)");
