@@ -11,7 +11,7 @@ namespace BribeRo
     public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDirectImportSupporter, vim.ViewerRpc.IAsyncImportSupporter
     {
 #if false // the compiler's closure class of updateProject (AppShareGUIMaster.11.cs builds those lambdas: the project update and head-scene callbacks) and of a clash import the tree does not hold; nothing creates it
-        private sealed partial class cl
+        private sealed partial class UpdateProjectState
         {
             internal void OnProjectUpdated()
             {           

@@ -371,6 +371,6 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
 		/// A CAD qualifies when the user may edit it or create 2D in it, the same filter as the
 		/// scene list in SelectSceneAsync.
 		/// </summary>
-		private bool uf(ralveto.Project.Cad c) => Project.IsEnableEdit(c) || Project.IsEnableCreate2d(c);
+		private bool IsEditableCad(ralveto.Project.Cad c) => Project.IsEnableEdit(c) || Project.IsEnableCreate2d(c);
 	}
 }

@@ -789,7 +789,7 @@ public class GUICreateIssueMarkup : MonoBehaviour,
         // Components from 0 up to but not including 2 are raised to 2, so a zero-width drag still
         // shows a visible frame. A size of (0.5, 10) becomes (2, 10). Negative values are left
         // unchanged.
-        void cxt(ref Vector2 vector) {
+        void EnsureMinSize(ref Vector2 vector) {
             if (vector.x >= 0 && vector.x < 2) {
                 vector.x = 2;
             }
@@ -799,8 +799,8 @@ public class GUICreateIssueMarkup : MonoBehaviour,
             }
         }
 
-        cxt(ref position);
-        cxt(ref size);
+        EnsureMinSize(ref position);
+        EnsureMinSize(ref size);
 
         SelectingArea.setPositionAndSize(new Rect(
             position,

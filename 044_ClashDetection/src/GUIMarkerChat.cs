@@ -598,7 +598,7 @@ public class GUIMarkerChat : MonoBehaviour, iMarkerPanel, IChatItemsClickHandler
 		listBuilder.SetDirty();
 	}
 	
-	private IEnumerator dcb() // delayed call back
+	private IEnumerator ScrollToBottomNextFrame()
 	{
 		yield return null;
 		scrollView.SetBottomOffset(0);
@@ -609,7 +609,7 @@ public class GUIMarkerChat : MonoBehaviour, iMarkerPanel, IChatItemsClickHandler
 	{
 		if (repositionCoroutine != null) 
 			return;
-		repositionCoroutine = coroutinesHolder.StartCoroutine(dcb());
+		repositionCoroutine = coroutinesHolder.StartCoroutine(ScrollToBottomNextFrame());
 	}
 
 	private void ScrollToBottom()

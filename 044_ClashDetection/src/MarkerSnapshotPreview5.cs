@@ -336,7 +336,7 @@ public class MarkerSnapshotPreview5 : MonoBehaviour {
                 if (markupsUnpacked.Any()) {
                     markupsDrawer.Visible = true;
                     markupsDrawer.Refresh(() => {
-                        ddr(markupsUnpacked);
+                        AddMarkups(markupsUnpacked);
                     }, null, imageGestures.GetRect(), null);
 
                     CheckForBetterHorisontalPosition(marginRight);
@@ -395,7 +395,7 @@ public class MarkerSnapshotPreview5 : MonoBehaviour {
     }
 
     //--------------Markups--------------
-    private void ddr(List<markup.IRawData> data) {
+    private void AddMarkups(List<markup.IRawData> data) {
         if (data != null) {
             foreach (var item in data) {
                 var drawbleMarkup = item.GetDrawbleMarkup();

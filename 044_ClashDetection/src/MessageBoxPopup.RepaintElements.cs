@@ -9,9 +9,9 @@ public sealed partial class MessageBoxPopup
     {
         var type = context.HeaderContext?.Type;
         titleElement.Title = context.HeaderContext?.Caption ?? string.Empty;
-        titleElement.LabelColor = ctr(type);
-        iconElement.color = cts(type);
-        iconElement.Image = ctt(type);
+        titleElement.LabelColor = TitleColor(type);
+        iconElement.color = IconColor(type);
+        iconElement.Image = HeaderIcon(type);
 
         RepaintButton(decision1Button, context.Button1);
         RepaintButton(decision2Button, context.Button2);

@@ -586,7 +586,7 @@ IMessageBoxPopup, IMessageBoxAsync, IMessageBoxWithRememberedChoiceAsync
     /// <summary>
     /// A null or unmapped header type falls through to NoneColor.
     /// </summary>
-    private UnityEngine.Color ctr(eMessageBoxHeaderType? type) =>
+    private UnityEngine.Color TitleColor(eMessageBoxHeaderType? type) =>
         type switch
         {
             eMessageBoxHeaderType.Info => colorScheme.InformationColor,
@@ -600,7 +600,7 @@ IMessageBoxPopup, IMessageBoxAsync, IMessageBoxWithRememberedChoiceAsync
     /// Information uses the confirmation colour here, and the default case is EmptyColor rather
     /// than NoneColor.
     /// </summary>
-    private UnityEngine.Color cts(eMessageBoxHeaderType? type) =>
+    private UnityEngine.Color IconColor(eMessageBoxHeaderType? type) =>
         type switch
         {
             eMessageBoxHeaderType.Info => colorScheme.ConfirmationColor,
@@ -613,7 +613,7 @@ IMessageBoxPopup, IMessageBoxAsync, IMessageBoxWithRememberedChoiceAsync
     /// <summary>
     /// Warning shares the information icon; a null or unmapped type gets EmptyIcon.
     /// </summary>
-    private UnityEngine.Texture2D ctt(eMessageBoxHeaderType? type) =>
+    private UnityEngine.Texture2D HeaderIcon(eMessageBoxHeaderType? type) =>
         type switch
         {
             eMessageBoxHeaderType.Info => colorScheme.InformationIcon,

@@ -543,7 +543,7 @@ public abstract class AppEntryPointBase : MonoBehaviour
 
     private void HandleLog(string logString, string stackTrace, LogType logType)
     {
-        // Messages starting with "amazon.lib:" were written by brt from Log output. Dropping them
+        // Messages starting with "amazon.lib:" were written by WriteToUnityConsole from Log output. Dropping them
         // here stops the same text from going back into Log.
         if (logString.StartsWith(logAmazonLibKey))
         {
@@ -587,7 +587,7 @@ public abstract class AppEntryPointBase : MonoBehaviour
         Log.Flush();
     }
 
-    internal static void brt(string message)
+    internal static void WriteToUnityConsole(string message)
     {
         try
         {
@@ -649,11 +649,11 @@ public abstract class AppEntryPointBase : MonoBehaviour
 
                 if (mainThreadId == Thread.CurrentThread.ManagedThreadId)
                 {
-                    brt(message);
+                    WriteToUnityConsole(message);
                 }
                 else
                 {
-                    MainThreadActions.Add(() => brt(message));
+                    MainThreadActions.Add(() => WriteToUnityConsole(message));
                 }
             };
         }

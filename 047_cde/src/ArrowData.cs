@@ -21,7 +21,7 @@ public struct IssueAndMarkups
 
 public struct IssueAndMarkupsPack
 {
-  MarkerComponent bup;
+  MarkerComponent markerComponent;
   markup.IMarkupsPack pack;
 
   /// <summary>
@@ -32,8 +32,8 @@ public struct IssueAndMarkupsPack
   }
 
   public MarkerComponent marker {
-    readonly get => bup;
-    private set => bup = value;
+    readonly get => markerComponent;
+    private set => markerComponent = value;
   }
 
   public IssueAndMarkupsPack(MarkerComponent marker, markup.IMarkupsPack pack)

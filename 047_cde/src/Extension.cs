@@ -147,7 +147,7 @@ public static class Extension {
         }
         return r;
     }
-    internal static ralveto.Vector4d bwn(in Vector4 v) { return new ralveto.Vector4d(v.x, v.y, v.z, v.w); }
+    internal static ralveto.Vector4d ToVector4d(in Vector4 v) { return new ralveto.Vector4d(v.x, v.y, v.z, v.w); }
     /// <summary>
     /// The basis vectors become columns and the origin becomes the fourth column, in Unity's
     /// column-vector convention. Doubles are narrowed to float, so large coordinates lose
@@ -175,13 +175,13 @@ public static class Extension {
 
     public static ralveto.Matrix4x4d ToMatrix4x4d(this Matrix4x4 objMatrix) {
         var rObjMatrix = ralveto.Matrix4x4d.identity;
-        var column = bwn(objMatrix.GetColumn(0));
+        var column = ToVector4d(objMatrix.GetColumn(0));
         rObjMatrix.SetColumn(0, ref column);
-        column = bwn(objMatrix.GetColumn(1));
+        column = ToVector4d(objMatrix.GetColumn(1));
         rObjMatrix.SetColumn(1, ref column);
-        column = bwn(objMatrix.GetColumn(2));
+        column = ToVector4d(objMatrix.GetColumn(2));
         rObjMatrix.SetColumn(2, ref column);
-        column = bwn(objMatrix.GetColumn(3));
+        column = ToVector4d(objMatrix.GetColumn(3));
         rObjMatrix.SetColumn(3, ref column);
         return rObjMatrix;
     }

@@ -397,7 +397,7 @@ public sealed partial class SceneBuilder
 		/// </summary>
 		private bool IsTopBottom(TestRuleFlags val) => (((int)optTestTypeFlags) & (int)(TestRuleFlags.TopToTop | TestRuleFlags.BottomToBottom)) == (int)val;
 
-		internal static IEnumerable<TestRuleFlags> fck(ClashesPairRules THIS)
+		internal static IEnumerable<TestRuleFlags> ActiveFlags(ClashesPairRules THIS)
 		{
 			// The position flags are listed only for the clearance above/below tests; the other
 			// flags are listed for any type.
@@ -434,7 +434,7 @@ public sealed partial class SceneBuilder
 			sb.Append($"type={((TestTypeEnum)TestType)}{(IsCollideAsFirstObject ? "(CollideAsFirstObject)" : "")}, flags=");
 			if (DublicateOpt != 0)
 				sb.Append((TestRuleFlags)DublicateOpt);
-			sb.Append(String.Join("|", fck(this)));
+			sb.Append(String.Join("|", ActiveFlags(this)));
 			// The cast to short shows only the low 16 bits of the flags.
 			sb.Append($" (0x{(short)optTestTypeFlags:X})");
 			return sb.ToString();

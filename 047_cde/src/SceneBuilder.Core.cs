@@ -160,11 +160,11 @@ public sealed partial class SceneBuilder
     private partial class TreeModelScene
     {
         // mergeVisualOperations' comparer: are the cached and the requested operations of these kinds
-        // the same (kind, selection and, with checkColor, colour)? The walk itself is fce.
+        // the same (kind, selection and, with checkColor, colour)? The walk itself is CompareVisualOperations.
         private bool SelectedStatesComparer(HashSet<VisualOperationEnum> VOs, bool checkColor)
         {
-            var a = new big { khn = this };
-            return fce(VOs, checkColor, ref a);
+            var context = new MergeContext { model = this };
+            return CompareVisualOperations(VOs, checkColor, ref context);
         }
     }
 

@@ -24,11 +24,11 @@ public sealed partial class SceneBuilder
     {
 
         [StructLayout(LayoutKind.Auto)]
-        internal struct big
+        internal struct MergeContext
         {
             public List<SceneBuilder.VisualOperation> res;
             public List<SceneBuilder.VisualOperation> vops;
-            public TreeModelScene khn;
+            public TreeModelScene model;
         };
 
         private enum RoomDataErrorCode

@@ -49,28 +49,28 @@ public sealed partial class SceneBuilder
         public override string ToString()
         {
             StringBuilder sb = new StringBuilder();
-            Action<string> foo = delegate (string str) {
+            Action<string> appendName = delegate (string str) {
                 if (sb.Length > 0)
                     sb.Append(", ");
                 sb.Append(str);
             };
 
             if (Selection)
-                foo("Selection");
+                appendName("Selection");
             if (PostSelection)
-                foo("PostSelection");
+                appendName("PostSelection");
             if (Hidden)
-                foo("Hidden");
+                appendName("Hidden");
             if (Color)
-                foo("Color");
+                appendName("Color");
             if (Transparency)
-                foo("Transparency");
+                appendName("Transparency");
             if (Require)
-                foo("Require");
+                appendName("Require");
             if (LastInteracted)
-                foo("LastInteracted");
+                appendName("LastInteracted");
             if (SelectionHeads)
-                foo("SelectionHeads");
+                appendName("SelectionHeads");
 
             return sb.ToString();
         }

@@ -841,7 +841,7 @@ public sealed partial class SceneBuilder
     {
         System.Threading.CancellationTokenRegistration registration;
 
-        void fcp()
+        void OnTokenCanceled()
         {
             SceneBuilder.Instance?.TreeModel.RequestCancel(this);
         }
@@ -851,7 +851,7 @@ public sealed partial class SceneBuilder
             // Cancelling the external token forwards a cancel request to TreeModel for this token.
             // Dispose unregisters it. This must happen, or the callback keeps a reference to this
             // token.
-            registration = token.Register(fcp);
+            registration = token.Register(OnTokenCanceled);
         }
 
         public void Dispose()

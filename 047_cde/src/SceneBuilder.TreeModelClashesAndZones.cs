@@ -640,8 +640,8 @@ public sealed partial class SceneBuilder
         /// </summary>
         /// <param name="VOs">VisualOperations list for merge</param>
         /// <param name="checkColor">Check color params for ColorizeByGroup VO</param>
-        /// <param name="a">TreeModelScene instance context</param>
-        bool fce(HashSet<VisualOperationEnum> VOs, bool checkColor, ref big a)
+        /// <param name="context">TreeModelScene instance context</param>
+        bool CompareVisualOperations(HashSet<VisualOperationEnum> VOs, bool checkColor, ref MergeContext context)
         {
             // Compares the VO sequences pairwise: the one before and the current one. The merge is
             // allowed only when both have the same length, type, colour and selection, and when
@@ -767,13 +767,13 @@ public sealed partial class SceneBuilder
         /// обозначение VO которые могут участвовать в слиянии
         /// </summary>
         /// <param name="VOs">VisualOperations list for merge</param>
-        /// <param name="a">TreeModelScene instance context</param>
-        void fcf(HashSet<VisualOperationEnum> VOs, ref TreeModelScene.big a)
+        /// <param name="context">TreeModelScene instance context</param>
+        void MarkMergeableOperations(HashSet<VisualOperationEnum> VOs, ref TreeModelScene.MergeContext context)
         {
-            int vo_count = a.vops.Count;
+            int vo_count = context.vops.Count;
             for (int i = 0; i < vo_count; i++)
             {
-                if (VOs.Contains(a.vops[i].Op))
+                if (VOs.Contains(context.vops[i].Op))
                 {
                     mergeVO.cur.ignore_list[i] = true;
                 }
@@ -783,17 +783,17 @@ public sealed partial class SceneBuilder
         /// Копирование VO для дальнейшей обработки
         /// </summary>
         /// <param name="count">Count ORIGINAL VO</param>
-        /// <param name="a">TreeModelScene instance context</param>
-        void fcg(int count, ref TreeModelScene.big a)
+        /// <param name="context">TreeModelScene instance context</param>
+        void CopyOriginalOperations(int count, ref TreeModelScene.MergeContext context)
         {
             // The copy is made only once, the first time it is needed, and later calls keep that
             // first copy.
-            if (a.res == null)
+            if (context.res == null)
             {
-                a.res = new List<VisualOperation>();
+                context.res = new List<VisualOperation>();
                 for (int i = 0; i < count; i++)
                 {
-                    a.res.Add(a.vops[i]);
+                    context.res.Add(context.vops[i]);
                 }
             }
         }
@@ -802,8 +802,8 @@ public sealed partial class SceneBuilder
         /// </summary>
         /// <param name="s0">Selection 0</param>
         /// <param name="s1">Selection 1</param>
-        /// <param name="a">TreeModelScene instance context</param>
-        bool fch(SmartSelection s0, SmartSelection s1, ref TreeModelScene.big a)
+        /// <param name="context">TreeModelScene instance context</param>
+        bool SelectionsEqual(SmartSelection s0, SmartSelection s1, ref TreeModelScene.MergeContext context)
         {
             if (s0 == s1)
                 return true;

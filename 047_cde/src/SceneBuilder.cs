@@ -298,11 +298,11 @@ public sealed partial class SceneBuilder {
     }
 
     /// <summary>
-    /// The search state of restoreClashEntity: fcq is called for each BVH leaf overlapping the
+    /// The search state of restoreClashEntity: CheckLeaf is called for each BVH leaf overlapping the
     /// stored center and keeps the object of this side whose box matches the stored one within
     /// epsilon on every axis and whose mesh hash is the stored one; of several, the closest box.
     /// </summary>
-    private sealed class wc {
+    private sealed class RestoreClashSearch {
         public InstanceCadPartRegular instRegular;
         public QuantizedBvh bvh;
         public Vector3 min, max, epsilon;
@@ -311,7 +311,7 @@ public sealed partial class SceneBuilder {
         public float objIndxDelta;
         public ralveto.Project.Props5.ArrayStates states;
 
-        public void fcq(int nodeIndex, ref QuantizedBvh.Node node, int subPart, int triangleIndex) {
+        public void CheckLeaf(int nodeIndex, ref QuantizedBvh.Node node, int subPart, int triangleIndex) {
             if (!states.IsSet(nodeIndex))
                 return;
             // A leaf packs the object index as subPart in the high bits and triangleIndex in the low 16 bits.
@@ -333,7 +333,7 @@ public sealed partial class SceneBuilder {
     }
 
     private bool restoreClashEntity(Clash clash, bool B, InstanceCadPartRegular instRegular, bool restoreModel, ulong sceneBindUniqueId, float clearance) {
-        wc context = new()
+        RestoreClashSearch context = new()
         {
             instRegular = instRegular
         };
@@ -393,8 +393,8 @@ public sealed partial class SceneBuilder {
         context.objIndxDelta = 0f;
         context.states = context.instRegular.clashesData.treeStates[B ? 1 : 0];
         // Only nodes overlapping the center are visited. The stored min, max, mesh_hash and
-        // epsilon drive the matching inside fcq.
-        context.bvh.reportAabbOverlappingNodex(new QuantizedBvh.NodeCallback(context.fcq), center);
+        // epsilon drive the matching inside CheckLeaf.
+        context.bvh.reportAabbOverlappingNodex(new QuantizedBvh.NodeCallback(context.CheckLeaf), center);
 
         if (context.objIndx != -1) {
             ralveto.Project.Props5.DBConnection dbc = context.instRegular.dbc;

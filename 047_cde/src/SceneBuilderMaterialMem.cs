@@ -351,7 +351,7 @@ public sealed partial class SceneBuilder
         /// Swaps Front and Back culling for mirrored parts, whose flipped winding would otherwise
         /// cull the wrong face; None is left as it is.
         /// </summary>
-        internal static void fco(ref Material3Def def)
+        internal static void FlipCullMode(ref Material3Def def)
         {
             if (def.CullMode == Material3Def.Cull.None) { return; }
             Material3Def.Cull newCull = def.CullMode == Material3Def.Cull.Front ? Material3Def.Cull.Back : Material3Def.Cull.Front;
@@ -509,7 +509,7 @@ public sealed partial class SceneBuilder
 
                         // Culling is flipped before hashing, so mirrored and unmirrored parts
                         // never share a merged material.
-                        if (mirrored) { fco(ref def); }
+                        if (mirrored) { FlipCullMode(ref def); }
                         var textureColor = new UnityEngine.Color(1, 1, 1, 1);
 
                         var indxMainTexture = def.diffuseMap_index;

@@ -23,10 +23,10 @@ public partial class AppCadMasterClient
             return;
         isCmdBusy = true;
         if (ServiceClient.Singleton.IsConnected)
-            cd(true);
+            runCmd(true);
         else
-            ServiceClient.Singleton.Begin(60, true, cd);
-        void cd(bool connected)
+            ServiceClient.Singleton.Begin(60, true, runCmd);
+        void runCmd(bool connected)
         {
             try { cmd(connected); }
             catch (Exception ex) { SLog.Write(ex.ToString()); }

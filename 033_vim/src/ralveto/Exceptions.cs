@@ -140,7 +140,7 @@ public class ExceptionSubmit
     private static Dictionary<string, AssemblyStatus> sentryAssemlies;
     private static object sentryAssemliesLock = new ();
     
-    private static void ats(Assembly assembly_, string name, Dictionary<string, AssemblyStatus> lst)
+    private static void AddAssemblyWithReferences(Assembly assembly_, string name, Dictionary<string, AssemblyStatus> lst)
     {
         if (name == null)
         {
@@ -157,7 +157,7 @@ public class ExceptionSubmit
             lst[name] = AssemblyStatus.Loaded;
             foreach (var r in assembly_.GetReferencedAssemblies())
             {
-                ats(null, r.Name, lst);
+                AddAssemblyWithReferences(null, r.Name, lst);
             }
         }
         catch (Exception)
@@ -232,7 +232,7 @@ public class ExceptionSubmit
                     };
                 using (var _ = Utils.LogStopwatch.New("traverseAssembies for " + assembly.GetName().Name, null, true))
                 {
-                    ats(assembly_: assembly, name: null, lst: sentryAssemlies);
+                    AddAssemblyWithReferences(assembly_: assembly, name: null, lst: sentryAssemlies);
                 }
                 foreach (var kv in sentryAssemlies)
                 {

@@ -98,7 +98,7 @@ namespace ralveto {
             /// path content yet. Otherwise it logs a warning and returns Conflict without writing
             /// anything.
             /// </summary>
-            internal ResultInfo blc( SQLiteConnection dbc ) {
+            internal ResultInfo InsertSheetContents( SQLiteConnection dbc ) {
                 int documentId = GetOrCreateDocument( dbc, sSheetImport.guid );
                 Sheet sheet = project.GetSheet( sSheetImport.guid, null );
 
@@ -122,8 +122,8 @@ namespace ralveto {
             }
         }
 
-        private sealed class hd {
-            public Project bni;
+        private sealed class AllContentCollector {
+            public Project project;
             public List<IContent> all_content;
             public bool excludeScene;
 
@@ -132,24 +132,24 @@ namespace ralveto {
             /// items are compared against the main revision with the same number, which is looked
             /// up only when the current revision is on another branch.
             /// </summary>
-            internal ResultInfo bnj( SQLiteConnection dbc ) {
-                db.ProjectRev mainRevision = bni.currentProjectRev;
+            internal ResultInfo CollectAllContent( SQLiteConnection dbc ) {
+                db.ProjectRev mainRevision = project.currentProjectRev;
                 if( mainRevision.branch_type != db.ProjectBranchType.main ) {
-                    mainRevision = bni.GetRevision( db.ProjectBranchType.main, mainRevision.number );
+                    mainRevision = project.GetRevision( db.ProjectBranchType.main, mainRevision.number );
                 } else {
                     // When the current revision is already on main, null means the query uses the
                     // default revision.
                     mainRevision = null;
                 }
 
-                db.Responce sceneDefinition = bni.queryContent( db.ContentType.v_scene_definition, (db.ProjectRev)null );
+                db.Responce sceneDefinition = project.queryContent( db.ContentType.v_scene_definition, (db.ProjectRev)null );
                 // Content types 0 to 6 are collected only when a scene definition location exists.
                 // Types 7 to 13 are always collected.
                 if( sceneDefinition != null && sceneDefinition.location != null ) {
                     for( int contentType = 0; contentType < 7; contentType++ ) {
-                        db.Responce response = bni.queryContent( (db.ContentType)contentType, (db.ProjectRev)null );
+                        db.Responce response = project.queryContent( (db.ContentType)contentType, (db.ProjectRev)null );
                         if( response != null && response.location != null ) {
-                            IContent content = bni.createContent( response.content_id, (db.ContentType)contentType, response.location, response.project_revision_id, (string)null );
+                            IContent content = project.createContent( response.content_id, (db.ContentType)contentType, response.location, response.project_revision_id, (string)null );
                             if( content != null ) {
                                 all_content.Add( content );
                             }
@@ -160,9 +160,9 @@ namespace ralveto {
                 for( int contentType = 7; contentType < 14; contentType++ ) {
                     // Only content type 7 is queried against mainRevision. All other types use the
                     // default revision.
-                    db.Responce response = bni.queryContent( (db.ContentType)contentType, contentType == 7 ? mainRevision : null );
+                    db.Responce response = project.queryContent( (db.ContentType)contentType, contentType == 7 ? mainRevision : null );
                     if( response != null && response.location != null ) {
-                        IContent content = bni.createContent( response.content_id, (db.ContentType)contentType, response.location, response.project_revision_id, (string)null );
+                        IContent content = project.createContent( response.content_id, (db.ContentType)contentType, response.location, response.project_revision_id, (string)null );
                         if( content != null ) {
                             all_content.Add( content );
                         }
@@ -174,7 +174,7 @@ namespace ralveto {
                         continue;
                     }
 
-                    List<db.Responce> documents = bni.queryDocumentsExistPath( (db.DocumentType)documentType, null );
+                    List<db.Responce> documents = project.queryDocumentsExistPath( (db.DocumentType)documentType, null );
                     if( documents == null ) {
                         continue;
                     }
@@ -189,16 +189,16 @@ namespace ralveto {
                     }
 
                     for( int contentType = 0; contentType < 13; contentType++ ) {
-                        if( !bni.isContainsDocumentContent( (db.DocumentType)documentType, (db.DocumentContentType)contentType ) ) {
+                        if( !project.isContainsDocumentContent( (db.DocumentType)documentType, (db.DocumentContentType)contentType ) ) {
                             continue;
                         }
 
                         // Only document type 3 with content type 3 reads from the main revision.
                         db.ProjectRev revision = documentType == 3 && contentType == 3 ? mainRevision : null;
-                        List<db.Responce> responses = bni.queryDocumentsExistLocation( (db.DocumentType)documentType, (db.DocumentContentType)contentType, revision );
+                        List<db.Responce> responses = project.queryDocumentsExistLocation( (db.DocumentType)documentType, (db.DocumentContentType)contentType, revision );
                         foreach( db.Responce response in responses ) {
                             if( documentIds.Contains( response.id ) ) {
-                                IContent content = bni.createDocumentContent( response.content_id, (db.DocumentType)documentType, (db.DocumentContentType)contentType, response.sub_type, response.location, response.project_revision_id );
+                                IContent content = project.createDocumentContent( response.content_id, (db.DocumentType)documentType, (db.DocumentContentType)contentType, response.sub_type, response.location, response.project_revision_id );
                                 if( content != null ) {
                                     all_content.Add( content );
                                 }
@@ -214,7 +214,7 @@ namespace ralveto {
                         continue;
                     }
 
-                    List<db.Responce> parts = bni.queryDocumentPartsExistPath( (db.DocumentPartType)partType, null );
+                    List<db.Responce> parts = project.queryDocumentPartsExistPath( (db.DocumentPartType)partType, null );
                     if( parts == null ) {
                         continue;
                     }
@@ -227,17 +227,17 @@ namespace ralveto {
                     }
 
                     for( int contentType = 0; contentType < 13; contentType++ ) {
-                        if( !bni.isContainsDocumentPartContent( (db.DocumentPartType)partType, (db.DocumentContentType)contentType ) ) {
+                        if( !project.isContainsDocumentPartContent( (db.DocumentPartType)partType, (db.DocumentContentType)contentType ) ) {
                             continue;
                         }
 
                         // For parts, content type 3 reads from the main revision for every part
                         // type.
                         db.ProjectRev revision = contentType == 3 ? mainRevision : null;
-                        List<db.Responce> responses = bni.queryDocumentPartsExistLocation( (db.DocumentPartType)partType, (db.DocumentContentType)contentType, revision );
+                        List<db.Responce> responses = project.queryDocumentPartsExistLocation( (db.DocumentPartType)partType, (db.DocumentContentType)contentType, revision );
                         foreach( db.Responce response in responses ) {
                             if( partIds.Contains( response.part_id ) ) {
-                                IContent content = bni.createDocumentPartContent( response.content_id, (db.DocumentPartType)partType, (db.DocumentContentType)contentType, response.sub_type, response.location, response.project_revision_id );
+                                IContent content = project.createDocumentPartContent( response.content_id, (db.DocumentPartType)partType, (db.DocumentContentType)contentType, response.sub_type, response.location, response.project_revision_id );
                                 if( content != null ) {
                                     all_content.Add( content );
                                 }

@@ -169,7 +169,7 @@ namespace ralveto
             if (currentProjectRev.branch_type != ProjectBranchType.import) throw new InvalidOperationException("Invalid branch type");
             // A CAD's sheet as its exporter hands it in (no stored sheet behind it): imported where it lies, in the branch's sheets folder
             if (sSheetImport.sheet == null)
-                return try_transaction_commit(new SheetImportContext { project = this, sSheetImport = sSheetImport, path = path, sourceFilePath = sourceFilePath, thumbPath = thumbPath, metaPath = metaPath }.blc);
+                return try_transaction_commit(new SheetImportContext { project = this, sSheetImport = sSheetImport, path = path, sourceFilePath = sourceFilePath, thumbPath = thumbPath, metaPath = metaPath }.InsertSheetContents);
             ResultInfo res = try_transaction_commit(dbc =>
             {
                 //Document

@@ -167,7 +167,7 @@ namespace vim {
                 }
             }
 
-            private void dik(SMarkerOperation op)
+            private void StoreFailedOperation(SMarkerOperation op)
             {
                 if (project == null || project.IsDisposed)
                     return;

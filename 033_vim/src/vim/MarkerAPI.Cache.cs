@@ -406,7 +406,7 @@ namespace vim
             {
                 // fallback na minimalni operaci - pokud neprojde change (vetsinou pokud se meni markersQL), tak fallback by mel projit 
                 if (op.uploading_fields != (ulong)Marker.Field.None || op.in_marker == null)
-                    dik(op);
+                    StoreFailedOperation(op);
 
                 SMarkerOperation fallback = op;
 
@@ -446,7 +446,7 @@ namespace vim
                                     import = op.import,
                                     uploading_fields = (ulong)comment.differences
                                 };
-                                dik(operation);
+                                StoreFailedOperation(operation);
                                 // The last fallback created is the one serialized in the summary
                                 // line below.
                                 fallback = operation;

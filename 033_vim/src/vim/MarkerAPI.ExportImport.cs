@@ -1096,7 +1096,7 @@ namespace vim
                     Dictionary<string, HashSet<string>> importedTypeAndStatuses;
                     HashSet<string> diffTypes;
                     HashSet<string> diffStatuses;
-                    var analyze = new qm(ctx, pr?.CreateChild(1f));
+                    var analyze = new ContextAndProgress(ctx, pr?.CreateChild(1f));
                     ResultInfo analyzeResultInfo;
                     (analyzeResultInfo, inCustom, importedTypeAndStatuses, diffTypes, diffStatuses) = collectCustomWundB(
                         importedRawData,

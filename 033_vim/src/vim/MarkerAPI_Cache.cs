@@ -120,7 +120,7 @@ namespace vim
 
 
         static (ResultInfo, CustomAPI, Dictionary<string, HashSet<string>>, HashSet<string>, HashSet<string>)
-            collectCustomWundB(vimmrk importedRawData, ref qm a)
+            collectCustomWundB(vimmrk importedRawData, ref ContextAndProgress operation)
         {
             // An empty GUID marks a marker saved before custom types and statuses existed.
             var LEGACY_GUID = Guid.Empty;
@@ -145,12 +145,12 @@ namespace vim
             var typeStatuses = new Dictionary<string, HashSet<string>>();
             for (int i = 0; i < n; i++)
             {
-                if (a.ctx.CancellationToken.IsCancellationRequested)
+                if (operation.ctx.CancellationToken.IsCancellationRequested)
                 {
                     return (ResultInfo.UserCancel, null, null, null, null);
                 }
 
-                a.pr?.Report(new ProgressReporterCmd().SetProgress((float)i / (float)n));
+                operation.pr?.Report(new ProgressReporterCmd().SetProgress((float)i / (float)n));
 
                 var marker = loadedMarkers[i];
                 (var typeGUID, var statusGUID) = (marker.custom_type_GUID, marker.custom_status_GUID);

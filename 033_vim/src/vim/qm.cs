@@ -1,12 +1,12 @@
-// Written for the build: vim.qm, the operation context and progress reporter that
-// MarkerAPI.collectCustomWundB takes by ref (it checks a.ctx's cancellation and reports to a.pr).
+// Written for the build: vim.ContextAndProgress, the operation context and progress reporter that
+// MarkerAPI.collectCustomWundB takes by ref (it checks operation.ctx's cancellation and reports to operation.pr).
 namespace vim
 {
-    public struct qm
+    public struct ContextAndProgress
     {
         public AppOp.Context ctx;
         public AppOp.IProgressReporter pr;
 
-        public qm(AppOp.Context ctx, AppOp.IProgressReporter pr) { this.ctx = ctx; this.pr = pr; }
+        public ContextAndProgress(AppOp.Context ctx, AppOp.IProgressReporter pr) { this.ctx = ctx; this.pr = pr; }
     }
 }

@@ -859,13 +859,13 @@ namespace DorviLin
             isCmdBusy = true; // set pre-busy for deal with connection sequenced timeout
             if (ServiceClient.Singleton.IsConnected)
             {
-                cd(true);
+                runCmd(true);
             }
             else
             {
-                ServiceClient.Singleton.Begin(60, true, cd);
+                ServiceClient.Singleton.Begin(60, true, runCmd);
             }
-            void cd(bool connected)
+            void runCmd(bool connected)
             {
                 try
                 {

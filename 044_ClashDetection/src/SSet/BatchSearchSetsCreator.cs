@@ -175,7 +175,7 @@ namespace SSet
                 // A value whose name matches an existing entry is saved as an update, otherwise as
                 // a new set.
                 var saveTo = existingNamesInFolder.ContainsKey(setName) ? setsToUpdate : setsToCreate;
-                tasks.Add(Task.Run(async () => { await drv(mss, set, saveTo); }, cancellationToken));
+                tasks.Add(Task.Run(async () => { await PrepareAndQueueAsync(mss, set, saveTo); }, cancellationToken));
             }
 
             await Task.WhenAll(tasks);
@@ -183,7 +183,7 @@ namespace SSet
             // Nothing is saved if the operation was cancelled, even when all tasks have completed.
             return !cancellationToken.IsCancellationRequested;
         }
-        internal static async Task drv(MarkerSearchSet mss, Set set, System.Collections.Concurrent.ConcurrentQueue<MarkerSearchSet> saveTo)
+        internal static async Task PrepareAndQueueAsync(MarkerSearchSet mss, Set set, System.Collections.Concurrent.ConcurrentQueue<MarkerSearchSet> saveTo)
         {
             // Only sets that prepare successfully are queued; the rest are dropped without an
             // error.

@@ -325,20 +325,20 @@ namespace GarveNia
                     var vv = new vim.Vector3d();
 
                     vim.Vector3 c = CommonUtils.ToVector3(color);
-                    // AddLineSurface asks md for mesh data for the line material. md closes any
+                    // AddLineSurface asks LineMeshData for mesh data for the line material. LineMeshData closes any
                     // open triangle mesh first, so lines never share a mesh with faces.
-                    md(scene.CreateMaterial("line", 0, c)).AddLineSurface<MeshComponent, XYZ>(scene, curvePoints, ref c, p => CommonUtils.ToSVector3d(p, ref vv));
+                    LineMeshData(scene.CreateMaterial("line", 0, c)).AddLineSurface<MeshComponent, XYZ>(scene, curvePoints, ref c, p => CommonUtils.ToSVector3d(p, ref vv));
                 }
             }
             else
             {
                 var geoms = element.get_Geometry(_geomOption);
-                scene.ProcessGeomElement(geoms, elemInfo, md, true);
+                scene.ProcessGeomElement(geoms, elemInfo, LineMeshData, true);
             }
 
             scene.RevitStats.TmProcessLines += scene.stats._sw.ElapsedMilliseconds - sw;
 
-            vim.Vimexp2.MeshData md(vim.Vimexp2.SceneMaterial mat)
+            vim.Vimexp2.MeshData LineMeshData(vim.Vimexp2.SceneMaterial mat)
             {
                 // With submeshes written as nodes, the line material becomes the current material
                 // so the submesh node is named after it.
@@ -996,12 +996,12 @@ namespace GarveNia
                     // user cancel during a long split.
                     if (node.NumberOfPoints > 1000000 || node.NumberOfFacets > MeshComponent.MaxFacesPerMesh)
                     {
-                        meshData.SplitMesh<MeshComponent>(node.NumberOfFacets, new ExportMeshSource { Node = node, CurrentMaterialId = meshData.CurrentMaterialId }, _exportArgs.export_params.render_appearance, scene.MaxFarSceneDistScaledSquared, mx, SetProgress);
+                        meshData.SplitMesh<MeshComponent>(node.NumberOfFacets, new ExportMeshSource { Node = node, CurrentMaterialId = meshData.CurrentMaterialId }, _exportArgs.export_params.render_appearance, scene.MaxFarSceneDistScaledSquared, CloseMesh, SetProgress);
                         // When submeshes are not written as nodes, the last piece left open by the
                         // split is closed here, so nothing stays pending for the next polymesh.
                         if (!WriteSubMeshAsNode && meshData.mesh is not null)
                         {
-                            mx(meshData.mesh);
+                            CloseMesh(meshData.mesh);
                             meshData.mesh = null;
                         }
                     }
@@ -1015,7 +1015,7 @@ namespace GarveNia
                                                   || mc.UV0.Count + node.NumberOfFacets * 6 > MaxUvCount))
                         {
                             WriteOnce("closing big mesh");
-                            mx(mc);
+                            CloseMesh(mc);
                             meshData.mesh = null;
                         }
                         // A fresh mesh is needed after the close above, and also when the previous
@@ -1056,7 +1056,7 @@ namespace GarveNia
 
             // This closes under the scene lock, and extra meshes are registered only when Close
             // reports success.
-            void mx(vim.Vimexp2.vMesh m)
+            void CloseMesh(vim.Vimexp2.vMesh m)
             {
                 lock (scene)
                 {

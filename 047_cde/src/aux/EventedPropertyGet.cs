@@ -12,7 +12,7 @@ namespace aux
 	{
 		private T _prop;
 
-		protected readonly IEqualityComparer<T> bxp;
+		protected readonly IEqualityComparer<T> _comparer;
 
 		public T Value
 		{
@@ -24,7 +24,7 @@ namespace aux
 
 				// Compares with the supplied comparer, so a custom comparer decides what counts as
 				// a change.
-				if (!bxp.Equals(oldVal, _prop))
+				if (!_comparer.Equals(oldVal, _prop))
 				{
 					OnChanged?.Invoke(_prop);
 				}
@@ -35,7 +35,7 @@ namespace aux
 
 		public EventedPropertyGet(T defaultVal = default(T), IEqualityComparer<T> comparer = null)
 		{
-			bxp = comparer ?? EqualityComparer<T>.Default;
+			_comparer = comparer ?? EqualityComparer<T>.Default;
 			_prop = defaultVal;
 		}
 

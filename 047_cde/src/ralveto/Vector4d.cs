@@ -1,4 +1,4 @@
-// Written from its callers (Extension.bwn, Matrix4x4d columns): a double-precision 4-vector.
+// Written from its callers (Extension.ToVector4d, Matrix4x4d columns): a double-precision 4-vector.
 namespace ralveto
 {
     public struct Vector4d

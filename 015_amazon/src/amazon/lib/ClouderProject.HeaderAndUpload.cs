@@ -355,7 +355,7 @@ namespace amazon.lib
 			public string path;
 		}
 
-		static (ResultInfo, string) completeWaitingRequest(ResultInfo resInfo, string path, ref su args)
+		static (ResultInfo, string) completeWaitingRequest(ResultInfo resInfo, string path, ref ContentRequest args)
 		{
 			//со всех попавших в кэш запросов, снимаем блокирование и присваиваем результат запроса
 			RequestContentResult currentRequestContentResult = null;
@@ -381,7 +381,7 @@ namespace amazon.lib
 			return (resInfo, path);
 		}
 
-		static (ResultInfo, string) moveDownloadedContent(string downloadedPath, ref su args)
+		static (ResultInfo, string) moveDownloadedContent(string downloadedPath, ref ContentRequest args)
 		{
 			try
 			{

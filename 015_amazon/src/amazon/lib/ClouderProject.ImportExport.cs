@@ -157,7 +157,7 @@ namespace amazon.lib
         /// Groups the request item with its deduplication key so both can be passed by ref to the
         /// final-result helpers.
         /// </summary>
-        struct su
+        struct ContentRequest
         {
             public RequestContentItem item;
             public String keyRequest;
@@ -172,25 +172,25 @@ namespace amazon.lib
             RequestContentItem item,
             bool convertCDELinkResult = false)
         {
-            su su;
+            ContentRequest request;
 
-            su.item = item;
-            su.keyRequest = null;
+            request.item = item;
+            request.keyRequest = null;
 
-            var isCDELink = su.item.location.IsCDELink;
+            var isCDELink = request.item.location.IsCDELink;
 
             // CDE links have no local path, so the provider and file id together form the key.
             if (isCDELink)
-                su.keyRequest = su.item.location.cde_provider + su.item.location.cde_file_id;
+                request.keyRequest = request.item.location.cde_provider + request.item.location.cde_file_id;
             else
             {
-                if (String.IsNullOrEmpty(su.item.localPath))
+                if (String.IsNullOrEmpty(request.item.localPath))
                 {
                     Log.Write($"RequestContentItem.localPath == null, Cancel");
                     return new(new ResultInfo(Result.InvalidArgs, $"RequestContentItem.localPath == null"), null);
                 }
                 // The key is lower-cased so that paths differing only in case share one request.
-                su.keyRequest = su.item.localPath.ToLowerInvariant();
+                request.keyRequest = request.item.localPath.ToLowerInvariant();
             }
 
             RequestContentResult requestContentResult = null;
@@ -199,20 +199,20 @@ namespace amazon.lib
             // are sharing its semaphore.
             lock (waitingRequestsContent)
             {
-                if (waitingRequestsContent.ContainsKey(su.keyRequest))
+                if (waitingRequestsContent.ContainsKey(request.keyRequest))
                 {
-                    requestContentResult = waitingRequestsContent[su.keyRequest];
+                    requestContentResult = waitingRequestsContent[request.keyRequest];
                     // The second caller for a key creates the shared result object and its
                     // semaphore. Later callers reuse it.
                     if (requestContentResult == null)
                     {
                         requestContentResult = new RequestContentResult(); // requestContentResult - this request, not completed
                         requestContentResult.semaphoreSlim = new SemaphoreSlim(0);
-                        waitingRequestsContent[su.keyRequest] = requestContentResult;
+                        waitingRequestsContent[request.keyRequest] = requestContentResult;
                     }
                 }
                 else
-                    waitingRequestsContent.Add(su.keyRequest, null);
+                    waitingRequestsContent.Add(request.keyRequest, null);
             }
             // Waiters return the first caller's result. Cancelling the wait reports Cancelled, and
             // any other exception does the same.
@@ -236,7 +236,7 @@ namespace amazon.lib
 
             if (isCDELink)
             {
-                CDELink link = new CDELink(this, su.item.location);
+                CDELink link = new CDELink(this, request.item.location);
                 (ResultInfo resultInfo, string path, CDEsCache.FileExt fext) res = await RequestContentAsync(ctx, pr, link, CDELink.FileDownloadSrc.Link).ConfigureAwait(false);
                 var resultInfo = res.resultInfo;
                 var path = res.path;
@@ -247,20 +247,20 @@ namespace amazon.lib
                 {
                     resultInfo.res = Result.Ok;
                 }
-                return completeWaitingRequest(resultInfo, path, ref su);
+                return completeWaitingRequest(resultInfo, path, ref request);
             }
 
-            if (File.Exists(su.item.localPath))
+            if (File.Exists(request.item.localPath))
             {
                 // A zero hash means there is nothing to check, so an existing file is accepted as
                 // it is.
-                if (su.item.location.hash != 0)
+                if (request.item.location.hash != 0)
                 {
-                    var hash = Hash.file(su.item.localPath);
-                    if (hash == su.item.location.hash)
+                    var hash = Hash.file(request.item.localPath);
+                    if (hash == request.item.location.hash)
                     {
-                        pr?.Report(AppOp.ProgressReporterCmd.Create().SetComplete(su.item.location.cloud_size).SetTotal(su.item.location.cloud_size).SetProgress(1f));
-                        return completeWaitingRequest(ResultInfo.Ok, su.item.localPath, ref su);
+                        pr?.Report(AppOp.ProgressReporterCmd.Create().SetComplete(request.item.location.cloud_size).SetTotal(request.item.location.cloud_size).SetProgress(1f));
+                        return completeWaitingRequest(ResultInfo.Ok, request.item.localPath, ref request);
                     }
                     else
                     {
@@ -269,52 +269,52 @@ namespace amazon.lib
                             // A cached file with the wrong hash is deleted before downloading
                             // again. If the delete fails, the request fails, so the stale file is
                             // never returned.
-                            File.Delete(su.item.localPath);
-                            Log.Write($"Bad hash. delete file {su.item.localPath}");
+                            File.Delete(request.item.localPath);
+                            Log.Write($"Bad hash. delete file {request.item.localPath}");
                         }
                         catch (Exception exc)
                         {
                             Log.Write(exc.ToString());
-                            return completeWaitingRequest(new ResultInfo(Result.FileAccessError, exc.Message, exc), null, ref su);
+                            return completeWaitingRequest(new ResultInfo(Result.FileAccessError, exc.Message, exc), null, ref request);
                         }
                     }
                 }
                 else
                 {
-                    pr?.Report(AppOp.ProgressReporterCmd.Create().SetComplete(su.item.location.cloud_size).SetTotal(su.item.location.cloud_size).SetProgress(1f));
-                    return completeWaitingRequest(ResultInfo.Ok, su.item.localPath, ref su);
+                    pr?.Report(AppOp.ProgressReporterCmd.Create().SetComplete(request.item.location.cloud_size).SetTotal(request.item.location.cloud_size).SetProgress(1f));
+                    return completeWaitingRequest(ResultInfo.Ok, request.item.localPath, ref request);
                 }
             }
 
             if (!Web.LastConnected)
             {
-                return completeWaitingRequest(new ResultInfo(Result.NotConnected), null, ref su);
+                return completeWaitingRequest(new ResultInfo(Result.NotConnected), null, ref request);
             }
 
             // Without HAS_CLOUD there is nothing to download, so the request fails instead of
             // asking for a URL.
-            if ((su.item.location.cloud_flags & (byte)(ContentCloudFlags.HAS_CLOUD)) == 0)
+            if ((request.item.location.cloud_flags & (byte)(ContentCloudFlags.HAS_CLOUD)) == 0)
             {
-                Log.Write($"RequestContentItem {su.item.localPath}, no CLOUD_EXIST flag, Cancel");
-                return completeWaitingRequest(new ResultInfo(Result.FileAccessError, "RequestContent : no CLOUD_EXIST flag"), null, ref su);
+                Log.Write($"RequestContentItem {request.item.localPath}, no CLOUD_EXIST flag, Cancel");
+                return completeWaitingRequest(new ResultInfo(Result.FileAccessError, "RequestContent : no CLOUD_EXIST flag"), null, ref request);
             }
 
             IProgressReporter prSingleFile = null;
-            if ((su.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK)) != 0)
+            if ((request.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK)) != 0)
             {
-                switch (su.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK))
+                switch (request.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK))
                 {
                     case (byte)(ContentCloudFlags.COMPRESSION_TYPE_DEFLATE):
                     case (byte)(ContentCloudFlags.COMPRESSION_TYPE_LZMA2):
                         break;
                     default:
-                        Log.Write($"RequestContentItem {su.item.localPath}, unknown compress method {su.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK)}, Cancel");
-                        return completeWaitingRequest(new ResultInfo(Result.NotCorrect, "unknown compress method"), null, ref su);
+                        Log.Write($"RequestContentItem {request.item.localPath}, unknown compress method {request.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK)}, Cancel");
+                        return completeWaitingRequest(new ResultInfo(Result.NotCorrect, "unknown compress method"), null, ref request);
                 }
                 // For LZMA2, progress is split 80% download and 20% decompression. pr is
                 // reassigned to the download share, and prSingleFile carries the decompression
                 // share.
-                if ((su.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK)) == (byte)(ContentCloudFlags.COMPRESSION_TYPE_LZMA2))
+                if ((request.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK)) == (byte)(ContentCloudFlags.COMPRESSION_TYPE_LZMA2))
                 {
                     prSingleFile = pr?.CreateChild(0.8f);
                     var prLzma2 = pr?.CreateChild(0.2f);
@@ -330,15 +330,15 @@ namespace amazon.lib
 
             ResultInfo res1;
             string cloudUrl;
-            (res1, cloudUrl) = await getPresignedUrlAsync(ctx, upload: false, su.item.cloudPath, timeoutMinutes).ConfigureAwait(false);
+            (res1, cloudUrl) = await getPresignedUrlAsync(ctx, upload: false, request.item.cloudPath, timeoutMinutes).ConfigureAwait(false);
             if(!res1.IsOk)
             {
-                return completeWaitingRequest(res1, null, ref su);
+                return completeWaitingRequest(res1, null, ref request);
             }
 
             // The download goes to a temporary name so a partial file is never taken for a cached
             // one.
-            var pathDownloadFile = su.item.localPath + "_tmp_";
+            var pathDownloadFile = request.item.localPath + "_tmp_";
 
             ResultInfo res2 = (await Web.DownloadFileTryAsync(ctx, pr, cloudUrl, pathDownloadFile, timeout).ConfigureAwait(false)).res;
             if (res2.res != Result.Ok)
@@ -356,34 +356,34 @@ namespace amazon.lib
                         }
                     }
                 }
-                return completeWaitingRequest(res2, null, ref su);
+                return completeWaitingRequest(res2, null, ref request);
             }
             // If the downloaded bytes already match the plain-content hash, the file was stored
             // uncompressed. Clearing the compression bits then skips decompression.
-            if (su.item.location.cloud_hash != 0)
+            if (request.item.location.cloud_hash != 0)
             {
                 var hash = Hash.file(pathDownloadFile);
-                if (hash == su.item.location.hash)
+                if (hash == request.item.location.hash)
                 {
-                    su.item.location.cloud_flags &= (byte) ~(ContentCloudFlags.COMPRESSION_TYPE_MASK);
+                    request.item.location.cloud_flags &= (byte) ~(ContentCloudFlags.COMPRESSION_TYPE_MASK);
                 }
-                else if (hash != su.item.location.cloud_hash)
+                else if (hash != request.item.location.cloud_hash)
                 {
                     try
                     {
                         File.Delete(pathDownloadFile);
                     }
                     catch { }
-                    Log.Write($"RequestContentItem {su.item.localPath}, crc error, Cancel");
-                    return completeWaitingRequest(new ResultInfo(Result.NotFound, "download file crc error"), null, ref su);
+                    Log.Write($"RequestContentItem {request.item.localPath}, crc error, Cancel");
+                    return completeWaitingRequest(new ResultInfo(Result.NotFound, "download file crc error"), null, ref request);
                 }
             }
             // The file is decompressed into a second temporary name. Both temporary files are
             // removed on failure.
-            if ((su.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK)) != 0)
+            if ((request.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK)) != 0)
             {
-                var pathUncompressFile = su.item.localPath + "_tm2_";
-                if ((su.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK)) == (byte)(ContentCloudFlags.COMPRESSION_TYPE_DEFLATE))
+                var pathUncompressFile = request.item.localPath + "_tm2_";
+                if ((request.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK)) == (byte)(ContentCloudFlags.COMPRESSION_TYPE_DEFLATE))
                 {
                     try
                     {
@@ -409,10 +409,10 @@ namespace amazon.lib
                         {
                         }
                         Log.Write(exc.ToString());
-                        Log.Write($"RequestContentItem {su.item.localPath}, decompress exeption, Cancel");
-                        return completeWaitingRequest(ResultInfo.FromException(exc), null, ref su);
+                        Log.Write($"RequestContentItem {request.item.localPath}, decompress exeption, Cancel");
+                        return completeWaitingRequest(ResultInfo.FromException(exc), null, ref request);
                     }
-                    return moveDownloadedContent(pathUncompressFile, ref su);
+                    return moveDownloadedContent(pathUncompressFile, ref request);
                 }
                 else
                 {
@@ -424,7 +424,7 @@ namespace amazon.lib
                             File.Delete(pathDownloadFile);
                         }
                         catch { }
-                        return moveDownloadedContent(pathUncompressFile, ref su);
+                        return moveDownloadedContent(pathUncompressFile, ref request);
                     }
                     try
                     {
@@ -438,12 +438,12 @@ namespace amazon.lib
                         File.Delete(pathDownloadFile);
                     }
                     catch { }
-                    Log.Write($"RequestContentItem {su.item.localPath}, decompress lzma error {resultInfo}, Cancel");
-                    return completeWaitingRequest(resultInfo, null, ref su);
+                    Log.Write($"RequestContentItem {request.item.localPath}, decompress lzma error {resultInfo}, Cancel");
+                    return completeWaitingRequest(resultInfo, null, ref request);
 
                 }
             }
-            return moveDownloadedContent(pathDownloadFile, ref su);
+            return moveDownloadedContent(pathDownloadFile, ref request);
         }
 
         #endregion

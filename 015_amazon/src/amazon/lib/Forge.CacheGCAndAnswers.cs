@@ -554,7 +554,7 @@ namespace amazon.lib
         /// (the first entry of "errors", or else "error") and a bare error object. It returns null
         /// when nothing usable is found and an empty string when the text cannot be parsed.
         /// </summary>
-        internal static string aoc(string response)
+        internal static string ParseResponse(string response)
         {
             try
             {

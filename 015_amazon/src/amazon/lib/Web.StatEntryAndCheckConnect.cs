@@ -128,9 +128,9 @@ namespace amazon.lib
 			checkConnectState = _state == null ? checkConnectState : ended;
 
 			_state = checkConnectState;
-			MakeRequestAsyncInternal(API.CheckConnect + "?product=Evvirel&hwid=" + DeviceId + "&version=" + AppVersion, new WebRequestWrapParams() { RequestType = WebRequestType.Get, Timeout = (int)checkConnectTimeout }, csl);
+			MakeRequestAsyncInternal(API.CheckConnect + "?product=Evvirel&hwid=" + DeviceId + "&version=" + AppVersion, new WebRequestWrapParams() { RequestType = WebRequestType.Get, Timeout = (int)checkConnectTimeout }, OnCheckConnectResponse);
 
-			void csl(IWebRequestSimpleWrap _req)
+			void OnCheckConnectResponse(IWebRequestSimpleWrap _req)
 			{
 				bool isOk = string.IsNullOrEmpty(_req.ExceptionMessage);
 				if (isOk)
@@ -157,10 +157,10 @@ namespace amazon.lib
 				{
 					Log.Write("CheckConnect: " + _req.ExceptionMessage);
 				}
-				csm(_state, isOk);
+				ApplyCheckConnectResult(_state, isOk);
 			}
 
-			void csm(object _state, bool isConnected)
+			void ApplyCheckConnectResult(object _state, bool isConnected)
 			{
 				MainThreadActions.Add(() =>
 				{

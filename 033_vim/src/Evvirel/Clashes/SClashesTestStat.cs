@@ -18,115 +18,115 @@ namespace Evvirel.Clashes
         /// inspecting a value.
         /// </summary>
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int apn;
+        private int clashesNew;
         public int ClashesNew
         {
-            get { return apn; }
-            set { apn = value; }
+            get { return clashesNew; }
+            set { clashesNew = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int apo;
+        private int clashesClashing;
         public int ClashesClashing
         {
-            get { return apo; }
-            set { apo = value; }
+            get { return clashesClashing; }
+            set { clashesClashing = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int app;
+        private int clashesResolved;
         public int ClashesResolved
         {
-            get { return app; }
-            set { app = value; }
+            get { return clashesResolved; }
+            set { clashesResolved = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int apq;
+        private int groupsNew;
         public int GroupsNew
         {
-            get { return apq; }
-            set { apq = value; }
+            get { return groupsNew; }
+            set { groupsNew = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int apr;
+        private int groupsClashing;
         public int GroupsClashing
         {
-            get { return apr; }
-            set { apr = value; }
+            get { return groupsClashing; }
+            set { groupsClashing = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int aps;
+        private int groupsResolved;
         public int GroupsResolved
         {
-            get { return aps; }
-            set { aps = value; }
+            get { return groupsResolved; }
+            set { groupsResolved = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int apt;
+        private int groupsReviewed;
         public int GroupsReviewed
         {
-            get { return apt; }
-            set { apt = value; }
+            get { return groupsReviewed; }
+            set { groupsReviewed = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int apu;
+        private int issue;
         public int Issue
         {
-            get { return apu; }
-            set { apu = value; }
+            get { return issue; }
+            set { issue = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int apv;
+        private int notIssue;
         public int NotIssue
         {
-            get { return apv; }
-            set { apv = value; }
+            get { return notIssue; }
+            set { notIssue = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int apw;
+        private int issueOpen;
         public int IssueOpen
         {
-            get { return apw; }
-            set { apw = value; }
+            get { return issueOpen; }
+            set { issueOpen = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int apx;
+        private int issueInprogress;
         public int IssueInprogress
         {
-            get { return apx; }
-            set { apx = value; }
+            get { return issueInprogress; }
+            set { issueInprogress = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int apy;
+        private int issueSolved;
         public int IssueSolved
         {
-            get { return apy; }
-            set { apy = value; }
+            get { return issueSolved; }
+            set { issueSolved = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int apz;
+        private int issueClosed;
         public int IssueClosed
         {
-            get { return apz; }
-            set { apz = value; }
+            get { return issueClosed; }
+            set { issueClosed = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int aqa;
+        private int issueDeleted;
         public int IssueDeleted
         {
-            get { return aqa; }
-            set { aqa = value; }
+            get { return issueDeleted; }
+            set { issueDeleted = value; }
         }
 
         /// <summary>
@@ -135,27 +135,27 @@ namespace Evvirel.Clashes
         /// </summary>
         public Guid ResultState;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int aqb;
+        private int groupsNotReviewed;
         public int GroupsNotReviewed
         {
-            get { return aqb; }
-            set { aqb = value; }
+            get { return groupsNotReviewed; }
+            set { groupsNotReviewed = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int aqc;
+        private int groupsApproved;
         public int GroupsApproved
         {
-            get { return aqc; }
-            set { aqc = value; }
+            get { return groupsApproved; }
+            set { groupsApproved = value; }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int aqd;
+        private int groupsOnHold;
         public int GroupsOnHold
         {
-            get { return aqd; }
-            set { aqd = value; }
+            get { return groupsOnHold; }
+            set { groupsOnHold = value; }
         }
 
         /// <summary>
