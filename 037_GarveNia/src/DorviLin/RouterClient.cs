@@ -175,8 +175,8 @@ namespace DorviLin
 			return false;
 		}
 		/// <summary>
-		/// Runs until a read fails. On exit it always clears the connection under the lock, then
-		/// raises the disconnect event outside it.
+		/// Runs until a read fails. On exit it clears its connection under the lock, then raises
+		/// the disconnect event outside it.
 		/// </summary>
 		private void communicationThreadWork()
 		{
@@ -202,14 +202,22 @@ namespace DorviLin
 			}
 			finally
 			{
+				// A thread whose connection was already stopped (Stop, or a reconnect) leaves the
+				// connection made since then alone; Stop has raised the disconnect itself.
+				bool current;
 				lock( this._locker )
 				{
-					this.connected = false;
-					this.close();
-					this._pipeDorviLin = null;
+					current = this._pipeDorviLin == Thread.CurrentThread;
+					if( current )
+					{
+						this.connected = false;
+						this.close();
+						this._pipeDorviLin = null;
+					}
 				}
 
-				onDisconnect();
+				if( current )
+					onDisconnect();
 			}
 		}
 		/// <summary>

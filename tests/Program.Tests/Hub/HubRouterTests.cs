@@ -331,7 +331,9 @@ namespace Program.Tests.Hub
             var editor = StartApp("Editor", AppType.Editor);
             try
             {
-                Assert.True(editor.RejoinAndFindMaster());
+                // again and again: the connection left behind must not end the one made after it
+                for (int i = 0; i < 10; i++)
+                    Assert.True(editor.RejoinAndFindMaster(), "rejoin " + i);
             }
             finally
             {
