@@ -48,18 +48,18 @@ namespace Scheduler.Service.Workers
             _logger.LogDebug("Чё-то делаем");
 
             // Sends a ping about every PingWorkPeriod; a failed ping is logged and the loop keeps
-            // going.
+            // going after the same wait.
             while (!stoppingToken.IsCancellationRequested)
             {
                 try
                 {
                     await Work();
-                    await Task.Delay(_config.PingWorkPeriod, stoppingToken);
                 }
                 catch( Exception e )
                 {
                     Log.WriteException("EnqueueWorker", e);
                 }
+                await Task.Delay(_config.PingWorkPeriod, stoppingToken);
             }
         }
 
