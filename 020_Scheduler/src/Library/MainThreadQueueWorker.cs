@@ -22,8 +22,6 @@ public class MainThreadQueueWorker : BackgroundService
 			catch (Exception e)
 			{
 				amazon.lib.Log.WriteError(nameof(MainThreadQueueWorker), e);
-				// Any exception from the queue stops the loop for good rather than retrying.
-				break;
 			}
 
 			await Task.Delay(_workPeriod, stoppingToken);

@@ -32,10 +32,7 @@ public class MainThreadQueueWorkerWithNotifier : BackgroundService
             }
             catch (Exception e)
             {
-                // Any exception ends the loop for good; the service stays hosted but stops pumping
-                // until restarted.
                 Log.WriteError("MainThreadQueueWorker", e);
-                break;
             }
             // Cancelling during the delay throws OperationCanceledException, which ends
             // ExecuteAsync as a normal stop.
