@@ -55,8 +55,7 @@ namespace vim
         }
 
         /// <summary>
-        /// Storage is written only when Name is present, so a preset without a title loses its
-        /// storage in JSON.
+        /// Title and storage are each written only when present.
         /// </summary>
         public void ToJson(JsonWriter w)
         {
@@ -69,11 +68,11 @@ namespace vim
             {
                 w.WritePropertyName("title");
                 w.Write(Name);
-                if (storage != null)
-                {
-                    w.WritePropertyName("storage");
-                    w.Write(System.Convert.ToBase64String(storage));
-                }
+            }
+            if (storage != null)
+            {
+                w.WritePropertyName("storage");
+                w.Write(System.Convert.ToBase64String(storage));
             }
             w.WriteObjectEnd();
         }

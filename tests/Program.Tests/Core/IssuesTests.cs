@@ -282,6 +282,15 @@ namespace Program.Tests.Core
         }
 
         [Fact]
+        public void ALinkPresetWithoutANameKeepsItsLinksThroughItsJson()
+        {
+            var preset = new LinkPreset(null) { storage = new byte[] { 1, 2, 3 } };
+            var back = LinkPreset.FromJsonString(preset.ToJson());
+            Assert.Null(back.Name);
+            Assert.Equal(new byte[] { 1, 2, 3 }, back.storage);
+        }
+
+        [Fact]
         public void AClearedCustomStatusStaysClearedAfterReload()
         {
             var m = new SMarker { title = "Leak", custom_status_GUID = Guid.NewGuid(), custom_type_GUID = Guid.NewGuid() };
