@@ -46,6 +46,16 @@ namespace Program.Tests.Ifc
         }
 
         [Fact]
+        public void EachUnitScalesToFeetAsTheCoreTableSays()
+        {
+            foreach (ralveto.Utility.GeometryHelper.MeasurementUnits unit in Enum.GetValues(typeof(ralveto.Utility.GeometryHelper.MeasurementUnits)))
+            {
+                var expected = ralveto.Utils.GetToFeetUnitsScale((vim.Units)Enum.Parse(typeof(vim.Units), unit.ToString()));
+                Assert.InRange(ralveto.Utility.GeometryHelper.MeasurementUnitScaleFactor(unit) / expected, 0.999999, 1.000001);
+            }
+        }
+
+        [Fact]
         public void UnsupportedIfcTypeIsRefused()
         {
             var context = new IfcContext(new IfcExportSettings(), "Tower", (vim.ArgsExportIFC.IFCType)7, new vim.ArgsExportIFC.UserInfo());

@@ -75,9 +75,9 @@ namespace ralveto.Utility
 			    case MeasurementUnits.Micrometers:
 				    return MICROMETER;
 			    case MeasurementUnits.Mils:
-				    return 6076.115485564304;
-			    case MeasurementUnits.Microinches:
 				    return 0.001 * IN;
+			    case MeasurementUnits.Microinches:
+				    return 1e-6 * IN;
 			    case MeasurementUnits.Meters:
 			    default:
 				    return METER;
