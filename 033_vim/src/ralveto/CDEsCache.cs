@@ -277,11 +277,11 @@ namespace ralveto
 						.Where( row => row.file_id == id ).FirstOrDefault();
 				} else if( sharepointLoginToSite ) {
 					return dbc.Table<sharePointFileVersions>()
-						.Where( row => row.host_name == hostName && row.site == site && row.file_id == id )
+						.Where( row => row.host_name == hostName && row.file_id == id )
 						.FirstOrDefault();
 				} else {
 					return dbc.Table<sharePointFileVersions>()
-						.Where( row => row.host_name == hostName && row.file_id == id )
+						.Where( row => row.host_name == hostName && row.site == site && row.file_id == id )
 						.FirstOrDefault();
 				}
 			}

@@ -171,6 +171,21 @@ namespace Program.Tests.Core
         }
 
         [Fact]
+        public void ASharePointFilesVersionsAreFoundInTheCacheAsItsInfoIs()
+        {
+            using (var dbc = new SQLite.SQLiteConnection(":memory:"))
+            {
+                dbc.CreateTable<Project.CDEsCache.sharePointFileInfo>();
+                dbc.CreateTable<Project.CDEsCache.sharePointFileVersions>();
+                dbc.Insert(new Project.CDEsCache.sharePointFileInfo { file_id = "f1", host_name = "contoso.sharepoint.com", site = "/sites/projects" });
+                dbc.Insert(new Project.CDEsCache.sharePointFileVersions { file_id = "f1", host_name = "contoso.sharepoint.com", site = "/sites/projects" });
+                // signed in to the host, the site is not part of the match
+                Assert.NotNull(Project.CDEsCache.SharepointGetFileInfo(dbc, "f1", "contoso.sharepoint.com", null));
+                Assert.NotNull(Project.CDEsCache.SharepointGetFileVersions(dbc, "f1", "contoso.sharepoint.com", null));
+            }
+        }
+
+        [Fact]
         public void AMissingLocalProjectDoesNotOpen()
         {
             var path = ProjectReference.MakeFilePath("P_missing_" + Guid.NewGuid().ToString("N").Substring(0, 8));
