@@ -34,8 +34,7 @@ namespace ralveto
         public static string ToSizeString( this long n, bool bytes = false )
         {
             // sb2 is shared by all ToSizeString overloads, and the lock keeps concurrent callers
-            // from mixing their text. ToString is called after the lock is released, so another
-            // thread can clear or refill the buffer before it is read.
+            // from mixing their text. The string is produced before the lock is released.
             lock( sb2 ) {
                 sb2.Length = 0;
                 // The sign is written first and the magnitude is formatted from then on. The
@@ -65,8 +64,8 @@ namespace ralveto
                     sb2.Append( n / 1024 / 1024 );
                     sb2.Append( " MB" );
                 }
+                return sb2.ToString();
             }
-            return sb2.ToString();
 		}
         public static string Humanize(this double number)
         {

@@ -186,6 +186,19 @@ namespace Program.Tests.Core
         }
 
         [Fact]
+        public void SizesFormattedOnTwoThreadsAreEachTheirOwn()
+        {
+            var wrong = 0;
+            System.Threading.Tasks.Parallel.For(0, 200000, i =>
+            {
+                long n = i % 2 == 0 ? 5L * 1024 * 1024 * 1024 : 20000;
+                if (n.ToSizeString() != (i % 2 == 0 ? "5120 MB" : "19 KB"))
+                    System.Threading.Interlocked.Increment(ref wrong);
+            });
+            Assert.Equal(0, wrong);
+        }
+
+        [Fact]
         public void AMissingLocalProjectDoesNotOpen()
         {
             var path = ProjectReference.MakeFilePath("P_missing_" + Guid.NewGuid().ToString("N").Substring(0, 8));
