@@ -171,6 +171,34 @@ namespace Program.Tests.Core
         }
 
         [Fact]
+        public void ASharePointFilesVersionsAreFoundInTheCacheAsItsInfoIs()
+        {
+            using (var dbc = new SQLite.SQLiteConnection(":memory:"))
+            {
+                dbc.CreateTable<Project.CDEsCache.sharePointFileInfo>();
+                dbc.CreateTable<Project.CDEsCache.sharePointFileVersions>();
+                dbc.Insert(new Project.CDEsCache.sharePointFileInfo { file_id = "f1", host_name = "contoso.sharepoint.com", site = "/sites/projects" });
+                dbc.Insert(new Project.CDEsCache.sharePointFileVersions { file_id = "f1", host_name = "contoso.sharepoint.com", site = "/sites/projects" });
+                // signed in to the host, the site is not part of the match
+                Assert.NotNull(Project.CDEsCache.SharepointGetFileInfo(dbc, "f1", "contoso.sharepoint.com", null));
+                Assert.NotNull(Project.CDEsCache.SharepointGetFileVersions(dbc, "f1", "contoso.sharepoint.com", null));
+            }
+        }
+
+        [Fact]
+        public void SizesFormattedOnTwoThreadsAreEachTheirOwn()
+        {
+            var wrong = 0;
+            System.Threading.Tasks.Parallel.For(0, 200000, i =>
+            {
+                long n = i % 2 == 0 ? 5L * 1024 * 1024 * 1024 : 20000;
+                if (n.ToSizeString() != (i % 2 == 0 ? "5120 MB" : "19 KB"))
+                    System.Threading.Interlocked.Increment(ref wrong);
+            });
+            Assert.Equal(0, wrong);
+        }
+
+        [Fact]
         public void AMissingLocalProjectDoesNotOpen()
         {
             var path = ProjectReference.MakeFilePath("P_missing_" + Guid.NewGuid().ToString("N").Substring(0, 8));
