@@ -157,6 +157,15 @@ namespace vimexp
                     // the list.
                     instance.docInfos!.Add(DocInfo.DeserializeLengthDelimited(stream));
                     return;
+                case 96:
+                    instance.initial_model3d = ProtocolParser.ReadBool(stream);
+                    return;
+                case 104:
+                    instance.initial_views = ProtocolParser.ReadBool(stream);
+                    return;
+                case 112:
+                    instance.initial_sheets = ProtocolParser.ReadBool(stream);
+                    return;
             }
 
             Key key = ProtocolParser.ReadKey((byte)keyByte, stream);
@@ -235,6 +244,13 @@ namespace vimexp
                     }
                 }
             }
+
+            stream.WriteByte(96);
+            ProtocolParser.WriteBool(stream, instance.initial_model3d);
+            stream.WriteByte(104);
+            ProtocolParser.WriteBool(stream, instance.initial_views);
+            stream.WriteByte(112);
+            ProtocolParser.WriteBool(stream, instance.initial_sheets);
         }
 
         public static byte[] SerializeToBytes(ExportState instance)

@@ -37,6 +37,26 @@ namespace Program.Tests.Vimexp
         }
 
         [Fact]
+        public void ARestartedExportRestoresTheRequestedParamsFromTheStateFile()
+        {
+            // As the export supervisor does: the request's params go into the state file, and a new
+            // process reading the file gives them back when the export ends.
+            var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "exportstate_" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(dir);
+            try
+            {
+                var state = new ExportStateFile(dir);
+                state.setFromParams(new ExportParams { model3d = true, views = true, sheets = true });
+                state.SetModel3D();
+
+                var restored = new ExportParams();
+                new ExportStateFile(dir).restoreParams(restored);
+                Assert.True(restored.model3d && restored.views && restored.sheets);
+            }
+            finally { System.IO.Directory.Delete(dir, true); }
+        }
+
+        [Fact]
         public void HostAppNamesStayTheirOwn()
         {
             Assert.Equal("ImportFBX", HostApp.IdToString(HostApp.Id.ImportFBX));
