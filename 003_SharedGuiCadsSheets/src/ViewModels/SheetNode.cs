@@ -190,17 +190,17 @@ namespace SharedGui.Cads.Sheets.ViewModels
         /// Recomputes each parent from its direct children. Null means only some children are
         /// checked, or an indeterminate child exists, false means none are checked, and true means
         /// all are checked. For example, 3 children with states true, false and true give sum 2 of
-        /// 3, so the parent becomes null. It then recurses upward. sum and nullFlag are not reset
-        /// between parents, so counts carry over when there is more than one parent.
+        /// 3, so the parent becomes null. It then recurses upward. sum and nullFlag start afresh
+        /// for each parent.
         /// </summary>
         private static void CheckedTreeChild(IEnumerable<SheetNode> items, Func<SheetNode, bool?> getter,
             Action<SheetNode, bool?> setter)
         {
-            var nullFlag = false;
-            var sum = 0;
-
             foreach (var item in items)
             {
+                var nullFlag = false;
+                var sum = 0;
+
                 foreach (var itemChild in item.Children)
                 {
                     if (getter(itemChild) == true || getter(itemChild) == null)

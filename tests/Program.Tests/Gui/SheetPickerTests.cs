@@ -101,5 +101,26 @@ namespace Program.Tests.Gui
             Assert.Empty(provider.GetSelectedSheets(ref isAll));
             Assert.All(all.Children, n => Assert.False(n.IsChecked));
         }
+
+        [Fact]
+        public void UncheckingASheetUnderTwoFoldersSetsEachFolderFromItsOwnSheets()
+        {
+            SheetNode.NodeCheckedHandler = null;
+            var shared = new SheetNode { Text = "A-101" };
+            var other = new SheetNode { Text = "A-102" };
+            var first = new SheetNode { Text = "Plans" };
+            var second = new SheetNode { Text = "Issued" };
+            first.Children.Add(shared);
+            first.Children.Add(other);
+            other.Parent.Add(first);
+            second.Children.Add(shared);
+            shared.Parent.Add(first);
+            shared.Parent.Add(second);
+
+            Click(shared, false);
+
+            Assert.Null(first.IsChecked);
+            Assert.False(second.IsChecked);
+        }
     }
 }
