@@ -1257,9 +1257,15 @@ namespace Autodesk.ProcessPower.ProjectManager
             PnPRow pnpRow = ProjectRow;
             if (pnpRow != null)
             {
-                // This cast fails if the name column holds DBNull, unlike the description loader,
-                // which checks for null.
-                m_projName = (string)pnpRow[PROJECTNAMECOLUMN];
+                // A DBNull name reads as empty, as in the description loader.
+                if (!pnpRow.IsNull(PROJECTNAMECOLUMN))
+                {
+                    m_projName = (string)pnpRow[PROJECTNAMECOLUMN];
+                }
+                else
+                {
+                    m_projName = string.Empty;
+                }
             }
         }
 
