@@ -132,9 +132,9 @@ namespace SharedGui.Helpers
         public static readonly DependencyProperty IconProperty =
             DependencyProperty.RegisterAttached("Icon", typeof(Path), typeof(CommonControlHelper), new PropertyMetadata(null));
 
-        public static double GetIcon(DependencyObject obj)
+        public static Path GetIcon(DependencyObject obj)
         {
-            return (double)obj.GetValue(IconProperty);
+            return (Path)obj.GetValue(IconProperty);
         }
 
         public static void SetIcon(DependencyObject obj, Path value)
