@@ -1030,6 +1030,7 @@ namespace Evvirel
 			MarkersApp.Instance.dispatcher.BeginInvoke(DispatcherPriority.Normal,
 				new Action(() =>
 				{
+					ResultInfo res = ResultInfo.Ok;
 					try
 					{
 						using (Application.DocumentManager.MdiActiveDocument.LockDocument())
@@ -1044,12 +1045,13 @@ namespace Evvirel
 					catch(Exception exc)
 					{
 						Log.Write("Exception occured: {0}", exc.ToString());
+						res = ResultInfo.FromException(exc, "Exporting");
 					}
 					finally
 					{
-						// The result is always reported as Ok, even when DoExport threw, and
-						// isCancel is not used here.
-						ResultInfo res = ResultInfo.Ok;
+						// A failure is reported with its exception. isCancel is not used here: a
+						// cancelled DoExport has already ended the bar with UserCancel, which
+						// released it.
 						if(exportProgress != null)
 						{
 							exportProgress.End(res, "Autocad");

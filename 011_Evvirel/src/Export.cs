@@ -540,6 +540,8 @@ namespace Evvirel
                 {
 
                 Lf.Write(string.Format("Exception occured during the export: {0}", ex));
+                // The failure goes on to the caller, which reports it, after the finally below.
+                throw;
 
                 }
                 finally {

@@ -111,6 +111,16 @@ namespace Program.Tests.Acad
         }
 
         [Fact]
+        public void AnExportIntoAProjectThatIsNotThereFails()
+        {
+            using var prj = new Program.Tests.Importers.ImporterProject(AcadSession.Dwg);
+            var args = prj.ExportArgs();
+            args.project_folder_name = "missing_" + Guid.NewGuid().ToString("N");
+            var reply = Export(args, new ralveto.ProgressAsyncBase());
+            Assert.NotEqual(0, reply.res);
+        }
+
+        [Fact]
         public void ASecondExportWhileOneRunsIsRefused()
         {
             Plugin.exportProgress = new acad::Evvirel.ProgressBar(Plugin, _ => { }, new ralveto.ProgressAsyncBase());
