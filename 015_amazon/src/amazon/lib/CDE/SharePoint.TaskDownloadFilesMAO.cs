@@ -251,6 +251,7 @@ namespace amazon.lib.CDE {
                     return task_res;
                 }
                 if (mao_files_db != null) {
+                    mao_files ??= new Dictionary<string, SPFile>();
                     foreach (var itr in mao_files_db) {
                         if (mao_files.ContainsKey(itr.file_id)) {
                             continue;
