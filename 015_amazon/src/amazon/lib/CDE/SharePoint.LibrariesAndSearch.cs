@@ -98,9 +98,9 @@ namespace amazon.lib.CDE
                     var props = typeof(SPLibrary).GetProperties().Select(p => p.Name).ToList();
                     props.Add("ListItemEntityTypeFullName");
                     var columns = String.Join(",", props);
-                    // The request string does not include startRow, so each step asks for the same
-                    // URL; HasMoreData from the response alone ends the loop.
-                    args.requestString = (new Uri(url + "_api/web/Lists" + "?$filter=" + filters + "&$expand=" + fields + "&$select=" + columns)).AbsoluteUri;
+                    // Each step asks for rowLimit libraries from startRow; HasMoreData from the
+                    // response ends the loop.
+                    args.requestString = (new Uri(url + "_api/web/Lists" + "?$top=" + rowLimit + "&$skip=" + startRow + "&$filter=" + filters + "&$expand=" + fields + "&$select=" + columns)).AbsoluteUri;
                     return args;
                 }, (resInfo, response) => {
                     if (resInfo.IsOk) {
