@@ -234,166 +234,202 @@ namespace amazon.lib
                 }
             }
 
-            if (isCDELink)
+            // An exception from any step below still completes the waiting request, so callers
+            // waiting on the same key get its error instead of waiting for ever.
+            try
             {
-                CDELink link = new CDELink(this, request.item.location);
-                (ResultInfo resultInfo, string path, CDEsCache.FileExt fext) res = await RequestContentAsync(ctx, pr, link, CDELink.FileDownloadSrc.Link).ConfigureAwait(false);
-                var resultInfo = res.resultInfo;
-                var path = res.path;
-                var fext = res.fext;
-                // With convertCDELinkResult set, any non-empty path counts as success, whatever
-                // result came back.
-                if (!String.IsNullOrEmpty(path) && convertCDELinkResult)
+                if (isCDELink)
                 {
-                    resultInfo.res = Result.Ok;
+                    CDELink link = new CDELink(this, request.item.location);
+                    (ResultInfo resultInfo, string path, CDEsCache.FileExt fext) res = await RequestContentAsync(ctx, pr, link, CDELink.FileDownloadSrc.Link).ConfigureAwait(false);
+                    var resultInfo = res.resultInfo;
+                    var path = res.path;
+                    var fext = res.fext;
+                    // With convertCDELinkResult set, any non-empty path counts as success, whatever
+                    // result came back.
+                    if (!String.IsNullOrEmpty(path) && convertCDELinkResult)
+                    {
+                        resultInfo.res = Result.Ok;
+                    }
+                    return completeWaitingRequest(resultInfo, path, ref request);
                 }
-                return completeWaitingRequest(resultInfo, path, ref request);
-            }
 
-            if (File.Exists(request.item.localPath))
-            {
-                // A zero hash means there is nothing to check, so an existing file is accepted as
-                // it is.
-                if (request.item.location.hash != 0)
+                if (File.Exists(request.item.localPath))
                 {
-                    var hash = Hash.file(request.item.localPath);
-                    if (hash == request.item.location.hash)
+                    // A zero hash means there is nothing to check, so an existing file is accepted as
+                    // it is.
+                    if (request.item.location.hash != 0)
+                    {
+                        var hash = Hash.file(request.item.localPath);
+                        if (hash == request.item.location.hash)
+                        {
+                            pr?.Report(AppOp.ProgressReporterCmd.Create().SetComplete(request.item.location.cloud_size).SetTotal(request.item.location.cloud_size).SetProgress(1f));
+                            return completeWaitingRequest(ResultInfo.Ok, request.item.localPath, ref request);
+                        }
+                        else
+                        {
+                            try
+                            {
+                                // A cached file with the wrong hash is deleted before downloading
+                                // again. If the delete fails, the request fails, so the stale file is
+                                // never returned.
+                                File.Delete(request.item.localPath);
+                                Log.Write($"Bad hash. delete file {request.item.localPath}");
+                            }
+                            catch (Exception exc)
+                            {
+                                Log.Write(exc.ToString());
+                                return completeWaitingRequest(new ResultInfo(Result.FileAccessError, exc.Message, exc), null, ref request);
+                            }
+                        }
+                    }
+                    else
                     {
                         pr?.Report(AppOp.ProgressReporterCmd.Create().SetComplete(request.item.location.cloud_size).SetTotal(request.item.location.cloud_size).SetProgress(1f));
                         return completeWaitingRequest(ResultInfo.Ok, request.item.localPath, ref request);
                     }
-                    else
+                }
+
+                if (!Web.LastConnected)
+                {
+                    return completeWaitingRequest(new ResultInfo(Result.NotConnected), null, ref request);
+                }
+
+                // Without HAS_CLOUD there is nothing to download, so the request fails instead of
+                // asking for a URL.
+                if ((request.item.location.cloud_flags & (byte)(ContentCloudFlags.HAS_CLOUD)) == 0)
+                {
+                    Log.Write($"RequestContentItem {request.item.localPath}, no CLOUD_EXIST flag, Cancel");
+                    return completeWaitingRequest(new ResultInfo(Result.FileAccessError, "RequestContent : no CLOUD_EXIST flag"), null, ref request);
+                }
+
+                IProgressReporter prSingleFile = null;
+                if ((request.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK)) != 0)
+                {
+                    switch (request.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK))
+                    {
+                        case (byte)(ContentCloudFlags.COMPRESSION_TYPE_DEFLATE):
+                        case (byte)(ContentCloudFlags.COMPRESSION_TYPE_LZMA2):
+                            break;
+                        default:
+                            Log.Write($"RequestContentItem {request.item.localPath}, unknown compress method {request.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK)}, Cancel");
+                            return completeWaitingRequest(new ResultInfo(Result.NotCorrect, "unknown compress method"), null, ref request);
+                    }
+                    // For LZMA2, progress is split 80% download and 20% decompression. pr is
+                    // reassigned to the download share, and prSingleFile carries the decompression
+                    // share.
+                    if ((request.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK)) == (byte)(ContentCloudFlags.COMPRESSION_TYPE_LZMA2))
+                    {
+                        prSingleFile = pr?.CreateChild(0.8f);
+                        var prLzma2 = pr?.CreateChild(0.2f);
+                        pr = prSingleFile;
+                        prSingleFile = prLzma2;
+                    }
+                }
+
+                // The same limit is used for the presigned URL lifetime in minutes and the download
+                // timeout in milliseconds: 120 min = 7,200,000 ms.
+                var timeoutMinutes = 120;
+                var timeout = timeoutMinutes * 60 * 1000;
+
+                ResultInfo res1;
+                string cloudUrl;
+                (res1, cloudUrl) = await getPresignedUrlAsync(ctx, upload: false, request.item.cloudPath, timeoutMinutes).ConfigureAwait(false);
+                if(!res1.IsOk)
+                {
+                    return completeWaitingRequest(res1, null, ref request);
+                }
+
+                // The download goes to a temporary name so a partial file is never taken for a cached
+                // one.
+                var pathDownloadFile = request.item.localPath + "_tmp_";
+
+                ResultInfo res2 = (await Web.DownloadFileTryAsync(ctx, pr, cloudUrl, pathDownloadFile, timeout).ConfigureAwait(false)).res;
+                if (res2.res != Result.Ok)
+                {
+                    if(res2.res == Result.NotFound)
+                    {
+                        // For local storage, NotFound is turned into NotDirectory when the bucket
+                        // folder itself is missing.
+                        if (this.Params != null && this.IsLocalStorage)
+                        {
+                            var localPath = Path.Combine(Params.GetLocalStoragePath(), Params.bucketName);
+                            if (!Directory.Exists(localPath))
+                            {
+                                res2.res = Result.NotDirectory;
+                            }
+                        }
+                    }
+                    return completeWaitingRequest(res2, null, ref request);
+                }
+                // If the downloaded bytes already match the plain-content hash, the file was stored
+                // uncompressed. Clearing the compression bits then skips decompression.
+                if (request.item.location.cloud_hash != 0)
+                {
+                    var hash = Hash.file(pathDownloadFile);
+                    if (hash == request.item.location.hash)
+                    {
+                        request.item.location.cloud_flags &= (byte) ~(ContentCloudFlags.COMPRESSION_TYPE_MASK);
+                    }
+                    else if (hash != request.item.location.cloud_hash)
                     {
                         try
                         {
-                            // A cached file with the wrong hash is deleted before downloading
-                            // again. If the delete fails, the request fails, so the stale file is
-                            // never returned.
-                            File.Delete(request.item.localPath);
-                            Log.Write($"Bad hash. delete file {request.item.localPath}");
+                            File.Delete(pathDownloadFile);
+                        }
+                        catch { }
+                        Log.Write($"RequestContentItem {request.item.localPath}, crc error, Cancel");
+                        return completeWaitingRequest(new ResultInfo(Result.NotFound, "download file crc error"), null, ref request);
+                    }
+                }
+                // The file is decompressed into a second temporary name. Both temporary files are
+                // removed on failure.
+                if ((request.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK)) != 0)
+                {
+                    var pathUncompressFile = request.item.localPath + "_tm2_";
+                    if ((request.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK)) == (byte)(ContentCloudFlags.COMPRESSION_TYPE_DEFLATE))
+                    {
+                        try
+                        {
+                            using (var srcFile = File.OpenRead(pathDownloadFile))
+                            using (var destFile = File.Create(pathUncompressFile))
+                                ralveto.Utils.Decompress2Stream(srcFile, destFile);
+                            File.Delete(pathDownloadFile);
                         }
                         catch (Exception exc)
                         {
+                            try
+                            {
+                                File.Delete(pathUncompressFile);
+                            }
+                            catch
+                            {
+                            }
+                            try
+                            {
+                                File.Delete(pathDownloadFile);
+                            }
+                            catch
+                            {
+                            }
                             Log.Write(exc.ToString());
-                            return completeWaitingRequest(new ResultInfo(Result.FileAccessError, exc.Message, exc), null, ref request);
+                            Log.Write($"RequestContentItem {request.item.localPath}, decompress exeption, Cancel");
+                            return completeWaitingRequest(ResultInfo.FromException(exc), null, ref request);
                         }
+                        return moveDownloadedContent(pathUncompressFile, ref request);
                     }
-                }
-                else
-                {
-                    pr?.Report(AppOp.ProgressReporterCmd.Create().SetComplete(request.item.location.cloud_size).SetTotal(request.item.location.cloud_size).SetProgress(1f));
-                    return completeWaitingRequest(ResultInfo.Ok, request.item.localPath, ref request);
-                }
-            }
-
-            if (!Web.LastConnected)
-            {
-                return completeWaitingRequest(new ResultInfo(Result.NotConnected), null, ref request);
-            }
-
-            // Without HAS_CLOUD there is nothing to download, so the request fails instead of
-            // asking for a URL.
-            if ((request.item.location.cloud_flags & (byte)(ContentCloudFlags.HAS_CLOUD)) == 0)
-            {
-                Log.Write($"RequestContentItem {request.item.localPath}, no CLOUD_EXIST flag, Cancel");
-                return completeWaitingRequest(new ResultInfo(Result.FileAccessError, "RequestContent : no CLOUD_EXIST flag"), null, ref request);
-            }
-
-            IProgressReporter prSingleFile = null;
-            if ((request.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK)) != 0)
-            {
-                switch (request.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK))
-                {
-                    case (byte)(ContentCloudFlags.COMPRESSION_TYPE_DEFLATE):
-                    case (byte)(ContentCloudFlags.COMPRESSION_TYPE_LZMA2):
-                        break;
-                    default:
-                        Log.Write($"RequestContentItem {request.item.localPath}, unknown compress method {request.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK)}, Cancel");
-                        return completeWaitingRequest(new ResultInfo(Result.NotCorrect, "unknown compress method"), null, ref request);
-                }
-                // For LZMA2, progress is split 80% download and 20% decompression. pr is
-                // reassigned to the download share, and prSingleFile carries the decompression
-                // share.
-                if ((request.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK)) == (byte)(ContentCloudFlags.COMPRESSION_TYPE_LZMA2))
-                {
-                    prSingleFile = pr?.CreateChild(0.8f);
-                    var prLzma2 = pr?.CreateChild(0.2f);
-                    pr = prSingleFile;
-                    prSingleFile = prLzma2;
-                }
-            }
-
-            // The same limit is used for the presigned URL lifetime in minutes and the download
-            // timeout in milliseconds: 120 min = 7,200,000 ms.
-            var timeoutMinutes = 120;
-            var timeout = timeoutMinutes * 60 * 1000;
-
-            ResultInfo res1;
-            string cloudUrl;
-            (res1, cloudUrl) = await getPresignedUrlAsync(ctx, upload: false, request.item.cloudPath, timeoutMinutes).ConfigureAwait(false);
-            if(!res1.IsOk)
-            {
-                return completeWaitingRequest(res1, null, ref request);
-            }
-
-            // The download goes to a temporary name so a partial file is never taken for a cached
-            // one.
-            var pathDownloadFile = request.item.localPath + "_tmp_";
-
-            ResultInfo res2 = (await Web.DownloadFileTryAsync(ctx, pr, cloudUrl, pathDownloadFile, timeout).ConfigureAwait(false)).res;
-            if (res2.res != Result.Ok)
-            {
-                if(res2.res == Result.NotFound)
-                {
-                    // For local storage, NotFound is turned into NotDirectory when the bucket
-                    // folder itself is missing.
-                    if (this.Params != null && this.IsLocalStorage)
+                    else
                     {
-                        var localPath = Path.Combine(Params.GetLocalStoragePath(), Params.bucketName);
-                        if (!Directory.Exists(localPath))
+                        var resultInfo = await RequestLzma2UncompressAsync(ctx, prSingleFile, pathDownloadFile, pathUncompressFile).ConfigureAwait(false);
+                        if (resultInfo.IsOk)
                         {
-                            res2.res = Result.NotDirectory;
+                            try
+                            {
+                                File.Delete(pathDownloadFile);
+                            }
+                            catch { }
+                            return moveDownloadedContent(pathUncompressFile, ref request);
                         }
-                    }
-                }
-                return completeWaitingRequest(res2, null, ref request);
-            }
-            // If the downloaded bytes already match the plain-content hash, the file was stored
-            // uncompressed. Clearing the compression bits then skips decompression.
-            if (request.item.location.cloud_hash != 0)
-            {
-                var hash = Hash.file(pathDownloadFile);
-                if (hash == request.item.location.hash)
-                {
-                    request.item.location.cloud_flags &= (byte) ~(ContentCloudFlags.COMPRESSION_TYPE_MASK);
-                }
-                else if (hash != request.item.location.cloud_hash)
-                {
-                    try
-                    {
-                        File.Delete(pathDownloadFile);
-                    }
-                    catch { }
-                    Log.Write($"RequestContentItem {request.item.localPath}, crc error, Cancel");
-                    return completeWaitingRequest(new ResultInfo(Result.NotFound, "download file crc error"), null, ref request);
-                }
-            }
-            // The file is decompressed into a second temporary name. Both temporary files are
-            // removed on failure.
-            if ((request.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK)) != 0)
-            {
-                var pathUncompressFile = request.item.localPath + "_tm2_";
-                if ((request.item.location.cloud_flags & (byte)(ContentCloudFlags.COMPRESSION_TYPE_MASK)) == (byte)(ContentCloudFlags.COMPRESSION_TYPE_DEFLATE))
-                {
-                    try
-                    {
-                        using (var srcFile = File.OpenRead(pathDownloadFile))
-                        using (var destFile = File.Create(pathUncompressFile))
-                            ralveto.Utils.Decompress2Stream(srcFile, destFile);
-                        File.Delete(pathDownloadFile);
-                    }
-                    catch (Exception exc)
-                    {
                         try
                         {
                             File.Delete(pathUncompressFile);
@@ -405,45 +441,19 @@ namespace amazon.lib
                         {
                             File.Delete(pathDownloadFile);
                         }
-                        catch
-                        {
-                        }
-                        Log.Write(exc.ToString());
-                        Log.Write($"RequestContentItem {request.item.localPath}, decompress exeption, Cancel");
-                        return completeWaitingRequest(ResultInfo.FromException(exc), null, ref request);
-                    }
-                    return moveDownloadedContent(pathUncompressFile, ref request);
-                }
-                else
-                {
-                    var resultInfo = await RequestLzma2UncompressAsync(ctx, prSingleFile, pathDownloadFile, pathUncompressFile).ConfigureAwait(false);
-                    if (resultInfo.IsOk)
-                    {
-                        try
-                        {
-                            File.Delete(pathDownloadFile);
-                        }
                         catch { }
-                        return moveDownloadedContent(pathUncompressFile, ref request);
-                    }
-                    try
-                    {
-                        File.Delete(pathUncompressFile);
-                    }
-                    catch
-                    {
-                    }
-                    try
-                    {
-                        File.Delete(pathDownloadFile);
-                    }
-                    catch { }
-                    Log.Write($"RequestContentItem {request.item.localPath}, decompress lzma error {resultInfo}, Cancel");
-                    return completeWaitingRequest(resultInfo, null, ref request);
+                        Log.Write($"RequestContentItem {request.item.localPath}, decompress lzma error {resultInfo}, Cancel");
+                        return completeWaitingRequest(resultInfo, null, ref request);
 
+                    }
                 }
+                return moveDownloadedContent(pathDownloadFile, ref request);
             }
-            return moveDownloadedContent(pathDownloadFile, ref request);
+            catch (Exception exc)
+            {
+                completeWaitingRequest(ResultInfo.FromException(exc), null, ref request);
+                throw;
+            }
         }
 
         #endregion
