@@ -3,8 +3,8 @@ using System.Threading.Tasks;
 namespace ralveto.AppState
 {
     /// <summary>
-    /// Captures IsStarted once at construction; Restore only starts an app that was running then
-    /// and never stops one, so a stopped app started here stays running.
+    /// Captures IsStarted once at construction; Restore starts an app that was running then and
+    /// stops one that was not, so a stopped app started here is stopped again.
     /// </summary>
     public class AppStateSwitcher
     {
@@ -27,6 +27,6 @@ namespace ralveto.AppState
         public Task Restore() 
             => _isStartedInitState 
                 ? _appStateProvider.Start() 
-                : Task.CompletedTask;
+                : _appStateProvider.Stop();
     }
 }
