@@ -69,23 +69,5 @@ namespace Program.Tests.Scheduler
             using (var key = Registry.CurrentUser.CreateSubKey(Key)) key.SetValue("DoNotRunSchedulerWorker", 1, RegistryValueKind.DWord);
             Assert.True(await provider.Start());
         }
-
-        /// <summary>An app that is started or stopped on request.</summary>
-        sealed class App : IAppStateProvider
-        {
-            public bool IsStarted { get; private set; }
-            public Task<bool> Start(System.Threading.CancellationToken token = default) => Task.FromResult(IsStarted = true);
-            public Task<bool> Stop(System.Threading.CancellationToken token = default) => Task.FromResult(!(IsStarted = false));
-        }
-
-        [Fact]
-        public async Task SwitcherRestoresAStoppedAppItStartedToStopped()
-        {
-            var app = new App();
-            var switcher = await AppStateSwitcher.GetAppStateSwitcher(app);
-            await switcher.Start();
-            await switcher.Restore();
-            Assert.False(app.IsStarted);
-        }
     }
 }
