@@ -67,22 +67,22 @@ namespace vim {
 
 			/// <summary>
 			/// Reports a change when the status differs, or when the saved path differs in length
-			/// or in any element from the current Refs. An empty or null Refs together with a null
-			/// path counts as unchanged.
+			/// or in any element from the current StatusPath. An empty or null current path together
+			/// with a null saved path counts as unchanged.
 			/// </summary>
 			bool IsStatusChanged(MarkerSearchSet @set, MarkerSearchSet.SearchSetStatus status, List<Guid> statusPath)
 			{
 				if (set.Status != status)
 					return true;
-				if ((set.Refs == null || set.Refs.Count == 0) && statusPath == null)
+				if ((set.StatusPath == null || set.StatusPath.Count == 0) && statusPath == null)
 					return false;
 
-				if(set.Refs == null || statusPath == null || set.Refs.Count != statusPath.Count)
+				if(set.StatusPath == null || statusPath == null || set.StatusPath.Count != statusPath.Count)
 					return true;
 
 				for (int i = 0; i < statusPath.Count; i++)
 				{
-					if (set.Refs[i] != statusPath[i])
+					if (set.StatusPath[i] != statusPath[i])
 						return true;
 				}
 				return false;

@@ -215,6 +215,23 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
+        public void A_set_linking_a_good_set_is_not_reported_changed_when_another_set_is_saved()
+        {
+            var walls = Saved("Walls", Guid.Empty, NameIs("wall"));
+            Assert.True(Bridge.AddSearchSets(new List<MarkerSearchSet> { walls }).IsOk);
+            var linked = Saved("Walls again", Guid.Empty, RefTo(walls));
+            Assert.True(Bridge.AddSearchSets(new List<MarkerSearchSet> { linked }).IsOk);
+
+            var changed = new List<MarkerSearchSet>();
+            Action<List<MarkerSearchSet>> onChanged = list => changed.AddRange(list);
+            Marker.api.SearchSets.OnChanged += onChanged;
+            try { Assert.True(Bridge.AddSearchSets(new List<MarkerSearchSet> { Saved("Doors", Guid.Empty, NameIs("door")) }).IsOk); }
+            finally { Marker.api.SearchSets.OnChanged -= onChanged; }
+            Assert.Equal(MarkerSearchSet.SearchSetStatus.Ok, linked.Status);
+            Assert.Empty(changed);
+        }
+
+        [Fact]
         public void On_a_local_project_a_folder_shared_with_everyone_is_not_saved()
         {
             var folder = new MarkerSearchSet(MarkerSearchSet.NodeRole.Folder, "Walls");
