@@ -464,6 +464,11 @@ namespace vim
 			ProjectReference prjRef = this.projectReference;
             Action<ResultInfo, int> ans = answer;
             if (lst == null) lst = new List<Marker>(this.markersList);
+			if (lst.Count == 0)
+			{
+				if (ans != null) try { ans(ResultInfo.Ok, 100); } catch (Exception ex2) { Log.Write(ex2.ToString()); }
+				return;
+			}
 			// At most half the connection limit of comment requests run at once, and never fewer
 			// than 1. For example, a limit of 2 gives 1 and a limit of 10 gives 5.
 			int maxItems = System.Net.ServicePointManager.DefaultConnectionLimit / 2;
@@ -472,10 +477,12 @@ namespace vim
             int indx = 0;
             int items = 0;
             int pr = 0;
+            int done = 0;
 
             Action next = null;
             // Each call starts requests until maxItems are in flight. Each completion decrements
-            // items and calls next again to start the next marker.
+            // items and calls next again to start the next marker. A marker with nothing new, with
+            // id 0 (not yet on the server) or already syncing starts no request and is done at once.
             next = () =>
             {
                 for (; indx < lst.Count;)
@@ -484,18 +491,11 @@ namespace vim
 
                     Marker marker = lst[indx];
 
-                    items++;
                     indx++;
 
                     int order = marker.LastRequestOrderComments;
-                    if (order < marker.LastOrderComments)
+                    if (order < marker.LastOrderComments && marker.Id != 0 && !marker.IsExecSyncComments)
                     {
-                        if (marker.Id == 0)
-                        {
-                            continue;
-                        }
-						if (marker.IsExecSyncComments) continue;
-
 						SMarker sMarker = new SMarker() { db_id = marker.db_id, GUID = marker.GUID };
 						sMarker.update_guid();
 
@@ -507,6 +507,7 @@ namespace vim
 							code = SMarkerOperation.Code.GetComments,
 						};
 
+						items++;
 						marker.IsExecSyncComments = true;
 						this.web.MarkerOperationExec(ctx, operation, delegate(SMarkerOperation op)
 						{
@@ -544,9 +545,9 @@ namespace vim
 
 							this.cache.OperationComplete(op);
 
-							// Progress grows by the integer share per marker. For example, 4
-							// markers give 25 each.
-							pr += 100 / lst.Count;
+							// Progress is the share of markers done, so the last one gives 100. For
+							// example, 3 markers give 33, 66 and 100.
+							pr = 100 * ++done / lst.Count;
 							if (pr >= 100)
 							{
 								pr = 100;
@@ -562,7 +563,7 @@ namespace vim
                     }
                     else
                     {
-                        pr += 100 / lst.Count;
+                        pr = 100 * ++done / lst.Count;
                         if (pr >= 100)
                         {
                             pr = 100;

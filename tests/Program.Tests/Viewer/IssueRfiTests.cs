@@ -3,7 +3,8 @@
 // uploaded (issue/add). The project is a cloud project's local cache (ClouderProject.OpenOrCreate) on this test's own
 // server, connected to Procore there (or not); signed in as ClashTests signs in, its issue workflows synced from the
 // server, the viewer's notifier joined to the project's room (online), an issue made in it as the create mode makes
-// one. Each test leaves the sign-in, flags and project as it found them.
+// one. The comment sync over its issues (as the clash screen's sync runs it) ends once each is done. Each test leaves
+// the sign-in, flags and project as it found them.
 extern alias viewer;
 using System;
 using System.Collections.Generic;
@@ -165,6 +166,21 @@ namespace Program.Tests.Viewer
             var rfi = Assert.Single(server.Rfis(uuid));
             Assert.Equal("Sleeve at riser 3", (string)rfi["subject"]);
             Assert.Equal(new[] { issue.GUID.ToString() }, rfi["issueUuids"].Select(t => (string)t));
+        }
+
+        [Fact]
+        public void The_comment_sync_over_issues_with_no_new_comments_ends()
+        {
+            Open(SignInWithProject(User));
+            var issues = new List<vim.Marker> { CreateIssue("Sleeve missing"), CreateIssue("Duct too low"), CreateIssue("Door blocked") };
+            var limit = System.Net.ServicePointManager.DefaultConnectionLimit;
+            System.Net.ServicePointManager.DefaultConnectionLimit = 2; // the framework's default: one comment request at a time
+            try
+            {
+                Assert.True(Frames(vim.Marker.api.SyncMarkersCommentsAsync(Ctx(), issues)).IsOk);
+                Assert.True(Frames(vim.Marker.api.SyncMarkersCommentsAsync(Ctx(), new List<vim.Marker>())).IsOk);
+            }
+            finally { System.Net.ServicePointManager.DefaultConnectionLimit = limit; }
         }
 
         [Fact]
