@@ -248,9 +248,9 @@ namespace vim
 			{
 				if(jdata.TryGetValue("value", out sval))
 				{
-					// Guid.Parse throws on a malformed value, and this block has no catch. A bad
-					// customStatus or customType fails the whole record, and ListFromJson with it.
-					smarker.custom_status_GUID = Guid.Parse(sval);
+					// A null (cleared) or malformed value gives Guid.Empty, so one bad customStatus
+					// or customType does not fail the whole record, nor ListFromJson with it.
+					smarker.custom_status_GUID = updateGUID(sval);
 				}
 				smarker.t_status = timestampFromJson(jdata);
 				smarker.fromJsonFields |= Marker.Field.CustomStatus;
@@ -285,7 +285,7 @@ namespace vim
 			{
 				if(jdata.TryGetValue("value", out sval))
 				{
-					smarker.custom_type_GUID = Guid.Parse(sval);
+					smarker.custom_type_GUID = updateGUID(sval);
 				}
 				smarker.t_custom_type = timestampFromJson(jdata);
 				smarker.fromJsonFields |= Marker.Field.CustomType;

@@ -270,6 +270,20 @@ namespace Program.Tests.Core
         }
 
         [Fact]
+        public void AnIssueListWithAClearedStatusOrTypeIsReadWhole()
+        {
+            // the issue list MarkerWebAPI reads from the server: a status or type cleared comes as an empty value
+            var status = Guid.NewGuid();
+            var json = LitJson.JsonMapper.ToObject("[{\"title\":{\"value\":\"Leak\"},\"customStatus\":{\"value\":\"\"},\"customType\":{\"value\":\"\"}}," +
+                "{\"title\":{\"value\":\"Crack\"},\"customStatus\":{\"value\":\"" + status + "\"}}]");
+            var markers = SMarker.ListFromJson(json);
+            Assert.Equal(new[] { "Leak", "Crack" }, markers.Select(m => m.title));
+            Assert.Equal(Guid.Empty, markers[0].custom_status_GUID);
+            Assert.Equal(Guid.Empty, markers[0].custom_type_GUID);
+            Assert.Equal(status, markers[1].custom_status_GUID);
+        }
+
+        [Fact]
         public void AMarkersSnapshotLinksSurviveItsJson()
         {
             var m = new SMarker { title = "Leak", snapshot = new SMarker.Snapshot() };
