@@ -349,7 +349,7 @@ public partial class AppShareGUIMaster : AppMasterClient, vim.Rpc.IDirectImportS
                 if (exportRequest.@params?.combine_with_erq_v1 == true)
                     OnCombineERQ = ERQSupport.CombineERQInExportParams;
 
-                ralveto.IoC.Container.Resolve<IFullSupportModelExport>().Export(context);
+                exportResponseObject = await ralveto.IoC.Container.Resolve<IFullSupportModelExport>().Export(context);
             }
 
             // If no response object was produced, a failure response is built that carries only
