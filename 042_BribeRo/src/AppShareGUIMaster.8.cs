@@ -133,12 +133,12 @@ public partial class AppShareGUIMaster : DorviLin.AppMasterClient, vim.Rpc.IDire
             App.THIS.markersWindow.Activated += onActivated;
             // Closing is cancelled only when a task details view exists and the user declines to
             // discard its changes. With no details view open, the window closes without asking.
-            System.ComponentModel.CancelEventHandler onClosing = async (_, e) =>
+            System.ComponentModel.CancelEventHandler onClosing = (_, e) =>
             {
                 if (viewModel.SchedulerTaskDetailsVm is null)
                     return;
 
-                if (!await viewModel.SchedulerTaskDetailsVm.RequestToDiscardChangesAsync())
+                if (!viewModel.SchedulerTaskDetailsVm.RequestToDiscardChanges())
                     e.Cancel = true;
             };
             App.THIS.markersWindow.Closing += onClosing;
