@@ -194,7 +194,7 @@ namespace Beldelin
             sk_surf.face_count = 4;
             data.surfaces.Add(sk_surf);
             // face one
-            UV0.Add(0.0);
+            UV0.Add(1.0);
             UV0.Add(0.0);
             AddPoint(0.0, 0.0, 0.0, true);
 
@@ -206,7 +206,7 @@ namespace Beldelin
             UV0.Add(1.0);
             AddPoint(x, y, 0.0, true);
 
-            UV0.Add(1.0);
+            UV0.Add(0.0);
             UV0.Add(1.0);
             AddPoint(x, y, 0.0, true);
 

@@ -88,6 +88,19 @@ namespace Program.Tests.Bridges
                 Assert.True(PumpUntil(() => shownIssues.Count > 0, 10000));
                 Assert.Contains("issue-7", (string)shownIssues.Single());
             }
+
+            // dll_CreateImage's rectangle (width, height, normal): the back face (the first six vertices, the
+            // same corners as the front's) maps the image mirrored, u = 1 - the front's u.
+            public void ImageBackFaceMirrorsTheFront()
+            {
+                var type = typeof(Addin).Assembly.GetType("Beldelin.Mesh");
+                var uv = ((vim.Vimexp2.vMesh)System.Activator.CreateInstance(type, new object[] { new object[] { 100.0, 50.0, 0.0, 0.0, 1.0 }, 1e10 })).UV0;
+                for (int i = 0; i < 6; i++)
+                {
+                    Assert.Equal(1 - uv[12 + 2 * i], uv[2 * i]);
+                    Assert.Equal(uv[13 + 2 * i], uv[2 * i + 1]);
+                }
+            }
         }
 
         [Fact]
@@ -98,5 +111,8 @@ namespace Program.Tests.Bridges
 
         [Fact]
         public void SwitchbackShowsTheIssueInSketchUp() => InHost(nameof(SketchUpHost.SwitchbackShowsTheIssue));
+
+        [Fact]
+        public void ImageBackFaceMirrorsTheFrontsTexture() => InHost(nameof(SketchUpHost.ImageBackFaceMirrorsTheFront));
     }
 }
