@@ -324,13 +324,13 @@ namespace DrabeVex
                     res2 = args[i + 1];
                     if(res2.Length > 0)
                     {
-                        if (res2[res2.Length - 1] == '"')
-                            inQuata = false;
-
                         if (!inQuata && res2[0] == '-')
                         {
                             break;
                         }
+
+                        if (res2[res2.Length - 1] == '"')
+                            inQuata = false;
                     }
 
                     if (res.Length > 0)

@@ -224,10 +224,10 @@ namespace AlvaTec
                 for(; idx < args.Length - 1; idx++) {
                     tmp = args[idx + 1];
                     if(tmp.Length > 0) {
-                        if(tmp[tmp.Length - 1] == '"')
-                            inQuotes = false;
                         if(!inQuotes && tmp[0] == '-')
                             break;
+                        if(tmp[tmp.Length - 1] == '"')
+                            inQuotes = false;
                     }
                     if(res.Length != 0)
                         res += " ";

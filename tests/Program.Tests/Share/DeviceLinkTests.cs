@@ -15,6 +15,13 @@ namespace Program.Tests.Share
         static byte[] Msg(MsgArg a) => MsgArg.SerializeToBytes(a);
 
         [Fact]
+        public void QuotedLogParameterKeepsAClosingTokenThatStartsWithADash()
+        {
+            Assert.True(DrabeVex.App.getCmdLineParam(new[] { "-log", "\"C:\\logs", "-ipad\"", "-x" }, "-log", out var value));
+            Assert.Equal("C:\\logs -ipad", value);
+        }
+
+        [Fact]
         public void StandInDeviceIsFoundAndGoneWhenUnplugged()
         {
             var links = new DrabeVex.LinkDevices();

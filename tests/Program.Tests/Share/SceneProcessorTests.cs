@@ -42,6 +42,13 @@ namespace Program.Tests.Share
             var res = sp.dbgImport("NoSuchProject_" + Guid.NewGuid().ToString("N"), 1);
             Assert.Equal(Result.ProjectNotFound, res.res);
         }
+
+        [Fact]
+        public void QuotedParameterKeepsAClosingTokenThatStartsWithADash()
+        {
+            Assert.True(AlvaTec.App.getCmdLineParam(new[] { "-p", "\"a", "-b\"" }, "-p", out var value));
+            Assert.Equal("a -b", value);
+        }
     }
 
     // An OBJ of two boxes at known places, imported by 048 (ImportOBJ.LoadOBJ, as its rpcExport runs it),
