@@ -82,6 +82,8 @@ namespace ClashDetection.IssueAutomation.Advanced
 			RebuildConditionControllers(data.Conditions);
 			actionController.Refresh(data.Action, isViewOnly, AdvancedAutomationActionComponentController.Role.ConditionalAction);
 			RefreshHeight();
+			// Lays out the condition views the rebuild spawned, also when the total height is unchanged.
+			RefreshViewLayout();
 			RefreshView();
 		}
 
