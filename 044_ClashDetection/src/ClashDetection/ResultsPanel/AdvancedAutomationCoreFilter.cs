@@ -94,7 +94,8 @@ namespace ClashDetection.ResultsPanel
             bool isLocationFilterSelected = selectedRules
                 .Any(ruleWrapper => ruleWrapper is AdvancedAutomationLocationWrapper);
 
-            // Any keeps clashes that pass the location tags; NoneOf hides them.
+            // The location rule stands for the clashes the location tags filter out: Any keeps
+            // those; NoneOf hides them.
             void FilterByLocationOnly()
             {
                 if (isFilteredOutByLocationTags)
