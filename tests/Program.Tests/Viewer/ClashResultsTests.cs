@@ -249,5 +249,13 @@ namespace Program.Tests.Viewer
             Assert.NotEqual(Result.OK, res);
             Assert.False(test.Data.IsLockedByMe);
         }
+
+        [Fact]
+        public void A_test_with_no_revision_yet_makes_a_row_with_no_clashes()
+        {
+            var row = new Wrapper(new Api.ClashesTest(new SClashesTest { GUID = Guid.NewGuid(), Name = "Walls vs pipes" }), default);
+            Assert.Null(row.Data.Revision);
+            Assert.Equal(0, row.Clashes);
+        }
     }
 }

@@ -423,7 +423,7 @@ namespace ClashDetection.TestPanel
             // Deadline is cleared here and only set again by RefreshDeadlineField at the end, so
             // between these steps it is null rather than a stale value.
             Deadline = null;
-            RefreshStat(Data.Revision.Stat);
+            RefreshStat(Data?.Revision?.Stat ?? default);
             if (Data != null)
             {
                 CreatedAt = ClashDetectionDataHelper.DateTimeToString(Data.Created);
