@@ -31,17 +31,17 @@ public class ClusterRadiusLogic : IClusterRadiusLogic
     {
         this.slider = slider;
 
-        // The listener is added before the range and value are set, so those assignments can
-        // already save the value and raise OnRadiusChanged.
-        slider.onValueChanged.AddListener((value) => 
-        {
-            HandleSliderDragEnd();
-        });
-
         slider.minValue = radiusMin;
         slider.maxValue = radiusMax;
 
         slider.value = currentRadius;
+
+        // The listener is added after the range and value are set, so a slider value clamped by
+        // the new range does not overwrite and save the loaded radius.
+        slider.onValueChanged.AddListener((value) => 
+        {
+            HandleSliderDragEnd();
+        });
     }
 
     private void HandleSliderDragEnd()

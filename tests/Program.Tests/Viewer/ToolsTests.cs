@@ -16,7 +16,8 @@
 //    after Ctrl+F, whose flight moves the rig.
 //  - levels/grids: the project's levels applied (DBScenesManager); MapGrid3d puts the grids' planes each frame on the
 //    levels above and below the camera.
-//  - bottom toolbar: its hotkeys (Ctrl+P, the issue bubbles in 3D) act on the keys pressed, through the input's queue (Input2).
+//  - bottom toolbar: its hotkeys (Ctrl+P, the issue bubbles in 3D) act on the keys pressed, through the input's queue (Input2);
+//    its issue cluster radius (ClusterRadiusLogic) bound to a new slider keeps the radius saved.
 extern alias viewer;
 using System;
 using System.Linq;
@@ -444,6 +445,28 @@ namespace Program.Tests.Viewer
             pivot.position = new Vector3(0.5f, -1f, 0.5f);
             viewer.Frames(2);
             Assert.Equal(0f, GridPlanes().above);
+        }
+
+        [Fact]
+        public void The_saved_cluster_radius_is_kept_when_bound_to_a_new_slider()
+        {
+            const string key = "clusterRadiusKey";
+            var had = PlayerPrefs.HasKey(key);
+            var was = PlayerPrefs.GetFloat(key, 35f);
+            PlayerPrefs.SetFloat(key, 50f);
+            try
+            {
+                var logic = new viewer::ClusterRadiusLogic();
+                var slider = new GameObject("cluster radius").AddComponent<UnityEngine.UI.Slider>();
+                logic.SetSlider(slider);
+                Assert.Equal(50f, logic.currentRadius);
+                Assert.Equal(50f, slider.value);
+                Assert.Equal(50f, PlayerPrefs.GetFloat(key, 0f));
+            }
+            finally
+            {
+                if (had) PlayerPrefs.SetFloat(key, was); else PlayerPrefs.DeleteKey(key);
+            }
         }
     }
 }
