@@ -80,10 +80,21 @@ namespace CyteMex
             .SelectToList(presenter => presenter.Data);
 
         /// <summary>
-        /// Always the caption comparer whatever SortingType holds, so the list that BinarySearch
-        /// sees stays ordered by the same rule the sort used.
+        /// The comparer of the chosen SortingType (by name, or the newest track first), used by both
+        /// the sort and the BinarySearch inserts, so the list stays ordered by one rule.
         /// </summary>
-        private IComparer<VideoGridItemPresenter> CurrentNodeComparer => CaptionComparer.Instance;
+        private IComparer<VideoGridItemPresenter> CurrentNodeComparer => SortingType.Value == SortingTypeEnum.ByName
+            ? CaptionComparer.Instance
+            : RecentComparer;
+
+        /// <summary>
+        /// Newest track first (arguments swapped for descending order); equal dates keep caption order.
+        /// </summary>
+        private static readonly IComparer<VideoGridItemPresenter> RecentComparer = Comparer<VideoGridItemPresenter>.Create((x, y) =>
+        {
+            var compareResult = (y.Data?.created ?? DateTime.MinValue).CompareTo(x.Data?.created ?? DateTime.MinValue);
+            return compareResult != 0 ? compareResult : CaptionComparer.Instance.Compare(x, y);
+        });
 
         public VideoGalleryController()
         {
