@@ -60,7 +60,7 @@ public async Task<(RPC.Result, ResultInfo)> UpdateMarkersAsync(AppCommon app, Ap
         using var guardDisp = guard.Item2;
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ctx.CancellationToken, guard.Item1);
 
-        var res = await vim.Marker.api.SyncMarkersCommentsAsync(ctx);
+        var res = await vim.Marker.api.SyncMarkersCommentsAsync(new vim.AppOp.Context(ctx.AppOpName, cts.Token));
         if (res.IsUserCancel && guard.Item1.IsCancellationRequested)
             res = new ResultInfo(amazon.lib.Result.RPC_ERROR, "Viewer: App or Project closed");
         return (result:RPC.Result.Ok, resultInfo:res);
