@@ -436,8 +436,7 @@ public class PlatformSpecific : IPlatformSpecific {
     }
 
     public void ShowEmbeddedViewer(IItemsContainer items, IGoState exitToState) {
-      // Only the items are passed on; exitToState is not used.
-      LSingleton<Controller>.Instance.Show(items, null);
+      LSingleton<Controller>.Instance.Show(items, exitToState);
     }
     public void NotifyManageCustomPropertiesUserAttribsChanged(List<ralveto.db.UserAttrib> userAttribs) {
       LSingleton<ManageCustomProperties>.Instance.OnUserAttribsChanged(userAttribs);
