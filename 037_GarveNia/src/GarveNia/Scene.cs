@@ -555,7 +555,7 @@ namespace GarveNia
             surface.first_face = mesh.Indexes.Count / 3;
             mesh.data.surfaces.Add(surface);
 
-            uint i = 0;
+            uint i = (uint)mesh.NumPoints;
 
             foreach (var face in solid.Faces)
             {

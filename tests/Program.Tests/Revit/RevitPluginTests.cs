@@ -253,6 +253,60 @@ namespace Program.Tests.Revit
             Assert.Equal(Result.Succeeded, app.OnShutdown(controlled));
         }
 
+        // A room whose calculated geometry is empty is built from its closed shell; its two boxes share one mesh,
+        // and each box's triangles index its own points.
+        [Fact]
+        public void Room_shell_of_two_solids_indexes_the_points_of_both()
+        {
+            var model = Path.Combine(Path.GetTempPath(), "rvt_room_" + Guid.NewGuid().ToString("N") + ".rvt");
+            var (app, ui, controlled) = Start(model);
+            var doc = ui.ActiveUIDocument.Document;
+            var level = new Autodesk.Revit.DB.FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Level)).First();
+            var none = Autodesk.Revit.DB.ElementId.InvalidElementId;
+            new Autodesk.Revit.DB.Architecture.Room(doc)
+            {
+                Name = "Store", Area = 8, LevelId = level.Id, Location = new Autodesk.Revit.DB.LocationPoint(new Autodesk.Revit.DB.XYZ(2, 1, 0)),
+                Geometry = new Autodesk.Revit.DB.GeometryElement(new Autodesk.Revit.DB.GeometryObject[]
+                {
+                    new Autodesk.Revit.DB.Solid(new Autodesk.Revit.DB.Face[0]),
+                    RevitHost.SampleModel.Box(new Autodesk.Revit.DB.XYZ(0, 0, 0), new Autodesk.Revit.DB.XYZ(2, 2, 3), none),
+                    RevitHost.SampleModel.Box(new Autodesk.Revit.DB.XYZ(2, 0, 0), new Autodesk.Revit.DB.XYZ(4, 2, 3), none),
+                }),
+            };
+            foreach (var view in new Autodesk.Revit.DB.FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.View3D)))
+                view.AddParameter("Phase", none, Autodesk.Revit.DB.BuiltInParameter.VIEW_PHASE);
+            var target = NewProject(model);
+            var result = Export(app, ui, target, new ralveto.ProgressAsyncBase(), new vim.ExportParams { model3d = true, rooms = true });
+            Assert.True(result.res == 0, result.res + " " + result.error_message);
+            var rooms = 0;
+            using (var p = ralveto.Project.OpenOrCreate(ralveto.ProjectReference.MakeFilePath(target.folder), null))
+            {
+                p.SelectRevisonById(target.revId, false);
+                foreach (var sceneFile in Directory.GetFiles(p.CurrentBranchFolderPath(), "*.vimexp", SearchOption.AllDirectories))
+                    using (var r = new BinaryReader(File.OpenRead(sceneFile)))
+                    {
+                        r.BaseStream.Seek(-8, SeekOrigin.End);
+                        r.BaseStream.Seek(r.ReadInt64(), SeekOrigin.Begin);
+                        r.ReadChars(4);
+                        r.ReadInt32();
+                        r.BaseStream.Seek(r.ReadInt32() * 4, SeekOrigin.Current);
+                        var blobs = vimexp.SceneDef.Deserialize(r.ReadBytes(r.ReadInt32())).mesh_blobs;
+                        r.BaseStream.Seek(blobs.offset, SeekOrigin.Begin);
+                        foreach (var mesh in Enumerable.Range(0, blobs.count).Select(_ => vimexp.MeshDesc.Deserialize(r.ReadBytes(r.ReadInt32()))).ToList())
+                        {
+                            r.BaseStream.Seek(mesh.storage.offset, SeekOrigin.Begin);
+                            var indexes = Enumerable.Range(0, r.ReadInt32()).Select(_ => r.ReadUInt32()).ToList();
+                            var points = r.ReadInt32() / 3;
+                            if (points != 72) continue; // the room: two boxes of 12 triangles, three points each
+                            rooms++;
+                            Assert.Equal(Enumerable.Range(0, points).Select(i => (uint)i), indexes.Distinct().OrderBy(i => i));
+                        }
+                    }
+            }
+            Assert.Equal(1, rooms);
+            Assert.Equal(Result.Succeeded, app.OnShutdown(controlled));
+        }
+
         [Fact]
         public void Sheet_export_writes_the_sheets_file_into_the_project()
         {
