@@ -198,9 +198,10 @@ namespace vim
 
         protected void MatchFirstModelToFirstLink()
         {
-            // Throws if there are no models or no links. Pairs them by position with no
-            // comparison, so it must run before any name or path pass.
-            UpdateMatchedItem(0, _evvirelLinks[0]);
+            // Pairs them by position with no comparison, so it must run before any name or path
+            // pass. With no models or no links yet there is nothing to pair.
+            if (_cadModels2EvvirelLinks.Count > 0 && _evvirelLinks.Count > 0)
+                UpdateMatchedItem(0, _evvirelLinks[0]);
         }
 
         protected void MatchModelsToLinks(Func<CadModelMergeData, IEnumerable<EvvirelLinkItem>, EvvirelLinkItem> matchFunc)

@@ -271,6 +271,16 @@ namespace Program.Tests.Revit
             Assert.Equal(Result.Succeeded, app.OnShutdown(controlled));
         }
 
+        [Fact]
+        public void Merge_into_a_scene_with_no_links_yet_takes_the_model_as_new()
+        {
+            var data = new vim.CadMergeData { models = new System.Collections.Generic.List<vim.CadModelMergeData> {
+                new vim.CadModelMergeData { name = "Tower.rvt", path = new System.Collections.Generic.List<string> { "Tower.rvt" } } } };
+            var merger = new vim.RevitSceneMerger();
+            vim.ScenesMerger.FindMatches(merger, new vim.VimedTreeNode { childs = new System.Collections.Generic.List<vim.VimedTreeNode>() }, data);
+            Assert.Null(merger.Cad2EvvirelMap.Single().evvirelGroup);
+        }
+
         class StringRow { public string Value { get; set; } }
 
         sealed class CancelledProgress : ralveto.ProgressAsyncBase
