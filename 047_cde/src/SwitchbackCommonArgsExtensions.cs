@@ -9,7 +9,7 @@ public static class SwitchbackCommonArgsExtensions
         if (camera != null)
         {
             camera.Position = unitTransform.PointConvert(camera.Position, true);
-            camera.Forward = unitTransform.NormalConvert(camera.Forward, true);
+            camera.Forward = unitTransform.VectorConvert(camera.Forward, true).Normalise();
             camera.Up = unitTransform.NormalConvert(camera.Up, true);
             if (camera.HasTarget)
                 camera.Target = unitTransform.PointConvert(camera.Target, true);

@@ -296,12 +296,13 @@ namespace vim {
     /// <returns>При fromWorld==true вектор нормали относительно указанной единицы ltt (нормированный) </returns>
     public Vector3d NormalConvert(Vector3d v, bool fromWorld)
     {
-      // Normals go through the same vector transform and are then renormalised. The scale is not
-      // inverse-transposed, so with a non-uniform scale the result is not perpendicular to the
-      // transformed surface.
+      // Normals take the user matrix's inverse transpose (its axes divided by the scale twice, up
+      // to a uniform factor), so with a non-uniform scale they stay perpendicular to the
+      // transformed surface; then they are renormalised.
       v = v.ToBCF();
       var cad  = this.FindCurrentPositioning()?.Transform;
       var user = GetUserMatrix();
+      user.DivTransform(Vector3.Scale(scale, scale));
       if(fromWorld)
       {
         v = user.TransformVector(v);
@@ -327,6 +328,7 @@ namespace vim {
       v = v.ToBCF();
       var cad  = this.FindCurrentPositioning()?.Transform;
       var user = GetUserMatrix();
+      user.DivTransform(Vector3.Scale(scale, scale));
       if(fromWorld)
       {
         v = user.TransformVector(v);

@@ -169,5 +169,17 @@ namespace Program.Tests.Viewer
                     AppDomain.Unload(d);
             }
         }
+
+        [Fact]
+        public void SwitchbackFallbackKeepsASectionCutThroughItsPointsUnderAnUnevenScale()
+        {
+            var unitTransform = vim.UnitTransform.DefaultValue;
+            unitTransform.scale = new vim.Vector3(1, 1, 3);
+            var args = new vim.Switchback.CommonArgs { SectionCuts = new System.Collections.Generic.List<vim.SPlane5> { new vim.SPlane5(new vim.Vector3(0, 1, 1).Normalise(), 0) } };
+            viewer::SwitchbackCommonArgsExtensions.ConvertPositioning(ref args, unitTransform);
+            // (0, 1, -1) lies on the cut; converted, it must still lie on the converted cut
+            var point = unitTransform.PointConvert(new vim.Vector3(0, 1, -1), true);
+            Assert.Equal(0, args.SectionCuts[0].normal.Dot(point) + args.SectionCuts[0].dist, 4);
+        }
     }
 }
