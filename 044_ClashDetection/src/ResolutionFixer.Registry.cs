@@ -35,9 +35,9 @@ public sealed partial class ResolutionFixer : MonoBehaviour
         PlayerPrefs.SetInt(unityScreenManagerW, w);
         PlayerPrefs.SetInt(unityScreenManagerH, h);
         SaveWindowState(state.screenMode);
-        // Here the raw width and height are saved in place of the normalized ones. Start
-        // multiplies the saved value by the UI scale again.
-        SaveWindowedSize(w, h);
+        // The normalized size is saved, as SetSizeInWindowedMode saves it; Start multiplies it
+        // by the UI scale again.
+        SaveWindowedSize(state.normalizedWidth, state.normalizedHeight);
 
         Debug.Log($"window registry data was updated...\n{state}\n {unityScreemManagerFullScreen}: {value}\n{unityScreemManagerUseNative}: {useNative}");
     }
