@@ -28,17 +28,17 @@ public sealed partial class ResolutionFixer : MonoBehaviour //   in this class a
 
     void SetSizeInWindowedMode(int w, int h)
     {
-        // Once the attempt budget is spent, windowed requests are dropped until something resets
-        // currentAttemptIndex.
-        if (currentAttemptIndex >= totalNumberOfAttempt)
+        var (validW, validH) = NormilizeSize(w, h);
+        w = validW;
+        h = validH;
+
+        // Once the attempt budget is spent, repeats of the same windowed request are dropped until
+        // something resets currentAttemptIndex; a new size resets it in ChangeResolution.
+        if (currentAttemptIndex >= totalNumberOfAttempt && previousAttemptWindowState.width == w && previousAttemptWindowState.height == h && previousAttemptWindowState.screenMode == FullScreenMode.Windowed)
         {
             LogAfterAppStarts.Log($"___ set up WINDOWED mode was skipped");
             return;
         }
-
-        var (validW, validH) = NormilizeSize(w, h);
-        w = validW;
-        h = validH;
 
         previousFrameWindowState.width = w;
         previousFrameWindowState.height = h;

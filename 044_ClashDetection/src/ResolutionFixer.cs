@@ -20,8 +20,8 @@ public sealed partial class ResolutionFixer : MonoBehaviour
     public int MinHeight => (int)(unscaledMinHeight * RetinaSupport.uiDPIScale);
 
     /// <summary>
-    /// Attempt counter limit: ChangeResolution(w,h,mode) refuses once the index reaches 3. Only two
-    /// repeats of the same request get through before a reset to 1.
+    /// Attempt counter limit: ChangeResolution(w,h,mode) refuses a repeat of the same request once
+    /// the index reaches 3. Only two repeats get through before a reset to 1.
     /// </summary>
     const int totalNumberOfAttempt = 3;
 
@@ -205,7 +205,7 @@ public sealed partial class ResolutionFixer : MonoBehaviour
 
     bool ChangeResolution(int w, int h, FullScreenMode screenMode)
     {
-        if (currentAttemptIndex >= totalNumberOfAttempt)
+        if (currentAttemptIndex >= totalNumberOfAttempt && previousAttemptWindowState.width == w && previousAttemptWindowState.height == h && previousAttemptWindowState.screenMode == screenMode)
         {
             return false;
         }

@@ -5,7 +5,8 @@
 // In this process, StartedViewer runs the example's own start (ViewerHost.Program.Start) once for every
 // test of the "Viewer" collection. The example's start on a project logs no exception of a scene part the
 // scene holds awake (or hidden) but the stand-in's scene left asleep (or awake). The project with two issues
-// in its store; the start's data holder has their priorities, so its issue list's rows are built.
+// in its store; the start's data holder has their priorities, so its issue list's rows are built. The window-size fixer
+// applies a new size after its attempts at another are spent.
 extern alias viewer;
 using System;
 using System.Diagnostics;
@@ -129,6 +130,31 @@ namespace Program.Tests.Viewer
             Assert.DoesNotContain("spell.checker.config", output);
             // every call of the start into a native stand-in has its entry (the PDF renderer's fonts)
             Assert.DoesNotContain("EntryPointNotFoundException", output);
+        }
+
+        // the window-size fixer (ResolutionFixer): one windowed size asked until its attempts are spent, then a new size is applied
+        [Fact]
+        public void After_one_window_size_is_asked_until_its_attempts_are_spent_a_new_size_is_applied()
+        {
+            var go = new GameObject("ResolutionFixer");
+            go.SetActive(false);
+            var fixer = go.AddComponent<viewer::ResolutionFixer>();
+            var change = typeof(viewer::ResolutionFixer).GetMethod("ChangeResolution", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic,
+                null, new[] { typeof(int), typeof(int), typeof(FullScreenMode) }, null);
+            bool Change(int w, int h) => (bool)change.Invoke(fixer, new object[] { w, h, FullScreenMode.Windowed });
+            var (width, height, mode) = (Screen.width, Screen.height, Screen.fullScreenMode);
+            try
+            {
+                Assert.True(Change(1280, 960) && Change(1280, 960) && Change(1280, 960));
+                Assert.False(Change(1280, 960));
+                Assert.True(Change(1400, 1000));
+                Assert.Equal((1400, 1000), (Screen.width, Screen.height));
+            }
+            finally
+            {
+                Screen.SetResolution(width, height, mode);
+                UnityEngine.Object.DestroyImmediate(go);
+            }
         }
 
         [Fact]
