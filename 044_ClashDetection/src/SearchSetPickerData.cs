@@ -369,8 +369,8 @@ public class SearchSetPickerData : ISearchSetSortingData
         }
     }
     /// <summary>
-    /// Each child is visited twice, once here and once as the root of its own recursive call, and
-    /// deeper nodes more times than that. The action should therefore be idempotent, as Release is.
+    /// Each node is visited once: a child runs the action on itself as the root of its own
+    /// recursive call.
     /// </summary>
     public void RunActionRecursive(Action<SearchSetPickerData> action)
     {
@@ -381,11 +381,6 @@ public class SearchSetPickerData : ISearchSetSortingData
 
         foreach (var child in children)
         {
-            if (action != null)
-            {
-                action.Invoke(child);
-            }
-
             child.RunActionRecursive(action);
         }
     }

@@ -372,10 +372,13 @@ public class SearchSetPickerSelection
 
     private IEnumerable<SearchSetPickerData> GetEnumerationOfSelfAndChilds(SearchSetPickerData row, bool onlyVisible)
     {
+        if (onlyVisible && row.isFiltered)
+            yield break;
+
         yield return row;
 
-        // When onlyVisible is set, children of collapsed nodes are skipped. Otherwise the whole
-        // subtree is walked.
+        // When onlyVisible is set, filtered rows with their subtrees and children of collapsed
+        // nodes are skipped. Otherwise the whole subtree is walked.
         if (row.IsExpanded || onlyVisible == false)
             foreach (var rowInGroup in row.children)
             {

@@ -433,12 +433,10 @@ namespace SearchSetPickerComponent
 
 		public void RunActionRecursive(System.Action<SearchSetPresenter> action)
 		{
-			// The action runs on each child twice: once here in the loop and once again inside the
-			// child's own recursive call.
+			// Each child runs the action on itself inside its own recursive call.
 			action?.Invoke(this);
 			foreach (var child in children)
 			{
-				action?.Invoke(child);
 				child.RunActionRecursive(action);
 			}
 		}

@@ -334,8 +334,8 @@ namespace SearchSetPickerComponent
 				// Folders cannot be picked in this mode; clicks on them are ignored.
 				if(!presenter.IsFolder)
 				{
-					this.context.THIS.pivot = presenter;
 					this.context.THIS.ClearSelection(false);
+					this.context.THIS.pivot = presenter;
 					this.context.THIS.ToggleIsPresenterSelected(presenter, true);
 				}
 			}

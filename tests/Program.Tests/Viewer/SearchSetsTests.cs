@@ -11,7 +11,8 @@
 // folder. Online (the project loaded in the viewer, its notifier in the project's room) the saved and shared sets are
 // uploaded to the project on the cloud stand-in as the issue store sends its logged operations (search-sets/add, edit);
 // sets shared before the room is joined wait in the log, then the sync the offline open asked for brings down the sets
-// others shared (search-sets/list) and sends them.
+// others shared (search-sets/list) and sends them. The search-set pickers' rows: a walk over a folder, the arrow after a
+// click in single-select, and a Shift range with a find text in multi-select.
 extern alias viewer;
 using System;
 using System.Collections.Generic;
@@ -99,6 +100,50 @@ namespace Program.Tests.Viewer
                 Search.PropertyCondition.FlagsEnum.IgnoreStringValueCase);
             Assert.Equal("evvirel_name", condition.Property.Internal);
             Assert.Equal(defined.Test, condition.Test);
+        }
+
+        // the search-set pickers' rows (SearchSetPicker's and the picker component's): a walk over a folder runs the action once on each row
+        [Fact]
+        public void A_walk_over_a_picker_folder_runs_the_action_once_on_each_row()
+        {
+            var folder = Set("Walls", Guid.Empty, MarkerSearchSet.NodeRole.Folder);
+            var data = new viewer::SearchSetPickerData(folder, default, default, true, true);
+            data.children.Add(new viewer::SearchSetPickerData(Set("Concrete walls", folder.GUID), default, default, true, true));
+            var presenter = new viewer::SearchSetPickerComponent.SearchSetPresenter(folder, default);
+            presenter.children.Add(new viewer::SearchSetPickerComponent.SearchSetPresenter(Set("Concrete walls", folder.GUID), default));
+            var visits = new List<string>();
+            data.RunActionRecursive(r => visits.Add(r.Name));
+            presenter.RunActionRecursive(r => visits.Add(r.Name));
+            Assert.Equal(new[] { "Walls", "Concrete walls", "Walls", "Concrete walls" }, visits);
+        }
+
+        // the picker component in single-select mode: a set clicked, then the down arrow (its mode's arrow handler) selects the set below it
+        [Fact]
+        public void In_single_select_the_down_arrow_moves_from_the_clicked_set_to_the_next()
+        {
+            var rows = new[] { "Doors", "Roofs", "Walls" }.Select(n => new viewer::SearchSetPickerComponent.SearchSetPresenter(Set(n, Guid.Empty), default)).ToList();
+            var selection = new viewer::SearchSetPickerComponent.SelectionController(rows);
+            selection.EnterToSingleSelectMode();
+            selection.ClickOnPresenter(rows[1]);
+            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+            var mode = selection.GetType().GetField("currentMode", flags).GetValue(selection);
+            mode.GetType().GetMethod("VerticalArrowHandler", flags).Invoke(mode, new object[] { true, null });
+            Assert.Equal(new[] { false, false, true }, rows.Select(r => r.IsSelected));
+        }
+
+        // SearchSetPicker in multi-select mode with a find text: a set's toggle clicked, then another's with Shift, selects
+        // the range between them without the row the find hides
+        [Fact]
+        public void A_range_picked_in_multi_select_leaves_out_the_rows_the_find_hides()
+        {
+            var rows = new[] { "Doors", "Roofs", "Walls" }.Select(n => new viewer::SearchSetPickerData(Set(n, Guid.Empty), default, default, true, true)).ToList();
+            var selection = new viewer::SearchSetPickerSelection(rows);
+            selection.SetIsMultiselectMode(true);
+            rows[1].isFiltered = true;
+            selection.ToggleIsPresenterSelected(rows[0], true);
+            selection.SetPivot(rows[0]);
+            selection.SelectPresentersBetweenPivotAndTarget(rows[2]);
+            Assert.Equal(new[] { true, false, true }, rows.Select(r => r.IsSelected));
         }
     }
 
