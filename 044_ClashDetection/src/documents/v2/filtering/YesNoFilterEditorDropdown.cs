@@ -178,9 +178,6 @@ namespace documents.v2.filtering
         {
             if (passiveSelectedItem == null) return;
             passiveSelectedItem.SetIsToggled(!passiveSelectedItem.IsToggled);
-            // After toggling, the highlight moves to No, so pressing Enter twice from Yes toggles
-            // both options once.
-            SetPassiveSelectedPresenter(noPresenter);
         }
 
         private void EscapeKeyHandler()
