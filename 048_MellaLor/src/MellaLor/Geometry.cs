@@ -74,9 +74,10 @@ namespace MellaLor
           NodeData objNodeData = null;
 
           // Stores the pending mesh under the current element, starting an element named objName
-          // if none is open, and reports whether an element was closed. The linker is always reset
-          // to hold only current_mat.
-          bool closeCurrentMesh()
+          // if none is open, and reports whether an element was closed. With closeEmpty false, an
+          // open element with no pending mesh stays open. The linker is always reset to hold only
+          // current_mat.
+          bool closeCurrentMesh(bool closeEmpty = true)
           {
             var res = false;
             if (mesh.Positions.Count > 0)
@@ -95,7 +96,7 @@ namespace MellaLor
               curElemInfo = null;
               res = true;
             }
-            else if (curElemInfo != null)
+            else if (curElemInfo != null && closeEmpty)
             {
               DoneNode(curElemInfo, objNodeData);
               curElemInfo = null;
@@ -201,8 +202,8 @@ namespace MellaLor
                 else
                   Log.WriteOnce($"material '{str}' not found");
                 // A material change closes the mesh, so every stored mesh carries exactly one
-                // material.
-                closeCurrentMesh();
+                // material. A group started with no faces yet stays open for the faces that follow.
+                closeCurrentMesh(false);
                 break;
               }
               case "g" or "o":

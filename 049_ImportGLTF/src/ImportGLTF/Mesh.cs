@@ -31,17 +31,18 @@ namespace ImportGLTF
                     if (jprimitive.attributes != null)
                     {
                         // The index, UV and position accessors are all read through the buffer of
-                        // the index accessor's view, so a primitive whose attributes sit in
-                        // another buffer is read from the wrong data.
-                        JBufferView bufferView = bufferViews[accessors[jprimitive.indices].bufferView];
+                        // the index accessor's view (the position accessor's when the primitive
+                        // has no indices), so a primitive whose attributes sit in another buffer
+                        // is read from the wrong data.
+                        JBufferView bufferView = bufferViews[accessors[jprimitive.indices ?? jprimitive.attributes.POSITION].bufferView];
                         jBuffer jbuffer = jbuffers[bufferView.buffer];
                         // Each reader below disposes the stream it is handed, so a new stream is
                         // opened before every read.
                         Stream fs = OpenStream(jbuffer);
                         // Indices must be read first. GetTextureCoordinates and GetPoints expand
                         // vertices through row_indexes, which this call fills when textures are
-                        // on.
-                        GetIndices(fs, bufferViews, accessors[jprimitive.indices]);
+                        // on. A primitive without indices draws its positions in order.
+                        GetIndices(fs, bufferViews, accessors[jprimitive.indices ?? jprimitive.attributes.POSITION], jprimitive.indices.HasValue);
                         if (hasTexture)
                         {
                             fs = OpenStream(jbuffer);
@@ -50,12 +51,12 @@ namespace ImportGLTF
                         fs = OpenStream(jbuffer);
                         GetPoints(fs, bufferViews, accessors[jprimitive.attributes.POSITION]);
 
-                        // With no glTF materials, a default material keeps one material per
-                        // surface.
-                        if (materials.Count == 0)
+                        // With no glTF materials, or none on the primitive, a default material
+                        // keeps one material per surface.
+                        if (materials.Count == 0 || jprimitive.material == null)
                             _skinMaterials.Add(new Material());
                         else
-                            _skinMaterials.Add(materials[jprimitive.material]);
+                            _skinMaterials.Add(materials[jprimitive.material.Value]);
 
                         vimexp.SurfaceDef surfaceDef = new vimexp.SurfaceDef();
                         surfaceDef.first_face = from_index;
@@ -238,9 +239,10 @@ namespace ImportGLTF
 
         /// <summary>
         /// Indices are offset by the vertices already in the mesh, so several primitives share one
-        /// vertex list. Anything that is not a short or int component is read as one byte.
+        /// vertex list. Anything that is not a short or int component is read as one byte. When not
+        /// indexed, the accessor is the position accessor and its vertices are taken in order.
         /// </summary>
-        private void GetIndices(Stream fs, JBufferView[] bufferViews, jAccessor accessor)
+        private void GetIndices(Stream fs, JBufferView[] bufferViews, jAccessor accessor, bool indexed)
         {
             uint offset = (uint)Positions.Count;
             var bView = bufferViews[accessor.bufferView];
@@ -251,6 +253,11 @@ namespace ImportGLTF
             List<uint> indexes =  hasTexture ? row_indexes : Indexes;
             for (uint i = 0; i < accessor.count; i++)
             {
+                if (!indexed)
+                {
+                    indexes.Add(i + offset);
+                    continue;
+                }
                 switch (accessor.componentType)
                 {
                     case ComponentType.UNSIGNED_SHORT:  //2 byts

@@ -40,9 +40,9 @@ namespace ImportGLTF
     public class jPrimitive
     {
         public jAttributes attributes;
-        public int indices;
+        public int? indices;
         public int mode;
-        public int material;
+        public int? material;
     }
 
     public class jMesh

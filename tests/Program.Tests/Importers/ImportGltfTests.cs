@@ -123,6 +123,24 @@ namespace Program.Tests.Importers
         }
 
         [Fact]
+        public void PrimitiveWithoutIndicesOrMaterialDrawsItsPointsInOrderWithTheDefaultMaterial()
+        {
+            var buffer = Buffer(null);
+            // a second primitive over the same points with neither indices nor a material, both optional in glTF
+            var json = Json("data:application/octet-stream;base64," + Convert.ToBase64String(buffer), buffer.Length, 0)
+                .Replace(@"""material"": 0 } ]", @"""material"": 0 }, { ""attributes"": { ""POSITION"": 0 } } ]");
+            Run(Path.Combine(Path.GetTempPath(), "two_" + Guid.NewGuid().ToString("N") + ".gltf"), Encoding.UTF8.GetBytes(json), (prj, answer) =>
+            {
+                Assert.Equal((int)Result.Ok, answer.res);
+                var scene = ProgramType.Assembly.GetType("ImportGLTF.Parser").GetProperty("CurrentScenePart").GetValue(null);
+                var gnodes = (System.Collections.Generic.Dictionary<int, gltf::ImportGLTF.GNode>)scene.GetType().GetField("gnodes").GetValue(scene);
+                Assert.Equal(new uint[] { 0, 1, 2, 3, 4, 5 }, gnodes[0].mesh.Indexes);
+                // "Red" for the first primitive and the default material for the second
+                Assert.Equal(2, SceneStats().mats);
+            });
+        }
+
+        [Fact]
         public void MissingFileAnswersWithTheCodesError()
         {
             var file = Path.Combine(Path.GetTempPath(), "missing_" + Guid.NewGuid().ToString("N") + ".gltf");
