@@ -60,9 +60,9 @@ namespace info
 
 		void IRespondToIssueFieldChange.HandleFieldChanged(List<IssueChange> changes)
 		{
-			// Only a change to the grid location field rebuilds the list; other issue edits leave
-			// it as it is.
-			if (MarkersHelperShared.IssueHasChange(issue, Marker.Field.Prop, changes))
+			// Only a change to the position properties or the clash items, where the cells are
+			// read from, rebuilds the list; other issue edits leave it as it is.
+			if (MarkersHelperShared.IssueHasChange(issue, Marker.Field.Prop | Marker.Field.Clash | Marker.Field.RClash, changes))
 				RefreshData();
 		}
 	}

@@ -53,9 +53,9 @@ namespace info
 		private ICollection<string> ExtractMetas(Marker marker) => MarkersHelperShared.ExtractLocationTagsSet(marker, propType, clashId);
 		void IRespondToIssueFieldChange.HandleFieldChanged(List<IssueChange> changes)
 		{
-			// Listens to the grid location field for every location type, so level, room, space
-			// and zone lists refresh only when that field changes.
-			if (MarkersHelperShared.IssueHasChange(issue, Marker.Field.Prop, changes))
+			// The tags are read from the clash items of a clash issue, else from the position
+			// properties, so a change to any of these fields refreshes the list.
+			if (MarkersHelperShared.IssueHasChange(issue, Marker.Field.Prop | Marker.Field.Clash | Marker.Field.RClash, changes))
 				RefreshData();
 		}
 		protected sealed override IssueInfoData.ReadonlyList<string> BuildViewData()

@@ -26,10 +26,14 @@ namespace ui6 {
 			}
 		}
 
-		public void Refresh( Action eventClick ) {
+		/// <summary>
+		/// Takes the caller's subscribe and unsubscribe for its click event, since a delegate passed
+		/// by value cannot be added to. Drops any earlier subscription first.
+		/// </summary>
+		public void Refresh( Action<Action> subscribe, Action<Action> unsubscribe ) {
 			Clear();
-			eventClick += HandleClick;
-			this.clearAction = () => eventClick -= HandleClick;
+			subscribe( HandleClick );
+			this.clearAction = () => unsubscribe( HandleClick );
 		}
 
 		/// <summary>

@@ -26,5 +26,22 @@ namespace Program.Tests.Viewer
 
             Assert.Equal(new[] { "any Left", "click", "any Left", "double", "any Right" }, heard);
         }
+
+        [Fact]
+        public void A_click_the_caller_raises_through_its_own_delegate_reaches_the_helper()
+        {
+            var helper = new viewer::ui6.DoubleClickHelper();
+            var heard = new List<string>();
+            helper.OnClick += () => heard.Add("click");
+            helper.OnDoubleClick += () => heard.Add("double");
+            System.Action clicked = null;
+            helper.Refresh(h => clicked += h, h => clicked -= h);
+
+            clicked?.Invoke();
+
+            Assert.Single(heard);
+            helper.Clear();
+            Assert.Null(clicked);
+        }
     }
 }

@@ -238,6 +238,31 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
+        public async Task A_clash_issues_level_list_follows_a_new_level_of_its_clash()
+        {
+            var (_, issue) = await Create(new viewer::IssueTemplateData("Pipe through beam"), UnityEngine.Vector3.zero);
+            vim.Marker.RClash Clash(string level) => new vim.Marker.RClash(new vim.SMarker.RClash { Name = "Pipe through beam", test = "Pipes vs beams",
+                GUID = Guid.Empty, testGUID = Guid.Empty, items = new List<vim.SMarker.RClashItem> { new vim.SMarker.RClashItem { Level = level } } });
+            issue.data.rclash = Clash("Level 1");
+            Marker.api.Change(issue.data);
+            viewer.Frames(2);
+            var field = new viewer::info.IssueLevelListSingleInfo(issue, null, null);
+            Assert.Equal(new[] { "Level 1" }, field.GetData().Elements);
+            // the open card hands every issue change to its fields, as SingleIssueInfoContainer does
+            viewer::Markers2.MarkersChanged toCard = (changes, _) => ((viewer::info.IRespondToIssueFieldChange)field).HandleFieldChanged(changes);
+            Markers2.Instance.OnMarkersChanged += toCard;
+            try
+            {
+                issue.data.rclash = Clash("Level 2"); // the clash test run again finds the pair a level up
+                Marker.api.Change(issue.data);
+                viewer.Frames(2);
+                Assert.Equal("Level 2", Marker.api.GetLoaded(issue.data.GUID).rclash.Items[0].Level); // stored
+                Assert.Equal(new[] { "Level 2" }, field.GetData().Elements);
+            }
+            finally { Markers2.Instance.OnMarkersChanged -= toCard; }
+        }
+
+        [Fact]
         public async Task The_list_is_exported_to_the_viewers_issue_file_and_to_BCF()
         {
             await Create(new viewer::IssueTemplateData("Leak"), UnityEngine.Vector3.zero);
