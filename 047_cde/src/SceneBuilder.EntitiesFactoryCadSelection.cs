@@ -697,7 +697,7 @@ public sealed partial class SceneBuilder
             int id = node.id;
             // Steps from subtree to subtree, not id by id. For example, at id + i = 5 with
             // right_id 8 the step is 4, landing on id 9 after that subtree.
-            for (int i = 0; i < node.count;)
+            for (int i = 1; i < node.count;)
             {
                 if (mask.IsSet(id + i)) yield return new EntityID(entitiesFactoryId, id + i, 0);
                 i += nodes[id + i].right_id - (id + i) + 1;

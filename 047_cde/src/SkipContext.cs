@@ -19,10 +19,10 @@ public class ShowMessageBoxStrategy
     {
         TaskCompletionSource<UserDialogResultEnum> task = new();
         // Cancellation of the project or app resolves the dialog as Cancel. The registration is
-        // disposed when this method returns, so a cancel arriving after the user has chosen does
-        // not try to complete the task a second time.
+        // disposed when this method returns; whichever of cancel and press comes first sets the
+        // result, and the later one is ignored.
         using var contextCancellationRegistration =
-            ProjectHelperShared.ProjectOrAppCancellationToken.Register(() => task.SetResult(UserDialogResultEnum.Cancel));
+            ProjectHelperShared.ProjectOrAppCancellationToken.Register(() => task.TrySetResult(UserDialogResultEnum.Cancel));
         // Each present button keeps its own action and also completes the task with its result. A
         // button that is null stays null, so the popup shows only the buttons the caller supplied.
         context.Button1 = ModifyCallBackIfHasContext(context.Button1, UserDialogResultEnum.Button1, task);
@@ -32,8 +32,8 @@ public class ShowMessageBoxStrategy
         // The popup is shown only after all callbacks are wrapped. If it were shown first, a press
         // could run the old, unwrapped action, and the await below would never finish.
         messageBoxPopup.ShowMessage(caption, context);
-        // This completes on the first button press or on cancellation. A second SetResult, such as
-        // a press after a cancel, throws because the task is already complete.
+        // This completes on the first button press or on cancellation. A press after a cancel
+        // leaves the task as it is, since it is already complete.
         var res = await task.Task;
         return res;
     }
@@ -46,7 +46,7 @@ public class ShowMessageBoxStrategy
     {
         return context != null ? CombineCallBack(context.Value, () =>
         {
-            task.SetResult(resultEnum);
+            task.TrySetResult(resultEnum);
         }) : null;
     }
     /// <summary>

@@ -40,6 +40,7 @@ namespace cde
             
             Singleton<Markers2>.Instance.OnMarkersAdded += IssuesWereAdded;
             Singleton<Markers2>.Instance.OnMarkersChanged += IssuesWereChanged;
+            Singleton<Markers2>.Instance.OnMarkersDeleted += IssuesWereDeleted;
             // Picks up issues that already exist before any add event arrives.
             Fill();
         }

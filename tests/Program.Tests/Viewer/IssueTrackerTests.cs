@@ -310,6 +310,24 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
+        public async Task A_deleted_issue_no_longer_lists_against_the_document_it_linked()
+        {
+            var tracker = viewer::cde.DocIssuesTracker.Instance;
+            var (_, issue) = await Create(new viewer::IssueTemplateData("Leak"), UnityEngine.Vector3.zero);
+            // a document linked as the attach from the gallery links it (MarkersHelper.UserRequestedMarkerCDELinksAttach)
+            issue.data.AddCDELink(project, "procore", "42", "Plan.pdf", "https://example.com/42");
+            Marker.api.Change(issue.data, SMarkerOperation.Src.Regular);
+            var doc = new viewer::cde.CDEId { provider = "procore", fileId = "42" };
+            for (int i = 0; i < 200 && !tracker.Doc2Issues.ContainsKey(doc); i++, Thread.Sleep(5))
+                viewer.Frames(1);
+            Assert.True(tracker.Doc2Issues.ContainsKey(doc));
+
+            Markers2.Instance.DeleteMarkers(new List<MarkerComponent> { issue });
+            viewer.Frames(2);
+            Assert.False(tracker.Doc2Issues.ContainsKey(doc));
+        }
+
+        [Fact]
         public async Task An_RFI_without_a_subject_or_question_is_refused_and_nothing_is_sent()
         {
             var (_, issue) = await Create(new viewer::IssueTemplateData("Leak"), UnityEngine.Vector3.zero);

@@ -98,6 +98,28 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
+        public void A_selected_child_is_among_its_models_children_that_are_selected_or_hold_a_selection()
+        {
+            using var prj = ViewerProject.Write();
+            try
+            {
+                var res = ViewerProject.OpenFully(viewer, prj.Project.GetProjectReference().FilePath);
+                Assert.True(res.IsOk, res.ToString());
+                // the model's own row and its first child, selected as a click on its row selects it
+                var model = viewer::SceneBuilder.Instance.TreeModel;
+                var cad = model.GetChildren(EntityID.Empty).First();
+                var child = model.GetChildren(cad).First();
+                model.SetIsSelected(child, true);
+                viewer.Frames(2);
+                Assert.Contains(child, model.GetChildrenIsSelectedOrIsAnyChildsSelected(cad));
+            }
+            finally
+            {
+                ViewerProject.CloseFully(viewer);
+            }
+        }
+
+        [Fact]
         public void An_object_an_earlier_selection_also_holds_is_unselected()
         {
             var rw = typeof(viewer::SceneBuilder).GetNestedType("SmartSelectionRW", BindingFlags.NonPublic);

@@ -262,5 +262,32 @@ namespace Program.Tests.Viewer
             }
             Assert.Equal(state, features.CurrentState);
         }
+
+        /// <summary>A message box awaited as the isolate dialog awaits it (ShowMessageBoxStrategy) answers cancelled when
+        /// the project closes under it; its button pressed after that closes it with no error.</summary>
+        [Fact]
+        public void A_button_of_an_awaited_message_box_the_projects_close_cancelled_closes_it_with_no_error()
+        {
+            var box = V.SingletonShared<viewer::IMessageBoxPopup>.Instance;
+            using var prj = ViewerProject.Write();
+            System.Threading.Tasks.Task<viewer::UserDialogResultEnum> shown;
+            try
+            {
+                var res = ViewerProject.OpenFully(viewer, prj.Project.GetProjectReference().FilePath);
+                Assert.True(res.IsOk, res.ToString());
+                shown = new viewer::ShowMessageBoxStrategy(box).ShowDialog("Isolate",
+                    new viewer::Styles.MessageBoxContext { Button1 = new viewer::Styles.MessageBoxButton("Combine") });
+                Assert.False(shown.IsCompleted);
+            }
+            finally
+            {
+                ViewerProject.CloseFully(viewer);
+            }
+            for (int i = 0; i < 200 && !shown.IsCompleted; i++, System.Threading.Thread.Sleep(5))
+                viewer.Frames(1);
+            Assert.Equal(viewer::UserDialogResultEnum.Cancel, shown.Result);
+            box.ApplyDecision(viewer::@async.UserDecisionEnum.USER_DECISION_1);
+            viewer.Frames(2);
+        }
     }
 }
