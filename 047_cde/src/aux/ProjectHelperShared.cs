@@ -450,13 +450,12 @@ namespace aux
                     return null;
 
                 // The cancel registration completes the waiter with null when the project or app
-                // token fires, so the await cannot hang on a download that never answers.
-                // SetResult throws if both the callback and cancel try to complete it. That second
-                // completion comes from outside this try block.
+                // token fires, so the await cannot hang on a download that never answers. Whichever
+                // of the callback and cancel comes first sets the result; the later one is ignored.
                 TaskCompletionSource<Texture> decisionWaiter = new();
-                using var ctr = ProjectOrAppCancellationToken.Register(() => decisionWaiter.SetResult(null));
+                using var ctr = ProjectOrAppCancellationToken.Register(() => decisionWaiter.TrySetResult(null));
                 var filterMode = small ? FilterMode.Point : FilterMode.Trilinear;
-                RequestToDownloadImage(url, true, filterMode, texture => decisionWaiter.SetResult(texture));
+                RequestToDownloadImage(url, true, filterMode, texture => decisionWaiter.TrySetResult(texture));
 
                 return await decisionWaiter.Task;
             }
