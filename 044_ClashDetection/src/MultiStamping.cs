@@ -75,6 +75,7 @@ public static class Multistamping
                     CancellationToken appTokenForCancel = App.Token;
                     if (appTokenForCancel.IsCancellationRequested)
                     {
+                        CleanOnComplitClear(saveCut);
                         return ResultInfo.UserCancel;
                     }
                     else if (res != SceneBuilder.TreeModelResult.Ok)
@@ -104,6 +105,7 @@ public static class Multistamping
                     CancellationToken appTokenForCancel = App.Token;
                     if (appTokenForCancel.IsCancellationRequested)
                     {
+                        CleanOnComplitClear(saveCut);
                         return ResultInfo.UserCancel;
                     }
                     else if (result != SceneBuilder.TreeModelResult.Ok)
@@ -133,7 +135,10 @@ public static class Multistamping
 
                 CancellationToken appToken = App.Token;
                 if (appToken.IsCancellationRequested || ctx.CancellationToken.IsCancellationRequested)
+                {
+                    CleanOnComplitClear(saveCut);
                     return ResultInfo.UserCancel;
+                }
 
                 Texture2D texture;
                 using (new SceneBuilder.RenderAllMode())

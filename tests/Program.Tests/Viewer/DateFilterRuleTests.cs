@@ -1,5 +1,6 @@
 // The viewer's date filter (044 ui6): the "within the last N days" row takes the day count typed
-// into it and gives the rule running from N days ago to the end of today.
+// into it and gives the rule running from N days ago to the end of today; the custom rule's type dropdown
+// stops following the language once destroyed.
 extern alias viewer;
 using System;
 using System.Reflection;
@@ -11,6 +12,7 @@ using BaseDaysInputRuleView = viewer::ui6.Date.Filter.BaseDaysInputRuleView;
 using ToggleButton6 = viewer::ui6.ToggleButton6;
 using WithinLastNDaysRule = viewer::Date.Filter.WithinLastNDaysRule;
 using WithinLastNDaysRuleView = viewer::ui6.Date.Filter.WithinLastNDaysRuleView;
+using CustomRuleTypeDropdown = viewer::ui6.Date.Filter.CustomRuleTypeDropdown;
 
 namespace Program.Tests.Viewer
 {
@@ -60,6 +62,23 @@ namespace Program.Tests.Viewer
             input.text = "";
             Assert.False(row.HasValidData);
             Assert.Null(row.TryGetRule());
+        }
+
+        [Fact]
+        public void A_destroyed_rule_type_dropdown_no_longer_follows_the_language()
+        {
+            // the elements are in place before Awake, as a loaded prefab has them
+            var go = new GameObject("rule type dropdown");
+            go.SetActive(false);
+            var dropdown = go.AddComponent<CustomRuleTypeDropdown>();
+            typeof(CustomRuleTypeDropdown).GetField("elements", Private).SetValue(dropdown, new System.Collections.Generic.List<CustomRuleTypeDropdown.Data>());
+            go.SetActive(true);
+            Delegate[] Listeners() => ((Action)typeof(viewer::Localization.LocalizationImpl).GetField("OnLanguageWasChanged", Private)
+                .GetValue(viewer::Localization.LocalizationImpl.Instance))?.GetInvocationList() ?? new Delegate[0];
+            Assert.Contains(Listeners(), d => ReferenceEquals(d.Target, dropdown));
+
+            UnityEngine.Object.Destroy(go);
+            Assert.DoesNotContain(Listeners(), d => ReferenceEquals(d.Target, dropdown));
         }
     }
 }

@@ -3,7 +3,7 @@
 // the editor's picker, the arrow tool's screenshot and drag, Done: the editor's result handed to CreateIssue_Done and
 // stored by Markers2), on a project opened fully with its scene (ViewerProject.OpenFully, two boxes); and the list
 // filtered by an issue's location field (the level its pin lies on, taken from the scene as it is stored), as the
-// card's location link filters it; pictures attached in the create mode. (The tracker's filter has
+// card's location link filters it; pictures attached in the create mode; multiple stamps cancelled midway. (The tracker's filter has
 // no rule on user-defined custom fields: the core's five CUSTOM properties have no rule type; its custom type and
 // status rules: IssueTrackerTests.)
 extern alias viewer;
@@ -229,6 +229,40 @@ namespace Program.Tests.Viewer
                 Assert.Equal((640, 480), ViewerPicturesTests.Size(System.IO.File.ReadAllBytes(stored)));
             }
             finally { System.IO.Directory.Delete(tmp, true); }
+        }
+
+        /// <summary>Multiple stamps (Multistamping.Process, as the selection inspector's button runs it) cancelled by the
+        /// user while it waits for the scene's streaming: the display settings it overrode for its screenshots are the
+        /// user's again.</summary>
+        [Fact]
+        public void Multiple_stamps_cancelled_while_waiting_for_the_scene_give_the_users_display_settings_back()
+        {
+            var camera = UnityEngine.Camera.main.transform;
+            var model = viewer::SceneBuilder.Instance.TreeModel;
+            Assert.True(viewer::Clicks3DHelperShared.GetHitByRay(new UnityEngine.Ray(camera.position, camera.forward), out var hit));
+            var wall = model.EntityIDbyObj((viewer::SceneBuilder.Obj)hit.sceneObj, viewer::SelectionResolver.SelectionResolutionType.LastObject);
+            var settings = viewer::SettingsServiceBase.Instance.CurrentSettings;
+            var (bubblesWas, gridsWas) = (settings.ShowIssueBubblesIn3D.Value, settings.ShowGridsIn3D.Value);
+            var area = viewer::CameraArea.Instance;
+            var areaWas = Part<object>(area, "currentConnection");
+            settings.ShowIssueBubblesIn3D.Value = true;
+            settings.ShowGridsIn3D.Value = false;
+            try
+            {
+                var stamp = V.LSingleton<viewer::Stamps>.Instance.GetStamps().Single(s => s.ABR == "FS");
+                var cancelled = new vim.AppOp.Context("IssueCreateModeTests", new System.Threading.CancellationToken(true));
+                var res = ViewerProject.Run(viewer, () => viewer::Multistamping.Process(new viewer::NN<viewer::StampType>(stamp),
+                    new List<ralveto.Project.Props5.EntityID> { wall }, cancelled, null));
+                Assert.True(res.IsUserCancel, res.ToString());
+                Assert.True(settings.ShowIssueBubblesIn3D.Value);
+                Assert.False(settings.ShowGridsIn3D.Value);
+            }
+            finally
+            {
+                settings.ShowIssueBubblesIn3D.Value = bubblesWas;
+                settings.ShowGridsIn3D.Value = gridsWas;
+                area.ConnectHandler((viewer::IGetEventedProperty<viewer::RectOffsetStruct>)areaWas);
+            }
         }
 
         [Fact]

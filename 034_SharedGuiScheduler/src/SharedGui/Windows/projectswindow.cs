@@ -192,10 +192,7 @@ namespace SharedGui.Windows
 			// Subscribes before loading so that list events raised during the load reach this
 			// window.
 			Subscribe_RevisionControl();
-			amazon.lib.RevisionControl.OnProjectsListLoadEnded += delegate
-			{
-				ProjectsProgress.Visibility = global::System.Windows.Visibility.Collapsed;
-			};
+			amazon.lib.RevisionControl.OnProjectsListLoadEnded += OnProjectsListLoadEnded;
 			// The cached list is shown first, then a full reload runs off the UI thread.
 			// InitProjectsList switches back to the UI thread itself, because Projects is bound to
 			// the UI.
@@ -239,6 +236,12 @@ namespace SharedGui.Windows
 			amazon.lib.RevisionControl.OnProjectsListAdded -= OnProjectsListAdded;
 			amazon.lib.RevisionControl.OnProjectsListChanged -= OnProjectsListChanged;
 			amazon.lib.RevisionControl.OnProjectsListDeleted -= OnProjectsListDeleted;
+			amazon.lib.RevisionControl.OnProjectsListLoadEnded -= OnProjectsListLoadEnded;
+		}
+
+		private void OnProjectsListLoadEnded()
+		{
+			ProjectsProgress.Visibility = global::System.Windows.Visibility.Collapsed;
 		}
 
 		private async Task InitProjectsList()
@@ -606,10 +609,9 @@ namespace SharedGui.Windows
 				{
 					GridMain.Visibility = global::System.Windows.Visibility.Visible;
 					GridAuthenticate.Visibility = global::System.Windows.Visibility.Collapsed;
-					amazon.lib.RevisionControl.OnProjectsListLoadEnded += delegate
-					{
-						ProjectsProgress.Visibility = global::System.Windows.Visibility.Collapsed;
-					};
+					// Init's handler is still attached; it is attached once so the list's unsubscribe removes it.
+					amazon.lib.RevisionControl.OnProjectsListLoadEnded -= OnProjectsListLoadEnded;
+					amazon.lib.RevisionControl.OnProjectsListLoadEnded += OnProjectsListLoadEnded;
 					Task.Run(() => amazon.lib.RevisionControl.LoadProjectsListAsync(CancellationToken.None));
 					ProjectsProgress.Visibility = global::System.Windows.Visibility.Visible;
 					CheckLicenses();

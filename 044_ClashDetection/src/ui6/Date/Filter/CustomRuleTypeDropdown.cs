@@ -53,6 +53,11 @@ namespace ui6.Date.Filter
             LocalizationImpl.Instance.OnLanguageWasChanged += RefreshLocale;
         }
 
+        private void OnDestroy()
+        {
+            LocalizationImpl.Instance.OnLanguageWasChanged -= RefreshLocale;
+        }
+
         /// <summary>
         /// Safe to call more than once. SetValue also calls it because it can run before Awake.
         /// </summary>
