@@ -149,9 +149,11 @@ namespace ui5 {
                 }            
             }
             else {
-                // Convert.ToSingle throws on non-numeric text such as "12a"; nothing here catches
-                // it.
-                float a = Convert.ToSingle(s);
+                // Text that is not a number yet, such as a lone "-" or "12a", leaves the model
+                // unchanged, as an empty field does.
+                if (!float.TryParse(s, out float a)) {
+                    return;
+                }
 
                 uCP.HSV hsv = tc;
 

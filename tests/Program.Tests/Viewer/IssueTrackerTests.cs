@@ -15,6 +15,7 @@
 //  - export: IssuesExporter.Export to the viewer's own issue file and to BCF.
 //  - RFI: the create-RFI dialog's model (CreateNewRFIModel) refuses an empty subject or question; off line the
 //    RFI dialogs get no rights. (On a cloud project connected to Procore: IssueRfiTests.)
+//  - status mapping: the custom status mapping popup opens for an entry of no known issue type.
 extern alias viewer;
 using System;
 using System.Collections.Generic;
@@ -383,6 +384,25 @@ namespace Program.Tests.Viewer
             var errors = new viewer::messagesqueue.ProcoreDetachErrorAggregate(Error(Guid.NewGuid()));
             errors.AddError(Error(issue.data.GUID));
             Assert.Equal(new List<int> { issue.data.Id }, errors.GetAffectedIssueIds());
+        }
+
+        [Fact]
+        public void The_status_mapping_popup_opens_for_an_entry_without_an_issue_type()
+        {
+            var popup = viewer::issue.status.CustomStatusMappingPopup.Instance;
+            var cancel = (UnityEngine.UI.Button)typeof(viewer::issue.status.CustomStatusMappingPopup)
+                .GetField("cancelButton", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(popup);
+            var shown = 0;
+            // an imported issue whose type the project doesn't know
+            var entries = new[]
+            {
+                new viewer::IPlatformSpecific.CustomStatusMapping(null, null, string.Empty, new[] { "Open" }),
+            };
+            var result = ViewerProject.Run(viewer, () => popup.ShowAsync(Ctx(), "Map", "Statuses", string.Empty, entries), 30,
+                () => { if (popup.IsVisible && ++shown == 2) cancel.onClick.Invoke(); });
+            Assert.Equal(2, shown);
+            Assert.Null(result);
+            Assert.False(popup.IsVisible);
         }
     }
 }

@@ -3,6 +3,7 @@
 // gallery; its Plans folder and then A101 clicked, A101 opens in the sheet screen's own view (its presenter's vector
 // view) at its size; the screen's Next button goes to A102; its measure button opens the measure tool, whose toolbar
 // shows its mode buttons (the default mode's on).
+// The info panel's tag removal (CanRemoveTags) follows the tag rights it is given as they change.
 extern alias viewer;
 using System;
 using System.Collections.Generic;
@@ -42,6 +43,19 @@ namespace Program.Tests.Viewer
 
         /// <summary>A row's title clicked, as the user opens a folder or a sheet.</summary>
         static void Open(string row) => Part<UnityEngine.UI.Button>(Rows().Single(r => r.NameField.Caption == row).NameField, "titleClickArea").onClick.Invoke();
+
+        [Fact]
+        public void Removing_tags_follows_the_tag_rights_given_and_taken_after_it_is_made()
+        {
+            var rights = new viewer::EventedProperty<bool>(false);
+            var canRemove = new viewer::documents.v2.infoPanel.CanRemoveTags(rights, true);
+            Assert.False(canRemove.Value);
+
+            rights.Value = true;
+            Assert.True(canRemove.Value);
+            rights.Value = false;
+            Assert.False(canRemove.Value);
+        }
 
         [Fact]
         public void The_2D_button_shows_the_gallery_a_sheet_opens_from_it_in_the_sheet_screens_view_next_goes_to_the_other_and_the_measure_tool_shows_its_modes()

@@ -170,7 +170,7 @@ namespace issue.status
 				{
 					// create header
 					prevType = currentType;
-					var issueCount = groups.TryGetValue(prevType, out var count) ? count : 0;
+					var issueCount = prevType != null && groups.TryGetValue(prevType, out var count) ? count : 0;
 					var groupView = new TypeWithStatusesItemPresenter(prevType, issueCount, issueTypeItemViewPrefab);
 					typeWithStatusesPresenters.Add(groupView);
 				}

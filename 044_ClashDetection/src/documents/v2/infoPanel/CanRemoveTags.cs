@@ -4,7 +4,7 @@ namespace documents.v2.infoPanel
 {
     /// <summary>
     /// True only when the user has rights and removal is allowed; it is recalculated when
-    /// SetCanRemove is called.
+    /// SetCanRemove is called or the rights change.
     /// </summary>
     public class CanRemoveTags : EventedProperty<bool>
     {
@@ -16,6 +16,7 @@ namespace documents.v2.infoPanel
         {
             this.hasRights = hasRights;
             this.canRemove = canRemove;
+            hasRights.OnChanged += _ => Refresh();
             Refresh();
         }
         

@@ -59,6 +59,7 @@ namespace ui6.tableView.test
                 // Views come from the shared pool, so any state left on them must be reset through
                 // the column refresh.
                 this.view = ElementsPool.Spawn<TestElementView>(this.prefab, parent);
+                this.view.Name.checkbox.StateChanged += CheckboxClickedHandler;
             }
         }
 
@@ -69,6 +70,7 @@ namespace ui6.tableView.test
                 // BeforeRelease runs before returning the view so its side parts, which live
                 // outside it, are hidden too.
                 view.BeforeRelease();
+                view.Name.checkbox.StateChanged -= CheckboxClickedHandler;
                 ElementsPool.Release<TestElementView>(this.view, false);
                 this.view = null;
             }
@@ -90,7 +92,7 @@ namespace ui6.tableView.test
             this.view.Init(leftParent, rightParent);
         }
 
-        private void CheckboxClickedHandler()
+        private void CheckboxClickedHandler(CheckboxStatesEnum _)
         {
             IsSelected = !IsSelected;
         }
