@@ -538,14 +538,15 @@ public static class LoadedProject
         
         // Any earlier subscription is dropped first, so only one pending reset exists at a time.
         WhitelistStateBase.Instance.Unsubscribe(_resetIfLoadedWhitelistToken);
+        var project = Instance;
         _resetIfLoadedWhitelistToken = WhitelistStateBase.Instance.Subscribe(
             act: async () =>
             {
                 await ResetIfLoaded();
                 SingletonShared<IPlatformSpecific>.Instance.ShowProjectsGalleryScreen();
             },
-            additionalStateCondition: () => IsCurrentProject(Instance),
-            unsubscribeCondition: () => IsNotCurrentProject(Instance));
+            additionalStateCondition: () => IsCurrentProject(project),
+            unsubscribeCondition: () => IsNotCurrentProject(project));
     }
     
     public static void UpdateUserProperties()

@@ -539,22 +539,19 @@ public sealed partial class ProjectOpener : MonoBehaviour
 
         bool loadedSuccessfully = true;
 
-        // With no loaded project, only an orphan is created and the scene is not loaded here. This
-        // is the opposite of the local-open branch, which loads in that case.
+        // With no loaded project, an orphan is created first; the scene is then loaded, as the
+        // local-open branch does.
         if (LoadedProject.Instance == null)
         {
             LoadedProject.CreateLoadedProjectOrphan(reference, revision, title);
         }
-        else
-        {
-            resInfo = await loadSceneImplAsync(
-                ctx: ctx,
-                isSilentMode: false, 
-                pr: pr.CreateChild(1.0f - 0.3f),
-                saveHeadsLoadStateForProject: saveHeadsLoadStateForProject
-            );
-            loadedSuccessfully = resInfo.IsOk;
-        }
+        resInfo = await loadSceneImplAsync(
+            ctx: ctx,
+            isSilentMode: false, 
+            pr: pr.CreateChild(1.0f - 0.3f),
+            saveHeadsLoadStateForProject: saveHeadsLoadStateForProject
+        );
+        loadedSuccessfully = resInfo.IsOk;
         if (!loadedSuccessfully)
             return resInfo;
 

@@ -83,10 +83,10 @@ public sealed partial class ProjectOpener : MonoBehaviour
     private async Task<Result> InnerOpen(ProjectOpenerArgs projectOpenerArgs, UserDecisionEnum syncDecision,
         SilentReporter silentReporter, CancellationToken? externalToken)
     {
-        // No means the user chose Skip. That path syncs with closing set and still releases
-        // pending work before the current project is reset. Yes, which is also the silent default,
-        // skips this step.
-        if (syncDecision == UserDecisionEnum.No)
+        // Yes means the user chose the sync button, or is the silent default. With a project loaded
+        // that path syncs with closing set and still releases pending work before the current
+        // project is reset.
+        if (syncDecision == UserDecisionEnum.Yes && LoadedProject.Instance != null)
         {
             var resultSync = (await SyncLoadedOp(true, true, silentReporter, externalToken ?? CancellationToken.None)).Item2;
             if (ResourceGuard.App.Token.IsCancellationRequested || resultSync.IsUserCancel)

@@ -85,10 +85,13 @@ namespace Evvirel.Clashes
                                 {
                                     // For tests where B may be missing, a clash with no exact key
                                     // match falls back to the first stored clash that has the same
-                                    // scene bind A. Dictionary order decides which one is taken
+                                    // A object (scene bind and object ID, on either side of the
+                                    // sorted key). Dictionary order decides which one is taken
                                     // when there are several.
+                                    var objectIdA = (ulong)(custom.Rule.IsCollideAsFirstObject ? firstObjectEvvirelIdA : geometryEvvirelIdA);
                                     ex = mapByEvvirelId.Where(item =>
-                                        item.Key.ItemAFactoryId == (ulong)sceneBindUniqueIdA)
+                                        (item.Key.ItemAFactoryId == (ulong)sceneBindUniqueIdA && item.Key.ItemAInFactoryId == objectIdA)
+                                        || (item.Key.ItemBFactoryId == (ulong)sceneBindUniqueIdA && item.Key.ItemBInFactoryId == objectIdA))
                                         .FirstOrDefault().Value;
                                 }
                             }
