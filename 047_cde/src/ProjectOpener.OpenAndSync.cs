@@ -83,10 +83,10 @@ public sealed partial class ProjectOpener : MonoBehaviour
     private async Task<Result> InnerOpen(ProjectOpenerArgs projectOpenerArgs, UserDecisionEnum syncDecision,
         SilentReporter silentReporter, CancellationToken? externalToken)
     {
-        // Yes means the user chose the sync button, or is the silent default. With a project loaded
-        // that path syncs with closing set and still releases pending work before the current
-        // project is reset.
-        if (syncDecision == UserDecisionEnum.Yes && LoadedProject.Instance != null)
+        // Yes means the user chose the sync button, or is the silent default. A loaded cloud
+        // project that the host database does not lock (the projects the question is asked for)
+        // syncs with closing set and still releases pending work before it is reset.
+        if (syncDecision == UserDecisionEnum.Yes && LoadedProject.Instance?.IsLocal == false && !ViewerMasterShared.Instance.IsLockHostDB)
         {
             var resultSync = (await SyncLoadedOp(true, true, silentReporter, externalToken ?? CancellationToken.None)).Item2;
             if (ResourceGuard.App.Token.IsCancellationRequested || resultSync.IsUserCancel)
