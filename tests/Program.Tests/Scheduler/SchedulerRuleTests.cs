@@ -69,6 +69,25 @@ namespace Program.Tests.Scheduler
             Assert.False(retry.IsRequested);
         }
 
+        // An export of one model mapped to a scene whose hierarchy is not loaded yet (as the project lists its
+        // scenes): the model's link is matched to the scene's link and takes its ids.
+        [Fact]
+        public void ExportLinkIsMatchedInASceneWhoseHierarchyIsNotLoaded()
+        {
+            var obj = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "merge_" + Guid.NewGuid().ToString("N") + ".obj");
+            System.IO.File.WriteAllText(obj, Ifc.IfcProgramTests.Box("Left", 0, (0, 0, 0), (1, 1, 1)));
+            using var prj = new Importers.ImporterProject(obj);
+            Assert.True(Importers.ImportObjTests.Export(obj, prj).result.IsOk);
+            System.IO.File.Delete(obj);
+            prj.ProcessAndMoveToViewer();
+            prj.Project.Prj4_selectViewerRevision();
+            var cad = System.Linq.Enumerable.Single(prj.Project.Prj5_GetCadsExcludeHierarchy());
+            var link = new vim.CadModelMergeData { name = "Left", sourceFileName = obj };
+            typeof(global::Scheduler.Library.Tasks.ScenesMerge.MatchSceneAndMergeLogic).GetMethod("MergeMultiLinks", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                .Invoke(null, new object[] { new Dictionary<string, ralveto.Project.Cad> { { obj, cad } }, new vim.CadMergeData { models = new List<vim.CadModelMergeData> { link } } });
+            Assert.True(link.uniqueId != 0 || link.evvirelId != 0, "root " + (cad.link?.root != null) + " ids " + link.uniqueId + "/" + link.evvirelId);
+        }
+
         // The service parses its arguments and allows several instances only in development; the
         // environment it sets is passed on to the processes it starts.
         [Fact]

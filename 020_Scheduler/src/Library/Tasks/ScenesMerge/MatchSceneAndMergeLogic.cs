@@ -309,11 +309,11 @@ public static class MatchSceneAndMergeLogic
 		{
 			if (modelPathToCadMapping.TryGetValue(viewMergeData.sourceFileName, out var cad))
 			{
-				// Scenes without a link root are skipped; models not in the mapping or mapped to
-				// null are ignored.
+				// The hierarchy is loaded before the link root is checked; scenes without a link
+				// root are skipped, and models not in the mapping or mapped to null are ignored.
+				cad?.LoadSceneHierarchyImportOnly();
 				if (cad?.link?.root != null)
 				{
-					cad!.LoadSceneHierarchyImportOnly();
 					cadMergeData.models[0] = viewMergeData;
 					ScenesMerger.FindMatches(cad!, cadMergeData, cad!.GetHostAppId());
 				}
