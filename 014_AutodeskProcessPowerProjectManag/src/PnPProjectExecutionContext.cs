@@ -407,7 +407,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                             if ((relatedValue is string == false) || String.IsNullOrEmpty((string)relatedValue) == false)
                             {
                                 if (oTrueValue != DBNull.Value)
-                                    bIsAmbiguous = !object.Equals(oTrueValue, relatedValue);
+                                    bIsAmbiguous |= !object.Equals(oTrueValue, relatedValue);
                                 oTrueValue = relatedValue;
                             }
                         }

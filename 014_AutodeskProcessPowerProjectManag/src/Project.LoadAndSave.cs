@@ -1163,7 +1163,8 @@ namespace Autodesk.ProcessPower.ProjectManager
 
                     // A read-only attribute on the project file is removed so that
                     // XmlDocument.Save can overwrite it. The attribute is not put back afterwards.
-                    FileAttributes fileAttr = File.GetAttributes(m_strProjectXML);
+                    // A file not written yet (a save under a new name) has no attributes to clear.
+                    FileAttributes fileAttr = File.Exists(m_strProjectXML) ? File.GetAttributes(m_strProjectXML) : FileAttributes.Normal;
                     if ((fileAttr & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
                     {
                         File.SetAttributes(m_strProjectXML, fileAttr & ~FileAttributes.ReadOnly);
