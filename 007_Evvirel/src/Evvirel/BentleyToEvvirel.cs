@@ -162,22 +162,24 @@ namespace Evvirel
 
             // Created before DoExport so a concurrent request is rejected from this point on.
             exportProgress = new ProgressBar(this, answer, progress);
+            ResultInfo result = ResultInfo.Ok;
             try
             {
-                // Exceptions are logged and not rethrown; the finally block still ends the
-                // progress bar with Ok.
+                // Exceptions are logged and not rethrown; the finally block ends the progress bar
+                // with the exception's message as the error.
                 Export.DoExport(exportArgs, exportProgress);
             }
             catch (Exception e)
             {
                 Log.Write(string.Format("OnExport exception occurred: {0}", e));
+                result = new ResultInfo(Result.Exception, e.Message);
             }
             finally
             {
                 // The check is repeated because exportProgress is a shared property that other
                 // code can set to null while the export runs.
                 if (exportProgress != null)
-                    exportProgress.End(ResultInfo.Ok);
+                    exportProgress.End(result);
             }
         }
 

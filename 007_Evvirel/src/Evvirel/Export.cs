@@ -319,6 +319,7 @@ namespace Evvirel
                 catch (Exception ex)
                 {
                     Log.Write("Exception occured during the export: {0}", ex.ToString());
+                    throw;
                 }
                 finally
                 {

@@ -120,6 +120,13 @@ namespace Program.Tests.Bentley
             Assert.Equal(0, result.res);
             Assert.Equal(new[] { "C-1", "S-1" }, Marks(target.folder, target.revId, target.docId).OrderBy(m => m));
         }
+        public void ExportIntoAProjectThatIsGone_AnswersWithAnError()
+        {
+            var target = NewProject();
+            var result = Export(("B_gone_" + target.folder, target.revId, target.docId), new ExportParams { model3d = true, view = "Views:1" });
+
+            Assert.NotEqual(0, result.res);
+        }
         public void ASecondExportWhileOneRuns_IsRefusedAsAProtocolConflict()
         {
             var running = new Evvirel.ProgressBar(plugin.Value, _ => { }, new ProgressAsyncBase());
@@ -199,6 +206,7 @@ namespace Program.Tests.Bentley
 
         [Fact] public void ExportThroughOnExport_WritesTheModelsElementsIntoTheProject() => Run(nameof(BentleyJobs.ExportThroughOnExport_WritesTheModelsElementsIntoTheProject));
         [Fact] public void ExportWithNoViewFound_StillWritesTheModelsElements() => Run(nameof(BentleyJobs.ExportWithNoViewFound_StillWritesTheModelsElements));
+        [Fact] public void ExportIntoAProjectThatIsGone_AnswersWithAnError() => Run(nameof(BentleyJobs.ExportIntoAProjectThatIsGone_AnswersWithAnError));
         [Fact] public void ASecondExportWhileOneRuns_IsRefusedAsAProtocolConflict() => Run(nameof(BentleyJobs.ASecondExportWhileOneRuns_IsRefusedAsAProtocolConflict));
         [Fact] public void ViewsAndSheetsAreListed_AndASheetIsExportedAsPdf() => Run(nameof(BentleyJobs.ViewsAndSheetsAreListed_AndASheetIsExportedAsPdf));
         [Fact] public void FromIssue_SelectsTheNamedElement_AndIsolatesIt() => Run(nameof(BentleyJobs.FromIssue_SelectsTheNamedElement_AndIsolatesIt));
