@@ -128,8 +128,8 @@ internal class Export
     }
 
     /// <summary>
-    /// Close always runs in finally, and its result replaces every earlier result, including the
-    /// cancel and error results set in this method.
+    /// Close always runs in finally. A cancel returns before it and an error is kept; otherwise
+    /// Close's result is the export's result.
     /// </summary>
     public static ResultInfo DoExport(vim.ExportArgs exportArgs, IProgressBar progress, IfcModel model)
     {
@@ -160,7 +160,9 @@ internal class Export
             }
             finally
             {
-                exportResult = importer.Close(progress);
+                ResultInfo closeResult = importer.Close(progress);
+                if (exportResult.res != Result.Error)
+                    exportResult = closeResult;
             }
         }
         return exportResult;
