@@ -822,9 +822,8 @@ namespace ralveto
                         {
                             ViewPoint viewpoint = new ViewPoint(this, resp1, resp2);
                             result = viewpoint;
-                            // The entry is added to the cache even when an explicit revision was
-                            // requested.
-                            documentsCacheAdd(resp1.external_uuid, viewpoint);
+                            if (revision == null)
+                                documentsCacheAdd(resp1.external_uuid, viewpoint);
                             return ResultInfo.Ok;
                         }
                         catch (Exception ex)
@@ -843,7 +842,8 @@ namespace ralveto
                         {
                             ViewPoint viewpoint = new ViewPoint(this, resp1, resp2);
                             result = viewpoint;
-                            documentsCacheAdd(resp1.part_external_uuid, viewpoint);
+                            if (revision == null)
+                                documentsCacheAdd(resp1.part_external_uuid, viewpoint);
                         }
                         catch (Exception ex)
                         {
