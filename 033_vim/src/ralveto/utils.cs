@@ -111,8 +111,8 @@ namespace ralveto
                     sb2.Append( n / 1024 / 1024 );
                     sb2.Append( " MB" );
                 }
+                return sb2.ToString();
             }
-            return sb2.ToString();
         }
         public static string ToSizeString(this uint n)
         {
@@ -132,8 +132,8 @@ namespace ralveto
                     sb2.Append( n / 1024 / 1024 );
                     sb2.Append( " MB" );
                 }
+                return sb2.ToString();
             }
-            return sb2.ToString();
         }
         /// <summary>
         /// Keeps the last n path segments. For example, "a/b/c/d" with n=2 gives "c/d". If the path

@@ -199,6 +199,43 @@ namespace Program.Tests.Core
         }
 
         [Fact]
+        public void UnsignedSizesFormattedOnTwoThreadsAreEachTheirOwn()
+        {
+            var wrong = 0;
+            System.Threading.Tasks.Parallel.For(0, 200000, i =>
+            {
+                ulong n = i % 2 == 0 ? 5UL * 1024 * 1024 * 1024 : 20000;
+                if (n.ToSizeString() != (i % 2 == 0 ? "5120 MB" : "19 KB"))
+                    System.Threading.Interlocked.Increment(ref wrong);
+            });
+            Assert.Equal(0, wrong);
+        }
+
+        [Fact]
+        public void AViewpointReadAsOfAnotherRevisionIsNotServedForTheCurrentOne()
+        {
+            var project = NewLocalProject("Tower G");
+            var viewerRev = project.currentProjectRev;
+            Assert.True(project.CreateRevisionBranch(ProjectBranchType.import, true, true));
+            var import = project.currentProjectRev;
+            Assert.True(project.AddUserViewPoint("vp-import", new List<string> { "Views", "North" }, 0, new vim.SViewPoint5(), out _).IsOk);
+            project.SelectRevisonById(viewerRev.id, false);
+            var host = (vim.HostApp.runtime, vim.HostApp.id);
+            vim.HostApp.Restart();
+            vim.HostApp.set(vim.HostApp.Runtime.Unity, vim.HostApp.Id.Viewer); // the viewer's runtime keeps the document cache
+            try
+            {
+                Assert.NotNull(project.GetViewPoint("vp-import", import));
+                Assert.Null(project.GetViewPoint("vp-import")); // the viewer revision has no such viewpoint
+            }
+            finally
+            {
+                vim.HostApp.Restart();
+                vim.HostApp.set(host.runtime, host.id);
+            }
+        }
+
+        [Fact]
         public void AMissingLocalProjectDoesNotOpen()
         {
             var path = ProjectReference.MakeFilePath("P_missing_" + Guid.NewGuid().ToString("N").Substring(0, 8));
