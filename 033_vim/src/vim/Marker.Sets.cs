@@ -765,7 +765,7 @@ namespace vim {
 				}
 
 				ResultInfo result = ResultInfo.Ok;
-				foreach (var mss in list)
+				foreach (var mss in list.ToList())
 				{
 					if (mss.Role != MarkerSearchSet.NodeRole.Node)
 						continue;

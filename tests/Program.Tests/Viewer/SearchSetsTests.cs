@@ -563,6 +563,28 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
+        public void A_set_saved_while_a_failed_storage_download_asks_to_skip_leaves_the_download_going()
+        {
+            Rights(true);
+            Marker.api.SearchSets.SetFlagIsSyncListRequestExecutе();
+            // another user's set whose storage is kept on the server, not fetched yet
+            var doors = SavedSearchSetsTests.Saved("Doors", Guid.Empty, SavedSearchSetsTests.NameIs("door"));
+            (doors.share, doors.name_storages) = (MarkerSearchSet.ShareEnum.Everyone, "searchsets/missing");
+            server.AddUser(Other, Password, "Other User");
+            Post("project/" + project.Params.uuid + "/search-sets/add", new System.Collections.Specialized.NameValueCollection
+                { ["entities"] = MarkerSearchSet.ListToJson(new List<MarkerSearchSet> { doors }), ["ticket"] = Ticket(Other) });
+            Online();
+            Until(() => Marker.api.SearchSets.GetLoaded(doors.GUID) != null, "the server's set was not brought");
+            // the user saves a folder while the skip prompt is open, then skips the set
+            var res = Frames(Marker.api.SearchSets.DownloadAllStoragesAsync((api, error, skip) =>
+            {
+                Assert.True(Bridge.AddSearchSets(new List<MarkerSearchSet> { new MarkerSearchSet(MarkerSearchSet.NodeRole.Folder, "Mine") }).IsOk);
+                skip(true);
+            }, null));
+            Assert.True(res.IsOk, res.ToString());
+        }
+
+        [Fact]
         public void Without_the_right_to_manage_sets_a_shared_folder_is_neither_shared_nor_changed_nor_unshared()
         {
             Rights(true);
