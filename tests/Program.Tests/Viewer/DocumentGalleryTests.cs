@@ -313,6 +313,20 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
+        public void Asite_cached_folder_of_a_document_is_found_from_the_listed_workspace()
+        {
+            var workspace = server.ConnectAsite(User, "Tower");
+            var drawings = server.AddAsiteFolder("Drawings");
+            var prj = SignInAndLoad();
+            prj.onExternalLinksChanged(new ProjectExternalLinks { asite = new ProjectExternalLinks.Asite { HostName = "ak", WorkspaceIdString = workspace } });
+            SetAsiteLogin("ak");
+            List(new Gallery.AsiteItemsLoader(null, Gallery.AsiteOpenData.GetForShortcut()), out _);
+            var (folder, result) = amazon.lib.CDE.Asite.Instance.GetCachedFolderByFileId(prj, new ralveto.CDE.Asite.Id(ralveto.CDE.Asite.ComposeFileIdStr(drawings, "4242$$plan")));
+            Assert.True(result.IsOk, result.ToString());
+            Assert.Equal(drawings, folder?.FolderID);
+        }
+
+        [Fact]
         public void Asite_gallery_does_not_open_a_missing_document_and_without_the_Asite_login_asks_Asite_nothing()
         {
             var workspace = server.ConnectAsite(User, "Tower");

@@ -455,8 +455,8 @@ namespace amazon.lib.CDE
             var (hostName, workspace, checkResInfo) = CheckProjectHostNameAndWorkspace(project);
 
             Folder returnFolder = null;
-            // The result stays "file not found" with Result.None unless the cache transaction
-            // itself fails, in which case that failure is returned instead.
+            // The result stays "file not found" with Result.None unless the folder is found (Ok)
+            // or the cache transaction itself fails, in which case that failure is returned instead.
             resInfo = new ResultInfo(Result.None, "file not found");
             // The root folder from the cache is loaded into a temporary folder cache with a
             // lifetime of 60 * 1000. That cache is then used to find the folder that holds the
@@ -474,6 +474,11 @@ namespace amazon.lib.CDE
                     if (!answer.TryGet((ShortId)folderId, out asiteDataListFolderVO folderFromCacheLocal))
                     {
                         Log.Write($"GetCachedFolderByFileId: no folder found (id={folderId})");
+                    }
+                    else
+                    {
+                        returnFolder = folderFromCacheLocal;
+                        resInfo = ResultInfo.Ok;
                     }
                 }
                 else
