@@ -239,6 +239,26 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
+        public void Forge_offline_download_that_fails_offers_the_skip_with_its_error_and_ends_with_it()
+        {
+            var top = server.ConnectForge(User, "b.hub", "b.project");
+            var tower = server.AddForgeFile("Tower.nwd", top, Encoding.UTF8.GetBytes("tower"));
+            var prj = SignInAndLoad();
+            prj.onExternalLinksChanged(new ProjectExternalLinks { forge = new ProjectExternalLinks.Forge { externalCompanyIdString = "b.hub", relatedIdString = "b.project" } });
+            SetForgeLogin(true);
+            Forge.SetMAO(prj, null, new List<string> { tower }, true);
+            Directory.CreateDirectory(prj.cdesCache.Folder);
+            File.WriteAllText(Path.Combine(prj.cdesCache.Folder, Forge.ExternalServiceName), ""); // a file where the downloads' folder goes
+            var asked = new List<Result>();
+            var done = new TaskCompletionSource<ResultInfo>();
+            Forge.RequestDownloadFilesMAO(prj, (p, r) => done.TrySetResult(r), (p, folder, file, item, version, r, answer) => { asked.Add(r.res); answer(false); });
+            var res = Frames(done.Task);
+            Assert.False(res.IsOk);
+            Assert.NotEqual(Result.Cancelled, res.res);
+            Assert.Equal(res.res, Assert.Single(asked));
+        }
+
+        [Fact]
         public void Forge_gallery_is_refused_without_the_project_link_or_the_Forge_login_and_asks_Forge_nothing()
         {
             server.ConnectForge(User, "b.hub", "b.project");

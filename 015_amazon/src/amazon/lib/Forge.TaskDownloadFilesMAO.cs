@@ -312,7 +312,7 @@ namespace amazon.lib
 							(_project, res, url, data_ext)=>queue.Add(new QueueItem()
 								{
 									op = QueueItem.Op.End, indx = id,
-									resInfo = url != null ? ResultInfo.Ok : new ResultInfo(Result.Cancelled),
+									resInfo = url != null ? ResultInfo.Ok : res.res != Result.UserCancel ? res : new ResultInfo(Result.Cancelled),
 									url = url, file_ext = data_ext
 								}),
 							ralveto.Project.CDELink.FileDownloadSrc.Task, progress: item.progress);
@@ -401,7 +401,7 @@ namespace amazon.lib
 												(_project, res, url, data_ext)=>queue.Add(new QueueItem()
 													{
 														op = QueueItem.Op.End, indx = queue_item.indx,
-														resInfo = url != null ? ResultInfo.Ok : new ResultInfo(Result.Cancelled),
+														resInfo = url != null ? ResultInfo.Ok : res.res != Result.UserCancel ? res : new ResultInfo(Result.Cancelled),
 														url = url, file_ext = data_ext
 													}),
 												ralveto.Project.CDELink.FileDownloadSrc.Task, progress: item_try_again.progress);
