@@ -239,6 +239,26 @@ namespace Program.Tests.Viewer
         }
 
         [Fact]
+        public void Forge_offline_download_that_fails_offers_the_skip_with_its_error_and_ends_with_it()
+        {
+            var top = server.ConnectForge(User, "b.hub", "b.project");
+            var tower = server.AddForgeFile("Tower.nwd", top, Encoding.UTF8.GetBytes("tower"));
+            var prj = SignInAndLoad();
+            prj.onExternalLinksChanged(new ProjectExternalLinks { forge = new ProjectExternalLinks.Forge { externalCompanyIdString = "b.hub", relatedIdString = "b.project" } });
+            SetForgeLogin(true);
+            Forge.SetMAO(prj, null, new List<string> { tower }, true);
+            Directory.CreateDirectory(prj.cdesCache.Folder);
+            File.WriteAllText(Path.Combine(prj.cdesCache.Folder, Forge.ExternalServiceName), ""); // a file where the downloads' folder goes
+            var asked = new List<Result>();
+            var done = new TaskCompletionSource<ResultInfo>();
+            Forge.RequestDownloadFilesMAO(prj, (p, r) => done.TrySetResult(r), (p, folder, file, item, version, r, answer) => { asked.Add(r.res); answer(false); });
+            var res = Frames(done.Task);
+            Assert.False(res.IsOk);
+            Assert.NotEqual(Result.Cancelled, res.res);
+            Assert.Equal(res.res, Assert.Single(asked));
+        }
+
+        [Fact]
         public void Forge_gallery_is_refused_without_the_project_link_or_the_Forge_login_and_asks_Forge_nothing()
         {
             server.ConnectForge(User, "b.hub", "b.project");
@@ -310,6 +330,20 @@ namespace Program.Tests.Viewer
             amazon.lib.CDE.Asite.GC(prj, null, settings, null);
             Assert.False(File.Exists(outdated));
             Assert.Equal("plan r2", File.ReadAllText(path));
+        }
+
+        [Fact]
+        public void Asite_cached_folder_of_a_document_is_found_from_the_listed_workspace()
+        {
+            var workspace = server.ConnectAsite(User, "Tower");
+            var drawings = server.AddAsiteFolder("Drawings");
+            var prj = SignInAndLoad();
+            prj.onExternalLinksChanged(new ProjectExternalLinks { asite = new ProjectExternalLinks.Asite { HostName = "ak", WorkspaceIdString = workspace } });
+            SetAsiteLogin("ak");
+            List(new Gallery.AsiteItemsLoader(null, Gallery.AsiteOpenData.GetForShortcut()), out _);
+            var (folder, result) = amazon.lib.CDE.Asite.Instance.GetCachedFolderByFileId(prj, new ralveto.CDE.Asite.Id(ralveto.CDE.Asite.ComposeFileIdStr(drawings, "4242$$plan")));
+            Assert.True(result.IsOk, result.ToString());
+            Assert.Equal(drawings, folder?.FolderID);
         }
 
         [Fact]
