@@ -43,14 +43,17 @@ namespace TestFit
 
         /// <summary>
         /// Unity does not run constructors on a MonoBehaviour that is added as a component. Fields
-        /// set here stay unset on scene instances, and Awake never runs for objects built this way.
+        /// set here stay unset on scene instances. Objects built this way get no Awake from the
+        /// engine, so it is called here.
         /// </summary>
-        public TestFitAnnotations(RulerView viewPrefab, RulerView.Handle.Strategy handleStrategy, TestFitLabel rulerLabelPrefab, TestFitAxes axes)
+        public TestFitAnnotations(RulerView viewPrefab, RulerView.Handle.Strategy handleStrategy, TestFitLabel rulerLabelPrefab, TestFitAxes axes, TestFitSector sectorPrefab)
         {
             this.viewPrefab = viewPrefab;
             this.handleStrategy = handleStrategy;
             this.rulerLabelPrefab = rulerLabelPrefab;
             this.axes = axes;
+            this.sectorPrefab = sectorPrefab;
+            Awake();
         }
 
         public void RefreshRender(Camera cam)
