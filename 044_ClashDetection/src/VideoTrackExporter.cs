@@ -196,7 +196,9 @@ public class VideoTrackExporter : MonoBehaviour
         }
         else {
             yield return StartCoroutine(ExportTask(trackToExport.Model));
-            state = State.Waiting;
+            // A StopExport during the track has set IDLE and ended the run already.
+            if(state == State.Exporting)
+                state = State.Waiting;
             currentExportingTrack = null;
         }
 

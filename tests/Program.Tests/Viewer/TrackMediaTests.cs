@@ -8,6 +8,7 @@
 //  3. a cancelled video save dialog writes nothing;
 //  4. a track's voice opened from the project (TrackingModel.SetFramesAsync, as the video screen opens it) over a
 //     longer file of its name in the cache is the voice saved.
+//  5. a video export stopped (VideoTrackExporter.StopExport) while its track exports ends once, idle.
 extern alias viewer;
 using System;
 using System.Diagnostics;
@@ -122,6 +123,29 @@ namespace Program.Tests.Viewer
             Assert.Equal((false, 1, 0), end);
             Assert.Equal("640,360,6", Probe(path, "v:0", "width,height,nb_read_frames"));
             Assert.Equal("16000,0.200000", Probe(path, "a:0", "sample_rate,duration"));
+        }
+
+        [Fact]
+        public void A_video_export_stopped_while_its_track_exports_ends_once()
+        {
+            using var model = Track(0, 1);
+            Record(model, 3200);
+            var exporter = V.Singleton<viewer::VideoTrackExporter>.Instance;
+            var ends = 0;
+            Action<bool, int, int> ended = (failed, exported, errors) => ends++;
+            exporter.OnEndExportMovie += ended;
+            try
+            {
+                exporter.AddMovie2Export(Path.Combine(folder, "stopped.mp4"), model);
+                for (int i = 0; i < 300 && exporter.state != viewer::VideoTrackExporter.State.Exporting; i++)
+                    viewer.Frames(1);
+                exporter.StopExport(); // the user's cancel amid the track
+                viewer.Frames(30);
+            }
+            finally { exporter.OnEndExportMovie -= ended; }
+
+            Assert.Equal(1, ends);
+            Assert.Equal(viewer::VideoTrackExporter.State.IDLE, exporter.state);
         }
 
         [Fact]
