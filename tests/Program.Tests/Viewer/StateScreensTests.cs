@@ -1,7 +1,8 @@
 // Screens the started viewer reaches by a screen state, each shown by its own behaviour, which the
 // start's scene holds, on the 3D scene of a project opened on it: the preferences, from the top toolbar's preferences
 // button (one page shown; Escape leaves them), and the track recorder, from Alt+T (its window shown and connected to the
-// track's presenter, its record button refused in the consolidated build; its exit button leaves it).
+// track's presenter, its record button refused in the consolidated build; its exit button leaves it). The project
+// settings' optimization tab's model: an apply whose save fails is not reported done and its edits stay unapplied.
 extern alias viewer;
 using System.Collections.Generic;
 using System.Linq;
@@ -115,6 +116,24 @@ namespace Program.Tests.Viewer
                 Assert.Null(Part<object>(presenter, "recorder"));
             });
             Assert.Empty(errors);
+        }
+
+        [Fact]
+        public void An_optimization_apply_whose_save_fails_is_not_reported_done_and_keeps_its_edits()
+        {
+            OnTheScene(() =>
+            {
+                var project = viewer::LoadedProject.Instance;
+                var model = viewer::project.settings.ProjectOptimizationModel.Instance;
+                // stored settings whose texture section another writer left empty
+                Assert.True(project.Prj5_UpdateEditorSceneSettings(new ralveto.JsonSerializable.EditorSettings()));
+                System.IO.File.WriteAllText(project.GetContent(ralveto.db.ContentType.e_settings).FullLocalPathByIndex(0), "{\"lm_settings\":null}");
+                model.ShouldTexturesArePurged = true;
+                var applied = model.ApplyChanges();
+                Assert.NotEqual(amazon.lib.Result.OK, applied.Result.res);
+                Assert.True(model.IsChanged);
+                model.Revert();
+            });
         }
     }
 }

@@ -191,11 +191,11 @@ namespace project.settings {
       }
       this.IsChanged = false;
       this.OnModelWasChanged?.Invoke();
-      // The result of Save is not used; the returned process always finishes Ok, even if Save
-      // failed and logged an exception.
+      // The result of Save is not used; a failed Save sets IsChanged again, so the edits stay to
+      // be applied and the returned process finishes with the failure.
       var res = this.Save();
       vibAsyncProcess proc = new vibAsyncProcess();
-      proc.Finish(ResultInfo.Ok);
+      proc.Finish(this.IsChanged ? new ResultInfo(Result.UNHANDLED_EXCEPTION) : ResultInfo.Ok);
       return proc;
     }
     public void Revert() {
@@ -379,6 +379,7 @@ namespace project.settings {
       }
       catch (Exception ex) {
         UnityEngine.Debug.LogException(ex);
+        this.IsChanged = true;
         return false;
       }
     }
