@@ -79,13 +79,13 @@ public sealed class SelectDefaultStampPopupController
             _requestTemplatesCancellationSource?.Dispose();
             // Linked to the project guard, so closing the project cancels the wait.
             _requestTemplatesCancellationSource = CancellationTokenSource.CreateLinkedTokenSource(vim.UserInfo.Project.Guard.Token);
-            // If the token is already canceled this runs at once, before the completion source
-            // below exists, so the ?. call does nothing and the wait does not end.
+            // The completion source exists first: if the token is already canceled the callback
+            // runs at once and cancels this request.
+            _requestTemplatesCompletion = new TaskCompletionSource<(Result result, IReadOnlyList<StampTemplateDescriptor> templates)>();
             var cancellationRegistration = _requestTemplatesCancellationSource.Token.Register(() => SetRequestCompletion(true));
             
             try
             {
-                _requestTemplatesCompletion = new TaskCompletionSource<(Result result, IReadOnlyList<StampTemplateDescriptor> templates)>();
                 var result = await _requestTemplatesCompletion.Task;
                 return result;
             }
