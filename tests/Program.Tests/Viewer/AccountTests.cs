@@ -129,6 +129,11 @@ namespace Program.Tests.Viewer
 
         static bool Busy(LoginScreen s) => Get<bool>(s, "_isBackgroundProcessActive");
 
+        /// <summary>What a two-factor step that did not end leaves: the panel's model (still the one asked), its request, its error.</summary>
+        static string State(LoginScreen s, viewer::tfa.TwoFactorAuthenticationModel model) =>
+            $"same model: {ReferenceEquals(model, Get<viewer::tfa.TwoFactorAuthentificationController>(s, "tfaController").Model)}, busy: {model.IsAnyProcessActive}, " +
+            $"panel: {s.VisibilityState}, context: {SynchronizationContext.Current?.GetType().Name}, connected: {Web.IsConnected}, error: {model.ErrorMessage.Value}";
+
         [Fact]
         public void Login_screen_signs_in_and_the_app_reads_the_signed_in_user()
         {
@@ -174,7 +179,7 @@ namespace Program.Tests.Viewer
 
             input.Title = code == "000000" ? "111111" : "000000";
             next.FireOnClick();
-            Assert.True(Frames(() => !model.IsAnyProcessActive && !string.IsNullOrEmpty(model.ErrorMessage.Value)));
+            Assert.True(Frames(() => !model.IsAnyProcessActive && !string.IsNullOrEmpty(model.ErrorMessage.Value)), State(s, model));
             Assert.Equal("", model.Code.Value);
             Assert.False(UserInfo.IsLogin);
             Assert.Equal(LoginScreen.InternalVisibilityState.TFA, s.VisibilityState);
@@ -213,7 +218,7 @@ namespace Program.Tests.Viewer
             Assert.Equal(0f, model.ResendCodeBlockerTimer.Value);
 
             Get<viewer::ui.common.Element>(tfa, "supportElement").FireOnClick();
-            Assert.True(Frames(() => model.AuthentificationMethod.Value == "email" && !model.IsAnyProcessActive), model.ErrorMessage.Value);
+            Assert.True(Frames(() => model.AuthentificationMethod.Value == "email" && !model.IsAnyProcessActive), State(s, model));
             Assert.NotEqual(appKey, model.AuthentificationKey.Value);
             Assert.True(model.ResendCodeBlockerTimer.Value > 0);
 
